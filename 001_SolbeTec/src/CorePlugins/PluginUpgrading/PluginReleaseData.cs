@@ -1,0 +1,8 @@
+namespace CorePlugins.PluginUpgrading
+{
+    internal class PluginReleaseData
+    {
+        public string ReleaseString { get; set; }
+        public string ReleaseURL { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DalroMex.Feather.GML.Parser.Expressions
+{
+    public interface IBinaryOperatorNewParseletInterop
+    {
+        void HACK_SetLeft(Expression expr);
+    }
+}

@@ -1,0 +1,157 @@
+using System.Linq;
+using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Styles;
+
+namespace DalroMex.Feather.GUI.Gadgets
+{
+    public sealed class KeyboardContextMenu : ContextMenu
+    {
+        private bool initialized;
+
+        public KeyboardContextMenu(GUIBase parent)
+        {
+            FocusParent = parent;
+            initialized = false;
+            // When the menu first becomes active, its first entry is highlighted so that it is
+            // keyboard-navigable without the mouse. The initialized flag keeps this from happening
+            // again.
+            OnActiveStateChange += OnActiveStateChangeCallback;
+            OnKeyDown += OnKeyDownCallback;
+        }
+
+        public KeyboardContextMenu AddKeyboardSubMenu(string text)
+        {
+            SubMenuEntry gUIBase = new SubMenuEntry
+            {
+                Label = text
+            };
+
+            InitialiseSubMenuEntry(gUIBase, null, new KeyboardContextMenu(this));
+            return (KeyboardContextMenu)gUIBase.SubMenu;
+        }
+
+        private void OnActiveStateChangeCallback(bool state)
+        {
+            if (state && !initialized)
+            {
+                GUIBase entryToActivate = Entries.FirstOrDefault();
+
+                // If the menu is empty, initialized stays false, and the first entry is
+                // highlighted on a later activation instead.
+                if (entryToActivate != null)
+                {
+                    entryToActivate.MouseEnter(0, 0, eMouseButtons.mbNone);
+                    initialized = true;
+                }
+
+            }
+
+        }
+
+        private bool OnKeyDownCallback(Key key, uint scanCode, KeyModifiers modifiers, bool repeat)
+        {
+            // Only MenuEntry items are navigable, so separators are skipped. The highlighted item
+            // is the one whose IsMouseOver is true.
+            MenuEntry[] array = Entries.OfType<MenuEntry>().ToArray();
+
+            switch (key)
+            {
+                case Key.DownArrow:
+                    {
+                        for (int j = 0; j < array.Length; j++)
+                        {
+                            if (!array[j].IsMouseOver)
+                            {
+                                continue;
+                            }
+
+                            array[j].MouseLeave(0f, 0f, eMouseButtons.mbNone);
+                            // Moving down wraps to the first entry past the end. For 3 entries,
+                            // the step from index 2 goes to 0.
+                            array[(j + 1) % array.Length].MouseEnter(0f, 0f, eMouseButtons.mbNone);
+                            break;
+                        }
+                        break;
+                    }
+                case Key.UpArrow:
+                    {
+                        for (int i = array.Length - 1; i >= 0; i--)
+                        {
+                            if (!array[i].IsMouseOver)
+                            {
+                                continue;
+                            }
+
+                            // Moving up wraps from the first entry to the last.
+                            int num = i - 1;
+                            if (num < 0)
+                            {
+                                num = array.Length - 1;
+                            }
+
+                            array[i].MouseLeave(0f, 0f, eMouseButtons.mbNone);
+                            array[num].MouseEnter(0f, 0f, eMouseButtons.mbNone);
+                            break;
+                        }
+                        break;
+                    }
+                case Key.Enter:
+                    {
+                        for (int num2 = array.Length - 1; num2 >= 0; num2--)
+                        {
+                            if (array[num2].IsMouseOver)
+                            {
+                                array[num2].ClickButton(pushIdeEvent: false);
+                            }
+                        }
+
+                        break;
+                    }
+                // Only the highlighted submenu is opened. Clearing its active entry first makes it
+                // open with nothing expanded.
+                case Key.RightArrow:
+                    for (int k = array.Length - 1; k >= 0; k--)
+                    {
+                        switch (array[k])
+                        {
+                            case SubMenuEntry subMenu when subMenu.IsMouseOver:
+                                if (subMenu.SubMenu != null)
+                                {
+                                    subMenu.SubMenu.ActiveSubMenuEntry = null;
+                                }
+
+                                ActiveSubMenuEntry = subMenu;
+                                break;
+                        }
+                    }
+
+                    // true is returned for every key, so this menu consumes all key presses while
+                    // it has focus.
+                    return true;
+                case Key.LeftArrow:
+                    {
+                        // Left arrow collapses back only when the parent is a menu. At the root,
+                        // whose parent is the editor panel, it does nothing.
+                        switch (FocusParent)
+                        {
+                            case ContextMenu contextMenu:
+                                contextMenu.ActiveSubMenuEntry = null;
+                                FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true, exclusive: false, movePointerToWindow: false);
+                                break;
+                        }
+
+                        break;
+                    }
+                case Key.Escape:
+                    Close(eWindowCloseReason.shortcut);
+                    FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true, exclusive: false, movePointerToWindow: false);
+                    break;
+            }
+
+            return true;
+        }
+    }
+}

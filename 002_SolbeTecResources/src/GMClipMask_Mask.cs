@@ -1,0 +1,25 @@
+using System.Runtime.Serialization;
+
+namespace SolbeTec.Resources
+{
+    /// <summary>
+    /// Component track tagged through builtinName as the built-in clipping mask track.
+    /// </summary>
+    [DataContract]
+    public class GMClipMaskTrack : GMComponentTrack
+    {
+        public GMClipMaskTrack()
+        {
+            builtinName = eBuiltinTrack.ClippingMask;
+        }
+    }
+
+    [DataContract]
+    public class GMClipMask_Mask : GMGroupTrack
+    {
+        public GMClipMask_Mask()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using Newtonsoft.Json;
+
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+using SolbeTec.Exceptions;
+using SolbeTec.Inspector;
+using SolbeTec.Mvc;
+
+namespace SolbeTec.Resources
+{
+	[DataContract]
+	public class GMTextTrack : GMResourceTrack
+	{
+		#region Serialisation
+
+		[DataMember] public KeyframeStore<AssetTextKeyframe> keyframes { get { return GetValue(mKeyframes); } set { SetValueAndAlwaysThrowChange(value, ref mKeyframes); } }
+
+		#endregion
+
+
+		#region Fields
+
+		private KeyframeStore<AssetTextKeyframe> mKeyframes = new KeyframeStore<AssetTextKeyframe>();
+
+		#endregion
+
+
+		#region Constructors
+
+		public GMTextTrack()
+		{
+			name = "variable";
+		}
+
+		#endregion
+
+
+		#region ISerialiseLoad Methods
+
+		public override void PostDeserialise(GMProject _project)
+		{
+			base.PostDeserialise(_project);
+
+			// Keyframes are fixed up after the base has run, and each is passed this track.
+			var keys = keyframes.GetKeyframes();
+			if (keys != null)
+			{
+				foreach (var key in keys)
+					key.PostDeserialise(_project, this);
+			}
+
+			// Runs last so that reference patches gathered above reach the parent; a track with no
+			// parent keeps them.
+			parent?.m_refPatchList.AddRange(m_refPatchList);
+		}
+
+		protected override void SetIChangeableOwners()
+		{
+			base.SetIChangeableOwners();
+
+			// keyframes can be set to null, so ownership is assigned only when present.
+			if( keyframes != null )
+				keyframes.Owner = this;
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,10 @@
+using SolbeTec.OptionsEditor;
+using Newtonsoft.Json.Linq;
+
+namespace SolbeTec.Resources
+{
+    public class GMWindowsUAPOptions : GMOptionsBase
+    {      
+        public override bool IsDeprecated => true;
+    }
+}

@@ -1,0 +1,12 @@
+using SolbeTec.OptionsEditor;
+using SolbeTec.Json;
+using System.CodeDom.Compiler;
+using Newtonsoft.Json.Converters;
+
+namespace SolbeTec.Resources
+{
+    public class GMXBoxOneOptions : GMOptionsBase
+    {
+        public override bool IsDeprecated => true;
+    }
+}

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace SolbeTec.Resources
+{
+	// Singleton tying current GMProject to its file path
+	public static class ProjectInfo
+	{
+		/// <summary>
+		/// Process-wide state for open projects. The lists and dictionaries here are not locked,
+		/// although the load callbacks run on a pool thread.
+		/// </summary>
+		static List< GMProject > Projects = new List< GMProject >();
+		public static GMProject Current = null;
+		public static GMProject Loading = null;
+		public static bool Converting = false;
+		public static bool Exporting = false;
+		public static SerialiseVersion ImportProjectVersion;
+		public static bool ImportLoad = false;
+		public static bool Importing = false;
+
+		private static eDefaultScriptType mNewScriptType = eDefaultScriptType.GML;
+
+		public static bool EnableFileWatcher
+		{
+			get; set;
+		} = true;
+
+		public static eDefaultScriptType NewScriptType
+		{
+			set { if( value != eDefaultScriptType.NONE ) mNewScriptType = value; }
+			get
+			{
+				if( Current != null && Current.defaultScriptType != eDefaultScriptType.NONE )
+					return Current.defaultScriptType;
+				else
+					return mNewScriptType;
+			}
+		}
+
+		public static bool isDnD
+		{
+			get { return NewScriptType == eDefaultScriptType.GMLVisual; }
+		}
+
+		static Dictionary< GMProject, string > ProjectPaths = new Dictionary< GMProject, string >();
+
+		public static string GetProjectPath( GMProject _project )
+		{
+			string path = string.Empty;
+			// A null project gives an empty string, but a project that is not registered gives
+			// null. Callers must handle both.
+			if( _project == null )
+				return path;
+			if( !ProjectPaths.TryGetValue( _project, out path ) )
+				return null;
+			return path;
+		}
+
+		public static void AddProjectPath( GMProject _project, string _path )
+		{
+			ProjectPaths[_project] = _path;
+		}
+
+		public static void RenameProjectPath( GMProject _project, string _newName )
+		{
+			string oldPath = FileIO.FolderName( GetProjectPath( _project ) );
+			string newPath = FileIO.PathCombine( oldPath, _newName + ".yyp" );
+
+			// Only registered projects are renamed. The new name keeps the old folder, for example
+			// dir/Old.yyp becomes dir/New.yyp.
+			if( ProjectPaths.Remove( _project ) )
+			{
+				AddProjectPath( _project, newPath );
+			}
+		}
+
+		public static void ChangeProjectPath( GMProject _project, string _newPath )
+		{
+			if( ProjectPaths.ContainsKey( _project ) )
+			{
+				ProjectPaths[_project] = _newPath;
+			}
+		}
+
+		public static void AddProject( GMProject _project )
+		{
+			if( Projects.Contains( _project ) )
+				return;
+
+			Projects.Add( _project );
+		}
+
+		public static void SetProjectAsCurrent( GMProject _project )
+		{
+			if( Projects.Contains( _project ) )
+				Current = _project;
+		}
+
+		public static bool CloseProject( GMProject _project )
+		{
+			if( Projects.Remove( _project ) )
+			{
+				ProjectPaths.Remove( _project );
+				return true; // signal the UI to update its list (async)
+			}
+
+			return false;
+		}
+
+		public static void PauseFileWatcher( bool _paused )
+		{
+			if( ( Current != null ) && ( Current.Watcher != null ) )
+			{
+				Current.Watcher.Enabled = !_paused;
+			}
+		}
+
+		// return failure if not already loading
+		public static bool LoadProject( string _path, bool _setActive, ResourceBase.OnLoadSaveSuccess _onSuccess, ResourceBase.OnLoadSaveUpdate _onUpdate, ResourceBase.OnLoadSaveFailed _onFailed )
+		{
+			// Only one load can run at a time. Loading also makes FindResource and the reference
+			// helpers target the loading project, not Current.
+			if( Loading != null )
+				return false;
+
+			GMProject project = ResourceBase.Deserialise< GMProject >( _path );
+			if( project == null )
+			{
+				Loading = null;
+				return false;
+			}
+
+			// add project to list of loaded projects
+			Projects.Add( project );
+			AddProjectPath( project, _path );
+			Loading = project;
+			// This is set before Loading is cleared, so resources the watcher sees during the load
+			// are queued as pending.
+			project.Watcher.Enabled = EnableFileWatcher;
+
+			// start loading all the resources on a thread
+			Task.Run(() => {
+				DateTime started = DateTime.Now;
+				project.Load(
+					_path,
+					( ResourceBase t ) => // onSuccess
+					{
+						DateTime finished = DateTime.Now;
+						TimeSpan duration = finished - started;
+						Console.WriteLine( "Started: " + started.ToString() );
+						Console.WriteLine( "Finished: " + finished.ToString() );
+						Console.WriteLine( "Diff: " + duration.ToString() );
+
+						// it's only the active project which gets changed
+						if( _setActive )
+							Current = project;
+
+						if( _onSuccess != null ) _onSuccess( t );
+
+						Loading = null;
+						// the template object won't get built properly unless the project is saved
+						FileIO.RequestProjectSave();
+					},
+					_onUpdate,
+					( ResourceBase t ) => // onFailure
+					{
+						// clean up the failed load
+						Loading = null;
+						// Loading is cleared before the callback runs, so the callback may start
+						// another load.
+						Projects.Remove( t as GMProject );
+
+						if( _onFailed != null ) _onFailed( t );
+					}
+				);
+			} );
+
+			return true;
+		}
+
+		// For use with deserialisation
+		// ResourceLocator: name
+		// ProjectPath: full path
+		public static ResourceBase FindResource( string _name, string _path )
+		{
+			GMProject Project = Loading ?? Current;
+			if( Project == null )
+				return null;
+
+			return Project.FindResource( _name, _path );
+		}
+		public static int CheckProjectFormat( string _path )
+		{
+			Dictionary< string, object > ProjectDict = ResourceBase.DeserialiseToDictionary( _path );
+			// Only the presence of the resourceVersion key decides the format, not its value.
+			if( ( ProjectDict != null ) && ProjectDict.ContainsKey( "resourceVersion" ) )
+			{
+				// 2.3.1 or newer project with resource version 1.x
+				return 2;
+			}
+			// Old project with no resource versioning
+			return 1;
+		}
+		internal static void AddIdReferenceLink( ResourceLocator _source, string _name, string _path )
+		{
+			GMProject Project = Loading ?? Current;
+			if( Project == null )
+				return;
+
+			Project.AddIdReferenceLink( _source, _name, _path );
+		}
+
+		internal static void AddIdReferenceRedirect( string _oldKey, string _newKey )
+		{
+			GMProject Project = Loading ?? Current;
+			if( Project == null )
+				return;
+
+			Project.AddIdReferenceRedirect( _oldKey, _newKey );
+		}
+	}
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Resources;
+
+namespace SolbeTec.Sequences.Extensions.Modifiers
+{
+    /// <summary>
+    /// Invisible needs no setup, so the edit finishes straight away and any selection of tracks is
+    /// accepted.
+    /// </summary>
+    public sealed class InvisibleModifierExt : IModifierExtension
+    {
+        private InvisibleModifier m_modifier;
+
+        public IModifier QueryModifierType()
+        {
+            // Created on first query, and the same instance is returned on every later call.
+            return m_modifier ?? (m_modifier = new InvisibleModifier());
+        }
+
+        public bool CanApplyToMultiselection(IEnumerable<GMBaseTrack> _tracks)
+        {
+            return true;
+        }
+
+        public void BeginEdit(IWindowInterface _interface, GMBaseTrack[] _tracks, IModifier _modifier, ModifierCallback setupComplete)
+        {
+            // This doesn't need to do anything.
+            setupComplete();
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Core.Utils.Preferences;
+
+namespace SolbeTec.Plugins.AnimCurveEditor
+{
+    class AnimCurveEditorSettings
+    {
+        public const string ConfirmDelete = "cloud.AnimCurveEditor.Confirm Dialogs.deleteConfirm";
+
+        [Prefs(
+            ConfirmDelete,
+            10,
+            "Automatic button choice on curve deletion",
+            "animcurve_automaticdeletion",
+            ePrefType.enumStandardAcceptancePreference,
+            new object[] { false, false })]
+        public ConfirmDialog.eStandardAcceptancePreference deleteConfirm { get; set; }
+
+        public AnimCurveEditorSettings()
+        {
+            this.deleteConfirm = ConfirmDialog.eStandardAcceptancePreference.kNoPref;
+        }
+    }
+}

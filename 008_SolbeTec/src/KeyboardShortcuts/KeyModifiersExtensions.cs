@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using SolbeTec.Core.Utils;
+using Core.CoreOS.System;
+using Core.CoreOS.Input;
+
+namespace SolbeTec.KeyboardShortcuts
+{
+    /// <summary>
+    /// Turns modifier flag combinations into shortcut text. Display text uses symbols on macOS and
+    /// names elsewhere, while search text uses words on every platform.
+    /// </summary>
+    public static class KeyModifiersExtensions
+    {
+        /// <summary>
+        /// Mac symbols are written back to back, for example "⌃⇧", while other platforms join with
+        /// "+", as in "Ctrl+Shift".
+        /// </summary>
+        public static readonly string DisplayJoinString = Platform.OSType == eOS.OSX ? string.Empty : "+";
+        /// <summary>
+        /// Mac search words need a space so they stay separate, for example "Control Shift".
+        /// </summary>
+        public static readonly string SearchJoinString = Platform.OSType == eOS.OSX ? " " : "+";
+
+        private static Dictionary<KeyModifiers, string> ModifierToMacSymbolLookup = new Dictionary<KeyModifiers, string>
+        {
+            { KeyModifiers.LeftCtrl, "⌃"},
+            { KeyModifiers.LeftShift, "⇧"},
+            { KeyModifiers.LeftAlt, "⌥"},
+            { KeyModifiers.LeftWindows, "⌘"},
+
+            { KeyModifiers.RightCtrl, "⌃"},
+            { KeyModifiers.RightShift, "⇧"},
+            { KeyModifiers.RightAlt, "⌥"},
+            { KeyModifiers.RightWindows, "⌘"},
+
+            { KeyModifiers.EitherCtrl, "⌃"},
+            { KeyModifiers.EitherShift, "⇧"},
+            { KeyModifiers.EitherAlt, "⌥"},
+            { KeyModifiers.EitherWindows, "⌘"},
+        };
+
+        private static Dictionary<KeyModifiers, string> ModifierToWindowsStringLookup = new Dictionary<KeyModifiers, string>
+        {
+            { KeyModifiers.LeftCtrl, "LCtrl"},
+            { KeyModifiers.LeftShift, "LShift"},
+            { KeyModifiers.LeftAlt, "LAlt"},
+            { KeyModifiers.LeftWindows, "LWindows"},
+
+            { KeyModifiers.RightCtrl, "RCtrl"},
+            { KeyModifiers.RightShift, "RShift"},
+            { KeyModifiers.RightAlt, "RAlt"},
+            { KeyModifiers.RightWindows, "RWindows"},
+
+            { KeyModifiers.EitherCtrl, "Ctrl"},
+            { KeyModifiers.EitherShift, "Shift"},
+            { KeyModifiers.EitherAlt, "Alt"},
+            { KeyModifiers.EitherWindows, "Windows"},
+        };
+
+        private static Dictionary<KeyModifiers, string> ModifierToMacStringLookup = new Dictionary<KeyModifiers, string>
+        {
+            { KeyModifiers.LeftCtrl, "Control"},
+            { KeyModifiers.LeftShift, "Shift"},
+            { KeyModifiers.LeftAlt, "Option"},
+            { KeyModifiers.LeftWindows, "Command"},
+
+            { KeyModifiers.RightCtrl, "Control"},
+            { KeyModifiers.RightShift, "Shift"},
+            { KeyModifiers.RightAlt, "Option"},
+            { KeyModifiers.RightWindows, "Command"},
+
+            { KeyModifiers.EitherCtrl, "Control"},
+            { KeyModifiers.EitherShift, "Shift"},
+            { KeyModifiers.EitherAlt, "Option"},
+            { KeyModifiers.EitherWindows, "Command"},
+        };
+
+        public static string ToDisplayString(this KeyModifiers modifiers)
+        {
+            // EAll gives empty text, the same as None, so it never lists every modifier.
+            if (modifiers == KeyModifiers.None || modifiers == KeyModifiers.EAll)
+            {
+                return string.Empty;
+            }
+
+            var builder = new StringBuilder();
+
+            // Each Either flag is tested with a bitwise AND, so a left key, a right key or both
+            // all match and give the same unsided text. The order is fixed at Ctrl, Alt, Shift,
+            // Windows whatever the flag bit order.
+            if ((modifiers & KeyModifiers.EitherCtrl) != 0)
+            {
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherCtrl));
+                builder.Append(DisplayJoinString);
+            }
+            if ((modifiers & KeyModifiers.EitherAlt) != 0)
+            {
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherAlt));
+                builder.Append(DisplayJoinString);
+            }
+            if ((modifiers & KeyModifiers.EitherShift) != 0)
+            {
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherShift));
+                builder.Append(DisplayJoinString);
+            }
+            if ((modifiers & KeyModifiers.EitherWindows) != 0)
+            {
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherWindows));
+                builder.Append(DisplayJoinString);
+            }
+
+            var str = builder.ToString();
+            // Removes the trailing join after the last modifier. On macOS the join is empty, so
+            // there is nothing to remove.
+            if (!string.IsNullOrEmpty(DisplayJoinString) && str.EndsWith(DisplayJoinString))
+            {
+                str = str.Substring(0, str.Length - DisplayJoinString.Length);
+            }
+            return str;
+        }
+
+        public static string ToSearchString(this KeyModifiers modifiers)
+        {
+            // This guard keeps the trailing Remove from running on an empty string.
+            if (modifiers == KeyModifiers.None)
+            {
+                return string.Empty;
+            }
+
+            string searchString = "";
+
+            // Unlike the display text, each individual flag is listed separately, so sided flags
+            // keep names such as "LCtrl".
+            var allModifiersOfCombination = modifiers.GetIndividualModifierFlags();
+            foreach (var singleModifier in allModifiersOfCombination)
+            {
+                searchString += ModifierFlagToSearchString(singleModifier) + SearchJoinString;
+            }
+
+            // Drops the join added after the last flag. If no flag were produced, this would get a
+            // negative length.
+            searchString = searchString.Remove(searchString.Length - SearchJoinString.Length);
+            return searchString;
+        }
+
+        private static string ModifierFlagToDisplayString(KeyModifiers modifier)
+        {
+            var lookup = Platform.OSType == eOS.OSX
+                ? ModifierToMacSymbolLookup
+                : ModifierToWindowsStringLookup;
+
+            // Flags with no entry fall back to the enum name, so unusual values still produce some
+            // text.
+            return lookup.TryGetValue(modifier, out var withWhitespaceString)
+                ? withWhitespaceString
+                : modifier.ToString();
+        }
+
+        private static string ModifierFlagToSearchString(KeyModifiers modifier)
+        {
+            var lookup = Platform.OSType == eOS.OSX
+                ? ModifierToMacStringLookup
+                : ModifierToWindowsStringLookup;
+
+            return lookup.TryGetValue(modifier, out var searchString)
+                ? searchString
+                : modifier.ToString();
+        }
+    }
+}

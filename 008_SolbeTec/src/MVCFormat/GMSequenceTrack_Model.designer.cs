@@ -1,0 +1,203 @@
+using Microsoft.CSharp;
+using System;
+using System.CodeDom;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using SolbeTec.MVC;
+using SolbeTec.Inspector;
+
+namespace SolbeTec.MVCFormat
+{
+	[DataContract]
+	public class GMSequenceTrack_Model: GMResourceTrack_Model
+	{
+		internal static MVCVersion LatestMVCVersion
+		{
+			get
+			{
+				return MVCVersion.Parse("1.1");
+			}
+		}
+		public GMSequenceTrack_Controller controller
+		{
+			get
+			{
+				if (m_controller == null)
+				{
+					this.CreateController();
+				}
+				return m_controller as GMSequenceTrack_Controller;
+			}
+		}
+		public GMSequenceTrack_View view
+		{
+			get
+			{
+				if (m_view == null)
+				{
+					this.CreateView();
+				}
+				return m_view as GMSequenceTrack_View;
+			}
+		}
+		public Type parentType { get { return typeof(GMResourceTrack_Model); } }
+		public GMResourceTrack_Model parent { get { return this; } }
+		private bool m_hasCanvasElement;
+		[DataMember]
+		public override bool hasCanvasElement
+		{
+			get
+			{
+				return true;
+			}
+			set
+			{
+				if (m_locked || m_deleted || this.ComparePropertyValue(value, this.hasCanvasElement)) return;
+				SetConfigProperty<bool>("hasCanvasElement", value, ref m_hasCanvasElement);
+				Throw_OnChange("hasCanvasElement");
+			}
+		}
+		private Sequences.KeyframeStore<Sequences.GuidKeyframe> m_keyframes;
+		[DataMember]
+		public Sequences.KeyframeStore<Sequences.GuidKeyframe> keyframes
+		{
+			get
+			{
+				return (Sequences.KeyframeStore<Sequences.GuidKeyframe>)this.GetConfigProperty("keyframes", this.m_keyframes);
+			}
+			set
+			{
+				if (m_locked || m_deleted) return;
+				SetConfigProperty<Sequences.KeyframeStore<Sequences.GuidKeyframe>>("keyframes", value, ref m_keyframes);
+				Throw_OnChange("keyframes");
+			}
+		}
+		#region Constructors
+		public GMSequenceTrack_Model()
+		{
+			this.m_modelName = "GMSequenceTrack";
+			this.m_mvcversion = GMSequenceTrack_Model.LatestMVCVersion;
+			this.keyframes = new Sequences.KeyframeStore<Sequences.GuidKeyframe>();
+			this.traits = Sequences.eTrackTraits.ChildrenShouldIgnoreOrigin;
+		}
+		public GMSequenceTrack_Model(Guid _id, ModelManager _pModelManager)
+			: base(_id, _pModelManager)
+		{
+			this.m_modelName = "GMSequenceTrack";
+			this.m_mvcversion = GMSequenceTrack_Model.LatestMVCVersion;
+			this.keyframes = new Sequences.KeyframeStore<Sequences.GuidKeyframe>();
+			this.traits = Sequences.eTrackTraits.ChildrenShouldIgnoreOrigin;
+		}
+		public GMSequenceTrack_Model(Guid _id, ModelManager _pModelManager, GMSequenceTrack_Model _cloneModel)
+			: base(_id, _pModelManager, _cloneModel)
+		{
+			this.m_modelName = "GMSequenceTrack";
+		}
+		#endregion
+		public override void Copy(ModelBase _copyModel, bool _sendEvents = true)
+		{
+			base.Copy(_copyModel, _sendEvents);
+			var copyFrom = _copyModel as GMSequenceTrack_Model;
+			if (copyFrom != null)
+			{
+				if (m_hasCanvasElement != copyFrom.m_hasCanvasElement)
+				{
+					m_hasCanvasElement = copyFrom.m_hasCanvasElement;
+					if (_sendEvents) ((ModelBase)this).Throw_OnChange("hasCanvasElement");
+				}
+				if (m_keyframes != copyFrom.m_keyframes)
+				{
+					keyframes = new Sequences.KeyframeStore<Sequences.GuidKeyframe>(copyFrom.m_keyframes);
+					if (_sendEvents) ((ModelBase)this).Throw_OnChange("keyframes");
+				}
+			}
+			GMTracks.PostCloneBaseTrack(this, getKeyframeStore());
+		}
+		internal override void OverwriteWithModel(ModelBase _copyModel, List<ModelPropertyChange> _changeList)
+		{
+			base.OverwriteWithModel(_copyModel, _changeList);
+			var copyFrom = _copyModel as GMSequenceTrack_Model;
+			if (copyFrom != null)
+			{
+				if (m_hasCanvasElement != copyFrom.m_hasCanvasElement)
+				{
+					m_hasCanvasElement = copyFrom.m_hasCanvasElement;
+					_changeList.Add(new ModelPropertyChange(this, "hasCanvasElement"));
+				}
+				if (m_keyframes != copyFrom.m_keyframes)
+				{
+					m_keyframes = copyFrom.m_keyframes;
+					_changeList.Add(new ModelPropertyChange(this, "keyframes"));
+				}
+			}
+		}
+		override public List<ModelBase> AllSubMVCModels()
+		{
+			return base.AllSubMVCModels();
+		}
+		protected override void CreateController()
+		{
+			m_controller = this.CreateAccess(typeof(GMSequenceTrack_Controller));
+		}
+		protected override void CreateView()
+		{
+			m_view = this.CreateAccess(typeof(GMSequenceTrack_View)); 
+		}
+		internal override void DeleteMVCObjectReferences()
+		{
+			base.DeleteMVCObjectReferences();
+		}
+		internal override void DestroyMVCObjectReferences()
+		{
+			base.DestroyMVCObjectReferences();
+		}
+		internal override void DisposeMVCObjectReferences()
+		{
+			base.DisposeMVCObjectReferences();
+		}
+		override internal void PushConfig_Collections(string _configName)
+		{
+			base.PushConfig_Collections(_configName);
+		}
+		override internal void PopConfig_Collections()
+		{
+			base.PopConfig_Collections();
+		}
+		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
+		{
+		}
+		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
+		{
+		}
+		public GMSequenceTrack_Model Clone()
+		{
+			return (GMSequenceTrack_Model) base.Clone();
+		}
+		public override bool supportsKeyframe(Type _keyframeType)
+		{
+			return (_keyframeType == typeof(SolbeTec.MVC.Sequences.GuidSequenceKeyframe));
+		}
+		public override SolbeTec.MVC.Sequences.IKeyframeStore getKeyframeStore()
+		{
+			return this.keyframes;
+		}
+		public override SolbeTec.MVC.Sequences.IKeyframeStore createEmptyKeyframeStore()
+		{
+			return new SolbeTec.MVC.Sequences.KeyframeStore<SolbeTec.MVC.Sequences.GuidKeyframe>();
+		}
+		public override void setKeyframeStore(SolbeTec.MVC.Sequences.IKeyframeStore _store)
+		{
+			this.keyframes = (SolbeTec.MVC.Sequences.KeyframeStore<SolbeTec.MVC.Sequences.GuidKeyframe>)_store;
+		}
+		public override SolbeTec.GUI.Gadgets.Sequences.CanvasItem getCanvasItem(SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas canvas, SolbeTec.MVC.Sequences.IKeyframe keyframe)
+		{
+			return null;
+		}
+		public override SolbeTec.GUI.Gadgets.Sequences.SequenceDopeSheetKey getDopeSheetKey(SolbeTec.GUI.Gadgets.Sequences.SequenceDopeSheet dopesheet, SolbeTec.MVC.Sequences.IKeyframe keyframe)
+		{
+			return null;
+		}
+	}
+}

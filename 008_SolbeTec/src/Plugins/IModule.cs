@@ -1,0 +1,14 @@
+using System;
+using SolbeTec.Plugins.Services;
+
+namespace SolbeTec.Plugins
+{
+    /// <summary>
+    /// Disposal comes from IDisposable; Initialise receives the package that Package later exposes.
+    /// </summary>
+    public interface IModule : IDisposable
+    {
+        void Initialise(ModulePackage _ide);
+        ModulePackage Package { get; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using SolbeTec.KeyboardShortcuts;
+
+namespace SolbeTec.Plugins
+{
+    /// <summary>
+    /// Every provider is also disposable and a shortcut context.
+    /// </summary>
+    public interface IProvideIDE : IDisposable, IShortcutContext
+    {
+        void Initialise(ModulePackage _ide);
+
+        ModulePackage Package { get; }
+    }
+}

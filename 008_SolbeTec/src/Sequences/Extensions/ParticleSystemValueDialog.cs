@@ -1,0 +1,65 @@
+using SolbeTec.DnD;
+using SolbeTec.DnD.Arguments;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Radio;
+using SolbeTec.GUI.Gadgets.Sequences;
+using SolbeTec.Resources;
+using SolbeTec.Sequences;
+
+namespace SolbeTec.Sequences.Extensions
+{
+    /// <summary>
+    /// Dialog for a keyframe that holds a particle system asset.
+    /// </summary>
+    public sealed class ParticleSystemValueDialog : BaseValueDialog
+    {
+        protected override IKeyframeData GetValueDialogResult(GUIBase _gadget, out int _channel)
+        {
+            // A layout without a channel box yields channel 0.
+            NumericTextBox channel = _gadget.FindGadget<NumericTextBox>("textbox_channel", true);
+            if (channel != null)
+            {
+                _channel = (int)channel.Value;
+            }
+            else
+            {
+                _channel = 0;
+            }
+
+            DnDResourceSelection resourceSel = _gadget.FindGadget<DnDResourceSelection>("resource_input", true);
+            // With no selection a keyframe with a null asset is returned rather than null.
+            if (resourceSel.SelectedResource != null)
+            {
+                return new AssetParticleSystemKeyframe() { Id = resourceSel.SelectedResource };
+            }
+            return new AssetParticleSystemKeyframe(null);
+        }
+
+        /// <summary>
+        /// Only the channel is restored; the resource picker keeps its defaults, so an existing
+        /// keyframe's asset is not shown when editing.
+        /// </summary>
+        protected override void SetupValueDialog(IWindowInterface _interface, GUIBase _parent, IKeyframeData _data, int _channel)
+        {
+            NumericTextBox channel = _parent.FindGadget<NumericTextBox>("textbox_channel", true);
+            if (channel != null)
+            {
+                channel.Value = _channel;
+            }
+        }
+
+        protected override void OnClosedAfterAccept()
+        {
+        }
+
+        protected override void OnClosedAfterCancel()
+        {
+        }
+
+        public ParticleSystemValueDialog(string layoutname)
+            : base(layoutname)
+        {
+        }
+    }
+}

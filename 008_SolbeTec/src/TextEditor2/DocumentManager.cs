@@ -1,0 +1,93 @@
+using SolbeTec.Core.Utils;
+using SolbeTec.Resources;
+
+namespace SolbeTec.TextEditor2
+{
+    /// <summary>
+    /// Keeps one Document per resource, shared by reference count across editors.
+    /// </summary>
+    public static class DocumentManager
+    {
+        public delegate void DocumentAddedEvent(Document _doc);
+        public delegate void DocumentCloseEvent(Document _doc);
+
+        public static WeakEventStruct<DocumentAddedEvent> OnDocumentOpened = new();
+        public static WeakEventStruct<DocumentCloseEvent> OnDocumentClosed = new();
+
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<ResourceBase, Document> documents = new();
+
+        public static Document OpenExistingOrNew(DocumentLink link)
+        {
+            Document doc = FindDocument(link.Resource);
+            if (doc != null)
+            {
+                // A second open shares the same instance and only adds to the count.
+                doc.ReferenceCount++;
+                return doc;
+            }
+
+            doc = Document.FromFile(link);
+            if (doc == null)
+                return null;
+
+            // Lookup and add are separate steps, so two openers racing for one resource can each
+            // build a Document.
+            documents.TryAdd(link.Resource, doc);
+            OnDocumentOpened.Throw(doc);
+            return doc;
+        }
+
+        public static void Close(ResourceBase resource)
+        {
+            if (resource == null)
+                return;
+            if (!documents.TryGetValue(resource, out Document doc))
+                return;
+            // The document is destroyed only when the last holder closes it; a close for an
+            // unknown resource does nothing.
+            doc.ReferenceCount--;
+            if (doc.ReferenceCount > 0)
+                return;
+
+            OnDocumentClosed.Throw(doc);
+            doc.Destroy();
+            documents.TryRemove(resource, out _);
+        }
+
+        public static void CloseAll()
+        {
+            // The keys are copied first because Close removes entries during the loop. A document
+            // with several references loses only one per call.
+            foreach (ResourceBase resource in documents.Keys.ToList())
+                Close(resource);
+        }
+
+        public static Document FindDocument(ResourceBase resource)
+        {
+            if (resource != null && documents.TryGetValue(resource, out Document doc))
+                return doc;
+            return null;
+        }
+
+        public static Document FindDocument(string fileName)
+        {
+            if (string.IsNullOrWhiteSpace(fileName))
+                return null;
+
+            fileName = LanguageManager.ResolveFullPathFromProjectRelativePath(fileName);
+            // Paths are compared by exact string after resolving, so a difference in case or
+            // separators does not match.
+            return documents.Values.FirstOrDefault(x => x.SourceFile == fileName);
+        }
+
+        /// <summary>
+        /// Get all open documents.
+        /// </summary>
+        public static ICollection<Document> GetOpenDocuments()
+        {
+            // This is the live values collection of the dictionary, so documents opened or closed
+            // later show up in it.
+            return documents.Values; // Return a read-only list of open documents
+        }
+    }
+}

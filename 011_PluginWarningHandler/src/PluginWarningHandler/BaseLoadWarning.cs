@@ -1,0 +1,17 @@
+using System;
+
+namespace PluginWarningHandler
+{
+    /// <summary>
+    /// IsError alone decides whether an entry lists under Warnings or Errors.
+    /// </summary>
+    public abstract class BaseLoadWarning
+    {
+        public abstract UInt32 ErrorCode { get; }
+
+        public enum eWarningLevel { Assembly, Plugin, Bundle, Other }
+        public abstract eWarningLevel WarningLevel { get; }
+
+        public abstract bool IsError { get; }
+    }
+}

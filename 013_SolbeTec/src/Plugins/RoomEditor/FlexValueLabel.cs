@@ -1,0 +1,58 @@
+using System;
+using SolbeTec.Resources;
+using SolbeTec.Utils;
+
+namespace SolbeTec.Plugins.RoomEditor 
+{
+    /// <summary>
+    /// Read-only inspector label that shows a FlexValue as "&lt;n&gt;px", "&lt;n&gt;%", "Auto", or
+    /// "-" for any other unit.
+    /// </summary>
+    class FlexValueLabel : SolbeTec.GUI.Gadgets.InspectorLabel
+    {
+        FlexValue m_value;
+
+        protected override void SetFromInspectableProperty(object _value)
+        {
+            // A non-FlexValue argument leaves m_value null, and the switch below then dereferences
+            // it.
+            m_value = _value as FlexValue;
+            string caption = "";
+
+            switch (m_value.unit)
+            {
+                case eYGUnit.POINT:
+                    caption = string.Format("{0}px", m_value.value.ToString());
+                    break;
+                case eYGUnit.PERCENT:
+                    caption = string.Format("{0}%", m_value.value.ToString());
+                    break;
+
+                case eYGUnit.AUTO:
+                    caption = "Auto";
+                    break;
+                default:
+                    caption = "-";
+                    break;
+            }
+
+            Caption = caption;
+        }
+
+        protected override bool ShouldUpdateFromBoundInspectable()
+        {
+            return true;
+        }
+
+        protected override bool InspectableDiffersFromCurrent(object _value)
+        {
+            FlexValue value = _value as FlexValue;
+
+            // With no current value, only a null inspectable counts as a difference.
+            if (m_value == null)
+                return _value == null;
+
+            return !m_value.Equals(value);
+        }
+    }
+}

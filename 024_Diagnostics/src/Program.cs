@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using App.Diagnostics;
+
+[CompilationMapping(SourceConstructFlags.Module)]
+public static class Program
+{
+    /// <summary>
+    /// Needs at least three elements and returns the second with the list after it, e.g. [a; b; c;
+    /// d] gives (b, [c; d]).
+    /// </summary>
+    public static FSharpOption<Tuple<T, FSharpList<T>>> ParseCommandLine<T>(FSharpList<T> args)
+    {
+        // An empty F# list has a null TailOrNull, so this test means at least two elements.
+        if (args.TailOrNull is var arg10OpSplice && arg10OpSplice != null && arg10OpSplice.TailOrNull is var arg11OpSplice && arg11OpSplice != null)
+        {
+            var arg30 = args;
+            var arg31 = arg30.TailOrNull;
+            var arg40 = arg31.TailOrNull;
+            var first = arg30.HeadOrDefault;
+            var second = arg31.HeadOrDefault;
+            if (arg40.TailOrNull != null)
+            {
+                return FSharpOption<Tuple<T, FSharpList<T>>>.Some(new Tuple<T, FSharpList<T>>(second, arg40));
+            }
+            // A null FSharpOption is None.
+            return null;
+        }
+        else
+        {
+            return null;
+        }
+    }
+
+    [CompilationMapping(SourceConstructFlags.Value)]
+    public static int processExitCode => DebugCounters.PrimaryCount;
+
+    [Serializable]
+    internal sealed class ForwardingStringAction : FSharpFunc<string, Unit>
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpFunc<string, Unit> Handler;
+
+        [DebuggerNonUserCode]
+        internal ForwardingStringAction(FSharpFunc<string, Unit> handler)
+        {
+            this.Handler = handler;
+        }
+
+        public override Unit Invoke(string value)
+        {
+            return Handler.Invoke(value);
+        }
+    }
+
+    [Serializable]
+    internal sealed class ForwardingStringHandler : FSharpFunc<string, Unit>
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        public FSharpFunc<string, Unit> Handler;
+
+        [DebuggerNonUserCode]
+        internal ForwardingStringHandler(FSharpFunc<string, Unit> handler)
+        {
+            this.Handler = handler;
+        }
+
+        public override Unit Invoke(string value)
+        {
+            return Handler.Invoke(value);
+        }
+    }
+}

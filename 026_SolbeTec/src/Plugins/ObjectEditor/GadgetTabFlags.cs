@@ -1,0 +1,4 @@
+namespace SolbeTec.Plugins.ObjectEditor
+{
+
+}

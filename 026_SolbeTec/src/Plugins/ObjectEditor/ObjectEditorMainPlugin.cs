@@ -1,0 +1,3 @@
+namespace SolbeTec.Plugins.ObjectEditor
+{
+}

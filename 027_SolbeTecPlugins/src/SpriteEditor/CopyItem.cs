@@ -1,0 +1,14 @@
+using SolbeTec.Resources;
+using SolbeTec.IO.Files;
+
+namespace SolbeTec.Plugins.SpriteEditor;
+
+/// <summary>
+/// Pairs a copied frame with its key on the timeline, so the frame can be pasted back at a matching
+/// position.
+/// </summary>
+internal struct CopyItem
+{
+    public GUI.Gadgets.Sequences.SequenceDopeSheetKey Key;
+    public ResourceBase Frame;
+}

@@ -1,0 +1,4 @@
+namespace SolbeTec.Core.Utils
+{
+    public delegate bool InterruptEvent(object _returnValue);
+}

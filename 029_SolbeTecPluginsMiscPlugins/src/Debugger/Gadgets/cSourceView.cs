@@ -1,0 +1,15 @@
+using SolbeTec.GMDebug;
+using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.GUI.Gadgets.Documents.Kernel;
+
+namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
+{
+    /// <summary>
+    /// Tracks an opened source tab and whether its text has changed.
+    /// </summary>
+    internal class cSourceView
+    {
+        public TextDocumentTabItem TabItem;
+        public bool Modified;
+    }
+}

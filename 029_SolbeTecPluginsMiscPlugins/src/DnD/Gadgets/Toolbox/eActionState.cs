@@ -1,0 +1,11 @@
+namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
+{
+    public enum eActionState
+    {
+        Normal,
+        Empty,
+        Unavailable,
+        Hover,
+        Active
+    }
+}

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Resources;
+
+namespace SolbeTec.Plugins.MiscPlugins.Extensions;
+
+/// <summary>
+/// Binds a checkbox to the option's default or current value.
+/// </summary>
+internal class BooleanVariableHelper : IOptionInputHelper
+{
+    private CheckBox m_checkbox;
+    private GUIBase m_root;
+    public void Setup(IWindowInterface _interface, GUIBase _root, GMExtensionOption _option, bool fromOptionWindow = true)
+    {
+        m_root = _root;
+        // The root may itself be the checkbox; otherwise the child named "input" is used.
+        m_checkbox = _root as CheckBox;
+        if (m_checkbox == null)
+        {
+            m_checkbox = _root.FindGadget<CheckBox>("input");
+        }
+        // The option window edits the default value; other windows edit the current value.
+        m_checkbox.BindPropertyName = (fromOptionWindow ? "defaultValue" : "value");
+    }
+
+    public void Destroy()
+    {
+    }
+
+    /// <summary>
+    /// Re-enables the root and every gadget found from it.
+    /// </summary>
+    public void Override()
+    {
+        List<GUIBase> list = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        list.Add(m_root);
+        foreach (GUIBase item in list)
+        {
+            item.Deactivated = false;
+        }
+    }
+
+    /// <summary>
+    /// Deactivates the root and every gadget found from it.
+    /// </summary>
+    public void Revoke()
+    {
+        List<GUIBase> list = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        list.Add(m_root);
+        foreach (GUIBase item in list)
+        {
+            item.Deactivated = true;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace GameMakerLanguageServer;
+
+/// <summary>
+/// Registered as a singleton, so every handler shares one instance of this analyser.
+/// </summary>
+internal class FeatherAnalyzer
+{
+}
