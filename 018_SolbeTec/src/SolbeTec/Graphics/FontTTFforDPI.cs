@@ -1072,11 +1072,11 @@ namespace SolbeTec.Graphics
 
     private void HorizontalAlignment(string _line, eFontAlign _fontalign, float _scaleX, ref float _x)
     {
-      if ((_fontalign & eFontAlign.hAlignRight) != 0)
+      if ((_fontalign & eFontAlign.Right) != 0)
       {
         _x -= GetWidth(_line) * _scaleX;
       }
-      else if ((_fontalign & eFontAlign.hAlignCentre) != 0)
+      else if ((_fontalign & eFontAlign.Centre) != 0)
       {
         _x -= GetWidth(_line) * _scaleX * 0.5f;
       }
@@ -1084,11 +1084,11 @@ namespace SolbeTec.Graphics
 
     private void VerticalAlignment(eFontAlign _fontalign, ref float _y, float _totalHeight)
     {
-      if ((_fontalign & eFontAlign.vAlignCentre) != 0)
+      if ((_fontalign & eFontAlign.Middle) != 0)
       {
         _y -= _totalHeight * 0.5f;
       }
-      else if ((_fontalign & eFontAlign.vAlignBottom) != 0)
+      else if ((_fontalign & eFontAlign.Bottom) != 0)
       {
         _y -= _totalHeight;
       }

@@ -46,24 +46,24 @@ namespace SolbeTec.Graphics
 			this.ChangeFlags		= 0;
 
 			// Attempt to initialise the states to their DX defaults
-			m_CurrentRenderStates[(int)eRenderState.ZENABLE]					= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.FILLMODE]					= 3;
-			m_CurrentRenderStates[(int)eRenderState.SHADEMODE]				= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.ZWRITEENABLE]			= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.ALPHATESTENABLE]	= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.SRCBLEND]					= FALSE;
-			m_CurrentRenderStates[(int)eRenderState.DESTBLEND]				= FALSE;
-			m_CurrentRenderStates[(int)eRenderState.CULLMODE]					= 2;
-			m_CurrentRenderStates[(int)eRenderState.ZFUNC]						= 4;
-			m_CurrentRenderStates[(int)eRenderState.ALPHAREF]					= 15;
-			m_CurrentRenderStates[(int)eRenderState.ALPHAFUNC]				= 0;
-			m_CurrentRenderStates[(int)eRenderState.DITHERENABLE]			= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.ALPHABLENDENABLE] = TRUE;
-			m_CurrentRenderStates[(int)eRenderState.FOGENABLE]				= TRUE;
-			m_CurrentRenderStates[(int)eRenderState.SPECULARENABLE]		= 8;
-			m_CurrentRenderStates[(int)eRenderState.FOGCOLOR]					= 0;
-			m_CurrentRenderStates[(int)eRenderState.ZVISIBLE]					= uint.MaxValue;
-			m_CurrentRenderStates[(int)eRenderState.GSINSTANCECOUNT]          = uint.MaxValue;
+			m_CurrentRenderStates[(int)eRenderState.ZEnable]					= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.FillMode]					= 3;
+			m_CurrentRenderStates[(int)eRenderState.ShadeMode]				= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.ZWriteEnable]			= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.AlphaTestEnable]	= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.SrcColourBlend]					= FALSE;
+			m_CurrentRenderStates[(int)eRenderState.DestColourBlend]				= FALSE;
+			m_CurrentRenderStates[(int)eRenderState.CullMode]					= 2;
+			m_CurrentRenderStates[(int)eRenderState.ZFunc]						= 4;
+			m_CurrentRenderStates[(int)eRenderState.AlphaRef]					= 15;
+			m_CurrentRenderStates[(int)eRenderState.AlphaFunc]				= 0;
+			m_CurrentRenderStates[(int)eRenderState.DitherEnable]			= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.AlphaBlendEnable] = TRUE;
+			m_CurrentRenderStates[(int)eRenderState.FogEnable]				= TRUE;
+			m_CurrentRenderStates[(int)eRenderState.SpecularEnable]		= 8;
+			m_CurrentRenderStates[(int)eRenderState.FogColour]					= 0;
+			m_CurrentRenderStates[(int)eRenderState.ZVisible]					= uint.MaxValue;
+			m_CurrentRenderStates[(int)eRenderState.GSInstanceCount]          = uint.MaxValue;
 
 			// Force everything NEXT to SET
 			Array.Copy(m_CurrentRenderStates, m_NextRenderStates, (int)eRenderState.MAX);

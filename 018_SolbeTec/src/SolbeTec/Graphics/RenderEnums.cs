@@ -1,0 +1,174 @@
+using System;
+
+namespace SolbeTec.Graphics
+{
+	/// <summary>
+	/// A render state. The value indexes the StateManager arrays and its ChangeFlags bit, so every
+	/// state stays below 64, with MAX last.
+	/// </summary>
+	public enum eRenderState
+	{
+		ZEnable,
+		FillMode,
+		ShadeMode,
+		ZWriteEnable,
+		AlphaTestEnable,
+		SrcColourBlend,
+		DestColourBlend,
+		CullMode,
+		ZFunc,
+		AlphaRef,
+		AlphaFunc,
+		DitherEnable,
+		AlphaBlendEnable,
+		FogEnable,
+		SpecularEnable,
+		FogColour,
+		ZVisible,
+		GSInstanceCount,
+		SrcAlphaBlend,
+		DestAlphaBlend,
+		SeparateAlphaBlendEnable,
+		ColourWriteEnable,
+		StencilEnable,
+		StencilFail,
+		StencilZFail,
+		StencilPass,
+		StencilFunc,
+		StencilRef,
+		StencilMask,
+		StencilWriteMask,
+		MAX
+	}
+
+	/// <summary>Primitive types, numbered as the renderer's.</summary>
+	public enum ePrimType
+	{
+		PointList = 1,
+		LineList = 2,
+		LineStrip = 3,
+		TriList = 4,
+		TriStrip = 5,
+		TriFan = 6,
+	}
+
+	/// <summary>
+	/// Text alignment flags. Left and Top are the zero defaults; one horizontal and one vertical
+	/// flag combine.
+	/// </summary>
+	[Flags]
+	public enum eFontAlign
+	{
+		Left = 0,
+		Top = 0,
+		Centre = 1 << 0,
+		Right = 1 << 1,
+		Middle = 1 << 2,
+		Bottom = 1 << 3,
+		LimitWidth = 1 << 4,
+	}
+
+	/// <summary>Font style bits; they share their values with FreeType's style flags.</summary>
+	[Flags]
+	public enum eFontStyleFlags
+	{
+		None = 0,
+		Italic = 1 << 0,
+		Bold = 1 << 1,
+	}
+
+	/// <summary>How glyphs are rasterised; Normal (the default) is anti-aliased greys.</summary>
+	public enum eRenderMode
+	{
+		Normal = 0,
+		Mono,
+		Lcd,
+		VerticalLcd,
+		SDF,
+	}
+
+	[Flags]
+	public enum eTextureRenderFlags
+	{
+		None = 0,
+		FlipHorizontally = 1 << 0,
+		FlipVertically = 1 << 1,
+	}
+
+	/// <summary>The matrix slots of the scene, indexing its matrix array.</summary>
+	public enum eMatrix
+	{
+		world,
+		view,
+		projection,
+		worldView,
+	}
+
+	public enum eStencilOp
+	{
+		Keep = 1,
+		Zero,
+		Replace,
+		Incrsat,
+		Decrsat,
+		Invert,
+		Incr,
+		Decr,
+	}
+
+	/// <summary>The TrueType hinting interpreter to select; none keeps the library's current one.</summary>
+	public enum eSupportedInterpreters
+	{
+		none,
+		TrueType40,
+		GM80,
+		GM23,
+	}
+
+	/// <summary>How 26.6 fixed point font metrics become whole pixels.</summary>
+	public enum ePointToIntRounding
+	{
+		Default,
+		Floor,
+		Round,
+		Ceil,
+	}
+}
+
+namespace SolbeTec.Core.Debug
+{
+	public enum eCmpFunc
+	{
+		Never = 1,
+		Less,
+		Equal,
+		LessEqual,
+		Greater,
+		NotEqual,
+		GreaterEqual,
+		Always,
+	}
+
+	public enum eCull
+	{
+		NoCulling = 1,
+		Clockwise,
+		CounterClockwise,
+	}
+
+	public enum eFillMode
+	{
+		Point = 1,
+		Wireframe,
+		Solid,
+	}
+
+	[Flags]
+	public enum eColourWriteEnableFlags
+	{
+		Red = 1 << 0,
+		Green = 1 << 1,
+		Blue = 1 << 2,
+		Alpha = 1 << 3,
+	}
+}
