@@ -10,7 +10,7 @@ namespace gmpm
 {
     class Program
     {
-        static NDesk.Options.OptionSet options = new NDesk.Options.OptionSet().
+        static Mono.Options.OptionSet options = new Mono.Options.OptionSet().
                 Add("?|help", "display help usage", _ => { ShowHelp(); }).
                 Add("v|verbose", "verbosity level", _ => { Verbosity++; }).
                 Add("of=|output-folder=", "set install path for the packages", p => { InstallPath = p; }).

@@ -1,4 +1,4 @@
-using NDesk.Options;
+using Mono.Options;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-using NDesk.Options;
+using Mono.Options;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,7 +37,7 @@ namespace gmpm.PackageClients
                 nodePath = value;
                 if (File.Exists(nodePath))
                 {
-                    int status = SetTargetPermissions(nodePath, read: true, write: true, exe: true, showUi: true);
+                    int status = SetTargetPermissions(nodePath, read: true, write: true, execute: true, verbose: true);
                     if (status != 0)
                     {
                         Environment.Exit(status);
@@ -325,7 +325,7 @@ namespace gmpm.PackageClients
         private int NPMRemote(string installDir, string registry)
         {
             return RunShellCommand(installDir, "\"" + NPMPath + "\" remote add gm " + QuoteArgument(registry),
-                stdout: true);
+                verbose: true);
         }
 
         /// <summary>
@@ -339,20 +339,20 @@ namespace gmpm.PackageClients
         {
             CleanModules(installDir);
             return RunShellCommand(installDir,
-                $"\"{NPMPath}\" install --registry {QuoteArgument(registry)} --loglevel verbose", stdout: true);
+                $"\"{NPMPath}\" install --registry {QuoteArgument(registry)} --loglevel verbose", verbose: true);
         }
 
         private int NPMPublish(string packagePath, string registry)
         {
             return RunShellCommand(packagePath,
-                "\"" + NPMPath + "\" publish --registry " + QuoteArgument(registry), stdout: true);
+                "\"" + NPMPath + "\" publish --registry " + QuoteArgument(registry), verbose: true);
         }
 
         private (int status, string output) NPMGetAttribute(string installDir, string attribute)
         {
 
             return RunShellCommandGetOutput(installDir,
-                $"\"{NodePath}\" -p \"\"require('./package.json').{attribute}\"\"", stdout: true);
+                $"\"{NodePath}\" -p \"\"require('./package.json').{attribute}\"\"", verbose: true);
         }
 
         private static string QuoteArgument(string value)
