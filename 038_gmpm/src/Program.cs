@@ -45,6 +45,7 @@ namespace gmpm
         internal static string Platform { get; set; } = "win-x64";
         internal static string ReleaseStage = "release";
         internal static string Password { get; set; } = "";
+        internal static string Username { get; set; } = "";
 
         static PackageClient currentClient;
 
@@ -124,20 +125,12 @@ namespace gmpm
         public static int RunInstallProcess(
             string tempPackageFile,
             string packagesInstallDir,
-            string packageRemote,
-            string packageOptionsBuildType,
-            string packagesOptionsTargetTriple,
-            string packagesOptionsPlatform,
-            string packageOptionsReleaseStage)
+            string packageRemote)
         {
             Mode = GMPMMode.Install;
             InputFile = tempPackageFile;
             InstallPath = packagesInstallDir;
             Registry = packageRemote;
-            BuildType = packageOptionsBuildType;
-            TargetTriple = packagesOptionsTargetTriple;
-            Platform = packagesOptionsPlatform;
-            ReleaseStage = packageOptionsReleaseStage;
 
             Log.WriteLine("Installing Packages");
 
@@ -146,20 +139,16 @@ namespace gmpm
 
         public static int RunUninstallProcess(
             string packageToUninstall,
-            string packagesInstallDir,
-            string packageOptionsBuildType,
-            string packagesOptionsTargetTriple,
-            string packagesOptionsPlatform,
-            string packageOptionsReleaseStage)
+            string packagesInstallDir)
         {
             Mode = GMPMMode.Uninstall;
             InputFile = RewriteGMPMTemplatedString(
                 packageToUninstall,
-                packageOptionsBuildType,
-                packagesOptionsTargetTriple,
-                packagesOptionsPlatform,
+                BuildType,
+                TargetTriple,
+                Platform,
                 null, null, null,
-                packageOptionsReleaseStage);
+                ReleaseStage);
             InstallPath = packagesInstallDir;
 
             return Run(currentClient, null);
@@ -212,13 +201,11 @@ namespace gmpm
             return ret;
         }
 
-        public static List<Version> GetPackageVersions(
+        public static List<string> GetPackageVersions(
             string registryUrl,
             string rawPackageName,
-            string packageOptionsBuildType,
-            string packagesOptionsTargetTriple,
-            string packagesOptionsPlatform,
-            string packageOptionsReleaseStage)
+            string username,
+            string password)
         {
             if (currentClient == null)
             {
@@ -228,34 +215,66 @@ namespace gmpm
 
             string packageName = RewriteGMPMTemplatedString(
                 rawPackageName,
-                packageOptionsBuildType,
-                packagesOptionsTargetTriple,
-                packagesOptionsPlatform,
+                BuildType,
+                TargetTriple,
+                Platform,
                 null, null, null,
-                packageOptionsReleaseStage);
+                ReleaseStage);
 
-            return currentClient.GetAllPackageVersions(registryUrl, packageName);
+            Username = username;
+            Password = password;
+            return currentClient.GetAllPackageVersions(registryUrl, packageName).ConvertAll(v => v.ToString());
         }
 
-        public static Dictionary<string, object> GetAvailablePackages(string registryUrl)
+        public static Dictionary<string, object> GetAvailablePackages(string registryUrl, string username, string password)
         {
             if (currentClient == null)
             {
                 Log.WriteLine("No client set for GMPM. Make sure gmpm is initialised with a backend");
                 return null;
             }
+            Username = username;
+            Password = password;
             return currentClient.GetAllAvailablePackages(registryUrl);
         }
 
-        public static Dictionary<string, Version> GetInstalledPackageVersions(
-            string installRoot,
-            List<string> packageNames,
-            string packageOptionsBuildType,
-            string packagesOptionsTargetTriple,
-            string packagesOptionsPlatform,
-            string packageOptionsReleaseStage)
+        public static Dictionary<string, string> RegistryLogin(string registryUrl, string username, string password)
         {
-            Dictionary<string, Version> packageVersions = new();
+            if (currentClient == null)
+            {
+                Log.WriteLine("No client set for GMPM. Make sure gmpm is initialised with a backend");
+                return null;
+            }
+            Username = username;
+            Password = password;
+            return currentClient.RegistryLogin(registryUrl, username, password);
+        }
+
+        public static string GetInstalledPackageJsonFile(string installRoot, string scopedPackageName)
+        {
+            if (currentClient == null)
+            {
+                Log.WriteLine("No client set for GMPM. Make sure gmpm is initialised with a backend");
+                return null;
+            }
+            return currentClient.GetInstalledPackageJsonFile(installRoot, scopedPackageName);
+        }
+
+        public static Dictionary<string, string> GetAllInstalledPackageDependencyTreeRoots(string installRoot)
+        {
+            if (currentClient == null)
+            {
+                Log.WriteLine("No client set for GMPM. Make sure gmpm is initialised with a backend");
+                return null;
+            }
+            return currentClient.GetInstalledPackageDependencyTreeRoots(installRoot);
+        }
+
+        public static Dictionary<string, string> GetInstalledPackageVersions(
+            string installRoot,
+            List<string> packageNames)
+        {
+            Dictionary<string, string> packageVersions = new();
             if (currentClient == null)
             {
                 Log.WriteLine("No client set for GMPM. Make sure gmpm is initialised with a backend");
@@ -266,15 +285,15 @@ namespace gmpm
             {
                 string packageName = RewriteGMPMTemplatedString(
                     rawPackageName,
-                    packageOptionsBuildType,
-                    packagesOptionsTargetTriple,
-                    packagesOptionsPlatform,
+                    BuildType,
+                    TargetTriple,
+                    Platform,
                     null, null, null,
-                    packageOptionsReleaseStage);
+                    ReleaseStage);
                 Version version = currentClient.GetInstalledPakageVersions(installRoot, packageName);
                 if (version != null)
                 {
-                    packageVersions.Add(packageName, version);
+                    packageVersions.Add(packageName, version.ToString());
                 }
             }
 

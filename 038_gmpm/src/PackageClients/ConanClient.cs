@@ -61,7 +61,7 @@ namespace gmpm.PackageClients
                 Program.ReleaseStage);
 
             // install packages using Conan
-            var retCode = ConanInstall(Program.InstallPath, Program.InputFile, args, PackageInstallFolder, Remote);
+            var retCode = ConanInstall(Program.InstallPath, Path.GetFullPath(Program.InputFile), args, PackageInstallFolder, Remote);
 
             // restore input file
             File.Delete(Program.InputFile);

@@ -6,6 +6,8 @@ using Newtonsoft.Json;
 using static dortevel.SysUtil;
 using dortevel;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 
 namespace gmpm.PackageClients
 {
@@ -236,7 +238,7 @@ namespace gmpm.PackageClients
             var resultVersions = new List<Version>();
             Uri address = new Uri(new Uri(registryUrl), packageName);
 
-            var client = new HttpClient();
+            var client = CreateRegistryHttpClient();
 
             dynamic package = JsonConvert.DeserializeObject(
                     client.GetStringAsync(address).Result);
@@ -253,6 +255,21 @@ namespace gmpm.PackageClients
         }
 
         internal override Version GetInstalledPakageVersions(string installRoot, string scopedPackageName)
+        {
+            string registrationFile = GetInstalledPackageJsonFile(installRoot, scopedPackageName);
+
+            if (registrationFile != null)
+            {
+                dynamic package = JsonConvert.DeserializeObject(File.ReadAllText(registrationFile));
+                string version = package.version;
+
+                return new Version(version);
+            }
+
+            return null;
+        }
+
+        internal override string GetInstalledPackageJsonFile(string installRoot, string scopedPackageName)
         {
             ParseScopedName(scopedPackageName, out string scope, out string name);
 
@@ -285,15 +302,69 @@ namespace gmpm.PackageClients
                 registrationFile = FindPackageJsonFile(installRoot, scope, name);
             }
 
-            if (registrationFile != null)
-            {
-                dynamic package = JsonConvert.DeserializeObject(File.ReadAllText(registrationFile));
-                string version = package.version;
+            return registrationFile;
+        }
 
-                return new Version(version);
+        /// <summary>
+        /// The installed packages that no other installed package depends on, i.e. the ones the
+        /// project's own package file asked for, with the version installed.
+        /// </summary>
+        internal override Dictionary<string, string> GetInstalledPackageDependencyTreeRoots(string installRoot)
+        {
+            var roots = new Dictionary<string, string>();
+            var dependencies = new List<KeyValuePair<string[], string>>();
+            foreach (var manifestFile in GetPackageManifestFiles(installRoot, "*", "*") ?? new string[0])
+            {
+                foreach (var line in File.ReadAllLines(manifestFile))
+                {
+                    string path = Path.Combine(installRoot, line);
+                    if (path.EndsWith(".package.json") && File.Exists(path))
+                    {
+                        dynamic package = JsonConvert.DeserializeObject(File.ReadAllText(path));
+                        roots[(string)package.name] = (string)package.version;
+                        GetPackageDependencies(path, ref dependencies);
+                    }
+                }
             }
 
-            return null;
+            foreach (var dependency in dependencies)
+            {
+                roots.Remove(string.Join("/", dependency.Key));
+            }
+
+            return roots;
+        }
+
+        /// <summary>
+        /// npm's own login against the registry: the user document goes with the name and password
+        /// as basic credentials, and the registry answers with its fields, a token when the name and
+        /// password are accepted (a new name is added as a user), an error otherwise.
+        /// </summary>
+        internal override Dictionary<string, string> RegistryLogin(string registryUrl, string username, string password)
+        {
+            Uri address = new Uri(new Uri(registryUrl), "-/user/org.couchdb.user:" + Uri.EscapeDataString(username));
+            string body = JsonConvert.SerializeObject(new Dictionary<string, string> { { "name", username }, { "password", password } });
+
+            var client = CreateRegistryHttpClient();
+            var response = client.PutAsync(address, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>
+        /// Registry API requests carry the user's name and password when one is given. (The package
+        /// list is read from the registry's web endpoint, which takes no such credentials.)
+        /// </summary>
+        private static HttpClient CreateRegistryHttpClient()
+        {
+            var client = new HttpClient();
+            if (!string.IsNullOrEmpty(Program.Username))
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Program.Username + ":" + Program.Password)));
+            }
+
+            return client;
         }
 
         internal override string CreateProjectPackageFile(Dictionary<string, string> packageNamesToVersion,
@@ -317,14 +388,14 @@ namespace gmpm.PackageClients
         }
 
         /// <summary>
-        /// Executes `npm remote add gm` to register the given registry.
+        /// Executes `npm config set @gm:registry` to register the given registry for the gm scope.
         /// </summary>
         /// <param name="installDir">The directory in which to run the command.</param>
         /// <param name="registry">Registry to use.</param>
         /// <returns>Non-zero if there were errors, otherwise zero.</returns>
         private int NPMRemote(string installDir, string registry)
         {
-            return RunShellCommand(installDir, "\"" + NPMPath + "\" remote add gm " + QuoteArgument(registry),
+            return RunShellCommand(installDir, "\"" + NPMPath + "\" config set @gm:registry " + QuoteArgument(registry),
                 verbose: true);
         }
 
@@ -380,6 +451,16 @@ namespace gmpm.PackageClients
         private int ReformatModules(string inputDir)
         {
             int status = 0;
+
+            // Earlier installs of every module go first, with the packages they depended on, so a
+            // dependency moved in below is not removed again by its dependant's clean-up.
+            foreach (var scopedFolder in Directory.GetDirectories(Path.Combine(inputDir, "node_modules"), "@gm*"))
+            {
+                foreach (var moduleFolder in Directory.GetDirectories(scopedFolder))
+                {
+                    DeleteAllPackageFiles(Program.InstallPath, Path.GetFileName(scopedFolder), Path.GetFileName(moduleFolder), true);
+                }
+            }
 
             // walk through all modules, and fetch a valid package file, but in a different 
             // location.

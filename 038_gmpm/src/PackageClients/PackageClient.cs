@@ -24,6 +24,21 @@ namespace gmpm.PackageClients
 
         internal abstract Version GetInstalledPakageVersions(string installRoot, string scopedPackageName);
 
+        internal virtual string GetInstalledPackageJsonFile(string installRoot, string scopedPackageName)
+        {
+            throw new NotImplementedException();
+        }
+
+        internal virtual Dictionary<string, string> GetInstalledPackageDependencyTreeRoots(string installRoot)
+        {
+            throw new NotImplementedException();
+        }
+
+        internal virtual Dictionary<string, string> RegistryLogin(string registryUrl, string username, string password)
+        {
+            throw new NotImplementedException();
+        }
+
         internal abstract string CreateProjectPackageFile(Dictionary<string, string> packageNamesToVersion, string projectName);
 
         internal abstract int Shutdown();
