@@ -18,18 +18,18 @@ namespace SolbeTec.GMLParserLibrary
 
 		private List<int> m_tokensToStartNewStatement = new List<int>()
 		{
-			YYGMLAstNode.tok_region, YYGMLAstNode.tok_var, YYGMLAstNode.tok_if, YYGMLAstNode.tok_while, YYGMLAstNode.tok_do,
-			YYGMLAstNode.tok_for, YYGMLAstNode.tok_with, YYGMLAstNode.tok_repeat, YYGMLAstNode.tok_exit, YYGMLAstNode.tok_return,
-			YYGMLAstNode.tok_switch, YYGMLAstNode.tok_glovar, YYGMLAstNode.tok_enum, YYGMLAstNode.tok_constructor, YYGMLAstNode.tok_function,
-			YYGMLAstNode.tok_try, YYGMLAstNode.tok_throw, YYGMLAstNode.tok_static
+			(int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_R_VAR, (int)GMLLexer.ELexTypes.LEX_R_IF, (int)GMLLexer.ELexTypes.LEX_R_WHILE, (int)GMLLexer.ELexTypes.LEX_R_DO,
+			(int)GMLLexer.ELexTypes.LEX_R_FOR, (int)GMLLexer.ELexTypes.LEX_R_WITH, (int)GMLLexer.ELexTypes.LEX_R_REPEAT, (int)GMLLexer.ELexTypes.LEX_R_EXIT, (int)GMLLexer.ELexTypes.LEX_R_RETURN,
+			(int)GMLLexer.ELexTypes.LEX_R_SWITCH, (int)GMLLexer.ELexTypes.LEX_R_GLOBALVAR, (int)GMLLexer.ELexTypes.LEX_R_ENUM, (int)GMLLexer.ELexTypes.LEX_R_STRUCT, (int)GMLLexer.ELexTypes.LEX_R_FUNCTION,
+			(int)GMLLexer.ELexTypes.LEX_R_TRY, (int)GMLLexer.ELexTypes.LEX_R_THROW, (int)GMLLexer.ELexTypes.LEX_R_STATIC
 		};
 
 		private List<int> m_tokensToEnd = new List<int>()
 		{
-			YYGMLAstNode.tok_region, YYGMLAstNode.tok_var, YYGMLAstNode.tok_if, YYGMLAstNode.tok_while, YYGMLAstNode.tok_do,
-			YYGMLAstNode.tok_for, YYGMLAstNode.tok_with, YYGMLAstNode.tok_repeat, YYGMLAstNode.tok_exit, YYGMLAstNode.tok_return,
-			YYGMLAstNode.tok_switch, YYGMLAstNode.tok_glovar, YYGMLAstNode.tok_enum, YYGMLAstNode.tok_constructor, YYGMLAstNode.tok_function,
-			YYGMLAstNode.tok_try, YYGMLAstNode.tok_throw, YYGMLAstNode.tok_static,
+			(int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_R_VAR, (int)GMLLexer.ELexTypes.LEX_R_IF, (int)GMLLexer.ELexTypes.LEX_R_WHILE, (int)GMLLexer.ELexTypes.LEX_R_DO,
+			(int)GMLLexer.ELexTypes.LEX_R_FOR, (int)GMLLexer.ELexTypes.LEX_R_WITH, (int)GMLLexer.ELexTypes.LEX_R_REPEAT, (int)GMLLexer.ELexTypes.LEX_R_EXIT, (int)GMLLexer.ELexTypes.LEX_R_RETURN,
+			(int)GMLLexer.ELexTypes.LEX_R_SWITCH, (int)GMLLexer.ELexTypes.LEX_R_GLOBALVAR, (int)GMLLexer.ELexTypes.LEX_R_ENUM, (int)GMLLexer.ELexTypes.LEX_R_STRUCT, (int)GMLLexer.ELexTypes.LEX_R_FUNCTION,
+			(int)GMLLexer.ELexTypes.LEX_R_TRY, (int)GMLLexer.ELexTypes.LEX_R_THROW, (int)GMLLexer.ELexTypes.LEX_R_STATIC,
 			';', '}', 0
 		};
 
@@ -64,10 +64,10 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode parsePrimary()
 		{
 			YYGMLAstNode pNode = null;
-			if (m_lex._is(YYGMLAstNode.tok_string, YYGMLAstNode.tok_number, YYGMLAstNode.tok_boolean))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_STR, (int)GMLLexer.ELexTypes.LEX_INT, (int)GMLLexer.ELexTypes.LEX_FLOAT))
 			{
 				List<Tuple<string, YYLexPos>> pTemplates = null;
-				if (m_lex._is(YYGMLAstNode.tok_string))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_STR))
 				{
 					if (m_lex.m_templates != null)
 					{
@@ -101,7 +101,7 @@ namespace SolbeTec.GMLParserLibrary
 					m_lex = prevLex;
 				}
 			}
-			else if (m_lex._is(YYGMLAstNode.tok_identifier))
+			else if (m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 			{
 				pNode = new YYGMLAstNode(m_lex); // constant
 				m_lex.getNextToken();
@@ -109,7 +109,7 @@ namespace SolbeTec.GMLParserLibrary
 			}
 			else if (m_lex._is('[')) // ArrayDataDefinition := [(Expression (',' Expression)* |  'NoElement')]
 			{
-				pNode = new YYGMLAstNode(YYGMLAstNode.tok_array, m_lex.m_pTokenString, m_lex.m_pos);
+				pNode = new YYGMLAstNode((int)GMLLexer.ELexTypes.LEX_T_ARRAY_LITERAL, m_lex.m_pTokenString, m_lex.m_pos);
 				m_lex.getNextToken();
 
 				while (!m_lex.Error && !m_lex._is(']', 0))
@@ -168,7 +168,7 @@ namespace SolbeTec.GMLParserLibrary
 			}
 			else if (m_lex._is('{'))
 			{
-				pNode = new YYGMLAstNode(YYGMLAstNode.tok_struct, m_lex.m_pTokenString, m_lex.m_pos);
+				pNode = new YYGMLAstNode((int)GMLLexer.ELexTypes.LEX_T_STRUCT_LITERAL, m_lex.m_pTokenString, m_lex.m_pos);
 				m_lex.getNextToken();
 
 				GMLRegion pStructRegion = null;
@@ -182,16 +182,16 @@ namespace SolbeTec.GMLParserLibrary
 				{
 					while (!m_lex.Error && !m_lex._is('}', 0))
 					{
-						if (m_lex._is(YYGMLAstNode.tok_region, YYGMLAstNode.tok_endregion))
+						if (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION))
 						{
-							while (m_lex._is(YYGMLAstNode.tok_endregion, YYGMLAstNode.tok_region))
+							while (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION, (int)GMLLexer.ELexTypes.LEX_PRE_REGION))
 							{
 								switch (m_lex.m_tk)
 								{
-									case YYGMLAstNode.tok_region:
+									case (int)GMLLexer.ELexTypes.LEX_PRE_REGION:
 										parseRegion(pNode);
 										break;
-									case YYGMLAstNode.tok_endregion:
+									case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION:
 										parseEndRegion(pNode);
 										break;
 								}
@@ -344,14 +344,14 @@ namespace SolbeTec.GMLParserLibrary
 			YYGMLAstNode pExpression = null;
 
 			// Handle new/static functions (Called before other statements so that these can only be attached far down)
-			if (_allowNewFunction && m_lex._is(YYGMLAstNode.tok_new))
+			if (_allowNewFunction && m_lex._is((int)GMLLexer.ELexTypes.LEX_R_NEW))
 			{
 				pExpression = new YYGMLAstNode(m_lex);
 				m_lex.getNextToken();
 				YYGMLAstNode pListNode = parseMemberExpression(true);
 				pExpression.AddChild(pListNode);
 			}
-			else if (_allowNewFunction && m_lex._is(YYGMLAstNode.tok_function))
+			else if (_allowNewFunction && m_lex._is((int)GMLLexer.ELexTypes.LEX_R_FUNCTION))
 			{
 				pExpression = parseFunctionDecl(true);
 			}
@@ -362,7 +362,7 @@ namespace SolbeTec.GMLParserLibrary
 			}
 
 			// Handle member/function call on primary expression
-			while (!m_lex.Error && m_lex._is('.', '[', '(', YYGMLAstNode.tok_structaccess, YYGMLAstNode.tok_listindex, YYGMLAstNode.tok_mapindex, YYGMLAstNode.tok_gridindex, YYGMLAstNode.tok_arrayindex))
+			while (!m_lex.Error && m_lex._is('.', '[', '(', (int)GMLLexer.ELexTypes.LEX_STRUCT_ARRAY_OPEN, (int)GMLLexer.ELexTypes.LEX_LIST_ARRAY_OPEN, (int)GMLLexer.ELexTypes.LEX_MAP_ARRAY_OPEN, (int)GMLLexer.ELexTypes.LEX_GRID_ARRAY_OPEN, (int)GMLLexer.ELexTypes.LEX_BASE_ARRAY_OPEN))
 			{
 				if (m_lex._is('.'))
 				{
@@ -371,7 +371,7 @@ namespace SolbeTec.GMLParserLibrary
 					pStruct.AddChild(pExpression);
 					m_lex.getNextToken();
 
-					YYGMLAstNode member = new YYGMLAstNode(YYGMLAstNode.tok_identifier, m_lex.m_pTokenString, m_lex.m_posToken);
+					YYGMLAstNode member = new YYGMLAstNode((int)GMLLexer.ELexTypes.LEX_ID, m_lex.m_pTokenString, m_lex.m_posToken);
 					m_lex.getNextToken();
 					m_info.AddReference(member.m_tokString, member.m_pos, false);
 
@@ -391,7 +391,7 @@ namespace SolbeTec.GMLParserLibrary
 
 					// reparent the expression as the function name child of a function call
 					YYGMLAstNode pFunCall = new YYGMLAstNode(m_lex);
-					pFunCall.m_token = YYGMLAstNode.tok_func;
+					pFunCall.m_token = (int)GMLLexer.ELexTypes.LEX_FUNCTION_CALL;
 					pFunCall.AddChild(pExpression);
 					pExpression = pFunCall;
 
@@ -414,7 +414,7 @@ namespace SolbeTec.GMLParserLibrary
 									// Add "undefined" as an argument placeholder
 									YYGMLAstNode pUndef = new YYGMLAstNode(m_lex);
 									pUndef.m_tokString = "undefined";
-									pUndef.m_token = YYGMLAstNode.tok_identifier;
+									pUndef.m_token = (int)GMLLexer.ELexTypes.LEX_ID;
 									pFunCall.AddChild(pUndef);
 								}
 							}
@@ -488,7 +488,7 @@ namespace SolbeTec.GMLParserLibrary
 
 					// Grid indexes always need a second expression. Other index forms accept one
 					// only when a comma follows.
-					if (nodetype == YYGMLAstNode.tok_gridindex || m_lex._is(','))	// embedded comma!  [ x , y ]
+					if (nodetype == (int)GMLLexer.ELexTypes.LEX_GRID_ARRAY_OPEN || m_lex._is(','))	// embedded comma!  [ x , y ]
 					{
 						m_lex.match(',');
 						YYGMLAstNode pNode3 = parseExpression();
@@ -507,10 +507,10 @@ namespace SolbeTec.GMLParserLibrary
 			if (pExpression != null && pExpression.m_token == '.' && pExpression.m_numChildren == 2)
 			{
 				YYGMLAstNode pScope = pExpression.m_pChild;
-				if (pScope.m_token == YYGMLAstNode.tok_identifier && pScope.m_tokString == "global")
+				if (pScope.m_token == (int)GMLLexer.ELexTypes.LEX_ID && pScope.m_tokString == "global")
 				{
 					YYGMLAstNode pName = pScope.m_pNext;
-					if (pName.m_token == YYGMLAstNode.tok_identifier)
+					if (pName.m_token == (int)GMLLexer.ELexTypes.LEX_ID)
 					{
 						string _varName = pName.m_tokString;
 						m_info.m_globals[_varName] = "global." + _varName;
@@ -530,12 +530,12 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = parseLeftHandSide();
 
-			if (CheckVariableRef(pNode, false, false) && m_lex._is(YYGMLAstNode.tok_increment, YYGMLAstNode.tok_decrement))
+			if (CheckVariableRef(pNode, false, false) && m_lex._is((int)GMLLexer.ELexTypes.LEX_PLUSPLUS, (int)GMLLexer.ELexTypes.LEX_MINUSMINUS))
 			{
 				CheckVariableRef(pNode, true, false);
 
 				YYGMLAstNode pPostIncrement = new YYGMLAstNode(m_lex);
-				pPostIncrement.m_token = (pPostIncrement.m_token == YYGMLAstNode.tok_increment) ? YYGMLAstNode.tok_postincrement : YYGMLAstNode.tok_postdecrement;
+				pPostIncrement.m_token = (pPostIncrement.m_token == (int)GMLLexer.ELexTypes.LEX_PLUSPLUS) ? (int)GMLLexer.ELexTypes.LEX_PLUSPLUS_POST : (int)GMLLexer.ELexTypes.LEX_MINUSMINUS_POST;
 				pPostIncrement.AddChild(pNode);
 
 				m_lex.getNextToken();
@@ -551,10 +551,10 @@ namespace SolbeTec.GMLParserLibrary
 			YYGMLAstNode pPrev = null;
 			bool fNeedsDeref = false;
 
-			while (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_increment, YYGMLAstNode.tok_decrement, '+', '-', '~', '!', YYGMLAstNode.tok_not2))
+			while (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_PLUSPLUS, (int)GMLLexer.ELexTypes.LEX_MINUSMINUS, '+', '-', '~', '!', (int)GMLLexer.ELexTypes.LEX_R_NOT))
 			{
 				// need to check for a pattern of (++||--)* deref (postfix)*
-				fNeedsDeref = fNeedsDeref || m_lex.m_tk == YYGMLAstNode.tok_increment || m_lex.m_tk == YYGMLAstNode.tok_decrement;
+				fNeedsDeref = fNeedsDeref || m_lex.m_tk == (int)GMLLexer.ELexTypes.LEX_PLUSPLUS || m_lex.m_tk == (int)GMLLexer.ELexTypes.LEX_MINUSMINUS;
 
 				YYGMLAstNode unop = new YYGMLAstNode(m_lex);
 				m_lex.match(m_lex.m_tk);
@@ -590,7 +590,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode left = parseUnary();
 
-			while (m_lex._is('*', '/', '%', YYGMLAstNode.tok_divi, YYGMLAstNode.tok_modi))
+			while (m_lex._is('*', '/', '%', (int)GMLLexer.ELexTypes.LEX_R_DIV, (int)GMLLexer.ELexTypes.LEX_R_MOD))
 			{
 				YYGMLAstNode op = new YYGMLAstNode(m_lex);
 				op.AddChild(left);
@@ -632,7 +632,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode left = parseAdditive();
 
-			while (m_lex._is(YYGMLAstNode.tok_lshift, YYGMLAstNode.tok_rshift))
+			while (m_lex._is((int)GMLLexer.ELexTypes.LEX_LSHIFT, (int)GMLLexer.ELexTypes.LEX_RSHIFT))
 			{
 				YYGMLAstNode op = new YYGMLAstNode(m_lex);
 				op.AddChild(left);
@@ -674,8 +674,8 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode left = parseBitwise();
 
-			while (m_lex._is(YYGMLAstNode.tok_lesse, YYGMLAstNode.tok_greatere, YYGMLAstNode.tok_regexeq,
-							YYGMLAstNode.tok_notregexeq, '<', '>', '='))
+			while (m_lex._is((int)GMLLexer.ELexTypes.LEX_LEQUAL, (int)GMLLexer.ELexTypes.LEX_GEQUAL, (int)GMLLexer.ELexTypes.LEX_EQUAL,
+							(int)GMLLexer.ELexTypes.LEX_NEQUAL, '<', '>', '='))
 			{
 				YYGMLAstNode op = new YYGMLAstNode(m_lex);
 				op.AddChild(left);
@@ -683,7 +683,7 @@ namespace SolbeTec.GMLParserLibrary
 				{
 					// A single '=' inside a relational expression means equality and becomes the
 					// equality token.
-					op.m_token = YYGMLAstNode.tok_regexeq;
+					op.m_token = (int)GMLLexer.ELexTypes.LEX_EQUAL;
 				}
 				m_lex.match(m_lex.m_tk);
 				left = parseBitwise();
@@ -702,7 +702,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = parseRelational();
 
-			if (m_lex._is(YYGMLAstNode.tok_xor, YYGMLAstNode.tok_xor2))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_XORXOR, (int)GMLLexer.ELexTypes.LEX_R_XOR))
 			{
 				pNode = doLogicXOR(pNode);
 			}
@@ -717,7 +717,7 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode doLogicXOR(YYGMLAstNode pNode)
 		{
 			YYGMLAstNode pLogOR = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_xor, YYGMLAstNode.tok_xor2);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_XORXOR, (int)GMLLexer.ELexTypes.LEX_R_XOR);
 			pLogOR.AddChild(pNode);
 			YYGMLAstNode pHeadNode = pLogOR;
 
@@ -727,13 +727,13 @@ namespace SolbeTec.GMLParserLibrary
 			//
 			pNode = parseRelational();
 
-			while (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_xor, YYGMLAstNode.tok_xor2))
+			while (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_XORXOR, (int)GMLLexer.ELexTypes.LEX_R_XOR))
 			{
 				YYGMLAstNode pTempNode01 = new YYGMLAstNode(m_lex);
 
 				pLogOR.AddChild(pTempNode01);
 
-				m_lex.match(YYGMLAstNode.tok_xor, YYGMLAstNode.tok_xor2);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_XORXOR, (int)GMLLexer.ELexTypes.LEX_R_XOR);
 
 				pTempNode01.AddChild(pNode);
 
@@ -752,7 +752,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = parseLogicXOR();
 
-			if (m_lex._is(YYGMLAstNode.tok_and, YYGMLAstNode.tok_and2))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_ANDAND, (int)GMLLexer.ELexTypes.LEX_R_AND))
 			{
 				pNode = doLogicAND(pNode);
 			}
@@ -763,7 +763,7 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode doLogicAND(YYGMLAstNode pNode)
 		{
 			YYGMLAstNode pLogAND = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_and, YYGMLAstNode.tok_and2);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_ANDAND, (int)GMLLexer.ELexTypes.LEX_R_AND);
 			pLogAND.AddChild(pNode);
 			YYGMLAstNode pHeadNode = pLogAND;
 
@@ -773,13 +773,13 @@ namespace SolbeTec.GMLParserLibrary
 			//
 			pNode = parseLogicXOR();
 
-			while (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_and, YYGMLAstNode.tok_and2))
+			while (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_ANDAND, (int)GMLLexer.ELexTypes.LEX_R_AND))
 			{
 				YYGMLAstNode pTempNode01 = new YYGMLAstNode(m_lex);
 
 				pLogAND.AddChild(pTempNode01);
 
-				m_lex.match(YYGMLAstNode.tok_and, YYGMLAstNode.tok_and2);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ANDAND, (int)GMLLexer.ELexTypes.LEX_R_AND);
 
 				pTempNode01.AddChild(pNode);
 
@@ -798,7 +798,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = parseLogicAND();
 
-			if (m_lex._is(YYGMLAstNode.tok_or, YYGMLAstNode.tok_or2))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_OROR, (int)GMLLexer.ELexTypes.LEX_R_OR))
 			{
 				pNode = doLogicOR(pNode);
 			}
@@ -808,7 +808,7 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode doLogicOR(YYGMLAstNode _pNode)
 		{
 			YYGMLAstNode pLogOR = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_or, YYGMLAstNode.tok_or2);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_OROR, (int)GMLLexer.ELexTypes.LEX_R_OR);
 			pLogOR.AddChild(_pNode);
 			YYGMLAstNode pHeadNode = pLogOR;
 
@@ -818,13 +818,13 @@ namespace SolbeTec.GMLParserLibrary
 			//
 			YYGMLAstNode pNextNode = parseLogicAND();
 
-			while (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_or, YYGMLAstNode.tok_or2))
+			while (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_OROR, (int)GMLLexer.ELexTypes.LEX_R_OR))
 			{
 				YYGMLAstNode pTempNode01 = new YYGMLAstNode(m_lex);
 
 				pLogOR.AddChild(pTempNode01);
 
-				m_lex.match(YYGMLAstNode.tok_or, YYGMLAstNode.tok_or2);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_OROR, (int)GMLLexer.ELexTypes.LEX_R_OR);
 
 				pTempNode01.AddChild(pNextNode);
 
@@ -849,7 +849,7 @@ namespace SolbeTec.GMLParserLibrary
 			{
 				switch (_pNode.m_token)
 				{
-					case YYGMLAstNode.tok_identifier:		// simple variable reference
+					case (int)GMLLexer.ELexTypes.LEX_ID:		// simple variable reference
 						if (_pNode.m_numChildren > 0)
 						{
 							if (fReportErrors) m_lex.m_errors.Add(new YYLexError("Syntax Error", _pNode.m_pos, "SyntaxError_MalformedID", new string[] { _pNode.m_tokString }));
@@ -857,7 +857,7 @@ namespace SolbeTec.GMLParserLibrary
 						}
 						break;
 
-					case YYGMLAstNode.tok_func:		// function call: check for parameter expressions
+					case (int)GMLLexer.ELexTypes.LEX_FUNCTION_CALL:		// function call: check for parameter expressions
 						var scriptsEval = new Stack<string>();
 						var scriptsSideEffects = new Stack<bool>();
 
@@ -878,11 +878,11 @@ namespace SolbeTec.GMLParserLibrary
 						break;
 
 					case '[': // var[expr]
-					case YYGMLAstNode.tok_listindex: // var[|expr]
-					case YYGMLAstNode.tok_mapindex: // var[?expr]
-					case YYGMLAstNode.tok_gridindex: // var[#expr1, expr2]
-					case YYGMLAstNode.tok_structaccess: // var[$expr]
-					case YYGMLAstNode.tok_arrayindex: // var[@expr]
+					case (int)GMLLexer.ELexTypes.LEX_LIST_ARRAY_OPEN: // var[|expr]
+					case (int)GMLLexer.ELexTypes.LEX_MAP_ARRAY_OPEN: // var[?expr]
+					case (int)GMLLexer.ELexTypes.LEX_GRID_ARRAY_OPEN: // var[#expr1, expr2]
+					case (int)GMLLexer.ELexTypes.LEX_STRUCT_ARRAY_OPEN: // var[$expr]
+					case (int)GMLLexer.ELexTypes.LEX_BASE_ARRAY_OPEN: // var[@expr]
 						// The trailing ']' node is excluded, so 1 to 3 index values are allowed.
 						switch (_pNode.m_numChildren - 1)	// Child Nodes include ']' as the last one.
 						{
@@ -930,11 +930,11 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode parseNullish()
 		{
 			YYGMLAstNode pNode = parseLogicOR();
-			if (m_lex._is(YYGMLAstNode.tok_nullish_coalesce))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_NULLLISH))
 			{
 				YYGMLAstNode pTernarynode = new YYGMLAstNode(m_lex);
 				pTernarynode.AddChild(pNode);
-				m_lex.match(YYGMLAstNode.tok_nullish_coalesce);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_NULLLISH);
 				if (!m_lex.Error)
 				{
 					YYGMLAstNode pNode2 = parseExpression();
@@ -972,8 +972,8 @@ namespace SolbeTec.GMLParserLibrary
 		private bool isRelationalToken(YYGMLAstNode _pNode)
 		{
 			return (_pNode != null) && (
-				_pNode.m_token == YYGMLAstNode.tok_lesse || _pNode.m_token == YYGMLAstNode.tok_greatere ||
-				_pNode.m_token == YYGMLAstNode.tok_regexeq || _pNode.m_token == YYGMLAstNode.tok_notregexeq ||
+				_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_LEQUAL || _pNode.m_token == (int)GMLLexer.ELexTypes.LEX_GEQUAL ||
+				_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_EQUAL || _pNode.m_token == (int)GMLLexer.ELexTypes.LEX_NEQUAL ||
 				_pNode.m_token == '<' || _pNode.m_token == '>' || _pNode.m_token == '='
 			);
 		}
@@ -1011,7 +1011,7 @@ namespace SolbeTec.GMLParserLibrary
 
 			switch (_pNode.m_token)
 			{
-				case YYGMLAstNode.tok_identifier:		// simple variable reference
+				case (int)GMLLexer.ELexTypes.LEX_ID:		// simple variable reference
 					if (!m_info.m_referencesLVars.TryGetValue(_pNode.m_tokString, out vars))
 					{
 						vars = new List<YYLexPos>();
@@ -1030,11 +1030,11 @@ namespace SolbeTec.GMLParserLibrary
 					};  break;
 				
 				case '[': // var[expr]
-				case YYGMLAstNode.tok_listindex: // var[|expr]
-				case YYGMLAstNode.tok_mapindex: // var[?expr]
-				case YYGMLAstNode.tok_gridindex: // var[#expr1, expr2]
-				case YYGMLAstNode.tok_structaccess: // var[$expr]
-				case YYGMLAstNode.tok_arrayindex: { // var[@expr]
+				case (int)GMLLexer.ELexTypes.LEX_LIST_ARRAY_OPEN: // var[|expr]
+				case (int)GMLLexer.ELexTypes.LEX_MAP_ARRAY_OPEN: // var[?expr]
+				case (int)GMLLexer.ELexTypes.LEX_GRID_ARRAY_OPEN: // var[#expr1, expr2]
+				case (int)GMLLexer.ELexTypes.LEX_STRUCT_ARRAY_OPEN: // var[$expr]
+				case (int)GMLLexer.ELexTypes.LEX_BASE_ARRAY_OPEN: { // var[@expr]
 						int numArgs = _pNode.m_numChildren - 1;	// Child Nodes include ']' as the last one.
 						switch (numArgs)
 						{
@@ -1058,7 +1058,7 @@ namespace SolbeTec.GMLParserLibrary
 						}
 					} break;
 
-				case YYGMLAstNode.tok_func:	break; // Dont descend into functions, any dereferencing if needed is at runtime
+				case (int)GMLLexer.ELexTypes.LEX_FUNCTION_CALL:	break; // Dont descend into functions, any dereferencing if needed is at runtime
 			}
 
 			return vars;
@@ -1068,10 +1068,10 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = parseUnary();
 
-			if (m_lex._is('=', YYGMLAstNode.tok_pluse, YYGMLAstNode.tok_minuse,
-				YYGMLAstNode.tok_stare, YYGMLAstNode.tok_dive, YYGMLAstNode.tok_modie, YYGMLAstNode.tok_lshifte,
-				YYGMLAstNode.tok_rshifte, YYGMLAstNode.tok_ande, YYGMLAstNode.tok_ore, YYGMLAstNode.tok_xore) 
-				|| (m_services.IsNullishFeatureEnabled() && m_lex._is(YYGMLAstNode.tok_coalesce_equal)))
+			if (m_lex._is('=', (int)GMLLexer.ELexTypes.LEX_PLUSEQUAL, (int)GMLLexer.ELexTypes.LEX_MINUSEQUAL,
+				(int)GMLLexer.ELexTypes.LEX_ASTERISKEQUAL, (int)GMLLexer.ELexTypes.LEX_SLASHEQUAL, (int)GMLLexer.ELexTypes.LEX_PERCENTEQUAL, (int)GMLLexer.ELexTypes.LEX_LSHIFTEQUAL,
+				(int)GMLLexer.ELexTypes.LEX_RSHIFTEQUAL, (int)GMLLexer.ELexTypes.LEX_ANDEQUAL, (int)GMLLexer.ELexTypes.LEX_OREQUAL, (int)GMLLexer.ELexTypes.LEX_XOREQUAL) 
+				|| (m_services.IsNullishFeatureEnabled() && m_lex._is((int)GMLLexer.ELexTypes.LEX_R_NULLLISH_ASSIGN)))
 			{
 
 				if (pNode != null)
@@ -1095,7 +1095,7 @@ namespace SolbeTec.GMLParserLibrary
 
 					if (!validateAssignmentExpression(pNode))
 					{
-						m_lex.m_errors.Add(new YYLexError("Syntax Error", pNode.m_pos, "SyntaxError_MultiAssignment"));
+						m_lex.m_errors.Add(new YYLexError("Syntax Error", pNode.m_pos, "SyntaxError_MultiAssignment", null));
 					}
 
 					pAssign.AddChild(pNode);
@@ -1104,7 +1104,7 @@ namespace SolbeTec.GMLParserLibrary
 				}
 				else
 				{
-					m_lex.m_errors.Add(new YYLexError("Syntax Error", m_lex.m_pos, "SyntaxError_MultiAssignment"));
+					m_lex.m_errors.Add(new YYLexError("Syntax Error", m_lex.m_pos, "SyntaxError_MultiAssignment", null));
 				}
 			}
 
@@ -1119,11 +1119,11 @@ namespace SolbeTec.GMLParserLibrary
 			{
 				case '?':													// ternary op
 				case '[':													// array index
-				case YYGMLAstNode.tok_listindex:	// list index
-				case YYGMLAstNode.tok_mapindex:	// map index
-				case YYGMLAstNode.tok_gridindex:	// grid index
-				case YYGMLAstNode.tok_structaccess:	// struct access
-				case YYGMLAstNode.tok_arrayindex:	// array accessor
+				case (int)GMLLexer.ELexTypes.LEX_LIST_ARRAY_OPEN:	// list index
+				case (int)GMLLexer.ELexTypes.LEX_MAP_ARRAY_OPEN:	// map index
+				case (int)GMLLexer.ELexTypes.LEX_GRID_ARRAY_OPEN:	// grid index
+				case (int)GMLLexer.ELexTypes.LEX_STRUCT_ARRAY_OPEN:	// struct access
+				case (int)GMLLexer.ELexTypes.LEX_BASE_ARRAY_OPEN:	// array accessor
 					{
 						fResult = validateExpression(_pNode.m_pChild, _eval, _sideEffects);
 						if (!fResult) break;
@@ -1150,7 +1150,7 @@ namespace SolbeTec.GMLParserLibrary
 						_sideEffects.Push(condition_sideEffects || argument0_sideEffects || argument1_sideEffects);
 					} break;
 
-				case YYGMLAstNode.tok_function:
+				case (int)GMLLexer.ELexTypes.LEX_R_FUNCTION:
 					break;
 
 				default:
@@ -1168,20 +1168,20 @@ namespace SolbeTec.GMLParserLibrary
 
 			switch (_pNode.m_token)
 			{
-				case YYGMLAstNode.tok_or:         // or
-				case YYGMLAstNode.tok_or2:        // or
-				case YYGMLAstNode.tok_xor:        // xor
-				case YYGMLAstNode.tok_xor2:       // xor
-				case YYGMLAstNode.tok_and:        // and
-				case YYGMLAstNode.tok_and2:       // and
-				case YYGMLAstNode.tok_lesse:      // less or equal
-				case YYGMLAstNode.tok_greatere:   // greater or equal
-				case YYGMLAstNode.tok_regexeq:    // equal
-				case YYGMLAstNode.tok_notregexeq: // not equal
+				case (int)GMLLexer.ELexTypes.LEX_OROR:         // or
+				case (int)GMLLexer.ELexTypes.LEX_R_OR:        // or
+				case (int)GMLLexer.ELexTypes.LEX_XORXOR:        // xor
+				case (int)GMLLexer.ELexTypes.LEX_R_XOR:       // xor
+				case (int)GMLLexer.ELexTypes.LEX_ANDAND:        // and
+				case (int)GMLLexer.ELexTypes.LEX_R_AND:       // and
+				case (int)GMLLexer.ELexTypes.LEX_LEQUAL:      // less or equal
+				case (int)GMLLexer.ELexTypes.LEX_GEQUAL:   // greater or equal
+				case (int)GMLLexer.ELexTypes.LEX_EQUAL:    // equal
+				case (int)GMLLexer.ELexTypes.LEX_NEQUAL: // not equal
 				case '<':                         // less than
 				case '>':                         // greater than
-				case YYGMLAstNode.tok_lshift:     // binary shift
-				case YYGMLAstNode.tok_rshift:     // binary shift
+				case (int)GMLLexer.ELexTypes.LEX_LSHIFT:     // binary shift
+				case (int)GMLLexer.ELexTypes.LEX_RSHIFT:     // binary shift
 				case '|':                         // bitwise or
 				case '&':                         // bitwise and
 				case '^':                         // bitwise xor
@@ -1190,15 +1190,15 @@ namespace SolbeTec.GMLParserLibrary
 				case '*':							// star
 				case '/':							// divide
 				case '%':							// modulus
-				case YYGMLAstNode.tok_divi:		// integer divide
-				case YYGMLAstNode.tok_modi:		// modulus
+				case (int)GMLLexer.ELexTypes.LEX_R_DIV:		// integer divide
+				case (int)GMLLexer.ELexTypes.LEX_R_MOD:		// modulus
 				case '[':							// array index on left
-				case YYGMLAstNode.tok_listindex:	// list index on left
-				case YYGMLAstNode.tok_mapindex:	// map index on left
-				case YYGMLAstNode.tok_structaccess:	// struct access on left
-				case YYGMLAstNode.tok_arrayindex:	// array accessor on left
+				case (int)GMLLexer.ELexTypes.LEX_LIST_ARRAY_OPEN:	// list index on left
+				case (int)GMLLexer.ELexTypes.LEX_MAP_ARRAY_OPEN:	// map index on left
+				case (int)GMLLexer.ELexTypes.LEX_STRUCT_ARRAY_OPEN:	// struct access on left
+				case (int)GMLLexer.ELexTypes.LEX_BASE_ARRAY_OPEN:	// array accessor on left
 				case '.':							// data accessor on left
-				case YYGMLAstNode.tok_nullish_coalesce:
+				case (int)GMLLexer.ELexTypes.LEX_R_NULLLISH:
 					{
 						fResult = validateExpression(_pNode.m_pChild, _eval, _sideEffects);
 						if (!fResult) break;
@@ -1218,17 +1218,17 @@ namespace SolbeTec.GMLParserLibrary
 					break;
 
 				case '=':							// assign
-				case YYGMLAstNode.tok_pluse:		// plus equals
-				case YYGMLAstNode.tok_minuse:     // minus equals
-				case YYGMLAstNode.tok_stare:      // star equals
-				case YYGMLAstNode.tok_dive:       // divide equals
-				case YYGMLAstNode.tok_modie:      // modulus equals
-				case YYGMLAstNode.tok_lshifte:    // shift left equals
-				case YYGMLAstNode.tok_rshifte:    // shift right equals
-				case YYGMLAstNode.tok_ande:       // and equals
-				case YYGMLAstNode.tok_xore:       // xor equals
-				case YYGMLAstNode.tok_ore:        // or equals
-				case YYGMLAstNode.tok_coalesce_equal:
+				case (int)GMLLexer.ELexTypes.LEX_PLUSEQUAL:		// plus equals
+				case (int)GMLLexer.ELexTypes.LEX_MINUSEQUAL:     // minus equals
+				case (int)GMLLexer.ELexTypes.LEX_ASTERISKEQUAL:      // star equals
+				case (int)GMLLexer.ELexTypes.LEX_SLASHEQUAL:       // divide equals
+				case (int)GMLLexer.ELexTypes.LEX_PERCENTEQUAL:      // modulus equals
+				case (int)GMLLexer.ELexTypes.LEX_LSHIFTEQUAL:    // shift left equals
+				case (int)GMLLexer.ELexTypes.LEX_RSHIFTEQUAL:    // shift right equals
+				case (int)GMLLexer.ELexTypes.LEX_ANDEQUAL:       // and equals
+				case (int)GMLLexer.ELexTypes.LEX_XOREQUAL:       // xor equals
+				case (int)GMLLexer.ELexTypes.LEX_OREQUAL:        // or equals
+				case (int)GMLLexer.ELexTypes.LEX_R_NULLLISH_ASSIGN:
 					{
 						fResult = validateExpression(_pNode.m_pChild, _eval, _sideEffects);
 						if (!fResult) break;
@@ -1257,7 +1257,7 @@ namespace SolbeTec.GMLParserLibrary
 					}
 					break;
 
-				case YYGMLAstNode.tok_function:
+				case (int)GMLLexer.ELexTypes.LEX_R_FUNCTION:
 					break;
 
 				default:
@@ -1276,19 +1276,19 @@ namespace SolbeTec.GMLParserLibrary
 
 			switch (_pNode.m_token)
 			{
-				case YYGMLAstNode.tok_increment:
-				case YYGMLAstNode.tok_decrement:
-				case YYGMLAstNode.tok_postincrement:
-				case YYGMLAstNode.tok_postdecrement:
+				case (int)GMLLexer.ELexTypes.LEX_PLUSPLUS:
+				case (int)GMLLexer.ELexTypes.LEX_MINUSMINUS:
+				case (int)GMLLexer.ELexTypes.LEX_PLUSPLUS_POST:
+				case (int)GMLLexer.ELexTypes.LEX_MINUSMINUS_POST:
 					sideEffect = true;
 					break;
 
 				case '!':
-				case YYGMLAstNode.tok_not2:
+				case (int)GMLLexer.ELexTypes.LEX_R_NOT:
 				case '~':
 				case '-':
 				case '+':
-				case YYGMLAstNode.tok_new:
+				case (int)GMLLexer.ELexTypes.LEX_R_NEW:
 					break;
 
 				default:
@@ -1319,10 +1319,10 @@ namespace SolbeTec.GMLParserLibrary
 
 			switch (_pNode.m_token)
 			{
-				case YYGMLAstNode.tok_identifier:		// topmost references...
-				case YYGMLAstNode.tok_string:
-				case YYGMLAstNode.tok_number:
-				case YYGMLAstNode.tok_boolean:
+				case (int)GMLLexer.ELexTypes.LEX_ID:		// topmost references...
+				case (int)GMLLexer.ELexTypes.LEX_STR:
+				case (int)GMLLexer.ELexTypes.LEX_INT:
+				case (int)GMLLexer.ELexTypes.LEX_FLOAT:
 				case '(':
 				case ')':
 				case ']':
@@ -1485,14 +1485,14 @@ namespace SolbeTec.GMLParserLibrary
 				fResult = true;
 
 				// anonymous function?
-				if (_pNode.m_token == YYGMLAstNode.tok_function)
+				if (_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_R_FUNCTION)
 				{
 					// Annoying special case ...
 					// Functions can't be assigned, so make it the string "function" for now ...
 					_eval.Push(string.Format("function"));
 					_sideEffects.Push(false);
 				}
-				else if (_pNode.m_token == YYGMLAstNode.tok_func)
+				else if (_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_FUNCTION_CALL)
 				{
 					fResult = validateFunctionCall(_pNode, _eval, _sideEffects);
 				}
@@ -1520,11 +1520,11 @@ namespace SolbeTec.GMLParserLibrary
 						while (i < _pNode.m_numChildren - 1);
 					}
 				}
-				else if (_pNode.m_token == YYGMLAstNode.tok_array) // DataDefinition -> ArrayDataDefinition
+				else if (_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_T_ARRAY_LITERAL) // DataDefinition -> ArrayDataDefinition
 				{
 					fResult = validateArrayLiteral(_pNode, _eval, _sideEffects);
 				}
-				else if (_pNode.m_token == YYGMLAstNode.tok_struct) // StructLiteral -> struct { }
+				else if (_pNode.m_token == (int)GMLLexer.ELexTypes.LEX_T_STRUCT_LITERAL) // StructLiteral -> struct { }
 				{
 					fResult = validateStructLiteral(_pNode, _eval, _sideEffects);
 				}
@@ -1616,28 +1616,28 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseBreak(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_break);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_BREAK);
 			_parent.AddChild(pNode);
 		}
 
 		private void parseContinue(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_continue);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_CONTINUE);
 			_parent.AddChild(pNode);
 		}
 
 		private void parseExit(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_exit);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_EXIT);
 			_parent.AddChild(pNode);
 		}
 
 		private void parseEnum(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_enum);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_ENUM);
 			_parent.AddChild(pNode);
 
 			// The region name includes the token index so that several enums in one file have
@@ -1645,7 +1645,7 @@ namespace SolbeTec.GMLParserLibrary
 			GMLRegion region = new GMLRegion(pNode, "enum" + pNode.m_pos.m_index.ToString());
 
 			YYGMLAstNode pName = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_identifier);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 			pNode.AddChild(pName);
 
 			var values = new Dictionary<string, YYGMLAstNode>();
@@ -1663,16 +1663,16 @@ namespace SolbeTec.GMLParserLibrary
 			m_lex.match('{');
 			while (!m_lex.Error && !m_lex._is('}', 0))
 			{
-				if (m_lex._is(YYGMLAstNode.tok_region, YYGMLAstNode.tok_endregion))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION))
 				{
-					while (m_lex._is(YYGMLAstNode.tok_endregion, YYGMLAstNode.tok_region))
+					while (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION, (int)GMLLexer.ELexTypes.LEX_PRE_REGION))
 					{
 						switch (m_lex.m_tk)
 						{
-							case YYGMLAstNode.tok_region:
+							case (int)GMLLexer.ELexTypes.LEX_PRE_REGION:
 								parseRegion(_parent);
 								break;
-							case YYGMLAstNode.tok_endregion:
+							case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION:
 								parseEndRegion(_parent);
 								break;
 						}
@@ -1681,7 +1681,7 @@ namespace SolbeTec.GMLParserLibrary
 				}
 
 				YYGMLAstNode pMember = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 				pEntry.AddChild(pMember);
 				if (values.ContainsKey(pMember.m_tokString))
 				{
@@ -1706,7 +1706,7 @@ namespace SolbeTec.GMLParserLibrary
 
 				// Commas are optional before '}', end of input, or region markers, so a trailing
 				// comma and a missing final one are both accepted.
-				if (!m_lex._is('}', 0, YYGMLAstNode.tok_region, YYGMLAstNode.tok_endregion))
+				if (!m_lex._is('}', 0, (int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION))
 				{
 					m_lex.match(',');
 				}
@@ -1721,7 +1721,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseReturn(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_return);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_RETURN);
 			_parent.AddChild(pNode);
 
 			if (!m_lex._is(';', '}'))
@@ -1741,7 +1741,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseSwitch(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_switch);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_SWITCH);
 			_parent.AddChild(pNode);
 
 			if (!m_lex.Error)
@@ -1767,10 +1767,10 @@ namespace SolbeTec.GMLParserLibrary
 				while (!m_lex.Error && !m_lex._is('}', 0))
 				{
 					YYGMLAstNode pCase = null;
-					if (m_lex._is(YYGMLAstNode.tok_case))
+					if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_CASE))
 					{
 						pCase = new YYGMLAstNode(m_lex);
-						m_lex.match(YYGMLAstNode.tok_case);
+						m_lex.match((int)GMLLexer.ELexTypes.LEX_R_CASE);
 						pNode.AddChild(pCase);
 
 						YYGMLAstNode pCaseCond = parseExpression();
@@ -1785,23 +1785,23 @@ namespace SolbeTec.GMLParserLibrary
 
 						m_lex.match(':');
 					}
-					else if (m_lex._is(YYGMLAstNode.tok_default))
+					else if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_DEFAULT))
 					{
 						pCase = new YYGMLAstNode(m_lex);
-						m_lex.match(YYGMLAstNode.tok_default);
+						m_lex.match((int)GMLLexer.ELexTypes.LEX_R_DEFAULT);
 						pNode.AddChild(pCase);
 						m_lex.match(':');
 					}
-					else if (m_lex._is(YYGMLAstNode.tok_region, YYGMLAstNode.tok_endregion))
+					else if (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_REGION, (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION))
 					{
-						while (m_lex._is(YYGMLAstNode.tok_endregion, YYGMLAstNode.tok_region))
+						while (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION, (int)GMLLexer.ELexTypes.LEX_PRE_REGION))
 						{
 							switch (m_lex.m_tk)
 							{
-								case YYGMLAstNode.tok_region:
+								case (int)GMLLexer.ELexTypes.LEX_PRE_REGION:
 									parseRegion(_parent);
 									break;
-								case YYGMLAstNode.tok_endregion:
+								case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION:
 									parseEndRegion(_parent);
 									break;
 							}
@@ -1809,10 +1809,10 @@ namespace SolbeTec.GMLParserLibrary
 					}
 					else
 					{
-						m_lex.match(YYGMLAstNode.tok_case, YYGMLAstNode.tok_default);
+						m_lex.match((int)GMLLexer.ELexTypes.LEX_R_CASE, (int)GMLLexer.ELexTypes.LEX_R_DEFAULT);
 					}
 
-					while (!m_lex.Error && !m_lex._is('}', YYGMLAstNode.tok_case, YYGMLAstNode.tok_default, 0))
+					while (!m_lex.Error && !m_lex._is('}', (int)GMLLexer.ELexTypes.LEX_R_CASE, (int)GMLLexer.ELexTypes.LEX_R_DEFAULT, 0))
 					{
 						parseStatement(pCase);
 					}
@@ -1833,7 +1833,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseWith(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_with);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_WITH);
 			_parent.AddChild(pNode);
 
 			if (!m_lex.Error)
@@ -1844,9 +1844,9 @@ namespace SolbeTec.GMLParserLibrary
 					if (!m_lex.Error)
 					{
 						pNode.AddChild(pParam);
-						if (m_lex._is(YYGMLAstNode.tok_do))
+						if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_DO))
 						{
-							m_lex.match(YYGMLAstNode.tok_do);
+							m_lex.match((int)GMLLexer.ELexTypes.LEX_R_DO);
 						}
 						if (m_lex._is(';'))
 						{
@@ -1865,7 +1865,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseDo(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_do);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_DO);
 			_parent.AddChild(pNode);
 
 			if (!m_lex.Error)
@@ -1884,7 +1884,7 @@ namespace SolbeTec.GMLParserLibrary
 				parseStatement(pNode);
 
 				YYGMLAstNode pUntil = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_until);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_UNTIL);
 				if (!m_lex.Error)
 				{
 					YYGMLAstNode pParam = parseExpression();
@@ -1909,21 +1909,21 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseFor(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_for);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_FOR);
 			_parent.AddChild(pNode);
 
 			m_lex.match('(');
 
 			// local variable declarations within 'for'
-			if (m_lex._is(YYGMLAstNode.tok_var))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_VAR))
 			{
 				YYGMLAstNode pVarDecl = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_var);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_VAR);
 				pNode.AddChild(pVarDecl);
 
 				YYGMLAstNode decl = new YYGMLAstNode(m_lex);
 				m_info.m_locals[decl.m_tokString] = decl.m_tokString;
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 				pVarDecl.AddChild(decl);
 				m_info.AddReference(decl.m_tokString, decl.m_pos, true);
 				List<YYLexPos> refPoss = SetLVarRef(decl);
@@ -1953,7 +1953,7 @@ namespace SolbeTec.GMLParserLibrary
 					m_lex.match(',');
 					YYGMLAstNode decl2 = new YYGMLAstNode(m_lex);
 					m_info.m_locals[decl2.m_tokString] = decl2.m_tokString;
-					m_lex.match(YYGMLAstNode.tok_identifier);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 					pVarDecl.AddChild(decl2);
 					m_info.AddReference(decl2.m_tokString, decl2.m_pos, true);
 					refPoss = SetLVarRef(decl2);
@@ -2018,7 +2018,7 @@ namespace SolbeTec.GMLParserLibrary
 			else
 			{
 				// A missing condition becomes the number 1 so the loop counts as infinite.
-				YYGMLAstNode pCond = new YYGMLAstNode(YYGMLAstNode.tok_number, "1", m_lex.m_pos); // nothing was parsed, use a default of true to keep us in the loop
+				YYGMLAstNode pCond = new YYGMLAstNode((int)GMLLexer.ELexTypes.LEX_INT, "1", m_lex.m_pos); // nothing was parsed, use a default of true to keep us in the loop
 				pNode.AddChild(pCond);
 			}
 
@@ -2051,7 +2051,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseWhile(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_while);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_WHILE);
 			_parent.AddChild(pNode);
 
 			YYGMLAstNode pCond = parseExpression();
@@ -2064,9 +2064,9 @@ namespace SolbeTec.GMLParserLibrary
 				m_lex.error("SyntaxError_ExpectedExp");
 			}
 
-			if (m_lex._is(YYGMLAstNode.tok_do))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_DO))
 			{
-				m_lex.match(YYGMLAstNode.tok_do);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_DO);
 			}
 
 			if (!m_lex.Error)
@@ -2082,15 +2082,15 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseTry(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode node = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_try);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_TRY);
 			_parent.AddChild(node);
 
 			parseStatementWithCodeFolding(node, node, "try");
 
-			if (m_lex._is(YYGMLAstNode.tok_catch))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_CATCH))
 			{
 				YYGMLAstNode catchNode = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_catch);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_CATCH);
 				node.AddChild(catchNode);
 
 				m_lex.match('(');
@@ -2100,7 +2100,7 @@ namespace SolbeTec.GMLParserLibrary
 
 				// Add local
 				YYGMLAstNode node2 = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 				catchNode.AddChild(node2);
 				string name = node2.m_tokString;
 				m_info.m_locals[name] = name;
@@ -2117,10 +2117,10 @@ namespace SolbeTec.GMLParserLibrary
 				parseStatementWithCodeFolding(catchNode, catchNode, "catch");
 			}
 
-			if (m_lex._is(YYGMLAstNode.tok_finally))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_FINALLY))
 			{
 				YYGMLAstNode pFinalNode = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_finally);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_R_FINALLY);
 				node.AddChild(pFinalNode);
 				parseStatementWithCodeFolding(pFinalNode, pFinalNode, "finally");
 			}
@@ -2133,7 +2133,7 @@ namespace SolbeTec.GMLParserLibrary
 			{
 				// For "else if" on one line, the region of the else statement is flagged DontAdd
 				// so the chain does not produce an extra overlapping fold.
-				if (m_lex.m_lastTk == YYGMLAstNode.tok_else)
+				if (m_lex.m_lastTk == (int)GMLLexer.ELexTypes.LEX_R_ELSE)
 				{
 					int curLine = m_lex.m_posToken.m_line;
 					var curLastAstNode = YYGMLAstNode.ms_lastCreated;
@@ -2146,7 +2146,7 @@ namespace SolbeTec.GMLParserLibrary
 			}
 
 			YYGMLAstNode pIf = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_if);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_IF);
 			_parent.AddChild(pIf);
 			YYGMLAstNode pCond = parseExpression();
 			if (pCond != null)
@@ -2160,9 +2160,9 @@ namespace SolbeTec.GMLParserLibrary
 
 			if (!m_lex.Error)
 			{
-				if (m_lex._is(YYGMLAstNode.tok_then))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_THEN))
 				{
-					m_lex.match(YYGMLAstNode.tok_then);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_R_THEN);
 				}
 
 				if (m_lex._is(';'))
@@ -2171,28 +2171,28 @@ namespace SolbeTec.GMLParserLibrary
 				}
 				parseStatementWithCodeFolding(pIf, pIf, "if");
 
-				while (m_lex._is(YYGMLAstNode.tok_endregion, YYGMLAstNode.tok_region))
+				while (m_lex._is((int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION, (int)GMLLexer.ELexTypes.LEX_PRE_REGION))
 				{
 					switch (m_lex.m_tk)
 					{
-						case YYGMLAstNode.tok_region:
+						case (int)GMLLexer.ELexTypes.LEX_PRE_REGION:
 							parseRegion(_parent);
 							break;
-						case YYGMLAstNode.tok_endregion:
+						case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION:
 							parseEndRegion(_parent);
 							break;
 					}
 				}
 
-				if (m_lex._is(YYGMLAstNode.tok_else))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_R_ELSE))
 				{
 					YYGMLAstNode pElse = new YYGMLAstNode(m_lex);
-					m_lex.match(YYGMLAstNode.tok_else);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_R_ELSE);
 					if (!m_lex.Error)
 					{
 						if (m_lex._is(';'))
 						{
-							m_lex.error("SyntaxError_EmptyStatement", new string[] { YYGMLAstNode.getTokenString(YYGMLAstNode.tok_else) });
+							m_lex.error("SyntaxError_EmptyStatement", new string[] { YYGMLAstNode.getTokenString((int)GMLLexer.ELexTypes.LEX_R_ELSE) });
 						}
 						parseStatementWithCodeFolding(pIf, pElse, "else");
 					}
@@ -2232,7 +2232,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseRepeat(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_repeat);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_REPEAT);
 			_parent.AddChild(pNode);
 
 			if (!m_lex.Error)
@@ -2263,7 +2263,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseGlobalVar(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_glovar);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_GLOBALVAR);
 			_parent.AddChild(pNode);
 
 			int iLastLine = pNode.m_pos.m_line;
@@ -2280,11 +2280,11 @@ namespace SolbeTec.GMLParserLibrary
 					m_lex.match('(');
 				}
 
-				if (m_lex._is(YYGMLAstNode.tok_identifier))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 				{
 					pName = new YYGMLAstNode(m_lex);
 					pNode.AddChild(pName);
-					m_lex.match(YYGMLAstNode.tok_identifier);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 					iLastLine = pName.m_pos.m_line;
 				}
 				else if (m_lex.m_posToken.m_line != iLastLine)
@@ -2334,7 +2334,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseVar(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_var);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_VAR);
 			_parent.AddChild(pNode);
 
 			int iLastLine = pNode.m_pos.m_line;
@@ -2351,7 +2351,7 @@ namespace SolbeTec.GMLParserLibrary
 					m_lex.match('(');
 				}
 
-				if (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_identifier))
+				if (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 				{
 					m_info.AddReference(m_lex.m_pTokenString, m_lex.m_pos, true);
 					if (GMLParser.Compatible1X)
@@ -2361,7 +2361,7 @@ namespace SolbeTec.GMLParserLibrary
 					else
 					{
 						pExpr = new YYGMLAstNode(m_lex);
-						m_lex.match(YYGMLAstNode.tok_identifier);
+						m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 					}
 					List<YYLexPos> pRefPoss = SetLVarRef(pExpr);
 					if (pRefPoss != null)
@@ -2435,7 +2435,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseStatic(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode node = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_static);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_STATIC);
 			_parent.AddChild(node);
 
 			int lastLine = node.m_pos.m_line;
@@ -2446,11 +2446,11 @@ namespace SolbeTec.GMLParserLibrary
 
 			do
 			{
-				if (!m_lex.Error && m_lex._is(YYGMLAstNode.tok_identifier))
+				if (!m_lex.Error && m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 				{
 					m_info.AddReference(m_lex.m_pTokenString, m_lex.m_pos, true);
 					pVar = new YYGMLAstNode(m_lex);
-					m_lex.match(YYGMLAstNode.tok_identifier);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 					List<YYLexPos> pRefPoss = SetLVarRef(pVar);
 					if (pRefPoss != null)
 					{
@@ -2523,15 +2523,15 @@ namespace SolbeTec.GMLParserLibrary
 		private YYGMLAstNode parseFunctionDecl(bool fIsExpression = false)
 		{
 			YYGMLAstNode node = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_function);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_FUNCTION);
 
 			string name = string.Empty;
-			if (m_lex._is(YYGMLAstNode.tok_identifier))
+			if (m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 			{
 				YYGMLAstNode pTmp = new YYGMLAstNode(m_lex);
 				node.AddChild(pTmp);
 				name = pTmp.m_tokString;
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 				m_info.AddReference(pTmp.m_tokString, pTmp.m_pos, true);
 				List<YYLexPos> pRefPosList = SetLVarRef(pTmp);
 				if (pRefPosList != null)
@@ -2544,7 +2544,7 @@ namespace SolbeTec.GMLParserLibrary
 			else if (!fIsExpression)
 			{
 				// a name is required for a function declaration
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 			}
 
 			List<GMLArgument> args = new List<GMLArgument>();
@@ -2565,7 +2565,7 @@ namespace SolbeTec.GMLParserLibrary
 						}
 						args.Add(arg);
 						pArgs.AddChild(pArg);
-						m_lex.match(YYGMLAstNode.tok_identifier);
+						m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 
 						if (m_lex._is('='))
 						{
@@ -2611,7 +2611,7 @@ namespace SolbeTec.GMLParserLibrary
 
 					m_info.AddReference(pParentName.m_tokString, pParentName.m_pos, true);
 
-					m_lex.match(YYGMLAstNode.tok_identifier);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 
 					YYGMLAstNode pNode2 = new YYGMLAstNode(m_lex);
 					m_lex.match('(');
@@ -2658,7 +2658,7 @@ namespace SolbeTec.GMLParserLibrary
 
 							switch (f.m_token)
 							{
-								case YYGMLAstNode.tok_identifier:
+								case (int)GMLLexer.ELexTypes.LEX_ID:
 									if (fOK)
 									{
 										// Identifiers in arguments to the parent call must resolve
@@ -2678,8 +2678,8 @@ namespace SolbeTec.GMLParserLibrary
 									}
 									break;
 								
-								case YYGMLAstNode.tok_array:		// dont descend into array or struct literals
-								case YYGMLAstNode.tok_struct:
+								case (int)GMLLexer.ELexTypes.LEX_T_ARRAY_LITERAL:		// dont descend into array or struct literals
+								case (int)GMLLexer.ELexTypes.LEX_T_STRUCT_LITERAL:
 									fDescend = false;
 									break;
 							}
@@ -2701,10 +2701,10 @@ namespace SolbeTec.GMLParserLibrary
 
 				// reaffirm "constructor" attribute ...
 				bool fConstructor = false;
-				if (m_lex._is(YYGMLAstNode.tok_identifier))
+				if (m_lex._is((int)GMLLexer.ELexTypes.LEX_ID))
 				{
 					YYGMLAstNode attr = new YYGMLAstNode(m_lex);
-					m_lex.match(YYGMLAstNode.tok_identifier);
+					m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 					if (attr.m_tokString == "constructor")
 					{
 						fConstructor = true;
@@ -2734,7 +2734,7 @@ namespace SolbeTec.GMLParserLibrary
 				{
 					// Doc entries of a kind below Description, plus JS descriptions, stay with the
 					// outer scope. The rest move to the nested function's info.
-					if (((int)docEntry.Type < (int)GMLLexer.EDocTypes.Description) || (docEntry.Type == GMLLexer.EDocTypes.JSDescription))
+					if (((int)docEntry.Type < (int)GMLLexer.EDocTypes.JSDescription) || (docEntry.Type == GMLLexer.EDocTypes.JSDescription))
 					{
 						currentDocEntries.Add(docEntry);
 					}
@@ -2794,7 +2794,7 @@ namespace SolbeTec.GMLParserLibrary
 
 				subInfo.m_rootRangeInfo = node.GetRangeIncChildren();
 
-				m_lex.match('}', YYGMLAstNode.tok_endblock);
+				m_lex.match('}', (int)GMLLexer.ELexTypes.LEX_R_END);
 			}
 
 			return node;
@@ -2803,7 +2803,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseDelete(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_delete);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_DELETE);
 			_parent.AddChild(pNode);
 
 			YYGMLAstNode pExpr = parseMemberExpression(false, false);
@@ -2821,7 +2821,7 @@ namespace SolbeTec.GMLParserLibrary
 		private void parseThrow(YYGMLAstNode _parent)
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
-			m_lex.match(YYGMLAstNode.tok_throw);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_R_THROW);
 			_parent.AddChild(pNode);
 
 			YYGMLAstNode pExpr = parseExpression();
@@ -2839,7 +2839,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode node = new YYGMLAstNode(m_lex);
 			_parent.AddChild(node);
-			m_lex.match('{', YYGMLAstNode.tok_block);
+			m_lex.match('{', (int)GMLLexer.ELexTypes.LEX_R_BEGIN);
 
 			GMLRegion region = null;
 			// A region pushed by the enclosing statement is taken over so the statement and its
@@ -2853,7 +2853,7 @@ namespace SolbeTec.GMLParserLibrary
 				region = new GMLRegion(node, "block" + node.m_pos.m_index.ToString());
 			}
 
-			while (!m_lex.Error && !m_lex._is('}', YYGMLAstNode.tok_endblock, 0))
+			while (!m_lex.Error && !m_lex._is('}', (int)GMLLexer.ELexTypes.LEX_R_END, 0))
 			{
 				parseStatementWithErrorRecovery(node);
 			}
@@ -2870,7 +2870,7 @@ namespace SolbeTec.GMLParserLibrary
 
 			if (_fDoLastMatch)
 			{
-				m_lex.match('}', YYGMLAstNode.tok_endblock);
+				m_lex.match('}', (int)GMLLexer.ELexTypes.LEX_R_END);
 			}
 		}
 
@@ -2879,12 +2879,12 @@ namespace SolbeTec.GMLParserLibrary
 			// Consume everything, while doing proper reference resolution
 			YYGMLAstNode pMacro = new YYGMLAstNode(m_lex);
 			_parent.AddChild(pMacro);
-			m_lex.match(YYGMLAstNode.tok_macro);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_PRE_MACRO);
 			int line = m_lex.m_pos.m_line;
 			YYGMLAstNode pChild = new YYGMLAstNode(m_lex);
 			YYGMLAstNode pEnum = null;
 
-			m_lex.match(YYGMLAstNode.tok_identifier);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 			if (m_lex._is(':'))
 			{
 				YYGMLAstNode pEnumParent = new YYGMLAstNode(m_lex);
@@ -2892,7 +2892,7 @@ namespace SolbeTec.GMLParserLibrary
 				m_lex.match(':');
 				pEnum = pChild;
 				pChild = new YYGMLAstNode(m_lex);
-				m_lex.match(YYGMLAstNode.tok_identifier);
+				m_lex.match((int)GMLLexer.ELexTypes.LEX_ID);
 			}
 			else
 			{
@@ -2989,7 +2989,7 @@ namespace SolbeTec.GMLParserLibrary
 		{
 			YYGMLAstNode pNode = new YYGMLAstNode(m_lex);
 			_parent.AddChild(pNode);
-			m_lex.match(YYGMLAstNode.tok_endregion);
+			m_lex.match((int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION);
 			int iLineNumber = pNode.m_pos.m_line;
 			// Anything after #endregion on the same line is a label and is skipped.
 			while (m_lex.m_tk != 0 && iLineNumber == m_lex.m_pos.m_line)
@@ -3014,7 +3014,7 @@ namespace SolbeTec.GMLParserLibrary
 			switch (m_lex.m_tk)
 			{
 				case '{':
-				case YYGMLAstNode.tok_block:						// begin ... end
+				case (int)GMLLexer.ELexTypes.LEX_R_BEGIN:						// begin ... end
 					parseBlock(_parent, true);
 					break;
 
@@ -3022,11 +3022,11 @@ namespace SolbeTec.GMLParserLibrary
 					m_lex.getNextToken();
 					break;
 
-				case YYGMLAstNode.tok_var:						// var x [= 0]
+				case (int)GMLLexer.ELexTypes.LEX_R_VAR:						// var x [= 0]
 					parseVar(_parent);
 					break;
 
-				case YYGMLAstNode.tok_static:					// static f = 0
+				case (int)GMLLexer.ELexTypes.LEX_R_STATIC:					// static f = 0
 					if (!GMLParser.Compatible1X)				// Since static is used in function bodies, parsing 1X code will erroneously match this branch
 					{
 						parseStatic(_parent);
@@ -3041,86 +3041,86 @@ namespace SolbeTec.GMLParserLibrary
 					}
 					break;
 
-				case YYGMLAstNode.tok_glovar:					// globalvar g [= 20]
+				case (int)GMLLexer.ELexTypes.LEX_R_GLOBALVAR:					// globalvar g [= 20]
 					parseGlobalVar(_parent);
 					break;
 
-				case YYGMLAstNode.tok_repeat:						// repeat cond { ... }
+				case (int)GMLLexer.ELexTypes.LEX_R_REPEAT:						// repeat cond { ... }
 					parseRepeat(_parent);
 					break;
 
-				case YYGMLAstNode.tok_if:						// if cond (then)? { ... } else { ... }
+				case (int)GMLLexer.ELexTypes.LEX_R_IF:						// if cond (then)? { ... } else { ... }
 					parseIf(_parent);
 					break;
 
-				case YYGMLAstNode.tok_while:						// while cond (do)? { ... }
+				case (int)GMLLexer.ELexTypes.LEX_R_WHILE:						// while cond (do)? { ... }
 					parseWhile(_parent);
 					break;
 
-				case YYGMLAstNode.tok_for:						// for ( decl; expr; expr )
+				case (int)GMLLexer.ELexTypes.LEX_R_FOR:						// for ( decl; expr; expr )
 					parseFor(_parent);
 					break;
 
-				case YYGMLAstNode.tok_do:						// do stmt until cond;
+				case (int)GMLLexer.ELexTypes.LEX_R_DO:						// do stmt until cond;
 					parseDo(_parent);
 					break;
 
-				case YYGMLAstNode.tok_with:						// with instanceExpr (do)? stmt
+				case (int)GMLLexer.ELexTypes.LEX_R_WITH:						// with instanceExpr (do)? stmt
 					parseWith(_parent);
 					break;
 
-				case YYGMLAstNode.tok_switch:						// switch expr { ... }
+				case (int)GMLLexer.ELexTypes.LEX_R_SWITCH:						// switch expr { ... }
 					parseSwitch(_parent);
 					break;
 
-				case YYGMLAstNode.tok_return:						// return expr;
+				case (int)GMLLexer.ELexTypes.LEX_R_RETURN:						// return expr;
 					parseReturn(_parent);
 					break;
 
-				case YYGMLAstNode.tok_function:						// function a(x0, x1, .. xn) { ... }
+				case (int)GMLLexer.ELexTypes.LEX_R_FUNCTION:						// function a(x0, x1, .. xn) { ... }
 				{
 					YYGMLAstNode pNode = parseFunctionDecl(false);	// always a declaration with a statement
 					_parent.AddChild(pNode);
 				}
 				break;
 
-				case YYGMLAstNode.tok_enum:						// enum a { x0, x1, .. xn}
+				case (int)GMLLexer.ELexTypes.LEX_R_ENUM:						// enum a { x0, x1, .. xn}
 					parseEnum(_parent);
 					break;
 
-				case YYGMLAstNode.tok_exit:						// exit
+				case (int)GMLLexer.ELexTypes.LEX_R_EXIT:						// exit
 					parseExit(_parent);
 					break;
 
-				case YYGMLAstNode.tok_continue:						// continue
+				case (int)GMLLexer.ELexTypes.LEX_R_CONTINUE:						// continue
 					parseContinue(_parent);
 					break;
 
-				case YYGMLAstNode.tok_break:						// break
+				case (int)GMLLexer.ELexTypes.LEX_R_BREAK:						// break
 					parseBreak(_parent);
 					break;
 
-				case YYGMLAstNode.tok_try:						// try { } catch (exp) { } finally { }
+				case (int)GMLLexer.ELexTypes.LEX_R_TRY:						// try { } catch (exp) { } finally { }
 					parseTry(_parent);
 					break;
 
-				case YYGMLAstNode.tok_throw:						// throw exp
+				case (int)GMLLexer.ELexTypes.LEX_R_THROW:						// throw exp
 					parseThrow(_parent);
 					break;
 
-				case YYGMLAstNode.tok_delete:						// delete exp;
+				case (int)GMLLexer.ELexTypes.LEX_R_DELETE:						// delete exp;
 					parseDelete(_parent);
 					break;
 
-				case YYGMLAstNode.tok_macro:						// #macro a b
+				case (int)GMLLexer.ELexTypes.LEX_PRE_MACRO:						// #macro a b
 					parseMacro(_parent);
 					break;
 
-				case YYGMLAstNode.tok_region:						// #region a
+				case (int)GMLLexer.ELexTypes.LEX_PRE_REGION:						// #region a
 					parseRegion(_parent);
 					break;
 
-				case YYGMLAstNode.tok_endregion:
+				case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION:
 					parseEndRegion(_parent);						// #endregion a
 					break;
 
@@ -3195,7 +3195,7 @@ namespace SolbeTec.GMLParserLibrary
 
 						// Token 0 is end of input and always stops recovery, even when braces are
 						// unbalanced.
-						if (m_lex._is(0) || ((iStackParse == 0) && !m_lex._is(YYGMLAstNode.tok_else, YYGMLAstNode.tok_case, YYGMLAstNode.tok_default)))
+						if (m_lex._is(0) || ((iStackParse == 0) && !m_lex._is((int)GMLLexer.ELexTypes.LEX_R_ELSE, (int)GMLLexer.ELexTypes.LEX_R_CASE, (int)GMLLexer.ELexTypes.LEX_R_DEFAULT)))
 						{
 							break;
 						}

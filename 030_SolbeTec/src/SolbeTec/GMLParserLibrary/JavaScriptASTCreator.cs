@@ -264,7 +264,7 @@ internal class JavaScriptASTCreator
         // keyword's position.
         if (yYJSAstNode.m_numChildren == 0)
         {
-            m_lex.m_errors.Add(new YYLexError("Syntax Error", yYJSAstNode.m_pos, "SyntaxError_UnmatchedTry", null, null, continueParsing: false));
+            m_lex.m_errors.Add(new YYLexError("Syntax Error", yYJSAstNode.m_pos, "SyntaxError_UnmatchedTry", null, null, _bRegionError: false));
         }
     }
 
@@ -432,7 +432,7 @@ internal class JavaScriptASTCreator
         // No primary form matched, so a syntax error is logged and null is returned to the caller.
         if (yYJSAstNode == null)
         {
-            m_lex.m_errors.Add(new YYLexError("Syntax Error", m_lex.m_pos, "SyntaxError_Unexpected", null, null, continueParsing: false));
+            m_lex.m_errors.Add(new YYLexError("Syntax Error", m_lex.m_pos, "SyntaxError_Unexpected", null, null, _bRegionError: false));
         }
         return yYJSAstNode;
     }
@@ -1030,7 +1030,7 @@ internal class JavaScriptASTCreator
             }
             catch (Exception ex)
             {
-                m_lex.m_errors.Add(new YYLexError("Error", m_lex.m_pos, "SyntaxError_ExceptionParsing", new string[1] { ex.ToString() }, null, continueParsing: false));
+                m_lex.m_errors.Add(new YYLexError("Error", m_lex.m_pos, "SyntaxError_ExceptionParsing", new string[1] { ex.ToString() }, null, _bRegionError: false));
                 while (!m_lex._is(JavaScriptLexer.SEMIC, JavaScriptLexer.BRACE_CLOSE, JavaScriptLexer.EOF))
                 {
                     m_lex.getNextToken();
@@ -1050,7 +1050,7 @@ internal class JavaScriptASTCreator
         }
         catch (Exception ex)
         {
-            m_lex.m_errors.Add(new YYLexError("Error", m_lex.m_pos, "SyntaxError_ExceptionParsing", new string[1] { ex.ToString() }, null, continueParsing: false));
+            m_lex.m_errors.Add(new YYLexError("Error", m_lex.m_pos, "SyntaxError_ExceptionParsing", new string[1] { ex.ToString() }, null, _bRegionError: false));
         }
     }
 }

@@ -209,7 +209,7 @@ namespace SolbeTec.GMLParserLibrary
             // For example, a token "abc" at index 10 ends at index 13.
             info.end.m_index += m_tokString.Length;
 
-            if (m_token == (int)GMLLexer.ELexTypes.tt_string)
+            if (m_token == (int)GMLLexer.ELexTypes.LEX_STR)
             {
                 int extraNewlines = m_tokString.Count(f => f == '\n');
                 // A string token ends 2 further, plus 1 per newline in its text. For "a\nb" at
@@ -248,7 +248,7 @@ namespace SolbeTec.GMLParserLibrary
             info.end = new YYLexPos(m_pos);
             info.end.m_index += m_tokString.Length;
 
-            if (m_token == (int)GMLLexer.ELexTypes.tt_string)
+            if (m_token == (int)GMLLexer.ELexTypes.LEX_STR)
             {
                 int extraNewlines = m_tokString.Count(f => f == '\n');
                 info.end.m_index += 2 + extraNewlines; //lets be safe
@@ -359,68 +359,68 @@ namespace SolbeTec.GMLParserLibrary
 
             switch (_token)
             {
-                case (int)GMLLexer.ELexTypes.tt_eof: s = "eof"; break;
+                case (int)GMLLexer.ELexTypes.LEX_EOF: s = "eof"; break;
 
-                case (int)GMLLexer.ELexTypes.tt_int: s = "int"; break;
-                case (int)GMLLexer.ELexTypes.tt_eq: s = "equal"; break;
-                case (int)GMLLexer.ELexTypes.tt_ne: s = "nequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_le: s = "lequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_gte: s = "gequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_shl: s = "lshift"; break;
-                case (int)GMLLexer.ELexTypes.tt_shlAssign: s = "lshiftequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_shr: s = "rshift"; break;
-                case (int)GMLLexer.ELexTypes.tt_shrAssign: s = "rshiftequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_increment: s = "plusplus"; break;
-                case (int)GMLLexer.ELexTypes.tt_plusAssign: s = "plusequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_decrement: s = "minusminus"; break;
-                case (int)GMLLexer.ELexTypes.tt_minusAssign: s = "minusequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_asterisk_equal: s = "asteriskequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_slash_equal: s = "slashequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_percent_equal: s = "percentequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_and: s = "andand"; break;
-                case (int)GMLLexer.ELexTypes.tt_and_equal: s = "andequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_or_equal: s = "orequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_xor_equal: s = "xorequal"; break;
-                case (int)GMLLexer.ELexTypes.tt_or: s = "oror"; break;
-                case (int)GMLLexer.ELexTypes.tt_identifier: s = "id"; break;
-                case (int)GMLLexer.ELexTypes.tt_string: s = "str"; break;
-                case (int)GMLLexer.ELexTypes.tt_float: s = "float"; break;
-                case (int)GMLLexer.ELexTypes.tt_coalesce: s = "??"; break;
-                case (int)GMLLexer.ELexTypes.tt_coalesceAssign: s = "??="; break;
+                case (int)GMLLexer.ELexTypes.LEX_INT: s = "int"; break;
+                case (int)GMLLexer.ELexTypes.LEX_EQUAL: s = "equal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_NEQUAL: s = "nequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_LEQUAL: s = "lequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_GEQUAL: s = "gequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_LSHIFT: s = "lshift"; break;
+                case (int)GMLLexer.ELexTypes.LEX_LSHIFTEQUAL: s = "lshiftequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_RSHIFT: s = "rshift"; break;
+                case (int)GMLLexer.ELexTypes.LEX_RSHIFTEQUAL: s = "rshiftequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PLUSPLUS: s = "plusplus"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PLUSEQUAL: s = "plusequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_MINUSMINUS: s = "minusminus"; break;
+                case (int)GMLLexer.ELexTypes.LEX_MINUSEQUAL: s = "minusequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_ASTERISKEQUAL: s = "asteriskequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_SLASHEQUAL: s = "slashequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PERCENTEQUAL: s = "percentequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_ANDAND: s = "andand"; break;
+                case (int)GMLLexer.ELexTypes.LEX_ANDEQUAL: s = "andequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_OREQUAL: s = "orequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_XOREQUAL: s = "xorequal"; break;
+                case (int)GMLLexer.ELexTypes.LEX_OROR: s = "oror"; break;
+                case (int)GMLLexer.ELexTypes.LEX_ID: s = "id"; break;
+                case (int)GMLLexer.ELexTypes.LEX_STR: s = "str"; break;
+                case (int)GMLLexer.ELexTypes.LEX_FLOAT: s = "float"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_NULLLISH: s = "??"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_NULLLISH_ASSIGN: s = "??="; break;
 
                 // preprocessor
-                case (int)GMLLexer.ELexTypes.tt_macro: s = "#macro"; break;
-                case (int)GMLLexer.ELexTypes.tt_line: s = "#line"; break;
-                case (int)GMLLexer.ELexTypes.pp_region: s = "#region"; break;
-                case (int)GMLLexer.ELexTypes.pp_endregion: s = "#endregion"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PRE_MACRO: s = "#macro"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PRE_LINE: s = "#line"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PRE_REGION: s = "#region"; break;
+                case (int)GMLLexer.ELexTypes.LEX_PRE_ENDREGION: s = "#endregion"; break;
 
                 // symbols
-                case (int)GMLLexer.ELexTypes.tt_repeat: s = "repeat"; break;
-                case (int)GMLLexer.ELexTypes.tt_if: s = "if"; break;
-                case (int)GMLLexer.ELexTypes.tt_else: s = "else"; break;
-                case (int)GMLLexer.ELexTypes.tt_do: s = "do"; break;
-                case (int)GMLLexer.ELexTypes.tt_until: s = "until"; break;
-                case (int)GMLLexer.ELexTypes.tt_while: s = "while"; break;
-                case (int)GMLLexer.ELexTypes.tt_for: s = "for"; break;
-                case (int)GMLLexer.ELexTypes.tt_break: s = "break"; break;
-                case (int)GMLLexer.ELexTypes.tt_continue: s = "continue"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_REPEAT: s = "repeat"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_IF: s = "if"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_ELSE: s = "else"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_DO: s = "do"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_UNTIL: s = "until"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_WHILE: s = "while"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_FOR: s = "for"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_BREAK: s = "break"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_CONTINUE: s = "continue"; break;
                 // tt_exit is shown as "return".
-                case (int)GMLLexer.ELexTypes.tt_exit: s = "return"; break;
-                case (int)GMLLexer.ELexTypes.tt_var: s = "var"; break;
-                case (int)GMLLexer.ELexTypes.tt_with: s = "with"; break;
-                case (int)GMLLexer.ELexTypes.tt_switch: s = "switch"; break;
-                case (int)GMLLexer.ELexTypes.tt_case: s = "case"; break;
-                case (int)GMLLexer.ELexTypes.tt_default: s = "default"; break;
-                case (int)GMLLexer.ELexTypes.tt_function: s = "function"; break;
-                case (int)GMLLexer.ELexTypes.tt_try: s = "try"; break;
-                case (int)GMLLexer.ELexTypes.tt_catch: s = "catch"; break;
-                case (int)GMLLexer.ELexTypes.tt_finally: s = "finally"; break;
-                case (int)GMLLexer.ELexTypes.tt_throw: s = "throw"; break;
-                case (int)GMLLexer.ELexTypes.tt_static: s = "static"; break;
-                case (int)GMLLexer.ELexTypes.tt_new: s = "new"; break;
-                case (int)GMLLexer.ELexTypes.tt_begin: s = "begin"; break;
-                case (int)GMLLexer.ELexTypes.tt_end: s = "end"; break;
-                case (int)GMLLexer.ELexTypes.tt_delete: s = "delete"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_EXIT: s = "return"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_VAR: s = "var"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_WITH: s = "with"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_SWITCH: s = "switch"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_CASE: s = "case"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_DEFAULT: s = "default"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_FUNCTION: s = "function"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_TRY: s = "try"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_CATCH: s = "catch"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_FINALLY: s = "finally"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_THROW: s = "throw"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_STATIC: s = "static"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_NEW: s = "new"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_BEGIN: s = "begin"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_END: s = "end"; break;
+                case (int)GMLLexer.ELexTypes.LEX_R_DELETE: s = "delete"; break;
                 default:
                     {
                         StringBuilder sb = new StringBuilder();
@@ -458,7 +458,7 @@ namespace SolbeTec.GMLParserLibrary
             m_symbol_cache = new List<string>();
 
             //Add whatever this is in
-            if (m_token == (int)GMLLexer.ELexTypes.tt_identifier)
+            if (m_token == (int)GMLLexer.ELexTypes.LEX_ID)
                 m_symbol_cache.Add(m_tokString);
 
             //Add whatever is in the children
