@@ -262,7 +262,7 @@ internal class JavaScriptASTCreator
         }
         // A try with neither catch nor finally is reported as an unmatched try, using the try
         // keyword's position.
-        if (yYJSAstNode.m_numChildren == 0)
+        if (yYJSAstNode.m_numChildren == 1)
         {
             m_lex.m_errors.Add(new YYLexError("Syntax Error", yYJSAstNode.m_pos, "SyntaxError_UnmatchedTry", null, null, _bRegionError: false));
         }
