@@ -11,7 +11,7 @@ using Microsoft.FSharp.Core;
 /// Reflection helpers for the generator: loading a library plus its same-folder dependencies,
 /// filtering types, and reading attributes.
 /// </summary>
-public static class AssemblyReflection
+public static partial class AssemblyReflection
 {
     public static FSharpList<YYTypeModule.YYType> TypesInAssemblyWhere(FSharpFunc<Type, bool> filter, Assembly assembly)
     {

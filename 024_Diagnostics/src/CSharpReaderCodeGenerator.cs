@@ -63,7 +63,7 @@ public static partial class CSharpReaderCodeGenerator {
         var accumulator = new ListCollector<BasicCSharpTree>();
         // childHeader is declared only when the slot parser wants to be told the object start was
         // seen; otherwise nothing is emitted.
-        if (slotVisitActions.startAction.IsNotifyWhenObjectStartSeen) {
+        if (slotVisitActions.startAction.IsNeedToParseJsonObjectStart) {
             accumulator.Add(NewStatement("var childHeader = rdr.Header();"));
         } else {
             accumulator.Add(NoTree);
@@ -104,7 +104,7 @@ public static partial class CSharpReaderCodeGenerator {
             accumulator.Add
                 (NewStatement
                     ($"{slotParser}(rdr" + 
-                        (slotParserInfo.startAction.IsNotifyWhenObjectStartSeen
+                        (slotParserInfo.startAction.IsNeedToParseJsonObjectStart
                             ? ", childHeader" 
                             : "") +
                      $", out {csharpTypeOfSlot} {nameOfResultVariable});"
@@ -484,7 +484,7 @@ public static partial class CSharpReaderCodeGenerator {
                     FSharpList<BasicCSharpTree>.Cons(NewComment("** WARNING: Auto-generated function! **"),
                         FSharpList<BasicCSharpTree>.Cons(NewStatement($"var rdr = new {"GMSCJsonLibrary.GMSCJsonReader"}(\"{"GMSC"}\", fileImage, userContext);"),
                             FSharpList<BasicCSharpTree>.Cons(SlotVisitPreparationCalls(slotVisitActions),
-                                FSharpList<BasicCSharpTree>.Cons(NewStatement($"{slotVisitNotificationFunctionName}(rdr" + (slotVisitActions.startAction.IsNotifyWhenObjectStartSeen ? ", childHeader" : "") + $", out {rootRecordCSharpTypeName} tree);"),
+                                FSharpList<BasicCSharpTree>.Cons(NewStatement($"{slotVisitNotificationFunctionName}(rdr" + (slotVisitActions.startAction.IsNeedToParseJsonObjectStart ? ", childHeader" : "") + $", out {rootRecordCSharpTypeName} tree);"),
                                         FSharpList<BasicCSharpTree>.Cons(NewStatement($"result = new {"GMSCFileParseResult<" + rootRecordCSharpTypeName + ">"}(fileImage, tree, rdr.UserNotes, rdr.LinkingActions, rdr.VersionChangePoints, rdr.UserDeserialisationContext);"),
                                             FSharpList<BasicCSharpTree>.Empty))))));
         return TextFileParseFunctionFor(mainType, body);
@@ -498,7 +498,7 @@ public static partial class CSharpReaderCodeGenerator {
         var x = outputRequired;
         // Minimal output writes only stub entry points for the root types. None of the list,
         // dictionary, array, exact or polymorphic parsers are emitted.
-        if (x.IsOutputMinimal) {
+        if (x.IsOutputStubCode) {
             EmitSetWithGapsTo(output, new StubEntryPointWriter(output) ,harvest.rootTypes);
         } else {
             // The order of sections here is the order of sections in the generated file.

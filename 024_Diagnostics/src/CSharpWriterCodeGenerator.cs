@@ -336,7 +336,7 @@ public static partial class CSharpWriterCodeGenerator
             forExactType.Add(NullExitIfNeededFor(recordType));
             forExactType.Add(
                 NewStatement($"{"var"} {"translation"} = new {TypeToCSharpSyntax(carrierType)}({"source"}"
-                             + (translatorParmsInfo.Equals(TranslationFunctionParametersInfo.HasParametersWithOrder) ? $"{", "}{"source"}"
+                             + (translatorParmsInfo.Equals(TranslationFunctionParametersInfo.TranslationFunctionWithContext) ? $"{", "}{"source"}"
                                  : $"")
                              + $"{")"};"));
             sourceCode = WriteFieldsFromSourceObject(harvest, carrierType, $"{"translation"}");
@@ -466,7 +466,7 @@ public static partial class CSharpWriterCodeGenerator
         Harvest harvest) {
         GeneratedCodeFile.EmitGeneratedCodeCsFileStartTo(output);
         //Start Match663
-        if( outputRequired.Equals(OutputRequired.JustEmitSets) ) {
+        if( outputRequired.Equals(OutputRequired.OutputFullCode) ) {
             EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg1 => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,

@@ -37,6 +37,30 @@ public static class Program
     [CompilationMapping(SourceConstructFlags.Value)]
     public static int processExitCode => DebugCounters.PrimaryCount;
 
+    /// <summary>
+    /// Diagnostics MODE ASSEMBLY.dll...: harvests the [DataContract] types of the assemblies and
+    /// writes C# code for them to standard output. MODE is reader, writer, reader-stubs or
+    /// writer-stubs. Exits with the number of failed generations (1 when the harvest failed).
+    /// </summary>
+    public static int Main(string[] argv)
+    {
+        // The list is laid out as the process's command line, program name first.
+        var parsed = ParseCommandLine(FSharpList<string>.Cons(AppDomain.CurrentDomain.FriendlyName, ListModule.OfArray(argv)));
+        string mode = parsed == null ? "" : parsed.Value.Item1;
+        if (mode != "reader" && mode != "writer" && mode != "reader-stubs" && mode != "writer-stubs")
+        {
+            Console.Error.WriteLine("usage: Diagnostics reader|writer|reader-stubs|writer-stubs ASSEMBLY.dll...");
+            return 2;
+        }
+        var harvest = TypeHarvesting.HarvestTypes(parsed.Value.Item2);
+        var output = FuncConvert.FromAction<string>(Console.Out.WriteLine);
+        var outputRequired = mode.EndsWith("-stubs") ? CSharpCodeGeneratorShared.OutputRequired.OutputStubCode : CSharpCodeGeneratorShared.OutputRequired.OutputFullCode;
+        DebugCounters.PrimaryCount += mode.StartsWith("writer")
+            ? CSharpWriterCodeGenerator.GenerateWriterTo(new ForwardingStringHandler(output), outputRequired, harvest)
+            : CSharpReaderCodeGenerator.GenerateReaderTo(new ForwardingStringAction(output), outputRequired, harvest);
+        return processExitCode;
+    }
+
     [Serializable]
     internal sealed class ForwardingStringAction : FSharpFunc<string, Unit>
     {

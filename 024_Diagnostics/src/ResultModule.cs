@@ -4,7 +4,7 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
 
-public static class ResultModule
+public static partial class ResultModule
 {
 
 /// <summary>

@@ -6,7 +6,7 @@ using Microsoft.FSharp.Core;
 /// <summary>
 /// Type descriptions built from reflection types, with ordering and C# rendering.
 /// </summary>
-public static class YYTypeModule
+public static partial class YYTypeModule
 {
     /// <summary>
     /// Lexicographic order; a shorter list that is a prefix of the other sorts first, e.g. [int]

@@ -5,14 +5,14 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using App.Diagnostics;
-using BasicCSharpTreeModule;
+using static BasicCSharpTreeModule;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using TypeHarvesting;
-using TypeTag;
-using YYTypeModule;
+using static TypeHarvesting;
+using static TypeTag;
+using static YYTypeModule;
 
-public static class CSharpCodeGeneratorShared
+public static partial class CSharpCodeGeneratorShared
 {
   #region Generation
 
@@ -105,7 +105,7 @@ public static class CSharpCodeGeneratorShared
     { 
       TypeTagStatus.HasTypeTag hasTypeTag = 
         (TypeTagStatus.HasTypeTag) typeTagStatus; 
-      string item = hasTypeTag.item.TypeTagName; 
+      string item = hasTypeTag.item.TagPropertyName; 
       string fieldName = slot.slotName; 
       return (string.Equals(fieldName, item));
     }

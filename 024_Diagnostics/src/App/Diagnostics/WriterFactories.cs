@@ -1,7 +1,7 @@
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using BasicCSharpTreeModule;
-using YYTypeModule;
+using static BasicCSharpTreeModule;
+using static YYTypeModule;
 
 namespace App.Diagnostics
 {
