@@ -40,7 +40,7 @@ public static class Program
     /// <summary>
     /// Diagnostics MODE ASSEMBLY.dll...: harvests the [DataContract] types of the assemblies and
     /// writes C# code for them to standard output. MODE is reader, writer, reader-stubs or
-    /// writer-stubs. Exits with the number of failed generations (1 when the harvest failed).
+    /// writer-stubs. Exits with the generator's result: 0, or 1 when the harvest failed.
     /// </summary>
     public static int Main(string[] argv)
     {
@@ -55,7 +55,7 @@ public static class Program
         var harvest = TypeHarvesting.HarvestTypes(parsed.Value.Item2);
         var output = FuncConvert.FromAction<string>(Console.Out.WriteLine);
         var outputRequired = mode.EndsWith("-stubs") ? CSharpCodeGeneratorShared.OutputRequired.OutputStubCode : CSharpCodeGeneratorShared.OutputRequired.OutputFullCode;
-        DebugCounters.PrimaryCount += mode.StartsWith("writer")
+        DebugCounters.PrimaryCount = mode.StartsWith("writer")
             ? CSharpWriterCodeGenerator.GenerateWriterTo(new ForwardingStringHandler(output), outputRequired, harvest)
             : CSharpReaderCodeGenerator.GenerateReaderTo(new ForwardingStringAction(output), outputRequired, harvest);
         return processExitCode;

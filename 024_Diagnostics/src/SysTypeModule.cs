@@ -56,7 +56,8 @@ public static class GeneratedCodeFile
 namespace App.Diagnostics
 {
     /// <summary>
-    /// Counts the generation runs that failed; the process exits with this count.
+    /// The result of the last generation run (0, or 1 when the harvest failed); the process exits
+    /// with it.
     /// </summary>
     internal static class DebugCounters
     {
