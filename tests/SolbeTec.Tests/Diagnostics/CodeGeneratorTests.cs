@@ -1,6 +1,5 @@
-extern alias CodeGenerator;
-
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.CodeAnalysis;
@@ -101,7 +100,7 @@ namespace GMSCJsonLibrary
 				new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
 		}
 
-		/// <summary>Builds the model into its own folder; each assembly name is loaded once per process.</summary>
+		/// <summary>Builds the model into a folder of its own.</summary>
 		static string BuildModel(string name, string source)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "codegen-" + Guid.NewGuid().ToString("N"));
@@ -112,19 +111,17 @@ namespace GMSCJsonLibrary
 			return path;
 		}
 
+		/// <summary>Runs the generator as its own process, as the README starts it.</summary>
 		static (int exit, string text) Run(params string[] args)
 		{
-			TextWriter stdout = Console.Out;
-			var text = new StringWriter();
-			Console.SetOut(text);
-			try
-			{
-				return (CodeGenerator::Program.Main(args), text.ToString());
-			}
-			finally
-			{
-				Console.SetOut(stdout);
-			}
+			var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+			start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Diagnostics.dll"));
+			foreach (string arg in args)
+				start.ArgumentList.Add(arg);
+			using Process process = Process.Start(start);
+			string text = process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			return (process.ExitCode, text);
 		}
 
 		static void AssertCompiles(string generated)
