@@ -31,6 +31,8 @@ namespace Shapes
 		[DataMember] public List<Shape> Shapes { get; set; }
 		[DataMember(Name = ""tint"")] public Colour Tint;
 		[DataMember] public int[] Sizes { get; set; }
+		[DataMember] public Layer Top { get; set; }
+		[DataContract] public class Layer { [DataMember] public string Name { get; set; } }
 	}
 	[DataContract] public abstract class Shape
 	{
@@ -139,6 +141,7 @@ namespace GMSCJsonLibrary
 			Assert.Contains("else if (header.IsTag(\"circle\"))", code);
 			Assert.Contains("if (rdr.ExpectPropertyName(\"tint\"))", code);
 			Assert.Contains("if (rdr.IsPropertyName(\"R\"))", code);
+			Assert.Contains("out Shapes.Drawing.Layer result)", code);
 			AssertCompiles(code);
 		}
 
@@ -172,9 +175,15 @@ namespace GMSCJsonLibrary
 		{
 			const string broken = @"
 using System.Runtime.Serialization;
-namespace GMSCLibrary { public class GMSCTypeTagAttribute : System.Attribute { } }
+namespace GMSCLibrary
+{
+	public class GMSCTypeTagAttribute : System.Attribute { }
+	public class GMSCStepThroughAttribute : System.Attribute { }
+}
 namespace Broken
 {
+	[DataContract, GMSCLibrary.GMSCStepThrough] public class Pair { [DataMember] public int A; [DataMember] public int B; }
+	[DataContract] public class Secret { [DataMember] int hidden; }
 	[DataContract] public class Holder { [DataMember] public string Name { get; } }
 	[DataContract] internal class Hidden { [DataMember] public int N { get; set; } }
 	[DataContract] public class Scene { [DataMember] public Base Item { get; set; } }
@@ -188,6 +197,8 @@ namespace Broken
 			Assert.Contains("// [DataMember] property error: Setter method needed (public) for 'Broken.Holder' property 'Name'.", text);
 			Assert.Contains("// Public access needed for type 'Broken.Hidden'.", text);
 			Assert.Contains("// Duplicate type tag value 'same' in the hierarchy of 'Broken.Base'.", text);
+			Assert.Contains("// Class 'Broken.Pair' is marked [GMSCStepThrough] but must have one serialisable property only.", text);
+			Assert.Contains("// [DataMember] field error: Field must be public for 'Broken.Secret' field 'hidden'.", text);
 		}
 	}
 }
