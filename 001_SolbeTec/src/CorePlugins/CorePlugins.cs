@@ -1,4 +1,3 @@
-using CorePlugins.GMLSupport;
 using CorePlugins.LoadingErrors;
 using CorePlugins.PluginChoiceHandler;
 using CorePlugins.PluginLoaders;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using static CorePlugins.CorePlugins;
 
 namespace CorePlugins;
 
@@ -306,7 +307,7 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
 
     private async Task<GMPluginBundle> SelectBundleFromBundlesWithSameName(List<GMPluginBundle> bundlesWithSameName)
     {
-        return await PluginChoiceHandler.SelectChoiceFromBundlesWithSameName(bundlesWithSameName);
+        return await CorePlugins.PluginChoiceHandler.SelectChoiceFromBundlesWithSameName(bundlesWithSameName);
     }
     
     internal bool Load()

@@ -9,7 +9,7 @@ namespace PluginWarningHandler
     {
         public abstract UInt32 ErrorCode { get; }
 
-        public enum eWarningLevel { Assembly, Plugin, Bundle, Other }
+        public enum eWarningLevel { Assembly, PluginError, BundleError, Other }
         public abstract eWarningLevel WarningLevel { get; }
 
         public abstract bool IsError { get; }

@@ -13,6 +13,7 @@ namespace CorePlugins.LoadingErrors
             Assembly,
             Plugin,
             Bundle,
+            Language,
             Other,
         }
         public abstract uint ErrorCode { get; }

@@ -9,7 +9,7 @@ namespace CorePlugins.LoadingErrors
     public abstract class BundleLoadWarning : BaseLoadWarning
     {
         // This should never be set publically - Warnings related to Bundles are reported at the Bundle warning level.
-        public sealed override eWarningLevel WarningLevel => eWarningLevel.Bundle;
+        public override eWarningLevel WarningLevel => eWarningLevel.Bundle;
         // A warning does not stop the Plugin Manager from loading the Bundle.
         public sealed override bool IsError => false;
 
