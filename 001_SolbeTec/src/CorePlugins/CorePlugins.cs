@@ -1,6 +1,8 @@
 using CorePlugins.LoadingErrors;
 using CorePlugins.PluginChoiceHandler;
-using CorePlugins.PluginLoaders;
+using CorePlugins.Loading;
+using CorePlugins.Loading.PluginLoaders;
+using SystemAndResourceEditorPluginLoader;
 using CorePlugins.PluginManagerInterfaces;
 using CorePlugins.VersionSupport;
 using System;
@@ -47,6 +49,10 @@ namespace CorePlugins
                         return ePluginType.System;
                     case "language":
                         return ePluginType.Language;
+                    case "hotkey":
+                        return ePluginType.Hotkey;
+                    case "gui":
+                        return ePluginType.Gui;
                     default:
                         return ePluginType.Unknown;
                 }
@@ -54,6 +60,11 @@ namespace CorePlugins
         }
 
         internal JsonElement PluginData { get; init; }
+
+        /// <summary>
+        /// The type as written in the metadata, e.g. "library" for plugins that only carry code.
+        /// </summary>
+        public string Type => JSON.type;
 
         // Assemblies
         public List<GMPluginAssembly> RequiredAssemblies { get; init; }
@@ -235,7 +246,7 @@ namespace CorePlugins
     /// <summary>
     /// Functional interface of the CorePlugins library.
     /// </summary>
-    public static class CorePlugins
+    public static partial class CorePlugins
     {
         public static IResourceEditorPluginManager ResourceEditorPluginManager {
             set
@@ -256,7 +267,7 @@ namespace CorePlugins
         {
             set
             {
-                LanguagePluginLoader.LanguagePluginManager = value;
+                LanguagePluginLoader.LanguagePluginLoader.LanguagePluginManager = value;
             }
         }
 
@@ -891,7 +902,9 @@ namespace CorePlugins
         {
             PluginLoaderManager.RegisterPluginLoader(new ResourceEditorPluginLoader());
             PluginLoaderManager.RegisterPluginLoader(new SystemPluginLoader());
-            PluginLoaderManager.RegisterPluginLoader(new LanguagePluginLoader());
+            PluginLoaderManager.RegisterPluginLoader(new LanguagePluginLoader.LanguagePluginLoader());
+            PluginLoaderManager.RegisterPluginLoader(new HotkeyPluginLoader.HotkeyPluginLoader());
+            PluginLoaderManager.RegisterPluginLoader(new LayoutPluginLoader.GuiPluginLoader());
         }
 
         private static bool VerifyPluginMetadata(GMPlugin plugin)

@@ -25,6 +25,7 @@ namespace CorePlugins {
         public List<GMPlugin> Plugins { get; init; } = null!;
         public string FeatureFlag { get; init; } = null!;
         public string MetadataPath { get; init; } = null!;
+        public bool IsLoaded => LoadState == eLoadState.Loaded;
         /// <summary>
         /// Reads straight through to the parsed JSON, so it reflects any later change to
         /// JSON.endpoints.

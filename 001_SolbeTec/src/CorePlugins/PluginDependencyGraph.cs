@@ -1,9 +1,13 @@
+using CorePlugins.ErrorHandling;
+using CorePlugins.LoadingErrors;
+using CorePlugins.LoadingErrors.PluginDependencyWarnings;
+
 namespace CorePlugins {
     /// <summary>
     /// Holds the plugins of a set of bundles once their dependencies have been resolved; load order
     /// and validity are only known after DeterminePluginGraphTopology runs.
     /// </summary>
-    internal class PluginDependencyGraph {
+    public class PluginDependencyGraph {
 
         private List<GMPlugin> visitedNodes = new List<GMPlugin>();
         private List<GMPlugin> orderedNodes = new List<GMPlugin>();
@@ -18,7 +22,7 @@ namespace CorePlugins {
             }
         }
 
-        internal List<GMPluginBundle>? BundleLoadOrder {
+        public List<GMPluginBundle>? BundleLoadOrder {
             get {
                 var lo = PluginLoadOrder;
                 if (lo == null)
@@ -253,6 +257,28 @@ namespace CorePlugins {
                     Assign(d, root);
                 }
             }
+        }
+
+        /// <summary>
+        /// Resolves the dependencies between the plugins of the given bundles and orders the
+        /// bundles for loading. Fails with a <see cref="PluginDependencyNotFoundError"/> for each
+        /// dependency no plugin meets, or with no errors when the dependencies form a cycle.
+        /// </summary>
+        public static Result<PluginDependencyGraph, IReadOnlyList<BaseLoadWarning>> TryFromBundles(IEnumerable<GMPluginBundle> bundles) {
+            var plugins = bundles.SelectMany(b => b.Plugins).ToList();
+            ResolvePluginDependencies(plugins);
+
+            var missing = plugins.SelectMany(p => p.Dependencies.Where(d => d.Plugin == null)
+                .Select(d => (BaseLoadWarning)new PluginDependencyNotFoundError { DependentPlugin = p, PluginDependency = d })).ToList();
+            if (missing.Any())
+                return Result<PluginDependencyGraph, IReadOnlyList<BaseLoadWarning>>.Failure(missing);
+
+            var graph = new PluginDependencyGraph(plugins);
+            graph.DeterminePluginGraphTopology();
+            if (!graph.IsValidGraph)
+                return Result<PluginDependencyGraph, IReadOnlyList<BaseLoadWarning>>.Failure(new List<BaseLoadWarning>());
+
+            return Result<PluginDependencyGraph, IReadOnlyList<BaseLoadWarning>>.Success(graph);
         }
 
         internal static void ResolvePluginDependencies(List<GMPlugin> plugins) {

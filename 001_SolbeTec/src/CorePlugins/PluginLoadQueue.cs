@@ -214,6 +214,11 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
         return true;
     }
 
+    /// <summary>
+    /// Raises OnBundleLoaded for a bundle loaded outside a queue.
+    /// </summary>
+    internal static void BundleLoaded(GMPluginBundle bundle) => OnBundleLoaded?.Invoke(bundle);
+
     private void FailResolving()
     {
         OnFailedResolving?.Invoke();

@@ -1,6 +1,6 @@
 using System;
 using CorePlugins.LoadingErrors;
-using CorePlugins.PluginLoaders;
+using CorePlugins.Loading;
 
 namespace CorePlugins {
     internal static class PluginLoading {

@@ -9,6 +9,8 @@ namespace CorePlugins
         Resource = 1,
         System = 2,
         Language = 3,
-        Unknown = 4
+        Unknown = 4,
+        Hotkey = 5,
+        Gui = 6
     }
 }

@@ -71,17 +71,17 @@ namespace SolbeTec.Plugins
         private const string PLUGINOP_INSTALL = "INSTALL";
         private const string PLUGINOP_DELETE = "DELETE";
         #region Core Access
-        public static IReadOnlyList<CorePlugins.GmBundle> Bundles => CorePlugins.CorePlugins.Bundles;
+        public static IReadOnlyList<CorePlugins.GMPluginBundle> Bundles => CorePlugins.CorePlugins.AllPluginBundles;
 
-        public static IEnumerable<CorePlugins.GmBundle> LoadedBundles => Bundles
+        public static IEnumerable<CorePlugins.GMPluginBundle> LoadedBundles => Bundles
             .Where(bundle => bundle.IsLoaded);
-        public static IEnumerable<CorePlugins.GmPlugin> LoadedPlugins => LoadedBundles
+        public static IEnumerable<CorePlugins.GMPlugin> LoadedPlugins => LoadedBundles
             .SelectMany(bundle => bundle.Plugins);
 
         /// <summary>
         /// Bundles that were loaded at startup.
         /// </summary>
-        public static IReadOnlyList<CorePlugins.GmBundle> BundlesLoadedAtStartup { get; private set; }
+        public static IReadOnlyList<CorePlugins.GMPluginBundle> BundlesLoadedAtStartup { get; private set; }
         #endregion
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins
             }
 
             // Taken only after a successful load; on failure it stays unset.
-            BundlesLoadedAtStartup = CorePlugins.CorePlugins.Bundles.Where(bundle => bundle.IsLoaded).ToList();
+            BundlesLoadedAtStartup = CorePlugins.CorePlugins.AllPluginBundles.Where(bundle => bundle.IsLoaded).ToList();
             return true;
         }
 
@@ -585,13 +585,13 @@ namespace SolbeTec.Plugins
         /// Returns the bundles in dependency order, or null when no file gave any bundle or the
         /// dependency graph is invalid. Missing files only contribute nothing.
         /// </summary>
-        private static IReadOnlyList<CorePlugins.GmBundle> LoadAndValidatePluginsFromFiles(IReadOnlyList<string> files)
+        private static IReadOnlyList<CorePlugins.GMPluginBundle> LoadAndValidatePluginsFromFiles(IReadOnlyList<string> files)
         {
-            var allBundles = new List<GmBundle>();
+            var allBundles = new List<CorePlugins.GMPluginBundle>();
 
             foreach (var plugin in files)
             {
-                if (LoadBundleListFromFile(plugin) is IReadOnlyList<GmBundle> bundleList)
+                if (LoadBundleListFromFile(plugin) is IReadOnlyList<CorePlugins.GMPluginBundle> bundleList)
                 {
                     // Keeps the first bundle seen for each name, so earlier files in the list take
                     // precedence.
@@ -605,7 +605,7 @@ namespace SolbeTec.Plugins
             }
 
             return PluginDependencyGraph.TryFromBundles(allBundles).Match(
-                result => result.LoadOrder,
+                result => result.BundleLoadOrder,
                 error =>
                 {
                     Log.WriteLine(eLog.ERROR, $"Error validating plugin files {files} - the dependency" +
@@ -616,7 +616,7 @@ namespace SolbeTec.Plugins
             );
         }
 
-        private static IReadOnlyList<CorePlugins.GmBundle> LoadBundleListFromFile(string path)
+        private static IReadOnlyList<CorePlugins.GMPluginBundle> LoadBundleListFromFile(string path)
         {
             if (!File.Exists(path))
             {
@@ -632,7 +632,7 @@ namespace SolbeTec.Plugins
                 return null;
             }
 
-            List<GmBundle> retval = new List<CorePlugins.GmBundle>();
+            List<CorePlugins.GMPluginBundle> retval = new List<CorePlugins.GMPluginBundle>();
             // Entries with no matching known bundle are logged and skipped rather than failing the
             // whole list.
             foreach (PluginToLoad plugin in collection)
@@ -655,7 +655,7 @@ namespace SolbeTec.Plugins
         /// Stops at the first failing bundle. Bundles before it stay loaded, and the failure goes
         /// to the error queue.
         /// </summary>
-        private static bool LoadBundles(IReadOnlyList<CorePlugins.GmBundle> bundles)
+        private static bool LoadBundles(IReadOnlyList<CorePlugins.GMPluginBundle> bundles)
         {
             foreach (var bundle in bundles)
             {
@@ -685,7 +685,7 @@ namespace SolbeTec.Plugins
 
             foreach (var file in Directory.EnumerateFiles(directory, "*.gmplugin", SearchOption.TopDirectoryOnly))
             {
-                CorePlugins.CorePlugins.LoadBundleFromMetadata(file, throwErrors: true);
+                CorePlugins.CorePlugins.LoadPluginMetadata(new List<string> { file });
             }
         }
 
@@ -855,7 +855,7 @@ namespace SolbeTec.Plugins
 
 
         #region WeakEvents
-        public delegate void PluginBundleCallback(CorePlugins.GmBundle _bundle);
+        public delegate void PluginBundleCallback(CorePlugins.GMPluginBundle _bundle);
 
         public static WeakEventStruct<PluginBundleCallback> OnBundleLoaded =
             new WeakEventStruct<PluginBundleCallback>();

@@ -6,7 +6,7 @@ using CorePlugins.LoadingErrors;
 using CorePlugins.PluginManagerInterfaces;
 using Module = CorePlugins.Attributes.Module;
 
-namespace CorePlugins.PluginLoaders;
+namespace CorePlugins.Loading.PluginLoaders;
 #nullable enable
 
 internal class IPluginAssemblyLoading

@@ -1,13 +1,18 @@
 using System.Text.Json.Nodes;
+using CorePlugins;
+using CorePlugins.Loading.PluginLoaders;
 using CorePlugins.PluginManagerInterfaces;
 
-namespace CorePlugins.PluginLoaders;
+namespace LanguagePluginLoader;
 
-internal class LanguagePluginLoader : PluginLoader
+public class LanguagePluginLoader : PluginLoader
 {
     internal static ILanguagePluginManager? LanguagePluginManager { get; set; }
     
-    internal LanguagePluginLoader() { SupportedPluginType = ePluginType.Language; }
+    public event Action<LanguagePack> OnLanguageLoaded;
+    public event Action<LanguagePack> OnLanguageUnloaded;
+
+    internal LanguagePluginLoader() { SupportedPluginType = ePluginType.Language; LanguagePluginManager ??= new LanguagePackEvents(p => OnLanguageLoaded?.Invoke(p), p => OnLanguageUnloaded?.Invoke(p)); }
 
     internal override bool IsPluginDataValid(GMPlugin plugin, System.Text.Json.JsonElement? pluginData)
     {
@@ -69,7 +74,7 @@ internal class LanguagePluginLoader : PluginLoader
         {
             List<KeyValuePair<string, string>> languages = new List<KeyValuePair<string, string>>();
             
-            var pluginDataRootObject = System.Text.Json.JsonSerializer.Deserialize<JsonObject>(pluginData.ToString(), CorePlugins.DefaultSerialiserOptions)!;
+            var pluginDataRootObject = System.Text.Json.JsonSerializer.Deserialize<JsonObject>(pluginData.ToString(), CorePlugins.CorePlugins.DefaultSerialiserOptions)!;
             var languageTokens = pluginDataRootObject["languages"]!.AsArray();
             
             foreach (var token in languageTokens)

@@ -1,6 +1,6 @@
-namespace CorePlugins.PluginLoaders;
+namespace CorePlugins.Loading.PluginLoaders;
 
-internal abstract class PluginLoader
+public abstract class PluginLoader
 {
     internal abstract bool LoadPlugin(GMPlugin plugin);
 

@@ -1,8 +1,10 @@
-namespace CorePlugins.PluginLoaders;
+using CorePlugins.Loading.PluginLoaders;
 
-internal static class PluginLoaderManager
+namespace CorePlugins.Loading;
+
+public static class PluginLoaderManager
 {
-    private static List<PluginLoader> PluginLoaders { get; set; } = new();
+    public static List<PluginLoader> PluginLoaders { get; private set; } = new();
     
     internal static void RegisterPluginLoader(PluginLoader pluginLoader) => PluginLoaders.Add(pluginLoader);
 

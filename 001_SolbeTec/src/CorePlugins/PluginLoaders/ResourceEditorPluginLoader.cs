@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CorePlugins;
+using CorePlugins.Loading.PluginLoaders;
+using CorePlugins.PluginManagerInterfaces;
 
-namespace CorePlugins.PluginLoaders
+namespace SystemAndResourceEditorPluginLoader
 {
     /// <summary>
     /// A basic helper class for loading and unloading Resource Editor Plugins.
     /// </summary>
-    internal class ResourceEditorPluginLoader : PluginLoader
+    public class ResourceEditorPluginLoader : PluginLoader
     {
         /// <summary>
         /// Returns true for every plugin when RequireAllowedPlugins is off; pluginData is not read
@@ -16,7 +19,7 @@ namespace CorePlugins.PluginLoaders
         internal override bool IsPluginDataValid(GMPlugin plugin, System.Text.Json.JsonElement? pluginData)
         {
             // If and only if required, check that we're allowed to load this plugin.
-            if (CorePlugins.RequireAllowedPlugins && !CorePlugins.AllowedPlugins.Contains(plugin.Name))
+            if (CorePlugins.CorePlugins.RequireAllowedPlugins && !CorePlugins.CorePlugins.AllowedPlugins.Contains(plugin.Name))
             {
                 // The rejection is only logged at Developer level; no warning is added for
                 // display, so the user sees no reason.
@@ -35,9 +38,13 @@ namespace CorePlugins.PluginLoaders
         /// This loader only handles Editor plugins; the base class presumably routes by
         /// SupportedPluginType.
         /// </summary>
+        public event Action<IResourceEditorPluginManager.ResourceEditor> OnResourceEditorLoaded;
+        public event Action<IResourceEditorPluginManager.ResourceEditor> OnResourceEditorUnloaded;
+
         internal ResourceEditorPluginLoader()
         {
             SupportedPluginType = ePluginType.Editor;
+            ResourceEditorPluginManager ??= new ResourceEditorEvents(e => OnResourceEditorLoaded?.Invoke(e), e => OnResourceEditorUnloaded?.Invoke(e));
         }
         /// <summary>
         /// Loads every required assembly into a fresh collectible context, expects exactly one
@@ -91,7 +98,7 @@ namespace CorePlugins.PluginLoaders
                 // Zero or several matches both land here, for example two assemblies each exposing
                 // an IPlugin with this name gives a count of 2. The context is left loaded on this
                 // path.
-                PluginWarningHandler.AddWarning(new LoadingErrors.FoundPluginError(plugin, iPimplementations));
+                PluginWarningHandler.AddWarning(new CorePlugins.LoadingErrors.FoundPluginError(plugin, iPimplementations));
                 return false;
             }
 
@@ -104,7 +111,7 @@ namespace CorePlugins.PluginLoaders
 
             // Initialise runs only after the single match is confirmed, so a rejected plugin never
             // has its code initialised.
-            pluginInterface.Initialise(out List<Attributes.PluginFunction> pluginFunctions);
+            pluginInterface.Initialise(out List<CorePlugins.Attributes.PluginFunction> pluginFunctions);
             List<global::CorePlugins.PluginManagerInterfaces.IResourceEditorPluginManager.PluginCommand> pluginCommands = new List<global::CorePlugins.PluginManagerInterfaces.IResourceEditorPluginManager.PluginCommand>();
             pluginFunctions.ForEach(f => pluginCommands.Add(new global::CorePlugins.PluginManagerInterfaces.IResourceEditorPluginManager.PluginCommand
             {

@@ -5,21 +5,27 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using CorePlugins;
+using CorePlugins.Loading.PluginLoaders;
 
-namespace CorePlugins.PluginLoaders
+namespace SystemAndResourceEditorPluginLoader
 {
     /// <summary>
     /// A basic helper class for loading and unloading System Plugins.
     /// </summary>
-    internal class SystemPluginLoader : PluginLoader
+    public class SystemPluginLoader : PluginLoader
     {
         /// <summary>
         /// This loader only handles System plugins, but still registers them through the Resource
         /// Editor manager.
         /// </summary>
+        public event Action<ResourceEditor> OnSystemLoaded;
+        public event Action<ResourceEditor> OnSystemUnloaded;
+
         internal SystemPluginLoader()
         {
             SupportedPluginType = ePluginType.System;
+            ResourceEditorPluginManager ??= new ResourceEditorEvents(e => OnSystemLoaded?.Invoke(e), e => OnSystemUnloaded?.Invoke(e));
         }
 
         /// <summary>
@@ -28,7 +34,7 @@ namespace CorePlugins.PluginLoaders
         internal override bool IsPluginDataValid(GMPlugin plugin, JsonElement? pluginData)
         {
             // If and only if required, check that we're allowed to load this pluign.
-            if (CorePlugins.RequireAllowedPlugins && !CorePlugins.AllowedPlugins.Contains(plugin.Name))
+            if (CorePlugins.CorePlugins.RequireAllowedPlugins && !CorePlugins.CorePlugins.AllowedPlugins.Contains(plugin.Name))
             {
                 Log.WriteLine(ILog.eLog.Developer, $"Plugin load failure - {plugin.Name} is not in list of allowed plugins");
                 return false;
