@@ -13,6 +13,12 @@ namespace CorePlugins
             PluginDev,
             UserLevel,
             Verbose,
+            // Levels the IDE's logger maps onto its own.
+            None,
+            Debug,
+            Info,
+            Warning,
+            Error,
         }
 
         void Write(eLog level, string text, params object[] list);
