@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Loader;
+using System.Threading.Tasks;
 using CorePlugins;
 using CorePlugins.LoadingErrors;
 using CorePlugins.LoadingErrors.PluginDependencyWarnings;
@@ -115,6 +116,20 @@ namespace SolbeTec.Tests.CorePluginsTests
 
 			var error = Assert.IsType<PluginDependencyNotFoundError>(Assert.Single(errors));
 			Assert.Equal("NoSuchPlugin", error.PluginDependency.Name);
+		}
+
+		[Fact]
+		public async Task OfTwoQueuedBundlesWithTheSameNameTheNewerVersionLoads()
+		{
+			var older = ReadBundle(TestBundle.Write("QueuedBundle", version: "1.2.0"));
+			var newer = ReadBundle(TestBundle.Write("QueuedBundle", version: "1.10.0"));
+
+			CoreApi.AddPluginBundlesToLoadQueue(new List<GMPluginBundle> { older, newer });
+
+			Assert.True(await CoreApi.ResolvePluginBundlesToLoad());
+			Assert.True(CoreApi.LoadPluginBundles());
+			Assert.True(newer.IsLoaded);
+			Assert.False(older.IsLoaded);
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 		internal const string PluginName = "CorePluginsTestPlugin";
 
 		internal static string Write(string bundleName, bool copyAssembly = true, string checksum = null,
-			string dependsOn = null, Action<JsonObject> tamperAfterSigning = null)
+			string dependsOn = null, string version = "1.2.0", Action<JsonObject> tamperAfterSigning = null)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "coreplugins-tests", Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
@@ -51,7 +51,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			var json = new JsonObject
 			{
 				["name"] = bundleName,
-				["bundle_version"] = "1.2.0",
+				["bundle_version"] = version,
 				["bundle_description"] = "Test bundle",
 				["author"] = "tests",
 				["plugins"] = new JsonArray(new JsonObject
