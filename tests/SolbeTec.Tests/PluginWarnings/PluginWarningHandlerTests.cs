@@ -8,7 +8,7 @@ namespace SolbeTec.Tests.PluginWarnings {
 			readonly bool m_error;
 			public LoadProblem(bool _error) { m_error = _error; }
 			public override uint ErrorCode => 1;
-			public override eWarningLevel WarningLevel => eWarningLevel.Plugin;
+			public override eWarningLevel WarningLevel => eWarningLevel.PluginError;
 			public override bool IsError => m_error;
 		}
 
