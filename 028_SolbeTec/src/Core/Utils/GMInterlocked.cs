@@ -71,5 +71,37 @@ namespace SolbeTec.Core.Utils
         
 
 
+
+        /// <summary>
+        /// The same operations on a read-only list that is null when empty (as weak events keep
+        /// their listeners); a change builds a new list and swaps it in, retrying on contention.
+        /// </summary>
+        public static void InsertAtEnd<T>(ref System.Collections.ObjectModel.ReadOnlyCollection<T> theCollectionVariable, T newItem)
+        {
+            Update(ref theCollectionVariable, list => list.Add(newItem));
+        }
+
+        public static void InsertAtStart<T>(ref System.Collections.ObjectModel.ReadOnlyCollection<T> theCollectionVariable, T newItem)
+        {
+            Update(ref theCollectionVariable, list => list.Insert(0, newItem));
+        }
+
+        public static void RemoveWhere<T>(ref System.Collections.ObjectModel.ReadOnlyCollection<T> theCollectionVariable, Predicate<T> shouldRemove)
+        {
+            Update(ref theCollectionVariable, list => list.RemoveAll(shouldRemove));
+        }
+
+        private static void Update<T>(ref System.Collections.ObjectModel.ReadOnlyCollection<T> location, Action<System.Collections.Generic.List<T>> change)
+        {
+            while (true)
+            {
+                var original = System.Threading.Volatile.Read(ref location);
+                var list = original == null ? new System.Collections.Generic.List<T>() : new System.Collections.Generic.List<T>(original);
+                change(list);
+                var updated = list.Count == 0 ? null : list.AsReadOnly();
+                if (ReferenceEquals(System.Threading.Interlocked.CompareExchange(ref location, updated, original), original))
+                    return;
+            }
+        }
     }
 }
