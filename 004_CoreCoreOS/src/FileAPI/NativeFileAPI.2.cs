@@ -4,6 +4,7 @@ using Core.CoreOS.System;
 
 namespace Core.CoreOS.FileAPI
 {
+#if NATIVEFILEAPI_OLDER_COPY // VolumeDeviceEventArgs is built from NativeFileAPI.cs
     public class VolumeDeviceEventArgs : EventArgs
     {
         public string Drives { get; private set; }
@@ -13,8 +14,10 @@ namespace Core.CoreOS.FileAPI
         }
     }
     
+#endif
     public delegate void OnVolumeDeviceChanged(VolumeDeviceEventArgs _volume);
     
+#if NATIVEFILEAPI_OLDER_COPY // NativeFileAPI is built from NativeFileAPI.cs
 	/// <summary>
 	/// Provides native File API
 	/// </summary>
@@ -110,4 +113,5 @@ namespace Core.CoreOS.FileAPI
 			ms_volumeDeviceRemoved?.Invoke(_e);
 		}
 	}
+#endif
 }

@@ -138,17 +138,17 @@ namespace Core.CoreOS.FileAPI
             // An OS type not listed here falls through, and nothing is opened.
             switch (System.Platform.OSType)
             {
-                case System.PlatformOS.Windows:
+                case System.OSType.Windows:
                 {
                     FileExplorer_Windows.OpenLocation(_filename);
                     break;
                 }
-                case System.PlatformOS.MacOS:
+                case System.OSType.MacOS:
                 {
                     FileExplorer_MacOS.OpenLocation(_filename);
                     break;
                 }
-                case System.PlatformOS.Linux:
+                case System.OSType.Linux:
                 {
                     FileExplorer_Linux.OpenLocation(_filename);
                     break;
@@ -165,17 +165,17 @@ namespace Core.CoreOS.FileAPI
             // An OS type not listed here falls through, and the file is not opened.
             switch(System.Platform.OSType)
             {
-                case System.PlatformOS.Windows:
+                case System.OSType.Windows:
                 {
                     FileExplorer_Windows.OpenFile(_filename);
                     break;
                 }
-                case System.PlatformOS.MacOS:
+                case System.OSType.MacOS:
                 {
                     FileExplorer_MacOS.OpenFile(_filename);
                     break;
                 }
-                case System.PlatformOS.Linux:
+                case System.OSType.Linux:
                 {
                     FileExplorer_Linux.OpenFile(_filename);
                     break;

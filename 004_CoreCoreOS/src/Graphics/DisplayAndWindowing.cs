@@ -75,7 +75,7 @@ public static class Windowing
 
     public static WindowState GetWindowState( WindowDetails details )
     {
-        if (Platform.OSType == PlatformOS.MacOS)
+        if (Platform.OSType == OSType.MacOS)
         {
             // on MacOS, SDL_GetWindowsFlags() can't deal with NSWindow fullscreen (as opposed to SDL_WINDOW_FULLSCREEN_DESKTOP being set)
             var window = new NSWindow( details.Details.wminfo.info.cocoa.window );
@@ -88,7 +88,7 @@ public static class Windowing
     {
         // Minimizing on macOS still goes through SDL. Only the other states are routed to the
         // NSWindow.
-        if (Platform.OSType == PlatformOS.MacOS && state != WindowState.Minimized)
+        if (Platform.OSType == OSType.MacOS && state != WindowState.Minimized)
         {
             // on MacOS, SDL_SetWindowFullscreen() can't deal with NSWindow fullscreen (as opposed to SDL_WINDOW_FULLSCREEN_DESKTOP being set)
             var window = new NSWindow( details.Details.wminfo.info.cocoa.window );
@@ -140,7 +140,7 @@ public static class Windowing
     {
         // Only the horizontal DPI is used, and the vertical value is discarded.
         SystemPlatformSDL2.GetWindowDPI( details.Window, out var horzDpi, out var _ );
-        if (Platform.OSType == PlatformOS.MacOS) 
+        if (Platform.OSType == OSType.MacOS) 
         {
             // On macOS, 192 dpi gives a factor of 2.0. Elsewhere the factor is fixed at 1.0. On
             // every platform the DPI is the horizontal value truncated to an int.

@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using SDL2;
-using Core.OS.Wraps;
 
 namespace Core.CoreOS.Graphics
 {
@@ -42,7 +41,7 @@ namespace Core.CoreOS.Graphics
 			try {
 				// Any exception from the Windows constructor, such as a missing shcore.dll entry
 				// point, falls back to the SDL query.
-				display = Platform.OSType == PlatformID.Win32S ? new WindowsDisplayDpi() : new SDLDisplayDPI();
+				display = Platform.OSType == OSType.Windows ? new WindowsDisplayDpi() : new SDLDisplayDPI();
 			} catch {
 				display = new SDLDisplayDPI();
 			}

@@ -64,7 +64,7 @@ namespace Core.CoreOS.Graphics
 		public static int ConnectedMouseDeviceCount()
 		{
 			// Should be there on any platform but restrict calls in Windows to machines that are definitely running it
-			if (Platform.OSType == PlatformID.Win32S) {
+			if (Platform.OSType == OSType.Windows) {
 				// The first call passes a zero pointer with count 0 so the API only writes the
 				// device count into num.
 				var rid = (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICELIST));

@@ -3,12 +3,10 @@ using System.Text;
 
 using System.Runtime.InteropServices;
 
-using static Core.CoreOS.Driver.Protocol;
 
 using Core.CoreOS.Input;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.System.MacOS;
-using CsJNI;
 
 namespace Core.CoreOS.System;
 
@@ -86,7 +84,7 @@ public static class SystemPlatform
 	public static void Initialise()
 	{
 		// Setup X process name
-		if (Platform.OSType == OsType.Linux)
+		if (Platform.OSType == OSType.Linux)
 		{
 			// prctl PR_SET_NAME copies at most 16 bytes including the terminator, so longer names
 			// are cut short. GetBytes adds no trailing zero, so the kernel's own length cap is
@@ -95,7 +93,7 @@ public static class SystemPlatform
 		}
 		
 		// Setup macOS NSApplication/etc
-		if (OsType.MacOs == Platform.OSType)
+		if (OSType.MacOS == Platform.OSType)
 		{
 			// Runs only on macOS, after the Linux branch, and the two are exclusive by OS type.
 			Core.CoreOS.System.MacOS.Cocoa.Initialize();
