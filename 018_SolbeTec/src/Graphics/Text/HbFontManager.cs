@@ -20,9 +20,6 @@ using Microsoft.Win32;
 using SDL2;
 
 using SharpFont;
-using SharpFont.Bitmaps;
-using SharpFont.PostScript;
-using SharpFont.Tables;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;

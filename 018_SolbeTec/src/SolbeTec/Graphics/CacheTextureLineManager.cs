@@ -2,7 +2,6 @@ using Core.CoreOS.Graphics;
 using Core.CoreOS.Library;
 using Core.CoreOS.Library.CacheSystem;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI;
 using SolbeTec.Resources;
 using System;
 using System.Diagnostics;

@@ -7,7 +7,6 @@ using Core.CoreOS.System;
 
 using Utilities.Math;
 
-using SolbeTec.Core.Math;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Graphics;

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Core.CoreOS.System;
-using SolbeTec.Components;
 
 namespace SolbeTec.Graphics;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using HarfBuzzSharp;
-using OSCore.Utils;
 using SharpFont;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SystemFonts;

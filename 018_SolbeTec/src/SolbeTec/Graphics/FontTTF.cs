@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using OSCore.Utils;
 using SharpFont;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SystemFonts;

@@ -172,3 +172,16 @@ namespace SolbeTec.Core.Debug
 		Alpha = 1 << 3,
 	}
 }
+
+namespace SolbeTec.Graphics
+{
+	/// <summary>What a texture's GPU side is: nothing yet, a plain texture or a render target.</summary>
+	[Flags]
+	public enum eTextureFlags
+	{
+		None = 0,
+		RenderTarget = 1 << 0,
+		StencilBuffer = 1 << 1,
+		Empty = 1 << 2,
+	}
+}

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Core.CoreOS.Graphics;
-using Core.CoreOS.IO;
-using Core.CoreOS.IO.Managers;
 using SolbeTec.Core.Graphics;
-using SolbeTec.Core.IO;
-using SolbeTec.Core.IO.Managers;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Graphics;

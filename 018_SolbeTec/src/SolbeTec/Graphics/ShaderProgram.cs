@@ -83,7 +83,10 @@ namespace SolbeTec.Graphics
 			m_Parameters[_name] = _matrix.Clone();
 		}
 	}
+}
 
+namespace SolbeTec.Core.Graphics
+{
 	/// <summary>A matrix stack whose top is the product of everything pushed on it.</summary>
 	public class MatrixStack : ICloneable
 	{
@@ -137,32 +140,6 @@ namespace SolbeTec.Graphics
 			copy.m_Stack.Clear();
 			copy.m_Stack.AddRange(m_Stack);
 			return copy;
-		}
-	}
-
-	/// <summary>A cubic Bezier curve from a start to an end anchor through two control points.</summary>
-	public class BezierCurveCubic
-	{
-		public Vector2 StartAnchor;
-		public Vector2 EndAnchor;
-		public Vector2 FirstControlPoint;
-		public Vector2 SecondControlPoint;
-
-		public BezierCurveCubic(Vector2 _startAnchor, Vector2 _endAnchor, Vector2 _firstControlPoint, Vector2 _secondControlPoint)
-		{
-			StartAnchor = _startAnchor;
-			EndAnchor = _endAnchor;
-			FirstControlPoint = _firstControlPoint;
-			SecondControlPoint = _secondControlPoint;
-		}
-
-		/// <summary>The point at _t, from 0 (start) to 1 (end).</summary>
-		public Vector2 CalculatePoint(float _t)
-		{
-			float c = 1f - _t;
-			float x = StartAnchor.X * c * c * c + FirstControlPoint.X * 3f * _t * c * c + SecondControlPoint.X * 3f * _t * _t * c + EndAnchor.X * _t * _t * _t;
-			float y = StartAnchor.Y * c * c * c + FirstControlPoint.Y * 3f * _t * c * c + SecondControlPoint.Y * 3f * _t * _t * c + EndAnchor.Y * _t * _t * _t;
-			return new Vector2(x, y);
 		}
 	}
 }
