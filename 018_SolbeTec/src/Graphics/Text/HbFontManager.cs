@@ -28,7 +28,6 @@ using SolbeTec.Resources;
 
 using static SDL2.SDL;
 using static SDL2.SDL.SDL_BlendMode;
-using static SDL2.SDL.SDL_PixelFormatEnum;
 using static SDL2.SDL.SDL_TextureAccess;
 
 using HbBuffer = HarfBuzzSharp.Buffer;

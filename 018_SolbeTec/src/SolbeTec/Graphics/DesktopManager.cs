@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using FNA3D;
 
 using SDL2;

@@ -13,7 +13,7 @@ public class DesktopPreferences
     private const string minWindowWidthPreference  = "machine.General Settings.Display.MinimumWindowWidth";
     private const string minWindowHeightPreference = "machine.General Settings.Display.MinimumWindowHeight";
 
-    [Prefs("machine.General Settings.Input.SlowClickTime", 0, "Slow double-click time in milliseconds", "desktop_slowclicktime", ePrefType.ePT_Int, 1)]
+    [Prefs("machine.General Settings.Input.SlowClickTime", 0, "Slow double-click time in milliseconds", "desktop_slowclicktime", ePrefType.text_int, 1)]
     public int SlowClickMs
     {
         get;
@@ -26,28 +26,28 @@ public class DesktopPreferences
         private set;
     }
 
-    [Prefs("machine.General Settings.Input.UnmaximiseDragDist", 10, "Distance in pixels the tab must be dragged before it will unmaximise the desktop", "desktop_unmaxdragdist", ePrefType.ePT_Int, 1, 1000)]
+    [Prefs("machine.General Settings.Input.UnmaximiseDragDist", 10, "Distance in pixels the tab must be dragged before it will unmaximise the desktop", "desktop_unmaxdragdist", ePrefType.text_int, 1, 1000)]
     public int UnmaximiseDragDist
     {
         get;
         private set;
     }
 
-    [Prefs("machine.General Settings.Input.ScrollLockTime", 1, "The time in milliseconds to lock scrolling to a gadget", "desktop_scrolllocktime", ePrefType.ePT_Int, 1, 1000)]
+    [Prefs("machine.General Settings.Input.ScrollLockTime", 1, "The time in milliseconds to lock scrolling to a gadget", "desktop_scrolllocktime", ePrefType.text_int, 1, 1000)]
     public int ScrollLockMs
     {
         get;
         private set;
     }
 
-    [Prefs("machine.General Settings.Input.WindowLockZoomLevel", 20, "The minimum zoom level that a window will allow mouse input to it's internal contents", "desktop_windowlockzoomlevel", ePrefType.ePT_Int, 0, 95)]
+    [Prefs("machine.General Settings.Input.WindowLockZoomLevel", 20, "The minimum zoom level that a window will allow mouse input to it's internal contents", "desktop_windowlockzoomlevel", ePrefType.text_int, 0, 95)]
     public int WindowLockZoomLevel
     {
         get;
         private set;
     }
 
-    [Prefs("machine.General Settings.Input.CtrlMouseWheelZoom", 30, "Whether ctrl needs to be held down to zoom on mousewheel", "desktop_ctrlmousewheelzoom", ePrefType.ePT_Bool)]
+    [Prefs("machine.General Settings.Input.CtrlMouseWheelZoom", 30, "Whether ctrl needs to be held down to zoom on mousewheel", "desktop_ctrlmousewheelzoom", ePrefType.boolean)]
     public bool CtrlMouseWheelZoom
     {
         get;
@@ -104,21 +104,21 @@ public class DesktopPreferences
         }
     }
 
-    [Prefs("machine.General Settings.Input.WrapCursor", 2, "Wrap cursor around screen when panning", "desktop_wrapcursor", ePrefType.ePT_Bool)]
+    [Prefs("machine.General Settings.Input.WrapCursor", 2, "Wrap cursor around screen when panning", "desktop_wrapcursor", ePrefType.boolean)]
     public bool AllowWrapCursorAroundScreen
     {
         get;
         private set;
     }
 
-    [Prefs(RequireModifierEventInheritedPref, 40, "Hold Control to open inherited event when looking up event_inherited", "EventInherited_RequireModifierLookup", ePrefType.ePT_Bool)]
+    [Prefs(RequireModifierEventInheritedPref, 40, "Hold Control to open inherited event when looking up event_inherited", "EventInherited_RequireModifierLookup", ePrefType.boolean)]
     public bool RequireModifierEventInherited
     {
         get;
         set;
     }
 
-    [Prefs("machine.General Settings.Input.ScrollSpeed", 2, "Scrolling speed", "desktop_scrollspeed", ePrefType.ePT_Float, 0.1f, 10)]
+    [Prefs("machine.General Settings.Input.ScrollSpeed", 2, "Scrolling speed", "desktop_scrollspeed", ePrefType.text_float, 0.1f, 10)]
     public float ScrollingSpeed
     {
         get;
@@ -126,21 +126,21 @@ public class DesktopPreferences
     }
 
 
-    [Prefs("machine.General Settings.Input.TextSelectionBias", 50, "Add bias to text selection to prevent line jumping", "desktop_textselectionbias", ePrefType.ePT_Bool)]
+    [Prefs("machine.General Settings.Input.TextSelectionBias", 50, "Add bias to text selection to prevent line jumping", "desktop_textselectionbias", ePrefType.boolean)]
     public bool TextSelectionBias
     {
         get;
         private set;
     }
 
-    [Prefs(minWindowWidthPreference, 100, "Min window width", "Desktop_MinWindowWidth", ePrefType.ePT_Int, 100, 4000)]
+    [Prefs(minWindowWidthPreference, 100, "Min window width", "Desktop_MinWindowWidth", ePrefType.text_int, 100, 4000)]
     public int MinimumWindowWidth
     {
         get;
         private set;
     }
 
-    [Prefs(minWindowHeightPreference, 110, "Min window height", "Desktop_MinWindowHeight", ePrefType.ePT_Int, 100, 4000)]
+    [Prefs(minWindowHeightPreference, 110, "Min window height", "Desktop_MinWindowHeight", ePrefType.text_int, 100, 4000)]
     public int MinimumWindowHeight
     {
         get;
@@ -182,21 +182,21 @@ public class DesktopPreferences
                 // If more than one key matches, nothing is done.
                 if (pinchKeys == null || pinchKeys.Count == 0)
                 {
-                    PreferencesManager.Add(pinchToZoomSetting, true, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.ePT_Bool);
+                    PreferencesManager.Add(pinchToZoomSetting, true, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.boolean);
                 }
                 else if (pinchKeys.Count == 1)
                 {
-                    PreferencesManager.AddPrefsAttributeToPreference(pinchKeys.First().Key, new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.ePT_Bool));
+                    PreferencesManager.AddPrefsAttributeToPreference(pinchKeys.First().Key, new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.boolean));
                 }
 
                 List<KeyValuePair<string, Preference>> scaleKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.ExactMatch);
                 if (scaleKeys == null || scaleKeys.Count == 0)
                 {
-                    PreferencesManager.Add(pinchToZoomScaleSetting, 100, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.ePT_Int);
+                    PreferencesManager.Add(pinchToZoomScaleSetting, 100, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.text_int);
                 }
                 else if (scaleKeys.Count == 1)
                 {
-                    PreferencesManager.AddPrefsAttributeToPreference(scaleKeys.First().Key, new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.ePT_Int));
+                    PreferencesManager.AddPrefsAttributeToPreference(scaleKeys.First().Key, new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.text_int));
                 }
             });
         }

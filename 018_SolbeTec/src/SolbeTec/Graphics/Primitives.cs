@@ -45,6 +45,11 @@ namespace SolbeTec.Graphics
 			Reset();
 		}
 
+		public PrimitiveBuilder(ePrimType _prim, uint _NumVerts, string _description)
+			: this(_prim, (int)_NumVerts, _description)
+		{
+		}
+
 		/// <summary>
 		/// Rewinds the write pointer and count without freeing or shrinking the buffer, so a
 		/// builder kept by End(false) can be filled again.
@@ -141,8 +146,8 @@ namespace SolbeTec.Graphics
 		/// 
 		/// By default the primitive memory is freed once End has been called; with End(false) it stays allocated until builder.Free() is called
 		/// </summary>
-		/// <param name="_FreeBuffer">True to free the buffer, false to leave it to be freed by you with Free()</param>
-		public void End(bool _FreeBuffer = true)
+		/// <param name="_close">True to free the buffer, false to leave it to be freed by you with Free()</param>
+		public void End(bool _close = true)
 		{
 			// Cleared before submitting, so a builder that throws below still counts as finished.
 			m_Began = false;
@@ -159,7 +164,7 @@ namespace SolbeTec.Graphics
 				// Copies only the vertices written so far, not the whole allocated area.
 				Memory.memcpy(mem.Address, m_Space, m_CurrentVertexCount * sizeofFormat);
 			}
-			if (_FreeBuffer)
+			if (_close)
 			{
 				Free();
 			}

@@ -91,8 +91,8 @@ namespace SolbeTec.Graphics
 	public enum eTextureRenderFlags
 	{
 		None = 0,
-		FlipHorizontally = 1 << 0,
-		FlipVertically = 1 << 1,
+		FlipHorizontal = 1 << 0,
+		FlipVertical = 1 << 1,
 	}
 
 	/// <summary>The matrix slots of the scene, indexing its matrix array.</summary>
