@@ -7,7 +7,6 @@ using FendaRen.Preferences;
 using FendaRen.CodeFolding;
 using FendaRen.Config;
 using FendaRen.Config.Languages;
-using FendaRen.ProjectDependencies;
 using System.Linq;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;

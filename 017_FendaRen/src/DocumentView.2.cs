@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using FendaRen.Text;
-using FendaRen.Methods;
 using FendaRen.CodeFolding;
 using SolbeTec.Resources;
 using SolbeTec.Core;

@@ -6,7 +6,7 @@ using SolbeTec.Core.Utils;
 using Core.CoreOS.Graphics;
 using FendaRen.Text;
 using FendaRen.Config;
-using FendaRen.Config.CodeSnippets;
+using static FendaRen.Config.CodeSnippets;
 
 namespace FendaRen;
 

@@ -29,7 +29,7 @@ namespace FendaRen.Commands
             }
         }
 
-        public Command(eCommand _cmd, Object _args)
+        public Command(eCommand _cmd, Object _args = null)
         {
             Type = _cmd;
             Args = _args;

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using FendaRen.Resources;
 using FendaRen.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using FendaRen.Commands;
 using System.Linq;
-using OpenTK.Input;
+using Core.CoreOS.Input;
 using FendaRen.Input;
 
 namespace FendaRen.Config

@@ -1,4 +1,4 @@
-using OpenTK.Input;
+using Core.CoreOS.Input;
 
 namespace FendaRen.Input
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Text;
-using Graphics.Core;
 
 namespace FendaRen.Text.TextBuffer
 {
