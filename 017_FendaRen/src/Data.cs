@@ -102,6 +102,20 @@ namespace FendaRen
             return 0;
         }
 
+        /// <summary>
+        /// The X of a character: its start, or its end without _useStartPos. Past the last
+        /// character each position adds one space width.
+        /// </summary>
+        public int GetWidthAtPos(int _charPos, int _spaceWidth, bool _useStartPos)
+        {
+            int iLength = m_displayWidths.GetLength(0);
+            if (_charPos < 0 || iLength == 0)
+                return 0;
+            if (_charPos >= iLength)
+                return GetLineWidth() + (_charPos - iLength + 1) * _spaceWidth;
+            return m_displayWidths[_charPos, _useStartPos ? 0 : 1];
+        }
+
         public int GetPosAtWidth(int _displayWidth, int _spaceWidth, string _originalText)
         {
             // Negative widths are clamped, so clicks left of the line land at its start.

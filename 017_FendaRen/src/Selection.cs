@@ -591,7 +591,7 @@ public class Selection
             return deltaColumn;
         }
 
-        GetLineRange(out int line, out int lineCount);
+        GetLineRange(out int firstLine, out int lineCount);
         bool invert = IsInverted();
         CursorPos selectionStart = invert ? AnchorEnd : AnchorStart;
         CursorPos selectionEnd = invert ? AnchorStart : AnchorEnd;
@@ -601,7 +601,7 @@ public class Selection
             if ((i == lineCount - 1) && (selectionEnd.Column == 0))
                 continue;
 
-            int currLine = line + i;
+            int currLine = firstLine + i;
             int nSpaces = doc.DeTabLine(currLine);
             if (nSpaces > 0) {
                 if (i == 0)

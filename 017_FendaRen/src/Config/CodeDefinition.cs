@@ -643,8 +643,8 @@ namespace FendaRen.Config
 		}
 
 		//------------------------------------------------------------------------------
-		public virtual eSymbolType GetSymbolType(string _name, string _context, Document _doc, int _indexStart,
-			int _lineNum)
+		public virtual eSymbolType GetSymbolType(string _name, string _context, Document _doc, int _indexStart = 0,
+			int _lineNum = 0)
 		{
 			// The first match wins, in this order: keyword, constant, variable, then function. A
 			// name present in two sets is always reported as the earlier kind. Spelling-variant

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace FendaRen.Text
 {
-    public class TextUtil
+    public static class TextUtil
     {
         public static int FirstNonWhiteSpaceIndex(string _text)
         {
@@ -18,7 +18,7 @@ namespace FendaRen.Text
             return i;
         }
 
-        public static bool ContainsNonWhiteSpace(string _text)
+        public static bool ContainsNonWhiteSpace(this string _text)
         {
             foreach (char ch in _text)
             {
