@@ -242,6 +242,10 @@ namespace FNA3D
 		{
 		}
 
+		public static void FNA3D_GetTextureData2D(IntPtr device, IntPtr texture, int x, int y, int w, int h, int level, IntPtr data, int dataLength)
+		{
+		}
+
 		public static void FNA3D_AddDisposeTexture(IntPtr device, IntPtr texture)
 		{
 		}

@@ -58,6 +58,11 @@ namespace Core.CoreOS.Audio
         int TotalBytes { get; }
 
         /// <summary>
+        /// Where the stream's decoded data is cached on disk.
+        /// </summary>
+        string PathInCache { get; }
+
+        /// <summary>
         /// The stream's current position.
         /// </summary>
         float StreamPosition { get; }

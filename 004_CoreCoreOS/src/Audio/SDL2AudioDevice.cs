@@ -151,7 +151,7 @@ namespace Core.CoreOS.Audio
                 }
             }
 
-            System.Runtime.InteropServices.Marshal.Copy(outBuffer, 0, outStream, length);
+            global::System.Runtime.InteropServices.Marshal.Copy(outBuffer, 0, outStream, length);
 
             // Queued removals happen after mixing. Each stream is stopped before it leaves the
             // list, and DetachStream's wait loop is watching for that.

@@ -25,7 +25,7 @@ namespace Core.CoreOS.FileAPI
 	/// <summary>
 	/// The macOS save dialog passes the chosen path as _result and the filter index as _userData.
 	/// </summary>
-	public delegate void FileOpCompleteCallback(object _result, object _userData);
-	public delegate void FileOpErrorCallback(FileError _result, string _message, object _userData);
+	public delegate void FileOpCompleteCallback(object _result, object _userData = null);
+	public delegate void FileOpErrorCallback(FileError _result, string _message, object _userData = null);
 	public delegate void FileOpUpdateCallback(int _bytesRead, object _userData);
 }

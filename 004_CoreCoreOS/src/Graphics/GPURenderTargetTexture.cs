@@ -29,7 +29,7 @@ public class GPURenderTargetTexture : GPUMutableTexture
                 nint depthRenderBuffer = IntPtr.Zero;
                 if(useStencilBuffer)
                 {
-                    depthRenderBuffer = Renderer.CreateDepthStencilRenderBuffer( _renderer, _width, _height, RendererDepthFormat.D24S8, multiSampleCount: 1 );
+                    depthRenderBuffer = Renderer.CreateDepthStencilRenderBuffer( _renderer, _width, _height, RendererDepthFormat.D24S8, _sampleCount: 1 );
                 }
                 IntPtr colorBuffer = FNA3D.FNA3D.FNA3D_GenColorRenderbuffer(_renderer, _width, _height, SurfaceFormat.Color, multiSampleCount: 1, texturePtr);
                 FNA3D.FNA3D.FNA3D_RenderTargetBinding binding = new FNA3D.FNA3D.FNA3D_RenderTargetBinding{

@@ -280,6 +280,24 @@ namespace Core.CoreOS.Graphics
 			}
 		}
 
+		// Copy pixels from a rect of texture memory back into a new 32-Bit ARGB array
+		public static unsafe uint[] UncheckedGetTextureData2D(
+			IntPtr _renderer,
+			IntPtr _texture,
+			int _x,
+			int _y,
+			int _w,
+			int _h,
+			int _level
+		)
+		{
+			uint[] data = new uint[_w * _h];
+			fixed (uint* pData = data) {
+				FNA3D.FNA3D.FNA3D_GetTextureData2D(_renderer, _texture, _x, _y, _w, _h, _level, new IntPtr(pData), data.Length * 4);
+			}
+			return data;
+		}
+
 		// Selects an invalid texture (NULL in this case!) into the fragment stage,handles normal samplers
 		// Frees up that next 'free' GPU hardware slot
 		public static void SelectNullTextureAndSetSampler(

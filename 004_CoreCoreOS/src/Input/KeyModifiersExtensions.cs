@@ -9,7 +9,7 @@ namespace Core.CoreOS.Input
 		/// Returns an empty array for None; otherwise each of the four groups contributes either
 		/// its combined flag or its left and right parts, never both.
 		/// </summary>
-		public static IReadOnlyList<KeyModifiers> GetIndividualModifierFlags(KeyModifiers modifiers)
+		public static IReadOnlyList<KeyModifiers> GetIndividualModifierFlags(this KeyModifiers modifiers)
 		{
 			// If modifiers has anything other than 'None' it can't be the wrong one eh?
 			if (modifiers == KeyModifiers.None) {

@@ -62,7 +62,7 @@ namespace Core.CoreOS.Input
             
             // K_NONE is handled first, because GetIndividualModifierFlags would hand it back as a
             // one-element list.
-            if (modifiers == KeyModifiers.K_NONE)
+            if (modifiers == KeyModifiers.None)
                 return string.Empty;
 
             // Use ordered descending by value to order these from modifiers then processing them, so we don't mess up the order because of flags
@@ -70,7 +70,7 @@ namespace Core.CoreOS.Input
             {
                 // Each flag is cleared once it is printed, so whatever is left after the loop is
                 // bits that no enum value covered.
-                if ((modifier != KeyModifiers.K_NONE) && ((modifiers & modifier) == modifier))
+                if ((modifier != KeyModifiers.None) && ((modifiers & modifier) == modifier))
                 {
                     modifierString += $"{modifier}, ";
                     modifiers = modifiers ^ modifier;
@@ -78,7 +78,7 @@ namespace Core.CoreOS.Input
             }
 
             // If there are any remaining modifier flags that weren't accounted for something is wrong - return null so we can provide default output
-            if (modifiers > KeyModifiers.K_NONE) 
+            if (modifiers > KeyModifiers.None) 
                 return null;
 
             // Trim only removes the trailing space, so the text still ends in a comma before the
@@ -102,27 +102,27 @@ namespace Core.CoreOS.Input
                 // Going from the highest value down, an enum value made of several bits is picked
                 // before its single-bit parts. Clearing it keeps those bits from being listed a
                 // second time.
-                if ((modifier != KeyModifiers.K_NONE) && ((modifiers & modifier) == modifier))
+                if ((modifier != KeyModifiers.None) && ((modifiers & modifier) == modifier))
                 {
                     values.Add(modifier);
                     modifiers = modifiers ^ modifier;
                 }
             }
 
-            return values.Any() ? values : new List<KeyModifiers>{ KeyModifiers.K_NONE };
+            return values.Any() ? values : new List<KeyModifiers>{ KeyModifiers.None };
         }
 
         // Leftover modifiers that get passed as `Key` instead of being included with KeyModifiers
         private static Dictionary<Key, KeyModifiers> KeyToModiferLookup = new()
         {
-            { Key.LeftShift,    KeyModifiers.LeftSHIFT },
-            { Key.RightShift,   KeyModifiers.RightSHIFT },
-            { Key.LeftControl,  KeyModifiers.LeftCTRL },
-            { Key.RightControl, KeyModifiers.RightCTRL },
-            { Key.LeftWindows,  KeyModifiers.LeftGUI },
-            { Key.RightWindows, KeyModifiers.RightGUI },
-            { Key.LeftAlt,      KeyModifiers.LeftALT },
-            { Key.RightAlt,     KeyModifiers.RightALT },
+            { Key.LeftShift,    KeyModifiers.LeftShift },
+            { Key.RightShift,   KeyModifiers.RightShift },
+            { Key.LeftControl,  KeyModifiers.LeftControl },
+            { Key.RightControl, KeyModifiers.RightControl },
+            { Key.LeftWindows,  KeyModifiers.LeftMeta },
+            { Key.RightWindows, KeyModifiers.RightMeta },
+            { Key.LeftAlt,      KeyModifiers.LeftAlt },
+            { Key.RightAlt,     KeyModifiers.RightAlt },
         };
     }
 }

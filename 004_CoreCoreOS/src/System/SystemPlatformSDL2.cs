@@ -66,7 +66,6 @@ public static class SystemPlatformSDL2
 	{
 		SDL.SDL_SetHint(SDL.SDL_HINT_IME_INTERNAL_EDITING, "1");
 		SDL.SDL_SetHint(SDL.SDL_HINT_MOUSE_FOCUS_CLICKTHROUGH, "1");
-		SDL.SDL_SetHint(SDL.SDL_HINT_VIDEO_X11_NET_WM_BYPASS_COMPOSITOR, "0");
 		if (SDL.SDL_Init(SDL.SDL_INIT_VIDEO | SDL.SDL_INIT_EVENTS) != 0)
 			throw new InvalidOperationException("SDL_Init failed: " + SDL.SDL_GetError());
 

@@ -187,7 +187,7 @@ namespace Core.CoreOS.Audio.YYAL
         private static extern int __GroupFree(int groupHandle);
 
         [DllImport("yyal.dll", EntryPoint = "YYAL_GroupLoad")]
-        private static extern bool __GroupLoad(int groupHandle, IntPtr data);
+        private static extern bool __GroupLoad(int groupHandle, IntPtr data, ulong size);
 
         [DllImport("yyal.dll", EntryPoint = "YYAL_GroupUnload")]
         private static extern bool __GroupUnload(int groupHandle);
@@ -251,6 +251,18 @@ namespace Core.CoreOS.Audio.YYAL
             __Tick();
             TickGroups();
             TickPlaybackEvents();
+        }
+
+        /// <summary>
+        /// Hands the groups the native side has finished loading or unloading to the asset
+        /// manager, until both queues are empty.
+        /// </summary>
+        private static void TickGroups()
+        {
+            for (int groupHandle = __GroupPopLoadQueue(); groupHandle >= 0; groupHandle = __GroupPopLoadQueue())
+                AssetManager.GroupDidLoad(groupHandle);
+            for (IntPtr freeMe = __GroupPopUnloadQueue(); freeMe != IntPtr.Zero; freeMe = __GroupPopUnloadQueue())
+                AssetManager.GroupDidUnload(freeMe);
         }
 
         private static void TickPlaybackEvents()
@@ -349,9 +361,9 @@ namespace Core.CoreOS.Audio.YYAL
             return __GroupFree(groupHandle);
         }
 
-        internal static bool GroupLoad(int groupHandle, IntPtr data)
+        internal static bool GroupLoad(int groupHandle, IntPtr data, ulong size)
         {
-            return __GroupLoad(groupHandle, data);
+            return __GroupLoad(groupHandle, data, size);
         }
 
         internal static bool GroupUnload(int groupHandle)

@@ -102,6 +102,7 @@ namespace Core.CoreOS.System.MacOS
         /// <summary>
         /// Modifier bits sit in bits 16 to 23; the low 16 bits hold none.
         /// </summary>
+        NoneEventModifier                     = 0,
         AlphaShiftKeyMask                     = 1 << 16,
         ShiftKeyMask                          = 1 << 17,
         ControlKeyMask                        = 1 << 18,
