@@ -20,6 +20,9 @@ namespace SolbeTec.Tests.CoreOS
 		[System.Runtime.InteropServices.DllImport("libc", EntryPoint = "setenv")]
 		private static extern int setenv(string name, string value, int overwrite);
 
+		[System.Runtime.InteropServices.DllImport("libc", EntryPoint = "kill")]
+		private static extern int kill(int pid, int signal);
+
 		private static void SetEnv(string name, string value)
 		{
 			Environment.SetEnvironmentVariable(name, value);
@@ -49,6 +52,10 @@ namespace SolbeTec.Tests.CoreOS
 					continue;
 				var xvfb = Process.Start(new ProcessStartInfo("/usr/bin/Xvfb", $":{display} -screen 0 1280x1024x24 -nolisten tcp")
 					{ RedirectStandardError = true, RedirectStandardOutput = true });
+				xvfb.ErrorDataReceived += (_, _) => { };
+				xvfb.OutputDataReceived += (_, _) => { };
+				xvfb.BeginErrorReadLine();
+				xvfb.BeginOutputReadLine();
 				for (int i = 0; i < 50 && !xvfb.HasExited; i++)
 				{
 					if (File.Exists($"/tmp/.X11-unix/X{display}"))
@@ -69,8 +76,10 @@ namespace SolbeTec.Tests.CoreOS
 			SystemPlatform.Shutdown();
 			if (m_xvfb != null && !m_xvfb.HasExited)
 			{
-				m_xvfb.Kill();
-				m_xvfb.WaitForExit(2000);
+				// SIGTERM, so that Xvfb removes its lock file and socket
+				kill(m_xvfb.Id, 15);
+				if (!m_xvfb.WaitForExit(5000))
+					m_xvfb.Kill();
 			}
 		}
 	}
