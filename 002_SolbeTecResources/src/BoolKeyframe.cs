@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using QuavaVik;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources
@@ -100,7 +99,7 @@ namespace SolbeTec.Resources
         /// after loading.
         /// </summary>
         [InspectableIgnore]
-        [Undo. UndoDisableAttribute]
+        [UndoDisableAttribute]
         [IgnoreDataMember] public IChangeable Owner { get; set; }
         bool IChangeable.EventsSuppressed { get; set; }
         /// <summary>

@@ -408,7 +408,7 @@ namespace SolbeTec.Resources
 
 		#endregion
 
-		public override string GetDirectory(string _name = null) { return SolbeTec.FileIO.PathCombine("sprites", (_name ?? name) ?? string.Empty); }
+		public override string GetDirectory(string _name = null) { return FileIO.PathCombine("sprites", (_name ?? name) ?? string.Empty); }
 
 		public System.Collections.Generic.List<string> GetCompositePaths(string _name = null)
 		{
@@ -416,7 +416,7 @@ namespace SolbeTec.Resources
 			// One composite path per frame, named after the frame its composite image points to; a
 			// missing FrameId gives a file named ".png".
 			foreach (GMSpriteFrame frame in frames)
-				result.Add(SolbeTec.FileIO.PathCombine(GetDirectory(_name), (frame.compositeImage?.FrameId?.name) + ".png"));
+				result.Add(FileIO.PathCombine(GetDirectory(_name), (frame.compositeImage?.FrameId?.name) + ".png"));
 			return result;
 		}
 
@@ -425,7 +425,7 @@ namespace SolbeTec.Resources
 			// Layer images live under "layers/<frame name>/<layer name>.png", relative to the
 			// sprite directory. A null frame or layer yields an empty segment, e.g. ".png" for a
 			// missing layer.
-			return SolbeTec.FileIO.PathCombine("layers", frames[frame]?.name, (layers[layer]?.name) + ".png");
+			return FileIO.PathCombine("layers", frames[frame]?.name, (layers[layer]?.name) + ".png");
 		}
 
 		public void DeleteFrameData(GMSpriteFrame _frame)
@@ -437,12 +437,12 @@ namespace SolbeTec.Resources
 			// The watcher ignores this sprite while its files are removed, so the deletions are
 			// not reported back as outside changes.
 			project.Watcher.IgnoreResource(this);
-			string dir = SolbeTec.FileIO.FolderName(ProjectInfo.GetProjectPath(project));
+			string dir = FileIO.FolderName(ProjectInfo.GetProjectPath(project));
 			// One folder is deleted per layer, but each is the parent folder of a layer image path
 			// for this frame, i.e. the same frame folder every time.
 			for (int i = 0; i < layers.Count; ++i)
-				SolbeTec.FileIO.DeleteFolder(SolbeTec.FileIO.FolderName(SolbeTec.FileIO.PathCombine(dir, GetDirectory(), GetFramePath(i, index))));
-			SolbeTec.FileIO.DeleteFile(SolbeTec.FileIO.PathCombine(dir, GetDirectory(), _frame.name + ".png"));
+				FileIO.DeleteFolder(FileIO.FolderName(FileIO.PathCombine(dir, GetDirectory(), GetFramePath(i, index))));
+			FileIO.DeleteFile(FileIO.PathCombine(dir, GetDirectory(), _frame.name + ".png"));
 			project.Watcher.UnignoreResource(this);
 		}
 
@@ -463,7 +463,7 @@ namespace SolbeTec.Resources
 			// Paths are ordered layer by layer, each layer listing every frame in turn.
 			for (int layer = 0; layer < numLayers; ++layer)
 				for (int frame = 0; frame < numFrames; ++frame)
-					paths.Add(SolbeTec.FileIO.PathCombine(GetDirectory(), GetFramePath(layer, frame)));
+					paths.Add(FileIO.PathCombine(GetDirectory(), GetFramePath(layer, frame)));
 			return paths;
 		}
 
@@ -474,7 +474,7 @@ namespace SolbeTec.Resources
 			//Get our Texture Page
 			if (textureGroupId == null)
 			{
-				SolbeTec.MessageIO.ShowInfo(string.Concat("TextureGroup missing for Sprite - ", name, " - resetting to Default Texture Group"));
+				MessageIO.ShowInfo(string.Concat("TextureGroup missing for Sprite - ", name, " - resetting to Default Texture Group"));
 				textureGroupId = _project.TextureGroups.FirstOrDefault();
 				SetDirty();
 			}
@@ -498,7 +498,7 @@ namespace SolbeTec.Resources
 			}
 			else
 			{
-				SolbeTec.MessageIO.ShowInfo(("Sprite - " + name + " - has missing layers; resetting to default Sprite."));
+				MessageIO.ShowInfo(("Sprite - " + name + " - has missing layers; resetting to default Sprite."));
 				lbRecovery = true;
 			}
 
@@ -512,7 +512,7 @@ namespace SolbeTec.Resources
 			}
 			else
 			{
-				SolbeTec.MessageIO.ShowInfo(("Sprite - " + name + " - has missing frames; resetting to default Sprite."));
+				MessageIO.ShowInfo(("Sprite - " + name + " - has missing frames; resetting to default Sprite."));
 				lbRecovery = true;
 			}
 
@@ -520,7 +520,7 @@ namespace SolbeTec.Resources
 			// the size fields.
 			if ((width <= 0) || (height <= 0))
 			{
-				SolbeTec.MessageIO.ShowInfo(("Sprite - " + name + " - has zero width/height; resetting to default Sprite."));
+				MessageIO.ShowInfo(("Sprite - " + name + " - has zero width/height; resetting to default Sprite."));
 				width = height = 64;
 				lbRecovery = true;
 			}

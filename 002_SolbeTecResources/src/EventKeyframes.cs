@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using QuavaVik;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources
@@ -96,7 +95,7 @@ namespace SolbeTec.Resources
         /// Not saved and hidden from the inspector and undo, so the parent has to set it again.
         /// </summary>
         [InspectableIgnore]
-        [Undo. UndoDisableAttribute]
+        [UndoDisableAttribute]
         [IgnoreDataMember] public IChangeable Owner { get; set; }
         bool IChangeable.EventsSuppressed { get; set; }
         void IChangeable.PreUndo() { if (Owner != null) Owner.PreUndo(); }
@@ -216,7 +215,7 @@ namespace SolbeTec.Resources
         /// Not serialised, so it must be reassigned once loading is done.
         /// </summary>
         [InspectableIgnore]
-        [Undo. UndoDisableAttribute]
+        [UndoDisableAttribute]
         [IgnoreDataMember] public IChangeable Owner { get; set; }
         bool IChangeable.EventsSuppressed { get; set; }
         void IChangeable.PreUndo() { if (Owner != null) Owner.PreUndo(); }

@@ -4,9 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-using SolbeTec.Exceptions;
 using SolbeTec.Inspector;
-using SolbeTec.Mvc;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Resources
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using SolbeTec.Inspector;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Resources
 {

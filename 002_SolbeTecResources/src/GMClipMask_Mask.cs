@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Resources
 {

@@ -157,7 +157,7 @@ namespace SolbeTec.Resources
         /// </summary>
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public bool bold
         {
             get => GetValue(mBold);
@@ -166,7 +166,7 @@ namespace SolbeTec.Resources
 
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public bool italic
         {
             get => GetValue(mItalic);
@@ -260,7 +260,7 @@ namespace SolbeTec.Resources
         }
 
         [DataMember]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public ResourceDictionary<int, Glyph> glyphs
         {
             get => GetValue(mGlyphs);
@@ -271,7 +271,7 @@ namespace SolbeTec.Resources
 
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public ResourceList<KerningPair> kerningPairs
         {
             get => GetValue(mKerningPairs);
@@ -293,7 +293,7 @@ namespace SolbeTec.Resources
 
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public bool regenerateBitmap
         {
             get => GetValue(mRegenerateBitmap);
@@ -302,7 +302,7 @@ namespace SolbeTec.Resources
 
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public bool canGenerateBitmap
         {
             get => GetValue(mCanGenerateBitmap);
@@ -311,7 +311,7 @@ namespace SolbeTec.Resources
 
         [DataMember]
         [InspectableIgnore]
-        [Undo.Attributes.UndoDisable]
+        [UndoDisable]
         public bool maintainGms1Font
         {
             get => GetValue(mMaintainGms1Font);

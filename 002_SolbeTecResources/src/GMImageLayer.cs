@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-using SolbeTec.Exceptions;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using SolbeTec.Core.Undo;
 using SolbeTec.Inspector;
-using SolbeTec.IO;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Resources

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SolbeTec.OptionsEditor;
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 

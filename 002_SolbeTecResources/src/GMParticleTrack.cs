@@ -3,9 +3,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using SolbeTec.Exceptions;
 using SolbeTec.Inspector;
-using SolbeTec.Mvc;
 
 namespace SolbeTec.Resources
 {

@@ -371,7 +371,7 @@ namespace SolbeTec.Resources {
 
 			// Projects older than 1.3 have no meaningful stored order, so sort orders are rebuilt
 			// alphabetically with folders first.
-			if ( loadedVersion != null && loadedVersion < "1.3" ) {
+			if ( loadedVersion is not null && loadedVersion < "1.3" ) {
 				BuildResourceOrder( this, ContainerSorting.AtoZFoldersFirst );
 			}
     }

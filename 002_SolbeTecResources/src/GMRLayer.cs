@@ -6,9 +6,7 @@ using System.Reflection;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SolbeTec.Json;
 using SolbeTec.Inspector;
-using SolbeTec.Project;
 
 namespace SolbeTec.Resources
 {

@@ -4,8 +4,6 @@ using Newtonsoft.Json;
 
 using System.Runtime.Serialization;
 
-using SolbeTec.IO;
-using SolbeTec.Mvc;
 
 namespace SolbeTec.Resources
 {

@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
 using SolbeTec.Inspector;
-using SolbeTec.IO;
-using SolbeTec.Mvc;
 
 namespace SolbeTec.Resources
 {

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System.Security.Cryptography;
 using SolbeTec.Inspector;
 using System.Runtime.Serialization;
-using SolbeTec.GM_Import;
 
 
 namespace SolbeTec.Resources

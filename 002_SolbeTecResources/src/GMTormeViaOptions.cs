@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using SolbeTec.OptionsEditor;
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 

@@ -5,8 +5,6 @@ using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Inspector;
-using SolbeTec.IO;
-using SolbeTec.Json;
 
 namespace SolbeTec.Resources
 {

@@ -1,4 +1,3 @@
-using SolbeTec.OptionsEditor;
 using Newtonsoft.Json.Linq;
 
 namespace SolbeTec.Resources

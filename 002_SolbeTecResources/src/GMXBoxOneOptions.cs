@@ -1,5 +1,3 @@
-using SolbeTec.OptionsEditor;
-using SolbeTec.Json;
 using System.CodeDom.Compiler;
 using Newtonsoft.Json.Converters;
 

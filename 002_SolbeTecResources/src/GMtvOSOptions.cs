@@ -5,8 +5,6 @@ using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Inspector;
-using SolbeTec.IO;
-using SolbeTec.Json;
 
 namespace SolbeTec.Resources
 {
@@ -468,7 +466,7 @@ namespace SolbeTec.Resources
             json["resourceVersion"] = resourceVersion.ToString(); // Ensure last updated GM version doesn't change!
             // The returned text is the parsed input with only resourceVersion rewritten; the
             // property changes made above are not written into this JSON.
-            _object = JsonConvert.SerializeObject(json, SolbeTec.Json.JSONSerialiseInfo.DefaultSettings);
+            _object = JsonConvert.SerializeObject(json, JSONSerialiseInfo.DefaultSettings);
             return _object;
         }
     }

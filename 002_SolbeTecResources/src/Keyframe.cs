@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Inspector;
-using SolbeTec.Story;
 
 namespace SolbeTec.Resources
 {

@@ -7,11 +7,13 @@ using System.Runtime.Serialization;
 namespace SolbeTec.Resources
 {
 	[KeyframedDataType(typeof(IKeyframeData))]
-	public interface IKeyframeData : IJSONSerialise
+	public interface IKeyframeData : IJSONSerialise, IChangeable
 	{
 		IKeyframeData Clone();
 
 		void PostDeserialise(GMProject _project, ResourceBase _parent);
+
+		ResourceBase GetResource();
 	}
 
 	public interface IKeyframe : IChangeable
@@ -22,15 +24,23 @@ namespace SolbeTec.Resources
 		bool Stretch { get; set; }
 		bool Disabled { get; set; }
 
-		IKeyframeData GetChannel(int _channel);
+		IKeyframeData GetValue(int _channel);
 		ChannelValueCollection<IKeyframeData> GetChannelCollection();
 
-		IKeyframeData GetData();
+		IKeyframeData First();
 
-		bool IsModified(IKeyframe _test);
+		IKeyframe Clone();
+		IKeyframe ShallowClone();
+		IReadOnlyList<int> GetChannels();
+		bool HasChannel(int _channel);
+		void OverrideId(Guid _newId);
+		void RefreshId();
+		Type GetValueType();
+		Guid id { get; }
+		void PostDeserialise(GMProject _project, ResourceBase _parent);
 	}
 
-	public interface IKeyframeStore : IJSONSerialise
+	public interface IKeyframeStore : IJSONSerialise, IChangeable
 	{
 		IReadOnlyList<IKeyframe> GetKeyframes();
 
@@ -691,7 +701,7 @@ namespace SolbeTec.Resources
 
 		//----
 		[Inspector.InspectableIgnore]
-		[Undoable.UndoDisable]
+		[UndoDisable]
 		[System.Runtime.Serialization.IgnoreDataMember]
 		public IChangeable Owner { get; set; }
 

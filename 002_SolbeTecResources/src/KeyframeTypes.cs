@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using SolbeTec.FileIO;
 using static SolbeTec.Resources.ResourceBase;
 
 namespace SolbeTec.Resources
@@ -193,7 +192,7 @@ namespace SolbeTec.Resources
 
 		//----
 		[Inspector.InspectableIgnore]
-		[Undoable.UndoDisable]
+		[UndoDisable]
 		[System.Runtime.Serialization.IgnoreDataMember]
 		public IChangeable Owner { get; set; }
 
@@ -401,7 +400,7 @@ namespace SolbeTec.Resources
 
 		//----
 		[Inspector.InspectableIgnore]
-		[Undoable.UndoDisable]
+		[UndoDisable]
 		[System.Runtime.Serialization.IgnoreDataMember]
 		public IChangeable Owner { get; set; }
 

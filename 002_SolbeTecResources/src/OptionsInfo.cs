@@ -10,6 +10,8 @@ namespace SolbeTec.Resources
 	/// </summary>
 	public sealed class OptionsPathFinder : IResourcePathSource
 	{
+		public const string UnexpandedPrefix = "${options_dir}";
+		public const string BaseUnexpandedPrefix = "${base_options_dir}";
 		private readonly Type optionsType;
 
 		internal OptionsPathFinder( Type optionsType )

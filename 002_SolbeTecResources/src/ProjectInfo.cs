@@ -30,10 +30,10 @@ namespace SolbeTec.Resources
 
 		public static eDefaultScriptType NewScriptType
 		{
-			set { if( value != eDefaultScriptType.NONE ) mNewScriptType = value; }
+			set { if( value != eDefaultScriptType.None ) mNewScriptType = value; }
 			get
 			{
-				if( Current != null && Current.defaultScriptType != eDefaultScriptType.NONE )
+				if( Current != null && Current.defaultScriptType != eDefaultScriptType.None )
 					return Current.defaultScriptType;
 				else
 					return mNewScriptType;

@@ -30,6 +30,7 @@ public delegate void TileAnimationChanged(TileAnimation _sender);
 public enum ResourceState
 {
 	Created,
+	Loading,
 	Deserialising,
 	Serialising,
 	Destroyed,

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using QuavaVik;
 using SolbeTec.Inspector;
-using SolbeTec.Undo;
 
 namespace SolbeTec.Resources
 {

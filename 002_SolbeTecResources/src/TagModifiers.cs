@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using QuavaVik;
 
 namespace SolbeTec.Resources
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SolbeTec.MVC.Sequences;
 namespace SolbeTec.Resources;
 
 /// <summary>

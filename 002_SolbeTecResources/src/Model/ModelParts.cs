@@ -1,0 +1,453 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using Newtonsoft.Json;
+using SolbeTec.Inspector;
+
+namespace SolbeTec
+{
+	/// <summary>
+	/// The platforms a game is built for, one bit each; a set of them says where a file, group or
+	/// extension is copied to.
+	/// </summary>
+	[Flags]
+	public enum eTargetPlatforms : long
+	{
+		eTargetPlatform_Windows = 1L << 1,
+		eTargetPlatform_MacOS = 1L << 2,
+		eTargetPlatform_iOS = 1L << 3,
+		eTargetPlatform_Android = 1L << 4,
+		eTargetPlatform_HTML5 = 1L << 5,
+		eTargetPlatform_Linux = 1L << 7,
+		eTargetPlatform_tvOS = 1L << 9,
+		eTargetPlatform_PlayStation_4 = 1L << 10,
+		eTargetPlatform_Switch = 1L << 11,
+		eTargetPlatform_PlayStation_5 = 1L << 12,
+		eTargetPlatform_Xbox_Series_XS = 1L << 13,
+		eTargetPlatform_TormeVia = 1L << 14,
+		eTargetPlatform_YYC_Windows = 1L << 32,
+		eTargetPlatform_YYC_MacOS = 1L << 33,
+		eTargetPlatform_YYC_iOS = 1L << 34,
+		eTargetPlatform_YYC_Android = 1L << 35,
+		eTargetPlatform_YYC_Linux = 1L << 36,
+		eTargetPlatform_YYC_tvOS = 1L << 37,
+		eTargetPlatform_YYC_PlayStation_4 = 1L << 38,
+		eTargetPlatform_YYC_Switch = 1L << 39,
+		eTargetPlatform_YYC_PlayStation_5 = 1L << 40,
+		eTargetPlatform_YYC_Xbox_Series_XS = 1L << 41,
+		All = -1L,
+	}
+}
+
+namespace SolbeTec.MVC.Sequences
+{
+	/// <summary>
+	/// The parameter a sequence track animates when it is one the program knows.
+	/// </summary>
+	public enum eBuiltinTrack
+	{
+		UserDefined,
+		Gain,
+		Pitch,
+		Falloff,
+		Rotation,
+		BlendAdd,
+		BlendMultiply,
+		Mask,
+		Subject,
+		Position,
+		Scale,
+		Origin,
+		ImageSpeed,
+		ImageIndex,
+		ClippingMask,
+		Group,
+		FrameSize,
+		CharacterSpacing,
+		LineSpacing,
+		ParagraphSpacing,
+	}
+}
+
+namespace SolbeTec.Resources
+{
+	/// <summary>Where a sprite's origin sits.</summary>
+	public enum eOrigin
+	{
+		TopLeft,
+		TopCentre,
+		TopRight,
+		MiddleLeft,
+		MiddleCentre,
+		MiddleRight,
+		BottomLeft,
+		BottomCentre,
+		BottomRight,
+		Custom,
+	}
+
+	/// <summary>A tag a sequence track can carry (disabled, hidden, locked, linked).</summary>
+	public interface IModifier : IJSONSerialise
+	{
+		string LocalisedName { get; }
+		string LocalisedDescription { get; }
+		string Icon { get; }
+		bool Vectorized { get; }
+		IModifier DeepClone();
+	}
+
+	/// <summary>Checks on the names of folders.</summary>
+	public static class CoreValidation
+	{
+		private static readonly char[] InvalidFolderChars = System.IO.Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).Distinct().ToArray();
+
+		/// <summary>A folder name is not blank, holds no path characters and is unique among its siblings.</summary>
+		public static bool CheckValidFolderName(IResourceContainer _parent, string _name)
+		{
+			if (string.IsNullOrWhiteSpace(_name) || _name.IndexOfAny(InvalidFolderChars) >= 0) return false;
+			if (_parent == null) return true;
+			return !_parent.GetResources(ContainerSorting.None, false).Any(r => r is GMFolder && string.Equals(r.name, _name, StringComparison.OrdinalIgnoreCase));
+		}
+
+		public static bool FolderNameValidator(ResourceBase _resource, string _newName, bool _broadcast)
+		{
+			if (string.IsNullOrWhiteSpace(_newName) || _newName.IndexOfAny(InvalidFolderChars) >= 0)
+			{
+				if (_broadcast) MessageIO.ShowWarning("Invalid folder name: " + _newName);
+				return false;
+			}
+			var siblings = (_resource.parent as IResourceContainer)?.GetResources(ContainerSorting.None, false) ?? Enumerable.Empty<ResourceBase>();
+			bool unique = !siblings.Any(r => r != _resource && r is GMFolder && string.Equals(r.name, _newName, StringComparison.OrdinalIgnoreCase));
+			if (!unique && _broadcast) MessageIO.ShowWarning("A folder with that name already exists: " + _newName);
+			return unique;
+		}
+	}
+
+	/// <summary>
+	/// A node of the room order: a room, or a named group of nodes (a group has a children list,
+	/// a room has none).
+	/// </summary>
+	[DataContract]
+	public class GMRoomOrderNode
+	{
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public GMRoom roomId { get; set; }
+
+		[DataMember]
+		public string groupName { get; set; }
+
+		[DataMember]
+		public ResourceList<GMRoomOrderNode> children { get; set; }
+
+		public bool ShouldSerializegroupName() => IsGroupNode;
+		public bool ShouldSerializechildren() => IsGroupNode;
+
+		/// <summary>The group this node sits in; null at the top of the order.</summary>
+		public GMRoomOrderNode parent { get; set; }
+
+		public bool IsGroupNode => children != null;
+
+		public GMRoomOrderNode() { }
+		public GMRoomOrderNode(GMRoom _room) { roomId = _room; }
+		public GMRoomOrderNode(string _groupName) { groupName = _groupName; children = new ResourceList<GMRoomOrderNode>(); }
+
+		/// <summary>Links the nodes of a group to it after loading.</summary>
+		public void PostDeserialise(GMRoomOrderNode _parent)
+		{
+			parent = _parent;
+			if (children == null) return;
+			children.RemoveAll(c => c == null || (c.roomId == null && !c.IsGroupNode));
+			foreach (var child in children) child.PostDeserialise(this);
+		}
+
+		/// <summary>Adds the rooms under this node to the list, in order.</summary>
+		public void CollectRoomIds(List<GMRoom> _rooms)
+		{
+			if (!IsGroupNode)
+			{
+				if (roomId != null) _rooms.Add(roomId);
+				return;
+			}
+			foreach (var child in children) child.CollectRoomIds(_rooms);
+		}
+	}
+
+	/// <summary>A build configuration and the configs derived from it.</summary>
+	[DataContract]
+	public class GMProjectConfig
+	{
+		[DataMember]
+		public string name { get; set; } = GMProject.DefaultConfigName;
+
+		[DataMember]
+		public ResourceList<GMProjectConfig> children { get; set; } = new ResourceList<GMProjectConfig>();
+	}
+
+	/// <summary>A point with change notification.</summary>
+	[DataContract]
+	public class Point : IChangeable
+	{
+		protected float mX;
+		protected float mY;
+
+		[DataMember]
+		public float x { get { return Changeable.GetValue(mX); } set { Changeable.SetValueAndThrowChangeIn(value, ref mX, this, nameof(x), true); } }
+
+		[DataMember]
+		public float y { get { return Changeable.GetValue(mY); } set { Changeable.SetValueAndThrowChangeIn(value, ref mY, this, nameof(y), true); } }
+
+		public Point() { }
+		public Point(float _x, float _y) { mX = _x; mY = _y; }
+
+		public override string ToString() => "(" + mX + ", " + mY + ")";
+
+		private readonly Dictionary<string, List<ChangedEventCallback>> watchedProperties = new Dictionary<string, List<ChangedEventCallback>>();
+		[InspectableIgnore][UndoDisable][IgnoreDataMember] public IChangeable Owner { get; set; }
+		bool IChangeable.EventsSuppressed { get; set; }
+		void IChangeable.PreUndo() { Owner?.PreUndo(); }
+		object IChangeable.Undo() { return this; }
+		void IChangeable.PostUndo() { Owner?.PostUndo(); }
+		void IChangeable.PreRedo() { Owner?.PreRedo(); }
+		object IChangeable.Redo() { return this; }
+		void IChangeable.PostRedo() { Owner?.PostRedo(); }
+		void IChangeable.StoreUndoCommand(IUndoCommand _cmd) { if (_cmd != null) Owner?.StoreUndoCommand(_cmd); }
+		public void Throw_Change([System.Runtime.CompilerServices.CallerMemberName] string _property = null, object _object = null, bool _setDirty = true)
+		{
+			if (_object == null) _object = this;
+			Changeable.ThrowChangeIn(watchedProperties, _property, _object);
+			Owner?.Throw_Change(_property, _object, _setDirty);
+		}
+		void IChangeable.StartWatchingForChange(ChangedEventCallback _callback, string _property) { Changeable.StartWatchingForChangeIn(watchedProperties, _callback, _property); }
+		void IChangeable.StopWatchingForChange(ChangedEventCallback _callback, string _property) { Changeable.StopWatchingForChangeIn(watchedProperties, _callback, _property); }
+	}
+
+	/// <summary>A point of a path and the speed there (100 = the path's own speed).</summary>
+	[DataContract]
+	public class PathPoint
+	{
+		[DataMember] public float x { get; set; }
+		[DataMember] public float y { get; set; }
+		[DataMember] public float speed { get; set; } = 100f;
+
+		public PathPoint() { }
+		public PathPoint(float _x, float _y, float _speed) { x = _x; y = _y; speed = _speed; }
+	}
+
+	/// <summary>One character of a font's texture page.</summary>
+	[DataContract]
+	public class Glyph
+	{
+		[DataMember] public int x { get; set; }
+		[DataMember] public int y { get; set; }
+		[DataMember] public int w { get; set; }
+		[DataMember] public int h { get; set; }
+		[DataMember] public int character { get; set; }
+		[DataMember] public int shift { get; set; }
+		[DataMember] public int offset { get; set; }
+	}
+
+	/// <summary>The spacing change between two characters of a font.</summary>
+	[DataContract]
+	public class KerningPair
+	{
+		[DataMember] public int first { get; set; }
+		[DataMember] public int second { get; set; }
+		[DataMember] public int amount { get; set; }
+	}
+
+	/// <summary>A range of characters a font includes.</summary>
+	[DataContract]
+	public class FontRange
+	{
+		[DataMember] public int lower { get; set; }
+		[DataMember] public int upper { get; set; }
+
+		public FontRange() { }
+		public FontRange(int _lower, int _upper) { lower = _lower; upper = _upper; }
+	}
+
+	/// <summary>Shapes of a vector sprite drawn with the same styles.</summary>
+	[DataContract]
+	public class GMStyleGroup
+	{
+		[DataMember] public List<GMSubShape> shapes { get; set; } = new List<GMSubShape>();
+	}
+
+	/// <summary>A sound emitter of an audio track of a sequence.</summary>
+	[DataContract]
+	public class GMAudioEmitter : ResourceBase
+	{
+		private bool m_isSpatialEmitter;
+		[DataMember]
+		public bool isSpatialEmitter { get { return GetValue(m_isSpatialEmitter); } set { SetValueAndThrowChange(value, ref m_isSpatialEmitter); } }
+
+		public GMAudioEmitter() { }
+		public GMAudioEmitter(bool isSpatialEmitter) { m_isSpatialEmitter = isSpatialEmitter; }
+
+		public override bool NameMustBeUnique() => false;
+	}
+
+	/// <summary>
+	/// A grid of tiles, each a tile index with bits for mirror (28), flip (29), rotate (30) and
+	/// one more (31) the room editor uses for tiles taken from a parent layer. Saved as its size and
+	/// the cells row by row.
+	/// </summary>
+	[DataContract]
+	public class TileMap : IChangeable
+	{
+		public const uint TileIndexMask = 0x0007FFFFu;
+		public const uint MirrorBit = 0x10000000u;
+		public const uint FlipBit = 0x20000000u;
+		public const uint RotateBit = 0x40000000u;
+		public const uint InheritBit = 0x80000000u;
+
+		public event TileMapChanged OnChange;
+		public event TileMapRestored OnRestore;
+		public event TileMapSizeIncreased OnSizeIncrease;
+
+		public uint[,] Tiles { get; set; }
+		public int Width => Tiles?.GetLength(0) ?? 0;
+		public int Height => Tiles?.GetLength(1) ?? 0;
+		public Guid UndoActionId { get; set; }
+
+		public TileMap() : this(0, 0) { }
+		public TileMap(int _width, int _height) { Tiles = new uint[Math.Max(0, _width), Math.Max(0, _height)]; }
+		public TileMap(uint[,] _tiles) { Tiles = _tiles ?? new uint[0, 0]; }
+
+		public uint this[int _x, int _y]
+		{
+			get { return Tiles[_x, _y]; }
+			set { Tiles[_x, _y] = value; Changed(); }
+		}
+
+		[DataMember] public int SerialiseWidth { get { return Width; } set { Resize(value, Height); } }
+		[DataMember] public int SerialiseHeight { get { return Height; } set { Resize(Width, value); } }
+
+		[DataMember]
+		public List<uint> TileSerialiseData
+		{
+			get
+			{
+				var data = new List<uint>(Width * Height);
+				for (int y = 0; y < Height; ++y)
+					for (int x = 0; x < Width; ++x) data.Add(Tiles[x, y]);
+				return data;
+			}
+			set
+			{
+				if (value == null) return;
+				for (int i = 0; i < value.Count && Width > 0; ++i)
+				{
+					int x = i % Width, y = i / Width;
+					if (y < Height) Tiles[x, y] = value[i];
+				}
+			}
+		}
+
+		private void Resize(int _width, int _height)
+		{
+			var tiles = new uint[Math.Max(0, _width), Math.Max(0, _height)];
+			for (int x = 0; x < Math.Min(Width, _width); ++x)
+				for (int y = 0; y < Math.Min(Height, _height); ++y) tiles[x, y] = Tiles[x, y];
+			Tiles = tiles;
+		}
+
+		public void AddColumns(int _count, bool _atStart)
+		{
+			int w = Width, h = Height;
+			var tiles = new uint[w + _count, h];
+			for (int x = 0; x < w; ++x) for (int y = 0; y < h; ++y) tiles[_atStart ? x + _count : x, y] = Tiles[x, y];
+			Tiles = tiles;
+			OnSizeIncrease?.Invoke(_atStart ? _count : 0, 0, Width, Height);
+			Changed();
+		}
+
+		public void AddRows(int _count, bool _atStart)
+		{
+			int w = Width, h = Height;
+			var tiles = new uint[w, h + _count];
+			for (int x = 0; x < w; ++x) for (int y = 0; y < h; ++y) tiles[x, _atStart ? y + _count : y] = Tiles[x, y];
+			Tiles = tiles;
+			OnSizeIncrease?.Invoke(0, _atStart ? _count : 0, Width, Height);
+			Changed();
+		}
+
+		public void Restore(uint[,] _tiles, object _userData)
+		{
+			Tiles = _tiles;
+			OnRestore?.Invoke(this, _userData);
+			Changed();
+		}
+
+		public static uint GetTileIndex(uint _tile) => _tile & TileIndexMask;
+		public static bool CheckBits(uint _tile, uint _bits) => (_tile & _bits) == _bits;
+		public static bool IsTileMirrored(uint _tile) => CheckBits(_tile, MirrorBit);
+		public static bool IsTileFlipped(uint _tile) => CheckBits(_tile, FlipBit);
+		public static bool IsTileRotated(uint _tile) => CheckBits(_tile, RotateBit);
+		public bool IsTileInherited(int _x, int _y) => CheckBits(Tiles[_x, _y], InheritBit);
+		public bool CanEdit(int _x, int _y) => _x >= 0 && _y >= 0 && _x < Width && _y < Height;
+
+		private void Changed()
+		{
+			OnChange?.Invoke(this);
+			Throw_Change(nameof(Tiles));
+		}
+
+		private readonly Dictionary<string, List<ChangedEventCallback>> watchedProperties = new Dictionary<string, List<ChangedEventCallback>>();
+		[InspectableIgnore][UndoDisable][IgnoreDataMember] public IChangeable Owner { get; set; }
+		bool IChangeable.EventsSuppressed { get; set; }
+		void IChangeable.PreUndo() { Owner?.PreUndo(); }
+		object IChangeable.Undo() { return this; }
+		void IChangeable.PostUndo() { Owner?.PostUndo(); }
+		void IChangeable.PreRedo() { Owner?.PreRedo(); }
+		object IChangeable.Redo() { return this; }
+		void IChangeable.PostRedo() { Owner?.PostRedo(); }
+		void IChangeable.StoreUndoCommand(IUndoCommand _cmd) { if (_cmd != null) Owner?.StoreUndoCommand(_cmd); }
+		public void Throw_Change([System.Runtime.CompilerServices.CallerMemberName] string _property = null, object _object = null, bool _setDirty = true)
+		{
+			if (_object == null) _object = this;
+			Changeable.ThrowChangeIn(watchedProperties, _property, _object);
+			Owner?.Throw_Change(_property, _object, _setDirty);
+		}
+		void IChangeable.StartWatchingForChange(ChangedEventCallback _callback, string _property) { Changeable.StartWatchingForChangeIn(watchedProperties, _callback, _property); }
+		void IChangeable.StopWatchingForChange(ChangedEventCallback _callback, string _property) { Changeable.StopWatchingForChangeIn(watchedProperties, _callback, _property); }
+	}
+
+	/// <summary>
+	/// The tile animations of a tile set flattened for the runner: every animation padded to the
+	/// same number of frames, one after another.
+	/// </summary>
+	[DataContract]
+	public class TileAnimation
+	{
+		[DataMember] public List<uint> FrameData { get; set; } = new List<uint>();
+		[DataMember] public int SerialiseFrameCount { get; set; } = 1;
+
+		public event TileAnimationChanged OnChange;
+
+		public TileAnimation() { }
+		public TileAnimation(List<uint> _frameData) { FrameData = _frameData ?? new List<uint>(); }
+
+		public List<uint> GetFrameData() => FrameData;
+		public int GetFrameCount() => SerialiseFrameCount;
+
+		public void RegenerateFrameData(GMTileSet _tileSet)
+		{
+			var anims = _tileSet?.tileAnimationFrames?.Where(a => a?.frames != null && a.frames.Count != 0).ToList() ?? new List<GMTileAnimation>();
+			int count = Math.Max(1, anims.Count == 0 ? 1 : anims.Max(a => a.frames.Count));
+			var data = new List<uint>();
+			foreach (var anim in anims)
+				for (int i = 0; i < count; ++i) data.Add(anim.frames[i % anim.frames.Count]);
+			FrameData = data;
+			SerialiseFrameCount = count;
+			OnChange?.Invoke(this);
+		}
+
+		public void OnDeserialised(GMTileSet _tileSet)
+		{
+			if (FrameData == null || FrameData.Count == 0) RegenerateFrameData(_tileSet);
+		}
+	}
+}
