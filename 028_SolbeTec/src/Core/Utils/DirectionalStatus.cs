@@ -1,6 +1,3 @@
-using OSCore;
-using OSCore.Text;
-using OSCore.Text.Bidirectional;
 using System.Runtime.Serialization.Json;
 using SolbeTec.Core.Utils;
 

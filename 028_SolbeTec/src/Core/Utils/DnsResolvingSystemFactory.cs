@@ -16,7 +16,7 @@ namespace SolbeTec.Core.Utils
 
         private static DnsResolvingSystemFactory CreateFactory()
         {
-            if (Platform.OSType == ePlatformOSType.Windows)
+            if (Platform.OSType == Platform.Windows)
             {
                 return new DnsResolvingWindowsFactory();
             }

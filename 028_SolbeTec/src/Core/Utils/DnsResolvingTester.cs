@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Text;
-using SolbeTec.Core.Progress;
-using SolbeTec.Core.Tasks;
 
 namespace SolbeTec.Core.Utils
 {

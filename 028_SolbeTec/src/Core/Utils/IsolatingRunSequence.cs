@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using OSCore.Text.Bidirectional;
 
 namespace SolbeTec.Core.Utils
 {

@@ -1,4 +1,3 @@
-using OSCore.Text.Bidirectional;
 using System.Collections.Generic;
 
 namespace SolbeTec.Core.Utils;

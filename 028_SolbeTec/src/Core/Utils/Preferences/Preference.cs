@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace SolbeTec.Core.Utils.Preferences;
 
 public class Preference
