@@ -1,0 +1,30 @@
+using System;
+using SolbeTec.Core.Utils;
+using Xunit;
+
+namespace SolbeTec.Tests.CoreUtils
+{
+	public class WeakEventTests
+	{
+		private WeakEventStruct<Action<int>> m_event = new WeakEventStruct<Action<int>>();
+
+		[Fact]
+		public void OnceListenersFireOnceAndListenersCanRemoveThemselves()
+		{
+			int every = 0, once = 0, self = 0;
+			m_event.DoEveryTime(v => every += v);
+			m_event.DoOnce(v => once += v);
+			m_event += v => { self += v; m_event.RemoveThis(); };
+
+			m_event.Throw(1);
+			m_event.Throw(10);
+
+			Assert.Equal(11, every);
+			Assert.Equal(1, once);
+			Assert.Equal(1, self);
+			Assert.True(m_event.HasListeners);
+			m_event.ClearListeners();
+			Assert.False(m_event.HasListeners);
+		}
+	}
+}
