@@ -65,7 +65,6 @@ public static class SystemPlatformSDL2
 	public static void Initialise()
 	{
 		SDL.SDL_SetHint(SDL.SDL_HINT_IME_INTERNAL_EDITING, "1");
-		SDL.SDL_SetHint(SDL.SDL_HINT_MOUSE_FOCUS_CLICKTHROUGH, "1");
 		if (SDL.SDL_Init(SDL.SDL_INIT_VIDEO | SDL.SDL_INIT_EVENTS) != 0)
 			throw new InvalidOperationException("SDL_Init failed: " + SDL.SDL_GetError());
 
@@ -114,8 +113,12 @@ public static class SystemPlatformSDL2
 				OnMouseButtonUp?.Invoke((int)e.button.windowID, e.button.x, e.button.y, e.button.button);
 				break;
 			case SDL.SDL_EventType.SDL_MOUSEWHEEL:
-				OnMouseWheel?.Invoke((int)e.wheel.windowID, e.wheel.x, e.wheel.y, (int)e.wheel.direction);
+			{
+				// Values of an inverted ("natural") wheel are flipped here, so handlers can ignore the direction.
+				int flip = e.wheel.direction == (uint)SDL.SDL_MouseWheelDirection.SDL_MOUSEWHEEL_FLIPPED ? -1 : 1;
+				OnMouseWheel?.Invoke((int)e.wheel.windowID, e.wheel.x * flip, e.wheel.y * flip, (int)e.wheel.direction);
 				break;
+			}
 
 			case SDL.SDL_EventType.SDL_MULTIGESTURE:
 				OnMultiGesture?.Invoke(e.mgesture.x, e.mgesture.y, e.mgesture.dTheta, e.mgesture.dDist, e.mgesture.numFingers);
