@@ -31,7 +31,8 @@ namespace SolbeTec.Tests.CoreOS
 
 		public SdlDisplayFixture()
 		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+			string display = Environment.GetEnvironmentVariable("DISPLAY");
+			if (string.IsNullOrEmpty(display) || !File.Exists("/tmp/.X11-unix/X" + display.TrimStart(':').Split('.')[0]))
 			{
 				if (File.Exists("/usr/bin/Xvfb"))
 					m_xvfb = StartXvfb();
