@@ -89,6 +89,14 @@ namespace SharpFont
 			return new Fixed26Dot6 { Value = _value << 6 };
 		}
 
+		public static bool operator ==(Fixed26Dot6 _a, Fixed26Dot6 _b) { return _a.Value == _b.Value; }
+
+		public static bool operator !=(Fixed26Dot6 _a, Fixed26Dot6 _b) { return _a.Value != _b.Value; }
+
+		public override bool Equals(object _obj) { return _obj is Fixed26Dot6 other && other.Value == Value; }
+
+		public override int GetHashCode() { return Value; }
+
 		public int ToInt32() { return Value / 64; }
 
 		public int Floor() { return Value >> 6; }

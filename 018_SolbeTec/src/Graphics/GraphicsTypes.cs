@@ -50,7 +50,7 @@ namespace Utilities.Math
 			if (index < 0)
 			{
 				index = m_items.Length;
-				Array.Resize(ref m_items, Math.Max(1, m_items.Length * 2));
+				Array.Resize(ref m_items, System.Math.Max(1, m_items.Length * 2));
 			}
 			m_items[index] = _item;
 			return index;

@@ -71,7 +71,7 @@ public sealed class HbFontFace
     public int GetLineHeight(int ptSize, Dpi dpi)
     {
         float scale = Scale(ptSize, dpi);
-        font.Value.GetHorizontalFontExtents(out FontExtents extents);
+        font.Value.TryGetHorizontalFontExtents(out FontExtents extents);
         return (int)Math.Ceiling((extents.Ascender - extents.Descender + extents.LineGap) * scale);
     }
 
@@ -79,7 +79,7 @@ public sealed class HbFontFace
     public float GetAscender(int ptSize, Dpi dpi)
     {
         float scale = Scale(ptSize, dpi);
-        font.Value.GetHorizontalFontExtents(out FontExtents extents);
+        font.Value.TryGetHorizontalFontExtents(out FontExtents extents);
         return extents.Ascender * scale;
     }
 

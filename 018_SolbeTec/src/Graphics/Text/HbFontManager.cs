@@ -82,16 +82,16 @@ public static class HbFontManager
 
         switch (Core.CoreOS.System.Platform.OSType)
         {
-            case OS_Type.e_os_type_win32:
+            case OSType.Windows:
                 string app_data = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 DiscoverFontsFromDirectory(Path.Combine(app_data, "Microsoft", "Windows", "Fonts"));
                 break;
 
-            case OS_Type.e_os_type_linux:
+            case OSType.Linux:
                 DiscoverFontsFromDirectory("/usr/share/fonts");
                 break;
 
-            case OS_Type.e_os_type_mac:
+            case OSType.MacOS:
                 DiscoverFontsFromDirectory("/System/Library/Fonts");
                 DiscoverFontsFromDirectory("/Library/Fonts");
                 break;
@@ -155,18 +155,18 @@ public static class HbFontManager
     {
         switch (Core.CoreOS.System.Platform.OSType)
         {
-            case OS_Type.e_os_type_linux:
+            case OSType.Linux:
                 fontName = "Noto Sans Mono";
                 fontSize = 10;
                 break;
 
-            case OS_Type.e_os_type_mac:
+            case OSType.MacOS:
                 fontName = "Menlo";
                 fontSize = 9;
                 break;
 
             default:
-            case OS_Type.e_os_type_win32:
+            case OSType.Windows:
                 fontName = "Consolas";
                 fontSize = 10;
                 break;
@@ -324,13 +324,13 @@ public static class HbFontManager
     {
         switch (Core.CoreOS.System.Platform.OSType)
         {
-            case OS_Type.e_os_type_win32:
+            case OSType.Windows:
                 return FindLinkedFont_Windows(fontName);
 
-            case OS_Type.e_os_type_linux:
+            case OSType.Linux:
                 return null;
 
-            case OS_Type.e_os_type_mac:
+            case OSType.MacOS:
                 return null;
 
             default:
@@ -655,7 +655,7 @@ public static class HbFontManager
             MaxSlotSize = slotSize;
 
             ImageRef image = new ImageRef(Size, Size);
-            Texture = TextureManager.CreateEmpty(image, RendererTextureFlags.Dynamic | RendererTextureFlags.Linear);
+            Texture = TextureManager.CreateEmpty(image, RendererTextureFlags.Linear);
 
             free = [];
 

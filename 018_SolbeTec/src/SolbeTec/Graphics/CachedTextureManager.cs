@@ -1,6 +1,7 @@
 using System;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Library;
+using Core.CoreOS.Library.CacheSystem;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Graphics

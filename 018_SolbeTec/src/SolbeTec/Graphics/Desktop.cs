@@ -10,6 +10,7 @@ using Core;
 using Core.CoreOS.System;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Input;
+using Platform = Core.CoreOS.System.Platform;
 
 namespace SolbeTec.Graphics
 {
@@ -532,7 +533,7 @@ namespace SolbeTec.Graphics
             Scene.SetClipRect(0, 0, (int)Width, (int)Height);
 
             // clear screen
-            Renderer.Clear(WindowDetails.Renderer, RendererClearFlags.Target | RendererClearFlags.Depth | RendererClearFlags.Stencil);
+            Renderer.Clear(WindowDetails.Renderer, RendererClearFlags.RendererClearColour | RendererClearFlags.RendererClearDepth | RendererClearFlags.RendererClearStencil);
 
             Scene.Ortho(0, 0, Width, Height, 0, 0, 4);
             Scene.SetMatrix(eMatrix.world, Matrix4.Identity);
@@ -613,11 +614,11 @@ namespace SolbeTec.Graphics
             m_KeyEvents_Instant.Add(new KeyEventPacket(KeyEventPacket.EventType.Down, _sym, _mod, _scancode, _isRepeat));
             m_lock.ExitWriteLock();
 
-            if ((_mod & KeyModifiers.CTRL) != 0)
+            if ((_mod & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0)
                 DesktopManager.MouseButtons |= eMouseButtons.ControlMod;
-            if ((_mod & KeyModifiers.ALT) != 0)
+            if ((_mod & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0)
                 DesktopManager.MouseButtons |= eMouseButtons.AltMod;
-            if ((_mod & KeyModifiers.SHIFT) != 0)
+            if ((_mod & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0)
                 DesktopManager.MouseButtons |= eMouseButtons.ShiftMod;
         }
 
@@ -635,11 +636,11 @@ namespace SolbeTec.Graphics
             // On key-up a modifier bit is cleared whenever that modifier is not among the reported
             // modifiers. For example, releasing Shift while Ctrl is held clears ShiftMod and keeps
             // ControlMod.
-            if ((_mod & KeyModifiers.CTRL) != KeyModifiers.CTRL)
+            if ((_mod & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) == 0)
                 DesktopManager.MouseButtons &= ~eMouseButtons.ControlMod;
-            if ((_mod & KeyModifiers.ALT) != KeyModifiers.ALT)
+            if ((_mod & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) == 0)
                 DesktopManager.MouseButtons &= ~eMouseButtons.AltMod;
-            if ((_mod & KeyModifiers.SHIFT) != KeyModifiers.SHIFT)
+            if ((_mod & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) == 0)
                 DesktopManager.MouseButtons &= ~eMouseButtons.ShiftMod;
         }
 

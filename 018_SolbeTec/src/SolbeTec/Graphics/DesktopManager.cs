@@ -6,6 +6,8 @@ using SDL2;
 
 using Core.CoreOS.Graphics;
 using Core.CoreOS.System;
+using System.Linq;
+using Platform = Core.CoreOS.System.Platform;
 
 using Utilities.Math;
 

@@ -59,17 +59,17 @@ public class DesktopPreferences
     public bool PinchToZoom
     {
         // Outside OSType 1, pinch zoom is always off and the stored preference is ignored.
-        get => Platform.OSType != 1 ? false : PreferencesManager.Get<bool>(pinchToZoomSetting, false);
+        get => Platform.OSType != OSType.MacOS ? false : PreferencesManager.Get<bool>(pinchToZoomSetting, false);
         private set
         {
             // Writes are dropped off OSType 1 and when the key is not yet registered, so the
             // setting is never created here.
-            if (Platform.OSType != 1)
+            if (Platform.OSType != OSType.MacOS)
             {
                 return;
             }
 
-            List<KeyValuePair<string, Preference>> matchingKeys = PreferencesManager.Find(pinchToZoomSetting, PrefSearchOptions.ExactMatch);
+            List<KeyValuePair<string, Preference>> matchingKeys = PreferencesManager.Find(pinchToZoomSetting, PrefSearchOptions.individual);
             if (matchingKeys.Count == 0)
             {
                 return;
@@ -84,15 +84,15 @@ public class DesktopPreferences
     {
         // Stored as an int percentage: a stored 150 reads back as 1.5. Off OSType 1 this returns
         // 100f, not 1f, so the two cases use different scales.
-        get => Platform.OSType != 1 ? 100f : PreferencesManager.Get<int>(pinchToZoomScaleSetting, false) / 100f;
+        get => Platform.OSType != OSType.MacOS ? 100f : PreferencesManager.Get<int>(pinchToZoomScaleSetting, false) / 100f;
         private set
         {
-            if (Platform.OSType != 1)
+            if (Platform.OSType != OSType.MacOS)
             {
                 return;
             }
 
-            List<KeyValuePair<string, Preference>> matchingKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.ExactMatch);
+            List<KeyValuePair<string, Preference>> matchingKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.individual);
             if (matchingKeys.Count == 0)
             {
                 return;
@@ -161,7 +161,7 @@ public class DesktopPreferences
 	    WindowLockZoomLevel       = 40;
 	    AllowWrapCursorAroundScreen = true;
 	    RequireModifierEventInherited = true;
-	    ScrollingSpeed            = Platform.OSType != 1 ? 2.0f : 1.0f;
+	    ScrollingSpeed            = Platform.OSType != OSType.MacOS ? 2.0f : 1.0f;
 	    CtrlMouseWheelZoom        = true;
 	    MinimumWindowWidth        = 640;
 	    MinimumWindowHeight       = 480;
@@ -174,11 +174,11 @@ public class DesktopPreferences
         // The pinch settings are added by hand, only on OSType 1, and re-checked after every load.
         // A missing key is created with a default of true or 100; an existing one only gets its
         // attributes attached.
-        if (Platform.OSType == 1)
+        if (Platform.OSType == OSType.MacOS)
         {
             PreferencesManager.OnLoaded.DoEveryTime(() =>
             {
-                List<KeyValuePair<string, Preference>> pinchKeys = PreferencesManager.Find(pinchToZoomSetting, PrefSearchOptions.ExactMatch);
+                List<KeyValuePair<string, Preference>> pinchKeys = PreferencesManager.Find(pinchToZoomSetting, PrefSearchOptions.individual);
                 // If more than one key matches, nothing is done.
                 if (pinchKeys == null || pinchKeys.Count == 0)
                 {
@@ -189,7 +189,7 @@ public class DesktopPreferences
                     PreferencesManager.AddPrefsAttributeToPreference(pinchKeys.First().Key, new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.boolean));
                 }
 
-                List<KeyValuePair<string, Preference>> scaleKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.ExactMatch);
+                List<KeyValuePair<string, Preference>> scaleKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.individual);
                 if (scaleKeys == null || scaleKeys.Count == 0)
                 {
                     PreferencesManager.Add(pinchToZoomScaleSetting, 100, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.text_int);

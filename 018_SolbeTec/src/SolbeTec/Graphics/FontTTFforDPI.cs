@@ -222,11 +222,11 @@ namespace SolbeTec.Graphics
       m_textureSlotCache = new LinkedList<GlyphTextureSlot>();
       for (int t = 0; t < p; t++)
       {
-        TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(tpageSize, tpageSize), RendererTextureFlags.Nearest | RendererTextureFlags.ClampXY);
+        TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(tpageSize, tpageSize), RendererTextureFlags.Nearest);
         if (Parent.RenderMode == eRenderMode.SDF)
         {
           // no interpolation for the main texture itself
-          texturePage.ActualTexture.Filter = RendererTextureFlags.None;
+          texturePage.ActualTexture.Filter = RendererTextureFlags.Nearest;
         }
 
         m_texturePages.Add(texturePage);
@@ -325,7 +325,7 @@ namespace SolbeTec.Graphics
         if (startNewPage)
         {
           // Create new glyph cache page & initialize its slot pool
-          TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(m_texturePageSize, m_texturePageSize), RendererTextureFlags.Nearest | RendererTextureFlags.ClampXY);
+          TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(m_texturePageSize, m_texturePageSize), RendererTextureFlags.Nearest);
 
           m_texturePages.Add(texturePage);
           texturePage.ActualTexture.ClearRegion(new irect(0, 0, texturePage.width, texturePage.height, true), new Colour(CLEAR_COLOR));
@@ -655,11 +655,11 @@ namespace SolbeTec.Graphics
           }
           m_texturePages.Clear();
 
-          TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(m_texturePageSize, m_texturePageSize), RendererTextureFlags.Nearest | RendererTextureFlags.ClampXY);
+          TextureRef texturePage = TextureManager.CreateEmpty(new ImageRef(m_texturePageSize, m_texturePageSize), RendererTextureFlags.Nearest);
           if (Parent.RenderMode == eRenderMode.SDF)
           {
             // no interpolation for the main texture itself
-            texturePage.ActualTexture.Filter = RendererTextureFlags.None;
+            texturePage.ActualTexture.Filter = RendererTextureFlags.Nearest;
           }
 
           m_texturePages.Add(texturePage);

@@ -64,7 +64,7 @@ namespace SolbeTec.Graphics
             // With NumLock on and neither Shift held, keypad keys map to the plain digit and
             // symbol keys; any Shift, or NumLock off, falls through to the navigation mapping
             // below.
-            if (modifiers.HasFlag(KeyModifiers.NumLock) && !(modifiers.HasFlag(KeyModifiers.LeftShift) || modifiers.HasFlag(KeyModifiers.RightShift)))
+            if (modifiers.HasFlag(KeyModifiers.Numlock) && !(modifiers.HasFlag(KeyModifiers.LeftShift) || modifiers.HasFlag(KeyModifiers.RightShift)))
             {
                 switch (key)
                 {
@@ -78,10 +78,10 @@ namespace SolbeTec.Graphics
                     case Key.NumPad7:       return Key.Num7;
                     case Key.NumPad8:       return Key.Num8;
                     case Key.NumPad9:       return Key.Num9;
-                    case Key.NumPadSub:     return Key.Dashes;
-                    case Key.NumPadAdd:     return Key.Equal;
+                    case Key.NumPadSub:     return Key.Minus;
+                    case Key.NumPadAdd:     return Key.Equals;
                     case Key.NumPadEnter:   return Key.Enter;
-                    case Key.Section:       return Key.Tilde;
+                    case (Key)0xA7:         return Key.Grave;
                     default:                return key;
                 }
             }
@@ -102,10 +102,10 @@ namespace SolbeTec.Graphics
                 case Key.NumPadDecimal: return Key.Delete;
                 // Sub, Add, Enter and Section map the same way in both branches, so they never
                 // depend on NumLock or Shift.
-                case Key.NumPadSub:     return Key.Dashes;
-                case Key.NumPadAdd:     return Key.Equal;
+                case Key.NumPadSub:     return Key.Minus;
+                case Key.NumPadAdd:     return Key.Equals;
                 case Key.NumPadEnter:   return Key.Enter;
-                case Key.Section:       return Key.Tilde;
+                case (Key)0xA7:         return Key.Grave;
                 default:                return key;
             }
         }

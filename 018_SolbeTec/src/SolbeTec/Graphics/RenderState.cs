@@ -50,11 +50,11 @@ namespace SolbeTec.Graphics
 					return FNA3D.Blend.InverseBlendFactor;
 				case RendererBlend.InvDestAlpha:
 					return FNA3D.Blend.InverseDestinationAlpha;
-				case RendererBlend.InvDestColor:
+				case RendererBlend.InvDestColour:
 					return FNA3D.Blend.InverseDestinationColor;
 				case RendererBlend.InvSrcAlpha:
 					return FNA3D.Blend.InverseSourceAlpha;
-				case RendererBlend.InvSrcColor:
+				case RendererBlend.InvSrcColour:
 					return FNA3D.Blend.InverseSourceColor;
 				case RendererBlend.One:
 					return FNA3D.Blend.One;
@@ -62,13 +62,13 @@ namespace SolbeTec.Graphics
 					return FNA3D.Blend.SourceAlpha;
 				case RendererBlend.SrcAlphaSat:
 					return FNA3D.Blend.SourceAlphaSaturation;
-				case RendererBlend.SrcColor:
+				case RendererBlend.SrcColour:
 					return FNA3D.Blend.SourceColor;
 				case RendererBlend.Zero:
 					return FNA3D.Blend.Zero;
 				case RendererBlend.DestAlpha:
 					return FNA3D.Blend.DestinationAlpha;
-				case RendererBlend.DestColor:
+				case RendererBlend.DestColour:
 					return FNA3D.Blend.DestinationColor;
 				case RendererBlend.BlendFactor:
 					return FNA3D.Blend.BlendFactor;

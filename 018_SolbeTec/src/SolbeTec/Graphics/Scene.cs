@@ -374,7 +374,7 @@ public static class Scene
 	public static void PushRenderTarget(TextureRef _texture, bool _clear = true)
 	{
 		// The region covers the whole texture.
-		PushRenderTargetRegion(_texture, new irect(0, 0, _texture.width, _texture.height, _2Point: true), _clear);
+		PushRenderTargetRegion(_texture, new irect(0, 0, _texture.width, _texture.height, _widthHeight: true), _clear);
 	}
 
 	public static void PushRenderTargetRegion(TextureRef _texture, irect _region, bool _clear = true)
@@ -411,7 +411,7 @@ public static class Scene
 		RenderTargets.Push(_texture);
 		if (_clear)
 		{
-			Renderer.Clear(DesktopManager.Current.WindowDetails.Renderer, RendererClearFlags.Color | RendererClearFlags.Depth | RendererClearFlags.Stencil);
+			Renderer.Clear(DesktopManager.Current.WindowDetails.Renderer, RendererClearFlags.RendererClearColour | RendererClearFlags.RendererClearDepth | RendererClearFlags.RendererClearStencil);
 		}
 	}
 
@@ -974,7 +974,7 @@ public static class Scene
 			Vector2 vector_2 = _points[i + 1];
 			// Duplicate points make a zero-length direction here, so the quad's corners are taken
 			// from whatever normalising it returns.
-			Vector2 vector_3 = (vector_2 - vector_).NormalizedFast();
+			Vector2 vector_3 = (vector_2 - vector_).Normalized();
 			Vector2 perpendicularLeft = vector_3.PerpendicularLeft;
 			Vector2 vector_4 = vector_ + perpendicularLeft * num;
 			Vector2 vector_5 = vector_ - perpendicularLeft * num;

@@ -127,7 +127,7 @@ namespace SolbeTec.Graphics
 					bool isStencilBuffer = ((m_flags & eTextureFlags.StencilBuffer) != 0);
 					m_gpuTexture = GPURenderTargetTexture.CreateRenderTarget(DesktopManager.Current.WindowDetails.Renderer, isStencilBuffer, width, height);
 
-					Mode = RendererTextureMode.PostVertexStageOnly;
+					Mode = RendererTextureMode.Clamp;
 				}
 				else
 				{
@@ -589,8 +589,8 @@ namespace SolbeTec.Graphics
 		public TexturedPrimitiveParameters(GPUBaseTexture gpuTexture, RendererTextureFlags rendererTextureFlags, RendererTextureMode rendererTextureMode)
 		{
 			GPUTexture = null;
-			Filter = RendererTextureFlags.None;
-			Mode = RendererTextureMode.Default;
+			Filter = RendererTextureFlags.Nearest;
+			Mode = RendererTextureMode.Wrap;
 
 			GPUTexture = gpuTexture;
 			Filter = rendererTextureFlags;
@@ -624,8 +624,8 @@ namespace SolbeTec.Graphics
 		private TexturedPrimitiveParameters(TextureRef textureRef)
 		{
 			GPUTexture = null;
-			Filter = RendererTextureFlags.None;
-			Mode = RendererTextureMode.Default;
+			Filter = RendererTextureFlags.Nearest;
+			Mode = RendererTextureMode.Wrap;
 
 			if (textureRef != null)
 			{

@@ -65,7 +65,7 @@ namespace SolbeTec.Graphics
 				return new TextureRef(cachedTex);
 			}
 
-			Texture tex = new Texture(AllocSlotIndex(), _imageRef, RendererTextureFlags.Filter | RendererTextureFlags.ClampU | RendererTextureFlags.ClampV, false, false, false);
+			Texture tex = new Texture(AllocSlotIndex(), _imageRef, RendererTextureFlags.Linear, false, false, false);
 			m_TextureCache.GetOrAdd(_imageRef.ID, tex);
 			return new TextureRef(tex);
 		}
@@ -100,7 +100,7 @@ namespace SolbeTec.Graphics
 		/// <summary>
 		/// Creates a render target texture
 		/// </summary>
-		public static TextureRef CreateRenderTarget(ImageRef _image, RendererTextureFlags _filter = RendererTextureFlags.None, bool _useStencil = false)
+		public static TextureRef CreateRenderTarget(ImageRef _image, RendererTextureFlags _filter = RendererTextureFlags.Nearest, bool _useStencil = false)
 		{
 			// Under certain circumstances, we can reuse image objects from the image manager.
 			if (!m_TextureCache.TryGetValue(_image.ID, out Texture tex))
@@ -115,7 +115,7 @@ namespace SolbeTec.Graphics
 		/// <summary>
 		/// Creates an empty mutable texture
 		/// </summary>
-		public static TextureRef CreateEmpty(ImageRef _image, RendererTextureFlags _filter = RendererTextureFlags.Filter | RendererTextureFlags.ClampU | RendererTextureFlags.ClampV)
+		public static TextureRef CreateEmpty(ImageRef _image, RendererTextureFlags _filter = RendererTextureFlags.Linear)
 		{
 			// Under certain circumstances, we can reuse image objects from the image manager.
 			if (!m_TextureCache.TryGetValue(_image.ID, out Texture tex))

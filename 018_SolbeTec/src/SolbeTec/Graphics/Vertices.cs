@@ -195,6 +195,20 @@ namespace SolbeTec.Graphics
 		}
 	}
 
+	public partial class PrimitiveBuilder
+	{
+		/// <summary>Releases the buffer; the builder is not written to or ended after this.</summary>
+		public void Free()
+		{
+			m_Began = false;
+			if (m_Space != IntPtr.Zero)
+			{
+				Memory.Free(m_Space);
+				m_Space = IntPtr.Zero;
+			}
+		}
+	}
+
 	/// <summary>Space for vertices in the frame's vertex data.</summary>
 	public readonly struct VertexListMemory
 	{
