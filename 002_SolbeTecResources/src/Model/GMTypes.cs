@@ -458,6 +458,30 @@ namespace SolbeTec.Resources
 			base.PostDeserialise(_project);
 			foreach (var i in instances) { if (i == null) continue; i.parent = this; i.PostDeserialise(_project); }
 		}
+
+		public override IEnumerable<ResourceBase> GetResources(ContainerSortDelegate _sort, bool _recursive)
+			=> _sort(instances.Cast<ResourceBase>().Concat(base.GetResources(ContainerSorting.None, _recursive)).ToList());
+
+		public override bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
+		{
+			if (base.GetResource(_resourceName, _resourcePath, _recursive, out _res)) return true;
+			_res = instances.FirstOrDefault(i => i?.name == _resourceName);
+			return _res != null;
+		}
+
+		public override bool AddResource(ResourceBase _res)
+		{
+			if (_res is GMRInstance item)
+			{
+				if (instances.Contains(item)) return false;
+				instances.Add(item);
+				item.parent = this;
+				return true;
+			}
+			return base.AddResource(_res);
+		}
+
+		public override bool RemoveResource(ResourceBase _res) => _res is GMRInstance item ? instances.Remove(item) : base.RemoveResource(_res);
 	}
 
 	/// <summary>A room layer of tiles from a tile set.</summary>
@@ -496,6 +520,30 @@ namespace SolbeTec.Resources
 			base.PostDeserialise(_project);
 			foreach (var a in assets) { if (a == null) continue; a.parent = this; a.PostDeserialise(_project); }
 		}
+
+		public override IEnumerable<ResourceBase> GetResources(ContainerSortDelegate _sort, bool _recursive)
+			=> _sort(assets.Cast<ResourceBase>().Concat(base.GetResources(ContainerSorting.None, _recursive)).ToList());
+
+		public override bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
+		{
+			if (base.GetResource(_resourceName, _resourcePath, _recursive, out _res)) return true;
+			_res = assets.FirstOrDefault(i => i?.name == _resourceName);
+			return _res != null;
+		}
+
+		public override bool AddResource(ResourceBase _res)
+		{
+			if (_res is GMRItem item)
+			{
+				if (assets.Contains(item)) return false;
+				assets.Add(item);
+				item.parent = this;
+				return true;
+			}
+			return base.AddResource(_res);
+		}
+
+		public override bool RemoveResource(ResourceBase _res) => _res is GMRItem item ? assets.Remove(item) : base.RemoveResource(_res);
 	}
 
 	/// <summary>A room layer showing a path.</summary>

@@ -451,3 +451,35 @@ namespace SolbeTec.Resources
 		}
 	}
 }
+
+namespace SolbeTec.Resources
+{
+	public static class GMProjectExtensions
+	{
+		/// <summary>
+		/// Puts a new resource into a project: under its container (a folder or the project), then
+		/// into the project's storage, live. False when the container or the project refuses it
+		/// (e.g. a name already in use).
+		/// </summary>
+		public static bool AddResourceToProject(this GMProject _project, ResourceBase _res, IResourceContainer _container, bool _isRandom = true, bool _setDirty = true)
+		{
+			if (_project == null || _res == null) return false;
+			_container ??= _project;
+			if (_container == _project)
+			{
+				if (!_project.AddResource(_res)) return false;
+			}
+			else if (!_container.AddResource(_res)) return false;
+			if (_container != _project && _res.parent == null) _res.parent = _container as ResourceBase;
+			_res.project = _project;
+			if (!_project.AddResourceToStorage(_res, _isRandom))
+			{
+				_container.RemoveResource(_res);
+				return false;
+			}
+			_res.State = ResourceState.Active;
+			if (_setDirty) _res.SetDirty();
+			return true;
+		}
+	}
+}

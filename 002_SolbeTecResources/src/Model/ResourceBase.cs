@@ -58,18 +58,18 @@ namespace SolbeTec.Resources
 		public ResourceBase() { }
 
 		#region Serialised identity
-		[DataMember(Order = -100)]
+		[DataMember]
 		[InspectableIgnore]
 		public virtual string resourceType { get { return GetType().Name; } }
 
-		[DataMember(Order = -99)]
+		[DataMember]
 		[InspectableIgnore]
 		public string resourceVersion { get { return version.ToString(); } }
 
 		[InspectableIgnore]
 		public SerialiseVersion loadedVersion { get; set; }
 
-		[DataMember(Order = -98)]
+		[DataMember]
 		[Inspectable("Inspector_Name", null, 0, Category = "Inspector_Category_Properties")]
 		public virtual string name
 		{
@@ -98,7 +98,7 @@ namespace SolbeTec.Resources
 		/// The resource this one sits under: a folder or the project for assets, the owning asset for
 		/// the parts held in its file. Saved as a link (name and path).
 		/// </summary>
-		[DataMember(Order = -97)]
+		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
 		[InspectableIgnore]
 		public ResourceBase parent
@@ -113,7 +113,8 @@ namespace SolbeTec.Resources
 			}
 		}
 
-		public virtual bool ShouldSerializeparent() => true;
+		/// <summary>Only a resource with a file of its own writes its parent; the parts kept in another file do not.</summary>
+		public virtual bool ShouldSerializeparent() => mParent == null || mParent is GMFolder || mParent is GMProject;
 
 		[DataMember]
 		[InspectableIgnore]
@@ -320,20 +321,36 @@ namespace SolbeTec.Resources
 			OnRestored?.Invoke(this, null);
 		}
 
-		/// <summary>Takes the resource out of its parent and project and tells the watchers.</summary>
+		/// <summary>
+		/// Deletes the resource: tells the watchers, takes it out of its project and parent and, for
+		/// a live asset with a directory of its own, removes its files.
+		/// </summary>
 		public virtual void Delete()
 		{
 			OnDeleted?.Invoke(this);
 			adapter<ResourceAdapter>()?.Deleted();
-			var p = project;
-			if (mParent != null)
+			bool removeFiles = IsActive && HasOwnDirectory() && !string.IsNullOrEmpty(GetDirectory()) && !(this is GMProject);
+			string projectPath = ProjectInfo.GetProjectPath(project);
+			RemoveResourceFromProject();
+			if (removeFiles && !string.IsNullOrEmpty(projectPath))
 			{
-				(mParent as IResourceContainer)?.RemoveResource(this);
-				mParent?.RemoveReference(this);
+				string dir = FileIO.PathCombine(FileIO.FolderName(projectPath), GetDirectory());
+				if (FileIO.CheckFolderExists(dir)) FileIO.DeleteFolder(dir);
 			}
-			if (p != null && p != this) p.RemoveResourceFromStorage(this);
 			State = ResourceState.Destroyed;
 			OnDestroyed?.Invoke(this);
+		}
+
+		/// <summary>Takes the resource out of its project's storage and out of its parent.</summary>
+		public void RemoveResourceFromProject()
+		{
+			GMProject p = project;
+			ResourceBase par = mParent;
+			if (p != null && p != this) p.RemoveResourceFromStorage(this);
+			(par as IResourceContainer)?.RemoveResource(this);
+			// The project drops the resource's entry from its list once it is out of storage.
+			if (p != null && p != this && par != p) p.RemoveResource(this);
+			par?.RemoveReference(this);
 		}
 
 		/// <summary>

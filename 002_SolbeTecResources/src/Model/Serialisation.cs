@@ -77,7 +77,6 @@ namespace SolbeTec.Resources
 			Converters = new List<JsonConverter> { SerialiseMetaData.DefaultConverter },
 			Culture = System.Globalization.CultureInfo.InvariantCulture,
 			MissingMemberHandling = MissingMemberHandling.Ignore,
-			ObjectCreationHandling = ObjectCreationHandling.Replace,
 			ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
 			FloatFormatHandling = FloatFormatHandling.DefaultValue,
 		};
