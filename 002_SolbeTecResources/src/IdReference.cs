@@ -11,7 +11,7 @@ namespace SolbeTec.Resources
   /// </summary>
   [DebuggerDisplay("{name} - {type.ToString()} ({hostedPath})")]
   [DataContract]
-  internal sealed class IdReference : IEquatable<IdReference>
+  public sealed class IdReference : IEquatable<IdReference>
   {
     // Used during loading
     public readonly string loadedName;

@@ -307,6 +307,7 @@ namespace SolbeTec.Resources
 
 		public GMRItem inheritedItem => inheritedItemId;
 		public GMRLayer OwnerLayer => parent as GMRLayer;
+		public ResourceBase OwnerResource => OwnerRoom;
 		public GMRoom OwnerRoom { get { for (ResourceBase r = parent; r != null; r = r.parent) if (r is GMRoom room) return room; return null; } }
 
 		public override bool NameMustBeUnique() => false;
@@ -382,6 +383,8 @@ namespace SolbeTec.Resources
 		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
 		public GMObject ObjectResource => objectId;
+		public string GetFullCreationCodePath(string _roomName = null, string _name = null)
+			=> FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory(_roomName) ?? string.Empty, GetCodePath(_name));
 		public GMSprite SpriteResource => objectId?.spriteId;
 		public GMRInstance inheritedInstance => inheritedItem as GMRInstance;
 
@@ -563,9 +566,12 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMBaseGroup : ResourceBase
 	{
-		private long m_targets = -1;
+		private eTargetPlatforms m_targets = eTargetPlatforms.All;
 		[DataMember]
-		public long targets { get { return GetConfigValue(m_targets); } set { SetConfigValueAndThrowChange(value, ref m_targets); } }
+		public eTargetPlatforms targets { get { return GetConfigValue(m_targets); } set { SetConfigValueAndThrowChange(value, ref m_targets); } }
+		private string m_customOptions = "";
+		[DataMember]
+		public string customOptions { get { return GetConfigValue(m_customOptions); } set { SetConfigValueAndThrowChange(value, ref m_customOptions); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool HasOwnDirectory() => false;
@@ -585,9 +591,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMAnimCurve : ResourceBase, IResourceContainer
 	{
-		private int m_function = 1;
+		private eAnimCurveType m_function = eAnimCurveType.CentripetalCatmullRom;
 		[DataMember]
-		public int function { get { return GetValue(m_function); } set { SetValueAndThrowChange(value, ref m_function); } }
+		public eAnimCurveType function { get { return GetValue(m_function); } set { SetValueAndThrowChange(value, ref m_function); } }
 		private ResourceList<GMAnimCurveChannel> m_channels = new ResourceList<GMAnimCurveChannel>();
 		[DataMember]
 		public ResourceList<GMAnimCurveChannel> channels { get { return GetValue(m_channels); } set { SetValueAndAlwaysThrowChange(value, ref m_channels); } }
@@ -595,6 +601,21 @@ namespace SolbeTec.Resources
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("animcurves", _name ?? name ?? string.Empty);
 
 		public GMAnimCurveChannel GetChannel(int _index) => _index >= 0 && _index < channels.Count ? channels[_index] : null;
+
+		/// <summary>A curve kept inside a keyframe rather than as an asset of the project.</summary>
+		public bool IsEmbedded => !(parent is GMFolder) && !(parent is GMProject) && parent != null;
+
+		public void AddChannel(GMAnimCurveChannel _channel, int _index = -1)
+		{
+			if (_index < 0 || _index > channels.Count) channels.Add(_channel);
+			else channels.Insert(_index, _channel);
+			_channel.parent = this;
+		}
+
+		public void DeleteChannel(GMAnimCurveChannel _channel)
+		{
+			if (channels.Remove(_channel)) _channel.parent = null;
+		}
 
 		protected override void SetIChangeableOwners() { if (channels != null) channels.Owner = this; }
 
@@ -632,6 +653,8 @@ namespace SolbeTec.Resources
 
 		public override bool NameMustBeUnique() => false;
 		protected override void SetIChangeableOwners() { if (points != null) points.Owner = this; }
+
+		public CurvePoint GetPoint(int _index) => _index >= 0 && _index < points.Count ? points[_index] : null;
 	}
 
 	/// <summary>A file of an extension (library, script or JavaScript file) and what it exports.</summary>

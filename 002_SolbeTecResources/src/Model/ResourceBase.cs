@@ -48,11 +48,11 @@ namespace SolbeTec.Resources
 		#endregion
 
 		#region Events
-		public event DeleteEventCallback OnDeleted;
-		public event DeleteEventCallback OnDestroyed;
-		public event RestoreEventCallback OnRestored;
-		public event Action<ResourceBase> OnRefreshed;
-		public event Action<ResourceBase> OnPendingRefresh;
+		public DeleteEventCallback OnDeleted;
+		public DeleteEventCallback OnDestroyed;
+		public RestoreEventCallback OnRestored;
+		public Action<ResourceBase> OnRefreshed;
+		public Action<ResourceBase> OnPendingRefresh;
 		#endregion
 
 		public ResourceBase() { }
@@ -176,6 +176,35 @@ namespace SolbeTec.Resources
 		public void SetDirty()
 		{
 			isDirty = true;
+		}
+
+		private IdReference m_id;
+		/// <summary>A reference to this resource, equal for every reference to the same resource.</summary>
+		[InspectableIgnore] public IdReference id => m_id ??= new IdReference(this);
+
+		/// <summary>The .yyp of the project the resource belongs to.</summary>
+		[InspectableIgnore] public string pathToYYP => ProjectInfo.GetProjectPath(project);
+
+		private ResourceMetaData MetaData => SerialiseInfo.GetMetaData(GetType().Name) as ResourceMetaData;
+
+		/// <summary>Whether the resource is an asset of its own in the asset tree.</summary>
+		[InspectableIgnore] public bool IsPrimary => MetaData?.isPrimary == true;
+
+		public string GetResourceIcon() => MetaData?.icon;
+
+		/// <summary>A resource that only stands for one in another project; none in a project loaded from disk.</summary>
+		public virtual bool IsGhost() => false;
+
+		public bool IsInPrefabProject() => false;
+
+		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
+		public void WhileNotWatchingFilesDo(Action _action)
+		{
+			var watcher = project?.Watcher;
+			bool enabled = watcher?.Enabled ?? false;
+			if (watcher != null) watcher.Enabled = false;
+			try { _action(); }
+			finally { if (watcher != null) watcher.Enabled = enabled; }
 		}
 		#endregion
 
