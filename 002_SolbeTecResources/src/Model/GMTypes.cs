@@ -86,6 +86,24 @@ namespace SolbeTec.Resources
 
 		public GMObject() { version = new SerialiseVersion(1, 0); }
 
+		/// <summary>Whether new events start with DefaultComment as their code.</summary>
+		public static bool ShowDefaultComment = false;
+		public static string DefaultComment = string.Empty;
+
+		/// <summary>The code a new event starts with: the default comment for code events, nothing for DnD ones.</summary>
+		public static string GetDefaultEventContent(bool _isDnD) => ShowDefaultComment && !_isDnD ? DefaultComment : string.Empty;
+
+		/// <summary>Removes the events from the object, telling the caller about each one removed.</summary>
+		public void DeleteEvents(List<GMEvent> _events, Action<GMEvent> _onDeleted = null)
+		{
+			foreach (var ev in _events.ToList())
+			{
+				if (!eventList.Remove(ev)) continue;
+				ev.Delete();
+				_onDeleted?.Invoke(ev);
+			}
+		}
+
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("objects", _name ?? name ?? string.Empty);
 
 		public override List<string> GetAllFilePaths()
@@ -316,19 +334,26 @@ namespace SolbeTec.Resources
 		public void BreakInheritance()
 		{
 			if (!inheritItemSettings) return;
-			UpdateInheritance();
+			// Read while the flag is still on, so the getters give the inherited values.
+			var props = GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.IsDefined(typeof(CanInheritAttribute), true)).ToList();
+			var values = props.Select(p => p.GetValue(this)).ToList();
 			m_inheritItemSettings = false;
+			for (int i = 0; i < props.Count; ++i) props[i].SetValue(this, values[i]);
 			Throw_Change(nameof(inheritItemSettings));
 		}
 
-		/// <summary>Copies the inheritable values of the parent item.</summary>
-		public virtual void UpdateInheritance()
+		/// <summary>Links the item to the one it follows in the parent room; the item kinds do the matching.</summary>
+		public virtual void UpdateInheritance() { }
+
+		/// <summary>Stops following the parent room's item, keeping what it showed.</summary>
+		public void RemoveInheritance()
 		{
-			var from = inheritedItem;
-			if (from == null || from.GetType() != GetType()) return;
-			foreach (var p in GetType().GetProperties())
-				if (p.CanWrite && p.IsDefined(typeof(CanInheritAttribute), true)) { var v = p.GetValue(from); var f = GetType().GetField("m" + char.ToUpper(p.Name[0]) + p.Name.Substring(1), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); f?.SetValue(this, v); }
+			BreakInheritance();
+			inheritedItemId = null;
 		}
+
+		/// <summary>The asset the item shows.</summary>
+		public virtual ResourceBase GetReferencedResource() => null;
 
 		/// <summary>An item whose asset is gone is removed from its layer.</summary>
 		protected void DeleteOnNullId(ResourceBase _id)
@@ -382,11 +407,19 @@ namespace SolbeTec.Resources
 		[DataMember]
 		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
+		private bool m_flipX;
+		[DataMember]
+		public bool flipX { get { return GetValue(m_flipX); } set { SetValueAndThrowChange(value, ref m_flipX); } }
+		private bool m_flipY;
+		[DataMember]
+		public bool flipY { get { return GetValue(m_flipY); } set { SetValueAndThrowChange(value, ref m_flipY); } }
+
 		public GMObject ObjectResource => objectId;
 		public string GetFullCreationCodePath(string _roomName = null, string _name = null)
 			=> FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory(_roomName) ?? string.Empty, GetCodePath(_name));
 		public GMSprite SpriteResource => objectId?.spriteId;
 		public GMRInstance inheritedInstance => inheritedItem as GMRInstance;
+		public override ResourceBase GetReferencedResource() => objectId;
 
 		/// <summary>The creation code file, e.g. "InstanceCreationCode_inst_1.gml".</summary>
 		public string GetCodePath(string _name = null) => "InstanceCreationCode_" + (_name ?? name) + ".gml";
@@ -402,8 +435,12 @@ namespace SolbeTec.Resources
 
 	/// <summary>A sprite placed on an asset layer.</summary>
 	[DataContract]
-	public partial class GMRSpriteGraphic : GMRGraphic
+	public partial class GMRSpriteGraphic : GMRItem
 	{
+		private GMSprite m_spriteId;
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public GMSprite spriteId { get { return GetValue(m_spriteId); } set { UpdateResourceReference(value, ref m_spriteId); } }
 		private float m_headPosition;
 		[DataMember]
 		public float headPosition { get { return GetValue(m_headPosition); } set { SetValueAndThrowChange(value, ref m_headPosition); } }
@@ -419,11 +456,22 @@ namespace SolbeTec.Resources
 		private float m_animationSpeed = 1f;
 		[DataMember]
 		public float animationSpeed { get { return GetValue(m_animationSpeed); } set { SetValueAndThrowChange(value, ref m_animationSpeed); } }
+		private uint m_colour = 0xFFFFFFFF;
+		[DataMember]
+		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
+		private float m_x;
+		[DataMember]
+		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
+		private float m_y;
+		[DataMember]
+		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
+
+		public override ResourceBase GetReferencedResource() => spriteId;
 	}
 
 	/// <summary>A sequence placed on an asset layer.</summary>
 	[DataContract]
-	public partial class GMRSequenceGraphic : GMRGraphic
+	public partial class GMRSequenceGraphic : GMRItem
 	{
 		private GMSequence m_sequenceId;
 		[DataMember]
@@ -444,6 +492,17 @@ namespace SolbeTec.Resources
 		private float m_animationSpeed = 1f;
 		[DataMember]
 		public float animationSpeed { get { return GetValue(m_animationSpeed); } set { SetValueAndThrowChange(value, ref m_animationSpeed); } }
+		private uint m_colour = 0xFFFFFFFF;
+		[DataMember]
+		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
+		private float m_x;
+		[DataMember]
+		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
+		private float m_y;
+		[DataMember]
+		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
+
+		public override ResourceBase GetReferencedResource() => sequenceId;
 	}
 
 	/// <summary>A room layer of object instances.</summary>

@@ -178,6 +178,25 @@ namespace SolbeTec.Tests.Resources
 		}
 
 		[Fact]
+		public void ConfigValuesFollowTheActiveConfigAndItsParents()
+		{
+			GMProject project = Load(WriteProject(), out _);
+			var file = new GMIncludedFile { name = "data.txt" };
+			Assert.True(project.AddResourceToProject(file, project, true, true));
+			file.CopyToMask = 1;
+			Assert.True(project.CreateConfig("Release", "Default"));
+			Assert.True(project.CreateConfig("Beta", "Release"));
+
+			project.SetConfig("Release");
+			file.CopyToMask = 2;
+			Assert.Equal(2, file.CopyToMask);
+			project.SetConfig("Beta");
+			Assert.Equal(2, file.CopyToMask);
+			project.SetConfig("Default");
+			Assert.Equal(1, file.CopyToMask);
+		}
+
+		[Fact]
 		public void BadJsonIsReportedAndTheRestLoads()
 		{
 			GMProject project = Load(WriteProject("{ \"resourceType\": \"GMScript\", \"name\": "), out var failures);
