@@ -72,6 +72,18 @@ namespace SolbeTec.MVC.Sequences
 
 namespace SolbeTec.Resources
 {
+	/// <summary>The state of a resource's files in source control.</summary>
+	public enum ResourceSCMState
+	{
+		none,
+		ControlledUnmodified,
+		ControlledModified,
+		Clean,
+		Dirty,
+		changed,
+		pending,
+	}
+
 	/// <summary>Where a sprite's origin sits.</summary>
 	public enum eOrigin
 	{

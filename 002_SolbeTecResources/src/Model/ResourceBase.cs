@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		public delegate void OnLoadSaveSuccess(ResourceBase _resource);
 		public delegate void OnLoadSaveUpdate(ResourceBase _resource, float _progress);
 		public delegate void OnLoadSaveFailed(ResourceBase _resource);
-		public delegate void OnProgressBarUpdate(string _message, float _progress);
+		public delegate void OnProgressBarUpdate(float _progress);
 
 		/// <summary>
 		/// A reference that was patched in after loading: the resource and the property it went into.
@@ -191,6 +191,18 @@ namespace SolbeTec.Resources
 		[InspectableIgnore] public bool IsPrimary => MetaData?.isPrimary == true;
 
 		public string GetResourceIcon() => MetaData?.icon;
+
+		private ResourceSCMState m_scmState = ResourceSCMState.none;
+		/// <summary>The resource's state in source control, as the source control plugin last saw it.</summary>
+		[InspectableIgnore]
+		public ResourceSCMState SCMState
+		{
+			get { return m_scmState; }
+			set { if (m_scmState == value) return; m_scmState = value; Throw_Change(nameof(SCMState), this, false); }
+		}
+
+		/// <summary>A copy under the same name, with PostDuplicate left to the caller.</summary>
+		public ResourceBase DuplicateSimple() => Duplicate(true, name);
 
 		/// <summary>A resource that only stands for one in another project; none in a project loaded from disk.</summary>
 		public virtual bool IsGhost() => false;

@@ -337,7 +337,9 @@ namespace SolbeTec.Resources
 
 		public ResourceAdapter(ResourceBase _resource) { Resource = _resource; }
 
-		public virtual bool Save() => true;
+		/// <summary>Writes what the editor keeps beside the resource's .yy (e.g. its code or images).</summary>
+		public virtual bool Save(ResourceBase.OnProgressBarUpdate _onUpdate = null) => true;
+		public virtual List<string> GetAssociatedScriptFiles() => new List<string>();
 		public virtual void Renamed(string _oldName) { }
 		public virtual void Deleted() { }
 		public virtual void PostDeserialise(GMProject _project) { }
