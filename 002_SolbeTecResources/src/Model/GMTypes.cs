@@ -509,6 +509,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMRInstanceLayer : GMRLayer
 	{
+		/// <summary>Whether items of the type can be placed on an instance layer.</summary>
+		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMRInstance).IsAssignableFrom(_type);
+
 		private ResourceList<GMRInstance> m_instances = new ResourceList<GMRInstance>();
 		[DataMember]
 		public ResourceList<GMRInstance> instances { get { return GetValue(m_instances); } set { SetValueAndAlwaysThrowChange(value, ref m_instances); } }

@@ -174,6 +174,17 @@ namespace SolbeTec.Resources
 			foreach (var child in children) child.PostDeserialise(this);
 		}
 
+		/// <summary>Adds the nodes under this one (groups and rooms, depth first) to the list.</summary>
+		public void CollectChildNodes(List<GMRoomOrderNode> _nodes)
+		{
+			if (children == null) return;
+			foreach (var child in children)
+			{
+				_nodes.Add(child);
+				child.CollectChildNodes(_nodes);
+			}
+		}
+
 		/// <summary>Adds the rooms under this node to the list, in order.</summary>
 		public void CollectRoomIds(List<GMRoom> _rooms)
 		{
@@ -394,6 +405,7 @@ namespace SolbeTec.Resources
 		}
 
 		public static uint GetTileIndex(uint _tile) => _tile & TileIndexMask;
+		public uint GetTileIndex(int _x, int _y) => GetTileIndex(Tiles[_x, _y]);
 		public static bool CheckBits(uint _tile, uint _bits) => (_tile & _bits) == _bits;
 		public static bool IsTileMirrored(uint _tile) => CheckBits(_tile, MirrorBit);
 		public static bool IsTileFlipped(uint _tile) => CheckBits(_tile, FlipBit);
