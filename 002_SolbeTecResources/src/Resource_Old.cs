@@ -30,13 +30,13 @@ public delegate void TileAnimationChanged(TileAnimation _sender);
 public enum ResourceState
 {
 	Created,
-	Loading,
 	Deserialising,
 	Serialising,
 	Destroyed,
 	Active,
 	Undoing,
-	Redoing
+	Redoing,
+	Loading
 }
 
 public enum eSoundMode
