@@ -250,6 +250,11 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMObjectProperty : ResourceBase
 	{
+		/// <summary>The variable's name, which is the property's name.</summary>
+		public string varName { get { return name; } set { name = value; } }
+		public string varFriendlyName { get; set; }
+		public string varDescription { get; set; }
+
 		private eObjectPropertyType m_varType;
 		[DataMember]
 		public eObjectPropertyType varType { get { return GetValue(m_varType); } set { SetValueAndThrowChange(value, ref m_varType); } }
@@ -283,6 +288,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMOverriddenProperty : ResourceBase
 	{
+		/// <summary>The name of the variable given another value.</summary>
+		public string varName => propertyId?.name;
+
 		private GMObjectProperty m_propertyId;
 		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
@@ -568,6 +576,10 @@ namespace SolbeTec.Resources
 		public TileMap tiles { get { return GetValue(m_tiles); } set { SetValueAndThrowChange(value, ref m_tiles); } }
 
 		protected override void SetIChangeableOwners() { base.SetIChangeableOwners(); if (tiles != null) tiles.Owner = this; }
+
+		/// <summary>The tile size of the tile set when the layer was last laid out, to notice a change of it.</summary>
+		public int prevTileWidth { get; set; }
+		public int prevTileHeight { get; set; }
 	}
 
 	/// <summary>A room layer of sprites and sequences.</summary>
