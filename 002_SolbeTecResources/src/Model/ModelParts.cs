@@ -507,3 +507,32 @@ namespace SolbeTec.Resources
 		}
 	}
 }
+
+namespace SolbeTec.Resources
+{
+	/// <summary>
+	/// The full paths on disk of the files resources keep beside their .yy.
+	/// </summary>
+	public static class ResourceFilePaths
+	{
+		private static string ProjectDir(ResourceBase _res) => FileIO.FolderName(ProjectInfo.GetProjectPath(_res.project) ?? string.Empty);
+
+		public static string GetFullScriptPath(this GMScript _script, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_script), _script.GetDirectory(_name), _script.GetScriptPath(_name));
+
+		public static string GetFullVertexPath(this GMShader _shader, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_shader), _shader.GetDirectory(_name), _shader.GetVertexShader(_name));
+
+		public static string GetFullFragmentPath(this GMShader _shader, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_shader), _shader.GetDirectory(_name), _shader.GetFragmentShader(_name));
+
+		public static string GetFullSoundPath(this GMSound _sound, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_sound), _sound.GetDirectory(_name), _sound.GetSoundPath(_name));
+
+		public static string GetFullNotesPath(this GMNotes _notes, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_notes), _notes.GetDirectory(_name), _notes.GetNotesPath(_name));
+
+		public static string GetFullFontTexturePath(this GMFont _font, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_font), _font.GetDirectory(_name), _font.GetFontTexturePath(_name));
+	}
+}
