@@ -1,6 +1,5 @@
 using Core;
 using Core.CoreOS;
-using Core.CoreOS.Process;
 using Core.CoreOS.System;
 using Newtonsoft.Json;
 using System;

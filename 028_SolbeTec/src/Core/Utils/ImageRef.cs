@@ -1,7 +1,7 @@
 using System;
 using Core;
 using SolbeTec.Resources;
-using static Core.Mathf;
+using SolbeTec.GUI.Gadgets;
 using FileSystem = SolbeTec.FileAPI.FileSystem;
 
 namespace SolbeTec.Core.Utils

@@ -262,7 +262,7 @@ namespace SolbeTec.Core.Utils
                 StartUpDefaults.Add("IDEMenu_Edit", "Edit");
                 StartUpDefaults.Add("IDEMenu_Build", "Build");
                 // Chosen once, at initialisation, from the running platform.
-                StartUpDefaults.Add("IDEMenu_Views", Platform.OSType == Configuration.OperatingSystemPlatform.MacOS ? "Window" : "Windows");
+                StartUpDefaults.Add("IDEMenu_Views", Platform.OSType == Platform.macOS ? "Window" : "Windows");
                 StartUpDefaults.Add("IDEMenu_Tools", "Tools");
                 StartUpDefaults.Add("IDEMenu_Layouts", "Layout");
                 StartUpDefaults.Add("IDEMenu_Marketplace", "Marketplace");

@@ -22,6 +22,11 @@ namespace SolbeTec.Core.Utils
         /// Cached after the first read; DetectPlatform runs only while the backing value is still
         /// empty.
         /// </summary>
+        /// <summary>
+        /// The same short name as OSType ("win", "mac" or "linux").
+        /// </summary>
+        public static string OSTypeName => OSType;
+
         public static string OSType
         {
             get

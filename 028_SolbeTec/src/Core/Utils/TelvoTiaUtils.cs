@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using SolbeTec.FileAPI;
+using SolbeTec.GUI.Gadgets;
 using static SolbeTec.Core.Utils.TelvoTiaUtils;
 
 namespace SolbeTec.Core.Utils {
@@ -524,7 +525,7 @@ namespace SolbeTec.Core.Utils {
         {
             // The path is macro-expanded before separators are normalised. A blank result returns
             // an empty string, not null.
-            string path = FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path));
+            string path = FileSystem.PlatformSafePath(MacroExpansion.Expand(_path));
             if (string.IsNullOrWhiteSpace(path))
                 return "";
             return Path.GetDirectoryName(path);
@@ -535,7 +536,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string GetFileName(string _path)
         {
-            return Path.GetFileName(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.GetFileName(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -543,7 +544,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string GetFullPath(string _path)
         {
-            return Path.GetFullPath(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.GetFullPath(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -551,7 +552,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string GetPathRoot(string _path)
         {
-            return Path.GetPathRoot(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.GetPathRoot(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -559,7 +560,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static bool IsPathRooted(string _path)
         {
-            return Path.IsPathRooted(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.IsPathRooted(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -567,7 +568,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string GetFileNameWithoutExtension(string _path)
         {
-            return Path.GetFileNameWithoutExtension(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.GetFileNameWithoutExtension(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -575,7 +576,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static bool HasExtension(string _path)
         {
-            return Path.HasExtension(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.HasExtension(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -583,7 +584,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string GetExtension(string _path)
         {
-            return Path.GetExtension(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
+            return Path.GetExtension(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)));
         }
 
         ///<summary>
@@ -591,7 +592,7 @@ namespace SolbeTec.Core.Utils {
         ///</summary>
         public static string ChangeExtension(string _path, string _extension)
         {
-            return Path.ChangeExtension(FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)), _extension);
+            return Path.ChangeExtension(FileSystem.PlatformSafePath(MacroExpansion.Expand(_path)), _extension);
         }
 
         ///<summary>

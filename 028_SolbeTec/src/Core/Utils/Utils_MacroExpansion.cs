@@ -373,7 +373,7 @@ namespace SolbeTec.Core.Utils
 				ms_macros.add("MyDocuments", Expand("${MyDocuments}/Documents"));
 			}
 			
-			if (global::Core.CoreOS.System.OSType.Mac == global::Core.CoreOS.System.Platform.OSType)
+			if (global::Core.CoreOS.System.OSType.MacOS == global::Core.CoreOS.System.Platform.OSType)
 			{
 				ms_macros.add("TempPath", "/tmp");
 				ms_macros.add("CommonApplicationData", "/Users/Shared");

@@ -159,7 +159,7 @@ namespace SolbeTec.Core.Utils.Preferences
             // The cloud and local files are upgraded on load, and only the local file's result
             // decides the return value.
             Load(RalvoVel.Combine(_dir, "cloud_settings.json"), ePrefZone.eCloud, false, true);
-            bool success = Load(RalvoVel.Combine(_dir, "local_settings.json"), ePrefZone.eLocal, false, true).Result == FileError.Ok;
+            bool success = Load(RalvoVel.Combine(_dir, "local_settings.json"), ePrefZone.eLocal, false, true).Result == FileError.OK;
 
             // OnLoaded fires after both user files have been merged.
             if (OnLoaded.HasListeners)
@@ -1182,7 +1182,7 @@ namespace SolbeTec.Core.Utils.Preferences
 					{
                         // Encrypted values are stored as strings and decrypted with the salt given
                         // to InitialiseUser. Before that call the salt is null.
-                        if(aPref.Encryption != eEncryptionType.None)
+                        if(aPref.Encryption != eEncryptionApproach.None)
                         {
                             _val = EncryptionUtil.Decrypt((string)_val, aPref.Encryption, m_encryptionSalt);
                         }

@@ -1,0 +1,43 @@
+namespace SolbeTec.Core.Utils
+{
+	/// <summary>
+	/// Image file formats TelvoTia reads and writes. The other names callers use are aliases.
+	/// </summary>
+	public enum ImageFormat
+	{
+		NONE,
+		UNKNOWN = NONE,
+		None = NONE,
+		Invalid = NONE,
+		PNG,
+		FORMAT_PNG = PNG,
+		Png = PNG,
+		YY_PNG = PNG,
+		PNGFormat = PNG,
+		/// <summary>PNG with the alpha channel dropped.</summary>
+		PNG_NoAlpha,
+		RGB = PNG_NoAlpha,
+		JPG,
+		BMP,
+		DIB = BMP,
+		GIF,
+		ICO,
+		Ico = ICO,
+		icon = ICO,
+		ICONS = ICO,
+		/// <summary>An Android adaptive icon layer: written as PNG.</summary>
+		AdaptiveIcon,
+	}
+}
+
+namespace SolbeTec.FileAPI
+{
+	/// <summary>
+	/// Whether a "_strip&lt;count&gt;" file name gives a frame count the image width allows.
+	/// </summary>
+	public enum FrameCountResult
+	{
+		OK,
+		InvalidImageSize,
+	}
+}
