@@ -119,3 +119,17 @@ namespace SolbeTec.FileAPI
         }
     }
 }
+
+namespace SolbeTec.Core.Utils.FileAPI
+{
+    /// <summary>
+    /// The queue the IDE gives its file system: an AsyncQueue running at most the given number of
+    /// file tasks at a time on the thread pool.
+    /// </summary>
+    public class ThreadedAsyncQueue : SolbeTec.FileAPI.AsyncQueue
+    {
+        public ThreadedAsyncQueue(int maximumActiveFileTasks) : base(maximumActiveFileTasks)
+        {
+        }
+    }
+}

@@ -19,6 +19,10 @@ namespace SolbeTec.FileAPI
         private Task m_execution;
         private int m_resultDelivered;
 
+        public FileRequest() : this(0)
+        {
+        }
+
         public FileRequest(int _priority)
         {
             Priority = _priority;
@@ -98,6 +102,8 @@ namespace SolbeTec.FileAPI
             else
                 m_onError?.Invoke(_result, _result.ToString(), null);
         }
+
+        public void Error(FileError _result, string _message) => Error(_result, _message, null);
 
         public void Error(FileError _result, string _message, object _userData)
         {

@@ -168,20 +168,20 @@ namespace SolbeTec.FileAPI
       }
       if (_e is IOException)
       {
-        return FileError.IOError;
+        return FileError.Locked;
       }
       if (_e is UnauthorizedAccessException)
       {
-        return FileError.AccessDenied;
+        return FileError.Inaccessible;
       }
       if (_e is ArgumentException ||
           _e is ArgumentNullException ||
           _e is InvalidOperationException ||
           _e is System.Xml.XmlException)
       {
-        return FileError.InvalidArgument;
+        return FileError.InvalidRequest;
       }
-      return FileError.GenericError;
+      return FileError.UnknownError;
     }
 
     /// <summary>
@@ -459,7 +459,7 @@ namespace SolbeTec.FileAPI
           }
           catch (Exception e)
           {
-            request.Result = FileError.InvalidArgument;
+            request.Result = FileError.InvalidRequest;
 
             request.Result = TranslateException(e);
             request.OnResult = new RequestResult( () =>
@@ -742,7 +742,7 @@ namespace SolbeTec.FileAPI
       }
       catch (System.InvalidOperationException e)
       {
-        dummyRequest.Result = FileError.InvalidArgument;
+        dummyRequest.Result = FileError.InvalidRequest;
         dummyRequest.OnResult = new RequestResult( () =>
         {
           dummyRequest.Error( dummyRequest.Result, e.Message, _userData );
@@ -750,7 +750,7 @@ namespace SolbeTec.FileAPI
       }
       catch (System.ArgumentException e)
       {
-        dummyRequest.Result = FileError.InvalidArgument;
+        dummyRequest.Result = FileError.InvalidRequest;
         dummyRequest.OnResult = new RequestResult( () =>
           {
           dummyRequest.Error( dummyRequest.Result, e.Message, _userData );

@@ -160,12 +160,12 @@ namespace SolbeTec.FileAPI
 			if (_e is PathTooLongException)
 				return FileError.PathTooLong;
 			if (_e is IOException)
-				return FileError.IOException;
+				return FileError.Locked;
 			if (_e is UnauthorizedAccessException)
-				return FileError.AccessDenied;
+				return FileError.Inaccessible;
 			if (_e is ArgumentException || _e is ArgumentNullException || _e is InvalidOperationException || _e is XmlException)
-				return FileError.ArgumentsProblem;
-			return FileError.Generic;
+				return FileError.InvalidRequest;
+			return FileError.UnknownError;
 		}
 
 		public IFileRequest ReadText(
@@ -209,7 +209,7 @@ namespace SolbeTec.FileAPI
 
 							// Result is stored before OnResult is set. The dispatcher then sees a
 							// complete request once OnResult appears.
-							request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+							request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 							                                    // Note, the GC could clean up the request (local variable) while the task is still running....
 							request.OnResult = delegate()
 							{
@@ -272,7 +272,7 @@ namespace SolbeTec.FileAPI
 						// checked. The (int) cast limits this to files under 2 GB.
 						fs.Read(data, 0, (int)fs.Length);
 
-						request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+						request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 							                                // Note, the GC could clean up the request (local variable) while the task is still running....
 						request.OnResult = delegate()
 						{
@@ -328,7 +328,7 @@ namespace SolbeTec.FileAPI
 							// caught below and reported through TranslateException.
 							var dict = JsonHelper.DeserializeObject(data);
 
-							request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+							request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 								                                // Note, the GC could clean up the request (local variable) while the task is still running....
 							request.OnResult = delegate()
 							{
@@ -390,7 +390,7 @@ namespace SolbeTec.FileAPI
 							// Malformed XML throws XmlException, which maps to ArgumentsProblem.
 							xmlDoc.LoadXml(data);
 
-							request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+							request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 								                                // Note, the GC could clean up the request (local variable) while the task is still running....
 							request.OnResult = delegate()
 							{
@@ -441,7 +441,7 @@ namespace SolbeTec.FileAPI
 						// null entries.
 						var dict = ParseIFF(data);
 
-						request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+						request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 							                                // Note, the GC could clean up the request (local variable) while the task is still running....
 						request.OnResult = delegate()
 						{
@@ -490,7 +490,7 @@ namespace SolbeTec.FileAPI
 						sr = new StreamReader(bs);
 						// The streams stay open between the worker and the dispatch. Only OnResult
 						// disposes them, so a request that is never dispatched leaks the handle.
-						request.Result = FileError.Success; // having this here avoids race conditions which could stop the request being completed.
+						request.Result = FileError.OK; // having this here avoids race conditions which could stop the request being completed.
 						request.OnResult = delegate()
 						{
 							try
@@ -504,7 +504,7 @@ namespace SolbeTec.FileAPI
 								}
 								catch(Exception e)
 								{
-									request.Error(FileError.Generic, e.Message, _userData);
+									request.Error(FileError.UnknownError, e.Message, _userData);
 								}
 								finally
 								{
@@ -521,7 +521,7 @@ namespace SolbeTec.FileAPI
 					catch (Exception e)
 					{
 						// This value is overwritten on the next line.
-						request.Result = FileError.ArgumentsProblem;
+						request.Result = FileError.InvalidRequest;
 						request.Result = TranslateException(e); // having this here avoids race conditions which could stop the request being completed.
 							                                    // Note, the GC could clean up the request (local variable) while the task is still running....
 						request.OnResult = delegate()
@@ -534,7 +534,7 @@ namespace SolbeTec.FileAPI
 								}
 								catch(Exception e)
 								{
-									request.Error(FileError.Generic, e.Message, _userData);
+									request.Error(FileError.UnknownError, e.Message, _userData);
 								}
 								finally
 								{
@@ -733,7 +733,7 @@ namespace SolbeTec.FileAPI
 					 ex = _e;
 				}
 
-				request.Result = FileError.Success;
+				request.Result = FileError.OK;
 				if (ex != null)
 				{
 					request.Result = TranslateException(ex);
@@ -804,7 +804,7 @@ namespace SolbeTec.FileAPI
 					ex = _e;
 				}
 
-				request.Result = FileError.Success;
+				request.Result = FileError.OK;
 				if (ex != null)
 				{
 					request.Result = TranslateException(ex);
@@ -854,7 +854,7 @@ namespace SolbeTec.FileAPI
 			catch (InvalidOperationException e)
 			{
 				string lasterr = e.Message;
-				dummyRequest.Result = FileError.ArgumentsProblem;
+				dummyRequest.Result = FileError.InvalidRequest;
 				dummyRequest.OnResult = delegate()
 				{
 					dummyRequest.Error(dummyRequest.Result, lasterr, _userData);
@@ -863,7 +863,7 @@ namespace SolbeTec.FileAPI
 			catch (ArgumentException e)
 			{
 				string lasterr = e.Message;
-				dummyRequest.Result = FileError.ArgumentsProblem;
+				dummyRequest.Result = FileError.InvalidRequest;
 				dummyRequest.OnResult = delegate()
 				{
 					dummyRequest.Error(dummyRequest.Result, lasterr, _userData);
@@ -886,7 +886,7 @@ namespace SolbeTec.FileAPI
 					try
 					{
 						FileIO.CreateFolder(_path);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							FileWatcher.CompleteIgnoreDirectoryCreated(_path);
@@ -923,7 +923,7 @@ namespace SolbeTec.FileAPI
 					{
 						// A missing folder is reported as Complete with DirectoryNotFound as the
 						// result, not as an error callback.
-						request.Result = System.IO.Directory.Exists(_path) ? FileError.Success : FileError.DirectoryNotFound;
+						request.Result = System.IO.Directory.Exists(_path) ? FileError.OK : FileError.DirectoryNotFound;
 						request.OnResult = delegate()
 						{
 							request.Complete(request.Result, null);
@@ -960,7 +960,7 @@ namespace SolbeTec.FileAPI
 						exists = System.IO.File.Exists(_path);
 						// Both outcomes go through Complete, and callers must inspect the result
 						// value.
-						request.Result = exists ? FileError.Success : FileError.FileNotFound;
+						request.Result = exists ? FileError.OK : FileError.FileNotFound;
 						request.OnResult = delegate()
 						{
 							request.Complete(request.Result, null);
@@ -1022,7 +1022,7 @@ namespace SolbeTec.FileAPI
 						// makes an unreadable subfolder fail the whole listing.
 						eo.AttributesToSkip = FileAttributes.Hidden;
 						string[] results = System.IO.Directory.GetFileSystemEntries(_path, _searchPattern, eo);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							request.Complete(results, _userdata);
@@ -1061,7 +1061,7 @@ namespace SolbeTec.FileAPI
 					{
 						// The default enumeration options apply here, unlike GetDirectoryEntries.
 						string[] results = System.IO.Directory.GetFiles(_path, _searchPattern, _searchOption);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							request.Complete(results, _userdata);
@@ -1141,7 +1141,7 @@ namespace SolbeTec.FileAPI
 					// The stamp is set to now and not kept from the source, so the copy sorts as
 					// newly changed.
 					File.SetLastWriteTime(_destfile, DateTime.Now);
-					request.Result = FileError.Success;
+					request.Result = FileError.OK;
 					request.OnResult = delegate()
 					{
 						FileWatcher.CompleteIgnoreFileChanged(_destfile);
@@ -1254,7 +1254,7 @@ namespace SolbeTec.FileAPI
 
 						File.Move(_srcfile, _destfile);
 						File.SetLastWriteTime(_destfile, DateTime.Now);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							FileWatcher.CompleteIgnoreFileChanged(_destfile);
@@ -1310,7 +1310,7 @@ namespace SolbeTec.FileAPI
 
 						DoMoveDirectory(_srcdir, _destdir);
 
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							FileWatcher.CompleteIgnoreFileChanged(_destdir);
@@ -1444,7 +1444,7 @@ namespace SolbeTec.FileAPI
 					{
 						DirectoryCopy(_srcdir, _destdir, true, _excludeExt);
 
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							request.Complete(null, _userData);
@@ -1479,7 +1479,7 @@ namespace SolbeTec.FileAPI
 					try
 					{
 						File.Delete(_srcfile);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							FileWatcher.CompleteIgnoreFileDeleted(_srcfile);
@@ -1521,7 +1521,7 @@ namespace SolbeTec.FileAPI
 							// A missing folder counts as success, so deleting is idempotent.
 							Directory.Delete(_srcdir, true);
 						}
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						
 						request.OnResult = delegate()
 						{
@@ -1558,7 +1558,7 @@ namespace SolbeTec.FileAPI
 					try
 					{
 						Directory.SetCurrentDirectory(_path);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							request.Complete(null, null);
@@ -1596,7 +1596,7 @@ namespace SolbeTec.FileAPI
 						FileInfo info = new FileInfo(_path);
 						// Existence is checked in the callback. The FileInfo state is loaded on
 						// first access, which here is on the dispatch thread.
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							if (info.Exists)
@@ -1632,7 +1632,7 @@ namespace SolbeTec.FileAPI
 					try
 					{
 						FileInfo info = new FileInfo(_path);
-						request.Result = FileError.Success;
+						request.Result = FileError.OK;
 						request.OnResult = delegate()
 						{
 							if (info.Exists)
@@ -1671,7 +1671,7 @@ namespace SolbeTec.FileAPI
 						{
 							// Folders always report just Directory, not their real attributes.
 							FileAttributes attr = FileAttributes.Directory;
-							request.Result = FileError.Success;
+							request.Result = FileError.OK;
 							request.OnResult = delegate()
 							{
 								request.Complete(attr, _userData);
@@ -1680,7 +1680,7 @@ namespace SolbeTec.FileAPI
 						else if (File.Exists(_path))
 						{
 							FileAttributes attr = File.GetAttributes(_path);
-							request.Result = FileError.Success;
+							request.Result = FileError.OK;
 							request.OnResult = delegate()
 							{
 								request.Complete(attr, _userData);
