@@ -447,7 +447,7 @@ namespace SolbeTec.Core.Utils
         public static bool ValidateNodeCache(string _nodeRoot)
         {
             string nodePath = null;
-            switch (Platform.OSType)
+            switch ((int)global::Core.CoreOS.System.Platform.OSType)
             {
                 case 0:
                     // OS type 0 keeps node.exe directly under node; the other types keep the
@@ -475,7 +475,7 @@ namespace SolbeTec.Core.Utils
                     return true;
                 }
                 // ensure the file is marked as executable on non-windows OSs
-                else if (Platform.OSType != 0)
+                else if (global::Core.CoreOS.System.Platform.OSType != 0)
                 {
                     // The quotes keep a root containing spaces as one argument. chmod's own exit
                     // code is ignored; success is judged only by re-running the same node
@@ -503,7 +503,7 @@ namespace SolbeTec.Core.Utils
         /// </summary>
         public static string GetCacheNPMPath(string _nodeRoot)
         {
-            switch (Platform.OSType)
+            switch ((int)global::Core.CoreOS.System.Platform.OSType)
             {
                 case 0:
                     {
@@ -536,7 +536,7 @@ namespace SolbeTec.Core.Utils
         /// </summary>
         public static string GetCacheNodePath(string _nodeRoot)
         {
-            switch (Platform.OSType)
+            switch ((int)global::Core.CoreOS.System.Platform.OSType)
             {
                 case 0:
                     {
