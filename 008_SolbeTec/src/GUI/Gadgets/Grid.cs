@@ -1,0 +1,626 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
+
+namespace SolbeTec.GUI.Gadgets
+{
+    //---------------------------------------------------------------------------
+    /// <summary>
+    /// Places its children in cells of rows and columns. Each column width and row height is a
+    /// GridLayout: pixels, DPI pixels, a percentage of the grid, "auto" (the largest child in it)
+    /// or a share of what is left ("1*", "2*"). A child is added to a cell (row, column) and may
+    /// span several rows and columns; each cell is a gadget holding its children.
+    /// </summary>
+    public class Grid : GUIBase, IGadget
+    //---------------------------------------------------------------------------
+    {
+        //---------------------------------------------------------------------------
+        public class CellSpanInfo
+        {
+            public ipoint cellLocation;     // x = column, y = row
+            public ipoint spanSize;         // x = columns, y = rows
+            public GUIBase cell;
+        }
+
+        public List<CellSpanInfo> CellSpanGadgets { get; } = new List<CellSpanInfo>();
+        public List<GridSplitter> GridSplitters { get; } = new List<GridSplitter>();
+
+        private GridLayout[] m_columnLayout = new GridLayout[] { new GridLayout() };
+        private GridLayout[] m_rowLayout = new GridLayout[] { new GridLayout() };
+        private float[] m_columnPixels = Array.Empty<float>();
+        private float[] m_rowPixels = Array.Empty<float>();
+
+        public eGridResizeMode GridResizeMode { get; set; }
+        public GUIMeasurement ColumnSpacing { get; set; }
+        public GUIMeasurement RowSpacing { get; set; }
+        public Colour CellFocusFill { get; set; }
+
+        //---------------------------------------------------------------------------
+        public Grid()
+            : this(1, 1, "grid")
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        public Grid(int _columns, int _rows, string _type)
+            : base(_type)
+        {
+            InitGrid(_columns, _rows, _type);
+            OnLayoutUpdate.DoEveryTime(GridLayoutUpdate);
+        }
+
+        //---------------------------------------------------------------------------
+        public void InitGrid(int _columns, int _rows, string _type)
+        {
+            Type = _type;
+            m_columnLayout = Enumerable.Range(0, Math.Max(1, _columns)).Select(_ => new GridLayout()).ToArray();
+            m_rowLayout = Enumerable.Range(0, Math.Max(1, _rows)).Select(_ => new GridLayout()).ToArray();
+            DirtyLayout();
+        }
+
+        #region Rows and columns
+        //---------------------------------------------------------------------------
+        [CSS("columns", "width of each column: px, dpi_px, %, auto or *", eCSSMode.Layout)]
+        public GridLayout[] GridColumnLayout
+        {
+            get { return m_columnLayout; }
+            set { m_columnLayout = value ?? new GridLayout[] { new GridLayout() }; DirtyLayout(); }
+        }
+
+        [CSS("rows", "height of each row: px, dpi_px, %, auto or *", eCSSMode.Layout)]
+        public GridLayout[] GridRowLayout
+        {
+            get { return m_rowLayout; }
+            set { m_rowLayout = value ?? new GridLayout[] { new GridLayout() }; DirtyLayout(); }
+        }
+
+        public int NumColumns => m_columnLayout.Length;
+        public int NumRows => m_rowLayout.Length;
+
+        /// <summary>
+        /// The cell gadgets, in the order they were made.
+        /// </summary>
+        public List<GUIBase> GridCells => CellSpanGadgets.Select(_c => _c.cell).ToList();
+
+        //---------------------------------------------------------------------------
+        public void InsertColumn(int _index, GridLayout _layout)
+        {
+            _index = Math.Clamp(_index, 0, NumColumns);
+            var list = m_columnLayout.ToList();
+            list.Insert(_index, _layout ?? new GridLayout());
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x >= _index))
+                c.cellLocation = new ipoint(c.cellLocation.x + 1, c.cellLocation.y);
+            GridColumnLayout = list.ToArray();
+        }
+
+        //---------------------------------------------------------------------------
+        public void InsertRow(int _index, GridLayout _layout)
+        {
+            _index = Math.Clamp(_index, 0, NumRows);
+            var list = m_rowLayout.ToList();
+            list.Insert(_index, _layout ?? new GridLayout());
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y >= _index))
+                c.cellLocation = new ipoint(c.cellLocation.x, c.cellLocation.y + 1);
+            GridRowLayout = list.ToArray();
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Removes a column (the last one when no index is given) and the cells that start in it.
+        /// </summary>
+        public void RemoveColumn(int _index = -1)
+        {
+            if (NumColumns == 0)
+                return;
+            if (_index < 0 || _index >= NumColumns)
+                _index = NumColumns - 1;
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x == _index).ToList())
+                RemoveCell(c);
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x > _index))
+                c.cellLocation = new ipoint(c.cellLocation.x - 1, c.cellLocation.y);
+            var list = m_columnLayout.ToList();
+            list.RemoveAt(_index);
+            GridColumnLayout = list.ToArray();
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveRow(int _index = -1)
+        {
+            if (NumRows == 0)
+                return;
+            if (_index < 0 || _index >= NumRows)
+                _index = NumRows - 1;
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y == _index).ToList())
+                RemoveCell(c);
+            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y > _index))
+                c.cellLocation = new ipoint(c.cellLocation.x, c.cellLocation.y - 1);
+            var list = m_rowLayout.ToList();
+            list.RemoveAt(_index);
+            GridRowLayout = list.ToArray();
+        }
+
+        //---------------------------------------------------------------------------
+        public void MoveColumn(int _from, int _to)
+        {
+            if (_from == _to || _from < 0 || _to < 0 || _from >= NumColumns || _to >= NumColumns)
+                return;
+            var list = m_columnLayout.ToList();
+            var layout = list[_from];
+            list.RemoveAt(_from);
+            list.Insert(_to, layout);
+            foreach (var c in CellSpanGadgets)
+            {
+                int x = c.cellLocation.x;
+                if (x == _from)
+                    x = _to;
+                else if (_from < _to && x > _from && x <= _to)
+                    --x;
+                else if (_from > _to && x >= _to && x < _from)
+                    ++x;
+                c.cellLocation = new ipoint(x, c.cellLocation.y);
+            }
+            GridColumnLayout = list.ToArray();
+        }
+        #endregion
+
+        #region Cells
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Puts _gadget into the cell at (_row, _column), which spans _rowSpan rows and
+        /// _columnSpan columns; the cell is made if it does not exist yet.
+        /// </summary>
+        public void AddChildGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var cell = RetrieveGridCell(_row, _column);
+            if (cell == null)
+            {
+                cell = new GUIBase("grid_cell");
+                cell.HandleMouseEvents = false;
+                cell.Left = GUIMeasurement.ZeroNativePixels;
+                cell.Top = GUIMeasurement.ZeroNativePixels;
+                CellSpanGadgets.Add(new CellSpanInfo { cellLocation = new ipoint(_column, _row), spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan)), cell = cell });
+                AddGadget(cell);
+            }
+            else
+            {
+                var info = CellSpanGadgets.First(_c => _c.cell == cell);
+                info.spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan));
+            }
+            cell.AddChildGadget(_gadget);
+            DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
+        public GUIBase RetrieveGridCell(int _row, int _column)
+        {
+            return CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row)?.cell;
+        }
+
+        //---------------------------------------------------------------------------
+        public GUIBase this[int _column, int _row] => RetrieveGridCell(_row, _column);
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The row and column of the cell holding _gadget (or one of its parents), or (-1, -1).
+        /// </summary>
+        public ipoint GadgetGridLocation(GUIBase _gadget, bool _recurse = true)
+        {
+            for (var g = _gadget; g != null; g = _recurse ? g.parent : null)
+            {
+                var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == g || _c.cell.ChildGadgets.Contains(g));
+                if (info != null)
+                    return new ipoint(info.cellLocation.x, info.cellLocation.y);
+                if (g == this)
+                    break;
+            }
+            return new ipoint(-1, -1);
+        }
+
+        //---------------------------------------------------------------------------
+        private void RemoveCell(CellSpanInfo _info)
+        {
+            CellSpanGadgets.Remove(_info);
+            GridSplitters.RemoveAll(_s => _s == _info.cell || _info.cell.ChildGadgets.Contains(_s));
+            RemoveGadget(_info.cell);
+            _info.cell.Destroy();
+        }
+        #endregion
+
+        #region Splitters
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Adds a splitter in its own row or column: dragging it resizes the tracks either side.
+        /// </summary>
+        public GridSplitter AddSplitter(eGUIDirection _direction, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var splitter = new GridSplitter(_direction, _direction == eGUIDirection.Vertical ? "vertical_grid_splitter" : "horizontal_grid_splitter");
+            AddSplitter(splitter, _row, _column, _rowSpan, _columnSpan);
+            return splitter;
+        }
+
+        //---------------------------------------------------------------------------
+        public void AddSplitter(GridSplitter _splitter, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            _splitter.Width = GUIMeasurement.OneHundredPercent;
+            _splitter.Height = GUIMeasurement.OneHundredPercent;
+            AddChildGadget(_splitter, _row, _column, _rowSpan, _columnSpan);
+            GridSplitters.Add(_splitter);
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveSplitter(GridSplitter _splitter)
+        {
+            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell.ChildGadgets.Contains(_splitter));
+            GridSplitters.Remove(_splitter);
+            if (info != null)
+                RemoveCell(info);
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveSplitters()
+        {
+            foreach (var s in GridSplitters.ToList())
+                RemoveSplitter(s);
+        }
+
+        //---------------------------------------------------------------------------
+        public GridSplitter FindSplitter(int _row, int _column)
+        {
+            return RetrieveGridCell(_row, _column)?.ChildGadgets.OfType<GridSplitter>().FirstOrDefault();
+        }
+
+        //---------------------------------------------------------------------------
+        public ipoint SplitterGridLocation(GridSplitter _splitter)
+        {
+            return GadgetGridLocation(_splitter, false);
+        }
+        #endregion
+
+        #region Layout
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Current size in screen pixels of each column and row, from the last layout.
+        /// </summary>
+        public float[] ColumnPixels => m_columnPixels;
+        public float[] RowPixels => m_rowPixels;
+
+        //---------------------------------------------------------------------------
+        public static float CalculatePercentage(float _value, float _total)
+        {
+            return _total == 0 ? 0 : (_value / _total) * 100.0f;
+        }
+
+        //---------------------------------------------------------------------------
+        private void GridLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
+        {
+            float colSpacing = ColumnSpacing?.ToPixels(_contentArea.w, this) ?? 0;
+            float rowSpacing = RowSpacing?.ToPixels(_contentArea.h, this) ?? 0;
+            m_columnPixels = SizeTracks(m_columnLayout, _contentArea.w - colSpacing * Math.Max(0, NumColumns - 1), true);
+            m_rowPixels = SizeTracks(m_rowLayout, _contentArea.h - rowSpacing * Math.Max(0, NumRows - 1), false);
+
+            foreach (var info in CellSpanGadgets)
+            {
+                int col = Math.Min(info.cellLocation.x, NumColumns - 1);
+                int row = Math.Min(info.cellLocation.y, NumRows - 1);
+                int colEnd = Math.Min(col + info.spanSize.x, NumColumns);
+                int rowEnd = Math.Min(row + info.spanSize.y, NumRows);
+                float x = 0, y = 0, w = 0, h = 0;
+                for (int i = 0; i < col; ++i) x += m_columnPixels[i] + colSpacing;
+                for (int i = 0; i < row; ++i) y += m_rowPixels[i] + rowSpacing;
+                for (int i = col; i < colEnd; ++i) w += m_columnPixels[i] + (i > col ? colSpacing : 0);
+                for (int i = row; i < rowEnd; ++i) h += m_rowPixels[i] + (i > row ? rowSpacing : 0);
+                SetCellArea(info.cell, x, y, w, h);
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        private static void SetCellArea(GUIBase _cell, float _x, float _y, float _w, float _h)
+        {
+            var left = GUIMeasurement.NativePixels(_x);
+            var top = GUIMeasurement.NativePixels(_y);
+            var width = GUIMeasurement.NativePixels(Math.Max(0, _w));
+            var height = GUIMeasurement.NativePixels(Math.Max(0, _h));
+            if (_cell.Left != left) _cell.Left = left;
+            if (_cell.Top != top) _cell.Top = top;
+            if (_cell.Width != width) _cell.Width = width;
+            if (_cell.Height != height) _cell.Height = height;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Fixed sizes first (pixels, percentages, auto = largest child in the track), then the
+        /// space left is shared out between the "*" tracks in proportion to their values.
+        /// </summary>
+        private float[] SizeTracks(GridLayout[] _layout, float _total, bool _columns)
+        {
+            var sizes = new float[_layout.Length];
+            float used = 0, shares = 0;
+            for (int i = 0; i < _layout.Length; ++i)
+            {
+                var l = _layout[i] ?? new GridLayout();
+                switch (l.mode)
+                {
+                    case eGridLayoutMode.Pixel:
+                    case eGridLayoutMode.DpiPixel:
+                    case eGridLayoutMode.Percentage:
+                        sizes[i] = l.ToPixels(this, _total);
+                        used += sizes[i];
+                        break;
+                    case eGridLayoutMode.Auto:
+                        sizes[i] = AutoTrackSize(i, _columns);
+                        used += sizes[i];
+                        break;
+                    case eGridLayoutMode.RemainderProportion:
+                        shares += l.value;
+                        break;
+                }
+            }
+            float left = Math.Max(0, _total - used);
+            for (int i = 0; i < _layout.Length; ++i)
+            {
+                var l = _layout[i];
+                if (l != null && l.mode == eGridLayoutMode.RemainderProportion && shares > 0)
+                {
+                    float size = left * l.value / shares;
+                    if (l.sizeConstraints.Length >= 1) size = Math.Max(size, l.sizeConstraints[0]);
+                    if (l.sizeConstraints.Length >= 2 && l.sizeConstraints[1] > 0) size = Math.Min(size, l.sizeConstraints[1]);
+                    sizes[i] = size;
+                }
+            }
+            return sizes;
+        }
+
+        //---------------------------------------------------------------------------
+        private float AutoTrackSize(int _index, bool _columns)
+        {
+            float size = 0;
+            foreach (var info in CellSpanGadgets)
+            {
+                int at = _columns ? info.cellLocation.x : info.cellLocation.y;
+                int span = _columns ? info.spanSize.x : info.spanSize.y;
+                if (at != _index || span != 1)
+                    continue;
+                foreach (var child in info.cell.ChildGadgets)
+                {
+                    if (child.Disabled)
+                        continue;
+                    var r = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
+                    size = Math.Max(size, _columns ? r.right : r.bottom);
+                }
+            }
+            return size;
+        }
+        #endregion
+
+        #region IGadget
+        //---------------------------------------------------------------------------
+        public virtual void Load(XmlElement _node)
+        {
+            LayoutManager.BasicLoad(this, _node);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Besides the usual lists, reads "Cell" elements: row, column, rowspan and columnspan
+        /// attributes, with the gadgets of the cell inside.
+        /// </summary>
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        {
+            LayoutManager.BasicAddLayout(this, _node, _layout, true);
+            foreach (XmlElement cellNode in _node.ChildNodes.OfType<XmlElement>().Where(_e => _e.Name == "Cell"))
+            {
+                int row = ReadInt(cellNode, "row", 0);
+                int col = ReadInt(cellNode, "column", 0);
+                int rowSpan = ReadInt(cellNode, "rowspan", 1);
+                int colSpan = ReadInt(cellNode, "columnspan", 1);
+                foreach (GUIBase g in LayoutManager.CreateGadgets(this, cellNode, _layout).OfType<GUIBase>())
+                {
+                    if (g is GridSplitter splitter)
+                        AddSplitter(splitter, row, col, rowSpan, colSpan);
+                    else
+                        AddChildGadget(g, row, col, rowSpan, colSpan);
+                }
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        private static int ReadInt(XmlElement _node, string _name, int _default)
+        {
+            return int.TryParse(_node.GetAttribute(_name), out int v) ? v : _default;
+        }
+
+        //---------------------------------------------------------------------------
+        public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
+        {
+            XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
+            foreach (var info in CellSpanGadgets)
+            {
+                XmlElement cellNode = _document.CreateElement("Cell");
+                cellNode.SetAttribute("row", info.cellLocation.y.ToString());
+                cellNode.SetAttribute("column", info.cellLocation.x.ToString());
+                cellNode.SetAttribute("rowspan", info.spanSize.y.ToString());
+                cellNode.SetAttribute("columnspan", info.spanSize.x.ToString());
+                foreach (var child in info.cell.ChildGadgets.OfType<IGadget>())
+                    child.Save(cellNode, _document);
+                node.AppendChild(cellNode);
+            }
+            return node;
+        }
+        #endregion
+    }
+
+    //---------------------------------------------------------------------------
+    /// <summary>
+    /// A bar in its own grid row or column; dragging it moves the boundary between the tracks
+    /// either side of it (SplitterFlags says which of them change size).
+    /// </summary>
+    public class GridSplitter : GUIBase, IGadget
+    //---------------------------------------------------------------------------
+    {
+        public WeakEventStruct<EmptyCallback> OnSplitterMoved = new WeakEventStruct<EmptyCallback>();
+        public WeakEventStruct<Action<bool>> OnSplitterCollapsedPanel = new WeakEventStruct<Action<bool>>();
+        public WeakEventStruct<Action<bool>> OnSplitterExpandedPanel = new WeakEventStruct<Action<bool>>();
+
+        protected int m_cursorID = -1;
+        private point m_dragStart;
+        private float[] m_dragStartSizes;
+
+        public eGUIDirection SplitterDirection { get; private set; }
+        public eGridSplitterFlags SplitterFlags { get; set; } = eGridSplitterFlags.ResizeFirst;
+        public GUIMeasurement MinSplitterSize { get; set; }
+
+        [CSSFlags(eCSSFlags.StyleNameRecurse)]
+        public GUIStyle MouseOver { get; private set; } = new GUIStyle();
+
+        public bool IsDragging => m_dragStart != null;
+
+        //---------------------------------------------------------------------------
+        public GridSplitter(eGUIDirection _direction, string _type)
+            : base(_type)
+        {
+            SplitterDirection = _direction;
+            HandleMouseEvents = true;
+            OnMouseDown.DoEveryTime((_mx, _my, _buttons) =>
+            {
+                if (_buttons.HasFlag(eMouseButtons.Left))
+                    BeginDragging(_mx, _my);
+            });
+            OnMouseMove.DoEveryTime((_mx, _my, _buttons) =>
+            {
+                if (IsDragging)
+                    DragTo(_mx, _my);
+            });
+            OnMouseUp.DoEveryTime((_mx, _my, _buttons) => EndDragging());
+        }
+
+        //---------------------------------------------------------------------------
+        public Grid Grid
+        {
+            get
+            {
+                for (var g = parent; g != null; g = g.parent)
+                {
+                    if (g is Grid grid)
+                        return grid;
+                }
+                return null;
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The layout array the splitter moves in (columns for a vertical bar, rows for a
+        /// horizontal one), the track it controls and the track on its other side.
+        /// </summary>
+        protected void GetSplitterInfo(Grid _grid, out GridLayout[] _layout, out int _control, out int _opposing)
+        {
+            ipoint at = _grid.SplitterGridLocation(this);
+            bool columns = SplitterDirection == eGUIDirection.Vertical;
+            _layout = columns ? _grid.GridColumnLayout : _grid.GridRowLayout;
+            int index = columns ? at.x : at.y;
+            int before = Math.Max(0, index - 1);
+            int after = Math.Min(_layout.Length - 1, index + 1);
+            if (SplitterFlags == eGridSplitterFlags.ResizeLast)
+            {
+                _control = after;
+                _opposing = before;
+            }
+            else
+            {
+                _control = before;
+                _opposing = after;
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        public void BeginDragging(float _mx, float _my)
+        {
+            var grid = Grid;
+            if (grid == null)
+                return;
+            m_dragStart = new point(_mx, _my);
+            m_dragStartSizes = (SplitterDirection == eGUIDirection.Vertical ? grid.ColumnPixels : grid.RowPixels).ToArray();
+            WindowManager.SetActiveGadget(this, true, false, false);
+        }
+
+        //---------------------------------------------------------------------------
+        private void DragTo(float _mx, float _my)
+        {
+            var grid = Grid;
+            if (grid == null || m_dragStartSizes == null)
+                return;
+            GetSplitterInfo(grid, out GridLayout[] layout, out int control, out int opposing);
+            if (control == opposing || control >= m_dragStartSizes.Length || opposing >= m_dragStartSizes.Length)
+                return;
+            float delta = SplitterDirection == eGUIDirection.Vertical ? _mx - m_dragStart.x : _my - m_dragStart.y;
+            if (control > opposing)
+                delta = -delta;
+            float min = MinSplitterSize?.ToPixels(this) ?? 0;
+            float total = m_dragStartSizes[control] + m_dragStartSizes[opposing];
+            float controlSize = Math.Clamp(m_dragStartSizes[control] + delta, min, Math.Max(min, total - min));
+            layout[control] = layout[control].mode == eGridLayoutMode.RemainderProportion ? GridLayout.NativePixels(controlSize) : layout[control].WithPixelsMeasurementOrPixels(controlSize, this);
+            if (SplitterFlags == eGridSplitterFlags.ResizeBoth && layout[opposing].mode != eGridLayoutMode.RemainderProportion)
+                layout[opposing] = layout[opposing].WithPixelsMeasurementOrPixels(total - controlSize, this);
+            grid.DirtyLayout();
+            OnSplitterMoved.Throw();
+        }
+
+        //---------------------------------------------------------------------------
+        public void EndDragging()
+        {
+            m_dragStart = null;
+            m_dragStartSizes = null;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Asks the grid to lay out again, as after a move.
+        /// </summary>
+        public void Nudge()
+        {
+            Grid?.DirtyLayout();
+            OnSplitterMoved.Throw();
+        }
+
+        #region IGadget
+        public virtual void Load(XmlElement _node)
+        {
+            LayoutManager.BasicLoad(this, _node);
+        }
+
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        {
+            LayoutManager.BasicAddLayout(this, _node, _layout, true);
+        }
+
+        public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
+        {
+            return SaveAttributes(_parentNode, _document);
+        }
+
+        protected XmlElement SaveAttributes(XmlElement _parentNode, XmlDocument _document)
+        {
+            XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
+            node.SetAttribute("direction", SplitterDirection.ToString());
+            return node;
+        }
+        #endregion
+    }
+
+    internal static class GridLayoutPixelExtensions
+    {
+        /// <summary>
+        /// The same measurement in the layout's own unit where it has one; as pixels otherwise.
+        /// </summary>
+        public static GridLayout WithPixelsMeasurementOrPixels(this GridLayout _layout, float _pixels, GUIBase _dpiSource)
+        {
+            if (_layout.mode == eGridLayoutMode.Pixel || _layout.mode == eGridLayoutMode.DpiPixel)
+                return _layout.WithPixelsMeasurement(_pixels, _dpiSource);
+            return GridLayout.NativePixels(_pixels);
+        }
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Xml;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
+
+namespace SolbeTec.GUI.Gadgets
+{
+    //---------------------------------------------------------------------------
+    /// <summary>
+    /// Places its stacked children one after another, top to bottom (or in another StackOrder),
+    /// each at the end of the one before. With a ResizeMode the panel takes the size of the stack;
+    /// with eStackFlags.Wrap a horizontal stack starts a new line where the panel ends.
+    /// </summary>
+    public class StackPanel : GUIBase, IGadget
+    //---------------------------------------------------------------------------
+    {
+        private eStackOrder m_stackOrder = eStackOrder.TopToBottom;
+        private eStackPanelResizeMode m_resizeMode = eStackPanelResizeMode.None;
+        private bool m_inStackLayout;
+
+        public eStackFlags StackFlags { get; set; }
+
+        [CSS("spacing", "gap between stacked gadgets", eCSSMode.Layout)]
+        public GUIMeasurement Spacing { get; set; }
+
+        //---------------------------------------------------------------------------
+        public StackPanel()
+            : this("stack_panel", "")
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        public StackPanel(string _type, string _styleName)
+            : base(_type)
+        {
+            if (!string.IsNullOrEmpty(_styleName))
+            {
+                StyleName = _styleName;
+            }
+            OnLayoutUpdate.DoEveryTime(StackLayoutUpdate);
+        }
+
+        //---------------------------------------------------------------------------
+        [CSS("stack_order", "direction the gadgets are stacked in", eCSSMode.Layout)]
+        public eStackOrder StackOrder
+        {
+            get { return m_stackOrder; }
+            set { if (m_stackOrder != value) { m_stackOrder = value; DirtyLayout(); } }
+        }
+
+        //---------------------------------------------------------------------------
+        [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
+        public eStackPanelResizeMode ResizeMode
+        {
+            get { return m_resizeMode; }
+            set { if (m_resizeMode != value) { m_resizeMode = value; DirtyLayout(); } }
+        }
+
+        //---------------------------------------------------------------------------
+        public ReadOnlyCollection<GUIBase> StackedGadgets => ChildGadgets.AsReadOnly();
+
+        public bool IsVertical => m_stackOrder == eStackOrder.TopToBottom || m_stackOrder == eStackOrder.BottomToTop;
+
+        //---------------------------------------------------------------------------
+        public override void AddChildGadget(GUIBase _gadget, int _index = -1)
+        {
+            base.AddChildGadget(_gadget, _index);
+            DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
+        public override bool RemoveGadget(GUIBase _gadget)
+        {
+            bool removed = base.RemoveGadget(_gadget);
+            if (removed)
+                DirtyLayout();
+            return removed;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Removes every stacked gadget, destroying them unless _destroy is false.
+        /// </summary>
+        public void RemoveStackedGadgets(bool _destroy = true)
+        {
+            foreach (var g in ChildGadgets.ToList())
+            {
+                RemoveGadget(g);
+                if (_destroy)
+                    g.Destroy();
+            }
+            DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
+        private void StackLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
+        {
+            if (m_inStackLayout)
+                return;
+            m_inStackLayout = true;
+            try
+            {
+                StackChildren(_clipArea);
+            }
+            finally
+            {
+                m_inStackLayout = false;
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        private void StackChildren(rect _area)
+        {
+            bool vertical = IsVertical;
+            bool reverse = m_stackOrder == eStackOrder.BottomToTop || m_stackOrder == eStackOrder.RightToLeft;
+            bool wrap = !vertical && StackFlags.HasFlag(eStackFlags.Wrap);
+            float spacing = Spacing?.ToPixels(vertical ? _area.h : _area.w, this) ?? 0;
+            float extent = vertical ? _area.h : _area.w;
+
+            float pos = 0, line = 0, lineSize = 0, across = 0;
+            foreach (var child in ChildGadgets)
+            {
+                if (child.Destroyed || (child.Disabled && child.RequestDisabled))
+                    continue;
+
+                EarlyUpdateChildGadget(child, true, false);
+                rect margin = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
+                float size = vertical ? margin.h : margin.w;
+                float other = vertical ? margin.w : margin.h;
+
+                if (wrap && pos > 0 && pos + size > extent)
+                {
+                    line += lineSize + spacing;
+                    pos = 0;
+                    lineSize = 0;
+                }
+
+                float at = reverse ? extent - pos - size : pos;
+                var place = GUIMeasurement.NativePixels(at);
+                if (vertical)
+                {
+                    if (child.Top != place) child.Top = place;
+                }
+                else
+                {
+                    if (child.Left != place) child.Left = place;
+                    if (wrap)
+                    {
+                        var top = GUIMeasurement.NativePixels(line);
+                        if (child.Top != top) child.Top = top;
+                    }
+                }
+                EarlyUpdateChildGadget(child, true, false);
+
+                pos += size + spacing;
+                lineSize = Math.Max(lineSize, other);
+                across = Math.Max(across, other);
+            }
+
+            float stacked = Math.Max(0, pos - (pos > 0 ? spacing : 0));
+            float w = vertical ? across : (wrap ? _area.w : stacked);
+            float h = vertical ? stacked : (wrap ? line + lineSize : across);
+            ResizeToStack(w, h);
+        }
+
+        //---------------------------------------------------------------------------
+        private void ResizeToStack(float _w, float _h)
+        {
+            bool resizeW = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeWidth;
+            bool resizeH = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeHeight;
+            if (resizeW)
+            {
+                if (StackFlags.HasFlag(eStackFlags.WidthIncreaseOnly))
+                    _w = Math.Max(_w, RelativeContentRect.w);
+                var width = GUIMeasurement.NativePixels(_w);
+                if (Width != width) Width = width;
+            }
+            if (resizeH)
+            {
+                if (StackFlags.HasFlag(eStackFlags.HeightIncreaseOnly))
+                    _h = Math.Max(_h, RelativeContentRect.h);
+                var height = GUIMeasurement.NativePixels(_h);
+                if (Height != height) Height = height;
+            }
+        }
+
+        #region IGadget
+        //---------------------------------------------------------------------------
+        public virtual void Load(XmlElement _node)
+        {
+            LayoutManager.BasicLoad(this, _node);
+        }
+
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        {
+            LayoutManager.BasicAddLayout(this, _node, _layout, true);
+        }
+
+        public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
+        {
+            return LayoutManager.BasicSave(this, _parentNode, _document);
+        }
+        #endregion
+    }
+}
