@@ -1,0 +1,638 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
+using SolbeTec.Graphics;
+using SolbeTec.GUI.Cursors;
+using SolbeTec.GUI.Gadgets;
+
+namespace SolbeTec.GUI
+{
+    //---------------------------------------------------------------------------
+    /// <summary>
+    /// Owns the windows of every desktop and routes input to them: the mouse goes to the gadget
+    /// under the pointer (or the one that took the mouse on a button press until its release),
+    /// keys go to the gadget with focus and then up its parents. Each frame it lays out and draws
+    /// the windows of the current desktop and throws the frame events (OnPreProcess, OnPostInput,
+    /// OnPostLayout, OnProcess).
+    /// </summary>
+    public partial class WindowManager
+    //---------------------------------------------------------------------------
+    {
+        public WeakEventStruct<PreProcessEvent> OnPreProcess = new WeakEventStruct<PreProcessEvent>();
+        public WeakEventStruct<ProcessEvent> OnProcess = new WeakEventStruct<ProcessEvent>();
+        public WeakEventStruct<PostLayoutEvent> OnPostLayout = new WeakEventStruct<PostLayoutEvent>();
+        public WeakEventStruct<PostInputEvent> OnPostInput = new WeakEventStruct<PostInputEvent>();
+        public WeakEventStruct<PostLayoutEvent> OnPostRender = new WeakEventStruct<PostLayoutEvent>();
+        public WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
+        public WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
+        public WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
+        public WeakEventStruct<BeginDragDelegate> OnEndDrag = new WeakEventStruct<BeginDragDelegate>();
+        public WeakEventStruct<MenuUpdatedCallback> OnMenuUpdated = new WeakEventStruct<MenuUpdatedCallback>();
+        public WeakEventStruct<EmptyCallback> OnIDELoaded = new WeakEventStruct<EmptyCallback>();
+        public FileScanCompleteEvent OnFileScanComplete;
+
+        private readonly Dictionary<int, DesktopDetails> m_desktops = new Dictionary<int, DesktopDetails>();
+        private readonly ConcurrentQueue<Action> m_mainThreadQueue = new ConcurrentQueue<Action>();
+        private readonly List<Action> m_postLayoutCalls = new List<Action>();
+        private readonly List<AsyncLoadCompletion> m_asyncCompletions = new List<AsyncLoadCompletion>();
+        private readonly int m_mainThreadId = Environment.CurrentManagedThreadId;
+        private readonly Dictionary<int, string> m_cursors = new Dictionary<int, string>();
+        private int m_nextCursorId = 1;
+
+        private GUIBase m_mouseOverGadget;
+        private GUIBase m_mouseLockGadget;
+        private GUIBase m_scrollLockGadget;
+        private eMouseButtons m_lastButtons;
+        private int m_lastClickTime;
+        private GUIBase m_lastClickGadget;
+
+        public int MouseX { get; private set; }
+        public int MouseY { get; private set; }
+        public eMouseButtons MouseButtons { get; private set; }
+        /// <summary>
+        /// The buttons let go of in the last mouse update, for handlers of OnMouseUp.
+        /// </summary>
+        public eMouseButtons LastReleasedButtons { get; private set; }
+        public int CurrentDesktopID { get; private set; } = -1;
+        public int MouseOverDesktopID { get; private set; } = -1;
+        public GUIBase ActiveGadget { get; private set; }
+        public GUIBase ActiveWindow { get; private set; }
+        public int InputBlocked { get; set; }
+        public bool IDELoaded { get; set; }
+        public bool RestoringLayout { get; set; }
+        public bool DraggingActive { get; private set; }
+        public bool AllowUseFlowKeyInMappings { get; set; }
+        public Key FlowAcceptKey { get; set; } = Key.Tab;
+
+        /// <summary>
+        /// How long, in milliseconds, two left clicks on one gadget may be apart to count as a
+        /// double click.
+        /// </summary>
+        public int DoubleClickTime { get; set; } = 400;
+
+        //---------------------------------------------------------------------------
+        public WindowManager()
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        public void Initialise()
+        {
+            if (DesktopManager.Current != null)
+            {
+                AddDesktopDetails(DesktopManager.Current.Id);
+            }
+        }
+
+        #region Desktops
+        //---------------------------------------------------------------------------
+        public IReadOnlyCollection<int> Desktops => m_desktops.Keys.ToList();
+
+        public float Width => GetDesktop(CurrentDesktopID)?.Width ?? 0;
+        public float Height => GetDesktop(CurrentDesktopID)?.Height ?? 0;
+
+        //---------------------------------------------------------------------------
+        public Desktop GetDesktop(int _id)
+        {
+            return DesktopManager.Get(_id);
+        }
+
+        //---------------------------------------------------------------------------
+        public DesktopDetails GetDesktopDetails(int _id)
+        {
+            m_desktops.TryGetValue(_id, out var details);
+            return details;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Starts keeping windows for a desktop; the first desktop added becomes current.
+        /// </summary>
+        public DesktopDetails AddDesktopDetails(int _id)
+        {
+            if (!m_desktops.TryGetValue(_id, out var details))
+            {
+                details = new DesktopDetails(_id);
+                m_desktops[_id] = details;
+                if (CurrentDesktopID < 0)
+                    CurrentDesktopID = _id;
+            }
+            return details;
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveDesktop(int _id)
+        {
+            m_desktops.Remove(_id);
+            if (CurrentDesktopID == _id)
+                CurrentDesktopID = m_desktops.Count > 0 ? m_desktops.Keys.First() : -1;
+        }
+
+        //---------------------------------------------------------------------------
+        public void SelectDesktop(int _id)
+        {
+            CurrentDesktopID = _id;
+            var desktop = GetDesktop(_id);
+            if (desktop != null)
+                DesktopManager.Current = desktop;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The desktop whose window list holds the top-level window of _gadget, or -1.
+        /// </summary>
+        public int FindContainingDesktop(GUIBase _gadget)
+        {
+            var root = _gadget?.DisplayTreeRootGadget;
+            foreach (var pair in m_desktops)
+            {
+                if (pair.Value.WindowList.Contains(root) || pair.Value.OnTopWindowList.Contains(root))
+                    return pair.Key;
+            }
+            return -1;
+        }
+
+        //---------------------------------------------------------------------------
+        private DesktopDetails CurrentDetails => GetDesktopDetails(CurrentDesktopID) ?? AddDesktopDetails(CurrentDesktopID < 0 ? 0 : CurrentDesktopID);
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Windows of the current desktop from the top down: on-top windows first, then the rest.
+        /// </summary>
+        private IEnumerable<GUIBase> WindowsTopDown()
+        {
+            var details = CurrentDetails;
+            for (int i = details.OnTopWindowList.Count - 1; i >= 0; --i)
+                yield return details.OnTopWindowList[i];
+            for (int i = details.WindowList.Count - 1; i >= 0; --i)
+                yield return details.WindowList[i];
+        }
+        #endregion
+
+        #region Windows
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Puts a top-level window on a desktop (the current one for -1). A modal window stays on
+        /// top of the others; unless _bSuppressFocus, the window takes the focus.
+        /// </summary>
+        public void AddWindow(GUIBase _window, bool bModal = false, bool bSuppressFocus = false, int _desktopId = -1)
+        {
+            if (_window == null)
+                return;
+            var details = _desktopId >= 0 ? (GetDesktopDetails(_desktopId) ?? AddDesktopDetails(_desktopId)) : CurrentDetails;
+            details.AddWindow(bModal, _window);
+            _window.DirtyLayout();
+            if (!bSuppressFocus)
+                SetFocus(_window);
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveWindow(GUIBase _window)
+        {
+            foreach (var details in m_desktops.Values)
+                details.TryRemoveWindow(_window);
+            if (ActiveWindow == _window)
+                ActiveWindow = null;
+            if (IsInside(ActiveGadget, _window))
+                SetActiveGadget(null);
+            if (IsInside(m_mouseLockGadget, _window))
+                m_mouseLockGadget = null;
+            if (IsInside(m_mouseOverGadget, _window))
+                m_mouseOverGadget = null;
+        }
+
+        //---------------------------------------------------------------------------
+        public void BringWindowToFront(GUIBase _window)
+        {
+            foreach (var details in m_desktops.Values)
+                details.Window2Front(_window);
+        }
+
+        //---------------------------------------------------------------------------
+        public void SetOwner(GUIBase _gadget, object _owner)
+        {
+            if (_gadget != null)
+                _gadget.Owner = _owner;
+        }
+
+        //---------------------------------------------------------------------------
+        private static bool IsInside(GUIBase _gadget, GUIBase _ancestor)
+        {
+            for (var g = _gadget; g != null; g = g.parent)
+            {
+                if (g == _ancestor)
+                    return true;
+            }
+            return false;
+        }
+        #endregion
+
+        #region Focus
+        //---------------------------------------------------------------------------
+        public void SetFocus(GUIBase _gadget, bool _raiseWindow = true, bool _byFlow = false, bool _silent = false)
+        {
+            SetActiveGadget(_gadget, _raiseWindow, _byFlow, _silent);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Gives _gadget the keyboard focus: the old focus gadget and its parents are told they
+        /// lost it, the new one and its parents that they have it.
+        /// </summary>
+        public void SetActiveGadget(GUIBase _gadget, bool _raiseWindow = true, bool _byFlow = false, bool _silent = false)
+        {
+            if (_gadget == ActiveGadget)
+                return;
+            var old = ActiveGadget;
+            var newChain = new HashSet<GUIBase>();
+            for (var g = _gadget; g != null; g = g.FocusParent ?? g.parent)
+                newChain.Add(g);
+            for (var g = old; g != null; g = g.FocusParent ?? g.parent)
+            {
+                if (!newChain.Contains(g) && !g.Destroyed)
+                    g.FocusChange(false);
+            }
+            ActiveGadget = _gadget;
+            if (_gadget != null)
+            {
+                var oldChain = new HashSet<GUIBase>();
+                for (var g = old; g != null; g = g.FocusParent ?? g.parent)
+                    oldChain.Add(g);
+                foreach (var g in newChain)
+                {
+                    if (!oldChain.Contains(g))
+                        g.FocusChange(true);
+                }
+                ActiveWindow = _gadget.DisplayTreeRootGadget;
+                if (_raiseWindow)
+                    BringWindowToFront(ActiveWindow);
+            }
+            if (!_silent && OnFocusChange.HasListeners)
+                OnFocusChange.Throw(ActiveGadget, ActiveWindow);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Moves the focus to the next (or previous) gadget that accepts flow in the active window.
+        /// </summary>
+        public void MoveFlow(eFlowDirection _direction)
+        {
+            var root = ActiveWindow ?? WindowsTopDown().FirstOrDefault();
+            if (root == null)
+                return;
+            var flow = new List<GUIBase>();
+            root.TraverseGadgets(_g =>
+            {
+                if (_g.AcceptsFlow && !_g.Disabled)
+                    flow.Add(_g);
+                return true;
+            }, false);
+            if (flow.Count == 0)
+                return;
+            int at = flow.IndexOf(ActiveGadget);
+            int next = at < 0 ? 0 : (at + (int)_direction + flow.Count) % flow.Count;
+            MoveFlowTo(flow[next], true);
+        }
+
+        //---------------------------------------------------------------------------
+        public void MoveFlowTo(GUIBase _gadget, bool _byFlow)
+        {
+            SetActiveGadget(_gadget, true, _byFlow, false);
+        }
+        #endregion
+
+        #region Mouse
+        //---------------------------------------------------------------------------
+        public bool MouseIsOverGadget(GUIBase _gadget, float _mx, float _my)
+        {
+            var r = _gadget.AbsoluteMouseInputRect;
+            return r != null && r.Contains(_mx, _my);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The topmost gadget under the screen position that handles mouse events.
+        /// </summary>
+        public GUIBase GetMouseOverGadget(int _mx, int _my)
+        {
+            foreach (var window in WindowsTopDown())
+            {
+                var g = window.FindMouseOverGadget(_mx, _my, MouseButtons, null);
+                if (g != null)
+                    return g;
+            }
+            return null;
+        }
+
+        public GUIBase FindMouseOverGadget(int _mx, int _my) => GetMouseOverGadget(_mx, _my);
+
+        //---------------------------------------------------------------------------
+        public void SetScrollLockGadget(GUIBase _gadget)
+        {
+            m_scrollLockGadget = _gadget;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Routes a mouse state (position and buttons, in desktop pixels) to the gadgets: enter and
+        /// leave, move, a press (which focuses the gadget and keeps the mouse on it until the
+        /// release), the release, and left double clicks.
+        /// </summary>
+        public void HandleMouse(int _mx, int _my, eMouseButtons _buttons)
+        {
+            MouseX = _mx;
+            MouseY = _my;
+            MouseButtons = _buttons;
+            if (InputBlocked > 0)
+                return;
+
+            var over = GetMouseOverGadget(_mx, _my);
+            if (over != m_mouseOverGadget)
+            {
+                var old = m_mouseOverGadget;
+                m_mouseOverGadget = over;
+                if (old != null && !old.Destroyed)
+                    SendRelative(old, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeave(x, y, b));
+                if (over != null)
+                    SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseEnter(x, y, b));
+            }
+
+            var target = m_mouseLockGadget ?? over;
+            bool moved = true;
+            if (target != null && moved)
+                SendRelative(target, _mx, _my, _buttons, (g, x, y, b) => g.MouseMove(x, y, b));
+
+            var pressed = Pressed(_buttons) & ~Pressed(m_lastButtons);
+            var released = Pressed(m_lastButtons) & ~Pressed(_buttons);
+            m_lastButtons = _buttons;
+            LastReleasedButtons = released;
+
+            if (pressed != eMouseButtons.Off && over != null)
+            {
+                m_mouseLockGadget = over;
+                SetActiveGadget(over);
+                bool doubleClick = pressed.HasFlag(eMouseButtons.Left) && over == m_lastClickGadget && (Environment.TickCount - m_lastClickTime) <= DoubleClickTime;
+                m_lastClickGadget = pressed.HasFlag(eMouseButtons.Left) ? over : null;
+                m_lastClickTime = Environment.TickCount;
+                SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseDown(x, y, b));
+                if (doubleClick)
+                {
+                    m_lastClickGadget = null;
+                    SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeftDoubleClick(x, y, b));
+                }
+            }
+            if (released != eMouseButtons.Off)
+            {
+                var up = m_mouseLockGadget ?? over;
+                if (Pressed(_buttons) == eMouseButtons.Off)
+                    m_mouseLockGadget = null;
+                if (up != null && !up.Destroyed)
+                    SendRelative(up, _mx, _my, _buttons, (g, x, y, b) => g.MouseUp(x, y, b));
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Sends the wheel to the gadget that last took it, else to the gadget under the pointer;
+        /// a gadget that does not use it passes it to its parent.
+        /// </summary>
+        public void HandleMouseWheel(float _wheelDelta, float _wheelDeltaX)
+        {
+            var target = (m_scrollLockGadget != null && !m_scrollLockGadget.Destroyed && MouseIsOverGadget(m_scrollLockGadget, MouseX, MouseY)) ? m_scrollLockGadget : GetMouseOverGadget(MouseX, MouseY);
+            target?.MouseWheel(_wheelDelta, _wheelDelta, _wheelDeltaX, _wheelDeltaX, MouseButtons);
+        }
+
+        //---------------------------------------------------------------------------
+        private static eMouseButtons Pressed(eMouseButtons _b)
+        {
+            return _b & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle);
+        }
+
+        //---------------------------------------------------------------------------
+        private static void SendRelative(GUIBase _g, int _mx, int _my, eMouseButtons _b, Action<GUIBase, float, float, eMouseButtons> _send)
+        {
+            if (!_g.HandleMouseEvents)
+                return;
+            _g.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
+            _send(_g, rx, ry, _b);
+        }
+
+        //---------------------------------------------------------------------------
+        public void TickMouse()
+        {
+            var desktop = DesktopManager.Current;
+            if (desktop == null)
+                return;
+            MouseOverDesktopID = desktop.Id;
+            HandleMouse(desktop.MouseX, desktop.MouseY, DesktopManager.MouseButtons);
+        }
+        #endregion
+
+        #region Keyboard
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// A key goes to the focus gadget, then up its parents until one uses it. The flow key
+        /// (Tab) that no gadget uses moves the focus.
+        /// </summary>
+        public bool HandleKeyDown(Key _key, Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
+        {
+            if (InputBlocked > 0)
+                return false;
+            for (var g = ActiveGadget; g != null; g = g.FocusParent ?? g.parent)
+            {
+                if (!g.Destroyed && g.KeyDown(_key, _scancode, _modifiers, _repeat))
+                    return true;
+            }
+            if (_key == FlowAcceptKey)
+            {
+                MoveFlow((_modifiers & KeyModifiers.Shift) != 0 ? eFlowDirection.Previous : eFlowDirection.Next);
+                return true;
+            }
+            return false;
+        }
+
+        //---------------------------------------------------------------------------
+        public void HandleKeyUp(Key _key, Scancode _scancode)
+        {
+            for (var g = ActiveGadget; g != null; g = g.FocusParent ?? g.parent)
+            {
+                if (!g.Destroyed)
+                    g.KeyUp(_key, _scancode);
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        public void HandleKeyPressed(char _c)
+        {
+            ActiveGadget?.KeyPressed(_c);
+        }
+
+        //---------------------------------------------------------------------------
+        public void TickKeyboard()
+        {
+            var desktop = DesktopManager.Current;
+            if (desktop == null)
+                return;
+            foreach (var packet in desktop.KeyEvents.ToList())
+            {
+                switch (packet.Type)
+                {
+                    case KeyEventPacket.EventType.Down:
+                        HandleKeyDown(packet.Key, packet.ScanCode, packet.Modifiers, packet.IsRepeat);
+                        break;
+                    case KeyEventPacket.EventType.Up:
+                        HandleKeyUp(packet.Key, packet.ScanCode);
+                        break;
+                    default:
+                        if (packet.Character != '\0')
+                            HandleKeyPressed(packet.Character);
+                        break;
+                }
+            }
+            desktop.KeyEvents.Clear();
+        }
+        #endregion
+
+        #region Cursors
+        //---------------------------------------------------------------------------
+        public int PushCursor(string _cursor)
+        {
+            int id = m_nextCursorId++;
+            m_cursors[id] = _cursor;
+            CursorManager.SetCursor(_cursor);
+            return id;
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveCursor(int _id)
+        {
+            if (!m_cursors.Remove(_id))
+                return;
+            CursorManager.SetCursor(m_cursors.Count > 0 ? m_cursors[m_cursors.Keys.Max()] : null);
+        }
+        #endregion
+
+        #region Frame
+        //---------------------------------------------------------------------------
+        public void Tick()
+        {
+            while (m_mainThreadQueue.TryDequeue(out var action))
+                action();
+        }
+
+        //---------------------------------------------------------------------------
+        public void PreProcess(TimeSpan _delta)
+        {
+            OnPreProcess.Throw(_delta);
+            foreach (var details in m_desktops.Values)
+                details.OnPreProcess.Throw(_delta);
+        }
+
+        //---------------------------------------------------------------------------
+        public void DispatchEvents()
+        {
+            TickMouse();
+            TickKeyboard();
+        }
+
+        //---------------------------------------------------------------------------
+        public void PostInput()
+        {
+            OnPostInput.Throw();
+            foreach (var details in m_desktops.Values)
+                details.OnPostInput.Throw();
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Lays out every window of the current desktop against the desktop's size.
+        /// </summary>
+        public void UpdateLayout()
+        {
+            UpdateLayout(Width, Height);
+        }
+
+        //---------------------------------------------------------------------------
+        public void UpdateLayout(float _width, float _height)
+        {
+            var area = new rect(0, 0, _width, _height);
+            var details = CurrentDetails;
+            foreach (var window in details.WindowList.Concat(details.OnTopWindowList).ToList())
+            {
+                window.UpdateLayout(true, true, area, area, area, 1.0f, 0.0f, 0.0f);
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        public void PostLayout()
+        {
+            var calls = m_postLayoutCalls.ToList();
+            m_postLayoutCalls.Clear();
+            foreach (var call in calls)
+                call();
+            OnPostLayout.Throw();
+            foreach (var details in m_desktops.Values)
+                details.OnPostLayout.Throw();
+        }
+
+        //---------------------------------------------------------------------------
+        public void Process(TimeSpan _delta)
+        {
+            OnProcess.Throw(_delta);
+            foreach (var details in m_desktops.Values)
+                details.OnProcess.Throw(_delta);
+        }
+
+        //---------------------------------------------------------------------------
+        public bool RenderFrameRequired()
+        {
+            var details = CurrentDetails;
+            return details.ForceRender || details.WindowList.Concat(details.OnTopWindowList).Any(_w => _w.RequireRender);
+        }
+
+        //---------------------------------------------------------------------------
+        public void Render(TimeSpan _delta)
+        {
+            var details = CurrentDetails;
+            foreach (var window in details.WindowList.Concat(details.OnTopWindowList).ToList())
+            {
+                window.Render(_delta);
+            }
+            details.ForceRender = false;
+            OnPostRender.Throw();
+        }
+
+        //---------------------------------------------------------------------------
+        public void ScheduleSingleCallOnPostLayout(Action _event)
+        {
+            if (!m_postLayoutCalls.Contains(_event))
+                m_postLayoutCalls.Add(_event);
+        }
+
+        //---------------------------------------------------------------------------
+        public void DoNowIfOnMainThreadOrDefer(Action _action)
+        {
+            if (Environment.CurrentManagedThreadId == m_mainThreadId)
+                _action();
+            else
+                m_mainThreadQueue.Enqueue(_action);
+        }
+
+        //---------------------------------------------------------------------------
+        public void DoLaterOnMainThread(Action _action)
+        {
+            m_mainThreadQueue.Enqueue(_action);
+        }
+
+        //---------------------------------------------------------------------------
+        public void NoteAsyncLoadCompleted(AsyncLoadCompletion _completion)
+        {
+            lock (m_asyncCompletions)
+                m_asyncCompletions.Add(_completion);
+        }
+        #endregion
+    }
+}
