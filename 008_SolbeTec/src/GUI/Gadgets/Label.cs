@@ -97,7 +97,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public virtual void SetCaption(string _caption)
+        protected virtual void SetCaption(string _caption)
         {
             _caption ??= string.Empty;
             if (_caption == m_caption)
