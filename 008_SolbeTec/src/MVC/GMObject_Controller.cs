@@ -2,7 +2,6 @@ using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Windows;
 using SolbeTec.MVCFormat;
 
 namespace SolbeTec.MVC

@@ -1,7 +1,6 @@
 using QRCoder;
 using System.Runtime.CompilerServices;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Windows;
 using SolbeTec.MVCFormat;
 
 namespace SolbeTec.MVC

@@ -7,7 +7,6 @@ using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Windows;
 
 namespace SolbeTec.MVC
 {

@@ -1,7 +1,6 @@
 using System;
 using SolbeTec;
 using SolbeTec.Core;
-using SolbeTec.Core.MVC;
 using SolbeTec.Core.MVC.Globalization;
 using SolbeTec.MVC;
 using SolbeTec.Resources;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.MVC.JSONConverter;
 
 namespace SolbeTec.MVCFormat
 {

@@ -10,7 +10,6 @@ using SolbeTec.Serialization;
 using SolbeTec.Inspector;
 
 using SolbeTec.MVC;
-using SolbeTec.MVC.AnimCurves;
 using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.MVCFormat { 

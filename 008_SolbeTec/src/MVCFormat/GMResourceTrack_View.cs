@@ -3,7 +3,6 @@ using System;
 using SolbeTec;
 using SolbeTec.MVC;
 
-using SolbeTec.MVC.AnimCurves;
 
 namespace SolbeTec.MVCFormat { 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.MVC.JSONConverter;
 
 namespace SolbeTec.MVCFormat
 {

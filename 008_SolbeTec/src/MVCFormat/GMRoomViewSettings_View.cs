@@ -1,8 +1,6 @@
 using System;
 using SolbeTec.MVC;
-using SolbeTec.Core.Drawing;
 using SolbeTec.Core.Utils;
-using SolbeTec.GameMakerDataMVC;
 using SolbeTec.Resources;
 using SolbeTec.Controller.ElementChanged;
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Design;
 
 using SolbeTec.Core;
-using SolbeTec.FileFormats;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;

@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Formatters;
 using SolbeTec.Core;
 using SolbeTec.GUI.Gadgets;
 using MQTTnet.Implementations;
-using SolbeTec.GUI.Windows;
 using SolbeTec.Main;
 using QRCoder;
 using SolbeTec.Project;

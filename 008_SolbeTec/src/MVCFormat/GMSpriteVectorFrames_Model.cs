@@ -6,7 +6,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Render;
 using SolbeTec.GUI.Utils;
-using SolbeTec.GUI.Windows;
 using SolbeTec.MVC.Commands;
 using SolbeTec.MVCFormat.VectorSprites;
 

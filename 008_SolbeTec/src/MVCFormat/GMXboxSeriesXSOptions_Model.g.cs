@@ -34,7 +34,6 @@ using SolbeTec.Core.Localization;
 using SolbeTec.Core.Model;
 using SolbeTec.Core.Model.Convert;
 using SolbeTec.Core.Model.Definitions;
-using SolbeTec.Core.MVC;
 using SolbeTec.Core.MVCFormat;
 using SolbeTec.Core.Preferences;
 using SolbeTec.Core.Project.DragDrop;

@@ -6,7 +6,6 @@ using SolbeTec.Core;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
-using SolbeTec.MVCComponents;
 using SolbeTec.Core.Licensing;
 using SolbeTec.GMEdit.ViewPanels;
 using SolbeTec.MVCComponents.Views.GMObjectInstanceViews;

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.Serialization;
+using SolbeTec.Core.Utils;
+using SolbeTec.MVC;
+
+namespace SolbeTec.MVCFormat
+{
+	#region Model
+
+	/// <summary>
+	/// Data of a GMColorTrack: the values its controller (GMColorTrack_Controller) edits and its view
+	/// (GMColorTrack_View) shows.
+	/// </summary>
+	[DataContract]
+	public class GMColorTrack_Model : GMParameterTrack_Model
+	{
+		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
+
+		private KeyframeStore<ColorKeyframe> m_keyframes;
+
+		public new GMColorTrack_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMColorTrack_Controller; } }
+		public new GMColorTrack_View view { get { if (m_view == null) { CreateView(); } return m_view as GMColorTrack_View; } }
+
+		public new Type parentType { get { return typeof(GMParameterTrack_Model); } }
+		public new GMParameterTrack_Model parent { get { return this; } }
+
+		#region Construction
+		public GMColorTrack_Model() : base()
+		{
+			m_modelName = "GMColorTrack";
+			m_mvcversion = LatestMVCVersion;
+		}
+
+		public GMColorTrack_Model(Guid _id, ModelManager _pModelManager) : base(_id, _pModelManager)
+		{
+			m_modelName = "GMColorTrack";
+			m_mvcversion = LatestMVCVersion;
+		}
+
+		public GMColorTrack_Model(Guid _id, ModelManager _pModelManager, GMColorTrack_Model _cloneModel) : base(_id, _pModelManager, _cloneModel)
+		{
+			m_modelName = "GMColorTrack";
+		}
+
+		#endregion Construction
+
+		#region Properties
+		[DataMember]
+		public KeyframeStore<ColorKeyframe> keyframes
+		{
+			get { return (KeyframeStore<ColorKeyframe>)GetConfigProperty("keyframes", m_keyframes); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, keyframes)) { SetConfigProperty("keyframes", value, ref m_keyframes); Throw_OnChange("keyframes"); } }
+		}
+
+		#endregion Properties
+
+		#region MVC Functions
+		public override void Copy(ModelBase _copyModel, bool _sendEvents = true)
+		{
+			base.Copy(_copyModel, _sendEvents);
+			GMColorTrack_Model copyModel = _copyModel as GMColorTrack_Model;
+			if (copyModel != null)
+			{
+				if (!ComparePropertyValue(m_keyframes, copyModel.m_keyframes)) { m_keyframes = copyModel.m_keyframes; if (_sendEvents) { Throw_OnChange("keyframes"); } }
+			}
+		}
+
+		internal override void OverwriteWithModel(ModelBase _copyModel, List<ModelPropertyChange> _changeList)
+		{
+			base.OverwriteWithModel(_copyModel, _changeList);
+			GMColorTrack_Model copyModel = _copyModel as GMColorTrack_Model;
+			if (copyModel != null)
+			{
+				if (!ComparePropertyValue(m_keyframes, copyModel.m_keyframes)) { m_keyframes = copyModel.m_keyframes; _changeList.Add(new ModelPropertyChange(this, "keyframes")); }
+			}
+		}
+
+		public override List<ModelBase> AllSubMVCModels()
+		{
+			List<ModelBase> submodels = base.AllSubMVCModels();
+			return submodels;
+		}
+
+		protected override void CreateController() { m_controller = CreateAccess(typeof(GMColorTrack_Controller)); }
+
+		protected override void CreateView() { m_view = CreateAccess(typeof(GMColorTrack_View)); }
+
+		internal override void DeleteMVCObjectReferences()
+		{
+			base.DeleteMVCObjectReferences();
+		}
+
+		internal override void DestroyMVCObjectReferences()
+		{
+			base.DestroyMVCObjectReferences();
+		}
+
+		internal override void DisposeMVCObjectReferences()
+		{
+			base.DisposeMVCObjectReferences();
+		}
+
+		internal override void PushConfig_Collections(string _configName)
+		{
+			base.PushConfig_Collections(_configName);
+		}
+
+		internal override void PopConfig_Collections()
+		{
+			base.PopConfig_Collections();
+		}
+
+		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
+		{
+		}
+
+		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
+		{
+		}
+
+		public new GMColorTrack_Model Clone() { return (GMColorTrack_Model)base.Clone(); }
+		#endregion MVC Functions
+	}
+
+	#endregion Model
+}
