@@ -21,9 +21,9 @@ namespace SolbeTec.MVCFormat
 		private string m_displayName = "";
 		private string m_name = "";
 		private int m_nameHashCode;
-		private Sequences.eBuiltinTrack m_builtinName;
-		private Sequences.eTrackTraits m_traits;
-		private Sequences.eInterpolationMode m_interpolation;
+		private SolbeTec.MVC.Sequences.eBuiltinTrack m_builtinName;
+		private SolbeTec.MVC.Sequences.eTrackTraits m_traits;
+		private SolbeTec.MVC.Sequences.eInterpolationMode m_interpolation;
 		private bool m_allowChildren;
 		private bool m_allowParameters;
 		private bool m_allowReorder;
@@ -84,23 +84,23 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[DataMember]
-		public Sequences.eBuiltinTrack builtinName
+		public SolbeTec.MVC.Sequences.eBuiltinTrack builtinName
 		{
-			get { return (Sequences.eBuiltinTrack)GetConfigProperty("builtinName", m_builtinName); }
+			get { return (SolbeTec.MVC.Sequences.eBuiltinTrack)GetConfigProperty("builtinName", m_builtinName); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, builtinName)) { SetConfigProperty("builtinName", value, ref m_builtinName); Throw_OnChange("builtinName"); } }
 		}
 
 		[DataMember]
-		public Sequences.eTrackTraits traits
+		public SolbeTec.MVC.Sequences.eTrackTraits traits
 		{
-			get { return (Sequences.eTrackTraits)GetConfigProperty("traits", m_traits); }
+			get { return (SolbeTec.MVC.Sequences.eTrackTraits)GetConfigProperty("traits", m_traits); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, traits)) { SetConfigProperty("traits", value, ref m_traits); Throw_OnChange("traits"); } }
 		}
 
 		[DataMember]
-		public Sequences.eInterpolationMode interpolation
+		public SolbeTec.MVC.Sequences.eInterpolationMode interpolation
 		{
-			get { return (Sequences.eInterpolationMode)GetConfigProperty("interpolation", m_interpolation); }
+			get { return (SolbeTec.MVC.Sequences.eInterpolationMode)GetConfigProperty("interpolation", m_interpolation); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, interpolation)) { SetConfigProperty("interpolation", value, ref m_interpolation); Throw_OnChange("interpolation"); } }
 		}
 

@@ -202,6 +202,45 @@ namespace SolbeTec.MVCFormat
 
 		public new GMExtensionFunction_Model Clone() { return (GMExtensionFunction_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		/// <summary>
+		/// Builds a signature such as "(string, number)": from help text when there is any, or else
+		/// from argument type codes where 1 means string and every other code means number (as
+		/// GMExtensionFunctionAdapter does).
+		/// </summary>
+		public string GetArgsString()
+		{
+			string text = "(";
+			if (string.IsNullOrEmpty(help))
+			{
+				if (args != null)
+				{
+					for (int i = 0; i < args.Count; i++)
+					{
+						text += (i > 0 ? ", " : "") + ((args[i] == 1) ? "string" : "number");
+					}
+				}
+			}
+			else
+			{
+				int open = help.IndexOf('(');
+				if (open > -1)
+				{
+					int close = help.IndexOf(')');
+					if (close > open)
+					{
+						text += help.Substring(open + 1, close - open - 1);
+					}
+				}
+				else
+				{
+					text += help.Replace(" ", string.Empty);
+				}
+			}
+			return text + ")";
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

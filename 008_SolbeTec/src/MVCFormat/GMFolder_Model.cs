@@ -172,6 +172,17 @@ namespace SolbeTec.MVCFormat
 
 		public new GMFolder_Model Clone() { return (GMFolder_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		/// <summary>
+		/// The folder's name as shown: the translation of localisedFolderName when it is set,
+		/// else folderName.
+		/// </summary>
+		public string GetDisplayName()
+		{
+			return string.IsNullOrEmpty(localisedFolderName) ? folderName : Language.GetString(localisedFolderName);
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

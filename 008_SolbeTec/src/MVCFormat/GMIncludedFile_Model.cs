@@ -242,6 +242,24 @@ namespace SolbeTec.MVCFormat
 
 		public new GMIncludedFile_Model Clone() { return (GMIncludedFile_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		/// <summary>
+		/// An included file is known by its file name.
+		/// </summary>
+		public override string resourceName()
+		{
+			return fileName;
+		}
+
+		/// <summary>
+		/// Sets the file name without the controller's validation.
+		/// </summary>
+		public void setIncludeFileName(string _name)
+		{
+			fileName = _name;
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

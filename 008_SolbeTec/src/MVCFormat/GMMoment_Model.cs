@@ -19,6 +19,7 @@ namespace SolbeTec.MVCFormat
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
 		private int m_moment;
+		private GMEvent_Model m_evnt;
 
 		public new GMMoment_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMMoment_Controller; } }
 		public new GMMoment_View view { get { if (m_view == null) { CreateView(); } return m_view as GMMoment_View; } }
@@ -54,6 +55,13 @@ namespace SolbeTec.MVCFormat
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, moment)) { SetConfigProperty("moment", value, ref m_moment); Throw_OnChange("moment"); } }
 		}
 
+		[DataMember]
+		public GMEvent_Model evnt
+		{
+			get { return (GMEvent_Model)GetConfigProperty("evnt", m_evnt); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, evnt)) { SetConfigProperty("evnt", value, ref m_evnt); Throw_OnChange("evnt"); } }
+		}
+
 		#endregion Properties
 
 		#region MVC Functions
@@ -64,6 +72,7 @@ namespace SolbeTec.MVCFormat
 			if (copyModel != null)
 			{
 				if (!ComparePropertyValue(m_moment, copyModel.m_moment)) { m_moment = copyModel.m_moment; if (_sendEvents) { Throw_OnChange("moment"); } }
+				if (m_evnt != copyModel.m_evnt) { m_evnt = (GMEvent_Model)copyModel.m_evnt?.Clone(); if (_sendEvents) { Throw_OnChange("evnt"); } }
 			}
 		}
 
@@ -74,12 +83,14 @@ namespace SolbeTec.MVCFormat
 			if (copyModel != null)
 			{
 				if (!ComparePropertyValue(m_moment, copyModel.m_moment)) { m_moment = copyModel.m_moment; _changeList.Add(new ModelPropertyChange(this, "moment")); }
+				if (!ComparePropertyValue(m_evnt, copyModel.m_evnt)) { m_evnt = copyModel.m_evnt; _changeList.Add(new ModelPropertyChange(this, "evnt")); }
 			}
 		}
 
 		public override List<ModelBase> AllSubMVCModels()
 		{
 			List<ModelBase> submodels = base.AllSubMVCModels();
+			if (m_evnt != null) { submodels.Add(m_evnt); submodels.AddRange(m_evnt.AllSubMVCModels()); }
 			return submodels;
 		}
 
@@ -89,16 +100,19 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DeleteMVCObjectReferences()
 		{
+			if (m_evnt != null) { m_evnt.Delete(); }
 			base.DeleteMVCObjectReferences();
 		}
 
 		internal override void DestroyMVCObjectReferences()
 		{
+			if (m_evnt != null) { m_evnt.Destroy(); }
 			base.DestroyMVCObjectReferences();
 		}
 
 		internal override void DisposeMVCObjectReferences()
 		{
+			if (m_evnt != null) { m_evnt.Dispose(); }
 			base.DisposeMVCObjectReferences();
 		}
 
@@ -114,10 +128,48 @@ namespace SolbeTec.MVCFormat
 
 		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
 		{
+			if (m_evnt != null) { _method.Invoke(m_evnt, _params); }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
+			if (m_evnt != null) { m_evnt.AbsorbConfigDeltas(_configDeltas); }
+		}
+
+		protected override void ClearSubMVCConfigDeltas(string _config)
+		{
+			if (m_evnt != null) { m_evnt.ClearConfigDelta(_config); }
+			base.ClearSubMVCConfigDeltas(_config);
+		}
+
+		protected override bool CheckSubMVCDirty()
+		{
+			if (m_evnt != null) { if (m_evnt.CheckDirty()) { return true; }; }
+			return base.CheckSubMVCDirty();
+		}
+
+		protected override void SetSubMVCDirty(bool _dirty)
+		{
+			if (m_evnt != null) { m_evnt.SetDirty(_dirty, true); }
+			base.SetSubMVCDirty(_dirty);
+		}
+
+		public override void RegisterSubMVCModels()
+		{
+			if (m_evnt != null) { ModelManager?.RegisterObject(m_evnt); m_evnt.RegisterSubMVCModels(); }
+			base.RegisterSubMVCModels();
+		}
+
+		internal override void ReregisterSubMVCModels()
+		{
+			if (m_evnt != null) { ModelManager?.ReregisterObject(m_evnt); m_evnt.ReregisterSubMVCModels(); }
+			base.ReregisterSubMVCModels();
+		}
+
+		public override void Finalise()
+		{
+			if (m_evnt != null) { m_evnt.Finalise(); }
+			base.Finalise();
 		}
 
 		public new GMMoment_Model Clone() { return (GMMoment_Model)base.Clone(); }

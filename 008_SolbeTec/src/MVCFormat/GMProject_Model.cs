@@ -174,6 +174,47 @@ namespace SolbeTec.MVCFormat
 
 		public new GMProject_Model Clone() { return (GMProject_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		private SortedDictionary<Guid, GMResourceInfo_Model> m_resources = new SortedDictionary<Guid, GMResourceInfo_Model>();
+		[DataMember]
+		public SortedDictionary<Guid, GMResourceInfo_Model> resources
+		{
+			get { return (SortedDictionary<Guid, GMResourceInfo_Model>)GetConfigProperty("resources", m_resources); }
+			set { if (!m_locked && !m_deleted) { SetConfigProperty("resources", value, ref m_resources); Throw_OnChange("resources"); } }
+		}
+
+		private SortedDictionary<Guid, GMResourceInfo_Model> m_allresources = new SortedDictionary<Guid, GMResourceInfo_Model>();
+		[DataMember]
+		public SortedDictionary<Guid, GMResourceInfo_Model> allresources
+		{
+			get { return (SortedDictionary<Guid, GMResourceInfo_Model>)GetConfigProperty("allresources", m_allresources); }
+			set { if (!m_locked && !m_deleted) { SetConfigProperty("allresources", value, ref m_allresources); Throw_OnChange("allresources"); } }
+		}
+
+		private GMProjectParent_Model m_parentProject;
+		[DataMember]
+		public GMProjectParent_Model parentProject
+		{
+			get { return (GMProjectParent_Model)GetConfigProperty("parentProject", m_parentProject); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, parentProject)) { SetConfigProperty("parentProject", value, ref m_parentProject); Throw_OnChange("parentProject"); } }
+		}
+
+		/// <summary>
+		/// Takes a resource out of the active set; allresources keeps it.
+		/// </summary>
+		public void SetResourceInactive(Guid _id, GMResourceInfo_Model _resInfo)
+		{
+			if (m_resources != null && m_resources.Remove(_id))
+			{
+				Throw_OnChange("resources");
+			}
+			if (m_allresources != null && _resInfo != null)
+			{
+				m_allresources[_id] = _resInfo;
+			}
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

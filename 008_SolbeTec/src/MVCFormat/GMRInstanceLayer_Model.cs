@@ -19,7 +19,7 @@ namespace SolbeTec.MVCFormat
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
 		private GMRInstanceLayer_View m_parentLayer;
-		private List<var> m_instances = new List<var>();
+		private List<GMRInstance_Model> m_instances = new List<GMRInstance_Model>();
 
 		public new GMRInstanceLayer_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMRInstanceLayer_Controller; } }
 		public new GMRInstanceLayer_View view { get { if (m_view == null) { CreateView(); } return m_view as GMRInstanceLayer_View; } }
@@ -56,9 +56,9 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[DataMember]
-		public List<var> instances
+		public List<GMRInstance_Model> instances
 		{
-			get { return (List<var>)GetConfigProperty("instances", m_instances); }
+			get { return (List<GMRInstance_Model>)GetConfigProperty("instances", m_instances); }
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("instances", value, ref m_instances); Throw_OnChange("instances"); } }
 		}
 
@@ -72,7 +72,7 @@ namespace SolbeTec.MVCFormat
 			if (copyModel != null)
 			{
 				if (!ComparePropertyValue(m_parentLayer, copyModel.m_parentLayer)) { m_parentLayer = copyModel.m_parentLayer; if (_sendEvents) { Throw_OnChange("parentLayer"); } }
-				m_instances = copyModel.m_instances != null ? new List<var>(copyModel.m_instances) : null; if (_sendEvents) { Throw_OnChange("instances"); }
+				m_instances = copyModel.m_instances?.ConvertAll(_m => _m != null ? (GMRInstance_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("instances"); }
 			}
 		}
 
@@ -83,13 +83,14 @@ namespace SolbeTec.MVCFormat
 			if (copyModel != null)
 			{
 				if (!ComparePropertyValue(m_parentLayer, copyModel.m_parentLayer)) { m_parentLayer = copyModel.m_parentLayer; _changeList.Add(new ModelPropertyChange(this, "parentLayer")); }
-				m_instances = copyModel.m_instances != null ? new List<var>(copyModel.m_instances) : null; _changeList.Add(new ModelPropertyChange(this, "instances"));
+				m_instances = copyModel.m_instances != null ? new List<GMRInstance_Model>(copyModel.m_instances) : null; _changeList.Add(new ModelPropertyChange(this, "instances"));
 			}
 		}
 
 		public override List<ModelBase> AllSubMVCModels()
 		{
 			List<ModelBase> submodels = base.AllSubMVCModels();
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			return submodels;
 		}
 
@@ -99,16 +100,19 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DeleteMVCObjectReferences()
 		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { subModel.Delete(); } } }
 			base.DeleteMVCObjectReferences();
 		}
 
 		internal override void DestroyMVCObjectReferences()
 		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in new List<GMRInstance_Model>(m_instances)) { if (subModel != null) { subModel.Destroy(); } } }
 			base.DestroyMVCObjectReferences();
 		}
 
 		internal override void DisposeMVCObjectReferences()
 		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in new List<GMRInstance_Model>(m_instances)) { if (subModel != null) { subModel.Dispose(); } } }
 			base.DisposeMVCObjectReferences();
 		}
 
@@ -132,12 +136,57 @@ namespace SolbeTec.MVCFormat
 			base.PopConfig_Collections();
 		}
 
+		protected override List<string> CollectionsWithDeltaChanges(string _configName)
+		{
+			List<string> fieldNames = base.CollectionsWithDeltaChanges(_configName);
+			if (ListHasDeltaChanges(m_instances, _configName)) { fieldNames.Add("instances"); }
+			return fieldNames;
+		}
+
 		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
 		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
+		}
+
+		protected override void ClearSubMVCConfigDeltas(string _config)
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
+			base.ClearSubMVCConfigDeltas(_config);
+		}
+
+		protected override bool CheckSubMVCDirty()
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
+			return base.CheckSubMVCDirty();
+		}
+
+		protected override void SetSubMVCDirty(bool _dirty)
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
+			base.SetSubMVCDirty(_dirty);
+		}
+
+		public override void RegisterSubMVCModels()
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
+			base.RegisterSubMVCModels();
+		}
+
+		internal override void ReregisterSubMVCModels()
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
+			base.ReregisterSubMVCModels();
+		}
+
+		public override void Finalise()
+		{
+			if (m_instances != null) { foreach (GMRInstance_Model subModel in m_instances) { if (subModel != null) { subModel.Finalise(); } } }
+			base.Finalise();
 		}
 
 		public new GMRInstanceLayer_Model Clone() { return (GMRInstanceLayer_Model)base.Clone(); }

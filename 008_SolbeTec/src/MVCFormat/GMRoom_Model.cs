@@ -18,8 +18,8 @@ namespace SolbeTec.MVCFormat
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
-		private List<var> m_views = new List<var>();
-		private List<var> m_layers = new List<var>();
+		private List<GMRView_Model> m_views = new List<GMRView_Model>();
+		private List<GMRLayer_Model> m_layers = new List<GMRLayer_Model>();
 		private List<Guid> m_instanceCreationOrderIDs = new List<Guid>();
 		private List<GMRInstance_Controller> m_instanceCreationOrder = new List<GMRInstance_Controller>();
 		private Guid m_sequenceId;
@@ -75,16 +75,16 @@ namespace SolbeTec.MVCFormat
 
 		#region Properties
 		[DataMember]
-		public List<var> views
+		public List<GMRView_Model> views
 		{
-			get { return (List<var>)GetConfigProperty("views", m_views); }
+			get { return (List<GMRView_Model>)GetConfigProperty("views", m_views); }
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("views", value, ref m_views); Throw_OnChange("views"); } }
 		}
 
 		[DataMember]
-		public List<var> layers
+		public List<GMRLayer_Model> layers
 		{
-			get { return (List<var>)GetConfigProperty("layers", m_layers); }
+			get { return (List<GMRLayer_Model>)GetConfigProperty("layers", m_layers); }
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("layers", value, ref m_layers); Throw_OnChange("layers"); } }
 		}
 
@@ -279,8 +279,8 @@ namespace SolbeTec.MVCFormat
 			GMRoom_Model copyModel = _copyModel as GMRoom_Model;
 			if (copyModel != null)
 			{
-				m_views = copyModel.m_views != null ? new List<var>(copyModel.m_views) : null; if (_sendEvents) { Throw_OnChange("views"); }
-				m_layers = copyModel.m_layers != null ? new List<var>(copyModel.m_layers) : null; if (_sendEvents) { Throw_OnChange("layers"); }
+				m_views = copyModel.m_views?.ConvertAll(_m => _m != null ? (GMRView_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("views"); }
+				m_layers = copyModel.m_layers?.ConvertAll(_m => _m != null ? (GMRLayer_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("layers"); }
 				m_instanceCreationOrderIDs = copyModel.m_instanceCreationOrderIDs != null ? new List<Guid>(copyModel.m_instanceCreationOrderIDs) : null; if (_sendEvents) { Throw_OnChange("instanceCreationOrderIDs"); }
 				m_instanceCreationOrder = copyModel.m_instanceCreationOrder != null ? new List<GMRInstance_Controller>(copyModel.m_instanceCreationOrder) : null; if (_sendEvents) { Throw_OnChange("instanceCreationOrder"); }
 				if (!ComparePropertyValue(m_sequenceId, copyModel.m_sequenceId)) { m_sequenceId = copyModel.m_sequenceId; if (_sendEvents) { Throw_OnChange("sequenceId"); } }
@@ -316,8 +316,8 @@ namespace SolbeTec.MVCFormat
 			GMRoom_Model copyModel = _copyModel as GMRoom_Model;
 			if (copyModel != null)
 			{
-				m_views = copyModel.m_views != null ? new List<var>(copyModel.m_views) : null; _changeList.Add(new ModelPropertyChange(this, "views"));
-				m_layers = copyModel.m_layers != null ? new List<var>(copyModel.m_layers) : null; _changeList.Add(new ModelPropertyChange(this, "layers"));
+				m_views = copyModel.m_views != null ? new List<GMRView_Model>(copyModel.m_views) : null; _changeList.Add(new ModelPropertyChange(this, "views"));
+				m_layers = copyModel.m_layers != null ? new List<GMRLayer_Model>(copyModel.m_layers) : null; _changeList.Add(new ModelPropertyChange(this, "layers"));
 				m_instanceCreationOrderIDs = copyModel.m_instanceCreationOrderIDs != null ? new List<Guid>(copyModel.m_instanceCreationOrderIDs) : null; _changeList.Add(new ModelPropertyChange(this, "instanceCreationOrderIDs"));
 				m_instanceCreationOrder = copyModel.m_instanceCreationOrder != null ? new List<GMRInstance_Controller>(copyModel.m_instanceCreationOrder) : null; _changeList.Add(new ModelPropertyChange(this, "instanceCreationOrder"));
 				if (!ComparePropertyValue(m_sequenceId, copyModel.m_sequenceId)) { m_sequenceId = copyModel.m_sequenceId; _changeList.Add(new ModelPropertyChange(this, "sequenceId")); }
@@ -350,6 +350,8 @@ namespace SolbeTec.MVCFormat
 		public override List<ModelBase> AllSubMVCModels()
 		{
 			List<ModelBase> submodels = base.AllSubMVCModels();
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			return submodels;
 		}
 
@@ -359,16 +361,22 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DeleteMVCObjectReferences()
 		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.Delete(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.Delete(); } } }
 			base.DeleteMVCObjectReferences();
 		}
 
 		internal override void DestroyMVCObjectReferences()
 		{
+			if (m_views != null) { foreach (GMRView_Model subModel in new List<GMRView_Model>(m_views)) { if (subModel != null) { subModel.Destroy(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in new List<GMRLayer_Model>(m_layers)) { if (subModel != null) { subModel.Destroy(); } } }
 			base.DestroyMVCObjectReferences();
 		}
 
 		internal override void DisposeMVCObjectReferences()
 		{
+			if (m_views != null) { foreach (GMRView_Model subModel in new List<GMRView_Model>(m_views)) { if (subModel != null) { subModel.Dispose(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in new List<GMRLayer_Model>(m_layers)) { if (subModel != null) { subModel.Dispose(); } } }
 			base.DisposeMVCObjectReferences();
 		}
 
@@ -398,12 +406,66 @@ namespace SolbeTec.MVCFormat
 			base.PopConfig_Collections();
 		}
 
+		protected override List<string> CollectionsWithDeltaChanges(string _configName)
+		{
+			List<string> fieldNames = base.CollectionsWithDeltaChanges(_configName);
+			if (ListHasDeltaChanges(m_views, _configName)) { fieldNames.Add("views"); }
+			if (ListHasDeltaChanges(m_layers, _configName)) { fieldNames.Add("layers"); }
+			return fieldNames;
+		}
+
 		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
 		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
+		}
+
+		protected override void ClearSubMVCConfigDeltas(string _config)
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
+			base.ClearSubMVCConfigDeltas(_config);
+		}
+
+		protected override bool CheckSubMVCDirty()
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
+			return base.CheckSubMVCDirty();
+		}
+
+		protected override void SetSubMVCDirty(bool _dirty)
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
+			base.SetSubMVCDirty(_dirty);
+		}
+
+		public override void RegisterSubMVCModels()
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
+			base.RegisterSubMVCModels();
+		}
+
+		internal override void ReregisterSubMVCModels()
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
+			base.ReregisterSubMVCModels();
+		}
+
+		public override void Finalise()
+		{
+			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.Finalise(); } } }
+			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.Finalise(); } } }
+			base.Finalise();
 		}
 
 		public new GMRoom_Model Clone() { return (GMRoom_Model)base.Clone(); }

@@ -18,9 +18,6 @@ namespace SolbeTec.MVCFormat
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
-		private bool m_hasCanvasElement;
-		private bool m_allowChildren;
-		private bool m_allowParameters;
 		private Guid m_spriteId;
 		private KeyframeStore<SpriteFrameKeyframe> m_keyframes;
 
@@ -52,27 +49,6 @@ namespace SolbeTec.MVCFormat
 
 		#region Properties
 		[DataMember]
-		public bool hasCanvasElement
-		{
-			get { return (bool)GetConfigProperty("hasCanvasElement", m_hasCanvasElement); }
-			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, hasCanvasElement)) { SetConfigProperty("hasCanvasElement", value, ref m_hasCanvasElement); Throw_OnChange("hasCanvasElement"); } }
-		}
-
-		[DataMember]
-		public bool allowChildren
-		{
-			get { return (bool)GetConfigProperty("allowChildren", m_allowChildren); }
-			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, allowChildren)) { SetConfigProperty("allowChildren", value, ref m_allowChildren); Throw_OnChange("allowChildren"); } }
-		}
-
-		[DataMember]
-		public bool allowParameters
-		{
-			get { return (bool)GetConfigProperty("allowParameters", m_allowParameters); }
-			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, allowParameters)) { SetConfigProperty("allowParameters", value, ref m_allowParameters); Throw_OnChange("allowParameters"); } }
-		}
-
-		[DataMember]
 		public Guid spriteId
 		{
 			get { return (Guid)GetConfigProperty("spriteId", m_spriteId); }
@@ -95,9 +71,6 @@ namespace SolbeTec.MVCFormat
 			GMSpriteFramesTrack_Model copyModel = _copyModel as GMSpriteFramesTrack_Model;
 			if (copyModel != null)
 			{
-				if (!ComparePropertyValue(m_hasCanvasElement, copyModel.m_hasCanvasElement)) { m_hasCanvasElement = copyModel.m_hasCanvasElement; if (_sendEvents) { Throw_OnChange("hasCanvasElement"); } }
-				if (!ComparePropertyValue(m_allowChildren, copyModel.m_allowChildren)) { m_allowChildren = copyModel.m_allowChildren; if (_sendEvents) { Throw_OnChange("allowChildren"); } }
-				if (!ComparePropertyValue(m_allowParameters, copyModel.m_allowParameters)) { m_allowParameters = copyModel.m_allowParameters; if (_sendEvents) { Throw_OnChange("allowParameters"); } }
 				if (!ComparePropertyValue(m_spriteId, copyModel.m_spriteId)) { m_spriteId = copyModel.m_spriteId; if (_sendEvents) { Throw_OnChange("spriteId"); } }
 				if (!ComparePropertyValue(m_keyframes, copyModel.m_keyframes)) { m_keyframes = copyModel.m_keyframes; if (_sendEvents) { Throw_OnChange("keyframes"); } }
 			}
@@ -109,9 +82,6 @@ namespace SolbeTec.MVCFormat
 			GMSpriteFramesTrack_Model copyModel = _copyModel as GMSpriteFramesTrack_Model;
 			if (copyModel != null)
 			{
-				if (!ComparePropertyValue(m_hasCanvasElement, copyModel.m_hasCanvasElement)) { m_hasCanvasElement = copyModel.m_hasCanvasElement; _changeList.Add(new ModelPropertyChange(this, "hasCanvasElement")); }
-				if (!ComparePropertyValue(m_allowChildren, copyModel.m_allowChildren)) { m_allowChildren = copyModel.m_allowChildren; _changeList.Add(new ModelPropertyChange(this, "allowChildren")); }
-				if (!ComparePropertyValue(m_allowParameters, copyModel.m_allowParameters)) { m_allowParameters = copyModel.m_allowParameters; _changeList.Add(new ModelPropertyChange(this, "allowParameters")); }
 				if (!ComparePropertyValue(m_spriteId, copyModel.m_spriteId)) { m_spriteId = copyModel.m_spriteId; _changeList.Add(new ModelPropertyChange(this, "spriteId")); }
 				if (!ComparePropertyValue(m_keyframes, copyModel.m_keyframes)) { m_keyframes = copyModel.m_keyframes; _changeList.Add(new ModelPropertyChange(this, "keyframes")); }
 			}

@@ -18,7 +18,7 @@ namespace SolbeTec.MVCFormat
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
-		private List<var> m_momentList = new List<var>();
+		private List<GMMoment_Model> m_momentList = new List<GMMoment_Model>();
 
 		public new GMTimeline_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMTimeline_Controller; } }
 		public new GMTimeline_View view { get { if (m_view == null) { CreateView(); } return m_view as GMTimeline_View; } }
@@ -48,9 +48,9 @@ namespace SolbeTec.MVCFormat
 
 		#region Properties
 		[DataMember]
-		public List<var> momentList
+		public List<GMMoment_Model> momentList
 		{
-			get { return (List<var>)GetConfigProperty("momentList", m_momentList); }
+			get { return (List<GMMoment_Model>)GetConfigProperty("momentList", m_momentList); }
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("momentList", value, ref m_momentList); Throw_OnChange("momentList"); } }
 		}
 
@@ -63,7 +63,7 @@ namespace SolbeTec.MVCFormat
 			GMTimeline_Model copyModel = _copyModel as GMTimeline_Model;
 			if (copyModel != null)
 			{
-				m_momentList = copyModel.m_momentList != null ? new List<var>(copyModel.m_momentList) : null; if (_sendEvents) { Throw_OnChange("momentList"); }
+				m_momentList = copyModel.m_momentList?.ConvertAll(_m => _m != null ? (GMMoment_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("momentList"); }
 			}
 		}
 
@@ -73,13 +73,14 @@ namespace SolbeTec.MVCFormat
 			GMTimeline_Model copyModel = _copyModel as GMTimeline_Model;
 			if (copyModel != null)
 			{
-				m_momentList = copyModel.m_momentList != null ? new List<var>(copyModel.m_momentList) : null; _changeList.Add(new ModelPropertyChange(this, "momentList"));
+				m_momentList = copyModel.m_momentList != null ? new List<GMMoment_Model>(copyModel.m_momentList) : null; _changeList.Add(new ModelPropertyChange(this, "momentList"));
 			}
 		}
 
 		public override List<ModelBase> AllSubMVCModels()
 		{
 			List<ModelBase> submodels = base.AllSubMVCModels();
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			return submodels;
 		}
 
@@ -89,16 +90,19 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DeleteMVCObjectReferences()
 		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { subModel.Delete(); } } }
 			base.DeleteMVCObjectReferences();
 		}
 
 		internal override void DestroyMVCObjectReferences()
 		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in new List<GMMoment_Model>(m_momentList)) { if (subModel != null) { subModel.Destroy(); } } }
 			base.DestroyMVCObjectReferences();
 		}
 
 		internal override void DisposeMVCObjectReferences()
 		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in new List<GMMoment_Model>(m_momentList)) { if (subModel != null) { subModel.Dispose(); } } }
 			base.DisposeMVCObjectReferences();
 		}
 
@@ -122,12 +126,57 @@ namespace SolbeTec.MVCFormat
 			base.PopConfig_Collections();
 		}
 
+		protected override List<string> CollectionsWithDeltaChanges(string _configName)
+		{
+			List<string> fieldNames = base.CollectionsWithDeltaChanges(_configName);
+			if (ListHasDeltaChanges(m_momentList, _configName)) { fieldNames.Add("momentList"); }
+			return fieldNames;
+		}
+
 		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
 		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
+		}
+
+		protected override void ClearSubMVCConfigDeltas(string _config)
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
+			base.ClearSubMVCConfigDeltas(_config);
+		}
+
+		protected override bool CheckSubMVCDirty()
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
+			return base.CheckSubMVCDirty();
+		}
+
+		protected override void SetSubMVCDirty(bool _dirty)
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
+			base.SetSubMVCDirty(_dirty);
+		}
+
+		public override void RegisterSubMVCModels()
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
+			base.RegisterSubMVCModels();
+		}
+
+		internal override void ReregisterSubMVCModels()
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
+			base.ReregisterSubMVCModels();
+		}
+
+		public override void Finalise()
+		{
+			if (m_momentList != null) { foreach (GMMoment_Model subModel in m_momentList) { if (subModel != null) { subModel.Finalise(); } } }
+			base.Finalise();
 		}
 
 		public new GMTimeline_Model Clone() { return (GMTimeline_Model)base.Clone(); }
