@@ -366,6 +366,10 @@ namespace SolbeTec
                 MacAppDelegate.HookOpenFileHandler();
             }
 
+            //Setup OS version number
+            Version osIDEVersion = Environment.OSVersion.Version;
+            IDE.OSVersionNumber = $"{osIDEVersion.Major}.{osIDEVersion.Minor}.{osIDEVersion.Build}.{osIDEVersion.Revision}";
+
             // Only the shutdown-reason callbacks are supplied; no platform restart routine is set.
             SystemRestart.PlatformRestart = null;
             SystemRestart.ShutdownReasonCreate = ShutdownBlockCreate;

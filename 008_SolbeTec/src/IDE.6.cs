@@ -267,6 +267,8 @@ namespace SolbeTec
             }
         }
 
+        public static bool IsWorkspaceAreaTilingEnabled { get => IsFeatureEnabled("workspace-area-tiling", false); }
+
         public const string ProjectOpenedAnalytic = "open_project";
         public const string ProjectImportedAnalytic = "import_project";
 
@@ -765,6 +767,18 @@ namespace SolbeTec
 
         #region SystemSettingsSigning
         
+        /// <summary>
+        /// Macros only the signed configuration may set: an unsigned defaults file cannot change
+        /// the licence, account, feature-flag or server settings.
+        /// </summary>
+        private static readonly string[] ms_disallowedOverrides =
+        {
+            "version", "license", "license_email", "licenses_path", "feature_flags_enable",
+            "YYLoginURL", "YYLogoutURL", "YYLicenseURL", "YYRegisterURL", "YYProductsURL", "YYTwoStepURL", "YYTokenRefreshURL",
+            "YYInternetAvailabilitySites", "accountsURI", "marketplaceURI", "marketplaceAPIURI", "gm_io_api", "gxc_server", "gxc_scopes",
+            "oauth_redirect_url", "oauth_opera_server", "updateURI", "runtimeURI", "releaseNotesURI", "runtimeReleaseNotesURI",
+        };
+
         /// <summary>
         /// PEM public key stored as hex-encoded text; HexStringToByteArray then UTF-8 decoding
         /// turns it back into PEM before PemReader parses it.
