@@ -75,7 +75,7 @@ namespace SolbeTec.GoTo
             } );
         }
 
-        private static void PluginLoaded( CorePlugins.GmBundle bundle )
+        private static void PluginLoaded( CorePlugins.GMPluginBundle bundle )
         {
             // Library plugins are skipped. PluginUnloaded uses the same filter, so unloading
             // removes exactly what loading added.
@@ -98,7 +98,7 @@ namespace SolbeTec.GoTo
             }
         }
 
-        private static void PluginUnloaded( CorePlugins.GmBundle bundle )
+        private static void PluginUnloaded( CorePlugins.GMPluginBundle bundle )
         {
             var assemblies = bundle.Plugins
                 .Where( p => string.Compare( p.Type, "library", StringComparison.InvariantCultureIgnoreCase ) != 0 )

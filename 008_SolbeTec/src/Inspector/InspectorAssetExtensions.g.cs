@@ -207,7 +207,7 @@ namespace SolbeTec.Inspector
          }
       }
 
-		static void UnloadExtensionsFromBundle(GmBundle bundle)
+		static void UnloadExtensionsFromBundle(CorePlugins.GMPluginBundle bundle)
 		{
 			foreach (var plugin in bundle.Plugins)
 			{

@@ -87,7 +87,7 @@ public sealed record PluginToLoad {
         /// </summary>
         /// <param name="plugin"></param>
         /// <returns></returns>
-        public static PluginToLoad FromBundle(CorePlugins.GmBundle plugin) =>
+        public static PluginToLoad FromBundle(CorePlugins.GMPluginBundle plugin) =>
             new PluginToLoad(plugin.Name, plugin.Author, plugin.Version);
 
 		/// <summary>
@@ -95,7 +95,7 @@ public sealed record PluginToLoad {
         /// </summary>
         /// <param name="bundle"></param>
         /// <returns></returns>
-        public bool MatchesBundle(CorePlugins.GmBundle bundle) =>
+        public bool MatchesBundle(CorePlugins.GMPluginBundle bundle) =>
             bundle.Name == Name 
             && bundle.Author == Author 
             && bundle.Version.Satisfies(VersionCheck);
