@@ -149,7 +149,7 @@ namespace SolbeTec
 			ms_StartArgs = _args;
 			_args = ProcessCommandLineOptions(_args);
 
-			UserManager         = new UserManager();
+			UserManager         = new A.UserAccountManager();
 			// This depends on UserManager being created on the line above, for the account id and
 			// the anonymous id.
 			Analytics           = new Analytics("YOUR_ANALYTICS_APP_KEY", UserManager.GetAccountId(), UserManager.GetConfig("anonID"));
@@ -195,7 +195,7 @@ namespace SolbeTec
 		// The UI is assigned before WindowManager.Initialise runs.
 		UserManager.UI = WindowManager;
 			WindowManager.Initialise();
-			GMProject.LicenseModules                = new LicenseModulesAdapter();
+			GMProject.LicenseModules                = new LicenseModulesSource();
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.1)");
 
 			// Preferences

@@ -166,7 +166,7 @@ namespace SolbeTec
 
         public static string RegionEnv;
 
-        internal static UserAccountManager UserManager = new UserAccountManager();
+        internal static A.UserAccountManager UserManager = new A.UserAccountManager();
         internal static SurveyManager SurveyManager = new SurveyManager();
         internal static RunLogger RunLog = new RunLogger();
 

@@ -34,10 +34,12 @@ using System.Diagnostics.Contracts;
 using System.Xml;
 using SolbeTec.Utils.FMOD;
 using SolbeTec.Graphics.Resources;
+using SolbeTec;
+using User = SolbeTec.User;
 
-namespace SolbeTec
+namespace A
 {
-    internal partial class UserManager
+    internal partial class UserAccountManager
     {
         /// <summary>
         /// Names of the keys in m_Fields, the stored account data. Other code reads and writes
@@ -355,7 +357,7 @@ namespace SolbeTec
         /// The order matters. m_Fields must exist before Load fills it. The device ID is checked
         /// only after Load so a stored ID is kept. Steam set-up runs after the fields are loaded.
         /// </summary>
-        internal UserManager()
+        internal UserAccountManager()
         {
             m_iIDEBootCount = 0;
             CurrUser = null;

@@ -19,7 +19,7 @@ using SolbeTec.User;
 using GMSCJsonLibrary;
 namespace A
 {
-	internal partial class d
+	internal partial class UserAccountManager
 	{
 		public async Task<bool> SignOutAsync()
 		{
@@ -174,7 +174,7 @@ namespace A
 				// When d.C() holds, files from the requested runtime's folder are copied into the
 				// cache folder before any download. File.Copy does not overwrite, so a file
 				// already present throws and is skipped by the empty catch.
-				bool flag5 = d.C();
+				bool flag5 = UserAccountManager.C();
 				if (flag5)
 				{
 					string text2 = RalvoVel.Combine(new string[]
@@ -183,7 +183,7 @@ namespace A
 						fd.aru.CY() + RuntimeEntry.RequestedRuntime,
 						fd.aru.bv()
 					});
-					d.B(false);
+					UserAccountManager.B(false);
 					bool flag6 = Directory.Exists(text2);
 					if (flag6)
 					{
@@ -240,7 +240,7 @@ namespace A
 					FileInfo fileInfo = new FileInfo(cacheFile);
 					try
 					{
-						HttpWebRequest httpWebRequest = d.J(requestUrl) as HttpWebRequest;
+						HttpWebRequest httpWebRequest = UserAccountManager.J(requestUrl) as HttpWebRequest;
 						httpWebRequest.Credentials = CredentialCache.DefaultCredentials;
 						httpWebRequest.Method = fd.aru.eA();
 						httpWebRequest.ContentType = fd.aru.ea();
@@ -291,7 +291,7 @@ namespace A
 						int num3 = 0;
 						while (true)
 						{
-							httpWebRequest2 = (d.J(requestUrl) as HttpWebRequest);
+							httpWebRequest2 = (UserAccountManager.J(requestUrl) as HttpWebRequest);
 							httpWebRequest2.Credentials = CredentialCache.DefaultCredentials;
 							httpWebRequest2.Method = fd.aru.ec();
 							httpWebRequest2.ContentType = fd.aru.ea();
@@ -329,7 +329,7 @@ namespace A
 						{
 							File.WriteAllText(cacheFile, body);
 						}
-						bool flag10 = d.bpz && !HttpUtil.ms_logging;
+						bool flag10 = UserAccountManager.bpz && !HttpUtil.ms_logging;
 						if (flag10)
 						{
 							Log.WriteLine(eLog.HTTP, fd.aru.cj(), Array.Empty<object>());

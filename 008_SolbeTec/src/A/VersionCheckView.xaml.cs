@@ -11,7 +11,7 @@ namespace A
     using System.Threading.Tasks;
 
 
-    internal partial class d
+    internal partial class UserAccountManager
     {
         internal delegate void BoolCallback(bool value);
 

@@ -13,7 +13,7 @@ using SolbeTec.User.Steam;
 
 namespace A
 {
-    internal partial class d
+    internal partial class UserAccountManager
     {
         /// <summary>
         /// Signs in with the given login. The outcome is delivered only through bqu and the fields
@@ -304,7 +304,7 @@ namespace A
         /// </summary>
         private static async Task<Dictionary<string, object>> PostGmlRequestAsync(string gmlFileName, string token, string szURL)
         {
-            var szInnerRequest = string.Format(fd.aru.ek(), d.bra, gmlFileName, token);
+            var szInnerRequest = string.Format(fd.aru.ek(), UserAccountManager.bra, gmlFileName, token);
             var requestData = Encoding.UTF8.GetBytes(szInnerRequest);
             try
             {

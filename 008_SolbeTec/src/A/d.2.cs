@@ -29,13 +29,13 @@ using static SolbeTec.Core.Utils.HttpUtil;
 using SolbeTec.Redirects;
 using SolbeTec.Graphics;
 
-internal partial class d
+internal partial class UserAccountManager
 {
 	private void K()
 	{
 		this.A()?.Logout();
 		this.c(false);
-		d.bqq = false;
+		UserAccountManager.bqq = false;
 		if (this.bnd.HasListeners)
 		{
 			this.bnd.Throw();
@@ -105,20 +105,20 @@ internal partial class d
 		this.bqu.GotoSecondary();
 		string machineId = this.f();
 		string url = MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.bz())) + "/api/login";
-		if (d.bpz)
+		if (UserAccountManager.bpz)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.bx(), new object[] { HttpUtil.Censor(loginData) });
 		}
-		if (d.bpz)
+		if (UserAccountManager.bpz)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.bt(), new object[] { url, machineId });
 		}
-		if (d.bpz)
+		if (UserAccountManager.bpz)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.by(), new object[] { url });
 		}
 		HttpCallResult callResult = await HttpUtil.HttpCall(url, false);
-		if (d.bpz)
+		if (UserAccountManager.bpz)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.ca(), new object[] { callResult.Payload });
 		}
@@ -331,7 +331,7 @@ internal partial class d
 
 	private void A(string source, string content, Version currentVersion, ref Version latestVersion, ref XmlNode latestNode, ref bool hasRequiredUpdate)
 	{
-		if (d.bpz && !HttpUtil.ms_logging)
+		if (UserAccountManager.bpz && !HttpUtil.ms_logging)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.cj());
 			StringReader stringReader = new StringReader(content);
@@ -490,8 +490,8 @@ internal partial class d
 	{
 		if (this.bov.ContainsKey(fd.aru.BS()))
 		{
-			DateTime dateTime = d.g(this.bov[fd.aru.BS()]);
-			if (d.g(refreshToken) < dateTime)
+			DateTime dateTime = UserAccountManager.g(this.bov[fd.aru.BS()]);
+			if (UserAccountManager.g(refreshToken) < dateTime)
 			{
 				Log.WriteLine(eLog.WARNING, fd.aru.cS());
 			}
@@ -506,7 +506,7 @@ internal partial class d
 	private eProcessLoginState A(string response, int challenge, string machineId)
 	{
 		eProcessLoginState result = eProcessLoginState.Incomplete;
-		if (d.bqa)
+		if (UserAccountManager.bqa)
 		{
 			Log.WriteLine(eLog.YYCLUB, fd.aru.cs(), HttpUtil.Censor(response));
 		}

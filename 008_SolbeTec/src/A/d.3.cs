@@ -21,11 +21,11 @@ using SolbeTec.User.Steam;
 
 namespace A
 {
-	internal partial class d
+	internal partial class UserAccountManager
 	{
 		private void A(string caption, string[] captionArguments, string message, string[] messageArguments, string title = null, bool alternativeLayout = false)
 		{
-			d.la state = new d.la();
+			UserAccountManager.la state = new UserAccountManager.la();
 			state.btw = this;
 			Log.WriteLine(eLog.ERROR, fd.aru.Dm(), new object[] { caption, message });
 			// Expired trial or licence states always get the dedicated expiry dialog instead of
@@ -111,7 +111,7 @@ namespace A
 
 		private void P()
 		{
-			d.lb state = new d.lb();
+			UserAccountManager.lb state = new UserAccountManager.lb();
 			state.bua = this;
 			List<IGadget> layout = LayoutManager.CreateLayout(fd.aru.DU());
 			// A missing or non-window layout is reported and the dialog is skipped, leaving bpa
@@ -154,7 +154,7 @@ namespace A
 
 		private void p()
 		{
-			d.lc state = new d.lc();
+			UserAccountManager.lc state = new UserAccountManager.lc();
 			state.bub = this;
 			List<IGadget> layout = LayoutManager.CreateLayout(fd.aru.Dx());
 			// Assumes the layout exists and its first item is a Window; otherwise this throws or
@@ -327,7 +327,7 @@ namespace A
 					}
 					else
 					{
-						if (d.bqb)
+						if (UserAccountManager.bqb)
 						{
 							string details = this.F();
 							Log.WriteLine(eLog.ERROR, fd.aru.dE(), new object[]
@@ -422,7 +422,7 @@ namespace A
 
 		private static WebRequest J(string url)
 		{
-			d.le state = new d.le();
+			UserAccountManager.le state = new UserAccountManager.le();
 			state.buf = url;
 			WebRequest result;
 			if (DnsResolver.Instance.UseAlternativeDns)
@@ -482,7 +482,7 @@ namespace A
 				int nonce = RandomNumberGenerator.GetInt32(int.MaxValue);
 				// Blocks the calling thread until the download finishes; an empty or null result
 				// skips all of the writing and state changes.
-				string licenceText = this.a(d.brc + fd.aru.bd(), nonce).GetAwaiter().GetResult();
+				string licenceText = this.a(UserAccountManager.brc + fd.aru.bd(), nonce).GetAwaiter().GetResult();
 				if (!string.IsNullOrEmpty(licenceText))
 				{
 					Log.Write(eLog.INTERNAL, fd.aru.Q(), new object[] { licenceText });
@@ -562,7 +562,7 @@ namespace A
 
 		internal IReadOnlyDictionary<string, string> x()
 		{
-			d.lf state = new d.lf();
+			UserAccountManager.lf state = new UserAccountManager.lf();
 			state.bug = this;
 			state.buh = new Dictionary<string, string>();
 			Action<string> addValue = new Action<string>(state.A);
@@ -750,7 +750,7 @@ namespace A
 		[Serializable]
 		private sealed class kh
 		{
-			public static readonly d.kh brp = new d.kh();
+			public static readonly UserAccountManager.kh brp = new UserAccountManager.kh();
 
 			public static Func<string, string> brq;
 
@@ -801,7 +801,7 @@ namespace A
 
 			internal void A(int status)
 			{
-				d.kx state = new d.kx();
+				UserAccountManager.kx state = new UserAccountManager.kx();
 				state.btm = status;
 				// The status is captured now but acted on only once, after the next window layout
 				// pass.

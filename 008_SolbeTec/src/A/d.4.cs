@@ -35,7 +35,7 @@ using Attribute = SolbeTec.Resources.Attribute;
 
 namespace A
 {
-	internal partial class d
+	internal partial class UserAccountManager
 	{
 		private sealed class BrowserLoginListener
 		{
@@ -84,7 +84,7 @@ namespace A
 					// below.
 					if (queryParameters.TryGetValue(fd.aru.du(), out state) && state == expectedState)
 					{
-						Task<Dictionary<string, object>> tokenTask = d.A(brb + fd.aru.CE(), bra, code, codeVerifier, redirectUri);
+						Task<Dictionary<string, object>> tokenTask = UserAccountManager.A(brb + fd.aru.CE(), bra, code, codeVerifier, redirectUri);
 						// Blocks this callback thread until the token exchange finishes, so the
 						// browser gets no response until then.
 						tokenResponse = tokenTask.GetAwaiter().GetResult();

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace A
 {
-	partial class d
+	partial class UserAccountManager
 	{
 		//------------------------------------------------------------------
 		// Semi-private : Functions called by the Login functions to process the results of a login

@@ -15,7 +15,7 @@ using FileError = Core.CoreOS.FileAPI.FileError;
 
 namespace A
 {
-  internal partial class d
+  internal partial class UserAccountManager
   {
     private async Task<int> ValidateLoginAsync()
     {
@@ -41,7 +41,7 @@ namespace A
       str1 = string.Empty;
       using (Stream requestStream = livePresenceWebRequest.GetRequestStream())
         requestStream.Write(bytes, 0, bytes.Length);
-      if (d.bqa)
+      if (UserAccountManager.bqa)
         HttpUtil.LogWebRequest(livePresenceWebRequest as HttpWebRequest, bytes);
       try
       {
@@ -70,7 +70,7 @@ namespace A
         bool flag = false;
         if (ex.Response is HttpWebResponse)
         {
-          d.ld errorContext = new d.ld();
+          UserAccountManager.ld errorContext = new UserAccountManager.ld();
           using (Stream responseStream = ex.Response.GetResponseStream())
           {
             using (StreamReader streamReader = new StreamReader(responseStream))
@@ -201,7 +201,7 @@ namespace A
       empty = string.Empty;
       using (Stream requestStream = webRequest.GetRequestStream())
         requestStream.Write(bytes, 0, bytes.Length);
-      if (d.bqa)
+      if (UserAccountManager.bqa)
         HttpUtil.LogWebRequest(webRequest as HttpWebRequest, bytes);
       try
       {

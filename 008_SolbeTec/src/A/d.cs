@@ -27,7 +27,7 @@ using static SolbeTec.IDE;
 
 namespace A
 {
-    internal partial class d
+    internal partial class UserAccountManager
     {
         /// Restores the stored tokens when no payload is given,
         /// otherwise applies the tokens of a successful authentication and fetches the user's details.

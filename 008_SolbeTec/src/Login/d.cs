@@ -26,9 +26,9 @@ using SolbeTec.User.Steam;
 
 using Core.CoreOS.FileAPI;
 
-namespace SolbeTec.Login
+namespace A
 {
-	internal partial class d
+	internal partial class UserAccountManager
 	{
 
 		/// <summary>

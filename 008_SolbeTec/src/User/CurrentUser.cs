@@ -165,7 +165,7 @@ namespace SolbeTec.User
 
         public List<string> GetUsersRuntimeModules()
         {
-            return IDE.UserManager.LoggedInUser.License.Modules();
+            return IDE.UserManager.LoggedInUser.License.Modules;
         }
 
         public static bool IsRuntimeModuleAllowed(string _requiredLicenseModule, string _requiredFeature)

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Licensing
+{
+	/// <summary>
+	/// The licence a user holds: the entries read from the licence file once the login code has
+	/// validated it. A user starts with an empty licence (nothing licensed, not validated), so
+	/// every module, flag and feature check answers "no" until a validated licence is set.
+	/// The module list is read the way the licence checks read it: "Addons" split at '.', else
+	/// "components" split at ';', each entry trimmed and compared case-sensitively.
+	/// </summary>
+	internal class UserLicense
+	{
+		private readonly Dictionary<string, string> m_Entries;
+		private readonly List<string> m_Modules;
+
+		/// <summary>True only for a licence the login code has validated.</summary>
+		internal bool Validated { get; private set; }
+
+		internal List<string> Modules { get { return m_Modules; } }
+
+		internal UserLicense()
+			: this(new Dictionary<string, string>(), false)
+		{
+		}
+
+		internal UserLicense(Dictionary<string, string> _entries, bool _validated)
+		{
+			m_Entries = _entries ?? new Dictionary<string, string>();
+			Validated = _validated;
+
+			string key = m_Entries.ContainsKey("Addons") ? "Addons" : "components";
+			char split = key == "Addons" ? '.' : ';';
+			m_Modules = new List<string>();
+			if (m_Entries.TryGetValue(key, out string list))
+			{
+				m_Modules.AddRange(list.Split(split).Select(e => e.Trim()).Where(e => e.Length > 0));
+			}
+		}
+
+		internal IEnumerable<string> GetModules()
+		{
+			return m_Modules;
+		}
+
+		/// <summary>A flag holds when the validated licence lists it.</summary>
+		internal bool CheckFlag(string _flag)
+		{
+			return Validated && !string.IsNullOrEmpty(_flag) && m_Modules.Contains(_flag);
+		}
+
+		/// <summary>A module's feature needs the module and, when named, the feature too.</summary>
+		internal bool CheckFlag(string _module, string _feature)
+		{
+			return CheckFlag(_module) && (string.IsNullOrEmpty(_feature) || CheckFlag(_feature));
+		}
+
+		internal bool HasAnyLicense(string _flag)
+		{
+			return CheckFlag(_flag);
+		}
+
+		internal bool HasFeatures(string _flag)
+		{
+			return CheckFlag(_flag);
+		}
+
+		/// <summary>A feature on a platform needs the feature and, when named, the platform.</summary>
+		internal bool IsFeatureAllowed(string _feature, string _platform = null)
+		{
+			return CheckFlag(_feature) && (string.IsNullOrEmpty(_platform) || CheckFlag(_platform));
+		}
+
+		/// <summary>The licence lists no excluded features of its own.</summary>
+		internal List<string> ExcludedFeatures()
+		{
+			return new List<string>();
+		}
+
+		/// <summary>A licence that is not validated, or lists nothing, is the free one.</summary>
+		internal bool IsFreeLicense()
+		{
+			return !Validated || m_Modules.Count == 0;
+		}
+
+		internal bool UsesAnalytics()
+		{
+			return Validated;
+		}
+
+		internal List<string> GetSupportedFeatures()
+		{
+			return Validated ? new List<string>(m_Modules) : new List<string>();
+		}
+
+		internal List<string> GetDeniedFeatures()
+		{
+			return new List<string>();
+		}
+	}
+}
