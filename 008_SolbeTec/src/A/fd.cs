@@ -316,6 +316,7 @@ namespace A
 			internal string dl() { return string.Empty; }
 			internal string dm() { return string.Empty; }
 			internal string dn() { return string.Empty; }
+			internal string @do() { return string.Empty; }
 			internal string dp() { return string.Empty; }
 			internal string dq() { return string.Empty; }
 			internal string dr() { return string.Empty; }
