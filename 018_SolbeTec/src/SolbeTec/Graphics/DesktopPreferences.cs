@@ -182,7 +182,7 @@ public class DesktopPreferences
                 // If more than one key matches, nothing is done.
                 if (pinchKeys == null || pinchKeys.Count == 0)
                 {
-                    PreferencesManager.Add(pinchToZoomSetting, true, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.boolean);
+                    PreferencesManager.Add(pinchToZoomSetting, true, ePrefZone.eMachine).Attributes = new Prefs(pinchToZoomSetting, "Enable Pinch to zoom", "desktop_pinchtozoom", ePrefType.boolean);
                 }
                 else if (pinchKeys.Count == 1)
                 {
@@ -192,7 +192,7 @@ public class DesktopPreferences
                 List<KeyValuePair<string, Preference>> scaleKeys = PreferencesManager.Find(pinchToZoomScaleSetting, PrefSearchOptions.individual);
                 if (scaleKeys == null || scaleKeys.Count == 0)
                 {
-                    PreferencesManager.Add(pinchToZoomScaleSetting, 100, ePrefZone.ePZ_Machine).Attributes = new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.text_int);
+                    PreferencesManager.Add(pinchToZoomScaleSetting, 100, ePrefZone.eMachine).Attributes = new Prefs(pinchToZoomScaleSetting, "Enable Pinch to zoom", "desktop_pinchtozoomscale", ePrefType.text_int);
                 }
                 else if (scaleKeys.Count == 1)
                 {

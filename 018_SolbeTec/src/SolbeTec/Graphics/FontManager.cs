@@ -197,15 +197,15 @@ namespace SolbeTec.Graphics
                 // Are there custom fonts provided for specific platform
                 switch (global::Core.CoreOS.System.Platform.OSType)
                 {
-                    case global::Core.Enum.OSType.MSWindows:
+                    case global::Core.CoreOS.System.OSType.Windows:
                         if (Language.HasString("_DEFAULT_FONT_WINDOWS"))
                             default_font = Language.GetString("_DEFAULT_FONT_WINDOWS");
                         break;
-                    case global::Core.Enum.OSType.MacOS:
+                    case global::Core.CoreOS.System.OSType.MacOS:
                         if (Language.HasString("_DEFAULT_FONT_MACOS"))
                             default_font = Language.GetString("_DEFAULT_FONT_MACOS");
                         break;
-                    case global::Core.Enum.OSType.Linux:
+                    case global::Core.CoreOS.System.OSType.Linux:
                         if (Language.HasString("_DEFAULT_FONT_LINUX"))
                             default_font = Language.GetString("_DEFAULT_FONT_LINUX");
                         break;
