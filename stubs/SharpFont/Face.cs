@@ -207,10 +207,10 @@ namespace SharpFont
 			FreeTypeException.Check(FT.FT_Set_Named_Instance(m_reference, _instanceIndex));
 		}
 
-		/// <summary>The full name, family then style, as "DejaVu Sans Bold".</summary>
+		/// <summary>The face's family name, the name fonts are looked up by.</summary>
 		public override string ToString()
 		{
-			return FamilyName + " " + StyleName;
+			return FamilyName;
 		}
 
 		public void Dispose()
