@@ -1,0 +1,50 @@
+using Core.CoreOS.Graphics;
+using Core.CoreOS.Library;
+using SolbeTec.Graphics;
+using Xunit;
+
+namespace SolbeTec.Tests.Graphics
+{
+	/// <summary>Fonts drawn through textures need a desktop (a window and its renderer).</summary>
+	[Collection("CoreOS SDL")]
+	public class FontPageTests
+	{
+		private static readonly object ms_lock = new object();
+
+		private static void EnsureScene()
+		{
+			lock (ms_lock)
+			{
+				if (DesktopManager.Current == null)
+				{
+					// as the IDE starts: the handle manager's idle action, then the scene
+					UserIdleTimeActionManager.Init(() => 0);
+					WeakReferenceUpdateManager.Init();
+					Scene.Initialise();
+					DesktopManager.Current = new Desktop(0, 0, 320, 240, "font pages", WindowState.Normal);
+				}
+			}
+		}
+
+		[Fact]
+		public void GlyphsOfAFontArePackedIntoATexturePage()
+		{
+			EnsureScene();
+			FontTTF font = FontManager.GetFont("DejaVu Sans", 16);
+			Assert.Equal("DejaVu Sans", font.FamilyName);
+			FontTTFforDPI dpiFont = font.FindByDPI(new Dpi(96));
+
+			CachedGlyph a = dpiFont.GetGlyph('A');
+			CachedGlyph w = dpiFont.GetGlyph('W');
+			Assert.Same(a.slot.TexturePage, w.slot.TexturePage);
+			Assert.NotEqual(a.slot.loc, w.slot.loc);
+			int page = a.slot.TexturePage.width;
+			Assert.True(page >= 256 && (page & (page - 1)) == 0);
+			Assert.InRange(a.uv[0].x, 0f, 1f);
+			Assert.True(a.uv[1].x > a.uv[0].x && a.uv[1].y > a.uv[0].y);
+
+			Assert.True(dpiFont.GetWidth("WWW") > dpiFont.GetWidth("iii"));
+			Assert.InRange(dpiFont.FontHeight, 16, 40);
+		}
+	}
+}
