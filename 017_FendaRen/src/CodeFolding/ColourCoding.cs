@@ -118,7 +118,7 @@ namespace FendaRen.CodeFolding
                     }
                     string word = _text.Substring(start, i - start);
                     string context = start > 0 && _text[start - 1] == '.' ? Context(_text, start - 1) : null;
-                    eSymbolType symbol = def.GetSymbolType(word, context, _doc, start, _lineNum);
+                    eSymbolType symbol = SymbolFinder.GetSymbolType(word, context, _doc, start, _lineNum);
                     spans.Add(new ColourSpan(start, i - start, symbol.GetColourType()));
                 }
                 else if (c == '{' || c == '}')

@@ -1,0 +1,74 @@
+using Core.CoreOS.Input;
+using FendaRen;
+using FendaRen.Config;
+using Xunit;
+
+namespace SolbeTec.Tests.FendaRen
+{
+	public class DocumentTests
+	{
+		[Fact]
+		public void TypingAndDeletingAreUndoneAndRedone()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open("a.gml", "");
+			Document doc = view.GetDocument();
+
+			host.Type("hello world");
+			host.Press(Key.BackSpace);
+			host.Press(Key.BackSpace);
+			Assert.Equal("hello wor", doc.GetText());
+			Assert.True(doc.Modified);
+
+			host.Press(Key.Z, KeyModifiers.LeftControl);
+			Assert.NotEqual("hello wor", doc.GetText());
+			while (doc.GetText().Length > 0 && doc.TextBuffer.UndoAvailable)
+				host.Editor.PerformUndo();
+			Assert.Equal("", doc.GetText());
+			Assert.False(doc.Modified);
+
+			while (doc.TextBuffer.RedoAvailable)
+				host.Press(Key.Y, KeyModifiers.LeftControl);
+			Assert.Equal("hello wor", doc.GetText());
+		}
+
+		[Fact]
+		public void WordMovesAndSelectsByWords()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open("b.gml", "alpha beta gamma");
+
+			host.Press(Key.Right, KeyModifiers.LeftControl);
+			int afterFirst = view.CursorPos.Column;
+			Assert.InRange(afterFirst, 5, 6);
+			host.Press(Key.Right, KeyModifiers.LeftControl | KeyModifiers.LeftShift);
+			Assert.True(view.HasSelection());
+			view.GetSelectionStart(out int startLine, out int startCol);
+			view.GetSelectionEnd(out int endLine, out int endCol);
+			Assert.Equal(afterFirst, startCol);
+			Assert.InRange(endCol, 10, 11);
+			Assert.Equal("beta", view.GetDocument().GetTextForLine(0).Substring(startCol, 10 - startCol).Trim());
+
+			host.Press(Key.Left, KeyModifiers.LeftControl);
+			Assert.False(view.HasSelection());
+		}
+
+		[Fact]
+		public void RegionFoldsAndItsSymbolsAreFound()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open("c.gml", "#region draw\ndraw_text(1, 2, \"x\");\nif (a) b();\n#endregion\nlast();");
+			Assert.Equal(5, view.GetVisibleLineCount());
+
+			view.FoldAllRegions();
+			Assert.Equal(2, view.GetVisibleLineCount());
+			view.UnfoldAllRegions();
+			Assert.Equal(5, view.GetVisibleLineCount());
+
+			host.Press(Key.Right);
+			Assert.Equal(eSymbolType.eFunction, view.IsBuiltinSymbol("draw_text", null));
+			Assert.Equal(eSymbolType.eKeyword, view.IsBuiltinSymbol("if", null));
+			Assert.Equal(eSymbolType.eNone, view.IsBuiltinSymbol("last", null));
+		}
+	}
+}
