@@ -45,6 +45,36 @@ namespace SolbeTec.Core.Utils
             }
         }
 
+        /// <summary>
+        /// The values OSType takes, by name.
+        /// </summary>
+        public static class OSTypes
+        {
+            public const string Windows = Platform.Windows;
+            public const string OSX = macOS;
+            public const string Linux = Platform.Linux;
+        }
+
+        [System.Runtime.InteropServices.DllImport("ntdll.dll", EntryPoint = "wine_get_version")]
+        static extern IntPtr wine_get_version();
+
+        /// <summary>
+        /// The WINE version when this Windows build runs under WINE, else an empty string.
+        /// </summary>
+        public static string CheckIfRunningOnWINE()
+        {
+            if (OSType != Windows)
+                return string.Empty;
+            try
+            {
+                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(wine_get_version()) ?? string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
         [System.Runtime.InteropServices.DllImport("libc")]
         static extern int uname(IntPtr buf);
 
