@@ -83,13 +83,13 @@ namespace SolbeTec.FileAPI
             {
                 case WebExceptionStatus.ReceiveFailure:
                 case WebExceptionStatus.SendFailure:
-                    return FileError.ConnectionError;
+                    return FileError.Inaccessible;
                 case WebExceptionStatus.Timeout:
                     return FileError.Timeout;
             }
             // A status not listed above falls through to here. This is why FileError.None alone
             // does not prove the request succeeded.
-            return FileError.None;
+            return FileError.NoError;
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace SolbeTec.FileAPI
                             // The string is captured in a closure that runs when OnResult is
                             // invoked, not at this point.
                             request.OnResult = () => { request.Complete(strContent, _userData); };
-                            request.Result = FileError.None;
+                            request.Result = FileError.NoError;
                         }
                     }
                 }
@@ -207,7 +207,7 @@ namespace SolbeTec.FileAPI
                     byte[] responseData = await httpRequest.DownloadDataTaskAsync(new Uri(fullPath)).ConfigureAwait(false);
                     // The callback receives the raw bytes, with no decoding.
                     request.OnResult = () => { request.Complete(responseData, _userData); };
-                    request.Result = FileError.None;
+                    request.Result = FileError.NoError;
                 }
                 catch(WebException e)
                 {
@@ -237,7 +237,7 @@ namespace SolbeTec.FileAPI
             // returned, so no request object ever reaches the caller. The message and user data
             // passed to the callback are both null. _onerror may be null, and then nothing is
             // reported at all.
-            _onerror?.Invoke(FileError.NotImplemented, null, null);
+            _onerror?.Invoke(FileError.InvalidRequest, null, null);
             return null;
         }
 
@@ -299,7 +299,7 @@ namespace SolbeTec.FileAPI
                     request.OnResult = () => { request.Complete(bytes.Length, _userData); };
                     // Success here means the body was written. Nothing in this method checks the
                     // server's reply.
-                    request.Result = FileError.None;
+                    request.Result = FileError.NoError;
                 }
                 catch (WebException e)
                 {

@@ -155,7 +155,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                     // and works before any repository is active.
                     if (!IsAvailable())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         // The not-available case completes through the success callback; callers
                         // must read request.Result to tell it apart from OK, because only an
                         // operation failure reaches _onError.
@@ -171,7 +171,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             // request.Result is read when the callback runs and not when it is
                             // built, so it must not change between this point and Tick.
                             request.OnResult = () => { request.Error(request.Result, "Source Control Create Repository Failed", _userData);  };  
@@ -198,7 +198,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                     // plug-in is checked.
                     if (!IsAvailable())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -211,7 +211,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Destroy Repository Failed", _userData);  };
                         }
                     }
@@ -234,7 +234,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                     // means NOT_AVAILABLE through the complete callback.
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -247,7 +247,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Add Failed", _userData);  };
                         }
                     }
@@ -279,7 +279,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                     }
                     else
                     {
-                        request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                        request.Result = FileError.UnknownError;
                         request.OnResult = () => { request.Error(request.Result, "Source Control Clone Failed", _userData);  };
                     }
                 }).ConfigureAwait(false);
@@ -299,7 +299,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -312,7 +312,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Remove Failed", _userData);  };
                         }
                     }
@@ -337,7 +337,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -350,7 +350,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Status Failed", _userData);  };
                         }
                     }
@@ -375,7 +375,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -388,7 +388,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Log Failed", _userData);  };
                         }
                     }
@@ -413,7 +413,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -426,7 +426,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Commit Failed", _userData);  };
                         }
                     }
@@ -451,7 +451,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, userData); };
                     }
                     else
@@ -464,7 +464,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Use Theirs Failed", userData);  };
                         }
                     }
@@ -488,7 +488,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, userData); };
                     }
                     else
@@ -501,7 +501,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Use Ours Failed", userData);  };
                         }
                     }
@@ -526,7 +526,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, userData); };
                     }
                     else
@@ -539,7 +539,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Merge Failed", userData);  };
                         }
                     }
@@ -564,7 +564,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, userData); };
                     }
                     else
@@ -577,7 +577,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Finalise Merge Failed", userData);  };
                         }
                     }
@@ -603,7 +603,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, userData); };
                     }
                     else
@@ -616,7 +616,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Diff Failed", userData);  };
                         }
                     }
@@ -641,7 +641,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -654,7 +654,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Revert Paths Failed", _userData);  };
                         }
                     }
@@ -679,7 +679,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                 {
                     if (!IsActive())
                     {
-                        request.Result = FileError.SOURCE_CONTROL_NOT_AVAILABLE;
+                        request.Result = FileError.Inaccessible;
                         request.OnResult = () => { request.Complete(request, _userData); };
                     }
                     else
@@ -692,7 +692,7 @@ namespace SolbeTec.Core.Utils.SourceControl
                         }
                         else
                         {
-                            request.Result = FileError.SOURCE_CONTROL_OPERATION_FAILED;
+                            request.Result = FileError.UnknownError;
                             request.OnResult = () => { request.Error(request.Result, "Source Control Revert Revision Failed", _userData);  };
                         }
                     }
