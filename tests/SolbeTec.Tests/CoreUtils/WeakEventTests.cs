@@ -26,5 +26,22 @@ namespace SolbeTec.Tests.CoreUtils
 			m_event.ClearListeners();
 			Assert.False(m_event.HasListeners);
 		}
+	
+		[Fact]
+		public void LazyEventInAFieldListIsMadeOnlyForTheFirstListener()
+		{
+			var fields = new GMFieldList();
+			int sum = 0;
+			Assert.Null(fields.Bind<Action<int>>(3).Throw(1));
+			Assert.True(fields.IsEmpty());
+
+			fields.Bind<Action<int>>(3).DoEveryTime(v => sum += v);
+			fields.Bind<Action<int>>(3).Throw(5);
+			fields.Bind<Action<int>>(4).Throw(100);
+
+			Assert.False(fields.IsEmpty());
+			Assert.True(fields.Bind<Action<int>>(3).HasListeners);
+			Assert.Equal(5, sum);
+		}
 	}
 }

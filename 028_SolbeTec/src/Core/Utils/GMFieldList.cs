@@ -69,6 +69,11 @@ namespace SolbeTec.Core.Utils
         /// <summary>
         /// Never creates a value; returns null when the id is absent.
         /// </summary>
+        /// <summary>
+        /// The weak event kept in this slot; its event object is made on the first listener.
+        /// </summary>
+        public WeakEventLazy<T> Bind<T>(int fieldId) where T : class => new WeakEventLazy<T>(this, fieldId);
+
         public TFieldType CanDoWithoutObject<TFieldType>(int fieldId) where TFieldType : class, new()
         {
             var obj = Lookup(fieldId);

@@ -77,26 +77,35 @@ namespace SolbeTec.Core.Utils
 	}
 
 	/// <summary>
-	/// A weak event made only when the first listener is added; for objects with many events
-	/// that are seldom listened to.
+	/// A weak event kept in a GMFieldList slot (GMFieldList.Bind): the event object is made only
+	/// when the first listener is added, so objects with many seldom-used events stay small.
 	/// </summary>
-	public sealed class WeakEventLazy<T> where T : class
+	public readonly struct WeakEventLazy<T> where T : class
 	{
-		private WeakEvent<T> m_event;
+		private readonly GMFieldList m_fields;
+		private readonly int m_fieldId;
 
-		private WeakEvent<T> Event => m_event ??= new WeakEvent<T>();
+		public WeakEventLazy(GMFieldList _fields, int _fieldId)
+		{
+			m_fields = _fields;
+			m_fieldId = _fieldId;
+		}
 
-		public bool HasListeners => m_event != null && m_event.HasListeners;
+		private WeakEvent<T> Existing => m_fields?.CanDoWithoutObject<WeakEvent<T>>(m_fieldId);
+		private WeakEvent<T> Needed => m_fields.NeedObject<WeakEvent<T>>(m_fieldId);
+
+		public bool HasListeners => Existing?.HasListeners ?? false;
 		public bool HasNoListeners => !HasListeners;
 
-		public void DoEveryTime(T _delegate) => Event.DoEveryTime(_delegate);
-		public void DoOnce(T _delegate) => Event.DoOnce(_delegate);
+		public void DoEveryTime(T _delegate) => Needed.DoEveryTime(_delegate);
+		public void DoOnce(T _delegate) => Needed.DoOnce(_delegate);
 
 		public bool Remove(T _delegate)
 		{
-			if (m_event == null || !m_event.HasListeners)
+			WeakEvent<T> e = Existing;
+			if (e == null || !e.HasListeners)
 				return false;
-			m_event.Remove(_delegate);
+			e.Remove(_delegate);
 			return true;
 		}
 
@@ -104,25 +113,24 @@ namespace SolbeTec.Core.Utils
 		{
 			T current = WeakDelegate<T>.ms_current?.GetDelegate();
 			if (current != null)
-				m_event?.Remove(current);
+				Existing?.Remove(current);
 		}
 
-		public void ClearListeners() => m_event?.ClearListeners();
+		public void ClearListeners() => Existing?.ClearListeners();
 
-		public object Throw(params object[] _args) => m_event?.Throw(_args);
+		public object Throw(params object[] _args) => Existing?.Throw(_args);
 
-		public object ThrowInterrupt(Func<object, bool> _interruptDecision, params object[] _args) => m_event?.ThrowInterrupt(_interruptDecision, _args);
+		public object ThrowInterrupt(Func<object, bool> _interruptDecision, params object[] _args) => Existing?.ThrowInterrupt(_interruptDecision, _args);
 
 		public static WeakEventLazy<T> operator +(WeakEventLazy<T> _e, T _delegate)
 		{
-			_e ??= new WeakEventLazy<T>();
 			_e.DoEveryTime(_delegate);
 			return _e;
 		}
 
 		public static WeakEventLazy<T> operator -(WeakEventLazy<T> _e, T _delegate)
 		{
-			_e?.Remove(_delegate);
+			_e.Remove(_delegate);
 			return _e;
 		}
 	}
