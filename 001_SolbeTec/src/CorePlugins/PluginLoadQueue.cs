@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using static CorePlugins.CorePlugins;
 
 namespace CorePlugins;
 
@@ -213,6 +214,11 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
         return true;
     }
 
+    /// <summary>
+    /// Raises OnBundleLoaded for a bundle loaded outside a queue.
+    /// </summary>
+    internal static void BundleLoaded(GMPluginBundle bundle) => OnBundleLoaded?.Invoke(bundle);
+
     private void FailResolving()
     {
         OnFailedResolving?.Invoke();
@@ -306,7 +312,7 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
 
     private async Task<GMPluginBundle> SelectBundleFromBundlesWithSameName(List<GMPluginBundle> bundlesWithSameName)
     {
-        return await PluginChoiceHandler.SelectChoiceFromBundlesWithSameName(bundlesWithSameName);
+        return await CorePlugins.PluginChoiceHandler.SelectChoiceFromBundlesWithSameName(bundlesWithSameName);
     }
     
     internal bool Load()

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using FNA3D;
 
 using SDL2;
@@ -7,7 +9,6 @@ using Core.CoreOS.System;
 
 using Utilities.Math;
 
-using SolbeTec.Core.Math;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Graphics;
