@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using SolbeTec.Core.Utils;
-using SolbeTec.GMSProxy;
 using SolbeTec.GUI;
 using SolbeTec.Plugins;
 

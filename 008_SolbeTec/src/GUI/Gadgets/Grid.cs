@@ -46,6 +46,14 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        public Grid(string _type, string _styleName)
+            : this(1, 1, _type)
+        {
+            if (!string.IsNullOrEmpty(_styleName))
+                StyleName = _styleName;
+        }
+
+        //---------------------------------------------------------------------------
         public Grid(int _columns, int _rows, string _type)
             : base(_type)
         {
@@ -68,21 +76,21 @@ namespace SolbeTec.GUI.Gadgets
         public GridLayout[] GridColumnLayout
         {
             get { return m_columnLayout; }
-            set { m_columnLayout = value ?? new GridLayout[] { new GridLayout() }; DirtyLayout(); }
+            set { m_columnLayout = value ?? new GridLayout[] { new GridLayout() }; UpdateGridSize(); DirtyLayout(); }
         }
 
         [CSS("rows", "height of each row: px, dpi_px, %, auto or *", eCSSMode.Layout)]
         public GridLayout[] GridRowLayout
         {
             get { return m_rowLayout; }
-            set { m_rowLayout = value ?? new GridLayout[] { new GridLayout() }; DirtyLayout(); }
+            set { m_rowLayout = value ?? new GridLayout[] { new GridLayout() }; UpdateGridSize(); DirtyLayout(); }
         }
 
         public int NumColumns => m_columnLayout.Length;
         public int NumRows => m_rowLayout.Length;
 
         /// <summary>
-        /// The cell gadgets, in the order they were made.
+        /// The gadgets placed in cells, in the order they were added.
         /// </summary>
         public List<GUIBase> GridCells => CellSpanGadgets.Select(_c => _c.cell).ToList();
 
@@ -170,31 +178,45 @@ namespace SolbeTec.GUI.Gadgets
         #region Cells
         //---------------------------------------------------------------------------
         /// <summary>
-        /// Puts _gadget into the cell at (_row, _column), which spans _rowSpan rows and
-        /// _columnSpan columns; the cell is made if it does not exist yet.
+        /// Puts _gadget in the cell at (_row, _column), spanning _rowSpan rows and _columnSpan
+        /// columns; the grid sizes and places it over that area.
         /// </summary>
         public void AddChildGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
         {
-            var cell = RetrieveGridCell(_row, _column);
-            if (cell == null)
+            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == _gadget);
+            if (info == null)
             {
-                cell = new GUIBase("grid_cell");
-                cell.HandleMouseEvents = false;
-                cell.Left = GUIMeasurement.ZeroNativePixels;
-                cell.Top = GUIMeasurement.ZeroNativePixels;
-                CellSpanGadgets.Add(new CellSpanInfo { cellLocation = new ipoint(_column, _row), spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan)), cell = cell });
-                AddGadget(cell);
+                info = new CellSpanInfo { cell = _gadget };
+                CellSpanGadgets.Add(info);
+                AddGadget(_gadget);
             }
-            else
-            {
-                var info = CellSpanGadgets.First(_c => _c.cell == cell);
-                info.spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan));
-            }
-            cell.AddChildGadget(_gadget);
+            info.cellLocation = new ipoint(_column, _row);
+            info.spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan));
+            UpdateGridSize();
             DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// Called when cells or tracks change; a derived grid restyles its cells here.
+        /// </summary>
+        protected virtual void UpdateGridSize()
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        public override bool RemoveGadget(GUIBase _gadget)
+        {
+            CellSpanGadgets.RemoveAll(_c => _c.cell == _gadget);
+            if (_gadget is GridSplitter splitter)
+                GridSplitters.Remove(splitter);
+            return base.RemoveGadget(_gadget);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The gadget whose cell starts at (_row, _column), or null.
+        /// </summary>
         public GUIBase RetrieveGridCell(int _row, int _column)
         {
             return CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row)?.cell;
@@ -205,17 +227,16 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// The row and column of the cell holding _gadget (or one of its parents), or (-1, -1).
+        /// The column (x) and row (y) of the cell holding _gadget (or, with _recurse, one of its
+        /// parents), or (-1, -1).
         /// </summary>
         public ipoint GadgetGridLocation(GUIBase _gadget, bool _recurse = true)
         {
-            for (var g = _gadget; g != null; g = _recurse ? g.parent : null)
+            for (var g = _gadget; g != null && g != this; g = _recurse ? g.parent : null)
             {
-                var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == g || _c.cell.ChildGadgets.Contains(g));
+                var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == g);
                 if (info != null)
                     return new ipoint(info.cellLocation.x, info.cellLocation.y);
-                if (g == this)
-                    break;
             }
             return new ipoint(-1, -1);
         }
@@ -223,8 +244,6 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void RemoveCell(CellSpanInfo _info)
         {
-            CellSpanGadgets.Remove(_info);
-            GridSplitters.RemoveAll(_s => _s == _info.cell || _info.cell.ChildGadgets.Contains(_s));
             RemoveGadget(_info.cell);
             _info.cell.Destroy();
         }
@@ -245,8 +264,6 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public void AddSplitter(GridSplitter _splitter, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
         {
-            _splitter.Width = GUIMeasurement.OneHundredPercent;
-            _splitter.Height = GUIMeasurement.OneHundredPercent;
             AddChildGadget(_splitter, _row, _column, _rowSpan, _columnSpan);
             GridSplitters.Add(_splitter);
         }
@@ -254,7 +271,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public void RemoveSplitter(GridSplitter _splitter)
         {
-            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell.ChildGadgets.Contains(_splitter));
+            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == _splitter);
             GridSplitters.Remove(_splitter);
             if (info != null)
                 RemoveCell(info);
@@ -270,7 +287,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public GridSplitter FindSplitter(int _row, int _column)
         {
-            return RetrieveGridCell(_row, _column)?.ChildGadgets.OfType<GridSplitter>().FirstOrDefault();
+            return RetrieveGridCell(_row, _column) as GridSplitter;
         }
 
         //---------------------------------------------------------------------------
@@ -384,15 +401,33 @@ namespace SolbeTec.GUI.Gadgets
                 int span = _columns ? info.spanSize.x : info.spanSize.y;
                 if (at != _index || span != 1)
                     continue;
-                foreach (var child in info.cell.ChildGadgets)
-                {
-                    if (child.Disabled)
-                        continue;
-                    var r = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
-                    size = Math.Max(size, _columns ? r.right : r.bottom);
-                }
+                if (info.cell.Disabled)
+                    continue;
+                size = Math.Max(size, NaturalSize(info.cell, _columns));
             }
             return size;
+        }
+        #endregion
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The size an auto track gives a gadget: its content with its own children, measured by
+        /// laying it out against an unbounded area.
+        /// </summary>
+        private float NaturalSize(GUIBase _gadget, bool _width)
+        {
+            float size = 0;
+            foreach (var child in _gadget.Gadgets.Concat(_gadget.ChildGadgets))
+            {
+                if (child.Disabled)
+                    continue;
+                var r = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
+                size = Math.Max(size, _width ? r.right : r.bottom);
+            }
+            var own = _gadget.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
+            var content = _gadget.Layout.GetRelativeAreaRect((int)eGUIArea.Content);
+            float edges = _width ? own.w - content.w : own.h - content.h;
+            return Math.Max(size + Math.Max(0, edges), _gadget is Label || _gadget is Button ? (_width ? own.w : own.h) : 0);
         }
         #endregion
 
@@ -444,7 +479,7 @@ namespace SolbeTec.GUI.Gadgets
                 cellNode.SetAttribute("column", info.cellLocation.x.ToString());
                 cellNode.SetAttribute("rowspan", info.spanSize.y.ToString());
                 cellNode.SetAttribute("columnspan", info.spanSize.x.ToString());
-                foreach (var child in info.cell.ChildGadgets.OfType<IGadget>())
+                if (info.cell is IGadget child)
                     child.Save(cellNode, _document);
                 node.AppendChild(cellNode);
             }
