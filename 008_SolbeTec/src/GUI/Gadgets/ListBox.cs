@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Xml;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI.Layout;
+
+namespace SolbeTec.GUI.Gadgets
+{
+    //---------------------------------------------------------------------------
+    /// <summary>
+    /// A scrolling list of item gadgets stacked top to bottom. Clicking an item selects it (with
+    /// Control, toggles it in a multi-selection); OnGadgetSelected is thrown for each pick. The
+    /// value of the list, as a string, is the caption of the selected item.
+    /// </summary>
+    public class ListBox : ScrollPanel
+    //---------------------------------------------------------------------------
+    {
+        public WeakEventStruct<GadgetSelected> OnGadgetSelected = new WeakEventStruct<GadgetSelected>();
+        public WeakEventStruct<GadgetSelected> OnGadgetDoubleClicked = new WeakEventStruct<GadgetSelected>();
+        public WeakEventStruct<GadgetSelectionCleared> OnSelectionCleared = new WeakEventStruct<GadgetSelectionCleared>();
+        public WeakEventStruct<GadgetMoved> OnGadgetMoved = new WeakEventStruct<GadgetMoved>();
+        public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
+
+        private readonly List<GUIBase> m_selections = new List<GUIBase>();
+
+        public StackPanel StackPanel { get; private set; }
+        public bool MultiSelect { get; set; }
+        public bool LeftSelectOnly { get; set; }
+        public bool ClearSelectionOnEmptyClick { get; set; } = true;
+        public Colour HighlightColour { get; set; }
+        public GUIBase MouseOverGadget { get; private set; }
+
+        //---------------------------------------------------------------------------
+        public ListBox()
+            : base("list_box")
+        {
+            ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
+            StackPanel = new StackPanel("list_box_stack", "");
+            StackPanel.ResizeMode = eStackPanelResizeMode.ResizeHeight;
+            StackPanel.Left = GUIMeasurement.ZeroNativePixels;
+            StackPanel.Top = GUIMeasurement.ZeroNativePixels;
+            StackPanel.Right = GUIMeasurement.ZeroNativePixels;
+            StackPanel.HandleMouseEvents = false;
+            base.AddChildGadget(StackPanel, -1);
+            OnMouseDown.DoEveryTime((_x, _y, _b) =>
+            {
+                if (ClearSelectionOnEmptyClick)
+                    ClearSelection();
+            });
+        }
+
+        #region Items
+        //---------------------------------------------------------------------------
+        public ReadOnlyCollection<GUIBase> Items => StackPanel.StackedGadgets;
+        public int ItemCount => StackPanel.ChildGadgets.Count;
+        public List<GUIBase> GadgetSelections => m_selections;
+
+        public GUIBase GetListItem(int _index) => (_index >= 0 && _index < ItemCount) ? StackPanel.ChildGadgets[_index] : null;
+        public int GetListItemIndex(GUIBase _item) => StackPanel.ChildGadgets.IndexOf(_item);
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Adds an item (at _index, or the end); clicks on it and on its own children select it.
+        /// </summary>
+        public GUIBase AddListItem(GUIBase _item, int _index = -1)
+        {
+            StackPanel.AddChildGadget(_item, _index);
+            AttachSubGadgetMouseEvents(_item, _item);
+            return _item;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Children given to the list (from a layout too) become items.
+        /// </summary>
+        public override void AddChildGadget(GUIBase _gadget, int _index = -1)
+        {
+            if (StackPanel == null || _gadget == StackPanel)
+                base.AddChildGadget(_gadget, _index);
+            else
+                AddListItem(_gadget, _index);
+        }
+
+        //---------------------------------------------------------------------------
+        public Label AddListItem(string _caption)
+        {
+            var label = new Label(_caption);
+            label.Tag = _caption;
+            AddListItem(label);
+            return label;
+        }
+
+        //---------------------------------------------------------------------------
+        public void AddList(IList<string> _items, bool _clear = false)
+        {
+            if (_clear)
+                RemoveAllListItems();
+            foreach (var s in _items)
+                AddListItem(s);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// One item per name of the enum, tagged with its value.
+        /// </summary>
+        public void AddEnumList(Type _enumType, Func<string, bool> _include = null)
+        {
+            foreach (string name in Enum.GetNames(_enumType))
+            {
+                if (_include == null || _include(name))
+                    AddListItem(MakeEnumItem(_enumType, name));
+            }
+        }
+
+        public static GUIBase MakeEnumItem(Type _enumType, string _name)
+        {
+            var label = new Label(_name);
+            label.Tag = Enum.Parse(_enumType, _name);
+            return label;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Clicks on _sub (the item or a gadget inside it) select _item.
+        /// </summary>
+        public void AttachSubGadgetMouseEvents(GUIBase _sub, GUIBase _item)
+        {
+            _sub.HandleMouseEvents = true;
+            _sub.OnMouseDown.DoEveryTime((_x, _y, _b) =>
+            {
+                if (LeftSelectOnly && !_b.HasFlag(eMouseButtons.Left))
+                    return;
+                SelectGadget(_item, _b);
+            });
+            _sub.OnMouseLeftDoubleClick.DoEveryTime((_x, _y, _b) => OnGadgetDoubleClicked.Throw(_item, GetListItemIndex(_item)));
+            _sub.OnEnter.DoEveryTime((_x, _y, _b) => MouseOverGadget = _item);
+            _sub.OnLeave.DoEveryTime((_x, _y, _b) =>
+            {
+                if (MouseOverGadget == _item)
+                    MouseOverGadget = null;
+            });
+        }
+
+        //---------------------------------------------------------------------------
+        public bool RemoveListItem(GUIBase _item)
+        {
+            m_selections.Remove(_item);
+            bool removed = StackPanel.RemoveGadget(_item);
+            if (removed)
+                _item.Destroy();
+            return removed;
+        }
+
+        public bool RemoveListItem(int _index, bool _destroy)
+        {
+            var item = GetListItem(_index);
+            if (item == null)
+                return false;
+            m_selections.Remove(item);
+            StackPanel.RemoveGadget(item);
+            if (_destroy)
+                item.Destroy();
+            return true;
+        }
+
+        //---------------------------------------------------------------------------
+        public void RemoveAllListItems(bool _destroy = true)
+        {
+            m_selections.Clear();
+            StackPanel.RemoveStackedGadgets(_destroy);
+        }
+
+        //---------------------------------------------------------------------------
+        public void MoveListItem(GUIBase _item, int _index)
+        {
+            int from = GetListItemIndex(_item);
+            if (from < 0 || from == _index)
+                return;
+            StackPanel.AddChildGadget(_item, _index);
+            OnGadgetMoved.Throw(from, _index);
+        }
+
+        public void ReorderItems(List<GUIBase> _order)
+        {
+            for (int i = 0; i < _order.Count; ++i)
+                StackPanel.AddChildGadget(_order[i], i);
+        }
+
+        public List<string> GetStringItems() => Items.Select(ItemCaption).ToList();
+        #endregion
+
+        #region Selection
+        //---------------------------------------------------------------------------
+        private static string ItemCaption(GUIBase _item)
+        {
+            return _item switch
+            {
+                Label l => l.Caption,
+                Button b => b.Label,
+                _ => _item.Tag?.ToString(),
+            };
+        }
+
+        //---------------------------------------------------------------------------
+        private void SelectGadget(GUIBase _item, eMouseButtons _buttons)
+        {
+            if (MultiSelect && _buttons.HasFlag(eMouseButtons.ControlMod))
+            {
+                if (m_selections.Remove(_item))
+                {
+                    RequireRender = true;
+                    return;
+                }
+                m_selections.Add(_item);
+                Selected(_item);
+                return;
+            }
+            SelectSingleGadget(_item);
+        }
+
+        //---------------------------------------------------------------------------
+        private void Selected(GUIBase _item, bool _throw = true)
+        {
+            RequireRender = true;
+            if (!_throw)
+                return;
+            OnGadgetSelected.Throw(_item, GetListItemIndex(_item));
+            OnValueChanged.Throw(ItemCaption(_item));
+        }
+
+        //---------------------------------------------------------------------------
+        public void SelectSingleGadget(GUIBase _item, bool _throw = true)
+        {
+            m_selections.Clear();
+            if (_item != null)
+            {
+                m_selections.Add(_item);
+                Selected(_item, _throw);
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        public void SelectListItem(int _index, bool _throw = true)
+        {
+            var item = GetListItem(_index);
+            if (item != null)
+                SelectSingleGadget(item, _throw);
+        }
+
+        public void SelectFirstItem(bool _throw = true) => SelectListItem(0, _throw);
+        public void SelectLastItem(bool _throw = true) => SelectListItem(ItemCount - 1, _throw);
+
+        public void SelectSingleListItem(string _caption)
+        {
+            SelectSingleGadget(Items.FirstOrDefault(_i => ItemCaption(_i) == _caption));
+        }
+
+        public void SelectListItems(List<string> _captions, bool _throw = true)
+        {
+            m_selections.Clear();
+            foreach (var item in Items.Where(_i => _captions.Contains(ItemCaption(_i))))
+            {
+                m_selections.Add(item);
+                Selected(item, _throw);
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        public void ClearSelection()
+        {
+            if (m_selections.Count == 0)
+                return;
+            m_selections.Clear();
+            RequireRender = true;
+            OnSelectionCleared.Throw();
+        }
+
+        public string SelectedCaption() => m_selections.Count > 0 ? ItemCaption(m_selections[0]) : null;
+        public string ValueToString() => SelectedCaption() ?? string.Empty;
+        public void ValueFromString(string _value) => SelectSingleListItem(_value);
+
+        //---------------------------------------------------------------------------
+        public void ScrollToItem(GUIBase _item)
+        {
+            if (_item != null)
+                ScrollIntoView(_item);
+        }
+
+        public void ScrollToSelectedItem() => ScrollToItem(m_selections.FirstOrDefault());
+        #endregion
+
+        #region IGadget
+        public override XmlElement Save(XmlElement _parentNode, XmlDocument _document)
+        {
+            return LayoutManager.BasicSave(this, _parentNode, _document);
+        }
+        #endregion
+    }
+}
