@@ -36,25 +36,25 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// the initial directory the file dialog will open at
         /// </summary>
-        [CSSAttribute("base_directory", "the initial directory the file dialog will open at", eCSSMode.Style)]
+        [CSS("base_directory", "the initial directory the file dialog will open at", eCSSMode.Style)]
         public string BaseDirectory { get; set; }
 
         /// <summary>
         /// Select a folder only rather than a file
         /// </summary>
-        [CSSAttribute("folder_only", "Select a folder only rather than a file", eCSSMode.Style)]
+        [CSS("folder_only", "Select a folder only rather than a file", eCSSMode.Style)]
         public bool FolderOnly { get; set; }
 
         /// <summary>
         /// Treat .app as a directory on Mac
         /// </summary>
-        [CSSAttribute("apps_as_folders", "Treat .app as a directory on Mac", eCSSMode.Style)]
+        [CSS("apps_as_folders", "Treat .app as a directory on Mac", eCSSMode.Style)]
         public bool AppsAsFolder { get; set; }
 
         /// <summary>
         /// Show new folder button on Folder Dialogs
         /// </summary>
-        [CSSAttribute("show_new_folder", "Show new folder button on Folder Dialogs", eCSSMode.Style)]
+        [CSS("show_new_folder", "Show new folder button on Folder Dialogs", eCSSMode.Style)]
         public bool ShowNewFolder { get; set; }
 
         public String Text

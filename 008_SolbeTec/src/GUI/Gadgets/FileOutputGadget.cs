@@ -33,13 +33,13 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// the initial directory the file dialog will open at
         /// </summary>
-        [CSSAttribute("base_directory", "the initial directory the file dialog will open at", eCSSMode.Style)]
+        [CSS("base_directory", "the initial directory the file dialog will open at", eCSSMode.Style)]
         public string BaseDirectory { get; set; }
 
         /// <summary>
         /// Select a folder only rather than a file
         /// </summary>
-        [CSSAttribute("folder_only", "Select a folder only rather than a file", eCSSMode.Style)]
+        [CSS("folder_only", "Select a folder only rather than a file", eCSSMode.Style)]
         public bool FolderOnly { get; set; }
 
         public String Text
