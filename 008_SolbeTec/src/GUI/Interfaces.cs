@@ -95,19 +95,6 @@ namespace SolbeTec.GUI
         void OnRequireAbsoluteLayoutUpdate();
     }
 
-    public interface ISmartGuideClient
-    {
-        /// <summary>
-        /// By default the selection is left out and the canvas is included.
-        /// </summary>
-        List<SolbeTec.Core.Utils.rect> GetAlignableItemBounds(bool _bExcludeSelection = true, bool _bIncludeCanvas = true);
-        bool AllowSmartGuideInput();
-        /// <summary>
-        /// Returns snap steps for X and Y through out parameters.
-        /// </summary>
-        void GetGridSnapParams(out float _xsnap, out float _ysnap);
-    }
-
     /// <summary>
     /// A widget that docks to a screen edge or floats, and can be moved between desktops.
     /// </summary>

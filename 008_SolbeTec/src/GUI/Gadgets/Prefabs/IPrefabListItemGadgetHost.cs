@@ -10,12 +10,4 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         void OnChildItemsSelectionChanged();
     }
 
-    public interface IPrefabListItemGadgetHost : IGadgetHost
-    {
-        /// <summary>
-        /// Fallback image drawn when an item's thumbnail cannot be drawn; an empty or null result
-        /// means no fallback is drawn.
-        /// </summary>
-        string GetAlternateImagePath();
-    }
 }
