@@ -407,12 +407,11 @@ namespace SolbeTec.GUI.Gadgets
             }
             return size;
         }
-        #endregion
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// The size an auto track gives a gadget: its content with its own children, measured by
-        /// laying it out against an unbounded area.
+        /// The size an auto track gives a gadget: the extent of its children plus its own edges
+        /// (for a label or button, its own size), from the last layout.
         /// </summary>
         private float NaturalSize(GUIBase _gadget, bool _width)
         {
