@@ -65,6 +65,15 @@ namespace SolbeTec.GUI
         public bool RestoringLayout { get; set; }
         public bool DraggingActive { get; private set; }
         public bool AllowUseFlowKeyInMappings { get; set; }
+        /// <summary>
+        /// Whether the focus gadget got the focus by the flow key rather than a click.
+        /// </summary>
+        public bool ActiveByFlow { get; private set; }
+        /// <summary>
+        /// The gadget being dragged, or null.
+        /// </summary>
+        public GUIBase DragGadget { get; set; }
+        public GUIBase ZoomLockGadget { get; private set; }
         public Key FlowAcceptKey { get; set; } = Key.Tab;
 
         /// <summary>
@@ -246,6 +255,7 @@ namespace SolbeTec.GUI
         {
             if (_gadget == ActiveGadget)
                 return;
+            ActiveByFlow = _byFlow;
             var old = ActiveGadget;
             var newChain = new HashSet<GUIBase>();
             for (var g = _gadget; g != null; g = g.FocusParent ?? g.parent)
@@ -333,6 +343,20 @@ namespace SolbeTec.GUI
         public void SetScrollLockGadget(GUIBase _gadget)
         {
             m_scrollLockGadget = _gadget;
+        }
+
+        public void SetZoomLockGadget(GUIBase _gadget) => ZoomLockGadget = _gadget;
+        public void ClearZoomLockGadget() => ZoomLockGadget = null;
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Hands the held mouse to another gadget: it gets the moves and the release, as if the
+        /// button had been pressed on it.
+        /// </summary>
+        public void TransferGadgetMouseEvents(GUIBase _gadget)
+        {
+            if (_gadget != null && m_mouseLockGadget != null)
+                m_mouseLockGadget = _gadget;
         }
 
         //---------------------------------------------------------------------------
@@ -493,6 +517,27 @@ namespace SolbeTec.GUI
                 }
             }
             desktop.KeyEvents.Clear();
+        }
+        #endregion
+
+        #region Progress
+        private readonly Dictionary<string, float> m_progressBars = new Dictionary<string, float>();
+
+        /// <summary>
+        /// The tasks showing progress, by name, with how far each is (0 to 1).
+        /// </summary>
+        public IReadOnlyDictionary<string, float> ProgressBars => m_progressBars;
+
+        //---------------------------------------------------------------------------
+        public void UpdateProgressBar(string _name, float _progress, bool _indeterminate = false, string[] _args = null)
+        {
+            m_progressBars[_name] = _indeterminate ? -1.0f : Math.Clamp(_progress, 0.0f, 1.0f);
+        }
+
+        //---------------------------------------------------------------------------
+        public void CompleteProgressBar(string _name, bool _success = true)
+        {
+            m_progressBars.Remove(_name);
         }
         #endregion
 
