@@ -74,6 +74,26 @@ namespace SolbeTec.MVC
 			return m_properties.Keys.Concat(m_listChanges.Keys).Distinct().ToList();
 		}
 
+		internal void Rename(string _configName)
+		{
+			ConfigName = _configName;
+		}
+
+		/// <summary>
+		/// Copies this delta's values and list contents into _target, over what it holds.
+		/// </summary>
+		internal void MergeInto(ConfigDelta _target)
+		{
+			foreach (var pair in m_properties)
+			{
+				_target.m_properties[pair.Key] = pair.Value;
+			}
+			foreach (var pair in m_listChanges)
+			{
+				_target.m_listChanges[pair.Key] = CopyList(pair.Value);
+			}
+		}
+
 		public ConfigDelta Clone()
 		{
 			ConfigDelta copy = new ConfigDelta(ConfigName, ModelType);

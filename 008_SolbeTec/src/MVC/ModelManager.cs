@@ -96,6 +96,26 @@ namespace SolbeTec.MVC
 		}
 
 		/// <summary>
+		/// Every model of every live manager.
+		/// </summary>
+		internal static List<ModelBase> AllModelsOfAllManagers()
+		{
+			List<ModelBase> models = new List<ModelBase>();
+			lock (ms_managers)
+			{
+				foreach (WeakReference<ModelManager> reference in ms_managers)
+				{
+					ModelManager manager;
+					if (reference.TryGetTarget(out manager))
+					{
+						models.AddRange(manager.m_models.Values);
+					}
+				}
+			}
+			return models;
+		}
+
+		/// <summary>
 		/// Looks the id up in every live manager.
 		/// </summary>
 		internal static ModelBase FindInAnyManager(Guid _id)

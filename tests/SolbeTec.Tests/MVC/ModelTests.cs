@@ -214,6 +214,33 @@ namespace SolbeTec.Tests.MVC
 		}
 
 		[Fact]
+		public void ConfigTreeStacksMergesIntoParentAndRefusesBadNames()
+		{
+			Assert.Equal(eConfigTreeResult.OK, ConfigTree.AddConfig("Mobile", null));
+			Assert.Equal(eConfigTreeResult.OK, ConfigTree.AddConfig("MobileDemo", "Mobile"));
+			Assert.Equal(eConfigTreeResult.DuplicateEntry, ConfigTree.AddConfig("Mobile", "default"));
+			Assert.Equal(eConfigTreeResult.ConfigNameReserved, ConfigTree.AddConfig("Default", null));
+			Assert.Equal(eConfigTreeResult.ConfigNameInvalid, ConfigTree.AddConfig("bad name", null));
+			Assert.Equal(eConfigTreeResult.ConfigDoesNotExist, ConfigTree.AddConfig("Orphan", "Nowhere"));
+			Assert.Equal(new[] { "MobileDemo", "Mobile", "default" }, ConfigTree.GetConfigStack("MobileDemo").ToArray());
+
+			NoteModel model = m_manager.CreateObject<NoteModel>("Note");
+			model.PushConfig("MobileDemo");
+			model.size = 5;
+			model.PopConfig();
+			Assert.Equal(eConfigTreeResult.OK, ConfigTree.MergeConfigs("MobileDemo", "Mobile"));
+
+			Assert.DoesNotContain("MobileDemo", ConfigTree.GetAvailableConfigs());
+			model.PushConfig("Mobile");
+			Assert.Equal(5, model.size);
+			model.PopConfig();
+
+			ConfigTree.DeleteConfig("Mobile");
+			Assert.Equal(new[] { "default" }, ConfigTree.GetAvailableConfigs());
+			Assert.False(model.ConfigDeltas.ContainsKey("Mobile"));
+		}
+
+		[Fact]
 		public void BuildVersionParsesComparesAndIncrements()
 		{
 			BuildVersion current = new BuildVersion("1.2.3", 4);
