@@ -72,6 +72,18 @@ namespace SolbeTec.MVC.Sequences
 
 namespace SolbeTec.Resources
 {
+	/// <summary>The state of a resource's files in source control.</summary>
+	public enum ResourceSCMState
+	{
+		none,
+		ControlledUnmodified,
+		ControlledModified,
+		Clean,
+		Dirty,
+		changed,
+		pending,
+	}
+
 	/// <summary>Where a sprite's origin sits.</summary>
 	public enum eOrigin
 	{
@@ -160,6 +172,17 @@ namespace SolbeTec.Resources
 			if (children == null) return;
 			children.RemoveAll(c => c == null || (c.roomId == null && !c.IsGroupNode));
 			foreach (var child in children) child.PostDeserialise(this);
+		}
+
+		/// <summary>Adds the nodes under this one (groups and rooms, depth first) to the list.</summary>
+		public void CollectChildNodes(List<GMRoomOrderNode> _nodes)
+		{
+			if (children == null) return;
+			foreach (var child in children)
+			{
+				_nodes.Add(child);
+				child.CollectChildNodes(_nodes);
+			}
 		}
 
 		/// <summary>Adds the rooms under this node to the list, in order.</summary>
@@ -382,6 +405,7 @@ namespace SolbeTec.Resources
 		}
 
 		public static uint GetTileIndex(uint _tile) => _tile & TileIndexMask;
+		public uint GetTileIndex(int _x, int _y) => GetTileIndex(Tiles[_x, _y]);
 		public static bool CheckBits(uint _tile, uint _bits) => (_tile & _bits) == _bits;
 		public static bool IsTileMirrored(uint _tile) => CheckBits(_tile, MirrorBit);
 		public static bool IsTileFlipped(uint _tile) => CheckBits(_tile, FlipBit);
@@ -449,5 +473,66 @@ namespace SolbeTec.Resources
 		{
 			if (FrameData == null || FrameData.Count == 0) RegenerateFrameData(_tileSet);
 		}
+	}
+}
+
+namespace SolbeTec.Resources
+{
+	public static class GMProjectExtensions
+	{
+		/// <summary>
+		/// Puts a new resource into a project: under its container (a folder or the project), then
+		/// into the project's storage, live. False when the container or the project refuses it
+		/// (e.g. a name already in use).
+		/// </summary>
+		public static bool AddResourceToProject(this GMProject _project, ResourceBase _res, IResourceContainer _container, bool _isRandom = true, bool _setDirty = true)
+		{
+			if (_project == null || _res == null) return false;
+			_container ??= _project;
+			if (_container == _project)
+			{
+				if (!_project.AddResource(_res)) return false;
+			}
+			else if (!_container.AddResource(_res)) return false;
+			if (_container != _project && _res.parent == null) _res.parent = _container as ResourceBase;
+			_res.project = _project;
+			if (!_project.AddResourceToStorage(_res, _isRandom))
+			{
+				_container.RemoveResource(_res);
+				return false;
+			}
+			_res.State = ResourceState.Active;
+			if (_setDirty) _res.SetDirty();
+			return true;
+		}
+	}
+}
+
+namespace SolbeTec.Resources
+{
+	/// <summary>
+	/// The full paths on disk of the files resources keep beside their .yy.
+	/// </summary>
+	public static class ResourceFilePaths
+	{
+		private static string ProjectDir(ResourceBase _res) => FileIO.FolderName(ProjectInfo.GetProjectPath(_res.project) ?? string.Empty);
+
+		public static string GetFullScriptPath(this GMScript _script, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_script), _script.GetDirectory(_name), _script.GetScriptPath(_name));
+
+		public static string GetFullVertexPath(this GMShader _shader, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_shader), _shader.GetDirectory(_name), _shader.GetVertexShader(_name));
+
+		public static string GetFullFragmentPath(this GMShader _shader, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_shader), _shader.GetDirectory(_name), _shader.GetFragmentShader(_name));
+
+		public static string GetFullSoundPath(this GMSound _sound, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_sound), _sound.GetDirectory(_name), _sound.GetSoundPath(_name));
+
+		public static string GetFullNotesPath(this GMNotes _notes, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_notes), _notes.GetDirectory(_name), _notes.GetNotesPath(_name));
+
+		public static string GetFullFontTexturePath(this GMFont _font, string _name = null)
+			=> FileIO.PathCombine(ProjectDir(_font), _font.GetDirectory(_name), _font.GetFontTexturePath(_name));
 	}
 }
