@@ -181,6 +181,54 @@ namespace SolbeTec.MVCFormat
 
 		public new GMImageFolderLayer_Model Clone() { return (GMImageFolderLayer_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		/// <summary>
+		/// Adds a new image layer at the end of this folder.
+		/// </summary>
+		public GMImageLayer_Controller AddLayer()
+		{
+			return AddChild(ModelManager != null ? ModelManager.CreateObject<GMImageLayer_Model>("GMImageLayer") : new GMImageLayer_Model()).controller;
+		}
+
+		/// <summary>
+		/// Adds a new, empty folder at the end of this folder.
+		/// </summary>
+		public GMImageFolderLayer_Controller AddLayerFolder()
+		{
+			return ((GMImageFolderLayer_Model)AddChild(ModelManager != null ? ModelManager.CreateObject<GMImageFolderLayer_Model>("GMImageFolderLayer") : new GMImageFolderLayer_Model())).controller;
+		}
+
+		private GMImageLayer_Model AddChild(GMImageLayer_Model _layer)
+		{
+			List<GMImageLayer_Model> children = layers != null ? new List<GMImageLayer_Model>(layers) : new List<GMImageLayer_Model>();
+			children.Add(_layer);
+			layers = children;
+			return _layer;
+		}
+
+		/// <summary>
+		/// Every layer under this folder, the layers inside its sub-folders included, in order.
+		/// </summary>
+		public List<GMImageLayer_Controller> GetChildLayers()
+		{
+			List<GMImageLayer_Controller> children = new List<GMImageLayer_Controller>();
+			if (layers != null)
+			{
+				foreach (GMImageLayer_Model layer in layers)
+				{
+					if (layer == null) continue;
+					children.Add(layer.controller);
+					GMImageFolderLayer_Model folder = layer as GMImageFolderLayer_Model;
+					if (folder != null)
+					{
+						children.AddRange(folder.GetChildLayers());
+					}
+				}
+			}
+			return children;
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

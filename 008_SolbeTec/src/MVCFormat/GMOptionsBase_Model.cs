@@ -104,13 +104,15 @@ namespace SolbeTec.MVCFormat
 		}
 
 		/// <summary>
-		/// One Preference per option property that carries a Prefs attribute, with its current
-		/// value and the accessors the options page edits it through (as GMOptionsAdapter does).
+		/// One Preference per option property of the controller that carries a Prefs attribute,
+		/// with its current value and the accessors the options page edits it through (as
+		/// GMOptionsAdapter does for its own properties).
 		/// </summary>
 		public List<Preference> GetPreferenceList()
 		{
 			List<Preference> preferenceList = new List<Preference>();
-			foreach (PropertyInfo prop in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+			object access = controller;
+			foreach (PropertyInfo prop in access.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 			{
 				Prefs pref = prop.GetCustomAttribute<Prefs>();
 				if (pref != null)
@@ -118,7 +120,7 @@ namespace SolbeTec.MVCFormat
 					pref.ReturnType = prop.PropertyType;
 					pref.GetMethod = prop.GetMethod;
 					pref.SetMethod = prop.SetMethod;
-					preferenceList.Add(new Preference(pref.full_name, "", prop.GetValue(this), ePrefZone.IDE, pref));
+					preferenceList.Add(new Preference(pref.full_name, "", prop.GetValue(access), ePrefZone.IDE, pref));
 				}
 			}
 			return preferenceList;

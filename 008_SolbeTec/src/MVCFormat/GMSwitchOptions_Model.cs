@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using GeneralResourcesTypeLibrary;
 using SolbeTec.MVCFormat;
 using SolbeTec.MVC;
 using System.Runtime.Serialization;
