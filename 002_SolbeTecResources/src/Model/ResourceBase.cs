@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		public delegate void OnLoadSaveSuccess(ResourceBase _resource);
 		public delegate void OnLoadSaveUpdate(ResourceBase _resource, float _progress);
 		public delegate void OnLoadSaveFailed(ResourceBase _resource);
-		public delegate void OnProgressBarUpdate(string _message, float _progress);
+		public delegate void OnProgressBarUpdate(float _progress);
 
 		/// <summary>
 		/// A reference that was patched in after loading: the resource and the property it went into.
@@ -48,28 +48,28 @@ namespace SolbeTec.Resources
 		#endregion
 
 		#region Events
-		public event DeleteEventCallback OnDeleted;
-		public event DeleteEventCallback OnDestroyed;
-		public event RestoreEventCallback OnRestored;
-		public event Action<ResourceBase> OnRefreshed;
-		public event Action<ResourceBase> OnPendingRefresh;
+		public DeleteEventCallback OnDeleted;
+		public DeleteEventCallback OnDestroyed;
+		public RestoreEventCallback OnRestored;
+		public Action<ResourceBase> OnRefreshed;
+		public Action<ResourceBase> OnPendingRefresh;
 		#endregion
 
 		public ResourceBase() { }
 
 		#region Serialised identity
-		[DataMember(Order = -100)]
+		[DataMember]
 		[InspectableIgnore]
 		public virtual string resourceType { get { return GetType().Name; } }
 
-		[DataMember(Order = -99)]
+		[DataMember]
 		[InspectableIgnore]
 		public string resourceVersion { get { return version.ToString(); } }
 
 		[InspectableIgnore]
 		public SerialiseVersion loadedVersion { get; set; }
 
-		[DataMember(Order = -98)]
+		[DataMember]
 		[Inspectable("Inspector_Name", null, 0, Category = "Inspector_Category_Properties")]
 		public virtual string name
 		{
@@ -98,7 +98,7 @@ namespace SolbeTec.Resources
 		/// The resource this one sits under: a folder or the project for assets, the owning asset for
 		/// the parts held in its file. Saved as a link (name and path).
 		/// </summary>
-		[DataMember(Order = -97)]
+		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
 		[InspectableIgnore]
 		public ResourceBase parent
@@ -113,7 +113,8 @@ namespace SolbeTec.Resources
 			}
 		}
 
-		public virtual bool ShouldSerializeparent() => true;
+		/// <summary>Only a resource with a file of its own writes its parent; the parts kept in another file do not.</summary>
+		public virtual bool ShouldSerializeparent() => mParent == null || mParent is GMFolder || mParent is GMProject;
 
 		[DataMember]
 		[InspectableIgnore]
@@ -175,6 +176,47 @@ namespace SolbeTec.Resources
 		public void SetDirty()
 		{
 			isDirty = true;
+		}
+
+		private IdReference m_id;
+		/// <summary>A reference to this resource, equal for every reference to the same resource.</summary>
+		[InspectableIgnore] public IdReference id => m_id ??= new IdReference(this);
+
+		/// <summary>The .yyp of the project the resource belongs to.</summary>
+		[InspectableIgnore] public string pathToYYP => ProjectInfo.GetProjectPath(project);
+
+		private ResourceMetaData MetaData => SerialiseInfo.GetMetaData(GetType().Name) as ResourceMetaData;
+
+		/// <summary>Whether the resource is an asset of its own in the asset tree.</summary>
+		[InspectableIgnore] public bool IsPrimary => MetaData?.isPrimary == true;
+
+		public string GetResourceIcon() => MetaData?.icon;
+
+		private ResourceSCMState m_scmState = ResourceSCMState.none;
+		/// <summary>The resource's state in source control, as the source control plugin last saw it.</summary>
+		[InspectableIgnore]
+		public ResourceSCMState SCMState
+		{
+			get { return m_scmState; }
+			set { if (m_scmState == value) return; m_scmState = value; Throw_Change(nameof(SCMState), this, false); }
+		}
+
+		/// <summary>A copy under the same name, with PostDuplicate left to the caller.</summary>
+		public ResourceBase DuplicateSimple() => Duplicate(true, name);
+
+		/// <summary>A resource that only stands for one in another project; none in a project loaded from disk.</summary>
+		public virtual bool IsGhost() => false;
+
+		public bool IsInPrefabProject() => false;
+
+		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
+		public void WhileNotWatchingFilesDo(Action _action)
+		{
+			var watcher = project?.Watcher;
+			bool enabled = watcher?.Enabled ?? false;
+			if (watcher != null) watcher.Enabled = false;
+			try { _action(); }
+			finally { if (watcher != null) watcher.Enabled = enabled; }
 		}
 		#endregion
 
@@ -320,20 +362,36 @@ namespace SolbeTec.Resources
 			OnRestored?.Invoke(this, null);
 		}
 
-		/// <summary>Takes the resource out of its parent and project and tells the watchers.</summary>
+		/// <summary>
+		/// Deletes the resource: tells the watchers, takes it out of its project and parent and, for
+		/// a live asset with a directory of its own, removes its files.
+		/// </summary>
 		public virtual void Delete()
 		{
 			OnDeleted?.Invoke(this);
 			adapter<ResourceAdapter>()?.Deleted();
-			var p = project;
-			if (mParent != null)
+			bool removeFiles = IsActive && HasOwnDirectory() && !string.IsNullOrEmpty(GetDirectory()) && !(this is GMProject);
+			string projectPath = ProjectInfo.GetProjectPath(project);
+			RemoveResourceFromProject();
+			if (removeFiles && !string.IsNullOrEmpty(projectPath))
 			{
-				(mParent as IResourceContainer)?.RemoveResource(this);
-				mParent?.RemoveReference(this);
+				string dir = FileIO.PathCombine(FileIO.FolderName(projectPath), GetDirectory());
+				if (FileIO.CheckFolderExists(dir)) FileIO.DeleteFolder(dir);
 			}
-			if (p != null && p != this) p.RemoveResourceFromStorage(this);
 			State = ResourceState.Destroyed;
 			OnDestroyed?.Invoke(this);
+		}
+
+		/// <summary>Takes the resource out of its project's storage and out of its parent.</summary>
+		public void RemoveResourceFromProject()
+		{
+			GMProject p = project;
+			ResourceBase par = mParent;
+			if (p != null && p != this) p.RemoveResourceFromStorage(this);
+			(par as IResourceContainer)?.RemoveResource(this);
+			// The project drops the resource's entry from its list once it is out of storage.
+			if (p != null && p != this && par != p) p.RemoveResource(this);
+			par?.RemoveReference(this);
 		}
 
 		/// <summary>
