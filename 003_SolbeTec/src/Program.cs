@@ -2,14 +2,9 @@ using System;
 using System.Linq;
 
 using Core.CoreOS.Graphics;
-using GameMaker;
-using GameMaker.Projects;
-using Core.Graphics;
 using System.IO;
 using System.Diagnostics;
 using SolbeTec;
-using SolbeTec.Core.Interfaces.Singleton;
-using SolbeTec.Core.Serialise;
 using SolbeTec.Core.Utils;
 using System.Reflection;
 using System.Net;
@@ -19,18 +14,15 @@ using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Mac;
 using SolbeTec.Utils;
-using MessagingSystem;
 using Core.CoreOS.System.MacOS;
 using SolbeTec.KeyboardShortcuts;
 using Core.CoreOS.Audio;
-using Core.CoreOS.Audio.YYSoundSystem;
 using Core.CoreOS.System;
-using Core.CoreOS.Input.HIDInput;
 using Platform = Core.CoreOS.System.Platform;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 
-using ILog = Core.CoreOS.ILog;
+using ILog = SolbeTec.Core.Utils.ILog;
 using Core.CoreOS.Input;
 
 namespace SolbeTec
@@ -67,7 +59,7 @@ namespace SolbeTec
             }
 
             // Relaunch only implemented on Windows
-            if (Platform.OSType != AppOSType.Windows)
+            if (Platform.OSType != OSType.Windows)
             {
                 return false;
             }
@@ -146,7 +138,7 @@ namespace SolbeTec
         static void CrashDumpInit()
         {
             // Linux doesn't do this as we must do it ourselves.
-            if (Platform.OSType == AppOSType.Linux)
+            if (Platform.OSType == OSType.Linux)
                 return;
 
             try
@@ -154,7 +146,7 @@ namespace SolbeTec
                 string dotnet_dbg_name = Environment.GetEnvironmentVariable("DOTNET_DbgMiniDumpName");
 
                 string basePathForDumps;
-                if (global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows)
+                if (global::Core.CoreOS.System.Platform.OSType == OSType.Windows)
                 {
                     basePathForDumps = Path.Combine(Path.Combine(MacroExpansion.Expand("${CommonApplicationData}"), "GameMakerStudio2"), "Dumps");
                 }
@@ -215,7 +207,7 @@ namespace SolbeTec
 
             Console.WriteLine("Starting......");
 
-            if (global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows)
+            if (global::Core.CoreOS.System.Platform.OSType == OSType.Windows)
             {
                 ServicePointManager.Expect100Continue = false;
 
@@ -337,17 +329,17 @@ namespace SolbeTec
             // them unset.
             switch (Platform.OSType)
             {
-                case AppOSType.Windows:
+                case OSType.Windows:
                     global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new FileAPI.OpenFileDialog_Windows();
                     global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog = new FileAPI.SaveFileDialog_Windows();
                     break;
 
-                case AppOSType.Linux:
+                case OSType.Linux:
                     global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
                     global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog = new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
                     break;
 
-                case AppOSType.MacOSX:
+                case OSType.MacOS:
                     // The Cocoa implementation is assigned first because the Mac dialogs, menus
                     // and NSApplication settings below use Cocoa interop.
                     Cocoa.impl = new CocoaImplementation();
@@ -360,7 +352,7 @@ namespace SolbeTec
             }
             IDE.Bootstrap();
 
-            if (Platform.OSType == AppOSType.MacOSX)
+            if (Platform.OSType == OSType.MacOS)
             {
                 // This runs after Bootstrap so open-file events reach an initialised IDE.
                 MacAppDelegate.HookOpenFileHandler();
@@ -376,7 +368,7 @@ namespace SolbeTec
             SystemRestart.ShutdownReasonDestroy = ShutdownBlockDestroy;
 
             // App, Run App
-            if (!IDE.Execute(_main_args, startingMousePosition) && global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows)
+            if (!IDE.Execute(_main_args, startingMousePosition) && global::Core.CoreOS.System.Platform.OSType == OSType.Windows)
             {
                 // Common Startup Exceptions
                 try
@@ -386,7 +378,7 @@ namespace SolbeTec
                 catch { }
             }
 
-            if (global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows)
+            if (global::Core.CoreOS.System.Platform.OSType == OSType.Windows)
             {
                 TestInstall.timeEndPeriod(1);
             }
@@ -402,7 +394,7 @@ namespace SolbeTec
 #pragma warning disable CA1416
             // The Windows check keeps other platforms from calling into user32.dll, which CA1416
             // would otherwise flag.
-            if ( global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows ) {
+            if ( global::Core.CoreOS.System.Platform.OSType == OSType.Windows ) {
                 ShutdownBlockReasonCreate(global::Core.CoreOS.Graphics.Windowing.PrimaryWindowDetails.Window, _reason);
             }
 #pragma warning restore
@@ -413,7 +405,7 @@ namespace SolbeTec
         private static void ShutdownBlockDestroy()
         {
 #pragma warning disable CA1416
-            if (global::Core.CoreOS.System.Platform.OSType == AppOSType.Windows)
+            if (global::Core.CoreOS.System.Platform.OSType == OSType.Windows)
             {
                 ShutdownBlockReasonDestroy(global::Core.CoreOS.Graphics.Windowing.PrimaryWindowDetails.Window);
             }

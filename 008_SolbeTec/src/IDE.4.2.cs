@@ -23,7 +23,6 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.IO;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.YYInterfaces;
