@@ -35,7 +35,8 @@ public enum ResourceState
 	Destroyed,
 	Active,
 	Undoing,
-	Redoing
+	Redoing,
+	Loading
 }
 
 public enum eSoundMode

@@ -20,9 +20,6 @@ using Microsoft.Win32;
 using SDL2;
 
 using SharpFont;
-using SharpFont.Bitmaps;
-using SharpFont.PostScript;
-using SharpFont.Tables;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
@@ -31,7 +28,6 @@ using SolbeTec.Resources;
 
 using static SDL2.SDL;
 using static SDL2.SDL.SDL_BlendMode;
-using static SDL2.SDL.SDL_PixelFormatEnum;
 using static SDL2.SDL.SDL_TextureAccess;
 
 using HbBuffer = HarfBuzzSharp.Buffer;
