@@ -566,7 +566,7 @@ internal partial class UserAccountManager
 				result = eProcessLoginState.Fail_MaxDevice;
 				this.bpg = fd.aru.cu();
 				string stringToEscape = MacroExpansion.Expand(fd.aru.cV());
-				d d2 = this;
+				UserAccountManager d2 = this;
 				string[] obj = new string[1]
 				{
 					string.Format(fd.aru.cv() + stringToEscape + fd.aru.cW() + stringToEscape + fd.aru.cw(), Array.Empty<object>())

@@ -303,7 +303,7 @@ namespace A
 						this.bov.TryGetValue(fd.aru.BS(), out token);
 						if (!string.IsNullOrEmpty(token))
 						{
-							DateTime expiryTime = this.g(token).ToUniversalTime();
+							DateTime expiryTime = g(token).ToUniversalTime();
 							DateTime utcNow = DateTime.UtcNow;
 							// Strictly later than now; an expiry equal to the current instant
 							// counts as expired.
@@ -382,7 +382,7 @@ namespace A
 					this.bov.TryGetValue(fd.aru.Br(), out accessToken);
 					if (!string.IsNullOrEmpty(accessToken))
 					{
-						DateTime tokenExpiry = this.g(accessToken).ToUniversalTime();
+						DateTime tokenExpiry = g(accessToken).ToUniversalTime();
 						if (DateTime.UtcNow < tokenExpiry)
 						{
 							tokenValid = true;

@@ -577,7 +577,7 @@ namespace A
 				case eLoginState.ValidateLicense:
 				case eLoginState.SSOValidateLicense:
 					{
-						this.brh++;
+						brh++;
 
 						// ValidateLicense is reached only when a user exists and a JWT entry is
 						// stored; short-circuiting skips the call otherwise.

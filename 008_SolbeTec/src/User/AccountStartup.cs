@@ -27,7 +27,7 @@ namespace SolbeTec.Compiler
 	{
 		internal static void Initialise()
 		{
-			Command.add(new MenuCommand(() => IDE.OpenBrowser(MacroExpansion.Expand(global::A.UserAccountManager.MACRO_PRODUCTS_URL), true)), "open_renewal_notification", "", "Open the licence renewal page", "function");
+			SolbeTec.Plugins.Command.add(new SolbeTec.Plugins.CommandCall_NoReturn(() => IDE.OpenBrowser(MacroExpansion.Expand(global::A.UserAccountManager.MACRO_PRODUCTS_URL), true)), "open_renewal_notification", "", "Open the licence renewal page", "function");
 		}
 	}
 }

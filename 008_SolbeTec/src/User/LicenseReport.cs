@@ -39,11 +39,11 @@ namespace SolbeTec.User
 
         void CheckLicenseStatus(TimeSpan _dt)
         {
-            if (IDE.UserManager != null && IDE.UserManager.User != null && IDE.UserManager.User.License != null) {
+            if (IDE.UserManager != null && IDE.UserManager.User != null && IDE.UserManager.GetCurrentUser().License != null) {
                 // Reports only on a change of Validated, not every frame, so the log gets one
                 // block per transition.
-                if (LicenseValidated == null || IDE.UserManager.User.License.Validated != (bool)LicenseValidated) {
-                    LicenseValidated = IDE.UserManager.User.License.Validated;
+                if (LicenseValidated == null || IDE.UserManager.GetCurrentUser().License.Validated != (bool)LicenseValidated) {
+                    LicenseValidated = IDE.UserManager.GetCurrentUser().License.Validated;
                     ReportLicenseState();
                 }
             }
@@ -53,7 +53,7 @@ namespace SolbeTec.User
         {
             var manager = IDE.UserManager;
             // Callers reach this only after the null checks on the manager, user and licence.
-            var license = IDE.UserManager.User.License;
+            var license = IDE.UserManager.GetCurrentUser().License;
 #pragma warning disable CS0612 // Type or member is obsolete
             Report("[Machine]");
 #pragma warning restore CS0612 // Type or member is obsolete

@@ -212,7 +212,7 @@ namespace SolbeTec.User
 			Action<string> actionTrue = (e) =>
 			{
 				// Runs for a module listed in the file; the user licence must also contain it.
-				if(!IDE.UserManager.User.License.Modules.Contains(e))
+				if(!IDE.UserManager.GetCurrentUser().License.Modules.Contains(e))
 				{
 					retVal = -1;
 				}
@@ -220,7 +220,7 @@ namespace SolbeTec.User
 			Action<string> actionFalse = (e) =>
 			{
 				// Runs for a module not listed in the file; the user licence must not contain it.
-				if(IDE.UserManager.User.License.Modules.Contains(e))
+				if(IDE.UserManager.GetCurrentUser().License.Modules.Contains(e))
 				{
 					retVal = -1;
 				}
@@ -246,7 +246,7 @@ namespace SolbeTec.User
 		static void CheckModule(string module, Action<string> actionTrue, Action<string> actionFalse)
 		{
 			// The licence file is read again for each module checked.
-			var path = SolbeTec.Core.Utils.MacroExpansion.Expand(IDE.UserManager.User.LicenseFile);
+			var path = SolbeTec.Core.Utils.MacroExpansion.Expand(IDE.UserManager.GetCurrentUser().LicenseFile);
 			if (FileSystem.FileExists(path).wait() == FileError.OK)
 			{
 				FileSystem.ReadBinary(path, (data, userData) =>

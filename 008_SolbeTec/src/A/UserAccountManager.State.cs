@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using SolbeTec;
+using SolbeTec.Core.Mathematics.Ranges;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Runtime;
+using SolbeTec.User;
+using SolbeTec.User.Steam;
+
+namespace A
+{
+	/// <summary>
+	/// The account manager's state that its pieces (the login state machine, the licence
+	/// checks, the update and runtime checks, the sign-in dialogs) share, declared once. Where
+	/// one piece names a value the others already hold under a fuller name, the short name
+	/// reads that value.
+	/// </summary>
+	internal partial class UserAccountManager
+	{
+		// ----------------------------------------------------------------------
+		// Values held under another name
+		// ----------------------------------------------------------------------
+
+		/// <summary>The stored account values (m_Fields).</summary>
+		internal Dictionary<string, string> bov => m_Fields;
+
+		/// <summary>The login state machine (k_FSM).</summary>
+		internal FSM<eLoginState> bqu => k_FSM;
+		private FSM<eLoginState> m_state => k_FSM;
+
+		/// <summary>The window manager the dialogs open in (WindowManagerInstance).</summary>
+		internal WindowManager bpe => WindowManagerInstance;
+
+		/// <summary>Raised when the user is logged out (OnUserLogout).</summary>
+		internal ref WeakEventStruct<Action> bnd => ref OnUserLogout;
+
+		private Random bpl => Random;
+		private Dictionary<string, StackPanel> bqo { get { return dict_PopupStacks; } set { dict_PopupStacks = value; } }
+		private MessageDialog bqp { get { return k_SimpleMessageWindow; } set { k_SimpleMessageWindow = value; } }
+		private Task<RuntimeEntry.RuntimeInstallStatus> bpu { get { return mu_BuildSDKTask; } set { mu_BuildSDKTask = value; } }
+		private RuntimeEntry bpw { get { return m_BuildSDKEntry; } set { m_BuildSDKEntry = value; } }
+
+		// ----------------------------------------------------------------------
+		// The signed-in user (CurrUser)
+		// ----------------------------------------------------------------------
+
+		internal User GetCurrentUser() { return CurrUser; }
+		internal User GetUser() { return CurrUser; }
+		internal User LoggedInUser { get { return CurrUser; } }
+		internal User A() { return CurrUser; }
+
+		/// <summary>Sets the user; CurrUser raises the user events every time.</summary>
+		internal void A(User _user) { CurrUser = _user; }
+
+		/// <summary>Stored-value keys: the saved login and the single sign-on flag.</summary>
+		private string bow = FIELD_LOGIN;
+		private string box = FIELD_USE_OPERA_SSO;
+
+		// ----------------------------------------------------------------------
+		// Shared by every instance (flags)
+		// ----------------------------------------------------------------------
+
+		internal static bool bqa;
+		internal static bool bqb;
+		internal static bool bpz;
+		private static bool ms_log_session;
+		private static bool ms_log_login_details;
+
+		// The browser sign-in hand-over.
+		private static AutoResetEvent _callbackContext_WaitHandle;
+		private static bool _callbackCancel;
+		private static Dictionary<string, object> _callbackContent;
+		private static object _callbackEvent;
+
+		// ----------------------------------------------------------------------
+		// Events
+		// ----------------------------------------------------------------------
+
+		/// <summary>Raised when a user new to this machine has logged in.</summary>
+		internal WeakEventStruct<Action> bnf = new WeakEventStruct<Action>();
+		internal WeakEventStruct<Action> eventAlterMenuBarIcon = new WeakEventStruct<Action>();
+
+		// ----------------------------------------------------------------------
+		// Login
+		// ----------------------------------------------------------------------
+
+		/// <summary>Set once the stored offline check has passed.</summary>
+		private bool bpb;
+		internal int bpm;
+		private bool bpn;
+		private bool bpo;
+		private bool bpp;
+		private string bpq;
+		private bool bpr;
+		private string bpt;
+		private eProcessLoginState bpy;
+		private string bqd;
+		private string bqe;
+		private string bqf;
+		private bool bqg;
+		private bool bqh;
+		private LoginResponse bpk;
+		private DateTime brg;
+		private DateTime bri;
+		private DateTime brj;
+		private DateTime brk;
+		private Dictionary<string, object> brl;
+		private Dictionary<string, object> brm;
+		private string aE;
+		private string ae;
+		private string aF;
+		private string af;
+		private string aG;
+
+		// The login messages shown to the user: caption, its arguments, detail, its arguments.
+		internal string bpg;
+		internal string[] bpi;
+		private string bph;
+		private string[] bpj;
+
+		private string m_tag;
+		private string m_action_tag;
+		private string[] m_user_message;
+		private string m_error_message;
+		private bool m_has_error;
+		private bool m_capture_errors;
+		private bool m_steam_offline;
+		private string m_steam_auth_ticket;
+		private string m_master_session_id_encoded;
+		private Dictionary<string, string> m_response_data = new Dictionary<string, string>();
+		private eProcessLoginState m_login_result;
+		private int m_attempt;
+
+		// ----------------------------------------------------------------------
+		// Dialogs
+		// ----------------------------------------------------------------------
+
+		private int bpa;
+		private Window bpc;
+		private Window bpd;
+		private int bpf = -1;
+		private List<IGadget> bqi;
+		private Window bqj;
+		private bool bqk;
+		private Window bql;
+		private TextBox proxyAddressEditGadget;
+		private TextBox proxyUserNameEditBox;
+		private TextBox proxyPasswordEditGadget;
+		private TextBox proxyDomainEditGadget;
+
+		// ----------------------------------------------------------------------
+		// IDE updates and runtimes
+		// ----------------------------------------------------------------------
+
+		private XmlNode bps;
+		private string bpv;
+		private int bpx;
+		private int bqm;
+		private string bqn;
+		private int bqv;
+		private int bqw;
+		private string bqx;
+		private bool bqy;
+		private kf bqz;
+		private bool boy;
+	}
+}
