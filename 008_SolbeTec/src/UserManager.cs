@@ -237,7 +237,7 @@ namespace A
             // Uses the same format as the constructor, so an ID made here matches one made on
             // first run.
             m_Fields[FIELD_DEVICE_ID] = Guid.NewGuid().ToString(Constants.GUID_OUTPUT_FORMAT);
-            Save();
+            SavePreferenceKeys();
         }
 
         ///////////////////
@@ -374,14 +374,14 @@ namespace A
             // constructed. It is not re-evaluated if Steam starts later.
             m_sSearchURI = SteamInterface.IsInitialised ? FIELD_ABSOLUTE_ACCESS_TOKEN : "{0}/search";
             m_bLoggedIn = false;
-            Load();
+            LoadPreferenceKeys();
 
             // A device ID is created only on first run or when the stored fields lack one. Save
             // runs only in that case, so a normal start does not rewrite the file.
             if (!m_Fields.ContainsKey(FIELD_DEVICE_ID))
             {
                 m_Fields[FIELD_DEVICE_ID] = Guid.NewGuid().ToString(Constants.GUID_OUTPUT_FORMAT);
-                Save();
+                SavePreferenceKeys();
             }
 
             if (SteamInterface.IsInitialised)

@@ -57,6 +57,41 @@ namespace A
 		/// <summary>Sets the user; CurrUser raises the user events every time.</summary>
 		internal void A(User _user) { CurrUser = _user; }
 
+		// ----------------------------------------------------------------------
+		// The IDE's names for the manager's steps
+		// ----------------------------------------------------------------------
+
+		/// <summary>The window manager the manager's dialogs open in.</summary>
+		internal WindowManager UI { get { return WindowManagerInstance; } set { WindowManagerInstance = value; } }
+
+		/// <summary>Opens the login dialog (F).</summary>
+		internal void ShowLogin(bool _force) { F(_force); }
+
+		/// <summary>Fetches a new licence for the user (u).</summary>
+		internal void UpdateLicense() { u(); }
+
+		/// <summary>Checks the update feed for a newer IDE (e).</summary>
+		internal void CheckForIDEUpdates(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
+		internal void NotifyUserIfIDEUpdateAvailable(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
+
+		/// <summary>Refreshes the single sign-on access token (q): 0 done, 1 failed, 3 offline.</summary>
+		internal int RefreshAccessToken() { return q(); }
+
+		internal void Logout(CurrentUser _user) { A(_user); }
+		internal void LogoutCurrentUser(bool _isRuntimeSwitch) { Logout(_isRuntimeSwitch); }
+
+		/// <summary>A stored account value, or the default when none is stored (a).</summary>
+		internal string GetConfig(string _key) { return a(_key); }
+
+		/// <summary>The licence checks' values (A(Func) and x()).</summary>
+		internal void SetLicenseValueCallback(Func<string, string> _getValue) { A(_getValue); }
+		internal IReadOnlyDictionary<string, string> GetLicenseValues() { return x(); }
+
+		internal void DoRSSDownload(string _feedUrl, List<RuntimeEntry> _runtimes) { DownloadRuntimeFeed(_feedUrl, _runtimes); }
+
+		/// <summary>This machine's device id, made on first run.</summary>
+		internal string GetLocalUniqueID() { return m_Fields[FIELD_DEVICE_ID]; }
+
 		/// <summary>Stored-value keys: the saved login and the single sign-on flag.</summary>
 		private string bow = FIELD_LOGIN;
 		private string box = FIELD_USE_OPERA_SSO;
