@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SolbeTecCLI.Feed;
 
 namespace SolbeTec.User
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using EvdaRen.Tasks.Projects.BuildServers.Config;
 
 namespace SolbeTec.User
 {

@@ -1,7 +1,4 @@
 using System.Windows;
-using SolbeTec.UI;
-using SolbeTec.Utils.CrossProcess;
-using SolbeTec.Persistence;
 using SolbeTec.GUI;
 
 namespace SolbeTec.User.Survey;
