@@ -13,7 +13,7 @@ namespace SolbeTec.Resources
     /// sprite, and several members below branch on that.
     /// </summary>
     [DataContract]
-    public class GMSequence : ResourceBase, IResourceContainer
+    public class GMSequence : ResourceBase, IResourceContainer, SolbeTec.GUI.Gadgets.Sequences.ICanvasSettings
     {
         private eSequenceTimeUnits     mTimeUnits   = eSequenceTimeUnits.Frames;
         private GMSprite               mSprite;

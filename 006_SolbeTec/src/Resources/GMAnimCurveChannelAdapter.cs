@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.GUI.GUIDraw;
 using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.Resources

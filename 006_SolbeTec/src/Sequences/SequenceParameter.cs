@@ -1,6 +1,7 @@
 using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Sequences
 {

@@ -8,7 +8,6 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
-using SolbeTec.GUI.Gadgets.Viewports;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.Resources.ObjectPropertyHelper;
-using SolbeTec.Scripting.Translation;
 
 namespace SolbeTec.Inspector
 {

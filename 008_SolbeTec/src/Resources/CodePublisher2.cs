@@ -1,4 +1,3 @@
-using EvdarenGames.IDE.Core;
 
 namespace SolbeTec.Resources
 {

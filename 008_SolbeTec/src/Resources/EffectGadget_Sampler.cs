@@ -1,15 +1,10 @@
 using System.IO;
 using System.Collections.Generic;
 using SolbeTec.Core;
-using SolbeTec.Core.Render;
 using SolbeTec.Core.Graphics;
-using SolbeTec.Core.Serialisation;
 using SolbeTec.Core.Utils;
-using SolbeTec.FileHandling;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Dialogs;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Rendering;
 
 namespace SolbeTec.Resources
 {

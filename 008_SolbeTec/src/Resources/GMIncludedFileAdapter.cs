@@ -1,4 +1,3 @@
-using SolbeTec.Core.Exceptions;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Utils;

@@ -1,25 +1,18 @@
 using System;
 using System.Diagnostics;
-using SolbeTec.Commands;
 using SolbeTec.Controls;
 using SolbeTec.Core;
 using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Utils;
 using SolbeTec.Inspector;
-using SolbeTec.Resources.Debugger;
-using SolbeTec.Serialization;
 using SolbeTec.Utils;
 
 using Color = SolbeTec.Core.Graphics.Color;
 using Debug = SolbeTec.Core.Utils.Debug;
-using SolbeTec.Core.Utils.Assets;
 using SolbeTec.Core.Utils.Preferences;
 
 using SolbeTec.Core.Utils.SourceControl;
-using SolbeTec.Core.Utils.Permissions;
 using Newtonsoft.Json.Linq;
-using SolbeTec.Inspector.Views;
 
 namespace SolbeTec.Resources
 {

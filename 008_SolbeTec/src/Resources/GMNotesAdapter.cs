@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using SolbeTec;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Exceptions;
 using SolbeTec.Utils;
 using SolbeTec.FileAPI;
 using Core.CoreOS.FileAPI;

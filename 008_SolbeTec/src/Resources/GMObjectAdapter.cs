@@ -2,17 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.FileAPI;
-using SolbeTec.BackupAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
-using SolbeTec.LanguageServer.Services;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Utils.YYSS.GMMods;
 using SolbeTec.TextEditor;
 using SolbeTec.TextEditor2;
 

@@ -1,6 +1,5 @@
 using System;
 using Core.CoreOS.FileAPI;
-using Core.GameMaker.Resources;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.Inspector;

@@ -2,8 +2,6 @@ namespace SolbeTec.Resources;
 
 using System;
 using GUI.Gadgets.Sequences.Dope_Sheet;
-using Core.Abstract;
-using Core.Main;
 using Core.Utils;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;

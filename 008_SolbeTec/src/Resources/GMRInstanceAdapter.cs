@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using SolbeTec.Core.Utils;
 using SolbeTec.Utils;
-using Core.Extensions;
 
 namespace SolbeTec.Resources
 {

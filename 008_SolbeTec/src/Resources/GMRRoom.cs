@@ -4,8 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Core.CoreOS;
 using Core.CoreOS.FileAPI;
-using Core.Events.EvdaRenCore;
-using Core.Utils.Preferences;
 using SolbeTec.Core.Utils;
 using SolbeTec.Utils;
 

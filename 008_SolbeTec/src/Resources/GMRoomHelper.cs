@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
-using SolbeTec.IDE.Gadgets.Editor.ResourceTree;
 
 namespace SolbeTec.Resources
 {

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Math;
 using Event = SolbeTec.Core.Event;
 using IO = System.IO;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Sequences;
 using MathHelper = SolbeTec.Core.Utils.MathHelper;
-using SolbeTec.GUI.Gadgets.Sequences.Canvas.GMGadgets;
-using SolbeTec.GUI.Gadgets.Sequences.Canvas.Callbacks;
-using SolbeTec.GUI.Gadgets.Sequences.Canvas.GMGadgets.Nodes.Tracks;
-using SolbeTec.GUI.Gadgets.Sequences.Canvas.GMGadgets.Nodes;
 
 namespace SolbeTec.Resources
 {

@@ -1,8 +1,6 @@
 namespace SolbeTec.Resources;
 
 using System;
-using Core.Abstract;
-using Core.Main;
 using GMTimeline.Model;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;

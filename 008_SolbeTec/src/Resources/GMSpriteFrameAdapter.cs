@@ -10,7 +10,6 @@ using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
-using SolbeTec.Tools;
 using SolbeTec.Utils;
 #endregion
 

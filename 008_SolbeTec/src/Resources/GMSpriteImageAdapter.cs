@@ -6,8 +6,6 @@ using SolbeTec.Graphics;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Graphics;
-using SolbeTec.Tools;
-using SolbeTec.Core.Graphics.Model;
 #endregion
 
 namespace SolbeTec.Resources

@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using System.Threading;
-using SolbeTec.Core.Render;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Window;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
 using SolbeTec.Sequences.Render;
 using SolbeTec.Sequences;
 using System.Threading.Tasks;
-using SerialisationCompiledCode;
 
 namespace SolbeTec.Resources
 {

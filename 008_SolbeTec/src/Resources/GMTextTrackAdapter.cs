@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GUI.Gadgets.Sequences.Dope_Sheet;
 using GMTimeline.Model;
-using Core.Abstract;
-using Core.Main;
 using Core.Utils;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;

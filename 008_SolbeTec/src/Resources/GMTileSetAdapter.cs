@@ -6,7 +6,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.FileAPI;
 using SolbeTec.Plugins;
-using SolbeTec.Property;
 
 namespace SolbeTec.Resources
 {

@@ -1,6 +1,5 @@
 using System;
 using SolbeTec.Core;
-using SolbeTec.Core.IO;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Inspector;

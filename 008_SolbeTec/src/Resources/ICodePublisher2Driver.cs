@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using SolbeTec.CodePublish;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Services.CodeAnalysis.Completion;
 using SolbeTec.TextEditor;
 using FendaRen;
 

@@ -1,10 +1,5 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
-using EvdarenGames.IDE.Core;
-using EvdarenGames.IDE.Core.Resources;
-using EvdarenGames.IDE.Core.Utils;
-using EvdarenGames.IDE.Runtime;
-using EvdarenGames.IDE.Runtime.LicenceVerifier;
 
 namespace SolbeTec.Resources
 {

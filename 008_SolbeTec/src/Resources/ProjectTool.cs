@@ -6,7 +6,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Resources.YYPSerialiser.Versioning;
 
 namespace SolbeTec.Resources;
 

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using SolbeTec.Core;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Tree;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor;
-using SolbeTec.Documents;
-using SolbeTec.GUI.Dialogs;
 
 
 namespace SolbeTec.Resources

@@ -3,7 +3,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
-using SolbeTec.Resources.Tools;
 
 namespace SolbeTec.Resources
 {

@@ -1,8 +1,6 @@
 using System;
 using SolbeTec.Core;
-using SolbeTec.Core.Serialisation;
 using SolbeTec.Core.Utils;
-using SolbeTec.Documents;
 using SolbeTec.GMLParserLibrary;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;

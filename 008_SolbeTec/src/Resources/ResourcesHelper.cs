@@ -15,7 +15,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.Plugins;
-using SolbeTec.Resources.YYPSerialiser;
 using SolbeTec.Utils;
 using SolbeTec.Utils.SearchReplace;
 using ContextMenu = SolbeTec.GUI.Gadgets.ContextMenu;

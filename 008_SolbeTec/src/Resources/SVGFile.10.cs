@@ -4,9 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using SolbeTec.Core.Components;
 using SolbeTec.Core.Utils;
-using SolbeTec.Mathematics;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using SolbeTec.Core.Utils;
 using Microsoft.VisualBasic.FileIO;
-using SolbeTec.Base;
 using SolbeTec.Controls;
-using YYGMXFormat;
 
 namespace SolbeTec.Resources
 {

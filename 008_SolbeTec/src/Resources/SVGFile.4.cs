@@ -1,11 +1,9 @@
 using System;
-using EvdaRen.GUI;
 using SolbeTec.Core.Utils;
 using System.Collections.Generic;
 using System.Xml;
 using SolbeTec;
 using SolbeTec.Sequences;
-using SolbeTec.Core.Graphics;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -618,22 +616,8 @@ namespace SolbeTec.Resources
 
 
 
-		// Top level of data in SVGFile
-		public SVGFile.SVGElement SVGroot;
-		// Dictionary of SVGElements with IDs for fast lookup
-		public Dictionary<string,SVGFile.SVGElement> SVGElementsWithID;
-		public object SVGElementsWithIDMutex;
-
-		public Dictionary<SVGElement_unsupported.ElementCategory, Dictionary<string,int>> UnsupportedSVGElements;
-		public object UnsupportedSVGElementsMutex;
-		public string UnsupportedSVGElementsMessage;
-		public string VerboseUnsupportedSVGElementsMessage;
-
-		public class SVGElementContainer
-		{
-			public XmlNode node;
-			public SVGFile.SVGElement el;
-		}
+		// The root, the id lookup and the unsupported-element report are declared in SVGFile.cs;
+		// SVGElementContainer in SVGFile.11.cs.
 		
 		/// <summary>
 		/// Maps an element's local name to its element class. Unsupported features get an

@@ -1,7 +1,6 @@
 using System;
 
 using Core;
-using Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 
 using Core.CoreOS.FileAPI;
-using Core.Serialisation;
-using Core.Serialisation.Json;
 using Newtonsoft.Json;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;

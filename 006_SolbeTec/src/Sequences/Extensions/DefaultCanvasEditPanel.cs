@@ -5,7 +5,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sequences;
-using SolbeTec.GUI.Windows;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Sequences.Extensions

@@ -1,9 +1,7 @@
 using System;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Rendering;
 using SolbeTec.Resources;
-using SolbeTec.Sequences.Ordering;
 
 namespace SolbeTec.Sequences.Extensions
 {

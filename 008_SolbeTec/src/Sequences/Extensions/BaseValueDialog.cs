@@ -1,7 +1,6 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUIAdapter;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Sequences.Extensions

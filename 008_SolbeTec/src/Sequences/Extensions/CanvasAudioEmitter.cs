@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using SolbeTec.Core.Lang;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
@@ -17,6 +16,7 @@ using SolbeTec.Sequences;
 using rect = SolbeTec.Core.Utils.rect;
 using point = SolbeTec.Core.Utils.point;
 using ipoint = SolbeTec.Core.Utils.ipoint;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Sequences.Extensions
 {

@@ -1,19 +1,14 @@
 using System;
 
 using SolbeTec;
-using SolbeTec.Core.Maths;
-using SolbeTec.Core.Undo;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Selection;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Graphics;
-using SolbeTec.GUI.Externals;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Resources.AutoGen;
 using SolbeTec.Sequences;
 using AnimCurve = SolbeTec.GUI.Gadgets.Sequences.AnimCurve;
 using IconTTF = global::Graphics.IconTTF;

@@ -7,8 +7,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Gadgets.Core;
-using SolbeTec.GUI.Gadgets.Core.Renderer;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
@@ -16,6 +14,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.Sequences.Extensions;
 

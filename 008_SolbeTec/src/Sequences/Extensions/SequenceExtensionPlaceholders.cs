@@ -8,9 +8,9 @@ using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Server;
 using SolbeTec.Utils;
-using SolbeTec.Utils.Cache;
+using Canvas = SolbeTec.GUI.Gadgets.Sequences.Canvas;
+using Traits = SolbeTec.GUI.Gadgets.Sequences.Traits;
 
 namespace SolbeTec.Sequences.Extensions
 {

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
-using SolbeTec.GUI.Gadgets.Sequences.Render;
 using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
@@ -15,6 +14,7 @@ using SolbeTec.Resources.YYAL.Data;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using SolbeTec.Sequences.Render;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences;
 

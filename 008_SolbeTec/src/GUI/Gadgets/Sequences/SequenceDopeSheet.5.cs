@@ -9,7 +9,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 
-using MESSAGING.Manager;
 
 using SequenceHelper = SolbeTec.Sequences.SequenceHelper;
 

@@ -8,6 +8,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

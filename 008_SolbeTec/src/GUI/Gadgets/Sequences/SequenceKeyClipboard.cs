@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Resources;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

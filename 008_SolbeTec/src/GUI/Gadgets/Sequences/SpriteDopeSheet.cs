@@ -5,7 +5,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
-using SolbeTec.GUI.Gadgets.Sequences.Notes_Panel;
 using SolbeTec.Plugins;
 using SolbeTec.Utils;
 

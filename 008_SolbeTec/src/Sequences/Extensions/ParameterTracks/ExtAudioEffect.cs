@@ -1,13 +1,9 @@
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.YYM;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using SolbeTec.Resources.YYAL.Data;
-using SolbeTec.Sequences.Loading.Implementation;
-using SolbeTec.Sequences.Playback;
-using SolbeTec.Sequences.Serialisation.Implementation;
 
 namespace SolbeTec.Sequences.Extensions.ParameterTracks
 {

@@ -13,6 +13,8 @@ using SolbeTec.Sequences.Render;
 using SolbeTec.Utils;
 using static SolbeTec.Sequences.Helpers.TextFormatHelper;
 using Graphics = SolbeTec.Graphics;
+using Traits = SolbeTec.GUI.Gadgets.Sequences.Traits;
+using SolbeTec.MVC.Sequences;
 
 
 namespace SolbeTec.Sequences.Extensions.ResourceTracks;

@@ -3,7 +3,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
-using SolbeTec.Sequences.Serialisation.Implementation;
 
 namespace SolbeTec.Sequences.Extensions.ResourceTracks
 {

@@ -4,12 +4,8 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.Containers;
-using SolbeTec.GUI.Gadgets.Foundation;
 using SolbeTec.GUI.Gadgets.Sequences.Plugins;
-using SolbeTec.GUI.HotKeys;
-using SolbeTec.GUI.Snapping;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Models;
 using SolbeTec.Resources;
 using SolbeTec.Timers;
 using SolbeTec.Utils;
@@ -60,7 +56,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		Matrix4 m_rootMatrix;
 		Colour m_rootColor;
 
-		SmartGuideManager m_smartGuide;
 		IList<CanvasItem> m_inspectorHighlightItems;
 
 		bool m_toolboxForceDetach = false;
