@@ -86,6 +86,24 @@ namespace SolbeTec.Resources
 
 		public GMObject() { version = new SerialiseVersion(1, 0); }
 
+		/// <summary>Whether new events start with DefaultComment as their code.</summary>
+		public static bool ShowDefaultComment = false;
+		public static string DefaultComment = string.Empty;
+
+		/// <summary>The code a new event starts with: the default comment for code events, nothing for DnD ones.</summary>
+		public static string GetDefaultEventContent(bool _isDnD) => ShowDefaultComment && !_isDnD ? DefaultComment : string.Empty;
+
+		/// <summary>Removes the events from the object, telling the caller about each one removed.</summary>
+		public void DeleteEvents(List<GMEvent> _events, Action<GMEvent> _onDeleted = null)
+		{
+			foreach (var ev in _events.ToList())
+			{
+				if (!eventList.Remove(ev)) continue;
+				ev.Delete();
+				_onDeleted?.Invoke(ev);
+			}
+		}
+
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("objects", _name ?? name ?? string.Empty);
 
 		public override List<string> GetAllFilePaths()
@@ -232,6 +250,11 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMObjectProperty : ResourceBase
 	{
+		/// <summary>The variable's name, which is the property's name.</summary>
+		public string varName { get { return name; } set { name = value; } }
+		public string varFriendlyName { get; set; }
+		public string varDescription { get; set; }
+
 		private eObjectPropertyType m_varType;
 		[DataMember]
 		public eObjectPropertyType varType { get { return GetValue(m_varType); } set { SetValueAndThrowChange(value, ref m_varType); } }
@@ -265,6 +288,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMOverriddenProperty : ResourceBase
 	{
+		/// <summary>The name of the variable given another value.</summary>
+		public string varName => propertyId?.name;
+
 		private GMObjectProperty m_propertyId;
 		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
@@ -307,6 +333,7 @@ namespace SolbeTec.Resources
 
 		public GMRItem inheritedItem => inheritedItemId;
 		public GMRLayer OwnerLayer => parent as GMRLayer;
+		public ResourceBase OwnerResource => OwnerRoom;
 		public GMRoom OwnerRoom { get { for (ResourceBase r = parent; r != null; r = r.parent) if (r is GMRoom room) return room; return null; } }
 
 		public override bool NameMustBeUnique() => false;
@@ -315,19 +342,26 @@ namespace SolbeTec.Resources
 		public void BreakInheritance()
 		{
 			if (!inheritItemSettings) return;
-			UpdateInheritance();
+			// Read while the flag is still on, so the getters give the inherited values.
+			var props = GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.IsDefined(typeof(CanInheritAttribute), true)).ToList();
+			var values = props.Select(p => p.GetValue(this)).ToList();
 			m_inheritItemSettings = false;
+			for (int i = 0; i < props.Count; ++i) props[i].SetValue(this, values[i]);
 			Throw_Change(nameof(inheritItemSettings));
 		}
 
-		/// <summary>Copies the inheritable values of the parent item.</summary>
-		public virtual void UpdateInheritance()
+		/// <summary>Links the item to the one it follows in the parent room; the item kinds do the matching.</summary>
+		public virtual void UpdateInheritance() { }
+
+		/// <summary>Stops following the parent room's item, keeping what it showed.</summary>
+		public void RemoveInheritance()
 		{
-			var from = inheritedItem;
-			if (from == null || from.GetType() != GetType()) return;
-			foreach (var p in GetType().GetProperties())
-				if (p.CanWrite && p.IsDefined(typeof(CanInheritAttribute), true)) { var v = p.GetValue(from); var f = GetType().GetField("m" + char.ToUpper(p.Name[0]) + p.Name.Substring(1), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); f?.SetValue(this, v); }
+			BreakInheritance();
+			inheritedItemId = null;
 		}
+
+		/// <summary>The asset the item shows.</summary>
+		public virtual ResourceBase GetReferencedResource() => null;
 
 		/// <summary>An item whose asset is gone is removed from its layer.</summary>
 		protected void DeleteOnNullId(ResourceBase _id)
@@ -381,9 +415,19 @@ namespace SolbeTec.Resources
 		[DataMember]
 		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
+		private bool m_flipX;
+		[DataMember]
+		public bool flipX { get { return GetValue(m_flipX); } set { SetValueAndThrowChange(value, ref m_flipX); } }
+		private bool m_flipY;
+		[DataMember]
+		public bool flipY { get { return GetValue(m_flipY); } set { SetValueAndThrowChange(value, ref m_flipY); } }
+
 		public GMObject ObjectResource => objectId;
+		public string GetFullCreationCodePath(string _roomName = null, string _name = null)
+			=> FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory(_roomName) ?? string.Empty, GetCodePath(_name));
 		public GMSprite SpriteResource => objectId?.spriteId;
 		public GMRInstance inheritedInstance => inheritedItem as GMRInstance;
+		public override ResourceBase GetReferencedResource() => objectId;
 
 		/// <summary>The creation code file, e.g. "InstanceCreationCode_inst_1.gml".</summary>
 		public string GetCodePath(string _name = null) => "InstanceCreationCode_" + (_name ?? name) + ".gml";
@@ -399,8 +443,12 @@ namespace SolbeTec.Resources
 
 	/// <summary>A sprite placed on an asset layer.</summary>
 	[DataContract]
-	public partial class GMRSpriteGraphic : GMRGraphic
+	public partial class GMRSpriteGraphic : GMRItem
 	{
+		private GMSprite m_spriteId;
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public GMSprite spriteId { get { return GetValue(m_spriteId); } set { UpdateResourceReference(value, ref m_spriteId); } }
 		private float m_headPosition;
 		[DataMember]
 		public float headPosition { get { return GetValue(m_headPosition); } set { SetValueAndThrowChange(value, ref m_headPosition); } }
@@ -416,11 +464,22 @@ namespace SolbeTec.Resources
 		private float m_animationSpeed = 1f;
 		[DataMember]
 		public float animationSpeed { get { return GetValue(m_animationSpeed); } set { SetValueAndThrowChange(value, ref m_animationSpeed); } }
+		private uint m_colour = 0xFFFFFFFF;
+		[DataMember]
+		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
+		private float m_x;
+		[DataMember]
+		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
+		private float m_y;
+		[DataMember]
+		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
+
+		public override ResourceBase GetReferencedResource() => spriteId;
 	}
 
 	/// <summary>A sequence placed on an asset layer.</summary>
 	[DataContract]
-	public partial class GMRSequenceGraphic : GMRGraphic
+	public partial class GMRSequenceGraphic : GMRItem
 	{
 		private GMSequence m_sequenceId;
 		[DataMember]
@@ -441,12 +500,26 @@ namespace SolbeTec.Resources
 		private float m_animationSpeed = 1f;
 		[DataMember]
 		public float animationSpeed { get { return GetValue(m_animationSpeed); } set { SetValueAndThrowChange(value, ref m_animationSpeed); } }
+		private uint m_colour = 0xFFFFFFFF;
+		[DataMember]
+		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
+		private float m_x;
+		[DataMember]
+		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
+		private float m_y;
+		[DataMember]
+		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
+
+		public override ResourceBase GetReferencedResource() => sequenceId;
 	}
 
 	/// <summary>A room layer of object instances.</summary>
 	[DataContract]
 	public partial class GMRInstanceLayer : GMRLayer
 	{
+		/// <summary>Whether items of the type can be placed on an instance layer.</summary>
+		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMRInstance).IsAssignableFrom(_type);
+
 		private ResourceList<GMRInstance> m_instances = new ResourceList<GMRInstance>();
 		[DataMember]
 		public ResourceList<GMRInstance> instances { get { return GetValue(m_instances); } set { SetValueAndAlwaysThrowChange(value, ref m_instances); } }
@@ -458,6 +531,30 @@ namespace SolbeTec.Resources
 			base.PostDeserialise(_project);
 			foreach (var i in instances) { if (i == null) continue; i.parent = this; i.PostDeserialise(_project); }
 		}
+
+		public override IEnumerable<ResourceBase> GetResources(ContainerSortDelegate _sort, bool _recursive)
+			=> _sort(instances.Cast<ResourceBase>().Concat(base.GetResources(ContainerSorting.None, _recursive)).ToList());
+
+		public override bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
+		{
+			if (base.GetResource(_resourceName, _resourcePath, _recursive, out _res)) return true;
+			_res = instances.FirstOrDefault(i => i?.name == _resourceName);
+			return _res != null;
+		}
+
+		public override bool AddResource(ResourceBase _res)
+		{
+			if (_res is GMRInstance item)
+			{
+				if (instances.Contains(item)) return false;
+				instances.Add(item);
+				item.parent = this;
+				return true;
+			}
+			return base.AddResource(_res);
+		}
+
+		public override bool RemoveResource(ResourceBase _res) => _res is GMRInstance item ? instances.Remove(item) : base.RemoveResource(_res);
 	}
 
 	/// <summary>A room layer of tiles from a tile set.</summary>
@@ -479,6 +576,10 @@ namespace SolbeTec.Resources
 		public TileMap tiles { get { return GetValue(m_tiles); } set { SetValueAndThrowChange(value, ref m_tiles); } }
 
 		protected override void SetIChangeableOwners() { base.SetIChangeableOwners(); if (tiles != null) tiles.Owner = this; }
+
+		/// <summary>The tile size of the tile set when the layer was last laid out, to notice a change of it.</summary>
+		public int prevTileWidth { get; set; }
+		public int prevTileHeight { get; set; }
 	}
 
 	/// <summary>A room layer of sprites and sequences.</summary>
@@ -496,6 +597,30 @@ namespace SolbeTec.Resources
 			base.PostDeserialise(_project);
 			foreach (var a in assets) { if (a == null) continue; a.parent = this; a.PostDeserialise(_project); }
 		}
+
+		public override IEnumerable<ResourceBase> GetResources(ContainerSortDelegate _sort, bool _recursive)
+			=> _sort(assets.Cast<ResourceBase>().Concat(base.GetResources(ContainerSorting.None, _recursive)).ToList());
+
+		public override bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
+		{
+			if (base.GetResource(_resourceName, _resourcePath, _recursive, out _res)) return true;
+			_res = assets.FirstOrDefault(i => i?.name == _resourceName);
+			return _res != null;
+		}
+
+		public override bool AddResource(ResourceBase _res)
+		{
+			if (_res is GMRItem item)
+			{
+				if (assets.Contains(item)) return false;
+				assets.Add(item);
+				item.parent = this;
+				return true;
+			}
+			return base.AddResource(_res);
+		}
+
+		public override bool RemoveResource(ResourceBase _res) => _res is GMRItem item ? assets.Remove(item) : base.RemoveResource(_res);
 	}
 
 	/// <summary>A room layer showing a path.</summary>
@@ -515,9 +640,12 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMBaseGroup : ResourceBase
 	{
-		private long m_targets = -1;
+		private eTargetPlatforms m_targets = eTargetPlatforms.All;
 		[DataMember]
-		public long targets { get { return GetConfigValue(m_targets); } set { SetConfigValueAndThrowChange(value, ref m_targets); } }
+		public eTargetPlatforms targets { get { return GetConfigValue(m_targets); } set { SetConfigValueAndThrowChange(value, ref m_targets); } }
+		private string m_customOptions = "";
+		[DataMember]
+		public string customOptions { get { return GetConfigValue(m_customOptions); } set { SetConfigValueAndThrowChange(value, ref m_customOptions); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool HasOwnDirectory() => false;
@@ -537,9 +665,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMAnimCurve : ResourceBase, IResourceContainer
 	{
-		private int m_function = 1;
+		private eAnimCurveType m_function = eAnimCurveType.CentripetalCatmullRom;
 		[DataMember]
-		public int function { get { return GetValue(m_function); } set { SetValueAndThrowChange(value, ref m_function); } }
+		public eAnimCurveType function { get { return GetValue(m_function); } set { SetValueAndThrowChange(value, ref m_function); } }
 		private ResourceList<GMAnimCurveChannel> m_channels = new ResourceList<GMAnimCurveChannel>();
 		[DataMember]
 		public ResourceList<GMAnimCurveChannel> channels { get { return GetValue(m_channels); } set { SetValueAndAlwaysThrowChange(value, ref m_channels); } }
@@ -547,6 +675,21 @@ namespace SolbeTec.Resources
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("animcurves", _name ?? name ?? string.Empty);
 
 		public GMAnimCurveChannel GetChannel(int _index) => _index >= 0 && _index < channels.Count ? channels[_index] : null;
+
+		/// <summary>A curve kept inside a keyframe rather than as an asset of the project.</summary>
+		public bool IsEmbedded => !(parent is GMFolder) && !(parent is GMProject) && parent != null;
+
+		public void AddChannel(GMAnimCurveChannel _channel, int _index = -1)
+		{
+			if (_index < 0 || _index > channels.Count) channels.Add(_channel);
+			else channels.Insert(_index, _channel);
+			_channel.parent = this;
+		}
+
+		public void DeleteChannel(GMAnimCurveChannel _channel)
+		{
+			if (channels.Remove(_channel)) _channel.parent = null;
+		}
 
 		protected override void SetIChangeableOwners() { if (channels != null) channels.Owner = this; }
 
@@ -584,6 +727,8 @@ namespace SolbeTec.Resources
 
 		public override bool NameMustBeUnique() => false;
 		protected override void SetIChangeableOwners() { if (points != null) points.Owner = this; }
+
+		public CurvePoint GetPoint(int _index) => _index >= 0 && _index < points.Count ? points[_index] : null;
 	}
 
 	/// <summary>A file of an extension (library, script or JavaScript file) and what it exports.</summary>
