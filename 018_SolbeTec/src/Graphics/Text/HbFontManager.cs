@@ -295,7 +295,7 @@ public static class HbFontManager
         }
     }
 
-    public static HbFontFace? GetFont(string fontName, StyleFlags style)
+    public static HbFontFace? GetFont(string fontName, StyleFlags style = StyleFlags.None)
     {
         if (string.Equals(fontName, "system-monospace", StringComparison.OrdinalIgnoreCase))
         {
