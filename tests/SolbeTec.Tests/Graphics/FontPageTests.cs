@@ -1,5 +1,6 @@
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Library;
+using Graphics.Text;
 using SolbeTec.Graphics;
 using Xunit;
 
@@ -45,6 +46,30 @@ namespace SolbeTec.Tests.Graphics
 
 			Assert.True(dpiFont.GetWidth("WWW") > dpiFont.GetWidth("iii"));
 			Assert.InRange(dpiFont.FontHeight, 16, 40);
+		}
+
+		[Fact]
+		public void AFullGlyphPageGrowsAndKeepsItsSlots()
+		{
+			EnsureScene();
+			var pages = new HbFontManager.FontTexturePageManager();
+			HbFontManager.FontTexturePageSlot first = pages.AllocateSlot(20, 20, 12);
+			HbFontManager.FontTexturePage page = first.Page;
+			Assert.Equal(256, page.Size);
+			float firstU = first.VX;
+			HbFontManager.FontTexturePageSlot slot = first;
+			for (int i = 0; i < 200 && page.Size == 256; i++)
+			{
+				slot = pages.AllocateSlot(20, 20, 12);
+				Assert.Same(page, slot.Page);
+			}
+			Assert.Equal(512, page.Size);
+			// the first slot stays where it was, so its UVs halve
+			Assert.Equal(firstU / 2, first.VX, 4);
+			// rows above the old bottom edge continue to the right of the old page
+			Assert.True(pages.AllocateSlot(20, 20, 12).X >= 256);
+			// a glyph larger than any slot size gets none
+			Assert.Null(pages.AllocateSlot(5000, 20, 12));
 		}
 	}
 }
