@@ -70,5 +70,26 @@ namespace SolbeTec.Tests.FendaRen
 			Assert.Equal(eSymbolType.eKeyword, view.IsBuiltinSymbol("if", null));
 			Assert.Equal(eSymbolType.eNone, view.IsBuiltinSymbol("last", null));
 		}
+
+		[Fact]
+		public void BreakpointsFollowTheirLineAndGoWithIt()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open("d.gml", "a\nb\nc");
+			Document doc = view.GetDocument();
+			System.Collections.Generic.List<LineId> reported = null;
+			CodeEditor.BreakpointsUpdatedEvent onUpdated = (_doc, _lines) => reported = _lines;
+			host.Editor.OnBreakpointsUpdated.DoEveryTime(onUpdated);
+			Assert.True(doc.AddBreakpoint(new LineId(2, 7)));
+			Assert.False(doc.AddBreakpoint(new LineId(9, 8)));
+
+			host.Press(Key.Enter);
+			Assert.NotNull(reported);
+			Assert.Equal(3, Assert.Single(reported).LineNum);
+			Assert.Equal(7, reported[0].Id);
+
+			Assert.True(doc.RemoveBreakpoint(7));
+			Assert.False(doc.RemoveBreakpoint(7));
+		}
 	}
 }

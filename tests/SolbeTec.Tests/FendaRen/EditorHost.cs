@@ -98,6 +98,7 @@ namespace SolbeTec.Tests.FendaRen
 			{
 				case Key.BackSpace: return eCommand.DeleteBack;
 				case Key.Delete: return eCommand.DeleteFwd;
+				case Key.Enter: return eCommand.LineBreak;
 				case Key.Home: return eCommand.Home | select;
 				case Key.Left: return (ctrl ? eCommand.MoveToken : eCommand.MoveOne) | eCommand.MoveLeft | select;
 				case Key.Right: return (ctrl ? eCommand.MoveToken : eCommand.MoveOne) | eCommand.MoveRight | select;
