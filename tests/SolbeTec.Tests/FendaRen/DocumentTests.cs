@@ -65,6 +65,12 @@ namespace SolbeTec.Tests.FendaRen
 			view.UnfoldAllRegions();
 			Assert.Equal(5, view.GetVisibleLineCount());
 
+			// a region opened inside a block comment or a string is no region
+			DocumentView commented = host.Open("e.gml", "/*\n#region x\n*/\ns = \"#region z\";\n#region y\na\n#endregion");
+			commented.FoldAllRegions();
+			Assert.Equal(5, commented.GetVisibleLineCount());
+
+			host.Editor.ActiveView = view;
 			host.Press(Key.Right);
 			Assert.Equal(eSymbolType.eFunction, view.IsBuiltinSymbol("draw_text", null));
 			Assert.Equal(eSymbolType.eKeyword, view.IsBuiltinSymbol("if", null));
