@@ -58,7 +58,8 @@ public sealed class HbFontFace
     /// <summary>Pixels per font unit at a size.</summary>
     private float Scale(int ptSize, Dpi dpi)
     {
-        Font f = font.Value;
+        // Reading the font first builds it, which sets unitsPerEm.
+        _ = font.Value;
         return ptSize * dpi.dpi / 72f / unitsPerEm;
     }
 
