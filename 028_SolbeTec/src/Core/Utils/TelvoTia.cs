@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Core.CoreOS.FileAPI;
 using StbImageSharp;
 using StbImageWriteSharp;
 
@@ -187,6 +188,43 @@ namespace SolbeTec.Core.Utils
 				result.Format = ImageFormat.ICO;
 				return result;
 			}
+		}
+
+		/// <summary>
+		/// The frame rectangles of a strip of the given size, left to right then top to bottom;
+		/// frames that fall outside the image are left out.
+		/// </summary>
+		public static List<irect> GetStripFrameRects(StripImportParams _params, int _imageWidth, int _imageHeight)
+		{
+			var rects = new List<irect>();
+			int perRow = Math.Max(1, _params.FramesPerRow);
+			for (int i = 0; i < _params.NumFrames; i++)
+			{
+				int col = i % perRow, row = i / perRow;
+				int x = _params.PixelOffsetX + (_params.CellOffsetX + col) * (_params.FrameWidth + _params.SeparationX);
+				int y = _params.PixelOffsetY + (_params.CellOffsetY + row) * (_params.FrameHeight + _params.SeparationY);
+				if (_params.FrameWidth <= 0 || _params.FrameHeight <= 0 || x < 0 || y < 0 || x + _params.FrameWidth > _imageWidth || y + _params.FrameHeight > _imageHeight)
+					continue;
+				rects.Add(new irect(x, y, _params.FrameWidth, _params.FrameHeight));
+			}
+			return rects;
+		}
+
+		/// <summary>
+		/// The frames cut out of the image's first frame.
+		/// </summary>
+		public static IReadOnlyList<TelvoTia> GetStripFrames(TelvoTia _image, StripImportParams _params)
+		{
+			var frames = new List<TelvoTia>();
+			uint[] src = _image.GetPixelsUint(0);
+			foreach (irect r in GetStripFrameRects(_params, _image.Width, _image.Height))
+			{
+				uint[] pixels = new uint[r.w * r.h];
+				for (int y = 0; y < r.h; y++)
+					Array.Copy(src, (r.y + y) * _image.Width + r.x, pixels, y * r.w, r.w);
+				frames.Add(new TelvoTia(r.w, r.h, pixels));
+			}
+			return frames;
 		}
 
 		public uint[] GetPixelsUint(int _frame = 0) => m_frames[_frame];
