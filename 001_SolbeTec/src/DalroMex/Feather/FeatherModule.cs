@@ -19,7 +19,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
-using SolbeTec.GUI.GadgetTemplates;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.TextEditor;

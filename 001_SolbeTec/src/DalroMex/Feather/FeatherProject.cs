@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.GUI;
 using DalroMex.Feather.GUI.Windows;

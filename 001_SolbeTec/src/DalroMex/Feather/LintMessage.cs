@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.ImageProcessing;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.Utility;
 using SolbeTec.Resources;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using FendaRen.ExtensionMethods;
-using FendaRen.Lifecycle.JobSystem;
 using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;

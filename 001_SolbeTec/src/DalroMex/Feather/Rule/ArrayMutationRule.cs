@@ -4,7 +4,6 @@ using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
 using DalroMex.Feather.GML.Rewriting;
-using DalroMex.Feather.Helpers;
 using DalroMex.Feather.Rule.Compiler;
 using DalroMex.Feather.Rule.Rewriting;
 using System;

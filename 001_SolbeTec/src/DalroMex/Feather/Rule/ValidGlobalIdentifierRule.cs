@@ -3,7 +3,6 @@ using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
-using DalroMex.Feather.GML.Parser.Visitors.Rules;
 using DalroMex.Feather.GML.Rewriting;
 using SolbeTec.GUI.Gadgets;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Core.CoreOS.Input;
-using DalroMex.Feather.Projects;
-using DalroMex.Feather.Visuals.DataTypes;
 using SolbeTec;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;

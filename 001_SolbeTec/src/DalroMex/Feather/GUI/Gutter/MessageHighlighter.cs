@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using DalroMex.Feather.Interop.YYC;
 using DalroMex.Feather.Utility;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;

@@ -137,7 +137,7 @@ internal sealed class ContextualIntellisenseVisitor : ContextualVisitor {
         }
     }
 
-    private bool IsCursorIn(Lexer.Token token) {
+    private bool IsCursorIn(GML.Lexer.Token token) {
         if (cursorPos.Line != token.Line) {
             return false;
         }
@@ -148,7 +148,7 @@ internal sealed class ContextualIntellisenseVisitor : ContextualVisitor {
         return !(cursorPos.Column < token.Column) && !(cursorPos.Column > token.Column + tokenLength);
     }
 
-    private bool IsCursorIn(Lexer.Token startToken, Lexer.Token endToken) {
+    private bool IsCursorIn(GML.Lexer.Token startToken, GML.Lexer.Token endToken) {
         if (cursorPos.Line < startToken.Line || cursorPos.Line > endToken.Line) {
             return false;
         }

@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using DalroMex.Feather.GML.FrameworkCustomizations;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
 using DalroMex.Feather.GUI.Intellisense;
-using DalroMex.Feather.Messages;
 using DalroMex.Feather.Utility;
 using SolbeTec.Resources;
-using DalroMex.Core;
 using System.Linq;
 
 namespace DalroMex.Feather.Rule.Compiler

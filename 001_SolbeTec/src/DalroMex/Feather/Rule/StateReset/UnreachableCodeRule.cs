@@ -2,7 +2,6 @@ using DalroMex.Feather.GML.Parser;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
-using DalroMex.Feather.GML.Visitors;
 
 namespace DalroMex.Feather.Rule.StateReset
 {

@@ -1,6 +1,6 @@
 using DalroMex.Feather;
 using DalroMex.Feather.GML;
-using DalroMex.Feather.GML.LanguageSpec;
+using static DalroMex.Feather.GML.LanguageSpec;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.GUI.Intellisense;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
-using DalroMex.Feather.GML.Parser.Utility;
 using DalroMex.Feather.GML.Parser.Visitors;
 
 namespace DalroMex.Feather.GML.Parser.Parselets.Statements;
