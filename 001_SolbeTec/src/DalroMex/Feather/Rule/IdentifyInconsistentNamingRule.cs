@@ -10,7 +10,7 @@ using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.Rule.Compiler;
 using DalroMex.Feather.Rule.Rewriting;
 using SolbeTec.Resources;
-using static ContextMetadata;
+using static DalroMex.Feather.ContextMetadata;
 
 namespace DalroMex.Feather.Rule
 {

@@ -1555,7 +1555,7 @@ namespace DalroMex.Feather.GML.Parser.Visitors
             return 0;
         }
 
-        public override int Visit(UndefinedExpression expression)
+        public int Visit(UndefinedExpression expression)
         {
             return 0;
         }
