@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins.Loading;
-using SolbeTec.UserManagement;
 using SystemAndResourceEditorPluginLoader;
 using SolbeTec.Resources;
 using SolbeTec.GUI;

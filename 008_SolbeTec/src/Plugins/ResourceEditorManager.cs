@@ -8,7 +8,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Utils;
-using static SolbeTec.Plugins.SystemAndResourceEditorPluginLoader;
+using static CorePlugins.PluginManagerInterfaces.IResourceEditorPluginManager;
 
 namespace SolbeTec.Plugins
 {
