@@ -5,8 +5,8 @@ using SolbeTec.Core.Utils;
 namespace SolbeTec
 {
 	/// <summary>
-	/// Opening web pages in the user's browser, and reporting fatal errors: the error is logged at
-	/// once and the main loop raises the "fatal_error" command on its next frame.
+	/// Opening web pages in the user's browser, reporting fatal errors (the error is logged at
+	/// once and the main loop raises the "fatal_error" command on its next frame), input blocking.
 	/// </summary>
 	public static partial class IDE
 	{
@@ -55,6 +55,23 @@ namespace SolbeTec
 		public static void FatalErrorWarning(string _message, string _stackTrace, bool _breakPoint)
 		{
 			FatalErrorWarning(_message, _stackTrace, null, _breakPoint);
+		}
+
+		// #############################################################################################
+		/// <summary>
+		///		Input to the IDE's windows is held while any blocker is active (InputBlocked), e.g.
+		///		while a layout is restored; each BlockInput is ended by one UnblockInput.
+		/// </summary>
+		// #############################################################################################
+		public static void BlockInput()
+		{
+			WindowManager.InputBlocked++;
+		}
+
+		public static void UnblockInput()
+		{
+			if (WindowManager.InputBlocked > 0)
+				WindowManager.InputBlocked--;
 		}
 	}
 }
