@@ -20,7 +20,9 @@ namespace SolbeTec.Tests.CoreUtils
 			PreferencesManager.Set("machine.Tests.Answer", 42L);
 			PreferencesManager.Set("machine.Tests.Name", "coreutils");
 			PreferencesManager.Save(dir);
-			FileSystem.Tick(false);
+			// The write goes through the file system's task queue: tick until it lands.
+			var until = System.DateTime.UtcNow.AddSeconds(10);
+			do { FileSystem.Tick(false); } while (!File.Exists(Path.Combine(dir, "local_settings.json")) && System.DateTime.UtcNow < until);
 			Assert.True(File.Exists(Path.Combine(dir, "local_settings.json")));
 
 			PreferencesManager.Quit();
