@@ -12,8 +12,9 @@ namespace SolbeTec.GUI.Gadgets
     /// <summary>
     /// Places its children in cells of rows and columns. Each column width and row height is a
     /// GridLayout: pixels, DPI pixels, a percentage of the grid, "auto" (the largest child in it)
-    /// or a share of what is left ("1*", "2*"). A child is added to a cell (row, column) and may
-    /// span several rows and columns; each cell is a gadget holding its children.
+    /// or a share of what is left ("1*", "2*"). There is one cell gadget per place, in GridCells
+    /// row by row; a child is added to a cell (row, column) and a cell may span several rows and
+    /// columns (CellSpanGadgets).
     /// </summary>
     public class Grid : GUIBase, IGadget
     //---------------------------------------------------------------------------
@@ -23,11 +24,16 @@ namespace SolbeTec.GUI.Gadgets
         {
             public ipoint cellLocation;     // x = column, y = row
             public ipoint spanSize;         // x = columns, y = rows
-            public GUIBase cell;
+            public GUIBase gadget;
         }
 
+        /// <summary>
+        /// One cell gadget per place, row by row: the cell of (row, column) is at
+        /// row * NumColumns + column.
+        /// </summary>
+        public List<GUIBase> GridCells { get; } = new List<GUIBase>();
         public List<CellSpanInfo> CellSpanGadgets { get; } = new List<CellSpanInfo>();
-        public List<GridSplitter> GridSplitters { get; } = new List<GridSplitter>();
+        public List<CellSpanInfo> GridSplitters { get; } = new List<CellSpanInfo>();
 
         private GridLayout[] m_columnLayout = new GridLayout[] { new GridLayout() };
         private GridLayout[] m_rowLayout = new GridLayout[] { new GridLayout() };
@@ -67,6 +73,7 @@ namespace SolbeTec.GUI.Gadgets
             Type = _type;
             m_columnLayout = Enumerable.Range(0, Math.Max(1, _columns)).Select(_ => new GridLayout()).ToArray();
             m_rowLayout = Enumerable.Range(0, Math.Max(1, _rows)).Select(_ => new GridLayout()).ToArray();
+            EnsureCells();
             DirtyLayout();
         }
 
@@ -76,23 +83,19 @@ namespace SolbeTec.GUI.Gadgets
         public GridLayout[] GridColumnLayout
         {
             get { return m_columnLayout; }
-            set { m_columnLayout = value ?? new GridLayout[] { new GridLayout() }; UpdateGridSize(); DirtyLayout(); }
+            set { m_columnLayout = value ?? new GridLayout[] { new GridLayout() }; EnsureCells(); UpdateGridSize(); DirtyLayout(); }
         }
 
         [CSS("rows", "height of each row: px, dpi_px, %, auto or *", eCSSMode.Layout)]
         public GridLayout[] GridRowLayout
         {
             get { return m_rowLayout; }
-            set { m_rowLayout = value ?? new GridLayout[] { new GridLayout() }; UpdateGridSize(); DirtyLayout(); }
+            set { m_rowLayout = value ?? new GridLayout[] { new GridLayout() }; EnsureCells(); UpdateGridSize(); DirtyLayout(); }
         }
 
         public int NumColumns => m_columnLayout.Length;
         public int NumRows => m_rowLayout.Length;
 
-        /// <summary>
-        /// The gadgets placed in cells, in the order they were added.
-        /// </summary>
-        public List<GUIBase> GridCells => CellSpanGadgets.Select(_c => _c.cell).ToList();
 
         //---------------------------------------------------------------------------
         public void InsertColumn(int _index, GridLayout _layout)
@@ -100,9 +103,13 @@ namespace SolbeTec.GUI.Gadgets
             _index = Math.Clamp(_index, 0, NumColumns);
             var list = m_columnLayout.ToList();
             list.Insert(_index, _layout ?? new GridLayout());
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x >= _index))
-                c.cellLocation = new ipoint(c.cellLocation.x + 1, c.cellLocation.y);
-            GridColumnLayout = list.ToArray();
+            int columns = NumColumns;
+            for (int row = NumRows - 1; row >= 0; --row)
+                InsertCell(row * columns + _index);
+            ShiftSpans(_c => _c.x >= _index, 1, 0);
+            m_columnLayout = list.ToArray();
+            UpdateGridSize();
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
@@ -111,9 +118,12 @@ namespace SolbeTec.GUI.Gadgets
             _index = Math.Clamp(_index, 0, NumRows);
             var list = m_rowLayout.ToList();
             list.Insert(_index, _layout ?? new GridLayout());
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y >= _index))
-                c.cellLocation = new ipoint(c.cellLocation.x, c.cellLocation.y + 1);
-            GridRowLayout = list.ToArray();
+            for (int col = NumColumns - 1; col >= 0; --col)
+                InsertCell(_index * NumColumns);
+            ShiftSpans(_c => _c.y >= _index, 0, 1);
+            m_rowLayout = list.ToArray();
+            UpdateGridSize();
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
@@ -126,13 +136,16 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             if (_index < 0 || _index >= NumColumns)
                 _index = NumColumns - 1;
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x == _index).ToList())
-                RemoveCell(c);
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.x > _index))
-                c.cellLocation = new ipoint(c.cellLocation.x - 1, c.cellLocation.y);
+            int columns = NumColumns;
+            for (int row = NumRows - 1; row >= 0; --row)
+                RemoveCellAt(row * columns + _index);
+            DropSpans(_c => _c.x == _index);
+            ShiftSpans(_c => _c.x > _index, -1, 0);
             var list = m_columnLayout.ToList();
             list.RemoveAt(_index);
-            GridColumnLayout = list.ToArray();
+            m_columnLayout = list.ToArray();
+            UpdateGridSize();
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
@@ -142,13 +155,15 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             if (_index < 0 || _index >= NumRows)
                 _index = NumRows - 1;
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y == _index).ToList())
-                RemoveCell(c);
-            foreach (var c in CellSpanGadgets.Where(_c => _c.cellLocation.y > _index))
-                c.cellLocation = new ipoint(c.cellLocation.x, c.cellLocation.y - 1);
+            for (int col = NumColumns - 1; col >= 0; --col)
+                RemoveCellAt(_index * NumColumns + col);
+            DropSpans(_c => _c.y == _index);
+            ShiftSpans(_c => _c.y > _index, 0, -1);
             var list = m_rowLayout.ToList();
             list.RemoveAt(_index);
-            GridRowLayout = list.ToArray();
+            m_rowLayout = list.ToArray();
+            UpdateGridSize();
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
@@ -160,7 +175,14 @@ namespace SolbeTec.GUI.Gadgets
             var layout = list[_from];
             list.RemoveAt(_from);
             list.Insert(_to, layout);
-            foreach (var c in CellSpanGadgets)
+            int columns = NumColumns;
+            for (int row = 0; row < NumRows; ++row)
+            {
+                var cell = GridCells[row * columns + _from];
+                GridCells.RemoveAt(row * columns + _from);
+                GridCells.Insert(row * columns + _to, cell);
+            }
+            foreach (var c in CellSpanGadgets.Concat(GridSplitters))
             {
                 int x = c.cellLocation.x;
                 if (x == _from)
@@ -171,55 +193,110 @@ namespace SolbeTec.GUI.Gadgets
                     ++x;
                 c.cellLocation = new ipoint(x, c.cellLocation.y);
             }
-            GridColumnLayout = list.ToArray();
+            m_columnLayout = list.ToArray();
+            DirtyLayout();
         }
         #endregion
 
         #region Cells
         //---------------------------------------------------------------------------
-        /// <summary>
-        /// Puts _gadget in the cell at (_row, _column), spanning _rowSpan rows and _columnSpan
-        /// columns; the grid sizes and places it over that area.
-        /// </summary>
-        public void AddChildGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        private GUIBase NewCell()
         {
-            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == _gadget);
-            if (info == null)
-            {
-                info = new CellSpanInfo { cell = _gadget };
-                CellSpanGadgets.Add(info);
-                AddGadget(_gadget);
-            }
-            info.cellLocation = new ipoint(_column, _row);
-            info.spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan));
-            UpdateGridSize();
-            DirtyLayout();
+            var cell = new GUIBase("grid_cell");
+            cell.HandleMouseEvents = false;
+            AddGadget(cell);
+            return cell;
+        }
+
+        private void InsertCell(int _at)
+        {
+            GridCells.Insert(Math.Clamp(_at, 0, GridCells.Count), NewCell());
+        }
+
+        private void RemoveCellAt(int _at)
+        {
+            if (_at < 0 || _at >= GridCells.Count)
+                return;
+            var cell = GridCells[_at];
+            GridCells.RemoveAt(_at);
+            base.RemoveGadget(cell);
+            cell.Destroy();
         }
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// Called when cells or tracks change; a derived grid restyles its cells here.
+        /// Makes or drops cells so there is one per place (after the track arrays were replaced).
+        /// </summary>
+        private void EnsureCells()
+        {
+            int wanted = NumRows * NumColumns;
+            while (GridCells.Count < wanted)
+                GridCells.Add(NewCell());
+            while (GridCells.Count > wanted)
+                RemoveCellAt(GridCells.Count - 1);
+            DropSpans(_c => _c.x >= NumColumns || _c.y >= NumRows);
+        }
+
+        private void ShiftSpans(Func<ipoint, bool> _which, int _dx, int _dy)
+        {
+            foreach (var c in CellSpanGadgets.Concat(GridSplitters).Where(_c => _which(_c.cellLocation)))
+                c.cellLocation = new ipoint(c.cellLocation.x + _dx, c.cellLocation.y + _dy);
+        }
+
+        private void DropSpans(Func<ipoint, bool> _which)
+        {
+            CellSpanGadgets.RemoveAll(_c => _which(_c.cellLocation));
+            GridSplitters.RemoveAll(_c => _which(_c.cellLocation));
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Puts _gadget into the cell at (_row, _column), which then spans _rowSpan rows and
+        /// _columnSpan columns.
+        /// </summary>
+        public void AddChildGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var cell = RetrieveGridCell(_row, _column);
+            if (cell == null)
+                return;
+            SetCellSpan(_row, _column, _rowSpan, _columnSpan);
+            cell.AddChildGadget(_gadget);
+            DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
+        private void SetCellSpan(int _row, int _column, int _rowSpan, int _columnSpan)
+        {
+            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row);
+            if (_rowSpan <= 1 && _columnSpan <= 1)
+            {
+                if (info != null)
+                    CellSpanGadgets.Remove(info);
+                return;
+            }
+            if (info == null)
+            {
+                info = new CellSpanInfo { cellLocation = new ipoint(_column, _row), gadget = RetrieveGridCell(_row, _column) };
+                CellSpanGadgets.Add(info);
+            }
+            info.spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan));
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Called when the cells change; a derived grid restyles its cells here.
         /// </summary>
         protected virtual void UpdateGridSize()
         {
         }
 
         //---------------------------------------------------------------------------
-        public override bool RemoveGadget(GUIBase _gadget)
-        {
-            CellSpanGadgets.RemoveAll(_c => _c.cell == _gadget);
-            if (_gadget is GridSplitter splitter)
-                GridSplitters.Remove(splitter);
-            return base.RemoveGadget(_gadget);
-        }
-
-        //---------------------------------------------------------------------------
-        /// <summary>
-        /// The gadget whose cell starts at (_row, _column), or null.
-        /// </summary>
         public GUIBase RetrieveGridCell(int _row, int _column)
         {
-            return CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row)?.cell;
+            if (_row < 0 || _column < 0 || _row >= NumRows || _column >= NumColumns)
+                return null;
+            int index = _row * NumColumns + _column;
+            return index < GridCells.Count ? GridCells[index] : null;
         }
 
         //---------------------------------------------------------------------------
@@ -234,18 +311,13 @@ namespace SolbeTec.GUI.Gadgets
         {
             for (var g = _gadget; g != null && g != this; g = _recurse ? g.parent : null)
             {
-                var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == g);
-                if (info != null)
-                    return new ipoint(info.cellLocation.x, info.cellLocation.y);
+                int index = GridCells.IndexOf(g);
+                if (index < 0 && g.parent != null)
+                    index = GridCells.IndexOf(g.parent);
+                if (index >= 0 && NumColumns > 0)
+                    return new ipoint(index % NumColumns, index / NumColumns);
             }
             return new ipoint(-1, -1);
-        }
-
-        //---------------------------------------------------------------------------
-        private void RemoveCell(CellSpanInfo _info)
-        {
-            RemoveGadget(_info.cell);
-            _info.cell.Destroy();
         }
         #endregion
 
@@ -264,36 +336,41 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public void AddSplitter(GridSplitter _splitter, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
         {
+            _splitter.Left = GUIMeasurement.ZeroNativePixels;
+            _splitter.Top = GUIMeasurement.ZeroNativePixels;
+            _splitter.Width = GUIMeasurement.OneHundredPercent;
+            _splitter.Height = GUIMeasurement.OneHundredPercent;
             AddChildGadget(_splitter, _row, _column, _rowSpan, _columnSpan);
-            GridSplitters.Add(_splitter);
+            GridSplitters.Add(new CellSpanInfo { cellLocation = new ipoint(_column, _row), spanSize = new ipoint(Math.Max(1, _columnSpan), Math.Max(1, _rowSpan)), gadget = _splitter });
         }
 
         //---------------------------------------------------------------------------
         public void RemoveSplitter(GridSplitter _splitter)
         {
-            var info = CellSpanGadgets.FirstOrDefault(_c => _c.cell == _splitter);
-            GridSplitters.Remove(_splitter);
-            if (info != null)
-                RemoveCell(info);
+            GridSplitters.RemoveAll(_c => _c.gadget == _splitter);
+            _splitter.RemoveFromParent();
+            _splitter.Destroy();
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------
         public void RemoveSplitters()
         {
-            foreach (var s in GridSplitters.ToList())
-                RemoveSplitter(s);
+            foreach (var info in GridSplitters.ToList())
+                RemoveSplitter((GridSplitter)info.gadget);
         }
 
         //---------------------------------------------------------------------------
         public GridSplitter FindSplitter(int _row, int _column)
         {
-            return RetrieveGridCell(_row, _column) as GridSplitter;
+            return GridSplitters.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row)?.gadget as GridSplitter;
         }
 
         //---------------------------------------------------------------------------
         public ipoint SplitterGridLocation(GridSplitter _splitter)
         {
-            return GadgetGridLocation(_splitter, false);
+            var info = GridSplitters.FirstOrDefault(_c => _c.gadget == _splitter);
+            return info != null ? new ipoint(info.cellLocation.x, info.cellLocation.y) : GadgetGridLocation(_splitter, true);
         }
         #endregion
 
@@ -319,18 +396,34 @@ namespace SolbeTec.GUI.Gadgets
             m_columnPixels = SizeTracks(m_columnLayout, _contentArea.w - colSpacing * Math.Max(0, NumColumns - 1), true);
             m_rowPixels = SizeTracks(m_rowLayout, _contentArea.h - rowSpacing * Math.Max(0, NumRows - 1), false);
 
+            // A cell covered by another cell's span is hidden; a spanning cell covers its tracks.
+            var covered = new HashSet<int>();
             foreach (var info in CellSpanGadgets)
             {
-                int col = Math.Min(info.cellLocation.x, NumColumns - 1);
-                int row = Math.Min(info.cellLocation.y, NumRows - 1);
-                int colEnd = Math.Min(col + info.spanSize.x, NumColumns);
-                int rowEnd = Math.Min(row + info.spanSize.y, NumRows);
+                for (int r = info.cellLocation.y; r < Math.Min(info.cellLocation.y + info.spanSize.y, NumRows); ++r)
+                    for (int c = info.cellLocation.x; c < Math.Min(info.cellLocation.x + info.spanSize.x, NumColumns); ++c)
+                        if (r != info.cellLocation.y || c != info.cellLocation.x)
+                            covered.Add(r * NumColumns + c);
+            }
+            for (int index = 0; index < GridCells.Count && index < NumRows * NumColumns; ++index)
+            {
+                int row = index / NumColumns;
+                int col = index % NumColumns;
+                var cell = GridCells[index];
+                bool hidden = covered.Contains(index);
+                if (cell.RequestDisabled != hidden)
+                    cell.RequestDisabled = hidden;
+                if (hidden)
+                    continue;
+                var span = CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == col && _c.cellLocation.y == row);
+                int colEnd = Math.Min(col + (span?.spanSize.x ?? 1), NumColumns);
+                int rowEnd = Math.Min(row + (span?.spanSize.y ?? 1), NumRows);
                 float x = 0, y = 0, w = 0, h = 0;
                 for (int i = 0; i < col; ++i) x += m_columnPixels[i] + colSpacing;
                 for (int i = 0; i < row; ++i) y += m_rowPixels[i] + rowSpacing;
                 for (int i = col; i < colEnd; ++i) w += m_columnPixels[i] + (i > col ? colSpacing : 0);
                 for (int i = row; i < rowEnd; ++i) h += m_rowPixels[i] + (i > row ? rowSpacing : 0);
-                SetCellArea(info.cell, x, y, w, h);
+                SetCellArea(cell, x, y, w, h);
             }
         }
 
@@ -395,15 +488,17 @@ namespace SolbeTec.GUI.Gadgets
         private float AutoTrackSize(int _index, bool _columns)
         {
             float size = 0;
-            foreach (var info in CellSpanGadgets)
+            for (int i = 0; i < GridCells.Count && i < NumRows * NumColumns; ++i)
             {
-                int at = _columns ? info.cellLocation.x : info.cellLocation.y;
-                int span = _columns ? info.spanSize.x : info.spanSize.y;
-                if (at != _index || span != 1)
+                int at = _columns ? i % NumColumns : i / NumColumns;
+                if (at != _index)
                     continue;
-                if (info.cell.Disabled)
+                var span = CellSpanGadgets.FirstOrDefault(_c => _c.gadget == GridCells[i]);
+                if (span != null && (_columns ? span.spanSize.x : span.spanSize.y) != 1)
                     continue;
-                size = Math.Max(size, NaturalSize(info.cell, _columns));
+                if (GridCells[i].Disabled)
+                    continue;
+                size = Math.Max(size, NaturalSize(GridCells[i], _columns));
             }
             return size;
         }
@@ -471,14 +566,19 @@ namespace SolbeTec.GUI.Gadgets
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
         {
             XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
-            foreach (var info in CellSpanGadgets)
+            for (int index = 0; index < GridCells.Count && NumColumns > 0; ++index)
             {
+                var cell = GridCells[index];
+                var children = cell.ChildGadgets.OfType<IGadget>().ToList();
+                if (children.Count == 0)
+                    continue;
+                var span = CellSpanGadgets.FirstOrDefault(_c => _c.gadget == cell);
                 XmlElement cellNode = _document.CreateElement("Cell");
-                cellNode.SetAttribute("row", info.cellLocation.y.ToString());
-                cellNode.SetAttribute("column", info.cellLocation.x.ToString());
-                cellNode.SetAttribute("rowspan", info.spanSize.y.ToString());
-                cellNode.SetAttribute("columnspan", info.spanSize.x.ToString());
-                if (info.cell is IGadget child)
+                cellNode.SetAttribute("row", (index / NumColumns).ToString());
+                cellNode.SetAttribute("column", (index % NumColumns).ToString());
+                cellNode.SetAttribute("rowspan", (span?.spanSize.y ?? 1).ToString());
+                cellNode.SetAttribute("columnspan", (span?.spanSize.x ?? 1).ToString());
+                foreach (var child in children)
                     child.Save(cellNode, _document);
                 node.AppendChild(cellNode);
             }
