@@ -20,6 +20,10 @@ namespace SolbeTec.GUI.Gadgets
         public Label TitleLabel { get; private set; }
         public GUIBase DragGadget { get; set; }
         public bool AllowEditTitle { get; set; }
+        /// <summary>
+        /// The directions the bar drags its gadget in.
+        /// </summary>
+        public eDragFlags DragFlags { get; set; } = eDragFlags.eDrag_Horizontal | eDragFlags.eDrag_Vertical;
 
         protected Label m_label => TitleLabel;
 
@@ -134,8 +138,10 @@ namespace SolbeTec.GUI.Gadgets
             if (dx == 0 && dy == 0)
                 return;
             var r = DragGadget.RelativeContentRect;
-            DragGadget.Left = GUIMeasurement.NativePixels(r.x + dx);
-            DragGadget.Top = GUIMeasurement.NativePixels(r.y + dy);
+            if (DragFlags.HasFlag(eDragFlags.eDrag_Horizontal))
+                DragGadget.Left = GUIMeasurement.NativePixels(r.x + dx);
+            if (DragFlags.HasFlag(eDragFlags.eDrag_Vertical))
+                DragGadget.Top = GUIMeasurement.NativePixels(r.y + dy);
             m_dragFrom = new point(WindowManager.MouseX, WindowManager.MouseY);
         }
 
