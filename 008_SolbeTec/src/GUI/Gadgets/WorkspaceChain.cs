@@ -38,11 +38,28 @@ namespace SolbeTec.GUI.Gadgets
             public static float RootGap { get; set; } = 16.0f;
         }
 
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Settings an editor gives the workspaces it floats over its canvas.
+        /// </summary>
+        public interface IWorkspaceSettings
+        {
+            ref WeakEventStruct<WorkspaceSettingsChanged> OnChange { get; }
+        }
+
+        public delegate void WorkspaceSettingsChanged(IWorkspaceSettings _settings);
+
         private readonly List<GUIBase> m_roots = new List<GUIBase>();
         private readonly List<GUIBase> m_links = new List<GUIBase>();
         private readonly Dictionary<GUIBase, GUIBase> m_linkSource = new Dictionary<GUIBase, GUIBase>();
 
         public bool IsMouseDraggingRoot { get; private set; }
+
+        /// <summary>
+        /// Where the chain is not on a workspace (floating over an editor's canvas), how the
+        /// editor brings a gadget into view.
+        /// </summary>
+        public Action<GUIBase> PanToGadgetMethod { get; set; }
 
         //---------------------------------------------------------------------------
         public WorkspaceChain()
@@ -249,6 +266,11 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         public void PanToGadget(GUIBase _gadget, bool _applyZoom = true)
         {
+            if (PanToGadgetMethod != null)
+            {
+                PanToGadgetMethod(_gadget);
+                return;
+            }
             for (var g = parent; g != null; g = g.parent)
             {
                 if (g is Containers.WorkspaceArea area)
