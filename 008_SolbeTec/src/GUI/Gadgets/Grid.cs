@@ -265,6 +265,20 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// As AddChildGadget, but into the cell's attached gadgets rather than its clipped ones.
+        /// </summary>
+        public void AddGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var cell = RetrieveGridCell(_row, _column);
+            if (cell == null)
+                return;
+            SetCellSpan(_row, _column, _rowSpan, _columnSpan);
+            cell.AddGadget(_gadget);
+            DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
         private void SetCellSpan(int _row, int _column, int _rowSpan, int _columnSpan)
         {
             var info = CellSpanGadgets.FirstOrDefault(_c => _c.cellLocation.x == _column && _c.cellLocation.y == _row);
