@@ -4,7 +4,6 @@ using System.Diagnostics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
-using SolbeTec.TabWindow;
 
 namespace SolbeTec.GUI
 {

@@ -4,7 +4,6 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
 using Core.CoreOS.System;
-using Core.Enums;
 using System.Runtime.CompilerServices;
 
 namespace SolbeTec.GUI

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.MainWindow;
 using SolbeTec.Runtime;
 
 namespace SolbeTec.GUI;

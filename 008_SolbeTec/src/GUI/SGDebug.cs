@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.Rendering;
 using SolbeTec.TextEditor;
 
 namespace SolbeTec.GUI

@@ -6,9 +6,7 @@ using SolbeTec.GUI.Styles;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Gadgets;
 using SolbeTec.Resources;
-using SolbeTec.UnusedGadgets;
 using SolbeTec.Graphics;
 using SolbeTec.TextEditor;
 using SolbeTec.Inspector;

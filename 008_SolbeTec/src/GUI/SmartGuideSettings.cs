@@ -1,6 +1,5 @@
 namespace SolbeTec.GUI
 {
-	using IDE.SourceControl;
 
 	using SolbeTec.Core.Utils;
 	using SolbeTec.Core.Utils.Preferences;

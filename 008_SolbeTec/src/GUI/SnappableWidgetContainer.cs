@@ -6,7 +6,6 @@ using SolbeTec.Resources;
 using SolbeTec.Plugins;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Components;
 using SolbeTec.Graphics;
 
 

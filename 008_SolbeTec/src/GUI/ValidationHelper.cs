@@ -1,12 +1,6 @@
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.CoreOS.Graphics;
-using SolbeTec.Core.CoreOS.Windows.GUI.Gadget;
-using SolbeTec.GUI.Components;
 using SolbeTec.Core.Utils;
-using SolbeTec.OS;
-using SolbeTec.OS.Graphics;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI

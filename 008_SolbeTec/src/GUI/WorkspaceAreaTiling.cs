@@ -4,29 +4,13 @@ using System.Linq;
 
 using SolbeTec;
 using SolbeTec.Core;
-using SolbeTec.Core.Maths;
-using SolbeTec.Core.MouseGestures;
-using SolbeTec.Core.Serialisation;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.XML;
-using SolbeTec.Editors;
-using SolbeTec.GUI.Containers.FormLayouts;
-using SolbeTec.GUI.Editors;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Containers;
-using SolbeTec.GUI.Gadgets.StandardList;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Serialisation;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.Input;
-using SolbeTec.Graphics.Windows;
-using SolbeTec.Graphics.Windows.MessageBox;
-using SolbeTec.Helpers;
-using SolbeTec.Platform;
 using SolbeTec.Resources;
-using SolbeTec.Tasks;
 using SolbeTec.User;
-using YYLanguageLib.Association;
 
 namespace SolbeTec.GUI
 {

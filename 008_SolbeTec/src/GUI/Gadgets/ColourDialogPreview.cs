@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Rendering;
 using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets

@@ -1,6 +1,5 @@
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Rendering;
 using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets

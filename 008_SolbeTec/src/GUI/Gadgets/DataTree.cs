@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Input;
-using Core.Geom;
-using IDE.Core.Preferences;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Core;
 using Core.CoreOS.Input;
-using CoreResources;
 using SolbeTec.User;
 using SolbeTec.Core.Utils;
 
-using SolbeTec.CodeEditor;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;

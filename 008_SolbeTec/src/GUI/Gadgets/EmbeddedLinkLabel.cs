@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Events;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.TextEditor;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Events;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using static SolbeTec.Graphics.Primitives;

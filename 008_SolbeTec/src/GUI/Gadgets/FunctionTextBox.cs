@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Core.Rendering;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Layout;

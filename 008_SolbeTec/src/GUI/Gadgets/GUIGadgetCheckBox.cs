@@ -3,7 +3,6 @@ using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;
-using Utils;
 using SolbeTec.Graphics;
 using System.Collections.Generic;
 using SolbeTec.Resources;

@@ -1,10 +1,8 @@
 using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
-using SolbeTec.Core.Rendering;
 using SolbeTec.Resources.ObjectPropertyHelper;
 using SolbeTec.Core.Utils;
-using SolbeTec.CoreClasses;
 
 using System.Collections.Generic;
 using System;

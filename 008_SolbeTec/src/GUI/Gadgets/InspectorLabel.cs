@@ -1,5 +1,4 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.InspectorView;
 using SolbeTec.GUI.Layout;
 
 namespace SolbeTec.GUI.Gadgets;

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using Utils;
 using Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core;

@@ -5,7 +5,6 @@ using SolbeTec.GUI.Animation;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
-using SolbeTec.Interfaces.WindowManager;
 
 namespace SolbeTec.GUI.Gadgets
 {

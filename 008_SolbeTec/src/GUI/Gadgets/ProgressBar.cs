@@ -4,7 +4,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
-using SolbeTec.GUI.Command;
 using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets

@@ -3,14 +3,8 @@ using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Extensions;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Command;
-using SolbeTec.GUI.LegendManager.Gadgets.Forms;
-using SolbeTec.GUI.LegendManager.Gadgets.Forms.Data;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Tools.HelpManager;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Room;
-using SolbeTec.Resources.Tiles;
 using SemVersion = Semver.SemVersion;
 
 namespace SolbeTec.GUI.Gadgets

@@ -1,9 +1,7 @@
 using System.Xml;
 using SharpFont.PostScript;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.StateTracking;
 using SolbeTec.GUI.Styles;
-using SolbeTec.lxr;
 
 namespace SolbeTec.GUI.Gadgets
 {

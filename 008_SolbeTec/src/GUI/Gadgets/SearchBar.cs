@@ -1,9 +1,6 @@
 using System.Xml;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.DisplayTypes;
-using SolbeTec.GUI.Helpers;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.StateTracking;
 using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets

@@ -1,6 +1,4 @@
 using System.Xml;
-using SolbeTec.Generic;
-using SolbeTec.GUI.Elements;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using SolbeTec.Backend.Framework;
-using Utils;
 
 namespace SolbeTec.GUI.Gadgets;
 

@@ -1,8 +1,6 @@
 using Core.CoreOS.Input;
-using Core.CoreOS.Platform;
 using System;
 using System.Collections.Generic;
-using SolbeTec.CodeCompletion;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.TextEditor;

@@ -2,9 +2,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.TextEditor;
 using FendaRen;
-using FendaRen.Analysis;
-using FendaRen.Lexer;
-using FendaRen.Parser;
 
 namespace SolbeTec.GUI.Gadgets
 {

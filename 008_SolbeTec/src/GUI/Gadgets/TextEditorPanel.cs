@@ -21,7 +21,6 @@ using SolbeTec.TextEditor;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GMDebug;
 using SolbeTec.Plugins;
-using Core.CoreOS.Display;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
 

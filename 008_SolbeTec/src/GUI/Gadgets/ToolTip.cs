@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Animation;
-using SolbeTec.GUI.Shapes;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Timers;
 

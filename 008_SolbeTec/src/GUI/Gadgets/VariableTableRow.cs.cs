@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SolbeTec.CoreClasses;
 using SolbeTec.DnD.Arguments;
 using SolbeTec.Resources;
 using SolbeTec.Resources.ObjectPropertyHelper;

@@ -10,7 +10,6 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;
 using Xilium.CefGlue;
-using OpenTK.Input;
 using Key = OpenTK.Input.Key;
 using SolbeTec.Plugins;
 

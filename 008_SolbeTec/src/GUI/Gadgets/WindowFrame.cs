@@ -5,7 +5,6 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Interfaces;
 using SolbeTec.Graphics;
 
 namespace SolbeTec.GUI.Gadgets

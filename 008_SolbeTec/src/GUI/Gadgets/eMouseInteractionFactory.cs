@@ -1,6 +1,5 @@
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.Persistence;
 using SolbeTec.Utils;
 
 namespace SolbeTec.GUI.Gadgets;

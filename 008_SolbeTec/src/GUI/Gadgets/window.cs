@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Animation;
-using SolbeTec.GUI.Input;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;

@@ -2,12 +2,10 @@ using System;
 using System.Security.Cryptography;
 
 using SolbeTec.Core;
-using SolbeTec.GUI.Commands;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Utils;
 
-using YYResourceTools;
 using SolbeTec.Graphics;
 using System.Runtime.CompilerServices;
 

@@ -1,18 +1,12 @@
 using Newtonsoft.Json;
 using System;
 using SolbeTec.Core.Utils.Preferences;
-using Core.Enums;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Screens;
 using SolbeTec.Resources;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Themes;
 using FileAccessRight = SolbeTec.FileAPI.FileSystem.FileAccessRight;
-using SolbeTec.FileAPI.CoreFileProtocol;
-using Core.Filesystem;
-using Core.General;
-using Core.FileProtocol.IStream;
 
 namespace SolbeTec.GUI.Styles
 {

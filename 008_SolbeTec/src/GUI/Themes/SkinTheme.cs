@@ -1,19 +1,12 @@
 using System.Collections.Generic;
 using SolbeTec.Core.Utils.Preferences;
-using Core.Enums;
-using Core.Utils.IO;
 using Newtonsoft.Json;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Screens;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.FileAPI;
 using FileAccessRight = SolbeTec.FileAPI.FileSystem.FileAccessRight;
-using Core.Filesystem;
-using Core.General;
-using SolbeTec.FileAPI.CoreFileProtocol;
-using Core.FileProtocol.IStream;
 
 namespace SolbeTec.GUI.Themes
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Annotations;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Gadgets.TextEditor;
@@ -12,7 +11,6 @@ using SolbeTec.Inspector;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
-using SolbeTec.TextEditor.Definitions;
 
 namespace SolbeTec.GUI.Gadgets.Documents
 {

@@ -1,5 +1,4 @@
 using System.Linq;
-using SolbeTec.Core.IDE.NewGadgetFramework;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Documents2

@@ -2,20 +2,11 @@ using Core.CoreOS.Input;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Core.IDE.GadgetManager;
-using SolbeTec.Core.IDE.NewGadgetFramework;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.DragDrop;
 using SolbeTec.FileAPI;
-using SolbeTec.general;
-using SolbeTec.GUI.Gadgets.Documents2.FrontPage;
-using SolbeTec.GUI.Gadgets.Documents2.StartPage;
-using SolbeTec.GUI.GUIDialogues;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Server.GMSAPI;
-using SolbeTec.Server.Sharing;
 using SolbeTec.TextEditor2;
 
 namespace SolbeTec.GUI.Gadgets.Documents2

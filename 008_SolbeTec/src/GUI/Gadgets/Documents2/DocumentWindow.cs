@@ -7,7 +7,6 @@ using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.User.UserPrefs;
-using SolbeTec.GUI.Gadgets.PropDataTypes;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using Core.CoreOS.Graphics;

@@ -3,7 +3,6 @@ using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.TextEditor;
 using FendaRen;
-using FendaRen.Output;
 using static FendaRen.Document;
 namespace SolbeTec.GUI.Gadgets.Documents2
 {

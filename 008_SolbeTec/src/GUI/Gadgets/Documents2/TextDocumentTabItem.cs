@@ -1,4 +1,3 @@
-using SolbeTec.GUI.Gadgets.Modals.HamburgerMenu;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;

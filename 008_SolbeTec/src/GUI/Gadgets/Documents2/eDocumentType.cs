@@ -1,4 +1,3 @@
-using MemBase;
 
 namespace SolbeTec.GUI.Gadgets.Documents2
 {

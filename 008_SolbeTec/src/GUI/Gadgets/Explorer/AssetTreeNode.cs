@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.Desktop;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Layout.Elements;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.SyntaxHighlighter.CodeDefinitions;
 using SolbeTec.TextEditor;
 using SolbeTec.GUI.Layout;
 using SmartAssembly.Attributes;

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
-using SolbeTec.Generated;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
-using SolbeTec.GUI.Misc;
 using SolbeTec.Inspector;
-using SolbeTec.Project;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Inspector

@@ -4,11 +4,9 @@ using System.Linq;
 using System.Collections;
 using System.Reflection;
 using SolbeTec.Core.Utils;
-using SolbeTec.Generated;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Gadgets.Resources;
-using SolbeTec.GUI.Misc;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Generated;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
-using SolbeTec.GUI.Misc;
 using SolbeTec.Inspector;
-using SolbeTec.Project;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 

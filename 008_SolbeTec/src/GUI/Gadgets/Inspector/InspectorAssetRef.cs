@@ -1,10 +1,8 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.Generated;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Gadgets.Resources;
-using SolbeTec.GUI.Misc;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 

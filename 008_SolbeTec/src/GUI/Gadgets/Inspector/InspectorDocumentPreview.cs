@@ -13,10 +13,8 @@ using SolbeTec.Utils;
 
 using SolbeTec.GUI;
 
-using FendaRen.Languages;
 using SolbeTec.FileAPI;
 using SolbeTec.DnD;
-using SolbeTec.PluginData;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {

@@ -5,9 +5,7 @@ using FendaRen;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
-using SolbeTec.PropertyInterface;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.CodeEditor;
 using static SolbeTec.GUI.Gadgets.ComboBox;
 
 namespace SolbeTec.GUI.Gadgets.Inspector

@@ -1,21 +1,17 @@
 using SolbeTec.GUI.Gadgets.TextEditor;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using FileAPICommon;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 
-using FendaRen.Languages;
 using SolbeTec.Core.Utils;
-using SolbeTec.PropertyInterface;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Styles;
 
 using FendaRen;
-using SolbeTec.Server;
 
 using SolbeTec.Plugins;
 using static SolbeTec.GUI.Gadgets.ComboBox;

@@ -1,7 +1,6 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.PropertyInterface;
 
 using SolbeTec.GUI.Styles;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Inspector;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;

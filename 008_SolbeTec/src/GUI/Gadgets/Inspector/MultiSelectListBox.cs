@@ -6,7 +6,6 @@ using SolbeTec.Resources;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Widgets;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {

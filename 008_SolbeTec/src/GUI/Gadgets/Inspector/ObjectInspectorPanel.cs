@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Inspector;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Inspector;
 

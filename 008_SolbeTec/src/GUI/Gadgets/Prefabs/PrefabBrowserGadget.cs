@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Xml;
 
-using Watchers;
 using Core.CoreOS.FileAPI;
 
 using Search = SolbeTec.Core.Utils.Search;

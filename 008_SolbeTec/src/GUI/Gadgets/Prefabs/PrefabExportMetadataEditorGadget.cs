@@ -9,7 +9,6 @@ using SolbeTec.Resources;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Gadgets.Explorer;
-using SolbeTec.GUI.QuickDraw;
 
 using SolbeTec.Graphics.Scene;
 

@@ -2,8 +2,6 @@ using Graphics;
 using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.GUI.Draw;
-using SolbeTec.GUI.Properties;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Utils;
 

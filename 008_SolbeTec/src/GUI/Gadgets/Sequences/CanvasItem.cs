@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
-using SolbeTec.GUI.Gadgets.Sequences.Render;
 using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;

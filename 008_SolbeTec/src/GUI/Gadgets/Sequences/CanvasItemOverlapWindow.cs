@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Gadgets.Sequences.Actions;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Sequences;
-using SolbeTec.Sequences.Runtime;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

@@ -6,11 +6,8 @@ using Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.DnD;
-using SolbeTec.GUI.Colours;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Preferences;
 using SolbeTec.Sequences;
-using SolbeTec.TaskController;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

@@ -5,9 +5,7 @@ using Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Memory;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Attributes;
 using SolbeTec.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences

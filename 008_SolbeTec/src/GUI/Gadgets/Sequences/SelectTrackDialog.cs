@@ -4,7 +4,6 @@ using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Base;
 
 
 namespace SolbeTec.GUI.Gadgets.Sequences

@@ -1,4 +1,3 @@
-using GameMaker.Gui;
 using Graphics;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;

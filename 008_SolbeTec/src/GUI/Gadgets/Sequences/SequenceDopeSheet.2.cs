@@ -6,8 +6,6 @@ using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
-using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Tracks;
-using SolbeTec.GUI.Gadgets.Sequences.SequenceTracks;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;

@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Errors;
-using SolbeTec.Forms;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
-using SolbeTec.GUI.Gadgets.Sequences.Tracks;
-using SolbeTec.MVCFramework.ObjectModel;
 using SolbeTec.Properties;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
-using SolbeTec.Sequences.CurveEditor;
 using SolbeTec.Sequences.Extensions;
-using SolbeTec.Sequences.Tracks;
 
 using Graphics = System.Drawing.Graphics;
 using Pen = System.Drawing.Pen;

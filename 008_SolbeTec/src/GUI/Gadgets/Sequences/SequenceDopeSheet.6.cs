@@ -8,11 +8,6 @@ using SolbeTec.Resources;
 using SolbeTec.Plugins;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using System.Collections;
-using GUIInspector.Inspectors;
-using SolbeTec.Displays.Gridlist;
-using GUI.Gadgets;
-using Gadgets.Layout;
-using GUI.Graphics;
 using SolbeTec.Graphics;
 
 namespace SolbeTec.GUI.Gadgets.Sequences {

@@ -3,32 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-using GMS.Utils;
 
 using Graphics;
-using Graphics.Graph;
 
-using SolbeTec.Configs;
 using SolbeTec.Core.Utils;
-using SolbeTec.GeoShared;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Exceptions;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
-using SolbeTec.GUI.Gadgets.Sequences.Messages;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Pins;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Tasks;
-using SolbeTec.Undo;
 using SolbeTec.Utils;
-using SolbeTec.MenuEvents;
 using static SolbeTec.Resources.SequenceEdits;
 using MenuEvents = SolbeTec.MenuEvents.MenuEvents;
 using SolbeTec.GUI.Layout;
 
 using static SolbeTec.Resources.Moments.eMomentsAddMethod;
-using SolbeTec.Core.DataStructures;
 
 
 namespace SolbeTec.GUI.Gadgets.Sequences

@@ -5,7 +5,6 @@ using Graphics;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
-using SolbeTec.YYMath;
 using point = SolbeTec.Core.Utils.point;
 
 namespace SolbeTec.GUI.Gadgets.Sequences

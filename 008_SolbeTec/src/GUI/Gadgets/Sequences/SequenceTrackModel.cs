@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
-using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Track_Types.Animation_Curve.UIGadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;

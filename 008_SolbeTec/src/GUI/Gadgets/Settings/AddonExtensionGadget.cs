@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using SolbeTec.Core.HTTP;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.GMEZFile;
 using SolbeTec.GUI.Layout;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;

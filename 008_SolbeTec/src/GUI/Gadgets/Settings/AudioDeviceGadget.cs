@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Graphics;
-using SolbeTec.GUI.Managers;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;

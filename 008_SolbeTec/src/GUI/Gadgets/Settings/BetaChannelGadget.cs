@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Managers;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils.Preferences;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Managers;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {

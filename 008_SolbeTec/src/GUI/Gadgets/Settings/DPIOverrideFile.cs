@@ -5,7 +5,6 @@ using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Language;
 using SolbeTec.Resources;
 using SolbeTec.User;
 using Core.CoreOS.System;

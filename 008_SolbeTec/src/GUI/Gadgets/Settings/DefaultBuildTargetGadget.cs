@@ -5,7 +5,6 @@ using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.LicensingFeatures;
 using SolbeTec.Resources;
 using SolbeTec.User;
 

@@ -6,8 +6,6 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using Core.CoreOS.FileAPI;
-using SolbeTec.Core.Threading;
-using SolbeTec.Core.Servers;
 
 #nullable enable
 

@@ -1,14 +1,11 @@
 using System.Runtime.CompilerServices;
 using Core.CoreOS.FileAPI;
-using SolbeTec.Core.GUI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.GUI.Dialogs;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.FileAPI;
-using SolbeTec.IO.Build;
 using SolbeTec.GUI.Gadgets.Settings;
 
 namespace SolbeTec.GUI.Gadgets.Settings

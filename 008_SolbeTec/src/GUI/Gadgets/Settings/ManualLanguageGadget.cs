@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Core.CoreOS.FileAPI;
-using SolbeTec.Core.GUI;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Gadgets.Settings;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Core.CoreOS.FileAPI;
-using SolbeTec.Core.IO;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;

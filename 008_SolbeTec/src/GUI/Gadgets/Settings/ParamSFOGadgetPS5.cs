@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Core.CoreOS.FileAPI;
-using SolbeTec.Core.IO;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets.Settings;
-using SolbeTec.GUI.MainPanel;
-using SolbeTec.GUI.SettingsWindow;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 

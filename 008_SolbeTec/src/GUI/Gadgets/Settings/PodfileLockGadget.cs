@@ -3,7 +3,6 @@ using Steamworks;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
-using SolbeTec.GUI.FileBrowser;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Inspector;
 using SolbeTec.Plugins;

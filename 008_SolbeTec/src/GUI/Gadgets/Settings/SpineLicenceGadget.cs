@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using SolbeTec.Core.GUI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets.Settings;

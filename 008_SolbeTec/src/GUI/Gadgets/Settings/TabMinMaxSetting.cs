@@ -4,7 +4,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Localise;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Core.Gadgets;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {

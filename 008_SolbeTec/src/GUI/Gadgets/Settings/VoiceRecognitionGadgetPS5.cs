@@ -4,7 +4,6 @@ using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
-using SolbeTec.GUI.Formatting;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 

@@ -13,7 +13,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Resources.GMShader;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Lexing;
 using SolbeTec.TextEditor2.TextMate;
 using SolbeTec.TextEditor2.Text;
 

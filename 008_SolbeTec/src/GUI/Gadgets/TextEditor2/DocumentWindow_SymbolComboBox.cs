@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
-using SolbeTec.Core.Bindables.Native;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Metrics;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
@@ -13,13 +12,11 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
-using SolbeTec.Inspector.Editors.Code;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.TextMate;
 using SolbeTec.User;
-using FenraRo;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2
 {

@@ -1,6 +1,5 @@
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Elements;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;

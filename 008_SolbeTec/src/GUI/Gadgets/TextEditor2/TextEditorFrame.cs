@@ -3,15 +3,10 @@ using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.Text;
 using SolbeTec.GUI.Gadgets.TextEditor2.Components;
 using SolbeTec.GUI;
-using SolbeTec.TextEditor2.Lexers;
-using SolbeTec.Core.CodeEditing.LocalCodeUnit;
 using SolbeTec.Core.CodeEditing;
 using Core.CoreOS.Input;
-using SolbeTec.TextEditor2.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.TextEditor2.Text.TextBuffer;
-using CollCheckWindow;
-using SolbeTec.HTML;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2;
 

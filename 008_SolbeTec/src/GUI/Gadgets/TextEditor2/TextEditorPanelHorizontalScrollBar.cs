@@ -1,4 +1,3 @@
-using GMSCLibrary.GMLVisual.Serialization;
 using GMSCLibrary;
 using System;
 using System.Collections.Generic;

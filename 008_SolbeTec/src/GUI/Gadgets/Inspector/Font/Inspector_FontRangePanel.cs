@@ -7,16 +7,13 @@ using System.Collections.Generic;
 using SolbeTec;
 using SolbeTec.GUI;
 using SolbeTec.Core;
-using SolbeTec.Tasks;
 using SolbeTec.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Tasking;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Graphics.MaskedVertex;
 
 using SolbeTec.FileAPI;
 

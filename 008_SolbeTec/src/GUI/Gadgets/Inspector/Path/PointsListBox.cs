@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.IDEHandlers;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Inspector.Path

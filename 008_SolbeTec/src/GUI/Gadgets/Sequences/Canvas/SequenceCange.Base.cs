@@ -5,7 +5,6 @@ using System.Xml;
 using Utils = SolbeTec.Core.Utils;
 using YYMath = SolbeTec.Core.Utils.YYMath;
 
-using SolbeTec.Core.Plugins;
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;

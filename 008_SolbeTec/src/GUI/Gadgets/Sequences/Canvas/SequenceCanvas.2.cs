@@ -4,15 +4,11 @@ using System.Linq;
 using System.Diagnostics;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.FileIO;
-using SolbeTec.Core.Observer;
 
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
-using SolbeTec.Templates;
 using SolbeTec.Inspector;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Input;
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 

@@ -4,34 +4,17 @@ using System.Linq;
 using Clipper2Lib;
 using Graphics;
 using Newtonsoft.Json;
-using OSCore;
-using OSCore.Commands;
-using OSCore.History;
-using SolbeTec.Actions;
-using SolbeTec.AssetManager;
-using SolbeTec.Commands;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.GUI.Forms;
-using SolbeTec.GUI.Forms.Previews;
-using SolbeTec.GUI.Gadgets.AssetSelection;
-using SolbeTec.GUI.Gadgets.Sequences.Panes;
 using SolbeTec.GUI.Gadgets.ToolWidget;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Hitbox_Editor;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Sequence_Editor;
 using SolbeTec.Sequences;
-using SolbeTec.Sequences.Effects;
 using SolbeTec.Sequences.Extensions;
 using SolbeTec.Sequences.Helpers;
-using SolbeTec.Sequences.Panels;
-using SolbeTec.Sequences.Panes;
-using SolbeTec.Startup;
 using SolbeTec.Utils;
-using SolbeTec.Utils.MacroMachine;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -7,22 +7,13 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Graphics;
-using SolbeTec.Grid;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Layout.Views;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Input;
-using SolbeTec.Input.MouseCursor;
 using SolbeTec.Inspector;
-using SolbeTec.Lasso;
-using SolbeTec.MenuItems;
-using SolbeTec.Metrics;
 using SolbeTec.Resources;
-using SolbeTec.SnapLine;
 using SolbeTec.Timers;
-using SolbeTec.Undo;
 
 using SmartGuideUID = SolbeTec.Input.SmartGuides.SmartGuideUID;
 

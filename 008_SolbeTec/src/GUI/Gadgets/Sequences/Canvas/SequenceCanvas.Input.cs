@@ -5,14 +5,10 @@ using SolbeTec.Utils;
 using System.Linq;
 using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.Resources;
-using SolbeTec.GUI.Gadgets.Sequences.Templates;
 using SolbeTec.KeyboardShortcuts;
 using Vector = System.Numerics.Vector2;
-using SolbeTec.GUI.Gadgets.Sequences.Properties;
 using SolbeTec.GUI.Gadgets.Sequences.Plugins;
-using SolbeTec.GUI.Gadgets.Sequences.Canvas.Layout;
 using System;
-using SolbeTec.Algorithms;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -4,11 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Menus;
 using SolbeTec.GUI.Styles;
-using SolbeTec.MenuItems;
-using SolbeTec.Metrics;
-using SolbeTec.UI;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Theme;
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;

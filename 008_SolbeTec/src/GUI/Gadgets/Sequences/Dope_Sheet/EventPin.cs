@@ -1,4 +1,3 @@
-using GameMaker.Gui;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Pins;

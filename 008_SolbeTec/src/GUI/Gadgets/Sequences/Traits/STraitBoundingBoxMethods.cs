@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using Graphics;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Colours;
-using SolbeTec.GUI.Gadgets.Menus;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Attributes;
 using SolbeTec.Sequences;
-using SolbeTec.Sequences.Traits;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Traits
 {

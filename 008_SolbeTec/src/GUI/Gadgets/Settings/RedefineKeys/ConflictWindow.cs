@@ -1,4 +1,3 @@
-using GuiPluginLoader;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;

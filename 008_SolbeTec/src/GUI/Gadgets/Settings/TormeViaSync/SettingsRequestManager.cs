@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins.Build;
-using SolbeTec.Plugins.Language;
 
 namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync;
 

@@ -2,7 +2,6 @@ using System.Text;
 using SolbeTec.Plugins.Build;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.GUI.Gadgets.Settings.BuildGadget;
 using SolbeTec.Resources;
 using SolbeTec.Plugins;
 

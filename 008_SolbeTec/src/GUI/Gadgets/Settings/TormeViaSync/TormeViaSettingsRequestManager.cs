@@ -5,7 +5,6 @@ using System.Threading;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
-using SolbeTec.GUI.AssetViews;
 using SolbeTec.Plugins.Build;
 using SolbeTec.Resources;
 

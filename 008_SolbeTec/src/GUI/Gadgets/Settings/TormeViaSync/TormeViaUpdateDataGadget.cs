@@ -2,7 +2,6 @@ using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Plugins.Language;
 using SolbeTec.Resources;
 using SolbeTec.User.TormeViaEnvironments;
 

@@ -1,7 +1,6 @@
 using Core.CoreOS.Input;
 using System;
 using System.Collections.Generic;
-using SolbeTec.Core.IDE.NewGadgetFramework;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents2;

@@ -12,7 +12,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.TextMate;
-using SolbeTec.Theme;
 using SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components

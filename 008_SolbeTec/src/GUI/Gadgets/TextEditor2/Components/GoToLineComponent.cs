@@ -1,6 +1,5 @@
 using Core.CoreOS.Input;
 using System.Linq;
-using SolbeTec.Core.Utils.Async;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using SolbeTec.Core.Utils;
-using SolbeTec.Imp;
 using SolbeTec.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.TextEditor2.Text;

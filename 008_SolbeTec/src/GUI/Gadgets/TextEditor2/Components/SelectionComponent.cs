@@ -4,7 +4,6 @@ using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Cursor;
 using SolbeTec.TextEditor2.Text;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
