@@ -23,13 +23,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         
         public bool EnableContextMenu { get; set; } = true;
         
-        public enum eNineSliceRenderMode  : int
-        {
-            UseSpriteSetting, // Use the 9-Slice enabled property of the real sprite
-            Enabled, // 9 Slice is always on
-            Disabled // 9-slice is always off
-        }
-
         public eNineSliceRenderMode EnableNineSlice { get; set; } = eNineSliceRenderMode.UseSpriteSetting;
 
         public bool CacheInView = true;

@@ -45,7 +45,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		{
 			Disabled				=	0,
 			UseSpriteSetting		=	1,
-			Always					=	2
+			Always					=	2,
+			// Names the sprite and sequence editors use for the same modes; Outline renders as
+			// the sprite's own setting.
+			Never					=	Disabled,
+			None					=	Disabled,
+			Outline					=	3
 		}
 
 		public enum eVectorSpriteRenderMode

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Textures = SolbeTec.Graphics.TextureManager;
-using SolbeTec.AssetManagers;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;

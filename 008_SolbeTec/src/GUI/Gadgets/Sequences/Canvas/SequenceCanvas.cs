@@ -56,7 +56,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		Matrix4 m_rootMatrix;
 		Colour m_rootColor;
 
-		SmartGuideManager m_smartGuide;
 		IList<CanvasItem> m_inspectorHighlightItems;
 
 		bool m_toolboxForceDetach = false;
