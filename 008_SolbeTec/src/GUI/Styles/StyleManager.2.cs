@@ -10,7 +10,7 @@ using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.AngularSelect;
+using static SolbeTec.GUI.Gadgets.AngularSelect;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Themes;

@@ -6,7 +6,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Themes;
-using FileAccessRight = SolbeTec.FileAPI.FileSystem.FileAccessRight;
 
 namespace SolbeTec.GUI.Styles
 {

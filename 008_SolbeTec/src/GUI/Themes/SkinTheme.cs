@@ -6,7 +6,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.FileAPI;
-using FileAccessRight = SolbeTec.FileAPI.FileSystem.FileAccessRight;
 
 namespace SolbeTec.GUI.Themes
 {
