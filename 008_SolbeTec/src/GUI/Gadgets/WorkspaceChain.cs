@@ -16,27 +16,14 @@ namespace SolbeTec.GUI.Gadgets
     /// from (an object's events beside the object, code beside its event), with a line drawn
     /// from that gadget to the window. The chain is as big as its windows.
     /// </summary>
-    public class WorkspaceChain : GUIBase, IGadget
+    public partial class WorkspaceChain : GUIBase, IGadget
     //---------------------------------------------------------------------------
     {
-        //---------------------------------------------------------------------------
-        public class WorkspaceGlobalSettings
-        {
-            public enum eImageFit
-            {
-                Stretch,
-                Tile,
-                BestFit,
-                DesktopStretch,
-                ScreenStretch,
-            }
-
-            /// <summary>
-            /// Gap in DPI pixels between a window and the windows linked from it.
-            /// </summary>
-            public static float LinkGap { get; set; } = 32.0f;
-            public static float RootGap { get; set; } = 16.0f;
-        }
+        /// <summary>
+        /// Gaps in DPI pixels between a window and the windows linked from it, and between roots.
+        /// </summary>
+        private const float kLinkGap = 32.0f;
+        private const float kRootGap = 16.0f;
 
         //---------------------------------------------------------------------------
         /// <summary>
@@ -191,8 +178,8 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         private void ChainLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
         {
-            float linkGap = WorkspaceGlobalSettings.LinkGap * DPIPixelToScreenConversion;
-            float rootGap = WorkspaceGlobalSettings.RootGap * DPIPixelToScreenConversion;
+            float linkGap = kLinkGap * DPIPixelToScreenConversion;
+            float rootGap = kRootGap * DPIPixelToScreenConversion;
             float y = 0;
             float right = 0, bottom = 0;
             foreach (var root in m_roots)

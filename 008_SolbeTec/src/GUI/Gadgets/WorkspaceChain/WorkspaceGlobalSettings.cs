@@ -1,7 +1,9 @@
 using SolbeTec.Core.Utils.Preferences;
 
-namespace SolbeTec.GUI.Gadgets.WorkspaceChain
+namespace SolbeTec.GUI.Gadgets
 {
+	public partial class WorkspaceChain
+	{
 	/// <summary>
 	/// Preferences every workspace area reads: the background image behind the workspaces and how
 	/// it is fitted (WorkspaceArea draws it).
@@ -27,5 +29,6 @@ namespace SolbeTec.GUI.Gadgets.WorkspaceChain
 
 		[Prefs(Root + "BackgroundImage_Fit", 30, "Background image fit", "WorkspaceSettings_BackgroundImageFit", ePrefType.Enum)]
 		public eImageFit BackgroundImageFit { get; set; } = eImageFit.BestFit;
+	}
 	}
 }
