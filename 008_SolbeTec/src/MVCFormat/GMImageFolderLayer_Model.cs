@@ -208,7 +208,7 @@ namespace SolbeTec.MVCFormat
 		}
 
 		/// <summary>
-		/// Every layer under this folder, the layers inside its sub-folders included, in order.
+		/// The controllers of the layers directly in this folder, in order.
 		/// </summary>
 		public List<GMImageLayer_Controller> GetChildLayers()
 		{
@@ -219,11 +219,6 @@ namespace SolbeTec.MVCFormat
 				{
 					if (layer == null) continue;
 					children.Add(layer.controller);
-					GMImageFolderLayer_Model folder = layer as GMImageFolderLayer_Model;
-					if (folder != null)
-					{
-						children.AddRange(folder.GetChildLayers());
-					}
 				}
 			}
 			return children;

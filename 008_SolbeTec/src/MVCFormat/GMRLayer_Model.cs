@@ -32,6 +32,8 @@ namespace SolbeTec.MVCFormat
 		private string m_name = "";
 		private bool m_inheritSubLayers;
 		private List<GMRLayer_Model> m_layers = new List<GMRLayer_Model>();
+		private bool m_suppressLayerEvents;
+		private GMRLayer_View m_parentLayer;
 
 		public new GMRLayer_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMRLayer_Controller; } }
 		public new GMRLayer_View view { get { if (m_view == null) { CreateView(); } return m_view as GMRLayer_View; } }
@@ -55,6 +57,27 @@ namespace SolbeTec.MVCFormat
 		public GMRLayer_Model(Guid _id, ModelManager _pModelManager, GMRLayer_Model _cloneModel) : base(_id, _pModelManager, _cloneModel)
 		{
 			m_modelName = "GMRLayer";
+		}
+
+		/// <summary>
+		/// A layer made for a room: the room is kept so the layer can find the layer holding it.
+		/// </summary>
+		public GMRLayer_Model(GMRoom_View _ownerRoom) : this()
+		{
+			m_ownerRoom = _ownerRoom;
+		}
+
+		public GMRLayer_Model(Guid _id, ModelManager _pModelManager, GMRoom_View _ownerRoom) : this(_id, _pModelManager)
+		{
+			m_ownerRoom = _ownerRoom;
+		}
+
+		private GMRoom_View m_ownerRoom;
+
+		public GMRoom_View ownerRoom
+		{
+			get { return m_ownerRoom; }
+			set { m_ownerRoom = value; }
 		}
 
 		#endregion Construction
@@ -158,6 +181,20 @@ namespace SolbeTec.MVCFormat
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("layers", value, ref m_layers); Throw_OnChange("layers"); } }
 		}
 
+		[DataMember]
+		public bool suppressLayerEvents
+		{
+			get { return (bool)GetConfigProperty("suppressLayerEvents", m_suppressLayerEvents); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, suppressLayerEvents)) { SetConfigProperty("suppressLayerEvents", value, ref m_suppressLayerEvents); Throw_OnChange("suppressLayerEvents"); } }
+		}
+
+		[DataMember]
+		public GMRLayer_View parentLayer
+		{
+			get { return (GMRLayer_View)GetConfigProperty("parentLayer", m_parentLayer); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, parentLayer)) { SetConfigProperty("parentLayer", value, ref m_parentLayer); Throw_OnChange("parentLayer"); } }
+		}
+
 		#endregion Properties
 
 		#region MVC Functions
@@ -181,6 +218,8 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_name, copyModel.m_name)) { m_name = copyModel.m_name; if (_sendEvents) { Throw_OnChange("name"); } }
 				if (!ComparePropertyValue(m_inheritSubLayers, copyModel.m_inheritSubLayers)) { m_inheritSubLayers = copyModel.m_inheritSubLayers; if (_sendEvents) { Throw_OnChange("inheritSubLayers"); } }
 				m_layers = copyModel.m_layers?.ConvertAll(_m => _m != null ? (GMRLayer_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("layers"); }
+				if (!ComparePropertyValue(m_suppressLayerEvents, copyModel.m_suppressLayerEvents)) { m_suppressLayerEvents = copyModel.m_suppressLayerEvents; if (_sendEvents) { Throw_OnChange("suppressLayerEvents"); } }
+				if (!ComparePropertyValue(m_parentLayer, copyModel.m_parentLayer)) { m_parentLayer = copyModel.m_parentLayer; if (_sendEvents) { Throw_OnChange("parentLayer"); } }
 			}
 		}
 
@@ -204,6 +243,8 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_name, copyModel.m_name)) { m_name = copyModel.m_name; _changeList.Add(new ModelPropertyChange(this, "name")); }
 				if (!ComparePropertyValue(m_inheritSubLayers, copyModel.m_inheritSubLayers)) { m_inheritSubLayers = copyModel.m_inheritSubLayers; _changeList.Add(new ModelPropertyChange(this, "inheritSubLayers")); }
 				m_layers = copyModel.m_layers != null ? new List<GMRLayer_Model>(copyModel.m_layers) : null; _changeList.Add(new ModelPropertyChange(this, "layers"));
+				if (!ComparePropertyValue(m_suppressLayerEvents, copyModel.m_suppressLayerEvents)) { m_suppressLayerEvents = copyModel.m_suppressLayerEvents; _changeList.Add(new ModelPropertyChange(this, "suppressLayerEvents")); }
+				if (!ComparePropertyValue(m_parentLayer, copyModel.m_parentLayer)) { m_parentLayer = copyModel.m_parentLayer; _changeList.Add(new ModelPropertyChange(this, "parentLayer")); }
 			}
 		}
 
@@ -311,6 +352,76 @@ namespace SolbeTec.MVCFormat
 
 		public new GMRLayer_Model Clone() { return (GMRLayer_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User Code
+		/// <summary>
+		/// Tells the layer's listeners that its sub-layers changed.
+		/// </summary>
+		public void LayersChanged()
+		{
+			Throw_OnChange("layers");
+		}
+
+		/// <summary>
+		/// The layer whose sub-layers hold this one; null for a layer at the top of its room.
+		/// </summary>
+		public GMRLayer_Controller OwnerLayer()
+		{
+			if (m_ownerRoom == null || m_ownerRoom.layers == null)
+			{
+				return null;
+			}
+			foreach (GMRLayer_View layer in m_ownerRoom.layers)
+			{
+				GMRLayer_Model owner = layer != null ? FindOwner(ModelBase.FindModel(layer.id) as GMRLayer_Model) : null;
+				if (owner != null)
+				{
+					return owner.controller;
+				}
+			}
+			return null;
+		}
+
+		private GMRLayer_Model FindOwner(GMRLayer_Model _layer)
+		{
+			if (_layer == null || _layer.layers == null)
+			{
+				return null;
+			}
+			foreach (GMRLayer_Model child in _layer.layers)
+			{
+				if (child == this)
+				{
+					return _layer;
+				}
+				GMRLayer_Model owner = FindOwner(child);
+				if (owner != null)
+				{
+					return owner;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// The controllers of this layer's direct sub-layers.
+		/// </summary>
+		public List<GMRLayer_Controller> GetChildLayers()
+		{
+			List<GMRLayer_Controller> children = new List<GMRLayer_Controller>();
+			if (layers != null)
+			{
+				foreach (GMRLayer_Model layer in layers)
+				{
+					if (layer != null)
+					{
+						children.Add(layer.controller);
+					}
+				}
+			}
+			return children;
+		}
+		#endregion User Code
 	}
 
 	#endregion Model

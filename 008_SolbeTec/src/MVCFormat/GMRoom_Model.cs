@@ -46,6 +46,9 @@ namespace SolbeTec.MVCFormat
 		private bool m_inheritRoomSettings;
 		private bool m_inheritViewSettings;
 		private bool m_inheritPhysicsSettings;
+		private GMRoomSettings_Model m_roomSettings;
+		private GMRoomViewSettings_Model m_viewSettings;
+		private GMRoomPhysicsSettings_Model m_physicsSettings;
 
 		public new GMRoom_Controller controller { get { if (m_controller == null) { CreateController(); } return m_controller as GMRoom_Controller; } }
 		public new GMRoom_View view { get { if (m_view == null) { CreateView(); } return m_view as GMRoom_View; } }
@@ -270,6 +273,27 @@ namespace SolbeTec.MVCFormat
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, inheritPhysicsSettings)) { SetConfigProperty("inheritPhysicsSettings", value, ref m_inheritPhysicsSettings); Throw_OnChange("inheritPhysicsSettings"); } }
 		}
 
+		[DataMember]
+		public GMRoomSettings_Model roomSettings
+		{
+			get { return (GMRoomSettings_Model)GetConfigProperty("roomSettings", m_roomSettings); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, roomSettings)) { SetConfigProperty("roomSettings", value, ref m_roomSettings); Throw_OnChange("roomSettings"); } }
+		}
+
+		[DataMember]
+		public GMRoomViewSettings_Model viewSettings
+		{
+			get { return (GMRoomViewSettings_Model)GetConfigProperty("viewSettings", m_viewSettings); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, viewSettings)) { SetConfigProperty("viewSettings", value, ref m_viewSettings); Throw_OnChange("viewSettings"); } }
+		}
+
+		[DataMember]
+		public GMRoomPhysicsSettings_Model physicsSettings
+		{
+			get { return (GMRoomPhysicsSettings_Model)GetConfigProperty("physicsSettings", m_physicsSettings); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, physicsSettings)) { SetConfigProperty("physicsSettings", value, ref m_physicsSettings); Throw_OnChange("physicsSettings"); } }
+		}
+
 		#endregion Properties
 
 		#region MVC Functions
@@ -307,6 +331,9 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_inheritRoomSettings, copyModel.m_inheritRoomSettings)) { m_inheritRoomSettings = copyModel.m_inheritRoomSettings; if (_sendEvents) { Throw_OnChange("inheritRoomSettings"); } }
 				if (!ComparePropertyValue(m_inheritViewSettings, copyModel.m_inheritViewSettings)) { m_inheritViewSettings = copyModel.m_inheritViewSettings; if (_sendEvents) { Throw_OnChange("inheritViewSettings"); } }
 				if (!ComparePropertyValue(m_inheritPhysicsSettings, copyModel.m_inheritPhysicsSettings)) { m_inheritPhysicsSettings = copyModel.m_inheritPhysicsSettings; if (_sendEvents) { Throw_OnChange("inheritPhysicsSettings"); } }
+				if (m_roomSettings != copyModel.m_roomSettings) { m_roomSettings = (GMRoomSettings_Model)copyModel.m_roomSettings?.Clone(); if (_sendEvents) { Throw_OnChange("roomSettings"); } }
+				if (m_viewSettings != copyModel.m_viewSettings) { m_viewSettings = (GMRoomViewSettings_Model)copyModel.m_viewSettings?.Clone(); if (_sendEvents) { Throw_OnChange("viewSettings"); } }
+				if (m_physicsSettings != copyModel.m_physicsSettings) { m_physicsSettings = (GMRoomPhysicsSettings_Model)copyModel.m_physicsSettings?.Clone(); if (_sendEvents) { Throw_OnChange("physicsSettings"); } }
 			}
 		}
 
@@ -344,12 +371,18 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_inheritRoomSettings, copyModel.m_inheritRoomSettings)) { m_inheritRoomSettings = copyModel.m_inheritRoomSettings; _changeList.Add(new ModelPropertyChange(this, "inheritRoomSettings")); }
 				if (!ComparePropertyValue(m_inheritViewSettings, copyModel.m_inheritViewSettings)) { m_inheritViewSettings = copyModel.m_inheritViewSettings; _changeList.Add(new ModelPropertyChange(this, "inheritViewSettings")); }
 				if (!ComparePropertyValue(m_inheritPhysicsSettings, copyModel.m_inheritPhysicsSettings)) { m_inheritPhysicsSettings = copyModel.m_inheritPhysicsSettings; _changeList.Add(new ModelPropertyChange(this, "inheritPhysicsSettings")); }
+				if (!ComparePropertyValue(m_roomSettings, copyModel.m_roomSettings)) { m_roomSettings = copyModel.m_roomSettings; _changeList.Add(new ModelPropertyChange(this, "roomSettings")); }
+				if (!ComparePropertyValue(m_viewSettings, copyModel.m_viewSettings)) { m_viewSettings = copyModel.m_viewSettings; _changeList.Add(new ModelPropertyChange(this, "viewSettings")); }
+				if (!ComparePropertyValue(m_physicsSettings, copyModel.m_physicsSettings)) { m_physicsSettings = copyModel.m_physicsSettings; _changeList.Add(new ModelPropertyChange(this, "physicsSettings")); }
 			}
 		}
 
 		public override List<ModelBase> AllSubMVCModels()
 		{
 			List<ModelBase> submodels = base.AllSubMVCModels();
+			if (m_roomSettings != null) { submodels.Add(m_roomSettings); submodels.AddRange(m_roomSettings.AllSubMVCModels()); }
+			if (m_viewSettings != null) { submodels.Add(m_viewSettings); submodels.AddRange(m_viewSettings.AllSubMVCModels()); }
+			if (m_physicsSettings != null) { submodels.Add(m_physicsSettings); submodels.AddRange(m_physicsSettings.AllSubMVCModels()); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			return submodels;
@@ -361,6 +394,9 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DeleteMVCObjectReferences()
 		{
+			if (m_roomSettings != null) { m_roomSettings.Delete(); }
+			if (m_viewSettings != null) { m_viewSettings.Delete(); }
+			if (m_physicsSettings != null) { m_physicsSettings.Delete(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.Delete(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.Delete(); } } }
 			base.DeleteMVCObjectReferences();
@@ -368,6 +404,9 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DestroyMVCObjectReferences()
 		{
+			if (m_roomSettings != null) { m_roomSettings.Destroy(); }
+			if (m_viewSettings != null) { m_viewSettings.Destroy(); }
+			if (m_physicsSettings != null) { m_physicsSettings.Destroy(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in new List<GMRView_Model>(m_views)) { if (subModel != null) { subModel.Destroy(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in new List<GMRLayer_Model>(m_layers)) { if (subModel != null) { subModel.Destroy(); } } }
 			base.DestroyMVCObjectReferences();
@@ -375,6 +414,9 @@ namespace SolbeTec.MVCFormat
 
 		internal override void DisposeMVCObjectReferences()
 		{
+			if (m_roomSettings != null) { m_roomSettings.Dispose(); }
+			if (m_viewSettings != null) { m_viewSettings.Dispose(); }
+			if (m_physicsSettings != null) { m_physicsSettings.Dispose(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in new List<GMRView_Model>(m_views)) { if (subModel != null) { subModel.Dispose(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in new List<GMRLayer_Model>(m_layers)) { if (subModel != null) { subModel.Dispose(); } } }
 			base.DisposeMVCObjectReferences();
@@ -416,18 +458,27 @@ namespace SolbeTec.MVCFormat
 
 		protected override void MVCConfigsFunction(MethodBase _method, object[] _params)
 		{
+			if (m_roomSettings != null) { _method.Invoke(m_roomSettings, _params); }
+			if (m_viewSettings != null) { _method.Invoke(m_viewSettings, _params); }
+			if (m_physicsSettings != null) { _method.Invoke(m_physicsSettings, _params); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
+			if (m_roomSettings != null) { m_roomSettings.AbsorbConfigDeltas(_configDeltas); }
+			if (m_viewSettings != null) { m_viewSettings.AbsorbConfigDeltas(_configDeltas); }
+			if (m_physicsSettings != null) { m_physicsSettings.AbsorbConfigDeltas(_configDeltas); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
 		}
 
 		protected override void ClearSubMVCConfigDeltas(string _config)
 		{
+			if (m_roomSettings != null) { m_roomSettings.ClearConfigDelta(_config); }
+			if (m_viewSettings != null) { m_viewSettings.ClearConfigDelta(_config); }
+			if (m_physicsSettings != null) { m_physicsSettings.ClearConfigDelta(_config); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
 			base.ClearSubMVCConfigDeltas(_config);
@@ -435,6 +486,9 @@ namespace SolbeTec.MVCFormat
 
 		protected override bool CheckSubMVCDirty()
 		{
+			if (m_roomSettings != null) { if (m_roomSettings.CheckDirty()) { return true; }; }
+			if (m_viewSettings != null) { if (m_viewSettings.CheckDirty()) { return true; }; }
+			if (m_physicsSettings != null) { if (m_physicsSettings.CheckDirty()) { return true; }; }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
 			return base.CheckSubMVCDirty();
@@ -442,6 +496,9 @@ namespace SolbeTec.MVCFormat
 
 		protected override void SetSubMVCDirty(bool _dirty)
 		{
+			if (m_roomSettings != null) { m_roomSettings.SetDirty(_dirty, true); }
+			if (m_viewSettings != null) { m_viewSettings.SetDirty(_dirty, true); }
+			if (m_physicsSettings != null) { m_physicsSettings.SetDirty(_dirty, true); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
 			base.SetSubMVCDirty(_dirty);
@@ -449,6 +506,9 @@ namespace SolbeTec.MVCFormat
 
 		public override void RegisterSubMVCModels()
 		{
+			if (m_roomSettings != null) { ModelManager?.RegisterObject(m_roomSettings); m_roomSettings.RegisterSubMVCModels(); }
+			if (m_viewSettings != null) { ModelManager?.RegisterObject(m_viewSettings); m_viewSettings.RegisterSubMVCModels(); }
+			if (m_physicsSettings != null) { ModelManager?.RegisterObject(m_physicsSettings); m_physicsSettings.RegisterSubMVCModels(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
 			base.RegisterSubMVCModels();
@@ -456,6 +516,9 @@ namespace SolbeTec.MVCFormat
 
 		internal override void ReregisterSubMVCModels()
 		{
+			if (m_roomSettings != null) { ModelManager?.ReregisterObject(m_roomSettings); m_roomSettings.ReregisterSubMVCModels(); }
+			if (m_viewSettings != null) { ModelManager?.ReregisterObject(m_viewSettings); m_viewSettings.ReregisterSubMVCModels(); }
+			if (m_physicsSettings != null) { ModelManager?.ReregisterObject(m_physicsSettings); m_physicsSettings.ReregisterSubMVCModels(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
 			base.ReregisterSubMVCModels();
@@ -463,6 +526,9 @@ namespace SolbeTec.MVCFormat
 
 		public override void Finalise()
 		{
+			if (m_roomSettings != null) { m_roomSettings.Finalise(); }
+			if (m_viewSettings != null) { m_viewSettings.Finalise(); }
+			if (m_physicsSettings != null) { m_physicsSettings.Finalise(); }
 			if (m_views != null) { foreach (GMRView_Model subModel in m_views) { if (subModel != null) { subModel.Finalise(); } } }
 			if (m_layers != null) { foreach (GMRLayer_Model subModel in m_layers) { if (subModel != null) { subModel.Finalise(); } } }
 			base.Finalise();
