@@ -91,17 +91,17 @@ namespace SolbeTec.Tests.MVC
 		[Fact]
 		public void ControllerSetNotifiesModelControllerAndViewAndViewReadsIt()
 		{
-			NoteModel model = m_manager.CreateObject<NoteModel>("Note");
-			List<string> onModel = Listen(model, out var h1), onController = Listen(model.controller, out var h2), onView = Listen(model.view, out var h3);
+			GMCurvePoint_Model point = m_manager.CreateObject<GMCurvePoint_Model>("GMCurvePoint");
+			List<string> onModel = Listen(point, out var h1), onController = Listen(point.controller, out var h2), onView = Listen(point.view, out var h3);
 
-			model.controller.size = 42;
-			model.controller.size = 42; // equal value: no second notification
+			point.controller.x = 42;
+			point.controller.x = 42; // equal value: no second notification
 
-			Assert.Equal(42, model.view.size);
-			Assert.Equal(new[] { "NoteModel.size" }, onModel);
-			Assert.Equal(new[] { "NoteController.size" }, onController);
-			Assert.Equal(new[] { "NoteView.size" }, onView);
-			Assert.True(model.controller.IsDirty());
+			Assert.Equal(42, point.view.x);
+			Assert.Equal(new[] { "GMCurvePoint_Model.x" }, onModel);
+			Assert.Equal(new[] { "GMCurvePoint_Controller.x" }, onController);
+			Assert.Equal(new[] { "GMCurvePoint_View.x" }, onView);
+			Assert.True(point.controller.IsDirty());
 			GC.KeepAlive(new object[] { h1, h2, h3 });
 		}
 
@@ -127,27 +127,28 @@ namespace SolbeTec.Tests.MVC
 		[Fact]
 		public void ConfigValueDiffersPerConfigAndFallsBackToDefault()
 		{
-			NoteModel model = m_manager.CreateObject<NoteModel>("Note");
-			model.controller.PushConfig("Release");
-			model.size = 1;
-			model.title = "not configurable";
-			Assert.True(model.controller.PopConfig());
+			GMExtensionOption_Model option = m_manager.CreateObject<GMExtensionOption_Model>("GMExtensionOption");
+			GMExtensionOption_Controller controller = option.controller;
+			controller.PushConfig("Release");
+			controller.value = "on";
+			controller.name = "not_configurable";
+			Assert.True(controller.PopConfig());
 
-			model.controller.PushConfig("Debug");
-			Assert.Equal(10, model.size);
-			model.size = 2;
-			model.controller.PopConfig();
+			controller.PushConfig("Debug");
+			Assert.Equal("default", option.view.value);
+			controller.value = "off";
+			controller.PopConfig();
 
-			Assert.Equal(10, model.size);
-			Assert.Equal("not configurable", model.title);
-			model.controller.PushConfig("Release");
-			Assert.Equal(1, model.size);
-			model.controller.PopConfig();
-			Assert.False(model.controller.PopConfig());
+			Assert.Equal("default", option.view.value);
+			Assert.Equal("not_configurable", option.view.name);
+			controller.PushConfig("Release");
+			Assert.Equal("on", option.view.value);
+			controller.PopConfig();
+			Assert.False(controller.PopConfig());
 
-			var saved = model.controller.GetConfigDeltasForSave();
-			Assert.Equal(1, saved["Release"][model.id].AsDictionary()["size"]);
-			Assert.Equal(2, saved["Debug"][model.id].AsDictionary()["size"]);
+			var saved = controller.GetConfigDeltasForSave();
+			Assert.Equal("on", saved["Release"][option.id].AsDictionary()["value"]);
+			Assert.Equal("off", saved["Debug"][option.id].AsDictionary()["value"]);
 		}
 
 		[Fact]
@@ -224,15 +225,15 @@ namespace SolbeTec.Tests.MVC
 			Assert.Equal(eConfigTreeResult.ConfigDoesNotExist, ConfigTree.AddConfig("Orphan", "Nowhere"));
 			Assert.Equal(new[] { "MobileDemo", "Mobile", "default" }, ConfigTree.GetConfigStack("MobileDemo").ToArray());
 
-			NoteModel model = m_manager.CreateObject<NoteModel>("Note");
+			GMExtensionOption_Model model = m_manager.CreateObject<GMExtensionOption_Model>("GMExtensionOption");
 			model.PushConfig("MobileDemo");
-			model.size = 5;
+			model.copyToTargets = 5;
 			model.PopConfig();
 			Assert.Equal(eConfigTreeResult.OK, ConfigTree.MergeConfigs("MobileDemo", "Mobile"));
 
 			Assert.DoesNotContain("MobileDemo", ConfigTree.GetAvailableConfigs());
 			model.PushConfig("Mobile");
-			Assert.Equal(5, model.size);
+			Assert.Equal(5, model.copyToTargets);
 			model.PopConfig();
 
 			ConfigTree.DeleteConfig("Mobile");
