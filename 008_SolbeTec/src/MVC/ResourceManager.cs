@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 
-using SolbeTec.Generics.Model;
 
 using AudioGroup = System.Collections.Generic.Dictionary<string, object>;
 using SoundsList = System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>;

@@ -124,7 +124,7 @@ namespace SolbeTec.MVC
             AssemblyName assemblyName = new AssemblyName(typeName);
             // Every call defines a new dynamic assembly that cannot be unloaded, which is why the
             // type-reuse check above matters.
-            return AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run).DefineDynamicModule("IDEModule").
+            return AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run).DefineDynamicModule("IDEModule").
                 DefineType(typeName, TypeAttributes.Public | TypeAttributes.Class | TypeAttributes.AutoClass | TypeAttributes.BeforeFieldInit);
         }
 
