@@ -2,7 +2,6 @@ using System;
 using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
-using Utils;
 using SolbeTec.Inspector;
 using Config;
 using Event;

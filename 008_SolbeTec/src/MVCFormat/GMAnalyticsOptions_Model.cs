@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Xml.Serialization;
-using Utils;
 using SolbeTec;
 using SolbeTec.Core.Serialize;
 using SolbeTec.Core.Localisation;

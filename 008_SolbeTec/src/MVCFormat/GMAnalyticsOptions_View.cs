@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Utils;
 using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;

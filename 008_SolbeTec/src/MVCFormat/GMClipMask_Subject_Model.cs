@@ -9,7 +9,6 @@ using SolbeTec.MVC;
 using SolbeTec.MVC.Sequences;
 using Tools;
 using Tools.Parsing;
-using Utils;
 using SolbeTec.Time;
 using SolbeTec.Resources;
 

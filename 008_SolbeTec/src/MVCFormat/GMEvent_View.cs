@@ -2,11 +2,9 @@ using System;
 using SolbeTec;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
-using Utils;
 using SolbeTec.Resources;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using SolbeTec.Serialization;
 
 
 namespace SolbeTec.MVCFormat

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Reflection;
-using SolbeTec.Serialization;
 using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.MasterControl;

@@ -2,7 +2,6 @@ using System;
 
 using SolbeTec.Resources;
 using SolbeTec.Core;
-using SolbeTec.Serialization;
 using SolbeTec.Tools;
 using SolbeTec.Workspace;
 using SolbeTec.MVC;

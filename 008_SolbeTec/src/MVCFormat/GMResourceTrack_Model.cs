@@ -6,7 +6,6 @@ using SolbeTec;
 
 using SolbeTec.Resources;
 using SolbeTec.Helpers;
-using SolbeTec.Serialization;
 using SolbeTec.Inspector;
 
 using SolbeTec.MVC;

@@ -49,7 +49,6 @@ using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
 using SolbeTec.Resources;
 using SolbeTec.Resources.Tree;
-using SolbeTec.Serialization;
 using SolbeTec.Utils;
 namespace SolbeTec.MVCFormat {
     [DataContract]
