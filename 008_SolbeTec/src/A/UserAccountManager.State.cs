@@ -89,6 +89,12 @@ namespace A
 
 		internal void DoRSSDownload(string _feedUrl, List<RuntimeEntry> _runtimes) { DownloadRuntimeFeed(_feedUrl, _runtimes); }
 
+		/// <summary>The newest runtime of the list, or of the installed ones only (A(list, bool)).</summary>
+		private static RuntimeEntry FindLatestRuntime(List<RuntimeEntry> _runtimes, bool _installedOnly) { return A(_runtimes, _installedOnly); }
+
+		/// <summary>Raised with true when a runtime the login needs is missing, false once found.</summary>
+		internal event Action<bool> RuntimeNotInstalled;
+
 		/// <summary>This machine's device id, made on first run.</summary>
 		internal string GetLocalUniqueID() { return m_Fields[FIELD_DEVICE_ID]; }
 
