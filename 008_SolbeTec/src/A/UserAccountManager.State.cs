@@ -52,6 +52,7 @@ namespace A
 		internal User GetCurrentUser() { return CurrUser; }
 		internal User GetUser() { return CurrUser; }
 		internal User LoggedInUser { get { return CurrUser; } }
+		internal User GetLoginSession() { return CurrUser; }
 		internal User A() { return CurrUser; }
 
 		/// <summary>Sets the user; CurrUser raises the user events every time.</summary>
@@ -73,6 +74,7 @@ namespace A
 		/// <summary>Checks the update feed for a newer IDE (e).</summary>
 		internal void CheckForIDEUpdates(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
 		internal void NotifyUserIfIDEUpdateAvailable(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
+		internal void CheckForIDEUpdate(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
 
 		/// <summary>Refreshes the single sign-on access token (q): 0 done, 1 failed, 3 offline.</summary>
 		internal int RefreshAccessToken() { return q(); }
