@@ -111,6 +111,7 @@ namespace A
 		internal static bool bqa;
 		internal static bool bqb;
 		internal static bool bpz;
+		internal static bool bqc;
 		private static bool ms_log_session;
 		private static bool ms_log_login_details;
 

@@ -184,7 +184,7 @@ namespace A
 
 			public NetworkProxy proxy;
 
-			public d owner;
+			public UserAccountManager owner;
 
 			/// <summary>
 			/// Clears the owner's references first so a new proxy dialog can be opened while this
@@ -290,7 +290,7 @@ namespace A
 		{
 			public RuntimeEntry runtime;
 
-			public d owner;
+			public UserAccountManager owner;
 
 			/// <summary>
 			/// The flow moves to the fail branch whether or not activation was accepted.
@@ -351,7 +351,7 @@ namespace A
 
 		private sealed class InstallDialogState
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public string link;
 
@@ -408,7 +408,7 @@ namespace A
 
 		private sealed class UpdateDialogState
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public string releaseNotesUrl;
 
@@ -547,7 +547,7 @@ namespace A
 
 		private sealed class UpdateCheckState
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public bool showOnlyWhenNewer;
 
@@ -620,7 +620,7 @@ namespace A
 
 		private sealed class InstallerDownloadState
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public string state;
 
@@ -684,7 +684,7 @@ namespace A
 
 			public bool secondChanged;
 
-			public d owner;
+			public UserAccountManager owner;
 
 			public PostLayoutEvent expandLayout;
 
@@ -740,7 +740,7 @@ namespace A
 		{
 			public Window dialog;
 
-			public d owner;
+			public UserAccountManager owner;
 
 			internal void OnCancel()
 			{
@@ -764,7 +764,7 @@ namespace A
 
 		private sealed class TextInputDialogState
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public TextBox input;
 
@@ -825,7 +825,7 @@ namespace A
 
 		private sealed class SettingsCollector
 		{
-			public d owner;
+			public UserAccountManager owner;
 
 			public Dictionary<string, string> collected;
 

@@ -479,10 +479,10 @@ namespace A
 		internal void SetHttpLogging(bool value)
 		{
 			HttpUtil.ms_logging = value;
-			global::A.d.bpz = value;
-			global::A.d.bqa = value;
-			global::A.d.bqb = value;
-			global::A.d.bqc = value;
+			global::A.UserAccountManager.bpz = value;
+			global::A.UserAccountManager.bqa = value;
+			global::A.UserAccountManager.bqb = value;
+			global::A.UserAccountManager.bqc = value;
 
 			A(value);
 
