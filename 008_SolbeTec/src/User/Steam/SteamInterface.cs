@@ -199,11 +199,11 @@ namespace SolbeTec.User.Steam
 			
 			switch (target)
 			{
-				case global::Core.CoreOS.System.Platform.OS.windows:
+				case global::Core.CoreOS.System.OSType.Windows:
 					return "steam_api64.dll";
-				case global::Core.CoreOS.System.Platform.OS.mac:
+				case global::Core.CoreOS.System.OSType.MacOS:
 					return "libsteam_api.dylib";
-				case global::Core.CoreOS.System.Platform.OS.linux:
+				case global::Core.CoreOS.System.OSType.Linux:
 					return "libsteam_api.so";
 			}
 
