@@ -7,10 +7,8 @@ using System.Runtime.Serialization.Json;
 
 using SolbeTec;
 
-using SolbeTec.Core.Platforms;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
-using SolbeTec.Core.Utils.Serialization;
 using SolbeTec.FileAPI;
 using SolbeTec.Resources;
 
