@@ -85,6 +85,11 @@ namespace A
 		/// <summary>A stored account value, or the default when none is stored (a).</summary>
 		internal string GetConfig(string _key) { return a(_key); }
 
+		/// <summary>The account's user id as stored at login; the store's encryption salts with it.</summary>
+		internal string GetUserId() { return a(FIELD_USER_ID); }
+		internal string GetAccountId() { return GetUserId(); }
+		internal string TokenSalt() { return GetUserId(); }
+
 		/// <summary>The licence checks' values (A(Func) and x()).</summary>
 		internal void SetLicenseValueCallback(Func<string, string> _getValue) { A(_getValue); }
 		internal IReadOnlyDictionary<string, string> GetLicenseValues() { return x(); }

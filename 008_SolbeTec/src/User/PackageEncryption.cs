@@ -7,7 +7,7 @@ using System.Text;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 
-using IDE;
+using static SolbeTec.IDE;
 
 namespace SolbeTec.User
 {
