@@ -85,6 +85,9 @@ namespace A
 		/// <summary>A stored account value, or the default when none is stored (a).</summary>
 		internal string GetConfig(string _key) { return a(_key); }
 
+		/// <summary>Saves the stored account values ("and save it": SavePreferenceKeys).</summary>
+		internal void g() { SavePreferenceKeys(); }
+
 		/// <summary>The account's user id as stored at login; the store's encryption salts with it.</summary>
 		internal string GetUserId() { return a(FIELD_USER_ID); }
 		internal string GetAccountId() { return GetUserId(); }
@@ -205,6 +208,9 @@ namespace A
 		// ----------------------------------------------------------------------
 		// IDE updates and runtimes
 		// ----------------------------------------------------------------------
+
+		/// <summary>Called once a runtime feed has been fetched (FetchRuntimeRSS).</summary>
+		internal delegate void kf();
 
 		private XmlNode bps;
 		private string bpv;
