@@ -254,7 +254,7 @@ namespace A
 			var _valid = 0;
 			Action<string> _check = _e =>
 			{
-				if (!UserManager.A().License.blv().Contains(_e))
+				if (!UserManager.A().License.GetModules().Contains(_e))
 				{
 					_valid = -1;
 				}
@@ -263,7 +263,7 @@ namespace A
 			// failure in reading the licence file alone does not fail the check.
 			Action<string> _fail = _e =>
 			{
-				if (UserManager.A().License.blv().Contains(_e))
+				if (UserManager.A().License.GetModules().Contains(_e))
 				{
 					_valid = -1;
 				}
