@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using Core.CoreOS.FileAPI;
-using OpenTK;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
