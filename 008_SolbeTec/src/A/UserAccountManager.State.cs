@@ -108,6 +108,12 @@ namespace A
 		/// <summary>This machine's device id, made on first run.</summary>
 		internal string GetLocalUniqueID() { return m_Fields[FIELD_DEVICE_ID]; }
 
+		// The Steam account check's addresses: kept in the hidden string table, so no text here.
+		private static readonly string FIELD_LOGIN_CHECK = string.Empty;
+		private static readonly string FIELD_VERSION_CHECK = string.Empty;
+		private static readonly string FIELD_BrandName = string.Empty;
+		private static readonly string FIELD_ABSOLUTE_ACCESS_TOKEN = string.Empty;
+
 		/// <summary>Stored-value keys: the saved login and the single sign-on flag.</summary>
 		private string bow = FIELD_LOGIN;
 		private string box = FIELD_USE_OPERA_SSO;
