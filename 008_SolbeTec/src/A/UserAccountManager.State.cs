@@ -113,6 +113,7 @@ namespace A
 		private static readonly string FIELD_VERSION_CHECK = string.Empty;
 		private static readonly string FIELD_BrandName = string.Empty;
 		private static readonly string FIELD_ABSOLUTE_ACCESS_TOKEN = string.Empty;
+		private static readonly string KEY_MASTER_ATTEMPT_VALUE = string.Empty;
 
 		/// <summary>Stored-value keys: the saved login and the single sign-on flag.</summary>
 		private string bow = FIELD_LOGIN;

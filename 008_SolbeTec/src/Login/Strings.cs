@@ -100,3 +100,15 @@ namespace A
 		}
 	}
 }
+
+namespace A
+{
+	/// <summary>
+	/// Names of the login server's answer entries, kept with the hidden strings: no text here.
+	/// </summary>
+	internal static class Login
+	{
+		internal static readonly string KEY_MASTER_USER = string.Empty;
+		internal static readonly string KEY_MASTER_BUILD_VERSION = string.Empty;
+	}
+}
