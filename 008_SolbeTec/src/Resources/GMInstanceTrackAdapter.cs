@@ -2,7 +2,6 @@ namespace SolbeTec.Resources;
 
 using System;
 using GUI.Gadgets.Sequences.Dope_Sheet;
-using GMTimeline.Model;
 using Core.Utils;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;

@@ -1,7 +1,6 @@
 namespace SolbeTec.Resources;
 
 using System;
-using GMTimeline.Model;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;
 using Sequences;

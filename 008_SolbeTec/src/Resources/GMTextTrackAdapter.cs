@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GUI.Gadgets.Sequences.Dope_Sheet;
-using GMTimeline.Model;
 using Core.Utils;
 using GUI.Gadgets.Sequences;
 using GUI.Gadgets.Sequences.Canvas;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Core.CoreOS.FileAPI;
 using SolbeTec.DnD;
 using SolbeTec.FileAPI;

@@ -29,6 +29,11 @@ public abstract class CanvasFrameItem : CanvasItem
 	public virtual bool CentreOrigin => false;
 
 	/// <summary>
+	/// The corner or edge the frame is anchored at.
+	/// </summary>
+	public virtual eOrigin FrameOrigin => eOrigin.TopLeft;
+
+	/// <summary>
 	/// Whether scaling the item on the canvas changes its frame size instead of its scale.
 	/// </summary>
 	public virtual bool ScaleResizesFrame => false;

@@ -178,4 +178,6 @@ internal class CanvasMouseInteractionItem : MouseInteractionItem
     public override float FrameH => (Item as CanvasFrameItem)?.FrameH ?? 0f;
     
     public override bool CentreOrigin => (Item as CanvasFrameItem)?.CentreOrigin ?? false;
+
+    public override eOrigin FrameOrigin => (Item as CanvasFrameItem)?.FrameOrigin ?? default(eOrigin);
 }
