@@ -451,7 +451,7 @@ namespace SolbeTec.Resources
 
 				float gradientRange = _r - _fr;
 
-				bool clampToRange = _gradientData.GradientSpreadMethod == eGradientSpreadMethod.GSM_Pad;
+				bool clampToRange = _gradientData.GradientSpreadMethod == eGradientSpreadMethod.Pad;
 
 				for (int j = 0; j < _srcpoints.Count; j++)
 				{

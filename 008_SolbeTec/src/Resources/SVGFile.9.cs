@@ -65,10 +65,10 @@ namespace SolbeTec.Resources
 					switch (_gradient.gradientUnits)
 					{
 						case SVGAttribute_gradientUnits.GradientUnits.userSpaceOnUse:
-							_gradientFillStyleData.GradientUnits = eGradientUnits.UserSpace;
+							_gradientFillStyleData.GradientUnits = eGradientUnits.userSpaceOnUse;
 							break;
 						case SVGAttribute_gradientUnits.GradientUnits.objectBoundingBox:
-							_gradientFillStyleData.GradientUnits = eGradientUnits.ObjectBounds;
+							_gradientFillStyleData.GradientUnits = eGradientUnits.objectBoundingBox;
 							break;
 					}
 					switch (_gradient.spreadMethod)
