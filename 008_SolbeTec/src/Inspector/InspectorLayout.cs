@@ -23,6 +23,14 @@ namespace SolbeTec.Inspector
 		private const string LAYOUT_NAME_METHOD		= "InspectorMethod_{0}";
 		private const string LAYOUT_NAME_CATEGORY	= "InspectorCategory";
 
+		// Layouts inspectable attributes name in CustomLayout.
+		public const string SINGLE					= "Inspector_Single";
+		public const string RANGE_FLOAT				= "Inspector_Range_Float";
+		public const string RANGE_INT				= "Inspector_Range_Int";
+		public const string ALIGN_SLIDER_FLOAT		= "Inspector_AlignedSlider_Float";
+		public const string ROTATION_GADGET			= "Inspector_RotationGadget";
+		public const string ALIGN_ICON_PANEL		= "Inspector_AlignIconPanel";
+
 		#endregion
 
 		#region Variables

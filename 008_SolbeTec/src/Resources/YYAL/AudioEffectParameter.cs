@@ -20,6 +20,16 @@ namespace SolbeTec.Resources.YYAL.Enums
 		eCompressorFx,
 		eVolumeFx,
 	}
+
+	/// <summary>The wave shape of the tremolo effect's oscillator.</summary>
+	public enum eLFOShape
+	{
+		Inverse_Sawtooth,
+		Sawtooth,
+		Sine,
+		Square,
+		Triangle,
+	}
 }
 
 namespace SolbeTec.Resources.YYAL.Data
