@@ -380,6 +380,18 @@ namespace SolbeTec.Resources
       return (IKeyframe) null;
     }
 
+    /// <summary>
+    /// The asset the track shows: the Id on the first keyframe's first value, or null when the
+    /// track keys no asset. Tracks whose keys are not asset keys override this.
+    /// </summary>
+    public virtual ResourceBase getDefaultResource()
+    {
+      IReadOnlyList<IKeyframe> keys = getKeyframeStore()?.GetKeyframes();
+      if (keys == null || keys.Count == 0)
+        return null;
+      return (keys[0].First() as AssetKeyframe)?.Id;
+    }
+
     public virtual string getPreviewIcon() => (string) null;
 
     public virtual string getPreviewIconAtKey(IKeyframe _keyframe) => (string) null;

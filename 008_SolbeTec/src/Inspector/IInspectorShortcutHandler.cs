@@ -1,6 +1,6 @@
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Core.Utils.Extensions;
+using static SolbeTec.Core.Utils.Extensions;
 
 namespace SolbeTec.Inspector
 {
