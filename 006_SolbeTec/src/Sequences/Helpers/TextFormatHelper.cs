@@ -133,7 +133,7 @@ namespace SolbeTec.Sequences.Helpers
 				// now adjust the y based on the vertical alignment
 				// can't do this in non-wrap mode since we don't have an area height for bottom/centre/justify modes
 				float yOffset = 0;
-				if (VAlign == eTextAlignment.Centre) {
+				if (VAlign == eTextAlignment.VCentre) {
 					yOffset = (areaSize.y - textheight)/2;
 				} else if (VAlign == eTextAlignment.Right) {
 					// Right is used as bottom here, since vertical alignment reuses the horizontal
@@ -170,7 +170,7 @@ namespace SolbeTec.Sequences.Helpers
 						}
 					} else if (HAlign == eTextAlignment.Right) {
 						line.x = actualareawidth - lineWidth;
-					} else if (HAlign == eTextAlignment.Centre) {
+					} else if (HAlign == eTextAlignment.HCentre) {
 						line.x = (actualareawidth - lineWidth) / 2.0f;
 					}
 				}
