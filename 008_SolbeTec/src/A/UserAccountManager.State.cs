@@ -52,6 +52,7 @@ namespace A
 		internal User GetCurrentUser() { return CurrUser; }
 		internal User GetUser() { return CurrUser; }
 		internal User LoggedInUser { get { return CurrUser; } }
+		internal User GetLoginSession() { return CurrUser; }
 		internal User A() { return CurrUser; }
 
 		/// <summary>Sets the user; CurrUser raises the user events every time.</summary>
@@ -73,6 +74,7 @@ namespace A
 		/// <summary>Checks the update feed for a newer IDE (e).</summary>
 		internal void CheckForIDEUpdates(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
 		internal void NotifyUserIfIDEUpdateAvailable(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
+		internal void CheckForIDEUpdate(bool _respectSkippedVersion) { e(_respectSkippedVersion); }
 
 		/// <summary>Refreshes the single sign-on access token (q): 0 done, 1 failed, 3 offline.</summary>
 		internal int RefreshAccessToken() { return q(); }
@@ -83,14 +85,35 @@ namespace A
 		/// <summary>A stored account value, or the default when none is stored (a).</summary>
 		internal string GetConfig(string _key) { return a(_key); }
 
+		/// <summary>Saves the stored account values ("and save it": SavePreferenceKeys).</summary>
+		internal void g() { SavePreferenceKeys(); }
+
+		/// <summary>The account's user id as stored at login; the store's encryption salts with it.</summary>
+		internal string GetUserId() { return a(FIELD_USER_ID); }
+		internal string GetAccountId() { return GetUserId(); }
+		internal string TokenSalt() { return GetUserId(); }
+
 		/// <summary>The licence checks' values (A(Func) and x()).</summary>
 		internal void SetLicenseValueCallback(Func<string, string> _getValue) { A(_getValue); }
 		internal IReadOnlyDictionary<string, string> GetLicenseValues() { return x(); }
 
 		internal void DoRSSDownload(string _feedUrl, List<RuntimeEntry> _runtimes) { DownloadRuntimeFeed(_feedUrl, _runtimes); }
 
+		/// <summary>The newest runtime of the list, or of the installed ones only (A(list, bool)).</summary>
+		private static RuntimeEntry FindLatestRuntime(List<RuntimeEntry> _runtimes, bool _installedOnly) { return A(_runtimes, _installedOnly); }
+
+		/// <summary>Raised with true when a runtime the login needs is missing, false once found.</summary>
+		internal event Action<bool> RuntimeNotInstalled;
+
 		/// <summary>This machine's device id, made on first run.</summary>
 		internal string GetLocalUniqueID() { return m_Fields[FIELD_DEVICE_ID]; }
+
+		// The Steam account check's addresses: kept in the hidden string table, so no text here.
+		private static readonly string FIELD_LOGIN_CHECK = string.Empty;
+		private static readonly string FIELD_VERSION_CHECK = string.Empty;
+		private static readonly string FIELD_BrandName = string.Empty;
+		private static readonly string FIELD_ABSOLUTE_ACCESS_TOKEN = string.Empty;
+		private static readonly string KEY_MASTER_ATTEMPT_VALUE = string.Empty;
 
 		/// <summary>Stored-value keys: the saved login and the single sign-on flag.</summary>
 		private string bow = FIELD_LOGIN;
@@ -103,6 +126,7 @@ namespace A
 		internal static bool bqa;
 		internal static bool bqb;
 		internal static bool bpz;
+		internal static bool bqc;
 		private static bool ms_log_session;
 		private static bool ms_log_login_details;
 
@@ -191,6 +215,9 @@ namespace A
 		// ----------------------------------------------------------------------
 		// IDE updates and runtimes
 		// ----------------------------------------------------------------------
+
+		/// <summary>Called once a runtime feed has been fetched (FetchRuntimeRSS).</summary>
+		internal delegate void kf();
 
 		private XmlNode bps;
 		private string bpv;

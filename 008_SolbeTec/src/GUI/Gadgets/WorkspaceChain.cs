@@ -16,33 +16,37 @@ namespace SolbeTec.GUI.Gadgets
     /// from (an object's events beside the object, code beside its event), with a line drawn
     /// from that gadget to the window. The chain is as big as its windows.
     /// </summary>
-    public class WorkspaceChain : GUIBase, IGadget
+    public partial class WorkspaceChain : GUIBase, IGadget
     //---------------------------------------------------------------------------
     {
-        //---------------------------------------------------------------------------
-        public class WorkspaceGlobalSettings
-        {
-            public enum eImageFit
-            {
-                Stretch,
-                Tile,
-                BestFit,
-                DesktopStretch,
-                ScreenStretch,
-            }
+        /// <summary>
+        /// Gaps in DPI pixels between a window and the windows linked from it, and between roots.
+        /// </summary>
+        private const float kLinkGap = 32.0f;
+        private const float kRootGap = 16.0f;
 
-            /// <summary>
-            /// Gap in DPI pixels between a window and the windows linked from it.
-            /// </summary>
-            public static float LinkGap { get; set; } = 32.0f;
-            public static float RootGap { get; set; } = 16.0f;
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Settings an editor gives the workspaces it floats over its canvas.
+        /// </summary>
+        public interface IWorkspaceSettings
+        {
+            ref WeakEventStruct<WorkspaceSettingsChanged> OnChange { get; }
         }
+
+        public delegate void WorkspaceSettingsChanged(IWorkspaceSettings _settings);
 
         private readonly List<GUIBase> m_roots = new List<GUIBase>();
         private readonly List<GUIBase> m_links = new List<GUIBase>();
         private readonly Dictionary<GUIBase, GUIBase> m_linkSource = new Dictionary<GUIBase, GUIBase>();
 
         public bool IsMouseDraggingRoot { get; private set; }
+
+        /// <summary>
+        /// Where the chain is not on a workspace (floating over an editor's canvas), how the
+        /// editor brings a gadget into view.
+        /// </summary>
+        public Action<GUIBase> PanToGadgetMethod { get; set; }
 
         //---------------------------------------------------------------------------
         public WorkspaceChain()
@@ -174,8 +178,8 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         private void ChainLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
         {
-            float linkGap = WorkspaceGlobalSettings.LinkGap * DPIPixelToScreenConversion;
-            float rootGap = WorkspaceGlobalSettings.RootGap * DPIPixelToScreenConversion;
+            float linkGap = kLinkGap * DPIPixelToScreenConversion;
+            float rootGap = kRootGap * DPIPixelToScreenConversion;
             float y = 0;
             float right = 0, bottom = 0;
             foreach (var root in m_roots)
@@ -249,6 +253,11 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         public void PanToGadget(GUIBase _gadget, bool _applyZoom = true)
         {
+            if (PanToGadgetMethod != null)
+            {
+                PanToGadgetMethod(_gadget);
+                return;
+            }
             for (var g = parent; g != null; g = g.parent)
             {
                 if (g is Containers.WorkspaceArea area)
