@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace SolbeTec.KeyboardShortcuts;
 
 using System.Runtime.Serialization;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using ns22;
+using SolbeTec.GMLParserLibrary;
 
 namespace SolbeTec.TextEditor
 {
@@ -990,7 +990,7 @@ namespace SolbeTec.TextEditor
                 }
                 this.m_tk = (int)this.getPreprocKeyword(stringBuilder2.ToString());
             }
-            else if (!Class88.Compatible1X && this.m_currCh == '@' && (this.m_nextCh == '"' || this.m_nextCh == '\''))
+            else if (!GMLParser.Compatible1X && this.m_currCh == '@' && (this.m_nextCh == '"' || this.m_nextCh == '\''))
             {
                 // @prefixed string: taken as is, without escape sequences
                 char endString = this.m_nextCh;
@@ -1022,7 +1022,7 @@ namespace SolbeTec.TextEditor
                 this.readChar();
                 this.m_tk = 259;
             }
-            else if ((int)this.m_currCh == 34 || (Class88.Compatible1X && (int)this.m_currCh == 39))
+            else if ((int)this.m_currCh == 34 || (GMLParser.Compatible1X && (int)this.m_currCh == 39))
             {
                 char _quote = m_currCh;
                 RangeInfo item3 = default(RangeInfo);
@@ -1036,7 +1036,7 @@ namespace SolbeTec.TextEditor
                     {
                         break;
                     }
-                    if (!Class88.Compatible1X)
+                    if (!GMLParser.Compatible1X)
                     {
                         // The loop stops on the line break without consuming it, so the
                         // unterminated-string error below is raised and the next token starts on

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Core.CoreOS.FileAPI;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using SolbeTec.Core.Utils;

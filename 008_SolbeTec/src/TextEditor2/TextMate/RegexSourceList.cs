@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace SolbeTec.TextEditor2.TextMate
 {
 	public sealed class RegexSourceList

@@ -1,7 +1,8 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using Core;
 using SolbeTec;
-using SolbeTec.Core.Controller;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.TextEditor2.TextMate;

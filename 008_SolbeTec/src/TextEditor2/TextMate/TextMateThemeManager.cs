@@ -1,8 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Core;
 using SolbeTec;
 using SolbeTec.Core.Utils;
-using Color = Graphics.Color;
 
 namespace SolbeTec.TextEditor2.TextMate;
 
