@@ -1,3 +1,5 @@
+using System.Linq;
+using Core.CoreOS.System;
 using System;
 using System.Collections.Generic;
 namespace SolbeTec.KeyboardShortcuts;

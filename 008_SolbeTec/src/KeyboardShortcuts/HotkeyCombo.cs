@@ -8,9 +8,7 @@ using GMSCJsonLibrary.Versioning;
 using GMSCJsonTree;
 using GMSCLibrary;
 using SolbeTec.Core;
-using SolbeTec.Core.GameMakerStudio;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.HotkeyPlugin;
 using SolbeTec.GUI;
 
 namespace SolbeTec.KeyboardShortcuts;

@@ -2,7 +2,6 @@ using Core.CoreOS.System;
 using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
-using SolbeTec.GMSProxy;
 using static SolbeTec.KeyboardShortcuts.KeyboardShortcutManager;
 
 

@@ -1,7 +1,6 @@
 using GMSCJsonTree;
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.GMSProxy;
 
 
 namespace SolbeTec.KeyboardShortcuts.Serialization
