@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipelines;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
+using OmniSharp.Extensions.LanguageServer.Server;
+using SolbeTec.TextEditor2;
+using Xunit;
+
+namespace SolbeTec.Tests.TextEditor
+{
+	public class LspClientTests
+	{
+		/// <summary>
+		/// Stand-in for a language server's process: a server of the served LSP library on the
+		/// other end of two pipes.
+		/// </summary>
+		sealed class PipeProvider : ILanguageProvider
+		{
+			readonly Pipe m_toServer = new Pipe(), m_toClient = new Pipe();
+			public Task<LanguageServer> Server;
+			public bool ShutdownCalled;
+
+			public Stream ClientOut => m_toClient.Reader.AsStream();
+			public Stream ServerIn { get; private set; }
+			public LspConfig Config { get; } = new LspConfig { Name = "stand-in", Scopes = new List<string> { "source.gml" } };
+			public string RootDir => Path.GetTempPath();
+			public bool IsRunning => Server != null;
+			public event EventHandler Exited { add { } remove { } }
+
+			public void Initialize()
+			{
+				ServerIn = m_toServer.Writer.AsStream();
+				Server = LanguageServer.From(o => o
+					.WithInput(m_toServer.Reader)
+					.WithOutput(m_toClient.Writer)
+					.OnInitialized((server, request, response, ct) =>
+					{
+						response.Capabilities.TextDocumentSync = new TextDocumentSync(TextDocumentSyncKind.Full);
+						response.Capabilities.Experimental = new Dictionary<string, JToken> { ["RenameIdentifier"] = true };
+						return Task.CompletedTask;
+					}));
+			}
+
+			public void Shutdown() => ShutdownCalled = true;
+			public Task WaitForExitAsync() => Task.CompletedTask;
+		}
+
+		[Fact]
+		public async Task The_client_starts_its_server_and_exchanges_initialize()
+		{
+			var provider = new PipeProvider();
+			var client = new LspClient(provider);
+
+			await client.Initialize().WaitAsync(TimeSpan.FromSeconds(20));
+			await provider.Server.WaitAsync(TimeSpan.FromSeconds(20));
+
+			Assert.True(client.IsInitialized);
+			Assert.Equal(TextDocumentSyncKind.Full, client.ServerSyncKind);
+			Assert.True(client.HasCapability("RenameIdentifier"));
+			Assert.False(client.HasCapability("InsertJsDoc"));
+			Assert.Equal(new[] { "source.gml" }, client.GrammarScopes);
+
+			await client.Shutdown().WaitAsync(TimeSpan.FromSeconds(20));
+			Assert.False(client.IsInitialized);
+			Assert.True(provider.ShutdownCalled);
+		}
+	}
+}
