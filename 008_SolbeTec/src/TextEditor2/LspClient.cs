@@ -14,6 +14,7 @@ using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using OmniSharp.Extensions.LanguageServer.Protocol.Serialization;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using SolbeTec.Core.Utils;
+using SolbeTec.TextEditor2.TextMate;
 
 namespace SolbeTec.TextEditor2
 {
@@ -22,7 +23,7 @@ namespace SolbeTec.TextEditor2
 	/// language provider starts. Requests wait for the answer with their id; requests the server
 	/// makes are answered with a null result; other notifications are dropped.
 	/// </summary>
-	public sealed class LspClient
+	public sealed partial class LspClient
 	{
 		readonly ILanguageProvider m_provider;
 		readonly ConcurrentDictionary<long, TaskCompletionSource<JToken>> m_pending = new ConcurrentDictionary<long, TaskCompletionSource<JToken>>();
@@ -147,6 +148,113 @@ namespace SolbeTec.TextEditor2
 		{
 			m_versions.Remove(path);
 			_ = Notify("textDocument/didClose", new DidCloseTextDocumentParams { TextDocument = new TextDocumentIdentifier(DocumentUri.FromFileSystemPath(path)) });
+		}
+
+		public Task<Container<FoldingRange>> AsyncRequestFoldingRange(string path, CancellationToken cancel)
+			=> Request<Container<FoldingRange>>("textDocument/foldingRange", new FoldingRangeRequestParam { TextDocument = Document(path) }, cancel);
+
+		public Task<Container<SymbolInformationOrDocumentSymbol>> AsyncRequestDocumentSymbols(string path, CancellationToken cancel)
+			=> Request<Container<SymbolInformationOrDocumentSymbol>>("textDocument/documentSymbol", new DocumentSymbolParams { TextDocument = Document(path) }, cancel);
+
+		public Task<TextEditContainer> AsyncRequestDocumentFormatting(string path)
+			=> Request<TextEditContainer>("textDocument/formatting", new DocumentFormattingParams { TextDocument = Document(path), Options = new FormattingOptions { TabSize = 4, InsertSpaces = false } }, CancellationToken.None);
+
+		public Task<Hover> AsyncRequestHover(string path, int line, int column, CancellationToken cancel)
+			=> Request<Hover>("textDocument/hover", new HoverParams { TextDocument = Document(path), Position = new Position(line, column) }, cancel);
+
+		/// <summary>
+		/// The first place the server names, or null.
+		/// </summary>
+		public async Task<DocumentDefinitionLink> AsyncRequestDefinition(string path, int line, int column)
+		{
+			var found = await Request<LocationOrLocationLinks>("textDocument/definition", new DefinitionParams { TextDocument = Document(path), Position = new Position(line, column) }, CancellationToken.None).ConfigureAwait(false);
+			var first = found?.FirstOrDefault();
+			if (first == null)
+				return null;
+			if (first.IsLocation)
+				return new DocumentDefinitionLink(first.Location.Uri.GetFileSystemPath(), first.Location.Range.Start.Line, first.Location.Range.Start.Character, first.Location.Range.End.Character);
+			var link = first.LocationLink;
+			return new DocumentDefinitionLink(link.TargetUri.GetFileSystemPath(), link.TargetSelectionRange.Start.Line, link.TargetSelectionRange.Start.Character, link.TargetSelectionRange.End.Character);
+		}
+
+		public Task<CompletionList> AsyncRequestCodeCompletion(string path, int line, int column, string word = null, bool retrigger = false, CancellationToken cancel = default)
+			=> Request<CompletionList>("textDocument/completion", new CompletionParams
+			{
+				TextDocument = Document(path),
+				Position = new Position(line, column),
+				Context = new CompletionContext { TriggerKind = retrigger ? CompletionTriggerKind.TriggerForIncompleteCompletions : CompletionTriggerKind.Invoked },
+			}, cancel);
+
+		public Task<WorkspaceEdit> AsyncRequestRenameIdentifier(string path, int line, int column, string newName)
+			=> Request<WorkspaceEdit>("textDocument/rename", new RenameParams { TextDocument = Document(path), Position = new Position(line, column), NewName = newName }, CancellationToken.None);
+
+		public async Task<IEnumerable<SymbolInformation>> AsyncRequestWorkspaceSymbols(string query)
+		{
+			var found = await Request<Container<SymbolInformation>>("workspace/symbol", new WorkspaceSymbolParams { Query = query }, CancellationToken.None).ConfigureAwait(false);
+			return (IEnumerable<SymbolInformation>)found ?? Array.Empty<SymbolInformation>();
+		}
+
+		public Task ExecuteCommand(Command command)
+		{
+			if (command == null)
+				return Task.CompletedTask;
+			return Request<JToken>("workspace/executeCommand", new ExecuteCommandParams { Command = command.Name, Arguments = command.Arguments }, CancellationToken.None);
+		}
+
+		public async Task<IReadOnlyList<TmTokenLine>> AsyncRequestTokensFull(string path, CancellationToken cancel)
+		{
+			var tokens = await Request<SemanticTokens>("textDocument/semanticTokens/full", new SemanticTokensParams { TextDocument = Document(path) }, cancel).ConfigureAwait(false);
+			return ToTokenLines(tokens, 0);
+		}
+
+		public async Task<IReadOnlyList<TmTokenLine>> AsyncRequestTokensRange(string path, int fromLine, int toLine, CancellationToken cancel)
+		{
+			var tokens = await Request<SemanticTokens>("textDocument/semanticTokens/range", new SemanticTokensRangeParams
+			{
+				TextDocument = Document(path),
+				Range = new OmniSharp.Extensions.LanguageServer.Protocol.Models.Range(fromLine, 0, toLine, 0),
+			}, cancel).ConfigureAwait(false);
+			return ToTokenLines(tokens, fromLine);
+		}
+
+		/// <summary>
+		/// Decodes the server's relative token data (line delta, start delta, length, type,
+		/// modifiers) into one token line per document line from firstLine on; a token's scope is
+		/// the root, its type's name from the legend and then its modifiers' names.
+		/// </summary>
+		IReadOnlyList<TmTokenLine> ToTokenLines(SemanticTokens tokens, int firstLine)
+		{
+			if (tokens == null)
+				return null;
+			var legend = Capabilities?.SemanticTokensProvider?.Legend;
+			var types = legend?.TokenTypes?.Select(t => t.ToString()).ToList() ?? new List<string>();
+			var modifiers = legend?.TokenModifiers?.Select(t => t.ToString()).ToList() ?? new List<string>();
+			var lines = new List<TmTokenLine>();
+			var data = tokens.Data;
+			int line = firstLine, start = 0;
+			for (int i = 0; i + 4 < data.Length; i += 5)
+			{
+				if (data[i] != 0)
+					start = 0;
+				line += data[i];
+				start += data[i + 1];
+				while (lines.Count <= line - firstLine)
+					lines.Add(new TmTokenLine());
+				var scope = new List<string> { LspConfig?.Scopes?.FirstOrDefault() ?? "source", data[i + 3] < types.Count ? types[data[i + 3]] : null };
+				for (int bit = 0; bit < modifiers.Count; bit++)
+					if ((data[i + 4] & (1 << bit)) != 0)
+						scope.Add(modifiers[bit]);
+				lines[line - firstLine].Add(new TmToken { StartIndex = start, EndIndex = start + data[i + 2], Scope = scope });
+			}
+			return lines;
+		}
+
+		static TextDocumentIdentifier Document(string path) => new TextDocumentIdentifier(DocumentUri.FromFileSystemPath(path));
+
+		async Task<T> Request<T>(string method, object parameters, CancellationToken cancel)
+		{
+			JToken result = await Request(method, parameters).WaitAsync(cancel).ConfigureAwait(false);
+			return result == null || result.Type == JTokenType.Null ? default : result.ToObject<T>(m_serializer);
 		}
 
 		void Provider_Exited(object sender, EventArgs e)
