@@ -1,5 +1,4 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.JIT.gml;
 
 namespace SolbeTec.TextEditor
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SolbeTec.Core.JIT.gml;
 
 namespace SolbeTec.TextEditor
 {
