@@ -23,5 +23,15 @@ namespace SolbeTec.Tests.TextEditor
 			Assert.Equal(new OnigRegion.Match(8, 10), next.Matches[0]);
 			Assert.Null(set.Match(text, 10, OnigRegexOptions.None));
 		}
+
+		[Fact]
+		public void NotBeginPosition_stops_an_anchor_at_the_search_start_from_matching()
+		{
+			var set = new OnigSet(new[] { @"\Gab" }, OnigRegexOptions.CaptureGroup);
+			using var text = new OnigString("xab", true);
+
+			Assert.NotNull(set.Match(text, 1, OnigRegexOptions.None));
+			Assert.Null(set.Match(text, 1, OnigRegexOptions.NotBeginPosition));
+		}
 	}
 }
