@@ -1,3 +1,7 @@
+using System.Linq;
+using Core.CoreOS.System;
+using System;
+using System.Collections.Generic;
 namespace SolbeTec.KeyboardShortcuts;
 
 using System.Runtime.Serialization;
