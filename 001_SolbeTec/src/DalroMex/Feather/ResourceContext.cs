@@ -451,9 +451,9 @@ namespace DalroMex.Feather
     /// Raises a lint message to be rendered in the Lint Results panel. Requires a valid lint code.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-    public void RaiseLintMessage(Token startToken, string code)
+    public void RaiseLintMessage(Token token, string code)
     {
-      RaiseLintMessage(startToken, null, code);
+      RaiseLintMessage(token, null, code);
     }
 
     /// <summary>
@@ -494,14 +494,14 @@ namespace DalroMex.Feather
     /// This will tell the lint results to raise a context action menu later.
     /// WARNING: Do not use unless you know what you are doing - consider the API unstable. 
     /// </summary>
-    public void RaiseQuickFix(Token token, string message, ButtonClick action, string group = "10_Ungrouped")
+    public void RaiseQuickFix(Token token, string name, ButtonClick method, string group = "10_Ungrouped")
     {
       if (token == null) throw new ArgumentNullException(nameof(token));
       // A null value counts as length 1, and an empty one is raised to 1, so the range is never
       // empty. A token at column 5 with value "foo" gives columns 4 to 7.
       int length = token.Value?.Length ?? 1;
       length = Math.Max(length, 1);
-      this.RaiseQuickFix(token, token.Column - 1, (token.Column + length) - 1, message, action, group);
+      this.RaiseQuickFix(token, token.Column - 1, (token.Column + length) - 1, name, method, group);
     }
 
     /// <summary>

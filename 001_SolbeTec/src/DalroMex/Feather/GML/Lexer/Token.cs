@@ -65,14 +65,14 @@ namespace DalroMex.Feather.GML.Lexer
         /// <summary>
         /// A null resource throws ArgumentException rather than ArgumentNullException.
         /// </summary>
-        public Token(TokenType type, string value, [CanBeNull] string whitespace, ResourceBase resource, int line, int column, int position)
+        public Token(TokenType type, string value, [CanBeNull] string whitespace, ResourceBase builtin, int line, int indexInLine, int totalIndex)
         {
             Type       = type;
             Value      = value;
-            Resource   = resource ?? throw new ArgumentException("ResourceID cannot be empty", nameof(resource));
+            Resource   = builtin ?? throw new ArgumentException("ResourceID cannot be empty", nameof(builtin));
             Line       = line;
-            Column     = column;
-            Position   = position;
+            Column     = indexInLine;
+            Position   = totalIndex;
             Whitespace = whitespace;
         }
 
@@ -105,14 +105,14 @@ namespace DalroMex.Feather.GML.Lexer
             MacroReference = token.MacroReference;
         }
 
-        public Token(TokenType type, string value, [CanBeNull] string whitespace, ResourceBase resource, int line, int column, int position, Token macroReference)
+        public Token(TokenType type, string value, [CanBeNull] string whitespace, ResourceBase builtin, int line, int indexInLine, int totalIndex, Token macroReference)
         {
             Type       = type;
             Value      = value;
-            Resource   = resource ?? throw new ArgumentException("ResourceID cannot be empty", nameof(resource));
+            Resource   = builtin ?? throw new ArgumentException("ResourceID cannot be empty", nameof(builtin));
             Line       = line;
-            Column     = column;
-            Position   = position;
+            Column     = indexInLine;
+            Position   = totalIndex;
             Whitespace = whitespace;
             MacroReference = macroReference;
         }

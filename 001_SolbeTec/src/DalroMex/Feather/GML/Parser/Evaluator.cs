@@ -102,23 +102,23 @@ namespace DalroMex.Feather.GML.Parser {
             internal double number;
             internal bool boolean;
 
-            public ArgSpec(string ident, bool constant = false) {
-                this.type = constant ? SpecType.CONSTANT : SpecType.STRING;
-                this.str = ident;
+            public ArgSpec(string value, bool allowDefault = false) {
+                this.type = allowDefault ? SpecType.CONSTANT : SpecType.STRING;
+                this.str = value;
                 this.number = 0;
                 this.boolean = false;
             }
-            public ArgSpec(double n) {
+            public ArgSpec(double value) {
                 this.type = SpecType.NUMBER;
                 this.str = null;
-                this.number = n;
+                this.number = value;
                 this.boolean = false;
             }
-            public ArgSpec(bool b) {
+            public ArgSpec(bool value) {
                 this.type = SpecType.BOOL;
                 this.str = null;
                 this.number = 0;
-                this.boolean = b;
+                this.boolean = value;
             }
         }
 
