@@ -9,7 +9,7 @@ namespace DalroMex.Feather.GML.Parser {
         /// Attempts to evaluate an expression to a boolean state.
         /// </summary>
         /// <returns>bool? Not null if it can be evaluated</returns>
-        public static bool? EvaluateBool(Expression expression) {
+        public static bool? EvaluateBool(this Expression expression) {
             // Returns null for anything that is not a plain literal, including literals produced
             // by a macro, since a macro's value may change.
             switch (expression) {

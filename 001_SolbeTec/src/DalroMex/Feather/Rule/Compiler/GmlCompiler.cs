@@ -1579,10 +1579,11 @@ namespace DalroMex.Feather.Rule.Compiler
 			// functions, enums, locals, instance variables, statics, then the calling context,
 			// globals, assets and extensions. The first match wins. Names that match nothing
 			// create a variable.
+			GmlVariable variable;
 			if (LanguageSpec.Spec.IsVariableVisibleIn(expression.Value, SelfContext, LocalContext) &&
-				LanguageSpec.Spec.TryGetVariable(expression.Value, out var variable))
+				LanguageSpec.Spec.TryGetVariable(expression.Value, out var specVariable))
 			{
-				if (variable.Deprecated)
+				if (specVariable.Deprecated)
 				{
 					Context.RaiseLintMessage(expression.Token, "GM1024", expression.Value);
 				}
@@ -1608,10 +1609,10 @@ namespace DalroMex.Feather.Rule.Compiler
 				}
 				else
 				{
-					varType = variable.ToRuntimeType();
+					varType = specVariable.ToRuntimeType();
 				}
 
-				variableStack.Push(new GmlVariable(variable.Name, varType, SelfContext));
+				variableStack.Push(new GmlVariable(specVariable.Name, varType, SelfContext));
 				return varType;
 			}
 
