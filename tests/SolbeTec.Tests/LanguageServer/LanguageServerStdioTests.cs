@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Xunit;
 
-namespace SolbeTec.Tests.LanguageServer
+namespace SolbeTec.Tests.GmlServer
 {
     /// <summary>
     /// Runs the language server's Main in a child process and talks LSP to it over stdio.
