@@ -47,7 +47,6 @@ namespace SolbeTec.GMX
         /// </summary>
         public delegate void ImportResultCallback(bool _bSuccess, GMExtension_Controller _resource, bool _bAddCompatibilityScripts);
         private delegate void NodeReader(GMXResource res, XmlNode _node);
-        internal delegate void NodeVisitor(YYGMLAstNode _n, object _data);
     }
 
     /// <summary>
