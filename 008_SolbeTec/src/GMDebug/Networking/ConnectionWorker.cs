@@ -83,7 +83,7 @@ namespace SolbeTec.GMDebug.Networking
 		{
             ConnectorReturn = m_comms.Connect(m_targetIP, m_port, m_bLoadGameData, m_bLoadYYDebug);
 
-			if (ConnectorReturn == eNetworkError.Success)
+			if (ConnectorReturn == eNetworkError.None)
 				State = eConnectionState.Connected;
 			else
 				State = eConnectionState.ConnectionError;
