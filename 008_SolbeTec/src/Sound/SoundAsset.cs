@@ -1,5 +1,4 @@
 using Core;
-using Core.CoreOS.IO;
 using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins;

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Management;
-using SolbeTec.Media;
 using System.IO.Compression;
 using SolbeTec.GUI.Gadgets;
 
