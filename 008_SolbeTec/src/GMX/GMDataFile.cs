@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using SolbeTec.Core.Utils;
-using SolbeTec.Serialisation;
 using SolbeTec.FileAPI;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;

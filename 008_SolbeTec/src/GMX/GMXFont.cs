@@ -6,11 +6,9 @@ using System.Xml;
 using SolbeTec.FileAPI;
 using SolbeTec.MVCFormat;
 using SolbeTec.MVC;
-using SolbeTec.FendaRen;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Utils.Logging;
 using SolbeTec.Core.Graphics;
 using SolbeTec.Graphics;
 
