@@ -170,6 +170,22 @@ public sealed class WeakEvent<T> where T : class
 		}
 	}
 
+	/// <summary>
+	/// += and -= like a normal event; a field that is still null gets its event on the first +=.
+	/// </summary>
+	public static WeakEvent<T> operator +(WeakEvent<T>? _e, T _delegate)
+	{
+		_e ??= new WeakEvent<T>();
+		_e.DoEveryTime(_delegate);
+		return _e;
+	}
+
+	public static WeakEvent<T>? operator -(WeakEvent<T>? _e, T _delegate)
+	{
+		_e?.Remove(_delegate);
+		return _e;
+	}
+
 	private static bool NeverInterrupt(object? o) => false; 
 
 	public void TemporarilyDisableAndDo(Action a)
