@@ -63,6 +63,14 @@ namespace SolbeTec.Inspector
 		public object InvocationTarget { get; set; }
 		public bool IsDelegate { get; set; }
 
+		// Other spellings the generated controllers use for the same settings.
+		public int order { get { return Order; } set { Order = value; } }
+		public string name { get { return Name; } set { Name = value; } }
+		public string displayName { get { return Label; } set { Label = value; } }
+		public string DisplayName { get { return Label; } set { Label = value; } }
+		public string tooltipKey { get { return Tooltip; } set { Tooltip = value; } }
+		public string tooltipkey { get { return Tooltip; } set { Tooltip = value; } }
+
 		public bool IsFieldOrProperty { get { return AttachedProperty != null || AttachedField != null; } }
 
 		public InspectableAttribute() { }
@@ -105,6 +113,18 @@ namespace SolbeTec.Inspector
 		public InspectableAttribute Copy()
 		{
 			return (InspectableAttribute)MemberwiseClone();
+		}
+	}
+
+	/// <summary>
+	/// An inspectable whose value is not merged across a multi-selection.
+	/// </summary>
+	public class InspectableNoCoalesceAttribute : InspectableAttribute
+	{
+		public InspectableNoCoalesceAttribute(string _label, string _tooltip = null, int order = 0)
+			: base(_label, _tooltip, order)
+		{
+			AllowCoalesce = false;
 		}
 	}
 
