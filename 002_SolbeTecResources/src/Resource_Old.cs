@@ -249,7 +249,8 @@ public enum eLineCapStyle
 {
 	Round,
 	None,
-	Square
+	Square,
+	Butt
 }
 
 public enum eDefaultScriptType

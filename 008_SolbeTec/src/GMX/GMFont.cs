@@ -82,7 +82,7 @@ namespace SolbeTec.GMX
                     case "aa":
                         {
                             int aa = Convert.ToInt32(node.InnerText);
-                            font.AntiAlias = aa == 0 ? eAntiAliasMode.off : eAntiAliasMode.on;
+                            font.AntiAlias = aa == 0 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
                         }
                         break;
                     case "includeTTF":

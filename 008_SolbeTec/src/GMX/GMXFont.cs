@@ -61,7 +61,7 @@ namespace SolbeTec.GMX
                     break;
                 case "aa":
                     int aa = Convert.ToInt32(node.InnerText);
-                    font.AntiAlias = aa == 0 ? eAntiAliasMode.NONE : eAntiAliasMode.ALPHATEST;
+                    font.AntiAlias = aa == 0 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
                     break;
                 case "includeTTF":
                     font.includeTTF = GMXHelper.GetBoolean(node.InnerText);

@@ -516,10 +516,10 @@ namespace SolbeTec.Resources
             eLineCapStyle capStyle;
             switch(capatt.strokeLineCap)
             {
-                case SVGAttribute_stroke_linecap.StrokeLineCap.butt: capStyle = eLineCapStyle.BUTT; break;
-                case SVGAttribute_stroke_linecap.StrokeLineCap.square: capStyle = eLineCapStyle.SQUARE; break;
-                case SVGAttribute_stroke_linecap.StrokeLineCap.round: capStyle = eLineCapStyle.ROUND; break;
-                default: capStyle = eLineCapStyle.BUTT; break;
+                case SVGAttribute_stroke_linecap.StrokeLineCap.butt: capStyle = eLineCapStyle.Butt; break;
+                case SVGAttribute_stroke_linecap.StrokeLineCap.square: capStyle = eLineCapStyle.Square; break;
+                case SVGAttribute_stroke_linecap.StrokeLineCap.round: capStyle = eLineCapStyle.Round; break;
+                default: capStyle = eLineCapStyle.Butt; break;
             }
 
             eLineJoinStyle joinStyle;
@@ -527,12 +527,12 @@ namespace SolbeTec.Resources
             {
                 // The arcs and miter-clip joins have no own style here and are drawn as plain
                 // miter joins.
-                case SVGAttribute_stroke_linejoin.StrokeLineJoin.arcs: joinStyle = eLineJoinStyle.MITER; break;
-                case SVGAttribute_stroke_linejoin.StrokeLineJoin.bevel: joinStyle = eLineJoinStyle.BEVEL; break;
-                case SVGAttribute_stroke_linejoin.StrokeLineJoin.miter: joinStyle = eLineJoinStyle.MITER; break;
-                case SVGAttribute_stroke_linejoin.StrokeLineJoin.miter_clip: joinStyle = eLineJoinStyle.MITER; break;
-                case SVGAttribute_stroke_linejoin.StrokeLineJoin.round: joinStyle = eLineJoinStyle.ROUND; break;
-                default: joinStyle = eLineJoinStyle.MITER; break;
+                case SVGAttribute_stroke_linejoin.StrokeLineJoin.arcs: joinStyle = eLineJoinStyle.Miter; break;
+                case SVGAttribute_stroke_linejoin.StrokeLineJoin.bevel: joinStyle = eLineJoinStyle.Bevel; break;
+                case SVGAttribute_stroke_linejoin.StrokeLineJoin.miter: joinStyle = eLineJoinStyle.Miter; break;
+                case SVGAttribute_stroke_linejoin.StrokeLineJoin.miter_clip: joinStyle = eLineJoinStyle.Miter; break;
+                case SVGAttribute_stroke_linejoin.StrokeLineJoin.round: joinStyle = eLineJoinStyle.Round; break;
+                default: joinStyle = eLineJoinStyle.Miter; break;
             }
             
             float miterLimit = miteratt.stroke_miterlimit;

@@ -340,7 +340,7 @@ namespace RoomEditor
                     FontManager.SetSDFSpread ( (uint)font.sdfSpread );
                 }
             }
-            else if (font.AntiAlias == eAntiAliasMode.NONE)
+            else if (font.AntiAlias == eAntiAliasMode.Mono)
             {
                 renderMode = eRenderMode.AA_Off;
             }

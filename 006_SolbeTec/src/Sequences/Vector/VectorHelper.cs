@@ -69,7 +69,7 @@ namespace SolbeTec.Sequences.Vector
 			{
 				cosHalfAngle = 1.0f;
 
-				_joinStyle = eLineJoinStyle.JOIN_STYLE_MITER;
+				_joinStyle = eLineJoinStyle.Miter;
 				_miterLimitFactor = 0.0f;
 			}
 
@@ -102,7 +102,7 @@ namespace SolbeTec.Sequences.Vector
 			// A bevel is done as a clipped miter. For a 90 degree turn, 2 - 1.414 = 0.586 is below
 			// the miter ratio, so the corner is cut. A straight line gives 1, which is not
 			// exceeded, so it stays an unclipped miter.
-			if (_joinStyle == eLineJoinStyle.JOIN_STYLE_BEVEL)
+			if (_joinStyle == eLineJoinStyle.Bevel)
 			{
 				_miterLimitFactor = 2.0f - miterLength;
 
@@ -111,12 +111,12 @@ namespace SolbeTec.Sequences.Vector
 					_miterLimitFactor = 0.1f;
 				}
 
-				_joinStyle = eLineJoinStyle.JOIN_STYLE_MITER;
+				_joinStyle = eLineJoinStyle.Miter;
 			}
 
 			switch (_joinStyle)
 			{
-				case eLineJoinStyle.JOIN_STYLE_ROUND:
+				case eLineJoinStyle.Round:
 					{
 						// Three arc points give two slices of fullAngle / 2 each.
 						int numPoints = 3;
@@ -255,7 +255,7 @@ namespace SolbeTec.Sequences.Vector
 						break;
 					}
 
-				case eLineJoinStyle.JOIN_STYLE_MITER:
+				case eLineJoinStyle.Miter:
 					{
 						float miterDot = 1.0f;
 						bool miterLimited = false;
@@ -459,14 +459,14 @@ namespace SolbeTec.Sequences.Vector
 
 			switch (_capStyle)
 			{
-				case eLineCapStyle.CAP_STYLE_NONE:
+				case eLineCapStyle.None:
 
 					{
 						return;
 					}
 
 				// Flat end flush with the endpoint.
-				case eLineCapStyle.CAP_STYLE_BUTT:
+				case eLineCapStyle.Butt:
 
 					{
 						_outPoints.Add(new ipoint((pos.X - lineDir.X), (pos.Y - lineDir.Y)));
@@ -488,7 +488,7 @@ namespace SolbeTec.Sequences.Vector
 						break;
 					}
 
-				case eLineCapStyle.CAP_STYLE_SQUARE:
+				case eLineCapStyle.Square:
 					{
 						Vector2 v0 = new Vector2((pos.X - lineDir.X), (pos.Y - lineDir.Y));
 						Vector2 v1 = new Vector2((pos.X + lineDir.X), (pos.Y + lineDir.Y));
@@ -518,7 +518,7 @@ namespace SolbeTec.Sequences.Vector
 
 						break;
 					}
-				case eLineCapStyle.CAP_STYLE_ROUND:
+				case eLineCapStyle.Round:
 					{
 
 						// Five points over 180 degrees give 45 degree steps. Indices 0 and 4 are

@@ -547,7 +547,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
                     FontManager.SetSDFSpread((uint)this.FontRes.sdfSpread);
                 }
             }
-            else if (this.FontRes.AntiAlias == eAntiAliasMode.None)
+            else if (this.FontRes.AntiAlias == eAntiAliasMode.Mono)
             {
                 rendermode = eRenderMode.Bitmap;
             }

@@ -142,7 +142,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             Label boldLabel = this.FindGadget<Label>("boldlabel", true);
             // These three gadgets are used without null checks, so the layout must contain them.
-            boldLabel.SetFont(boldLabel.FontName, boldLabel.FontSize, eAntiAliasMode.AlwaysOn, eFontStyleFlags.Bold);
+            boldLabel.SetFont(boldLabel.FontName, boldLabel.FontSize, eAntiAliasMode.Normal, eFontStyleFlags.Bold);
 
             // The toggle starts inactive; ApplySettings activates it when the user is already
             // opted in.

@@ -731,7 +731,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    }
 	    else
 	    {
-		    renderMode = FontRes.AntiAlias == eAntiAliasMode.aa_none
+		    renderMode = FontRes.AntiAlias == eAntiAliasMode.Mono
 			    ? Graphics.eRenderMode.Bitmap
 			    : Graphics.eRenderMode.AntiAlias;
 	    }

@@ -238,7 +238,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				var font = charsLabel.Font;
 
 				float fontSize = font.RequestedSize;
-				charsLabel.SetFont(m_fontRes.fontName, fontSize, eAntiAliasMode.AntiAlias, eFontStyleFlags.None, m_fontRes.styleName);
+				charsLabel.SetFont(m_fontRes.fontName, fontSize, eAntiAliasMode.Normal, eFontStyleFlags.None, m_fontRes.styleName);
 				charsLabel.Caption = GetRangeCharString(range, charsLabel.Font);
 				charsCell.AddChildGadget(charsLabel);
 			}
@@ -298,7 +298,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 					// Rebuild font.
 					var font = charsLabel.Font;
 					float fontSize = font.RequestedSize;
-					charsLabel.SetFont(m_fontRes.fontName, fontSize, eAntiAliasMode.AntiAlias, eFontStyleFlags.None, m_fontRes.styleName);
+					charsLabel.SetFont(m_fontRes.fontName, fontSize, eAntiAliasMode.Normal, eFontStyleFlags.None, m_fontRes.styleName);
 
 					// Grid rows and font ranges can briefly disagree in count, so a missing range
 					// leaves the caption empty.
