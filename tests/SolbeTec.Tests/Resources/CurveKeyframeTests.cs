@@ -22,7 +22,7 @@ namespace SolbeTec.Tests.Resources
 
 			var copy = (RealKeyframe)real.Clone().First();
 			Assert.Equal(2.5f, copy.RealValue);
-			Assert.Same(curve, copy.AnimCurve);
+			Assert.Same(curve, copy.AnimCurveId);
 		}
 	}
 }
