@@ -33,6 +33,14 @@ namespace SolbeTec.GUI
 			snapToInt = _snapToInt;
 		}
 
+		/// <summary>
+		/// See GUIMeasurement.CalculateValue.
+		/// </summary>
+		public float CalculateValue()
+		{
+			return ((GUIMeasurement)this).CalculateValue();
+		}
+
 		public GUIAlignmentInput Clone()
 		{
 			return new GUIAlignmentInput(value, mode, snapToInt);

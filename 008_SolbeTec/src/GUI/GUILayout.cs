@@ -1369,6 +1369,14 @@ namespace SolbeTec.GUI
 				throw new System.Exception("Cannot calculate pixels value -- unrecognised enum");
 		}
 
+		/// <summary>
+		/// CalculateValue at the current desktop's DPI, for callers with no gadget at hand.
+		/// </summary>
+		public static float CalculateValue(GUIMeasurement _input, float _parentValue = 0.0f, float _parentDimension = 0.0f, float _direction = 1)
+		{
+			return CalculateValue(SolbeTec.Graphics.DesktopManager.Current?.DpiXFactor ?? 1f, _input, _parentValue, _parentDimension, _direction);
+		}
+
 		public static void CalculateClampedValue(
 			float dpiScale, 
 			GUIMeasurement _input, //input

@@ -17,10 +17,19 @@ namespace SolbeTec.GUI
 		public const string PixelSuffix = "px";
 		public const string DpiPixelSuffix = "dpi_px";
 
-		public GUIMeasurement(float _value, eGUIMeasurementMode _mode)
+		public GUIMeasurement(float _value, eGUIMeasurementMode _mode = eGUIMeasurementMode.Pixel)
 		{
 			value = _value;
 			mode = _mode;
+		}
+
+		/// <summary>
+		/// The measurement in screen pixels at the current desktop's DPI, with no parent (so a
+		/// percentage gives 0).
+		/// </summary>
+		public float CalculateValue()
+		{
+			return GUILayout.CalculateValue(this);
 		}
 
 		public GUIMeasurement WithValue(float _value)

@@ -643,6 +643,7 @@ namespace SolbeTec.GUI.Gadgets
             m_dockManager = _dockMan;
             m_type = _type;
             m_orientation = _type == eDockContainerType.eBottom ? eDockOrientation.Horizontal : eDockOrientation.Vertical;
+            _dockMan?.AddDock(this);
             ParentGrid.OnPostRender.DoEveryTime(PostRenderEvent);
             ParentGrid.OnLayoutUpdate.DoEveryTime(OnLayoutUpdateEvent);
 

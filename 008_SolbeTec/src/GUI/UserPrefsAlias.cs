@@ -1,0 +1,3 @@
+// Callers name the user preference classes as UserPrefs.X (UserPrefs.DockContainerInfo,
+// UserPrefs.GeneralSettings, ...): the namespace SolbeTec.User.UserPrefs under its short name.
+global using UserPrefs = SolbeTec.User.UserPrefs;
