@@ -60,7 +60,15 @@ namespace Core.CoreOS.Graphics
         MinPointMagLinearMipLinear,
         MinPointMagLinearMipPoint,
 
-        Default = MinLinearMagPointMipLinear
+        Default = MinLinearMagPointMipLinear,
+
+        // Other spellings callers use (same values).
+        None = Linear,
+        none = Linear,
+        eRendererTextureFlags_MipMappingNone = Linear,
+        TEXFLAGS_FILTERING = Linear,
+        GP_Tex_Filter_NoFilter = Nearest,
+        AnisotropicFilter = Anisotropic,
     };
 
     /// <summary>
@@ -74,6 +82,10 @@ namespace Core.CoreOS.Graphics
         Wrap = 0,
         Clamp,
         Mirror,
+
+        // Other spellings callers use (same values).
+        eRendererTextureMode_Default = Wrap,
+        Local = Wrap,
     };
 
     /// <summary>

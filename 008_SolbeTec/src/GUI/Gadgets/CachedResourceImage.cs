@@ -5,7 +5,7 @@ using Core.CoreOS.Graphics;
 using Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.Scene;
+using static SolbeTec.Graphics.Scene;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 

@@ -38,6 +38,8 @@ namespace SolbeTec.Graphics
 		StencilRef,
 		StencilMask,
 		StencilWriteMask,
+		/// <summary>Whether drawing is clipped to the scissor rectangle (0 or 1).</summary>
+		ScissorTest,
 		MAX,
 
 		// The names other parts of the program use for the same values.
@@ -328,6 +330,36 @@ namespace SolbeTec.Core.Debug
 		NoCulling = 1,
 		Clockwise,
 		CounterClockwise,
+	}
+
+	/// <summary>CullMode values under the names the GUI uses.</summary>
+	public enum eCullMode
+	{
+		Disabled = eCull.NoCulling,
+		Clockwise = eCull.Clockwise,
+		Anticlockwise = eCull.CounterClockwise,
+	}
+
+	/// <summary>ZWriteEnable values.</summary>
+	public enum eZBufferWrite
+	{
+		Disabled = 0,
+		Enabled = 1,
+	}
+
+	/// <summary>ScissorTest values; any value but Disabled clips.</summary>
+	public enum eScissorTest
+	{
+		Disabled = 0,
+		Enabled = 1,
+		Anticlockwise = Enabled,
+	}
+
+	/// <summary>StencilEnable values: Equal turns the stencil test on (its function is set by StencilFunc).</summary>
+	public enum eStencilState
+	{
+		Disabled = 0,
+		Equal = 1,
 	}
 
 	public enum eFillMode

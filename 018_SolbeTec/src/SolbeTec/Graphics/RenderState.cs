@@ -328,6 +328,11 @@ namespace SolbeTec.Graphics
 					DepthStencilState.stencilWriteMask = (int)_value;
 					global::Core.CoreOS.Graphics.Renderer.SetDepthStencilState(DesktopManager.Current.WindowDetails.Renderer, ref DepthStencilState);
 					break;
+
+				case eRenderState.ScissorTest:
+					RasterizerState.scissorTestEnable = (byte)(_value != 0 ? 1 : 0);
+					global::Core.CoreOS.Graphics.Renderer.SetRasterizerState(DesktopManager.Current.WindowDetails.Renderer, ref RasterizerState);
+					break;
 			}
 		}
 	}

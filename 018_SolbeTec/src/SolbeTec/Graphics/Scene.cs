@@ -121,7 +121,7 @@ public static class Scene
 		return CurrentMatrix[(int)_type].Clone();
 	}
 
-	public static void PushTranslationF(float _x, float _y, float _z)
+	public static void PushTranslationF(float _x, float _y, float _z = 0f)
 	{
 		// The offset is floored to whole pixels so that pushed content lands on pixel edges. For
 		// example, 10.7 becomes 10 and -0.3 becomes -1.

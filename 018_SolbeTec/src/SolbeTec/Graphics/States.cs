@@ -54,6 +54,7 @@ namespace SolbeTec.Graphics
 			m_CurrentRenderStates[(int)eRenderState.SrcColourBlend]					= FALSE;
 			m_CurrentRenderStates[(int)eRenderState.DestColourBlend]				= FALSE;
 			m_CurrentRenderStates[(int)eRenderState.CullMode]					= 2;
+			m_CurrentRenderStates[(int)eRenderState.ScissorTest]				= TRUE;
 			m_CurrentRenderStates[(int)eRenderState.ZFunc]						= 4;
 			m_CurrentRenderStates[(int)eRenderState.AlphaRef]					= 15;
 			m_CurrentRenderStates[(int)eRenderState.AlphaFunc]				= 0;
