@@ -86,6 +86,7 @@ namespace Core.CoreOS.Graphics
         // Other spellings callers use (same values).
         eRendererTextureMode_Default = Wrap,
         Local = Wrap,
+        ReAlloc = Clamp,
     };
 
     /// <summary>

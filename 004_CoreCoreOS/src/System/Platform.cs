@@ -10,7 +10,12 @@ namespace Core.CoreOS.System
 	{
 		Windows = 0,
 		MacOS = 1,
-		Linux = 2
+		Linux = 2,
+
+		// Other spellings callers use (same values).
+		eWindows = Windows, win = Windows,
+		Mac = MacOS, OSX = MacOS, OS_OSX = MacOS, Darwin = MacOS, DARWIN = MacOS,
+		LINUX = Linux,
 	}
 
 	/// <summary>

@@ -117,3 +117,17 @@ namespace SolbeTec.GUI
         PickWhipIn = 32,
     }
 }
+
+namespace SolbeTec.GUI
+{
+    /// <summary>
+    /// Indices into a gadget's anchor arrays (Content, MinContent, MaxContent), as eGUIEdge.
+    /// </summary>
+    public static class eGUIAnchor
+    {
+        public const int Left = (int)eGUIEdge.Left;
+        public const int Top = (int)eGUIEdge.Top;
+        public const int Right = (int)eGUIEdge.Right;
+        public const int Bottom = (int)eGUIEdge.Bottom;
+    }
+}

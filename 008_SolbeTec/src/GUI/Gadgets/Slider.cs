@@ -95,10 +95,26 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private float Track => Math.Max(0, RelativeContentRect.w - Thumb.RelativeContentRect.w);
 
-        private void PlaceThumb()
+        /// <summary>
+        /// Where a value sits along the track, 0 at MinValue to 1 at MaxValue.
+        /// </summary>
+        protected virtual float ValueToFraction(float _value)
         {
             float range = MaxValue - MinValue;
-            float t = range == 0 ? 0 : (m_value - MinValue) / range;
+            return range == 0 ? 0 : (_value - MinValue) / range;
+        }
+
+        /// <summary>
+        /// The value at a place along the track, the inverse of ValueToFraction.
+        /// </summary>
+        protected virtual float FractionToValue(float _t)
+        {
+            return MinValue + _t * (MaxValue - MinValue);
+        }
+
+        protected void PlaceThumb()
+        {
+            float t = ValueToFraction(m_value);
             var left = GUIMeasurement.NativePixels((float)Math.Floor(t * Track));
             if (Thumb.Left != left)
                 Thumb.Left = left;
@@ -111,7 +127,7 @@ namespace SolbeTec.GUI.Gadgets
             if (track <= 0)
                 return;
             float t = Math.Clamp((_x - Thumb.RelativeContentRect.w * 0.5f) / track, 0, 1);
-            SliderValue = MinValue + t * (MaxValue - MinValue);
+            SliderValue = FractionToValue(t);
         }
 
         //---------------------------------------------------------------------------

@@ -18,7 +18,11 @@ public static class Scene
 	public enum eImageStretchAndAlignment
 	{
 		Stretch = 1,
-		CentrePreservingAspect = 2
+		CentrePreservingAspect = 2,
+
+		// Other spellings callers use (same values).
+		Contain = CentrePreservingAspect,
+		KeepAspectRatio = CentrePreservingAspect,
 	}
 
 	/// <summary>

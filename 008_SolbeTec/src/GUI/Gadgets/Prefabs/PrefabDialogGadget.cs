@@ -72,7 +72,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         {
             // Each field is looked up by name in the "prefab_metadata_editor" layout, so renaming
             // a control in that layout breaks these lookups.
-            var layout = Layout.LayoutManager.CreateLayout("prefab_metadata_editor");
+            var layout = GUI.Layout.LayoutManager.CreateLayout("prefab_metadata_editor");
             var gadget = layout[0] as GUIBase;
 
             m_textbox_display_name = gadget.FindGadget<TextBox>("textbox_display_name", true);
@@ -91,19 +91,19 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         #region Gadget Overrides
         public void Load(XmlElement _node)
         {
-            Layout.LayoutManager.BasicLoad(this, _node);
+            GUI.Layout.LayoutManager.BasicLoad(this, _node);
         }
 
         public void AddLayout(XmlElement _node, Layout.LayoutInstanceID _instance)
         {
-            Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
+            GUI.Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
         }
 
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _parentDocument)
         {
-            XmlElement element = Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
+            XmlElement element = GUI.Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
             {
-                Layout.LayoutManager.SaveContents(this, element, _parentDocument);
+                GUI.Layout.LayoutManager.SaveContents(this, element, _parentDocument);
             }
             return element;
         }

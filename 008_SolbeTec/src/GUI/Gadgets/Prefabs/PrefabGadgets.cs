@@ -102,7 +102,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         Graphics.FontTTF m_font;
 
 
-        private void RenderPrefabListItem(TimeSpan _deltatime, Utils.rect _contentArea)
+        private void RenderPrefabListItem(TimeSpan _deltatime, SolbeTec.Core.Utils.rect _contentArea)
         {
             // Cards can be created before theme, data or font are bound; until then nothing is
             // drawn, not even the background.
@@ -138,7 +138,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
             Graphics.Scene.PopClipRect();
         }
 
-        private void RenderHorizontalFormat(TimeSpan _deltatime, Utils.rect _contentArea, Palette4 palette)
+        private void RenderHorizontalFormat(TimeSpan _deltatime, SolbeTec.Core.Utils.rect _contentArea, Palette4 palette)
         {
             string imageFilePath = m_prefabListItemData.ThumbnailImageFilePath;
             string text = m_prefabListItemData.Export.DisplayName;
@@ -152,7 +152,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
                 //don't render small items
                 if (imageAreaSize > 8)
                 {
-                    var imageRect = new Utils.rect(
+                    var imageRect = new SolbeTec.Core.Utils.rect(
                         _contentArea.left,
                         _contentArea.top,
                         imageAreaSize,
@@ -173,7 +173,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
                 }
             }
         }
-        private void RenderGridFormat(TimeSpan _deltatime, Utils.rect _contentArea, Palette4 palette)
+        private void RenderGridFormat(TimeSpan _deltatime, SolbeTec.Core.Utils.rect _contentArea, Palette4 palette)
         {
             string imageFilePath = m_prefabListItemData.ThumbnailImageFilePath;
             string text = m_prefabListItemData.Export.DisplayName;
@@ -189,7 +189,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
                     // 100px-wide card gives a 2px indent and a 96px image.
                     float indent = PictureIndentRatio * availableWidth;
                     float imageAreaSize = availableWidth - 2.0f * indent;
-                    var imageRect = new Utils.rect(
+                    var imageRect = new SolbeTec.Core.Utils.rect(
                         _contentArea.CentreH - imageAreaSize * 0.5f,
                         _contentArea.top + indent,
                         imageAreaSize,
@@ -211,7 +211,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
             }
         }
 
-        private void DrawImageFromFile(string imageFilePath, Utils.rect imageRect)
+        private void DrawImageFromFile(string imageFilePath, SolbeTec.Core.Utils.rect imageRect)
         {
             // A non-zero result means the thumbnail could not be drawn, so the host's fallback
             // image is tried in the same rectangle.
@@ -270,19 +270,19 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         #region Gadget Overrides
         public void Load(XmlElement _node)
         {
-            Layout.LayoutManager.BasicLoad(this, _node);
+            GUI.Layout.LayoutManager.BasicLoad(this, _node);
         }
 
         public void AddLayout( XmlElement _node, Layout.LayoutInstanceID _instance)
         {
-            Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
+            GUI.Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
         }
 
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _parentDocument)
         {
-            XmlElement element = Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
+            XmlElement element = GUI.Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
             {
-                Layout.LayoutManager.SaveContents(this, element, _parentDocument);
+                GUI.Layout.LayoutManager.SaveContents(this, element, _parentDocument);
             }
             return element;
         }
@@ -300,20 +300,20 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         public PrefabListItemTheme()
         {
             var palette = Themes.ThemeManager.CurrentTheme.ColourPalette;
-            Utils.Colour sourceColour = Utils.Colour.Black;
+            SolbeTec.Core.Utils.Colour sourceColour = SolbeTec.Core.Utils.Colour.Black;
             // Falls back to black when the theme has no "base_bg" entry.
             if (palette.TryGetValue("base_bg",out var paletteEntry))
             {
-                sourceColour = new Utils.Colour(paletteEntry);
+                sourceColour = new SolbeTec.Core.Utils.Colour(paletteEntry);
             }
-            Utils.Colour destinationColour = sourceColour.HighContrastColour;
+            SolbeTec.Core.Utils.Colour destinationColour = sourceColour.HighContrastColour;
 
             {
                 var background = sourceColour;
                 // Normal shades step from the base towards its contrast colour: 0%, 15%, 30%,
                 // 100%.
-                var paletteItem1 = Utils.Colour.Lerp(sourceColour, destinationColour, 0.15f);
-                var paletteItem2 = Utils.Colour.Lerp(sourceColour, destinationColour, 0.3f);
+                var paletteItem1 = SolbeTec.Core.Utils.Colour.Lerp(sourceColour, destinationColour, 0.15f);
+                var paletteItem2 = SolbeTec.Core.Utils.Colour.Lerp(sourceColour, destinationColour, 0.3f);
                 var highlights = destinationColour;
 
                 Normal = new Palette4(background, paletteItem1, paletteItem2, highlights);
@@ -323,8 +323,8 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
                 var background = destinationColour;
                 // Selected shades use the mirrored steps 100%, 85%, 70%, 0%, so a selected card
                 // reads as the inverse of a normal one.
-                var paletteItem1 = Utils.Colour.Lerp(sourceColour, destinationColour, 0.85f);
-                var paletteItem2 = Utils.Colour.Lerp(sourceColour, destinationColour, 0.7f);
+                var paletteItem1 = SolbeTec.Core.Utils.Colour.Lerp(sourceColour, destinationColour, 0.85f);
+                var paletteItem2 = SolbeTec.Core.Utils.Colour.Lerp(sourceColour, destinationColour, 0.7f);
                 var highlights = sourceColour;
 
                 Selected = new Palette4(background, paletteItem1, paletteItem2, highlights);
@@ -337,12 +337,12 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
     /// </summary>
     public class Palette4
     {
-        public readonly Utils.Colour Background;
-        public readonly Utils.Colour LowContrast;
-        public readonly Utils.Colour MediumContrast;
-        public readonly Utils.Colour HighContrast;
+        public readonly SolbeTec.Core.Utils.Colour Background;
+        public readonly SolbeTec.Core.Utils.Colour LowContrast;
+        public readonly SolbeTec.Core.Utils.Colour MediumContrast;
+        public readonly SolbeTec.Core.Utils.Colour HighContrast;
 
-        public Palette4(Utils.Colour background, Utils.Colour lowContrast, Utils.Colour mediumContrast, Utils.Colour highContrast)
+        public Palette4(SolbeTec.Core.Utils.Colour background, SolbeTec.Core.Utils.Colour lowContrast, SolbeTec.Core.Utils.Colour mediumContrast, SolbeTec.Core.Utils.Colour highContrast)
         {
             Background = background;
             LowContrast = lowContrast;
@@ -381,7 +381,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
             scrollPanel.Height = GUIMeasurement.Percentage(100);
 
             scrollPanel.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.AdjustToScrollBars;
-            scrollPanel.ContentColour = Utils.Colour.Transparent;
+            scrollPanel.ContentColour = SolbeTec.Core.Utils.Colour.Transparent;
 
             // The vertical scroll bar is always shown, so the card area width does not jump when
             // content grows past one page.
@@ -475,7 +475,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         }
 
         public delegate void OnSelectionChangedDelegate();
-        public Utils.WeakEventStruct<OnSelectionChangedDelegate> OnSelectionChanged = new Utils.WeakEventStruct<OnSelectionChangedDelegate>();
+        public SolbeTec.Core.Utils.WeakEventStruct<OnSelectionChangedDelegate> OnSelectionChanged = new SolbeTec.Core.Utils.WeakEventStruct<OnSelectionChangedDelegate>();
 
 
         #endregion
@@ -516,19 +516,19 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
         #region Gadget Overrides
         public void Load(XmlElement _node)
         {
-            Layout.LayoutManager.BasicLoad(this, _node);
+            GUI.Layout.LayoutManager.BasicLoad(this, _node);
         }
 
         public void AddLayout(XmlElement _node, Layout.LayoutInstanceID _instance)
         {
-            Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
+            GUI.Layout.LayoutManager.BasicAddLayout(this, _node, _instance);
         }
 
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _parentDocument)
         {
-            XmlElement element = Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
+            XmlElement element = GUI.Layout.LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
             {
-                Layout.LayoutManager.SaveContents(this, element, _parentDocument);
+                GUI.Layout.LayoutManager.SaveContents(this, element, _parentDocument);
             }
             return element;
         }
