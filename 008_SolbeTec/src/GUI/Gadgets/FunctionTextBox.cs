@@ -7,10 +7,13 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.TextEditor2;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Command = SolbeTec.Plugins.Command;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets
 {

@@ -551,7 +551,7 @@ namespace SolbeTec.GUI.Gadgets
         /// Besides the usual lists, reads "Cell" elements: row, column, rowspan and columnspan
         /// attributes, with the gadgets of the cell inside.
         /// </summary>
-        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout = null)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);
             foreach (XmlElement cellNode in _node.ChildNodes.OfType<XmlElement>().Where(_e => _e.Name == "Cell"))
@@ -740,7 +740,7 @@ namespace SolbeTec.GUI.Gadgets
             LayoutManager.BasicLoad(this, _node);
         }
 
-        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout = null)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);
         }

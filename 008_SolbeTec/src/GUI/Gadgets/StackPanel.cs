@@ -195,7 +195,7 @@ namespace SolbeTec.GUI.Gadgets
             LayoutManager.BasicLoad(this, _node);
         }
 
-        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout = null)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);
         }

@@ -23,6 +23,8 @@ using SolbeTec.GMDebug;
 using SolbeTec.Plugins;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets
 {

@@ -332,36 +332,6 @@ namespace SolbeTec.Core.Debug
 		CounterClockwise,
 	}
 
-	/// <summary>CullMode values under the names the GUI uses.</summary>
-	public enum eCullMode
-	{
-		Disabled = eCull.NoCulling,
-		Clockwise = eCull.Clockwise,
-		Anticlockwise = eCull.CounterClockwise,
-	}
-
-	/// <summary>ZWriteEnable values.</summary>
-	public enum eZBufferWrite
-	{
-		Disabled = 0,
-		Enabled = 1,
-	}
-
-	/// <summary>ScissorTest values; any value but Disabled clips.</summary>
-	public enum eScissorTest
-	{
-		Disabled = 0,
-		Enabled = 1,
-		Anticlockwise = Enabled,
-	}
-
-	/// <summary>StencilEnable values: Equal turns the stencil test on (its function is set by StencilFunc).</summary>
-	public enum eStencilState
-	{
-		Disabled = 0,
-		Equal = 1,
-	}
-
 	public enum eFillMode
 	{
 		Point = 1,
@@ -389,5 +359,35 @@ namespace SolbeTec.Graphics
 		RenderTarget = 1 << 0,
 		StencilBuffer = 1 << 1,
 		Empty = 1 << 2,
+	}
+
+	/// <summary>CullMode values under the names the GUI uses.</summary>
+	public enum eCullMode
+	{
+		Disabled = SolbeTec.Core.Debug.eCull.NoCulling,
+		Clockwise = SolbeTec.Core.Debug.eCull.Clockwise,
+		Anticlockwise = SolbeTec.Core.Debug.eCull.CounterClockwise,
+	}
+
+	/// <summary>ZWriteEnable values.</summary>
+	public enum eZBufferWrite
+	{
+		Disabled = 0,
+		Enabled = 1,
+	}
+
+	/// <summary>ScissorTest values; any value but Disabled clips.</summary>
+	public enum eScissorTest
+	{
+		Disabled = 0,
+		Enabled = 1,
+		Anticlockwise = Enabled,
+	}
+
+	/// <summary>StencilEnable values: Equal turns the stencil test on (its function is set by StencilFunc).</summary>
+	public enum eStencilState
+	{
+		Disabled = 0,
+		Equal = 1,
 	}
 }

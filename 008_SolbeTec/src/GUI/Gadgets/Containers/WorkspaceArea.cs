@@ -12,6 +12,7 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.GUI.Gadgets.Containers
 {
