@@ -10,7 +10,7 @@ namespace SolbeTec.GUI
     {
         public static void ForEachGadgetOnDesktop<TInterface>(this DesktopDetails desktopDetails, Action<TInterface> action) where TInterface : class
         {
-            void broadcastToAllInList(List<GUIBase> list, Action<TInterface> c)
+            void broadcastToAllInList(IReadOnlyList<GUIBase> list, Action<TInterface> c)
             {
                 // The count is read once, so windows added during the walk are not visited.
                 var cnt = list.Count;

@@ -1,3 +1,5 @@
+using SolbeTec.GUI.Gadgets.Settings;
+
 namespace SolbeTec.GUI;
 
 /// <summary>

@@ -52,6 +52,7 @@ namespace SolbeTec.GUI
         Right = 2,
         Bottom = 3,
         Total = 4,
+        Num = Total,
     }
 
     /// <summary>

@@ -1350,7 +1350,7 @@ namespace SolbeTec.GUI
         /// This does the same as EarlyUpdateGadget, but with clip-area values, scale and scroll
         /// offsets, for a clipped child.
         /// </summary>
-        public void EarlyUpdateChildGadget(GUIBase _g, bool _parentUpdated, bool _dirtyLayout = true)
+        public void EarlyUpdateChildGadget(GUIBase _g, bool _parentUpdated = true, bool _dirtyLayout = true)
         {
             if (!_parentUpdated && !_g.NeedsUpdate())
             {

@@ -80,7 +80,7 @@ namespace SolbeTec.GUI
 					// message.
 					if( _window.parent == null )
 					{
-						var		desktopRef = WindowManager.GetDesktop( this.DesktopId );
+						var		desktopRef = GUIBase.WindowManager.GetDesktop( this.DesktopId );
 
 						id.DesktopLink = desktopRef;
 					}

@@ -49,6 +49,24 @@ namespace SolbeTec.GUI
 
         static private bool flowMoved = false;
 
+        /// <summary>
+        /// Puts the key names of a combo such as "Shift+CTRL+A" in one order (case-insensitive,
+        /// duplicates dropped, joined by '+'), so combos written in any order compare equal.
+        /// </summary>
+        public static string OrderCombo(string _combo)
+        {
+            if (string.IsNullOrEmpty(_combo))
+                return _combo;
+            var keys = new SortedSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            foreach (string key in _combo.Split('+'))
+            {
+                string k = key.Trim();
+                if (k.Length > 0)
+                    keys.Add(k.ToUpperInvariant());
+            }
+            return string.Join("+", keys);
+        }
+
         public static void Initialise()
         {
             // Key codes map into 1024 slots: the low 9 bits give 0..511, plus 512 when the

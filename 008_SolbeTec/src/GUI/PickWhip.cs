@@ -26,7 +26,7 @@ namespace SolbeTec.GUI
 			}
 			Context = _context;
 			Active = true;
-			Desktop = WindowManager.CurrentDesktopID;
+			Desktop = GUIBase.WindowManager.CurrentDesktopID;
 
 			OnInitiated.Throw(_context);
 			return true;

@@ -5,6 +5,8 @@ using System.Runtime.InteropServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Runtime;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Settings;
 
 namespace SolbeTec.GUI;
 

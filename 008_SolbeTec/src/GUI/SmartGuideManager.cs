@@ -327,7 +327,7 @@ namespace SolbeTec.GUI
 		public bool SnappingEnabled
 		{
 			// Holding the middle mouse button temporarily suspends all snapping.
-			get => m_bSnappingEnabled && !WindowManager.MouseButtons.HasFlag( eMouseButtons.Middle );
+			get => m_bSnappingEnabled && !GUIBase.WindowManager.MouseButtons.HasFlag( eMouseButtons.Middle );
 		}
 
 		public void ToggleEnabled()
@@ -1403,7 +1403,7 @@ namespace SolbeTec.GUI
 
 			if( m_dragRuler != null )
 			{
-				RenderOverlay.Layout.ConvertScreenPositionToRelative( WindowManager.MouseX, WindowManager.MouseY, out float mx, out float my );
+				RenderOverlay.Layout.ConvertScreenPositionToRelative( GUIBase.WindowManager.MouseX, GUIBase.WindowManager.MouseY, out float mx, out float my );
 				float tx, ty;
 				if( m_dragRuler.Horizontal )
 				{

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.Xml;
-using static IDE.WindowManager;
+using static SolbeTec.GUI.WindowManager;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Layout;
 using static SolbeTec.GUI.GUIBase;
-using SolbeTec.Core.Extensions;
 using SolbeTec.GUI;
 using SolbeTec.Plugins;
 using Core.CoreOS.Graphics;
@@ -364,7 +363,7 @@ namespace SolbeTec.GUI
         {
             // The current desktop is used when the id is negative or names a desktop with no
             // details, so an unknown id still produces a dock.
-            int desktop = WindowManager.CurrentDesktopID;
+            int desktop = m_WindowManager.CurrentDesktopID;
             if (_desktopId >= 0 && GetDesktopDetails(_desktopId) != null)
             {
                 desktop = _desktopId;
@@ -383,8 +382,8 @@ namespace SolbeTec.GUI
         {
             // Only -1 maps to the current desktop; other negative ids are passed through unchanged
             // and looked up as they are.
-            int desktopId = (_desktopId == -1) ? WindowManager.CurrentDesktopID : _desktopId;
-            return WindowManager.GetDesktopDetails(desktopId);
+            int desktopId = (_desktopId == -1) ? m_WindowManager.CurrentDesktopID : _desktopId;
+            return m_WindowManager.GetDesktopDetails(desktopId);
         }
 
         public void ActivateDockedWindow(Gadgets.Window _window)

@@ -358,7 +358,7 @@ namespace SolbeTec.GUI
 					bool allowDrag = true;
 
 					// Dragging while still over the tab's own control never starts a drag-out.
-					if (tab.TabControlGadget != null && tab.TabControlGadget.AbsoluteContentRect.Contains(WindowManager.MouseX, WindowManager.MouseY))
+					if (tab.TabControlGadget != null && tab.TabControlGadget.AbsoluteContentRect.Contains(GUIBase.WindowManager.MouseX, GUIBase.WindowManager.MouseY))
 					{
 						allowDrag = false;
 					}

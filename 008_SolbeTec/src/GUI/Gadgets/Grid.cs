@@ -750,7 +750,7 @@ namespace SolbeTec.GUI.Gadgets
             return SaveAttributes(_parentNode, _document);
         }
 
-        protected XmlElement SaveAttributes(XmlElement _parentNode, XmlDocument _document)
+        protected virtual XmlElement SaveAttributes(XmlElement _parentNode, XmlDocument _document)
         {
             XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
             node.SetAttribute("direction", SplitterDirection.ToString());

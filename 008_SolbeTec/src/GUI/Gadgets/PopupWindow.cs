@@ -160,7 +160,7 @@ namespace SolbeTec.GUI.Gadgets
         public void DeactivatePopup()
         {
             // A popup being resized is never closed.
-            if (Resizing != eResizement.None) return;
+            if (Resizing != eResizeFlags.None) return;
 
             // Moving focus to FocusParent fires OnFocus(false), which closes the popup through
             // Popup_OnFocus.

@@ -1,7 +1,6 @@
 using SolbeTec.Core.Utils;
 using System;
 using System.Collections.Generic;
-using SolbeTec.Core.Extensions;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Xml;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Extensions;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;

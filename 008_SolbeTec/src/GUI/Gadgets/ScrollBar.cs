@@ -1,5 +1,4 @@
 using System.Xml;
-using SharpFont.PostScript;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 

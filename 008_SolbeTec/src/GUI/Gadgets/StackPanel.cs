@@ -204,6 +204,15 @@ namespace SolbeTec.GUI.Gadgets
         {
             return LayoutManager.BasicSave(this, _parentNode, _document);
         }
+
+        /// <summary>
+        /// Saves the panel's contents into the node a subclass made for it, leaving out the
+        /// gadgets the subclass builds itself (_ignore).
+        /// </summary>
+        protected void SaveStackPanel(XmlElement _node, XmlDocument _document, System.Collections.Generic.List<GUIBase> _ignore)
+        {
+            LayoutManager.SaveContents(this, _node, _document, _ignore);
+        }
         #endregion
     }
 }

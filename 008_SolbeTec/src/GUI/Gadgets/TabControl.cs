@@ -309,7 +309,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         protected void CreateTabPanel(bool _fill)
         {
-            TabPanel = new GUIBase("tab_panel");
+            TabPanel = new ScrollPanel("tab_panel") { ScrollPanelFlags = eScrollPanelFlags.None };
             TabPanel.HandleMouseEvents = false;
             if (_fill)
             {

@@ -57,7 +57,7 @@ namespace SolbeTec.GUI.Gadgets
         public void SetFont(string _fontName, float _fontSize, eFontStyleFlags _style = eFontStyleFlags.NONE, string _styleName = null, FaceOpDescriptor _descriptor = null)
         {
             // This overload always asks for anti-aliased rendering.
-            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, _descriptor : _descriptor, renderMode : eRenderMode.antiAliased );
+            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, _descriptor : _descriptor, _aa : eRenderMode.antiAliased );
         }
 
         public void SetFont(FontTTF _font)

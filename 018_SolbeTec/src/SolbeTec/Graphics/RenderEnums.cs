@@ -233,6 +233,7 @@ namespace SolbeTec.Graphics
 		ePtdRenderMode_Normal = Normal,
 		AA_OnAlpha = Normal,
 		noAA = Mono,
+		Simple = Mono,
 		NoAntiAlias = Mono,
 		AntiAliasNone = Mono,
 		AA_Off = Mono,

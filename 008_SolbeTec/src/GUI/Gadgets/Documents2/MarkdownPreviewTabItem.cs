@@ -37,7 +37,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 
             // Vertical scrolling lets long documents extend past the tab; the panel itself is not
             // clipped.
-            TabPanel.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.AdjustToScrollBars;
+            ((ScrollPanel)TabPanel).ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.AdjustToScrollBars;
             TabPanel.AddChildGadget(markdownPanel);
             markdownPanel.MarginLeft = new GUIAlignmentInput(8.0f, eGUIAlignmentMode.Pixel, true);
             markdownPanel.MarginTop = new GUIAlignmentInput(8.0f, eGUIAlignmentMode.Pixel, true);
