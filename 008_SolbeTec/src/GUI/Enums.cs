@@ -63,6 +63,7 @@ namespace SolbeTec.GUI
     {
         None = 0,
         HandleMouseEvents = 1,
+        AcceptsMouse = HandleMouseEvents,
         AllowRender = 2,
         AllowClientRenderEvent = 4,
         ForcePostRender = 8,

@@ -106,7 +106,7 @@ namespace SolbeTec.GUI
 		public const float kMinorTickSize = 4;
 
 		[CSS( "ruler_line_colour" )]
-		public Colour RulerLineColour { get; set; } = new Colour( eColour.Orange );
+		public Colour RulerLineColour { get; set; } = new Colour( Colour.Orange );
 
 		[CSS( "ruler_locked_colour" )]
 		public Colour RulerLockedColour { get; set; } = new Colour( 0xffa08000 );

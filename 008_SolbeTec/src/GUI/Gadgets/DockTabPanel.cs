@@ -9,7 +9,7 @@ namespace SolbeTec.GUI.Gadgets
     /// A grid with one cell per docked window, in a single row or column depending on the parent
     /// dock's orientation. Cell sizes are kept as percentages of the grid's length along that axis.
     /// </summary>
-    internal class DockTabPanel : Grid
+    public class DockTabPanel : Grid
     {
         private DockContainer m_parentDock;
         private TabItem m_tabItem;

@@ -4,7 +4,6 @@ using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using static SolbeTec.Graphics.Primitives;
 using rect = SolbeTec.Core.Utils.rect;
 
 namespace SolbeTec.GUI.Gadgets

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using static SolbeTec.Graphics.Primitives;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.User;

@@ -336,6 +336,12 @@ namespace SolbeTec.GUI.Gadgets
         #endregion
 
         #region Splitters
+        /// <summary>
+        /// The width of a splitter's row or column, which layouts leave free between the cells.
+        /// </summary>
+        [Styles.CSS("splitter_thickness", "width of a splitter row or column", Styles.eCSSMode.Style)]
+        public GUIMeasurement SplitterThickness { get; set; } = GUIMeasurement.DpiPixels(4);
+
         //---------------------------------------------------------------------------
         /// <summary>
         /// Adds a splitter in its own row or column: dragging it resizes the tracks either side.

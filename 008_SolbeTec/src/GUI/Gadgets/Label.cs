@@ -21,7 +21,7 @@ namespace SolbeTec.GUI.Gadgets
         public delegate void LabelEditComplete(string _newCaption, string _oldCaption);
 
         public WeakEventStruct<LabelEditComplete> OnEditComplete = new WeakEventStruct<LabelEditComplete>();
-        public WeakEventStruct<EmptyCallback> OnFontChanged = new WeakEventStruct<EmptyCallback>();
+        public WeakEventStruct<FontChanged> OnFontChanged = new WeakEventStruct<FontChanged>();
         public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
 
         protected string m_caption = string.Empty;
@@ -219,7 +219,7 @@ namespace SolbeTec.GUI.Gadgets
             m_fontStyleName = _styleName;
             m_font = FontManager.GetFont(FontName, FontSize, _style, _antiAlias == eAntiAliasMode.Mono ? eRenderMode.Simple : eRenderMode.Normal, _styleName);
             m_lastEllipsisWidth = -1;
-            OnFontChanged.Throw();
+            OnFontChanged.Throw(m_font);
             if (_resize)
             {
                 ResizeToText();

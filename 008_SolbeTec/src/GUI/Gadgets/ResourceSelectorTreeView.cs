@@ -52,7 +52,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// The drop itself is left to the callback; nothing is moved here.
         /// </summary>
-        protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
+        public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
                                                       NodePreDropVerification _preHandleVerification = null)
         {
             if (m_OnReceiveDroppedGadgetAction != null)

@@ -90,7 +90,7 @@ namespace SolbeTec.GUI.Themes
                 {
                     Log.WriteLine(eLog.NORMAL, "Failed to load theme at '{0}', with exception '{1}'", expanded_path, e.Message);
                     // Deferred until after layout so the error dialog can be shown.
-                    WindowManager.OnPostLayout.DoOnce(() => MessageDialog.ShowError("ThemeError_MissingComma", null, expanded_path));
+                    WindowManager.OnPostLayout.DoOnce(() => MessageDialog.ShowError("ThemeError_MissingComma", null, new[] { expanded_path }));
                     YYDebug.BreakDebugger();
                 }
             }

@@ -148,6 +148,8 @@ namespace SolbeTec.Graphics
 		Middle = 1 << 2,
 		Bottom = 1 << 3,
 		LimitWidth = 1 << 4,
+		/// <summary>Text placed by its top, as the renderer has no baseline placement.</summary>
+		Baseline = Top,
 
 		// The names other parts of the program use for the same values.
 		LEFT = Left,

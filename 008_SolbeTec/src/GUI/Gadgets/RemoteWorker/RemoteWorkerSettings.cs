@@ -5,7 +5,7 @@ using System.Net;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json;
-using OpenTK;
+using System.Diagnostics;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Layout;

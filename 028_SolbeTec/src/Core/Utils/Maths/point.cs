@@ -29,6 +29,16 @@ namespace SolbeTec.Core.Utils
 			y = _other.y;
 		}
 
+		/// <summary>
+		/// Reads "x,y" as ToString writes it.
+		/// </summary>
+		public point(string _text)
+		{
+			string[] parts = _text.Split(',');
+			x = float.Parse(parts[0], CultureInfo.InvariantCulture);
+			y = float.Parse(parts[1], CultureInfo.InvariantCulture);
+		}
+
 		public point(ipoint _other)
 		{
 			x = _other.x;
