@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
 using SolbeTec.Core.Utils;
+using SolbeTec.DnD.Constraints;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -161,7 +162,7 @@ namespace SolbeTec.DnD.Arguments
             return null;
         }
 
-        public FendaRen.Document GetDocument()
+        public virtual FendaRen.Document GetDocument()
         {
             return GetDocumentView()?.GetDocument();
         }
