@@ -36,7 +36,7 @@ namespace SolbeTec.TextEditor
             m_keyMap = new HashSet<global::Core.CoreOS.Input.Key>();
             // Keys from KP_0 upward, plus RETURN, SPACE, TAB, BACKSPACE, DELETE and RETURN_NUM,
             // count as claimed by the editor when pressed with no Ctrl/Alt/GUI modifier.
-            for (var key = global::Core.CoreOS.Input.Key.FIRST; key < global::Core.CoreOS.Input.Key.LAST; ++key)
+            foreach (var key in System.Enum.GetValues<global::Core.CoreOS.Input.Key>()) // key codes are SDL's, far apart: walk the named ones
             {
                 if (key >= global::Core.CoreOS.Input.Key.KP_0 || key == global::Core.CoreOS.Input.Key.RETURN || key == global::Core.CoreOS.Input.Key.SPACE ||
                     key == global::Core.CoreOS.Input.Key.TAB || key == global::Core.CoreOS.Input.Key.BACKSPACE || key == global::Core.CoreOS.Input.Key.DELETE ||

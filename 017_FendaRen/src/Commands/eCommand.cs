@@ -78,5 +78,29 @@ namespace FendaRen.Commands
     
     ExtendSelection = 0x10000,
     ExtendColumnSelection = 0x20000,
+
+    // The names the IDE's key mappings use for the commands and flags above.
+    NONE = None,
+    SHORTCUTS = ExecutedCommand,
+    MoveChar = MoveOne,
+    MoveWord = MoveToken,
+    Extreme = MoveDocument,
+    Scroll = ScrollDocument,
+    Up = MoveUp,
+    Down = MoveDown,
+    Left = MoveLeft,
+    Right = MoveRight,
+    ExtSelect = ExtendSelection,
+    ColumnSelect = ExtendColumnSelection,
+    Indent = Tab,
+    Unindent = DeTab,
+    DeletePreviousCharacter = DeleteBack,
+    DeleteCurrentCharacter = DeleteFwd,
+    DeleteLineStart = DeleteLineBeforeCursor,
+    DeleteLineEnd = DeleteLineAfterCursor,
+    CodeComplete = ShowCodeCompletion,
+    ToggleOverwriteMode = ToggleInsertOverwrite,
+    PreviousRegion = NextPreviousRegion | MoveUp,
+    NextRegion = NextPreviousRegion | MoveDown,
   }
 }
