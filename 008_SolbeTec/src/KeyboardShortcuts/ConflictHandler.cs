@@ -154,7 +154,7 @@ namespace SolbeTec.KeyboardShortcuts
         /// <summary>
         /// Mac builds also offer Command alongside Control, Alt and Shift.
         /// </summary>
-        private static IReadOnlySet<KeyModifiers> Modifiers => Platform.OSType == OS.Type.Mac ? m_macModifiers : m_modifiers;
+        private static IReadOnlySet<KeyModifiers> Modifiers => Platform.OSType == OSType.MacOS ? m_macModifiers : m_modifiers;
 
         #endregion
     }

@@ -232,10 +232,10 @@ public sealed class Hotkey
 			.ToList();
 
 		// Unrecognised OS types fall back to Windows overrides.
-		var currentPlatformValue = global::Core.CoreOS.System.Platform.PlatformProvider.OSType switch
+		var currentPlatformValue = (OSType)global::Core.CoreOS.System.Platform.PlatformProvider.OSType switch
 		{
 			OSType.Windows => PlatformOverride.PlatformType.Windows,
-			OSType.MacOs => PlatformOverride.PlatformType.MacOs,
+			OSType.MacOS => PlatformOverride.PlatformType.MacOs,
 			OSType.Linux => PlatformOverride.PlatformType.Linux,
 			_ => PlatformOverride.PlatformType.Windows,
 		};

@@ -114,7 +114,7 @@ public readonly struct HotkeyKeyPress : IEquatable<HotkeyKeyPress>{
         
         // Mac symbols are written next to each other, as in "⌃P", and other platforms use "Ctrl +
         // P".
-        string separator = Platform.OSType == OSType.Darwin ? string.Empty : " + ";
+        string separator = Platform.OSType == OSType.MacOS ? string.Empty : " + ";
         
         
         if(modifierString != string.Empty){
@@ -130,7 +130,7 @@ public readonly struct HotkeyKeyPress : IEquatable<HotkeyKeyPress>{
     public static string KeyToString(HotkeyKey key){
         // Keys missing from the table, such as letters or Shift on Windows, fall back to the enum
         // name, so Shift is shown as "Shift".
-        List<Dictionary<HotkeyKey, string>> lookups = new(){ Platform.OSType == OSType.Darwin ? KeyToMacSymbolLookup : KeyToWindowsStringLookup};
+        List<Dictionary<HotkeyKey, string>> lookups = new(){ Platform.OSType == OSType.MacOS ? KeyToMacSymbolLookup : KeyToWindowsStringLookup};
         
 
         return KeyToString(key, lookups);
@@ -138,7 +138,7 @@ public readonly struct HotkeyKeyPress : IEquatable<HotkeyKeyPress>{
     public static string KeyToString(HotkeyKey key, Dictionary<HotkeyKey, string> lookup){
         // The caller's lookup is checked first and the platform table is the fallback. If neither
         // has the key, the enum name is used.
-        List<Dictionary<HotkeyKey, string>> lookups = new(){ lookup, Platform.OSType == OSType.Darwin ? KeyToMacSymbolLookup : KeyToWindowsStringLookup};
+        List<Dictionary<HotkeyKey, string>> lookups = new(){ lookup, Platform.OSType == OSType.MacOS ? KeyToMacSymbolLookup : KeyToWindowsStringLookup};
 
         return KeyToString(key, lookups);
     }
@@ -146,14 +146,14 @@ public readonly struct HotkeyKeyPress : IEquatable<HotkeyKeyPress>{
         // With no modifiers the result is an empty string, and ToString then prints only the key.
         if(modifiers == HotkeyModifiers.None) return string.Empty;
         
-        List<Dictionary<HotkeyModifiers, string>> lookups = new(){ Platform.OSType == OSType.Darwin ? ModifierToMacSymbolLookup : ModifierToWindowsStringLookup};
+        List<Dictionary<HotkeyModifiers, string>> lookups = new(){ Platform.OSType == OSType.MacOS ? ModifierToMacSymbolLookup : ModifierToWindowsStringLookup};
 
         return KeyModifierToString(modifiers, lookups);
     }
     public static string KeyModifierToString(HotkeyModifiers modifiers, Dictionary<HotkeyModifiers, string> lookup){
         if(modifiers == HotkeyModifiers.None) return string.Empty;
         
-        List<Dictionary<HotkeyModifiers, string>> lookups = new(){ lookup, Platform.OSType == OSType.Darwin ? ModifierToMacSymbolLookup : ModifierToWindowsStringLookup};
+        List<Dictionary<HotkeyModifiers, string>> lookups = new(){ lookup, Platform.OSType == OSType.MacOS ? ModifierToMacSymbolLookup : ModifierToWindowsStringLookup};
 
         return KeyModifierToString(modifiers, lookups);
     }
@@ -168,7 +168,7 @@ public readonly struct HotkeyKeyPress : IEquatable<HotkeyKeyPress>{
         return key.ToString();
     }
     private static string KeyModifierToString(HotkeyModifiers modifiers, List<Dictionary<HotkeyModifiers, string>> lookups){
-        string separator = Platform.OSType == OSType.Darwin ? string.Empty : " + ";
+        string separator = Platform.OSType == OSType.MacOS ? string.Empty : " + ";
         
         
         string outputString = string.Empty;

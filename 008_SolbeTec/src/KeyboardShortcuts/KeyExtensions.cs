@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using Core.CoreOS.System;
+using Platform = Core.CoreOS.System.Platform;
 using Core.CoreOS.Input;
 
 namespace SolbeTec.KeyboardShortcuts
@@ -81,7 +82,7 @@ namespace SolbeTec.KeyboardShortcuts
         {
             // Only keys in the Mac table are swapped. Others, such as letters, still go through
             // the shared lookup below.
-            if (Platform.OSType == eOS.OSX && MacSymbolLookup.TryGetValue(key, out var str))
+            if (Platform.OSType == OSType.MacOS && MacSymbolLookup.TryGetValue(key, out var str))
             {
                 return str;
             }
@@ -95,7 +96,7 @@ namespace SolbeTec.KeyboardShortcuts
         {
             // On macOS, only modifier keys have Mac search names. Arrows and other symbol keys
             // fall through to the platform name.
-            if (Platform.OSType == eOS.OSX && MacSearchStringLookup.TryGetValue(key, out var str))
+            if (Platform.OSType == OSType.MacOS && MacSearchStringLookup.TryGetValue(key, out var str))
             {
                 return str;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using SolbeTec.Core.Utils;
 using Core.CoreOS.System;
+using Platform = Core.CoreOS.System.Platform;
 using Core.CoreOS.Input;
 
 namespace SolbeTec.KeyboardShortcuts
@@ -17,11 +18,11 @@ namespace SolbeTec.KeyboardShortcuts
         /// Mac symbols are written back to back, for example "⌃⇧", while other platforms join with
         /// "+", as in "Ctrl+Shift".
         /// </summary>
-        public static readonly string DisplayJoinString = Platform.OSType == eOS.OSX ? string.Empty : "+";
+        public static readonly string DisplayJoinString = Platform.OSType == OSType.MacOS ? string.Empty : "+";
         /// <summary>
         /// Mac search words need a space so they stay separate, for example "Control Shift".
         /// </summary>
-        public static readonly string SearchJoinString = Platform.OSType == eOS.OSX ? " " : "+";
+        public static readonly string SearchJoinString = Platform.OSType == OSType.MacOS ? " " : "+";
 
         private static Dictionary<KeyModifiers, string> ModifierToMacSymbolLookup = new Dictionary<KeyModifiers, string>
         {
@@ -147,7 +148,7 @@ namespace SolbeTec.KeyboardShortcuts
 
         private static string ModifierFlagToDisplayString(KeyModifiers modifier)
         {
-            var lookup = Platform.OSType == eOS.OSX
+            var lookup = Platform.OSType == OSType.MacOS
                 ? ModifierToMacSymbolLookup
                 : ModifierToWindowsStringLookup;
 
@@ -160,7 +161,7 @@ namespace SolbeTec.KeyboardShortcuts
 
         private static string ModifierFlagToSearchString(KeyModifiers modifier)
         {
-            var lookup = Platform.OSType == eOS.OSX
+            var lookup = Platform.OSType == OSType.MacOS
                 ? ModifierToMacStringLookup
                 : ModifierToWindowsStringLookup;
 

@@ -36,6 +36,8 @@ using FendaRen.Commands;
 using CorePlugins.Attributes;
 using SolbeTec.KeyboardShortcuts;
 using Hotkey = SolbeTec.KeyboardShortcuts.Hotkey;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
+using Log = SolbeTec.Core.Utils.Log;
 
 namespace SolbeTec.TextEditor
 {
@@ -189,7 +191,7 @@ namespace SolbeTec.TextEditor
                 // usersnippets stays null and the whole conversion step below is skipped.
                 FileSystem.FileExists(userSnippetsFile, (_result, _data) =>
                 {
-                    if (FileError.NO_ERROR == (FileError)_result)
+                    if (FileError.OK == (FileError)_result)
                     {
                         FileSystem.ReadText(userSnippetsFile,
                             (a, b) => { usersnippets = (string)a; },
@@ -419,7 +421,7 @@ namespace SolbeTec.TextEditor
             var supportedPlatforms = GMSCLibrary.Module.Available.Where(licensedPlatforms.Contains).ToList();
 
             string fnames = RalvoVel.Combine(runtimeBaseLocation, "fnames");
-            if (FileSystem.FileExists(fnames, null, null).wait() == FileError.NO_ERROR)
+            if (FileSystem.FileExists(fnames, null, null).wait() == FileError.OK)
             {
                 FileSystem.ReadText(fnames, (a, b) => { m_gmlDef.AppendFNames((string)a); }, (a, b, c) => { }).wait();
             }
@@ -430,7 +432,7 @@ namespace SolbeTec.TextEditor
                 FileSystem.ReadText(matchFile, (a, b) => { runtimeMatching = ((string)a).Trim(); }, (a, b, c) => { }).wait();
                 runtimeBaseLocation = FileSystem.PlatformSafePath(RalvoVel.Combine(MacroExpansion.Expand("${runtimeBaseLocation}"), "runtime-" + runtimeMatching));
                 fnames = RalvoVel.Combine(runtimeBaseLocation, "fnames");
-                if (FileSystem.FileExists(fnames, null, null).wait() == FileError.NO_ERROR) {
+                if (FileSystem.FileExists(fnames, null, null).wait() == FileError.OK) {
                     FileSystem.ReadText(fnames, (a, b) => { m_gmlDef.AppendFNames((string)a); }, (a, b, c) => { }).wait();
                 } else {
                     Log.WriteLine(eLog.ALL, "Fnames could not load", "");
@@ -440,7 +442,7 @@ namespace SolbeTec.TextEditor
             foreach (var platform in supportedPlatforms)
             {
                 string platFNames = RalvoVel.Combine(runtimeBaseLocation, platform.ToLower(), "fnames");
-                if (FileSystem.FileExists(platFNames, null, null).wait() != FileError.NO_ERROR)
+                if (FileSystem.FileExists(platFNames, null, null).wait() != FileError.OK)
                 {
                     continue;
                 }
@@ -1182,16 +1184,16 @@ namespace SolbeTec.TextEditor
         {
             switch (_shaderType)
             {
-                case eShaderType.glsles:
+                case eShaderType.GLSLES:
                     return m_glslesDef;
 
-                case eShaderType.glsl:
+                case eShaderType.GLSL:
                     return m_glslDef;
 
-                case eShaderType.hlsl11:
+                case eShaderType.HLSL11:
                     return m_hlslDef;
 
-                case eShaderType.pssl:
+                case eShaderType.PSSL:
                     return m_psslDef;
 
                 default:

@@ -19,7 +19,14 @@ namespace FendaRen.Preferences
         italic = 1 << 1,
         bold_italic = 1 << 0 | 1 << 1,
         underline = 1 << 2,
-        strikethrough = 1 << 3
+        strikethrough = 1 << 3,
+
+        // The names the IDE's code editor preferences use for the values above.
+        UseDefault = use_default,
+        UseDefaultStyle = use_default,
+        Standard = regular,
+        Bold = bold,
+        Italic = italic,
     }
 
     public interface ITextStyle

@@ -95,12 +95,12 @@ public class HotkeySerializer
 	{
 		if (key == HotkeyKey.Alt)
 		{
-			return OSPlatform.OSType == OSPlatform.eOS.Win ? HotkeyKey.Alt.ToString() : HotkeyKey.Alt.ToString();
+			return OSPlatform.OSType == global::Core.CoreOS.System.OSType.Windows ? HotkeyKey.Alt.ToString() : HotkeyKey.Alt.ToString();
 		}
 
 		if (key == HotkeyKey.Windows)
 		{
-			return OSPlatform.OSType == OSPlatform.eOS.Win ? HotkeyKey.Windows.ToString() : HotkeyKey.Windows.ToString();
+			return OSPlatform.OSType == global::Core.CoreOS.System.OSType.Windows ? HotkeyKey.Windows.ToString() : HotkeyKey.Windows.ToString();
 		}
 
 		return key.ToString();
@@ -126,14 +126,14 @@ public class HotkeySerializer
 			{
 				if (flag == HotkeyModifiers.Alt)
 				{
-					modifierList += OSPlatform.OSType == OSPlatform.eOS.Win
+					modifierList += OSPlatform.OSType == global::Core.CoreOS.System.OSType.Windows
 						? HotkeyModifiers.Alt.ToString() + ", "
 						: HotkeyModifiers.Alt.ToString() + ", ";
 					modifiers ^= flag;
 				}
 				else if (flag == HotkeyModifiers.Windows)
 				{
-					modifierList += OSPlatform.OSType == OSPlatform.eOS.Win
+					modifierList += OSPlatform.OSType == global::Core.CoreOS.System.OSType.Windows
 						? HotkeyModifiers.Windows.ToString() + ", "
 						: HotkeyModifiers.Windows.ToString() + ", ";
 					modifiers ^= flag;

@@ -3,6 +3,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Styles;
 using Core.CoreOS.System;
+using Platform = Core.CoreOS.System.Platform;
 
 namespace SolbeTec.TextEditor.Preferences
 {
@@ -21,7 +22,7 @@ namespace SolbeTec.TextEditor.Preferences
         {
             get { return Platform.OSType switch
                 {
-	                PlatformA.eOSType.Darwin => "Menlo",
+	                OSType.MacOS => "Menlo",
 	                _ => "Consolas"
                 };
             }
@@ -37,7 +38,7 @@ namespace SolbeTec.TextEditor.Preferences
 	        {
 		        return Platform.OSType switch
 		        {
-			        PlatformA.eOSType.Darwin => 9,
+			        OSType.MacOS => 9,
 			        _ => 10
 		        };
 	        }
@@ -285,10 +286,10 @@ namespace SolbeTec.TextEditor.Preferences
             
 	        // The theme key for DefaultText is chosen per OS. Linux gets its own key here, even
 	        // though DefaultCodeFont and DefaultCodeFontSize treat Linux like Windows.
-	        if (Platform.OSType == PlatformA.eOSType.Darwin )
+	        if (Platform.OSType == OSType.MacOS )
 		        StyleManager.Set(this.DefaultText, "code_default_mac");
 	        else
-		        if (Platform.OSType == PlatformA.eOSType.Linux )
+		        if (Platform.OSType == OSType.Linux )
 			        StyleManager.Set(this.DefaultText, "code_default_linux");
 		        else
 			        StyleManager.Set(this.DefaultText, "code_default");

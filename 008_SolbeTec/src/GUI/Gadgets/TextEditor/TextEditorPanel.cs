@@ -12,7 +12,8 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.FendaRen.Text;
+using FendaRen;
+using FendaRen.Text;
 using static SolbeTec.Utils.SearchReplace;
 using Font = SolbeTec.Graphics.FontTTF;
 
