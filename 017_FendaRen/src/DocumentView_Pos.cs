@@ -95,7 +95,13 @@ namespace FendaRen
             MaintainViewOffset,
             CentreInView,
             ViewTop,
-            LineEnd
+            LineEnd,
+
+            // The names the IDE's older text editor panel uses for the moves above.
+            None = Default,
+            NextChar = MaintainViewOffset,
+            Page = CentreInView,
+            HomeEnd = ViewTop
         }
         public eMoveType MoveType;
 

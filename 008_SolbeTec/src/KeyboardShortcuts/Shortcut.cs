@@ -19,7 +19,7 @@ namespace SolbeTec.KeyboardShortcuts
 
         public virtual IShortcutContext Context => null;
 
-        protected Shortcut(string hotkeyName, Action onExecute)
+        public Shortcut(string hotkeyName, Action onExecute)
         {
             HotkeyName = hotkeyName ?? throw new ArgumentNullException(nameof(hotkeyName));
             OnExecute = onExecute ?? throw new ArgumentNullException(nameof(onExecute));
@@ -61,7 +61,7 @@ namespace SolbeTec.KeyboardShortcuts
         public IProvideIDE ParentModule { get; }
         public override IShortcutContext Context { get; }
 
-        public GadgetShortcut(string hotkeyName, Action onExecute, GUIBase context, IProvideIDE parentModule) : base(hotkeyName, onExecute)
+        public GadgetShortcut(string hotkeyName, Action onExecute, GUIBase context, IProvideIDE parentModule = null) : base(hotkeyName, onExecute)
         {
             ParentModule = parentModule;
             Context = context;

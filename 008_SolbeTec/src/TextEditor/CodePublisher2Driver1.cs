@@ -116,7 +116,7 @@ namespace SolbeTec.TextEditor
             string codeDefLangStr = "source." +  (ProjectManager.Current.isEcma ? "js" : "gml");
             // The language definition is looked up by a "source." name here, while IsSymbolDefined
             // uses "file."; nothing opens if no user function matches.
-            var res = FendaRen.CodeEditor.Config.GetCodeLanguageDef(codeDefLangStr).FindUserFunction(symbolName, out line, out int linNum, out int charNum, out string proj);
+            var res = FendaRen.CodeEditor.Config.GetCodeLanguageDef(codeDefLangStr).FindUserFunction(symbolName, ref line, out int linNum, out int charNum, out string proj);
 
             if (res != null)
             {

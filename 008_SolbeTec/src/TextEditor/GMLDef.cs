@@ -474,7 +474,7 @@ namespace SolbeTec.TextEditor
                 OnReferencesBuilt.Throw();
 
                 int errors = 0;
-                bool bShowErrorPane = PreferencesManager.Get("cloud.General Settings.Compiling.ShowSyntaxWindow", false);
+                bool bShowErrorPane = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowSyntaxWindow", false);
                 Command.execute("clear_all_syntax_errors");
 
                 foreach (var item in m_parsedScripts)

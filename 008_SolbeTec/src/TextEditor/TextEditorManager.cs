@@ -38,6 +38,7 @@ using SolbeTec.KeyboardShortcuts;
 using Hotkey = SolbeTec.KeyboardShortcuts.Hotkey;
 using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using Log = SolbeTec.Core.Utils.Log;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.TextEditor
 {
@@ -1540,7 +1541,7 @@ namespace SolbeTec.TextEditor
 
             Key? hotkeyKey =
                 oldBinding.HasValue ? ConvertOldBindingToHotkeyKey(oldBinding.Value) : null;
-            HotkeyCombo newCombo = hotkeyKey.HasValue ? new HotkeyCombo(hotkeyKey.Value) : null;
+            HotkeyCombo newCombo = hotkeyKey.HasValue ? new HotkeyCombo(hotkeyKey.Value, KeyModifiers.None) : null;
 
             // Existing hotkey.
             if (existingHotkey != null)

@@ -238,7 +238,7 @@ namespace SolbeTec.GoTo.Drivers
             string filename = result.FilePath;
             // The lookup starts from the stored file and can rewrite filename, line, column and
             // type through ref. If no resource is found, selecting the result does nothing.
-            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction(result.Name, ref filename, ref line, ref column, ref type );
+            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction(result.Name, ref filename, out line, out column, out type );
             if ( res != null )
             {
                 ResourcesHelper.OpenResourceScript( res, filename, line, column, null, type );

@@ -14,6 +14,9 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using FendaRen;
 using FendaRen.Text;
+using FendaRen.Config;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 using static SolbeTec.Utils.SearchReplace;
 using Font = SolbeTec.Graphics.FontTTF;
 
@@ -681,7 +684,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
         }
 
         protected void TextEditorPanel_ProcessPlugins(TimeSpan _delta) {
-            Resources.ResourceBase resource = AssociatedTab?.LookupResource;
+            SolbeTec.Resources.ResourceBase resource = AssociatedTab?.LookupResource;
             for(int i = 0; i < TextEditorManager.GutterPlugins.Count; i++) {
                 if(TextEditorManager.GutterPlugins[i].RequiresRender(m_docView, resource)) {
                     RequireRender = true;
@@ -868,10 +871,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                     // and unknown document types are excluded.
                     canToggle = AssociatedTab is TextDocumentTabItem tabItem
                             && tabItem.DocumentType is not
-                                    Documents.eDocumentType.FragmentShader
-                                    and not Documents.eDocumentType.VertexShader
-                                    and not Documents.eDocumentType.Note
-                                    and not Documents.eDocumentType.Unknown;
+                                    Documents2.eDocumentType.FragmentShader
+                                    and not Documents2.eDocumentType.VertexShader
+                                    and not Documents2.eDocumentType.Note
+                                    and not Documents2.eDocumentType.None;
                 }
                 if(canToggle) {
                     Command.execute("toggle_breakpoint",
@@ -912,9 +915,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                     m_docView.GetDocument()
                     .CodeDef.FindUserFunction(wordAtCursor,
                                               ref matchedWord,
-                                              ref lineNum,
-                                              ref charNum,
-                                              ref docHash,
+                                              out lineNum,
+                                              out charNum,
+                                              out docHash,
                                               context);
             // User functions win over resources and built-ins. Once one is found, the method
             // returns even if no resource maps to it.
@@ -935,9 +938,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 OpenResourcePreview(resourceId, GetParentWindow());
                 return;
             }
-            eSymbolType eSymbolType = wordAtCursor != null
+            global::FendaRen.Config.eSymbolType eSymbolType = wordAtCursor != null
                     ? m_docView.IsBuiltinSymbol(wordAtCursor, scriptContext)
-                    : eSymbolType.NotSpecified;
+                    : global::FendaRen.Config.eSymbolType.NotSpecified;
             switch(eSymbolType) {
             case eSymbolType.FUNCTION_BUILTIN:
             case eSymbolType.LIBRARY_FUNCTION:
@@ -946,7 +949,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 // With the preference off, or with Ctrl or Cmd held, event_inherited opens the
                 // parent event. It falls back to the manual if there is none.
                 if(wordAtCursor == "event_inherited" && 
-                    (!Core.Utils.Preferences.PreferencesManager.Get("machine.General Settings.Input.eventInheritedModifier", false)
+                    (!Core.Utils.Preferences.PreferencesManager.Get<bool>("machine.General Settings.Input.eventInheritedModifier", false)
                     || _ctrlPressed)
                     && TryOpenParentEvent()) {
                     return;
@@ -1011,7 +1014,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 if(properties != null) {
                     foreach(GMObjectProperty p in properties) {
                         if(p.varName == _variable) {
-                            Utils.SearchReplace.Open(new Result {
+                            SolbeTec.Utils.SearchReplace.Open(new Result {
                                 ObjectVariableName = _variable,
                                 resource = obj,
                                 type = ResultType.OBJECT
@@ -1025,7 +1028,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 if(overridenProperties != null) {
                     foreach(GMOverriddenProperty p in overridenProperties) {
                         if(p.varName == _variable) {
-                            Utils.SearchReplace.Open(new Result {
+                            SolbeTec.Utils.SearchReplace.Open(new Result {
                                 ObjectVariableName = _variable,
                                 resource = obj,
                                 type = ResultType.OBJECT
@@ -1057,7 +1060,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
             if(overridenProperties != null) {
                 foreach(GMOverriddenProperty p in overridenProperties) {
                     if(p.varName == _variable) {
-                        Utils.SearchReplace.Open(new Result
+                        SolbeTec.Utils.SearchReplace.Open(new Result
                         {
                             ObjectVariableName = _variable,
                             resource = room,
@@ -1087,7 +1090,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
             GMObject parentObj;
             GMEvent inheritedEvent = obj.FindInheritedEvent(_event, out parentObj);
             if(inheritedEvent == null) { return false; }
-            if (Core.Utils.Preferences.PreferencesManager.Get("cloud.Text Editors.OpenObjectEventsFullScreen",false)) {
+            if (Core.Utils.Preferences.PreferencesManager.Get<bool>("cloud.Text Editors.OpenObjectEventsFullScreen",false)) {
                 Command.execute("open_object_editor", parentObj);
             }
             else {
@@ -1167,7 +1170,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
             _resourceId.Save();
             DocumentTabItem.CloseTabs(_document, delegate(bool _closedAny) {
                 ResourcesHelper.SetDnD(_resourceId, _subresourceId, true);
-                Resources.FileIO.RequestProjectSave();
+                SolbeTec.Resources.FileIO.RequestProjectSave();
                 if(!_closedAny) {
                     return;//Not open anywhere so no need to reopen
                 }
@@ -1986,7 +1989,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
         /// window chain into view.
         /// </summary>
         private bool PanWindowIntoView() {
-            if(!Core.Utils.Preferences.PreferencesManager.Get("cloud.Text Editors.FocusPan",false)) {
+            if(!Core.Utils.Preferences.PreferencesManager.Get<bool>("cloud.Text Editors.FocusPan",false)) {
                 return false;
             }
             WorkspaceChain chain = IDE.WindowManager.FindParentChain(GetParentWindow());
