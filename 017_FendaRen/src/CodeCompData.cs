@@ -9,7 +9,7 @@ namespace FendaRen
         public string Name;
         public string Args;
 
-        public CodeCompItem(Config.eSymbolType _type, string _name, string _args, string _typename = null)
+        public CodeCompItem(Config.eSymbolType _type, string _name, string _args = null, string _typename = null)
         {
             Type = _type;
             Name = _name;

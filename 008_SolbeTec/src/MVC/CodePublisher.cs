@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using SolbeTec.MVCFormat;
 using SolbeTec.TextEditor;
+using SolbeTec.GMLParserLibrary;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Utils;

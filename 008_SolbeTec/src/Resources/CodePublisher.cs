@@ -229,7 +229,7 @@ namespace SolbeTec.Resources
             m_allCodeFiles.Clear();
         }
 
-        internal static void CodeParsed(ResourceBase _resource, string _filename, GMLInfo _gml, JavaScriptInfo _js)
+        internal static void CodeParsed(ResourceBase _resource, string _filename, GMLInfo _gml, JavaScriptInfo _js = null)
         {
             if (!isInitialized)
                 return;

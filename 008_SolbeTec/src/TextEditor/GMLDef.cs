@@ -16,13 +16,11 @@ using SolbeTec.GUI;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Plugins;
 using SolbeTec.GUI.Gadgets.Documents;
-using Core.CoreOS.Platform;
 using FendaRen;
 using FendaRen.Text;
 using FendaRen.Config;
 using SolbeTec.DnD;
 using SolbeTec.Utils;
-using SolbeTec.GMLParserLibrary.Legacy;
 using Core.CoreOS.FileAPI;
 
 namespace SolbeTec.TextEditor
@@ -33,7 +31,7 @@ namespace SolbeTec.TextEditor
     /// </summary>
     internal class GMLDef : CodeDefinition, IDisposable
     {
-        public delegate void GenerationComplete(ParseGMLOperation _op, GMLParserLibrary.GMLInfo root);
+        public delegate void GenerationComplete(ParseGMLOperation _op, GMLInfo root);
 
         /// <summary>
         /// Maps an editor document's source file to the parsed file whose symbols it should use,
@@ -42,13 +40,13 @@ namespace SolbeTec.TextEditor
         internal static readonly IDictionary<string, string> DndParseFileMap = new ConcurrentDictionary<string, string>();
         private ConcurrentDictionary<string, ParsedScript> m_parsedScripts;
         private ConcurrentDictionary<string, ParsedScript> m_parsedScriptResources;
-        private ConcurrentDictionary<string, GMLParserLibrary.GMLInfo> m_parsedScriptGMLInfo;
-        private ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> m_referencesGlobal;
+        private ConcurrentDictionary<string, GMLInfo> m_parsedScriptGMLInfo;
+        private ConcurrentDictionary<string, List<YYLexPos>> m_referencesGlobal;
         private IAsyncQueue m_asyncQueue;
         private Dictionary<string, IAsyncRequest> m_processingRequests;
         public static GMLPreferences ms_pref;
         public ConcurrentDictionary<string, string> m_macroEnumNames;
-        private ConcurrentDictionary<string, GMLParserLibrary.GMLMacro> m_macros;
+        private ConcurrentDictionary<string, GMLMacro> m_macros;
         private int m_macroEnumNamesRebuild;
         private bool m_bUpdatingReferencesList;
         private bool m_bRequireUpdateReferences;
@@ -61,9 +59,9 @@ namespace SolbeTec.TextEditor
         public class ParsedScript
         {
             public ParseGMLOperation ParseOp { get; private set; }
-            public GMLParserLibrary.GMLInfo Info { get; set; }
+            public GMLInfo Info { get; set; }
 
-            public ParsedScript(ParseGMLOperation _op, GMLParserLibrary.GMLInfo _info)
+            public ParsedScript(ParseGMLOperation _op, GMLInfo _info)
             {
                 ParseOp = _op;
                 Info = _info;
@@ -81,7 +79,7 @@ namespace SolbeTec.TextEditor
                 // the file is not parsed or has none.
                 foreach (var entry in existing.Info.m_docEntries)
                 {
-                    if (entry.Type == GMLParserLibrary.GMLLexer.EDocTypes.DOC_COMMENT)
+                    if (entry.Type == GMLLexer.EDocTypes.JSDescription)
                     {
                         return entry.Value;
                     }
@@ -102,11 +100,11 @@ namespace SolbeTec.TextEditor
             m_asyncQueue = new AsyncQueue(4);
             m_parsedScripts = new ConcurrentDictionary<string, ParsedScript>();
             m_parsedScriptResources = new ConcurrentDictionary<string, ParsedScript>();
-            m_parsedScriptGMLInfo = new ConcurrentDictionary<string, GMLParserLibrary.GMLInfo>();
+            m_parsedScriptGMLInfo = new ConcurrentDictionary<string, GMLInfo>();
             m_processingRequests = new Dictionary<string, IAsyncRequest>();
             m_functionsUser = new Dictionary<string, FunctionSet>();
             m_macroEnumNames = new ConcurrentDictionary<string, string>();
-            m_macros = new ConcurrentDictionary<string, GMLParserLibrary.GMLMacro>();
+            m_macros = new ConcurrentDictionary<string, GMLMacro>();
             // Starts at 1 so the first macro or enum lookup builds the name tables.
             m_macroEnumNamesRebuild = 1;
             ms_pref = PreferencesManager.Get<GMLPreferences>();
@@ -196,14 +194,14 @@ namespace SolbeTec.TextEditor
         /// Runs each info's deferred checks after all scripts are loaded, adding to the given error
         /// and warning lists. Nested functions are done depth first.
         /// </summary>
-        private void CallPostScriptLoadingDelegatesOnGMLInfo(GMLParserLibrary.GMLInfo _info, IList<GMLParserLibrary.YYLexError> _errors, IList<GMLParserLibrary.YYLexError> _warnings)
+        private void CallPostScriptLoadingDelegatesOnGMLInfo(GMLInfo _info, IList<YYLexError> _errors, IList<YYLexError> _warnings)
         {
             foreach (var f in _info.m_postLoadAllScripts)
             {
                 f(_info, _errors, _warnings);
             }
 
-            foreach (GMLParserLibrary.GMLInfo child in _info.m_subFuncs)
+            foreach (GMLInfo child in _info.m_subFuncs)
             {
                 CallPostScriptLoadingDelegatesOnGMLInfo(child, _errors, _warnings);
             }
@@ -214,9 +212,9 @@ namespace SolbeTec.TextEditor
         /// _onComplete on the main loop. When reference warnings are off, it calls _onComplete at
         /// once with empty lists.
         /// </summary>
-        private async void BuildReferences(List<Tuple<string, GMLParserLibrary.YYLexPos>> macrosToReport, List<Tuple<string, GMLParserLibrary.YYLexPos>> errorsToReport, List<Tuple<string, GMLParserLibrary.YYLexPos>> errorsUnassignedToReport, Action _onComplete)
+        private async void BuildReferences(List<Tuple<string, YYLexPos>> macrosToReport, List<Tuple<string, YYLexPos>> errorsToReport, List<Tuple<string, YYLexPos>> errorsUnassignedToReport, Action _onComplete)
         {
-            ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> references = new ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>>();
+            ConcurrentDictionary<string, List<YYLexPos>> references = new ConcurrentDictionary<string, List<YYLexPos>>();
             // Publish the new, empty dictionary straight away, so a disabled-warnings run still
             // drops the previous build's references.
             m_referencesGlobal = references;
@@ -231,9 +229,9 @@ namespace SolbeTec.TextEditor
             // parallel passes below sees the current scripts.
             m_macroEnumNamesRebuild = 1;
 
-            ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> macros = new ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>>();
+            ConcurrentDictionary<string, List<YYLexPos>> macros = new ConcurrentDictionary<string, List<YYLexPos>>();
 
-            ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> referencesLVars = new ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>>();
+            ConcurrentDictionary<string, List<YYLexPos>> referencesLVars = new ConcurrentDictionary<string, List<YYLexPos>>();
 
             var expressionsList = new ConcurrentBag<string>();
             Parallel.ForEach(ResourcesHelper.RetrieveResourceListByType<GMObject>().ToArray(), (GMObject obj, ParallelLoopState state) =>
@@ -300,7 +298,7 @@ namespace SolbeTec.TextEditor
                 
                 Parallel.ForEach(expressionsList, (script, state) =>
                 {
-                    GMLParserLibrary.GMLInfo info = GMLParserFactory.New().ParseExpression(script, true, false);
+                    GMLInfo info = GMLParserFactory.New().ParseExpression(script, true, false);
                     AddReferencesFromGMLInfo(state, errorsToReport, errorsUnassignedToReport, maxErrors, references, macros, referencesLVars, info);
                 });
             }).ConfigureAwait(false);
@@ -323,10 +321,10 @@ namespace SolbeTec.TextEditor
                                     // function. The position has no m_pName, and later checks only
                                     // report entries with a non-blank m_pName, so these can never
                                     // produce a warning themselves.
-                                    List<GMLParserLibrary.YYLexPos> funcRefList = references.GetOrAdd(par.Value, key => new());
+                                    List<YYLexPos> funcRefList = references.GetOrAdd(par.Value, key => new());
                                     lock (funcRefList)
                                     {
-                                        funcRefList.Add(new GMLParserLibrary.YYLexPos());
+                                        funcRefList.Add(new YYLexPos());
                                     }
                                 }
                             }
@@ -342,7 +340,7 @@ namespace SolbeTec.TextEditor
                                             var funcRefList = references.GetOrAdd(momentEvent, key => new());
                                             lock (funcRefList)
                                             {
-                                                funcRefList.Add(new GMLParserLibrary.YYLexPos());
+                                                funcRefList.Add(new YYLexPos());
                                             }
                                         }
                                     }
@@ -378,7 +376,7 @@ namespace SolbeTec.TextEditor
                         // the script parse could not know about them.
                         if (ProjectManager.Current?.FindResourceByName(r.Key) == null)
                         {
-                            GMLParserLibrary.YYLexPos pos;
+                            YYLexPos pos;
                             // A name seen exactly once, at a position with a resource name, gets
                             // the "referenced once" warning. The return skips the unassigned check
                             // for that name.
@@ -389,7 +387,7 @@ namespace SolbeTec.TextEditor
                                 {
                                     lock(errorsToReport)
                                     {
-                                        errorsToReport.Add(new Tuple<string, GMLParserLibrary.YYLexPos>(r.Key, r.Value[0]));
+                                        errorsToReport.Add(new Tuple<string, YYLexPos>(r.Key, r.Value[0]));
                                     }
 
                                     return;
@@ -407,7 +405,7 @@ namespace SolbeTec.TextEditor
                                     {
                                         lock (errorsUnassignedToReport)
                                         {
-                                            errorsUnassignedToReport.Add(new Tuple<string, GMLParserLibrary.YYLexPos>(r.Key, v));
+                                            errorsUnassignedToReport.Add(new Tuple<string, YYLexPos>(r.Key, v));
                                         }
                                     }
                                 }
@@ -434,7 +432,7 @@ namespace SolbeTec.TextEditor
                     {
                         lock (macrosToReport)
                         {
-                            macrosToReport.Add(new Tuple<string, GMLParserLibrary.YYLexPos>(r.Key, r.Value.Macro.m_pos));
+                            macrosToReport.Add(new Tuple<string, YYLexPos>(r.Key, r.Value.Macro.m_pos));
                         }
                     }
                 });
@@ -463,9 +461,9 @@ namespace SolbeTec.TextEditor
             m_bRequireUpdateReferences = false;
             m_bUpdatingReferencesList = true;
 
-            var macrosToReport = new List<Tuple<string, GMLParserLibrary.YYLexPos>>();
-            var errorsToReport = new List<Tuple<string, GMLParserLibrary.YYLexPos>>();
-            var errorsUnassignedToReport = new List<Tuple<string, GMLParserLibrary.YYLexPos>>();
+            var macrosToReport = new List<Tuple<string, YYLexPos>>();
+            var errorsToReport = new List<Tuple<string, YYLexPos>>();
+            var errorsUnassignedToReport = new List<Tuple<string, YYLexPos>>();
             int maxErrors = ms_pref.MaxNumSyntaxErrors;
 
             BuildReferences(macrosToReport, errorsToReport, errorsUnassignedToReport, () =>
@@ -484,7 +482,7 @@ namespace SolbeTec.TextEditor
                     var f = script.ParseOp.Filename;
                     var fname = script.ParseOp.Resource?.name;
                     var errList = script.Info.m_errors;
-                    var list = new List<GMLParserLibrary.YYLexError>();
+                    var list = new List<YYLexError>();
                     CallPostScriptLoadingDelegatesOnGMLInfo(info, errList, list);
                     // The cap is checked once per script before its diagnostics are emitted, so
                     // one script with many errors can push the total past maxErrors.
@@ -585,7 +583,7 @@ namespace SolbeTec.TextEditor
         /// Merges one info tree's references into the shared maps and reports single-use and
         /// unassigned locals.
         /// </summary>
-        private void AddReferencesFromGMLInfo(ParallelLoopState _state, List<Tuple<string, GMLParserLibrary.YYLexPos>> _errorsToReport, List<Tuple<string, GMLParserLibrary.YYLexPos>> _errorsUnassignedToReport, int _maxErrors, ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> _references, ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> _macros, ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> _referencesLVars, GMLParserLibrary.GMLInfo _info)
+        private void AddReferencesFromGMLInfo(ParallelLoopState _state, List<Tuple<string, YYLexPos>> _errorsToReport, List<Tuple<string, YYLexPos>> _errorsUnassignedToReport, int _maxErrors, ConcurrentDictionary<string, List<YYLexPos>> _references, ConcurrentDictionary<string, List<YYLexPos>> _macros, ConcurrentDictionary<string, List<YYLexPos>> _referencesLVars, GMLInfo _info)
         {
             foreach (var item in _info.m_references)
             {
@@ -599,13 +597,13 @@ namespace SolbeTec.TextEditor
                     _state.Break();
                 }
 
-                IEnumerable<GMLParserLibrary.YYLexPos> list = item.Value;
-                ConcurrentDictionary<string, List<GMLParserLibrary.YYLexPos>> outerDict = _references;
+                IEnumerable<YYLexPos> list = item.Value;
+                ConcurrentDictionary<string, List<YYLexPos>> outerDict = _references;
                 if (_info.m_locals.ContainsKey(item.Key))
                 {
                     // Positions flagged m_lone are split off. Only the others are stored as
                     // references to a local.
-                    GMLParserLibrary.YYLexPos[] arr = item.Value.Select(v => v).Where(v => !v.m_lone).ToArray();
+                    YYLexPos[] arr = item.Value.Select(v => v).Where(v => !v.m_lone).ToArray();
                     bool reportedOnce = false;
                     // Exactly one lone position: the local is reported as referenced once, at the
                     // first recorded position, provided that position has a resource name.
@@ -616,7 +614,7 @@ namespace SolbeTec.TextEditor
                         {
                             lock (_errorsToReport)
                             {
-                                _errorsToReport.Add(new Tuple<string, GMLParserLibrary.YYLexPos>(item.Key, item.Value[0]));
+                                _errorsToReport.Add(new Tuple<string, YYLexPos>(item.Key, item.Value[0]));
                             }
 
                             reportedOnce = true;
@@ -633,7 +631,7 @@ namespace SolbeTec.TextEditor
                             {
                                 lock (_errorsUnassignedToReport)
                                 {
-                                    _errorsUnassignedToReport.Add(new Tuple<string, GMLParserLibrary.YYLexPos>(item.Key, v));
+                                    _errorsUnassignedToReport.Add(new Tuple<string, YYLexPos>(item.Key, v));
                                 }
                             }
                         }
@@ -662,7 +660,7 @@ namespace SolbeTec.TextEditor
             // merged map decides which names count as assigned.
             foreach (var item in _info.m_referencesLVars)
             {
-                IEnumerable<GMLParserLibrary.YYLexPos> referenceList = item.Value;
+                IEnumerable<YYLexPos> referenceList = item.Value;
                 if (_info.m_locals.ContainsKey(item.Key))
                 {
                     referenceList = item.Value.Select(v => v).Where(v => !v.m_lone).ToArray();
@@ -764,14 +762,14 @@ namespace SolbeTec.TextEditor
         /// <summary>
         /// Removes the named entries for this function and all nested ones.
         /// </summary>
-        private void DeleteScriptGMLInfo(GMLParserLibrary.GMLInfo _info)
+        private void DeleteScriptGMLInfo(GMLInfo _info)
         {
             if (!string.IsNullOrEmpty(_info.m_name))
             {
                 m_parsedScriptGMLInfo.TryRemove(_info.m_name, out var existing3);
             }
 
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 DeleteScriptGMLInfo(subChild);
             }
@@ -781,20 +779,20 @@ namespace SolbeTec.TextEditor
         /// Registers this function and all nested ones by name for GetInfoForScript; later names
         /// overwrite earlier ones.
         /// </summary>
-        private void SetScriptGMLInfo(GMLParserLibrary.GMLInfo _info)
+        private void SetScriptGMLInfo(GMLInfo _info)
         {
             if (!string.IsNullOrEmpty(_info.m_name))
             {
                 m_parsedScriptGMLInfo[_info.m_name] = _info;
             }
 
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 SetScriptGMLInfo(subChild);
             }
         }
 
-        private void ScriptFileProcessed(ParseGMLOperation _op, GMLParserLibrary.GMLInfo _node)
+        private void ScriptFileProcessed(ParseGMLOperation _op, GMLInfo _node)
         {
             string filename = _op.Filename;
 
@@ -818,7 +816,7 @@ namespace SolbeTec.TextEditor
                 string resname = RalvoVel.GetFileNameWithoutExtension(filename);
 
                 // store the GMLInfo's for easy building of scripts elsewhere
-                foreach (GMLParserLibrary.GMLInfo subChild in _node.m_subFuncs)
+                foreach (GMLInfo subChild in _node.m_subFuncs)
                 {
                     SetScriptGMLInfo(subChild);
                 }
@@ -854,7 +852,7 @@ namespace SolbeTec.TextEditor
         /// <summary>
         /// Rebuilds this file's completion signatures; returns true if any signature was added.
         /// </summary>
-        private bool UpdateJSDocEntries(ParseGMLOperation _op, GMLParserLibrary.GMLInfo _node)
+        private bool UpdateJSDocEntries(ParseGMLOperation _op, GMLInfo _node)
         {
             if (!m_functionsUser.TryGetValue(_op.Filename, out FunctionSet functions))
             {
@@ -867,7 +865,7 @@ namespace SolbeTec.TextEditor
             functions.m_functions?.Clear();
 
             bool fAnythingUpdated = false;
-            foreach (GMLParserLibrary.GMLInfo subChild in _node.m_subFuncs)
+            foreach (GMLInfo subChild in _node.m_subFuncs)
             {
                 ProcessGMLInfoJSDocEntry(subChild, functions, ref fAnythingUpdated, subChild.m_name);
             }
@@ -879,7 +877,7 @@ namespace SolbeTec.TextEditor
         /// Builds one signature such as "( {Real} a - desc, [b], ... )" from doc entries and parser
         /// arguments, then recurses into nested functions.
         /// </summary>
-        private static void ProcessGMLInfoJSDocEntry(GMLParserLibrary.GMLInfo _node, FunctionSet functions, ref bool fAnythingUpdated, string funcName)
+        private static void ProcessGMLInfoJSDocEntry(GMLInfo _node, FunctionSet functions, ref bool fAnythingUpdated, string funcName)
         {
             int paramIdx = 0;
             StringBuilder fullFuncDef = new StringBuilder();
@@ -887,11 +885,11 @@ namespace SolbeTec.TextEditor
             bool fVariableArgs = false;
             string defaultArgs = string.Empty;
 
-            foreach (GMLParserLibrary.GMLLexer.YYDocEntry entry in _node.m_docEntries)
+            foreach (GMLLexer.YYDocEntry entry in _node.m_docEntries)
             {
                 switch (entry.Type)
                 {
-                    case GMLParserLibrary.GMLLexer.EDocTypes.DOC_FUNCTION:
+                    case GMLLexer.EDocTypes.JSFunction:
                         funcName = entry.Value;
                         // Splits a doc function line into a name and default args. Example:
                         // "foo(a, b)" gives name "foo" and args "a, b". "foo()" has a length of 1
@@ -923,7 +921,7 @@ namespace SolbeTec.TextEditor
                         }
 
                         break;
-                    case GMLParserLibrary.GMLLexer.EDocTypes.DOC_PARAM:
+                    case GMLLexer.EDocTypes.JSParam:
                         {
                             if (paramIdx > 0)
                             {
@@ -978,7 +976,7 @@ namespace SolbeTec.TextEditor
                                 // Needs a default arg setting on the boundary nodes to stop IDE from crashing on code replacement in MultiEdit
                                 if (fArgArray && paramIdx < _node.m_args.Count && paramIdx < _node.m_args.Count && _node.m_args[paramIdx].m_node.m_numChildren == 0)
                                 {
-                                    GMLParserLibrary.YYGMLAstNode lit = new GMLParserLibrary.YYGMLAstNode(256, "undefined", new GMLParserLibrary.YYLexPos(_node.m_args[paramIdx].m_node.m_pos));
+                                    YYGMLAstNode lit = new YYGMLAstNode(256, "undefined", new YYLexPos(_node.m_args[paramIdx].m_node.m_pos));
                                     _node.m_args[paramIdx].m_node.AddChild(lit);
                                 }
 
@@ -1044,7 +1042,7 @@ namespace SolbeTec.TextEditor
             }
             
             // Check for any sub funcs
-            foreach (GMLParserLibrary.GMLInfo subChild in _node.m_subFuncs)
+            foreach (GMLInfo subChild in _node.m_subFuncs)
             {
                 ProcessGMLInfoJSDocEntry(subChild, functions, ref fAnythingUpdated, subChild.m_name);
             }
@@ -1101,7 +1099,7 @@ namespace SolbeTec.TextEditor
                 // something like gml_obj.var1.
                 int idxEnd = _context.Length - 2;
                 int idxStart = idxEnd;
-                for (; idxStart >= 0 && !GMLParserLibrary.GMLLexer.isWhitespace(_context[idxStart]); --idxStart)
+                for (; idxStart >= 0 && !GMLLexer.isWhitespace(_context[idxStart]); --idxStart)
                 {
                 }
 
@@ -1139,7 +1137,7 @@ namespace SolbeTec.TextEditor
                     if (string.IsNullOrEmpty(idContext))
                     {
                         // Get common list of locals from all entries of that file's contents
-                        GMLParserLibrary.GMLInfo theScript = refObj.Info;
+                        GMLInfo theScript = refObj.Info;
                         LocalReferencesFromGMLInfo(_candidate, cclist, theScript);
                     }
                 }
@@ -1149,7 +1147,7 @@ namespace SolbeTec.TextEditor
                 HashSet<string> enumFields = new HashSet<string>();
                 foreach (var item in m_parsedScripts.Values.ToList())
                 {
-                    GMLParserLibrary.GMLInfo theScript = item.Info;
+                    GMLInfo theScript = item.Info;
 
                     GlobalsAndEnumReferencesFromGMLInfo(_candidate, cclist, idContext, bGlobalContext, enumFields, theScript);
                 }
@@ -1258,7 +1256,7 @@ namespace SolbeTec.TextEditor
                             CheckListAndAddToCandidateList(_candidate, cclist, file.functions, t => t.name, func =>
                             {
                                 string val = func.name;
-                                string args = func.GetArgsString();
+                                string args = func.adapter<GMExtensionFunctionAdapter>().GetArgsString();
                                 return new(eSymbolType.Function_Internal, val, args);
                             });
 
@@ -1275,7 +1273,7 @@ namespace SolbeTec.TextEditor
                     // Get common list of references from all entries of that file's contents
                     foreach (var item in m_parsedScripts.Values.ToList())
                     {
-                        GMLParserLibrary.GMLInfo theScript = item.Info;
+                        GMLInfo theScript = item.Info;
                         string filename = item.ParseOp.Filename;
 
                         GatherReferencesFromGMLInfo(_doc, _candidate, _wordPos, cclistRefs, theScript, filename);
@@ -1312,7 +1310,7 @@ namespace SolbeTec.TextEditor
         /// Adds globals, enums, enum entries and macros. With an enum context, it adds only that
         /// enum's entries.
         /// </summary>
-        private static void GlobalsAndEnumReferencesFromGMLInfo(string _candidate, List<CodeCompItem> _cclist, string _idContext, bool _bGlobalContext, HashSet<string> _enumFields, GMLParserLibrary.GMLInfo _info)
+        private static void GlobalsAndEnumReferencesFromGMLInfo(string _candidate, List<CodeCompItem> _cclist, string _idContext, bool _bGlobalContext, HashSet<string> _enumFields, GMLInfo _info)
         {
             if (string.IsNullOrEmpty(_idContext) | _bGlobalContext)
             {
@@ -1371,18 +1369,18 @@ namespace SolbeTec.TextEditor
             }
 
             // recurse
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 GlobalsAndEnumReferencesFromGMLInfo(_candidate, _cclist, _idContext, _bGlobalContext, _enumFields, subChild);
             }
         }
 
-        private static void LocalReferencesFromGMLInfo(string _candidate, List<CodeCompItem> _cclist, GMLParserLibrary.GMLInfo _info)
+        private static void LocalReferencesFromGMLInfo(string _candidate, List<CodeCompItem> _cclist, GMLInfo _info)
         {
             CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_locals, eSymbolType.Variable_Local);
             CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_statics, eSymbolType.Variable_Static);
 
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 LocalReferencesFromGMLInfo(_candidate, _cclist, subChild);
             }
@@ -1392,9 +1390,9 @@ namespace SolbeTec.TextEditor
         /// Adds nested function names and non-local references matching the candidate, keyed by
         /// name so each appears once.
         /// </summary>
-        private void GatherReferencesFromGMLInfo(Document _doc, string _candidate, TextPos _wordPos, Dictionary<string, CodeCompItem> _cclistRefs, GMLParserLibrary.GMLInfo info, string _filename)
+        private void GatherReferencesFromGMLInfo(Document _doc, string _candidate, TextPos _wordPos, Dictionary<string, CodeCompItem> _cclistRefs, GMLInfo info, string _filename)
         {
-            foreach (GMLParserLibrary.GMLInfo subChild in info.m_subFuncs)
+            foreach (GMLInfo subChild in info.m_subFuncs)
             {
                 if (subChild.m_name.IndexOf(_candidate, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
@@ -1405,7 +1403,7 @@ namespace SolbeTec.TextEditor
                 }
             }
 
-            foreach (KeyValuePair<string, List<GMLParserLibrary.YYLexPos>> item in info.m_references)
+            foreach (KeyValuePair<string, List<YYLexPos>> item in info.m_references)
             {
                 if (!info.m_locals.ContainsKey(item.Key) && !string.IsNullOrEmpty(item.Key))
                 {
@@ -1430,7 +1428,7 @@ namespace SolbeTec.TextEditor
             }
 
             // recurse
-            foreach (GMLParserLibrary.GMLInfo subChild in info.m_subFuncs)
+            foreach (GMLInfo subChild in info.m_subFuncs)
             {
                 GatherReferencesFromGMLInfo(_doc, _candidate, _wordPos, _cclistRefs, subChild, _filename);
             }
@@ -1567,12 +1565,12 @@ namespace SolbeTec.TextEditor
             m_macros.Clear();
             foreach (var item in m_parsedScripts.Values.ToList())
             {
-                GMLParserLibrary.GMLInfo theScript = item.Info;
+                GMLInfo theScript = item.Info;
                 GatherMacrosFromGMLInfo(theScript);
             }
         }
 
-        private void GatherMacrosFromGMLInfo(GMLParserLibrary.GMLInfo _info)
+        private void GatherMacrosFromGMLInfo(GMLInfo _info)
         {
             foreach (var en in _info.m_enums)
             {
@@ -1592,7 +1590,7 @@ namespace SolbeTec.TextEditor
                 }
             }
 
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 GatherMacrosFromGMLInfo(subChild);
             }
@@ -1663,7 +1661,7 @@ namespace SolbeTec.TextEditor
                 ResourceBase parsedRes = val.ParseOp.Resource;
                 if (parsedRes != null)
                 {
-                    if (parsedRes.State == ResourceState.ALL_LOADED)
+                    if (parsedRes.State == ResourceState.Active)
                     {
                         return;
                     }
@@ -1682,7 +1680,7 @@ namespace SolbeTec.TextEditor
 
         public override object GetInfoForScript(string _name)
         {
-            GMLParserLibrary.GMLInfo info = null;
+            GMLInfo info = null;
             m_parsedScriptGMLInfo.TryGetValue(_name, out info);
             return info;
         }
@@ -1704,7 +1702,7 @@ namespace SolbeTec.TextEditor
 
         public override int GetNumArgsForScript(string _name)
         {
-            GMLParserLibrary.GMLInfo gmlInfo = TextEditorManager.CodeDef.GetInfoForScript(_name) as GMLParserLibrary.GMLInfo;
+            GMLInfo gmlInfo = TextEditorManager.CodeDef.GetInfoForScript(_name) as GMLInfo;
             if (gmlInfo != null)
             {
                 return gmlInfo.GetNumArgumentsForScript();
@@ -1726,7 +1724,7 @@ namespace SolbeTec.TextEditor
             if (m_parsedScripts.TryGetValue(_name, out ParsedScript entry))
             {
                 regions = new List<RegionDef>();
-                GMLParserLibrary.GMLInfo gmlInfo = entry.Info;
+                GMLInfo gmlInfo = entry.Info;
                 GetRegionsFromGMLInfo(ref _numErrors, ref _numRegionErrors, regions, gmlInfo);
             }
 
@@ -1741,12 +1739,12 @@ namespace SolbeTec.TextEditor
         /// <summary>
         /// Adds every region in the tree, converting 1-based lexer lines to 0-based.
         /// </summary>
-        private static void GetRegionsFromGMLInfo(ref int _numErrors, ref int _numRegionErrors, List<RegionDef> _regions, GMLParserLibrary.GMLInfo _info)
+        private static void GetRegionsFromGMLInfo(ref int _numErrors, ref int _numRegionErrors, List<RegionDef> _regions, GMLInfo _info)
         {
             var regions = _info.m_regions;
             if (regions != null)
             {
-                foreach (GMLParserLibrary.GMLRegion region in regions)
+                foreach (GMLRegion region in regions)
                 {
                     _regions.Add(new(region.Description, region.Start.m_pos.m_line - 1, region.End.m_pos.m_line - 1));
                 }
@@ -1759,7 +1757,7 @@ namespace SolbeTec.TextEditor
                 _numRegionErrors = entries.Count(_error => _error.mRegionError);
             }
 
-            foreach (GMLParserLibrary.GMLInfo subChild in _info.m_subFuncs)
+            foreach (GMLInfo subChild in _info.m_subFuncs)
             {
                 GetRegionsFromGMLInfo(ref _numErrors, ref _numRegionErrors, _regions, subChild);
             }
@@ -1886,7 +1884,7 @@ namespace SolbeTec.TextEditor
                                 // Only the file's top-level functions are searched for the line
                                 // and column. A function nested deeper still returns the resource,
                                 // with line and column left at -1.
-                                List<GMLParserLibrary.GMLInfo> subs = val.Info.m_subFuncs;
+                                List<GMLInfo> subs = val.Info.m_subFuncs;
                                 if (_contextRes == null || val.ParseOp.Resource == _contextRes)
                                 {
                                     var func = subs.Find(_info => _info.m_name == fnName);
@@ -1912,7 +1910,7 @@ namespace SolbeTec.TextEditor
                 }
                 else if (m_parsedScripts.TryGetValue(_filename, out var val))
                 {
-                    List<GMLParserLibrary.GMLInfo> subs = val.Info.m_subFuncs;
+                    List<GMLInfo> subs = val.Info.m_subFuncs;
                     var func = subs.Find(_info => _info.m_name == fnName);
                     if (func != null)
                     {
@@ -2078,7 +2076,7 @@ namespace SolbeTec.TextEditor
                     }
                 }
 
-                var extensionList = ResourcesHelper.RetrieveResourceListByType<GMExtension>();
+                var extensionList = ResourcesHelper.RetrieveResourceListByType<GMExtension>().ToList();
                 for (int exts = 0; exts < extensionList.Count; exts++)
                 {
                     var ext = extensionList[exts];
@@ -2135,7 +2133,7 @@ namespace SolbeTec.TextEditor
             for (int i = 0; i < pso.Count; ++i)
             {
                 var item = pso[i];
-                GMLParserLibrary.GMLInfo gmlInfo = item.Info;
+                GMLInfo gmlInfo = item.Info;
                 eSymbolType symType = SymbolTypeCheckEnumsFromGMLInfo(_name, _context, contextNoDot, gmlInfo);
                 if (symType != eSymbolType.Max)
                 {
@@ -2202,11 +2200,11 @@ namespace SolbeTec.TextEditor
             return eSymbolType.Variable_Instance;
         }
 
-        private static eSymbolType SymbolTypeCheckEnumsFromGMLInfo(string _name, string _context, string contextNoDot, GMLParserLibrary.GMLInfo gli)
+        private static eSymbolType SymbolTypeCheckEnumsFromGMLInfo(string _name, string _context, string contextNoDot, GMLInfo gli)
         {
             eSymbolType ret = eSymbolType.Max;
-            var macroDict = (Dictionary<string, GMLParserLibrary.GMLMacro>)null;
-            GMLParserLibrary.GMLEnum val;
+            var macroDict = (Dictionary<string, GMLMacro>)null;
+            GMLEnum val;
 
             // Macros are keyed by context first and then by name, so the same name can exist under
             // different contexts.
@@ -2234,7 +2232,7 @@ namespace SolbeTec.TextEditor
             if (ret == eSymbolType.Max)
             {
                 // recurse
-                foreach (GMLParserLibrary.GMLInfo subChild in gli.m_subFuncs)
+                foreach (GMLInfo subChild in gli.m_subFuncs)
                 {
                     ret = SymbolTypeCheckEnumsFromGMLInfo(_name, _context, contextNoDot, subChild);
                     if (ret != eSymbolType.Max)
@@ -2247,11 +2245,11 @@ namespace SolbeTec.TextEditor
             return ret;
         }
 
-        private static eSymbolType SymbolTypeFromGMLInfo(string _name, int _lineNum, GMLParserLibrary.GMLInfo _info)
+        private static eSymbolType SymbolTypeFromGMLInfo(string _name, int _lineNum, GMLInfo _info)
         {
             // Lexer lines are 1-based and _lineNum is 0-based.
             int line = _lineNum + 1;
-            GMLParserLibrary.GMLLexer.RangeInfo rng = _info.m_rootRangeInfo;
+            GMLLexer.RangeInfo rng = _info.m_rootRangeInfo;
             // On the root's first line the function's own name is highlighted as a function,
             // before any local lookup.
             if (line == rng.start.m_line) // special just for function call highlighting - usual check is below
@@ -2269,7 +2267,7 @@ namespace SolbeTec.TextEditor
                 bool fFound = true;
                 for (int i = 0; i < _info.m_subFuncs.Count; ++i)
                 {
-                    GMLParserLibrary.GMLInfo subFunc = _info.m_subFuncs[i];
+                    GMLInfo subFunc = _info.m_subFuncs[i];
                     rng = subFunc.m_rootRangeInfo;
                     // A strict > against the start line means a nested function's header line
                     // still belongs to the parent. That is why locals are checked on it as well.
@@ -2307,7 +2305,7 @@ namespace SolbeTec.TextEditor
             // recurse, to use the first script and all subs
             for (int i = 0; i < _info.m_subFuncs.Count; ++i)
             {
-                GMLParserLibrary.GMLInfo subFunc = _info.m_subFuncs[i];
+                GMLInfo subFunc = _info.m_subFuncs[i];
                 rng = subFunc.m_rootRangeInfo;
                 if (line >= rng.start.m_line && line <= rng.end.m_line)
                 {
@@ -2359,7 +2357,7 @@ namespace SolbeTec.TextEditor
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {
                         ParsedScript parsed = item.Value;
-                        GMLParserLibrary.GMLInfo gli = parsed.Info;
+                        GMLInfo gli = parsed.Info;
                         string name = item.Key;
                         if (GetResourceForMacroFromGMLInfo(_word, _context, ref _script, ref _line, ref _column, ref ret, parsed, gli, name))
                         {
@@ -2372,7 +2370,7 @@ namespace SolbeTec.TextEditor
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {
                         ParsedScript parsed = item.Value;
-                        GMLParserLibrary.GMLInfo gli = parsed.Info;
+                        GMLInfo gli = parsed.Info;
                         string name = item.Key;
                         if (GetResourceForEnumFromGMLInfo(_word, _context, ref _script, ref _line, ref _column, ref ret, name, parsed, gli))
                         {
@@ -2386,7 +2384,7 @@ namespace SolbeTec.TextEditor
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {
                         ParsedScript parsed = item.Value;
-                        GMLParserLibrary.GMLInfo gli = parsed.Info;
+                        GMLInfo gli = parsed.Info;
                         string name = item.Key;
                         if (GetResourceForEnumEntryFromGMLInfo(_word, ref _script, ref _line, ref _column, ref ret, contextNoDot, parsed, gli, name))
                         {
@@ -2401,7 +2399,7 @@ namespace SolbeTec.TextEditor
         }
 
         private static bool GetResourceForEnumEntryFromGMLInfo(string _word, ref string _script, ref int _line, ref int _column, ref object _ret,
-                                                               string _contextNoDot, ParsedScript _parsedScript, GMLParserLibrary.GMLInfo _gli, string _name)
+                                                               string _contextNoDot, ParsedScript _parsedScript, GMLInfo _gli, string _name)
         {
             bool foundSomething = false;
             if (_gli.m_enums.TryGetValue(_contextNoDot, out var val) && val.m_entries.TryGetValue(_word, out var node))
@@ -2416,7 +2414,7 @@ namespace SolbeTec.TextEditor
             if (!foundSomething)
             {
                 // recurse
-                foreach (GMLParserLibrary.GMLInfo subChild in _gli.m_subFuncs)
+                foreach (GMLInfo subChild in _gli.m_subFuncs)
                 {
                     foundSomething = GetResourceForEnumEntryFromGMLInfo(_word, ref _script, ref _line, ref _column, ref _ret, _contextNoDot, _parsedScript, subChild, _name);
                     if (foundSomething)
@@ -2430,12 +2428,12 @@ namespace SolbeTec.TextEditor
         }
 
         private static bool GetResourceForEnumFromGMLInfo(string _word, string _context, ref string _script, ref int _line, ref int _column, ref object _ret, string _name,
-                                                          ParsedScript _parsedScript, GMLParserLibrary.GMLInfo _gli)
+                                                          ParsedScript _parsedScript, GMLInfo _gli)
         {
             bool foundSomething = false;
-            if (string.IsNullOrEmpty(_context) && _gli.m_enums.TryGetValue(_word, out GMLParserLibrary.GMLEnum val))
+            if (string.IsNullOrEmpty(_context) && _gli.m_enums.TryGetValue(_word, out GMLEnum val))
             {
-                GMLParserLibrary.YYGMLAstNode node = val.m_node;
+                YYGMLAstNode node = val.m_node;
                 _line = node.m_pos.m_line;
                 _column = node.m_pos.m_column;
                 _ret = _parsedScript.ParseOp.Resource;
@@ -2446,7 +2444,7 @@ namespace SolbeTec.TextEditor
             if (!foundSomething)
             {
                 // recurse
-                foreach (GMLParserLibrary.GMLInfo subChild in _gli.m_subFuncs)
+                foreach (GMLInfo subChild in _gli.m_subFuncs)
                 {
                     foundSomething = GetResourceForEnumFromGMLInfo(_word, _context, ref _script, ref _line, ref _column, ref _ret, _name, _parsedScript, subChild);
                     if (foundSomething)
@@ -2460,15 +2458,15 @@ namespace SolbeTec.TextEditor
         }
 
         private static bool GetResourceForMacroFromGMLInfo(string _word, string _context, ref string _script, ref int _line, ref int _column, ref object _ret,
-                                                           ParsedScript _parsedScript, GMLParserLibrary.GMLInfo _gli, string _name)
+                                                           ParsedScript _parsedScript, GMLInfo _gli, string _name)
         {
-            GMLParserLibrary.GMLMacro val = null;
-            Dictionary<string, GMLParserLibrary.GMLMacro> outerVal = null;
+            GMLMacro val = null;
+            Dictionary<string, GMLMacro> outerVal = null;
             bool foundSomething = false;
             if (_gli.m_macros.TryGetValue(_context, out outerVal) && outerVal.TryGetValue(_word, out val))
             {
                 // The definition position is the macro node's first child, not the macro node.
-                GMLParserLibrary.YYGMLAstNode node = val.Macro.m_pChild;
+                YYGMLAstNode node = val.Macro.m_pChild;
                 _line = node.m_pos.m_line;
                 _column = node.m_pos.m_column;
                 _ret = _parsedScript.ParseOp.Resource;
@@ -2479,7 +2477,7 @@ namespace SolbeTec.TextEditor
             if (!foundSomething)
             {
                 // recurse
-                foreach (GMLParserLibrary.GMLInfo subChild in _gli.m_subFuncs)
+                foreach (GMLInfo subChild in _gli.m_subFuncs)
                 {
                     foundSomething = GetResourceForMacroFromGMLInfo(_word, _context, ref _script, ref _line, ref _column, ref _ret, _parsedScript, subChild, _name);
                     if (foundSomething)
@@ -2542,7 +2540,7 @@ namespace SolbeTec.TextEditor
             private StringRef m_realFileNameRef;
             private string m_contents;
             private GenerationComplete m_callback;
-            private GMLParserLibrary.GMLInfo m_root;
+            private GMLInfo m_root;
             public string Filename
             {
                 get

@@ -33,11 +33,11 @@ namespace SolbeTec.TextEditor
                 return absctractedInfo;
             }
 
-            public GMLParserLibrary.GMLInfo GetInfoForScript(string functionName)
+            public GMLInfo GetInfoForScript(string functionName)
             {
                 var absctractedInfo = TextEditorManager.CodeDef.GetInfoForScript(functionName);
                 // A result that is not a GMLInfo comes back as null rather than throwing.
-                var concreteInfo = absctractedInfo as GMLParserLibrary.GMLInfo;
+                var concreteInfo = absctractedInfo as GMLInfo;
 
                 return concreteInfo;
             }

@@ -2,10 +2,8 @@ using System.ComponentModel;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using FendaRen.Commands;
-using Core.CoreOS.Data;
 using Core.CoreOS.FileAPI;
 using Core.CoreOS.System;
-using YYCommand = SolbeTec.Core.Utils.YYCommand;
 
 namespace SolbeTec.TextEditor
 {

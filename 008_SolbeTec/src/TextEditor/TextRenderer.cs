@@ -171,15 +171,15 @@ public static class TextRenderer
 				}
 			}
 
-			if (_data.SymbolMatchEnable != FendaRen.Config.CodeDefinition.ESymbolMatchType.None)
+			if (_data.SymbolMatchEnable != FendaRen.Config.CodeDefinition.ESymbolMatchType.E_MATCH_OFF)
 			{
 				// Handle filling in bracket matching
 				float spaceWidth = _data.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.Text).SpaceWidth;
 				// The success or fail colour is used for both the matched symbol and the symbol at
 				// the cursor.
-				Colour matchColour = (_data.SymbolMatchEnable == FendaRen.Config.CodeDefinition.ESymbolMatchType.Success) ? _styles.BracketSuccessColour : _styles.BracketFailColour;
+				Colour matchColour = (_data.SymbolMatchEnable == FendaRen.Config.CodeDefinition.ESymbolMatchType.E_MATCH_SUCCESS) ? _styles.BracketSuccessColour : _styles.BracketFailColour;
 
-				if (_data.SymbolMatchEnable == FendaRen.Config.CodeDefinition.ESymbolMatchType.Success)
+				if (_data.SymbolMatchEnable == FendaRen.Config.CodeDefinition.ESymbolMatchType.E_MATCH_SUCCESS)
 				{
 					// Draw match colour
 					int renderLine = _data.GetRenderLineIndex(_data.SymbolMatchLine);
