@@ -55,12 +55,12 @@ namespace SolbeTec.Core.Utils
 
 		// #############################################################################################
 		/// <summary>
-		/// Scores _text against _query. Runs follow each other along the text unless _matchJumps is
+		/// Scores _text against _query. Runs follow each other along the text unless matchJumps is
 		/// set, when each run may be anywhere in it. Returns 0 (and no matches) when any part of the
 		/// query is not found.
 		/// </summary>
 		// #############################################################################################
-		public static int StringSimilarity(string _text, string _query, SearchSettings _settings, out Match[] _matches, bool _matchJumps = false)
+		public static int StringSimilarity(string _text, string _query, SearchSettings _settings, out Match[] _matches, bool matchJumps = false)
 		{
 			_matches = Array.Empty<Match>();
 			if (string.IsNullOrEmpty(_text) || string.IsNullOrEmpty(_query) || _settings == null)
@@ -88,7 +88,7 @@ namespace SolbeTec.Core.Utils
 				{
 					int bestStart = -1;
 					int bestLength = 0;
-					int from = _matchJumps ? 0 : searchFrom;
+					int from = matchJumps ? 0 : searchFrom;
 					// Longest piece of the rest of the word that the text holds
 					for (int len = word.Length - pos; len > 0; --len)
 					{

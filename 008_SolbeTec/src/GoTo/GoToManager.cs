@@ -136,7 +136,7 @@ namespace SolbeTec.GoTo
             {
                 try
                 {
-                    driverInstances[i] = (IGoToDriver) EvdaRenActivator.CreateInstance( driverTypes[i] );
+                    driverInstances[i] = (IGoToDriver) System.Activator.CreateInstance( driverTypes[i] );
                 }
                 catch ( System.Exception _e )
                 {

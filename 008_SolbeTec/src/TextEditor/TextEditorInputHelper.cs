@@ -170,7 +170,7 @@ namespace SolbeTec.TextEditor
             eMouseButtons mouseUp = ((_buttons & eMouseButtons.BTN_ALL_BUTTONS) & ~buttons);
             mouseUp |= (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
-            AddMouseEvent(MouseEvent.eType.MOUSE_DOWN, mouseUp, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.ButtonDown, mouseUp, _mouseX, _mouseY);
         }
 
         protected void InputHelper_MouseUpEvent(float _mouseX, float _mouseY, eMouseButtons _buttons)
@@ -181,7 +181,7 @@ namespace SolbeTec.TextEditor
             eMouseButtons mouseUp = (eMouseButtons)(~(int)(_buttons & eMouseButtons.BTN_ALL_BUTTONS) & ~(int)buttons);
             mouseUp |= (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
-            AddMouseEvent(MouseEvent.eType.MOUSE_UP, mouseUp, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.ButtonUp, mouseUp, _mouseX, _mouseY);
         }
 
         protected void InputHelper_MouseMoveEvent(float _mouseX, float _mouseY, eMouseButtons _buttons)
@@ -196,7 +196,7 @@ namespace SolbeTec.TextEditor
         {
             // A double click is always reported as a left click, plus any numbered buttons.
             eMouseButtons buttons = eMouseButtons.BTN_LEFT_CLICK | (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
-            AddMouseEvent(MouseEvent.eType.MOUSE_DOUBLECLICK, buttons, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.DoubleClick, buttons, _mouseX, _mouseY);
         }
 
         protected void InputHelper_OnFocusChange(bool _focus)

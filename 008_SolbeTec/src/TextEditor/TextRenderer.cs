@@ -398,7 +398,7 @@ public static class TextRenderer
 						continue;
 					}
 
-					FontTTFforDPI.SGlyphWidth[] glyphWidths = font.GetGlyphWidths(segment);
+					FontTTFforDPI.SGlyphWidth[] glyphWidths = font.GetGlyphWidths(segment).ToArray();
 					foreach (FontTTFforDPI.SGlyphWidth entry in glyphWidths)
 					{
 						float startWidth = numberWidth;

@@ -30,6 +30,7 @@ namespace SolbeTec.GUI.Gadgets
         public bool LeftSelectOnly { get; set; }
         public bool ClearSelectionOnEmptyClick { get; set; } = true;
         public Colour HighlightColour { get; set; }
+        public Colour MouseOverColour { get; set; }
         public GUIBase MouseOverGadget { get; private set; }
 
         //---------------------------------------------------------------------------

@@ -1,6 +1,6 @@
 using FendaRen;
 using FendaRen.Config;
-using FendaRen.Config.CodeDefinition;
+using static FendaRen.Config.CodeDefinition;
 using System;
 using System.Collections.Generic;
 using SolbeTec.GUI;

@@ -3,7 +3,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.GeometryRendering;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 using SolbeTec.Plugins;
@@ -300,8 +299,8 @@ namespace SolbeTec.GoTo.Drivers
 																				  {
 																					  return _prm as string;
 																				  })
-														 where _str != null && Language.HasString(_str)
-														 select _str).Select(delegate(string _str)
+														 where _prm != null && Language.HasString(_prm)
+														 select _prm).Select(delegate(string _str)
 																	{
 																		return Language.GetString(_str).ToLower();
 																	}) select _str).ToList<string>();

@@ -89,7 +89,7 @@ namespace SolbeTec.GoTo.Drivers
 			// search is turned off, so the access check is applied again.
 			if (m_preferences == null)
 			{
-				const PrefSearchOptions options = PrefSearchOptions.ShowUsersOnly | PrefSearchOptions.All;
+				const PrefSearchOptions options = PrefSearchOptions.classes | PrefSearchOptions.individual;
 				List<KeyValuePair<string, Preference>> prefs = PreferencesManager.Find("*", options);
 				
 				m_preferences = new List<KeyValuePair<string, Preference>>(prefs.Count);

@@ -117,7 +117,7 @@ namespace SolbeTec.GoTo.Drivers
 			}
 
 			//Get a flat list of all resources of all currently accepted types
-			IEnumerable<ResourceBase> allResources = ProjectManager.Current.GetProjectResources(ContainerSorting.NonChildContainerFilter);
+			IEnumerable<ResourceBase> allResources = ProjectManager.Current.GetProjectResources(ContainerSorting.NonChildContainerFilter, true);
 
 			foreach (ResourceBase resource in allResources)
 			{

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IDE;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -101,7 +100,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
             if (m_docView is not null && m_codeCompleteSelection >= 0)
             {
                 TextEditorManager.SelectCodeCompletion(m_docView, m_codeCompleteSelection, true);
-                WindowManager.SetActiveGadget(m_owner, false, false, false);
+                IDE.WindowManager.SetActiveGadget(m_owner, false, false, false);
                 m_codeCompleteSelection = -1;
                 return;
             }
@@ -133,8 +132,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
                     // known, to size and place the new window.
                     m_codecomplete.OnLayoutUpdate.DoOnce((_updated, _content, _clip) =>
                     {
-                        rect winInner = m_codecompletewindow.Layout.GetRelativeAreaRect(Layout.AreaType.Inner);
-                        rect winBase = m_codecompletewindow.Layout.GetRelativeAreaRect(Layout.AreaType.Base);
+                        rect winInner = m_codecompletewindow.Layout.GetRelativeAreaRect((int)eGUIArea.Content);
+                        rect winBase = m_codecompletewindow.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
 
                         // With AutoHeight the styled base size is kept and AdjustAutoHeight sets
                         // the height later; otherwise the window wraps the content plus its frame
@@ -166,7 +165,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
 
                         m_codeCompleteWindowPos = new point(wx, wy);
                     });
-                    WindowManager.AddWindow(m_codecompletewindow, false, true, WindowManager.FindContainingDesktop(m_owner));
+                    WindowManager.AddWindow(m_codecompletewindow, false, true, IDE.WindowManager.FindContainingDesktop(m_owner));
                 }
                 else if (top != m_codeCompleteWindowPos.y || left != m_codeCompleteWindowPos.x)
                 {
@@ -206,8 +205,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
                     m_codecomplete.OnGadgetSelected.DoEveryTime(CodeCompletionSelected);
                 }
                  
-                GUIBase activeGadget = WindowManager.ActiveGadget;
-                Window activeWindow = WindowManager.ActiveWindow;
+                GUIBase activeGadget = IDE.WindowManager.ActiveGadget;
+                Window activeWindow = IDE.WindowManager.ActiveWindow;
                 // Dismisses when focus leaves the editor, the window and its children, or when the
                 // caret line scrolls outside the visible lines.
                 if ((activeGadget != m_owner && activeGadget != m_codecompletewindow && (activeGadget == null || activeGadget.GetParentWindow() != m_codecompletewindow) && activeWindow != m_codecompletewindow)
