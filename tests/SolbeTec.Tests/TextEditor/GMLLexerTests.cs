@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using SolbeTec.TextEditor;
+using SolbeTec.GMLParserLibrary;
 using Xunit;
-using T = SolbeTec.TextEditor.GMLLexer.ELexTypes;
+using T = SolbeTec.GMLParserLibrary.GMLLexer.ELexTypes;
 
 namespace SolbeTec.Tests.TextEditor
 {
@@ -22,7 +22,7 @@ namespace SolbeTec.Tests.TextEditor
 		public void A_line_lexes_into_keyword_identifier_operator_string_and_a_comment_span()
 		{
 			const string line = "var name = \"hi\"; // note";
-			var lexer = new GMLLexer(line, "test", 1, 1, 0);
+			var lexer = new GMLLexer(line, new StringRef("test", null), 1, 1, 0);
 
 			Assert.Equal(new[] { (int)T.LEX_R_VAR, (int)T.LEX_ID, '=', (int)T.LEX_STR, ';' }, Tokens(lexer));
 			Assert.Single(lexer.m_stringRanges);
@@ -34,7 +34,7 @@ namespace SolbeTec.Tests.TextEditor
 		[Fact]
 		public void Begin_and_end_read_as_braces_and_numbers_keep_their_kind()
 		{
-			var lexer = new GMLLexer("begin x += 1.5; y = 2 end", "test", 1, 1, 0);
+			var lexer = new GMLLexer("begin x += 1.5; y = 2 end", new StringRef("test", null), 1, 1, 0);
 
 			Assert.Equal(new[] { '{', (int)T.LEX_ID, (int)T.LEX_PLUSEQUAL, (int)T.LEX_FLOAT, ';', (int)T.LEX_ID, '=', (int)T.LEX_INT, '}' }, Tokens(lexer));
 		}
