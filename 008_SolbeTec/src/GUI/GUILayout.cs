@@ -25,6 +25,9 @@ namespace SolbeTec.GUI
 
 		internal ILayoutOwner Owner;
 
+		public static float DPIPixelToScreenConversion => SolbeTec.Graphics.DesktopManager.Current.DpiXFactor;
+		public static float ScreenToDPIPixelConversion => SolbeTec.Graphics.DesktopManager.Current.DpiXReciprocal;
+
 		//////////////////////
 		// Anchoring & Padding:
 		// Concept:

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using Core.CoreOS.FileAPI;

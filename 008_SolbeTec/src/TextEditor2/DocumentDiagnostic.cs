@@ -1,3 +1,4 @@
+using System;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
@@ -157,7 +158,7 @@ public sealed class DocumentDiagnostic
         {
             IDE.WindowManager.SetFocus(tep, true);
             // Runs once on the next window pre-process pass, after the focus change above.
-            SolbeTec.GUI.WindowManager.OnPreProcess.DoOnce(_ =>
+            IDE.WindowManager.OnPreProcess.DoOnce(_ =>
             {
                 // Column int.MaxValue first puts the cursor at the line's far end, then it moves
                 // back to StartColumn.

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,7 +32,7 @@ namespace SolbeTec.TextEditor2
                 List<OmniSharp.Extensions.LanguageServer.Protocol.Models.FoldingRange> newFolds = newFoldings.ToList();
                 // Folding is changed on the UI pre-process pass rather than on whatever thread the
                 // request finished on.
-                WindowManager.OnPreProcess.DoOnce((_) => Folding.Refresh(newFolds));
+                IDE.WindowManager.OnPreProcess.DoOnce((_) => Folding.Refresh(newFolds));
             }
             catch (Exception e)
             {

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.IO;
@@ -383,7 +385,7 @@ public static class LanguageManager
 		if (IDE.IsMainThread)
 			NotificationManager.AddNotification(notifcation);
 		else
-			WindowManager.OnPostLayout.DoOnce(() => NotificationManager.AddNotification(notifcation));
+			IDE.WindowManager.OnPostLayout.DoOnce(() => NotificationManager.AddNotification(notifcation));
 	}
 
 	public static void DispatchWorkProgressComplete()
@@ -391,6 +393,6 @@ public static class LanguageManager
 		if (IDE.IsMainThread)
 			OnWorkProgressComplete.Throw();
 		else
-			WindowManager.OnPostLayout.DoOnce(() => OnWorkProgressComplete.Throw());
+			IDE.WindowManager.OnPostLayout.DoOnce(() => OnWorkProgressComplete.Throw());
 	}
 }

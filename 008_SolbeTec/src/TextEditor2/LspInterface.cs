@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using System.IO;
 using SolbeTec.Core.Utils;

@@ -110,7 +110,7 @@ public sealed class ProcessLanguageServer : ILanguageProvider
 			process.BeginErrorReadLine();
 		}
 
-		WindowManager.OnPreProcess.DoOnce(_ =>
+		IDE.WindowManager.OnPreProcess.DoOnce(_ =>
 		{
 			LanguageManager.OnServerInitialized.Throw(process);
 		});

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

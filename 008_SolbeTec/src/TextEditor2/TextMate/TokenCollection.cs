@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 namespace SolbeTec.TextEditor2.TextMate
 {
 	public partial class TextMateGrammarTokenizer

@@ -95,7 +95,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 return;
             }
             // Apply the item to the window on the main thread
-            WindowManager.OnPostInput.DoOnce(() =>
+            IDE.WindowManager.OnPostInput.DoOnce(() =>
             {
                 // Checked again because the completion list may have closed, or the item been
                 // cleared, while waiting.
@@ -125,7 +125,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
             var r = ccwin.AbsoluteContentRect;
             // Opens at the top-right corner of the completion list, level with the selected row.
-            window.ActivateAt(new point(r.right, r.top + ypos), null, false, false, WindowManager.MouseOverDesktopID, false);
+            window.ActivateAt(new point(r.right, r.top + ypos), null, false, false, IDE.WindowManager.MouseOverDesktopID, false);
             ForgetGadgetScaling(window);
             windowIsActive = true;
             // Removed first so that repeated displays never register the handler twice.
@@ -150,7 +150,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
             else
             {
-                WindowManager.OnPreProcess.DoOnce(_ => DismissWindow());
+                IDE.WindowManager.OnPreProcess.DoOnce(_ => DismissWindow());
             }
             return true;
         }
@@ -182,7 +182,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 var left = ccWindowRect.right;
                 // Flips to the left of the list only when the right side would overflow the screen
                 // and the left side fits; otherwise it stays on the right.
-                if (left + _contentArea.w >= WindowManager.Width && ccWindowRect.left - _contentArea.w >= 0)
+                if (left + _contentArea.w >= IDE.WindowManager.Width && ccWindowRect.left - _contentArea.w >= 0)
                 {
                     // clamp to the left
                     left = ccWindowRect.left - _contentArea.w;
@@ -212,7 +212,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     return;
                 }
                 isDestroying = true;
-                WindowManager.OnPreProcess.DoOnce(_ => Destroy());
+                IDE.WindowManager.OnPreProcess.DoOnce(_ => Destroy());
                 return;
             }
             if (window is not null)

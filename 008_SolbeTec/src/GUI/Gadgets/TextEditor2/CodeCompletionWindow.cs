@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Core.CoreOS.System;
 using Graphics.Text;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
@@ -105,7 +111,7 @@ public class CodeCompletionWindow
         });
 
         panel.Cursor.OnCursorMoved.DoEveryTime(Cursor_OnCursorMoved);
-        WindowManager.OnPreProcess.DoEveryTime(WindowManager_OnPreProcess);
+        IDE.WindowManager.OnPreProcess.DoEveryTime(WindowManager_OnPreProcess);
 
         itemTooltip = new(this, panel);
         parameterTooltip = new(panel);
@@ -183,7 +189,7 @@ public class CodeCompletionWindow
                 Dismiss();
                 // Dismissed again after layout because a popup activated during this frame could
                 // otherwise reappear.
-                WindowManager.OnPostLayout.DoOnce(Dismiss);
+                IDE.WindowManager.OnPostLayout.DoOnce(Dismiss);
             }
         }
     }
@@ -196,7 +202,7 @@ public class CodeCompletionWindow
         var posy = m_displayPosTop;
         // When the list would run past the bottom of the screen, it flips above the cursor line.
         // Parameter help is then told where the list's top is so the two do not overlap.
-        if (m_displayPosTop + _contentarea.h > WindowManager.Height)
+        if (m_displayPosTop + _contentarea.h > IDE.WindowManager.Height)
         {
             posy = m_displayPosTop - Panel.LineHeight - _contentarea.h;
             parameterTooltip.m_displayPosBottom = new(posy, eGUIAlignmentMode.Pixel, false);
@@ -276,9 +282,9 @@ public class CodeCompletionWindow
         global::Core.CoreOS.Input.Key key, global::Core.CoreOS.Input.Scancode scanCode, 
         global::Core.CoreOS.Input.KeyModifiers modifiers, bool repeat)
     {
-        var m = global::Core.CoreOS.Input.KeyModifiers.Gui;
+        var m = global::Core.CoreOS.Input.KeyModifiers.Meta;
         if (Platform.OSType != eOSType.MacOS)
-            m = global::Core.CoreOS.Input.KeyModifiers.Ctrl;
+            m = global::Core.CoreOS.Input.KeyModifiers.Control;
         var withMods = (modifiers & m) != 0;
         var withShift = (modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) != 0;
         var withAlt = (modifiers & global::Core.CoreOS.Input.KeyModifiers.Alt) != 0;
@@ -336,7 +342,7 @@ public class CodeCompletionWindow
         if (Hotkey.IsPressed("Cancel"))
             return DismissProgressive();
         
-        var isAlphanumInput = (key >= global::Core.CoreOS.Input.Key.a && key <= global::Core.CoreOS.Input.Key.z) ||
+        var isAlphanumInput = (key >= global::Core.CoreOS.Input.Key.A && key <= global::Core.CoreOS.Input.Key.Z) ||
             (key >= global::Core.CoreOS.Input.Key.Num0 && key <= global::Core.CoreOS.Input.Key.Num9);
 
         // Some of these should be considered as separated operators, and not part of the word
@@ -439,8 +445,8 @@ public class CodeCompletionWindow
         // Ctrl+Space shows completion together with parameter help and consumes the space.
         if (ch == ' ')
         {
-            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LCtrl) ||
-                KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RCtrl))
+            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftControl) ||
+                KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RightControl))
             {
                 Show(true, true);
                 return true;
@@ -470,7 +476,7 @@ public class CodeCompletionWindow
             // instead of closing.
             ApplyCompletionItem(item).ContinueWith(_ =>
             {
-                WindowManager.OnPostLayout.DoOnce(() =>
+                IDE.WindowManager.OnPostLayout.DoOnce(() =>
                 {
                     IDE.WindowManager.SetFocus(Panel);
                     if (item.Kind == CompletionItemKind.Function)
@@ -620,7 +626,7 @@ public class CodeCompletionWindow
         //  as the SetFocus call can cause a re-entrant event handler to run
         //  by the Document.SaveContents function, pushing and popping the window stack
         //  which does not kill the event handler (this), but calls Window_OnClose
-        WindowManager.OnPostInput.DoOnce(() => ChangeSelectedIndex(0));
+        IDE.WindowManager.OnPostInput.DoOnce(() => ChangeSelectedIndex(0));
     }
 
     /// <summary>
@@ -989,7 +995,7 @@ public class CodeCompletionWindow
         ResolveDisplayPosition(out var x, out var y);
         
         // Delay until event can be computed
-        WindowManager.OnPostInput.DoOnce(() =>
+        IDE.WindowManager.OnPostInput.DoOnce(() =>
         {
             if (window == null)
                 return;
@@ -1610,14 +1616,14 @@ public class CodeCompletionWindow
     static bool IsPrintableKey(global::Core.CoreOS.Input.Key key)
     {
         // Ignore accents for now - lots of tricky edge cases in first class public products
-        return key >= global::Core.CoreOS.Input.Key.a && key <= global::Core.CoreOS.Input.Key.z ||
+        return key >= global::Core.CoreOS.Input.Key.A && key <= global::Core.CoreOS.Input.Key.Z ||
             key >= global::Core.CoreOS.Input.Key.Num0 && key <= global::Core.CoreOS.Input.Key.Num9 ||
             key is global::Core.CoreOS.Input.Key.Tab or global::Core.CoreOS.Input.Key.Space or global::Core.CoreOS.Input.Key.Quote ||
             (key >= global::Core.CoreOS.Input.Key.Plus && key <= global::Core.CoreOS.Input.Key.Slash) ||
             (key >= global::Core.CoreOS.Input.Key.LeftBracket && key <= global::Core.CoreOS.Input.Key.RightBracket) ||
-            key is global::Core.CoreOS.Input.Key.Semicolon or global::Core.CoreOS.Input.Key.Equals or global::Core.CoreOS.Input.Key.Backquote ||
-            (key >= global::Core.CoreOS.Input.Key.KeypadDivide && key <= global::Core.CoreOS.Input.Key.KeypadPlus) ||
-            key is global::Core.CoreOS.Input.Key.KeypadPeriod or global::Core.CoreOS.Input.Key.KeypadDecimal;
+            key is global::Core.CoreOS.Input.Key.Semicolon or global::Core.CoreOS.Input.Key.Equals or global::Core.CoreOS.Input.Key.Grave ||
+            (key >= global::Core.CoreOS.Input.Key.NumPadDivide && key <= global::Core.CoreOS.Input.Key.NumPadAdd) ||
+            key is global::Core.CoreOS.Input.Key.NumPadDecimal or global::Core.CoreOS.Input.Key.NumPadDecimal;
     }
 
     static bool IsTriggerOperator(char ch) => ch is

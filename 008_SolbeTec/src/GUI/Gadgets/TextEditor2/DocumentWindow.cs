@@ -11,7 +11,7 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Resources.GMShader;
+using static SolbeTec.Resources.GMShader;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.TextMate;
 using SolbeTec.TextEditor2.Text;

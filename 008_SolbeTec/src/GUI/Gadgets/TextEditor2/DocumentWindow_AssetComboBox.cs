@@ -59,7 +59,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 				button.OnFlowInputAccept.DoEveryTime(this.ToggleListBoxVisibility);
 				button.OnKeyDown.DoEveryTime(delegate (Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
 				{
-					if (_key == Key.ENTER)
+					if (_key == Key.Enter)
 					{
 						// Enter creates an asset only while the list is closed and the control is
 						// active, so the key press is not acted on twice.

@@ -56,7 +56,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 				button.OnFlowInputAccept.DoEveryTime(this.ToggleListBoxVisibility);
 				button.OnKeyDown.DoEveryTime(delegate (Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
 				{
-					if (_key == Key.ENTER)
+					if (_key == Key.Enter)
 					{
 						if (!this.ListVisible)
 						{

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Core.CoreOS.Input;
 using CorePlugins;
 using Graphics.Text;
-using Graphics.Text.Text;
+using static Graphics.Text.Text;
 using Semver;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;

@@ -13,7 +13,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Timers;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 using SolbeTec.TextEditor2.TextMate;
 

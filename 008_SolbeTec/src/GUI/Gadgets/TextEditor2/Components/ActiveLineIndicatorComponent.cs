@@ -1,9 +1,10 @@
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
 
+using System;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 /// <summary>
 /// Tints the editor row that holds the caret, drawn only while the panel has focus and nothing is

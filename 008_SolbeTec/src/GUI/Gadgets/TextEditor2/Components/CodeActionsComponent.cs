@@ -1,5 +1,8 @@
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using global::Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
@@ -7,7 +10,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 /// <summary>
 /// Shows a gutter icon when code actions cover the caret and opens a grouped menu that runs the

@@ -4,7 +4,7 @@ using global::Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 /// <summary>
 /// Sends keyboard and text input to the completion popup, and closes the popup when focus or a
@@ -71,7 +71,7 @@ public sealed class CodeCompletionComponent: TextEditorComponent
         
         // Dismissal waits until after layout, so the popup is not torn down while focus is still
         // changing.
-        WindowManager.OnPostLayout.DoOnce(window.Dismiss);
+        IDE.WindowManager.OnPostLayout.DoOnce(window.Dismiss);
     }
 
     public override void OnMouseDown(
@@ -80,6 +80,6 @@ public sealed class CodeCompletionComponent: TextEditorComponent
         Core.Utils.eMouseButtons buttons
     )
     {
-        WindowManager.OnPostLayout.DoOnce(window.Dismiss);
+        IDE.WindowManager.OnPostLayout.DoOnce(window.Dismiss);
     }
 }

@@ -21,7 +21,7 @@ public sealed class CodeFormatComponent : TextEditorComponent
     {
         // On OSType 1 the Gui (command) keys play the role of Ctrl; either the left or right key
         // counts.
-        var ctrlKey = global::Core.CoreOS.System.Platform.OSType == 1 ? KeyModifiers.LGui | KeyModifiers.RGui : KeyModifiers.LCtrl | KeyModifiers.RCtrl;
+        var ctrlKey = global::Core.CoreOS.System.Platform.OSType == 1 ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
         var ctrlKeyPressed = (modifiers &
              ctrlKey) !=
             KeyModifiers.None;

@@ -8,7 +8,7 @@ using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 using SolbeTec.Timers;
 
@@ -109,10 +109,10 @@ public sealed class CursorComponent : TextEditorComponent
 	public override bool OnKeyDown(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
 	{
 		bool flag = Platform.OSType == eOSType.MacOS;
-		bool flag2 = (modifiers & (KeyModifiers.LeftCtrl | KeyModifiers.RightCtrl)) != 0;
+		bool flag2 = (modifiers & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0;
 		bool flag3 = (modifiers & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0;
 		bool flag4 = (modifiers & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0;
-		bool flag5 = flag && (modifiers & (KeyModifiers.LeftCmd | KeyModifiers.RightCmd)) != 0;
+		bool flag5 = flag && (modifiers & (KeyModifiers.LeftMeta | KeyModifiers.RightMeta)) != 0;
 		eCursorMode cursorMode = eCursorMode.None;
 		// Shift gives a linear (Line) selection. Box selection uses Ctrl+Shift on macOS and Alt
 		// elsewhere.
@@ -354,7 +354,7 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		SelectionTransformer = null;
 		isLeftClickHeld = false;
-		WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+		IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 		selectionTickTs = null;
 		if (isDraggingSelection && Selection.IsValid())
 		{
@@ -434,7 +434,7 @@ public sealed class CursorComponent : TextEditorComponent
 			{
 				// Once the pointer leaves the window, selection is extended by a per-frame tick.
 				// No more mouse moves arrive for that, and selectionTickTs blocks re-registering.
-				WindowManager.OnPreProcess.DoEveryTime(Selection_OutOfBounds_OnTick);
+				IDE.WindowManager.OnPreProcess.DoEveryTime(Selection_OutOfBounds_OnTick);
 				selectionTickTs = DateTime.UtcNow;
 			}
 		}
@@ -446,7 +446,7 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		if (!selectionTickTs.HasValue || !DesktopManager.MouseButtons.HasFlag(eMouseButtons.Left))
 		{
-			WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+			IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 			selectionTickTs = null;
 			return;
 		}
@@ -475,7 +475,7 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		else
 		{
-			WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+			IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 			selectionTickTs = null;
 		}
 		float num3;
@@ -655,9 +655,9 @@ public sealed class CursorComponent : TextEditorComponent
 			// later, after MaxHScroll has been recomputed. Clamping now would use a stale limit.
 			if (Panel.Window.ChildLayoutDirty)
 			{
-				WindowManager.OnPostLayout.DoOnce(delegate
+				IDE.WindowManager.OnPostLayout.DoOnce(delegate
 				{
-					WindowManager.OnPostLayout.DoOnce(delegate
+					IDE.WindowManager.OnPostLayout.DoOnce(delegate
 					{
 						Panel.HorizontalScrollValue = Math.Clamp(targetValue, 0f, Panel.Window.ScrollPanel.MaxHScroll);
 					});

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
 

@@ -7,7 +7,7 @@ using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 using SolbeTec.TextEditor2.TextMate;
 using SolbeTec.Utils;
@@ -57,7 +57,7 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
         {
             switch (key)
             {
-                case Key.Return:
+                case Key.Enter:
                 case Key.LeftShift:
                 case Key.RightShift:
                     imeBlockInput = false;
@@ -73,7 +73,7 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
                     imeBlockInput = true;
                     break;
 
-                case >= Key.Alpha0 and <= Key.Alpha9:
+                case >= Key.Num0 and <= Key.Num9:
                     // with Japanese keyboard layout, accidentally pressing the numbers will
                     // cancel out IME input, so we'll just throw logic out the window to solve
                     // this and just say nah.
@@ -265,7 +265,7 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
     public override void OnMouseDown(float mousex, float mousey, eMouseButtons buttons)
     {
         // dismiss IME window when mouse buttons is clicked outside its window
-        if (((int)WindowManager.MouseButtons & 7) != 0 && Windowing.IsIMECandidateWindowOpen())
+        if (((int)IDE.WindowManager.MouseButtons & 7) != 0 && Windowing.IsIMECandidateWindowOpen())
             Windowing.DismissIME();
     }
 

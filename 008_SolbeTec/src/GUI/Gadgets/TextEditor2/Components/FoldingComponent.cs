@@ -4,7 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 {

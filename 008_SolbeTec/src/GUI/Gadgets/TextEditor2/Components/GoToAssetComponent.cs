@@ -8,7 +8,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.Text;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 {
@@ -70,7 +70,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
                 return;
             }
             
-            WindowManager.OnPreProcess.DoOnce((_) =>
+            IDE.WindowManager.OnPreProcess.DoOnce((_) =>
             {
                 if (link.SourceFile.StartsWith("help://"))
                 {

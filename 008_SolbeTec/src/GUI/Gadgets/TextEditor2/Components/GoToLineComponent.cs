@@ -72,11 +72,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 			okButton.OnButtonClick.DoEveryTime(GoToEnteredLine);
 			textbox.TextBox.OnKeyDown.DoEveryTime((Key _key, Scancode a, KeyModifiers b, bool c) =>
 			{
-				if (_key == Key.ENTER)
+				if (_key == Key.Enter)
 				{
 					GoToEnteredLine();
 				}
-				else if (_key == Key.ESCAPE)
+				else if (_key == Key.Escape)
 				{
 					dialog.Close(eWindowCloseReason.Cancel);
 				}

@@ -226,20 +226,20 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 				if (_key == global::Core.CoreOS.Input.Key.Escape)
 				{
 					this.CloseWindow();
-					WindowManager.SetFocus(lastActivePanel);
+					IDE.WindowManager.SetFocus(lastActivePanel);
 					return;
 				}
 				switch (_key)
 				{
-					case global::Core.CoreOS.Input.Key.Return:
-					case global::Core.CoreOS.Input.Key.KP_Enter:
+					case global::Core.CoreOS.Input.Key.Enter:
+					case global::Core.CoreOS.Input.Key.NumPadEnter:
 						if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftShift) ||
 						    KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RightShift))
 							MoveToPreviousOccurrence(false);
 						else
 							MoveToNextOccurrence(false, false);
 						SolbeTec.Utils.SearchReplace.AddSearchHistoryItem(m_searchTextbox.Text);
-						WindowManager.SetFocus(m_searchTextbox);
+						IDE.WindowManager.SetFocus(m_searchTextbox);
 						break;
 				}
 			});
@@ -257,13 +257,13 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 				if (_key == global::Core.CoreOS.Input.Key.Escape)
 				{
 					this.CloseWindow();
-					WindowManager.SetFocus(lastActivePanel);
+					IDE.WindowManager.SetFocus(lastActivePanel);
 					return;
 				}
 				switch (_key)
 				{
-					case global::Core.CoreOS.Input.Key.Return:
-					case global::Core.CoreOS.Input.Key.KP_Enter:
+					case global::Core.CoreOS.Input.Key.Enter:
+					case global::Core.CoreOS.Input.Key.NumPadEnter:
 						this.ReplaceNextOccurrence();
 						break;
 				}
@@ -363,7 +363,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 		lastActivePanel = Panel;
 
 		// Focus is set on the next pre-process pass instead of immediately.
-		WindowManager.OnPreProcess.DoOnce(_ => WindowManager.SetFocus(focus));
+		IDE.WindowManager.OnPreProcess.DoOnce(_ => IDE.WindowManager.SetFocus(focus));
 	}
 
 	private void CloseWindow()
@@ -719,7 +719,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 
 			if (focusPanel)
 			{
-				WindowManager.SetFocus(o.Panel);
+				IDE.WindowManager.SetFocus(o.Panel);
 			}
 		}
 
@@ -742,7 +742,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 			
 			if (focusPanel)
 			{
-				WindowManager.SetFocus(o.Panel);
+				IDE.WindowManager.SetFocus(o.Panel);
 			}
 		}
 

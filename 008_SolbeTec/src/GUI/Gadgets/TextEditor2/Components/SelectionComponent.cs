@@ -76,10 +76,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
         public override bool OnKeyDown(Key key, uint scanCode, KeyModifiers modifiers, bool repeat)
         {
             // On macOS the Command keys act as the shortcut modifier; elsewhere Ctrl does.
-            KeyModifiers mod = global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS ? KeyModifiers.MetaLeft | KeyModifiers.MetaRight : KeyModifiers.CtrlLeft | KeyModifiers.CtrlRight;
+            KeyModifiers mod = global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
             bool cmdDown = (modifiers & mod) != 0;
 
-            if (key == Key.Esc && Selection.Active)
+            if (key == Key.Escape && Selection.Active)
             {
                 CancelSelection();
             }

@@ -4,7 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 using Graphics;
 using Graphics.Text;

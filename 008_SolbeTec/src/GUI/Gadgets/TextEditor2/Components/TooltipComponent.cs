@@ -117,10 +117,10 @@ public sealed class TooltipComponent : TextEditorComponent
 	{
 		// With Ctrl held, and while Shift is held to peek, the popup stays open; any other key
 		// dismisses it.
-		if((modifiers & KeyModifiers.Ctrl) != 0) // Skip move word operation
+		if((modifiers & KeyModifiers.Control) != 0) // Skip move word operation
 			return false;
 
-		if(key == Key.LShift || key == Key.RShift) // Hold to peek
+		if(key == Key.LeftShift || key == Key.RightShift) // Hold to peek
 			return false;
 
 		DismissWindow();
@@ -293,16 +293,16 @@ public sealed class TooltipComponent : TextEditorComponent
 		float bottom = _contentArea.top + _contentArea.h;
 		// When the right edge plus padding passes the screen, the window shifts left so its right
 		// side stays fifty scaled pixels inside.
-		if(right > WindowManager.Width)
+		if(right > IDE.WindowManager.Width)
 		{
-			windowSnappedX = WindowManager.Width - horizontalPad - _contentArea.w;
+			windowSnappedX = IDE.WindowManager.Width - horizontalPad - _contentArea.w;
 			window.Left = new GUIAlignmentInput(windowSnappedX.Value, eGUIAlignmentMode.Pixel, false);
 		}
 
 		// Compute bottom side
 		if(!windowIsAbove)
 		{
-			if(bottom > WindowManager.Height)
+			if(bottom > IDE.WindowManager.Height)
 			{
 				// Compute the top and try to fit. If the entire window fits within the workspace, then fine.
 				windowSnappedY = m_displayPosTop - _contentArea.h - Panel.LineHeight;
@@ -312,7 +312,7 @@ public sealed class TooltipComponent : TextEditorComponent
 				}
 				else // If not, clamp it
 				{
-					windowSnappedY = WindowManager.Height - _contentArea.h;
+					windowSnappedY = IDE.WindowManager.Height - _contentArea.h;
 				}
 
 				window.Top = new GUIAlignmentInput(windowSnappedY.Value, eGUIAlignmentMode.Pixel, false);
@@ -348,7 +348,7 @@ public sealed class TooltipComponent : TextEditorComponent
 
 		// Content is attached after the window manager has done its layout; the check inside drops
 		// the work when a dismissal comes first.
-		WindowManager.OnPostLayout.DoOnce(delegate
+		IDE.WindowManager.OnPostLayout.DoOnce(delegate
 		{
 			if(!windowIsActive)
 				return;
@@ -396,7 +396,7 @@ public sealed class TooltipComponent : TextEditorComponent
 			window.ActivateAt(
 				new point(x, y),
 				null,
-				false, false, WindowManager.MouseOverDesktopID, false);
+				false, false, IDE.WindowManager.MouseOverDesktopID, false);
 
 			// Begin tracking the boundary of the window to display it correctly
 			windowIsAbove = false;
@@ -431,7 +431,7 @@ public sealed class TooltipComponent : TextEditorComponent
 		// Sometimes we can set the mouse position which dismisses the popup before the window has updated its layout;
 		// we need to let the window update before telling it to disband otherwise it will kill itself before updating
 		// the layout which causes major issues for the popup to display again.
-		WindowManager.OnPostLayout.DoOnce(delegate
+		IDE.WindowManager.OnPostLayout.DoOnce(delegate
 		{
 			// Skipped if the popup was shown again before this deferred close ran.
 			if(windowIsActive)

@@ -3,7 +3,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
