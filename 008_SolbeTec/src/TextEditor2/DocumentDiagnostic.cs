@@ -158,7 +158,7 @@ public sealed class DocumentDiagnostic
         {
             IDE.WindowManager.SetFocus(tep, true);
             // Runs once on the next window pre-process pass, after the focus change above.
-            IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+            SolbeTec.GUI.WindowManager.OnPreProcess.DoOnce(_ =>
             {
                 // Column int.MaxValue first puts the cursor at the line's far end, then it moves
                 // back to StartColumn.

@@ -32,7 +32,7 @@ namespace SolbeTec.TextEditor2
                 List<OmniSharp.Extensions.LanguageServer.Protocol.Models.FoldingRange> newFolds = newFoldings.ToList();
                 // Folding is changed on the UI pre-process pass rather than on whatever thread the
                 // request finished on.
-                IDE.WindowManager.OnPreProcess.DoOnce((_) => Folding.Refresh(newFolds));
+                WindowManager.OnPreProcess.DoOnce((_) => Folding.Refresh(newFolds));
             }
             catch (Exception e)
             {

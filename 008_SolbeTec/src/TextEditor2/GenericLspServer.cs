@@ -68,7 +68,7 @@ namespace SolbeTec.TextEditor2
 
             // The initialized event is raised once, on the next window pre-process pass, not
             // directly inside Initialize.
-            IDE.WindowManager.OnPreProcess.DoOnce((c) =>
+            WindowManager.OnPreProcess.DoOnce((c) =>
             {
                 
                 LanguageManager.OnServerInitialized.Throw(process);

@@ -385,7 +385,7 @@ public static class LanguageManager
 		if (IDE.IsMainThread)
 			NotificationManager.AddNotification(notifcation);
 		else
-			IDE.WindowManager.OnPostLayout.DoOnce(() => NotificationManager.AddNotification(notifcation));
+			WindowManager.OnPostLayout.DoOnce(() => NotificationManager.AddNotification(notifcation));
 	}
 
 	public static void DispatchWorkProgressComplete()
@@ -393,6 +393,6 @@ public static class LanguageManager
 		if (IDE.IsMainThread)
 			OnWorkProgressComplete.Throw();
 		else
-			IDE.WindowManager.OnPostLayout.DoOnce(() => OnWorkProgressComplete.Throw());
+			WindowManager.OnPostLayout.DoOnce(() => OnWorkProgressComplete.Throw());
 	}
 }

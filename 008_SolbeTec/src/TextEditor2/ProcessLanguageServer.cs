@@ -110,7 +110,7 @@ public sealed class ProcessLanguageServer : ILanguageProvider
 			process.BeginErrorReadLine();
 		}
 
-		IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+		WindowManager.OnPreProcess.DoOnce(_ =>
 		{
 			LanguageManager.OnServerInitialized.Throw(process);
 		});

@@ -95,7 +95,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 return;
             }
             // Apply the item to the window on the main thread
-            IDE.WindowManager.OnPostInput.DoOnce(() =>
+            WindowManager.OnPostInput.DoOnce(() =>
             {
                 // Checked again because the completion list may have closed, or the item been
                 // cleared, while waiting.
@@ -125,7 +125,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
             var r = ccwin.AbsoluteContentRect;
             // Opens at the top-right corner of the completion list, level with the selected row.
-            window.ActivateAt(new point(r.right, r.top + ypos), null, false, false, IDE.WindowManager.MouseOverDesktopID, false);
+            window.ActivateAt(new point(r.right, r.top + ypos), null, false, false, WindowManager.MouseOverDesktopID, false);
             ForgetGadgetScaling(window);
             windowIsActive = true;
             // Removed first so that repeated displays never register the handler twice.
@@ -150,7 +150,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
             else
             {
-                IDE.WindowManager.OnPreProcess.DoOnce(_ => DismissWindow());
+                WindowManager.OnPreProcess.DoOnce(_ => DismissWindow());
             }
             return true;
         }
@@ -212,7 +212,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     return;
                 }
                 isDestroying = true;
-                IDE.WindowManager.OnPreProcess.DoOnce(_ => Destroy());
+                WindowManager.OnPreProcess.DoOnce(_ => Destroy());
                 return;
             }
             if (window is not null)

@@ -111,7 +111,7 @@ public class CodeCompletionWindow
         });
 
         panel.Cursor.OnCursorMoved.DoEveryTime(Cursor_OnCursorMoved);
-        IDE.WindowManager.OnPreProcess.DoEveryTime(WindowManager_OnPreProcess);
+        WindowManager.OnPreProcess.DoEveryTime(WindowManager_OnPreProcess);
 
         itemTooltip = new(this, panel);
         parameterTooltip = new(panel);
@@ -189,7 +189,7 @@ public class CodeCompletionWindow
                 Dismiss();
                 // Dismissed again after layout because a popup activated during this frame could
                 // otherwise reappear.
-                IDE.WindowManager.OnPostLayout.DoOnce(Dismiss);
+                WindowManager.OnPostLayout.DoOnce(Dismiss);
             }
         }
     }
@@ -476,7 +476,7 @@ public class CodeCompletionWindow
             // instead of closing.
             ApplyCompletionItem(item).ContinueWith(_ =>
             {
-                IDE.WindowManager.OnPostLayout.DoOnce(() =>
+                WindowManager.OnPostLayout.DoOnce(() =>
                 {
                     IDE.WindowManager.SetFocus(Panel);
                     if (item.Kind == CompletionItemKind.Function)
@@ -626,7 +626,7 @@ public class CodeCompletionWindow
         //  as the SetFocus call can cause a re-entrant event handler to run
         //  by the Document.SaveContents function, pushing and popping the window stack
         //  which does not kill the event handler (this), but calls Window_OnClose
-        IDE.WindowManager.OnPostInput.DoOnce(() => ChangeSelectedIndex(0));
+        WindowManager.OnPostInput.DoOnce(() => ChangeSelectedIndex(0));
     }
 
     /// <summary>
@@ -995,7 +995,7 @@ public class CodeCompletionWindow
         ResolveDisplayPosition(out var x, out var y);
         
         // Delay until event can be computed
-        IDE.WindowManager.OnPostInput.DoOnce(() =>
+        WindowManager.OnPostInput.DoOnce(() =>
         {
             if (window == null)
                 return;
@@ -1623,7 +1623,7 @@ public class CodeCompletionWindow
             (key >= global::Core.CoreOS.Input.Key.LeftBracket && key <= global::Core.CoreOS.Input.Key.RightBracket) ||
             key is global::Core.CoreOS.Input.Key.Semicolon or global::Core.CoreOS.Input.Key.Equals or global::Core.CoreOS.Input.Key.Grave ||
             (key >= global::Core.CoreOS.Input.Key.NumPadDivide && key <= global::Core.CoreOS.Input.Key.NumPadAdd) ||
-            key is global::Core.CoreOS.Input.Key.NumPadDecimal or global::Core.CoreOS.Input.Key.NumPadDecimal;
+            key is global::Core.CoreOS.Input.Key.NumPadDecimal or global::Core.CoreOS.Input.Key.KeypadDecimal;
     }
 
     static bool IsTriggerOperator(char ch) => ch is

@@ -79,7 +79,7 @@ public sealed class ParameterTooltip
                     DismissWindow();
                 }
             }
-            IDE.WindowManager.OnPostLayout.DoOnce(onPostLayout);
+            WindowManager.OnPostLayout.DoOnce(onPostLayout);
             return;
         }
 
@@ -104,7 +104,7 @@ public sealed class ParameterTooltip
                     DismissWindow();
                 }
             };
-            IDE.WindowManager.OnPostLayout.DoOnce(onPostLayout);
+            WindowManager.OnPostLayout.DoOnce(onPostLayout);
             return;
         }
 
@@ -116,7 +116,7 @@ public sealed class ParameterTooltip
             activationLine = line;
             activationCharacter = character;
         }
-        IDE.WindowManager.OnPostLayout.DoOnce(onPostLayout2);
+        WindowManager.OnPostLayout.DoOnce(onPostLayout2);
     }
 
     /// <summary>
@@ -215,7 +215,7 @@ public sealed class ParameterTooltip
             ResolveDisplayPosition(panel.Cursor.Line, panel.Cursor.Column - 1, window.AbsoluteContentRect.h, out float displayX, out float displayY);
             // Positioning waits for layout so that the content height is known. The window then
             // sits above the cursor line.
-            window.ActivateAt(new point(displayX, displayY), null, false, false, IDE.WindowManager.MouseOverDesktopID, false);
+            window.ActivateAt(new point(displayX, displayY), null, false, false, WindowManager.MouseOverDesktopID, false);
             // Handlers are removed before they are added, so repeated displays never register them
             // twice.
             window.OnLayoutUpdate.Remove(Window_LayoutUpdate);
@@ -223,7 +223,7 @@ public sealed class ParameterTooltip
             window.OnLayoutUpdate.DoEveryTime(Window_LayoutUpdate);
             panel.Document.OnDocumentChanged.DoEveryTime(Document_OnChanged);
         }
-        IDE.WindowManager.OnPostLayout.DoOnce(onPostLayout);
+        WindowManager.OnPostLayout.DoOnce(onPostLayout);
     }
 
     public void DismissWindow()
@@ -266,7 +266,7 @@ public sealed class ParameterTooltip
             }
             isUpdatePending = false;
         }
-        IDE.WindowManager.OnPostLayout.DoOnce(onPostLayout);
+        WindowManager.OnPostLayout.DoOnce(onPostLayout);
     }
 
     private void UpdateMarkdownContent()
@@ -349,7 +349,7 @@ public sealed class ParameterTooltip
             void onPreProcess(TimeSpan _) {
                 DismissWindow();
             }
-            IDE.WindowManager.OnPreProcess.DoOnce(onPreProcess);
+            WindowManager.OnPreProcess.DoOnce(onPreProcess);
             return;
         }
         ResolveDisplayPosition(line, character, contentArea.h, out float displayX, out float displayY);

@@ -71,7 +71,7 @@ public sealed class CodeCompletionComponent: TextEditorComponent
         
         // Dismissal waits until after layout, so the popup is not torn down while focus is still
         // changing.
-        IDE.WindowManager.OnPostLayout.DoOnce(window.Dismiss);
+        WindowManager.OnPostLayout.DoOnce(window.Dismiss);
     }
 
     public override void OnMouseDown(
@@ -80,6 +80,6 @@ public sealed class CodeCompletionComponent: TextEditorComponent
         Core.Utils.eMouseButtons buttons
     )
     {
-        IDE.WindowManager.OnPostLayout.DoOnce(window.Dismiss);
+        WindowManager.OnPostLayout.DoOnce(window.Dismiss);
     }
 }

@@ -354,7 +354,7 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		SelectionTransformer = null;
 		isLeftClickHeld = false;
-		IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+		WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 		selectionTickTs = null;
 		if (isDraggingSelection && Selection.IsValid())
 		{
@@ -434,7 +434,7 @@ public sealed class CursorComponent : TextEditorComponent
 			{
 				// Once the pointer leaves the window, selection is extended by a per-frame tick.
 				// No more mouse moves arrive for that, and selectionTickTs blocks re-registering.
-				IDE.WindowManager.OnPreProcess.DoEveryTime(Selection_OutOfBounds_OnTick);
+				WindowManager.OnPreProcess.DoEveryTime(Selection_OutOfBounds_OnTick);
 				selectionTickTs = DateTime.UtcNow;
 			}
 		}
@@ -446,7 +446,7 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		if (!selectionTickTs.HasValue || !DesktopManager.MouseButtons.HasFlag(eMouseButtons.Left))
 		{
-			IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+			WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 			selectionTickTs = null;
 			return;
 		}
@@ -475,7 +475,7 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		else
 		{
-			IDE.WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
+			WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 			selectionTickTs = null;
 		}
 		float num3;
@@ -655,9 +655,9 @@ public sealed class CursorComponent : TextEditorComponent
 			// later, after MaxHScroll has been recomputed. Clamping now would use a stale limit.
 			if (Panel.Window.ChildLayoutDirty)
 			{
-				IDE.WindowManager.OnPostLayout.DoOnce(delegate
+				WindowManager.OnPostLayout.DoOnce(delegate
 				{
-					IDE.WindowManager.OnPostLayout.DoOnce(delegate
+					WindowManager.OnPostLayout.DoOnce(delegate
 					{
 						Panel.HorizontalScrollValue = Math.Clamp(targetValue, 0f, Panel.Window.ScrollPanel.MaxHScroll);
 					});

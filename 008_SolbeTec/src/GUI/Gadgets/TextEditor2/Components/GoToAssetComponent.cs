@@ -70,7 +70,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
                 return;
             }
             
-            IDE.WindowManager.OnPreProcess.DoOnce((_) =>
+            WindowManager.OnPreProcess.DoOnce((_) =>
             {
                 if (link.SourceFile.StartsWith("help://"))
                 {

@@ -457,7 +457,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 
 			// The console is written after layout, since this method may resume away from the UI
 			// thread after ConfigureAwait(false).
-			IDE.WindowManager.OnPostLayout.DoOnce(() =>
+			WindowManager.OnPostLayout.DoOnce(() =>
 			{
 				StudioConsole.Clear(eOutputStream.SEARCH_OUTPUT);
 				StudioConsole.Write(eOutputStream.SEARCH_OUTPUT, StudioConsole.GetKey(eOutputStream.SEARCH_OUTPUT), Language.GetString("TextEditor_SearchOutput_FindAllReferences", word));
@@ -494,7 +494,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 					// normal go-to falls back to general help; a preview shows nothing.
 					if (!showAsInlinePreview && string.IsNullOrEmpty(word))
 					{
-						IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+						WindowManager.OnPreProcess.DoOnce(_ =>
 						{
 							Command.execute("show_help");
 						});
@@ -504,7 +504,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 
 				// Opening is deferred to the next pre-process step so the UI work runs on the
 				// frame loop, not on the await continuation.
-				IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+				WindowManager.OnPreProcess.DoOnce(_ =>
 				{
 					Open(link.SourceFile, link.Line, link.StartColumn, link.EndColumn, showAsInlinePreview);
 				});
@@ -622,7 +622,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 
 					// Scrolling waits a frame so the newly opened view has a layout before it
 					// scrolls the cursor to the top.
-					IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+					WindowManager.OnPreProcess.DoOnce(_ =>
 					{
 						view.Cursor.ScrollToCursor(eCursorMoveType.ViewTop);
 						IDE.WindowManager.SetFocus(view);

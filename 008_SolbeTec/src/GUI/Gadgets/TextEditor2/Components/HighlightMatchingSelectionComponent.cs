@@ -133,7 +133,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
                 return;
             }
 
-            IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+            WindowManager.OnPreProcess.DoOnce(_ =>
             {
                 HighlightMatches();
             });
@@ -152,7 +152,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 
             // Unlike document changes, cursor moves are not de-duplicated, so several moves in one
             // frame queue several refreshes.
-            IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+            WindowManager.OnPreProcess.DoOnce(_ =>
             {
                 HighlightMatches();
             });
@@ -172,7 +172,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             // to arrive through the cursor-moved path.
             if (!Selection.IsValid())
             {
-                IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+                WindowManager.OnPreProcess.DoOnce(_ =>
                 {
                     HighlightMatches();
                 });

@@ -34,7 +34,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             : base(panel)
         {
             // Open the preview once the panel has been added to the tree
-            IDE.WindowManager.OnPreProcess.DoOnce(_ =>
+            WindowManager.OnPreProcess.DoOnce(_ =>
             {
                 // The preview opens automatically only when the workspace has exactly one window,
                 // so a workspace that is already split is not rearranged.

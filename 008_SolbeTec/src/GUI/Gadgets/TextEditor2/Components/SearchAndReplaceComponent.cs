@@ -363,7 +363,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 		lastActivePanel = Panel;
 
 		// Focus is set on the next pre-process pass instead of immediately.
-		IDE.WindowManager.OnPreProcess.DoOnce(_ => IDE.WindowManager.SetFocus(focus));
+		WindowManager.OnPreProcess.DoOnce(_ => IDE.WindowManager.SetFocus(focus));
 	}
 
 	private void CloseWindow()

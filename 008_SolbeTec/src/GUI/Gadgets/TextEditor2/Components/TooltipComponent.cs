@@ -348,7 +348,7 @@ public sealed class TooltipComponent : TextEditorComponent
 
 		// Content is attached after the window manager has done its layout; the check inside drops
 		// the work when a dismissal comes first.
-		IDE.WindowManager.OnPostLayout.DoOnce(delegate
+		WindowManager.OnPostLayout.DoOnce(delegate
 		{
 			if(!windowIsActive)
 				return;
@@ -396,7 +396,7 @@ public sealed class TooltipComponent : TextEditorComponent
 			window.ActivateAt(
 				new point(x, y),
 				null,
-				false, false, IDE.WindowManager.MouseOverDesktopID, false);
+				false, false, WindowManager.MouseOverDesktopID, false);
 
 			// Begin tracking the boundary of the window to display it correctly
 			windowIsAbove = false;
@@ -431,7 +431,7 @@ public sealed class TooltipComponent : TextEditorComponent
 		// Sometimes we can set the mouse position which dismisses the popup before the window has updated its layout;
 		// we need to let the window update before telling it to disband otherwise it will kill itself before updating
 		// the layout which causes major issues for the popup to display again.
-		IDE.WindowManager.OnPostLayout.DoOnce(delegate
+		WindowManager.OnPostLayout.DoOnce(delegate
 		{
 			// Skipped if the popup was shown again before this deferred close ran.
 			if(windowIsActive)
