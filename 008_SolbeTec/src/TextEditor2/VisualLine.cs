@@ -225,6 +225,10 @@ public sealed class VisualLine
 		return colCount;
 	}
 
+	public float GetCharacterXOffsetFromIndex(int chIndex) => GetXOffsetFromColumn(CharacterIndexToColumn(chIndex));
+
+	public int GetCharacterIndexFromXOffset(float offsetX) => ColumnToCharacterIndex(GetColumnFromXOffset(offsetX));
+
 	public int ColumnToCharacterIndex(int column)
 	{
 		if (column == 0)

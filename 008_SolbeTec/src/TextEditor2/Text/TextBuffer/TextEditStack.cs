@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace SolbeTec.TextEditor2.Text.TextBuffer
+namespace SolbeTec.TextEditor2.Text
 {
     internal class TextEditStack
     {
@@ -109,7 +109,7 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
         {
             if (!m_insertBuffer.IsEmpty())
             {
-                m_activeGroup.EditInfo.CursorEnd = m_insertBuffer.GetEndPosition();
+                m_activeGroup.EditInfo.CursorEnd = m_insertBuffer.GetEndPosition(m_owner);
                 PushEdit(m_insertBuffer.Flush());
             }
         }
@@ -122,7 +122,7 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
             }
         }
 
-        public void PushInsert(int startLine, int startColumn, int endLine, int endColumn, string _text)
+        public void PushInsert(int startLine, int startColumn, int endLine, int endColumn, bool firstLineSplit, string _text)
         {
             if (m_activeGroup == null)
             {
@@ -141,7 +141,7 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
             }
             else
             {
-                TextInsertOp op = new TextInsertOp(false, startLine, startColumn, endLine, endColumn, _text);
+                TextInsertOp op = new TextInsertOp(false, startLine, startColumn, endLine, endColumn, firstLineSplit, _text);
                 PushEdit(op);
             }
         }
