@@ -21,8 +21,8 @@ namespace SolbeTec.GUI
 		{
 		}
 
-		public GUIAlignmentInput(float _value, eGUIAlignmentMode _mode)
-			: this(_value, _mode, false)
+		public GUIAlignmentInput(float _value, eGUIAlignmentMode alignTo)
+			: this(_value, alignTo, false)
 		{
 		}
 

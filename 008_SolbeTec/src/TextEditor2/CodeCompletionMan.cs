@@ -1,3 +1,4 @@
+using TextUtil = FendaRen.Text.TextUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using DocumentLink = SolbeTec.Resources.DocumentLink;
 using System.Linq;
 using System.Threading;
 using System;

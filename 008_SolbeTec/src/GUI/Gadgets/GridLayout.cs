@@ -26,6 +26,15 @@ public class GridLayout
         sizeConstraints = ImmutableArray<float>.Empty;
     }
         
+    /// <summary>
+    /// The form the code editor's grids call. The grid sizes rows and columns from value and mode
+    /// alone, so fillRemainder changes nothing here.
+    /// </summary>
+    public GridLayout(float _value, eGridLayoutMode alignTo, bool fillRemainder = false)
+        : this(_value, alignTo)
+    {
+    }
+
     public GridLayout(GUIMeasurement input)
     {
         value = input.value;

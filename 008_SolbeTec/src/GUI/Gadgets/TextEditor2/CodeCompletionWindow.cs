@@ -283,7 +283,7 @@ public class CodeCompletionWindow
         global::Core.CoreOS.Input.KeyModifiers modifiers, bool repeat)
     {
         var m = global::Core.CoreOS.Input.KeyModifiers.Meta;
-        if (Platform.OSType != eOSType.MacOS)
+        if (global::Core.CoreOS.System.Platform.OSType != global::Core.CoreOS.System.OSType.MacOS)
             m = global::Core.CoreOS.Input.KeyModifiers.Control;
         var withMods = (modifiers & m) != 0;
         var withShift = (modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) != 0;

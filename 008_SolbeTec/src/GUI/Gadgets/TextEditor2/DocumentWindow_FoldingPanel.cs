@@ -68,7 +68,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
             // all reach through it.
             Window = window ?? throw new ArgumentNullException(nameof(window));
 
-            Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel, inheritParent: false);
+            Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel);
             GridResizeMode = eGridResizeMode.ResizeGrid;
             GUIFlags |= eGUIFlags.HandleMouseEvents;
 
@@ -290,8 +290,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                 }
                 
                 MinWidth = new GUIAlignmentInput(320, eGUIAlignmentMode.Pixel);
-                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, inheritParent: false);
-                Height = new GUIAlignmentInput(LineHeight, eGUIAlignmentMode.Pixel, inheritParent: false);
+                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage);
+                Height = new GUIAlignmentInput(LineHeight, eGUIAlignmentMode.Pixel);
 
                 // The style names have to be changed to the ones used in the children documents
                 codeFoldPlus.StyleName = "text_editor_code_fold_plus";
@@ -317,7 +317,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
 
                 // This is required because the editor options have a dirty/reflow flag delay
                 WindowManager.OnPostLayout.DoOnce(delegate {
-                    Height = new GUIAlignmentInput(LineHeight, eGUIAlignmentMode.Pixel, inheritParent: false);
+                    Height = new GUIAlignmentInput(LineHeight, eGUIAlignmentMode.Pixel);
                     DirtyLayout();
                 });
             }
@@ -339,7 +339,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                 float newWidth = Math.Max(foldingPanel.Window.ScrollPanel.TotalScrollAreaRect.w,
                     foldingPanel.Window.ScrollPanel.AbsoluteContentRect.w);
 
-                MinWidth = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.Pixel, inheritParent: false);
+                MinWidth = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.Pixel);
             }
 
             private void DocumentFoldingGadget_OnFocus(bool focus) {

@@ -80,7 +80,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                 Top = new GUIAlignmentInput(1, eGUIAlignmentMode.Pixel),
                 Width = new GUIAlignmentInput(14, eGUIAlignmentMode.Pixel),
                 Height = new GUIAlignmentInput(14, eGUIAlignmentMode.Pixel),
-                VectorIconSize = new GUIAlignmentInput(38/3f, eGUIAlignmentMode.Pixel, inheritParent: false),
+                VectorIconSize = new GUIAlignmentInput(38/3f, eGUIAlignmentMode.Pixel),
                 ImageFlags = eImageFlags.Stretch | eImageFlags.Centre | eImageFlags.KeepAspectRatio | eImageFlags.Downscale
             };
 

@@ -6,7 +6,6 @@ using SolbeTec.GUI;
 using SolbeTec.Core.CodeEditing;
 using Core.CoreOS.Input;
 using SolbeTec.Graphics;
-using SolbeTec.TextEditor2.Text.TextBuffer;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2;
 

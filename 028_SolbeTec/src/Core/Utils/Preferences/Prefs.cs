@@ -128,6 +128,14 @@ namespace SolbeTec.Core.Utils.Preferences
                 Encryption = eEncryptionApproach.Password;
         }
 
+        /// <summary>
+        /// Without a gadget type the preference is a boolean (every such use marks a bool).
+        /// </summary>
+        public Prefs(string _name, string _description, string _localised)
+            : this(_name, _description, _localised, string.Empty, ePrefType.boolean)
+        {
+        }
+
         public Prefs(string _name, string _description, string _localised, ePrefType _gadget_type, params object[] _parameters)
             : this(_name, _description, _localised, string.Empty, _gadget_type, _parameters)
         {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Core.CoreOS.Input;
 using SolbeTec.Core.CodeEditing;
 using SolbeTec.Core.Utils;
-using SolbeTec.TextEditor2.Text.TextBuffer;
+using SolbeTec.TextEditor2.Text;
 using SolbeTec.Utils;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
@@ -21,7 +21,7 @@ public sealed class CodeFormatComponent : TextEditorComponent
     {
         // On OSType 1 the Gui (command) keys play the role of Ctrl; either the left or right key
         // counts.
-        var ctrlKey = global::Core.CoreOS.System.Platform.OSType == 1 ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
+        var ctrlKey = (int)global::Core.CoreOS.System.Platform.OSType == 1 ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
         var ctrlKeyPressed = (modifiers &
              ctrlKey) !=
             KeyModifiers.None;

@@ -1,3 +1,4 @@
+using TextUtil = FendaRen.Text.TextUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -108,7 +109,7 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override bool OnKeyDown(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
 	{
-		bool flag = Platform.OSType == eOSType.MacOS;
+		bool flag = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS;
 		bool flag2 = (modifiers & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0;
 		bool flag3 = (modifiers & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0;
 		bool flag4 = (modifiers & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0;

@@ -1,3 +1,4 @@
+using Command = SolbeTec.Plugins.Command;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
@@ -216,7 +217,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 		{
 			// The modifier that activates link clicks is Control on Windows and Meta elsewhere;
 			// once it is released, the hand cursor is removed.
-			var modifierType = Platform.OSType == OSType.WINDOWS ? (KeyModifiers.Control | KeyModifiers.RightControl) : (KeyModifiers.Meta | KeyModifiers.RightMeta);
+			var modifierType = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Windows ? (KeyModifiers.Control | KeyModifiers.RightControl) : (KeyModifiers.Meta | KeyModifiers.RightMeta);
 			// cursorId is -1 when no hand cursor is pushed; every removal resets it so a cursor is
 			// never removed twice.
 			if ((modifiers & modifierType) == 0 && cursorId != -1)

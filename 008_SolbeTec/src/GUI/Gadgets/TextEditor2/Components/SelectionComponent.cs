@@ -1,3 +1,4 @@
+using TextUtil = FendaRen.Text.TextUtil;
 using Core.CoreOS;
 using Core.CoreOS.Input;
 using System;
@@ -76,7 +77,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
         public override bool OnKeyDown(Key key, uint scanCode, KeyModifiers modifiers, bool repeat)
         {
             // On macOS the Command keys act as the shortcut modifier; elsewhere Ctrl does.
-            KeyModifiers mod = global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
+            KeyModifiers mod = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS ? KeyModifiers.LeftMeta | KeyModifiers.RightMeta : KeyModifiers.LeftControl | KeyModifiers.RightControl;
             bool cmdDown = (modifiers & mod) != 0;
 
             if (key == Key.Escape && Selection.Active)
