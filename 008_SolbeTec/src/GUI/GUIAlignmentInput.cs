@@ -26,10 +26,10 @@ namespace SolbeTec.GUI
 		{
 		}
 
-		public GUIAlignmentInput(float _value, eGUIAlignmentMode _mode, bool _snapToInt)
+		public GUIAlignmentInput(float _value, eGUIAlignmentMode alignTo, bool _snapToInt)
 		{
 			value = _value;
-			mode = _mode;
+			mode = alignTo;
 			snapToInt = _snapToInt;
 		}
 

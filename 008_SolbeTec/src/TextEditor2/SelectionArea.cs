@@ -189,7 +189,7 @@ public sealed class Selection
 	/// <summary>
 	/// Clears any existing selection and starts a new selection at the given cursor positions and mode
 	/// </summary>
-	public void Set(CursorPosition _p0, CursorPosition _p1, eCursorMode _type)
+	public void Set(CursorPosition _p0, CursorPosition _p1, eCursorMode _type = eCursorMode.Line)
 	{
 		// Equal positions would make an empty selection, so the selection is cancelled instead.
 		if (_p0 == _p1)

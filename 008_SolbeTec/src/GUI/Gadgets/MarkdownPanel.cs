@@ -236,6 +236,17 @@ public class MarkdownPanel : StackPanel
     [CSS("style", "", eCSSMode.Style)]
     public MarkdownStyleSheet Style { get; set; } = new MarkdownStyleSheet();
 
+    public MarkdownStyleSheet Settings => Style;
+
+    /// <summary>
+    /// The space above and below each paragraph, set both at once.
+    /// </summary>
+    public int ParagraphPadding
+    {
+        get => Style.ParagraphTopPadding;
+        set { Style.ParagraphTopPadding = value; Style.ParagraphBottomPadding = value; }
+    }
+
     public string MarkdownContent
     {
         get => content;

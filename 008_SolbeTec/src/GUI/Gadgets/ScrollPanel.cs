@@ -6,6 +6,11 @@ using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets
 {
+    /// <summary>
+    /// Raised when the room the scroll bars take from the view changes: the adjustment at each edge.
+    /// </summary>
+    public delegate void AdjustedForScrollBarsCallback(float _left, float _top, float _right, float _bottom);
+
     //---------------------------------------------------------------------------
     /// <summary>
     /// Shows its child gadgets through a window that scrolls over them: the mouse wheel and the
@@ -15,12 +20,66 @@ namespace SolbeTec.GUI.Gadgets
     public class ScrollPanel : GUIBase, IGadget
     //---------------------------------------------------------------------------
     {
-        public WeakEventStruct<EmptyCallback> OnAdjustedForScrollBars = new WeakEventStruct<EmptyCallback>();
+        public WeakEventStruct<AdjustedForScrollBarsCallback> OnAdjustedForScrollBars = new WeakEventStruct<AdjustedForScrollBarsCallback>();
+
+        private readonly ScrollBar[] m_scrollBars = new ScrollBar[2];
 
         /// <summary>
-        /// Index by eGUIDirection: [0] the vertical bar, [1] the horizontal one.
+        /// Index by eGUIDirection: [0] the vertical bar, [1] the horizontal one. The bars are made on
+        /// first use through NewVerticalScrollBar/NewHorizontalScrollBar, so a derived panel's
+        /// constructor has run before its own bars are made.
         /// </summary>
-        public ScrollBar[] ScrollBars { get; } = new ScrollBar[2];
+        public ScrollBar[] ScrollBars
+        {
+            get
+            {
+                if (m_scrollBars[0] == null)
+                {
+                    m_scrollBars[(int)eGUIDirection.Vertical] = NewVerticalScrollBar();
+                    m_scrollBars[(int)eGUIDirection.Horizontal] = NewHorizontalScrollBar();
+                    foreach (var bar in m_scrollBars)
+                    {
+                        bar.OpposingScrollBar = bar == m_scrollBars[0] ? m_scrollBars[1] : m_scrollBars[0];
+                        AddGadget(bar);
+                    }
+                }
+                return m_scrollBars;
+            }
+        }
+
+        protected virtual ScrollBar NewVerticalScrollBar() => new VerticalScrollBar();
+
+        protected virtual ScrollBar NewHorizontalScrollBar() => new HorizontalScrollBar();
+
+        public float MaxVScroll => MaxScrollValue(eGUIDirection.Vertical);
+
+        public float MaxHScroll => MaxScrollValue(eGUIDirection.Horizontal);
+
+        /// <summary>
+        /// Room the shown vertical bar takes at the right of the view (0 while it is hidden).
+        /// </summary>
+        public float ScrollBarRightAdjustment => BarRoom(eGUIDirection.Vertical);
+
+        /// <summary>
+        /// Room the shown horizontal bar takes at the bottom of the view (0 while it is hidden).
+        /// </summary>
+        public float ScrollBarBottomAdjustment => BarRoom(eGUIDirection.Horizontal);
+
+        /// <summary>
+        /// No bar stands at the top edge.
+        /// </summary>
+        public float ScrollBarTopAdjustment => 0.0f;
+
+        private float BarRoom(eGUIDirection _direction)
+        {
+            ScrollBar bar = m_scrollBars[(int)_direction];
+            if (bar == null || bar.RequestDisabled)
+                return 0.0f;
+            rect r = bar.RelativeContentRect;
+            if (r == null)
+                return 0.0f;
+            return _direction == eGUIDirection.Vertical ? r.w : r.h;
+        }
 
         private eScrollPanelFlags m_flags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.HorizontalScroll;
 
@@ -37,13 +96,6 @@ namespace SolbeTec.GUI.Gadgets
         public ScrollPanel(string _type)
             : base(_type)
         {
-            ScrollBars[(int)eGUIDirection.Vertical] = new VerticalScrollBar();
-            ScrollBars[(int)eGUIDirection.Horizontal] = new HorizontalScrollBar();
-            foreach (var bar in ScrollBars)
-            {
-                bar.OpposingScrollBar = bar == ScrollBars[0] ? ScrollBars[1] : ScrollBars[0];
-                AddGadget(bar);
-            }
             OnMouseWheel.DoEveryTime(ScrollPanel_MouseWheel);
             OnLayoutUpdate.DoEveryTime(ScrollPanel_LayoutUpdate);
             OnPostLayoutUpdate.DoEveryTime(ScrollPanel_PostLayoutUpdate);
@@ -158,7 +210,7 @@ namespace SolbeTec.GUI.Gadgets
                 }
             }
             if (changed && OnAdjustedForScrollBars.HasListeners)
-                OnAdjustedForScrollBars.Throw();
+                OnAdjustedForScrollBars.Throw(0.0f, ScrollBarTopAdjustment, ScrollBarRightAdjustment, ScrollBarBottomAdjustment);
         }
 
         #region IGadget

@@ -26,6 +26,8 @@ namespace SolbeTec.GUI.Gadgets
         Bookmark = 1 << 15,
         AllowFlowEscapeWindow = 1 << 16,
         IgnoreLayoutSerialization = 1 << 17,
+        DropShadow = 1 << 18,
+        ModalSibling = 1 << 19,
         /// <summary>
         /// Default = 2 + 4 + 240 + 32768 = 33014; MaximizeButton is not included.
         /// </summary>

@@ -214,7 +214,7 @@ public class CodeCompletionWindow
         
         if (posy != _contentarea.top)
         {
-            window.Top = new(posy, eGUIAlignmentMode.Pixel, false);
+            window.Top = new GUIAlignmentInput(posy, eGUIAlignmentMode.Pixel, false);
             
             var dy = posy - _contentarea.top;
             // Moves the already computed child areas by the same offset, so this layout pass draws
@@ -231,7 +231,7 @@ public class CodeCompletionWindow
         itemTooltip.SetPosition(x, y);
     }
 
-    void Window_OnResize(GUIAlignmentInput[] anchors, GUIAlignmentInput width, GUIAlignmentInput height)
+    void Window_OnResize(GUIMeasurement[] anchors, GUIMeasurement width, GUIMeasurement height)
     {
         // Once the user resizes the window by hand, the automatic width and height from rendering
         // stop.
@@ -1126,8 +1126,8 @@ public class CodeCompletionWindow
         maxX = Math.Max(maxX, MaxWidth);
         if (canAutoSize)
         {
-            window.Width = new(maxX + scrollPanel.ScrollBarRightAdjustment, eGUIAlignmentMode.Pixel, true);
-            window.Height = new(
+            window.Width = new GUIAlignmentInput(maxX + scrollPanel.ScrollBarRightAdjustment, eGUIAlignmentMode.Pixel, true);
+            window.Height = new GUIAlignmentInput(
                 Math.Clamp(completionList.Count, 3, MaxVisibleItems) * (LineHeight / GUILayout.DPIPixelToScreenConversion) + 3f,
                 eGUIAlignmentMode.Pixel, true);
         }

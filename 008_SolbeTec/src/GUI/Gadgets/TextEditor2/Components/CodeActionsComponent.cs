@@ -48,7 +48,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
     public override void Destroy()
     {
-        toolTip.DeactivateToolTip(dismiss: true);
+        toolTip.DeactivateToolTip(true);
         base.Destroy();
     }
     
@@ -103,7 +103,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
         if (Document.CodeActions == null || (IDE.WindowManager.ActiveWindow is ContextMenu))
         {
             isHovering = false;
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
             return;
         }
 
@@ -142,7 +142,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
         if (!isHovering)
         {
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
         }
     }
 
@@ -151,7 +151,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
         if (!focus)
         {
             isHovering = false;
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
         }
     }
 
@@ -166,7 +166,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
     private void OpenContextMenu()
     {
-        toolTip.DeactivateToolTip(dismiss: true);
+        toolTip.DeactivateToolTip(true);
         
         // Null checks cover the case where the hotkey fires while no document is loaded.
         var codeActions = Panel?.Document?.CodeActions;

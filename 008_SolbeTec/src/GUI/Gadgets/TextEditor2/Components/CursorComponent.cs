@@ -59,7 +59,7 @@ public sealed class CursorComponent : TextEditorComponent
 		Panel.Cursor.OnCursorMoved.DoEveryTime(Cursor_OnCursorMoved);
 		prevClickUtcTs = DateTime.MinValue;
 		clickCount = 0;
-		timer = new DranoTor(looping: true, 500f, delegate
+		timer = new DranoTor(true, 500f, delegate
 		{
 			// The timer flips cursorTimer between 0 and 500 every 500 ms. Values below 500 show
 			// the caret. While the application is in the background the value is pinned at 1000,
@@ -301,7 +301,7 @@ public sealed class CursorComponent : TextEditorComponent
 		// Clamps y to the bottom of the last line, so a click below the text maps to the last line
 		// and not past the end of the document.
 		mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
-		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: false);
+		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 		if (flag2)
 		{
 			DateTime utcNow = DateTime.UtcNow;
@@ -360,7 +360,7 @@ public sealed class CursorComponent : TextEditorComponent
 		if (isDraggingSelection && Selection.IsValid())
 		{
 			mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
-			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: true);
+			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: true);
 			// Dropping back inside the selection counts as a plain click: the selection is
 			// cancelled and the caret is placed.
 			if (Selection.IsPositionInSelection(column, line))
@@ -420,7 +420,7 @@ public sealed class CursorComponent : TextEditorComponent
 		isLeftClickHeld &= num3;
 		if (isLeftClickHeld && isDraggingSelection)
 		{
-			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: false);
+			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 			Cursor.Set(line, column);
 		}
 		else if (isLeftClickHeld && !selectionTickTs.HasValue && (num != prevMouseX || num2 != prevMouseY))
@@ -428,7 +428,7 @@ public sealed class CursorComponent : TextEditorComponent
 			bool keyShift = ((uint)buttons & 0x10u) != 0;
 			if (Panel.Window.AbsoluteClipRect.Contains(DesktopManager.MouseX, DesktopManager.MouseY))
 			{
-				Panel.XyToLineColumn(mousex, mousey, out var line2, out var column2, onRelease: false);
+				Panel.XyToLineColumn(mousex, mousey, out var line2, out var column2, clampColumn: false);
 				SetCursorPosition(line2, column2, keyShift ? eCursorMode.Line : eCursorMode.Box, extendSelection: true, isBoxSelecting);
 			}
 			else
@@ -511,7 +511,7 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override void OnBuildEditMenu(List<ContextMenuItem> entries)
 	{
-		entries.Add(new ContextMenuItem("TextEditor_Navigate", null, null, null, isDisabled: false, 0)
+		entries.Add(new ContextMenuItem("TextEditor_Navigate", null, null, null, disabled: false, 0)
 		{
 			SubMenu = new List<ContextMenuItem>
 			{
@@ -549,7 +549,7 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override void OnBuildContextMenu(List<ContextMenuItem> entries)
 	{
-		entries.Add(new ContextMenuItem("TextEditor_SelectAll", SelectAll, "Select All", null, isDisabled: false, 104));
+		entries.Add(new ContextMenuItem("TextEditor_SelectAll", SelectAll, "Select All", null, disabled: false, 104));
 	}
 
 	private void Cursor_OnCursorMoved(TextEditorPanel _doc, CursorMovedArgs args)
