@@ -13,14 +13,14 @@ namespace SolbeTec.TextEditor2 {
 		
 		public const String ThemeNamespace = "cloud.Code Editor 2.Theme";
 
-		[Prefs(ThemeNamespace + ".font", 1, "Font", "codeeditor_font", ePrefType.Unknown81)]
+		[Prefs(ThemeNamespace + ".font", 1, "Font", "codeeditor_font", ePrefType.font2)]
 		public FontFaceInfo Font { get; set; }
 
 		private string fontName;
 		private int fontSize = 0;
 		private bool useLigatures = false;
 
-		[Prefs(ThemeNamespace + ".themeName", 4, "Theme", "codeeditor_theme", ePrefType.Unknown80)]
+		[Prefs(ThemeNamespace + ".themeName", 4, "Theme", "codeeditor_theme", ePrefType.textMateTheme)]
 		public String ThemeName {
 			get => themeName;
 			set {

@@ -1,5 +1,4 @@
 using FendaRen;
-using FendaRen.Model;
 
 namespace SolbeTec.TextEditor2
 {
