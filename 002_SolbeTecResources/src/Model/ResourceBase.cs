@@ -479,6 +479,9 @@ namespace SolbeTec.Resources
 			_onSuccess?.Invoke(this);
 		}
 
+		/// <summary>Saves with no callbacks.</summary>
+		public void Save() => Save(null, null, null);
+
 		public static T Deserialise<T>(string _path) where T : ResourceBase
 		{
 			try

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.KeyPressMask;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.TextEditor2.Text;
 

@@ -183,6 +183,11 @@ namespace SolbeTec.FileAPI
             return ReadText(_path, null, null, 0, null, null);
         }
         public static IFileRequest ReadText(string _path, 
+                                            FileOpCompleteCallback  _oncomplete )
+        {
+            return ReadText(_path, _oncomplete, null, 0, null, null);
+        }
+        public static IFileRequest ReadText(string _path, 
                                             FileOpCompleteCallback  _oncomplete, 
                                             FileOpErrorCallback     _onerror )
         {

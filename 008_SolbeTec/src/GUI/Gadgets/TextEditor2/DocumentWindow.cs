@@ -277,7 +277,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             // The gutter is stretched to at least the full scroll height plus 24 px. Without this
             // it would stop short of the bottom when the content is taller than the view.
             contentArea.h = Math.Max(contentArea.h, this.ScrollPanel.TotalScrollAreaRect.h + 24f);
-            tep.RenderGutterFrame(contentArea);
+            tep.RenderGutterFrame(contentArea, tep.Focused);
         }
         private void ScrollPanel_RenderReadOnlyOverlay(TimeSpan deltaTime, rect contentArea)
         {
@@ -471,7 +471,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     {
                         // Focus is set after input handling rather than now, since the new panel
                         // is not yet laid out or visible.
-                        this.WindowManager.OnPostInput.DoOnce(() =>
+                        WindowManager.OnPostInput.DoOnce(() =>
                         {
                             IDE.WindowManager.SetFocus(panel);
                         });
@@ -496,7 +496,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             if (!this.Editors.Contains(this.ActivePanel))
             {
                 var panel = this.Editors.FirstOrDefault();
-                this.WindowManager.OnPostInput.DoOnce(() =>
+                WindowManager.OnPostInput.DoOnce(() =>
                 {
                     IDE.WindowManager.SetFocus(panel);
                 });
@@ -510,7 +510,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             if (activePanelFound)
             {
                 //Scroll to active panel
-                this.WindowManager.OnPostLayout.DoOnce(() =>
+                WindowManager.OnPostLayout.DoOnce(() =>
                 {
                     int activePanelId = this.Editors.IndexOf(this.ActivePanel);
                     if (activePanelId >= 0 && activePanelId < this.Editors.Count)

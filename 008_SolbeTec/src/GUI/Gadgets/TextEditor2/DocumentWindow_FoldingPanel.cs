@@ -591,7 +591,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
 
                     adapter.AddNewEvent(nEventNum, nSubEvent, collisionObject, content: content);
 
-                    window.RefreshView();
+                    window.RefreshView(false);
                 }
 
                 // The event is created only when a script language is chosen in the dialog.

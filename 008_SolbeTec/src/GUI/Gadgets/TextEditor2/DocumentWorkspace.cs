@@ -758,7 +758,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 asFullPath = RalvoVel.Combine("${project_dir}", asFullPath);
             }
             asFullPath = RalvoVel.GetFullPath(asFullPath);
-            Utils.SystemClipboard.SetText(asFullPath);
+            SolbeTec.Utils.SystemClipboard.SetText(asFullPath);
         }
 
         MenuBarEntry locEditMenu;

@@ -20,7 +20,7 @@ public static class DocumentWorkspaceManager
     /// </summary>
     /// <param name="asset">The asset to focus/open</param>
     /// <returns>The opened window</returns>
-    public static DocumentWorkspace OpenExistingOrNew(ResourceBase asset, TabItem workspaceTab)
+    public static DocumentWorkspace OpenExistingOrNew(ResourceBase asset, TabItem workspaceTab = null)
     {
         // This fails when neither the asset nor any ancestor provides text. In that case nothing
         // is opened and null is returned.

@@ -21,7 +21,7 @@ public interface IDocumentWorkspace
 
 	ref WeakEventStruct<DocumentWorkspace.OnResourceChangedDel> OnResourceChanged { get; }
 
-	GridSplitter AddPanel(GUIBase gadget, eGUIDirection direction, int originCol, int originRow);
+	GridSplitter AddPanel(GUIBase gadget, eGUIDirection direction, int originCol = -1, int originRow = -1);
 
 	void RemovePanel(GUIBase gadget);
 
