@@ -227,7 +227,7 @@ namespace SolbeTec.TextEditor2
                 // Full sync sends the whole buffer on each change; incremental sends only the
                 // changed range and its text.
                 const LspDocumentSyncKind SYNC_KIND_START = LspDocumentSyncKind.Full;
-                switch (Client.ServerSyncKind)
+                switch ((LspDocumentSyncKind)Client.ServerSyncKind)
                 {
                     case SYNC_KIND_START:
                         Client.ChangeDocument(SourceFile, -1, -1, -1, -1, Lines.ToString());

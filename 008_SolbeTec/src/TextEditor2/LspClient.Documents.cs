@@ -38,7 +38,7 @@ namespace SolbeTec.TextEditor2
 		/// </summary>
 		public async Task ResolveCodeAction(DocumentCodeAction action, CancellationToken cancel)
 		{
-			if (action.CodeAction == null || action.CodeAction.Edit != null || Capabilities?.CodeActionProvider?.ResolveProvider != true)
+			if (action.CodeAction == null || action.CodeAction.Edit != null || Capabilities?.CodeActionProvider?.Value?.ResolveProvider != true)
 				return;
 			CodeAction resolved = await Request<CodeAction>("codeAction/resolve", action.CodeAction, cancel).ConfigureAwait(false);
 			if (resolved != null)

@@ -185,6 +185,12 @@ namespace SolbeTec.TextEditor2
 				Context = new CompletionContext { TriggerKind = retrigger ? CompletionTriggerKind.TriggerForIncompleteCompletions : CompletionTriggerKind.Invoked },
 			}, cancel);
 
+		/// <summary>
+		/// Asks the server to fill in the rest of a completion item (its detail and documentation).
+		/// </summary>
+		public Task<CompletionItem> ResolveCompletionItem(CompletionItem item)
+			=> Request<CompletionItem>("completionItem/resolve", item, CancellationToken.None);
+
 		public Task<WorkspaceEdit> AsyncRequestRenameIdentifier(string path, int line, int column, string newName)
 			=> Request<WorkspaceEdit>("textDocument/rename", new RenameParams { TextDocument = Document(path), Position = new Position(line, column), NewName = newName }, CancellationToken.None);
 

@@ -13,6 +13,7 @@ public enum DocumentDiagnosticSeverity
 	Error = 1,
 	Warn = 2,
 	Suggestion = 3,
+	Hint = 4,
 }
 
 internal delegate int LineEditOperation(int _line, int _column, string _text, bool _bMultiEdit);
