@@ -96,6 +96,7 @@ namespace SolbeTec.GUI
 
     public enum eSnappableWidgetOrientation : int
     {
+        Unplaced = -1,
         Floating = 0,
         Top = 1,
         Right = 2,

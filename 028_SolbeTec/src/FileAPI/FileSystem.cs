@@ -773,6 +773,13 @@ namespace SolbeTec.FileAPI
         }
 
         public static IFileRequest GetDirectoryEntries(
+            string _path, string _searchPattern, SearchOption _searchOption,
+            FileOpCompleteCallback _oncomplete)
+        {
+            return GetDirectoryEntries(_path, _searchPattern, _searchOption, _oncomplete, null, null);
+        }
+
+        public static IFileRequest GetDirectoryEntries(
             string _path, 
             FileOpCompleteCallback _oncomplete, 
             FileOpErrorCallback    _onerror)

@@ -60,10 +60,10 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public Grid(int _columns, int _rows, string _type)
-            : base(_type)
+        public Grid(int cols, int rows, string styleName)
+            : base(styleName)
         {
-            InitGrid(_columns, _rows, _type);
+            InitGrid(cols, rows, styleName);
             OnLayoutUpdate.DoEveryTime(GridLayoutUpdate);
         }
 
@@ -551,6 +551,11 @@ namespace SolbeTec.GUI.Gadgets
         /// Besides the usual lists, reads "Cell" elements: row, column, rowspan and columnspan
         /// attributes, with the gadgets of the cell inside.
         /// </summary>
+        /// <summary>
+        /// Adds a layout that belongs to no saved layout instance.
+        /// </summary>
+        public void AddLayout(XmlElement _node) => AddLayout(_node, null);
+
         public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);

@@ -11,5 +11,7 @@ namespace SolbeTec.GUI.Gadgets
         MaintainScrollValue = 1 << 1,
         DontActivateDuringMinimise = 1 << 2,
         Required = 1 << 3,
+        ButtonMin = 1 << 4,
+        ButtonMax = 1 << 5,
     }
 }

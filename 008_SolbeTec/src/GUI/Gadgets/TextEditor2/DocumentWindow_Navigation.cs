@@ -223,7 +223,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             selection.StyleName = "snappable_selection_btn_top";
             selection.Width     = new GUIAlignmentInput(22.0f, eGUIAlignmentMode.Pixel, true);
             selection.Height    = new GUIAlignmentInput(22.0f, eGUIAlignmentMode.Pixel, true);
-            selection.Clip = new[]
+            selection.Clip = new GUIMeasurement[]
             {
                 new GUIAlignmentInput(3.0f, eGUIAlignmentMode.Pixel, true),
                 new GUIAlignmentInput(3.0f, eGUIAlignmentMode.Pixel, true),

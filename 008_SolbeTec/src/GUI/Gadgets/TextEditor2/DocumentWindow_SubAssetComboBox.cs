@@ -357,7 +357,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 						this[2, 0].AddChildGadget(imgInherited, -1);
 						// The column widens from 32 to 64 px so the marker and the delete button
 						// fit side by side.
-						GridColumnLayout[2].value = 64;
+						GridColumnLayout[2] = GridColumnLayout[2].WithValue(64);
 					}
 				}
 

@@ -185,7 +185,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 			var replaceCellHeight = m_window.GridRowLayout[2].value;
 			this.m_replaceTextbox.RequestDisabled = true;
 			replaceNextButton.RequestDisabled = replaceAllButton.RequestDisabled = true;
-			m_window.GridRowLayout[2].value = 0;
+			m_window.GridRowLayout[2] = m_window.GridRowLayout[2].WithValue(0);
             
 			ToggleButton toggleViewSearchButton = m_window.FindGadget<ToggleButton>("toggle_replace");
 			// Replace cannot be opened on a read-only document.
@@ -199,14 +199,14 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 					this.m_replaceTextbox.RequestDisabled = true;
 					replaceNextButton.RequestDisabled = true;
 					replaceAllButton.RequestDisabled = true;
-					m_window.GridRowLayout[2].value = 0;
+					m_window.GridRowLayout[2] = m_window.GridRowLayout[2].WithValue(0);
 				}
 				else
 				{
 					this.m_replaceTextbox.RequestDisabled = false;
 					replaceNextButton.RequestDisabled = false;
 					replaceAllButton.RequestDisabled = false;
-					m_window.GridRowLayout[2].value = replaceCellHeight;
+					m_window.GridRowLayout[2] = m_window.GridRowLayout[2].WithValue(replaceCellHeight);
 				}
 				this.m_replaceTextbox.DirtyLayout();
 				// The window is relaid out only after the text box has finished its own layout.

@@ -78,7 +78,7 @@ public sealed class TooltipComponent : TextEditorComponent
 				StyleName = "feather_tooltip",
 				ClampToView = false,
 				Tag = nameof(TooltipComponent),
-				ContentFlags = new eGUIAlignmentFlags[4],
+				ContentFlags = GUIContentFlags.From(0),
 		};
 		window.AddLayout(layoutRoot);
 		window.LayoutCreated();
