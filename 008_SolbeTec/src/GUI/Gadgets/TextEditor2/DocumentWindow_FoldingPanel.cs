@@ -12,7 +12,6 @@ using SolbeTec.Graphics;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
-using IDE;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2 {
     /// <summary>
@@ -220,6 +219,12 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
         /// <seealso cref="GUI.GUIBase" />
         /// <seealso cref="GUI.IImageLoadAutoRender" />
         private sealed class HeaderGadget : GUIBase, IImageLoadAutoRender {
+            /// <summary>
+            /// Like the editor panel, every async image completion re-renders the header, whose
+            /// icons may be among the loaded images.
+            /// </summary>
+            public bool ImageLoadCompletionRenderFilter(AsyncImageLoadCompletions recentCompletions) => true;
+
             private bool isHovering;
             private bool isEventHovering;
             private float width;
@@ -426,7 +431,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                     textPanel.RenderGutterFrame(contentArea, textPanel.Focused);
 
                     // if we have a bookmark rail, use that as x offset
-                    if (textPanel.GetGutterRail(eGutterRailType.Bookmarks) is TextEditorPanel.GutterRail rail) {
+                    if (textPanel.GetGutterRail(TextEditorComponent.RailTogglables) is TextEditorPanel.GutterRail rail) {
                         x += rail.X;
                     }
                 }
@@ -455,7 +460,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                 Scene.DrawQuad(x + w / 2f, y - LineHeight, 1f, LineHeight + 2, TextEditorPanel.Theme.TmTheme.GutterDivider);
 
                 // Frame
-                selectedStyle.Frame.RenderFrame(x, finalY, w, h, selectedStyle.ContentColour, null, null);
+                selectedStyle.Frame.RenderFrame(x, finalY, w, h, selectedStyle.ContentColour);
 
                 // Text
                 TextEditorPanel.Theme.MatchRule(null, out Colour _, out Colour _, out HbFontFace headerFont, out SolbeTec.TextEditor2.TextMate.FontStyle _);
@@ -546,7 +551,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                     textPanel.Cursor.PushHistory();
                 }
 
-                DocumentWindow window = DocumentWorkspaceManager.OpenExistingOrNew(collisionObject);
+                DocumentWorkspace window = DocumentWorkspaceManager.OpenExistingOrNew(collisionObject);
                 TextEditorPanel panel = window?.GetPanelForAsset<TextEditorPanel>(evt);
                 panel?.Cursor.PushHistory();
                 IDE.WindowManager.SetFocus(panel, true);
@@ -589,7 +594,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                 void OnSelect() {
                     string content = adapter.GetDefaultEventContent(inheritEvent);
 
-                    adapter.AddNewEvent(nEventNum, nSubEvent, collisionObject, content: content);
+                    adapter.AddNewEvent(nEventNum, nSubEvent, collisionObject, null, content);
 
                     window.RefreshView(false);
                 }

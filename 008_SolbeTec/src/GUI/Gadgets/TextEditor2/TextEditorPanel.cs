@@ -412,9 +412,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             // start in the background.
             if (IsEnabled)
             {
-                foreach (DocumentWindow window in DocumentWindow.AllEditors)
+                foreach (DocumentWorkspace window in DocumentWorkspaceManager.GetOpenEditors().ToList())
                 {
-                    window.Close(eWindowCloseReason.Cancel);
+                    DocumentWorkspaceManager.Close(window);
                 }
 
                 Task.Factory.StartNew(LanguageManager.InitialiseLanguageClients);
@@ -650,8 +650,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
         {
             if ((SysFlags & eSystemFlags.MouseIn) != 0)
             {
-                rect contentArea = Layout.GetRelativeAreaRect(eAreaRect.ScrollableContent);
-                rect position = Layout.GetRelativeAreaRect(eAreaRect.Position);
+                rect contentArea = Layout.GetRelativeAreaRect((int)eGUIArea.Content);
+                rect position = Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
                 // This converts to content-local pixels, removing the panel position and content
                 // offset and then the horizontal scroll.
                 int x = (int) Math.Floor(_mousex - contentArea.x - position.x);
@@ -996,7 +996,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 {
                     // Don't allow adding a separator as the first entry in the list or
                     // directly after another separator.
-                    if (menu.EntryCount > 0 && menu.Entries.LastOrDefault() is not HorizontalSeparator)
+                    if (menu.EntryCount > 0 && menu.ChildGadgets.LastOrDefault() is not Separator)
                     {
                         menu.AddSeparator();
                     }
@@ -1010,7 +1010,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                         icon = "TextEditorIcons/" + item.IconFile;
                     }
 
-                    ContextMenuEntry node =
+                    MenuEntry node =
                         menu.AddLocalisedEntry(item.Description, icon, item.HotkeyName, item.Action);
                     node.Active = !item.Disabled;
                 }

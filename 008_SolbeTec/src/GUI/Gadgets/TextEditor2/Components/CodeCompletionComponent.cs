@@ -3,7 +3,6 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
 using global::Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Gadgets;
 using static SolbeTec.TextEditor2.Folding;
 
 /// <summary>
@@ -58,7 +57,7 @@ public sealed class CodeCompletionComponent: TextEditorComponent
             return;
 
         // Don't dismiss when we click on the dialog window
-        var parent = GUI.IDE.WindowManager.ActiveGadget;
+        var parent = IDE.WindowManager.ActiveGadget;
         // Walks up from the active gadget. If it lies inside the completion window, the popup
         // stays open.
         while (parent != null)
