@@ -56,7 +56,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 				button.OnFlowInputAccept.DoEveryTime(this.ToggleListBoxVisibility);
 				button.OnKeyDown.DoEveryTime(delegate (Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
 				{
-					if (_key == Key.ENTER)
+					if (_key == Key.Enter)
 					{
 						if (!this.ListVisible)
 						{
@@ -357,7 +357,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 						this[2, 0].AddChildGadget(imgInherited, -1);
 						// The column widens from 32 to 64 px so the marker and the delete button
 						// fit side by side.
-						GridColumnLayout[2].value = 64;
+						GridColumnLayout[2] = GridColumnLayout[2].WithValue(64);
 					}
 				}
 

@@ -1,5 +1,8 @@
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using global::Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
@@ -7,7 +10,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 
 /// <summary>
 /// Shows a gutter icon when code actions cover the caret and opens a grouped menu that runs the
@@ -45,7 +48,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
     public override void Destroy()
     {
-        toolTip.DeactivateToolTip(dismiss: true);
+        toolTip.DeactivateToolTip(true);
         base.Destroy();
     }
     
@@ -100,7 +103,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
         if (Document.CodeActions == null || (IDE.WindowManager.ActiveWindow is ContextMenu))
         {
             isHovering = false;
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
             return;
         }
 
@@ -139,7 +142,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
         if (!isHovering)
         {
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
         }
     }
 
@@ -148,7 +151,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
         if (!focus)
         {
             isHovering = false;
-            toolTip.DeactivateToolTip(dismiss: true);
+            toolTip.DeactivateToolTip(true);
         }
     }
 
@@ -163,7 +166,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
 
     private void OpenContextMenu()
     {
-        toolTip.DeactivateToolTip(dismiss: true);
+        toolTip.DeactivateToolTip(true);
         
         // Null checks cover the case where the hotkey fires while no document is loaded.
         var codeActions = Panel?.Document?.CodeActions;

@@ -8,7 +8,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.Text;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 {
