@@ -18,7 +18,7 @@ namespace SolbeTec.Resources
         /// </summary>
         public override bool isCanvasElementActive => getSubjectTrack() != null && getMaskTrack() != null;
         public override bool isCanvasElementPersistent => true;
-        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.LENGTH;
+        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.ChildKeys;
 
 
         /// <summary>

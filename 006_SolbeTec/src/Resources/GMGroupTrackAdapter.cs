@@ -13,7 +13,7 @@ namespace SolbeTec.Resources
     {
         public override bool hasCanvasElement => true;
         public override bool isCanvasElementPersistent => true;
-        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.LENGTH;
+        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.ChildKeys;
 
 
         public override CanvasItem getCanvasItem(SequenceCanvas canvas, IKeyframe keyframe)

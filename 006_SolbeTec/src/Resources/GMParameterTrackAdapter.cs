@@ -22,7 +22,7 @@ namespace SolbeTec.Resources
 
         public override bool allowRename => false;
 
-        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.RepeatBoth;
+        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.ParentKeys;
 
         public GMParameterTrackAdapter(ResourceBase _res) : base(_res)
         {
@@ -429,11 +429,11 @@ namespace SolbeTec.Resources
             // smooth one.
             var creation = getKeyframes().Count != 0 && !hasCreationKeys();
 
-            var curveType = eAnimCurveType.smooth;
+            var curveType = eAnimCurveType.CentripetalCatmullRom;
 
             if (creation)
             {
-                curveType = eAnimCurveType.linear;
+                curveType = eAnimCurveType.Linear;
             }
 
             var newCurve = new GMAnimCurve

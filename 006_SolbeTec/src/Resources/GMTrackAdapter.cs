@@ -9,6 +9,7 @@ using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using static SolbeTec.Sequences.TrackRemap;
 using SolbeTec.Utils;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Resources
 {
@@ -40,7 +41,7 @@ namespace SolbeTec.Resources
 
     public virtual bool isCanvasElementActive => true;
 
-    public virtual eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.None;
+    public virtual eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.Disabled;
 
     public virtual string displayName
     {

@@ -7,6 +7,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
 using Image = SolbeTec.GUI.Gadgets.Image;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 
 namespace SolbeTec.Sequences

@@ -1,7 +1,7 @@
 using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences
 {

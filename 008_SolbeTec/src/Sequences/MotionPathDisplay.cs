@@ -329,7 +329,7 @@ public class MotionPathDisplay
     if (!ValidAnimCurve)
       return false;
 
-    if (MouseOverPtIndex >= 0 && m_animCurve.function == eAnimCurveType.bezier)
+    if (MouseOverPtIndex >= 0 && m_animCurve.function == eAnimCurveType.Bezier2D)
     {
       RePairTangents(MouseOverPtIndex);
       return true;
@@ -637,7 +637,7 @@ public class MotionPathDisplay
     InsertPos = null;
     m_insertPointIndex = -1;
 
-    bool bBezier = (m_animCurve.function == eAnimCurveType.bezier) ? true : false;
+    bool bBezier = (m_animCurve.function == eAnimCurveType.Bezier2D) ? true : false;
 
     // The first hit wins, so earlier points take priority over later overlapping ones.
     int n = m_pathPoints.Count;
@@ -962,7 +962,7 @@ public class MotionPathDisplay
       Core.Utils.point tpt = new Core.Utils.point(m_xvals[tIndex], m_yvals[tIndex]);
       Core.Utils.point tpt1 = new Core.Utils.point(m_xvals[tIndex + 1], m_yvals[tIndex + 1]);
 
-      int iter = (m_animCurve.function == eAnimCurveType.linear) ? 1 : ms_iterations;
+      int iter = (m_animCurve.function == eAnimCurveType.Linear) ? 1 : ms_iterations;
 
       // Maps a sample index back to its path segment. For example, with iter 30, tIndex 65 gives
       // pIndex 2 and tt 5, and the fraction through that segment is (5 + tLineParam) / 30.
@@ -1101,7 +1101,7 @@ public class MotionPathDisplay
     // Each path segment adds iter samples: its start value plus iter-1 interpolated values. One
     // final value closes the list, so there are (plen-1)*iter+1 values per channel. For example, 4
     // points at iter 30 give 91 values. CalculateInsertionPoint relies on this layout.
-    int iter = (m_animCurve.function == eAnimCurveType.linear) ? 1 : ms_iterations;
+    int iter = (m_animCurve.function == eAnimCurveType.Linear) ? 1 : ms_iterations;
 
     m_xvals = new List<float>(capacity: plen * iter + 1);
     m_yvals = new List<float>(capacity: plen * iter + 1);
@@ -1197,7 +1197,7 @@ public class MotionPathDisplay
     }
 
     // Only non-bezier curves are drawn dashed. A null list makes ClientRender draw the solid line.
-    if (m_animCurve.function != eAnimCurveType.bezier)
+    if (m_animCurve.function != eAnimCurveType.Bezier2D)
     {
       m_dashedPoints = CreateDashedLine(DashLength);
     }
@@ -1356,7 +1356,7 @@ public class MotionPathDisplay
     float size = PointSize.value / cscale;
     float thk = 1 / cscale;
 
-    bool bBezier = (m_animCurve.function == eAnimCurveType.bezier);
+    bool bBezier = (m_animCurve.function == eAnimCurveType.Bezier2D);
 
     for (int ci = 0; ci < ptCount; ci++)
     {

@@ -1,6 +1,7 @@
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using System;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions
 {

@@ -77,20 +77,20 @@ namespace SolbeTec.Sequences.Extensions
             // Declared first so the lerp callback can reach the off entry, which is only created
             // afterwards. Hence the null check inside the callback.
             MenuEntry off = null;
-            MenuEntry lerp = menu.AddLocalisedCheckBoxEntry("ContextMenu_TrackInterpLerp", eInterpolationMode.LINEAR == colourTrack.interpolation, _value => {
-                if (_value && colourTrack.interpolation != eInterpolationMode.LINEAR)
+            MenuEntry lerp = menu.AddLocalisedCheckBoxEntry("ContextMenu_TrackInterpLerp", eInterpolationMode.Linear == colourTrack.interpolation, _value => {
+                if (_value && colourTrack.interpolation != eInterpolationMode.Linear)
                 {
-                    UndoManager.DoUndoableAction("Change real mode", track, () => colourTrack.interpolation = eInterpolationMode.LINEAR);
+                    UndoManager.DoUndoableAction("Change real mode", track, () => colourTrack.interpolation = eInterpolationMode.Linear);
 
                     if (off != null)
                         off.Checked = false;
                 }
             });
 
-            off = menu.AddLocalisedCheckBoxEntry("ContextMenu_TrackInterpOff", eInterpolationMode.NONE == colourTrack.interpolation, _value => {
-                if (_value && colourTrack.interpolation != eInterpolationMode.NONE)
+            off = menu.AddLocalisedCheckBoxEntry("ContextMenu_TrackInterpOff", eInterpolationMode.None == colourTrack.interpolation, _value => {
+                if (_value && colourTrack.interpolation != eInterpolationMode.None)
                 {
-                    UndoManager.DoUndoableAction("Change real mode", track, () => colourTrack.interpolation = eInterpolationMode.NONE);
+                    UndoManager.DoUndoableAction("Change real mode", track, () => colourTrack.interpolation = eInterpolationMode.None);
 
                     lerp.Checked = false;
                 }

@@ -2,6 +2,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using System;
 using SolbeTec.Core.Utils;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions
 {

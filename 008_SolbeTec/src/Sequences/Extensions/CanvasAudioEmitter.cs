@@ -16,7 +16,7 @@ using SolbeTec.Sequences;
 using rect = SolbeTec.Core.Utils.rect;
 using point = SolbeTec.Core.Utils.point;
 using ipoint = SolbeTec.Core.Utils.ipoint;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions
 {

@@ -14,7 +14,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Traits;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions;
 

@@ -7,6 +7,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using SolbeTec.Graphics;
 using SolbeTec.Sequences.Extensions;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 
 namespace SolbeTec.Sequences.Extensions

@@ -123,20 +123,20 @@ namespace SolbeTec.Sequences.Extensions
             // Declared before the lerp entry so that entry's callback can refer to it; it stays
             // null until the off entry is created, hence the null check.
             MenuEntry off = null;
-            MenuEntry lerp = interpmenu.AddLocalisedCheckBoxEntry( "ContextMenu_TrackInterpLerp", realTrack.interpolation == eInterpolationMode.Lerp, ( bool _value ) =>
+            MenuEntry lerp = interpmenu.AddLocalisedCheckBoxEntry( "ContextMenu_TrackInterpLerp", realTrack.interpolation == eInterpolationMode.Linear, ( bool _value ) =>
             {
-                if( _value && realTrack.interpolation != eInterpolationMode.Lerp )
+                if( _value && realTrack.interpolation != eInterpolationMode.Linear )
                 {
-                    UndoManager.DoUndoableAction( "Change real mode", track, () => realTrack.interpolation = eInterpolationMode.Lerp );
+                    UndoManager.DoUndoableAction( "Change real mode", track, () => realTrack.interpolation = eInterpolationMode.Linear );
                     if( off != null )
                         off.Checked = false;
                 }
             } );
-            off = interpmenu.AddLocalisedCheckBoxEntry( "ContextMenu_TrackInterpOff", realTrack.interpolation == eInterpolationMode.Off, ( bool _value ) =>
+            off = interpmenu.AddLocalisedCheckBoxEntry( "ContextMenu_TrackInterpOff", realTrack.interpolation == eInterpolationMode.None, ( bool _value ) =>
             {
-                if( _value && realTrack.interpolation != eInterpolationMode.Off )
+                if( _value && realTrack.interpolation != eInterpolationMode.None )
                 {
-                    UndoManager.DoUndoableAction( "Change real mode", track, () => realTrack.interpolation = eInterpolationMode.Off );
+                    UndoManager.DoUndoableAction( "Change real mode", track, () => realTrack.interpolation = eInterpolationMode.None );
                     lerp.Checked = false;
                 }
             } );

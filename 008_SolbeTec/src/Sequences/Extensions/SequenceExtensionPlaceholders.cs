@@ -11,6 +11,7 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using Canvas = SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using Traits = SolbeTec.GUI.Gadgets.Sequences.Traits;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions
 {
@@ -491,7 +492,7 @@ namespace SolbeTec.Sequences.Extensions
 				float parentDeltaSpeed = (float)(IDE.DeltaTime.TotalMilliseconds * m_sequence.playbackSpeed * 0.001f);
 				float childDeltaSpeed = (float)(IDE.DeltaTime.TotalMilliseconds * m_childSequence.playbackSpeed * 0.001f) / parentDeltaSpeed;
 				
-				float targetHead = SequencePlayback.GetHead(m_childSequence, (Head - m_keyframe.Key) * childDeltaSpeed, eSequencePlayback.NONE);
+				float targetHead = SequencePlayback.GetHead(m_childSequence, (Head - m_keyframe.Key) * childDeltaSpeed, eSequencePlayback.None);
 				m_childCanvas.DisplaySequence(targetHead);
 			}
 			

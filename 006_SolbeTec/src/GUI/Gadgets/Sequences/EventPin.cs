@@ -227,7 +227,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				Key = clamp;
 
 			}
-			else if (Sequence.timeUnits == eSequenceTimeUnits.Seconds) {
+			else if (Sequence.timeUnits == eSequenceTimeUnits.Time) {
 				float d = Sequence.length / (float)Sequence.playbackSpeed;
 				float clamp = MathHelper.Clamp(v, 0f, d);
 				if (clamp != v)
@@ -241,7 +241,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			Label label = m_dialog.FindGadget<Label>("desc_label", true);
 			if (m_frameLabel != null && label != null) {
 				switch (Sequence.timeUnits) {
-					case eSequenceTimeUnits.Seconds:
+					case eSequenceTimeUnits.Time:
 						m_frameLabel.InputType = eNumericInputType.Float;
 						m_frameLabel.Value = Key / (float)Sequence.playbackSpeed;
 						label.AllowRender = false;

@@ -14,7 +14,7 @@ using SolbeTec.Resources.YYAL.Data;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using SolbeTec.Sequences.Render;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences;
 

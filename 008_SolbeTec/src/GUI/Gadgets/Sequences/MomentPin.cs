@@ -338,7 +338,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 				Key = limitedValue;
 			}
-			else if (Sequence.timeUnits == eSequenceTimeUnits.Seconds)
+			else if (Sequence.timeUnits == eSequenceTimeUnits.Time)
 			{
 				// In seconds mode the key is still stored in frames; the limit in seconds is
 				// length divided by playback speed, e.g. 120 frames at 60 fps allows up to 2
@@ -377,7 +377,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			{
 				switch (Sequence.timeUnits)
 				{
-					case eSequenceTimeUnits.Seconds:
+					case eSequenceTimeUnits.Time:
 					{
 						m_frameLabel.InputType		= eNumericInputType.Timestamp;
 						// The inverse of ApplyFrameValue: key 90 at playback speed 60 shows as 1.5

@@ -8,7 +8,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

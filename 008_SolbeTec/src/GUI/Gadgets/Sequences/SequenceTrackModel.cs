@@ -1147,7 +1147,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         /// </summary>
         private void GetKeyBounds(ref float _first, ref float _last, IDopeSheetModel _currentModel, eTrackBackgroundResize _resizeMode)
         {
-            if (_resizeMode == eTrackBackgroundResize.None)
+            if (_resizeMode == eTrackBackgroundResize.Disabled)
                 return;
 
             if (_currentModel.Keyframes != null && _currentModel.Keyframes.Count > 0)

@@ -26,7 +26,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		private Label m_frameCountLabel;
 
 		private SequenceCanvas m_canvas;
-		private eSequencePlayback m_playbackMode = eSequencePlayback.LOOP;
+		private eSequencePlayback m_playbackMode = eSequencePlayback.Loop;
 
 		private float m_animHead;
 		private float m_sequenceHead;
@@ -283,7 +283,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				{
 					// After a mouse-up the pressed state is forced back to match the mode, since
 					// the click itself may have flipped it.
-					m_btnPlaybackType.Pressed = m_playbackMode != eSequencePlayback.ONCE;
+					m_btnPlaybackType.Pressed = m_playbackMode != eSequencePlayback.Normal;
 				});
 				
 				UpdatePlaybackTypeIcon();
@@ -313,7 +313,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			m_animHead = m_animHead + (float)(spd * _deltaTime.TotalSeconds);
 			float currentHead = m_sequenceHead;
 			SetSequenceHead(m_animHead);
-			if (m_sequenceHead == currentHead && m_playbackMode == eSequencePlayback.ONCE)
+			if (m_sequenceHead == currentHead && m_playbackMode == eSequencePlayback.Normal)
 				StopSequence();
 		}
 
@@ -359,14 +359,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		{
 			switch (m_playbackMode)
 			{
-				case eSequencePlayback.ONCE:
-					m_playbackMode = eSequencePlayback.LOOP;
+				case eSequencePlayback.Normal:
+					m_playbackMode = eSequencePlayback.Loop;
 				break;
-				case eSequencePlayback.LOOP:
-					m_playbackMode = eSequencePlayback.PINGPONG;
+				case eSequencePlayback.Loop:
+					m_playbackMode = eSequencePlayback.PingPong;
 				break;
-				case eSequencePlayback.PINGPONG:
-					m_playbackMode = eSequencePlayback.ONCE;
+				case eSequencePlayback.PingPong:
+					m_playbackMode = eSequencePlayback.Normal;
 				break;
 			}
 			UpdatePlaybackTypeIcon();
@@ -376,15 +376,15 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		{
 			switch (m_playbackMode)
 			{
-				case eSequencePlayback.ONCE:
+				case eSequencePlayback.Normal:
 					m_btnPlaybackType.StyleName = "dopesheet_btn_playback";
 					m_btnPlaybackType.Pressed = false;
 				break;
-				case eSequencePlayback.LOOP:
+				case eSequencePlayback.Loop:
 					m_btnPlaybackType.StyleName = "dopesheet_btn_playback";
 					m_btnPlaybackType.Pressed = true;
 				break;
-				case eSequencePlayback.PINGPONG:
+				case eSequencePlayback.PingPong:
 					m_btnPlaybackType.StyleName = "dopesheet_btn_playback_pingpong";
 					m_btnPlaybackType.Pressed = true;
 				break;
@@ -404,7 +404,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			if (Sequence == null)
 				return;
 
-			if (m_playbackMode == eSequencePlayback.ONCE)
+			if (m_playbackMode == eSequencePlayback.Normal)
 			{
 				// In once mode a head already at the end restarts from 0; 0.0001 is subtracted
 				// because the end itself may map outside the last frame.

@@ -1,6 +1,7 @@
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

@@ -14,7 +14,7 @@ using SolbeTec.Utils;
 using static SolbeTec.Sequences.Helpers.TextFormatHelper;
 using Graphics = SolbeTec.Graphics;
 using Traits = SolbeTec.GUI.Gadgets.Sequences.Traits;
-using SolbeTec.MVC.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 
 namespace SolbeTec.Sequences.Extensions.ResourceTracks;

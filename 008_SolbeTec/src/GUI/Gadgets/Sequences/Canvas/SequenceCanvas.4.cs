@@ -9,6 +9,7 @@ using SolbeTec.Sequences;
 using SolbeTec.Graphics;
 using SolbeTec.Plugins;
 using SolbeTec.KeyboardShortcuts;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

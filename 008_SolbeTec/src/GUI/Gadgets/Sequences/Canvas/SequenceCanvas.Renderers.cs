@@ -21,7 +21,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 	/// <summary>
 	/// Represents the canvas element for a sequnce
 	/// </summary>
-	public partial class SequenceCanvas : global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasArea , global::SolbeTec.GUI.Gadgets.Sequences.Canvas.ICanvasElement , global::SolbeTec.Utils.ISmartGuideClient
+	public partial class SequenceCanvas : global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasArea , global::SolbeTec.GUI.Gadgets.Sequences.ICanvasElement , global::SolbeTec.Utils.ISmartGuideClient
 	{
 		private void RenderLayer_Background(global::System.TimeSpan _deltatime , global::SolbeTec.Core.Utils.rect _contentarea)
 		{
@@ -287,7 +287,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				return SelectionsWithoutDestroyed.Count;
 			}
 		}
-		public global::System.Collections.Generic.IList< global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem > GetSelected()
+		public global::System.Collections.Generic.IList< global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem > GetSelected()
 		{
 			return SelectionsWithoutDestroyed;
 		}
@@ -295,20 +295,20 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		/// Selections and SelectionsWithoutDestroyed are added to together, and the cached bounds
 		/// are recomputed after each change.
 		/// </summary>
-		private void AddToSelection(global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem _item)
+		private void AddToSelection(global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem _item)
 		{
 			if ( ( Selections == null || !Selections.Contains( _item ) ) )
 			{
 				if ( Selections == null )
 				{
-					Selections = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem >();
+					Selections = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem >();
 				}
 				Selections.Add( _item );
 				SelectionsWithoutDestroyed.Add( _item );
 				m_selectedArea = GetSelectedBounds( 0f );
 			}
 		}
-		private void RemoveFromSelection(global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem _item)
+		private void RemoveFromSelection(global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem _item)
 		{
 			if ( Selections.Remove( _item ) )
 			{
@@ -355,7 +355,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// The incoming list is copied, so later changes by the caller do not affect it.
 			m_selectedTracks = new global::System.Collections.Generic.List< GMBaseTrack >( _selectedTracks );
 		}
-		public void DeselectAll(params global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem[] except)
+		public void DeselectAll(params global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem[] except)
 		{
 			if ( ( Selections?.Count ?? 0 ) == 0 )
 			{
@@ -363,7 +363,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			}
 			// ToList takes a snapshot, because DeselectItem removes entries from the list being
 			// walked.
-			foreach ( global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem i in GetSelected().ToList() )
+			foreach ( global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem i in GetSelected().ToList() )
 			{
 				if ( except == null || !except.Contains( i ) )
 				{
@@ -377,14 +377,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			{
 				return;
 			}
-			foreach ( global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem item in GetSelected() )
+			foreach ( global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem item in GetSelected() )
 			{
 				item.Deselect();
 			}
 			// The lists are replaced after the loop instead of being cleared during it. Events
 			// fire only after the state is empty.
-			Selections = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem >( 8 );
-			SelectionsWithoutDestroyed = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem >( 8 );
+			Selections = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem >( 8 );
+			SelectionsWithoutDestroyed = new global::System.Collections.Generic.List< global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem >( 8 );
 			SelectWhenCreated.Clear();
 			ChangeCursor( eUserInteraction.None );
 			OnSelectionCleared.Throw();
@@ -398,16 +398,16 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		{
 			IEnumerable < global::SolbeTec.Inspector.IInspectable > inspectables =
 				SelectionsWithoutDestroyed
-					.Select( ( global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem _item ) => _item.InspectableObject )
+					.Select( ( global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem _item ) => _item.InspectableObject )
 					.Where( ( global::SolbeTec.Inspector.IInspectable _obj ) => _obj != null );
 			if ( inspectables.Any() )
 			{
 				global::SolbeTec.Inspector.InspectorManager.InspectMultiple( inspectables );
 			}
 		}
-		public void SelectItem(global::SolbeTec.GUI.Gadgets.Sequences.Canvas.ICanvasElement element , bool _eventBubble = true)
+		public void SelectItem(global::SolbeTec.GUI.Gadgets.Sequences.ICanvasElement element , bool _eventBubble = true)
 		{
-			var item = element as global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem;
+			var item = element as global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem;
 			// Locked, hidden and already selected items are ignored, so no events fire for them.
 			if ( item == null || item.IsSelected || item.Locked || !item.Visible )
 			{
@@ -428,9 +428,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// object.
 			InspectSelection();
 		}
-		public void DeselectItem(global::SolbeTec.GUI.Gadgets.Sequences.Canvas.ICanvasElement element , bool _eventBubble = true)
+		public void DeselectItem(global::SolbeTec.GUI.Gadgets.Sequences.ICanvasElement element , bool _eventBubble = true)
 		{
-			var item = element as global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem;
+			var item = element as global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem;
 			if ( item == null || !item.IsSelected )
 			{
 				return;
@@ -577,7 +577,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				Scene.DrawQuad( m_selectrect.x , m_selectrect.y , m_selectrect.w , m_selectrect.h , SelectionColor );
 				Scene.PopMatrix();
 			}
-			global::System.Collections.Generic.IList < global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasItem > selectedItems = GetSelected();
+			global::System.Collections.Generic.IList < global::SolbeTec.GUI.Gadgets.Sequences.CanvasItem > selectedItems = GetSelected();
 			// The group bounds frame appears only when more than one item is selected.
 			if ( selectedItems.Count > 1 && m_boundsStyle?.Frame?.Valid == true )
 			{
@@ -734,7 +734,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				new rect( 0f , 0f , m_origin.width , m_origin.height , false ) ,
 				_color );
 		}
-		public void RenderElement(global::System.TimeSpan _deltatime , global::SolbeTec.GUI.Gadgets.Sequences.Canvas.GUILayout _canvasLayout)
+		public void RenderElement(global::System.TimeSpan _deltatime , global::SolbeTec.GUI.GUILayout _canvasLayout)
 		{
 			if ( !Visible )
 			{

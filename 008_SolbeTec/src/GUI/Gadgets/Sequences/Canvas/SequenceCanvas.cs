@@ -9,6 +9,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Timers;
 using SolbeTec.Utils;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -1271,7 +1271,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             switch (this.TimeUnits)
             {
-                case eSequenceTimeUnits.Seconds:
+                case eSequenceTimeUnits.Time:
                     m_timelineTimestampWidth = m_font.GetWidth(String.Format("999:99s"));
                     break;
 
@@ -1300,7 +1300,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             switch (this.TimeUnits)
             {
-                case eSequenceTimeUnits.Seconds:
+                case eSequenceTimeUnits.Time:
                     // Divide by fps to get time as seconds
                     m_timelineFrameStep = Math.Max(visibleFrames / maxTimestampCount / TimelineFPSMultiplier, 1);
 
@@ -1411,7 +1411,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     float timestampNumeric = timestamp;
 
                     string str;
-                    if (TimeUnits == eSequenceTimeUnits.Seconds)
+                    if (TimeUnits == eSequenceTimeUnits.Time)
                     {
                         // In seconds mode the label value is divided by the fps to turn frames
                         // into seconds.

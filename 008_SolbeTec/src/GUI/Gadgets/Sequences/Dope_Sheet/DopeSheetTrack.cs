@@ -7,6 +7,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.GUI;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
     /// <summary>
@@ -161,7 +162,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
         private TextureRef m_textureParamImage = null;
         private TextureRef m_textureShadow = null;
 
-        private eTrackBackgroundResize m_bgResize = eTrackBackgroundResize.full;
+        private eTrackBackgroundResize m_bgResize = eTrackBackgroundResize.Keys;
 
         private Label m_trackLabel = null;
         private Image m_trackIcon = null;
@@ -509,9 +510,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
                 m_overlayWidget.RenderContent(_deltaTime, _contentarea);
             }
 
-            // With eTrackBackgroundResize.none, only the flat colour and the overlay are drawn,
+            // With eTrackBackgroundResize.Disabled, only the flat colour and the overlay are drawn,
             // with no framed span.
-            if(m_bgResize != eTrackBackgroundResize.none) {
+            if(m_bgResize != eTrackBackgroundResize.Disabled) {
                 Frame.RenderFrame(bgarea_x, _contentarea.y + 1, bgarea_w, _contentarea.h - 1, m_bgColour);
 
                 if(m_frameBorder != null) {

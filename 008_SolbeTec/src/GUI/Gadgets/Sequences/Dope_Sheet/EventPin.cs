@@ -259,7 +259,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
                 Key = time;
             }
-            else if (Sequence.timeUnits == eSequenceTimeUnits.Seconds)
+            else if (Sequence.timeUnits == eSequenceTimeUnits.Time)
             {
                 // Length in seconds; e.g. 120 frames at 30 frames per second gives 4, and 2
                 // seconds becomes key 60.
@@ -292,7 +292,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             switch (Sequence.timeUnits)
             {
-                case eSequenceTimeUnits.Seconds:
+                case eSequenceTimeUnits.Time:
                     {
                         m_frameLabel.InputType = eNumericInputType.Timestamp;
                         m_frameLabel.Value = Key / Sequence.playbackSpeed;

@@ -8,6 +8,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 {
