@@ -304,7 +304,7 @@ namespace SolbeTec.Resources
         /// </summary>
         /// <param name="_channel">The channel to look at.</param>
         /// <returns>The IKeyframeData at the channel, or null.</returns>
-        public T GetValue(int _channel)
+        public T GetValue(int _channel = 0)
         {
             // On a missing channel, value stays at default, which is null for reference types.
             Channels.TryGetValue(_channel, out var value);

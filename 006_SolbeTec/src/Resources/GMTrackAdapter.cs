@@ -331,7 +331,7 @@ namespace SolbeTec.Resources
       int _eventNum,
       int _subEventNum,
       GMObject _collisionObject,
-      object _undoContext)
+      object _undoContext = null)
     {
       // An event that already matches is returned, so no duplicate is created.
       GMEvent gmEvent = FindEvent(_eventNum, _subEventNum, _collisionObject);
@@ -424,9 +424,9 @@ namespace SolbeTec.Resources
       float _key,
       int _channel,
       object _value,
-      bool _stretch,
-      float _length,
-      bool _disabled)
+      bool _stretch = false,
+      float _length = 1f,
+      bool _disabled = false)
     {
       GMBaseTrack resource = Resource as GMBaseTrack;
       IKeyframeData _keyframe;
@@ -506,7 +506,7 @@ namespace SolbeTec.Resources
       object _delta,
       bool _stretch,
       float _sequenceLength,
-      bool _disabled)
+      bool _disabled = false)
     {
       DestMap destMap = getParameterRemap(_trackName, _channel);
       GMParameterTrack objA = destMap != null ? destMap.track : null;
@@ -716,7 +716,7 @@ namespace SolbeTec.Resources
       ChannelValueCollection<IKeyframeData> _channels,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       // The span [key, key + length] is cleared first, so the new key never overlaps an existing
       // one.
@@ -736,7 +736,7 @@ namespace SolbeTec.Resources
       animCurveKeyframe.EmbeddedAnimCurve?.Delete();
     }
 
-    public bool removeKeyframe(float _key, bool _resetCreation)
+    public bool removeKeyframe(float _key, bool _resetCreation = true)
     {
       IKeyframeStore keyframeStore1 = getKeyframeStore();
       if (keyframeStore1 == null)
@@ -956,7 +956,7 @@ namespace SolbeTec.Resources
       float _key,
       int _channel,
       object _value,
-      bool _overrideCreation)
+      bool _overrideCreation = false)
     {
       // Without an existing parameter track, one is created from the value's runtime type, so
       // _value must not be null.
@@ -990,7 +990,7 @@ namespace SolbeTec.Resources
       int _channel,
       float _key,
       float _length,
-      T _default)
+      T _default = default)
     {
       DestMap destMap = getParameterRemap(_parameter, _channel);
       GMParameterTrack iAsset = destMap != null ? destMap.track : (GMParameterTrack) null;
@@ -1003,7 +1003,7 @@ namespace SolbeTec.Resources
       int _channel,
       float _key,
       float _length,
-      T _default)
+      T _default = default)
     {
       DestMap destMap = getParameterRemap(_parameter, _channel);
       GMParameterTrack iAsset = destMap != null ? destMap.track : (GMParameterTrack) null;
@@ -1056,7 +1056,7 @@ namespace SolbeTec.Resources
 
     public virtual object getValueWithoutBaseValue(int _channel, float _key, float _length, object _default) => getValue(_channel, _key, _length, _default);
 
-    public T evalValue<T>(int _channel, float _key, float _length, T _default)
+    public T evalValue<T>(int _channel, float _key, float _length, T _default = default)
     {
       GMBaseTrack linkedTrack = getLinkedTrack();
       // Links are followed until a track without a LinkModifier is reached, so links must not loop

@@ -83,7 +83,7 @@ namespace SolbeTec.Sequences
 
         //linear interpolation shortcuts
 
-        public static SequenceParameter LinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter LinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             // Factories below differ only in value type, interpolation mode and two flags:
             // _default (DefaultParameter) and _createOnInit (CreateOnInit). Plain ones pass
@@ -92,7 +92,7 @@ namespace SolbeTec.Sequences
         }
 
 
-        public static SequenceParameter LinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter LinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
@@ -101,12 +101,12 @@ namespace SolbeTec.Sequences
         /// Same as LinearFloat but sets ValueDisplayScale, the factor applied when the value is
         /// displayed. For example, a scale of 100 shows a stored 0.5 as 50.
         /// </summary>
-        public static SequenceParameter LinearFloatScaled(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, float displayScale, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter LinearFloatScaled(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, float displayScale, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType, displayScale);
         }
 
-        public static SequenceParameter LinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter LinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, params SequenceParameter.AnimCurveChannel[] animCurveChannels)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Colour), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
@@ -115,59 +115,59 @@ namespace SolbeTec.Sequences
         /// Default parameters are always created on init too, which is why both flags are true
         /// here.
         /// </summary>
-        internal static SequenceParameter DefaultLinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter DefaultLinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(int), true, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
 
-        internal static SequenceParameter DefaultLinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter DefaultLinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), true, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
-        internal static SequenceParameter DefaultLinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter DefaultLinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Colour), true, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
-        internal static SequenceParameter CreationLinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter CreationLinearInteger(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(int), false, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
-        internal static SequenceParameter CreationLinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter CreationLinearFloat(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
-        internal static SequenceParameter CreationLinearFloatScaled(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, float displayScale, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter CreationLinearFloatScaled(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, float displayScale, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType, displayScale);
         }
 
-        internal static SequenceParameter CreationLinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        internal static SequenceParameter CreationLinearColour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
             return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Colour), false, true, defaultChannels, animCurveChannels, eInterpolationMode.Linear, track, limitType);
         }
 
         //interp array data shortcuts
 
-        public static SequenceParameter Integer(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter Integer(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
-            // The "Array" shortcuts use eInterpolationMode.Array instead of Linear; otherwise they
+            // The "Array" shortcuts use eInterpolationMode.None instead of Linear; otherwise they
             // match the Linear factories with the same value type.
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(int), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(int), false, false, defaultChannels, animCurveChannels, eInterpolationMode.None, track, limitType);
         }
 
-        public static SequenceParameter Float(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter Float(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(float), false, false, defaultChannels, animCurveChannels, eInterpolationMode.None, track, limitType);
         }
 
-        public static SequenceParameter Colour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels)
+        public static SequenceParameter Colour(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels, SequenceParameter.AnimCurveChannel[] animCurveChannels = null)
         {
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Colour), false, false, defaultChannels, animCurveChannels, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Colour), false, false, defaultChannels, animCurveChannels, eInterpolationMode.None, track, limitType);
         }
 
 
@@ -176,7 +176,7 @@ namespace SolbeTec.Sequences
         public static SequenceParameter String(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels)
         {
             // Text values get no curve channels, so AnimCurveChannels is null for this parameter.
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(string), false, false, defaultChannels, null, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(string), false, false, defaultChannels, null, eInterpolationMode.None, track, limitType);
         }
 
 
@@ -184,12 +184,12 @@ namespace SolbeTec.Sequences
         {
             // Resource references are stored as Guid values. Resource and Guid produce identical
             // parameters and differ only by name at the call site.
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Guid), false, false, defaultChannels, null, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Guid), false, false, defaultChannels, null, eInterpolationMode.None, track, limitType);
         }
 
         public static SequenceParameter Guid(string name, eBuiltinTrack track, SequenceParameter.eValueLimit limitType, SequenceParameter.KeyChannel[] defaultChannels)
         {
-            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Guid), false, false, defaultChannels, null, eInterpolationMode.Array, track, limitType);
+            return new SequenceParameter(name, TrackNames.GetLocalisedTrackName(track), typeof(Guid), false, false, defaultChannels, null, eInterpolationMode.None, track, limitType);
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace SolbeTec.Sequences
             // later show through this parameter.
             KeyChannels = keyChannels;
             AnimCurveChannels = curveChannels;
-            InterpolationMode = eInterpolationMode.Array;
+            InterpolationMode = eInterpolationMode.None;
             BuiltInTrackType = eBuiltinTrack.UserTrack;
             IsNonUnique = false;
         }
@@ -292,13 +292,13 @@ namespace SolbeTec.Sequences
             public float LimitMax { get; private set; }
 
 
-            public KeyChannel(object _defaultValue, string _localizedName, Colour _channelColour, float _limitMin, float _limitMax)
+            public KeyChannel(object _defaultValue, string _localizedName, Colour _channelColour, float _min = 0f, float _max = 0f)
             {
                 DefaultValue = _defaultValue;
                 LocalizedChannelName = _localizedName;
                 ChannelColour = _channelColour;
-                LimitMin = _limitMin;
-                LimitMax = _limitMax;
+                LimitMin = _min;
+                LimitMax = _max;
             }
         }
 
@@ -327,7 +327,7 @@ namespace SolbeTec.Sequences
             public float DefaultValue { get; private set; }
 
 
-            public AnimCurveChannel(string _name, Colour _colour, float _limitMin, float _limitMax, float _defaultValue)
+            public AnimCurveChannel(string _name, Colour _colour, float _limitMin = 0f, float _limitMax = 0f, float _defaultValue = 0f)
             {
                 LocalizedChannelName = _name;
                 ChannelColour = _colour;

@@ -50,7 +50,7 @@ namespace SolbeTec.Sequences
         public readonly int Key;
         public readonly bool EnabledByDefault;
 
-        public SequenceCanvasGizmo(int _key, string _localisedname, string _icon, bool _enabled)
+        public SequenceCanvasGizmo(int _key, string _localisedname, string _icon, bool _enabled = true)
         {
             Key = _key;
             LocalisedName = _localisedname;

@@ -1253,12 +1253,12 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			{
 				// With auto-record the absolute value goes straight to a keyframe at the head and
 				// no delta is kept.
-				adapter2.setParameter(_parameter, Head, _channel, _value, recordKeyframe: true);
+				adapter2.setParameter(_parameter, Head, _channel, _value, true);
 			}
 		}
 	}
 
-	protected float GetHeadParameterValueF(string _parameter, int _channel, float _default)
+	protected float GetHeadParameterValueF(string _parameter, int _channel, float _default = 0f)
 	{
 		if (Track != null)
 		{
@@ -1303,7 +1303,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 	/// Skips the rebuild when the matrices were already rebuilt for the current head, unless _force
 	/// is set.
 	/// </summary>
-	public void RebuildMatrices(bool _force)
+	public void RebuildMatrices(bool _force = false)
 	{
 		if (!_force && m_hasRebuiltMatrices)
 		{
@@ -1343,13 +1343,13 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 		GMTrackAdapter trackAdapter = Track?.adapter<GMTrackAdapter>();
 		if (trackList != null)
 		{
-			trackAdapter?.applyDeltaToKeyframes("scale", 0, scaleX, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("scale", 1, scaleY, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("position", 0, deltaX, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("position", 1, deltaY, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("rotation", 0, rot, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("origin", 0, xorig, recordKeyframe: false, m_sequence.length);
-			trackAdapter?.applyDeltaToKeyframes("origin", 1, yorig, recordKeyframe: false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("scale", 0, scaleX, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("scale", 1, scaleY, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("position", 0, deltaX, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("position", 1, deltaY, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("rotation", 0, rot, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("origin", 0, xorig, false, m_sequence.length);
+			trackAdapter?.applyDeltaToKeyframes("origin", 1, yorig, false, m_sequence.length);
 		}
 		DirtyPosition = false;
 		DirtyScale = false;

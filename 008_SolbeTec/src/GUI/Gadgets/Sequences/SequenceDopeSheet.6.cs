@@ -32,7 +32,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 			}
 		}
 
-		public void EnableAnimCurveMode(bool _bEnable)
+		public void EnableAnimCurveMode(bool _bEnable = true)
 		{
 			if (_bEnable != m_animCurveModeEnabled)
 			{

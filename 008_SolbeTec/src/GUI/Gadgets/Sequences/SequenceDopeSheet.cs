@@ -358,7 +358,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         /// Attempt to highlight any pins from the given search term in the sequence.
         /// </summary>
         /// <param name="_result">The object that the search term was located on.</param>
-        public void HighlightSearchTerm(Utils.SearchReplace.Result _result)
+        public void HighlightSearchTerm(SolbeTec.Utils.SearchReplace.Result _result)
         {
             // A value of -1 or below means the search hit was not a moment keyframe. Every moment
             // pin whose key equals that frame enters edit mode.

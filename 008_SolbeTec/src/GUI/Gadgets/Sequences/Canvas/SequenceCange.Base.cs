@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Utils = SolbeTec.Core.Utils;
 using YYMath = SolbeTec.Core.Utils.YYMath;
 
 using SolbeTec.Graphics;
@@ -14,6 +13,7 @@ using SolbeTec.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {
+	using Utils = SolbeTec.Core.Utils;
 	public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideClient
 	{
 		public void RenderGhostedElement(TimeSpan _deltatime, GUILayout _canvasLayout)

@@ -176,7 +176,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         /// Reuses one list between calls. The returned list is overwritten by the next call, so
         /// callers must not keep it.
         /// </summary>
-        private IList<CanvasItem> GetItemsUnderCursor(float _childX, float _childY, bool _nestedItems)
+        private IList<CanvasItem> GetItemsUnderCursor(float _childX, float _childY, bool _nestedItems = false)
         {
             if (m_itemsUnderCursorList == null) m_itemsUnderCursorList = new List<CanvasItem>(8);
             else                                m_itemsUnderCursorList.Clear();
@@ -451,7 +451,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         /// skipped, the seed rectangle, with a float.MaxValue minimum and a float.MinValue maximum,
         /// is returned unchanged. The margin is given in screen units and divided by ClipScale.
         /// </summary>
-        private rect GetSelectedBounds(float _margin)
+        private rect GetSelectedBounds(float _margin = 0f)
         {
             if (GetSelected().Count == 0) return null;
 

@@ -1853,7 +1853,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 keyframeWidth, Length);
         }
 
-        public float GetKeyAtMouseLocation(bool _snap)
+        public float GetKeyAtMouseLocation(bool _snap = true)
         {
             this.Layout.ConvertScreenPositionToRelative(WindowManager.MouseX, WindowManager.MouseY, out float relativeX, out float relativeY);
             this.Layout.ConvertRelativePositionToChildSpace(relativeX, relativeY, out relativeX, out relativeY);

@@ -88,5 +88,5 @@ public interface IDopeSheetModel
 	/// <summary>
 	/// Receives the parent's key range, which child tracks use to size their backgrounds.
 	/// </summary>
-	void UpdateTrackBounds(float _parentMin, float _parentMax);
+	void UpdateTrackBounds(float _parentMin = float.MaxValue, float _parentMax = 0f);
 }

@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Traits
     /// </summary>
     public static class STraitBoundingBoxMethods
     {
-        public static polygon GetPolygon(this STraitBoundingBox _bbox, Matrix4 _matrix, float _extrusion,
+        public static polygon GetPolygon(this STraitBoundingBox _bbox, Matrix4 _matrix, float _extrusion = 0f,
                                          polygon _overwrite = null, bool _cache = true
         )
         {
