@@ -99,7 +99,7 @@ namespace SolbeTec.Resources
     {
       GMAudioTrack resource = Resource as GMAudioTrack;
       resource.keyframes = (KeyframeStore<AudioKeyframe>) _store;
-      TrackAsset = resource.getDefaultResource();
+      TrackAsset = getDefaultResource();
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ namespace SolbeTec.Resources
     {
       // With no default sound, the generic sound icon is used, preferring the font icon over the
       // image path.
-      ResourceBase defaultResource = (Resource as GMAudioTrack).getDefaultResource();
+      ResourceBase defaultResource = getDefaultResource();
       if (defaultResource != null && defaultResource != null)
         return defaultResource.adapter<IDEResourceAdapter>().iconPath;
       IDEAssetData data = IDEAssetData.GetData(typeof (GMSound).Name);

@@ -87,7 +87,7 @@ namespace SolbeTec.Resources
     {
       GMCodeTrack resource = Resource as GMCodeTrack;
       resource.keyframes = (KeyframeStore<CodeKeyframe>) _store;
-      TrackAsset = resource.getDefaultResource();
+      TrackAsset = getDefaultResource();
     }
 
     public override IKeyframeValueDialog getKeyframeValueDialog()
@@ -103,7 +103,7 @@ namespace SolbeTec.Resources
     public override string getPreviewIcon()
     {
       // With no default script, the generic script icon is shown, preferring the font icon.
-      ResourceBase defaultResource = (Resource as GMCodeTrack).getDefaultResource();
+      ResourceBase defaultResource = getDefaultResource();
       if (defaultResource != null)
         return defaultResource.adapter<IDEResourceAdapter>().iconPath;
       IDEAssetData data = IDEAssetData.GetData(typeof (GMScript).Name);

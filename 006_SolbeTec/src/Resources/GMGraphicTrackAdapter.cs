@@ -94,7 +94,7 @@ namespace SolbeTec.Resources
     {
       GMGraphicTrack resource = Resource as GMGraphicTrack;
       resource.keyframes = (KeyframeStore<AssetSpriteKeyframe>) _store;
-      TrackAsset = resource.getDefaultResource();
+      TrackAsset = getDefaultResource();
     }
 
     public override IKeyframeValueDialog getKeyframeValueDialog()
@@ -121,7 +121,7 @@ namespace SolbeTec.Resources
     {
       // The track icon comes from the default resource's adapter when there is one, and falls back
       // to the generic sprite asset icon otherwise.
-      ResourceBase defaultResource = (Resource as GMGraphicTrack).getDefaultResource();
+      ResourceBase defaultResource = getDefaultResource();
       if (defaultResource != null)
       {
         IDEResourceAdapter resourceAdapter = defaultResource.adapter<IDEResourceAdapter>();

@@ -216,7 +216,7 @@ public static IEnumerable<SequenceParameter> GetBuiltInParameters()
 	}
 }
 
-public static IEnumerable<SequenceParameter> GetBuiltinParametersForTrack(GMBaseTrack _track)
+public static IEnumerable<SequenceParameter> GetBuiltinParametersForTrack(this GMBaseTrack _track)
 {
 	if (ms_extensions == null)
 	{
@@ -241,7 +241,7 @@ public static IEnumerable<SequenceParameter> GetBuiltinParametersForTrack(GMBase
 	}
 }
 
-public static IEnumerable<SequenceParameter> GetAllParametersForTrack(GMBaseTrack _track)
+public static IEnumerable<SequenceParameter> GetAllParametersForTrack(this GMBaseTrack _track)
 {
 	if (ms_extensions == null)
 	{

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.Sequences;
@@ -37,6 +38,19 @@ namespace SolbeTec.Resources
 					key.PostDeserialise(_project, this);
 				}
 			}
+		}
+	}
+}
+
+namespace SolbeTec.Resources
+{
+	/// <summary>The effect slots of an audio track's bus that its effect tracks take up.</summary>
+	public static class GMAudioTrackEffectSlots
+	{
+		extension(GMAudioTrack _track)
+		{
+			/// <summary>How many of the track's child tracks are effect tracks (the bus track itself takes no slot).</summary>
+			public int EffectSlotsUsed => _track.tracks?.Count(_t => _t is GMAudioEffectTrack effect && !effect.IsBusTrack) ?? 0;
 		}
 	}
 }

@@ -16,13 +16,13 @@ namespace SolbeTec.Sequences.Extensions
         /// </summary>
         public SequenceCanvasGizmo[] Gizmos =>
         [
-            new(SequenceGizmo.MissingResource, "SequenceGizmo_MissingResource", "Sequence/icon_gizmos.png"),
-            new(SequenceGizmo.Ghosting, "SequenceGizmo_Ghosting", "Sequence/gizmo_ghosting.png"),
-            new(SequenceGizmo.Origin, "SequenceGizmo_Origin", "Sequence/gizmo_ghosting.png"),
-            new(SequenceGizmo.ZeroZero, "SequenceGizmo_ZeroZero", "Sequence/gizmo_ghosting.png"),
-            new(SequenceGizmo.AxisTransform, "SequenceGizmo_AxisTransform", "Sequence/gizmo_ghosting.png"),
-            new(SequenceGizmo.ShowAxes, "SequenceGizmo_ShowAxes", "Sequence/gizmo_ghosting.png"),
-            new(SequenceGizmo.TranslationPath, "SequenceGizmo_TranslationPath", "Sequence/gizmo_translation_path.png"),
+            new((int)eBuiltinCanvasGizmo.MissingResource, "SequenceGizmo_MissingResource", "Sequence/icon_gizmos.png"),
+            new((int)eBuiltinCanvasGizmo.DeltaGhosting, "SequenceGizmo_Ghosting", "Sequence/gizmo_ghosting.png"),
+            new((int)eBuiltinCanvasGizmo.Origin, "SequenceGizmo_Origin", "Sequence/gizmo_ghosting.png"),
+            new((int)eBuiltinCanvasGizmo.ZeroZero, "SequenceGizmo_ZeroZero", "Sequence/gizmo_ghosting.png"),
+            new((int)eBuiltinCanvasGizmo.AxisTransform, "SequenceGizmo_AxisTransform", "Sequence/gizmo_ghosting.png"),
+            new((int)eBuiltinCanvasGizmo.ShowAxes, "SequenceGizmo_ShowAxes", "Sequence/gizmo_ghosting.png"),
+            new((int)eBuiltinCanvasGizmo.TranslationPath, "SequenceGizmo_TranslationPath", "Sequence/gizmo_translation_path.png"),
         ];
 
         public bool HasContextMenu { get; }

@@ -279,7 +279,7 @@ namespace SolbeTec.Sequences.Extensions
 			// gizmo is enabled. Otherwise it falls through to the normal icon path.
 			if (localRect.w == 0 || localRect.h == 0)
 			{
-				if (ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowMissingGizmos))
+				if (ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.MissingResource))
 				{
 					point centre = _contentarea.Centre();
 	
@@ -297,7 +297,7 @@ namespace SolbeTec.Sequences.Extensions
 			if (m_icon == null)
 				return;
 			
-			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowSequenceNameOverlay))
+			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.Sequence))
 				return;
 			
 			point resourcecentre = _contentarea.Centre();
@@ -535,7 +535,7 @@ namespace SolbeTec.Sequences.Extensions
 			if (m_frame == null)
 				return;
 			
-			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowSoundGizmos))
+			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.Sound))
 				return;
 			
 			point centre = _contentarea.Centre();

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;

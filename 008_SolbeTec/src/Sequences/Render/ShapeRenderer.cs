@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;

@@ -1796,7 +1796,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 	{
 		if (IsSelected && GhostedMatrix.HasValue)
 		{
-			if (!Canvas.IsGizmoEnabled(eBuiltinCanvasGizmo.Delta))
+			if (!Canvas.IsGizmoEnabled(eBuiltinCanvasGizmo.DeltaGhosting))
 			{
 				return Canvas.IsCloneTranslation;
 			}

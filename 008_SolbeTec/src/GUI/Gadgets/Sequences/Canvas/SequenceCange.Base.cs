@@ -1046,7 +1046,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			if (m_mouseAction == eUserInteraction.Translate && Hotkey.IsPressed(CloneTranslationHotkey))
 				m_isCloneTranslation = true; 
 
-			if (SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.SequenceGizmoToggles.gzCloneTranslation) ||
+			if (SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.AxisTransform) ||
 				m_isCloneTranslation)
 			{
 				// Render ghosts when using clone translation

@@ -40,7 +40,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             // Ghost matrices exist only while the transform gizmo or a clone drag shows a preview;
             // they are cleared on the selection and all descendants. The traverse callback returns
             // false for every child.
-            if (SequenceExtensionManager.IsGizmoEnabled(eBuiltinCanvasGizmo.TransformGizmo) || m_isCloneTranslation)
+            if (SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.AxisTransform) || m_isCloneTranslation)
             {
                 foreach (CanvasItem item in GetSelected())
                 {
@@ -212,7 +212,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 {
                     // With the transform gizmo enabled, selected items are excluded from the
                     // alignable bounds so the selection does not snap to itself.
-                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.TransformGizmo);
+                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.AxisTransform);
                     m_smartGuide.AABoundsList = GetAlignableItemBounds(!ignoreSelected, true /*trackSmartGuideCoords*/);
                 }
                 m_translationHelper.BeginInteraction(_childX, _childY, _buttons, m_interactionItems, null, () =>
@@ -462,7 +462,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 m_interactionItems = SelectionToInteractionItems(GetSelected().Where(s => s.AllowScale).ToList());
                 if (m_scaleHelper.SmartGuide != null)
                 {
-                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.TransformGizmo);
+                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.AxisTransform);
                     m_smartGuide.AABoundsList = GetAlignableItemBounds(!ignoreSelected, true);
                 }
                 m_scaleHelper.BeginInteraction(_childX, _childY, _buttons, m_interactionItems, null, () =>
@@ -587,7 +587,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 m_interactionItems = SelectionToInteractionItems(GetSelected().Where(s => s.AllowTranslate).ToList());
                 if (m_translationHelper.SmartGuide != null)
                 {
-                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.TransformGizmo);
+                    bool ignoreSelected = IsGizmoEnabled(eBuiltinCanvasGizmo.AxisTransform);
                     m_smartGuide.AABoundsList = GetAlignableItemBounds(!ignoreSelected, true /*trackSmartGuideCoords*/);
                 }
                 m_translationHelper.BeginInteraction(_childX, _childY, _buttons, m_interactionItems, null, () =>

@@ -25,7 +25,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 	{
 		private void RenderLayer_Background(global::System.TimeSpan _deltatime , global::SolbeTec.Core.Utils.rect _contentarea)
 		{
-			if ( ShowAxes && IsGizmoEnabled( global::SolbeTec.Resources.eBuiltinCanvasGizmo.Axes ) )
+			if ( ShowAxes && IsGizmoEnabled( global::SolbeTec.Resources.eBuiltinCanvasGizmo.ShowAxes ) )
 			{
 				// Dividing by ClipScale turns screen pixels into canvas units. With ClipScale 2
 				// and an 800 pixel wide area, x2 - x1 is 400.
@@ -537,7 +537,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		{
 			if ( !IsSequencePlaying )
 			{
-				if ( m_zerozero != null && ShowZeroZero && SequenceExtensionManager.IsGizmoEnabled( eBuiltinCanvasGizmo.Zero ) )
+				if ( m_zerozero != null && ShowZeroZero && SequenceExtensionManager.IsGizmoEnabled( (int)eBuiltinCanvasGizmo.ZeroZero ) )
 				{
 					Scene.DrawTexturedQuad( m_zerozero , new point( ZeroZeroXOffset.value , ZeroZeroYOffset.value ) );
 				}
