@@ -45,6 +45,8 @@ namespace SolbeTec.Resources
         private bool mRegenerateBitmap;
         private bool mCanGenerateBitmap = true;
         private bool mMaintainGms1Font;
+        private bool mUsesSDF;
+        private int mSdfSpread = 8;
 
         /// <summary>
 		/// The hinting method to use for fonts.
@@ -316,6 +318,24 @@ namespace SolbeTec.Resources
         {
             get => GetValue(mMaintainGms1Font);
             set => SetValueAndThrowChange(value, ref mMaintainGms1Font);
+        }
+
+        /// <summary>Whether the font is rendered from a signed distance field rather than a bitmap.</summary>
+        [DataMember]
+        [InspectableIgnore]
+        public bool usesSDF
+        {
+            get => GetValue(mUsesSDF);
+            set => SetValueAndThrowChange(value, ref mUsesSDF);
+        }
+
+        /// <summary>How far, in pixels, the distance field spreads around each glyph.</summary>
+        [DataMember]
+        [InspectableIgnore]
+        public int sdfSpread
+        {
+            get => GetValue(mSdfSpread);
+            set => SetValueAndThrowChange(value, ref mSdfSpread);
         }
 
         /// <summary>

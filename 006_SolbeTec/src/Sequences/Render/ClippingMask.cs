@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SolbeTec.Graphics;
+using SolbeTec.Core.Debug;
 
 namespace SolbeTec.Sequences.Render
 {
@@ -27,12 +28,12 @@ namespace SolbeTec.Sequences.Render
             {
                 StencilEnable = 1,
                 StencilRef = (uint)m_states.Count + 1,
-                StencilFunc = (uint)eStencilFunc.CMP_GREATER,
+                StencilFunc = (uint)eCmpFunc.Greater,
                 StencilPass = (uint)eStencilOp.OP_REPLACE,
                 ColorWriteEnable = 0,
                 ZWriteEnable = 0,
                 AlphaTestEnable = 1,
-                AlphaRef = 0, AlphaFunc = (uint)eCompareFunc.CMP_GREATER
+                AlphaRef = 0, AlphaFunc = (uint)eCmpFunc.Greater
             };
             state.Apply();
             m_states.Push(state);
@@ -47,7 +48,7 @@ namespace SolbeTec.Sequences.Render
         {
             ClippingMaskState state = new ClippingMaskState()
             {
-                StencilFunc = (uint)(m_states.Count < 2 ? eStencilFunc.CMP_LE : eStencilFunc.CMP_EQ),
+                StencilFunc = (uint)(m_states.Count < 2 ? eCmpFunc.LessEqual : eCmpFunc.Equal),
                 StencilPass = (uint)eStencilOp.OP_INCR,
                 ColorWriteEnable = m_states.Count < 2 ? m_originalState.ColorWriteEnable : 0,
                 ZWriteEnable = m_states.Count < 2 ? m_originalState.ZWriteEnable : 0
@@ -62,7 +63,7 @@ namespace SolbeTec.Sequences.Render
         {
             ClippingMaskState state = new ClippingMaskState()
             {
-                StencilFunc = (uint)eStencilFunc.CMP_EQ,
+                StencilFunc = (uint)eCmpFunc.Equal,
                 StencilPass = (uint)eStencilOp.OP_ZERO,
                 ColorWriteEnable = 0,
                 ZWriteEnable = 0,
@@ -132,7 +133,7 @@ namespace SolbeTec.Sequences.Render
             // from the preceding write stay in effect.
             ClippingMaskState state = new ClippingMaskState()
             {
-                StencilFunc = (uint)eStencilFunc.CMP_EQ,
+                StencilFunc = (uint)eCmpFunc.Equal,
                 ColorWriteEnable = m_originalState.ColorWriteEnable,
                 ZWriteEnable = m_originalState.ZWriteEnable
             };
@@ -143,7 +144,7 @@ namespace SolbeTec.Sequences.Render
         {
             ClippingMaskState state = new ClippingMaskState()
             {
-                StencilEnable = 1u, StencilRef = _stencilRef, StencilFunc = (uint)eStencilFunc.CMP_ALWAYS,
+                StencilEnable = 1u, StencilRef = _stencilRef, StencilFunc = (uint)eCmpFunc.Always,
                 StencilPass = (uint)eStencilOp.OP_REPLACE, ColorWriteEnable = 0u,
                 ZWriteEnable = 0u
             };

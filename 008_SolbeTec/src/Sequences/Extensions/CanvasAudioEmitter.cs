@@ -206,7 +206,7 @@ namespace SolbeTec.Sequences.Extensions
 		{
 			// With no current keyframe, the first keyframe of the track supplies the mode. With no
 			// keyframes at all, the default mode is used.
-			get => ( m_value ?? GetFirstKeyFrame() )?.Mode ?? eSoundMode.eSoundMode_Default;
+			get => ( m_value ?? GetFirstKeyFrame() )?.Mode ?? eSoundMode.Single;
 			set
 			{
 				var myVal = m_value ?? GetFirstKeyFrame();
@@ -222,7 +222,7 @@ namespace SolbeTec.Sequences.Extensions
 						// Sounds that are already loaded take on the new loop flag at once instead
 						// of waiting for a reload.
 						foreach ( var sound in m_mySounds )
-							sound.Loop = ( value == eSoundMode.eSoundMode_Looped );
+							sound.Loop = ( value == eSoundMode.Loop );
 					}
 				}
 			}
@@ -702,7 +702,7 @@ namespace SolbeTec.Sequences.Extensions
 		private void UpdateSound( SolbeTec.Sound.SoundInstance sound )
 		{
 			var position = GetSeekSeconds( Head );
-			bool loop = m_value.Mode == eSoundMode.eSoundMode_Looped;
+			bool loop = m_value.Mode == eSoundMode.Loop;
 
 			if ( sound.State != SolbeTec.Sound.SoundInstance.SoundState.Playing )
 			{
@@ -792,7 +792,7 @@ namespace SolbeTec.Sequences.Extensions
 			var sound = new SolbeTec.Sound.SoundInstance( new Sound.PlaybackConfiguration()
 			{
 				path = path,
-				loop = m_value.Mode == eSoundMode.eSoundMode_Looped,
+				loop = m_value.Mode == eSoundMode.Loop,
 				emitterHandle = m_emitter.Handle,
 			} );
 			// The new instance is seeked to the head before it joins the list, so its first frame

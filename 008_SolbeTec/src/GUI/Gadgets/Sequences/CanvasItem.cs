@@ -295,7 +295,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 				{
 					return false;
 				}
-				if (m_item.Track == null || m_item.Track.State != ResourceState.Loaded)
+				if (m_item.Track == null || m_item.Track.State != ResourceState.Active)
 				{
 					return false;
 				}
@@ -1020,7 +1020,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			// transform.
 			if (itemParent.OriginX != 0f || itemParent.OriginY != 0f)
 			{
-				if ((itemParent.Track.traits & eTrackTrait.NoOriginOffset) != 0)
+				if ((itemParent.Track.traits & eTrackTraits.ChildrenShouldIgnoreOrigin) != 0)
 				{
 					ClientToChildMatrix *= itemParent.ClientToChildMatrix;
 				}
@@ -1105,7 +1105,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			localEval.Reset();
 			EvaluateTrack(this, _head, null, ref localEval);
 			mat = Matrix4.BuildMatrix(Matrix4.Identity, localEval.xorig, localEval.yorig, localEval.xscale, localEval.yscale, localEval.rotation, localEval.x, localEval.y) * mat;
-			if ((localEval.xorig != 0f || localEval.yorig != 0f) && (Track.traits & eTrackTrait.NoOriginOffset) == 0)
+			if ((localEval.xorig != 0f || localEval.yorig != 0f) && (Track.traits & eTrackTraits.ChildrenShouldIgnoreOrigin) == 0)
 			{
 				mat = Matrix4.CreateTranslation(localEval.xorig, localEval.yorig, 0f) * mat;
 			}

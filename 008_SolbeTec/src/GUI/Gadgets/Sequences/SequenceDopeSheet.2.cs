@@ -14,6 +14,7 @@ using Point = SolbeTec.Core.Utils.point;
 // ReSharper disable once CheckNamespace
 namespace SolbeTec.GUI.Gadgets.Sequences
 {
+	using Resources = SolbeTec.Resources;
 	public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceAnimCurveHost
 	{
 		/// <summary>

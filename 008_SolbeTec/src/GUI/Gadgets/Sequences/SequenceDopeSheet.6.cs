@@ -95,7 +95,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 				AnimCurveChannelContainer = m_grid.RetrieveGridCell(1, 1);
 
 				// make toolbar column min size the same as before
-				m_grid.FindSplitter(0, 2).MinPixelSize = kCurveCellMinSize * Graphics.GUILayout.DPIPixelToScreenConversion;
+				m_grid.FindSplitter(0, 2).MinPixelSize = kCurveCellMinSize * GUILayout.DPIPixelToScreenConversion;
 
 				// insert fake toolbar gadgets
 				GUIBase toolbarcolumn = m_grid.RetrieveGridCell(0, 1);
@@ -609,7 +609,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 
 			int channelcount = m_animCurveModeCurrentTrack.adapter<GMParameterTrackAdapter>().getAnimCurveChannelCount();
 
-			m_animCurveModeEditor = (ISeqAnimCurveEditor)Plugins.Command.execute("open_anim_curve_editor", new List<ResourceBase>() { m_animCurveModeWorkingCurve }, true, null, 1f, Tracks.TrackPanelContainer, AnimCurveChannelContainer, AnimCurveModeEditorMargins, "animcurve_editor_dopesheet_style", AnimCurveFooterContainer, this, channelcount);
+			m_animCurveModeEditor = (ISeqAnimCurveEditor)SolbeTec.Plugins.Command.execute("open_anim_curve_editor", new List<ResourceBase>() { m_animCurveModeWorkingCurve }, true, null, 1f, Tracks.TrackPanelContainer, AnimCurveChannelContainer, AnimCurveModeEditorMargins, "animcurve_editor_dopesheet_style", AnimCurveFooterContainer, this, channelcount);
 
 			AnimCurve_UpdateDisplayMargins();
 

@@ -248,7 +248,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
           {
             // The dialog is modal to the user, not to the data, so the track or curve may have
             // been deleted or reassigned before the answer arrives.
-            if (_sourceTrack.State == ResourceState.Alive && _animCurve.State == ResourceState.Alive)
+            if (_sourceTrack.State == ResourceState.Active && _animCurve.State == ResourceState.Active)
             {
               var srcTrackAdapter = _sourceTrack.adapter<GMParameterTrackAdapter>();
               // Channels are only rebuilt if the track still uses this same curve.
@@ -305,7 +305,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             {
               if (_result == ConfirmDialog.eResult.Yes)
               {
-                if (_track.State == ResourceState.Alive && _curve.State == ResourceState.Alive)
+                if (_track.State == ResourceState.Active && _curve.State == ResourceState.Active)
                 {
                   // Rebuilding channels and assigning the curve happen in one undoable action, so
                   // a single undo reverts both.

@@ -14,11 +14,8 @@ using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Pins;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using static SolbeTec.Resources.SequenceEdits;
-using MenuEvents = SolbeTec.MenuEvents.MenuEvents;
 using SolbeTec.GUI.Layout;
 
-using static SolbeTec.Resources.Moments.eMomentsAddMethod;
 
 
 namespace SolbeTec.GUI.Gadgets.Sequences

@@ -541,10 +541,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             GMBaseTrack[] selectedTracks = m_dopesheet.SelectedTracks?.Select(m => ((SequenceTrackModel)m).Track).ToArray() ?? [];
             ISequenceExtension[] extensions = selectedTracks.Select(t => SequenceExtensionManager.GetExtensionForTrackType(t.GetType())).ToArray();
 
-            MenuEntry cutEntry = _menu.AddLocalisedEntry("ContextMenu_Cut", "", "Cut", () => Plugins.Command.execute("sequence_editor_cut"));
-            MenuEntry cpyEntry = _menu.AddLocalisedEntry("ContextMenu_Copy", "", "Copy", () => Plugins.Command.execute("sequence_editor_copy"));
-            MenuEntry pstEntry = _menu.AddLocalisedEntry("ContextMenu_Paste", "", "Paste", () => Plugins.Command.execute("sequence_editor_paste"));
-            MenuEntry dupEntry = _menu.AddLocalisedEntry("ContextMenu_DuplicateTrack", "", "SequenceEditor.Duplicate", () => Plugins.Command.execute("sequence_editor_duplicate"));
+            MenuEntry cutEntry = _menu.AddLocalisedEntry("ContextMenu_Cut", "", "Cut", () => SolbeTec.Plugins.Command.execute("sequence_editor_cut"));
+            MenuEntry cpyEntry = _menu.AddLocalisedEntry("ContextMenu_Copy", "", "Copy", () => SolbeTec.Plugins.Command.execute("sequence_editor_copy"));
+            MenuEntry pstEntry = _menu.AddLocalisedEntry("ContextMenu_Paste", "", "Paste", () => SolbeTec.Plugins.Command.execute("sequence_editor_paste"));
+            MenuEntry dupEntry = _menu.AddLocalisedEntry("ContextMenu_DuplicateTrack", "", "SequenceEditor.Duplicate", () => SolbeTec.Plugins.Command.execute("sequence_editor_duplicate"));
             MenuEntry delEntry = _menu.AddLocalisedEntry("ContextMenu_DeleteTrack", "", "Delete", m_dopesheet.DeleteSelectedTracks);
             // Paste is left active with nothing selected, so that it can paste at the top level.
             if (selectedTracks.Length == 0)

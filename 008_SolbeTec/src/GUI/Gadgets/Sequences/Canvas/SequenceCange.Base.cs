@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using YYMath = SolbeTec.Core.Utils.YYMath;
 
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
@@ -460,7 +459,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			OnOriginDragged.ClearListeners();
 
 			// Unsubscribe from inspector updates
-			Inspector.InspectorManager.OnInspectorMultiSelectionChange.Remove(OnInspectorSelectionChange);
+			SolbeTec.Inspector.InspectorManager.OnInspectorMultiSelectionChange.Remove(OnInspectorSelectionChange);
 		}
 
 		public List<Utils.rect> GetAlignableItemBounds(

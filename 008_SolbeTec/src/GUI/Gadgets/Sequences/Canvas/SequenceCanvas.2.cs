@@ -12,14 +12,8 @@ using SolbeTec.GUI;
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 
-using YYGUI = GUILayoutClasses;
-using YYStates = GUIStateClasses;
 using YYInspector = SolbeTec.Inspector;
 using YYWidgets = SolbeTec.GUI.Gadgets.ToolWidget;
-using YYColours = SolbeTec.GUI.Gadgets.ToolWidget.ColourPickerDialog;
-using YYDocument = SolbeTec.Preferences.EditorPreferences.Document;
-using YYC = SolbeTec.Resources.YYCustomProperties;
-using YYS = SolbeTec.Resources.YYStringProps;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -641,7 +641,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             if (lastSelectedItems.Count > 1)
             {
                 // Single origin 
-                if(OriginSelectGizmo.CurrentOriginMode == OriginSelectButton.GroupOrigin)
+                if(OriginSelectGizmo.CurrentOriginMode == MultiSelectOriginMode.GroupOrigin)
                 {
                     // Group mode puts one gizmo at the centre of the selection bounds and drops
                     // the extra gizmos and their axis mappings.
@@ -709,7 +709,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             // UpdateViewportGizmo uses.
             if (GetSelected().Where(i => !i.Locked && !i.Deactivated && i.Visible).ToList().Count < 2) return;
 
-            if (OriginSelectGizmo.CurrentOriginMode == OriginSelectButton.GroupOrigin)
+            if (OriginSelectGizmo.CurrentOriginMode == MultiSelectOriginMode.GroupOrigin)
             {
                 OriginSelectGizmo.SelectMode(OriginSelectButton.IndividualOrigins);
             }

@@ -15,11 +15,8 @@ using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Timers;
 
-using SmartGuideUID = SolbeTec.Input.SmartGuides.SmartGuideUID;
 
-using YYPlatformGraphics = SolbeTec.Graphics.YYPlatformGraphics;
 
-using static SolbeTec.Resources.Rooms.GMRoomDataEnums;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {

@@ -12,7 +12,6 @@ using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using SolbeTec.TextEditor;
 using SolbeTec.Utils;
-using Logging = SolbeTec.Core.Logging.Logging;
 
 #endregion Using Statements
 
@@ -21,7 +20,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 	/// <summary>
 	/// Represents the canvas element for a sequnce
 	/// </summary>
-	public partial class SequenceCanvas : global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasArea , global::SolbeTec.GUI.Gadgets.Sequences.ICanvasElement , global::SolbeTec.Utils.ISmartGuideClient
+	public partial class SequenceCanvas : global::SolbeTec.GUI.Gadgets.Sequences.Canvas.CanvasArea , global::SolbeTec.GUI.Gadgets.Sequences.ICanvasElement , global::SolbeTec.GUI.ISmartGuideClient
 	{
 		private void RenderLayer_Background(global::System.TimeSpan _deltatime , global::SolbeTec.Core.Utils.rect _contentarea)
 		{

@@ -37,7 +37,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         private Button m_btnToggleTransformGizmos;
         private Button m_btnToggleBackdrop;
         private SequenceCanvasTransformGizmoToggleTool m_toggleTransformGizmosTool;
-        public eVectorSpriteRenderMode VectorSpriteRenderMode = eVectorSpriteRenderMode.NONE;
+        public eVectorSpriteRenderMode VectorSpriteRenderMode = eVectorSpriteRenderMode.Solid;
         private point m_lastToolboxLocation = point.Empty;
         private bool m_autoRecord;
         private ToggleButton m_btnToggleTextTool;
@@ -63,8 +63,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
 		point m_mousePointChildSpace = point.Empty;
 		point m_mousePoint = point.Empty;
-		eUserInteraction m_mouseAction = eUserInteraction.UI_NONE;
-		eUserInteraction m_displayedMouseAction = eUserInteraction.UI_NONE;
+		eUserInteraction m_mouseAction = eUserInteraction.None;
+		eUserInteraction m_displayedMouseAction = eUserInteraction.None;
 		point m_selectRectStart = point.Empty;
 		point m_scaleStart = point.Empty;
 		point m_scaleSize = point.Empty;
@@ -774,8 +774,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			{
 				return;
 			}
-			GMBaseTrack ownerTrack = childTrack.Owner as GMResourceTrack ?? childTrack.Owner as GMGroupTrack;
-			GMBaseTrack prevOwnerTrack = childTrack.adapter<GMTrackAdapter>().prevParent as GMResourceTrack ?? childTrack.adapter<GMTrackAdapter>().prevParent as GMGroupTrack;
+			GMBaseTrack ownerTrack = childTrack.Owner as GMResourceTrack ?? (GMBaseTrack)(childTrack.Owner as GMGroupTrack);
+			GMBaseTrack prevOwnerTrack = childTrack.adapter<GMTrackAdapter>().prevParent as GMResourceTrack ?? (GMBaseTrack)(childTrack.adapter<GMTrackAdapter>().prevParent as GMGroupTrack);
 			CanvasItem newParent = ownerTrack != null ? FindCanvasItem(ownerTrack) : null;
 			CanvasItem prevParent = prevOwnerTrack != null ? FindCanvasItem(prevOwnerTrack) : null;
 			Matrix4 newparentMatrix = Matrix4.Identity;

@@ -74,7 +74,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 			_canvas.OnSelectionChanged.DoEveryTime(SelectionUpdated);
 		}
 
-		private bool IsEnabled { get { return SequenceExtensionManager.IsGizmoEnabled(eBuiltinTrack.Translation); } }
+		private bool IsEnabled { get { return SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.TranslationPath); } }
 
 		private bool m_bUpdateSelection;
 		/// <summary>
