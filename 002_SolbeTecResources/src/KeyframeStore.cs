@@ -20,7 +20,7 @@ namespace SolbeTec.Resources
 	{
 		float Key { get; set; }
 		float Length { get; set; }
-		bool IsCreationKey { get; }
+		bool IsCreationKey { get; set; }
 		bool Stretch { get; set; }
 		bool Disabled { get; set; }
 
@@ -38,6 +38,7 @@ namespace SolbeTec.Resources
 		Type GetValueType();
 		Guid id { get; }
 		void PostDeserialise(GMProject _project, ResourceBase _parent);
+		ResourceBase GetResource();
 	}
 
 	public interface IKeyframeStore : IJSONSerialise, IChangeable
@@ -289,7 +290,7 @@ namespace SolbeTec.Resources
 		}
 
 		//----
-		public IKeyframe Add(float _key, int _channel, IKeyframeData _value, bool _stretch, float _length = 1.0f)
+		public IKeyframe Add(float _key, int _channel, IKeyframeData _value, bool _stretch = false, float _length = 1.0f)
 		{
 			return this.Add(_key, new ChannelValueCollection<T>(_channel, (T)_value), _stretch, _length);
 		}

@@ -353,6 +353,13 @@ namespace SolbeTec.Resources
 			return this.Id;
 		}
 
+		/// <summary>The track the keyframe sits on; set when the key is placed on a track.</summary>
+		public ResourceBase ParentTrack
+		{
+			get => this.mParent;
+			set => this.mParent = value;
+		}
+
 		//----
 		public virtual string Serialise()
 		{

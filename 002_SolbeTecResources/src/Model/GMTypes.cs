@@ -729,6 +729,9 @@ namespace SolbeTec.Resources
 		protected override void SetIChangeableOwners() { if (points != null) points.Owner = this; }
 
 		public CurvePoint GetPoint(int _index) => _index >= 0 && _index < points.Count ? points[_index] : null;
+
+		/// <summary>The interpolation of the curve the channel belongs to.</summary>
+		public eAnimCurveType function => (parent as GMAnimCurve)?.function ?? eAnimCurveType.CentripetalCatmullRom;
 	}
 
 	/// <summary>A file of an extension (library, script or JavaScript file) and what it exports.</summary>

@@ -46,7 +46,7 @@ namespace SolbeTec.Resources
         public override CanvasItem getCanvasItem(SequenceCanvas canvas, IKeyframe keyframe)
         {
             // Takes the canvas's DPI conversion, which the group canvas item does not.
-            return new CanvasClippingMask(canvas, Resource as GMClipMaskTrack, getParentSequence(), canvas.DPIPixelToScreenConversion);
+            return new CanvasClippingMask(canvas, Resource as GMClipMaskTrack, getParentSequence());
         }
 
         public override SequenceDopeSheetKey getSequenceDopeSheetKey(SequenceDopeSheet dopesheet, IKeyframe keyframe)

@@ -450,9 +450,9 @@ namespace SolbeTec.Resources
       int _channel,
       object _value,
       bool _stretch,
-      float _length,
-      bool _disabled,
-      bool _overrideCreation)
+      float _length = 1f,
+      bool _disabled = false,
+      bool _overrideCreation = false)
     {
       IKeyframeData _keyframe;
       if (!SequenceExtensionManager.TryMakeKeyframe(_value, out _keyframe) || !supportsKeyframe(_keyframe.GetType()))
@@ -536,7 +536,7 @@ namespace SolbeTec.Resources
       ChannelValueCollection<IKeyframeData> _channels,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframeStore keyframeStore1 = getKeyframeStore();
       if (keyframeStore1 == null)
@@ -553,7 +553,7 @@ namespace SolbeTec.Resources
       object _value,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframeData _keyframe;
       IKeyframe kf = (IKeyframe) null;
@@ -567,9 +567,9 @@ namespace SolbeTec.Resources
       int _channel,
       float _keyLength,
       float _sequenceLength,
-      bool _stretch,
-      bool _disabled,
-      bool _overrideCreation)
+      bool _stretch = false,
+      bool _disabled = false,
+      bool _overrideCreation = false)
     {
       // The value is read through any links, falling back to the channel's default key value.
       object obj = evalValue<object>(_channel, _key, _sequenceLength, getDefaultKeyValue(_channel));
@@ -584,7 +584,7 @@ namespace SolbeTec.Resources
       IKeyframeData _keyframe,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframe keyframe = (IKeyframe) null;
       if (!supportsKeyframe(_keyframe.GetType()))

@@ -1,3 +1,4 @@
+using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD.Arguments;
 using SolbeTec.GUI;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;

@@ -233,14 +233,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 // time, so the track stays present but loses its edits.
                 if (t.Track.adapter<GMParameterTrackAdapter>()?.isCreationTrack() ?? false)
                 {
-                  ResetTrackDeltas(t.Track as GMTrack);
+                  ResetTrackDeltas(t.Track as GMBaseTrack);
                   t.Track.isCreationTrack = true;
                   track.removeAllKeyframes();
                   track.setCreationKeyframes(HeadPin.Key);
                 }
                 else
                 {
-                  ResetTrackDeltas(t.Track as GMTrack);
+                  ResetTrackDeltas(t.Track as GMBaseTrack);
                   track.removeFromParent();
                 }
               }

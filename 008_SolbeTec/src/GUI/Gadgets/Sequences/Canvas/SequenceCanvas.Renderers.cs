@@ -136,12 +136,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			if ( backdropTextureRef == null )
 			{
 				backdropTextureRef = Textures.Load( _texturePath );
-				GMImage image = backdropTextureRef.GetActualTexture().ImageRef;
+				ImageRef image = backdropTextureRef.GetActualTexture().ImageRef;
 				if ( image != null && !image.IsLoaded )
 				{
 					// The handler reads the fields when it runs, so it assigns whichever texture
 					// reference is current at that moment, and only if the element still exists.
-					image.OnLoad.DoEveryTime( delegate ( global::SolbeTec.Core.Utils.Image _image )
+					image.OnLoad.DoEveryTime( delegate ( global::SolbeTec.Core.Utils.ImageRef _image )
 					{
 						if ( canvasBackdropImage != null )
 						{
