@@ -10,6 +10,7 @@ namespace SolbeTec.MVC
     {
         // The model.
         protected ModelBase m_pObject;
+        internal ModelBase BaseModel { get { return m_pObject; } }
 
         /// <summary>
         /// These hooks are stored only on the controller; the model's own events are not forwarded

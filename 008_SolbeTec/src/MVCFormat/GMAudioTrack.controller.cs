@@ -6,6 +6,7 @@ using SolbeTec.Inspector;
 
 namespace SolbeTec.MVCFormat
 {
+	using Sequences = SolbeTec.MVC.Sequences;
 	/// <summary>
 	/// Inspector-facing wrapper over GMAudioTrack_Model. Every member reads or writes through the
 	/// model, so state lives only in the model.

@@ -5,6 +5,7 @@ using SolbeTec.MVC;
 
 namespace SolbeTec.MVCFormat
 {
+	using Sequences = SolbeTec.MVC.Sequences;
 	/// <summary>
 	/// Read-only wrapper over GMAudioTrack_Model. It exposes getters only, and each getter reads
 	/// the model live.

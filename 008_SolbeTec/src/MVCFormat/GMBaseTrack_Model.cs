@@ -14,7 +14,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMBaseTrack_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMBaseTrack_Model : ModelBase
+	public partial class GMBaseTrack_Model : ModelBase
 	{
 		internal static MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

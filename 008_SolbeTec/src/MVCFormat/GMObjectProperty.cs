@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using SolbeTec;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
+using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 
 namespace SolbeTec.MVCFormat
@@ -163,7 +164,7 @@ namespace SolbeTec.MVCFormat
 		/// The default filter allows every resource kind listed here; ClearResourceFilter must
 		/// reset to this same set.
 		/// </summary>
-		private eResource            m_resourceFilter          = eResource.TileSet | eResource.Sprite | eResource.Sound | eResource.Path | eResource.Script | eResource.Shader | eResource.Font | eResource.TimeLine | eResource.Object | eResource.Room;
+		private eResource            m_resourceFilter          = eResource.TileSet | eResource.Sprite | eResource.Sound | eResource.Path | eResource.Script | eResource.Shader | eResource.Font | eResource.Timeline | eResource.Object | eResource.Room;
 		private				 Guid                 m_objectId                = Guid.Empty;
 		
 		////////////////////////////////////////////////////////////////////////////////////////////////////////////
@@ -354,7 +355,7 @@ namespace SolbeTec.MVCFormat
 		// Clear resource filter
 		public void ClearResourceFilter()
 		{
-			resourceFilter = eResource.TileSet | eResource.Sprite | eResource.Sound | eResource.Path | eResource.Script | eResource.Shader | eResource.Font | eResource.TimeLine | eResource.Object | eResource.Room;
+			resourceFilter = eResource.TileSet | eResource.Sprite | eResource.Sound | eResource.Path | eResource.Script | eResource.Shader | eResource.Font | eResource.Timeline | eResource.Object | eResource.Room;
 		}
 	}
 	

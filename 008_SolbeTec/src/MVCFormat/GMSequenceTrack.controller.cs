@@ -6,6 +6,7 @@ using SolbeTec.Inspector;
 
 namespace SolbeTec.MVCFormat
 {
+	using Sequences = SolbeTec.MVC.Sequences;
 	/// <summary>
 	/// Inspector-facing wrapper over GMSequenceTrack_Model. Every member forwards to the model, so
 	/// the model holds all state.

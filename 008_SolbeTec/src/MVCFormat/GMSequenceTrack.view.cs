@@ -5,6 +5,7 @@ using SolbeTec.MVC;
 
 namespace SolbeTec.MVCFormat
 {
+	using Sequences = SolbeTec.MVC.Sequences;
 	/// <summary>
 	/// Read-only wrapper over GMSequenceTrack_Model. It has getters only, and each reads the model
 	/// live.

@@ -10,6 +10,7 @@ using SolbeTec.Inspector;
 
 namespace SolbeTec.MVCFormat
 {
+	using Sequences = SolbeTec.MVC.Sequences;
 	[DataContract]
 	public class GMSequenceTrack_Model: GMResourceTrack_Model
 	{

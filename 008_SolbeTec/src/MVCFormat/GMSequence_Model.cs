@@ -860,7 +860,7 @@ namespace SolbeTec.MVCFormat
         public eResource supportedResourceFilter
         {
             get { return eResource.Animcurve | eResource.Game | eResource.Object | eResource.Particle | eResource.Room |
-                         eResource.Script | eResource.Sound | eResource.Sprite | eResource.Sequence | eResource.Tileset | eResource.Timeline;
+                         eResource.Script | eResource.Sound | eResource.Sprite | eResource.Sequence | eResource.TileSet | eResource.Timeline;
             }
             set
             {
