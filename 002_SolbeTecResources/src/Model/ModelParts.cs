@@ -67,6 +67,10 @@ namespace SolbeTec.MVC.Sequences
 		CharacterSpacing,
 		LineSpacing,
 		ParagraphSpacing,
+		ImageAngle,
+		ImageBlend,
+		Width,
+		Height,
 	}
 }
 

@@ -68,6 +68,13 @@ namespace SolbeTec.MVC
         /// Derived controllers override this to name the model type they wrap.
         /// </summary>
         internal virtual Type ModelType => typeof(ModelBase);
+        /// <summary>
+        /// The controllers of every sub model (AllSubMVCModels), in the same order.
+        /// </summary>
+        public virtual List<ControllerBase> AllSubMVCControllers()
+        {
+            return m_pObject.AllSubMVCModels().ConvertAll(_m => _m.controller as ControllerBase);
+        }
         public Guid id => m_pObject.id;
         public string modelName => m_pObject.modelName;
         public bool locked

@@ -5,13 +5,11 @@ using SolbeTec.Plugins;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.View;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 
 using static SolbeTec.GUI.Gadgets.ConfirmDialog;
-using SolbeTec.GUI.WNDMNG;
 
 namespace SolbeTec.MVC
 {

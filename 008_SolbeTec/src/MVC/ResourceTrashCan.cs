@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SolbeTec.FileAPI;
 using SolbeTec.DnD;
 using SolbeTec.GUI;
-using SourceEditor;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Resources;
 

@@ -9,6 +9,7 @@ namespace SolbeTec.MVC
     {
         // The model.
         protected ModelBase m_pObject;
+        internal ModelBase BaseModel { get { return m_pObject; } }
 
         /// <summary>
         /// These hook slots start null and stay null until a caller sets them.
@@ -62,6 +63,13 @@ namespace SolbeTec.MVC
         }
 
         internal virtual Type ModelType => typeof(ModelBase);
+        /// <summary>
+        /// The views of every sub model (AllSubMVCModels), in the same order.
+        /// </summary>
+        public virtual List<ViewBase> AllSubMVCViews()
+        {
+            return m_pObject.AllSubMVCModels().ConvertAll(_m => _m.view as ViewBase);
+        }
         public Guid id => m_pObject.id;
         public string modelName => m_pObject.modelName;
         /// <summary>

@@ -1,7 +1,6 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Views.AnimCurveEditor;
 using SolbeTec.GUI;
 using SolbeTec.Core;
 using SolbeTec.MVC.Sequences;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolbeTec.MVC;
-using SolbeTec.Core.ObjectContainer;
 
 namespace SolbeTec.MVCFormat
 {

@@ -4,10 +4,7 @@ using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
-using SolbeTec.GMThirdPartyLibs.Todo;
 using SolbeTec.Core.Undo;
-using SolbeTec.Core.Cloning;
-using SolbeTec.Core.Error;
 using SolbeTec.MVCFormat;
 
 namespace SolbeTec.MVCFormat

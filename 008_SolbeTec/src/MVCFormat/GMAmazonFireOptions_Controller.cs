@@ -1,8 +1,6 @@
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Platform;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Utils.Settings;
 
 namespace SolbeTec.MVCFormat
 {

@@ -4,7 +4,6 @@ using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
-using Config;
 
 namespace SolbeTec.MVCFormat
 {

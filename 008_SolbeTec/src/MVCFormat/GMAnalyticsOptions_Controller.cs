@@ -3,8 +3,6 @@ using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
-using Config;
-using Event;
 
 namespace SolbeTec.MVCFormat
 {

@@ -5,11 +5,8 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Xml.Serialization;
 using SolbeTec;
-using SolbeTec.Core.Serialize;
-using SolbeTec.Core.Localisation;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using Config;
 
 namespace SolbeTec.MVCFormat
 {

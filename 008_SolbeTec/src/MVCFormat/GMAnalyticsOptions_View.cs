@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using Config;
 
 namespace SolbeTec.MVCFormat
 {

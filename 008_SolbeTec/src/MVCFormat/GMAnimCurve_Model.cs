@@ -3,7 +3,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core;
 using SolbeTec.MVC.Sequences;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Views.AnimCurveEditor;
 using SolbeTec.Resources;
 
 namespace SolbeTec.MVCFormat

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using System.Reflection;
-using SolbeTec.Core.Serialization;
-using SolbeTec.Core.MathExtensions;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
-using SolbeTec.YYColours;
 
 namespace SolbeTec.MVCFormat
 {

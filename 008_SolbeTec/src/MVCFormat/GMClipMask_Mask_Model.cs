@@ -1,3 +1,5 @@
+using IKeyframeStore = SolbeTec.MVC.Sequences.IKeyframeStore;
+using IKeyframe = SolbeTec.MVC.Sequences.IKeyframe;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -7,9 +9,6 @@ using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVC.Sequences;
-using Tools;
-using Tools.Parsing;
-using SolbeTec.Time;
 using SolbeTec.Resources;
 
 namespace SolbeTec.MVCFormat

@@ -1,3 +1,5 @@
+using IKeyframeStore = SolbeTec.MVC.Sequences.IKeyframeStore;
+using IKeyframe = SolbeTec.MVC.Sequences.IKeyframe;
 using System;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;

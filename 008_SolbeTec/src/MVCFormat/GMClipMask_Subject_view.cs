@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Xna.Framework;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.MVC;

@@ -4,7 +4,6 @@ using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
 using System.Drawing.Imaging;
-using System.Windows.Forms;
 
 namespace SolbeTec.MVCFormat
 {

@@ -6,7 +6,6 @@ using SolbeTec.MVC;
 using SolbeTec.Resources;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Platform;
 using SolbeTec.FileAPI;
 
 namespace SolbeTec.MVCFormat

@@ -4,10 +4,8 @@ namespace SolbeTec.MVCFormat
 	using System.Collections.Generic;
 	using System.Runtime.Serialization.Json;
 	using SolbeTec.Core;
-	using SolbeTec.Core.CoreFoundation;
 	using SolbeTec.Inspector;
 	using SolbeTec.MVC;
-	using SolbeTec.OS;
 	using SolbeTec.Resources;
 	using SolbeTec.Utils;
 		

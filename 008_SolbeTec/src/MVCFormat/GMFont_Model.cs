@@ -1,6 +1,5 @@
 using System;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Render;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GMX;

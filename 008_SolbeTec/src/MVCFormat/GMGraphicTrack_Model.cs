@@ -1,3 +1,5 @@
+using IKeyframeStore = SolbeTec.MVC.Sequences.IKeyframeStore;
+using IKeyframe = SolbeTec.MVC.Sequences.IKeyframe;
 using System;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
@@ -5,7 +7,6 @@ using System.Collections.Generic;
 using SolbeTec;
 
 using SolbeTec.Resources;
-using SolbeTec.Helpers;
 using SolbeTec.Inspector;
 
 using SolbeTec.MVC;

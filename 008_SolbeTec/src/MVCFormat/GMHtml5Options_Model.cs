@@ -6,7 +6,6 @@ namespace SolbeTec.MVCFormat
     using global::Core.Log;
     using Core.Utils;
 
-    using SolbeTec.Core.CodeUtils;
     using SolbeTec.MVC;
     using MVCVersion   = MVC.MVCVersion;
 	using System;

@@ -1,18 +1,10 @@
 using System;
 using SolbeTec;
 using SolbeTec.Core;
-using SolbeTec.Core.MVC.Globalization;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
-using SolbeTec.Operations;
-using SolbeTec.Platforms;
-using SolbeTec.Globalization;
-using SolbeTec.Project.Exporters;
-using SolbeTec.String;
 using Color = Graphics.Color;
-using SolbeTec.Treeview;
 using SolbeTec.MVCFormat;
-using SolbeTec.Colours;
 namespace  SolbeTec.MVCFormat
 {
     /// <summary>

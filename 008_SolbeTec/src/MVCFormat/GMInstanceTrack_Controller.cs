@@ -1,3 +1,4 @@
+using SolbeTec.MVC.Sequences;
 using System;
 
 using SolbeTec;

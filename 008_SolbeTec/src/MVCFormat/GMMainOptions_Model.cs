@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.MVC;
-using SolbeTec.ResourceTree;
-using SolbeTec.Forms.Events;
-using SolbeTec.Core.DnD;
-using SolbeTec.Services;
 using Newtonsoft.Json;
 
 namespace SolbeTec.MVCFormat

@@ -4,7 +4,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
 using Newtonsoft.Json;
-using SolbeTec.Preferences;
 
 namespace SolbeTec.MVCFormat
 {

@@ -1,5 +1,4 @@
 using System;
-using SolbeTec.MVVM;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 using SolbeTec.Core.Utils;

@@ -4,12 +4,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using SolbeTec.Core;
 using SolbeTec.MVC;
-using SolbeTec.MasterControl;
-using SolbeTec.ServerConnection;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.GmlEngine;
-using SolbeTec.DebugEngine;
 
 namespace SolbeTec.MVCFormat
 {

@@ -8,7 +8,6 @@ using SolbeTec.Core.Undo;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Inspector;
-using CoreResources;
 
 namespace SolbeTec.MVCFormat
 {

@@ -6,7 +6,6 @@ using SolbeTec.MVC;
 using SolbeTec.Core.Undo;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
-using CoreResources;
 
 namespace SolbeTec.MVCFormat
 {

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using SolbeTec;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using SolbeTec.Serialization.Converters;
 using SolbeTec.Resources;
 using System.Drawing.Imaging;
-using System.Windows.Forms;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SolbeTec.MVVM;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 

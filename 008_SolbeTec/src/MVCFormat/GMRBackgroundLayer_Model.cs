@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.MVC.Tools;
 using SolbeTec.Resources;
 
 namespace SolbeTec.MVCFormat;

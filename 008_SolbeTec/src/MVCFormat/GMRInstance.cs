@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using SolbeTec.Core.Undo;
-using SolbeTec.Core.Content;
-using SolbeTec.Core.Code;
 
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using SolbeTec.Debug;
 
 using SolbeTec.FileAPI;
 

@@ -2,8 +2,6 @@ using System;
 
 using SolbeTec.Resources;
 using SolbeTec.Core;
-using SolbeTec.Tools;
-using SolbeTec.Workspace;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 

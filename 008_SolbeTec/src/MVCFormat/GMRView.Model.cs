@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using SolbeTec.MVC;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.UndoLog;
 
 namespace SolbeTec.MVCFormat
 {

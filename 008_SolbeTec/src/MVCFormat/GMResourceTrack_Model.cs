@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using SolbeTec;
 
 using SolbeTec.Resources;
-using SolbeTec.Helpers;
 using SolbeTec.Inspector;
 
 using SolbeTec.MVC;

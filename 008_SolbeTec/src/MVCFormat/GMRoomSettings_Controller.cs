@@ -3,7 +3,6 @@ using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
-using SolbeTec.Controller.ElementChanged;
 
 #pragma warning disable 168, 169, 414
 

@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
-using SolbeTec.Json;
 using SolbeTec.MVC;
 
 namespace SolbeTec.MVCFormat

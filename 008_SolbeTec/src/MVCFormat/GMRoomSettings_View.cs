@@ -2,7 +2,6 @@ using System;
 using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
-using SolbeTec.Controller.ElementChanged;
 
 #pragma warning disable 168, 169, 414
 

@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.MVC;
 using SolbeTec.Core.Utils;
-using SolbeTec.DataFormats;
 using SolbeTec.Resources;
-using SolbeTec.GameMaker;
 using SolbeTec.Inspector;
-using SolbeTec.Versioning;
 
 #pragma warning disable 162, 219, 414
 

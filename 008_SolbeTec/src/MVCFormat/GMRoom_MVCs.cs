@@ -4,7 +4,6 @@ using System.Reflection;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
-using SolbeTec.Json;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
 

@@ -4,7 +4,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
 using SolbeTec.GUI.Gadgets;
-using IDE;
 
 namespace SolbeTec.MVCFormat
 {

@@ -5,7 +5,6 @@ using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.RTTI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Sequences;

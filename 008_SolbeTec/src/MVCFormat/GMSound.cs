@@ -7,7 +7,6 @@ using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.RTTI;
 using SolbeTec.Core.Utils;
 using System.Runtime.Serialization;
 using SolbeTec;

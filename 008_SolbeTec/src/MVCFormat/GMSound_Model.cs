@@ -4,9 +4,7 @@ using System.Runtime.Serialization.Formatters;
 using SolbeTec.Core;
 using SolbeTec.GUI.Gadgets;
 using MQTTnet.Implementations;
-using SolbeTec.Main;
 using QRCoder;
-using SolbeTec.Project;
 using System.Windows;
 
 namespace SolbeTec.MVCFormat

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.MVC_ViewModel_Serialisation;
 
 namespace SolbeTec.MVCFormat
 {

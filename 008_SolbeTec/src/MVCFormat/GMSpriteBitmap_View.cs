@@ -4,7 +4,6 @@ using SolbeTec.MVC;
 using SolbeTec.Resources;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
-using SolbeTec.Inspector.InspectorRender;
 using SolbeTec.Dialogs;
 
 namespace SolbeTec.MVCFormat

@@ -6,7 +6,6 @@ using System.Reflection;
 using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using SolbeTec.RTTI;
 using SolbeTec.Core.Utils;
 using System.Runtime.Serialization;
 using Microsoft.Win32;

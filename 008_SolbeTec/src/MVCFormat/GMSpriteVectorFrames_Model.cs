@@ -4,10 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GMX;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Render;
 using SolbeTec.GUI.Utils;
-using SolbeTec.MVC.Commands;
-using SolbeTec.MVCFormat.VectorSprites;
 
 namespace SolbeTec.MVCFormat
 {

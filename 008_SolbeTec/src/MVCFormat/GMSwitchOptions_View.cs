@@ -1,5 +1,4 @@
 using System;
-using SolbeTec.Skinner;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.MVCFormat

@@ -1,5 +1,4 @@
 using SolbeTec.Inspector;
-using SolbeTec.Skinner;
 using System;
 
 namespace SolbeTec.MVCFormat

@@ -1,5 +1,4 @@
 using System;
-using SolbeTec.Skinner;
 
 namespace SolbeTec.MVCFormat
 {

@@ -1,5 +1,4 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Render;
 using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.MVCFormat

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.Access;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Graphics;
 using Matrix3d = SolbeTec.Core.Utils.Matrix3d;
 using Vector3d = SolbeTec.Core.Utils.Vector3d;
-using SolbeTec.Core.IO;
-using SolbeTec.Audio;
 
 namespace SolbeTec.MVCFormat
 {

@@ -2,13 +2,9 @@ using System;
 using System.IO;
 using SolbeTec.Core;
 using SolbeTec.Inspector;
-using SolbeTec.Core.Controllers;
-using SolbeTec.Core.Views;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using System.ComponentModel;
-using SolbeTec.Core.Models;
-using SolbeTec.Core.Utils.Translate;
 
 namespace SolbeTec.MVCFormat
 {

@@ -1,9 +1,6 @@
 using System;
 using SolbeTec.Core;
-using SolbeTec.Core.Controllers;
-using SolbeTec.Core.Views;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Models;
 
 namespace SolbeTec.MVCFormat
 {

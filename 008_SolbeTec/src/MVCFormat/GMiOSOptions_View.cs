@@ -1,7 +1,5 @@
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.AssetCompiler;
-using SolbeTec.Core.Serialization;
 
 namespace SolbeTec.MVCFormat
 {

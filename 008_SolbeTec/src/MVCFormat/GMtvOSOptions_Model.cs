@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 
-using GameMaker.Project;
 
-using Igor.Commands;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.MVC;
-using SolbeTec.Network;
-using SolbeTec.SourceControl;
 
 namespace SolbeTec.MVCFormat
 {

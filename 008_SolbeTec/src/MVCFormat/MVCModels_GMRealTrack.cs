@@ -2,7 +2,6 @@ using System;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVC.Sequences;
-using SolbeTec.Drawing;
 using SolbeTec.GUI.Gadgets.Sequences;
 
 namespace SolbeTec.MVCFormat

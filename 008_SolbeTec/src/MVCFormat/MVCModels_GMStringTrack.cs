@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVC.Sequences;
-using SolbeTec.Drawing;
 using SolbeTec.GUI.Gadgets.Sequences;
 
 namespace SolbeTec.MVCFormat

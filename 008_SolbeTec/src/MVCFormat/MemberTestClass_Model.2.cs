@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.MVC;
-using SolbeTec.Core.Collections;
 
 namespace SolbeTec.MVCFormat
 {

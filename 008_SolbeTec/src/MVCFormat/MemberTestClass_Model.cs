@@ -1,6 +1,5 @@
 using System;
 using SolbeTec.MVC;
-using SolbeTec.Core.ObjectContainer;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.MVCFormat

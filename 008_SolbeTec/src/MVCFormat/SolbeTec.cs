@@ -1,11 +1,7 @@
 using System;
 
-using EvdaRen.FileFormats.YYP;
 
-using YYGMLFuncTypeLib;
 
-using UndoRedoManager;
-using UndoRedoManager.Actions;
 
 using SolbeTec.Core;
 using SolbeTec.Inspector;

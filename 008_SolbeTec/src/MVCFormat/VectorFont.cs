@@ -6,11 +6,6 @@ using SolbeTec.Core;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
-using SolbeTec.Core.Licensing;
-using SolbeTec.GMEdit.ViewPanels;
-using SolbeTec.MVCComponents.Views.GMObjectInstanceViews;
-using SolbeTec.MVCComponents.ViewPanels.Setups;
-using SolbeTec.ResourceTree;
 
 namespace SolbeTec.MVCFormat
 {

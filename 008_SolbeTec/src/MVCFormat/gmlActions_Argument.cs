@@ -4,7 +4,6 @@ using System;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 using SolbeTec.Core;
-using SolbeTec.Inspector.PropertyGrid;
 using SolbeTec;
 
 namespace SolbeTec.MVCFormat

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using SolbeTec.Core.Utils.Resources;
 using SolbeTec.MVCFormat;
 using SolbeTec.MVC.Sequences;
 

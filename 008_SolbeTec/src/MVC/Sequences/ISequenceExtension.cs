@@ -5,7 +5,6 @@ using SolbeTec.GMX;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using System.Windows;
-using SolbeTec.MVC.Commands;
 using SolbeTec.MVCFormat;
 
 namespace SolbeTec.MVC.Sequences

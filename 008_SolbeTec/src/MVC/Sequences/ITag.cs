@@ -4,7 +4,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GMX;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.MVC.Commands;
 using SolbeTec.MVCFormat;
 
 namespace SolbeTec.MVC.Sequences

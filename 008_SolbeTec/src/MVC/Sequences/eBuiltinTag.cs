@@ -1,11 +1,8 @@
 using SolbeTec.Core;
-using SolbeTec.Core.Maths;
 using SolbeTec.Core.Utils;
 using SolbeTec.GMX;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Views.SequenceEditor;
-using SolbeTec.MVC.Commands;
 using SolbeTec.MVC.Sequences;
 using SolbeTec.MVCFormat;
 using SolbeTec.Resources;

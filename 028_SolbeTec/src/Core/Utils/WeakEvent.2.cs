@@ -53,6 +53,16 @@ public sealed class WeakEvent<T> where T : class
         }
     }
 
+    /// <summary>
+    /// Called from inside a listener: removes that listener from this event.
+    /// </summary>
+    public void RemoveThis()
+    {
+        T? current = WeakDelegate<T>.ms_current?.GetDelegate();
+        if (current != null)
+            Remove(current);
+    }
+
     public void RemoveTarget(object? _target)
     {
         if (_target is not null)

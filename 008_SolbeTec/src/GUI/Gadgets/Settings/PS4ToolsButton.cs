@@ -1,6 +1,5 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using CoreOS.System;
 using SolbeTec.Resources;
 using SolbeTec.Plugins;
 

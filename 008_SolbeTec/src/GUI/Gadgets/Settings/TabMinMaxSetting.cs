@@ -1,7 +1,6 @@
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Localise;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Layout;
 

@@ -6,7 +6,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Themes;
 using SolbeTec.Resources;
-using SolbeTec.Localise;
 using Newtonsoft.Json;
 
 namespace SolbeTec.GUI.Gadgets.Settings

@@ -2,7 +2,6 @@ using System;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.MVCFormat;
-using SolbeTec.MVCFormat.Types;
 
 namespace SolbeTec.MVC.Sequences.Extensions
 {

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;

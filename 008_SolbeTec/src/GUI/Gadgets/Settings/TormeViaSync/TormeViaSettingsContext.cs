@@ -1,3 +1,4 @@
+using System.Threading;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync

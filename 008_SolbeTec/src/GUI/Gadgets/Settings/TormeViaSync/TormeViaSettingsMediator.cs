@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using System.Text;
 using SolbeTec.Plugins.Build;
 using SolbeTec.Core.Utils;
