@@ -252,6 +252,34 @@ namespace SolbeTec.Resources
 			}
 		}
 
+		private string m_option_ps5_shareparam = "";
+		[DataMember]
+		public string option_ps5_shareparam
+		{
+			get
+			{
+				return GetConfigOptionPath(m_option_ps5_shareparam, nameof(option_ps5_shareparam));
+			}
+			set
+			{
+				SetConfigOptionPath(value, ref m_option_ps5_shareparam, nameof(option_ps5_shareparam));
+			}
+		}
+
+		private string m_option_ps5_pronunciation = "";
+		[DataMember]
+		public string option_ps5_pronunciation
+		{
+			get
+			{
+				return GetConfigOptionPath(m_option_ps5_pronunciation, nameof(option_ps5_pronunciation));
+			}
+			set
+			{
+				SetConfigOptionPath(value, ref m_option_ps5_pronunciation, nameof(option_ps5_pronunciation));
+			}
+		}
+
 		private string m_option_ps5_shareoverlay_image = "${base_options_dir}\\ps5\\sce_sys\\shareoverlayimage.png";
 		[DataMember]
 		public string option_ps5_shareoverlay_image

@@ -4,7 +4,6 @@ using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
-using Color = Graphics.Color;
 using SolbeTec.MVCFormat;
 namespace  SolbeTec.MVCFormat
 {

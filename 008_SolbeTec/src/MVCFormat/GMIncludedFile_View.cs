@@ -3,7 +3,6 @@ using SolbeTec;
 using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Resources;
-using Color = Graphics.Color;
 using SolbeTec.MVCFormat;
 namespace  SolbeTec.MVCFormat
 {

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.MVCFormat
 {

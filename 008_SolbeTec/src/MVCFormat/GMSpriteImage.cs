@@ -9,7 +9,6 @@ using SolbeTec.Inspector;
 using SolbeTec.Core.Utils;
 using System.Runtime.Serialization;
 using Microsoft.Win32;
-using Color = SolbeTec.Core.Color;
 using SolbeTec;
 using SolbeTec.Graphics;
 

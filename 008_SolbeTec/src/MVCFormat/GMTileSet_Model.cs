@@ -14,7 +14,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMTileSet_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMTileSet_Model : GMResource_Model
+	public partial class GMTileSet_Model : GMResource_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

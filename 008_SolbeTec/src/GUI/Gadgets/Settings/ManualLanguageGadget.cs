@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Core.CoreOS.FileAPI;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI.Gadgets.Settings;
