@@ -82,6 +82,13 @@ namespace SolbeTec.Inspector
 			Order = order;
 		}
 
+		/// <summary>
+		/// An order given as an unsigned literal (e.g. 0x154Cul).
+		/// </summary>
+		public InspectableAttribute(string _label, string _tooltip, ulong order) : this(_label, _tooltip, (int)order)
+		{
+		}
+
 		public Type GetTargetType()
 		{
 			if (AttachedProperty != null) return AttachedProperty.PropertyType;

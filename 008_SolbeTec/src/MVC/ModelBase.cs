@@ -223,6 +223,14 @@ namespace SolbeTec.MVC
 		}
 
 		/// <summary>
+		/// GetConfigProperty for callers that read the value as the field's own type.
+		/// </summary>
+		protected T GetConfigProperty<T>(string _name, T _default)
+		{
+			return (T)GetConfigProperty(_name, (object)_default);
+		}
+
+		/// <summary>
 		/// Writes into the top pushed configuration when the property is configurable, else into
 		/// the field.
 		/// </summary>
@@ -250,6 +258,11 @@ namespace SolbeTec.MVC
 				return ((IList)_a).Cast<object>().SequenceEqual(((IList)_b).Cast<object>());
 			}
 			return _a.Equals(_b);
+		}
+
+		protected bool ComparePropertyValue<T>(T _a, T _b)
+		{
+			return ComparePropertyValue((object)_a, (object)_b);
 		}
 
 		/// <summary>

@@ -105,14 +105,14 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[DataMember]
-		public bool allowChildren
+		public virtual bool allowChildren
 		{
 			get { return (bool)GetConfigProperty("allowChildren", m_allowChildren); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, allowChildren)) { SetConfigProperty("allowChildren", value, ref m_allowChildren); Throw_OnChange("allowChildren"); } }
 		}
 
 		[DataMember]
-		public bool allowParameters
+		public virtual bool allowParameters
 		{
 			get { return (bool)GetConfigProperty("allowParameters", m_allowParameters); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, allowParameters)) { SetConfigProperty("allowParameters", value, ref m_allowParameters); Throw_OnChange("allowParameters"); } }
@@ -133,21 +133,21 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[DataMember]
-		public bool hasCanvasElement
+		public virtual bool hasCanvasElement
 		{
 			get { return (bool)GetConfigProperty("hasCanvasElement", m_hasCanvasElement); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, hasCanvasElement)) { SetConfigProperty("hasCanvasElement", value, ref m_hasCanvasElement); Throw_OnChange("hasCanvasElement"); } }
 		}
 
 		[DataMember]
-		public bool isCanvasElementPersistent
+		public virtual bool isCanvasElementPersistent
 		{
 			get { return (bool)GetConfigProperty("isCanvasElementPersistent", m_isCanvasElementPersistent); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, isCanvasElementPersistent)) { SetConfigProperty("isCanvasElementPersistent", value, ref m_isCanvasElementPersistent); Throw_OnChange("isCanvasElementPersistent"); } }
 		}
 
 		[DataMember]
-		public bool isCanvasElementActive
+		public virtual bool isCanvasElementActive
 		{
 			get { return (bool)GetConfigProperty("isCanvasElementActive", m_isCanvasElementActive); }
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, isCanvasElementActive)) { SetConfigProperty("isCanvasElementActive", value, ref m_isCanvasElementActive); Throw_OnChange("isCanvasElementActive"); } }

@@ -15,7 +15,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMColorTrack_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMColorTrack_Model : GMParameterTrack_Model
+	public partial class GMColorTrack_Model : GMParameterTrack_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

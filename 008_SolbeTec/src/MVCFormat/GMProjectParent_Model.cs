@@ -62,6 +62,17 @@ namespace SolbeTec.MVCFormat
 			set { if (!m_locked && !m_deleted) { SetConfigProperty("hiddenResources", value, ref m_hiddenResources); Throw_OnChange("hiddenResources"); } }
 		}
 
+		private Dictionary<Guid, GMResourceInfo_Model> m_alteredResources = new Dictionary<Guid, GMResourceInfo_Model>();
+		/// <summary>
+		/// The parent project's resources this project changes, by id.
+		/// </summary>
+		[DataMember]
+		public Dictionary<Guid, GMResourceInfo_Model> alteredResources
+		{
+			get { return (Dictionary<Guid, GMResourceInfo_Model>)GetConfigProperty("alteredResources", m_alteredResources); }
+			set { if (!m_locked && !m_deleted) { SetConfigProperty("alteredResources", value, ref m_alteredResources); Throw_OnChange("alteredResources"); } }
+		}
+
 		#endregion Properties
 
 		#region MVC Functions

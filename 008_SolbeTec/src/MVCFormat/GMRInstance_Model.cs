@@ -14,7 +14,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMRInstance_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMRInstance_Model : GMRItem_Model
+	public partial class GMRInstance_Model : GMRItem_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 
@@ -42,13 +42,13 @@ namespace SolbeTec.MVCFormat
 		public new GMRItem_Model parent { get { return this; } }
 
 		#region Construction
-		public GMRInstance_Model() : base()
+		public GMRInstance_Model() : base((GMRoom_View)null)
 		{
 			m_modelName = "GMRInstance";
 			m_mvcversion = LatestMVCVersion;
 		}
 
-		public GMRInstance_Model(Guid _id, ModelManager _pModelManager) : base(_id, _pModelManager)
+		public GMRInstance_Model(Guid _id, ModelManager _pModelManager) : base(_id, _pModelManager, (GMRoom_View)null)
 		{
 			m_modelName = "GMRInstance";
 			m_mvcversion = LatestMVCVersion;
