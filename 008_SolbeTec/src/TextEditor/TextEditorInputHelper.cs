@@ -36,7 +36,7 @@ namespace SolbeTec.TextEditor
             m_keyMap = new HashSet<global::Core.CoreOS.Input.Key>();
             // Keys from KP_0 upward, plus RETURN, SPACE, TAB, BACKSPACE, DELETE and RETURN_NUM,
             // count as claimed by the editor when pressed with no Ctrl/Alt/GUI modifier.
-            for (var key = global::Core.CoreOS.Input.Key.FIRST; key < global::Core.CoreOS.Input.Key.LAST; ++key)
+            foreach (var key in System.Enum.GetValues<global::Core.CoreOS.Input.Key>()) // key codes are SDL's, far apart: walk the named ones
             {
                 if (key >= global::Core.CoreOS.Input.Key.KP_0 || key == global::Core.CoreOS.Input.Key.RETURN || key == global::Core.CoreOS.Input.Key.SPACE ||
                     key == global::Core.CoreOS.Input.Key.TAB || key == global::Core.CoreOS.Input.Key.BACKSPACE || key == global::Core.CoreOS.Input.Key.DELETE ||
@@ -170,7 +170,7 @@ namespace SolbeTec.TextEditor
             eMouseButtons mouseUp = ((_buttons & eMouseButtons.BTN_ALL_BUTTONS) & ~buttons);
             mouseUp |= (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
-            AddMouseEvent(MouseEvent.eType.MOUSE_DOWN, mouseUp, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.ButtonDown, mouseUp, _mouseX, _mouseY);
         }
 
         protected void InputHelper_MouseUpEvent(float _mouseX, float _mouseY, eMouseButtons _buttons)
@@ -181,7 +181,7 @@ namespace SolbeTec.TextEditor
             eMouseButtons mouseUp = (eMouseButtons)(~(int)(_buttons & eMouseButtons.BTN_ALL_BUTTONS) & ~(int)buttons);
             mouseUp |= (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
-            AddMouseEvent(MouseEvent.eType.MOUSE_UP, mouseUp, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.ButtonUp, mouseUp, _mouseX, _mouseY);
         }
 
         protected void InputHelper_MouseMoveEvent(float _mouseX, float _mouseY, eMouseButtons _buttons)
@@ -196,7 +196,7 @@ namespace SolbeTec.TextEditor
         {
             // A double click is always reported as a left click, plus any numbered buttons.
             eMouseButtons buttons = eMouseButtons.BTN_LEFT_CLICK | (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
-            AddMouseEvent(MouseEvent.eType.MOUSE_DOUBLECLICK, buttons, _mouseX, _mouseY);
+            AddMouseEvent(MouseEvent.eType.DoubleClick, buttons, _mouseX, _mouseY);
         }
 
         protected void InputHelper_OnFocusChange(bool _focus)

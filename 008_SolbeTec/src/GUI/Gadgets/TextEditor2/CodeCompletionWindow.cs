@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Core.CoreOS.System;
 using Graphics.Text;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
@@ -196,7 +202,7 @@ public class CodeCompletionWindow
         var posy = m_displayPosTop;
         // When the list would run past the bottom of the screen, it flips above the cursor line.
         // Parameter help is then told where the list's top is so the two do not overlap.
-        if (m_displayPosTop + _contentarea.h > WindowManager.Height)
+        if (m_displayPosTop + _contentarea.h > IDE.WindowManager.Height)
         {
             posy = m_displayPosTop - Panel.LineHeight - _contentarea.h;
             parameterTooltip.m_displayPosBottom = new(posy, eGUIAlignmentMode.Pixel, false);
@@ -208,7 +214,7 @@ public class CodeCompletionWindow
         
         if (posy != _contentarea.top)
         {
-            window.Top = new(posy, eGUIAlignmentMode.Pixel, false);
+            window.Top = new GUIAlignmentInput(posy, eGUIAlignmentMode.Pixel, false);
             
             var dy = posy - _contentarea.top;
             // Moves the already computed child areas by the same offset, so this layout pass draws
@@ -225,7 +231,7 @@ public class CodeCompletionWindow
         itemTooltip.SetPosition(x, y);
     }
 
-    void Window_OnResize(GUIAlignmentInput[] anchors, GUIAlignmentInput width, GUIAlignmentInput height)
+    void Window_OnResize(GUIMeasurement[] anchors, GUIMeasurement width, GUIMeasurement height)
     {
         // Once the user resizes the window by hand, the automatic width and height from rendering
         // stop.
@@ -276,9 +282,9 @@ public class CodeCompletionWindow
         global::Core.CoreOS.Input.Key key, global::Core.CoreOS.Input.Scancode scanCode, 
         global::Core.CoreOS.Input.KeyModifiers modifiers, bool repeat)
     {
-        var m = global::Core.CoreOS.Input.KeyModifiers.Gui;
-        if (Platform.OSType != eOSType.MacOS)
-            m = global::Core.CoreOS.Input.KeyModifiers.Ctrl;
+        var m = global::Core.CoreOS.Input.KeyModifiers.Meta;
+        if (global::Core.CoreOS.System.Platform.OSType != global::Core.CoreOS.System.OSType.MacOS)
+            m = global::Core.CoreOS.Input.KeyModifiers.Control;
         var withMods = (modifiers & m) != 0;
         var withShift = (modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) != 0;
         var withAlt = (modifiers & global::Core.CoreOS.Input.KeyModifiers.Alt) != 0;
@@ -336,7 +342,7 @@ public class CodeCompletionWindow
         if (Hotkey.IsPressed("Cancel"))
             return DismissProgressive();
         
-        var isAlphanumInput = (key >= global::Core.CoreOS.Input.Key.a && key <= global::Core.CoreOS.Input.Key.z) ||
+        var isAlphanumInput = (key >= global::Core.CoreOS.Input.Key.A && key <= global::Core.CoreOS.Input.Key.Z) ||
             (key >= global::Core.CoreOS.Input.Key.Num0 && key <= global::Core.CoreOS.Input.Key.Num9);
 
         // Some of these should be considered as separated operators, and not part of the word
@@ -439,8 +445,8 @@ public class CodeCompletionWindow
         // Ctrl+Space shows completion together with parameter help and consumes the space.
         if (ch == ' ')
         {
-            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LCtrl) ||
-                KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RCtrl))
+            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftControl) ||
+                KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RightControl))
             {
                 Show(true, true);
                 return true;
@@ -1120,8 +1126,8 @@ public class CodeCompletionWindow
         maxX = Math.Max(maxX, MaxWidth);
         if (canAutoSize)
         {
-            window.Width = new(maxX + scrollPanel.ScrollBarRightAdjustment, eGUIAlignmentMode.Pixel, true);
-            window.Height = new(
+            window.Width = new GUIAlignmentInput(maxX + scrollPanel.ScrollBarRightAdjustment, eGUIAlignmentMode.Pixel, true);
+            window.Height = new GUIAlignmentInput(
                 Math.Clamp(completionList.Count, 3, MaxVisibleItems) * (LineHeight / GUILayout.DPIPixelToScreenConversion) + 3f,
                 eGUIAlignmentMode.Pixel, true);
         }
@@ -1610,14 +1616,14 @@ public class CodeCompletionWindow
     static bool IsPrintableKey(global::Core.CoreOS.Input.Key key)
     {
         // Ignore accents for now - lots of tricky edge cases in first class public products
-        return key >= global::Core.CoreOS.Input.Key.a && key <= global::Core.CoreOS.Input.Key.z ||
+        return key >= global::Core.CoreOS.Input.Key.A && key <= global::Core.CoreOS.Input.Key.Z ||
             key >= global::Core.CoreOS.Input.Key.Num0 && key <= global::Core.CoreOS.Input.Key.Num9 ||
             key is global::Core.CoreOS.Input.Key.Tab or global::Core.CoreOS.Input.Key.Space or global::Core.CoreOS.Input.Key.Quote ||
             (key >= global::Core.CoreOS.Input.Key.Plus && key <= global::Core.CoreOS.Input.Key.Slash) ||
             (key >= global::Core.CoreOS.Input.Key.LeftBracket && key <= global::Core.CoreOS.Input.Key.RightBracket) ||
-            key is global::Core.CoreOS.Input.Key.Semicolon or global::Core.CoreOS.Input.Key.Equals or global::Core.CoreOS.Input.Key.Backquote ||
-            (key >= global::Core.CoreOS.Input.Key.KeypadDivide && key <= global::Core.CoreOS.Input.Key.KeypadPlus) ||
-            key is global::Core.CoreOS.Input.Key.KeypadPeriod or global::Core.CoreOS.Input.Key.KeypadDecimal;
+            key is global::Core.CoreOS.Input.Key.Semicolon or global::Core.CoreOS.Input.Key.Equals or global::Core.CoreOS.Input.Key.Grave ||
+            (key >= global::Core.CoreOS.Input.Key.NumPadDivide && key <= global::Core.CoreOS.Input.Key.NumPadAdd) ||
+            key is global::Core.CoreOS.Input.Key.NumPadDecimal or global::Core.CoreOS.Input.Key.KeypadDecimal;
     }
 
     static bool IsTriggerOperator(char ch) => ch is
