@@ -140,6 +140,23 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// Shows _tab's panel and marks its button pressed; the other tabs are hidden.
         /// </summary>
+        /// <summary>
+        /// Shows the document tab of a resource: the one this control has for it, or a new text
+        /// document tab added at the end.
+        /// </summary>
+        public Documents2.DocumentTabItem OpenDocumentTab2(SolbeTec.Resources.ResourceBase _resource)
+        {
+            var tab = m_tabs.OfType<Documents2.DocumentTabItem>().FirstOrDefault(_t => _t.AssociatedResource == _resource);
+            if (tab == null)
+            {
+                tab = new Documents2.TextDocumentTabItem(_resource);
+                AddTab(tab);
+            }
+            ActivateTab(tab);
+            return tab;
+        }
+
+        //---------------------------------------------------------------------------
         public void ActivateTab(TabItem _tab)
         {
             if (_tab == null || !m_tabs.Contains(_tab))
