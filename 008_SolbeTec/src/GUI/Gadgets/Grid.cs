@@ -354,6 +354,17 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// As AddSplitter, with a dock splitter (which can collapse the panel on its anchored side).
+        /// </summary>
+        public DockSplitter AddDockSplitter(eGUIDirection _direction, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var splitter = new DockSplitter(_direction);
+            AddSplitter(splitter, _row, _column, _rowSpan, _columnSpan);
+            return splitter;
+        }
+
+        //---------------------------------------------------------------------------
         public void AddSplitter(GridSplitter _splitter, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
         {
             _splitter.Left = GUIMeasurement.ZeroNativePixels;

@@ -15,9 +15,9 @@ public static class KeepChangesCountdownDialog
 		List<IGadget> list = null;
 		list = LayoutManager.CreateLayout(layoutId);
 		Window window = list[0] as Window;
-		window.FindGadget<Label>("keep_label", bMustFind: true).WordWrap = true;
-		Button button = window.FindGadget<Button>("keep_button", bMustFind: true);
-		Button revertButton = window.FindGadget<Button>("revert_button", bMustFind: true);
+		window.FindGadget<Label>("keep_label", true).WordWrap = true;
+		Button button = window.FindGadget<Button>("keep_button", true);
+		Button revertButton = window.FindGadget<Button>("revert_button", true);
 		DateTime start = DateTime.Now;
 		string initialRevertButtonCaption = revertButton.Label;
 		int currentCount = timeoutSeconds;

@@ -5,7 +5,7 @@ using SolbeTec.Resources.ObjectPropertyHelper;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Core.Utils;
 using System;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using SolbeTec.GUI.Gadgets.Documents;
 using FendaRen;

@@ -14,6 +14,7 @@ using static SolbeTec.GUI.Gadgets.AngularSelect;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Themes;
+using ThemeManager = SolbeTec.GUI.Themes.ThemeManager;
 using FendaRen.Preferences;
 
 
@@ -654,7 +655,7 @@ namespace SolbeTec.GUI.Styles
             public readonly Type typeof_System_String = typeof(System.String);
             public readonly Type typeof_System_UInt32 = typeof(System.UInt32);
             public readonly Type typeof_FendaRen_Preferences_eFontStyle = typeof(FendaRen.Preferences.eFontStyle);
-            public readonly Type typeof_SolbeTec_Core_Utils_AnimatedImageInfo = typeof(Core.Utils.AnimatedImageInfo);
+            public readonly Type typeof_SolbeTec_Core_Utils_AnimatedImageInfo = typeof(SolbeTec.GUI.Gadgets.AnimatedImageInfo);
             public readonly Type typeof_SolbeTec_Core_Utils_Colour = typeof(Core.Utils.Colour);
             public readonly Type typeof_SolbeTec_Core_Utils_ipoint = typeof(Core.Utils.ipoint);
             public readonly Type typeof_SolbeTec_Core_Utils_irect = typeof(Core.Utils.irect);

@@ -162,10 +162,19 @@ namespace SolbeTec.Core.Utils
 		}
 	}
 
-	public class SystemWeakEventRegistration<T> where T : Delegate
+	public class SystemWeakEventRegistration<T> where T : class
 	{
 		private readonly bool m_doOnce;
 		private WeakDelegate<T> m_wdel;
+		private Action m_remove;
+
+		/// <summary>
+		/// A registration on an event kept elsewhere (a WeakEventStruct): Remove runs _remove.
+		/// </summary>
+		internal SystemWeakEventRegistration(Action _remove)
+		{
+			m_remove = _remove;
+		}
 
 		internal SystemWeakEventRegistration(WeakDelegate<T> wdel, bool doOnce)
 		{
@@ -194,6 +203,9 @@ namespace SolbeTec.Core.Utils
 		public void Remove()
 		{
 			m_wdel = null;
+			Action remove = m_remove;
+			m_remove = null;
+			remove?.Invoke();
 		}
 		
 		public bool StillApplies
@@ -202,7 +214,7 @@ namespace SolbeTec.Core.Utils
 			{
 				var weakDelegate = m_wdel;
 				if (weakDelegate == null)
-					return false;
+					return m_remove != null;
 				return true;
 			}
 		}

@@ -21,8 +21,22 @@ namespace SolbeTec.Core.Utils
 		public bool HasListeners => m_event != null && m_event.HasListeners;
 		public bool HasNoListeners => !HasListeners;
 
-		public void DoEveryTime(T _delegate) => Event.DoEveryTime(_delegate);
-		public void DoOnce(T _delegate) => Event.DoOnce(_delegate);
+		/// <summary>
+		/// Adds a listener; the registration returned removes it again.
+		/// </summary>
+		public SystemWeakEventRegistration<T> DoEveryTime(T _delegate)
+		{
+			WeakEvent<T> e = Event;
+			e.DoEveryTime(_delegate);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+		}
+
+		public SystemWeakEventRegistration<T> DoOnce(T _delegate)
+		{
+			WeakEvent<T> e = Event;
+			e.DoOnce(_delegate);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+		}
 		public void DoFirst(T _delegate) => Event.DoFirst(_delegate);
 
 		public bool Remove(T _delegate)

@@ -6,7 +6,7 @@ using System.Xml;
 
 using Core.CoreOS.FileAPI;
 
-using Search = SolbeTec.Core.Utils.Search;
+using Search = SolbeTec.GUI.Gadgets.Prefabs.Search;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
@@ -436,7 +436,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
 		{
 			// Text equal to the last search under the search comparison mode does not rebuild the
 			// list.
-			if (string.Compare(_value, m_mostRecentSearch, SolbeTec.Core.Utils.Search.StringComparisonMode) == 0)
+			if (string.Compare(_value, m_mostRecentSearch, Search.StringComparisonMode) == 0)
 			{
 				return;
 			}
