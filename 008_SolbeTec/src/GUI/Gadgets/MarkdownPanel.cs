@@ -32,6 +32,8 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using FileIO = SolbeTec.Resources.FileIO;
+using TableRow = Markdig.Extensions.Tables.TableRow;
+using TableCell = Markdig.Extensions.Tables.TableCell;
 
 namespace SolbeTec.GUI.Gadgets;
 
@@ -943,7 +945,7 @@ public class MarkdownPanel : StackPanel
                         {
                             // Column indexes outside the visible range fall back to the loop
                             // column and are then clamped to the last column.
-                            var columnIndex = tableCell.ColumnIndex is < 0 or >= numColumns ? col : tableCell.ColumnIndex;
+                            var columnIndex = tableCell.ColumnIndex < 0 || tableCell.ColumnIndex >= numColumns ? col : tableCell.ColumnIndex;
                             columnIndex = columnIndex >= numColumns ? numColumns - 1 : columnIndex;
                             
                             var align = table.ColumnDefinitions[columnIndex].Alignment;
@@ -1689,12 +1691,12 @@ public class MarkdownPanel : StackPanel
                 {
                     switch (collision)
                     {
-                        case eSpriteColKind.RECTANGLE: return "Rectangle";
-                        case eSpriteColKind.ELLIPSE: return "Ellipse";
-                        case eSpriteColKind.DIAMOND: return "Diamond";
-                        case eSpriteColKind.PRECISE: return "Precise";
-                        case eSpriteColKind.PRECISE_PER_FRAME: return "Precise Per Frame";
-                        case eSpriteColKind.RECTANGLE_WITH_ROTATION: return "Rectangle With Rotation";
+                        case eSpriteColKind.Rectangle: return "Rectangle";
+                        case eSpriteColKind.Ellipse: return "Ellipse";
+                        case eSpriteColKind.Diamond: return "Diamond";
+                        case eSpriteColKind.Precise: return "Precise";
+                        case eSpriteColKind.PrecisePerFrame: return "Precise Per Frame";
+                        case eSpriteColKind.RectangleRotation: return "Rectangle With Rotation";
                         default: return null;
                     }
                 }
@@ -1704,13 +1706,13 @@ public class MarkdownPanel : StackPanel
                     switch (origin)
                     {
                         case eOrigin.TopLeft: return "Top Left";
-                        case eOrigin.TopCenter: return "Top Centre";
+                        case eOrigin.TopCentre: return "Top Centre";
                         case eOrigin.TopRight: return "Top Right";
-                        case eOrigin.Left: return "Middle Left";
-                        case eOrigin.Center: return "Middle Centre";
-                        case eOrigin.Right: return "Middle Right";
+                        case eOrigin.MiddleLeft: return "Middle Left";
+                        case eOrigin.MiddleCentre: return "Middle Centre";
+                        case eOrigin.MiddleRight: return "Middle Right";
                         case eOrigin.BottomLeft: return "Bottom Left";
-                        case eOrigin.BottomCenter: return "Bottom Centre";
+                        case eOrigin.BottomCentre: return "Bottom Centre";
                         case eOrigin.BottomRight: return "Bottom Right";
                         default: return null;
                     }
@@ -1925,7 +1927,7 @@ public class MarkdownPanel : StackPanel
                     shaderPanel.LayoutCreated();
 
                     var typeLabel = shaderPanel.FindGadget<Label>("shader_type");
-                    typeLabel.Caption = Enum.GetName(typeof(eShaderType), shader.type);
+                    typeLabel.Caption = Enum.GetName(typeof(SolbeTec.Resources.eShaderType), shader.type);
                     
                     renderer.EnsureLine();
                     renderer.Write(shaderPanel);
@@ -2164,7 +2166,7 @@ public class MarkdownPanel : StackPanel
                 throw new ArgumentNullException(nameof(leafBlock));
             }
 
-            for (var inline = leafBlock.Inline; inline is not null; inline = inline.NextSibling)
+            for (Inline inline = leafBlock.Inline; inline is not null; inline = inline.NextSibling)
             {
                 Write(inline);
             }

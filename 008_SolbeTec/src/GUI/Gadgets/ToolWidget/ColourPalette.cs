@@ -83,7 +83,7 @@ namespace SolbeTec.GUI.Gadgets.ToolWidget
 
         //---------------------------------------------------------------------------
         public void Load(System.Xml.XmlElement _node) => SolbeTec.GUI.Layout.LayoutManager.BasicLoad(this, _node);
-        public void AddLayout(System.Xml.XmlElement _node, Layout.LayoutInstanceID _layout) => SolbeTec.GUI.Layout.LayoutManager.BasicAddLayout(this, _node, _layout, true);
+        public void AddLayout(System.Xml.XmlElement _node, SolbeTec.GUI.Layout.LayoutInstanceID _layout) => SolbeTec.GUI.Layout.LayoutManager.BasicAddLayout(this, _node, _layout, true);
         public System.Xml.XmlElement Save(System.Xml.XmlElement _parentNode, System.Xml.XmlDocument _document) => SolbeTec.GUI.Layout.LayoutManager.SaveGadget(this, _parentNode, _document);
     }
 }
