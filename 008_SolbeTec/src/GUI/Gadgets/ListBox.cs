@@ -22,6 +22,17 @@ namespace SolbeTec.GUI.Gadgets
         public WeakEventStruct<GadgetSelectionCleared> OnSelectionCleared = new WeakEventStruct<GadgetSelectionCleared>();
         public WeakEventStruct<GadgetMoved> OnGadgetMoved = new WeakEventStruct<GadgetMoved>();
         public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public WeakEventStruct<GadgetSelected> OnGadgetDeSelected = new WeakEventStruct<GadgetSelected>();
+        /// <summary>
+        /// Escape pressed in the list: the choice is given up.
+        /// </summary>
+        public WeakEventStruct<EmptyCallback> OnSelectionCancelled = new WeakEventStruct<EmptyCallback>();
+
+        /// <summary>
+        /// Typed characters select the first item whose caption starts with them (SearchString).
+        /// </summary>
+        public bool AllowLabelSearch { get; set; }
+        public string SearchString { get; set; } = string.Empty;
 
         private readonly List<GUIBase> m_selections = new List<GUIBase>();
 
@@ -45,6 +56,13 @@ namespace SolbeTec.GUI.Gadgets
             StackPanel.Right = GUIMeasurement.ZeroNativePixels;
             StackPanel.HandleMouseEvents = false;
             base.AddChildGadget(StackPanel, -1);
+            OnKeyDown.DoEveryTime((_key, _scan, _mods, _repeat) =>
+            {
+                if (_key != global::Core.CoreOS.Input.Key.Escape || !OnSelectionCancelled.HasListeners)
+                    return false;
+                OnSelectionCancelled.Throw();
+                return true;
+            });
             OnMouseDown.DoEveryTime((_x, _y, _b) =>
             {
                 if (ClearSelectionOnEmptyClick)
@@ -113,6 +131,61 @@ namespace SolbeTec.GUI.Gadgets
                 if (_include == null || _include(name))
                     AddListItem(MakeEnumItem(_enumType, name));
             }
+        }
+
+        /// <summary>
+        /// As AddEnumList, each item with its help text (in enum order) as a tooltip; _wrapped
+        /// word-wraps the item labels.
+        /// </summary>
+        public void AddEnumListWithHelp(Type _enumType, bool _wrapped, params string[] _help)
+        {
+            string[] names = Enum.GetNames(_enumType);
+            for (int i = 0; i < names.Length; i++)
+            {
+                string help = _help != null && i < _help.Length ? _help[i] : null;
+                AddListItem(CreateListItemWithHelp(names[i], help, true, MakeEnumItem(_enumType, names[i]), _wrapped));
+            }
+        }
+
+        /// <summary>
+        /// The enum's items in the order of _order (values), each with the tooltip _helpKey_name.
+        /// </summary>
+        public void AddEnumListOrderWithHelp(Type _enumType, bool _wrapped, IList<int> _order, string _helpKey)
+        {
+            IEnumerable<string> names = _order != null
+                ? _order.Select(_v => Enum.GetName(_enumType, _v)).Where(_n => _n != null)
+                : Enum.GetNames(_enumType);
+            foreach (string name in names)
+                AddListItem(CreateListItemWithHelp(name, string.IsNullOrEmpty(_helpKey) ? null : _helpKey + "_" + name, true, MakeEnumItem(_enumType, name), _wrapped));
+        }
+
+        /// <summary>
+        /// _item (or a label of _name) with _help as its tooltip, localised when _localise.
+        /// </summary>
+        public static GUIBase CreateListItemWithHelp(string _name, string _help, bool _localise, GUIBase _item = null, bool _wrapped = false)
+        {
+            _item ??= new Label(_name) { Tag = _name };
+            if (_item is Label label)
+                label.WordWrap = _wrapped;
+            if (!string.IsNullOrEmpty(_help))
+            {
+                if (_localise)
+                    _item.ToolTipLocalisationCaption = _help;
+                else
+                    _item.ToolTipCaption = _help;
+            }
+            return _item;
+        }
+
+        /// <summary>
+        /// Drops the selection and hover handlers a list gave an item, so the item can be reused.
+        /// </summary>
+        public static void ClearItemDelegates(GUIBase _item)
+        {
+            _item.OnMouseDown.ClearListeners();
+            _item.OnMouseLeftDoubleClick.ClearListeners();
+            _item.OnEnter.ClearListeners();
+            _item.OnLeave.ClearListeners();
         }
 
         public static GUIBase MakeEnumItem(Type _enumType, string _name)
@@ -212,6 +285,7 @@ namespace SolbeTec.GUI.Gadgets
                 if (m_selections.Remove(_item))
                 {
                     RequireRender = true;
+                    OnGadgetDeSelected.Throw(_item, GetListItemIndex(_item));
                     return;
                 }
                 m_selections.Add(_item);
@@ -240,6 +314,41 @@ namespace SolbeTec.GUI.Gadgets
                 m_selections.Add(_item);
                 Selected(_item, _throw);
             }
+        }
+
+        //---------------------------------------------------------------------------
+        public void SelectPreviousGadget() => SelectListItem(Math.Max(0, GetListItemIndex(m_selections.FirstOrDefault()) - 1));
+        public void SelectNextGadget() => SelectListItem(Math.Min(ItemCount - 1, GetListItemIndex(m_selections.FirstOrDefault()) + 1));
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Adds _chr to _search and gives the first item whose caption starts with it; when none
+        /// does, the search starts again from _chr alone.
+        /// </summary>
+        public GUIBase SearchLabelGadgets(char _chr, ref string _search)
+        {
+            _search = (_search ?? string.Empty) + _chr;
+            string search = _search;
+            GUIBase found = Items.FirstOrDefault(_i => ItemCaption(_i)?.StartsWith(search, StringComparison.OrdinalIgnoreCase) == true);
+            if (found == null && _search.Length > 1)
+            {
+                _search = _chr.ToString();
+                search = _search;
+                found = Items.FirstOrDefault(_i => ItemCaption(_i)?.StartsWith(search, StringComparison.OrdinalIgnoreCase) == true);
+            }
+            SearchString = _search;
+            return found;
+        }
+
+        /// <summary>
+        /// A layout editor deleting the item stack clears the list; deleting an item removes it.
+        /// </summary>
+        public void ChildSelectedForDelete(GUIBase _gadget)
+        {
+            if (_gadget == StackPanel)
+                RemoveAllListItems();
+            else
+                RemoveListItem(_gadget);
         }
 
         //---------------------------------------------------------------------------
