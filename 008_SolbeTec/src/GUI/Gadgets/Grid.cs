@@ -314,7 +314,24 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public GUIBase this[int _column, int _row] => RetrieveGridCell(_row, _column);
+        /// <summary>
+        /// The cell at a column and row; setting puts the gadget in that cell in place of what the
+        /// cell held.
+        /// </summary>
+        public GUIBase this[int _column, int _row]
+        {
+            get => RetrieveGridCell(_row, _column);
+            set
+            {
+                GUIBase cell = RetrieveGridCell(_row, _column);
+                if (cell == null)
+                    return;
+                foreach (GUIBase child in cell.ChildGadgets.ToList())
+                    cell.RemoveGadget(child);
+                if (value != null)
+                    cell.AddChildGadget(value);
+            }
+        }
 
         //---------------------------------------------------------------------------
         /// <summary>
