@@ -41,7 +41,7 @@ namespace SolbeTec.GUI
 
         #region Inspectable Member Variables
         protected System.Reflection.PropertyInfo m_bindProperty;
-        Inspector.InspectableAttribute m_boundInspectable;
+        SolbeTec.Inspector.InspectableAttribute m_boundInspectable;
         protected eInspectorCoalesceState m_inspectableState;
         protected List<object> InspectableInvocationTargets;
         protected bool m_ignoreInspectableChanged;
@@ -2009,7 +2009,7 @@ namespace SolbeTec.GUI
         {
             if (OnPreviewMouseInput.HasListeners)
             {
-                return OnPreviewMouseInput.Throw(_mousex, _mousey, _buttons);
+                return OnPreviewMouseInput.Throw(_mousex, _mousey, _buttons) as GUIBase;
             }
 
             return null;
@@ -2385,7 +2385,7 @@ namespace SolbeTec.GUI
         {
             if (OnPreviewDropTarget.HasListeners)
             {
-                return OnPreviewDropTarget.Throw(_gadgets, _mousex, _mousey);
+                return OnPreviewDropTarget.Throw(_gadgets, _mousex, _mousey) as GUIBase;
             }
             return null;
         }
@@ -2400,19 +2400,19 @@ namespace SolbeTec.GUI
         /// <param name="_mousey"> mouse launch y </param>
         public GUIBase PreviewPickWhipTarget(PickWhipContext _context, float _mousex, float _mousey)
         {
-            return OnPreviewPickWhip.Throw(_context, _mousex, _mousey);
+            return OnPreviewPickWhip.Throw(_context, _mousex, _mousey) as GUIBase;
         }
 
         public GUIBase PreviewOsDropTarget(float _mousex, float _mousey)
         {
-            return OnPreviewOsDropTarget.Throw(_mousex, _mousey);
+            return OnPreviewOsDropTarget.Throw(_mousex, _mousey) as GUIBase;
         }
 
         public bool WillAcceptDragGadget(List<GUIBase> _gadgets, float _mousex, float _mousey)
         {
             if (OnWillAcceptDragGadget.HasListeners)
             {
-                return OnWillAcceptDragGadget.Throw(_gadgets, _mousex, _mousey);
+                return OnWillAcceptDragGadget.Throw(_gadgets, _mousex, _mousey) is true;
             }
 
             return false;

@@ -5,6 +5,7 @@ using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
 using Core.CoreOS.System;
 using System.Runtime.CompilerServices;
+using Platform = Core.CoreOS.System.Platform;
 
 namespace SolbeTec.GUI
 {
@@ -404,7 +405,7 @@ namespace SolbeTec.GUI
             if (_evnt.Key == Key.Key_NumLock && _evnt.Type != KeyEventPacket.EventType.Down)
                 Clear();
 
-            if (Platform.OSType == (int)Core.Enums.OS.Windows)
+            if (Platform.OSType == OSType.Windows)
             {
                 // On Windows the Super keys are swallowed entirely: neither key state nor
                 // shortcuts see them.
@@ -468,7 +469,7 @@ namespace SolbeTec.GUI
 
                     // For some reason, num lock on OS X causes the game to go in to a weird state
                     // To correct this, we need to toggle num lock again
-                    if (_evnt.Key == Key.Key_NumLock && (int)Core.Enums.OS.OSX == Platform.OSType)
+                    if (_evnt.Key == Key.Key_NumLock && OSType.MacOS == Platform.OSType)
                     {
                         numlockEnabledOnMac = !numlockEnabledOnMac;
                     }
@@ -498,7 +499,7 @@ namespace SolbeTec.GUI
 
         private static bool IsSuppressedNumpadKey(KeyEventPacket evnt)
         {
-            if (Platform.OSType != (int)Core.Enums.OS.OSX)
+            if (Platform.OSType != OSType.MacOS)
                 return false;
 
             return numlockEnabledOnMac && isMacNumpadKey;

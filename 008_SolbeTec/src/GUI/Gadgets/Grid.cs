@@ -613,11 +613,29 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
         {
-            XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
+            XmlElement node = SaveGridAttributes(_parentNode, _document);
+            SaveGridContents(node, _document);
+            return node;
+        }
+
+        /// <summary>
+        /// Saves the grid's own node (its attributes) under _parentNode.
+        /// </summary>
+        protected XmlElement SaveGridAttributes(XmlElement _parentNode, XmlDocument _document)
+        {
+            return LayoutManager.SaveGadget(this, _parentNode, _document);
+        }
+
+        /// <summary>
+        /// Saves the contents of each cell into a Cell node under _node, leaving out _ignoreList.
+        /// </summary>
+        protected void SaveGridContents(XmlElement _node, XmlDocument _document, List<GUIBase> _ignoreList = null)
+        {
+            XmlElement node = _node;
             for (int index = 0; index < GridCells.Count && NumColumns > 0; ++index)
             {
                 var cell = GridCells[index];
-                var children = cell.ChildGadgets.OfType<IGadget>().ToList();
+                var children = cell.ChildGadgets.Where(_c => _ignoreList == null || !_ignoreList.Contains(_c)).OfType<IGadget>().ToList();
                 if (children.Count == 0)
                     continue;
                 var span = CellSpanGadgets.FirstOrDefault(_c => _c.gadget == cell);
@@ -630,7 +648,6 @@ namespace SolbeTec.GUI.Gadgets
                     child.Save(cellNode, _document);
                 node.AppendChild(cellNode);
             }
-            return node;
         }
         #endregion
     }
