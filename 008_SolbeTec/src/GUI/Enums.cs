@@ -92,6 +92,7 @@ namespace SolbeTec.GUI
     {
         Error = -1,
         Identical = 0,
+        HasValue = Identical,
         Differing = 1,
         Disallowed = 2,
     }

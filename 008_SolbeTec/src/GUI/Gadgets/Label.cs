@@ -22,7 +22,8 @@ namespace SolbeTec.GUI.Gadgets
 
         public WeakEventStruct<LabelEditComplete> OnEditComplete = new WeakEventStruct<LabelEditComplete>();
         public WeakEventStruct<FontChanged> OnFontChanged = new WeakEventStruct<FontChanged>();
-        public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged> m_onValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;
 
         protected string m_caption = string.Empty;
         protected string m_renderCaption = string.Empty;
@@ -168,9 +169,14 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public object ValueFromString(string _value)
+        // The caption as the label's input value (for labels bound to a property).
+        public bool IsLengthyInputOperation => false;
+        public bool BlockShiftShortcuts => false;
+        public string ValueToString() => Caption;
+
+        public void ValueFromString(string _value)
         {
-            return _value;
+            Caption = _value;
         }
         #endregion
 
