@@ -28,6 +28,23 @@ namespace SolbeTec.Tests.CoreUtils
 		}
 	
 		[Fact]
+		public void RegistrationRemovesItsListenerOnly()
+		{
+			int a = 0, b = 0;
+			var registration = m_event.DoEveryTime(v => a += v);
+			m_event.DoEveryTime(v => b += v);
+
+			m_event.Throw(1);
+			Assert.True(registration.StillApplies);
+			registration.Remove();
+			m_event.Throw(10);
+
+			Assert.False(registration.StillApplies);
+			Assert.Equal(1, a);
+			Assert.Equal(11, b);
+		}
+
+		[Fact]
 		public void LazyEventInAFieldListIsMadeOnlyForTheFirstListener()
 		{
 			var fields = new GMFieldList();
