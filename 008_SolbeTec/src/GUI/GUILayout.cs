@@ -563,7 +563,7 @@ namespace SolbeTec.GUI
 			}
 		}
 
-		public rect GetRelativeAreaRect(int _index) { return m_relativeAreaRect[_index]; }
+		public rect GetRelativeAreaRect(int _index = 0) { return m_relativeAreaRect[_index]; }
 
 		//main layout calculation function
 		internal void CalculateLayout(

@@ -5,8 +5,8 @@ namespace SolbeTec.GUI.Gadgets
 {
     //---------------------------------------------------------------------------
     /// <summary>
-    /// A plain container of gadgets built from a layout (a radio group, a settings page), saved
-    /// and loaded with its contents.
+    /// A container of gadgets built from a layout (a radio group, a settings page), with an
+    /// optional caption, saved and loaded with its contents.
     /// </summary>
     public class Group : GUIBase, IGadget
     //---------------------------------------------------------------------------
@@ -14,6 +14,25 @@ namespace SolbeTec.GUI.Gadgets
         public Group()
             : base("group")
         {
+        }
+
+        private Label m_label;
+
+        /// <summary>
+        /// The group's caption (a localisation key), shown by a label made on first use.
+        /// </summary>
+        public string LocalisedLabel
+        {
+            get { return m_label?.LocalisationCaption; }
+            set
+            {
+                if (m_label == null)
+                {
+                    m_label = new Label(string.Empty) { StyleName = "group_label" };
+                    AddGadget(m_label, 0);
+                }
+                m_label.LocalisationCaption = value;
+            }
         }
 
         public virtual void Load(XmlElement _node)

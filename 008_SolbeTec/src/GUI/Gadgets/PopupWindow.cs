@@ -110,7 +110,7 @@ namespace SolbeTec.GUI.Gadgets
             }
         }
 
-        public virtual void ActivateAt(point _location, point _size, bool _takefocus = true, bool _favourLeft = false, int _desktop = -1, bool _favourAbove = false)
+        public virtual void ActivateAt(point _location, point _size = null, bool _takefocus = true, bool _favourLeft = false, int _desktop = -1, bool _favourAbove = false)
         {
             // A null size keeps the current width and height.
             if (_size != null)
@@ -139,7 +139,7 @@ namespace SolbeTec.GUI.Gadgets
             ActivateAt(location, _size, _takefocus, false, _desktop);
         }
 
-        public void ActivatePopup(bool _takefocus, int _desktop = -1)
+        public void ActivatePopup(bool _takefocus = true, int _desktop = -1)
         {
             if (OnActiveStateChange.HasListeners) OnActiveStateChange.Throw(true);
             RequestDisabled = false;

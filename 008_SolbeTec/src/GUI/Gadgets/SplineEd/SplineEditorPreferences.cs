@@ -2,8 +2,8 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
-using OS = SolbeTec.Core.Utils.OS;
-using Clipboard = SolbeTec.Core.Utils.OSDependent.Clipboard;
+
+
 using Path = System.IO.Path;
 using SolbeTec.GUI.Styles;
 
@@ -82,9 +82,9 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
         public SplineEditorPreferences()
         {
             // Colours are given as ARGB hex strings, so a leading FF means fully opaque.
-            LineColour = "#FF999999";
-            LineSelectedColour = "#FFFFA500";
-            AnchorColour = "#FF666666";           
+            LineColour = (Colour)"#FF999999";
+            LineSelectedColour = (Colour)"#FFFFA500";
+            AnchorColour = (Colour)"#FF666666";           
             ActiveAnchorColour = Colour.White;
             SelectedAnchorColour = Colour.LightBlue;
             MaskColour = Colour.DarkGray;
