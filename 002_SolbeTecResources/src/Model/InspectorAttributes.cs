@@ -169,6 +169,14 @@ namespace SolbeTec.Inspector
 	}
 
 	/// <summary>
+	/// An inspectable number with only an upper limit.
+	/// </summary>
+	public class InspectableUpperBoundAttribute : InspectableAttribute
+	{
+		public float UpperBound { get; set; }
+	}
+
+	/// <summary>
 	/// An inspectable reference to an asset of the given type.
 	/// </summary>
 	public class InspectableAssetRefAttribute : InspectableAttribute

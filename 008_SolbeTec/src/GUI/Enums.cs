@@ -29,6 +29,7 @@ namespace SolbeTec.GUI
         Margin = 0,
         Content = 1,
         Clip = 2,
+        Padding = Content,
         Total = 3,
     }
 
@@ -133,5 +134,19 @@ namespace SolbeTec.GUI
         public const int Top = (int)eGUIEdge.Top;
         public const int Right = (int)eGUIEdge.Right;
         public const int Bottom = (int)eGUIEdge.Bottom;
+    }
+}
+
+namespace SolbeTec.GUI
+{
+    /// <summary>
+    /// The edges of a gadget's inner border (its clip insets), in the order of eGUIEdge.
+    /// </summary>
+    public enum eInnerBorder : int
+    {
+        Left = eGUIEdge.Left,
+        Top = eGUIEdge.Top,
+        Right = eGUIEdge.Right,
+        Bottom = eGUIEdge.Bottom,
     }
 }

@@ -564,6 +564,7 @@ namespace SolbeTec.GUI
 		}
 
 		public rect GetRelativeAreaRect(int _index = 0) { return m_relativeAreaRect[_index]; }
+		public rect GetRelativeAreaRect(eGUIArea _area) { return m_relativeAreaRect[(int)_area]; }
 
 		//main layout calculation function
 		internal void CalculateLayout(

@@ -228,6 +228,18 @@ namespace SolbeTec.GUI.Gadgets
         {
             return LayoutManager.BasicSave(this, _parentNode, _document);
         }
+
+        /// <summary>
+        /// Saves the panel's contents into _node, leaving out its scroll bars and _ignore (the
+        /// gadgets a subclass builds itself).
+        /// </summary>
+        protected void SavePanelContents(XmlElement _node, XmlDocument _document, System.Collections.Generic.List<GUIBase> _ignore)
+        {
+            var ignore = new System.Collections.Generic.List<GUIBase>(ScrollBars);
+            if (_ignore != null)
+                ignore.AddRange(_ignore);
+            LayoutManager.SaveContents(this, _node, _document, ignore);
+        }
         #endregion
     }
 

@@ -10,7 +10,6 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor;
 using SolbeTec.Timers;
 using FendaRen;
-using static SolbeTec.DockingManager;
 namespace SolbeTec.GUI.Gadgets
 {
     public class TextBox : GUIBase, IGadget, IInspectorInputGadget, IInputGadget, FendaRen.IDocumentViewer
