@@ -114,6 +114,9 @@ namespace SolbeTec.Resources
         public string option_mac_app_id { get { return GetConfigValue(m_option_mac_app_id); } set { SetConfigValueAndThrowChange(value, ref m_option_mac_app_id); } }
         [DataMember]
         public string option_mac_version { get { return GetConfigValue(m_option_mac_version); } set { SetConfigValueAndThrowChange(value, ref m_option_mac_version); } }
+        int m_option_mac_build_number = 0;
+        [DataMember]
+        public int option_mac_build_number { get { return GetConfigValue(m_option_mac_build_number); } set { SetConfigValueAndThrowChange(value, ref m_option_mac_build_number); } }
         [DataMember]
         public string option_mac_output_dir { get { return GetConfigValue(m_option_mac_output_dir); } set { SetConfigValueAndThrowChange(value, ref m_option_mac_output_dir); } }
         [DataMember]

@@ -110,6 +110,21 @@ namespace SolbeTec.Resources
 
         [DataMember]
         public bool option_spine_licence { get { return GetConfigValue(m_option_spine_licence); } set { SetConfigValueAndThrowChange(value, ref m_option_spine_licence); } }
+        bool m_option_remove_unused_assets = true;
+        [DataMember]
+        public bool option_remove_unused_assets { get { return GetConfigValue(m_option_remove_unused_assets); } set { SetConfigValueAndThrowChange(value, ref m_option_remove_unused_assets); } }
+        bool m_option_audio_error_behaviour = false;
+        [DataMember]
+        public bool option_audio_error_behaviour { get { return GetConfigValue(m_option_audio_error_behaviour); } set { SetConfigValueAndThrowChange(value, ref m_option_audio_error_behaviour); } }
+        bool m_option_legacy_json_parsing = false;
+        [DataMember]
+        public bool option_legacy_json_parsing { get { return GetConfigValue(m_option_legacy_json_parsing); } set { SetConfigValueAndThrowChange(value, ref m_option_legacy_json_parsing); } }
+        bool m_option_legacy_number_conversion = false;
+        [DataMember]
+        public bool option_legacy_number_conversion { get { return GetConfigValue(m_option_legacy_number_conversion); } set { SetConfigValueAndThrowChange(value, ref m_option_legacy_number_conversion); } }
+        bool m_option_legacy_other_behaviour = false;
+        [DataMember]
+        public bool option_legacy_other_behaviour { get { return GetConfigValue(m_option_legacy_other_behaviour); } set { SetConfigValueAndThrowChange(value, ref m_option_legacy_other_behaviour); } }
 
         /// <summary>
         /// The template description uses GetValue and SetValueAndThrowChange instead of the config

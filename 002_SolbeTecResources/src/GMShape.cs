@@ -29,6 +29,8 @@ namespace SolbeTec.Resources
 		[DataMember] public float maxY { get { return GetValue( mMaxY ); } set { SetValueAndThrowChange(value, ref mMaxY); } }
 		[DataMember] public bool triangulated { get { return GetValue( mTriangulated ); } set { SetValueAndThrowChange(value, ref mTriangulated); } }
 		[DataMember] public bool baked { get { return GetValue( mBaked ); } set { SetValueAndThrowChange(value, ref mBaked); } }
+		/// <summary>The curve precision the shape was imported with; a different one re-imports it.</summary>
+		[DataMember] public float precision { get { return GetValue( mPrecision ); } set { SetValueAndThrowChange(value, ref mPrecision); } }
 		/// <summary>
 		/// Has no initialiser, so it stays null until it is assigned or loaded.
 		/// </summary>
@@ -45,6 +47,7 @@ namespace SolbeTec.Resources
 		private float mMaxY;
 		private bool mTriangulated;
 		private bool mBaked;
+		private float mPrecision;
 		private List<GMStyleGroup> mStyleGroups;
 
 		#endregion

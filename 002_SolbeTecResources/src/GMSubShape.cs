@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 using System.Runtime.Serialization;
@@ -55,6 +56,17 @@ namespace SolbeTec.Resources
 		[DataMember] public int fillStyle0 { get { return GetValue( mFillStyle0 ); } set { SetValueAndThrowChange(value, ref mFillStyle0); } }
 		[DataMember] public int fillStyle1 { get { return GetValue( mFillStyle1 ); } set { SetValueAndThrowChange(value, ref mFillStyle1); } }
 		[DataMember] public int lineStyle { get { return GetValue( mLineStyle ); } set { SetValueAndThrowChange(value, ref mLineStyle); } }
+		/// <summary>
+		/// Per-point colours (gradient fills sampled at each point), the fill transform as a
+		/// 4x4 matrix in row order, and whether tris was already filled by the importer.
+		/// </summary>
+		[DataMember] public List<uint> pointColours { get { return GetValue( mPointColours ); } set { SetValueAndThrowChange(value, ref mPointColours); } }
+		[DataMember] public List<float> fillMatrix { get { return GetValue( mFillMatrix ); } set { SetValueAndThrowChange(value, ref mFillMatrix); } }
+		[DataMember] public bool preTriangulated { get { return GetValue( mPreTriangulated ); } set { SetValueAndThrowChange(value, ref mPreTriangulated); } }
+		[DataMember] public List<Point> AALines { get { return GetValue( mAALines ); } set { SetValueAndThrowChange(value, ref mAALines); } }
+		[DataMember] public List<Point> AAVectors { get { return GetValue( mAAVectors ); } set { SetValueAndThrowChange(value, ref mAAVectors); } }
+		/// <summary>Pairs of points joining each hole to its outline, filled while importing.</summary>
+		public List<Point> holepointpairs { get; } = new List<Point>();
 
 		#endregion
 
@@ -69,6 +81,11 @@ namespace SolbeTec.Resources
 		private int mFillStyle0;
 		private int mFillStyle1;
 		private int mLineStyle;
+		private List<uint> mPointColours;
+		private List<float> mFillMatrix;
+		private bool mPreTriangulated;
+		private List<Point> mAALines;
+		private List<Point> mAAVectors;
 
 		#endregion
 

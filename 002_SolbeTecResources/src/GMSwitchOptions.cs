@@ -47,6 +47,14 @@ namespace SolbeTec.Resources
 			}
 		}
 
+		bool m_option_switch_enable_npln_libraries = false;
+		[DataMember]
+		public bool option_switch_enable_npln_libraries { get { return GetConfigValue(m_option_switch_enable_npln_libraries); } set { SetConfigValueAndThrowChange(value, ref m_option_switch_enable_npln_libraries); } }
+
+		int m_option_switch_gfx_mem_mb = 256;
+		[DataMember]
+		public int option_switch_gfx_mem_mb { get { return GetConfigValue(m_option_switch_gfx_mem_mb); } set { SetConfigValueAndThrowChange(value, ref m_option_switch_gfx_mem_mb); } }
+
 		private bool m_option_switch_interpolate_pixels = true;
 		[DataMember]
 		public bool option_switch_interpolate_pixels

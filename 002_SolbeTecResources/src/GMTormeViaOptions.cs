@@ -37,6 +37,24 @@ namespace SolbeTec.Resources
         [DataMember()] public string option_tormevia_internalShareUrl { get { return GetConfigValue(m_option_tormevia_internalShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_internalShareUrl); } }
         private string m_option_tormevia_publicShareUrl = "";
         [DataMember()] public string option_tormevia_publicShareUrl { get { return GetConfigValue(m_option_tormevia_publicShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_publicShareUrl); } }
+        private string m_option_tormevia_mod_version = "1.0.0";
+        [DataMember()] public string option_tormevia_mod_version { get { return GetConfigValue(m_option_tormevia_mod_version); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_version); } }
+        private string m_option_tormevia_mod_next_version = "1.0.0";
+        [DataMember()] public string option_tormevia_mod_next_version { get { return GetConfigValue(m_option_tormevia_mod_next_version); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_next_version); } }
+        private string m_option_tormevia_mod_game_name = "${project_name}";
+        [DataMember()] public string option_tormevia_mod_game_name { get { return GetConfigValue(m_option_tormevia_mod_game_name); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_game_name); } }
+        private string m_option_tormevia_mod_guid = "";
+        [DataMember()] public string option_tormevia_mod_guid { get { return GetConfigValue(m_option_tormevia_mod_guid); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_guid); } }
+        private string m_option_tormevia_mod_team_name = "";
+        [DataMember()] public string option_tormevia_mod_team_name { get { return GetConfigValue(m_option_tormevia_mod_team_name); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_team_name); } }
+        private string m_option_tormevia_mod_team_id = "";
+        [DataMember()] public string option_tormevia_mod_team_id { get { return GetConfigValue(m_option_tormevia_mod_team_id); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_team_id); } }
+        private string m_option_tormevia_mod_editUrl = "";
+        [DataMember()] public string option_tormevia_mod_editUrl { get { return GetConfigValue(m_option_tormevia_mod_editUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_editUrl); } }
+        private string m_option_tormevia_mod_internalShareUrl = "";
+        [DataMember()] public string option_tormevia_mod_internalShareUrl { get { return GetConfigValue(m_option_tormevia_mod_internalShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_internalShareUrl); } }
+        private string m_option_tormevia_mod_publicShareUrl = "";
+        [DataMember()] public string option_tormevia_mod_publicShareUrl { get { return GetConfigValue(m_option_tormevia_mod_publicShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_publicShareUrl); } }
         #endregion
 
         #region Constructor

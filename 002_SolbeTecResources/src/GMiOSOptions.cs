@@ -109,6 +109,14 @@ namespace SolbeTec.Resources
 			set { SetConfigValueAndThrowChange(value, ref m_option_ios_version); }
 		}
 
+		int m_option_ios_build_number = 0;
+		[DataMember]
+		public int option_ios_build_number { get { return GetConfigValue(m_option_ios_build_number); } set { SetConfigValueAndThrowChange(value, ref m_option_ios_build_number); } }
+
+		bool m_option_ios_enable_broadcast = false;
+		[DataMember]
+		public bool option_ios_enable_broadcast { get { return GetConfigValue(m_option_ios_enable_broadcast); } set { SetConfigValueAndThrowChange(value, ref m_option_ios_enable_broadcast); } }
+
 		[DataMember]
 		public string option_ios_output_dir
 		{

@@ -60,6 +60,14 @@ namespace SolbeTec.Resources
             }
         }
 
+        int m_option_tvos_build_number = 0;
+        [DataMember]
+        public int option_tvos_build_number { get { return GetConfigValue(m_option_tvos_build_number); } set { SetConfigValueAndThrowChange(value, ref m_option_tvos_build_number); } }
+
+        bool m_option_tvos_enable_broadcast = false;
+        [DataMember]
+        public bool option_tvos_enable_broadcast { get { return GetConfigValue(m_option_tvos_enable_broadcast); } set { SetConfigValueAndThrowChange(value, ref m_option_tvos_enable_broadcast); } }
+
         /// <summary>
         /// The output directory is in home-relative form, so it is taken as a path on the build
         /// machine rather than under the options folder.

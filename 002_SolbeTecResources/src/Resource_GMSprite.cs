@@ -9,7 +9,9 @@ public enum eGMSpriteType
 	SWF,
 	[Title("Spine (JSON)")]
 	Spine,
-	Vector
+	Vector,
+	[Hidden]
+	NineSlice
 }
 
 /// <summary>
@@ -25,6 +27,10 @@ public enum eSpriteColKind: int
 	PrecisePerFrame = 4,
 	[Hidden]
 	RectangleRotation = 5,
+	[Hidden]
+	Disabled = 6,
+	[Hidden]
+	RecTrue = 7,
 }
 
 /// <summary>
@@ -35,5 +41,9 @@ public enum eSpriteAssociatedFile: byte
 	SWF,
 	Json,
 	Atlas,
-	SpineTexture
+	SpineTexture,
+	Png,
+	Renderer,
+	RendererData,
+	SpineAtlas
 }

@@ -279,6 +279,11 @@ namespace SolbeTec.Resources
 		private ResourceList<string> m_filters = new ResourceList<string>();
 		[DataMember]
 		public ResourceList<string> filters { get { return GetValue(m_filters); } set { SetValueAndAlwaysThrowChange(value, ref m_filters); } }
+		private ResourceBase m_resource;
+		/// <summary>The asset an asset-typed variable holds.</summary>
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public ResourceBase resource { get { return GetValue(m_resource); } set { UpdateResourceReference(value, ref m_resource); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool NameMustBeUnique() => false;
@@ -302,6 +307,11 @@ namespace SolbeTec.Resources
 		private string m_value;
 		[DataMember]
 		public string value { get { return GetValue(m_value); } set { SetValueAndThrowChange(value, ref m_value); } }
+		private ResourceBase m_resource;
+		/// <summary>The asset an asset-typed variable holds.</summary>
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public ResourceBase resource { get { return GetValue(m_resource); } set { UpdateResourceReference(value, ref m_resource); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool NameMustBeUnique() => false;

@@ -296,6 +296,13 @@ namespace SolbeTec.Resources
 	public class GMStyleGroup
 	{
 		[DataMember] public List<GMSubShape> shapes { get; set; } = new List<GMSubShape>();
+		/// <summary>The fill styles the shapes' fillStyle0/fillStyle1 index into.</summary>
+		[DataMember] public List<FillStyleData> fillStyles { get; set; } = new List<FillStyleData>();
+	}
+
+	/// <summary>How the inside of a vector shape is filled; the style group holds a list of them.</summary>
+	public class FillStyleData
+	{
 	}
 
 	/// <summary>A sound emitter of an audio track of a sequence.</summary>

@@ -59,7 +59,7 @@ namespace SolbeTec.Resources
         {
             if (RequireCompute)
                 ComputePoints();
-            if (_includeTangents && m_animCurve.function == eAnimCurveType.eAnimcurvetype_bezier)
+            if (_includeTangents && m_animCurve.function == eAnimCurveType.Bezier2D)
                 return new SRange(Math.Min(m_graphRange.min, m_tangentRange.min), Math.Max(m_graphRange.max, m_tangentRange.max));
             else
                 return m_graphRange;
@@ -115,7 +115,7 @@ namespace SolbeTec.Resources
             // CurvePoints or GetGraphValue gets the new list and does not recurse.
             RequireCompute = false;
 
-            if (m_channel.function == eAnimCurveType.eAnimcurvetype_catmullrom)
+            if (m_channel.function == eAnimCurveType.CentripetalCatmullRom)
             {
                 List<point> pts = m_channel.points
                     .Select(_pt => new point(_pt.x, _pt.y))
@@ -129,7 +129,7 @@ namespace SolbeTec.Resources
                 m_curvePoints = new List<point>(ipts * pts.Count);
                 Curve.ComputeCentripetalCatmullRom(pts, ref m_curvePoints, ipts, false, true, true);
             }
-            else if (m_channel.function == eAnimCurveType.eAnimcurvetype_bezier)
+            else if (m_channel.function == eAnimCurveType.Bezier2D)
             {
                 int ipts = s_bezierIter;
                 m_ptsPerSegment = ipts;
@@ -238,7 +238,7 @@ namespace SolbeTec.Resources
 
             // Only the handles that shape a drawn segment count: the first key's incoming handle
             // and the last key's outgoing handle are skipped.
-            if (m_animCurve.function == eAnimCurveType.eAnimcurvetype_bezier && _tangentRange != null)
+            if (m_animCurve.function == eAnimCurveType.Bezier2D && _tangentRange != null)
             {
                 min = float.MaxValue;
                 max = float.MinValue;
@@ -306,7 +306,7 @@ namespace SolbeTec.Resources
                 var pt0 = points[index];
                 var pt1 = points[index + 1];
 
-                if (m_animCurve.function != eAnimCurveType.eAnimcurvetype_bezier)
+                if (m_animCurve.function != eAnimCurveType.Bezier2D)
                 {
                     newPt = new CurvePoint(_h, val);
                 }
@@ -356,7 +356,7 @@ namespace SolbeTec.Resources
                 var pt1 = points[index + 1];
                 var newPt = default(CurvePoint);
 
-                if (m_animCurve.function != eAnimCurveType.eAnimcurvetype_bezier)
+                if (m_animCurve.function != eAnimCurveType.Bezier2D)
                 {
                     newPt = new CurvePoint(_h, val);
                     channel.points.Insert(index + 1, newPt);
@@ -410,7 +410,7 @@ namespace SolbeTec.Resources
 
         public void ApplyTangentConstraints(int ptIndex)
         {
-            if (m_animCurve.function != eAnimCurveType.eAnimcurvetype_bezier)
+            if (m_animCurve.function != eAnimCurveType.Bezier2D)
                 return;
 
             var points = m_channel.points;

@@ -266,14 +266,14 @@ namespace SolbeTec.Resources
 
             switch (track.interpolation)
             {
-                case eInterpolationMode.NONE:
+                case eInterpolationMode.None:
                     // Before the first point the parameter's default is returned rather than the
                     // first point's value.
                     if (mid == 0 && keyPoints[0].x > _key)
                         return (float)parameter.DefaultValue;
                     return keyPoints[mid].y;
 
-                case eInterpolationMode.LINEAR:
+                case eInterpolationMode.Linear:
                     if (mid == keyPoints.Count - 1)
                         return keyPoints[mid].y;
 

@@ -289,10 +289,10 @@ namespace SolbeTec.Resources
 
             switch (track.interpolation)
             {
-                case eInterpolationMode.NONE:
+                case eInterpolationMode.None:
                     return lower;
 
-                case eInterpolationMode.LINEAR:
+                case eInterpolationMode.Linear:
                     // Before the first key or after the last, the nearest colour is held with no
                     // blending.
                     if (mid == keyframes.Count - 1 || (mid == 0 && keyframes[0].Key > _key))

@@ -429,11 +429,11 @@ namespace SolbeTec.Resources
             // smooth one.
             var creation = getKeyframes().Count != 0 && !hasCreationKeys();
 
-            var curveType = eAnimCurveType.smooth;
+            var curveType = eAnimCurveType.CentripetalCatmullRom;
 
             if (creation)
             {
-                curveType = eAnimCurveType.linear;
+                curveType = eAnimCurveType.Linear;
             }
 
             var newCurve = new GMAnimCurve

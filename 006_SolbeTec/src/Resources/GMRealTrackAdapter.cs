@@ -204,9 +204,9 @@ namespace SolbeTec.Resources
       }
       switch (((GMRealTrack) this.Resource).interpolation)
       {
-        case eInterpolationMode.ASSIGN:
+        case eInterpolationMode.None:
           return trackKeyPoints[mid].y;
-        case eInterpolationMode.LINEAR:
+        case eInterpolationMode.Linear:
           // Before the first point or after the last, the end value is held and nothing is
           // extrapolated.
           if (mid == trackKeyPoints.Count - 1 || mid == 0 && trackKeyPoints[0].x > _key)
@@ -251,7 +251,7 @@ namespace SolbeTec.Resources
         distance = trackKeyPoints[0].y * range;
         return distance;
       }
-      bool isLinear = resource.interpolation == eInterpolationMode.LINEAR;
+      bool isLinear = resource.interpolation == eInterpolationMode.Linear;
       SolbeTec.Core.Utils.point previous = trackKeyPoints[0];
       // Before the first point, the first value is held constant.
       float span = Math.Min(previous.x, _key) - _startKey;

@@ -53,7 +53,7 @@ namespace SolbeTec.Resources
 						chan.adapter<GMAnimCurveChannelAdapter>().SetDirty();
 					// Switching to bezier rebuilds the tangents only after every channel has been
 					// marked dirty.
-					if (mAnimCurve.function == eAnimCurveType.ECT_BEZIER)
+					if (mAnimCurve.function == eAnimCurveType.Bezier2D)
 						ConvertToBezier();
 					AnimCurveHelper.OnAnyAnimCurveChanged.Throw();
 					break;

@@ -133,7 +133,7 @@ namespace SolbeTec.Resources
                 FileSystem.FileExists(adapter.GetSoundPath(), (_status, _userData2) =>
                 {
                     //if the sound still exists on disk, then we need to delete it first, to keep our project clean
-                    if ((FileError) _status == FileError.Success)
+                    if ((FileError) _status == FileError.OK)
                     {
                         SourceControlAction deleteSound = new SourceControlAction("SoundEditor:OpenFile:DeleteOld");
                         deleteSound.DeleteFile(adapter.GetSoundPath());

@@ -151,7 +151,7 @@ namespace SolbeTec.Resources
 
         public eAnimSpeedType sequencePlaybackSpeedType
         {
-            get => (Resource as GMSprite).sequence?.playbackSpeedType ?? eAnimSpeedType.FRAMES_PER_GAME_FRAME;
+            get => (Resource as GMSprite).sequence?.playbackSpeedType ?? eAnimSpeedType.FramesPerGameFrame;
             set { GMSprite sprite = Resource as GMSprite; if (sprite.sequence != null) { sprite.sequence.playbackSpeedType = value; Throw_Change("sequencePlaybackSpeedType", sprite, true); } }
         }
 
@@ -304,7 +304,7 @@ namespace SolbeTec.Resources
 
             switch (_slice)
             {
-                case GMNineSliceData.eSlice.LEFT:
+                case GMNineSliceData.eSlice.Left:
                     value = MathHelper.Clamp(value, 0, width);
                     if (value != ns.left)
                     {
@@ -328,7 +328,7 @@ namespace SolbeTec.Resources
                     }
                     break;
 
-                case GMNineSliceData.eSlice.TOP:
+                case GMNineSliceData.eSlice.Top:
                     value = MathHelper.Clamp(value, 0, height);
                     if (value != ns.top)
                     {
@@ -343,7 +343,7 @@ namespace SolbeTec.Resources
                     }
                     break;
 
-                case GMNineSliceData.eSlice.RIGHT:
+                case GMNineSliceData.eSlice.Right:
                     value = MathHelper.Clamp(value, 0, width);
                     if (value != ns.right)
                     {
@@ -358,7 +358,7 @@ namespace SolbeTec.Resources
                     }
                     break;
 
-                case GMNineSliceData.eSlice.BOTTOM:
+                case GMNineSliceData.eSlice.Bottom:
                     value = MathHelper.Clamp(value, 0, height);
                     if (value != ns.bottom)
                     {
@@ -396,22 +396,22 @@ namespace SolbeTec.Resources
         public int ninesliceTop
         {
             get => (Resource as GMSprite).nineSlice?.top ?? 0;
-            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.TOP, value);
+            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.Top, value);
         }
         public int ninesliceLeft
         {
             get => (Resource as GMSprite).nineSlice?.left ?? 0;
-            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.LEFT, value);
+            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.Left, value);
         }
         public int ninesliceRight
         {
             get => (Resource as GMSprite).nineSlice?.right ?? 0;
-            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.RIGHT, value);
+            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.Right, value);
         }
         public int ninesliceBottom
         {
             get => (Resource as GMSprite).nineSlice?.bottom ?? 0;
-            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.BOTTOM, value);
+            set => SetNinesliceGuideValue(GMNineSliceData.eSlice.Bottom, value);
         }
 
         private uint GetDefaultGuideColour(GMNineSliceData.eSlice _slice)
@@ -420,16 +420,16 @@ namespace SolbeTec.Resources
             string pref = null;
             switch (_slice)
             {
-                case GMNineSliceData.eSlice.LEFT:
+                case GMNineSliceData.eSlice.Left:
                     pref = "cloud.Sprite Editor.Nineslice.LeftGuideColour";
                     break;
-                case GMNineSliceData.eSlice.RIGHT:
+                case GMNineSliceData.eSlice.Right:
                     pref = "cloud.Sprite Editor.Nineslice.RightGuideColour";
                     break;
-                case GMNineSliceData.eSlice.TOP:
+                case GMNineSliceData.eSlice.Top:
                     pref = "cloud.Sprite Editor.Nineslice.TopGuideColour";
                     break;
-                case GMNineSliceData.eSlice.BOTTOM:
+                case GMNineSliceData.eSlice.Bottom:
                     pref = "cloud.Sprite Editor.Nineslice.BottomGuideColour";
                     break;
             }
@@ -474,10 +474,10 @@ namespace SolbeTec.Resources
 
         public uint ninesliceColourLeft
         {
-            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.LEFT);
+            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.Left);
             set
             {
-                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.LEFT, value))
+                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.Left, value))
                 {
                     Throw_Change("ninesliceColourLeft");
                 }
@@ -485,10 +485,10 @@ namespace SolbeTec.Resources
         }
         public uint ninesliceColourTop
         {
-            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.TOP);
+            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.Top);
             set
             {
-                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.TOP, value))
+                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.Top, value))
                 {
                     Throw_Change("ninesliceColourTop");
                 }
@@ -496,10 +496,10 @@ namespace SolbeTec.Resources
         }
         public uint ninesliceColourRight
         {
-            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.RIGHT);
+            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.Right);
             set
             {
-                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.RIGHT, value))
+                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.Right, value))
                 {
                     Throw_Change("ninesliceColourRight");
                 }
@@ -507,10 +507,10 @@ namespace SolbeTec.Resources
         }
         public uint ninesliceColourBottom
         {
-            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.BOTTOM);
+            get => GetNinesliceGuideColour(GMNineSliceData.eSlice.Bottom);
             set
             {
-                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.BOTTOM, value))
+                if (SetNinesliceGuideColour(GMNineSliceData.eSlice.Bottom, value))
                 {
                     Throw_Change("ninesliceColourBottom");
                 }
@@ -532,7 +532,7 @@ namespace SolbeTec.Resources
         public GMNineSliceData.eHighlightStyle ninesliceHighlightStyle
         {
             get => (Resource as GMSprite).nineSlice?.highlightStyle
-                ?? GMNineSliceData.eHighlightStyle.NORMAL;
+                ?? GMNineSliceData.eHighlightStyle.Inverted;
             set
             {
                 GMNineSliceData ns = (Resource as GMSprite).nineSlice;
@@ -1157,10 +1157,10 @@ namespace SolbeTec.Resources
             {
                 GMSpriteFrameAdapter f0_adapter = sprite.frames[0].adapter<GMSpriteFrameAdapter>();
 
-                var svgImgPath = f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.SVGImage)[0];
+                var svgImgPath = f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.Renderer)[0];
                 FileIO.DeleteFile(svgImgPath);
 
-                var export = f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.SVGExportedStrip)[0];
+                var export = f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
                 FileIO.DeleteFile(export);
             }
         }
@@ -1190,7 +1190,7 @@ namespace SolbeTec.Resources
             }
             else if (TelvoTia.HasSupportedExtension(firstFilename))
             {
-                self.type = eGMSpriteType.Regular;
+                self.type = eGMSpriteType.Bitmap;
             }
             else if (firstFilename.EndsWith(".swf"))
             {
@@ -1218,7 +1218,7 @@ namespace SolbeTec.Resources
 
             switch (self.type)
             {
-                case eGMSpriteType.Regular:
+                case eGMSpriteType.Bitmap:
                     {
                         int tw = 0, th = 0;
                         string fn = "";
@@ -1292,8 +1292,8 @@ namespace SolbeTec.Resources
                 case eGMSpriteType.SWF:
                     {
                         self.frames = new ResourceList<GMSpriteFrame>();
-                        string dst_filename = AddFrame().adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWFImages)[0];
-                        if (FileSystem.FileExists((_filenames.First())).wait() == FileError.SUCCESS)
+                        string dst_filename = AddFrame().adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0];
+                        if (FileSystem.FileExists((_filenames.First())).wait() == FileError.OK)
                         {
                             byte[] buffer = File.ReadAllBytes(_filenames.First());
                             action.SaveBinaryFile(dst_filename, buffer);
@@ -1310,9 +1310,9 @@ namespace SolbeTec.Resources
                             {
                                 GMSpriteFrameAdapter f0_adapter = self.frames[0].adapter<GMSpriteFrameAdapter>();
 
-                                action.DeleteFile(f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.SpineJSON)[0]);
+                                action.DeleteFile(f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.Json)[0]);
                                 action.DeleteFile(f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.SpineAtlas)[0]);
-                                foreach (string imag in f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.SpineImages))
+                                foreach (string imag in f0_adapter.GetAssociatedFilePath(eSpriteAssociatedFile.Atlas))
                                     action.DeleteFile(imag);
                             }
                         }
@@ -1322,11 +1322,11 @@ namespace SolbeTec.Resources
                         spineAtlasTextures = new List<string>();
 
                         ResourceBase f0 = AddFrame();
-                        string dst_json_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SpineJSON)[0];
+                        string dst_json_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Json)[0];
                         string dst_atlas_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SpineAtlas)[0];
 
 
-                        if (FileSystem.FileExists((_filenames.First())).wait() == FileError.SUCCESS)
+                        if (FileSystem.FileExists((_filenames.First())).wait() == FileError.OK)
                         {
                             string buffer = string.Empty;
                             FileSystem.ReadText(_filenames.First(),
@@ -1383,7 +1383,7 @@ namespace SolbeTec.Resources
                                         if (IsPathInsideFolder(srcAtlasFolder, imageFilePath) &&
                                             IsPathInsideFolder(dstAtlasFolder, dstImageFilePath) &&
                                             FileSystem.FileExists(imageFilePath).wait() ==
-                                            FileError.SUCCESS)
+                                            FileError.OK)
                                         {
                                             byte[] imagebuffer = null;
                                             FileSystem.ReadBinary(imageFilePath,
@@ -1425,10 +1425,10 @@ namespace SolbeTec.Resources
                         self.frames = new ResourceList<GMSpriteFrame>();
                         GMSpriteFrame f0 = AddFrame();
 
-                        string dst_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGImage)[0];
-                        string dsttexture_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGExportedStrip)[0];
+                        string dst_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Renderer)[0];
+                        string dsttexture_filename = f0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
 
-                        if (FileSystem.FileExists(_filenames.First()).wait() == FileError.SUCCESS)
+                        if (FileSystem.FileExists(_filenames.First()).wait() == FileError.OK)
                         {
                             byte[] buffer = File.ReadAllBytes(_filenames.First());
                             action.SaveBinaryFile(dst_filename, buffer);
@@ -1551,7 +1551,7 @@ namespace SolbeTec.Resources
         {
             GMSprite self = Resource as GMSprite;
 
-            if (self.type == eGMSpriteType.Regular)
+            if (self.type == eGMSpriteType.Bitmap)
                 RecompositeFrames();
             else if (self.type == eGMSpriteType.Spine || self.type == eGMSpriteType.SWF || self.type == eGMSpriteType.Vector)
             {
@@ -1624,7 +1624,7 @@ namespace SolbeTec.Resources
                 if (image.PlaybackSpeed > 0)
                 {
                     sequenceSpeed = image.PlaybackSpeed;
-                    sequencePlaybackSpeedType = eAnimSpeedType.FRAMES;
+                    sequencePlaybackSpeedType = eAnimSpeedType.FramesPerSecond;
                 }
 
                 if (image.FrameCount > 1)
@@ -1787,13 +1787,13 @@ namespace SolbeTec.Resources
             {
                 GMProject project = sprite.project;
                 GMSpriteFrame frame = sprite.frames[0];
-                string svgFile = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGImage)[0];
-                string texFile = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGExportedStrip)[0];
+                string svgFile = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Renderer)[0];
+                string texFile = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
                 // For vectors, the exported strip is deleted and the SVG rebuilt from its source
                 // file, and the sprite is resized to the shape's bounds.
                 project.Watcher.IgnoreResource(sprite);
                 FileIO.DeleteFile(texFile);
-                if (FileSystem.FileExists(svgFile).wait() == FileError.SUCCESS)
+                if (FileSystem.FileExists(svgFile).wait() == FileError.OK)
                 {
                     byte[] buffer = File.ReadAllBytes(svgFile);
                     if (frame.compositeImage != null && frame.compositeImage is GMSpriteVector)
@@ -1816,7 +1816,7 @@ namespace SolbeTec.Resources
 
             RecompositeFrames();
 
-            if (sprite.type != eGMSpriteType.Regular)
+            if (sprite.type != eGMSpriteType.Bitmap)
                 GeneratePreview(true);
         }
 
@@ -2365,7 +2365,7 @@ namespace SolbeTec.Resources
                 case eOrigin.TopLeft:
                     sequence.xorigin = sequence.yorigin = 0;
                     return;
-                case eOrigin.TopCenter:
+                case eOrigin.TopCentre:
                     sequence.xorigin = sprite.width / 2;
                     sequence.yorigin = 0;
                     return;
@@ -2377,7 +2377,7 @@ namespace SolbeTec.Resources
                     sequence.xorigin = 0;
                     sequence.yorigin = sprite.height / 2;
                     return;
-                case eOrigin.MiddleCenter:
+                case eOrigin.MiddleCentre:
                     sequence.xorigin = sprite.width / 2;
                     sequence.yorigin = sprite.height / 2;
                     return;
@@ -2389,7 +2389,7 @@ namespace SolbeTec.Resources
                     sequence.xorigin = 0;
                     sequence.yorigin = sprite.height;
                     return;
-                case eOrigin.BottomCenter:
+                case eOrigin.BottomCentre:
                     sequence.xorigin = sprite.width / 2;
                     sequence.yorigin = sprite.height;
                     return;
@@ -2420,13 +2420,13 @@ namespace SolbeTec.Resources
             // MiddleCenter, and width 5 has its centre at 2.
             eOrigin origin =
                 ((xorigin == 0) && (yorigin == 0)) ? eOrigin.TopLeft :
-                ((xorigin == halfWidth) && (yorigin == 0)) ? eOrigin.TopCenter :
+                ((xorigin == halfWidth) && (yorigin == 0)) ? eOrigin.TopCentre :
                 ((xorigin == width) && (yorigin == 0)) ? eOrigin.TopRight :
                 (((xorigin == 0) && (yorigin == halfHeight)) ? eOrigin.MiddleLeft :
-                ((xorigin == halfWidth) && (yorigin == halfHeight)) ? eOrigin.MiddleCenter :
+                ((xorigin == halfWidth) && (yorigin == halfHeight)) ? eOrigin.MiddleCentre :
                 ((xorigin == width) && (yorigin == halfHeight)) ? eOrigin.MiddleRight :
                 (((xorigin == 0) && (yorigin == height)) ? eOrigin.BottomLeft :
-                ((xorigin == halfWidth) && (yorigin == height)) ? eOrigin.BottomCenter :
+                ((xorigin == halfWidth) && (yorigin == height)) ? eOrigin.BottomCentre :
                 ((xorigin == width) && (yorigin == height)) ? eOrigin.BottomRight : eOrigin.Custom));
             if (sprite.origin != origin)
                 sprite.origin = origin;
@@ -2458,14 +2458,14 @@ namespace SolbeTec.Resources
             string filepath = self.frames[0].adapter<GMSpriteFrameAdapter>().GetLayerPath(self.frames[0].adapter<GMSpriteFrameAdapter>().GetCompositeImage().LayerId, null);
 
             // Only generate if the image doesn't exist
-            if (FileSystem.FileExists(filepath).wait() != FileError.SUCCESS || force)
+            if (FileSystem.FileExists(filepath).wait() != FileError.OK || force)
             {
                 // Setting this also recomputes GeneratingPreview. That raises the preview change
                 // event and updates the shared progress bar.
                 GeneratingSWF = true;
                 if (self.type == eGMSpriteType.Vector)
                 {
-                    string svgfilename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGImage)[0]);
+                    string svgfilename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Renderer)[0]);
 
                     GMProject project = self.project;
                     project.Watcher.IgnoreResource(self);
@@ -2544,13 +2544,13 @@ namespace SolbeTec.Resources
                 string machine = (Uno.Platform.OSType == Platform.OperatingSystem.Mac) ? "mac" : "win";
                 if (self.type == eGMSpriteType.SWF)
                 {
-                    filename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWFImages)[0]);
+                    filename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0]);
                     command_line = ("/zpex /c /m=" + machine + " /td=\"" + tempDirectory + "\" /swfimages=\"" + filename + "\"" +
                                " /swfprecision=" + self.swfPrecision);
                 }
                 else
                 {
-                    filename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SpineJSON)[0]);
+                    filename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Json)[0]);
                     command_line = ("/zpex /c /m=" + machine + " /td=\"" + tempDirectory + "\" /spineimage=\"" + filename + "\"");
                 }
                 command_line += zpuf;
@@ -2711,7 +2711,7 @@ namespace SolbeTec.Resources
                 {
                     if (img is GMSpriteVector)
                     {
-                        string textureFilePath = frame0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SVGExportedStrip)[0];
+                        string textureFilePath = frame0.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
 
                         // If the project closes while the SVG is still being generated, the
                         // regeneration is cancelled. The hook is removed again when it completes.
@@ -2799,7 +2799,7 @@ namespace SolbeTec.Resources
                 };
 
 
-            if (self.frames != null && self.type == eGMSpriteType.Regular)
+            if (self.frames != null && self.type == eGMSpriteType.Bitmap)
             {
                 List<GMSpriteBitmapAdapter> allAdapters = new List<GMSpriteBitmapAdapter>();
 
@@ -2983,7 +2983,7 @@ namespace SolbeTec.Resources
         {
             GMSprite self = Resource as GMSprite;
 
-            if (self.frames != null && self.type == eGMSpriteType.Regular)
+            if (self.frames != null && self.type == eGMSpriteType.Bitmap)
             {
                 foreach (GMSpriteFrame frame in self.frames)
                 {

@@ -124,7 +124,7 @@ namespace SolbeTec.Resources
                 name = RalvoVel.Combine("layers", name, _layerId.name);
             string spriteFname = _spriteName ?? sprite.name;
             // Swf sprites add a "0" to the file name before ".png".
-            return RalvoVel.Combine(RalvoVel.GetDirectoryName(Resource.project.pathToYYP), sprite.GetDirectory(spriteFname), name + (sprite.type == eGMSpriteType.Swf ? "0" : "") + ".png");
+            return RalvoVel.Combine(RalvoVel.GetDirectoryName(Resource.project.pathToYYP), sprite.GetDirectory(spriteFname), name + (sprite.type == eGMSpriteType.SWF ? "0" : "") + ".png");
         }
 
         public List<string> GetAssociatedFilePath(eSpriteAssociatedFile _file) {
@@ -140,13 +140,13 @@ namespace SolbeTec.Resources
             string dir = RalvoVel.GetDirectoryName(Resource.project.pathToYYP);
             dir = RalvoVel.Combine(dir, RalvoVel.GetDirectoryName(Resource.GetHostedFilePath()));
             switch ( _file ) {
-                case eSpriteAssociatedFile.Spine:
+                case eSpriteAssociatedFile.Json:
                     path.Add(RalvoVel.Combine(dir, string.Format("{0}.json", Resource.name)));
                     return path;
                 case eSpriteAssociatedFile.SpineAtlas:
                     path.Add(RalvoVel.Combine(dir, string.Format("{0}.atlas", Resource.name)));
                     return path;
-                case eSpriteAssociatedFile.Swf:
+                case eSpriteAssociatedFile.SWF:
                     path.Add(RalvoVel.Combine(dir, string.Format("{0}.swf", Resource.name)));
                     return path;
                 case eSpriteAssociatedFile.Png:
@@ -215,7 +215,7 @@ namespace SolbeTec.Resources
             if ( frame != null ) {
                 string pfull = RalvoVel.GetDirectoryName(frame.project.pathToYYP);
                 string path = RalvoVel.GetDirectoryName(frame.GetHostedFilePath());
-                return RalvoVel.Combine(pfull, path, frame.compositeImage.FrameId.name + (sprite.type == eGMSpriteType.Swf ? "0" : "") + ".png");
+                return RalvoVel.Combine(pfull, path, frame.compositeImage.FrameId.name + (sprite.type == eGMSpriteType.SWF ? "0" : "") + ".png");
             }
             return "";
         }

@@ -124,7 +124,7 @@ namespace SolbeTec.Resources
 				return false;
 			}
 
-			List<string> fileList = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath( eSpriteAssociatedFile.VECTOR );
+			List<string> fileList = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath( eSpriteAssociatedFile.Renderer );
 			if ( fileList.Count == 0 )
 			{
 				return false;

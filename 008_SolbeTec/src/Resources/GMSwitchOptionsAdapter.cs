@@ -148,7 +148,7 @@ namespace SolbeTec.Resources
 			const bool changed = true;
 			var projMetafilename = MacroExpansion.Expand((Resource as GMSwitchOptions)!.option_switch_project_nmeta);
 			
-			if (FileSystem.FileExists(projMetafilename).wait() != FileError.NONE) { return; }
+			if (FileSystem.FileExists(projMetafilename).wait() != FileError.OK) { return; }
 
 			// Skip lines that declare a DOCTYPE together with a DTD before parsing the NMeta file:
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
@@ -222,7 +222,7 @@ namespace SolbeTec.Resources
 						var iconFile = RalvoVel.Combine(nmetaDir, iconPathDir);
 						// When the referenced icon is missing, a default icon from the base
 						// options folder is copied in under the language name.
-						if (FileSystem.FileExists(RalvoVel.Combine(nmetaDir, iconPath)).wait() != FileError.NONE)
+						if (FileSystem.FileExists(RalvoVel.Combine(nmetaDir, iconPath)).wait() != FileError.OK)
 						{
 							FileSystem.CopyFile(RalvoVel.Combine("${base_options_dir}", "switch", "icon.bmp"), MacroExpansion.Expand(iconFile)).wait();
 							iconPathNode.InnerText = iconPathDir;

@@ -1,5 +1,6 @@
 using System;
 using SolbeTec.Core.Utils;
+using Preferences = SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources

@@ -1543,7 +1543,7 @@ namespace SolbeTec.Resources
                                 string newFilePath = RalvoVel.Combine(RalvoVel.GetDirectoryName(ProjectInfo.GetProjectPath(_project)), "rooms", layer.m_ownerRoom.name, RalvoVel.GetFileName(ResourceManager.GetInstanceCreationCodePath(layer.m_ownerRoom.id, layer.id)));
                                 string oldFilePath = ResourceManager.GetInstanceCreationCodePath(layer.m_ownerRoom.id, layer.id);
 
-                                if (FileAPI.FileSystem.FileExists(oldFilePath).wait() == FileError.Success)
+                                if (FileAPI.FileSystem.FileExists(oldFilePath).wait() == FileError.OK)
                                 {
                                     if (res.isDnd)
                                     {
@@ -1631,7 +1631,7 @@ namespace SolbeTec.Resources
                             {
                                 GMSequence sequence = res.sequenceId;
                                 if (sequence != null && sequence.playbackSpeed > 0f
-                                    && sequence.playbackSpeedType == eAnimSpeedType.FPS)
+                                    && sequence.playbackSpeedType == eAnimSpeedType.FramesPerSecond)
                                 {
                                     // GMS1.4 FPS does not scale with the room speed, but animationSpeed does, so it must be calculated outside
                                     res.animationSpeed = animationFPS / sequence.playbackSpeed;
@@ -1721,7 +1721,7 @@ namespace SolbeTec.Resources
                             // Copies the room creation code when the room has one.
                             if (!string.IsNullOrWhiteSpace(res.creationCodeFile))
                             {
-                                if (FileAPI.FileSystem.FileExists(ResourceManager.GetRoomCreationCodePath(room.id)).wait() == FileError.Success)
+                                if (FileAPI.FileSystem.FileExists(ResourceManager.GetRoomCreationCodePath(room.id)).wait() == FileError.OK)
                                 {
                                     string newFilePath = RalvoVel.Combine(RalvoVel.GetDirectoryName(ProjectInfo.GetProjectPath(_project)), res.GetDirectory(), res.creationCodeFile);
                                     string oldFilePath = ResourceManager.GetRoomCreationCodePath(room.id);
@@ -1817,8 +1817,8 @@ namespace SolbeTec.Resources
                                         // Frame based animation must be scaled by the game speed.
                                         // So, we must do the same while converting the GMS1 project to GMS2 project.
 
-                                        float seqFPS = sequence.playbackSpeedType == eAnimSpeedType.GameFrame ? sequence.playbackSpeed * gameSpeed : sequence.playbackSpeed;
-                                        float spriteFPS = animationSpeedType == eAnimSpeedType.GameFrame ? animationFPS * gameSpeed : animationFPS;
+                                        float seqFPS = sequence.playbackSpeedType == eAnimSpeedType.FramesPerGameFrame ? sequence.playbackSpeed * gameSpeed : sequence.playbackSpeed;
+                                        float spriteFPS = animationSpeedType == eAnimSpeedType.FramesPerGameFrame ? animationFPS * gameSpeed : animationFPS;
 
                                         // GMS1.4 FPS does not scale with the room speed, but animationSpeed does, so it must be calculated outside
                                         if (seqFPS > 0f)
@@ -2028,7 +2028,7 @@ namespace SolbeTec.Resources
                             // SeparatePrecise kind.
                             if (res.collisionKind == eSpriteColKind.Precise && sprite.sepmasks)
                             {
-                                res.collisionKind = eSpriteColKind.SeparatePrecise;
+                                res.collisionKind = eSpriteColKind.PrecisePerFrame;
                             }
 
                             res.collisionTolerance = Convert.ToInt32(sprite.coltolerance);
@@ -2104,7 +2104,7 @@ namespace SolbeTec.Resources
                                             res.frames.Add(cframe);
                                             break;
                                         }
-                                    case eGMSpriteType.SpineSprite:
+                                    case eGMSpriteType.Spine:
                                         {
                                             GMSpriteFrame_Model frame = sprite.frames[0];
                                             GMSpriteFrame cframe = CheckAndFindReference(frame.id, _project, false) as GMSpriteFrame;
@@ -2145,7 +2145,7 @@ namespace SolbeTec.Resources
                             res.width = Convert.ToInt32(sprite.width);
 
                             //Do Spine/SWF URL Link
-                            if (eGMSpriteType.SpineSprite == res.type || eGMSpriteType.Vector == res.type)
+                            if (eGMSpriteType.Spine == res.type || eGMSpriteType.Vector == res.type)
                             {
                                 SWFAndSpineSprites.Add(res);
                             }
@@ -2523,7 +2523,7 @@ namespace SolbeTec.Resources
                             string oldTilesetPath = ResourceManager.GetTileMapPath(set.id);
                             // The tileset image is optional. It is copied only when the old file
                             // exists.
-                            if (FileSystem.FileExists(oldTilesetPath).wait() == FileError.Success)
+                            if (FileSystem.FileExists(oldTilesetPath).wait() == FileError.OK)
                             {
                                 globalAction.CopyFile(oldTilesetPath, tilesetPath);
                             }

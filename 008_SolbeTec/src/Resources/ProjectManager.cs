@@ -1175,7 +1175,7 @@ namespace SolbeTec.Resources
                     {
                         // Only NotFound counts as missing. Any other error goes to the empty error
                         // callback and the file is kept.
-                        if (result is FileError && (FileError)result == FileError.NotFound)
+                        if (result is FileError && (FileError)result == FileError.FileNotFound)
                         {
                             lock (missingIncludedFiles)
                             {

@@ -261,11 +261,11 @@ namespace SolbeTec.Resources
             Room_ItemOwnerLayerFrozenConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             // sprite defaults
-            Sprite_DefaultSpriteAnimMode = eAnimSpeedType.FPS;
+            Sprite_DefaultSpriteAnimMode = eAnimSpeedType.FramesPerSecond;
             Sprite_DefaultSpriteAnimSpeed = 30;
             Sprite_DefaultSpriteAssetLayerAnimSpeed = 1.0f;
-            DefaultSpriteOrigin = eOrigin.Centre;
-            DefaultSpriteCollisionMaskKind = eSpriteColKind.Bounding;
+            DefaultSpriteOrigin = eOrigin.MiddleCentre;
+            DefaultSpriteCollisionMaskKind = eSpriteColKind.Rectangle;
             DefaultIncludedFileMethod = ResourcesHelper.eIncludedFileOption.Properties;
 
             // nineslice defaults
@@ -276,7 +276,7 @@ namespace SolbeTec.Resources
             NinesliceBottomGuideColour = new Colour(0xFFFF00FFu);
 
             NinesliceHighlightColour = new Colour(0x66FF8A00u);
-            NinesliceHighlightStyle = GMNineSliceData.eHighlightStyle.Full;
+            NinesliceHighlightStyle = GMNineSliceData.eHighlightStyle.Overlay;
 
             // object editor defaults
             Event_ShowDefaultComment = true;

@@ -32,11 +32,6 @@ namespace SolbeTec.Resources
 		}
 	}
 
-	/// <summary>How the inside of a vector shape is filled; the style group holds a list of them.</summary>
-	public class FillStyleData
-	{
-	}
-
 	public class SolidFillStyleData : FillStyleData
 	{
 		/// <summary>Colour as 0xRRGGBBAA.</summary>

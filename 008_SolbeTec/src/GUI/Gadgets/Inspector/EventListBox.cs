@@ -221,7 +221,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector {
                     cobjIcon.RequestDisabled = false;
                     // Matches the main icon's width so both icons line up.
                     cobjIcon.Width = new GUIAlignmentInput(icon.Width.value, eGUIAlignmentMode.Pixel);
-                    refObj = ev.collisionObjectId?.resource as GMObject;
+                    refObj = ev.collisionObjectId as GMObject;
                     if (refObj != null) {
                         iconPath = refObj.adapter<IDEResourceAdapter>().iconPath;
                     }

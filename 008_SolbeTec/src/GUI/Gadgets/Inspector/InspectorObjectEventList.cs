@@ -179,7 +179,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             m_menu.AddSeparator();
             m_menu.AddLocalisedEntry("ObjectEditor_ChangeEvent", Menu_ChangeEvent).Active = hasSelection;
             
-            GMProject project = ObjectRes?.project?.resource as GMProject;
+            GMProject project = ObjectRes?.project as GMProject;
             // Converting between DnD and script is offered only for non-ECMA projects.
             if (project != null && !project.isEcma)
             {
@@ -231,7 +231,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                                                                      string str = objAdapter.GetDefaultEventContent(false);
                                                                      // _colObjId is set only for collision events; other
                                                                      // events pass a null collision object.
-                                                                     GMObject colObj = _colObjId?.resource as GMObject;
+                                                                     GMObject colObj = _colObjId as GMObject;
                                                                      GMEvent newEvent = objAdapter.AddNewEvent(_eventNum, _subEventNum, colObj, m_moduleOwner, str);
 
                                                                      m_eventListBox.SingleSelectItem(newEvent);
@@ -290,7 +290,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             ResourceMenuHelper.BuildObjectEventsContextMenu(this, (_eventNum, _subEventNum, _colObjId) =>
                                                                   {
                                                                       GMObjectAdapter objAdapter = ObjectRes?.adapter<GMObjectAdapter>();
-                                                                      GMObject colObj = _colObjId?.resource as GMObject;
+                                                                      GMObject colObj = _colObjId as GMObject;
                                                                       objAdapter?.ChangeEvent(changeEvent, _eventNum, _subEventNum, colObj, m_moduleOwner);
                                                                   }).ActivateMenuAtMousePos(this);
         }

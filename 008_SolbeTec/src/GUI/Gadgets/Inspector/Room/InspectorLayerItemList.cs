@@ -215,10 +215,10 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                 else {
                     string itemId = null;
                     if (layerItem is GMRSpriteGraphic) {
-                        itemId = ((GMRSpriteGraphic)layerItem).spriteId?.resource?.name;
+                        itemId = ((GMRSpriteGraphic)layerItem).spriteId?.name;
                     }
                     else if (layerItem is GMRSequenceGraphic) {
-                        itemId = ((GMRSequenceGraphic)layerItem).sequenceId?.resource?.name;
+                        itemId = ((GMRSequenceGraphic)layerItem).sequenceId?.name;
                     }
 
                     if (itemId != null && itemId.IndexOf(_searchFor, StringComparison.OrdinalIgnoreCase) != -1) {
@@ -347,7 +347,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                     matches.Add(layerInst);
                 }
                 else {
-                    string objType = layerInst.objectId?.resource?.name;
+                    string objType = layerInst.objectId?.name;
                     if (objType != null && objType.IndexOf(_searchFor, StringComparison.OrdinalIgnoreCase) != -1) {
                         matches.Add(layerInst);
                     }

@@ -22,7 +22,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
         {
             // Entries are added on each bind, with the dictionary keeping the latest gadget for
             // each kind.
-            foreach (eSpriteColKind entry in new[] { eSpriteColKind.Precise, eSpriteColKind.RecCenteredAligned, eSpriteColKind.RecBox, eSpriteColKind.Ellipse, eSpriteColKind.Disabled, eSpriteColKind.Diamond, eSpriteColKind.RecTrue })
+            foreach (eSpriteColKind entry in new[] { eSpriteColKind.Precise, eSpriteColKind.Rectangle, eSpriteColKind.RectangleRotation, eSpriteColKind.Ellipse, eSpriteColKind.Disabled, eSpriteColKind.Diamond, eSpriteColKind.RecTrue })
             {
                 GUIBase item = ListBox.MakeEnumItem(typeof(eSpriteColKind), entry.ToString());
                 m_collisionEntries[entry] = item;

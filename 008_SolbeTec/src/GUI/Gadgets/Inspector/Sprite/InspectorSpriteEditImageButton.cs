@@ -88,12 +88,12 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
 
       switch (_sprite.type)
       {
-        case eGMSpriteType.StandardBitmap: return true;
+        case eGMSpriteType.Bitmap: return true;
         // An empty or missing preference path counts as no editor, and the button stays
         // deactivated.
-        case eGMSpriteType.VectorShape: return !String.IsNullOrEmpty(
+        case eGMSpriteType.SWF: return !String.IsNullOrEmpty(
                                                  PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.SWF_Editor", false));
-        case eGMSpriteType.SVGShape: return !String.IsNullOrEmpty(
+        case eGMSpriteType.Vector: return !String.IsNullOrEmpty(
                                                  PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.SVG_Editor", false));
         case eGMSpriteType.Spine: return !String.IsNullOrEmpty(
                                                  PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Spine_Editor", false));

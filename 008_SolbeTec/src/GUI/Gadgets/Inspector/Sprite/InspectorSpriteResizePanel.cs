@@ -45,7 +45,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
 
         // Vector, SVG and Spine sprites, and sprites that already have an edit kind, leave the
         // button off.
-        if (m_sprite != null && m_sprite.type == eGMSpriteType.StandardBitmap && m_sprite.GetInspectableEditKind() == eEditKind.NONE)
+        if (m_sprite != null && m_sprite.type == eGMSpriteType.Bitmap && m_sprite.GetInspectableEditKind() == eEditKind.NONE)
           m_btnResize.Deactivated = false;
         else
           m_btnResize.Deactivated = true;
