@@ -206,6 +206,8 @@ namespace SolbeTec.Resources
 		#endregion
 
 		public static implicit operator List<T>(ResourceList<T> _list) => _list?.m_list.ToList();
+		/// <summary>Wraps a copy of the list, so a list built elsewhere can be assigned to a resource list property.</summary>
+		public static implicit operator ResourceList<T>(List<T> _list) => _list == null ? null : new ResourceList<T>(_list);
 	}
 
 	public static class ResourceListExtensions

@@ -134,6 +134,47 @@ namespace SolbeTec.Resources
 			if (!unique && _broadcast) MessageIO.ShowWarning("A folder with that name already exists: " + _newName);
 			return unique;
 		}
+
+		/// <summary>A letter or underscore, then letters, digits and underscores.</summary>
+		public static bool IsValidVariableName(string _name)
+		{
+			if (string.IsNullOrEmpty(_name) || !(char.IsAsciiLetter(_name[0]) || _name[0] == '_')) return false;
+			return _name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
+		}
+
+		/// <summary>
+		/// Every character a variable name can't hold becomes '_', and a name that would start with
+		/// a digit (or is empty) gets a leading '_'.
+		/// </summary>
+		public static string MakeValidVariableName(string _name)
+		{
+			string name = new string((_name ?? string.Empty).Select(c => char.IsAsciiLetterOrDigit(c) || c == '_' ? c : '_').ToArray());
+			return IsValidVariableName(name) ? name : "_" + name;
+		}
+
+		/// <summary>Not empty, and no character the platform forbids in file names.</summary>
+		public static bool IsValidFilename(string _name)
+		{
+			return !string.IsNullOrEmpty(_name) && _name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
+		}
+
+		/// <summary>
+		/// No other resource of the resource's project (or of the current one, for a resource not
+		/// yet added) has the name; resources whose names need not be unique always pass.
+		/// </summary>
+		public static bool ValidateResourceNameIsUnique(ResourceBase _resource, string _name)
+		{
+			if (_resource != null && !_resource.NameMustBeUnique()) return true;
+			GMProject project = _resource?.project ?? ProjectInfo.Current;
+			ResourceBase other = project?.FindResourceByName(_name, _resource?.GetType());
+			return other == null || other == _resource;
+		}
+
+		/// <summary>The folder name rules of FolderNameValidator, without any message.</summary>
+		public static bool ValidateFolderName(ResourceBase _resource, string _name)
+		{
+			return FolderNameValidator(_resource, _name, false);
+		}
 	}
 
 	/// <summary>

@@ -5,7 +5,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.Plugins;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.Resources
 {

@@ -85,7 +85,7 @@ namespace SolbeTec.Resources
 			// Drawing happens between the push and pop, so the shape lands in the new render
 			// target rather than the current scene target.
 			Scene.PushRenderTarget( texRef, true );
-			float[] viewMatrix = shape.adapter<GMShapeAdapter>().GetUniformViewMatrix( 0, 0, _width, _height );
+			Matrix4 viewMatrix = shape.adapter<GMShapeAdapter>().GetUniformViewMatrix( 0, 0, _width, _height );
 			ColorTransform defaultTransform = new ColorTransform();
 			ShapeRenderer.DrawShape( shape, viewMatrix, defaultTransform, true, false );
 			Scene.PopRenderTarget();

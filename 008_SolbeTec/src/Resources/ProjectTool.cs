@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using Newtonsoft.Json;
@@ -149,7 +151,7 @@ public static class ProjectTool
 			File.WriteAllText(projectToolScript, _args);
 			var script = (convertingLegacyFormat ? "QUIET " : "");
 
-			if (Platform.OSType != Platform.eOSType.OSX)
+			if (global::Core.CoreOS.System.Platform.OSType != OSType.MacOS)
 			{
 				prog = new CmdProcess("", "", eOutputStream.kNoOutput, true);
 			}

@@ -16,7 +16,7 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.Plugins;
 using SolbeTec.Utils;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using ContextMenu = SolbeTec.GUI.Gadgets.ContextMenu;
 using Directory = System.IO.Directory;
 using Thread = System.Threading.Thread;

@@ -328,6 +328,10 @@ namespace SolbeTec.FileAPI
         {
             return ReadBinary(_path, null, null, 0, null, null);
         }
+        public static IFileRequest ReadBinary(string _path, FileOpCompleteCallback _oncomplete)
+        {
+            return ReadBinary(_path, _oncomplete, null, 0, null, null);
+        }
         public static IFileRequest ReadBinary(string _path, 
                                               FileOpCompleteCallback   _oncomplete, 
                                               FileOpErrorCallback      _onerror )
@@ -672,6 +676,10 @@ namespace SolbeTec.FileAPI
             _path = PreprocessPath(_path);
             return ms_FileSystem.CreateDirectory(_path, _oncomplete, _onerror);
         }
+        public static IFileRequest CreateDirectory(string _path)
+        {
+            return CreateDirectory(_path, null, null);
+        }
 
         //
         // Directory/File queries
@@ -735,6 +743,10 @@ namespace SolbeTec.FileAPI
             // as written before expansion.
             _path = PlatformSafePath(_path.Expand());
             return ms_FileSystem.FileExists(_path, _oncomplete, _onerror);
+        }
+        public static IFileRequest FileExists(string _path)
+        {
+            return FileExists(_path, null, null);
         }
 
         //
@@ -872,6 +884,10 @@ namespace SolbeTec.FileAPI
             _srcfile = PreprocessPath(_srcfile);
             _destfile = PreprocessPath(_destfile);
             return ms_FileSystem.CopyFile(_srcfile, _destfile, _oncomplete, _onerror, _priority, _onupdate, _userData);        
+        }
+        public static IFileRequest CopyFile(string _srcfile, string _destfile)
+        {
+            return CopyFile(_srcfile, _destfile, null, null, 0, null, null);
         }
         
         public static IFileRequest CopyFile(

@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using SolbeTec.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 using FendaRen;

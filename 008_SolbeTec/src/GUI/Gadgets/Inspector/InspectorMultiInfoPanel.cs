@@ -1,9 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.Core.Utils;
 
 namespace SolbeTec.GUI.Gadgets.Inspector;

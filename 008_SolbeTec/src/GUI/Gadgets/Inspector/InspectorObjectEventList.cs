@@ -4,7 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using SmartAssembly.Attributes;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
