@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 
 namespace SolbeTec.Resources {
 	[DataContract]
-	public class GMProject : ResourceBase, IResourceContainer {
+	public partial class GMProject : ResourceBase, IResourceContainer {
 		/// <summary>
 		/// Entry of the resources list: the resource plus the order written to the project file.
 		/// </summary>
@@ -1766,6 +1766,16 @@ namespace SolbeTec.Resources {
       // cleared in both callbacks.
       mForceSave = true;
       Save(( ResourceBase _sender ) => { mForceSave = false; _onSuccess( _sender ); }, _onUpdate, ( ResourceBase _sender ) => { mForceSave = false; _onFailed( _sender ); } );
+    }
+
+    /// <summary>Save or FullSave, reporting through the parameters' callbacks.</summary>
+    public void SaveProject(SaveParameters _params) {
+      if (_params.SaveFrom != null) SetSaveFrom(_params.SaveFrom);
+      OnLoadSaveSuccess onSuccess = ( ResourceBase _sender ) => _params.OnSuccess?.Invoke( _sender );
+      OnLoadSaveUpdate onUpdate = ( ResourceBase _sender, float _progress ) => _params.OnUpdate?.Invoke( _progress );
+      OnLoadSaveFailed onFailed = ( ResourceBase _sender ) => _params.OnFailed?.Invoke( _sender, new Exception( "Project save failed" ) );
+      if (_params.IsFullSave) FullSave(onSuccess, onUpdate, onFailed);
+      else Save(onSuccess, onUpdate, onFailed);
     }
 
     public void SetSaveFrom(string _saveFrom) {

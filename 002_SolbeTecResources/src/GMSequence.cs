@@ -269,6 +269,10 @@ namespace SolbeTec.Resources
             set => SetValueAndThrowChange(value, ref m_eventStubScript);
         }
 
+        /// <summary>The size of the sequence's area at frame 0, as the editor last measured it.</summary>
+        [IgnoreDataMember] public float seqWidth { get; set; }
+        [IgnoreDataMember] public float seqHeight { get; set; }
+
         public GMSequence()
         {
             // This is assigned through the property so the change is raised. The version here must

@@ -99,6 +99,50 @@ namespace SolbeTec.Resources
 				Current = _project;
 		}
 
+		/// <summary>The user's own project (the current one), as opposed to the prefab projects it uses.</summary>
+		public static GMProject UserProject => Current;
+
+		/// <summary>Where the environment's prefab packages are kept.</summary>
+		public static PrefabCentralPaths PrefabCentralPaths { get; } = new PrefabCentralPaths();
+
+		/// <summary>True while a project load is under way.</summary>
+		public static bool IsLoading => Loading != null;
+
+		/// <summary>Developer setting: links the loader can't resolve are let through rather than failing.</summary>
+		public static bool SerialiserDeveloperLeniencyMode = false;
+
+		/// <summary>
+		/// Makes a loaded project the current one; a project read from a read-only file system is
+		/// marked read-only.
+		/// </summary>
+		public static void SetProjectActive( GMProject _project, bool _readOnlyFileSystem )
+		{
+			SetProjectAsCurrent( _project );
+			if( _readOnlyFileSystem && _project != null )
+				_project.isReadOnly = true;
+		}
+
+		/// <summary>
+		/// LoadProject with the newer callbacks: success carries whether the project was upgraded
+		/// from an older version, progress is a plain fraction, and a load that can't start (one is
+		/// already running, or the project file can't be read) fails at once.
+		/// </summary>
+		public static void LoadProjectOnTask( string _path, bool _setActive, YYPSerialiser.SerialiserSettings _settings, bool _readOnlyFileSystem,
+			Action<ResourceBaseLoadSuccess> _onSuccess, Action<float> _onProgress, Action<ResourceBaseLoadFailed> _onFailed )
+		{
+			bool started = LoadProject( _path, _setActive,
+				( ResourceBase _res ) =>
+				{
+					IJSONSerialise js = _res;
+					bool versionChanged = js.loadedVersion is not null && js.resourceVersion != null && js.loadedVersion.ToString() != js.resourceVersion;
+					_onSuccess?.Invoke( new ResourceBaseLoadSuccess( _res, versionChanged ) );
+				},
+				( ResourceBase _res, float _progress ) => _onProgress?.Invoke( _progress ),
+				( ResourceBase _res ) => _onFailed?.Invoke( new ResourceBaseLoadFailed( _res, new Exception( "Could not load project " + _path ) ) ) );
+			if( !started )
+				_onFailed?.Invoke( new ResourceBaseLoadFailed( null, new Exception( Loading != null ? "Another project is loading" : "Could not read project " + _path ) ) );
+		}
+
 		public static bool CloseProject( GMProject _project )
 		{
 			if( Projects.Remove( _project ) )

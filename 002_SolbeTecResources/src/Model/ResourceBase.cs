@@ -22,6 +22,28 @@ namespace SolbeTec.Resources
 		public delegate void OnProgressBarUpdate(float _progress);
 
 		/// <summary>
+		/// What a project save reports to: success, progress, and failure with its exception; and
+		/// whether every resource is written (a full save) and what started it.
+		/// </summary>
+		public class SaveParameters
+		{
+			public OnLoadSaveSuccess OnSuccess { get; }
+			public OnProgressBarUpdate OnUpdate { get; }
+			public Action<ResourceBase, Exception> OnFailed { get; }
+			public bool IsFullSave { get; }
+			public string SaveFrom { get; }
+
+			public SaveParameters(OnLoadSaveSuccess _onSuccess, OnProgressBarUpdate _onUpdate, Action<ResourceBase, Exception> _onFailed, bool _isFullSave = false, string _saveFrom = null)
+			{
+				OnSuccess = _onSuccess;
+				OnUpdate = _onUpdate;
+				OnFailed = _onFailed;
+				IsFullSave = _isFullSave;
+				SaveFrom = _saveFrom;
+			}
+		}
+
+		/// <summary>
 		/// A reference that was patched in after loading: the resource and the property it went into.
 		/// </summary>
 		public class SIdRefProp
@@ -137,6 +159,8 @@ namespace SolbeTec.Resources
 		[InspectableIgnore] public ResourceState State { get; set; } = ResourceState.Created;
 		[InspectableIgnore] public bool IsActive => State == ResourceState.Active || State == ResourceState.Undoing || State == ResourceState.Redoing;
 		[InspectableIgnore] public bool isDirty { get; set; }
+		/// <summary>Whether the resource has changes not yet saved (the same flag as isDirty).</summary>
+		[InspectableIgnore] public bool isModified => isDirty;
 		[InspectableIgnore] public bool needsRefresh { get; set; }
 		[InspectableIgnore] public bool hasDisappearedFromDisk { get; set; }
 		[InspectableIgnore] public int sortOrder { get; set; }
@@ -208,6 +232,9 @@ namespace SolbeTec.Resources
 		public virtual bool IsGhost() => false;
 
 		public bool IsInPrefabProject() => false;
+
+		/// <summary>For a ghost, the prefab package file it was read from; null otherwise.</summary>
+		public ResourceGhostInfo ResourceGhostInfo { get; set; }
 
 		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
 		public void WhileNotWatchingFilesDo(Action _action)
