@@ -16,12 +16,12 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Resources;
-using SolbeTec.Tools;
 using SolbeTec.User;
 
 namespace SolbeTec.GMDebug {
 	public static class DebuggerManager
 	{
+		static WindowManager WindowManager => IDE.WindowManager;
 		public static WeakEventStruct<EmptyCallback> OnRunStarted = new WeakEventStruct<EmptyCallback>();
 		public static WeakEventStruct<EmptyCallback> OnSessionStart = new WeakEventStruct<EmptyCallback>();
 		public static WeakEventStruct<EmptyCallback> OnSessionStopped = new WeakEventStruct<EmptyCallback>();
@@ -672,7 +672,7 @@ namespace SolbeTec.GMDebug {
 
 			// this only matters on ios
 			// physical ios devices will let us connect normally, the virtual ios device expects wifi always
-			if (TargetManager.Platform == "tvos" || (TargetManager.Platform == "ios" && global::Core.CoreOS.System.Platform.OSType != global::Core.CoreOS.OS.macOS))
+			if (TargetManager.Platform == "tvos" || (TargetManager.Platform == "ios" && global::Core.CoreOS.System.Platform.OSType != global::Core.CoreOS.System.OSType.MacOS))
 			{
 				var deviceManager = SolbeTec.User.DeviceManager.GetPlatformDeviceManager(TargetManager.Platform == "tvos" ? "tvos" : "ios");
 				var save = deviceManager.Save();
@@ -687,7 +687,7 @@ namespace SolbeTec.GMDebug {
 
 						ms_dialog = ConfirmDialog.ShowDialog("MessageDialog", _result =>
 						{
-							if (_result == ConfirmDialog.eResult.YES)
+							if (_result == ConfirmDialog.eResult.Yes)
 							{
 								SolbeTec.User.DeviceEditor.EditDevices(TargetManager.Platform, false);
 							}
@@ -1105,7 +1105,7 @@ namespace SolbeTec.GMDebug {
 
             m_messageDialog = ConfirmDialog.ShowDialog("Debugger_ConnectTimeoutDialog", _result =>
             {
-				if(_result == ConfirmDialog.eResult.YES) {
+				if(_result == ConfirmDialog.eResult.Yes) {
 					Disconnect();
                 }
             }, null, "Debugger_ConnectTimeoutTitle");
@@ -1327,7 +1327,7 @@ namespace SolbeTec.GMDebug {
 					if (obj != null)
 					{
 						GMObject otherObj =null;
-						if (_scriptPos.EventId == GMEvent.evt_collision && !String.IsNullOrEmpty(_scriptPos.CollisionObjName))
+						if (_scriptPos.EventId == GMEvent.EV_COLLISION && !String.IsNullOrEmpty(_scriptPos.CollisionObjName))
 							otherObj = ResourcesHelper.RetrieveResourceByName(_scriptPos.CollisionObjName) as GMObject;
 
 						var evnt = obj.FindEvent(_scriptPos.EventId, _scriptPos.SubEventId, otherObj);

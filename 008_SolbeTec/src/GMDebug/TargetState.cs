@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using SolbeTec.GMDebug.Debugger;
 using SolbeTec.GMDebug.Networking;
 using SolbeTec.Resources;
-using static SolbeTec.GMDebug.Debugger.Types;
+using SolbeTec.GMDebug.Debugger.Types;
 
 namespace SolbeTec.GMDebug;
 
@@ -199,7 +199,7 @@ public class TargetState
 
     public string CodeErrorString { get; internal set; }
 
-    public List<Types.yyTexture> TextureData { get; internal set; }
+    public List<yyTexture> TextureData { get; internal set; }
     public bool LoadingTextures { get; internal set; }
 
     public List<WatchEntry> Watches { get; internal set; }

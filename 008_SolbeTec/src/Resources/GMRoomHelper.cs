@@ -12,6 +12,20 @@ namespace SolbeTec.Resources
     public static class GMRoomHelper
     {
         /// <summary>
+        /// Depth-first search of the layers for the instance with this name; null when none has it.
+        /// </summary>
+        public static GMRInstance FindInstance(IReadOnlyList<GMRLayer> _layers, string _name)
+        {
+            foreach (GMRLayer l in _layers)
+            {
+                GMRInstance inst = (l as GMRInstanceLayer)?.instances.FirstOrDefault(_i => _i.name == _name) ?? FindInstance(l.layers, _name);
+                if (inst != null)
+                    return inst;
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Depth-first search for the layer that directly contains _findlayer; top-level layers get
         /// _parentlayer back, and null means it was not found.
         /// </summary>

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using SolbeTec.GM;
 using SolbeTec.GMDebug.Debugger.Types;
 using SolbeTec.GMDebug.Loading;
 using SolbeTec.GMDebug.Utils;
-using SolbeTec.GMDebug.Utils.Wrappers;
 
 namespace SolbeTec.GMDebug.Debugger;
 

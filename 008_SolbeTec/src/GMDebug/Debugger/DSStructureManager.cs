@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SolbeTec.GMDebug.Debugger.Types;
 using SolbeTec.GMDebug.Loading;
 using SolbeTec.GMDebug.Utils;
-using SolbeTec.GMDebug.Utils.Wrappers;
 
 namespace SolbeTec.GMDebug.Debugger;
 

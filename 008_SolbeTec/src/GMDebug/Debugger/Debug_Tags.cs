@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GMInterop.Code;
 
 namespace SolbeTec.GMDebug.Debugger
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SolbeTec.GMDebug.Utils.Wrappers;
 
 namespace SolbeTec.GMDebug.Debugger;
 

@@ -1,5 +1,3 @@
-using GmlDebugger;
-using GmlParserLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -12,4 +12,8 @@ internal enum eNetworkError
 	LoginError = 4,
 	InvalidGameStructure = 5,
 	VersionError = 6,
+	RunnerScriptsError = 7,
+	InvalidNetworkMsg = 8,
+	World_Corrupt = 9,
+	Mem_Corrupt = 10,
 }

@@ -63,7 +63,7 @@ namespace SolbeTec.GMDebug.Networking
                 m_connectionState = eConnectionState.LoadingGameData;
 
                 bool versionError = false;
-                if (GameLayout.ParseGameLayout(Buff, size, out versionError) == false)
+                if (GameLayout.ParseGameLayout(Buff, size, ref versionError) == false)
                 {
                     Log.WriteLine(eLog.Error, "ERROR - Game structure data invalid");
                     state = eSocketState.Error;
@@ -239,7 +239,7 @@ namespace SolbeTec.GMDebug.Networking
         {
             if (state != eSocketState.Connected || _size == 0) return false;
 
-            Debug.Assert(_size <= _buff.StorageBuffer.Length);
+            YYDebug.Assert(_size <= _buff.StorageBuffer.Length);
 
             if (m_tell + _size > m_sendBuffer.Length)
             {

@@ -151,7 +151,7 @@ namespace SolbeTec.GMDebug.Networking
                     }
 
                     bool versionError = false;
-                    if (GameLayout.ParseGameLayout(Buff, recSize, out versionError) == false)
+                    if (GameLayout.ParseGameLayout(Buff, recSize, ref versionError) == false)
                     {
                         Log.WriteLine(eLog.Error | eLog.NoMsgBox, "ERROR - Game structure data invalid");
                         state = eSocketState.Error;
@@ -334,7 +334,7 @@ namespace SolbeTec.GMDebug.Networking
             if (state != eSocketState.Connected || _size == 0)
                 return false;
 
-            Debug.Assert(_size <= _buff.StorageBuffer.Length);
+            YYDebug.Assert(_size <= _buff.StorageBuffer.Length);
 
             if (m_tell + _size > m_sendBuffer.Length)
             {
