@@ -114,6 +114,12 @@ namespace SolbeTec.Resources
 	{
 		private static readonly char[] InvalidFolderChars = System.IO.Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).Distinct().ToArray();
 
+		/// <summary>A variable name starts with a letter or underscore and holds only letters, digits and underscores.</summary>
+		public static bool IsValidVariableName(string _name)
+		{
+			return !string.IsNullOrEmpty(_name) && (char.IsLetter(_name[0]) || _name[0] == '_') && _name.All(c => char.IsLetterOrDigit(c) || c == '_');
+		}
+
 		/// <summary>A folder name is not blank, holds no path characters and is unique among its siblings.</summary>
 		public static bool CheckValidFolderName(IResourceContainer _parent, string _name)
 		{

@@ -73,7 +73,7 @@ namespace SolbeTec.DnD
                 m_iconTexture = TextureManager.Load(Definition.ImageFileName);
                 if ((actualTexture = m_iconTexture.GetActualTexture()) != null)
                 {
-                    actualTexture.Mode = global::Core.CoreOS.Graphics.RendererTextureMode.POINT;
+                    actualTexture.Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.Nearest;
                 }
                 return m_iconTexture;
             }

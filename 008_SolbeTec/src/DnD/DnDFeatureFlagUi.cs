@@ -6,6 +6,7 @@ namespace SolbeTec.DnD;
 
 public sealed class DnDFeatureFlagUi
 {
+    static WindowManager WindowManager => IDE.WindowManager;
     /// <summary>
     /// A set, so a category that fails several times is listed only once.
     /// </summary>

@@ -22,6 +22,8 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
+using GMLInfo = SolbeTec.GMLParserLibrary.GMLInfo;
+using GMLLexer = SolbeTec.GMLParserLibrary.GMLLexer;
 
 namespace SolbeTec.DnD
 {
@@ -30,6 +32,7 @@ namespace SolbeTec.DnD
     /// </summary>
     public static class DnDManager
     {
+        static WindowManager WindowManager => IDE.WindowManager;
         /// <summary>
         /// Default organization.
         /// </summary>
@@ -837,7 +840,7 @@ namespace SolbeTec.DnD
 
         private static IFileRequest SaveToFile(string _filename, string _content)
         {
-            return FileSystem.WriteText(_filename, _content);
+            return FileSystem.WriteText(_filename, _content, null, null);
         }
 
         private static void SetDocumentBreakpoints(DnDNode _node, string _filename, ResourceBase _resource, ResourceBase _subresource)
@@ -1069,7 +1072,7 @@ namespace SolbeTec.DnD
                 if ((FileError)_result != FileError.OK)
                     return;
                 files.Add(MacroExpansion.Expand(layoutFile), string.IsNullOrEmpty(_newFile) ? null : GetLayoutSavePath(_newFile));
-            }).wait();
+            }, null).wait();
 
             return files;
         }

@@ -8,14 +8,12 @@ using SolbeTec.DnD.Arguments;
 using SolbeTec.DnD.Definitions;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Drawing;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
-using SolbeTec.TextEditor.AutoComplete.Contexts;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using FendaRen;
 using static SolbeTec.Core.Utils.DnDLanguage;
 
@@ -231,7 +229,7 @@ namespace SolbeTec.DnD
             int scriptRow = 0, scriptCol = 0;
             string sourceFile = string.Empty;
             string resPath = null;
-            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction ( fnName, ref sourceFile, ref scriptRow, ref scriptCol, ref resPath, null );
+            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction ( fnName, ref sourceFile, out scriptRow, out scriptCol, out resPath, null );
             if ( res != null )
             {
                 GUIBase parent = GetParentWindow ( );
@@ -719,7 +717,7 @@ namespace SolbeTec.DnD
             foreach (var kp in GetArgumentMap())
                 macroExpansion.add(kp.Key, kp.Value);
 
-            var story = Language.GetString_Unexpanded(RetrieveLocalisation(Action.Story, macroExpansion.all));
+            var story = Language.GetString_Unexpanded(RetrieveLocalisation(Action.Story, macroExpansion.get_all()));
 
             // Default macros are added only after the localised story has been fetched, so they
             // take part in the final expansion only.

@@ -3,7 +3,6 @@ using System.IO;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
-using SolbeTec.Resources.FileAPI;
 using YYPrefs.yy_prefs.compression;
 
 namespace SolbeTec.DnD
@@ -34,8 +33,8 @@ namespace SolbeTec.DnD
 				}, (a, b, c) =>
 				{
 					StudioConsole.WriteLine("Failed to load patch file '{0}' for DnD library.", _filename);
-				}, -999);
-			});
+				}, -999, null);
+			}, null);
 		}
 
 		/// <summary>

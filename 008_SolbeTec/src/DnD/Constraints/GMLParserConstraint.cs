@@ -1,5 +1,4 @@
 using SolbeTec.GMLParserLibrary;
-using SolbeTec.GMS_Proxy;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 

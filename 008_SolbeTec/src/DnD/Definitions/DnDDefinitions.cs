@@ -4,14 +4,10 @@ using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
-using SolbeTec.Packaging.YYZ_Defines;
 using SolbeTec.Resources;
-using YYPrefs;
-using Logger = YYPrefs.yy_prefs.log.Logger;
 using System.IO;
 using System.Linq;
 using SolbeTec;
-using SolbeTec.Sprites_Manager;
 
 namespace SolbeTec.DnD.Definitions
 {

@@ -1,6 +1,5 @@
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Sprites_Manager;
 
 namespace SolbeTec.DnD.Gadgets
 {
@@ -25,7 +24,7 @@ namespace SolbeTec.DnD.Gadgets
 	{
 		public string LocalisedGadgetName => "GMLVisual_Gadget_Grid";
 		
-		[CSS("group_index", description: "DnD GUI gadget group name")]
+		[CSS("group_index", _description: "DnD GUI gadget group name")]
 		public int GroupIndex { get; set; }
 		
 		public System.Collections.Generic.List<System.Reflection.PropertyInfo> GetEditableProperties()
@@ -62,7 +61,7 @@ namespace SolbeTec.DnD.Gadgets
 		
 		public string LocalisedGadgetName => "GMLVisual_Gadget_Label";
 		
-		[CSS("group_index", description: "DnD GUI gadget group name")]
+		[CSS("group_index", _description: "DnD GUI gadget group name")]
 		public int GroupIndex { get; set; }
 		
 		public System.Collections.Generic.List<System.Reflection.PropertyInfo> GetEditableProperties()
@@ -92,7 +91,7 @@ namespace SolbeTec.DnD.Gadgets
 	{
 		public string LocalisedGadgetName => "GMLVisual_Gadget_StackPanel";
 		
-		[CSS("group_index", description: "DnD GUI gadget group name")]
+		[CSS("group_index", _description: "DnD GUI gadget group name")]
 		public int GroupIndex { get; set; }
 		
 		public System.Collections.Generic.List<System.Reflection.PropertyInfo> GetEditableProperties()

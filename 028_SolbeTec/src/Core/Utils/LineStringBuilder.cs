@@ -24,26 +24,27 @@ namespace SolbeTec.Core.Utils
             m_builder = new StringBuilder(_capacity);
         }
 
-        public void Append(string _append)
+        public LineStringBuilder Append(string _append)
         {
             if (_append == null)
-            { return; }
+            { return this; }
 
             m_builder.Append(_append);
             // Split gives one more piece than there are separators. "a\nb\n" splits into 3 pieces,
             // adding 2 lines. A lone '\r' is not counted.
             CurrentLine += _append.Split('\n').Length - 1;
+            return this;
         }
 
-        public void AppendFormat(string _append, params object[] _args)
+        public LineStringBuilder AppendFormat(string _append, params object[] _args)
         {
             if (_append == null)
-            { return; }
+            { return this; }
 
-            Append(string.Format(_append, _args));
+            return Append(string.Format(_append, _args));
         }
 
-        public void AppendLine(string _append = null)
+        public LineStringBuilder AppendLine(string _append = null)
         {
             if (_append != null)
             { Append(_append); }
@@ -51,6 +52,7 @@ namespace SolbeTec.Core.Utils
             // Writes Environment.NewLine, which may be "\r\n", and counts it as exactly one line.
             m_builder.AppendLine();
             ++CurrentLine;
+            return this;
         }
 
         public override string ToString()
