@@ -10,8 +10,6 @@ namespace Core.CoreOS.FileAPI
 		Processing = 1,
 		OK = 0,
 		NoError = 0,
-		success = 0,
-		eNoError = 0,
 		FileNotFound = -1,
 		Locked = -2,
 		DirectoryNotFound = -3,

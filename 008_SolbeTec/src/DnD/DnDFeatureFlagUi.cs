@@ -6,7 +6,6 @@ namespace SolbeTec.DnD;
 
 public sealed class DnDFeatureFlagUi
 {
-    static WindowManager WindowManager => IDE.WindowManager;
     /// <summary>
     /// A set, so a category that fails several times is listed only once.
     /// </summary>

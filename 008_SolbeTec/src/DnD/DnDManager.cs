@@ -32,7 +32,6 @@ namespace SolbeTec.DnD
     /// </summary>
     public static class DnDManager
     {
-        static WindowManager WindowManager => IDE.WindowManager;
         /// <summary>
         /// Default organization.
         /// </summary>

@@ -21,7 +21,6 @@ using SolbeTec.User;
 namespace SolbeTec.GMDebug {
 	public static class DebuggerManager
 	{
-		static WindowManager WindowManager => IDE.WindowManager;
 		public static WeakEventStruct<EmptyCallback> OnRunStarted = new WeakEventStruct<EmptyCallback>();
 		public static WeakEventStruct<EmptyCallback> OnSessionStart = new WeakEventStruct<EmptyCallback>();
 		public static WeakEventStruct<EmptyCallback> OnSessionStopped = new WeakEventStruct<EmptyCallback>();

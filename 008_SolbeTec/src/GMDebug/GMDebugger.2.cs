@@ -68,7 +68,7 @@ namespace SolbeTec.GMDebug.Utils
 		public static DebuggerCache Load(string _filename)
 		{
 			_filename = MacroExpansion.Expand(_filename);
-			if (FileSystem.FileExists(_filename, null, null).wait() != FileError.success)
+			if (FileSystem.FileExists(_filename, null, null).wait() != FileError.OK)
 			{
 				return null;
 			}
@@ -103,7 +103,7 @@ namespace SolbeTec.GMDebug.Utils
 			var folder = RalvoVel.GetDirectoryName(_filename);
 			FileSystem.DirectoryExists(folder, (_result, _meh) =>
 			{
-				if ((FileError)_result != FileError.success)
+				if ((FileError)_result != FileError.OK)
 				{
 					FileSystem.CreateDirectory(folder, null, null).wait();
 				}

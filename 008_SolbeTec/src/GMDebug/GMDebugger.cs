@@ -155,7 +155,7 @@ namespace SolbeTec.GMDebug
             if (string.IsNullOrEmpty(m_yyDebugFile))
                 return;
 
-            if (FileAPI.FileSystem.FileExists(m_yyDebugFile, null, null).wait() != global::Core.CoreOS.FileAPI.FileError.eNoError)
+            if (FileAPI.FileSystem.FileExists(m_yyDebugFile, null, null).wait() != global::Core.CoreOS.FileAPI.FileError.NoError)
                 return;
 
             if (GameLayout.ProjectDebugInfo.Load(m_yyDebugFile))

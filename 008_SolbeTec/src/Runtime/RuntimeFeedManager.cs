@@ -216,7 +216,7 @@ namespace SolbeTec.Runtime
             }
             else
             {
-                FileSystem.DeleteFile("${system_directory}/betachannel.json");
+                FileSystem.DeleteFile("${system_directory}/betachannel.json", null, null, 0, null);
             }
         }
 

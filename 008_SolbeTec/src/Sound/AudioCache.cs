@@ -9,7 +9,8 @@ using System.Threading.Tasks;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
-using OperatingSystem = Core.CoreOS.System.OperatingSystem;
+using OperatingSystem = Core.CoreOS.System.OSType;
+using Platform = Core.CoreOS.System.Platform;
 
 namespace SolbeTec.Sound
 {
@@ -41,7 +42,7 @@ namespace SolbeTec.Sound
 
             if (Platform.OSType == OperatingSystem.Windows)
                 ffMpegDir = SolbeTec.Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${runtimeLocation}", "bin", "ffmpeg", "windows"));
-            else if (Platform.OSType == OperatingSystem.Mac)
+            else if (Platform.OSType == OperatingSystem.MacOS)
                 ffMpegDir = SolbeTec.Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${runtimeLocation}", "bin", "ffmpeg", "macos"));
             else if (Platform.OSType == OperatingSystem.Linux)
                 ffMpegDir = "/usr/bin/";

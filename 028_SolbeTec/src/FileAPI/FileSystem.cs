@@ -207,7 +207,7 @@ namespace SolbeTec.FileAPI
         // GetStream
         // Returns a stream that servers can use to read files, along with a callback handler
         // that allows platforms to clean up their particular allocations once the read is complete.
-        public static IFileRequest GetStream(string _path, FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror, int _priority, object _userData = null)
+        public static IFileRequest GetStream(string _path, FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror, int _priority, object _userData)
         {
             if (ms_FileSystem == null)
             {
@@ -426,8 +426,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteText(string _path, 
                                              string             _data,
-                                             FileOpCompleteCallback _oncomplete = null,
-                                             FileOpErrorCallback    _onerror = null)
+                                             FileOpCompleteCallback _oncomplete,
+                                             FileOpErrorCallback    _onerror)
         {
             // The default mode for every write overload that omits it is OpenOrCreate.
             return WriteText(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
@@ -659,8 +659,8 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest CreateDirectory(
             string _path, 
-            FileOpCompleteCallback _oncomplete = null, 
-            FileOpErrorCallback    _onerror = null)
+            FileOpCompleteCallback _oncomplete, 
+            FileOpErrorCallback    _onerror)
         {
             // The same null-backend guard and PreprocessPath hand-off as the read and write
             // methods.
@@ -678,8 +678,8 @@ namespace SolbeTec.FileAPI
         // 
         public static IFileRequest DirectoryExists(
             string _path,
-            FileOpCompleteCallback _oncomplete = null, 
-            FileOpErrorCallback    _onerror = null)
+            FileOpCompleteCallback _oncomplete, 
+            FileOpErrorCallback    _onerror)
         {
             if(ms_FileSystem == null)
             {
@@ -694,8 +694,8 @@ namespace SolbeTec.FileAPI
         // output types, since it may end up with multiple files.
         public static IFileRequest FileExists(
             string _path,
-            FileOpCompleteCallback _oncomplete = null, 
-            FileOpErrorCallback    _onerror = null)
+            FileOpCompleteCallback _oncomplete, 
+            FileOpErrorCallback    _onerror)
         {
             if(ms_FileSystem == null)
             {
@@ -877,8 +877,8 @@ namespace SolbeTec.FileAPI
         public static IFileRequest CopyFile(
             string _srcfile, 
             string _destfile,
-            FileOpCompleteCallback _oncomplete = null, 
-            FileOpErrorCallback    _onerror = null)
+            FileOpCompleteCallback _oncomplete, 
+            FileOpErrorCallback    _onerror)
         {
             return CopyFile(_srcfile, _destfile, _oncomplete, _onerror, 0, null, null);
         }

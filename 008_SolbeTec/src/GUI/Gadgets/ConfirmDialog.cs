@@ -24,6 +24,7 @@ namespace SolbeTec.GUI.Gadgets
             OK,
             Choice,
             Confirm,
+            UserResult1,
         }
 
         public enum eStandardAcceptancePreference
