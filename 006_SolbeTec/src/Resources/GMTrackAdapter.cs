@@ -9,6 +9,7 @@ using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using static SolbeTec.Sequences.TrackRemap;
 using SolbeTec.Utils;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Resources
 {
@@ -40,7 +41,7 @@ namespace SolbeTec.Resources
 
     public virtual bool isCanvasElementActive => true;
 
-    public virtual eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.None;
+    public virtual eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.Disabled;
 
     public virtual string displayName
     {
@@ -330,7 +331,7 @@ namespace SolbeTec.Resources
       int _eventNum,
       int _subEventNum,
       GMObject _collisionObject,
-      object _undoContext)
+      object _undoContext = null)
     {
       // An event that already matches is returned, so no duplicate is created.
       GMEvent gmEvent = FindEvent(_eventNum, _subEventNum, _collisionObject);
@@ -423,9 +424,9 @@ namespace SolbeTec.Resources
       float _key,
       int _channel,
       object _value,
-      bool _stretch,
-      float _length,
-      bool _disabled)
+      bool _stretch = false,
+      float _length = 1f,
+      bool _disabled = false)
     {
       GMBaseTrack resource = Resource as GMBaseTrack;
       IKeyframeData _keyframe;
@@ -449,9 +450,9 @@ namespace SolbeTec.Resources
       int _channel,
       object _value,
       bool _stretch,
-      float _length,
-      bool _disabled,
-      bool _overrideCreation)
+      float _length = 1f,
+      bool _disabled = false,
+      bool _overrideCreation = false)
     {
       IKeyframeData _keyframe;
       if (!SequenceExtensionManager.TryMakeKeyframe(_value, out _keyframe) || !supportsKeyframe(_keyframe.GetType()))
@@ -505,7 +506,7 @@ namespace SolbeTec.Resources
       object _delta,
       bool _stretch,
       float _sequenceLength,
-      bool _disabled)
+      bool _disabled = false)
     {
       DestMap destMap = getParameterRemap(_trackName, _channel);
       GMParameterTrack objA = destMap != null ? destMap.track : null;
@@ -535,7 +536,7 @@ namespace SolbeTec.Resources
       ChannelValueCollection<IKeyframeData> _channels,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframeStore keyframeStore1 = getKeyframeStore();
       if (keyframeStore1 == null)
@@ -552,7 +553,7 @@ namespace SolbeTec.Resources
       object _value,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframeData _keyframe;
       IKeyframe kf = (IKeyframe) null;
@@ -566,9 +567,9 @@ namespace SolbeTec.Resources
       int _channel,
       float _keyLength,
       float _sequenceLength,
-      bool _stretch,
-      bool _disabled,
-      bool _overrideCreation)
+      bool _stretch = false,
+      bool _disabled = false,
+      bool _overrideCreation = false)
     {
       // The value is read through any links, falling back to the channel's default key value.
       object obj = evalValue<object>(_channel, _key, _sequenceLength, getDefaultKeyValue(_channel));
@@ -583,7 +584,7 @@ namespace SolbeTec.Resources
       IKeyframeData _keyframe,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       IKeyframe keyframe = (IKeyframe) null;
       if (!supportsKeyframe(_keyframe.GetType()))
@@ -715,7 +716,7 @@ namespace SolbeTec.Resources
       ChannelValueCollection<IKeyframeData> _channels,
       bool _stretch,
       float _length,
-      bool _disabled)
+      bool _disabled = false)
     {
       // The span [key, key + length] is cleared first, so the new key never overlaps an existing
       // one.
@@ -735,7 +736,7 @@ namespace SolbeTec.Resources
       animCurveKeyframe.EmbeddedAnimCurve?.Delete();
     }
 
-    public bool removeKeyframe(float _key, bool _resetCreation)
+    public bool removeKeyframe(float _key, bool _resetCreation = true)
     {
       IKeyframeStore keyframeStore1 = getKeyframeStore();
       if (keyframeStore1 == null)
@@ -955,7 +956,7 @@ namespace SolbeTec.Resources
       float _key,
       int _channel,
       object _value,
-      bool _overrideCreation)
+      bool _overrideCreation = false)
     {
       // Without an existing parameter track, one is created from the value's runtime type, so
       // _value must not be null.
@@ -989,7 +990,7 @@ namespace SolbeTec.Resources
       int _channel,
       float _key,
       float _length,
-      T _default)
+      T _default = default)
     {
       DestMap destMap = getParameterRemap(_parameter, _channel);
       GMParameterTrack iAsset = destMap != null ? destMap.track : (GMParameterTrack) null;
@@ -1002,7 +1003,7 @@ namespace SolbeTec.Resources
       int _channel,
       float _key,
       float _length,
-      T _default)
+      T _default = default)
     {
       DestMap destMap = getParameterRemap(_parameter, _channel);
       GMParameterTrack iAsset = destMap != null ? destMap.track : (GMParameterTrack) null;
@@ -1055,7 +1056,7 @@ namespace SolbeTec.Resources
 
     public virtual object getValueWithoutBaseValue(int _channel, float _key, float _length, object _default) => getValue(_channel, _key, _length, _default);
 
-    public T evalValue<T>(int _channel, float _key, float _length, T _default)
+    public T evalValue<T>(int _channel, float _key, float _length, T _default = default)
     {
       GMBaseTrack linkedTrack = getLinkedTrack();
       // Links are followed until a track without a LinkModifier is reached, so links must not loop

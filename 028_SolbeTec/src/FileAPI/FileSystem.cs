@@ -183,6 +183,11 @@ namespace SolbeTec.FileAPI
             return ReadText(_path, null, null, 0, null, null);
         }
         public static IFileRequest ReadText(string _path, 
+                                            FileOpCompleteCallback  _oncomplete )
+        {
+            return ReadText(_path, _oncomplete, null, 0, null, null);
+        }
+        public static IFileRequest ReadText(string _path, 
                                             FileOpCompleteCallback  _oncomplete, 
                                             FileOpErrorCallback     _onerror )
         {
@@ -765,6 +770,13 @@ namespace SolbeTec.FileAPI
             FileOpErrorCallback    _onerror)
         {
             return GetDirectoryEntries(_path, _searchPattern, _searchOption, _oncomplete, _onerror, null);
+        }
+
+        public static IFileRequest GetDirectoryEntries(
+            string _path, string _searchPattern, SearchOption _searchOption,
+            FileOpCompleteCallback _oncomplete)
+        {
+            return GetDirectoryEntries(_path, _searchPattern, _searchOption, _oncomplete, null, null);
         }
 
         public static IFileRequest GetDirectoryEntries(

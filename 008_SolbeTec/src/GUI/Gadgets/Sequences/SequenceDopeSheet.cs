@@ -14,11 +14,8 @@ using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet.Pins;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using static SolbeTec.Resources.SequenceEdits;
-using MenuEvents = SolbeTec.MenuEvents.MenuEvents;
 using SolbeTec.GUI.Layout;
 
-using static SolbeTec.Resources.Moments.eMomentsAddMethod;
 
 
 namespace SolbeTec.GUI.Gadgets.Sequences
@@ -358,7 +355,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         /// Attempt to highlight any pins from the given search term in the sequence.
         /// </summary>
         /// <param name="_result">The object that the search term was located on.</param>
-        public void HighlightSearchTerm(Utils.SearchReplace.Result _result)
+        public void HighlightSearchTerm(SolbeTec.Utils.SearchReplace.Result _result)
         {
             // A value of -1 or below means the search hit was not a moment keyframe. Every moment
             // pin whose key equals that frame enters edit mode.

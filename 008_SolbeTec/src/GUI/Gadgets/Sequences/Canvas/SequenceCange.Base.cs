@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Utils = SolbeTec.Core.Utils;
-using YYMath = SolbeTec.Core.Utils.YYMath;
 
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
@@ -14,6 +12,7 @@ using SolbeTec.Sequences;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {
+	using Utils = SolbeTec.Core.Utils;
 	public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideClient
 	{
 		public void RenderGhostedElement(TimeSpan _deltatime, GUILayout _canvasLayout)
@@ -460,7 +459,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			OnOriginDragged.ClearListeners();
 
 			// Unsubscribe from inspector updates
-			Inspector.InspectorManager.OnInspectorMultiSelectionChange.Remove(OnInspectorSelectionChange);
+			SolbeTec.Inspector.InspectorManager.OnInspectorMultiSelectionChange.Remove(OnInspectorSelectionChange);
 		}
 
 		public List<Utils.rect> GetAlignableItemBounds(
@@ -1046,7 +1045,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			if (m_mouseAction == eUserInteraction.Translate && Hotkey.IsPressed(CloneTranslationHotkey))
 				m_isCloneTranslation = true; 
 
-			if (SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.SequenceGizmoToggles.gzCloneTranslation) ||
+			if (SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.AxisTransform) ||
 				m_isCloneTranslation)
 			{
 				// Render ghosts when using clone translation

@@ -8,6 +8,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 {
@@ -73,7 +74,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 			_canvas.OnSelectionChanged.DoEveryTime(SelectionUpdated);
 		}
 
-		private bool IsEnabled { get { return SequenceExtensionManager.IsGizmoEnabled(eBuiltinTrack.Translation); } }
+		private bool IsEnabled { get { return SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.TranslationPath); } }
 
 		private bool m_bUpdateSelection;
 		/// <summary>
