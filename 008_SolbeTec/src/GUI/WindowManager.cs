@@ -21,17 +21,17 @@ namespace SolbeTec.GUI
     public partial class WindowManager
     //---------------------------------------------------------------------------
     {
-        public WeakEventStruct<PreProcessEvent> OnPreProcess = new WeakEventStruct<PreProcessEvent>();
-        public WeakEventStruct<ProcessEvent> OnProcess = new WeakEventStruct<ProcessEvent>();
-        public WeakEventStruct<PostLayoutEvent> OnPostLayout = new WeakEventStruct<PostLayoutEvent>();
-        public WeakEventStruct<PostInputEvent> OnPostInput = new WeakEventStruct<PostInputEvent>();
-        public WeakEventStruct<PostLayoutEvent> OnPostRender = new WeakEventStruct<PostLayoutEvent>();
-        public WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
-        public WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
-        public WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
-        public WeakEventStruct<BeginDragDelegate> OnEndDrag = new WeakEventStruct<BeginDragDelegate>();
-        public WeakEventStruct<MenuUpdatedCallback> OnMenuUpdated = new WeakEventStruct<MenuUpdatedCallback>();
-        public WeakEventStruct<EmptyCallback> OnIDELoaded = new WeakEventStruct<EmptyCallback>();
+        public static WeakEventStruct<PreProcessEvent> OnPreProcess = new WeakEventStruct<PreProcessEvent>();
+        public static WeakEventStruct<ProcessEvent> OnProcess = new WeakEventStruct<ProcessEvent>();
+        public static WeakEventStruct<PostLayoutEvent> OnPostLayout = new WeakEventStruct<PostLayoutEvent>();
+        public static WeakEventStruct<PostInputEvent> OnPostInput = new WeakEventStruct<PostInputEvent>();
+        public static WeakEventStruct<PostLayoutEvent> OnPostRender = new WeakEventStruct<PostLayoutEvent>();
+        public static WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
+        public static WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
+        public static WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
+        public static WeakEventStruct<BeginDragDelegate> OnEndDrag = new WeakEventStruct<BeginDragDelegate>();
+        public static WeakEventStruct<MenuUpdatedCallback> OnMenuUpdated = new WeakEventStruct<MenuUpdatedCallback>();
+        public static WeakEventStruct<EmptyCallback> OnIDELoaded = new WeakEventStruct<EmptyCallback>();
         public FileScanCompleteEvent OnFileScanComplete;
 
         private readonly Dictionary<int, DesktopDetails> m_desktops = new Dictionary<int, DesktopDetails>();
@@ -56,12 +56,12 @@ namespace SolbeTec.GUI
         /// The buttons let go of in the last mouse update, for handlers of OnMouseUp.
         /// </summary>
         public eMouseButtons LastReleasedButtons { get; private set; }
-        public int CurrentDesktopID { get; private set; } = -1;
-        public int MouseOverDesktopID { get; private set; } = -1;
+        public static int CurrentDesktopID { get; private set; } = -1;
+        public static int MouseOverDesktopID { get; private set; } = -1;
         public GUIBase ActiveGadget { get; private set; }
         public GUIBase ActiveWindow { get; private set; }
         public int InputBlocked { get; set; }
-        public bool IDELoaded { get; set; }
+        public static bool IDELoaded { get; set; }
         public bool RestoringLayout { get; set; }
         public bool DraggingActive { get; private set; }
         public bool AllowUseFlowKeyInMappings { get; set; }

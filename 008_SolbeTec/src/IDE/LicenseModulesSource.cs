@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using SolbeTec.Resources;
 
-namespace SolbeTec.IDE
+namespace SolbeTec
 {
 	internal sealed class LicenseModulesSource : ILicenseModulesSource
 	{

@@ -16,6 +16,8 @@ namespace SolbeTec.Core.Utils
 
         internal string  Property { get; private set; }
 
+        internal SolbeTec.MVC.ModelBase MVCModel => Resource as SolbeTec.MVC.ModelBase;
+
         internal PropertyAction(object _resource, string _property)
 		{
             Resource = _resource;

@@ -331,7 +331,7 @@ namespace SolbeTec.Core.Utils {
 			ResourceBase rb = _object as ResourceBase;
 
 			// Only resources already flagged Deleted count, and each is listed once.
-			if (_object is ResourceBase && rb.State == ResourceState.Deleted && !_deletedObjects.Contains(_object)) _deletedObjects.Add(_object);
+			if (_object is ResourceBase && rb.State == ResourceState.Destroyed && !_deletedObjects.Contains(_object)) _deletedObjects.Add(_object);
 		}
 
 		private void CheckForAdditions(object _originalValue, object _newValue, List<object> _addedObjects) {
@@ -385,7 +385,7 @@ namespace SolbeTec.Core.Utils {
 				object obj = pair.Key;
 
 				//if deleted, first of all restore
-				if (((obj as ResourceBase)?.State == ResourceState.Deleted)) (obj as ResourceBase).Restore();
+				if (((obj as ResourceBase)?.State == ResourceState.Destroyed)) (obj as ResourceBase).Restore();
 
 				Dictionary<string, object> values = _restore == eRestoreType.Undo ? pair.Value.Undo : pair.Value.Redo;
 				// Throws if the same object appears twice, but UndoStates keys are unique.
@@ -400,7 +400,7 @@ namespace SolbeTec.Core.Utils {
 				// On redo, resources the edit deleted are deleted again after their properties are
 				// set.
 				foreach (object obj in DeletedObjects) {
-					if (obj is ResourceBase && (obj as ResourceBase)?.State != ResourceState.Deleted) (obj as ResourceBase)?.Delete();
+					if (obj is ResourceBase && (obj as ResourceBase)?.State != ResourceState.Destroyed) (obj as ResourceBase)?.Delete();
 				}
 			}
 
@@ -471,7 +471,7 @@ namespace SolbeTec.Core.Utils {
 			if (data is ResourceBase) {
 				ResourceBase rb = data as ResourceBase;
 				// Restoring a value that points to a deleted resource brings that resource back.
-				if (ResourceState.Deleted == rb.State) rb.Restore();
+				if (ResourceState.Destroyed == rb.State) rb.Restore();
 			}
 			
 			return data;

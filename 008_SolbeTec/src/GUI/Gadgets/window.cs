@@ -1713,7 +1713,7 @@ namespace SolbeTec.GUI.Gadgets
          
                 // The title bar's context menu is created after the window manager's layout pass,
                 // once the rest of the layout exists.
-                IDE.WindowManager.OnPostLayout.DoOnce(() => m_titleBar.CreateContextMenu(this));
+                WindowManager.OnPostLayout.DoOnce(() => m_titleBar.CreateContextMenu(this));
             }
 
             m_closeButton = FindGadget<Button>(CloseButtonID, true);

@@ -69,7 +69,7 @@ internal class MouseUndoAction : UndoAction
     /// Listeners are notified only if they exist, and the state always returns to Inactive,
     /// whichever restore type ran.
     /// </summary>
-    internal override void RestoreState(eRestoreType _restore)
+    public override void RestoreState(eRestoreType _restore)
     {
         switch (_restore)
         {
