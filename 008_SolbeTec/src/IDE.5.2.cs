@@ -484,7 +484,7 @@ namespace SolbeTec
                 {
                     // A minimised desktop is restored first, because bringing it to front alone
                     // would leave it hidden.
-                    if (desktop.WindowState == WindowState.Minimised)
+                    if (desktop.WindowState == WindowState.Minimized)
                     {
                         desktop.WindowState = WindowState.Normal;
                     }
@@ -631,7 +631,7 @@ namespace SolbeTec
                     DesktopManager.ValidateBackBuffer();
                     foreach (int id in DesktopManager.DesktopDepthOrder)
                     {
-                        if (WindowManager.GetDesktop(id).WindowState != WindowState.Minimised)
+                        if (WindowManager.GetDesktop(id).WindowState != WindowState.Minimized)
                         {
                             if (DisplayDesktop(id))
                             {
@@ -910,7 +910,7 @@ namespace SolbeTec
                     Desktop desktop = WindowManager.GetDesktop(id);
                     if (!desktop.IsExiting)
                     {
-                        if (desktop.WindowState != WindowState.Minimised) { isHidden = false; }
+                        if (desktop.WindowState != WindowState.Minimized) { isHidden = false; }
                         if (desktop.Focused) { isInactive = false; }
                     }
                 }
@@ -955,7 +955,7 @@ namespace SolbeTec
                 !desktop.IsExiting &&
                 desktop.Width > 0 &&
                 desktop.Height > 0 &&
-                desktop.WindowState != WindowState.Minimised)
+                desktop.WindowState != WindowState.Minimized)
             {
                 WindowManager.SelectDesktop(d);
                 if (WindowManager.RenderFrameRequired() || desktop.ResizeRequested)

@@ -43,6 +43,14 @@ namespace SolbeTec.Resources
 		public GMProject Owner { get; set; }
 		public bool IsActive { get; set; } = true;
 		public event Action<IUndoCommand> NewUndoAction;
+		private readonly Dictionary<string, List<ChangedEventCallback>> m_watchedProperties = new Dictionary<string, List<ChangedEventCallback>>();
+
+		/// <summary>
+		/// The callback hears "Commands" whenever a command is stored, moved by undo/redo or removed.
+		/// </summary>
+		public void StartWatchingForChange(ChangedEventCallback _callback, string _property = null) => Changeable.StartWatchingForChangeIn(m_watchedProperties, _callback, _property);
+		public void StopWatchingForChange(ChangedEventCallback _callback, string _property = null) => Changeable.StopWatchingForChangeIn(m_watchedProperties, _callback, _property);
+		private void ThrowChange() => Changeable.ThrowChangeIn(m_watchedProperties, "Commands", this);
 
 		public void StoreUndoCommand(IUndoCommand _undo)
 		{
@@ -51,6 +59,7 @@ namespace SolbeTec.Resources
 			m_commands.Add(_undo);
 			m_index = m_commands.Count;
 			NewUndoAction?.Invoke(_undo);
+			ThrowChange();
 		}
 
 		private bool Matches(IUndoCommand _cmd, ResourceBase _context) => _context == null || _cmd.Context == _context;
@@ -101,7 +110,7 @@ namespace SolbeTec.Resources
 		{
 			m_applying = true;
 			try { return _action(); }
-			finally { m_applying = false; }
+			finally { m_applying = false; ThrowChange(); }
 		}
 
 		public void Remove(IUndoCommand _cmd)
@@ -110,6 +119,7 @@ namespace SolbeTec.Resources
 			if (i < 0) return;
 			m_commands.RemoveAt(i);
 			if (i < m_index) --m_index;
+			ThrowChange();
 		}
 
 		public void Clear(ResourceBase _context = null, bool _redoOnly = false)

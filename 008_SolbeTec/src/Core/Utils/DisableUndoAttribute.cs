@@ -467,11 +467,11 @@ namespace SolbeTec.Core.Utils
 
         static private Dictionary<Type, System.Reflection.FieldInfo[]> TypeFieldsCache = new Dictionary<Type, System.Reflection.FieldInfo[]>();
 
-        internal override void RestoreState(eRestoreType _restore)
+        public override void RestoreState(eRestoreType _restore)
         {
             // This state is set before the begin events fire, so their handlers can see that a
             // restore is in progress.
-            ActionState = _restore == eRestoreType.Undo ? eUndoActionState.UndoActive : eUndoActionState.RedoActive;
+            ActionState = _restore == eRestoreType.Undo ? eUndoActionState.Undoing : eUndoActionState.Redoing;
 
             if (_restore == eRestoreType.Undo && OnUndoActionBegin != null)
             {

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Core.CoreOS.Graphics;
+using DisplayInfoAndDPI = Core.CoreOS.System.DisplayInfoAndDPI;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Graphics;
+using SolbeTec.GUI.Gadgets;
+
+namespace SolbeTec.GUI
+{
+    /// <summary>
+    /// The WindowManager's desktops and workspaces: opening a desktop on the monitor under a
+    /// point, the workspace tabs of a desktop's chrome, closing desktops and tabs, shutting down.
+    /// </summary>
+    public partial class WindowManager
+    {
+        /// <summary>
+        /// How a new desktop window is placed on its monitor.
+        /// </summary>
+        public enum DesktopPlacementMode
+        {
+            Normal,
+            Maximise,
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The active workspace tab of the current desktop's chrome, or null.
+        /// </summary>
+        public TabItem CurrentWorkspace => GetDesktopDetails(CurrentDesktopID)?.Chrome?.tabControl?.ActiveTab;
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The workspace tab of a desktop chrome that holds _gadget, or null.
+        /// </summary>
+        public TabItem FindContainingWorkspace(GUIBase _gadget)
+        {
+            for (GUIBase g = _gadget; g != null; g = g.parent)
+            {
+                if (g is TabItem tab && m_desktops.Values.Any(d => d.Chrome?.tabControl != null && d.Chrome.tabControl == tab.TabControlGadget))
+                    return tab;
+                foreach (var details in m_desktops.Values)
+                {
+                    var tabs = details.Chrome?.tabControl?.TabItems;
+                    var owner = tabs?.FirstOrDefault(t => t.TabPanel == g);
+                    if (owner != null)
+                        return owner;
+                }
+            }
+            return null;
+        }
+
+        //---------------------------------------------------------------------------
+        public void Throw_MenuUpdated(DesktopDetails _details)
+        {
+            if (OnMenuUpdated.HasListeners)
+                OnMenuUpdated.Throw(this, _details?.Chrome?.MasterMenuBar);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Opens a desktop window on the display holding _screenPos (the first display when none
+        /// does), maximised or at the display's size, and keeps windows for it.
+        /// </summary>
+        public void AddDesktopOnMonitorGivenByScreenPosition(ipoint _screenPos, string _title, bool _hidden, DesktopPlacementMode _mode, out int _desktopId, out DisplayInfoAndDPI _displayInfo)
+        {
+            DisplayInfoAndDPI? display = Windowing.GetDisplayInfoAndDPIFromPoint(_screenPos.x, _screenPos.y);
+            if (display == null)
+            {
+                var displays = Windowing.GetDisplaysList();
+                display = displays.Length > 0 ? displays[0] : new DisplayInfoAndDPI(0, 0, 1280, 720, 96, 96);
+            }
+            _displayInfo = display.Value;
+
+            WindowState state = _mode == DesktopPlacementMode.Maximise ? WindowState.Maximized : WindowState.Normal;
+            _desktopId = DesktopManager.Add(_displayInfo.GlobalX, _displayInfo.GlobalY, _displayInfo.Width, _displayInfo.Height, _title, state);
+            AddDesktopDetails(_desktopId);
+            if (!_hidden)
+                SelectDesktop(_desktopId);
+        }
+
+        //---------------------------------------------------------------------------
+        public void CloseDesktop(int _id)
+        {
+            RemoveDesktop(_id);
+            if (DesktopManager.Exists(_id))
+                DesktopManager.Close(_id);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Closes the active tab of the current workspace. A workspace tab that still holds
+        /// windows is closed only when the preference _autoClosePref allows it. True when a tab closed.
+        /// </summary>
+        public bool CloseCurrentTab(string _autoClosePref)
+        {
+            TabItem workspace = CurrentWorkspace;
+            if (workspace == null)
+                return false;
+            bool hasContent = workspace.TabPanel?.ChildWindows?.Count > 0;
+            if (hasContent && !PreferencesManager.Get<bool>(_autoClosePref, false))
+                return false;
+            workspace.CloseTab();
+            return true;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Marks every window's layout dirty so it is rebuilt with the reloaded skin.
+        /// </summary>
+        public void ReloadSkinFiles()
+        {
+            foreach (var details in m_desktops.Values)
+                details.DirtyLayoutTree();
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Drops every window and desktop at shutdown; _closeDesktops also closes their windows.
+        /// </summary>
+        public void Quit(bool _closeDesktops)
+        {
+            foreach (int id in m_desktops.Keys.ToList())
+            {
+                if (_closeDesktops && DesktopManager.Exists(id))
+                    DesktopManager.Close(id);
+                m_desktops.Remove(id);
+            }
+            ActiveGadget = null;
+            ActiveWindow = null;
+            CurrentDesktopID = -1;
+        }
+    }
+}
