@@ -146,11 +146,11 @@ namespace SolbeTec
                         skinPath = "${skin_path}";
                         // see if the directory exists?
                         if (FileSystem.DirectoryExists(RalvoVel.Combine(skinPath, newSkin))
-                                .wait() != FileError.Success)
+                                .wait() != FileError.OK)
                         {
                             skinPath = "${user_skin_path}";
                             if (FileSystem.DirectoryExists(RalvoVel.Combine(skinPath, newSkin))
-                                    .wait() != FileError.Success)
+                                    .wait() != FileError.OK)
                                 return;
                         }
 

@@ -46,7 +46,7 @@ namespace SolbeTec.FileAPI
 							{
 								// Any result other than OK or Cancel is reported as a general
 								// dialog issue; with no error callback the outcome is dropped.
-								var err = result == WindowsDialogResult.Cancel ? FileError.DialogueCanceled : FileError.DialogueIssue;
+								var err = result == WindowsDialogResult.Cancel ? FileError.Cancelled : FileError.UnknownError;
 								_onerror.Invoke(err, "");
 							}
 						}
@@ -108,7 +108,7 @@ namespace SolbeTec.FileAPI
 						{
 							if (_onerror != null)
 							{
-								var err = result == WindowsDialogResult.Cancel ? FileError.DialogueCanceled : FileError.DialogueIssue;
+								var err = result == WindowsDialogResult.Cancel ? FileError.Cancelled : FileError.UnknownError;
 								_onerror.Invoke(err, "");
 							}
 						}

@@ -51,7 +51,7 @@ namespace SolbeTec.FileAPI
 					{
 						// Unlike the open dialog, Cancel is not told apart here and is reported as
 						// DialogueIssue.
-						_onerror?.Invoke(FileError.DialogueIssue, "");
+						_onerror?.Invoke(FileError.UnknownError, "");
 					}
 
 					count = 0;

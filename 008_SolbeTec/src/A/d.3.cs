@@ -362,7 +362,7 @@ namespace A
 			{
 				string licencePath = Path.Combine(User.GetUserDirectoryName(this.a(fd.aru.bC(), this.a(fd.aru.bB(), fd.aru.bm())), this.a(fd.aru.BU(), this.a(fd.aru.bN(), fd.aru.bn()))), fd.aru.dg());
 				DateTime issuedTime;
-				if (FileSystem.FileExists(licencePath, null, null).wait() == FileError.NONE && this.bov.ContainsKey(fd.aru.Cd()) && DateTime.TryParseExact(this.bov[fd.aru.Cd()], fd.aru.Z(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out issuedTime))
+				if (FileSystem.FileExists(licencePath, null, null).wait() == FileError.NoError && this.bov.ContainsKey(fd.aru.Cd()) && DateTime.TryParseExact(this.bov[fd.aru.Cd()], fd.aru.Z(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out issuedTime))
 				{
 					DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(MacroExpansion.Expand(licencePath));
 					// The licence file counts as current only if it was written after the stored
@@ -492,7 +492,7 @@ namespace A
 						fileRequest.wait();
 						// The nonce is recorded only after the licence file is written
 						// successfully, so a failed write leaves the previous nonce in place.
-						if (fileRequest.Result == FileError.NONE)
+						if (fileRequest.Result == FileError.NoError)
 						{
 							SolbeTec.IDE.UserManager.bpm = nonce;
 							SolbeTec.IDE.UserManager.bov[fd.aru.bE()] = nonce.ToString();

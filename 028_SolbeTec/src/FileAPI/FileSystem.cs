@@ -426,8 +426,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteText(string _path, 
                                              string             _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             // The default mode for every write overload that omits it is OpenOrCreate.
             return WriteText(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
@@ -488,8 +488,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteJSON(string _path, 
                                              Dictionary<string, object> _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             return WriteJSON(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -616,8 +616,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteBinary(string _path,
                                                byte[]             _data,
-                                               FileOpCompleteCallback _oncomplete,
-                                               FileOpErrorCallback    _onerror )
+                                               FileOpCompleteCallback _oncomplete = null,
+                                               FileOpErrorCallback    _onerror = null)
         {
             return WriteBinary(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -659,8 +659,8 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest CreateDirectory(
             string _path, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             // The same null-backend guard and PreprocessPath hand-off as the read and write
             // methods.
@@ -678,8 +678,8 @@ namespace SolbeTec.FileAPI
         // 
         public static IFileRequest DirectoryExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -694,8 +694,8 @@ namespace SolbeTec.FileAPI
         // output types, since it may end up with multiple files.
         public static IFileRequest FileExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -956,10 +956,10 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest DeleteFile(
             string _srcfile, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror,
-            int                    _priority, 
-            object _userData)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null,
+            int                    _priority = 0, 
+            object _userData = null)
         {
             if(ms_FileSystem == null)
             {

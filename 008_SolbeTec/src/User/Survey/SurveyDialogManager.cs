@@ -95,7 +95,7 @@ namespace SolbeTec.User.Survey
 			string fullPath = SolbeTec.FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${system_cache_directory}", "Survey", "survey_list.json")));
 			// The creation time of the cached survey list stands for the first login. Without that
 			// file, the first login is taken as startup time.
-			if (SolbeTec.FileAPI.FileSystem.FileExists(fullPath, null, null).wait() == global::Core.CoreOS.FileAPI.FileError.Success)
+			if (SolbeTec.FileAPI.FileSystem.FileExists(fullPath, null, null).wait() == global::Core.CoreOS.FileAPI.FileError.OK)
 			{
 				FirstLoginTime = System.IO.File.GetCreationTimeUtc(fullPath);
 			}

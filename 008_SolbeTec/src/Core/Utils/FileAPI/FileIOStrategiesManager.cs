@@ -201,14 +201,14 @@ public sealed class FileIOStrategiesManager
 
         // Writes, deletes, moves and copies go through FileSystem and block on wait(). Any result
         // other than NONE counts as failure.
-        FileIO.onWriteTextFile = (_path,_data) => FileSystem.WriteText(_path, _data).wait() == FileError.NONE;
-        FileIO.onWriteDataFile = (_path,_data) => FileSystem.WriteBinary(_path,_data).wait() == FileError.NONE;
-        FileIO.onDeleteFile = (_path) => FileSystem.DeleteFile(_path,null,null,0,null).wait() == FileError.NONE;
-        FileIO.onDeleteFolder = (_path) => FileSystem.DeleteDirectory(_path,null,null,0,null).wait() == FileError.NONE;
-        FileIO.onMoveFile = (_from,_to) => FileSystem.MoveFile(_from, _to,null,null,0,null).wait() == FileError.NONE;
-        FileIO.onMoveFolder = (_from,_to) => FileSystem.MoveDirectory(_from,_to ,null,null,0,null).wait() == FileError.NONE;
-        FileIO.onCopyFile = (_from,_to) => FileSystem.CopyFile(_from, _to, null, null, 0, null, null).wait() == FileError.NONE;
-        FileIO.onCopyFolder = (_from,_to,_excludeExt) => FileSystem.CopyDirectory(_from, _to, null, null, 0, null, _excludeExt).wait() == FileError.NONE;
+        FileIO.onWriteTextFile = (_path,_data) => FileSystem.WriteText(_path, _data).wait() == FileError.NoError;
+        FileIO.onWriteDataFile = (_path,_data) => FileSystem.WriteBinary(_path,_data).wait() == FileError.NoError;
+        FileIO.onDeleteFile = (_path) => FileSystem.DeleteFile(_path,null,null,0,null).wait() == FileError.NoError;
+        FileIO.onDeleteFolder = (_path) => FileSystem.DeleteDirectory(_path,null,null,0,null).wait() == FileError.NoError;
+        FileIO.onMoveFile = (_from,_to) => FileSystem.MoveFile(_from, _to,null,null,0,null).wait() == FileError.NoError;
+        FileIO.onMoveFolder = (_from,_to) => FileSystem.MoveDirectory(_from,_to ,null,null,0,null).wait() == FileError.NoError;
+        FileIO.onCopyFile = (_from,_to) => FileSystem.CopyFile(_from, _to, null, null, 0, null, null).wait() == FileError.NoError;
+        FileIO.onCopyFolder = (_from,_to,_excludeExt) => FileSystem.CopyDirectory(_from, _to, null, null, 0, null, _excludeExt).wait() == FileError.NoError;
         
         
         // Captured flag that merges repeated save requests into one save after the next layout.
