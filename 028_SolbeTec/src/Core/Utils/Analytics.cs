@@ -102,6 +102,10 @@ namespace SolbeTec.Core.Utils
 		List<KeyValuePair<string, string>> QueueEvents;
 		List<KeyValuePair<string, string>> QueueProfile;
 
+		public Analytics() : this( null, null, null )
+		{
+		}
+
 		public Analytics( string _mixPanelToken, string _machineID, string _anonID )
 		{
 			Token = _mixPanelToken;
