@@ -63,7 +63,7 @@ public static class GMProjectExtensions {
             var prefabcentral = SolbeTec.Resources.ProjectInfo.PrefabCentralPaths;
             
             // Only macOS maps to "mac"; every other platform is passed to the compiler as "win".
-            var platform = global::Core.CoreOS.System.Platform.OSType == eOSType.OS_OSX ? "mac" : "win";
+            var platform = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS ? "mac" : "win";
 
             var tempDirectory = RalvoVel.GetDirectoryName(MacroExpansion.Expand("${temp_directory}"));
             FileIO.CreateFolder(tempDirectory);

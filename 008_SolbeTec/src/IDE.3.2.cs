@@ -475,7 +475,7 @@ namespace SolbeTec
 			// among the arguments. On every other platform it always runs.
 			if (!((Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX) && _args.Any(f => f == "--runtime")))
 			{
-				Log.WriteLine(eLog.Critical, "Doing Validate Folder check... {0} macOS={1}", string.Join(" ", _args), global::Core.CoreOS.System.Platform.OSType == PtfrmType.MacOS);
+				Log.WriteLine(eLog.Critical, "Doing Validate Folder check... {0} macOS={1}", string.Join(" ", _args), global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS);
 				ms_FolderError = PermissionChecker.ValidateFolders(ref FolderPermissionsFatal, false);
 				if (ms_FolderError != PermissionChecker.eFolderCheckError.eFolderCheckError_NoError)
 				{

@@ -133,7 +133,7 @@ namespace SolbeTec
 			FontManager.ValidateFontFolder(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), false);
 
 			// Postfix OS additional font folders
-			switch (global::Core.CoreOS.System.Platform.OSType)
+			switch ((int)global::Core.CoreOS.System.Platform.OSType)
 			{
 				case (2): // eVALUE_OS_TYPE.OSTYPE_LINUX:
 					FontManager.ValidateFontFolder("/usr/share/fonts", false);

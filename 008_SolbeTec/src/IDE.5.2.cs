@@ -27,6 +27,7 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.User;
 using SolbeTec.User.Steam;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace SolbeTec
 {
@@ -95,7 +96,7 @@ namespace SolbeTec
 
                 // The warning only appears on Windows, and only for drives that report a total
                 // size. A drive reporting a total size of 0 is never warned about.
-                if (Platform.OSType == ePlatform.Windows && freeMB < kMinRuntimeDriveSpaceMB && sdrive.TotalSize != 0)
+                if (Platform.OSType == global::Core.CoreOS.System.OSType.Windows && freeMB < kMinRuntimeDriveSpaceMB && sdrive.TotalSize != 0)
                 {
                     var driveName = sdrive.Name;
                     // A drive name of one character or less is left out of the message.
@@ -356,7 +357,7 @@ namespace SolbeTec
             {
                 switch (Platform.OSType)
                 {
-                    case ePlatform.Windows:
+                    case global::Core.CoreOS.System.OSType.Windows:
                         {
                             try
                             {
@@ -410,7 +411,7 @@ namespace SolbeTec
                             }
                             break;
                         }
-                    case ePlatform.MacOS:
+                    case global::Core.CoreOS.System.OSType.MacOS:
                         {
                             try
                             {
@@ -810,7 +811,7 @@ namespace SolbeTec
 
             switch (Platform.OSType)
             {
-                case ePlatform.Windows:
+                case global::Core.CoreOS.System.OSType.Windows:
                     {
                         //change this to the exe
                         var ideFilename = RalvoVel.ChangeExtension(Assembly.GetEntryAssembly().Location, ".exe");
@@ -819,7 +820,7 @@ namespace SolbeTec
                             m_processesToIgnore.Add(process.Id);
                         break;
                     }
-                case ePlatform.MacOS:
+                case global::Core.CoreOS.System.OSType.MacOS:
                     {
                         var bundlePath = ExtractPathToBundle(GetPathToExecutable());
                         // open would not start a new instance if one is already running,
@@ -827,7 +828,7 @@ namespace SolbeTec
                         Process.Start("open", "-n -a \"" + bundlePath + "\" --args " + arg);
                         break;
                     }
-                case ePlatform.Linux:
+                case global::Core.CoreOS.System.OSType.Linux:
                     {
                         var pathToExecutable = GetPathToExecutable();
                         Process.Start(pathToExecutable, arg);

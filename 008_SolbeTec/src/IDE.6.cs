@@ -572,7 +572,7 @@ namespace SolbeTec
         public static string GetAssetCompilerEXEPath()
         {
             string assetCompilerPath = MacroExpansion.Expand("${asset_compiler_path}");
-            int osType = global::Core.CoreOS.System.Platform.OSType;
+            int osType = (int)global::Core.CoreOS.System.Platform.OSType;
             if (osType == 0)
             {
                 assetCompilerPath = assetCompilerPath.Replace(".dll", ".exe");

@@ -11,6 +11,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.User;
 using SolbeTec.Graphics;
 using SolbeTec.Utils;
+using Platform = global::Core.CoreOS.System.Platform;
 
 #pragma warning disable IDE1006 // Naming Styles
 
@@ -249,7 +250,7 @@ namespace SolbeTec
                         keyRight = Key.RALT;
                         break;
                     // On macOS the Control modifier maps to the Cmd (GUI) keys.
-                    case eModifierKey.Control when Platform.OSType == (byte)OS.MACOS:
+                    case eModifierKey.Control when Platform.OSType == global::Core.CoreOS.System.OSType.MacOS:
                         keyLeft = Key.LGUI;
                         keyRight = Key.RGUI;
                         break;
@@ -291,7 +292,7 @@ namespace SolbeTec
                 //the concept of "dragging an app" quite troublesome
                 case eLaptopMouseAction.WorkspacePan:
                     // Workspace pan is macOS only. It needs Ctrl and Shift held on the same side.
-                    return (Platform.OSType == (byte)OS.MACOS) &&
+                    return (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) &&
                             ((KeyboardManager.IsKeyDown(Key.CTRL) && KeyboardManager.IsKeyDown(Key.SHIFT)) ||
                              (KeyboardManager.IsKeyDown(Key.RCTRL) && KeyboardManager.IsKeyDown(Key.RSHIFT)));
                 case eLaptopMouseAction.Pan:
@@ -300,7 +301,7 @@ namespace SolbeTec
                     keyRight = Key.RALT;
                     break;
                 case eLaptopMouseAction.Zoom:
-                    if (Platform.OSType == (byte)OS.MACOS)
+                    if (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
                     {
                         keyLeft = Key.LGUI;
                         keyRight = Key.RGUI;

@@ -144,7 +144,7 @@ namespace A
         /// </summary>
         private async void CheckForUpdate()
         {
-            if (WindowManager.IDELoaded || C() || (SolbeTec.IDE.IsFeatureEnabled(fd.aru.De(), false) && (Platform.OSType == Core.CoreOS.OSTypes.Windows || Platform.OSType == Core.CoreOS.OSTypes.Osx)))
+            if (WindowManager.IDELoaded || C() || (SolbeTec.IDE.IsFeatureEnabled(fd.aru.De(), false) && (Platform.OSType == global::Core.CoreOS.System.OSType.Windows || Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)))
             {
                 bqu.GotoFail();
                 return;

@@ -906,7 +906,7 @@ internal partial class UserAccountManager
 
 	public void e(bool respectSkippedVersion = false)
 	{
-		if (!SolbeTec.IDE.IsFeatureEnabled(fd.aru.De()) || SolbeTec.IDE.SteamInitialised || SolbeTec.Core.CoreOS.System.Platform.OSType == OSType.LINUX)
+		if (!SolbeTec.IDE.IsFeatureEnabled(fd.aru.De()) || SolbeTec.IDE.SteamInitialised || SolbeTec.Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Linux)
 		{
 			return;
 		}

@@ -32,6 +32,7 @@ using SolbeTec.Runtime;
 using SolbeTec.User;
 using SolbeTec.VM;
 using Attribute = SolbeTec.Resources.Attribute;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace A
 {
@@ -385,7 +386,7 @@ namespace A
 			{
 				// On Windows with the feature on, the installer is handed to the owner's download
 				// path and the flow takes the third branch.
-				if (Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled(fd.aru.De(), false))
+				if (Platform.OSType == global::Core.CoreOS.System.OSType.Windows && IDE.IsFeatureEnabled(fd.aru.De(), false))
 				{
 					owner.bqu.GotoTertiary();
 					dialog.Close(eWindowCloseReason.Cancel);
@@ -457,7 +458,7 @@ namespace A
 			{
 				// On Linux the dialog just closes; other systems switch to the downloading state
 				// and fetch the installer.
-				if (Platform.OSType != eOSType.Linux)
+				if (Platform.OSType != global::Core.CoreOS.System.OSType.Linux)
 				{
 					owner.h(fd.aru.Dj());
 					owner.A(installerPath, true);

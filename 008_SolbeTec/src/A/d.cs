@@ -24,6 +24,7 @@ using System.IO;
 using System.Globalization;
 using System.Security.Cryptography;
 using static SolbeTec.IDE;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace A
 {
@@ -499,7 +500,7 @@ namespace A
 			sb.Append(osRegion.TwoLetterISORegionName);
 			// The machine name is left out on Linux, so the fingerprint there rests on locale, CPU
 			// count and CPU info only.
-			if(Platform.OSType != eOSType.LINUX)
+			if(Platform.OSType != global::Core.CoreOS.System.OSType.Linux)
 				sb.Append(Environment.MachineName);
 			sb.Append(Environment.ProcessorCount.ToString());
 			sb.Append(Analytics.GetCPUInfo());
@@ -667,10 +668,10 @@ namespace A
 
 			switch (Platform.OSType)
 			{
-				case eOSType.OSX:
+				case global::Core.CoreOS.System.OSType.MacOS:
 					filename = RalvoVel.Combine(MacroExpansion.Expand(fd.aru.bU()), fd.aru.bv(), fd.aru.bW() + user + fd.aru.bw());
 					break;
-				case eOSType.LINUX:
+				case global::Core.CoreOS.System.OSType.Linux:
 					filename = RalvoVel.Combine(MacroExpansion.Expand(fd.aru.bU()), fd.aru.bv(), fd.aru.bX() + user + fd.aru.bx());
 					break;
 			}

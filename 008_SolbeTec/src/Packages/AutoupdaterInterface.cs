@@ -22,7 +22,7 @@ namespace SolbeTec.Packages
         /// <summary>
         /// Windows executables need ".exe"; other platforms use no extension.
         /// </summary>
-        protected static string Extension => Platform.OSType == OS.Type.Windows ? ".exe" : "";
+        protected static string Extension => Platform.OSType == global::Core.CoreOS.System.OSType.Windows ? ".exe" : "";
 
         public virtual string FindTool()
         {

@@ -11,6 +11,7 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.FileAPI;
 using static SolbeTec.GUI.Gadgets.ConfirmDialog;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace SolbeTec.User
 {
@@ -316,7 +317,7 @@ namespace SolbeTec.User
                 tempTargetList.Add("Mac");
 
             // If building on Windows, remove the option for Mac
-            if (Platform.OSType == eOSType.win)
+            if (Platform.OSType == global::Core.CoreOS.System.OSType.Windows)
                 tempTargetList.Remove("Mac");
             
             foreach (var platform in tempTargetList)

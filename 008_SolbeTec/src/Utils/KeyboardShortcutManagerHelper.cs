@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils.Settings;
 using SolbeTec.FileAPI;
 using FendaRen.Commands;
 using YYCommand = SolbeTec.Core.Utils.YYCommand;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace SolbeTec.Utils
 {
@@ -248,7 +249,7 @@ namespace SolbeTec.Utils
             prettyCombo = JoinCombo(argsList);
 
             // Special case for macOS, convert any macOS shortcuts to the commonly used series of symbols.
-            if (Platform.OSType == PlatformDevice.OSPlatform.macOSPlayer)
+            if (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
             {
                 // The combo passed here has already been prettified, so names such as "Left
                 // Bracket" go through the symbol conversion unchanged. Function keys keep their
@@ -366,7 +367,7 @@ namespace SolbeTec.Utils
             // Parts are matched exactly and case-sensitively, so any other spelling counts as
             // "Letter". On macOS, "Command" also counts as a modifier.
             List<string> controls = new List<string> { "CTRL", "SHIFT", "ALT" };
-            if (Platform.OSType == PlatformDevice.OSPlatform.macOSPlayer)
+            if (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
             {
                 controls.Add(KeyStrings.Control);
             }
@@ -504,7 +505,7 @@ namespace SolbeTec.Utils
                 get
                 {
                     // This is checked on every read, so the value follows the running platform.
-                    if (Platform.OSType == PlatformDevice.OSPlatform.macOSPlayer)
+                    if (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
                         return "Command";
                     else
                         return "CTRL";
