@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using GameMaker.BasicLanguageStructures;
 using Newtonsoft.Json;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Reflection;
 using System.Runtime.Serialization.Json;
-using System.Windows.Forms;
 
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;

@@ -1,4 +1,3 @@
-using Utils;
 using SolbeTec.GUI;
 
 namespace SolbeTec

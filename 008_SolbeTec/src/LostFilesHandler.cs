@@ -1,5 +1,4 @@
 using System;
-using Utils;
 using SolbeTec.Plugins;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;

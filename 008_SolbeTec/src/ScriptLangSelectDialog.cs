@@ -1,12 +1,10 @@
 using System;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Localisation;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Radio;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Plugins.CopyCutPaste;
 using SolbeTec.Plugins.CorePlugins;
 using SolbeTec.Resources;
 

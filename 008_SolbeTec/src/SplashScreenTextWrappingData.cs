@@ -1,10 +1,7 @@
 using Core.CoreOS.FileAPI;
-using CoreResources;
 using Markdig;
 using QRCoder;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.Network;
-using SolbeTec.Core.OS;
+using Core.CoreOS;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Graphics;

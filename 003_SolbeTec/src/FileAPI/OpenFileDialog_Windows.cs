@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Main;
 
 namespace SolbeTec.FileAPI
 {

@@ -2,7 +2,6 @@ using Core.CoreOS.FileAPI;
 using System;
 using SolbeTec.GUI;
 using System.Runtime.Versioning;
-using SolbeTec.GUI.Main;
 using Core.CoreOS.FileAPI.Windows;
 using System.Threading;
 

@@ -1,10 +1,7 @@
 using Core.CoreOS.System.MacOS;
 using SolbeTec.GUI;
-using MessagingSystem;
 using System;
 using System.Collections.Generic;
-using SolbeTec.Core.Controller.Preferences;
-using SolbeTec.Core.Persistence;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 

@@ -5,7 +5,6 @@ using Core.CoreOS.Input;
 using Core.CoreOS.System;
 using Core.CoreOS.System.MacOS;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Windows;
 using SolbeTec.KeyboardShortcuts;
 using Scancode = Core.CoreOS.Input.Scancode;
 

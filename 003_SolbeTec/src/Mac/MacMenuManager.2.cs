@@ -7,8 +7,6 @@ using SolbeTec.GUI;
 using SolbeTec.Core.Utils;
 using Core.CoreOS.Graphics;
 using SolbeTec.GUI.Gadgets;
-using Core.CoreOS.Preferences;
-using SolbeTec.GUI.Main;
 using SolbeTec.Graphics;
 
 namespace SolbeTec.Mac

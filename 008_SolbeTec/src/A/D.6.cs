@@ -11,8 +11,6 @@ using System.Web;
 using Newtonsoft.Json;
 using SolbeTec;
 using SolbeTec.Core.Utils;
-using SolbeTec.ExternalLibs;
-using SolbeTec.IoTools.Licensing;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
 using SolbeTec.User;

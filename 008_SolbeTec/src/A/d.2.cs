@@ -16,7 +16,7 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using System.Xml;
 using System.Linq;
-using SolbeTec.Core.CoreOS;
+using Core.CoreOS;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.GUI;
@@ -906,7 +906,7 @@ internal partial class UserAccountManager
 
 	public void e(bool respectSkippedVersion = false)
 	{
-		if (!SolbeTec.IDE.IsFeatureEnabled(fd.aru.De()) || SolbeTec.IDE.SteamInitialised || SolbeTec.Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Linux)
+		if (!SolbeTec.IDE.IsFeatureEnabled(fd.aru.De()) || SolbeTec.IDE.SteamInitialised || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Linux)
 		{
 			return;
 		}

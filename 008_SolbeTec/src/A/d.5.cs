@@ -25,7 +25,7 @@ namespace A
 				SolbeTec.Core.Utils.EvdaRenHttpUtility.UrlEncode( GetLocalIPAddress() ),
 				pass_id,
 				SolbeTec.Core.Utils.EvdaRenHttpUtility.UrlEncode( plugin_version ),
-				SolbeTec.Core.Utils.EvdaRenHttpUtility.UrlEncode( SolbeTec.Core.CoreOS.System.Platform.OSTypeName ) );
+				SolbeTec.Core.Utils.EvdaRenHttpUtility.UrlEncode( global::Core.CoreOS.System.Platform.OSTypeName ) );
 
 			if( SteamInterface.IsInitialised )
 			{
@@ -311,7 +311,7 @@ namespace A
 					// The write is waited on so the result can be checked before the stored
 					// attempt is changed.
 					file_request.wait();
-					if( file_request.Result == SolbeTec.Core.CoreOS.FileAPI.FileError.None )
+					if( file_request.Result == global::Core.CoreOS.FileAPI.FileError.NoError )
 					{
 						// Store new hash on success.
 						m_attempt = attempt;
@@ -408,7 +408,7 @@ namespace A
 				EvdaRenHttpUtility.UrlEncode( Environment.MachineName ),
 				pass_id,
 				EvdaRenHttpUtility.UrlEncode( plugin_version ),
-				EvdaRenHttpUtility.UrlEncode( SolbeTec.Core.CoreOS.System.Platform.OSTypeName ),
+				EvdaRenHttpUtility.UrlEncode( global::Core.CoreOS.System.Platform.OSTypeName ),
 				EvdaRenHttpUtility.UrlEncode( m_response_data[ Login.KEY_MASTER_USER ] ) );
 
 			if( SteamInterface.IsInitialised )

@@ -13,7 +13,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Graphics;
 using static SolbeTec.IDE;
-using FileError = SolbeTec.Core.CoreOS.FileAPI.FileError;
+using FileError = global::Core.CoreOS.FileAPI.FileError;
 using FendaRen;
 
 namespace A

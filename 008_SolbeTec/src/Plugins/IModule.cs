@@ -1,5 +1,4 @@
 using System;
-using SolbeTec.Plugins.Services;
 
 namespace SolbeTec.Plugins
 {

@@ -1,4 +1,3 @@
-using SolbeTec.Core.Scripting;
 
 namespace SolbeTec.Plugins
 {

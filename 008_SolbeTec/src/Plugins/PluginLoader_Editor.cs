@@ -6,7 +6,6 @@ using System.Runtime.Loader;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
-using SolbeTec.PackageManagementServices;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Plugins.LoadingErrors;
 using static SolbeTec.Plugins.PluginWarningHandler.PluginWarningHandler;

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.System;
 using System.Runtime.CompilerServices;
 using SolbeTec.GUI;
 using System.Globalization;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolbeTec.GUI;
-using SolbeTec.Persistence;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
 

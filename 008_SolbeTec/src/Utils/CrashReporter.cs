@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Core.CoreOS.FileAPI;
+using global::Core.CoreOS.FileAPI;
 using Newtonsoft.Json.Linq;
 using SolbeTec;
 using SolbeTec.Core.Utils;
@@ -349,7 +349,7 @@ namespace SolbeTec.Utils
 			{
                 // Values alternate with their keys. A WINE description is used in place of the OS
                 // name when one is available.
-                List<string> p = new List<string> { "os_platform", Core.CoreOS.System.Platform.CheckIfRunningOnWINE() ?? Core.CoreOS.System.Platform.OSTypeFullName, "os_version", Core.CoreOS.System.Platform.OSVersionNumber, "reported", m_bUserReported.ToString() };
+                List<string> p = new List<string> { "os_platform", global::Core.CoreOS.System.Platform.CheckIfRunningOnWINE() ?? global::Core.CoreOS.System.Platform.OSTypeFullName, "os_version", global::Core.CoreOS.System.Platform.OSVersionNumber, "reported", m_bUserReported.ToString() };
 				if (!string.IsNullOrEmpty(m_errorInfo))
 				{
 					p.Add("error_info");
@@ -493,7 +493,7 @@ namespace SolbeTec.Utils
             string licenceUser = IDE.CurrentUser.LoginName;
             string cpu = SolbeTec.Core.Utils.Analytics.GetCPUInfo();
 
-            string renderer = Core.CoreOS.System.SystemPlatform.Renderer;
+            string renderer = global::Core.CoreOS.System.SystemPlatform.Renderer;
 			List<string> licenses = TargetManager.UserAllowedPlatforms;
             var meta = new { IDE = assemblyVersion, Runtime = runtime, Online = ide, User = licenceUser, Licenses = licenses, Cpu = cpu, Renderer= renderer };
 
@@ -503,7 +503,7 @@ namespace SolbeTec.Utils
 		
 		public static void SaveDXDiag(string _pathToSave)
 		{
-			if (Core.CoreOS.System.Platform.OSType != Core.CoreOS.eOSType.eWindows)
+			if (global::Core.CoreOS.System.Platform.OSType != global::Core.CoreOS.System.OSType.Windows)
 			{
 				//do not save file, dxdiag only exists on windows
 				return;

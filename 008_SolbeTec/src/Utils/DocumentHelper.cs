@@ -4,7 +4,6 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.TextEditor;
-using Utils;
 
 namespace SolbeTec.Utils 
 { 	

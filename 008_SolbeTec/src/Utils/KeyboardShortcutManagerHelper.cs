@@ -4,7 +4,6 @@ using Core.CoreOS.Data;
 using Core.CoreOS.FileAPI;
 using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Settings;
 using SolbeTec.FileAPI;
 using FendaRen.Commands;
 using YYCommand = SolbeTec.Core.Utils.YYCommand;

@@ -7,7 +7,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Debugger;
 using Core.CoreOS.Input;
-using Core.CoreOS.UserInterface;
 
 namespace SolbeTec.Utils
 {

@@ -1,5 +1,4 @@
 using Core.CoreOS.FileAPI;
-using Maths.CG;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -11,11 +10,9 @@ using System.Text.RegularExpressions;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
 using SolbeTec.FileAPI;
-using SolbeTec.Frontend;
 using SolbeTec.GMLParserLibrary;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets.Documents;
-using SolbeTec.HistoryTracking;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;

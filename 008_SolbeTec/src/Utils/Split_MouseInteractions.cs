@@ -1,6 +1,4 @@
-using SolbeTec.Persistence;
 using SolbeTec.Resources;
-using SolbeTec.Utils.AssetCommands;
 using SolbeTec.GUI.Gadgets;
 
 namespace SolbeTec.Utils;

@@ -1,4 +1,3 @@
-using SolbeTec.Package;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.Build

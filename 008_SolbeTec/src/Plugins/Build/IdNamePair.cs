@@ -1,7 +1,5 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.PreferencesHelpers.Components;
-using SolbeTec.Package;
 
 namespace SolbeTec.Plugins.Build
 {

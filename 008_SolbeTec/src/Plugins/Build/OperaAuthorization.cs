@@ -8,7 +8,6 @@ using System.Threading;
 using System.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
-using SolbeTec.Core.Opera;
 using SolbeTec.GUI.Gadgets.Settings.TormeViaSync;
 using SolbeTec.Resources;
 

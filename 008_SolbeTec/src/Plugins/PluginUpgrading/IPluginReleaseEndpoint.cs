@@ -1,4 +1,3 @@
-using MemBase;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;

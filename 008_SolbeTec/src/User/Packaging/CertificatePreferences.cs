@@ -5,9 +5,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Settings;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Util;
-using SolbeTec.GUI.Util.Draw;
-using SolbeTec.Preferences;
 using SolbeTec.Resources;
 
 namespace SolbeTec.User.Packaging;
