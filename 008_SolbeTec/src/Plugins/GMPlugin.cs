@@ -1,3 +1,4 @@
+using CorePlugins.VersionSupport;
 using System.Collections.Generic;
 using System.Runtime.Loader;
 

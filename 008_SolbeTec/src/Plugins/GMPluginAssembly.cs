@@ -1,3 +1,4 @@
+using CorePlugins.VersionSupport;
 using System;
 using System.Reflection;
 

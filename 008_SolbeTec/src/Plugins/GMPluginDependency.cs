@@ -1,3 +1,4 @@
+using CorePlugins.VersionSupport;
 namespace SolbeTec.Plugins;
 
 public class GMPluginDependency

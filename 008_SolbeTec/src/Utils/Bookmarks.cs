@@ -10,6 +10,8 @@ using SolbeTec.GUI.Gadgets.TextEditor;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 
 namespace SolbeTec.Utils;
 

@@ -16,6 +16,7 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Utils
 {

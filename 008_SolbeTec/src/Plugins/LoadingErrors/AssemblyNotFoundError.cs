@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using PluginWarningHandler;
 using System.Reflection;
 
 namespace SolbeTec.Plugins.LoadingErrors;

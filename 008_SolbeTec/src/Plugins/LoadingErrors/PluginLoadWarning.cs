@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using PluginWarningHandler;
 namespace SolbeTec.Plugins.LoadingErrors;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PluginWarningHandler;
 using System.IO;
 using System.Linq;
 namespace SolbeTec.Plugins.LoadingErrors;
