@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using SolbeTec.Core.Utils;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+
+namespace SolbeTec
+{
+	/// <summary>
+	/// Opening, saving and closing the project through ProjectManager, and the project events
+	/// the rest of the IDE and the plugins listen to; the progress bars and the build flag.
+	/// </summary>
+	public static partial class IDE
+	{
+		#region Project loading
+
+		/// <summary>
+		/// True from the moment a project has finished loading until it is closed.
+		/// </summary>
+		public static bool IsProjectLoadingComplete { get; private set; } = false;
+
+		public static void OpenProject(string _path, bool _sendAnalytic = true, bool _wasConverted = false)
+		{
+			OpenProject(_path, _sendAnalytic ? ProjectOpenedAnalytic : null, _wasConverted);
+		}
+
+		/// <summary>
+		/// Loads the project at _path and makes it current; _analytic names the analytics event
+		/// sent once it has loaded (none when null).
+		/// </summary>
+		public static void OpenProject(string _path, string _analytic, bool _wasConverted = false)
+		{
+			Log.WriteLine(eLog.IDE, "Opening project {0}", _path);
+			IsProjectLoadingComplete = false;
+			if (OnProjectLoadBegun.HasListeners)
+				OnProjectLoadBegun.Throw();
+
+			ProjectManager.LoadProject(_path, new YYPSerialiser.SerialiserSettings(true, true), false, (ProjectManager.ProjectLoadResult _result) =>
+			{
+				if (_result is ProjectManager.ProjectLoadSuccess)
+				{
+					LoadProjectComplete();
+					if (!string.IsNullOrEmpty(_analytic))
+						Analytics_Send(_analytic);
+				}
+				else
+				{
+					ProjectManager.ProjectLoadFailed failed = _result as ProjectManager.ProjectLoadFailed;
+					Log.WriteLine(eLog.Error, "Failed to load project {0}: {1}", _path, failed?.SerialiseException?.Message);
+					LoadProjectFailure();
+				}
+			});
+		}
+
+		/// <summary>
+		/// The current project has loaded: listeners of OnProjectLoaded are told.
+		/// </summary>
+		public static void LoadProjectComplete()
+		{
+			IsProjectLoadingComplete = true;
+			OnProjectLoaded.Throw(new ProjectLoadedMessage(ProjectInfo.Current));
+		}
+
+		/// <summary>
+		/// A project could not be loaded: nothing is open, and the start page comes back.
+		/// </summary>
+		public static void LoadProjectFailure()
+		{
+			IsProjectLoadingComplete = false;
+			Command.execute("show_start_page");
+		}
+
+		#endregion
+
+		#region Project closing
+
+		/// <summary>
+		/// Closes the current project (if any) and then runs _onClosed.
+		/// </summary>
+		public static void CloseProject(Action _onClosed = null, bool _askToSave = true)
+		{
+			if (ProjectInfo.Current != null)
+				DoCloseProject(true);
+			_onClosed?.Invoke();
+		}
+
+		public static void CloseProjectImmediate()
+		{
+			DoCloseProject(true);
+		}
+
+		private static void DoCloseProject(bool _throwEvents)
+		{
+			if (ProjectInfo.Current == null)
+				return;
+			if (_throwEvents && OnProjectCloseBegin.HasListeners)
+				OnProjectCloseBegin.Throw();
+			ProjectManager.CloseProject();
+			IsProjectLoadingComplete = false;
+			if (_throwEvents && OnProjectClosed.HasListeners)
+				OnProjectClosed.Throw();
+		}
+
+		#endregion
+
+		#region Project saving
+
+		public static void Throw_OnProjectSaving()
+		{
+			if (OnProjectSaving.HasListeners)
+				OnProjectSaving.Throw();
+		}
+
+		private static void OnSaved(Action<bool> _onComplete, bool _success, Exception _serialiseException)
+		{
+			if (OnProjectSaved.HasListeners)
+				OnProjectSaved.Throw(_success, _serialiseException);
+			_onComplete?.Invoke(_success);
+		}
+
+		/// <summary>
+		/// Saves what has changed in the current project; _onComplete is told whether it worked
+		/// (false when no project is open).
+		/// </summary>
+		public static void SaveProjectIncremental(Action<bool> _onComplete = null)
+		{
+			if (ProjectInfo.Current == null)
+			{
+				_onComplete?.Invoke(false);
+				return;
+			}
+			ProjectManager.SaveProject(ProjectInfo.Current, (GMProject _project, bool _success, Exception _e) => OnSaved(_onComplete, _success, _e));
+		}
+
+		/// <summary>
+		/// Saves the current project, every file when _fullSave.
+		/// </summary>
+		public static void SaveProject(string _projectFileName, bool _fullSave = false, Action<bool> _onComplete = null)
+		{
+			if (ProjectInfo.Current == null)
+			{
+				_onComplete?.Invoke(false);
+				return;
+			}
+			ProjectManager.SaveCallback callback = (GMProject _project, bool _success, Exception _e) => OnSaved(_onComplete, _success, _e);
+			if (_fullSave)
+				ProjectManager.FullSaveProject(ProjectInfo.Current, callback, _projectFileName);
+			else
+				ProjectManager.SaveProject(ProjectInfo.Current, callback);
+		}
+
+		/// <summary>
+		/// Saves only the given resources; _onComplete is told whether all of them saved.
+		/// </summary>
+		public static void SaveSelectedResources(List<ResourceBase> _resources, Action<bool> _onComplete = null)
+		{
+			int pending = _resources?.Count ?? 0;
+			bool allSaved = true;
+			if (pending == 0)
+			{
+				_onComplete?.Invoke(true);
+				return;
+			}
+			Throw_OnProjectSaving();
+			void done(bool _ok)
+			{
+				allSaved &= _ok;
+				if (--pending == 0)
+					_onComplete?.Invoke(allSaved);
+			}
+			foreach (ResourceBase resource in _resources)
+				resource.Save(_r => done(true), null, _r => done(false));
+		}
+
+		#endregion
+
+		#region Progress and build state
+
+		public static void UpdateProgressBar(string _name, float _progress, bool _indeterminate = false, string[] _args = null)
+		{
+			WindowManager?.UpdateProgressBar(_name, _progress, _indeterminate, _args);
+		}
+
+		public static void CompleteProgressBar(string _name, bool _success = true)
+		{
+			WindowManager?.CompleteProgressBar(_name, _success);
+		}
+
+		/// <summary>
+		/// How many builds are running; BeginBuildProcess and EndBuildProcess come in pairs.
+		/// </summary>
+		public static int BuildProcessCount { get; private set; }
+		public static bool IsBuilding => BuildProcessCount > 0;
+
+		public static void BeginBuildProcess()
+		{
+			BuildProcessCount++;
+		}
+
+		public static void EndBuildProcess()
+		{
+			if (BuildProcessCount > 0)
+				BuildProcessCount--;
+		}
+
+		/// <summary>
+		/// Told whether to go on with a pre-release runtime, and whether there is one.
+		/// </summary>
+		public delegate void UsePreReleaseBuildAskedDelegate(bool proceed, bool has_pre_release_build);
+		public static UsePreReleaseBuildAskedDelegate OnUsePreReleaseBuildAsked;
+
+		#endregion
+	}
+}
