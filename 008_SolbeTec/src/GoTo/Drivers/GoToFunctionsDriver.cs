@@ -1,6 +1,6 @@
 using FendaRen;
 using FendaRen.Config;
-using FendaRen.Config.CodeDefinition;
+using static FendaRen.Config.CodeDefinition;
 using System;
 using System.Collections.Generic;
 using SolbeTec.GUI;
@@ -238,7 +238,7 @@ namespace SolbeTec.GoTo.Drivers
             string filename = result.FilePath;
             // The lookup starts from the stored file and can rewrite filename, line, column and
             // type through ref. If no resource is found, selecting the result does nothing.
-            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction(result.Name, ref filename, ref line, ref column, ref type );
+            ResourceBase res = TextEditorManager.CodeDef.FindUserFunction(result.Name, ref filename, out line, out column, out type );
             if ( res != null )
             {
                 ResourcesHelper.OpenResourceScript( res, filename, line, column, null, type );
