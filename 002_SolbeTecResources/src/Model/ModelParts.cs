@@ -208,13 +208,6 @@ namespace SolbeTec.Resources
 			return unique;
 		}
 
-		/// <summary>A letter or underscore, then letters, digits and underscores.</summary>
-		public static bool IsValidVariableName(string _name)
-		{
-			if (string.IsNullOrEmpty(_name) || !(char.IsAsciiLetter(_name[0]) || _name[0] == '_')) return false;
-			return _name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
-		}
-
 		/// <summary>
 		/// Every character a variable name can't hold becomes '_', and a name that would start with
 		/// a digit (or is empty) gets a leading '_'.
