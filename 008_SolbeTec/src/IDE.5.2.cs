@@ -27,6 +27,7 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.User;
 using SolbeTec.User.Steam;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace SolbeTec
 {
@@ -95,7 +96,7 @@ namespace SolbeTec
 
                 // The warning only appears on Windows, and only for drives that report a total
                 // size. A drive reporting a total size of 0 is never warned about.
-                if (Platform.OSType == ePlatform.Windows && freeMB < kMinRuntimeDriveSpaceMB && sdrive.TotalSize != 0)
+                if (Platform.OSType == global::Core.CoreOS.System.OSType.Windows && freeMB < kMinRuntimeDriveSpaceMB && sdrive.TotalSize != 0)
                 {
                     var driveName = sdrive.Name;
                     // A drive name of one character or less is left out of the message.
@@ -356,7 +357,7 @@ namespace SolbeTec
             {
                 switch (Platform.OSType)
                 {
-                    case ePlatform.Windows:
+                    case global::Core.CoreOS.System.OSType.Windows:
                         {
                             try
                             {
@@ -410,7 +411,7 @@ namespace SolbeTec
                             }
                             break;
                         }
-                    case ePlatform.MacOS:
+                    case global::Core.CoreOS.System.OSType.MacOS:
                         {
                             try
                             {
@@ -484,7 +485,7 @@ namespace SolbeTec
                 {
                     // A minimised desktop is restored first, because bringing it to front alone
                     // would leave it hidden.
-                    if (desktop.WindowState == WindowState.Minimised)
+                    if (desktop.WindowState == WindowState.Minimized)
                     {
                         desktop.WindowState = WindowState.Normal;
                     }
@@ -631,7 +632,7 @@ namespace SolbeTec
                     DesktopManager.ValidateBackBuffer();
                     foreach (int id in DesktopManager.DesktopDepthOrder)
                     {
-                        if (WindowManager.GetDesktop(id).WindowState != WindowState.Minimised)
+                        if (WindowManager.GetDesktop(id).WindowState != WindowState.Minimized)
                         {
                             if (DisplayDesktop(id))
                             {
@@ -810,7 +811,7 @@ namespace SolbeTec
 
             switch (Platform.OSType)
             {
-                case ePlatform.Windows:
+                case global::Core.CoreOS.System.OSType.Windows:
                     {
                         //change this to the exe
                         var ideFilename = RalvoVel.ChangeExtension(Assembly.GetEntryAssembly().Location, ".exe");
@@ -819,7 +820,7 @@ namespace SolbeTec
                             m_processesToIgnore.Add(process.Id);
                         break;
                     }
-                case ePlatform.MacOS:
+                case global::Core.CoreOS.System.OSType.MacOS:
                     {
                         var bundlePath = ExtractPathToBundle(GetPathToExecutable());
                         // open would not start a new instance if one is already running,
@@ -827,7 +828,7 @@ namespace SolbeTec
                         Process.Start("open", "-n -a \"" + bundlePath + "\" --args " + arg);
                         break;
                     }
-                case ePlatform.Linux:
+                case global::Core.CoreOS.System.OSType.Linux:
                     {
                         var pathToExecutable = GetPathToExecutable();
                         Process.Start(pathToExecutable, arg);
@@ -910,7 +911,7 @@ namespace SolbeTec
                     Desktop desktop = WindowManager.GetDesktop(id);
                     if (!desktop.IsExiting)
                     {
-                        if (desktop.WindowState != WindowState.Minimised) { isHidden = false; }
+                        if (desktop.WindowState != WindowState.Minimized) { isHidden = false; }
                         if (desktop.Focused) { isInactive = false; }
                     }
                 }
@@ -955,7 +956,7 @@ namespace SolbeTec
                 !desktop.IsExiting &&
                 desktop.Width > 0 &&
                 desktop.Height > 0 &&
-                desktop.WindowState != WindowState.Minimised)
+                desktop.WindowState != WindowState.Minimized)
             {
                 WindowManager.SelectDesktop(d);
                 if (WindowManager.RenderFrameRequired() || desktop.ResizeRequested)

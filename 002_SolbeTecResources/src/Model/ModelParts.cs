@@ -181,6 +181,12 @@ namespace SolbeTec.Resources
 	{
 		private static readonly char[] InvalidFolderChars = System.IO.Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).Distinct().ToArray();
 
+		/// <summary>A variable name starts with a letter or underscore and holds only letters, digits and underscores.</summary>
+		public static bool IsValidVariableName(string _name)
+		{
+			return !string.IsNullOrEmpty(_name) && (char.IsLetter(_name[0]) || _name[0] == '_') && _name.All(c => char.IsLetterOrDigit(c) || c == '_');
+		}
+
 		/// <summary>A folder name is not blank, holds no path characters and is unique among its siblings.</summary>
 		public static bool CheckValidFolderName(IResourceContainer _parent, string _name)
 		{
@@ -200,6 +206,40 @@ namespace SolbeTec.Resources
 			bool unique = !siblings.Any(r => r != _resource && r is GMFolder && string.Equals(r.name, _newName, StringComparison.OrdinalIgnoreCase));
 			if (!unique && _broadcast) MessageIO.ShowWarning("A folder with that name already exists: " + _newName);
 			return unique;
+		}
+
+		/// <summary>
+		/// Every character a variable name can't hold becomes '_', and a name that would start with
+		/// a digit (or is empty) gets a leading '_'.
+		/// </summary>
+		public static string MakeValidVariableName(string _name)
+		{
+			string name = new string((_name ?? string.Empty).Select(c => char.IsAsciiLetterOrDigit(c) || c == '_' ? c : '_').ToArray());
+			return IsValidVariableName(name) ? name : "_" + name;
+		}
+
+		/// <summary>Not empty, and no character the platform forbids in file names.</summary>
+		public static bool IsValidFilename(string _name)
+		{
+			return !string.IsNullOrEmpty(_name) && _name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
+		}
+
+		/// <summary>
+		/// No other resource of the resource's project (or of the current one, for a resource not
+		/// yet added) has the name; resources whose names need not be unique always pass.
+		/// </summary>
+		public static bool ValidateResourceNameIsUnique(ResourceBase _resource, string _name)
+		{
+			if (_resource != null && !_resource.NameMustBeUnique()) return true;
+			GMProject project = _resource?.project ?? ProjectInfo.Current;
+			ResourceBase other = project?.FindResourceByName(_name, _resource?.GetType());
+			return other == null || other == _resource;
+		}
+
+		/// <summary>The folder name rules of FolderNameValidator, without any message.</summary>
+		public static bool ValidateFolderName(ResourceBase _resource, string _name)
+		{
+			return FolderNameValidator(_resource, _name, false);
 		}
 	}
 
@@ -363,6 +403,13 @@ namespace SolbeTec.Resources
 	public class GMStyleGroup
 	{
 		[DataMember] public List<GMSubShape> shapes { get; set; } = new List<GMSubShape>();
+		/// <summary>The fill styles the shapes' fillStyle0/fillStyle1 index into.</summary>
+		[DataMember] public List<FillStyleData> fillStyles { get; set; } = new List<FillStyleData>();
+	}
+
+	/// <summary>How the inside of a vector shape is filled; the style group holds a list of them.</summary>
+	public class FillStyleData
+	{
 	}
 
 	/// <summary>A sound emitter of an audio track of a sequence.</summary>

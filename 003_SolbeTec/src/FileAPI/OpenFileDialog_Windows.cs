@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Main;
 
 namespace SolbeTec.FileAPI
 {
@@ -46,7 +45,7 @@ namespace SolbeTec.FileAPI
 							{
 								// Any result other than OK or Cancel is reported as a general
 								// dialog issue; with no error callback the outcome is dropped.
-								var err = result == WindowsDialogResult.Cancel ? FileError.DialogueCanceled : FileError.DialogueIssue;
+								var err = result == WindowsDialogResult.Cancel ? FileError.Cancelled : FileError.UnknownError;
 								_onerror.Invoke(err, "");
 							}
 						}
@@ -108,7 +107,7 @@ namespace SolbeTec.FileAPI
 						{
 							if (_onerror != null)
 							{
-								var err = result == WindowsDialogResult.Cancel ? FileError.DialogueCanceled : FileError.DialogueIssue;
+								var err = result == WindowsDialogResult.Cancel ? FileError.Cancelled : FileError.UnknownError;
 								_onerror.Invoke(err, "");
 							}
 						}
