@@ -26,7 +26,7 @@ namespace SolbeTec.GUI
 			}
 			Context = _context;
 			Active = true;
-			Desktop = GUIBase.WindowManager.CurrentDesktopID;
+			Desktop = WindowManager.CurrentDesktopID;
 
 			OnInitiated.Throw(_context);
 			return true;

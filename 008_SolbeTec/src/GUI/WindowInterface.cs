@@ -363,7 +363,7 @@ namespace SolbeTec.GUI
         {
             // The current desktop is used when the id is negative or names a desktop with no
             // details, so an unknown id still produces a dock.
-            int desktop = m_WindowManager.CurrentDesktopID;
+            int desktop = WindowManager.CurrentDesktopID;
             if (_desktopId >= 0 && GetDesktopDetails(_desktopId) != null)
             {
                 desktop = _desktopId;
@@ -382,7 +382,7 @@ namespace SolbeTec.GUI
         {
             // Only -1 maps to the current desktop; other negative ids are passed through unchanged
             // and looked up as they are.
-            int desktopId = (_desktopId == -1) ? m_WindowManager.CurrentDesktopID : _desktopId;
+            int desktopId = (_desktopId == -1) ? WindowManager.CurrentDesktopID : _desktopId;
             return m_WindowManager.GetDesktopDetails(desktopId);
         }
 

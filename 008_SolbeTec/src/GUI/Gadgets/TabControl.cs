@@ -225,6 +225,17 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// As TransferTab, then makes it the target's active tab when _activate.
+        /// </summary>
+        public void TransferTab(TabItem _tab, TabControl _target, bool _activate)
+        {
+            TransferTab(_tab, _target);
+            if (_activate && _target != null)
+                _target.ActivateTab(_tab);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// Moves a tab (with its panel) to another tab control, shown there.
         /// </summary>
         public void TransferTab(TabItem _tab, TabControl _target, int _index = -1)

@@ -25,6 +25,7 @@ using Core.CoreOS.Input;
 using Core.CoreOS.System;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
+using DocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets
 {

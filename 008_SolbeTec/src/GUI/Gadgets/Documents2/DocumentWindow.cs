@@ -1583,11 +1583,11 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 int w = (int)RelativeContentRect.w;
                 int h = (int)RelativeContentRect.h;
 
-                if (w == 0 && Width.mode == eGUIAlignmentMode.Pixel)
+                if (w == 0 && Width.mode == eGUIMeasurementMode.Pixel)
                 {
                     w = (int)Width.value;
                 }
-                if (h == 0 && Height.mode == eGUIAlignmentMode.Pixel)
+                if (h == 0 && Height.mode == eGUIMeasurementMode.Pixel)
                 {
                     h = (int)Height.value;
                 }

@@ -605,7 +605,7 @@ namespace SolbeTec.GUI.Gadgets.Explorer
         public override void ActivateAt(point _location, point _size, bool _takefocus = true, bool _favourLeft = false, int _desktop = -1, bool _favourAbove = false)
         {
             // activation offset
-            if ( this.WindowManager.Width < Width.ToPixels(this) + _location.x + ActivateOffsetX )
+            if ( WindowManager.Width < Width.ToPixels(this) + _location.x + ActivateOffsetX )
             {
                 _location.x -= ActivateOffsetX;
             }

@@ -1996,13 +1996,13 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
         private bool IsSplineConcave()
         {
             bool result;
-            return !this.Curve.IsConvex(this.Curve.ControlPoints, out result);
+            return !Curve.IsConvex(this.Curve.ControlPoints, out result);
         }
 
         public void MakeClockwise(ref IList<point> _points)
         {
             bool result;
-            this.Curve.IsConvex(_points, out result);
+            Curve.IsConvex(_points, out result);
             // The out flag reports the winding. The list is reversed when it is not already
             // clockwise.
             if (!result)
