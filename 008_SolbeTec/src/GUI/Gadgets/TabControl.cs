@@ -225,6 +225,49 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// Whether the frame showing the control has the focus is drawn.
+        /// </summary>
+        public bool AllowRenderFocusFrame { get; set; } = true;
+
+        /// <summary>
+        /// Shows or removes the close button of every tab.
+        /// </summary>
+        public void EnableCloseButton(bool _enable)
+        {
+            foreach (TabItem tab in m_tabs)
+                tab.EnableCloseButton(_enable);
+        }
+
+        /// <summary>
+        /// Moves every tab to _target, in order, keeping the active one active there.
+        /// </summary>
+        public void TransferAllTabs(TabControl _target)
+        {
+            TabItem active = ActiveTab;
+            foreach (TabItem tab in m_tabs.ToList())
+                TransferTab(tab, _target, tab == active);
+        }
+
+        /// <summary>
+        /// Adds and shows a tab with the rendered markdown of a notes resource.
+        /// </summary>
+        public Documents2.MarkdownPreviewTabItem AddMarkdownPreviewTab(SolbeTec.Resources.GMNotes _notes)
+        {
+            var tab = new Documents2.MarkdownPreviewTabItem(_notes);
+            AddTab(tab);
+            ActivateTab(tab);
+            return tab;
+        }
+
+        /// <summary>
+        /// Tab controls bind no keys of their own; the windows holding them do.
+        /// </summary>
+        public static void InitialiseGlobalKeyBindings()
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// As TransferTab, then makes it the target's active tab when _activate.
         /// </summary>
         public void TransferTab(TabItem _tab, TabControl _target, bool _activate)
@@ -383,6 +426,32 @@ namespace SolbeTec.GUI.Gadgets
             }
             OnTabClosing.Throw();
             TabControlGadget?.CloseTab(this);
+        }
+
+        //---------------------------------------------------------------------------
+        private Button m_closeButton;
+
+        /// <summary>
+        /// Shows or removes the small button at the tab's right end that closes it (as CloseTab).
+        /// </summary>
+        public void EnableCloseButton(bool _enable)
+        {
+            if (_enable && m_closeButton == null)
+            {
+                m_closeButton = new Button("tab_close_button");
+                m_closeButton.Right = GUIMeasurement.ZeroNativePixels;
+                m_closeButton.Top = GUIMeasurement.ZeroNativePixels;
+                m_closeButton.Bottom = GUIMeasurement.ZeroNativePixels;
+                m_closeButton.Width = GUIMeasurement.DpiPixels(16);
+                m_closeButton.OnButtonClick.DoEveryTime(CloseTab);
+                AddGadget(m_closeButton);
+            }
+            else if (!_enable && m_closeButton != null)
+            {
+                RemoveGadget(m_closeButton);
+                m_closeButton.Destroy();
+                m_closeButton = null;
+            }
         }
 
         //---------------------------------------------------------------------------
