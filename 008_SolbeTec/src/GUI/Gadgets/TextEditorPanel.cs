@@ -187,7 +187,7 @@ namespace SolbeTec.GUI.Gadgets
             {
                 return m_scrollOffset.x;
             }
-            protected set
+            set
             {
                 m_scrollOffset.x = value;
             }
@@ -199,7 +199,7 @@ namespace SolbeTec.GUI.Gadgets
             {
                 return m_scrollOffset.y;
             }
-            protected set
+            set
             {
                 m_scrollOffset.y = value;
             }
@@ -829,7 +829,7 @@ namespace SolbeTec.GUI.Gadgets
             RequireRender = true;
         }
 
-        protected bool TextEditorPanel_KeyDownEvent(global::Core.CoreOS.Input.Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
+        protected bool TextEditorPanel_KeyDownEvent(global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
         {
             if (_key == global::Core.CoreOS.Input.Key.F1)
             {
@@ -1781,7 +1781,7 @@ namespace SolbeTec.GUI.Gadgets
             DirtyLayout();
             // jump one line at a time
             float newscrollpos = VerticalScrollValue + LineHeight * _direction;
-            Scroll(SolbeTec.GUI.Gadgets.eGUIDirection.Vertical, newscrollpos);
+            Scroll(SolbeTec.GUI.eGUIDirection.Vertical, newscrollpos);
         }
 
         protected void HandleCursorMoved(CursorMovedArgs _args)
