@@ -10,7 +10,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;
 using Xilium.CefGlue;
-using Key = OpenTK.Input.Key;
+using Core.CoreOS.Input;
 using SolbeTec.Plugins;
 
 namespace SolbeTec.GUI.Gadgets
@@ -71,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets
 	        }
             set
 	        {
-                if (OpenTK.Configuration.RunningOnMacOS == true)
+                if (OperatingSystem.IsMacOS())
                 {
                     // Reads the current handle before m_nativeCursor is overwritten. Swapping the
                     // order would release the new value instead of the old one.
@@ -178,7 +178,7 @@ namespace SolbeTec.GUI.Gadgets
 				// Set only after every callback is registered. If initialisation throws, the flag
 				// stays false and the next view tries again.
 				CefInitialised = true;
-				if (OpenTK.Configuration.RunningOnMacOS == true)
+				if (OperatingSystem.IsMacOS())
 					DemoCefApp.s_onFileDialog = OnCefFileDialog;
 			}
 			catch (System.Runtime.InteropServices.SEHException se)
@@ -361,7 +361,7 @@ namespace SolbeTec.GUI.Gadgets
 		private void HookEvents()
 		{
 			OnRender += new RenderCallback(RenderEvent);
-			OnMouseLeftDoubleClick += new MouseCallback(MouseDoubleClick);
+			OnMouseLeftDoubleClick.DoEveryTime(MouseDoubleClick);
 			OnMouseDown += new MouseCallback(MouseDownEvent);
 			OnMouseUp += new MouseCallback(MouseUpEvent);
 			OnMouseMove += new MouseCallback(MouseMoveEvent);
@@ -372,8 +372,8 @@ namespace SolbeTec.GUI.Gadgets
 
 			OnFocus += new FocusCallback(FocusEvent);
 			OnKeyDown += new KeyDownCallback(KeyDownEvent);
-			OnKeyUp += new KeyUpCallback(KeyUpEvent);
-			OnKeyPressed += new KeyPressCallback(KeyPressedEvent);
+			OnKeyUp.DoEveryTime(KeyUpEvent);
+			OnKeyPressed.DoEveryTime(KeyPressedEvent);
 
 			OnDestroyed += new DestroyedCallback(DestroyedEvent);
 		}
@@ -797,7 +797,7 @@ namespace SolbeTec.GUI.Gadgets
 			return flags;
 		}
 		
-		private bool KeyDownEvent(Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
+		private bool KeyDownEvent(Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
 		{
 			// stop Help E3533
 			if (_key == Key.F1)
@@ -831,7 +831,7 @@ namespace SolbeTec.GUI.Gadgets
 			return false;
 		}
 
-		private void KeyUpEvent(Key _key, uint _scanCode)
+		private void KeyUpEvent(Key _key, Scancode _scanCode)
 		{
 			CefWrapper.KeyboardEvent(SessionHandle, KeyboardHelper.GetNativeKeyCode(_key), (int)_scanCode, false, 2u | GetKeyboardFlags());
 			// Any key up clears all modifiers, even if a modifier key is still held.
