@@ -114,7 +114,7 @@ namespace SolbeTec.GUI.Gadgets
             if (!string.IsNullOrEmpty(m_pref) && CheckBox_DontShowAgain != null && CheckBox_DontShowAgain.Checked && _result != eResult.Cancel)
             {
                 PreferencesManager.Set(m_pref, _result == eResult.No ? eStandardAcceptancePreference.No : eStandardAcceptancePreference.Yes);
-                _ = PreferencesManager.Save("${user_directory}", true);
+                PreferencesManager.Save("${user_directory}", true);
             }
             if (!KeepOpen)
                 Close(_result == eResult.Cancel ? eWindowCloseReason.Cancel : eWindowCloseReason.Confirm);

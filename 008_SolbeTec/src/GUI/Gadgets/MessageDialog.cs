@@ -80,7 +80,7 @@ namespace SolbeTec.GUI.Gadgets
                     if (!string.IsNullOrEmpty(_pref) && (CheckBox_DontShowAgain != null) && CheckBox_DontShowAgain.Checked)
                     {
                         PreferencesManager.Set(_pref, ConfirmDialog.eStandardAcceptancePreference.OK);
-                        _ = PreferencesManager.Save("${user_directory}", true);
+                        PreferencesManager.Save("${user_directory}", true);
                     }
 
                     // OK closes with the Cancel reason, so callers cannot tell OK from other

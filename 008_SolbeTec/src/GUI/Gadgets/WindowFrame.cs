@@ -92,7 +92,7 @@ namespace SolbeTec.GUI.Gadgets
             // otherwise the normal colours are always used.
             if (FocusColour != null || FocusCornerColour != null)
             {
-                if (IDE.IDE.WindowManager.ActiveWindow != null)
+                if (IDE.WindowManager.ActiveWindow != null)
                 {
                     GUIBase parentCheck = parent;
                     Window parentWindow = null;
@@ -103,12 +103,12 @@ namespace SolbeTec.GUI.Gadgets
                         parentWindow = parentCheck as Window;
                         parentCheck = parentCheck.parent;
                     }
-                    useFocus = (IDE.IDE.WindowManager.ActiveWindow == parentWindow);
+                    useFocus = (IDE.WindowManager.ActiveWindow == parentWindow);
                     if (!useFocus)
                     {
                         // A window counts as focused too when it sits in the active window's
                         // FocusParent chain, for example the owner of an active popup.
-                        GUIBase currentFocus = IDE.IDE.WindowManager.ActiveWindow.FocusParent;
+                        GUIBase currentFocus = IDE.WindowManager.ActiveWindow.FocusParent;
                         while (currentFocus != null)
                         {
                             if (currentFocus == parentWindow)

@@ -14,7 +14,6 @@ using static SolbeTec.GUI.Gadgets.AngularSelect;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Themes;
-using ThemeManager = SolbeTec.GUI.Themes.ThemeManager;
 using FendaRen.Preferences;
 
 
@@ -1019,7 +1018,7 @@ namespace SolbeTec.GUI.Styles
             // call overwrites it.
             System.Threading.Volatile.Write(ref s_reusablePropertSetArgArray, tArgs);
 
-            if (_obj is GUIStyle styleObj && ThemeManager.IsThemeAttribute(_styleValue))
+            if (_obj is GUIStyle styleObj && SolbeTec.GUI.Themes.ThemeManager.IsThemeAttribute(_styleValue))
             {
                 StyleValue themeValue;
                 // For colours the recorded value keeps the unconverted palette name, so a theme

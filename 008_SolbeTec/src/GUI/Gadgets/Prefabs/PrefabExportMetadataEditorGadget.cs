@@ -10,7 +10,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Gadgets.Explorer;
 
-using SolbeTec.Graphics.Scene;
+using static SolbeTec.Graphics.Scene;
 
 namespace SolbeTec.GUI.Gadgets.Prefabs
 {
