@@ -6,7 +6,6 @@ using SolbeTec.GUI.Animation;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Utils;
 using SolbeTec.KeyboardShortcuts;
-using Action = SolbeTec.KeyboardShortcuts.Action;
 
 namespace SolbeTec.GUI.Gadgets;
 

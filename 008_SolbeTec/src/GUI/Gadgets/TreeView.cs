@@ -452,6 +452,33 @@ namespace SolbeTec.GUI.Gadgets
         public void Collapse() => Expanded = false;
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// Keys on the node (or its expand thumb) with the focus: Right expands, Left collapses.
+        /// </summary>
+        public bool Flow_OnKeyDown(global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat)
+        {
+            if (_key == global::Core.CoreOS.Input.Key.Right && !Expanded)
+            {
+                Expand();
+                return true;
+            }
+            if (_key == global::Core.CoreOS.Input.Key.Left && Expanded)
+            {
+                Collapse();
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The flow accept key on the node toggles it open or shut.
+        /// </summary>
+        public void AcceptFlow()
+        {
+            Expanded = !Expanded;
+        }
+
+        //---------------------------------------------------------------------------
         private void UpdateExpandButton()
         {
             if (ExpandCollapseNode == null)
