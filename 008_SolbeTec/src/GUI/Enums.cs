@@ -150,3 +150,25 @@ namespace SolbeTec.GUI
         Bottom = eGUIEdge.Bottom,
     }
 }
+
+namespace SolbeTec.GUI.Renderer
+{
+    /// <summary>
+    /// The layout's relative areas by index, as eGUIArea.
+    /// </summary>
+    public enum eAreaOffsets : int
+    {
+        MarginArea = eGUIArea.Margin,
+        ContentArea = eGUIArea.Content,
+        ClipArea = eGUIArea.Clip,
+    }
+
+    /// <summary>
+    /// Scroll bar directions by index, as eGUIDirection.
+    /// </summary>
+    public enum Direction : uint
+    {
+        Vertical = eGUIDirection.Vertical,
+        Horizontal = eGUIDirection.Horizontal,
+    }
+}

@@ -6,7 +6,7 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Render;
+using SolbeTec.Sequences.Render;
 using IconTTF = Graphics.IconTTF;
 
 namespace SolbeTec.GUI.Gadgets

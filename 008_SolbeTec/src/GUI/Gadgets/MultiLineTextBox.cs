@@ -6,6 +6,7 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Renderer;
+using SolbeTec.TextEditor;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using GMEdit = SolbeTec.TextEditor.TextEditorManager;

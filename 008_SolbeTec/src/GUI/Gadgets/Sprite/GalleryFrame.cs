@@ -5,7 +5,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using Core.CoreOS.Input;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Render;
+using SolbeTec.Sequences.Render;
 using SolbeTec.GUI.Layout;
 using Core.CoreOS.Graphics;
 using System.Xml;
