@@ -88,7 +88,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// The colour type is ignored; every token uses the same DPI font.
         /// </summary>
-        public FontTTFforDPI GetFont(eColourType _colType)
+        public FontTTFforDPI GetFont(eColourType _colType = eColourType.PlainText)
         {
             return DpiFont;
         }

@@ -315,7 +315,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
         /// <returns></returns>
         public XmlElement Save(XmlElement _parentNode, XmlDocument _parentDocument)
         {
-            return LayoutManager.SaveGadget<GalleryFrame>(this, _parentNode, _parentDocument);
+            return LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
         }
 
         /// <summary>
