@@ -69,6 +69,10 @@ namespace Core.CoreOS.Graphics
         TEXFLAGS_FILTERING = Linear,
         GP_Tex_Filter_NoFilter = Nearest,
         AnisotropicFilter = Anisotropic,
+        // Clamping is a texture mode (RendererTextureMode.Clamp), not a filter: these carry no
+        // filter bits, so "filter | clamp" keeps the filter.
+        TEXFLAGS_CLAMP = 0,
+        GP_Tex_Wrap_Clamp = 0,
     };
 
     /// <summary>
