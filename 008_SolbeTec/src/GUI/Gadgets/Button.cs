@@ -373,7 +373,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// label text colour<br>
         /// CSS: label_colour        /// </summary>
-        private Label eso => m_label;
+        protected Label eso => m_label;
 
         [CSS("label_colour", "label text colour", eCSSMode.Style)]
         public Colour LabelColour

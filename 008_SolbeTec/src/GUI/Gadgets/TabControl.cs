@@ -378,7 +378,7 @@ namespace SolbeTec.GUI.Gadgets
         public Label LabelGadget => m_label;
 
         //---------------------------------------------------------------------------
-        protected void CreateTabPanel(bool _fill)
+        protected virtual void CreateTabPanel(bool _fill)
         {
             TabPanel = new ScrollPanel("tab_panel") { ScrollPanelFlags = eScrollPanelFlags.None };
             TabPanel.HandleMouseEvents = false;
