@@ -55,6 +55,7 @@ namespace SolbeTec.GUI.Gadgets
     public enum eDockContainerType : int
     {
         eNone = -1,
+        NONE = eNone,
         eLeft = 0,
         eRight = 1,
         eBottom = 2,
