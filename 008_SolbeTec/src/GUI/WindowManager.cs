@@ -29,7 +29,7 @@ namespace SolbeTec.GUI
         public static WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
         public static WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
         public static WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
-        public static WeakEventStruct<BeginDragDelegate> OnEndDrag = new WeakEventStruct<BeginDragDelegate>();
+        public static WeakEventStruct<EndDragDelegate> OnEndDrag = new WeakEventStruct<EndDragDelegate>();
         public static WeakEventStruct<MenuUpdatedCallback> OnMenuUpdated = new WeakEventStruct<MenuUpdatedCallback>();
         public static WeakEventStruct<EmptyCallback> OnIDELoaded = new WeakEventStruct<EmptyCallback>();
         public FileScanCompleteEvent OnFileScanComplete;
