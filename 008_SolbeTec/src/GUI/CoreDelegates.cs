@@ -13,6 +13,10 @@ namespace SolbeTec.GUI
     public delegate void EndDragDelegate(List<GUIBase> _dragGadgets, bool _accepted);
     public delegate void DesktopDropCallback(int _mousex, int _mousey);
     /// <summary>
+    /// A desktop has been drawn: which one, and the frame's time step.
+    /// </summary>
+    public delegate void PostRenderEvent(int _desktopId, TimeSpan _delta);
+    /// <summary>
     /// The gadget a composite gadget edits its value with has changed (a combo box's display gadget).
     /// </summary>
     public delegate void EditingGadgetChanged(GUIBase _editingGadget);

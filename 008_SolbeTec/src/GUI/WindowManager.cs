@@ -25,7 +25,7 @@ namespace SolbeTec.GUI
         public static WeakEventStruct<ProcessEvent> OnProcess = new WeakEventStruct<ProcessEvent>();
         public static WeakEventStruct<PostLayoutEvent> OnPostLayout = new WeakEventStruct<PostLayoutEvent>();
         public static WeakEventStruct<PostInputEvent> OnPostInput = new WeakEventStruct<PostInputEvent>();
-        public static WeakEventStruct<PostLayoutEvent> OnPostRender = new WeakEventStruct<PostLayoutEvent>();
+        public static WeakEventStruct<PostRenderEvent> OnPostRender = new WeakEventStruct<PostRenderEvent>();
         public static WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
         public static WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
         public static WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
@@ -647,7 +647,7 @@ namespace SolbeTec.GUI
                 window.Render(_delta);
             }
             details.ForceRender = false;
-            OnPostRender.Throw();
+            OnPostRender.Throw(CurrentDesktopID, _delta);
         }
 
         //---------------------------------------------------------------------------
