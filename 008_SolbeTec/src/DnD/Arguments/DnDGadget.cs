@@ -92,6 +92,16 @@ namespace SolbeTec.DnD.Arguments
             }
         }
 
+        /// <summary>
+        /// Sets the value as given, without the constraints or the change events (for a node
+        /// with no document to keep in step).
+        /// </summary>
+        public void SetInputValue(T _value)
+        {
+            m_inputValue = _value;
+            RequireRender = true;
+        }
+
         //---------------------------------------------------------------------------
         public override bool Deactivated
         {
