@@ -44,6 +44,15 @@ namespace SolbeTec.GUI.Gadgets
         public int EnlargeOnEditPixels { get; set; } = 8;
         public bool AllowEditInPlace { get; set; }
         public bool Editing => EditBox != null;
+        /// <summary>
+        /// Edit in place with a number box taking EditableInputType numbers.
+        /// </summary>
+        public bool UseNumericTextBox { get; set; }
+        public eNumericInputType EditableInputType { get; set; }
+        /// <summary>
+        /// The caption, or while editing in place, the text in the edit box.
+        /// </summary>
+        public string CaptionIncludeEditBox => EditBox != null ? EditBox.Text : Caption;
         public bool IsEllipsed { get; private set; }
         public bool SplitWordsOnly { get; set; } = true;
         public List<int> Highlights { get; set; }
@@ -441,7 +450,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (EditBox != null)
                 return;
-            EditBox = new TextBox();
+            EditBox = UseNumericTextBox ? new InternalNumericTextBox { InputType = EditableInputType } : new TextBox();
             EditBox.Text = m_caption;
             EditBox.Left = GUIMeasurement.ZeroNativePixels;
             EditBox.Top = GUIMeasurement.ZeroNativePixels;
