@@ -45,7 +45,7 @@ namespace SolbeTec.TextEditor2
         public int Column { get; }
         public eCursorMoveType CursorMoveType { get; }
 
-        public CursorMovedArgs(int line, int column, eCursorMoveType cursorMoveType)
+        public CursorMovedArgs(int line, int column, eCursorMoveType cursorMoveType = eCursorMoveType.Default)
         {
             Line = line;
             Column = column;

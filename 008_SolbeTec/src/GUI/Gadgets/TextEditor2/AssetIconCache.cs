@@ -104,7 +104,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     // The load finishes later; until the callback runs, IconImageRef stays set and
                     // Texture stays null, which the check below reports as not ready.
                     icon.IconImageRef = ImageManager.Load(iconPath,
-                        (image, success) =>
+                        (image, success, _, _) =>
                         {
                             if (success && image is not null)
                             {

@@ -251,7 +251,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
                 
                 // tokens[^1] needs at least one token, so a title made only of '/' characters
                 // would throw here.
-                currentEntry.Entry.AddEntry(tokens[^1], click: new ButtonClick(async () => await action.Apply()));
+                currentEntry.Entry.AddEntry(tokens[^1], new ButtonClick(async () => await action.Apply()));
 
                 hasAnyEntry = true;
             }
@@ -272,7 +272,7 @@ public sealed class CodeActionsComponent : TextEditorComponent
         if (!hasAnyCodeActions)
             return;
         
-        menu.ActivateMenuAtDesktopPos(this.menuX, this.menuY, Panel, allowClickFocus: false);
+        menu.ActivateMenuAtDesktopPos(this.menuX, this.menuY, Panel, false);
     }
 
     /// <summary>

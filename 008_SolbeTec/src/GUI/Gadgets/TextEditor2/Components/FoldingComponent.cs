@@ -204,10 +204,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             var regions = Document.Folding.GetVisibleRegions(Panel.TopVisibleLine, Panel.LinesPerPage);
             if (regions == null) return;
             // Capacity assumes one frame per region at 6 vertices each.
-            PrimitiveBuilder<VertexFormatXYCUV> frameBatch = new PrimitiveBuilder<VertexFormatXYCUV>(SolbeTec.Graphics.ePrimType.Quads, 6 * regions.Count, "FoldingComponent::Frame").SetTexture1(codeFoldMinus.FrameTexture);
+            PrimitiveBuilder<VertexFormatXYCUV> frameBatch = new PrimitiveBuilder<VertexFormatXYCUV>(SolbeTec.Graphics.ePrimType.TriList, 6 * regions.Count, "FoldingComponent::Frame").SetTexture1(codeFoldMinus.FrameTexture);
             // Up to three quads per region plus the closing tick after the loop, at 6 vertices
             // each.
-            PrimitiveBuilder<VertexFormatXYC> qbuilder = new(SolbeTec.Graphics.ePrimType.Quads, 3 * 6 * regions.Count + 6, "FoldingComponent::Quads");
+            PrimitiveBuilder<VertexFormatXYC> qbuilder = new(SolbeTec.Graphics.ePrimType.TriList, 3 * 6 * regions.Count + 6, "FoldingComponent::Quads");
 
             float y;
             for (int ii = 0; ii < regions.Count; ii++)
