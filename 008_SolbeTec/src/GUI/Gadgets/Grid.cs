@@ -60,10 +60,10 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public Grid(int _columns, int _rows, string _type)
-            : base(_type)
+        public Grid(int cols, int rows, string styleName)
+            : base(styleName)
         {
-            InitGrid(_columns, _rows, _type);
+            InitGrid(cols, rows, styleName);
             OnLayoutUpdate.DoEveryTime(GridLayoutUpdate);
         }
 

@@ -1491,7 +1491,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
 
-        public override void AddLayout(XmlElement _node, LayoutInstanceID _instance)
+        public override void AddLayout(XmlElement _node, LayoutInstanceID _instance = null)
         {
             // A "Client" node is the client's own content and is not passed to the grid's layout.
             // Client children of other nodes are handled and still laid out normally.

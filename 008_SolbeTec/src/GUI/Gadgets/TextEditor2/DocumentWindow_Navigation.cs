@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.TextEditor2;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2
 {
