@@ -252,6 +252,17 @@ namespace SolbeTec.GUI.Gadgets
         [CSS("thickness", "width of the bar", eCSSMode.Layout)]
         public float Thickness { get; set; } = 12.0f;
 
+        /// <summary>
+        /// The arrow buttons ([0] scrolls back, [1] forward) and the slider of the bar. The bar
+        /// draws its own track and thumb; a bar that puts its slider into a layout of its own (as
+        /// the code editor's bars do) scrolls through the slider and buttons instead.
+        /// </summary>
+        public Button[] ScrollButtons { get; }
+
+        public Slider Slider { get; }
+
+        private bool SliderInUse => Slider.parent != null;
+
         //---------------------------------------------------------------------------
         public ScrollBar(eGUIDirection _direction, string _type)
             : base(_type)
@@ -263,6 +274,16 @@ namespace SolbeTec.GUI.Gadgets
             OnMouseMove.DoEveryTime(ScrollBar_MouseMove);
             OnMouseUp.DoEveryTime((_x, _y, _b) => m_dragOffset = -1);
             OnRender.DoEveryTime(ScrollBar_Render);
+
+            ScrollButtons = new[] { new Button(eButtonFlags.None, "scrollbar_button_min"), new Button(eButtonFlags.None, "scrollbar_button_max") };
+            ScrollButtons[0].OnButtonClick.DoEveryTime(() => Scroll(-ButtonIncrement));
+            ScrollButtons[1].OnButtonClick.DoEveryTime(() => Scroll(ButtonIncrement));
+            Slider = new Slider();
+            Slider.OnSliderValueChanged.DoEveryTime(_value =>
+            {
+                if (SliderInUse && parent != null)
+                    ScrollParentTo(_value);
+            });
         }
 
         //---------------------------------------------------------------------------
@@ -339,7 +360,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ScrollBar_MouseDown(float _mx, float _my, eMouseButtons _buttons)
         {
-            if (!_buttons.HasFlag(eMouseButtons.Left) || parent == null)
+            if (SliderInUse || !_buttons.HasFlag(eMouseButtons.Left) || parent == null)
                 return;
             float at = Direction == eGUIDirection.Vertical ? _my : _mx;
             Thumb(out float start, out float length);
@@ -356,7 +377,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ScrollBar_MouseMove(float _mx, float _my, eMouseButtons _buttons)
         {
-            if (m_dragOffset < 0 || !_buttons.HasFlag(eMouseButtons.Left) || parent == null)
+            if (SliderInUse || m_dragOffset < 0 || !_buttons.HasFlag(eMouseButtons.Left) || parent == null)
                 return;
             float at = Direction == eGUIDirection.Vertical ? _my : _mx;
             Thumb(out _, out float length);
@@ -371,6 +392,13 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (parent == null)
                 return;
+            if (SliderInUse)
+            {
+                // The slider shows the place: its range is the scrollable distance.
+                Slider.MaxValue = Math.Max(0, Total - Page);
+                Slider.SliderValue = Value;
+                return;
+            }
             Thumb(out float start, out float length);
             var thumb = Direction == eGUIDirection.Vertical
                 ? new rect(_contentArea.x, _contentArea.y + start, _contentArea.w, length)
