@@ -312,7 +312,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 {
                     "source.glsl" => eShaderType.GLSL,
                     "source.gles" => eShaderType.GLSLES,
-                    "source.hlsl" => eShaderType.HLSL,
+                    "source.hlsl" => eShaderType.HLSL11,
                     "source.pssl" => eShaderType.PSSL,
                     _ => shader.type
                 };

@@ -449,7 +449,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
       if (ContentAreaRenderTarget == null || ContentAreaRenderTarget.width != texW || ContentAreaRenderTarget.height != texH)
       {
         ContentAreaRenderTarget?.Dispose();
-        ContentAreaRenderTarget = TextureManager.CreateRenderTarget(new ImageRef(texW, texH), RendererTextureFlags.None);
+        ContentAreaRenderTarget = TextureManager.CreateRenderTarget(new ImageRef(texW, texH), global::Core.CoreOS.Graphics.RendererTextureFlags.None);
       }
 
       Texture bf = ContentAreaRenderTarget.ActualTexture;
@@ -539,7 +539,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 
                 for (int j = region.StartPhysLine + lineSkip; j < region.EndPhysLine && j < lines.Count; j++)
                 {
-                  TextLine line = lines[j];
+                  TextBufferLine line = lines[j];
                   line.Visual.RenderPreview(0, mapStartY, 2, w / scaleX, batch);
                   mapStartY += 3;
 
@@ -765,7 +765,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 
               for (int j = region.StartPhysLine + lineSkip; j < region.EndPhysLine && j < lines.Count; j++)
               {
-                TextLine line = lines[j];
+                TextBufferLine line = lines[j];
                 line.Visual.Render(4, mapStartY, textBatch);
                 mapStartY += te.LineHeight;
 
