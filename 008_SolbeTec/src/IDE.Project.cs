@@ -150,15 +150,16 @@ namespace SolbeTec
 		}
 
 		/// <summary>
-		/// Saves only the given resources; _onComplete is told whether all of them saved.
+		/// Saves only the given resources; _onComplete is told whether all of them saved (and the
+		/// exception from serialising, null when there was none).
 		/// </summary>
-		public static void SaveSelectedResources(List<ResourceBase> _resources, Action<bool> _onComplete = null)
+		public static void SaveSelectedResources(List<ResourceBase> _resources, Action<bool, Exception> _onComplete = null)
 		{
 			int pending = _resources?.Count ?? 0;
 			bool allSaved = true;
 			if (pending == 0)
 			{
-				_onComplete?.Invoke(true);
+				_onComplete?.Invoke(true, null);
 				return;
 			}
 			Throw_OnProjectSaving();
@@ -166,7 +167,7 @@ namespace SolbeTec
 			{
 				allSaved &= _ok;
 				if (--pending == 0)
-					_onComplete?.Invoke(allSaved);
+					_onComplete?.Invoke(allSaved, null);
 			}
 			foreach (ResourceBase resource in _resources)
 				resource.Save(_r => done(true), null, _r => done(false));

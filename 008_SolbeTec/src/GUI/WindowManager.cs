@@ -39,7 +39,7 @@ namespace SolbeTec.GUI
         private readonly List<Action> m_postLayoutCalls = new List<Action>();
         private readonly List<AsyncLoadCompletion> m_asyncCompletions = new List<AsyncLoadCompletion>();
         private readonly int m_mainThreadId = Environment.CurrentManagedThreadId;
-        private readonly Dictionary<int, string> m_cursors = new Dictionary<int, string>();
+        private readonly Dictionary<int, object> m_cursors = new Dictionary<int, object>();
         private int m_nextCursorId = 1;
 
         private GUIBase m_mouseOverGadget;
@@ -339,6 +339,11 @@ namespace SolbeTec.GUI
 
         public GUIBase FindMouseOverGadget(int _mx, int _my) => GetMouseOverGadget(_mx, _my);
 
+        /// <summary>
+        /// The gadget under the mouse's last known position.
+        /// </summary>
+        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
+
         //---------------------------------------------------------------------------
         public void SetScrollLockGadget(GUIBase _gadget)
         {
@@ -529,7 +534,7 @@ namespace SolbeTec.GUI
         public IReadOnlyDictionary<string, float> ProgressBars => m_progressBars;
 
         //---------------------------------------------------------------------------
-        public void UpdateProgressBar(string _name, float _progress, bool _indeterminate = false, string[] _args = null)
+        public void UpdateProgressBar(string _name, float _progress, bool _indeterminate = false, params string[] _args)
         {
             m_progressBars[_name] = _indeterminate ? -1.0f : Math.Clamp(_progress, 0.0f, 1.0f);
         }
@@ -551,12 +556,36 @@ namespace SolbeTec.GUI
             return id;
         }
 
+        /// <summary>
+        /// Pushes one of the system cursors (MouseCursor.IBeam, Hand, ...) rather than a named one.
+        /// </summary>
+        public int PushCursor(global::Core.CoreOS.Graphics.MouseCursor _cursor)
+        {
+            int id = m_nextCursorId++;
+            m_cursors[id] = _cursor;
+            ShowCursor(_cursor);
+            return id;
+        }
+
+        private static void ShowCursor(object _cursor)
+        {
+            if (_cursor is global::Core.CoreOS.Graphics.MouseCursor system)
+            {
+                if (DesktopManager.Current != null)
+                    DesktopManager.Current.Cursor = system;
+            }
+            else
+            {
+                CursorManager.SetCursor(_cursor as string);
+            }
+        }
+
         //---------------------------------------------------------------------------
         public void RemoveCursor(int _id)
         {
             if (!m_cursors.Remove(_id))
                 return;
-            CursorManager.SetCursor(m_cursors.Count > 0 ? m_cursors[m_cursors.Keys.Max()] : null);
+            ShowCursor(m_cursors.Count > 0 ? m_cursors[m_cursors.Keys.Max()] : null);
         }
         #endregion
 

@@ -292,7 +292,7 @@ namespace SolbeTec.TextEditor2
 							// Set recomputed the target column from the clamped position;
 							// restoring it keeps the original visual x going forward.
 							prevEditor.Cursor.targetVisualColumn = targetVisualColumn;
-							IDE.WindowManager.SetFocus(prev, bWrap: true);
+							IDE.WindowManager.SetFocus(prev, true);
 							if (prevEditor != panel)
 							{
 								prevEditor.Cursor.OnCursorMoved.Throw(prevEditor, new CursorMovedArgs(lastLine, column, moveType));
@@ -313,7 +313,7 @@ namespace SolbeTec.TextEditor2
 							nextEditor.XyToLineColumn(targetVisualColumn, virtualEndOfLine, out _, out int column);
 							nextEditor.Cursor.Set(firstLine, column, eCursorMode.Line);
 							nextEditor.Cursor.targetVisualColumn = targetVisualColumn;
-							IDE.WindowManager.SetFocus(next, bWrap: true);
+							IDE.WindowManager.SetFocus(next, true);
 							if (nextEditor != panel)
 							{
 								nextEditor.Cursor.OnCursorMoved.Throw(nextEditor, new CursorMovedArgs(firstLine, column, moveType));

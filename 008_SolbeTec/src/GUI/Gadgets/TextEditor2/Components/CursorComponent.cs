@@ -866,7 +866,7 @@ public sealed class CursorComponent : TextEditorComponent
 			// Clamping uses this panel's line count, even though the resolved line belongs to the
 			// target panel.
 			num2 = Math.Clamp(num2, 0, Document.Lines.Count - 1);
-			IDE.WindowManager.SetFocus(textEditorPanel, grabHotkeyFocus: true);
+			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			textEditorPanel.Selection.Begin(_selType);
 			textEditorPanel.Cursor.Set(num2, 0);
 			textEditorPanel.Selection.Update(_selType);
@@ -885,7 +885,7 @@ public sealed class CursorComponent : TextEditorComponent
 		if (textEditorPanel != null)
 		{
 			textEditorPanel.XyToLineColumn(0f, absLineY - textEditorPanel.AbsoluteContentRect.top, out num2, out var _);
-			IDE.WindowManager.SetFocus(textEditorPanel, grabHotkeyFocus: true);
+			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			textEditorPanel.Selection.Begin(_selType);
 			textEditorPanel.Cursor.Set(num2, 0);
 			textEditorPanel.Selection.Update(_selType);
@@ -905,7 +905,7 @@ public sealed class CursorComponent : TextEditorComponent
 		TextEditorPanel textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().FirstOrDefault();
 		if (textEditorPanel != null)
 		{
-			IDE.WindowManager.SetFocus(textEditorPanel, grabHotkeyFocus: true);
+			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			// Setting the far position and then the start, or the reverse, makes the final Set an
 			// actual move, so the move handler scrolls the view.
 			textEditorPanel.Cursor.Set(int.MaxValue, int.MaxValue);
@@ -925,7 +925,7 @@ public sealed class CursorComponent : TextEditorComponent
 		TextEditorPanel textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().LastOrDefault();
 		if (textEditorPanel != null)
 		{
-			IDE.WindowManager.SetFocus(textEditorPanel, grabHotkeyFocus: true);
+			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			textEditorPanel.Cursor.Set(0, 0);
 			textEditorPanel.Cursor.Set(int.MaxValue, int.MaxValue);
 		}
@@ -1037,7 +1037,7 @@ public sealed class CursorComponent : TextEditorComponent
 		GUIBase gUIBase = ((num != -1) ? Panel.Window.Editors[Core.Utils.MathHelper.Wrap(num + ((!next) ? (-1) : 1), 0, Panel.Window.Editors.Count)] : null);
 		if (gUIBase != null && Panel != gUIBase)
 		{
-			IDE.WindowManager.SetFocus(gUIBase, grabHotkeyFocus: true);
+			IDE.WindowManager.SetFocus(gUIBase, true);
 			if (gUIBase is TextEditorPanel obj)
 			{
 				obj.Cursor.ScrollToCursor(eCursorMoveType.CentreInView);

@@ -58,7 +58,7 @@ public sealed class RefactorIdentifierWindow : Window
         catch (Exception ex)
         {
             StudioConsole.WriteLine(eOutputStream.Warning, "Error applying refactor - " + ex.Message);
-            IDE.WindowManager.CompleteProgressBar("LSP_Progress", success:false);
+            IDE.WindowManager.CompleteProgressBar("LSP_Progress", false);
             return;
         }
 
@@ -66,7 +66,7 @@ public sealed class RefactorIdentifierWindow : Window
         // so the user can try another name.
         if (wsEdit is null)
         {
-            IDE.WindowManager.CompleteProgressBar("LSP_Progress", success:false);
+            IDE.WindowManager.CompleteProgressBar("LSP_Progress", false);
             return;
         }
             
@@ -118,7 +118,7 @@ public sealed class RefactorIdentifierWindow : Window
         }
 
         var refactorWindow = new RefactorIdentifierWindow(textEditorPanel, currentWord);
-        IDE.WindowManager.AddWindow(refactorWindow, showMinimised: false, preventDragging: false, targetDockNodeID: -1);
+        IDE.WindowManager.AddWindow(refactorWindow);
         IDE.WindowManager.SetFocus(refactorWindow);
         // Focus goes to the window first, then to the text box inside it.
         IDE.WindowManager.SetFocus(refactorWindow.TextBoxNewIdentifier);
