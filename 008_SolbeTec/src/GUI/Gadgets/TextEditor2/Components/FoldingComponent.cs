@@ -92,7 +92,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             if (!Document.AllowCodeFolding || !Folding.HasNodes) return;
 
 
-            rect gutterRect = Panel.Layout.GetRelativeAreaRect(eEditorLayout.PrimaryGutter);
+            rect gutterRect = Panel.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
             rect relContentRect = Panel.RelativeContentRect;
 
             // Mouse coordinates are made relative to the primary gutter inside the content rect,
