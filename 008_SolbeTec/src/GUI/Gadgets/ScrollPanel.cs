@@ -185,6 +185,8 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ScrollPanel_LayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
         {
+            // Makes the bars (on the first layout) before the children are laid out.
+            _ = ScrollBars;
             // After a resize the view may be past the end of the children: pull it back.
             foreach (eGUIDirection direction in new[] { eGUIDirection.Vertical, eGUIDirection.Horizontal })
             {
