@@ -13,9 +13,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		float backdropImageOpacity { get; }
 		int backdropWidth { get; }
 		int backdropHeight { get; }
-		float backdropXOffset { get; }
-		float backdropYOffset { get; }
-		int xorigin { get; }
-		int yorigin { get; }
+		float backdropXOffset { get; set; }
+		float backdropYOffset { get; set; }
+		int xorigin { get; set; }
+		int yorigin { get; set; }
 	}
 }

@@ -86,10 +86,10 @@ namespace SolbeTec.Sequences
             // we're just renders this directly rather than going through some caching route & refactoring the canvas out into something like an imagelist as the performance seems to be fine  
             var canvasItem = (CanvasItem)_sender.Tag; 
             
-            canvasItem.RenderThumbnail(_deltatime, new rect(left, top, right, bottom), dpiPixelToScreenConversion);
+            canvasItem.RenderThumbnail(_deltatime, new rect(left, top, right, bottom));
         }
 
-        public static IEnumerable<T> FilterOutChildren<T>( IList<T> list, GenericTrackIterator<T> iter )
+        public static IEnumerable<T> FilterOutChildren<T>( this IList<T> list, GenericTrackIterator<T> iter )
         {
             GMBaseTrack firstParent = null;
             bool hasFirstParent = false;
@@ -189,7 +189,7 @@ namespace SolbeTec.Sequences
         /// in incompleteBranches, keyed by that ancestor track, and attached once the ancestor's
         /// node is created, so input order does not matter.
         /// </summary>
-        public static IList<CanvasItemHierarchyNode> SortItemHierarchy(IList<CanvasItem> items)
+        public static IList<CanvasItemHierarchyNode> SortItemHierarchy(this IList<CanvasItem> items)
         {
 	        IList<CanvasItemHierarchyNode> nodes = 
 		        new List<CanvasItemHierarchyNode>(items.Count);
@@ -309,7 +309,7 @@ namespace SolbeTec.Sequences
 	        return nodes;
         }
 
-        public static rect GetBounds( IEnumerable<CanvasItem> items )
+        public static rect GetBounds( this IEnumerable<CanvasItem> items )
         {
             // The seed is an inverted rectangle, so the first Union replaces it. An empty input
             // returns this inverted rectangle unchanged.

@@ -654,14 +654,14 @@ namespace SolbeTec.Sequences.Extensions
 					// Gain is combined with the parent tracks by multiplication with identity 1. A
 					// parent at 0.5 and a child at 0.8 give 0.4, before any unsaved delta is
 					// applied.
-					mVolume = SequenceHelper.GetInheritedParameter( Canvas, Track, _parameter.name, 0, _head, _length, CommonJoinOps.FloatMultiply, 1 );
+					mVolume = SequenceHelper.GetInheritedParameter( Canvas, Track, _parameter.name, 0, _head, _length, CommonJoinOps.FloatMultiply, 1f );
 					ApplyParameterDeltaChangeF( _parameter.name, 0, ref mVolume );
 					break;
 
 				case eBuiltinTrack.eBuiltinTrack_AudioPitch:
 					// Pitch is inherited the same way as gain: by multiplication with a default of
 					// 1.
-					mPitch = SequenceHelper.GetInheritedParameter( Canvas, Track, _parameter.name, 0, _head, _length, CommonJoinOps.FloatMultiply, 1 );
+					mPitch = SequenceHelper.GetInheritedParameter( Canvas, Track, _parameter.name, 0, _head, _length, CommonJoinOps.FloatMultiply, 1f );
 					ApplyParameterDeltaChangeF( _parameter.name, 0, ref mPitch );
 					break;
 			}

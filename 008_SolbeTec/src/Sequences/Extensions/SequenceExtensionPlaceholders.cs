@@ -23,11 +23,11 @@ namespace SolbeTec.Sequences.Extensions
 
 			public override IEnumerable<InspectableAttribute> ExtraAttributes => new[]
 			{
-				new InspectableAttribute("Inspector_AlignIcons", null, (uint)eActions.ACTION_ALIGNICON)
+				new InspectableAttribute("Inspector_AlignIcons", null, 275)
 				{
 					CustomLayout = "Inspector_AlignIconPanel", Category="Inspector_Category_Transform", Order = 5, AutoExpand = true
 				},
-				new InspectableAttribute("Inspector_FlipIcons", null, (uint)eActions.ACTION_FLIPICON)
+				new InspectableAttribute("Inspector_FlipIcons", null, 276)
 				{
 					CustomLayout = "Inspector_FlipIconPanel", Category="Inspector_Category_Transform", Separator = true, Order = 100
 				},

@@ -410,7 +410,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 image.OnClientRender.ClearListeners();
                 image.OnClientRender.DoEveryTime((_deltatime, _contentarea) =>
                 {
-                    SequenceHelper.RenderCanvasItemOnImageGadget(image, _deltatime, _contentarea);
+                    SequenceHelper.RenderCanvasItemOnImageGadget(image, _deltatime, _contentarea, GUILayout.DPIPixelToScreenConversion);
                 });
             }
         }

@@ -709,7 +709,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                                 if (parameter.BuiltInTrackType == track.TrackType && parameter.ParameterName == track.TrackName)
                                 {
                                     //create it!
-                                    param = SequenceExtensionManager.AddParameterTrack(targetGMTrack, parameter, false);
+                                    param = SequenceExtensionManager.AddParameterTrack(targetGMTrack, parameter, false) as GMParameterTrack;
                                     param.trackColour = targetGMTrack.trackColour;
                                     break;
                                 }

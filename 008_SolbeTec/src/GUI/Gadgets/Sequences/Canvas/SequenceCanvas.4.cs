@@ -539,7 +539,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     _angle *= item.Item.RotationDirectionFix;
                     // Only a multi-item rotation around the shared selection origin moves item
                     // positions; a single item rotates in place.
-                    if (Selections?.Count > 1 && OriginSelectGizmo.CurrentOriginMode == eOriginMode.SelectionOrigin)
+                    if (Selections?.Count > 1 && OriginSelectGizmo.CurrentOriginMode == MultiSelectOriginMode.GroupOrigin)
                     {
                         float xTransOffset = _x - item.X, yTransOffset = _y - item.Y;
                         if (!item.Item.AllowTranslateX)

@@ -179,6 +179,17 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
 
         public readonly IDopeSheetModel Model;
 
+        /// <summary>
+        /// Re-renders when the frame border, the parameter indicator or the shadow image has just
+        /// finished loading.
+        /// </summary>
+        public bool ImageLoadCompletionRenderFilter(AsyncImageLoadCompletions recentCompletions)
+        {
+            return recentCompletions.ContainsFileCompletion(m_frameBorderPath)
+                || recentCompletions.ContainsFileCompletion(m_textureParamImagePath)
+                || recentCompletions.ContainsFileCompletion(m_textureShadowPath);
+        }
+
         [CSS("parameter_indicator_image", "Child parameter key indicator image", eCSSMode.Style)]
         public string ParameterImage
         {

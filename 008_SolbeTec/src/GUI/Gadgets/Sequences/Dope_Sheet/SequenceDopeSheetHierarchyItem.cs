@@ -10,6 +10,7 @@ using SolbeTec.Resources;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
 using SolbeTec.Plugins;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 {
@@ -167,11 +168,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     return;
                 }
                 m_keyEditorChannelFieldStyle = value;
-                foreach (SequenceDopeSheetHierarchyItemChannelField field in m_keyEditorChannelFields)
+                foreach (SequenceDopeSheetHierarchyItemChannelField @field in m_keyEditorChannelFields)
                 {
-                    if (field != null)
+                    if (@field != null)
                     {
-                        field.FieldStyle = m_keyEditorChannelFieldStyle;
+                        @field.FieldStyle = m_keyEditorChannelFieldStyle;
                     }
                 }
             }
@@ -210,11 +211,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 m_keyEditorValueMultiplier = value;
                 // This cast assumes every field is numeric. Fields of other types would throw when
                 // the cast fails.
-                foreach (SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields)
+                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields)
                 {
-                    if (field != null)
+                    if (@field != null)
                     {
-                        field.Multiplier = m_keyEditorValueMultiplier;
+                        @field.Multiplier = m_keyEditorValueMultiplier;
                     }
                 }
                 UpdateKeyEditorValues();
@@ -248,11 +249,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     return;
                 }
                 m_keyEditorValueDecimalPlaces = value;
-                foreach (SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields)
+                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields)
                 {
-                    if (field != null)
+                    if (@field != null)
                     {
-                        field.DecimalsDisplayed = m_keyEditorValueDecimalPlaces;
+                        @field.DecimalsDisplayed = m_keyEditorValueDecimalPlaces;
                     }
                 }
                 UpdateKeyEditorValues();
@@ -339,7 +340,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if (m_label != null)
             {
                 // first check that this track can be renamed
-                if (m_track?.builtinName != eBuiltinTrackType.kPlainTrack)
+                if (m_track?.builtinName != eBuiltinTrack.UserDefined)
                 {
                     // builtin tracks can never be renamed
                     return;
