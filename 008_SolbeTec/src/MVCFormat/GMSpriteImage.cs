@@ -6,11 +6,9 @@ using System.Reflection;
 using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using SolbeTec.RTTI;
 using SolbeTec.Core.Utils;
 using System.Runtime.Serialization;
 using Microsoft.Win32;
-using Color = SolbeTec.Core.Color;
 using SolbeTec;
 using SolbeTec.Graphics;
 
