@@ -4,6 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.Sequences;
+using SolbeTec.Sequences.Extensions;
 using Dope_Sheet = SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 #endregion
 

@@ -15,6 +15,7 @@ using SolbeTec.TextEditor2;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.TextEditor2.Text;
 using LanguageManager = SolbeTec.TextEditor2.LanguageManager;
+using CodeCompItem = FendaRen.CodeCompItem;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

@@ -329,7 +329,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             if(_other.Track.GetType() != Track.GetType())
                 return false;
 
-            if (Track.IsCircular(_other.Track))
+            if (LinkModifierExt.IsCircular(Track, _other.Track))
                 return false;
             return true;
         }
