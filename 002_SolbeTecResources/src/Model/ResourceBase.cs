@@ -432,7 +432,7 @@ namespace SolbeTec.Resources
 
 		public virtual void PostDuplicate(ResourceBase _from) { }
 
-		public string MakeUniqueResourceName(string _name, Type _type)
+		public string MakeUniqueResourceName(string _name, Type _type = null)
 		{
 			GMProject p = project;
 			string baseName = _name ?? _type.Name;

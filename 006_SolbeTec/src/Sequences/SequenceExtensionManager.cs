@@ -404,7 +404,7 @@ public static bool TryGetParameters(GMBaseTrack _track, out IList<SequenceParame
 	return false;
 }
 
-public static GMBaseTrack AddParameterTrack(GMBaseTrack _track, SequenceParameter _param, bool _isCreationTrack)
+public static GMBaseTrack AddParameterTrack(GMBaseTrack _track, SequenceParameter _param, bool _isCreationTrack = false)
 {
 	// The adapter decides the track class from the parameter's value type. A null result means
 	// that value type has no track, and nothing is added.

@@ -359,7 +359,7 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
                 // beyond the last frame shows the last one.
                 int frameIndex = (int)m_imageIndex;
                 if (frameIndex < 0 || frameIndex >= m_sprite.frames.Count)
-                    frameIndex = frameIndex.Clamp(0, m_sprite.frames.Count - 1);
+                    frameIndex = Math.Clamp(frameIndex, 0, m_sprite.frames.Count - 1);
 
                 // If the clamped index is the same as on the last call, the whole update is
                 // skipped, so the texture is not reloaded every head change. Anything that swaps

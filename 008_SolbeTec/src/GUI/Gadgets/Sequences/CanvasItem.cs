@@ -1644,7 +1644,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 		return false;
 	}
 
-	public bool TraverseItems(Func<CanvasItem, bool> _preitem, Func<CanvasItem, bool> _postitem, bool _allowNesting = true)
+	public bool TraverseItems(Func<CanvasItem, bool> _preitem, Func<CanvasItem, bool> _postitem = null, bool _allowNesting = true)
 	{
 		if (_allowNesting && TraverseItem(_preitem, _postitem))
 		{

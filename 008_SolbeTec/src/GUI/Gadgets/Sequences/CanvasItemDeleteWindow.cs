@@ -53,7 +53,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         {
                         if (m_current != null)
                         {
-                            _toolbox.m_canvas.RemoveTracks(m_current);
+                            _toolbox.m_canvas.RemoveTracks(new[] { m_current });
                         }
                     }
                     else

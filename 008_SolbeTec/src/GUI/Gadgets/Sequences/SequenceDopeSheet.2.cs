@@ -147,7 +147,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		/// An unknown track id is ignored. The parent is expanded and the view scrolled before
 		/// selecting, so the track is visible when selection is shown.
 		/// </summary>
-		public void SelectTrack( GMBaseTrack _trackId , bool _forceAdditive , bool _expandParent = false , bool _fromInterop = false )
+		public void SelectTrack( GMBaseTrack _trackId , bool _forceAdditive = false , bool _expandParent = false , bool _fromInterop = false )
 		{
 			SequenceTrackModel model;
 			if ( m_modelMap.TryGetValue( _trackId , out model ) )

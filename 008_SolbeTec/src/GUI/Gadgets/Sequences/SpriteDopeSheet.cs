@@ -456,7 +456,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			
 			// Edits a copy of the event store inside the undoable action, so undo can restore the
 			// previous store.
-			KeyframeStore<MessageEventKeyframe> evStore = Sequence.events?.CloneForUndoable();
+			KeyframeStore<MessageEventKeyframe> evStore = Sequence.events?.CloneForUndoable(null) as KeyframeStore<MessageEventKeyframe>;
 			if (evStore == null)
 				evStore = new KeyframeStore<MessageEventKeyframe>();
 

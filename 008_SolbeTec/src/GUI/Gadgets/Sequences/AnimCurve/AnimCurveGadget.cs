@@ -105,7 +105,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.AnimCurve
             for (channelIndex = 0; channelIndex < channelCount; channelIndex++)
             {
                 // Render the curve.
-                AnimCurve.channels[channelIndex].adapter<GMAnimCurveChannelAdapter>().RenderCurve(_contentarea, minGraphValue, maxGraphValue);
+                AnimCurve.channels[channelIndex].adapter<GMAnimCurveChannelAdapter>().RenderCurve(_contentarea, minGraphValue, maxGraphValue, GUILayout.DPIPixelToScreenConversion);
             }
 
         }

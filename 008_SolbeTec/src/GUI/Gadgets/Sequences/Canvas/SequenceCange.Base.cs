@@ -861,7 +861,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				{
 					foreach (TransformGizmo2D gizmo in TransformGizmoList)
 					{
-						eTransformGizmoAxis newAxis = gizmo.GetMouseOverAxes(GetTransformGizmoViewportSpace(), childx, childy, m_layout.ClipScale);
+						eTransformGizmoAxis newAxis = gizmo.GetMouseOverAxes(GetTransformGizmoViewportSpace(), childx, childy, m_layout.ClipScale, GUILayout.DPIPixelToScreenConversion);
 						// A gizmo with no recorded entry counts as having no hovered axis.
 						eTransformGizmoAxis oldAxis = m_gizmoToAxes.ContainsKey(gizmo) ? m_gizmoToAxes[gizmo] : 0;
 						m_gizmoToAxes[gizmo] = newAxis;

@@ -393,7 +393,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         // NOTE - CanvasItem defines a parallel implementation of this in CanvasItem.cs, a lot of the special cases in here are ignored/undefined there
         
         /// true if val returned true
-        public bool TraverseItems( Func<CanvasItem, bool> _preitem, Func<CanvasItem, bool> _postitem, bool _allowNesting = true )
+        public bool TraverseItems( Func<CanvasItem, bool> _preitem, Func<CanvasItem, bool> _postitem = null, bool _allowNesting = true )
         {
             // Declared null first so the lambda can call itself recursively.
             Func<ICanvasElement, bool> traverse = null;

@@ -229,7 +229,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     // The first gizmo whose axis is under the cursor and whose mode is allowed
                     // wins. ViewportGizmo is OR'd in so ChangeCursor can choose the transform
                     // cursors.
-                    if (TransformGizmo2D.IsAxisLock(gizmo.GetMouseOverAxes(GetTransformGizmoViewportSpace(), _mouseX, _mouseY, m_layout.ClipScale))) {
+                    if (TransformGizmo2D.IsAxisLock(gizmo.GetMouseOverAxes(GetTransformGizmoViewportSpace(), _mouseX, _mouseY, m_layout.ClipScale, GUILayout.DPIPixelToScreenConversion))) {
                         switch (gizmo.CurrentMode) {
                             case eTransformGizmo.Translate:
                                 if ((AllowedInteractions & eUserInteraction.Translate) != 0) {

@@ -97,7 +97,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         /// Commits the move as one undoable action, with the offset truncated to whole units.
         /// OnOriginChanged still fires when the sequence origin is locked.
         /// </summary>
-        private void ReleaseOrigin(float _mousex, float _mousey) {
+        private void ReleaseOrigin(float _mousex = 0f, float _mousey = 0f) {
             if (m_grab != null) {
                 if (m_grab.x != _mousex || m_grab.y != _mousey) {
                     if (Sequence?.lockOrigin != true) {

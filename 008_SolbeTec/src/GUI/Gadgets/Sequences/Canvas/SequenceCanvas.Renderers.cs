@@ -540,9 +540,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				{
 					Scene.DrawTexturedQuad( m_zerozero , new point( ZeroZeroXOffset.value , ZeroZeroYOffset.value ) );
 				}
-				if ( m_origin != null && OriginEnabled && SequenceExtensionManager.IsGizmoEnabled( eBuiltinCanvasGizmo.Origin ) )
+				if ( m_origin != null && OriginEnabled && SequenceExtensionManager.IsGizmoEnabled( (int)eBuiltinCanvasGizmo.Origin ) )
 				{
-					RenderOriginGizmoAt( GetOrigin() , OriginColor );
+					RenderOriginGizmoAt( new point( GetOrigin() ) , OriginColor );
 				}
 			}
 			if ( IsShowingViewportGizmo() )
@@ -552,7 +552,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 					// Gizmos with no entry in the map render with no active axis.
 					eTransformGizmoAxis axis = m_gizmoToAxes.ContainsKey( item ) ? ( eTransformGizmoAxis )m_gizmoToAxes[ item ] : eTransformGizmoAxis.None;
 					// A false result schedules one more editor redraw on the next process tick.
-					if ( !item.Render( axis , GetTransformGizmoViewportSpace() , m_layout.ClipScale ) )
+					if ( !item.Render( axis , GetTransformGizmoViewportSpace() , m_layout.ClipScale , GUILayout.DPIPixelToScreenConversion ) )
 					{
 						WindowManager.OnProcess.DoOnce( ( TimeSpan _) =>
 						{

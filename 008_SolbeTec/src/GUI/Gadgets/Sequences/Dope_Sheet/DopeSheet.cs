@@ -179,7 +179,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         /// All or nothing: either every key in _keysToMove moves by _delta or none does, so a
         /// blocked drag never leaves keys half moved.
         /// </summary>
-        public bool TryMoveKeys(float _delta, IList<DopeSheetKey> _keysToMove, IList<DopeSheetKey> _keysToIgnore)
+        public bool TryMoveKeys(float _delta, IList<DopeSheetKey> _keysToMove, IList<DopeSheetKey> _keysToIgnore = null)
         {
             if (!CanMoveKeys(_delta, _keysToMove, _keysToIgnore))
             {
@@ -613,7 +613,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             LayoutManager.BasicLoad(this, _node);
         }
 
-        public void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        public void AddLayout(XmlElement _node, LayoutInstanceID _layout = null)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);
         }

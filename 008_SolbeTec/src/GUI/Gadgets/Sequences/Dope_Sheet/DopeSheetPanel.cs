@@ -2160,7 +2160,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         }
 
         #endregion
-        public float GetMouseKey(float _mouseX, bool _mouseIsGlobal)
+        public float GetMouseKey(float _mouseX, bool _mouseIsGlobal = false)
         {
             var mx = _mouseX;
             if (_mouseIsGlobal)
