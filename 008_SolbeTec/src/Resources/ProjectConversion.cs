@@ -1115,7 +1115,7 @@ namespace SolbeTec.Resources
 
                             res.last = Convert.ToUInt32(font.last);
                             res.maintainGms1Font = font.maintainGms1Font;
-                            res.pointRounding = font.pointRounding;
+                            res.pointRounding = (SolbeTec.Resources.eFixedPointRounding)font.pointRounding;
 
                             res.ranges = new ResourceList<FontRange>();
                             if (font.ranges != null)

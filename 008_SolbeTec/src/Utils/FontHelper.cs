@@ -58,10 +58,10 @@ namespace SolbeTec.Utils
 			_descriptor.PointConversion = ePointToIntRounding.Default; //(set to 0 before switch just in case)
 			switch(_font.pointRounding)
 			{
-			case eFixedPointRounding.eFixedPointRounding_Nearest:
+			case eFixedPointRounding.Round:
 				_descriptor.PointConversion = ePointToIntRounding.Rounding;
 				break;
-			case eFixedPointRounding.eFixedPointRounding_Ceiling:
+			case eFixedPointRounding.Ceil:
 				_descriptor.PointConversion = ePointToIntRounding.Ceiling;
 				break;
 			default:
