@@ -148,7 +148,7 @@ namespace SolbeTec.Sequences.Extensions
 
 			// Draw centre
 			point centre = _contentarea.Centre();
-            m_icon.Draw(centre.x, centre.y);
+            m_icon.Draw(centre.x, centre.y, true);
         }
 		
         
@@ -172,7 +172,7 @@ namespace SolbeTec.Sequences.Extensions
 			point centre = _contentarea.Centre();
             // The centre is in canvas units, so it is multiplied by the layout's ClipScale to
             // place the icon on screen.
-            m_icon.Draw(centre.x * _canvasLayout.ClipScale, centre.y * _canvasLayout.ClipScale);
+            m_icon.Draw(centre.x * _canvasLayout.ClipScale, centre.y * _canvasLayout.ClipScale, true);
 		}
 
         public override void RenderElement(TimeSpan _deltatime, SolbeTec.GUI.GUILayout _canvasLayout) 

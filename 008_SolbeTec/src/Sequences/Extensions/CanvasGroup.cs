@@ -114,7 +114,7 @@ namespace SolbeTec.Sequences.Extensions
 
 			// Draw centre
 			point centre = _contentarea.Centre();
-            m_icon.Draw(centre.x, centre.y);
+            m_icon.Draw(centre.x, centre.y, true);
         }
 		
         
@@ -137,7 +137,7 @@ namespace SolbeTec.Sequences.Extensions
             // Draw centre
 			point centre = _contentarea.Centre();
             // The centre is scaled by ClipScale to convert it from canvas space to screen space.
-            m_icon.Draw(centre.x * _canvasLayout.ClipScale, centre.y * _canvasLayout.ClipScale);
+            m_icon.Draw(centre.x * _canvasLayout.ClipScale, centre.y * _canvasLayout.ClipScale, true);
 		}
 	}
 }

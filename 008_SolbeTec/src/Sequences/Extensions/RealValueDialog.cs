@@ -247,7 +247,7 @@ namespace SolbeTec.Sequences.Extensions
                     {
                         // The embedded curve is edited as a copy so cancelling leaves the
                         // keyframe's curve untouched.
-                        m_valueDialogEmbedModels[_parent] = curve.Duplicate(false, curve.project) as GMAnimCurve;
+                        m_valueDialogEmbedModels[_parent] = curve.Duplicate(false) as GMAnimCurve;
                     }
 
                     radioEmbed.Selected = true;

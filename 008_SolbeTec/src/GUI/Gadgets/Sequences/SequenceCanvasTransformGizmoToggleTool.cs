@@ -36,10 +36,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
             // Entry order must follow the enum order, since ToggleNextTool steps through the enum
             // values by number.
-            AddEntry(eTransformGizmo.Translate, "SequenceCanvas_ToggleGizmoTranslate", Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_move"));
-            AddEntry(eTransformGizmo.Scale, "SequenceCanvas_ToggleGizmoScale", Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_scale"));
-            AddEntry(eTransformGizmo.Rotate, "SequenceCanvas_ToggleGizmoRotate", Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_rotate"));
-            AddEntry(eTransformGizmo.Origin, "SequenceCanvas_ToggleGizmoOrigin", Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_origin"));
+            AddEntry(eTransformGizmo.Translate, "SequenceCanvas_ToggleGizmoTranslate", global::Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_move"));
+            AddEntry(eTransformGizmo.Scale, "SequenceCanvas_ToggleGizmoScale", global::Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_scale"));
+            AddEntry(eTransformGizmo.Rotate, "SequenceCanvas_ToggleGizmoRotate", global::Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_rotate"));
+            AddEntry(eTransformGizmo.Origin, "SequenceCanvas_ToggleGizmoOrigin", global::Graphics.IconTTF.ToString("canvas_icon_font", "canvas_tool_origin"));
         }
 
         private void AddEntry(eTransformGizmo _tool, string _name, string _icon)

@@ -469,7 +469,7 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
                 if (key.Track != item.Track)
                     continue;
                 
-                rect r = new rect(new point(key.Frame.Vector.X, key.Frame.Vector.Y) - anchorSize * 0.5, anchorSize);
+                rect r = new rect(new point(key.Frame.Vector.X, key.Frame.Vector.Y) - anchorSize * 0.5f, anchorSize);
                 
                 // ReSharper disable once InvertIf
                 if (r.Contains(_mousex, _mousey))
@@ -741,7 +741,7 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
                     c = m_styling.ParentAnchorColor;
                 }
                 
-                rect r = new rect(new point(key.Frame.Vector.X * m_canvas.Layout.ClipScale, key.Frame.Vector.Y * m_canvas.Layout.ClipScale) - p * 0.5, p);
+                rect r = new rect(new point(key.Frame.Vector.X * m_canvas.Layout.ClipScale, key.Frame.Vector.Y * m_canvas.Layout.ClipScale) - p * 0.5f, p);
                 
                 Scene.AddTexturedQuadRegion(m_anchors, m_texAnchor, r, new rect(0f, 0f, m_texAnchor.width, m_texAnchor.height), c);
             }
@@ -750,7 +750,7 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
         if (InsertItem != null)
         {
             point anchor = m_styling.AnchorPreviewSize;
-            rect r = new rect(new point(m_insertPos.x * m_canvas.Layout.ClipScale, m_insertPos.y * m_canvas.Layout.ClipScale) - anchor * 0.5, anchor);
+            rect r = new rect(new point(m_insertPos.x * m_canvas.Layout.ClipScale, m_insertPos.y * m_canvas.Layout.ClipScale) - anchor * 0.5f, anchor);
 
             Scene.DrawTexturedQuadRegion(m_texAnchor, r, new rect(0f, 0f, m_texAnchor.width, m_texAnchor.height), m_styling.AnchorPreviewColor);
         }
