@@ -686,6 +686,10 @@ namespace SolbeTec.Resources
 
 		public GMAnimCurveChannel GetChannel(int _index) => _index >= 0 && _index < channels.Count ? channels[_index] : null;
 
+		/// <summary>The colours new channels take in turn (packed as the channels store them).</summary>
+		private static readonly uint[] DEFAULT_CHANNEL_COLOURS = { 0xFFC0690C, 0xFF2C26CE, 0xFF0CC03F, 0xFF0FF0ED, 0xFF0C98F1, 0xFFE90CF1, 0xFFE93CAE };
+		public uint[] DefaultChannelColours => DEFAULT_CHANNEL_COLOURS;
+
 		/// <summary>A curve kept inside a keyframe rather than as an asset of the project.</summary>
 		public bool IsEmbedded => !(parent is GMFolder) && !(parent is GMProject) && parent != null;
 

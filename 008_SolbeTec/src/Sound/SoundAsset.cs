@@ -22,7 +22,7 @@ namespace SolbeTec.Sound
             return (float)Command.execute("yyal_audio_get_gain", new object[]{handle});           
         }
 
-        public static void SetGain(int handle, float gain, int rampTimeMs)
+        public static void SetGain(int handle, float gain, int rampTimeMs = 0)
         {
             Command.execute("yyal_audio_set_gain", new object[]{handle, gain, rampTimeMs});
         }

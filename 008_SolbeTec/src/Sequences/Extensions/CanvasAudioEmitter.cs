@@ -43,7 +43,7 @@ namespace SolbeTec.Sequences.Extensions
 
 			// The flag is static, so the missing-device warning appears once for all emitters, not
 			// once per item.
-			if ( !m_hasShownDeviceError && SolbeTec.Sound.AudioDeviceManager.Devices.Count <= 0 )
+			if ( !m_hasShownDeviceError && SolbeTec.Sound.SoundDeviceManager.GetAllDevices().Count <= 0 )
 			{
 				DisplayDeviceErrorDialog();
 				m_hasShownDeviceError = true;
