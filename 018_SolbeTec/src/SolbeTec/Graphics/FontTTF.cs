@@ -65,6 +65,18 @@ namespace SolbeTec.Graphics
 			return this.FindByDPI(DesktopManager.CurrentDpiX);
 		}
 
+		// Measuring and drawing at the current DPI, through the font made for it.
+		public static implicit operator FontTTFforDPI(FontTTF _font) => _font?.FontForCurrentDPI();
+		public int FontHeight => FontForCurrentDPI().FontHeight;
+		public float GetWidth(string _text, float _charSpacing = 0) => FontForCurrentDPI().GetWidth(_text, _charSpacing);
+		public void MeasureString(string _text, out float _width, out float _height) => FontForCurrentDPI().MeasureString(_text, out _width, out _height);
+		public bool HasCharacter(uint _charCode) => FontForCurrentDPI().HasCharacter(_charCode);
+		public List<uint> GetAvailableChars() => FontForCurrentDPI().GetAvailableChars();
+		public CachedGlyph GetGlyph(uint _chr, bool _updateTextureSlotCache = false, bool _allowReplacements = true) => FontForCurrentDPI().GetGlyph(_chr, _updateTextureSlotCache, _allowReplacements);
+		public static void DrawGlyph(PrimitiveBuilder<VertexFormatXYCUV> _builder, CachedGlyph _glyph, float _x, float _y, Colour _col, float _scaleX = 1f, float _scaleY = 1f) => FontTTFforDPI.DrawGlyph(_builder, _glyph, _x, _y, _col, _scaleX, _scaleY);
+		public void DrawTextLtoR(string _text, float _currX, float _currY, float _lineHeight, Colour _col, float _charSpacing, float _wordSpacing, rect _clip) => FontForCurrentDPI().DrawTextLtoR(_text, _currX, _currY, _lineHeight, _col, _charSpacing, _wordSpacing, _clip);
+		public void DrawTextSDF(string _text, float _currX, float _currY, float _lineHeight, Colour _col, float _charSpacing, float _wordSpacing, rect _clip, FontTTFforDPI.SDFEffectParams _ef) => FontForCurrentDPI().DrawTextSDF(_text, _currX, _currY, _lineHeight, _col, _charSpacing, _wordSpacing, _clip, _ef);
+
 		public FontTTFforDPI FindByDPI(Dpi dpi)
 		{
 			// Linear search; the list holds at most one entry per DPI.

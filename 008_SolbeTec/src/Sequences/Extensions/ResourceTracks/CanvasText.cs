@@ -363,7 +363,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	
 	private bool m_bRecreateFontTTF = false;
 	private Graphics.FontTTF m_fontTTF = null;
-	private Graphics.FontTTF.SDFEffectParams m_effectParams = new Graphics.FontTTF.SDFEffectParams();
+	private Graphics.FontTTFforDPI.SDFEffectParams m_effectParams = new Graphics.FontTTFforDPI.SDFEffectParams();
     private point m_textSize = new point();
     private double m_fontUpdateTimer = 0.0;
 	private List<LineData> m_lineData = null;
@@ -644,7 +644,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 		    {
 			    // Passing null draws the SDF font without effects, which happens when
 			    // mEnableEffects is false.
-			    Graphics.FontTTF.SDFEffectParams effectParam = mEnableEffects ? m_effectParams : null;
+			    Graphics.FontTTFforDPI.SDFEffectParams effectParam = mEnableEffects ? m_effectParams : null;
 			    m_fontTTF.DrawTextSDF(line.text, line.x, line.y, m_fontHeight, finalCol,
 				    mCharSpacing, line.wordSpacing, _contentarea, effectParam);
 		    }
@@ -732,12 +732,12 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    else
 	    {
 		    renderMode = FontRes.AntiAlias == eAntiAliasMode.Mono
-			    ? Graphics.eRenderMode.Bitmap
+			    ? Graphics.eRenderMode.Mono
 			    : Graphics.eRenderMode.AntiAlias;
 	    }
 
 	    m_fontTTF = Graphics.FontManager.GetFont(FontRes.fontName, FontRes.styleName, FontRes.size,
-		    styles, renderMode, faceOp, 96u,
+		    styles, renderMode, faceOp,
 		    (uint) FontRes.sdfSpread);
 	    
 	    // The glyphs for the current text are requested up front, one code per UTF-16 char, so
@@ -774,7 +774,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    var frameSize = new point(mFrameW, mFrameH);
 
 	    m_lineData = TextFormatHelper.CalculateFormattedText(
-		    m_trackText, m_fontTTF, mWrap, mCharSpacing, mLineSpacing, mParaSpacing,
+		    m_trackText, m_fontTTF.FontForCurrentDPI(), mWrap, false, mCharSpacing, mLineSpacing, mParaSpacing,
 		    HAlign, VAlign, frameSize, out m_textSize, FontRes.ranges);
 	    
 	    
