@@ -172,6 +172,7 @@ namespace SolbeTec.Graphics
 		fa_middle = Middle,
 		kFontAlignVCentre = Middle,
 		BOTTOM = Bottom,
+		End = Bottom,
 	}
 
 	/// <summary>Font style bits; they share their values with FreeType's style flags.</summary>
