@@ -74,8 +74,6 @@ namespace SolbeTec.MVC.Sequences
 		FrameSpeed,
 		EffectCentrePosition,
 		ParticlePosition,
-		ParameterTrack,
-		TextTrack,
 		// The SDF text tracks, numbered contiguously from TextCaretChar to TextMeshShearY.
 		TextCaretChar,
 		TextEffectThickness,
@@ -115,7 +113,8 @@ namespace SolbeTec.MVC.Sequences
 		origin = Origin, ORIGIN = Origin, X_OFFSET_BLEND = Origin, eBuiltinTrack_Origin = Origin, paramOrigin = Origin,
 		IMAGE_SPEED = ImageSpeed, SPRITE_SPEED_BLEND = ImageSpeed, InstanceImageSpeed = ImageSpeed,
 		IMAGE_INDEX = ImageIndex, SPRITE_INDEX_BLEND = ImageIndex, InstanceImageIndex = ImageIndex,
-		frameSize = FrameSize, paramSize = FrameSize,
+		frameSize = FrameSize, paramSize = FrameSize, TextTrack = FrameSize,
+		ParameterTrack = Position,
 		characterSpacing = CharacterSpacing, CHARACTER_SPACING = CharacterSpacing, paramTextCharacterSpacing = CharacterSpacing,
 		lineSpacing = LineSpacing, LINE_SPACING = LineSpacing, paramTextLineSpacing = LineSpacing,
 		paragraphSpacing = ParagraphSpacing, PARAGRAPH_SPACING = ParagraphSpacing, paramTextParagraphSpacing = ParagraphSpacing,
