@@ -401,7 +401,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             result.GridRowLayout[1] = new GridLayout(1, eGridLayoutMode.Auto, false);
             result.GridRowLayout[2] = new GridLayout(0, eGridLayoutMode.Pixel, true);
 
-            m_trackPanelHeader = new SequenceTrackPanelHeader(Owner, this);
+            m_trackPanelHeader = new SequenceTrackPanelHeader(Owner as IProvideIDE, this);
             m_trackPanelHeader.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 
             result.GridRowLayout[0].value = 64f;
