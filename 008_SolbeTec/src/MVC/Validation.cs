@@ -485,7 +485,7 @@ namespace SolbeTec.MVC
 			String error = null;
 			if (modelBase != null)
 			{
-				GMExtension_Controller[] exts = ResourceManager.RetrieveResourceListByType<GMExtension_Controller>();
+				var exts = ResourceManager.RetrieveResourceListByType<GMExtension_Controller>();
 				foreach (GMExtension_Controller ext in exts)
 				{
 					if (ext.files.Contains(modelBase.controller as GMExtensionFile_Controller))

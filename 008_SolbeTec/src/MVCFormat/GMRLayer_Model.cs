@@ -64,20 +64,21 @@ namespace SolbeTec.MVCFormat
 		/// </summary>
 		public GMRLayer_Model(GMRoom_View _ownerRoom) : this()
 		{
-			m_ownerRoom = _ownerRoom;
+			ownerRoom = _ownerRoom;
 		}
 
 		public GMRLayer_Model(Guid _id, ModelManager _pModelManager, GMRoom_View _ownerRoom) : this(_id, _pModelManager)
 		{
-			m_ownerRoom = _ownerRoom;
+			ownerRoom = _ownerRoom;
 		}
 
-		private GMRoom_View m_ownerRoom;
+		// The owning room's model, found from the view given (as GMRItem_Model does).
+		public GMRoom_Model m_ownerRoom;
 
 		public GMRoom_View ownerRoom
 		{
-			get { return m_ownerRoom; }
-			set { m_ownerRoom = value; }
+			get { return m_ownerRoom?.view; }
+			set { m_ownerRoom = value != null ? ((value.BaseModel as GMRoom_Model) ?? IDE.ms_ModelManager.FindObject<GMRoom_Model>(value.id)) : null; }
 		}
 
 		#endregion Construction
@@ -371,9 +372,9 @@ namespace SolbeTec.MVCFormat
 			{
 				return null;
 			}
-			foreach (GMRLayer_View layer in m_ownerRoom.layers)
+			foreach (GMRLayer_Model layer in m_ownerRoom.layers)
 			{
-				GMRLayer_Model owner = layer != null ? FindOwner(ModelBase.FindModel(layer.id) as GMRLayer_Model) : null;
+				GMRLayer_Model owner = layer != null ? FindOwner(layer) : null;
 				if (owner != null)
 				{
 					return owner.controller;

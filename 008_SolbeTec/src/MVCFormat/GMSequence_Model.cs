@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.MVC;
 using SolbeTec.Sequences;
+using SequenceExtensionManager = SolbeTec.MVC.Sequences.SequenceExtensionManager;
 
 namespace SolbeTec.MVCFormat
 {

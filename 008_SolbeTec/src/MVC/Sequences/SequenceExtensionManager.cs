@@ -42,7 +42,7 @@ namespace SolbeTec.MVC.Sequences
                     ms_extensions.Add(ext);
                 }
                 Command.remove(cid);
-            }, "LoadSequenceExtensions", "ide_loaded");
+            }, "LoadSequenceExtensions", "ide_loaded", "");
         }
 
         public static IEnumerable<ISequenceExtension> GetExtensions()

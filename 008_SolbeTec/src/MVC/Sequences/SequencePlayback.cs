@@ -26,7 +26,7 @@ namespace SolbeTec.MVC.Sequences
                     for (float splat = 0f + wheretodraw * 2; animationHead >= splat; animationHead = 0 + animationHead % splat) ;
                     return animationHead >= length ? length + (length - animationHead) : animationHead;
 
-                case eSequencePlayback.OneShot: 
+                case eSequencePlayback.Normal: 
                     if (animationHead > length)
                         animationHead = length;
                 break;
@@ -83,7 +83,7 @@ namespace SolbeTec.MVC.Sequences
             {
                 // OneShot clamps to the end and raises OnStop on every tick once the end is
                 // reached.
-                if (animationHead + shift >= length && _sequence.playback == eSequencePlayback.OneShot)
+                if (animationHead + shift >= length && _sequence.playback == eSequencePlayback.Normal)
                 {
 	                animationHead = length;
                     OnStop?.Throw( _sequence );

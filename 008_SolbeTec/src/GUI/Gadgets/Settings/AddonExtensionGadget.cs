@@ -46,13 +46,15 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private string mNamespace;
         private long mInstallCommand;
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged; public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
 
         public AddonExtensionGadget()
         {
         }
 
-        public WeakEvent<InputValueChanged> OnForceSave { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave; public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
+
+        public void Initialise(Preference _pref, SolbeTec.Resources.GMOptionsBase _optionsResourceID) { Initialise(_pref); }
 
         public void Initialise(Preference _pref)
         {

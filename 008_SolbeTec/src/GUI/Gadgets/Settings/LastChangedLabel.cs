@@ -17,8 +17,11 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private Preference m_pref;
         private string m_setting;
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
-        public WeakEvent<InputValueChanged> OnForceSave { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged; public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave; public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
+
+
+        public void Initialise(Preference _pref, SolbeTec.Resources.GMOptionsBase _optionsResourceID) { Initialise(_pref); }
 
 
         public void Initialise(Preference _pref)

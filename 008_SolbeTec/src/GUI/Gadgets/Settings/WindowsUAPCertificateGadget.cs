@@ -25,8 +25,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private Preference m_pref;
         private MessageDialog m_dialog;
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
-        public WeakEvent<InputValueChanged> OnForceSave { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged; public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave; public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
+
+        public void Initialise(Preference _pref, SolbeTec.Resources.GMOptionsBase _optionsResourceID) { Initialise(_pref); }
 
         public void Initialise(Preference _pref)
         {
@@ -81,7 +83,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             
             // The forwarding handler is attached only if a listener already exists at layout time;
             // one assigned later is not wired to typing.
-            if (OnValueChanged != null)
+            if (OnValueChanged.HasListeners)
             {
                 m_textbox.OnValueChanged += (string value) =>
                 {
@@ -112,7 +114,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 m_setting = (string)contents;
                 m_textbox.ValueFromString(m_setting);
-                if (OnValueChanged != null)
+                if (OnValueChanged.HasListeners)
                 {
                     OnValueChanged.Throw(m_setting);
                 }
