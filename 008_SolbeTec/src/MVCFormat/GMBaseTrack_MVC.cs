@@ -5,5 +5,4 @@ namespace SolbeTec.MVCFormat
 
 	using SolbeTec.Inspector;
 	using SolbeTec.GUI.Gadgets.Sequences;
-	using Microsoft.Xna.Framework;
 }

@@ -3,7 +3,6 @@ namespace SolbeTec.MVCFormat
     using global::System.Collections;
     using global::System.Collections.Generic;
     using global::System.Runtime.Serialization;
-    using global::Core.Log;
     using Core.Utils;
 
     using SolbeTec.MVC;

@@ -952,24 +952,24 @@ namespace SolbeTec.MVCFormat
                                         if (joined)
                                         {
                                             // closed shape
-                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, jol.Count - 1, 0, /*Start*/ true, false, (float)tls.width, miterLimit, tls.JoinStyle);
+                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, jol.Count - 1, 0, /*Start*/ true, false, (int)tls.width, miterLimit, tls.JoinStyle, 0f);
                                         }
                                         else
                                         {
                                             // open shape
-                                            VectorHelper.AddLineCap(hp, jol, linePoints, lineTriangles, 0, /*Start*/ true, (float)tls.width, tls.EndCapStyle);
+                                            VectorHelper.AddLineCap(hp, jol, linePoints, lineTriangles, 0, /*Start*/ true, (int)tls.width, tls.EndCapStyle, 0f);
                                         }
                                         for (int k2 = 1; k2 < jol.Count; k2++)
                                         {
-                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, k2 - 1, k2, /*Start*/ false, false, (float)tls.width, miterLimit, tls.JoinStyle);
+                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, k2 - 1, k2, /*Start*/ false, false, (int)tls.width, miterLimit, tls.JoinStyle, 0f);
                                         }
                                         if (joined)
                                         {
-                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, jol.Count - 1, 0, /*Start*/ false, true, (float)tls.width, miterLimit, tls.JoinStyle);
+                                            VectorHelper.AddLineJoin(hp, jol, linePoints, lineTriangles, jol.Count - 1, 0, /*Start*/ false, true, (int)tls.width, miterLimit, tls.JoinStyle, 0f);
                                         }
                                         else
                                         {
-                                            VectorHelper.AddLineCap(hp, jol, linePoints, lineTriangles, jol.Count - 1, /*Start*/ false, (float)tls.width, tls.EndCapStyle);
+                                            VectorHelper.AddLineCap(hp, jol, linePoints, lineTriangles, jol.Count - 1, /*Start*/ false, (int)tls.width, tls.EndCapStyle, 0f);
                                         }
                                         // Each run builds its geometry with local indices from 0.
                                         // These are then offset by the points already stored. For

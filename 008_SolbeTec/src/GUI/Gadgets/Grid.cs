@@ -314,7 +314,14 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public GUIBase this[int _column, int _row] => RetrieveGridCell(_row, _column);
+        /// <summary>
+        /// The cell at (_column, _row); setting puts the gadget into that cell.
+        /// </summary>
+        public GUIBase this[int _column, int _row]
+        {
+            get { return RetrieveGridCell(_row, _column); }
+            set { AddChildGadget(value, _row, _column); }
+        }
 
         //---------------------------------------------------------------------------
         /// <summary>

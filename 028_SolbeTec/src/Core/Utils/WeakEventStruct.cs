@@ -21,15 +21,15 @@ namespace SolbeTec.Core.Utils
 		public bool HasListeners => m_event != null && m_event.HasListeners;
 		public bool HasNoListeners => !HasListeners;
 
-		public void DoEveryTime(T _delegate) => Event.DoEveryTime(_delegate);
-		public void DoOnce(T _delegate) => Event.DoOnce(_delegate);
+		public void DoEveryTime(T handler) => Event.DoEveryTime(handler);
+		public void DoOnce(T handler) => Event.DoOnce(handler);
 		public void DoFirst(T _delegate) => Event.DoFirst(_delegate);
 
-		public bool Remove(T _delegate)
+		public bool Remove(T handler)
 		{
 			if (m_event == null || !m_event.HasListeners)
 				return false;
-			m_event.Remove(_delegate);
+			m_event.Remove(handler);
 			return true;
 		}
 
@@ -46,7 +46,7 @@ namespace SolbeTec.Core.Utils
 		public void RemoveTarget(object _target) => m_event?.RemoveTarget(_target);
 		public void ClearListeners() => m_event?.ClearListeners();
 
-		public object Throw(params object[] _args) => m_event?.Throw(_args);
+		public object Throw(params object[] args) => m_event?.Throw(args);
 
 		public object ThrowInterrupt(Func<object, bool> _interruptDecision, params object[] _args) => m_event?.ThrowInterrupt(_interruptDecision, _args);
 

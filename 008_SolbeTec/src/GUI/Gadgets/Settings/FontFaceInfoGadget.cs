@@ -8,6 +8,7 @@ using Graphics.Text;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
+  using FontFaceInfo = SolbeTec.Core.Utils.FontFaceInfo;
     /// <summary>
     /// Registers this gadget for font-face preferences; the stored value may be a FontFaceInfo or a
     /// dictionary that converts into one.
