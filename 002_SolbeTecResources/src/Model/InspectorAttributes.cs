@@ -83,6 +83,13 @@ namespace SolbeTec.Inspector
 		}
 
 		/// <summary>
+		/// A label and an order, without a tooltip.
+		/// </summary>
+		public InspectableAttribute(string _label, int order) : this(_label, null, order)
+		{
+		}
+
+		/// <summary>
 		/// An order given as an unsigned literal (e.g. 0x154Cul).
 		/// </summary>
 		public InspectableAttribute(string _label, string _tooltip, ulong order) : this(_label, _tooltip, (int)order)

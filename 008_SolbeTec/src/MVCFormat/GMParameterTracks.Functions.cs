@@ -90,3 +90,17 @@ namespace SolbeTec.MVCFormat
 		}
 	}
 }
+
+namespace SolbeTec.MVCFormat
+{
+	public partial class GMSpriteFramesTrack_Model
+	{
+		/// <summary>
+		/// The keyframe with id _id, or null.
+		/// </summary>
+		public Keyframe<SpriteFrameKeyframe> findFrameById(Guid _id)
+		{
+			return keyframes?.Keyframes?.Find(_k => _k.id == _id);
+		}
+	}
+}

@@ -35,6 +35,9 @@ namespace SolbeTec.MVCFormat
 		public GMResource_Controller(GMResource_Model _model) : base(_model)
 		{
 		}
+		public GMResource_Controller(ModelBase _model) : base(_model)
+		{
+		}
 
 			
 		public new GMResource_Controller Clone() {

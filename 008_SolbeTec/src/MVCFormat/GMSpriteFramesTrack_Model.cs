@@ -15,7 +15,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMSpriteFramesTrack_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMSpriteFramesTrack_Model : GMResourceTrack_Model
+	public partial class GMSpriteFramesTrack_Model : GMResourceTrack_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

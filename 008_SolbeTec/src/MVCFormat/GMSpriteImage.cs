@@ -313,7 +313,7 @@ namespace SolbeTec.MVCFormat
     {
       GMSpriteFrame_Model objectModel = SolbeTec.IDE.ms_ModelManager.FindObject<GMSpriteFrame_Model>(FrameId);
       if (objectModel != null)
-        return TextureManager.Load(objectModel.GetLayerPath(LayerId), global::Core.CoreOS.Graphics.RendererTextureFlags.none);
+        return TextureManager.Load(objectModel.GetLayerPath(LayerId), global::Core.CoreOS.Graphics.RendererTextureFlags.Default);
       return null;
     }
   }

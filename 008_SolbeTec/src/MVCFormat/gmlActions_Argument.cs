@@ -449,7 +449,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        eExecuteTypes m_exetype = eExecuteTypes.FUNCTION;
+        eExecuteTypes m_exetype = eExecuteTypes.EXE_FUNCTION;
 
         [DataMember]
         public eExecuteTypes exetype
