@@ -117,7 +117,8 @@ namespace SolbeTec.Resources
         public enum eHighlightStyle
         {
             Inverted, // Inverts the colour values of the highlighted sprite.
-            Overlay // Uses a solid overlay.
+            Overlay, // Uses a solid overlay.
+            Pattern // Draws a pattern over the highlighted sprite.
         }
 
         [DataMember]

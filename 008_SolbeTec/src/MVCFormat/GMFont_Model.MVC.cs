@@ -14,7 +14,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMFont_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMFont_Model : GMResource_Model
+	public partial class GMFont_Model : GMResource_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

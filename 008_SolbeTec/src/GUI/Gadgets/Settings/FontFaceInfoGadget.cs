@@ -8,15 +8,14 @@ using Graphics.Text;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-  using FontFaceInfo = SolbeTec.Core.Utils.FontFaceInfo;
     /// <summary>
     /// Registers this gadget for font-face preferences; the stored value may be a FontFaceInfo or a
     /// dictionary that converts into one.
     /// </summary>
-    [SettingsGadget(ePrefType.std_fontface_info, typeof(FontFaceInfo))]
+    [SettingsGadget(ePrefType.std_fontface_info, typeof(SolbeTec.Core.Utils.FontFaceInfo))]
     public class FontFaceInfoGadget : Grid, ISettingsGadget
     {
-        FontFaceInfo setting;
+        SolbeTec.Core.Utils.FontFaceInfo setting;
 
         public ref WeakEventStruct<InputValueChanged> OnValueChanged
         {
@@ -41,15 +40,15 @@ namespace SolbeTec.GUI.Gadgets.Settings
             // falls back to the default face at size 10, with ligatures off and anti-aliasing on.
             if (_pref.value is Dictionary<string, object> dict)
             {
-                setting = new FontFaceInfo(dict);
+                setting = new SolbeTec.Core.Utils.FontFaceInfo(dict);
             }
-            else if (_pref.value is FontFaceInfo info)
+            else if (_pref.value is SolbeTec.Core.Utils.FontFaceInfo info)
             {
                 setting = info;
             }
             else
             {
-                setting = new FontFaceInfo() { Face = HbFontManager.DefaultFace.FaceInfo.FullName, Size = 10, UseLigatures = false, UseAntiAliasing = true };
+                setting = new SolbeTec.Core.Utils.FontFaceInfo() { Face = HbFontManager.DefaultFace.FaceInfo.FullName, Size = 10, UseLigatures = false, UseAntiAliasing = true };
             }
 
             GridResizeMode = eGridResizeMode.ResizeGrid;
@@ -127,7 +126,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 // Each change builds a new FontFaceInfo from the current one with one field
                 // replaced.
-                setting = new FontFaceInfo(setting) { Face = _value };
+                setting = new SolbeTec.Core.Utils.FontFaceInfo(setting) { Face = _value };
                 OnValueChanged.Throw("");
             });
 
@@ -139,7 +138,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 if (!int.TryParse(_value, out int size))
                     return;
 
-                setting = new FontFaceInfo(setting) { Size = size };
+                setting = new SolbeTec.Core.Utils.FontFaceInfo(setting) { Size = size };
                 OnValueChanged.Throw("");
             });
 
@@ -147,7 +146,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             cbLigatures.OnValueChanged.DoEveryTime((string _value) =>
             {
                 // The state comes from the checkbox itself; the string argument is not used.
-                setting = new FontFaceInfo(setting) { UseLigatures = cbLigatures.Checked };
+                setting = new SolbeTec.Core.Utils.FontFaceInfo(setting) { UseLigatures = cbLigatures.Checked };
                 OnValueChanged.Throw("");
             });
         }
