@@ -21,16 +21,24 @@ namespace SolbeTec.GUI
 		{
 		}
 
-		public GUIAlignmentInput(float _value, eGUIAlignmentMode _mode)
-			: this(_value, _mode, false)
+		public GUIAlignmentInput(float _value, eGUIAlignmentMode alignTo)
+			: this(_value, alignTo, false)
 		{
 		}
 
-		public GUIAlignmentInput(float _value, eGUIAlignmentMode _mode, bool _snapToInt)
+		public GUIAlignmentInput(float _value, eGUIAlignmentMode alignTo, bool _snapToInt)
 		{
 			value = _value;
-			mode = _mode;
+			mode = alignTo;
 			snapToInt = _snapToInt;
+		}
+
+		/// <summary>
+		/// See GUIMeasurement.CalculateValue.
+		/// </summary>
+		public float CalculateValue()
+		{
+			return ((GUIMeasurement)this).CalculateValue();
 		}
 
 		public GUIAlignmentInput Clone()

@@ -16,13 +16,11 @@ using SolbeTec.GUI;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Plugins;
 using SolbeTec.GUI.Gadgets.Documents;
-using Core.CoreOS.Platform;
 using FendaRen;
 using FendaRen.Text;
 using FendaRen.Config;
 using SolbeTec.DnD;
 using SolbeTec.Utils;
-using SolbeTec.GMLParserLibrary.Legacy;
 using Core.CoreOS.FileAPI;
 
 namespace SolbeTec.TextEditor
@@ -81,7 +79,7 @@ namespace SolbeTec.TextEditor
                 // the file is not parsed or has none.
                 foreach (var entry in existing.Info.m_docEntries)
                 {
-                    if (entry.Type == GMLLexer.EDocTypes.DOC_COMMENT)
+                    if (entry.Type == GMLLexer.EDocTypes.JSDescription)
                     {
                         return entry.Value;
                     }
@@ -474,7 +472,7 @@ namespace SolbeTec.TextEditor
                 OnReferencesBuilt.Throw();
 
                 int errors = 0;
-                bool bShowErrorPane = PreferencesManager.Get("cloud.General Settings.Compiling.ShowSyntaxWindow", false);
+                bool bShowErrorPane = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowSyntaxWindow", false);
                 Command.execute("clear_all_syntax_errors");
 
                 foreach (var item in m_parsedScripts)
@@ -891,7 +889,7 @@ namespace SolbeTec.TextEditor
             {
                 switch (entry.Type)
                 {
-                    case GMLLexer.EDocTypes.DOC_FUNCTION:
+                    case GMLLexer.EDocTypes.JSFunction:
                         funcName = entry.Value;
                         // Splits a doc function line into a name and default args. Example:
                         // "foo(a, b)" gives name "foo" and args "a, b". "foo()" has a length of 1
@@ -923,7 +921,7 @@ namespace SolbeTec.TextEditor
                         }
 
                         break;
-                    case GMLLexer.EDocTypes.DOC_PARAM:
+                    case GMLLexer.EDocTypes.JSParam:
                         {
                             if (paramIdx > 0)
                             {
@@ -1258,7 +1256,7 @@ namespace SolbeTec.TextEditor
                             CheckListAndAddToCandidateList(_candidate, cclist, file.functions, t => t.name, func =>
                             {
                                 string val = func.name;
-                                string args = func.GetArgsString();
+                                string args = func.adapter<GMExtensionFunctionAdapter>().GetArgsString();
                                 return new(eSymbolType.Function_Internal, val, args);
                             });
 
@@ -1663,7 +1661,7 @@ namespace SolbeTec.TextEditor
                 ResourceBase parsedRes = val.ParseOp.Resource;
                 if (parsedRes != null)
                 {
-                    if (parsedRes.State == ResourceState.ALL_LOADED)
+                    if (parsedRes.State == ResourceState.Active)
                     {
                         return;
                     }
@@ -2078,7 +2076,7 @@ namespace SolbeTec.TextEditor
                     }
                 }
 
-                var extensionList = ResourcesHelper.RetrieveResourceListByType<GMExtension>();
+                var extensionList = ResourcesHelper.RetrieveResourceListByType<GMExtension>().ToList();
                 for (int exts = 0; exts < extensionList.Count; exts++)
                 {
                     var ext = extensionList[exts];

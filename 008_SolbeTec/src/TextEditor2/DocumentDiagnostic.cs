@@ -1,3 +1,4 @@
+using System;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
