@@ -51,7 +51,7 @@ public abstract class SettingsRequestManager
         this.context = context;
     }
 
-    public void RequestDataFromGxc(bool saveBeforeRequest)
+    public void RequestDataFromGxc(bool saveBeforeRequest = true)
     {
         // A second call while a sync is running is ignored.
         if (syncIsOn)

@@ -61,15 +61,15 @@ public sealed class UserDataRequestManager : SettingsRequestManager
     protected override void OnRequestSucceeded()
     {
         // The same group list feeds both the game and mod group managers.
-        GameGroupsInformationManager.Instance.SetItems(items: groups);
-        ModGroupsInformationManager.Instance.SetItems(items: groups);
+        GameGroupsInformationManager.Instance.SetItems(groups);
+        ModGroupsInformationManager.Instance.SetItems(groups);
         if (!HandlesMods)
             GamesInformationManager.Instance.SetGroups(games: games.Select(selector: x =>
-                                                                   new IdNamePair(_id: x.Value.id, _name: x.Key))
+                                                                   new IdNamePair(x.Value.id, x.Key))
                                                                .ToList());
         else
             ModsInformationManager.Instance.SetGroups(
-                games: games.Select(selector: x => new IdNamePair(_id: x.Value.id, _name: x.Key)).ToList());
+                games: games.Select(selector: x => new IdNamePair(x.Value.id, x.Key)).ToList());
     }
 
     protected override void ApplyDataFromGxcInMainThread()
