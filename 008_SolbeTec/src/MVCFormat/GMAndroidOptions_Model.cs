@@ -2490,87 +2490,87 @@ namespace SolbeTec.MVCFormat
                 // The default path is only used when FileExists reports FILE_NOT_FOUND. Any other
                 // result keeps the stored path, and the call blocks on wait() until the check
                 // finishes.
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_tv_banner, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_tv_banner, null, null).wait())
                     this.option_android_tv_banner = "${base_options_dir}\\android\\tv_banner.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_splash_screens_landscape, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_splash_screens_landscape, null, null).wait())
                     this.option_android_splash_screens_landscape = "${base_options_dir}\\android\\splash\\landscape.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_splash_screens_portrait, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_splash_screens_portrait, null, null).wait())
                     this.option_android_splash_screens_portrait = "${base_options_dir}\\android\\splash\\portrait.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_ldpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_ldpi, null, null).wait())
                     this.option_android_icon_ldpi = "${base_options_dir}\\android\\icons\\ldpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_mdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_mdpi, null, null).wait())
                     this.option_android_icon_mdpi = "${base_options_dir}\\android\\icons\\mdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_hdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_hdpi, null, null).wait())
                     this.option_android_icon_hdpi = "${base_options_dir}\\android\\icons\\hdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xhdpi, null, null).wait())
                     this.option_android_icon_xhdpi = "${base_options_dir}\\android\\icons\\xhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xxhdpi, null, null).wait())
                     this.option_android_icon_xxhdpi = "${base_options_dir}\\android\\icons\\xxhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xxxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_xxxhdpi, null, null).wait())
                     this.option_android_icon_xxxhdpi = "${base_options_dir}\\android\\icons\\xxxhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_ldpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_ldpi, null, null).wait())
                     this.option_android_icon_adaptive_ldpi = "${base_options_dir}\\android\\icons_adaptive\\ldpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_mdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_mdpi, null, null).wait())
                     this.option_android_icon_adaptive_mdpi = "${base_options_dir}\\android\\icons_adaptive\\mdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_hdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_hdpi, null, null).wait())
                     this.option_android_icon_adaptive_hdpi = "${base_options_dir}\\android\\icons_adaptive\\hdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xhdpi, null, null).wait())
                     this.option_android_icon_adaptive_xhdpi = "${base_options_dir}\\android\\icons_adaptive\\xhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xxhdpi, null, null).wait())
                     this.option_android_icon_adaptive_xxhdpi = "${base_options_dir}\\android\\icons_adaptive\\xxhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xxxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptive_xxxhdpi, null, null).wait())
                     this.option_android_icon_adaptive_xxxhdpi = "${base_options_dir}\\android\\icons_adaptive\\xxxhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_ldpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_ldpi, null, null).wait())
                     this.option_android_icon_adaptivebg_ldpi = "${base_options_dir}\\android\\icons_adaptivebg\\ldpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_mdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_mdpi, null, null).wait())
                     this.option_android_icon_adaptivebg_mdpi = "${base_options_dir}\\android\\icons_adaptivebg\\mdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_hdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_hdpi, null, null).wait())
                     this.option_android_icon_adaptivebg_hdpi = "${base_options_dir}\\android\\icons_adaptivebg\\hdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xhdpi, null, null).wait())
                     this.option_android_icon_adaptivebg_xhdpi = "${base_options_dir}\\android\\icons_adaptivebg\\xhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xxhdpi, null, null).wait())
                     this.option_android_icon_adaptivebg_xxhdpi = "${base_options_dir}\\android\\icons_adaptivebg\\xxhdpi.png";
             }
             {
-                if (SolbeTec.FileAPI.FileResult.FILE_NOT_FOUND == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xxxhdpi, null, null).wait())
+                if (global::Core.CoreOS.FileAPI.FileError.FileNotFound == SolbeTec.FileAPI.FileSystem.FileExists(this.option_android_icon_adaptivebg_xxxhdpi, null, null).wait())
                     this.option_android_icon_adaptivebg_xxxhdpi = "${base_options_dir}\\android\\icons_adaptivebg\\xxxhdpi.png";
             }
 

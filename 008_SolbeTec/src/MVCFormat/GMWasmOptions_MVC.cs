@@ -478,11 +478,11 @@ namespace SolbeTec.MVCFormat
 		     // Runs only when the file check reports FileNotFound, so any other result keeps the
 		     // stored path. The assignment goes through the property setter, so it is skipped
 		     // while the model is locked or deleted and raises a change event when it does apply.
-		     if(FileSystem.FileExists(option_wasm_splash_screen).wait() == eFileOperationReturn.FileNotFound)
+		     if(FileSystem.FileExists(option_wasm_splash_screen).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_wasm_splash_screen = "${base_options_dir}\\wasm\\splash.png";
 			}
-			if(FileSystem.FileExists(option_wasm_icon).wait() == eFileOperationReturn.FileNotFound)
+			if(FileSystem.FileExists(option_wasm_icon).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_wasm_icon = "${base_options_dir}\\wasm\\icon.png";
 			}

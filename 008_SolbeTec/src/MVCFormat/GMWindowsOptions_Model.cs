@@ -1187,16 +1187,16 @@ namespace SolbeTec.MVCFormat
             // wait() blocks until the existence check completes, so this method is synchronous and
             // makes one file-system call per path. Paths still holding ${...} tokens are passed as
             // literal text.
-            if (FileSystem.FileExists(option_windows_icon).wait() == FileSystem.EFileAttribErrors.FILE_DOES_NOT_EXIST)
+            if (FileSystem.FileExists(option_windows_icon).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
                 option_windows_icon = "${base_options_dir}\\windows\\icons\\icon.ico";
             
-            if (FileSystem.FileExists(option_windows_splash_screen).wait() == FileSystem.EFileAttribErrors.FILE_DOES_NOT_EXIST)
+            if (FileSystem.FileExists(option_windows_splash_screen).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
                 option_windows_splash_screen = "${base_options_dir}\\windows\\splash\\splash.png";
             
-            if (FileSystem.FileExists(option_windows_installer_finished).wait() == FileSystem.EFileAttribErrors.FILE_DOES_NOT_EXIST)
+            if (FileSystem.FileExists(option_windows_installer_finished).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
                 option_windows_installer_finished = "${base_options_dir}\\windows\\installer\\finished.bmp";
             
-            if (FileSystem.FileExists(option_windows_installer_header).wait() == FileSystem.EFileAttribErrors.FILE_DOES_NOT_EXIST)
+            if (FileSystem.FileExists(option_windows_installer_header).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
                 option_windows_installer_header = "${base_options_dir}\\windows\\installer\\header.bmp";
 
             // The base fix-ups run after the paths here have been reset.

@@ -854,27 +854,27 @@ namespace SolbeTec.MVCFormat {
 				option_xboxseriesxs_game_chat_slots = 4;
 			}
 
-			if (FileSystem.FileExists(option_xboxseriesxs_splash_screen).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_splash_screen).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_splash_screen = "${base_options_dir}\\xboxseriesxs\\SplashScreen.png";
 			}
 
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_store).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_store).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_store = "${base_options_dir}\\xboxseriesxs\\logos\\StoreLogo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_small).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_small).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_small = "${base_options_dir}\\xboxseriesxs\\logos\\SmallLogo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_medium).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_medium).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_medium = "${base_options_dir}\\xboxseriesxs\\logos\\Logo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_large).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_large).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_large = "${base_options_dir}\\xboxseriesxs\\logos\\LargeLogo.png";
 			}

@@ -768,29 +768,29 @@ namespace SolbeTec.MVCFormat
 		public override void FixDeprecatedValues()
 		{
 			//Fix File Paths if necessary
-			if (FileAPI.FileSystem.FileExists(option_tvos_icon_400_2x).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_icon_400_2x).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				// Goes through the setter, so the reset raises a change event and does nothing on
 				// a locked or deleted model.
 				option_tvos_icon_400_2x = "${base_options_dir}\\tvos\\icons\\400_2x.png";
 			}
-			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_tvos_topshelf = "${base_options_dir}\\tvos\\topshelf\\topshelf.png";
 			}
-			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_2x).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_2x).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_tvos_topshelf_2x = "${base_options_dir}\\tvos\\topshelf\\topshelf_2x.png";
 			}
-			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_wide).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_wide).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_tvos_topshelf_wide = "${base_options_dir}\\tvos\\topshelf\\topshelf_wide.png";
 			}
-			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_wide_2x).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_topshelf_wide_2x).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_tvos_topshelf_wide_2x = "${base_options_dir}\\tvos\\topshelf\\topshelf_wide_2x.png";
 			}
-			if (FileAPI.FileSystem.FileExists(option_tvos_splashscreen_2x).wait() == -1)
+			if (FileAPI.FileSystem.FileExists(option_tvos_splashscreen_2x).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_tvos_splashscreen_2x = "${base_options_dir}\\tvos\\splash\\splash_2x.png";
 			}

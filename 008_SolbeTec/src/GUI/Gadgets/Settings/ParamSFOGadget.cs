@@ -76,7 +76,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 // finishes.
                 FileSystem.FileExists(full_path, (_result, _data)=>
                 {
-                    if ((FileError)(_result!) == FileError.FileError_NotFound)
+                    if ((FileError)(_result!) == FileError.FileNotFound)
                     {
                         ShowToolsErrorDialog("Options_PS4ToolsSetupParamSFOMessage", full_path);
                         project?.Watcher?.UnignoreResource(optionsId);

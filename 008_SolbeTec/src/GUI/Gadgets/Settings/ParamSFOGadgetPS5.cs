@@ -76,7 +76,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 // the process completes.
                 FileSystem.FileExists(full_path, (_result, _data)=>
                 {
-                    if ((FileError)(_result!) == FileError.FileError_NotFound)
+                    if ((FileError)(_result!) == FileError.FileNotFound)
                     {
                         ShowToolsErrorDialog("Options_PS5ToolsSetupParamSFOMessage", full_path);
                         project?.Watcher?.UnignoreResource(optionsId);

@@ -66,7 +66,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                   (object _existsresult, object _existsdata) =>
                                   {
                                       // if the file doesn't exist, make a copy from default
-                                      if ((FileError)_existsresult == FileError.ECommon_PathDoesNotExist)
+                                      if ((FileError)_existsresult == FileError.FileNotFound)
                                       {
 					                      // The resource watcher ignores the options resource
 					                      // during the copy, so the new file is not taken as an
@@ -76,7 +76,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                           // wait() blocks until the copy finishes, so the folder
                                           // opens only after the file is in place.
                                           if (FileSystem.CopyFile(RalvoVel.Combine("${base_options_dir}", m_platform, "Podfile"),
-                                                                  options_podfile).wait() == FileError.Success)
+                                                                  options_podfile).wait() == FileError.OK)
                                           {
                                             FileSystem.OpenLocation(RalvoVel.GetDirectoryName(options_podfile));
                                           }

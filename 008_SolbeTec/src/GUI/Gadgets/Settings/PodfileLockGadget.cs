@@ -64,14 +64,14 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                   (object _existsresult, object _existsdata) =>
                                   {
                                       // if the file doesn't exist, make a copy from default
-                                      if ((FileError)_existsresult == FileError.ECommon_PathDoesNotExist)
+                                      if ((FileError)_existsresult == FileError.FileNotFound)
                                       {
 					                      GMProject project = m_optionsResourceID.project.resource as GMProject;
                                           // The watcher ignores this resource during the copy so
                                           // the new file is not taken as an outside change.
                                           project.Watcher.IgnoreResource(m_optionsResourceID);
                                           if (FileSystem.CopyFile(RalvoVel.Combine("${base_options_dir}", m_platform, "Podfile.lock"),
-                                                                  options_podfile).wait() == FileError.Success)
+                                                                  options_podfile).wait() == FileError.OK)
                                           {
                                             FileSystem.OpenLocation(RalvoVel.GetDirectoryName(options_podfile));
                                           }

@@ -87,7 +87,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 				});
 				FileSystem.FileExists(full_path, delegate (object _result, object _data)
 				{
-					if ((FileError)_result == FileError.LocalPathNotFound)
+					if ((FileError)_result == FileError.FileNotFound)
 					{
 						// A missing editor is reported, and the resource is unignored here because
 						// no process will complete.

@@ -277,7 +277,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                         (object _fileResult, object _userData) =>
                         {
                             // The page is opened only when the file check reports no error.
-                            if ((FileError)_fileResult == FileError.None)
+                            if ((FileError)_fileResult == FileError.OK)
                             {
                                 try
                                 {

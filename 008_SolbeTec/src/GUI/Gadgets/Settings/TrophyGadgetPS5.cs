@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.FileAPI;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings

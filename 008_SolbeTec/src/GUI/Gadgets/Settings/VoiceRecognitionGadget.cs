@@ -1,5 +1,6 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.FileAPI;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings

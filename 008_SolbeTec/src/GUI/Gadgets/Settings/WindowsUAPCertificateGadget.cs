@@ -122,7 +122,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             delegate(FileError error, string path, object op)
             {
                 // A user cancel is silent; any other file error shows a warning with the path.
-                if (error != FileError.FILE_ERROR_USER_CANCELLED)
+                if (error != FileError.Cancelled)
                 {
                     MessageDialog.ShowWarning("ImagePath_ImageError", "ImagePath_FileError", new string[] { path }, true, null, -1);
                 }
@@ -144,7 +144,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // Blocks until the existence check completes, so the script only runs for a file that
             // is present.
-            bool file_existance = (FileSystem.FileExists(display_cert_location).wait() == FileError.FILE_ERROR_SUCCESS);
+            bool file_existance = (FileSystem.FileExists(display_cert_location).wait() == FileError.OK);
             if (!file_existance)
             {
                 // Only one missing-file warning is kept open; an older one is closed before a new

@@ -1,6 +1,7 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
+using SolbeTec.FileAPI;
 using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
