@@ -11,6 +11,7 @@ namespace SolbeTec.MVCFormat
     {
         Linear = 0,
         CentripetalCatmullRom = 1,
+        BezierPoints = 2,
     }
 
     public enum eAnimSpeedType

@@ -713,7 +713,7 @@ public class GMAnimCurve_Model : GMResource_Model
       // Any unlisted function falls back to Bezier, so adding a new eAnimCurveType needs its own
       // case here to get different behaviour.
       default:
-      case eAnimCurveType.Bezier2D:
+      case eAnimCurveType.BezierPoints:
         this.m_curve.Type = CurveType.BezierPoints;
         break;
       case eAnimCurveType.CentripetalCatmullRom:
