@@ -126,6 +126,9 @@ namespace SolbeTec.Core.Utils.Preferences
         helptag_link,
 
         proxy_settings,
+        beta_channel,
+        tab_min_max,
+        hidden,
 
         // User preferences passed in: the number is
         // the offset from the start of this enum to
@@ -169,6 +172,12 @@ namespace SolbeTec.Core.Utils.Preferences
         PlatformDropDown = Enum,
         SIZELIST = Enum,
         ScaleDropdown = Enum,
+        GraphicsScalingType = Enum,
+        PrefType_BetaChannel = beta_channel,
+        TabMinMax = tab_min_max,
+        kPrefType_Hidden = hidden,
+        _blob = text_multiline,
+        TYPE_SCALING_VALUE = dpi_override,
         Selector = Enum,
         SmartEnum = Enum,
         StandardAcceptance = Enum,
