@@ -16,7 +16,7 @@ namespace SolbeTec.Resources
     /// either breaks that link or is overridden while the matching inherit flag is on.
     /// </summary>
     [DataContract]
-    public class GMRLayer : ResourceBase, IResourceContainer
+    public class GMRLayer : ResourceBase, IResourceContainer, SolbeTec.GUI.IEffectLayer
     {
         private bool mVisible = true;
         private bool mInheritVisibility = true;

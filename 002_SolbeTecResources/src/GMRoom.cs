@@ -407,6 +407,35 @@ namespace SolbeTec.Resources
             return "RoomCreationCode.gml";
         }
 
+        /// <summary>The creation code file's full path, under _projectDir (the project's folder when null).</summary>
+        public string GetFullCreationCodePath(string _projectDir = null, string _name = null)
+            => FileIO.PathCombine(_projectDir ?? FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), GetDirectory(_name), GetCreationCodePath(_name));
+
+        /// <summary>The instance whose creation code file is _filename (a full path or a file name); null when none is.</summary>
+        public GMRInstance FindInstanceFromCCFilename(string _filename)
+        {
+            string file = System.IO.Path.GetFileName(_filename ?? string.Empty);
+            return AllInstances().FirstOrDefault(_inst => string.Equals(GetInstanceCreationCodePath(_inst), file, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>No other layer of the room (at any depth of the layer tree) is called _name.</summary>
+        public static bool ValidateLayerNameIsUnique(string _name, GMRLayer _layer, GMRoom _room)
+        {
+            return _room == null || !_room.AllLayers().Any(_l => _l != _layer && string.Equals(_l.name, _name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The rooms that inherit from _room; with _recursive, their descendants as well.</summary>
+        public static List<GMRoom> RetrieveAllChildRooms(GMRoom _room, bool _recursive)
+        {
+            var children = (_room?.project?.GetResourcesByType<GMRoom>() ?? new List<ResourceBase>()).OfType<GMRoom>().Where(_r => _r.parentRoom == _room).ToList();
+            if (_recursive)
+            {
+                foreach (GMRoom child in children.ToList())
+                    children.AddRange(RetrieveAllChildRooms(child, true));
+            }
+            return children;
+        }
+
         public string GetInstanceCreationCodePath(GMRInstance _inst,string _roomName=null)
         {
             //working on the idea that all inherited items inherit from the same parent
@@ -516,7 +545,7 @@ namespace SolbeTec.Resources
         /// <summary>
         /// Pre-order: each layer comes before its sublayers.
         /// </summary>
-        private static List<GMRLayer> RetrieveAllSubLayers(IReadOnlyList<GMRLayer> _layers)
+        public static List<GMRLayer> RetrieveAllSubLayers(IReadOnlyList<GMRLayer> _layers)
         {
             var all = new List<GMRLayer>();
 

@@ -304,6 +304,17 @@ namespace SolbeTec.Resources
 		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
 		public GMObject objectId { get { return GetValue(m_objectId); } set { UpdateResourceReference(value, ref m_objectId); } }
+		public GMOverriddenProperty() { }
+
+		/// <summary>An override of _property for _object, held by _owner (an object or a room instance), starting at the property's own value.</summary>
+		public GMOverriddenProperty(GMObjectProperty _property, GMObject _object, ResourceBase _owner)
+		{
+			m_propertyId = _property;
+			m_objectId = _object;
+			m_value = _property?.value;
+			parent = _owner;
+		}
+
 		private string m_value;
 		[DataMember]
 		public string value { get { return GetValue(m_value); } set { SetValueAndThrowChange(value, ref m_value); } }
@@ -433,8 +444,9 @@ namespace SolbeTec.Resources
 		public bool flipY { get { return GetValue(m_flipY); } set { SetValueAndThrowChange(value, ref m_flipY); } }
 
 		public GMObject ObjectResource => objectId;
-		public string GetFullCreationCodePath(string _roomName = null, string _name = null)
-			=> FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory(_roomName) ?? string.Empty, GetCodePath(_name));
+		/// <summary>The creation code file's full path, under _projectDir (the project's folder when null).</summary>
+		public string GetFullCreationCodePath(string _projectDir = null, string _name = null)
+			=> FileIO.PathCombine(_projectDir ?? FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory() ?? string.Empty, GetCodePath(_name));
 		public GMSprite SpriteResource => objectId?.spriteId;
 		public GMRInstance inheritedInstance => inheritedItem as GMRInstance;
 		public override ResourceBase GetReferencedResource() => objectId;
@@ -685,6 +697,10 @@ namespace SolbeTec.Resources
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("animcurves", _name ?? name ?? string.Empty);
 
 		public GMAnimCurveChannel GetChannel(int _index) => _index >= 0 && _index < channels.Count ? channels[_index] : null;
+
+		/// <summary>The colours given to new channels in turn (0xAABBGGRR).</summary>
+		public uint[] DefaultChannelColours => ms_defaultChannelColours;
+		private static readonly uint[] ms_defaultChannelColours = { 0xFFC0690C, 0xFF2C26CE, 0xFF0CC03F, 0xFF0FF0ED, 0xFF0C98F1, 0xFFE90CF1, 0xFFE93CAE };
 
 		/// <summary>A curve kept inside a keyframe rather than as an asset of the project.</summary>
 		public bool IsEmbedded => !(parent is GMFolder) && !(parent is GMProject) && parent != null;

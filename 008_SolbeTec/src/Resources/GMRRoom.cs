@@ -6,6 +6,7 @@ using Core.CoreOS;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Utils;
+using SolbeTec.GUI.Gadgets;
 
 namespace SolbeTec.Resources
 {
@@ -471,7 +472,7 @@ namespace SolbeTec.Resources
         public List<GMRLayer> AllLayers()
         {
             GMRoom res = this.Resource as GMRoom;
-            return GMRoomHelper.RetrieveAllSubLayers(res.layers);
+            return GMRoom.RetrieveAllSubLayers(res.layers);
         }
 
         public GMRLayer FindLayer(string _layerName)
@@ -612,6 +613,262 @@ namespace SolbeTec.Resources
 
         public bool updatingDepths = false;
 
+        #region Layer Depths
+
+        /// <summary>
+        /// Returns true when every run of unset layers fits between the user-set depths at one step
+        /// per layer. The steps before the first set layer are checked against int.MinValue, and
+        /// the steps after the last one against int.MaxValue.
+        /// </summary>
+        private static bool CheckLayerDepthSpacing(List<GMRLayer> _layers)
+        {
+            int lastSetIndex = -1;
+            int count = _layers.Count;
+            int maxIndex = count - 1;
+
+            for (int i = 0; i < count; ++i)
+            {
+                if (_layers[i].userdefinedDepth)
+                {
+                    if (lastSetIndex == -1) // This is the first 'set' layer
+                    {
+                        lastSetIndex = i;
+
+                        if (i > 0 && _layers[i].depth < (int.MinValue + i))  // Check for underrun
+                        {
+                            return false;
+                        }
+                    }
+                    else    // This is not the first 'set' layer
+                    {
+                        // The subtraction is done in long because the difference between two int
+                        // depths can overflow int.
+                        if (((long)_layers[i].depth - (long)_layers[lastSetIndex].depth) < (i - lastSetIndex))  // Check if necessary steps are available
+                        {
+                            return false;
+                        }
+                        lastSetIndex = i;
+                    }
+                }
+            }
+            if (lastSetIndex >= 0 && lastSetIndex < maxIndex)
+            {
+                if (_layers[lastSetIndex].depth > (int.MaxValue - (maxIndex - lastSetIndex)))  // Check for overrun
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private static void UpdateLayerDepthsForRooms(GMRoom _room, List<GMRoom> _children, bool _overrideUserDepths)
+        {
+            UpdateLayerDepths(_room, _overrideUserDepths);
+
+            foreach (GMRoom child in _children)
+            {
+                UpdateLayerDepths(child, _overrideUserDepths);
+            }
+        }
+
+        /// <summary>
+        /// Reassigns depths across the flattened layer list so they strictly increase from the
+        /// first layer to the last. Layers with userdefinedDepth keep their depth, and the layers
+        /// between them are spaced out. When _overrideUserDepths is true, user depths that cannot
+        /// be kept are cleared. This method always resets updatingDepths at the end.
+        /// </summary>
+        internal static void UpdateLayerDepths(GMRoom _room, bool _overrideUserDepths)
+        {
+            var pref = Core.Utils.Preferences.PreferencesManager.Get<ResourceSettings>();
+
+            List<GMRLayer> layers = GMRoom.RetrieveAllSubLayers(_room.layers);
+
+            long currentDepth = 0;
+            int layerCount = layers.Count;
+            int maxIndex = layerCount - 1;
+
+            // Work out which layer depths (if any) are out of bounds, and tag them all.
+            if (_overrideUserDepths)
+            {
+                // A user depth is cleared if the layers after it would run past int.MaxValue at
+                // one step each. For example, depth int.MaxValue - 2 with 5 layers after it cannot
+                // fit.
+                for (int i = layerCount - 1; i >= 0; i--) // Count down to preserve newer layers' depths when conflicts occur
+                {
+                    GMRLayer layer = layers[i];
+
+                    if (layer.userdefinedDepth && (layer.depth + (long)(maxIndex - i)) > int.MaxValue)
+                        layer.userdefinedDepth = false;
+                }
+            }
+
+            for (int i = 0; i < layerCount; )
+            {
+                GMRLayer layer = layers[i];
+
+                // The first layer anchors the sequence. If it has no user depth, it starts at 0,
+                // or sits below the next user depth by j default steps. It is clamped to no more
+                // than 0.
+                if (i == 0)
+                {
+                    if (!layer.userdefinedDepth)
+                    {
+                        layer.depth = 0;
+                        for (int j = i + 1; j < layerCount; ++j)
+                        {
+                            GMRLayer nextLayer = layers[j];
+
+                            if (nextLayer.userdefinedDepth)
+                            {
+                                layer.depth = (int)MathHelper.Clamp(nextLayer.depth - (long)(j * pref.Room_DefaultLayerDepthStep),
+                                            int.MinValue, 0);
+                                break;
+                            }
+                        }
+                    }
+                    currentDepth = layer.depth;
+                    ++i;
+                }
+                else
+                {
+                    if (layer.userdefinedDepth)
+                    {
+                        // A user depth at or below the running depth breaks the strict increase.
+                        // Without override it is kept anyway and becomes the new running depth.
+                        if ((layer.depth <= currentDepth) && _overrideUserDepths)
+                        {
+                            layer.userdefinedDepth = false;
+                        }
+                        else
+                        {
+                            ++i;
+                            currentDepth = layer.depth;
+                            continue;
+                        }
+                    }
+
+                    bool gotStepSize = false;
+
+                    // Look up the next depth defined manually (up to a maximum of 'Room_DefaultLayerDepthStep')
+                    for (int j = i + 1; j < layerCount; ++j)
+                    {
+                        GMRLayer nextLayer = layers[j];
+
+                        if (nextLayer.userdefinedDepth)
+                        {
+                            long nextDepth = nextLayer.depth;
+                            // The step is the default step, or smaller so the layers up to the
+                            // next user depth fit. For example, from 0 to 10 across j - i + 1 = 5
+                            // gaps with a default of 100, the step is 2.
+                            long depthStep = Math.Min(pref.Room_DefaultLayerDepthStep, (nextDepth - currentDepth) / (j - i + 1));
+
+                            // A zero or negative step means there is no room before the next user
+                            // depth. With override, that layer's user depth is dropped and the
+                            // search carries on further down the list.
+                            if (depthStep <= 0 && _overrideUserDepths)
+                            {
+                                nextLayer.userdefinedDepth = false;
+                            }
+                            else
+                            {
+                                // Without override, a step of at least 1 is forced. Each depth is
+                                // capped at nextDepth, so several layers can end up sharing that
+                                // depth.
+                                depthStep = Math.Max(depthStep, 1);
+                                gotStepSize = true;
+
+                                while (i < j)
+                                {
+                                    int nd = (int)Math.Min(currentDepth + depthStep, nextDepth);
+                                    currentDepth = nd;
+                                    layers[i++].depth = nd;
+                                }
+                                break;
+                            }
+                        }
+                    }
+
+                    // No usable user depth lies ahead, so the remaining layers are spread evenly
+                    // toward int.MaxValue. The step is never less than 1 or more than the default
+                    // step.
+                    if (!gotStepSize)
+                    {
+                        long depthStep = MathHelper.Clamp((int.MaxValue - currentDepth) / (layerCount - i), 1, pref.Room_DefaultLayerDepthStep);
+
+                        while (i < layerCount)
+                        {
+                            int nd = (int)Math.Min(currentDepth + depthStep, int.MaxValue);
+                            currentDepth = nd;
+                            layers[i++].depth = nd;
+                        }
+                    }
+                }
+            }
+
+            _room.adapter<GMRoomAdapter>().updatingDepths = false;
+        }
+
+        /// <summary>
+        /// Entry point for a room and all of its child rooms. It does nothing until the project has
+        /// loaded, and does nothing while a depth update for this room is already running.
+        /// updatingDepths is set here, before any depth writes, so the changes raised during the
+        /// update do not start it again.
+        /// </summary>
+        public static void UpdateLayerDepths(GMRoom _room)
+        {
+            if (!IDE.IsProjectLoadingComplete)
+                return;
+
+            GMRoomAdapter adapter = _room.adapter<GMRoomAdapter>();
+
+            if (adapter.updatingDepths)
+                return;
+
+            adapter.updatingDepths = true;
+
+            bool checkSpacing = CheckLayerDepthSpacing(GMRoom.RetrieveAllSubLayers(_room.layers));
+
+            List<GMRoom> children = GMRoom.RetrieveAllChildRooms(_room, true);
+
+            // Every child is marked as updating too, because their depths are rewritten in the
+            // same pass. Their flags are cleared again by UpdateLayerDepths(GMRoom, bool).
+            foreach (GMRoom child in children)
+            {
+                child.adapter<GMRoomAdapter>().updatingDepths = true;
+
+                if (checkSpacing)
+                {
+                    checkSpacing = CheckLayerDepthSpacing(GMRoom.RetrieveAllSubLayers(child.layers));
+                }
+            }
+
+            // If any room's user depths cannot be kept with one-step spacing, the user chooses
+            // whether to override them. OPTION1 means override. The update only runs when the
+            // dialog's callback fires.
+            if (!checkSpacing)
+            {
+                ConfirmDialog dlg = ConfirmDialog.ShowDialog("YesNoDialog",
+                    delegate (ConfirmDialog.eResult _result)
+                    {
+                        UpdateLayerDepthsForRooms(_room, children, _result == ConfirmDialog.eResult.Yes);
+                    },
+                    "Room_AutoDepthUpdateMessage", "Room_AutoDepthUpdateTitle",
+                    "cloud.Room Editor.Confirm Dialogs.LayerAutoDepthConfirm",
+                    true);
+
+                if (dlg != null)
+                {
+                    dlg.StyleName = "layer_auto_depth_confirm";
+                }
+            }
+            else
+            {
+                UpdateLayerDepthsForRooms(_room, children, false);
+            }
+        }
+
+        #endregion
+
         public override List<string> GetAssociatedScriptFiles()
         {
             // add creation code file
@@ -637,5 +894,11 @@ namespace SolbeTec.Resources
         {
             (this.Resource as GMRoom).StartWatchingForChange(Room_OnChanged);
         }
+    }
+
+    /// <summary>Lets a room renumber its layer depths itself: room.UpdateLayerDepths().</summary>
+    public static class GMRoomLayerDepthExtensions
+    {
+        public static void UpdateLayerDepths(this GMRoom _room) => GMRoomAdapter.UpdateLayerDepths(_room);
     }
 }

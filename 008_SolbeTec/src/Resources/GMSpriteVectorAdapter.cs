@@ -77,10 +77,10 @@ namespace SolbeTec.Resources
 
 			// These render states are set for the preview draw and then set to other values
 			// afterwards, so the two blocks must stay paired.
-			States.Set( eRenderState.kCULLING, 1 );
-			States.Set( eRenderState.kZOFF_ACCESS, 1 );
-			States.Set( eRenderState.kZOFF_WRITE, 0 );
-			States.Set( eRenderState.kALPHA_WRITE, 0 );
+			States.Set( eRenderState.CullMode, 1 );
+			States.Set( eRenderState.ZFunc, 1 );
+			States.Set( eRenderState.ZWriteEnable, 0 );
+			States.Set( eRenderState.AlphaBlendEnable, 0 );
 
 			// Drawing happens between the push and pop, so the shape lands in the new render
 			// target rather than the current scene target.
@@ -92,10 +92,10 @@ namespace SolbeTec.Resources
 
 			// Resets the states changed above once drawing has finished; the texture is returned
 			// blank when there is no shape, and in that case the states are never touched.
-			States.Set( eRenderState.kCULLING, 4 );
-			States.Set( eRenderState.kZOFF_ACCESS, 4 );
-			States.Set( eRenderState.kZOFF_WRITE, 5 );
-			States.Set( eRenderState.kALPHA_WRITE, 5 );
+			States.Set( eRenderState.CullMode, 4 );
+			States.Set( eRenderState.ZFunc, 4 );
+			States.Set( eRenderState.ZWriteEnable, 5 );
+			States.Set( eRenderState.AlphaBlendEnable, 5 );
 
 			return texRef;
 		}

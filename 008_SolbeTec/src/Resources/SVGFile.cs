@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Clipper2Lib;
 
 using SolbeTec.Core.Utils;
+using SolbeTec.Graphics;
 
 namespace SolbeTec.Resources
 {

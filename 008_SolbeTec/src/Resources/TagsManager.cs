@@ -153,7 +153,7 @@ namespace SolbeTec.Resources
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(Log.eLog_Exception, "TagsManager:Error loading data:{0}", e.Message);
+                    Log.WriteLine(eLog.Exception, "TagsManager:Error loading data:{0}", e.Message);
                 }
             }
         }
@@ -183,7 +183,7 @@ namespace SolbeTec.Resources
             }
             catch (Exception e)
             {
-                Log.WriteLine(Log.eLog_Exception, "TagsManager:Error saving data:{0}", e.Message);
+                Log.WriteLine(eLog.Exception, "TagsManager:Error saving data:{0}", e.Message);
             }
         }
 

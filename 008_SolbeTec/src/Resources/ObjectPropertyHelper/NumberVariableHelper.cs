@@ -50,7 +50,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
 
             // Numbers always show one decimal place and up to 338 more; Integer uses the default
             // format.
-            m_textbox.StringFormat = m_baseProperty.varType == eObjectPropertyType.Number ? "0.0" + new string('#', 338) : null;
+            m_textbox.StringFormat = m_baseProperty.varType == eObjectPropertyType.Real ? "0.0" + new string('#', 338) : null;
 
             UpdateRangeSettings();
 
@@ -168,7 +168,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
             m_range.MinValue = m_baseProperty.rangeMin;
             m_range.MaxValue = m_baseProperty.rangeMax;
 
-            if (m_baseProperty.varType == eObjectPropertyType.Number)
+            if (m_baseProperty.varType == eObjectPropertyType.Real)
             {
                 // Number sliders move in steps of 0.1 and Integer sliders in steps of 1.
                 m_range.MinDragIncrement = 0.1f;

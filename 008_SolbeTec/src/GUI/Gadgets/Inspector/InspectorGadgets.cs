@@ -476,7 +476,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 				return true;
 			}
 
-			if ( _ename == eGMSoundCompression.Stream.ToString() )
+			if ( _ename == eGMSoundCompression.CompressedAndStreamed.ToString() )
 			{
 				var soundTargets = InspectableInvocationTargets.OfType<GMSound>();
 
@@ -484,7 +484,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
 				// Only sounds changing to Stream from outside the default group trigger the
 				// question; the default group is the first audio group in the project.
-				if ( soundTargets.Any( _snd => _snd.compression != eGMSoundCompression.Stream && _snd.audioGroupId != defaultAudioGroupId ) )
+				if ( soundTargets.Any( _snd => _snd.compression != eGMSoundCompression.CompressedAndStreamed && _snd.audioGroupId != defaultAudioGroupId ) )
 				{
 					// Only one warning is kept open at a time.
 					m_confirmDialog?.Destroy();
@@ -499,7 +499,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 							{
 								foreach ( var sound in soundTargets )
 								{
-									sound.compression = eGMSoundCompression.Stream;
+									sound.compression = eGMSoundCompression.CompressedAndStreamed;
 									sound.audioGroupId = defaultAudioGroupId;
 								}
 							} );

@@ -36,7 +36,17 @@ namespace SolbeTec.Core.Utils.Preferences
         public bool isInherited  => inherited_from != "";
         public string name_space { get; internal set; }
         public string name { get; private set; }
-        public ePrefType GadgetType { get; private set; }
+        /// <summary>
+        /// A preference declared without a gadget type takes it from its property once registered:
+        /// a bool gets a check box, an int a number box, anything else a text box.
+        /// </summary>
+        public ePrefType GadgetType
+        {
+            get => m_typeless && ReturnType != null ? (ReturnType == typeof(bool) ? ePrefType.boolean : ReturnType == typeof(int) ? ePrefType.text_int : ePrefType.text_string) : m_gadgetType;
+            private set => m_gadgetType = value;
+        }
+        private ePrefType m_gadgetType;
+        private bool m_typeless;
         public object[] parameters { get; private set; }
         public object value { get; internal set; }
         public bool hasChild { get; internal set; }
@@ -141,6 +151,12 @@ namespace SolbeTec.Core.Utils.Preferences
             : this(_name, _description, _localised, string.Empty, _gadget_type, _parameters)
         {
             weighting = _weighting;
+        }
+
+        public Prefs(string _name, int _weighting, string _description, string _localised)
+            : this(_name, _weighting, _description, _localised, ePrefType.text_string)
+        {
+            m_typeless = true;
         }
 
         public Prefs(string _name, int _weighting, string _description, string _localised, string _feature_flag, ePrefType _gadget_type, params object[] _parameters)
