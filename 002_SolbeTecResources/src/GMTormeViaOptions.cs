@@ -37,9 +37,10 @@ namespace SolbeTec.Resources
         [DataMember()] public string option_tormevia_internalShareUrl { get { return GetConfigValue(m_option_tormevia_internalShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_internalShareUrl); } }
         private string m_option_tormevia_publicShareUrl = "";
         [DataMember()] public string option_tormevia_publicShareUrl { get { return GetConfigValue(m_option_tormevia_publicShareUrl); } set { if (string.IsNullOrWhiteSpace(value)) { return; } SetConfigValueAndThrowChange( value, ref m_option_tormevia_publicShareUrl); } }
-        private string m_option_tormevia_mod_version = "1.0.0";
+        // The same product information for a mod of the game.
+        private string m_option_tormevia_mod_version = "1.0.0.0";
         [DataMember()] public string option_tormevia_mod_version { get { return GetConfigValue(m_option_tormevia_mod_version); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_version); } }
-        private string m_option_tormevia_mod_next_version = "1.0.0";
+        private string m_option_tormevia_mod_next_version = "1.0.0.0";
         [DataMember()] public string option_tormevia_mod_next_version { get { return GetConfigValue(m_option_tormevia_mod_next_version); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_next_version); } }
         private string m_option_tormevia_mod_game_name = "${project_name}";
         [DataMember()] public string option_tormevia_mod_game_name { get { return GetConfigValue(m_option_tormevia_mod_game_name); } set { SetConfigValueAndThrowChange( value, ref m_option_tormevia_mod_game_name); } }

@@ -67,6 +67,73 @@ namespace SolbeTec.MVC.Sequences
 		CharacterSpacing,
 		LineSpacing,
 		ParagraphSpacing,
+		Width,
+		Height,
+		ImageAngle,
+		ImageBlend,
+		FrameSpeed,
+		EffectCentrePosition,
+		ParticlePosition,
+		ParameterTrack,
+		TextTrack,
+		// The SDF text tracks, numbered contiguously from TextCaretChar to TextMeshShearY.
+		TextCaretChar,
+		TextEffectThickness,
+		TextEffectCoreColour,
+		TextEffectGlowStart,
+		TextEffectGlowEnd,
+		TextEffectGlowColour,
+		TextEffectOutlineDist,
+		TextEffectOutlineColour,
+		TextEffectShadowSoftness,
+		TextEffectShadowOffset,
+		TextEffectShadowColour,
+		TextMeshShearY,
+		AudioFxBus,
+		AudioFxBitcrusher,
+		AudioFxCompressor,
+		AudioFxDelay,
+		AudioFxGain,
+		AudioFxHishelf,
+		AudioFxHpf2,
+		AudioFxLoshelf,
+		AudioFxLpf2,
+		AudioFxPeakeq,
+		AudioFxReverb1,
+		AudioFxTremolo,
+
+		// Other spellings callers use.
+		none = UserDefined, None = UserDefined, UserTrack = UserDefined, USER_TRACK = UserDefined, Root = UserDefined,
+		GAIN = Gain, AudioGain = Gain, eBuiltinTrack_AudioGain = Gain,
+		PITCH = Pitch, AudioPitch = Pitch, eBuiltinTrack_AudioPitch = Pitch,
+		FALLOFF = Falloff, AudioFalloff = Falloff,
+		rotation = Rotation, ROTATION = Rotation, Orientation = Rotation,
+		blend_add = BlendAdd,
+		blend_multiply = BlendMultiply, Color = BlendMultiply, COLOUR_BLEND = BlendMultiply, paramColour = BlendMultiply,
+		position = Position, POSITION = Position, transform = Position,
+		scale = Scale, SCALE = Scale, X_SCALE_BLEND = Scale, eBuiltinTrack_Scale = Scale, paramScale = Scale,
+		origin = Origin, ORIGIN = Origin, X_OFFSET_BLEND = Origin, eBuiltinTrack_Origin = Origin, paramOrigin = Origin,
+		IMAGE_SPEED = ImageSpeed, SPRITE_SPEED_BLEND = ImageSpeed, InstanceImageSpeed = ImageSpeed,
+		IMAGE_INDEX = ImageIndex, SPRITE_INDEX_BLEND = ImageIndex, InstanceImageIndex = ImageIndex,
+		frameSize = FrameSize, paramSize = FrameSize,
+		characterSpacing = CharacterSpacing, CHARACTER_SPACING = CharacterSpacing, paramTextCharacterSpacing = CharacterSpacing,
+		lineSpacing = LineSpacing, LINE_SPACING = LineSpacing, paramTextLineSpacing = LineSpacing,
+		paragraphSpacing = ParagraphSpacing, PARAGRAPH_SPACING = ParagraphSpacing, paramTextParagraphSpacing = ParagraphSpacing,
+		EFFECT_CENTERPOSITION = EffectCentrePosition, PARTICLE_POS = ParticlePosition,
+		texteffect_thickness = TextEffectThickness, paramTextThickness = TextEffectThickness,
+		texteffect_coreColour = TextEffectCoreColour, paramTextCoreColour = TextEffectCoreColour,
+		texteffect_glowStart = TextEffectGlowStart, paramTextGlowStart = TextEffectGlowStart,
+		texteffect_glowEnd = TextEffectGlowEnd, paramTextGlowEnd = TextEffectGlowEnd,
+		texteffect_glowColour = TextEffectGlowColour, paramTextGlowColour = TextEffectGlowColour,
+		texteffect_outlineDist = TextEffectOutlineDist, paramTextOutlineDist = TextEffectOutlineDist,
+		texteffect_outlineColour = TextEffectOutlineColour, paramTextOutlineColour = TextEffectOutlineColour,
+		textEffect_shadowSoftness = TextEffectShadowSoftness, paramTextShadowSoftness = TextEffectShadowSoftness,
+		textEffect_shadowOffset = TextEffectShadowOffset, paramTextShadowOffset = TextEffectShadowOffset,
+		textEffect_shadowColour = TextEffectShadowColour, paramTextShadowColour = TextEffectShadowColour,
+		AUDIO_BUS = AudioFxBus, AUDIO_EFFECT_BITCRUSHER = AudioFxBitcrusher, AUDIO_EFFECT_COMPRESSOR = AudioFxCompressor,
+		AUDIO_EFFECT_DELAY = AudioFxDelay, AUDIO_EFFECT_GAIN = AudioFxGain, AUDIO_EFFECT_HI_SHELF = AudioFxHishelf,
+		AUDIO_EFFECT_HP_2 = AudioFxHpf2, AUDIO_EFFECT_LO_SHELF = AudioFxLoshelf, AUDIO_EFFECT_LP_2 = AudioFxLpf2,
+		AUDIO_EFFECT_PEAK_EQ = AudioFxPeakeq, AUDIO_EFFECT_REVERB1 = AudioFxReverb1, AUDIO_EFFECT_TREMELO = AudioFxTremolo,
 	}
 }
 
@@ -114,6 +181,12 @@ namespace SolbeTec.Resources
 	{
 		private static readonly char[] InvalidFolderChars = System.IO.Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).Distinct().ToArray();
 
+		/// <summary>A variable name starts with a letter or underscore and holds only letters, digits and underscores.</summary>
+		public static bool IsValidVariableName(string _name)
+		{
+			return !string.IsNullOrEmpty(_name) && (char.IsLetter(_name[0]) || _name[0] == '_') && _name.All(c => char.IsLetterOrDigit(c) || c == '_');
+		}
+
 		/// <summary>A folder name is not blank, holds no path characters and is unique among its siblings.</summary>
 		public static bool CheckValidFolderName(IResourceContainer _parent, string _name)
 		{
@@ -133,13 +206,6 @@ namespace SolbeTec.Resources
 			bool unique = !siblings.Any(r => r != _resource && r is GMFolder && string.Equals(r.name, _newName, StringComparison.OrdinalIgnoreCase));
 			if (!unique && _broadcast) MessageIO.ShowWarning("A folder with that name already exists: " + _newName);
 			return unique;
-		}
-
-		/// <summary>A letter or underscore, then letters, digits and underscores.</summary>
-		public static bool IsValidVariableName(string _name)
-		{
-			if (string.IsNullOrEmpty(_name) || !(char.IsAsciiLetter(_name[0]) || _name[0] == '_')) return false;
-			return _name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
 		}
 
 		/// <summary>

@@ -506,6 +506,9 @@ namespace SolbeTec.Resources
 			_onSuccess?.Invoke(this);
 		}
 
+		/// <summary>Saves with no callbacks.</summary>
+		public void Save() => Save(null, null, null);
+
 		public static T Deserialise<T>(string _path) where T : ResourceBase
 		{
 			try

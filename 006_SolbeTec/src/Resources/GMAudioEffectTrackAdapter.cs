@@ -11,6 +11,7 @@ using SolbeTec.Sequences.Extensions;
 using SolbeTec.GUI;
 using SolbeTec.Resources.YYAL.Data;
 using Dope_Sheet = SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 #endregion
 

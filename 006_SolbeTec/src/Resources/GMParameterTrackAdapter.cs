@@ -22,7 +22,7 @@ namespace SolbeTec.Resources
 
         public override bool allowRename => false;
 
-        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.RepeatBoth;
+        public override eTrackBackgroundResize backgroundMode => eTrackBackgroundResize.ParentKeys;
 
         public GMParameterTrackAdapter(ResourceBase _res) : base(_res)
         {

@@ -6,6 +6,7 @@ using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Extensions;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Resources
 {

@@ -2,7 +2,6 @@ using Core.CoreOS.System;
 using GMSProxy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ShapePlugin;
 using Steamworks;
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +19,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using UonOglTheme;
 using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
@@ -30,8 +28,8 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
 using SolbeTec.User;
-using SolbeTec.VM;
 using Attribute = SolbeTec.Resources.Attribute;
+using Platform = global::Core.CoreOS.System.Platform;
 
 namespace A
 {
@@ -385,7 +383,7 @@ namespace A
 			{
 				// On Windows with the feature on, the installer is handed to the owner's download
 				// path and the flow takes the third branch.
-				if (Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled(fd.aru.De(), false))
+				if (Platform.OSType == global::Core.CoreOS.System.OSType.Windows && IDE.IsFeatureEnabled(fd.aru.De(), false))
 				{
 					owner.bqu.GotoTertiary();
 					dialog.Close(eWindowCloseReason.Cancel);
@@ -457,7 +455,7 @@ namespace A
 			{
 				// On Linux the dialog just closes; other systems switch to the downloading state
 				// and fetch the installer.
-				if (Platform.OSType != eOSType.Linux)
+				if (Platform.OSType != global::Core.CoreOS.System.OSType.Linux)
 				{
 					owner.h(fd.aru.Dj());
 					owner.A(installerPath, true);

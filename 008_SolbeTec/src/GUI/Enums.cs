@@ -52,6 +52,7 @@ namespace SolbeTec.GUI
         Right = 2,
         Bottom = 3,
         Total = 4,
+        Num = Total,
     }
 
     /// <summary>
@@ -96,6 +97,7 @@ namespace SolbeTec.GUI
 
     public enum eSnappableWidgetOrientation : int
     {
+        Unplaced = -1,
         Floating = 0,
         Top = 1,
         Right = 2,
@@ -115,5 +117,19 @@ namespace SolbeTec.GUI
         MouseIn = 8,
         DragIn = 16,
         PickWhipIn = 32,
+    }
+}
+
+namespace SolbeTec.GUI
+{
+    /// <summary>
+    /// Indices into a gadget's anchor arrays (Content, MinContent, MaxContent), as eGUIEdge.
+    /// </summary>
+    public static class eGUIAnchor
+    {
+        public const int Left = (int)eGUIEdge.Left;
+        public const int Top = (int)eGUIEdge.Top;
+        public const int Right = (int)eGUIEdge.Right;
+        public const int Bottom = (int)eGUIEdge.Bottom;
     }
 }

@@ -25,6 +25,9 @@ namespace SolbeTec.GUI
 
 		internal ILayoutOwner Owner;
 
+		public static float DPIPixelToScreenConversion => SolbeTec.Graphics.DesktopManager.Current.DpiXFactor;
+		public static float ScreenToDPIPixelConversion => SolbeTec.Graphics.DesktopManager.Current.DpiXReciprocal;
+
 		//////////////////////
 		// Anchoring & Padding:
 		// Concept:
@@ -1367,6 +1370,14 @@ namespace SolbeTec.GUI
 				return _parentValue + _input.value * _direction * dpiScale;
 			else
 				throw new System.Exception("Cannot calculate pixels value -- unrecognised enum");
+		}
+
+		/// <summary>
+		/// CalculateValue at the current desktop's DPI, for callers with no gadget at hand.
+		/// </summary>
+		public static float CalculateValue(GUIMeasurement _input, float _parentValue = 0.0f, float _parentDimension = 0.0f, float _direction = 1)
+		{
+			return CalculateValue(SolbeTec.Graphics.DesktopManager.Current?.DpiXFactor ?? 1f, _input, _parentValue, _parentDimension, _direction);
 		}
 
 		public static void CalculateClampedValue(

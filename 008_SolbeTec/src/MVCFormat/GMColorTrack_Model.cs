@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.MVCFormat
 {
@@ -14,7 +15,7 @@ namespace SolbeTec.MVCFormat
 	/// (GMColorTrack_View) shows.
 	/// </summary>
 	[DataContract]
-	public class GMColorTrack_Model : GMParameterTrack_Model
+	public partial class GMColorTrack_Model : GMParameterTrack_Model
 	{
 		internal static new MVCVersion LatestMVCVersion { get { return MVCVersion.Parse("1.0"); } }
 

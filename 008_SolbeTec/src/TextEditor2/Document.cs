@@ -1,3 +1,6 @@
+using DocumentLink = SolbeTec.Resources.DocumentLink;
+using System.Linq;
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using Core.CoreOS.FileAPI;

@@ -183,6 +183,11 @@ namespace SolbeTec.FileAPI
             return ReadText(_path, null, null, 0, null, null);
         }
         public static IFileRequest ReadText(string _path, 
+                                            FileOpCompleteCallback  _oncomplete )
+        {
+            return ReadText(_path, _oncomplete, null, 0, null, null);
+        }
+        public static IFileRequest ReadText(string _path, 
                                             FileOpCompleteCallback  _oncomplete, 
                                             FileOpErrorCallback     _onerror )
         {
@@ -430,8 +435,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteText(string _path, 
                                              string             _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             // The default mode for every write overload that omits it is OpenOrCreate.
             return WriteText(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
@@ -492,8 +497,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteJSON(string _path, 
                                              Dictionary<string, object> _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             return WriteJSON(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -620,8 +625,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteBinary(string _path,
                                                byte[]             _data,
-                                               FileOpCompleteCallback _oncomplete,
-                                               FileOpErrorCallback    _onerror )
+                                               FileOpCompleteCallback _oncomplete = null,
+                                               FileOpErrorCallback    _onerror = null)
         {
             return WriteBinary(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -663,8 +668,8 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest CreateDirectory(
             string _path, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             // The same null-backend guard and PreprocessPath hand-off as the read and write
             // methods.
@@ -686,8 +691,8 @@ namespace SolbeTec.FileAPI
         // 
         public static IFileRequest DirectoryExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -702,8 +707,8 @@ namespace SolbeTec.FileAPI
         // output types, since it may end up with multiple files.
         public static IFileRequest FileExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -777,6 +782,13 @@ namespace SolbeTec.FileAPI
             FileOpErrorCallback    _onerror)
         {
             return GetDirectoryEntries(_path, _searchPattern, _searchOption, _oncomplete, _onerror, null);
+        }
+
+        public static IFileRequest GetDirectoryEntries(
+            string _path, string _searchPattern, SearchOption _searchOption,
+            FileOpCompleteCallback _oncomplete)
+        {
+            return GetDirectoryEntries(_path, _searchPattern, _searchOption, _oncomplete, null, null);
         }
 
         public static IFileRequest GetDirectoryEntries(
@@ -972,10 +984,10 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest DeleteFile(
             string _srcfile, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror,
-            int                    _priority, 
-            object _userData)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null,
+            int                    _priority = 0, 
+            object _userData = null)
         {
             if(ms_FileSystem == null)
             {

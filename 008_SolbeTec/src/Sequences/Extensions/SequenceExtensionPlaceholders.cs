@@ -11,6 +11,7 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using Canvas = SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using Traits = SolbeTec.GUI.Gadgets.Sequences.Traits;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 namespace SolbeTec.Sequences.Extensions
 {
@@ -278,7 +279,7 @@ namespace SolbeTec.Sequences.Extensions
 			// gizmo is enabled. Otherwise it falls through to the normal icon path.
 			if (localRect.w == 0 || localRect.h == 0)
 			{
-				if (ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowMissingGizmos))
+				if (ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.MissingResource))
 				{
 					point centre = _contentarea.Centre();
 	
@@ -296,7 +297,7 @@ namespace SolbeTec.Sequences.Extensions
 			if (m_icon == null)
 				return;
 			
-			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowSequenceNameOverlay))
+			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.Sequence))
 				return;
 			
 			point resourcecentre = _contentarea.Centre();
@@ -491,7 +492,7 @@ namespace SolbeTec.Sequences.Extensions
 				float parentDeltaSpeed = (float)(IDE.DeltaTime.TotalMilliseconds * m_sequence.playbackSpeed * 0.001f);
 				float childDeltaSpeed = (float)(IDE.DeltaTime.TotalMilliseconds * m_childSequence.playbackSpeed * 0.001f) / parentDeltaSpeed;
 				
-				float targetHead = SequencePlayback.GetHead(m_childSequence, (Head - m_keyframe.Key) * childDeltaSpeed, eSequencePlayback.NONE);
+				float targetHead = SequencePlayback.GetHead(m_childSequence, (Head - m_keyframe.Key) * childDeltaSpeed, eSequencePlayback.None);
 				m_childCanvas.DisplaySequence(targetHead);
 			}
 			
@@ -534,7 +535,7 @@ namespace SolbeTec.Sequences.Extensions
 			if (m_frame == null)
 				return;
 			
-			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled(SequenceExtensionManager.eGizmo.ShowSoundGizmos))
+			if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.Sound))
 				return;
 			
 			point centre = _contentarea.Centre();

@@ -38,6 +38,8 @@ namespace SolbeTec.Graphics
 		StencilRef,
 		StencilMask,
 		StencilWriteMask,
+		/// <summary>Whether drawing is clipped to the scissor rectangle (0 or 1).</summary>
+		ScissorTest,
 		MAX,
 
 		// The names other parts of the program use for the same values.
@@ -231,6 +233,7 @@ namespace SolbeTec.Graphics
 		ePtdRenderMode_Normal = Normal,
 		AA_OnAlpha = Normal,
 		noAA = Mono,
+		Simple = Mono,
 		NoAntiAlias = Mono,
 		AntiAliasNone = Mono,
 		AA_Off = Mono,
@@ -357,5 +360,35 @@ namespace SolbeTec.Graphics
 		RenderTarget = 1 << 0,
 		StencilBuffer = 1 << 1,
 		Empty = 1 << 2,
+	}
+
+	/// <summary>CullMode values under the names the GUI uses.</summary>
+	public enum eCullMode
+	{
+		Disabled = SolbeTec.Core.Debug.eCull.NoCulling,
+		Clockwise = SolbeTec.Core.Debug.eCull.Clockwise,
+		Anticlockwise = SolbeTec.Core.Debug.eCull.CounterClockwise,
+	}
+
+	/// <summary>ZWriteEnable values.</summary>
+	public enum eZBufferWrite
+	{
+		Disabled = 0,
+		Enabled = 1,
+	}
+
+	/// <summary>ScissorTest values; any value but Disabled clips.</summary>
+	public enum eScissorTest
+	{
+		Disabled = 0,
+		Enabled = 1,
+		Anticlockwise = Enabled,
+	}
+
+	/// <summary>StencilEnable values: Equal turns the stencil test on (its function is set by StencilFunc).</summary>
+	public enum eStencilState
+	{
+		Disabled = 0,
+		Equal = 1,
 	}
 }
