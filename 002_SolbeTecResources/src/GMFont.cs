@@ -74,15 +74,6 @@ namespace SolbeTec.Resources
             set => SetValueAndThrowChange(value, ref mGlyphOperations);
         }
 
-        /// <summary>Whether the font is rendered from a signed distance field, which text effects need.</summary>
-        [DataMember]
-        public bool usesSDF
-        {
-            get => GetValue(mUsesSDF);
-            set => SetValueAndThrowChange(value, ref mUsesSDF);
-        }
-        private bool mUsesSDF;
-
         /// <summary>
 		/// The interpreter to use for fonts.
 		/// </summary>
