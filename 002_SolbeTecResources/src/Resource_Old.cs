@@ -36,7 +36,9 @@ public enum ResourceState
 	Active,
 	Undoing,
 	Redoing,
-	Loading
+	Loading,
+	/// <summary>Restored by an undo or redo that has finished.</summary>
+	Undone
 }
 
 public enum eSoundMode

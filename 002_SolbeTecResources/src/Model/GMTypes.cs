@@ -334,6 +334,8 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMRItem : ResourceBase
 	{
+		/// <summary>The start of the names made up for new items of this kind; a random hex suffix follows.</summary>
+		public virtual string itemBaseName => "graphic_";
 		private bool m_frozen;
 		[DataMember]
 		public bool frozen { get { return GetValue(m_frozen); } set { SetValueAndThrowChange(value, ref m_frozen); } }

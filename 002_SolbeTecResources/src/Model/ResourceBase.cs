@@ -509,6 +509,72 @@ namespace SolbeTec.Resources
 		/// <summary>Saves with no callbacks.</summary>
 		public void Save() => Save(null, null, null);
 
+		/// <summary>Adds a tag the resource does not carry yet.</summary>
+		public void AddTag(string _tag)
+		{
+			if (string.IsNullOrEmpty(_tag)) return;
+			if (tags == null) tags = new List<string>();
+			if (tags.Contains(_tag)) return;
+			tags.Add(_tag);
+			Throw_Change(nameof(tags));
+		}
+
+		/// <summary>
+		/// The other resources this one links to (a sprite's texture group, an object's sprite and
+		/// parent object, the objects a room places...), found through the links of its saved members
+		/// and of the parts it holds; the folder it sits in is not one.
+		/// </summary>
+		public IEnumerable<ResourceBase> GetDependentResources()
+		{
+			var found = new List<ResourceBase>();
+			CollectLinks(this, found, new HashSet<object>());
+			found.Remove(this);
+			return found;
+		}
+
+		private static void CollectLinks(object _obj, List<ResourceBase> _found, HashSet<object> _seen)
+		{
+			if (_obj == null || !_seen.Add(_obj)) return;
+			foreach (var prop in _obj.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+			{
+				// The folder a resource sits in is its place in the tree, not something it uses.
+				if (prop.Name == nameof(parent) || prop.GetIndexParameters().Length > 0 || !Attribute.IsDefined(prop, typeof(DataMemberAttribute))) continue;
+				object value;
+				try { value = prop.GetValue(_obj); } catch (Exception) { continue; }
+				bool isLink = (Attribute.GetCustomAttribute(prop, typeof(JsonConverterAttribute)) as JsonConverterAttribute)?.ConverterType == typeof(ResourceLinkConverter);
+				if (value is ResourceBase res)
+				{
+					if (!isLink) CollectLinks(res, _found, _seen);
+					else if (!_found.Contains(res)) _found.Add(res);
+				}
+				else if (value is System.Collections.IEnumerable list && !(value is string))
+				{
+					foreach (object item in list)
+						if (item is ResourceBase part) CollectLinks(part, _found, _seen);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Every resource type with the version it is saved at, as a JSON object of type name to
+		/// version, in UTF-8 (the file the outside project tool is given).
+		/// </summary>
+		public static byte[] ResourceVersionsAsJsonFileImage()
+		{
+			var versions = new SortedDictionary<string, string>();
+			foreach (SerialiseMetaData md in SerialiseInfo.MetaData())
+			{
+				if (md?.type == null || md.type.IsAbstract || !typeof(ResourceBase).IsAssignableFrom(md.type)) continue;
+				try
+				{
+					if (ResourceActivator.CreateInstance(md.type) is ResourceBase res)
+						versions[md.type.Name] = res.resourceVersion;
+				}
+				catch (Exception) { }
+			}
+			return System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(versions, Formatting.Indented));
+		}
+
 		public static T Deserialise<T>(string _path) where T : ResourceBase
 		{
 			try

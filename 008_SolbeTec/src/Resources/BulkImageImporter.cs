@@ -238,7 +238,7 @@ namespace SolbeTec.Resources
 
             if (newSprite is not null)
             {
-                if (!newSprite.ImportyyImageFile(fi.filepath, fi.yyImage))
+                if (!newSprite.adapter<GMSpriteAdapter>().ImportImageFiles(new List<string> { fi.filepath }, new Dictionary<string, TelvoTia> { { fi.filepath, fi.yyImage } }))
                 {
                     // If the image cannot be imported, the new sprite is removed so no empty
                     // sprite stays in the project. A null return does not add the file to

@@ -145,7 +145,7 @@ namespace SolbeTec.Resources
 			{
 				m_resButton.LocalisedLabel		= null;
 				m_resButton.Label				= tex.name;
-				m_icon.ImagePath				= tex.iconFile;
+				m_icon.ImagePath				= ResourcesHelper.GetResourceIcon(tex);
 				m_spriteId						= tex;
 			}
 			else

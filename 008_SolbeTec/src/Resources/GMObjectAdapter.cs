@@ -171,6 +171,33 @@ namespace SolbeTec.Resources
             return defCode;
         }
 
+        public GMEvent FindEvent(int _eventNum, int _subEventNum, GMObject _collisionObject = null)
+        {
+            return (Resource as GMObject)?.FindEvent(_eventNum, _subEventNum, _collisionObject);
+        }
+
+        /// <summary>
+        /// The nearest ancestor's event of the same kind as _event, and the ancestor that has it;
+        /// null (and a null owner) when no parent object has one.
+        /// </summary>
+        public GMEvent FindInheritedEvent(GMEvent _event, out GMObject _owner)
+        {
+            _owner = null;
+            if (_event == null)
+                return null;
+            var visited = new HashSet<GMObject>();
+            for (GMObject parent = (Resource as GMObject)?.parentObjectId; parent != null && visited.Add(parent); parent = parent.parentObjectId)
+            {
+                GMEvent found = parent.FindEvent(_event.eventType, _event.eventNum, _event.collisionObjectId);
+                if (found != null)
+                {
+                    _owner = parent;
+                    return found;
+                }
+            }
+            return null;
+        }
+
         public GMEvent AddNewEvent(int _eventNum, int _subEventNum, GMObject _collisionObject, object _undoContext, string _fileContent = null)
         {
             ProjectInfo pi = Resource.project;

@@ -11,6 +11,7 @@ using Sequences;
 using Sequences.Extensions;
 using Sequences.Extensions.ResourceTracks;
 using SolbeTec.Core.Utils.Preferences;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 
 
 /// <summary>

@@ -520,7 +520,7 @@ namespace SolbeTec.Resources
 
 		private static void AddDroppedGMSprite(GMSprite newSpriteResource, string _filename, bool bOpenResource, bool importSvgsAsVectors)
 		{
-			var didimport = newSpriteResource.ImportImageFiles(new List<string> { _filename }, importSvgsAsVectors);
+			var didimport = newSpriteResource.adapter<GMSpriteAdapter>().ImportImageFiles(new List<string> { _filename }, null, importSvgsAsVectors);
 
 			// A sprite whose images fail to import is removed again rather than left empty in the
 			// project.

@@ -65,7 +65,7 @@ namespace SolbeTec.Resources
 			spr.width = MathHelper.Clamp(settings.Sprite_DefaultWidth, 1, TextureHelper.GetTextureMaxSize());
 			spr.height = MathHelper.Clamp(settings.Sprite_DefaultHeight, 1, TextureHelper.GetTextureMaxSize());
 			spr.collisionKind = settings.DefaultSpriteCollisionMaskKind;
-			spr.swfPrecision = GMSprite.GetSWFPrecisionValueFromQuality(settings.Sprite_DefaultSWFQuality);
+			spr.swfPrecision = GMSpriteAdapter.GetSWFPrecisionValueFromQuality(settings.Sprite_DefaultSWFQuality);
 			// With no texture groups the group stays at its default; the first group is used
 			// otherwise.
 			spr.textureGroupId = ProjectManager.Current.TextureGroups.FirstOrDefault();

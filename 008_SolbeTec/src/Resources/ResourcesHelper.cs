@@ -16,6 +16,8 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.Plugins;
 using SolbeTec.Utils;
+using SolbeTec.Resources.YYPSerialiser;
+using SolbeTec.GUI.Gadgets.Resources;
 using static SolbeTec.Utils.SearchReplace;
 using ContextMenu = SolbeTec.GUI.Gadgets.ContextMenu;
 using Directory = System.IO.Directory;

@@ -5,6 +5,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
+using SolbeTec.GUI.Gadgets.Resources;
 using SolbeTec.Utils;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
