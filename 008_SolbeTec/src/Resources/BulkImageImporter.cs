@@ -12,6 +12,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
+using static SolbeTec.Resources.OSDragAndDrop;
 
 // ReSharper disable FormatStringProblem
 
@@ -229,7 +230,7 @@ namespace SolbeTec.Resources
             // A name already used by a sprite gets a unique variant instead.
             if (ProjectInfo.Current.FindResourceByName(name, resType) is not null)
             {
-                name = ExtensionsForGMProject.MakeUniqueResourceName(ProjectInfo.Current, name, resType);
+                name = ProjectInfo.Current.MakeUniqueResourceName(name, resType);
                 
             }
             

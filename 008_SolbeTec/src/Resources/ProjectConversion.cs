@@ -219,7 +219,7 @@ namespace SolbeTec.Resources
             mProject.name = RalvoVel.GetFileNameWithoutExtension(_savePath);
 
             // The new project's default script type follows whether the old project used DnD.
-            mProject.defaultScriptType = ResourceManager.ProjectController.IsDnDProject ? eDefaultScriptType.DnD : eDefaultScriptType.PureGML;
+            mProject.defaultScriptType = ResourceManager.ProjectController.IsDnDProject ? eDefaultScriptType.GMLVisual : eDefaultScriptType.GML;
 
             // Configs must exist before any resource is converted, because SetupResourceConfigs
             // switches to each config name it finds in a model's deltas.
@@ -305,7 +305,7 @@ namespace SolbeTec.Resources
                                         // AddLink runs only when adding succeeds. Otherwise the
                                         // InProgress entry pushed by ConvertResource is not popped
                                         // here.
-                                        if (res != null && ProjectManager.AddResourceToProject(mProject, res))
+                                        if (res != null && mProject.AddResourceToProject(res, null))
                                         {
                                             AddLink(res, option.id);
                                             SetupResourceConfigs(res, option.id, GetPropertyRemaps(res.GetType()));
@@ -330,7 +330,7 @@ namespace SolbeTec.Resources
 
                                     if (_res != null)
                                     {
-                                        if (ProjectManager.AddResourceToProject(mProject, _res))
+                                        if (mProject.AddResourceToProject(_res, null))
                                         {
                                             // Note: Do not remove this call.
                                             // Side effect: it registers the asset in the the link dictionary. 
@@ -341,7 +341,7 @@ namespace SolbeTec.Resources
                                         {
                                             // A resource the project refused is removed again, so
                                             // a half-registered copy is not left behind.
-                                            ProjectManager.RemoveResourceFromProject(_res);
+                                            _res.RemoveResourceFromProject();
                                         }
                                     }
 
@@ -534,7 +534,7 @@ namespace SolbeTec.Resources
                                         if (!folder.GetResources(ContainerSorting.None, false).Any())
                                         {
                                             Console.WriteLine("Removing empty folder:{0}", folder.name);
-                                            ProjectManager.RemoveResourceFromProject(folder);
+                                            folder.RemoveResourceFromProject();
                                         }
                                     }
                                 }
@@ -807,7 +807,7 @@ namespace SolbeTec.Resources
                                 res.collisionObjectId = CheckAndFindReference(evnt.collisionObjectId, _project) as GMObject;
                             }
                             res.eventNum = evnt.enumb;
-                            res.eventType = (eEventType)evnt.eventtype;
+                            res.eventType = (int)evnt.eventtype;
                             res.isDnD = evnt.IsDnD;
                             return res;
                         }
@@ -1063,17 +1063,17 @@ namespace SolbeTec.Resources
                             GMFont res = new GMFont();
                             InProgress.Push(new Guid2Resource(id, res));
                             res.name = font.resourceName();
-                            res.AntiAlias = font.AntiAlias;
+                            res.AntiAlias = (SolbeTec.Resources.eAntiAliasMode)font.AntiAlias;
                             res.ascenderOffset = font.ascenderOffset;
                             res.bold = font.bold;
                             res.canGenerateBitmap = font.canGenerateBitmap;
                             // Convert.ToUInt32 throws OverflowException for negative values, which
                             // ends the whole conversion. The same applies to the other unsigned
                             // conversions in this method.
-                            res.charset = Convert.ToUInt32(font.charset);
-                            res.first = Convert.ToUInt32(font.first);
+                            res.charset = Convert.ToInt32(font.charset);
+                            res.first = Convert.ToInt32(font.first);
                             res.fontName = font.fontName;
-                            res.glyphOperations = font.glyphOperations;
+                            res.glyphOperations = (SolbeTec.Resources.eGlyphOperations)font.glyphOperations;
 
                             res.glyphs = new ResourceDictionary<int, Glyph>();
                             if (font.glyphs != null)
@@ -1093,9 +1093,9 @@ namespace SolbeTec.Resources
                                 }
                             }
 
-                            res.hinting = Convert.ToInt32(font.hinting);
+                            res.hinting = (eFontHinting)Convert.ToInt32(font.hinting);
                             res.includeTTF = font.includeTTF;
-                            res.interpreter = font.interpreter;
+                            res.interpreter = (SolbeTec.Resources.eFontInterpreter)font.interpreter;
                             res.isImporting = font.isImporting;
                             res.italic = font.italic;
 
@@ -1113,9 +1113,9 @@ namespace SolbeTec.Resources
                                 }
                             }
 
-                            res.last = Convert.ToUInt32(font.last);
+                            res.last = Convert.ToInt32(font.last);
                             res.maintainGms1Font = font.maintainGms1Font;
-                            res.pointRounding = font.pointRounding;
+                            res.pointRounding = (SolbeTec.Resources.eFixedPointRounding)font.pointRounding;
 
                             res.ranges = new ResourceList<FontRange>();
                             if (font.ranges != null)
@@ -1167,7 +1167,7 @@ namespace SolbeTec.Resources
                             // Layers are named by their old id. The human-readable name moves to
                             // displayName.
                             res.name = layer.id.ToString();
-                            res.blendMode = layer.blendMode;
+                            res.blendMode = (SolbeTec.Resources.eLayerBlendType)layer.blendMode;
                             res.isLocked = layer.isLocked;
                             res.opacity = layer.opacity;
                             res.visible = layer.visible;
@@ -1183,7 +1183,7 @@ namespace SolbeTec.Resources
 
                             res.displayName = folderlayer.name;
                             res.name = folderlayer.id.ToString();
-                            res.blendMode = folderlayer.blendMode;
+                            res.blendMode = (SolbeTec.Resources.eLayerBlendType)folderlayer.blendMode;
                             res.isLocked = folderlayer.isLocked;
                             res.opacity = folderlayer.opacity;
                             res.visible = folderlayer.visible;
@@ -1218,7 +1218,7 @@ namespace SolbeTec.Resources
                                 {
                                     GMObjectProperty p = new GMObjectProperty();
                                     p.varName = model2.varName;
-                                    p.varType = model2.varType;
+                                    p.varType = (SolbeTec.Resources.eObjectPropertyType)model2.varType;
                                     p.listItems = model2.listItems.ToResourceList();
                                     p.multiselect = model2.multiselect == true;
                                     p.rangeMin = model2.rangeMin;
@@ -1797,7 +1797,7 @@ namespace SolbeTec.Resources
                             // Attempt to translate from FPS to animationSpeed values properly.
                             bool userdefined_animFPS = layer.userdefined_animFPS;
                             float animationFPS = layer.animationFPS;
-                            eAnimSpeedType animationSpeedType = layer.animationSpeedType;
+                            eAnimSpeedType animationSpeedType = (SolbeTec.Resources.eAnimSpeedType)layer.animationSpeedType;
                             // Both rates are brought to frames per second before dividing.
                             // Frame-based rates are multiplied by the game speed. Example: game
                             // speed 60, a sequence at 1 per game frame (60 FPS) and a sprite at 15
@@ -1933,7 +1933,7 @@ namespace SolbeTec.Resources
 
                             res.name = sequence.resourceName();
 
-                            res.playback = sequence.playback;
+                            res.playback = (SolbeTec.Resources.eSequencePlayback)sequence.playback;
                             res.playbackSpeed = (float)sequence.playbackSpeed;
                             res.playbackSpeedType = (eAnimSpeedType)sequence.playbackSpeedType;
                             res.backdropHeight = sequence.backdropHeight;
@@ -2031,13 +2031,13 @@ namespace SolbeTec.Resources
                                 res.collisionKind = eSpriteColKind.PrecisePerFrame;
                             }
 
-                            res.collisionTolerance = Convert.ToInt32(sprite.coltolerance);
+                            res.collisionTolerance = Convert.ToUInt32(sprite.coltolerance);
                             res.edgeFiltering = sprite.edgeFiltering;
                             res.For3D = sprite.For3D;
                             res.DynamicTexturePage = sprite.DynamicTexturePage;
 
                             res.layers = new ResourceList<GMImageLayer>();
-                            res.type = sprite.type;
+                            res.type = (SolbeTec.Resources.eGMSpriteType)sprite.type;
 
                             foreach (GMImageLayer_Model model2 in sprite.layers)
                             {
@@ -2135,13 +2135,13 @@ namespace SolbeTec.Resources
                             res.gridX = Convert.ToInt32(sprite.gridX);
                             res.gridY = Convert.ToInt32(sprite.gridY);
                             res.height = Convert.ToInt32(sprite.height);
-                            res.HTile = Convert.ToInt32(sprite.HTile);
+                            res.HTile = Convert.ToBoolean(sprite.HTile);
                             res.preMultiplyAlpha = Convert.ToBoolean(sprite.premultiplyAlpha);
                             res.swatchColours = sprite.swatchColours != null ? sprite.swatchColours.ToResourceList<uint>() : null;
                             res.swfPrecision = sprite.swfPrecision;
                             res.textureGroupId = CheckAndFindReference(sprite.textureGroupId, _project) as GMTextureGroup;
                             res.userSetLength = sprite.userSetLength == true;
-                            res.VTile = Convert.ToInt32(sprite.VTile);
+                            res.VTile = Convert.ToBoolean(sprite.VTile);
                             res.width = Convert.ToInt32(sprite.width);
 
                             //Do Spine/SWF URL Link
@@ -2288,7 +2288,7 @@ namespace SolbeTec.Resources
                                 foreach (KeyValuePair<int, SolbeTec.MVC.Sequences.ColorKeyframe> valueAtCHannel in otherKeyframe.Channels)
                                 {
                                     ColourKeyframe newKeyframe = new ColourKeyframe();
-                                    newKeyframe.Colour = (Int32)valueAtCHannel.Value.Color.Value;
+                                    newKeyframe.Colour = (UInt32)valueAtCHannel.Value.Color.Value;
                                     newValues.Add(valueAtCHannel.Key, newKeyframe);
                                 }
                                 res.keyframes.Add(otherKeyframe.Key, newValues, otherKeyframe.Stretch, otherKeyframe.Length);
@@ -2396,12 +2396,12 @@ namespace SolbeTec.Resources
                             res.name = sound.resourceName();
 
                             res.audioGroupId = CheckAndFindReference(sound.audioGroupGuid, _project) as GMAudioGroup;
-                            res.bitDepth = sound.bitDepth;
+                            res.bitDepth = (SolbeTec.Resources.eGMSoundBitDepth)sound.bitDepth;
                             res.bitRate = sound.bitRate;
-                            res.compression = sound.kind;
+                            res.compression = (SolbeTec.Resources.eGMSoundCompression)sound.kind;
                             res.preload = sound.preload == true;
                             res.sampleRate = sound.sampleRate;
-                            res.type = sound.type;
+                            res.type = (SolbeTec.Resources.eGMSoundType)sound.type;
                             res.volume = (float)sound.volume;
                             res.project = _project;
                             // An empty sound path is set first, and the audio file is copied into
@@ -2968,7 +2968,7 @@ namespace SolbeTec.Resources
                 foreach (GMAudioGroup_Model model in main.audio_options.audioGroups)
                 {
                     ResourceBase gmAudioGroup = CheckAndFindReference(model.id, mProject, false);
-                    if (ProjectManager.AddResourceToProject(mProject, gmAudioGroup))
+                    if (mProject.AddResourceToProject(gmAudioGroup, null))
                     {
                         SetupResourceConfigs(gmAudioGroup, model.id, GetPropertyRemaps(gmAudioGroup.GetType()));
                     }
@@ -2977,7 +2977,7 @@ namespace SolbeTec.Resources
                 foreach (GMTextureGroup_Model model in main.graphics_options.textureGroups)
                 {
                     ResourceBase gmTextureGroup = CheckAndFindReference(model.id, mProject);
-                    if (ProjectManager.AddResourceToProject(mProject, gmTextureGroup))
+                    if (mProject.AddResourceToProject(gmTextureGroup, null))
                     {
                         SetupResourceConfigs(gmTextureGroup, model.id, GetPropertyRemaps(gmTextureGroup.GetType()));
                     }
@@ -3161,7 +3161,7 @@ namespace SolbeTec.Resources
 
             if (_addToProject)
             {
-                if (ProjectManager.AddResourceToProject(_project, newRef) == false)
+                if (_project.AddResourceToProject(newRef, null) == false)
                 {
                     YYDebug.BreakDebugger("Already have this resource on the project?");
                 }
@@ -3190,7 +3190,7 @@ namespace SolbeTec.Resources
             // track through ParentLinks and are not added to the project.
             _track.name = _model.name;
             _track.builtinName = _model.builtinName;
-            _track.traits = _model.traits;
+            _track.traits = (SolbeTec.Resources.eTrackTraits)_model.traits;
 
             _track.interpolation = (AnimCurveInterpolation)_model.interpolation;
 
