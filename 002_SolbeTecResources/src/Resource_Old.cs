@@ -180,7 +180,9 @@ public enum eBitmapFillType
 public enum eTrackTraits
 {
 	None = 0x0,
-	ChildrenShouldIgnoreOrigin = 0x1
+	ChildrenShouldIgnoreOrigin = 0x1,
+	/// <summary>The track keeps data of the user's own (a sequence track's nested sequence).</summary>
+	HasUserData = 0x2
 }
 
 public enum eEffectPropType

@@ -256,7 +256,7 @@ namespace SolbeTec.Resources
                 return;
             ConfirmDialog.ShowDialog("YesNoDialog", result =>
             {
-                if (result == ConfirmDialog.eResult.YES)
+                if (result == ConfirmDialog.eResult.Yes)
                 {
                     // The watcher ignores this object while event files are removed, so the
                     // deletions are not picked up as external changes. The completion callback

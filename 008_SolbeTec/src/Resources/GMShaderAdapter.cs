@@ -80,9 +80,9 @@ namespace SolbeTec.Resources
 			{
 				// Unknown is never offered in the menu, and Gnm appears only when the user's
 				// licence includes the "ps4" product.
-				if (shType == eShaderType.Unknown)
+				if (shType == eShaderType.None)
 					continue;
-				if (shType == eShaderType.Gnm && !IDE.UserManager.A().License.hasProduct (new string[] { "ps4" }))
+				if (shType == eShaderType.PSSL && !IDE.UserManager.A().License.hasProduct (new string[] { "ps4" }))
 					continue;
 
 				string typeName = Enum.GetName (typeof(eShaderType), shType);

@@ -553,7 +553,7 @@ namespace SolbeTec.Resources
             sprite.sequence.parent = Resource;
             sprite.sequence.project = sprite.project;
             sprite.sequence.length = 1.0f;
-            sprite.sequence.playback = eSequencePlayback.LOOP;
+            sprite.sequence.playback = eSequencePlayback.Loop;
             sprite.sequence.spriteId = sprite;
 
             GMSpriteFramesTrack _frames_track = new GMSpriteFramesTrack();
@@ -1244,7 +1244,7 @@ namespace SolbeTec.Resources
                                 int frameCount = stripSize;
                                 // A strip whose width does not divide evenly by the frame count in
                                 // its name is reported, then imported as a single frame.
-                                if (frameCountResult == FrameCountResult.FailureImageWidthNotEvenlyDivible)
+                                if (frameCountResult == FrameCountResult.InvalidImageSize)
                                 {
                                     ConfirmDialog.ShowDialog("ErrorDialog",
                                             (ConfirmDialog.eResult _dialogResult) => { },

@@ -236,7 +236,7 @@ namespace SolbeTec.Resources
 						"OKCancelDialog",
 						result =>
 						{
-							if (result == ConfirmDialog.eResult.Ok)
+							if (result == ConfirmDialog.eResult.OK)
 								ddp();
 						},
 						"SpriteEditor_ImportImages",
@@ -622,7 +622,7 @@ namespace SolbeTec.Resources
 			for (int i = 0; i < folders.Length; i++) 
 			{
 				string part = folders[i];
-				if (null == _targetFolder.GetResources(ContainerSorting.FoldersOnly).FirstOrDefault(_f => _f.name == part) as GMFolder)
+				if (null == _targetFolder.GetResources(ContainerSorting.FoldersOnly, false).FirstOrDefault(_f => _f.name == part) as GMFolder)
 				{
 					// If creating a folder fails, the walk stays at the current level, so the
 					// remaining segments are created there instead.
@@ -633,7 +633,7 @@ namespace SolbeTec.Resources
 				}
 				else
 				{
-					_targetFolder = _targetFolder.GetResources(ContainerSorting.FoldersOnly).FirstOrDefault(_f => _f.name == part) as GMFolder;
+					_targetFolder = _targetFolder.GetResources(ContainerSorting.FoldersOnly, false).FirstOrDefault(_f => _f.name == part) as GMFolder;
 				}
 
 			}

@@ -152,7 +152,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		private static void BuildFilteredResourceMenu(IResourceContainer _rootContainer, ResourceFilterDelegate _resFilter, ContextMenu _menu, ResourceMenuItemSelect _selectCallback)
 		{
-			var unfiltered = _rootContainer.GetResources(ContainerSorting.None);
+			var unfiltered = _rootContainer.GetResources(ContainerSorting.None, false);
 			var filtered = ResourcesHelper.BuildFilteredResourceSet(unfiltered, _resFilter);
 			// Iterates the unfiltered top level, while BuildMenu skips anything not in the
 			// filtered set. Folders are therefore shown only if the filter set includes them.
@@ -175,7 +175,7 @@ namespace SolbeTec.Resources
 			{
 				var parentMenu = new ContextMenu();
 				_menu.AddSubMenuEntry(_resId.name, parentMenu);
-				foreach (var v in container.GetResources(ContainerSorting.AtoZFoldersFirst))
+				foreach (var v in container.GetResources(ContainerSorting.AtoZFoldersFirst, false))
 					BuildMenu(v, _resMap, parentMenu, _selectCallback);
 			}
 			else

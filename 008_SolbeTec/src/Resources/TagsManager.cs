@@ -102,7 +102,7 @@ namespace SolbeTec.Resources
             gmProject.StartWatchingForChange(ProjectTagsChanged, "tags");
 
             // find existing tags
-            foreach (var resource in gmProject.GetProjectResources().ToList())
+            foreach (var resource in gmProject.GetProjectResources(ContainerSorting.None, true).ToList())
             {
                 // Null resources and null tag lists are skipped; duplicate tags fold into one
                 // entry because the store is a set.
@@ -250,7 +250,7 @@ namespace SolbeTec.Resources
             if (ms_tagSet.Remove(_tag))
             {
                 // walk the tree
-                foreach (var resource in gmProject.GetResources())
+                foreach (var resource in gmProject.GetResources(ContainerSorting.None, true))
                 {
                     if (resource?.tags != null)
                     {

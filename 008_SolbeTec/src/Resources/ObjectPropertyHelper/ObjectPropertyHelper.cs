@@ -23,7 +23,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
         {            
             switch (_type)
             {
-                case eObjectPropertyType.Number:
+                case eObjectPropertyType.Real:
                 case eObjectPropertyType.Integer:
                     _helper = new NumberVariableHelper();
                     break;
@@ -39,7 +39,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
                 case eObjectPropertyType.List:
                     _helper = new ListVariableHelper();
                     break;
-                case eObjectPropertyType.Colour:
+                case eObjectPropertyType.Color:
                     _helper = new ColorVariableHelper();
                     break;
                 case eObjectPropertyType.Resource:
@@ -296,7 +296,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
                     if (layout == null || layout.Count != 1)
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(Log.eLog_Error, "No layout PropertyOptions_List_Item");
+                        Log.WriteLine(eLog.Error, "No layout PropertyOptions_List_Item");
                         return;
                     }
 
