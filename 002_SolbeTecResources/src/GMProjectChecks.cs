@@ -30,6 +30,23 @@ namespace SolbeTec.Resources
 				SetDirty();
 		}
 
+		/// <summary>
+		/// The options files found under the project's "options" folder, each as a path relative to
+		/// the project folder (e.g. "options/windows/options_windows.yy"); empty when there is none.
+		/// </summary>
+		public static List<string> GetVerifiedOptionsRelPaths(string _projectDir)
+		{
+			var paths = new List<string>();
+			string optionsDir = System.IO.Path.Combine(_projectDir ?? string.Empty, "options");
+			if (System.IO.Directory.Exists(optionsDir))
+			{
+				foreach (string file in System.IO.Directory.GetFiles(optionsDir, "options_*.yy", System.IO.SearchOption.AllDirectories))
+					paths.Add(System.IO.Path.GetRelativePath(_projectDir, file).Replace('\\', '/'));
+				paths.Sort(StringComparer.Ordinal);
+			}
+			return paths;
+		}
+
 		/// <summary>Drops the included files whose files are gone from disk from the project.</summary>
 		public void UpdateIncludedFilesFromMissingIncludedFilesList(List<GMIncludedFile> _missing)
 		{

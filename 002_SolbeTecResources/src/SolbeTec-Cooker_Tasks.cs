@@ -304,6 +304,9 @@ namespace SolbeTec.Resources
         /// The file name is the resource name plus the extension of soundFile, e.g. name "snd_hit"
         /// with soundFile ending ".wav" gives "snd_hit.wav". A blank soundFile gives the bare name.
         /// </summary>
+        /// <summary>Points the sound at its file: the resource name with the given extension (e.g. ".wav").</summary>
+        public void SetSoundPath(string _extension) => soundFile = (name ?? string.Empty) + _extension;
+
         public string GetSoundPath(string _name = null) => (_name ?? name ?? string.Empty) + (!string.IsNullOrWhiteSpace(soundFile) ? FileIO.GetExtension(soundFile) : string.Empty);
 
         protected override bool Rename(string _newName)

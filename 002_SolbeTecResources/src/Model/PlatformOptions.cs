@@ -82,8 +82,8 @@ namespace SolbeTec.Resources
 		[DataMember] public int option_android_scale { get { return GetConfigValue(m_option_android_scale); } set { SetConfigValueAndThrowChange(value, ref m_option_android_scale); } }
 		private string m_option_android_texture_page = "";
 		[DataMember] public string option_android_texture_page { get { return GetConfigValue(m_option_android_texture_page); } set { SetConfigValueAndThrowChange(value, ref m_option_android_texture_page); } }
-		private int m_option_android_version;
-		[DataMember] public int option_android_version { get { return GetConfigValue(m_option_android_version); } set { SetConfigValueAndThrowChange(value, ref m_option_android_version); } }
+		private string m_option_android_version = "1.0.0.0";
+		[DataMember] public string option_android_version { get { return GetConfigValue(m_option_android_version); } set { SetConfigValueAndThrowChange(value, ref m_option_android_version); } }
 		private string m_option_android_icon_ldpi = "";
 		[DataMember] public string option_android_icon_ldpi { get { return GetConfigValue(m_option_android_icon_ldpi); } set { SetConfigValueAndThrowChange(value, ref m_option_android_icon_ldpi); } }
 		private string m_option_android_icon_mdpi = "";

@@ -480,7 +480,7 @@ namespace SolbeTec.Resources
 			
 			// A name clash with an existing resource of the same type is resolved by a uniquified
 			// name, never by overwriting.
-			GMResource existingRes = ProjectInfo.Current.FindResourceByName(resourceName, res);
+			ResourceBase existingRes = ProjectInfo.Current.FindResourceByName(resourceName, res);
 			if (existingRes != null)
 				resourceName = ProjectInfo.Current.MakeUniqueResourceName(resourceName, res);
 
