@@ -15,7 +15,7 @@ namespace SolbeTec.Resources
 	public class EffectGadget_Sampler : Grid
 	{
 		private Image	m_icon;
-		private Gadgets.Resources.ResourceButton	m_resButton;
+		private SolbeTec.GUI.Gadgets.Resources.ResourceButton	m_resButton;
 
 		private GMSprite	m_spriteId;
 
@@ -43,7 +43,7 @@ namespace SolbeTec.Resources
 				ImageFlags		= eImageFlags.Centre | eImageFlags.Stretch | eImageFlags.KeepAspectRatio,
 			};
 
-			m_resButton = new Gadgets.Resources.ResourceButton
+			m_resButton = new SolbeTec.GUI.Gadgets.Resources.ResourceButton
 			{
 				ResourceTypeName		= "GMSprite",
 				HasDefault				= false,

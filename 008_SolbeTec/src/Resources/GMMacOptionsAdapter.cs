@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 
-using Color = SolbeTec.Core.Graphics.Color;
-using Debug = SolbeTec.Core.Utils.Debug;
 
 
 using SolbeTec.Controls;

@@ -7,8 +7,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.Utils;
 
-using Color = SolbeTec.Core.Graphics.Color;
-using Debug = SolbeTec.Core.Utils.Debug;
 using SolbeTec.Core.Utils.Preferences;
 
 using SolbeTec.Core.Utils.SourceControl;

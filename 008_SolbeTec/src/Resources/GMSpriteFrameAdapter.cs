@@ -334,7 +334,7 @@ namespace SolbeTec.Resources
         }
 
         public void Recomposite(
-            irect _dirtyRect
+            irect _dirtyRect = null
         ) {
             GMSprite sprite = Resource.Owner as GMSprite;
             // All layer images must be loaded before compositing reads them.

@@ -932,7 +932,7 @@ namespace SolbeTec.Resources
                 {
                     vIn.X = subPath.points[j].X;
                     vIn.Y = subPath.points[j].Y;
-                    Vector3.TransformPosition(ref vIn, ref _mat, ref vOut);
+                    Vector3.TransformPosition(ref vIn, ref _mat, out vOut);
                     Vector2 p = subPath.points[j];
                     p.X = vOut.X;
                     p.Y = vOut.Y;
@@ -944,7 +944,7 @@ namespace SolbeTec.Resources
                 {
                     vIn.X = subPath.holepointpairs[j].X;
                     vIn.Y = subPath.holepointpairs[j].Y;
-                    Vector3.TransformPosition(ref vIn, ref _mat, ref vOut);
+                    Vector3.TransformPosition(ref vIn, ref _mat, out vOut);
                     Vector2 p = subPath.holepointpairs[j];
                     p.X = vOut.X;                
                     p.Y = vOut.Y;

@@ -161,8 +161,8 @@ namespace SolbeTec.Core.Utils.Preferences
             weighting = _weighting;
         }
 
-        public Prefs(string _name, int _weighting, string _description, string _localised)
-            : this(_name, _weighting, _description, _localised, ePrefType.text_string)
+        public Prefs(string _name, int i = int.MaxValue, string description = "", string how = "")
+            : this(_name, i, description, how, ePrefType.text_string)
         {
             m_typeless = true;
         }
