@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml;
 using System.Text.RegularExpressions;
 
-using IDE;
 
 using SolbeTec.FileAPI;
 using SolbeTec.MVC;

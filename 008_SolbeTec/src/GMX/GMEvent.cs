@@ -66,7 +66,7 @@ namespace SolbeTec.GMX
             foreach (XmlNode n in actionNodes)
             {
                 string code;
-                GMAction_Model mdl = GMAction.ReadFromXmlNode(n, _gmx, out code);
+                GMAction_Model mdl = GMXAction.ReadFromXmlNode(n, _gmx, out code);
                 actions.Add(new KeyValuePair<GMAction_Model, string>(mdl, code));
             }
 
@@ -378,7 +378,7 @@ namespace SolbeTec.GMX
         {
             GMAction_Model action = _actions[n].Key;
 
-            if (action.exetype != eExecuteTypes.EXE_NONE)
+            if (action.exetype != eExecuteTypes.EXE_NOTHING)
             {
                 // normal action
 

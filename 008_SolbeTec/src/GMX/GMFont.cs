@@ -40,13 +40,13 @@ namespace SolbeTec.GMX
             {
                 if (!string.IsNullOrEmpty(ttfName))
                 {
-                    if (FileSystem.FileExists(ttfName).wait() == FileError.NONE)
+                    if (FileSystem.FileExists(ttfName).wait() == FileError.OK)
                     {
                         string ttf = ttfName;
 
                         font.TTFName = MacroExpansion.Collapse("project_dir", RalvoVel.Combine(RalvoVel.GetDirectoryName(ResourceManager.GetFontBitmapPath(font.id, null, false)), RalvoVel.GetFileName(ttf)));
                         string ttfDir = RalvoVel.GetDirectoryName(font.TTFName);
-                        if (FileSystem.DirectoryExists(ttfDir).wait() != FileError.NONE)
+                        if (FileSystem.DirectoryExists(ttfDir).wait() != FileError.OK)
                         {
                             FileSystem.CreateDirectory(ttfDir).wait();
                         }

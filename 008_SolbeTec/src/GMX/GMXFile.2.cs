@@ -5,17 +5,10 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
-using SolbeTec.Core.Algorithms;
 using SolbeTec.Core.Utils;
-using SolbeTec.Data.Config;
 using SolbeTec.FileAPI;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor;
-using SolbeTec.UI;
-using SolbeTec.GMX.Formats;
-using SolbeTec.GMX.Parsers;
-using SolbeTec.Parsers.GML;
-using SolbeTec.Globalization;
 using SolbeTec.MVCFormat;
 using SolbeTec.MVC;
 
@@ -25,7 +18,7 @@ namespace SolbeTec.GMX
     {
         public static void LoadExtensionGMX(GMXFile gmxFile, string _extgmxFile, string _extensionName, ImportResultCallback _callback)
         {
-            GMXExtension ext = new GMXExtension();
+            GMExtension ext = new GMExtension();
             ext.ResourceTreePath = "extensions";
             ext.Name = _extensionName;
             gmxFile.m_GMXPath = RalvoVel.GetDirectoryName(_extgmxFile);
@@ -266,12 +259,12 @@ namespace SolbeTec.GMX
                         break;
 
                     case "backgrounds":
-                        res = new GMXBackground();
+                        res = new GMBackground();
                         resType = eResourceType.eBackground;
                         break;
 
                     case "paths":
-                        res = new GMXPath();
+                        res = new GMPath();
                         resType = eResourceType.ePath;
                         break;
 
@@ -300,7 +293,7 @@ namespace SolbeTec.GMX
                         break;
 
                     case "objects":
-                        res = new GMXObject();
+                        res = new GMObject();
                         resType = eResourceType.eObject;
                         break;
 
@@ -311,7 +304,7 @@ namespace SolbeTec.GMX
 
                     case "datafiles":
                     case "included files":
-                        res = new GMXDataFile();
+                        res = new GMDataFile();
                         resType = eResourceType.eDataFile;
                         break;
 
@@ -353,7 +346,7 @@ namespace SolbeTec.GMX
                     // lists, so they take no load index or file count.
                     if (resType == eResourceType.eDataFile)
                     {
-                        (res as GMXDataFile).ReadFromXmlNode(null, this);
+                        (res as GMDataFile).ReadFromXmlNode(null, this);
                     }
                     else
                     {

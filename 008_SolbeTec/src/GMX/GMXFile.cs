@@ -1,8 +1,6 @@
 using System;
 using System.IO.Compression;
 using System.Text;
-using CoreResources;
-using GameMaker;
 using Graphics;
 using GMXExtensionConverter;
 using SolbeTec.Core.Utils;
@@ -12,6 +10,7 @@ using SolbeTec.Resources;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolbeTec.GMLParserLibrary;
+using SolbeTec.MVC;
 
 namespace SolbeTec.GMX
 {
@@ -26,7 +25,7 @@ namespace SolbeTec.GMX
         public static Dictionary<string, string> References { get; private set; }
         public static StringBuilder ConversionLog { get; private set; }
         public static List<string> Errors { get; private set; }
-        internal static List<GMXObject> Objects { get; private set; }
+        internal static List<GMObject> Objects { get; private set; }
         private Stack<string> FolderStack = new Stack<string>(20);
 
         public event EventHandler<LoadCompleteArgs> OnLoadComplete;
@@ -44,6 +43,26 @@ namespace SolbeTec.GMX
         private class PatchData
         {
             public long m_patchVersion = 0;
+
+            /// <summary>
+            /// Every resource added while the import runs, in order; the references between them
+            /// are patched once all have loaded.
+            /// </summary>
+            public List<ControllerBase> m_added = new List<ControllerBase>();
+
+            public void OnResourceAdded(ControllerBase _controller)
+            {
+                m_added.Add(_controller);
+            }
+
+            /// <summary>
+            /// Without a recording hook (a failed or plain load), the project's resources are
+            /// taken as they are.
+            /// </summary>
+            public void BuildResourceLists()
+            {
+                m_added = ResourceManager.RetrieveResourceListByType<ControllerBase>();
+            }
         }
 
         private PatchData m_patchData;
@@ -54,6 +73,14 @@ namespace SolbeTec.GMX
             public string       mName; // Subfolder name (no path)
 	        public GMLobby		mResourceDataLobby; // Resource data from the selected tab in the lobby for this resource
 	        public GMResource	mResourceData;      // Resource data from the files
+            public GMXResource  resource;           // The importer's record of the resource
+            public string       xmlData;            // The text read from its file; null when unread
+
+            public ResourceFile(GMXResource _resource, string _xmlData)
+            {
+                resource = _resource;
+                xmlData = _xmlData;
+            }
         }
 
         private Dictionary<int, ResourceFile> m_loadedResourceFiles;
@@ -74,7 +101,7 @@ namespace SolbeTec.GMX
             {
                 References = new Dictionary<string, string>();
                 Errors = new List<string>();
-                Objects = new List<GMXObject>();
+                Objects = new List<GMObject>();
             }
             else
             {

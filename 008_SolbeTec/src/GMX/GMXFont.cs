@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Xml;
 
+using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.MVCFormat;
 using SolbeTec.MVC;
@@ -129,7 +130,7 @@ namespace SolbeTec.GMX
 
             void _IncludeTTF()
             {
-                if (!string.IsNullOrEmpty(ttfName) && FileSystem.FileExists(ttfName).wait() == FileError.SUCCESS)
+                if (!string.IsNullOrEmpty(ttfName) && FileSystem.FileExists(ttfName).wait() == FileError.OK)
                 {
                     // Set the ttf file path
                     string file = ttfName;
@@ -138,7 +139,7 @@ namespace SolbeTec.GMX
                     
                     // Create font directory
                     string fontDir = RalvoVel.GetDirectoryName(font.TTFName);
-                    if (FileSystem.DirectoryExists(fontDir).wait() != FileError.SUCCESS)
+                    if (FileSystem.DirectoryExists(fontDir).wait() != FileError.OK)
                         FileSystem.CreateDirectory(fontDir).wait();
                         
                     // Copy the ttf
@@ -183,7 +184,7 @@ namespace SolbeTec.GMX
 
             string GMS2FontImageFile = ResourceManager.GetFontBitmapPath(font.id);
 
-            if (FileSystem.FileExists(fontImageFilename).wait() == FileError.SUCCESS)
+            if (FileSystem.FileExists(fontImageFilename).wait() == FileError.OK)
             {
                 string gms1BackupFontImage = ResourceManager.GetGMS1FontBackupFilename(GMS2FontImageFile);
                 FileSystem.CopyFile(fontImageFilename, gms1BackupFontImage).wait();

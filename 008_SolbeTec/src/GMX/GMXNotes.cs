@@ -4,6 +4,7 @@ using System.IO;
 
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
+using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;

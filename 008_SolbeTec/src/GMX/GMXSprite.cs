@@ -166,7 +166,7 @@ namespace SolbeTec.GMX
 
                                     if (IsInsideFolder(RalvoVel.Combine(_gmx.ProjectBase, "sprites", _sprite.name), texture_path)
                                         && IsInsideFolder(RalvoVel.Combine(_gmx.m_GMXPath, "sprites", "images"), atlas_texture)
-                                        && FileSystem.FileExists(atlas_texture, null, null).wait() == FileError.SUCCESS)
+                                        && FileSystem.FileExists(atlas_texture, null, null).wait() == FileError.OK)
                                     { 
                                         FileSystem.CopyFile(atlas_texture, texture_path).wait();
                                     }

@@ -37,7 +37,7 @@ namespace SolbeTec.GMX
                 string filename = ResourceManager.GetTimelineCodePath(res.id, stepnumb, null);
                 string resouce;
                 
-                GMEvent_Model evn = GMXEvent.ReadFromXmlNode(eventnode, _gmx, filename, res.id, out resouce);
+                GMEvent_Model evn = GMEvent.ReadFromXmlNode(eventnode, _gmx, filename, res.id, out resouce);
                 evn.enumb = stepnumb;
                 GMMoment_Model moment_ = IDE.ModelManager.CreateObject<GMMoment_Model>("GMMoment");
                 moment_.moment = stepnumb;

@@ -4,6 +4,7 @@ using SolbeTec.User;
 using SolbeTec.Core;
 using System;
 using System.Collections.Generic;
+using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Settings;
 
