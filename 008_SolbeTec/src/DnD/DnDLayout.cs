@@ -5,6 +5,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
+using SolbeTec.DnD.Gadgets;
 
 namespace SolbeTec.DnD
 {

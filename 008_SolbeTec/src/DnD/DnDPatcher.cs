@@ -3,7 +3,6 @@ using System.IO;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
-using YYPrefs.yy_prefs.compression;
 
 namespace SolbeTec.DnD
 {

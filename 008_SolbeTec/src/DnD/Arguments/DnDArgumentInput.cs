@@ -96,7 +96,7 @@ namespace SolbeTec.DnD.Arguments
 
 				m_argument.OnFocus.DoEveryTime(_focus =>
 					{
-						m_argument.EnableCodeCompletion(_focus);
+						m_argument.EnableCodeCompletion(_focus, "gml");
 					}
 				);
 			}

@@ -68,7 +68,7 @@ namespace SolbeTec.DnD.Arguments
 
 				m_expression.OnFocus.DoEveryTime(_focus =>
 					{
-						m_expression.EnableCodeCompletion(_focus);
+						m_expression.EnableCodeCompletion(_focus, "gml");
 					}
 				);
 			}

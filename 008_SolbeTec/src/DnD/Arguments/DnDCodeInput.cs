@@ -7,7 +7,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
-using SolbeTec.GUI.Menus;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Styles;
 using SolbeTec.TextEditor;
 using FendaRen;

@@ -242,7 +242,7 @@ namespace SolbeTec.DnD.Arguments
 
         public override bool IsLengthyInputOperation => false; // This is referring to text box contents, not the input values to the arguments
 
-        public override DocumentView GetDocumentView()
+        public override FendaRen.DocumentView GetDocumentView()
         {
             return m_textBox.m_docView;
         }

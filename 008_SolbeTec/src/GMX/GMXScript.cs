@@ -1,0 +1,170 @@
+using System;
+using System.Globalization;
+using System.Xml;
+using SolbeTec.Core.Utils;
+using SolbeTec.FileAPI;
+using SolbeTec.MVC;
+using SolbeTec.MVCFormat;
+
+namespace SolbeTec.GMX
+{
+    /// <summary>
+    /// A script of a .gmx project: a plain .gml file, imported as a script resource with its code
+    /// reparsed for the current language.
+    /// </summary>
+    internal sealed class GMXScript : GMXResource
+    {
+        internal override string GetResFileExt()
+        {
+            return ".gml";
+        }
+
+        internal override bool ReadFromFile(string _text, string _respath, GMXFile _gmx)
+        {
+            GMScript_Model script = IDE.ModelManager.CreateObject<GMScript_Model>("GMScript");
+            script.name = ValidateResourceName(Name);
+            ResourceManager.ResourceImported(script, ResourceTreePath, ResourceIndex);
+
+            var action = new SourceControlAction("GMX: import script " + Name);
+            action.AddNewTextFile(ResourceManager.GetScriptPath(script.id), GMXFile.GML1XReparse(_text ?? string.Empty, Name, false, true));
+            action.End(true);
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// A shader of a .gmx project: one .shader file holding the vertex and the fragment shader,
+    /// split by the marker line.
+    /// </summary>
+    internal sealed class GMXShader : GMXResource
+    {
+        const string ShaderMarker = "//######################_==_YOYO_SHADER_MARKER_==_######################@~";
+
+        internal override string GetResFileExt()
+        {
+            return string.Empty;
+        }
+
+        internal override bool ReadFromFile(string _text, string _respath, GMXFile _gmx)
+        {
+            GMShader_Model shader = IDE.ModelManager.CreateObject<GMShader_Model>("GMShader");
+            shader.name = ValidateResourceName(Name);
+            shader.type = eShaderType.GLSLES;
+            ResourceManager.ResourceImported(shader, ResourceTreePath, ResourceIndex);
+
+            string text = _text ?? string.Empty;
+            int marker = text.IndexOf(ShaderMarker, StringComparison.Ordinal);
+            string vertex = marker < 0 ? text : text.Substring(0, marker);
+            string fragment = marker < 0 ? string.Empty : text.Substring(marker + ShaderMarker.Length);
+
+            var action = new SourceControlAction("GMX: import shader " + Name);
+            action.AddNewTextFile(ResourceManager.GetVertexPath(shader.id), vertex.Trim());
+            action.AddNewTextFile(ResourceManager.GetFragmentPath(shader.id), fragment.Trim());
+            action.End(true);
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// A sound of a .gmx project (.sound.gmx): its settings, and the audio file beside it copied
+    /// into the project.
+    /// </summary>
+    internal sealed class GMXSound : GMXResource
+    {
+        internal override string GetResFileExt()
+        {
+            return ".sound.gmx";
+        }
+
+        internal override void ReadFromXml(XmlDocument _doc, GMXFile _gmx)
+        {
+            GMSound_Model sound = IDE.ModelManager.CreateObject<GMSound_Model>("GMSound");
+            sound.name = ValidateResourceName(Name);
+            string dataFile = null;
+
+            foreach (XmlNode node in _doc.SelectNodes("/sound/*"))
+            {
+                switch (node.Name)
+                {
+                    case "volume":
+                        // The volume is stored as <volume><volume>1</volume></volume>.
+                        sound.volume = Convert.ToSingle(node.InnerText, CultureInfo.InvariantCulture);
+                        break;
+                    case "preload":
+                        sound.preload = GMXHelper.GetBoolean(node.InnerText);
+                        break;
+                    case "bitRate":
+                        sound.bitRate = Convert.ToInt32(node.InnerText, CultureInfo.InvariantCulture);
+                        break;
+                    case "sampleRate":
+                        sound.sampleRate = Convert.ToInt32(node.InnerText, CultureInfo.InvariantCulture);
+                        break;
+                    case "data":
+                        dataFile = node.InnerText;
+                        break;
+                    default:
+                        GMXHelper.LogUnknownNode("GMSound", node);
+                        break;
+                }
+            }
+            ResourceManager.ResourceImported(sound, ResourceTreePath, ResourceIndex);
+
+            if (!string.IsNullOrEmpty(dataFile))
+            {
+                string src = RalvoVel.Combine(_gmx.m_GMXPath, "sound", "audio", dataFile);
+                var action = new SourceControlAction("GMX: import sound " + Name);
+                action.CopyFile(src, RalvoVel.Combine(RalvoVel.GetDirectoryName(ResourceManager.GetSoundPath(sound.id)), dataFile));
+                action.End(true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A room of a .gmx project (.room.gmx): its size and persistence; its creation code becomes
+    /// the room's creation code file.
+    /// </summary>
+    internal sealed class GMXRoom : GMXResource
+    {
+        internal override string GetResFileExt()
+        {
+            return ".room.gmx";
+        }
+
+        internal override void ReadFromXml(XmlDocument _doc, GMXFile _gmx)
+        {
+            GMRoom_Model room = IDE.ModelManager.CreateObject<GMRoom_Model>("GMRoom");
+            room.name = ValidateResourceName(Name);
+            string code = null;
+
+            foreach (XmlNode node in _doc.SelectNodes("/room/*"))
+            {
+                switch (node.Name)
+                {
+                    case "width":
+                        room.Width = Convert.ToInt32(node.InnerText, CultureInfo.InvariantCulture);
+                        break;
+                    case "height":
+                        room.Height = Convert.ToInt32(node.InnerText, CultureInfo.InvariantCulture);
+                        break;
+                    case "persistent":
+                        room.persistent = GMXHelper.GetBoolean(node.InnerText);
+                        break;
+                    case "code":
+                        code = node.InnerText;
+                        break;
+                    default:
+                        GMXHelper.LogUnknownNode("GMRoom", node);
+                        break;
+                }
+            }
+            ResourceManager.ResourceImported(room, ResourceTreePath, ResourceIndex);
+
+            if (!string.IsNullOrWhiteSpace(code))
+            {
+                var action = new SourceControlAction("GMX: import room code " + Name);
+                action.AddNewTextFile(ResourceManager.GetRoomCreationCodePath(room.id), GMXFile.GML1XReparse(code, Name, false, true));
+                action.End(true);
+            }
+        }
+    }
+}
