@@ -333,6 +333,10 @@ namespace SolbeTec.FileAPI
         {
             return ReadBinary(_path, null, null, 0, null, null);
         }
+        public static IFileRequest ReadBinary(string _path, FileOpCompleteCallback _oncomplete)
+        {
+            return ReadBinary(_path, _oncomplete, null, 0, null, null);
+        }
         public static IFileRequest ReadBinary(string _path, 
                                               FileOpCompleteCallback   _oncomplete, 
                                               FileOpErrorCallback      _onerror )
@@ -431,8 +435,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteText(string _path, 
                                              string             _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             // The default mode for every write overload that omits it is OpenOrCreate.
             return WriteText(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
@@ -493,8 +497,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteJSON(string _path, 
                                              Dictionary<string, object> _data,
-                                             FileOpCompleteCallback _oncomplete,
-                                             FileOpErrorCallback    _onerror)
+                                             FileOpCompleteCallback _oncomplete = null,
+                                             FileOpErrorCallback    _onerror = null)
         {
             return WriteJSON(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -621,8 +625,8 @@ namespace SolbeTec.FileAPI
         }
         public static IFileRequest WriteBinary(string _path,
                                                byte[]             _data,
-                                               FileOpCompleteCallback _oncomplete,
-                                               FileOpErrorCallback    _onerror )
+                                               FileOpCompleteCallback _oncomplete = null,
+                                               FileOpErrorCallback    _onerror = null)
         {
             return WriteBinary(_path, _data, _oncomplete, _onerror, eFileMode.OpenOrCreate, 0, null, null);
         }
@@ -664,8 +668,8 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest CreateDirectory(
             string _path, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             // The same null-backend guard and PreprocessPath hand-off as the read and write
             // methods.
@@ -677,14 +681,18 @@ namespace SolbeTec.FileAPI
             _path = PreprocessPath(_path);
             return ms_FileSystem.CreateDirectory(_path, _oncomplete, _onerror);
         }
+        public static IFileRequest CreateDirectory(string _path)
+        {
+            return CreateDirectory(_path, null, null);
+        }
 
         //
         // Directory/File queries
         // 
         public static IFileRequest DirectoryExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -699,8 +707,8 @@ namespace SolbeTec.FileAPI
         // output types, since it may end up with multiple files.
         public static IFileRequest FileExists(
             string _path,
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null)
         {
             if(ms_FileSystem == null)
             {
@@ -740,6 +748,10 @@ namespace SolbeTec.FileAPI
             // as written before expansion.
             _path = PlatformSafePath(_path.Expand());
             return ms_FileSystem.FileExists(_path, _oncomplete, _onerror);
+        }
+        public static IFileRequest FileExists(string _path)
+        {
+            return FileExists(_path, null, null);
         }
 
         //
@@ -885,6 +897,10 @@ namespace SolbeTec.FileAPI
             _destfile = PreprocessPath(_destfile);
             return ms_FileSystem.CopyFile(_srcfile, _destfile, _oncomplete, _onerror, _priority, _onupdate, _userData);        
         }
+        public static IFileRequest CopyFile(string _srcfile, string _destfile)
+        {
+            return CopyFile(_srcfile, _destfile, null, null, 0, null, null);
+        }
         
         public static IFileRequest CopyFile(
             string _srcfile, 
@@ -968,10 +984,10 @@ namespace SolbeTec.FileAPI
         //
         public static IFileRequest DeleteFile(
             string _srcfile, 
-            FileOpCompleteCallback _oncomplete, 
-            FileOpErrorCallback    _onerror,
-            int                    _priority, 
-            object _userData)
+            FileOpCompleteCallback _oncomplete = null, 
+            FileOpErrorCallback    _onerror = null,
+            int                    _priority = 0, 
+            object _userData = null)
         {
             if(ms_FileSystem == null)
             {
