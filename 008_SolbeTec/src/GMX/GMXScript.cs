@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
@@ -165,6 +168,73 @@ namespace SolbeTec.GMX
                 action.AddNewTextFile(ResourceManager.GetRoomCreationCodePath(room.id), GMXFile.GML1XReparse(code, Name, false, true));
                 action.End(true);
             }
+        }
+    }
+
+    public partial class GMXFile
+    {
+        /// <summary>
+        /// Functions of the older language that the compatibility library (one NAME.gml script per
+        /// function in ${lib_compatibility_path}) provides, and the ones the imported code calls.
+        /// </summary>
+        static HashSet<string> ms_compatibilityFunctions;
+        static readonly HashSet<string> ms_compatibilityFunctionsUsed = new HashSet<string>();
+
+        static HashSet<string> CompatibilityFunctions()
+        {
+            if (ms_compatibilityFunctions == null)
+            {
+                ms_compatibilityFunctions = new HashSet<string>();
+                string dir = MacroExpansion.Expand("${lib_compatibility_path}");
+                if (Directory.Exists(dir))
+                {
+                    foreach (string file in Directory.GetFiles(dir, "*.gml"))
+                        ms_compatibilityFunctions.Add(Path.GetFileNameWithoutExtension(file));
+                }
+            }
+            return ms_compatibilityFunctions;
+        }
+
+        /// <summary>
+        /// Brings code of the older language over: calls of functions that only the compatibility
+        /// library still provides are recorded (and logged when _log), so AddCompatibilityScripts
+        /// adds those scripts to the project. The code text itself is kept.
+        /// </summary>
+        internal static string GML1XReparse(string _code, string _name, bool _isMacro, bool _log)
+        {
+            if (string.IsNullOrEmpty(_code))
+                return _code;
+            HashSet<string> functions = CompatibilityFunctions();
+            if (functions.Count == 0)
+                return _code;
+            foreach (Match call in Regex.Matches(_code, @"\b([A-Za-z_][A-Za-z0-9_]*)\s*\("))
+            {
+                string function = call.Groups[1].Value;
+                if (functions.Contains(function) && ms_compatibilityFunctionsUsed.Add(function) && _log)
+                    WriteConversionLog("{0}: {1} is provided by a compatibility script", _name, function);
+            }
+            return _code;
+        }
+
+        /// <summary>
+        /// Adds one script per compatibility function the imported code calls, then forgets them.
+        /// </summary>
+        private void AddCompatibilityScripts(string _path)
+        {
+            string dir = MacroExpansion.Expand(_path);
+            foreach (string function in ms_compatibilityFunctionsUsed)
+            {
+                string file = Path.Combine(dir, function + ".gml");
+                if (!File.Exists(file) || FindResourceByName(function) != null)
+                    continue;
+                GMScript_Model script = IDE.ModelManager.CreateObject<GMScript_Model>("GMScript");
+                script.name = function;
+                ResourceManager.ResourceImported(script, "scripts\\compatibility", 0);
+                var action = new SourceControlAction("GMX: compatibility script " + function);
+                action.AddNewTextFile(ResourceManager.GetScriptPath(script.id), File.ReadAllText(file));
+                action.End(true);
+            }
+            ms_compatibilityFunctionsUsed.Clear();
         }
     }
 }

@@ -115,7 +115,7 @@ namespace SolbeTec.DnD.Arguments
 
 				m_default.OnFocus.DoEveryTime(_focus =>
 					{
-						m_default.EnableCodeCompletion(_focus);
+						m_default.EnableCodeCompletion(_focus, "gml");
 					}
 				);
 			}
