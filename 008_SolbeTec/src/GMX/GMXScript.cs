@@ -236,5 +236,24 @@ namespace SolbeTec.GMX
             }
             ms_compatibilityFunctionsUsed.Clear();
         }
+
+        /// <summary>
+        /// Objects name their sprite, mask and parent; once every resource has loaded, the names
+        /// are turned into links. Names that no resource has are left unset.
+        /// </summary>
+        private void PatchReferences()
+        {
+            foreach (GMObject reader in Objects)
+            {
+                if (!(ResourceManager.RetrieveResourceByName(reader.Name) is GMObject_Controller obj))
+                    continue;
+                if (!string.IsNullOrEmpty(reader.SpriteName) && ResourceManager.RetrieveResourceByName(reader.SpriteName) is GMSprite_Controller sprite)
+                    obj.spriteModelView = sprite.view;
+                if (!string.IsNullOrEmpty(reader.MaskName) && ResourceManager.RetrieveResourceByName(reader.MaskName) is GMSprite_Controller mask)
+                    obj.maskSpriteView = mask.view;
+                if (!string.IsNullOrEmpty(reader.ParentName) && ResourceManager.RetrieveResourceByName(reader.ParentName) is GMObject_Controller parent)
+                    obj.parentObjectView = parent.view;
+            }
+        }
     }
 }
