@@ -242,7 +242,7 @@ namespace SolbeTec.GMX
                     case "frames":
                         // Only Normal sprites carry bitmap frames. A type node read after frames
                         // does not apply here.
-                        if (_sprite.type == eGMSpriteType.Normal)
+                        if (_sprite.type == eGMSpriteType.Bitmap)
                         {
                             // read in all the frames and create a new frame in the sprite for each one
                             if (_sprite.layers == null || !_sprite.layers.Any())

@@ -215,7 +215,7 @@ namespace SolbeTec.GMX
                         break;
 
                     case "frames":
-                        if (_sprite.type != eGMSpriteType.Normal)
+                        if (_sprite.type != eGMSpriteType.Bitmap)
                         {
                             continue; // ignore other types.
                         }
