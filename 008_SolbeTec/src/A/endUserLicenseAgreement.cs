@@ -178,7 +178,7 @@ namespace A
 						_path = RalvoVel.Combine(_dir, _ass.ManifestModule.ScopeName);
 					}
 
-					if (FileSystem.FileExists(_path, null, null).wait() == FileError.Success)
+					if (FileSystem.FileExists(_path, null, null).wait() == FileError.OK)
 					{
 						var _assFileInfo = new FileInfo(_path);
 						var _check = Math.Abs(_assFileInfo.LastWriteTimeUtc.Year - _ptDate.Year) > 0
@@ -207,7 +207,7 @@ namespace A
 		private static byte[] ReadFileBytes(string y)
 		{
 			byte[] z = null;
-			if (FileSystem.FileExists(y, null, null).wait() == FileError.Success)
+			if (FileSystem.FileExists(y, null, null).wait() == FileError.OK)
 			{
 				FileSystem.ReadBinary(y,
 				(object _data, object _arg) => { z = _data as byte[]; }, null).wait();
@@ -291,7 +291,7 @@ namespace A
 		private static void CheckLicenseFile(string _val, Action<string> _goodCb, Action<string> _badCb)
 		{
 			var _vol = MacroExpansion.Expand(SolbeTec.IDE.UserManager.A().LicenseFile);
-			if (FileSystem.FileExists(_vol, null, null).wait() == FileError.Success)
+			if (FileSystem.FileExists(_vol, null, null).wait() == FileError.OK)
 			{
 				var _entryCheck = new LicenseFileEntryCheck(_val, _goodCb, _badCb);
 				FileSystem.ReadBinary(_vol, _entryCheck.Check,
