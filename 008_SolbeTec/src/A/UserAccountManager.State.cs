@@ -54,6 +54,15 @@ namespace A
 		internal User LoggedInUser { get { return CurrUser; } }
 		internal User GetLoginSession() { return CurrUser; }
 		internal User A() { return CurrUser; }
+		internal User CurrentUser() { return CurrUser; }
+		internal UserAccountManager Instance { get { return this; } }
+		internal Licensing.UserLicense License { get { return CurrUser?.License; } }
+
+		/// <summary>True while the manager holds no user id.</summary>
+		internal bool HasEmptyIdentity() { return string.IsNullOrEmpty(GetUserId()); }
+
+		/// <summary>Signs in as another user: the login dialog (F).</summary>
+		internal void ChangeUser(bool _force) { F(_force); }
 
 		/// <summary>Sets the user; CurrUser raises the user events every time.</summary>
 		internal void A(User _user) { CurrUser = _user; }

@@ -15,7 +15,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Runtime;
-using SolbeTec.SplashScreen;
+using static SolbeTec.SplashScreen;
 using SolbeTec.User;
 using SolbeTec.User.Steam;
 

@@ -38,7 +38,7 @@ namespace SolbeTec.User
 
         void CheckLicenseStatus(TimeSpan _dt)
         {
-            if (IDE.UserManager != null && IDE.UserManager.User != null && IDE.UserManager.GetCurrentUser().License != null) {
+            if (IDE.UserManager != null && IDE.UserManager.GetCurrentUser() != null && IDE.UserManager.GetCurrentUser().License != null) {
                 // Reports only on a change of Validated, not every frame, so the log gets one
                 // block per transition.
                 if (LicenseValidated == null || IDE.UserManager.GetCurrentUser().License.Validated != (bool)LicenseValidated) {
