@@ -86,7 +86,7 @@ namespace SolbeTec
 			string configJsonForRegion = GetConfigFileNameForRegion(Environment.GetEnvironmentVariable("YYREGION"));
 			// If the region configuration can't be loaded, the process ends at once, before
 			// logging, plugins or any window are set up.
-			if (!LoadDefaultSystemSettings		(configJsonForRegion, redump: true))
+			if (!LoadDefaultSystemSettings		(configJsonForRegion, _fMustBeSigned: true))
 			{
 				// Unable to do it nicely, but this is virtually impossible to happen anyway
 				Log.WriteLine(eLog.Critical, "Critical Error: Configuration file not found {0}", configJsonForRegion);
@@ -477,7 +477,7 @@ namespace SolbeTec
 			{
 				Log.WriteLine(eLog.Critical, "Doing Validate Folder check... {0} macOS={1}", string.Join(" ", _args), global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS);
 				ms_FolderError = PermissionChecker.ValidateFolders(ref FolderPermissionsFatal, false);
-				if (ms_FolderError != PermissionChecker.eFolderCheckError.eFolderCheckError_NoError)
+				if (ms_FolderError != PermissionChecker.eFolderCheckError.NoError)
 				{
 					Log.WriteLine(eLog.Critical, "Critical Error: File/Folder check failed.");
 					// A failed check only raises a warning flag here and start-up carries on. The
@@ -561,7 +561,7 @@ namespace SolbeTec
 							// setting so the user can move it.
 							ConfirmDialog dialog = ConfirmDialog.ShowDialog("ProjectsSyncDialog", delegate(ConfirmDialog.eResult _result)
 							{
-								if (_result == ConfirmDialog.eResult.ConfirmResult_Positive)
+								if (_result == ConfirmDialog.eResult.Yes)
 								{
 									Command.execute("open_prefs_tree", "machine.General Settings.Paths.IDE.MyProjectsFolder");
 								}

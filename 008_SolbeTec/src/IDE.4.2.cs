@@ -672,7 +672,7 @@ namespace SolbeTec
 				ConfirmDialog sign_in_dialog = ConfirmDialog.ShowDialog("SignInDialog",
 					_confirmed =>
 					{
-						if (_confirmed == ConfirmDialog.eResult.YES)
+						if (_confirmed == ConfirmDialog.eResult.Yes)
 							UserManager.ShowLogin(false);
 					},
 					"runtime_sign_in",

@@ -652,7 +652,7 @@ namespace SolbeTec
 
         private static void InitDebugPreferences()
         {
-            foreach (var toggle in PreferencesManager.Find("machine.General Settings.Debug.Server.*", PrefSearchOptions.kLowest))
+            foreach (var toggle in PreferencesManager.Find("machine.General Settings.Debug.Server.*", PrefSearchOptions.individual))
             {
                 SetDebugPreferences(toggle.Key, Convert.ToBoolean(toggle.Value.value));
             }

@@ -60,9 +60,67 @@ namespace SolbeTec
 
 namespace SolbeTec.Utils
 {
-	/// <summary>The log of this run, created at start-up.</summary>
+	/// <summary>
+	/// The log of this run, created at start-up: how many times each platform/runtime was run
+	/// (and debugged), the manual opened, and each editor or feature used. GetRunCounts gives the
+	/// counts as key/value pairs for the end-of-session analytics.
+	/// </summary>
 	internal class RunLogger
 	{
+		private readonly Dictionary<string, int> m_counts = new Dictionary<string, int>();
+
+		private void Count(string _key)
+		{
+			lock (m_counts)
+			{
+				m_counts.TryGetValue(_key, out int n);
+				m_counts[_key] = n + 1;
+			}
+		}
+
+		internal void LogRun(string _platform, string _runtime, bool _debug)
+		{
+			Count((_debug ? "debug " : "run ") + _platform + " " + _runtime);
+		}
+
+		internal void LogManualHelpOpened()
+		{
+			Count("manual opened");
+		}
+
+		internal void LogEditorUsage(string _name, bool _isEditor)
+		{
+			Count((_isEditor ? "editor " : "window ") + _name);
+		}
+
+		internal void LogUsage(string _name)
+		{
+			Count(_name);
+		}
+
+		internal List<string> GetRunCounts()
+		{
+			var data = new List<string>();
+			lock (m_counts)
+			{
+				foreach (var pair in m_counts)
+				{
+					data.Add(pair.Key);
+					data.Add(pair.Value.ToString());
+				}
+			}
+			return data;
+		}
+
+		internal void Shutdown()
+		{
+			lock (m_counts)
+			{
+				foreach (var pair in m_counts)
+					Log.WriteLine(eLog.IDE, "Run log: {0} = {1}", pair.Key, pair.Value);
+				m_counts.Clear();
+			}
+		}
 	}
 }
 
