@@ -24,18 +24,7 @@ using SolbeTec.Runtime;
 using SolbeTec.TextEditor.Preferences;
 using SolbeTec.User;
 using Encoding = System.Text.Encoding;
-using GUIUserControlWidget = SolbeTec.GUI.Widgets.GUIUserControlWidget;
-using GUIWidgetEventKey = SolbeTec.GUI.Widgets.GUIWidgetEventKey;
-using GUIWidgetEventKeyArgs = SolbeTec.GUI.Widgets.GUIWidgetEventKeyArgs;
-using GUIWidgetEventMouse = SolbeTec.GUI.Widgets.GUIWidgetEventMouse;
-using GUIWidgetEventMouseArgs = SolbeTec.GUI.Widgets.GUIWidgetEventMouseArgs;
-using GUIWidgetEvents = SolbeTec.GUI.Widgets.GUIWidgetEvents;
-using GUIWidgetRow = SolbeTec.GUI.Widgets.GUIWidgetRow;
-using GUIWidgetStack = SolbeTec.GUI.Widgets.GUIWidgetStack;
-using IFileAPI = SolbeTec.Core.FileAPI.IFileAPI;
 using Language = SolbeTec.Core.Utils.Language;
-using OnScreenKeyboardService = SolbeTec.Services.OnScreenKeyboardService;
-using ReqGetLogFiles = SolbeTec.Core.FileAPI.Requests.ReqGetLogFiles;
 
 namespace SolbeTec
 {

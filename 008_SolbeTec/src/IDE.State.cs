@@ -103,7 +103,7 @@ namespace SolbeTec
 		private static void BlockShutdown(string _reason)
 		{
 			ms_shutdownBlockReason = _reason;
-			Log.WriteLine(eLog.IDE, "Shutdown blocked: {0}", _reason);
+			global::Core.CoreOS.System.SystemRestart.ShutdownReasonCreate?.Invoke(_reason);
 		}
 
 		private static void UnblockShutdown()
@@ -111,7 +111,7 @@ namespace SolbeTec
 			if (ms_shutdownBlockReason == null)
 				return;
 			ms_shutdownBlockReason = null;
-			Log.WriteLine(eLog.IDE, "Shutdown unblocked");
+			global::Core.CoreOS.System.SystemRestart.ShutdownReasonDestroy?.Invoke();
 		}
 
 		#endregion

@@ -10,7 +10,6 @@ using SolbeTec.User;
 using Windows = SolbeTec.GUI.Gadgets.Window;
 using SolbeTec.Core.Mathematics;
 using System.Transactions;
-using OSUtils = SolbeTec.Core.Operating_System.OSUtils;
 using System.Web;
 using System.Net.Http;
 using Steamworks;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.KeyboardShortcuts;
-using FileDialog = SolbeTec.Helper.FileDialog;
 
 namespace SolbeTec.Mac
 {

@@ -28,7 +28,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
 using SolbeTec.User;
-using Attribute = SolbeTec.Resources.Attribute;
 using Platform = global::Core.CoreOS.System.Platform;
 
 namespace A

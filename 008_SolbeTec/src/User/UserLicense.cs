@@ -90,14 +90,15 @@ namespace Licensing
 			return Validated;
 		}
 
-		internal List<string> GetSupportedFeatures()
+		/// <summary>The features the validated licence lists, keyed by name.</summary>
+		internal Dictionary<string, string> GetSupportedFeatures()
 		{
-			return Validated ? new List<string>(m_Modules) : new List<string>();
+			return Validated ? m_Modules.Distinct().ToDictionary(m => m, m => m) : new Dictionary<string, string>();
 		}
 
-		internal List<string> GetDeniedFeatures()
+		internal Dictionary<string, string> GetDeniedFeatures()
 		{
-			return new List<string>();
+			return new Dictionary<string, string>();
 		}
 	}
 }

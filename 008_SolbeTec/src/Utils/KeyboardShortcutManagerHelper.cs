@@ -6,7 +6,6 @@ using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using FendaRen.Commands;
-using YYCommand = SolbeTec.Core.Utils.YYCommand;
 using Platform = global::Core.CoreOS.System.Platform;
 
 namespace SolbeTec.Utils
