@@ -5,7 +5,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Radio;
 using SolbeTec.GUI.Layout;
-using SolbeTec.Plugins.CorePlugins;
 using SolbeTec.Resources;
 
 namespace SolbeTec
@@ -38,7 +37,7 @@ namespace SolbeTec
 			}
 
 			// With no current project, null is not equal to Ask, so no dialog is shown.
-			if (ProjectInfo.Current?.defaultScriptType != eDefaultScriptType.Ask)
+			if (ProjectInfo.Current?.defaultScriptType != eDefaultScriptType.None)
 			{
 				if (_onAccept != null) _onAccept();
 				return null;
@@ -89,7 +88,7 @@ namespace SolbeTec
 			
 			m_okButton.OnButtonClick.DoEveryTime(() =>
 			{
-				eDefaultScriptType scriptType = m_visualRadio.Selected ? eDefaultScriptType.Visual : eDefaultScriptType.Code;
+				eDefaultScriptType scriptType = m_visualRadio.Selected ? eDefaultScriptType.GMLVisual : eDefaultScriptType.GML;
 				
 				// Kept for the next script even when neither box is ticked.
 				ProjectInfo.NewScriptType = scriptType;

@@ -58,6 +58,9 @@ namespace A
 		internal UserAccountManager Instance { get { return this; } }
 		internal Licensing.UserLicense License { get { return CurrUser?.License; } }
 
+		/// <summary>This machine's address as the login requests report it.</summary>
+		internal string GetLocalIPAddress() { return IDE.GetLocalIP(); }
+
 		/// <summary>True while the manager holds no user id.</summary>
 		internal bool HasEmptyIdentity() { return string.IsNullOrEmpty(GetUserId()); }
 

@@ -8,6 +8,7 @@ using CorePlugins.LoadingErrors.PluginDependencyWarnings;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using PluginChoiceHandlerInterface = CorePlugins.PluginChoiceHandler.IPluginChoiceHandler;
+using Log = SolbeTec.Core.Utils.Log;
 
 namespace SolbeTec.Plugins
 {

@@ -9,6 +9,7 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.Utils;
 using static CorePlugins.PluginManagerInterfaces.IResourceEditorPluginManager;
+using Log = SolbeTec.Core.Utils.Log;
 
 namespace SolbeTec.Plugins
 {

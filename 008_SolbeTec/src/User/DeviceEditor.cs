@@ -100,7 +100,7 @@ namespace SolbeTec.User
                 {
                         m_stopFirstDialog = null;
 
-                        if (eResult == ConfirmDialog.eResult.Ok)
+                        if (eResult == ConfirmDialog.eResult.OK)
                         {
                             CurrentEditor = null;
                             // Discards the editors, so unsaved changes are dropped and the next

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
+using SolbeTec.Resources;
 
 namespace SolbeTec.User.Marketplace
 {

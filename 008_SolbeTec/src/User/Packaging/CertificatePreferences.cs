@@ -13,7 +13,7 @@ public class CertificatePreferences
 {
     public const string kCertificateSettingsPref = "cloud.Certificate";
     
-    [Prefs(kCertificateSettingsPref, "Certificate settings", "certificate_settings", ePrefType.User)]
+    [Prefs(kCertificateSettingsPref, "Certificate settings", "certificate_settings", ePrefType.user_start)]
     public CertificateSettings CertSettings { get; set; }
 
     public CertificatePreferences()
@@ -71,7 +71,7 @@ public class CertificateSettings
     }
 }
 
-[SettingsGadget(ePrefType.User, typeof(CertificateSettings))]
+[SettingsGadget(ePrefType.user_start, typeof(CertificateSettings))]
 public class CertificateSettingsGadget : ScrollPanel, ISettingsGadget
 {
     private TextBox m_passwordBox;
