@@ -57,11 +57,17 @@ namespace SolbeTec
 				m_withMessage.Throw(_message);
 				m_plain.Throw();
 			}
+
+			// "+=" / "-=" add and remove listeners, as on the other events.
+			public static ProjectLoadedEvent operator +(ProjectLoadedEvent _e, Action _delegate) { _e.DoEveryTime(_delegate); return _e; }
+			public static ProjectLoadedEvent operator +(ProjectLoadedEvent _e, Action<ProjectLoadedMessage> _delegate) { _e.DoEveryTime(_delegate); return _e; }
+			public static ProjectLoadedEvent operator -(ProjectLoadedEvent _e, Action _delegate) { _e.Remove(_delegate); return _e; }
+			public static ProjectLoadedEvent operator -(ProjectLoadedEvent _e, Action<ProjectLoadedMessage> _delegate) { _e.Remove(_delegate); return _e; }
 		}
 
 		public delegate void ProjectSavedEvent(bool _success, Exception _serialiseException);
 
-		public static readonly ProjectLoadedEvent OnProjectLoaded = new ProjectLoadedEvent();
+		public static ProjectLoadedEvent OnProjectLoaded = new ProjectLoadedEvent();
 		public static WeakEventStruct<Action> OnProjectLoadBegun = new WeakEventStruct<Action>();
 		public static WeakEventStruct<Action> OnProjectCloseBegin = new WeakEventStruct<Action>();
 		public static WeakEventStruct<Action> OnProjectClosed = new WeakEventStruct<Action>();

@@ -111,8 +111,8 @@ namespace A
 
 		private void P()
 		{
-			UserAccountManager.lb state = new UserAccountManager.lb();
-			state.bua = this;
+			UserAccountManager.PromptDialogState state = new UserAccountManager.PromptDialogState();
+			state.owner = this;
 			List<IGadget> layout = LayoutManager.CreateLayout(fd.aru.DU());
 			// A missing or non-window layout is reported and the dialog is skipped, leaving bpa
 			// and the state machine untouched.
@@ -121,12 +121,12 @@ namespace A
 				YYDebug.MissingLayout(fd.aru.DU(), fd.aru.Du(), fd.aru.cl(), 5131);
 				return;
 			}
-			state.btz = (layout[0] as Window);
-			state.btz.LocaliseTitle = ((this.bpy == eProcessLoginState.TrialExpired) ? fd.aru.Dv() : fd.aru.DV());
+			state.dialog = (layout[0] as Window);
+			state.dialog.LocaliseTitle = ((this.bpy == eProcessLoginState.TrialExpired) ? fd.aru.Dv() : fd.aru.DV());
 			this.bpa++;
-			Label label = state.btz.FindGadget<Label>(fd.aru.Dq(), true);
-			Button primaryButton = state.btz.FindGadget<Button>(fd.aru.DW(), true);
-			Button secondaryButton = state.btz.FindGadget<Button>(fd.aru.Dw(), true);
+			Label label = state.dialog.FindGadget<Label>(fd.aru.Dq(), true);
+			Button primaryButton = state.dialog.FindGadget<Button>(fd.aru.DW(), true);
+			Button secondaryButton = state.dialog.FindGadget<Button>(fd.aru.Dw(), true);
 			if (label != null)
 			{
 				if (this.bpy == eProcessLoginState.TrialExpired)
@@ -140,43 +140,43 @@ namespace A
 			}
 			if (primaryButton != null)
 			{
-				primaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.A));
+				primaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnConfirm));
 			}
 			if (secondaryButton != null)
 			{
-				secondaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.a));
+				secondaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnCancel));
 			}
-			state.btz.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.B));
-			this.bpe.AddWindow(state.btz, false, true, -1);
-			this.bpe.SetFocus(state.btz, true);
+			state.dialog.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.OnClosed));
+			this.bpe.AddWindow(state.dialog, false, true, -1);
+			this.bpe.SetFocus(state.dialog, true);
 			this.bqu.GotoSuccess();
 		}
 
 		private void p()
 		{
-			UserAccountManager.lc state = new UserAccountManager.lc();
-			state.bub = this;
+			UserAccountManager.TextInputDialogState state = new UserAccountManager.TextInputDialogState();
+			state.owner = this;
 			List<IGadget> layout = LayoutManager.CreateLayout(fd.aru.Dx());
 			// Assumes the layout exists and its first item is a Window; otherwise this throws or
 			// dereferences null on the next lines.
-			state.bud = (layout[0] as Window);
+			state.dialog = (layout[0] as Window);
 			this.bpa++;
-			Button confirmButton = state.bud.FindGadget<Button>(fd.aru.DY(), true);
-			Button cancelButton = state.bud.FindGadget<Button>(fd.aru.CA(), true);
-			state.buc = state.bud.FindGadget<TextBox>(fd.aru.Dy(), true);
+			Button confirmButton = state.dialog.FindGadget<Button>(fd.aru.DY(), true);
+			Button cancelButton = state.dialog.FindGadget<Button>(fd.aru.CA(), true);
+			state.input = state.dialog.FindGadget<TextBox>(fd.aru.Dy(), true);
 			if (confirmButton != null)
 			{
-				confirmButton.OnButtonClick.DoEveryTime(new ButtonClick(state.A));
+				confirmButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnConfirm));
 			}
 			if (cancelButton != null)
 			{
-				cancelButton.OnButtonClick.DoEveryTime(new ButtonClick(state.a));
+				cancelButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnCancel));
 			}
-			state.bud.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.B));
-			this.bpe.AddWindow(state.bud, false, true, -1);
+			state.dialog.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.OnClosed));
+			this.bpe.AddWindow(state.dialog, false, true, -1);
 			// Focus goes to the text box rather than the window so input can be typed straight
 			// away.
-			this.bpe.SetFocus(state.buc, true);
+			this.bpe.SetFocus(state.input, true);
 			this.bqu.GotoSuccess();
 		}
 
@@ -422,16 +422,16 @@ namespace A
 
 		private static WebRequest J(string url)
 		{
-			UserAccountManager.le state = new UserAccountManager.le();
-			state.buf = url;
+			UserAccountManager.DeferredCall state = new UserAccountManager.DeferredCall();
+			state.argument = url;
 			WebRequest result;
 			if (DnsResolver.Instance.UseAlternativeDns)
 			{
-				result = HttpUtil.CreateWebRequestWithAlternativeDns(state.buf, new Action(state.A));
+				result = HttpUtil.CreateWebRequestWithAlternativeDns(state.argument, new Action(state.Run));
 			}
 			else
 			{
-				result = HttpUtil.CreateWebRequest(state.buf);
+				result = HttpUtil.CreateWebRequest(state.argument);
 			}
 			return result;
 		}
@@ -562,14 +562,14 @@ namespace A
 
 		internal IReadOnlyDictionary<string, string> x()
 		{
-			UserAccountManager.lf state = new UserAccountManager.lf();
-			state.bug = this;
-			state.buh = new Dictionary<string, string>();
-			Action<string> addValue = new Action<string>(state.A);
+			UserAccountManager.SettingsCollector state = new UserAccountManager.SettingsCollector();
+			state.owner = this;
+			state.collected = new Dictionary<string, string>();
+			Action<string> addValue = new Action<string>(state.Add);
 			addValue(fd.aru.BE());
 			addValue(fd.aru.BD());
 			addValue(fd.aru.Bd());
-			return state.buh;
+			return state.collected;
 		}
 
 		private void Y()
@@ -801,11 +801,11 @@ namespace A
 
 			internal void A(int status)
 			{
-				UserAccountManager.kx state = new UserAccountManager.kx();
-				state.btm = status;
+				UserAccountManager.ProgressUpdate state = new UserAccountManager.ProgressUpdate();
+				state.percent = status;
 				// The status is captured now but acted on only once, after the next window layout
 				// pass.
-				WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(state.A));
+				WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(state.Update));
 			}
 
 			internal void B()

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
-using SolbeTec.GUI.WindowManager;
+using static SolbeTec.GUI.WindowManager;
 using SolbeTec.User;
 using SolbeTec.User.Steam;
 using FileError = Core.CoreOS.FileAPI.FileError;
@@ -70,7 +70,7 @@ namespace A
         bool flag = false;
         if (ex.Response is HttpWebResponse)
         {
-          UserAccountManager.ld errorContext = new UserAccountManager.ld();
+          UserAccountManager.ServerErrorMessage errorContext = new UserAccountManager.ServerErrorMessage();
           using (Stream responseStream = ex.Response.GetResponseStream())
           {
             using (StreamReader streamReader = new StreamReader(responseStream))
@@ -80,13 +80,13 @@ namespace A
             HttpUtil.LogHttpResponse(ex.Response as HttpWebResponse, str1);
           HttpStatusCode statusCode = (ex.Response as HttpWebResponse).StatusCode;
           flag = statusCode == HttpStatusCode.NotFound;
-          errorContext.bue = (ServerErrorResponse) null;
+          errorContext.error = (ServerErrorResponse) null;
           if (!string.IsNullOrEmpty(str1))
           {
             Log.WriteLine(eLog.WEBREQUEST, fd.aru.ev(), (object) str1);
             try
             {
-              errorContext.bue = JsonConvert.DeserializeObject<ServerErrorResponse>(str1);
+              errorContext.error = JsonConvert.DeserializeObject<ServerErrorResponse>(str1);
             }
             catch (Exception ex2)
             {
@@ -126,9 +126,9 @@ namespace A
               result = 0;
               break;
             default:
-              if (errorContext.bue != null)
+              if (errorContext.error != null)
               {
-                switch (errorContext.bue.code)
+                switch (errorContext.error.code)
                 {
                   case 29:
                     this.bqh = true;
@@ -138,21 +138,21 @@ namespace A
                     {
                       string.Format(fd.aru.cv() + link + fd.aru.cW() + link + fd.aru.cw())
                     };
-                    Log.WriteLine(eLog.WEBREQUEST, fd.aru.cX(), (object) errorContext.bue.status, (object) errorContext.bue.code);
+                    Log.WriteLine(eLog.WEBREQUEST, fd.aru.cX(), (object) errorContext.error.status, (object) errorContext.error.code);
                     result = 3;
                     break;
                   case 69:
                     result = 1;
                     break;
                   default:
-                    string userMessage = string.Format(fd.aru.cZ(), (object) errorContext.bue.code);
+                    string userMessage = string.Format(fd.aru.cZ(), (object) errorContext.error.code);
                     if (!Language.HasString(userMessage))
                     {
                       this.bpg = fd.aru.cz();
                       this.bpi = new string[2]
                       {
-                        errorContext.bue.code.ToString(),
-                        errorContext.bue.message
+                        errorContext.error.code.ToString(),
+                        errorContext.error.message
                       };
                     }
                     else
@@ -177,8 +177,8 @@ namespace A
             Log.WriteLine(eLog.WARNING, fd.aru.eX(), (object) ex.ToString());
           else
             Log.WriteLine(eLog.WARNING, fd.aru.ex(), (object) ex.ToString());
-          if (statusCode == HttpStatusCode.Forbidden && errorContext.bue != null && errorContext.bue.code == 99)
-            OnPostInput.DoOnce(new PostInputEvent(errorContext.A));
+          if (statusCode == HttpStatusCode.Forbidden && errorContext.error != null && errorContext.error.code == 99)
+            OnPostInput.DoOnce(new PostInputEvent(errorContext.Show));
         }
       }
       return result;

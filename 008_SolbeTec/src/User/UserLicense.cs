@@ -99,5 +99,32 @@ namespace Licensing
 		{
 			return new List<string>();
 		}
+
+		// ----------------------------------------------------------------------
+		// Why the licence is in its state (language keys, for the licence log)
+		// ----------------------------------------------------------------------
+
+		internal string LocalisedReason { get; set; } = string.Empty;
+		internal string LocalisedDetailedReason { get; set; } = string.Empty;
+		internal string[] LocalisedDetailedReasonArgs { get; set; }
+
+		internal bool A() { return Validated; }
+		internal string f() { return LocalisedReason; }
+		internal string G() { return LocalisedDetailedReason; }
+		internal string[] g() { return LocalisedDetailedReasonArgs; }
+
+		/// <summary>A failed validation records its reason (B) and detail (b).</summary>
+		internal void B(string _reason) { LocalisedReason = _reason; }
+		internal void b(string _detail) { LocalisedDetailedReason = _detail; LocalisedDetailedReasonArgs = null; }
+
+		/// <summary>True when the validated licence lists any of the sections.</summary>
+		internal bool blv(string[] _sections)
+		{
+			return _sections != null && _sections.Any(CheckFlag);
+		}
+
+		/// <summary>The platforms (modules) the validated licence grants.</summary>
+		internal List<string> GetPlatformModules() { return GetSupportedFeatures(); }
+		internal List<string> getTargets() { return GetSupportedFeatures(); }
 	}
 }

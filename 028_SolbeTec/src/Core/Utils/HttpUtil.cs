@@ -30,6 +30,7 @@ namespace SolbeTec.Core.Utils
 	public static class HttpUtil
 	{
 		public delegate void InternetConnectionChanged(bool _connected);
+		public delegate void ProgressCallback(int _progress);
 
 		public static bool ms_logging;
 		public static string ms_accessToken;
@@ -340,6 +341,45 @@ namespace SolbeTec.Core.Utils
 				{
 					ms_downloads.TryRemove(id, out _);
 				}
+			});
+			return id;
+		}
+
+		/// <summary>
+		/// The same download with the id, the HTTP status code (0 when no answer came) and the
+		/// temporary file's path (null on failure) passed to _onComplete; _progress gets percent.
+		/// </summary>
+		public static int HttpDownloadFile(string _url, Action<int, int, string> _onComplete, ProgressCallback _progress = null, int _timeoutSeconds = 0)
+		{
+			int id = Interlocked.Increment(ref ms_nextDownloadId);
+			var cts = _timeoutSeconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(_timeoutSeconds)) : new CancellationTokenSource();
+			ms_downloads[id] = cts;
+			_ = Task.Run(async () =>
+			{
+				int code = 0;
+				string file = null;
+				try
+				{
+					using (HttpResponseMessage response = await ms_client.GetAsync(MacroExpansion.Expand(_url), cts.Token).ConfigureAwait(false))
+					{
+						code = (int)response.StatusCode;
+						if (response.IsSuccessStatusCode)
+						{
+							file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + Path.GetExtension(new Uri(MacroExpansion.Expand(_url)).AbsolutePath));
+							await File.WriteAllBytesAsync(file, await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false)).ConfigureAwait(false);
+							_progress?.Invoke(100);
+						}
+					}
+				}
+				catch (Exception)
+				{
+					file = null;
+				}
+				finally
+				{
+					ms_downloads.TryRemove(id, out _);
+				}
+				_onComplete?.Invoke(id, code, file);
 			});
 			return id;
 		}
