@@ -7,28 +7,6 @@ using SolbeTec.GUI.Gadgets;
 namespace SolbeTec.User.Notifications
 {
 	/// <summary>
-	/// One entry of the notification hub: its category, its text (plain or localised), and the
-	/// command it runs (with its parameter) when the user acts on it.
-	/// </summary>
-	public class Notification
-	{
-		private static int ms_nextId = 1;
-
-		public int id { get; } = ms_nextId++;
-		public bool unread { get; set; } = true;
-		public string localisedCategory { get; set; }
-		public string label { get; set; }
-		public string localisedLabel { get; set; }
-		public string[] localisedLabelArgs { get; set; }
-		public string command { get; set; }
-		public object param { get; set; }
-		public int timeoutMs { get; set; } = 0;
-		public bool ignorePreference { get; set; } = false;
-		public string layout { get; set; } = null;
-		public bool useDpi { get; set; } = true;
-	}
-
-	/// <summary>
 	/// Keeps the notifications by category and shows them on every notification button of the
 	/// open desktops: the hub list, and a pop-up for a new one.
 	/// </summary>
