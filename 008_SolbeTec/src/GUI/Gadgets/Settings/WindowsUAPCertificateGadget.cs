@@ -25,8 +25,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private Preference m_pref;
         private MessageDialog m_dialog;
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
-        public WeakEvent<InputValueChanged> OnForceSave { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged; public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave; public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
+
+        public void Initialise(Preference _pref, SolbeTec.Resources.GMOptionsBase _optionsResourceID) { Initialise(_pref); }
 
         public void Initialise(Preference _pref)
         {
@@ -81,7 +83,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             
             // The forwarding handler is attached only if a listener already exists at layout time;
             // one assigned later is not wired to typing.
-            if (OnValueChanged != null)
+            if (OnValueChanged.HasListeners)
             {
                 m_textbox.OnValueChanged += (string value) =>
                 {
@@ -112,7 +114,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 m_setting = (string)contents;
                 m_textbox.ValueFromString(m_setting);
-                if (OnValueChanged != null)
+                if (OnValueChanged.HasListeners)
                 {
                     OnValueChanged.Throw(m_setting);
                 }
@@ -120,7 +122,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             delegate(FileError error, string path, object op)
             {
                 // A user cancel is silent; any other file error shows a warning with the path.
-                if (error != FileError.FILE_ERROR_USER_CANCELLED)
+                if (error != FileError.Cancelled)
                 {
                     MessageDialog.ShowWarning("ImagePath_ImageError", "ImagePath_FileError", new string[] { path }, true, null, -1);
                 }
@@ -142,7 +144,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // Blocks until the existence check completes, so the script only runs for a file that
             // is present.
-            bool file_existance = (FileSystem.FileExists(display_cert_location).wait() == FileError.FILE_ERROR_SUCCESS);
+            bool file_existance = (FileSystem.FileExists(display_cert_location).wait() == FileError.OK);
             if (!file_existance)
             {
                 // Only one missing-file warning is kept open; an older one is closed before a new
