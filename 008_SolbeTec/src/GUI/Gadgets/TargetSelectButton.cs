@@ -18,7 +18,7 @@ namespace SolbeTec.GUI.Gadgets
     /// </summary>
     public class TargetSelectButton : ToggleButton
     {
-        private Settings.ModulesAvailabilityManager m_availabilityManager = new Settings.ModulesAvailabilityManager();
+        private ModulesAvailabilityManager m_availabilityManager = new ModulesAvailabilityManager();
         private PopupWindow m_popupWindow;
         private List<ListBox> m_lists;
         private List<Label> m_labels;
@@ -387,7 +387,7 @@ namespace SolbeTec.GUI.Gadgets
 
             // Check current OS 
             string[] platformsOrder = {};
-            if (global::Core.CoreOS.System.Platform.OSType == global::Core.OSPlatforms.MacOS) 
+            if (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) 
             { 
                 platformsOrder = new string[] {
                     "tormevia", 
@@ -406,7 +406,7 @@ namespace SolbeTec.GUI.Gadgets
                     "switch"
                 }; 
             }
-            else if (global::Core.CoreOS.System.Platform.OSType == global::Core.OSPlatforms.Linux) 
+            else if (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Linux) 
             {
                 platformsOrder = new string[] {
                     "tormevia",
@@ -683,7 +683,7 @@ namespace SolbeTec.GUI.Gadgets
             if(_platform == "Windows" 
                 || _platform == "ps4" || _platform == "ps5" || _platform == "xboxone"|| _platform == "xboxseriesxs" 
                 || _platform == "wasm"
-                || (global::Core.CoreOS.System.Platform.OSType == global::Core.OSPlatforms.MacOS && (_platform == "Mac" || _platform == "switch"))) //disable on some platforms
+                || (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS && (_platform == "Mac" || _platform == "switch"))) //disable on some platforms
             {
                 m_deviceEditorButton.Deactivated = true;
             }
