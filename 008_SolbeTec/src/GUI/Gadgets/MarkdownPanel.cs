@@ -32,8 +32,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using FileIO = SolbeTec.Resources.FileIO;
-using TableRow = Markdig.Extensions.Tables.TableRow;
-using TableCell = Markdig.Extensions.Tables.TableCell;
 
 namespace SolbeTec.GUI.Gadgets;
 
@@ -914,13 +912,13 @@ public class MarkdownPanel : StackPanel
                 
                 for (var row = 0; row < numRows; ++row)
                 {
-                    if (table[row] is not TableRow tableRow)
+                    if (table[row] is not Markdig.Extensions.Tables.TableRow tableRow)
                     {
                         continue;
                     }
                     for (var col = 0; col < numColumns; ++col)
                     {
-                        if(tableRow[col] is not TableCell tableCell)
+                        if(tableRow[col] is not Markdig.Extensions.Tables.TableCell tableCell)
                         {
                             continue;
                         }

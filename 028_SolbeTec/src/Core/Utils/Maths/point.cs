@@ -96,7 +96,7 @@ namespace SolbeTec.Core.Utils
 
 		public static bool operator !=(point _a, point _b) => !(_a == _b);
 
-		public static explicit operator point(ipoint _p) => _p == null ? null : new point(_p);
+		public static implicit operator point(ipoint _p) => _p == null ? null : new point(_p);
 
 		public bool Equals(point _other) => this == _other;
 		public override bool Equals(object _obj) => _obj is point p && this == p;
