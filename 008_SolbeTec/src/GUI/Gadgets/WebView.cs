@@ -689,7 +689,7 @@ namespace SolbeTec.GUI.Gadgets
 				return;
 
             // ignore this event if were in the sig multiple click window because we will be sending a double click event instead of a down event
-            Desktop desktop = DesktopManager.@get(WindowManager.FindContainingDesktop(this));
+            Desktop desktop = DesktopManager.Get(WindowManager.FindContainingDesktop(this));
             // On the second click of a double click, the down event is skipped because
             // MouseDoubleClick sends a down with click count 2 and then an up.
             if(desktop.MultipleLeftClickCount == 2 && desktop.IsTimeValidMultipleClick(Desktop.Preferences.SlowClickMs))

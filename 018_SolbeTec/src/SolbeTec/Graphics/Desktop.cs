@@ -698,7 +698,7 @@ namespace SolbeTec.Graphics
             }
         }
 
-        internal int MultipleLeftClickCount { get; private set; } = 0;
+        public int MultipleLeftClickCount { get; private set; } = 0;
 
         private void DoMagnify()
         {
@@ -711,7 +711,7 @@ namespace SolbeTec.Graphics
             return IsTimeValidMultipleClick(clickTimeLimit) && IsPositionValidMultipleClick();
         }
 
-        internal bool IsTimeValidMultipleClick(double _clickTimeLimit)
+        public bool IsTimeValidMultipleClick(double _clickTimeLimit)
         {
             return (DateTime.Now - MultipleLeftClickStartTime).TotalMilliseconds < _clickTimeLimit;
         }
