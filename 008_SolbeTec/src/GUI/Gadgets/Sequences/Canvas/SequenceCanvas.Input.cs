@@ -262,7 +262,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 // resets it to None.
                 SelectedButtons = OriginSelectGizmo.IsOverButton(_mouseX, _mouseY, m_layout.ClipScale);
 
-                if (SelectedButtons != Buttons.ButtonsSelected.None)
+                if (SelectedButtons != 0)
                     return eUserInteraction.OriginSelectGizmo;
             }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SolbeTec.Core.Utils;
 using System.Linq;
 using System.Reflection;
 using SolbeTec.GUI.Gadgets.Sequences.Plugins;
