@@ -178,7 +178,8 @@ public enum eBitmapFillType
 public enum eTrackTraits
 {
 	None = 0x0,
-	ChildrenShouldIgnoreOrigin = 0x1
+	ChildrenShouldIgnoreOrigin = 0x1,
+	HasUserData = 0x2
 }
 
 public enum eEffectPropType

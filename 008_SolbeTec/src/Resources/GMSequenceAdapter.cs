@@ -47,7 +47,7 @@ namespace SolbeTec.Resources
 			if (_seqCanvas != null && _seqCanvas.BoundObject == Resource)
 			{
 				// Get Bounds of sequence from the first canvas tab
-				NodeBase headNode = _seqCanvas.Head;
+				var headNode = _seqCanvas.Head;
 				// The canvas is posed at time 0 before its bounds are read, so the area reflects
 				// the first frame.
 				_seqCanvas.DisplaySequence(0f);

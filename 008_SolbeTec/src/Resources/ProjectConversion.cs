@@ -2236,7 +2236,7 @@ namespace SolbeTec.Resources
                                 {
                                     AudioKeyframe newKeyframe = new AudioKeyframe();
                                     newKeyframe.Id = CheckAndFindReference(valueAtCHannel.Value.SoundId, _project, false);
-                                    newKeyframe.Mode = (eSoundKeyframeMode)valueAtCHannel.Value.Mode;
+                                    newKeyframe.Mode = (eSoundMode)valueAtCHannel.Value.Mode;
 
                                     newValues.Add(valueAtCHannel.Key, newKeyframe);
                                 }

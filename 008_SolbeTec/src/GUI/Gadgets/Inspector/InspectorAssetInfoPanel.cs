@@ -273,7 +273,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			{
 				if (baseLayer.Resource is GMBaseTrack bTrack)
 				{
-					res = bTrack.getDefaultResource();
+					res = bTrack.adapter<GMTrackAdapter>().getDefaultResource();
 				}
 			}
 			else
