@@ -236,7 +236,7 @@ namespace SolbeTec.Resources
 						"OKCancelDialog",
 						result =>
 						{
-							if (result == ConfirmDialog.eResult.Ok)
+							if (result == ConfirmDialog.eResult.OK)
 								ddp();
 						},
 						"SpriteEditor_ImportImages",
@@ -480,7 +480,7 @@ namespace SolbeTec.Resources
 			
 			// A name clash with an existing resource of the same type is resolved by a uniquified
 			// name, never by overwriting.
-			GMResource existingRes = ProjectInfo.Current.FindResourceByName(resourceName, res);
+			ResourceBase existingRes = ProjectInfo.Current.FindResourceByName(resourceName, res);
 			if (existingRes != null)
 				resourceName = ProjectInfo.Current.MakeUniqueResourceName(resourceName, res);
 
@@ -520,7 +520,7 @@ namespace SolbeTec.Resources
 
 		private static void AddDroppedGMSprite(GMSprite newSpriteResource, string _filename, bool bOpenResource, bool importSvgsAsVectors)
 		{
-			var didimport = newSpriteResource.ImportImageFiles(new List<string> { _filename }, importSvgsAsVectors);
+			var didimport = newSpriteResource.adapter<GMSpriteAdapter>().ImportImageFiles(new List<string> { _filename }, null, importSvgsAsVectors);
 
 			// A sprite whose images fail to import is removed again rather than left empty in the
 			// project.
@@ -622,7 +622,7 @@ namespace SolbeTec.Resources
 			for (int i = 0; i < folders.Length; i++) 
 			{
 				string part = folders[i];
-				if (null == _targetFolder.GetResources(ContainerSorting.FoldersOnly).FirstOrDefault(_f => _f.name == part) as GMFolder)
+				if (null == _targetFolder.GetResources(ContainerSorting.FoldersOnly, false).FirstOrDefault(_f => _f.name == part) as GMFolder)
 				{
 					// If creating a folder fails, the walk stays at the current level, so the
 					// remaining segments are created there instead.
@@ -633,7 +633,7 @@ namespace SolbeTec.Resources
 				}
 				else
 				{
-					_targetFolder = _targetFolder.GetResources(ContainerSorting.FoldersOnly).FirstOrDefault(_f => _f.name == part) as GMFolder;
+					_targetFolder = _targetFolder.GetResources(ContainerSorting.FoldersOnly, false).FirstOrDefault(_f => _f.name == part) as GMFolder;
 				}
 
 			}
