@@ -924,8 +924,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         // Keeps the dialog on screen. For example, with a 1920-pixel manager and a
                         // 400-pixel dialog, the left edge is clamped to 0–1520. The dialog is
                         // vertically centred on this window.
-                        dialog.Left = new GUIAlignmentInput(MathHelper.Clamp(r.x, 0, this.WindowManager.Width - dialog.Width.value), eGUIAlignmentMode.Pixel);
-                        dialog.Top = new GUIAlignmentInput(MathHelper.Clamp(r.Centre().y - dialog.Height.value / 2.0f, 0, this.WindowManager.Height - dialog.Height.value), eGUIAlignmentMode.Pixel);
+                        dialog.Left = new GUIAlignmentInput(MathHelper.Clamp(r.x, 0, WindowManager.Width - dialog.Width.value), eGUIAlignmentMode.Pixel);
+                        dialog.Top = new GUIAlignmentInput(MathHelper.Clamp(r.Centre().y - dialog.Height.value / 2.0f, 0, WindowManager.Height - dialog.Height.value), eGUIAlignmentMode.Pixel);
                         // The dialog closes when it loses focus, so clicking away cancels it.
                         dialog.OnFocus.DoEveryTime(_focus =>
                             {//auto close the dialog

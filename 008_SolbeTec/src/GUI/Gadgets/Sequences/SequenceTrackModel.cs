@@ -245,7 +245,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             {
                 // Reading the menu records the cursor, so actions placed later still use the point
                 // where the menu opened.
-                m_contextMenuLocation = new point(WindowManager.MouseX, WindowManager.MouseY);
+                m_contextMenuLocation = new point(IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
 
                 if (m_contextMenu == null && HasContextMenuOptions())
                     CreateContextMenu();
@@ -349,7 +349,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             {
                 if (_active)
                 {
-                    m_contextMenuLocation = new point(WindowManager.MouseX, WindowManager.MouseY);
+                    m_contextMenuLocation = new point(IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
                 }
             });
             

@@ -1067,17 +1067,17 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         /// </summary>
         internal void DopeSheetPanel_MouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            SelectionOnMouseDown(GUI.WindowManager.MouseX, GUI.WindowManager.MouseY, _buttons);
+            SelectionOnMouseDown(WindowManager.MouseX, WindowManager.MouseY, _buttons);
         }
 
         internal void DopeSheetPanel_MouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            SelectionOnMouseUp(GUI.WindowManager.MouseX, GUI.WindowManager.MouseY, _buttons, true);
+            SelectionOnMouseUp(WindowManager.MouseX, WindowManager.MouseY, _buttons, true);
         }
 
         internal void DopeSheetPanel_MouseMove(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            SelectionOnMouseMove(GUI.WindowManager.MouseX, GUI.WindowManager.MouseY, _buttons);
+            SelectionOnMouseMove(WindowManager.MouseX, WindowManager.MouseY, _buttons);
         }
 
         /// <summary>
@@ -1089,7 +1089,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if (Hotkey.IsPressed("Pan Area Zoom"))
             {
                 this.Layout.ConvertScreenPositionToRelative(
-                    GUI.WindowManager.MouseX, GUI.WindowManager.MouseY, 
+                    WindowManager.MouseX, WindowManager.MouseY, 
                     out float relativeX, out float relativeY);
 
                 float centerKey = (relativeX + HorizontalScrollValue) / KeyframeWidth.value - KeyframeOffsetKey;
