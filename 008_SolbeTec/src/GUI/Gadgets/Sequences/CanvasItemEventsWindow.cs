@@ -304,7 +304,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 SourceControlAction sca = new SourceControlAction("SourceControlAction:ChangeEvent", null);
                 sca.MoveFile(_currentFile, _destFile, false);
 
-                Dictionary<string, string> assocFiles = DnDManager.GetAssociatedFiles(_currentFile, _destFile);
+                IDictionary<string, string> assocFiles = DnDManager.GetAssociatedFiles(_currentFile, _destFile);
                 foreach (KeyValuePair<string, string> pair in assocFiles)//move any other files associated with the dnd
                     sca.MoveFile(pair.Key, pair.Value, false);
                 sca.End(true);

@@ -7,6 +7,7 @@ using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using SolbeTec.Plugins;
 using SolbeTec.Utils;
+using SolbeTec.GUI.Layout;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {

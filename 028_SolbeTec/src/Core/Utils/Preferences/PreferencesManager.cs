@@ -949,6 +949,12 @@ namespace SolbeTec.Core.Utils.Preferences
 		{
 			return Get<T>(_setting, false);
 		}
+
+		/// <summary>The setting's value, or _default when it is not set.</summary>
+		static public T Get<T>(string _setting, T _default)
+		{
+			return Get<object>(_setting, true) == null ? _default : Get<T>(_setting, false);
+		}
     
         static public void InitClass(object _inst, string _nsPath)
         {
