@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using SolbeTec.MVCFormat;
 using SolbeTec.TextEditor;
 using SolbeTec.GMLParserLibrary;
+using JavaScriptInfo = SolbeTec.GMLParserLibrary.JavaScriptInfo;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.Utils;

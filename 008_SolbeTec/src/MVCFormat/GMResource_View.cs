@@ -28,6 +28,9 @@ namespace SolbeTec.MVCFormat
 		public GMResource_View(GMResource_Model _model) : base(_model)
 		{
 		}
+		public GMResource_View(ModelBase _model) : base(_model)
+		{
+		}
 			
 
 		public new GMResource_View Clone() {

@@ -40,7 +40,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             foreach (SolbeTec.GUI.GUIBase window in IDE.WindowManager.GetDesktopDetails(desktop).WindowList)
             {
-                SolbeTec.GUI.ScrollPanel blockingOverlay = new SolbeTec.GUI.ScrollPanel();
+                SolbeTec.GUI.Gadgets.ScrollPanel blockingOverlay = new SolbeTec.GUI.Gadgets.ScrollPanel();
                 // Each panel receives its own copy of the colour.
                 blockingOverlay.ContentColour = new Colour(m_overlayColour);
                 blockingOverlay.HandleMouseEvents = true;

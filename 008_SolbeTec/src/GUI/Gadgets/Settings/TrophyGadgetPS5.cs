@@ -1,3 +1,4 @@
+using Core.CoreOS.FileAPI;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;

@@ -1,3 +1,4 @@
+using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;

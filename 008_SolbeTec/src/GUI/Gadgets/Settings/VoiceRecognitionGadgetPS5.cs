@@ -14,11 +14,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	{
 		private Preference m_pref;
 
-		public WeakEvent<InputValueChanged> OnForceSave
-		{
-			get;
-			set;
-		}
+		private WeakEventStruct<InputValueChanged> m_backing_OnForceSave;
+		public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
 
 		public virtual void Initialise(Preference _pref, GMOptionsBase _optionsResourceID)
 		{

@@ -115,8 +115,8 @@ public abstract class SettingsRequestManager
         // An existing access token is refreshed; otherwise a full token request is started. Both
         // continue with DoRequestData.
         CurrentTask = !string.IsNullOrEmpty(value: OperaAuthorization.OAUTH2_access_token)
-            ? operaAuthorization.OAUTH2_Reauthorise_Act(action: DoRequestData)
-            : operaAuthorization.OAUTH2_GetToken_ASync_Act(action: DoRequestData);
+            ? operaAuthorization.OAUTH2_Reauthorise_Act(DoRequestData)
+            : operaAuthorization.OAUTH2_GetToken_ASync_Act(DoRequestData);
         if (!await CurrentTask)
         {
             // authCancelled tells the UI-thread apply step to skip applying data.

@@ -37,14 +37,14 @@ public sealed class UserDataRequestManager : SettingsRequestManager
         if (HandlesMods)
         {
             games = operaAuthorization.GXC_ListMods(
-                response: out string _,
-                listSucceeded: out listSucceeded);
+                out string _,
+                out listSucceeded);
         }
         else
         {
             games = operaAuthorization.GXC_ListGames(
-                response: out string _,
-                listSucceeded: out listSucceeded);
+                out string _,
+                out listSucceeded);
         }
 
         // Succeeds only when at least one group exists and the list call succeeded. The
@@ -64,12 +64,12 @@ public sealed class UserDataRequestManager : SettingsRequestManager
         GameGroupsInformationManager.Instance.SetItems(groups);
         ModGroupsInformationManager.Instance.SetItems(groups);
         if (!HandlesMods)
-            GamesInformationManager.Instance.SetGroups(games: games.Select(selector: x =>
+            GamesInformationManager.Instance.SetGroups(games.Select(selector: x =>
                                                                    new IdNamePair(x.Value.id, x.Key))
                                                                .ToList());
         else
             ModsInformationManager.Instance.SetGroups(
-                games: games.Select(selector: x => new IdNamePair(x.Value.id, x.Key)).ToList());
+                games.Select(selector: x => new IdNamePair(x.Value.id, x.Key)).ToList());
     }
 
     protected override void ApplyDataFromGxcInMainThread()
