@@ -218,11 +218,11 @@ namespace SolbeTec.GUI.Gadgets.Settings
         /// Provide
         /// 1. the UI result
         ///     <see cref="ISettingsGadgetConfirmation.UIResult.MadeChanges"/>
-        ///     <see cref="ISettingsGadgetConfirmation.UIResult.NoChanges"/>
-        ///     <see cref="ISettingsGadgetConfirmation.UIResult.UIStateReverted"/>
+        ///     <see cref="ISettingsGadgetConfirmation.UIResult.NoChangesMade"/>
+        ///     <see cref="ISettingsGadgetConfirmation.UIResult.NoChangesMade"/>
         /// and
         /// 2. any restart mode required for applying these changes
-        ///     <see cref="ISettingsGadgetConfirmation.RestartMode.RestartForApplying"/>
+        ///     <see cref="ISettingsGadgetConfirmation.RestartMode.RestartRequired"/>
         ///     <see cref="ISettingsGadgetConfirmation.RestartMode.NoRestartNeeded"/>
         /// </param>
         public void RunUI(Window hostWindow, System.Action<ISettingsGadgetConfirmation.UIResult, ISettingsGadgetConfirmation.RestartMode> continuation)
@@ -236,7 +236,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             
             ISettingsGadgetConfirmation.RestartMode restartMode =
                 (vsyncChanged || bitbltChanged) ? 
-                    ISettingsGadgetConfirmation.RestartMode.RestartForApplying :
+                    ISettingsGadgetConfirmation.RestartMode.RestartRequired :
                     ISettingsGadgetConfirmation.RestartMode.NoRestartNeeded; 
             
             // The countdown is only shown when turning on or changing a non-default scale. Turning
@@ -275,7 +275,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 ISettingsGadgetConfirmation.UIResult uiResultGivenByVSync =
                     (vsyncChanged || bitbltChanged) ?
                         ISettingsGadgetConfirmation.UIResult.MadeChanges :
-                        ISettingsGadgetConfirmation.UIResult.UIStateReverted;
+                        ISettingsGadgetConfirmation.UIResult.NoChangesMade;
                 
                 // The dialog waits for the next layout pass so that it appears at the new scale.
                 WindowManager.OnPostLayout.DoOnce(() => 
@@ -308,7 +308,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             var uiResult =
                 (vsyncChanged || bitbltChanged || gadgetStateChanged) ?
                     ISettingsGadgetConfirmation.UIResult.MadeChanges :
-                    ISettingsGadgetConfirmation.UIResult.NoChanges;
+                    ISettingsGadgetConfirmation.UIResult.NoChangesMade;
             continuation(uiResult, restartMode);
         }
 

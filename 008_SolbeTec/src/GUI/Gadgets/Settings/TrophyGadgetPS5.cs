@@ -70,7 +70,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 string full_path = RalvoVel.Combine(psToolPath, toolPath);
                 FileSystem.FileExists(full_path, (_result, _data) =>
                 {
-                    if ((FileError) _result == FileError.NotFound)
+                    if ((FileError) _result == FileError.FileNotFound)
                     {
                         ShowToolsErrorDialog("Options_PS5ToolsSetupTrophyMessage", full_path);
                         project?.Watcher?.UnignoreResource(optionsId);

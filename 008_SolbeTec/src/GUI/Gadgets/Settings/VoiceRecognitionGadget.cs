@@ -60,7 +60,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                     FileSystem.FileExists(signatureSource, (_result, _data) =>
                     {
                         // The xml is only accepted together with its signature file.
-                        if ((FileError)_result != FileError.Success) // No .sig file, this isn't a valid pronunciation.xml
+                        if ((FileError)_result != FileError.OK) // No .sig file, this isn't a valid pronunciation.xml
                         {
                             MessageDialog.ShowWarning("Dialog_Error", "Error_PS4PronunciationMissingSig");
                         }

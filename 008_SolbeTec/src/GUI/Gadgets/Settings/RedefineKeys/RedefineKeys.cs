@@ -647,7 +647,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
         .FirstOrDefault(col => col.Source == location.Location);
 
       // A hotkey without global conflict can only clash with global hotkeys or those in its own location.
-      if (hotkey.ConflictLevel == ConflictLevel.None)
+      if (hotkey.ConflictLevel == ConflictLevel.Local)
       {
         foreach (Hotkey other in KeyboardShortcutManager.Hotkeys)
         {
@@ -679,7 +679,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
             continue;
           }
 
-          if (other.ConflictLevel == ConflictLevel.None)
+          if (other.ConflictLevel == ConflictLevel.Local)
           {
             remappedHotkeys.Add(other);
           }
