@@ -61,7 +61,7 @@ namespace SolbeTec
 
 		public delegate void ProjectSavedEvent(bool _success, Exception _serialiseException);
 
-		public static readonly ProjectLoadedEvent OnProjectLoaded = new ProjectLoadedEvent();
+		public static ProjectLoadedEvent OnProjectLoaded = new ProjectLoadedEvent();
 		public static WeakEventStruct<Action> OnProjectLoadBegun = new WeakEventStruct<Action>();
 		public static WeakEventStruct<Action> OnProjectCloseBegin = new WeakEventStruct<Action>();
 		public static WeakEventStruct<Action> OnProjectClosed = new WeakEventStruct<Action>();

@@ -514,5 +514,10 @@ namespace SolbeTec.Core.Utils.Preferences
         eCurrent    = 30,
         eCloud      = 40,
         eLocal      = 50,
+        /// <summary>
+        /// A project's options shown on the settings pages; they are kept in the option resources,
+        /// not in a preferences file.
+        /// </summary>
+        IDE         = 60,
     };
 }
