@@ -63,6 +63,12 @@ namespace SolbeTec
 				m_withMessage.Throw(_message);
 				m_plain.Throw();
 			}
+
+			// "+=" / "-=" add and remove listeners, as on the other events.
+			public static ProjectLoadedEvent operator +(ProjectLoadedEvent _e, Action _delegate) { _e.DoEveryTime(_delegate); return _e; }
+			public static ProjectLoadedEvent operator +(ProjectLoadedEvent _e, Action<ProjectLoadedMessage> _delegate) { _e.DoEveryTime(_delegate); return _e; }
+			public static ProjectLoadedEvent operator -(ProjectLoadedEvent _e, Action _delegate) { _e.Remove(_delegate); return _e; }
+			public static ProjectLoadedEvent operator -(ProjectLoadedEvent _e, Action<ProjectLoadedMessage> _delegate) { _e.Remove(_delegate); return _e; }
 		}
 
 		public delegate void ProjectSavedEvent(bool _success, Exception _serialiseException);

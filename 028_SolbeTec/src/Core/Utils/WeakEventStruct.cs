@@ -21,15 +21,29 @@ namespace SolbeTec.Core.Utils
 		public bool HasListeners => m_event != null && m_event.HasListeners;
 		public bool HasNoListeners => !HasListeners;
 
-		public void DoEveryTime(T handler) => Event.DoEveryTime(handler);
-		public void DoOnce(T handler) => Event.DoOnce(handler);
+		/// <summary>
+		/// Adds a listener; the registration returned removes it again.
+		/// </summary>
+		public SystemWeakEventRegistration<T> DoEveryTime(T _delegate)
+		{
+			WeakEvent<T> e = Event;
+			e.DoEveryTime(_delegate);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+		}
+
+		public SystemWeakEventRegistration<T> DoOnce(T _delegate)
+		{
+			WeakEvent<T> e = Event;
+			e.DoOnce(_delegate);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+		}
 		public void DoFirst(T _delegate) => Event.DoFirst(_delegate);
 
-		public bool Remove(T handler)
+		public bool Remove(T _delegate)
 		{
 			if (m_event == null || !m_event.HasListeners)
 				return false;
-			m_event.Remove(handler);
+			m_event.Remove(_delegate);
 			return true;
 		}
 
@@ -46,7 +60,7 @@ namespace SolbeTec.Core.Utils
 		public void RemoveTarget(object _target) => m_event?.RemoveTarget(_target);
 		public void ClearListeners() => m_event?.ClearListeners();
 
-		public object Throw(params object[] args) => m_event?.Throw(args);
+		public object Throw(params object[] _args) => m_event?.Throw(_args);
 
 		public object ThrowInterrupt(Func<object, bool> _interruptDecision, params object[] _args) => m_event?.ThrowInterrupt(_interruptDecision, _args);
 
