@@ -52,12 +52,6 @@ namespace SolbeTec
 				m_withMessage.RemoveThis();
 			}
 
-			/// <summary>
-			/// += and -= add and remove a listener, as on the other IDE events.
-			/// </summary>
-			public static ProjectLoadedEvent operator +(ProjectLoadedEvent _e, Action _delegate) { _e.DoEveryTime(_delegate); return _e; }
-			public static ProjectLoadedEvent operator -(ProjectLoadedEvent _e, Action _delegate) { _e.Remove(_delegate); return _e; }
-
 			public void Throw(ProjectLoadedMessage _message)
 			{
 				m_withMessage.Throw(_message);

@@ -24,26 +24,26 @@ namespace SolbeTec.Core.Utils
 		/// <summary>
 		/// Adds a listener; the registration returned removes it again.
 		/// </summary>
-		public SystemWeakEventRegistration<T> DoEveryTime(T _delegate)
+		public SystemWeakEventRegistration<T> DoEveryTime(T handler)
 		{
 			WeakEvent<T> e = Event;
-			e.DoEveryTime(_delegate);
-			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+			e.DoEveryTime(handler);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(handler));
 		}
 
-		public SystemWeakEventRegistration<T> DoOnce(T _delegate)
+		public SystemWeakEventRegistration<T> DoOnce(T handler)
 		{
 			WeakEvent<T> e = Event;
-			e.DoOnce(_delegate);
-			return new SystemWeakEventRegistration<T>(() => e.Remove(_delegate));
+			e.DoOnce(handler);
+			return new SystemWeakEventRegistration<T>(() => e.Remove(handler));
 		}
 		public void DoFirst(T _delegate) => Event.DoFirst(_delegate);
 
-		public bool Remove(T _delegate)
+		public bool Remove(T handler)
 		{
 			if (m_event == null || !m_event.HasListeners)
 				return false;
-			m_event.Remove(_delegate);
+			m_event.Remove(handler);
 			return true;
 		}
 
@@ -60,7 +60,7 @@ namespace SolbeTec.Core.Utils
 		public void RemoveTarget(object _target) => m_event?.RemoveTarget(_target);
 		public void ClearListeners() => m_event?.ClearListeners();
 
-		public object Throw(params object[] _args) => m_event?.Throw(_args);
+		public object Throw(params object[] args) => m_event?.Throw(args);
 
 		public object ThrowInterrupt(Func<object, bool> _interruptDecision, params object[] _args) => m_event?.ThrowInterrupt(_interruptDecision, _args);
 
