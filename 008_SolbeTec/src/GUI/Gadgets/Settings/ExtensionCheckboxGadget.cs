@@ -93,7 +93,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 {
                     ConfirmDialog.ShowDialog("YesNoDialog", _result =>
                     {
-                        if (_result == ConfirmDialog.eResult.YES)
+                        if (_result == ConfirmDialog.eResult.Yes)
                         {
                             // With an options path, the options editor is opened and installation
                             // is requested. Otherwise the marketplace is opened, using the staging

@@ -231,8 +231,8 @@ internal sealed class RuntimeModulesPresenter
             m_checkboxToModulesLookup.Add(moduleCheckBox, module);
             
             modulesStack.AddChildGadget(
-                child: moduleCheckBox,
-                idx: -1
+                moduleCheckBox,
+                -1
             );
             
             // The scrollpanel defaults to Left rather than centre,
@@ -318,8 +318,8 @@ internal sealed class RuntimeModulesPresenter
         // Both conditions must hold: the module is disallowed by the licence and its target is the
         // test platform. Allowed test modules keep their normal label.
         return !CurrentUser.IsRuntimeModuleAllowed(
-                targetName: runtimeRequirements.target,
-                featureName: runtimeRequirements.requiredFeature
+                runtimeRequirements.target,
+                runtimeRequirements.requiredFeature
             ) && 
             runtimeRequirements.target == TargetManager.TestPlatform_Actual;
     }

@@ -119,16 +119,16 @@ internal class TormeViaUpdateDataGadget : StackPanel, ISettingsGadget
     private string GetNewProfileLabelCaption(bool isLogged, string username)
     {
         return isLogged
-            ? Language.GetString(_string: "opera_sync_logged_info", _args: username)
-            : Language.GetString(_string: "opera_sync_not_logged");
+            ? Language.GetString("opera_sync_logged_info", username)
+            : Language.GetString("opera_sync_not_logged");
     }
 
     private string GetEnvironmentCaption()
     {
         // With the feature off, the caption ends with ". " and nothing after it.
-        if (!IDE.IsFeatureEnabled(feature: "custom_env", default_value: false))
+        if (!IDE.IsFeatureEnabled("custom_env", false))
             return "";
-        return Language.GetString(_string: "opera_env_current_env",
-            _args: TormeViaEnvironmentsManager.EnvironmentOnStart);
+        return Language.GetString("opera_env_current_env",
+            TormeViaEnvironmentsManager.EnvironmentOnStart);
     }
 }
