@@ -27,6 +27,21 @@ namespace SolbeTec.MVCFormat
 		}
 
 		/// <summary>
+		/// Writes _contents as this instance's creation code file in the room's folder (through
+		/// _action, so source control sees the new file) and returns the file's name. _dndLayout is
+		/// not written here.
+		/// </summary>
+		public string AddInstanceCreationCode(SolbeTec.FileAPI.SourceControlAction _action, string _contents, string _dndLayout)
+		{
+			if (m_ownerRoom == null) { return null; }
+			string path = ResourceManager.GetInstanceCreationCodePath(m_ownerRoom.id, view);
+			if (path == null) { return null; }
+			_action?.AddNewTextFile(path, _contents ?? "");
+			creationCodeFile = Path.GetFileName(path);
+			return creationCodeFile;
+		}
+
+		/// <summary>
 		/// Takes over the look and the settings of _copyInst: its object, colour, transform,
 		/// frame, flips, code inheritance and creation code file.
 		/// </summary>
