@@ -62,6 +62,10 @@ namespace SolbeTec.Inspector
 		public object AttachedObject { get; set; }
 		public object InvocationTarget { get; set; }
 		public bool IsDelegate { get; set; }
+		/// <summary>The inspector extension the attached property belongs to, when it is a proxy's own.</summary>
+		public IInspectorProxy ProxyObject { get; set; }
+		/// <summary>Layout tags of an attribute made for an object or delegate shown directly.</summary>
+		public PropertyTag Tags { get; set; }
 
 		// Other spellings the generated controllers use for the same settings.
 		public int order { get { return Order; } set { Order = value; } }
@@ -87,6 +91,12 @@ namespace SolbeTec.Inspector
 		/// </summary>
 		public InspectableAttribute(string _label, string _tooltip, ulong order) : this(_label, _tooltip, (int)order)
 		{
+		}
+
+		/// <summary>An attribute the inspector makes itself for an object or delegate it is given directly.</summary>
+		public InspectableAttribute(string _label, string _tooltip, PropertyTag _tags) : this(_label, _tooltip, 0)
+		{
+			Tags = _tags;
 		}
 
 		public Type GetTargetType()

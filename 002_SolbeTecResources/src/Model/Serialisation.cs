@@ -348,6 +348,13 @@ namespace SolbeTec.Resources
 		public virtual void Finalise() { }
 		public virtual void Refresh() { }
 
+		/// <summary>The feature flag each gated property needs, by property name; none by default.</summary>
+		protected virtual Dictionary<string, string> FeatureFlagsOfProperties { get; } = new Dictionary<string, string>();
+
+		/// <summary>The feature flag the property needs to be shown; null when it is not gated.</summary>
+		public string FeatureFlagFor(string _property)
+			=> _property != null && FeatureFlagsOfProperties != null && FeatureFlagsOfProperties.TryGetValue(_property, out string flag) ? flag : null;
+
 		public void Throw_Change([System.Runtime.CompilerServices.CallerMemberName] string _property = null, object _object = null, bool _setDirty = true)
 			=> Resource?.Throw_Change(_property, _object, _setDirty);
 		public void StartWatchingForChange(ChangedEventCallback _callback, string _property = null) => Resource?.StartWatchingForChange(_callback, _property);

@@ -379,7 +379,7 @@ namespace SolbeTec.Inspector
 									// A later top-level category with the same name replaces the
 									// earlier one in this map. Both remain in the parent.
 									categoryPanels[childElement.Attribute.Category] = category;
-									category.SetLocalisedNameAndTooltip(childElement.Attribute.Category);
+									category.SetLocalisedNameAndTooltip(childElement.Attribute.Category, null);
 									AddElementToParent(category, _parent, childElement.Attribute.SameLine);
 
 									if (layout != null)
@@ -400,7 +400,7 @@ namespace SolbeTec.Inspector
 												categoryPanels = new Dictionary<string, InspectorCategoryPanel>();
 											}
 											categoryPanels.Add(childElement.Attribute.Category, catPanel);
-											catPanel.SetLocalisedNameAndTooltip(childElement.Attribute.Category);
+											catPanel.SetLocalisedNameAndTooltip(childElement.Attribute.Category, null);
 											AddElementToParent(catPanel, _parent, childElement.Attribute.SameLine);
 
 											if (layout != null)
@@ -519,7 +519,7 @@ namespace SolbeTec.Inspector
 			{
 				var labelPanel = new LabeledInspectorPanel();
 				labelPanel.StyleName = _first ? "inspector_category_first" : "inspector_separator_inbetween";
-				labelPanel.SetLocalisedNameAndTooltip(_label);
+				labelPanel.SetLocalisedNameAndTooltip(_label, null);
 				labelPanel.LabelStyle = "label_deactivated";
 
 				var sep = new HorizontalSeparator();
@@ -763,7 +763,7 @@ namespace SolbeTec.Inspector
 			}
 
 			// fallback to an empty gadget if no gadget is returned
-			GUIBase gad = (GUIBase)gadget ?? new ErrorInspectorPanel(_obj?.GetType().FullName ?? "'null'");
+			GUIBase gad = (GUIBase)gadget ?? new ErrorInspectorPanel(_obj?.GetType().FullName ?? "'null'", false);
 			// gadget has to be parented to gotten Bind to be executed
 			gad.Owner = ms_module; // by binding the inspector owner before we create any sub-panels, they'll pass it on to their sub-panels
 			gad.BindInspectable(attr);

@@ -845,11 +845,11 @@ namespace SolbeTec.Resources
 
                         if (Language.HasString(localisationKey))
                         {
-                            panel.SetLocalisedNameAndTooltip(localisationKey);
+                            panel.SetLocalisedNameAndTooltip(localisationKey, null);
                         }
                         else
                         {
-                            panel.SetNameAndTooltip(displayName);
+                            panel.SetNameAndTooltip(displayName, null);
                             // A missing localisation string falls back to the raw display name and
                             // is reported on the console.
                             Console.WriteLine("Missing effect string: {0}", localisationKey);
