@@ -785,12 +785,12 @@ namespace SolbeTec.Resources
 		/// For each frame.  Used when exporting the sprites and exposed in the resource tree.
 		/// </summary>
 		[SolbeTec.Inspector.InspectableIgnore]
-		public GMSpriteBitmap compositeImage
+		public GMSpriteImage compositeImage
 		{
-			get { return GetValue<GMSpriteBitmap>(mCompositeImage); }
-			set { SetValueAndThrowChange<GMSpriteBitmap>(value, ref mCompositeImage); }
+			get { return GetValue<GMSpriteImage>(mCompositeImage); }
+			set { SetValueAndThrowChange<GMSpriteImage>(value, ref mCompositeImage); }
 		}
-		private GMSpriteBitmap mCompositeImage = new GMSpriteBitmap();
+		private GMSpriteImage mCompositeImage = new GMSpriteBitmap();
 
 		[SolbeTec.Inspector.InspectableIgnore]
 		public ResourceList<GMSpriteImage> images

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 
@@ -16,6 +17,23 @@ namespace SolbeTec.Resources
 		/// </summary>
 		public static ImmutableArray<ResourceBase> FindRemoteResources(this GMProject _project)
 			=> _project.GetResources(ContainerSorting.None, true).Where(_r => _r.IsGhost()).ToImmutableArray();
+	}
+
+	public static class ExtensionsForResourceContainer
+	{
+		/// <summary>
+		/// _name, or the first of _name_1, _name_2... that no folder directly in the container is
+		/// called (case ignored). _defaultName says the name is the default group name rather than
+		/// one the user typed; both are made unique the same way.
+		/// </summary>
+		public static string MakeUniqueFolderName(this IResourceContainer _container, string _name, bool _defaultName)
+		{
+			var taken = new HashSet<string>(_container.GetResources(ContainerSorting.None, false).OfType<GMFolder>().Select(_f => _f.name), StringComparer.OrdinalIgnoreCase);
+			string candidate = _name;
+			for (int i = 1; taken.Contains(candidate); ++i)
+				candidate = ResourceBase.GetCandidateRenamedName(_name, i);
+			return candidate;
+		}
 	}
 
 	public static class ExtensionsForResourceBase

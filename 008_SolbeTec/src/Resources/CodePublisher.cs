@@ -153,7 +153,7 @@ namespace SolbeTec.Resources
                 return;
             GMProject project = ProjectManager.Current;
             project.OnResourceAdded += OnResourceAdded;
-            List<ResourceBase> resources = project.GetProjectResources(ContainerSorting.NonChildContainerFilter, false);
+            List<ResourceBase> resources = project.GetProjectResources(ContainerSorting.NonChildContainerFilter, false).ToList();
             for (int i = 0; i < resources.Count; i++)
             {
                 ResourceBase resource = resources[i];

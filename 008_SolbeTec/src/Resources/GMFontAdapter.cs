@@ -16,7 +16,6 @@ using SolbeTec.Graphics;
 
 using Core.CoreOS.FileAPI;
 
-using Size = SolbeTec.Core.Utils.Size;
 
 namespace SolbeTec.Resources
 {

@@ -200,7 +200,7 @@ namespace SolbeTec.Resources
 
         public GMEvent AddNewEvent(int _eventNum, int _subEventNum, GMObject _collisionObject, object _undoContext, string _fileContent = null)
         {
-            ProjectInfo pi = Resource.project;
+            GMProject pi = Resource.project;
             GMObject self = Resource as GMObject;
             GMEvent newEvent = null;
             // Returns null without recording undo if an identical event already exists. Callers
@@ -744,7 +744,7 @@ namespace SolbeTec.Resources
                 string file = ev.adapter<GMEventAdapter>().GetCodePath();
                 if (!ev.isDnD)
                 {
-                    SaveHelper.SaveCodeFile(file, forceSave: false, isModified: obj.isModified);
+                    SaveHelper.SaveCodeFile(file, false, obj.isModified);
                 }
                 else
                 {

@@ -2541,7 +2541,7 @@ namespace SolbeTec.Resources
                 string zpuf = (" /zpuf=\"" + MacroExpansion.Expand("${user_directory}")
                                     + "\"");
 
-                string machine = (Uno.Platform.OSType == Platform.OperatingSystem.Mac) ? "mac" : "win";
+                string machine = (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) ? "mac" : "win";
                 if (self.type == eGMSpriteType.SWF)
                 {
                     filename = MacroExpansion.Expand(self.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0]);
@@ -2750,7 +2750,7 @@ namespace SolbeTec.Resources
             GMSprite sprite = Resource as GMSprite;
             _tilesets = new List<GMTileSet>();
 
-            List<GMTileSet> tilesets = ResourcesHelper.RetrieveResourceListByType<GMTileSet>();
+            IEnumerable<GMTileSet> tilesets = ResourcesHelper.RetrieveResourceListByType<GMTileSet>();
             foreach (GMTileSet tileset in tilesets)
             {
                 if (tileset.spriteId == sprite && tileset.spriteNoExport)

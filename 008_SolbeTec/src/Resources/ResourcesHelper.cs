@@ -87,7 +87,7 @@ namespace SolbeTec.Resources
 
             // Scripts come first, then objects, timelines and rooms, so callers see files grouped
             // in that order.
-            foreach (var res in scriptResources.Concat(objectResources).Concat(timelineResources).Concat(roomResources))
+            foreach (var res in scriptResources.Concat<ResourceBase>(objectResources).Concat(timelineResources).Concat(roomResources))
             {
                 var list = res.adapter<ResourceAdapter>()?.GetAssociatedScriptFiles();
                 if (list != null)
@@ -717,7 +717,7 @@ namespace SolbeTec.Resources
                     }
                 }
                 
-                if (_project.AddResourceToProject(_newResource, _newResourceContainer, _serialiseNow: true))
+                if (_project.AddResourceToProject(_newResource, _newResourceContainer))
                 {
                     if (_saveProjectNow)
                         FileIO.RequestProjectSave();
