@@ -28,6 +28,29 @@ namespace SolbeTec.Resources
         }
 
         public virtual bool IsDeprecated => false;
+
+        /// <summary>
+        /// Reads an options file (a path relative to the project folder) as the options type its
+        /// "resourceType" names; null when the file can't be read or names no options type.
+        /// </summary>
+        public static GMOptionsBase CreateFromFile(string _projectDir, string _relPath)
+        {
+            string path = FileIO.PathCombine(_projectDir, _relPath);
+            try
+            {
+                string json = FileIO.ReadTextFile(path);
+                if (json == null) return null;
+                string typeName = Newtonsoft.Json.Linq.JObject.Parse(json).Value<string>("resourceType");
+                System.Type type = typeName == null ? null : SerialiseInfo.GetMetaData(typeName)?.type;
+                if (type == null || !typeof(GMOptionsBase).IsAssignableFrom(type)) return null;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, JSONSerialiseInfo.DefaultSettings) as GMOptionsBase;
+            }
+            catch (System.Exception e)
+            {
+                MessageIO.ShowDebugInfo("Could not read options " + path + ": " + e.Message);
+                return null;
+            }
+        }
         private string OptionsName => pathFinder.OptionsName;
         private string GetConfigFolderPath(string _configName = null)
         {

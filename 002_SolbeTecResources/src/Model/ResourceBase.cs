@@ -285,7 +285,7 @@ namespace SolbeTec.Resources
 		/// Moves one of the resource's files to the name it takes after a rename, in its new
 		/// directory. True when nothing had to move.
 		/// </summary>
-		protected bool RenameResourceFile(string _newName, string _oldFile, string _newFile)
+		public bool RenameResourceFile(string _newName, string _oldFile, string _newFile)
 		{
 			if (!IsActive || project == null) return true;
 			string projectDir = FileIO.FolderName(ProjectInfo.GetProjectPath(project));

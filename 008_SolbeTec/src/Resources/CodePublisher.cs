@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;

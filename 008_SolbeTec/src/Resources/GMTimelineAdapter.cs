@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 
 using SolbeTec.Core.Utils;
+using SolbeTec.FileAPI;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor;
 using SolbeTec.Utils;

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Resources.YYPSerialiser.Versioning;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 
