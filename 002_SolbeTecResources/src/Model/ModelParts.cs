@@ -451,6 +451,8 @@ namespace SolbeTec.Resources
 
 		public TileMap() : this(0, 0) { }
 		public TileMap(int _width, int _height) { Tiles = new uint[Math.Max(0, _width), Math.Max(0, _height)]; }
+		/// <summary>A copy of another map with its own tile array (a cloned layer's tiles).</summary>
+		public TileMap(TileMap _other) : this(0, 0) { if (_other?.Tiles != null) Tiles = (uint[,])_other.Tiles.Clone(); }
 		public TileMap(uint[,] _tiles) { Tiles = _tiles ?? new uint[0, 0]; }
 
 		public uint this[int _x, int _y]

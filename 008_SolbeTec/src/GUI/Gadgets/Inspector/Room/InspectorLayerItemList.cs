@@ -397,7 +397,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                 return;
             }
             m_exportCheck.BindModelObject(_item);
-            IdReference objRef = null;
+            ResourceBase objRef = null;
             // Picks whichever reference this item type holds; other item types leave it null.
             if (_item is GMRSpriteGraphic) {
                 objRef = ((GMRSpriteGraphic)_item).spriteId;
