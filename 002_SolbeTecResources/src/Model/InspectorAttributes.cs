@@ -193,6 +193,22 @@ namespace SolbeTec.Inspector
 		}
 	}
 
+	/// <summary>
+	/// A button an inspector extension adds to an object's inspector: its label, the name of the
+	/// extension's method it runs (given the inspected object), and the layout it is shown with.
+	/// </summary>
+	public class InspectableExtMethodAttribute : InspectableAttribute
+	{
+		public string Method { get; private set; }
+
+		public InspectableExtMethodAttribute(string _label, string _method, string _customLayout)
+			: base(_label)
+		{
+			Method = _method;
+			CustomLayout = _customLayout;
+		}
+	}
+
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Method)]
 	public class InspectableIgnoreAttribute : Attribute { }
 

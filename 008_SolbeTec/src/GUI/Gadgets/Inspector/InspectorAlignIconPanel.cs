@@ -44,7 +44,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			{
 				m_buttons[index] = this.FindGadget<Button>(names[index]);
 
-				eAlignAxis axis = index < 4 ? eAlignAxis.alignX : eAlignAxis.alignY;
+				eAlignAxis axis = index < 4 ? eAlignAxis.Horizontal : eAlignAxis.Vertical;
 				// index & 3 gives 0..3 in both groups, so "valign_top" (index 4) gets the same op
 				// as "halign_left" (index 0).
 				eAlignOp op = (eAlignOp)(index & 3);

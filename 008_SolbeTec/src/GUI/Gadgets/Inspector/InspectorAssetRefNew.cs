@@ -294,7 +294,7 @@ public class InspectorAssetRefNew : Grid, IInspectorInputGadget
     // A non-asset-ref attribute leaves m_resType null, so no type-specific setup happens and the
     // create button does nothing.
     InspectableAssetRefAttribute refAttr = _inspectable as InspectableAssetRefAttribute;
-    m_resType = refAttr?.ResourceType;
+    m_resType = refAttr?.AssetType;
 
     if (m_resType != null)
     {

@@ -3,6 +3,7 @@ using System.Linq;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
+using SolbeTec.Inspector;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {

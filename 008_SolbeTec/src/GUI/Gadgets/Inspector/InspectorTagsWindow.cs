@@ -374,7 +374,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 					var ordered = suggestions.OrderByDescending( _str => _str.StartsWith( candidate, StringComparison.OrdinalIgnoreCase ) ).ThenBy( _str => _str );
 					foreach ( string sugg in ordered )
 					{
-						list.Add( new CodeCompItem( FendaRen.Config.eSymbolType.None, sugg, null, null ) );
+						list.Add( new CodeCompItem( FendaRen.Config.eSymbolType.eNone, sugg, null, null ) );
 					}
 				}
 

@@ -89,7 +89,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         {
             if (m_sortMode == eMultiSortMode.Alphabetical)
                 return _in.OrderBy( _item => GetItemName(_item) );
-            else if (m_sortMode == eMultiSortMode.Grouped)
+            else if (m_sortMode == eMultiSortMode.AssetType)
                 return _in.OrderBy( _item => GetItemTypeName(_item) )
                            .ThenBy( _item => GetItemName(_item) );
             else // eMultiSortMode.SelectionOrder

@@ -3,6 +3,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
+using SolbeTec.Inspector;
 
 
 namespace SolbeTec.GUI.Gadgets.Inspector.Room
