@@ -148,6 +148,8 @@ namespace SolbeTec.Graphics
 		Middle = 1 << 2,
 		Bottom = 1 << 3,
 		LimitWidth = 1 << 4,
+		/// <summary>Text placed by its top, as the renderer has no baseline placement.</summary>
+		Baseline = Top,
 
 		// The names other parts of the program use for the same values.
 		LEFT = Left,
@@ -172,6 +174,7 @@ namespace SolbeTec.Graphics
 		fa_middle = Middle,
 		kFontAlignVCentre = Middle,
 		BOTTOM = Bottom,
+		End = Bottom,
 	}
 
 	/// <summary>Font style bits; they share their values with FreeType's style flags.</summary>

@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 namespace SolbeTec
 {
 	/// <summary>
-	/// One pixel of sprite image data as it lies in memory: red, green, blue and alpha bytes, so a
-	/// uint pixel buffer can be read and written channel by channel.
+	/// One pixel of a sprite image as it lies in memory: red, green, blue and alpha bytes in
+	/// that order (a uint of the image data read through a pointer).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SprPix
