@@ -41,6 +41,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector {
         public EventListBox()
             : base() {
             AllowInspectableBinding = true;
+            AllowMultiSelect = true;
             StyleName = "ins_eventlist_style";
         }
 
@@ -86,11 +87,11 @@ namespace SolbeTec.GUI.Gadgets.Inspector {
             }
         }
 
-        protected override GUIBase CreateItemGadget(GMEvent _item) {
+        protected override GUIBase CreateItemGadget() {
             return new EventItemGadget();
         }
 
-        protected override void InitItemGadget(GUIBase _gadget, GMEvent _item) {
+        protected override void InitItemGadget(GUIBase _gadget, GMEvent _item, bool _itemNewThisTime) {
             EventItemGadget gadget = _gadget as EventItemGadget;
             GMEvent ev = _item;
 
@@ -101,17 +102,13 @@ namespace SolbeTec.GUI.Gadgets.Inspector {
             gadget.Setup(ev);
         }
 
-        protected override IList<GMEvent> SortFilterItems(IList<GMEvent> _in) {
+        protected override IEnumerable<GMEvent> SortFilterItems(IEnumerable<GMEvent> _in) {
             // Sorts a copy so the caller's list keeps its own order.
             List<GMEvent> ret = _in.ToList();
 
             EventNames.SortEventList(ret);
 
             return ret;
-        }
-
-        protected override bool AllowMultiSelect() {
-            return true;
         }
 
         protected override int RowHeight() {

@@ -53,8 +53,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             m_addEventButton.OnButtonClick += Menu_AddNewEvent;
 
-            m_eventListBox.OnItemDoubleClicked += OnItemDoubleClicked;
-            m_eventListBox.OnRequestContextMenu += ShowContextMenu;
+            m_eventListBox.OnItemDoubleClicked += (_item, _gadget, _pos) => OnItemDoubleClicked(_item);
+            // ShowContextMenu builds and shows the menu itself, so the list box is handed none.
+            m_eventListBox.GetContextMenu = _selected => { ShowContextMenu(_selected.FirstOrDefault()); return null; };
 
             // Must run after the list box exists, since it saves the box's starting colour to
             // restore after a drag.

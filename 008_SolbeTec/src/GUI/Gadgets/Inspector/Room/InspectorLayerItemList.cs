@@ -67,7 +67,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
         public InspectorLayerAssetsList() : base() {
             m_assetsListBox = new AssetsListBox(this);
             AddChildGadget(m_assetsListBox);
-            m_assetsListBox.OnItemDoubleClicked += _item => SelectRoomItem(_item);
+            m_assetsListBox.OnItemDoubleClicked += (_item, _gadget, _pos) => SelectRoomItem(_item);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
         public InspectorLayerInstancesList() : base() {
             m_listBox = new InstancesListBox(this);
             AddChildGadget(m_listBox);
-            m_listBox.OnItemDoubleClicked += _item => SelectRoomItem(_item);
+            m_listBox.OnItemDoubleClicked += (_item, _gadget, _pos) => SelectRoomItem(_item);
         }
 
         /// <summary>
@@ -125,6 +125,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
 
         public AssetsListBox(InspectorLayerItemList _owner) : base() {
             m_owner = _owner;
+            AllowMultiSelect = true;
+            AllowReorder = true;
             StyleName = "ins_roomitemlist_style";
         }
 
@@ -144,14 +146,6 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             }
         }
 
-        protected override bool AllowMultiSelect() {
-            return true;
-        }
-
-        protected override bool AllowReorder() {
-            return true;
-        }
-
         protected override int RowHeight() {
             return RoomItemGadget.kHeight;
         }
@@ -164,7 +158,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             }, m_owner.ModuleOwner);
         }
 
-        protected override void OnDelete(IList<GMRItem> _deleteList) {
+        protected override bool OnDelete(IList<GMRItem> _deleteList) {
             UndoManager.DoUndoableAction("Delete layer instances", Layer, () => {
                 // Removes the deleted items from the layer first, then deletes each one, all
                 // within a single undo step.
@@ -174,13 +168,14 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                     item.Delete();
                 }
             }, m_owner.ModuleOwner);
+            return true;
         }
 
-        protected override GUIBase CreateItemGadget(GMRItem _item) {
+        protected override GUIBase CreateItemGadget() {
             return new RoomItemGadget();
         }
 
-        protected override void InitItemGadget(GUIBase _gadget, GMRItem _item) {
+        protected override void InitItemGadget(GUIBase _gadget, GMRItem _item, bool _itemNewThisTime) {
             RoomItemGadget gadget = _gadget as RoomItemGadget;
             if (gadget == null || _item == null) {
                 return;
@@ -264,6 +259,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
 
         public InstancesListBox(InspectorLayerItemList _owner) : base() {
             m_owner = _owner;
+            AllowMultiSelect = true;
+            AllowReorder = true;
             StyleName = "ins_roomitemlist_style";
         }
 
@@ -283,16 +280,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             }
         }
 
-        protected override bool AllowMultiSelect() {
-            return true;
-        }
-
         protected override int RowHeight() {
             return RoomItemGadget.kHeight;
-        }
-
-        protected override bool AllowReorder() {
-            return true;
         }
 
         protected override void OnReorder(IList<GMRInstance> _newOrder) {
@@ -301,7 +290,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             }, m_owner.ModuleOwner);
         }
 
-        protected override void OnDelete(IList<GMRInstance> _deleteList) {
+        protected override bool OnDelete(IList<GMRInstance> _deleteList) {
             UndoManager.DoUndoableAction("Delete layer instances", Layer, () => {
                 // Removes the instances from the layer, then deletes each one, all within a single
                 // undo step.
@@ -311,13 +300,14 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                     item.Delete();
                 }
             }, m_owner.ModuleOwner);
+            return true;
         }
 
-        protected override GUIBase CreateItemGadget(GMRInstance _item) {
+        protected override GUIBase CreateItemGadget() {
             return new RoomItemGadget();
         }
 
-        protected override void InitItemGadget(GUIBase _gadget, GMRInstance _item) {
+        protected override void InitItemGadget(GUIBase _gadget, GMRInstance _item, bool _itemNewThisTime) {
             RoomItemGadget gadget = _gadget as RoomItemGadget;
             if (gadget == null || _item == null) {
                 return;
