@@ -363,7 +363,7 @@ namespace SolbeTec.Resources
             }
         }
 
-        public void ConvertEventDndType(GMEvent _event, Action<bool> _onComplete)
+        public void ConvertEventDndType(GMEvent _event, Action<bool> _onComplete = null)
         {
             if (_event == null)
                 return;

@@ -79,7 +79,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             {
                 Result result = new Result();
                 // subId tells the editor which event to focus when it opens.
-                result.subId = _item.id;
+                result.subresource = _item;
             
                 Command.execute("open_object_editor", new object[]{new List<IdReference> {targetObject.id}, result});
             }
@@ -319,7 +319,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             if (parentEvent != null && parentObject != null)
             {
                 Result result = new Result();
-                result.subId = parentEvent.id;
+                result.subresource = parentEvent;
 
                 Command.execute("open_object_editor", new object[]{new List<IdReference> {parentObject.id}, result});
             }
