@@ -39,5 +39,6 @@ namespace SolbeTec.GMDebug.Debugger.Types
 		eDSMap = eDS_Map,
 		eDSGrid = eDS_Grid,
 		eDSPriority = eDS_Priority,
+		DS_TYPE_UNKNOWN = eNone,
 	}
 }
