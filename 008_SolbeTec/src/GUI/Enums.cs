@@ -29,6 +29,7 @@ namespace SolbeTec.GUI
         Margin = 0,
         Content = 1,
         Clip = 2,
+        Padding = Content,
         Total = 3,
     }
 
@@ -63,6 +64,7 @@ namespace SolbeTec.GUI
     {
         None = 0,
         HandleMouseEvents = 1,
+        AcceptsMouse = HandleMouseEvents,
         AllowRender = 2,
         AllowClientRenderEvent = 4,
         ForcePostRender = 8,
@@ -91,6 +93,7 @@ namespace SolbeTec.GUI
     {
         Error = -1,
         Identical = 0,
+        HasValue = Identical,
         Differing = 1,
         Disallowed = 2,
     }
@@ -131,5 +134,19 @@ namespace SolbeTec.GUI
         public const int Top = (int)eGUIEdge.Top;
         public const int Right = (int)eGUIEdge.Right;
         public const int Bottom = (int)eGUIEdge.Bottom;
+    }
+}
+
+namespace SolbeTec.GUI
+{
+    /// <summary>
+    /// The edges of a gadget's inner border (its clip insets), in the order of eGUIEdge.
+    /// </summary>
+    public enum eInnerBorder : int
+    {
+        Left = eGUIEdge.Left,
+        Top = eGUIEdge.Top,
+        Right = eGUIEdge.Right,
+        Bottom = eGUIEdge.Bottom,
     }
 }
