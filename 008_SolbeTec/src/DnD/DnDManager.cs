@@ -11,6 +11,7 @@ using System.Xml;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.DnD.Arguments;
 using SolbeTec.DnD.Definitions;
 using SolbeTec.DnD.Definitions.Utils;
 using SolbeTec.FileAPI;

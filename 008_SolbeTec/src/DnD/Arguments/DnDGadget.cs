@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD.Constraints;
+using SolbeTec.DnD.Definitions;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -89,7 +90,22 @@ namespace SolbeTec.DnD.Arguments
                     OnInputValueAccepted.Throw(newValue);
                 if (m_onValueChanged.HasListeners)
                     m_onValueChanged.Throw(ValueToString());
+                // The node hears of value edits through OnPropertyChanged; SetInputValue keeps quiet.
+                if (!m_bSettingQuietly && m_onPropertyChanged.HasListeners)
+                    m_onPropertyChanged.Throw(this, "InputValue", newValue);
             }
+        }
+
+        bool m_bSettingQuietly;
+
+        /// <summary>
+        /// Sets the value as InputValue does, but the node is not told (no document to change).
+        /// </summary>
+        public void SetInputValue(T _value)
+        {
+            m_bSettingQuietly = true;
+            try { InputValue = _value; }
+            finally { m_bSettingQuietly = false; }
         }
 
         //---------------------------------------------------------------------------
