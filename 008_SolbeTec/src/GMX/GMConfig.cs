@@ -579,7 +579,7 @@ namespace SolbeTec.GMX
                     for (int i = existingAudioGroups.Count; i < index + 1; i++)
                     {
                         // create the object and set them all to "Default0, Default1, ..."
-                        existingAudioGroups.Add(ModelManager.CreateObject<GMAudioGroup_Model>("GMAudioGroup"));
+                        existingAudioGroups.Add(IDE.ModelManager.CreateObject<GMAudioGroup_Model>("GMAudioGroup"));
                         existingAudioGroups[existingAudioGroups.Count - 1].groupName = "Default" + i;
                         needToAdd = true;
                     }
@@ -641,7 +641,7 @@ namespace SolbeTec.GMX
                     for (int i = existingTexGroups.Count; i < index + 1; i++)
                     {
                         // create the object and set them all to "Default0, Default1, ..."
-                        existingTexGroups.Add(ModelManager.CreateObject<GMTextureGroup_Model>("GMTextureGroup"));
+                        existingTexGroups.Add(IDE.ModelManager.CreateObject<GMTextureGroup_Model>("GMTextureGroup"));
                         existingTexGroups[existingTexGroups.Count - 1].groupName = "Default" + i;
                         needToAdd = true;
                     }

@@ -35,11 +35,13 @@ namespace SolbeTec.GMX
 
                     // This one-shot handler records the first controller added while the extension
                     // file is parsed and then unsubscribes itself.
-                    ResourceManager.OnAdd += (ControllerBase _controller) =>
+                    NewResourceDelegate onAdd = null;
+                    onAdd = (ControllerBase _controller) =>
                     {
-                        ResourceManager.OnAdd.RemoveThis();
+                        ResourceManager.OnAdd -= onAdd;
                         extensionResource = _controller as GMExtension_Controller;
                     };
+                    ResourceManager.OnAdd += onAdd;
 
                     var parseSuccess = ext.ReadFromFile((string)_result, null, gmxFile);
 
