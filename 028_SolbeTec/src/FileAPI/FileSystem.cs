@@ -1275,5 +1275,37 @@ namespace SolbeTec.FileAPI
             }
             return convertedPath;
         }
+
+        /// <summary>
+        /// Maps a path for operations on deep folder trees: on Windows the extended-length form
+        /// ("\\?\" before the full path), elsewhere the full path. The mapping is handed to
+        /// _oncomplete at once; EndLongPath releases it.
+        /// </summary>
+        public static IFileRequest BeginLongPath(string _path, FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror)
+        {
+            var request = new FileRequest();
+            try
+            {
+                string full = Path.GetFullPath(PlatformSafePath(MacroExpansion.Expand(_path)));
+                if (OperatingSystem.IsWindows() && !full.StartsWith(@"\\?\"))
+                    full = @"\\?\" + full;
+                request.Result = FileError.OK;
+                _oncomplete?.Invoke(full, null);
+            }
+            catch (Exception e)
+            {
+                request.Result = FileError.InvalidRequest;
+                _onerror?.Invoke(FileError.InvalidRequest, e.Message, null);
+            }
+            return request;
+        }
+
+        /// <summary>
+        /// Releases a mapping made by BeginLongPath; nothing is held, so it completes at once.
+        /// </summary>
+        public static IFileRequest EndLongPath(string _mappedPath)
+        {
+            return new FileRequest { Result = FileError.OK };
+        }
     }
 }
