@@ -371,7 +371,7 @@ namespace SolbeTec.GMX
                 FileSystem.BeginLongPath(_destDir, (_mappedDest, _udDest) =>
                 {
                     mappedDest = (String)_mappedDest;
-                    FileSystem.CopyDirectory(mappedSrc, mappedDest).wait();
+                    FileSystem.CopyDirectory(mappedSrc, mappedDest, null, null, 0, null).wait();
                 }, null).wait();
                 FileSystem.EndLongPath(mappedDest).wait();
             }, null).wait();
