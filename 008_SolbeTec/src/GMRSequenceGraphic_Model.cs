@@ -9,6 +9,8 @@ using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
 using SolbeTec.Resources;
+using ChangedEventCallback = SolbeTec.MVC.ChangedEventCallback;
+using DeleteEventCallback = SolbeTec.MVC.DeleteEventCallback;
 #pragma warning disable 1570,1584,1591,1573,0219
 // ====================================================================================================================
 namespace

@@ -30,6 +30,7 @@ namespace Licensing
 		{
 			m_Entries = _entries ?? new Dictionary<string, string>();
 			Validated = _validated;
+			LocalisedReason = LocalisedDetailedReason = _validated ? "License_Reason_Validated" : "License_Reason_NotValidated";
 
 			string key = m_Entries.ContainsKey("Addons") ? "Addons" : "components";
 			char split = key == "Addons" ? '.' : ';';
@@ -97,6 +98,42 @@ namespace Licensing
 		}
 
 		internal Dictionary<string, string> GetDeniedFeatures()
+		{
+			return new Dictionary<string, string>();
+		}
+
+		/// <summary>Why the licence is in its state, as a language key (and its details).</summary>
+		internal string LocalisedReason { get; private set; }
+		internal string LocalisedDetailedReason { get; private set; }
+		internal object[] LocalisedDetailedReasonArgs { get; private set; }
+
+		/// <summary>The login code's names: the state (A), the reasons (f, G, g) and setting them (B, b).</summary>
+		internal bool A() { return Validated; }
+		internal string f() { return LocalisedReason; }
+		internal string G() { return LocalisedDetailedReason; }
+		internal object[] g() { return LocalisedDetailedReasonArgs; }
+		internal void B(string _reason) { LocalisedReason = _reason; }
+		internal void b(string _detailedReason) { LocalisedDetailedReason = _detailedReason; LocalisedDetailedReasonArgs = null; }
+
+		/// <summary>The platform modules the validated licence lists (empty without one).</summary>
+		internal List<string> GetPlatformModules()
+		{
+			return Validated ? new List<string>(m_Modules) : new List<string>();
+		}
+
+		internal List<string> getTargets()
+		{
+			return GetPlatformModules();
+		}
+
+		/// <summary>The feature flags the validated licence turns on, keyed by name.</summary>
+		internal Dictionary<string, string> GetFeatureFlagsAndConfigs()
+		{
+			return GetSupportedFeatures();
+		}
+
+		/// <summary>The licence carries no configurations of its own.</summary>
+		internal Dictionary<string, string> GetConfigs()
 		{
 			return new Dictionary<string, string>();
 		}

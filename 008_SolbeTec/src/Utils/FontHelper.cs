@@ -12,10 +12,10 @@ namespace SolbeTec.Utils
 			_descriptor.Hinting = LoadTarget.Normal; //(set to 0 before switch just in case)
 			switch(_font.hinting)
 			{
-			case eFontHinting.eFontHinting_Normal:
+			case eFontHinting.Normal:
 				_descriptor.Hinting = LoadTarget.Mono;
 				break;
-			case eFontHinting.eFontHinting_Light:
+			case eFontHinting.Light:
 				_descriptor.Hinting = LoadTarget.Light;
 				break;
 			default:
@@ -27,19 +27,19 @@ namespace SolbeTec.Utils
 			// Each model bit turns on its SharpFont flag. Conflicting bits such as no-autohint and
 			// force-autohint are passed on together, unchanged.
 			LoadFlags lFlags = LoadFlags.Default;
-			if ((lOps & eGlyphOperations.OPERATION_NO_HINTING) != 0)
+			if ((lOps & eGlyphOperations.DisableHinting) != 0)
 			{
                 lFlags |= LoadFlags.NoHinting;
             }
-			if ((lOps & eGlyphOperations.OPERATION_NO_AUTOHINT) != 0)
+			if ((lOps & eGlyphOperations.DisableAutoHinting) != 0)
 			{
 				lFlags |= LoadFlags.NoAutohint;
 			}
-			if ((lOps & eGlyphOperations.OPERATION_FORCE_AUTOHINT) != 0)
+			if ((lOps & eGlyphOperations.PreferAutoHinting) != 0)
 			{
 				lFlags |= LoadFlags.ForceAutohint;
 			}
-			if ((lOps & eGlyphOperations.OPERATION_NO_SCALE) != 0)
+			if ((lOps & eGlyphOperations.NoScale) != 0)
 			{
 				lFlags |= LoadFlags.NoScale;
 			}
@@ -47,21 +47,21 @@ namespace SolbeTec.Utils
 			
 			// Only GM23 overrides the default GM80 interpreter.
 			_descriptor.Interpreter = eSupportedInterpreters.GM80; //(set before switch just in case)
-			if (_font.interpreter == eFontInterpreter.eFontInterpreter_GM23)
+			if (_font.interpreter == eFontInterpreter.TrueType35)
 			{
 				_descriptor.Interpreter = eSupportedInterpreters.GM23;
 			}
 			
-			_descriptor.WarpHinting = 0 != (lOps & eGlyphOperations.OPERATION_WARP_HINTING);
+			_descriptor.WarpHinting = 0 != (lOps & eGlyphOperations.Warping);
 			
 			// Values not listed keep the default rounding.
 			_descriptor.PointConversion = ePointToIntRounding.Default; //(set to 0 before switch just in case)
 			switch(_font.pointRounding)
 			{
-			case eFixedPointRounding.eFixedPointRounding_Nearest:
+			case eFixedPointRounding.Round:
 				_descriptor.PointConversion = ePointToIntRounding.Rounding;
 				break;
-			case eFixedPointRounding.eFixedPointRounding_Ceiling:
+			case eFixedPointRounding.Ceil:
 				_descriptor.PointConversion = ePointToIntRounding.Ceiling;
 				break;
 			default:
@@ -69,7 +69,7 @@ namespace SolbeTec.Utils
 			}
 			
 			// Only AllKerns turns kerning on; every other setting leaves it off.
-			if (_font.applyKerning == eApplyKerning.AllKerns)
+			if (_font.applyKerning == eApplyKerning.On)
 			{
 				_descriptor.ApplyKerning = true;
 			}
