@@ -279,6 +279,11 @@ namespace SolbeTec.Resources
 		private ResourceList<string> m_filters = new ResourceList<string>();
 		[DataMember]
 		public ResourceList<string> filters { get { return GetValue(m_filters); } set { SetValueAndAlwaysThrowChange(value, ref m_filters); } }
+		private ResourceBase m_resource;
+		/// <summary>The asset an asset-typed variable holds.</summary>
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public ResourceBase resource { get { return GetValue(m_resource); } set { UpdateResourceReference(value, ref m_resource); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool NameMustBeUnique() => false;
@@ -302,6 +307,11 @@ namespace SolbeTec.Resources
 		private string m_value;
 		[DataMember]
 		public string value { get { return GetValue(m_value); } set { SetValueAndThrowChange(value, ref m_value); } }
+		private ResourceBase m_resource;
+		/// <summary>The asset an asset-typed variable holds.</summary>
+		[DataMember]
+		[JsonConverter(typeof(ResourceLinkConverter))]
+		public ResourceBase resource { get { return GetValue(m_resource); } set { UpdateResourceReference(value, ref m_resource); } }
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool NameMustBeUnique() => false;
@@ -675,6 +685,10 @@ namespace SolbeTec.Resources
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("animcurves", _name ?? name ?? string.Empty);
 
 		public GMAnimCurveChannel GetChannel(int _index) => _index >= 0 && _index < channels.Count ? channels[_index] : null;
+
+		/// <summary>The colours new channels take in turn (packed as the channels store them).</summary>
+		private static readonly uint[] DEFAULT_CHANNEL_COLOURS = { 0xFFC0690C, 0xFF2C26CE, 0xFF0CC03F, 0xFF0FF0ED, 0xFF0C98F1, 0xFFE90CF1, 0xFFE93CAE };
+		public uint[] DefaultChannelColours => DEFAULT_CHANNEL_COLOURS;
 
 		/// <summary>A curve kept inside a keyframe rather than as an asset of the project.</summary>
 		public bool IsEmbedded => !(parent is GMFolder) && !(parent is GMProject) && parent != null;

@@ -82,6 +82,20 @@ namespace SolbeTec.Inspector
 			Order = order;
 		}
 
+		/// <summary>
+		/// A label and an order, without a tooltip.
+		/// </summary>
+		public InspectableAttribute(string _label, int order) : this(_label, null, order)
+		{
+		}
+
+		/// <summary>
+		/// An order given as an unsigned literal (e.g. 0x154Cul).
+		/// </summary>
+		public InspectableAttribute(string _label, string _tooltip, ulong order) : this(_label, _tooltip, (int)order)
+		{
+		}
+
 		public Type GetTargetType()
 		{
 			if (AttachedProperty != null) return AttachedProperty.PropertyType;
@@ -159,6 +173,14 @@ namespace SolbeTec.Inspector
 	public class InspectableLowerBoundAttribute : InspectableAttribute
 	{
 		public float LowerBound { get; set; }
+	}
+
+	/// <summary>
+	/// An inspectable number with only an upper limit.
+	/// </summary>
+	public class InspectableUpperBoundAttribute : InspectableAttribute
+	{
+		public float UpperBound { get; set; }
 	}
 
 	/// <summary>

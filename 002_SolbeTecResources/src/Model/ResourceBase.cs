@@ -22,6 +22,28 @@ namespace SolbeTec.Resources
 		public delegate void OnProgressBarUpdate(float _progress);
 
 		/// <summary>
+		/// What a project save reports to: success, progress, and failure with its exception; and
+		/// whether every resource is written (a full save) and what started it.
+		/// </summary>
+		public class SaveParameters
+		{
+			public OnLoadSaveSuccess OnSuccess { get; }
+			public OnProgressBarUpdate OnUpdate { get; }
+			public Action<ResourceBase, Exception> OnFailed { get; }
+			public bool IsFullSave { get; }
+			public string SaveFrom { get; }
+
+			public SaveParameters(OnLoadSaveSuccess _onSuccess, OnProgressBarUpdate _onUpdate, Action<ResourceBase, Exception> _onFailed, bool _isFullSave = false, string _saveFrom = null)
+			{
+				OnSuccess = _onSuccess;
+				OnUpdate = _onUpdate;
+				OnFailed = _onFailed;
+				IsFullSave = _isFullSave;
+				SaveFrom = _saveFrom;
+			}
+		}
+
+		/// <summary>
 		/// A reference that was patched in after loading: the resource and the property it went into.
 		/// </summary>
 		public class SIdRefProp
@@ -137,6 +159,8 @@ namespace SolbeTec.Resources
 		[InspectableIgnore] public ResourceState State { get; set; } = ResourceState.Created;
 		[InspectableIgnore] public bool IsActive => State == ResourceState.Active || State == ResourceState.Undoing || State == ResourceState.Redoing;
 		[InspectableIgnore] public bool isDirty { get; set; }
+		/// <summary>Whether the resource has changes not yet saved (the same flag as isDirty).</summary>
+		[InspectableIgnore] public bool isModified => isDirty;
 		[InspectableIgnore] public bool needsRefresh { get; set; }
 		[InspectableIgnore] public bool hasDisappearedFromDisk { get; set; }
 		[InspectableIgnore] public int sortOrder { get; set; }
@@ -208,6 +232,9 @@ namespace SolbeTec.Resources
 		public virtual bool IsGhost() => false;
 
 		public bool IsInPrefabProject() => false;
+
+		/// <summary>For a ghost, the prefab package file it was read from; null otherwise.</summary>
+		public ResourceGhostInfo ResourceGhostInfo { get; set; }
 
 		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
 		public void WhileNotWatchingFilesDo(Action _action)
@@ -432,7 +459,7 @@ namespace SolbeTec.Resources
 
 		public virtual void PostDuplicate(ResourceBase _from) { }
 
-		public string MakeUniqueResourceName(string _name, Type _type)
+		public string MakeUniqueResourceName(string _name, Type _type = null)
 		{
 			GMProject p = project;
 			string baseName = _name ?? _type.Name;
@@ -481,6 +508,72 @@ namespace SolbeTec.Resources
 
 		/// <summary>Saves with no callbacks.</summary>
 		public void Save() => Save(null, null, null);
+
+		/// <summary>Adds a tag the resource does not carry yet.</summary>
+		public void AddTag(string _tag)
+		{
+			if (string.IsNullOrEmpty(_tag)) return;
+			if (tags == null) tags = new List<string>();
+			if (tags.Contains(_tag)) return;
+			tags.Add(_tag);
+			Throw_Change(nameof(tags));
+		}
+
+		/// <summary>
+		/// The other resources this one links to (a sprite's texture group, an object's sprite and
+		/// parent object, the objects a room places...), found through the links of its saved members
+		/// and of the parts it holds; the folder it sits in is not one.
+		/// </summary>
+		public IEnumerable<ResourceBase> GetDependentResources()
+		{
+			var found = new List<ResourceBase>();
+			CollectLinks(this, found, new HashSet<object>());
+			found.Remove(this);
+			return found;
+		}
+
+		private static void CollectLinks(object _obj, List<ResourceBase> _found, HashSet<object> _seen)
+		{
+			if (_obj == null || !_seen.Add(_obj)) return;
+			foreach (var prop in _obj.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+			{
+				// The folder a resource sits in is its place in the tree, not something it uses.
+				if (prop.Name == nameof(parent) || prop.GetIndexParameters().Length > 0 || !Attribute.IsDefined(prop, typeof(DataMemberAttribute))) continue;
+				object value;
+				try { value = prop.GetValue(_obj); } catch (Exception) { continue; }
+				bool isLink = (Attribute.GetCustomAttribute(prop, typeof(JsonConverterAttribute)) as JsonConverterAttribute)?.ConverterType == typeof(ResourceLinkConverter);
+				if (value is ResourceBase res)
+				{
+					if (!isLink) CollectLinks(res, _found, _seen);
+					else if (!_found.Contains(res)) _found.Add(res);
+				}
+				else if (value is System.Collections.IEnumerable list && !(value is string))
+				{
+					foreach (object item in list)
+						if (item is ResourceBase part) CollectLinks(part, _found, _seen);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Every resource type with the version it is saved at, as a JSON object of type name to
+		/// version, in UTF-8 (the file the outside project tool is given).
+		/// </summary>
+		public static byte[] ResourceVersionsAsJsonFileImage()
+		{
+			var versions = new SortedDictionary<string, string>();
+			foreach (SerialiseMetaData md in SerialiseInfo.MetaData())
+			{
+				if (md?.type == null || md.type.IsAbstract || !typeof(ResourceBase).IsAssignableFrom(md.type)) continue;
+				try
+				{
+					if (ResourceActivator.CreateInstance(md.type) is ResourceBase res)
+						versions[md.type.Name] = res.resourceVersion;
+				}
+				catch (Exception) { }
+			}
+			return System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(versions, Formatting.Indented));
+		}
 
 		public static T Deserialise<T>(string _path) where T : ResourceBase
 		{

@@ -3,10 +3,8 @@ namespace SolbeTec.MVCFormat
     using global::System.Collections;
     using global::System.Collections.Generic;
     using global::System.Runtime.Serialization;
-    using global::Core.Log;
     using Core.Utils;
 
-    using SolbeTec.Core.CodeUtils;
     using SolbeTec.MVC;
     using MVCVersion   = MVC.MVCVersion;
 	using System;

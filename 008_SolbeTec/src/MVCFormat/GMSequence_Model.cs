@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.MVC;
 using SolbeTec.Sequences;
+using SequenceExtensionManager = SolbeTec.MVC.Sequences.SequenceExtensionManager;
 
 namespace SolbeTec.MVCFormat
 {
@@ -860,7 +861,7 @@ namespace SolbeTec.MVCFormat
         public eResource supportedResourceFilter
         {
             get { return eResource.Animcurve | eResource.Game | eResource.Object | eResource.Particle | eResource.Room |
-                         eResource.Script | eResource.Sound | eResource.Sprite | eResource.Sequence | eResource.Tileset | eResource.Timeline;
+                         eResource.Script | eResource.Sound | eResource.Sprite | eResource.Sequence | eResource.TileSet | eResource.Timeline;
             }
             set
             {

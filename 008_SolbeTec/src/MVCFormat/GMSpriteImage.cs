@@ -6,11 +6,9 @@ using System.Reflection;
 using SolbeTec.Core;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
-using SolbeTec.RTTI;
 using SolbeTec.Core.Utils;
 using System.Runtime.Serialization;
 using Microsoft.Win32;
-using Color = SolbeTec.Core.Color;
 using SolbeTec;
 using SolbeTec.Graphics;
 
@@ -315,7 +313,7 @@ namespace SolbeTec.MVCFormat
     {
       GMSpriteFrame_Model objectModel = SolbeTec.IDE.ms_ModelManager.FindObject<GMSpriteFrame_Model>(FrameId);
       if (objectModel != null)
-        return TextureManager.Load(objectModel.GetLayerPath(LayerId), global::Core.CoreOS.Graphics.RendererTextureFlags.none);
+        return TextureManager.Load(objectModel.GetLayerPath(LayerId), global::Core.CoreOS.Graphics.RendererTextureFlags.Default);
       return null;
     }
   }

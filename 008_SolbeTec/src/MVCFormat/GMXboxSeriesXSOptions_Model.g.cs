@@ -11,44 +11,12 @@ using System.Runtime.Serialization;
 using System.IO.Compression;
 using Core.CoreOS.FileAPI;
 using SolbeTec;
-using SolbeTec.IO;
 using SolbeTec.FileAPI;
-using SolbeTec.ProjectOps;
 using SolbeTec.Core;
-using SolbeTec.Core.Avatar;
-using SolbeTec.Core.Colours;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.Codering;
-using SolbeTec.Core.CodeErrors;
-using SolbeTec.Core.Dialog;
-using SolbeTec.Core.Enum;
-using SolbeTec.Core.ErrorTypes;
-using SolbeTec.Core.Export;
-using SolbeTec.Core.FileAPI;
-using SolbeTec.Core.google;
-using SolbeTec.Core.IDE;
-using SolbeTec.Core.IDE.Prefs;
-using SolbeTec.Core.IDE.Scintilla;
-using SolbeTec.Core.Localisation;
-using SolbeTec.Core.Localization;
-using SolbeTec.Core.Model;
-using SolbeTec.Core.Model.Convert;
-using SolbeTec.Core.Model.Definitions;
-using SolbeTec.Core.MVCFormat;
-using SolbeTec.Core.Preferences;
-using SolbeTec.Core.Project.DragDrop;
-using SolbeTec.Core.Project.Tree;
-using SolbeTec.Core.Serialize;
-using SolbeTec.Core.Shaders;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Json;
-using SolbeTec.Core.Utils.Json.Serialisation;
-using SolbeTec.Drawing;
-using SolbeTec.Json;
 using SolbeTec.MVC;
 using SolbeTec.MVCFormat;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Tree;
 using SolbeTec.Utils;
 namespace SolbeTec.MVCFormat {
     [DataContract]
@@ -886,27 +854,27 @@ namespace SolbeTec.MVCFormat {
 				option_xboxseriesxs_game_chat_slots = 4;
 			}
 
-			if (FileSystem.FileExists(option_xboxseriesxs_splash_screen).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_splash_screen).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_splash_screen = "${base_options_dir}\\xboxseriesxs\\SplashScreen.png";
 			}
 
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_store).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_store).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_store = "${base_options_dir}\\xboxseriesxs\\logos\\StoreLogo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_small).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_small).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_small = "${base_options_dir}\\xboxseriesxs\\logos\\SmallLogo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_medium).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_medium).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_medium = "${base_options_dir}\\xboxseriesxs\\logos\\Logo.png";
 			}
 				
-			if (FileSystem.FileExists(option_xboxseriesxs_logo_large).wait() == FileSystem.eResult.failure)
+			if (FileSystem.FileExists(option_xboxseriesxs_logo_large).wait() == global::Core.CoreOS.FileAPI.FileError.FileNotFound)
 			{
 				option_xboxseriesxs_logo_large = "${base_options_dir}\\xboxseriesxs\\logos\\LargeLogo.png";
 			}

@@ -4,7 +4,6 @@ using System;
 using SolbeTec.MVC;
 using SolbeTec.Inspector;
 using SolbeTec.Core;
-using SolbeTec.Inspector.PropertyGrid;
 using SolbeTec;
 
 namespace SolbeTec.MVCFormat
@@ -450,7 +449,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        eExecuteTypes m_exetype = eExecuteTypes.FUNCTION;
+        eExecuteTypes m_exetype = eExecuteTypes.EXE_FUNCTION;
 
         [DataMember]
         public eExecuteTypes exetype

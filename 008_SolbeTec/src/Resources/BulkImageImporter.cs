@@ -12,6 +12,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
+using static SolbeTec.Resources.OSDragAndDrop;
 
 // ReSharper disable FormatStringProblem
 
@@ -229,7 +230,7 @@ namespace SolbeTec.Resources
             // A name already used by a sprite gets a unique variant instead.
             if (ProjectInfo.Current.FindResourceByName(name, resType) is not null)
             {
-                name = ExtensionsForGMProject.MakeUniqueResourceName(ProjectInfo.Current, name, resType);
+                name = ProjectInfo.Current.MakeUniqueResourceName(name, resType);
                 
             }
             
@@ -238,7 +239,7 @@ namespace SolbeTec.Resources
 
             if (newSprite is not null)
             {
-                if (!newSprite.ImportyyImageFile(fi.filepath, fi.yyImage))
+                if (!newSprite.adapter<GMSpriteAdapter>().ImportImageFiles(new List<string> { fi.filepath }, new Dictionary<string, TelvoTia> { { fi.filepath, fi.yyImage } }))
                 {
                     // If the image cannot be imported, the new sprite is removed so no empty
                     // sprite stays in the project. A null return does not add the file to

@@ -30,7 +30,6 @@ namespace Licensing
 		{
 			m_Entries = _entries ?? new Dictionary<string, string>();
 			Validated = _validated;
-			LocalisedReason = LocalisedDetailedReason = _validated ? "License_Reason_Validated" : "License_Reason_NotValidated";
 
 			string key = m_Entries.ContainsKey("Addons") ? "Addons" : "components";
 			char split = key == "Addons" ? '.' : ';';
@@ -102,40 +101,37 @@ namespace Licensing
 			return new Dictionary<string, string>();
 		}
 
-		/// <summary>Why the licence is in its state, as a language key (and its details).</summary>
-		internal string LocalisedReason { get; private set; }
-		internal string LocalisedDetailedReason { get; private set; }
-		internal object[] LocalisedDetailedReasonArgs { get; private set; }
+		// ----------------------------------------------------------------------
+		// Why the licence is in its state (language keys, for the licence log)
+		// ----------------------------------------------------------------------
 
-		/// <summary>The login code's names: the state (A), the reasons (f, G, g) and setting them (B, b).</summary>
+		internal string LocalisedReason { get; set; } = string.Empty;
+		internal string LocalisedDetailedReason { get; set; } = string.Empty;
+		internal string[] LocalisedDetailedReasonArgs { get; set; }
+
 		internal bool A() { return Validated; }
 		internal string f() { return LocalisedReason; }
 		internal string G() { return LocalisedDetailedReason; }
-		internal object[] g() { return LocalisedDetailedReasonArgs; }
+		internal string[] g() { return LocalisedDetailedReasonArgs; }
+
+		/// <summary>A failed validation records its reason (B) and detail (b).</summary>
 		internal void B(string _reason) { LocalisedReason = _reason; }
-		internal void b(string _detailedReason) { LocalisedDetailedReason = _detailedReason; LocalisedDetailedReasonArgs = null; }
+		internal void b(string _detail) { LocalisedDetailedReason = _detail; LocalisedDetailedReasonArgs = null; }
 
-		/// <summary>The platform modules the validated licence lists (empty without one).</summary>
-		internal List<string> GetPlatformModules()
+		/// <summary>True when the validated licence lists any of the sections.</summary>
+		internal bool blv(string[] _sections)
 		{
-			return Validated ? new List<string>(m_Modules) : new List<string>();
+			return _sections != null && _sections.Any(CheckFlag);
 		}
 
-		internal List<string> getTargets()
-		{
-			return GetPlatformModules();
-		}
+		/// <summary>The platforms (modules) the validated licence grants.</summary>
+		internal List<string> GetPlatformModules() { return GetSupportedFeatures().Keys.ToList(); }
+		internal List<string> getTargets() { return GetPlatformModules(); }
 
 		/// <summary>The feature flags the validated licence turns on, keyed by name.</summary>
-		internal Dictionary<string, string> GetFeatureFlagsAndConfigs()
-		{
-			return GetSupportedFeatures();
-		}
+		internal Dictionary<string, string> GetFeatureFlagsAndConfigs() { return GetSupportedFeatures(); }
 
 		/// <summary>The licence carries no configurations of its own.</summary>
-		internal Dictionary<string, string> GetConfigs()
-		{
-			return new Dictionary<string, string>();
-		}
+		internal Dictionary<string, string> GetConfigs() { return new Dictionary<string, string>(); }
 	}
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;

@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Collections.Generic;
+using System;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;

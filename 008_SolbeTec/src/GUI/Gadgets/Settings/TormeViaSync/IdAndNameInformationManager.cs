@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Collections.Generic;
 using SolbeTec.Plugins.Build;
 using SolbeTec.Resources;
 

@@ -1,3 +1,7 @@
+using System;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Threading;
 using System.Text;
 using SolbeTec.Plugins.Build;
 using SolbeTec.Core.Utils;
