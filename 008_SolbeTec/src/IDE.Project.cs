@@ -35,7 +35,7 @@ namespace SolbeTec
 			if (OnProjectLoadBegun.HasListeners)
 				OnProjectLoadBegun.Throw();
 
-			ProjectManager.LoadProject(_path, new YYPSerialiser.SerialiserSettings(true, true), false, (ProjectManager.ProjectLoadResult _result) =>
+			ProjectManager.LoadProject(_path, new SolbeTec.Resources.YYPSerialiser.SerialiserSettings(true, true), false, (ProjectManager.ProjectLoadResult _result) =>
 			{
 				if (_result is ProjectManager.ProjectLoadSuccess)
 				{
@@ -130,6 +130,23 @@ namespace SolbeTec
 				return;
 			}
 			ProjectManager.SaveProject(ProjectInfo.Current, (GMProject _project, bool _success, Exception _e) => OnSaved(_onComplete, _success, _e));
+		}
+
+		/// <summary>
+		/// As SaveProjectIncremental, telling _onComplete the save exception too.
+		/// </summary>
+		public static void SaveProjectIncremental(Action<bool, Exception> _onComplete)
+		{
+			if (ProjectInfo.Current == null)
+			{
+				_onComplete?.Invoke(false, null);
+				return;
+			}
+			ProjectManager.SaveProject(ProjectInfo.Current, (GMProject _project, bool _success, Exception _e) =>
+			{
+				OnSaved(null, _success, _e);
+				_onComplete?.Invoke(_success, _e);
+			});
 		}
 
 		/// <summary>

@@ -44,6 +44,11 @@ namespace SolbeTec.User
 		/// </summary>
 		public static List<string> UserAllowedPlatforms { get; private set; } = new List<string>();
 
+		/// <summary>
+		/// Every target platform the IDE knows (the runtime targets table).
+		/// </summary>
+		public static List<string> AllPlatforms => global::A.RuntimeTargets.GetTargetPlatforms();
+
 		public static WeakEventStruct<Action> OnTargetChanged = new WeakEventStruct<Action>();
 		public static WeakEventStruct<Action> OnTargetInstalled = new WeakEventStruct<Action>();
 

@@ -94,13 +94,13 @@ namespace SolbeTec.Core.Utils
 			// folder. Any earlier folder is deleted first, so only one recycle bin path is held at
 			// a time.
 			recycleBinPath = RalvoVel.Combine("${temp_directory}", ProjectInfo.Current.name + "_" + new Random().Next());
-			FileAPI.FileSystem.CreateDirectory(recycleBinPath, null, null).wait();
+			SolbeTec.FileAPI.FileSystem.CreateDirectory(recycleBinPath, null, null).wait();
 		}
 		private static void DeleteRecycleBin()
 		{
 			if (string.IsNullOrEmpty(recycleBinPath))
 				return;
-			FileAPI.FileSystem.DeleteDirectory(recycleBinPath, null, null, 0, null).wait();
+			SolbeTec.FileAPI.FileSystem.DeleteDirectory(recycleBinPath, null, null, 0, null).wait();
 			recycleBinPath = null;
 		}
 
