@@ -7,6 +7,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Containers;
 
 namespace SolbeTec.GUI
 {
@@ -50,6 +51,89 @@ namespace SolbeTec.GUI
                 }
             }
             return null;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The workspace tabs of a desktop's chrome.
+        /// </summary>
+        public IReadOnlyCollection<TabItem> GetWorkspaces(int _desktop)
+        {
+            return GetDesktopDetails(_desktop)?.Chrome?.tabControl?.TabItems?.ToList() ?? new List<TabItem>();
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The workspace area inside a workspace tab, or null.
+        /// </summary>
+        public WorkspaceArea GetWorkspaceArea(TabItem _workspace)
+        {
+            WorkspaceArea area = null;
+            _workspace?.TabPanel?.ForEachGadgetInTree<WorkspaceArea>(_a => area = area ?? _a);
+            return area;
+        }
+
+        public WorkspaceArea GetCurrentWorkspaceArea() => GetWorkspaceArea(CurrentWorkspace);
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Pans the workspace area holding _gadget so the gadget is in view.
+        /// </summary>
+        public void PanToGadget(GUIBase _gadget)
+        {
+            for (GUIBase g = _gadget?.parent; g != null; g = g.parent)
+            {
+                if (g is WorkspaceArea area)
+                {
+                    area.PanToGadget(_gadget);
+                    return;
+                }
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        private static readonly eDockContainerType[] ms_dockSides = { eDockContainerType.eLeft, eDockContainerType.eRight, eDockContainerType.eBottom };
+
+        /// <summary>
+        /// Collapses the desktop's expanded docks, remembering which were open (OldDockState);
+        /// when none is expanded, reopens the ones remembered (all shown docks if none were).
+        /// </summary>
+        public void ToggleDockExpansion(DesktopDetails _details)
+        {
+            if (_details?.DockMan == null)
+                return;
+            var docks = ms_dockSides.Select(_side => _details.DockMan.GetDock(_side)).ToArray();
+            if (docks.Any(_d => _d != null && _d.DockState == eDockState.Expanded))
+            {
+                for (int i = 0; i < docks.Length; i++)
+                {
+                    _details.OldDockState[i] = docks[i]?.DockState ?? eDockState.Hidden;
+                    if (docks[i] != null && docks[i].DockState == eDockState.Expanded)
+                        docks[i].Collapse();
+                }
+                return;
+            }
+            bool anyRemembered = _details.OldDockState.Any(_s => _s == eDockState.Expanded);
+            for (int i = 0; i < docks.Length; i++)
+            {
+                if (docks[i] != null && docks[i].DockState != eDockState.Hidden && (!anyRemembered || _details.OldDockState[i] == eDockState.Expanded))
+                    docks[i].Expand();
+            }
+        }
+
+        /// <summary>
+        /// Expands every shown dock of the desktop.
+        /// </summary>
+        public void ForceDockExpansion(DesktopDetails _details)
+        {
+            if (_details?.DockMan == null)
+                return;
+            foreach (var side in ms_dockSides)
+            {
+                var dock = _details.DockMan.GetDock(side);
+                if (dock != null && dock.DockState == eDockState.Collapsed)
+                    dock.Expand();
+            }
         }
 
         //---------------------------------------------------------------------------
