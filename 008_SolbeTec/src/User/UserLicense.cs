@@ -125,7 +125,13 @@ namespace Licensing
 		}
 
 		/// <summary>The platforms (modules) the validated licence grants.</summary>
-		internal List<string> GetPlatformModules() { return GetSupportedFeatures(); }
-		internal List<string> getTargets() { return GetSupportedFeatures(); }
+		internal List<string> GetPlatformModules() { return GetSupportedFeatures().Keys.ToList(); }
+		internal List<string> getTargets() { return GetPlatformModules(); }
+
+		/// <summary>The feature flags the validated licence turns on, keyed by name.</summary>
+		internal Dictionary<string, string> GetFeatureFlagsAndConfigs() { return GetSupportedFeatures(); }
+
+		/// <summary>The licence carries no configurations of its own.</summary>
+		internal Dictionary<string, string> GetConfigs() { return new Dictionary<string, string>(); }
 	}
 }
