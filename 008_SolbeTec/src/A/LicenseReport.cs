@@ -78,7 +78,7 @@ namespace A
 
             Write(fd.aru.az() + System.Environment.MachineName);
             Write(fd.aru.BA() + System.Environment.ProcessorCount.ToString());
-            Write(fd.aru.Ba() + Analytics.GetCPUInfo());
+            Write(fd.aru.Ba() + SolbeTec.Core.Utils.Analytics.GetCPUInfo());
 
             Write(fd.aru.BB() + _userManager.A(_userManager.f()));
             Write(fd.aru.Bb() + _userManager.a(_userManager.f()));

@@ -103,7 +103,7 @@ internal partial class UserAccountManager
 	private async Task<eProcessLoginState> c(string loginData)
 	{
 		this.bqu.GotoSecondary();
-		string machineId = this.f();
+		string machineId = this.A(this.f());
 		string url = MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.bz())) + "/api/login";
 		if (UserAccountManager.bpz)
 		{
@@ -657,14 +657,14 @@ internal partial class UserAccountManager
 			list = LayoutManager.CreateLayout(fd.aru.DB());
 			(list[0] as Window).OnCloseBegin.DoOnce((OnCloseDelegate)delegate
 			{
-				return true;
+				return;
 			});
 		}
 		Window window = list[0] as Window;
 		this.bpa++;
 		window.OnCloseComplete.DoEveryTime((OnCloseDelegate)delegate
 		{
-			return true;
+			return;
 		});
 		Label label = window.FindGadget<Label>(fd.aru.Db());
 		if (label != null)
@@ -682,7 +682,7 @@ internal partial class UserAccountManager
 		}
 		if (button != null)
 		{
-			button.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(updateNode[fd.aru.cO()].InnerText);
 				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
@@ -692,7 +692,7 @@ internal partial class UserAccountManager
 		}
 		if (button3 != null)
 		{
-			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				XmlNode xmlNode = updateNode[fd.aru.DD()];
 				string url = ((xmlNode != null) ? MacroExpansion.Expand(xmlNode.InnerText) : (MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.DE())) + fd.aru.DF() + latestVersion + fd.aru.CZ()));
@@ -703,7 +703,7 @@ internal partial class UserAccountManager
 		}
 		if (button2 != null)
 		{
-			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				bqu.GotoTertiary();
 				SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_URL(), showErrorDialog: true);
@@ -800,7 +800,7 @@ internal partial class UserAccountManager
 				}
 				else
 				{
-					SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_DOWNLOAD_URL(), showErrorDialog: true);
+					SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_DOWNLOAD_URL(), true);
 				}
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
@@ -812,21 +812,21 @@ internal partial class UserAccountManager
 		}
 		if (button != null)
 		{
-			button.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				this.h(fd.aru.DJ());
 			});
 		}
 		if (button2 != null)
 		{
-			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				this.h(fd.aru.Dj());
 			});
 		}
 		if (button3 != null)
 		{
-			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(bps[fd.aru.cO()].InnerText);
 				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
@@ -835,7 +835,7 @@ internal partial class UserAccountManager
 		}
 		if (button4 != null)
 		{
-			button4.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button4.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				bqu.GotoSuccess();
 				window.Close(eWindowCloseReason.Confirm);
@@ -850,7 +850,7 @@ internal partial class UserAccountManager
 				SolbeTec.IDE.OnUsePreReleaseBuildAsked(proceed: false, has_pre_release_build: false);
 				SolbeTec.IDE.OnUsePreReleaseBuildAsked = null;
 			}
-			return true;
+			return;
 		});
 		window.CloseAnimation = null;
 	}
@@ -1010,6 +1010,6 @@ internal partial class UserAccountManager
 
 	private void I(string url)
 	{
-		SolbeTec.IDE.OpenBrowser(url, showErrorDialog: true);
+		SolbeTec.IDE.OpenBrowser(url, true);
 	}
 }

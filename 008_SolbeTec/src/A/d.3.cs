@@ -15,7 +15,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Runtime;
-using SolbeTec.SplashScreen;
+using static SolbeTec.SplashScreen;
 using SolbeTec.User;
 using SolbeTec.User.Steam;
 
@@ -719,7 +719,7 @@ namespace A
 		{
 			// On YES the value is saved before shutdown, so it is available on the next start;
 			// otherwise a previously saved value is deleted.
-			if (result == ConfirmDialog.eResult.YES)
+			if (result == ConfirmDialog.eResult.Yes)
 			{
 				this.bqn = this.bov[fd.aru.CN()];
 				this.Z();
@@ -738,7 +738,7 @@ namespace A
 		private void ab()
 		{
 			this.bpu = this.bpw.Install(this.bpv, null, false, false);
-			SplashScreenDialog.AddText(Language.GetString(fd.aru.dM(), new object[] { this.bpw.Version }), Array.Empty<object>());
+			SplashScreen.SplashScreenDialog.AddText(Language.GetString(fd.aru.dM(), new object[] { this.bpw.Version }), Array.Empty<object>());
 			this.bqu.GotoSuccess();
 		}
 

@@ -306,7 +306,8 @@ namespace A
 			_callbackContent = null;
 			// The listener callback is expected to fill _callbackContent and signal the wait
 			// handle.
-			IAsyncResult getContextResult = LocalhostListener.BeginGetContext(new AsyncCallback(OnLocalhostGetContext), LocalhostListener);
+			BrowserLoginListener browserLogin = new BrowserLoginListener { expectedState = state, codeVerifier = codeVerifier, redirectUri = redirect_uri, completed = _callbackContext_WaitHandle, listener = LocalhostListener };
+			IAsyncResult getContextResult = LocalhostListener.BeginGetContext(new AsyncCallback(browserLogin.OnContext), LocalhostListener);
 
 			// launch the request from the user's Web browser
 			IDE.OpenBrowser(authUrl, true);
@@ -353,7 +354,7 @@ namespace A
 			// it was reset above, normally null.
 			if (exitIDE || timeout <= 0)
 			{
-				_callbackCancel = true;
+				_callbackCancel = browserLogin.cancelled = true;
 				LocalhostListener.Stop();
 				LocalhostListener.Close();
 			}
@@ -362,6 +363,7 @@ namespace A
 				Log.WriteLine(eLog.DEBUG, fd.aru.bl());
 				// Waits with no timeout for the callback to finish reading the reply.
 				_callbackContext_WaitHandle.WaitOne();
+				_callbackContent = browserLogin.tokenResponse;
 				Log.WriteLine(eLog.DEBUG, fd.aru.bM());
 			}
 
@@ -503,7 +505,7 @@ namespace A
 			if(Platform.OSType != global::Core.CoreOS.System.OSType.Linux)
 				sb.Append(Environment.MachineName);
 			sb.Append(Environment.ProcessorCount.ToString());
-			sb.Append(Analytics.GetCPUInfo());
+			sb.Append(SolbeTec.Core.Utils.Analytics.GetCPUInfo());
 			
 			return sb.ToString();
 		}
@@ -580,7 +582,7 @@ namespace A
 				// Before the IDE has loaded, preferences are not read and logging is forced on.
 				if (WindowManager.IDELoaded)
 				{
-					loggingEnabled = PreferencesManager.Get(fd.aru.bt(), false);
+					loggingEnabled = PreferencesManager.Get<bool>(fd.aru.bt(), true);
 				}
 				else
 				{
@@ -649,7 +651,7 @@ namespace A
 			var directory = RalvoVel.Combine(MacroExpansion.Expand(fd.aru.bU()), fd.aru.bV());
 			var request = FileSystem.ReadText(directory, (reader, eFileError) =>
 			{
-				username = reader.ReadTextContents();
+				username = reader as string;
 			});
 
 			if (request != null)
@@ -794,9 +796,10 @@ namespace A
 					proxyDomainEditGadget.Text = proxy.domain;
 					
 
-				bqj.OnCloseComplete.DoEveryTime(layoutWindow_OnClose);
+				ProxyDialogState proxyDialog = new ProxyDialogState { proxyBox = proxyAddressEditGadget, userBox = proxyUserNameEditBox, passwordBox = proxyPasswordEditGadget, domainBox = proxyDomainEditGadget, proxy = proxy, owner = this };
+				bqj.OnCloseComplete.DoEveryTime(proxyDialog.OnClosed);
 				closeButton.OnButtonClick.DoEveryTime(z);
-				okButton.OnButtonClick.DoEveryTime(okButton_OnButtonClick);
+				okButton.OnButtonClick.DoEveryTime(proxyDialog.OnConfirmClicked);
 
 				bpe.AddWindow(bqj, false, true);
 				bpe.SetFocus(proxyAddressEditGadget, true);

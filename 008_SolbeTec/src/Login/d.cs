@@ -1123,10 +1123,10 @@ namespace A
 										}
 										else
 										{
-											RuntimeUpdatePrompt runtimeUpdatePrompt = new RuntimeUpdatePrompt();
+											RuntimeActivationState runtimeUpdatePrompt = new RuntimeActivationState();
 											runtimeUpdatePrompt.owner = this;
-											runtimeUpdatePrompt.entry = selectedRuntime;
-											ConfirmDialog.ShowDialog(Strings.Table.msg_runtime_update(), runtimeUpdatePrompt.OnRuntimeUpdate, Strings.Table.marketing_update(), Strings.Table.marketing_update_msg(), null, true, -1, new String[] { selectedRuntime.Version.ToString() }, true, null);
+											runtimeUpdatePrompt.runtime = selectedRuntime;
+											ConfirmDialog.ShowDialog(Strings.Table.msg_runtime_update(), runtimeUpdatePrompt.OnResult, Strings.Table.marketing_update(), Strings.Table.marketing_update_msg(), null, true, -1, new String[] { selectedRuntime.Version.ToString() }, true, null);
 											boy = true;
 										}
 									}
@@ -1174,7 +1174,7 @@ namespace A
 							}
 							else
 							{
-								if (bpu.Result == eBuildCheckResult.Success)
+								if (bpu.Result == RuntimeEntry.RuntimeInstallStatus.Success)
 								{
 									bqu.GotoSuccess();
 								}
