@@ -60,10 +60,10 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public Grid(int _columns, int _rows, string _type)
-            : base(_type)
+        public Grid(int cols, int rows, string styleName)
+            : base(styleName)
         {
-            InitGrid(_columns, _rows, _type);
+            InitGrid(cols, rows, styleName);
             OnLayoutUpdate.DoEveryTime(GridLayoutUpdate);
         }
 
@@ -314,7 +314,24 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public GUIBase this[int _column, int _row] => RetrieveGridCell(_row, _column);
+        /// <summary>
+        /// The cell at a column and row; setting puts the gadget in that cell in place of what the
+        /// cell held.
+        /// </summary>
+        public GUIBase this[int _column, int _row]
+        {
+            get => RetrieveGridCell(_row, _column);
+            set
+            {
+                GUIBase cell = RetrieveGridCell(_row, _column);
+                if (cell == null)
+                    return;
+                foreach (GUIBase child in cell.ChildGadgets.ToList())
+                    cell.RemoveGadget(child);
+                if (value != null)
+                    cell.AddChildGadget(value);
+            }
+        }
 
         //---------------------------------------------------------------------------
         /// <summary>
@@ -336,6 +353,12 @@ namespace SolbeTec.GUI.Gadgets
         #endregion
 
         #region Splitters
+        /// <summary>
+        /// The width of a splitter's row or column, which layouts leave free between the cells.
+        /// </summary>
+        [Styles.CSS("splitter_thickness", "width of a splitter row or column", Styles.eCSSMode.Style)]
+        public GUIMeasurement SplitterThickness { get; set; } = GUIMeasurement.DpiPixels(4);
+
         //---------------------------------------------------------------------------
         /// <summary>
         /// Adds a splitter in its own row or column: dragging it resizes the tracks either side.
@@ -343,6 +366,17 @@ namespace SolbeTec.GUI.Gadgets
         public GridSplitter AddSplitter(eGUIDirection _direction, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
         {
             var splitter = new GridSplitter(_direction, _direction == eGUIDirection.Vertical ? "vertical_grid_splitter" : "horizontal_grid_splitter");
+            AddSplitter(splitter, _row, _column, _rowSpan, _columnSpan);
+            return splitter;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// As AddSplitter, with a dock splitter (which can collapse the panel on its anchored side).
+        /// </summary>
+        public DockSplitter AddDockSplitter(eGUIDirection _direction, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        {
+            var splitter = new DockSplitter(_direction);
             AddSplitter(splitter, _row, _column, _rowSpan, _columnSpan);
             return splitter;
         }
@@ -579,11 +613,29 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
         {
-            XmlElement node = LayoutManager.SaveGadget(this, _parentNode, _document);
+            XmlElement node = SaveGridAttributes(_parentNode, _document);
+            SaveGridContents(node, _document);
+            return node;
+        }
+
+        /// <summary>
+        /// Saves the grid's own node (its attributes) under _parentNode.
+        /// </summary>
+        protected XmlElement SaveGridAttributes(XmlElement _parentNode, XmlDocument _document)
+        {
+            return LayoutManager.SaveGadget(this, _parentNode, _document);
+        }
+
+        /// <summary>
+        /// Saves the contents of each cell into a Cell node under _node, leaving out _ignoreList.
+        /// </summary>
+        protected void SaveGridContents(XmlElement _node, XmlDocument _document, List<GUIBase> _ignoreList = null)
+        {
+            XmlElement node = _node;
             for (int index = 0; index < GridCells.Count && NumColumns > 0; ++index)
             {
                 var cell = GridCells[index];
-                var children = cell.ChildGadgets.OfType<IGadget>().ToList();
+                var children = cell.ChildGadgets.Where(_c => _ignoreList == null || !_ignoreList.Contains(_c)).OfType<IGadget>().ToList();
                 if (children.Count == 0)
                     continue;
                 var span = CellSpanGadgets.FirstOrDefault(_c => _c.gadget == cell);
@@ -596,7 +648,6 @@ namespace SolbeTec.GUI.Gadgets
                     child.Save(cellNode, _document);
                 node.AppendChild(cellNode);
             }
-            return node;
         }
         #endregion
     }

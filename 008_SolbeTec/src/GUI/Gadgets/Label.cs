@@ -21,8 +21,9 @@ namespace SolbeTec.GUI.Gadgets
         public delegate void LabelEditComplete(string _newCaption, string _oldCaption);
 
         public WeakEventStruct<LabelEditComplete> OnEditComplete = new WeakEventStruct<LabelEditComplete>();
-        public WeakEventStruct<EmptyCallback> OnFontChanged = new WeakEventStruct<EmptyCallback>();
-        public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public WeakEventStruct<FontChanged> OnFontChanged = new WeakEventStruct<FontChanged>();
+        private WeakEventStruct<InputValueChanged> m_onValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;
 
         protected string m_caption = string.Empty;
         protected string m_renderCaption = string.Empty;
@@ -168,9 +169,14 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public object ValueFromString(string _value)
+        // The caption as the label's input value (for labels bound to a property).
+        public bool IsLengthyInputOperation => false;
+        public bool BlockShiftShortcuts => false;
+        public string ValueToString() => Caption;
+
+        public void ValueFromString(string _value)
         {
-            return _value;
+            Caption = _value;
         }
         #endregion
 
@@ -219,7 +225,7 @@ namespace SolbeTec.GUI.Gadgets
             m_fontStyleName = _styleName;
             m_font = FontManager.GetFont(FontName, FontSize, _style, _antiAlias == eAntiAliasMode.Mono ? eRenderMode.Simple : eRenderMode.Normal, _styleName);
             m_lastEllipsisWidth = -1;
-            OnFontChanged.Throw();
+            OnFontChanged.Throw(m_font);
             if (_resize)
             {
                 ResizeToText();

@@ -654,7 +654,7 @@ namespace SolbeTec.GUI.Styles
             public readonly Type typeof_System_String = typeof(System.String);
             public readonly Type typeof_System_UInt32 = typeof(System.UInt32);
             public readonly Type typeof_FendaRen_Preferences_eFontStyle = typeof(FendaRen.Preferences.eFontStyle);
-            public readonly Type typeof_SolbeTec_Core_Utils_AnimatedImageInfo = typeof(Core.Utils.AnimatedImageInfo);
+            public readonly Type typeof_SolbeTec_Core_Utils_AnimatedImageInfo = typeof(SolbeTec.GUI.Gadgets.AnimatedImageInfo);
             public readonly Type typeof_SolbeTec_Core_Utils_Colour = typeof(Core.Utils.Colour);
             public readonly Type typeof_SolbeTec_Core_Utils_ipoint = typeof(Core.Utils.ipoint);
             public readonly Type typeof_SolbeTec_Core_Utils_irect = typeof(Core.Utils.irect);
@@ -1018,7 +1018,7 @@ namespace SolbeTec.GUI.Styles
             // call overwrites it.
             System.Threading.Volatile.Write(ref s_reusablePropertSetArgArray, tArgs);
 
-            if (_obj is GUIStyle styleObj && ThemeManager.IsThemeAttribute(_styleValue))
+            if (_obj is GUIStyle styleObj && SolbeTec.GUI.Themes.ThemeManager.IsThemeAttribute(_styleValue))
             {
                 StyleValue themeValue;
                 // For colours the recorded value keeps the unconverted palette name, so a theme
