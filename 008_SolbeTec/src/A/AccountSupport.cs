@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 
@@ -63,6 +65,10 @@ namespace SolbeTec
 		/// <summary>The maker's web site addresses are not in the code: no text.</summary>
 		internal static string YYC_WEBSITE_URL() { return string.Empty; }
 		internal static string WEBSITE_DOWNLOAD_URL() { return string.Empty; }
+		internal static string WEBSITE_URL() { return string.Empty; }
+
+		/// <summary>Quits the IDE straight away (no restart).</summary>
+		internal static void ExitApplication() { Shutdown(false, false, false); }
 	}
 }
 
@@ -110,5 +116,48 @@ namespace A
 	internal static class RuntimeModule
 	{
 		internal static string LastException { get; set; }
+	}
+
+	/// <summary>Reads a licence's text into its entries.</summary>
+	internal static class a
+	{
+		/// <summary>Entry name to text (License.ParseLicenseDataFromString).</summary>
+		internal static void A(string _source, out Dictionary<string, string> _entries)
+		{
+			_entries = SolbeTec.User.License.ParseLicenseDataFromString(_source);
+		}
+
+		/// <summary>
+		/// A single sign-on licence (JSON): entry name to text, a list entry as a string[]. Text
+		/// that is not a JSON object gives no entries.
+		/// </summary>
+		internal static void A(string _source, out Dictionary<string, object> _entries)
+		{
+			_entries = new Dictionary<string, object>();
+			try
+			{
+				foreach (JProperty property in JObject.Parse(_source ?? string.Empty).Properties())
+				{
+					if (property.Value is JArray array)
+						_entries[property.Name] = array.Select(_item => _item.ToString()).ToArray();
+					else
+						_entries[property.Name] = property.Value.ToString();
+				}
+			}
+			catch (Exception)
+			{
+				_entries.Clear();
+			}
+		}
+	}
+
+	/// <summary>Values the seat request carries.</summary>
+	internal static class c
+	{
+		/// <summary>The request's time stamp (UTC, round-trip form).</summary>
+		internal static string B()
+		{
+			return DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+		}
 	}
 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using SolbeTec;
@@ -63,6 +61,19 @@ namespace A
 		/// <summary>Records the user's login as the last on this machine (UpdateLastLogin).</summary>
 		private void a(User _user) { UpdateLastLogin(_user); }
 
+		/// <summary>A setting read by its name (the login's app source).</summary>
+		private string A(string _name) { return SolbeTec.GUI.Preferences.GetPreference(_name); }
+
+		/// <summary>Keeps the sign-in request's values with the stored account values.</summary>
+		private void A(SolbeTec.Redirects.eNameValue[] _values)
+		{
+			foreach (SolbeTec.Redirects.eNameValue value in _values)
+				bov[value.Name] = value.Value;
+		}
+
+		/// <summary>Turns logging of web requests and replies on or off.</summary>
+		private static void A(bool _logging) { HttpUtil.ms_logging = _logging; }
+
 		/// <summary>Fetches the licence file text for a nonce (GetWithIdAsync).</summary>
 		private Task<string> a(string _url, int _nonce) { return GetWithIdAsync(_nonce, _url); }
 
@@ -85,29 +96,6 @@ namespace A
 		internal string getMD5String(byte[] _data) { return GetMD5Hash(_data); }
 		internal string a(byte[] _data) { return HexDump(_data); }
 		internal string DebugOutputByteArray(byte[] _data) { return HexDump(_data); }
-
-		/// <summary>This machine's first network address that is not a loopback one.</summary>
-		private static string GetLocalIPAddress()
-		{
-			try
-			{
-				foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
-				{
-					if (adapter.OperationalStatus != OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
-						continue;
-
-					foreach (UnicastIPAddressInformation address in adapter.GetIPProperties().UnicastAddresses)
-					{
-						if (address.Address.AddressFamily == AddressFamily.InterNetwork)
-							return address.Address.ToString();
-					}
-				}
-			}
-			catch (NetworkInformationException)
-			{
-			}
-			return string.Empty;
-		}
 
 		// ----------------------------------------------------------------------
 		// Login requests
@@ -153,6 +141,15 @@ namespace A
 		private static Task<Dictionary<string, object>> PostURL(string _url, string _refreshToken, string _site) { return PostGmlRequestAsync(_site, _refreshToken, _url); }
 
 		private static Task<Dictionary<string, object>> PostCookies(string _url, string _hashedData) { return PostGmlRequestAsync(string.Empty, _hashedData, _url); }
+
+		/// <summary>
+		/// Exchanges the browser sign-in's code for the tokens: the client id, the code, the PKCE
+		/// verifier and the redirect address posted as a form (PostFormAsync); null on failure.
+		/// </summary>
+		private static Task<Dictionary<string, object>> A(string _url, string _clientId, string _code, string _codeVerifier, string _redirectUri)
+		{
+			return PostFormAsync(_clientId, _code, _codeVerifier, _redirectUri, _url);
+		}
 
 		/// <summary>Signs out at the account server (SignOutAsync).</summary>
 		private Task m() { return SignOutAsync(); }

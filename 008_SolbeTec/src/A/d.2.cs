@@ -655,14 +655,14 @@ internal partial class UserAccountManager
 		else
 		{
 			list = LayoutManager.CreateLayout(fd.aru.DB());
-			(list[0] as Window).OnCloseBegin.DoOnce((OnCloseDelegate)delegate
+			(list[0] as Window).OnCloseBegin.DoOnce((Window.OnCloseDelegate)delegate
 			{
 				return;
 			});
 		}
 		Window window = list[0] as Window;
 		this.bpa++;
-		window.OnCloseComplete.DoEveryTime((OnCloseDelegate)delegate
+		window.OnCloseComplete.DoEveryTime((Window.OnCloseDelegate)delegate
 		{
 			return;
 		});
@@ -685,7 +685,7 @@ internal partial class UserAccountManager
 			button.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(updateNode[fd.aru.cO()].InnerText);
-				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(text3, true);
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
 			});
@@ -696,7 +696,7 @@ internal partial class UserAccountManager
 			{
 				XmlNode xmlNode = updateNode[fd.aru.DD()];
 				string url = ((xmlNode != null) ? MacroExpansion.Expand(xmlNode.InnerText) : (MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.DE())) + fd.aru.DF() + latestVersion + fd.aru.CZ()));
-				this.A(url);
+				this.A(url, false);
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
 			});
@@ -706,7 +706,7 @@ internal partial class UserAccountManager
 			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				bqu.GotoTertiary();
-				SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_URL(), showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_URL(), true);
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
@@ -796,7 +796,7 @@ internal partial class UserAccountManager
 				{
 					XmlNode xmlNode = bps[fd.aru.DD()];
 					string url = ((xmlNode != null) ? MacroExpansion.Expand(xmlNode.InnerText) : (MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.DE())) + fd.aru.DF() + latestVersion + fd.aru.CZ()));
-					this.A(url);
+					this.A(url, false);
 				}
 				else
 				{
@@ -829,7 +829,7 @@ internal partial class UserAccountManager
 			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(bps[fd.aru.cO()].InnerText);
-				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(text3, true);
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
@@ -843,7 +843,7 @@ internal partial class UserAccountManager
 		}
 		this.bpe.AddWindow(window);
 		this.bpe.SetFocus(window);
-		window.OnCloseComplete.DoEveryTime((OnCloseDelegate)delegate
+		window.OnCloseComplete.DoEveryTime((Window.OnCloseDelegate)delegate
 		{
 			if (SolbeTec.IDE.OnUsePreReleaseBuildAsked != null)
 			{

@@ -25,8 +25,8 @@ namespace A
 	{
 		private void A(string caption, string[] captionArguments, string message, string[] messageArguments, string title = null, bool alternativeLayout = false)
 		{
-			UserAccountManager.la state = new UserAccountManager.la();
-			state.btw = this;
+			UserAccountManager.RuntimeTreeDialogState state = new UserAccountManager.RuntimeTreeDialogState();
+			state.owner = this;
 			Log.WriteLine(eLog.ERROR, fd.aru.Dm(), new object[] { caption, message });
 			// Expired trial or licence states always get the dedicated expiry dialog instead of
 			// the requested error dialog.
@@ -36,9 +36,9 @@ namespace A
 				return;
 			}
 			List<IGadget> layout;
-			state.btu = caption == fd.aru.DN();
-			state.btv = caption == fd.aru.Dn();
-			if (state.btu || state.btv)
+			state.firstChanged = caption == fd.aru.DN();
+			state.secondChanged = caption == fd.aru.Dn();
+			if (state.firstChanged || state.secondChanged)
 			{
 				layout = LayoutManager.CreateLayout(fd.aru.DO());
 			}
@@ -60,24 +60,24 @@ namespace A
 			}
 			// No null check on the layout here, unlike P(), so each of these layout names must
 			// exist and produce a Window first.
-			state.btt = (layout[0] as Window);
+			state.dialog = (layout[0] as Window);
 			// Counts open login dialogs; aB() decrements it when the dialog closes.
 			this.bpa++;
-			Label captionLabel = state.btt.FindGadget<Label>(fd.aru.Dq(), true);
-			Label messageLabel = state.btt.FindGadget<Label>(fd.aru.DR(), true);
-			Button primaryButton = state.btt.FindGadget<Button>(fd.aru.Dr(), true);
-			Button secondaryButton = state.btt.FindGadget<Button>(fd.aru.DS(), true);
-			state.bts = state.btt.FindGadget<TreeView>(fd.aru.Ds(), true);
-			TreeViewNode panelNode = state.btt.FindGadget<TreeViewNode>(fd.aru.DT(), true);
-			TreeViewNode toggleNode = state.btt.FindGadget<TreeViewNode>(fd.aru.Dt(), true);
+			Label captionLabel = state.dialog.FindGadget<Label>(fd.aru.Dq(), true);
+			Label messageLabel = state.dialog.FindGadget<Label>(fd.aru.DR(), true);
+			Button primaryButton = state.dialog.FindGadget<Button>(fd.aru.Dr(), true);
+			Button secondaryButton = state.dialog.FindGadget<Button>(fd.aru.DS(), true);
+			state.tree = state.dialog.FindGadget<TreeView>(fd.aru.Ds(), true);
+			TreeViewNode panelNode = state.dialog.FindGadget<TreeViewNode>(fd.aru.DT(), true);
+			TreeViewNode toggleNode = state.dialog.FindGadget<TreeViewNode>(fd.aru.Dt(), true);
 			// The expand/collapse handlers are attached only when all three tree gadgets exist in
 			// the chosen layout.
-			if (panelNode != null && state.bts != null && toggleNode != null)
+			if (panelNode != null && state.tree != null && toggleNode != null)
 			{
 				panelNode.NodePanel.ResizeMode = eStackPanelResizeMode.ResizeHeight;
 				panelNode.NodePanel.StackFlags |= eStackFlags.FullSizeInternalPanel;
-				toggleNode.OnExpand.DoEveryTime(new TreeViewNodeChanged(state.A));
-				toggleNode.OnCollapse.DoEveryTime(new TreeViewNodeChanged(state.a));
+				toggleNode.OnExpand.DoEveryTime(new TreeViewNodeChanged(state.OnNodeExpanded));
+				toggleNode.OnCollapse.DoEveryTime(new TreeViewNodeChanged(state.OnNodeCollapsed));
 			}
 			if (captionLabel != null)
 			{
@@ -91,19 +91,19 @@ namespace A
 			}
 			if (!string.IsNullOrEmpty(title))
 			{
-				state.btt.LocaliseTitle = title;
+				state.dialog.LocaliseTitle = title;
 			}
 			if (primaryButton != null)
 			{
-				primaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.B));
+				primaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnConfirm));
 			}
 			if (secondaryButton != null)
 			{
-				secondaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.b));
+				secondaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnCancel));
 			}
-			state.btt.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.C));
-			this.bpe.AddWindow(state.btt, false, true, -1);
-			this.bpe.SetFocus(state.btt, true);
+			state.dialog.OnCloseComplete.DoEveryTime(new Window.OnCloseDelegate(state.OnClosed));
+			this.bpe.AddWindow(state.dialog, false, true, -1);
+			this.bpe.SetFocus(state.dialog, true);
 			// The dialog is opened without waiting; the state machine moves on and the button
 			// handlers drive what happens next.
 			this.bqu.GotoSuccess();
@@ -146,7 +146,7 @@ namespace A
 			{
 				secondaryButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnCancel));
 			}
-			state.dialog.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.OnClosed));
+			state.dialog.OnCloseComplete.DoEveryTime(new Window.OnCloseDelegate(state.OnClosed));
 			this.bpe.AddWindow(state.dialog, false, true, -1);
 			this.bpe.SetFocus(state.dialog, true);
 			this.bqu.GotoSuccess();
@@ -172,7 +172,7 @@ namespace A
 			{
 				cancelButton.OnButtonClick.DoEveryTime(new ButtonClick(state.OnCancel));
 			}
-			state.dialog.OnCloseComplete.DoEveryTime(new OnCloseDelegate(state.OnClosed));
+			state.dialog.OnCloseComplete.DoEveryTime(new Window.OnCloseDelegate(state.OnClosed));
 			this.bpe.AddWindow(state.dialog, false, true, -1);
 			// Focus goes to the text box rather than the window so input can be typed straight
 			// away.
@@ -738,7 +738,7 @@ namespace A
 		private void ab()
 		{
 			this.bpu = this.bpw.Install(this.bpv, null, false, false);
-			SplashScreen.SplashScreenDialog.AddText(Language.GetString(fd.aru.dM(), new object[] { this.bpw.Version }), Array.Empty<object>());
+			SplashScreenDialog.AddText(Language.GetString(fd.aru.dM(), new object[] { this.bpw.Version }), Array.Empty<object>());
 			this.bqu.GotoSuccess();
 		}
 

@@ -99,7 +99,7 @@ namespace A
 				}
 
 				// Process the response
-				login_state = ProcessLogin( response, pass_id, GetLocalIPAddress() );
+				login_state = A( response, pass_id, GetLocalIPAddress() );
 			}
 			catch( WebException ex )
 			{
@@ -468,7 +468,7 @@ namespace A
 						continue;
 
 					// Process the response
-					SolbeTec.User.eProcessLoginState login_state = ProcessLogin( response, pass_id, GetLocalIPAddress() );
+					SolbeTec.User.eProcessLoginState login_state = A( response, pass_id, GetLocalIPAddress() );
 					switch( login_state )
 					{
 						case SolbeTec.User.eProcessLoginState.OK:

@@ -580,7 +580,7 @@ namespace A
 			{
 				bool loggingEnabled;
 				// Before the IDE has loaded, preferences are not read and logging is forced on.
-				if (WindowManager.IDELoaded)
+				if (SolbeTec.GUI.WindowManager.IDELoaded)
 				{
 					loggingEnabled = PreferencesManager.Get<bool>(fd.aru.bt(), true);
 				}

@@ -181,7 +181,7 @@ namespace SolbeTec.User
 
         public static bool GetRuntimeModuleInfo(string _target, out SupportedRuntimeModuleData _kvp)
         {
-            return LicenseManager.m_supported_modules.TryGetValue(_target, out _kvp);
+            return global::A.RuntimeTargets.GetRuntimeModules().TryGetValue(_target, out _kvp);
         }
 
         /// <summary>

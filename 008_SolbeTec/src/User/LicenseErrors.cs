@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.MVC;
+using SolbeTec.Resources;
 
 using SolbeTec.Core.Utils;
 

@@ -104,7 +104,7 @@ namespace SolbeTec.User
 				var thisAssembly = Assembly.GetExecutingAssembly();
 				var assemblies = new List<Assembly>();
 				assemblies.Add(Assembly.GetAssembly(typeof(IDE)));
-				assemblies.Add(Assembly.GetAssembly(typeof(Application)));
+				assemblies.Add(Assembly.GetAssembly(typeof(global::Core.CoreOS.System.Platform)));
 				assemblies.Add(Assembly.GetAssembly(typeof(Log)));
 				assemblies.Add(Assembly.GetAssembly(typeof(Texture)));
 				assemblies.Add(Assembly.GetAssembly(typeof(GMSProxy.NetworkProxy)));

@@ -88,6 +88,12 @@ namespace SolbeTec.User
 		}
 
 		/// <summary>Drops every token and the licence.</summary>
+		/// <summary>Refreshes the signed-in access token through the account manager; true once refreshed.</summary>
+		internal System.Threading.Tasks.Task<bool> RefreshAccessToken()
+		{
+			return System.Threading.Tasks.Task.Run(() => IDE.UserManager.RefreshAccessToken() == 0);
+		}
+
 		internal void Logout()
 		{
 			SessionToken = null;

@@ -125,7 +125,7 @@ namespace Licensing
 		}
 
 		/// <summary>The platforms (modules) the validated licence grants.</summary>
-		internal List<string> GetPlatformModules() { return GetSupportedFeatures(); }
-		internal List<string> getTargets() { return GetSupportedFeatures(); }
+		internal List<string> GetPlatformModules() { return GetSupportedFeatures().Keys.ToList(); }
+		internal List<string> getTargets() { return GetSupportedFeatures().Keys.ToList(); }
 	}
 }

@@ -688,7 +688,7 @@ namespace SolbeTec.User.Survey
 			}
 
 			questions.Tag = _info;
-			questions.StackedGadgets.Clear();
+			questions.RemoveStackedGadgets();
 			foreach (SurveyDialogQuestion q in _info.Questions)
 			{
 				questions.AddChildGadget(CreateQuestionDialog(q, questions), -1);
@@ -696,8 +696,8 @@ namespace SolbeTec.User.Survey
 
 			// Each question block is given one minimum dialog height, e.g. 3 questions make the
 			// dialog three times MinHeight.
-			mSurveyDialog.Height.value = mSurveyDialog.MinHeight.value * questions.StackedGadgets.Count;
-			questions.StackedGadgets.Last().MarginBottom.value = 0f;
+			mSurveyDialog.Height = mSurveyDialog.MinHeight.WithValue(mSurveyDialog.MinHeight.value * questions.StackedGadgets.Count);
+			questions.StackedGadgets.Last().MarginBottom = questions.StackedGadgets.Last().MarginBottom.WithValue(0f);
 		}
 
 		private static void ExtractComments()
