@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
 using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
@@ -149,6 +150,68 @@ namespace A
 		private static Task<Dictionary<string, object>> A(string _url, string _clientId, string _code, string _codeVerifier, string _redirectUri)
 		{
 			return PostFormAsync(_clientId, _code, _codeVerifier, _redirectUri, _url);
+		}
+
+		/// <summary>
+		/// Posts the Steam check's values as a form and reads the JSON reply; null when the
+		/// server can't be reached or refuses.
+		/// </summary>
+		private static Dictionary<string, object> GetBuildServerToken(string _url, string _ticket, string _appId, string _nonce, string _value1, string _value2)
+		{
+			string content = string.Format("ticket={0}&appid={1}&nonce={2}&r1={3}&r2={4}",
+				EvdaRenHttpUtility.UrlEncode(_ticket ?? string.Empty), EvdaRenHttpUtility.UrlEncode(_appId ?? string.Empty),
+				EvdaRenHttpUtility.UrlEncode(_nonce), EvdaRenHttpUtility.UrlEncode(_value1), EvdaRenHttpUtility.UrlEncode(_value2));
+			try
+			{
+				HttpCallResult result = HttpUtil.HttpCall(_url, false, content, "application/x-www-form-urlencoded").GetAwaiter().GetResult();
+				return result.Successful && !string.IsNullOrEmpty(result.Payload) ? JsonHelper.DeserializeObject(result.Payload) : null;
+			}
+			catch (Exception e)
+			{
+				Log.WriteLine(eLog.error, e.ToString());
+				return null;
+			}
+		}
+
+		/// <summary>The reply's XML data: each element under the root by name with its text.</summary>
+		private static Dictionary<string, object> ParseXMLDataFromResponse(string _xml)
+		{
+			var data = new Dictionary<string, object>();
+			try
+			{
+				var document = new XmlDocument();
+				document.LoadXml(_xml ?? string.Empty);
+				foreach (XmlNode node in document.DocumentElement.ChildNodes)
+				{
+					if (node.NodeType == XmlNodeType.Element)
+						data[node.Name] = node.InnerText;
+				}
+			}
+			catch (XmlException)
+			{
+				data.Clear();
+			}
+			return data;
+		}
+
+		/// <summary>Asks the second server for the user's build data with the marketplace address; null when refused.</summary>
+		private static async Task<Dictionary<string, object>> GetOtherBuildData(string _url, string _marketplaceURI)
+		{
+			HttpCallResult result = await HttpUtil.HttpCall(_url, false, "marketplaceURI=" + EvdaRenHttpUtility.UrlEncode(_marketplaceURI), "application/x-www-form-urlencoded").ConfigureAwait(false);
+			return result.Successful && !string.IsNullOrEmpty(result.Payload) ? JsonHelper.DeserializeObject(result.Payload) : null;
+		}
+
+		/// <summary>A Steam user: asks Steam for the session ticket the login sends.</summary>
+		private void InitialiseSteamUser() { J(); }
+
+		/// <summary>Notes that the connection came back, so the login can be retried.</summary>
+		private void HttpUtil_OnInternetConnectionChanged(bool _connected)
+		{
+			if (_connected)
+			{
+				BackInternetHasOccurred = true;
+				BackInternetPending = true;
+			}
 		}
 
 		/// <summary>Signs out at the account server (SignOutAsync).</summary>

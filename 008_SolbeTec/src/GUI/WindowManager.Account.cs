@@ -38,7 +38,7 @@ namespace SolbeTec.GUI
 					window.RequestDisabled = _sleep;
 			}
 		}
-	
+
 		//---------------------------------------------------------------------------
 		/// <summary>Brings the window holding the gadget forward so the gadget is in view.</summary>
 		public void PanToGadget(GUIBase _gadget)
