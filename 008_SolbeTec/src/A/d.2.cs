@@ -872,34 +872,25 @@ internal partial class UserAccountManager
 			LinkLabel downloadLink = this.bpd.FindGadget<LinkLabel>(fd.aru.Dd());
 			WindowManager.OnPostLayout.DoOnce(delegate
 			{
-				grid.HachureMode = 0;
-				foreach (Cell cell in grid.Children)
+				foreach (GUIBase cell in grid.GridCells.ToList())
 				{
-					StackPanel stackPanel = cell.Content as StackPanel;
+					StackPanel stackPanel = cell as StackPanel;
 					if (stackPanel.RequestDisabled)
 					{
-						stackPanel.Dispose();
+						stackPanel.Destroy();
 					}
 				}
-				Cell child = grid.GetChild(1, 1, false);
+				GUIBase child = grid.RetrieveGridCell(1, 1);
 				if (child != null)
 				{
-					double width = child.Width;
-					double height = child.Height;
+					double width = child.Width.value;
+					double height = child.Height.value;
 					if (width >= 9.0 && height >= 9.0)
 					{
-						grid.HachureMode = 3;
-						grid.HachureColour = (0x20FFFFFF & grid.HachureColour);
-						grid.ColumnPadding = 2.0;
-						grid.RowPadding = 2.0;
+						grid.ColumnSpacing = new GUIMeasurement(2f);
+						grid.RowSpacing = new GUIMeasurement(2f);
 					}
 				}
-				downloadButton.HasBorder = false;
-				okButton.HasBorder = false;
-				skipButton.HasBorder = false;
-				noticeButton.HasBorder = false;
-				homepageButton.HasBorder = false;
-				downloadLink.HasBorder = false;
 			});
 		}
 	}
