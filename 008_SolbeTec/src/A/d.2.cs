@@ -103,7 +103,7 @@ internal partial class UserAccountManager
 	private async Task<eProcessLoginState> c(string loginData)
 	{
 		this.bqu.GotoSecondary();
-		string machineId = this.f();
+		string machineId = this.A(this.f());
 		string url = MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.bz())) + "/api/login";
 		if (UserAccountManager.bpz)
 		{
@@ -655,16 +655,16 @@ internal partial class UserAccountManager
 		else
 		{
 			list = LayoutManager.CreateLayout(fd.aru.DB());
-			(list[0] as Window).OnCloseBegin.DoOnce((OnCloseDelegate)delegate
+			(list[0] as Window).OnCloseBegin.DoOnce((Window.OnCloseDelegate)delegate
 			{
-				return true;
+				return;
 			});
 		}
 		Window window = list[0] as Window;
 		this.bpa++;
-		window.OnCloseComplete.DoEveryTime((OnCloseDelegate)delegate
+		window.OnCloseComplete.DoEveryTime((Window.OnCloseDelegate)delegate
 		{
-			return true;
+			return;
 		});
 		Label label = window.FindGadget<Label>(fd.aru.Db());
 		if (label != null)
@@ -682,31 +682,31 @@ internal partial class UserAccountManager
 		}
 		if (button != null)
 		{
-			button.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(updateNode[fd.aru.cO()].InnerText);
-				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(text3, true);
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
 		if (button3 != null)
 		{
-			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				XmlNode xmlNode = updateNode[fd.aru.DD()];
 				string url = ((xmlNode != null) ? MacroExpansion.Expand(xmlNode.InnerText) : (MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.DE())) + fd.aru.DF() + latestVersion + fd.aru.CZ()));
-				this.A(url);
+				this.A(url, false);
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
 		if (button2 != null)
 		{
-			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				bqu.GotoTertiary();
-				SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_URL(), showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_URL(), true);
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
@@ -796,11 +796,11 @@ internal partial class UserAccountManager
 				{
 					XmlNode xmlNode = bps[fd.aru.DD()];
 					string url = ((xmlNode != null) ? MacroExpansion.Expand(xmlNode.InnerText) : (MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.DE())) + fd.aru.DF() + latestVersion + fd.aru.CZ()));
-					this.A(url);
+					this.A(url, false);
 				}
 				else
 				{
-					SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_DOWNLOAD_URL(), showErrorDialog: true);
+					SolbeTec.IDE.OpenBrowser(SolbeTec.IDE.WEBSITE_DOWNLOAD_URL(), true);
 				}
 				bqu.GotoTertiary();
 				window.Close(eWindowCloseReason.Confirm);
@@ -812,30 +812,30 @@ internal partial class UserAccountManager
 		}
 		if (button != null)
 		{
-			button.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				this.h(fd.aru.DJ());
 			});
 		}
 		if (button2 != null)
 		{
-			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button2.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				this.h(fd.aru.Dj());
 			});
 		}
 		if (button3 != null)
 		{
-			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button3.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				string text3 = MacroExpansion.Expand(bps[fd.aru.cO()].InnerText);
-				SolbeTec.IDE.OpenBrowser(text3, showErrorDialog: true);
+				SolbeTec.IDE.OpenBrowser(text3, true);
 				window.Close(eWindowCloseReason.Confirm);
 			});
 		}
 		if (button4 != null)
 		{
-			button4.OnButtonClick.DoEveryTime((ButtonClick)delegate(Button t)
+			button4.OnButtonClick.DoEveryTime((ButtonClick)delegate
 			{
 				bqu.GotoSuccess();
 				window.Close(eWindowCloseReason.Confirm);
@@ -843,14 +843,14 @@ internal partial class UserAccountManager
 		}
 		this.bpe.AddWindow(window);
 		this.bpe.SetFocus(window);
-		window.OnCloseComplete.DoEveryTime((OnCloseDelegate)delegate
+		window.OnCloseComplete.DoEveryTime((Window.OnCloseDelegate)delegate
 		{
 			if (SolbeTec.IDE.OnUsePreReleaseBuildAsked != null)
 			{
 				SolbeTec.IDE.OnUsePreReleaseBuildAsked(proceed: false, has_pre_release_build: false);
 				SolbeTec.IDE.OnUsePreReleaseBuildAsked = null;
 			}
-			return true;
+			return;
 		});
 		window.CloseAnimation = null;
 	}
@@ -872,34 +872,25 @@ internal partial class UserAccountManager
 			LinkLabel downloadLink = this.bpd.FindGadget<LinkLabel>(fd.aru.Dd());
 			WindowManager.OnPostLayout.DoOnce(delegate
 			{
-				grid.HachureMode = 0;
-				foreach (Cell cell in grid.Children)
+				foreach (GUIBase cell in grid.GridCells.ToList())
 				{
-					StackPanel stackPanel = cell.Content as StackPanel;
+					StackPanel stackPanel = cell as StackPanel;
 					if (stackPanel.RequestDisabled)
 					{
-						stackPanel.Dispose();
+						stackPanel.Destroy();
 					}
 				}
-				Cell child = grid.GetChild(1, 1, false);
+				GUIBase child = grid.RetrieveGridCell(1, 1);
 				if (child != null)
 				{
-					double width = child.Width;
-					double height = child.Height;
+					double width = child.Width.value;
+					double height = child.Height.value;
 					if (width >= 9.0 && height >= 9.0)
 					{
-						grid.HachureMode = 3;
-						grid.HachureColour = (0x20FFFFFF & grid.HachureColour);
-						grid.ColumnPadding = 2.0;
-						grid.RowPadding = 2.0;
+						grid.ColumnSpacing = new GUIMeasurement(2f);
+						grid.RowSpacing = new GUIMeasurement(2f);
 					}
 				}
-				downloadButton.HasBorder = false;
-				okButton.HasBorder = false;
-				skipButton.HasBorder = false;
-				noticeButton.HasBorder = false;
-				homepageButton.HasBorder = false;
-				downloadLink.HasBorder = false;
 			});
 		}
 	}
@@ -1010,6 +1001,6 @@ internal partial class UserAccountManager
 
 	private void I(string url)
 	{
-		SolbeTec.IDE.OpenBrowser(url, showErrorDialog: true);
+		SolbeTec.IDE.OpenBrowser(url, true);
 	}
 }
