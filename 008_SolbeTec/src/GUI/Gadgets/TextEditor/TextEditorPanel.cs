@@ -16,7 +16,6 @@ using FendaRen;
 using FendaRen.Text;
 using FendaRen.Config;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
-using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 using static SolbeTec.Utils.SearchReplace;
 using Font = SolbeTec.Graphics.FontTTF;
 
@@ -871,10 +870,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                     // and unknown document types are excluded.
                     canToggle = AssociatedTab is TextDocumentTabItem tabItem
                             && tabItem.DocumentType is not
-                                    Documents2.eDocumentType.FragmentShader
-                                    and not Documents2.eDocumentType.VertexShader
-                                    and not Documents2.eDocumentType.Note
-                                    and not Documents2.eDocumentType.None;
+                                    Documents.eDocumentType.FragmentShader
+                                    and not Documents.eDocumentType.VertexShader
+                                    and not Documents.eDocumentType.Note
+                                    and not Documents.eDocumentType.None;
                 }
                 if(canToggle) {
                     Command.execute("toggle_breakpoint",
