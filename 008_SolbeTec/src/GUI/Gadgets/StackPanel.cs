@@ -195,7 +195,7 @@ namespace SolbeTec.GUI.Gadgets
             LayoutManager.BasicLoad(this, _node);
         }
 
-        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout)
+        public virtual void AddLayout(XmlElement _node, LayoutInstanceID _layout = null)
         {
             LayoutManager.BasicAddLayout(this, _node, _layout, true);
         }
@@ -203,6 +203,15 @@ namespace SolbeTec.GUI.Gadgets
         public virtual XmlElement Save(XmlElement _parentNode, XmlDocument _document)
         {
             return LayoutManager.BasicSave(this, _parentNode, _document);
+        }
+
+        /// <summary>
+        /// Saves the panel's contents into the node a subclass made for it, leaving out the
+        /// gadgets the subclass builds itself (_ignore).
+        /// </summary>
+        protected void SaveStackPanel(XmlElement _node, XmlDocument _document, System.Collections.Generic.List<GUIBase> _ignore)
+        {
+            LayoutManager.SaveContents(this, _node, _document, _ignore);
         }
         #endregion
     }

@@ -182,7 +182,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 var left = ccWindowRect.right;
                 // Flips to the left of the list only when the right side would overflow the screen
                 // and the left side fits; otherwise it stays on the right.
-                if (left + _contentArea.w >= WindowManager.Width && ccWindowRect.left - _contentArea.w >= 0)
+                if (left + _contentArea.w >= IDE.WindowManager.Width && ccWindowRect.left - _contentArea.w >= 0)
                 {
                     // clamp to the left
                     left = ccWindowRect.left - _contentArea.w;

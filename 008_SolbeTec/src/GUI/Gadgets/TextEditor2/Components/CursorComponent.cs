@@ -1,3 +1,4 @@
+using TextUtil = FendaRen.Text.TextUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +9,7 @@ using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor2;
-using SolbeTec.TextEditor2.Folding;
+using static SolbeTec.TextEditor2.Folding;
 using SolbeTec.TextEditor2.Text;
 using SolbeTec.Timers;
 
@@ -58,7 +59,7 @@ public sealed class CursorComponent : TextEditorComponent
 		Panel.Cursor.OnCursorMoved.DoEveryTime(Cursor_OnCursorMoved);
 		prevClickUtcTs = DateTime.MinValue;
 		clickCount = 0;
-		timer = new DranoTor(looping: true, 500f, delegate
+		timer = new DranoTor(true, 500f, delegate
 		{
 			// The timer flips cursorTimer between 0 and 500 every 500 ms. Values below 500 show
 			// the caret. While the application is in the background the value is pinned at 1000,
@@ -108,11 +109,11 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override bool OnKeyDown(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
 	{
-		bool flag = Platform.OSType == eOSType.MacOS;
-		bool flag2 = (modifiers & (KeyModifiers.LeftCtrl | KeyModifiers.RightCtrl)) != 0;
+		bool flag = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS;
+		bool flag2 = (modifiers & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0;
 		bool flag3 = (modifiers & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0;
 		bool flag4 = (modifiers & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0;
-		bool flag5 = flag && (modifiers & (KeyModifiers.LeftCmd | KeyModifiers.RightCmd)) != 0;
+		bool flag5 = flag && (modifiers & (KeyModifiers.LeftMeta | KeyModifiers.RightMeta)) != 0;
 		eCursorMode cursorMode = eCursorMode.None;
 		// Shift gives a linear (Line) selection. Box selection uses Ctrl+Shift on macOS and Alt
 		// elsewhere.
@@ -300,7 +301,7 @@ public sealed class CursorComponent : TextEditorComponent
 		// Clamps y to the bottom of the last line, so a click below the text maps to the last line
 		// and not past the end of the document.
 		mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
-		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: false);
+		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 		if (flag2)
 		{
 			DateTime utcNow = DateTime.UtcNow;
@@ -359,7 +360,7 @@ public sealed class CursorComponent : TextEditorComponent
 		if (isDraggingSelection && Selection.IsValid())
 		{
 			mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
-			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: true);
+			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: true);
 			// Dropping back inside the selection counts as a plain click: the selection is
 			// cancelled and the caret is placed.
 			if (Selection.IsPositionInSelection(column, line))
@@ -419,7 +420,7 @@ public sealed class CursorComponent : TextEditorComponent
 		isLeftClickHeld &= num3;
 		if (isLeftClickHeld && isDraggingSelection)
 		{
-			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, onRelease: false);
+			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 			Cursor.Set(line, column);
 		}
 		else if (isLeftClickHeld && !selectionTickTs.HasValue && (num != prevMouseX || num2 != prevMouseY))
@@ -427,7 +428,7 @@ public sealed class CursorComponent : TextEditorComponent
 			bool keyShift = ((uint)buttons & 0x10u) != 0;
 			if (Panel.Window.AbsoluteClipRect.Contains(DesktopManager.MouseX, DesktopManager.MouseY))
 			{
-				Panel.XyToLineColumn(mousex, mousey, out var line2, out var column2, onRelease: false);
+				Panel.XyToLineColumn(mousex, mousey, out var line2, out var column2, clampColumn: false);
 				SetCursorPosition(line2, column2, keyShift ? eCursorMode.Line : eCursorMode.Box, extendSelection: true, isBoxSelecting);
 			}
 			else
@@ -510,7 +511,7 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override void OnBuildEditMenu(List<ContextMenuItem> entries)
 	{
-		entries.Add(new ContextMenuItem("TextEditor_Navigate", null, null, null, isDisabled: false, 0)
+		entries.Add(new ContextMenuItem("TextEditor_Navigate", null, null, null, disabled: false, 0)
 		{
 			SubMenu = new List<ContextMenuItem>
 			{
@@ -548,7 +549,7 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override void OnBuildContextMenu(List<ContextMenuItem> entries)
 	{
-		entries.Add(new ContextMenuItem("TextEditor_SelectAll", SelectAll, "Select All", null, isDisabled: false, 104));
+		entries.Add(new ContextMenuItem("TextEditor_SelectAll", SelectAll, "Select All", null, disabled: false, 104));
 	}
 
 	private void Cursor_OnCursorMoved(TextEditorPanel _doc, CursorMovedArgs args)

@@ -1,3 +1,4 @@
+using Command = SolbeTec.Plugins.Command;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
@@ -12,7 +13,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor2;
 using SolbeTec.TextEditor2.TextMate;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 {
@@ -85,7 +86,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 
 			private bool InlineDocumentPreviewWindow_OnKeyDown(Key key, Scancode _, KeyModifiers __, bool ___)
 			{
-				if (key == Key.ESCAPE)
+				if (key == Key.Escape)
 				{
 					Close();
 					return true;
@@ -216,7 +217,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 		{
 			// The modifier that activates link clicks is Control on Windows and Meta elsewhere;
 			// once it is released, the hand cursor is removed.
-			var modifierType = Platform.OSType == OSType.WINDOWS ? (KeyModifiers.Control | KeyModifiers.RightControl) : (KeyModifiers.Meta | KeyModifiers.RightMeta);
+			var modifierType = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.Windows ? (KeyModifiers.Control | KeyModifiers.RightControl) : (KeyModifiers.Meta | KeyModifiers.RightMeta);
 			// cursorId is -1 when no hand cursor is pushed; every removal resets it so a cursor is
 			// never removed twice.
 			if ((modifiers & modifierType) == 0 && cursorId != -1)
