@@ -2,7 +2,6 @@ using Core.CoreOS.FileAPI;
 using System;
 using SolbeTec.GUI;
 using System.Runtime.Versioning;
-using SolbeTec.GUI.Main;
 using Core.CoreOS.FileAPI.Windows;
 using System.Threading;
 
@@ -51,7 +50,7 @@ namespace SolbeTec.FileAPI
 					{
 						// Unlike the open dialog, Cancel is not told apart here and is reported as
 						// DialogueIssue.
-						_onerror?.Invoke(FileError.DialogueIssue, "");
+						_onerror?.Invoke(FileError.UnknownError, "");
 					}
 
 					count = 0;

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using PluginWarningHandler;
+using System.IO;
+using System.Linq;
 namespace SolbeTec.Plugins.LoadingErrors;
 
 /// <summary>
