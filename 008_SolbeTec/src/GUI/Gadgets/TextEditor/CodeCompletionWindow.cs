@@ -165,7 +165,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
 
                         m_codeCompleteWindowPos = new point(wx, wy);
                     });
-                    WindowManager.AddWindow(m_codecompletewindow, false, true, IDE.WindowManager.FindContainingDesktop(m_owner));
+                    IDE.WindowManager.AddWindow(m_codecompletewindow, false, true, IDE.WindowManager.FindContainingDesktop(m_owner));
                 }
                 else if (top != m_codeCompleteWindowPos.y || left != m_codeCompleteWindowPos.x)
                 {
@@ -206,7 +206,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
                 }
                  
                 GUIBase activeGadget = IDE.WindowManager.ActiveGadget;
-                Window activeWindow = IDE.WindowManager.ActiveWindow;
+                Window activeWindow = IDE.WindowManager.ActiveWindow as Window;
                 // Dismisses when focus leaves the editor, the window and its children, or when the
                 // caret line scrolls outside the visible lines.
                 if ((activeGadget != m_owner && activeGadget != m_codecompletewindow && (activeGadget == null || activeGadget.GetParentWindow() != m_codecompletewindow) && activeWindow != m_codecompletewindow)
