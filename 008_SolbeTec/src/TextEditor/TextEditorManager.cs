@@ -349,7 +349,7 @@ namespace SolbeTec.TextEditor
             // dropped in Quit.
             m_parseTimer = new DranoTor(true, 1000, CodeDefinition.DoTick);
             m_parseTimer.Start();
-            Command.add(onPluginsLoaded, "onPluginsLoaded", "ide_loaded");
+            Command.add(onPluginsLoaded, "onPluginsLoaded", "ide_loaded", "");
             CodeDef.OnDocumentParsed.DoEveryTime(OnDocumentParsed);
             CodeDef.OnReferencesBuilt.DoEveryTime(() => {
                 m_codeEditor.OnCodeReferencesBuilt();

@@ -351,7 +351,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// Opens the menu with its top-left corner at (_x, _y) on the current desktop.
         /// </summary>
-        public void ActivateMenuAtDesktopPos(int _x, int _y, GUIBase _owner, bool _focus = true, bool _unused = false)
+        public void ActivateMenuAtDesktopPos(int _x, int _y, GUIBase _owner, bool _focus = true, int _desktopID = -1)
         {
             if (Destroyed)
                 return;
