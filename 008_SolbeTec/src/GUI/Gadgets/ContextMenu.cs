@@ -442,11 +442,6 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public string KeyboardShortcut => string.IsNullOrEmpty(HotkeyName) ? null : HotkeyName;
 
-        /// <summary>
-        /// Whether the entry can be chosen: the opposite of Deactivated.
-        /// </summary>
-        public bool Active { get => !Deactivated; set => Deactivated = !value; }
-
         //---------------------------------------------------------------------------
         public bool Active
         {
