@@ -31,6 +31,7 @@ namespace SolbeTec.TextEditor2
 
         public int ReferenceCount { get; set; }
         public DocumentLink Link { get; init; }
+        public ResourceBase Resource => Link?.Resource;
         public string SourceFile { get; private set; }
         public TextBuffer Lines { get; }
         public Folding Folding { get; }

@@ -39,6 +39,20 @@ namespace SolbeTec.TextEditor2
             return doc;
         }
 
+        /// <summary>
+        /// Opens the document of a resource: the link that its text-providing owner (the resource
+        /// itself or its nearest such ancestor) gives for it. Null when there is none.
+        /// </summary>
+        public static Document OpenExistingOrNew(ResourceBase resource)
+        {
+            ResourceBase owner = resource;
+            while (owner is not null && owner is not IProvideText)
+                owner = owner.parent;
+
+            DocumentLink link = (owner as IProvideText)?.DocumentLinks.FirstOrDefault(x => x.Resource == resource);
+            return link == null ? null : OpenExistingOrNew(link);
+        }
+
         public static void Close(ResourceBase resource)
         {
             if (resource == null)

@@ -31,7 +31,7 @@ namespace SolbeTec.GUI.Gadgets
 
         public void ShowResourceHelp(string symbolName)
         {
-            if (TextEditorPanel.IsEnabled)
+            if (TextEditor2.TextEditorPanel.IsEnabled)
             {
                 // The language server is chosen by TextMate scope: "source.js" for ECMA projects,
                 // otherwise "source.gml".

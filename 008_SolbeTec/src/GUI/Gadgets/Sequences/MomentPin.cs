@@ -18,6 +18,7 @@ using LanguageManager = SolbeTec.TextEditor2.LanguageManager;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {
+	using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 	public class MomentPin : DopeSheetTimelinePin, ICodeCompletionProvider
 	{
 		public        MomentsEventKeyframe Moment

@@ -13,6 +13,8 @@ using SolbeTec.TextEditor2.TextMate;
 
 namespace SolbeTec.GUI.Gadgets.Settings;
 
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
+
 /// <summary>
 ///     Core [Text Style] gadget used to edit the syntax highlighting theme scopes.
 /// </summary>
