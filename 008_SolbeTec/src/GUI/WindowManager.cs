@@ -339,11 +339,6 @@ namespace SolbeTec.GUI
 
         public GUIBase FindMouseOverGadget(int _mx, int _my) => GetMouseOverGadget(_mx, _my);
 
-        /// <summary>
-        /// The gadget under the mouse's last known position.
-        /// </summary>
-        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
-
         //---------------------------------------------------------------------------
         public void SetScrollLockGadget(GUIBase _gadget)
         {
