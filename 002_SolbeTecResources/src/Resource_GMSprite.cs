@@ -11,7 +11,9 @@ public enum eGMSpriteType
 	Spine,
 	Vector,
 	[Hidden]
-	NineSlice
+	NineSlice,
+	[Hidden]
+	Invalid = -1
 }
 
 /// <summary>
@@ -45,5 +47,10 @@ public enum eSpriteAssociatedFile: byte
 	Png,
 	Renderer,
 	RendererData,
-	SpineAtlas
+	SpineAtlas,
+
+	// The names the sequence editor uses for the vector source and its cache.
+	TransparentUnmanaged = SWF,
+	CachedVector = RendererData,
+	VecasSWF = RendererData,
 }

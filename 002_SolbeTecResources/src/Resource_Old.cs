@@ -209,7 +209,9 @@ public enum eSequencePlayback
 	None = -1,
 	Normal,
 	Loop,
-	PingPong
+	PingPong,
+	[Hidden]
+	Reverse
 }
 
 public enum eShaderType

@@ -84,6 +84,7 @@ namespace SolbeTec.GUI
         Pixel = 1,
         Percentage = 2,
         DpiPixel = 3,
+        AbsolutePixels = Pixel,
     }
 
     /// <summary>

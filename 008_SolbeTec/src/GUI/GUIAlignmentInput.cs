@@ -33,6 +33,24 @@ namespace SolbeTec.GUI
 			snapToInt = _snapToInt;
 		}
 
+		public GUIAlignmentInput(GUIAlignmentInput _other)
+			: this(_other.value, _other.mode, _other.snapToInt)
+		{
+		}
+
+		public GUIAlignmentInput(GUIMeasurement _other)
+			: this(((GUIAlignmentInput)_other).value, ((GUIAlignmentInput)_other).mode, ((GUIAlignmentInput)_other).snapToInt)
+		{
+		}
+
+		/// <summary>
+		/// See GUILayout.CalculateValue: a percentage is of _parentDimension, offset by _parentValue.
+		/// </summary>
+		public float CalculateValue(float _parentValue, float _parentDimension)
+		{
+			return GUILayout.CalculateValue((GUIMeasurement)this, _parentValue, _parentDimension);
+		}
+
 		/// <summary>
 		/// See GUIMeasurement.CalculateValue.
 		/// </summary>

@@ -34,6 +34,7 @@ namespace FendaRen.Config
     Nothing = eNone,
     NotSpecified = eNone,
     Max = eMaxTypes,
+    ScriptName = eScript,
     Symbol_Keyword = eKeyword,
     Constant_Internal = eConstant,
     Constant_Script = eEnumEntry,

@@ -97,19 +97,19 @@ namespace SolbeTec.GUI.Gadgets
             return AddMenuEntry(CreateEntry(_label, false, _icon, _hotkey, _onClick));
         }
 
-        public MenuEntry AddLocalisedEntry(string _label, ButtonClick _onClick = null)
+        public MenuEntry AddLocalisedEntry(string _label, ButtonClick callback = null)
         {
-            return AddMenuEntry(CreateEntry(_label, true, null, null, _onClick));
+            return AddMenuEntry(CreateEntry(_label, true, null, null, callback));
         }
 
-        public MenuEntry AddLocalisedEntry(string _label, string _icon, ButtonClick _onClick)
+        public MenuEntry AddLocalisedEntry(string _label, string _icon, ButtonClick callback)
         {
-            return AddMenuEntry(CreateEntry(_label, true, _icon, null, _onClick));
+            return AddMenuEntry(CreateEntry(_label, true, _icon, null, callback));
         }
 
-        public MenuEntry AddLocalisedEntry(string _label, string _icon, string _hotkey, ButtonClick _onClick)
+        public MenuEntry AddLocalisedEntry(string _label, string _icon, string _hotkey, ButtonClick callback)
         {
-            return AddMenuEntry(CreateEntry(_label, true, _icon, _hotkey, _onClick));
+            return AddMenuEntry(CreateEntry(_label, true, _icon, _hotkey, callback));
         }
 
         public MenuEntry InsertLocalisedEntry(int _index, string _label, string _icon, string _hotkey, ButtonClick _onClick)

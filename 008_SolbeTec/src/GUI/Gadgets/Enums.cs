@@ -156,5 +156,6 @@ namespace SolbeTec.GUI.Gadgets
         Hex = 2,
         Expression = 3,
         Timestamp = 4,
+        Float = Real,
     }
 }

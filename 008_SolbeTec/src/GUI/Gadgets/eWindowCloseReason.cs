@@ -7,6 +7,7 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         NotClosed,
         Cancel,
-        Confirm
+        Confirm,
+        ButtonPressed
     }
 }

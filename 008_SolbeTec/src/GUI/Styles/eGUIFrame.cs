@@ -12,5 +12,6 @@ namespace SolbeTec.GUI.Styles
 		Right_Edge_Repeat = 0x8,
 		Center_Repeat  = 0x10,
 		Frame_DPI_Stretch  = 0x20,
+		uvmode_stretch = 0,
 	}
 }

@@ -95,6 +95,7 @@ namespace SolbeTec.Graphics
 
 		// The names other parts of the program use for the same values.
 		LINELIST = LineList,
+		Quads = TriList,
 		LINE_LIST = LineList,
 		Lines = LineList,
 		LINES = LineList,

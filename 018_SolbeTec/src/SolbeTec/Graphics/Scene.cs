@@ -471,7 +471,7 @@ public static class Scene
 		primitiveBuilder_.End(_close: true);
 	}
 
-	public static void DrawTexturedQuad(TextureRef _texture, point _location, Colour _col = null, bool _dpi_scale = false)
+	public static void DrawTexturedQuad(TextureRef _texture, point _location, Colour _col = null, bool _dpi_scale = false, bool _useBlendMatrix = true)
 	{
 		if (_texture == null)
 		{

@@ -387,9 +387,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             if (_dot.m_initialised)
                 return;
 
-            if (Width != null && Width.mode == eGUIAlignmentMode.Pixel)
+            if (Width != null && Width.mode == eGUIMeasurementMode.Pixel)
                 _dot.Left = new GUIAlignmentInput(Width.value - (_dot.Width.value / 2), eGUIAlignmentMode.Pixel, false);
-            if (Height != null && Height.mode == eGUIAlignmentMode.Pixel)
+            if (Height != null && Height.mode == eGUIMeasurementMode.Pixel)
                 _dot.Top = new GUIAlignmentInput((Height.value / 2) - (_dot.Height.value / 2), eGUIAlignmentMode.Pixel, false);
 
             _dot.UpdatePosition(_dot.Left.value, _dot.Top.value, false);

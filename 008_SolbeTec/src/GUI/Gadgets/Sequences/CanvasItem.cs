@@ -1743,7 +1743,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 	{
 		if (!GhostedMatrix.HasValue)
 		{
-			YYDebug.Assert(b: false, "CanvasItem has no GhostedMatrix but is in RenderGhostedElement");
+			YYDebug.Assert(_condition: false, "CanvasItem has no GhostedMatrix but is in RenderGhostedElement");
 			return;
 		}
 		if (TintShader == null)
@@ -2171,7 +2171,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			builder.AddXYCUV(right, bottom, FinalBlendColor, 1f, 1f);
 			builder.AddXYCUV(left, bottom, FinalBlendColor, 0f, 1f);
 			builder.AddXYCUV(left, top, FinalBlendColor, 0f, 0f);
-			builder.End(clear: false);
+			builder.End(_close: false);
 		}
 	}
 

@@ -69,7 +69,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             if (item == null)
                 return;
 
-            GUIAlignmentInput[] padding = (_sender as Button)?.ImagePadding ?? (_sender as Image)?.ImagePadding;
+            GUIMeasurement[] padding = (_sender as Button)?.ImagePadding ?? (_sender as Image)?.ImagePadding;
 
             float left = _contentarea.left;
             float top = _contentarea.top;

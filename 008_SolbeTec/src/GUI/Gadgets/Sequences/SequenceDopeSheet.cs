@@ -381,7 +381,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             // Clone the alignment so that each gadget owns its own instance rather than sharing
             // the one held by Tracks.
             if (m_trackPanelHeader != null) m_trackPanelHeader.Height = (GUIAlignmentInput)Tracks.HeaderHeight.Clone();
-            if (TrackPanelContainer != null) TrackPanelContainer.GridRowLayout[0].value = Tracks.HeaderHeight.value;
+            if (TrackPanelContainer != null) TrackPanelContainer.GridRowLayout[0] = new GridLayout(Tracks.HeaderHeight.value, TrackPanelContainer.GridRowLayout[0].mode, TrackPanelContainer.GridRowLayout[0].sizeConstraints);
 
             foreach (GUIBase panel in m_emptyPanels)
             {
@@ -404,7 +404,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             m_trackPanelHeader = new SequenceTrackPanelHeader(Owner as IProvideIDE, this);
             m_trackPanelHeader.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 
-            result.GridRowLayout[0].value = 64f;
+            result.GridRowLayout[0] = new GridLayout(64f, result.GridRowLayout[0].mode, result.GridRowLayout[0].sizeConstraints);
             result.AddChildGadget(m_trackPanelHeader, 0, 0, 1, 1);
 
             // Only horizontal scrolling of the hierarchy is mirrored in the header, so header
@@ -452,7 +452,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             if (m_trackPanelHeader == null) return;
             // The header's minimum width is the hierarchy minimum minus the right scroll-bar
             // width, so the header does not extend under the scroll bar.
-            m_trackPanelHeader.MinWidth = new(
+            m_trackPanelHeader.MinWidth = new GUIAlignmentInput(
                 m_trackPanelHeaderMinWidth - Hierarchy.ScrollBarRightAdjustment,
                 eGUIAlignmentMode.Pixel,
                 false // avoid dirty flags

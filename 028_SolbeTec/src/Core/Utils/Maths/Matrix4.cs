@@ -182,6 +182,13 @@ namespace SolbeTec.Core.Utils
 			return m;
 		}
 
+		public Vector3 ExtractTranslation() => Row3.Xyz;
+
+		/// <summary>
+		/// Whether the x and y axes are no longer at right angles (a skew was applied).
+		/// </summary>
+		public bool Skewed() => Math.Abs(Row0.X * Row1.X + Row0.Y * Row1.Y + Row0.Z * Row1.Z) > 0.0001f;
+
 		public Vector3 ExtractScale() => new Vector3(Row0.Xyz.Length, Row1.Xyz.Length, Row2.Xyz.Length);
 
 		/// <summary>

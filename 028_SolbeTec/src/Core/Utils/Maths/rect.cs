@@ -60,6 +60,14 @@ namespace SolbeTec.Core.Utils
 			m_bottom = _widthHeight ? _y + _hOrBottom : _hOrBottom;
 		}
 
+		/// <summary>
+		/// From position and size; zero-sized rects are always kept (Union takes them in), which
+		/// callers state with includeZeroDimensions.
+		/// </summary>
+		public rect(float _x, float _y, float _w, float _h, bool _widthHeight = true, bool includeZeroDimensions = true) : this(_x, _y, _w, _h, _widthHeight)
+		{
+		}
+
 		public float x
 		{
 			get => m_left;
@@ -97,6 +105,9 @@ namespace SolbeTec.Core.Utils
 		public point dimension => new point(w, h);
 
 		public bool IsEmpty => w <= 0 || h <= 0;
+
+		/// <summary>The area, w * h.</summary>
+		public float surface => w * h;
 
 		public point Centre() => new point(CentreH, CentreV);
 

@@ -334,7 +334,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                             CanvasMouseInteractionItem cmii = new CanvasMouseInteractionItem(single);
                             // The helper's thickness must match the band just tested, so the
                             // cursor direction is worked out from the same geometry.
-                            m_scaleHelper.ResizeThickness.value = extrudemargin;
+                            m_scaleHelper.ResizeThickness = m_scaleHelper.ResizeThickness.WithValue(extrudemargin);
                             m_scaleCursorDir = m_scaleHelper.CalculateScaleCursorDirection(cmii, _mouseX, _mouseY);
 
                             if (single is CanvasFrameItem cfi && cfi.ScaleResizesFrame) {

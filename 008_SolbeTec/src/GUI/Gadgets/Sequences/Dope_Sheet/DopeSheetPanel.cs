@@ -2231,5 +2231,16 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(_propertyName));
         }        
+
+        /// <summary>
+        /// The name of the member the expression reads, e.g. "VisibleRange" for () => this.VisibleRange.
+        /// </summary>
+        protected string GetCallerName<T>(System.Linq.Expressions.Expression<Func<object>> _expression)
+        {
+            System.Linq.Expressions.Expression body = _expression.Body;
+            if (body is System.Linq.Expressions.UnaryExpression convert)
+                body = convert.Operand;
+            return (body as System.Linq.Expressions.MemberExpression)?.Member.Name;
+        }
     }
 }

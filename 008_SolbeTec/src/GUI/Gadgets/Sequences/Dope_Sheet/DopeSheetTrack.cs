@@ -778,7 +778,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
             _key.Left = new GUIAlignmentInput(triggerKeyframeWidth * _key.Key + triggerKeyframeWidth * KeyframeOffset + paddingLeft, eGUIAlignmentMode.Pixel);
             _key.Width = new GUIAlignmentInput(Math.Max(keyWidth, minWidth) + paddingRight - paddingLeft, eGUIAlignmentMode.Pixel);
             if(_key.TouchesNextNeighbor) {
-                _key.Width.value += paddingLeft;
+                _key.Width = _key.Width.WithValue(_key.Width.value + paddingLeft);
             }
             _key.Height = new GUIAlignmentInput(Height.value, eGUIAlignmentMode.Pixel);
             if(_key.InheritTrackColour) {

@@ -107,7 +107,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 				textWidth += GUILayout.CalculateValue(m_textField.Clip[2], 0.0f, 0.0f, 1.0f) * MARKER_PADDING;
 			}
 
-			var guiTextWidth = new GUIAlignmentInput(textWidth, eGUIAlignmentMode.Pixel);
+			GUIMeasurement guiTextWidth = new GUIAlignmentInput(textWidth, eGUIAlignmentMode.Pixel);
 			if (m_textField.Width == guiTextWidth && Width == guiTextWidth)
 			{
 				return;
