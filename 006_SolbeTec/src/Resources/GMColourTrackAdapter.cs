@@ -108,7 +108,7 @@ namespace SolbeTec.Resources
                     Colour newColour = null;
                     // An existing enabled key supplies the base colour, so only this channel's
                     // band is replaced.
-                    if (_keystore.KeyExists(posInFrames, onlyIfEnabled: true))
+                    if (_keystore.KeyExists(posInFrames, _ignoreCreation: true))
                     {
                         // There is already a value defined here, so use it to make the new curve.
                         IKeyframe prevKeyframe = _keystore.GetThisOrNull(posInFrames);

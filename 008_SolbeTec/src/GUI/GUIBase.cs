@@ -2646,7 +2646,7 @@ namespace SolbeTec.GUI
             return m_layout.LayoutIsParentDependent(_checkwidth, _checkheight);
         }
 
-        public void ActivateToolTip(int _fadeDelay)
+        public void ActivateToolTip(int _fadeDelay = 0)
         {
             if (ToolTipInfo != null)
             {

@@ -671,6 +671,8 @@ namespace SolbeTec.GUI.Gadgets
         public eGUIDirection SplitterDirection { get; private set; }
         public eGridSplitterFlags SplitterFlags { get; set; } = eGridSplitterFlags.ResizeFirst;
         public GUIMeasurement MinSplitterSize { get; set; }
+        /// <summary>MinSplitterSize in native pixels.</summary>
+        public float MinPixelSize { get => MinSplitterSize?.ToPixels(this) ?? 0; set => MinSplitterSize = GUIMeasurement.NativePixels(value); }
 
         [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle MouseOver { get; private set; } = new GUIStyle();

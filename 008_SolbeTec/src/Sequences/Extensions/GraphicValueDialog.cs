@@ -46,7 +46,7 @@ namespace SolbeTec.Sequences.Extensions
             // The gallery stays deactivated until a resource is accepted in the picker.
             ImageGallery gallery = new ImageGallery(_interface, true);
             gallery.Initialise(panel, "SpriteEditorTimeline");
-            gallery.Deactivate(true, suppressEvents: false);
+            gallery.Deactivate(true, _setSprite: false);
             gallery.OnFrameDoubleClick.DoEveryTime((int _index) =>
             {
                 ResourceBase resource = resourcePicker.SelectedResource;
@@ -67,7 +67,7 @@ namespace SolbeTec.Sequences.Extensions
                 }
                 else
                 {
-                    gallery.Deactivate(true, suppressEvents: false);
+                    gallery.Deactivate(true, _setSprite: false);
                 }
             });
             if (_data != null)

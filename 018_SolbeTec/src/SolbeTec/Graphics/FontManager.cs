@@ -488,6 +488,10 @@ namespace SolbeTec.Graphics
         {
             return GetFont(TryGetTypeFace(_font, _style, _styleName), _rendermode, _size, null, _allocateStandardCharacters);
         }
+        public static FontTTF GetFont(string _font, float _size, eFontStyleFlags _style, eRenderMode _rendermode, string _styleName, uint _sdfSpread, bool _allocateStandardCharacters)
+        {
+            return GetFont(TryGetTypeFace(_font, _style, _styleName), _rendermode, _size, null, _allocateStandardCharacters, _sdfSpread);
+        }
         public static FontTTF GetReplacementFont(FontTTFforDPI _font, uint _unicode)
         {
             SharpFont.Face typeFace = GetReplacementTypeFace(_font.TypeFace, _unicode);

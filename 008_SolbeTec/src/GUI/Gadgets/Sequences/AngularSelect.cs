@@ -274,7 +274,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             : base("AngularSelect")
         {
             // A colour with alpha 0 turns off the sector shading in RenderRange.
-            HighlightColor = "#66000000";
+            HighlightColor = (Colour)"#66000000";
 
             BindingTarget = eBindingTarget.Direction;
 

@@ -451,7 +451,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
             // Matching runs on a worker thread; the list itself is only changed later on the UI
             // layout pass.
-            _ = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
                                       {
                                           foreach (GUIBase g in m_allActions)
                                           {

@@ -63,7 +63,7 @@ public class SequenceCanvasGizmoToggleTool : ToolWidget.ToolWidget.IToolSettings
                         m_owner.GizmosEnabled = true;
                         m_owner.ToggleGizmosButton.Pressed = true;
                         List<GUIBase> objectGadgets = new List<GUIBase>();
-                        _gadget.FindGadgets(typeof(CheckBox), (IList<GUIBase>)objectGadgets, true, false, true);
+                        _gadget.FindGadgets(typeof(CheckBox), objectGadgets, true, false, true);
                         foreach (GUIBase gadget in objectGadgets)
                         {
                             if (gadget is CheckBox checkToggle)

@@ -72,7 +72,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			m_nameLabel?.EditLabelInPlace();
 		}
 
-		private void ToolTip_OnResize(GUIAlignmentInput[] _anchors, GUIAlignmentInput _width, GUIAlignmentInput _height)
+		private void ToolTip_OnResize(GUIMeasurement[] _anchors, GUIMeasurement _width, GUIMeasurement _height)
 		{
 			// Uses the caption including the edit box, so the popup widens while the name is being
 			// edited.

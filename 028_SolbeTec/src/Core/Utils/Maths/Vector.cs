@@ -55,6 +55,17 @@ namespace SolbeTec.Core.Utils
 			return v;
 		}
 
+		/// <summary>
+		/// Normalized through the reciprocal of the length.
+		/// </summary>
+		public Vector2 NormalizedFast()
+		{
+			float len = Length;
+			if (len == 0) return this;
+			float inv = 1.0f / len;
+			return new Vector2(X * inv, Y * inv);
+		}
+
 		public static float Dot(Vector2 _a, Vector2 _b) => _a.X * _b.X + _a.Y * _b.Y;
 		public static Vector2 Multiply(Vector2 _v, float _s) => new Vector2(_v.X * _s, _v.Y * _s);
 

@@ -63,6 +63,8 @@ namespace SolbeTec.Core.Utils
 
 		public double Distance(point _other) => Math.Sqrt(DistanceSquared(_other));
 
+		public double Distance(float _x, float _y) => Distance(new point(_x, _y));
+
 		/// <summary>
 		/// Angle towards the other point in radians, anticlockwise on screen (y grows downwards).
 		/// </summary>

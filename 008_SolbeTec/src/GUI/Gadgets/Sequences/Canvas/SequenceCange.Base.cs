@@ -378,7 +378,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			{
 			};
 
-			OnPostLayoutUpdate.DoEveryTime((_w, _h, _x, _y) =>
+			OnPostLayoutUpdate.DoEveryTime((_w, _h, _x) =>
 			{ 
 				
 			});

@@ -578,8 +578,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             // m_font is readonly and is fetched once with the size given here.
             m_font = FontManager.GetFont(IDE.DefaultFont, FontSize, IDE.DefaultFontStyle, IDE.DefaultFontStyleAA, IDE.DefaultFontStyleName);
-            this.m_timelineBgColour = "#FF303031";
-            this.m_timelineSeekBarColour = "#FF3D3D3E";
+            this.m_timelineBgColour = (Colour)"#FF303031";
+            this.m_timelineSeekBarColour = (Colour)"#FF3D3D3E";
             m_timelineBgHeight = new GUIAlignmentInput() { value = 33, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
             m_timelineIndicatorHeight = new GUIAlignmentInput() { value = 10, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
             m_timelineIndicatorYOffset = new GUIAlignmentInput() { value = 12, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
