@@ -27,6 +27,14 @@ namespace SolbeTec.Resources.YYPSerialiser
 	{
 	}
 
+	/// <summary>Writes resources as the JSON their files hold.</summary>
+	public static class Code
+	{
+		/// <summary>The resource as its file's bytes: indented JSON in UTF-8.</summary>
+		public static byte[] ToJsonUtf8FileImage(ResourceBase _res)
+			=> Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_res, Formatting.Indented, JSONSerialiseInfo.DefaultSettings));
+	}
+
 	/// <summary>Reads resource files that live outside the project's own tree.</summary>
 	public static class Service
 	{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using Event = SolbeTec.Core.Event;
 using IO = System.IO;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.Sequences;
@@ -149,7 +148,7 @@ namespace SolbeTec.Resources
 				track.parent = sequence;				
 				// start the new track with a keyframe
 				
-				bool _stretchToMax = PreferencesManager.Get("machine.Sequences.Automatically Stretch Newly Added Assets", false);
+				bool _stretchToMax = PreferencesManager.Get<bool>("machine.Sequences.Automatically Stretch Newly Added Assets", false);
 				float _duration = _res.adapter<IDEResourceAdapter>().getAssetDuration();
 
 				float _targetDuration = 0f;
@@ -172,7 +171,7 @@ namespace SolbeTec.Resources
 				track.adapter<GMTrackAdapter>().setKeyframe(_key, 0, _res, false, Math.Max(_targetDuration, 1.0f), false, true);
 				
 				// Add custom property tracks
-				bool parametersTucked = PreferencesManager.Get("machine.Sequences.Create Default Parameter Tracks", false);
+				bool parametersTucked = PreferencesManager.Get<bool>("machine.Sequences.Create Default Parameter Tracks", false);
 				
 				// Add built-in parameters
 				foreach (var param in SequenceExtensionManager.GetBuiltInParameters())

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
+using SolbeTec.Resources.YYPSerialiser;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
 using SolbeTec.Sequences.Render;

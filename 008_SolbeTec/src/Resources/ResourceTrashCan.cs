@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Core.CoreOS.FileAPI;
 using SolbeTec.DnD;
 using SolbeTec.FileAPI;

@@ -104,7 +104,7 @@ public class ProjectConversionProgressWindow : GUI.Gadgets.Window
         // would rotate about a corner instead.
         Graphics.Scene.PushMatrix(
             Matrix4.CreateTranslation(-imageCentre.x, -imageCentre.y, 0.0f) *
-            Matrix4.CreateRotationZ(m_rotation.DegreesToRadians()) *
+            Matrix4.CreateRotationZ(MathHelper.DegreesToRadians(m_rotation)) *
             Matrix4.CreateTranslation(imageCentre.x + renderOffset.x, imageCentre.y + renderOffset.y, 0.0f)
         );
 
