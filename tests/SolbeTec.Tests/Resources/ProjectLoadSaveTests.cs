@@ -208,6 +208,36 @@ namespace SolbeTec.Tests.Resources
 			Assert.NotNull(project.FindResourceByName("obj_a"));
 		}
 
+		/// <summary>The entry points the IDE's project manager opens and saves through.</summary>
+		[Fact]
+		public void ManagerLoadAndFullSaveReportThroughTheirCallbacks()
+		{
+			string yyp = WriteProject();
+			var loaded = new ManualResetEventSlim();
+			ResourceBaseLoadSuccess success = null;
+			ProjectInfo.LoadProjectOnTask(yyp, false, new SolbeTec.Resources.YYPSerialiser.SerialiserSettings(true, true), false,
+				_s => { success = _s; loaded.Set(); }, _p => { }, _f => loaded.Set());
+			Assert.True(loaded.Wait(TimeSpan.FromSeconds(30)), "load did not finish");
+			var project = Assert.IsType<GMProject>(success?.Resource);
+			Assert.False(success.WasVersionChanged);
+			Assert.True(SpinWait.SpinUntil(() => !ProjectInfo.IsLoading, 5000));
+			ProjectInfo.SetProjectActive(project, false);
+			Assert.Same(project, ProjectInfo.UserProject);
+
+			var saved = new ManualResetEventSlim();
+			bool ok = false;
+			((GMObject)project.FindResourceByName("obj_a")).visible = false;
+			project.SaveProject(new ResourceBase.SaveParameters(_r => { ok = true; saved.Set(); }, _p => { }, (_r, _e) => saved.Set(), true, "test"));
+			Assert.True(saved.Wait(TimeSpan.FromSeconds(30)), "save did not finish");
+			Assert.True(ok);
+			Assert.Contains("\"visible\": false", File.ReadAllText(Path.Combine(m_dir, "objects/obj_a/obj_a.yy")).Replace("\"visible\":false", "\"visible\": false"));
+
+			// A second load while none runs fails at once when the file can't be read.
+			ResourceBaseLoadFailed failure = null;
+			ProjectInfo.LoadProjectOnTask(Path.Combine(m_dir, "Missing.yyp"), false, null, false, _s => { }, _p => { }, _f => failure = _f);
+			Assert.NotNull(failure?.SerialiseException);
+		}
+
 		[Fact]
 		public void UnreadableProjectFileIsRefused()
 		{
