@@ -142,6 +142,23 @@ namespace SolbeTec.Resources
 
         public GMBaseTrack parentTrack => parent as GMBaseTrack;
 
+        /// <summary>
+        /// The asset the track shows: the one its earliest asset keyframe holds (a graphic track's
+        /// sprite, an audio track's sound...); null for a track without asset keys.
+        /// </summary>
+        public virtual ResourceBase getDefaultResource()
+        {
+            var store = GetType().GetProperty( "keyframes" )?.GetValue( this ) as IKeyframeStore;
+            if ( store == null )
+                return null;
+            foreach ( IKeyframe key in store.GetKeyframes().OrderBy( _k => _k.Key ) )
+            {
+                if ( key.First() is AssetKeyframe asset && asset.Id != null )
+                    return asset.Id;
+            }
+            return null;
+        }
+
         public override string GetPath( string _name = null )
         {
             return String.Empty; // tracks don't have paths
