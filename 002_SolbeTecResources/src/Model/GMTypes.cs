@@ -304,6 +304,17 @@ namespace SolbeTec.Resources
 		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
 		public GMObject objectId { get { return GetValue(m_objectId); } set { UpdateResourceReference(value, ref m_objectId); } }
+		public GMOverriddenProperty() { }
+
+		/// <summary>An override of _property for _object, held by _owner (an object or a room instance), starting at the property's own value.</summary>
+		public GMOverriddenProperty(GMObjectProperty _property, GMObject _object, ResourceBase _owner)
+		{
+			m_propertyId = _property;
+			m_objectId = _object;
+			m_value = _property?.value;
+			parent = _owner;
+		}
+
 		private string m_value;
 		[DataMember]
 		public string value { get { return GetValue(m_value); } set { SetValueAndThrowChange(value, ref m_value); } }
@@ -323,6 +334,8 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMRItem : ResourceBase
 	{
+		/// <summary>The start of the names made up for new items of this kind; a random hex suffix follows.</summary>
+		public virtual string itemBaseName => "graphic_";
 		private bool m_frozen;
 		[DataMember]
 		public bool frozen { get { return GetValue(m_frozen); } set { SetValueAndThrowChange(value, ref m_frozen); } }
@@ -433,8 +446,9 @@ namespace SolbeTec.Resources
 		public bool flipY { get { return GetValue(m_flipY); } set { SetValueAndThrowChange(value, ref m_flipY); } }
 
 		public GMObject ObjectResource => objectId;
-		public string GetFullCreationCodePath(string _roomName = null, string _name = null)
-			=> FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory(_roomName) ?? string.Empty, GetCodePath(_name));
+		/// <summary>The creation code file's full path, under _projectDir (the project's folder when null).</summary>
+		public string GetFullCreationCodePath(string _projectDir = null, string _name = null)
+			=> FileIO.PathCombine(_projectDir ?? FileIO.FolderName(ProjectInfo.GetProjectPath(project) ?? string.Empty), OwnerRoom?.GetDirectory() ?? string.Empty, GetCodePath(_name));
 		public GMSprite SpriteResource => objectId?.spriteId;
 		public GMRInstance inheritedInstance => inheritedItem as GMRInstance;
 		public override ResourceBase GetReferencedResource() => objectId;
