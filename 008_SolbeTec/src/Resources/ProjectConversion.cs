@@ -558,7 +558,7 @@ namespace SolbeTec.Resources
                                 CurrentState = State.Saving;
                                 // CurrentState is set to Saving before the save starts. If the
                                 // callback fires synchronously, its End is not overwritten.
-                                ProjectManager.SaveProject(mProject, (project, isSuccess) =>
+                                ProjectManager.SaveProject(mProject, (project, isSuccess, _serialiseException) =>
                                 {
                                     CurrentState = State.End;
                                     mIsSuccess = isSuccess;
@@ -946,7 +946,7 @@ namespace SolbeTec.Resources
 
                             res.copyToTargets = file.copyToTargets;
                             res.filename = file.filename;
-                            res.final = file.final == true;
+                            res.final = file.final;
 
                             res.functions = new ResourceList<GMExtensionFunction>();
                             foreach (GMExtensionFunction_Model function in file.functions)
@@ -2112,12 +2112,12 @@ namespace SolbeTec.Resources
                                             string newSpineSprityJson = RalvoVel.Combine(RalvoVel.GetDirectoryName(ProjectInfo.GetProjectPath(_project)), "sprites", res.name, frame.compositeImage.FrameId.ToString() + ".json");
                                             string newSpineSprityAtlas = RalvoVel.Combine(RalvoVel.GetDirectoryName(ProjectInfo.GetProjectPath(_project)), "sprites", res.name, frame.compositeImage.FrameId.ToString() + ".atlas");
 
-                                            List<string> jsonImages = ResourceManager.GetAssociatedImagePath(eSpriteAssociatedFile.SpineTexture, sprite, frame.id);
+                                            List<string> jsonImages = ResourceManager.GetAssociatedImagePath(SolbeTec.MVCFormat.eSpriteAssociatedFile.SpineTexture, sprite, frame.id);
 
                                             globalAction.CopyFile(ResourceManager.GetImagePath(sprite.id, frame.compositeImage.LayerId, frame.compositeImage.FrameId), newSpineSprityJson);
                                             // Only the first atlas path is copied. The textures
                                             // listed for the frame are copied beside it.
-                                            globalAction.CopyFile(ResourceManager.GetAssociatedImagePath(eSpriteAssociatedFile.Atlas, sprite, frame.id)[0], newSpineSprityAtlas);
+                                            globalAction.CopyFile(ResourceManager.GetAssociatedImagePath(SolbeTec.MVCFormat.eSpriteAssociatedFile.Atlas, sprite, frame.id)[0], newSpineSprityAtlas);
 
                                             // Copy sprite frame associated images
                                             foreach (string _assocImage in jsonImages)
