@@ -331,7 +331,7 @@ namespace SolbeTec.Resources
 	/// The editor side of a resource: made by the editor for each resource type it handles (its
 	/// type is set on the metadata) and told when the resource is saved, renamed or deleted.
 	/// </summary>
-	public class ResourceAdapter
+	public class ResourceAdapter : IChangeable
 	{
 		public ResourceBase Resource { get; private set; }
 
@@ -359,5 +359,16 @@ namespace SolbeTec.Resources
 			=> Resource?.Throw_Change(_property, _object, _setDirty);
 		public void StartWatchingForChange(ChangedEventCallback _callback, string _property = null) => Resource?.StartWatchingForChange(_callback, _property);
 		public void StopWatchingForChange(ChangedEventCallback _callback, string _property = null) => Resource?.StopWatchingForChange(_callback, _property);
+
+		// The rest of IChangeable is the resource's: an adapter bound to a gadget changes through it.
+		public IChangeable Owner { get => Resource?.Owner; set { if (Resource != null) Resource.Owner = value; } }
+		public bool EventsSuppressed { get => Resource != null && Resource.EventsSuppressed; set { if (Resource != null) Resource.EventsSuppressed = value; } }
+		public void PreUndo() => Resource?.PreUndo();
+		public object Undo() => Resource?.Undo();
+		public void PostUndo() => Resource?.PostUndo();
+		public void PreRedo() => Resource?.PreRedo();
+		public object Redo() => Resource?.Redo();
+		public void PostRedo() => Resource?.PostRedo();
+		public void StoreUndoCommand(IUndoCommand _cmd) => Resource?.StoreUndoCommand(_cmd);
 	}
 }
