@@ -395,6 +395,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		public virtual void Delete()
 		{
+			adapter<ResourceAdapter>()?.PreDelete();
 			OnDeleted?.Invoke(this);
 			adapter<ResourceAdapter>()?.Deleted();
 			bool removeFiles = IsActive && HasOwnDirectory() && !string.IsNullOrEmpty(GetDirectory()) && !(this is GMProject);

@@ -341,6 +341,8 @@ namespace SolbeTec.Resources
 		public virtual bool Save(ResourceBase.OnProgressBarUpdate _onUpdate = null) => true;
 		public virtual List<string> GetAssociatedScriptFiles() => new List<string>();
 		public virtual void Renamed(string _oldName) { }
+		/// <summary>Called as the resource starts to be deleted, while it is still in its project (e.g. to keep its files for undo).</summary>
+		public virtual void PreDelete() { }
 		public virtual void Deleted() { }
 		public virtual void PostDeserialise(GMProject _project) { }
 		public virtual void PostDuplicate(ResourceBase _from) { }

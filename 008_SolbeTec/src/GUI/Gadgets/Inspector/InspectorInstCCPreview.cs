@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SolbeTec.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;

@@ -111,7 +111,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room
     {
       // Effect and UI-effect layers get PARTICLE effect definitions. All other layers get LAYER
       // ones.
-      var effectDefs = RoomEffectsManager.GetFilterEffectDefs(_layer is GMREffectLayer || _layer is GMRUIEffectLayer ? RoomEffectsManager.eEffectLayerType.PARTICLE : RoomEffectsManager.eEffectLayerType.LAYER);
+      var effectDefs = RoomEffectsManager.GetFilterEffectDefs(_layer is GMREffectLayer || _layer is GMRUIEffectLayer ? RoomEffectsManager.eEffectLayerType.EffectLayer : RoomEffectsManager.eEffectLayerType.SingleLayer);
 
       // Always top is the NoneEffect.
       Label localisedNone = new Label();
