@@ -888,7 +888,7 @@ namespace SolbeTec.Resources
                         {
                             cat = new InspectorCategoryPanel();
                             string localeGroup = kLocalisationGroupPrepend + prmGroup;
-                            cat.SetLocalisedNameAndTooltip(localeGroup);
+                            cat.SetLocalisedNameAndTooltip(localeGroup, null);
                             // Groups start collapsed.
                             cat.IsExpanded = false;
                             // Only the first group created adds the extra bottom margin to the
