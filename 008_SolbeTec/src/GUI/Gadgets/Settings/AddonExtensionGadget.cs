@@ -122,7 +122,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
             }
 
-            OnLayoutCreated += ThisLayoutCreated;
+            OnLayoutCreated.DoEveryTime(ThisLayoutCreated);
             mSetting = _pref.value as string;
             if (mSetting == null)
             {

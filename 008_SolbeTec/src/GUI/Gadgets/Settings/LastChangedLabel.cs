@@ -28,7 +28,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             StyleName = "settings_last_changed_panel";
             OnRender += RenderContent;
-            OnLayoutCreated += LastChanged_LayoutCreated;
+            OnLayoutCreated.DoEveryTime(LastChanged_LayoutCreated);
 
             LayoutManager.AddLayout(this, LayoutManager.RetrieveLayoutID("settings_layout_last_changed"));
             

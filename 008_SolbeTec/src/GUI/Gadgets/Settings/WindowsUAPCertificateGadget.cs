@@ -34,7 +34,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             StyleName = "settings_gadget_stack_panel";
             OnRender += RenderContent;
-            OnLayoutCreated += ThisLayoutCreated;
+            OnLayoutCreated.DoEveryTime(ThisLayoutCreated);
             // m_pref and m_setting must be set before LayoutCreated runs, because the layout
             // handler reads the preference attributes and applies m_setting to the textbox.
             m_setting = (string)_pref.value;
