@@ -33,7 +33,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 		{
 			// Any previous dialog is closed first, so repeated clicks never stack dialogs.
 			CloseMessageDialog();
-			if( (int)global::Core.CoreOS.System.Platform.OSType != (int)YYPlatformType.Windows )
+			if( (int)global::Core.CoreOS.System.Platform.OSType != (int)global::Core.CoreOS.System.OSType.Windows )
 			{
 				ShowMacErrorDialog();
 			}

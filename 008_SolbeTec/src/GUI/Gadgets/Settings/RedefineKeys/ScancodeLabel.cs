@@ -31,7 +31,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys
 
         private void SetCaption()
         {
-            var key = SystemPlatform.GetKeyFromScancode(Scancode);
+            var key = SystemPlatform.GetKeyFromScancode(Scancode, false);
             Caption = KeyModifiers.ToDisplayString() + key.ToDisplayString();
 
             // Forces a redraw so the new caption is shown.
