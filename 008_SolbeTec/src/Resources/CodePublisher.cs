@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
@@ -153,7 +154,7 @@ namespace SolbeTec.Resources
                 return;
             GMProject project = ProjectManager.Current;
             project.OnResourceAdded += OnResourceAdded;
-            List<ResourceBase> resources = project.GetProjectResources(ContainerSorting.NonChildContainerFilter, false);
+            List<ResourceBase> resources = project.GetProjectResources(ContainerSorting.NonChildContainerFilter, false).ToList();
             for (int i = 0; i < resources.Count; i++)
             {
                 ResourceBase resource = resources[i];

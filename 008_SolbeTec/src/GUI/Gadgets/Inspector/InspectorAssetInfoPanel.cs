@@ -274,7 +274,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			{
 				if (baseLayer.Resource is GMBaseTrack bTrack)
 				{
-					res = bTrack.getDefaultResource();
+					res = bTrack.adapter<GMTrackAdapter>().getDefaultResource();
 				}
 			}
 			else

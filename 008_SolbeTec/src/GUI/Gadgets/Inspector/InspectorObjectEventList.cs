@@ -53,8 +53,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             m_addEventButton.OnButtonClick += Menu_AddNewEvent;
 
-            m_eventListBox.OnItemDoubleClicked += OnItemDoubleClicked;
-            m_eventListBox.OnRequestContextMenu += ShowContextMenu;
+            m_eventListBox.OnItemDoubleClicked += (_item, _gadget, _pos) => OnItemDoubleClicked(_item);
+            // ShowContextMenu builds and shows the menu itself, so the list box is handed none.
+            m_eventListBox.GetContextMenu = _selected => { ShowContextMenu(_selected.FirstOrDefault()); return null; };
 
             // Must run after the list box exists, since it saves the box's starting colour to
             // restore after a drag.
@@ -78,7 +79,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             {
                 Result result = new Result();
                 // subId tells the editor which event to focus when it opens.
-                result.subId = _item.id;
+                result.subresource = _item;
             
                 Command.execute("open_object_editor", new object[]{new List<IdReference> {targetObject.id}, result});
             }
@@ -318,7 +319,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             if (parentEvent != null && parentObject != null)
             {
                 Result result = new Result();
-                result.subId = parentEvent.id;
+                result.subresource = parentEvent;
 
                 Command.execute("open_object_editor", new object[]{new List<IdReference> {parentObject.id}, result});
             }

@@ -19,6 +19,7 @@ using CodeCompItem = FendaRen.CodeCompItem;
 
 namespace SolbeTec.GUI.Gadgets.Sequences
 {
+	using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 	public class MomentPin : DopeSheetTimelinePin, ICodeCompletionProvider
 	{
 		public        MomentsEventKeyframe Moment
