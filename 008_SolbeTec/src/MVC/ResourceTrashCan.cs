@@ -156,7 +156,7 @@ namespace SolbeTec.MVC
 			WindowManager.OnProcess.RemoveThis();
 
 			//	Save the current project to ensure we do not lose this information in a crash.
-			IDE.SaveProjectIncremental(null);
+			IDE.SaveProjectIncremental();
 		}
 	}
 }

@@ -230,7 +230,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 // Configure the cmd.
                 string cmdline = " /c /zpex /zpuf=\"" + MacroExpansion.Expand("${user_directory}") + "\" /m=" + machine + platflag + " " + output_texturepage
                     + " /wt /o=\"" + destdir + "\" /baseproject=\"" + basehome + "\" /rtp=\"" + rtp + "\" \"" + projectname
-                    + "\" /prefabs=\"" + PrefabCentralPaths.EnvironmentPackagesFolderPath + "\"";
+                    + "\" /prefabs=\"" + ProjectInfo.PrefabCentralPaths.EnvironmentPackagesFolderPath + "\"";
 
                 if (SerialiserDeveloperLeniencyMode)
                 {

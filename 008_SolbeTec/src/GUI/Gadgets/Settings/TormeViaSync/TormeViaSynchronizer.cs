@@ -153,7 +153,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             Adapter.Throw_Change();
             // Saved right away so the cleared link persists even if the editor closes without
             // saving.
-            IDE.SaveProjectIncremental(null);
+            IDE.SaveProjectIncremental();
         }
     }
     
@@ -190,7 +190,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             UpdateProjectId(_gameData);
 
             Adapter.Throw_Change();
-            IDE.SaveProjectIncremental(null);
+            IDE.SaveProjectIncremental();
         }
 
         private BuildVersion ReadBuildVersion(Dictionary<string, object> gameData)
@@ -275,7 +275,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             UpdateProjectId(_gameData);
 
             Adapter.Throw_Change();
-            IDE.SaveProjectIncremental(null);
+            IDE.SaveProjectIncremental();
         }
 
         private BuildVersion ReadBuildVersion(Dictionary<string, object> gameData)
