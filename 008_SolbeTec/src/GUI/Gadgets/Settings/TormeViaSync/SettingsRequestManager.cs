@@ -103,7 +103,7 @@ public abstract class SettingsRequestManager
         operaAuthorization.GetNonce();
         context.GenerateNewCancelToken();
         if (Window != null)
-            Window.OnCloseBegin.DoEveryTime(handler: (OnCloseDelegate)(() =>
+            Window.OnCloseBegin.DoEveryTime(handler: (SolbeTec.GUI.Gadgets.Window.OnCloseDelegate)(() =>
             {
                 if (CurrentTask != null && !CurrentTask.IsCompleted)
                 {

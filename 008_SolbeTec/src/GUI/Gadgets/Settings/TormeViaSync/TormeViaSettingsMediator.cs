@@ -138,7 +138,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             context.Adapter = adapter;
             // The saver must already have a window; its close clears the UI.
             context.Window = optionsSaver.Window;
-            context.Window.OnCloseBegin.DoEveryTime(new OnCloseDelegate(uiSwitcher.Clear));
+            context.Window.OnCloseBegin.DoEveryTime(new SolbeTec.GUI.Gadgets.Window.OnCloseDelegate(uiSwitcher.Clear));
             if (this.optionsSaver == null)
             {
                 this.optionsSaver = optionsSaver;
@@ -278,7 +278,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             var message = !string.IsNullOrEmpty(_locMsg) ? _locMsg : "opera_sync_incorrect_data";
             // The dialog is deferred to the next post-layout pass instead of being shown inside
             // the event.
-            WindowManager.ScheduleSingleCallOnPostLayout(() =>
+            IDE.WindowManager.ScheduleSingleCallOnPostLayout(() =>
             {
                 MessageDialog.ShowError(message, null, _args);
             });
@@ -289,7 +289,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             // The warning names forced creation of a new game as the outcome.
             SynchronizationFailed.Throw(false);
             Output("opera_sync_game_not_found");
-            WindowManager.ScheduleSingleCallOnPostLayout(() =>
+            IDE.WindowManager.ScheduleSingleCallOnPostLayout(() =>
             {
                 MessageDialog.ShowWarning("opera_sync_incorrect_data", "opera_sync_game_forced_new");
             });
@@ -299,7 +299,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
         {
             SynchronizationFailed.Throw(false);
             Output("opera_sync_group_not_found");
-            WindowManager.ScheduleSingleCallOnPostLayout(() =>
+            IDE.WindowManager.ScheduleSingleCallOnPostLayout(() =>
             {
                 MessageDialog.ShowWarning("opera_sync_incorrect_data", "opera_sync_group_not_found");
             });

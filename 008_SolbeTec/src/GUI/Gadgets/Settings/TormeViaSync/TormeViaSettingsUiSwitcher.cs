@@ -229,7 +229,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             }
 
             setupIsScheduled = true;
-            WindowManager.ScheduleSingleCallOnPostLayout(() =>
+            IDE.WindowManager.ScheduleSingleCallOnPostLayout(() =>
             {
                 // The flag marks selection changes made by this call so the handlers skip them.
                 uiSetupIsOn = true;

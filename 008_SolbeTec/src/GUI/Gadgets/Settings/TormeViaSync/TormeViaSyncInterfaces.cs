@@ -48,7 +48,7 @@ public interface IOptionsSaver
 {
 	Window Window { get; }
 
-	void ForceSave(string _value);
+	void ForceSave(string _value = "");
 }
 
 /// <summary>
