@@ -17,6 +17,7 @@ namespace SolbeTec.Resources
 			FatalError,
 			Debug,
 			Info,
+			Console,
 		}
 
 		public delegate void ShowWarningDelegate(string _message);

@@ -105,6 +105,12 @@ namespace SolbeTec.Resources
 		/// <summary>Where the environment's prefab packages are kept.</summary>
 		public static PrefabCentralPaths PrefabCentralPaths { get; } = new PrefabCentralPaths();
 
+		/// <summary>True when running inside the IDE (not a command-line tool).</summary>
+		public static bool IsIDE = false;
+
+		/// <summary>Sets where the environment's prefab packages are kept.</summary>
+		public static void Init(string _prefabsFolder) { PrefabCentralPaths.EnvironmentPackagesFolderPath = _prefabsFolder; }
+
 		/// <summary>True while a project load is under way.</summary>
 		public static bool IsLoading => Loading != null;
 

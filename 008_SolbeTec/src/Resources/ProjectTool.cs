@@ -9,6 +9,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.Resources.YYPSerialiser.Versioning;
 
 namespace SolbeTec.Resources;
 
