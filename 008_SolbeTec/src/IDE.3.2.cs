@@ -29,7 +29,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Themes;
 using SolbeTec.Inspector;
-using SolbeTec.Inspector.Meta;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;

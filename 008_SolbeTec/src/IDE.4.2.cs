@@ -25,7 +25,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.YYInterfaces;
 using SolbeTec.User;
 using SolbeTec.GUI.Gadgets.Settings;
 using Core.CoreOS.System;

@@ -416,7 +416,7 @@ namespace SolbeTec
                 SolbeTec.GUI.DesktopDetails dd = SolbeTec.IDE.WindowManager.GetDesktopDetails(IDE.MasterDesktopID);
                 if (dd.HasChrome())
                 {
-                    SolbeTec.GUI.Gadgets.Chrome Chrome = dd.Chrome;
+                    SolbeTec.GUI.DesktopChrome Chrome = dd.Chrome;
                     SolbeTec.GUI.Gadgets.MenuBar menubar = Chrome.MasterMenuBar;
 
                     GUI.Gadgets.MenuBarEntry bookmarkMenu = menubar.FindGadget("debug_id_menu_id", true) as SolbeTec.GUI.Gadgets.MenuBarEntry;
