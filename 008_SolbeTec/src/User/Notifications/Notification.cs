@@ -16,7 +16,7 @@ namespace SolbeTec.User.Notifications
         /// The command run (with param) when the notification is clicked; none when empty.
         /// </summary>
         public string command;
-        public object param;
+        public object[] param;
         public int timeoutMs;
         public bool ignorePreference;
         public string layout;

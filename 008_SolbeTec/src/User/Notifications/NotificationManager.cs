@@ -33,12 +33,12 @@ namespace SolbeTec.User.Notifications
 
 		public static Notification CreateNotification(string _localisedCategory, string _label, string _command = null, object _param = null)
 		{
-			return new Notification { localisedCategory = _localisedCategory, label = _label, command = _command, param = _param };
+			return new Notification { id = Guid.NewGuid().ToString(), localisedCategory = _localisedCategory, label = _label, command = _command, param = new object[] { _param } };
 		}
 
 		public static Notification CreateLocalisedNotification(string _localisedCategory, string _localisedLabel, string[] _args, string _command = null, object _param = null)
 		{
-			return new Notification { localisedCategory = _localisedCategory, localisedLabel = _localisedLabel, localisedLabelArgs = _args, command = _command, param = _param };
+			return new Notification { id = Guid.NewGuid().ToString(), localisedCategory = _localisedCategory, localisedLabel = _localisedLabel, localisedLabelArgs = _args, command = _command, param = new object[] { _param } };
 		}
 
 		public static void AddNotification(Notification _notification)
