@@ -331,7 +331,7 @@ namespace SolbeTec.Resources
 	/// The editor side of a resource: made by the editor for each resource type it handles (its
 	/// type is set on the metadata) and told when the resource is saved, renamed or deleted.
 	/// </summary>
-	public class ResourceAdapter
+	public class ResourceAdapter : IChangeable
 	{
 		public ResourceBase Resource { get; private set; }
 
@@ -348,9 +348,27 @@ namespace SolbeTec.Resources
 		public virtual void Finalise() { }
 		public virtual void Refresh() { }
 
+		/// <summary>The feature flag each gated property needs, by property name; none by default.</summary>
+		protected virtual Dictionary<string, string> FeatureFlagsOfProperties { get; } = new Dictionary<string, string>();
+
+		/// <summary>The feature flag the property needs to be shown; null when it is not gated.</summary>
+		public string FeatureFlagFor(string _property)
+			=> _property != null && FeatureFlagsOfProperties != null && FeatureFlagsOfProperties.TryGetValue(_property, out string flag) ? flag : null;
+
 		public void Throw_Change([System.Runtime.CompilerServices.CallerMemberName] string _property = null, object _object = null, bool _setDirty = true)
 			=> Resource?.Throw_Change(_property, _object, _setDirty);
 		public void StartWatchingForChange(ChangedEventCallback _callback, string _property = null) => Resource?.StartWatchingForChange(_callback, _property);
 		public void StopWatchingForChange(ChangedEventCallback _callback, string _property = null) => Resource?.StopWatchingForChange(_callback, _property);
+
+		// The rest of IChangeable is the resource's: an adapter bound to a gadget changes through it.
+		public IChangeable Owner { get => Resource?.Owner; set { if (Resource != null) Resource.Owner = value; } }
+		public bool EventsSuppressed { get => Resource != null && Resource.EventsSuppressed; set { if (Resource != null) Resource.EventsSuppressed = value; } }
+		public void PreUndo() => Resource?.PreUndo();
+		public object Undo() => Resource?.Undo();
+		public void PostUndo() => Resource?.PostUndo();
+		public void PreRedo() => Resource?.PreRedo();
+		public object Redo() => Resource?.Redo();
+		public void PostRedo() => Resource?.PostRedo();
+		public void StoreUndoCommand(IUndoCommand _cmd) => Resource?.StoreUndoCommand(_cmd);
 	}
 }
