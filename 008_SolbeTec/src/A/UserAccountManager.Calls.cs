@@ -25,6 +25,10 @@ namespace A
 		// Sign-in values
 		// ----------------------------------------------------------------------
 
+		/// <summary>Raised when the licence is reloaded while the IDE runs, and on the 64-minute reload.</summary>
+		internal WeakEventStruct<Action> OnHotReloadSuccess = new WeakEventStruct<Action>();
+		internal WeakEventStruct<Action> OnSixtyFourMinuteReload = new WeakEventStruct<Action>();
+
 		/// <summary>Sign-in address and platform handed back by the browser sign-in.</summary>
 		private string ad;
 		private string ag;

@@ -127,5 +127,58 @@ namespace Licensing
 		/// <summary>The platforms (modules) the validated licence grants.</summary>
 		internal List<string> GetPlatformModules() { return GetSupportedFeatures().Keys.ToList(); }
 		internal List<string> getTargets() { return GetSupportedFeatures().Keys.ToList(); }
+
+		// ----------------------------------------------------------------------
+		// The checks the IDE's gadgets make by their own names
+		// ----------------------------------------------------------------------
+
+		internal bool HasFeature(string _feature, string _platform) { return IsFeatureAllowed(_feature, _platform); }
+
+		/// <summary>The platforms a feature is licensed for one by one: the licence lists none.</summary>
+		internal List<string> GetFeaturePlatformList(string _feature) { return new List<string>(); }
+
+		/// <summary>A runtime (e.g. "yyc") on a platform needs both listed in the validated licence.</summary>
+		internal bool IsLicensedForPlatformRuntime(string _runtime, string _platform) { return CheckFlag(_platform) && CheckFlag(_runtime); }
+
+		/// <summary>True when the validated licence lists every target platform.</summary>
+		internal bool AllPlatforms()
+		{
+			List<string> platforms = global::A.RuntimeTargets.GetTargetPlatforms();
+			return Validated && platforms.Count > 0 && platforms.All(CheckFlag);
+		}
+
+		/// <summary>The validated licence's modules, lower case.</summary>
+		internal List<string> AllowedTargetPlatforms() { return GetPlatformModules().Select(m => m.ToLowerInvariant()).ToList(); }
+		internal List<string> GetLicensedModules() { return GetPlatformModules(); }
+		internal List<string> K() { return GetPlatformModules(); }
+
+		internal bool hasProduct(string[] _products) { return blv(_products); }
+
+		/// <summary>The licence carries no feature flags or configurations of its own.</summary>
+		internal Dictionary<string, string> GetFeatureFlagsAndConfigs() { return new Dictionary<string, string>(); }
+		internal Dictionary<string, string> GetConfigs() { return new Dictionary<string, string>(); }
+
+		/// <summary>
+		/// Expiry dates the validated licence lists: entries whose name holds "expir" and whose
+		/// text is a date, by entry name.
+		/// </summary>
+		internal Dictionary<string, DateTime> F()
+		{
+			var expiries = new Dictionary<string, DateTime>();
+			if (!Validated)
+				return expiries;
+			foreach (KeyValuePair<string, string> entry in m_Entries)
+			{
+				if (entry.Key.IndexOf("expir", StringComparison.OrdinalIgnoreCase) >= 0 &&
+					DateTime.TryParse(entry.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime date))
+				{
+					expiries[entry.Key] = date;
+				}
+			}
+			return expiries;
+		}
+
+		/// <summary>True when the validated licence lists an expiry.</summary>
+		internal bool I() { return F().Count > 0; }
 	}
 }
