@@ -154,10 +154,6 @@ namespace Licensing
 
 		internal bool hasProduct(string[] _products) { return blv(_products); }
 
-		/// <summary>The licence carries no feature flags or configurations of its own.</summary>
-		internal Dictionary<string, string> GetFeatureFlagsAndConfigs() { return new Dictionary<string, string>(); }
-		internal Dictionary<string, string> GetConfigs() { return new Dictionary<string, string>(); }
-
 		/// <summary>
 		/// Expiry dates the validated licence lists: entries whose name holds "expir" and whose
 		/// text is a date, by entry name.
@@ -180,5 +176,11 @@ namespace Licensing
 
 		/// <summary>True when the validated licence lists an expiry.</summary>
 		internal bool I() { return F().Count > 0; }
+
+		/// <summary>The feature flags the validated licence turns on, keyed by name.</summary>
+		internal Dictionary<string, string> GetFeatureFlagsAndConfigs() { return GetSupportedFeatures(); }
+
+		/// <summary>The licence carries no configurations of its own.</summary>
+		internal Dictionary<string, string> GetConfigs() { return new Dictionary<string, string>(); }
 	}
 }
