@@ -38,16 +38,5 @@ namespace SolbeTec.GUI
 					window.RequestDisabled = _sleep;
 			}
 		}
-
-		//---------------------------------------------------------------------------
-		/// <summary>Brings the window holding the gadget forward so the gadget is in view.</summary>
-		public void PanToGadget(GUIBase _gadget)
-		{
-			GUIBase window = _gadget;
-			while (window?.parent != null)
-				window = window.parent;
-			if (window != null)
-				BringWindowToFront(window);
-		}
 	}
 }

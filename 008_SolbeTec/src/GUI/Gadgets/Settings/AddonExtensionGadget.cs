@@ -254,7 +254,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
         private void OnImport()
         {
-            List<String> userModules = IDE.UserManager.User.License.Modules;
+            List<String> userModules = IDE.UserManager.GetUser().License.Modules;
 
             bool targetPlatformsVaild = false;
             // Any matching required platform passes, but any matching "!" platform then fails
