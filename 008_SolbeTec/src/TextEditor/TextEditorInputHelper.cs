@@ -114,8 +114,8 @@ namespace SolbeTec.TextEditor
                     m_eventRegistration_InputHelper_SendInput = WindowManager.OnPostInput.DoEveryTime(InputHelper_SendInput);
 
                     // Initialise the mouse position to the relative position from the mouse
-                    float mousePosX = WindowManager.MouseX;
-                    float mousePosY = WindowManager.MouseY;
+                    float mousePosX = IDE.WindowManager.MouseX;
+                    float mousePosY = IDE.WindowManager.MouseY;
                     m_gadget.Layout.ConvertScreenPositionToRelative(mousePosX, mousePosY, out mousePosX, out mousePosY);
                     m_gadget.Layout.ConvertRelativePositionToChildSpace(mousePosX, mousePosY, out mousePosX, out mousePosY);
                     m_mousePos.x = (int)Math.Floor(mousePosX);
@@ -229,7 +229,7 @@ namespace SolbeTec.TextEditor
 
                 // Make up the full mouse buttons
                 eMouseButtons buttons = (eMouseButtons)(int)((int)m_gadget.SysFlags & 0x7);
-                buttons |= (WindowManager.MouseButtons & eMouseButtons.BTN_NUMBERED_BUTTONS);
+                buttons |= (IDE.WindowManager.MouseButtons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
                 // Send the pending events
                 m_inputState.MouseX = x;
@@ -243,7 +243,7 @@ namespace SolbeTec.TextEditor
                 SetMenuEntriesState();
 
                 // Dismiss the IME window if the user has clicked somewhere
-                if (((int)WindowManager.MouseButtons & 0x7) != 0)
+                if (((int)IDE.WindowManager.MouseButtons & 0x7) != 0)
                 {
                     if (global::Core.CoreOS.Graphics.Windowing.IsIMECandidateWindowOpen() == true)
                     {

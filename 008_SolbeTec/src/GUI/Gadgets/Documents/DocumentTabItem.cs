@@ -12,7 +12,6 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
-using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets.Documents
 {

@@ -16,6 +16,16 @@ namespace SolbeTec.GUI.Gadgets.Documents
         }
 
         /// <summary>
+        /// A tab on the given document file (the document window's OpenDocumentTab).
+        /// </summary>
+        public TextDocumentTabItem(ResourceBase _resource, ResourceBase _subResource, string _document, bool _readOnly)
+        : base(_resource, _subResource)
+        {
+            Document = DocumentRef.Create(_document, _resource, _subResource);
+            Document.IsReadOnly = _readOnly;
+        }
+
+        /// <summary>
         /// The sub-resource (event, moment, ...) this tab edits, if any.
         /// </summary>
         public ResourceBase SubResourceId => SubResource;

@@ -320,7 +320,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             return win;
         }
 
-        internal static void NewFullscreenEditor(DocumentTabItem documentTabItem, TabItem _workspaceTab = null)
+        internal static void NewFullscreenEditor(TabItem documentTabItem, TabItem _workspaceTab = null)
         {
             DocumentWindow fullscreenEditor = CreateFullScreenWindow(_workspaceTab);
 
@@ -328,7 +328,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             TabControl fromTabControl = documentTabItem.TabControlGadget;
             TabControl toTabControl = fullscreenEditor.GetTabControl(0);
 
-            StoreTabBookmark(fromTabControl, toTabControl, documentTabItem);
+            StoreTabBookmark(fromTabControl, toTabControl, documentTabItem as DocumentTabItem);
             fromTabControl.TransferTab(documentTabItem, toTabControl);
             IDE.WindowManager.SetFocus(documentTabItem);
         }
@@ -383,7 +383,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             }
         }
 
-        internal static void CreateNewEditorDesktop(DocumentTabItem _docTab)
+        internal static void CreateNewEditorDesktop(TabItem _docTab)
         {
             // Changing desktops is delayed for now (creating a desktop and moving gadgets likely crashes!)
             WindowManager.OnPostLayout.DoOnce(() =>
@@ -1105,6 +1105,42 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             if (tabCon != null)
             {
                 return tabCon.OpenDocumentTab2(_resource);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The first documents set (Documents.DocumentTabItem, the old code editor's tabs) opens its
+        /// tab for a resource's (sub-resource's) document here: an open one is reused.
+        /// </summary>
+        public Documents.DocumentTabItem OpenDocumentTab(SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, int _column = -1, bool _setActive = false, bool _readOnly = false)
+        {
+            TabControl tabCon = GetTabControl(_column < 0 ? FindFirstEmptyColumn(ActiveColumn) : _column);
+            if (tabCon == null)
+                return null;
+            var tab = FindDocumentTab(_subResource ?? _resource, Documents.eDocumentType.None, -1);
+            if (tab == null)
+            {
+                tab = new Documents.TextDocumentTabItem(_resource, _subResource, _document, _readOnly);
+                tabCon.AddTab(tab);
+            }
+            tabCon.ActivateTab(tab);
+            return tab;
+        }
+
+        public Documents.DocumentTabItem FindDocumentTab(SolbeTec.Resources.ResourceBase _resource, Documents.eDocumentType _targetType, int _targetColumn = -1)
+        {
+            for (int column = 0; column < m_grid.NumColumns; ++column)
+            {
+                if (_targetColumn != -1 && _targetColumn != column)
+                    continue;
+                TabControl tabCon = GetTabControl(column);
+                for (int tabIndex = 0; tabIndex < tabCon.TabCount; ++tabIndex)
+                {
+                    if (tabCon.GetTab(tabIndex) is Documents.DocumentTabItem tab && tab.LookupResource == _resource
+                        && (_targetType == Documents.eDocumentType.None || tab.DocumentType == _targetType))
+                        return tab;
+                }
             }
             return null;
         }

@@ -84,7 +84,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
             {
                 return false;
             }
-            return WindowManager.MouseIsOverGadget(m_codecompletewindow, WindowManager.MouseX, WindowManager.MouseY);
+            return WindowManager.MouseIsOverGadget(m_codecompletewindow, IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
         }
 
         public void SetDocumentView(DocumentView _docView, ITextStyleConfig _style)
@@ -145,11 +145,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
 
                         // Slide left so the right edge stays on screen; otherwise keep the caret
                         // x.
-                        float wx = WindowManager.Width < w + left ? WindowManager.Width - w : left;
+                        float wx = IDE.WindowManager.Width < w + left ? IDE.WindowManager.Width - w : left;
                         // Flip above the caret when the window would run past the bottom: move up
                         // one scaled line height plus the window height. E.g. top 700, line 20, h
                         // 150 gives 700 - 20 - 150 = 530.
-                        float wy = WindowManager.Height < h + top ? top - fontHeight * m_owner.Layout.AbsoluteScale - h : top;
+                        float wy = IDE.WindowManager.Height < h + top ? top - fontHeight * m_owner.Layout.AbsoluteScale - h : top;
 
                         m_codecompletewindow.Left = GUIMeasurement.NativePixels(wx);
                         m_codecompletewindow.Top = GUIMeasurement.NativePixels(wy);
@@ -173,10 +173,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
 
                     float width = m_codecomplete.AbsoluteContentRect.w;
                     float height = m_codecomplete.AbsoluteContentRect.h;
-                    float x = WindowManager.Width < width + left ? WindowManager.Width - width : left;
+                    float x = IDE.WindowManager.Width < width + left ? IDE.WindowManager.Width - width : left;
 
                     m_codecompletewindow.Left = new GUIMeasurement(x, eGUIMeasurementMode.Pixel);
-                    if (WindowManager.Height < height + top)
+                    if (IDE.WindowManager.Height < height + top)
                     {
                         float y = top - fontHeight * m_owner.Layout.AbsoluteScale - height;
                         m_codecompletewindow.Top = new GUIMeasurement(y, eGUIMeasurementMode.Pixel);

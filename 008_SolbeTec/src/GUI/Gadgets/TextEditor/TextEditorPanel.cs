@@ -1224,9 +1224,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
 
                 TextDocumentTabItem tab = null;
                 if(script != null) {
-                    tab = parentDocumentWindow.ShowOrAddScriptTab(script) as TextDocumentTabItem;
+                    tab = (TabItem)parentDocumentWindow.ShowOrAddScriptTab(script) as TextDocumentTabItem;
                 } else if(shader != null) {
-                    tab = parentDocumentWindow.ShowOrAddShaderTabs(shader) as TextDocumentTabItem;
+                    tab = (TabItem)parentDocumentWindow.ShowOrAddShaderTabs(shader) as TextDocumentTabItem;
                 }
 
                 DocumentView docView = tab?.GetDocument();
