@@ -25,11 +25,11 @@ namespace SolbeTec.GUI
         public static WeakEventStruct<ProcessEvent> OnProcess = new WeakEventStruct<ProcessEvent>();
         public static WeakEventStruct<PostLayoutEvent> OnPostLayout = new WeakEventStruct<PostLayoutEvent>();
         public static WeakEventStruct<PostInputEvent> OnPostInput = new WeakEventStruct<PostInputEvent>();
-        public static WeakEventStruct<PostLayoutEvent> OnPostRender = new WeakEventStruct<PostLayoutEvent>();
+        public static WeakEventStruct<PostRenderEvent> OnPostRender = new WeakEventStruct<PostRenderEvent>();
         public static WeakEventStruct<FocusChangeEvent> OnFocusChange = new WeakEventStruct<FocusChangeEvent>();
         public static WeakEventStruct<GadgetLockedEvent> OnGadgetLocked = new WeakEventStruct<GadgetLockedEvent>();
         public static WeakEventStruct<BeginDragDelegate> OnBeginDrag = new WeakEventStruct<BeginDragDelegate>();
-        public static WeakEventStruct<BeginDragDelegate> OnEndDrag = new WeakEventStruct<BeginDragDelegate>();
+        public static WeakEventStruct<EndDragDelegate> OnEndDrag = new WeakEventStruct<EndDragDelegate>();
         public static WeakEventStruct<MenuUpdatedCallback> OnMenuUpdated = new WeakEventStruct<MenuUpdatedCallback>();
         public static WeakEventStruct<EmptyCallback> OnIDELoaded = new WeakEventStruct<EmptyCallback>();
         public FileScanCompleteEvent OnFileScanComplete;
@@ -671,7 +671,7 @@ namespace SolbeTec.GUI
                 window.Render(_delta);
             }
             details.ForceRender = false;
-            OnPostRender.Throw();
+            OnPostRender.Throw(CurrentDesktopID, _delta);
         }
 
         //---------------------------------------------------------------------------

@@ -5,7 +5,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
 using Core.CoreOS.Input;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Render;
+using SolbeTec.Sequences.Render;
 using SolbeTec.GUI.Layout;
 using Core.CoreOS.Graphics;
 using System.Xml;
@@ -315,7 +315,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
         /// <returns></returns>
         public XmlElement Save(XmlElement _parentNode, XmlDocument _parentDocument)
         {
-            return LayoutManager.SaveGadget<GalleryFrame>(this, _parentNode, _parentDocument);
+            return LayoutManager.SaveGadget(this, _parentNode, _parentDocument);
         }
 
         /// <summary>
