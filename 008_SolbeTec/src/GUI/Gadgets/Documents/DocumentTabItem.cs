@@ -477,7 +477,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
 				{
 					evnt = obj.AddNewEvent(_eventId, _subEventId, _collisionObj);
 
-					bool bAddHeader = PreferencesManager.Get("machine.Object Editor.showdefaulthelp", false);
+					bool bAddHeader = PreferencesManager.Get<bool>("machine.Object Editor.showdefaulthelp", false);
 					string header = PreferencesManager.Get<string>("machine.Object Editor.defaultcomment", false);
 
 					// The default header is written only when the preference is on and the event
