@@ -137,42 +137,6 @@ namespace SolbeTec.GUI
         }
 
         //---------------------------------------------------------------------------
-        /// <summary>
-        /// Raises _window above its siblings: a top-level window on its desktop, a child window
-        /// (when _recursive) in its parent and on up the tree.
-        /// </summary>
-        public void Window2Front(GUIBase _window, bool _recursive = false, bool _fromChild = false)
-        {
-            if (_window == null)
-                return;
-            if (_window.parent != null)
-            {
-                if (_recursive)
-                    _window.parent.Window2Front(_window, true);
-                return;
-            }
-            foreach (var details in m_desktops.Values)
-                details.Window2Front(_window);
-        }
-
-        /// <summary>
-        /// Sends _window beneath its siblings, as Window2Front raises it.
-        /// </summary>
-        public void Window2Back(GUIBase _window, bool _recursive = false)
-        {
-            if (_window == null)
-                return;
-            if (_window.parent != null)
-            {
-                if (_recursive)
-                    _window.parent.Window2Back(_window, true);
-                return;
-            }
-            foreach (var details in m_desktops.Values)
-                details.Window2Back(_window, 0, 0);
-        }
-
-        //---------------------------------------------------------------------------
         public void Throw_MenuUpdated(DesktopDetails _details)
         {
             if (OnMenuUpdated.HasListeners)
