@@ -10,6 +10,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources.YYPSerialiser.Versioning;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.Resources.YYPSerialiser.Versioning;
 
 namespace SolbeTec.Resources;
 
