@@ -238,9 +238,9 @@ namespace SolbeTec.Resources
                     {
                         return fields;
                     }
-                    if (field != null)
+                    if (this.field != null)
                     {
-                        return new string[] {field};
+                        return new string[] {this.field};
                     }
                     
                     return null;
@@ -508,7 +508,7 @@ namespace SolbeTec.Resources
                             for (int index = 0; index < numArrElements; index++)
                             {
                                 string propName = prm.name;
-                                resourceData = new GMEffectProp(eEffectPropType.Float, propName, defaultVals[index].ToString());
+                                resourceData = new GMEffectProp(eEffectPropType.Real, propName, defaultVals[index].ToString());
                                 resList.Add(resourceData);
                             }
                         }
