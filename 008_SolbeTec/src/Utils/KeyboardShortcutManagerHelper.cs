@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Core.CoreOS.Data;
 using Core.CoreOS.FileAPI;
 using Core.CoreOS.System;
 using SolbeTec.Core.Utils;
