@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 
 namespace SolbeTec.Resources
 {

@@ -2,7 +2,7 @@ namespace SolbeTec.Resources;
 
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.User;
 
 public class DeprecatedOptionAttribute : System.Attribute

@@ -124,6 +124,9 @@ namespace Licensing
 			return _sections != null && _sections.Any(CheckFlag);
 		}
 
+		/// <summary>The modules the validated licence enables.</summary>
+		internal IEnumerable<string> blv() { return GetPlatformModules(); }
+
 		/// <summary>The platforms (modules) the validated licence grants.</summary>
 		internal List<string> GetPlatformModules() { return GetSupportedFeatures().Keys.ToList(); }
 		internal List<string> getTargets() { return GetSupportedFeatures().Keys.ToList(); }
@@ -153,6 +156,14 @@ namespace Licensing
 		internal List<string> K() { return GetPlatformModules(); }
 
 		internal bool hasProduct(string[] _products) { return blv(_products); }
+		internal bool isEntitledTo(string[] _products) { return blv(_products); }
+		internal bool IsLicensedFor(string _module) { return CheckFlag(_module); }
+
+		/// <summary>The option categories the validated licence unlocks: its modules.</summary>
+		internal List<string> GetLicensedCategories() { return GetPlatformModules(); }
+
+		/// <summary>The licence asks for no internal analytics of its own.</summary>
+		internal bool UsesInternalAnalytics() { return false; }
 
 		/// <summary>
 		/// Expiry dates the validated licence lists: entries whose name holds "expir" and whose
