@@ -510,7 +510,7 @@ namespace SolbeTec.User.Survey
 			{
 				foreach (Notification n in mNotifications)
 				{
-					SurveyDialogInfo i = n.param as SurveyDialogInfo;
+					SurveyDialogInfo i = n.param[0] as SurveyDialogInfo;
 					// Stops after the first match, which also keeps the list from being changed
 					// while the loop is still iterating it.
 					if (info.mSurvey == i.mSurvey)
