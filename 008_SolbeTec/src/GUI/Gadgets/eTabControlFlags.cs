@@ -12,5 +12,6 @@ namespace SolbeTec.GUI.Gadgets
         DragEnabled = 1 << 2,
         RowMajor = 1 << 3,
         InsertBeforeAddButton = 1 << 4,
+        ShowTabs = 1 << 5,
     }
 }

@@ -654,7 +654,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
 			// default panel.
 			if (this is TextDocumentTabItem)
 			{
-				var panel = new TextEditorPanel();
+				var panel = new TextEditor.TextEditorPanel();
 				panel.AssociatedTab = this;
 				TabPanel = panel;
 				panel.AddStatusBar();
@@ -861,7 +861,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
 						ClearDelegates();
 					};
 
-					resourceDeleted = delegate (object _o)
+					resourceDeleted = delegate (ResourceBase _o)
 					{
 						ClearDelegates();
 					};

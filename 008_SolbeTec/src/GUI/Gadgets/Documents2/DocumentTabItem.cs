@@ -257,7 +257,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 			{
 				IDE.ScriptLangSelect.ShowDialog(() =>
 				{
-					fEvent = targetObj.adapter<GMObjectAdapter>().AddNewEvent(_eventId, _subEventId, _collisionObj);
+					fEvent = targetObj.adapter<GMObjectAdapter>().AddNewEvent(_eventId, _subEventId, _collisionObj, null);
 
 					bool createDefaultComment = PreferencesManager.Get<bool>("machine.Object Editor.showdefaulthelp");
 					string defaultText = PreferencesManager.Get<string>("machine.Object Editor.defaultcomment");
@@ -343,7 +343,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 		{
 			base.CreateLabel();
 
-			frp?.OnEditComplete.DoEveryTime(OnLabelEdit);
+			LabelGadget?.OnEditComplete.DoEveryTime(OnLabelEdit);
 		}
 
 		/// <summary>
@@ -424,7 +424,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 				resource.name = newName;
 				if (resource.name == oldResourceName)
 				{
-					frp.Caption = _oldCaption;
+					LabelGadget.Caption = _oldCaption;
 				}
 			}
 		}

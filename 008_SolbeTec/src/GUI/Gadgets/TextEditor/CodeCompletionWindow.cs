@@ -84,7 +84,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
             {
                 return false;
             }
-            return WindowManager.MouseIsOverGadget(m_codecompletewindow, IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
+            return IDE.WindowManager.MouseIsOverGadget(m_codecompletewindow, IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
         }
 
         public void SetDocumentView(DocumentView _docView, ITextStyleConfig _style)

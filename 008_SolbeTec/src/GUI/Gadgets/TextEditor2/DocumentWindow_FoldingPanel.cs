@@ -601,7 +601,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
 
                 // The event is created only when a script language is chosen in the dialog.
                 // Cancelling adds nothing.
-                ScriptLangSelect.ShowDialog(OnSelect, parent: this);
+                IDE.ScriptLangSelect.ShowDialog(OnSelect, _srcGadget: this);
             }
         }
     }
