@@ -13,6 +13,11 @@ namespace SolbeTec.GUI
     {
         public TabControl tabControl;
 
+        /// <summary>
+        /// Splits the desktop's workspace area into tiles, when tiling is on
+        /// </summary>
+        public WorkspaceAreaTilingManager TileManager;
+
         #region Toolbars
 
         /// <summary>

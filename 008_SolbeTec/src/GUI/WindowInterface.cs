@@ -96,7 +96,7 @@ namespace SolbeTec.GUI
 
         public void ThrowMenuUpdated(DesktopDetails _details)
         {
-            Throw_MenuUpdated(_details);
+            m_WindowManager.Throw_MenuUpdated(_details);
         }
 
         public List<IGadget> CreateLayout(string _layout)
@@ -526,7 +526,7 @@ namespace SolbeTec.GUI
             int mouseY = 0;
 
             // If we get a DesktopID use the Desktop Mouse position
-            Desktop pDesktop = (_desktopID != -1) ? GetDesktop(_desktopID) : null;
+            Desktop pDesktop = (_desktopID != -1) ? m_WindowManager.GetDesktop(_desktopID) : null;
             // The manager's mouse position is used when no desktop id is given or the id does not
             // resolve to a desktop.
             if (pDesktop == null)
@@ -554,7 +554,7 @@ namespace SolbeTec.GUI
 
         public void LoginUser(bool _legacy)
         {
-            UserManager.Login(_legacy);
+            IDE.UserManager.ShowLogin(_legacy);
         }
 
         private WindowManager m_WindowManager = null;

@@ -24,6 +24,16 @@ namespace SolbeTec.GUI.Gadgets
 
         public eStackFlags StackFlags { get; set; }
 
+        /// <summary>
+        /// The panel a stack panel keeps its stacked gadgets in when they are not its own children;
+        /// this stack panel stacks its children itself, so a gadget's parent is one only when a
+        /// layout puts it there.
+        /// </summary>
+        public class InternalStackPanel : GUIBase
+        {
+            public InternalStackPanel() : base("stack_panel_internal") { }
+        }
+
         [CSS("spacing", "gap between stacked gadgets", eCSSMode.Layout)]
         public GUIMeasurement Spacing { get; set; }
 

@@ -29,7 +29,15 @@ namespace SolbeTec.GUI.Gadgets
         private eTabControlFlags m_flags;
 
         public StackPanel TabContainer { get; private set; }
-        public GUIBase ClientPanelGridCell { get; private set; }
+        public GUIBase ClientPanel { get; private set; }
+        /// <summary>
+        /// The cell (column, row) of the control's client area: below the row of tabs.
+        /// </summary>
+        public ipoint ClientPanelGridCell { get; } = new ipoint(0, 1);
+        /// <summary>
+        /// The gadget in a cell: the client area for ClientPanelGridCell, else null.
+        /// </summary>
+        public GUIBase this[int _column, int _row] => (_column == ClientPanelGridCell.x && _row == ClientPanelGridCell.y) ? ClientPanel : null;
         public GUIBase FocusStroke { get; private set; }
         public TabItem ActiveTab { get; private set; }
         public string TabItemStyle { get; set; }
@@ -59,13 +67,13 @@ namespace SolbeTec.GUI.Gadgets
             TabContainer.Height = GUIMeasurement.DpiPixels(TabHeight);
             AddGadget(TabContainer);
 
-            ClientPanelGridCell = new GUIBase("tab_client_area");
-            ClientPanelGridCell.HandleMouseEvents = false;
-            ClientPanelGridCell.Left = GUIMeasurement.ZeroNativePixels;
-            ClientPanelGridCell.Top = GUIMeasurement.DpiPixels(TabHeight);
-            ClientPanelGridCell.Right = GUIMeasurement.ZeroNativePixels;
-            ClientPanelGridCell.Bottom = GUIMeasurement.ZeroNativePixels;
-            AddGadget(ClientPanelGridCell);
+            ClientPanel = new GUIBase("tab_client_area");
+            ClientPanel.HandleMouseEvents = false;
+            ClientPanel.Left = GUIMeasurement.ZeroNativePixels;
+            ClientPanel.Top = GUIMeasurement.DpiPixels(TabHeight);
+            ClientPanel.Right = GUIMeasurement.ZeroNativePixels;
+            ClientPanel.Bottom = GUIMeasurement.ZeroNativePixels;
+            AddGadget(ClientPanel);
 
             FocusStroke = new GUIBase("tab_focus_stroke");
             FocusStroke.HandleMouseEvents = false;
@@ -130,7 +138,7 @@ namespace SolbeTec.GUI.Gadgets
                 _tab.StyleName = TabItemStyle;
             TabContainer.AddChildGadget(_tab, _index);
             _tab.TabPanel.RequestDisabled = true;
-            ClientPanelGridCell.AddGadget(_tab.TabPanel);
+            ClientPanel.AddGadget(_tab.TabPanel);
             OnTabAdded.Throw(this, _tab);
             if (ActiveTab == null)
                 ActivateTab(_tab);
@@ -169,7 +177,7 @@ namespace SolbeTec.GUI.Gadgets
                 tab.Pressed = active;
                 tab.TabPanel.RequestDisabled = !active;
             }
-            ClientPanelGridCell.DirtyLayout();
+            ClientPanel.DirtyLayout();
             RequireRender = true;
             if (changed)
                 OnTabSelected.Throw(this, _tab);
@@ -219,7 +227,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             m_tabs.Remove(_tab);
             TabContainer.RemoveGadget(_tab);
-            ClientPanelGridCell.RemoveGadget(_tab.TabPanel);
+            ClientPanel.RemoveGadget(_tab.TabPanel);
             _tab.TabControlGadget = null;
         }
 
@@ -360,6 +368,10 @@ namespace SolbeTec.GUI.Gadgets
         public bool IgnoreLayoutSerialization { get; set; }
         public bool UserEdited { get; set; }
         public bool DragReceiveEvents { get; set; }
+        /// <summary>
+        /// True while this tab is the gadget being dragged.
+        /// </summary>
+        public bool Dragging => WindowManager?.DragGadget == this;
 
         //---------------------------------------------------------------------------
         public TabItem()
@@ -404,6 +416,16 @@ namespace SolbeTec.GUI.Gadgets
         public void AddWindow(GUIBase _window, bool _inPanel)
         {
             AddChildGadget(_window, _inPanel);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Called when the tab was dropped at the screen position _x,_y into a new control: the
+        /// tab is laid out at once in its place there (no slide from the drop point is drawn).
+        /// </summary>
+        public void AnimateOffset(int _x, int _y)
+        {
+            DirtyLayout();
         }
 
         //---------------------------------------------------------------------------

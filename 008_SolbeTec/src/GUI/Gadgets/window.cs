@@ -873,7 +873,7 @@ namespace SolbeTec.GUI.Gadgets
             base.UnbindInspectable();
         }
 
-        public override void BindModelObject(Resources.IChangeable _obj)
+        public override void BindModelObject(SolbeTec.Resources.IChangeable _obj)
         {
             if (Docked && ClientPanel != null)
             {
@@ -2061,7 +2061,7 @@ namespace SolbeTec.GUI.Gadgets
         private void PositionBesideRelativeToWindow(Window window)
         {
             // we want our left to be window.right + someoffset UNLESS that would push us off screen
-            var _windowrc = new rect(window.Left.ToPixels(this), window.Top.ToPixels(this), window.Width.ToPixels(this), window.Height.ToPixels(this), useScale: true);
+            var _windowrc = new rect(window.Left.ToPixels(this), window.Top.ToPixels(this), window.Width.ToPixels(this), window.Height.ToPixels(this), true);
 
             var _left = _windowrc.x;
             var _top = _windowrc.y;

@@ -9,6 +9,7 @@ namespace SolbeTec.Graphics
 	public enum eRenderState
 	{
 		ZEnable,
+		Depth = ZEnable,
 		FillMode,
 		ShadeMode,
 		ZWriteEnable,
