@@ -30,5 +30,8 @@ public enum eObjectPropertyType
 	List,
 
 	[SolbeTec.Inspector.Title("Colour")]
-	Color
+	Color,
+
+	// No type: an options window that is not open for any type
+	None = -1
 }

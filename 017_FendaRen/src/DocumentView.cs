@@ -217,6 +217,9 @@ public class DocumentView
 		return m_RenderData;
 	}
 
+	/// <summary>Render data for every visible line, from the first.</summary>
+	public RenderData GetRenderData() => GetRenderData(0, GetVisibleLineCount());
+
 	public void ResolveVisibleLineRange(int top, int count, out int first, out int last)
 	{
 		first = GetVisibleLineIndex(top);

@@ -1331,7 +1331,7 @@ namespace SolbeTec.GUI
         /// did not change. With _dirtyLayout, the gadget is re-dirtied so the regular pass still
         /// sees it.
         /// </summary>
-        public void EarlyUpdateGadget(GUIBase _g, bool _parentUpdated, bool _dirtyLayout = true)
+        public void EarlyUpdateGadget(GUIBase _g, bool _parentUpdated = false, bool _dirtyLayout = true)
         {
             if (!_parentUpdated && !_g.NeedsUpdate())
             {

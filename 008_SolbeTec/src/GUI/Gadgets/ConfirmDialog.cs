@@ -43,6 +43,41 @@ namespace SolbeTec.GUI.Gadgets
             No,
         }
 
+        /// <summary>
+        /// Reads and keeps the answer stored under a "don't show again" preference.
+        /// </summary>
+        public interface IShowAgainPreferenceManager
+        {
+            eResult GetSavedResult(string _pref);
+            void SaveChoice(string _pref, eResult _result);
+        }
+
+        /// <summary>
+        /// Keeps the answer as an eStandardAcceptancePreference, as the dialog's check box does;
+        /// None while the dialog is still to be shown.
+        /// </summary>
+        public class EResultManager : IShowAgainPreferenceManager
+        {
+            public eResult GetSavedResult(string _pref)
+            {
+                switch (PreferencesManager.Get<eStandardAcceptancePreference>(_pref, false))
+                {
+                    case eStandardAcceptancePreference.OK: return eResult.OK;
+                    case eStandardAcceptancePreference.Cancel: return eResult.Cancel;
+                    case eStandardAcceptancePreference.Yes: return eResult.Yes;
+                    case eStandardAcceptancePreference.No: return eResult.No;
+                    default: return eResult.None;
+                }
+            }
+
+            public void SaveChoice(string _pref, eResult _result)
+            {
+                PreferencesManager.Set(_pref, _result == eResult.OK ? eStandardAcceptancePreference.OK : _result == eResult.Yes ? eStandardAcceptancePreference.Yes
+                    : _result == eResult.No ? eStandardAcceptancePreference.No : _result == eResult.Cancel ? eStandardAcceptancePreference.Cancel : eStandardAcceptancePreference.ShowDialog);
+                PreferencesManager.Save("${user_directory}", true);
+            }
+        }
+
         public delegate void ConfirmDialogResult(eResult _result);
 
         public WeakEventStruct<ConfirmDialogResult> OnDialogResult = new WeakEventStruct<ConfirmDialogResult>();

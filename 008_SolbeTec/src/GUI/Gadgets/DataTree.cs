@@ -7,9 +7,9 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;
 using Key = Core.CoreOS.Input.Key;
 using SolbeTec.Graphics;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.KeyboardShortcuts;
-using GUIBase = IDE.GUIBase;
+using GUIBase = SolbeTec.GUI.GUIBase;
 
 namespace SolbeTec.GUI.Gadgets
 {

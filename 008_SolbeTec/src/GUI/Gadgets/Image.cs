@@ -969,7 +969,7 @@ namespace SolbeTec.GUI.Gadgets
 					}
 				}
 
-				builder.End(save_vertices_and_indices: true);
+				builder.End(_FreeBuffer: false);
 			}
 			// If we have a vector shape, render it out uniformly.
 			else if (frame.VectorShape != null)

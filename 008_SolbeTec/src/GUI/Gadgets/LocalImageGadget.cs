@@ -118,7 +118,7 @@ namespace SolbeTec.GUI.Gadgets
                 ImagePath = file;
             }, (_error, _path, _arg) =>
             {
-                if (_error != global::Core.CoreOS.FileAPI.FileError.UserCancelled)
+                if (_error != global::Core.CoreOS.FileAPI.FileError.Cancelled)
                     MessageDialog.ShowWarning("ImagePath_ImageError", "ImagePath_FileError", new[] { _path });
             });
         }

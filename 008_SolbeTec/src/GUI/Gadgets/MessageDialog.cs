@@ -183,8 +183,8 @@ namespace SolbeTec.GUI.Gadgets
                     }
                 }, 
                 localisedMessage,
-                pref: pref,
-                args: args);
+                _pref: pref,
+                _locArgs: args);
             // The localisedMessage version doesn't let you just pass in a message, so grab the localisation label and replace it with a string if needed
             if (result != null && string.IsNullOrEmpty(localisedMessage)) 
             {

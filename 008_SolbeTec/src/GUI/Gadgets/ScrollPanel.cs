@@ -363,6 +363,17 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// Decides at once, from the parent panel's current range, whether the bar is shown
+        /// (as the panel does after its layout).
+        /// </summary>
+        public void EarlyUpdateRange()
+        {
+            if (parent is ScrollPanel panel)
+                RequestDisabled = !(panel.CanScroll(Direction) && (panel.MaxScrollValue(Direction) > 0 || ScrollBarFlags.HasFlag(eScrollBarFlags.Required)));
+        }
+
+        //---------------------------------------------------------------------------
         private void ScrollParentTo(float _value)
         {
             if (parent is ScrollPanel panel)

@@ -87,6 +87,18 @@ namespace SolbeTec.GUI.Gadgets
 
         public TableRow AddRow(Label[] _labels, bool ignoreOnSelection = false) => AddRow(_labels.Cast<GUIBase>().ToArray(), ignoreOnSelection);
 
+        /// <summary>
+        /// Puts a row made before into the table at _index (-1 for the end).
+        /// </summary>
+        public TableRow AddRow(TableRow _row, int _index, bool ignoreOnSelection = false)
+        {
+            ListBox.AddRowEvents(_row);
+            ListBox.AddListItem(_row, _index);
+            if (ignoreOnSelection)
+                _row.HandleMouseEvents = false;
+            return _row;
+        }
+
         //---------------------------------------------------------------------------
         public TableRow GetRow(int _index) => ListBox.GetRow(_index);
         public List<TableRow> GetRows() => ListBox.GetRows();

@@ -1336,7 +1336,7 @@ namespace SolbeTec.GUI.Gadgets
                 if ((0 == renderData.TextLines.Count) || string.IsNullOrEmpty(renderData.TextLines[0].Text))
                 {
                     SolbeTec.TextEditor.TextRenderer.DrawText(DefaultText, pos.x, pos.y, font,
-                                     SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Center, text_col: DefaultTextColour);
+                                     SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Center, _colour: DefaultTextColour);
 
                     return;
                 }
@@ -1356,7 +1356,7 @@ namespace SolbeTec.GUI.Gadgets
             else
             {
                 m_renderWidth = SolbeTec.TextEditor.TextRenderer.DrawText(renderData, pos, tabOffset, this.m_settings.StyleConfig,
-                                                                            renderCursor, align_override: SolbeTec.Graphics.eFontAlign.Left);
+                                                                            renderCursor, _vAlign: SolbeTec.Graphics.eFontAlign.Left);
             }
         }
 

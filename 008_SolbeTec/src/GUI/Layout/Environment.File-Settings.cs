@@ -200,7 +200,7 @@ namespace SolbeTec.GUI.Layout
         {
             // A missing file is ignored only when the caller passed _errorOnNotFound as false.
             // Every other file error always throws.
-            if ((_userData as LoadInfo).ErrorNotFound || _result != FileError.NotFound)
+            if ((_userData as LoadInfo).ErrorNotFound || _result != FileError.FileNotFound)
             {
                 throw new LayoutManagerException(string.Format("Attempted to load layout file but received error '{0}' - '{1}'", Language.GetString("FileError_" + _result.ToString()), _message));
             }

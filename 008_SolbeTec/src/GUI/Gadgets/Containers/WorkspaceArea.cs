@@ -13,6 +13,7 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using DocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets.Containers
 {
@@ -679,9 +680,7 @@ namespace SolbeTec.GUI.Gadgets.Containers
                                 var crect = cachedChain.RelativeContentRect;
                                 if (crect.w > 0 && crect.h > 0)
                                 {
-                                    GUIBase windowContainer = cachedChain[0, 0];
-                                    StackPanel stackPanel = windowContainer != null && windowContainer.Gadgets.Count > 0 ? windowContainer.Gadgets[0] as StackPanel : null;
-                                    Window win = stackPanel?.StackedGadgets != null && stackPanel.StackedGadgets.Count > 0 ? stackPanel.StackedGadgets[0] as Window : null;
+                                    Window win = WorkspaceChain.GetFirstWindow(cachedChain);
                                     if (win != null)
                                     {
                                         // A minimised neighbour is treated as its restored height,

@@ -435,7 +435,7 @@ namespace SolbeTec.GUI.Gadgets.Explorer
             if ( HasListView )
             {
                 // Without the Ctrl-zoom preference, a plain wheel also zooms.
-                if ( _buttons.HasFlag(eMouseButtons.Keyboard_Modifier) || !Preferences.CtrlMouseWheelZoom )
+                if ( _buttons.HasFlag(eMouseButtons.Keyboard_Modifier) || !Desktop.Preferences.CtrlMouseWheelZoom )
                 {
                     uint itemSize = m_listView.ItemSize;
                     // Each wheel step changes the size by the delta, clamped to the list's min and
@@ -555,7 +555,7 @@ namespace SolbeTec.GUI.Gadgets.Explorer
                         m_treeView.CollapseNode(lastNode);
                     }
 
-                    m_treeView.SelectNode(node);
+                    m_treeView.SelectNode(node, false);
                 }
             }
         }

@@ -196,7 +196,7 @@ namespace SolbeTec.GUI.Gadgets.Resources
 			if (ProvideListItems != null)
 				extraListItems = ProvideListItems();
 			
-			Window w = IDE.WindowManager.ActiveWindow;
+			Window w = IDE.WindowManager.ActiveWindow as Window;
 			// Assumes an active window exists; its owner may not be an IDE provider, in which case
 			// ide is null.
 			SolbeTec.Plugins.IProvideIDE ide = w.Owner as SolbeTec.Plugins.IProvideIDE;

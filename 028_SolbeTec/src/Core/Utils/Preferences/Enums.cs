@@ -13,6 +13,7 @@ namespace SolbeTec.Core.Utils.Preferences
         /// </summary>
         classes     = 1,
         individual  = 2,
+        Wildcard    = classes | individual,    // both, as a "*" search over every preference wants
     };
 
     /// <summary>
@@ -203,6 +204,7 @@ namespace SolbeTec.Core.Utils.Preferences
         Android_Tool_Version = android_build_tools_version,
         PrefType_AudioDevice = audio_device_gadget,
         BOOL = boolean,
+        Default = boolean,      // the default gadget: the check box of a bool preference
         BOOLEAN = boolean,
         Bool = boolean,
         Boolean = boolean,
