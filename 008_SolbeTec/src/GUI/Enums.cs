@@ -96,6 +96,7 @@ namespace SolbeTec.GUI
         HasValue = Identical,
         Differing = 1,
         Disallowed = 2,
+        e_ICRS_RESET = Identical,
     }
 
     public enum eSnappableWidgetOrientation : int

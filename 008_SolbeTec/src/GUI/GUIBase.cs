@@ -1010,7 +1010,8 @@ namespace SolbeTec.GUI
         public WeakEventLazy<MinimumSizeChangeCallback> OnMinimumSizeChange => m_LazyFields.Bind<MinimumSizeChangeCallback>((int)LazyEventIndex.MinimumSizeChange);
         public WeakEventStruct<LayoutCallback> OnLayoutUpdate = new WeakEventStruct<LayoutCallback>();
         public WeakEventStruct<LayoutCallback> OnPostLayoutUpdate = new WeakEventStruct<LayoutCallback>();
-        public WeakEventLazy<EmptyCallback> OnLayoutCreated => m_LazyFields.Bind<EmptyCallback>((int)LazyEventIndex.LayoutCreated);
+        // The empty setters let callers write `On... += handler`: the operator subscribes into the slot, the write-back stores nothing.
+        public WeakEventLazy<EmptyCallback> OnLayoutCreated { get => m_LazyFields.Bind<EmptyCallback>((int)LazyEventIndex.LayoutCreated); set { } }
         public WeakEventLazy<ParentCallback> OnSetParent => m_LazyFields.Bind<ParentCallback>((int)LazyEventIndex.SetParent);
         public WeakEventLazy<OwnerCallback> OnSetOwner => m_LazyFields.Bind<OwnerCallback>((int)LazyEventIndex.SetOwner);
         public WeakEventLazy<ScrollCallback> OnScroll => m_LazyFields.Bind<ScrollCallback>((int)LazyEventIndex.Scroll);
@@ -1026,14 +1027,14 @@ namespace SolbeTec.GUI
 
         public WeakEventLazy<BeginDragDelegate> OnBeginDrag => m_LazyFields.Bind<BeginDragDelegate>((int)LazyEventIndex.BeginDrag);
         public WeakEventLazy<GadgetDragCallback> OnDragEnter => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.DragEnter);
-        public WeakEventLazy<GadgetDragCallback> OnDragLeave => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.DragLeave);
-        public WeakEventLazy<GadgetDragCallback> OnDragOver => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.DragOver);
-        public WeakEventLazy<GadgetDragCallback> OnGadgetDropped => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.GadgetDropped);
+        public WeakEventLazy<GadgetDragCallback> OnDragLeave { get => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.DragLeave); set { } }
+        public WeakEventLazy<GadgetDragCallback> OnDragOver { get => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.DragOver); set { } }
+        public WeakEventLazy<GadgetDragCallback> OnGadgetDropped { get => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.GadgetDropped); set { } }
         public WeakEventLazy<GadgetDragCallback> OnInvalidGadgetDropped => m_LazyFields.Bind<GadgetDragCallback>((int)LazyEventIndex.InvalidGadgetDropped);
 
-        public WeakEventLazy<PreviewDropCallback> OnPreviewDropTarget => m_LazyFields.Bind<PreviewDropCallback>((int)LazyEventIndex.PreviewDropTarget);
+        public WeakEventLazy<PreviewDropCallback> OnPreviewDropTarget { get => m_LazyFields.Bind<PreviewDropCallback>((int)LazyEventIndex.PreviewDropTarget); set { } }
         public WeakEventLazy<PreviewOsDropCallback> OnPreviewOsDropTarget => m_LazyFields.Bind<PreviewOsDropCallback>((int)LazyEventIndex.PreviewOsDropTarget);
-        public WeakEventLazy<GadgetAcceptDragCallback> OnWillAcceptDragGadget => m_LazyFields.Bind<GadgetAcceptDragCallback>((int)LazyEventIndex.WillAcceptDragGadget);
+        public WeakEventLazy<GadgetAcceptDragCallback> OnWillAcceptDragGadget { get => m_LazyFields.Bind<GadgetAcceptDragCallback>((int)LazyEventIndex.WillAcceptDragGadget); set { } }
 
         public WeakEventLazy<PreviewPickWhip> OnPreviewPickWhip => m_LazyFields.Bind<PreviewPickWhip>((int)LazyEventIndex.PreviewPickWhip);
         public WeakEventLazy<PreviewPickWhip> OnIsPickWhipTarget => m_LazyFields.Bind<PreviewPickWhip>((int)LazyEventIndex.IsPickWhipTarget);
@@ -3125,6 +3126,15 @@ namespace SolbeTec.GUI
             {
                 ContextMenu.TraverseGadgets(_func, _includeContextMenu);
             }
+        }
+
+        /// <summary>
+        /// As above, visiting this gadget first when includeSelf is set (the walk is always pre-order)
+        /// </summary>
+        public void TraverseGadgets(Func<GUIBase, bool> _func, bool includeSelf, bool bPreorderTraversal = true)
+        {
+            if (!includeSelf || _func(this))
+                TraverseGadgets(_func);
         }
 
         #endregion

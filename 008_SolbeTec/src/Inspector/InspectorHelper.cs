@@ -190,8 +190,8 @@ namespace SolbeTec.Inspector
          rect screenRect = new rect(
             halfSpacing,
             halfSpacing,
-            WindowManager.Width - halfSpacing,
-            WindowManager.Height - halfSpacing,
+            IDE.WindowManager.Width - halfSpacing,
+            IDE.WindowManager.Height - halfSpacing,
             false);
 
          float leftSpace = targetRect.x;

@@ -6,7 +6,7 @@ namespace SolbeTec.Plugins
     /// <summary>
     /// Every provider is also disposable and a shortcut context.
     /// </summary>
-    public interface IProvideIDE : IDisposable, IShortcutContext
+    public interface IProvideIDE : IModule, IShortcutContext
     {
         void Initialise(ModulePackage _ide);
 

@@ -268,13 +268,13 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// As AddChildGadget, but into the cell's attached gadgets rather than its clipped ones.
         /// </summary>
-        public void AddGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        public void AddGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1, int _index = -1)
         {
             var cell = RetrieveGridCell(_row, _column);
             if (cell == null)
                 return;
             SetCellSpan(_row, _column, _rowSpan, _columnSpan);
-            cell.AddGadget(_gadget);
+            cell.AddGadget(_gadget, _index);
             DirtyLayout();
         }
 

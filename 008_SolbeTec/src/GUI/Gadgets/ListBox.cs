@@ -134,6 +134,18 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         /// <summary>
+        /// The enum's items in the order of _order (values); all of them in enum order when _order is null.
+        /// </summary>
+        public void AddEnumList(Type _enumType, IList<int> _order)
+        {
+            IEnumerable<string> names = _order != null
+                ? _order.Select(_v => Enum.GetName(_enumType, _v)).Where(_n => _n != null)
+                : Enum.GetNames(_enumType);
+            foreach (string name in names)
+                AddListItem(MakeEnumItem(_enumType, name));
+        }
+
+        /// <summary>
         /// As AddEnumList, each item with its help text (in enum order) as a tooltip; _wrapped
         /// word-wraps the item labels.
         /// </summary>
@@ -188,7 +200,7 @@ namespace SolbeTec.GUI.Gadgets
             _item.OnLeave.ClearListeners();
         }
 
-        public static GUIBase MakeEnumItem(Type _enumType, string _name)
+        public static Label MakeEnumItem(Type _enumType, string _name)
         {
             var label = new Label(_name);
             label.Tag = Enum.Parse(_enumType, _name);

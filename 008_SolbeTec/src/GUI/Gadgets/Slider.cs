@@ -24,7 +24,7 @@ namespace SolbeTec.GUI.Gadgets
 
         public GUIBase Bar { get; private set; }
         public GUIBase Thumb { get; private set; }
-        public TextBox InternalTextBox { get; private set; }
+        public NumericTextBox InternalTextBox { get; private set; }
         public float MinValue { get; set; } = 0.0f;
         public float MaxValue { get; set; } = 100.0f;
         public float MinDragIncrement { get; set; }

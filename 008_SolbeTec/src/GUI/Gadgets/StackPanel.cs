@@ -54,6 +54,17 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
+        /// <summary>Scales the height the panel resizes to (an expand animation); below 0 the natural height is kept.</summary>
+        public float ResizeScale
+        {
+            get => m_resizeScale;
+            set { if (m_resizeScale != value) { m_resizeScale = value; DirtyLayout(); } }
+        }
+        private float m_resizeScale = -1;
+
+        /// <summary>The natural height of the stacked children, in pixels, before ResizeScale.</summary>
+        public float ResizeHeight { get; private set; }
+
         public eStackPanelResizeMode ResizeMode
         {
             get { return m_resizeMode; }
@@ -170,6 +181,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ResizeToStack(float _w, float _h)
         {
+            ResizeHeight = _h;
             bool resizeW = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeWidth;
             bool resizeH = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeHeight;
             if (resizeW)
@@ -183,6 +195,7 @@ namespace SolbeTec.GUI.Gadgets
             {
                 if (StackFlags.HasFlag(eStackFlags.HeightIncreaseOnly))
                     _h = Math.Max(_h, RelativeContentRect.h);
+                if (m_resizeScale >= 0) _h *= m_resizeScale;
                 var height = GUIMeasurement.NativePixels(_h);
                 if (Height != height) Height = height;
             }

@@ -75,6 +75,15 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// Adds a plain node holding _content under _parent (the root when null).
+        /// </summary>
+        public TreeViewNode AddNode(GUIBase _content, TreeViewNode _parent = null, int _index = -1)
+        {
+            return AddNode(new TreeViewNode(_content, "treeViewNode", "treeviewnode_panel"), _parent, _index);
+        }
+
+        //---------------------------------------------------------------------------
         protected void AddNode_Internal(TreeViewNode _node, TreeViewNode _parent, int _index = -1)
         {
             (_parent ?? RootNode).AddNode(_node, _index);

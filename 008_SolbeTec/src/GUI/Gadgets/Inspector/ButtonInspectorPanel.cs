@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Windows;
 using SolbeTec.Inspector;
-using static SolbeTec.Graphics.GUIDrawingPrimitives;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {

@@ -6,6 +6,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
+using Gadget = SolbeTec.GUI.GUILayout;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {
@@ -547,7 +548,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                     m_headerStack.TraverseGadgets
                     (
                         (_g) => { _g.Deactivated = m_bDeactivated; return true; },
-                        bPreorderTraversal: true
+                        includeSelf: false, bPreorderTraversal: true
                     );
 
                     if (m_bDeactivated)

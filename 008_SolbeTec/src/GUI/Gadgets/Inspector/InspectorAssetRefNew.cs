@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.Plugins;

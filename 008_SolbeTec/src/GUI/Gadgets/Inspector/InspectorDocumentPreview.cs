@@ -18,6 +18,8 @@ using SolbeTec.DnD;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {
+	using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
+
 	/// <summary>
 	/// Shows the file path held by the bound inspectable as either a read-only text editor or a
 	/// block preview, and swaps between them when the script's isDnD flag changes.
@@ -50,10 +52,10 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 				this.CodeIndicatorLine.StyleName = "text_editor_line_indicator";
 
 				this.OnClientRender.DoEveryTime(new RenderCallback(this.TextEditorPanel_Render));
-				this.WindowManager.OnPostLayout.DoEveryTime(new PostLayoutEvent(this.TextEditorPanel_ProcessText));
+				WindowManager.OnPostLayout.DoEveryTime(new PostLayoutEvent(this.TextEditorPanel_ProcessText));
 				this.OnFocus.DoEveryTime(new FocusCallback(this.TextEditorPanel_FocusEvent));
-				this.WindowManager.OnPostInput.DoEveryTime(new PostInputEvent(this.TextEditorPanel_ProcessInput));
-				this.WindowManager.OnProcess.DoEveryTime(new ProcessEvent(this.TextEditorPanel_ProcessPlugins));
+				WindowManager.OnPostInput.DoEveryTime(new PostInputEvent(this.TextEditorPanel_ProcessInput));
+				WindowManager.OnProcess.DoEveryTime(new ProcessEvent(this.TextEditorPanel_ProcessPlugins));
 				this.OnKeyDown.DoEveryTime(new KeyDownCallback(this.TextEditorPanel_KeyDownEvent));
 				this.OnMouseDown.DoEveryTime(new MouseCallback(this.TextEditorPanel_MouseDownEvent));
 				this.OnMouseUp.DoEveryTime(new MouseCallback(this.TextEditorPanel_MouseUpEvent));

@@ -167,6 +167,6 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 		}
 
 
-		public IEnumerable<InspectorSearchElement> SearchElements => new[] { new InspectorSearchElement(this, Caption, null) };
+		public IEnumerable<InspectorSearchElement> SearchElements => new[] { new InspectorSearchElement(this, Label, null) };
 	}
 }

@@ -407,7 +407,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
 			for ( int i = 0; i < m_rbuttons.Length; ++i )
 			{
-				m_rbuttons[i].Icon.ContentColour = tintColour;
+				m_rbuttons[i].IconGadget.ContentColour = tintColour;
 				m_rbuttons[i].ToolTipLocalisationCaption = tooltip;
 			}
 		}

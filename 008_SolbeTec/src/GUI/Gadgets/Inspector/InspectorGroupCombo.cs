@@ -142,7 +142,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 				gp = _newvalue as GMBaseGroup;
 			}
 			m_currentValue = gp;
-			return base.ApplyToBoundInspectableTyped<GMBaseGroup>(gp);
+			return base.ApplyToBoundInspectableTyped(gp);
 		}
 
 		protected override bool InspectableDiffersFromCurrent(object _value)

@@ -48,7 +48,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             m_openEditorButton.OnButtonClick += () =>
                                                 {
                                                     if (m_eventListBox.Object != null)
-                                                        ResourcesHelper.OpenResourceEditor(m_eventListBox.Object.id);
+                                                        ResourcesHelper.OpenResourceEditor(m_eventListBox.Object);
                                                 };
 
             m_addEventButton.OnButtonClick += Menu_AddNewEvent;

@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
     /// and name. It raises OnValueChanged with a null string, because the value is carried in
     /// m_resId and not as text.
     /// </summary>
-    public class InspectorResourceButton : GUIBase, IInputGadget, IInspectorInputGadget
+    public class InspectorResourceButton : GUIBase, IGadget, IInputGadget, IInspectorInputGadget
     {
         public InspectorResourceButton()
         {

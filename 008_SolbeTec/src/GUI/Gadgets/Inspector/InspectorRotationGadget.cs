@@ -8,7 +8,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
     /// Angle input with a dial and a numeric text box kept in step. A dot drag is grouped into one
     /// undo action, and the bound value is applied during the drag.
     /// </summary>
-    internal class InspectorRotationGadget : GUIBase, IInputGadget, IInspectorInputGadget
+    internal class InspectorRotationGadget : GUIBase, IGadget, IInputGadget, IInspectorInputGadget
     {
         public bool HookOnValueChanged { get { return true;} }
 

@@ -80,7 +80,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                 tooltip = "InspectorGadget_Coalescing_Differ_Tooltip";
             }
 
-            m_rbuttons[0].Icon.ContentColour = m_rbuttons[1].Icon.ContentColour = color;
+            m_rbuttons[0].IconGadget.ContentColour = m_rbuttons[1].IconGadget.ContentColour = color;
             m_rbuttons[0].ToolTipLocalisationCaption = m_rbuttons[1].ToolTipLocalisationCaption = tooltip;
         }
 

@@ -374,9 +374,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
         public override void Load(System.Xml.XmlElement _node)
         {
-            Layout.LayoutManager.LoadStyleAttributes(this, _node, true);
+            SolbeTec.GUI.Layout.LayoutManager.LoadStyleAttributes(this, _node, true);
 
-            Layout.LayoutManager.AddGadgets(this, _node, OwnerLayout, _x => AddChildGadget(_x));
+            SolbeTec.GUI.Layout.LayoutManager.AddGadgets(this, _node, OwnerLayout, _x => AddChildGadget(_x));
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Inspector;
+using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets.Inspector
 {

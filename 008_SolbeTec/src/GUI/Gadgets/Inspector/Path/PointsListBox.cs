@@ -59,7 +59,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Path
 	            if ( m_editLabel != null && _item != Tag )
                 {
 		            // only way to check if we have input focus, is typecast, and check text changed
-		            NumericTextBox box = m_editLabel.EditBox as NumericTextBox;
+		            InternalNumericTextBox box = m_editLabel.EditBox as InternalNumericTextBox;
 		            if ( box != null )
                     {
 			            // just accept

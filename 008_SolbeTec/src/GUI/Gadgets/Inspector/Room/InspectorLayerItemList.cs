@@ -426,7 +426,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                     m_value = value;
                     m_rbuttons[0].Selected = m_value == 0;
                     m_rbuttons[1].Selected = m_value == 1;
-                    OnValueChanged?.Throw(ValueToString());
+                    OnValueChanged.Throw(ValueToString());
                 }
             }
         }
@@ -468,7 +468,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             }
         }
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+        public bool BlockShiftShortcuts => false;
 
         public void ChangeInspectorState(eInspectorCoalesceState _state) {
             CurrentState = _state;
@@ -482,7 +484,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
                 tooltip = "InspectorGadget_Coalescing_Differ_Tooltip";
             }
 
-            m_rbuttons[0].Icon.ContentColour = m_rbuttons[1].Icon.ContentColour = col;
+            m_rbuttons[0].IconGadget.ContentColour = m_rbuttons[1].IconGadget.ContentColour = col;
             m_rbuttons[0].ToolTipLocalisationCaption = m_rbuttons[1].ToolTipLocalisationCaption = tooltip;
         }
 
