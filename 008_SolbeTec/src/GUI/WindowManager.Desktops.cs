@@ -136,11 +136,6 @@ namespace SolbeTec.GUI
             }
         }
 
-        //---------------------------------------------------------------------------
-        /// <summary>
-        /// The gadget under the mouse where it is now.
-        /// </summary>
-        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
 
         //---------------------------------------------------------------------------
         public void Throw_MenuUpdated(DesktopDetails _details)
