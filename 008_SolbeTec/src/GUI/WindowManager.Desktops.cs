@@ -136,6 +136,7 @@ namespace SolbeTec.GUI
             }
         }
 
+
         //---------------------------------------------------------------------------
         public void Throw_MenuUpdated(DesktopDetails _details)
         {
