@@ -284,7 +284,7 @@ public class CanvasItemActionWindow : CanvasWindow
                                                                                     {
                                                                                         // A missing file leaves eventContent empty, so the
                                                                                         // action becomes the whole content.
-                                                                                        if (FileSystem.FileExists(eventContentPath).wait() != FileSystem.eItemExists.NotExist)
+                                                                                        if (FileSystem.FileExists(eventContentPath).wait() != global::Core.CoreOS.FileAPI.FileError.FileNotFound)
                                                                                         {
                                                                                             FileSystem.ReadText(eventContentPath,
                                                                                                                 delegate(object _r, object _userData)
@@ -299,7 +299,7 @@ public class CanvasItemActionWindow : CanvasWindow
                                                                                         }
                                                                                         else
                                                                                         {
-                                                                                            view = TextEditorManager.RequestDocumentView(eventContentPath, track, evnt, eventContent, TextEditorManager.DefaultEditorSettings);
+                                                                                            view = TextEditorManager.RequestDocumentView(eventContentPath, track, evnt, eventContent, TextEditorManager.DefaultEditorSettings, false);
                                                                                         }
                                                                                     }
                                                                                     // Existing events are opened for editing before the

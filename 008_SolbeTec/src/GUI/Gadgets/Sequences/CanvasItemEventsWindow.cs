@@ -877,7 +877,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         }
                     else//ask to replace, currently only if the events were cut or copied and pasted into the current track
                         {
-                        string replaceParam = ms_copiedEvent != null ? ms_copiedEvent.GetLocalisedShortName() : string.Empty;
+                        string replaceParam = ms_copiedEvent != null ? ResourcesHelper.GetLocalisedShortName(ms_copiedEvent) : string.Empty;
                         string[] replaceParams = {replaceParam};
                         var dialog = ConfirmDialog.ShowDialog("OpenNewCancelDialog", _result =>
                             {

@@ -375,7 +375,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             m_actionHashToItem.Clear();
             m_allActions.Clear();
 
-            IList<DnDLibrary> libs = DnDManager.GetLibraries();
+            IEnumerable<DnDLibrary> libs = DnDManager.GetLibraries(eDnDMode.Default);
             
             foreach (DnDLibrary lib in libs)
             {

@@ -343,7 +343,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				param.FilterFunction = _res => _res != null && _res != null && !( _res is GMFolder ) && seq.adapter<GMSequenceAdapter>().canAddResource( _res );
 			}
 
-			ListViewItem[] items = ResourcesHelper.BuildResourceListView( param );
+			ListViewItem[] items = ResourcesHelper.BuildResourceListView( param, null ).ToArray();
 			foreach ( ListViewItem loopitem in items )
 			{
 				assetExplorer.AddChildGadget( loopitem );

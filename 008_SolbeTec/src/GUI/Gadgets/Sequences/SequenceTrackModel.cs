@@ -567,7 +567,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             p.FilterFunction = _res => _res != null && !(_res is GMFolder) && m_dopesheet.Sequence.adapter<GMSequenceAdapter>().canAddResource(_res);
             p.AddNew = true;
             p.AddNone = false;
-            List<ListViewItem> items = ResourcesHelper.BuildResourceListView(p);
+            List<ListViewItem> items = ResourcesHelper.BuildResourceListView(p, null).ToList();
 
             foreach (ListViewItem item in items)
             {
