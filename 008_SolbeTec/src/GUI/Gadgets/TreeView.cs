@@ -33,6 +33,13 @@ namespace SolbeTec.GUI.Gadgets
         public bool HideTreeLinesAtRoot { get; set; }
         public float TreeNodeScale { get; set; } = 1.0f;
         public string NodeStyleName { get; set; } = "treeViewNode";
+        /// <summary>The node under the mouse while gadgets are dragged over the tree, else null.</summary>
+        public TreeViewNode DropTargetNode { get; protected set; }
+        public Colour DropTargetColour { get; set; } = new Colour(64, 128, 255, 64);
+        public Colour InverseDropTarget { get; set; } = new Colour(64, 128, 255, 255);
+        /// <summary>Thrown for each dropped gadget that is not a node, with where it would go.</summary>
+        public WeakEventStruct<Action<GUIBase, TreeViewNode, int>> OnReceiveDroppedGadget = new WeakEventStruct<Action<GUIBase, TreeViewNode, int>>();
+        private float m_dragMouseY;
 
         //---------------------------------------------------------------------------
         public TreeView()
@@ -51,6 +58,67 @@ namespace SolbeTec.GUI.Gadgets
                 if (ClearSelectionOnEmptyClick)
                     ClearSelectedNodes();
             });
+            OnWillAcceptDragGadget.DoEveryTime((_g, _x, _y) => AcceptDraggedNodes);
+            OnDragOver.DoEveryTime((_g, _x, _y) =>
+            {
+                m_dragMouseY = _y;
+                TreeViewNode over = null;
+                VisitNodes(RootNode, _n => { if (_n != RootNode && IsNodeShown(_n) && _n.NodeRow?.AbsoluteContentRect?.Contains(_x, _y) == true) over = _n; });
+                DropTargetNode = over;
+                RequireRender = true;
+            });
+            OnDragLeave.DoEveryTime((_g, _x, _y) => { DropTargetNode = null; RequireRender = true; });
+            OnGadgetDropped.DoEveryTime((_g, _x, _y) =>
+            {
+                TreeViewNode target = DropTargetNode;
+                DropTargetNode = null;
+                TreeViewNode parent = RootNode;
+                int index = RootNode.Nodes.Count;
+                if (target != null)
+                {
+                    GetDropLocation(target, out bool added, out bool above, out bool below);
+                    parent = added ? target : (target.ParentNode ?? RootNode);
+                    index = added ? target.Nodes.Count : parent.Nodes.IndexOf(target) + (below ? 1 : 0);
+                }
+                foreach (var gadget in _g.Where(_d => !(_d is TreeViewNode)))
+                    OnReceiveDroppedGadget.Throw(gadget, parent, index);
+                var nodes = _g.OfType<TreeViewNode>().ToList<GUIBase>();
+                if (nodes.Count > 0)
+                    ReceiveDroppedGadgets(nodes, parent, (ref TreeViewNode _p, ref int _i, TreeViewNode _t) => { _i = index; });
+                RequireRender = true;
+            });
+        }
+
+        private static bool IsNodeShown(TreeViewNode _node)
+        {
+            for (var p = _node.ParentNode; p != null; p = p.ParentNode)
+            {
+                if (!p.Expanded)
+                    return false;
+            }
+            return true;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Where a drop on _node goes, from the last drag position over its row: the top quarter
+        /// is above it, the bottom quarter below it, the rest into it (as each is allowed).
+        /// </summary>
+        public void GetDropLocation(TreeViewNode _node, out bool _added, out bool _above, out bool _below)
+        {
+            _added = _above = _below = false;
+            rect r = _node?.NodeRow?.AbsoluteContentRect;
+            if (r == null)
+                return;
+            float quarter = r.h * 0.25f;
+            if (_node.CanDropAbove && m_dragMouseY < r.top + quarter)
+                _above = true;
+            else if (_node.CanDropBelow && m_dragMouseY > r.bottom - quarter)
+                _below = true;
+            else if (_node.CanDropInto)
+                _added = true;
+            else if (_node.CanDropBelow)
+                _below = true;
         }
 
         #region Nodes
@@ -127,6 +195,8 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        public TreeViewNode FindNode(TreeViewNode _from, Func<TreeViewNode, bool> _match) => FindNode(_match, _from);
+
         public TreeViewNode FindNode(Func<TreeViewNode, bool> _match, TreeViewNode _from = null)
         {
             TreeViewNode found = null;
@@ -224,6 +294,19 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// Takes _node out of the selection, leaving the other selected nodes.
+        /// </summary>
+        public void RemoveSelectedNode(TreeViewNode _node)
+        {
+            if (_node == null || !m_selected.Remove(_node))
+                return;
+            _node.SetSelected(false);
+            RequireRender = true;
+            OnSelectedNodesChanged.Throw(m_selected.ToList());
+        }
+
+        //---------------------------------------------------------------------------
         public void ClearSelectedNodes()
         {
             if (m_selected.Count == 0)
@@ -268,10 +351,23 @@ namespace SolbeTec.GUI.Gadgets
                 if (!IsValidDropTarget(node, parent))
                     continue;
                 var oldParent = node.ParentNode;
-                MoveNode(node, parent, index++);
-                OnNodeDropped.Throw(node, oldParent, parent, index - 1);
-                OnNodeDropCompleted.Throw(node, parent, index - 1);
+                PreNodeTransfer(node, parent, () =>
+                {
+                    MoveNode(node, parent, index++);
+                    OnNodeDropped.Throw(node, oldParent, parent, index - 1);
+                    OnNodeDropCompleted.Throw(node, parent, index - 1);
+                });
             }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Runs before a dropped node moves; _nodeTransferOp does the move, so an override that
+        /// returns without calling base cancels it.
+        /// </summary>
+        protected virtual void PreNodeTransfer(TreeViewNode _transferNode, TreeViewNode _destNode, Action _nodeTransferOp)
+        {
+            _nodeTransferOp();
         }
         #endregion
 
