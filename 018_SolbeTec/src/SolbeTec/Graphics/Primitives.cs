@@ -51,6 +51,14 @@ namespace SolbeTec.Graphics
 		}
 
 		/// <summary>
+		/// For an unknown vertex count: starts small and grows as vertices are added.
+		/// </summary>
+		public PrimitiveBuilder(ePrimType _prim)
+			: this(_prim, 64, typeof(TVertexFormat).Name)
+		{
+		}
+
+		/// <summary>
 		/// Rewinds the write pointer and count without freeing or shrinking the buffer, so a
 		/// builder kept by End(false) can be filled again.
 		/// </summary>

@@ -167,6 +167,17 @@ namespace SolbeTec.Graphics
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static unsafe void AddXYC(this PrimitiveBuilder<VertexFormatXYC> _builder, float _x, float _y, uint _colour)
+		{
+			_builder.DebugCheck();
+			VertexFormatXYC* v = (VertexFormatXYC*)_builder.InternalAddress();
+			v->x = _x;
+			v->y = _y;
+			v->colour = _colour;
+			_builder.InternalNextVertex();
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static unsafe void AddXYCUV(this PrimitiveBuilder<VertexFormatXYCUV> _builder, float _x, float _y, Colour _colour, float _u, float _v)
 		{
 			_builder.DebugCheck();

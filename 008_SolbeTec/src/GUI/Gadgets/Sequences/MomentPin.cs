@@ -870,7 +870,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			else
 			{
 				string scope = "file." + (ProjectManager.Current.isEcma ? "js" : "gml");
-				IReadOnlyList<CodeCompItem> results = CodeEditor.Config.GetCodeLanguageDef(scope).FindMatchingFunctions(symbolName, true);
+				var results = CodeEditor.Config.GetCodeLanguageDef(scope).FindMatchingFunctions(symbolName, true);
 				return results.Count > 0;
 			}
 		}

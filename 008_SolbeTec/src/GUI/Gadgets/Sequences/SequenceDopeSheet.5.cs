@@ -481,7 +481,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         }
       }
 
-      m.ActivateMenuAtMousePos(this as Widget);
+      m.ActivateMenuAtMousePos(this as GUIBase);
     }
 
     private void SaveEventPins(string _description)

@@ -303,7 +303,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         
                                     GMParameterTrack existing = t.adapter<GMTrackAdapter>().getParameterByName(sp.ParameterName);
                                     // Not used further on in this block.
-                                    KeyframeTypes kf = existing != null ? SequenceExtensionManager.GetKeyframeType(existing) : sp.KeyframeType;
+                                    Type kf = existing != null ? SequenceExtensionManager.GetKeyframeType(existing) : sp.ValueType;
                                     if (existing == null)
                                     {
                                         SequenceExtensionManager.AddParameterTrack(t, sp, false);

@@ -94,6 +94,10 @@ namespace SolbeTec.Core.Utils
 		public float Y;
 		public float Z;
 
+		public Vector3(float _value) : this(_value, _value, _value)
+		{
+		}
+
 		public Vector3(float _x, float _y, float _z)
 		{
 			X = _x;
