@@ -362,15 +362,15 @@ namespace SolbeTec
             string pathForValidation = MacroExpansion.Expand(pathForPreferences);
             FileSystem.FileExists(
                     pathForValidation,
-                    onSuccess: (exists) => {
-                        if (exists) {
+                    (result, _) => {
+                        if (result is FileError error && error == FileError.OK) {
                             PreferencesManager.Set(settingCategory, pathForPreferences);
                             IDE.Debugging_RestartIDE();
                         } else {
                             SolbeTec.Core.Utils.Log.WriteLine(eLog.IDE, "Developer Override File does not exist at: " + pathForValidation, pathForPreferences);
                         }
                     },
-                    onError: (fileErrorCode) => { NotifyError("Developer Overrides Failed due to error: " + fileErrorCode); }
+                    (fileErrorCode, _, _) => { NotifyError("Developer Overrides Failed due to error: " + fileErrorCode); }
                 );
         }
 

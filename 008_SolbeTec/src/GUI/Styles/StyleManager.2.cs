@@ -1139,7 +1139,7 @@ namespace SolbeTec.GUI.Styles
         /// fails to apply is logged and skipped; the rest of the style is still applied.
         /// Layout-only properties are set only when _fromLayout is true.
         /// </summary>
-        public static void Set(object _obj, List<StyleValue> _style, bool _fromLayout)
+        public static void Set(object _obj, List<StyleValue> _style, bool _fromLayout = false)
         {
             if (_style?.Count > 0 && _style[0].Name == "base")
             {

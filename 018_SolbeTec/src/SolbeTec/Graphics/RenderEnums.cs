@@ -41,6 +41,8 @@ namespace SolbeTec.Graphics
 		StencilWriteMask,
 		/// <summary>Whether drawing is clipped to the scissor rectangle (0 or 1).</summary>
 		ScissorTest,
+		/// <summary>The write mask of the alpha blend, kept beside the colour one.</summary>
+		AlphaBlendWriteMask,
 		MAX,
 
 		// The names other parts of the program use for the same values.
