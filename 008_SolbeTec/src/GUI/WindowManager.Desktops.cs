@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Containers;
+using SolbeTec.Plugins;
 
 namespace SolbeTec.GUI
 {
@@ -169,6 +170,50 @@ namespace SolbeTec.GUI
             AddDesktopDetails(_desktopId);
             if (!_hidden)
                 SelectDesktop(_desktopId);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Opens a desktop window with no chrome or workspace; _visible also makes it current.
+        /// </summary>
+        public DesktopDetails AddDesktopEmpty(int _x, int _y, int _width, int _height, string _title, WindowState _initialState = WindowState.Normal, bool _visible = false)
+        {
+            int id = DesktopManager.Add(_x, _y, _width, _height, _title, _initialState);
+            DesktopDetails details = AddDesktopDetails(id);
+            if (_visible)
+                SelectDesktop(id);
+            return details;
+        }
+
+        /// <summary>
+        /// Opens a desktop window and makes it current; its id.
+        /// </summary>
+        public int AddDesktop(int _x, int _y, int _width, int _height, string _title, bool _bAddEmptyWorkspace = true, WindowState _initialState = WindowState.Normal)
+        {
+            return AddDesktopEmpty(_x, _y, _width, _height, _title, _initialState, true).DesktopId;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The module that owns a desktop (its menus and undo context go with it).
+        /// </summary>
+        public void SetDesktopOwnerModule(int _desktop, IProvideIDE _owner)
+        {
+            DesktopDetails details = GetDesktopDetails(_desktop);
+            if (details != null)
+                details.OwnerModule = _owner;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Closes a workspace tab; false when there is none.
+        /// </summary>
+        public bool CloseWorkspace(TabItem _workspaceTab)
+        {
+            if (_workspaceTab == null)
+                return false;
+            _workspaceTab.CloseTab();
+            return true;
         }
 
         //---------------------------------------------------------------------------

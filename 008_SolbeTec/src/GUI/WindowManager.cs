@@ -35,10 +35,10 @@ namespace SolbeTec.GUI
         public FileScanCompleteEvent OnFileScanComplete;
 
         private readonly Dictionary<int, DesktopDetails> m_desktops = new Dictionary<int, DesktopDetails>();
-        private readonly ConcurrentQueue<Action> m_mainThreadQueue = new ConcurrentQueue<Action>();
+        private static readonly ConcurrentQueue<Action> m_mainThreadQueue = new ConcurrentQueue<Action>();
         private readonly List<Action> m_postLayoutCalls = new List<Action>();
         private readonly List<AsyncLoadCompletion> m_asyncCompletions = new List<AsyncLoadCompletion>();
-        private readonly int m_mainThreadId = Environment.CurrentManagedThreadId;
+        private static readonly int m_mainThreadId = Environment.CurrentManagedThreadId;
         private readonly Dictionary<int, object> m_cursors = new Dictionary<int, object>();
         private int m_nextCursorId = 1;
 
@@ -682,7 +682,7 @@ namespace SolbeTec.GUI
         }
 
         //---------------------------------------------------------------------------
-        public void DoNowIfOnMainThreadOrDefer(Action _action)
+        public static void DoNowIfOnMainThreadOrDefer(Action _action)
         {
             if (Environment.CurrentManagedThreadId == m_mainThreadId)
                 _action();
@@ -691,7 +691,7 @@ namespace SolbeTec.GUI
         }
 
         //---------------------------------------------------------------------------
-        public void DoLaterOnMainThread(Action _action)
+        public static void DoLaterOnMainThread(Action _action)
         {
             m_mainThreadQueue.Enqueue(_action);
         }
