@@ -193,6 +193,17 @@ namespace SolbeTec.GUI
             return AddDesktopEmpty(_x, _y, _width, _height, _title, _initialState, true).DesktopId;
         }
 
+        /// <summary>
+        /// Opens a _width x _height desktop window beside the current one and makes it current.
+        /// </summary>
+        public int AddDesktop(int _width, int _height, string _title)
+        {
+            Desktop current = GetDesktop(CurrentDesktopID);
+            int x = current != null ? current.X + 32 : 0;
+            int y = current != null ? current.Y + 32 : 0;
+            return AddDesktop(x, y, _width, _height, _title);
+        }
+
         //---------------------------------------------------------------------------
         /// <summary>
         /// The module that owns a desktop (its menus and undo context go with it).
