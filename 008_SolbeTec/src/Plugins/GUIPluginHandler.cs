@@ -43,7 +43,7 @@ public static class GUIPluginHandler
     public static bool TrySetup()
     {
         // Returns false and hooks nothing if no GUI plugin loader is registered.
-        if (PluginLoaderManager.PluginLoaders.FirstOrDefault(loader => loader is GuiPluginLoader) is not GuiPluginLoader loader)
+        if (CorePlugins.Loading.PluginLoaderManager.PluginLoaders.FirstOrDefault(loader => loader is GuiPluginLoader) is not GuiPluginLoader loader)
             return false;
 
         loader.OnLayoutPluginLoaded         += OnLoad;

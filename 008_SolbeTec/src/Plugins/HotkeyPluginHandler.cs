@@ -15,7 +15,7 @@ public static class HotkeyPluginHandler
     public static bool TrySetup()
     {
         // Returns false and hooks nothing if no hotkey plugin loader is registered.
-        if (PluginLoaderManager.PluginLoaders.FirstOrDefault(loader => loader is HotkeyPluginLoader.HotkeyPluginLoader) is not HotkeyPluginLoader.HotkeyPluginLoader loader)
+        if (CorePlugins.Loading.PluginLoaderManager.PluginLoaders.FirstOrDefault(loader => loader is HotkeyPluginLoader.HotkeyPluginLoader) is not HotkeyPluginLoader.HotkeyPluginLoader loader)
             return false;
 
         loader.OnHotkeyFilesLoaded   += OnLoad;
