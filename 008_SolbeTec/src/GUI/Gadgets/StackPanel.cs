@@ -24,6 +24,16 @@ namespace SolbeTec.GUI.Gadgets
 
         public eStackFlags StackFlags { get; set; }
 
+        /// <summary>
+        /// The panel a stack panel keeps its stacked gadgets in when they are not its own children;
+        /// this stack panel stacks its children itself, so a gadget's parent is one only when a
+        /// layout puts it there.
+        /// </summary>
+        public class InternalStackPanel : GUIBase
+        {
+            public InternalStackPanel() : base("stack_panel_internal") { }
+        }
+
         [CSS("spacing", "gap between stacked gadgets", eCSSMode.Layout)]
         public GUIMeasurement Spacing { get; set; }
 
@@ -54,6 +64,17 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
+        /// <summary>Scales the height the panel resizes to (an expand animation); below 0 the natural height is kept.</summary>
+        public float ResizeScale
+        {
+            get => m_resizeScale;
+            set { if (m_resizeScale != value) { m_resizeScale = value; DirtyLayout(); } }
+        }
+        private float m_resizeScale = -1;
+
+        /// <summary>The natural height of the stacked children, in pixels, before ResizeScale.</summary>
+        public float ResizeHeight { get; private set; }
+
         public eStackPanelResizeMode ResizeMode
         {
             get { return m_resizeMode; }
@@ -170,6 +191,7 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ResizeToStack(float _w, float _h)
         {
+            ResizeHeight = _h;
             bool resizeW = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeWidth;
             bool resizeH = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeHeight;
             if (resizeW)
@@ -183,6 +205,7 @@ namespace SolbeTec.GUI.Gadgets
             {
                 if (StackFlags.HasFlag(eStackFlags.HeightIncreaseOnly))
                     _h = Math.Max(_h, RelativeContentRect.h);
+                if (m_resizeScale >= 0) _h *= m_resizeScale;
                 var height = GUIMeasurement.NativePixels(_h);
                 if (Height != height) Height = height;
             }

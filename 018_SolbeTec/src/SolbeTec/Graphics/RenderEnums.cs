@@ -9,6 +9,7 @@ namespace SolbeTec.Graphics
 	public enum eRenderState
 	{
 		ZEnable,
+		Depth = ZEnable,
 		FillMode,
 		ShadeMode,
 		ZWriteEnable,
@@ -95,6 +96,7 @@ namespace SolbeTec.Graphics
 
 		// The names other parts of the program use for the same values.
 		LINELIST = LineList,
+		Quads = TriList,
 		LINE_LIST = LineList,
 		Lines = LineList,
 		LINES = LineList,

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
+using System.Linq;
 using SolbeTec.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
