@@ -640,7 +640,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             tabCon.OnTabRemove.DoEveryTime(OnTabRemovedEvent);
 
             // add empty panel context-menu
-            GUIBase emptyPanel = tabCon.ClientPanelGridCell;
+            GUIBase emptyPanel = tabCon[tabCon.ClientPanelGridCell.x, tabCon.ClientPanelGridCell.y];
             m_emptyPanelContextMenu.AttachToGadget(emptyPanel, true);
 
             // add tab to grid
