@@ -693,7 +693,7 @@ namespace FendaRen
                 ColourSpans = _spans;
             }
 
-            public TextLine(int _lineNum, string _text, int _charStart)
+            public TextLine(int _lineNum, string _text, int _charStart = 0)
             {
                 LineNumber = _lineNum;
                 Text = _text;

@@ -53,7 +53,8 @@ namespace FendaRen
     None,
     Line,
     Column,
-    MultiEditColumn
+    MultiEditColumn,
+    Block = Line  // the text boxes' name for the ordinary selection from one position to another
   }
 
   public delegate void ScrollDocCallback(float _direction);

@@ -96,6 +96,12 @@ namespace FendaRen
             CentreInView,
             ViewTop,
             LineEnd,
+            // Moves the IDE's own text boxes and older editor panel tell apart
+            Up,
+            Home,
+            MouseClick,
+            CtrlClickGoto,
+            FindAndGoto,
 
             // The names the IDE's older text editor panel uses for the moves above.
             None = Default,

@@ -2636,9 +2636,15 @@ namespace SolbeTec.GUI
             }
         }
 
+        /// <summary>
+        /// When false, the gadget counts as needing a layout update on every pass, not only when
+        /// its layout is dirty.
+        /// </summary>
+        public bool OptimizeLayoutUpdate { get; set; } = true;
+
         public virtual bool NeedsUpdate()
         {
-            return m_layout.DirtyLayout;
+            return m_layout.DirtyLayout || !OptimizeLayoutUpdate;
         }
 
         public virtual bool LayoutIsParentDependent(bool _checkwidth, bool _checkheight)

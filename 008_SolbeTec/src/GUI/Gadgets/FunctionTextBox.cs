@@ -74,7 +74,7 @@ namespace SolbeTec.GUI.Gadgets
             string desc = null;
             // Without the new text editor, the lookup goes through the document's own code
             // definitions, which report the line, column and description by reference.
-            ResourceBase userTarget = m_docView.GetDocument().CodeDef.FindUserFunction(symbolName, ref param, ref line, ref col, ref desc, null);
+            ResourceBase userTarget = m_docView.GetDocument().CodeDef.FindUserFunction(symbolName, ref param, out line, out col, out desc, null);
             if (userTarget != null)
             {
                 OpenResourcePreview(userTarget, null, line, col, "");

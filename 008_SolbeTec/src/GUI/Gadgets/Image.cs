@@ -969,7 +969,7 @@ namespace SolbeTec.GUI.Gadgets
 					}
 				}
 
-				builder.End(_FreeBuffer: false);
+				builder.End();
 			}
 			// If we have a vector shape, render it out uniformly.
 			else if (frame.VectorShape != null)

@@ -246,7 +246,7 @@ namespace SolbeTec.GUI.Gadgets
             if (_focus)
             {
                 // Routes text editor input to this box's document view through the scroll panel.
-                TextEditor.TextEditorManager.SetInputSource(m_scrollPanel, this, m_docView);
+                SolbeTec.TextEditor.TextEditorManager.SetInputSource(m_scrollPanel, this, m_docView);
             }
         }
 

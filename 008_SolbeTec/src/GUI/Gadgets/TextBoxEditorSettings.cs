@@ -21,7 +21,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             // Not stored per instance: every instance returns the same TextEditorManager options
             // unless a subclass overrides it.
-            get { return TextEditor.TextEditorManager.TextBoxEditorOptions; }
+            get { return SolbeTec.TextEditor.TextEditorManager.TextBoxEditorOptions; }
         }
 
         public ITextStyleConfig StyleConfig

@@ -120,6 +120,11 @@ namespace SolbeTec.Graphics
 		TRIANGLE_LIST = TriList,
 		TRIANGLE_LIST_TYPE = TriList,
 		TRILIST = TriList,
+		// Quads are built as two triangles each (six vertices), so a quad list is a triangle list.
+		QUAD_LIST = TriList,
+		QuadList = TriList,
+		Quads = TriList,
+		eGNT_QUADLIST = TriList,
 		Tri = TriList,
 		Triangle = TriList,
 		PT_TRIANGLES = TriList,
