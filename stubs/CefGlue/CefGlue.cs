@@ -103,6 +103,11 @@ namespace Xilium.CefGlue
 		public void Paste()
 		{
 		}
+
+		// No browser runs: a page handed over as text is not shown.
+		public void LoadString(string _html, string _url)
+		{
+		}
 	}
 
 	public class CefBrowser

@@ -359,6 +359,24 @@ namespace SolbeTec.GUI
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// Pushes the named skin cursor, or the system cursor _fallback when the skin has none of that name.
+        /// </summary>
+        public int PushCursor(string _cursor, global::Core.CoreOS.Graphics.MouseCursor _fallback)
+        {
+            return Cursors.CursorManager.HasCursor(_cursor) ? PushCursor(_cursor) : PushCursor(_fallback);
+        }
+
+        /// <summary>
+        /// Pushes a cursor a native component hands over by its OS handle; the handle cannot be shown
+        /// through the desktop's cursors, so the cursor is pushed under _name.
+        /// </summary>
+        public int PushCursor(IntPtr _native, string _name)
+        {
+            return PushCursor(_name);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// The gadget under the given position in the first of _potentialGadgets that has one.
         /// </summary>
         public GUIBase FindMouseOverGadget(List<GUIBase> _potentialGadgets, int _mx, int _my, eMouseButtons _buttons)

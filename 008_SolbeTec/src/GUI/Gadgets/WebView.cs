@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Runtime.InteropServices;
 using Core.CoreOS.FileAPI;
-using IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Styles;
@@ -615,7 +615,7 @@ namespace SolbeTec.GUI.Gadgets
 
 							// The busy cursor replaces the page cursor. At most one of
 							// m_loadingCursorID and m_nativeCursorID is valid at a time.
-							w.m_loadingCursorID = WindowManager.PushCursor(BusyPointer, OpenTK.SystemCursorType.Hand);
+							w.m_loadingCursorID = WindowManager.PushCursor(BusyPointer, global::Core.CoreOS.Graphics.MouseCursor.Hand);
 						}
 					}
 					else
@@ -752,7 +752,7 @@ namespace SolbeTec.GUI.Gadgets
                 // page cursor waits for the load to end.
                 if (m_pageLoading == true && m_loadingCursorID == InvalidCursorId)
                 {
-                    m_loadingCursorID = WindowManager.PushCursor(BusyPointer, OpenTK.SystemCursorType.Hand);
+                    m_loadingCursorID = WindowManager.PushCursor(BusyPointer, global::Core.CoreOS.Graphics.MouseCursor.Hand);
                     return;
                 }
 

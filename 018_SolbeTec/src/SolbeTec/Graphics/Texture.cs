@@ -420,6 +420,22 @@ namespace SolbeTec.Graphics
 			UpdateRegion(_region.x, _region.y, _region.w, _region.h, _data);
 		}
 
+		/// <summary>
+		/// Writes a region of one mip level (0 is the full-size image).
+		/// </summary>
+		public void UpdateRegion(int _level, irect _region, byte[] _data)
+		{
+			if (_level == 0)
+			{
+				UpdateRegion(_region, _data);
+				return;
+			}
+			VertexManager.Flush();
+			SetTextureActive();
+			if (_data.Length == 0 || m_gpuTexture == null) return;
+			m_gpuTexture.SetTextureData2D(_region.x, _region.y, _region.w, _region.h, _level, _data);
+		}
+
 		public void UpdateRegion(irect _region, uint[] _data)
 		{
 			// Empty data sent
