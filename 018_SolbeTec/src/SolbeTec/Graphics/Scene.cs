@@ -23,6 +23,7 @@ public static class Scene
 		// Other spellings callers use (same values).
 		Contain = CentrePreservingAspect,
 		KeepAspectRatio = CentrePreservingAspect,
+		eCentre = CentrePreservingAspect,
 	}
 
 	/// <summary>

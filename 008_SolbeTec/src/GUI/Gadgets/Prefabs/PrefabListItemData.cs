@@ -3,6 +3,7 @@ using System.Linq;
 
 using SolbeTec.Resources;
 using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Gadgets.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Prefabs
 {

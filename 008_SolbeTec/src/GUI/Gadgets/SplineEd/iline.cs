@@ -39,21 +39,21 @@ namespace SolbeTec.Graphics
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// The signed distance of _p from the line through the segment, and in _t where the
+        /// The signed distance, in whole pixels, of _p from the line through the segment, and in _t where the
         /// nearest point of that line falls (0 at start, 1 at end, outside 0..1 beyond the ends).
         /// A segment of no length gives the distance to its start and _t 0.
         /// </summary>
-        public float PointDistance(ipoint _p, out float _t)
+        public int PointDistance(ipoint _p, out float _t)
         {
             float px = _p.x - start.x;
             float py = _p.y - start.y;
             if (m_lengthSq <= 0.0f)
             {
                 _t = 0.0f;
-                return (float)Math.Sqrt(px * px + py * py);
+                return (int)Math.Round(Math.Sqrt(px * px + py * py));
             }
             _t = (px * m_dx + py * m_dy) / m_lengthSq;
-            return (px * m_dy - py * m_dx) / (float)Math.Sqrt(m_lengthSq);
+            return (int)Math.Round((px * m_dy - py * m_dx) / Math.Sqrt(m_lengthSq));
         }
 
         //---------------------------------------------------------------------------
