@@ -243,7 +243,7 @@ public class GridLayout
         return returnString;
     }
 
-    public static GridLayout[] StringsToArray(string[] _input)
+    public static GridLayout[] StringsToArray(params string[] _input)
     {
         GridLayout[] returnArray = new GridLayout[_input.Length];
         int i = 0;
