@@ -15,7 +15,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Cards;
 using SolbeTec.GUI.Themes;
 using SolbeTec.Resources;
-using static SolbeTec.Graphics.GUIDrawingPrimitives;
 using Utils = SolbeTec.Core.Utils;
 
 namespace SolbeTec.GUI.Gadgets.Prefabs
