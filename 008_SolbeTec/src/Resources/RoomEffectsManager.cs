@@ -36,7 +36,11 @@ namespace SolbeTec.Resources
         {
             None,
             SingleLayer,
-            EffectLayer
+            EffectLayer,
+
+            // The spellings the layer effect inspector uses (same values).
+            PARTICLE = EffectLayer,
+            LAYER = SingleLayer
         }
         
         public class EffectDef

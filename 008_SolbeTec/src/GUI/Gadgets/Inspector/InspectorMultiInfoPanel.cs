@@ -75,8 +75,8 @@ public class InspectorMultiInfoPanel : Grid
                         m_dialog?.Destroy();
                         string confirmPrefKey = "cloud.AssetBrowser.Confirm Dialogs.resourceOpenAllConfirm";
                         string[] inserts = [targetResources.Count.ToString()];
-                        m_dialog = Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog",
-                                                                    delegate(Gadgets.ConfirmDialog.eResult _result)
+                        m_dialog = SolbeTec.GUI.Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog",
+                                                                    delegate(SolbeTec.GUI.Gadgets.ConfirmDialog.eResult _result)
                                                                     {
                                                                         if(_result == ConfirmDialog.eResult.OK)
                                                                         {

@@ -389,12 +389,12 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
                                           // Adds a collision event with the dropped object using
                                           // subevent 0.
-                                          GMEvent newEvent = objAdapter?.AddNewEvent(GMEvent.const_EventCollisionObject, 0, parentObject, m_moduleOwner);
+                                          GMEvent newEvent = objAdapter?.AddNewEvent(GMEvent.EV_COLLISION, 0, parentObject, m_moduleOwner);
 
                                           // If no event was added, an existing collision event
                                           // with the same object is looked up so the drop still
                                           // selects it.
-                                          newEvent = (newEvent ?? objAdapter?.FindEvent(GMEvent.const_EventCollisionObject, 0, parentObject));
+                                          newEvent = (newEvent ?? objAdapter?.FindEvent(GMEvent.EV_COLLISION, 0, parentObject));
                                           if (newEvent != null)
                                           {
                                               m_eventListBox.SingleSelectItem(newEvent);

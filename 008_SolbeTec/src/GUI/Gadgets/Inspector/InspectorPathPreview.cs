@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector;
 /// Read-only spline view of a path resource. Zoom, rulers, grid and editing are switched off, and
 /// the view refits whenever layout or the path changes.
 /// </summary>
-public class InspectorPathPreview : SplineEditor, IInspectorPreviewGadget
+public class InspectorPathPreview : SplineEd.SplineEditor, IInspectorPreviewGadget
 {
     protected GMPath m_path;
     protected GMPath PathResource

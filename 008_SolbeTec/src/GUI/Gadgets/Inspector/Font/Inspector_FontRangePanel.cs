@@ -219,7 +219,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 
 				Label rangeLabel = new Label();
 				rangeLabel.Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel, true);
-				rangeCell.Clip = new GUIAlignmentInput[]
+				rangeCell.Clip = new GUIMeasurement[]
 				{
 					new GUIAlignmentInput(4.0f, eGUIAlignmentMode.Pixel, true),
 					new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel, true),
@@ -445,8 +445,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 
 			if (ms_windowPos != null)
 			{
-				int screenW = WindowManager.Width;
-				int screenH = WindowManager.Height;
+				int screenW = (int)WindowManager.Width;
+				int screenH = (int)WindowManager.Height;
 
 				// Clamping keeps the restored window on screen after a resolution change. For
 				// example, left=1800 and w=400 on a 1920-wide screen gives left=1520.

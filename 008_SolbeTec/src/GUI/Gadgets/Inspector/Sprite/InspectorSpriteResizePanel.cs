@@ -5,6 +5,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using System.Linq;
 using SolbeTec.Inspector;
+using eEditKind = SolbeTec.Inspector.InspectableEditKind;
 
 
 namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
