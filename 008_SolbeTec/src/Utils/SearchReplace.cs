@@ -405,7 +405,7 @@ namespace SolbeTec.Utils
             return pattern;
         }
 
-        public static List<Occurrence> FindOccurrences(string _buffer, string _search, bool _caseSensitive, bool _wholeWord, bool _ignoreComments, int _lineOffset = 0, int _charOffset = 0)
+        public static List<Occurrence> FindOccurrences(string _buffer, string _search, bool _caseSensitive = false, bool _wholeWord = false, bool _ignoreComments = false, int _lineOffset = 0, int _charOffset = 0)
         {
             var lines = _buffer.Split('\n');
 
