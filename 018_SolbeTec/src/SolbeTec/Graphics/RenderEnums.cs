@@ -126,7 +126,6 @@ namespace SolbeTec.Graphics
 		// Quads are built as two triangles each (six vertices), so a quad list is a triangle list.
 		QUAD_LIST = TriList,
 		QuadList = TriList,
-		Quads = TriList,
 		eGNT_QUADLIST = TriList,
 		Tri = TriList,
 		Triangle = TriList,
