@@ -11,6 +11,7 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.Plugins;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Resources;
 
 namespace SolbeTec
 {
@@ -220,5 +221,18 @@ namespace SolbeTec
 		}
 
 		#endregion
+
+		//---------------------------------------------------------------------------
+		/// <summary>Restarts the IDE so a developer override (e.g. a runtime path) takes effect.</summary>
+		public static void Debugging_RestartIDE()
+		{
+			Command.execute("request_restart_ide", "developer_override_change", null, null);
+		}
+
+		/// <summary>Tells the user something failed, in the IDE's error message.</summary>
+		private static void NotifyError(string _message)
+		{
+			MessageIO.ShowError(_message);
+		}
 	}
 }

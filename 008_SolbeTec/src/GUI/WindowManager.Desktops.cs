@@ -169,38 +169,6 @@ namespace SolbeTec.GUI
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// Opens a desktop window with no chrome or workspace; _visible also makes it current.
-        /// </summary>
-        public DesktopDetails AddDesktopEmpty(int _x, int _y, int _width, int _height, string _title, WindowState _initialState = WindowState.Normal, bool _visible = false)
-        {
-            int id = DesktopManager.Add(_x, _y, _width, _height, _title, _initialState);
-            DesktopDetails details = AddDesktopDetails(id);
-            if (_visible)
-                SelectDesktop(id);
-            return details;
-        }
-
-        /// <summary>
-        /// Opens a desktop window and makes it current; its id.
-        /// </summary>
-        public int AddDesktop(int _x, int _y, int _width, int _height, string _title, bool _bAddEmptyWorkspace = true, WindowState _initialState = WindowState.Normal)
-        {
-            return AddDesktopEmpty(_x, _y, _width, _height, _title, _initialState, true).DesktopId;
-        }
-
-        /// <summary>
-        /// Opens a _width x _height desktop window beside the current one and makes it current.
-        /// </summary>
-        public int AddDesktop(int _width, int _height, string _title)
-        {
-            Desktop current = GetDesktop(CurrentDesktopID);
-            int x = current != null ? current.X + 32 : 0;
-            int y = current != null ? current.Y + 32 : 0;
-            return AddDesktop(x, y, _width, _height, _title);
-        }
-
-        //---------------------------------------------------------------------------
-        /// <summary>
         /// The module that owns a desktop (its menus and undo context go with it).
         /// </summary>
         public void SetDesktopOwnerModule(int _desktop, IProvideIDE _owner)
@@ -208,18 +176,6 @@ namespace SolbeTec.GUI
             DesktopDetails details = GetDesktopDetails(_desktop);
             if (details != null)
                 details.OwnerModule = _owner;
-        }
-
-        //---------------------------------------------------------------------------
-        /// <summary>
-        /// Closes a workspace tab; false when there is none.
-        /// </summary>
-        public bool CloseWorkspace(TabItem _workspaceTab)
-        {
-            if (_workspaceTab == null)
-                return false;
-            _workspaceTab.CloseTab();
-            return true;
         }
 
         //---------------------------------------------------------------------------
