@@ -117,7 +117,7 @@ internal static class HotkeyToMenuDisplayExtension
 
 		// The combo stores a scancode, while the symbol table is keyed by Key, so the scancode is
 		// converted first.
-		Key keyCode = SystemPlatform.GetKeyFromScancode(_combo.Keys.First());
+		Key keyCode = _combo.Keys.First();
 
 		if (KeyEquivalenceSymbolOverrides.TryGetValue(keyCode, out string keySymbol))
 		{

@@ -453,7 +453,7 @@ namespace SolbeTec.Mac
             // This subscribes on every rebuild of the Views menu and is never removed.
             DesktopManager.Current.OnWindowStateChange.DoEveryTime(new Action<WindowState>((WindowState _new) =>
             {
-                if (_new == WindowState.WindowStateActive)
+                if (_new == WindowState.Normal)
                 {
                     minimizeMenu.Enabled = true;
                 }
@@ -474,7 +474,7 @@ namespace SolbeTec.Mac
         {
             foreach (NSRunningApplication app in NSWorkspace.SharedWorkspace.RunningApplications)
             {
-                if (app.ActivationPolicy == NSApplicationActivationPolicy.NSApplicationActivationPolicyRegular && app.Hidden) return true;
+                if (app.ActivationPolicy == NSApplicationActivationPolicy.Regular && app.Hidden) return true;
             }
 
             return false;

@@ -139,6 +139,9 @@ namespace Core.CoreOS.System.MacOS
         /// First "registers" a class everytime a class of a currently not registered type is instantiated.<br/>
         /// If the class has been registered already, then the class is not registered again.
         /// </remarks>
+        /// <summary>For a delegate that overrides MenuWillOpen/MenuDidClose instead.</summary>
+        protected NSMenuDelegate() : this(null, null) { }
+
         public NSMenuDelegate(Action onMenuWillOpen, Action onMenuDidClose)
         {
             var type = GetType();
@@ -194,10 +197,10 @@ namespace Core.CoreOS.System.MacOS
             return ObjcLifetimeManager.Get<NSMenu>(menuHandle);
         }
 
-        public void MenuWillOpen(NSMenu menu) => OnMenuWillOpen?.Invoke();
+        public virtual void MenuWillOpen(NSMenu menu) => OnMenuWillOpen?.Invoke();
         /// <summary>
         /// OnMenuWillClose holds the onMenuDidClose action.
         /// </summary>
-        public void MenuDidClose(NSMenu menu) => OnMenuWillClose?.Invoke();
+        public virtual void MenuDidClose(NSMenu menu) => OnMenuWillClose?.Invoke();
     }
 }
