@@ -168,6 +168,20 @@ namespace SolbeTec.Resources
 			}
 		}
 
+		/// <summary>Runs _action with the project's file watcher paused, so its own file writes raise no change events.</summary>
+		public static void PauseFileWatcherAndDo( System.Action _action )
+		{
+			PauseFileWatcher( true );
+			try
+			{
+				_action();
+			}
+			finally
+			{
+				PauseFileWatcher( false );
+			}
+		}
+
 		// return failure if not already loading
 		public static bool LoadProject( string _path, bool _setActive, ResourceBase.OnLoadSaveSuccess _onSuccess, ResourceBase.OnLoadSaveUpdate _onUpdate, ResourceBase.OnLoadSaveFailed _onFailed )
 		{
