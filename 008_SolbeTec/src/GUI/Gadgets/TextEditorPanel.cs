@@ -424,10 +424,10 @@ namespace SolbeTec.GUI.Gadgets
                 UpdateStatusBarHeight(m_statusbar, m_intellisense_pos, m_intellisense_function);
             };
 
-            m_statusOverwriteLabel.OnMouseLeftDoubleClick += delegate(float _x, float _y, eMouseButtons _buttons)
+            m_statusOverwriteLabel.OnMouseLeftDoubleClick.DoEveryTime(delegate(float _x, float _y, eMouseButtons _buttons)
             {
                 TextEditorManager.TheCodeEditor.ToggleOverwriteMode();
-            };
+            });
 
             UpdateStatusBarHeight(m_statusbar, m_intellisense_pos, m_intellisense_function);
         }
@@ -700,7 +700,7 @@ namespace SolbeTec.GUI.Gadgets
                 for (int i = 0; i < TextEditorManager.GutterPlugins.Count; i++)
                 {
                     IGutterPlugin plugin = TextEditorManager.GutterPlugins[i];
-                    int width = plugin.GetWidth(m_docView);
+                    int width = plugin.GetWidth(m_docView, DPIPixelToScreenConversion);
                     if(width > 0)
                     {
                         gutterWidth += width;
@@ -760,10 +760,10 @@ namespace SolbeTec.GUI.Gadgets
                 for (int p = 0; p < TextEditorManager.GutterPlugins.Count; p++)
                 {
                     IGutterPlugin plugin = TextEditorManager.GutterPlugins[p];
-                    int width = plugin.GetWidth(m_docView);
+                    int width = plugin.GetWidth(m_docView, DPIPixelToScreenConversion);
                     pluginArea.x = xoffset + currentoffset;
                     pluginArea.w = width;
-                    plugin.RenderLine(m_docView, linenum, pluginArea, gutterRect, doctextline.ReadOnly, doctextline.FoldedLines);
+                    plugin.RenderLine(m_docView, linenum, pluginArea, gutterRect, doctextline.ReadOnly, doctextline.FoldedLines, DPIPixelToScreenConversion);
                     currentoffset += width + GutterPluginSpacing.value;
                 }
 
@@ -1543,7 +1543,7 @@ namespace SolbeTec.GUI.Gadgets
                     float absXOffset = _contentArea.left;
                     foreach(IGutterPlugin plugin in TextEditorManager.GutterPlugins)
                     {
-                        int width = plugin.GetWidth(m_docView);
+                        int width = plugin.GetWidth(m_docView, DPIPixelToScreenConversion);
                         float absPluginArea = absXOffset + xoffset;
                         plugin.Setup(m_docView, res, absPluginArea);
                         xoffset += width + GutterPluginSpacing.value;
