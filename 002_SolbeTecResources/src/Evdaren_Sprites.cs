@@ -780,6 +780,14 @@ namespace SolbeTec.Resources
 			name = System.Guid.NewGuid().ToString();
 			version = new SerialiseVersion(1, 1);
 		}
+
+		/// <summary>
+		/// The full path of this frame's composite image: its .png in its sprite's folder of the project.
+		/// </summary>
+		public string GetFullCompositePath()
+		{
+			return FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), (parent as GMSprite)?.GetDirectory(), name + ".png");
+		}
 		/// <summary>
 		/// This is a fake image that merely holds a composite of all the layers in the sprite
 		/// For each frame.  Used when exporting the sprites and exposed in the resource tree.
