@@ -48,6 +48,12 @@ namespace SolbeTec.Resources
 
 		public bool IsPrefabProject() => mPrefabMetadata != null;
 
+		/// <summary>The prefab package's id and version; both null for a user's project.</summary>
+		public (string PackageID, string Version) PackageIdAndVersion => (mPrefabMetadata?.PackageId, mPrefabMetadata?.Version);
+
+		/// <summary>The folder holding the project's file.</summary>
+		public string pathToProjectFolder => FileIO.FolderName(ProjectInfo.GetProjectPath(this));
+
 		/// <summary>The prefab package projects loaded alongside this one.</summary>
 		public IEnumerable<GMProject> PrefabProjects() => m_prefabProjects;
 
