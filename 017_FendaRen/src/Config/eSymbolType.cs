@@ -56,5 +56,15 @@ namespace FendaRen.Config
     RESOURCE_NAME_ENUM = eEnum,
     RESOURCE_CONSTANT = eEnumEntry,
     INSTANCE_VARIABLE = eVariable,
+    // The older text editor panel's kinds: a resource name (script, room or object alike) comes as
+    // eResource, so its ROOM and OBJECT are kinds of their own that the engine does not report.
+    BUILTIN_FUNCTION = eFunction,
+    USER_DEFINED_FUNCTION = eScript,
+    NOT_DEFINED = eNone,
+    USER_DEFINED_MACRO = eMacro,
+    SCRIPT = eResource,
+    INSTANCE = eVariable,
+    ROOM = eMaxTypes + 1,
+    OBJECT = eMaxTypes + 2,
   }
 }
