@@ -84,6 +84,7 @@ namespace SolbeTec.GUI
         Pixel = 1,
         Percentage = 2,
         DpiPixel = 3,
+        AbsolutePixels = Pixel,
     }
 
     /// <summary>
@@ -96,6 +97,7 @@ namespace SolbeTec.GUI
         HasValue = Identical,
         Differing = 1,
         Disallowed = 2,
+        e_ICRS_RESET = Identical,
     }
 
     public enum eSnappableWidgetOrientation : int

@@ -36,7 +36,11 @@ namespace SolbeTec.Resources
         {
             None,
             SingleLayer,
-            EffectLayer
+            EffectLayer,
+
+            // The spellings the layer effect inspector uses (same values).
+            PARTICLE = EffectLayer,
+            LAYER = SingleLayer
         }
         
         public class EffectDef
@@ -238,9 +242,9 @@ namespace SolbeTec.Resources
                     {
                         return fields;
                     }
-                    if (field != null)
+                    if (this.field != null)
                     {
-                        return new string[] {field};
+                        return new string[] {this.field};
                     }
                     
                     return null;
@@ -508,7 +512,7 @@ namespace SolbeTec.Resources
                             for (int index = 0; index < numArrElements; index++)
                             {
                                 string propName = prm.name;
-                                resourceData = new GMEffectProp(eEffectPropType.Float, propName, defaultVals[index].ToString());
+                                resourceData = new GMEffectProp(eEffectPropType.Real, propName, defaultVals[index].ToString());
                                 resList.Add(resourceData);
                             }
                         }
@@ -888,7 +892,7 @@ namespace SolbeTec.Resources
                         {
                             cat = new InspectorCategoryPanel();
                             string localeGroup = kLocalisationGroupPrepend + prmGroup;
-                            cat.SetLocalisedNameAndTooltip(localeGroup);
+                            cat.SetLocalisedNameAndTooltip(localeGroup, null);
                             // Groups start collapsed.
                             cat.IsExpanded = false;
                             // Only the first group created adds the extra bottom margin to the

@@ -268,13 +268,13 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// As AddChildGadget, but into the cell's attached gadgets rather than its clipped ones.
         /// </summary>
-        public void AddGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1)
+        public void AddGadget(GUIBase _gadget, int _row, int _column, int _rowSpan = 1, int _columnSpan = 1, int _index = -1)
         {
             var cell = RetrieveGridCell(_row, _column);
             if (cell == null)
                 return;
             SetCellSpan(_row, _column, _rowSpan, _columnSpan);
-            cell.AddGadget(_gadget);
+            cell.AddGadget(_gadget, _index);
             DirtyLayout();
         }
 
@@ -671,6 +671,8 @@ namespace SolbeTec.GUI.Gadgets
         public eGUIDirection SplitterDirection { get; private set; }
         public eGridSplitterFlags SplitterFlags { get; set; } = eGridSplitterFlags.ResizeFirst;
         public GUIMeasurement MinSplitterSize { get; set; }
+        /// <summary>MinSplitterSize in native pixels.</summary>
+        public float MinPixelSize { get => MinSplitterSize?.ToPixels(this) ?? 0; set => MinSplitterSize = GUIMeasurement.NativePixels(value); }
 
         [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle MouseOver { get; private set; } = new GUIStyle();

@@ -41,6 +41,8 @@ namespace SolbeTec.Graphics
 		StencilWriteMask,
 		/// <summary>Whether drawing is clipped to the scissor rectangle (0 or 1).</summary>
 		ScissorTest,
+		/// <summary>The write mask of the alpha blend, kept beside the colour one.</summary>
+		AlphaBlendWriteMask,
 		MAX,
 
 		// The names other parts of the program use for the same values.
@@ -96,6 +98,7 @@ namespace SolbeTec.Graphics
 
 		// The names other parts of the program use for the same values.
 		LINELIST = LineList,
+		Quads = TriList,
 		LINE_LIST = LineList,
 		Lines = LineList,
 		LINES = LineList,
@@ -123,7 +126,6 @@ namespace SolbeTec.Graphics
 		// Quads are built as two triangles each (six vertices), so a quad list is a triangle list.
 		QUAD_LIST = TriList,
 		QuadList = TriList,
-		Quads = TriList,
 		eGNT_QUADLIST = TriList,
 		Tri = TriList,
 		Triangle = TriList,

@@ -578,8 +578,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             // m_font is readonly and is fetched once with the size given here.
             m_font = FontManager.GetFont(IDE.DefaultFont, FontSize, IDE.DefaultFontStyle, IDE.DefaultFontStyleAA, IDE.DefaultFontStyleName);
-            this.m_timelineBgColour = "#FF303031";
-            this.m_timelineSeekBarColour = "#FF3D3D3E";
+            this.m_timelineBgColour = (Colour)"#FF303031";
+            this.m_timelineSeekBarColour = (Colour)"#FF3D3D3E";
             m_timelineBgHeight = new GUIAlignmentInput() { value = 33, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
             m_timelineIndicatorHeight = new GUIAlignmentInput() { value = 10, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
             m_timelineIndicatorYOffset = new GUIAlignmentInput() { value = 12, mode = eGUIAlignmentMode.Pixel, snapToInt = true };
@@ -2231,5 +2231,16 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(_propertyName));
         }        
+
+        /// <summary>
+        /// The name of the member the expression reads, e.g. "VisibleRange" for () => this.VisibleRange.
+        /// </summary>
+        protected string GetCallerName<T>(System.Linq.Expressions.Expression<Func<object>> _expression)
+        {
+            System.Linq.Expressions.Expression body = _expression.Body;
+            if (body is System.Linq.Expressions.UnaryExpression convert)
+                body = convert.Operand;
+            return (body as System.Linq.Expressions.MemberExpression)?.Member.Name;
+        }
     }
 }
