@@ -788,6 +788,9 @@ namespace SolbeTec.Resources
 		{
 			return FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), (parent as GMSprite)?.GetDirectory(), name + ".png");
 		}
+
+		/// <summary>The image holding the composite of the frame's layers.</summary>
+		public GMSpriteImage GetCompositeImage() => compositeImage;
 		/// <summary>
 		/// This is a fake image that merely holds a composite of all the layers in the sprite
 		/// For each frame.  Used when exporting the sprites and exposed in the resource tree.

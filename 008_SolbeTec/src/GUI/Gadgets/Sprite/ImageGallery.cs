@@ -427,7 +427,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			{
 				return;
 			}
-			if (SpriteResource.type != eGMSpriteType.SpriteImage)
+			if (SpriteResource.type != eGMSpriteType.Bitmap)
 			{
 				return;
 			}
@@ -517,7 +517,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 		{
 			{
 				ReleasePreloadedImages();
-				if (SpriteResource != null && SpriteResource.frames.Count > 0 && SpriteResource.type != eGMSpriteType.SpriteVector)
+				if (SpriteResource != null && SpriteResource.frames.Count > 0 && SpriteResource.type != eGMSpriteType.Vector)
 				{
 					int countLoaded = 0;
 					GMSpriteFrame[] fails = new GMSpriteFrame[SpriteResource.frames.Count];
@@ -1186,7 +1186,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			// resized to the target's width and height. Vector targets return null without adding
 			// anything.
 			int targetLayerCount = copySpritelayerList.Count;
-			if (target.type != eGMSpriteType.SpriteVector)
+			if (target.type != eGMSpriteType.Vector)
 			{
 				List<object> layerList = new List<object>(targetLayerCount);
 				for (int i = 0; i < targetLayerCount; i++)
