@@ -22,6 +22,7 @@ using static SolbeTec.Utils.SearchReplace;
 using ContextMenu = SolbeTec.GUI.Gadgets.ContextMenu;
 using Directory = System.IO.Directory;
 using Thread = System.Threading.Thread;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Resources
 {

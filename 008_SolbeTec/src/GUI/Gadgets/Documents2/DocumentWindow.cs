@@ -48,7 +48,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             }
         }
 
-        public DocumentWindow(eWindowFlags _flags, rect _hostArea, bool _bRegisterLayoutSave = false) : base(_flags | eWindowFlags.MaximizeButton)
+        public DocumentWindow(eWindowFlags _flags, rect _hostArea = null, bool _bRegisterLayoutSave = false) : base(_flags | eWindowFlags.MaximizeButton)
         {
             StyleName = "document_window";
             m_bFullscreen = false;
@@ -941,6 +941,9 @@ namespace SolbeTec.GUI.Gadgets.Documents2
         {
             return GetTabControl(ActiveColumn);
         }
+
+        // The first documents set's tabs (Documents.DocumentTabItem) in every column.
+        public List<Documents.DocumentTabItem> GetTabList() => GetTabList<Documents.DocumentTabItem>();
 
         public List<T> GetTabList<T>() where T : TabItem
         {

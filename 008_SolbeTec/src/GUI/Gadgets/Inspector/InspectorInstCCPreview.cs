@@ -8,6 +8,7 @@ using SolbeTec.Resources;
 using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using FendaRen;
 
 namespace SolbeTec.GUI.Gadgets.Inspector;
