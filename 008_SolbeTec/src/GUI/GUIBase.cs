@@ -2637,9 +2637,15 @@ namespace SolbeTec.GUI
             }
         }
 
+        /// <summary>
+        /// When false, the gadget counts as needing a layout update on every pass, not only when
+        /// its layout is dirty.
+        /// </summary>
+        public bool OptimizeLayoutUpdate { get; set; } = true;
+
         public virtual bool NeedsUpdate()
         {
-            return m_layout.DirtyLayout;
+            return m_layout.DirtyLayout || !OptimizeLayoutUpdate;
         }
 
         public virtual bool LayoutIsParentDependent(bool _checkwidth, bool _checkheight)
@@ -2647,7 +2653,7 @@ namespace SolbeTec.GUI
             return m_layout.LayoutIsParentDependent(_checkwidth, _checkheight);
         }
 
-        public void ActivateToolTip(int _fadeDelay)
+        public void ActivateToolTip(int _fadeDelay = 0)
         {
             if (ToolTipInfo != null)
             {

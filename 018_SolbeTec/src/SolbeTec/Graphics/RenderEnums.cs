@@ -41,6 +41,8 @@ namespace SolbeTec.Graphics
 		StencilWriteMask,
 		/// <summary>Whether drawing is clipped to the scissor rectangle (0 or 1).</summary>
 		ScissorTest,
+		/// <summary>The write mask of the alpha blend, kept beside the colour one.</summary>
+		AlphaBlendWriteMask,
 		MAX,
 
 		// The names other parts of the program use for the same values.
@@ -121,6 +123,11 @@ namespace SolbeTec.Graphics
 		TRIANGLE_LIST = TriList,
 		TRIANGLE_LIST_TYPE = TriList,
 		TRILIST = TriList,
+		// Quads are built as two triangles each (six vertices), so a quad list is a triangle list.
+		QUAD_LIST = TriList,
+		QuadList = TriList,
+		Quads = TriList,
+		eGNT_QUADLIST = TriList,
 		Tri = TriList,
 		Triangle = TriList,
 		PT_TRIANGLES = TriList,
