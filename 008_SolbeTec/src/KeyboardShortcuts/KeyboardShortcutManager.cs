@@ -409,6 +409,21 @@ public static class KeyboardShortcutManager
         RemapCollection.SaveToFile(RemapsPath);
     }
 
+    /// <summary>
+    /// Binds a key combination written "CTRL+PageUp" (modifier names, then the key) to the named
+    /// plugin command: a global hotkey of that name in a collection of its own.
+    /// </summary>
+    public static void AddGlobalCommand(string combo, string command)
+    {
+        string[] parts = combo.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        KeyModifiers modifiers = KeyModifiers.None;
+        foreach (string part in parts.Take(parts.Length - 1))
+            modifiers |= string.Equals(part, "CTRL", StringComparison.OrdinalIgnoreCase) ? KeyModifiers.Control : Enum.Parse<KeyModifiers>(part, true);
+        Key key = Enum.Parse<Key>(parts[^1], true);
+        AddHotkeyCollection(new HotkeyCollection(command, new Hotkey(command, command, new[] { new HotkeyCombo(key, modifiers) })));
+        RegisterShortcut(new GlobalShortcut(command, () => Command.execute(command)));
+    }
+
     public static void RegisterShortcut(Shortcut shortcut)
     {
         if (shortcut == null)

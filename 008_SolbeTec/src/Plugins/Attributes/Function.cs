@@ -23,6 +23,9 @@ namespace SolbeTec.Plugins.Attributes
 		public    object					payload;
 		public	  MethodContainer			method;
 
+		// The named form (name, documentation: ...) the document window registers its tab commands with.
+		public Function( string _name, string documentation ) : this( _name, _name, documentation ) { }
+
 		public Function( string _name, string _command, string _description, string _operation = "command", object _payload = null )
 		{
 			// IDs start at 1; each constructor call, clones included, takes a new one.

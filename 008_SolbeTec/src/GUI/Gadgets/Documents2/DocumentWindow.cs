@@ -12,6 +12,7 @@ using SolbeTec.Utils;
 using Core.CoreOS.Graphics;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Graphics;
+using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.GUI.Gadgets.Documents2
 {
