@@ -3,16 +3,22 @@ using SolbeTec.GUI.Gadgets;
 namespace SolbeTec.GUI
 {
     /// <summary>
-    /// The shorter call forms of the WindowManager's desktop members (WindowManager.Chrome.cs)
-    /// that the document windows use.
+    /// Short call forms the code editor uses: OpenDesktopTab(name), AddDesktop(w, h, title)
+    /// (WindowManager.Chrome.cs has the full ones) and GetMouseOverGadget() at the current mouse.
     /// </summary>
     public partial class WindowManager
     {
+        public TabItem OpenDesktopTab(string _name) => OpenDesktopTab(_name, false);
+
         /// <summary>
-        /// A desktop window of the given size with no workspace tab yet; the caller opens its own.
+        /// A desktop window of the given size with no workspace tab yet; the caller (the code
+        /// window's own desktop) opens its tab itself.
         /// </summary>
         public int AddDesktop(int _width, int _height, string _title) => AddDesktop(0, 0, _width, _height, _title, false);
 
-        public TabItem OpenDesktopTab(string _name) => OpenDesktopTab(_name, false);
+        /// <summary>
+        /// The gadget under the mouse where it is now (the editor's sub-asset list asks this).
+        /// </summary>
+        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
     }
 }
