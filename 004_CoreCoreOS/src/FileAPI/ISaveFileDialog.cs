@@ -14,6 +14,6 @@ namespace Core.CoreOS.FileAPI
 		string MessageString { get; set; }
 		Func<string> FindInitialDirectoryStrategy { get; set; }
 
-		void ShowDialog(FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror);
+		void ShowDialog(FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror = null);
 	}
 }

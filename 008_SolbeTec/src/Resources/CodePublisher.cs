@@ -78,7 +78,7 @@ namespace SolbeTec.Resources
             if (isInitialized)
                 return;
                 
-            IDE.OnProjectLoaded.DoEveryTime(OnProjectLoaded);
+            IDE.OnProjectLoaded.DoEveryTime((Action<IDE.ProjectLoadedMessage>)OnProjectLoaded);
 
             m_allCodeFiles = new Dictionary<string, string>();
             m_allCodeResources = new Dictionary<string, ResourceBase>();
@@ -104,7 +104,7 @@ namespace SolbeTec.Resources
         {
             if (!isInitialized)
                 return;
-            IDE.OnProjectLoaded.Remove(OnProjectLoaded);
+            IDE.OnProjectLoaded.Remove((Action<IDE.ProjectLoadedMessage>)OnProjectLoaded);
             m_allCodeFiles = new Dictionary<string, string>();
             m_allCodeResources = new Dictionary<string, ResourceBase>();
             SolbeTec.FileAPI.FileSystem.OnFilesChanged.Remove(ProjectFilesModified);

@@ -393,7 +393,7 @@ namespace SolbeTec.Resources
                                 _onComplete?.Invoke(_closedAnyTabs);
                             });
                             FileIO.RequestProjectSave();
-                        }, shouldOpenTab: true, disableUndo: false, switchPanel: false);
+                        });
                     }
                 }, "GMLVisualConvert_Warning", "GMLVisualConvert_WarningTitle", "machine.Object Editor.Confirm Dialogs.convertDnDConfirm");
             }

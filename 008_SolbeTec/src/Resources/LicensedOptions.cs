@@ -78,7 +78,7 @@ public class GMProjectAdapter : IDEResourceAdapter
             var rmd = md as ResourceMetaData;
             // Retired sets are never recreated, even when licensed and absent.
             if (option == null && !rmd.IsDeprecated() && rmd.createResource() is { } resource)
-                project.AddResourceToStorage(resource, false, true);
+                project.AddResourceToStorage(resource, false);
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using Core.CoreOS.FileAPI;
 using FileSystemAPI = SolbeTec.FileAPI.FileSystem;
-using IDEWindowManager = SolbeTec.IDE.WindowManager;
 using WindowManagerGui = SolbeTec.GUI.WindowManager;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -373,7 +372,7 @@ namespace SolbeTec.Resources
             {
                 SolbeTec.GUI.WindowManager.DoNowIfOnMainThreadOrDefer(() =>
                 {
-                    IDEWindowManager.UpdateProgressBar("Save", _progress);
+                    IDE.WindowManager.UpdateProgressBar("Save", _progress);
                 });
             };
             DateTime started = DateTime.Now;
@@ -452,7 +451,7 @@ namespace SolbeTec.Resources
 
             WindowManagerGui.DoLaterOnMainThread(() =>
             {
-                IDEWindowManager.UpdateProgressBar("Load", 0.1f);
+                IDE.WindowManager.UpdateProgressBar("Load", 0.1f);
             });
 
             List<YYPSerialiser.LookupFailDecisionMessage> resourcesNulledOut = new List<YYPSerialiser.LookupFailDecisionMessage>();
@@ -532,7 +531,7 @@ namespace SolbeTec.Resources
                 {
                     WindowManagerGui.DoLaterOnMainThread(() =>
                     {
-                        IDEWindowManager.UpdateProgressBar("Load", progress);
+                        IDE.WindowManager.UpdateProgressBar("Load", progress);
                     });
                 },
                 (ResourceBaseLoadFailed loadFailure) =>
@@ -1347,7 +1346,7 @@ namespace SolbeTec.Resources
                         }
                         else
                         {
-                            IDEWindowManager.SetFocus(LoadFailureDialog);
+                            IDE.WindowManager.SetFocus(LoadFailureDialog);
                         }
 
                         if (LoadFailureDialog != null)

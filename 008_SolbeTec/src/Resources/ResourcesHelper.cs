@@ -22,6 +22,7 @@ using static SolbeTec.Utils.SearchReplace;
 using ContextMenu = SolbeTec.GUI.Gadgets.ContextMenu;
 using Directory = System.IO.Directory;
 using Thread = System.Threading.Thread;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Resources
 {
@@ -490,7 +491,7 @@ namespace SolbeTec.Resources
                     int bestWindowEventCount = -1;
 		            foreach (var window in windows)
 		            {
-			            var tabs = window.GetTabList();
+			            var tabs = window.GetTabList<DocumentTabItem>();
 
 			            var count = tabs.Count(_tab => _tab.AssociatedResource == obj);
                         // A window counts only when every one of its tabs belongs to this object,
@@ -510,7 +511,7 @@ namespace SolbeTec.Resources
                     }
 
                     // Check all events are open
-                    var tabs2 = bestWindow.GetTabList();
+                    var tabs2 = bestWindow.GetTabList<DocumentTabItem>();
                     IDE.WindowManager.SetFocus(bestWindow);
 		            foreach (var evnt in obj.eventList)
 		            {
