@@ -491,7 +491,7 @@ namespace SolbeTec.Resources
                     int bestWindowEventCount = -1;
 		            foreach (var window in windows)
 		            {
-			            var tabs = window.GetTabList();
+			            var tabs = window.GetTabList<DocumentTabItem>();
 
 			            var count = tabs.Count(_tab => _tab.AssociatedResource == obj);
                         // A window counts only when every one of its tabs belongs to this object,
@@ -511,7 +511,7 @@ namespace SolbeTec.Resources
                     }
 
                     // Check all events are open
-                    var tabs2 = bestWindow.GetTabList();
+                    var tabs2 = bestWindow.GetTabList<DocumentTabItem>();
                     IDE.WindowManager.SetFocus(bestWindow);
 		            foreach (var evnt in obj.eventList)
 		            {
