@@ -207,6 +207,8 @@ namespace SolbeTec
         }
 
         public static Version IDEVersion { get { return Assembly.GetEntryAssembly().GetName().Version; } }
+        /// <summary>Runtimes at or below this version are hidden unless installed, and refused for builds.</summary>
+        public static Version MinimumRuntimeVersion { get; set; } = new Version(0, 0);
         public static bool IsBeta { get; internal set; }
         public static bool IsNewBeta { get; internal set; }
         public static bool IsLTS { get; internal set; }

@@ -6,6 +6,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Vector;
+using SolbeTec.Sequences.Render;
 
 namespace SolbeTec.MVCFormat
 {

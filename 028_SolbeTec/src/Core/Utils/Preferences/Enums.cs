@@ -503,6 +503,7 @@ namespace SolbeTec.Core.Utils.Preferences
         PREF_WINUAPCERTIFICATE = windowsuapcertificate,
         ServiceConfig = xbox_service_config,
         XBOX_SERVICE_CONFIGURATION = xbox_service_config,
+        kManagerNonSerial = runtime_feed_manager,
     };
 
     /// <summary>
@@ -521,5 +522,8 @@ namespace SolbeTec.Core.Utils.Preferences
         /// not in a preferences file.
         /// </summary>
         IDE         = 60,
+        Project     = IDE,
+        /// <summary>Set at run time only (runtime feeds); never saved.</summary>
+        Dynamic     = 70,
     };
 }
