@@ -207,6 +207,8 @@ namespace SolbeTec
         }
 
         public static Version IDEVersion { get { return Assembly.GetEntryAssembly().GetName().Version; } }
+        /// <summary>Runtimes at or below this version are hidden unless installed, and refused for builds.</summary>
+        public static Version MinimumRuntimeVersion { get; set; } = new Version(0, 0);
         public static bool IsBeta { get; internal set; }
         public static bool IsNewBeta { get; internal set; }
         public static bool IsLTS { get; internal set; }
@@ -362,15 +364,15 @@ namespace SolbeTec
             string pathForValidation = MacroExpansion.Expand(pathForPreferences);
             FileSystem.FileExists(
                     pathForValidation,
-                    onSuccess: (exists) => {
-                        if (exists) {
+                    (result, _) => {
+                        if (result is FileError error && error == FileError.OK) {
                             PreferencesManager.Set(settingCategory, pathForPreferences);
                             IDE.Debugging_RestartIDE();
                         } else {
                             SolbeTec.Core.Utils.Log.WriteLine(eLog.IDE, "Developer Override File does not exist at: " + pathForValidation, pathForPreferences);
                         }
                     },
-                    onError: (fileErrorCode) => { NotifyError("Developer Overrides Failed due to error: " + fileErrorCode); }
+                    (fileErrorCode, _, _) => { NotifyError("Developer Overrides Failed due to error: " + fileErrorCode); }
                 );
         }
 

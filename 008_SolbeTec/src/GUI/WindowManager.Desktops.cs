@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Containers;
+using SolbeTec.Plugins;
 
 namespace SolbeTec.GUI
 {
@@ -164,6 +165,17 @@ namespace SolbeTec.GUI
             AddDesktopDetails(_desktopId);
             if (!_hidden)
                 SelectDesktop(_desktopId);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The module that owns a desktop (its menus and undo context go with it).
+        /// </summary>
+        public void SetDesktopOwnerModule(int _desktop, IProvideIDE _owner)
+        {
+            DesktopDetails details = GetDesktopDetails(_desktop);
+            if (details != null)
+                details.OwnerModule = _owner;
         }
 
         //---------------------------------------------------------------------------
