@@ -132,6 +132,8 @@ namespace SolbeTec.Resources
         public string VertexShaderPath => FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), GetDirectory(), GetVertexShader());
         [Inspectable("GMShader_FragmentShaderPath", CustomLayout = "Inspector_DocPreview", AllowCoalesce = false)]
         public string FragmentShaderPath => FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), GetDirectory(), GetFragmentShader());
+        /// <summary>The vertex then the fragment source.</summary>
+        public IReadOnlyList<DocumentLink> DocumentLinks => new[] { new DocumentLink(this, () => VertexShaderPath, "GMShader_VertexShaderPath", null, false, null), new DocumentLink(this, () => FragmentShaderPath, "GMShader_FragmentShaderPath", null, false, null) };
         public override List<string> GetAllFilePaths()
         {
             List<string> files = new List<string>()

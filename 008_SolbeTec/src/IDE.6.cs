@@ -74,6 +74,7 @@ namespace SolbeTec
         public static bool ForceLogoutOnExit { get; set; }
 
         public static SolbeTec.GUI.WindowManager WindowManager { get; private set; } = null;
+        public static SolbeTec.Packages.IAvailablePackageChecker AvailablePackageChecker { get; set; } = new SolbeTec.Packages.StubAvailablePackageChecker();
 
         public static RunTimer RunTimers { get; private set; }
 

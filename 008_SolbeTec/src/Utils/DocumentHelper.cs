@@ -35,7 +35,7 @@ namespace SolbeTec.Utils
 			// The order matters: the editor closes the document first, then the reference is moved
 			// with keepOpen so the document stays available under the new path.
 			TextEditorManager.UpdateDocument(_oldDocument, _newDocument);			//This will close the open document, and ignore any changes
-			DocumentRef.Change(_oldDocument, _newDocument, keepOpen: true);			//Change to to keep the reference open
+			DocumentRef.Change(_oldDocument, _newDocument, _reload: true);			//Change to to keep the reference open
 			
 			if (OnDocumentPathUpdated.HasListeners)
 			{

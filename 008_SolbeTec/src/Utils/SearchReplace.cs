@@ -536,7 +536,7 @@ namespace SolbeTec.Utils
                 return _resources.Where((_res) => { return categories.Contains(_res.GetType()); });
             };
 
-            var searchItems = GetSearchItems(ProjectManager.Current.GetProjectResources(filterTypes));
+            var searchItems = GetSearchItems(ProjectManager.Current.GetProjectResources(filterTypes, true));
 
             return searchItems;
         }
@@ -1244,7 +1244,7 @@ namespace SolbeTec.Utils
 
             // Open existing state resource
             var resource = _result.resource;
-            if (resource != null && resource.State == ResourceState.Loaded)
+            if (resource != null && resource.State == ResourceState.Active)
             {
                 string defaultCommand = IDEAssetData.GetData(resource.GetType().Name)?.defaultEditorCommand;
                 if (!string.IsNullOrEmpty(defaultCommand))

@@ -33,5 +33,26 @@ namespace SolbeTec.Utils
             Log.WriteLine(eLog.Warning, "Image {0} ({1}x{2}) exceeds the maximum texture size {3}", _filename, _width, _height, ms_maxTextureSize);
             MessageDialog.ShowError("TextureHelper_MaxTextureSizeExceeded", null, new[] { _filename, _width.ToString(), _height.ToString(), ms_maxTextureSize.ToString() });
         }
+
+        /// <summary>
+        /// The smallest box (inclusive edges) holding every pixel of _texture whose alpha is above
+        /// _tolerance; null when none is.
+        /// </summary>
+        public static irect GetTextureBounds(uint _tolerance, TextureRef _texture)
+        {
+            uint[] pixels = _texture?.GetActualTexture().GetPixelsToArray();
+            if (pixels == null) return null;
+            int w = _texture.width, h = _texture.height, l = w, t = h, r = -1, b = -1;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    if ((pixels[y * w + x] >> 24) > _tolerance)
+                    {
+                        if (x < l) l = x;
+                        if (x > r) r = x;
+                        if (y < t) t = y;
+                        if (y > b) b = y;
+                    }
+            return r < 0 ? null : new irect(l, t, r, b, false);
+        }
     }
 }

@@ -194,7 +194,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
         /// <param name="_oldDocument"></param>
         /// <param name="_newDocument"></param>
         /// <param name="_reload">Reloads the document from the new document path</param>
-        public static void Change(string _oldDocument, string _newDocument, bool _reload)
+        public static void Change(string _oldDocument, string _newDocument, bool _reload = false)
         {
             var docRef = Get(_oldDocument);
             if (docRef != null)
