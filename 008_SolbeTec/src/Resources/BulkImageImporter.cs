@@ -179,7 +179,7 @@ namespace SolbeTec.Resources
                             Log.WriteLine(eLog.feature, $"BulkImageImporter: Triggering Save pending:{m_pendingCount} images totalSize={(m_pendingKB/1024)} MB");
                             m_pendingKB = 0;
                             m_pendingCount = 0;
-                            IDE.SaveProjectIncremental(null);
+                            IDE.SaveProjectIncremental((Action<bool>)null);
                         }
                     }
                 }
@@ -190,7 +190,7 @@ namespace SolbeTec.Resources
                 if (m_lastCreatedSprite is not null)
                 {
                     Command.execute("select_resource_node", new object[] { m_lastCreatedSprite, false });
-                    if (PreferencesManager.Get("cloud.General Settings.AlwaysOpenDroppedResources", defaultValue: false))
+                    if (PreferencesManager.Get("cloud.General Settings.AlwaysOpenDroppedResources", _default: false))
                     {
                         ResourcesHelper.OpenResourceEditor(m_lastCreatedSprite, null, null);
                     }
@@ -235,7 +235,7 @@ namespace SolbeTec.Resources
             }
             
             // create the sprite
-            var newSprite = ResourcesHelper.CreateNewResource(resType, name, fi.targetFolder, excludeFromBuild: false) as GMSprite;
+            var newSprite = ResourcesHelper.CreateNewResource(resType, name, fi.targetFolder) as GMSprite;
 
             if (newSprite is not null)
             {
@@ -346,9 +346,9 @@ namespace SolbeTec.Resources
             {
                 string content = string.Join("\n ", m_failedFiles);
               
-                MessageDialog.ShowWarning(resourceNameBold: "TelvoTia_UnknownFileFormat",       
-                    resourceNameSmall: "BulkImporter_FailedFiles_Msg",  
-                    parameters: content   
+                MessageDialog.ShowWarning(_title: "TelvoTia_UnknownFileFormat",       
+                    _message: "BulkImporter_FailedFiles_Msg",  
+                    _locArgs: new[] { content }   
                     );
             }
         }
@@ -371,7 +371,7 @@ namespace SolbeTec.Resources
                 
             
             // Non-modal, so the editor stays usable during the import.
-            IDE.WindowManager.AddWindow(m_progressDialog, modal: false, setFocus: false);
+            IDE.WindowManager.AddWindow(m_progressDialog, bModal: false, bSuppressFocus: true);
             IDE.WindowManager.SetFocus(m_progressDialog);
             
            

@@ -126,7 +126,7 @@ namespace SolbeTec.Resources
 										case ConfirmDialog.eResult.Yes:
 											if (!FileIO.CheckFileExists(file))
 											{
-												MessageDialog.ShowWarning("FileError_NotFound", "ImportLoad_FileNotFound", file);
+												MessageDialog.ShowWarning("FileError_NotFound", "ImportLoad_FileNotFound", new[] { file });
 												break;
 											}
 											IDE.CloseProject(() => { IDE.OpenProject(file); });
@@ -402,7 +402,7 @@ namespace SolbeTec.Resources
 					{
 						WindowManager.OnPostLayout.DoOnce(() =>
 						{
-							GUI.Gadgets.MessageDialog.ShowWarning("INVALID_FILEPATH_TITLE", "INVALID_FILEPATH_PATHTOOLONG", file);
+							GUI.Gadgets.MessageDialog.ShowWarning("INVALID_FILEPATH_TITLE", "INVALID_FILEPATH_PATHTOOLONG", new[] { file });
 						});
 						// One over-long path aborts the whole drop, not just that file. Returning
 						// null makes HandleDroppedFiles quit before any resource is created, and

@@ -80,7 +80,7 @@ namespace SolbeTec.Resources
 			};
 			collisionEntry.SubMenu.OnActiveStateChange.DoEveryTime(onFirstActivation);
             
-			WindowManager.SetOwner(ms_ObjectEventsMenu, _owner);
+			IDE.WindowManager.SetOwner(ms_ObjectEventsMenu, _owner);
 			return ms_ObjectEventsMenu;
 		}
 
@@ -215,9 +215,9 @@ namespace SolbeTec.Resources
 
 			// Hotkeys are ignored while a code or text editor has focus, so typed keys do not
 			// create assets.
-			if (WindowManager.ActiveGadget is FendaRen.IDocumentViewer || 
-				WindowManager.ActiveGadget?.parent != null && WindowManager.ActiveGadget?.parent is FendaRen.IDocumentViewer ||
-				WindowManager.ActiveGadget?.StyleName == "text_editor_panel2")
+			if (IDE.WindowManager.ActiveGadget is FendaRen.IDocumentViewer || 
+				IDE.WindowManager.ActiveGadget?.parent != null && IDE.WindowManager.ActiveGadget?.parent is FendaRen.IDocumentViewer ||
+				IDE.WindowManager.ActiveGadget?.StyleName == "text_editor_panel2")
 			{
 				return;
 			}

@@ -50,7 +50,7 @@ public static class ResourceTrashCan
 				// load the file
 				FileSystem.ReadBinary(file, (_result, _userData) => deletedfiles.Add(file, (byte[])_result)).wait();
 
-				var extraFiles = DnDManager.GetAssociatedFiles(file);
+				var extraFiles = DnDManager.GetAssociatedFiles(file, null);
 				foreach (var extrafile in extraFiles.Keys)
 				{
 					FileSystem.ReadBinary(extrafile, (_result, _userData) => deletedfiles.Add(extrafile, (byte[])_result)).wait();

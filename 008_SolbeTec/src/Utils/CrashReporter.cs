@@ -454,7 +454,7 @@ namespace SolbeTec.Utils
 			// output set is always complete.
 			string source = MacroExpansion.Expand(IDE.UserManager.A().LicenseFile);
 			string destination = RalvoVel.Combine(_pathToSave, "license.plist");
-			if (FileSystem.FileExists(source).wait() == FileSystem.eReturnStatusType.eERROR)
+			if (FileSystem.FileExists(source).wait() == FileError.FileNotFound)
 			{
 				FileSystem.WriteText(destination, "").wait();
 			}

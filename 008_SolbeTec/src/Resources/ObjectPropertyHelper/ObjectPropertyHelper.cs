@@ -202,7 +202,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
             Update();
         }
 
-        private void NodeReordered(List<TreeViewNode> _gadgetsselected)
+        private void NodeReordered(TreeViewNode _gadgetDropped, TreeViewNode _newParent, int _newIndex)
         {
             // After a drag the order is rebuilt from the node tags, which hold each row's current
             // text.
