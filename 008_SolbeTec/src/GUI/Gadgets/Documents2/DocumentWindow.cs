@@ -48,7 +48,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             }
         }
 
-        public DocumentWindow(eWindowFlags _flags, rect _hostArea, bool _bRegisterLayoutSave = false) : base(_flags | eWindowFlags.MaximizeButton)
+        public DocumentWindow(eWindowFlags _flags, rect _hostArea = null, bool _bRegisterLayoutSave = false) : base(_flags | eWindowFlags.MaximizeButton)
         {
             StyleName = "document_window";
             m_bFullscreen = false;

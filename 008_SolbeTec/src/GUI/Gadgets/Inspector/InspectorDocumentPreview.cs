@@ -345,7 +345,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 				{
 					m_dndPreview.SetSourceNodes(nodes);
 				}
-			}, _keepNodesAloofFromDoc: false);
+			});
 		}
 
 		/// <summary>
@@ -364,7 +364,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 						{
 							m_dndPreview.SetSourceNodes(nodes);
 						}
-					}, _keepNodesAloofFromDoc: false);
+					});
 				}
 			}
 		}

@@ -9,6 +9,7 @@ using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 using FendaRen;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.GUI.Gadgets.Inspector;
 
@@ -287,7 +288,7 @@ public class InspectorInstCCPreview : InspectorDocumentPreview
                                                                 break;
                                                        }
                                                        _continue();
-                                                     }, maybeCleanErrorComp: null);
+                                                     });
         }
         else
         {
