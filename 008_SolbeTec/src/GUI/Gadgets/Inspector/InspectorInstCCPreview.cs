@@ -10,6 +10,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using FendaRen;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.GUI.Gadgets.Inspector;
 
@@ -288,7 +289,7 @@ public class InspectorInstCCPreview : InspectorDocumentPreview
                                                                 break;
                                                        }
                                                        _continue();
-                                                     }, maybeCleanErrorComp: null);
+                                                     });
         }
         else
         {
