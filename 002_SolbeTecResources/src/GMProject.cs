@@ -242,6 +242,25 @@ namespace SolbeTec.Resources {
       return res;
     }
 
+    /// <summary>
+    /// _name with the first numeric suffix ("_1", "_2", ...) no resource of the project has yet.
+    /// </summary>
+    public string GetDistinctRenamedResourceName( string _name ) {
+      for ( int i = 1; ; ++i ) {
+        string candidate = GetCandidateRenamedName( _name, i );
+        if ( FindResourceByName( candidate ) == null ) return candidate;
+      }
+    }
+
+    /// <summary>The project's particle emitters.</summary>
+    public List<ResourceBase> LibraryEmitters => GetResourcesByType<GMPSEmitter>();
+
+    /// <summary>The folder the project file is in.</summary>
+    public string pathToResourceFolder => FileIO.FolderName( ProjectInfo.GetProjectPath( this ) );
+
+    /// <summary>The template type a template made from this project records ("game", ...).</summary>
+    public string templateType { get; set; }
+
     internal void UpdateResourceNameLookup( ResourceBase _resource, string _oldname, string _newname ) {
       if ( _resource.NameMustBeUnique() ) {
         // The old name is removed first. If the new name clashes, it is only logged and the

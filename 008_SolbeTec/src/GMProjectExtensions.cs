@@ -82,7 +82,7 @@ public static class GMProjectExtensions {
             StringBuilder errorMessage = new StringBuilder();
             var cmdProcess = new CmdProcess(ac, acCommand, eOutputStream.LogInfoError, 
                 true,
-                errorOutputBuilder: errorMessage);
+                outputHookStdErr: errorMessage);
             try {
                 // Redirects the asset compiler's log output to the folder of this program's own
                 // log file while the compiler runs, so slimming more than once never deletes the

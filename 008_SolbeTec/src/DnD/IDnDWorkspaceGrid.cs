@@ -6,6 +6,6 @@ namespace SolbeTec.DnD
     public interface IDnDWorkspaceGrid
     {
         (SolbeTec.GUI.GUIBase, T) FindDndGadget<T>(string nodeHash) where T : IDnDGadgetBase;
-        void PanToNode(SolbeTec.GUI.GUIBase _window, bool _centerNode);
+        void PanToNode(SolbeTec.GUI.GUIBase _window, bool _centerNode = true);
     }
 }

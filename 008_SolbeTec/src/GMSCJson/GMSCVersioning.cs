@@ -99,7 +99,7 @@ namespace GMSCJsonLibrary.Versioning.Converting
 		/// by running its upgrade steps in turn; an empty tag counts as v0. A record with no step
 		/// for its version is left as it is, apart from its tag. Upgrades are made in place.
 		/// </summary>
-		public static void ConvertFileTreeToVersionGivenByVersioningHelper(GMRecord root, TypeVersionList versions, FileConversionFunctionDictionary steps, string rootDollarTag, string path)
+		public static void ConvertFileTreeToVersionGivenByVersioningHelper(GMRecord root, TypeVersionList versions, FileConversionFunctionDictionary steps, string rootDollarTag, string path = "")
 		{
 			Convert(root, versions, steps);
 		}

@@ -338,6 +338,7 @@ namespace SolbeTec.GUI
         }
 
         public GUIBase FindMouseOverGadget(int _mx, int _my) => GetMouseOverGadget(_mx, _my);
+        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
 
         //---------------------------------------------------------------------------
         public void SetScrollLockGadget(GUIBase _gadget)

@@ -12,6 +12,8 @@ using Log = SolbeTec.Core.Utils.Log;
 
 namespace SolbeTec.Plugins
 {
+	using GMPluginBundle = CorePlugins.GMPluginBundle;
+
 	public partial class PluginChoiceHandler : PluginChoiceHandlerInterface
 	{
 
@@ -50,6 +52,21 @@ namespace SolbeTec.Plugins
 			}
 
 			return selectedBundle;
+		}
+
+		/// <summary>
+		/// Asks the user (yes/no) whether to go on with an update that has dependency warnings.
+		/// </summary>
+		public async Task<bool> ConfirmPluginUpdateWarning(PluginDependencyWarningContainer warningContainer)
+		{
+			bool choiceMade = false;
+			bool confirmed = false;
+			ConfirmDialog.ShowDialog("YesNoDialog", result => { confirmed = result == ConfirmDialog.eResult.Yes; choiceMade = true; });
+			while (!choiceMade)
+			{
+				await Task.Delay(50);
+			}
+			return confirmed;
 		}
 
 		#endregion Methods

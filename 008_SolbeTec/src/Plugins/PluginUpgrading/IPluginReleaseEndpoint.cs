@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
+using CorePlugins.PluginUpgrading;
 
 namespace SolbeTec.Plugins.PluginUpgrading
 {
