@@ -179,11 +179,11 @@ namespace SolbeTec.GMX
                         {
                             _sprite.ImportProcess_AddFrame();
                             // The Json and atlas files hang off the first frame.
-                            string jsonPath = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.Json);
+                            string jsonPath = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.Json)[0];
                             FileSystem.CopyFile(RalvoVel.Combine(_gmx.m_GMXPath, "sprites", child.InnerText), jsonPath).wait();
 
 							// hook up the texture atlas
-							string atlasPath = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.Atlas);
+							string atlasPath = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.Atlas)[0];
 							// Drops the five characters of ".json", so "hero.json" becomes
 							// "hero.atlas".
 							string sAtlasSourceFile = child.InnerText.Substring(0, child.InnerText.Length - 5) + ".atlas";
@@ -269,7 +269,7 @@ namespace SolbeTec.GMX
                         // The frame is added even when the path check rejects the file and nothing
                         // is copied.
                         _sprite.ImportProcess_AddFrame();
-                        string tgtFile = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.SWF);
+                        string tgtFile = _sprite.frames[0].GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0];
                         if (IsRelativeWithinBase(child.InnerText))
                             FileSystem.CopyFile(RalvoVel.Combine(_gmx.m_GMXPath, "sprites", child.InnerText), tgtFile).wait();
                         break;

@@ -104,6 +104,13 @@ public class DesktopPreferences
         }
     }
 
+    [Prefs("machine.General Settings.Input.EnableLaptopMode", 60, "Allow Laptop Mode on machines that are not laptops", "desktop_enablelaptopmode", ePrefType.boolean)]
+    public bool EnableLaptopMode
+    {
+        get;
+        private set;
+    }
+
     [Prefs("machine.General Settings.Input.WrapCursor", 2, "Wrap cursor around screen when panning", "desktop_wrapcursor", ePrefType.boolean)]
     public bool AllowWrapCursorAroundScreen
     {
