@@ -2916,9 +2916,12 @@ namespace SolbeTec.GUI
         /// </summary>
         /// <param name="_layoutid">The layout id to search for.</param>
         /// <returns>Found Gadget.</returns>
-        public T FindGadget<T>(string _layoutid, bool _recurse = true) where T : GUIBase
+        public T FindGadget<T>(string _layoutid, bool _recurse = true, bool shouldThrowIfNotFound = false) where T : GUIBase
         {
-            return FindGadget(_layoutid, _recurse) as T;
+            T gadget = FindGadget(_layoutid, _recurse) as T;
+            if (gadget == null && shouldThrowIfNotFound)
+                throw new InvalidOperationException("Gadget '" + _layoutid + "' not found");
+            return gadget;
         }
 
         /// <summary>

@@ -215,6 +215,21 @@ namespace SolbeTec.GUI
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// Applies a new DPI override percentage at once: every desktop requeries its DPI and
+        /// every window is laid out again at the new scale.
+        /// </summary>
+        public void LayoutAllDesktopsWithDpiOverrideChange(int _percentage)
+        {
+            Desktop.MasterDPIOverridePercentageInt = _percentage;
+            foreach (var pair in m_desktops)
+            {
+                GetDesktop(pair.Key)?.RequeryDPIWithPossibleFrameSizeChange();
+                pair.Value.DirtyLayoutTree();
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// Drops every window and desktop at shutdown; _closeDesktops also closes their windows.
         /// </summary>
         public void Quit(bool _closeDesktops)

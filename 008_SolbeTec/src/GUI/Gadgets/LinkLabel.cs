@@ -51,6 +51,9 @@ namespace SolbeTec.GUI.Gadgets
 
         public Action OnClick { get; set; }
 
+        /// <summary>Whether the link opens in the system browser rather than inside the IDE.</summary>
+        public bool OpenInExternalBrowser { get; set; } = true;
+
         int m_cursorId = -1;
 
         public LinkLabel()
@@ -68,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets
             if (HttpUtil.ms_logging)
                 Log.WriteLine(eLog.HTTP, "LinkLabel : sending browser to URL - {0}", Url);
 
-            IDE.OpenBrowser(Url, true);
+            IDE.OpenBrowser(Url, OpenInExternalBrowser);
         }
 
         void MouseEntered(float _mousex, float _mousey, eMouseButtons _buttons)

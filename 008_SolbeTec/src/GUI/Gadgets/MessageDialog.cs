@@ -167,7 +167,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// Results other than Yes or No call neither callback.
         /// </summary>
-        public static void ShowYesNoDialog(string localisedMessage, System.Action yesCallback, System.Action noCallback = null, string message = "", string pref = null, string[] args = null)
+        public static void ShowYesNoDialog(string localisedMessage, System.Action yesCallback, System.Action noCallback = null, string message = "", string pref = null, params string[] args)
         {
             ConfirmDialog result = ConfirmDialog.ShowDialog(
                 "YesNoDialog", 
@@ -196,7 +196,7 @@ namespace SolbeTec.GUI.Gadgets
         /// The error dialog has no preference check and is always shown on top of the default
         /// desktop.
         /// </summary>
-        public static Window ShowError(string localisedCaption, System.Action onButtonClick = null, string[] _locArgs = null)
+        public static Window ShowError(string localisedCaption, System.Action onButtonClick = null, params string[] _locArgs)
         {
             Window dialog = (LayoutManager.CreateLayout("ErrorDialog_Window")[0] as Window);
             IDE.WindowManager.AddWindow(dialog, false, true, -1);

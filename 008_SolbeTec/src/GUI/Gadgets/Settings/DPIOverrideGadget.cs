@@ -283,11 +283,11 @@ namespace SolbeTec.GUI.Gadgets.Settings
                     KeepChangesCountdownDialog.Show(
                         IDE.WindowManager, hostWindow,
                         15, "KeepOrRevertDpiCountdownDialog",
-                        continuationKeep: () =>
+                        onKeep: () =>
                         {
                             continuation(ISettingsGadgetConfirmation.UIResult.MadeChanges, restartMode);
                         },
-                        continuationRevert: () =>
+                        onRevert: () =>
                         {
                             // Revert reloads every gadget from m_dpiFile, including vsync and
                             // bitblt, and re-lays the desktops at the scale that file implies.

@@ -75,7 +75,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             // Clearing first keeps repeated refreshes from duplicating options.
             lValueField.SelectionListBox.RemoveAllListItems(false);
 
-            var unusedModules    = new global::Core.CoreOS.Build.ModulesAvailabilityManager().GetUnusedModules().ToList();
+            var unusedModules    = new ModulesAvailabilityManager().GetUnusedModules().ToList();
             var hasSelectedValue = false;
 
             foreach (var item in TargetManager.UserAllowedPlatforms)
@@ -99,9 +99,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
             if (!hasSelectedValue)
             {
                 string defaultTarget;
-                if (global::Core.CoreOS.System.Platform.OSType == OsType.OSX)
+                if (global::Core.CoreOS.System.Platform.OSType == OSType.OSX)
                     defaultTarget = "Mac";
-                else if (global::Core.CoreOS.System.Platform.OSType == OsType.Linux)
+                else if (global::Core.CoreOS.System.Platform.OSType == OSType.Linux)
                     defaultTarget = "Linux";
                 else
                     defaultTarget = "Windows";

@@ -43,7 +43,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 IDE.OnProjectSaved -= OnProjectSaved;
             };
         }
-        private void OnProjectSaved(bool _success)
+        private void OnProjectSaved(bool _success, System.Exception _serialiseException)
         {
             // Refreshes after every save, including one reported as failed, and keeps the value
             // returned by GetSettings in step with the textbox.

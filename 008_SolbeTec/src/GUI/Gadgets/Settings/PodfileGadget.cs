@@ -21,7 +21,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     {
         private string m_platform = "";
 
-        public override void Initialise(Preference _pref, IdReference _optionsResourceID)
+        public override void Initialise(Preference _pref, GMOptionsBase _optionsResourceID)
         {
             base.Initialise(_pref, _optionsResourceID);
             
@@ -32,7 +32,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             m_platform = _pref.Attributes.parameters[0] as string;
             
             // The shared cocoapods layout must be added before FindGadget can find its buttons.
-            LayoutInstance instance = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_cocoapods"));
+            var instance = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_cocoapods"));
             AddLayout(instance);
             LayoutCreated();
             
@@ -71,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 					                      // The resource watcher ignores the options resource
 					                      // during the copy, so the new file is not taken as an
 					                      // outside change to that resource.
-					                      GMProject project = m_optionsResourceID.project.resource as GMProject;
+					                      GMProject project = m_optionsResourceID.project;
                                           project.Watcher.IgnoreResource(m_optionsResourceID);
                                           // wait() blocks until the copy finishes, so the folder
                                           // opens only after the file is in place.

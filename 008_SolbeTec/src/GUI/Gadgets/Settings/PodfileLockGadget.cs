@@ -21,7 +21,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     {
         private string m_platform = "";
 
-        public override void Initialise(Preference _pref, IdReference _optionsResourceID)
+        public override void Initialise(Preference _pref, GMOptionsBase _optionsResourceID)
         {
             base.Initialise(_pref, _optionsResourceID);
             
@@ -30,7 +30,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             // The first preference parameter names the platform subfolder.
             m_platform = _pref.Attributes.parameters[0] as string;
             
-            LayoutInstance instance = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_cocoapods"));
+            var instance = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_cocoapods"));
             AddLayout(instance);
             LayoutCreated();
 
@@ -66,7 +66,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                       // if the file doesn't exist, make a copy from default
                                       if ((FileError)_existsresult == FileError.FileNotFound)
                                       {
-					                      GMProject project = m_optionsResourceID.project.resource as GMProject;
+					                      GMProject project = m_optionsResourceID.project;
                                           // The watcher ignores this resource during the copy so
                                           // the new file is not taken as an outside change.
                                           project.Watcher.IgnoreResource(m_optionsResourceID);

@@ -161,9 +161,8 @@ internal sealed class RuntimeModulesPresenter
         m_window.OnDestroyed.DoEveryTime(_ => { m_blockingOverlay.RemoveBlockingOverlays(); });
         
         IDE.WindowManager.AddWindow(
-            window: m_window,
-            overtop: false,
-            fadeIn: true
+            _window: m_window,
+            bModal: false
         );
         IDE.WindowManager.SetFocus(m_window);
     }

@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
+    using ThemeManager = SolbeTec.GUI.Themes.ThemeManager;
     /// <summary>
     /// Lists every colour of the palette. Edits are recorded and applied when the settings are
     /// read.
@@ -112,7 +113,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             Width = GUIMeasurement.DpiPixels(600);
             GridResizeMode = eGridResizeMode.ResizeGrid;
             GridRowLayout = ListExtensions.GenerateArray(() => { return new GridLayout(); }, 4);
-            ILayout layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_theme_editor"));
+            var layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_theme_editor"));
             AddLayout(layout);
 
             LayoutCreated();

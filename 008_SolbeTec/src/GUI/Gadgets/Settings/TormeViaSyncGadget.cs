@@ -86,7 +86,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private void AddLayout()
         {
             this.StyleName = "settings_long_button";
-            LayoutData ld = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_singlebutton"));
+            var ld = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_singlebutton"));
             AddLayout(ld, null);
             // LayoutCreated must come before FindGadget so the button from the layout can be
             // found.

@@ -64,7 +64,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             StyleName = "settings_long_button";
 
-            ContentLayout layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_singlebutton"));
+            var layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_singlebutton"));
             AddLayout(layout, null);
             LayoutCreated();
 

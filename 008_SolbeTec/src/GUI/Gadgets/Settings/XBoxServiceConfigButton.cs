@@ -1,3 +1,4 @@
+using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
@@ -71,7 +72,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 CloseMessageDialog();
 
                 // Non-Windows systems get an error dialog instead of running the tool.
-                if (Platform.OSType != Platform.OS.Windows)
+                if (Platform.OSType != Platform.Windows)
                 {
                     ShowMacErrorDialog();
                     return;
@@ -108,7 +109,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                         // Check for existence of XCE Tool
                         FileSystem.FileExists(full_path, (_result, _data) =>
                         {
-                            if ((FileError)_result == FileError.NotFound)
+                            if ((FileError)_result == FileError.FileNotFound)
                             {
                                 ShowToolsErrorDialog("Options_XBoxToolsSetupServiceConfigMessage", full_path);
                             }

@@ -44,9 +44,9 @@ internal class ComboDisplay : Grid
         List<Label> labels = new();
         // On macOS the modifiers are handed to KeyLabel as a whole. Elsewhere each modifier gets
         // its own label.
-        Func<KeyModifiers, global::Core.CoreOS.Input.Key ,List<Label>> labelFunc = Platform.OSType switch
+        Func<KeyModifiers, global::Core.CoreOS.Input.Key ,List<Label>> labelFunc = global::Core.CoreOS.System.Platform.OSType switch
         {
-            OSTypeID.MacOSX => CreateLabelsFromHotkeyComboMac,
+            OSType.MacOS   => CreateLabelsFromHotkeyComboMac,
             _               => CreateLabelsFromHotkeyComboWindows
         };
 

@@ -287,10 +287,10 @@ internal class ConflictWindow : Window
         ).ToList();
         
         IReadOnlyList<HotkeyCombo> suggestedKeys = ConflictHandler.GenerateNonConflictingKeys(
-            hotkeyBeingRemapped: HotkeyBeingRemapped, 
-            allHotkeys: allHotkeys,
-            comboToUse: ProposedCombo,
-            maxCombos: MAX_SUGGESTED_KEYS
+            hotkey: HotkeyBeingRemapped, 
+            otherHotkeys: allHotkeys,
+            _proposedCombo: ProposedCombo,
+            keysToGenerate: MAX_SUGGESTED_KEYS
         );
         
         Grid keysGrid = FindGadget<Grid>("keys_grid");

@@ -22,7 +22,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys
         private void SetCaption()
         {
             Key key = Key;
-            Caption = KeyModifiersExtensions.ToDisplayString(KeyModifiers) + KeyExtensions.ToDisplayString(key);
+            Caption = SolbeTec.KeyboardShortcuts.KeyModifiersExtensions.ToDisplayString(KeyModifiers) + KeyExtensions.ToDisplayString(key);
             RequireRender = true;
         }
     }

@@ -78,7 +78,7 @@ public sealed class ProfileRequestManager
         try
         {
             Dictionary<string, object> data = JsonHelper.ReadField<Dictionary<string, object>>(
-                obj: (Dictionary<string, object>)JsonHelper.DeserializeObject(json: operaWebRequest.Get(url: "gms/profile")),
+                obj: (Dictionary<string, object>)JsonHelper.DeserializeObject(json: operaWebRequest.Get(requestPath: "gms/profile")),
                 name: "data");
             // A missing data object or username field yields an empty string, never null.
             return (data == null ? null : JsonHelper.ReadField<string>(obj: data, name: "username")) ?? "";

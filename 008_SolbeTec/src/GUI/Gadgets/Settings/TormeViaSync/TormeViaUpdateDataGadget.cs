@@ -49,16 +49,16 @@ internal class TormeViaUpdateDataGadget : StackPanel, ISettingsGadget
         StyleName = "settings_update_gadget";
 
         // The layout must be built before the child gadgets can be looked up by name below.
-        AddLayout(_overide: LayoutManager.RetrieveLayout(
-            layout_id: LayoutManager.RetrieveLayoutID(layout_name: "settings_layout_updatebutton")));
+        AddLayout(_node: LayoutManager.RetrieveLayout(
+            _layoutID: LayoutManager.RetrieveLayoutID(_layoutName: "settings_layout_updatebutton")));
         LayoutCreated();
 
         // Lookup throws when the gadget is missing, so the null checks only guard the return
         // value.
-        m_button = this.FindGadget<Button>(s: "button", shouldThrowIfNotFound: true);
+        m_button = this.FindGadget<Button>(_layoutid: "button", shouldThrowIfNotFound: true);
         if (m_button != null)
             m_button.OnButtonClick.DoEveryTime(handler: (ButtonClick)synchronizer.UpdateDataFromGXC);
-        m_label = this.FindGadget<Label>(s: "auth_label", shouldThrowIfNotFound: true);
+        m_label = this.FindGadget<Label>(_layoutid: "auth_label", shouldThrowIfNotFound: true);
         if (m_label != null) m_label.Caption = "";
         ProfileRequestManager instance = ProfileRequestManager.Instance;
         // These handlers stay on the shared singleton until Destroy removes them, so both lists
