@@ -115,6 +115,12 @@ namespace SolbeTec.Resources
     [InspectableLayout(FillLayout = true)]
     public class GMShader : ResourceBase
     {
+        /// <summary>A shader source file the code editor opens by its path (not a resource of the project).</summary>
+        public class GMShader_FilesystemLink : ResourceBase
+        {
+            public string Path { get; set; }
+        }
+
         private eShaderType mType = eShaderType.GLSLES;
 
         [System.Runtime.Serialization.DataMember]

@@ -58,6 +58,20 @@ namespace SolbeTec.GUI.Gadgets
         public List<int> Highlights { get; set; }
         public int CurrentHighlight { get; set; } = -1;
         public bool ArgsNeedLocalisation { get; set; }
+
+        /// <summary>
+        /// Decides for each bound value whether it is a localisation key (shown translated) or is
+        /// shown as it is; unset, bound values are shown as they are.
+        /// </summary>
+        public Func<object, bool> ShouldLocaliseBoundValue { get; set; }
+
+        protected override void SetFromBoundProperty(object _propertyValue)
+        {
+            if (_propertyValue != null && ShouldLocaliseBoundValue != null && ShouldLocaliseBoundValue(_propertyValue))
+                LocalisationCaption = _propertyValue.ToString();
+            else
+                base.SetFromBoundProperty(_propertyValue);
+        }
         public bool HasBorder { get; set; }
         public Colour BGColour { get; set; }
 
