@@ -166,7 +166,7 @@ public static class TemplateProjects
 		if (!string.IsNullOrEmpty(imgFile) && !imgFile.StartsWith("${base_options_dir}"))
 		{
 			imgFile = MacroExpansion.Expand(imgFile);
-			FileSystem.CopyFile(imgFile, destFilePath, _onError: delegate(FileError _result, string _message, object _userData)
+			FileSystem.CopyFile(imgFile, destFilePath, _oncomplete: null, _onerror: delegate(FileError _result, string _message, object _userData)
 			{
 				Log.WriteLine(eLog.WARNING, "Failed to copy template image from {0} to {1}: {2}", imgFile, destFilePath, _message);
 			});

@@ -359,14 +359,14 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// The same cut as the instance form, measured with the given font.
         /// </summary>
-        public static string GetTextWithEllipsis(string _text, float _w, SolbeTec.Graphics.FontTTF _font)
+        public static string GetTextWithEllipsis(string _text, float _w, SolbeTec.Graphics.FontTTF _font, bool _forceEllipsis = false)
         {
             const string ellipsis = "...";
             string[] lines = _text.Split('\n');
             for (int i = 0; i < lines.Length; ++i)
             {
                 string line = lines[i];
-                if (_font.GetWidth(line) <= _w)
+                if (!_forceEllipsis && _font.GetWidth(line) <= _w)
                     continue;
                 int len = line.Length;
                 while (len > 0 && _font.GetWidth(line.Substring(0, len) + ellipsis) > _w)
