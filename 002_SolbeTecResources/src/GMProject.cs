@@ -126,10 +126,6 @@ namespace SolbeTec.Resources {
 			get { return this.GetValue<bool>(mIsEcma); }
 			set { this.SetValueAndThrowChange<bool>(value, ref mIsEcma); }
 		}
-		/// <summary>The kind of template the project was made from; written only when set.</summary>
-		[DataMember]
-		public string templateType { get; set; }
-		public bool ShouldSerializetemplateType() => !string.IsNullOrEmpty(templateType);
 
 		[DataMember]
     public GMProjectConfig configs {
