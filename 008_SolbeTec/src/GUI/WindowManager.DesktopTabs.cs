@@ -4,7 +4,7 @@ namespace SolbeTec.GUI
 {
     /// <summary>
     /// Short call forms the code editor uses: OpenDesktopTab(name), AddDesktop(w, h, title)
-    /// (WindowManager.Chrome.cs has the full ones) and GetMouseOverGadget() at the current mouse.
+    /// (WindowManager.Chrome.cs has the full ones).
     /// </summary>
     public partial class WindowManager
     {
@@ -15,10 +15,5 @@ namespace SolbeTec.GUI
         /// window's own desktop) opens its tab itself.
         /// </summary>
         public int AddDesktop(int _width, int _height, string _title) => AddDesktop(0, 0, _width, _height, _title, false);
-
-        /// <summary>
-        /// The gadget under the mouse where it is now (the editor's sub-asset list asks this).
-        /// </summary>
-        public GUIBase GetMouseOverGadget() => GetMouseOverGadget(MouseX, MouseY);
     }
 }
