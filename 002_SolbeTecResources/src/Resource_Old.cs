@@ -220,7 +220,9 @@ public enum eShaderType
 	GLSLES,
 	GLSL,
 	HLSL11,
-	PSSL
+	PSSL,
+	HLSL9,
+	Gmsl11
 }
 
 public enum eFillStyleType

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 
@@ -13,6 +14,15 @@ namespace SolbeTec.Resources
     public class IDEResourceAdapter : ResourceAdapter
     {
         private string mIconFile;
+
+        /// <summary>
+        /// What saving the resource takes beside its .yy (the resource types' adapters add theirs);
+        /// nothing by default.
+        /// </summary>
+        public virtual IEnumerable<ExecutableCommandFramework.IExecutableCommand> GetSaveCommands()
+        {
+            yield break;
+        }
 
         public virtual float getAssetDuration()
         {

@@ -12,6 +12,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using ExecutableCommandFramework = SolbeTec.Resources.ExecutableCommandFramework;
 
 namespace SolbeTec.GUI.Gadgets.Documents
 {
