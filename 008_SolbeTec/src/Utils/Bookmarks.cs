@@ -321,7 +321,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
                 {
                     associatedTab.ActivateTab();
                     _ide.WindowManager.SetFocus(textEditorPanel);
-                    GUIBase panX = textEditorPanel.GetParentWindow() ?? textEditorPanel;
+                    GUIBase panX = (GUIBase)textEditorPanel.GetParentWindow() ?? textEditorPanel;
                     _ide.WindowManager.PanToGadget(panX);
                     // Column is passed before line.
                     textEditorPanel.DocumentView.SetCursorToPosition(_column, _line);

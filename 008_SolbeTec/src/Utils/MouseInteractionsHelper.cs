@@ -5,7 +5,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Core.Debugger;
 using Core.CoreOS.Input;
 
 namespace SolbeTec.Utils
