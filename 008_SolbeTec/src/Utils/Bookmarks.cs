@@ -382,7 +382,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
             if (_bAllowFullscreenWindow)
             {
-                return DocumentWindow.FindOrCreateEditorWindow(out var _, _ide.WindowManager.ActiveTab, _isShader, _bAllowFullscreenWindow: true);
+                return DocumentWindow.FindOrCreateEditorWindow(out var _, _ide.WindowManager.CurrentWorkspace, _isShader, _bIsFullscreen: true);
             }
 
             return null;
@@ -430,7 +430,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
         if (documentWindow == null)
         {
-            GUIBase focus = _ide.WindowManager.ActiveTab.TabPanel;
+            GUIBase focus = _ide.WindowManager.CurrentWorkspace.TabPanel;
             rect windowActiveArea = focus?.AbsoluteContentRect;
             documentWindow = new DocumentWindow(eWindowFlags.Default, windowActiveArea, _chainFrom == null);
             if (_chainFrom == null)
