@@ -658,7 +658,7 @@ namespace SolbeTec.Resources
         /// Returns null when there is no project, the type has no creation metadata, or adding to
         /// the project fails. The container defaults to the project itself.
         /// </summary>
-        public static ResourceBase CreateNewResource(Type _resourceType, string _name = null, IResourceContainer _container = null, bool _saveProjectNow = true)
+        public static ResourceBase CreateNewResource(Type _resourceType, string _name = null, IResourceContainer _container = null, bool _saveProjectNow = true, bool RenameOnCreate = false)
         {
             GMProject _project = ProjectManager.Current;
             if (_project == null)
@@ -722,6 +722,9 @@ namespace SolbeTec.Resources
                 {
                     if (_saveProjectNow)
                         FileIO.RequestProjectSave();
+                    // Selects the new asset in the asset browser for renaming.
+                    if (RenameOnCreate)
+                        Command.execute("select_resource_node", _newResource, true);
                     return _newResource;
                 }
             }

@@ -296,7 +296,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 				FileSystem.ReadText(filePath,
 					(a, b) =>
 				{
-					view = TextEditorManager.RequestDocumentView(filePath, _res, _subRes, (string)a, settings, _keepLoadedInMemory: true, false);
+					view = TextEditorManager.RequestDocumentView(filePath, _res, _subRes, (string)a, settings, _readonly: true, false);
 				},
 				(error, _, _) =>
 				{
