@@ -73,6 +73,8 @@ namespace Core.CoreOS.Graphics
         // filter bits, so "filter | clamp" keeps the filter.
         TEXFLAGS_CLAMP = 0,
         GP_Tex_Wrap_Clamp = 0,
+        // Mipmaps are not made through the filter either: no filter bits.
+        GenerateMipMaps = 0,
     };
 
     /// <summary>

@@ -24,6 +24,7 @@ public static class Scene
 		Contain = CentrePreservingAspect,
 		KeepAspectRatio = CentrePreservingAspect,
 		eCentre = CentrePreservingAspect,
+		FullNative = Stretch, // fills the whole area
 	}
 
 	/// <summary>
