@@ -417,7 +417,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
     private DocumentWindow MakeScriptWindow(GUIBase _chainFrom, DocumentBookmark _bookmark, bool _bAllowFullscreenWindow)
     {
         DocumentWindow documentWindow = null;
-        DocumentTabItem documentTabItem = DocumentTabItem.FindDocumentTab(_bookmark._docId, eDocumentType.None, false);
+        TabItem documentTabItem = DocumentTabItem.FindDocumentTab(_bookmark._docId, eDocumentType.None, false);
         if (documentTabItem != null)
         {
             documentWindow = documentTabItem.GetParentWindow() as DocumentWindow;
@@ -465,7 +465,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
                 if (documentTabItem == null)
                 {
                     // Index 0 is taken as the vertex tab and index 1 as the fragment tab.
-                    DocumentTabItem[] array = documentWindow.AddShaderTabs((GMShader)_bookmark._resourceId, -1, _isVertexShader, _isFragmentShader);
+                    var array = documentWindow.AddShaderTabs((GMShader)_bookmark._resourceId, -1, _isVertexShader, _isFragmentShader);
                     if (_isVertexShader)
                     {
                         documentTabItem = array[0];
