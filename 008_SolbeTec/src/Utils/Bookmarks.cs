@@ -321,7 +321,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
                 {
                     associatedTab.ActivateTab();
                     _ide.WindowManager.SetFocus(textEditorPanel);
-                    GUIBase panX = textEditorPanel.GetParentWindow() ?? textEditorPanel;
+                    GUIBase panX = (GUIBase)textEditorPanel.GetParentWindow() ?? textEditorPanel;
                     _ide.WindowManager.PanToGadget(panX);
                     // Column is passed before line.
                     textEditorPanel.DocumentView.SetCursorToPosition(_column, _line);
@@ -382,7 +382,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
             if (_bAllowFullscreenWindow)
             {
-                return DocumentWindow.FindOrCreateEditorWindow(out var _, _ide.WindowManager.ActiveTab, _isShader, _bAllowFullscreenWindow: true);
+                return DocumentWindow.FindOrCreateEditorWindow(out var _, _ide.WindowManager.CurrentWorkspace, _isShader, _bIsFullscreen: true);
             }
 
             return null;
@@ -417,7 +417,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
     private DocumentWindow MakeScriptWindow(GUIBase _chainFrom, DocumentBookmark _bookmark, bool _bAllowFullscreenWindow)
     {
         DocumentWindow documentWindow = null;
-        DocumentTabItem documentTabItem = DocumentTabItem.FindDocumentTab(_bookmark._docId, eDocumentType.None, false);
+        TabItem documentTabItem = DocumentTabItem.FindDocumentTab(_bookmark._docId, eDocumentType.None, false);
         if (documentTabItem != null)
         {
             documentWindow = documentTabItem.GetParentWindow() as DocumentWindow;
@@ -430,7 +430,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
         if (documentWindow == null)
         {
-            GUIBase focus = _ide.WindowManager.ActiveTab.TabPanel;
+            GUIBase focus = _ide.WindowManager.CurrentWorkspace.TabPanel;
             rect windowActiveArea = focus?.AbsoluteContentRect;
             documentWindow = new DocumentWindow(eWindowFlags.Default, windowActiveArea, _chainFrom == null);
             if (_chainFrom == null)
@@ -465,7 +465,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
                 if (documentTabItem == null)
                 {
                     // Index 0 is taken as the vertex tab and index 1 as the fragment tab.
-                    DocumentTabItem[] array = documentWindow.AddShaderTabs((GMShader)_bookmark._resourceId, -1, _isVertexShader, _isFragmentShader);
+                    var array = documentWindow.AddShaderTabs((GMShader)_bookmark._resourceId, -1, _isVertexShader, _isFragmentShader);
                     if (_isVertexShader)
                     {
                         documentTabItem = array[0];
