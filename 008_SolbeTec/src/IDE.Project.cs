@@ -53,6 +53,18 @@ namespace SolbeTec
 		}
 
 		/// <summary>
+		/// Makes a new, empty project at _destFilename current (the base an import fills), then
+		/// calls _onBaseProjectReady.
+		/// </summary>
+		public static void BeginImportProject(string _destFilename, Action _onBaseProjectReady)
+		{
+			IsProjectLoadingComplete = false;
+			GMProject project = ProjectManager.CreateNewProject(System.IO.Path.GetFileNameWithoutExtension(_destFilename), _destFilename, eDefaultScriptType.GML);
+			ProjectInfo.AddProjectPath(project, _destFilename);
+			_onBaseProjectReady?.Invoke();
+		}
+
+		/// <summary>
 		/// The current project has loaded: listeners of OnProjectLoaded are told.
 		/// </summary>
 		public static void LoadProjectComplete()

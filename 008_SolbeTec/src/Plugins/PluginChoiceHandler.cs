@@ -12,8 +12,6 @@ using Log = SolbeTec.Core.Utils.Log;
 
 namespace SolbeTec.Plugins
 {
-	using GMPluginBundle = CorePlugins.GMPluginBundle;
-
 	public partial class PluginChoiceHandler : PluginChoiceHandlerInterface
 	{
 
@@ -23,7 +21,7 @@ namespace SolbeTec.Plugins
 		/// Requires a non-empty list whose entries all share one name; a single entry is returned
 		/// without asking the user.
 		/// </summary>
-		public async Task<GMPluginBundle> SelectChoiceFromBundlesWithSameName(List<GMPluginBundle> duplicateBundles)
+		public async Task<CorePlugins.GMPluginBundle> SelectChoiceFromBundlesWithSameName(List<CorePlugins.GMPluginBundle> duplicateBundles)
 		{
 			if (duplicateBundles.Count == 0)
 			{
@@ -41,7 +39,7 @@ namespace SolbeTec.Plugins
 				return duplicateBundles.First();
 			}
 
-			GMPluginBundle selectedBundle;
+			CorePlugins.GMPluginBundle selectedBundle;
 			if (duplicateBundles.Count == 2)
 			{
 				selectedBundle = await SelectFromTwoDuplicateBundles(duplicateBundles.First(), duplicateBundles.Last());
@@ -73,7 +71,7 @@ namespace SolbeTec.Plugins
 
 		#region Utility
 
-		private async Task<GMPluginBundle> SelectFromTwoDuplicateBundles(GMPluginBundle bundle1, GMPluginBundle bundle2)
+		private async Task<CorePlugins.GMPluginBundle> SelectFromTwoDuplicateBundles(CorePlugins.GMPluginBundle bundle1, CorePlugins.GMPluginBundle bundle2)
 		{
 			return await PresentYesNoBundleChoiceToUser(bundle1, bundle2);
 		}
@@ -82,9 +80,9 @@ namespace SolbeTec.Plugins
 		/// With three or more, the user is only asked whether to take the highest Version;
 		/// answering no returns null.
 		/// </summary>
-		private async Task<GMPluginBundle> SelectFromThreeOrGreaterDuplicateBundles(List<GMPluginBundle> duplicatePlugins)
+		private async Task<CorePlugins.GMPluginBundle> SelectFromThreeOrGreaterDuplicateBundles(List<CorePlugins.GMPluginBundle> duplicatePlugins)
 		{
-			GMPluginBundle newestBundle = duplicatePlugins.MaxBy(bundle => bundle.Version)!;
+			CorePlugins.GMPluginBundle newestBundle = duplicatePlugins.MaxBy(bundle => bundle.Version)!;
 			return await PresentYesNoBundleChoiceToUser(newestBundle);
 		}
 
@@ -92,10 +90,10 @@ namespace SolbeTec.Plugins
 		/// Polls every 50 ms until the dialog callback fires. Any result other than Yes or No, and
 		/// No when no second bundle is given, yields null despite the non-null return type.
 		/// </summary>
-		private async Task<GMPluginBundle> PresentYesNoBundleChoiceToUser(GMPluginBundle pluginToChooseOnYes, GMPluginBundle? pluginToChooseOnNo = null)
+		private async Task<CorePlugins.GMPluginBundle> PresentYesNoBundleChoiceToUser(CorePlugins.GMPluginBundle pluginToChooseOnYes, CorePlugins.GMPluginBundle? pluginToChooseOnNo = null)
 		{
 			bool choiceMade = false;
-			GMPluginBundle? selectedBundle = null;
+			CorePlugins.GMPluginBundle? selectedBundle = null;
 
 			ConfirmDialog.ShowDialog("YesNoDialog",
 				result =>

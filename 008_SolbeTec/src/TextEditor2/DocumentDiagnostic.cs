@@ -135,7 +135,7 @@ public sealed class DocumentDiagnostic
         // Asset inside DnD workspace
         else if (child is IDnDWorkspaceGrid && gda != null)
         {
-            var (node, dti) = ((IDnDWorkspaceGrid)child).FindDndGadget<DnDCodeInput.DnDCodeInput1>(gda.UniqueHash);
+            var (node, dti) = ((IDnDWorkspaceGrid)child).FindDndGadget<DnDCodeInput.DnDCodeInput2>(gda.UniqueHash);
             if (node != null && dti != null)
             {
                 ((IDnDWorkspaceGrid)child).PanToNode(node);

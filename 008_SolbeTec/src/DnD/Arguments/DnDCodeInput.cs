@@ -25,7 +25,6 @@ namespace SolbeTec.DnD.Arguments
 			private readonly Document    m_document;
 			private readonly DocumentView    m_documentView;
 			private readonly TextEditorPanel textEditor;
-			public TextEditorPanel Tep2 => textEditor;
 			private             bool         m_bIgnoreDocChange;
 
 			/// <summary>

@@ -164,10 +164,12 @@ namespace SolbeTec.Core.Utils
 		public bool IsConvex(out bool _clockwise) => IsConvex(ControlPoints, out _clockwise);
 
 		/// <summary>
-		/// Samples the curve with _steps points per segment.
+		/// Samples the curve with _steps points per segment (closed: the curve's own setting when
+		/// not given); includeExtrema adds each Bezier segment's highest and lowest points in y.
 		/// </summary>
-		public List<point> ComputePoints(int _steps, bool _closed)
+		public List<point> ComputePoints(int _steps, bool? _closedOrDefault = null, bool includeExtrema = false)
 		{
+			bool _closed = _closedOrDefault ?? isClosed;
 			List<point> result = ReuseComputeList && m_computed != null ? m_computed : new List<point>();
 			result.Clear();
 			m_computed = result;
@@ -200,9 +202,15 @@ namespace SolbeTec.Core.Utils
 					for (int i = 0; i + 3 < n; i += 3)
 					{
 						BezierCurveCubic b = new BezierCurveCubic(new Vector2(ControlPoints[i]), new Vector2(ControlPoints[i + 3]), new Vector2(ControlPoints[i + 1]), new Vector2(ControlPoints[i + 2]));
+						List<float> ts = new List<float>();
 						for (int s = 1; s <= _steps; s++)
+							ts.Add(s / (float)_steps);
+						if (includeExtrema)
+							ts.AddRange(BezierExtremaY(ControlPoints[i].y, ControlPoints[i + 1].y, ControlPoints[i + 2].y, ControlPoints[i + 3].y));
+						ts.Sort();
+						foreach (float t in ts)
 						{
-							Vector2 v = b.CalculatePoint(s / (float)_steps);
+							Vector2 v = b.CalculatePoint(t);
 							result.Add(new point(v.X, v.Y));
 						}
 					}
@@ -218,7 +226,16 @@ namespace SolbeTec.Core.Utils
 			return result;
 		}
 
-		public List<point> ComputePoints(int _steps) => ComputePoints(_steps, isClosed);
+		// The t in (0,1) where dy/dt of the cubic Bezier p0..p3 is zero.
+		static IEnumerable<float> BezierExtremaY(double _p0, double _p1, double _p2, double _p3)
+		{
+			double a = 3 * (-_p0 + 3 * _p1 - 3 * _p2 + _p3), b = 6 * (_p0 - 2 * _p1 + _p2), c = 3 * (_p1 - _p0);
+			List<double> roots = new List<double>();
+			if (Math.Abs(a) < 1e-12) { if (Math.Abs(b) > 1e-12) roots.Add(-c / b); }
+			else { double d = b * b - 4 * a * c; if (d >= 0) { roots.Add((-b + Math.Sqrt(d)) / (2 * a)); roots.Add((-b - Math.Sqrt(d)) / (2 * a)); } }
+			foreach (double t in roots)
+				if (t > 0 && t < 1) yield return (float)t;
+		}
 
 		/// <summary>
 		/// Centripetal Catmull-Rom through _points[1] .. _points[n-2]; the first and last points
