@@ -109,7 +109,7 @@ namespace SolbeTec.GMX
 
                             if (groups.Count > 0)
                             {
-                                IDE.OnProjectLoaded += delegate
+                                IDE.OnProjectLoaded += delegate()
                                 {
                                     IDE.OnProjectLoaded.RemoveThis(); // make this a one shot per gmx
 

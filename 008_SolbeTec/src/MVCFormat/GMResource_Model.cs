@@ -13,6 +13,21 @@ namespace SolbeTec.MVCFormat
 	[DataContract]
 	public class GMResource_Model : ModelBase
 	{
+		/// <summary>
+		/// Applies what the GMX importer read once the project has loaded. "textureGroups" (the
+		/// texture group numbers read, the first for the default configuration) sets textureGroupId
+		/// to the texture group at that place in the main options.
+		/// </summary>
+		public void PatchProperty(string _property, params object[] _args)
+		{
+			if (_property != "textureGroups" || _args.Length == 0 || !(_args[0] is List<int> groups) || groups.Count == 0)
+				return;
+			var mainOptions = ResourceManager.RetrieveResourceListByType<GMMainOptions_Controller>();
+			var texGroups = mainOptions.Count > 0 ? (ResourceManager.RetrieveResource(mainOptions[0].id) as GMMainOptions_Model)?.graphics_options?.textureGroups : null;
+			if (texGroups != null && groups[0] >= 0 && groups[0] < texGroups.Count && texGroups[groups[0]] != null)
+				GetType().GetProperty("textureGroupId")?.SetValue(this, texGroups[groups[0]].id);
+		}
+
 		private	 string	m_name			  = "";
 
 		/// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
+using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
 
@@ -36,6 +37,14 @@ namespace SolbeTec.MVCFormat
 		public GMSprite_Model(Guid _id, ModelManager _pModelManager, GMSprite_Model _cloneModel) : base(_id, _pModelManager, _cloneModel)
 		{
 			m_modelName = "GMSprite";
+		}
+
+		/// <summary>
+		/// Called once every sprite texture group patch of a GMX import has been applied.
+		/// </summary>
+		public static void PatchCompleted()
+		{
+			Log.WriteLine(eLog.IDE, "GMX import: sprite texture groups patched");
 		}
 
 		private eGMSpriteType m_type;
