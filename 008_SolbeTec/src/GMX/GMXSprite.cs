@@ -68,10 +68,10 @@ namespace SolbeTec.GMX
                         _sprite.type = (eGMSpriteType)Convert.ToInt32(node.InnerText);
                         break;
                     case "xorig":
-                        _sprite.xorigin = Convert.ToInt32(node.InnerText);
+                        _sprite.xorig = Convert.ToInt32(node.InnerText);
                         break;
                     case "yorigin":
-                        _sprite.yorigin = Convert.ToInt32(node.InnerText);
+                        _sprite.yorig = Convert.ToInt32(node.InnerText);
                         break;
                     case "width":
                         _sprite.width = Convert.ToInt32(node.InnerText);
