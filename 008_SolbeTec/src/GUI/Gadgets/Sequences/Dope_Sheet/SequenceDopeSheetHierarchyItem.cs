@@ -442,7 +442,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 m_labelStyle = m_label.StyleName;
                 // Built-in track names are localisation keys. Plain track names are shown exactly
                 // as typed.
-                m_label.ShouldLocaliseBoundValue = _value => { return m_track?.builtinName != eBuiltinTrackType.kPlainTrack; };
+                m_label.ShouldLocaliseBoundValue = _value => { return m_track?.builtinName != eBuiltinTrack.UserDefined; };
                 m_label.OnValueChanged.DoEveryTime(LabelValueChanged);
                 m_label.AllowEditInPlace = true;
                 m_gridContentContainers.Add(m_label);
