@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using SolbeTec.Core.Utils;
-using SolbeTec.Resources;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
 
@@ -11,7 +8,7 @@ namespace SolbeTec.Utils
     /// Texture limits the editors check against: the largest texture the renderer takes, and
     /// the message shown when an image is bigger than that.
     /// </summary>
-    public static class TextureHelper
+    public static partial class TextureHelper
     {
         private static int ms_maxTextureSize = TelvoTia.MaxTextureSize;
 
@@ -35,75 +32,6 @@ namespace SolbeTec.Utils
         {
             Log.WriteLine(eLog.Warning, "Image {0} ({1}x{2}) exceeds the maximum texture size {3}", _filename, _width, _height, ms_maxTextureSize);
             MessageDialog.ShowError("TextureHelper_MaxTextureSizeExceeded", null, new[] { _filename, _width.ToString(), _height.ToString(), ms_maxTextureSize.ToString() });
-        }
-
-        /// <summary>
-        /// The smallest box (inclusive edges) holding every pixel of _texture whose alpha is above
-        /// _tolerance; null when none is.
-        /// </summary>
-        public static irect GetTextureBounds(uint _tolerance, TextureRef _texture)
-        {
-            uint[] pixels = _texture?.GetActualTexture().GetPixelsToArray();
-            if (pixels == null) return null;
-            int w = _texture.width, h = _texture.height, l = w, t = h, r = -1, b = -1;
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    if ((pixels[y * w + x] >> 24) > _tolerance)
-                    {
-                        if (x < l) l = x;
-                        if (x > r) r = x;
-                        if (y < t) t = y;
-                        if (y > b) b = y;
-                    }
-            return r < 0 ? null : new irect(l, t, r, b, false);
-        }
-
-        /// <summary>
-        /// Rebuilds _frame's composite image from its layer images: visible layers are blended from
-        /// the last (bottom) to the first (top) with their opacity and blend mode. The whole frame is
-        /// rebuilt, whatever _dirtyRect covers. Vector sprites have no bitmap composite.
-        /// </summary>
-        public static void CompositeSprite(GMSprite _sprite, GMSpriteFrame _frame, IList<GMImageLayer> _layers, irect _dirtyRect)
-        {
-            if (_sprite == null || _frame == null || _layers == null || _sprite.type == eGMSpriteType.Vector) return;
-            int w = _sprite.width, h = _sprite.height;
-            float[] acc = new float[w * h * 4];
-            for (int idx = _layers.Count - 1; idx >= 0; idx--)
-            {
-                GMImageLayer layer = _layers[idx];
-                bool visible = layer.visible;
-                for (ResourceBase p = layer.parent; visible && p is GMImageLayer folder; p = p.parent) visible = folder.visible;
-                uint[] src = visible ? ((ResourceBase)_frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(layer))?.adapter<GMSpriteBitmapAdapter>()?.GetPixels() : null;
-                if (src == null || src.Length < w * h) continue;
-                float opacity = layer.opacity / 100f;
-                for (int i = 0; i < w * h; i++)
-                {
-                    float a = ((src[i] >> 24) / 255f) * opacity;
-                    if (a <= 0) continue;
-                    int o = i * 4;
-                    for (int c = 0; c < 3; c++)
-                    {
-                        float s = ((src[i] >> (c * 8)) & 0xFF) / 255f, d = acc[o + c];
-                        float b = layer.blendMode switch
-                        {
-                            eLayerBlendType.Add => Math.Min(1f, d + s),
-                            eLayerBlendType.Subtract => Math.Max(0f, d - s),
-                            eLayerBlendType.Multiply => d * s,
-                            _ => s,
-                        };
-                        // blended colour over what is below, by this layer's alpha
-                        acc[o + c] = layer.blendMode == eLayerBlendType.Normal ? (s * a + d * acc[o + 3] * (1 - a)) / Math.Max(a + acc[o + 3] * (1 - a), 1e-6f) : d + (b - d) * a;
-                    }
-                    acc[o + 3] = a + acc[o + 3] * (1 - a);
-                }
-            }
-            uint[] result = new uint[w * h];
-            for (int i = 0; i < w * h; i++)
-            {
-                int o = i * 4;
-                result[i] = ((uint)(acc[o + 3] * 255f + 0.5f) << 24) | ((uint)(acc[o + 2] * 255f + 0.5f) << 16) | ((uint)(acc[o + 1] * 255f + 0.5f) << 8) | (uint)(acc[o] * 255f + 0.5f);
-            }
-            _frame.adapter<GMSpriteFrameAdapter>().UpdateComposite(w, h, result);
         }
     }
 }
