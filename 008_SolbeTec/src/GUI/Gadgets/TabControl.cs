@@ -149,15 +149,16 @@ namespace SolbeTec.GUI.Gadgets
         /// Shows _tab's panel and marks its button pressed; the other tabs are hidden.
         /// </summary>
         /// <summary>
-        /// Shows the document tab of a resource: the one this control has for it, or a new text
-        /// document tab added at the end.
+        /// Shows the document tab of a resource: the one this control has for it, or a new
+        /// document tab added at the end (the text tab of this set is not built: its frame is a
+        /// prototype, see the README).
         /// </summary>
         public Documents2.DocumentTabItem OpenDocumentTab2(SolbeTec.Resources.ResourceBase _resource)
         {
             var tab = m_tabs.OfType<Documents2.DocumentTabItem>().FirstOrDefault(_t => _t.AssociatedResource == _resource);
             if (tab == null)
             {
-                tab = new Documents2.TextDocumentTabItem(_resource);
+                tab = new Documents2.DocumentTabItem(_resource);
                 AddTab(tab);
             }
             ActivateTab(tab);
