@@ -87,13 +87,13 @@ namespace SolbeTec.User
 			SSORefreshToken = _refreshToken;
 		}
 
-		/// <summary>Drops every token and the licence.</summary>
 		/// <summary>Refreshes the signed-in access token through the account manager; true once refreshed.</summary>
 		internal System.Threading.Tasks.Task<bool> RefreshAccessToken()
 		{
 			return System.Threading.Tasks.Task.Run(() => IDE.UserManager.RefreshAccessToken() == 0);
 		}
 
+		/// <summary>Drops every token and the licence.</summary>
 		internal void Logout()
 		{
 			SessionToken = null;
