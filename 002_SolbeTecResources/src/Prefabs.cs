@@ -15,6 +15,14 @@ namespace SolbeTec.GUI.Gadgets.Resources
 
 		/// <summary>The id and version as one key, e.g. "com.example.pack-1.0.0".</summary>
 		public string PackageIdAndVersion => PackageId + "-" + Version;
+
+		/// <summary>The assets the package exports, as its prefab.json lists them.</summary>
+		public List<Export> Exports { get; set; } = new List<Export>();
+
+		public class Export
+		{
+			public string AssetName { get; set; }
+		}
 	}
 }
 

@@ -404,11 +404,23 @@ namespace SolbeTec.Resources
 		[DataMember] public List<GMSubShape> shapes { get; set; } = new List<GMSubShape>();
 		/// <summary>The fill styles the shapes' fillStyle0/fillStyle1 index into.</summary>
 		[DataMember] public List<FillStyleData> fillStyles { get; set; } = new List<FillStyleData>();
+		/// <summary>The line styles the shapes' lineStyle indexes into.</summary>
+		[DataMember] public List<LineStyleData> lineStyleData { get; set; } = new List<LineStyleData>();
 	}
 
 	/// <summary>How the inside of a vector shape is filled; the style group holds a list of them.</summary>
 	public class FillStyleData
 	{
+	}
+
+	/// <summary>How the outline of a vector shape is drawn; FillStyle indexes the group's fills.</summary>
+	public class LineStyleData
+	{
+		public int width = 1;
+		public eLineJoinStyle JoinStyle = eLineJoinStyle.Miter;
+		public eLineCapStyle EndCapStyle;
+		public float MiterLimitFactor;
+		public int FillStyle = -1;
 	}
 
 	/// <summary>A sound emitter of an audio track of a sequence.</summary>

@@ -114,13 +114,4 @@ namespace SolbeTec.Resources
 		public bool cx_ispercent, cy_ispercent, r_ispercent, fx_ispercent, fy_ispercent, fr_ispercent;
 	}
 
-	/// <summary>How the outline of a vector shape is drawn; FillStyle indexes the group's fills.</summary>
-	public class LineStyleData
-	{
-		public int width = 1;
-		public eLineJoinStyle JoinStyle = eLineJoinStyle.Miter;
-		public eLineCapStyle EndCapStyle;
-		public float MiterLimitFactor;
-		public int FillStyle = -1;
-	}
 }

@@ -150,7 +150,7 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         /// <summary>
         /// Shows the document tab of a resource: the one this control has for it, or a new
-        /// document tab added at the end (the text tab of this set is not built: its frame is a
+        /// content tab added at the end (the text tab of this set is not built: its frame is a
         /// prototype, see the README).
         /// </summary>
         public Documents2.DocumentTabItem OpenDocumentTab2(SolbeTec.Resources.ResourceBase _resource)
@@ -158,7 +158,7 @@ namespace SolbeTec.GUI.Gadgets
             var tab = m_tabs.OfType<Documents2.DocumentTabItem>().FirstOrDefault(_t => _t.AssociatedResource == _resource);
             if (tab == null)
             {
-                tab = new Documents2.DocumentTabItem(_resource);
+                tab = new Documents2.ContentDocumentTabItem(_resource);
                 AddTab(tab);
             }
             ActivateTab(tab);

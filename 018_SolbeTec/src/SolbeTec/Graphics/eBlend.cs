@@ -23,4 +23,13 @@ namespace SolbeTec.Graphics
         SrcColour2 = 16,
         InvSrcColour2 = 17
     }
+
+    /// <summary>
+    /// The whole-draw blend modes the BLENDMODE render state takes (the wireframe overlay of vector
+    /// shapes draws with the inverse multiply).
+    /// </summary>
+    public enum eBlendMode
+    {
+        MultiplyInverse = 1,
+    }
 }
