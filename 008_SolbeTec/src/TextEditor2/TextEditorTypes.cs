@@ -37,13 +37,6 @@ public enum LintType
 	Ignore = 3,
 }
 
-public enum LspConfigLaunchType
-{
-	None = 0,
-	Plugin = 1,
-	Process = 2,
-}
-
 public enum LspDocumentSyncKind
 {
 	None = 0,
