@@ -349,6 +349,17 @@ namespace SolbeTec.DnD
             return text2;
         }
         
+        /// <summary>
+        /// The DnD text of a new inherited event: the language pack's template for the action that
+        /// calls the parent event, given a hash of its own (as GetBoilerPlate does for scripts).
+        /// </summary>
+        public static string GetInheritEventDnd()
+        {
+            MacroExpansion macroExpansion = new MacroExpansion();
+            macroExpansion.add("hash", string.Format("{0:X8}", m_rand.Next()));
+            return macroExpansion.expand(Language.GetString("GMObject_DnDInheritEvent"), false);
+        }
+
         public static string GetFuncDecl(string funcName)
         {
             MacroExpansion macroExpansion = new MacroExpansion();
