@@ -57,17 +57,19 @@ namespace SolbeTec.Tests.Graphics
 			HbFontManager.FontTexturePage page = first.Page;
 			Assert.Equal(256, page.Size);
 			float firstU = first.VX;
-			HbFontManager.FontTexturePageSlot slot = first;
+			// a slot that is collected goes back on its page's free list, so all are held
+			var held = new System.Collections.Generic.List<HbFontManager.FontTexturePageSlot> { first };
 			for (int i = 0; i < 200 && page.Size == 256; i++)
 			{
-				slot = pages.AllocateSlot(20, 20, 12);
-				Assert.Same(page, slot.Page);
+				held.Add(pages.AllocateSlot(20, 20, 12));
+				Assert.Same(page, held[^1].Page);
 			}
 			Assert.Equal(512, page.Size);
 			// the first slot stays where it was, so its UVs halve
 			Assert.Equal(firstU / 2, first.VX, 4);
 			// rows above the old bottom edge continue to the right of the old page
 			Assert.True(pages.AllocateSlot(20, 20, 12).X >= 256);
+			System.GC.KeepAlive(held);
 			// a glyph larger than any slot size gets none
 			Assert.Null(pages.AllocateSlot(5000, 20, 12));
 		}
