@@ -256,6 +256,12 @@ namespace SolbeTec
             }
         }
 
+        public static bool AlternativeScriptLanguage_FeatureAllowed {
+            get {
+                return IDE.CurrentUser.InternalDeveloper || IDE.IsFeatureEnabled("alternative-script-language", false);
+            }
+        }
+
         public static bool IsWorkspaceAreaTilingEnabled { get => IsFeatureEnabled("workspace-area-tiling", false); }
 
         public const string ProjectOpenedAnalytic = "open_project";

@@ -67,6 +67,11 @@ namespace SolbeTec.Resources
 		private object m_adapter;
 		public List<SIdRefProp> m_refPatchList = new List<SIdRefProp>();
 		public List<string> modifiedFiles = new List<string>();
+		/// <summary>
+		/// The code file of a script, event, instance or room once its script language was
+		/// switched (its extension then differs from the default one).
+		/// </summary>
+		public string scriptSource;
 		#endregion
 
 		#region Events

@@ -415,13 +415,59 @@ public static class KeyboardShortcutManager
     /// </summary>
     public static void AddGlobalCommand(string combo, string command)
     {
-        string[] parts = combo.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        KeyModifiers modifiers = KeyModifiers.None;
-        foreach (string part in parts.Take(parts.Length - 1))
-            modifiers |= string.Equals(part, "CTRL", StringComparison.OrdinalIgnoreCase) ? KeyModifiers.Control : Enum.Parse<KeyModifiers>(part, true);
-        Key key = Enum.Parse<Key>(parts[^1], true);
-        AddHotkeyCollection(new HotkeyCollection(command, new Hotkey(command, command, new[] { new HotkeyCombo(key, modifiers) })));
+        AddHotkeyCollection(new HotkeyCollection(command, new Hotkey(command, command, new[] { ParseCombo(combo) })));
         RegisterShortcut(new GlobalShortcut(command, () => Command.execute(command)));
+    }
+
+    /// <summary>
+    /// The first code editor's form: the named hotkey, bound to a combination written as for
+    /// AddGlobalCommand, joins the collection of the gadget type that asks for it (each panel asks
+    /// again; the first one adds it). The command, if given, is the hotkey it stands in for.
+    /// </summary>
+    public static void AddCommand(string name, string combo, string gadgetType, string command = null)
+    {
+        if (GetHotkeyByName(name) != null)
+        {
+            return;
+        }
+        AddHotkeyCollection(new HotkeyCollection(gadgetType, new Hotkey(name, command ?? name, new[] { ParseCombo(combo) })));
+    }
+
+    /// <summary>
+    /// Whether a combination written "CTRL+G" (or a modifier alone, "CTRL") is pressed: exactly the
+    /// current combo, or its start; held asks the keyboard state instead (a modifier alone counts).
+    /// </summary>
+    public static bool IsComboPressed(string combo, bool exact = false, bool held = false)
+    {
+        HotkeyCombo wanted = ParseCombo(combo);
+        if (held)
+        {
+            KeyModifiers down = HotkeyCombo.NormalizeModifiers(KeyboardManager.GetScancodeModifiers());
+            return wanted.IsEmpty ? wanted.Modifiers != KeyModifiers.None && (down & wanted.Modifiers) == wanted.Modifiers : wanted.IsHeld();
+        }
+        return exact ? CurrentCombo.Equals(wanted) : !CurrentCombo.IsEmpty && wanted.MatchesStartOf(CurrentCombo);
+    }
+
+    /// <summary>
+    /// "CTRL+Shift+G": modifier names (CTRL and Command besides KeyModifiers' own), then the key;
+    /// a string of modifiers only gives a combo with no key.
+    /// </summary>
+    private static HotkeyCombo ParseCombo(string combo)
+    {
+        KeyModifiers modifiers = KeyModifiers.None;
+        List<Key> keys = new List<Key>();
+        foreach (string part in combo.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            if (string.Equals(part, "CTRL", StringComparison.OrdinalIgnoreCase))
+                modifiers |= KeyModifiers.Control;
+            else if (string.Equals(part, "Command", StringComparison.OrdinalIgnoreCase))
+                modifiers |= KeyModifiers.Meta;
+            else if (Enum.TryParse(part, true, out KeyModifiers modifier))
+                modifiers |= modifier;
+            else
+                keys.Add(Enum.Parse<Key>(part, true));
+        }
+        return new HotkeyCombo(keys, modifiers);
     }
 
     public static void RegisterShortcut(Shortcut shortcut)

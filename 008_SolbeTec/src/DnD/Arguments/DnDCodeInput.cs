@@ -228,6 +228,49 @@ namespace SolbeTec.DnD.Arguments
 
 		public override DocumentView GetDocumentView() => textEditor?.DocumentView;
 	};
+
+		/// <summary>
+		/// The code editor 2 form (picked through ProxyType): the code is the input value, and
+		/// Tep2 is the code editor 2 panel that shows it once a document window hosts one (null
+		/// until then); the diagnostics list scrolls that panel to a message.
+		/// </summary>
+		public sealed class DnDCodeInput2 : DnDGadget<string>
+		{
+			public SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel Tep2 { get; set; }
+
+			public DnDCodeInput2()
+			{
+				DefaultValue	=
+				InputValue		= string.Empty;
+			}
+
+			public override string Name { get { return "DnD_CodeInput"; } }
+
+			public override string Organization { get { return "Northwind Works"; } }
+
+			public override string LocalisedGadgetName { get { return "GMLVisual_Gadget_CodeInput"; } }
+
+			public override bool IsLengthyInputOperation { get { return false; } }
+
+			public override string GetCodeString()
+			{
+				return InputValue;
+			}
+
+			public override void LoadFromCodeString(string _codeString)
+			{
+				InputValue = _codeString ?? string.Empty;
+			}
+
+			public override string SaveSupplementaryInfo()
+			{
+				return null;
+			}
+
+			public override void LoadSupplementaryInfo(string _info)
+			{
+			}
+		}
 		
 		private readonly DnDGadget<string> proxy;
 

@@ -13,7 +13,6 @@ using SolbeTec.TextEditor2;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using Command = SolbeTec.Plugins.Command;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
-using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
 
 namespace SolbeTec.GUI.Gadgets
 {
@@ -94,11 +93,11 @@ namespace SolbeTec.GUI.Gadgets
                 GMShader shader = _res as GMShader;
                 if (gmsc != null)
                 {
-                    tdti = parent.ShowOrAddScriptTab(_res as GMScript) as TextDocumentTabItem;
+                    tdti = (object)parent.ShowOrAddScriptTab(_res as GMScript) as TextDocumentTabItem;
                 }
                 else if (shader != null)
                 {
-                    tdti = parent.ShowOrAddShaderTabs(_res as GMShader) as TextDocumentTabItem;
+                    tdti = (object)parent.ShowOrAddShaderTabs(_res as GMShader) as TextDocumentTabItem;
                 }
                 if (tdti != null)
                 {

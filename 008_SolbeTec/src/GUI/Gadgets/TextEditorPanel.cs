@@ -24,8 +24,7 @@ using SolbeTec.Plugins;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
-using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.TextDocumentTabItem;
-using DocumentTabItem = SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem;
+using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.GUI.Gadgets
 {
@@ -1222,11 +1221,11 @@ namespace SolbeTec.GUI.Gadgets
                 TextDocumentTabItem newtab = null;
                 if (rscript != null)
                 {
-                    newtab = dwindow.ShowOrAddScriptTab( rscript ) as TextDocumentTabItem;
+                    newtab = (object)dwindow.ShowOrAddScriptTab( rscript ) as TextDocumentTabItem;
                 }
                 else if (rshader != null)
                 {
-                    newtab = dwindow.ShowOrAddShaderTabs( rshader ) as TextDocumentTabItem;
+                    newtab = (object)dwindow.ShowOrAddShaderTabs( rshader ) as TextDocumentTabItem;
                 }
                 if (newtab != null)
                 {

@@ -154,7 +154,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 {
                     if (activeGadget is TextEditorPanel tep)
                     {
-                        DocumentTabItem docTab = tep.AssociatedTab;
+                        TabItem docTab = tep.AssociatedTab;
                         if (docTab != null)
                         {
                             docWin = docTab.GetParentWindow() as DocumentWindow;
@@ -1256,7 +1256,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 
         private static void OnTextEditorFocusEvent(TextEditorPanel _textEd)
         {
-            DocumentTabItem docTab = _textEd.AssociatedTab;
+            TabItem docTab = _textEd.AssociatedTab;
             if (docTab != null)
             {
                 DocumentWindow docWin = docTab.GetParentWindow() as DocumentWindow;
@@ -1264,7 +1264,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             }
         }
 
-        void DocumentTabFocused(DocumentTabItem _tab)
+        void DocumentTabFocused(TabItem _tab)
         {
             if (m_bFullscreen)
                 ms_lastFocusedFullscreenEditor = this;
