@@ -202,6 +202,17 @@ namespace SolbeTec
 				resource.Save(_r => done(true), null, _r => done(false));
 		}
 
+		/// <summary>
+		/// Saves MVC resources. The MVC format is only read (to convert an older project), never
+		/// written: each resource stays marked dirty and _onComplete is told it was not saved.
+		/// </summary>
+		public static void SaveSelectedResources(List<MVCFormat.GMResource_Controller> _resources, Action<bool, Exception> _onComplete = null)
+		{
+			foreach (MVCFormat.GMResource_Controller resource in _resources ?? new List<MVCFormat.GMResource_Controller>())
+				resource?.SetDirty(true);
+			_onComplete?.Invoke(false, new NotSupportedException("MVC resources are not written; the project is saved in the current format."));
+		}
+
 		#endregion
 
 		#region Progress and build state

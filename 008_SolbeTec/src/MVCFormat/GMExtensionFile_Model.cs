@@ -105,7 +105,7 @@ namespace SolbeTec.MVCFormat
         // renamed but nothing is saved here.
         if (extensionModel != null)
         {
-          IDE.SaveSelectedResources(new() { extensionModel.controller }, null);
+          IDE.SaveSelectedResources(new List<GMResource_Controller>() { extensionModel.controller }, null);
         }
       }
     }

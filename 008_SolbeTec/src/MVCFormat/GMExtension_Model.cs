@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
+using Newtonsoft.Json;
 
 namespace SolbeTec.MVCFormat
 {
@@ -680,6 +682,105 @@ namespace SolbeTec.MVCFormat
 
 		public new GMExtension_Model Clone() { return (GMExtension_Model)base.Clone(); }
 		#endregion MVC Functions
+
+		#region User options
+		/// <summary>
+		/// The user's option values are kept outside the extension, in options/extensions/&lt;name&gt;.json
+		/// beside the project: one GMExtensionOptionOutput per configuration ("default" first), each
+		/// entry an option's name and value. Null while no project is open.
+		/// </summary>
+		string GetUserOptionsPath()
+		{
+			string projectDir = ResourceManager.GetProjectDirectory();
+			return projectDir != null ? Path.Combine(projectDir, "options", "extensions", name + ".json") : null;
+		}
+
+		/// <summary>
+		/// The name an option's value is stored under in the user options file.
+		/// </summary>
+		public string GetOptionsName(GMExtensionOption_Controller _option)
+		{
+			return _option?.name;
+		}
+
+		/// <summary>
+		/// Reads the user options file into the options' values: the "default" set into the base
+		/// values, any other set into that configuration. No file leaves the values as they are.
+		/// </summary>
+		public void LoadUserOptions()
+		{
+			string path = GetUserOptionsPath();
+			if (path == null || !File.Exists(path) || options == null) { return; }
+
+			List<GMExtensionOptionOutput> outputs = JsonConvert.DeserializeObject<List<GMExtensionOptionOutput>>(File.ReadAllText(path));
+			if (outputs == null) { return; }
+			foreach (GMExtensionOptionOutput output in outputs)
+			{
+				foreach (GMExtensionOptionOutputEntry entry in output.entries)
+				{
+					GMExtensionOption_Model option = options.Find(_o => _o != null && GetOptionsName(_o.controller) == entry.name);
+					if (option == null) { continue; }
+					if (output.name == "default")
+					{
+						option.value = entry.value;
+					}
+					else
+					{
+						option.PushConfig(output.name, false);
+						option.value = entry.value;
+						option.PopConfig(true);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// The user options file to write: its path and its text (the options' base values under
+		/// "default", then the values each configuration sets). Null while no project is open.
+		/// </summary>
+		public Tuple<string, string> GetUserOptionsSaveRequest()
+		{
+			string path = GetUserOptionsPath();
+			if (path == null) { return null; }
+
+			var outputs = new List<GMExtensionOptionOutput>();
+			var byConfig = new Dictionary<string, GMExtensionOptionOutput>();
+			var defaults = new GMExtensionOptionOutput { name = "default" };
+			outputs.Add(defaults);
+			foreach (GMExtensionOption_Model option in options ?? new List<GMExtensionOption_Model>())
+			{
+				if (option == null) { continue; }
+				string optionName = GetOptionsName(option.controller);
+				defaults.entries.Add(new GMExtensionOptionOutputEntry { name = optionName, value = option.value });
+				foreach (KeyValuePair<string, ConfigDelta> delta in option.ConfigDeltas)
+				{
+					object value;
+					if (!delta.Value.TryGetProperty("value", out value)) { continue; }
+					GMExtensionOptionOutput output;
+					if (!byConfig.TryGetValue(delta.Key, out output))
+					{
+						output = new GMExtensionOptionOutput { name = delta.Key };
+						byConfig.Add(delta.Key, output);
+						outputs.Add(output);
+					}
+					output.entries.Add(new GMExtensionOptionOutputEntry { name = optionName, value = (string)value ?? option.default_value });
+				}
+			}
+			return new Tuple<string, string>(path, JsonConvert.SerializeObject(outputs, Formatting.Indented));
+		}
+
+		/// <summary>
+		/// Points every option at this extension.
+		/// </summary>
+		public void UpdateOptions()
+		{
+			if (options == null) { return; }
+			foreach (GMExtensionOption_Model option in options)
+			{
+				if (option != null) { option.extensionId = id; }
+			}
+		}
+		#endregion User options
 	}
 
 	#endregion Model

@@ -162,7 +162,7 @@ namespace SolbeTec.MVCFormat
                 // FixDeprecatedValues.
                 if ((val == eShaderType.None) || (val == eShaderType.HLSL9)) { continue; }
                 // PSSL is listed only when the user's license covers ps4.
-                if ((val == eShaderType.PSSL) && (!UserManager.Instance().License.IsLicensedFor("ps4"))) { continue; }
+                if ((val == eShaderType.PSSL) && (!IDE.UserManager.Instance.License.IsLicensedFor("ps4"))) { continue; }
                 string type_name = val.ToString();
                 typeMenu.AddLocalisedCheckBoxEntry("ShaderType_" + type_name, (type_str == type_name), (bool _value) => {
                     // Unchecking an entry does nothing; only checking one sets the type and calls

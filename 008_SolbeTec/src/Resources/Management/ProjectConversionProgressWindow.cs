@@ -3,7 +3,7 @@ using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 
 namespace SolbeTec.Resources.Management;
 

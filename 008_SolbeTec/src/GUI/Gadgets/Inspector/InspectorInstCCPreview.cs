@@ -10,7 +10,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Documents;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using FendaRen;
-using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.GUI.Gadgets.Inspector;
 

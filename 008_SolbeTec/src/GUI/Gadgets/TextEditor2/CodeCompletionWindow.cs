@@ -1071,7 +1071,7 @@ public class CodeCompletionWindow
                     var asset = ProjectInfo.Current.FindResourceByName(item.Label, null);
                     if (asset == null)
                     {
-                        foreach (var proj in ProjectInfo.Current.ForcedPrefabProjectReferences.OfType<GMProject>())
+                        foreach (var proj in ProjectInfo.Current.PrefabProjects().OfType<GMProject>())
                         {
                             asset = proj.FindResourceByName(item.Label, null);
                             if (asset != null)
