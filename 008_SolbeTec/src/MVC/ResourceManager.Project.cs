@@ -47,6 +47,15 @@ namespace SolbeTec.MVC
 			return ms_projectPath;
 		}
 
+		/// <summary>
+		/// The modules the current user's validated licence grants, whose platform options a
+		/// converted configuration takes over. None without a signed-in user or a validated licence.
+		/// </summary>
+		public static List<string> GetLicensedModuleOptions()
+		{
+			return IDE.UserManager.GetCurrentUser()?.License?.GetLicensedModules() ?? new List<string>();
+		}
+
 		#region Lookups
 		public static GMResourceInfo_Model GetResourceInfo(Guid _id)
 		{
