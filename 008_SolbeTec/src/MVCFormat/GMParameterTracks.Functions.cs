@@ -96,11 +96,11 @@ namespace SolbeTec.MVCFormat
 	public partial class GMSpriteFramesTrack_Model
 	{
 		/// <summary>
-		/// The keyframe with id _id, or null.
+		/// The keyframe showing the sprite frame with id _id, or null.
 		/// </summary>
 		public Keyframe<SpriteFrameKeyframe> findFrameById(Guid _id)
 		{
-			return keyframes?.Keyframes?.Find(_k => _k.id == _id);
+			return keyframes?.Keyframes?.Find(_k => _k.GetValue(0)?.FrameId == _id);
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.MVC;
+using SolbeTec.MVC.Sequences;
 
 namespace SolbeTec.MVCFormat
 {
@@ -32,6 +33,7 @@ namespace SolbeTec.MVCFormat
 		{
 			m_modelName = "GMSprite";
 			m_mvcversion = LatestMVCVersion;
+			CreateSequence();
 		}
 
 		public GMSprite_Model(Guid _id, ModelManager _pModelManager, GMSprite_Model _cloneModel) : base(_id, _pModelManager, _cloneModel)
@@ -247,6 +249,39 @@ namespace SolbeTec.MVCFormat
 			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, iconFile)) { SetConfigProperty("iconFile", value, ref m_iconFile); Throw_OnChange("iconFile"); } }
 		}
 
+		private string m_edit_command = "";
+		/// <summary>
+		/// The command run to edit the sprite's images; SWF and Spine sprites name the external editor.
+		/// </summary>
+		[DataMember]
+		public string edit_command
+		{
+			get { return (string)GetConfigProperty("edit_command", m_edit_command); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, edit_command)) { SetConfigProperty("edit_command", value, ref m_edit_command); Throw_OnChange("edit_command"); } }
+		}
+
+		private bool m_frameCountIsLength;
+		/// <summary>
+		/// The sequence length follows the frame count (see SyncSequenceToFrames).
+		/// </summary>
+		[DataMember]
+		public bool frameCountIsLength
+		{
+			get { return (bool)GetConfigProperty("frameCountIsLength", m_frameCountIsLength); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, frameCountIsLength)) { SetConfigProperty("frameCountIsLength", value, ref m_frameCountIsLength); Throw_OnChange("frameCountIsLength"); } }
+		}
+
+		private GMSequence_Model m_sequence;
+		/// <summary>
+		/// The looping sequence that plays the frames, through its "frames" track.
+		/// </summary>
+		[DataMember]
+		public GMSequence_Model sequence
+		{
+			get { return (GMSequence_Model)GetConfigProperty("sequence", m_sequence); }
+			set { if (!m_locked && !m_deleted && !ComparePropertyValue(value, sequence)) { SetConfigProperty("sequence", value, ref m_sequence); Throw_OnChange("sequence"); } }
+		}
+
 		private List<GMSpriteFrame_Model> m_frames = new List<GMSpriteFrame_Model>();
 		[DataMember]
 		public List<GMSpriteFrame_Model> frames
@@ -294,6 +329,9 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_sequencePlaybackSpeedType, copyModel.m_sequencePlaybackSpeedType)) { m_sequencePlaybackSpeedType = copyModel.m_sequencePlaybackSpeedType; if (_sendEvents) { Throw_OnChange("sequencePlaybackSpeedType"); } }
 				if (!ComparePropertyValue(m_textureGroupId, copyModel.m_textureGroupId)) { m_textureGroupId = copyModel.m_textureGroupId; if (_sendEvents) { Throw_OnChange("textureGroupId"); } }
 				if (!ComparePropertyValue(m_iconFile, copyModel.m_iconFile)) { m_iconFile = copyModel.m_iconFile; if (_sendEvents) { Throw_OnChange("iconFile"); } }
+				if (!ComparePropertyValue(m_edit_command, copyModel.m_edit_command)) { m_edit_command = copyModel.m_edit_command; if (_sendEvents) { Throw_OnChange("edit_command"); } }
+				if (!ComparePropertyValue(m_frameCountIsLength, copyModel.m_frameCountIsLength)) { m_frameCountIsLength = copyModel.m_frameCountIsLength; if (_sendEvents) { Throw_OnChange("frameCountIsLength"); } }
+				m_sequence = copyModel.m_sequence?.Clone(); if (_sendEvents) { Throw_OnChange("sequence"); }
 				m_frames = copyModel.m_frames?.ConvertAll(_m => _m != null ? (GMSpriteFrame_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("frames"); }
 				m_layers = copyModel.m_layers?.ConvertAll(_m => _m != null ? (GMImageLayer_Model)_m.Clone() : null); if (_sendEvents) { Throw_OnChange("layers"); }
 			}
@@ -330,6 +368,9 @@ namespace SolbeTec.MVCFormat
 				if (!ComparePropertyValue(m_sequencePlaybackSpeedType, copyModel.m_sequencePlaybackSpeedType)) { m_sequencePlaybackSpeedType = copyModel.m_sequencePlaybackSpeedType; _changeList.Add(new ModelPropertyChange(this, "sequencePlaybackSpeedType")); }
 				if (!ComparePropertyValue(m_textureGroupId, copyModel.m_textureGroupId)) { m_textureGroupId = copyModel.m_textureGroupId; _changeList.Add(new ModelPropertyChange(this, "textureGroupId")); }
 				if (!ComparePropertyValue(m_iconFile, copyModel.m_iconFile)) { m_iconFile = copyModel.m_iconFile; _changeList.Add(new ModelPropertyChange(this, "iconFile")); }
+				if (!ComparePropertyValue(m_edit_command, copyModel.m_edit_command)) { m_edit_command = copyModel.m_edit_command; _changeList.Add(new ModelPropertyChange(this, "edit_command")); }
+				if (!ComparePropertyValue(m_frameCountIsLength, copyModel.m_frameCountIsLength)) { m_frameCountIsLength = copyModel.m_frameCountIsLength; _changeList.Add(new ModelPropertyChange(this, "frameCountIsLength")); }
+				if (!ComparePropertyValue(m_sequence, copyModel.m_sequence)) { m_sequence = copyModel.m_sequence; _changeList.Add(new ModelPropertyChange(this, "sequence")); }
 				m_frames = copyModel.m_frames != null ? new List<GMSpriteFrame_Model>(copyModel.m_frames) : null; _changeList.Add(new ModelPropertyChange(this, "frames"));
 				m_layers = copyModel.m_layers != null ? new List<GMImageLayer_Model>(copyModel.m_layers) : null; _changeList.Add(new ModelPropertyChange(this, "layers"));
 			}
@@ -340,6 +381,7 @@ namespace SolbeTec.MVCFormat
 			List<ModelBase> submodels = base.AllSubMVCModels();
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { submodels.Add(subModel); submodels.AddRange(subModel.AllSubMVCModels()); } } }
+			if (m_sequence != null) { submodels.Add(m_sequence); submodels.AddRange(m_sequence.AllSubMVCModels()); }
 			return submodels;
 		}
 
@@ -350,6 +392,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.Delete(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.Delete(); } } }
+			m_sequence?.Delete();
 			base.DeleteMVCObjectReferences();
 		}
 
@@ -357,6 +400,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.Destroy(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.Destroy(); } } }
+			m_sequence?.Destroy();
 			base.DestroyMVCObjectReferences();
 		}
 
@@ -364,6 +408,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.Dispose(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.Dispose(); } } }
+			m_sequence?.Dispose();
 			base.DisposeMVCObjectReferences();
 		}
 
@@ -393,18 +438,21 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { _method.Invoke(subModel, _params); } } }
+			if (m_sequence != null) { _method.Invoke(m_sequence, _params); }
 		}
 
 		protected override void AddSubMVCDeltas(Dictionary<string, Dictionary<Guid, ConfigDelta>> _configDeltas)
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.AbsorbConfigDeltas(_configDeltas); } } }
+			m_sequence?.AbsorbConfigDeltas(_configDeltas);
 		}
 
 		protected override void ClearSubMVCConfigDeltas(string _config)
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.ClearConfigDelta(_config); } } }
+			m_sequence?.ClearConfigDelta(_config);
 			base.ClearSubMVCConfigDeltas(_config);
 		}
 
@@ -412,6 +460,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { if (subModel.CheckDirty()) { return true; }; } } }
+			if (m_sequence != null && m_sequence.CheckDirty()) { return true; }
 			return base.CheckSubMVCDirty();
 		}
 
@@ -419,6 +468,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.SetDirty(_dirty, true); } } }
+			m_sequence?.SetDirty(_dirty, true);
 			base.SetSubMVCDirty(_dirty);
 		}
 
@@ -426,6 +476,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { ModelManager?.RegisterObject(subModel); subModel.RegisterSubMVCModels(); } } }
+			if (m_sequence != null) { ModelManager?.RegisterObject(m_sequence); m_sequence.RegisterSubMVCModels(); }
 			base.RegisterSubMVCModels();
 		}
 
@@ -433,6 +484,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { ModelManager?.ReregisterObject(subModel); subModel.ReregisterSubMVCModels(); } } }
+			if (m_sequence != null) { ModelManager?.ReregisterObject(m_sequence); m_sequence.ReregisterSubMVCModels(); }
 			base.ReregisterSubMVCModels();
 		}
 
@@ -440,6 +492,7 @@ namespace SolbeTec.MVCFormat
 		{
 			if (m_frames != null) { foreach (GMSpriteFrame_Model subModel in new List<GMSpriteFrame_Model>(m_frames)) { if (subModel != null) { subModel.Finalise(); } } }
 			if (m_layers != null) { foreach (GMImageLayer_Model subModel in new List<GMImageLayer_Model>(m_layers)) { if (subModel != null) { subModel.Finalise(); } } }
+			m_sequence?.Finalise();
 			base.Finalise();
 		}
 
@@ -503,6 +556,152 @@ namespace SolbeTec.MVCFormat
 		public float GetHeadAtFrameIndex(int _index)
 		{
 			return Math.Clamp(_index, 0, Math.Max(frameCount - 1, 0));
+		}
+
+		/// <summary>
+		/// Gives the sprite its looping sequence, holding one "frames" track, as every new sprite has.
+		/// </summary>
+		public void CreateSequence()
+		{
+			GMSequence_Model seq = ModelManager != null ? ModelManager.CreateObject<GMSequence_Model>("GMSequence") : new GMSequence_Model();
+			seq.spriteId = id;
+			seq.length = 1.0f;
+			seq.playback = eSequencePlayback.Loop;
+
+			GMSpriteFramesTrack_Model framesTrack = ModelManager != null ? ModelManager.CreateObject<GMSpriteFramesTrack_Model>("GMSpriteFramesTrack") : new GMSpriteFramesTrack_Model();
+			framesTrack.name = "frames";
+			framesTrack.spriteId = id;
+			seq.tracks = new List<GMBaseTrack_Model>() { framesTrack };
+			sequence = seq;
+		}
+
+		/// <summary>
+		/// The sequence's root track named "frames"; null with no sequence.
+		/// </summary>
+		public GMSpriteFramesTrack_Model getFramesTrack()
+		{
+			return sequence?.tracks?.Find(_t => _t is GMSpriteFramesTrack_Model && _t.name == "frames") as GMSpriteFramesTrack_Model;
+		}
+
+		private bool m_syncing;
+
+		/// <summary>
+		/// Makes the frames track hold one keyframe per frame, in frame order: keys of removed frames
+		/// go, new frames get a key where the previous key ends, keys out of place are swapped into
+		/// place. The store is replaced (not edited) only when something changed, so undo keeps the
+		/// old one; then, when the length follows the frame count, the length becomes the end of the
+		/// last key.
+		/// </summary>
+		public void SyncSequenceToFrames()
+		{
+			GMSpriteFramesTrack_Model framesTrack = getFramesTrack();
+			// Setting the keyframes raises changes that can lead back here.
+			if (framesTrack == null || m_syncing)
+				return;
+			m_syncing = true;
+
+			List<GMSpriteFrame_Model> frameList = frames;
+			if (frameList == null || frameList.Count == 0)
+			{
+				framesTrack.keyframes = new KeyframeStore<SpriteFrameKeyframe>();
+				if (frameCountIsLength)
+					sequence.length = 0.0f;
+				m_syncing = false;
+				return;
+			}
+
+			KeyframeStore<SpriteFrameKeyframe> store = framesTrack.keyframes ?? new KeyframeStore<SpriteFrameKeyframe>();
+			bool cloned = false;
+			Action cloneStoreForUndoable = () =>
+			{
+				store = (store.CloneForUndoable(framesTrack.controller) as KeyframeStore<SpriteFrameKeyframe>) ?? new KeyframeStore<SpriteFrameKeyframe>();
+				cloned = true;
+			};
+
+			foreach (Keyframe<SpriteFrameKeyframe> kf in new List<Keyframe<SpriteFrameKeyframe>>(store.Keyframes))
+			{
+				if (!frameList.Exists(_f => _f != null && _f.id == kf.GetValue(0)?.FrameId))
+				{
+					if (!cloned)
+						cloneStoreForUndoable();
+					store.Remove(store.Keyframes.Find(_kf => _kf.id == kf.id).Key, true);
+				}
+			}
+
+			int iframe = 0;
+			foreach (GMSpriteFrame_Model frame in frameList)
+			{
+				int index = store.Keyframes.FindIndex(_kf => _kf.GetValue(0)?.FrameId == frame.id);
+				if (index == -1)
+				{
+					if (!cloned)
+						cloneStoreForUndoable();
+					// a new frame's key starts where the previous key ends
+					float keytime = 0;
+					if (iframe > 0 && iframe - 1 < store.Keyframes.Count)
+					{
+						Keyframe<SpriteFrameKeyframe> previous = store.Keyframes[iframe - 1];
+						keytime = previous.Key + previous.Length;
+					}
+					store.Add(keytime, 0, new SpriteFrameKeyframe(frame.id), false);
+				}
+				else if (index != iframe)
+				{
+					if (!cloned)
+						cloneStoreForUndoable();
+					if (store.Keyframes.Count <= iframe)
+						continue;
+					// swap the two keys, their places and their times
+					float prevKey = store.Keyframes[index].Key;
+					store.Keyframes[index].Key = store.Keyframes[iframe].Key;
+					store.Keyframes[iframe].Key = prevKey;
+					Keyframe<SpriteFrameKeyframe> held = store.Keyframes[index];
+					store.Keyframes[index] = store.Keyframes[iframe];
+					store.Keyframes[iframe] = held;
+				}
+				++iframe;
+			}
+
+			if (cloned)
+			{
+				framesTrack.keyframes = store;
+				if (frameCountIsLength && store.Keyframes.Count > 0)
+				{
+					Keyframe<SpriteFrameKeyframe> last = store.Keyframes[store.Keyframes.Count - 1];
+					sequence.length = last.Key + last.Length;
+				}
+			}
+			m_syncing = false;
+		}
+
+		/// <summary>
+		/// Fits the collision box to the frames unless it is set by hand: the full image for
+		/// FullImage mode or no frames, else the smallest box holding every bitmap frame's pixels
+		/// whose alpha is above coltolerance (the full image when no frame has one).
+		/// </summary>
+		public void AutoFixMask()
+		{
+			if (frames == null || bboxMode == eBboxMode.Manual)
+				return;
+
+			int w = width, h = height;
+			List<irect> rects = new List<irect>();
+			if (bboxMode != eBboxMode.FullImage)
+			{
+				foreach (GMSpriteFrame_Model frame in frames)
+				{
+					uint[] pixels = (frame?.compositeImage as GMSpriteBitmap_Model)?.GetPixels();
+					irect rct = pixels != null && pixels.Length >= w * h ? Utils.TextureHelper.GetPixelBounds(coltolerance, pixels, w, h) : null;
+					if (rct != null)
+						rects.Add(rct);
+				}
+			}
+
+			irect box = rects.Count > 0 ? irect.MergeRects(rects) : new irect(0, 0, w - 1, h - 1, false);
+			bbox_left = box.left;
+			bbox_top = box.top;
+			bbox_right = box.right;
+			bbox_bottom = box.bottom;
 		}
 	}
 

@@ -30,7 +30,7 @@ namespace SolbeTec.GUI.Gadgets
                     // Snapshot if we're missing image
                     if (!vector)
                     {
-                        sprite.frames[frameIndex].CreateVectorCompositeImage();
+                        sprite.frames[frameIndex].adapter<GMSpriteFrameAdapter>().CreateVectorCompositeImage();
                     }
                 }
 

@@ -23,7 +23,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			ButtonCount
 		}
 
-		private float AnimPlaybackRate { get { return SpriteResource.actualSpeed; } }
+		private float AnimPlaybackRate { get { return SpriteResource.adapter<GMSpriteAdapter>().actualSpeed; } }
 
 		public bool IsAnimPlaying()
 		{
@@ -623,7 +623,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 
 		protected void DisplayFrame(GMSpriteImage _image, int _frame)
 		{
-			DisplayFrame(_image.GetTexture(), _frame);
+			DisplayFrame(_image.adapter<GMSpriteImageAdapter>().GetTexture(), _frame);
 		}
 		protected void DisplayFrame(GMSpriteVector _vector, int _frame)
 		{
@@ -1003,7 +1003,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 
 			UndoManager.DoUndoableAction("Add frame", SpriteResource, () =>
 			{
-				SpriteResource.AddFrame();
+				SpriteResource.adapter<GMSpriteAdapter>().AddFrame();
 			});
 		}
 		public void InsertFrame()
@@ -1014,7 +1014,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			int insert = m_selectedFrameIndex + 1;
 			UndoManager.DoUndoableAction("Insert frame at " + insert, SpriteResource, () =>
 			{
-				SpriteResource.AddFrame(insert, true);
+				SpriteResource.adapter<GMSpriteAdapter>().AddFrame(insert, true);
 			});
 		}
 
@@ -1070,7 +1070,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			{
 				try
 				{
-					Keyframe<SpriteFrameKeyframe> key = SpriteResource.getFramesTrack().keyframes.Keyframes[i];
+					Keyframe<SpriteFrameKeyframe> key = SpriteResource.adapter<GMSpriteAdapter>().getFramesTrack().keyframes.Keyframes[i];
 					ms_copiedFrames.Add(new CopyItem { Key = key, Frame = key.First().Id as GMSpriteFrame });
 				}
 				catch (Exception e)
@@ -1127,8 +1127,8 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 					// (-1) they go at index 0.
 					int pasteAt = m_selectedFrameIndex + 1;
 
-					List<GMImageLayer> copySpritelayerList = ms_copySpriteSource.GetFlatLayerList(false);
-					List<GMImageLayer> targetSpritelayerList = SpriteResource.GetFlatLayerList(false);					
+					List<GMImageLayer> copySpritelayerList = ms_copySpriteSource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
+					List<GMImageLayer> targetSpritelayerList = SpriteResource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);					
 					int targetLayerCount = targetSpritelayerList.Count;
 					int layerCountMin = Math.Min(copySpritelayerList.Count, targetSpritelayerList.Count);
 
@@ -1153,7 +1153,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 						foreach (CopyItem item in ms_copiedFrames)
 						{
 							GMSpriteFrame frame = item.Frame;
-							SpriteResource.AddFrame(frame, pasteAt++, item.Key.Stretch, item.Key.Length);
+							SpriteResource.adapter<GMSpriteAdapter>().AddFrame(frame, pasteAt++, item.Key.Stretch, item.Key.Length);
 						}
 					}
 				);
@@ -1181,22 +1181,22 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			int copySrcWidth = copyFrom.width;
 			int copySrcHeight = copyFrom.height;
 
-			List<GMImageLayer> copySpritelayerList = copyFrom.GetFlatLayerList(false);
+			List<GMImageLayer> copySpritelayerList = copyFrom.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			// The layer count comes from the source sprite, so each layer of the copied frame is
 			// resized to the target's width and height. Vector targets return null without adding
 			// anything.
 			int targetLayerCount = copySpritelayerList.Count;
 			if (target.type != eGMSpriteType.Vector)
 			{
-				List<object> layerList = new List<object>(targetLayerCount);
+				List<TelvoTia> layerList = new List<TelvoTia>(targetLayerCount);
 				for (int i = 0; i < targetLayerCount; i++)
 				{
-					GMSpriteBitmap layer = (GMSpriteBitmap)copy.GetLayerImage(copySpritelayerList[i]);
-					TelvoTia image = new TelvoTia(copySrcWidth, copySrcHeight, layer.GetPixels()).GetResizedImage(target.width, target.height);
+					GMSpriteBitmap layer = (GMSpriteBitmap)copy.adapter<GMSpriteFrameAdapter>().GetLayerImage(copySpritelayerList[i]);
+					TelvoTia image = new TelvoTia(copySrcWidth, copySrcHeight, layer.adapter<GMSpriteBitmapAdapter>().GetPixels()).GetResizedImage(target.width, target.height);
 					layerList.Add(image);
 				}
 
-				return target.AddFrame(layerList, index);
+				return target.adapter<GMSpriteAdapter>().AddFrame(layerList, index);
 			}
 			return null;
 		}
@@ -1214,7 +1214,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				// still to be removed unchanged.
 				foreach (int i in m_selectedFrames.OrderByDescending((int _i) => _i))
 				{
-					frames[i].EnsureLoaded();
+					frames[i].adapter<GMSpriteFrameAdapter>().EnsureLoaded();
 					SpriteResource.DeleteFrameData(frames[i]);
 					frames.RemoveAt(i);
 				}
@@ -1224,7 +1224,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				// blank frame in the same undo step.
 				if (SpriteResource.frames.Count == 0)
 				{
-					SpriteResource.AddFrame();
+					SpriteResource.adapter<GMSpriteAdapter>().AddFrame();
 				}
 			});
 
@@ -1250,7 +1250,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			{
 				UndoManager.DoUndoableAction("Delete Frame", SpriteResource, () =>
 				{
-					frames[_index].EnsureLoaded();
+					frames[_index].adapter<GMSpriteFrameAdapter>().EnsureLoaded();
 					SpriteResource.DeleteFrameData(frames[_index]);
 					frames.RemoveAt(_index);
 					SpriteResource.frames = frames;
@@ -1258,7 +1258,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 					// rely on at least one frame.
 					if (SpriteResource.frames.Count == 0)
 					{
-						SpriteResource.AddFrame();
+						SpriteResource.adapter<GMSpriteAdapter>().AddFrame();
 					}
 				});
 			}
@@ -1379,7 +1379,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				}
 				else
 				{
-					m_galleryPanel.SetFrameTexture(image.GetTexture(), i);
+					m_galleryPanel.SetFrameTexture(image.adapter<GMSpriteImageAdapter>().GetTexture(), i);
 				}
 			}
 		}
