@@ -52,7 +52,8 @@ namespace SolbeTec.Utils
             eRenderMode renderMode = _font.usesSDF ? eRenderMode.SDF : (_font.AntiAlias == eAntiAliasMode.Mono ? eRenderMode.Mono : eRenderMode.Normal);
             FaceOpDescriptor descriptor = new FaceOpDescriptor();
             FontHelper.SetFaceDescriptorFromFont(descriptor, _font);
-            FontTTFforDPI face = FontManager.GetFont(_font.fontName, _font.styleName, _font.size, style, renderMode, descriptor, (uint)_font.sdfSpread, false)?.FindByDPI(Dpi.UnitScale);
+            FontTTF ttf = FontManager.GetFont(_font.fontName, _font.styleName, _font.size, style, renderMode, descriptor, (uint)_font.sdfSpread, false);
+            FontTTFforDPI face = ttf?.FindByDPI(Dpi.UnitScale);
             if (face == null)
                 return null;
 
@@ -60,7 +61,7 @@ namespace SolbeTec.Utils
             if (_font.ranges != null)
                 foreach (FontRange range in _font.ranges)
                     for (int c = Math.Max(range.lower, 0); c <= range.upper; c++)
-                        if (face.HasCharacter((uint)c))
+                        if (ttf.HasCharacterInTypeFace((uint)c))
                             chars.Add((uint)c);
             face.RequestCharacters(new List<uint>(chars).ToArray(), false);
 
@@ -108,6 +109,8 @@ namespace SolbeTec.Utils
                 uint[] src = null;
                 if (page != null && !pages.TryGetValue(page, out src))
                     pages[page] = src = page.GetActualTexture().GetPixelsToArray();
+                if (src != null && src.Length < page.width * page.height)
+                    src = null; // the page could not be read back
                 int top = ys[i] + baseline - g.bearing.y;
                 for (int row = 0; src != null && row < g.height; row++)
                     for (int col = 0; col < g.width; col++)
