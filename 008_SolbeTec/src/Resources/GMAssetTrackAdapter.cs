@@ -70,7 +70,7 @@ namespace SolbeTec.Resources
         {
             // Assumes the referenced resource is a GMAssetTrack; any other resource type gives a
             // null reference here.
-            return (id.resource as GMAssetTrack).keyframes;
+            return (Resource as GMAssetTrack).keyframes;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace SolbeTec.Resources
         {
             // The key's position, stretch and length come from the keyframe at creation and are
             // not updated later by this method.
-            SequenceDopeSheetKey key = new SequenceDopeSheetKey(dopesheet, id.resource as GMAssetTrack, keyframe.Key, keyframe.Stretch, keyframe.Length, keyframe);
+            SequenceDopeSheetKey key = new SequenceDopeSheetKey(dopesheet, Resource as GMAssetTrack, keyframe.Key, keyframe.Stretch, keyframe.Length, keyframe);
             key.StyleName = "dope_sheet_key_guid";
             return key;
         }
@@ -138,7 +138,7 @@ namespace SolbeTec.Resources
         /// The id must refer to a GMAssetTrack, since getKeyframeStore and getSequenceDopeSheetKey
         /// cast its resource to that type.
         /// </summary>
-        public GMAssetTrackAdapter(IdReference _id) : base(_id)
+        public GMAssetTrackAdapter(ResourceBase _res) : base(_res)
         {
         }
     }

@@ -33,6 +33,15 @@ namespace SolbeTec.GUI.Gadgets
         public bool HideTreeLinesAtRoot { get; set; }
         public float TreeNodeScale { get; set; } = 1.0f;
         public string NodeStyleName { get; set; } = "treeViewNode";
+        /// <summary>Whether the arrow keys on a node expand (Right) and collapse (Left) it.</summary>
+        public bool AcceptFlowArrowKeys { get; set; } = true;
+
+        /// <summary>Whether the root node's own row shows above the top-level nodes (hidden by default).</summary>
+        public bool ShowRootNode
+        {
+            get { return !RootNode.NodeRow.RequestDisabled; }
+            set { RootNode.NodeRow.RequestDisabled = !value; }
+        }
         /// <summary>The node under the mouse while gadgets are dragged over the tree, else null.</summary>
         public TreeViewNode DropTargetNode { get; protected set; }
         public Colour DropTargetColour { get; set; } = new Colour(64, 128, 255, 64);
@@ -562,6 +571,8 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         public bool Flow_OnKeyDown(global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat)
         {
+            if (ParentTreeView?.AcceptFlowArrowKeys == false)
+                return false;
             if (_key == global::Core.CoreOS.Input.Key.Right && !Expanded)
             {
                 Expand();

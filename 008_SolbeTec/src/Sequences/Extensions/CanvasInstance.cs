@@ -242,7 +242,7 @@ namespace SolbeTec.Sequences.Extensions
 
         protected override void RenderLocalGizmos( TimeSpan _deltatime, GUILayout _canvasLayout, rect _contentarea )
         {
-            if( ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled( CanvasItemTraitFlags.Gizmo_PrimitiveAmbient ) )
+            if( ForceEnableGizmo || SequenceExtensionManager.IsGizmoEnabled( (int)eBuiltinCanvasGizmo.MissingResource ) )
             {
                 // No object at all draws the missing-resource texture. An object without a sprite
                 // draws the missing-sprite texture instead, though it is sized from the

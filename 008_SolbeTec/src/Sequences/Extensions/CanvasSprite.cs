@@ -539,7 +539,7 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
 
     protected override void RenderLocalGizmos(TimeSpan _deltatime, GUILayout _canvasLayout, rect _contentarea)
     {
-        if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled(ExtensionConstants.eExtensionGizmos.CanvasSpriteGizmo))
+        if (!ForceEnableGizmo && !SequenceExtensionManager.IsGizmoEnabled((int)eBuiltinCanvasGizmo.MissingResource))
             return;
 
         if (m_sprite == null)

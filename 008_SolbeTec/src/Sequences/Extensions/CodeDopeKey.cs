@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet;
 using FendaRen;

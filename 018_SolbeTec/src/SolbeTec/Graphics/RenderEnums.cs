@@ -68,7 +68,11 @@ namespace SolbeTec.Graphics
 		AlphaBlendDest = DestAlphaBlend,
 		AlphaBlend = AlphaBlendEnable,
 		BLENDMODE = AlphaBlendEnable,
-		Blender = AlphaBlendEnable,
+		// The dope sheet's blur pass sets AlphaBlend, Blender, TextureFilter, TextureWrap where its
+		// other copy sets AlphaBlend, SeparateAlpha, DestBlend, AlphaDestBlend, with the same values.
+		Blender = SeparateAlphaBlendEnable,
+		TextureFilter = DestColourBlend,
+		TextureWrap = DestAlphaBlend,
 		SeparateAlpha = SeparateAlphaBlendEnable,
 		ColourWriteMask = ColourWriteEnable,
 		BlendWriteMask = ColourWriteEnable,

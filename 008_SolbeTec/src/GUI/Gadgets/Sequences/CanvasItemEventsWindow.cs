@@ -92,7 +92,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             SelectionChanged(m_canvas.ActiveToolbox.Targets);
             m_canvas.ActiveToolbox.OnSelectionChanged.DoEveryTime(SelectionChanged);
 
-            EarlyUpdateChildGadget(childGadget, forceWH: true);
+            EarlyUpdateChildGadget(childGadget, _parentUpdated: true);
             // The extra pixel of height is kept on every resize, including the one in
             // SelectionChanged.
             Height = new GUIAlignmentInput(childGadget.RelativeContentRect.h + 1, eGUIAlignmentMode.Pixel);
@@ -158,7 +158,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             else
                 HideMultiSelectLayout();
 
-            EarlyUpdateChildGadget(ChildGadgets[0], forceWH: true);
+            EarlyUpdateChildGadget(ChildGadgets[0], _parentUpdated: true);
             Height = new GUIAlignmentInput(ChildGadgets[0].RelativeContentRect.h + 1, eGUIAlignmentMode.Pixel);
             Width = new GUIAlignmentInput(ChildGadgets[0].RelativeContentRect.w, eGUIAlignmentMode.Pixel);
             }

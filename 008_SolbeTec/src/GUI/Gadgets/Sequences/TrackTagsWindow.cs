@@ -72,7 +72,7 @@ public class TrackTagsWindow : PopupWindow
 			YYDebug.MissingLayout("TrackTagsList", "Initialise", "D:\\a\\SolbeTec\\SolbeTec\\SolbeTec\\IDE\\Core\\IDE\\GUI\\Gadgets\\Sequences\\SequenceDopeSheet\\TrackTagsWindow.cs", 43);
 			return;
 		}
-		AddChildGadget((GUIBase)list[0], weak: true);
+		AddChildGadget((GUIBase)list[0], true);
 		AddTagButtons(_interface, _track);
 		m_btnAdd = FindGadget<Button>("btn_add");
 		m_btnAdd.OnButtonClick.DoEveryTime(ShowAllTags);
@@ -151,7 +151,7 @@ public class TrackTagsWindow : PopupWindow
 				m_tagsMenu = null;
 				if (!Destroyed && !Closing)
 				{
-					m_interface.SetFocus(this, immediate: true, bOverridePopup: false, showError: false);
+					m_interface.SetFocus(this, true, false, false);
 				}
 			}
 		});
@@ -187,7 +187,7 @@ public class TrackTagsWindow : PopupWindow
 					m_track.modifiers = modifiers;
 				});
 			}
-		}, "SequenceMessage_DeleteTagMsg", "Dialog_AreYouSure", "machine.Sequences.Delete Tag Dialog", useMainButton: true, -1, (m_selectedTags.Count == 1) ? Language.GetString(m_selectedTags[0].LocalisedName) : m_selectedTags.Select((IModifier t) => t.LocalisedName).Aggregate((string c, string n) => Language.GetString(c) + ", " + Language.GetString(n)));
+		}, "SequenceMessage_DeleteTagMsg", "Dialog_AreYouSure", "machine.Sequences.Delete Tag Dialog", true, -1, new string[] { (m_selectedTags.Count == 1) ? Language.GetString(m_selectedTags[0].LocalisedName) : m_selectedTags.Select((IModifier t) => t.LocalisedName).Aggregate((string c, string n) => Language.GetString(c) + ", " + Language.GetString(n)) });
 		if (m_dialog != null)
 		{
 			m_interface.SetOwner(m_dialog);
@@ -196,7 +196,7 @@ public class TrackTagsWindow : PopupWindow
 				m_removingTags = false;
 				if (!Destroyed && !Closing)
 				{
-					m_interface.SetFocus(this, immediate: true, bOverridePopup: false, showError: false);
+					m_interface.SetFocus(this, true, false, false);
 				}
 			});
 		}

@@ -141,7 +141,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
             style.Frame.RenderFrame(worldpos.x, worldpos.y, 
                 style.Frame.FrameTexture.width * GUILayout.DPIPixelToScreenConversion, style.Frame.FrameTexture.height * GUILayout.DPIPixelToScreenConversion,
-                style.ContentColour, builder: builder);
+                style.ContentColour, batch: builder);
 
             // The batch is drawn and then reset at once, so the cached batch never carries
             // vertices from one frame to the next.
