@@ -1,7 +1,9 @@
 using Newtonsoft.Json;
 
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 
 using SolbeTec.Inspector;
@@ -37,6 +39,24 @@ namespace SolbeTec.Resources
 			name = "variable";
 
 			version = new SerialiseVersion( 1, 1 );
+		}
+
+		#endregion
+
+
+		#region Change Notification
+
+		/// <summary>
+		/// Raised after each change thrown on or through the track: the sender is the changed object
+		/// (this track for its own members, e.g. "tracks"), the name the changed member.
+		/// </summary>
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		public override void Throw_Change( [CallerMemberName] string _property = null, object _object = null, bool _setDirty = true )
+		{
+			base.Throw_Change( _property, _object, _setDirty );
+			if ( !EventsSuppressed )
+				PropertyChanged?.Invoke( _object ?? this, new PropertyChangedEventArgs( _property ) );
 		}
 
 		#endregion

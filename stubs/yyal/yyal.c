@@ -1,5 +1,5 @@
 /* Stand-in for yyal, the maker's native audio engine (not to be had): the calls the program makes
- * through YYAL.cs, playing nothing. Groups load at once: a loaded group is queued for the next
+ * through YYAL.cs (and YYAL.Emitters.cs), playing nothing. Groups load at once: a loaded group is queued for the next
  * YYAL_GroupPopLoadQueue, an unloaded one hands its data pointer back through
  * YYAL_GroupPopUnloadQueue. Sounds never play, so no end-of-playback event is ever queued. */
 #include <stdint.h>
@@ -81,3 +81,16 @@ int YYAL_LoopGetState(int handle) { (void)handle; return 0; }
 void YYAL_LoopSetState(int handle, int state) { (void)handle; (void)state; }
 float YYAL_AudioGetPlaybackPosition(int handle) { (void)handle; return 0.0f; }
 void YYAL_AudioSetPlaybackPosition(int handle, float secs) { (void)handle; (void)secs; }
+
+/* Emitters and buses: handles only; nothing plays, so their settings have nothing to act on. */
+static int next_emitter = 0;
+static int next_bus = 0;
+int YYAL_EmitterCreate(void) { return next_emitter++; }
+void YYAL_EmitterFree(int handle) { (void)handle; }
+void YYAL_EmitterSetGain(int handle, float gain) { (void)handle; (void)gain; }
+void YYAL_EmitterSetPitch(int handle, float pitch) { (void)handle; (void)pitch; }
+void YYAL_EmitterSetPosition(int handle, float x, float y, float z) { (void)handle; (void)x; (void)y; (void)z; }
+void YYAL_EmitterSetFalloff(int handle, float ref, float max, float fac) { (void)handle; (void)ref; (void)max; (void)fac; }
+void YYAL_EmitterSetBus(int handle, int bus) { (void)handle; (void)bus; }
+int YYAL_BusCreate(void) { return next_bus++; }
+void YYAL_BusFree(int handle) { (void)handle; }

@@ -171,7 +171,7 @@ public class TrackTagsWindow : PopupWindow
 		m_removingTags = true;
 		m_dialog = ConfirmDialog.ShowDialog("YesNoDialog", delegate(ConfirmDialog.eResult _result)
 		{
-			if (_result == ConfirmDialog.eResult.BtnMain)
+			if (_result == ConfirmDialog.eResult.Yes)
 			{
 				UndoManager.DoUndoableAction("Remove tags", m_track, delegate
 				{
