@@ -38,4 +38,31 @@ namespace SolbeTec.GUI.Gadgets.Documents
             return (TabPanel as TextEditorPanel)?.DocumentView;
         }
     }
+
+    /// <summary>
+    /// Text tabs on a document that is not a resource's own file (an embedded script, a preview).
+    /// </summary>
+    public static class TextDocumentTabs
+    {
+        /// <summary>
+        /// Opens _contents as the document _document in a new code editor tab of _tabs: read-only
+        /// when asked, in the debugger's view when asked, brought to the front when asked.
+        /// </summary>
+        public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, string _document, string _contents, IDocumentSettings _settings, bool _readOnly, bool _debuggerView = false, bool _activate = true)
+        {
+            var tab = new TextDocumentTabItem(null, null, _document, _readOnly);
+            var panel = new TextEditorPanel();
+            panel.DebuggerView = _debuggerView;
+            panel.Left = GUIMeasurement.ZeroNativePixels;
+            panel.Top = GUIMeasurement.ZeroNativePixels;
+            panel.Right = GUIMeasurement.ZeroNativePixels;
+            panel.Bottom = GUIMeasurement.ZeroNativePixels;
+            panel.DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, null, null, _contents, _settings, _readOnly);
+            tab.TabPanel = panel;
+            _tabs.AddTab(tab);
+            if (_activate)
+                _tabs.ActivateTab(tab);
+            return tab;
+        }
+    }
 }
