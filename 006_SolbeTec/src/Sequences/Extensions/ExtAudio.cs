@@ -170,12 +170,11 @@ namespace SolbeTec.Sequences.Extensions
         }
         
         /// <summary>
-        /// The requested type is ignored. Both supported resource types get the same audio track,
-        /// constructed with true.
+        /// The requested type is ignored. Both supported resource types get the same audio track.
         /// </summary>
         public GMBaseTrack CreateTrack(Type _type) 
         {
-            return new GMAudioTrack(true);
+            return new GMAudioTrack();
         }
 
         /// <inheritdoc />
