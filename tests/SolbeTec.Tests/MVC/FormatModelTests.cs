@@ -42,6 +42,48 @@ namespace SolbeTec.Tests.MVC
 		}
 
 		[Fact]
+		public void SubModelRemovedAndDeletedComesBackOnUndoAndGoesAgainOnRedo()
+		{
+			GMExtensionFile_Model file = SolbeTec.IDE.ModelManager.CreateObject<GMExtensionFile_Model>("GMExtensionFile");
+			GMExtensionFunction_Model function = SolbeTec.IDE.ModelManager.CreateObject<GMExtensionFunction_Model>("GMExtensionFunction");
+			file.functions = new List<GMExtensionFunction_Model> { function };
+
+			MVCUndoAction action = new MVCUndoAction();
+			action.SetDomainObjects(new object[] { file, "not a model" });
+			function.Delete();
+			file.functions = new List<GMExtensionFunction_Model>();
+			action.Context = new UndoContext();
+			action.StoreState();
+
+			action.RestoreState(eRestoreType.Undo);
+			Assert.Same(function, Assert.Single(file.functions));
+			Assert.False(function.deleted);
+			action.RestoreState(eRestoreType.Redo);
+			Assert.Empty(file.functions);
+			Assert.True(function.deleted);
+
+			action.CommitChanges();
+			Assert.False(SolbeTec.IDE.ModelManager.IsObjectRegistered(function.id));
+			file.Destroy();
+		}
+
+		[Fact]
+		public void UndoActionRefusesBadTargetsAndACancelledOneKeepsNothing()
+		{
+			GMCurvePoint_Model point = SolbeTec.IDE.ModelManager.CreateObject<GMCurvePoint_Model>("GMCurvePoint");
+			Assert.Throws<ArgumentException>(() => new MVCUndoAction().SetDomainObjects(3));
+
+			MVCUndoAction action = new MVCUndoAction();
+			action.SetDomainObjects(point);
+			point.x = 2;
+			Assert.Throws<NullReferenceException>(() => action.StoreState()); // no context yet
+			action.Cancel();
+			Assert.False(action.HasChanges());
+			Assert.Throws<NotSupportedException>(() => action.Cancel()); // no longer creating
+			point.Destroy();
+		}
+
+		[Fact]
 		public void ExtensionFileSavedAndLoadedKeepsValuesPerConfig()
 		{
 			GMExtensionFile_Model file = SolbeTec.IDE.ModelManager.CreateObject<GMExtensionFile_Model>("GMExtensionFile");
