@@ -74,11 +74,13 @@ namespace SolbeTec
 
 namespace SolbeTec.GUI
 {
-	/// <summary>A preference read as text by its name (PreferencesManager), empty when unset.</summary>
+	/// <summary>A preference read as text by its name (PreferencesManager), empty when unset or nameless.</summary>
 	internal static class Preferences
 	{
 		internal static string GetPreference(string _name)
 		{
+			if (string.IsNullOrEmpty(_name))
+				return string.Empty;
 			return PreferencesManager.Get<string>(_name, true) ?? string.Empty;
 		}
 	}
