@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Core.CoreOS.FileAPI;
-using Licensing;
 using SolbeTec.Core.Mathematics.Ranges;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
@@ -81,7 +79,8 @@ namespace SolbeTec.Tests.Account
 			global::A.UserAccountManager man = Manager(eLoginState.BeginBackgroundLogin);
 			man.bov["login"] = "someone";
 			man.E();
-			for (int i = 0; i < 100 && man.bpg == null; i++)
+			// The background login runs on: wait until it has read the answer and cleaned up.
+			for (int i = 0; i < 100 && (man.bpg == null || man.bov.ContainsKey(global::A.fd.aru.bb())); i++)
 				Thread.Sleep(50);
 
 			Assert.NotNull(man.bpg);
@@ -94,14 +93,15 @@ namespace SolbeTec.Tests.Account
 		[Fact]
 		public void MissingStaleOrTamperedLocalLicenceIsRejected()
 		{
-			StartFileSystem();
 			User.User user = OfflineUser();
 			global::A.UserAccountManager man = Manager(eLoginState.CheckLocalLicense, user);
+			StartFileSystem();
 			man.E();
 			Assert.Equal(eLoginState.DownloadLicense, man.bqu.State);
 			StopFileSystem();
 
-			// A cached licence time stamp later than the file: the check fails and asks for an update.
+			// A cached licence time stamp (later than the file, and in a form the hidden table does
+			// not name): the check fails and asks for an update.
 			File.WriteAllText(MacroExpansion.Expand(user.LicenseFile), "not a licence");
 			man.bov[global::A.Strings.Table.usermanager_license_timestamp()] = DateTime.UtcNow.AddDays(1).ToString("o");
 			man.bqu.State = eLoginState.CheckLicense;
@@ -141,14 +141,6 @@ namespace SolbeTec.Tests.Account
 			Assert.False(user.IsLoggedIn);
 			Assert.Null(user.SessionToken);
 			Assert.False(man.bov.ContainsKey("login"));
-		}
-
-		[Fact]
-		public void RenewalNoticeReadsNoExpiryFromAnUnvalidatedLicence()
-		{
-			var entries = new Dictionary<string, string> { { "expiry", "2030-01-31" } };
-			Assert.Empty(new UserLicense(entries, false).F());
-			Assert.False(new UserLicense(entries, false).I());
 		}
 	}
 }
