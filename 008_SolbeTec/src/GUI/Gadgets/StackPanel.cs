@@ -63,7 +63,6 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
         /// <summary>Scales the height the panel resizes to (an expand animation); below 0 the natural height is kept.</summary>
         public float ResizeScale
         {
@@ -75,6 +74,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>The natural height of the stacked children, in pixels, before ResizeScale.</summary>
         public float ResizeHeight { get; private set; }
 
+        [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
         public eStackPanelResizeMode ResizeMode
         {
             get { return m_resizeMode; }

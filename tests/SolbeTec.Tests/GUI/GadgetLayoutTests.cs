@@ -1,0 +1,56 @@
+using System.Linq;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Layout;
+using Xunit;
+
+namespace SolbeTec.Tests.GUI
+{
+	/// <summary>Gadgets built from a layout's XML, found by their layout ids and placed by a layout pass.</summary>
+	[Collection("CoreOS SDL")]
+	public class GadgetLayoutTests
+	{
+		private const string Layouts =
+			"<Layout layout_name='GuiTest_Buttons'>" +
+			"<StackPanel layout_id='column' left='10px' top='20px' right='10px' spacing='5px' resize_mode='ResizeHeight'>" +
+			"<ChildGadgets><Button layout_id='ok' width='80px' height='30px'/><Button layout_id='wide' width='50%' height='30px'/></ChildGadgets>" +
+			"</StackPanel>" +
+			"</Layout>";
+
+		[Fact]
+		public void LayoutFromXmlBuildsNamedGadgets()
+		{
+			using var desk = new GuiDesk();
+			desk.RegisterLayouts(Layouts);
+
+			var gadgets = LayoutManager.CreateLayout("GuiTest_Buttons");
+
+			var column = Assert.IsType<StackPanel>(Assert.Single(gadgets));
+			Assert.Equal("column", column.LayoutID.Name);
+			Assert.IsType<Button>(column.FindGadget("ok"));
+			Assert.Same(column.StackedGadgets[1], column.FindGadget("wide"));
+			Assert.Null(column.FindGadget("missing"));
+			Assert.Null(LayoutManager.CreateLayout("GuiTest_NoSuchLayout"));
+		}
+
+		[Fact]
+		public void LayoutPassPlacesGadgetsForTheWindowSize()
+		{
+			using var desk = new GuiDesk();
+			desk.RegisterLayouts(Layouts);
+			var column = (StackPanel)LayoutManager.CreateLayout("GuiTest_Buttons").Single();
+			desk.Window(column, 300, 200);
+			// the next frame: the panel takes the height of its stack
+			desk.Layout();
+
+			rect ok = column.FindGadget("ok").AbsoluteContentRect;
+			rect wide = column.FindGadget("wide").AbsoluteContentRect;
+			// the panel is 280 wide (anchored 10 in from each side); a gadget with no side anchor is centred in it
+			Assert.Equal((110f, 20f, 80f, 30f), (ok.x, ok.y, ok.w, ok.h));
+			// stacked under the first after the spacing, half the panel wide
+			Assert.Equal((80f, 55f, 140f), (wide.x, wide.y, wide.w));
+			Assert.Equal(65f, column.AbsoluteContentRect.h);
+		}
+	}
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Core.CoreOS.Graphics;
+using Core.CoreOS.Library;
+using SolbeTec.Core.Utils;
+using SolbeTec.Graphics;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
+
+namespace SolbeTec.Tests.GUI
+{
+	/// <summary>
+	/// A desktop with the IDE's window manager on it, set up as IDE.Initialise does before the
+	/// signed-configuration check, plus the gadget factory and style table the layouts need. A test
+	/// puts its windows on it and drives them with mouse states as the main loop passes them on.
+	/// </summary>
+	public sealed class GuiDesk : IDisposable
+	{
+		private static readonly object ms_lock = new object();
+		private static bool ms_gadgetsRegistered;
+		private readonly List<GUIBase> m_windows = new List<GUIBase>();
+		private readonly List<string> m_layoutFiles = new List<string>();
+
+		public GuiDesk()
+		{
+			lock (ms_lock)
+			{
+				if (DesktopManager.Current == null)
+				{
+					UserIdleTimeActionManager.Init(() => 0);
+					WeakReferenceUpdateManager.Init();
+					Scene.Initialise();
+					DesktopManager.Current = new Desktop(0, 0, 320, 240, "gui tests", WindowState.Normal);
+				}
+				if (global::SolbeTec.IDE.WindowManager == null)
+				{
+					// IDE.Initialise makes the window manager first of all (behind it lies the gate)
+					typeof(global::SolbeTec.IDE).GetProperty("WindowManager").SetValue(null, new WindowManager());
+					global::SolbeTec.IDE.WindowManager.Initialise();
+				}
+				if (typeof(StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+					StyleManager.Initialise();
+				if (!ms_gadgetsRegistered)
+				{
+					// once, as a plugin loader does for each assembly it loads
+					LayoutManager.RegisterGadgets(typeof(GUIBase).Assembly);
+					ms_gadgetsRegistered = true;
+				}
+			}
+		}
+
+		public WindowManager Manager => global::SolbeTec.IDE.WindowManager;
+
+		/// <summary>Registers a layout file holding _layouts (Layout elements) as the skin's files are.</summary>
+		public void RegisterLayouts(string _layouts)
+		{
+			string path = Path.Combine(Path.GetTempPath(), "gui_desk_" + Guid.NewGuid() + ".xml");
+			File.WriteAllText(path, "<Layouts>" + _layouts + "</Layouts>");
+			m_layoutFiles.Add(path);
+			LayoutManager.RegisterLayoutFile(path);
+		}
+
+		/// <summary>A window of the given size at the desktop's origin, holding _content.</summary>
+		public GUIBase Window(GUIBase _content, float _w = 300, float _h = 200)
+		{
+			var window = new GUIBase("test_window");
+			window.Left = GUIMeasurement.NativePixels(0);
+			window.Top = GUIMeasurement.NativePixels(0);
+			window.Width = GUIMeasurement.NativePixels(_w);
+			window.Height = GUIMeasurement.NativePixels(_h);
+			if (_content != null)
+				window.AddChildGadget(_content);
+			m_windows.Add(window);
+			Manager.AddWindow(window);
+			Layout();
+			return window;
+		}
+
+		public void Layout() => Manager.UpdateLayout(320, 240);
+
+		/// <summary>A press and release of _button at a desktop point, each followed by a layout pass.</summary>
+		public void Click(float _x, float _y, eMouseButtons _button = eMouseButtons.Left)
+		{
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.Off);
+			Manager.HandleMouse((int)_x, (int)_y, _button);
+			Layout();
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.Off);
+			Layout();
+		}
+
+		public void Click(GUIBase _gadget, eMouseButtons _button = eMouseButtons.Left)
+		{
+			rect r = _gadget.AbsoluteContentRect;
+			Click(r.x + r.w / 2, r.y + r.h / 2, _button);
+		}
+
+		public void Dispose()
+		{
+			foreach (var window in m_windows)
+				Manager.RemoveWindow(window);
+			Manager.HandleMouse(-1, -1, eMouseButtons.Off);
+			foreach (var path in m_layoutFiles)
+			{
+				LayoutManager.UnregisterLayoutFile(path);
+				File.Delete(path);
+			}
+		}
+	}
+}
