@@ -380,9 +380,15 @@ namespace SolbeTec.GUI
                 var old = m_mouseOverGadget;
                 m_mouseOverGadget = over;
                 if (old != null && !old.Destroyed)
+                {
+                    old.SysFlags &= ~eSystemFlags.MouseIn;
                     SendRelative(old, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeave(x, y, b));
+                }
                 if (over != null)
+                {
+                    over.SysFlags |= eSystemFlags.MouseIn;
                     SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseEnter(x, y, b));
+                }
             }
 
             var target = m_mouseLockGadget ?? over;
@@ -402,6 +408,8 @@ namespace SolbeTec.GUI
                 bool doubleClick = pressed.HasFlag(eMouseButtons.Left) && over == m_lastClickGadget && (Environment.TickCount - m_lastClickTime) <= DoubleClickTime;
                 m_lastClickGadget = pressed.HasFlag(eMouseButtons.Left) ? over : null;
                 m_lastClickTime = Environment.TickCount;
+                // the gadget keeps the buttons pressed on it (SysFlags) until their release is sent
+                over.SysFlags |= (eSystemFlags)(long)pressed;
                 SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseDown(x, y, b));
                 if (doubleClick)
                 {
@@ -415,7 +423,10 @@ namespace SolbeTec.GUI
                 if (Pressed(_buttons) == eMouseButtons.Off)
                     m_mouseLockGadget = null;
                 if (up != null && !up.Destroyed)
+                {
                     SendRelative(up, _mx, _my, _buttons, (g, x, y, b) => g.MouseUp(x, y, b));
+                    up.SysFlags &= ~(eSystemFlags)(long)released;
+                }
             }
         }
 

@@ -41,6 +41,7 @@ namespace SolbeTec.Tests.GUI
 					typeof(global::SolbeTec.IDE).GetProperty("WindowManager").SetValue(null, new WindowManager());
 					global::SolbeTec.IDE.WindowManager.Initialise();
 				}
+				Language.Initialise();
 				if (typeof(StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
 					StyleManager.Initialise();
 				if (!ms_gadgetsRegistered)

@@ -427,7 +427,7 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         public MenuEntry()
-            : base("menu_entry")
+            : base(eButtonFlags.None, "menu_entry")
         {
             Width = GUIMeasurement.OneHundredPercent;
             OnEnter.DoEveryTime((_x, _y, _b) => IsMouseOver = true);

@@ -92,7 +92,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (_show && m_collapseButton == null && WindowTitleBar != null)
             {
-                m_collapseButton = new Button("dock_item_collapse_button");
+                m_collapseButton = new Button(eButtonFlags.None, "dock_item_collapse_button");
                 m_collapseButton.Right = GUIMeasurement.ZeroNativePixels;
                 m_collapseButton.OnButtonClick.DoEveryTime(() => Container?.DockItemCollapseClick(this));
                 WindowTitleBar.AddGadget(m_collapseButton);

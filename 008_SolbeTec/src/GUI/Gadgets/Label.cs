@@ -93,6 +93,9 @@ namespace SolbeTec.GUI.Gadgets
             Type = "label";
             HandleMouseEvents = false;
             Init(_caption);
+            // a label made with its text takes the text's size, as one given it later does
+            if (!string.IsNullOrEmpty(_caption))
+                ResizeToText();
             OnRender.DoEveryTime(RenderEvent);
             OnLayoutUpdate.DoEveryTime(LayoutUpdateEvent);
             OnMouseLeftDoubleClick.DoEveryTime(DoubleClickEvent);

@@ -85,7 +85,7 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         public MenuBarEntry()
-            : base("menu_bar_entry")
+            : base(eButtonFlags.None, "menu_bar_entry")
         {
             OnButtonClick.DoEveryTime(OpenMenu);
         }

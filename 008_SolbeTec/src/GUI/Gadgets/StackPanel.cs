@@ -145,7 +145,7 @@ namespace SolbeTec.GUI.Gadgets
             float pos = 0, line = 0, lineSize = 0, across = 0;
             foreach (var child in ChildGadgets)
             {
-                if (child.Destroyed || (child.Disabled && child.RequestDisabled))
+                if (child.Destroyed || child.RequestDisabled)
                     continue;
 
                 EarlyUpdateChildGadget(child, true, false);

@@ -88,7 +88,7 @@ namespace SolbeTec.GUI.Gadgets
                 m_flags = value;
                 if (value.HasFlag(eTabControlFlags.AddButton) && m_addTab == null)
                 {
-                    m_addTab = new Button("tab_add_button");
+                    m_addTab = new Button(eButtonFlags.None, "tab_add_button");
                     m_addTab.OnButtonClick.DoEveryTime(() =>
                     {
                         var tab = AddTab();
@@ -376,10 +376,12 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         public TabItem()
-            : base("tab_item")
+            : base(eButtonFlags.ToggleButton, "tab_item")
         {
             CreateTabPanel(true);
             OnButtonDown.DoEveryTime(() => ActivateTab());
+            // a click on the active tab (a toggle) keeps it shown pressed
+            OnButtonUp.DoEveryTime(() => ActivateTab());
             OnMouseLeftDoubleClick.DoEveryTime((_x, _y, _b) =>
             {
                 if (AllowEditTitle)
@@ -461,7 +463,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (_enable && m_closeButton == null)
             {
-                m_closeButton = new Button("tab_close_button");
+                m_closeButton = new Button(eButtonFlags.None, "tab_close_button");
                 m_closeButton.Right = GUIMeasurement.ZeroNativePixels;
                 m_closeButton.Top = GUIMeasurement.ZeroNativePixels;
                 m_closeButton.Bottom = GUIMeasurement.ZeroNativePixels;

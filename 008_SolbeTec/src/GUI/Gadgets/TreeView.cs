@@ -454,7 +454,7 @@ namespace SolbeTec.GUI.Gadgets
             });
             base.AddChildGadget(NodeRow, -1);
 
-            ExpandCollapseNode = new Button("tree_node_expand");
+            ExpandCollapseNode = new Button(eButtonFlags.None, "tree_node_expand");
             ExpandCollapseNode.Width = GUIMeasurement.DpiPixels(ExpandCollapseNodeSize);
             ExpandCollapseNode.Height = GUIMeasurement.DpiPixels(ExpandCollapseNodeSize);
             ExpandCollapseNode.OnButtonClick.DoEveryTime(() => Expanded = !Expanded);

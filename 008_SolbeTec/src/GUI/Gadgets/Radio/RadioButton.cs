@@ -16,7 +16,7 @@ namespace SolbeTec.GUI.Gadgets.Radio
 
         //---------------------------------------------------------------------------
         public RadioButton()
-            : base("radio_button")
+            : base(eButtonFlags.None, "radio_button")
         {
             OnButtonClick.DoEveryTime(() => Selected = true);
         }
