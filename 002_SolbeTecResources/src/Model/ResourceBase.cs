@@ -82,7 +82,9 @@ namespace SolbeTec.Resources
 		public Action<ResourceBase> OnPendingRefresh;
 		#endregion
 
-		public ResourceBase() { }
+		// The adapter is made with the resource (it may give a new resource its defaults, e.g. a
+		// track's name), not on first use after the resource was named or loaded.
+		public ResourceBase() { adapter<object>(); }
 
 		#region Serialised identity
 		[DataMember]

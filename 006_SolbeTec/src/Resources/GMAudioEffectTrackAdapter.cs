@@ -21,7 +21,7 @@ namespace SolbeTec.Resources
     /// Adapter for a track that animates the parameters of one audio effect, one channel per effect
     /// parameter, with key points cached per channel.
     /// </summary>
-    internal class GMAudioEffectTrackAdapter : GMParameterTrackAdapter
+    public class GMAudioEffectTrackAdapter : GMParameterTrackAdapter
     {
         #region Fields
         /// <summary>

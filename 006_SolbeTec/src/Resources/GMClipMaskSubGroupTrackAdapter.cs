@@ -9,7 +9,7 @@ namespace SolbeTec.Resources
     /// Sub-group under a clip mask track: it keeps group behaviour but cannot be reordered,
     /// modified or renamed.
     /// </summary>
-    class GMClipMaskSubGroupTrackAdapter : GMGroupTrackAdapter
+    public class GMClipMaskSubGroupTrackAdapter : GMGroupTrackAdapter
     {
         public override bool allowReorder => false;
         public override bool allowModify => false;

@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.Linq;
+using SolbeTec.Resources;
+using Xunit;
+
+namespace SolbeTec.Tests.Sequences
+{
+	// A real track added to a sequence the way the dope sheet's "add track" picker does, keyed
+	// through its adapter (as the dope sheet and canvas do) and read back between and beyond its keys.
+	public class SequenceTrackTests
+	{
+		public SequenceTrackTests() => SequenceEditing.Load();
+
+		static (GMSequence seq, GMRealTrack track) NewTrack(string _name)
+		{
+			var seq = new GMSequence { name = "seq_test", length = 60 };
+			var track = (GMRealTrack)seq.adapter<GMSequenceAdapter>().createTrack(typeof(float));
+			track.name = _name;
+			// the picker appends the new track and gives the list back to the sequence
+			var tracks = seq.tracks;
+			tracks.Add(track);
+			seq.tracks = tracks;
+			return (seq, track);
+		}
+
+		[Fact]
+		public void KeysAreInterpolatedBetweenAndHeldBeyond()
+		{
+			var (seq, track) = NewTrack("x");
+			var adapter = track.adapter<GMRealTrackAdapter>();
+			adapter.setKeyframe(10, 0, 0f, false);
+			adapter.setKeyframe(20, 0, 40f, false);
+
+			Assert.Same(track, seq.tracks.Single());
+			Assert.Equal(new[] { 10f, 20f }, track.keyframes.GetKeyframes().Select(k => k.Key));
+			Assert.Equal(10f, adapter.evalValue<float>(0, 12.5f, seq.length, -1f));
+			Assert.Equal(0f, adapter.evalValue<float>(0, 2f, seq.length, -1f));
+			Assert.Equal(40f, adapter.evalValue<float>(0, 50f, seq.length, -1f));
+
+			// stepped tracks hold each key's value until the next
+			track.interpolation = eInterpolationMode.None;
+			Assert.Equal(0f, adapter.evalValue<float>(0, 19f, seq.length, -1f));
+			// a key set again at the same place replaces its value
+			adapter.setKeyframe(20, 0, 8f, false);
+			Assert.Equal(8f, adapter.evalValue<float>(0, 25f, seq.length, -1f));
+			Assert.Equal(2, track.keyframes.GetKeyframes().Count);
+		}
+
+		[Fact]
+		public void RenamedTrackIsFoundUnderItsNewNameAndTheChangeIsRaised()
+		{
+			var (seq, track) = NewTrack("x");
+			var sequence = seq.adapter<GMSequenceAdapter>();
+			Assert.Same(track, sequence.getRootTrackByName("x"));
+			var changes = new List<string>();
+			track.adapter<GMTrackAdapter>().StartWatchingForChange((_s, _p) => changes.Add(_p));
+
+			track.name = "y";
+
+			Assert.Contains("name", changes);
+			Assert.Same(track, sequence.getRootTrackByName("y"));
+			Assert.Null(sequence.getRootTrackByName("x"));
+		}
+
+		[Fact]
+		public void MovedKeyKeepsItsValueAndLength()
+		{
+			var (seq, track) = NewTrack("x");
+			var adapter = track.adapter<GMRealTrackAdapter>();
+			adapter.setKeyframe(10, 0, 5f, false, 3f);
+			adapter.setKeyframe(30, 0, 7f, false);
+
+			adapter.moveKeyframe(track.keyframes.GetThisOrNull(10), 40);
+
+			var keys = track.keyframes.Keyframes;
+			Assert.Equal(new[] { 30f, 40f }, keys.Select(k => k.Key));
+			Assert.Equal((5f, 3f), (keys[1].Channels[0].RealValue, keys[1].Length));
+			Assert.Equal(6f, adapter.evalValue<float>(0, 35f, seq.length, -1f));
+		}
+	}
+}
