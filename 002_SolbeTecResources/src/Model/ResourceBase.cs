@@ -83,8 +83,9 @@ namespace SolbeTec.Resources
 		#endregion
 
 		// The adapter is made with the resource (it may give a new resource its defaults, e.g. a
-		// track's name), not on first use after the resource was named or loaded.
-		public ResourceBase() { adapter<object>(); }
+		// track's name), not on first use after the resource was named or loaded; the parts a new
+		// resource starts with report to it as a loaded one's do.
+		public ResourceBase() { SetIChangeableOwners(); adapter<object>(); }
 
 		#region Serialised identity
 		[DataMember]
