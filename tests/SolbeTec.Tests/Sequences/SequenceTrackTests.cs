@@ -44,6 +44,12 @@ namespace SolbeTec.Tests.Sequences
 			adapter.setKeyframe(20, 0, 8f, false);
 			Assert.Equal(8f, adapter.evalValue<float>(0, 25f, seq.length, -1f));
 			Assert.Equal(2, track.keyframes.GetKeyframes().Count);
+
+			// a disabled track gives the caller's default; enabled again, its keys
+			Assert.True(adapter.addModifier(new DisableModifier()));
+			Assert.Equal(-1f, adapter.evalValue<float>(0, 25f, seq.length, -1f));
+			Assert.True(adapter.removeModifier<DisableModifier>());
+			Assert.Equal(8f, adapter.evalValue<float>(0, 25f, seq.length, -1f));
 		}
 
 		[Fact]
