@@ -82,7 +82,10 @@ namespace SolbeTec.Resources
 		public Action<ResourceBase> OnPendingRefresh;
 		#endregion
 
-		public ResourceBase() { }
+		// The adapter is made with the resource (it may give a new resource its defaults, e.g. a
+		// track's name), not on first use after the resource was named or loaded; the parts a new
+		// resource starts with report to it as a loaded one's do.
+		public ResourceBase() { SetIChangeableOwners(); adapter<object>(); }
 
 		#region Serialised identity
 		[DataMember]
