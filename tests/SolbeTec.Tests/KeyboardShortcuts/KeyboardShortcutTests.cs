@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
+using SolbeTec.KeyboardShortcuts;
+using Xunit;
+
+namespace SolbeTec.Tests.KeyboardShortcuts
+{
+	public class KeyboardShortcutTests
+	{
+		private const KeyModifiers Ctrl = KeyModifiers.LeftControl;
+
+		/// <summary>A key going down and up as the keyboard manager passes it on when no gadget takes it.</summary>
+		private static void Press(Key _key, KeyModifiers _mods)
+		{
+			KeyboardShortcutManager.KeyDown(_key, _mods, false);
+			KeyboardShortcutManager.ExecuteShortcut(null, _key, _mods);
+			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+		}
+
+		[Fact]
+		public void A_remapped_and_saved_shortcut_loads_back_and_fires_its_command()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "shortcuts-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			if (!MacroExpansion.IsReady())
+				MacroExpansion.Initialise();
+			MacroExpansion.Add("user_directory", dir);
+
+			var hotkey = new Hotkey("Tests.OpenThing", "Tests.OpenThing", new[] { new HotkeyCombo(Key.J, Ctrl) });
+			var collection = new HotkeyCollection("Shortcut tests", hotkey);
+			int fired = 0;
+			var shortcut = new GlobalShortcut(hotkey.Name, () => fired++);
+			Assert.True(KeyboardShortcutManager.AddHotkeyCollection(collection));
+			KeyboardShortcutManager.RegisterShortcut(shortcut);
+			KeyboardShortcutManager.ClearState();
+			try
+			{
+				// the user's remaps (none yet), then the key remapped in the keys dialog
+				KeyboardShortcutManager.LoadRemaps();
+				KeyboardShortcutManager.RemapHotkey(hotkey, new HotkeyCombo(Key.K, Ctrl));
+				KeyboardShortcutManager.SaveRemappedHotkeysToFile();
+				Assert.True(File.Exists(Path.Combine(dir, "remapped_hotkeys.json")));
+
+				// the next start: nothing remapped in memory, the file gives the remap back
+				KeyboardShortcutManager.RemapCollection = new RemapCollection();
+				hotkey.Chords = hotkey.DefaultChords;
+				KeyboardShortcutManager.LoadRemaps();
+				Assert.Equal(new HotkeyCombo(Key.K, Ctrl), Assert.Single(hotkey.Chords));
+
+				Press(Key.J, Ctrl);
+				Assert.Equal(0, fired);
+				KeyboardShortcutManager.KeyDown(Key.K, Ctrl, false);
+				Assert.True(KeyboardShortcutManager.IsComboPressed("CTRL+K", true));
+				Assert.False(KeyboardShortcutManager.IsComboPressed("CTRL+J"));
+				KeyboardShortcutManager.ExecuteShortcut(null, Key.K, Ctrl);
+				KeyboardShortcutManager.KeyUp(Key.K, KeyModifiers.None);
+				Assert.Equal(1, fired);
+			}
+			finally
+			{
+				KeyboardShortcutManager.UnregisterShortcut(shortcut);
+				KeyboardShortcutManager.RemoveHotkeyCollection(collection);
+				KeyboardShortcutManager.RemapCollection = new RemapCollection();
+				KeyboardShortcutManager.ClearState();
+				Directory.Delete(dir, true);
+			}
+		}
+	}
+}
