@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Core.CoreOS.FileAPI;
+using SolbeTec.Core.Utils.FileAPI;
+using SolbeTec.FileAPI;
+using SolbeTec.Resources;
+using Xunit;
+
+namespace SolbeTec.Tests.GoTo
+{
+	/// <summary>
+	/// A small project opened as the IDE's current one: a script defining a function, an object and
+	/// a sprite. Disposing closes it and deletes its folder.
+	/// </summary>
+	internal sealed class IdeProject : IDisposable
+	{
+		private sealed class NoModules : ILicenseModulesSource
+		{
+			public IEnumerable<string> Modules => Enumerable.Empty<string>();
+		}
+
+		public const string ScriptCode = "function player_jump(_height)\n{\n\treturn _height * 2;\n}\n";
+
+		public readonly string Dir;
+		public readonly GMProject Project;
+
+		private static string Link(string _name, string _path) => $"{{ \"name\": \"{_name}\", \"path\": \"{_path}\" }}";
+
+		private void Write(string _rel, string _text)
+		{
+			string file = Path.Combine(Dir, _rel);
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, _text);
+		}
+
+		public IdeProject()
+		{
+			// as at start-up, the IDE class is set up before there is a file system
+			FileSystem.Initialise(null);
+			RuntimeHelpers.RunClassConstructor(typeof(SolbeTec.IDE).TypeHandle);
+			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
+			FileIO.SetDefaultFileFunctions();
+			MessageIO.SetDefaultMessageFunctions();
+			ResourceInfo.FindAllResources();
+			GMProject.LicenseModules = new NoModules();
+			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
+			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",
+  ""resources"": [
+    {{ ""id"": {Link("scr_player_move", "scripts/scr_player_move/scr_player_move.yy")}, ""order"": 0 }},
+    {{ ""id"": {Link("obj_player", "objects/obj_player/obj_player.yy")}, ""order"": 1 }},
+    {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }} ],
+  ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
+  ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
+			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
+  ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
+			Write("scripts/scr_player_move/scr_player_move.gml", ScriptCode);
+			Write("objects/obj_player/obj_player.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_player"",
+  ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
+  ""parent"": {Link("Game", "Game.yyp")} }}");
+			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
+  ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
+
+			var done = new ManualResetEventSlim();
+			GMProject loaded = null;
+			Assert.True(ProjectInfo.LoadProject(Path.Combine(Dir, "Game.yyp"), true,
+				r => { loaded = r as GMProject; done.Set(); }, (r, p) => { }, r => done.Set()));
+			Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "load did not finish");
+			Assert.True(SpinWait.SpinUntil(() => ProjectInfo.Loading == null, 5000));
+			Project = loaded;
+			Assert.NotNull(Project);
+			SolbeTec.IDE.LoadProjectComplete();
+		}
+
+		public void Dispose()
+		{
+			SolbeTec.IDE.CloseProjectImmediate();
+			try { Directory.Delete(Dir, true); } catch (IOException) { }
+		}
+	}
+}
