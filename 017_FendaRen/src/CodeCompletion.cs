@@ -61,6 +61,8 @@ namespace FendaRen
                 }
                 end = System.Math.Min(pos.Column, line.Length);
                 candidate = line.Substring(start, end - start);
+                // the line before the word: a definition reads "obj." there as the word's owner
+                context = line.Substring(0, start);
             }
             if (candidate == null || (provider != null && candidate.Length < provider.MinCandidateLength))
             {

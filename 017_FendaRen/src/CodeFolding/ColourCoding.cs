@@ -117,7 +117,7 @@ namespace FendaRen.CodeFolding
                         i++;
                     }
                     string word = _text.Substring(start, i - start);
-                    string context = start > 0 && _text[start - 1] == '.' ? Context(_text, start - 1) : null;
+                    string context = start > 0 && _text[start - 1] == '.' ? Context(_text, start - 1) : "";
                     eSymbolType symbol = SymbolFinder.GetSymbolType(word, context, _doc, start, _lineNum);
                     spans.Add(new ColourSpan(start, i - start, symbol.GetColourType()));
                 }

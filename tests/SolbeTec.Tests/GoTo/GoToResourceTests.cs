@@ -20,9 +20,9 @@ namespace SolbeTec.Tests.GoTo
 		{
 			string prefs = Path.Combine(Path.GetTempPath(), "goto-prefs-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(prefs);
+			IdeProject.SetUpIde();
 			using var project = new IdeProject();
 			PreferencesManager.Initialise(prefs);
-			SolbeTec.Core.Utils.Language.Initialise();
 			// the asset types the IDE's resource plugin describes
 			foreach (Type type in new[] { typeof(GMScript), typeof(GMObject), typeof(GMSprite) })
 			{

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Core.CoreOS.FileAPI;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Resources;
@@ -37,12 +38,17 @@ namespace SolbeTec.Tests.GoTo
 			File.WriteAllText(file, _text);
 		}
 
-		public IdeProject()
+		/// <summary>As at start-up: the IDE class is set up before there is a file system, then the file system and languages.</summary>
+		public static void SetUpIde()
 		{
-			// as at start-up, the IDE class is set up before there is a file system
+			Language.Initialise();
 			FileSystem.Initialise(null);
 			RuntimeHelpers.RunClassConstructor(typeof(SolbeTec.IDE).TypeHandle);
 			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
+		}
+
+		public IdeProject()
+		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
 			ResourceInfo.FindAllResources();
@@ -64,6 +70,10 @@ namespace SolbeTec.Tests.GoTo
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
   ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
 
+			// the macros the IDE sets at start-up and as it opens a project
+			if (!MacroExpansion.IsReady())
+				DefaultMacros.RegisterDefaultMacros();
+			DefaultMacros.SetProjectFileNameMacros(Path.Combine(Dir, "Game.yyp"));
 			var done = new ManualResetEventSlim();
 			GMProject loaded = null;
 			Assert.True(ProjectInfo.LoadProject(Path.Combine(Dir, "Game.yyp"), true,
