@@ -61,5 +61,29 @@ namespace SolbeTec.Tests.IDE
 			Assert.Equal("http://127.0.0.1:1/runtime-2.1.0.5.zip", beta[1].Location);
 			Assert.Empty(RuntimeFeedManager.GetRuntimeList("Master"));
 		}
+
+		[Fact]
+		public void UnreadableFeedListKeepsMasterAndOldRuntimesAreDropped()
+		{
+			MacroExpansion.Add("runtimeURI", "http://127.0.0.1:1/master.rss");
+			MacroExpansion.Add("runtimeBaseLocation", Path.Combine(m_dir, "Runtimes"));
+			File.WriteAllText(Path.Combine(m_dir, "runtime_feeds.json"), "{ not json");
+			RuntimeFeedManager.RuntimeFeeds = new Dictionary<string, List<RuntimeEntry>>();
+			RuntimeFeedManager.RuntimeFeedURLs = new Dictionary<string, string>();
+			RuntimeFeedManager.LoadFeedData();
+			Assert.Equal(new[] { "http://127.0.0.1:1/master.rss" }, RuntimeFeedManager.GetRuntimeURLS());
+
+			// At or below the IDE's minimum a runtime is kept only when it is installed.
+			Directory.CreateDirectory(Path.Combine(m_dir, "Runtimes", "runtime-2.0.0.1"));
+			Version minimum = SolbeTec.IDE.MinimumRuntimeVersion;
+			SolbeTec.IDE.MinimumRuntimeVersion = new Version(2, 1);
+			try
+			{
+				var list = new List<RuntimeEntry> { new RuntimeEntry { Version = new Version(2, 0, 0, 1) }, new RuntimeEntry { Version = new Version(2, 0, 5, 0) }, new RuntimeEntry { Version = new Version(2, 1, 0, 1) } };
+				RuntimeFeedManager.SetRuntimeList("http://127.0.0.1:1/master.rss", list);
+			}
+			finally { SolbeTec.IDE.MinimumRuntimeVersion = minimum; }
+			Assert.Equal(new[] { new Version(2, 0, 0, 1), new Version(2, 1, 0, 1) }, RuntimeFeedManager.GetRuntimeList("Master").Select(_r => _r.Version));
+		}
 	}
 }

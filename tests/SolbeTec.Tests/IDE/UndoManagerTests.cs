@@ -35,8 +35,8 @@ namespace SolbeTec.Tests.IDE
 			try { Directory.Delete(m_dir, true); } catch (IOException) { }
 		}
 
-		[Fact]
-		public void ResourceChangeIsUndoneAndRedone()
+		/// <summary>Opens a project holding one object, obj_a.</summary>
+		private GMObject LoadObject(out GMProject _project)
 		{
 			IdeSetUp.ScanResources();
 			File.WriteAllText(Path.Combine(m_dir, "Undo.yyp"), @"{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Undo"",
@@ -52,7 +52,14 @@ namespace SolbeTec.Tests.IDE
 			// File requests finish when the main loop ticks the file system.
 			Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return loaded.IsSet; }, 30000), "project did not load");
 			Assert.True(SpinWait.SpinUntil(() => ProjectInfo.Loading == null, 5000));
-			var obj = (GMObject)project.FindResourceByName("obj_a");
+			_project = project;
+			return (GMObject)project.FindResourceByName("obj_a");
+		}
+
+		[Fact]
+		public void ResourceChangeIsUndoneAndRedone()
+		{
+			GMObject obj = LoadObject(out GMProject project);
 			var editor = new Editor(obj);
 			UndoManager.SetContext(editor);
 
@@ -67,6 +74,17 @@ namespace SolbeTec.Tests.IDE
 			project.ProjectUndo.Redo(UndoManager.GetParentContext());
 			Assert.True(obj.solid);
 			GC.KeepAlive(editor);
+		}
+
+		[Fact]
+		public void EditWithNoEditorInFocusIsMadeButNotRecorded()
+		{
+			GMObject obj = LoadObject(out GMProject project);
+			UndoManager.SetContext(null);
+
+			Assert.Equal(Guid.Empty, UndoManager.DoUndoableAction("Solid", obj, () => obj.solid = true));
+			Assert.True(obj.solid);
+			Assert.DoesNotContain(project.ProjectUndo.ReadStack(obj), _c => _c.Description == "Solid");
 		}
 	}
 }
