@@ -1185,8 +1185,8 @@ internal sealed class SemanticTokensVisitor : IExpressionVisitor<GmlType>
             case TokenType.GreaterThan:
             case TokenType.LessThanOrEqual:
             case TokenType.LessThan:
-            case TokenType.And:
-            case TokenType.Or:
+            case TokenType.ConditionalAnd:
+            case TokenType.ConditionalOr:
             case TokenType.Xor:
                 _ = expression.Left.Accept(this);
                 _ = expression.Right.Accept(this);

@@ -80,7 +80,7 @@ namespace DalroMex.Feather
             return Parameters.FirstOrDefault(x => x.Name == ident && !x.Index.HasValue);
         }
 
-        public NamedParameter AddParameter(Token ident, int? index)
+        public NamedParameter AddParameter(Token ident, int? index = null)
         {
             // This is always true. Every parameter reached through "argument" is therefore marked
             // optional below.
@@ -624,6 +624,28 @@ namespace DalroMex.Feather
             this.NameToken = nameToken ?? throw new ArgumentNullException(nameof(nameToken));
             this.BodyTokens = bodyTokens ?? throw new ArgumentNullException(nameof(bodyTokens));
             this.DeclarationCount = declarationCount;
+        }
+
+        /// <summary>
+        /// Visits the macro's body, parsed as the code it stands for where the macro is used.
+        /// </summary>
+        public T Accept<T>(DalroMex.Feather.GML.Parser.Visitors.IExpressionVisitor<T> visitor)
+        {
+            return ParseBody(this.BodyTokens, this.NameToken).Accept(visitor);
+        }
+
+        /// <summary>
+        /// Parses a macro's body tokens as one statement (an expression stands as one); the body ends at an end of stream.
+        /// </summary>
+        public static DalroMex.Feather.GML.Parser.Expressions.Expression ParseBody(IReadOnlyList<Token> bodyTokens, Token nameToken)
+        {
+            Token last = bodyTokens.Count > 0 ? bodyTokens[bodyTokens.Count - 1] : nameToken;
+            var tokens = new List<Token>(bodyTokens)
+            {
+                new Token(TokenType.EndOfStream, "", "", last.Resource, last.Line, last.Column + (last.Value?.Length ?? 0), last.Position + (last.Value?.Length ?? 0))
+            };
+            var parser = new DalroMex.Feather.GML.Parser.Parser(tokens, new LintMessageCollection());
+            return parser.ParseStatement(false);
         }
     }
 }

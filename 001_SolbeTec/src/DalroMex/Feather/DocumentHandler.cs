@@ -90,7 +90,7 @@ namespace DalroMex.Feather
 		/// </summary>
 		/// <param name="path">Relative or absolute path to the file to check for existence.</param>
 		/// <returns><c>true</c> if path points to a file that exists, otherwise <c>false</c>.</returns>
-		private static bool SafeAndFastPathFileExists(string path) => Core.CoreOS.System.Platform.OSType == PlatformType.Windows_OS ? PathFileExists(path) : FileIO.CheckFileExists(path); // use WIN32 API on windows as it's faster
+		private static bool SafeAndFastPathFileExists(string path) => Core.CoreOS.System.Platform.OSType == Core.CoreOS.System.OSType.Windows ? PathFileExists(path) : FileIO.CheckFileExists(path); // use WIN32 API on windows as it's faster
 			
 		/// <summary>
 		/// Handler for a script that is open in the code editor; reads and writes go straight to

@@ -407,14 +407,14 @@ namespace DalroMex.Feather
 		
 		private DocumentView GetActiveDocumentView()
 		{
-			return ((Ide.WindowManager.ActiveWindow as DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as TextEditorPanel)?.DocumentView;
+			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as TextEditorPanel)?.DocumentView;
 		}
 
 		/// <summary>
 		/// Jumps to the next occurrence of a given part of the codebase
 		/// </summary>
 		[Function("enumerate_references", "", "Enumerate through all references of a variable", "command")]
-		[InputDefault("F3", Level = eInputLevel.Modify)]
+		[InputDefault("F3", Level = eInputLevel.Local)]
 		public void EnumerateReferences()
 		{
 			if (this.Project == null) {
@@ -447,7 +447,7 @@ namespace DalroMex.Feather
 		/// Prints all references to the variable under the cursor to the search output window.
 		/// </summary>
 		[Function("find_all_references", "", "Prints all references to a variable to the Search Output window", "command")]
-		[InputDefault("SHIFT+F3", Level = eInputLevel.Modify)]
+		[InputDefault("SHIFT+F3", Level = eInputLevel.Local)]
 		public void OutputFindAllReferences()
 		{
 			if (this.Project == null) {
@@ -468,7 +468,7 @@ namespace DalroMex.Feather
 		}
 
 		[Function("rename_identifier", "", "Renames an identifier", "command")]
-		[SolbeTec.Plugins.Attributes.InputDefault("CTRL+SHIFT+R", Level = eInputLevel.Modify)]
+		[SolbeTec.Plugins.Attributes.InputDefault("CTRL+SHIFT+R", Level = eInputLevel.Local)]
 		public void HandleRenameVariableIdentifier()
 		{
 			if (this.Project == null) {

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DalroMex.Feather.GML.Rewriting;
@@ -213,7 +215,7 @@ namespace DalroMex.Feather
 		private void HookResourceModificationWatch(ResourceBase resource)
 		{
 			resource.StartWatchingForChange(Resource_NameChanged, nameof(ResourceBase.name));
-			resource.StartWatchingForChange(Resource_DocumentChanged, nameof(ResourceBase.document));
+			resource.StartWatchingForChange(Resource_DocumentChanged, "document");
 			resource.OnRefreshed += Resource_OnRefreshed;
 			if (resource is GMObject)
 			{   // Fire for any property on a GMObject if an entire event group or the properties are changed

@@ -25,7 +25,7 @@ namespace DalroMex.Feather
 		/// </summary>
 		static FileCache()
 		{
-			FileAPI.FileSystem.OnFilesChanged += HandleOnFilesChanged;
+			SolbeTec.FileAPI.FileSystem.OnFilesChanged.DoEveryTime(HandleOnFilesChanged);
 			SolbeTec.IDE.OnProjectClosed += Clear;
 		}
 		
@@ -100,7 +100,7 @@ namespace DalroMex.Feather
 				// picked up as external changes, and resumed only if it was on before.
 				ProjectInfo.PauseFileWatcher(true);
 			}
-			action.End(ignorePauseWatcher: true);
+			action.End(_ignorePauseWatcher: true);
 			if (watcherEnabled) {
 				ProjectInfo.PauseFileWatcher(false);
 			}

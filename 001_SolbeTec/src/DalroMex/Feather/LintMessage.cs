@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
+using Graphics;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.Utility;
 using SolbeTec.Resources;
@@ -67,7 +68,7 @@ public sealed class LintMessage : IDisposable
                     iconImageRef = ImageManager.Load
                     (
                         path,
-                        ( ImageRef image, bool success ) =>
+                        ( ImageRef image, bool success, bool _, irect _ ) =>
                         {
                             if ( success && image is not null )
                             {

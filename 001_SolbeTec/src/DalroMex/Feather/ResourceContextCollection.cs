@@ -98,6 +98,8 @@ public sealed class ResourceContextCollection : IReadOnlyList<ResourceContext> {
     /// <summary>
     /// Tries to get a context for an event for a given game maker object.
     /// </summary>
+    public bool TryGetEvent(ResourceBase gmObject, int eventtype, out ResourceContext eventContext) => TryGetEvent(gmObject, eventtype, null, out eventContext);
+
     public bool TryGetEvent(ResourceBase gmObject, int eventtype, int? enumb, out ResourceContext eventContext) {
         // Linear scan over every context; returns the first event whose container's parent is
         // gmObject by reference and whose type matches.

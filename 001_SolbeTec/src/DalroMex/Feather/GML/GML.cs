@@ -31,6 +31,12 @@ namespace DalroMex.Feather.GML {
 		[System.Xml.Serialization.XmlAttribute]
 		public bool Instance { get; set; }
 
+		/// <summary>
+		/// Whether the variable names a kind of asset (a resource class), so an argument of that type may name an asset to create.
+		/// </summary>
+		[System.Xml.Serialization.XmlAttribute]
+		public bool ResourceClass { get; set; }
+
 		[System.Xml.Serialization.XmlAttribute]
 		public int MaxIndex { get; set; }
 
@@ -56,7 +62,7 @@ namespace DalroMex.Feather.GML {
 		/// read is expected to mean all locales.
 		/// </summary>
 		public bool ShouldSerializeLocale() {
-			return Locale != GmlLocale.AllLocales;
+			return Locale != GmlLocale.None;
 		}
 
 		public Rule.Compiler.GmlType ToRuntimeType() {
@@ -74,7 +80,7 @@ namespace DalroMex.Feather.GML {
 			// The type string for completion is the resolved type lowercased. Name is passed as
 			// given and may be null if the XML lacks the attribute.
 			return new CodeCompItem(
-				(Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Variable,
+				(FendaRen.Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Variable,
 				value.Name, "", string.Join(",", value.Type).ToLowerInvariant()
 			);
 		}
@@ -134,7 +140,7 @@ namespace DalroMex.Feather.GML {
 		}
 
 		public bool ShouldSerializeLocale() {
-			return Locale != GmlLocale.AllLocales;
+			return Locale != GmlLocale.None;
 		}
 
 		public Rule.Compiler.GmlType ToRuntimeType() {
@@ -151,7 +157,7 @@ namespace DalroMex.Feather.GML {
 				throw new ArgumentNullException(nameof(value));
 			}
 			return new CodeCompItem(
-				(Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Constant,
+				(FendaRen.Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Constant,
 				value.Name, "", string.Join(",", value.Type).ToLowerInvariant()
 			);
 		}
@@ -202,7 +208,7 @@ namespace DalroMex.Feather.GML {
 		public string Description { get; set; }
 		
 		public bool ShouldSerializeLocale() {
-			return Locale != GmlLocale.AllLocales;
+			return Locale != GmlLocale.None;
 		}
 		
 		public static FendaRen.CodeCompItem ToCodeCompItem(GMLSpecStructureField value) {
@@ -210,7 +216,7 @@ namespace DalroMex.Feather.GML {
 				throw new ArgumentNullException(nameof(value));
 			}
 			return new CodeCompItem(
-				(Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Field,
+				(FendaRen.Config.eSymbolType) BuiltInGMLTypeCodeCompItemType.Field,
 				value.Name, "", string.Join(",", value.Type).ToLowerInvariant()
 			);
 		}

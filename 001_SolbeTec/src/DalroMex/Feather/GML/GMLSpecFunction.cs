@@ -103,7 +103,7 @@ namespace DalroMex.Feather.GML
             }
 
             return new CodeCompItem(
-                FendaRen.Config.eSymbolType.Function,
+                FendaRen.Config.eSymbolType.eFunction,
                 value.Name,
                 "(" + string.Join(",", value.Parameters.Select(x => x.Name)).ToLowerInvariant() + ")",
                 value.ReturnType.ToString().ToLowerInvariant()

@@ -65,7 +65,7 @@ namespace DalroMex.Feather.Rule
                 return false;
 
             // Early catch, the default Draw event always has something to inherit.
-            if (event_.eventType is (int)GMEvent.EventType.Draw && event_.eventNum == 0)
+            if (event_.eventType is (int)SolbeTec.eEventType.Draw && event_.eventNum == 0)
                 return true;
 
             // The object itself is skipped; only ancestors count, since an event always matches

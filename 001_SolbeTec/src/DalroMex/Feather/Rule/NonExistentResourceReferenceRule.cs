@@ -57,7 +57,7 @@ namespace DalroMex.Feather.Rule
 			var ev = Context.Container as GMEvent;
 			// A collision event pushes the collided object first so it sits beneath 'self' and
 			// becomes OtherContext.
-			if (ev != null && ev.eventType == GMEvent.EventType.Collision && ev.collisionObjectId != null && Context.Project.Contexts.TryGetObject(ev.collisionObjectId, out var collisionContext))
+			if (ev != null && ev.eventType == GMEvent.EV_COLLISION && ev.collisionObjectId != null && Context.Project.Contexts.TryGetObject(ev.collisionObjectId, out var collisionContext))
 			{
 				// Accessing a collision event... 'other' is the collided object.
 				contextStack.Push(collisionContext);

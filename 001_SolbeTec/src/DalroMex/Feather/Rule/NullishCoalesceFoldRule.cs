@@ -117,10 +117,10 @@ namespace DalroMex.Feather.Rule
 				// The new tokens reuse the if keyword's position so diagnostics map back to the
 				// original place.
 				return new BinaryOperatorExpression(
-					operatorToken: new Token(TokenType.NullishCoalesceAssign, "??=", wsTemp, targetToken.Resource,
+					token: new Token(TokenType.NullishCoalesceAssign, "??=", wsTemp, targetToken.Resource,
 						targetToken.Line, targetToken.Column, targetToken.Position),
 					left: lhsExpression,
-					@operator: TokenType.NullishCoalesceAssign,
+					op: TokenType.NullishCoalesceAssign,
 					right: rhsExpression)
 				{
 					TerminatingSemicolon = new Token(TokenType.Semicolon, ";", string.Empty, targetToken.Resource, targetToken.Line, targetToken.Column, targetToken.Position)

@@ -148,7 +148,7 @@ namespace DalroMex.Feather.Rule
 					var newDecl = ((VarExpression)((BlockExpression)newAst).Expressions[0]).Declarations[0];
 					newList.Add(new VarExpression.Declaration(decl.Token, newDecl.AssignmentToken, newDecl.Initializer, decl.CommaToken));
 				}
-				return new VarExpression(originalExpression: expression, newDeclarations: newList);
+				return new VarExpression(expression, newList);
 			}
 		}
 	}

@@ -92,9 +92,9 @@ namespace DalroMex.Feather.Rule
 			};
 
 			var rebuiltDecl = new BinaryOperatorExpression(
-				operatorToken: assign,
+				token: assign,
 				left: new IdentifierExpression(id),
-				@operator: TokenType.Assign,
+				op: TokenType.Assign,
 				right: decl.Initializer
 			)
 			{

@@ -141,11 +141,11 @@ namespace DalroMex.Feather.GML.Lexer
         {
             switch (Type)
             {
-                case TokenType.None:
+                case TokenType.Identifier:
                 case TokenType.Number:
-                case TokenType.Characters:
+                case TokenType.LiteralStringSingle:
                 case TokenType.String:
-                case TokenType.Verbatim:
+                case TokenType.LiteralStringDouble:
                     string value = Value;
                     // Text over 16 characters is cut to 13 plus "...", giving 16 in all; 20
                     // characters become 13 plus "...".

@@ -115,7 +115,7 @@ namespace DalroMex.Feather.GML.Lexer
 
 					TokenType strTokenType;
 					if (verbatimString)
-						strTokenType = quoteSymbol == '"' ? TokenType.VerbatimString : TokenType.VerbatimSingleQuoteString;
+						strTokenType = quoteSymbol == '"' ? TokenType.LiteralStringDouble : TokenType.LiteralStringSingle;
 					else
 						strTokenType = TokenType.String;
 

@@ -39,7 +39,7 @@ namespace DalroMex.Feather.GML.Parser {
         /// Attempts to evaluate an expression to a number state.
         /// </summary>
         /// <returns>double? Not null if it can be evaluated</returns>
-        public static double? EvaluateNumber(Expression expression) {
+        public static double? EvaluateNumber(this Expression expression) {
             switch (expression) {
                 case BooleanExpression b:
                     // Unlike EvaluateBool, this does not skip macro-backed tokens, and booleans
@@ -56,7 +56,7 @@ namespace DalroMex.Feather.GML.Parser {
         /// Attempts to evaluate an expression to a constant value.
         /// </summary>
         /// <returns>bool? Not null if it can be evaluated</returns>
-        public static bool? EvaluatesToBuiltin(Expression expression, string expects) {
+        public static bool? EvaluatesToBuiltin(this Expression expression, string expects) {
             // we can only evaluate constants we know about
             if (expression is IdentifierExpression i) {
                 var ident = i.Value;
@@ -76,7 +76,7 @@ namespace DalroMex.Feather.GML.Parser {
         /// Returns true for the built-ins undefined and pointer_null, false for literals, and null
         /// when the value can't be known.
         /// </summary>
-        public static bool? EvaluatesToNullable(Expression expression) {
+        public static bool? EvaluatesToNullable(this Expression expression) {
             if (expression is IdentifierExpression i) {
                 var ident = i.Value;
                 if (LanguageSpec.Spec.IsBuiltInIdentifier(ident)) {

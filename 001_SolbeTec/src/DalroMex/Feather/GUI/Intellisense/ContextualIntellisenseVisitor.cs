@@ -131,7 +131,7 @@ internal sealed class ContextualIntellisenseVisitor : ContextualVisitor {
             string paramType = type.Specifier;
             items.AddRange(
                 ProjectInfo.Current.GetProjectResources(ContainerSorting.None, true).Where(def => def.resourceType == paramType)
-                    .Select(def => new CodeCompItem(Config.eSymbolType.None, def.name, "", def.resourceType)),
+                    .Select(def => new CodeCompItem(FendaRen.Config.eSymbolType.eNone, def.name, "", def.resourceType)),
                 1
             );
         }

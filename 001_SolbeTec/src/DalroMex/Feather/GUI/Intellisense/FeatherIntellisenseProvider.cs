@@ -385,14 +385,14 @@ namespace DalroMex.Feather.GUI.Intellisense
 
                 items.AddRange(
                     localContext.Project.Macros.Keys
-                        .Select(x => new CodeCompItem(eSymbolType.MACRO, x, resourceType: "macro")),
+                        .Select(x => new CodeCompItem(eSymbolType.eMacro, x, resourceType: "macro")),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
                 // Build configurations show up as macros, except the one named "Default".
                 items.AddRange(ProjectInfo.Current.configs.children
                     .Where(x => x.name != "Default")
-                    .Select(x => new CodeCompItem(eSymbolType.MACRO, x.name, resourceType: "macro")),
+                    .Select(x => new CodeCompItem(eSymbolType.eMacro, x.name, resourceType: "macro")),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
             }
@@ -515,18 +515,18 @@ namespace DalroMex.Feather.GUI.Intellisense
                 languageDefinition.AddRange(
                     LanguageSpec.Spec.Functions
                         .Where(IsAllowedForCodeCompletion)
-                        .Where((x) => x.Locale == GmlLocale.All || x.Locale == this.currentLocale)
+                        .Where((x) => x.Locale == GmlLocale.None || x.Locale == this.currentLocale)
                         .Select(GMLSpecFunction.ToCodeCompItem));
 
                 languageDefinition.AddRange(
                     LanguageSpec.Spec.Variables
                         .Where(IsAllowedForCodeCompletion)
-                        .Where((x) => x.Locale == GmlLocale.All || x.Locale == this.currentLocale)
+                        .Where((x) => x.Locale == GmlLocale.None || x.Locale == this.currentLocale)
                         .Select(GMLSpecVariable.ToCodeCompItem));
 
                 languageDefinition.AddRange(LanguageSpec.Spec.Constants
                     .Where(IsAllowedForCodeCompletion)
-                    .Where((x) => x.Locale == GmlLocale.All || x.Locale == this.currentLocale)
+                    .Where((x) => x.Locale == GmlLocale.None || x.Locale == this.currentLocale)
                     .Where((x) => !x.Name.StartsWith('$'))
                     .Select(GMLSpecConstant.ToCodeCompItem));
             }
@@ -545,7 +545,7 @@ namespace DalroMex.Feather.GUI.Intellisense
         private void RefreshPreferences()
         {
             var gmlPrefs = PreferencesManager.Get<GMLPreferences>();
-            this.currentLocale = gmlPrefs.USSpelling ? GmlLocale.US : GmlLocale.UK;
+            this.currentLocale = gmlPrefs.USSpelling ? GmlLocale.US : GmlLocale.GB;
         }
 
         private List<string> GetIdentifierHistoryForDocument(Document doc)

@@ -176,7 +176,7 @@ namespace DalroMex.Feather.GUI.Intellisense
 		/// </summary>
 		/// <param name="expression">The expression to mark as a scope.</param>
 		[DebuggerStepThrough]
-		public void MarkScope(Expression expression, ResourceContext local, ResourceContext self, ResourceContext other)
+		public void MarkScope(Expression expression, ResourceContext local, ResourceContext self, ResourceContext other = null)
 		{
 			if (expression == null)
 				throw new ArgumentNullException(nameof(expression));

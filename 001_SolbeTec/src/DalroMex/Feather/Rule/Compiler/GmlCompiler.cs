@@ -740,7 +740,7 @@ namespace DalroMex.Feather.Rule.Compiler
 				var cMeta = exprType.Context.Meta;
 				if (exprType.Context.IsDirty)
 				{
-					exprType.Context.Parse();
+					exprType.Context.Parse(false);
 				}
 				if (cMeta.Documentation.Deprecated)
 				{
@@ -2025,7 +2025,7 @@ namespace DalroMex.Feather.Rule.Compiler
 						{
 							propType = eGmlType.Bool;
 						}
-						else if (prop.varType == eObjectPropertyType.Asset && prop.filters.Count==1)
+						else if (prop.varType == eObjectPropertyType.Resource && prop.filters.Count==1)
 						{
 							propType = new GmlType(eGmlType.Asset, prop.filters[0]);
 						}
@@ -2033,7 +2033,7 @@ namespace DalroMex.Feather.Rule.Compiler
 						{
 							propType = eGmlType.Array;
 						}
-						else if (prop.varType == eObjectPropertyType.Colour)
+						else if (prop.varType == eObjectPropertyType.Color)
 						{
 							propType = GmlType.ColorConstant;
 						}
@@ -3153,7 +3153,7 @@ namespace DalroMex.Feather.Rule.Compiler
 
 			var resourceType = paramType.Types.FirstOrDefault(
 				x => x != null &&
-					 LanguageSpec.Spec.TryGetVariable(x.Result, out var eVar) &&
+					 LanguageSpec.Spec.TryGetVariable(x.Specifier, out var eVar) &&
 					 eVar.ResourceClass);
 			if (resourceType!=null)
 			{
@@ -3163,7 +3163,7 @@ namespace DalroMex.Feather.Rule.Compiler
 				if (refRes == null && // No resource of that name exists
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<bool>("cloud.General Settings.AskBeforeCreatingResources", false))
 				{
-					Context.RaiseQuickFix(ircall.Token, $"Create new {resourceType.Result} asset", () =>
+					Context.RaiseQuickFix(ircall.Token, $"Create new {resourceType.Specifier} asset", () =>
 					{
 						var resType = IDEAssetData.GetData(resourceType.Specifier).type;
 						var newResource = ResourcesHelper.CreateNewResource(resType, arg.Identifier);

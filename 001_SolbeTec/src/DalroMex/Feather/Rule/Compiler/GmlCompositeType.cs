@@ -9,6 +9,8 @@ namespace DalroMex.Feather.Rule.Compiler
         public IReadOnlyList<GmlType> Types { get; }
         public GmlType this[int i] => this.Types[i];
         public int Count => this.Types.Count;
+        /// <summary>One type only: no choice between types.</summary>
+        public bool IsConcrete => this.Types.Count == 1;
 
         public static readonly GmlCompositeType Unset = eGmlType.Unset;
 

@@ -45,7 +45,7 @@ namespace DalroMex.Feather.Rule.Compiler
         /// <returns>This <see cref="GmlVariable"/> as a <see cref="CodeCompItem"/></returns>
         public CodeCompItem ToCodeCompItem()
         {
-            return new CodeCompItem(eSymbolType.Variable, this.Identifier, "", string.Join(",", new object[] { this.Type }).ToLowerInvariant());
+            return new CodeCompItem(eSymbolType.eVariable, this.Identifier, "", string.Join(",", new object[] { this.Type }).ToLowerInvariant());
         }
 
         public override bool Equals(object obj)

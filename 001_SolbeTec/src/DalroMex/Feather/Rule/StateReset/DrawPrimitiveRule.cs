@@ -84,8 +84,8 @@ draw_primitive_end();", resource: token.Resource))));
             // path.
             if (Source == null || InconsistentCodePaths)
             {
-                Context.RaiseLintMessage(token: expression.FunctionToken, code: "GM2029",
-                    additionalInfo: expression.Function);
+                Context.RaiseLintMessage(expression.FunctionToken, "GM2029",
+                    expression.Function);
             }
         }
 

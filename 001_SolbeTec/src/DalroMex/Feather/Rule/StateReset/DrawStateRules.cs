@@ -24,7 +24,7 @@ internal abstract class DrawStateRuleBase : SemanticContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.Get(id: errorCode).Type == LintType.Ignore)
+        if (FeatherModule.Instance.Settings.LintRule.Get(code: errorCode).Type == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

@@ -70,8 +70,8 @@ internal sealed class FileFindRule : SemanticContextualVisitor
         {
             if (Source == null || InconsistentCodePaths)
             {
-                Context.RaiseLintMessage(token: expression.FunctionToken, code: "GM2033",
-                    additionalInfo: expression.Function);
+                Context.RaiseLintMessage(expression.FunctionToken, "GM2033",
+                    expression.Function);
             }
         }
 

@@ -76,8 +76,8 @@ vertex_format_end();", resource: token.Resource))));
             // reported by name.
             if (Source == null || InconsistentCodePaths)
             {
-                Context.RaiseLintMessage(token: expression.FunctionToken, code: "GM2014",
-                    additionalInfo: expression.Function);
+                Context.RaiseLintMessage(expression.FunctionToken, "GM2014",
+                    expression.Function);
             }
         }
 

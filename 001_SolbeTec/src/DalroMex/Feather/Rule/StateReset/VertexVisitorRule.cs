@@ -83,8 +83,8 @@ vertex_end();", resource: token.Resource))));
             // Vertex writes are reported when no buffer is open on every path.
             if (Source == null || InconsistentCodePaths)
             {
-                Context.RaiseLintMessage(token: expression.FunctionToken, code: "GM2010",
-                    additionalInfo: expression.Function);
+                Context.RaiseLintMessage(expression.FunctionToken, "GM2010",
+                    expression.Function);
             }
         }
 

@@ -1009,10 +1009,7 @@ namespace DalroMex.Feather.GML.Parser.Visitors
         
         public override int Visit(NewExpression expression)
         {
-            for (int i = 0; i < expression.Arguments.Count; i++)
-            {
-                expression.Arguments[i].Accept(this);
-            }
+            expression.FunctionExpression?.Accept(this);
             return 0;
         }
 

@@ -711,8 +711,8 @@ namespace DalroMex.Feather.GML.Parser.Visitors
             {
                 case TokenType.NullishCoalesce:
                 case TokenType.NullishCoalesceAssign:
-                case TokenType.Or:
-                case TokenType.And:
+                case TokenType.ConditionalOr:
+                case TokenType.ConditionalAnd:
                 {
                     expression.Left.Accept(this);
                     // The right operand of a short-circuit operator may not run, so it is paired

@@ -37,6 +37,11 @@ namespace DalroMex.Feather.GML.Parser.Expressions.Statements
 		/// </summary>
 		public string Config => ConfigToken?.Value;
 
+		/// <summary>
+		/// The macro's body parsed as the code it stands for.
+		/// </summary>
+		public Expression Macro => DalroMex.Feather.GmlMacro.ParseBody(BodyTokens, NameToken);
+
 		public MacroExpression(Token token, Token configToken, Token colonToken, Token nameToken, IReadOnlyList<Token> bodyTokens)
 			: base(token)
 		{

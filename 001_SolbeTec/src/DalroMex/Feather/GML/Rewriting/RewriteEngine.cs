@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using DalroMex.Feather.GML.Lexer;
+using DalroMex.Feather.GML.Parser;
+using DalroMex.Feather.Utility;
+using SolbeTec.Core.Utils;
+
+namespace DalroMex.Feather.GML.Rewriting
+{
+	/// <summary>
+	/// Applies a rewriter (a quick fix or a refactoring) to the code of the project's scripts and events:
+	/// each document is parsed afresh, the rewriter builds the new tree, and the tree printed back
+	/// replaces the document's text when it differs.
+	/// </summary>
+	internal static class RewriteEngine
+	{
+		// One pass over every context blocks any other pass until it ends.
+		private static bool ms_blockApply = false;
+
+		public static void ApplyToAll(RewriteVisitor visitor, bool notifyUser = true)
+		{
+			if (visitor == null) throw new ArgumentNullException(nameof(visitor));
+			FeatherProject project = FeatherModule.Instance?.Project;
+			if (project == null || ms_blockApply) return;
+
+			ms_blockApply = true;
+			try
+			{
+				foreach (ResourceContext context in project.Contexts.ToList())
+				{
+					if (!context.OwnsScript) continue;
+					// Saved content is flushed and the whole project reparsed once, after the loop.
+					ApplyTo(context, visitor, notifyUser, false);
+				}
+			}
+			finally
+			{
+				ms_blockApply = false;
+			}
+
+			FileCache.ProcessContentToSave();
+			FeatherModule.Instance.ParseProject(true);
+		}
+
+		public static bool ApplyTo(ResourceContext context, RewriteVisitor visitor, bool notifyUser = true, bool reparse = true)
+		{
+			if (context == null) throw new ArgumentNullException(nameof(context));
+			if (visitor == null) throw new ArgumentNullException(nameof(visitor));
+			if (FeatherModule.Instance?.Project == null) return false;
+
+			var messages = new LintMessageCollection();
+			bool success = Rewrite(context, visitor, messages);
+			if (!success && notifyUser)
+			{
+				foreach (LintMessage message in messages)
+					Log.Write(eLog.All, "Feather: rewrite failed: " + message);
+			}
+
+			// Queued content is saved before reparsing, so the parse reads the rewritten text.
+			if (reparse)
+			{
+				FileCache.ProcessContentToSave();
+				FeatherModule.Instance.ParseContext(context);
+			}
+			return success;
+		}
+
+		private static bool Rewrite(ResourceContext context, RewriteVisitor visitor, LintMessageCollection messages)
+		{
+			// Only the context that owns the script has a document to rewrite.
+			while (context != null && !context.OwnsScript)
+				context = context.ParentContext;
+			if (context == null) return true;
+
+			DocumentHandler doc = DocumentHandler.ResolveFor(context);
+			if (doc == null) return true;
+
+			try
+			{
+				string oldContent = doc.GetContents();
+				var tokenizer = new Tokenizer(oldContent, doc.Resource, messages, null);
+				var parser = new Parser.Parser(tokenizer, messages);
+				var script = parser.ParseScript();
+				visitor.CurrentContext = context;
+				var rewritten = script.Accept(visitor);
+				if (!visitor.DidModifyAst) return true;
+
+				string newContent = ReprintBuilder.Build(rewritten);
+				if (newContent != oldContent)
+					doc.SetContents(newContent);
+			}
+			catch (FatalParserException e)
+			{
+				messages.Add(LintType.Error, e.Token, "GM1100", e.Message);
+				return false;
+			}
+			catch (Exception e)
+			{
+				Log.Write(eLog.All, ExceptionUtility.GenerateExceptionBlock(e));
+				return false;
+			}
+			return true;
+		}
+	}
+}
