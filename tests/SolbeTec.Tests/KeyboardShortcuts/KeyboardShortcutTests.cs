@@ -57,6 +57,12 @@ namespace SolbeTec.Tests.KeyboardShortcuts
 				KeyboardShortcutManager.ExecuteShortcut(null, Key.K, Ctrl);
 				KeyboardShortcutManager.KeyUp(Key.K, KeyModifiers.None);
 				Assert.Equal(1, fired);
+
+				// mapped back to its default, the hotkey is no remap: with none left the file goes
+				KeyboardShortcutManager.RemapHotkey(hotkey, new HotkeyCombo(Key.J, Ctrl));
+				Assert.False(hotkey.IsRemapped);
+				KeyboardShortcutManager.SaveRemappedHotkeysToFile();
+				Assert.False(File.Exists(Path.Combine(dir, "remapped_hotkeys.json")));
 			}
 			finally
 			{
