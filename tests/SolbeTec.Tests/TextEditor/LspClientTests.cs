@@ -67,5 +67,35 @@ namespace SolbeTec.Tests.TextEditor
 			Assert.False(client.IsInitialized);
 			Assert.True(provider.ShutdownCalled);
 		}
+
+		[Fact]
+		public async Task The_client_starts_the_language_server_process_and_exchanges_initialize()
+		{
+			// the configuration as a language's lsp file gives it: the program, and its file among the paths
+			var root = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
+			string build = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+			var config = new LspConfig
+			{
+				Name = "gml", Scopes = new List<string> { "source.gml" }, Path = "dotnet", Args = "\"${Path:0}\"",
+				Paths = new[] { Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", build, "net10.0", "GameMakerLanguageServer.dll") },
+				LogLevel = Microsoft.Extensions.Logging.LogLevel.None,
+			};
+			if (!SolbeTec.Core.Utils.MacroExpansion.IsReady())
+				SolbeTec.Core.Utils.MacroExpansion.Initialise();
+			var provider = new ProcessLanguageServer(config, Path.GetTempPath());
+			var client = new LspClient(provider);
+			try
+			{
+				await client.Initialize().WaitAsync(TimeSpan.FromSeconds(30));
+				Assert.True(provider.IsRunning);
+				Assert.True(client.IsInitialized);
+			}
+			finally
+			{
+				await client.Shutdown().WaitAsync(TimeSpan.FromSeconds(20));
+			}
+			Assert.False(provider.IsRunning);
+		}
 	}
 }
