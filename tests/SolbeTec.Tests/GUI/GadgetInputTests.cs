@@ -37,6 +37,8 @@ namespace SolbeTec.Tests.GUI
 
 			desk.Click(cancel);
 			Assert.Equal((0, 1), (okClicks, cancelClicks));
+			// the press also gave it the focus
+			Assert.Same(cancel, desk.Manager.ActiveGadget);
 
 			// pressed on the button but let go elsewhere: no click
 			rect r = ok.AbsoluteContentRect;
@@ -55,6 +57,9 @@ namespace SolbeTec.Tests.GUI
 			panel.AddChildGadget(tall);
 			desk.Window(panel);
 			desk.Layout();
+			// only the direction that does not fit shows its bar
+			Assert.False(panel.ScrollBars[(int)eGUIDirection.Vertical].RequestDisabled);
+			Assert.True(panel.ScrollBars[(int)eGUIDirection.Horizontal].RequestDisabled);
 
 			desk.Manager.HandleMouse(50, 50, eMouseButtons.Off);
 			desk.Manager.HandleMouseWheel(-1, 0);
@@ -150,6 +155,12 @@ namespace SolbeTec.Tests.GUI
 			Assert.Same(two, selected);
 			Assert.True(one.TabPanel.RequestDisabled);
 			Assert.False(two.TabPanel.RequestDisabled);
+			Assert.True(two.Pressed && !one.Pressed);
+
+			// a click on the tab already shown keeps it shown
+			desk.Click(two);
+			Assert.Same(two, tabs.ActiveTab);
+			Assert.True(two.Pressed);
 		}
 
 		[Fact]
@@ -173,6 +184,14 @@ namespace SolbeTec.Tests.GUI
 			Assert.Equal(130f, grid.ColumnPixels[0]);
 			Assert.Equal(166f, grid.ColumnPixels[2]);
 			Assert.Equal(130f, grid.RetrieveGridCell(0, 1).AbsoluteContentRect.x);
+
+			// a drag past the splitter's minimum stops there
+			splitter.MinPixelSize = 50;
+			desk.Manager.HandleMouse(132, 50, eMouseButtons.Left);
+			desk.Manager.HandleMouse(2, 50, eMouseButtons.Left);
+			desk.Manager.HandleMouse(2, 50, eMouseButtons.Off);
+			desk.Layout();
+			Assert.Equal(50f, grid.ColumnPixels[0]);
 		}
 	}
 }

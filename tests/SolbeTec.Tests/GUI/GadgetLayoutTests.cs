@@ -52,5 +52,22 @@ namespace SolbeTec.Tests.GUI
 			Assert.Equal((80f, 55f, 140f), (wide.x, wide.y, wide.w));
 			Assert.Equal(65f, column.AbsoluteContentRect.h);
 		}
+
+		[Fact]
+		public void ALayoutNamingAnotherTakesInItsGadgets()
+		{
+			using var desk = new GuiDesk();
+			desk.RegisterLayouts(Layouts +
+				"<Layout layout_name='GuiTest_Dialog'><StackPanel layout_id='dialog'>" +
+				"<ChildGadgets><Label layout_id='title' caption='Title'/><Layout layout_name='GuiTest_Buttons'/></ChildGadgets>" +
+				"</StackPanel></Layout>");
+
+			var dialog = (StackPanel)LayoutManager.CreateLayout("GuiTest_Dialog").Single();
+
+			Assert.Equal(new[] { "title", "column" }, dialog.StackedGadgets.Select(_g => _g.LayoutID.Name));
+			Assert.IsType<Button>(dialog.FindGadget("ok"));
+			// the dialog remembers the layout it took in (so saving it writes the reference back)
+			Assert.Equal("GuiTest_Buttons", Assert.Single(dialog.SubLayouts).LayoutID.Name);
+		}
 	}
 }
