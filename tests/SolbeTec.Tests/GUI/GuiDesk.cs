@@ -37,16 +37,19 @@ namespace SolbeTec.Tests.GUI
 				}
 				// The IDE's statics are made before the file system exists, as in the program (its
 				// account manager then skips reading its file, whose name is in the hidden strings)
-				var fileSystem = typeof(SolbeTec.FileAPI.FileSystem).GetField("ms_FileSystem", BindingFlags.NonPublic | BindingFlags.Static);
-				object current = fileSystem.GetValue(null);
-				fileSystem.SetValue(null, null);
-				try
+				if (!ms_gadgetsRegistered)
 				{
-					System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::SolbeTec.IDE).TypeHandle);
-				}
-				finally
-				{
-					fileSystem.SetValue(null, current);
+					var fileSystem = typeof(SolbeTec.FileAPI.FileSystem).GetField("ms_FileSystem", BindingFlags.NonPublic | BindingFlags.Static);
+					object current = fileSystem.GetValue(null);
+					fileSystem.SetValue(null, null);
+					try
+					{
+						System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::SolbeTec.IDE).TypeHandle);
+					}
+					finally
+					{
+						fileSystem.SetValue(null, current);
+					}
 				}
 				if (global::SolbeTec.IDE.WindowManager == null)
 				{
