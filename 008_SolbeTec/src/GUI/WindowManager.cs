@@ -90,6 +90,9 @@ namespace SolbeTec.GUI
         //---------------------------------------------------------------------------
         public void Initialise()
         {
+            // The toolkit's own gadgets, for the layouts; the plugins' gadgets come with their
+            // assemblies.
+            SolbeTec.GUI.Layout.LayoutManager.RegisterGadgets(typeof(WindowManager).Assembly);
             if (DesktopManager.Current != null)
             {
                 AddDesktopDetails(DesktopManager.Current.Id);

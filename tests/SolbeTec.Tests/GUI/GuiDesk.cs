@@ -60,12 +60,8 @@ namespace SolbeTec.Tests.GUI
 				Language.Initialise();
 				if (typeof(StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
 					StyleManager.Initialise();
-				if (!ms_gadgetsRegistered)
-				{
-					// once, as a plugin loader does for each assembly it loads
-					LayoutManager.RegisterGadgets(typeof(GUIBase).Assembly);
-					ms_gadgetsRegistered = true;
-				}
+				// the window manager's Initialise has registered the toolkit's gadgets
+				ms_gadgetsRegistered = true;
 			}
 		}
 
