@@ -61,6 +61,8 @@ namespace SolbeTec
 			IsProjectLoadingComplete = false;
 			GMProject project = ProjectManager.CreateNewProject(System.IO.Path.GetFileNameWithoutExtension(_destFilename), _destFilename, eDefaultScriptType.GML);
 			ProjectInfo.AddProjectPath(project, _destFilename);
+			// the importer's resources are made as MVC models, into the MVC project
+			MVC.ResourceManager.SetProject(ModelManager.CreateObject<MVCFormat.GMProject_Model>("GMProject"), _destFilename);
 			_onBaseProjectReady?.Invoke();
 		}
 

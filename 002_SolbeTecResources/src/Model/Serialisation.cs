@@ -54,6 +54,8 @@ namespace SolbeTec.Resources
 			isPrimary = _isPrimary;
 			icon = _icon;
 			displayName = _displayName;
+			// A plain new one of the type; ResourceCreation gives some types their own creator.
+			createResource = () => ResourceActivator.CreateInstance(_type) as ResourceBase;
 		}
 
 		public static ResourceMetaData Create(bool _isPrimary, Type _type, string _icon, string _displayName, JsonConverter _converter)

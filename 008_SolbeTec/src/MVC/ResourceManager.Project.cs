@@ -227,13 +227,14 @@ namespace SolbeTec.MVC
 
 		/// <summary>
 		/// A file in the resource's folder. A config other than "default" keeps its copy in
-		/// a sub folder of that name.
+		/// a sub folder of that name; _create makes the folder.
 		/// </summary>
-		private static string ResourceFile(Guid _id, string _file, string _config = null)
+		private static string ResourceFile(Guid _id, string _file, string _config = null, bool _create = false)
 		{
 			string dir = GetResourceDirectory(_id);
 			if (dir == null) { return null; }
 			if (!string.IsNullOrEmpty(_config) && _config != "default") { dir = Path.Combine(dir, _config); }
+			if (_create) { Directory.CreateDirectory(dir); }
 			return Path.Combine(dir, _file);
 		}
 
@@ -244,7 +245,7 @@ namespace SolbeTec.MVC
 
 		public static string GetScriptPath(Guid _id, string _config = null, bool _create = true)
 		{
-			return ResourceFile(_id, ResourceName(_id) + ".gml", _config);
+			return ResourceFile(_id, ResourceName(_id) + ".gml", _config, _create);
 		}
 
 		public static string GetMacrosPath(Guid _id, string _config = null, bool _create = true)
@@ -269,7 +270,7 @@ namespace SolbeTec.MVC
 			int type = _event.eventtype;
 			string typeName = type >= 0 && type < ms_eventNames.Length ? ms_eventNames[type] : "Event" + type;
 			string num = type == 4 && _event.collisionObjectView != null ? _event.collisionObjectView.id.ToString() : _event.enumb.ToString();
-			return ResourceFile(_objectId, typeName + "_" + num + ".gml", _config);
+			return ResourceFile(_objectId, typeName + "_" + num + ".gml", _config, _create);
 		}
 
 		public static string GetEventCodePath(GMObject_Controller _object, GMEvent_View _event)
@@ -328,7 +329,7 @@ namespace SolbeTec.MVC
 
 		public static string GetFontBitmapPath(Guid _id, string _config = null, bool _create = true)
 		{
-			return ResourceFile(_id, ResourceName(_id) + ".png", _config);
+			return ResourceFile(_id, ResourceName(_id) + ".png", _config, _create);
 		}
 
 		public static string GetGMS1FontBackupFilename(string _fontImageFile)

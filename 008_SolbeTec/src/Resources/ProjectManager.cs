@@ -130,6 +130,9 @@ namespace SolbeTec.Resources
         #region Project
         public static GMProject Current => ProjectInfo.Current;
 
+        /// <summary>Runs the outside project tool with _args (e.g. PROJECT SAVE SOURCE=... DESTINATION=...).</summary>
+        public static void CallProjectTool(string _args, Action<bool> _onCompletion, bool _forceOutput = false) => ProjectTool.Run(_args, _onCompletion, _forceOutput);
+
         public static string CurrentProjectDir
         {
             get

@@ -1,0 +1,2 @@
+///scr_hello()
+return 42;
