@@ -98,10 +98,10 @@ namespace FendaRen
             return view;
         }
 
-        /// <summary>A document with no file (a text box's) and its one view.</summary>
+        /// <summary>A document with no file (a text box's), named uniquely (its parse results are mapped by name), and its one view.</summary>
         public DocumentView CreateDocumentAndView(string _text, IDocumentSettings _settings, IDocumentViewer _viewer)
         {
-            Document doc = AddDocument(null, null, null, _text, _settings);
+            Document doc = AddDocument("document_" + Guid.NewGuid().ToString("N"), null, null, _text, _settings);
             return AddDocumentView(doc, _viewer, false);
         }
 

@@ -41,9 +41,10 @@ namespace SolbeTec.DnD.Arguments
         public string TagName { get; set; }
 
         /// <summary>
-        /// TagName with the row suffix of an argument on a repeated row.
+        /// TagName with the row suffix of an argument on a repeated row; TagName on a plain row.
         /// </summary>
-        public string TagName2 { get; set; }
+        public string TagName2 { get => m_tagName2 ?? TagName; set => m_tagName2 = value; }
+        private string m_tagName2;
 
         [CSS("group_index", "DnD GUI gadget group name", eCSSMode.Layout)]
         public int GroupIndex { get; set; }

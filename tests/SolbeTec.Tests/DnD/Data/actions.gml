@@ -1,0 +1,13 @@
+/// @DnDAction : Test.Variables.Set
+/// @DnDVersion : 1
+/// @DnDHash : 0A1B2C3D
+/// @DnDArgument : "var" "score"
+/// @DnDArgument : "value" "10"
+score = 10;
+
+/// @DnDAction : Test.Variables.Set
+/// @DnDVersion : 1
+/// @DnDHash : 4E5F6A7B
+/// @DnDArgument : "var" "lives"
+/// @DnDArgument : "value" "3"
+lives = 3;
