@@ -122,6 +122,7 @@ namespace SolbeTec.GMX
             int result = -1;
             if (!nameToIndex.TryGetValue(_name, out result))
             {
+                result = -1;
                 Console.WriteLine("Failed to find {0}:{1}", _type, _name);
             }
             return result;

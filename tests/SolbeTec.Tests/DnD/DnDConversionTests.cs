@@ -25,6 +25,7 @@ namespace SolbeTec.Tests.DnD
 					DnDManager.LoadLibraries(Path.Combine(DataDir(), "Libs"));
 					string code = null;
 					DnDManager.ConvertDocument(Path.Combine(DataDir(), "actions.gml"), eDnDConversionFlags.ToCleanScript, _text => code = _text, false, true, true);
+					// the third action is disabled: it gives no code
 					Assert.Equal("score = 10;\n\nlives = 3;", code);
 				}
 				finally

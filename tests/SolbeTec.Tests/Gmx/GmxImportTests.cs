@@ -61,5 +61,16 @@ namespace SolbeTec.Tests.Gmx
 				try { Directory.Delete(dir, true); } catch (IOException) { }
 			}
 		}
+
+		[Fact]
+		public void ObjectReferencesKeepSelfAndOtherApartFromUnknownNames()
+		{
+			var gmx = new GMXFile();
+			Assert.Equal(-1, gmx.FindObject("self"));
+			Assert.Equal(-2, gmx.FindObject("other"));
+			// an object the project does not hold never reads as self
+			Assert.Equal(-100, gmx.FindObject("<undefined>"));
+			Assert.Equal(-100, gmx.FindObject("obj_missing"));
+		}
 	}
 }

@@ -11,3 +11,10 @@ score = 10;
 /// @DnDArgument : "var" "lives"
 /// @DnDArgument : "value" "3"
 lives = 3;
+
+/// @DnDAction : Test.Variables.Set
+/// @DnDVersion : 1
+/// @DnDHash : 5C6D7E8F
+/// @DnDDisabled : 1
+/// @DnDArgument : "var" "lives"
+/// @DnDArgument : "value" "0"
