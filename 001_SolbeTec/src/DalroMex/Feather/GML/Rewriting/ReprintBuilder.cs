@@ -19,9 +19,23 @@ namespace DalroMex.Feather.GML.Rewriting
 			foreach (Token token in tokens)
 			{
 				sb.Append(token.Whitespace);
-				sb.Append(token.Value);
+				sb.Append(Text(token));
 			}
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// A token as written: strings keep their text without the quotes (escapes as written), so the quotes come back here.
+		/// </summary>
+		private static string Text(Token token)
+		{
+			switch (token.Type)
+			{
+				case TokenType.String: return "\"" + token.Value + "\"";
+				case TokenType.LiteralStringDouble: return "@\"" + token.Value + "\"";
+				case TokenType.LiteralStringSingle: return "@'" + token.Value + "'";
+				default: return token.Value;
+			}
 		}
 
 		public static string Build(Expression expression)
@@ -46,7 +60,7 @@ namespace DalroMex.Feather.GML.Rewriting
 				if (token == null || token.Value == "$$implicit_argument$$" || !m_printed.Add(token))
 					return;
 				Text.Append(token.Whitespace);
-				Text.Append(token.Value);
+				Text.Append(ReprintBuilder.Text(token));
 			}
 
 			public void Print(Expression expression)

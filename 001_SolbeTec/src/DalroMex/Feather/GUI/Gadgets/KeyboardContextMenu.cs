@@ -18,8 +18,8 @@ namespace DalroMex.Feather.GUI.Gadgets
             // When the menu first becomes active, its first entry is highlighted so that it is
             // keyboard-navigable without the mouse. The initialized flag keeps this from happening
             // again.
-            OnActiveStateChange += OnActiveStateChangeCallback;
-            OnKeyDown += OnKeyDownCallback;
+            OnActiveStateChange.DoEveryTime(OnActiveStateChangeCallback);
+            OnKeyDown.DoEveryTime(OnKeyDownCallback);
         }
 
         public KeyboardContextMenu AddKeyboardSubMenu(string text)
@@ -51,7 +51,7 @@ namespace DalroMex.Feather.GUI.Gadgets
 
         }
 
-        private bool OnKeyDownCallback(Key key, uint scanCode, KeyModifiers modifiers, bool repeat)
+        private bool OnKeyDownCallback(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
         {
             // Only MenuEntry items are navigable, so separators are skipped. The highlighted item
             // is the one whose IsMouseOver is true.
@@ -139,15 +139,15 @@ namespace DalroMex.Feather.GUI.Gadgets
                         {
                             case ContextMenu contextMenu:
                                 contextMenu.ActiveSubMenuEntry = null;
-                                FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true, exclusive: false, movePointerToWindow: false);
+                                FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true);
                                 break;
                         }
 
                         break;
                     }
                 case Key.Escape:
-                    Close(eWindowCloseReason.shortcut);
-                    FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true, exclusive: false, movePointerToWindow: false);
+                    DeactivateMenu();
+                    FeatherModule.Instance!.Ide!.WindowManager.SetFocus(FocusParent, true);
                     break;
             }
 

@@ -138,9 +138,9 @@ namespace DalroMex.Feather.GUI.Gadgets
             
             this.OnLayoutUpdate += this.HandleOnLayoutUpdate;
             this.OnRender += this.HandleOnRender;
-            this.OnMouseLeftDoubleClick += this.HandleMouseLeftDoubleClick;
+            this.OnMouseLeftDoubleClick.DoEveryTime(this.HandleMouseLeftDoubleClick);
             this.OnMouseDown += this.HandleMouseDown;
-            this.OnMouseOver += this.HandleMouseOver;
+            this.OnMouseOver.DoEveryTime(this.HandleMouseOver);
             this.OnMouseMove += this.HandleMouseMove;
         }
 
@@ -242,7 +242,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             if (buttons.HasFlag(eMouseButtons.Left)) {
                 // Holding either Ctrl key adds to the selection; without Ctrl, a click replaces
                 // it. A click on empty space with no Ctrl clears the selection.
-                if (!KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+                if (!KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCTRL))
                     this.selectedMessages.Clear();
                 LintMessage message = this.GetMouseOverGadget(mouseX, mouseY);
                 if (message != null)
@@ -279,7 +279,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             LintMessage message = this.GetMouseOverGadget(mouseX, mouseY);
             if (message != null) {
                 message.GoToInDocument();
-                if (!KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+                if (!KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCTRL))
                     this.selectedMessages.Clear();
                 this.selectedMessages.Add(message);
                 this.DirtyLayout();
@@ -291,7 +291,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             // from the content top in steps of font height plus RowMargin. Above the content the
             // result is negative and gives null; integer truncation maps a small negative offset
             // such as -0.5 to row 0.
-            int row = (int) ((WindowManager.MouseY - this.Layout.AbsoluteContentRect.y) / (Font.GetHeight() + RowMargin));
+            int row = (int) ((WindowManager.MouseY - this.Layout.AbsoluteContentRect.y) / (Font.FontHeight + RowMargin));
             lock (this.padLock)
                 return row >= 0 && row < this.messages.Count ? this.messages[row] : null;
         }
@@ -303,11 +303,11 @@ namespace DalroMex.Feather.GUI.Gadgets
 
             float area;
             lock (this.padLock)
-                area = this.messages.Count * (Font.GetHeight() + RowMargin);
+                area = this.messages.Count * (Font.FontHeight + RowMargin);
                 
             // This grows or shrinks the gadget so that its height equals one row per message. For
             // example, 10 messages with a 16 px font give 10 * (16 + 8) = 240.
-            this.Layout.AdjustAreaDimensions(0, area - contentArea.h);
+            this.Layout.AdjustAreaDimensions(DPIPixelToScreenConversion, 0, area - contentArea.h);
             // This shifts the area by the same height change, applied to the top as well, so the
             // list stays anchored while its height changes.
             this.Layout.AdjustAreaPositions(0, -(contentArea.y - (area - contentArea.h)));
@@ -317,7 +317,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             // calculate what messages are actually visible
             float scroll = this.scrollPanel.VerticalScrollValue;
             float scrollBottom = scroll + this.scrollPanel.VerticalPageSize;
-            float rowHeight = Font.GetHeight() + RowMargin;
+            float rowHeight = Font.FontHeight + RowMargin;
             float codeColumnLeft = this.headerGrid[1, 0].Left.value + 6; // header.column.code.x
             float msgColumnLeft = this.headerGrid[2, 0].Left.value + 6 ; // header.column.msg.x
             float resColumnLeft = this.headerGrid[3, 0].Left.value + 6; // header.column.res.x

@@ -96,15 +96,15 @@ namespace DalroMex.Feather.GUI.Gadgets
             LayoutManager.AddLayout(this, LayoutManager.RetrieveLayoutID(nameof(OccurrencesGadget)));
             LayoutCreated();
 
-            Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Percent);
-            Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Percent);
-            Width = new GUIAlignmentInput(420, eGUIAlignmentMode.Percent);
-            Height = new GUIAlignmentInput(32, eGUIAlignmentMode.Percent);
+            Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Percentage);
+            Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Percentage);
+            Width = new GUIAlignmentInput(420, eGUIAlignmentMode.Percentage);
+            Height = new GUIAlignmentInput(32, eGUIAlignmentMode.Percentage);
             
             ButtonPrevious.OnButtonClick += GotoPrevious;
             ButtonNext.OnButtonClick += GotoNext;
             ButtonClose.OnButtonClick += Close;
-            OnSetParent += HandleOnSetParent;
+            OnSetParent.DoEveryTime(HandleOnSetParent);
             // Subscribes to a static keyboard event, so Dispose must unsubscribe or the closed
             // panel stays reachable and keeps reacting to Escape.
             SystemPlatform.OnKeyboardDown += HandleKeyDown;
@@ -147,7 +147,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             };
         }
         
-        private void HandleKeyDown(int _window, KeyModifiers _mod, uint _scancode, Key _sym, bool _isRepeat, uint _unicode)
+        private void HandleKeyDown(int _window, KeyModifiers _mod, Scancode _scancode, Key _sym, bool _isRepeat, uint _unicode)
         {
             if (_sym == Key.Escape)
             {
@@ -188,7 +188,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             ButtonPrevious.OnButtonClick -= GotoPrevious;
             ButtonNext.OnButtonClick -= GotoNext;
             ButtonClose.OnButtonClick -= Close;
-            OnSetParent -= HandleOnSetParent;
+            OnSetParent.Remove(HandleOnSetParent);
             SystemPlatform.OnKeyboardDown -= HandleKeyDown;
             
             // Removes the panel through the static Active rather than this instance.

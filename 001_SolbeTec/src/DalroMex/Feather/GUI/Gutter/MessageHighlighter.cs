@@ -24,7 +24,7 @@ namespace DalroMex.Feather.GUI.Gutter
 		private static Dictionary<LintType, Colour> lintTypeColors;
 
 		public int Priority => -100;
-		public eGutterPluginType PluginType => eGutterPluginType.Overlay;
+		public eGutterPluginType PluginType => eGutterPluginType.SyntaxErrors;
 
 		public static void Refresh(bool forceColorRefresh = false)
 		{
@@ -94,8 +94,8 @@ namespace DalroMex.Feather.GUI.Gutter
 
 				// Get relative mouse position
 				var vi = (GUIBase)file.Viewer;
-				float relativeX = (WindowManager.MouseX - vi.AbsoluteMouseInputRect.x);
-				float relativeY = (WindowManager.MouseY - vi.AbsoluteMouseInputRect.y);
+				float relativeX = (GUIBase.WindowManager.MouseX - vi.AbsoluteMouseInputRect.x);
+				float relativeY = (GUIBase.WindowManager.MouseY - vi.AbsoluteMouseInputRect.y);
 
 				panel.Layout.ConvertRelativePositionToGadgetOrigin((int)relativeX, (int)relativeY,
 					out relativeX, out relativeY);
@@ -121,7 +121,7 @@ namespace DalroMex.Feather.GUI.Gutter
 			}
 		}
 
-		public int GetWidth(DocumentView file)
+		public int GetWidth(DocumentView file, float dpiPixelToScreenConversion)
 		{
 			return 0;
 		}
@@ -149,7 +149,7 @@ namespace DalroMex.Feather.GUI.Gutter
 			new ConcurrentDictionary<Document, int>();
 
 		public void RenderLine(DocumentView file, int lineNumber, rect pluginArea, rect fullLineArea, bool readOnly,
-			int foldedLines)
+			int foldedLines, float dpiPixelToScreenConversion)
 		{
 			var contexts = FeatherModule.Instance.Project?.Contexts;
 			if (contexts == null)
@@ -193,7 +193,7 @@ namespace DalroMex.Feather.GUI.Gutter
 		private static void RenderHighlightings(Document doc, TextEditorPanel view, ResourceContext context,
 			float aleft, float atop, float aright, int topLine, int bottomLine)
 		{
-			var font = doc.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.Back);
+			var font = doc.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.PlainText).Parent;
 			int tabLength = doc.Options.TabSize;
 			float spaceWidth = doc.Settings.StyleConfig.SpaceWidth;
 			float lineHeight = doc.Settings.StyleConfig.LineHeight;
@@ -360,7 +360,7 @@ namespace DalroMex.Feather.GUI.Gutter
 				value.LengthDelta = curIndex - value.Position + 1;
 			else
 			{
-				int lengthDelta = docView.CurrentCommand == eCommand.Delete ? -1 : 1;
+				int lengthDelta = docView.CurrentCommand == eCommand.DeleteFwd ? -1 : 1;
 
 				DocumentModifications[document] = new ModificationTracking
 				{
@@ -379,9 +379,9 @@ namespace DalroMex.Feather.GUI.Gutter
 		{
 			// The commands listed here are all treated as non-edits, so only the remaining
 			// commands are tracked.
-			return (command != eCommand.CursorLeft && command != eCommand.CursorRight && command != eCommand.CursorUp &&
-				command != eCommand.CursorDown && command != eCommand.Backspace && command != eCommand.Paste &&
-				command != eCommand.NewLine && command != eCommand.Delete && command != eCommand.LineDelete);
+			return (command != eCommand.MoveLeft && command != eCommand.MoveRight && command != eCommand.MoveUp &&
+				command != eCommand.MoveDown && command != eCommand.DeleteBack && command != eCommand.Paste &&
+				command != eCommand.LineBreak && command != eCommand.DeleteFwd && command != eCommand.DeleteLineStart);
 		}
 
 		private static void DrawSquigglyUnderline(float x, float y, float width, Colour color)

@@ -46,7 +46,7 @@ namespace DalroMex.Feather.GUI.Gutter
         public int Priority => -100;
 
         /// <inheritdoc />
-        public eGutterPluginType PluginType => eGutterPluginType.GutterPluginErrorInfo;
+        public eGutterPluginType PluginType => eGutterPluginType.SyntaxErrors;
 
         /// <summary>
         /// Construct instance.
@@ -64,11 +64,11 @@ namespace DalroMex.Feather.GUI.Gutter
             
             Command.add(HandleContextMenuOpen, "feather_open_quickfix_menu", "", "open alt menu");
             
-            KeyboardShortcutManager.AddGlobalCommand("CTRL+Q", "feather_open_quickfix_menu", "", "intellisense");
+            SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.AddGlobalCommand("CTRL+Q", "feather_open_quickfix_menu");
         }
         
         /// <inheritdoc />
-        public int GetWidth(DocumentView file) => 16;
+        public int GetWidth(DocumentView file, float dpiPixelToScreenConversion) => 16;
 
         /// <inheritdoc />
         public void Setup(DocumentView file, ResourceBase res, float _left)
@@ -92,7 +92,7 @@ namespace DalroMex.Feather.GUI.Gutter
         public bool RequiresRender(DocumentView file, ResourceBase resId) => false;
 
         /// <inheritdoc />
-        public void RenderLine(DocumentView file, int lineNumber, rect pluginArea, rect fullLineArea, bool readOnly, int foldedLines)
+        public void RenderLine(DocumentView file, int lineNumber, rect pluginArea, rect fullLineArea, bool readOnly, int foldedLines, float dpiPixelToScreenConversion)
         {
             // The icon is drawn only on the cursor's line, and only when at least one fix applies
             // there.
@@ -150,7 +150,7 @@ namespace DalroMex.Feather.GUI.Gutter
 
             isHovering = false;
 
-            rect gutterRect = editorView.Layout.GetRelativeAreaRect(LineNumberRenderArea.Gutter);
+            rect gutterRect = editorView.Layout.GetRelativeAreaRect(eGUIArea.Clip);
             rect relativeContentRect = editorView.RelativeContentRect;
 
             int relativeX = (int)Math.Floor(mouseX - gutterRect.x - relativeContentRect.x);

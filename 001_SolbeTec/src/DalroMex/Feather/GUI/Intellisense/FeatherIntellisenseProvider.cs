@@ -363,7 +363,7 @@ namespace DalroMex.Feather.GUI.Intellisense
                 items.AddRange(
                     FeatherModule.Instance.Project.ExtensionConstants.Values
                         .Where(x => !x.hidden)
-                        .Select(x => new CodeCompItem(eSymbolType.CONSTANT, x.name)),
+                        .Select(x => new CodeCompItem(eSymbolType.eConstant, x.name)),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
@@ -372,27 +372,27 @@ namespace DalroMex.Feather.GUI.Intellisense
                 items.AddRange(ProjectInfo.Current
                     .GetProjectResources(ContainerSorting.None, true)
                     .Where((def) => ResourceWhitelist.Contains(def.GetType()))
-                    .Select((def) => new CodeCompItem(eSymbolType.RESOURCE, def.name,
-                        resourceType: def.resourceType)),
+                    .Select((def) => new CodeCompItem(eSymbolType.eResource, def.name,
+                        _typename: def.resourceType)),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
                 items.AddRange(
                     localContext.Project.Enums.Keys
-                        .Select(x => new CodeCompItem(eSymbolType.ENUM, x, resourceType: "enum")),
+                        .Select(x => new CodeCompItem(eSymbolType.eEnum, x, _typename: "enum")),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
                 items.AddRange(
                     localContext.Project.Macros.Keys
-                        .Select(x => new CodeCompItem(eSymbolType.eMacro, x, resourceType: "macro")),
+                        .Select(x => new CodeCompItem(eSymbolType.eMacro, x, _typename: "macro")),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
                 // Build configurations show up as macros, except the one named "Default".
                 items.AddRange(ProjectInfo.Current.configs.children
                     .Where(x => x.name != "Default")
-                    .Select(x => new CodeCompItem(eSymbolType.eMacro, x.name, resourceType: "macro")),
+                    .Select(x => new CodeCompItem(eSymbolType.eMacro, x.name, _typename: "macro")),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
             }
@@ -451,7 +451,7 @@ namespace DalroMex.Feather.GUI.Intellisense
             if (isNewKeyword && def.Meta.IsConstructor)
                 nameRepresentation = "new " + nameRepresentation;
 
-            return new CodeCompItem(eSymbolType.FUNCTION, nameRepresentation, this.argBuilder.ToString(),
+            return new CodeCompItem(eSymbolType.eFunction, nameRepresentation, this.argBuilder.ToString(),
                 def.Meta.IsConstructor ? "constructor" : string.Join(",", new[] { def.Meta.ReturnType.ToString() }).ToLowerInvariant()
             );
         }
@@ -507,7 +507,7 @@ namespace DalroMex.Feather.GUI.Intellisense
                         // Each line of the keyword file becomes a single completion item.
                         while (reader.ReadLine() is string line)
                         {
-                            languageDefinition.Add(new CodeCompItem(eSymbolType.SPECIAL_VARIABLE, line));
+                            languageDefinition.Add(new CodeCompItem(eSymbolType.eKeyword, line));
                         }
                     }
                 }

@@ -35,13 +35,10 @@ public sealed class ApplyRefactorWindow : Window
         LocaliseTitle = "Feather_RefactorDialog_Title";
         AcceptButtonID = "ButtonApply";
 
-        WindowFlags =
-            eWindowFlags.ePF_PREVENT_MOVING |
-            eWindowFlags.ePF_PREVENT_RESIZING |
-            eWindowFlags.ePF_ALWAYS_RENDERED |
-            eWindowFlags.ePF_CONTAINS_LABELS;
-        Width = new GUIAlignmentInput(360, eGUIAlignmentMode.eGUIA_PIXELS, true);
-        Height = new GUIAlignmentInput(150, eGUIAlignmentMode.eGUIA_PIXELS, true);
+        // A window without resize flags can't be resized.
+        WindowFlags = eWindowFlags.DragDisabled;
+        Width = new GUIAlignmentInput(360, eGUIAlignmentMode.Pixel, true);
+        Height = new GUIAlignmentInput(150, eGUIAlignmentMode.Pixel, true);
 
         LabelOldIdentifier.Caption = Language.GetString("Feather_RefactorDialog_Content1", oldVariable.Identifier);
 
@@ -82,7 +79,7 @@ public sealed class ApplyRefactorWindow : Window
 
         // Closing here does not wait on the rename; focus is given back to the parent through the
         // dispatcher once the close has gone through.
-        Close(eWindowCloseReason.eWCR_Cancelled);
+        Close(eWindowCloseReason.Cancel);
         
         UiDispatcher.Invoke(() => {
             FeatherModule.Instance.Ide.WindowManager.SetFocus(parent);
@@ -91,14 +88,14 @@ public sealed class ApplyRefactorWindow : Window
 
     private void ButtonCancel_OnClick()
     {
-        Close(eWindowCloseReason.eWCR_Cancelled);
+        Close(eWindowCloseReason.Cancel);
         FeatherModule.Instance.Ide.WindowManager.SetFocus(parent);
     }
 
     /// <summary>
     /// Returns true only for Esc, marking the key handled; all other keys pass through.
     /// </summary>
-    private bool OnKeyDownCallback(Key key, uint scanCode, KeyModifiers modifiers, bool repeat)
+    private bool OnKeyDownCallback(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
     {
         if (key == Key.Esc)
         {

@@ -7,6 +7,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.Attributes;
 using SolbeTec.User;
+using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
 
 namespace DalroMex.Feather.GUI.Windows;
@@ -54,7 +55,7 @@ internal sealed class LintMessageModule : IModule
             Package = package;
 
             Command.add(() => CreateWindow(true), "feather_lint_messages_show", "", "Shows Lint Messages");
-            KeyboardShortcutManager.AddGlobalCommand("CTRL+ALT+M", "feather_lint_messages_show", "", "intellisense");
+            SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.AddGlobalCommand("CTRL+ALT+M", "feather_lint_messages_show");
 
             if (package.Params?.Length > 0)
             {
@@ -94,7 +95,7 @@ internal sealed class LintMessageModule : IModule
             return;
         }
 
-        window.Close(eWindowCloseReason.eWCR_Cancelled);
+        window.Close(eWindowCloseReason.Cancel);
     }
 
     /// <summary>
@@ -238,13 +239,13 @@ internal sealed class LintMessageModule : IModule
 
         if (dock)
         {
-            IDockContainer dc = Package.WindowManager.GetDock(eDockContainerType.eDCT_DocumentTabs);
+            IDockContainer dc = Package.WindowManager.GetDock(eDockContainerType.eBottom);
             int tabIndex = dc.CreateTab(window.LocaliseTitle);
             dc.DockGadget(window, tabIndex, true, -1);
         }
 
         // The layout is saved per project under this key, which LoadLayout later reads back.
-        UserPrefs.ProjectLayout.RegisterForSave(window, FeatherModule.Instance, SaveLayout, "feather_lint_messages_initialized");
+        SolbeTec.User.UserPrefs.ProjectLayout.RegisterForSave(window, null, SaveLayout, "feather_lint_messages_initialized");
 
         MessageHighlighter.Refresh(false);
     }

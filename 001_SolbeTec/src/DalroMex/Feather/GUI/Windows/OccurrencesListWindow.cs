@@ -3,7 +3,7 @@ using DalroMex.Feather.GML.Lexer;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace DalroMex.Feather.GUI.Windows;
 
@@ -31,7 +31,7 @@ internal static class OccurrencesListWindow
             // is only a placeholder until a context branch below sets the real one.
             Result result = new Result()
             {
-                type = ResultType.RT_TYPE_MASK,
+                type = ResultType.NONE,
                 lineNum = searchResult.Line - 1,
                 charNum = searchResult.Column,
             };
@@ -42,7 +42,7 @@ internal static class OccurrencesListWindow
             // event or timeline moment is reported against its owner.
             if (resource.parent is GMScript scriptResource)
             {
-                result.type = ResultType.RT_SCRIPT;
+                result.type = ResultType.SCRIPT;
                 result.resource = scriptResource;
                 result.name = scriptResource.name;
                 result.script = scriptResource.adapter<GMScriptAdapter>().GetScriptPath();
@@ -56,7 +56,7 @@ internal static class OccurrencesListWindow
                 // any argument filled into the format.
                 string interPart = string.Format((string.IsNullOrEmpty(prefix) ? "" : $"{Language.GetString(prefix)} ") + Language.GetString(shortName), argument ?? string.Empty);
 
-                result.type = ResultType.RT_OBJECT_ACTION;
+                result.type = ResultType.OBJECT;
                 result.resource = parentResource;
                 result.subresource = eventResource;
                 result.name = parentResource.name + "-" + interPart;
@@ -65,7 +65,7 @@ internal static class OccurrencesListWindow
             else if (resource.parent is GMTimeline sequenceResource)
             {
                 GMEvent eventResource = (GMEvent) resource;
-                result.type = ResultType.RT_SEQUENCE_MOMENT;
+                result.type = ResultType.TIMELINE;
                 result.resource = sequenceResource;
                 result.subresource = eventResource;
                 result.name = sequenceResource.name + "-moment(" + eventResource.eventNum + ")";
@@ -73,7 +73,7 @@ internal static class OccurrencesListWindow
             }
             else if (resource is GMRoom roomResource)
             {
-                result.type = ResultType.RT_ROOM_CREATION;
+                result.type = ResultType.ROOM_CODE;
                 result.resource = roomResource;
                 result.name = roomResource.name;
                 result.script = roomResource.adapter<GMRoomAdapter>().GetCreationCodePath();
@@ -82,15 +82,15 @@ internal static class OccurrencesListWindow
             {
                 // A room instance's parent is assumed to be its room; it has no name, so none is
                 // set.
-                GMRoom roomResource = (GMRoom) resource.parent;
-                result.type = ResultType.RT_INSTANCE_CREATION;
-                result.resource = roomResource;
+                GMRoom ownerRoom = (GMRoom) resource.parent;
+                result.type = ResultType.ROOM_INST;
+                result.resource = ownerRoom;
                 result.subresource = instanceResource;
                 result.script = instanceResource.adapter<GMRInstanceAdapter>().GetCreationCodePath();
             }
             else if (resource is GMScript scriptResource2)
             {
-                result.type = ResultType.RT_SCRIPT;
+                result.type = ResultType.SCRIPT;
                 result.resource = scriptResource2;
                 result.name = scriptResource2.name;
                 result.script = scriptResource2.adapter<GMScriptAdapter>().GetScriptPath();

@@ -37,12 +37,12 @@ public sealed class RewriteFailedWindow : Window {
 
         LocaliseTitle  = "Feather_RefactorFailedDialog_Title";
         AcceptButtonID = "ButtonOK";
-        WindowFlags    = eWindowFlags.AlwaysOnTop | eWindowFlags.CloseButton | eWindowFlags.ModalBlocking;
-        Width          = new GUIAlignmentInput(800f, eGUIAlignmentMode.Fixed, true);
-        Height         = new GUIAlignmentInput(360, eGUIAlignmentMode.Fixed, true);
+        WindowFlags    = eWindowFlags.CloseButton | eWindowFlags.ModalSibling;
+        Width          = new GUIAlignmentInput(800f, eGUIAlignmentMode.Pixel, true);
+        Height         = new GUIAlignmentInput(360, eGUIAlignmentMode.Pixel, true);
         ButtonOk.OnButtonClick += ButtonOK_OnClick;
         // Escape acts like OK; the handler returns true for every key, not just Escape.
-        OnKeyDown += delegate(Key key, uint _, KeyModifiers _, bool _) {
+        OnKeyDown += delegate(Key key, Scancode _, KeyModifiers _, bool _) {
             if (key == Key.Escape) {
                 ButtonOK_OnClick();
             }
@@ -50,7 +50,7 @@ public sealed class RewriteFailedWindow : Window {
             return true;
         };
 
-        errors = new TableListBox {ScrollPanelFlags = eScrollPanelFlags.HScrollBar | eScrollPanelFlags.VScrollBar};
+        errors = new TableListBox {ScrollPanelFlags = eScrollPanelFlags.HorizontalScroll | eScrollPanelFlags.VerticalScroll};
 
         // The header goes in before the table so it sits above the rows.
         ContentStackPanel.AddGadget(BuildHeaderGadget());
@@ -71,15 +71,15 @@ public sealed class RewriteFailedWindow : Window {
         Grid grid = new();
         // Seven columns: icon, code, message, resource, line, column and a 16-pixel trailing
         // column.
-        grid.InsertColumn(0, new GridLayout(36f, eGridLayoutMode.Fixed));
-        grid.InsertColumn(1, new GridLayout(64, eGridLayoutMode.Fixed));
-        grid.InsertColumn(2, new GridLayout(100, eGridLayoutMode.ExpandWithMaxWidth));
-        grid.InsertColumn(3, new GridLayout(120, eGridLayoutMode.Fixed));
-        grid.InsertColumn(4, new GridLayout(48, eGridLayoutMode.Fixed));
-        grid.InsertColumn(5, new GridLayout(32, eGridLayoutMode.Fixed));
-        grid.InsertColumn(6, new GridLayout(16, eGridLayoutMode.Fixed));
+        grid.InsertColumn(0, new GridLayout(36f, eGridLayoutMode.Pixel));
+        grid.InsertColumn(1, new GridLayout(64, eGridLayoutMode.Pixel));
+        grid.InsertColumn(2, new GridLayout(100, eGridLayoutMode.RemainderProportion));
+        grid.InsertColumn(3, new GridLayout(120, eGridLayoutMode.Pixel));
+        grid.InsertColumn(4, new GridLayout(48, eGridLayoutMode.Pixel));
+        grid.InsertColumn(5, new GridLayout(32, eGridLayoutMode.Pixel));
+        grid.InsertColumn(6, new GridLayout(16, eGridLayoutMode.Pixel));
 
-        const uint row = 0;
+        const int row = 0;
         grid.AddGadget(new Label("")                      , row, 0);
         grid.AddGadget(new Label("Code") {StyleName     = "basic_label"}      , row, 1);
         grid.AddGadget(new Label("Message") {StyleName  = "basic_label"}      , row, 2);
@@ -88,7 +88,7 @@ public sealed class RewriteFailedWindow : Window {
         grid.AddGadget(new Label("Column") {StyleName   = "basic_label"}      , row, 5);
         grid.AddGadget(new Label(""), row, 6);
 
-        grid.Height = new GUIAlignmentInput(24f, eGUIAlignmentMode.Fixed, true);
+        grid.Height = new GUIAlignmentInput(24f, eGUIAlignmentMode.Pixel, true);
         grid.Width  = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage);
 
         return grid;
@@ -112,8 +112,8 @@ public sealed class RewriteFailedWindow : Window {
             new GUIBase[] {
                 new Image {
                     ImagePath   = lintIcons[message.Type],
-                    WidthFlags  = eGUIAlignmentFlags.NotResizable,
-                    Margin      = new[] {new GUIAlignmentInput(5, eGUIAlignmentMode.Fixed, true)}
+                    WidthFlags  = eGUIAlignmentFlags.None,
+                    Margin      = new[] {new GUIMeasurement(5)}
                 },
                 new Label(message.Code) {StyleName                        = "basic_label"},
                 new Label(message.Content) {StyleName                     = "basic_label"},
@@ -123,15 +123,15 @@ public sealed class RewriteFailedWindow : Window {
                 new Label("") {StyleName= "basic_label"},
             }, new[] {
                 new GridLayout(),
-                new GridLayout(64, eGridLayoutMode.Fixed),
-                new GridLayout(1, eGridLayoutMode.ExpandWithMaxWidth),
-                new GridLayout(120, eGridLayoutMode.Fixed),
-                new GridLayout(48, eGridLayoutMode.Fixed),
-                new GridLayout(32, eGridLayoutMode.Fixed),
-                new GridLayout(16, eGridLayoutMode.Fixed)
-            }).OnMouseLeftDoubleClick += delegate(float _, float _, eMouseButtons _) {
+                new GridLayout(64, eGridLayoutMode.Pixel),
+                new GridLayout(1, eGridLayoutMode.RemainderProportion),
+                new GridLayout(120, eGridLayoutMode.Pixel),
+                new GridLayout(48, eGridLayoutMode.Pixel),
+                new GridLayout(32, eGridLayoutMode.Pixel),
+                new GridLayout(16, eGridLayoutMode.Pixel)
+            }).OnMouseLeftDoubleClick.DoEveryTime(delegate(float _, float _, eMouseButtons _) {
                                              message.GoToInDocument();
-                                         };
+                                         });
     }
 
     /// <summary>
