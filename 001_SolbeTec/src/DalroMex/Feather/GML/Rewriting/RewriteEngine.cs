@@ -50,11 +50,9 @@ namespace DalroMex.Feather.GML.Rewriting
 
 			var messages = new LintMessageCollection();
 			bool success = Rewrite(context, visitor, messages);
+			// The user is shown why the code could not be rewritten.
 			if (!success && notifyUser)
-			{
-				foreach (LintMessage message in messages)
-					Log.Write(eLog.All, "Feather: rewrite failed: " + message);
-			}
+				GUI.UiDispatcher.Enqueue(delegate { GUI.Windows.RewriteFailedWindow.Show(messages, null); });
 
 			// Queued content is saved before reparsing, so the parse reads the rewritten text.
 			if (reparse)
