@@ -6,7 +6,7 @@ using System.Xml;
 using CorePlugins.Attributes;
 
 using Graphics;
-using Graphics.IconTTF;
+using static Graphics.IconTTF;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
@@ -463,32 +463,32 @@ namespace SolbeTec.Plugins.AssetBrowser
             AssetExtensionManager.Unload();
 
             // remove all the icon indirections
-            Graphics.IconTTF.Indirection.Remove("AB_icon_import_folder");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_add");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_45degree");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_down");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_outline");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_right");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_down");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_left");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_right");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_up");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_default_folder");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_empty_folder");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_expanded_folder");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_favourites");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_filter");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_grid");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_list_view");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_menu");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_object_identify");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_quick_access");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_recently_opened");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_reset");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_room_order");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_save_search");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_search");
-            Graphics.IconTTF.Indirection.Remove("AB_icon_tagged");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_import_folder");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_add");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_45degree");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_down");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_outline");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_arrow_right");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_down");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_left");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_right");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_chevron_up");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_default_folder");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_empty_folder");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_expanded_folder");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_favourites");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_filter");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_grid");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_list_view");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_menu");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_object_identify");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_quick_access");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_recently_opened");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_reset");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_room_order");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_save_search");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_search");
+            global::Graphics.IconTTF.Indirection.Remove("AB_icon_tagged");
 
 
             m_frameImg?.DecRefCount();
@@ -822,7 +822,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             });
 
             // Closing the browser also closes its room manager.
-            m_window.OnCloseBegin.DoEveryTime(() => m_roomManager?.Window.Close(eWindowCloseReason.AppExit));
+            m_window.OnCloseBegin.DoEveryTime(() => m_roomManager?.Window.Close(eWindowCloseReason.Cancel));
             
             // Track the most recently focused window, for the plugin function
             MostRecentlyFocused = this;
@@ -1411,12 +1411,12 @@ namespace SolbeTec.Plugins.AssetBrowser
                 TagsManager.OnTagsUpdated.Remove( TagsUpdatedEvent );
 
                 if ( m_window != null ) {
-                    m_window.Close( eWindowCloseReason.AppExit );
+                    m_window.Close( eWindowCloseReason.Cancel );
                     m_window = null;
                 }
 
                 if ( m_roomManager != null ) {
-                    m_roomManager.Window.Close( eWindowCloseReason.AppExit );
+                    m_roomManager.Window.Close( eWindowCloseReason.Cancel );
                     m_roomManager = null;
                 }
 
@@ -1476,7 +1476,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                     m_initialZoomLevel = newZoomLevel;
                 }
 
-                _ = Ide.WindowManager.ActiveTab;
+                _ = Ide.WindowManager.CurrentWorkspace;
 
                 // A project root is written without rootPath and rootName. A missing pair leaves
                 // RootResource null, and CreateEditor falls back to the project.

@@ -14,13 +14,13 @@ public class AssetBrowserSettings
 	{
 		// Every confirm dialog starts on Ask so the user sees each prompt until they pick an
 		// automatic answer.
-		resourceDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		roomOrderGroupDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		resourceOpenAllConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		this.duplicateGroupNameWarningConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		resourceSetRoomParentConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-		deleteTagConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;		
+		resourceDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		roomOrderGroupDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		resourceOpenAllConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		this.duplicateGroupNameWarningConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		resourceSetRoomParentConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+		deleteTagConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;		
 		// Default 10 sits inside the 2 to 128 range declared on the attribute below.
 		maxResourcesBeforeWarning = 10;
 		maxRecentlyEdited = 10;

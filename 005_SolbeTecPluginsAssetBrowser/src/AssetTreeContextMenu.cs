@@ -505,7 +505,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 {
                     object nodeKey = m_treeView.SelectedNode;
                     ResourceBase nodeResId = FastAssetTree.ResIdFromKey(nodeKey);
-                    if (nodeResId != null && nodeType != eCustomNodeId.NONE)
+                    if (nodeResId != null && nodeType != eCustomNodeId.Default)
                     {
                         menu.AddLocalisedEntry("AssetBrowser_ShowTreeLocation", MenuShowTreeLocation);
                     }
@@ -746,8 +746,8 @@ namespace SolbeTec.Plugins.AssetBrowser
         {
             eCustomNodeId nodeType = FastAssetTree.NodeTypeFromKey(m_treeView.SelectedNode);
 
-            bool allowResources = nodeType == eCustomNodeId.NONE || m_treeView.TreeType != FastAssetTree.eType.Default;
-            bool allowGroups = nodeType != eCustomNodeId.NONE && m_treeView.TreeType == FastAssetTree.eType.Default;
+            bool allowResources = nodeType == eCustomNodeId.Default || m_treeView.TreeType != FastAssetTree.eType.Default;
+            bool allowGroups = nodeType != eCustomNodeId.Default && m_treeView.TreeType == FastAssetTree.eType.Default;
 
             m_treeView.ExpandCollapseAll(true, allowResources, allowGroups);
         }
@@ -756,8 +756,8 @@ namespace SolbeTec.Plugins.AssetBrowser
         {
             eCustomNodeId nodeType = FastAssetTree.NodeTypeFromKey(m_treeView.SelectedNode);
 
-            bool allowResources = nodeType == eCustomNodeId.NONE || m_treeView.TreeType != FastAssetTree.eType.Default;
-            bool allowGroups = nodeType != eCustomNodeId.NONE && m_treeView.TreeType == FastAssetTree.eType.Default;
+            bool allowResources = nodeType == eCustomNodeId.Default || m_treeView.TreeType != FastAssetTree.eType.Default;
+            bool allowGroups = nodeType != eCustomNodeId.Default && m_treeView.TreeType == FastAssetTree.eType.Default;
 
             m_treeView.ExpandCollapseAll(false, allowResources, allowGroups);
         }

@@ -284,7 +284,7 @@ public class FastAssetTree : ScrollPanel
 
     public FastAssetTree(AssetBrowserModule _assetBrowser, eType _treeType = eType.Default, bool _bIsPrimaryTree = true)
     {
-        ScrollPanelFlags = eScrollPanelFlags.DrawVerticalScrollbar | eScrollPanelFlags.ConstantContentSize;
+        ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.ConstantContentSize;
         OnClientRender.DoEveryTime(ClientRender);
 
         m_currentExpandMap = m_defaultExpandMap;
@@ -362,7 +362,7 @@ public class FastAssetTree : ScrollPanel
                     osDnDTargetNode = null;
                     break;
 
-                case eOSDndEventType.ExitCancel:
+                case eOSDndEventType.Leave:
                     osDnDTargetNode = null;
                     break;
             }
@@ -926,7 +926,7 @@ public class FastAssetTree : ScrollPanel
         }
         // A deleted resource may still be the primary selection even after m_selectedNodes has
         // been pruned, so it is cleared separately.
-        if (ResIdFromKey(m_selectedNode)?.State == ResourceState.Deleted)
+        if (ResIdFromKey(m_selectedNode)?.State == ResourceState.Destroyed)
             m_selectedNode = null;
     }
 
@@ -1335,7 +1335,7 @@ public class FastAssetTree : ScrollPanel
                     }
                     break;
 
-                case eOSDndEventType.ExitCancel:
+                case eOSDndEventType.Leave:
                     osDnDTargetNode = null;
                     break;
             }

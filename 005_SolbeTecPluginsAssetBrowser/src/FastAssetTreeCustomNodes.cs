@@ -5,7 +5,6 @@ using System.Collections.Generic;
 // Core imports
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
-using SolbeTec.Plugins.AssetBrowser.CustomNodes;
 using SolbeTec.GUI.Gadgets;
 using Graphics;
 

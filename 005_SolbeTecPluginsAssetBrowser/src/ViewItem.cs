@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolbeTec.Resources;
-using CoreResources;
 
 namespace SolbeTec.Plugins.AssetBrowser
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 
 using Core.CoreOS.Input;
-using GMCommunication;
 
 using SolbeTec.Resources;
 using SolbeTec.GUI;
@@ -18,13 +17,10 @@ using SolbeTec.Graphics;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.INI;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Core.EventTypes;
 
 using Graphics;
 
-using CorePlugins.Events;
 using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.AnimCurveEditor
@@ -33,7 +29,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     //
     //-----------------------------------------------------------------------------
 
-    [ Module("Anim Curve Editor", "The Anim Curve editor") ]
+    [ CorePlugins.Attributes.Module("Anim Curve Editor", "The Anim Curve editor") ]
     public partial class AnimCurveEditorModule : AnimCurveEditorBase, 
         IProvideIDE, IDisposable, IShortcutContext, IResourceEditor, ISeqAnimCurveEditor
     {
@@ -142,14 +138,14 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         /// <value>	The size of the point. </value>
 
         [CSS("point_size")]
-        public GUIMeasurement PointSize { get; set; } = new GUIMeasurement(6.0f, eGUIMeasurementMode.eDPI);
+        public GUIMeasurement PointSize { get; set; } = new GUIMeasurement(6.0f, eGUIMeasurementMode.DpiPixel);
 
         /// <summary>	Gets or sets the size of the point select. </summary>
         ///
         /// <value>	The size of the point select. </value>
 
         [CSS("point_select_size")]
-        public GUIMeasurement PointSelectSize { get; set; } = new GUIMeasurement(8.0f, eGUIMeasurementMode.eDPI);
+        public GUIMeasurement PointSelectSize { get; set; } = new GUIMeasurement(8.0f, eGUIMeasurementMode.DpiPixel);
 
         /// <summary>	Gets or sets the handle colour. </summary>
         ///
@@ -163,14 +159,14 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         /// <value>	The size of the handle. </value>
 
         [CSS("handle_size")]
-        public GUIMeasurement HandleSize { get; set; } = new GUIMeasurement(6.0f, eGUIMeasurementMode.eDPI);
+        public GUIMeasurement HandleSize { get; set; } = new GUIMeasurement(6.0f, eGUIMeasurementMode.DpiPixel);
 
         /// <summary>	Gets or sets the size of the insert point. </summary>
         ///
         /// <value>	The size of the insert point. </value>
 
         [CSS("insert_point_size")]
-        public GUIMeasurement InsertPointSize { get; set; } = new GUIMeasurement(4.0f, eGUIMeasurementMode.eDPI);
+        public GUIMeasurement InsertPointSize { get; set; } = new GUIMeasurement(4.0f, eGUIMeasurementMode.DpiPixel);
 
         /// <summary>	Gets or sets the colour of the axis line when in snap mode. </summary>
         ///
@@ -284,7 +280,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 
     bool LibraryWindowActive => m_libraryWindow != null;
 
-    bool LibraryEnabled => m_animCurve.function == eAnimCurveType.eACT_Bezier;
+    bool LibraryEnabled => m_animCurve.function == eAnimCurveType.Bezier2D;
 
     public override bool AllowAddRemoveChannels { get => !m_animCurve.IsEmbedded && !SequenceEditorOptionsEnabled; }
 
@@ -743,7 +739,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     void InitEditorWindow(bool _floatingWindow, bool _bCompactLayout)
     {
         List<IGadget> windows;
-        TabItem tab = Ide.WindowManager.ActiveTab;
+        TabItem tab = Ide.WindowManager.CurrentWorkspace;
 
         if (_bCompactLayout)
         {
@@ -754,14 +750,14 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         }
         else
         {
-            m_editorWindow = new Window(eWindowFlags.TitleBar | eWindowFlags.Resizable | eWindowFlags.BorderStyle3dThin | eWindowFlags.CanClose | eWindowFlags.CanMove);
+            m_editorWindow = new Window(eWindowFlags.None | eWindowFlags.ResizeButton | eWindowFlags.None | eWindowFlags.CloseButton | eWindowFlags.None);
             m_editorWindow.StyleName = "animcurve_editor_window";
 
             Ide.WindowManager.SetOwner(m_editorWindow);
 
             m_editorClient = m_editorWindow.ClientPanel;
 
-            m_graphWindow = new Window(eWindowFlags.TitleBar | eWindowFlags.Resizable | eWindowFlags.BorderStyle3dThin | eWindowFlags.CanClose | eWindowFlags.CanMove);
+            m_graphWindow = new Window(eWindowFlags.None | eWindowFlags.ResizeButton | eWindowFlags.None | eWindowFlags.CloseButton | eWindowFlags.None);
             m_graphWindow.StyleName = "animcurve_graph_window";
 
             Ide.WindowManager.SetOwner(m_graphWindow);
@@ -1691,7 +1687,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             int mouseOverPointIndex = MouseOverHandle.pointIndex != -1 ? MouseOverHandle.pointIndex / 2 : -1;
             int mouseOverPointIndex2 = MouseOverHandle.pointIndex & 1;
 
-            bool bCurveFunction = m_animCurve.function == eAnimCurveType.eACT_Bezier;
+            bool bCurveFunction = m_animCurve.function == eAnimCurveType.Bezier2D;
 
             for (int i = 0; i < channel.points.Count; i++)
             {
@@ -1869,7 +1865,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     List<SVector2[]> m_cachedTangents;
     void StoreChannelTangents()
     {
-        if (m_animCurve.function != eAnimCurveType.eACT_Bezier)
+        if (m_animCurve.function != eAnimCurveType.Bezier2D)
         {
             return;
         }
@@ -1897,7 +1893,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     /// </summary>
     void UpdateTangentConstraints()
     {
-        if (m_animCurve.function != eAnimCurveType.eACT_Bezier)
+        if (m_animCurve.function != eAnimCurveType.Bezier2D)
         {
             return;
         }
@@ -2409,7 +2405,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         // Double click on point, pair tangents if they are not paired
         if(m_mouseOverPoint != PointIndex.Undefined)
         {
-            if (m_animCurve.function == eAnimCurveType.eACT_Bezier)
+            if (m_animCurve.function == eAnimCurveType.Bezier2D)
                 RePairTangents(m_mouseOverPoint);
         }
         else
@@ -2528,7 +2524,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             MouseOverHandle = PointIndex.Undefined;
 
             m_controlPtDist = float.MaxValue;
-            bool bCurveFunction = m_animCurve.function == eAnimCurveType.eACT_Bezier;
+            bool bCurveFunction = m_animCurve.function == eAnimCurveType.Bezier2D;
             for (int i = 0; i < m_animCurve.channels.Count; i++)
             {
                 var channel = m_animCurve.channels[i];

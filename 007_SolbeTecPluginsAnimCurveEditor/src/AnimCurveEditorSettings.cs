@@ -18,7 +18,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 
         public AnimCurveEditorSettings()
         {
-            this.deleteConfirm = ConfirmDialog.eStandardAcceptancePreference.kNoPref;
+            this.deleteConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
         }
     }
 }

@@ -4,14 +4,13 @@ using System.Linq;
 using Graphics;
 using Newtonsoft.Json;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Extensions;
+using static SolbeTec.Core.Utils.Extensions;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Exceptions;
 using YPoint = SolbeTec.Resources.Point;
 
 namespace SolbeTec.Plugins.AnimCurveEditor
@@ -204,7 +203,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             {
                 // A zero-width first column hides the curve type list. UpdateOverlay reads this
                 // width, so it must be set before the overlay is built.
-                m_mainGrid.GridColumnLayout[0] = new GridLayout(0f, eGridLayoutMode.Absolute);
+                m_mainGrid.GridColumnLayout[0] = new GridLayout(0f, eGridLayoutMode.Pixel);
             }
             ClientPanel.AddChildGadget(panel);
 
@@ -264,7 +263,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 UndoManager.DoUndoableAction("CurveFunction", m_animCurve, () =>
                 {
                     m_animCurve.function = (eAnimCurveType)_listIndex;
-                    if (m_storedPoints == null && m_animCurve.function == eAnimCurveType.Bezier)
+                    if (m_storedPoints == null && m_animCurve.function == eAnimCurveType.Bezier2D)
                     {
                         // store the original points if there is not already a user bezier curve
                         m_storedPoints = m_animCurveEditor.ActiveChannel?.points?.Select(_cp => new CurvePoint(_cp)).ToList();
@@ -287,7 +286,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             SetApplyMode(ApplyMode);
             // Snapshot taken after SetApplyMode. Before this line m_storedPoints is still null, so
             // SetApplyMode only updates the segment selection.
-            m_storedPoints = (m_animCurveEditor.ActiveChannel?.points != null && m_animCurve.function == eAnimCurveType.Bezier)
+            m_storedPoints = (m_animCurveEditor.ActiveChannel?.points != null && m_animCurve.function == eAnimCurveType.Bezier2D)
                 ? m_animCurveEditor.ActiveChannel.points.Select(_cp => new CurvePoint(_cp)).ToList()
                 : null; 
             m_storedSelection = m_animCurveEditor.GetSelectedPtIndices(m_animCurveEditor.ActiveChannelIndex);
@@ -773,7 +772,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 return;
             }
 
-            if(m_animCurve.function == eAnimCurveType.Bezier)
+            if(m_animCurve.function == eAnimCurveType.Bezier2D)
             {
                 // destroy overlay panel
                 m_overlayPanel?.Destroy();
@@ -811,7 +810,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 {
                     m_libraryCurve = new GMAnimCurve();
                     // Library curves are always treated as Bezier, whatever the file says.
-                    m_libraryCurve.function = eAnimCurveType.Bezier;
+                    m_libraryCurve.function = eAnimCurveType.Bezier2D;
                     foreach(var _chData in _libData.curves)
                     {
                         var channel = new GMAnimCurveChannel();

@@ -6,17 +6,11 @@ using System.Runtime.ExceptionServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.PropertyGrid;
 using SolbeTec.GUI.Styles;
-using SolbeTec.INI;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.TimelineEditor;
-using SolbeTec.GUI.Gadgets.TreeView;
+using static SolbeTec.GUI.Gadgets.TreeView;
 using SolbeTec.Graphics;
-using SolbeTec.System;
-using SolbeTec.System.SockIO.Messages;
-using SolbeTec.System.SockIO;
 
 namespace SolbeTec.Plugins.AnimCurveEditor
 {
@@ -454,7 +448,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             // Only one colour dialog at a time; the previous one is closed so it stops writing to
             // its channel.
             if ( m_colourDialog != null )
-                m_colourDialog.Close( eWindowCloseReason.Code );
+                m_colourDialog.Close( eWindowCloseReason.Cancel );
             
             m_colourDialog = new ColourDialog( null, new Colour(_channel.colour) );
 
@@ -565,7 +559,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             OnSelectionChanged.Throw();
 
             // The dialog may point at a channel that was rebuilt or removed.
-            m_colourDialog?.Close( eWindowCloseReason.Code );
+            m_colourDialog?.Close( eWindowCloseReason.Cancel );
         }
 
         private void AddChannelPointGadgets( ChannelItem _item, bool _bInsert )

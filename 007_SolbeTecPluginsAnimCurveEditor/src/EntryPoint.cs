@@ -1,17 +1,11 @@
 using System.Collections.Generic;
 using Core.CoreOS.Input;
-using Core.PluginModule;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using CorePlugins.Attributes;
-using CorePlugins.Project;
 using Graphics;
 using SolbeTec;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Menu;
-using SolbeTec.GUI.Modal;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;

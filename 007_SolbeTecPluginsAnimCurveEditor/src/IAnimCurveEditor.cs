@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using Core.CoreOS.Input;
-using Core.PluginModule;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using Graphics;
-using SolbeTec.Reactive;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;

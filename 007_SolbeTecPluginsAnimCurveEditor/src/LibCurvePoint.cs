@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using SolbeTec.FileIO.Serialisers;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.AnimCurveEditor

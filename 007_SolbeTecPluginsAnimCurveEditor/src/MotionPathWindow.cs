@@ -1,15 +1,10 @@
 using System;
 using Core.CoreOS.Input;
-using Core.PluginModule;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using Graphics;
 using SolbeTec;
-using SolbeTec.CodeProperties;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Menu;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
@@ -53,7 +48,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         public void Initialise()
         {
             // Stays on top so the path window is not hidden behind the editor it came from.
-            m_window = new Window(eWindowFlags.Resizable | eWindowFlags.Stayontop | eWindowFlags.Minimisable | eWindowFlags.Titlebar);
+            m_window = new Window(eWindowFlags.ResizeButton | eWindowFlags.Stayontop | eWindowFlags.MinimizeButton | eWindowFlags.None);
 
             Ide.WindowManager.SetOwner(m_window);
             Ide.WindowManager.AddWindow(m_window, false, false);

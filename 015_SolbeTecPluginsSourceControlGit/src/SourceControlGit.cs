@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CorePlugins.Attributes;
-using Core.OSService;
 using SolbeTec.Resources;
-using Core.CoreService;
 using SolbeTec.Core;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils;
@@ -18,7 +16,7 @@ using SolbeTec.Plugins.SourceControlGit.Preferences;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-	[Module("GIT Source Control", "Handles all GIT source control actions")]
+	[CorePlugins.Attributes.Module("GIT Source Control", "Handles all GIT source control actions")]
 	public class SourceControlGit : IProvideIDE, IDisposable, IShortcutContext
 	{
 		// Exposed statically, so that the GIT clone can use these, and to enable the GIT commit to know about the project which triggered it
@@ -320,7 +318,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 						"YesNoDialog",
 						delegate (ConfirmDialog.eResult _res)
 						{
-							if (_res == ConfirmDialog.eResult.YES)
+							if (_res == ConfirmDialog.eResult.Yes)
 							{
 								SourceControlAction action = new SourceControlAction("Git: Revert Revision");
 								action.RevertRevision(m_retryRevisionString, m_retryRevisionPaths);
@@ -344,7 +342,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 						"YesNoDialog",
 						delegate (ConfirmDialog.eResult _res)
 						{
-							if (_res == ConfirmDialog.eResult.YES)
+							if (_res == ConfirmDialog.eResult.Yes)
 							{
 								SourceControlAction action = new SourceControlAction("Git: Revert Files");
 								// Uses m_retryRevisionPaths, the same list the revision retry

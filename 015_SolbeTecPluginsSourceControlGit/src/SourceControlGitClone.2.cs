@@ -103,13 +103,13 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.CloneRepository(m_url.Text, m_local.Text);
             action.End();
 
-            m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+            m_window.Close(eWindowCloseReason.Cancel);
             PluginManager.DeactivatePlugin(typeof(SourceControlGitClone), this);
         }
 
         private void Cancel_OnClick()
         {
-            m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+            m_window.Close(eWindowCloseReason.Cancel);
             PluginManager.DeactivatePlugin(typeof(SourceControlGitClone), this);
         }
 
@@ -123,7 +123,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             // unlike the buttons, this does not deactivate the plugin.
             if (m_window != null)
             {
-                m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CorePlugins.Attributes;
-using Core.CoreService;
 using SolbeTec.Core;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -11,7 +10,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-	[Module("GIT Clone", "Clones a GIT repository")]
+	[CorePlugins.Attributes.Module("GIT Clone", "Clones a GIT repository")]
 	public class SourceControlGitClone : IProvideIDE, IDisposable, IShortcutContext
 	{
 		private ModulePackage m_ide;
@@ -107,7 +106,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 			action.End(true);
 
 			// The window closes at once; the clone carries on asynchronously.
-			m_window.Close(eWindowCloseReason.Ok);
+			m_window.Close(eWindowCloseReason.Confirm);
 		}
 
         public static void OpenClonedProject(string _path)
@@ -141,7 +140,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
 		private void Cancel_OnClick()
 		{
-			m_window.Close(eWindowCloseReason.Ok);
+			m_window.Close(eWindowCloseReason.Confirm);
 		}
 
 		private void ChooseFolder_OnClick()
@@ -193,7 +192,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 			// m_window is null once the clone window has been destroyed.
 			if (m_window != null)
 			{
-				m_window.Close(eWindowCloseReason.Ok);
+				m_window.Close(eWindowCloseReason.Confirm);
 			}
 		}
 	}

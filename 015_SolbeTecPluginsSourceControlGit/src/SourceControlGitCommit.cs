@@ -1,6 +1,5 @@
 using CorePlugins.Attributes;
 using System.Collections.Generic;
-using SolbeTec.Core.OS;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.FileAPI;
@@ -10,7 +9,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-    [Module("GIT Commit", "Commit changes to a GIT repository")]
+    [CorePlugins.Attributes.Module("GIT Commit", "Commit changes to a GIT repository")]
     public class SourceControlGitCommit : IProvideIDE, System.IDisposable, IShortcutContext
     {
         /// <summary>
@@ -570,14 +569,14 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.OnCompleted.DoEveryTime(delegate (string _res, object _uD)
             {
                 StatusAll();
-                m_window.Close(eWindowCloseReason.reason_exit_app);
+                m_window.Close(eWindowCloseReason.Cancel);
             });
             action.End();
         }
 
         private void Cancel_OnClick()
         {
-            m_window.Close(eWindowCloseReason.reason_exit_app);
+            m_window.Close(eWindowCloseReason.Cancel);
         }
 
         public void StatusAll()
@@ -803,7 +802,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             // The commit window closes with the project; nothing happens when it isn't open.
             if (null != m_window)
             {
-                m_window.Close(eWindowCloseReason.reason_exit_app);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
     }

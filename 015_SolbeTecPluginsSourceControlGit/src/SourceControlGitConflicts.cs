@@ -13,7 +13,7 @@ using SolbeTec.TextEditor;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-    [Module("GIT Conflicts", "Handle conflicts with a GIT repository")]
+    [CorePlugins.Attributes.Module("GIT Conflicts", "Handle conflicts with a GIT repository")]
     public class SourceControlGitConflicts : IProvideIDE, IDisposable, IShortcutContext
     {
         ModulePackage m_ide = null;
@@ -163,7 +163,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                     foreach (SourceControlGit.Conflict conflict in SourceControlGit.ConflictedFiles)
                     {
                         GUIBase[] text = new GUIBase[] { new Label(conflict.Filename) };
-                        GridLayout[] layout = new GridLayout[] { new GridLayout(100, eGridLayoutMode.GADGET_FILL_SPACE) };
+                        GridLayout[] layout = new GridLayout[] { new GridLayout(100, eGridLayoutMode.RemainderProportion) };
 
                         TableRow row = m_conflicts.AddRow(text, layout);
                         m_menu.AttachToGadget(row, true);
@@ -229,7 +229,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             bool use_fallback = true;
             // A tool path that is set but missing on disk leaves use_fallback true. The user then
             // gets the same warning and preferences shortcut as when no path is set.
-            if (FileSystem.FileExists(SourceControlGit.Preferences.MergeToolPathOptionsSetting.Path).wait() == global::Core.CoreOS.FileAPI.FileError.None)
+            if (FileSystem.FileExists(SourceControlGit.Preferences.MergeToolPathOptionsSetting.Path).wait() == global::Core.CoreOS.FileAPI.FileError.OK)
             {
                 // Macros must be defined before Options is expanded, so the tool's arguments can
                 // refer to scm_mine, scm_theirs, scm_base and scm_merged. The three side files
@@ -441,7 +441,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             {
                 // Closing destroys the window, which runs the OnDestroyed handler registered in
                 // Tick.
-                m_window.Close(eWindowCloseReason.UserTriggered_NotAllowed);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
 

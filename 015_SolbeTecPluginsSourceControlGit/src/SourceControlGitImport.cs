@@ -90,13 +90,13 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.ImportProject(m_url.Text);
             action.End(false);
 
-            m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+            m_window.Close(eWindowCloseReason.Cancel);
             PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
         }
 
         private void Cancel_OnClick()
         {
-            m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+            m_window.Close(eWindowCloseReason.Cancel);
             PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
         }
 
@@ -110,7 +110,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             // plugin stays active.
             if (m_window != null)
             {
-                m_window.Close(eWindowCloseReason.RCR_PROGRAM);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
 

@@ -16,7 +16,7 @@ using Action = System.Action;
 
 namespace SolbeTec.Plugins.SourceControlGit;
 
-[Module("GIT Log", "Shows the GIT repository log")]
+[CorePlugins.Attributes.Module("GIT Log", "Shows the GIT repository log")]
 public class SourceControlGitLog : IProvideIDE, IDisposable, IShortcutContext
 {
     private const int ITEM_COUNT = 100;
@@ -483,7 +483,7 @@ public class SourceControlGitLog : IProvideIDE, IDisposable, IShortcutContext
                         var label = new Label(m_revisionHistory[i]);
                         label.HandleMouseEvents = false;
                         var row = m_revisions.AddRow(new GUIBase[] { label },
-                                                     new GridLayout[] { new GridLayout(100f, eGridLayoutMode.Weighted)});
+                                                     new GridLayout[] { new GridLayout(100f, eGridLayoutMode.RemainderProportion)});
 
                         // add this as a tag
                         row.Tag = m_revisionHistorySha[i];
@@ -566,7 +566,7 @@ public class SourceControlGitLog : IProvideIDE, IDisposable, IShortcutContext
                             var label = new Label(file.Value);
                             label.HandleMouseEvents = false;
                             var row = m_changelist.AddRow(new GUIBase[] { label },
-                                                          new GridLayout[] { new GridLayout(100f, eGridLayoutMode.Weighted)});
+                                                          new GridLayout[] { new GridLayout(100f, eGridLayoutMode.RemainderProportion)});
 
                             // add the tag
                             row.Tag = file.Key;
@@ -635,7 +635,7 @@ public class SourceControlGitLog : IProvideIDE, IDisposable, IShortcutContext
         {
             // m_window is not cleared here. The OnDestroyed handler registered in Tick clears it
             // and deactivates the module.
-            m_window.Close(eWindowCloseReason.Programmatic);
+            m_window.Close(eWindowCloseReason.Cancel);
         }
     }
 }

@@ -8,7 +8,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.IDE;
 using SolbeTec.Plugins.SourceControlGit.Preferences;
 using SolbeTec.Resources;
 using Process = System.Diagnostics.Process;

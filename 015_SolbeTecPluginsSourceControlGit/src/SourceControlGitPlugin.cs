@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CorePlugins;
 using CorePlugins.Attributes;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Window;
 using SolbeTec.GUI.Gadgets.Settings;
 using SolbeTec.Plugins.SourceControlGit.Preferences;
 
@@ -12,7 +11,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 	/// Registers the Git commands and the tool-path preference type; Unload removes only the
 	/// preference type.
 	/// </summary>
-	public class SourceControlGitPlugin : IPlugin
+	public class SourceControlGitPlugin : CorePlugins.IPlugin
 	{
 		public string Name
 		{

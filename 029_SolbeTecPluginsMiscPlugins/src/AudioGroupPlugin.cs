@@ -17,7 +17,7 @@ using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Audio Groups", "Allows you to create and manage audio groups")]
+    [global::CorePlugins.Attributes.Module("Audio Groups", "Allows you to create and manage audio groups")]
     internal class AudioGroupPlugin : IProvideIDE, IDisposable, IShortcutContext, IATGroupPlugin, IResourceEditor
     {
         public class AudioGroupBookmark : Bookmark

@@ -7,9 +7,7 @@ using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Explorer;
-using SolbeTec.GUI.Menus;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Toolbar;
 using SolbeTec.Plugins.MiscPlugins.GroupsPlugins;
 using SolbeTec.Resources;
 using SolbeTec;
@@ -101,7 +99,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						};
 						if (m_plugin.CurrentBaseGroup is not null)
 							checkbox.Checked = m_plugin.CurrentBaseGroup.targets.HasFlag(target.Key);
-						platformList.AddRow(new GUIBase[1] { checkbox }, new GridLayout[1] { new GridLayout(100, eGridLayoutMode.Percent) });
+						platformList.AddRow(new GUIBase[1] { checkbox }, new GridLayout[1] { new GridLayout(100, eGridLayoutMode.Percentage) });
 						// This handler changes only the row's own platform flag, not its paired
 						// one.
 						checkbox.OnUpdated.DoEveryTime(

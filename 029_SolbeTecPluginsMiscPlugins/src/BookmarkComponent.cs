@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Utils;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
@@ -10,7 +9,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.Utils.Bookmarks;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {

@@ -15,7 +15,7 @@ namespace SolbeTec.Plugins.MiscPlugins;
 /// <summary>
 /// Manages the drawing of bookmarks in the text editor gutter
 /// </summary>
-[Module("Bookmark_GutterPlugin", "Handles bookmark display in the text editor")]
+[global::CorePlugins.Attributes.Module("Bookmark_GutterPlugin", "Handles bookmark display in the text editor")]
 class BookmarkGutterPlugin : IGutterPlugin
 {
 	/// <summary>

@@ -13,7 +13,7 @@ namespace SolbeTec.Plugins.MiscPlugins;
 /// <summary>
 /// Manages the drawing of breakpoints in the text editor gutter
 /// </summary>
-[Module("Breakpoints", "Handles breakpoints in the text editor")]
+[global::CorePlugins.Attributes.Module("Breakpoints", "Handles breakpoints in the text editor")]
 class BreakpointGutterPlugin : GUIBase, IGutterPlugin
 {
 	/// <summary>

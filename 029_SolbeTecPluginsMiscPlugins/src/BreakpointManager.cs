@@ -3,7 +3,7 @@ namespace SolbeTec.Plugins.MiscPlugins;
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using global::Core.CoreOS.Input;
 using GMDebug;
 using GUI;
@@ -19,10 +19,8 @@ using FileAPI;
 using global::IDE;
 using Graphics;
 using User.UserPrefs;
-using User.Windows;
 using Utils;
 using static Utils.SearchReplace;
-using YYTask;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Text;
@@ -32,7 +30,7 @@ using TextStyle = TextEditor.Preferences.TextStyle;
 //-----------------------------------------------------------------------------
 // Module
 //-----------------------------------------------------------------------------
-[Module("Breakpoints Manager", "Handles all breakpoints")]
+[global::CorePlugins.Attributes.Module("Breakpoints Manager", "Handles all breakpoints")]
 class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext
 {
     private ModulePackage m_ide = null;

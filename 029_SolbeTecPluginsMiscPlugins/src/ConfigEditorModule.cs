@@ -21,7 +21,7 @@ using Window = SolbeTec.GUI.Gadgets.Window;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Config Editor", "Edits the Active Project's Configurations")]
+    [global::CorePlugins.Attributes.Module("Config Editor", "Edits the Active Project's Configurations")]
     class ConfigEditorModule : IProvideIDE, IDisposable, IShortcutContext
     {
         #region Properties/Fields
@@ -284,7 +284,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // Close is not called a second time.
                 if (!_root.Closing)
                 {
-                    _root.Close(eWindowCloseReason.ProjectClosing);
+                    _root.Close(eWindowCloseReason.Cancel);
                 }
 
                 _root = null;
@@ -297,7 +297,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             if (_confirmDialog != null)
             {
-                _confirmDialog.Close(eWindowCloseReason.ProjectClosing);
+                _confirmDialog.Close(eWindowCloseReason.Cancel);
                 _confirmDialog.Destroy();
             }
 
@@ -605,7 +605,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         private void OnDeleteConfigsDialogResult(eResult result)
         {
             // Any result other than YES leaves the config and the tree untouched.
-            if (result == eResult.YES)
+            if (result == eResult.Yes)
             {
                 ProjectManager.Current.DeleteConfig(_selectedConfigName);
                 _treeView.RemoveNode(_treeView.SelectedNode);

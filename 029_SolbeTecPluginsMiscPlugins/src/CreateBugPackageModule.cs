@@ -5,20 +5,13 @@ using System.Threading.Tasks;
 using CorePlugins;
 using CorePlugins.Attributes;
 using Core.CoreOS;
-using SolbeTec.ExportProgress;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Controls;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IES;
-using SolbeTec.Plugins.FendaRen.GameMakerLanguageParser.Declarations;
-using SolbeTec.Plugins.FendaRen.GameMakerLanguageParser;
 using SolbeTec.Resources;
-using SolbeTec.Scripting;
 using SolbeTec.Core.Utils;
 using SolbeTec.Utils;
-using SolbeTec.Scripting.Naming;
 using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.MiscPlugins
@@ -26,7 +19,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// <summary>
     /// Module class - all the non-gui functionality.
     /// </summary>
-    [Module("Create Bug Package Module", "Create a Bug Package")]
+    [global::CorePlugins.Attributes.Module("Create Bug Package Module", "Create a Bug Package")]
     class CreateBugPackageModule : IProvideIDE, IDisposable, IShortcutContext
     {
         public ModulePackage Package { get { return m_ide; } }

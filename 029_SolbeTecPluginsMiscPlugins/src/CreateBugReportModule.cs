@@ -9,25 +9,21 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using SolbeTec.Core.Utils;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.TreeControl;
 using SolbeTec.Utils;
-using SolbeTec.CrossCutting.Messages;
 using SolbeTec.Resources;
 using static SolbeTec.Resources.ProjectInfo;
 using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using Newtonsoft.Json;
 using SolbeTec.Core;
-using SolbeTec.Core.Utils.BackgroundWorker;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Runtime;
 using System.Net.Http;
-using SolbeTec.Core.Platform;
 using System.Net.Security;
 using Core.CoreOS.System;
 using Newtonsoft.Json.Linq;
@@ -36,7 +32,7 @@ using YRR = SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [CorePlugins.Attributes.Module("Create Bug Report Module", "Create a Bug Report")]
+    [global::CorePlugins.Attributes.Module("Create Bug Report Module", "Create a Bug Report")]
     class CreateBugReportModule : IProvideIDE, IDisposable, IShortcutContext
     {
         protected ModulePackage m_ide;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using CoreResources.ResourceKinds;
 using global::Core.CoreOS.FileAPI;
 using global::Core.CoreOS.System;
 using SolbeTec.Core.Utils;
@@ -13,21 +12,17 @@ using SolbeTec.Graphics;
 using Laptop = global::Core.CoreOS.System.Laptop;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Menus;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
-using SolbeTec.WindowSystem;
 using CoreConstants = SolbeTec.Core.Utils.CoreConstants;
 using FontManager = SolbeTec.Graphics.FontManager;
 using RalvoVel = SolbeTec.Core.Utils.RalvoVel;
-using SolbeTec.Core.PropertiesGrid;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.GuiLayout_Window;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [CorePlugins.Attributes.Module("Debug Info", "Shows some simple IDE debug information")]
+    [global::CorePlugins.Attributes.Module("Debug Info", "Shows some simple IDE debug information")]
     public class DebugInfo : IProvideIDE, IDisposable, IShortcutContext
     {
         public void Dispose()

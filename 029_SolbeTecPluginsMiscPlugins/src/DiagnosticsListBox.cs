@@ -13,10 +13,8 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
-using SolbeTec.Plugins.MiscPlugins.FileSearch;
 using SolbeTec.Utils;
 using Colour = SolbeTec.Core.Utils.Colour;
 using irect = SolbeTec.Core.Utils.irect;
@@ -389,7 +387,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				// Holding either Ctrl key adds to the selection; otherwise a click replaces it. A
 				// click below the last row just clears the selection.
-				if( !KeyboardManager.IsKeyDown( Key.LCTRL ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}
@@ -439,7 +437,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				message.GoToInDocument();
 
-				if( !KeyboardManager.IsKeyDown( Key.LCTRL ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}

@@ -16,7 +16,7 @@ using SolbeTec.User.UserPrefs;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Diagnostics", "Displays Diagnostics associated with Documents")]
+    [global::CorePlugins.Attributes.Module("Diagnostics", "Displays Diagnostics associated with Documents")]
     sealed class DiagnosticsModule: IProvideIDE, IDisposable, IShortcutContext
     {
         public ModulePackage Package { get; private set; }

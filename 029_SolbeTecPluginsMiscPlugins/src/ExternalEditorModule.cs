@@ -1,6 +1,5 @@
 using System;
 using CorePlugins.Attributes;
-using CorePlugins.Attributes.Types;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
@@ -13,7 +12,7 @@ using System.IO;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-	[Module("External editor controller", "Handles spawning of external editors for sprites and sounds")]
+	[global::CorePlugins.Attributes.Module("External editor controller", "Handles spawning of external editors for sprites and sounds")]
 	class ExternalEditorModule : IProvideIDE, IShortcutContext, IDisposable
 	{
 		#region Members

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CorePlugins.Attributes;
-using CorePlugins.Attributes.Types;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor;
 using SolbeTec.Resources;
@@ -12,7 +11,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 	/// This module looks for co-compiled i.e. Extensions in the project to
 	/// look for the function args for the auto function args
 	/// </summary>
-	[Module("Function arguments not found Module", "Checks extensions for missing function arguments")]
+	[global::CorePlugins.Attributes.Module("Function arguments not found Module", "Checks extensions for missing function arguments")]
 	class FunctionArgsNotFoundModule : IProvideIDE, IShortcutContext, IDisposable
 	{
 		#region Members

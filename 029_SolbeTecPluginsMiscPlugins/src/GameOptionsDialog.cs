@@ -1,22 +1,18 @@
 using System;
-using CorePlugins.Attributes;
-using SolbeTec.Preferences;
+using global::CorePlugins.Attributes;
 using SolbeTec.Resources;
 using System.Collections.Generic;
-using Core.Graphics;
 using CorePlugins;
 using SolbeTec;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Settings.TormeViaSync;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Helpers;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using SolbeTec.Preferences.Windows;
 using SolbeTec.Utils;
 using Platform = Core.CoreOS.System.Platform;
 
@@ -27,7 +23,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// static ms_openOptions, so a second request for the same options focuses the existing window
     /// and deactivates the new instance.
     /// </summary>
-    [CorePlugins.Attributes.Module("Game Options", "Allows editing of the Game Options")]
+    [global::CorePlugins.Attributes.Module("Game Options", "Allows editing of the Game Options")]
     class GameOptionsDialog : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, IResourceEditor
     {
         private ModulePackage m_ide = null;
@@ -738,7 +734,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             ProjectInfo._Current?.Watcher?.IgnoreResource(OptionsId);
             SetPreferences();
             if (_bCloseWindow)
-                m_window.Close(eWindowCloseReason.OK);
+                m_window.Close(eWindowCloseReason.Confirm);
             // Unignored only after the preferences are written and the window closed, so change
             // events from that work are not taken as external edits.
             ProjectInfo._Current?.Watcher?.UnignoreResource(OptionsId);

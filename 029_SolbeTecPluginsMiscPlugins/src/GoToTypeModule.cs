@@ -10,7 +10,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
-using SolbeTec.StyleEditors;
 using SolbeTec.Graphics;
 using System.Linq;
 
@@ -19,7 +18,7 @@ using ListBox = SolbeTec.GUI.Gadgets.ListBox;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-	[Module("Go To Type Module", "")]
+	[global::CorePlugins.Attributes.Module("Go To Type Module", "")]
 	class GoToTypeModule : IProvideIDE, IDisposable, IShortcutContext
 	{
 		#region fields

@@ -21,7 +21,7 @@ using YYProject.XMLSerialiser;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Help Module", "Deals with HELP")]
+    [global::CorePlugins.Attributes.Module("Help Module", "Deals with HELP")]
     class HelpModule : IProvideIDE, IDisposable, IShortcutContext
     {
         /// <summary>

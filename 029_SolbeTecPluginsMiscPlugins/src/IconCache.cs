@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils;
@@ -11,7 +11,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-  [CorePlugins.Attributes.Module("Icon Cache", "Generates and updates all icons in the resource tree")]
+  [global::CorePlugins.Attributes.Module("Icon Cache", "Generates and updates all icons in the resource tree")]
   class IconCache : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext
   {
     public delegate void GenerateIconOpCompleteCallback(uint[] _pixels, int _width, int _height);

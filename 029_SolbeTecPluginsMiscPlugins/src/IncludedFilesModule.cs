@@ -9,7 +9,6 @@ using System.Xml;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Plugins.AssetBrowser;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.User.UserPrefs;
 using CorePlugins.Attributes;
@@ -24,7 +23,7 @@ using SolbeTec.GUI.Gadgets.TextEditor2;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Included Files", "Permits showing and editing of Included Files")]
+    [global::CorePlugins.Attributes.Module("Included Files", "Permits showing and editing of Included Files")]
 	class IncludedFilesModule : IProvideIDE, IDisposable, IShortcutContext
 	{
         #region Data
@@ -178,7 +177,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // When Shutdown runs from OnCloseComplete the window is already closing, so it is
                 // not closed a second time.
                 if (!m_rootWindow.Closing)
-                    m_rootWindow.Close(eWindowCloseReason.APPLICATION_SHUTDOWN);
+                    m_rootWindow.Close(eWindowCloseReason.Cancel);
 
                 m_timer?.Dispose();
                 m_rootWindow = null;

@@ -13,7 +13,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// <summary>
     /// Overlay window listing the keys and mouse buttons currently held.
     /// </summary>
-    [Module("Keyboard State", "Shows the current keyboard state")]
+    [global::CorePlugins.Attributes.Module("Keyboard State", "Shows the current keyboard state")]
     public class KeyboardState : IProvideIDE, IDisposable, IShortcutContext
     {
         /// <summary>
@@ -65,7 +65,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             m_ide = _ide;
 
-            m_window = new Window( eWindowFlags.Solid | eWindowFlags.Pinnable | eWindowFlags.Minimisable | eWindowFlags.Resizable | eWindowFlags.Overlay );
+            m_window = new Window( eWindowFlags.Solid | eWindowFlags.Pinnable | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton | eWindowFlags.Overlay );
             m_window.Title = "Key & Mouse States";
             m_window.Width = new GUIAlignmentInput( 256 );
             m_window.Height = new GUIAlignmentInput( 64 );

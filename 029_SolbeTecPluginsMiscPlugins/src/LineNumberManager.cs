@@ -4,14 +4,13 @@ using SolbeTec.TextEditor;
 using FendaRen;
 using FendaRen.Config;
 using System;
-using YYProject.XML;
 using CorePlugins.Attributes;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module( "Line Numbers", "Displays line numbers in the text editor" )]
+    [global::CorePlugins.Attributes.Module( "Line Numbers", "Displays line numbers in the text editor" )]
     class LineNumberManager : IGutterPlugin
     {
         /// <summary>

@@ -26,7 +26,7 @@ using IDE = SolbeTec.IDE;
 
 namespace SolbeTec.Plugins.MiscPlugins;
 
-public class MiscPlugin : CorePlugins.IPlugin
+public class MiscPlugin : global::CorePlugins.IPlugin
 {
     public string Name
     {
@@ -44,7 +44,7 @@ public class MiscPlugin : CorePlugins.IPlugin
     /// pluginCommands is rebuilt on every call. Entries that share a trigger such as "ide_loaded"
     /// are all listed in the order they are added here.
     /// </summary>
-    public void Initialise(out List<CorePlugins.Attributes.PluginFunction> pluginCommands)
+    public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands)
     {
         //-------------------------------------------------------------------------//
         Hotkey GetHotkey(string name)
@@ -64,16 +64,16 @@ public class MiscPlugin : CorePlugins.IPlugin
         }
 
         //-------------------------------------------------------------------------//
-        pluginCommands = new List<CorePlugins.Attributes.PluginFunction>();
+        pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
     
         // Debug and diagnostic tools, and their shortcuts, are registered only for internal
         // developers.
         if (IDE.CurrentUser.InternalDeveloper)
         {
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_debug_info", "open_debug_info", "Open the debug info", "create", typeof(DebugInfo)));
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("developer_show_keyboard_state", null, "Open the keyboard info", "create", typeof(KeyboardState)));
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_run_memory_info", "run_memory_info", "Run the memory info", "create", typeof(MemoryInfoModule)));
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_history_view", "open_undo_history", "Open the undo action history window", "create", typeof(UndoModule)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_debug_info", "open_debug_info", "Open the debug info", "create", typeof(DebugInfo)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("developer_show_keyboard_state", null, "Open the keyboard info", "create", typeof(KeyboardState)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_run_memory_info", "run_memory_info", "Run the memory info", "create", typeof(MemoryInfoModule)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_history_view", "open_undo_history", "Open the undo action history window", "create", typeof(UndoModule)));
 
             // register any shortcuts here
             Shortcut debugInfo = CreateShortcut("Open Debug Info", "open_debug_info", System.Array.Empty<object>());
@@ -84,43 +84,43 @@ public class MiscPlugin : CorePlugins.IPlugin
             if (memoryInfo != null) memoryInfo.IsDeveloperOnly = true;
         }
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_help_module", "ide_loaded", "Open the help module", "create", typeof(HelpModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_marketplace_package_module", "ide_loaded", "Open marketplace package module", "create", typeof(SolbeTec.Plugins.MiscPlugins.MarketplacePackage.MarketplacePackageModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_tile_set_generation", "ide_loaded", "Start the tile set generation monitor", "create", typeof(TileSetGeneration)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_start_page", "ide_loaded", "Open the start page", "create", typeof(SolbeTec.Plugins.MiscPlugins.StartScreen.StartScreenModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("create_program_flow_dialogs", "ide_loaded", "Create the program flow dialogs module", "create", typeof(ProgramFlowDialogs)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("create_project_layout_manager", "ide_loaded", "Create the project layout management module", "create", typeof(ProjectLayoutModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_icon_cache", "ide_loaded", "Open the icon cache manager thing...", "create", typeof(IconCache)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_help_module", "ide_loaded", "Open the help module", "create", typeof(HelpModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_marketplace_package_module", "ide_loaded", "Open marketplace package module", "create", typeof(SolbeTec.Plugins.MiscPlugins.MarketplacePackage.MarketplacePackageModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_tile_set_generation", "ide_loaded", "Start the tile set generation monitor", "create", typeof(TileSetGeneration)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_start_page", "ide_loaded", "Open the start page", "create", typeof(SolbeTec.Plugins.MiscPlugins.StartScreen.StartScreenModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("create_program_flow_dialogs", "ide_loaded", "Create the program flow dialogs module", "create", typeof(ProgramFlowDialogs)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("create_project_layout_manager", "ide_loaded", "Create the project layout management module", "create", typeof(ProjectLayoutModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_icon_cache", "ide_loaded", "Open the icon cache manager thing...", "create", typeof(IconCache)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_default_output_view", "open_output_panel", "Open the Output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.DefaultOutputWindow)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_sc_output_view", "open_sc_output_panel", "Open the Source Control Output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SourceControlOutputWindow)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_search_output_view", "open_search_output_panel", "Open search results output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SearchOutputWindow)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_default_output_view", "open_output_panel", "Open the Output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.DefaultOutputWindow)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_sc_output_view", "open_sc_output_panel", "Open the Source Control Output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SourceControlOutputWindow)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_search_output_view", "open_search_output_panel", "Open search results output panel", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SearchOutputWindow)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_search_replace", "open_search_replace", "Open the search dialog", "create", typeof(SearchReplaceDialog)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_search_in_script_find", "open_search_in_script_find", "Open the search in script dialog", "create", typeof(SearchInScript)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_search_in_script_replace", "open_search_in_script_replace", "Open the search in script with replace dialog", "create", typeof(SearchInScript)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_search_replace", "open_search_replace", "Open the search dialog", "create", typeof(SearchReplaceDialog)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_search_in_script_find", "open_search_in_script_find", "Open the search in script dialog", "create", typeof(SearchInScript)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_search_in_script_replace", "open_search_in_script_replace", "Open the search in script with replace dialog", "create", typeof(SearchInScript)));
 
         // bind hotkeys for search/replace
         CreateShortcut("Open Search and Replace", "open_search_replace", System.Array.Empty<object>());
         CreateShortcut("Open Search in Script", "open_search_in_script_find", System.Array.Empty<object>());
         CreateShortcut("Open Replace in Script", "open_search_in_script_replace", System.Array.Empty<object>());
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_prefs_tree", "open_preferences_tree", "Open the preferences tree", "create", typeof(PreferencesDialog)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_prefs_tree", "open_preferences_tree", "Open the preferences tree", "create", typeof(PreferencesDialog)));
 
         // bind hotkeys for preferences
         CreateShortcut("Open Preferences", "open_prefs_tree", System.Array.Empty<object>());
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_options_tree", "open_options_editor", "Open the options tree", "create", typeof(GameOptionsDialog)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yyz_importer", "import_yyz_archive", "Import the specified YYZ archive.", "create", typeof(YYZImporterModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_marketplace", "open_marketplace", "Open the marketplace", "create", typeof(SolbeTec.Plugins.MiscPlugins.Marketplace.MarketplaceModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_user_account", "user_gmaccount", "Open user account", "create", typeof(MyAccountModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_macro_editor", "open_macro_editor", "Macro Editor", "create", typeof(MacroEditor)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_create_bug_package", "create_bug_package", "Create a bug package", "create", typeof(CreateBugPackageModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_create_bug_report", "create_bug_report", "Create a bug report", "create", typeof(CreateBugReportModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_image_generator", "platform_image_generator", "Open the platform image generator", "create", typeof(PlatformImageGeneratorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_options_tree", "open_options_editor", "Open the options tree", "create", typeof(GameOptionsDialog)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yyz_importer", "import_yyz_archive", "Import the specified YYZ archive.", "create", typeof(YYZImporterModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_marketplace", "open_marketplace", "Open the marketplace", "create", typeof(SolbeTec.Plugins.MiscPlugins.Marketplace.MarketplaceModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_user_account", "user_gmaccount", "Open user account", "create", typeof(MyAccountModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_macro_editor", "open_macro_editor", "Macro Editor", "create", typeof(MacroEditor)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_package", "create_bug_package", "Create a bug package", "create", typeof(CreateBugPackageModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_report", "create_bug_report", "Create a bug report", "create", typeof(CreateBugReportModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_image_generator", "platform_image_generator", "Open the platform image generator", "create", typeof(PlatformImageGeneratorModule)));
         
         // wee bit of goto defn
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_goto_type", "goto_type", "Easily and intelligently navigate your project", "create", typeof(GoToTypeModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_goto_type", "goto_type", "Easily and intelligently navigate your project", "create", typeof(GoToTypeModule)));
 
         // Sort the goto defn we got menu while we're here')
         Hotkey hotkey = GetHotkey("Open GoTo Menu");
@@ -134,39 +134,39 @@ public class MiscPlugin : CorePlugins.IPlugin
         CreateShortcutDirect(hotkey, action);
         
         // workspace overview
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_workspace_overview", "open_workspace_overview", "Easily navigate your workspaces", "create", typeof(WorkspaceOverviewModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_workspace_overview", "open_workspace_overview", "Easily navigate your workspaces", "create", typeof(WorkspaceOverviewModule)));
         CreateShortcut("Open Workspace Overview", "open_workspace_overview", System.Array.Empty<object>());
 
         // termporary code to manage texture groups
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_texture_manager", "manage_texture_groups", "Manage project texture groups", "create", typeof(TextureGroupPlugin)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_yy_audio_manager", "manage_audio_groups", "Manage project audio groups", "create", typeof(AudioGroupPlugin)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_texture_manager", "manage_texture_groups", "Manage project texture groups", "create", typeof(TextureGroupPlugin)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_audio_manager", "manage_audio_groups", "Manage project audio groups", "create", typeof(AudioGroupPlugin)));
     
         // Included files editor
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_included_file_properties", "open_included_files_editor", "Open the included files editor", "create", typeof(IncludedFilesModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_included_file_properties", "open_included_files_editor", "Open the included files editor", "create", typeof(IncludedFilesModule)));
         CreateShortcut("Open Included Files", "open_included_files_editor", System.Array.Empty<object>());
 
         // Breakpoints stuff
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_breakpoint_manager_open", "open_breakpoint_mgr", "Open the breakpoint manager", "create", typeof(BreakpointManager)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_breakpoint_manager_open", "open_breakpoint_mgr", "Open the breakpoint manager", "create", typeof(BreakpointManager)));
         // The same module type is registered twice: once for the explicit open command and once to
         // run at the end of project loading.
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_breakpoint_manager_init", "load_project_end", "Open the breakpoint manager", "create", typeof(BreakpointManager)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_breakpoint_manager_init", "load_project_end", "Open the breakpoint manager", "create", typeof(BreakpointManager)));
         
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_popup_source_control_output", "popup_source_control_output", "Show Source Control Output", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SourceControlOutputWindow)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_popup_source_control_output", "popup_source_control_output", "Show Source Control Output", "create", typeof(SolbeTec.Plugins.MiscPlugins.OutputWindows.SourceControlOutputWindow)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_show_compile_errors", "show_compile_errors", "Show Compile Errors", "create", typeof(SolbeTec.Plugins.MiscPlugins.ErrorParsing.CompileErrorsModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_show_syntax_errors", "show_syntax_errors", "Show Syntax Errors", "create", typeof(SolbeTec.Plugins.MiscPlugins.ErrorParsing.SyntaxErrorsModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_show_compile_errors", "show_compile_errors", "Show Compile Errors", "create", typeof(SolbeTec.Plugins.MiscPlugins.ErrorParsing.CompileErrorsModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_show_syntax_errors", "show_syntax_errors", "Show Syntax Errors", "create", typeof(SolbeTec.Plugins.MiscPlugins.ErrorParsing.SyntaxErrorsModule)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_export_yyz_project", "menu_export_yyz_project", "Export to YYZ", "create", typeof(YYZExporterModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_export_yyz_project", "menu_export_yyz_project", "Export to YYZ", "create", typeof(YYZExporterModule)));
 
         // Program Build UI
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_package_program", "package_program", "Run current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.PackageProgram)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_run_program", "run_program", "Run current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.RunProgram)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_debug_program", "debug_program", "Debug current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.RunProgram)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_stop_program", "stop_program", "Stop the current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.StopProgram)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_clean_program", "clean_program", "Clean the current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.CleanProgram)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_build_progress", "build_started", "Report build progress", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.BuildProgressModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_debugger", "open_debugger", "Open debugger interface", "create", typeof(SolbeTec.Plugins.MiscPlugins.Debugger.DebuggerModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_package_program", "package_program", "Run current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.PackageProgram)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_run_program", "run_program", "Run current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.RunProgram)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_debug_program", "debug_program", "Debug current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.RunProgram)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_stop_program", "stop_program", "Stop the current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.StopProgram)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_clean_program", "clean_program", "Clean the current program", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.CleanProgram)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_build_progress", "build_started", "Report build progress", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.BuildProgressModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_debugger", "open_debugger", "Open debugger interface", "create", typeof(SolbeTec.Plugins.MiscPlugins.Debugger.DebuggerModule)));
         CreateShortcut("Run", "run_program", System.Array.Empty<object>());
         // The Debug shortcut runs "run_program" with a "debug" argument rather than the
         // "debug_program" command; the command that handles it receives that argument to tell the
@@ -175,41 +175,41 @@ public class MiscPlugin : CorePlugins.IPlugin
         CreateShortcut("Clean", "clean_program", System.Array.Empty<object>());
         CreateShortcut("Package", "package_program", System.Array.Empty<object>());
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_extension_editor", "open_extension_editor", "launch extension resource import dialog", "create", typeof(SolbeTec.Plugins.MiscPlugins.Extensions.ExtensionEditorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_extension_editor", "open_extension_editor", "launch extension resource import dialog", "create", typeof(SolbeTec.Plugins.MiscPlugins.Extensions.ExtensionEditorModule)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_os_dragdrop_module", "ide_loaded", "Start the OS drag-drop module", "create", typeof(OSDragDropModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_os_dragdrop_module", "ide_loaded", "Start the OS drag-drop module", "create", typeof(OSDragDropModule)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_function_args_not_fonud", "ide_loaded", "Start the PluginFunction arguments not found module", "create", typeof(FunctionArgsNotFoundModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_function_args_not_fonud", "ide_loaded", "Start the PluginFunction arguments not found module", "create", typeof(FunctionArgsNotFoundModule)));
         
         if (IDE.CurrentUser.InternalDeveloper)
         {
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_manage_plugins", "manage_plugins", "Manage all plugins", "create", typeof(SolbeTec.Plugins.MiscPlugins.PluginSelector.PluginSelector)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_manage_plugins", "manage_plugins", "Manage all plugins", "create", typeof(SolbeTec.Plugins.MiscPlugins.PluginSelector.PluginSelector)));
             
             Shortcut manage = CreateShortcut("Manage Plugins", "manage_plugins", System.Array.Empty<object>());
             if (manage != null) manage.IsDeveloperOnly = true;
         }
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_help_menu", "ide_loaded", "Help menu module", "create", typeof(HelpMenu)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_help_menu", "ide_loaded", "Help menu module", "create", typeof(HelpMenu)));
         
             
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_dnd_editor", "start_dnd_editor", "Opens the DnD editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_dnd_preview", "open_dnd_preview", "Opens the DnD live preview", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDLivePreviewModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_dnd_editor", "start_dnd_editor", "Opens the DnD editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_dnd_preview", "open_dnd_preview", "Opens the DnD live preview", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDLivePreviewModule)));
         // A null trigger means this function never runs on an event; it only runs when invoked
         // directly.
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_dnd_floating_toolboxes", null, "Loads floating toolboxes for a specific project", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDModule)));
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_dnd_preview_window", null, "Loads live preview window for a specific project", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDLivePreviewModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_dnd_floating_toolboxes", null, "Loads floating toolboxes for a specific project", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_dnd_preview_window", null, "Loads live preview window for a specific project", "create", typeof(SolbeTec.Plugins.MiscPlugins.DnD.DnDLivePreviewModule)));
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_inspector", "open_inspector", "Open the inspector", "create", typeof(InspectorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_inspector", "open_inspector", "Open the inspector", "create", typeof(InspectorModule)));
         CreateShortcut("Open Inspector", "open_inspector", System.Array.Empty<object>());
 
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_open_config_editor", "open_config_editor", "Open config editor", "create", typeof(ConfigEditorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_config_editor", "open_config_editor", "Open config editor", "create", typeof(ConfigEditorModule)));
         
         // Unlike the other entries, this one uses "PluginFunction" as its kind and passes no
         // module type.
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_close_animcurve_editor_instance", "close_anim_curve_editor", "Close the given instance of an anim curve editor", "PluginFunction", null));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_close_animcurve_editor_instance", "close_anim_curve_editor", "Close the given instance of an anim curve editor", "PluginFunction", null));
 
         // diagnostics
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("diagnostics_initialized", "show_diagnostics", "Initialize Diagnostics on IDE Load", "create", typeof(DiagnosticsModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("diagnostics_initialized", "show_diagnostics", "Initialize Diagnostics on IDE Load", "create", typeof(DiagnosticsModule)));
 
         // Builds the custom build menu during Initialise, so the window manager and master desktop
         // must already exist at this point.
@@ -242,11 +242,11 @@ public class MiscPlugin : CorePlugins.IPlugin
         SolbeTec.Plugins.MiscPlugins.ErrorParsing.SyntaxErrorsModule.InitialisePreferences();
 
         // external editor
-        pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("open_external_editor", null, "Open an external editor", "create", typeof(ExternalEditorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_external_editor", null, "Open an external editor", "create", typeof(ExternalEditorModule)));
 
         if (IDE.CurrentUser.InternalDeveloper)
         {
-            pluginCommands.Add(new CorePlugins.Attributes.PluginFunction("yy_debug_font_viewer", null, "Open debugging tool for viewing loaded fonts", "create", typeof(SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer.DbgFontViewer)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_debug_font_viewer", null, "Open debugging tool for viewing loaded fonts", "create", typeof(SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer.DbgFontViewer)));
         }
         
         // Asset metadata setup waits until "ide_loaded" fires rather than running during

@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Core.CoreOS.System;
-using Core.Events;
-using Core.Plugins.GUI;
 using CorePlugins.Attributes;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Extensions;
+using static SolbeTec.Core.Utils.Extensions;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Dialogs;
-using SolbeTec.GUI.Dialogs.CodeDialogs;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Runtime;
@@ -60,7 +56,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
     #region menu
 
-    [Module("Menu menu items", "Container for all things on the help menu")]
+    [global::CorePlugins.Attributes.Module("Menu menu items", "Container for all things on the help menu")]
     public class HelpMenu : IProvideIDE, IDisposable, IShortcutContext
     {
         /// <summary>

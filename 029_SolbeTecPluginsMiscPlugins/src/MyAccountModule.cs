@@ -1,6 +1,5 @@
 using System;
 using CorePlugins.Attributes;
-using SolbeTec.CoreResources.GUI.Dialogs;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 

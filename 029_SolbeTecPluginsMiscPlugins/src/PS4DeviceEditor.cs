@@ -26,7 +26,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// One editor window is shared by all instances through the static m_editorWindow. Device rows
     /// are written back to PS4DeviceManager when the window starts closing.
     /// </summary>
-    [Module("PS4 Device Editor", "Allows management of devices for each platform")]
+    [global::CorePlugins.Attributes.Module("PS4 Device Editor", "Allows management of devices for each platform")]
     class PS4DeviceEditor : IProvideIDE, IDisposable, IShortcutContext
     {
         private ModulePackage m_ide;
@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (m_editorWindow != null)
             {
-                m_editorWindow.Close(eWindowCloseReason.CodeRequest);
+                m_editorWindow.Close(eWindowCloseReason.Cancel);
             }
         }
 

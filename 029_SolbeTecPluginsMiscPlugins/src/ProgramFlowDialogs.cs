@@ -18,7 +18,7 @@ using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-    [Module("Program Flow Dialogs", "Handles UI relating to the program flow")]
+    [global::CorePlugins.Attributes.Module("Program Flow Dialogs", "Handles UI relating to the program flow")]
     public class ProgramFlowDialogs : IProvideIDE, IDisposable, IShortcutContext
     {
         public ModulePackage Package => ide;
@@ -192,11 +192,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                                 _res => {
                                     switch (_res)
                                     {
-                                        case ConfirmDialog.eResult.Choice1:
+                                        case ConfirmDialog.eResult.Yes:
                                             m_bSaveBeforeClose = true;
                                             FlowState = eFlowState.Next;
                                             break;
-                                        case ConfirmDialog.eResult.Choice2:
+                                        case ConfirmDialog.eResult.No:
                                             m_bSaveBeforeClose = false;
                                             FlowState = eFlowState.Next;
                                             break;
@@ -300,7 +300,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 {
                     // Only Choice1 continues the close; every other result sends
                     // request_close_cancelled.
-                    if (_res == ConfirmDialog.eResult.Choice1)
+                    if (_res == ConfirmDialog.eResult.Yes)
                     {
                         OnRequestCloseProject(_requestSave, _onComplete);
                     }
@@ -326,7 +326,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 {
                     // Any result other than Choice1, including dismissal, counts as not
                     // continuing.
-                    if (_res == ConfirmDialog.eResult.Choice1)
+                    if (_res == ConfirmDialog.eResult.Yes)
                     {
                         _onContinue(true);
                     }
@@ -362,7 +362,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         }
                         switch (_res)
                         {
-                            case ConfirmDialog.eResult.Choice1:
+                            case ConfirmDialog.eResult.Yes:
                                 {
                                     // _onComplete runs only after a successful save. A failed save
                                     // neither completes nor sends request_close_cancelled.
@@ -375,10 +375,10 @@ namespace SolbeTec.Plugins.MiscPlugins
                                     });
                                 }
                                 break;
-                            case ConfirmDialog.eResult.Choice2:
+                            case ConfirmDialog.eResult.No:
                                 _onComplete();
                                 break;
-                            case ConfirmDialog.eResult.Choice3:
+                            case ConfirmDialog.eResult.Cancel:
                                 Command.execute("request_close_cancelled");
                                 break;
                         }
@@ -428,7 +428,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 ConfirmDialog.ConfirmDialogResult resultAction = async _result =>
                 {
-                    if (_result == ConfirmDialog.eResult.Choice1)
+                    if (_result == ConfirmDialog.eResult.Yes)
                     {
                         if (_onYes != null)
                         {
@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         }
                         IDE.Shutdown(true, false);
                     }
-                    else if (_result == ConfirmDialog.eResult.Choice3)
+                    else if (_result == ConfirmDialog.eResult.Cancel)
                     {
                         Command.execute("request_close_cancelled");
                     }
@@ -474,7 +474,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                     _res =>
                     {
-                        if (_res == ConfirmDialog.eResult.Choice1)
+                        if (_res == ConfirmDialog.eResult.Yes)
                         {
                             OnRequestExitIDE(_isRestarting);
                         }
@@ -503,7 +503,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 {
                     if (!ProjectManager.NeedsSave())
                     {
-                        if (_result == ConfirmDialog.eResult.Choice1)
+                        if (_result == ConfirmDialog.eResult.Yes)
                         {
                             IDE.Close(true);
                         }
@@ -522,7 +522,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // stays null, so CheckExitConfirm goes straight to the save prompt.
                 if (_isRestarting)
                 {
-                    resultAction(ConfirmDialog.eResult.Choice1);
+                    resultAction(ConfirmDialog.eResult.Yes);
                 }
                 else
                 {
@@ -553,7 +553,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private void CheckExitConfirm(ConfirmDialog.eResult _result)
         {
-            if (_result == ConfirmDialog.eResult.Choice1)
+            if (_result == ConfirmDialog.eResult.Yes)
             {
                 if (m_checkExitDialog != null)
                 {
@@ -586,7 +586,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 m_saveOnExitDialog = ConfirmDialog.ShowDialog("YesNoDialog",
                     _res =>
                     {
-                        if (_res == ConfirmDialog.eResult.Choice1)
+                        if (_res == ConfirmDialog.eResult.Yes)
                         {
                             // The IDE closes only after a successful save. A failed save leaves it
                             // open without sending request_close_cancelled.
@@ -599,7 +599,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                 }
                             });
                         }
-                        else if (ConfirmDialog.eResult.Choice2 == _res)
+                        else if (ConfirmDialog.eResult.No == _res)
                         {
                             IDE.Close(true);
                         }
@@ -916,7 +916,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                              _result =>
                                              {
                                                  _onerror();
-                                                 if (_result == ConfirmDialog.eResult.Choice1)
+                                                 if (_result == ConfirmDialog.eResult.Yes)
                                                  {
                                                      SaveProjectDialog();
                                                  }
@@ -1010,7 +1010,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                 {
                                     switch (_result)
                                     {
-                                        case ConfirmDialog.eResult.Choice1:
+                                        case ConfirmDialog.eResult.Yes:
                                             // The folder is deleted through a source control
                                             // action, and recreated only once that action reports
                                             // completion.
@@ -1020,8 +1020,8 @@ namespace SolbeTec.Plugins.MiscPlugins
                                             action.DeleteDirectory(targetFolder);
                                             action.End();
                                             break;
-                                        case ConfirmDialog.eResult.Choice2:
-                                        case ConfirmDialog.eResult.Choice3:
+                                        case ConfirmDialog.eResult.No:
+                                        case ConfirmDialog.eResult.Cancel:
                                             _onerror();
                                             break;
                                     }

@@ -22,7 +22,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// bar, tracked in the static OpenSearchInScripts. A second open for the same panel refocuses
     /// the existing bar, and the new instance deactivates itself.
     /// </summary>
-    [Module("Search and Replace in Script", "Allows you to search and replace within the curren script")]
+    [global::CorePlugins.Attributes.Module("Search and Replace in Script", "Allows you to search and replace within the curren script")]
     public class SearchInScript: IProvideIDE, IDisposable, IShortcutContext
     {
         ModulePackage m_ide;
@@ -437,7 +437,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     {
                         if (Key.RETURN == _key || Key.KP_ENTER == _key)
                         {
-                            if (KeyboardManager.IsKeyDown(Key.LSHIFT) || KeyboardManager.IsKeyDown(Key.RSHIFT))
+                            if (KeyboardManager.IsKeyDown(Key.LeftShift) || KeyboardManager.IsKeyDown(Key.RSHIFT))
                             {
                                 OnFindPrevious();
                             }

@@ -22,7 +22,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// Dockable search and replace window. The window, its fields and the result list are static,
     /// so every instance of the module shares one dialog and one set of results.
     /// </summary>
-    [Module("Search and Replace", "Allows you to search and replace throughout the project")]
+    [global::CorePlugins.Attributes.Module("Search and Replace", "Allows you to search and replace throughout the project")]
     public class SearchReplaceDialog : IProvideIDE, IDisposable, IShortcutContext
     {
         //-------------------------------------------------------
@@ -350,8 +350,8 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // If we had a previous position the dialog was in, we want to move it back to that position.
                     if (m_lastPosition != null)
                     {
-                        m_Window.Left = new GUIAlignmentInput(m_lastPosition.x, eGUIAlignmentMode.Pixels, false);
-                        m_Window.Top = new GUIAlignmentInput(m_lastPosition.y, eGUIAlignmentMode.Pixels, false);
+                        m_Window.Left = new GUIAlignmentInput(m_lastPosition.x, eGUIAlignmentMode.Pixel, false);
+                        m_Window.Top = new GUIAlignmentInput(m_lastPosition.y, eGUIAlignmentMode.Pixel, false);
                     }
 
                     // Remember the last position the dialog was in so we can
@@ -403,7 +403,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (m_Window != null && !m_Window.Destroyed)
             {
-                m_Window.Close(eWindowCloseReason.CloseIsDeliberate);
+                m_Window.Close(eWindowCloseReason.Cancel);
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // OnDestroyed.
             if (m_Window != null)
             {
-                m_Window.Close(eWindowCloseReason.CloseIsDeliberate);
+                m_Window.Close(eWindowCloseReason.Cancel);
 
                 PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
             }

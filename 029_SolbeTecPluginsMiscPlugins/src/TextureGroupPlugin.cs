@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core.Extensions;
-using EdGui.Utilities;
 using Core.CoreOS.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.Graphics;
@@ -20,14 +18,11 @@ using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.GUI.Styles;
 using SolbeTec.User.UserPrefs;
 using System.Xml;
-using Utils;
 using SolbeTec.Plugins.MiscPlugins.GroupsPlugins;
-using SolbeTec.AdaptorSupport;
-using SolbeTec.Resources.HelperObjects;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-	[Module("Texture Groups", "Allows you to create and manage texture groups")]
+	[global::CorePlugins.Attributes.Module("Texture Groups", "Allows you to create and manage texture groups")]
 	class TextureGroupPlugin : IProvideIDE, IDisposable, IShortcutContext, IATGroupPlugin, IResourceEditor
 	{
 		#region Fields

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CorePlugins.Attributes;
-using CoreResources;
 using SolbeTec.FileAPI;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
@@ -12,7 +11,7 @@ using Core.CoreOS.FileAPI;
 using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.MiscPlugins {
-    [Module("Tileset Generation", "Generates tilesets")]
+    [global::CorePlugins.Attributes.Module("Tileset Generation", "Generates tilesets")]
     internal class TileSetGeneration : IProvideIDE, IDisposable, IShortcutContext {
         public delegate void GenerationComplete(GMTileSet _tileset, int _tileCount, int _width, int _height, uint[] _data);
 
@@ -406,7 +405,7 @@ namespace SolbeTec.Plugins.MiscPlugins {
 
                         // Regenerates when asked to or when the generated map file does not exist.
                         // The file check waits synchronously.
-                        if (_recreate || FileSystem.FileExists(_tileset.adapter<GMTileSetAdapter>().GeneratedTileMap()).wait() != FileError.Success) {
+                        if (_recreate || FileSystem.FileExists(_tileset.adapter<GMTileSetAdapter>().GeneratedTileMap()).wait() != FileError.OK) {
                             //spawn the task
                             //add us to the queued tilesets
                             m_queuedtilesets.Add(_tileset);

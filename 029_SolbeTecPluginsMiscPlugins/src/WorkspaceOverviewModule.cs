@@ -12,7 +12,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.MiscPlugins;
 
-[Module("Workspace Overview", "Workspace Overview Module")]
+[global::CorePlugins.Attributes.Module("Workspace Overview", "Workspace Overview Module")]
 internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutContext
 {
     // -------------------waffle public vars--------------
@@ -299,7 +299,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
                 bool close = true;
                 Window window = _item as Window;
                 if (window != null)
-                    window.Close(eWindowCloseReason.UI);
+                    window.Close(eWindowCloseReason.Cancel);
                 else
                 {
                     TabItem tabItem = _item as TabItem;
@@ -348,7 +348,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
     // -------------------waffle event listeners------------
     void OnPreProcess(TimeSpan _delta)
     {
-        bool altDown = KeyboardManager.IsKeyDown(Key.ALT_L) || KeyboardManager.IsKeyDown(Key.ALT_R);
+        bool altDown = KeyboardManager.IsKeyDown(Key.LeftAlt) || KeyboardManager.IsKeyDown(Key.RightAlt);
         if (m_window == null)
         {
             return;
@@ -411,7 +411,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
         {
             return;
         }
-        m_window.Close(eWindowCloseReason.UI);
+        m_window.Close(eWindowCloseReason.Cancel);
     }
 
     void FocusChange(bool _focus)

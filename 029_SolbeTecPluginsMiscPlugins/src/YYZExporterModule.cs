@@ -12,7 +12,7 @@ using Core.CoreOS.FileAPI;
 namespace SolbeTec.Plugins.MiscPlugins
 {
 	// Module responsible for exporting YYZ from IDE
-	[Module("YYZ Exporter", "Does all YYZ exporting")]
+	[global::CorePlugins.Attributes.Module("YYZ Exporter", "Does all YYZ exporting")]
 	internal class YYZExporterModule : IProvideIDE, IDisposable, IShortcutContext
 	{
 		public string m_exportPath = "";
@@ -173,7 +173,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						"OKCancelDialog",
 						(_result) =>
 						{
-							if (_result == ConfirmDialog.eResult.RESULT_YES)
+							if (_result == ConfirmDialog.eResult.Yes)
 							{
 								exportTemplate();
 							}
@@ -245,11 +245,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 					{
 						switch (_res)
 						{
-							case ConfirmDialog.eResult.RESULT_YES:
+							case ConfirmDialog.eResult.Yes:
 								SelectTemplateName();
 								break;
 
-							case ConfirmDialog.eResult.RESULT_NO:
+							case ConfirmDialog.eResult.No:
 								Command.execute("open_options_editor", null, null, null, "game.Main Options.TemplateInfo.template_image");
 								break;
 						}

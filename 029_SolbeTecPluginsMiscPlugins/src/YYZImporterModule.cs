@@ -20,7 +20,7 @@ namespace SolbeTec.Plugins.MiscPlugins
    /// Imports one archive per activation. Its parameters come from the module package, the IDE tick
    /// drives the work, and the module deactivates itself when the import finishes or fails.
    /// </summary>
-   [Module("YYZ Importer", "Does all YYZ importing")]
+   [global::CorePlugins.Attributes.Module("YYZ Importer", "Does all YYZ importing")]
    internal class YYZImporterModule : IProvideIDE, System.IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext
    {
        private const string WarningDialog_Title = "Warning_ImportProject_Title";
@@ -127,7 +127,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             IDE.UnblockInput();
                             ConfirmDialog.ShowDialog("YesNoDialog", delegate (ConfirmDialog.eResult confirmation)
                             {
-                                if(confirmation == ConfirmDialog.eResult.Ok)
+                                if(confirmation == ConfirmDialog.eResult.OK)
                                 {
                                     _hasVerifiedImportLocation = true;
                                     IDE.BlockInput();

@@ -3,7 +3,6 @@ using CorePlugins.Attributes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.CoreResources.GUI.Dialogs;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;

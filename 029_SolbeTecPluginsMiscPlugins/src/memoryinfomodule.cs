@@ -1,6 +1,5 @@
 using CorePlugins.Attributes;
 using System;
-using SolbeTec.CoreResources.GUI.Dialogs;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 
@@ -11,7 +10,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     /// 
     /// This module is a helper module that can be invoked through the Command Pallette to view current details about heap and other info to console.
     /// </summary>
-    [Module("Memory Info", "Dumps the memory in use for the application")]
+    [global::CorePlugins.Attributes.Module("Memory Info", "Dumps the memory in use for the application")]
     public class MemoryInfoModule : IProvideIDE, IDisposable, IShortcutContext
     {
         #region IDisposable Support

@@ -6,10 +6,8 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using SolbeTec.Core.Implementation;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.CoreResources.GUI.Dialogs;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
@@ -431,7 +429,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 ms_rootWindow.OnCloseBegin.Remove(ImageGeneration_OnWindowCloseBegin);
                 ms_rootWindow.OnDestroyed.Remove(ImageGeneration_OnWindowDestroyed);
-                ms_rootWindow.Close(eWindowCloseReason.PartOfShutdown);
+                ms_rootWindow.Close(eWindowCloseReason.Cancel);
                 ms_rootWindow = null;
             }
 

@@ -2,18 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.IDEMath;
 
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Drawing;
-using SolbeTec.GUI.Input;
-using SolbeTec.GUI.Cursor;
 
 using SolbeTec.Inspector;
-using SolbeTec.Package;
 using SolbeTec.Resources;
-using SolbeTec.Project.Lock;
-using SolbeTec.Undoable;
 
 using SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes;
 

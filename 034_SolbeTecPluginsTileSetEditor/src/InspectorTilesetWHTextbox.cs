@@ -7,7 +7,6 @@ using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 
-using SolbeTec.GUI.Cursor;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 
@@ -74,7 +73,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 						// continue.
 						FindOwnerModule()?.Package?.WindowManager?.SetFocus(this);
 
-						if (result == ConfirmDialog.eResult.Ok)
+						if (result == ConfirmDialog.eResult.OK)
 						{
 							base.ApplyUndoableBoundInspectable();
 						}

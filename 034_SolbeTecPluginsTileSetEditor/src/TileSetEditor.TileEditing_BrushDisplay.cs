@@ -36,7 +36,7 @@ public class TileSetEditor_TileEditing_BrushDisplay : GUIBase, IGadget, IImageLo
 		set => TextureRef.UpdateTextureRef(value, ref m_generatedtexture);
 	}
     
-	[CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Static)]
+	[CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
 	public string InvalidTileTexture
 	{
 		get

@@ -26,9 +26,9 @@ public class TileSetEditor_TileEditing_BrushSettings : ScrollPanel
     
     #region Brush
     
-	[CSS("max_brush_scale", "the maximum scale to be used for the brush size slider/textbox", eCSSMode.Static)]
+	[CSS("max_brush_scale", "the maximum scale to be used for the brush size slider/textbox", eCSSMode.Style)]
 	public int MaxBrushScale { get; set; }
-	[CSS("max_brush_size", "the maximum size in tiles to be used for limiting the brush size slider/textbox", eCSSMode.Static)]
+	[CSS("max_brush_size", "the maximum size in tiles to be used for limiting the brush size slider/textbox", eCSSMode.Style)]
 	public int MaxBrushSize { get; set; }
 	#endregion
 	

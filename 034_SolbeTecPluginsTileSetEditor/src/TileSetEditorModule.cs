@@ -15,7 +15,7 @@ using SolbeTec.Plugins.TileSetEditor.RoomEditing;
 
 namespace SolbeTec.Plugins.TileSetEditor
 {
-    [Module("Tileset Editor", "Allows creation and editing of tilesets")]
+    [CorePlugins.Attributes.Module("Tileset Editor", "Allows creation and editing of tilesets")]
     public class TileSetEditorModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, IResourceEditor
     {
         internal const string ToolKeyboardShortcut = "tileset_editor_tools_keyboard_shortcut";
@@ -541,7 +541,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                         Func<ResourceBase, bool> filterFunction = _res =>
                         {
                             GMSprite _sprite = _res as GMSprite;
-                            if (_sprite == null || (_sprite.type != SolbeTec.Resources.eGMSpriteType.eGMSpriteType_SWF && _sprite.type != SolbeTec.Resources.eGMSpriteType.eGMSpriteType_Spine))
+                            if (_sprite == null || (_sprite.type != SolbeTec.Resources.eGMSpriteType.SWF && _sprite.type != SolbeTec.Resources.eGMSpriteType.Spine))
                             {
                                 return true;
                             }
@@ -631,7 +631,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             _primaryConfirm = SolbeTec.GUI.Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog", (SolbeTec.GUI.Gadgets.ConfirmDialog.eResult _result) =>
             {
                 IDEPackage.WindowManager.SetFocus(_focusGadget, true, false, false);
-                if (_result == SolbeTec.GUI.Gadgets.ConfirmDialog.eResult.eRes_OK)
+                if (_result == SolbeTec.GUI.Gadgets.ConfirmDialog.eResult.OK)
                 {
                     SolbeTec.Core.Utils.UndoManager.DoUndoableAction(_action, TileSet, _apply);
                 }
@@ -1625,28 +1625,28 @@ namespace SolbeTec.Plugins.TileSetEditor
         }
 
         [PluginFunction("prev_anim", "", "select the previous animation", "command")]
-        public void Animations_ChangeFocusedAnim_Prev() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedAnim(global::Core.CoreOS.Input.Key.KeyUp); } }
+        public void Animations_ChangeFocusedAnim_Prev() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedAnim(global::Core.CoreOS.Input.Key.Up); } }
 
         [PluginFunction("next_anim", "", "select the next animation", "command")]
-        public void Animations_ChangeFocusedAnim_Next() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedAnim(global::Core.CoreOS.Input.Key.KeyDown); } }
+        public void Animations_ChangeFocusedAnim_Next() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedAnim(global::Core.CoreOS.Input.Key.Down); } }
 
         [PluginFunction("prev_anim_frame", "", "select the previous frame", "command")]
-        public void Animations_ChangeFocusedFrame_Prev() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedFrame(global::Core.CoreOS.Input.Key.KeyLeft); } }
+        public void Animations_ChangeFocusedFrame_Prev() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedFrame(global::Core.CoreOS.Input.Key.Left); } }
 
         [PluginFunction("next_anim_frame", "", "select the next frame", "command")]
-        public void Animations_ChangeFocusedFrame_Next() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedFrame(global::Core.CoreOS.Input.Key.KeyRight); } }
+        public void Animations_ChangeFocusedFrame_Next() { if (AnimationsActive()) { m_animations.Animations_ChangeFocusedFrame(global::Core.CoreOS.Input.Key.Right); } }
 
         [PluginFunction("move_anim_up", "", "move the current animation up", "command")]
-        public void Animations_ShiftFocusedAnimation_Up() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedAnimation(global::Core.CoreOS.Input.Key.KeyUp); } }
+        public void Animations_ShiftFocusedAnimation_Up() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedAnimation(global::Core.CoreOS.Input.Key.Up); } }
 
         [PluginFunction("move_anim_down", "", "move the current animation down", "command")]
-        public void Animations_ShiftFocusedAnimation_Down() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedAnimation(global::Core.CoreOS.Input.Key.KeyDown); } }
+        public void Animations_ShiftFocusedAnimation_Down() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedAnimation(global::Core.CoreOS.Input.Key.Down); } }
 
         [PluginFunction("move_anim_frame_left", "", "move the current animation frame left", "command")]
-        public void Animations_ShiftFocusedFrame_Left() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedFrame(global::Core.CoreOS.Input.Key.KeyLeft); } }
+        public void Animations_ShiftFocusedFrame_Left() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedFrame(global::Core.CoreOS.Input.Key.Left); } }
 
         [PluginFunction("move_anim_frame_right", "", "move the current animation frame right", "command")]
-        public void Animations_ShiftFocusedFrame_Right() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedFrame(global::Core.CoreOS.Input.Key.KeyRight); } }
+        public void Animations_ShiftFocusedFrame_Right() { if (AnimationsActive()) { m_animations.Animations_ShiftFocusedFrame(global::Core.CoreOS.Input.Key.Right); } }
 
         
         [PluginFunction("increase_brush_size", "", "increase the brush size", "command")]

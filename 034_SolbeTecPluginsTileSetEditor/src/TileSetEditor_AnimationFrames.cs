@@ -32,7 +32,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         /// </summary>
         [CSSFlags(eCSSFlags.CopyOnWrite)]
         public GUIStyle InvalidFrame { get; private set; }
-        [CSS("invalid_frame", "Style applied to frame when it is an invalid animation", eCSSMode.Default)]
+        [CSS("invalid_frame", "Style applied to frame when it is an invalid animation", eCSSMode.Style)]
         public string InvalidFrame_StyleName
         {
             get { return InvalidFrame.StyleName; }
@@ -40,7 +40,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         }
         [CSSFlags(eCSSFlags.CopyOnWrite)]
         public GUIStyle SelectedTileBackground { get; private set; }
-        [CSS("selected_tile_background", "Style applied behind selected tile frame", eCSSMode.Default)]
+        [CSS("selected_tile_background", "Style applied behind selected tile frame", eCSSMode.Style)]
         public string SelectedTileBackground_StyleName
         {
             get { return SelectedTileBackground.StyleName; }
@@ -48,13 +48,13 @@ namespace SolbeTec.Plugins.TileSetEditor
         }
         [CSSFlags(eCSSFlags.CopyOnWrite)]
         public GUIStyle InvalidTileBackground { get; private set; }
-        [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Default)]
+        [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Style)]
         public string InvalidTileBackground_StyleName
         {
             get { return InvalidTileBackground.StyleName; }
             set { InvalidTileBackground.StyleName = value; }
         }
-        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Default)]
+        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
         public string InvalidTileTexture
         {
             get
@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                 TextureRef.UpdateTextureRef(GUIStyle.ResolveGUIPath(value), ref m_invalidtexture);
             }
         }
-        [CSS("tile_background_image", "the texture file path for rendering behind valid tiles", eCSSMode.Default)]
+        [CSS("tile_background_image", "the texture file path for rendering behind valid tiles", eCSSMode.Style)]
         public string TileBackgroundTexture
         {
             get

@@ -1,5 +1,4 @@
 using Core.CoreOS.Input;
-using Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -535,7 +534,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             if (vscrollMax > 0) // keep this check, stack_panel's can be zero
             {
                 if (anim == null) {
-                    m_animScrollPanel.Scroll(eGUIDirection._VERTICAL, 0);
+                    m_animScrollPanel.Scroll(eGUIDirection.Vertical, 0);
                 }
                 else
                 {
@@ -546,11 +545,11 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                     if (top < m_animScrollPanel.VerticalScrollValue)
                     {
-                        m_animScrollPanel.Scroll(eGUIDirection._VERTICAL, top);
+                        m_animScrollPanel.Scroll(eGUIDirection.Vertical, top);
                     }
                     else if (bottom > m_animScrollPanel.VerticalScrollValue)
                     {
-                        m_animScrollPanel.Scroll(eGUIDirection._VERTICAL, bottom);
+                        m_animScrollPanel.Scroll(eGUIDirection.Vertical, bottom);
                     }
                 }
             }
@@ -569,11 +568,11 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                     if (offset < framePanel.HorizontalScrollValue)
                     {
-                        framePanel.Scroll(eGUIDirection._HORIZONTAL, offset);
+                        framePanel.Scroll(eGUIDirection.Horizontal, offset);
                     }
                     else if (left > framePanel.HorizontalScrollValue)
                     {
-                        framePanel.Scroll(eGUIDirection._HORIZONTAL, left);
+                        framePanel.Scroll(eGUIDirection.Horizontal, left);
                     }
                 }
             }

@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         private List<AutoTileSet> m_autotileSetGadgets;             // the list of individual information for each auto tile set
 
         protected TextureRef m_autotileguidetexture;                // the guide texture for painting into the Auto Tile Set
-        [CSS("guide_tile_image", "the texture file path for the auto tile guide", eCSSMode.Standard)]
+        [CSS("guide_tile_image", "the texture file path for the auto tile guide", eCSSMode.Style)]
         public string AutoTileGuideTextureFile
         {
             get { return m_autotileguidetexture == null || m_autotileguidetexture.GetActualTexture() == null ? "" : m_autotileguidetexture.GetActualTexture().ImageRef.filename; }
@@ -43,14 +43,14 @@ namespace SolbeTec.Plugins.TileSetEditor
             set { TextureRef.UpdateTextureRef(value, ref m_generatedtexture); }
         }
         private Colour m_selectedTileHighlight;                     // the highlight colour for the currently selected tile in the Auto Tile Set.
-        [CSS("selected_tile_highlight", "the colour for highlighting the selected autotile tile", eCSSMode.Standard)]
+        [CSS("selected_tile_highlight", "the colour for highlighting the selected autotile tile", eCSSMode.Style)]
         public Colour SelectedTileHighlight
         {
             get => m_selectedTileHighlight;
             set { m_selectedTileHighlight = new Colour(value); }
         }
         private Colour m_selectedEntryHighlight;                    // the highlight colour for the currently selected auto tile set in the Auto Tile Set list
-        [CSS("selected_entry_highlight", "the colour for highlighting the selected autotile entry", eCSSMode.Standard)]
+        [CSS("selected_entry_highlight", "the colour for highlighting the selected autotile entry", eCSSMode.Style)]
         public Colour SelectedEntryHighlight
         {
             get => m_selectedEntryHighlight;
@@ -65,46 +65,46 @@ namespace SolbeTec.Plugins.TileSetEditor
         protected int TotalGeneratedTileColumns => m_generatedtexture == null ? 0 : Math.Max(1, m_generatedtexture.width / (m_tileset.tileWidth + (m_tileset.out_tilehborder * 2)));
 
         protected TextureRef m_invalidtexture;
-        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Standard)]
+        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
         public string InvalidTileTexture
         {
             get { return m_invalidtexture == null || m_invalidtexture.GetActualTexture() == null ? "" : m_invalidtexture.GetActualTexture().ImageRef.filename; }
             set { TextureRef.UpdateTextureRef(GUIStyle.ResolveGUIPath(value), ref m_invalidtexture); }
         }
 
-        [CSS("tile_guide_entry_size", "the width/height of the tile guide texture's individual guide square size", eCSSMode.Standard)]
+        [CSS("tile_guide_entry_size", "the width/height of the tile guide texture's individual guide square size", eCSSMode.Style)]
         public int TileGuideEntrySize { get; set; }
-        [CSS("full_guide_y_offset", "the y-offset within the texture AutoTileGuideTextureFile that the full type auto tiling guide starts", eCSSMode.Standard)]
+        [CSS("full_guide_y_offset", "the y-offset within the texture AutoTileGuideTextureFile that the full type auto tiling guide starts", eCSSMode.Style)]
         public int TileGuideFullTypeOffset { get; set; }
-        [CSS("transition_guide_y_offset", "the y-offset within the texture AutoTileGuideTextureFile that the transition type auto tiling guide starts", eCSSMode.Standard)]
+        [CSS("transition_guide_y_offset", "the y-offset within the texture AutoTileGuideTextureFile that the transition type auto tiling guide starts", eCSSMode.Style)]
         public int TileGuideTransitionTypeOffset { get; set; }
 
         private int m_tileDisplayBorderWidth;
-        [CSS("tile_display_border_width", "the width of the display entry", eCSSMode.Standard)]
+        [CSS("tile_display_border_width", "the width of the display entry", eCSSMode.Style)]
         public int TileDisplayBorderWidth
         {
             get => m_tileDisplayBorderWidth;
             set { m_tileDisplayBorderWidth = value; UpdateTileDisplayEntryTotalSize(); }
         }
         private int m_tileDisplayBorderHeight;
-        [CSS("tile_display_border_height", "the height of the display entry", eCSSMode.Standard)]
+        [CSS("tile_display_border_height", "the height of the display entry", eCSSMode.Style)]
         public int TileDisplayBorderHeight
         {
             get => m_tileDisplayBorderHeight;
             set { m_tileDisplayBorderHeight = value; UpdateTileDisplayEntryTotalSize(); }
         }
         private GUIMeasurement m_tileDisplayEntrySize;
-        [CSS("tile_display_size", "the width/height of the display entry", eCSSMode.Standard)]
+        [CSS("tile_display_size", "the width/height of the display entry", eCSSMode.Style)]
         public GUIMeasurement TileDisplayEntrySize
         {
             get => m_tileDisplayEntrySize;
             set { m_tileDisplayEntrySize = value; UpdateTileDisplayEntryTotalSize(); }
         }
 
-        [CSS("tile_display_highlight_size", "the width/height of the current display entry highlight", eCSSMode.Standard)]
+        [CSS("tile_display_highlight_size", "the width/height of the current display entry highlight", eCSSMode.Style)]
         public int TileDisplayHighlightSize { get; set; }
 
-        [CSS("tile_display_columns", "the number of columns the Tile Display should use to show the Auto Tiles", eCSSMode.Standard)]
+        [CSS("tile_display_columns", "the number of columns the Tile Display should use to show the Auto Tiles", eCSSMode.Style)]
         public int TileDisplayColumns { get; set; }
 
         private ipoint TileDisplayEntryTotalSize;
@@ -179,11 +179,11 @@ namespace SolbeTec.Plugins.TileSetEditor
             }
         }
 
-        [CSS("list_reorder_delay", "the number of milliseconds that must elapse between list reordering (prevents the page scrolling as often)", eCSSMode.Standard)]
+        [CSS("list_reorder_delay", "the number of milliseconds that must elapse between list reordering (prevents the page scrolling as often)", eCSSMode.Style)]
         public int ListReorderDelay { get; set; }
         private DateTime m_listNextReorderTime;
 
-        [CSS("vertical_scrollbar_style", "Style applied to vertical scrollbar", eCSSMode.Standard)]
+        [CSS("vertical_scrollbar_style", "Style applied to vertical scrollbar", eCSSMode.Style)]
         public string VerticalScrollbarStyleName
         {
             get => m_vertScrollbar.StyleName;
@@ -196,7 +196,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             }
         }
 
-        [CSS("horizontal_scrollbar_style", "Style applied to horizontal scrollbar", eCSSMode.Standard)]
+        [CSS("horizontal_scrollbar_style", "Style applied to horizontal scrollbar", eCSSMode.Style)]
         public string HorizontalScrollbarStyleName
         {
             get => m_horScrollbar.StyleName;
@@ -1014,10 +1014,10 @@ namespace SolbeTec.Plugins.TileSetEditor
                                 m_autotileSetGadgets.Add(newTileSet);
                                 m_autotileList.AddChildGadget(m_autotileSetGadgets[prevListCount].Frame);
                                 // setup the size for each display entry
-                                newTileSet.TileDisplay.Width = new GUIMeasurement(TileDisplayColumns * TileDisplayEntryTotalSize.x, eGUIMeasurementMode.Pixels);
+                                newTileSet.TileDisplay.Width = new GUIMeasurement(TileDisplayColumns * TileDisplayEntryTotalSize.x, eGUIMeasurementMode.Pixel);
                                 // calculate the height from the number of rows
                                 int maxRows = (int)Math.Ceiling((float)tileSets[prevListCount].tiles.Count / (float)TileDisplayColumns);
-                                tileDisplay.Height = new GUIMeasurement((maxRows * TileDisplayEntryTotalSize.y), eGUIMeasurementMode.Pixels);
+                                tileDisplay.Height = new GUIMeasurement((maxRows * TileDisplayEntryTotalSize.y), eGUIMeasurementMode.Pixel);
                                 prevListCount++;
                             }
                         }
@@ -1039,7 +1039,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                     for (int i = 0; i < prevListCount; ++i)
                     {
                         int maxRows = (int)Math.Ceiling((float)TileSet.autoTileSets[i].tiles.Count / (float)TileDisplayColumns);
-                        m_autotileSetGadgets[i].TileDisplay.Height = new GUIMeasurement((maxRows * TileDisplayEntryTotalSize.y), eGUIMeasurementMode.Pixels);
+                        m_autotileSetGadgets[i].TileDisplay.Height = new GUIMeasurement((maxRows * TileDisplayEntryTotalSize.y), eGUIMeasurementMode.Pixel);
                         m_autotileSetGadgets[i].Frame.BindModelObject(TileSet.autoTileSets[i]);
                     }
                     // update the render because something definitely changed

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using SolbeTec.Debugging;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.Scene;
+using static SolbeTec.Graphics.Scene;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
@@ -21,7 +20,7 @@ namespace SolbeTec.Plugins.TileSetEditor
     {
         [CSSFlags(eCSSFlags.NoRenderHint_CSS)]
         public GUIStyle InvalidTileBackground {get; private set;}
-        [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Default)]
+        [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Style)]
         public string InvalidTileBackground_StyleName
         {
             get {return InvalidTileBackground.StyleName;}
@@ -29,7 +28,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         }
 
         protected TextureRef m_invalidtexture = null;
-        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Default)]
+        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
         public string InvalidTileTexture
         {
             get 
@@ -43,7 +42,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             }
         }
         protected TextureRef m_backgroundtexture = null;
-        [CSS("tile_background_image", "the texture file path for rendering behind valid tiles", eCSSMode.Default)]
+        [CSS("tile_background_image", "the texture file path for rendering behind valid tiles", eCSSMode.Style)]
         public string TileBackgroundTexture
         {
             get 

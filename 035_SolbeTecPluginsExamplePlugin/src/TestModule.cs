@@ -3,11 +3,11 @@ using System;
 using SolbeTec.GUI;
 using SolbeTec.Plugins;
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.Attributes;
+using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ExamplePlugin
 {
-    [ModuleName("Test module", "Example module")]
+    [CorePlugins.Attributes.Module("Test module", "Example module")]
 
     //This is the actual module, we must inherit from IModule and IDisposable
     public class TestModule : IModule, IDisposable
@@ -16,19 +16,19 @@ namespace SolbeTec.Plugins.ExamplePlugin
 
         #region Basic required functions
 
-        [Function("test_show_data", "", "Show some data from the test plugin", "command")]
+        [PluginFunction("test_show_data", "", "Show some data from the test plugin", "command")]
         public object ShowData()
         {
             Log.WriteLine(eLog.eDefault, "12");
             return 12;
         }
 
-        [Function("test_tick", "ide_tick", "Allows us to \"tick\" once a frame if required", "command")]
+        [PluginFunction("test_tick", "ide_tick", "Allows us to \"tick\" once a frame if required", "command")]
         public void Tick()
         {
         }
 
-        [Function("process_data", "", "Process some data", "command")]
+        [PluginFunction("process_data", "", "Process some data", "command")]
         public int ProcessData(int _a, int _b)
         {
             // Overflow wraps to a negative value unless the build checks arithmetic, e.g.
@@ -68,6 +68,8 @@ namespace SolbeTec.Plugins.ExamplePlugin
         {
             m_ide = _ide;
         }
+
+        public ModulePackage Package { get { return m_ide; } }
 
         private ModulePackage m_ide;
         private bool disposed;

@@ -1,24 +1,29 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins;
 using SolbeTec.GUI;
-using SolbeTec.Plugins.Attributes;
+using System.Collections.Generic;
+using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ExamplePlugin
 {
     //This tells Project Zeus that we are a plugin to load
-    public class TestPlugin : IPlugin
+    public class TestPlugin : CorePlugins.IPlugin
     {
+        public string Name { get { return "TestPackage"; } }
+
+        public string FeatureFlag { get { return ""; } }
+
         //This is the first function called to setup the plugin
-        public PluginConfig Initialise()
+        public void Initialise(out List<PluginFunction> pluginCommands)
         {
-            //We need to create a Plugin configuration object with the standard settings. These settings affect the tooltips
-            PluginConfig config = new PluginConfig("TestPackage", "Standard Project Zeus Example package", false);
+            pluginCommands = new List<PluginFunction>();
 
             //We need to add the functions and modules we are going to create to the system
-            config.AddCommand("yy_47_tile_generation", "47_tile_generator", "Tool to help generate the 47 tile autotile set", "create", typeof(TestModule));
+            pluginCommands.Add(new PluginFunction("yy_47_tile_generation", "47_tile_generator", "Tool to help generate the 47 tile autotile set", "create", typeof(TestModule)));
+        }
 
-            //We need to return the configuration object to let the system know what happened
-            return config;
+        public void Unload()
+        {
         }
     }
 }

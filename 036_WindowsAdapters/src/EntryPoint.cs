@@ -20,7 +20,7 @@ namespace WindowsAdapters
 
             // The factory is registered only on Windows; on other platforms the native file
             // layer's factory is left as it was, and no plugin commands are added either way.
-            if (Platform.OSType == OSID.Windows)
+            if (Platform.OSType == OSType.Windows)
             {
                 Core.CoreOS.FileAPI.NativeFileAPI.windowsDialoguesFactory = new WindowsDialoguesFactory();
             }

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Utils;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
-using SolbeTec.UI;
 
 namespace SolbeTec.Plugins.AssetBrowser.Extensions;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Utils;
 
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;

@@ -96,7 +96,7 @@ class GMSprite_MenuExtension : IAssetExtension, IAssetMenuExtension
             catch
             {
                 if (m_importFailedDialog != null)
-                    m_importFailedDialog.Close(eWindowCloseReason.Redirected);
+                    m_importFailedDialog.Close(eWindowCloseReason.Cancel);
                 m_importFailedDialog = MessageDialog.ShowWarning("Dialog_ImportFailed_Title", "Dialog_ImportFailed_Msg");
                 // The field is cleared only when the dialog being destroyed is still the current
                 // one, so an older dialog closing does not drop the newer reference.

@@ -1,17 +1,14 @@
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using System.Collections.Generic;
-using SolbeTec.GUI.Actions;
 using System.Linq;
 using SolbeTec.Resources;
-using SolbeTec.Core.Language;
 using Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Core.Utils;
-using SolbeTec.IDE;
 
 namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 {
@@ -220,7 +217,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 						// Grows the window by one row height less the list's clip height, so with
 						// one row fitting 20px, a 300px window and a 200px clip becomes 120px.
 						var newHeight = Height.ToPixels(this) - m_listBox.RelativeClipRect.h + child.RelativeContentRect.h;
-						Height = new GUIMeasurement(newHeight, eGUIMeasurementMode.NativePixels);
+						Height = new GUIMeasurement(newHeight, eGUIMeasurementMode.Pixel);
 					}
 				}
 			}

@@ -1,10 +1,8 @@
-using SolbeTec.Core.Language;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.IDE.Gadgets;
 using SolbeTec.Resources;
-using SolbeTec.Tags;
 using Graphics;
 using System;
 using System.Linq;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Core.Modularity;
 using SolbeTec.Core.Utils;
-using SolbeTec.Crumbs;
-using SolbeTec.Crumbs.CrumbsStructures;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
@@ -55,8 +52,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
                 Button.HandleMouseEvents = false;
 
                 this.Stack = new StackPanel();
-                this.Stack.ResizeMode = eStackPanelResizeMode.SP_BOTH;
-                this.Stack.StackOrder = eStackOrder.VERTICAL;
+                this.Stack.ResizeMode = eStackPanelResizeMode.ResizeAll;
+                this.Stack.StackOrder = eStackOrder.TopToBottom;
                 this.Stack.Left = GUIMeasurement.NativePixels(0.0f);
                 this.Stack.Top = GUIMeasurement.NativePixels(0.0f);
                 this.Stack.HandleMouseEvents = false;
@@ -155,7 +152,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             iGadget.FindGadget<TitleBar>("title_bar", true).LocaliseTitle = "AssetBrowser_Filters";
 
             var panel = iGadget.FindGadget<ScrollPanel>("client_panel", true);
-            panel.ScrollPanelFlags = eScrollPanelFlags.VERTICAL_BAR_AUTO | eScrollPanelFlags.HORIZONTAL_BAR_AUTO;
+            panel.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.HorizontalScroll;
 
             var closeButton = iGadget.FindGadget<Button>("close_button", true);
             // The frame layout's close button is disabled for this popup.
@@ -171,8 +168,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
             //Building list:
             m_stack = new StackPanel();
-            m_stack.ResizeMode = eStackPanelResizeMode.SP_BOTH;
-            m_stack.StackOrder = eStackOrder.VERTICAL;
+            m_stack.ResizeMode = eStackPanelResizeMode.ResizeAll;
+            m_stack.StackOrder = eStackOrder.TopToBottom;
             m_stack.Top = GUIMeasurement.NativePixels(0.0f);
             m_stack.Left = GUIMeasurement.NativePixels(0.0f);
             m_stack.HandleMouseEvents = false;
@@ -382,9 +379,9 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             // clip 250, content 400 gives 300 − 250 + 402 = 452. MaxHeight set in ShowWindow caps
             // it.
             float winH = (m_window.Height.ToPixels(m_window) - panel.RelativeClipRect.h) + (m_stack.RelativeContentRect.h + 2.0f);
-            m_window.Height = new GUIMeasurement(winH, eGUIMeasurementMode.NATIVE_PIXEL);
+            m_window.Height = new GUIMeasurement(winH, eGUIMeasurementMode.Pixel);
             // Fixed width scaled by the DPI conversion factor.
-            m_window.Width = new GUIMeasurement(kFilterMenuWidth * m_window.DPIPixelToScreenConversion, eGUIMeasurementMode.NATIVE_PIXEL);
+            m_window.Width = new GUIMeasurement(kFilterMenuWidth * m_window.DPIPixelToScreenConversion, eGUIMeasurementMode.Pixel);
 
             // Hooked up after the first sizing so later content changes, such as folding, resize
             // the window.
@@ -416,7 +413,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             {
                 //only interested in height
                 float winH = (m_window.Height.ToPixels(m_window) - m_clientPanel.RelativeClipRect.h) + (m_stack.RelativeContentRect.h + 2.0f);
-                GUIMeasurement newWinH = new GUIMeasurement(winH, eGUIMeasurementMode.NATIVE_PIXEL);
+                GUIMeasurement newWinH = new GUIMeasurement(winH, eGUIMeasurementMode.Pixel);
                 // Comparing in pixels and only then setting the height and calling UpdateLayout
                 // stops this post-layout handler from relaying out again when nothing changed.
                 if (newWinH.ToPixels(m_window) != m_window.Height.ToPixels(m_window))

@@ -4,13 +4,8 @@ using System.Linq;
 
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Structs;
-using SolbeTec.GUI.Models;
-using SolbeTec.GUI.Interfaces;
-using SolbeTec.GUI.ControlTypes;
 
 using SolbeTec.Graphics;
-using SolbeTec.OS;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.AssetBrowser.Gadgets

@@ -235,9 +235,9 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 				float minScrollPos = Math.Max( cursorPos - ms_scrollMarginLDpiPx * dpiConv, 0.0f );
 
 				if ( scrollPos < maxScrollPos )
-					m_scrollPanel.Scroll( eGUIDirection.HORIZONTAL, maxScrollPos );
+					m_scrollPanel.Scroll( eGUIDirection.Horizontal, maxScrollPos );
 				else if ( scrollPos > minScrollPos )
-					m_scrollPanel.Scroll( eGUIDirection.HORIZONTAL, minScrollPos );
+					m_scrollPanel.Scroll( eGUIDirection.Horizontal, minScrollPos );
 			} );
 
 			// Work out the layout for the edit area
@@ -405,14 +405,14 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			if ( activeRect.top < clipTop )
 			{
 				float scrollPos = activeRect.top;
-				m_scrollPanel.Scroll( eGUIDirection.VERTICAL, scrollPos );
+				m_scrollPanel.Scroll( eGUIDirection.Vertical, scrollPos );
 			}
 			else if ( activeRect.bottom > clipBottom )
 			{
 				// Scrolls so the gadget's bottom sits inside the view with half a row of space
 				// below it.
 				float newScrollPos = ( activeRect.bottom - m_scrollPanel.AbsoluteClipRect.h ) + ms_tagRowHeight * 0.5f;
-				m_scrollPanel.Scroll( eGUIDirection.VERTICAL, newScrollPos );
+				m_scrollPanel.Scroll( eGUIDirection.Vertical, newScrollPos );
 			}
 		}
 

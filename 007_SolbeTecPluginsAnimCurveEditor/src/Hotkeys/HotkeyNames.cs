@@ -1,7 +1,5 @@
-using Core.CoreOS.Misc;
 using Core.CoreOS.Input;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Windows;
 
 namespace SolbeTec.Plugins.AnimCurveEditor.Hotkeys
 {

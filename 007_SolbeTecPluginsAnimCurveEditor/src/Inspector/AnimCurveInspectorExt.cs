@@ -1,7 +1,5 @@
 using System;
 using Core.Misc;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using SolbeTec;
 using SolbeTec.GUI;
 using SolbeTec.Resources;

@@ -1,14 +1,9 @@
 using System;
 using System.Linq;
 using Core.CoreOS.Input;
-using Core.PluginModule;
-using Core.Utils;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using Graphics;
 using SolbeTec;
 using SolbeTec.Graphics;
-using SolbeTec.Reactive;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;

@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CoreResources.Properties;
-using CoreResources.Resources;
 using SolbeTec;
-using SolbeTec.Reactive;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Menu;
-using SolbeTec.GUI.Modal;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Tools;
 using SolbeTec.GUI.WindowMgmt;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;

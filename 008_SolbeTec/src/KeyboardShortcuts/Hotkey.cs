@@ -105,7 +105,7 @@ public sealed class Hotkey
 	/// first key and modifiers of the current combo, and only when the current combo is not itself
 	/// a chord.
 	/// </summary>
-	private static bool IsHotkeyPressed(Hotkey hotkey, HotkeyCombo comboToMatch)
+	internal static bool IsHotkeyPressed(Hotkey hotkey, HotkeyCombo comboToMatch)
 	{
 		// An empty current combo never matches, even if this hotkey has an empty entry in Chords.
 		if (comboToMatch.IsEmpty)

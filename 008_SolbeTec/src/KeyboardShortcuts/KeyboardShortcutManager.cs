@@ -449,6 +449,14 @@ public static class KeyboardShortcutManager
     }
 
     /// <summary>
+    /// Whether one of the hotkey's combos matches the current combo (a missing hotkey never does).
+    /// </summary>
+    public static bool IsHotkeyPressed(Hotkey hotkey)
+    {
+        return hotkey is not null && Hotkey.IsHotkeyPressed(hotkey, CurrentCombo);
+    }
+
+    /// <summary>
     /// "CTRL+Shift+G": modifier names (CTRL and Command besides KeyModifiers' own), then the key;
     /// a string of modifiers only gives a combo with no key.
     /// </summary>

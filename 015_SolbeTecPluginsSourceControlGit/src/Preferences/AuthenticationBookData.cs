@@ -96,7 +96,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 
             FileSystem.FileExists(userpass_file, delegate(object _result, object _userData)
             {
-                if ((global::Core.CoreOS.FileAPI.FileError)_result != global::Core.CoreOS.FileAPI.FileError.Success)
+                if ((global::Core.CoreOS.FileAPI.FileError)_result != global::Core.CoreOS.FileAPI.FileError.OK)
                     return;
 
                 FileSystem.ReadText(userpass_file, delegate(object a, object b)
@@ -121,7 +121,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 
             FileSystem.FileExists(ssh_file, delegate(object _result, object _userData)
             {
-                if ((global::Core.CoreOS.FileAPI.FileError)_result != global::Core.CoreOS.FileAPI.FileError.Success)
+                if ((global::Core.CoreOS.FileAPI.FileError)_result != global::Core.CoreOS.FileAPI.FileError.OK)
                     return;
 
                 FileSystem.ReadText(ssh_file, delegate(object a, object b)

@@ -187,7 +187,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 			// A blank path skips the existence check, so clearing the tool is accepted.
 			if (!string.IsNullOrWhiteSpace(m_FileInputGadget.Text))
 			{
-				if (FileSystem.FileExists(m_FileInputGadget.Text).wait() != FileError.kNone)
+				if (FileSystem.FileExists(m_FileInputGadget.Text).wait() != FileError.OK)
 				{
 					// A missing file discards both the path and the options edits and keeps the
 					// previous settings.

@@ -129,7 +129,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
             var platformType = OSSystem.Platform.OSType;
             switch (platformType)
             {
-                case OSSystem.WINDOWS:
+                case OSSystem.OSType.Windows:
                     if (string.IsNullOrEmpty(GitExecutablePath))
                     {
                         return false;
@@ -139,8 +139,8 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
 
                 // The Mac default "xcrun git" is a command with an argument, and the Linux default
                 // relies on the search path, so neither would pass a file-existence check.
-                case OSSystem.MAC:
-                case OSSystem.LINUX:
+                case OSSystem.OSType.MacOS:
+                case OSSystem.OSType.Linux:
                     return true;
 
                 default:
@@ -169,11 +169,11 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
         var platformType = OSSystem.Platform.OSType;
         switch (platformType)
         {
-            case OSSystem.MAC:
+            case OSSystem.OSType.MacOS:
                 gitPath = "xcrun git";
                 break;
 
-            case OSSystem.LINUX:
+            case OSSystem.OSType.Linux:
                 gitPath = "git";
                 break;
 

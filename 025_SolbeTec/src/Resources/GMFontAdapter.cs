@@ -88,7 +88,7 @@ namespace SolbeTec.Resources {
       // The existence check blocks on wait(). Its result decides whether to back up the old
       // texture and which console message to print.
       bool result = false,
-        fontExists = FileExists(fontTexturePath).wait() == FileError.Success;
+        fontExists = FileExists(fontTexturePath).wait() == FileError.OK;
 
       GMFont font = Resource as GMFont;
       // A missing texture forces regeneration even when regenerateBitmap is false.
@@ -166,7 +166,7 @@ namespace SolbeTec.Resources {
         // so the delete is queued before the copy.
         if (!string.IsNullOrEmpty(font.TTFName)) {
           FileExists(font.TTFName, (_r, _d) => {
-            if ((FileError)_r == FileError.Success) {
+            if ((FileError)_r == FileError.OK) {
               scAction.DeleteFile(font.TTFName);
             }
           }).wait();

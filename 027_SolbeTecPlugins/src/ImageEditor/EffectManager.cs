@@ -268,7 +268,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
 			// Assumes the dialog is still set; ActivateEffect only sets m_activeEffect together
 			// with a dialog.
-			m_effectSettingsDialog.Close( eWindowCloseReason.ProgrammaticallyClosed );
+			m_effectSettingsDialog.Close( eWindowCloseReason.Cancel );
 			m_editor.ToolBox.ResumeActiveTool();
 		}
 

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using SolbeTec.Core.Utils;
 using SolbeTec.MVC;
-using SolbeTec.Interfaces;
-using SolbeTec.Plugins.ImageEditor.OpCommands;
 using SolbeTec.Resources;
 using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.FileAPI;

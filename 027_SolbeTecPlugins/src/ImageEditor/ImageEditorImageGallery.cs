@@ -450,7 +450,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 }
 
                 // Dragging only moves the bracket. The onion counts change on release.
-                onionBracket.Left = new GUIMeasurement(newLeft, eGUIMeasurementMode.ABSOLUTE);
+                onionBracket.Left = new GUIMeasurement(newLeft, eGUIMeasurementMode.Pixel);
             }
         }
 
@@ -597,8 +597,8 @@ namespace SolbeTec.Plugins.ImageEditor
             float onionPixStart = LeftOnionBracketPos(m_onionFrameStart);
             float onionPixEnd = RightOnionBracketPos(m_onionFrameEnd);
             
-            m_onionBrackets[0].Left = new GUIMeasurement(onionPixStart, eGUIMeasurementMode.ABSOLUTE);
-            m_onionBrackets[1].Left = new GUIMeasurement(onionPixEnd, eGUIMeasurementMode.ABSOLUTE);
+            m_onionBrackets[0].Left = new GUIMeasurement(onionPixStart, eGUIMeasurementMode.Pixel);
+            m_onionBrackets[1].Left = new GUIMeasurement(onionPixEnd, eGUIMeasurementMode.Pixel);
 
             RefreshOnionSkin();
         }

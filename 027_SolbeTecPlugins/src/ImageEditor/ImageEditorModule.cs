@@ -259,7 +259,7 @@ namespace SolbeTec.Plugins.ImageEditor
                         {
                             GMSprite cur =  sprite;
                             // Only bitmap sprites open. Any other type leaves bOpened false.
-                            if( cur == null || cur.type == eGMSpriteType.bitmap )
+                            if( cur == null || cur.type == eGMSpriteType.Bitmap )
                             {
                                 bOpened = true;
 
@@ -859,7 +859,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
                 case "type":
                     // Once the type is no longer bitmap, this editor closes itself.
-                    if( SpriteResource.type != eGMSpriteType.bitmap ) // since FF and swf sprites don't stream, we need to just close. It's also possible this dll's code is still executing, but that's an extreme edge case
+                    if( SpriteResource.type != eGMSpriteType.Bitmap ) // since FF and swf sprites don't stream, we need to just close. It's also possible this dll's code is still executing, but that's an extreme edge case
                     {
                         Command.execute_object( "close_image_editor", this );
                     }
@@ -1007,7 +1007,7 @@ namespace SolbeTec.Plugins.ImageEditor
                     // sprite. The same test decides below whether a project save is requested.
                     if( SpriteResource.isDirty && SpriteResource.State != ResourceState.DELETED )
                     {
-                        if( SpriteResource.type == eGMSpriteType.bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
+                        if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
                         {
                             SpriteResource.adapter<GMSpriteAdapter>().RecompositeFrames();
                         }
@@ -1021,7 +1021,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
                     if( SpriteResource.isDirty && SpriteResource.State != ResourceState.DELETED )
                     {
-                        if( SpriteResource.type == eGMSpriteType.bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
+                        if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
                         {
                             FileIO.RequestProjectSave();
                         }
@@ -1177,7 +1177,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
                     // defer the creation of an image editor instance until the layout restore is complete,
                     // since we can't do bitmap manipulation before resources are in a consistent state
-                    SolbeTec.GUI.Gadgets.TabItem workspaceTab = m_ide.WindowManager.ActiveTab;
+                    SolbeTec.GUI.Gadgets.TabItem workspaceTab = m_ide.WindowManager.CurrentWorkspace;
                     // Creation waits until the whole layout has been restored. The tab is captured
                     // now because the active tab can change before the callback runs.
                     IDE.OnCompleteLayoutRestoreDo(
@@ -1615,7 +1615,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 return false; // stop ticking
             }
 
-            Key m_key = Key.UNKNOWN;
+            Key m_key = Key.Unknown;
             AutoRepeater m_autoRepeater;
             System.Action m_action;
         }
@@ -2053,9 +2053,9 @@ namespace SolbeTec.Plugins.ImageEditor
         [CorePlugins.Attributes.PluginFunction( "decrement_brush_size", "", "decrease size of current brush", "command")]        // bind as key repeat
         public void DecrementBrushSize()
         {
-            // The repeater polls Key.MINUS. If this command is bound to another key, holding it
+            // The repeater polls Key.Minus. If this command is bound to another key, holding it
             // fires only once.
-            AutoRepeat( Key.MINUS, () => ToolBox.AdjustBrushSize( -1 ) );
+            AutoRepeat( Key.Minus, () => ToolBox.AdjustBrushSize( -1 ) );
         }
 
         [CorePlugins.Attributes.PluginFunction( "pixel_brush", "", "select pixel brush (...assumed to be first brush of first brush plugin)", "command")]
@@ -2281,7 +2281,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             if( m_activeDialog != null )
             {
-                m_activeDialog.Close( eWindowCloseReason.NonUserInput );
+                m_activeDialog.Close( eWindowCloseReason.Cancel );
             }
 
             // The dialog is hosted inside the editor window rather than as a separate top-level
@@ -2316,7 +2316,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             if( m_confirmDialog != null )
             {
-                m_confirmDialog.Close( eWindowCloseReason.NonUserInput );
+                m_confirmDialog.Close( eWindowCloseReason.Cancel );
             }
 
             ConfirmDialog.ConfirmDialogResult confirmDialogResult = ( ConfirmDialog.eResult _result ) =>

@@ -1,21 +1,15 @@
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Input;
 using SolbeTec.Core;
-using SolbeTec.Core.Math;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Utils.Settings;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.ConfirmDialog;
+using static SolbeTec.GUI.Gadgets.ConfirmDialog;
 using SolbeTec.GUI.Gadgets.ToolWidget;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Interfaces;
-using SolbeTec.Layouts;
 using SolbeTec.Plugins;
-using SolbeTec.Plugins.ImageEditor.Resources.FileFormats.Aseprite;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Plugins;
 
 namespace SolbeTec.Plugins.ImageEditor
 {
@@ -56,16 +50,16 @@ namespace SolbeTec.Plugins.ImageEditor
             // Undefined means no automatic choice has been stored yet, so the dialogs are
             // presumably still asked rather than skipped.
             ImageFrameDeleteConfirm =
-                ConfirmDialog.eStandardAcceptancePreference.Undefined;
+                ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             ImageToolChangeConfirm = 
                 ConfirmDialog.eStandardConfirmPreference.Undefined;
 
             LayerLockedDialogPref =
-                ConfirmDialog.eStandardAcceptancePreference.Undefined;
+                ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             GroupSelectedDialogPref =
-                ConfirmDialog.eStandardAcceptancePreference.Undefined;
+                ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             CreateFromStripDialogPref = 
                 ConfirmDialog.eStandardConfirmPreference.Undefined;

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 
-using SolbeTec.Core.CxAL;
 using SolbeTec.Core;
-using SolbeTec.Core.CoreOS;
 using Core.CoreOS.Input;
 using Core.CoreOS.System;
 using Core.CoreOS.Graphics;
@@ -358,7 +356,7 @@ namespace SolbeTec.Plugins.ImageEditor
 						widgetOffset = 0.0f;
 					}
 				
-					zoomWidget.Top = new GUIMeasurement( widgetOffset + dpiScaledMarginTop, eGUIMeasurementMode.Pixels );	
+					zoomWidget.Top = new GUIMeasurement( widgetOffset + dpiScaledMarginTop, eGUIMeasurementMode.Pixel );	
 				}
 			}
 		}

@@ -10,7 +10,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.ImageEditor.RoomEditing;
 using SolbeTec.Resources;
-using SolbeTec.Plugins.CommonWidgets;
 
 namespace SolbeTec.Plugins.ImageEditor
 {

@@ -7,8 +7,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sprite;
-using SolbeTec.GUI.GMLUISkins;
-using SolbeTec.GUI.Resources.Editor;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Plugins.ImageEditor.Data;

@@ -8,7 +8,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Surfaces;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Layout;
 using SolbeTec.KeyboardShortcuts;

@@ -1,5 +1,4 @@
 using SolbeTec.Resources;
-using SolbeTec.IO.Files;
 
 namespace SolbeTec.Plugins.SpriteEditor;
 

@@ -29,7 +29,7 @@ using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.SpriteEditor
 {
-    [Module("Sprite Editor", "Allows editing of sprites")]
+    [CorePlugins.Attributes.Module("Sprite Editor", "Allows editing of sprites")]
     public class SpriteEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
         #region Static
@@ -350,7 +350,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                         // is used.
                         TabItem workspace = (_ide.Params.Length > 2 ? _ide.Params[2] as TabItem : null);
                         if (workspace == null)
-                            workspace = _ide.WindowManager.ActiveTab;
+                            workspace = _ide.WindowManager.CurrentWorkspace;
 
                         CreateEditorWindow(newIds[0], workspace);
                         PerformInitAction(_ide.Params);
@@ -386,7 +386,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 switch (_params[3] as string)
                 {
-                    case "Resize" when SpriteResource?.type == eGMSpriteType.normal:
+                    case "Resize" when SpriteResource?.type == eGMSpriteType.Bitmap:
                         OpenResizeDialog(true, true, true);
                         break;
                     case "Import":
@@ -543,36 +543,36 @@ namespace SolbeTec.Plugins.SpriteEditor
         {
             // Spine and SWF frames cannot be edited. The dope sheet becomes read-only, and the
             // frame commands return early while this flag is set.
-            m_freezeFrames = _type == eGMSpriteType.spine || _type == eGMSpriteType.swf;
+            m_freezeFrames = _type == eGMSpriteType.Spine || _type == eGMSpriteType.SWF;
             m_dopesheet.ReadOnly = m_freezeFrames;
 
             // hide nineslice if not normal
-            DeactivateSection(m_ninesliceWin, _type != eGMSpriteType.normal);
+            DeactivateSection(m_ninesliceWin, _type != eGMSpriteType.Bitmap);
 
             // no tilinG!
-            if (m_tileHCheckbox != null) m_tileHCheckbox.Deactivated = _type != eGMSpriteType.normal;
-            if (m_tileVCheckbox != null) m_tileVCheckbox.Deactivated = _type != eGMSpriteType.normal;
+            if (m_tileHCheckbox != null) m_tileHCheckbox.Deactivated = _type != eGMSpriteType.Bitmap;
+            if (m_tileVCheckbox != null) m_tileVCheckbox.Deactivated = _type != eGMSpriteType.Bitmap;
 
             // no 3D on anything but normal type sprites
-            if (m_use3DCheckbox != null) m_use3DCheckbox.Deactivated = _type != eGMSpriteType.normal;
-            if (m_preMultiplyCheckbox != null) m_preMultiplyCheckbox.Deactivated = _type != eGMSpriteType.normal;
-            if (m_edgeFilteringCheckbox != null) m_edgeFilteringCheckbox.Deactivated = _type != eGMSpriteType.normal;
+            if (m_use3DCheckbox != null) m_use3DCheckbox.Deactivated = _type != eGMSpriteType.Bitmap;
+            if (m_preMultiplyCheckbox != null) m_preMultiplyCheckbox.Deactivated = _type != eGMSpriteType.Bitmap;
+            if (m_edgeFilteringCheckbox != null) m_edgeFilteringCheckbox.Deactivated = _type != eGMSpriteType.Bitmap;
 
             if (m_spriteTypeLabel != null)
             {
                 switch (_type)
                 {
-                    case eGMSpriteType.spine:
+                    case eGMSpriteType.Spine:
                         m_spriteTypeLabel.LocalisationCaption = "SpriteEditor_SpineLabel";
                         m_spriteTypeLabel.ToolTipLocalisationCaption = "SpriteEditor_SpineLabelTT";
                         break;
 
-                    case eGMSpriteType.swf:
+                    case eGMSpriteType.SWF:
                         m_spriteTypeLabel.LocalisationCaption = "SpriteEditor_SWFLabel";
                         m_spriteTypeLabel.ToolTipLocalisationCaption = "SpriteEditor_SWFLabelTT";
                         break;
 
-                    case eGMSpriteType.vector:
+                    case eGMSpriteType.Vector:
                         m_spriteTypeLabel.LocalisationCaption = "SpriteEditor_SVGLabel";
                         m_spriteTypeLabel.ToolTipLocalisationCaption = "SpriteEditor_SVGLabelTT";
                         break;
@@ -589,7 +589,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_previewCanvas.ShowZoomWidget = true;
             m_previewCanvas.ZoomWidget.ToolFlags = SolbeTec.GUI.Gadgets.ToolWidget.ZoomWidget.eToolFlags.None;
 
-            if (_type == eGMSpriteType.vector)
+            if (_type == eGMSpriteType.Vector)
             {
                 m_renderModeGizmoToggleTool = new SpriteEditorRenderModeGizmoToggleTool(m_previewCanvas, SequenceCanvas.eVectorSpriteRenderMode.Origin);
 
@@ -668,7 +668,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_swfPrecisionSlider.OnSliderChangeComplete.DoEveryTime(SwfPrecisionSlider_ChangeComplete);
 
             // Only SWF and vector sprites show the precision controls.
-            if (SpriteResource.type != eGMSpriteType.swf && SpriteResource.type != eGMSpriteType.vector)
+            if (SpriteResource.type != eGMSpriteType.SWF && SpriteResource.type != eGMSpriteType.Vector)
                 m_swfControls.RemoveFromParent();
 
             if (m_widthLabel != null)
@@ -683,7 +683,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_btnResize = _window.FindGadget<Button>("btn_resize");
             if (m_btnResize != null)
             {
-                m_btnResize.Deactivated = SpriteResource.type != eGMSpriteType.normal;
+                m_btnResize.Deactivated = SpriteResource.type != eGMSpriteType.Bitmap;
                 m_btnResize.OnButtonClick.DoEveryTime(() => OpenResizeDialog(true, true, true));
                 m_btnResize.HotkeyName = "Resize Sprite";
             }
@@ -763,7 +763,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             if (btnOK != null)
             {
-                btnOK.OnButtonClick.DoEveryTime(() => m_window.Close(eWindowCloseReason.UserClosed));
+                btnOK.OnButtonClick.DoEveryTime(() => m_window.Close(eWindowCloseReason.Cancel));
             }
 
             if (btnImport != null)
@@ -798,7 +798,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void OpenResizeDialog(bool _allowCancel, bool allowChangeSize, bool _allowOpenInImageEditor)
         {
-            if (SpriteResource?.type != eGMSpriteType.normal)
+            if (SpriteResource?.type != eGMSpriteType.Bitmap)
             {
                 return;
             }
@@ -1199,7 +1199,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             if (selectedKeys.Count == 0)
                 return;
 
-            if (this.SpriteResource.type == eGMSpriteType.vector && selectedKeys.Count == SpriteResource.frames.Count)
+            if (this.SpriteResource.type == eGMSpriteType.Vector && selectedKeys.Count == SpriteResource.frames.Count)
                 return;// cannot delete all frames from a vector type sprite
 
             // Only one delete prompt is open at a time. A new request closes the previous one,
@@ -1258,7 +1258,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         [PluginFunction("add_sprite_frame", "", "add empty frame")]
         public void AddFrame()
         {
-            if (m_freezeFrames || Sprite?.type != eGMSpriteType.normal)
+            if (m_freezeFrames || Sprite?.type != eGMSpriteType.Bitmap)
                 return;
 
             UndoManager.DoUndoableAction("Add frame", SpriteResource, delegate
@@ -1270,7 +1270,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         [PluginFunction("insert_sprite_frame", "", "insert empty frame")]
         public void InsertFrame()
         {
-            if (m_freezeFrames || Sprite?.type != eGMSpriteType.normal)
+            if (m_freezeFrames || Sprite?.type != eGMSpriteType.Bitmap)
                 return;
 
             // New frames go after the last selected frame, or at the end with no selection. For
@@ -1289,7 +1289,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         [PluginFunction("copy_frames", "", "copy all selected frames.")]
         public void CopySelectedFrames()
         {
-            if (m_freezeFrames || Sprite?.type != eGMSpriteType.normal)
+            if (m_freezeFrames || Sprite?.type != eGMSpriteType.Bitmap)
                 return;
 
             // Each copy starts a new buffer. CopyKey records the source sprite on the first key,
@@ -1302,7 +1302,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         [PluginFunction("paste_frames", "", "paste all copied frames.")]
         public void PasteFrames()
         {
-            if (m_freezeFrames || Sprite?.type != eGMSpriteType.normal)
+            if (m_freezeFrames || Sprite?.type != eGMSpriteType.Bitmap)
                 return;
 
             if (m_copyBuffer == null || m_copyBuffer.Count == 0 || m_copySprite == null)
@@ -1373,7 +1373,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         [PluginFunction("cut_frames", "", "cut all selected frames.")]
         public void CutFrames()
         {
-            if (m_freezeFrames || Sprite?.type != eGMSpriteType.normal)
+            if (m_freezeFrames || Sprite?.type != eGMSpriteType.Bitmap)
                 return;
 
             // Copying happens before the delete prompt, so the frames stay in the buffer even if
@@ -1426,7 +1426,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     m_nineSliceCanvas?.DisplaySequence(m_previewCanvas.Head);
                     m_spriteResizeDialog.UpdateResizeDialogSprite();
 
-                    if (SpriteResource?.type == eGMSpriteType.spine && m_previewCanvas != null)
+                    if (SpriteResource?.type == eGMSpriteType.Spine && m_previewCanvas != null)
                     {
                         m_previewCanvas.ZoomCentreFit(false);
                     }
@@ -1450,7 +1450,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     break;
 
                 case "type":
-                    if (SpriteResource.type != eGMSpriteType.swf && SpriteResource.type != eGMSpriteType.vector)
+                    if (SpriteResource.type != eGMSpriteType.SWF && SpriteResource.type != eGMSpriteType.Vector)
                     {
                         // The controls are only removed if they are still attached.
                         if (m_swfControls.parent != null)
@@ -1458,13 +1458,13 @@ namespace SolbeTec.Plugins.SpriteEditor
                     }
                     OnSpriteTypeChanged(SpriteResource.type);
 
-                    if (SpriteResource.type == eGMSpriteType.normal)
+                    if (SpriteResource.type == eGMSpriteType.Bitmap)
                     {
                         m_btnResize.Deactivated = false;
                     }
                     else
                     {
-                        if (SpriteResource.type == eGMSpriteType.swf || SpriteResource.type == eGMSpriteType.vector)
+                        if (SpriteResource.type == eGMSpriteType.SWF || SpriteResource.type == eGMSpriteType.Vector)
                         {
                             // The SWF controls are put back near the position recorded when the
                             // window was set up.
@@ -1556,14 +1556,14 @@ namespace SolbeTec.Plugins.SpriteEditor
             // preferences.
             switch (_type)
             {
-                case eGMSpriteType.normal:
+                case eGMSpriteType.Bitmap:
                     return true;
 
-                case eGMSpriteType.swf:
+                case eGMSpriteType.SWF:
                     return !string.IsNullOrEmpty(PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.SWF_Editor", false));
-                case eGMSpriteType.vector:
+                case eGMSpriteType.Vector:
                     return !string.IsNullOrEmpty(PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.SVG_Editor", false));
-                case eGMSpriteType.spine:
+                case eGMSpriteType.Spine:
                     return !string.IsNullOrEmpty(PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Spine_Editor", false));
 
                 default:
@@ -1734,7 +1734,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void ToggleCollisionTypeOptions()
         {
-            bool spine = SpriteResource.type == eGMSpriteType.spine;
+            bool spine = SpriteResource.type == eGMSpriteType.Spine;
 
             if (m_comboCollisionType != null)
             {
@@ -1840,7 +1840,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
                                     // A vector import into a normal sprite used by a tileset is
                                     // refused, with the tileset named.
-                                    if (vectors && SpriteResource.type == eGMSpriteType.normal)
+                                    if (vectors && SpriteResource.type == eGMSpriteType.Bitmap)
                                     {
                                         GMTileSet tileSet = ResourcesHelper.RetrieveResourceListByType<GMTileSet>().FirstOrDefault(_ts => _ts.spriteId == this.m_sprite);
                                         if (tileSet != null)
@@ -1905,7 +1905,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_sprite.adapter<GMSpriteAdapter>().ImportImageStrip(_filename, _params, _importAsVector);
             m_previewCanvas.ZoomCentreFit(true);
             // Only normal and vector sprites are saved right after the import.
-            if (SpriteResource.type == eGMSpriteType.normal || SpriteResource.type == eGMSpriteType.vector)
+            if (SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.Vector)
                 IDE.SaveSelectedResources(new List<ResourceBase>() { SpriteResource });
         }
 
@@ -1930,7 +1930,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_sprite.adapter<GMSpriteAdapter>().ImportImageFiles(_filenames, yyImages, _importAsVectors);
             m_previewCanvas.ZoomCentreFit(true);
 
-            if (SpriteResource.type == eGMSpriteType.normal || SpriteResource.type == eGMSpriteType.vector)
+            if (SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.Vector)
                 IDE.SaveSelectedResources(new List<ResourceBase>() { SpriteResource });
         }
 
@@ -1949,7 +1949,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             if (ext == ".swf" || ext == ".json")
             {
                 // SWF and Spine files are refused for a normal sprite used by a tileset.
-                if (this.SpriteResource.type == eGMSpriteType.normal)
+                if (this.SpriteResource.type == eGMSpriteType.Bitmap)
                 {
                     GMTileSet tileSet = ResourcesHelper.RetrieveResourceListByType<GMTileSet>().FirstOrDefault(_ts => _ts.spriteId == this.m_sprite);
                     if (tileSet != null)
@@ -1975,7 +1975,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                                              if (_result2 == ConfirmDialog.eResult.Yes)
                                                  vectors = true;
 
-                                             if (vectors && SpriteResource.type == eGMSpriteType.normal)
+                                             if (vectors && SpriteResource.type == eGMSpriteType.Bitmap)
                                              {
                                                  GMTileSet tileSet = ResourcesHelper.RetrieveResourceListByType<GMTileSet>().FirstOrDefault(_ts => _ts.spriteId == this.m_sprite);
                                                  if (tileSet != null)
@@ -2014,7 +2014,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 if (!AddImagesWithResizeDialog(_filenames, SpriteResource.frames.Count == 0, out Dictionary<string, TelvoTia> yyImages))
                 {
                     // do we add to to the sprite or replace it if empty?
-                    if (m_sprite.type == eGMSpriteType.vector)
+                    if (m_sprite.type == eGMSpriteType.Vector)
                         m_sprite.adapter<GMSpriteAdapter>().AddVectorImages(_filenames);
                     else
                     {
@@ -2080,7 +2080,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         private void OpenImageEditor()
         {
             //open the resize dialog over the image editor
-            if (this.SpriteResource.type == eGMSpriteType.normal && string.IsNullOrEmpty(PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor", false)))
+            if (this.SpriteResource.type == eGMSpriteType.Bitmap && string.IsNullOrEmpty(PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor", false)))
             {
                 Command.execute("open_image_editor", m_sprite);
                 // An open resize dialog moves into the image editor, unless it belongs to an
@@ -2184,7 +2184,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             string spriteName = idAttr.Value;
 
             // store the active workspace: delay until after the layout is restored to add this Window to the workspace chain
-            TabItem workspace = ModulePackage.WindowManager.ActiveTab;
+            TabItem workspace = ModulePackage.WindowManager.CurrentWorkspace;
 
             // The chain layout is read now and applied after the window is built.
             XmlNode chainNode = spriteEditor.SelectSingleNode("WorkspaceChain");
@@ -2268,7 +2268,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             }
             else
             {
-                TabItem workspace = ModulePackage.WindowManager.ActiveTab;
+                TabItem workspace = ModulePackage.WindowManager.CurrentWorkspace;
                 if (bookmark._spriteId != null)
                     w = CreateEditorWindow(bookmark._spriteId, workspace);
                 else
@@ -2620,7 +2620,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 m_previewGrid[1, 0].StyleName = "bordered_scrollpanel_dark";
                 // The nine-slice column takes m_gridSplitPC percent (40 by default), and the
                 // preview column fills the rest.
-                m_previewGrid.GridColumnLayout[1] = new GridLayout(m_gridSplitPC, eGridLayoutMode.Percent);
+                m_previewGrid.GridColumnLayout[1] = new GridLayout(m_gridSplitPC, eGridLayoutMode.Percentage);
                 m_previewGrid.GridColumnLayout[0] = new GridLayout(1f, eGridLayoutMode.Fill);
 
                 if (m_nineSliceCanvas == null)
@@ -2645,7 +2645,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                         GridLayout gridLayout = m_previewGrid.GridColumnLayout[0];
 
                         // write back the new size of the splitter if not min/maxed
-                        if (gridLayout.mode == eGridLayoutMode.Percent)
+                        if (gridLayout.mode == eGridLayoutMode.Percentage)
                         {
                             if (gridLayout.value > 0 && gridLayout.value < 100)
                             {

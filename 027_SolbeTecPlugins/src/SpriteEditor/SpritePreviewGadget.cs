@@ -9,7 +9,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.Plugins.SpriteEditor.Addons;
-using SolbeTec.Renderer;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 

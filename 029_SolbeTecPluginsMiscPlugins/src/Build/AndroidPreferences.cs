@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using Core.CoreOS;
-using Core.Logging;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins.CorePlugins.WorkspaceBrowser;

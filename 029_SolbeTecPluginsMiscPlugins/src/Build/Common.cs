@@ -19,10 +19,8 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.User;
-using SolbeTec.XmlHelpers;
 using SolbeTec.Runtime;
 
-using SolbeTec.Compiler.Utils;
 using SolbeTec.Compiler.Interfaces;
 using SolbeTec.Plugins.MiscPlugins.ErrorParsing;
 using Core.CoreOS;

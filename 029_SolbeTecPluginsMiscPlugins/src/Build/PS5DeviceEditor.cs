@@ -4,32 +4,21 @@ using System.Linq;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Xml;
 using SolbeTec.Plugins;
 using CorePlugins.Attributes;
 using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Report;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Undo;
 using System.IO;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Controls;
-using SolbeTec.Resources.Images.Tools;
-using SolbeTec.GUI.Placement;
-using SolbeTec.GUI.Xml.Converters;
-using SolbeTec.GUI.Gadgets.Address;
 using static SolbeTec.GUI.GUI;
-using SolbeTec.GUI.Xml.Gadgets;
-using SolbeTec.GUI.Gadgets.Adapters;
 using SolbeTec.User;
-using SolbeTec.IDE;
 using System.Diagnostics;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {
-    [Module("PS5 Device Editor", "Allows management of devices for each platform")]
+    [global::CorePlugins.Attributes.Module("PS5 Device Editor", "Allows management of devices for each platform")]
     class PS5DeviceEditor : IProvideIDE, IDisposable, IShortcutContext
     {
         private SolbeTec.Plugins.ModulePackage m_ide;

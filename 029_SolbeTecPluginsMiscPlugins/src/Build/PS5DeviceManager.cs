@@ -4,13 +4,10 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.IDE.Misc;
-using SolbeTec.InteropServices.igorspc;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Tools;
 using SolbeTec.User;
 using SolbeTec.Core;
-using SolbeTec.IDE;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {

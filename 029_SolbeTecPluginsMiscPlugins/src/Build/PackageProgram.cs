@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 	/// platform's Package method. The TormeVia path also signs in, syncs settings, compiles, checks
 	/// the size and uploads.
 	/// </summary>
-	[Module("Package Program", "Builds a package of the current project")]
+	[global::CorePlugins.Attributes.Module("Package Program", "Builds a package of the current project")]
 	internal class PackageProgram : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext, IOperaPackageProgram, IOperaAuthorizedModule
 	{
 		/// <summary>
@@ -746,7 +746,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					{
 						WindowManager.OnPostInput.DoOnce(delegate()
 						{
-							Window?.Close(eWindowCloseReason.WindowCloseReason_InternalForce);
+							Window?.Close(eWindowCloseReason.Cancel);
 						});
 					}
 					else
@@ -761,7 +761,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				{
 					WindowManager.OnPostInput.DoOnce(delegate()
 					{
-						Window?.Close(eWindowCloseReason.WindowCloseReason_InternalForce);
+						Window?.Close(eWindowCloseReason.Cancel);
 					});
 					return false;
 				}

@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteAndroidPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(android_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(android_preferences);
             
         
             // The target folder must exist before WriteAllLines, which does not create
@@ -189,7 +189,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// </summary>
         public static void WriteCronusPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(cronus_platform_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(cronus_platform_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -306,7 +306,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteiOSPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(ios_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(ios_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -334,7 +334,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             // If the cache is null, an empty line is written instead of serialising.
             if (linux_preferences != null)
             {
-                value = FileAPI.JsonHelper.Serialize(linux_preferences);
+                value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(linux_preferences);
             }
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
@@ -361,7 +361,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteMacPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(mac_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(mac_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -389,7 +389,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             // If the cache is null, an empty line is written instead of serialising.
             if (tormevia_preferences != null)
             {
-                value = FileAPI.JsonHelper.Serialize(tormevia_preferences);
+                value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(tormevia_preferences);
             }
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
@@ -416,7 +416,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteSteamPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(steam_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(steam_preferences);
 
             // Steam options go to their own file in the asset compile cache, not to the
             // preferences path. The folder is created first so the write does not fail on a fresh
@@ -468,7 +468,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WritePS4Preferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(ps4_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(ps4_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -492,7 +492,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WritePS5Preferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(ps5_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(ps5_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -516,7 +516,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteSwitchPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(switch_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(switch_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -540,7 +540,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WritetvOSPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(tvos_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(tvos_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -564,7 +564,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteWASMPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(wasm_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(wasm_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -590,7 +590,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteWindowsPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(windows_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(windows_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });
@@ -615,7 +615,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         public static void WriteXboxSeriesXSPreferences()
         {
-            string value = FileAPI.JsonHelper.Serialize(xboxseriesxs_preferences);
+            string value = SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(xboxseriesxs_preferences);
             
             FileIO.CreateFolder(RalvoVel.GetDirectoryName(Common.PreferencesPath));
             System.IO.File.WriteAllLines(Common.PreferencesPath, new string[] { value });

@@ -2,7 +2,6 @@ using System;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.InteropServices.igorspc;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {

@@ -7,12 +7,10 @@ using System.Linq;
 using SolbeTec;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.MenuItems;
 using SolbeTec.FileAPI;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.DataManagement.GMObject;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -23,7 +21,7 @@ using SolbeTec.Plugins.CorePlugins.MenuUtils;
 
 using Core.CoreOS.System;
 
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 
 using GFxInt = SolbeTec.Core.Utils.MathsHelper.Engine2D.Int;
 using GFxVec2 = SolbeTec.Core.Utils.MathsHelper.Engine2D.Vec2;
@@ -38,7 +36,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
   /// Editor module that builds and runs the project on the current target. Each run_program request
   /// creates an instance, and the static fields below coordinate instances that overlap.
   /// </summary>
-  [Module("Run Program", "Run the last deployed program")]
+  [global::CorePlugins.Attributes.Module("Run Program", "Run the last deployed program")]
   class RunProgram : IProvideIDE, IDisposable, IShortcutContext
   {
     /// <summary>

@@ -1,7 +1,6 @@
 using Core.CoreOS;
 using CorePlugins.Attributes;
 using MQTTnet;
-using MQTTnet.Client.Publishing;
 using MQTTnet.Protocol;
 using System;
 using System.Collections.Generic;
@@ -11,13 +10,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.CmdProcess;
+using static SolbeTec.Core.Utils.CmdProcess;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Exceptions;
 using SolbeTec.FileAPI;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
-using SolbeTec.Project;
 using SolbeTec.Utils;
 using SolbeTec.Resources;
 using SolbeTec.User;
@@ -28,7 +25,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     /// Stops the last run program. Every finishing path calls DeactivateModule and resets
     /// Common.BuildActive to Nothing, so this module stays active only while a stop is running.
     /// </summary>
-    [Module("Stop Program", "Stop the last run program")]
+    [global::CorePlugins.Attributes.Module("Stop Program", "Stop the last run program")]
     class StopProgram : IProvideIDE, IDisposable, IShortcutContext
     {
         private bool disposed;

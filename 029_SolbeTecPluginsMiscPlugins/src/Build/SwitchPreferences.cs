@@ -1,9 +1,6 @@
-using CorePlugins.Preferences;
-using CorePlugins.Preferences.Attributes;
 using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.IDE;
 using SolbeTec;
 using SolbeTec.IDE.Controls.Tabbed;
 

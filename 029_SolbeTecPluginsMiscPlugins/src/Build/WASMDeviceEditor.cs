@@ -17,7 +17,7 @@ using SolbeTec.User;
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {
     //Most of this is duplicated from the PS4 plugin.
-    [Module("WASM Device Editor", "Allows management of devices for each platform")]
+    [global::CorePlugins.Attributes.Module("WASM Device Editor", "Allows management of devices for each platform")]
     internal class WASMDeviceEditor : IProvideIDE, IDisposable, IShortcutContext
     {
         #region Properties
@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public void close_device_editor()
         {
             if (m_editorWindow != null)
-                m_editorWindow.Close(eWindowCloseReason.eCloseReason_Code);
+                m_editorWindow.Close(eWindowCloseReason.Cancel);
         }
 
         private void SaveLayout(XmlDocument _xmlDoc, XmlElement _layoutNode)

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
-using SolbeTec.CorePlugins.Attributes;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
@@ -16,7 +15,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     /// <summary>
     /// Provides the GUI and functionality for the Windows Devices
     /// </summary>
-    [Module("Windows Device Editor", "Allows management of devices for each platform")]
+    [global::CorePlugins.Attributes.Module("Windows Device Editor", "Allows management of devices for each platform")]
     class WindowsDeviceEditor : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext
     {
         /// <summary>

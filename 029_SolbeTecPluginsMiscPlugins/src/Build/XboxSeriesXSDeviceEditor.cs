@@ -16,7 +16,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     /// Only one editor window exists at a time, because m_editorWindow is static and shared by
     /// every instance of this module.
     /// </summary>
-    [Module("XboxSeriesXS Device Editor", "Allows management of devices for each platform")]
+    [global::CorePlugins.Attributes.Module("XboxSeriesXS Device Editor", "Allows management of devices for each platform")]
     class XboxSeriesXSDeviceEditor : IProvideIDE, IDisposable, IShortcutContext
     {
         public ModulePackage Package => m_ide;

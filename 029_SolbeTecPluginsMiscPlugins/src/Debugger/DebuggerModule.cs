@@ -22,7 +22,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
    /// <summary>
    /// Debugger module
    /// </summary>
-   [Module("Debugger Module", "")]
+   [global::CorePlugins.Attributes.Module("Debugger Module", "")]
    internal class DebuggerModule : IProvideIDE, IDisposable, IShortcutContext
    {
       /// <summary>
@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          // Check the file exists
          String _path = RalvoVel.Combine("${user_cache_directory}", "debug_layout.xml");
          // Decides whether Initialise builds the default views or restores the saved file.
-         m_hasLayout = FileSystem.FileExists(_path).wait() == FileError.Success;
+         m_hasLayout = FileSystem.FileExists(_path).wait() == FileError.OK;
 
          m_bLayoutSaved = false;
       
@@ -192,7 +192,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          // Only one version warning is shown at a time; any earlier one is closed first.
          if (m_messageDialog != null)
          {
-            m_messageDialog.Close(eWindowCloseReason.ProgramCode);
+            m_messageDialog.Close(eWindowCloseReason.Cancel);
          }
          m_messageDialog = MessageDialog.ShowWarning("Debugger_VersionError_Title", "Debugger_VersionError");
          if (m_messageDialog != null)
@@ -217,7 +217,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          // Only one code-error window is kept; a new error replaces the previous one.
          if (m_codeErrorWindow != null)
          {
-            m_codeErrorWindow.Close(eWindowCloseReason.ProgramCode);
+            m_codeErrorWindow.Close(eWindowCloseReason.Cancel);
             m_codeErrorWindow = null;
          }
 
@@ -235,7 +235,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 
                button_close.OnButtonClick.DoEveryTime(delegate
                {
-                  win.Close(eWindowCloseReason.ProgramCode);
+                  win.Close(eWindowCloseReason.Cancel);
                });
 
                // Shown on the desktop that contains the debugger tab.
@@ -323,7 +323,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 
          if (m_codeErrorWindow != null)
          {
-            m_codeErrorWindow.Close(eWindowCloseReason.ProgramCode);
+            m_codeErrorWindow.Close(eWindowCloseReason.Cancel);
             m_codeErrorWindow = null;
          }
       }
@@ -538,7 +538,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          // it was missing.
          FileSystem.DirectoryExists(folder, (_result, _meh) =>
          {
-            if ((FileError)_result != FileError.Success)
+            if ((FileError)_result != FileError.OK)
                FileSystem.CreateDirectory(folder).wait();
             FileSystem.WriteXML(path, layout).wait();
          });
@@ -1133,7 +1133,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          string path = RalvoVel.Combine("${user_cache_directory}", "debug_layout.xml");
          // Check again after deleting, so m_hasLayout reflects whether the file is really gone.
          FileSystem.DeleteFile(path).wait();
-         m_hasLayout = FileSystem.FileExists(path).wait() == FileError.Success;
+         m_hasLayout = FileSystem.FileExists(path).wait() == FileError.OK;
 
          // Walk a copy, because each Destroy removes entries from m_activeViews. The TryGetValue
          // re-check skips any entry already removed earlier in this loop.
@@ -1200,7 +1200,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       {
          // The wrapper is created before the lookups. If either lookup fails, the wrapper is
          // dropped and null is returned.
-         Window wrapper = new Window(eWindowFlags.Align | eWindowFlags.Dockable | eWindowFlags.Maximise | eWindowFlags.Minimise | eWindowFlags.Resize | eWindowFlags.Tracking);
+         Window wrapper = new Window(eWindowFlags.Align | eWindowFlags.Dockable | eWindowFlags.MaximizeButton | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton | eWindowFlags.Tracking);
          Ide.WindowManager.SetOwner(wrapper);
 
          Type type;
@@ -1445,13 +1445,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 
                if (m_codeErrorWindow != null)
                {
-                  m_codeErrorWindow.Close(eWindowCloseReason.ProgramCode);
+                  m_codeErrorWindow.Close(eWindowCloseReason.Cancel);
                   m_codeErrorWindow = null;
                }
 
                if (m_messageDialog != null)
                {
-                  m_messageDialog.Close(eWindowCloseReason.ProgramCode);
+                  m_messageDialog.Close(eWindowCloseReason.Cancel);
                   m_messageDialog = null;
                }
             }

@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 		public DebuggerPreferences()
 		{
 			RealtimeDebugging = false;
-			ExitChoice = ConfirmDialog.eStandardConfirmPreference.NotAsked;
+			ExitChoice = ConfirmDialog.eStandardConfirmPreference.ShowDialog;
 			PortForDebugger = 6509;
 			ShowEventIcons = true;
 		}

@@ -17,7 +17,7 @@ using FendaRen;
 
 namespace SolbeTec.Plugins.MiscPlugins.DnD
 {
-    [Module("DnD Live Preview", "")]
+    [global::CorePlugins.Attributes.Module("DnD Live Preview", "")]
     internal class DnDLivePreviewModule : IProvideIDE, IDisposable, IShortcutContext
     {
         private readonly static List<DnDLivePreviewModule> ActiveModules = new List<DnDLivePreviewModule>();
@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                         Core.Utils.rect bounds = tabWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                        documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.Resizeable | eWindowFlags.PowerToys, bounds, false);
+                        documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, false);
 
                         Package.WindowManager.AddChainLink(initialWindow, documentWindow);
                     }
@@ -112,7 +112,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                     Core.Utils.rect bounds = currentWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                    documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.Resizeable | eWindowFlags.PowerToys, bounds, true);
+                    documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, true);
 
                     Package.WindowManager.AddWindow(documentWindow);
                 }

@@ -12,7 +12,6 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
-using SolbeTec.GUI.Gadgets.EntryBoxes;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.KeyboardShortcuts;
@@ -21,13 +20,13 @@ using SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox;
 using SolbeTec.Plugins.MiscPlugins.DnD.Utils;
 using SolbeTec.Resources;
 using SolbeTec.User;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using FendaRen;
 using MessageDialog=SolbeTec.GUI.Gadgets.MessageDialog;
 
 namespace SolbeTec.Plugins.MiscPlugins.DnD
 {
-    [Module("DnDModule", "DnD editor")]
+    [global::CorePlugins.Attributes.Module("DnDModule", "DnD editor")]
     public class DnDModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor, IDndModule
     {
         // Preferences Changed

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing;
 

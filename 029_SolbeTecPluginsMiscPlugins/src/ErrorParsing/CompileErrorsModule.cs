@@ -20,7 +20,7 @@ using Window = SolbeTec.GUI.Gadgets.Window;
 
 namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
 {
-  [CorePlugins.Attributes.Module("Compiler Errors", "Deals with compiler errors")]
+  [global::CorePlugins.Attributes.Module("Compiler Errors", "Deals with compiler errors")]
   internal class CompileErrorsModule : IProvideIDE, IDisposable, IShortcutContext
   {
     #region GMLIDE ERROR HANDLING
@@ -278,7 +278,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
     }
 
-    [CorePlugins.Attributes.PluginFunction("compileerror_copy", "", "Copy all selected nodes", "command")]
+    [global::CorePlugins.Attributes.PluginFunction("compileerror_copy", "", "Copy all selected nodes", "command")]
     public void CopySelectedNodes()
     {
       string compileOutput = "";
@@ -292,7 +292,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       SystemClipboard.SetText(compileOutput);
     }
 
-    [CorePlugins.Attributes.PluginFunction("compileerror_selectall", "", "Select allnodes", "command")]
+    [global::CorePlugins.Attributes.PluginFunction("compileerror_selectall", "", "Select allnodes", "command")]
     public void SelectAllSelectedNodes()
     {
       for (int i = 0; i < m_errors.ItemCount; i++)
@@ -306,7 +306,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
     }
 
-    [CorePlugins.Attributes.PluginFunction("CompileErrors_AddNoErrorsMessage", "build_finished", "Display no errors if build finished and no errors to show", "command")]
+    [global::CorePlugins.Attributes.PluginFunction("CompileErrors_AddNoErrorsMessage", "build_finished", "Display no errors if build finished and no errors to show", "command")]
     public void AddNoErrorsMessage()
     {
       // This is deferred to after input processing and runs once per call. The count is checked at
@@ -801,25 +801,25 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     }
     
     #region GMLIDE Commands
-    [CorePlugins.Attributes.PluginFunction("clear_on_run", "run_program", "Clear on start of compile", "function")]
+    [global::CorePlugins.Attributes.PluginFunction("clear_on_run", "run_program", "Clear on start of compile", "function")]
     public void ClearOnRun()
     {
       Clear();
     }
 
-    [CorePlugins.Attributes.PluginFunction("clear_on_debug", "debug_program", "Clear on start of compile", "function")]
+    [global::CorePlugins.Attributes.PluginFunction("clear_on_debug", "debug_program", "Clear on start of compile", "function")]
     public void ClearOnDebug()
     {
       Clear();
     }
 
-    [CorePlugins.Attributes.PluginFunction("clear_on_package", "package_program", "Clear on start of package", "function")]
+    [global::CorePlugins.Attributes.PluginFunction("clear_on_package", "package_program", "Clear on start of package", "function")]
     public void ClearOnPackage()
     {
       Clear();
     }
 
-    [CorePlugins.Attributes.PluginFunction("close_compile_errors", "close_project_layout", "Close the compiler errors window", "function")]
+    [global::CorePlugins.Attributes.PluginFunction("close_compile_errors", "close_project_layout", "Close the compiler errors window", "function")]
     public void OnCloseProject()
     {
       Shutdown();
@@ -836,7 +836,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
           // Unhook first so that closing the window does not re-enter Shutdown through
           // OnWindowDestroyed.
           ms_window.OnDestroyed.Remove(OnWindowDestroyed);
-          ms_window.Close(eWindowCloseReason.eWindowCloseReasonOther);
+          ms_window.Close(eWindowCloseReason.Cancel);
           ms_window = null;
         }
 

@@ -6,30 +6,21 @@ using CorePlugins.Attributes;
 using System.Xml;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.OS;
 using SolbeTec.GUI;
 using SolbeTec.Graphics;
 using FendaRen.Preferences;
 using SolbeTec.Core.Utils;
-using SolbeTec.QuickLaunch;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Resources;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor;
-using SolbeTec.Tasks;
-using OSCore.Core.Files.FileSecurity;
 using SolbeTec.DnD;
-using GLib;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.TextEditor.GUI;
-using SolbeTec.Resources.Room;
-using SolbeTec.GUI.UndoInteractions.ControlGroups;
 using SolbeTec.GUI.Gadgets.TextEditor2;
-using SolbeTec.Core.Async;
 
 namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
 {
-    [Module("Syntax Errors", "Deals with syntax errors")]
+    [global::CorePlugins.Attributes.Module("Syntax Errors", "Deals with syntax errors")]
     internal class SyntaxErrorsModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext
     {
         #region Members

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HtmlAgilityPack;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Auxillary;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
@@ -217,7 +216,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         private void AndroidPropsAddPermissionLabel(string _caption)
         {
             Label newLabel = new Label(_caption);
-            newLabel.Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.PIXELS, false);
+            newLabel.Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel, false);
             newLabel.AllowEditInPlace = true;
             newLabel.Tag = m_parentController;
 

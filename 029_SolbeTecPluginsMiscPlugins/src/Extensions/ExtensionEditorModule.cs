@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using Core.CoreOS.FileAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils;
@@ -21,7 +21,7 @@ using SolbeTec.GUI.Gadgets.TextEditor2;
 
 namespace SolbeTec.Plugins.MiscPlugins.Extensions
 {
-    [CorePlugins.Attributes.Module("Extension Editor", "Handle editing of extensions")]
+    [global::CorePlugins.Attributes.Module("Extension Editor", "Handle editing of extensions")]
     internal class ExtensionEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
         public IWindowInterface m_windowManager;
@@ -354,8 +354,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             var layout = new StackPanel()
             {
-                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.percentOfSameDimensionOnParent, false),
-                Height = new GUIAlignmentInput(100, eGUIAlignmentMode.percentOfSameDimensionOnParent, false),
+                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false),
+                Height = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false),
                 StackOrder = eStackOrder.TopToBottom
             };
 
@@ -365,7 +365,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 Right = new GUIAlignmentInput(0, eGUIAlignmentMode.ui, false),
                 MarginTop = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
                 MarginBottom = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
-                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.percentOfSameDimensionOnParent, false)
+                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false)
             };
 
             Button btnCreate = new Button()
@@ -373,7 +373,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 Left = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
                 Right = new GUIAlignmentInput(0, eGUIAlignmentMode.ui, false),
                 Label = "Create",
-                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.percentOfSameDimensionOnParent, false),
+                Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false),
             };
 
             // Enter triggers the same path as clicking Create.

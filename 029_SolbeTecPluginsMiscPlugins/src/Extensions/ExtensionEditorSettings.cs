@@ -29,8 +29,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
         public ExtensionEditorSettings()
         {
-            fileDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
-            proxyDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.Ask;
+            fileDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+            proxyDeleteConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             // Any change batch with at least one key starting "Extension Editor" reloads every
             // Prefs-attributed property from the stored settings. The constant keys begin with

@@ -9,15 +9,12 @@ using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Utils;
 using global::Core.CoreOS.FileAPI;
-using SolbeTec.GUI.Debug;
 
 using System.Xml;
 using SolbeTec.FileAPI;
 using System.Diagnostics;
-using SolbeTec.Main;
 using System.Linq;
 using System.Buffers;
-using SolbeTec.UI;
 using SolbeTec.GUI.Layout;
 using HtmlAgilityPack;
 

@@ -56,7 +56,7 @@ internal class FunctionPropsWindow : BasePropsWindow
             // closed; the window closes with it.
             if (_control.TabCount <= 1)
             {
-                m_window.Close(eWindowCloseReason.Programmatic);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         });
 

@@ -23,8 +23,8 @@ public class ListExtras : IExtrasHelper
     public void Setup(IWindowInterface _interface, GUIBase _root, GMExtensionOption _option)
     {
         m_tree = _root.FindGadget<TreeView>("tree");
-        m_tree.RootNode.DefaultInsetMargin = new GUIAlignmentInput(0f, eGUIAlignmentMode.Percent);
-        m_tree.RootNode.TreeLineInsetMargin = new GUIAlignmentInput(0f, eGUIAlignmentMode.Percent);
+        m_tree.RootNode.DefaultInsetMargin = new GUIAlignmentInput(0f, eGUIAlignmentMode.Percentage);
+        m_tree.RootNode.TreeLineInsetMargin = new GUIAlignmentInput(0f, eGUIAlignmentMode.Percentage);
         // Drag reordering has no undo action; the option's list is rebuilt from the node order as
         // it stands after the drop.
         m_tree.OnNodeDropCompleted.DoEveryTime(NodeReordered);

@@ -8,7 +8,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using Command = SolbeTec.YYCore.Command;
 
 namespace SolbeTec.Plugins.MiscPlugins.Extensions;
@@ -251,7 +251,7 @@ internal class MainPropsWindow : BasePropsWindow
 		{
 			ConfirmDialog.ShowDialog("YesNoDialog", delegate(ConfirmDialog.eResult _result)
 			{
-				if (_result == ConfirmDialog.eResult.RESULT_OK)
+				if (_result == ConfirmDialog.eResult.OK)
 				{
 					AddExtensionOptionsWindow();
 				}

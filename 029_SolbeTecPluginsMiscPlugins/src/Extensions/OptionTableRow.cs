@@ -172,7 +172,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     }
                     else
                     {
-                        m_extrasWindow.Close(eWindowCloseReason.Programmatic);
+                        m_extrasWindow.Close(eWindowCloseReason.Cancel);
                     }
                 }
                 

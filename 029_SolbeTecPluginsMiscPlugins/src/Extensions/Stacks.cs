@@ -4,8 +4,6 @@ using System.Linq;
 
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Input;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 

@@ -118,8 +118,8 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
                 }
 
                 // One 20-pixel row per target, e.g. 12 targets give a 240-pixel list.
-                mPlatformList.Height    = new GUIAlignmentInput(20f * SolbeTec.Utils.Targets.TargetList.Count, eGUIAlignmentMode.PIXELS, true);
-                mPlatformList.Right     = new GUIAlignmentInput(8f, eGUIAlignmentMode.PIXELS, true);
+                mPlatformList.Height    = new GUIAlignmentInput(20f * SolbeTec.Utils.Targets.TargetList.Count, eGUIAlignmentMode.Pixel, true);
+                mPlatformList.Right     = new GUIAlignmentInput(8f, eGUIAlignmentMode.Pixel, true);
             }            
 
             // -1 has all 64 bits set, so All selects every target, including bits with no

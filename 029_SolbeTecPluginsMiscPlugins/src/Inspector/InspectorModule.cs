@@ -5,19 +5,14 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using Core.CoreOS.Input;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
-using SolbeTec.GUI.Layouts;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Types;
-using SolbeTec.Core.Localise;
-using SolbeTec.Core.Runtime;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Validation;
 using SolbeTec.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
@@ -26,11 +21,11 @@ using SolbeTec.Resources;
 using SolbeTec.Serialization;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 namespace SolbeTec.Plugins.MiscPlugins.Inspector
 {
-	[CorePlugins.Attributes.Module( "Inspector", "The inspector" )]
+	[global::CorePlugins.Attributes.Module( "Inspector", "The inspector" )]
 	internal class InspectorModule : IInspectorModule, IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
 	{
 		private WeakEvent<EmptyCallback> OnCompleteLayoutGeneration = new WeakEvent<EmptyCallback>();
@@ -359,7 +354,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			{
 				// Setting Top to the scroll offset keeps the sticky panel at the visible top while
 				// the content scrolls under it.
-				if ( m_bStickyHeader && (_scrollDirection == eGUIDirection.eGUIDirection_Vertical) )
+				if ( m_bStickyHeader && (_scrollDirection == eGUIDirection.Vertical) )
 				{
 					m_stickyPanel.Top = new GUIAlignmentInput(_scrollValue, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse);
 					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel, allowNestedEarlyUpdate: true);
@@ -644,7 +639,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			if ( m_testWindow != null )
 				return;
 
-			m_testWindow = new Window( eWindowFlags.eWindowFlag_Resize | eWindowFlags.eWindowFlag_CanClose | eWindowFlags.eWindowFlag_CloseOnFocusLoss );
+			m_testWindow = new Window( eWindowFlags.ResizeButton | eWindowFlags.CloseButton | eWindowFlags.eWindowFlag_CloseOnFocusLoss );
 
 			m_testWindow.Left = new GUIAlignmentInput( WindowManager.Width - 290, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
 			m_testWindow.Top = new GUIAlignmentInput( 300, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
@@ -1337,7 +1332,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 		{
 			if (m_window != null)
 			{
-				m_window.Close( eWindowCloseReason.eWindowCloseReason_ExternalRequest );
+				m_window.Close( eWindowCloseReason.Cancel );
 			}
 		}
 
@@ -1597,7 +1592,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 					// just far enough to show its bottom edge.
 					if ( relY < currScrollVal )
 					{
-						m_inspectorScrollPanel.Scroll( eGUIDirection.eGUIDirection_Vertical, relY );
+						m_inspectorScrollPanel.Scroll( eGUIDirection.Vertical, relY );
 					}
 					else if ( relY + _gadget.AbsoluteContentRect.h > currScrollBottom )
 					{
@@ -1609,7 +1604,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 						val = Math.Min( val, m_inspectorScrollPanel.TotalScrollAreaRect.h - scrollPanelHeight );
 						val = Math.Min( val, relY ); // don't expand rather than scrolling into view
 						val = Math.Max( val, 0.0f );
-						m_inspectorScrollPanel.Scroll( eGUIDirection.eGUIDirection_Vertical, val );
+						m_inspectorScrollPanel.Scroll( eGUIDirection.Vertical, val );
 					}
 				}
 			} );

@@ -18,7 +18,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 {
-    [Module("Marketplace", "Handle marketplace interface")]
+    [global::CorePlugins.Attributes.Module("Marketplace", "Handle marketplace interface")]
     internal class MarketplaceModule : IProvideIDE, IDisposable, IShortcutContext
     {
         private string MarketplaceURL = "${marketplaceURI}";

@@ -1,8 +1,6 @@
 using SolbeTec.Core;
 using SolbeTec.IDE.ViewModel;
-using SolbeTec.IDL;
 using SolbeTec.Resources;
-using SolbeTec.Resources.ResourceFolders;
 using SolbeTec.User;
 using SolbeTec.User.Marketplace;
 
@@ -13,7 +11,6 @@ using Newtonsoft.Json;
 using global::SolbeTec.Dialogs;
 using global::SolbeTec.Utils;
 using global::SolbeTec.Core.Utils;
-using global::SolbeTec.User.iX.Licensing.SubscriptionService.Responses;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {

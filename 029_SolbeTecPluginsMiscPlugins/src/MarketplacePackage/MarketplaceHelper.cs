@@ -5,7 +5,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.MiscPlugins.Marketplace;
 using IOPath = System.IO.Path;
 using SolbeTec.FileAPI;
-using CorePlugins.Analytics;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {

@@ -4,14 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-using SolbeTec.Compilers;
 using SolbeTec.Core.Debug;
-using SolbeTec.Core.DependencyInjection;
-using SolbeTec.Core.Documents;
-using SolbeTec.Core.FileAPI;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Debug;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.IDE.ViewModel;
@@ -23,13 +18,12 @@ using SolbeTec.Integration;
 using HtmlAgilityPack;
 using SolbeTec.Dialogs;
 
-using CorePlugins.Utils;
 
 using Core.CoreOS.FileAPI;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {
-	[Module("MarketplacePackage", "Marketplace package/gmez import/export handling")]
+	[global::CorePlugins.Attributes.Module("MarketplacePackage", "Marketplace package/gmez import/export handling")]
 	class MarketplacePackageModule : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext
 	{
 		bool disposed = false;

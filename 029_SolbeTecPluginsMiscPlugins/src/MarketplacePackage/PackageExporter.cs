@@ -108,7 +108,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                         m_messageDialog = GUI.Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog",
                             (_res) =>
                             {
-                                if (_res == GUI.Gadgets.ConfirmDialog.eResult.Confirmed)
+                                if (_res == GUI.Gadgets.ConfirmDialog.eResult.Yes)
                                 {
                                     string urlRaw = MacroExpansion.Expand(kCreatePublisherURL);
                                     // The session token is appended so the registration page opens

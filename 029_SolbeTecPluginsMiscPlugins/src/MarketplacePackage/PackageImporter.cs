@@ -10,6 +10,7 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
 using SolbeTec.User.Marketplace;
+using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {
@@ -430,7 +431,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             // directory and searched for a .yyp.
             if (m_resSelector?.NewProjectPath != null)
             {
-                if (FileSystem.FileExists(_packageProjectFilePath, null, null).wait() != FileError.Success)
+                if (FileSystem.FileExists(_packageProjectFilePath, null, null).wait() != FileError.OK)
                 {
                     string projfile = PackageImporter.FindProjectFile(_packageProjectFilePath);
 

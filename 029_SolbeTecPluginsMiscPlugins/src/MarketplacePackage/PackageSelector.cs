@@ -9,7 +9,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Core.Utils;
 using SolbeTec.User.Marketplace;
 using SolbeTec.User;
-using SolbeTec.IDE;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {
@@ -296,7 +295,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 			if ( m_msgBox != null )
 			{
 				// Only one error window is open at a time; a new message closes the previous one.
-				m_msgBox.Close( eWindowCloseReason.System );
+				m_msgBox.Close( eWindowCloseReason.Cancel );
 			}
 			m_msgBox = MessageDialog.ShowWarning( "Dialog_Error", _msg, _args, true, null );
 			// The handler clears the field only when the destroyed window is still the current
@@ -423,7 +422,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 			Button okButton = win.FindGadget<Button>( "button_ok" );
 			okButton.OnButtonClick.DoEveryTime( () => {
-				win.Close( eWindowCloseReason.System ); // Deletes up all the new GUI stuff
+				win.Close( eWindowCloseReason.Cancel ); // Deletes up all the new GUI stuff
 			} );
 
 			// The loop stops at the shorter of the label array and the flag array; broken rules
@@ -435,7 +434,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 			if (m_msgBox != null)
 			{
-				m_msgBox.Close( eWindowCloseReason.System );
+				m_msgBox.Close( eWindowCloseReason.Cancel );
 			}
 			m_msgBox = win;
 			m_msgBox.OnDestroyed.DoEveryTime( _g => { if (_g == m_msgBox) m_msgBox = null; } );
@@ -476,7 +475,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 		{
 			if ( m_msgBox != null )
 			{
-				m_msgBox.Close( eWindowCloseReason.System );
+				m_msgBox.Close( eWindowCloseReason.Cancel );
 				m_msgBox = null;
 			}
 		}

@@ -6,7 +6,6 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
-using SolbeTec.GUI.Gadgets.TextEditor.Gutters;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor;
@@ -15,7 +14,7 @@ using SolbeTec.User.UserPrefs;
 
 namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 {
-  [CorePlugins.Attributes.Module("Default Output Window", "")]
+  [global::CorePlugins.Attributes.Module("Default Output Window", "")]
   internal class DefaultOutputWindow : OutputWindowBase, IProvideIDE, IDisposable, IShortcutContext
   {
     /// <summary>
@@ -135,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
       }
     }
 
-    [CorePlugins.Attributes.PluginFunction("yy_clear_default_output_panel", "clear_output_panel", "Clear the output window when a new compile starts", "command", null)]
+    [global::CorePlugins.Attributes.PluginFunction("yy_clear_default_output_panel", "clear_output_panel", "Clear the output window when a new compile starts", "command", null)]
     public void Clear()
     {
       Window cloud = ms_window;
@@ -148,7 +147,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
         gadget.DocumentView.SetCursorToEnd();
       }
     }
-    [CorePlugins.Attributes.PluginFunction("yy_get_default_output_panel_text", "get_output_panel_text", "Get the default output panel text", "command", null)]
+    [global::CorePlugins.Attributes.PluginFunction("yy_get_default_output_panel_text", "get_output_panel_text", "Get the default output panel text", "command", null)]
     public string GetText()
     {
       return GetOutput();

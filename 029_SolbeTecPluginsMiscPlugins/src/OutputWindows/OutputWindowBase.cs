@@ -62,7 +62,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
     {
       if (m_window != null)
       {
-        m_window.Close(eWindowCloseReason.Clean);
+        m_window.Close(eWindowCloseReason.Cancel);
       }
     }
 

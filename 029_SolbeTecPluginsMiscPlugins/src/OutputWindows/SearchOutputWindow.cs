@@ -24,7 +24,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
   /// <summary>
   /// Module used to display the results of search and replace operations
   /// </summary>
-  [Module("Search Output Window", "")]
+  [global::CorePlugins.Attributes.Module("Search Output Window", "")]
   internal class SearchOutputWindow : OutputWindowBase, IProvideIDE, IDisposable, IShortcutContext
   {
     // Singleton each instance, prevents duplicates

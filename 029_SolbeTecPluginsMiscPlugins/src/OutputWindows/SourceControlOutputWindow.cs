@@ -1,19 +1,11 @@
 using CorePlugins.Attributes;
-using CorePlugins.Base;
-using CorePlugins.GUI;
-using CorePlugins.Helpers;
-using CorePlugins.Preferences;
-using YyResources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
-using SolbeTec.GUI.Menus;
-using SolbeTec.GUI.Menus.MenuItem;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Resources.Base;
 using SolbeTec.TextEditor;
 using SolbeTec.TextEditor.Preferences;
 using SolbeTec.User;
@@ -25,7 +17,7 @@ using FendaRen;
 
 namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 {
-	[Module("Source Control Output Window", "")]
+	[global::CorePlugins.Attributes.Module("Source Control Output Window", "")]
 	internal class SourceControlOutputWindow : OutputWindowBase, IProvideIDE, IDisposable, IShortcutContext
 	{
 		class OutputWindowSettings

@@ -1,5 +1,4 @@
 using Core.CoreOS.Graphics;
-using CorePlugins.Serialization.Data;
 using System;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;

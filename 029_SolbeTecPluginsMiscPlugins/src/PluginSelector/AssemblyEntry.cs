@@ -24,13 +24,13 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 
 			internal Colour Colour { get; set; }
 			private PluginEntry ParentEntry { get; set; }
-			internal CorePlugins.GMPluginAssembly Metadata { get; private set; }
-			internal List<CorePlugins.LoadingErrors.AssemblyLoadError> Errors => CorePlugins.PluginWarningHandler.Errors.Select(e => e as CorePlugins.LoadingErrors.AssemblyLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
-			internal List<CorePlugins.LoadingErrors.AssemblyLoadWarning> Warnings => CorePlugins.PluginWarningHandler.Warnings.Select(e => e as CorePlugins.LoadingErrors.AssemblyLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal global::CorePlugins.GMPluginAssembly Metadata { get; private set; }
+			internal List<global::CorePlugins.LoadingErrors.AssemblyLoadError> Errors => global::CorePlugins.PluginWarningHandler.Errors.Select(e => e as global::CorePlugins.LoadingErrors.AssemblyLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal List<global::CorePlugins.LoadingErrors.AssemblyLoadWarning> Warnings => global::CorePlugins.PluginWarningHandler.Warnings.Select(e => e as global::CorePlugins.LoadingErrors.AssemblyLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
 			#endregion
 
 			#region Internal
-			public AssemblyEntry(PluginEntry parentEntry, IGadget g, CorePlugins.GMPluginAssembly assemblyMetadata)
+			public AssemblyEntry(PluginEntry parentEntry, IGadget g, global::CorePlugins.GMPluginAssembly assemblyMetadata)
 			{
 				ParentEntry = parentEntry;
 				Metadata = assemblyMetadata;

@@ -32,20 +32,20 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				}
 			}
 
-			internal CorePlugins.GMPluginBundle Metadata { get; private set; }
+			internal global::CorePlugins.GMPluginBundle Metadata { get; private set; }
 			/// <summary>
 			/// Recomputed on every read from the global warning handler, so the result always
 			/// reflects current load errors. Matching is by reference to this bundle's metadata.
 			/// </summary>
-			internal List<CorePlugins.LoadingErrors.BundleLoadError> Errors => CorePlugins.PluginWarningHandler.Errors.Select(e => e as CorePlugins.LoadingErrors.BundleLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal List<global::CorePlugins.LoadingErrors.BundleLoadError> Errors => global::CorePlugins.PluginWarningHandler.Errors.Select(e => e as global::CorePlugins.LoadingErrors.BundleLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
 			/// <summary>
 			/// Gathers each plugin's own errors plus the errors of its assemblies, so the header
 			/// icon reflects problems anywhere beneath the bundle.
 			/// </summary>
-			internal List<CorePlugins.LoadingErrors.BaseLoadWarning> ChildErrors => Plugins.SelectMany(a => a.Errors.Concat<CorePlugins.LoadingErrors.BaseLoadWarning>(a.ChildErrors)).ToList();
+			internal List<global::CorePlugins.LoadingErrors.BaseLoadWarning> ChildErrors => Plugins.SelectMany(a => a.Errors.Concat<global::CorePlugins.LoadingErrors.BaseLoadWarning>(a.ChildErrors)).ToList();
 			
-			internal List<CorePlugins.LoadingErrors.BundleLoadWarning> Warnings => CorePlugins.PluginWarningHandler.Warnings.Select(e => e as CorePlugins.LoadingErrors.BundleLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
-			internal List<CorePlugins.LoadingErrors.BaseLoadWarning> ChildWarnings => Plugins.SelectMany(a => a.Warnings.Concat<CorePlugins.LoadingErrors.BaseLoadWarning>(a.ChildWarnings)).ToList();
+			internal List<global::CorePlugins.LoadingErrors.BundleLoadWarning> Warnings => global::CorePlugins.PluginWarningHandler.Warnings.Select(e => e as global::CorePlugins.LoadingErrors.BundleLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal List<global::CorePlugins.LoadingErrors.BaseLoadWarning> ChildWarnings => Plugins.SelectMany(a => a.Warnings.Concat<global::CorePlugins.LoadingErrors.BaseLoadWarning>(a.ChildWarnings)).ToList();
 
 			internal Grid OuterGrid { get; set; }
 			internal Grid BundleHeader { get; set; }
@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			public bool Open { get; private set; }
 			internal List<PluginEntry> Plugins { get; set; } = new List<PluginEntry>();
 
-			public BundleEntry(IGadget g, CorePlugins.GMPluginBundle bundleMetadata)
+			public BundleEntry(IGadget g, global::CorePlugins.GMPluginBundle bundleMetadata)
 			{
 				Metadata = bundleMetadata;
 				AddBundleEntry(g, bundleMetadata);
@@ -88,9 +88,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				bool disabled = false;
 				// Name comparison is ordinal and case-sensitive, and the reference check excludes
 				// this bundle itself.
-				bool otherVersion = PluginManager.AllPluginBundles.Where(b => string.Equals(b.Name, Metadata.Name) && b != Metadata).Where(b => b.LoadState == CorePlugins.GMPluginBundle.eLoadState.YESNO).Any();
+				bool otherVersion = PluginManager.AllPluginBundles.Where(b => string.Equals(b.Name, Metadata.Name) && b != Metadata).Where(b => b.LoadState == global::CorePlugins.GMPluginBundle.eLoadState.YESNO).Any();
 				string disabledText = "";
-				if (Metadata.LoadState != CorePlugins.GMPluginBundle.eLoadState.YESNO)
+				if (Metadata.LoadState != global::CorePlugins.GMPluginBundle.eLoadState.YESNO)
 				{
 					if (otherVersion)
 					{
@@ -113,7 +113,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			private Colour colour;
 
 			#region Functions
-			private void AddBundleEntry(IGadget g, CorePlugins.GMPluginBundle bundleMetadata)
+			private void AddBundleEntry(IGadget g, global::CorePlugins.GMPluginBundle bundleMetadata)
 			{
 				ScrollPanel bundleContainer = g as ScrollPanel;
 				// The grid cell handed in must be a ScrollPanel, because the outer grid is added
@@ -153,7 +153,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				// the header is created.
 				DetermineCheckbox();
 			}
-			private void SetHeaderData(CorePlugins.GMPluginBundle bundleMetadata)
+			private void SetHeaderData(global::CorePlugins.GMPluginBundle bundleMetadata)
 			{
 				BundleHeader.FindGadget<Label>("bundle_name").Caption = bundleMetadata.Name + " - " + bundleMetadata.Version.Value;
 
@@ -165,7 +165,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 
 				BundleHeader.FindGadget<Button>("bundle_open_metadata").FontIcon = new global::Graphics.IconTTF("general_icon_font", "icon_gen_record_keys");
 				Image warningsImage = BundleHeader.FindGadget<Image>("bundle_warnings");
-				CorePlugins.GMPluginBundle.eLoadState loadState = bundleMetadata.LoadState;
+				global::CorePlugins.GMPluginBundle.eLoadState loadState = bundleMetadata.LoadState;
 				// Errors take priority over warnings. The icon is disabled below when nothing is
 				// reported at any level.
 				warningsImage.ImagePath = (Errors.Any() || ChildErrors.Any()) ? ErrorIconPath : WarningIconPath;
@@ -187,15 +187,15 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				bundleCheckbox.OnUpdated.DoEveryTime((bool _bool) =>
 				{
 					if (_bool)
-						PluginManager.AddBundlesToLoadQueue(new List<CorePlugins.GMPluginBundle>() { Metadata });
+						PluginManager.AddBundlesToLoadQueue(new List<global::CorePlugins.GMPluginBundle>() { Metadata });
 					else
 						PluginManager.UnloadPluginBundle(Metadata);
 					DetermineCheckboxes();
 				});
 			}
-			private void AddPlugins(CorePlugins.GMPluginBundle bundleMetadata)
+			private void AddPlugins(global::CorePlugins.GMPluginBundle bundleMetadata)
 			{
-				foreach (CorePlugins.GMPlugin pluginMetadata in bundleMetadata.Plugins)
+				foreach (global::CorePlugins.GMPlugin pluginMetadata in bundleMetadata.Plugins)
 				{
 					BundleBody.InsertRow(BundleBody.NumRows, new GridLayout(1, eGridLayoutMode.Auto, false));
 					PluginEntry pluginEntry = new PluginEntry(this, BundleBody[0, BundleBody.NumRows - 1] as IGadget, pluginMetadata);
@@ -241,10 +241,10 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 						if(plugin.Open)
 							assemblies.AddRange(plugin.Assemblies);
 					int numAssemblies = assemblies.Count;
-					BundleBody.Height = new GUIAlignmentInput(BUNDLE_HEIGHT * numPlugins + ASSEMBLY_HEIGHT * numAssemblies, eGUIAlignmentMode.PIXELS, true);
+					BundleBody.Height = new GUIAlignmentInput(BUNDLE_HEIGHT * numPlugins + ASSEMBLY_HEIGHT * numAssemblies, eGUIAlignmentMode.Pixel, true);
 				}
 				else
-					BundleBody.Height = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXELS, true);
+					BundleBody.Height = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 			}
 			internal void UpdateColour()
 			{

@@ -19,9 +19,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 		public static void Tick(TimeSpan deltaTime)
 		{
 			// User has updated bundles
-			if (CorePlugins.CorePlugins.HasLoadPluginsToResolve)
+			if (global::CorePlugins.CorePlugins.HasLoadPluginsToResolve)
 				PluginManager.ResolveBundleLoadQueue();
-			if (CorePlugins.CorePlugins.HasPluginsToLoad)
+			if (global::CorePlugins.CorePlugins.HasPluginsToLoad)
 				PluginManager.LoadPluginBundles();
 		}
 		#endregion
@@ -36,9 +36,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			ScrollPanelFlags = eScrollPanelFlags.None;
 
 			m_outerGrid.GridResizeMode = eGridResizeMode.StretchAllSubGadgets;
-			m_outerGrid.RowSpacing = new GUIAlignmentInput(4, eGUIAlignmentMode.PIXELS, true);
+			m_outerGrid.RowSpacing = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, true);
 
-			foreach (CorePlugins.GMPluginBundle pluginBundle in PluginManager.AllPluginBundles)
+			foreach (global::CorePlugins.GMPluginBundle pluginBundle in PluginManager.AllPluginBundles)
 			{
 				m_outerGrid.InsertRow(m_outerGrid.NumRows, new GridLayout(1, eGridLayoutMode.Auto, false));
 				BundleEntry bundleEntry = new BundleEntry(m_outerGrid[0, m_outerGrid.NumRows-1] as IGadget, pluginBundle);
@@ -49,8 +49,8 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				BundleEntries.Add(bundleEntry);
 			}
 
-			m_outerGrid.Right = new GUIAlignmentInput(24, eGUIAlignmentMode.PIXELS, true);
-			m_outerGrid.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXELS, true);
+			m_outerGrid.Right = new GUIAlignmentInput(24, eGUIAlignmentMode.Pixel, true);
+			m_outerGrid.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 			AddChildGadget(m_outerGrid);
 			m_outerGrid.GUIFlags |= eGUIFlags.HitTest;
 
@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			// Neither is removed here.
 			WindowManager.OnProcess.DoEveryTime(Tick);
 
-			CorePlugins.CorePlugins.OnBundleLoaded += (CorePlugins.GMPluginBundle _) =>
+			global::CorePlugins.CorePlugins.OnBundleLoaded += (global::CorePlugins.GMPluginBundle _) =>
 			{
 				DetermineCheckboxes();
 			};

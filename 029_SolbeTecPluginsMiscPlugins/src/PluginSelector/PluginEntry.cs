@@ -27,23 +27,23 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			private Grid PluginHeader { get; set; }
 			private Grid PluginBody { get; set; }
 			private BundleEntry ParentEntry { get; set; }
-			internal CorePlugins.GMPlugin Metadata { get; private set; }
-			internal List<CorePlugins.LoadingErrors.PluginLoadError> Errors => CorePlugins.PluginWarningHandler.Errors.Select(e => e as CorePlugins.LoadingErrors.PluginLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal global::CorePlugins.GMPlugin Metadata { get; private set; }
+			internal List<global::CorePlugins.LoadingErrors.PluginLoadError> Errors => global::CorePlugins.PluginWarningHandler.Errors.Select(e => e as global::CorePlugins.LoadingErrors.PluginLoadError).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
 			/// <summary>
 			/// Only assembly-level errors are gathered, because assemblies have no children of
 			/// their own.
 			/// </summary>
-			internal List<CorePlugins.LoadingErrors.BaseLoadWarning> ChildErrors => Assemblies.SelectMany(a => a.Errors).Cast<CorePlugins.LoadingErrors.BaseLoadWarning>().ToList();
+			internal List<global::CorePlugins.LoadingErrors.BaseLoadWarning> ChildErrors => Assemblies.SelectMany(a => a.Errors).Cast<global::CorePlugins.LoadingErrors.BaseLoadWarning>().ToList();
 			
-			internal List<CorePlugins.LoadingErrors.PluginLoadWarning> Warnings => CorePlugins.PluginWarningHandler.Warnings.Select(e => e as CorePlugins.LoadingErrors.PluginLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
-			internal List<CorePlugins.LoadingErrors.BaseLoadWarning> ChildWarnings => Assemblies.SelectMany(a => a.Warnings).Cast<CorePlugins.LoadingErrors.BaseLoadWarning>().ToList();
+			internal List<global::CorePlugins.LoadingErrors.PluginLoadWarning> Warnings => global::CorePlugins.PluginWarningHandler.Warnings.Select(e => e as global::CorePlugins.LoadingErrors.PluginLoadWarning).Where(e => e != null).Where(w => w.Metadata == Metadata).ToList();
+			internal List<global::CorePlugins.LoadingErrors.BaseLoadWarning> ChildWarnings => Assemblies.SelectMany(a => a.Warnings).Cast<global::CorePlugins.LoadingErrors.BaseLoadWarning>().ToList();
 			
 			public bool Open { get; private set; }
 			internal List<AssemblyEntry> Assemblies { get; set; } = new List<AssemblyEntry>();
 			#endregion
 
 			#region Internal
-			public PluginEntry(BundleEntry parentEntry, IGadget g, CorePlugins.GMPlugin bundleMetadata)
+			public PluginEntry(BundleEntry parentEntry, IGadget g, global::CorePlugins.GMPlugin bundleMetadata)
 			{
 				ParentEntry = parentEntry;
 				Metadata = bundleMetadata;
@@ -81,7 +81,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 
 				PluginHeader.GUIFlags |= eGUIFlags.HitTest;
 				PluginHeader.OnMouseDown.DoEveryTime(OnMouseDown);
-				PluginHeader.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXELS, true);
+				PluginHeader.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 
 				bundleContainer.AddChildGadget(OuterGrid);
 			}
@@ -96,11 +96,11 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			}
 			private void AddAssemblies()
 			{
-				foreach (CorePlugins.GMPluginAssembly assemblyMetadata in Metadata.RequiredAssemblies)
+				foreach (global::CorePlugins.GMPluginAssembly assemblyMetadata in Metadata.RequiredAssemblies)
 				{
 					// Assembly rows use a fixed height of ASSEMBLY_HEIGHT, matching the
 					// per-assembly term in the parent's height sum.
-					PluginBody.InsertRow(PluginBody.NumRows, new GridLayout(ASSEMBLY_HEIGHT, eGridLayoutMode.Fixed, true));
+					PluginBody.InsertRow(PluginBody.NumRows, new GridLayout(ASSEMBLY_HEIGHT, eGridLayoutMode.Pixel, true));
 					AssemblyEntry assemblyEntry = new AssemblyEntry(this, PluginBody[0, PluginBody.NumRows - 1] as IGadget, assemblyMetadata);
 					assemblyEntry.Colour = (PluginBody.NumRows - 1) % 2 == 0 ? AssemblyEntry.AssemblyGridDark : AssemblyEntry.AssemblyGridLight;
 					PluginBody[0, PluginBody.NumRows - 1].ContentColour = assemblyEntry.Colour;
@@ -123,14 +123,14 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				// Open is set first, because the parent's height sum counts only open plugins'
 				// assemblies.
 				ParentEntry.UpdateHeight();
-				PluginBody.Height = new GUIAlignmentInput(ASSEMBLY_HEIGHT * Assemblies.Count, eGUIAlignmentMode.PIXELS, true);
+				PluginBody.Height = new GUIAlignmentInput(ASSEMBLY_HEIGHT * Assemblies.Count, eGUIAlignmentMode.Pixel, true);
 				PluginBody.RequestDisabled = false;
 			}
 			internal void CloseBody()
 			{
 				Open = false;
 				ParentEntry.UpdateHeight();
-				PluginBody.Height = new GUIAlignmentInput(0, eGUIAlignmentMode.PIXELS, true);
+				PluginBody.Height = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 				PluginBody.RequestDisabled = true;
 			}
 			internal void UpdateColour()

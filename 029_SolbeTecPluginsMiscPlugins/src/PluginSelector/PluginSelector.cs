@@ -1,25 +1,19 @@
 using Core.CoreOS.Graphics;
 using CorePlugins;
 using CorePlugins.Attributes;
-using CorePlugins.Serialization;
-using CorePlugins.Serialization.Attributes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using SolbeTec.Core;
-using SolbeTec.Core.BuildServer;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Plugins.MiscPlugins.PluginManager;
 using SolbeTec.Resources;
 using SolbeTec.User;
-using SolbeTec.User.ThirdParty;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
-using SolbeTec.Versions;
 
 namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 {
@@ -27,7 +21,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
   /// Only one plugin manager window exists at a time. A second activation deactivates itself in
   /// Initialise while ms_AlreadyActive is set.
   /// </summary>
-  [Module("Plugin Manager", "Allows you to manage your plugins")]
+  [global::CorePlugins.Attributes.Module("Plugin Manager", "Allows you to manage your plugins")]
   public class PluginSelector : IProvideIDE, IDisposable, IShortcutContext
   {
     /// <summary>
@@ -105,7 +99,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
       // Assumes the first gadget of the "plugin_manager" layout is a Window. Any other type makes
       // the cast null and the next line throws.
       m_pluginManagerWindow = created[0] as Window;
-      m_pluginManagerWindow.MinWidth = new GUIAlignmentInput(SplashWidth, eGUIAlignmentMode.Pixels, true);
+      m_pluginManagerWindow.MinWidth = new GUIAlignmentInput(SplashWidth, eGUIAlignmentMode.Pixel, true);
       m_ide.WindowManager.AddWindow(m_pluginManagerWindow);      
       m_pluginManagerWindow.AddChildGadget(new PluginEditorGadget(), true);      
       // Every close runs SaveOptions. That clears the single-window flag and deactivates this

@@ -6,7 +6,6 @@ using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Parsers.JSON;
 using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen

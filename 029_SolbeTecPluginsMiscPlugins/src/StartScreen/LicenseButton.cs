@@ -5,15 +5,12 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Modes;
-using SolbeTec.Core.Event;
 using SolbeTec.Core.Utils;
 using SolbeTec.Controls;
 
 
 
 using SolbeTec.Resources;
-using SolbeTec.Useful;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 {
@@ -23,7 +20,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     /// </summary>
     public class LicenseButton : PointerButton
     {
-        [CSS("license", "The path to the license file", eCSSMode.Deferred)]
+        [CSS("license", "The path to the license file", eCSSMode.Style)]
         public string LicensePath
         {
             get { return m_licensePath; }

@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Core.CoreOS.LogAPI;
 using Graphics;
-using SolbeTec.CoreOS.EventAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.MenuMgr;
-using SolbeTec.Plugins.MiscPlugins.TemplatePackageManagement;
 using SolbeTec.Resources;
-using SolbeTec.Compile;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets.Radio;
@@ -21,11 +16,6 @@ using Core.CoreOS.Input;
 using Key = Core.CoreOS.Input.Key;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Utils;
-using SolbeTec.Plugins.MiscPlugins.TemplateProjectManagement;
-using Searches;
-using SolbeTec.Searching;
-using SolbeTec.Searching.Providers;
-using GameMaker;
 
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen
@@ -858,7 +848,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
 			// reset the scroll panel
 			if (m_templateScrollPanel != null)
-				m_templateScrollPanel.Scroll(eGUIDirection.VERTICAL, 0); // move to top
+				m_templateScrollPanel.Scroll(eGUIDirection.Vertical, 0); // move to top
 
 
 			m_viewedTemplates.Clear();
@@ -1120,7 +1110,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			}
 
 			// reset scroll
-			m_descScrollPanel.Scroll(eGUIDirection.VERTICAL, 0);
+			m_descScrollPanel.Scroll(eGUIDirection.Vertical, 0);
 
 			// set correct radio buttons (gml / dnd)
 			if (item is TemplateProjectItem)

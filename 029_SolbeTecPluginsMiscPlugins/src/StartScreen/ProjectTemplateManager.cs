@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Core.Utils;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
@@ -11,7 +10,6 @@ using SolbeTec.User.Marketplace;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using Core.CoreOS.FileAPI;
-using SolbeTec.IDE;
 using static SolbeTec.Core.Utils.HttpUtil;
 using SolbeTec.User;
 

@@ -2,14 +2,9 @@ using System;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Modes;
-using SolbeTec.Core.Event;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
-using SolbeTec.Useful;
-using CoreResources;
-using SolbeTec.Controls.DocumentsPanel;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 {
@@ -290,13 +285,13 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
 	public class SSTourButton : GUIBase, IGadget
 	{
-		[CSS("icon_number", "icon number", eCSSMode.Deferred)]
+		[CSS("icon_number", "icon number", eCSSMode.Style)]
 		public int IconNumber { get { return m_icon.IconNumber; } set { m_icon.IconNumber = value; } }
 		
-		[CSS("localise_caption", "button caption", eCSSMode.Deferred)]
+		[CSS("localise_caption", "button caption", eCSSMode.Style)]
 		public string Caption { get { return m_button.LocalisedLabel; } set { m_button.LocalisedLabel = value; } }
 
-        [CSS("button_style", "button style", eCSSMode.Deferred)]
+        [CSS("button_style", "button style", eCSSMode.Style)]
         public string ButtonStyle { get { return m_button.StyleName; } set { m_button.StyleName = value; } }
 
         public Button m_button;
@@ -323,7 +318,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			OnRender.DoEveryTime(RenderContent);
 		}
 
-        [CSS( "extra_label", "extra label localised caption", eCSSMode.Deferred )]
+        [CSS( "extra_label", "extra label localised caption", eCSSMode.Style )]
         public string ExtraLabelCaption
         {
             // Null until first set; the label is created lazily so buttons without it add no

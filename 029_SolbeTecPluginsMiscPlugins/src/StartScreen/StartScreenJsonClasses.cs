@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using SolbeTec.Controls.Utils;
-using SolbeTec.Controls.Windows;
-using SolbeTec.Core.ExternAPI;
-using SolbeTec.Core.Settings;
-using SolbeTec.Core.ThreadProcessing;
 using SolbeTec.Plugins.CorePlugins.PluginManager;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen

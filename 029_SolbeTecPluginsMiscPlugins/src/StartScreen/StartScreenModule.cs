@@ -23,7 +23,7 @@ using DestroyedCallback = SolbeTec.GUI.DestroyedCallback;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 {
-  [Module("Start Screen", "")]
+  [global::CorePlugins.Attributes.Module("Start Screen", "")]
   internal class StartScreenModule : IProvideIDE, IDisposable, IShortcutContext
   {
     private GUIBase m_bannerRoot;
@@ -326,15 +326,15 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       }
     }
 
-    [CSS("bgColTop", "bg colour top", eCSSMode.Static)]
+    [CSS("bgColTop", "bg colour top", eCSSMode.Style)]
     public Colour bgCol0 { get; set; }
 
-    [CSS("bgColBottom", "bg colour bottom", eCSSMode.Static)]
+    [CSS("bgColBottom", "bg colour bottom", eCSSMode.Style)]
     public Colour bgCol1 { get; set; }
 
     private SSTourButton[] m_buttons = new SSTourButton[4];
 
-    [CSS("tour_hi_colour", "highlight colour for tour panels", eCSSMode.Static)]
+    [CSS("tour_hi_colour", "highlight colour for tour panels", eCSSMode.Style)]
     public Colour TourHiColour { get; set; } = new Colour(4282071867U);
 
     public ModulePackage Package
@@ -699,14 +699,14 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             // floored at 0. At w=1800 it is 74; at w=1726 or less it is 0.
             float value = w - (1920f - num3);
             value = Math.Max(value, 0f);
-            array[0] = new GridLayout(value, eGridLayoutMode.PIXEL, true);
+            array[0] = new GridLayout(value, eGridLayoutMode.Pixel, true);
             bool flag6 = w < 1080f;
             if (flag6)
             {
               // Below 1080, the centre takes all the weight and the right column collapses to
               // zero.
               array[1] = new GridLayout(1f, eGridLayoutMode.WEIGHT, false);
-              array[2] = new GridLayout(0f, eGridLayoutMode.PIXEL, false);
+              array[2] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
             }
             else
             {
@@ -721,7 +721,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                 bool flag8 = w * num4 < (float)StartScreenModule.minCentreW;
                 if (flag8)
                 {
-                  array[1] = new GridLayout((float)StartScreenModule.minCentreW, eGridLayoutMode.PIXEL, true);
+                  array[1] = new GridLayout((float)StartScreenModule.minCentreW, eGridLayoutMode.Pixel, true);
                 }
               }
               array[2] = m_defaultGridLayout[2];
@@ -729,9 +729,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           }
           else
           {
-            array[0] = new GridLayout(m_defaultGridLayout[0].value, eGridLayoutMode.PIXEL, true);
+            array[0] = new GridLayout(m_defaultGridLayout[0].value, eGridLayoutMode.Pixel, true);
             array[1] = new GridLayout(1f, eGridLayoutMode.WEIGHT, false);
-            array[2] = new GridLayout(m_defaultGridLayout[2].value, eGridLayoutMode.PIXEL, true);
+            array[2] = new GridLayout(m_defaultGridLayout[2].value, eGridLayoutMode.Pixel, true);
           }
           // Detects any column whose mode or value differs. The layout is reassigned and forced to
           // relayout only when something really changed.
@@ -753,16 +753,16 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           bool flag11 = h < (float)StartScreenModule.minH;
           if (flag11)
           {
-            gridRowLayout[0] = new GridLayout(0f, eGridLayoutMode.PIXEL, false);
-            gridRowLayout2[0] = new GridLayout(0f, eGridLayoutMode.PIXEL, false);
+            gridRowLayout[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
+            gridRowLayout2[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
             // Runs after the layout pass rather than inside this callback, because it changes the
             // flow state and adds or destroys panels.
             WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(HideWizardPanel));
           }
           else
           {
-            gridRowLayout[0] = new GridLayout(124f, eGridLayoutMode.PIXEL, true);
-            gridRowLayout2[0] = new GridLayout(124f, eGridLayoutMode.PIXEL, true);
+            gridRowLayout[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
+            gridRowLayout2[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
             WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(ShowWizardPanel));
           }
           m_centreGrid.GridRowLayout = gridRowLayout;

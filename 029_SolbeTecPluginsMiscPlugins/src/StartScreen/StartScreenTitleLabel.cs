@@ -20,19 +20,19 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 		private Label m_label = new Label();
 		private readonly VerticalSeparator m_separator = new VerticalSeparator();
 
-		[CSS("caption", "Unlocalized caption", eCSSMode.Deferred)]
+		[CSS("caption", "Unlocalized caption", eCSSMode.Style)]
 		public string Caption { get => m_label.Caption; set => m_label.Caption = value; }
 
-		[CSS("localise_caption", "Localized caption", eCSSMode.Deferred)]
+		[CSS("localise_caption", "Localized caption", eCSSMode.Style)]
 		public string LocalisedCaption { get => m_label.LocalisationCaption; set => m_label.LocalisationCaption = value; }
 
-		[CSS("label_style", "Label stylename", eCSSMode.Deferred)]
+		[CSS("label_style", "Label stylename", eCSSMode.Style)]
 		public string LabelStylename { get => m_label.StyleName; set { m_label.StyleName = value; LinkLabel link = m_label as LinkLabel; if (link != null) link.LinkStyle = value; } }
 
-		[CSS("separator_style", "Separator stylename", eCSSMode.Deferred)]
+		[CSS("separator_style", "Separator stylename", eCSSMode.Style)]
 		public string SeparatorStylename { get => m_separator.StyleName; set => m_separator.StyleName = value; }
 
-		[CSS("is_link", "Is this label a link?", eCSSMode.Deferred)]
+		[CSS("is_link", "Is this label a link?", eCSSMode.Style)]
 		public bool IsLink {
 			get => m_label is LinkLabel;
 			set

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.ToolWidget;
-using SolbeTec.GUI.Properties;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI;
 using SolbeTec.KeyboardShortcuts;
@@ -18,9 +16,9 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 	{
 					
 		protected TextureRef m_invalidtexture			= null;
-		[SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Auto)]
+		[SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Style)]
 		public int MinGridSpacing { get; set; }
-		[SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Auto)]
+		[SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
 		public string InvalidTileTexture { 
 			get {
 				return (m_invalidtexture != null && m_invalidtexture.GetActualTexture() != null) ? m_invalidtexture.GetActualTexture().ImageRef.filename : "";
@@ -101,13 +99,13 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		}		
 		public Colour TileGridColour = Colour.HALFALPHA_White;
 
-		[CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.Auto)]
+		[CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.Style)]
 		public bool ApplyToTool { get; set; }
 		public TileBrush SelectedTileBrush { get; set; }
 		
 		protected point m_mouseDown = null;
 
-		[CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.Auto)]
+		[CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.Style)]
 		public bool MultiSelect { get; set; }
 		protected ipoint m_brushcoord = null;
 		

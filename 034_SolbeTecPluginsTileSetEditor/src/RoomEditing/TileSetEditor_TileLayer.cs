@@ -7,7 +7,6 @@ using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
-using CommonPluginFunctionality.RoomInterfaces;
 using SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
@@ -472,8 +471,8 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 
 						if ( value != null )
                         {
-							Left = new GUIMeasurement( value.x, eGUIMeasurementMode.Align_Pixels );
-							Top = new GUIMeasurement( value.y, eGUIMeasurementMode.Align_Pixels );
+							Left = new GUIMeasurement( value.x, eGUIMeasurementMode.Pixel );
+							Top = new GUIMeasurement( value.y, eGUIMeasurementMode.Pixel );
 						}
 					}
 
@@ -596,9 +595,9 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 				if ( m_isBoundToLayer )
 				{
 					if ( _property == "x" )
-						Left = new GUIMeasurement( BoundLayer.x, eGUIMeasurementMode.Align_Pixels );
+						Left = new GUIMeasurement( BoundLayer.x, eGUIMeasurementMode.Pixel );
 					if ( _property == "y" )
-						Top = new GUIMeasurement( BoundLayer.y, eGUIMeasurementMode.Align_Pixels );
+						Top = new GUIMeasurement( BoundLayer.y, eGUIMeasurementMode.Pixel );
 				}
 				RequireRender = true;
 			}
@@ -1582,8 +1581,8 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 			if ( !m_isBoundToLayer )
 			{
 				// Tileset render area is whatever tile map size dictates
-				Width = new GUIMeasurement( LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.Align_Pixels );
-				Height = new GUIMeasurement( LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.Align_Pixels );
+				Width = new GUIMeasurement( LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.Pixel );
+				Height = new GUIMeasurement( LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.Pixel );
 			}
 		}
 

@@ -209,7 +209,7 @@ namespace SolbeTec.Plugins
 			            // counted down, so the merge never completes.
 			            var dialog = ConfirmDialog.ShowDialog("OKCancelDialog", _result =>
 			            {
-				            if (_result == ConfirmDialog.eResult.Confirmed)
+				            if (_result == ConfirmDialog.eResult.Yes)
 				            {
 					            @do();
 				            }

@@ -133,7 +133,7 @@ namespace SolbeTec.Resources
             {
                 ConfirmDialog.ShowDialog("OKCancelDialog", _result =>
                 {
-                    if (_result == ConfirmDialog.eResult.Confirmed)
+                    if (_result == ConfirmDialog.eResult.Yes)
                     {
                         // The timeline is saved before the flag flips and the document is
                         // converted, so pending edits go into the conversion.

@@ -257,7 +257,7 @@ namespace SolbeTec.Plugins.FontEditor
 		{
             if (m_FontEditor != null) {
 
-                m_FontEditor.Close(eWindowCloseReason.eCloseForced);
+                m_FontEditor.Close(eWindowCloseReason.Cancel);
             }
 
         }
@@ -853,7 +853,7 @@ namespace SolbeTec.Plugins.FontEditor
 
                 closing = true;
                 CopyRange = true;
-                m_FontRangeEditor.Close(eWindowCloseReason.eCloseForced);
+                m_FontRangeEditor.Close(eWindowCloseReason.Cancel);
             });
 
 
@@ -1651,7 +1651,7 @@ m_enablesdf.OnUpdated.DoEveryTime(EnableSDFClicked);
                 // options window is closed.
                 if (m_optionsWindow != null && !m_optionsWindow.Destroyed) {
 
-                    m_optionsWindow.Close(eWindowCloseReason.eCloseForced);
+                    m_optionsWindow.Close(eWindowCloseReason.Cancel);
                 }
             } 
             

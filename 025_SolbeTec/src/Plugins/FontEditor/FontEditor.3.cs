@@ -8,7 +8,7 @@ namespace SolbeTec.Plugins.FontEditor {
   /// <summary>
   /// The plugin is registered under the name FontEditor. An empty FeatureFlag is returned.
   /// </summary>
-  public sealed class EntryPoint : IPlugin {
+  public sealed class EntryPoint : CorePlugins.IPlugin {
     public string Name {
       get { return "FontEditor"; }
     }

@@ -16,8 +16,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets.Radio;
-using SolbeTec.Preferences;
-using SolbeTec.Current;
 
 namespace SolbeTec.Plugins.FontEditor
 {
@@ -117,7 +115,7 @@ namespace SolbeTec.Plugins.FontEditor
         public void close_font_editor()
         {
             if (m_FontEditor != null)
-                m_FontEditor.Close(eWindowCloseReason.requested_by_gadget);
+                m_FontEditor.Close(eWindowCloseReason.Cancel);
         }
 
         [CorePlugins.Attributes.PluginFunction("set_bookmark", "",
@@ -161,7 +159,7 @@ namespace SolbeTec.Plugins.FontEditor
             }
             else
             {
-                TabItem tab = m_ide.WindowManager.ActiveTab;
+                TabItem tab = m_ide.WindowManager.CurrentWorkspace;
                 GMFont fontResource = fyrb._fontId;
 
                 if (fontResource == null)
@@ -664,7 +662,7 @@ namespace SolbeTec.Plugins.FontEditor
                 chardisplay.Left = GUIMeasurement.NativePixels(0);
 
                 chardisplay.SetFont(Font.fontName, chardisplay.Font.RequestedSize,
-                                                eAntiAliasMode.AA_ON, 0, Font.styleName, false);
+                                                eAntiAliasMode.Normal, 0, Font.styleName, false);
                 CharList.Add(chardisplay);
                 grid.AddChildGadget(chardisplay, 0, 1);
 
@@ -678,7 +676,7 @@ namespace SolbeTec.Plugins.FontEditor
 
             foreach (var grid in grids)
             {
-                grid.GridColumnLayout[0] = new GridLayout(tabSizeDPI, eGridLayoutMode.FixedPixel);
+                grid.GridColumnLayout[0] = new GridLayout(tabSizeDPI, eGridLayoutMode.Pixel);
             }
 
             // Applies the current font to the sample box and to the new sample labels held in
@@ -845,7 +843,7 @@ namespace SolbeTec.Plugins.FontEditor
             // tab.
             TabItem tab = _ide.Params.Length > 2 ? _ide.Params[2] as TabItem : null;
             if (tab == null)
-                tab = m_ide.WindowManager.ActiveTab;
+                tab = m_ide.WindowManager.CurrentWorkspace;
             InitFontEditor(delayedEditors[0], tab);
 
             for (int i = 1; i < delayedEditors.Count; i++)
@@ -943,7 +941,7 @@ namespace SolbeTec.Plugins.FontEditor
             m_radioAA = m_FontEditor.FindGadget<RadioGroup>("radiogroup_aa_toggle");
             // Radio value "0" means AA_ON and "1" means any other mode. UpdateAAGroup and
             // MonitorFontProperties use the same mapping.
-            m_radioAA.ValueFromString((Font.AntiAlias == eAntiAliasMode.AA_ON) ? "0" : "1");
+            m_radioAA.ValueFromString((Font.AntiAlias == eAntiAliasMode.Normal) ? "0" : "1");
             m_radioAA.OnValueChanged.DoEveryTime(UpdateAAGroup);
 
             m_FontEditor.BindModelObject(Font);
@@ -1035,7 +1033,7 @@ namespace SolbeTec.Plugins.FontEditor
 
                         m_upgradeFontDialog = ConfirmDialog.ShowDialog("YesNoDialog", (ConfirmDialog.eResult _result) =>
                         {
-                            if (_result == ConfirmDialog.eResult.Positive)
+                            if (_result == ConfirmDialog.eResult.Yes)
                             {
                                 // Both the hosted font file and its texture are backed up before
                                 // maintainGms1Font is cleared. Clearing the flag is reported
@@ -1044,8 +1042,8 @@ namespace SolbeTec.Plugins.FontEditor
                                 string fontName = RalvoVel.Combine(ProjectManager.CurrentProjectDir, Font.GetHostedFilePath());
                                 string texName = Font.GetFullFontTexturePath();
 
-                                string fontBackupName = GMFont.GetGMS1FontBackupFilename(fontName);
-                                string texBackupName = GMFont.GetGMS1FontBackupFilename(texName);
+                                string fontBackupName = SolbeTec.MVC.ResourceManager.GetGMS1FontBackupFilename(fontName);
+                                string texBackupName = SolbeTec.MVC.ResourceManager.GetGMS1FontBackupFilename(texName);
 
                                 // Delete old backup just in case there's already a matching backup file collection
                                 FileIO.DeleteFile(fontBackupName);
@@ -1190,7 +1188,7 @@ namespace SolbeTec.Plugins.FontEditor
                 // Glyph operations are flags, so several can be ticked. An empty selection stands
                 // for None.
                 opsCombo.IsFlagMode = true;
-                opsCombo.FlagModeEmptySelectionValue = eGlyphOperations.None.ToString();
+                opsCombo.FlagModeEmptySelectionValue = eGlyphOperations.Default.ToString();
                 opsCombo.FlagModeNoneSelectedLabel = "ListBoxEnum_eGlyphOperations_Default";
 
                 var types = Enum.GetNames(typeof(eGlyphOperations));
@@ -1300,7 +1298,7 @@ namespace SolbeTec.Plugins.FontEditor
             {
                 bool texExists = FileSystem
                     .FileExists(Font.GetFullFontTexturePath())
-                    .wait() == FileError.Success;
+                    .wait() == FileError.OK;
 
                 m_fontGeneratedNewTexture =
                     Font.isDirty &&
@@ -1369,7 +1367,7 @@ namespace SolbeTec.Plugins.FontEditor
                 {
                     if (Font != null)
                     {
-                        var AA = _value == "0" ? eAntiAliasMode.AA_ON : eAntiAliasMode.AA_OFF;
+                        var AA = _value == "0" ? eAntiAliasMode.Normal : eAntiAliasMode.Mono;
                         if (Font.AntiAlias != AA)
                             Font.AntiAlias = AA;
                     }
@@ -1672,7 +1670,7 @@ namespace SolbeTec.Plugins.FontEditor
             m_EditBox.FontBold = Font.bold;
             m_EditBox.FontSize = Font.size;
             m_EditBox.FontName = Font.fontName;
-            m_EditBox.FontAntiAlias = Font.AntiAlias > eAntiAliasMode.AA_OFF;
+            m_EditBox.FontAntiAlias = Font.AntiAlias > eAntiAliasMode.Mono;
             m_EditBox.FontStyleName = Font.styleName;
 
             m_EditBox.EndUpdateFont();
@@ -1686,7 +1684,7 @@ namespace SolbeTec.Plugins.FontEditor
                 {
                     //set the font
                     l.SetFont(Font.fontName, l.Font.RequestedSize,
-                                                        eAntiAliasMode.AA_ON, 0, Font.styleName, false);
+                                                        eAntiAliasMode.Normal, 0, Font.styleName, false);
                 }
             }
 
@@ -1697,7 +1695,7 @@ namespace SolbeTec.Plugins.FontEditor
                 m_RangeEditBox.FontItalic = Font.italic;
                 m_RangeEditBox.FontBold = Font.bold;
                 m_RangeEditBox.FontName = Font.fontName;
-                m_RangeEditBox.FontAntiAlias = Font.AntiAlias > eAntiAliasMode.AA_OFF;
+                m_RangeEditBox.FontAntiAlias = Font.AntiAlias > eAntiAliasMode.Mono;
                 m_RangeEditBox.FontStyleName = Font.styleName;
 
                 m_RangeEditBox.EndUpdateFont();
@@ -1770,7 +1768,7 @@ namespace SolbeTec.Plugins.FontEditor
 
             FileSystem.FileExists(path, delegate (object _result, object _userData)
             {
-                if ((FileError)_result == FileError.Success)
+                if ((FileError)_result == FileError.OK)
                 {
                     if (MacroExpansion.Expand(path) != m_imagePreview.ImagePath)
                     {
@@ -1835,7 +1833,7 @@ namespace SolbeTec.Plugins.FontEditor
             if (Font.italic) flags |= eFontStyleFlags.Italic;
 
             var genericFont = FontManager.GetFont(Font.fontName, Font.size, flags,
-                                                  Font.AntiAlias == eAntiAliasMode.AA_OFF
+                                                  Font.AntiAlias == eAntiAliasMode.Mono
                                                       ? eRenderMode.AntiAliasNone
                                                       : eRenderMode.AntiAliasSmooth,
                                                   Font.styleName, true);
@@ -1934,7 +1932,7 @@ namespace SolbeTec.Plugins.FontEditor
                             // value records no new anti-aliasing action.
                             radiogroup_aa.OnValueChanged.Remove(UpdateAAGroup);
 
-                            radiogroup_aa.ValueFromString((Font.AntiAlias == eAntiAliasMode.AA_ON) ? "0" : "1");
+                            radiogroup_aa.ValueFromString((Font.AntiAlias == eAntiAliasMode.Normal) ? "0" : "1");
 
                             radiogroup_aa.OnValueChanged.DoEveryTime(UpdateAAGroup);
 
@@ -2117,7 +2115,7 @@ namespace SolbeTec.Plugins.FontEditor
                     chainInfo = new WorkspaceChainInfo("WorkspaceChain");
                     chainInfo.LoadLayout(chainNode);
                 }
-                TabItem workspaceTab = m_ide.WindowManager.ActiveTab;
+                TabItem workspaceTab = m_ide.WindowManager.CurrentWorkspace;
 
                 IDE.OnCompleteLayoutRestoreDo(delegate
                 {

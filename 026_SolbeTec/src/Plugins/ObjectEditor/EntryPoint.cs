@@ -7,7 +7,7 @@ using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ObjectEditor
 {
-    public sealed class EntryPoint : IPlugin
+    public sealed class EntryPoint : CorePlugins.IPlugin
     {
         public String Name { get { return "ObjectEditor"; } }
         public string FeatureFlag { get { return ""; } }

@@ -6,12 +6,10 @@ using System.Xml;
 using CorePlugins.Attributes;
 using SolbeTec;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.Localisation;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Explorer;
-using SolbeTec.GUI.Gadgets.Dialogs;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Gadgets.Inspector;
@@ -19,7 +17,6 @@ using SolbeTec.GUI.Gadgets.Resources;
 using SolbeTec.GUI.Gadgets.TextEditor;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Localisation;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Plugins.ObjectEditor;
 using SolbeTec.Plugins.ObjectEditor.Gadgets;
@@ -37,7 +34,7 @@ using Math = System.Math;
 
 namespace SolbeTec.Plugins.ObjectEditor
 {
-    [Module("Object Editor", "Handle editing of objects and their events")]
+    [CorePlugins.Attributes.Module("Object Editor", "Handle editing of objects and their events")]
     public class ObjectEditorModule : IProvideIDE, IDisposable, IResourceEditor, ISaveLayout, IShortcutContext
     {
         public const String HighlightEventSearchResult = "highlight_event_search_result";
@@ -467,7 +464,7 @@ namespace SolbeTec.Plugins.ObjectEditor
 				{
 					if (!usePhysicsCheck.Checked && this.m_physicsWindow != null)
 					{
-						this.m_physicsWindow.Close(eWindowCloseReason.eWindowCloseReason_Destroyed);
+						this.m_physicsWindow.Close(eWindowCloseReason.Cancel);
 					}
 					else if (usePhysicsCheck.Checked && ObjectResource != null)
 					{
@@ -1447,7 +1444,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             // The resource is cleared before the window closes. The close-time layout snapshot
             // then returns early, so no layout is cached for a deleted object.
             ClearObjectResource();
-            m_editorWindow?.Close(eWindowCloseReason.eWindowCloseReason_Destroyed);
+            m_editorWindow?.Close(eWindowCloseReason.Cancel);
         }
 
         private void DocumentTabSelected(TabControl _tab, DocumentTabItem _docTab)
@@ -1493,8 +1490,8 @@ namespace SolbeTec.Plugins.ObjectEditor
         private DocumentWindow MakeScriptWindow(rect _parentArea)
         {
             var win = new DocumentWindow(eWindowFlags.CantTile | eWindowFlags.HideOnClose |
-                                         eWindowFlags.HideOnInactive | eWindowFlags.StayOnTop | eWindowFlags.Closable | 
-                                         eWindowFlags.TitleBar, _parentArea, false);
+                                         eWindowFlags.HideOnInactive | eWindowFlags.StayOnTop | eWindowFlags.CloseButton | 
+                                         eWindowFlags.None, _parentArea, false);
             m_openScriptWindows.Add(win);
             // The window is tracked for SaveLayout until it closes or is destroyed. A second
             // removal of the same window does nothing.
@@ -1596,7 +1593,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             {
                 // The fallback search pins the tab unless focus-pan is on and fullscreen is off.
                 bool bPin = !bFocusPan || bFullScreen;
-                TabItem _workspaceTab = ModulePackage.WindowManager.ActiveTab;
+                TabItem _workspaceTab = ModulePackage.WindowManager.CurrentWorkspace;
                 _tabItem = DocumentTabItem.FindDocumentTab(_event, eDocumentType.eDocType_Script, bPin, _workspaceTab);
             }
 
@@ -1635,7 +1632,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                     bool bCreatedNew = false;
                     _docWin = DocumentWindow.FindOrCreateFullScreenEditor(
                         out bCreatedNew,
-                        ModulePackage.WindowManager.FindContainingDesktop(ModulePackage.WindowManager.ActiveTab));
+                        ModulePackage.WindowManager.FindContainingDesktop(ModulePackage.WindowManager.CurrentWorkspace));
                 }
                 else
                     _docWin = CheckForNewWindow(_listItem, true, out _workspaceParent, out _chain); 
@@ -1945,7 +1942,7 @@ namespace SolbeTec.Plugins.ObjectEditor
 
             // The tab is captured now, because the active tab may change before the deferred
             // restore runs.
-            TabItem workspace = ModulePackage.WindowManager.ActiveTab;  // we are probably going to lose the active tab...
+            TabItem workspace = ModulePackage.WindowManager.CurrentWorkspace;  // we are probably going to lose the active tab...
             bool onCompleteRestoreDone = false;
 
             if (_workspaceChain != null)
@@ -2165,7 +2162,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                 }
                 else
                 {
-                    TabItem workspace = ModulePackage.WindowManager.ActiveTab; // we are probably going to lose the active tab...
+                    TabItem workspace = ModulePackage.WindowManager.CurrentWorkspace; // we are probably going to lose the active tab...
                     TObject _newObj = (_customBM as ObjectBookmark)._objId;
                     if (_newObj != null)
                     {
@@ -2212,7 +2209,7 @@ namespace SolbeTec.Plugins.ObjectEditor
         {
             if ((m_editorWindow != null) && !m_editorWindow.Destroyed)
             {
-                m_editorWindow.Close(eWindowCloseReason.eWindowCloseReason_Destroyed);
+                m_editorWindow.Close(eWindowCloseReason.Cancel);
             }
         }
 

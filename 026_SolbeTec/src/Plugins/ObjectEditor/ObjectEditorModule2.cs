@@ -10,11 +10,8 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Plugins.CodeEditor2;
-using SolbeTec.Plugins.CodeEditor2.GUI;
-using SolbeTec.Plugins.CodeEditor2.Model;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 
 #endregion
 
@@ -25,7 +22,7 @@ namespace SolbeTec.Plugins.ObjectEditor {
     /// Editor module that registers the object-event commands and builds the right-click menu for a
     /// single event.
     /// </summary>
-    [Module("Object Editor 2", "Handle editing of objects and their events")]
+    [CorePlugins.Attributes.Module("Object Editor 2", "Handle editing of objects and their events")]
     public sealed class ObjectEditorModule2 : IProvideIDE, IDisposable, IShortcutContext {
 
         /// <summary>

@@ -24,9 +24,9 @@ namespace SolbeTec.Plugins.ObjectEditor {
         /// changes it.
         /// </summary>
         public ObjectEditorSettings() {
-            EventConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.AskMe;
-            VertexLimitChoice = ConfirmDialog.eStandardAcceptancePreference.AskMe;
-            EventDeletionChoice = ConfirmDialog.eStandardAcceptancePreference.AskMe;
+            EventConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+            VertexLimitChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+            EventDeletionChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
             EventOpenInput = eEventClickType.DoubleClick;
         }
 

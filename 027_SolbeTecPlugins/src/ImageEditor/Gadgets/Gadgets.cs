@@ -10,11 +10,9 @@ using Core.CoreOS.Input;
 using SolbeTec.GUI.Gadgets.ToolWidget;
 using SolbeTec.Plugins.ImageEditor.Tools;
 using SolbeTec.Plugins.ImageEditor.Data;
-using SolbeTec.GUI.ContextMenu;
 using Key = Core.CoreOS.Input.Key;
 using KeyModifiers = Core.CoreOS.Input.KeyModifiers;
 using SolbeTec.GUI.Gadgets.Sprite;
-using SolbeTec.GUI.Views;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.ImageEditor.Gadgets
@@ -920,8 +918,8 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
             // image needs a resize.
             bool bResize = (m_image.Width.ToPixels(m_image) != _imageData.Width || m_image.Height.ToPixels(m_image) != _imageData.Height || !m_image.HasTexture());
 
-            m_image.Width = new GUIMeasurement(_imageData.Width, eGUIMeasurementMode.NativePixels);
-            m_image.Height = new GUIMeasurement(_imageData.Height, eGUIMeasurementMode.NativePixels);
+            m_image.Width = new GUIMeasurement(_imageData.Width, eGUIMeasurementMode.Pixel);
+            m_image.Height = new GUIMeasurement(_imageData.Height, eGUIMeasurementMode.Pixel);
             return bResize;
         }
 

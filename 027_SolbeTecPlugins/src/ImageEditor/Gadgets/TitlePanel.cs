@@ -109,7 +109,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 				m_heightFlags = HeightFlags;
 
 				// collapsed the row's height
-				GridRowLayout[1] = new GridLayout(0, eGridLayoutMode.Fixed);
+				GridRowLayout[1] = new GridLayout(0, eGridLayoutMode.Pixel);
 				// The minimum height is cleared, otherwise it would keep the collapsed panel from
 				// shrinking.
 				MinHeight = null;

@@ -1,5 +1,4 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI.Gadgets.MenuSystem;
 
 namespace SolbeTec.Plugins.ImageEditor.Hotkeys
 {

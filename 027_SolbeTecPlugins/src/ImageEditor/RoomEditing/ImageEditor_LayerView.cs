@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Core;
 using Core.CoreOS.System;
-using Core.Utils;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;

@@ -2,14 +2,12 @@ using System.Collections.Generic;
 
 using Core.CoreOS.Input;
 
-using Graphics.Types;
 
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Utils.Serialization;
 
 using Core.CoreOS.System;
 

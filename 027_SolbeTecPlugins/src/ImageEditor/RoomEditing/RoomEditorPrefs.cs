@@ -1,10 +1,10 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.ConfirmDialog;
+using static SolbeTec.GUI.Gadgets.ConfirmDialog;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets.ToolWidget;
-using SolbeTec.GUI.Gadgets.WorkspaceChain;
+using static SolbeTec.GUI.Gadgets.WorkspaceChain;
 
 namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 {
@@ -70,7 +70,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// constructor.
     /// </summary>
     [Prefs("cloud.Room Editor.LinkColour", "The link colour for floating chains in the room editor", "roomeditor_linkcolour")]
-    [CSS("link_colour", "The link colour for floating chains in the room editor", eCSSMode.APPLY)]
+    [CSS("link_colour", "The link colour for floating chains in the room editor", eCSSMode.Style)]
     public Colour LinkColour { get; set; }
 
     /// <summary>
@@ -91,19 +91,19 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     public float MinFallOffAlpha { get; set; }
 
     [Prefs("cloud.Room Editor.SelectedColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectioncolour")]
-    [CSS("select_colour", "The selection frame colour for unlocked items in the room editor", eCSSMode.APPLY)]
+    [CSS("select_colour", "The selection frame colour for unlocked items in the room editor", eCSSMode.Style)]
     public Colour SelectColour { get; set; }
 
     [Prefs("cloud.Room Editor.SelectedLockedColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionlockedcolour")]
-    [CSS("select_lock_colour", "The selection frame colour for locked items in the room editor", eCSSMode.APPLY)]
+    [CSS("select_lock_colour", "The selection frame colour for locked items in the room editor", eCSSMode.Style)]
     public Colour SelectLockedColour { get; set; }
 
     [Prefs("cloud.Room Editor.PropertiesColour", "The properties frame colour for unlocked items in the room editor", "roomeditor_propertiescolour")]
-    [CSS("properties_colour", "The properties frame colour for unlocked items in the room editor", eCSSMode.APPLY)]
+    [CSS("properties_colour", "The properties frame colour for unlocked items in the room editor", eCSSMode.Style)]
     public Colour PropertiesColour { get; set; }
 
     [Prefs("cloud.Room Editor.PropertiesLockedColour", "The properties frame colour for locked items in the room editor", "roomeditor_propertieslockedcolour")]
-    [CSS("properties_lock_colour", "The properties frame colour for locked items in the room editor", eCSSMode.APPLY)]
+    [CSS("properties_lock_colour", "The properties frame colour for locked items in the room editor", eCSSMode.Style)]
     public Colour PropertiesLockedColour { get; set; }
 
     /// <summary>
@@ -111,27 +111,27 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// of item bounds.
     /// </summary>
     [Prefs("cloud.Room Editor.SelectedBoundsColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectionboundscolour")]
-    [CSS("select_bounds_colour", "The selection frame colour for all unlocked item bounds in the room editor", eCSSMode.APPLY)]
+    [CSS("select_bounds_colour", "The selection frame colour for all unlocked item bounds in the room editor", eCSSMode.Style)]
     public Colour SelectedBoundsColour { get; set; }
 
     [Prefs("cloud.Room Editor.SelectedLockedBoundsColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionboundslockedcolour")]
-    [CSS("select_lock_bounds_colour", "The selection frame colour for all locked items in the room editor", eCSSMode.APPLY)]
+    [CSS("select_lock_bounds_colour", "The selection frame colour for all locked items in the room editor", eCSSMode.Style)]
     public Colour SelectedLockedBoundsColour { get; set; }
 
     [Prefs("cloud.Room Editor.MultiSelectColour", "The highight colour for the current shift multi select area", "roomeditor_multiselectcolour")]
-    [CSS("multi_select_colour", "The highight colour for the current shift multi select area", eCSSMode.APPLY)]
+    [CSS("multi_select_colour", "The highight colour for the current shift multi select area", eCSSMode.Style)]
     public Colour MultiSelectColour { get; set; }
 
     [Prefs("cloud.Room Editor.TileSelectionColour", "The highight colour for selected tiles in the tile editor", "roomeditor_tileselectcolour")]
-    [CSS("tile_select_colour", "the highight colour for selected tiles in the tile editor", eCSSMode.APPLY)]
+    [CSS("tile_select_colour", "the highight colour for selected tiles in the tile editor", eCSSMode.Style)]
     public Colour TileSelectionColour { get; set; }
 
     [Prefs("cloud.Room Editor.TileHighlightColour", "The highight colour for mouse over tiles in the tile editor", "roomeditor_tilehighlightcolour")]
-    [CSS("tile_highlight_colour", "the highight colour for mouse over tiles in the tile editor", eCSSMode.APPLY)]
+    [CSS("tile_highlight_colour", "the highight colour for mouse over tiles in the tile editor", eCSSMode.Style)]
     public Colour TileHighlightColour { get; set; }
 
     [Prefs("cloud.Room Editor.TileInheritanceColour", "The highight colour for inherited tiles in the tile editor", "roomeditor_tileinheritcolour")]
-    [CSS("tile_inheritance_colour", "the highight colour for inherited tiles in the tile editor", eCSSMode.APPLY)]
+    [CSS("tile_inheritance_colour", "the highight colour for inherited tiles in the tile editor", eCSSMode.Style)]
     public Colour TileInheritanceColour { get; set; }
 
     [Prefs("cloud.Room Editor.ShowViews", 8, "whether views should be visible in the room by default", "roomeditor_showviews")]

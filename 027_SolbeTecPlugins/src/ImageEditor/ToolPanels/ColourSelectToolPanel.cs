@@ -7,14 +7,12 @@ using System.Linq;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.Serialisation;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Platform.Services;
-using SolbeTec.Preferences;
 using SolbeTec.Resources;
 
 #endregion // Using Statements
@@ -134,7 +132,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                     //Ensure any other dialog is closed
                     if (m_colourDialog != null)
                     {
-                        m_colourDialog.Close(eWindowCloseReason.ForceClosed);
+                        m_colourDialog.Close(eWindowCloseReason.Cancel);
                     }
 
                     m_colourDialog = _dialog;
@@ -270,8 +268,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                 // far edges are clamped.
                 int pX = Math.Min(m_dialogPos.x, canvas.w - m_colourDialog.Width.ToPixels(m_colourDialog));
                 int pY = Math.Min(m_dialogPos.y, canvas.h - m_colourDialog.Height.ToPixels(m_colourDialog));
-                m_colourDialog.Left = new GUIMeasurement(pX, eGUIMeasurementMode.Pixels);
-                m_colourDialog.Top = new GUIMeasurement(pY, eGUIMeasurementMode.Pixels);
+                m_colourDialog.Left = new GUIMeasurement(pX, eGUIMeasurementMode.Pixel);
+                m_colourDialog.Top = new GUIMeasurement(pY, eGUIMeasurementMode.Pixel);
             }
         }
 
@@ -533,7 +531,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                         // other cell closes the open dialog first.
                         if (_cell != m_highlightCell)
                         {
-                            m_colourDialog.Close(eWindowCloseReason.ForceClosed);
+                            m_colourDialog.Close(eWindowCloseReason.Cancel);
                         }
                         else
                         {

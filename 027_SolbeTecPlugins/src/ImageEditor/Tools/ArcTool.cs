@@ -533,9 +533,9 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
     private void CheckControlKeys()
     {
-      m_isCtrlDown = Hotkey.IsPressed("Arc Tool Move Control Point");
-      m_isAltDown = Hotkey.IsPressed("Arc Tool Move Control Point Alt");
-      m_isShiftDown = Hotkey.IsPressed("Snap Tool Modifier");
+      m_isCtrlDown = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Arc Tool Move Control Point");
+      m_isAltDown = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Arc Tool Move Control Point Alt");
+      m_isShiftDown = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier");
     }
 
     /// <summary>

@@ -260,10 +260,10 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
         public override EditResult KeyboardInputDown(Key _key, Scancode _scancode, KeyModifiers _modifiers, bool _repeat, object _params = null)
         {
-            if (KeyboardManager.IsKeyDown(Key.LEFTCTRL) || KeyboardManager.IsKeyDown(Key.RIGHTCTRL))
+            if (KeyboardManager.IsKeyDown(Key.LeftControl) || KeyboardManager.IsKeyDown(Key.RightControl))
                 m_Tone = true;
 
-            if (KeyboardManager.IsKeyDown(Key.LEFTALT) || KeyboardManager.IsKeyDown(Key.RIGHTALT))
+            if (KeyboardManager.IsKeyDown(Key.LeftAlt) || KeyboardManager.IsKeyDown(Key.RightAlt))
                 m_ForceAlpha = true;
 
             return null;
@@ -271,10 +271,10 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
         public override EditResult KeyboardInputUp(Key _key, Scancode _scancode, object _params = null)
         {
-            if (KeyboardManager.IsKeyDown(Key.LEFTCTRL) || KeyboardManager.IsKeyDown(Key.RIGHTCTRL))
+            if (KeyboardManager.IsKeyDown(Key.LeftControl) || KeyboardManager.IsKeyDown(Key.RightControl))
                 m_Tone = false;
 
-            if (KeyboardManager.IsKeyDown(Key.LEFTALT) || KeyboardManager.IsKeyDown(Key.RIGHTALT))
+            if (KeyboardManager.IsKeyDown(Key.LeftAlt) || KeyboardManager.IsKeyDown(Key.RightAlt))
                 m_ForceAlpha = false;
 
             return null;

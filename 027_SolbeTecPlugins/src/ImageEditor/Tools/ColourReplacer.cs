@@ -8,7 +8,6 @@ using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Preferences;
 using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.ImageEditor.Tools

@@ -308,11 +308,11 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
         public override EditResult KeyboardInputDown(Key _key, Scancode _scancode, KeyModifiers _modifiers, bool _repeat, object _params = null)
         {
-            if (Hotkey.IsPressed("Draw Regular Shape"))
+            if (SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Draw Regular Shape"))
             {
                 m_Snap = true;
             }
-            if (Hotkey.IsPressed("Draw Centred Shape"))
+            if (SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Draw Centred Shape"))
             {
                 m_CentreEllipse = true;
             }
@@ -322,11 +322,11 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         {
             // On any key release each modifier is checked again, so releasing one modifier does
             // not clear the other.
-            if (!Hotkey.IsPressed("Draw Regular Shape"))
+            if (!SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Draw Regular Shape"))
             {
                 m_Snap = false;
             }
-            if (!Hotkey.IsPressed("Draw Centred Shape"))
+            if (!SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Draw Centred Shape"))
             {
                 m_CentreEllipse = false;
             }

@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         {
             get
             {
-                bool snap = Hotkey.IsPressed("Snap Tool Modifier");
+                bool snap = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier");
                 if (!snap) { m_snapHoriz = m_snapVert = false; }
                 return snap;
             }

@@ -98,7 +98,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
         private void CheckBrushFillKeys()
         {
-            m_BrushFill = Hotkey.IsPressed("Fill Tool Tile With Brush");
+            m_BrushFill = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Fill Tool Tile With Brush");
         }
 
         public override EditResult MouseInputUp(float _px, float _py, int _buttonIndex, object _params = null)

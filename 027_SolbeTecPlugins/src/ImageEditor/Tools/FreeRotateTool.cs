@@ -278,7 +278,7 @@ public class FreeRotateTool : BaseTool
 
 	public override EditResult KeyboardInputUp(Key _key, Scancode _scancode, object _params = null)
 	{
-		if (_key == Key.ESC || _key == Key.ENTER || _key == Key.KP_ENTER)
+		if (_key == Key.Escape || _key == Key.ENTER || _key == Key.KP_ENTER)
 		{
 			m_editor.SelectDefaultTool();
 		}
@@ -384,7 +384,7 @@ public class FreeRotateTool : BaseTool
 
 		if (dx != 0)
 		{
-			if (Hotkey.IsPressed("Snap Tool Modifier"))
+			if (SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier"))
 			{
 				m_rotStep += dx;
 

@@ -1,5 +1,4 @@
 using Core.CoreOS.Input;
-using Graphics.OSCore;
 using System;
 using System.Collections.Generic;
 using SolbeTec.GUI;

@@ -217,7 +217,7 @@ public sealed class LineTool : BaseTool
 		bool _repeat,
 		object _params = null)
 	{
-		if (Hotkey.IsPressed("Snap Tool Modifier") && m_BrushDown)
+		if (SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier") && m_BrushDown)
 		{
 			m_Snap = true;
 		}
@@ -231,7 +231,7 @@ public sealed class LineTool : BaseTool
 	{
 		// Snap ends only once the modifier is released; it turns on only while a line is being
 		// drawn.
-		if (!Hotkey.IsPressed("Snap Tool Modifier"))
+		if (!SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier"))
 		{
 			m_Snap = false;
 		}

@@ -1,12 +1,8 @@
 using System;
 using Core.CoreOS.Input;
-using Core.CoreOS.IO;
-using SolbeTec.Core.Plugins;
-using SolbeTec.Core.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.xmlns.yy.windowManager;
 using SolbeTec.Plugins.ImageEditor.Data;
 
 namespace SolbeTec.Plugins.ImageEditor.Tools;
@@ -201,7 +197,7 @@ class MagicWandTool : BaseTool
 	bool CheckBrushFillKeys()
 	{
 		bool retBool = false;
-		if (GUI.KeyboardManager.IsKeyDown(Key.SHIFT_LEFT) || GUI.KeyboardManager.IsKeyDown(Key.SHIFT_RIGHT))
+		if (GUI.KeyboardManager.IsKeyDown(Key.LeftShift) || GUI.KeyboardManager.IsKeyDown(Key.RightShift))
 		{
 			retBool = true;
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Core.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.ImageEditor.Data;
 

@@ -1,17 +1,12 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Core.CoreOS.Diagnostics;
 using Core.CoreOS.Input;
-using Core.CoreOS.IO;
-using SolbeTec.Core.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.xmlns.yy.windowManager;
 using SolbeTec.Graphics;
-using SolbeTec.Graphics.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 using Colour = SolbeTec.Core.Utils.Colour;
 

@@ -332,12 +332,12 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         /// </summary>
         public override EditResult KeyboardInputDown(Key _key, Scancode _scancode, KeyModifiers _modifiers, Boolean _repeat, object _params = null)
         {
-            if ( Hotkey.IsPressed( "Draw Regular Shape" ) )
+            if ( SolbeTec.KeyboardShortcuts.Hotkey.IsPressed( "Draw Regular Shape" ) )
             {
                 m_Snap = true;
             }
 
-            if ( Hotkey.IsPressed( "Draw Centred Shape" ) )
+            if ( SolbeTec.KeyboardShortcuts.Hotkey.IsPressed( "Draw Centred Shape" ) )
             {
                 m_Centred = true;
             }
@@ -351,12 +351,12 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         /// </summary>
         public override EditResult KeyboardInputUp(Key _key, Scancode _scancode, object _params = null)
         {
-            if (!Hotkey.IsPressed( "Draw Regular Shape" ))
+            if (!SolbeTec.KeyboardShortcuts.Hotkey.IsPressed( "Draw Regular Shape" ))
             {
                 m_Snap = false;
             }
 
-            if (!Hotkey.IsPressed( "Draw Centred Shape" ))
+            if (!SolbeTec.KeyboardShortcuts.Hotkey.IsPressed( "Draw Centred Shape" ))
             {
                 m_Centred = false;
             }

@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
             float rot_degrees;
             // Shift reverses the direction, turning by -90 instead of 90.
-            if (KeyboardManager.IsKeyDown( Key.KeyLeftshift ) || KeyboardManager.IsKeyDown( Key.KeyRightshift ))
+            if (KeyboardManager.IsKeyDown( Key.LeftShift ) || KeyboardManager.IsKeyDown( Key.RightShift ))
             {
                 rot_degrees = -90;
             }

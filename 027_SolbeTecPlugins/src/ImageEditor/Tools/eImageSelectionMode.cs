@@ -1,5 +1,4 @@
 using SolbeTec.GUI;
-using SolbeTec.GUI.Menus;
 using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.Resources;
 using Core.CoreOS.Input;

@@ -116,7 +116,7 @@ namespace SolbeTec.Plugins.ImageEditor.UI
             ok.OnButtonClick.DoEveryTime(OkButtonClick);
             // Cancel closes with the accepted reason too, but without raising OnDialogConfirm, so
             // nothing is imported.
-            cancel.OnButtonClick.DoEveryTime(()=> { Close(eWindowCloseReason.UserAccepted); });
+            cancel.OnButtonClick.DoEveryTime(()=> { Close(eWindowCloseReason.Confirm); });
 
             ComboBox combo = FindGadget<ComboBox>("interp_combo", true);
             combo.SelectionListBox.AddEnumList(typeof(eImageInterp));
@@ -197,7 +197,7 @@ namespace SolbeTec.Plugins.ImageEditor.UI
                 OnDialogConfirm.Throw(m_resizeType, m_bScale, m_interp, m_selectedPos);
 
 	        // Closes after the listeners have run, so the resize is applied first.
-	        Close(eWindowCloseReason.UserAccepted);
+	        Close(eWindowCloseReason.Confirm);
 	    }
 	}
 }

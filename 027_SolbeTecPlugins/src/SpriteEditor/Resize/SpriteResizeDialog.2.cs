@@ -1,7 +1,5 @@
-using Graphics.OSCore;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Menus;
 using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.Plugins.ImageEditor.Tools;
 using SolbeTec.Resources;

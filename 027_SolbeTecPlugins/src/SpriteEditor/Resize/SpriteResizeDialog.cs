@@ -12,7 +12,6 @@ using SolbeTec.Core;
 using SolbeTec.Graphics;
 using SolbeTec.Plugins.ImageEditor.Data;
 using SolbeTec.Plugins.ImageEditor.Utilities;
-using SolbeTec.Plugins.SpriteEditor.Utilites;
 
 namespace SolbeTec.Plugins.SpriteEditor.Resize
 {
@@ -242,7 +241,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
             {
                 if (m_resizeDialog != null && !m_resizeDialog.Destroyed)
                 {
-                    m_resizeDialog.Close(eWindowCloseReason.CloseButton);
+                    m_resizeDialog.Close(eWindowCloseReason.Cancel);
                 }
             };
 
@@ -673,7 +672,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                         {
                             m_isDialogActive = false;
 
-                            if (_result == ConfirmDialog.eResult.Confirmed)
+                            if (_result == ConfirmDialog.eResult.Yes)
                             {
                                 applyResize(m_resizeDialogScale.Selected);
                             }
@@ -1006,12 +1005,12 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                         _onPick(selectedTileset);
                     
                     if (m_pickTileSet != null)
-                        m_pickTileSet.Close( eWindowCloseReason.CloseButton );
+                        m_pickTileSet.Close( eWindowCloseReason.Cancel );
                 });
                 
                 m_pickTileSet.FindGadget<Button>("btn_cancel").OnButtonClick.DoEveryTime(() =>
                 {
-                    m_pickTileSet.Close( eWindowCloseReason.CloseButton );
+                    m_pickTileSet.Close( eWindowCloseReason.Cancel );
                 });
                 
                 m_tilesetListBox = m_pickTileSet.FindGadget<ListBox>("listbox_tilesets");
@@ -1285,7 +1284,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
             if (m_sprite.type != eGMSpriteType.Standard)
             {
                 //Not a standard sprite, close the window and return.
-                m_resizeDialog.Close(eWindowCloseReason.CloseButton);
+                m_resizeDialog.Close(eWindowCloseReason.Cancel);
                 return;
             }
 
@@ -1357,7 +1356,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
         public void Close()
         {
             if (m_resizeDialog != null)
-                m_resizeDialog.Close( eWindowCloseReason.CloseButton );
+                m_resizeDialog.Close( eWindowCloseReason.Cancel );
         }
     }
 }

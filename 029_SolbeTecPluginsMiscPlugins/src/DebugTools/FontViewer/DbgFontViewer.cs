@@ -12,7 +12,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 	/// A developer window listing the loaded font families. The selected family's fonts are drawn
 	/// one below another.
 	/// </summary>
-	[Module("DBG Font Viewer", "")]
+	[global::CorePlugins.Attributes.Module("DBG Font Viewer", "")]
 	class DbgFontViewer : IProvideIDE
 	{
 		//IDE related properties
@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 			// Captured by both lambdas. A null value means nothing is drawn.
 			IList<FontTTF> selectedFonts = null;
 
-			Window window = new Window(eWindowFlags.LowTitle | eWindowFlags.DevTint | eWindowFlags.NotDockable);
+			Window window = new Window(eWindowFlags.LowTitle | eWindowFlags.DevTint | eWindowFlags.DockingDisabled);
 			CustomScrollPanel panel = new CustomScrollPanel();
 			panel.ScrollPanelFlags = eScrollPanelFlags.V;
 			// The fixed 5000-pixel height is what sets the scroll range. It does not depend on how
@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 			
 			window.UseRenderTarget = false;
 			var grid = new Grid(1, 2, "grid_container");
-			grid.GridRowLayout = new [] {new GridLayout(0, eGridLayoutMode.Fixed),new GridLayout(1, eGridLayoutMode.Fill)};
+			grid.GridRowLayout = new [] {new GridLayout(0, eGridLayoutMode.Pixel),new GridLayout(1, eGridLayoutMode.Fill)};
 			var combobx1= new ComboBox();
 			combobx1.Left = new GUIAlignmentInput(0);
 			combobx1.Top = new(0);

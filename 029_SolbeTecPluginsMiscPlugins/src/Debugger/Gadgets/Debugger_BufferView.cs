@@ -10,7 +10,6 @@ using System.Xml;
 using System.Linq;
 using SolbeTec.GMDebug.Debugger.Types;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Tools;
 
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
@@ -305,7 +304,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
 		void BufferParentPanelScrolled(eGUIDirection _scrolldirection, float _scrollvalue)
 		{
-			if (_scrolldirection == eGUIDirection.VERTICAL)
+			if (_scrolldirection == eGUIDirection.Vertical)
 				UpdateBufferPanel();
 		}
 

@@ -11,7 +11,6 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
-using SolbeTec.Utils.Verification;
 
 namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 {
@@ -112,7 +111,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       m_ignoreTickCount = 0;
       // The popup is closed and replaced rather than reused, so no tags from the previous session
       // remain attached to it.
-      m_tagTagPopupWindow.Close(eWindowCloseReason.Other);
+      m_tagTagPopupWindow.Close(eWindowCloseReason.Cancel);
       m_tagTagPopupWindow = new GraphView_TagPopupWindow(this);
       // Stopping before beginning clears the static data and the per-type highest and lowest
       // values. It also removes the static handler, so it is not registered twice.

@@ -10,7 +10,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
 using SolbeTec.GUI.Layout;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using FendaRen;

@@ -303,7 +303,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
         public Colour TextColor {get; set;}
 
         public yyTextureTooltip() {
-            Buffer      = new GUIAlignmentInput(24.0f, eGUIAlignmentMode.PixelSize, true);
+            Buffer      = new GUIAlignmentInput(24.0f, eGUIAlignmentMode.Pixel, true);
             TextColor   = Colour.Black;
 
             StyleName   = "debugger_texture_tooltip";
@@ -357,13 +357,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
 
             // The tooltip is the scaled image plus one buffer in each dimension, which leaves room
             // for the size text drawn at the top.
-            Width = new GUIAlignmentInput(resizeW + Buffer.value, eGUIAlignmentMode.PixelSize);
-            Height = new GUIAlignmentInput(resizeH + Buffer.value, eGUIAlignmentMode.PixelSize);
+            Width = new GUIAlignmentInput(resizeW + Buffer.value, eGUIAlignmentMode.Pixel);
+            Height = new GUIAlignmentInput(resizeH + Buffer.value, eGUIAlignmentMode.Pixel);
 
             m_img = new Image {
                 HandleMouseEvents = false,
-                Width = new GUIAlignmentInput(resizeW, eGUIAlignmentMode.PixelSize),
-                Height = new GUIAlignmentInput(resizeH, eGUIAlignmentMode.PixelSize),
+                Width = new GUIAlignmentInput(resizeW, eGUIAlignmentMode.Pixel),
+                Height = new GUIAlignmentInput(resizeH, eGUIAlignmentMode.Pixel),
                 StyleName = "debugger_texture_tooltip_image",
             };
 

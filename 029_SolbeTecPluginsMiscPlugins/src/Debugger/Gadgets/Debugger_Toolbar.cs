@@ -5,8 +5,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
-using SolbeTec.Lang;
 using SolbeTec.Resources;
 using SolbeTec.GMDebug;
 using SolbeTec.GMDebug.Networking;
@@ -132,7 +130,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
                     // Triggering this multiple times is weird, so destroy any preceeding instances.
                     if (m_closeDialog != null)
-                        m_closeDialog.Close(eWindowCloseReason.Programmatically);
+                        m_closeDialog.Close(eWindowCloseReason.Cancel);
 
                     m_closeDialog = GUI.Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog", (choice) =>
                     {

@@ -63,10 +63,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                     return;
                 }
 
-                m_tagWindow.WindowFlags = eWindowFlags.USER_CLOSABLE
-                                           | eWindowFlags.USER_MINIMISABLE
-                                           | eWindowFlags.USER_RESIZABLE
-                                           | eWindowFlags.USER_MAXIMISABLE
+                m_tagWindow.WindowFlags = eWindowFlags.CloseButton
+                                           | eWindowFlags.MinimizeButton
+                                           | eWindowFlags.ResizeButton
+                                           | eWindowFlags.MaximizeButton
                                            | eWindowFlags.SAVE_CRITICAL;
 
                 // Clearing the field on destroy makes the next click build a new window.

@@ -1,6 +1,5 @@
 using SolbeTec.GMDebug;
 using SolbeTec.GUI.Gadgets.Documents;
-using SolbeTec.GUI.Gadgets.Documents.Kernel;
 
 namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 {

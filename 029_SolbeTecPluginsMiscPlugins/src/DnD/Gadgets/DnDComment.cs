@@ -1,6 +1,5 @@
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Docking;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using System;
@@ -8,7 +7,7 @@ using System.Collections.Generic;
 using System.Xml;
 using SolbeTec.TextEditor.Preferences;
 using SolbeTec.Graphics;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using System.Globalization;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.GUI.Layout;
@@ -69,7 +68,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         }
 
         [CSS("attach_point", "the y-axis point where the link attaches to this comment, from the top")]
-        public GUIAlignmentInput LinkAttachPoint { get; set; } = new GUIAlignmentInput(16.0f, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+        public GUIAlignmentInput LinkAttachPoint { get; set; } = new GUIAlignmentInput(16.0f, eGUIAlignmentMode.Pixel);
 
         [CSS("margin_to_node")]
         public GUIAlignmentInput MarginToNode { get; set; }
@@ -110,8 +109,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             m_module = _module;
             m_module.Package.WindowManager.AddLayout(this, LayoutManager.RetrieveLayoutID("DnD_Comment"));
 
-            MarginToNode = new GUIAlignmentInput(32.0f, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
-            LeftOffset = new GUIAlignmentInput(32.0f, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+            MarginToNode = new GUIAlignmentInput(32.0f, eGUIAlignmentMode.Pixel);
+            LeftOffset = new GUIAlignmentInput(32.0f, eGUIAlignmentMode.Pixel);
 
             Hash = string.Format("{0:X}", Rand.Next());
 
@@ -125,7 +124,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             m_textbox.OnInputComplete.DoEveryTime(new InputValueChanged(TextboxEditEnd));
             m_textbox.OnTextChanged.DoEveryTime(new InputValueChanged(OnTextChanged));
-            m_textbox.MarginLeft = new GUIAlignmentInput(4.0f, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+            m_textbox.MarginLeft = new GUIAlignmentInput(4.0f, eGUIAlignmentMode.Pixel);
 
             m_commentStack.AddChildGadget(m_textbox);
 
@@ -140,7 +139,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             // preference font, so an empty style never gives a zero-height box.
             UserHeight = Height?.value ?? 0.0f;
             UserHeight = Math.Max(UserHeight, Font.GetHeight());
-            Height = new GUIAlignmentInput(UserHeight, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+            Height = new GUIAlignmentInput(UserHeight, eGUIAlignmentMode.Pixel);
 
             OnMouseLeftDoubleClick.DoEveryTime((ignore1, ignore2, ignore3) => EditComment());
             OnMouseSlowLeftDoubleClick.DoEveryTime((ignore1, ignore2, ignore3) => EditComment());
@@ -299,8 +298,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             // repeated calls do little work.
             if (((Height?.value ?? 0.0f) != newHeight) || ((Width?.value ?? 0.0f) != newWidth))
             {
-                Height = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
-                Width = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
+                Height = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.Pixel, false);
+                Width = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.Pixel, false);
 
                 parent?.EarlyUpdateGadget(this);
                 RequireRender = true;
@@ -426,8 +425,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
         private void SetPosition(float x, float y)
         {
-            Left = new GUIAlignmentInput(x, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
-            Top = new GUIAlignmentInput(y, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
+            Left = new GUIAlignmentInput(x, eGUIAlignmentMode.Pixel, false);
+            Top = new GUIAlignmentInput(y, eGUIAlignmentMode.Pixel, false);
         }
 
         private void AttachToNode(DnDNodeWindow _node)
@@ -521,8 +520,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                 // The offsets are measured from the anchor node to the bounds of the whole group:
                 // the top moves to the group's top edge and the left moves past the group's right
                 // edge. The comment's height spans the full group.
-                TopOffset = new GUIAlignmentInput(rightMostWindow.Top.value - minY, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
-                LeftOffset = new GUIAlignmentInput((rightMostWindow.Left.value + rightMostWindow.Width.value) - maxX, eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
+                TopOffset = new GUIAlignmentInput(rightMostWindow.Top.value - minY, eGUIAlignmentMode.Pixel, false);
+                LeftOffset = new GUIAlignmentInput((rightMostWindow.Left.value + rightMostWindow.Width.value) - maxX, eGUIAlignmentMode.Pixel, false);
                 UserHeight = maxY - minY;
                 AttachToNode(rightMostWindow);
                 UpdateSize();
@@ -579,12 +578,12 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             if (el.HasAttribute("left"))
             {
-                LeftOffset = new GUIAlignmentInput(float.Parse(el.GetAttribute("left"), NumberStyles.Any, CultureInfo.InvariantCulture), eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+                LeftOffset = new GUIAlignmentInput(float.Parse(el.GetAttribute("left"), NumberStyles.Any, CultureInfo.InvariantCulture), eGUIAlignmentMode.Pixel);
             }
 
             if (el.HasAttribute("top"))
             {
-                TopOffset = new GUIAlignmentInput(float.Parse(el.GetAttribute("top"), NumberStyles.Any, CultureInfo.InvariantCulture), eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS);
+                TopOffset = new GUIAlignmentInput(float.Parse(el.GetAttribute("top"), NumberStyles.Any, CultureInfo.InvariantCulture), eGUIAlignmentMode.Pixel);
             }
 
             if (el.HasAttribute("height"))
@@ -647,14 +646,14 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             if (deltaY != 0.0f)
             {
-                TopOffset = new GUIAlignmentInput((m_originalTopOffset + deltaY), eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
+                TopOffset = new GUIAlignmentInput((m_originalTopOffset + deltaY), eGUIAlignmentMode.Pixel, false);
                 modified = true;
             }
 
             if (deltaX != 0.0f)
             {
                 // Left is kept at 0 or more to match GetLeftOffset. Top is not clamped here.
-                LeftOffset = new GUIAlignmentInput(Math.Max(0.0f, m_originalLeftOffset + deltaX), eGUIAlignmentMode.GUI_ALIGNMENT_PIXELS, false);
+                LeftOffset = new GUIAlignmentInput(Math.Max(0.0f, m_originalLeftOffset + deltaX), eGUIAlignmentMode.Pixel, false);
                 modified = true;
             }
 

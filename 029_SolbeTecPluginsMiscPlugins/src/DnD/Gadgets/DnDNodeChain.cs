@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core;
-using SolbeTec.Core.Dragging;
-using SolbeTec.Core.GUIBackend;
-using SolbeTec.Core.Preferences;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
 using SolbeTec.DnD.Definitions;
@@ -12,7 +9,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
-using SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.NodeBounds;
 
 namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 {

@@ -17,7 +17,7 @@ using SolbeTec.DnD.Definitions;
 using SolbeTec.Plugins.MiscPlugins.DnD.Utils;
 using SolbeTec.TextEditor;
 using FendaRen;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using Colour = SolbeTec.Core.Utils.Colour;
 using SolbeTec.Core;
 
@@ -349,7 +349,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             // Row 0 holds the title bar at its own size, and row 1 holds the node filling the
             // rest.
             GridRowLayout = new[] {
-                new GridLayout(0, eGridLayoutMode.Absolute),    // Title bar is as large as it needs to be
+                new GridLayout(0, eGridLayoutMode.Pixel),    // Title bar is as large as it needs to be
                 new GridLayout(1, eGridLayoutMode.Relative)     // This should always be the full size of the parent
             };
 

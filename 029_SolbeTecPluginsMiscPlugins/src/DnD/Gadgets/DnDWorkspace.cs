@@ -6,7 +6,6 @@ using System.Linq;
 using System.Xml;
 using Core.CoreOS.Input;
 using FendaRen;
-using SolbeTec.Core.CodeGeneration.Configurations;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
 using SolbeTec.DnD.Definitions;
@@ -16,7 +15,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.LaptopCompatibility;
+using static SolbeTec.LaptopCompatibility;
 using SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story;
 using SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox;
 using SolbeTec.Plugins.MiscPlugins.DnD.Utils;
@@ -93,25 +92,25 @@ public class DnDWorkspace : PanArea
 
     public bool ReadOnly => m_module.Document.IsReadOnly;
 
-    [CSS("node_distance", "the minimum distance between nodes", eCSSMode.Auto)]
+    [CSS("node_distance", "the minimum distance between nodes", eCSSMode.Style)]
     public GUIAlignmentInput NodeDistance { get; set; }
 
-    [CSS("selection_rect_color", "the color of the selection rectangle", eCSSMode.Auto)]
+    [CSS("selection_rect_color", "the color of the selection rectangle", eCSSMode.Style)]
     public Colour SelectionRectColor { get; set; }
 
-    [CSS("chain_color_root", "the root chain color", eCSSMode.Auto)]
+    [CSS("chain_color_root", "the root chain color", eCSSMode.Style)]
     public Colour RootChainColor { get; set; }
 
-    [CSS("chain_color_comment", "the comment chain color", eCSSMode.Auto)]
+    [CSS("chain_color_comment", "the comment chain color", eCSSMode.Style)]
     public Colour CommentChainColor { get; set; }
 
-    [CSS("chain_color_true", "the true chain color when in the chain of a condition that evaluated to true", eCSSMode.Auto)]
+    [CSS("chain_color_true", "the true chain color when in the chain of a condition that evaluated to true", eCSSMode.Style)]
     public Colour TrueChainColor { get; set; }
 
-    [CSS("chain_color_false", "the false chain color when in the chain of a condition that evaluated to false", eCSSMode.Auto)]
+    [CSS("chain_color_false", "the false chain color when in the chain of a condition that evaluated to false", eCSSMode.Style)]
     public Colour FalseChainColor { get; set; }
 
-    [CSS("min_node_width", "the minimum width of a node", eCSSMode.Auto)]
+    [CSS("min_node_width", "the minimum width of a node", eCSSMode.Style)]
     public GUIAlignmentInput NodeMinWidth { get; set; }
 
     private static Hotkey MultiSelectHotkey { get; } = KeyboardShortcutManager.GetHotkeyByName("Select Multiple");
@@ -527,8 +526,8 @@ public class DnDWorkspace : PanArea
         // workspace's child space.
         Layout.ConvertScreenPositionToRelative(_mousex, _mousey, out _mousex, out _mousey);
         Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out _mousex, out _mousey);
-        window.Left = new GUIAlignmentInput(_mousex, eGUIAlignmentMode.PERCENT);
-        window.Top = new GUIAlignmentInput(_mousey, eGUIAlignmentMode.PERCENT);
+        window.Left = new GUIAlignmentInput(_mousex, eGUIAlignmentMode.Percentage);
+        window.Top = new GUIAlignmentInput(_mousey, eGUIAlignmentMode.Percentage);
         // The callback removes itself after the first real update so later layout passes do not
         // add more ghosts. It is declared before assignment so the lambda can refer to itself.
         LayoutCallback onLayoutUpdated = null;
@@ -738,8 +737,8 @@ public class DnDWorkspace : PanArea
         LoadNode(dnDNodeWindow);
         if (_point != null)
         {
-            dnDNodeWindow.Left = new GUIAlignmentInput(_point.x, eGUIAlignmentMode.PERCENT);
-            dnDNodeWindow.Top = new GUIAlignmentInput(_point.y, eGUIAlignmentMode.PERCENT);
+            dnDNodeWindow.Left = new GUIAlignmentInput(_point.x, eGUIAlignmentMode.Percentage);
+            dnDNodeWindow.Top = new GUIAlignmentInput(_point.y, eGUIAlignmentMode.Percentage);
         }
         else if (_panTo)
         {
@@ -1615,7 +1614,7 @@ public class DnDWorkspace : PanArea
         // not depend on the user's locale.
         foreach (DnDNodeWindow allNode in AllNodes.Skip(_window.GlobalIndex + 1))
         {
-            allNode.Top = new GUIAlignmentInput(allNode.Top.value + result, eGUIAlignmentMode.PERCENT);
+            allNode.Top = new GUIAlignmentInput(allNode.Top.value + result, eGUIAlignmentMode.Percentage);
             allNode.NodePositionChanged();
         }
         if (_window.HasChain)
@@ -1805,7 +1804,7 @@ public class DnDWorkspace : PanArea
             {
                 foreach (DnDNodeWindow item in list2)
                 {
-                    item.Top = new GUIAlignmentInput(item.Top.value + _deltaY, eGUIAlignmentMode.PERCENT);
+                    item.Top = new GUIAlignmentInput(item.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
                     item.NodePositionChanged();
                 }
             }
@@ -1830,7 +1829,7 @@ public class DnDWorkspace : PanArea
             {
                 foreach (DnDNodeWindow item2 in list2)
                 {
-                    item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.PERCENT);
+                    item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
                     item2.NodePositionChanged();
                 }
             }
@@ -1839,7 +1838,7 @@ public class DnDWorkspace : PanArea
         {
             foreach (DnDNodeWindow item3 in list2)
             {
-                item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.PERCENT);
+                item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.Percentage);
                 item3.NodePositionChanged();
             }
         }
@@ -1854,11 +1853,11 @@ public class DnDWorkspace : PanArea
             }
             if (_deltaY != 0f)
             {
-                selectedNode2.Top = new GUIAlignmentInput(selectedNode2.Top.value + _deltaY, eGUIAlignmentMode.PERCENT);
+                selectedNode2.Top = new GUIAlignmentInput(selectedNode2.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
             }
             if (_deltaX != 0f)
             {
-                selectedNode2.Left = new GUIAlignmentInput(selectedNode2.Left.value + _deltaX, eGUIAlignmentMode.PERCENT);
+                selectedNode2.Left = new GUIAlignmentInput(selectedNode2.Left.value + _deltaX, eGUIAlignmentMode.Percentage);
             }
             selectedNode2.NodePositionChanged();
         }
@@ -1924,7 +1923,7 @@ public class DnDWorkspace : PanArea
             float heightAt = GetHeightAt(globalIndex - 1);
             if (!(dnDNodeWindow.Top.value >= heightAt))
             {
-                dnDNodeWindow.Top = new GUIAlignmentInput(heightAt, eGUIAlignmentMode.PERCENT);
+                dnDNodeWindow.Top = new GUIAlignmentInput(heightAt, eGUIAlignmentMode.Percentage);
                 dnDNodeWindow.NodePositionChanged();
             }
         }
@@ -1974,7 +1973,7 @@ public class DnDWorkspace : PanArea
                         {
                             break;
                         }
-                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + num3, eGUIAlignmentMode.PERCENT);
+                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + num3, eGUIAlignmentMode.Percentage);
                         allNode.NodePositionChanged();
                     }
                 }
@@ -1994,7 +1993,7 @@ public class DnDWorkspace : PanArea
         }
         foreach (DnDNodeWindow item in AllNodes.Take(_window.GlobalIndex))
         {
-            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.PERCENT);
+            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Percentage);
             item.NodePositionChanged();
         }
     }
@@ -2011,7 +2010,7 @@ public class DnDWorkspace : PanArea
         }
         foreach (DnDNodeWindow item in AllNodes.Skip(_window.GlobalIndex + 1))
         {
-            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.PERCENT);
+            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Percentage);
             item.NodePositionChanged();
         }
     }

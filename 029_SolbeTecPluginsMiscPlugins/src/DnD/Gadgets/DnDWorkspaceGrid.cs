@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Core.Debugging;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.DnD;
@@ -48,15 +47,15 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         private eDragDockLocation m_dragDockLocation = eDragDockLocation.None;
 
 
-        [CSS("default_story_size", "the default pixel size of the grid given to the story", eCSSMode.Default)]
+        [CSS("default_story_size", "the default pixel size of the grid given to the story", eCSSMode.Style)]
         public GUIAlignmentInput StoryDefaultSize { get; set; }
 
-        [CSS("default_toolbox_split", "the default percentage of the grid given to the toolbox", eCSSMode.Default)]
+        [CSS("default_toolbox_split", "the default percentage of the grid given to the toolbox", eCSSMode.Style)]
         public int ToolboxDefaultSplit { get; set; }
 
-        [CSS("dock_area_size", "the size of the dock acceptance area", eCSSMode.Default)]
+        [CSS("dock_area_size", "the size of the dock acceptance area", eCSSMode.Style)]
         public GUIAlignmentInput DockAreaSize { get; set; }
-        [CSS("dock_area_color", "the color of the dock highlight", eCSSMode.Default)]
+        [CSS("dock_area_color", "the color of the dock highlight", eCSSMode.Style)]
         public Colour DockAreaColor { get; set; }
 
         public DnDWorkspace Workspace { get; private set; }
@@ -74,7 +73,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         {
             // workspace
             ToolboxDefaultSplit = 25;
-            StoryDefaultSize = new GUIAlignmentInput(150f, eGUIAlignmentMode.Pixels, true);
+            StoryDefaultSize = new GUIAlignmentInput(150f, eGUIAlignmentMode.Pixel, true);
 
             m_module = _module;
 
@@ -88,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             InsertColumn((int) m_toolboxIndex, new GridLayout(ToolboxDefaultSplit + 0.1f, eGridLayoutMode.Fraction));
 
             m_workspaceGrid = new Grid(2, 1, "grid_container") {StyleName = "dnd_workspace_grid"};
-            m_workspaceGrid.GridColumnLayout[0] = new GridLayout(StoryDefaultSize.value, eGridLayoutMode.Absolute);
+            m_workspaceGrid.GridColumnLayout[0] = new GridLayout(StoryDefaultSize.value, eGridLayoutMode.Pixel);
 
             AddChildGadget(m_workspaceGrid, 0, (int) m_workspaceGridIndex, 1, 1);
 
@@ -457,7 +456,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             // The docked column takes the floating window's pixel width, so the toolbox keeps its
             // size when docked.
-            GridColumnLayout[(int)m_toolboxIndex] = new GridLayout(m_lockedToolboxWindow.Width.value, eGridLayoutMode.Absolute);
+            GridColumnLayout[(int)m_toolboxIndex] = new GridLayout(m_lockedToolboxWindow.Width.value, eGridLayoutMode.Pixel);
 
             DirtyLayout();
             
@@ -514,7 +513,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         /// </summary>
         private void Workspace_Type(char _key)
         {
-            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.KEY_CTRL_LEFT) || KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.KEY_ALT_LEFT))
+            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftControl) || KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftAlt))
                 return;
 
             // When the docked toolbox is collapsed, keys go to the first floating toolbox if one
@@ -522,7 +521,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             var toolbox = m_toolboxSplitter.IsCollapsed ? (DnDToolbox.FloatingToolboxes != null && DnDToolbox.FloatingToolboxes.Any() ? DnDToolbox.FloatingToolboxes[0] : m_toolbox) : m_toolbox;
             // A space is only passed on when it follows a word, so it can neither start a query
             // nor add a second space in a row.
-            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.KEY_SPACE))
+            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.Space))
             {
                 if (string.IsNullOrEmpty(toolbox.SearchBar.SearchQuery) || toolbox.SearchBar.SearchQuery.Last() == ' ')
                     return;
@@ -606,15 +605,15 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             window.AddChildGadget(toolbox, true);
 
-            window.Width = new GUIAlignmentInput(_toolbox.RelativeContentRect.w, eGUIAlignmentMode.Pixels);
+            window.Width = new GUIAlignmentInput(_toolbox.RelativeContentRect.w, eGUIAlignmentMode.Pixel);
 
             m_module.Package.WindowManager.AddWindow(window, false, false);
             m_module.Package.WindowManager.SetFocus(window, true, false, false);
 
             // Places the window so the grab point keeps the same offset under the cursor as in the
             // docked toolbox.
-            window.Left = new GUIAlignmentInput(WindowManager.MouseX - _relativeX, eGUIAlignmentMode.Pixels);
-            window.Top = new GUIAlignmentInput(WindowManager.MouseY - _relativeY, eGUIAlignmentMode.Pixels);
+            window.Left = new GUIAlignmentInput(WindowManager.MouseX - _relativeX, eGUIAlignmentMode.Pixel);
+            window.Top = new GUIAlignmentInput(WindowManager.MouseY - _relativeY, eGUIAlignmentMode.Pixel);
             window.DirtyLayout();
             window.UpdateLayout();
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.CoreFunctionality;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes

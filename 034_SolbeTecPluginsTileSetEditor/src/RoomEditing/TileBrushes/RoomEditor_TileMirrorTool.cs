@@ -2,7 +2,6 @@ using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Controls;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 {

@@ -1,7 +1,6 @@
 using System;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.CoreFunctionality;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes

@@ -1,9 +1,7 @@
 using System;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.TileSetEditor.PluginManagement;
 using SolbeTec.Resources;
-using SolbeTec.Rooms;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 {

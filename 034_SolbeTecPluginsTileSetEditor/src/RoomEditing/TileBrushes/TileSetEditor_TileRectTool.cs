@@ -1,10 +1,8 @@
 using System;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.TileSetEditor.PluginManagement;
 using SolbeTec.Plugins.TileSetEditor.RoomEditing;
 using SolbeTec.Resources;
-using SolbeTec.Rooms;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 {

@@ -1,7 +1,5 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.TileSetEditor.PluginManagement;
 using SolbeTec.Resources;
-using SolbeTec.Rooms;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Events;
-using SolbeTec.GUI.Gadgets.Events.Framework;
-using SolbeTec.GUI.Gadgets.Events;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Utilities;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {

@@ -185,7 +185,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                     TabItem workspace = _ide.Params.Length > 2 ? _ide.Params[2] as TabItem : null;
 
                     if (workspace == null)
-                        workspace = _ide.WindowManager.ActiveTab;
+                        workspace = _ide.WindowManager.CurrentWorkspace;
 
                     // Only the first new timeline uses this instance's window. Each of the others
                     // goes through OpenCommand, which creates a separate module instance.
@@ -826,7 +826,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                 // The field is cleared directly rather than through the setter. Closing the window
                 // then runs the normal close handler.
                 m_timeline = null;
-                m_window.Close(eWindowCloseReason.SERVER);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
 
@@ -853,7 +853,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                     ConfirmDialog.ShowDialog("YesNoDialog",
                     result =>
                     {
-                        if (result == ConfirmDialog.eResult.YES)
+                        if (result == ConfirmDialog.eResult.Yes)
                         {
                             m_ide.WindowManager.SetFocus(m_window);
 
@@ -1136,7 +1136,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
             ConfirmDialog.ShowDialog("YesNoDialog",
             (result) =>
             {
-                if (result == ConfirmDialog.eResult.YES)
+                if (result == ConfirmDialog.eResult.Yes)
                 {
                     m_ide.WindowManager.SetFocus(m_window);
                     DoMerge();
@@ -1493,7 +1493,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 
             timelineId = editorId.Value;
 
-            TabItem workspace = m_ide.WindowManager.ActiveTab;
+            TabItem workspace = m_ide.WindowManager.CurrentWorkspace;
             XmlNode workspaceNode = node.SelectSingleNode("WorkspaceChain");
 
             WorkspaceChainInfo chainInfo = null;
@@ -1585,11 +1585,11 @@ namespace SolbeTec.Plugins.TimeLineEditor
             {
                 TabItem moduleContainingTab = m_ide.WindowManager.FindContainingWorkspace(m_window);
                 rect windowRect = moduleContainingTab?.TabPanel?.AbsoluteContentRect;
-                window = new DocumentWindow(eWindowFlags.CLOSE
-                                                      | eWindowFlags.MAXIMIZE
-                                                      | eWindowFlags.RESIZE
-                                                      | eWindowFlags.SCROLL_X
-                                                      | eWindowFlags.SCROLL_Y, windowRect, false);
+                window = new DocumentWindow(eWindowFlags.CloseButton
+                                                      | eWindowFlags.MaximizeButton
+                                                      | eWindowFlags.ResizeButton
+                                                      | eWindowFlags.ScrollBars
+                                                      | eWindowFlags.ScrollBars, windowRect, false);
                 AddCodeWindow(m_window, window);
                 _created = true;
             }
@@ -1793,7 +1793,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                 else
                 {
                     // The active tab is captured before the window is created.
-                    TabItem workspace = m_ide.WindowManager.ActiveTab;
+                    TabItem workspace = m_ide.WindowManager.CurrentWorkspace;
 
                     GMTimeline newTimeline = bm._timelineId as GMTimeline;
 

@@ -36,8 +36,8 @@ namespace SolbeTec.Plugins.TimeLineEditor
         /// </summary>
         public TimeLineEditorPreferences()
         {
-            ShowWarningChoice = ConfirmDialog.eStandardAcceptancePreference.AlwaysAskEverytime;
-            ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.AlwaysAskEverytime;
+            ShowWarningChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+            ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
             OpenNewlyCreatedMoments = true;
         }
     }

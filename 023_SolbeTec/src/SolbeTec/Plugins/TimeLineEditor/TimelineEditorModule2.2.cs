@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				                                                   {
 				                                                       Width = SolbeTec.GUI.GUIMeasurement.Percentage(100),
 				                                                       Height = SolbeTec.GUI.GUIMeasurement.Percentage(100),
-				                                                       StackOrder = SolbeTec.GUI.Gadgets.eStackOrder.Vertical,
+				                                                       StackOrder = SolbeTec.GUI.Gadgets.eStackOrder.TopToBottom,
 				                                                   };
 
 				SolbeTec.GUI.Gadgets.NumericTextBox ntbMoment = new SolbeTec.GUI.Gadgets.NumericTextBox

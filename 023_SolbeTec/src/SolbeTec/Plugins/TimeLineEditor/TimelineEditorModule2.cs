@@ -16,16 +16,13 @@ using SolbeTec.DnD;
 using SolbeTec.FileAPI;
 
 using CorePlugins.Attributes;
-using CorePlugins.Base.GUI;
-using SolbeTec.Plugins.CodeEditor2;
-using SolbeTec.Plugins.CodeEditor2.Model;
 
 namespace SolbeTec.Plugins.TimeLineEditor
 {
 	/// <summary>
 	/// The module class for the TimelineEditor module.
 	/// </summary>
-	[Module("Timeline Editor 2", "Allows you to edit timelines")]
+	[CorePlugins.Attributes.Module("Timeline Editor 2", "Allows you to edit timelines")]
 	public sealed class TimelineEditorModule2 : IProvideIDE, IDisposable, IShortcutContext
 	{
 		#region Properties
@@ -373,7 +370,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 					ConfirmDialog.ShowDialog("YesNoDialog",
 					(ConfirmDialog.eResult _result) =>  // callback
 					{
-						if (_result == ConfirmDialog.eResult.Ok)
+						if (_result == ConfirmDialog.eResult.OK)
 						{
 							// The moment already at the new step takes in the moved moment's
 							// event, and the moved moment is then dropped.
@@ -530,7 +527,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				tb.LocaliseTitle = locTitle;
 
 				var clientPanel = frame.FindGadget<ScrollPanel>("client_panel");
-				clientPanel.ScrollPanelFlags = eScrollPanelFlags.No_Scrolling_Ever;
+				clientPanel.ScrollPanelFlags = eScrollPanelFlags.None;
 
 				var closeBtn = frame.FindGadget<Button>("close_button");
 				closeBtn.RequestDisabled = true;
@@ -539,7 +536,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				{
 					Width = GUIMeasurement.Percentage(100), 
 					Height = GUIMeasurement.Percentage(100),
-					StackOrder = eStackOrder.Vertical
+					StackOrder = eStackOrder.TopToBottom
 				};
 
 				var ntbMoment = new NumericTextBox()

@@ -9,8 +9,6 @@ using SolbeTec.Utils;
 using SolbeTec.TextEditor;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.BuildSystem;
-using SolbeTec.Modules;
 using SolbeTec.Core.Utils.Preferences;
 
 namespace SolbeTec.Plugins.ObjectEditor.Gadgets
@@ -217,9 +215,9 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 			// gets focus.
 			if (Nodes != null && Nodes.Count > 0)
 			{
-				if (_key == Key.KEY_DOWN)
+				if (_key == Key.Down)
 					newSelectNode = Nodes.First();
-				else if (_key == Key.KEY_UP)
+				else if (_key == Key.Up)
 					newSelectNode = Nodes.Last();
 
 				if (newSelectNode != null)
@@ -978,7 +976,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 					string path = null;
 
 					eventImage2.RequestDisabled = false;
-					eventImage2.Width = new GUI.GUIMeasurement(eventImage.Width.ToPixels(eventImage), GUI.eGUIMeasurementMode.NativePixels);
+					eventImage2.Width = new GUI.GUIMeasurement(eventImage.Width.ToPixels(eventImage), GUI.eGUIMeasurementMode.Pixel);
 
 					GMObject collisionTypeObj = ev.collisionObjectId;
 					if (collisionTypeObj != null)

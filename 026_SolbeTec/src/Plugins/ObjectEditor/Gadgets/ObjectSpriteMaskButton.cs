@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
                 {
                     this.m_defaultColour = this.Colour_Up;
                 }
-                this.Colour_Up = new Colour(eColour.Yellow);
+                this.Colour_Up = Colour.Yellow;
                 this.DirtyLayout();
             }
         }

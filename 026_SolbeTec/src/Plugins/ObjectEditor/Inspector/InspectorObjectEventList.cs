@@ -10,7 +10,7 @@ using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.Utils.SearchReplace;
+using static SolbeTec.Utils.SearchReplace;
 using SolbeTec.Plugins.ObjectEditor.Gadgets;
 
 #endregion
@@ -193,7 +193,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Inspector {
                         m_readOnlyLabel = new Label { StyleName = "ins_events_readonly_label" };
                         // The label gets its own header column the first time only; later
                         // deactivations reuse it.
-                        m_headerStack.InsertColumn( 2, new GridLayout( 1, eGridLayoutMode.Absolute ) );
+                        m_headerStack.InsertColumn( 2, new GridLayout( 1, eGridLayoutMode.Pixel ) );
                         m_headerStack.AddChildGadget( m_readOnlyLabel, 0, 2, 1, 1 );
                     }
                 }

@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Inspector {
                 List<IGadget> topgadget = m_module.Package.WindowManager.CreateLayout( "ObjectEditor_PhysicsShapeWindow" );
                 retWin = ( topgadget != null && topgadget.Count > 0 ) ? topgadget[0] as Window : null;
                 if( retWin != null ) {
-                    winIFace.AddWindow( retWin, showMaxedOut: false, setFocus: false );
+                    winIFace.AddWindow( retWin );
                     winIFace.SetFocus( retWin, true, true, false );
                     // The editor is bound to the window when it is built, so no reference to it is
                     // kept here.

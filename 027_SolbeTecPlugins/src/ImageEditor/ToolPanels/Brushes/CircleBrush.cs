@@ -2,14 +2,10 @@ using System;
 
 using SolbeTec;
 using SolbeTec.Plugins.ImageEditor.Data;
-using SolbeTec.Plugins.ImageEditor.Resources;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Plugins;
 
 using SolbeTec.Resources;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Rendering;
-using SolbeTec.Plugins.ImageEditor.ToolPanels.Tools;
 
 namespace SolbeTec.Plugins.ImageEditor.ToolPanels.Brushes
 {

@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using SolbeTec;
-using SolbeTec.Core.FileIO;
-using SolbeTec.Core.Plugins;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.ImageEditor.Data;
-using SolbeTec.Plugins.ImageEditor.Resources;
 
 using SolbeTec.Resources;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Rendering;
-using SolbeTec.Plugins.ImageEditor.ToolPanels.Tools;
 
 namespace SolbeTec.Plugins.ImageEditor.ToolPanels.Brushes
 {

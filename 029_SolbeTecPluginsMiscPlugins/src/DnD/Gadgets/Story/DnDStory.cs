@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story {
 			WorkspaceGrid = _module.WorkspaceArea;
 
 			StyleName            = "dnd_story";
-			ScrollPanelFlags = eScrollPanelFlags.VerticalBarAutoHide;
+			ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
 
 			Entries.CollectionChanged += EntriesChanged;
 			OnRender.DoEveryTime(RenderEntries);

@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story
 			m_workspace = _workspace;
 
 			HandleMouseEvents = true;
-			Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Percent);
+			Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Percentage);
 			StyleName = "dnd_story_entry";
 			IndentLevel = 0;
 			NodeWindow = _nodeWindow;

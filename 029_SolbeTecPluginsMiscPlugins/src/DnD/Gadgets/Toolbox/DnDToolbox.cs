@@ -349,7 +349,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                     // saving, so layouts move between locales.
                     if (vertScroll != null && float.TryParse(vertScroll.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out scroll))
                     {
-                        m_actionsOuterPanel.Scroll(eGUIDirection.VERTICAL, scroll);
+                        m_actionsOuterPanel.Scroll(eGUIDirection.Vertical, scroll);
                     }
                 }
             }
@@ -606,7 +606,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             float mod = Math.Max(0, m_actionsOuterPanel.VerticalScrollValue - (m_actionsOuterPanel.AbsoluteClipRect.top - _cursor.y) * ScrollSpeedModifier);
             if (_cursor.y < m_actionsOuterPanel.AbsoluteClipRect.top)
             {
-                m_actionsOuterPanel.Scroll(eGUIDirection.VERTICAL, mod);
+                m_actionsOuterPanel.Scroll(eGUIDirection.Vertical, mod);
                 return true;
             }
             return false;
@@ -625,7 +625,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             float mod = Math.Min(val, m_actionsOuterPanel.VerticalScrollValue + (_cursor.y - m_actionsOuterPanel.AbsoluteClipRect.bottom) * ScrollSpeedModifier);
             if (_cursor.y > m_actionsOuterPanel.AbsoluteClipRect.bottom)
             {
-                m_actionsOuterPanel.Scroll(eGUIDirection.VERTICAL, mod);
+                m_actionsOuterPanel.Scroll(eGUIDirection.Vertical, mod);
                 return true;
             }
             return false;

@@ -301,7 +301,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
                 // The new window is placed over the content area of the workspace holding the
                 // source, or gets a null rect when there is no such panel.
                 rect rect = (work != null && work.TabPanel != null) ? work.TabPanel.AbsoluteContentRect : null;
-                docWindow = new DocumentWindow(eWindowFlags.Resizable | eWindowFlags.SaveState | eWindowFlags.ChainLink | eWindowFlags.Default, rect, false);
+                docWindow = new DocumentWindow(eWindowFlags.ResizeButton | eWindowFlags.SaveState | eWindowFlags.ChainLink | eWindowFlags.Default, rect, false);
                 // Clearing firstWindow marks the window as new, so it gets linked into the chain
                 // below; a reused chained window is already linked.
                 firstWindow = null;

@@ -1,4 +1,4 @@
-namespace SolbeTec.Plugins.CorePlugins.Extensions;
+namespace SolbeTec.Plugins.MiscPlugins.Extensions;
 
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;

@@ -1,4 +1,4 @@
-namespace SolbeTec.Plugins.CorePlugins.Extensions;
+namespace SolbeTec.Plugins.MiscPlugins.Extensions;
 
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -43,7 +43,7 @@ class ConstantPropsWindow : BasePropsWindow
         // The pane closes itself when the file it shows is deleted.
         DeleteEventCallback onDelete = (object _obj) =>
         {
-            m_window.Close(eWindowCloseReason.NoReason);
+            m_window.Close(eWindowCloseReason.Cancel);
         };
         m_fileController.StartWatchingForChange(onChange);
         m_fileController.OnDeleted += onDelete;

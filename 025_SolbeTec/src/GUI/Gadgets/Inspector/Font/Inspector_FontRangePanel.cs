@@ -251,7 +251,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				MinWidth = new GUIMeasurement(280.0f, eGUIMeasurementMode.DPI_PIXEL),
 				Left = GUIMeasurement.NativePixels(0.0f),
 				GridColumnLayout = new[] {
-					new GridLayout(94.0f, eGridLayoutMode.PIXEL),
+					new GridLayout(94.0f, eGridLayoutMode.Pixel),
 					new GridLayout(1.0f, eGridLayoutMode.STRETCH)
 				},
 				GridRowLayout = Enumerable.Repeat(new GridLayout(1.0f, eGridLayoutMode.CONTENT), ranges.Count).ToArray()
@@ -567,13 +567,13 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				if(cellRow < topCell) {
 					// extra 1 to get top of container to be an empty row above as well (allows for margins etc, and getting 'set row' into view)
 					float newScrollPos = Math.Max(cellRow - 1, 0) * cellHeight;
-					m_glyphPanel.Scroll(eGUIDirection.VERTICAL, newScrollPos);
+					m_glyphPanel.Scroll(eGUIDirection.Vertical, newScrollPos);
 				} else if(cellRow > bottomCell) {
 					// this places the cell *on top* of the next row so it is not 'bound' against the clip region and will scroll into view
 					// we start off adding 1 so it's padded by cellheight above (2 rows) and and the end the remainder pads it so it's 1 cell height
 					// at the bottom
 					float newScrollPos = Math.Max((cellRow + 2) * cellHeight - clientAreaHeight, 0);
-					m_glyphPanel.Scroll(eGUIDirection.VERTICAL, newScrollPos);
+					m_glyphPanel.Scroll(eGUIDirection.Vertical, newScrollPos);
 				}
 
 				m_focusCell = charIndex;

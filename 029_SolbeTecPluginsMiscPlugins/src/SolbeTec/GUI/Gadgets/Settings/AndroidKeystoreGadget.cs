@@ -13,10 +13,8 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Windows;
 using SolbeTec.Plugins.MiscPlugins.Build;
 using SolbeTec.Resources;
-using NORVIROCodeEditor;
 using static SolbeTec.GUI.Layout.LayoutManager;
 
 namespace SolbeTec.GUI.Gadgets.Settings

@@ -459,7 +459,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             
             if (atLeastOneActive == false) {
                 if (m_warning != null && m_warning.Destroyed == false) {
-                    m_warning.Close(eWindowCloseReason.INVALID_PARAM);
+                    m_warning.Close(eWindowCloseReason.Cancel);
                 }
                 m_warning = MessageDialog.ShowWarning("PlatformImage_NoFileSelectedTitle", "PlatformImage_NoFileSelectedMessage");              
                 return;
