@@ -160,7 +160,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
             // Dropping inside a group makes the group the new parent; any other location, or
             // dropping on a room, uses this node's parent, which is null at the top level.
-            GMRoomOrderNode parentNode = ( RoomOrderNode.IsGroupNode && _dropLocation == FastAssetTree.eDropLocation.Inside ) ? RoomOrderNode : RoomOrderNode.parent;
+            GMRoomOrderNode parentNode = ( RoomOrderNode.IsGroupNode && _dropLocation == FastAssetTree.eDropLocation.Into ) ? RoomOrderNode : RoomOrderNode.parent;
             // Can't drag below self or child
             for ( GMRoomOrderNode node = parentNode; node != null; node = node.parent )
             {
@@ -175,7 +175,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 GMProject project = m_assetBrowser.Project;
 
                 int childIdx = -1;
-                if ( _dropLocation != FastAssetTree.eDropLocation.Inside )
+                if ( _dropLocation != FastAssetTree.eDropLocation.Into )
                 {
                     // With no parent the index is looked up in the project's top-level list.
                     // Dropping inside leaves -1, which is passed straight to MoveRoomOrder.

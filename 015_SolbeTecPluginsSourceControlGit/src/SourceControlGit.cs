@@ -380,7 +380,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 			SetMenuState();
 
 			// Kept so the next ResetMenu can remove this menu.
-			m_menuId = menu.MenuBarEntryID.Name;
+			m_menuId = menu.MenuBarEntryID;
 			m_ide.WindowManager.RegisterStaticMenu(menu);
 		}
 
@@ -673,7 +673,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 		private static string[] m_errorMessageOptions = null;
 		private static bool m_errorWarning = false;
 		private static bool m_errorSuccess = false;
-		private static WeakEventStruct<OnCloseDelegate> m_OnErrorCloseComplete = new WeakEventStruct<OnCloseDelegate>();
+		private static WeakEventStruct<Window.OnCloseDelegate> m_OnErrorCloseComplete = new WeakEventStruct<Window.OnCloseDelegate>();
 		private static bool m_retryRevertRevision = false;
 		private static bool m_retryRevertFiles = false;
 		private static string m_retryRevisionString = string.Empty;

@@ -733,7 +733,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                                 label
                             };
                             GridLayout[] staged_grid = new GridLayout[] {
-                                new GridLayout(100f, eGridLayoutMode.max_unused)
+                                new GridLayout(100f, eGridLayoutMode.RemainderProportion)
                             };
                             var row = m_staged.AddRow(staged_row, staged_grid);
                             // The tag holds the item path; double-clicking a row opens a diff for
@@ -775,7 +775,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                                 label
                             };
                             GridLayout[] unstaged_grid = new GridLayout[] {
-                                new GridLayout(100f, eGridLayoutMode.max_unused)
+                                new GridLayout(100f, eGridLayoutMode.RemainderProportion)
                             };
                             var row = m_unstaged.AddRow(unstaged_row, unstaged_grid);
                             // Only unstaged rows get the revert and delete menu, which acts on the

@@ -11,7 +11,6 @@ using Window = SolbeTec.GUI.Gadgets.Window;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
-using EventSystem = SolbeTec.Core.Events.EventSystem;
 using Action = System.Action;
 
 namespace SolbeTec.Plugins.SourceControlGit;

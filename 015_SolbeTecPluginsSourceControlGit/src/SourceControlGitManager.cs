@@ -89,7 +89,7 @@ namespace SolbeTec.Plugins.SourceControlGit
     {
       get
       {
-        string curPath = MacroExpansion.Expand("${project_dir}").PlatformSafePath();
+        string curPath = SolbeTec.FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand("${project_dir}"));
         string origPath = curPath;
 
         // The found repository is cached. It is cleared only by OnProjectClosed, so a .git created
@@ -212,7 +212,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
     public void AddToProjectLoaded()
     {
-      OnProjectLoaded.DoOnce((ProjectLoadedMessage projectLoadedMessage) =>
+      IDE.OnProjectLoaded.DoOnce((IDE.ProjectLoadedMessage projectLoadedMessage) =>
       {
         ListenToMainOptions();
       });
@@ -402,7 +402,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
           if(this._cleanFiles.Any())
           {
-            Command.execute("update_source_control_status", SourceControl.FileStatus.NotControlled, this._cleanFiles);
+            Command.execute("update_source_control_status", SourceControl.FileStatus.Clean, this._cleanFiles);
           }
           if(_dirtyFiles.Any())
           {
@@ -427,7 +427,7 @@ namespace SolbeTec.Plugins.SourceControlGit
     {
       // init runs in the project folder given explicitly, because _repoPath is not known yet. The
       // later add and commit then find the new .git.
-      bool execResult = ExecuteGitCommand("init", MacroExpansion.Expand("${project_dir}").PlatformSafePath());
+      bool execResult = ExecuteGitCommand("init", SolbeTec.FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand("${project_dir}")));
       execResult &= ExecuteGitCommand("add -A");
       execResult &= ExecuteGitCommand("commit -m \"GameMaker repository created.\"");
 
@@ -474,10 +474,10 @@ namespace SolbeTec.Plugins.SourceControlGit
     {
       try
       {
-        var exists = SolbeTec.FileAPI.FileSystem.DirectoryExists(RalvoVel.Combine(MacroExpansion.Expand("${project_dir}"), ".git").PlatformSafePath()).wait();
+        var exists = SolbeTec.FileAPI.FileSystem.DirectoryExists(SolbeTec.FileAPI.FileSystem.PlatformSafePath(RalvoVel.Combine(MacroExpansion.Expand("${project_dir}"), ".git"))).wait();
         if (exists == FileError.NoError)
         {
-          SolbeTec.FileAPI.FileSystem.DeleteDirectory(RalvoVel.Combine(MacroExpansion.Expand("${project_dir}"), ".git").PlatformSafePath()).wait();
+          SolbeTec.FileAPI.FileSystem.DeleteDirectory(SolbeTec.FileAPI.FileSystem.PlatformSafePath(RalvoVel.Combine(MacroExpansion.Expand("${project_dir}"), ".git")), null, null, 0, null).wait();
         }
 
         WindowManager.OnPostLayout.DoOnce(delegate
@@ -744,7 +744,7 @@ namespace SolbeTec.Plugins.SourceControlGit
       if(SolbeTec.FileAPI.FileSystem.FileExists(Preferences.DiffToolPathOptionsSetting.Path).wait() == FileError.NoError)
       {
         string baseTmpFile = MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", RalvoVel.GetFileName(filename) + ".old"));
-        string currentFile = RalvoVel.Combine(_repoPath, filename).PlatformSafePath();
+        string currentFile = SolbeTec.FileAPI.FileSystem.PlatformSafePath(RalvoVel.Combine(_repoPath, filename));
         // The macros must be set before the Options string is expanded below, so ${scm_base} and
         // ${scm_theirs} resolve to the old copy and the working file.
         SetDiffMacros(baseTmpFile, currentFile);
@@ -862,7 +862,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
       if(String.IsNullOrEmpty(workingDirectory))
       {
-        workingDirectory = MacroExpansion.Expand(_repoPath).PlatformSafePath();
+        workingDirectory = SolbeTec.FileAPI.FileSystem.PlatformSafePath(MacroExpansion.Expand(_repoPath));
       }
 
       output = string.Empty;
@@ -872,7 +872,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
       // When the configured executable is "xcrun git", xcrun is launched with git prepended to the
       // arguments.
-      if (Platform.OSType == eOSType.OSX && (app.ToLowerInvariant() == "xcrun git".ToLowerInvariant()))
+      if (global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS && (app.ToLowerInvariant() == "xcrun git".ToLowerInvariant()))
       {
         app = "xcrun";
         args = $"git {command}";

@@ -26,7 +26,7 @@ class GMShader_MenuExtension : IAssetMenuExtension
             // needs it. When both platforms are allowed, it appears twice.
             var shaderTypes = new List<eShaderType>
             {
-                eShaderType.GLSL_ES,
+                eShaderType.GLSLES,
                 eShaderType.GLSL,
                 eShaderType.HLSL11,
             };

@@ -1,7 +1,6 @@
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE.Gadgets;
 using SolbeTec.Resources;
 using Graphics;
 using System;

@@ -59,7 +59,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 			m_WarningMessage = m_IsMergeTool ? "sourcecontrolgit_nomergetool" : "sourcecontrolgit_nodifftool";
 			
 			LayoutID layoutId = LayoutManager.RetrieveLayoutID(GadgetLayoutName);
-			LayoutInstance instance = LayoutManager.RetrieveLayout(layoutId);
+			var instance = LayoutManager.RetrieveLayout(layoutId);
 			AddLayout(instance, null);
 
 			OptionsLayoutCreated();
@@ -93,7 +93,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 					// A .app bundle chosen on platform type 1 becomes its executable, e.g.
 					// "/Applications/Meld.app" turns into
 					// "/Applications/Meld.app/Contents/MacOS/Meld", before options are matched.
-					if (value.EndsWith(".app", System.StringComparison.InvariantCultureIgnoreCase) && Core.CoreOS.System.Platform.OSType == 1)
+					if (value.EndsWith(".app", System.StringComparison.InvariantCultureIgnoreCase) && global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
 					{
 						m_FileInputGadget.Text = value + "/Contents/MacOS/" + RalvoVel.GetFileNameWithoutExtension(value);
 					}

@@ -187,7 +187,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			if (targetImage == null)
 				return null;
 
-			int layerIndex = _editor.ImageManager.GetLayerIndex(m_layer);
+			int layerIndex = _editor.ImageManager.GetLayerIndex(m_layer, false);
 			if (layerIndex >= 0)
 			{
 				Bitmap32 target = targetImage.GetLayerBitmap(layerIndex);

@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.IDE.Common;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build {
 	[DataContract]

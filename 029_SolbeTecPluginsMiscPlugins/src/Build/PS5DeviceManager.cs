@@ -3,7 +3,6 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.IDE.Misc;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.User;

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec;
-using SolbeTec.IDE.Controls.Tabbed;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {

@@ -221,7 +221,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             newLabel.Tag = m_parentController;
 
             GUIBase[] sublabels = new GUIBase[] { newLabel, };
-            GridLayout[] layout = new GridLayout[] { new GridLayout(100.0f, eGridLayoutMode.PERCENT), };
+            GridLayout[] layout = new GridLayout[] { new GridLayout(100.0f, eGridLayoutMode.Percentage), };
 
             TableRow newEntry = m_propPermissions.AddRow(sublabels, layout);
 

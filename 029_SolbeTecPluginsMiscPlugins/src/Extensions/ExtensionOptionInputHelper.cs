@@ -26,8 +26,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 case eExtensionOptionType.String:
                     _helper = new StringVariableHelper();
                     break;
-                case eExtensionOptionType.File:
-                case eExtensionOptionType.Folder:
+                case eExtensionOptionType.FilePath:
+                case eExtensionOptionType.FolderPath:
                     _helper = new PathVariableHelper();
                     break;
                 case eExtensionOptionType.Label:

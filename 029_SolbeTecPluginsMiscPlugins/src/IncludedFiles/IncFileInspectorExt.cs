@@ -4,7 +4,6 @@ using System.Linq;
 using SolbeTec.GUI;
 using SolbeTec.Inspector; // InspectorResourceExt
 using SolbeTec.Resources; // ResourcesHelper, ResourceBase, GMIncludedFile
-using SolbeTec.ViewCommand; // ViewCommand
 
 namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
 {

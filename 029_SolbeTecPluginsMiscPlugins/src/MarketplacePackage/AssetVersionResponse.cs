@@ -1,5 +1,4 @@
 using SolbeTec.Core;
-using SolbeTec.IDE.ViewModel;
 using SolbeTec.Resources;
 using SolbeTec.User;
 using SolbeTec.User.Marketplace;

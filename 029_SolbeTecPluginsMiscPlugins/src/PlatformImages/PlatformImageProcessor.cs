@@ -65,7 +65,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
           float sourceRatioY = (float)size.y / (float)_sourceHeight;
 
           // select the smallest scale to maintain the aspect ratio
-          scale = _generateType == eImageGenerationType.Fit ? Math.Min(sourceRatioX, sourceRatioY) : Math.Max(sourceRatioX, sourceRatioY);
+          scale = _generateType == eImageGenerationType.KeepAspectRatio ? Math.Min(sourceRatioX, sourceRatioY) : Math.Max(sourceRatioX, sourceRatioY);
           blitWidth = (int)Math.Floor(_sourceWidth * scale);
           blitHeight = (int)Math.Floor(_sourceHeight * scale);
           destOffsetX = (int)Math.Floor((size.x - blitWidth) * 0.5);

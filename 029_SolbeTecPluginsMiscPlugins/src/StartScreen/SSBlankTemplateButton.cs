@@ -23,7 +23,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         private Image m_icon = null;
         private Label m_buttonLabel = null;
 
-        public eTemplateType TemplateType { get; private set; } = eTemplateType.Undefined;
+        public eTemplateType TemplateType { get; private set; } = eTemplateType.None;
 
         public SSBlankTemplateButton(string _icon, string _label, eTemplateType _templateType) : base()
         {

@@ -62,7 +62,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			{
 				uploadResult = Scene.DrawImageFromFile(
 					m_imageFilePath, _contentArea,
-					Scene.eImageStretchAndAlignment.UNIFORM_SCALE_AND_ALIGN_MIDDLE, RendererTextureFlags.TEXTURE_STANDARD
+					Scene.eImageStretchAndAlignment.UNIFORM_SCALE_AND_ALIGN_MIDDLE, RendererTextureFlags.Linear
 				);
 			}
 

@@ -38,7 +38,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 				m_defaultImage = GUIStyle.ResolveGUIPath(value);
 				if (m_default != null)
 					m_default.Dispose();
-				m_default = TextureManager.Load(m_defaultImage, RendererTextureFlags.TEXTURE_STANDARD);
+				m_default = TextureManager.Load(m_defaultImage, RendererTextureFlags.Linear);
 			}
 		}
 
@@ -298,7 +298,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 				// arrived.
 				m_slideLoads++;
 				Texture tube = t.GetActualTexture();
-				tube.Filter = RendererTextureFlags.TEXTURE_STANDARD;
+				tube.Filter = RendererTextureFlags.Linear;
 				tube.ImageRef.OnLoad.DoOnce((ImageRef _img) =>
 				{
 					m_slideLoads--;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using SolbeTec.Plugins.CorePlugins.PluginManager;
 
 namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 {

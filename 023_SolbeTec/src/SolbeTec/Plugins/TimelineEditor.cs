@@ -18,7 +18,7 @@ namespace SolbeTec.Plugins
 {
 	namespace TimeLineEditor
 	{
-		public sealed class EntryPoint : IPlugin
+		public sealed class EntryPoint : CorePlugins.IPlugin
 		{
 			public string Name
 			{
@@ -239,7 +239,7 @@ namespace SolbeTec.Plugins
 			{
 				// Files associated with the script are queued for deletion first, including those
 				// of the master script, because after a merge only the script text itself is kept.
-				foreach (var vEnumerator in DnDManager.GetAssociatedFiles(_filename))
+				foreach (var vEnumerator in DnDManager.GetAssociatedFiles(_filename, null))
 				{
 					action.DeleteFile(vEnumerator.Key);
 				}

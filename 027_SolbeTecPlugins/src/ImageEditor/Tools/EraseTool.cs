@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
                 // repeatedly.
                 m_BrushTex.Dispose();
             }
-            m_BrushTex = TextureManager.Create(image, global::Core.CoreOS.Graphics.RendererTextureFlags.Standard);
+            m_BrushTex = TextureManager.Create(image, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear);
         }
         public override EditResult MouseInputOver(float _px, float _py, object _params = null)
         {

@@ -17,7 +17,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     {
         DataGrid m_dataGrid = null;
         ViewTypeMenu m_viewTypeMenu = null;
-        VarContext m_context = new VarContext(VarContext.eType.ALL_INSTANCES);
+        VarContext m_context = new VarContext(VarContext.eType.AllInstances);
 
         public Debugger_AllInstancesView()
         {

@@ -17,7 +17,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 	{
 		private DataGrid m_dataGrid;
 		private ViewTypeMenu m_viewTypeMenu;
-		private Debugger.VarContext m_context = new Debugger.VarContext(Debugger.VarContext.eType.kVCNone);
+		private Debugger.VarContext m_context = new Debugger.VarContext(Debugger.VarContext.eType.Global);
 
 		public Debugger_GlobalsView()
 		{

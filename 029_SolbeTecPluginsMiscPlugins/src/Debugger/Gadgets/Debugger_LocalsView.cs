@@ -17,7 +17,7 @@ internal class Debugger_LocalsView : GUIBase, IGadget, IDebugView
 {
     private DataGrid m_dataGrid;
     private ViewTypeMenu m_viewTypeMenu;
-    private VarContext m_context = new VarContext(VarContext.eType.Locals);
+    private VarContext m_context = new VarContext(VarContext.eType.Local);
 
     public Debugger_LocalsView()
     {

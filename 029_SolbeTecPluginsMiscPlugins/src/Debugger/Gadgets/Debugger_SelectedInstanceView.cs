@@ -19,7 +19,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     internal class Debugger_SelectedInstanceView : GUIBase, IGadget, IDebugView
     {
         private DataGrid m_dataGrid;
-        private VarContext m_context = new VarContext(VarContext.eType.Selected);
+        private VarContext m_context = new VarContext(VarContext.eType.SelectedInstance);
         private ViewTypeMenu m_viewTypeMenu;
 
 

@@ -38,8 +38,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         public Debugger_Toolbar()
         {
             ScrollPanelFlags =
-                eScrollPanelFlags.HIDE_VERTICAL_SCROLL |
-                eScrollPanelFlags.HIDE_HORIZONTAL_SCROLL;
+                eScrollPanelFlags.None |
+                eScrollPanelFlags.None;
 
             // These handlers are removed again in Destroy; keep both lists in step or a destroyed
             // toolbar keeps receiving events.

@@ -181,7 +181,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             // The tag window is closed with the popup so it does not outlive it.
             if (m_tagWindow != null)
             {
-                m_tagWindow.Close(GUI.Gadgets.eWindowCloseReason.Programmatically);
+                m_tagWindow.Close(GUI.Gadgets.eWindowCloseReason.Cancel);
             }
 
             base.Destroy();

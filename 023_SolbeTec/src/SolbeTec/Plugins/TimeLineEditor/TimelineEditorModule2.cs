@@ -14,6 +14,7 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.DnD;
 using SolbeTec.FileAPI;
+using SolbeTec.TextEditor2;
 
 using CorePlugins.Attributes;
 
@@ -422,7 +423,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 
 						// Delete any files associated with the new path
 						sca.DeleteFile(newFullPath);
-						foreach (var file in DnDManager.GetAssociatedFiles(newFullPath))
+						foreach (var file in DnDManager.GetAssociatedFiles(newFullPath, null))
 						{
 							sca.DeleteFile(file.Key);
 						}
@@ -546,7 +547,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 					MarginTop = GUIMeasurement.DpiPixels(4), 
 					MarginBottom = GUIMeasurement.DpiPixels(4),
 					Width = GUIMeasurement.Percentage(100),
-					InputType = eNumericInputType.UInt,
+					InputType = eNumericInputType.Integer,
 					MinValue = 0,
 					MaxValue = float.MaxValue,
 					TextBoxHasButtons = true,

@@ -15,8 +15,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
     [SettingsGadget(ePrefType.eprType_Int, typeof(AndroidBuildToolsVersionGadget))]
     public class AndroidBuildToolsVersionGadget : Grid, ISettingsGadget
     {
-        public WeakEvent<InputValueChanged> OnValueChanged { get; } = new WeakEvent<InputValueChanged>();
-        public WeakEvent<InputValueChanged> OnForceSave { get; } = new WeakEvent<InputValueChanged>();
+        public ref SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;
+        private SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> m_onValueChanged = new();
+        public ref SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> OnForceSave => ref m_onForceSave;
+        private SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> m_onForceSave = new();
 
         private bool m_settings;
         private ComboBox m_versionToUse;
