@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.Resources;
 using SolbeTec.Core;
 using SolbeTec.FileAPI;
@@ -16,7 +16,7 @@ using SolbeTec.Plugins.SourceControlGit.Preferences;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-	[CorePlugins.Attributes.Module("GIT Source Control", "Handles all GIT source control actions")]
+	[global::CorePlugins.Attributes.Module("GIT Source Control", "Handles all GIT source control actions")]
 	public class SourceControlGit : IProvideIDE, IDisposable, IShortcutContext
 	{
 		// Exposed statically, so that the GIT clone can use these, and to enable the GIT commit to know about the project which triggered it

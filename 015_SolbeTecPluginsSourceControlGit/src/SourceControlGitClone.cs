@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.Core;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -10,7 +10,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-	[CorePlugins.Attributes.Module("GIT Clone", "Clones a GIT repository")]
+	[global::CorePlugins.Attributes.Module("GIT Clone", "Clones a GIT repository")]
 	public class SourceControlGitClone : IProvideIDE, IDisposable, IShortcutContext
 	{
 		private ModulePackage m_ide;

@@ -1,4 +1,4 @@
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
@@ -9,7 +9,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-    [CorePlugins.Attributes.Module("GIT Commit", "Commit changes to a GIT repository")]
+    [global::CorePlugins.Attributes.Module("GIT Commit", "Commit changes to a GIT repository")]
     public class SourceControlGitCommit : IProvideIDE, System.IDisposable, IShortcutContext
     {
         /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Core.Utils.SourceControl;
@@ -13,7 +13,7 @@ using SolbeTec.TextEditor;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-    [CorePlugins.Attributes.Module("GIT Conflicts", "Handle conflicts with a GIT repository")]
+    [global::CorePlugins.Attributes.Module("GIT Conflicts", "Handle conflicts with a GIT repository")]
     public class SourceControlGitConflicts : IProvideIDE, IDisposable, IShortcutContext
     {
         ModulePackage m_ide = null;

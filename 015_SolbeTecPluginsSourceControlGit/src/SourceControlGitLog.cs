@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -15,7 +15,7 @@ using Action = System.Action;
 
 namespace SolbeTec.Plugins.SourceControlGit;
 
-[CorePlugins.Attributes.Module("GIT Log", "Shows the GIT repository log")]
+[global::CorePlugins.Attributes.Module("GIT Log", "Shows the GIT repository log")]
 public class SourceControlGitLog : IProvideIDE, IDisposable, IShortcutContext
 {
     private const int ITEM_COUNT = 100;

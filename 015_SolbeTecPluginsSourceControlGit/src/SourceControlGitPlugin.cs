@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using CorePlugins;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets.Settings;
 using SolbeTec.Plugins.SourceControlGit.Preferences;
@@ -11,7 +11,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 	/// Registers the Git commands and the tool-path preference type; Unload removes only the
 	/// preference type.
 	/// </summary>
-	public class SourceControlGitPlugin : CorePlugins.IPlugin
+	public class SourceControlGitPlugin : global::CorePlugins.IPlugin
 	{
 		public string Name
 		{

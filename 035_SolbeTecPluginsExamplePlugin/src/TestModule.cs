@@ -3,11 +3,11 @@ using System;
 using SolbeTec.GUI;
 using SolbeTec.Plugins;
 using SolbeTec.Core.Utils;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ExamplePlugin
 {
-    [CorePlugins.Attributes.Module("Test module", "Example module")]
+    [global::CorePlugins.Attributes.Module("Test module", "Example module")]
 
     //This is the actual module, we must inherit from IModule and IDisposable
     public class TestModule : IModule, IDisposable

@@ -2,12 +2,12 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Plugins;
 using SolbeTec.GUI;
 using System.Collections.Generic;
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ExamplePlugin
 {
     //This tells Project Zeus that we are a plugin to load
-    public class TestPlugin : CorePlugins.IPlugin
+    public class TestPlugin : global::CorePlugins.IPlugin
     {
         public string Name { get { return "TestPackage"; } }
 
