@@ -9,7 +9,7 @@ namespace SolbeTec.Resources
 {
     [System.Runtime.Serialization.DataContract]
     [InspectableLayout(FillLayout = true)]
-    public class GMScript : ResourceBase
+    public class GMScript : ResourceBase, IProvideText
     {
         [System.Runtime.Serialization.DataMember]
         [InspectableIgnore]
@@ -41,6 +41,12 @@ namespace SolbeTec.Resources
         /// "scr_a.js" when isEcma is set.
         /// </summary>
         public string GetScriptPath(string _name = null) => (_name ?? name ?? string.Empty) + (project.isEcma ? ".js" : ".gml");
+        /// <summary>The script's one source file, shown under the script's name; it has no document commands.</summary>
+        public IReadOnlyList<DocumentLink> DocumentLinks => new[] { new DocumentLink(this, () => ScriptPath, name, Array.Empty<object>(), true, null) };
+        public string? CreateNewDocumentCommand => null;
+        public string? DeleteDocumentCommand => null;
+        public string? DocumentContextMenuCommand => null;
+        public string? DocumentLinksSourceProperty => null;
         /// <summary>
         /// The layout file name appends ".dnd" to the full script file name, e.g. "scr_a.gml.dnd".
         /// </summary>

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Core.CoreOS.Input;
+using SolbeTec.Core.Utils.Preferences;
+using Graphics.Text;
+using SolbeTec.GUI.Gadgets.TextEditor2;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.TextEditor2.TextMate;
+using SolbeTec.Utils;
+using Xunit;
+
+namespace SolbeTec.Tests.TextEditor
+{
+	[Collection("CoreOS SDL")]
+	public class CodeEditor2Tests
+	{
+		/// <summary>
+		/// Stand-in for the bookmark module (a plugin module not in the build): the editor tells it of
+		/// each edit; there are no bookmarks.
+		/// </summary>
+		private sealed class NoBookmarks : IBookmarkManager
+		{
+			public event Action OnBookmarksChanged { add { } remove { } }
+			public void UnsetBookmark(Bookmark bookmark) { }
+			public List<DocumentBookmark> GetDocumentBookmarks(ResourceBase _doc) => new List<DocumentBookmark>();
+			public IReadOnlyList<Document2Bookmark> GetDocument2Bookmarks(ResourceBase _doc) => Array.Empty<Document2Bookmark>();
+			public void UpdateDocument2(ResourceBase doc, int startLine, int endLine, string text) { }
+			public void ApplyActiveBookmarks<T>(SolbeTec.GUI.Gadgets.Window _window, Func<Bookmark, bool> _compare) where T : Bookmark { }
+		}
+
+		private const string Theme = @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<plist version=""1.0""><dict><key>name</key><string>Tests Plain</string><key>settings</key><array>
+<dict><key>settings</key><dict><key>background</key><string>#1E1E1E</string><key>foreground</key><string>#DDDDDD</string></dict></dict>
+</array></dict></plist>";
+
+		/// <summary>The code editor set up as at start-up, once per process.</summary>
+		private static void SetUpCodeEditor(string _dir)
+		{
+			if (TextEditorPanel.Options != null)
+				return;
+			HbFontManager.Initialize();
+			HbFontManager.SetDefaultFont("DejaVu Sans");
+			// the built-in themes are data files the repository lacks: a plain theme stands as the default
+			string theme = Path.Combine(_dir, "plain.tmTheme");
+			File.WriteAllText(theme, Theme);
+			typeof(TextMateThemeManager).GetProperty(nameof(TextMateThemeManager.Default)).SetValue(null, TextMateTheme.FromFile(theme));
+			TextEditorPanel.Initialize();
+			Command.execute("onPluginsLoaded");
+		}
+
+		[Fact]
+		public void Typing_into_a_script_and_undoing_gives_its_text_back()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the undo key, as the editor's hotkey file gives it
+			var undo = new HotkeyCollection("Code editor tests", new Hotkey("Undo", "Undo", new[] { new HotkeyCombo(Key.Z, KeyModifiers.LeftControl) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(undo);
+			IBookmarkManager bookmarks = SolbeTec.IDE.BookmarkManager;
+			SolbeTec.IDE.BookmarkManager ??= new NoBookmarks();
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				Assert.NotNull(panel);
+				// a click in the text gives it the focus
+				desk.Click(panel);
+				Assert.Same(panel, desk.Manager.ActiveGadget);
+				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
+
+				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+				foreach (char c in "jump();")
+					desk.Manager.HandleKeyPressed(c);
+				Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
+				Assert.Equal((2, 8), (panel.Cursor.Line, panel.Cursor.Column));
+
+				// Ctrl+Z as the keyboard manager passes it on: to the shortcut state, then the focused gadget
+				KeyboardShortcutManager.ClearState();
+				KeyboardShortcutManager.KeyDown(Key.Z, KeyModifiers.LeftControl, false);
+				Assert.True(desk.Manager.HandleKeyDown(Key.Z, default, KeyModifiers.LeftControl, false));
+				KeyboardShortcutManager.KeyUp(Key.Z, KeyModifiers.None);
+				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
+				Assert.Equal((2, 1), (panel.Cursor.Line, panel.Cursor.Column));
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = bookmarks;
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(undo);
+				KeyboardShortcutManager.ClearState();
+			}
+		}
+	}
+}
