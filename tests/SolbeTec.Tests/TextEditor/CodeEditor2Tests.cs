@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using Graphics.Text;
 using SolbeTec.GUI.Gadgets.TextEditor2;
@@ -48,9 +49,14 @@ namespace SolbeTec.Tests.TextEditor
 			// the built-in themes are data files the repository lacks: a plain theme stands as the default
 			string theme = Path.Combine(_dir, "plain.tmTheme");
 			File.WriteAllText(theme, Theme);
+			// the user's themes are looked for under the user's folder
+			MacroExpansion.Add("user_directory", _dir);
 			typeof(TextMateThemeManager).GetProperty(nameof(TextMateThemeManager.Default)).SetValue(null, TextMateTheme.FromFile(theme));
 			TextEditorPanel.Initialize();
 			Command.execute("onPluginsLoaded");
+			// a change of user reloads the user's themes from disk; other tests change the user while
+			// there is no file system, which the program never does
+			SolbeTec.IDE.OnUserChanged.Remove(TextMateThemeManager.Refresh);
 		}
 
 		[Fact]
