@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CorePlugins.Attributes;
-using Core.OSService;
+using global::CorePlugins.Attributes;
 using SolbeTec.Resources;
-using Core.CoreService;
 using SolbeTec.Core;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils;
@@ -18,7 +16,7 @@ using SolbeTec.Plugins.SourceControlGit.Preferences;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-	[Module("GIT Source Control", "Handles all GIT source control actions")]
+	[global::CorePlugins.Attributes.Module("GIT Source Control", "Handles all GIT source control actions")]
 	public class SourceControlGit : IProvideIDE, IDisposable, IShortcutContext
 	{
 		// Exposed statically, so that the GIT clone can use these, and to enable the GIT commit to know about the project which triggered it
@@ -320,7 +318,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 						"YesNoDialog",
 						delegate (ConfirmDialog.eResult _res)
 						{
-							if (_res == ConfirmDialog.eResult.YES)
+							if (_res == ConfirmDialog.eResult.Yes)
 							{
 								SourceControlAction action = new SourceControlAction("Git: Revert Revision");
 								action.RevertRevision(m_retryRevisionString, m_retryRevisionPaths);
@@ -344,7 +342,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 						"YesNoDialog",
 						delegate (ConfirmDialog.eResult _res)
 						{
-							if (_res == ConfirmDialog.eResult.YES)
+							if (_res == ConfirmDialog.eResult.Yes)
 							{
 								SourceControlAction action = new SourceControlAction("Git: Revert Files");
 								// Uses m_retryRevisionPaths, the same list the revision retry
@@ -382,7 +380,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 			SetMenuState();
 
 			// Kept so the next ResetMenu can remove this menu.
-			m_menuId = menu.MenuBarEntryID.Name;
+			m_menuId = menu.MenuBarEntryID;
 			m_ide.WindowManager.RegisterStaticMenu(menu);
 		}
 
@@ -675,7 +673,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 		private static string[] m_errorMessageOptions = null;
 		private static bool m_errorWarning = false;
 		private static bool m_errorSuccess = false;
-		private static WeakEventStruct<OnCloseDelegate> m_OnErrorCloseComplete = new WeakEventStruct<OnCloseDelegate>();
+		private static WeakEventStruct<Window.OnCloseDelegate> m_OnErrorCloseComplete = new WeakEventStruct<Window.OnCloseDelegate>();
 		private static bool m_retryRevertRevision = false;
 		private static bool m_retryRevertFiles = false;
 		private static string m_retryRevisionString = string.Empty;

@@ -1,6 +1,5 @@
-using CorePlugins.Attributes;
+using global::CorePlugins.Attributes;
 using System.Collections.Generic;
-using SolbeTec.Core.OS;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.FileAPI;
@@ -10,7 +9,7 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SourceControlGit
 {
-    [Module("GIT Commit", "Commit changes to a GIT repository")]
+    [global::CorePlugins.Attributes.Module("GIT Commit", "Commit changes to a GIT repository")]
     public class SourceControlGitCommit : IProvideIDE, System.IDisposable, IShortcutContext
     {
         /// <summary>
@@ -570,14 +569,14 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.OnCompleted.DoEveryTime(delegate (string _res, object _uD)
             {
                 StatusAll();
-                m_window.Close(eWindowCloseReason.reason_exit_app);
+                m_window.Close(eWindowCloseReason.Cancel);
             });
             action.End();
         }
 
         private void Cancel_OnClick()
         {
-            m_window.Close(eWindowCloseReason.reason_exit_app);
+            m_window.Close(eWindowCloseReason.Cancel);
         }
 
         public void StatusAll()
@@ -734,7 +733,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                                 label
                             };
                             GridLayout[] staged_grid = new GridLayout[] {
-                                new GridLayout(100f, eGridLayoutMode.max_unused)
+                                new GridLayout(100f, eGridLayoutMode.RemainderProportion)
                             };
                             var row = m_staged.AddRow(staged_row, staged_grid);
                             // The tag holds the item path; double-clicking a row opens a diff for
@@ -776,7 +775,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                                 label
                             };
                             GridLayout[] unstaged_grid = new GridLayout[] {
-                                new GridLayout(100f, eGridLayoutMode.max_unused)
+                                new GridLayout(100f, eGridLayoutMode.RemainderProportion)
                             };
                             var row = m_unstaged.AddRow(unstaged_row, unstaged_grid);
                             // Only unstaged rows get the revert and delete menu, which acts on the
@@ -803,7 +802,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             // The commit window closes with the project; nothing happens when it isn't open.
             if (null != m_window)
             {
-                m_window.Close(eWindowCloseReason.reason_exit_app);
+                m_window.Close(eWindowCloseReason.Cancel);
             }
         }
     }

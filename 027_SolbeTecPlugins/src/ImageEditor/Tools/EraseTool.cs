@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         {
             get
             {
-                bool snap = Hotkey.IsPressed("Snap Tool Modifier");
+                bool snap = SolbeTec.KeyboardShortcuts.Hotkey.IsPressed("Snap Tool Modifier");
                 if (!snap) { m_snapHoriz = m_snapVert = false; }
                 return snap;
             }
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
                 // repeatedly.
                 m_BrushTex.Dispose();
             }
-            m_BrushTex = TextureManager.Create(image, global::Core.CoreOS.Graphics.RendererTextureFlags.Standard);
+            m_BrushTex = TextureManager.Create(image, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear);
         }
         public override EditResult MouseInputOver(float _px, float _py, object _params = null)
         {
