@@ -431,12 +431,6 @@ namespace SolbeTec.Resources
 		private float m_imageSpeed = 1f;
 		[DataMember]
 		public float imageSpeed { get { return GetValue(m_imageSpeed); } set { SetValueAndThrowChange(value, ref m_imageSpeed); } }
-		private float m_x;
-		[DataMember]
-		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
-		private float m_y;
-		[DataMember]
-		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
 		private bool m_flipX;
 		[DataMember]
@@ -491,12 +485,6 @@ namespace SolbeTec.Resources
 		private uint m_colour = 0xFFFFFFFF;
 		[DataMember]
 		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
-		private float m_x;
-		[DataMember]
-		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
-		private float m_y;
-		[DataMember]
-		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
 		public override ResourceBase GetReferencedResource() => spriteId;
 	}
@@ -527,12 +515,6 @@ namespace SolbeTec.Resources
 		private uint m_colour = 0xFFFFFFFF;
 		[DataMember]
 		public uint colour { get { return GetValue(m_colour); } set { SetValueAndThrowChange(value, ref m_colour); } }
-		private float m_x;
-		[DataMember]
-		public float x { get { return GetValue(m_x); } set { SetValueAndThrowChange(value, ref m_x); } }
-		private float m_y;
-		[DataMember]
-		public float y { get { return GetValue(m_y); } set { SetValueAndThrowChange(value, ref m_y); } }
 
 		public override ResourceBase GetReferencedResource() => sequenceId;
 	}

@@ -89,7 +89,7 @@ public class ImageInfo : IDisposable
         else
         {
             float num = this.PlaybackSpeed;
-            if (this.PlaybackType == eAnimSpeedType.GameFrame)
+            if (this.PlaybackType == eAnimSpeedType.FramesPerGameFrame)
                 num *= ProjectInfo.Current.adapter<GMProjectAdapter>().GetMainOptions().option_game_speed;
             if (this.Gadget.BoundObject is GMSequence)
             {

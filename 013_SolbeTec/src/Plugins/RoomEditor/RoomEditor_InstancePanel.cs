@@ -1,3 +1,4 @@
+using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
