@@ -538,9 +538,22 @@ namespace SolbeTec.Resources
 		public static bool IsTileFlipped(uint _tile) => CheckBits(_tile, FlipBit);
 		public static bool IsTileRotated(uint _tile) => CheckBits(_tile, RotateBit);
 		public bool IsTileInherited(int _x, int _y) => CheckBits(Tiles[_x, _y], InheritBit);
-		public bool CanEdit(int _x, int _y) => _x >= 0 && _y >= 0 && _x < Width && _y < Height;
+		public bool CanEdit(int _x, int _y) => _x >= 0 && _y >= 0 && _x < Width && _y < Height && (EditMask == null || (_x < EditMask.GetLength(0) && _y < EditMask.GetLength(1) && EditMask[_x, _y]));
 
-		private void Changed()
+		/// <summary>While a selection is active, only the tiles it holds can be edited (null: all).</summary>
+		public bool[,] EditMask { get; set; }
+
+		/// <summary>Grows the map so that both (0, 0) and the area at (_x, _y) of _width by _height fit, adding at the start for a negative coordinate.</summary>
+		public void AdjustToZero(int _x, int _y, int _width, int _height)
+		{
+			if (_x < 0) AddColumns(-_x, true);
+			if (_y < 0) AddRows(-_y, true);
+			int right = Math.Max(0, _x) + _width, bottom = Math.Max(0, _y) + _height;
+			if (right > Width) AddColumns(right - Width, false);
+			if (bottom > Height) AddRows(bottom - Height, false);
+		}
+
+		internal void Changed()
 		{
 			OnChange?.Invoke(this);
 			Throw_Change(nameof(Tiles));
