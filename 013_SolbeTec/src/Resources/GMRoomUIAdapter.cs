@@ -7,7 +7,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources.ExecutableCommandFramework;
 using SolbeTec.Utils;
 using SolbeTec.Resources;
-using SolbeTec.Validation;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 

@@ -9,7 +9,6 @@ using SolbeTec.Resources;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Helpers;
 using SolbeTec.Sequences.Render;
-using SolbeTec.Sequences.RuntimeTypes;
 using SolbeTec.Utils;
 using SolbeTec.Plugins.RoomEditor;
 using RoomEditor.Tools;

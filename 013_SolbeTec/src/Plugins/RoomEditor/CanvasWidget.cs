@@ -8,7 +8,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.IDE;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Plugins.FendaRen;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using WindowManager = SolbeTec.IDE.WindowManager;

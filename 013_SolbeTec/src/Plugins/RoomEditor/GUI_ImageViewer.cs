@@ -1,29 +1,15 @@
 using System;
-using global::Core.CoreOS.Threads;
-using global::Core.CoreOS.IO;
-using OS.Platform.Win32;
 using SolbeTec;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Dialogues;
-using SolbeTec.GUI.Gadgets.ProjectTree;
-using SolbeTec.GUI.Gadgets.Viewport;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
-using SolbeTec.Graphics.Colours;
-using SolbeTec.Graphics.Animation;
 using SolbeTec.GUI.Gadgets;
 using static SolbeTec.Resources.GMResourceInfo;
 using SolbeTec.Core.Utils;
 using SolbeTec.IDE.OS;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
-using Core.CoreOS.Logging;
-using SolbeTec.GUIIntegration;
-using SolbeTec.GUI.Progress;
-using SolbeTec.Runners;
 using Core.CoreOS.Graphics;
-using SolbeTec.Graphics.Fonts;
-using ThirdParty.Cairo;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

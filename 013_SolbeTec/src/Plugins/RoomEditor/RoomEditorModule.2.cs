@@ -5,18 +5,13 @@ using System.Xml;
 using CorePlugins.Attributes;
 using RoomEditor.Tools;
 using SolbeTec;
-using SolbeTec.CodeUtils;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Layouts;
-using SolbeTec.GUI.Models;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Notifications;
 using SolbeTec.Plugins.RoomEditor.Tools;
-using SolbeTec.Preferences;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 

@@ -9,17 +9,10 @@ using SolbeTec.Inspector;
 using SolbeTec.User;
 using System.Xml;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Commands;
 using SolbeTec.IDE;
-using SolbeTec.Alice.DebugProtocol;
-using SolbeTec.Core.Leviathan;
 using SolbeTec.Core.Utils;
-using SolbeTec.CommonPluginFunctionality;
-using SolbeTec.Alice;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Plugins.Common;
-using SolbeTec.Core.Module;
 using SolbeTec.GUI.Layout;
 using SolbeTec.KeyboardShortcuts;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using SolbeTec.CommonInterfaces.ItemTools;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -12,19 +11,10 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using FendaRen;
-using SolbeTec.Plugins.CodeEditor2;
 using SolbeTec.Plugins.CodeEditor2.GUI;
-using SolbeTec.Plugins.RoomEditor.Commands;
-using SolbeTec.Plugins.RoomEditor.Gadgets;
-using SolbeTec.Plugins.RoomEditor.ItemDropHandlers;
 using SolbeTec.Plugins.RoomEditor.Tools;
-using SolbeTec.Plugins.TileSetEditor.GUI;
-using SolbeTec.Preferences;
-using SolbeTec.Preferences.PreferenceValues;
 using SolbeTec.Resources;
 using SearchReplace = SolbeTec.Utils.SearchReplace;
-using SolbeTec.CommonInterfaces;
-using CommonPluginFunctionality;
 using CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.RoomEditor
@@ -226,7 +216,7 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction("room_editor_tick", "ide_tick", "Tick the module...", "command")]
+        [global::CorePlugins.Attributes.PluginFunction("room_editor_tick", "ide_tick", "Tick the module...", "command")]
         public void Tick()
         {
             if (PlayAnimation)
@@ -246,7 +236,7 @@ namespace SolbeTec.Plugins.RoomEditor
             RoomEditArea?.RefreshSelectedBounds();
         }
 
-        [CorePlugins.Attributes.PluginFunction("close_room_editor", "close_project_layout", "Close room editor", "function")]
+        [global::CorePlugins.Attributes.PluginFunction("close_room_editor", "close_project_layout", "Close room editor", "function")]
         public void CloseRoomEditor()
         {
             PreExecuteShortcuts = null;
@@ -255,7 +245,7 @@ namespace SolbeTec.Plugins.RoomEditor
             SnappableWidgetLayouts.Clear();
         }
 
-        [CorePlugins.Attributes.PluginFunction(OpenCreationCode, "", "Open room creation code", "function")]
+        [global::CorePlugins.Attributes.PluginFunction(OpenCreationCode, "", "Open room creation code", "function")]
         public void OpenRoomCreationCode(SearchReplace.Result _searchResult = null)
         {
             if (RoomEditArea == null || RoomId == null || string.IsNullOrEmpty(RoomId.GetFullCreationCodePath()))
@@ -425,7 +415,7 @@ namespace SolbeTec.Plugins.RoomEditor
             m_creationCodeChain.Chain.AddChainRoot(m_creationCodeWindow);
         }
 
-        [CorePlugins.Attributes.PluginFunction(OpenInstanceCreationCode, "", "Open room instance creation code", "function")]
+        [global::CorePlugins.Attributes.PluginFunction(OpenInstanceCreationCode, "", "Open room instance creation code", "function")]
         public void OpenRoomInstanceCreationCode(GMRInstance _instance, SearchReplace.Result _searchResult)
         {
             // Acts only on instances whose state is INITIALISED_INVALID.
@@ -445,7 +435,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// Opens the variables window at the first property whose name matches. A null instance or
         /// no match does nothing.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction("open_instance_variable", "", "Open room instance variable", "function")]
+        [global::CorePlugins.Attributes.PluginFunction("open_instance_variable", "", "Open room instance variable", "function")]
         public void HighlightObjectProperty(GMRInstance _instance, string _variableName)
         {
             if (RoomEditArea != null)
@@ -469,7 +459,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// Opens properties for every room item in the list and skips other resources. The last
         /// flag is true only when the list holds exactly one entry, items or not.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction(OpenItemProperties, "", "Open room item properties", "function")]
+        [global::CorePlugins.Attributes.PluginFunction(OpenItemProperties, "", "Open room item properties", "function")]
         public void OpenRoomItemProperties(List<ResourceBase> _controllers)
         {
             if (RoomEditArea != null)
@@ -489,7 +479,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// The shared context menu is built on first use and attached to the first edit label found
         /// in the new node.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction("create_layer_node_contents", "", "Create the gadgets to go inside a layer node", "command")]
+        [global::CorePlugins.Attributes.PluginFunction("create_layer_node_contents", "", "Create the gadgets to go inside a layer node", "command")]
         public List<IGadget> CreateLayerNode(GMRLayer _layer)
         {
             var result = IDEPackage.WindowManager.CreateLayout("RoomEditor_LayerNode");
@@ -606,7 +596,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// properties panel, and the instance panel gets a source layer only when exactly one is
         /// selected.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction("layers_selected", "", "Respond to a layer being selected in the layer view", "command")]
+        [global::CorePlugins.Attributes.PluginFunction("layers_selected", "", "Respond to a layer being selected in the layer view", "command")]
         public void LayersSelectedInView(ResourceList<GMRLayer> _layers)
         {
             if (RoomEditArea != null)
@@ -630,7 +620,7 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction("layer_contents_selected", "", "Respond to layer contents being selected in the layer properties view", "command")]
+        [global::CorePlugins.Attributes.PluginFunction("layer_contents_selected", "", "Respond to layer contents being selected in the layer properties view", "command")]
         public void InstancesSelectedInView(List<ResourceBase> _selections)
         {
             if (RoomEditArea != null)

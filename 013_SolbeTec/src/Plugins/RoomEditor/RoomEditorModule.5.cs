@@ -8,7 +8,6 @@ using SolbeTec.Utils;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Compat;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Documents;
@@ -75,7 +74,7 @@ namespace SolbeTec.Plugins.RoomEditor
         }
 		#endregion
 		#region plugin functions
-		[CorePlugins.Attributes.PluginFunction( "open_instance_creation_order", "", "open the instance creation order",			"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "open_instance_creation_order", "", "open the instance creation order",			"command")]
 		public Window OpenInstanceCreationOrder()
 		{
 			Window win = null;
@@ -118,7 +117,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			return win;
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "open_layer_view", "", "open the layer view",								"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "open_layer_view", "", "open the layer view",								"command")]
 		public void OpenLayerView()
 		{
 			if (ms_layerWindow == null)
@@ -131,7 +130,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "reset_windows", "", "reset the window layouts",							"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "reset_windows", "", "reset the window layouts",							"command")]
 		public void ResetWindows()
 		{
 			// Both fields are cleared so the windows can be built from scratch. Only the layer
@@ -156,7 +155,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			RoomTools.ResetWindows();
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "cut_selection", "", "cut selected items from layers",						"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "cut_selection", "", "cut selected items from layers",						"command")]
 		public void CutSelection()
 		{
 			if (RoomEditArea != null)
@@ -165,7 +164,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "copy_selection", "", "copy selected items from layers",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "copy_selection", "", "copy selected items from layers",					"command")]
 		public void CopySelection()
 		{
 			if (RoomEditArea != null)
@@ -174,7 +173,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "paste_selection", "", "paste selected items from layers",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "paste_selection", "", "paste selected items from layers",					"command")]
 		public void PasteSelection()
 		{
 			if (RoomEditArea != null)
@@ -183,7 +182,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "move_selection_left", "", "move selected items left",						"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "move_selection_left", "", "move selected items left",						"command")]
 		public void MoveSelectionLeft()
 		{
 			if (RoomEditArea != null)
@@ -193,7 +192,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "move_selection_right", "", "move selected items right",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "move_selection_right", "", "move selected items right",					"command")]
 		public void MoveSelectionRight()
 		{
 			if (RoomEditArea != null)
@@ -202,7 +201,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "move_selection_up", "", "move selected items up",							"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "move_selection_up", "", "move selected items up",							"command")]
 		public void MoveSelectionUp()
 		{
 			if (RoomEditArea != null)
@@ -211,7 +210,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "move_selection_down", "", "move selected items down",						"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "move_selection_down", "", "move selected items down",						"command")]
 		public void MoveSelectionDown()
 		{
 			if (RoomEditArea != null)
@@ -220,7 +219,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "flip_selection_x", "", "flip selected items horizontally",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "flip_selection_x", "", "flip selected items horizontally",					"command")]
 		public void FlipSelectionX()
 		{
 			// Flips are gated by AllowShortcut; cut, copy, paste and move are not.
@@ -234,7 +233,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "flip_group_selection_x", "", "flip selected items horizontally",			"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "flip_group_selection_x", "", "flip selected items horizontally",			"command")]
 		public void FlipGroupSelectionX()
 		{
 			if (!AllowShortcut)
@@ -248,7 +247,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "flip_selection_y", "", "flip selected items vertically",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "flip_selection_y", "", "flip selected items vertically",					"command")]
 		public void FlipSelectionY()
 		{
 			if (!AllowShortcut)
@@ -261,7 +260,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "flip_group_selection_y", "", "flip selected items vertically",				"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "flip_group_selection_y", "", "flip selected items vertically",				"command")]
 		public void FlipGroupSelectionY()
 		{
 			if (!AllowShortcut)
@@ -274,7 +273,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "rename_layer", "", "rename the currently selected layer",					"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "rename_layer", "", "rename the currently selected layer",					"command")]
 		public void RenameSelectedLayer()
 		{
 			GUIBase window = IDEPackage.WindowManager.ActiveWindow;
@@ -290,7 +289,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "room_editor_duplicate", "", "duplicate the currently selected layer",		"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "room_editor_duplicate", "", "duplicate the currently selected layer",		"command")]
 		public void DuplicateSelectedLayer()
 		{
 			GUIBase window = IDEPackage.WindowManager.ActiveWindow;
@@ -310,7 +309,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "toggle_grid", "", "toggle grid overlay",									"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "toggle_grid", "", "toggle grid overlay",									"command")]
 		public void ToggleGrid()
 		{
 			if (!AllowShortcut)
@@ -320,7 +319,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			RoomEditArea.RoomGrid.DisplayGrid = !RoomEditArea.RoomGrid.DisplayGrid;
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "room_area_zoom_in", "", "room area zoom in",								"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "room_area_zoom_in", "", "room area zoom in",								"command")]
 		public void RoomEditAreaZoomIn()
 		{
 			if (RoomEditArea != null)
@@ -329,7 +328,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "room_area_zoom_out", "", "room area zoom out",								"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "room_area_zoom_out", "", "room area zoom out",								"command")]
 		public void RoomEditAreaZoomOut()
 		{
 			if (RoomEditArea != null)
@@ -338,7 +337,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 		}
 
-		[CorePlugins.Attributes.PluginFunction( "room_area_zoom_reset", "", "room area zoom reset",							"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "room_area_zoom_reset", "", "room area zoom reset",							"command")]
 		public void RoomEditAreaZoomReset()
 		{
 			if (RoomEditArea != null)
@@ -348,7 +347,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		}
 		
 		
-		[CorePlugins.Attributes.PluginFunction( "toggle_grid_snap", "", "show grid settings",								"command")]
+		[global::CorePlugins.Attributes.PluginFunction( "toggle_grid_snap", "", "show grid settings",								"command")]
 		public void ToggleGridSnap()
 		{
 			RoomEditArea.RoomGrid.SnapToGrid = !RoomEditArea.RoomGrid.SnapToGrid;
@@ -357,7 +356,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		/// <summary>
 		/// Toggles the Smart Guide's visibility.
 		/// </summary>
-		[CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_vis", "", "toggle smart guide & ruler visibility", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_vis", "", "toggle smart guide & ruler visibility", "command")]
 		public void SmartGuides_ToggleVisible()
 		{
 			RoomEditArea?.SmartGuides?.ToggleEnabled();
@@ -366,7 +365,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		/// <summary>
 		/// Toggles the Smart Guide's ruler lock.
 		/// </summary>
-		[CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_rulerlock", "", "toggle smart guide ruler lock", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_rulerlock", "", "toggle smart guide ruler lock", "command")]
 		public void SmartGuides_ToggleRulerLock()
 		{
 			RoomEditArea?.SmartGuides?.ToggleRulerLock();
@@ -375,7 +374,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		/// <summary>
 		/// Toggles the Smart Guide's snapping.
 		/// </summary>
-		[CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_snapping", "", "toggle smart guide snapping", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("seq_smartguide_toggle_snapping", "", "toggle smart guide snapping", "command")]
 		public void SmartGuides_ToggleSnapping()
 		{
 			RoomEditArea?.SmartGuides?.ToggleSnapping();
@@ -567,7 +566,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		#endregion
 		#region Bookmarks
-		[CorePlugins.Attributes.PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
+		[global::CorePlugins.Attributes.PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
 		public Bookmark SetBookmark()
 		{
 			return RoomEditArea.SetBookmark();

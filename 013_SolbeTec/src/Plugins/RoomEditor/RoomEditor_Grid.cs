@@ -8,7 +8,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.ToolWidget;
 using SolbeTec.GUI.Styles;
-using SolbeTec.Locale;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.RoomEditor;

@@ -6,11 +6,8 @@ using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 
 using SolbeTec.Resources;
-using SolbeTec.Plugins.CoreResources;
 using SolbeTec.Plugins.ObjectEditor;
 using SolbeTec.Plugins.TileSetEditor;
-using SolbeTec.Plugins.CodeEditor2;
-using SolbeTec.Plugins.FendaRen;
 
 using SolbeTec;
 using SolbeTec.GUI;

@@ -10,7 +10,6 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.User;
 using SolbeTec.Core;
-using SolbeTec.DataStructures.Structures;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
-using SolbeTec.Core.Behaviours;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Graphics;
-using SolbeTec.Plugins.ProjectEditor;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

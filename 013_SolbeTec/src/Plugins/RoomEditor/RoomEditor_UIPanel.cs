@@ -11,7 +11,6 @@ using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Core.TypeComponent;
 
 
 namespace SolbeTec.Plugins.RoomEditor

@@ -6,16 +6,12 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
-using SolbeTec.GUI.Geometry;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.IDE;
 using SolbeTec.Inspector;
-using SolbeTec.IO;
-using SolbeTec.IO.Serialisation;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Editor;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

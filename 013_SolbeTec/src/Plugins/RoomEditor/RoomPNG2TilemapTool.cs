@@ -4,17 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.FileAPI;
-using SolbeTec.ExceptionHandling;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Modules;
 using SolbeTec.Plugins.RoomEditor;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
-using SolbeTec.Tools;
-using SolbeTec.GUI.Gadgets.HierarchyPanel.Implementations;
-using RoomEditor.LateUpdateOperations;
 
 #endregion
 

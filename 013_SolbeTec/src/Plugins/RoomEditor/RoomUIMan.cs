@@ -1,5 +1,4 @@
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Inpututils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins.RoomEditor;

@@ -1,14 +1,7 @@
-using Core.CoreOS.Platform;
-using Core.CoreOS.Process;
-using OS.Platform.Win32;
 using System.Collections.Generic;
 using SolbeTec;
-using SolbeTec.Core.ProjectUndoRedoAndErrorTracking;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Dialogues;
-using SolbeTec.GUI.Gadgets.Listviews;
-using SolbeTec.GUI.Gadgets.ProjectTree;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.RoomEditor

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.YYC;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;

@@ -1,7 +1,5 @@
 using SolbeTec.Core.Utils;
-using SolbeTec.Providers;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Card;
 using SolbeTec.GUI.Gadgets;
 using System.IO;
 using SolbeTec.Resources;

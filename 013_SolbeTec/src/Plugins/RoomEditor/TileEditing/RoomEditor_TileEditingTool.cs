@@ -5,8 +5,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Plugins.RoomEditor.Tools.TileBrushes;
-using SolbeTec.Providers;
-using SolbeTec.Rendering;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.RoomEditor.TileEditing

@@ -4,7 +4,6 @@ using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Interactors;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins.RoomEditor.Tools.TileBrushes;

@@ -3,7 +3,6 @@ using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Interactors;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins.RoomEditor.Tools.TileBrushes;

@@ -7,7 +7,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.ToolWidget;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Modular;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;

@@ -1,5 +1,4 @@
 using SolbeTec.GUI;
-using SolbeTec.GUI.Attributes;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 

@@ -3,20 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec;
 using SolbeTec.Core.Utils;
-using SolbeTec.Generics;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Forms;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Menus;
-using SolbeTec.GUI.Renders;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.Window_Groups;
-using SolbeTec.Helpers;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.Serialisation;
-using SolbeTec.Serialisation.GMR;
-using SolbeTec.Undo;
 
 namespace SolbeTec.Plugins.RoomEditor.Tools
 {

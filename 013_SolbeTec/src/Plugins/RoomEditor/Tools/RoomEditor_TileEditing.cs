@@ -13,7 +13,6 @@ using SolbeTec.Plugins.RoomEditor.Tools.TileBrushes;
 using SolbeTec.Resources;
 using System.Runtime.CompilerServices;
 using SolbeTec.User;
-using SolbeTec.Widgets;
 using CorePlugins;
 
 namespace SolbeTec.Plugins.RoomEditor.Tools

@@ -4,14 +4,10 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Core.Utils;
-using SolbeTec.Plugins.RoomEditor.Resources;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using SolbeTec.Framework.Workspaces;
-using SolbeTec.Plugins.RoomEditor.Resources.ZText;
 using System.Linq;
-using SolbeTec.Core.Main.Options;
 
 namespace SolbeTec.Plugins.RoomEditor.Tools
 {
