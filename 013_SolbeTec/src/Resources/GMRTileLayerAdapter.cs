@@ -140,7 +140,7 @@ namespace SolbeTec.Resources
                     // This ties the resize to the edit that caused it, and a resize during undo or
                     // redo does not add more hooks.
                     var act = UndoManager.CurrentAction;
-                    if ( act != null && act.ActionState == eUndoActionState.New )
+                    if ( act != null && act.ActionState == eUndoActionState.Creating )
                     {
                         // The post-resize state is captured here, after the inheritance update, so
                         // redo reproduces it fully.

@@ -15,7 +15,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public ImageListAdd_UndoAction(Action<List<GMRItem>> _undoAction, Action<List<GMRItem>> _redoAction)
         {
-            ActionState = eUndoActionState.INVALID;
+            ActionState = eUndoActionState.Creating;
             // The lambdas read the AddedItems field when they run, so they see the list set later
             // by CompleteUndoableAction, not the empty initial one.
             UndoAction = () => _undoAction(AddedItems);
@@ -24,7 +24,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public void CompleteUndoableAction(List<GMRItem> _addedItems)
         {
-            ActionState = eUndoActionState.COMPLETE;
+            ActionState = eUndoActionState.Inactive;
             // A copy is taken so later changes to the caller's list do not alter what undo and
             // redo act on.
             AddedItems = new System.Collections.Generic.List<GMRItem>(_addedItems);

@@ -251,7 +251,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 			public PreviewSettingsUndoAction( RoomUICanvasPreviewSettings _ps )
 			{
-				ActionState = eUndoActionState.Collecting;
+				ActionState = eUndoActionState.Creating;
 				UndoAction = Undo;
 				RedoAction = Redo;
 				mSettingsObject = _ps;
@@ -280,7 +280,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 			internal void CompleteUndoableAction()
 			{
-				ActionState = eUndoActionState.Completed;
+				ActionState = eUndoActionState.Inactive;
 				mPostState = new RoomUICanvasPreviewSettings( mSettingsObject );
 			}
 		}

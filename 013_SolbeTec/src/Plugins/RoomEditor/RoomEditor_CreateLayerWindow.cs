@@ -123,7 +123,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 new (
                     "RoomEdLayer_UI",
                     "RoomEdLayerDesc_UI",
-                    new Graphics.IconTTF("gui_icon_font", "icon_gui_uilayer").ToString(),
+                    new global::Graphics.IconTTF("gui_icon_font", "icon_gui_uilayer").ToString(),
                     "Create UI Layer",
                     () => CreateUILayer()) };
 

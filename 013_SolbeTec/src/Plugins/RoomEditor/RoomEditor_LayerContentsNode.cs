@@ -10,7 +10,7 @@ namespace SolbeTec.Plugins.RoomEditor
     {
         private GMRItem m_boundItem;
 
-        [CSS("default_icon", "the default image path used as the icon for items with no associated sprite", eCSSMode.Inherited)]
+        [CSS("default_icon", "the default image path used as the icon for items with no associated sprite", eCSSMode.Style)]
         public string DefaultIcon { get; set; }
 
         public Image Icon { get; private set; }

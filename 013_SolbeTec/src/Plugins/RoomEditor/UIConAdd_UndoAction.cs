@@ -17,7 +17,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public UIConAdd_UndoAction()
 		{
-			ActionState = SolbeTec.Core.Utils.eUndoActionState.UAS_INCOMPLETE;
+			ActionState = SolbeTec.Core.Utils.eUndoActionState.Creating;
 			UndoAction = Undo;
 			RedoAction = Redo;
 		}
@@ -67,7 +67,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public void CompleteUndoableAction(List<ItemData> _addedItems, SolbeTec.Resources.GMRUIContainer _targetContainer)
 		{
-			ActionState = SolbeTec.Core.Utils.eUndoActionState.UAS_COMPLETE;
+			ActionState = SolbeTec.Core.Utils.eUndoActionState.Inactive;
 			// The list is copied, so later changes to the caller's list don't change what is
 			// undone.
 			AddedItems = new List<ItemData>(_addedItems);

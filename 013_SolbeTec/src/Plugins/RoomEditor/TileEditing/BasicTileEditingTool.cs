@@ -252,7 +252,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
 				SelectedTileBrush = _brush;
 
 				if (SelectedTileBrush != null)
-					SelectedTileBrush.BrushSelected(BrushSelection);
+					SelectedTileBrush.BrushSelected(BrushSelection, null);
 
 				if (OnBrushSelected.HasListeners)
 					OnBrushSelected.Throw(SelectedTileBrush);
@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
 			{
 				foreach (Button button in ButtonInstances)
 				{
-					if ((button.LayoutID != null) && button.Flags.HasFlag(eButtonFlags.ShowPressed))
+					if ((button.LayoutID != null) && button.Flags.HasFlag(eButtonFlags.ToggleButton))
 					{
 						// Only buttons that show a pressed state are updated; the pressed one is
 						// the button whose layout id matches the selected tool.

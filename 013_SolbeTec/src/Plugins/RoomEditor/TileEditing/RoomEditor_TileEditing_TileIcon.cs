@@ -24,7 +24,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
         protected GMTileSet m_tileset;
         private uint m_tileIndex;
 
-        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.UsedForPath)]
+        [CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
         public string InvalidTileTexture
         {
             get { return (m_invalidtexture == null || m_invalidtexture.GetActualTexture() == null) ? "" : m_invalidtexture.GetActualTexture().ImageRef.filename; }

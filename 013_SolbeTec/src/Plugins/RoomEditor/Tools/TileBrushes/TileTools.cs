@@ -860,7 +860,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 				{
 					int brushWidth = _brush.Width;
 					int brushHeight = _brush.Height;
-					irect source = new irect(0, 0, 1, 1, makeValid: true);
+					irect source = new irect(0, 0, 1, 1, _widthHeight: true);
 					ipoint dest = new ipoint(0, 0);
 					RoomEditorModule.StartTileMapUndoAction(_map, m_UndoActionDescription, (_layer == null) ? _map : null);
 					FillTiles(_coord, _map, _layer, delegate(int _x, int _y)
