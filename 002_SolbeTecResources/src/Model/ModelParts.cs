@@ -553,6 +553,30 @@ namespace SolbeTec.Resources
 			if (bottom > Height) AddRows(bottom - Height, false);
 		}
 
+		/// <summary>Makes the map _width by _height; the tile at (_srcX + i, _srcY + j) goes to (_destX + i, _destY + j), what falls outside is lost.</summary>
+		public void ResizeMap(int _srcX, int _srcY, int _destX, int _destY, int _width, int _height)
+		{
+			var tiles = new uint[Math.Max(0, _width), Math.Max(0, _height)];
+			for (int x = _srcX; x < Width; ++x)
+				for (int y = _srcY; y < Height; ++y)
+				{
+					int dx = x - _srcX + _destX, dy = y - _srcY + _destY;
+					if (dx >= 0 && dy >= 0 && dx < tiles.GetLength(0) && dy < tiles.GetLength(1)) tiles[dx, dy] = Tiles[x, y];
+				}
+			Tiles = tiles;
+			Changed();
+		}
+
+		/// <summary>Every inherited tile takes the tile of the parent layer's map at its place (an empty tile where the parent has none).</summary>
+		public void UpdateInheritance(TileMap _parent)
+		{
+			for (int x = 0; x < Width; ++x)
+				for (int y = 0; y < Height; ++y)
+					if (IsTileInherited(x, y))
+						Tiles[x, y] = InheritBit | (_parent != null && x < _parent.Width && y < _parent.Height ? _parent.Tiles[x, y] & ~InheritBit : 0u);
+			Changed();
+		}
+
 		internal void Changed()
 		{
 			OnChange?.Invoke(this);

@@ -52,5 +52,19 @@ namespace SolbeTec.Tests.Resources
 			Assert.Equal((2, 1), (brush.Width, brush.Height));
 			Assert.Equal("4, 3", brush.GetTileIndicesString());
 		}
+		[Fact]
+		public void CroppedLayerMapKeepsItsOriginAndInheritedTilesFollowTheParent()
+		{
+			var parent = new TileMap(3, 1);
+			parent[2, 0] = 9;
+			var map = new TileMap(4, 1);
+			map[0, 0] = 4; map[2, 0] = TileMap.InheritBit;
+
+			map.ResizeMap(0, 0, 0, 0, 3, 1);
+			map.UpdateInheritance(parent);
+
+			Assert.Equal(3, map.Width);
+			Assert.Equal(new uint[] { 4, 0, TileMap.InheritBit | 9 }, new[] { map[0, 0], map[1, 0], map[2, 0] });
+		}
 	}
 }

@@ -9,7 +9,7 @@ namespace SolbeTec.Plugins.RoomEditor
     /// Plugin entry: registers the open command and a tool registration hook, and undoes both on
     /// unload.
     /// </summary>
-    public sealed class EntryPoint : IPlugin
+    public sealed class EntryPoint : global::CorePlugins.IPlugin
     {
         private long registerToolsCommandID = 0;
 
@@ -29,7 +29,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // Tool registration is deferred to the "ide_loaded" event; the returned ID is kept so
             // Unload can remove the hook.
-            registerToolsCommandID = SolbeTec.Command.add(RoomEditorModule.RegisterTools, "register_roomeditor_tools", "ide_loaded", "");
+            registerToolsCommandID = SolbeTec.Plugins.Command.add(RoomEditorModule.RegisterTools, "register_roomeditor_tools", "ide_loaded", "");
 
             RoomEditorModule.PluginInitialised();
         }
@@ -39,7 +39,7 @@ namespace SolbeTec.Plugins.RoomEditor
             // Zero means the hook was never added, so there is nothing to remove.
             if (registerToolsCommandID != 0)
             {
-                SolbeTec.Command.remove(registerToolsCommandID);
+                SolbeTec.Plugins.Command.remove(registerToolsCommandID);
             }
 
             RoomEditorModule.Unload();

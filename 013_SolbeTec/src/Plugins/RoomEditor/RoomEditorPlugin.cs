@@ -12,7 +12,7 @@ namespace SolbeTec.Plugins.RoomEditor
     /// <summary>
     /// Delegate for when the room editor grid settings change
     /// </summary>
-    public delegate void OnRoomEditorGridSettingsChanged( ToolWidget.GridSettings _settings );
+    public delegate void OnRoomEditorGridSettingsChanged( GUI.Gadgets.ToolWidget.GridSettings _settings );
 
     /// <summary>
     /// Delegate for when the room editor settings change

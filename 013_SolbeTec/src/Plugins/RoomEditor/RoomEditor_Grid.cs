@@ -28,7 +28,7 @@ public class RoomEditor_Grid : GUIBase
 
 	private Button m_gridToggle;
 
-	[CSS("min_pixel_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Any)]
+	[CSS("min_pixel_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Style)]
 	public int MinSpacing { get; set; }
 
 	public GMRLayer BoundLayer
