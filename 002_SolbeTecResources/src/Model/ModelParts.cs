@@ -538,9 +538,46 @@ namespace SolbeTec.Resources
 		public static bool IsTileFlipped(uint _tile) => CheckBits(_tile, FlipBit);
 		public static bool IsTileRotated(uint _tile) => CheckBits(_tile, RotateBit);
 		public bool IsTileInherited(int _x, int _y) => CheckBits(Tiles[_x, _y], InheritBit);
-		public bool CanEdit(int _x, int _y) => _x >= 0 && _y >= 0 && _x < Width && _y < Height;
+		public bool CanEdit(int _x, int _y) => _x >= 0 && _y >= 0 && _x < Width && _y < Height && (EditMask == null || (_x < EditMask.GetLength(0) && _y < EditMask.GetLength(1) && EditMask[_x, _y]));
 
-		private void Changed()
+		/// <summary>While a selection is active, only the tiles it holds can be edited (null: all).</summary>
+		public bool[,] EditMask { get; set; }
+
+		/// <summary>Grows the map so that both (0, 0) and the area at (_x, _y) of _width by _height fit, adding at the start for a negative coordinate.</summary>
+		public void AdjustToZero(int _x, int _y, int _width, int _height)
+		{
+			if (_x < 0) AddColumns(-_x, true);
+			if (_y < 0) AddRows(-_y, true);
+			int right = Math.Max(0, _x) + _width, bottom = Math.Max(0, _y) + _height;
+			if (right > Width) AddColumns(right - Width, false);
+			if (bottom > Height) AddRows(bottom - Height, false);
+		}
+
+		/// <summary>Makes the map _width by _height; the tile at (_srcX + i, _srcY + j) goes to (_destX + i, _destY + j), what falls outside is lost.</summary>
+		public void ResizeMap(int _srcX, int _srcY, int _destX, int _destY, int _width, int _height)
+		{
+			var tiles = new uint[Math.Max(0, _width), Math.Max(0, _height)];
+			for (int x = _srcX; x < Width; ++x)
+				for (int y = _srcY; y < Height; ++y)
+				{
+					int dx = x - _srcX + _destX, dy = y - _srcY + _destY;
+					if (dx >= 0 && dy >= 0 && dx < tiles.GetLength(0) && dy < tiles.GetLength(1)) tiles[dx, dy] = Tiles[x, y];
+				}
+			Tiles = tiles;
+			Changed();
+		}
+
+		/// <summary>Every inherited tile takes the tile of the parent layer's map at its place (an empty tile where the parent has none).</summary>
+		public void UpdateInheritance(TileMap _parent)
+		{
+			for (int x = 0; x < Width; ++x)
+				for (int y = 0; y < Height; ++y)
+					if (IsTileInherited(x, y))
+						Tiles[x, y] = InheritBit | (_parent != null && x < _parent.Width && y < _parent.Height ? _parent.Tiles[x, y] & ~InheritBit : 0u);
+			Changed();
+		}
+
+		internal void Changed()
 		{
 			OnChange?.Invoke(this);
 			Throw_Change(nameof(Tiles));

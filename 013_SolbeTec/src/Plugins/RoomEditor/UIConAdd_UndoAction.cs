@@ -1,14 +1,7 @@
-using Core.CoreOS.Platform;
-using Core.CoreOS.Process;
-using OS.Platform.Win32;
 using System.Collections.Generic;
 using SolbeTec;
-using SolbeTec.Core.ProjectUndoRedoAndErrorTracking;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Dialogues;
-using SolbeTec.GUI.Gadgets.Listviews;
-using SolbeTec.GUI.Gadgets.ProjectTree;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.RoomEditor
@@ -24,7 +17,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public UIConAdd_UndoAction()
 		{
-			ActionState = SolbeTec.Core.Utils.eUndoActionState.UAS_INCOMPLETE;
+			ActionState = SolbeTec.Core.Utils.eUndoActionState.Creating;
 			UndoAction = Undo;
 			RedoAction = Redo;
 		}
@@ -74,7 +67,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public void CompleteUndoableAction(List<ItemData> _addedItems, SolbeTec.Resources.GMRUIContainer _targetContainer)
 		{
-			ActionState = SolbeTec.Core.Utils.eUndoActionState.UAS_COMPLETE;
+			ActionState = SolbeTec.Core.Utils.eUndoActionState.Inactive;
 			// The list is copied, so later changes to the caller's list don't change what is
 			// undone.
 			AddedItems = new List<ItemData>(_addedItems);
