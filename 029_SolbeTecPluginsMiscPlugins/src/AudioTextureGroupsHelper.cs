@@ -93,7 +93,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						CheckBox checkbox = new CheckBox
 						{
 							LocalisedLabel = target.Value,
-							Left = new GUIAlignmentInput(0, eGUIAlignmentMode.RelativeToParentWidth),
+							Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel),
 							Tag = target.Key,
 							HandleMouseEvents = false // Don't let the checkboxes handle clicks - instead put the OnGadgetSelected on the TableRow so we click the whole row
 						};

@@ -5,6 +5,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;

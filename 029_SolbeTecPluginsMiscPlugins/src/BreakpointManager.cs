@@ -573,7 +573,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
             if (_layoutXml == null)
             {
-                IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.DC_BottomPanel);
+                IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eBottom);
                 int tabIndex = dock.CreateTab("Breakpoints");
                 dock.DockGadget(m_window, tabIndex, true);
             }
@@ -1043,28 +1043,28 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         switch (type)
         {
             case GMScript:
-                result.type = ResultType.Script;
+                result.type = ResultType.SCRIPT;
                 break;
             case GMObject:
-                result.type = ResultType.ObjectEvent;
+                result.type = ResultType.OBJECT;
                 break;
             case GMTimeline:
-                result.type = ResultType.TimelineMoment;
+                result.type = ResultType.TIMELINE;
                 break;
             case GMRoom:
                 if (_bp.SubResource != null)
                 {
-                    result.type = ResultType.RoomInstance;
+                    result.type = ResultType.ROOM_INST;
                 }
                 else
                 {
-                    result.type = ResultType.RoomCreate;
+                    result.type = ResultType.ROOM_CODE;
                 }
 
                 break;
         }
 
-        if (result.type != ResultType.UNKNOWN)
+        if (result.type != ResultType.NONE)
         {
             result.lineNum = _bp.LineNumber;
             result.charNum = 0;

@@ -195,8 +195,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             _contextMenu.AddLocalisedEntry(ChangeConfigLocalisationName, ChangeConfig);
             _contextMenu.AddLocalisedEntry(CreateConfigLocalisationName, CreateConfig);
-            _renameMenuEntry = _contextMenu.AddLocalisedEntry(RenameConfigLocalisationName, null, KeyboardShortcutManager.GetHotkeyByName("Rename"), RenameConfig);
-            _deleteMenuEntry = _contextMenu.AddLocalisedEntry(DeleteConfigLocalisationName, null, KeyboardShortcutManager.GetHotkeyByName("Delete"), DeleteConfig);
+            _renameMenuEntry = _contextMenu.AddLocalisedEntry(RenameConfigLocalisationName, null, KeyboardShortcutManager.GetHotkeyByName("Rename")?.Name, RenameConfig);
+            _deleteMenuEntry = _contextMenu.AddLocalisedEntry(DeleteConfigLocalisationName, null, KeyboardShortcutManager.GetHotkeyByName("Delete")?.Name, DeleteConfig);
 
             _contextMenu.OnActiveStateChange.DoEveryTime(OnContextMenuActiveStateChange);
         }

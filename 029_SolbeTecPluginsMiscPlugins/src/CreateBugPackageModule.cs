@@ -64,7 +64,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                     // files, ends up in the package.
                                     string tempProjectDir = GetTemporaryPath();
                                     string tempProjectPath = RalvoVel.Combine(tempProjectDir, RalvoVel.GetFileNameWithoutExtension(ProjectInfo.Current.name) + ".yyp");
-                                    string currentPath = ProjectInfo.Current.pathToYYP.String;
+                                    string currentPath = ProjectInfo.Current.pathToYYP;
                                     string destinationYYZ = RalvoVel.Combine(tempDir, RalvoVel.GetFileNameWithoutExtension(tempProjectPath) + ".yyz");
                                     ProjectInfo.Exporting = true;
                                     SolbeTec.IDE.SaveProjectIncremental(delegate (bool _success)

@@ -604,9 +604,9 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 FilePath = _filePath;
                 GridColumnLayout = new GridLayout[]{
-                    new GridLayout(1, eGridLayoutMode.Remainder, false),
-                    new GridLayout(16, eGridLayoutMode.Column, true) };
-                Height = new GUIAlignmentInput(20, eGUIAlignmentMode.Absolute, /*fixedalign*/ true);
+                    new GridLayout(1, eGridLayoutMode.RemainderProportion, false),
+                    new GridLayout(16, eGridLayoutMode.Pixel, true) };
+                Height = new GUIAlignmentInput(20, eGUIAlignmentMode.Pixel, /*fixedalign*/ true);
                 mLabel = new Label() { Left = new GUIAlignmentInput(0), };
                 string filename = RalvoVel.GetFileName(_filePath);
                 mLabel.Caption = filename;
@@ -1133,7 +1133,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             ShowProgressMessage("BugReport_ZippingProject");
             // need to copy project file to temp directory to create yyz file inside
             string tempProjectPath = RalvoVel.Combine(_yyzTempDir, RalvoVel.GetFileNameWithoutExtension(ProjectInfo.Current.name) + ".yyp");
-            var currentPath = ProjectInfo.Current.pathToYYP.String;
+            var currentPath = ProjectInfo.Current.pathToYYP;
 
             string destinationYYZ = RalvoVel.Combine(mTempDir, RalvoVel.GetFileNameWithoutExtension(tempProjectPath) + ".yyz");
 

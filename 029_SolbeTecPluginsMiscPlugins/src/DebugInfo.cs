@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
             }
             m_window.UpdateLayout(false);
-            m_ide.WindowManager.GetDock(eDockContainerType.DockContainer_Side_Right).DockGadget(m_window);
+            m_ide.WindowManager.GetDock(eDockContainerType.eRight).DockGadget(m_window);
             m_renderPanel = m_window.FindGadget("rpanel");
             m_renderPanel.OnClientRender.DoEveryTime(DebugInfo_Render);
 
@@ -281,7 +281,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 if (Laptop.IsRunningOnBattery)
                     sleepStr += " (B)";
 
-                var ypath = ProjectInfo.Current.pathToYYP.String;
+                var ypath = ProjectInfo.Current.pathToYYP;
                 // Image debug info is given the project's directory, or null when no project path
                 // is set.
                 var ypj_path = !string.IsNullOrEmpty(ypath) ? RalvoVel.GetDirectoryName(ypath) : null;

@@ -12,6 +12,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor2;
@@ -573,8 +574,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 		private void InvokeContextMenu()
 		{
 			var menu = new ContextMenu();
-			menu.AddEntry( "Copy", null, KeyboardShortcutManager.GetHotkeyByName( "Copy" ), CopySelectedMessagesToClipboard );
-			menu.AddEntry( "Select All", null, KeyboardShortcutManager.GetHotkeyByName( "Select All" ), SelectAll );
+			menu.AddEntry( "Copy", null, KeyboardShortcutManager.GetHotkeyByName( "Copy" )?.Name, CopySelectedMessagesToClipboard );
+			menu.AddEntry( "Select All", null, KeyboardShortcutManager.GetHotkeyByName( "Select All" )?.Name, SelectAll );
 
 			// Go to and the severity options appear only when exactly one finding is selected,
 			// since they act on a single rule code.

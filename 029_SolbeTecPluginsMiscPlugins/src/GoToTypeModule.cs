@@ -99,13 +99,13 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				// Centres the window horizontally and places it a quarter of the way down the free
 				// height. With a 1080 desktop and a 400 window, the top is 170.
-				m_window.Left = new GUIAlignmentInput((DesktopManager.CurrentDesktopWidth - m_window.Width.value) * 0.5f, eGUIAlignmentMode.CENTRE_ORIGIN);
-				m_window.Top = new GUIAlignmentInput((DesktopManager.CurrentDesktopHeight - m_window.Height.value) * 0.25f, eGUIAlignmentMode.CENTRE_ORIGIN);
+				m_window.Left = new GUIAlignmentInput((DesktopManager.CurrentDesktopWidth - m_window.Width.value) * 0.5f, eGUIAlignmentMode.Pixel);
+				m_window.Top = new GUIAlignmentInput((DesktopManager.CurrentDesktopHeight - m_window.Height.value) * 0.25f, eGUIAlignmentMode.Pixel);
 			}
 			else
 			{
-				m_window.Left = new GUIAlignmentInput(m_lastLocation.x, eGUIAlignmentMode.CENTRE_ORIGIN);
-				m_window.Top = new GUIAlignmentInput(m_lastLocation.y, eGUIAlignmentMode.CENTRE_ORIGIN);
+				m_window.Left = new GUIAlignmentInput(m_lastLocation.x, eGUIAlignmentMode.Pixel);
+				m_window.Top = new GUIAlignmentInput(m_lastLocation.y, eGUIAlignmentMode.Pixel);
 			}
 			_ide.WindowManager.AddWindow(m_window, false, false);
 			_ide.WindowManager.SetFocus(textbox, true, false, false);
@@ -328,7 +328,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			m_listBoxResults = new List<GoToResult>(GoToManager.Preferences.MaxItemCount);
 			// The height goes back to its original value, so AddSearchResults grows from that base
 			// and not from the previous result's size.
-			m_listbox.Height = new GUIAlignmentInput(m_originalListboxHeight, eGUIAlignmentMode.CENTRE_ORIGIN);
+			m_listbox.Height = new GUIAlignmentInput(m_originalListboxHeight, eGUIAlignmentMode.Pixel);
 		}
 
         void AddSearchResults(IEnumerable<GoToResult> _sortedResults, bool _indicateNoResults)
@@ -368,7 +368,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			// grow the window
 			if (height > 0)
-				m_listbox.Height = new GUIAlignmentInput(MathHelper.Clamp(m_listbox.Height.value + height, m_originalListboxHeight, m_listbox.MaxHeight.value), eGUIAlignmentMode.CENTRE_ORIGIN);
+				m_listbox.Height = new GUIAlignmentInput(MathHelper.Clamp(m_listbox.Height.value + height, m_originalListboxHeight, m_listbox.MaxHeight.value), eGUIAlignmentMode.Pixel);
 		}
 
 		GUIBase CreateListBox()
@@ -543,7 +543,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// desktop height - title bar - buffer
 			m_listbox.MaxHeight = new GUIAlignmentInput(Math.Min(m_originalListboxMaxHeight,
 				DesktopManager.CurrentDesktopHeight - m_listbox.AbsoluteContentRect.top - 24), // resource window is a pixel shorter than the desktop, so we need a few extra pixels
-				eGUIAlignmentMode.CENTRE_ORIGIN);
+				eGUIAlignmentMode.Pixel);
 		}
 
 		private Shortcut AddShortcut(Hotkey hotkey, Action action, string hotkeyName, bool isDeveloper = false)

@@ -20,6 +20,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Utils;
 using static SolbeTec.GUI.Gadgets.ConfirmDialog;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {

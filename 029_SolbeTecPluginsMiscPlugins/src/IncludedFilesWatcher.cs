@@ -93,7 +93,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 return;
             }
 
-            mProjectPath = RalvoVel.GetDirectoryName( ProjectInfo.Current.pathToYYP.String );
+            mProjectPath = RalvoVel.GetDirectoryName( ProjectInfo.Current.pathToYYP );
             mDataFilePath = RalvoVel.Combine( mProjectPath, "datafiles" );
 
             if( mFileWatcher != null )
@@ -242,7 +242,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
 
             // The project folder changed on save, so tracking is rebuilt from the new path.
-            if( RalvoVel.GetDirectoryName( ProjectInfo.Current.pathToYYP.String ) != mProjectPath )
+            if( RalvoVel.GetDirectoryName( ProjectInfo.Current.pathToYYP ) != mProjectPath )
             {
                 OnProjectClosed();
                 OnProjectLoaded();
@@ -285,7 +285,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             foreach( GMIncludedFile file in ProjectInfo.Current.IncludedFiles.ToList() )
             {
                 // TryAdd keeps the first entry when two share a path.
-                mFileRefs.TryAdd( FileIO.ResourceReferencePath( FileIO.PathCombine( FileIO.FolderName( ProjectInfo.Current.pathToYYP.String ), file.fullFilePath ) ), file );
+                mFileRefs.TryAdd( FileIO.ResourceReferencePath( FileIO.PathCombine( FileIO.FolderName( ProjectInfo.Current.pathToYYP ), file.fullFilePath ) ), file );
             }
 
 

@@ -7,6 +7,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using FendaRen;
 using FendaRen.Text;
 using System.Text.RegularExpressions;

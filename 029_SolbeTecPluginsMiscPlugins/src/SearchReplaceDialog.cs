@@ -8,6 +8,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using SolbeTec.User.UserPrefs;
@@ -214,11 +215,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                 Action callback = m_ide.Params.Length > 4 && m_ide.Params[4] is Action action ? action : null;
                 // This category set leaves out SEQUENCES and CONSTANTS_AND_MACROS, unlike the
                 // dialog's own set.
-                var categories = SearchReplace.Category.CODE
-                    | SearchReplace.Category.OBJECTS
-                    | SearchReplace.Category.SHADERS
+                var categories = SearchReplace.Category.SCRIPT
+                    | SearchReplace.Category.OBJECT
+                    | SearchReplace.Category.SHADER
                     | SearchReplace.Category.TIMELINE
-                    | SearchReplace.Category.ROOMS
+                    | SearchReplace.Category.ROOM
                     | SearchReplace.Category.NOTES;
                 Action onComplete = () =>
                 {
@@ -439,7 +440,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 newFilter.SetChecked(true);
                 newFilter.OnUpdated.DoEveryTime((_value) =>
                 {
-                    ApplyFilter(SearchReplace.Category.CODE, _value);
+                    ApplyFilter(SearchReplace.Category.SCRIPT, _value);
                 });
                 filterSelect.AddItem(newFilter);
             }
@@ -451,7 +452,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 newFilter.SetChecked(true);
                 newFilter.OnUpdated.DoEveryTime(_value =>
                 {
-                    ApplyFilter(SearchReplace.Category.OBJECTS, _value);
+                    ApplyFilter(SearchReplace.Category.OBJECT, _value);
                 });
                 filterSelect.AddItem(newFilter);
             }
@@ -463,7 +464,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 newFilter.SetChecked(true);
                 newFilter.OnUpdated.DoEveryTime(_value =>
                 {
-                    ApplyFilter(SearchReplace.Category.SEQUENCES, _value);
+                    ApplyFilter(SearchReplace.Category.SEQUENCE, _value);
                 });
                 filterSelect.AddItem(newFilter);
             }
@@ -475,7 +476,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 newFilter.SetChecked(true);
                 newFilter.OnUpdated.DoEveryTime(_value =>
                 {
-                    ApplyFilter(SearchReplace.Category.ROOMS, _value);
+                    ApplyFilter(SearchReplace.Category.ROOM, _value);
                 });
                 filterSelect.AddItem(newFilter);
             }
@@ -511,7 +512,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 newFilter.SetChecked(true);
                 newFilter.OnUpdated.DoEveryTime(_value =>
                 {
-                    ApplyFilter(SearchReplace.Category.SHADERS, _value);
+                    ApplyFilter(SearchReplace.Category.SHADER, _value);
                 });
                 filterSelect.AddItem(newFilter);
             }
@@ -1299,14 +1300,14 @@ namespace SolbeTec.Plugins.MiscPlugins
         private SearchReplace.Category CalculateSearchCategories()
         {
             var calculatedCategories = 
-                  SearchReplace.Category.CODE 
+                  SearchReplace.Category.SCRIPT 
                 | SearchReplace.Category.CONSTANTS_AND_MACROS
-                | SearchReplace.Category.ROOMS
-                | SearchReplace.Category.OBJECTS
-                | SearchReplace.Category.SHADERS
+                | SearchReplace.Category.ROOM
+                | SearchReplace.Category.OBJECT
+                | SearchReplace.Category.SHADER
                 | SearchReplace.Category.TIMELINE
                 | SearchReplace.Category.NOTES
-                | SearchReplace.Category.SEQUENCES;
+                | SearchReplace.Category.SEQUENCE;
             return calculatedCategories;
         }
 

@@ -701,11 +701,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 					m_contentTree.AcceptDraggedNodes = false;
 					m_contentTree.RootNode.StyleName = "settings_content_node";
 					//matches the label in the subnode
-					m_contentTree.RootNode.DefaultInsetMargin = new GUIAlignmentInput(4.0f, eGUIAlignmentMode.CENTER, true);
+					m_contentTree.RootNode.DefaultInsetMargin = new GUIAlignmentInput(4.0f, eGUIAlignmentMode.Pixel, true);
 					m_contentNodeLookup.Clear();
 
 					m_contentTree.HandleMouseEvents = false;
-					m_contentTree.Height = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.PERCENTAGE, false);
+					m_contentTree.Height = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Percentage, false);
 
 
 					// A node tag ending in ".*" is a category's "Settings" page holding its direct
@@ -1144,7 +1144,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				label.LayoutID = new LayoutID("Name");
 				label.StyleName = "basic_label";
 				label.AutoEllipsis = true;
-				label.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.CENTER);
+				label.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel);
 				node.NodeAddGadget(label);
 				node.StyleName = "settings_content_node";
 				m_contentTree.AddNode(node, _parent, 0);
@@ -2085,8 +2085,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// wide dialog at mouse X 100 gives X = 0, not -100.
 			float newDialogX = MathHelper.Clamp(mouseX - dialogX / 2.0f, 0.0f, DesktopManager.Width - dialogX);
 			float newDialogY = MathHelper.Clamp(mouseY - dialogY / 2.0f, 0.0f, DesktopManager.Height - dialogY);
-			_dialog.Left = new GUIAlignmentInput(newDialogX, eGUIAlignmentMode.MANUAL, false);
-			_dialog.Top = new GUIAlignmentInput(newDialogY, eGUIAlignmentMode.MANUAL, false);
+			_dialog.Left = new GUIAlignmentInput(newDialogX, eGUIAlignmentMode.Pixel, false);
+			_dialog.Top = new GUIAlignmentInput(newDialogY, eGUIAlignmentMode.Pixel, false);
 
 			m_WindowManager.SetFocus(_dialog, true, false, false);
 		}

@@ -95,18 +95,18 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
         {
             // Centres the window, e.g. a desktop 1920 wide and a window 800 wide gives Left =
             // (1920 - 800) * 0.5 = 560.
-            m_window.Left = new GUIAlignmentInput((DesktopManager.CurrentDesktopWidth - m_window.Width.value) * 0.5f, eGUIAlignmentMode.CenterAlign);
-            m_window.Top = new GUIAlignmentInput((DesktopManager.CurrentDesktopHeight - m_window.Height.value) * 0.5f, eGUIAlignmentMode.CenterAlign);
+            m_window.Left = new GUIAlignmentInput((DesktopManager.CurrentDesktopWidth - m_window.Width.value) * 0.5f, eGUIAlignmentMode.Pixel);
+            m_window.Top = new GUIAlignmentInput((DesktopManager.CurrentDesktopHeight - m_window.Height.value) * 0.5f, eGUIAlignmentMode.Pixel);
         }
         else
         {
-            m_window.Left = new GUIAlignmentInput(m_lastLocation.x, eGUIAlignmentMode.CenterAlign);
-            m_window.Top = new GUIAlignmentInput(m_lastLocation.y, eGUIAlignmentMode.CenterAlign);
+            m_window.Left = new GUIAlignmentInput(m_lastLocation.x, eGUIAlignmentMode.Pixel);
+            m_window.Top = new GUIAlignmentInput(m_lastLocation.y, eGUIAlignmentMode.Pixel);
         }
         if (m_lastSize != null)
         {
-            m_window.Width = new GUIAlignmentInput(m_lastSize.x, eGUIAlignmentMode.CenterAlign);
-            m_window.Height = new GUIAlignmentInput(m_lastSize.y, eGUIAlignmentMode.CenterAlign);
+            m_window.Width = new GUIAlignmentInput(m_lastSize.x, eGUIAlignmentMode.Pixel);
+            m_window.Height = new GUIAlignmentInput(m_lastSize.y, eGUIAlignmentMode.Pixel);
         }
         _ide.WindowManager.AddWindow(m_window);
         m_ide = _ide;

@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// The temporary project file takes the export file's name, e.g. exporting to
 			// "out/Game.yyz" saves "<temp folder>/Game.yyp".
 			string tempProjectPath = RalvoVel.Combine(m_tempPath, RalvoVel.GetFileNameWithoutExtension(this.m_exportPath) + ".yyp");
-			m_originalProjectPath = ProjectInfo.Current.pathToYYP.String;
+			m_originalProjectPath = ProjectInfo.Current.pathToYYP;
 			Log.WriteLine(eLog.INFO, "YYZ Export: Saving temporarily to: " + tempProjectPath);
 
 			Core.Utils.SourceControl.SourceControl.Pause();

@@ -42,6 +42,7 @@ namespace SolbeTec.KeyboardShortcuts
         public override IShortcutContext Context => GlobalContextSingleton.Instance;
 
         public GlobalShortcut(string hotkeyName, Action onExecute) : base(hotkeyName, onExecute) { }
+        public GlobalShortcut(Hotkey hotkey, Action onExecute) : base(hotkey?.Name, onExecute) { }
     }
 
     [DebuggerDisplay("'{" + nameof(HotkeyName) + "}' ({" + nameof(Context) + "?.GetType()?.Name})")]
@@ -53,6 +54,7 @@ namespace SolbeTec.KeyboardShortcuts
         {
             Context = context;
         }
+        public ModuleShortcut(Hotkey hotkey, Action onExecute, IProvideIDE context) : this(hotkey?.Name, onExecute, context) { }
     }
 
     [DebuggerDisplay("'{" + nameof(HotkeyName) + "}' ({" + nameof(Context) + "?.GetType()?.Name})")]

@@ -338,9 +338,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          {
             DesktopBackup backup = new DesktopBackup();
             backup.id = DesktopManager.DesktopDepthOrder[i];
-            backup.leftdock = Ide.WindowManager.GetDock(eDockContainerType.Left, backup.id, Guid.Empty).DockState;
-            backup.bottomdock = Ide.WindowManager.GetDock(eDockContainerType.Bottom, backup.id, Guid.Empty).DockState;
-            backup.rightdock = Ide.WindowManager.GetDock(eDockContainerType.Right, backup.id, Guid.Empty).DockState;
+            backup.leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty).DockState;
+            backup.bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, backup.id, Guid.Empty).DockState;
+            backup.rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, backup.id, Guid.Empty).DockState;
             backup.info = new DesktopInfo(DesktopManager.Get(backup.id), backup.id, "Desktop");
             m_desktopBackups[i] = backup;
          }
@@ -358,7 +358,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                backup.info.ApplyDesktopInfo(desktop);
             }
 
-            IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.Left, backup.id, Guid.Empty);
+            IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty);
             // Collapsed and Hidden are restored as they were; any other saved state expands the
             // dock.
             if (backup.leftdock == eDockState.Collapsed)
@@ -373,7 +373,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             {
                leftdock.Expand();
             }
-            IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.Bottom, backup.id, Guid.Empty);
+            IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, backup.id, Guid.Empty);
             if (backup.bottomdock == eDockState.Collapsed)
             {
                bottomdock.Collapse(true);
@@ -386,7 +386,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             {
                bottomdock.Expand();
             }
-            IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.Right, backup.id, Guid.Empty);
+            IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, backup.id, Guid.Empty);
             if (backup.rightdock == eDockState.Collapsed)
             {
                rightdock.Collapse(true);
@@ -492,9 +492,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             DesktopInfo desktop_info = new DesktopInfo(DesktopManager.Get(desktop_id), desktop_id, "Desktop");
             XmlElement desktop_node = desktop_info.SaveLayout(layout, root_node);
 
-            IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.Left, desktop_id, Guid.Empty);
-            IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.Bottom, desktop_id, Guid.Empty);
-            IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.Right, desktop_id, Guid.Empty);
+            IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, desktop_id, Guid.Empty);
+            IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, desktop_id, Guid.Empty);
+            IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, desktop_id, Guid.Empty);
             desktop_node.SetAttribute("LeftDock", leftdock.GetActiveTabID());
             desktop_node.SetAttribute("BottomDock", bottomdock.GetActiveTabID());
             desktop_node.SetAttribute("RightDock", rightdock.GetActiveTabID());
@@ -832,9 +832,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                         info.id = debuggerTab;
                      }
 
-                     IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.Left, info.id, Guid.Empty);
-                     IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.Bottom, info.id, Guid.Empty);
-                     IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.Right, info.id, Guid.Empty);
+                     IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, info.id, Guid.Empty);
+                     IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, info.id, Guid.Empty);
+                     IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, info.id, Guid.Empty);
                      XmlAttributeCollection attrs = node.Attributes;
                      if (attrs != null)
                      {
@@ -908,9 +908,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 
          // Docks of the default desktop. Existing dock tabs are found by id and reused, which
          // matters after a layout reset.
-         IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.Left);
-         IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.Bottom);
-         IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.Right);
+         IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft);
+         IDockContainer bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom);
+         IDockContainer rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight);
 
          int vars_tab = bottomdock.FindDockTab("debugger_variables");
          if (vars_tab == -1)

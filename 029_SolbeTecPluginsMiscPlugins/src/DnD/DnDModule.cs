@@ -569,46 +569,46 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             }
 
             ContextMenu cm = new ContextMenu();
-            MenuEntry cut = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Cut", null, GetHotkey("Cut"));
+            MenuEntry cut = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Cut", null, GetHotkey("Cut")?.Name, null);
             cut.Active = !_module.Document.IsReadOnly;
             cut.ThrowCommandToOwner = true;
             cut.ClickCommand = CMD_CUT;
 
-            MenuEntry copy = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Copy", null, GetHotkey("Copy"));
+            MenuEntry copy = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Copy", null, GetHotkey("Copy")?.Name, null);
             copy.ThrowCommandToOwner = true;
             copy.ClickCommand = CMD_COPY;
 
-            MenuEntry paste = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Paste", null, GetHotkey("Paste"));
+            MenuEntry paste = cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Paste", null, GetHotkey("Paste")?.Name, null);
             paste.Active = !_module.Document.IsReadOnly && _module.Workspace.HasCopyBuffer;
             paste.ThrowCommandToOwner = true;
             paste.ClickCommand = CMD_PASTE;
 
             cm.AddSeparator();
 
-            MenuEntry comment = cm.AddLocalisedEntry("GMLVisualModule_AddComment", null, GetHotkey("Add Comment"));
+            MenuEntry comment = cm.AddLocalisedEntry("GMLVisualModule_AddComment", null, GetHotkey("Add Comment")?.Name, null);
             comment.ThrowCommandToOwner = true;
             comment.Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes.Count != 0;
             comment.ClickCommand = CMD_COMMENT;
 
             // The label is plural only when more than one node is selected.
-            MenuEntry removeComments = cm.AddLocalisedEntry(_module.Workspace.SelectedNodes.Count > 1 ? "GMLVisualModule_RemoveComments" : "GMLVisualModule_RemoveComment", null, GetHotkey("Remove Comment"));
+            MenuEntry removeComments = cm.AddLocalisedEntry(_module.Workspace.SelectedNodes.Count > 1 ? "GMLVisualModule_RemoveComments" : "GMLVisualModule_RemoveComment", null, GetHotkey("Remove Comment")?.Name, null);
             removeComments.ThrowCommandToOwner = true;
             removeComments.Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes.Count != 0;
             removeComments.ClickCommand = CMD_COMMENT_REMOVE;
 
             cm.AddSeparator();
 
-            MenuEntry disableEntry = cm.AddLocalisedEntry("GMLVisualModule_DisableNode", null, GetHotkey("Disable Selected Nodes"));
+            MenuEntry disableEntry = cm.AddLocalisedEntry("GMLVisualModule_DisableNode", null, GetHotkey("Disable Selected Nodes")?.Name, null);
             disableEntry.Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes.Any(_n => !_n.Node.DisableOutput);
             disableEntry.ThrowCommandToOwner = true;
             disableEntry.ClickCommand = CMD_DISABLE;
 
-            MenuEntry enableEntry = cm.AddLocalisedEntry("GMLVisualModule_EnableNode", null, GetHotkey("Enable Selected Nodes"));
+            MenuEntry enableEntry = cm.AddLocalisedEntry("GMLVisualModule_EnableNode", null, GetHotkey("Enable Selected Nodes")?.Name, null);
             enableEntry.Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes.Any(_n => _n.Node.DisableOutput);
             enableEntry.ThrowCommandToOwner = true;
             enableEntry.ClickCommand = CMD_ENABLE;
 
-            MenuEntry breakpoint = cm.AddLocalisedEntry("GMLVisualModule_ToggleBreakpoint", "", GetHotkey("Toggle Breakpoints"), _module.ToggleBreakpoints);
+            MenuEntry breakpoint = cm.AddLocalisedEntry("GMLVisualModule_ToggleBreakpoint", "", GetHotkey("Toggle Breakpoints")?.Name, _module.ToggleBreakpoints);
             MenuEntry removebreakpoints = cm.AddLocalisedEntry("GMLVisualModule_DeleteAllBreakpoints", "", null, _module.DeleteAllBreakpoints);
             // With no selection, cut, copy, breakpoint toggling, deleting breakpoints and
             // disabling are all greyed out, even though deleting breakpoints does not depend on
@@ -628,7 +628,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             cm.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_ExpandAll", _module.ExpandAll);
 
             cm.AddSeparator();
-            cm.AddLocalisedEntry("GMLVisualModule_DeleteNode", null, GetHotkey("Delete"), _module.RemoveSelected).Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes != null && _module.Workspace.SelectedNodes.Any();
+            cm.AddLocalisedEntry("GMLVisualModule_DeleteNode", null, GetHotkey("Delete")?.Name, _module.RemoveSelected).Active = !_module.Document.IsReadOnly && _module.Workspace.SelectedNodes != null && _module.Workspace.SelectedNodes.Any();
 
             cm.AddSeparator();
             cm.AddLocalisedEntry("GMLVisualModule_ResetLayout", () => ResetLayout(_module)).Active = !_module.Document.IsReadOnly;

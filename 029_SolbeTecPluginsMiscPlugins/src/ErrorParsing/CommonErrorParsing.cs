@@ -238,37 +238,37 @@ internal class CommonErrorParsing
         // "gml_RoomCC" is tested before "gml_Room" because the second is a prefix of the first.
         if (script.StartsWith("gml_Script"))
         {
-            result.type = ResultType.RT_SCRIPT;
+            result.type = ResultType.SCRIPT;
         }
         else if (script.StartsWith("gml_Object"))
         {
-            result.type = ResultType.RT_OBJECT;
+            result.type = ResultType.OBJECT;
             ParseObjectError(sobj, pResource as GMObject, result);
         }
         else if (script.StartsWith("[V]Shader"))
         {
-            result.type = ResultType.RT_VERTEX;
+            result.type = ResultType.SHADER_VERT;
             //subtract one off the line number on shaders for some reason
             lineNum--;
         }
         else if (script.StartsWith("[F]Shader"))
         {
-            result.type = ResultType.RT_FRAGMENT;
+            result.type = ResultType.SHADER_FRAG;
             //subtract one off the line number on shaders for some reason
             lineNum--;
         }
         else if (script.StartsWith("gml_RoomCC"))
         {
-            result.type = ResultType.RT_INSTANCE;
+            result.type = ResultType.ROOM_INST;
             ParseInstanceError(sobj, result);
         }
         else if (script.StartsWith("gml_Room"))
         {
-            result.type = ResultType.RT_ROOM;
+            result.type = ResultType.ROOM_CODE;
         }
         else if (script.StartsWith("Timeline"))
         {
-            result.type = ResultType.RT_TIMELINE;
+            result.type = ResultType.TIMELINE;
             ParseGMATimelineError(sobj, pResource as GMTimeline, result);
         }
         else if (script.StartsWith("Extension"))
@@ -329,10 +329,10 @@ internal class CommonErrorParsing
         int charNum = _column - 1;
 
         if (type.Equals("scripts"))
-            result.type = ResultType.RT_SCRIPT;
+            result.type = ResultType.SCRIPT;
         else if (type.Equals("objects"))
         {
-            result.type = ResultType.RT_OBJECT;
+            result.type = ResultType.OBJECT;
             res = splits[2];
             ParseObjectError(res, pResource as GMObject, result);
         }
@@ -347,11 +347,11 @@ internal class CommonErrorParsing
             if (res.StartsWith ("RoomCreationCode"))
             {
                 result.name = Language.GetString("SyntaxError_RoomCode", new object[] { result.name });
-                result.type = ResultType.RT_ROOM;
+                result.type = ResultType.ROOM_CODE;
             }
             else
             {
-                result.type = ResultType.RT_INSTANCE;
+                result.type = ResultType.ROOM_INST;
                 if (pResource is GMRInstance instance)
                     result.resource = ((GMRItem)instance).OwnerRoom;
                 ParseInstanceError(res, result);
@@ -359,7 +359,7 @@ internal class CommonErrorParsing
         }
         else if (type.Equals ("timelines"))
         {
-            result.type = ResultType.RT_TIMELINE;
+            result.type = ResultType.TIMELINE;
             res = splits[2];
             ParseTimelineError(res, pResource as GMTimeline, result);
         }
@@ -611,7 +611,7 @@ internal class CommonErrorParsing
             return;
 
         _result.resource = extres;
-        _result.type = ResultType.RT_EXTENSION;
+        _result.type = ResultType.EXTENSION;
         _result.subresource = foundfunc;
         _result.script = extFileName;
         // -1 marks that no line within the function is known.

@@ -184,14 +184,14 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       m_ContextMenu = new ContextMenu();
 
       // Copy Button
-      Button copyButton = (Button)m_ContextMenu.AddLocalisedEntry("TextEditor_Copy", null, KeyboardShortcutManager.GetHotkeyByName("Copy"));
+      Button copyButton = (Button)m_ContextMenu.AddLocalisedEntry("TextEditor_Copy", null, KeyboardShortcutManager.GetHotkeyByName("Copy")?.Name, null);
       // These command names match the PluginFunction names on CopySelectedNodes and
       // SelectAllSelectedNodes, which the clicks are routed to.
       copyButton.ThrowCommandToOwner = true;
       copyButton.ClickCommand = CMD_COPY;
       
       //Select All Button
-      Button selectAllButton = (Button)m_ContextMenu.AddLocalisedEntry("TextEditor_SelectAll", null, KeyboardShortcutManager.GetHotkeyByName("Select All"));
+      Button selectAllButton = (Button)m_ContextMenu.AddLocalisedEntry("TextEditor_SelectAll", null, KeyboardShortcutManager.GetHotkeyByName("Select All")?.Name, null);
       selectAllButton.ThrowCommandToOwner = true;
       selectAllButton.ClickCommand = CMD_SELECTALL;
 
@@ -326,7 +326,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             noErrorsLabel.LocalisationCaption = "CompileErrors_NoErrors";
             UpdateLabelFont(noErrorsLabel);
             GUIBase[] items = { noErrorsLabel };
-            GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+            GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
             m_errors.AddRow(items, layout);
           }
         }
@@ -476,7 +476,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       projectError.Caption = _line;
       UpdateLabelFont(projectError);
       GUIBase[] items = { projectError };
-      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
       m_errors.AddRow(items, layout);
       m_errors.UpdateRowColouring();
     }
@@ -506,7 +506,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
       UpdateLabelFont(ConfigurationProblem);
       GUIBase[] items = { ConfigurationProblem };
-      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
       TableRow matchingError = m_errors.AddRow(items, layout);
 
       // The text before the first colon names a command plus comma-separated parameters. In the
@@ -532,7 +532,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       UpdateLabelFont(error);
       error.Caption = _line;
       GUIBase[] items = { error };
-      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
       TableRow matchingError = m_errors.AddRow(items, layout);
       // The resource is looked up once, at parse time. A row is only clickable when the sprite
       // exists.
@@ -560,7 +560,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       UpdateLabelFont(error);
       error.Caption = _line;
       GUIBase[] items = { error };
-      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
       TableRow matchingError = m_errors.AddRow(items, layout);
       GMSequence sequence = ResourcesHelper.RetrieveResourceByName(sequenceName) as GMSequence;
       // The result is created even when the sequence is missing, but it is only used by the
@@ -625,7 +625,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       // The raw line is kept here even when the caption is replaced by a localised form.
       error.Tag = _line; //Data about error not displayed to user but easier to track issues with like this
       GUIBase[] items = { error };
-      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.eGridLayoutModeOneColumn) };
+      GridLayout[] layout = { new GridLayout(100, eGridLayoutMode.Percentage) };
       TableRow matchingError = m_errors.AddRow(items, layout);
       // param is null when neither CommonErrorParsing nor the two patterns recognise the line.
       matchingError.OnMouseLeftDoubleClick.DoEveryTime(delegate (float _x, float _y, eMouseButtons _button) {
@@ -680,7 +680,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
                 resultData.subresource = instance;
               }
             }
-            resultData.type = SearchReplace.ResultType.Instance;
+            resultData.type = SearchReplace.ResultType.ROOM_INST;
             _error.LocalisationCaption = "CompileError_InstVar";
             _error.LocalisationArguments = new string[] { varName, instanceName, typeName, roomName };
           }
@@ -695,7 +695,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             {
               resultData.resource = obj;
             }
-            resultData.type = SearchReplace.ResultType.Object;
+            resultData.type = SearchReplace.ResultType.OBJECT;
           }
           resultData.ObjectVariableName = typeName;
         }
@@ -762,7 +762,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
                 resultData.subresource = instance;
               }
             }
-            resultData.type = SearchReplace.ResultType.Instance;
+            resultData.type = SearchReplace.ResultType.ROOM_INST;
             _error.LocalisationCaption = "CompileError_ObjVar_WrongTypeRoom";
             _error.LocalisationArguments = new string[] { loc1, actualType, roomName, objName, varName, loc2 };
           }
@@ -773,7 +773,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             {
               resultData.resource = obj;
             }
-            resultData.type = SearchReplace.ResultType.Object;
+            resultData.type = SearchReplace.ResultType.OBJECT;
             _error.LocalisationCaption = "CompileError_ObjVar_WrongType";
             _error.LocalisationArguments = new string[] { loc1, actualType, objName, varName, loc2 };
           }

@@ -17,6 +17,7 @@ using SolbeTec.TextEditor;
 using SolbeTec.DnD;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 
 namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
 {
@@ -258,12 +259,12 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             }
 
             m_ContextMenu = new ContextMenu();
-            Button copyButton = m_ContextMenu.AddLocalisedEntry("TextEditor_Copy", null, KeyboardShortcuts.KeyboardShortcutManager.GetHotkeyByName("Copy"), null) as Button;
+            Button copyButton = m_ContextMenu.AddLocalisedEntry("TextEditor_Copy", null, KeyboardShortcuts.KeyboardShortcutManager.GetHotkeyByName("Copy")?.Name, null) as Button;
             // The click is sent as a command to the owner, which reaches the matching
             // PluginFunction on this module.
             copyButton.ThrowCommandToOwner = true;
             copyButton.ClickCommand = CMD_COPY;
-            Button selectButton = m_ContextMenu.AddLocalisedEntry("TextEditor_SelectAll", null, KeyboardShortcuts.KeyboardShortcutManager.GetHotkeyByName("Select All"), null) as Button;
+            Button selectButton = m_ContextMenu.AddLocalisedEntry("TextEditor_SelectAll", null, KeyboardShortcuts.KeyboardShortcutManager.GetHotkeyByName("Select All")?.Name, null) as Button;
             selectButton.ThrowCommandToOwner = true;
             selectButton.ClickCommand = CMD_SELECTALL;
 
@@ -409,7 +410,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
                                 // The same Label objects are added again on every rebuild. The
                                 // double-click handler captures the row's label and opens the
                                 // result stored in its Tag.
-                                GUIBase errorElement = m_errors.AddRow(new GUIBase[] { row }, new GridLayout[] { new GridLayout(100f, eGridLayoutMode.eGridLayout_Fixed, false) });
+                                GUIBase errorElement = m_errors.AddRow(new GUIBase[] { row }, new GridLayout[] { new GridLayout(100f, eGridLayoutMode.Pixel, false) });
                                 errorElement.OnMouseLeftDoubleClick.DoEveryTime(delegate (float _mousex, float _mousey, eMouseButtons _buttons)
                                 {
                                     SearchReplace.Open(row.Tag as SearchReplace.Result);
@@ -435,7 +436,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
                             Label notifyLabel = new Label() { LocalisationCaption = "SyntaxErrors_NoErrors" };
                             UpdateLabelFont(notifyLabel);
 
-                            m_errors.AddRow(new GUIBase[] { notifyLabel }, new GridLayout[] { new GridLayout(100f, eGridLayoutMode.eGridLayout_Fixed, false) });
+                            m_errors.AddRow(new GUIBase[] { notifyLabel }, new GridLayout[] { new GridLayout(100f, eGridLayoutMode.Pixel, false) });
                         }
                         m_errors.UpdateRowColouring();
                     }

@@ -35,7 +35,7 @@ internal class BooleanVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -49,7 +49,7 @@ internal class BooleanVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

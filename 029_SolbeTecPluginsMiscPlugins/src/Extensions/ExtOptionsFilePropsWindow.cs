@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 // construction.
                 FileAPI.FileSystem.GetFileSize(
                         RalvoVel.Combine(
-                            RalvoVel.GetDirectoryName(m_controller.project.pathToYYP.String),
+                            RalvoVel.GetDirectoryName(m_controller.project.pathToYYP),
                             RalvoVel.GetDirectoryName(m_controller.GetHostedFilePath()),
                             m_controller.value),
                             (object _result, object _userData) =>
@@ -217,8 +217,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             newLabel.HandleMouseEvents = false;
             newLabel.AllowEditInPlace = false;
             newLabel.AutoSize = false;
-            newLabel.GadgetStyle.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.ePixels);
-            newLabel.GadgetStyle.Height = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.eParentRelatve, true);
+            newLabel.GadgetStyle.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Pixel);
+            newLabel.GadgetStyle.Height = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.Pixel, true);
             newLabel.OnEditComplete.DoEveryTime(
                 delegate (string caption, string oldCaption)
                 {

@@ -18,6 +18,7 @@ using SolbeTec.Utils;
 
 using p_Input = Core.CoreOS.Input;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 
 namespace SolbeTec.Plugins.MiscPlugins.Extensions
 {
@@ -361,17 +362,17 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             TextBox tbFilename = new TextBox()
             {
-                Left = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
-                Right = new GUIAlignmentInput(0, eGUIAlignmentMode.ui, false),
-                MarginTop = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
-                MarginBottom = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
+                Left = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, false),
+                Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false),
+                MarginTop = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, false),
+                MarginBottom = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, false),
                 Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false)
             };
 
             Button btnCreate = new Button()
             {
-                Left = new GUIAlignmentInput(4, eGUIAlignmentMode.ui, false),
-                Right = new GUIAlignmentInput(0, eGUIAlignmentMode.ui, false),
+                Left = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, false),
+                Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false),
                 Label = "Create",
                 Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Percentage, false),
             };
@@ -394,7 +395,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     return;
                 }
                 string directory = Path.GetDirectoryName(extensionFileResource.parent?.GetHostedFilePath()) ?? "";
-                string projectFolder = FileIO.FolderName(extensionFileResource.project?.pathToYYP.String);
+                string projectFolder = FileIO.FolderName(extensionFileResource.project?.pathToYYP);
                 string extension = RalvoVel.GetExtension(tbFilename.Text);
 
                 // The comparison is case sensitive, so a name such as "Foo.M" is rejected.

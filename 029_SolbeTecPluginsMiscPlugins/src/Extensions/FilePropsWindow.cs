@@ -519,8 +519,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             label.HandleMouseEvents = false;
             label.AllowEditInPlace = true;
             label.AutoSize = false;
-            label.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.PARENT_PIXELS);
-            label.Height = new GUIAlignmentInput(15, eGUIAlignmentMode.PADDING_ONLY, true);
+            label.Width = new GUIAlignmentInput(100, eGUIAlignmentMode.Pixel);
+            label.Height = new GUIAlignmentInput(15, eGUIAlignmentMode.Pixel, true);
 
             label.OnEditComplete.DoEveryTime((string caption, string oldCaption) =>
             {

@@ -573,7 +573,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             int width = 140;
             ComboBox oDropDown = new ComboBox();
 
-            oDropDown.Width = new GUIAlignmentInput(width, eGUIAlignmentMode.GUI_ALIGN_PIXELS, true);
+            oDropDown.Width = new GUIAlignmentInput(width, eGUIAlignmentMode.Pixel, true);
 
             // in the xml the options are Do Not Embed; Embed and Sign; Embed and Do Not Sign
             Label oDropDownOption = new Label();
@@ -603,7 +603,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             // The checkbox column is fixed at 24 pixels. The name and embed columns take the
             // default layout.
             GridLayout[] layout = new GridLayout[] {
-                new GridLayout(24, eGridLayoutMode.GRID_LAYOUT_PIXELS, true),
+                new GridLayout(24, eGridLayoutMode.Pixel, true),
                 new GridLayout(), 
                 new GridLayout()
                 

@@ -31,7 +31,7 @@ internal class LabelVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -42,7 +42,7 @@ internal class LabelVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

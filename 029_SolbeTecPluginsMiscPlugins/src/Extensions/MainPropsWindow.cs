@@ -6,6 +6,7 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 using static SolbeTec.Utils.SearchReplace;
@@ -416,8 +417,8 @@ internal class MainPropsWindow : BasePropsWindow
 		label.HandleMouseEvents = true;
 		label.AllowEditInPlace = true;
 		label.AutoSize = false;
-		label.Width = new GUIAlignmentInput(100f, eGUIAlignmentMode.PERCENT_OF_PARENT);
-		label.Height = new GUIAlignmentInput(15f, eGUIAlignmentMode.PIXELS_FROM_LEFT, isResizable: true);
+		label.Width = new GUIAlignmentInput(100f, eGUIAlignmentMode.Percentage);
+		label.Height = new GUIAlignmentInput(15f, eGUIAlignmentMode.Pixel, isResizable: true);
 		// A rename is applied as one undoable step only when the text really changed; the caption
 		// is then reset from the file, so a rename the resource does not accept shows the old name
 		// again.

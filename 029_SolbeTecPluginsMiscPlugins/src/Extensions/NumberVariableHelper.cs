@@ -34,7 +34,7 @@ internal class NumberVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -48,7 +48,7 @@ internal class NumberVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

@@ -37,7 +37,7 @@ internal class PathVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -51,7 +51,7 @@ internal class PathVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

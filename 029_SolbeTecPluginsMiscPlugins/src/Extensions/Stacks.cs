@@ -86,7 +86,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             private void UpdateVisibility()
             {
                 RequestDisabled = Option.hidden;
-                Height = Option.hidden ? new GUIAlignmentInput(0.0f, eGUIAlignmentMode.ABSOLUTE) : cachedConfigItemHeight;
+                Height = Option.hidden ? new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel) : cachedConfigItemHeight;
             }
 
             private void OptionChanged(object _sender, string _propertyname)
@@ -385,11 +385,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
                 var cbox = new CheckBox();
                 cbox.LocalisedLabel = target.Value;
-                cbox.Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.ABSOLUTE);
+                cbox.Left = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel);
                 cbox.Tag = target.Key;
                 cbox.HandleMouseEvents = false;
                 GUIBase[] setup1 = { cbox };
-                GridLayout[] setup2 = { new GridLayout(100.0f, eGridLayoutMode.STRETCHED) };
+                GridLayout[] setup2 = { new GridLayout(100.0f, eGridLayoutMode.RemainderProportion) };
                 var row = AddRow(setup1, setup2);
                 row.Tag = Language.GetString(target.Value);
             }

@@ -32,7 +32,7 @@ internal class StringVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -46,7 +46,7 @@ internal class StringVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

@@ -266,8 +266,8 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
                     // neither shown nor used to restart a lookup.
                     mTargetIncludedFile = null;
 
-                    gContentLayout[0] = new GridLayout(0, eGridLayoutMode.HIDDEN);          // name grid
-                    gContentLayout[1] = new GridLayout(0, eGridLayoutMode.HIDDEN);          // size grid
+                    gContentLayout[0] = new GridLayout(0, eGridLayoutMode.Pixel);          // name grid
+                    gContentLayout[1] = new GridLayout(0, eGridLayoutMode.Pixel);          // size grid
 
                     mHeaderGrid.GridRowLayout = gContentLayout;
                 }
@@ -275,8 +275,8 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
                 {
                     mTargetIncludedFile = targets.First();
 
-                    gContentLayout[0] = new GridLayout(1, eGridLayoutMode.FLEX);          // name grid
-                    gContentLayout[1] = new GridLayout(1, eGridLayoutMode.FLEX);          // size grid
+                    gContentLayout[0] = new GridLayout(1, eGridLayoutMode.RemainderProportion);          // name grid
+                    gContentLayout[1] = new GridLayout(1, eGridLayoutMode.RemainderProportion);          // size grid
 
                     mHeaderGrid.GridRowLayout       = gContentLayout;
 

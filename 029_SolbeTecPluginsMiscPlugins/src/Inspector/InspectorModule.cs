@@ -187,7 +187,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			else if ( Ide.Params?.FirstOrDefault() is IReadOnlyList<ResourceBase> controllersToInspect )
 			{
 				bool replaceList = false;
-				eDockContainerType targetDock = eDockContainerType.Invalid;
+				eDockContainerType targetDock = eDockContainerType.eNone;
 				int targetTab = -1, dockIndex = -1;
 
 				// Params are:
@@ -301,7 +301,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			}
 		}
 
-		void CreateWindow( bool _fromLayout = false, eDockContainerType _targetDock = eDockContainerType.Invalid, int _targetTab = -1, int _dockIndex = -1 )
+		void CreateWindow( bool _fromLayout = false, eDockContainerType _targetDock = eDockContainerType.eNone, int _targetTab = -1, int _dockIndex = -1 )
 		{
 			// Create window and dock part
 			List<IGadget> layout = Ide.WindowManager.CreateLayout("InspectorWindow");
@@ -324,7 +324,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 
 			m_inspectorPanel = m_window.FindGadget<StackPanel>( "inspector_panel", true );
 			m_inspectorScrollPanel = m_window.FindGadget<InspectorScrollPanel>( "inspector_scroll_panel", true );
-			m_inspectorScrollPanel.MinWidth = new GUIAlignmentInput( 40.0f, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse, true ); // stop properties collapsing off the side of the inspector panel.
+			m_inspectorScrollPanel.MinWidth = new GUIAlignmentInput( 40.0f, eGUIAlignmentMode.Pixel, true ); // stop properties collapsing off the side of the inspector panel.
 			m_inspectorScrollPanel.m_module = this;
 
 			m_stickyPanel = m_window.FindGadget<StackPanel>( "inspector_sticky_panel", true );
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				// the content scrolls under it.
 				if ( m_bStickyHeader && (_scrollDirection == eGUIDirection.Vertical) )
 				{
-					m_stickyPanel.Top = new GUIAlignmentInput(_scrollValue, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse);
+					m_stickyPanel.Top = new GUIAlignmentInput(_scrollValue, eGUIAlignmentMode.Pixel);
 					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel, allowNestedEarlyUpdate: true);
 				}
 			} );
@@ -373,7 +373,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 
 					if( oldValue != newValue )
 					{
-						m_contentPanel.Top = new GUIAlignmentInput(newValue, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse);
+						m_contentPanel.Top = new GUIAlignmentInput(newValue, eGUIAlignmentMode.Pixel);
 						m_contentPanel.parent?.EarlyUpdateGadget(m_contentPanel, true, true);
 					}
 				}
@@ -406,7 +406,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			if ( !_fromLayout )
 			{
 				int dockIndex = _dockIndex;
-				if ( _targetDock != eDockContainerType.Invalid )
+				if ( _targetDock != eDockContainerType.eNone )
 				{
 					Ide.WindowManager.GetDock( _targetDock, -1, default(Guid) ).DockGadget( m_window, _targetTab, true, dockIndex: -1 );
 				}
@@ -449,7 +449,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 					m_bStickyHeader = value;
 					// Turning the sticky header off puts the panel back at the top of the content.
 					float newTop = (m_bStickyHeader && m_inspectorScrollPanel != null) ? m_inspectorScrollPanel.VerticalScrollValue : 0.0f;
-					m_stickyPanel.Top = new GUIAlignmentInput(newTop, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse);
+					m_stickyPanel.Top = new GUIAlignmentInput(newTop, eGUIAlignmentMode.Pixel);
 					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel, allowNestedEarlyUpdate: true);
 				}
 			}
@@ -641,18 +641,18 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 
 			m_testWindow = new Window( eWindowFlags.ResizeButton | eWindowFlags.CloseButton | eWindowFlags.eWindowFlag_CloseOnFocusLoss );
 
-			m_testWindow.Left = new GUIAlignmentInput( WindowManager.Width - 290, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
-			m_testWindow.Top = new GUIAlignmentInput( 300, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
-			m_testWindow.Width = new GUIAlignmentInput( 278, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse, true );
-			m_testWindow.Height = new GUIAlignmentInput( 151, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse, true );
+			m_testWindow.Left = new GUIAlignmentInput( WindowManager.Width - 290, eGUIAlignmentMode.Pixel );
+			m_testWindow.Top = new GUIAlignmentInput( 300, eGUIAlignmentMode.Pixel );
+			m_testWindow.Width = new GUIAlignmentInput( 278, eGUIAlignmentMode.Pixel, true );
+			m_testWindow.Height = new GUIAlignmentInput( 151, eGUIAlignmentMode.Pixel, true );
 
 			ScrollPanel scrollPanel = new ScrollPanel();
-			scrollPanel.Top = new GUIAlignmentInput( 0, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
-			scrollPanel.Left = new GUIAlignmentInput( 0, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
+			scrollPanel.Top = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
+			scrollPanel.Left = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
 
 			StackPanel stackPanel = new StackPanel();
-			stackPanel.Top = new GUIAlignmentInput( 0, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
-			stackPanel.Left = new GUIAlignmentInput( 0, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
+			stackPanel.Top = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
+			stackPanel.Left = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
 			stackPanel.StackOrder = eStackOrder.eStackOrder_TopDown;
 
 			scrollPanel.AddChildGadget( stackPanel );
@@ -900,7 +900,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 							GUIBase item = stackedGadgets[ i ];
 							// Every row gets proportion 1.0, so the rows share the available
 							// height equally.
-							m_gridPanel.InsertRow( i, new GridLayout( 1.0f, eGridLayoutMode.eGridLayoutMode_ProportionalWidthAndHeight ) );
+							m_gridPanel.InsertRow( i, new GridLayout( 1.0f, eGridLayoutMode.RemainderProportion ) );
 							m_gridPanel.AddChildGadget( item, i );
 
 							var cItem = item as CollapsibleInspectorPanel;
@@ -975,12 +975,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			{
 				var gadget = stickyChildren[i];
 				float height = 12.0f;
-				gadget.MarginTop = new GUIAlignmentInput(height, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse, true);
+				gadget.MarginTop = new GUIAlignmentInput(height, eGUIAlignmentMode.Pixel, true);
 				gadget.MarginBottom = null;
 
 				if (i == stickyChildren.Count - 1) // last entry
 				{
-					gadget.MarginBottom = new GUIAlignmentInput(height, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse, true);
+					gadget.MarginBottom = new GUIAlignmentInput(height, eGUIAlignmentMode.Pixel, true);
 				}
 			}
 
@@ -1511,7 +1511,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				{
 					searchIcon.RequestDisabled = true;
 					searchCancel.RequestDisabled = false;
-					m_searchbox.TextHorizontalOffset = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.eGUIAlignmentMode_PixelsForward_PixelsReverse );
+					m_searchbox.TextHorizontalOffset = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.Pixel );
 				}
 				else
 				{

@@ -49,7 +49,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         private GMProject m_exportProject;
         private static System.Random TempRandom = new System.Random();
 
-        private string ProjectDir => RalvoVel.GetDirectoryName(ProjectManager.Current.pathToYYP.String);
+        private string ProjectDir => RalvoVel.GetDirectoryName(ProjectManager.Current.pathToYYP);
 
         const string kCreatePackageTabTitle = "Marketplace_CreateNewPackage";
         const string kUpdatePackageTabTitle = "Marketplace_UpdatePackage";

@@ -11,6 +11,7 @@ using SolbeTec.User.UserPrefs;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Layout;
 using SolbeTec.TextEditor;
 using SolbeTec.TextEditor.Preferences;
@@ -126,7 +127,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
       // title was supplied.
       if ((layout == null) && (_dockTabTitle != null))
       {
-        IDockContainer docker = m_ide.WindowManager.GetDock(eDockContainerType.LowerBar);
+        IDockContainer docker = m_ide.WindowManager.GetDock(eDockContainerType.eBottom);
         int tab = docker.CreateTab(_dockTabTitle, null);
         docker.DockGadget(m_window, tab, true);
       }

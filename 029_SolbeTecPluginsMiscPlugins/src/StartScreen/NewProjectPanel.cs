@@ -509,7 +509,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 					continue;
 
 				var button = new SSBlankTemplateButton(typeInfo.Icon, typeInfo.Label, typeInfo.TemplateType);
-				button.Top = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Relative);
+				button.Top = new GUIAlignmentInput(0.0f, eGUIAlignmentMode.Pixel);
 				button.NewButtonUpColour = NewButtonUpColour;
 				button.NewButtonDownColour = NewButtonDownColour;
 				m_templateTypeStack.AddChildGadget(button);

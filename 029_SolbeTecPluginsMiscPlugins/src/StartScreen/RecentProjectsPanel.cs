@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			Colour bottom = m_styleInfo.BGGradientColBottom;
 			// Keeps a 40 pixel strip on the right clear of the gradient, matching the right inset
 			// of the list view stack.
-			GUIAlignmentInput rightGap = new GUIAlignmentInput(40, eGUIAlignmentMode.Fixed, true);
+			GUIAlignmentInput rightGap = new GUIAlignmentInput(40, eGUIAlignmentMode.Pixel, true);
 
 			Scene.DrawQuad(0, 0,
 				_contentArea.w - rightGap.value,
@@ -217,17 +217,17 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			if (_bGridView)
 			{
 				viewStack.StyleName = "list_view_wrap_panel";
-				viewStack.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Fixed, false);
-				viewStack.Right = new GUIAlignmentInput(10, eGUIAlignmentMode.Fixed, true);
+				viewStack.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
+				viewStack.Right = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel, true);
 			}
 			else
 			{
 				viewStack.StackOrder = eStackOrder.Forward;
 				viewStack.ResizeMode = eStackPanelResizeMode.NotifyParent;
-				viewStack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Fixed, false);
+				viewStack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
 				viewStack.StackFlags = eStackFlags.UseMinHeight;
-				viewStack.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Fixed, false);
-				viewStack.Right = new GUIAlignmentInput(40, eGUIAlignmentMode.Fixed, true);
+				viewStack.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
+				viewStack.Right = new GUIAlignmentInput(40, eGUIAlignmentMode.Pixel, true);
 			}
 
 			m_scrollPanel.AddChildGadget(viewStack);

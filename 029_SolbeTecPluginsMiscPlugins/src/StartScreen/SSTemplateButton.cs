@@ -105,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             AssetItem = _assetItem;
 
             StyleName = "ss_template_button";
-            Left = new GUIAlignmentInput( 0f, eGUIAlignmentMode.RelativeToFixed );
+            Left = new GUIAlignmentInput( 0f, eGUIAlignmentMode.Pixel );
 
             m_maskFrame = new GUIStyle();
             m_maskFrame.StyleName = "template_frame_mask";
@@ -120,7 +120,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             AssetItem = _assetItem;
 
             this.StyleName = "ss_template_button";
-            this.Left = new GUIAlignmentInput(0f, GUI.eGUIAlignmentMode.RelativeToFixed);
+            this.Left = new GUIAlignmentInput(0f, GUI.eGUIAlignmentMode.Pixel);
 
             IconImage = new GUI.Gadgets.Image();
             IconImage.StyleName = "ss_blanktemplate_icon_large";
@@ -238,8 +238,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
         public SSTourIcon()
         {
-            this.Width = new GUIAlignmentInput(24f, eGUIAlignmentMode.RelativeToFixed, true);
-            this.Height = new GUIAlignmentInput(24f, eGUIAlignmentMode.RelativeToFixed, true);
+            this.Width = new GUIAlignmentInput(24f, eGUIAlignmentMode.Pixel, true);
+            this.Height = new GUIAlignmentInput(24f, eGUIAlignmentMode.Pixel, true);
             GUI.Gadgets.Image backImage = new GUI.Gadgets.Image();
             backImage.StyleName = "ss_tour_icon_back";
             this.AddChildGadget(backImage);
@@ -309,8 +309,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			AddChildGadget(m_button);
 
 			m_icon = new SSTourIcon();
-			m_icon.Left = new GUIAlignmentInput(0f, eGUIAlignmentMode.RelativeToFixed);
-			m_icon.Top = new GUIAlignmentInput(0f, eGUIAlignmentMode.RelativeToFixed);
+			m_icon.Left = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel);
+			m_icon.Top = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel);
 			AddChildGadget(m_icon);
 
 			// Registered once in the constructor, so RenderContent runs on every render of this

@@ -516,7 +516,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       bool flag3 = masterToolBar != null;
       if (flag3)
       {
-        m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.SCREEN_SPACE, false);
+        m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.Pixel, false);
       }
       m_welcomeLabel = m_titleBar.FindGadget<Label>("welcome_label");
       SetUserDetails();
@@ -529,8 +529,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_bannerCell = grid.FindGadget("banner_cell");
       GUIBase gadget = grid.FindGadget("header_cell");
       m_contentCell = grid.FindGadget("content_cell");
-      grid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.SCREEN_SPACE, false);
-      grid.Bottom = new GUIAlignmentInput(0f, eGUIAlignmentMode.SCREEN_SPACE, false);
+      grid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.Pixel, false);
+      grid.Bottom = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
       Ide.WindowManager.AddWindow(grid, false, false, -1);
       m_rootGrid = grid;
       m_centreGrid = grid.FindGadget<Grid>("centre_grid");
@@ -589,7 +589,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_rootGrid.OnLayoutUpdate.DoEveryTime(new LayoutCallback(RootLayoutUpdate));
       m_mediaCell.OnLayoutUpdate.DoEveryTime(new LayoutCallback(SidePanelLayoutUpdate));
       // m_tutorialsPanel is created by CreateSidePanel above, so this must come after it.
-      m_tutorialsPanel.Top = new GUIAlignmentInput(0f, eGUIAlignmentMode.SCREEN_SPACE, false);
+      m_tutorialsPanel.Top = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
       m_bannerCell.OnLayoutUpdate.DoEveryTime(delegate (bool _updated, rect _contentArea, rect _clipArea)
       {
         bool flag5 = m_state == eFlowState.Tour || m_state == eFlowState.Wizard;
@@ -683,8 +683,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             bool flag4 = num2 != absoluteTop;
             if (flag4)
             {
-              m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.SCREEN_SPACE, false);
-              m_rootGrid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.SCREEN_SPACE, false);
+              m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.Pixel, false);
+              m_rootGrid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.Pixel, false);
             }
           }
           float w = GUILayout.ScreenToDPIPixelConversion * m_width;
@@ -705,7 +705,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             {
               // Below 1080, the centre takes all the weight and the right column collapses to
               // zero.
-              array[1] = new GridLayout(1f, eGridLayoutMode.WEIGHT, false);
+              array[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
               array[2] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
             }
             else
@@ -730,7 +730,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           else
           {
             array[0] = new GridLayout(m_defaultGridLayout[0].value, eGridLayoutMode.Pixel, true);
-            array[1] = new GridLayout(1f, eGridLayoutMode.WEIGHT, false);
+            array[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
             array[2] = new GridLayout(m_defaultGridLayout[2].value, eGridLayoutMode.Pixel, true);
           }
           // Detects any column whose mode or value differs. The layout is reassigned and forced to
@@ -1151,8 +1151,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           float left;
           float num2;
           m_tourDescLabel2.MeasureString(text, out left, out num2);
-          m_labelTourIcon.Left = new GUIAlignmentInput(Math.Max(left + StartScreenModule.m_labelIconOffset.x, -2f), eGUIAlignmentMode.SCREEN_SPACE, false);
-          m_labelTourIcon.Top = new GUIAlignmentInput(num2 - fontHeight + StartScreenModule.m_labelIconOffset.y, eGUIAlignmentMode.SCREEN_SPACE, false);
+          m_labelTourIcon.Left = new GUIAlignmentInput(Math.Max(left + StartScreenModule.m_labelIconOffset.x, -2f), eGUIAlignmentMode.Pixel, false);
+          m_labelTourIcon.Top = new GUIAlignmentInput(num2 - fontHeight + StartScreenModule.m_labelIconOffset.y, eGUIAlignmentMode.Pixel, false);
         }
       }
     }

@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 			
 			window.UseRenderTarget = false;
 			var grid = new Grid(1, 2, "grid_container");
-			grid.GridRowLayout = new [] {new GridLayout(0, eGridLayoutMode.Pixel),new GridLayout(1, eGridLayoutMode.Fill)};
+			grid.GridRowLayout = new [] {new GridLayout(0, eGridLayoutMode.Pixel),new GridLayout(1, eGridLayoutMode.RemainderProportion)};
 			var combobx1= new ComboBox();
 			combobx1.Left = new GUIAlignmentInput(0);
 			combobx1.Top = new(0);

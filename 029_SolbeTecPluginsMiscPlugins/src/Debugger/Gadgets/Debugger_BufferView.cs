@@ -467,7 +467,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 						float newHeight = ((this.m_buffer.Size - 1) / this.m_bytesPerLine + 2) * this.m_fontHeight;
 						if (newHeight > this.m_panel.parent.RelativeClipRect.h)
 						{
-							GUIAlignmentInput newHeightInput = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.PIXEL, false);
+							GUIAlignmentInput newHeightInput = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.Pixel, false);
 							if (this.m_panel.Height != newHeightInput)
 								this.m_panel.Height = newHeightInput;
 						}
@@ -492,7 +492,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 							float newWidth = data + text;
 							if (newWidth > this.m_panel.parent.RelativeClipRect.w)
 							{
-								GUIAlignmentInput newWidthtInput = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.PIXEL, false);
+								GUIAlignmentInput newWidthtInput = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.Pixel, false);
 								if (this.m_panel.Width != newWidthtInput)
 									this.m_panel.Width = newWidthtInput;
 							}

@@ -92,7 +92,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     {
       m_tagTagPopupWindow = new GraphView_TagPopupWindow(this);
       DebuggerManager.OnStatsUpdated.DoEveryTime(StatsUpdated_GUI);
-      XStep = new GUIAlignmentInput(15, eGUIAlignmentMode.Native);
+      XStep = new GUIAlignmentInput(15, eGUIAlignmentMode.Pixel);
       // The tooltip colour is given as a packed 32-bit value.
       TooltipColor = new Colour(2248146944u);
       TooltipTextColor = Colour.White;
@@ -352,10 +352,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       // A child panel whose width grows with the sample count gives the scroll panel something to
       // scroll. It ignores the mouse, so events reach the scroll panel.
       m_graphPanel = new GUIBase();
-      m_graphPanel.Width = new GUIAlignmentInput(0, eGUIAlignmentMode.Native, false);
-      m_graphPanel.Right = new GUIAlignmentInput(1, eGUIAlignmentMode.Native, false);
-      m_graphPanel.Top = new GUIAlignmentInput(1, eGUIAlignmentMode.Native, false);
-      m_graphPanel.Bottom = new GUIAlignmentInput(1, eGUIAlignmentMode.Native, false);
+      m_graphPanel.Width = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
+      m_graphPanel.Right = new GUIAlignmentInput(1, eGUIAlignmentMode.Pixel, false);
+      m_graphPanel.Top = new GUIAlignmentInput(1, eGUIAlignmentMode.Pixel, false);
+      m_graphPanel.Bottom = new GUIAlignmentInput(1, eGUIAlignmentMode.Pixel, false);
       m_graphPanel.HandleMouseEvents = false;
 
       m_scrollparent.AddChildGadget(m_graphPanel);
@@ -505,7 +505,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       float max = m_graphData.Values.Max(_l => _l.Count);
       // Example: 100 samples at a step of 15 give a 1500 pixel wide panel.
       float newsize = max * m_convertedXstep;
-      m_graphPanel.Width = new GUIAlignmentInput(newsize, eGUIAlignmentMode.Native, false);
+      m_graphPanel.Width = new GUIAlignmentInput(newsize, eGUIAlignmentMode.Pixel, false);
 
       // Runs after layout so the new width is known. The scroll is moved by the growth, so the
       // visible samples stay in place.

@@ -9,6 +9,7 @@ using SolbeTec.GMDebug.Debugger;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;

@@ -217,12 +217,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
             // Columns: the ID label sized to its item, the size label, then the thumbnail. The
             // LayoutIDs "type", "size" and "tex" are what TexturesUpdated and the tooltip look up
             // later.
-            _layout = new [] {new GridLayout(0.0f, eGridLayoutMode.ItemSize), new GridLayout(2.0f, eGridLayoutMode.PixelSize), new GridLayout(1.0f, eGridLayoutMode.PixelSize)};
+            _layout = new [] {new GridLayout(0.0f, eGridLayoutMode.Auto), new GridLayout(2.0f, eGridLayoutMode.Pixel), new GridLayout(1.0f, eGridLayoutMode.Pixel)};
 
             var type = new Label {
                 AutoSize = false,
                 AutoEllipsis = true,
-                Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.ScreenPercentageX),
+                Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Percentage),
                 LayoutID = new LayoutID("type"),
                 LocalisationCaption = _tex.IsSurface ? "Debugger_Surface" : "Debugger_Texture",
                 LocalisationArguments = new [] {_id},
@@ -232,7 +232,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
             var size = new Label(_tex.pTexData == null ? string.Empty : $"{_tex.pTexData.Length.PrettyBytes(1)} KB ({_tex.pTexData.Length.PrettyBytes(2, true)} MB)") {
                 AutoSize = false,
                 AutoEllipsis = true,
-                Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.ScreenPercentageX)
+                Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Percentage)
             };
             _gadgets[1] = size;
             _gadgets[1].LayoutID = new LayoutID("size");

@@ -70,7 +70,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 					alignY = m_module.Workspace.GetYAt(globalIndex);
 				else if (globalIndex > 0)
 					alignY = m_module.Workspace.GetHeightAt(globalIndex - 1);
-				_window.Top = new GUIAlignmentInput(alignY, eGUIAlignmentMode.START_AT_VALUE);
+				_window.Top = new GUIAlignmentInput(alignY, eGUIAlignmentMode.Pixel);
 
 				// When aligning to the next node, use that node's centre x. Otherwise use the
 				// previous node's x, except at global index 0, which has no previous node.
@@ -78,27 +78,27 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 				// The first node of a branch lines up with the owner's left edge instead of being
 				// centred under it.
 				if (!_alignToNext && _index == 0 && OwnerWindow != null)
-					_window.Left = new GUIAlignmentInput(x, eGUIAlignmentMode.START_AT_VALUE);
+					_window.Left = new GUIAlignmentInput(x, eGUIAlignmentMode.Pixel);
 				else
-					_window.Left = new GUIAlignmentInput(x - _window.Width.value * 0.5f, eGUIAlignmentMode.START_AT_VALUE);
+					_window.Left = new GUIAlignmentInput(x - _window.Width.value * 0.5f, eGUIAlignmentMode.Pixel);
 				Nodes.Insert(_index, _window);
 			} // Insert at end
 			else
 			{
 				if (OwnerWindow == null)
 				{
-					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetBottom(), eGUIAlignmentMode.START_AT_VALUE);
-					_window.Left = new GUIAlignmentInput(GetXPositionOfNext() - _window.Width.value * 0.5f, eGUIAlignmentMode.START_AT_VALUE);
+					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetBottom(), eGUIAlignmentMode.Pixel);
+					_window.Left = new GUIAlignmentInput(GetXPositionOfNext() - _window.Width.value * 0.5f, eGUIAlignmentMode.Pixel);
 				}
 				else if (!Nodes.Any())
 				{
-					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetHeightOf(OwnerWindow), eGUIAlignmentMode.START_AT_VALUE);
-					_window.Left = new GUIAlignmentInput(m_module.Workspace.GetXOf(OwnerWindow), eGUIAlignmentMode.START_AT_VALUE);
+					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetHeightOf(OwnerWindow), eGUIAlignmentMode.Pixel);
+					_window.Left = new GUIAlignmentInput(m_module.Workspace.GetXOf(OwnerWindow), eGUIAlignmentMode.Pixel);
 				}
 				else
 				{
-					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetHeightOf(GetLastNode(Nodes.Last())), eGUIAlignmentMode.START_AT_VALUE);
-					_window.Left = new GUIAlignmentInput(m_module.Workspace.GetXOf(Nodes.Last()) - _window.Width.value * 0.5f, eGUIAlignmentMode.START_AT_VALUE);
+					_window.Top = new GUIAlignmentInput(m_module.Workspace.GetHeightOf(GetLastNode(Nodes.Last())), eGUIAlignmentMode.Pixel);
+					_window.Left = new GUIAlignmentInput(m_module.Workspace.GetXOf(Nodes.Last()) - _window.Width.value * 0.5f, eGUIAlignmentMode.Pixel);
 				}
 
 				Nodes.Add(_window);
@@ -333,9 +333,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 			foreach (DnDNodeWindow node in Nodes)
 			{
 				if (moveX)
-					node.Left = new GUIAlignmentInput(node.Left.value + _deltaLeft, eGUIAlignmentMode.START_AT_VALUE);
+					node.Left = new GUIAlignmentInput(node.Left.value + _deltaLeft, eGUIAlignmentMode.Pixel);
 				if (moveY)
-					node.Top = new GUIAlignmentInput(node.Top.value + _deltaTop, eGUIAlignmentMode.START_AT_VALUE);
+					node.Top = new GUIAlignmentInput(node.Top.value + _deltaTop, eGUIAlignmentMode.Pixel);
 				node.NodePositionChanged();
 				if (node.HasChain)
 					node.NodeChain.MoveChain(_deltaTop, _deltaLeft);

@@ -76,7 +76,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             m_nodeTexture = new( _window.GetTexture().GetActualTexture() );
 
             //  Setup shape
-            Left   = new GUIAlignmentInput( GUILayout.CalculateValue( _window.Left, 0, 0, 1 ) + HorOffset, eGUIAlignmentMode.Raw );
+            Left   = new GUIAlignmentInput( GUILayout.CalculateValue( _window.Left, 0, 0, 1 ) + HorOffset, eGUIAlignmentMode.Pixel );
             Top    = new GUIAlignmentInput( _window.Top );
             Width  = new GUIAlignmentInput( _window.Width );
             Height = new GUIAlignmentInput( _window.Height );
@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             // up until it passes the threshold rather than being lost.
             if (deltaX > 1 || deltaX < -1)
             {
-                Left = new GUIAlignmentInput( Left.value + deltaX, eGUIAlignmentMode.Raw );
+                Left = new GUIAlignmentInput( Left.value + deltaX, eGUIAlignmentMode.Pixel );
                 m_prePos.x = mouseX;
 
                 RequireRender = true;
@@ -186,7 +186,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             if (deltaY > 1 || deltaY < -1)
             {
-                Top = new GUIAlignmentInput( Top.value + deltaY, eGUIAlignmentMode.Raw );
+                Top = new GUIAlignmentInput( Top.value + deltaY, eGUIAlignmentMode.Pixel );
                 m_prePos.y = mouseY;
 
                 RequireRender = true;

@@ -148,11 +148,11 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         {
 	        var cMenu = DnDModule.CreateContextMenu(m_nodeWindow.Module);
             cMenu.AddSeparator();
-            var panto = (Button)cMenu.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_PanToThis", null, KeyboardShortcutManager.GetHotkeyByName("Pan To"), null);
+            var panto = (Button)cMenu.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_PanToThis", null, KeyboardShortcutManager.GetHotkeyByName("Pan To")?.Name, null);
             panto.ThrowCommandToOwner = true;
             panto.ClickCommand = "dnd_editor_panto";
             var hotkey = KeyboardShortcutManager.GetHotkeyByName("Open Manual");
-            cMenu.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Help", null, hotkey, m_nodeWindow.OpenManualPage);
+            cMenu.AddLocalisedEntry("GMLVisualNodeWindow_CMenu_Help", null, hotkey?.Name, m_nodeWindow.OpenManualPage);
             return cMenu;
         }
 
@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 			{
 				if(yDelta != 0)
 				{
-					m_nodeWindow.Top = new GUIAlignmentInput(m_nodeWindow.Top.value + yDelta, eGUIAlignmentMode.DPI);
+					m_nodeWindow.Top = new GUIAlignmentInput(m_nodeWindow.Top.value + yDelta, eGUIAlignmentMode.Pixel);
 					m_clickPoint.y =_mousey;
 					m_previousDeltaY = yDelta;
 					// Once the node has actually moved, a pending reorder timer must not fire and
@@ -312,7 +312,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 				
 				if(xDelta != 0)
 				{
-					m_nodeWindow.Left = new GUIAlignmentInput(m_nodeWindow.Left.value + xDelta, eGUIAlignmentMode.DPI);
+					m_nodeWindow.Left = new GUIAlignmentInput(m_nodeWindow.Left.value + xDelta, eGUIAlignmentMode.Pixel);
 					m_clickPoint.x =_mousex;
 					m_previousDeltaX = xDelta;
 					if (m_reorderTimer.IsTicking) m_reorderTimer.Stop();
@@ -469,16 +469,16 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 					// The node's minimum height is saved so expanding can restore it. Collapsing
 					// shrinks the node to its header height plus the drop shadow.
 					m_nodeMinHeight = m_nodeWindow.MinHeight.value;
-					m_nodeWindow.MinHeight = new GUIAlignmentInput(0, eGUIAlignmentMode.DPI);
-					m_nodeWindow.Height = new GUIAlignmentInput(m_nodeWindow.HeaderHeight.value + m_nodeWindow.DropshadowOffset, eGUIAlignmentMode.DPI);
+					m_nodeWindow.MinHeight = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel);
+					m_nodeWindow.Height = new GUIAlignmentInput(m_nodeWindow.HeaderHeight.value + m_nodeWindow.DropshadowOffset, eGUIAlignmentMode.Pixel);
 					m_collapseIcon.StyleName = "dnd_node_expand";
 				}
 				else
 				{
-					m_nodeWindow.MinHeight = new GUIAlignmentInput(m_nodeMinHeight, eGUIAlignmentMode.DPI);
+					m_nodeWindow.MinHeight = new GUIAlignmentInput(m_nodeMinHeight, eGUIAlignmentMode.Pixel);
 					// On expand the height returns to the node's ActualHeight, not to the height
 					// it had before collapsing.
-					m_nodeWindow.Height = new GUIAlignmentInput(m_nodeWindow.ActualHeight, eGUIAlignmentMode.DPI);
+					m_nodeWindow.Height = new GUIAlignmentInput(m_nodeWindow.ActualHeight, eGUIAlignmentMode.Pixel);
 					m_collapseIcon.StyleName = "dnd_node_collapse";
 				}
 			}

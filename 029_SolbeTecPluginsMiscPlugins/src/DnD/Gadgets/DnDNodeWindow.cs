@@ -350,7 +350,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             // rest.
             GridRowLayout = new[] {
                 new GridLayout(0, eGridLayoutMode.Pixel),    // Title bar is as large as it needs to be
-                new GridLayout(1, eGridLayoutMode.Relative)     // This should always be the full size of the parent
+                new GridLayout(1, eGridLayoutMode.RemainderProportion)     // This should always be the full size of the parent
             };
 
             AddChildGadget(TitleBar, 0, 0);
@@ -695,7 +695,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
 
             // A default attach point of 16 is created on first use if the style gave none.
             if (CommentAttachPoint == null) {
-                CommentAttachPoint = new GUIAlignmentInput(16, eGUIAlignmentMode.Relative, true);
+                CommentAttachPoint = new GUIAlignmentInput(16, eGUIAlignmentMode.Pixel, true);
             }
 
             var _x1 = Left.value + Width.value;
@@ -862,7 +862,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             RestoringLayout = true;
 
             if (_node.HasAttribute("left")) {
-                Left = new GUIAlignmentInput(float.Parse(_node.GetAttribute("left"), CultureInfo.InvariantCulture), eGUIAlignmentMode.Relative, true);
+                Left = new GUIAlignmentInput(float.Parse(_node.GetAttribute("left"), CultureInfo.InvariantCulture), eGUIAlignmentMode.Pixel, true);
             }
 
             if (_node.HasAttribute("top")) {
@@ -878,11 +878,11 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
                         Top = new GUIAlignmentInput(_prevHeight);
                     }
                     else {
-                        Top = new GUIAlignmentInput(_y, eGUIAlignmentMode.Relative, true);
+                        Top = new GUIAlignmentInput(_y, eGUIAlignmentMode.Pixel, true);
                     }
                 }
                 else {
-                    Top = new GUIAlignmentInput(_y, eGUIAlignmentMode.Relative, true);
+                    Top = new GUIAlignmentInput(_y, eGUIAlignmentMode.Pixel, true);
                 }
             }
 
@@ -894,7 +894,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
                 Width = new GUIAlignmentInput(_width);
             }
             else {
-                Width = new GUIAlignmentInput(_savedWidth, eGUIAlignmentMode.Relative, true);
+                Width = new GUIAlignmentInput(_savedWidth, eGUIAlignmentMode.Pixel, true);
             }
 
             if (Node.HasLayout && _node.HasAttribute("height")) {
@@ -1251,14 +1251,14 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             }
 
             m_nodeStory = Node.GetStory();
-            MarginRight = new GUIAlignmentInput(StoryFont.GetWidth(m_nodeStory) + StoryMarginLeft.value, eGUIAlignmentMode.Relative, true);
+            MarginRight = new GUIAlignmentInput(StoryFont.GetWidth(m_nodeStory) + StoryMarginLeft.value, eGUIAlignmentMode.Pixel, true);
         }
 
         private void SetChainEmptyNotice() {
             if (HasChain && NodeChain.Nodes.Count == 0) {
                 // One font line of bottom margin makes room for the empty notice. The flag is
                 // derived from that margin.
-                MarginBottom = new GUIAlignmentInput(StoryFont.FontHeight, eGUIAlignmentMode.Relative, true);
+                MarginBottom = new GUIAlignmentInput(StoryFont.FontHeight, eGUIAlignmentMode.Pixel, true);
             }
             else {
                 MarginBottom = null;

@@ -376,7 +376,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
                 if (Height is null || Height.value != 0)
                 {
-                    Height = new GUIAlignmentInput(0, eGUIAlignmentMode.RelativeSibling, false);
+                    Height = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
                 }
             }
             else
@@ -385,7 +385,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
                 if (Height is null || Height.value != newHeight)
                 {
-                    Height = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.RelativeSibling, false);
+                    Height = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.Pixel, false);
                 }
 
                 RequestDisabled = false;

@@ -72,9 +72,9 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
 
     public ToolboxSearchBar(DnDModule _module) {
         m_module      = _module;
-        Top           = new GUIAlignmentInput(0, eGUIAlignmentMode.Absolute);
-        Left          = new GUIAlignmentInput(10, eGUIAlignmentMode.Absolute);
-        Right         = new GUIAlignmentInput(10, eGUIAlignmentMode.Absolute);
+        Top           = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel);
+        Left          = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel);
+        Right         = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel);
         Cursor        = "IBar";
         CaretBlinkFrequency = 500;
         StyleName     = "dnd_toolbox_searchbar";

@@ -67,7 +67,7 @@ class ConstantPropsWindow : BasePropsWindow
         }
         foreach (GMExtensionConstant macro in m_fileController.constants)
         {
-            m_grid.InsertRow(m_grid.NumRows, new GridLayout(0, eGridLayoutMode.AutoSize));
+            m_grid.InsertRow(m_grid.NumRows, new GridLayout(0, eGridLayoutMode.Auto));
             int row = m_grid.NumRows - 1;
             TextBox name = new TextBox();
             name.StyleName = "macro_name_texbox";
