@@ -31,6 +31,9 @@ namespace SolbeTec.Resources
             set => SetValueAndThrowChange(FileIO.ResourceReferencePath(value), ref mFilePath);
         }
 
+        /// <summary>The file's path relative to the project: its folder joined with its name.</summary>
+        public string fullFilePath => FileIO.PathCombine(filePath, name);
+
         /// <summary>
         /// Not a DataMember, so the checksum is never saved to the project file.
         /// </summary>

@@ -5,6 +5,7 @@ using System.Xml;
 using CorePlugins;
 using CorePlugins.Attributes;
 using SolbeTec.Core.Utils;
+using Log = SolbeTec.Core.Utils.Log;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor2;

@@ -907,7 +907,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		private string GetStyleParam()
 		{
 			string styleFolder = RalvoVel.GetFileName(MacroExpansion.Expand("${current_skin}"));
-			if (FileSystem.FileExists(RalvoVel.Combine(m_docsFileRoot, styleFolder + ".css")).wait() == FileError.eOK)
+			if (FileSystem.FileExists(RalvoVel.Combine(m_docsFileRoot, styleFolder + ".css")).wait() == FileError.OK)
             {
                 return string.Format("style={0}", styleFolder);
             }

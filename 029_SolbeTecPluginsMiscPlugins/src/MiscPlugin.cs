@@ -20,6 +20,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer;
 using SolbeTec.Plugins.MiscPlugins.Marketplace;
+using SolbeTec.Plugins.CorePlugins.Build;
 
 
 using IDE = SolbeTec.IDE;
@@ -113,11 +114,15 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_options_tree", "open_options_editor", "Open the options tree", "create", typeof(GameOptionsDialog)));
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yyz_importer", "import_yyz_archive", "Import the specified YYZ archive.", "create", typeof(YYZImporterModule)));
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_marketplace", "open_marketplace", "Open the marketplace", "create", typeof(SolbeTec.Plugins.MiscPlugins.Marketplace.MarketplaceModule)));
+#if WINDOWS
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_user_account", "user_gmaccount", "Open user account", "create", typeof(MyAccountModule)));
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_macro_editor", "open_macro_editor", "Macro Editor", "create", typeof(MacroEditor)));
+#endif
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_package", "create_bug_package", "Create a bug package", "create", typeof(CreateBugPackageModule)));
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_report", "create_bug_report", "Create a bug report", "create", typeof(CreateBugReportModule)));
+#if WINDOWS
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_image_generator", "platform_image_generator", "Open the platform image generator", "create", typeof(PlatformImageGeneratorModule)));
+#endif
         
         // wee bit of goto defn
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_goto_type", "goto_type", "Easily and intelligently navigate your project", "create", typeof(GoToTypeModule)));
@@ -177,7 +182,9 @@ public class MiscPlugin : global::CorePlugins.IPlugin
 
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_extension_editor", "open_extension_editor", "launch extension resource import dialog", "create", typeof(SolbeTec.Plugins.MiscPlugins.Extensions.ExtensionEditorModule)));
 
+#if WINDOWS
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_os_dragdrop_module", "ide_loaded", "Start the OS drag-drop module", "create", typeof(OSDragDropModule)));
+#endif
 
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_function_args_not_fonud", "ide_loaded", "Start the PluginFunction arguments not found module", "create", typeof(FunctionArgsNotFoundModule)));
         
@@ -270,7 +277,7 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         MenuBar mainMenu = masterDtls.MasterMenuBar;
         // createEntry: true makes sure a "bar_build" entry exists, so ReplaceEntry always has
         // something to swap for the custom BuildMenu.
-        MenuBarEntry oldBuildBarEntry = mainMenu.RetrieveBarEntry("bar_build", createEntry: true);
+        MenuBarEntry oldBuildBarEntry = mainMenu.RetrieveBarEntry("bar_build");
         BuildMenu newBuildMenu = new BuildMenu();
         mainMenu.ReplaceEntry(oldBuildBarEntry, newBuildMenu);
     }
@@ -438,7 +445,7 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         // becomes "ResourceTree_Sounds_Singular".
         newData.singularName = $"{newData.localisedName}_Singular";
         
-        newData.CreationHotkey = _createHotkey;
+        newData.CreationHotkeyName = _createHotkey?.Name;
         metaData.SetUserData(newData);
 
         // Primary asset types get the unique-name validator here. Later assignments in

@@ -275,7 +275,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         private void TestConnection(String _host, String _user, String _pass)
         {
-            m_ide.WindowManager.UpdateProgressBar("checking_device", 0, new string[] { });
+            m_ide.WindowManager.UpdateProgressBar("checking_device", 0, false, new string[] { });
 
             Process process = new Process();
 

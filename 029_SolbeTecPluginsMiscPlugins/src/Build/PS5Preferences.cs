@@ -21,7 +21,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public string tools_dir { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS5.debug.use_debug_runner", "Use Debug Runner")]
+        [Prefs("machine.Platform Settings.PS5.debug.use_debug_runner", "Use Debug Runner", null)]
         public bool use_debug_runner { get; set; }
 
         [DataMember]

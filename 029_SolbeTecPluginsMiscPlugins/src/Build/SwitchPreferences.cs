@@ -17,7 +17,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public string sdk_dir { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Switch.debug.use_debug_runner", "Use Debug Runner")]
+        [Prefs("machine.Platform Settings.Switch.debug.use_debug_runner", "Use Debug Runner", null)]
         public bool use_debug_runner { get; set; }
 
         [DataMember]

@@ -3,6 +3,7 @@ using SolbeTec.GUI.Gadgets.Settings.TormeViaSync;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.Core.Utils;
+using SolbeTec.Plugins.Build;
 using System;
 using System.Collections.Generic;
 using System.Linq;

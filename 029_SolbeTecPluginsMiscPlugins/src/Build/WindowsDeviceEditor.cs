@@ -7,6 +7,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins;
 using SolbeTec.User;
+using global::CorePlugins.Attributes;
 
 using static SolbeTec.GUI.Gadgets.MessageDialog;
 

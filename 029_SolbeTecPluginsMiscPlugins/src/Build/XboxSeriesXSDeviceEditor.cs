@@ -334,7 +334,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// </summary>
         private void TestConnection(string _host, string _user, string _pass)
         {
-            m_ide.WindowManager.UpdateProgressBar("checking_device", 0.0f, Array.Empty<string>());
+            m_ide.WindowManager.UpdateProgressBar("checking_device", 0.0f, false, Array.Empty<string>());
 
             Process _ps = new Process();
             _ps.StartInfo.FileName = MacroExpansion.Expand("${runtimeLocation}/bin/putty/plink.exe");

@@ -879,7 +879,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       private void ConnectionChanged(eConnectionState _connection)
       {
          // Any state other than InSession clears the current debug line.
-         if (_connection != eConnectionState.InSession)
+         if (_connection != eConnectionState.Connected)
          {
             RemoveDebugLine();
          }
@@ -1329,7 +1329,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       public void Continue()
       {
          // Debugger commands do nothing unless a session is active.
-         if (DebuggerManager.Connection != eConnectionState.InSession)
+         if (DebuggerManager.Connection != eConnectionState.Connected)
          {
             return;
          }
@@ -1345,7 +1345,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       /// </summary>
       public void Restart()
       {
-         if (DebuggerManager.Connection != eConnectionState.InSession)
+         if (DebuggerManager.Connection != eConnectionState.Connected)
          {
             return;
          }
@@ -1362,7 +1362,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       [PluginFunction("debugger_step_into", null, "Step Into Function", "command")]
       public void StepInto()
       {
-         if (DebuggerManager.Connection != eConnectionState.InSession)
+         if (DebuggerManager.Connection != eConnectionState.Connected)
          {
             return;
          }
@@ -1379,7 +1379,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       [PluginFunction("debugger_step_over", null, "Step Over Function", "command")]
       public void StepOver()
       {
-         if (DebuggerManager.Connection != eConnectionState.InSession)
+         if (DebuggerManager.Connection != eConnectionState.Connected)
          {
             return;
          }
@@ -1396,7 +1396,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       [PluginFunction("debugger_step_out", null, "Step Out of Function", "command")]
       public void StepOut()
       {
-         if (DebuggerManager.Connection != eConnectionState.InSession)
+         if (DebuggerManager.Connection != eConnectionState.Connected)
          {
             return;
          }

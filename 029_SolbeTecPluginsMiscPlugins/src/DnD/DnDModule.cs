@@ -132,8 +132,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             
             public DnDPreferences()
             {
-                ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.Prompt;
-                DeleteNodeChoice = ConfirmDialog.eStandardAcceptancePreference.Prompt;
+                ConvertDnDChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+                DeleteNodeChoice = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
                 CollapseToolbox = true;
                 ToolboxLocation = eToolboxLocation.Right;
                 StoryMode = eStoryMode.Collapsed;
@@ -669,7 +669,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
                 // image per action.
                 string path = (string) _result;
                 path = RalvoVel.Combine(RalvoVel.GetDirectoryName(path), RalvoVel.GetFileNameWithoutExtension(path));
-                if (FileSystem.DirectoryExists(path).wait() != FileError.success) FileSystem.CreateDirectory(path).wait();
+                if (FileSystem.DirectoryExists(path).wait() != FileError.OK) FileSystem.CreateDirectory(path).wait();
                 foreach (DnDLibrary library in DnDManager.GetLibraries(Mode))
                 {
                     foreach (DnDSection section in library.Sections)

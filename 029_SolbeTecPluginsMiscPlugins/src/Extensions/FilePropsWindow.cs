@@ -511,7 +511,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         Label BuildLabel(string _caption, string _bindPropertyName, ResourceBase _boundObject)
         {
             Label label = new Label(_caption);
-            label.LayoutID = "label";
+            label.LayoutID = new LayoutID("label");
             label.Tag = _boundObject;
             label.BindPropertyName = _bindPropertyName;
             label.BindModelObject(_boundObject);

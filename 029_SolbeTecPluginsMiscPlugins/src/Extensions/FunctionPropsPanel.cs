@@ -147,7 +147,7 @@ internal class FunctionPropsPanel
                     m_propReturnType.OnSelectionChange.Remove(OnReturnTypeChange);
                 });
                 
-        DeleteEventCallback onDelete = delegate (object _obj)
+        DeleteEventCallback onDelete = delegate (ResourceBase _obj)
         {
             if (m_parentTab != null)
             {

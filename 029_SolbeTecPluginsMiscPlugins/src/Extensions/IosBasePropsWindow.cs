@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             // The model watch is dropped when the resource is destroyed or when this window is
             // destroyed, whichever comes first.
-            m_parentController.OnDestroyed += delegate(object sender)
+            m_parentController.OnDestroyed += delegate(ResourceBase sender)
             {
                 m_parentController.StopWatchingForChange(OnControllerChanged);
             };

@@ -104,7 +104,7 @@ public class ListExtras : IExtrasHelper
         {
             if (m_interface.ActiveWindow == m_tree.GetParentWindow())
             {
-                m_interface.SetFocus(m_tree, Focus: true, takeFocus: false, setActiveWindow: false);
+                m_interface.SetFocus(m_tree, false);
             }
             // Every call rebuilds all nodes, so each handler holds the index it was made with.
             m_tree.RemoveAllNodes();

@@ -10,7 +10,7 @@ using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 using static SolbeTec.Utils.SearchReplace;
-using Command = SolbeTec.YYCore.Command;
+using Command = SolbeTec.Plugins.Command;
 
 namespace SolbeTec.Plugins.MiscPlugins.Extensions;
 
@@ -418,7 +418,7 @@ internal class MainPropsWindow : BasePropsWindow
 		label.AllowEditInPlace = true;
 		label.AutoSize = false;
 		label.Width = new GUIAlignmentInput(100f, eGUIAlignmentMode.Percentage);
-		label.Height = new GUIAlignmentInput(15f, eGUIAlignmentMode.Pixel, isResizable: true);
+		label.Height = new GUIAlignmentInput(15f, eGUIAlignmentMode.Pixel);
 		// A rename is applied as one undoable step only when the text really changed; the caption
 		// is then reset from the file, so a rename the resource does not accept shows the old name
 		// again.
@@ -503,7 +503,7 @@ internal class MainPropsWindow : BasePropsWindow
 					string text2 = RalvoVel.Combine(ExtensionPath, fileName);
 					// A file already on disk with the same name asks before it is overwritten;
 					// answering no skips only that file.
-					if (FileSystem.FileExists(text2).wait() == FileError.ERR_SUCCESS)
+					if (FileSystem.FileExists(text2).wait() == FileError.OK)
 					{
 						ExtensionEditorModule.DialogYesNo("ExtensionEditor_FileExistsMessage", "ExtensionEditor_FileExistsTitle", delegate
 						{
@@ -529,7 +529,7 @@ internal class MainPropsWindow : BasePropsWindow
 				text = m_controller.name + "_" + num + GetFileExt(_kind);
 			}
 			string targetFilePath = RalvoVel.Combine(ExtensionPath, text);
-			if (FileSystem.FileExists(targetFilePath).wait() == FileError.ERR_SUCCESS)
+			if (FileSystem.FileExists(targetFilePath).wait() == FileError.OK)
 			{
 				ExtensionEditorModule.DialogYesNo("ExtensionEditor_ExtensionFileExistsMessage", "ExtensionEditor_ExtensionFileExistsTitle", delegate
 				{

@@ -630,7 +630,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 				FileAPI.FileSystem.FileExists( Asset.LocalFilename,
 					( result, _us ) =>
 					{
-						if ( FileError.None != ( FileError )result )
+						if ( FileError.NoError != ( FileError )result )
 						{
 							_callback();
 						}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -48,7 +49,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage {
         /// The dropped gadgets are not inserted here; the callback given to InitDragDrop does that
         /// work, and with no callback a drop does nothing.
         /// </summary>
-        protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null) {
+        public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null) {
             if (m_OnReceiveDroppedGadgetAction != null) {
                 m_OnReceiveDroppedGadgetAction();
             }

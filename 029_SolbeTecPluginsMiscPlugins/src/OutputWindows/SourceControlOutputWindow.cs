@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 
 
 
-		public void Initialise(SolbeTec.GUI.Gadgets.ModulePackage _ide)
+		public void Initialise(ModulePackage _ide)
 		{
 			// Call the base-class Init to set up the output window
 			if (Init(_ide, SolbeTec.Core.Utils.eOutputStream.eSourceControl, ref ms_window, "OutputPanel_SourceControl") == false)

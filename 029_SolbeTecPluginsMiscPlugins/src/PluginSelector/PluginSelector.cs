@@ -111,7 +111,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
     {      
       ms_AlreadyActive = false;
 
-      ResourceEditorManager.DeactivateModule(typeof(PluginSelector), this);
+      PluginManager.ResourceEditorManager.DeactivateModule(typeof(PluginSelector), this);
       if(m_DoRestart) {
         SolbeTec.Core.Utils.StudioConsole.WriteLine("Restarting........");
         Restart.RestartApplication();
@@ -126,7 +126,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
       // A window is already open. This instance removes itself without touching m_ide or opening
       // anything.
       if(ms_AlreadyActive) {
-        ResourceEditorManager.DeactivateModule(typeof(PluginSelector), this);
+        PluginManager.ResourceEditorManager.DeactivateModule(typeof(PluginSelector), this);
         return;
       }
       m_ide = _ide;

@@ -443,7 +443,7 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
 
             // The session token is appended with '&', so the caller's URL must already carry a
             // query string.
-            string downloadUrl = $"{_downloadUrl}&session={CurrentUser.SessionToken}";
+            string downloadUrl = $"{_downloadUrl}&session={IDE.CurrentUser.SessionToken}";
 
             int downloadID;
             if (m_activeDownloads.TryGetValue(_downloadUrl, out downloadID))

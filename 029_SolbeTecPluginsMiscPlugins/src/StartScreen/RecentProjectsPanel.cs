@@ -413,7 +413,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 				// layout's default image stays.
 				FileAPI.FileSystem.FileExists(iconPath, (_res, _ud) =>
 				{
-					if ((FileError)_res == FileError.Ok && !Icon.Destroyed)
+					if ((FileError)_res == FileError.OK && !Icon.Destroyed)
 					{
 						Icon.StyleName = "ss_recent_proj_icon";
 						Icon.ImagePath = iconPath;

@@ -241,7 +241,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			// An existing file is trusted as complete and returned without being downloaded again.
 			FileAPI.FileSystem.FileExists(filename, (_result, _data) =>
 			{
-				if ((FileError)_result == FileError.Ok)
+				if ((FileError)_result == FileError.OK)
 				{
 					_resultCB.Invoke(filename);
 				}

@@ -3,6 +3,7 @@ using global::Core.CoreOS.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Themes;
+using ThemeManager = SolbeTec.GUI.Themes.ThemeManager;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
 
@@ -62,7 +63,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			{
 				uploadResult = Scene.DrawImageFromFile(
 					m_imageFilePath, _contentArea,
-					Scene.eImageStretchAndAlignment.UNIFORM_SCALE_AND_ALIGN_MIDDLE, RendererTextureFlags.Linear
+					Scene.eImageStretchAndAlignment.CentrePreservingAspect, RendererTextureFlags.Linear, RendererTextureMode.ReAlloc
 				);
 			}
 

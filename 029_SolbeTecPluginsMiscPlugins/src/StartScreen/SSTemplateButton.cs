@@ -204,7 +204,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                 States.Set(eRenderState.ColourWriteMask, 8u);
                 // This pass fills only destination alpha with the frame shape; colour channels
                 // stay untouched.
-                m_maskFrame.Frame.RenderFrame(_contentArea.x, _contentArea.y, _contentArea.w, _contentArea.h, this.ContentColour,  null, null);
+                m_maskFrame.Frame.RenderFrame(_contentArea.x, _contentArea.y, _contentArea.w, _contentArea.h, this.ContentColour, _cutouts: null, batch: null);
 
                 // draw the texture through the destination alpha
                 States.Set(eRenderState.ColourWriteMask, 15u);

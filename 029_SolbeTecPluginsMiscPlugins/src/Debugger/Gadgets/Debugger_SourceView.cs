@@ -113,7 +113,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
             // Any state other than Active makes the documents editable, so a game that stalls
             // without dropping the connection still stays read-only.
-            if (_connection != eConnectionState.Active)
+            if (_connection != eConnectionState.Connected)
             {
                 RemoveDebugLine();
                 MakeDocumentsWritable();

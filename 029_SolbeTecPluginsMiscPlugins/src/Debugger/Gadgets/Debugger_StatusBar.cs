@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             m_hasHadConnection = false;
             // An empty TargetStats clears the memory and frame rate labels to their zero values.
             StatsUpdated(new TargetStats());
-            ConnectionChanged(eConnectionState.Unavailable);
+            ConnectionChanged(eConnectionState.ConnectionError);
         }
 
         void Callback_LayoutCreated()
@@ -64,13 +64,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
             if (m_connection != null)
             {
-                if (_connection == eConnectionState.Active)
+                if (_connection == eConnectionState.Connected)
                 {
                     m_hasHadConnection = true;
                     m_connection.StyleName = "debugger_image_connection_on";
                     m_connection.ToolTipLocalisationCaption = "Debugger_Connection_Active";
                 }
-                else if (_connection == eConnectionState.Pending)
+                else if (_connection == eConnectionState.Connecting)
                 {
                     // Pending before any connection means the first connect is still in progress.
                     // Pending after a connection has been lost shows as closed, so the
@@ -86,7 +86,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                         m_connection.ToolTipLocalisationCaption = "Debugger_Connection_Closed";
                     }
                 }
-                else if (_connection == eConnectionState.Closed || _connection == eConnectionState.Unavailable)
+                else if (_connection == eConnectionState.Disconnected || _connection == eConnectionState.ConnectionError)
                 {
                     m_connection.StyleName = "debugger_image_connection_off";
                     m_connection.ToolTipLocalisationCaption = "Debugger_Connection_Closed";

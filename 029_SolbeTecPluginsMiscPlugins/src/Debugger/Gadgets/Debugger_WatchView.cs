@@ -19,7 +19,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     {
         #region Members
         private DataGrid m_dataGrid;
-        private VarContext m_context = new VarContext(VarContext.eType.None);
+        private VarContext m_context = new VarContext(VarContext.eType.Watch);
         private WatchContextMenu m_watchContextMenu;
         #endregion
 
@@ -78,8 +78,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             DataGridColumn nameColumn = m_dataGrid.GetColumn(0);
             DataGridColumn valueColumn = m_dataGrid.GetColumn(1);
 
-            nameColumn.SortOrder = eSortOrder.NONE;
-            valueColumn.SortOrder = eSortOrder.NONE;
+            nameColumn.SortOrder = eSortOrder.None;
+            valueColumn.SortOrder = eSortOrder.None;
 
             // Editing the name column replaces the watch expression, then reloads the whole list.
             nameColumn.AspectPutter = (_rowObject, _newValue) =>

@@ -16,8 +16,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
         {
             DataGridColumn nameColumn = new DataGridColumn("Debugger_DataGrid_Name");
             DataGridColumn valueColumn = new DataGridColumn("Debugger_DataGrid_Value");
-            nameColumn.SortOrder = eSortOrder.ALPHABETICAL;
-            valueColumn.SortOrder = eSortOrder.ALPHABETICAL;
+            nameColumn.SortOrder = eSortOrder.Ascending;
+            valueColumn.SortOrder = eSortOrder.Ascending;
 
             nameColumn.AspectGetter = (_rowObject) => ((VarModel)_rowObject).DisplayName;
 
@@ -126,7 +126,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
                             // rows, so those results are ignored there.
                             if (watch != null)
                             {
-                                DebuggerManager.SetWatch(watch);
+                                DebuggerManager.SetWatch(watch, null);
                                 // Root objects are reassigned so the grid reflects the changed
                                 // watch list.
                                 _datagrid.RootObjects = DebuggerManager.GetWatches();
@@ -187,8 +187,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
         {
             DataGridColumn nameColumn = new DataGridColumn("Debugger_DataGrid_Name");
             DataGridColumn valueColumn = new DataGridColumn("Debugger_DataGrid_Value");
-            nameColumn.SortOrder = eSortOrder.ALPHABETICAL;
-            valueColumn.SortOrder = eSortOrder.ALPHABETICAL;
+            nameColumn.SortOrder = eSortOrder.Ascending;
+            valueColumn.SortOrder = eSortOrder.Ascending;
 
             nameColumn.AspectGetter = (_rowObject) => ((DataNode)_rowObject).Name;
             valueColumn.AspectGetter = (_rowObject) => ((DataNode)_rowObject).Value;

@@ -1067,7 +1067,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             }
             else {
                 // Outside both the workspace and this window, any resize cursor is dropped.
-                if (!Module.Workspace.SysFlags.HasFlag(eSystemFlags.MouseOver) && !SysFlags.HasFlag(eSystemFlags.MouseOver)) {
+                if (!Module.Workspace.SysFlags.HasFlag(eSystemFlags.MouseIn) && !SysFlags.HasFlag(eSystemFlags.MouseIn)) {
                     RemoveCursor();
                     return;
                 }
@@ -1094,7 +1094,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
         private void Window_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons) {
             m_clickedToResize = false;
             m_click = null;
-            if (!Module.Workspace.SysFlags.HasFlag(eSystemFlags.MouseOver) && !SysFlags.HasFlag(eSystemFlags.MouseOver)) {
+            if (!Module.Workspace.SysFlags.HasFlag(eSystemFlags.MouseIn) && !SysFlags.HasFlag(eSystemFlags.MouseIn)) {
                 RemoveCursor();
             }
         }

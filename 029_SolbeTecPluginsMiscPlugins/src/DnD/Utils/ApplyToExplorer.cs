@@ -80,7 +80,7 @@ public class ApplyToExplorer
             }
         });
 
-        expression.TextBox.OnKeyUp.DoEveryTime(delegate (Key _key, uint _scancode)
+        expression.TextBox.OnKeyUp.DoEveryTime(delegate (Key _key, Scancode _scancode)
         {
             if (_key != Key.KEY_ENTER)
             {

@@ -1,3 +1,4 @@
+using System.Linq;
 using Core.CoreOS.Input;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.Core.Utils;
+using SolbeTec.Plugins.Build;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {

@@ -232,7 +232,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
         #region Event methods
 
-        private void SearchBar_KeyUp(Key _key, uint _scancode)
+        private void SearchBar_KeyUp(Key _key, Scancode _scancode)
         {
             if (_key == Key.Enter && m_firstSearchResult != null)
             {
@@ -506,7 +506,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 {
                     m_firstSearchResult = section.Actions.FirstOrDefault();
                 }
-                DnDCategoryRenderer newRenderer = new DnDCategoryRenderer(this, section.DisplayName, new List<DnDAction>(section.Actions));
+                DnDCategoryRenderer newRenderer = new DnDCategoryRenderer(this, section.DisplayName, new List<DnDAction>(section.Actions), false);
                 AllSectionsMap[section.Name] = newRenderer;
                 m_allSections.Add(newRenderer);
             }

@@ -41,7 +41,7 @@ class ConstantPropsWindow : BasePropsWindow
             }
         };
         // The pane closes itself when the file it shows is deleted.
-        DeleteEventCallback onDelete = (object _obj) =>
+        DeleteEventCallback onDelete = (ResourceBase _obj) =>
         {
             m_window.Close(eWindowCloseReason.Cancel);
         };
