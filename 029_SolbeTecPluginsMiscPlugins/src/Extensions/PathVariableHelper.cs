@@ -22,7 +22,7 @@ internal class PathVariableHelper : IOptionInputHelper
             m_fileinput = _root.FindGadget<FileInputGadget>("input");
         }
         // Only Folder options restrict the picker to folders; every other type picks files.
-        m_fileinput.FolderOnly = _option.optType == eExtensionOptionType.Folder;
+        m_fileinput.FolderOnly = _option.optType == (int)eExtensionOptionType.FolderPath;
         // The option window edits the default value; other windows edit the current value.
         m_fileinput.BindPropertyName = (fromOptionWindow ? "defaultValue" : "value");
     }
@@ -37,7 +37,7 @@ internal class PathVariableHelper : IOptionInputHelper
     public void Override()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {
@@ -51,7 +51,7 @@ internal class PathVariableHelper : IOptionInputHelper
     public void Revoke()
     {
         List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, searchParents: true, ignoreDisabledGadgets: true, ignoreDisabledParents: true);
+        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
         list.Add(m_root);
         foreach (GUIBase item in list)
         {

@@ -4,6 +4,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.TextEditor;
@@ -56,7 +57,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 
 
 
-		public void Initialise(SolbeTec.GUI.Gadgets.ModulePackage _ide)
+		public void Initialise(ModulePackage _ide)
 		{
 			// Call the base-class Init to set up the output window
 			if (Init(_ide, SolbeTec.Core.Utils.eOutputStream.eSourceControl, ref ms_window, "OutputPanel_SourceControl") == false)

@@ -9,6 +9,7 @@ using SolbeTec.GMDebug.Debugger;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.TextEditor;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
@@ -112,7 +113,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
             // Any state other than Active makes the documents editable, so a game that stalls
             // without dropping the connection still stays read-only.
-            if (_connection != eConnectionState.Active)
+            if (_connection != eConnectionState.Connected)
             {
                 RemoveDebugLine();
                 MakeDocumentsWritable();

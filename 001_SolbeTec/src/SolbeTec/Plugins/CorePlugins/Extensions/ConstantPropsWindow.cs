@@ -41,7 +41,7 @@ class ConstantPropsWindow : BasePropsWindow
             }
         };
         // The pane closes itself when the file it shows is deleted.
-        DeleteEventCallback onDelete = (object _obj) =>
+        DeleteEventCallback onDelete = (ResourceBase _obj) =>
         {
             m_window.Close(eWindowCloseReason.Cancel);
         };
@@ -67,7 +67,7 @@ class ConstantPropsWindow : BasePropsWindow
         }
         foreach (GMExtensionConstant macro in m_fileController.constants)
         {
-            m_grid.InsertRow(m_grid.NumRows, new GridLayout(0, eGridLayoutMode.AutoSize));
+            m_grid.InsertRow(m_grid.NumRows, new GridLayout(0, eGridLayoutMode.Auto));
             int row = m_grid.NumRows - 1;
             TextBox name = new TextBox();
             name.StyleName = "macro_name_texbox";
