@@ -4,7 +4,7 @@ using CorePlugins.Attributes;
 
 namespace SolbeTec.Plugins.ImageEditor
 {
-    public sealed class ImageEditorEntryPoint : CorePlugins.IPlugin
+    public sealed class ImageEditorEntryPoint : global::CorePlugins.IPlugin
     {
 		#region IPlugin implementation
 

@@ -40,7 +40,7 @@ namespace SolbeTec.Plugins.ImageEditor
     /// under that sprite. A second request for the same sprite reuses the existing instance and
     /// deactivates the new one.
     /// </summary>
-    [CorePlugins.Attributes.Module( "Image Editor", "Allows you to edit a sprite")]
+    [global::CorePlugins.Attributes.Module( "Image Editor", "Allows you to edit a sprite")]
     public class ImageEditorModule : IProvideIDE, IDisposable, IShortcutContext, IImageEditor, IResourceEditor
     {
         public ImageEditorImageGallery      Gallery;
@@ -284,13 +284,13 @@ namespace SolbeTec.Plugins.ImageEditor
 
 		
 		
-		[CorePlugins.Attributes.PluginFunction( "is_open_in_image_editor", "", "is the given sprite open in this image editor?", "command")]
+		[global::CorePlugins.Attributes.PluginFunction( "is_open_in_image_editor", "", "is the given sprite open in this image editor?", "command")]
 		public bool IsOpenInThisEditor( GMSprite _id )
 		{
 			return SpriteResource == _id;
 		}
 		
-		[CorePlugins.Attributes.PluginFunction( "open_image_editor_resize", "", "open the resize dialog for this sprite in the image editor", "command")]
+		[global::CorePlugins.Attributes.PluginFunction( "open_image_editor_resize", "", "open the resize dialog for this sprite in the image editor", "command")]
         public void OpenImageEditorResize( GMSprite _id, bool _allowCancel, bool allowChangeSize )
 		{
 			if( IsOpenInThisEditor( _id ) )
@@ -1122,7 +1122,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
 
-        [CorePlugins.Attributes.PluginFunction( "close_image_editor", "close_project_layout", "Close image editor", "function")]
+        [global::CorePlugins.Attributes.PluginFunction( "close_image_editor", "close_project_layout", "Close image editor", "function")]
         public void CloseImageEditor()
         {
             // Closing the tab destroys it, and the OnDestroyed subscription made in
@@ -1255,7 +1255,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// <summary>
         /// The IDE tick reaches every instance, so nothing is done before InitImageEditor finishes.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction( "image_editor_tick", "ide_tick", "image editor frame tick", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "image_editor_tick", "ide_tick", "image editor frame tick", "command")]
         public void Tick()
         {
             if( !m_bInitialised )
@@ -1362,43 +1362,43 @@ namespace SolbeTec.Plugins.ImageEditor
         //
 
         // note: icon buttons can point to this
-        [CorePlugins.Attributes.PluginFunction( "toggle_vsplit", "", "toggle image view vertical split", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "toggle_vsplit", "", "toggle image view vertical split", "command")]
         public void ToggleVSplit()
         {
             ImageViewport.ToggleSplitView( ImageView.eSplitType.Vertical );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "toggle_hsplit", "", "toggle image view horizontal split", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "toggle_hsplit", "", "toggle image view horizontal split", "command")]
         public void ToggleHSplit()
         {
             ImageViewport.ToggleSplitView( ImageView.eSplitType.Horizontal );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "remove_splitmagnify", "", "remove horizontal and vertical split", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "remove_splitmagnify", "", "remove horizontal and vertical split", "command")]
         public void RemoveSplit()
         {
             ImageViewport.ToggleSplitView( ImageView.eSplitType.None );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "centre_unit", "", "centre the image in its view, with unit scale", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "centre_unit", "", "centre the image in its view, with unit scale", "command")]
         public void ImageCentreUnitScale()
         {
             ImageViewport.CentreUnit();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "centre_fit", "", "centre the image in its view, and scale to fit view", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "centre_fit", "", "centre the image in its view, and scale to fit view", "command")]
         public void ImageCentreZoom()
         {
             ImageViewport.CentreFit();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "next_frame", "", "next frame", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "next_frame", "", "next frame", "command")]
         public void GalleryNextFrame()
         {
             Gallery.NextFrame();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "previous_frame", "", "previous frame", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "previous_frame", "", "previous frame", "command")]
         public void GalleryPreviousFrame()
         {
             Gallery.PreviousFrame();
@@ -1407,7 +1407,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         // --------------------------------------------------------------------------------------
 
-        [CorePlugins.Attributes.PluginFunction( "edit_cut", "", "cut", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "edit_cut", "", "cut", "command")]
         public void Edit_Cut()
         {
             // Cut acts on frames when the timeline has focus. Otherwise it acts on the pixel
@@ -1437,7 +1437,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "edit_copy", "", "copy", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "edit_copy", "", "copy", "command")]
         public void Edit_Copy()
         {
             // Outside the timeline, copy does nothing when no selection is active.
@@ -1490,7 +1490,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "edit_paste", "", "paste", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "edit_paste", "", "paste", "command")]
         public void Edit_Paste()
         {
             // Paste mirrors cut and copy. Frames are pasted when the timeline has focus, and
@@ -1557,7 +1557,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "brush_from_selection", "", "make brush from selection", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "brush_from_selection", "", "make brush from selection", "command")]
         public void Shortcut_BrushFromSelection()
         {
             if( Selection.IsSelectionActive() )
@@ -1634,7 +1634,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         // ----
 
-        [CorePlugins.Attributes.PluginFunction( "cancel_pressed", "", "cancel pressed", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "cancel_pressed", "", "cancel pressed", "command")]
         public void CancelPressed()
         {
             // An active effect takes precedence, and the selection is cancelled only when no
@@ -1649,25 +1649,25 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "invert_selection", "", "invert selection", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "invert_selection", "", "invert selection", "command")]
         public void InvertSelection()
         {
             Selection.InvertSelection();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "add_frame", "", "add empty frame", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "add_frame", "", "add empty frame", "command")]
         public void AddFrame()
         {
             Gallery.AddFrame();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "insert_frame", "", "insert empty frame", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "insert_frame", "", "insert empty frame", "command")]
         public void InsertFrame()
         {
             Gallery.InsertFrame();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "rename_layer", "", "rename selected layer", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "rename_layer", "", "rename selected layer", "command")]
         public void RenameLayer()
         {
             // this should be ok, if we require the TabItem to remain in a fixed state
@@ -1686,13 +1686,13 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "backspace_delete", "", "delete selected frame/custom brush/layer/selection", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "backspace_delete", "", "delete selected frame/custom brush/layer/selection", "command")]
         public void OnBackSpacePressed()
         {
             OnDeletePressed();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "delete_frames", "", "delete selected frame/custom brush/layer/selection", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "delete_frames", "", "delete selected frame/custom brush/layer/selection", "command")]
         public void OnDeletePressed()
         {
             // Delete priority: a focused frame deletes frames after confirmation; a custom brush
@@ -1720,7 +1720,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "image_editor_duplicate", "", "duplicate selected layers", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "image_editor_duplicate", "", "duplicate selected layers", "command")]
         public void Shortcut_Duplicate()
         {
             GUIBase activeGadget = m_ide.WindowManager.ActiveGadget;
@@ -1749,7 +1749,7 @@ namespace SolbeTec.Plugins.ImageEditor
             } );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "select_all", "", "select the entire frame", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "select_all", "", "select the entire frame", "command")]
         public void SelectAll()
         {
             Selection.SelectAll();
@@ -1757,7 +1757,7 @@ namespace SolbeTec.Plugins.ImageEditor
             m_ide.WindowManager.SetFocus( ImageViewport.ActiveView );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "import_files", "", "add frame from file", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "import_files", "", "add frame from file", "command")]
         public void ImportFromFile()
         {
            ShowImportFileDialog();
@@ -1800,25 +1800,25 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "move_selection_up", "", "move selection up one pixel", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "move_selection_up", "", "move selection up one pixel", "command")]
         public void ShiftSelectionUp()
         {
             ShiftSelection( 0 , -1) ;
         }
 
-        [CorePlugins.Attributes.PluginFunction( "move_selection_down", "", "move selection down one pixel", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "move_selection_down", "", "move selection down one pixel", "command")]
         public void ShiftSelectionDown()
         {
             ShiftSelection( 0, 1) ;
         }
 
-        [CorePlugins.Attributes.PluginFunction( "move_selection_left", "", "move selection left one pixel", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "move_selection_left", "", "move selection left one pixel", "command")]
         public void ShiftSelectionLeft()
         {
             ShiftSelection( -1, 0 );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "move_selection_right", "", "move selection right one pixel", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "move_selection_right", "", "move selection right one pixel", "command")]
         public void ShiftSelectionRight()
         {
             ShiftSelection( 1, 0 );
@@ -1859,7 +1859,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "import_from_strip", "", "zoom in pan area", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "import_from_strip", "", "zoom in pan area", "command")]
         public void ImportFromStrip()
         {
             IOpenFileDialog openDialog = FileSystem.OpenFileDialog();
@@ -1926,7 +1926,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         // ----
 
-        [CorePlugins.Attributes.PluginFunction( "export_to_png", "", "export image to png", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "export_to_png", "", "export image to png", "command")]
         public void ExportToPng()
         {
             ISaveFileDialog openDialog = FileSystem.SaveFileDialog();
@@ -2011,7 +2011,7 @@ namespace SolbeTec.Plugins.ImageEditor
             return ImageViewport.FocusedView;
         }
 
-        [CorePlugins.Attributes.PluginFunction( "pan_area_zoomin", "", "zoom in pan area", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "pan_area_zoomin", "", "zoom in pan area", "command")]
         public void PanAreaZoomIn()
         {
             var panArea = GetPanArea();
@@ -2021,7 +2021,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "pan_area_zoomout", "", "zoom out pan area", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "pan_area_zoomout", "", "zoom out pan area", "command")]
         public void PanAreaZoomOut()
         {
             var panArea = GetPanArea();
@@ -2031,7 +2031,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 		
-		[CorePlugins.Attributes.PluginFunction( "pan_area_reset", "", "zoom reset pan area", "command")]
+		[global::CorePlugins.Attributes.PluginFunction( "pan_area_reset", "", "zoom reset pan area", "command")]
 		public void PanAreaZoomReset()
 		{
 			var panArea = GetPanArea();
@@ -2042,7 +2042,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		}
 		
 
-        [CorePlugins.Attributes.PluginFunction( "increment_brush_size", "", "increase size of current brush", "command")]        // bind as key repeat
+        [global::CorePlugins.Attributes.PluginFunction( "increment_brush_size", "", "increase size of current brush", "command")]        // bind as key repeat
         public void IncrementBrushSize()
         {
             // The repeater polls Key.GEQUAL. If this command is bound to another key, holding it
@@ -2050,7 +2050,7 @@ namespace SolbeTec.Plugins.ImageEditor
             AutoRepeat( Key.GEQUAL, () => ToolBox.AdjustBrushSize( 1 ) );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "decrement_brush_size", "", "decrease size of current brush", "command")]        // bind as key repeat
+        [global::CorePlugins.Attributes.PluginFunction( "decrement_brush_size", "", "decrease size of current brush", "command")]        // bind as key repeat
         public void DecrementBrushSize()
         {
             // The repeater polls Key.Minus. If this command is bound to another key, holding it
@@ -2058,13 +2058,13 @@ namespace SolbeTec.Plugins.ImageEditor
             AutoRepeat( Key.Minus, () => ToolBox.AdjustBrushSize( -1 ) );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "pixel_brush", "", "select pixel brush (...assumed to be first brush of first brush plugin)", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "pixel_brush", "", "select pixel brush (...assumed to be first brush of first brush plugin)", "command")]
         public void SelectPixelBrush()
         {
             ToolBox.SelectPixelBrush();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "toggle_grid", "", "toggle grid overlay", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "toggle_grid", "", "toggle grid overlay", "command")]
         public void ToggleGrid()
         {
             if( ImageViewport.FocusedView != null )
@@ -2073,7 +2073,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "toggle_grid_snap", "", "show grid settings", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "toggle_grid_snap", "", "show grid settings", "command")]
         public void ToggleGridSnap()
         {
             PaintPanel paint = ImageViewport.FocusedView;
@@ -2083,7 +2083,7 @@ namespace SolbeTec.Plugins.ImageEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction( "toggle_selection_brush", "", "get last selection brush", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "toggle_selection_brush", "", "get last selection brush", "command")]
         public void ToggleSelectionBrush()
         {
             ToolBox.ToggleSelectionBrush();
@@ -2125,7 +2125,7 @@ namespace SolbeTec.Plugins.ImageEditor
             Selection.CropToSelection( SpriteResource );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "auto_trim_frames", "", "trim zero-alpha pixels from edges of sprite", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "auto_trim_frames", "", "trim zero-alpha pixels from edges of sprite", "command")]
         public void AutoTrimFrames()
         {
             // Every frame is trimmed to the merged non-empty bounds of all layers of all frames,
@@ -2262,7 +2262,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         #region AnimationPreview
 
-        [CorePlugins.Attributes.PluginFunction( "playback_toggle", "", "start/stop anim playback", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "playback_toggle", "", "start/stop anim playback", "command")]
         public void PlaybackToggle()
         {
             Gallery.TogglePlayback();
@@ -2701,13 +2701,13 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
 
-        [CorePlugins.Attributes.PluginFunction( "image_editor_tool_shortcut", "", "activate tools key combo shortcuts", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "image_editor_tool_shortcut", "", "activate tools key combo shortcuts", "command")]
         public void ImageEditorToolShortcut( Type _toolType, int _mode )
         {
             ToolBox.ActivateTool( _toolType, _mode );
         }
 
-        [CorePlugins.Attributes.PluginFunction( "tool_commit_enter", "", "tool commit", "command")]
+        [global::CorePlugins.Attributes.PluginFunction( "tool_commit_enter", "", "tool commit", "command")]
         public void ToolCommit()
         {
             if( ImageViewport.ActiveView != null )
@@ -2720,7 +2720,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// Runs when the program is started. It uses the same guards as DoCommitBitmapEdit, so it
         /// only acts when a stroke has begun and has snapshots.
         /// </summary>
-        [CorePlugins.Attributes.PluginFunction( "commit_on_run", "run_program", "Commit pending changes on run start", "function")]
+        [global::CorePlugins.Attributes.PluginFunction( "commit_on_run", "run_program", "Commit pending changes on run start", "function")]
         public void CommitOnRun()
         {
             // note; bitmap edit behaviour copied from 'CommitEditBitmap'
@@ -2733,7 +2733,7 @@ namespace SolbeTec.Plugins.ImageEditor
             ApplyPendingToolChanges();
         }
 
-        [CorePlugins.Attributes.PluginFunction( "set_bookmark", "", "Set a bookmark", "function")]
+        [global::CorePlugins.Attributes.PluginFunction( "set_bookmark", "", "Set a bookmark", "function")]
         public ImageEditorBookmark SetBookmark()
         {
             return new ImageEditorBookmark()

@@ -10,7 +10,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 	/// <summary>
 	/// Registers the sprite editor plugin and its single open command.
 	/// </summary>
-	public sealed class SpriteEditorEntryPoint : CorePlugins.IPlugin
+	public sealed class SpriteEditorEntryPoint : global::CorePlugins.IPlugin
 	{
 		public string Name			{ get { return "SpriteEditor"; } }
 		/// <summary>

@@ -29,7 +29,7 @@ using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.SpriteEditor
 {
-    [CorePlugins.Attributes.Module("Sprite Editor", "Allows editing of sprites")]
+    [global::CorePlugins.Attributes.Module("Sprite Editor", "Allows editing of sprites")]
     public class SpriteEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
         #region Static

@@ -512,7 +512,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		}
 		
 		/// <summary> Clear to a colour. </summary>
-		public void ClearToColour( Colour _colour, irect _region, Bitmap8 _destMask )
+		public void ClearToColour( Colour _colour, irect _region = null, Bitmap8 _destMask = null )
 		{
 			Colour col = new Colour( _colour );
 			
@@ -639,7 +639,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			if( xh > m_height )
 				xh = m_height;
 			
-			irect m_rRegion = new irect( dx, dy, xw, xh );
+			irect m_rRegion = new irect( dx, dy, xw, xh, false );
 			
 			return m_rRegion;
 		}
@@ -752,7 +752,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		}
 		
 		// Scanline flood fill: pushes fill "blocks" (line spans) rather than pixel points
-		internal Bitmap8 GetFillMask( irect _area, ipoint _startPos, ToleranceSettings _tolerance, Bitmap8 _selectionMask )
+		internal Bitmap8 GetFillMask( irect _area, ipoint _startPos, ToleranceSettings _tolerance, Bitmap8 _selectionMask = null )
 		{
 			Bitmap8 mask = new Bitmap8( m_width, m_height );
 
