@@ -2216,7 +2216,7 @@ namespace SolbeTec.Resources
             return (newFrame);
         }
 
-        public GMSpriteFrame AddFrame(List<TelvoTia> _srcLayers, int _index)
+        public GMSpriteFrame AddFrame(List<TelvoTia> _srcLayers, int _index = -1)
         {
             GMSprite sprite = Resource as GMSprite;
 

@@ -417,5 +417,63 @@ namespace SolbeTec.Resources
         public GMSpriteFrameAdapter(ResourceBase _res) : base(_res) {
         }
         #endregion
+        #region Image editor
+        /// <summary>
+        /// The image editor's live preview: while PreviewTexture is set, CompositeBitmapLayers shows
+        /// it blended over the layer PreviewLayerId (at PreviewOffset, or from the top left corner).
+        /// Apply tells whether the last preview was kept or dropped.
+        /// </summary>
+        public static class ImageEditorSpecifics
+        {
+            public static TextureRef PreviewTexture;
+            public static GMImageLayer PreviewLayerId;
+            public static bool Apply;
+            public static ipoint PreviewOffset;
+        }
+
+        /// <summary>
+        /// Composites _textures (one for each of _layers, the first on top) into _target, each with
+        /// its layer's visibility (a layer in a hidden folder is hidden), opacity and blend mode,
+        /// the image editor's preview blended over its layer.
+        /// </summary>
+        public static void CompositeBitmapLayers(TextureRef _target, IList<GMImageLayer> _layers, IList<TextureRef> _textures)
+        {
+            int w = _target.width, h = _target.height;
+            List<(uint[], float, eLayerBlendType)> sources = new List<(uint[], float, eLayerBlendType)>();
+            for (int idx = _layers.Count - 1; idx >= 0; idx--)
+            {
+                GMImageLayer layer = _layers[idx];
+                bool visible = layer.visible;
+                for (ResourceBase p = layer.parent; visible && p is GMImageLayer folder; p = p.parent) visible = folder.visible;
+                uint[] src = visible ? _textures[idx]?.GetActualTexture().GetPixelsToArray() : null;
+                TextureRef preview = ImageEditorSpecifics.PreviewTexture;
+                if (src != null && preview != null && layer == ImageEditorSpecifics.PreviewLayerId)
+                    src = BlendOver((uint[])src.Clone(), w, h, preview.GetActualTexture().GetPixelsToArray(), preview.width, preview.height, ImageEditorSpecifics.PreviewOffset ?? new ipoint(0, 0));
+                sources.Add((src, layer.opacity / 100f, layer.blendMode));
+            }
+            _target.GetActualTexture().UpdateRegion(new irect(0, 0, w, h), TextureHelper.BlendLayers(w, h, sources));
+        }
+
+        // Blends the _sw by _sh pixels _src over _dest (_w by _h) at _at; returns _dest.
+        private static uint[] BlendOver(uint[] _dest, int _w, int _h, uint[] _src, int _sw, int _sh, ipoint _at)
+        {
+            for (int y = System.Math.Max(0, -_at.y); y < _sh && y + _at.y < _h; y++)
+                for (int x = System.Math.Max(0, -_at.x); x < _sw && x + _at.x < _w; x++)
+                {
+                    uint s = _src[x + y * _sw];
+                    int i = x + _at.x + (y + _at.y) * _w;
+                    float sa = (s >> 24) / 255f, da = (_dest[i] >> 24) / 255f, oa = sa + da * (1 - sa);
+                    if (sa <= 0) continue;
+                    uint result = (uint)(oa * 255f + 0.5f) << 24;
+                    for (int c = 0; c < 24; c += 8)
+                    {
+                        float sc = ((s >> c) & 0xFF) / 255f, dc = ((_dest[i] >> c) & 0xFF) / 255f;
+                        result |= (uint)((sc * sa + dc * da * (1 - sa)) / oa * 255f + 0.5f) << c;
+                    }
+                    _dest[i] = result;
+                }
+            return _dest;
+        }
+        #endregion
     }
 }

@@ -94,7 +94,7 @@ namespace SolbeTec.Utils
         /// Blends _w by _h layer pixels, the bottom layer first, each with its opacity (0 to 1) and
         /// blend mode; a layer with no (or too few) pixels is skipped.
         /// </summary>
-        private static uint[] BlendLayers(int w, int h, IList<(uint[] pixels, float opacity, eLayerBlendType blendMode)> _layers)
+        internal static uint[] BlendLayers(int w, int h, IList<(uint[] pixels, float opacity, eLayerBlendType blendMode)> _layers)
         {
             float[] acc = new float[w * h * 4];
             foreach (var (src, opacity, blendMode) in _layers)

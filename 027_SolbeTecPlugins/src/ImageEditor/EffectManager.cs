@@ -397,7 +397,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				case eLayerTargetType.All:
 				{
 					// Apply the effect to all layers to all frames.
-					int numLayers = m_editor.SpriteResource.flatLayerCount;
+					int numLayers = m_editor.SpriteResource.adapter<GMSpriteAdapter>().flatLayerCount;
 					for( int layerIndex = 0; layerIndex < numLayers; layerIndex++ )
 					{
 						targeIndexList.Add( layerIndex );
@@ -407,7 +407,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				}
 				case eLayerTargetType.Visible:
 				{
-					int numLayers = m_editor.SpriteResource.flatLayerCount;
+					int numLayers = m_editor.SpriteResource.adapter<GMSpriteAdapter>().flatLayerCount;
 					for( int layerIndex = 0; layerIndex < numLayers; layerIndex++ )
 					{
 						if( data.GetLayerVisible( layerIndex ))

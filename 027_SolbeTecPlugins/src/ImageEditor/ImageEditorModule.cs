@@ -397,7 +397,7 @@ namespace SolbeTec.Plugins.ImageEditor
             {
                 // A sprite with no frames gets one blank frame, so frame index 0 and the gallery
                 // selection are always valid.
-                SpriteResource.AddFrame();
+                SpriteResource.adapter<GMSpriteAdapter>().AddFrame();
             }
 
             // Both subscriptions are removed in ClearResourceCallbacks.
@@ -2958,7 +2958,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 ImageFrame frame = images.GetFrame( frameIndex );
                 // Layer indices are used to index this flat list as well as the frame's layer
                 // bitmaps, so both must use the same ordering.
-                List<GMImageLayer> layerList = SpriteResource.GetFlatLayerList();
+                List<GMImageLayer> layerList = SpriteResource.adapter<GMSpriteAdapter>().GetFlatLayerList();
 
                 // A null frame stops the snapshot loop part way through. Snapshots already taken
                 // for earlier frames stay in m_savedBitmapInfo, and the edit remains marked as

@@ -1000,7 +1000,7 @@ namespace SolbeTec.Plugins.ImageEditor
 					List<object> res = new List<object>{(object)ifl ?? spriteRes, spriteRes.frames, spriteRes.layers};
 					Action addPasteLayer = delegate
 					{
-						GMImageLayer layer = spriteRes.AddLayer(ip.parent as GMImageFolderLayer, ip.index);
+						GMImageLayer layer = spriteRes.adapter<GMSpriteAdapter>().AddLayer(ip.parent as GMImageFolderLayer, ip.index);
 						layer.displayName = "pasteLayer";
 						m_editor.LayerView.SetSelectedLayer(layer);
 						

@@ -90,7 +90,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		{
 			get
 			{
-				return m_resource.flatLayerCount;
+				return m_resource.adapter<GMSpriteAdapter>().flatLayerCount;
 			}
 		}
 
@@ -467,7 +467,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		}
 		private void RemoveLayerFromParent(GMImageLayer _layer)
 		{
-			m_resource.RemoveLayer(_layer);
+			m_resource.adapter<GMSpriteAdapter>().RemoveLayer(_layer);
 		}
 
 		/// <summary>
@@ -549,7 +549,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			{
 				return;
 			}
-			List<GMImageLayer> _flatlayers = m_resource.GetFlatLayerList(false);
+			List<GMImageLayer> _flatlayers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			for (int _ilayer = 0; _ilayer < _flatlayers.Count; _ilayer++)
 			{
 				GMImageLayer layerView = _flatlayers[_ilayer];
@@ -594,7 +594,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			if (_layer == null || _includeFolders == false && _layer is GMImageFolderLayer)
 				return -1;
 
-			List<GMImageLayer> _layers = _includeFolders ? m_resource.GetFlatLayerList(true) : m_resource.GetFlatLayerList(false);
+			List<GMImageLayer> _layers = _includeFolders ? m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(true) : m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			int _layerIndex = 0;
 			if (_layers != null)
 			{
@@ -649,7 +649,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
 		private void SetSelectedLayer(int _layerIndex)
 		{
-			List<GMImageLayer> _layers = m_resource.GetFlatLayerList(false);
+			List<GMImageLayer> _layers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			if (_layerIndex >= 0 && _layerIndex < _layers.Count)
 			{
 				SetSelectedLayer(_layers[_layerIndex]);
@@ -749,7 +749,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			// the result is "Layer 3". The search stops at numbers below 1000.
 			int _newLayerNumber = 1;
 
-			var _allLayers = from _layer in m_resource.GetFlatLayerList(true)
+			var _allLayers = from _layer in m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(true)
 							 where (_layer is GMImageFolderLayer) == _bLayerGroup
 							 select _layer.displayName;
 			List<string> _layerNameList = _allLayers.ToList();
@@ -789,7 +789,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				() =>
 				{
 					string layerName = MakeNewLayerName(false);
-					GMImageLayer _newLayer = m_resource.AddLayer(_parentIndex?.parent as GMImageFolderLayer, _parentIndex.index);
+					GMImageLayer _newLayer = m_resource.adapter<GMSpriteAdapter>().AddLayer(_parentIndex?.parent as GMImageFolderLayer, _parentIndex.index);
 					_newLayer.displayName = layerName;
 					SetSelectedLayer(_newLayer);
 				});
@@ -807,7 +807,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				() =>
 				{
 					string _newLayerName = MakeNewLayerName(true);
-					GMImageLayer _newGroupLayer = m_resource.AddLayerFolder(_parentIndex?.parent as GMImageFolderLayer, _parentIndex.index);
+					GMImageLayer _newGroupLayer = m_resource.adapter<GMSpriteAdapter>().AddLayerFolder(_parentIndex?.parent as GMImageFolderLayer, _parentIndex.index);
 					_newGroupLayer.displayName = _newLayerName;
 					SetSelectedLayer(_newGroupLayer);
 				});
@@ -1009,7 +1009,7 @@ namespace SolbeTec.Plugins.ImageEditor
 						// The suffix is always " (2)", whatever copies already exist.
 						string _newLayerName = string.Format("{0} (2)", _id.displayName);
 						CResourceParentIndex _parentIndex = FindLayerObjectParent(m_resource, _id);
-						GMImageLayer _newImageLayer = m_resource.AddLayer(_parentIndex.parent as GMImageFolderLayer, _parentIndex.index);
+						GMImageLayer _newImageLayer = m_resource.adapter<GMSpriteAdapter>().AddLayer(_parentIndex.parent as GMImageFolderLayer, _parentIndex.index);
 						_newImageLayer.displayName = _newLayerName;
 						int _sourcelayer = Math.Max(0, GetLayerIndex(_id, false));
 						for (int _f = 0; _f < _dataLayers.FrameCount; _f++)
@@ -1082,7 +1082,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			layerIndexes.Sort();
 
 			// get the bottom and topmost layers: lowest and highest indexes
-			var flatLayers = m_resource.GetFlatLayerList(false);
+			var flatLayers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			int belowIndex = layerIndexes.First();
 			int aboveIndex = layerIndexes.Last();
 			if (belowIndex >= flatLayers.Count || aboveIndex >= flatLayers.Count)
@@ -1107,7 +1107,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			UndoManager.DoUndoableAction("Merge layers", undoData,
 				() =>
 				{
-					GMImageLayer _unifiedLayer = m_resource.AddLayer(parentIndex.parent as GMImageFolderLayer, parentIndex.index);
+					GMImageLayer _unifiedLayer = m_resource.adapter<GMSpriteAdapter>().AddLayer(parentIndex.parent as GMImageFolderLayer, parentIndex.index);
 					_unifiedLayer.displayName = bottomLayer.displayName;
 					// Update once for each frame
 					for (int _f = 0; _f < _dataLayers.FrameCount; _f++)
@@ -1164,12 +1164,12 @@ namespace SolbeTec.Plugins.ImageEditor
 					int _selectedLayerIndex = Math.Max(0, GetLayerIndex(selectedLayer, false));
 					int _nextLayerIndex = Math.Max(0, GetLayerIndex(nextLayer, false));
 
-					List<GMImageLayer> _flatLayers = m_resource.GetFlatLayerList(false);
+					List<GMImageLayer> _flatLayers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 					int _selectedIx = Math.Min(Math.Max(0, _selectedLayerIndex), _flatLayers.Count - 1);
 					int _nextIx = Math.Min(_nextLayerIndex, _flatLayers.Count - 1);
 
 					// _hierarchyObject may be null if inserting directly to the bottom of the sprite while in another folder.
-					GMImageLayer _compositeLayer = m_resource.AddLayer(_resParentIndex.parent as GMImageFolderLayer, _resParentIndex.index);
+					GMImageLayer _compositeLayer = m_resource.adapter<GMSpriteAdapter>().AddLayer(_resParentIndex.parent as GMImageFolderLayer, _resParentIndex.index);
 					_compositeLayer.displayName = _compositeLayerName;
 
 					var mergeList = new GMImageLayer[] { _flatLayers[_selectedIx], _flatLayers[_nextIx] };
@@ -1200,10 +1200,10 @@ namespace SolbeTec.Plugins.ImageEditor
 			UndoManager.DoUndoableAction("Merge all", undoData,
 				() =>
 				{
-					List<GMImageLayer> layers = m_resource.GetFlatLayerList(false);
+					List<GMImageLayer> layers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 					// Every flat non-folder index, e.g. 4 layers give [0, 1, 2, 3].
 					List<int> allIndexes = Enumerable.Range(0, layers.Count).ToList();
-					GMImageLayer _merge = m_resource.AddLayer();
+					GMImageLayer _merge = m_resource.adapter<GMSpriteAdapter>().AddLayer();
 					_merge.displayName = "default";
 		
 					var _mergeBitmaps = _data.MergeLayers(allIndexes);
@@ -1258,7 +1258,7 @@ namespace SolbeTec.Plugins.ImageEditor
 					// The flattened layer goes into the group's own parent at the group's index
 					// and is named after the last leaf, which is the back-most one in
 					// front-to-back order.
-					GMImageLayer _newLayer = m_resource.AddLayer(_parentIndex.parent as GMImageFolderLayer, _parentIndex.index);
+					GMImageLayer _newLayer = m_resource.adapter<GMSpriteAdapter>().AddLayer(_parentIndex.parent as GMImageFolderLayer, _parentIndex.index);
 					_newLayer.displayName = mergeList.Last().displayName;
 
 					List<Bitmap32> _mergeBitmaps = m_editor.ImageManager.MergeLayers(mergeList);

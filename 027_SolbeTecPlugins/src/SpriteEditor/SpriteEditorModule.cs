@@ -263,7 +263,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     // have a frame.
                     if (SpriteResource.frames == null || !SpriteResource.frames.Any())
                     {
-                        m_sprite.AddFrame();
+                        m_sprite.adapter<GMSpriteAdapter>().AddFrame();
                     }
 
                     SpriteResource.StartWatchingForChange(Controller_OnChange);
@@ -927,7 +927,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             if (this.Addons.Contains(_addon))
                 return;
 
-            _addon.GetCurrentFrame += () => m_sprite.GetFrameIndexAtHead(m_dopesheet.SequenceDisplayHead);
+            _addon.GetCurrentFrame += () => m_sprite.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(m_dopesheet.SequenceDisplayHead);
             _addon.GetZoom += () => m_previewCanvas.Zoom;
 
             m_previewCanvas.OnPostClientRender.DoEveryTime(_addon.OnRender);
@@ -1236,7 +1236,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                         // A sprite is never left with zero frames. Deleting them all adds one
                         // blank frame inside the same undo action.
                         if (SpriteResource.frames.Count == 0)
-                            this.Sprite.AddFrame();
+                            this.Sprite.adapter<GMSpriteAdapter>().AddFrame();
                     });
 
                     m_dopesheet.DeselectAll();
@@ -1263,7 +1263,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             UndoManager.DoUndoableAction("Add frame", SpriteResource, delegate
             {
-                Sprite.AddFrame();
+                Sprite.adapter<GMSpriteAdapter>().AddFrame();
             });
         }
 
@@ -1282,7 +1282,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             UndoManager.DoUndoableAction("Insert frame at " + index, SpriteResource, delegate
             {
-                m_sprite.AddFrame(index, true);
+                m_sprite.adapter<GMSpriteAdapter>().AddFrame(index, true);
             });
         }
 
@@ -1362,7 +1362,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                             }
                             else
                             {
-                                Sprite.AddFrame(frame, frameIndex, spriteFrameKey.Stretch, spriteFrameKey.Length);
+                                Sprite.adapter<GMSpriteAdapter>().AddFrame(frame, frameIndex, spriteFrameKey.Stretch, spriteFrameKey.Length);
                             }
                         }
                     }

@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 if (spr.type == eGMSpriteType.Spine) return Language.GetString("SpriteEditor_SpineLabel");
                 if (spr.type == eGMSpriteType.SWF) return Language.GetString("SpriteEditor_SWFLabel");
-                if (spr.type == eGMSpriteType.SVG) return Language.GetString("SpriteEditor_SVGLabel");
+                if (spr.type == eGMSpriteType.Vector) return Language.GetString("SpriteEditor_SVGLabel");
             }
             return base.TypeName(_item);
         }
@@ -63,7 +63,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             // are dropped, so an empty or mixed selection yields false for every check.
             var sprites = _targets.Select(_o => _o as GMSprite).Where(_s => _s != null);
             // Check if we have at least one SWF/Spine/SVG item here
-            bool hasSWFtype = sprites.Any(_s => _s.type == eGMSpriteType.Spine || _s.type == eGMSpriteType.SWF || _s.type == eGMSpriteType.SVG);
+            bool hasSWFtype = sprites.Any(_s => _s.type == eGMSpriteType.Spine || _s.type == eGMSpriteType.SWF || _s.type == eGMSpriteType.Vector);
 
             // Texture settings stay available even for vector and skeletal sprites; only
             // individual properties inside are locked below.
@@ -89,7 +89,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             bool originShouldBeDisabled = sprites.Any(s => s.sequence?.lockOrigin ?? false);
 
             // Preview generating, the swf quality is disabled
-            if (sprites.Any(_s => _s.type == eGMSpriteType.SWF || _s.type == eGMSpriteType.SVG))
+            if (sprites.Any(_s => _s.type == eGMSpriteType.SWF || _s.type == eGMSpriteType.Vector))
             {
                 _module.HideProperty("SwfQuality", false);
 
@@ -104,7 +104,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             }
 
             // Preview generating, the vectorHiddenGeoClipped is disabled
-            if (sprites.Any(_s => _s.type == eGMSpriteType.SVG))
+            if (sprites.Any(_s => _s.type == eGMSpriteType.Vector))
             {
                 _module.HideProperty("VectorHiddenGeoClipped", false);
 

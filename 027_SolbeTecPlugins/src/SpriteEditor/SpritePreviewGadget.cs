@@ -174,7 +174,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 return;
 
             // Use the external editor for non-normal sprites or when one is configured
-            if (m_sprite.type != eGMSpriteType.Normal || !string.IsNullOrEmpty(Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
+            if (m_sprite.type != eGMSpriteType.Bitmap || !string.IsNullOrEmpty(Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
             {
                 Command.execute("open_external_editor", m_sprite);
                 return;
@@ -262,7 +262,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             var newHead = m_animHead + (float)_delta.TotalSeconds * fps;
             newHead = SequencePlayback.GetHead(sequence, newHead, eSequencePlayback.PLAYBACK_START_TO_END);
 
-            var newFrame = m_sprite.GetFrameIndexAtHead(newHead);
+            var newFrame = m_sprite.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(newHead);
             // The head is held back until the target frame's image has loaded, so playback pauses
             // instead of showing a frame that is not ready. The new head is only kept once that
             // frame is loaded.
@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 // During playback the head decides the frame; when paused, m_displayFrame is kept
                 // as it is.
-                m_displayFrame = sprite.GetFrameIndexAtHead(m_animHead);
+                m_displayFrame = sprite.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(m_animHead);
             }
 
             // With no sprite, frameCount - 1 is -1, so the clamp has an empty range.

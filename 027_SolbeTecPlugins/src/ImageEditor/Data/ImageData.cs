@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Color = Core.CoreOS.Graphics.Color;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
@@ -111,7 +110,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		{
 			// The flat list still includes folders. Per-frame layer indices come from
 			// m_layerModelsNoFolders, which is built below.
-			m_layerModels = _layers ?? m_resource.GetFlatLayerList( true );
+			m_layerModels = _layers ?? m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList( true );
 			if ( m_layerModels == null )
 				m_layerModels = new List<GMImageLayer>();
 			m_layerModelsNoFolders = new List<GMImageLayer>();
@@ -132,7 +131,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			{
 				m_resource.StopWatchingForChange( OnResourceChanged, null );
 
-				foreach ( GMImageLayer layer in m_resource.GetFlatLayerList( true ) )
+				foreach ( GMImageLayer layer in m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList( true ) )
 					layer.StopWatchingForChange( OnLayerChanged, null );
 			}
 
@@ -226,7 +225,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 				// The flag is set so that the resource's own "frames" change notification does not
 				// rebuild every frame while this method is already inserting one.
 				IgnoreFramesCollection = true;
-				m_resource.AddFrame();
+				m_resource.adapter<GMSpriteAdapter>().AddFrame();
 				// The resource appends the new frame at the end. Unless the caller asked for the
 				// last slot, it is moved to _insertIndex. With 3 frames and _insertIndex 1, the
 				// new frame goes from slot 3 to slot 1.
@@ -477,7 +476,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		private void UpdateLayerCollection()
 		{
 			List<GMImageLayer> oldLayers = m_layerModelsNoFolders;
-			List<GMImageLayer> newLayers = m_resource.GetFlatLayerList( true );
+			List<GMImageLayer> newLayers = m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList( true );
 
 			List<GMImageLayer> newLayersNoFolders = newLayers == null ? new List<GMImageLayer>( ) : newLayers.Where( _l => !(_l is GMImageFolderLayer) ).ToList( );
 
@@ -833,7 +832,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 				List<Bitmap32> layerBitmaps = new List<Bitmap32>( m_resource.frames.Count );
 				// The bitmaps are copied per layer up to the resource's flat layer count, so the
 				// snapshot must hold at least that many bitmaps for each frame.
-				for ( Int32 j = m_resource.flatLayerCount, k = 0; k < j; k++ )
+				for ( Int32 j = m_resource.adapter<GMSpriteAdapter>().flatLayerCount, k = 0; k < j; k++ )
 					layerBitmaps.Add( _state.BitmapData[i][k] );
 
 				frame.ReplaceLayerBitmaps( layerBitmaps, true );
@@ -871,7 +870,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 					// Each frame stores one slot per flat layer as returned by
 					// GetFlatLayerList(false). The bitmaps are stored as references from
 					// GetLayerBitmap.
-					Int32 flatLayerCount = _image.m_resource.GetFlatLayerList( false ).Count;
+					Int32 flatLayerCount = _image.m_resource.adapter<GMSpriteAdapter>().GetFlatLayerList( false ).Count;
 					
 					BitmapData.Add(new Bitmap32[flatLayerCount]);
 					

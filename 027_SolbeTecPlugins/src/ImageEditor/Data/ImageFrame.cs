@@ -133,7 +133,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			m_parent = _imageData;
 			m_previewFrame = _previewFrame;
 			this.SpriteFrame = _frame;
-			var layers = m_parent.ResourceView.GetFlatLayerList(false);
+			var layers = m_parent.ResourceView.adapter<GMSpriteAdapter>().GetFlatLayerList(false);
 			m_layers = new List<ImageLayer>(layers.Count);
 
 			for (int i = 0; i < layers.Count; ++i)
@@ -315,7 +315,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			{
 				// Generate merged bitmap prepped for new target layer
 				GMSpriteFrameAdapter.CompositeBitmapLayers(mergeTarget,
-					layerList, layerList.Select(_l => SpriteFrame.GetLayerImage(_l).adapter<GMSpriteImageAdapter>().GetTexture()).ToList());
+					layerList, layerList.Select(_l => SpriteFrame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_l).adapter<GMSpriteImageAdapter>().GetTexture()).ToList());
 				// Get pixel data back for Bitmap32
 				outData = mergeTarget.GetActualTexture().GetPixelsToArray();
 			}

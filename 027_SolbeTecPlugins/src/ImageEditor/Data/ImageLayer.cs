@@ -81,13 +81,13 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			m_previewFrame = _previewFrame;
 
 			this.FrameLayer = _frameLayer;
-			this.LayerImage = m_frame.SpriteFrame.GetLayerImage(_frameLayer) as GMSpriteBitmap;
+			this.LayerImage = m_frame.SpriteFrame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_frameLayer) as GMSpriteBitmap;
 
 			if (LayerImage != null)
 			{
 				// Preview frames load a separate "-Preview" image, so preview edits never write to
 				// the real layer image.
-				LayerImageRef =  !m_previewFrame ? ImageManager.Load(LayerImage.GetFilePath()) : ImageManager.Load(LayerImage.GetFilePath() + "-Preview");
+				LayerImageRef =  !m_previewFrame ? ImageManager.Load(LayerImage.adapter<GMSpriteImageAdapter>().GetFilePath()) : ImageManager.Load(LayerImage.adapter<GMSpriteImageAdapter>().GetFilePath() + "-Preview");
 				ImageRef imgRef = LayerImageRef;
 				imgRef.OnLoadResult.DoEveryTime(ImageLoadedHandler);
 
@@ -211,7 +211,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			m_initialiseHeight = _height;
 			if (LayerImage != null)
 			{
-				ImageRef imgRef = ImageManager.Load(LayerImage.GetFilePath());
+				ImageRef imgRef = ImageManager.Load(LayerImage.adapter<GMSpriteImageAdapter>().GetFilePath());
 				if (imgRef.IsLoaded)
 				{
 					// image has already been loaded, so load from ImageRef

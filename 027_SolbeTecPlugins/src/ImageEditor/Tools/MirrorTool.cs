@@ -1,4 +1,3 @@
-using SolbeTec.Core.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.ImageEditor.Data;
 

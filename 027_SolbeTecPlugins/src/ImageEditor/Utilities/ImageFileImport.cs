@@ -146,12 +146,12 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                         {
                             // Each picture gets its own layer, and the same picture is written
                             // into that layer on every frame.
-                            GMImageLayer id = m_editor.SpriteResource.AddLayer(LayerFolder, LayerIndex);
+                            GMImageLayer id = m_editor.SpriteResource.adapter<GMSpriteAdapter>().AddLayer(LayerFolder, LayerIndex);
                             id.displayName = RalvoVel.GetFileNameWithoutExtension(m_bitmapToFilename[b]);
                             layerId = id;
                             foreach (GMSpriteFrame frame in m_spriteResource.frames)
                             {
-                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.GetLayerImage(id);
+                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(id);
                                 frameLayer.adapter<GMSpriteBitmapAdapter>().Update(b.Width, b.Height, b.Data);
                             }
                         }
@@ -240,12 +240,12 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                         }
                         else
                         {
-                            GMImageLayer id = m_spriteResource.AddLayer(LayerFolder, LayerIndex);
+                            GMImageLayer id = m_spriteResource.adapter<GMSpriteAdapter>().AddLayer(LayerFolder, LayerIndex);
                             id.displayName = RalvoVel.GetFileNameWithoutExtension(m_bitmapToFilename[b]);
                             layerId = id;
                             foreach (GMSpriteFrame frame in m_spriteResource.frames)
                             {
-                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.GetLayerImage(id);
+                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(id);
                                 frameLayer.adapter<GMSpriteBitmapAdapter>().Update(b.Width, b.Height, b.Data);
                             }
                         }
@@ -286,12 +286,12 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                         {
                             // Layer pixels here come from the processed picture, so they match the
                             // canvas size.
-                            GMImageLayer id = m_editor.SpriteResource.AddLayer(LayerFolder, LayerIndex);
+                            GMImageLayer id = m_editor.SpriteResource.adapter<GMSpriteAdapter>().AddLayer(LayerFolder, LayerIndex);
                             id.displayName = RalvoVel.GetFileNameWithoutExtension(m_bitmapToFilename[b]);
                             layerId = id;
                             foreach (GMSpriteFrame frame in m_spriteResource.frames)
                             {
-                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.GetLayerImage(id);
+                                GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(id);
                                 frameLayer.adapter<GMSpriteBitmapAdapter>().Update(processed.Width, processed.Height,
                                     processed.Data);
                             }

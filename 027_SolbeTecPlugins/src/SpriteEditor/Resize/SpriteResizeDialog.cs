@@ -817,7 +817,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
             
                 foreach (GMImageLayer layer in _tileset.spriteId.layers)
                 {
-                    var layerBitmap = (GMSpriteBitmap) frame.GetLayerImage(layer);
+                    var layerBitmap = (GMSpriteBitmap) frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(layer);
                 
                     if (layerBitmap.adapter<GMSpriteBitmapAdapter>().ImageRef == null)
                     {
@@ -909,7 +909,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                 
                 foreach (LayerChunkData layerChunk in frameChunk.LayersChunks)
                 {
-                    var layerBitmap = (GMSpriteBitmap) frame.GetLayerImage(layerChunk.Layer);
+                    var layerBitmap = (GMSpriteBitmap) frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(layerChunk.Layer);
                     // Each layer is cleared to an all-zero buffer at the current sheet size first,
                     // so any pixels outside the restored tiles end up empty.
                     layerBitmap.adapter<GMSpriteBitmapAdapter>().Update(sheetWidth, sheetHeight, new uint[sheetWidth * sheetHeight], null);
@@ -1281,7 +1281,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
 
             // Only standard sprites can be resized here, so the dialog closes when the type
             // changes.
-            if (m_sprite.type != eGMSpriteType.Standard)
+            if (m_sprite.type != eGMSpriteType.Bitmap)
             {
                 //Not a standard sprite, close the window and return.
                 m_resizeDialog.Close(eWindowCloseReason.Cancel);

@@ -363,7 +363,7 @@ internal class SpriteResizeHelper
                 // pixels from just before that run.
                 layers = new Dictionary<GMSpriteFrame, IDictionary<GMImageLayer, ImageStub>>();
 
-                List<GMImageLayer> layerList = _sprite.GetFlatLayerList();
+                List<GMImageLayer> layerList = _sprite.adapter<GMSpriteAdapter>().GetFlatLayerList();
                 
                 foreach (GMImageLayer layer in layerList)
                 {
@@ -375,7 +375,7 @@ internal class SpriteResizeHelper
                         }
                         if (_sprite.type != eGMSpriteType.Flex)
                         {
-                            GMSpriteBitmap image = (GMSpriteBitmap)frame.GetLayerImage(layer);
+                            GMSpriteBitmap image = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(layer);
                             // Images that are not loaded are reloaded first so the snapshot holds
                             // real pixel data.
                             if (image.adapter<GMSpriteBitmapAdapter>().ImageRef == null || !image.adapter<GMSpriteBitmapAdapter>().ImageRef.IsLoaded)
@@ -438,7 +438,7 @@ internal class SpriteResizeHelper
                 }
 
                 //Iterate over each layer and each frame
-                List<GMImageLayer> layerList = _sprite.GetFlatLayerList();
+                List<GMImageLayer> layerList = _sprite.adapter<GMSpriteAdapter>().GetFlatLayerList();
                 
                 foreach (GMSpriteFrame frame in _sprite.frames)
                 {
@@ -451,7 +451,7 @@ internal class SpriteResizeHelper
                             if (!layerStubs.TryGetValue(layer, out ImageStub stub)) 
                                 continue;
                             
-                            var image = (GMSpriteBitmap)frame.GetLayerImage(layer);
+                            var image = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(layer);
 
                             image.adapter<GMSpriteBitmapAdapter>().Update(stub.Width, stub.Height, stub.Data);
                         }
@@ -594,7 +594,7 @@ internal class SpriteResizeHelper
     {
         foreach (GMSpriteFrame frame in _sprite.frames)
         {
-            GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.GetLayerImage(_layerId);
+            GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_layerId);
             if (layerImage == null)
             {
                 Log.WriteLine(eLog.Error, "Resize sprite layer: layer image is null or deleted.");
@@ -612,7 +612,7 @@ internal class SpriteResizeHelper
     {
         foreach (GMSpriteFrame frame in _sprite.frames)
         {
-            GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.GetLayerImage(_layerId);
+            GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_layerId);
             if (layerImage == null)
             {
                 Log.WriteLine(eLog.Error, "Scale sprite layer: layer image is null or deleted.");
@@ -677,7 +677,7 @@ internal class SpriteResizeHelper
         //this might get unloaded
         _unload = ((GMSpriteBitmap)_image)?.adapter<GMSpriteBitmapAdapter>().EnsureLoaded(false) ?? false;
 
-        ImageRef frameImage = ImageManager.Load(_image.GetFilePath());
+        ImageRef frameImage = ImageManager.Load(_image.adapter<GMSpriteImageAdapter>().GetFilePath());
         var bitmap = new Bitmap32(frameImage.width, frameImage.height, frameImage.Raw);
 
         // Pixels of the output outside the pasted region are left at whatever Bitmap32 fills a new
@@ -693,7 +693,7 @@ internal class SpriteResizeHelper
         //this might get unloaded
         _unload = ((GMSpriteBitmap)_image)?.adapter<GMSpriteBitmapAdapter>().EnsureLoaded(false) ?? false;
 
-        ImageRef frameImage = ImageManager.Load(_image.GetFilePath());
+        ImageRef frameImage = ImageManager.Load(_image.adapter<GMSpriteImageAdapter>().GetFilePath());
         var bitmap = new Bitmap32(frameImage.width, frameImage.height, frameImage.Raw);
 
         return bitmap.ScaleBitmap(_width, _height, _interpolator).Data;
