@@ -75,6 +75,13 @@ namespace Core.CoreOS.Graphics
         GP_Tex_Wrap_Clamp = 0,
         // Mipmaps are not made through the filter either: no filter bits.
         GenerateMipMaps = 0,
+        // The image editor asks for linear min/mag filtering and names storage kinds (managed,
+        // dynamic): the latter carry no filter bits.
+        NONE = Linear,
+        MINLINEAR = Linear,
+        MAGLINEAR = Linear,
+        Managed = 0,
+        Dynamic = 0,
     };
 
     /// <summary>

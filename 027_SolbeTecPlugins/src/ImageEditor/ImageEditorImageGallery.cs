@@ -71,7 +71,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
             m_miniFunctionButton.OnMouseUp.DoEveryTime(delegate(float a, float b, eMouseButtons c)
             {
-                if (m_miniFunction == eButtonFunction.LOOP)
+                if (m_miniFunction == eButtonFunction.Loop)
                 {
                     m_miniFunctionButton.Pressed = m_loopType != eLoopType.None;
                 }
@@ -174,13 +174,13 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             switch (m_miniFunction)
             {
-                case eButtonFunction.ONION:
+                case eButtonFunction.Onion:
                     OnionButtonClickEvent();
                     break;
-                case eButtonFunction.LOOP:
+                case eButtonFunction.Loop:
                     LoopButtonClickEvent();
                     break;
-                case eButtonFunction.PLAY:
+                case eButtonFunction.Play:
                     PlayButtonClickEvent();
                     break;
             }
@@ -335,7 +335,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
             if (m_miniFunctionButton != null)
             {
-                m_miniFunction = eButtonFunction.ONION;
+                m_miniFunction = eButtonFunction.Onion;
             }
         }
 

@@ -551,7 +551,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
             switch( _type )
             {
-                case eOSDndEventType.Dropped:
+                case eOSDndEventType.Drop:
                     ImageImporter.ImportImageFiles( _filenames, false );
                     break;
             }
@@ -1005,7 +1005,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 {
                     // Frames are recomposited only for a dirty, undeleted bitmap or bitmap strip
                     // sprite. The same test decides below whether a project save is requested.
-                    if( SpriteResource.isDirty && SpriteResource.State != ResourceState.DELETED )
+                    if( SpriteResource.isDirty && SpriteResource.State != ResourceState.Destroyed )
                     {
                         if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
                         {
@@ -1019,7 +1019,7 @@ namespace SolbeTec.Plugins.ImageEditor
                     // allow icon regeneration to begin again, and update icon from multiframe if changed
                     ResumeIconUpdate();
 
-                    if( SpriteResource.isDirty && SpriteResource.State != ResourceState.DELETED )
+                    if( SpriteResource.isDirty && SpriteResource.State != ResourceState.Destroyed )
                     {
                         if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
                         {

@@ -282,7 +282,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
 		void OnOsDndEvent(eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)
 		{
-			if(_type == eOSDndEventType.Dropped)
+			if(_type == eOSDndEventType.Drop)
 				m_editor.ReplaceFrames(_filenames);
 		}
 

@@ -176,11 +176,11 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             [Prefs(ConfirmImport, "Automatic dialog choice on file import", "SpriteEditorPref_ImportImages",
                 ConfirmDialog.eDefaultValue.AskUser, false, false)]
-            public ConfirmDialog.eStandardAcceptancePreference ConfirmImportPref { get; set; } = ConfirmDialog.eStandardAcceptancePreference.AskUser;
+            public ConfirmDialog.eStandardAcceptancePreference ConfirmImportPref { get; set; } = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             [Prefs(FailedToLoad, "Automatic choice for images that failed to load", "SpriteEditorPref_FailedToLoadImages",
                 ConfirmDialog.eDefaultValue.AskUser, false, false)]
-            public ConfirmDialog.eStandardAcceptancePreference ChoiceFailedToLoad { get; set; } = ConfirmDialog.eStandardAcceptancePreference.AskUser;
+            public ConfirmDialog.eStandardAcceptancePreference ChoiceFailedToLoad { get; set; } = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             [Prefs(LoadVectorSpritesAsVectorsPref, "Load vector sprites as vectors", "SpritePref_LoadVectorSpritesAsVectors",
                 ConfirmDialog.eDefaultValue.AskUser, false, false)]
@@ -948,7 +948,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void OnOsDndEvent(eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)
         {
-            if (_type == eOSDndEventType.Over)
+            if (_type == eOSDndEventType.Move)
             {
                 // Every dropped file must be a supported image, .swf or .json, or nothing is
                 // imported. Drops on the preview go through the import path with its prompts.
@@ -965,7 +965,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void DopeSheet_OnOsDndEvent(eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)
         {
-            if (_type == eOSDndEventType.Over && _filenames != null)
+            if (_type == eOSDndEventType.Move && _filenames != null)
             {
                 // Drops on the dope sheet add frames instead of importing.
                 if (_filenames.All(_f => TelvoTia.HasSupportedExtension(_f) || _f.EndsWith(".swf") || _f.EndsWith(".json")))

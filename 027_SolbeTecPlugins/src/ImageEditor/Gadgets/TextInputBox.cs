@@ -261,7 +261,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			AdjustRenderArea();
 
 			if (OnValueChanged.HasListeners)
-				OnValueChanged(Text);
+				OnValueChanged.Throw(Text);
 		}
 
 		void AdjustRenderArea()

@@ -122,7 +122,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 				// notify listeners
 				if (OnExpandCollapse.HasListeners)
-					OnExpandCollapse(false);
+					OnExpandCollapse.Throw(false);
 			}
 			else
 			{
@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 				// notify listeners
 				if (OnExpandCollapse.HasListeners)
-					OnExpandCollapse(true);
+					OnExpandCollapse.Throw(true);
 			}
 		}
 	}

@@ -159,7 +159,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       // keep a visible outline.
       if (image.width > ((GUIStyle) button).Width.ToPixelsWithSpecificDpi(dpiScale) || image.height > ((GUIStyle) button).Height.ToPixelsWithSpecificDpi(dpiScale))
       {
-        flags |= eImageFlags.Centred;
+        flags |= eImageFlags.Centre;
         // Offset of the last row; the loops fill the top, bottom, left and right border pixels.
         int num5 = (num1 - 1) * num2;
         for (int index = 0; index < num1; ++index)
@@ -261,7 +261,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         }));
         eImageFlags flags = eImageFlags.Space | eImageFlags.Stretch;
         if (brushImg.width > ((GUIStyle) button).Width.ToPixels((GUIBase) m_customBrushPanel) || brushImg.height > ((GUIStyle) button).Height.ToPixels((GUIBase) m_customBrushPanel))
-          flags |= eImageFlags.Centred;
+          flags |= eImageFlags.Centre;
         ((LabelAndIconCollection) button).SetIconImage(brushImg, flags);
         ((GUIBase) button).Tag = (object) new BrushPluginToolPanel.BrushInfo(bitmapBrush, (IBrushPlugin) null, -1);
         ((GUIBase) m_customBrushPanel).AddChildGadget((GUIBase) button, -1);

@@ -116,7 +116,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
             {
                 // Adding 0.5 before the int cast rounds to nearest for positive input, e.g. 150%
                 // of 201 is 301.5, stored as 302.
-                if (SizeUnits == eImageSizeUnits.Pixels)
+                if (SizeUnits == eImageSizeUnits.Pixel)
                     Width = (int)(textValue + 0.5f);
                 else
                     Width = (int)(m_origWidth * textValue / 100.0f + 0.5f);
@@ -132,7 +132,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
             float textValue = 0.0f;
             if (float.TryParse(m_heightTextbox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out textValue))
             {
-                if (SizeUnits == eImageSizeUnits.Pixels)
+                if (SizeUnits == eImageSizeUnits.Pixel)
                     Height = (int)(textValue + 0.5f);
                 else
                     Height = (int)(m_origHeight * textValue / 100.0f + 0.5f);
@@ -180,7 +180,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
 
         private void UpdateSizeText()
         {
-            if (SizeUnits == eImageSizeUnits.Pixels)
+            if (SizeUnits == eImageSizeUnits.Pixel)
             {
                 m_heightTextbox.Text = Height.ToString();
                 m_widthTextbox.Text = Width.ToString();

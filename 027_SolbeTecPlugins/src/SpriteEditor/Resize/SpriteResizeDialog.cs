@@ -251,10 +251,10 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                 Label label2 = _parent.FindGadget<Label>("label_type2");
 
                 if (label1 != null)
-                    label1.LocalisationCaption = _unit == eImageSizeUnits.Pixels ? "Sprite_Resize_Pixels" : "Sprite_Resize_Percentage";
+                    label1.LocalisationCaption = _unit == eImageSizeUnits.Pixel ? "Sprite_Resize_Pixels" : "Sprite_Resize_Percentage";
 
                 if (label2 != null)
-                    label2.LocalisationCaption = _unit == eImageSizeUnits.Pixels ? "Sprite_Resize_Pixels" : "Sprite_Resize_Percentage";
+                    label2.LocalisationCaption = _unit == eImageSizeUnits.Pixel ? "Sprite_Resize_Pixels" : "Sprite_Resize_Percentage";
             };
             
             Action<bool> applyResize = _scale =>
@@ -282,7 +282,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                     // The origin moves with the resize only when it is unlocked, sits at
                     // MiddleCenter, and the saved preference asks for it; this rule is repeated in
                     // each apply path and matches the rule for enabling the checkbox.
-                    bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCenter &&
+                    bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCentre &&
                                         PreferencesManager
                                             .Get<bool>(ResizeOriginPreferenceKey, false);
 
@@ -332,7 +332,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                             }
                             
                             SpriteChunkData chunks = null;
-                            bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCenter &&
+                            bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCentre &&
                                                 PreferencesManager
                                                     .Get<bool>(ResizeOriginPreferenceKey, false);
                             
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                     }
 
                     {
-                        bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCenter &&
+                        bool changeOrigin = m_sprite.adapter<GMSpriteAdapter>().lockOrigin == false && m_sprite.origin == eOrigin.MiddleCentre &&
                                             PreferencesManager
                                                 .Get<bool>(ResizeOriginPreferenceKey, false);
                         
@@ -464,7 +464,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
             {
                 // The origin option only applies to an unlocked MiddleCenter origin;
                 // Controller_OnChange re-runs this same rule when either property changes.
-                m_applyToOrigin.Deactivated = m_sprite.adapter<GMSpriteAdapter>().lockOrigin || m_sprite.origin != eOrigin.MiddleCenter;
+                m_applyToOrigin.Deactivated = m_sprite.adapter<GMSpriteAdapter>().lockOrigin || m_sprite.origin != eOrigin.MiddleCentre;
 
                 PreferencesManager.OnChange.DoEveryTime(UpdateOriginCheckboxPreference);
                 m_applyToOrigin.Checked = PreferencesManager
@@ -1347,7 +1347,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                 case "lockOrigin":
                     if (m_applyToOrigin != null)
                     {
-                        m_applyToOrigin.Deactivated = m_sprite.adapter<GMSpriteAdapter>().lockOrigin || m_sprite.origin != eOrigin.MiddleCenter;
+                        m_applyToOrigin.Deactivated = m_sprite.adapter<GMSpriteAdapter>().lockOrigin || m_sprite.origin != eOrigin.MiddleCentre;
                     }
                     break;
             }
