@@ -18,6 +18,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sprite;
+using SolbeTec.Plugins.ImageEditor.UI;
 using SolbeTec.Inspector;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
