@@ -49,6 +49,8 @@ public class GridLayout
         sizeConstraints = _sizeConstraints;
     }
 
+    public GridLayout Clone() => new GridLayout(value, mode, sizeConstraints);
+
     public static GridLayout Auto()
     {
         return new GridLayout(1.0f, eGridLayoutMode.Auto);

@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             groupIdUpdater = new GroupIdUpdater(outputTextProvider, groupsFinder);
         }
 
-        public List<IdNamePair> GXC_GetGroups()
+        public List<global::SolbeTec.Plugins.Build.IdNamePair> GXC_GetGroups()
         {
             return groupsFinder.GXC_GetGroups();
         }
@@ -50,9 +50,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// Never throws and never returns null: failures are reported to the output and the log,
         /// and an empty list is returned.
         /// </summary>
-        public List<IdNamePair> GXC_GetGroups()
+        public List<global::SolbeTec.Plugins.Build.IdNamePair> GXC_GetGroups()
         {
-            var result = new List<IdNamePair>();
+            var result = new List<global::SolbeTec.Plugins.Build.IdNamePair>();
 
             try
             {
@@ -96,14 +96,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// Missing "groupId" or "name" fields are not rejected here; the pair is built from
         /// whatever ReadField returns.
         /// </summary>
-        IdNamePair ToGroupData(object deserializedObject)
+        global::SolbeTec.Plugins.Build.IdNamePair ToGroupData(object deserializedObject)
         {
             var groupEntry = deserializedObject as Dictionary<string, object>;
             if(groupEntry != null)
             {
                 string groupId = JsonHelper.ReadField<string>(groupEntry, "groupId");
                 string name = JsonHelper.ReadField<string>(groupEntry, "name");
-                return new IdNamePair(groupId, name);
+                return new global::SolbeTec.Plugins.Build.IdNamePair(groupId, name);
             }
 
             return null;
@@ -127,7 +127,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// </summary>
         public (bool groupIdResult, string groupIdValue) UpdateGroupId(string groupId)
         {
-            List<IdNamePair> allGroups = groupsFinder.GXC_GetGroups();
+            List<global::SolbeTec.Plugins.Build.IdNamePair> allGroups = groupsFinder.GXC_GetGroups();
             bool groupIdWasEmpty = string.IsNullOrEmpty(groupId);
 
             // If the fetch failed, the list is empty, so any explicit id is rejected.
@@ -144,10 +144,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             return (true, groupId);
         }
 
-        string GetDefaultGroupId(List<IdNamePair> allGroups)
+        string GetDefaultGroupId(List<global::SolbeTec.Plugins.Build.IdNamePair> allGroups)
         {
             outputTextProvider.Output("tormevia_assigning_default_group");
-            IdNamePair defaultGroup = allGroups.FirstOrDefault();
+            global::SolbeTec.Plugins.Build.IdNamePair defaultGroup = allGroups.FirstOrDefault();
             // With no groups at all the result is an empty string, still reported as success by
             // the caller.
             return defaultGroup?.id ?? "";
