@@ -284,7 +284,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // Handles the Docking of the Diagnostic Module Window
             if (dock)
             {
-                IDockContainer dockContainer = Package.WindowManager.GetDock(eDockContainerType.Shader);
+                IDockContainer dockContainer = Package.WindowManager.GetDock(eDockContainerType.eBottom);
                 
                 // FindDockTab returns -1 when no tab exists, so a tab is created once and renamed
                 // after that.

@@ -12,7 +12,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.KeyboardShortcuts;
 using System.IO;
 using SolbeTec.Resources;
-using static SolbeTec.GUI.GUI;
 using SolbeTec.User;
 using System.Diagnostics;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SolbeTec.GMDebug;
 using SolbeTec.GMDebug.Debugger;
+using Types = SolbeTec.GMDebug.Debugger.Types;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;

@@ -171,7 +171,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             {
                 CreateWindow();
 
-                IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eDockContainer_BottomLeft);
+                IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eBottom);
                 int tab = dock.FindDockTab("Diagnostics");
                 // An existing Diagnostics tab is reused and renamed rather than duplicated.
                 if (tab == -1)
