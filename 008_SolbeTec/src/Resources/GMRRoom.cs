@@ -508,7 +508,7 @@ namespace SolbeTec.Resources
             }
         }
 
-        internal void UpdateInstanceCreationOrder(List<GMRInstance> _uiInstanceOrder = null, bool _force = false)
+        public void UpdateInstanceCreationOrder(List<GMRInstance> _uiInstanceOrder = null, bool _force = false)
         {
             GMRoom room = this.Resource as GMRoom;
 
