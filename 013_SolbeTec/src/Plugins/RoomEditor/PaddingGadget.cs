@@ -7,7 +7,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 

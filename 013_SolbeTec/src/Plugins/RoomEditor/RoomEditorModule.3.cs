@@ -9,7 +9,7 @@ using SolbeTec.Inspector;
 using SolbeTec.User;
 using System.Xml;
 using SolbeTec.GUI;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;

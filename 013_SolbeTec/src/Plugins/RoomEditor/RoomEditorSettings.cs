@@ -4,9 +4,9 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.ConfirmDialog;
+using static SolbeTec.GUI.Gadgets.ConfirmDialog;
 using SolbeTec.GUI.Gadgets.ToolWidget;
-using SolbeTec.GUI.Gadgets.WorkspaceChain;
+using static SolbeTec.GUI.Gadgets.WorkspaceChain;
 
 using SolbeTec.Resources;
 
@@ -204,7 +204,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 "roomeditor_instancepanel_orientation", 
                 ePrefType.Enum,
                 false, false)]
-        public eSnappableWidgetOrientation InstancePanelOrientation { get; set; } = eSnappableWidgetOrientation.eSnappableWidgetOrientation_DockRight;
+        public eSnappableWidgetOrientation InstancePanelOrientation { get; set; } = eSnappableWidgetOrientation.Right;
 
         /// <summary>
         /// The default of true comes from the initializer, because the constructor does not set
@@ -328,7 +328,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 90, 
                 "Default anchor for new uilayer instances", 
                 "roomeditor_ui_default_anchor", 
-                ePrefType.Origin)]
+                ePrefType.Enum)]
         public eOrigin UIDefaultAnchor { get; set; }
 
         [Prefs( RoomEditorSettings.UIAnchorAdjustOffsetPref, 
@@ -348,14 +348,14 @@ namespace SolbeTec.Plugins.RoomEditor
                 "roomeditor_ui_confirm_createUILayer", 
                 ePrefType.Enum,
                 false, false)]
-        public eStandardConfirmPreference UIConfirmCreateUILayer { get; set; } = eStandardConfirmPreference.Show;
+        public eStandardConfirmPreference UIConfirmCreateUILayer { get; set; } = eStandardConfirmPreference.ShowDialog;
 
         [Prefs( RoomEditorSettings.UIConfirmDeleteUILayerPref, 
                 "drag create ui layer confirm pref", 
                 "roomeditor_ui_confirm_deleteUILayer", 
                 ePrefType.Enum,
                 false, false)]
-        public eStandardAcceptancePreference UIConfirmDeleteUILayer { get; set; } = eStandardAcceptancePreference.Show;
+        public eStandardAcceptancePreference UIConfirmDeleteUILayer { get; set; } = eStandardAcceptancePreference.ShowDialog;
 
         #endregion
 
@@ -381,11 +381,11 @@ namespace SolbeTec.Plugins.RoomEditor
             
             // Every drag warning starts at Show, so the prompt is shown rather than skipped
             // automatically.
-            InvalidDragResourcesAcceptance = eStandardAcceptancePreference.Show;
-            InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.Show;
-            InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.Show;
-            InvalidDragLayersAcceptance = eStandardAcceptancePreference.Show;
-            InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.Show;
+            InvalidDragResourcesAcceptance = eStandardAcceptancePreference.ShowDialog;
+            InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+            InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+            InvalidDragLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
+            InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
 
             //chains
             LinkColour = Colour.Blue;

@@ -5,7 +5,7 @@ using RoomEditor;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Core.Utils;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;

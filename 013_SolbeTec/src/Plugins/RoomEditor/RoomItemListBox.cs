@@ -8,7 +8,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;

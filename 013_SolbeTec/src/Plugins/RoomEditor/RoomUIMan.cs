@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using RoomEditor.Tools;
 using RoomEditor.SnapPanel;
 using System.Linq;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using RoomEditor;
 using System.Runtime.InteropServices;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;

@@ -9,7 +9,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
-using SolbeTec.IDE;
+using static SolbeTec.IDE;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.RoomEditor
