@@ -1,3 +1,4 @@
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.Resources;
 

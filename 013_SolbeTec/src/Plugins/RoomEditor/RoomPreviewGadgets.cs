@@ -26,7 +26,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (CurrentFrame < 0)
                     CurrentFrame += spriteId.sequence.length;
 
-                int idx = spriteId.GetFrameIndexAtHead(CurrentFrame);
+                int idx = spriteId.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(CurrentFrame);
                 // An out-of-range frame index leaves the previous image in place rather than
                 // clearing it.
                 if (idx >= 0 && idx < spriteId.frames.Count)
@@ -60,7 +60,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (CurrentFrame < 0)
                     CurrentFrame += spriteId.sequence.length;
 
-                int idx = spriteId.GetFrameIndexAtHead(CurrentFrame);
+                int idx = spriteId.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(CurrentFrame);
                 if (idx >= 0 && idx < spriteId.frames.Count)
                 {
                     string frameImagePath = spriteId.frames[idx].GetFullCompositePath();
