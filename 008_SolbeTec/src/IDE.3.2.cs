@@ -172,6 +172,7 @@ namespace SolbeTec
 			DnDManager.Initialise();
 			InspectorManager.Initialise();
 			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
+			StyleManager.Initialise();
 			GUIStyle.Initialise();
 			DockManager.Initialise();
 			SolbeTec.GoTo.GoToManager.Initialise();

@@ -64,6 +64,7 @@ namespace SolbeTec
 
 			SplashScreenDialog = null;
 			Command.execute("ide_loaded");
+			WindowManager.OnIDELoaded.Throw();
 
 			if (!string.IsNullOrEmpty(ms_launchProject))
 			{

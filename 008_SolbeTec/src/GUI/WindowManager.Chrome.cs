@@ -20,6 +20,72 @@ namespace SolbeTec.GUI
     {
         #region Desktops and tabs
         //---------------------------------------------------------------------------
+        /// <summary>
+        /// The skin layout a desktop's chrome is made from. Its first gadget becomes the desktop's
+        /// bottom window; by layout_id it holds the MenuBar "master_menu_bar", the StackPanels
+        /// "master_toolbar" and "extra_toolbar" (with the Separator "toolbar_separator" between
+        /// them), the TabControl "workspace_tabs", the progress "progress_panel" (ProgressBar
+        /// "progress_bar", Label "progress_label") and the Grid "dock_grid": 3 columns and 2 rows,
+        /// the workspace in row 0 column 1, the left and right docks in columns 0 and 2 and the
+        /// bottom dock in row 1, each opened by its Button "dock_left/right/bottom_expand".
+        /// </summary>
+        public const string DesktopChromeLayout = "DesktopChrome";
+
+        private static readonly (eDockContainerType type, string name, int row, int column, int columnSpan, eGUIDirection direction)[] ms_dockCells =
+        {
+            (eDockContainerType.eLeft, "left", 0, 0, 1, eGUIDirection.Vertical),
+            (eDockContainerType.eRight, "right", 0, 2, 1, eGUIDirection.Vertical),
+            (eDockContainerType.eBottom, "bottom", 1, 0, 3, eGUIDirection.Horizontal),
+        };
+
+        /// <summary>
+        /// Builds a desktop's chrome from the skin's layout and puts it behind the desktop's
+        /// windows; null (the desktop stays bare) while no skin gives the layout.
+        /// </summary>
+        private DesktopChrome CreateChrome(DesktopDetails _details)
+        {
+            GUIBase root = LayoutManager.CreateLayout(DesktopChromeLayout)?.FirstOrDefault() as GUIBase;
+            if (root == null)
+                return null;
+            var chrome = new DesktopChrome
+            {
+                MasterMenuBar = root.FindGadget<MenuBar>("master_menu_bar"),
+                MasterToolbar = root.FindGadget<StackPanel>("master_toolbar"),
+                ToolbarSeparator = root.FindGadget<Separator>("toolbar_separator"),
+                ExtraToolbar = root.FindGadget<StackPanel>("extra_toolbar"),
+                tabControl = root.FindGadget<TabControl>("workspace_tabs"),
+                ProgressPanel = root.FindGadget("progress_panel"),
+                ProgressBar = root.FindGadget<ProgressBar>("progress_bar"),
+                ProgressLabel = root.FindGadget<Label>("progress_label"),
+            };
+            chrome.Menu_LastIndex = chrome.MasterMenuBar?.StackedGadgets.Count ?? 0;
+            Grid grid = root.FindGadget<Grid>("dock_grid");
+            if (grid != null)
+            {
+                _details.DockMan = new DockManager(_details.DesktopId);
+                foreach (var cell in ms_dockCells)
+                {
+                    Button expand = root.FindGadget<Button>("dock_" + cell.name + "_expand");
+                    if (expand == null)
+                        continue;
+                    DockSplitter splitter = grid.AddDockSplitter(cell.direction, cell.row, cell.column, 1, cell.columnSpan);
+                    grid.AddChildGadget(new DockContainer(_details.DockMan, grid, cell.type, splitter, expand), cell.row, cell.column, 1, cell.columnSpan);
+                }
+            }
+            _details.InsertWindow(false, root, 0);
+            return chrome;
+        }
+
+        /// <summary>
+        /// Gives every desktop still without one its chrome (a skin's layouts have just come in).
+        /// </summary>
+        private void CreateMissingChromes()
+        {
+            foreach (DesktopDetails details in m_desktops.Values.Where(_d => _d.Chrome == null))
+                details.Chrome = CreateChrome(details);
+        }
+
+        //---------------------------------------------------------------------------
         public DesktopDetails AddDesktopEmpty(int _x, int _y, int _width, int _height, string _title, WindowState _initialState = WindowState.Normal, bool _visible = false)
         {
             int id = DesktopManager.Add(_x, _y, _width, _height, _title, _initialState);

@@ -93,6 +93,8 @@ namespace SolbeTec.GUI
             // The toolkit's own gadgets, for the layouts; the plugins' gadgets come with their
             // assemblies.
             SolbeTec.GUI.Layout.LayoutManager.RegisterGadgets(typeof(WindowManager).Assembly);
+            // A desktop's chrome comes from the skin's layout, which a gui plugin brings
+            SolbeTec.Plugins.GUIPluginHandler.OnGuiPluginLoaded.DoEveryTime(CreateMissingChromes);
             if (DesktopManager.Current != null)
             {
                 AddDesktopDetails(DesktopManager.Current.Id);
@@ -129,6 +131,7 @@ namespace SolbeTec.GUI
             {
                 details = new DesktopDetails(_id);
                 m_desktops[_id] = details;
+                details.Chrome = CreateChrome(details);
                 if (CurrentDesktopID < 0)
                     CurrentDesktopID = _id;
             }

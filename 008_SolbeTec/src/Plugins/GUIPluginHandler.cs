@@ -88,7 +88,7 @@ public static class GUIPluginHandler
 
         foreach (string type in CursorManager.SupportedFileTypes)
         {
-            FindAssetsInFolder(skin + "/Cursors", type, SearchOption.TopDirectoryOnly, path => CursorManager.AddCursorFromFilename(path, true));
+            FindAssetsInFolder(skin + "/Cursors", "*" + type, SearchOption.TopDirectoryOnly, path => CursorManager.AddCursorFromFilename(path, true));
         }
     }
 
@@ -124,7 +124,7 @@ public static class GUIPluginHandler
 
         foreach (string type in CursorManager.SupportedFileTypes)
         {
-            FindAssetsInFolder(skin + "/Cursors", type, SearchOption.TopDirectoryOnly, path => CursorManager.RemoveCursor(path));
+            FindAssetsInFolder(skin + "/Cursors", "*" + type, SearchOption.TopDirectoryOnly, path => CursorManager.RemoveCursor(path));
         }
     }
 
