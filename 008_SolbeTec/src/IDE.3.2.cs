@@ -211,6 +211,8 @@ namespace SolbeTec
 			ProjectManager									.Initialise();
 			TagsManager										.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
+			// The code editor core behind every text box (its preferences are registered above)
+			TextEditor.TextEditorManager.Initialise();
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();

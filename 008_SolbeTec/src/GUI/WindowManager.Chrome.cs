@@ -358,7 +358,7 @@ namespace SolbeTec.GUI
             MenuBarEntry menu = details.MasterMenuBar.RetrieveBarEntry(PluginMenuID);
             if (menu == null)
             {
-                menu = new MenuBarEntry { LocalisedLabel = "Plugins_Menu_Title", LayoutID = new LayoutID(PluginMenuID) };
+                menu = new MenuBarEntry { LocalisedLabel = "Plugins_Menu_Title", LayoutID = new LayoutID(PluginMenuID), Menu = new ContextMenu() };
                 RegisterStaticMenu(menu);
             }
             MenuEntry entry = menu.Menu.AddLocalisedEntry(_localiseName, _iconPath, _hotkeyName, _onClick);

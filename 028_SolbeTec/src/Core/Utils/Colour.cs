@@ -5,9 +5,10 @@ namespace SolbeTec.Core.Utils
 {
 	/// <summary>
 	/// An RGBA colour; a class, so "no colour" is null. Value packs it as 0xAABBGGRR, the byte
-	/// order of the renderer's vertices and of image pixels.
+	/// order of the renderer's vertices and of image pixels. Cloneable, as the style manager gives
+	/// each styled gadget its own copy of a style's value.
 	/// </summary>
-	public class Colour : IEquatable<Colour>
+	public class Colour : IEquatable<Colour>, ICloneable
 	{
 		public uint Value;
 
@@ -50,6 +51,8 @@ namespace SolbeTec.Core.Utils
 		{
 			Value = _other.Value;
 		}
+
+		public object Clone() => new Colour(this);
 
 		/// <summary>
 		/// From "#AARRGGBB", "#RRGGBB" or "0x" and the packed value in hex.

@@ -1,0 +1,185 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Core.CoreOS.Graphics;
+using Core.CoreOS.Input;
+using SolbeTec.Graphics;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.IDE;
+using Xunit;
+
+namespace SolbeTec.Tests.GUI
+{
+	/// <summary>
+	/// The IDE's skin, language and hotkey bundles, loaded by the plugin manager from the IDE's output
+	/// folder (the working directory, as the program makes it) onto a desktop of the window manager.
+	/// </summary>
+	public sealed class IdeBundles : IDisposable
+	{
+		private readonly string m_oldDirectory = Directory.GetCurrentDirectory();
+		private readonly Desktop m_oldDesktop;
+		private readonly int m_desktopId;
+
+		public GuiDesk Desk { get; }
+		public DesktopDetails Details { get; }
+
+		public IdeBundles()
+		{
+			string system = IdeSetUp.Start("ide-bundles-");
+			MacroExpansion.Add("local_directory", system);
+			Desk = new GuiDesk();
+			m_oldDesktop = DesktopManager.Current;
+			var root = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
+			string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+			Directory.SetCurrentDirectory(Path.Combine(root.FullName, "008_SolbeTec", "bin", config, "net10.0"));
+			// as IDE.Initialise: message handlers, shortcuts, preferences, the code editor core, the master
+			// desktop; then, at the splash, the plugins
+			typeof(global::SolbeTec.IDE).GetMethod("InitialiseMessageIO", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			KeyboardShortcutManager.Initialize();
+			PluginManager.Initialise();
+			DesktopPreferences.InitialisePreferences();
+			global::SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+			global::SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.GMLPreferences));
+			global::SolbeTec.TextEditor.TextEditorManager.Initialise();
+			Details = Desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "ide bundles", WindowState.Normal, true);
+			m_desktopId = Details.DesktopId;
+			global::SolbeTec.IDE.MasterDesktopID = m_desktopId;
+			Assert.True(PluginManager.LoadPlugins(out string error), error);
+		}
+
+		/// <summary>A frame's layout pass on this desktop, then its post-layout calls.</summary>
+		public void Layout()
+		{
+			Desk.Manager.UpdateLayout(1024, 768);
+			Desk.Manager.PostLayout();
+		}
+
+		/// <summary>A press and release on the middle of _gadget, laid out on this desktop.</summary>
+		public void Click(GUIBase _gadget)
+		{
+			// a new window settles over its first frames
+			Layout();
+			Layout();
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.Off, eMouseButtons.Left, eMouseButtons.Off })
+			{
+				rect r = _gadget.AbsoluteContentRect;
+				Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				Layout();
+			}
+		}
+
+		public void Dispose()
+		{
+			Directory.SetCurrentDirectory(m_oldDirectory);
+			Desk.Manager.CloseDesktop(m_desktopId);
+			DesktopManager.Current = m_oldDesktop;
+			// the other GUI tests' desktop, which got a chrome when the skin came in, goes back to bare
+			DesktopDetails other = Desk.Manager.GetDesktopDetails(m_oldDesktop.Id);
+			if (other?.Chrome != null)
+				other.TryRemoveWindow(other.Chrome.MasterMenuBar.DisplayTreeRootGadget);
+			if (other != null)
+				other.Chrome = null;
+			Desk.Dispose();
+		}
+	}
+
+	[Collection("CoreOS SDL")]
+	public class IdeBundlesTests : IClassFixture<IdeBundles>
+	{
+		private readonly IdeBundles m_ide;
+
+		public IdeBundlesTests(IdeBundles _ide) => m_ide = _ide;
+
+		[Fact]
+		public void DesktopChromeShowsMenuToolbarAndTabAndAModulesMenuEntryRunsItsCommand()
+		{
+			DesktopChrome chrome = m_ide.Details.Chrome;
+			Assert.NotNull(chrome);
+			Assert.Same(chrome.MasterMenuBar.DisplayTreeRootGadget, m_ide.Details.WindowList[0]);
+			Assert.NotNull(chrome.MasterToolbar);
+			Assert.NotNull(m_ide.Details.DockMan.GetDock(eDockContainerType.eLeft));
+			TabItem tab = m_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Dialog_Warning");
+			Assert.Equal("Warning", tab.Label);
+			Assert.Same(tab, m_ide.Desk.Manager.CurrentWorkspace);
+			Assert.NotNull(m_ide.Desk.Manager.GetWorkspaceArea(tab));
+
+			int ran = 0;
+			Command.add(new Action(() => ran++), "skin_test_menu_command", "", "menu entry test");
+			MenuEntry entry = m_ide.Desk.Manager.RegisterPluginMenuEntry("Dialog_CopyToClipboard", () => Command.execute("skin_test_menu_command"));
+			MenuBarEntry menu = chrome.MasterMenuBar.RetrieveBarEntry("plugins_menu_id");
+			Assert.Equal("Plugins", menu.Label);
+			m_ide.Click(menu);
+			m_ide.Click(entry);
+			Assert.Equal(1, ran);
+		}
+
+		[Fact]
+		public void MessageAndErrorDialogsShowTheirTextAndOKClosesThem()
+		{
+			MessageDialog message = MessageDialog.ShowWarning("Dialog_Warning", "Dialog_CopyToClipboard");
+			Assert.Equal("Copy to clipboard", message.MessageLabel.Caption);
+			Assert.Equal("OK", message.Button_OK.Label);
+			m_ide.Click(message.Button_OK);
+			Assert.True(message.Closing);
+
+			Window error = MessageDialog.ShowError("LayoutLoadErrorMessage", null, "bad.xml");
+			Assert.Equal("A layout file could not be loaded. bad.xml", error.FindGadget<Label>("message_label").Caption);
+			m_ide.Click(error.FindGadget<Button>("yes_button"));
+			Assert.True(error.Closing);
+		}
+
+		[Fact]
+		public void ConfirmDialogsNoAnswersNoAndTheLoadErrorsDialogListsItsLines()
+		{
+			ConfirmDialog.eResult result = ConfirmDialog.eResult.None;
+			ConfirmDialog confirm = ConfirmDialog.ShowDialog("YesNoDialog", _r => result = _r, "Dialog_Warning");
+			m_ide.Click(confirm.Button_No);
+			Assert.Equal(ConfirmDialog.eResult.No, result);
+			Assert.True(confirm.Closing);
+
+			MessageIO.ShowIDEMessage(MessageIO.IDEMessageType.Error, "Dialog_Error", "Dock_TabTitle", new[] { "one\ntwo" });
+			m_ide.Layout();
+			ConfirmDialog errors = m_ide.Details.OnTopWindowList.Concat(m_ide.Details.WindowList).OfType<ConfirmDialog>().Single(_d => !_d.Closing);
+			Assert.Equal(new[] { "Tab one", "two" }, errors.FindGadget<MultiLineTextBox>("textbox").Text.Split('\n'));
+			Assert.Equal("Warning", errors.MessageLabel.Caption);
+			m_ide.Click(errors.Button_Yes);
+			Assert.True(errors.Closing);
+		}
+
+		[Fact]
+		public void AKeyThePackLacksShowsStringNotFound()
+		{
+			Assert.Equal("OK", Language.GetString("Button_OK"));
+			Assert.Equal("String not found: Skin_NoSuchKey", Language.GetString("Skin_NoSuchKey"));
+		}
+
+		[Fact]
+		public void AHotkeyFoundByNameFiresItsCommand()
+		{
+			Hotkey save = KeyboardShortcutManager.GetHotkeyByName("Save");
+			Assert.NotNull(save);
+			int ran = 0;
+			Command.add(new Action(() => ran++), "skin_test_save_command", "", "hotkey test");
+			var shortcut = new GlobalShortcut(save, () => Command.execute("skin_test_save_command"));
+			KeyboardShortcutManager.RegisterShortcut(shortcut);
+			try
+			{
+				KeyboardShortcutManager.KeyDown(Key.S, KeyModifiers.LeftControl, false);
+				KeyboardShortcutManager.ExecuteShortcut(null, Key.S, KeyModifiers.LeftControl);
+				KeyboardShortcutManager.KeyUp(Key.S, KeyModifiers.None);
+			}
+			finally
+			{
+				KeyboardShortcutManager.UnregisterShortcut(shortcut);
+			}
+			Assert.Equal(1, ran);
+		}
+	}
+}
