@@ -6,6 +6,7 @@ using Core.CoreOS.Graphics;
 using Core.CoreOS.Input;
 using SolbeTec.Graphics;
 using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
@@ -45,8 +46,9 @@ namespace SolbeTec.Tests.GUI
 			KeyboardShortcutManager.Initialize();
 			PluginManager.Initialise();
 			DesktopPreferences.InitialisePreferences();
-			global::SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.CodeEditorSettings));
-			global::SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.GMLPreferences));
+			PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+			PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
+			PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.GMLPreferences));
 			global::SolbeTec.TextEditor.TextEditorManager.Initialise();
 			Details = Desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "ide bundles", WindowState.Normal, true);
 			m_desktopId = Details.DesktopId;
@@ -77,6 +79,17 @@ namespace SolbeTec.Tests.GUI
 
 		public void Dispose()
 		{
+			// the bundles go again (their layouts, strings and hotkeys with them), for the tests that follow
+			foreach (var bundle in PluginManager.LoadedBundles.ToList())
+				global::CorePlugins.CorePlugins.UnloadPluginBundle(bundle);
+			// the code editor core's preference listeners go with this fixture (the program never drops them)
+			var editor = typeof(global::SolbeTec.TextEditor.TextEditorManager);
+			foreach (object target in new[] { editor.GetNestedType("<>c", BindingFlags.NonPublic).GetField("<>9").GetValue(null),
+				editor.GetField("m_gmlDef", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), editor.GetField("m_jsDef", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) })
+			{
+				PreferencesManager.OnLoaded.RemoveTarget(target);
+				PreferencesManager.OnChange.RemoveTarget(target);
+			}
 			Directory.SetCurrentDirectory(m_oldDirectory);
 			Desk.Manager.CloseDesktop(m_desktopId);
 			DesktopManager.Current = m_oldDesktop;
