@@ -53,6 +53,10 @@ namespace SolbeTec.Tests.GUI
 			Details = Desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "ide bundles", WindowState.Normal, true);
 			m_desktopId = Details.DesktopId;
 			global::SolbeTec.IDE.MasterDesktopID = m_desktopId;
+			// the IDE's own bundles alone, as its minimum (safe-mode) start loads them: the other parts' plugins
+			// have their own tests
+			Directory.CreateDirectory(Path.Combine(system, "Plugins"));
+			File.WriteAllText(Path.Combine(system, "Plugins", "plugin_safe_mode"), nameof(PluginManager.eStartupLoad.MinimumStartup));
 			Assert.True(PluginManager.LoadPlugins(out string error), error);
 		}
 
