@@ -44,6 +44,8 @@ namespace CorePlugins
             }
 
             PluginLoadQueue.BundleLoaded(bundle);
+            // As a queue's load publishes its graph: a feature-flag unload walks the loaded bundles' graph.
+            PluginDependencyGraph = PluginDependencyGraph.TryFromBundles(ActivePluginBundles).Match(graph => graph, errors => PluginDependencyGraph);
             return Result<None, IReadOnlyList<BaseLoadWarning>>.Success(new None());
         }
     }

@@ -270,6 +270,7 @@ namespace SolbeTec.Plugins
 
             // Taken only after a successful load; on failure it stays unset.
             BundlesLoadedAtStartup = CorePlugins.CorePlugins.AllPluginBundles.Where(bundle => bundle.IsLoaded).ToList();
+            OnBundlesLoadedForFirstTime.Throw();
             return true;
         }
 

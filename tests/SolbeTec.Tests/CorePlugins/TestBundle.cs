@@ -72,16 +72,24 @@ namespace SolbeTec.Tests.CorePluginsTests
 				}),
 			};
 
-			using var rsa = RSA.Create(2048);
-			string values = string.Concat(global::CorePlugins.CorePlugins.GetAllValuesExceptForSignatures(json.ToJsonString()));
-			byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(values));
-			json["signature"] = Convert.ToBase64String(rsa.SignData(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-			json["verify"] = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
+			Sign(json);
 			tamperAfterSigning?.Invoke(json);
 
 			string path = Path.Combine(dir, bundleName + ".gmplugin");
 			File.WriteAllText(path, json.ToJsonString());
 			return path;
+		}
+
+		/// <summary>Signs a bundle's values with a new key, whose public half it carries.</summary>
+		internal static void Sign(JsonObject json)
+		{
+			json.Remove("signature");
+			json.Remove("verify");
+			using var rsa = RSA.Create(2048);
+			string values = string.Concat(global::CorePlugins.CorePlugins.GetAllValuesExceptForSignatures(json.ToJsonString()));
+			byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(values));
+			json["signature"] = Convert.ToBase64String(rsa.SignData(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+			json["verify"] = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
 		}
 	}
 }

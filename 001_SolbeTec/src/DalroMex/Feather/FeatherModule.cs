@@ -28,7 +28,8 @@ using FendaRen;
 
 namespace DalroMex.Feather
 {
-	public sealed class FeatherModule : IModule, IDisposable
+	[global::CorePlugins.Attributes.Module("Feather", "The Feather code linter")]
+	public sealed class FeatherModule : IProvideIDE, IDisposable
 	{
 		public delegate void ProjectClosedDelegate();
 
@@ -493,7 +494,7 @@ namespace DalroMex.Feather
 			ApplyRefactorWindow.Show(var);
 		}
 
-		[SolbeTec.Plugins.Attributes.Function("show_feather_messages", "show_syntax_errors", "Show Feather Messages", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("show_feather_messages", "show_syntax_errors", "Show Feather Messages", "command")]
 		public void ShowFeatherErrors() {
 			Command.execute("feather_lint_messages_show");
 		}

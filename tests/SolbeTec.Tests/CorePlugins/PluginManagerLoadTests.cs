@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using CorePlugins.LoadingErrors;
+using SolbeTec.Plugins;
+using SolbeTec.Tests.IDE;
+using Xunit;
+using CoreApi = CorePlugins.CorePlugins;
+using LoadWarnings = CorePlugins.PluginWarningHandler;
+
+namespace SolbeTec.Tests.CorePluginsTests
+{
+	/// <summary>
+	/// The program's own plugin start: from the IDE's output folder as working directory,
+	/// PluginManager.Initialise then LoadPlugins, as the splash phase calls them, over the bundles
+	/// the build wrote there.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class PluginManagerLoadTests
+	{
+		private static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+
+		/// <summary>Bundles the build writes for the IDE, whatever else the lists name.</summary>
+		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin" };
+
+		private static string SafeModeFile => Path.Combine(SolbeTec.Core.Utils.MacroExpansion.Expand("${system_directory}"), "Plugins", "plugin_safe_mode");
+
+		private static IEnumerable<string> Listed(string list) =>
+			JsonNode.Parse(File.ReadAllText(list)).AsArray().Select(entry => (string)entry["Name"]);
+
+		private static bool Ships(string bundle) =>
+			Directory.EnumerateFiles("Plugins", bundle + ".gmplugin", SearchOption.AllDirectories).Any();
+
+		/// <summary>
+		/// Runs _test in _folder after the plugin manager's start-up, then puts back what it
+		/// changes for the whole process: working directory, command bus, loader hooks, licence
+		/// hook, loaded bundles and the warnings they left.
+		/// </summary>
+		private static void FromFolder(string _folder, Action _test)
+		{
+			IdeSetUp.Start("plugin_load_");
+			string cwd = Directory.GetCurrentDirectory();
+			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
+			var commands = commandFields.Select(field => field.GetValue(null)).ToList();
+			var hooks = global::CorePlugins.Loading.PluginLoaderManager.PluginLoaders
+				.SelectMany(loader => loader.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+					.Where(field => typeof(Delegate).IsAssignableFrom(field.FieldType))
+					.Select(field => (loader, field, value: field.GetValue(loader)))).ToList();
+			var bundles = CoreApi.AllPluginBundles.ToList();
+			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
+			Directory.SetCurrentDirectory(_folder);
+			try
+			{
+				PluginManager.Initialise();
+				_test();
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(cwd);
+				foreach (var bundle in CoreApi.AllPluginBundles.Except(bundles).ToList())
+				{
+					CoreApi.UnloadPluginBundle(bundle);
+					CoreApi.AllPluginBundles.Remove(bundle);
+				}
+				hooks.ForEach(hook => hook.field.SetValue(hook.loader, hook.value));
+				commandFields.ForEach(field => field.SetValue(null, commands[commandFields.IndexOf(field)]));
+				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
+					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
+				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
+			}
+		}
+
+		/// <summary>The lists and bundles of the output folder, in a temp folder a test may change.</summary>
+		private static string CopyOfOutput()
+		{
+			string copy = Path.Combine(Path.GetTempPath(), "plugin_output_" + Guid.NewGuid().ToString("N"));
+			foreach (string file in Directory.EnumerateFiles(IdeOutput, "*.json").Concat(Directory.EnumerateFiles(Path.Combine(IdeOutput, "Plugins"), "*", SearchOption.AllDirectories)))
+			{
+				string target = Path.Combine(copy, Path.GetRelativePath(IdeOutput, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+			return copy;
+		}
+
+		[Fact]
+		public void LoadsEveryListedBundleAndPutsTheirCommandsOnTheBus()
+		{
+			FromFolder(IdeOutput, () =>
+			{
+				int errors = LoadWarnings.Errors.Count;
+
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
+
+				Assert.Equal("", error);
+				Assert.Equal(errors, LoadWarnings.Errors.Count);
+				Assert.False(File.Exists(SafeModeFile));
+				var shipped = Listed("plugin-loaders.json").Concat(Listed("plugins.json")).Where(Ships).ToList();
+				Assert.Subset(shipped.ToHashSet(), BuiltBundles.ToHashSet());
+				Assert.Subset(PluginManager.LoadedBundles.Select(bundle => bundle.Name).ToHashSet(), shipped.ToHashSet());
+				var bus = Command.GetCommands();
+				var editors = PluginManager.ResourceEditorManager.ResourceEditors.Where(editor => shipped.Contains(editor.Plugin.ParentBundle.Name)).ToList();
+				Assert.Equal(new[] { "ExamplePlugin", "Feather", "SourceControlGit" }, editors.Select(editor => editor.Plugin.ParentBundle.Name).OrderBy(name => name));
+				Assert.All(editors.SelectMany(editor => editor.PluginCommands), command => Assert.Contains(command.Function.name, bus.Keys));
+			});
+		}
+
+		[Fact]
+		public void TheLintersModuleIsCreatedByItsCommand()
+		{
+			FromFolder(IdeOutput, () =>
+			{
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
+
+				object module = Command.execute("feather_module");
+
+				Assert.Equal("DalroMex.Feather.FeatherModule", module?.GetType().FullName);
+			});
+		}
+
+		[Fact]
+		public void ABundleWhoseAssemblyChangedAfterSigningIsRefusedAndTheNextStartIsSafe()
+		{
+			string copy = CopyOfOutput();
+			File.AppendAllText(Path.Combine(copy, "Plugins", "ExamplePlugin", "ExamplePlugin.dll"), "changed");
+
+			FromFolder(copy, () =>
+			{
+				Assert.False(PluginManager.LoadPlugins(out string error));
+
+				Assert.Equal("SplashScreen_PluginSafeLoadFailed", error);
+				Assert.Contains(LoadWarnings.Errors, e => e is AssemblyNotSignedError signed && signed.Metadata.ParentPlugin.ParentBundle.Name == "ExamplePlugin");
+				Assert.DoesNotContain(PluginManager.LoadedBundles, bundle => bundle.Name == "ExamplePlugin");
+				Assert.Equal("MinimumStartup", File.ReadAllText(SafeModeFile));
+
+				PluginManager.LoadPlugins(out _);
+
+				Assert.Equal(PluginManager.eStartupLoad.MinimumStartup, PluginManager.StartupLoadMode);
+				Assert.False(File.Exists(SafeModeFile));
+			});
+		}
+
+		[Fact]
+		public void ALicenceChangeUnloadsABundleWhoseFeatureIsOff()
+		{
+			string copy = CopyOfOutput();
+			string path = Path.Combine(copy, "Plugins", "ExamplePlugin", "ExamplePlugin.gmplugin");
+			var json = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+			json["feature_flag"] = "plugin-load-tests";
+			TestBundle.Sign(json);
+			File.WriteAllText(path, json.ToJsonString());
+			var enabled = CoreApi.FeatureFlagsEnable.Keys.ToList();
+			var disabled = CoreApi.FeatureFlagsDisable.Keys.ToList();
+			bool developer = CoreApi.IsInternalDeveloper;
+
+			FromFolder(copy, () =>
+			{
+				try
+				{
+					Assert.True(PluginManager.LoadPlugins(out string error), error);
+					Assert.True(Command.CommandLicensed("47_tile_generator"));
+
+					CoreApi.UpdateFeatureFlags(new List<string>(), new List<string>(), false);
+
+					Assert.DoesNotContain(PluginManager.LoadedBundles, bundle => bundle.Name == "ExamplePlugin");
+					Assert.Contains(PluginManager.LoadedBundles, bundle => bundle.Name == "SourceControlGit");
+					Assert.False(Command.CommandLicensed("47_tile_generator"));
+				}
+				finally
+				{
+					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
+				}
+			});
+		}
+	}
+}
