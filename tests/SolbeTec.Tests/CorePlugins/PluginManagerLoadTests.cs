@@ -46,10 +46,15 @@ namespace SolbeTec.Tests.CorePluginsTests
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(CoreApi).TypeHandle);
 			var hooks = global::CorePlugins.Loading.PluginLoaderManager.PluginLoaders
 				.SelectMany(loader => loader.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
 					.Where(field => typeof(Delegate).IsAssignableFrom(field.FieldType))
 					.Select(field => (loader, field, value: field.GetValue(loader)))).ToList();
+			// the gadgets a plugin's assembly registers stay registered after it unloads
+			var registries = new[] { (typeof(SolbeTec.GUI.Gadgets.Settings.SettingsGadgetFactory), "m_classGadgets"), (typeof(SolbeTec.GUI.Gadgets.Settings.SettingsGadgetFactory), "m_prefGadgets"), (typeof(SolbeTec.GUI.Layout.LayoutManager), "ms_gadgetFactory") }
+				.Select(registry => (System.Collections.IDictionary)registry.Item1.GetField(registry.Item2, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+				.Select(registry => (registry, keys: registry.Keys.Cast<object>().ToList())).ToList();
 			var bundles = CoreApi.AllPluginBundles.ToList();
 			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
 			Directory.SetCurrentDirectory(_folder);
@@ -61,11 +66,13 @@ namespace SolbeTec.Tests.CorePluginsTests
 			finally
 			{
 				Directory.SetCurrentDirectory(cwd);
-				foreach (var bundle in CoreApi.AllPluginBundles.Except(bundles).ToList())
+				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
+				foreach (var bundle in added)
 				{
 					CoreApi.UnloadPluginBundle(bundle);
-					CoreApi.AllPluginBundles.Remove(bundle);
 				}
+				CoreApi.AllPluginBundles.RemoveAll(bundle => added.Any(ours => ReferenceEquals(ours, bundle)));
+				registries.ForEach(registry => registry.registry.Keys.Cast<object>().Except(registry.keys).ToList().ForEach(registry.registry.Remove));
 				hooks.ForEach(hook => hook.field.SetValue(hook.loader, hook.value));
 				commandFields.ForEach(field => field.SetValue(null, commands[commandFields.IndexOf(field)]));
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
@@ -93,9 +100,13 @@ namespace SolbeTec.Tests.CorePluginsTests
 			FromFolder(IdeOutput, () =>
 			{
 				int errors = LoadWarnings.Errors.Count;
+				bool told = false;
+				PluginManager.BundlesLoadedDelegate onLoaded = () => told = true;
+				PluginManager.OnBundlesLoadedForFirstTime.DoOnce(onLoaded);
 
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 
+				Assert.True(told);
 				Assert.Equal("", error);
 				Assert.Equal(errors, LoadWarnings.Errors.Count);
 				Assert.False(File.Exists(SafeModeFile));
@@ -110,15 +121,25 @@ namespace SolbeTec.Tests.CorePluginsTests
 		}
 
 		[Fact]
-		public void TheLintersModuleIsCreatedByItsCommand()
+		public void TheLintersModuleIsCreatedWhenTheIdeHasLoaded()
 		{
 			FromFolder(IdeOutput, () =>
 			{
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 
-				object module = Command.execute("feather_module");
+				try
+				{
+					Command.execute("ide_loaded");
+				}
+				catch (NullReferenceException)
+				{
+					// the module's own start goes on to the active runtime's language spec, which needs an installed runtime
+				}
 
-				Assert.Equal("DalroMex.Feather.FeatherModule", module?.GetType().FullName);
+				var modules = PluginManager.ResourceEditorManager.ActiveModules.Keys.ToList();
+				var linter = Assert.Single(modules, module => module.GetType().FullName == "DalroMex.Feather.FeatherModule");
+				Assert.NotNull(linter.Package);
+				PluginManager.ResourceEditorManager.DeactivateModule(linter.GetType(), linter);
 			});
 		}
 
