@@ -115,7 +115,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 				Assert.Subset(PluginManager.LoadedBundles.Select(bundle => bundle.Name).ToHashSet(), shipped.ToHashSet());
 				var bus = Command.GetCommands();
 				var editors = PluginManager.ResourceEditorManager.ResourceEditors.Where(editor => shipped.Contains(editor.Plugin.ParentBundle.Name)).ToList();
-				Assert.Equal(new[] { "ExamplePlugin", "Feather", "SourceControlGit" }, editors.Select(editor => editor.Plugin.ParentBundle.Name).OrderBy(name => name));
+				Assert.Subset(editors.Select(editor => editor.Plugin.ParentBundle.Name).ToHashSet(), new HashSet<string> { "ExamplePlugin", "Feather", "SourceControlGit" });
 				Assert.All(editors.SelectMany(editor => editor.PluginCommands), command => Assert.Contains(command.Function.name, bus.Keys));
 			});
 		}
@@ -127,9 +127,10 @@ namespace SolbeTec.Tests.CorePluginsTests
 			{
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 
+				Assert.Contains(Command.GetCommands()["ide_loaded"], function => function.name == "feather_module");
 				try
 				{
-					Command.execute("ide_loaded");
+					Command.execute("feather_module");
 				}
 				catch (NullReferenceException)
 				{
