@@ -49,8 +49,4 @@ public enum eSpriteAssociatedFile: byte
 	RendererData,
 	SpineAtlas,
 
-	// The names the sequence editor uses for the vector source and its cache.
-	TransparentUnmanaged = SWF,
-	CachedVector = RendererData,
-	VecasSWF = RendererData,
 }

@@ -238,7 +238,7 @@ namespace SolbeTec
 
                 if (!test_install.CheckDLLs())
                 {
-                    Log.WriteLine(eLog.error, "Unable to verify the installation... ejecting...");
+                    Log.WriteLine(eLog.Critical, "Unable to verify the installation... ejecting...");
                     // This call is made on every Windows exit path, including early ones like
                     // this.
                     TestInstall.timeEndPeriod(1);
@@ -279,11 +279,11 @@ namespace SolbeTec
                     eventArgs.SetObserved();
                     eventArgs.Exception.Handle(delegate(Exception ex)
                     {
-                        Log.WriteLine(eLog.exception, "--------------------------------------------------------------------------------");
-                        Log.WriteLine(eLog.exception, "Unobserved Task Exception: {0}", ex.GetType());
-                        Log.WriteLine(eLog.exception, "Exception message: {0}", ex.Message);
-                        Log.WriteLine(eLog.exception, "Exception stack: {0}", ex.StackTrace);
-                        Log.WriteLine(eLog.exception, "--------------------------------------------------------------------------------");
+                        Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
+                        Log.WriteLine(eLog.Critical, "Unobserved Task Exception: {0}", ex.GetType());
+                        Log.WriteLine(eLog.Critical, "Exception message: {0}", ex.Message);
+                        Log.WriteLine(eLog.Critical, "Exception stack: {0}", ex.StackTrace);
+                        Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
 
                         return true;
                     });
@@ -294,21 +294,21 @@ namespace SolbeTec
             {
                 Exception ex = (Exception)_args.ExceptionObject;
 
-                Log.WriteLine(eLog.exception, "--------------------------------------------------------------------------------");
-                Log.WriteLine(eLog.exception, "Unhandled Exception: {0}", ex.GetType());
-                Log.WriteLine(eLog.exception, "Exception message: {0}", ex.Message);
-                Log.WriteLine(eLog.exception, "Exception stack: {0}", ex.StackTrace);
+                Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
+                Log.WriteLine(eLog.Critical, "Unhandled Exception: {0}", ex.GetType());
+                Log.WriteLine(eLog.Critical, "Exception message: {0}", ex.Message);
+                Log.WriteLine(eLog.Critical, "Exception stack: {0}", ex.StackTrace);
 
                 if (ex.InnerException != null)
                 {
-                    Log.WriteLine(eLog.exception, "----------------------------------------");
-                    Log.WriteLine(eLog.exception, "Inner Exception: {0}", ex.InnerException.GetType());
-                    Log.WriteLine(eLog.exception, "Inner Exception message: {0}", ex.InnerException.Message);
-                    Log.WriteLine(eLog.exception, "Inner Exception stack: {0}", ex.InnerException.StackTrace);
+                    Log.WriteLine(eLog.Critical, "----------------------------------------");
+                    Log.WriteLine(eLog.Critical, "Inner Exception: {0}", ex.InnerException.GetType());
+                    Log.WriteLine(eLog.Critical, "Inner Exception message: {0}", ex.InnerException.Message);
+                    Log.WriteLine(eLog.Critical, "Inner Exception stack: {0}", ex.InnerException.StackTrace);
                 }
 
 
-                Log.WriteLine(eLog.exception, "--------------------------------------------------------------------------------");
+                Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
 
                 // A non-terminating exception only raises the fatal-error warning; the stack dump
                 // and the fatal_error command run only when the process is going down.

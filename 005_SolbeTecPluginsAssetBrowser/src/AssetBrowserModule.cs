@@ -1218,13 +1218,13 @@ namespace SolbeTec.Plugins.AssetBrowser
             // Exceptions from serialising or starting the write are logged, not thrown.
             try {
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject( data, Newtonsoft.Json.Formatting.Indented );
-                FileAPI.IFileRequest req = FileSystem.WriteText( filePath, json, eFileMode.CreatePath );
+                FileAPI.IFileRequest req = FileSystem.WriteText( filePath, json, eFileMode.Create );
                 // Without _wait the write may still be running when Save returns.
                 if ( _wait && req != null ) {
                     req.wait();
                 }
             } catch ( Exception ex ) {
-                Log.WriteLine( eLog.error, "AssetBrowser:Error saving data:{0}", ex.Message );
+                Log.WriteLine( eLog.Critical, "AssetBrowser:Error saving data:{0}", ex.Message );
             }
         }
 
@@ -1369,7 +1369,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                     
                 }
                 catch(Exception ex) {
-                    Log.WriteLine(eLog.error, "AssetBrowser:Error loading data:{0}", ex.Message);
+                    Log.WriteLine(eLog.Critical, "AssetBrowser:Error loading data:{0}", ex.Message);
                 }
             }
 
@@ -1690,7 +1690,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             foreach (var shortcut in shortcuts) {
                 // A failed unregister is logged, and the rest are still removed.
                 if (KeyboardShortcutManager.UnregisterShortcut(shortcut) == false) {
-                    Log.WriteLine(eLog.error, "Error removing shortcut from AssetBrowserModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from AssetBrowserModule");
                 }
             }
         }
@@ -1760,7 +1760,7 @@ namespace SolbeTec.Plugins.AssetBrowser
         private Shortcut CreateShortcut(string hotkeyName, Action action)
         {
             if (action is null) {
-                Log.WriteLine(eLog.error, $"Error registering shortcut '{hotkeyName}' in {nameof(AssetBrowserModule)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(AssetBrowserModule)} - Action is required");
                 return null;
             }
 

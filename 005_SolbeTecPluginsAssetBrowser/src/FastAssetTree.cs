@@ -2514,7 +2514,7 @@ public class FastAssetTree : ScrollPanel
         m_expandChildMap = null;   //not persistent
         if (bFilterProblem)
         {
-            Log.WriteLine(eLog.HIDDEN, "Contention detected while building Asset Browser tree view list, deferring refresh");
+            Log.WriteLine(eLog.Spam, "Contention detected while building Asset Browser tree view list, deferring refresh");
             // The retry is deferred to after layout and skipped once the tree is destroyed, so a
             // panel that has already been torn down never rebuilds.
             WindowManager.OnPostLayout.DoOnce(() =>
@@ -3411,7 +3411,7 @@ public class FastAssetTree : ScrollPanel
 
             if (DrawTreeLines)
             {
-                var line = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriangleList, 100, "FastAssetTree.ClientRender");
+                var line = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 100, "FastAssetTree.ClientRender");
                 ViewItem parent = vi;
                 Colour lineColour = this.NodeLineColour;
                 float lineWidth = (float)Math.Floor(Math.Max(1, 2 * DPIPixelToScreenConversion * TreeScaleFactor));

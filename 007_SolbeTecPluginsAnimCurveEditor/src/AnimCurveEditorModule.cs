@@ -1451,7 +1451,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         if (!GridHorizontalOnly)
             Scene.DrawQuad(_area.x, _area.y, _area.w, _area.h, GraphBGColour);
 
-        PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_LINES, 100, "AnimCurveEditor:RenderGrid");
+        PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 100, "AnimCurveEditor:RenderGrid");
 
         float lineSize = 3.0f*m_graphClient.DPIPixelToScreenConversion;
 
@@ -1540,7 +1540,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         Colour cBgMin = new Colour(_curveData.m_channel.colour);
         Colour cEdge = new Colour(_curveData.m_channel.colour);
 
-        PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_TRIANGLES, points.Count * 6, "AnimCurveEditor:RenderGraphFill");
+        PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, points.Count * 6, "AnimCurveEditor:RenderGraphFill");
 
         point lastPt;
         CurveToGraph(points[0].x, points[0].y, out float lastPtX, out float lastPtY);
@@ -1589,7 +1589,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         float x, y;
             if (!ms_thickLine)
         {
-            PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_LINESTRIPS, points.Count + 1, "AnimCurveEditor:RenderGraph");
+            PrimitiveBuilder<VertexFormatXYC> b = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineStrip, points.Count + 1, "AnimCurveEditor:RenderGraph");
 
             foreach (var pt in points)
                 {
@@ -1608,7 +1608,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             // Thick-line path: generated curve points are drawn as textured polylines, and a new
             // polyline starts wherever the segment colour changes.
             int iterations = points.Count;
-            PrimitiveBuilder<VertexFormatXYCUV> bkLines = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.PT_TRIANGLES, iterations * 6, "PolyLine").SetTexture1(m_texLine);
+            PrimitiveBuilder<VertexFormatXYCUV> bkLines = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, iterations * 6, "PolyLine").SetTexture1(m_texLine);
             rect texLine = new rect(0, 0, m_texLine.width, m_texLine.height, false);
 
 
@@ -1677,8 +1677,8 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         {
 
             // Build the vertices.
-            PrimitiveBuilder<VertexFormatXYC> lineSegments = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_LINES, (points.Count + 1) * 2, "AnimCurveEditor:RenderGraph2");
-            PrimitiveBuilder<VertexFormatXYC> curvePoints = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_TRIANGLES, channel.points.Count * 6, "AnimCurveEditor:RenderGraph3");
+            PrimitiveBuilder<VertexFormatXYC> lineSegments = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, (points.Count + 1) * 2, "AnimCurveEditor:RenderGraph2");
+            PrimitiveBuilder<VertexFormatXYC> curvePoints = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, channel.points.Count * 6, "AnimCurveEditor:RenderGraph3");
             // Handles are shown around the last selected point only when it is in this channel.
             int selectedPointIndex = (m_selectedPts.Any() && m_lastSelectedPt.channelIndex == channelIndex)
                                     ? m_lastSelectedPt.pointIndex
@@ -2387,7 +2387,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         // Auto-repeat is ignored, so holding Delete removes only once.
         if (!_repeat)
         {
-            if (_key == Key.Backspace || _key == Key.Delete)
+            if (_key == Key.BackSpace || _key == Key.Delete)
             {
                 DeleteSelectedPoints();
                 return true;
@@ -2784,7 +2784,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     {
         // Holding Ctrl breaks the pairing for the rest of this drag. m_bPairTangent is only
         // recomputed on the next mouse down.
-        bool bBreakTangent = _mouse.HasFlag(eMouseButtons.Ctrl);
+        bool bBreakTangent = _mouse.HasFlag(eMouseButtons.ControlMod);
 
         // _x, _y are in graph space - calculate tangent vector by subtracting the point
         GraphToCurve(_x, _y, out var gx, out var gy);
@@ -3034,7 +3034,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     {
         if (action == null)
         {
-            Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in AnimCurveEditor - Action is required");
+            Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in AnimCurveEditor - Action is required");
             return null;
         }
 
@@ -3051,7 +3051,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         {
             if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
             {
-                Log.WriteLine(eLog.ERROR, "Error removing shortcut from AnimCurveEditor");
+                Log.WriteLine(eLog.Critical, "Error removing shortcut from AnimCurveEditor");
             }
         }
     }

@@ -12,7 +12,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             10,
             "Automatic button choice on curve deletion",
             "animcurve_automaticdeletion",
-            ePrefType.enumStandardAcceptancePreference,
+            ePrefType.Enum,
             new object[] { false, false })]
         public ConfirmDialog.eStandardAcceptancePreference deleteConfirm { get; set; }
 

@@ -823,7 +823,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "LoadLibraryCurves:Exception: {0}", e.Message);
+                Log.WriteLine(eLog.Critical, "LoadLibraryCurves:Exception: {0}", e.Message);
             }
         }
 
@@ -932,7 +932,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 
             //draw grid lines
             Colour gridColour = m_animCurveEditor.GraphGridLineColour;
-            var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.Line, 100, "AnimCurveLibraryWindow:GraphPanelRender");
+            var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 100, "AnimCurveLibraryWindow:GraphPanelRender");
             var spacing = graphRect.w / graphLinesX;
             for (int i = 0; i <= graphLinesX; ++i)
             {

@@ -238,7 +238,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 _ptItem.m_parentItem.m_owner.SelectChannel( _ptItem.m_parentItem.m_channel );
 
             bool multiselect = Hotkey.IsPressed( "Select Multiple" );
-            bool shift = ( _buttons & eMouseButtons.Shift ) != 0;
+            bool shift = ( _buttons & eMouseButtons.ShiftMod ) != 0;
             bool LMB = _buttons.HasFlag( eMouseButtons.Left );
             bool RMB = _buttons.HasFlag( eMouseButtons.Right );
 

@@ -80,7 +80,7 @@ public static class GMProjectExtensions {
 
             var gmassetloglocation = Environment.GetEnvironmentVariable("GMAssetLogLoc");
             StringBuilder errorMessage = new StringBuilder();
-            var cmdProcess = new CmdProcess(ac, acCommand, eOutputStream.LogInfoError, 
+            var cmdProcess = new CmdProcess(ac, acCommand, eOutputStream.Output, 
                 true,
                 outputHookStdErr: errorMessage);
             try {

@@ -160,11 +160,11 @@ namespace SolbeTec
                         // first that holds the skin decides the prefix written to skin.json.
                         string skinName = "${skin_path}";
                         if (FileSystem.DirectoryExists(Core.Utils.RalvoVel.Combine(skinName, newSkin)).wait() 
-                            != global::Core.CoreOS.FileAPI.FileError.SUCCESS)
+                            != global::Core.CoreOS.FileAPI.FileError.OK)
                         {
                             skinName = "${user_skin_path}";
                             if (FileSystem.DirectoryExists(Core.Utils.RalvoVel.Combine(skinName, newSkin)).wait()
-                                != global::Core.CoreOS.FileAPI.FileError.SUCCESS)
+                                != global::Core.CoreOS.FileAPI.FileError.OK)
                             {
                                 // requested skin is not in user folder in %appdata% or the one in the IDE, so nothing to do here
                                 return;

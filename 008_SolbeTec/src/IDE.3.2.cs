@@ -110,7 +110,7 @@ namespace SolbeTec
 			Log.Initialise							("ui");
 			Log.WriteLine							(eLog.Critical, "Skin: " + MacroExpansion.Expand("${current_skin}"));
 			Log.WriteLine							(eLog.Critical, GetEntryAssemblyNameForLog());
-			Log.WriteLine							(eLog.Normal, "Initialise()");
+			Log.WriteLine							(eLog.Default, "Initialise()");
 
 			LogCommandLineArgs						(_args);
 			Log.WriteLine							(eLog.HighFreq, GetProcessIdLogMessage());

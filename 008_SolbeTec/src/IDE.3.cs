@@ -124,7 +124,7 @@ namespace SolbeTec
             //Load configuration file, which contains follow parameters e.g ${ version }, ${ license_email }, ${ license }
             if (!LoadDefaultSystemSettings(configFile, true))
             {
-                Log.WriteLine(eLog.Error, "Critical Error: Configuration file not found {0}", configFile);
+                Log.WriteLine(eLog.Critical, "Critical Error: Configuration file not found {0}", configFile);
                 Environment.Exit(0);
             }
             
@@ -144,17 +144,17 @@ namespace SolbeTec
 
             TryCreateDefaultDirectoriesFromMacros();
             Log.Initialise("ui");
-            Log.WriteLine(eLog.Error, "Skin: " + MacroExpansion.Expand("${current_skin}"));
-            Log.WriteLine(eLog.Error, GetEntryAssemblyNameForLog());
-            Log.WriteLine(eLog.Debug, "Initialise()");
+            Log.WriteLine(eLog.Critical, "Skin: " + MacroExpansion.Expand("${current_skin}"));
+            Log.WriteLine(eLog.Critical, GetEntryAssemblyNameForLog());
+            Log.WriteLine(eLog.Developer, "Initialise()");
             LogCommandLineArgs(_args);
-            Log.WriteLine(eLog.Commands, GetProcessIdLogMessage());
+            Log.WriteLine(eLog.Developer, GetProcessIdLogMessage());
 
             //Create a delegate for FNA log events, so that logging goes to our own log file rather than sending through the Mono log file (which no-one else logs to)
             SystemPlatform.SetLoggingFunctions(
-                (string _msg) => { Log.WriteLine(eLog.Commands, "FNA-Info: " + _msg); },
-                (string _msg) => { Log.WriteLine(eLog.Commands, "FNA-Warn: " + _msg); },
-                (string _msg) => { Log.WriteLine(eLog.Error, "FNA-Error: " + _msg); });
+                (string _msg) => { Log.WriteLine(eLog.Developer, "FNA-Info: " + _msg); },
+                (string _msg) => { Log.WriteLine(eLog.Developer, "FNA-Warn: " + _msg); },
+                (string _msg) => { Log.WriteLine(eLog.Critical, "FNA-Error: " + _msg); });
 
             SolbeTec.User.Steam.SteamInterface.Initialise();
             if (SolbeTec.User.Steam.SteamInterface.IsInitialised)
@@ -202,11 +202,11 @@ namespace SolbeTec
 
             Scene.Initialise();
 
-            Log.WriteLine(eLog.Commands, "Initialise(0.0)");
+            Log.WriteLine(eLog.Developer, "Initialise(0.0)");
 
             if (!PluginManager.Initialise())
             {
-                Log.WriteLine(eLog.Error, "Failed initializing PluginManager");
+                Log.WriteLine(eLog.Critical, "Failed initializing PluginManager");
                 return false;
             }
 
@@ -244,7 +244,7 @@ namespace SolbeTec
 
             SolbeTec.Resources.GMProject.LicenseModules = new LicenseModulesProvider();
 
-            Log.WriteLine(eLog.Commands, "Initialise(0.1)");
+            Log.WriteLine(eLog.Developer, "Initialise(0.1)");
 
             PreferencesManager.Initialise("${system_directory}");
             PreferencesManager.Register(typeof(GeneralSettings));
@@ -265,17 +265,17 @@ namespace SolbeTec
             TagsManager.Initialise();
             GoToManager.InitialisePreferences();
 
-            Log.WriteLine(eLog.Commands, "Initialise(0.2)");
+            Log.WriteLine(eLog.Developer, "Initialise(0.2)");
 
             DesktopPreferences.InitialisePreferences();
             PreferencesManager.OnChange.DoEveryTime(IDE_PreferencesChanged);
             PreferencesManager.OnLoaded.DoEveryTime(IDE_PreferencesLoaded);
 
-            Log.WriteLine(eLog.Commands, "Initialise(1)");
+            Log.WriteLine(eLog.Developer, "Initialise(1)");
 
             RuntimeFeedManager.Initialise();
 
-            Log.WriteLine(eLog.Commands, "Initialise(2)");
+            Log.WriteLine(eLog.Developer, "Initialise(2)");
 
             LoadCursors();
 
@@ -286,7 +286,7 @@ namespace SolbeTec
 
             GeneralFontIcons.Init();
 
-            Log.WriteLine(eLog.Commands, "Initialise(3)");
+            Log.WriteLine(eLog.Developer, "Initialise(3)");
 
             InitialiseProjectLayout();
 
@@ -296,7 +296,7 @@ namespace SolbeTec
 
             ParseDPIOverride();
 
-            Log.WriteLine(eLog.Commands, "Initialise(4)");
+            Log.WriteLine(eLog.Developer, "Initialise(4)");
 
             WindowManager.AddDesktopOnMonitorGivenByScreenPosition(startMousePos, StartPageWindowTitle, false, WindowManager.DesktopPlacementMode.Maximise, out int desktopID, out _);
             
@@ -311,36 +311,36 @@ namespace SolbeTec
             
             Core.Utils.Language.OnLanguageUpdated.DoEveryTime(MasterDesktopLanguageOnChange);
 
-            Log.WriteLine(eLog.Commands, "Initialise(6)");
+            Log.WriteLine(eLog.Developer, "Initialise(6)");
 
             global::Graphics.WacomTabletManager.Initialise(WindowManager.GetDesktop(desktopID));
 
-            Log.WriteLine(eLog.Commands, "Initialise(7)");
+            Log.WriteLine(eLog.Developer, "Initialise(7)");
 
             TextureHelper.Initialise();
 
-            Log.WriteLine(eLog.Commands, "Initialise(7.1)");
+            Log.WriteLine(eLog.Developer, "Initialise(7.1)");
 
 
-            Log.WriteLine(eLog.Commands, "Initialise(8)");
+            Log.WriteLine(eLog.Developer, "Initialise(8)");
 
             States.Force();
 
-            Log.WriteLine(eLog.Commands, "Initialise(9)");
+            Log.WriteLine(eLog.Developer, "Initialise(9)");
 
             Font = FontManager.GetFont(DefaultFont, DefaultFontSize, DefaultFontStyle, DefaultFontStyleAA, DefaultFontStyleName);
 
-            Log.WriteLine(eLog.Commands, "Initialise(10)");
+            Log.WriteLine(eLog.Developer, "Initialise(10)");
 
             SplashScreen.Create(WindowManager, GetLaunchProjectFromArgs(_args));
 
-            Log.WriteLine(eLog.Commands, "Initialise(11)");
+            Log.WriteLine(eLog.Developer, "Initialise(11)");
 
             InitDebugPreferences();
 
             InitialiseCommands();
 
-            Log.WriteLine(eLog.Commands, "Initialise(11.5)");
+            Log.WriteLine(eLog.Developer, "Initialise(11.5)");
 
 			AddVerifySystemFontChangedAfterLoadCommand();
 
@@ -350,7 +350,7 @@ namespace SolbeTec
 
             DeltaTime = new TimeSpan(33);
 
-            Log.WriteLine(eLog.Commands, "Initialise(12)");
+            Log.WriteLine(eLog.Developer, "Initialise(12)");
 
             RunTimers = new RunTimer();
 
@@ -388,7 +388,7 @@ namespace SolbeTec
 
             m_emergencyRestartError = _reason ?? "<null>";
             
-            Log.WriteLine(eLog.Commands, "*Triggering Emergency Restart*");
+            Log.WriteLine(eLog.Developer, "*Triggering Emergency Restart*");
 
             //On restart, open this project if provided
             ms_StartArgs = new[]{ "" };
@@ -396,7 +396,7 @@ namespace SolbeTec
             bool isSaved = false;
             if (SolbeTec.Resources.ProjectInfo.UserProject != null)
             {
-                Log.WriteLine(eLog.Commands, "Saving project...");
+                Log.WriteLine(eLog.Developer, "Saving project...");
                 ms_StartArgs = new[] { SolbeTec.Resources.ProjectInfo.UserProject.pathToYYP };
                 ResourceBase.SaveParameters sp = new ResourceBase.SaveParameters(_res =>
                 {
@@ -417,7 +417,7 @@ namespace SolbeTec
                     Thread.Sleep(1);
                 }
 
-                Log.WriteLine(eLog.Commands, "Project save completed");
+                Log.WriteLine(eLog.Developer, "Project save completed");
             }
 
             SendFatalErrorAnalytic("Emergency Restart: " + _reason);
@@ -509,18 +509,18 @@ namespace SolbeTec
             MessageIO.onShowDebugInfo = _message =>
             {
                 Console.WriteLine(_message);
-                Log.WriteLine(eLog.Commands, _message);
+                Log.WriteLine(eLog.Developer, _message);
             };
 
             MessageIO.onShowInfo = _message =>
             {
                 StudioConsole.WriteLine(_message);
-                Log.WriteLine(eLog.Commands, _message);
+                Log.WriteLine(eLog.Developer, _message);
             };
 
             MessageIO.onShowIDEMessage = (_type, _title, _message, _messageArgs) =>
             {
-                Log.WriteLine(eLog.Commands, Core.Utils.Language.GetString(_message), _messageArgs);
+                Log.WriteLine(eLog.Developer, Core.Utils.Language.GetString(_message), _messageArgs);
                 if (_type == MessageIO.IDEMessageType.Console)
                 {
                     StudioConsole.WriteLine(Core.Utils.Language.GetString(_message, _messageArgs));
@@ -545,11 +545,11 @@ namespace SolbeTec
             PlatformID platform = Environment.OSVersion.Platform;
             if ((platform != PlatformID.Unix && platform != PlatformID.MacOSX) || !_args.Any(f=> f == "--runtime"))
             {
-                Log.WriteLine(eLog.Error, "Doing Validate Folder check... {0} macOS={1}", string.Join(" ", _args), Platform.OSType == OSTypes.Mac);
+                Log.WriteLine(eLog.Critical, "Doing Validate Folder check... {0} macOS={1}", string.Join(" ", _args), Platform.OSType == OSTypes.Mac);
                 ms_FolderError = PermissionChecker.ValidateFolders(ref FolderPermissionsFatal, false);
                 if (ms_FolderError != PermissionChecker.eFolderCheckError.None)
                 {
-                    Log.WriteLine(eLog.Error, "Critical Error: File/Folder check failed.");
+                    Log.WriteLine(eLog.Critical, "Critical Error: File/Folder check failed.");
                     FolderPermissionsWarning = true;
                 }
             }

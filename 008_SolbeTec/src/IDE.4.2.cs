@@ -145,7 +145,7 @@ namespace SolbeTec
 			}
 			stopwatch.Stop();
 
-			Log.WriteLine(eLog.FONTS, "Discovered system fonts via filesystem in {0}ms", stopwatch.ElapsedMilliseconds);
+			Log.WriteLine(eLog.Developer, "Discovered system fonts via filesystem in {0}ms", stopwatch.ElapsedMilliseconds);
 		}
 
 		private static void TryCreateDefaultDirectoriesFromMacros()
@@ -167,7 +167,7 @@ namespace SolbeTec
 		/// </summary>
 		private static void ParseDPIOverride()
 		{
-			Log.WriteLine(eLog.IDE_INIT, "Check (dpi_override)");
+			Log.WriteLine(eLog.Default, "Check (dpi_override)");
 			string dpiDescPath = DPIOverrideFile.StandardPath;
 			if (System.IO.File.Exists(dpiDescPath))
 			{
@@ -262,7 +262,7 @@ namespace SolbeTec
 						}
 						catch (Exception e)
 						{
-							Log.WriteLine(eLog.MQTT, $"MQTT - {e}");
+							Log.WriteLine(eLog.Developer, $"MQTT - {e}");
 							port++;
 							mqttServer?.Dispose();
 						}
@@ -279,7 +279,7 @@ namespace SolbeTec
 					string connStr = $"mqtts://{userName.Replace("@", "%40")}:{password}@{ip}:{port}?thumbprint={serverCert.Thumbprint}&thumprint256={thumbprint256}&topic={topic}";
 					// The password is masked in the log when it is not empty. Replace on an empty
 					// string would throw.
-					Log.WriteLine(eLog.MQTT, "MQTT - Started server: " + (string.IsNullOrEmpty(password) ? connStr : connStr.Replace(password, "****")));
+					Log.WriteLine(eLog.Developer, "MQTT - Started server: " + (string.IsNullOrEmpty(password) ? connStr : connStr.Replace(password, "****")));
 					MqttConnectString = connStr;
 
 					// The whole connection string is URL-encoded so it survives as a single query
@@ -358,7 +358,7 @@ namespace SolbeTec
 								MqttSubscribe(topic + "/event/#", msg =>
 								{
 									string data = Encoding.UTF8.GetString(msg?.ApplicationMessage?.Payload ?? ReadOnlySequence<byte>.Empty);
-									Log.WriteLine(eLog.MQTT, "MQTT - Received msg: " + msg.ApplicationMessage.Topic + " = " + data);
+									Log.WriteLine(eLog.Developer, "MQTT - Received msg: " + msg.ApplicationMessage.Topic + " = " + data);
 								});
 
                                 MqttSubscribe(topic + "/hello", msg =>
@@ -388,7 +388,7 @@ namespace SolbeTec
                                                 sc.Append(c);
                                                 sc.Append(',');
                                             }
-                                            Log.WriteLine(eLog.MQTT, $"MQTT - Hello device: id={senderId}, name={name}, platform={platform}, capabilities={sc}");
+                                            Log.WriteLine(eLog.Developer, $"MQTT - Hello device: id={senderId}, name={name}, platform={platform}, capabilities={sc}");
 										}
 									}
 								});
@@ -409,7 +409,7 @@ namespace SolbeTec
 											MqttDevices.Remove(mqttClientDevice);
 										}
 
-										Log.WriteLine(eLog.MQTT, "MQTT - Goodbye device: id=" + senderId);
+										Log.WriteLine(eLog.Developer, "MQTT - Goodbye device: id=" + senderId);
 									}
 								});
 
@@ -418,18 +418,18 @@ namespace SolbeTec
 								MqttSubscribe(topic + "/" + topic + "/logs", MqttlogsSubscription);
                         }).ContinueWith(task =>
 							{
-								Log.WriteLine(eLog.MQTT, "ConnectAsync : Exception : {0}", task.Exception);
+								Log.WriteLine(eLog.Developer, "ConnectAsync : Exception : {0}", task.Exception);
 							}, TaskContinuationOptions.OnlyOnFaulted);
 					}
 					catch (Exception e)
 					{
-						Log.WriteLine(eLog.MQTT, "MqttClient.ConnectAsync : Exception : {0}", e);
+						Log.WriteLine(eLog.Developer, "MqttClient.ConnectAsync : Exception : {0}", e);
 					}
 				}
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.MQTT, "MQTTInitialise : Exception : {0}", e);
+				Log.WriteLine(eLog.Developer, "MQTTInitialise : Exception : {0}", e);
 			}
 		}
 		public static void MqttlogsSubscription(MqttApplicationMessageReceivedEventArgs msg)
@@ -463,7 +463,7 @@ namespace SolbeTec
 					var text = assoc["text"].ToString();
 
 					string output = $"{name} :: {level} :: {text}";
-					Log.WriteLine(eLog.MQTT, output);
+					Log.WriteLine(eLog.Developer, output);
 
 					StudioConsole.WriteLine(output);
 				}
@@ -504,7 +504,7 @@ namespace SolbeTec
 						MqttStarts.Push(new KeyValuePair<string, MqttClientDevice>(runtimeUrl, device));
 					}
 				}
-				Log.WriteLine(eLog.MQTT, "MQTT - startGame: senderId=" + senderId + ", url=" + runtimeUrl);
+				Log.WriteLine(eLog.Developer, "MQTT - startGame: senderId=" + senderId + ", url=" + runtimeUrl);
 			}
 		}
 
@@ -520,11 +520,11 @@ namespace SolbeTec
                         // A second subscription to the same topic replaces the earlier handler
                         // rather than adding another.
                         MqttSubscriptions.AddOrUpdate(topic, _action, (key, oldValue) => _action);
-                        Log.WriteLine(eLog.MQTT, string.Format("MQTT - Subscribed to {0} with {1}", _topic, topic));
+                        Log.WriteLine(eLog.Developer, string.Format("MQTT - Subscribed to {0} with {1}", _topic, topic));
                     }).ContinueWith(
                     task =>
                     {
-                        Log.WriteLine(eLog.MQTT, "MqttSubscribe : Exception : {0}", task.Exception);
+                        Log.WriteLine(eLog.Developer, "MqttSubscribe : Exception : {0}", task.Exception);
                     }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
@@ -633,7 +633,7 @@ namespace SolbeTec
 			sb.Append("Command line arguments:");
 			for (int i = 0; i < _args.Length; i++)
 				sb.Append($"\n{_args[i]}");
-			Log.WriteLine(eLog.IDE_INIT, sb.ToString());
+			Log.WriteLine(eLog.Default, sb.ToString());
 		}
 
 		/// <summary>

@@ -282,7 +282,7 @@ namespace SolbeTec
 
 
             stopwatch.Stop();
-            Log.WriteLine(eLog.startup, "Discovered system fonts via filesystem in {0}ms", stopwatch.ElapsedMilliseconds);
+            Log.WriteLine(eLog.Default, "Discovered system fonts via filesystem in {0}ms", stopwatch.ElapsedMilliseconds);
         }
 
         static void TryCreateDefaultDirectoriesFromMacros()
@@ -302,7 +302,7 @@ namespace SolbeTec
 
         static void ParseDPIOverride()
         {
-            Log.WriteLine(eLog.startup, "Check (dpi_override)");
+            Log.WriteLine(eLog.Default, "Check (dpi_override)");
             // DPI Override test - hack until settings are in place
             // test for dpi_override file - bit of a hack, but gets it working quite quickly - to be applied to all windows on load
 
@@ -398,7 +398,7 @@ namespace SolbeTec
                                 broken = true;
                             }
                             catch (CryptographicException ex) { YYDebug.PrintException("MQTT CryptographicException", ex); fatalError = true; mqttServer?.Dispose(); } 
-                            catch (Exception ex) { Log.WriteLine(eLog.ide, "MQTT - " + ex.ToString()); port++; mqttServer?.Dispose(); }
+                            catch (Exception ex) { Log.WriteLine(eLog.Developer, "MQTT - " + ex.ToString()); port++; mqttServer?.Dispose(); }
                         }
                         // Without a running server, no QR code, client or subscriptions are
                         // created.
@@ -413,7 +413,7 @@ namespace SolbeTec
                         var connectString = $"mqtts://{userName.Replace("@", "%40")}:{password}@{ip}:{port}?thumbprint={cert.Thumbprint}&thumprint256={thumbprint256}&topic={topic}";
                         // The password is masked in the log by replacing ":password@" with
                         // ":***@".
-                        Log.WriteLine(eLog.ide, "MQTT - Started server: " + connectString.Replace(":" + password + "@", ":***@"));
+                        Log.WriteLine(eLog.Developer, "MQTT - Started server: " + connectString.Replace(":" + password + "@", ":***@"));
                         MqttConnectString = connectString;
                         // The whole connect string is URL-encoded so its own ?, & and : stay
                         // inside the url parameter of the outer link.
@@ -483,7 +483,7 @@ namespace SolbeTec
                                     // List devices which say hello, making sure they are unique
                                     MqttSubscribe($"{topic}/event/#", (msg) => {
                                         var str = Encoding.UTF8.GetString(msg?.ApplicationMessage?.Payload ?? ReadOnlySequence<byte>.Empty);
-                                        Log.WriteLine(eLog.ide, "MQTT - Received msg: " + msg.ApplicationMessage.Topic + " = " + str);
+                                        Log.WriteLine(eLog.Developer, "MQTT - Received msg: " + msg.ApplicationMessage.Topic + " = " + str);
                                     });
                                     MqttSubscribe($"{topic}/hello", (msg) => {
                                         var str = Encoding.UTF8.GetString(msg?.ApplicationMessage?.Payload ?? ReadOnlySequence<byte>.Empty);
@@ -510,7 +510,7 @@ namespace SolbeTec
                                                     strCapabilities.Append(s);
                                                     strCapabilities.Append(',');
                                                 }
-                                                Log.WriteLine(eLog.ide, $"MQTT - Hello device: id={id}, name={name}, platform={platform}, capabilities={strCapabilities}");
+                                                Log.WriteLine(eLog.Developer, $"MQTT - Hello device: id={id}, name={name}, platform={platform}, capabilities={strCapabilities}");
                                             }
                                         }
                                     });
@@ -525,7 +525,7 @@ namespace SolbeTec
                                             var device = MqttDevices.FirstOrDefault(p => p.ID == id);
                                             if (device != null)
                                                 MqttDevices.Remove(device);
-                                            Log.WriteLine(eLog.ide, "MQTT - Goodbye device: id=" + id);
+                                            Log.WriteLine(eLog.Developer, "MQTT - Goodbye device: id=" + id);
                                         }
                                     });
 
@@ -535,13 +535,13 @@ namespace SolbeTec
                                     // "{topic}/{topic}/logs".
                                     MqttSubscribe($"{topic}/{topic}/logs", MqttlogsSubscription);
                                 }).ContinueWith(task => {
-                                    Log.WriteLine(eLog.ide, "ConnectAsync : Exception : {0}", task.Exception);
+                                    Log.WriteLine(eLog.Developer, "ConnectAsync : Exception : {0}", task.Exception);
                                 }, TaskContinuationOptions.OnlyOnFaulted);
-                        } catch (Exception ex) { Log.WriteLine(eLog.ide, "MqttClient.ConnectAsync : Exception : {0}", ex); }
+                        } catch (Exception ex) { Log.WriteLine(eLog.Developer, "MqttClient.ConnectAsync : Exception : {0}", ex); }
                     }
                 }
             }
-            catch (Exception ex) { Log.WriteLine(eLog.ide, "MQTTInitialise : Exception : {0}", ex); }
+            catch (Exception ex) { Log.WriteLine(eLog.Developer, "MQTTInitialise : Exception : {0}", ex); }
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace SolbeTec
                     var level = log["level"].ToString();
                     var text = log["text"].ToString();
                     var toLog = $"{name} :: {level} :: {text}";
-                    Log.WriteLine(eLog.ide, toLog);
+                    Log.WriteLine(eLog.Developer, toLog);
                     StudioConsole.WriteLine(toLog);
                 }
             }
@@ -614,7 +614,7 @@ namespace SolbeTec
                         IDE.MqttStarts.Push(new KeyValuePair<string, MqttClientDevice>(url, device));
                     }
                 }
-                Log.WriteLine(eLog.ide, "MQTT - startGame: senderId=" + senderId + ", url=" + url);
+                Log.WriteLine(eLog.Developer, "MQTT - startGame: senderId=" + senderId + ", url=" + url);
             }
         }
         /// <summary>
@@ -631,10 +631,10 @@ namespace SolbeTec
                     var key = _topic.EndsWith("/#") ? _topic.Substring(0, _topic.Length - 2) : _topic;
                     // We keep track of subs with actions
                     MqttSubscriptions.AddOrUpdate(key, _action, (key, oldValue) => _action);
-                    Log.WriteLine(eLog.ide, string.Format("MQTT - Subscribed to {0} with {1}", _topic, key));
+                    Log.WriteLine(eLog.Developer, string.Format("MQTT - Subscribed to {0} with {1}", _topic, key));
                 })
                 .ContinueWith(task => {
-                    Log.WriteLine(eLog.ide, "MqttSubscribe : Exception : {0}", task.Exception);
+                    Log.WriteLine(eLog.Developer, "MqttSubscribe : Exception : {0}", task.Exception);
                 }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
@@ -741,7 +741,7 @@ namespace SolbeTec
                     sb.Append($"\n{_args[i]}");
                 }
 
-                Log.WriteLine(eLog.ide, sb.ToString());
+                Log.WriteLine(eLog.Developer, sb.ToString());
             }
         }
 

@@ -92,7 +92,7 @@ namespace SolbeTec
                 // Whole megabytes, rounded down. For example, 1536 MB gives a freeGB of "1.5".
                 var freeMB = sdrive.AvailableFreeSpace / (1024 * 1024);
                 var freeGB = String.Format("{0:0.##}", (freeMB / 1024.0));
-                Log.WriteLine(eLog.DEBUG, "Drive {0} has {1} GB free", sdrive.Name, freeGB);
+                Log.WriteLine(eLog.Developer, "Drive {0} has {1} GB free", sdrive.Name, freeGB);
 
                 // The warning only appears on Windows, and only for drives that report a total
                 // size. A drive reporting a total size of 0 is never warned about.
@@ -144,7 +144,7 @@ namespace SolbeTec
             {
                 // Errors while checking the drive are only logged. With no dialog shown, the
                 // caller still proceeds.
-                Log.WriteLine(eLog.DEBUG, "Exception checking free drive space for path:'{0}' :{1}", _downloadPath, e.Message);
+                Log.WriteLine(eLog.Developer, "Exception checking free drive space for path:'{0}' :{1}", _downloadPath, e.Message);
             }
                 
             if ( null == window )
@@ -387,7 +387,7 @@ namespace SolbeTec
                                     // and editor paths, then the restart flag as "True" or
                                     // "False". The install dir is not quoted.
                                     string arguments = currentInstallDir + " \"" + installerFilename + "\" \"" + ideFilename + "\" " + restarting;
-                                    Log.WriteLine(eLog.DEBUG, "Running Updater :- {0} {1}", newUpdaterFilename, arguments);
+                                    Log.WriteLine(eLog.Developer, "Running Updater :- {0} {1}", newUpdaterFilename, arguments);
 
                                     // "runAs" with the shell asks Windows to run the updater
                                     // elevated.
@@ -402,12 +402,12 @@ namespace SolbeTec
                                 }
                                 else
                                 {
-                                    Log.WriteLine(eLog.DEBUG, "Cannot find Updater");
+                                    Log.WriteLine(eLog.Developer, "Cannot find Updater");
                                 }
                             }
                             catch (Exception e)
                             {
-                                Log.WriteLine(eLog.ERROR, "an exception occurred while attempting to launch the updater\n{0}", e);
+                                Log.WriteLine(eLog.Critical, "an exception occurred while attempting to launch the updater\n{0}", e);
                             }
                             break;
                         }
@@ -431,14 +431,14 @@ namespace SolbeTec
                                 // for the AppleScript string, so paths with spaces or quotes reach
                                 // installer unchanged.
                                 startInfo.ArgumentList.Add("do shell script \"installer -pkg " + EscapeOSAScriptFilename(m_updateFilename) + " -target /Applications\" with prompt \"GameMaker\" with administrator privileges");
-                                Log.WriteLine(eLog.DEBUG, "Running Updater :- {0} {1}", startInfo.ArgumentList[0], startInfo.ArgumentList[1]);
+                                Log.WriteLine(eLog.Developer, "Running Updater :- {0} {1}", startInfo.ArgumentList[0], startInfo.ArgumentList[1]);
                                 startInfo.EnvironmentVariables["GM_UPDATE"] = "1";
                                 startInfo.EnvironmentVariables["GM_RESTART"] = m_isRestarting ? "1" : "0";
                                 Process.Start(startInfo);
                             }
                             catch (Exception e)
                             {
-                                Log.WriteLine(eLog.ERROR, "an exception occurred while attempting to launch the updater\n{0}", e);
+                                Log.WriteLine(eLog.Critical, "an exception occurred while attempting to launch the updater\n{0}", e);
                             }
                             break;
                         }
@@ -667,7 +667,7 @@ namespace SolbeTec
 
             bool bLogout = PreferencesManager.Get<bool>("machine.General Settings.LogoutOnExit", false);
             int pcount = ProcessHelper.GetIDEInstanceCount();
-            Log.WriteLine(eLog.DEBUG, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount={3}:m_isUpdating={4}", bLogout, ForceLogoutOnExit, m_isRestarting, pcount, m_isUpdating);
+            Log.WriteLine(eLog.Developer, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount={3}:m_isUpdating={4}", bLogout, ForceLogoutOnExit, m_isRestarting, pcount, m_isUpdating);
 
             bLogout |= ForceLogoutOnExit;
             if (bLogout)
@@ -682,7 +682,7 @@ namespace SolbeTec
 
             if (DLLCheckFailed)
             {
-                Log.WriteLine(eLog.CRITICAL, "Fatal Error: Program is corrupt, please reinstall");
+                Log.WriteLine(eLog.Critical, "Fatal Error: Program is corrupt, please reinstall");
             }
 
             DoCloseProject(false);
@@ -712,13 +712,13 @@ namespace SolbeTec
         /// </summary>
         private static void KillAllProcessesSpawnedBy(uint parentProcessId)
         {
-            Log.WriteLine(eLog.FEEDBACK, "Finding processes spawned by process with Id [" + parentProcessId.ToString() + "]");
+            Log.WriteLine(eLog.Default, "Finding processes spawned by process with Id [" + parentProcessId.ToString() + "]");
 
             ManagementObjectCollection processList = new ManagementObjectSearcher("SELECT * FROM Win32_Process WHERE ParentProcessId=" + parentProcessId.ToString()).Get();
 
             if (processList.Count > 0)
             {
-                Log.WriteLine(eLog.FEEDBACK, "Killing [" + processList.Count.ToString() + "] processes spawned by process with Id [" + parentProcessId.ToString() + "]");
+                Log.WriteLine(eLog.Default, "Killing [" + processList.Count.ToString() + "] processes spawned by process with Id [" + parentProcessId.ToString() + "]");
 
                 foreach (ManagementBaseObject processBase in processList)
                 {
@@ -741,7 +741,7 @@ namespace SolbeTec
                     try
                     {
                         Process proc = Process.GetProcessById((int)childPid);
-                        Log.WriteLine(eLog.FEEDBACK, "Killing child process [" + proc.ProcessName + "] with Id [" + childPid.ToString() + "]");
+                        Log.WriteLine(eLog.Default, "Killing child process [" + proc.ProcessName + "] with Id [" + childPid.ToString() + "]");
                         proc.Kill();
                     }
                     catch (Exception e)
@@ -750,11 +750,11 @@ namespace SolbeTec
                         // treated as an error.
                         if (e.Message.Contains("is not running"))
                         {
-                            Log.WriteLine(eLog.FEEDBACK, $"Process [{childPid}] is not running and can't be killed");
+                            Log.WriteLine(eLog.Default, $"Process [{childPid}] is not running and can't be killed");
                         }
                         else
                         {
-                            Log.WriteLine(eLog.FEEDBACK, $"Error killing child process: {e}");
+                            Log.WriteLine(eLog.Default, $"Error killing child process: {e}");
                         }
                     }
                 }
@@ -974,10 +974,10 @@ namespace SolbeTec
 
                     // These blend and write-mask states are set after the window render and before
                     // the final flush, so they apply to whatever VertexManager still has batched.
-                    States.Set(eRenderState.BlendWriteMask, 4);
+                    States.Set(eRenderState.ColourWriteEnable, 4);
                     States.Set(eRenderState.AlphaBlendWriteMask, 4);
-                    States.Set(eRenderState.BlendSource, 5);
-                    States.Set(eRenderState.BlendDest, 5);
+                    States.Set(eRenderState.SrcColourBlend, 5);
+                    States.Set(eRenderState.DestColourBlend, 5);
                     VertexManager.Flush();
 
                     desktop.EndFrame();

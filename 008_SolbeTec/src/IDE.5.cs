@@ -172,7 +172,7 @@ namespace SolbeTec
                 // 1,610,612,736 bytes gives 1536 MB, shown as "1.5".
                 long freeSpace = (driveInfo.AvailableFreeSpace / (1024 * 1024));
                 string formattedFreeSpace = string.Format("{0:0.##}", (double)(freeSpace / 1024d));
-                Log.WriteLine(eLog.Utils, "Drive {0} has {1} GB free", driveInfo.Name, formattedFreeSpace);
+                Log.WriteLine(eLog.Developer, "Drive {0} has {1} GB free", driveInfo.Name, formattedFreeSpace);
                 // Warns only on Windows, only below kMinRuntimeDriveSpaceMB, and only when the
                 // drive reports a non-zero total size.
                 if (Platform.OSType == OSType.Windows &&
@@ -230,7 +230,7 @@ namespace SolbeTec
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Utils, "Exception checking free drive space for path:'{0}' :{1}", _downloadPath, e.Message);
+                Log.WriteLine(eLog.Developer, "Exception checking free drive space for path:'{0}' :{1}", _downloadPath, e.Message);
             }
 
             // No dialog means enough space, a non-Windows OS, or an exception above. In every such
@@ -460,7 +460,7 @@ namespace SolbeTec
                             // "True" or "False".
                             string cmdline = installDir + " \"" + installerFilename + "\" \"" + launcherExeFile + "\" " + args;
 
-                            Log.WriteLine(eLog.Utils, "Running Updater :- {0} {1}", updaterFile, cmdline);
+                            Log.WriteLine(eLog.Developer, "Running Updater :- {0} {1}", updaterFile, cmdline);
                             // The "runAs" verb asks for elevation and only takes effect with
                             // UseShellExecute set.
                             Process updaterProc = Process.Start(new ProcessStartInfo(updaterFile, cmdline) { UseShellExecute = true, Verb = "runAs" });
@@ -477,15 +477,15 @@ namespace SolbeTec
                         }
                         else
                         {
-                            Log.WriteLine(eLog.Utils, "Cannot find Updater");
+                            Log.WriteLine(eLog.Developer, "Cannot find Updater");
                         }
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.Error, "an exception occurred while attempting to launch the updater\n{0}", e);
+                        Log.WriteLine(eLog.Critical, "an exception occurred while attempting to launch the updater\n{0}", e);
                     }
                     break;
-                case OSType.Mac:
+                case OSType.MacOS:
                     try
                     {
                         // The Mac update script will be run with admin privileges, so it can't know what environment
@@ -502,7 +502,7 @@ namespace SolbeTec
                         updater.FileName = "/usr/bin/osascript";
                         updater.ArgumentList.Add("-e");
                         updater.ArgumentList.Add("do shell script \"installer -pkg " + EscapeOSAScriptFilename(m_updateFilename) + " -target /Applications\" with prompt \"GameMaker\" with administrator privileges");
-                        Log.WriteLine(eLog.Utils, "Running Updater :- {0} {1}", updater.ArgumentList[0], updater.ArgumentList[1]);
+                        Log.WriteLine(eLog.Developer, "Running Updater :- {0} {1}", updater.ArgumentList[0], updater.ArgumentList[1]);
                         // The same values are also passed as environment variables, alongside the
                         // vars file written above.
                         updater.EnvironmentVariables["GM_UPDATE"] = "1";
@@ -511,7 +511,7 @@ namespace SolbeTec
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.Error, "an exception occurred while attempting to launch the updater\n{0}", e);
+                        Log.WriteLine(eLog.Critical, "an exception occurred while attempting to launch the updater\n{0}", e);
                     }
                     break;
                 }
@@ -749,7 +749,7 @@ namespace SolbeTec
                 // Don't logout if there are running IDE instances
                 int pcount = ProcessHelper.GetIDEInstanceCount();
 
-                Log.WriteLine(eLog.Utils, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount={3}:m_isUpdating={4}",
+                Log.WriteLine(eLog.Developer, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount={3}:m_isUpdating={4}",
                     logout, ForceLogoutOnExit, m_isRestarting, pcount, m_isUpdating);
 
                 logout |= ForceLogoutOnExit;
@@ -763,13 +763,13 @@ namespace SolbeTec
             }
             catch (Exception)
             {
-                Log.WriteLine(eLog.Utils, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount=unknown:m_isUpdating={3}",
+                Log.WriteLine(eLog.Developer, "IDE Exiting: bLogout={0}:ForceLogoutOnExit={1}:m_isRestarting={2}:pcount=unknown:m_isUpdating={3}",
                          logout, ForceLogoutOnExit, m_isRestarting, m_isUpdating);
             }
 
             if(DLLCheckFailed)
             {
-                Log.WriteLine(eLog.Fatal, "Fatal Error: Program is corrupt, please reinstall");
+                Log.WriteLine(eLog.Critical, "Fatal Error: Program is corrupt, please reinstall");
             }
 
             DoCloseProject(false);
@@ -783,7 +783,7 @@ namespace SolbeTec
                     ms_StartArgs = ms_StartArgs.Concat(new [] { "-restart" }).ToArray();
 
                 if ((m_emergencyRestartError != null))
-                    Log.WriteLine(eLog.Utils, "*Emergency Restart*: " + m_emergencyRestartError);
+                    Log.WriteLine(eLog.Developer, "*Emergency Restart*: " + m_emergencyRestartError);
 
                 SpawnNewIDE(ms_StartArgs);
             }
@@ -794,14 +794,14 @@ namespace SolbeTec
 
         private static void KillAllProcessesSpawnedBy(uint parentProcessId)
         {
-            Log.WriteLine(eLog.Error, "Finding processes spawned by process with Id [" + parentProcessId.ToString() + "]");
+            Log.WriteLine(eLog.Critical, "Finding processes spawned by process with Id [" + parentProcessId.ToString() + "]");
 
             // find processes spawned by parent
             ManagementObjectCollection processCollection = new ManagementObjectSearcher("SELECT * FROM Win32_Process WHERE ParentProcessId=" + parentProcessId.ToString()).Get();
 
             if (processCollection.Count > 0)
             {
-                Log.WriteLine(eLog.Error, "Killing [" + processCollection.Count.ToString() + "] processes spawned by process with Id [" + parentProcessId.ToString() + "]");
+                Log.WriteLine(eLog.Critical, "Killing [" + processCollection.Count.ToString() + "] processes spawned by process with Id [" + parentProcessId.ToString() + "]");
 
                 foreach (ManagementBaseObject childProcessObj in processCollection)
                 {
@@ -823,7 +823,7 @@ namespace SolbeTec
                             Process childProcess = Process.GetProcessById((int)processId);
 
                             // kill it
-                            Log.WriteLine(eLog.Error, "Killing child process [" + childProcess.ProcessName + "] with Id [" + processId.ToString() + "]");
+                            Log.WriteLine(eLog.Critical, "Killing child process [" + childProcess.ProcessName + "] with Id [" + processId.ToString() + "]");
                             childProcess.Kill();
                         }
                         catch (Exception ex)
@@ -832,11 +832,11 @@ namespace SolbeTec
                             // by its exception message text.
                             if (ex.Message.Contains("is not running"))
                             {
-                                Log.WriteLine(eLog.Error, $"Process [{processId}] is not running and can't be killed");
+                                Log.WriteLine(eLog.Critical, $"Process [{processId}] is not running and can't be killed");
                             }
                             else
                             {
-                                Log.WriteLine(eLog.Error, $"Error killing child process: {ex}");
+                                Log.WriteLine(eLog.Critical, $"Error killing child process: {ex}");
                             }
                         }
                     }

@@ -376,7 +376,7 @@ namespace SolbeTec
                             PreferencesManager.Set(settingCategory, pathForPreferences);
                             IDE.Debugging_RestartIDE();
                         } else {
-                            SolbeTec.Core.Utils.Log.WriteLine(eLog.IDE, "Developer Override File does not exist at: " + pathForValidation, pathForPreferences);
+                            SolbeTec.Core.Utils.Log.WriteLine(eLog.Developer, "Developer Override File does not exist at: " + pathForValidation, pathForPreferences);
                         }
                     },
                     (fileErrorCode, _, _) => { NotifyError("Developer Overrides Failed due to error: " + fileErrorCode); }
@@ -620,12 +620,12 @@ namespace SolbeTec
             {
                 try
                 {
-                    Log.WriteLine(eLog.OutputOnly, "--------------------------------------------------------------------------------");
-                    Log.WriteLine(eLog.OutputOnly, "IDE Exception: {0}", e.ToString());
+                    Log.WriteLine(eLog.Developer, "--------------------------------------------------------------------------------");
+                    Log.WriteLine(eLog.Developer, "IDE Exception: {0}", e.ToString());
                 }
                 catch (System.Exception innerException)
                 {
-                    Log.WriteLine(eLog.OutputOnly, "Exception thrown printing exception: {0}", innerException.ToString());
+                    Log.WriteLine(eLog.Developer, "Exception thrown printing exception: {0}", innerException.ToString());
                 }
 
                 // MQTT communication and configuration failures are logged and dumped but do not
@@ -639,7 +639,7 @@ namespace SolbeTec
                 }
                 else
                 {
-                    Log.WriteLine(eLog.OutputOnly, "--------------------------------------------------------------------------------");
+                    Log.WriteLine(eLog.Developer, "--------------------------------------------------------------------------------");
                     IDE.FatalErrorWarning(null, null, e, false);
                 }
 
@@ -717,7 +717,7 @@ namespace SolbeTec
         /// </summary>
         private static void CheckForDPIOverride()
         {
-            Log.WriteLine(eLog.IDE, "Check (1)");
+            Log.WriteLine(eLog.Developer, "Check (1)");
             try
             {
                 float resX = DesktopManager.CurrentDisplayWidth;
@@ -726,7 +726,7 @@ namespace SolbeTec
                 // a meaningless limit, so MaxSuggestedDPI stays unchanged.
                 if (resX == 0f || resY == 0f)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(eLog.Graphics, "Failed to get primary display resolution, skipping DPI safety net");
+                    SolbeTec.Core.Utils.Log.WriteLine(eLog.Developer, "Failed to get primary display resolution, skipping DPI safety net");
                     return;
                 }
 
@@ -741,7 +741,7 @@ namespace SolbeTec
                 // is scaled by the display's native DPI.
                 MaxSuggestedDPI = (int)(Math.Min(xDpi, yDpi) * DesktopManager.Current.NativeDpiX); //Use for both to keep sizing uniform.
             } catch { 
-                SolbeTec.Core.Utils.Log.WriteLine(eLog.IDE, "DPI processing error");
+                SolbeTec.Core.Utils.Log.WriteLine(eLog.Developer, "DPI processing error");
                 SolbeTec.Core.Utils.YYDebug.BreakDebugger();
             }
         }

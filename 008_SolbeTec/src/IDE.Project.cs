@@ -30,7 +30,7 @@ namespace SolbeTec
 		/// </summary>
 		public static void OpenProject(string _path, string _analytic, bool _wasConverted = false)
 		{
-			Log.WriteLine(eLog.IDE, "Opening project {0}", _path);
+			Log.WriteLine(eLog.Developer, "Opening project {0}", _path);
 			IsProjectLoadingComplete = false;
 			if (OnProjectLoadBegun.HasListeners)
 				OnProjectLoadBegun.Throw();
@@ -46,7 +46,7 @@ namespace SolbeTec
 				else
 				{
 					ProjectManager.ProjectLoadFailed failed = _result as ProjectManager.ProjectLoadFailed;
-					Log.WriteLine(eLog.Error, "Failed to load project {0}: {1}", _path, failed?.SerialiseException?.Message);
+					Log.WriteLine(eLog.Critical, "Failed to load project {0}: {1}", _path, failed?.SerialiseException?.Message);
 					LoadProjectFailure();
 				}
 			});

@@ -25,7 +25,7 @@ namespace SolbeTec
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Error, "Could not open {0}: {1}", _url, ex.Message);
+				Log.WriteLine(eLog.Critical, "Could not open {0}: {1}", _url, ex.Message);
 			}
 		}
 

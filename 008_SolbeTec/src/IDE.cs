@@ -569,12 +569,12 @@ namespace SolbeTec
 			{
 				try
 				{
-					Log.WriteLine(eLog.ForceFatal, "--------------------------------------------------------------------------------");
-					Log.WriteLine(eLog.ForceFatal, "IDE Exception: {0}", _exception.ToString());
+					Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
+					Log.WriteLine(eLog.Critical, "IDE Exception: {0}", _exception.ToString());
 				}
 				catch (Exception _dumpException)
 				{
-					Log.WriteLine(eLog.ForceFatal, "Exception thrown printing exception: {0}", _dumpException.ToString());
+					Log.WriteLine(eLog.Critical, "Exception thrown printing exception: {0}", _dumpException.ToString());
 				}
 
 				if (IsEmergencyRestart)
@@ -584,7 +584,7 @@ namespace SolbeTec
 					if (ms_StartArgs.FirstOrDefault(_arg => _arg == "-restart") == null)
 						ms_StartArgs = ms_StartArgs.Concat(new[] { "-restart" }).ToArray();
 
-					Log.WriteLine(eLog.UnhandledException, "*Emergency Restart* : " + m_emergencyRestartError);
+					Log.WriteLine(eLog.Critical, "*Emergency Restart* : " + m_emergencyRestartError);
 					SpawnNewIDE(ms_StartArgs);
 				}
 				else
@@ -595,7 +595,7 @@ namespace SolbeTec
 
 					if(!bIsKnownMqttException)
 					{
-						Log.WriteLine(eLog.ForceFatal, "--------------------------------------------------------------------------------");
+						Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
 						FatalErrorWarning(null, null, _exception);
 					}
 
@@ -662,7 +662,7 @@ namespace SolbeTec
 				{
 					// On a lookup error, the failure is only logged and the preference is left
 					// untouched.
-					Log.WriteLine(eLog.Error, "{0} : {1}", pathForValidation, error);
+					Log.WriteLine(eLog.Critical, "{0} : {1}", pathForValidation, error);
 				});
 		}
 
@@ -847,7 +847,7 @@ namespace SolbeTec
 					assetCompilerPath = assetCompilerPath.Replace(".dll", ".exe");
 					break;
 
-				case eOSType.Mac:
+				case eOSType.MacOS:
 				case eOSType.Linux:
 					assetCompilerPath = assetCompilerPath.Replace(".dll", "");
 					break;
@@ -917,7 +917,7 @@ namespace SolbeTec
 		/// </summary>
 		private static void CheckForDPIOverride()
 		{
-			Log.WriteLine(eLog.IDEDebug, "Check (1)");
+			Log.WriteLine(eLog.Developer, "Check (1)");
 			try
 			{
 				// We want to multiply the current DPI by the max mutliplier the screen can accept (i.e.
@@ -936,7 +936,7 @@ namespace SolbeTec
 				{
 					// Returning here leaves MaxSuggestedDPI at its previous value, which is 0
 					// unless already set.
-					Log.WriteLine(eLog.Warning, "Failed to get primary display resolution, skipping DPI safety net");
+					Log.WriteLine(eLog.Default, "Failed to get primary display resolution, skipping DPI safety net");
 					return;
 				}
 
@@ -952,7 +952,7 @@ namespace SolbeTec
 			}
 			catch
 			{
-				Log.WriteLine(eLog.IDEDebug, "DPI processing error");
+				Log.WriteLine(eLog.Developer, "DPI processing error");
 				YYDebug.BreakDebugger();
 			}
 		}

@@ -201,7 +201,7 @@ namespace SolbeTec
             // Holds the old Enabled value, used to detect a flip.
             bool stateChanged = Enabled;
             m_allowed = AllowLaptopMode;
-            Log.WriteLine( eLog.MIKE, "Laptop Mode: " + m_allowed );
+            Log.WriteLine( eLog.Developer, "Laptop Mode: " + m_allowed );
             //Only callback on state change
             if(stateChanged != Enabled)
             {
@@ -242,21 +242,21 @@ namespace SolbeTec
                 switch(_key)
                 {
                     case eModifierKey.Shift:
-                        keyLeft = Key.SHIFT;
-                        keyRight = Key.RSHIFT;
+                        keyLeft = Key.LeftShift;
+                        keyRight = Key.RightShift;
                         break;
                     case eModifierKey.Alt:
-                        keyLeft = Key.ALT;
-                        keyRight = Key.RALT;
+                        keyLeft = Key.LeftAlt;
+                        keyRight = Key.RightAlt;
                         break;
                     // On macOS the Control modifier maps to the Cmd (GUI) keys.
                     case eModifierKey.Control when Platform.OSType == global::Core.CoreOS.System.OSType.MacOS:
-                        keyLeft = Key.LGUI;
-                        keyRight = Key.RGUI;
+                        keyLeft = Key.LeftWindows;
+                        keyRight = Key.RightWindows;
                         break;
                     case eModifierKey.Control:
-                        keyLeft = Key.CTRL;
-                        keyRight = Key.RCTRL;
+                        keyLeft = Key.LeftControl;
+                        keyRight = Key.RightControl;
                         break;
                     default:
                         return false;
@@ -293,23 +293,23 @@ namespace SolbeTec
                 case eLaptopMouseAction.WorkspacePan:
                     // Workspace pan is macOS only. It needs Ctrl and Shift held on the same side.
                     return (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) &&
-                            ((KeyboardManager.IsKeyDown(Key.CTRL) && KeyboardManager.IsKeyDown(Key.SHIFT)) ||
-                             (KeyboardManager.IsKeyDown(Key.RCTRL) && KeyboardManager.IsKeyDown(Key.RSHIFT)));
+                            ((KeyboardManager.IsKeyDown(Key.LeftControl) && KeyboardManager.IsKeyDown(Key.LeftShift)) ||
+                             (KeyboardManager.IsKeyDown(Key.RightControl) && KeyboardManager.IsKeyDown(Key.RightShift)));
                 case eLaptopMouseAction.Pan:
                 case eLaptopMouseAction.Scroll:
-                    keyLeft = Key.ALT;
-                    keyRight = Key.RALT;
+                    keyLeft = Key.LeftAlt;
+                    keyRight = Key.RightAlt;
                     break;
                 case eLaptopMouseAction.Zoom:
                     if (Platform.OSType == global::Core.CoreOS.System.OSType.MacOS)
                     {
-                        keyLeft = Key.LGUI;
-                        keyRight = Key.RGUI;
+                        keyLeft = Key.LeftWindows;
+                        keyRight = Key.RightWindows;
                     }
                     else
                     {
-                        keyLeft = Key.CTRL;
-                        keyRight = Key.RCTRL;
+                        keyLeft = Key.LeftControl;
+                        keyRight = Key.RightControl;
                     }
                     break;
                 default:

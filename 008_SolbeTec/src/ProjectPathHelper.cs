@@ -59,7 +59,7 @@ namespace SolbeTec
         {
             if (File.Exists(MacroExpansion.Expand(_projectPath)))
             {
-                Log.WriteLine(eLog.Warning, "A project already exists at {0}", _projectPath);
+                Log.WriteLine(eLog.Default, "A project already exists at {0}", _projectPath);
                 _onFail?.Invoke();
                 return;
             }

@@ -19,7 +19,7 @@ namespace SolbeTec
 		{
 			string text = (_args != null && _args.Length > 0) ? string.Format(_text ?? "", _args) : (_text ?? "");
 			m_lines.Add(text);
-			Log.WriteLine(eLog.IDE, "Splash: {0}", text);
+			Log.WriteLine(eLog.Developer, "Splash: {0}", text);
 		}
 	}
 

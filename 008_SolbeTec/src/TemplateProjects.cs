@@ -99,11 +99,11 @@ public static class TemplateProjects
 		try
 		{
 			string value = JsonConvert.SerializeObject(templateInfo, Formatting.Indented);
-			FileSystem.WriteText(filename, value, eFileMode.OverwriteOrCreate);
+			FileSystem.WriteText(filename, value, eFileMode.Create);
 		}
 		catch (Exception ex)
 		{
-			Log.WriteLine(eLog.ERROR, "CopyTemplateInfo:Error writing info file: {0}", ex.Message);
+			Log.WriteLine(eLog.Critical, "CopyTemplateInfo:Error writing info file: {0}", ex.Message);
 		}
 	}
 
@@ -139,7 +139,7 @@ public static class TemplateProjects
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.ERROR, "GetTemplateInfo:Error reading info file {0}: {1}", text3, ex.Message);
+				Log.WriteLine(eLog.Critical, "GetTemplateInfo:Error reading info file {0}: {1}", text3, ex.Message);
 			}
 		}
 
@@ -168,7 +168,7 @@ public static class TemplateProjects
 			imgFile = MacroExpansion.Expand(imgFile);
 			FileSystem.CopyFile(imgFile, destFilePath, null, _onerror: delegate(FileError _result, string _message, object _userData)
 			{
-				Log.WriteLine(eLog.WARNING, "Failed to copy template image from {0} to {1}: {2}", imgFile, destFilePath, _message);
+				Log.WriteLine(eLog.Default, "Failed to copy template image from {0} to {1}: {2}", imgFile, destFilePath, _message);
 			});
 		}
 	}

@@ -422,7 +422,7 @@ namespace A
                     // differently, such as with leading zeros, counts as a mismatch.
                     if (data["nonce"].ToString() != intRnd3.ToString())
                     {
-                        Log.Write(eLog.STATUS, Str.bHP);
+                        Log.Write(eLog.Default, Str.bHP);
                         // Clearing brd here means later code cannot use data from a reply that
                         // failed the nonce check.
                         brd = null;

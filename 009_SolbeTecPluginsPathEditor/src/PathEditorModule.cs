@@ -879,7 +879,7 @@ namespace SolbeTec.Plugins.PathEditor
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.ERROR_WARN, "Error registering shortcut in PathEditorModule - hotkey was null");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut in PathEditorModule - hotkey was null");
                 return null;
             }
             ModuleShortcut shortcut = new ModuleShortcut(hotkey, action, this);

@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 		internal static void WriteToConsole(string _message)
 		{
 			// Runs once on the next post-layout pass rather than immediately.
-			WindowManager.OnPostLayout.DoOnce(() => StudioConsole.WriteLine(eOutputStream.WARNING, _message));
+			WindowManager.OnPostLayout.DoOnce(() => StudioConsole.WriteLine(eOutputStream.Output, _message));
 		}
 
 		public static void ShowNoGitProject(ModulePackage _ide)

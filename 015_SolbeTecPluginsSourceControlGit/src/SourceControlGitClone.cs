@@ -131,7 +131,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 						},
 						delegate (global::Core.CoreOS.FileAPI.FileError res, String _message, object _userData)
 						{
-							Log.WriteLine(eLog.SYSTEM, "Git Clone: No project selected");
+							Log.WriteLine(eLog.Default, "Git Clone: No project selected");
 						}
 					);
 				}
@@ -159,7 +159,7 @@ namespace SolbeTec.Plugins.SourceControlGit
 
 		private void ChooseFolder_Failed(global::Core.CoreOS.FileAPI.FileError _result, string _message, object _userData)
 		{
-			StudioConsole.WriteLine(eOutputStream.WARNING, _message);
+			StudioConsole.WriteLine(eOutputStream.Output, _message);
 		}
 
 		public static void Tick()

@@ -272,7 +272,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                             }
 
                             c = process.StandardOutput.Read();
-                            StudioConsole.WriteLine(eOutputStream.ErrorOutput, builder.ToString());
+                            StudioConsole.WriteLine(eOutputStream.Output, builder.ToString());
                             builder.Clear();
                         }
                     }).ConfigureAwait(false);

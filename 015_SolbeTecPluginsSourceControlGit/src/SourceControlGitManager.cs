@@ -801,7 +801,7 @@ namespace SolbeTec.Plugins.SourceControlGit
               }
 
               ch = p.StandardOutput.Read();
-              StudioConsole.WriteLine(eOutputStream.GeneralInfo, tempString);
+              StudioConsole.WriteLine(eOutputStream.Output, tempString);
               tempString = string.Empty;
             }
           }

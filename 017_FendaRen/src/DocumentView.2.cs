@@ -53,8 +53,7 @@ namespace FendaRen
     None,
     Line,
     Column,
-    MultiEditColumn,
-    Block = Line  // the text boxes' name for the ordinary selection from one position to another
+    MultiEditColumn
   }
 
   public delegate void ScrollDocCallback(float _direction);

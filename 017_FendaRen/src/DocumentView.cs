@@ -1890,7 +1890,7 @@ public class DocumentView
 
 		if (m_Document == null)
 		{
-			Log.WriteLine(eLog.IDE, "Cannot Select All on null document");
+			Log.WriteLine(eLog.Developer, "Cannot Select All on null document");
 			return;
 		}
 
@@ -2149,7 +2149,7 @@ public class DocumentView
 
 	internal void DoCut()
 	{
-		Log.WriteLine(eLog.IDE_COPY_AND_PASTE, "DocumentView.DoCut");
+		Log.WriteLine(eLog.Developer, "DocumentView.DoCut");
 		if (!Secret)
 		{
 			TextEditInfo editInfo = BeginEdit(false);
@@ -2202,7 +2202,7 @@ public class DocumentView
 
 	internal void DoCopy()
 	{
-		Log.WriteLine(eLog.IDE_COPY_AND_PASTE, "DocumentView.DoCopy");
+		Log.WriteLine(eLog.Developer, "DocumentView.DoCopy");
 		if (!Secret)
 		{
 			if (m_selection.IsValid())
@@ -2228,7 +2228,7 @@ public class DocumentView
 	
 	private TextPos DoPaste(Clipboard.ClipBuffer _clipBuffer, bool _bIndent, ref int _indentPosition)
 	{
-		Log.WriteLine(eLog.IDE_COPY_AND_PASTE, "DocumentView.DoPaste");
+		Log.WriteLine(eLog.Developer, "DocumentView.DoPaste");
 		TextPos putPos = m_cursorPos.GetPos();
 		try
 		{
@@ -2426,7 +2426,7 @@ public class DocumentView
 		}
 		catch (Exception e)
 		{
-			Log.WriteLine(eLog.Error, "Error pasting: " + e.Message);
+			Log.WriteLine(eLog.Critical, "Error pasting: " + e.Message);
 		}
 		
 		return putPos;

@@ -103,11 +103,6 @@ namespace FendaRen
             CtrlClickGoto,
             FindAndGoto,
 
-            // The names the IDE's older text editor panel uses for the moves above.
-            None = Default,
-            NextChar = MaintainViewOffset,
-            Page = CentreInView,
-            HomeEnd = ViewTop
         }
         public eMoveType MoveType;
 

@@ -55,7 +55,7 @@ namespace GMSProxy
 					if (DefaultProxy.AbsoluteUri.Contains("www.proxycheck.example") == true)
 						DefaultProxy = null;
 					else
-						Log.WriteLine(eLog.Network, "Default proxy found : {0} ", DefaultProxy.AbsoluteUri.ToString());	
+						Log.WriteLine(eLog.Developer, "Default proxy found : {0} ", DefaultProxy.AbsoluteUri.ToString());	
 				}
 
 				LoadProxySettings();
@@ -151,7 +151,7 @@ namespace GMSProxy
 		///////////////////////////////////////////////////////////////////////////////////////////////
 		public void LoadProxySettings()
 		{
-			Log.WriteLine(eLog.Network, "Loading proxy settings");
+			Log.WriteLine(eLog.Developer, "Loading proxy settings");
 
 			try
 			{
@@ -206,7 +206,7 @@ namespace GMSProxy
 				// Only a non-empty stored value is decrypted; the empty string was already turned
 				// into null above, so an empty password never reaches Decrypt.
 				if (password != null)
-					password = EncryptionUtil.Decrypt(password, eEncryptionApproach.Pony1, salt);
+					password = EncryptionUtil.Decrypt(password, eEncryptionApproach.Password, salt);
 
 				// Entries are split on ',' with no trimming, so "a.com, b.com" yields " b.com" and
 				// that host never matches in IsBypassed. A trailing comma adds an empty entry.
@@ -224,9 +224,9 @@ namespace GMSProxy
 				domain		= null;
 				bypass		= null;
 
-				Log.WriteLine(eLog.Error, "Proxy settings error: " + e.Message.ToString());
+				Log.WriteLine(eLog.Critical, "Proxy settings error: " + e.Message.ToString());
 				if (e.InnerException != null)
-					Log.WriteLine(eLog.Error, e.InnerException.ToString());
+					Log.WriteLine(eLog.Critical, e.InnerException.ToString());
 			}
 
 			// A failed or empty "proxy" entry falls back to the system proxy found in the
@@ -235,9 +235,9 @@ namespace GMSProxy
 				proxy = DefaultProxy;
 
 			if (proxy == null)
-				Log.WriteLine(eLog.Network, "Proxy set: NONE");
+				Log.WriteLine(eLog.Developer, "Proxy set: NONE");
 			else
-				Log.WriteLine(eLog.Network, "Proxy set: {0}", proxy.ToString());
+				Log.WriteLine(eLog.Developer, "Proxy set: {0}", proxy.ToString());
 
 			// The file is rewritten after every load so a missing key or a bad proxy URL is
 			// normalised on disk. The password is encrypted again from the decrypted value.
@@ -280,7 +280,7 @@ namespace GMSProxy
 			proxy_file_contents.Append("\"password\" : \"");
 			if ((password != null) && (password != String.Empty))
 			{
-				string encrypted_pwd	= EncryptionUtil.Encrypt(password, eEncryptionApproach.Pony1, salt);
+				string encrypted_pwd	= EncryptionUtil.Encrypt(password, eEncryptionApproach.Password, salt);
 
 				proxy_file_contents.Append(encrypted_pwd);
 			}

@@ -26,7 +26,7 @@ namespace SolbeTec.Plugins.ExamplePlugin
 		[Function ("test_show_data", "", "Show some data from the test plugin", "command")]
 		public object ShowData ()
 		{
-			Log.WriteLine (eLog.Debug, "12");
+			Log.WriteLine (eLog.Developer, "12");
 			// The int is boxed to object and matches the number logged above.
 			return 12;
 		}

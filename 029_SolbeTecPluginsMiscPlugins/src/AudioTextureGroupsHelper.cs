@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.ERROR, e.Message);
+				Log.WriteLine(eLog.Critical, e.Message);
 			}
 		}
 
@@ -214,7 +214,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			catch
 			{
-				Log.WriteLine(eLog.ERROR, "AUDIO/TEXTURE Helper: NULL on bit flags");
+				Log.WriteLine(eLog.Critical, "AUDIO/TEXTURE Helper: NULL on bit flags");
 			}
 
 		}

@@ -152,7 +152,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 			
 			// Render bookmark ID number
 			TextRenderer.DrawNumber(bookmarkID, numCenter, numMiddle,
-				m_numFont, eFontAlign.ALIGNHCENTRE, eFontAlign.ALIGNVMIDDLE, m_numColour);
+				m_numFont, eFontAlign.Centre, eFontAlign.Middle, m_numColour);
 		}
 	}
 }

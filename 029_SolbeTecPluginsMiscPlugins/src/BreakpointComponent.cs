@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             var gutter = this.Panel.GetGutterRail(this.GutterRail);
             // The left button flag has already cleared on release, so a zero check marks the end
             // of a left click; clicks are ignored unless the panel has focus.
-            if ((this.Panel.SysFlags & SystemFlags.Focussed) == SystemFlags.Focussed && (buttons & eMouseButtons.LEFT) == 0 &&
+            if ((this.Panel.SysFlags & SystemFlags.Focussed) == SystemFlags.Focussed && (buttons & eMouseButtons.Left) == 0 &&
                 mousex >= gutter.X && mousex <= gutter.X + gutter.Width)
             {
                 this.Panel.XyToLineColumn(mousex, mousey, out var ml, out var mc, false);

@@ -206,14 +206,14 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
                     else
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                        Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                         return null;
                     }
                 }
                 else
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                    Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                     return null;
                 }
             }
@@ -234,7 +234,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             else
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                 return null;
             }
         }
@@ -257,7 +257,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
                 else
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                    Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                     return null;
                 }
             }
@@ -271,7 +271,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         else
         {
             YYDebug.BreakDebugger();
-            Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+            Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
             return null;
         }
 
@@ -603,7 +603,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     
     class OutputWindowSettings
     {
-        [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.TextStyle, false)]
+        [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.font, false)]
         public TextStyle TextSettings { get; set; }
 
         public OutputWindowSettings()
@@ -617,15 +617,15 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     {
         // An aa value of 1 selects no antialiasing; every other value antialiases.
         var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.Antialias;
-        var bold = eFontStyleFlags.Regular;
+        var bold = eFontStyleFlags.None;
 
         // Only Italic and Bold map to a font flag; any other style is drawn regular.
-        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Italic)
+        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.italic)
         {
             bold = eFontStyleFlags.Italic;
         }
         else
-        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold)
+        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold)
         {
             bold = eFontStyleFlags.Bold;
         }
@@ -1163,11 +1163,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         try
         {
             var json = JsonConvert.SerializeObject(breakpointList, Newtonsoft.Json.Formatting.Indented);
-            FileSystem.WriteText(filename, json, eFileMode.CreateAlways);
+            FileSystem.WriteText(filename, json, eFileMode.Create);
         }
         catch (Exception ex)
         {
-            Log.WriteLine(eLog.ERROR, "BreakpointManager:Error saving data:{0}", ex.Message);
+            Log.WriteLine(eLog.Critical, "BreakpointManager:Error saving data:{0}", ex.Message);
         }
     }
 
@@ -1250,7 +1250,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.ERROR, "Failed to read breakpoints file '{0}' with error:{1}", filename, ex.Message);
+                Log.WriteLine(eLog.Critical, "Failed to read breakpoints file '{0}' with error:{1}", filename, ex.Message);
             }
         }
 

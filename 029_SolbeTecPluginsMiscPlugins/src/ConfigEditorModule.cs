@@ -464,7 +464,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // processed.
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error removing shortcut from ConfigEditorModule");
+                    Log.WriteLine(eLog.Critical, $"Error removing shortcut from ConfigEditorModule");
                 }
             }
         }
@@ -692,13 +692,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(ConfigEditorModule)} - Hotkey not found");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(ConfigEditorModule)} - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(ConfigEditorModule)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(ConfigEditorModule)} - Action is required");
                 return null;
             }
 

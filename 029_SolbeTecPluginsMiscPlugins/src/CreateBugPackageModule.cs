@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // value that is not a string is skipped.
             if (!string.IsNullOrWhiteSpace(outputPanel))
             {
-                FileSystem.WriteText(RalvoVel.Combine(tempDir, "output.txt"), outputPanel, eFileMode.ReadWrite);
+                FileSystem.WriteText(RalvoVel.Combine(tempDir, "output.txt"), outputPanel, eFileMode.Create);
             }
 
             // If we have a project open, ask the user if they want to include the project as well, and include it if so
@@ -188,7 +188,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                   }
                   catch (Exception ex)
                   {
-                      Log.WriteLine(eLog.Error, "Create Bug Package : Compression failed " + ex.ToString());
+                      Log.WriteLine(eLog.Critical, "Create Bug Package : Compression failed " + ex.ToString());
                   }
                   // This is reached after success, after a reported failure and after a caught
                   // exception alike, so the progress bar is always completed and UnblockInput is

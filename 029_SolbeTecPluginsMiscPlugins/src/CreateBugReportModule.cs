@@ -877,14 +877,14 @@ namespace SolbeTec.Plugins.MiscPlugins
             string consoleText = Command.execute("get_output_panel_text") as string;
             if (!string.IsNullOrWhiteSpace(consoleText))
             {
-                FileSystem.WriteText(RalvoVel.Combine(mTempDir, "output.txt"), consoleText, eFileMode.Write).wait();
+                FileSystem.WriteText(RalvoVel.Combine(mTempDir, "output.txt"), consoleText, eFileMode.Create).wait();
             }
 
             string jsonPath = RalvoVel.Combine(mTempDir, "bugreport.json");
             // The packaged JSON is the same SavedReport, including the local paths of the
             // attachments.
             string serializedData = JsonConvert.SerializeObject(ms_savedReport, Formatting.Indented);
-            FileSystem.WriteText(jsonPath, serializedData, eFileMode.Write).wait();
+            FileSystem.WriteText(jsonPath, serializedData, eFileMode.Create).wait();
 
             CopyAttachedFiles(delegate ()
             {
@@ -900,7 +900,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         // without the project.
                         if (_error != null)
                         {
-                            Log.WriteLine(eLog.error, "BugReport:ZipProject failed with error: {0}", _error);
+                            Log.WriteLine(eLog.Critical, "BugReport:ZipProject failed with error: {0}", _error);
                         }
                         PackageReport();
                     });
@@ -1236,7 +1236,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (WebException e)
                 {
-                    Log.WriteLine(eLog.error,  "BugReport:SendReport WebException: {0}", e.ToString());
+                    Log.WriteLine(eLog.Critical,  "BugReport:SendReport WebException: {0}", e.ToString());
                     errorMessage = e.Message;
 
                     // Error replies still carry a body, which is parsed so GitHub error codes
@@ -1261,7 +1261,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error,  "BugReport:SendReport Exception: {0}", e.ToString());
+                    Log.WriteLine(eLog.Critical,  "BugReport:SendReport Exception: {0}", e.ToString());
                     errorMessage = e.Message;
                 }
                 // The result is always delivered on the UI side through OnPostInput, whichever
@@ -1326,7 +1326,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
+                Log.WriteLine(eLog.Critical, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
             }
 
             // "Validation Failed" details arrive as a raw json string
@@ -1529,7 +1529,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 catch (WebException webExc)
                 {
                     errorMsg = webExc.Message;
-                    Log.WriteLine( eLog.error,  "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
+                    Log.WriteLine( eLog.Critical,  "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
 
                     if (webExc.Response != null)
                     {
@@ -1538,7 +1538,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             using (StreamReader reader = new StreamReader(dataStream))
                             {
                                 errorMsg = reader.ReadToEnd();
-                                Log.WriteLine( eLog.error, errorMsg);
+                                Log.WriteLine( eLog.Critical, errorMsg);
                             }
                         }
                     }
@@ -1546,7 +1546,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 catch (Exception e)
                 {
                     errorMsg = e.Message;
-                    Log.WriteLine( eLog.error, "Bug report upload failed. Exception: " + e?.ToString());
+                    Log.WriteLine( eLog.Critical, "Bug report upload failed. Exception: " + e?.ToString());
                 }
                 finally
                 {
@@ -1661,7 +1661,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
                     win?.Destroy();
                     win = null;
 
@@ -1780,11 +1780,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // CompressDirectoryToZip() calls OnProgress callback
                     success = ZipUtil.CompressDirectoryToZip(_destination, _source, OnProgress, ref error);
                     if (!success)
-                        Log.WriteLine(eLog.error, "Create Bug Package : Compression failed: " + error);
+                        Log.WriteLine(eLog.Critical, "Create Bug Package : Compression failed: " + error);
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.fatal, "Create Bug Package : Compression failed: " + e.ToString());
+                    Log.WriteLine(eLog.Critical, "Create Bug Package : Compression failed: " + e.ToString());
 
                     error = e.Message;
                 }
@@ -1910,11 +1910,11 @@ namespace SolbeTec.Plugins.MiscPlugins
             try
             {
                 string serializedData = JsonConvert.SerializeObject(ms_savedReport, Formatting.Indented);
-                FileSystem.WriteText(RalvoVel.Combine(savedReportDir, kBugReportJsonFile), serializedData, eFileMode.Write);
+                FileSystem.WriteText(RalvoVel.Combine(savedReportDir, kBugReportJsonFile), serializedData, eFileMode.Create);
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "BugReport:Error saving report:{0}", e.Message);
+                Log.WriteLine(eLog.Critical, "BugReport:Error saving report:{0}", e.Message);
             }
 
             // Save our UI behaviour in case of an issue we're able to reproduce
@@ -1945,7 +1945,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "BugReport:Error loading saved report:{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "BugReport:Error loading saved report:{0}", e.Message);
                 }
             }
         }

@@ -365,7 +365,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     debugInfoString += "\nShortcut Module: " + m_shortcutModule.ToString();
                 }
 
-                TextRenderer.DrawText(debugInfoString, _content.x, _content.y, m_debugFont, eFontAlign.fa_left, eFontAlign.fa_top, null);
+                TextRenderer.DrawText(debugInfoString, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Left, null);
             }
         }
 

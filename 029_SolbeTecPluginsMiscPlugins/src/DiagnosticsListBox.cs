@@ -329,7 +329,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				case Key.End:
 					selectionIndex = this.diagnostics.Count - 1;
 					break;
-				case Key.Return:
+				case Key.Enter:
 				case Key.KpReturn:
 					foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
 					{
@@ -384,11 +384,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		private void HandleMouseDown( float mouseX, float mouseY, eMouseButtons buttons )
 		{
-			if( buttons.HasFlag( eMouseButtons.LEFT ) )
+			if( buttons.HasFlag( eMouseButtons.Left ) )
 			{
 				// Holding either Ctrl key adds to the selection; otherwise a click replaces it. A
 				// click below the last row just clears the selection.
-				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RightControl ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}
@@ -401,7 +401,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 				DirtyLayout();
 			}
-			else if( buttons.HasFlag( eMouseButtons.RIGHT ) )
+			else if( buttons.HasFlag( eMouseButtons.Right ) )
 			{
 				DocumentDiagnostic message = GetMouseOverGadget( mouseX, mouseY );
 
@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				message.GoToInDocument();
 
-				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RightControl ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}
@@ -658,7 +658,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				v1 = ( region.y + region.h ) / h;
 			}
 
-			var builder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriangleList, 6, "Icon" ).SetTexture1( texture );
+			var builder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriList, 6, "Icon" ).SetTexture1( texture );
 			// Width or height left null falls back to the texture's own pixel size.
 			RenderImage( builder, x, y, x + ( width ?? texture.width ), y + ( height ?? texture.height ), u0, v0, u1, v1, color );
 			builder.End();

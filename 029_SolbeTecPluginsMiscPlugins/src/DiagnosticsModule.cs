@@ -364,7 +364,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             foreach (var shortcut in shortcuts)
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from DiagnosticsModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from DiagnosticsModule");
             }
         }
 
@@ -460,13 +460,13 @@ namespace SolbeTec.Plugins.MiscPlugins
             // one bad binding does not stop the other shortcut.
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(DiagnosticsModule)} - Hotkey not found");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(DiagnosticsModule)} - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(DiagnosticsModule)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(DiagnosticsModule)} - Action is required");
                 return null;
             }
 

@@ -88,14 +88,14 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 							// The path is quoted so that paths with spaces reach the editor as one
 							// argument.
-							CmdProcess editorProc = new(editor, "\"" + spritefile + "\"", eOutputStream.NONE, true);
+							CmdProcess editorProc = new(editor, "\"" + spritefile + "\"", eOutputStream.None, true);
 
 							if (spr.type == eGMSpriteType.Spine)
 							{
 								// For Spine the editor first runs with spineArgs to build the
 								// project; the bar shows 0.5 during that run and completes when it
 								// exits.
-								cmd = new(editor, spineArgs, eOutputStream.NONE, true);
+								cmd = new(editor, spineArgs, eOutputStream.None, true);
 								cmd.OnCompletion.DoOnce((_exitCode) =>
 								{
 									WindowManager.OnPostLayout.DoOnce(() =>
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					{
 						if (!string.IsNullOrEmpty(editor) && File.Exists(editor))
 						{
-							CmdProcess editorProc = new CmdProcess(editor, "\"" + sndpath + "\"", eOutputStream.NONE, true);
+							CmdProcess editorProc = new CmdProcess(editor, "\"" + sndpath + "\"", eOutputStream.None, true);
 							try
 							{
 								editorProc.RunAsync(false, RalvoVel.GetDirectoryName(editor));

@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 			    if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
 			    {
-			        Log.WriteLine(eLog.ERROR, "Error removing shortcut from GoToTypeModule");
+			        Log.WriteLine(eLog.Critical, "Error removing shortcut from GoToTypeModule");
 			    }
 			}
 		}
@@ -186,7 +186,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		bool NavigateToListBox(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
 			// down arrow - navigate to list
-			if (_key != Key.DOWN || m_listbox == null || m_listbox.ItemCount == 0)
+			if (_key != Key.Down || m_listbox == null || m_listbox.ItemCount == 0)
 				return false;
 			m_ide.WindowManager.MoveFlowTo(m_listbox.Items[0], true);
 			return true;
@@ -416,7 +416,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		bool SearchBox_SelectOnEnter(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
-            if (_key != Key.ENTER)
+            if (_key != Key.Enter)
             { 
 				// Keys other than Enter fall through to the down-arrow handling.
 				return NavigateToListBox(_key, _scancode, _modifiers, _repeat);
@@ -550,12 +550,12 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			if (hotkey == null)
 			{
-				Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Hotkey not found");
+				Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Hotkey not found");
 				return null;
 			}
 			if (action == null)
 			{
-				Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Action is required");
+				Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Action is required");
 				return null;
 			}
 			var shortcut = new ModuleShortcut(hotkey, action, this) { IsDeveloperOnly = isDeveloper };

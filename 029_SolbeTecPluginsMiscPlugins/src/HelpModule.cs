@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.eBuild, "HelpModule:Error loading manual file info: {0}", e.Message);
+                    Log.WriteLine(eLog.Developer, "HelpModule:Error loading manual file info: {0}", e.Message);
                 }
             }
         }
@@ -148,11 +148,11 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 string json = JsonConvert.SerializeObject(m_manualFileInfo, Formatting.Indented);
                 FileSystem.WriteText(RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"),
-                    "Manual", kManualInfoJson), json, eFileMode.Write);
+                    "Manual", kManualInfoJson), json, eFileMode.Create);
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.eBuild, "HelpModule:Error writing manual file info: {0}", e.Message);
+                Log.WriteLine(eLog.Developer, "HelpModule:Error writing manual file info: {0}", e.Message);
             }
         }
 
@@ -264,7 +264,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.eBuild, "DownloadManual:{0} exception: {1}", downloadUrl, e.Message);
+                        Log.WriteLine(eLog.Developer, "DownloadManual:{0} exception: {1}", downloadUrl, e.Message);
                         download = false;
                     }
                 }
@@ -396,13 +396,13 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                     if (updateAvail)
                     {
-                        Log.WriteLine(eLog.eVerbose, "Manual update available for {0}", zipFilename);
+                        Log.WriteLine(eLog.Verbose, "Manual update available for {0}", zipFilename);
                         manState.UpdateAvailable = true;
                         ShowManualUpdateDialog(language, selectedLanguage, manModule, helpZipFile, _onReady);
                     }
                     else
                     {
-                        Log.WriteLine(eLog.eVerbose, "Manual {0} is up to date", zipFilename);
+                        Log.WriteLine(eLog.Verbose, "Manual {0} is up to date", zipFilename);
                         Setup();
                         _onReady?.Invoke();
                     }
@@ -455,7 +455,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.eBuild, "ManualUpdateAvailable exception: {0}", e.Message);
+                    Log.WriteLine(eLog.Developer, "ManualUpdateAvailable exception: {0}", e.Message);
                 }
             }
 
@@ -548,7 +548,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // m_helpZipFile is cleared first. If the zip is missing it stays null, so
                 // HelpFileExists returns false and StartWebServer does nothing.
                 m_helpZipFile = null;
-                Log.WriteLine(eLog.eBuild, $"Reading help tags from zip file {helpZipFile}");
+                Log.WriteLine(eLog.Developer, $"Reading help tags from zip file {helpZipFile}");
                 if (!string.IsNullOrEmpty(helpZipFile) && FileIO.CheckFileExists(helpZipFile))
                 {
                     m_helpZipFile = helpZipFile;
@@ -564,7 +564,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             else
             {
-                Log.WriteLine(eLog.eBuild, $"failed to load help tags file {kKeywordsJsonFile} from {failedFilename}");
+                Log.WriteLine(eLog.Developer, $"failed to load help tags file {kKeywordsJsonFile} from {failedFilename}");
             }
 
 			if (tags != null)
@@ -573,7 +573,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			else
 			{
-				Log.WriteLine(eLog.eBuild, $"failed to load help tags file {kTagsJsonFile} from {failedFilename}");
+				Log.WriteLine(eLog.Developer, $"failed to load help tags file {kTagsJsonFile} from {failedFilename}");
 			}
 		}
 
@@ -589,8 +589,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 				}
 				catch (Exception e)
                 {
-                    Log.WriteLine(eLog.eBuild, "*** HelpModule:failed to parse {0} ***", _filename);
-                    Log.WriteLine(eLog.eBuild, e.Message);
+                    Log.WriteLine(eLog.Developer, "*** HelpModule:failed to parse {0} ***", _filename);
+                    Log.WriteLine(eLog.Developer, e.Message);
                 }
                 return jsonObj;
             }
@@ -616,7 +616,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.eBuild, "HelpModule:Error loading manual json file {0}: {1}", _filename, e.Message);
+                    Log.WriteLine(eLog.Developer, "HelpModule:Error loading manual json file {0}: {1}", _filename, e.Message);
                 }
             }
             return jsonObj;
@@ -678,7 +678,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						{
 							// Keyword values hold the page path without an extension.
 							string htmlFile = helpHref + ".htm";
-							Log.WriteLine(eLog.eNormal, "got help file for {0} : {1}", _keywordName, htmlFile);
+							Log.WriteLine(eLog.Default, "got help file for {0} : {1}", _keywordName, htmlFile);
 							if (HelpFileExists(htmlFile))
 							{
 								string url = HelpFileToUrl(htmlFile);
@@ -687,7 +687,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 							}
 							else
 							{
-								Log.WriteLine(eLog.eBuild, "Failed to find help file:{0}", value);
+								Log.WriteLine(eLog.Developer, "Failed to find help file:{0}", value);
 							}
 						}
 					}
@@ -787,7 +787,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						IDE.SendHelpAnalytic("IDEHelp", _helpTag);
                         return true;
                     }
-					Log.WriteLine(eLog.eBuild, "Failed to find help file:{0}", htmlFile);
+					Log.WriteLine(eLog.Developer, "Failed to find help file:{0}", htmlFile);
                 }
             }
             return false;
@@ -832,7 +832,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				}
 				else
 				{
-					Log.WriteLine(eLog.eBuild, "Failed to find help file: {0}", htmlFile);
+					Log.WriteLine(eLog.Developer, "Failed to find help file: {0}", htmlFile);
 				}
 			}, false);
         }
@@ -925,7 +925,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			if (HttpUtil.ms_logging)
 			{
-				Log.WriteLine(eLog.eNormal, "Requesting help url:\n{0}", _url);
+				Log.WriteLine(eLog.Default, "Requesting help url:\n{0}", _url);
 			}
 			bool showBrowser = true;
 			// The local manual needs the server running before the browser opens. Otherwise

@@ -118,15 +118,15 @@ namespace SolbeTec.Plugins.MiscPlugins
                   },
                   (FileError _result, string _message, object _userData) =>
                   {
-                    if (_result != FileError.NONE)
-                      Log.WriteLine(eLog.ERROR, @"IconCache: FileSystem.WriteBinary Failed: {0}: {1}", _result.ToString(), _message);
+                    if (_result != FileError.OK)
+                      Log.WriteLine(eLog.Critical, @"IconCache: FileSystem.WriteBinary Failed: {0}: {1}", _result.ToString(), _message);
                     waitOnCallback = false;
                   }
                 );
               },
               (FileError _result, string _message, object _userData) =>
               {
-                Log.WriteLine(eLog.ERROR, @"IconCache: FileSystem.CreateDirectory Failed: {0}: {1}", _result.ToString(), _message);
+                Log.WriteLine(eLog.Critical, @"IconCache: FileSystem.CreateDirectory Failed: {0}: {1}", _result.ToString(), _message);
                 waitOnCallback = false;
               }
             );
@@ -136,7 +136,7 @@ namespace SolbeTec.Plugins.MiscPlugins
           }
           catch (Exception e)
           {
-            Log.WriteLine(eLog.ALL, e.ToString());
+            Log.WriteLine(eLog.Verbose, e.ToString());
           }
         });
         task.ConfigureAwait(false);
@@ -574,7 +574,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             m_initialScanResults.Add(() =>
             {
               // Yup found cached icon...
-              if (((FileError)_res) == FileError.NONE)
+              if (((FileError)_res) == FileError.OK)
               {
                 // Get that icon loaded.
                 UpdateResourceImageRef(_spr, this);

@@ -729,7 +729,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.Error, "Error removing shortcut from IncludedFilesModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from IncludedFilesModule");
                 }
             }
         }
@@ -738,13 +738,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.Error, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Hotkey not found");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.Error, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Action is required");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Action is required");
                 return null;
             }
 

@@ -105,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // The folder is created up front because FileSystemWatcher throws if the directory it
             // watches does not exist.
-            if( FileSystem.DirectoryExists( mDataFilePath ).wait() != FileError.SUCCESS )
+            if( FileSystem.DirectoryExists( mDataFilePath ).wait() != FileError.OK )
             {
                 FileSystem.CreateDirectory( mDataFilePath ).wait();
             }
@@ -396,7 +396,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // check if file is in list 
                 if( ProjectInfo.Current != null )
                 {
-                    if( ( FileError ) _success == FileError.SUCCESS )
+                    if( ( FileError ) _success == FileError.OK )
                     {
                         GMIncludedFile includedFile = null;
 
@@ -547,7 +547,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private static void onDataFileError( string _message )
         {
-            Log.WriteLine( eLog.Console, "Included Files Watcher: " + _message );
+            Log.WriteLine( eLog.Default, "Included Files Watcher: " + _message );
             lostFilesHandler.OnDataFileError( mProjectPath, OnProjectLoaded );
         }
 
@@ -580,7 +580,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             catch
             {
-                Log.WriteLine( eLog.Console, "Included Files Watcher: Exception when scanning directories" );
+                Log.WriteLine( eLog.Default, "Included Files Watcher: Exception when scanning directories" );
                 lostFilesHandler.CloseProjectWithErrorMessageBox();
             }
         }

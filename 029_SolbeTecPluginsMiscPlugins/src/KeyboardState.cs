@@ -123,12 +123,12 @@ namespace SolbeTec.Plugins.MiscPlugins
                         str_keys += last + e.ToString();
                         last = ", ";
                     }
-                    if( e == eMouseButtons.ButtonE )
+                    if( e == eMouseButtons.XButton1 )
                         break;
                 }
             }
 
-            TextEditor.TextRenderer.DrawText( str_keys, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Top );
+            TextEditor.TextRenderer.DrawText( str_keys, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Left );
         }
     }
 }

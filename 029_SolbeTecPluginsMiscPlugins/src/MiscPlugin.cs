@@ -470,7 +470,7 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         // using it.
         if (hotkey == null)
         {
-            Log.WriteLine(eLog.ERROR, "Error registering shortcut in MiscPlugin - hotkey was null");
+            Log.WriteLine(eLog.Critical, "Error registering shortcut in MiscPlugin - hotkey was null");
             return null;
         }
 

@@ -187,11 +187,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                             "Open Sans",
                             16,
                             eFontStyleFlags.Bold,
-                            eRenderMode.Default,
+                            eRenderMode.Normal,
                             "Regular"));
 
                     Fonts.Add(
-                        FontManager.GetFont("Open Sans", 12, IDE.DefaultFontStyle, eRenderMode.Default, "Regular"));
+                        FontManager.GetFont("Open Sans", 12, IDE.DefaultFontStyle, eRenderMode.Normal, "Regular"));
 
                     Label version = m_AboutBox.FindGadget<Label>("aboutbox_version");
                     Label runtimever = m_AboutBox.FindGadget<Label>("aboutbox_runtime");

@@ -11,7 +11,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// Not a DataMember, so data-contract serialization leaves it out; it starts false from the
         /// constructor.
         /// </summary>
-        [Prefs("game.Main Options.General.Generate Images", -1, "Generate Project Images", "Views_Menu_ImageGenerator", ePrefType.GenerateImages, new object[] { })]
+        [Prefs("game.Main Options.General.Generate Images", -1, "Generate Project Images", "Views_Menu_ImageGenerator", ePrefType.multi_image, new object[] { })]
         public bool generate_images { get; set; }
 
         public MiscPreferences()

@@ -32,7 +32,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private void ShowBrowserWindow(string _url)
         {
-            Core.Utils.Log.WriteLine(Core.Utils.eLog.EVDAREN, "Requesting my account url:\n{0}", _url);
+            Core.Utils.Log.WriteLine(Core.Utils.eLog.Developer, "Requesting my account url:\n{0}", _url);
             IDE.OpenBrowser(_url);
         }
 

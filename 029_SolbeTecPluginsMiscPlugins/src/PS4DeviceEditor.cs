@@ -130,7 +130,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     _dict["username"] = _txtUser.Text;
                     // Only the encrypted form, using the current user's salt, goes into the stored
                     // dictionary.
-                    _dict["encrypted_password"] = EncryptionUtil.Encrypt(_txtPass.Text, eEncryptionApproach.eDotNet, IDE.CurrentUser.EncryptionSalt);
+                    _dict["encrypted_password"] = EncryptionUtil.Encrypt(_txtPass.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
 
                     if (!string.IsNullOrEmpty(_txtDisplayName.Text))
                     {
@@ -258,13 +258,13 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 var p = _dict["password"] as string;
 
-                _dict["encrypted_password"] = EncryptionUtil.Encrypt(p, eEncryptionApproach.eDotNet, IDE.CurrentUser.EncryptionSalt);
+                _dict["encrypted_password"] = EncryptionUtil.Encrypt(p, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 _dict.Remove("password");
             }
             if (_dict["encrypted_password"] != null)
             {
                 var ep = _dict["encrypted_password"] as string;
-                _tbPass.Text = EncryptionUtil.Decrypt(ep, eEncryptionApproach.eDotNet, IDE.CurrentUser.EncryptionSalt);
+                _tbPass.Text = EncryptionUtil.Decrypt(ep, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
         }
 
@@ -337,11 +337,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // ReadToEnd returns only after plink closes its output.
                 if (sr.ReadToEnd().Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
 
@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // PuTTY's -cleanup option removes its saved sessions and host keys; this runs
             // asynchronously.
-            CmdProcess _putty = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.StdOut, verboseOutput);
+            CmdProcess _putty = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, verboseOutput);
             _putty.RunAsync(true);
         }
 

@@ -9,26 +9,26 @@ namespace SolbeTec.Plugins.MiscPlugins
     class PS4Preferences
     {
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.use_subst", "Use subst for drive paths.", "usesubstfordrivepaths", ePrefType.Bool, new object[] { })]
+        [Prefs("machine.Platform Settings.PS4.use_subst", "Use subst for drive paths.", "usesubstfordrivepaths", ePrefType.boolean, new object[] { })]
         public bool use_subst { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.sdk_dir", "PS4 SDK Directory", "Preferences_ps4_sdk_dir", ePrefType.StringFolder, new object[] { "selectFolder" })]
+        [Prefs("machine.Platform Settings.PS4.sdk_dir", "PS4 SDK Directory", "Preferences_ps4_sdk_dir", ePrefType.text_path, new object[] { "selectFolder" })]
         public string sdk_dir { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.tools_dir", "PS4 Tools Directory", "Preferences_ps4_tools_dir", ePrefType.StringFolder, new object[] { "selectFolder" })]
+        [Prefs("machine.Platform Settings.PS4.tools_dir", "PS4 Tools Directory", "Preferences_ps4_tools_dir", ePrefType.text_path, new object[] { "selectFolder" })]
         public string tools_dir { get; set; }
 
         /// <summary>
         /// The debug entries pass null for the third argument, unlike the other settings here.
         /// </summary>
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.debug.use_debug_runner", "Use Debug Runner", null, ePrefType.Bool, new object[] { })]
+        [Prefs("machine.Platform Settings.PS4.debug.use_debug_runner", "Use Debug Runner", null, ePrefType.boolean, new object[] { })]
         public bool use_debug_runner { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.debug.runner_path", "Runner Path", null, ePrefType.File, new object[] { })]
+        [Prefs("machine.Platform Settings.PS4.debug.runner_path", "Runner Path", null, ePrefType.text_filename, new object[] { })]
         public string runner_path { get; set; }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// VsDevCmd.bat.
         /// </summary>
         [DataMember]
-        [Prefs("machine.Platform Settings.PS4.visual_studio_path", "Visual Studio Path", "Preferences_ps4_vs_path", ePrefType.FileList, new object[]{
+        [Prefs("machine.Platform Settings.PS4.visual_studio_path", "Visual Studio Path", "Preferences_ps4_vs_path", ePrefType.text_filename, new object[]{
             "VsDevCmd.bat",   "VsDevCmd.bat",
             "vcvars32.bat",   "vcvars32.bat"
             })]

@@ -129,7 +129,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         [PluginFunction("create_new_project_ss", "", "open new project via start screen - closes current project first", "command")]
         public void CreateNewProject_StartScreen()
         {
-            Log.WriteLine(eLog.ALL, "CreateNewProject_StartScreen");
+            Log.WriteLine(eLog.Verbose, "CreateNewProject_StartScreen");
             // With no project open there is nothing to save or close, so the prompts are skipped
             // entirely.
             if (ProjectManager.Current == null)
@@ -145,7 +145,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         [PluginFunction("close_project_ss", "", "close project and return to start screen", "command")]
         public void CloseProject_StartScreen()
         {
-            Log.WriteLine(eLog.ALL, "CloseProject_StartScreen");
+            Log.WriteLine(eLog.Verbose, "CloseProject_StartScreen");
             if (ProjectManager.Current == null)
             {
                 Command.execute("show_start_page");
@@ -651,7 +651,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         [PluginFunction("load_project_dialog", "", "Launch a .yyp project load file dialog", "command")]
         public void LoadProjectDialog()
         {
-            Log.WriteLine(eLog.ALL, "Trying to ProgramFlowDialog.LoadProjectDialog");
+            Log.WriteLine(eLog.Verbose, "Trying to ProgramFlowDialog.LoadProjectDialog");
             OpenFileDialog.ShowDialog(
                 (result, userData) =>
                 {
@@ -692,7 +692,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 },
                 (_result, _message, _userData) =>
                 {
-                    Log.WriteLine(eLog.ERROR, "No Filename selected for 'Project|Load'");
+                    Log.WriteLine(eLog.Critical, "No Filename selected for 'Project|Load'");
                 }
             );
         }
@@ -722,7 +722,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				},
                 (_result, _message, _userData) =>
                 {
-                    Log.WriteLine(eLog.ERROR, "No GMX selected");
+                    Log.WriteLine(eLog.Critical, "No GMX selected");
                 }
             );
         }
@@ -759,7 +759,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     },
                     (_a, _c, _b) =>
                     {
-                        Log.WriteLine(eLog.ERROR, "Import: No project selected");
+                        Log.WriteLine(eLog.Critical, "Import: No project selected");
                     }
                 );
             }
@@ -773,13 +773,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             MessageDialog.ShowWarning("Error_ImportProjectTitle", "Error_ImportProjectMessage");
             StudioConsole.WriteLine("Couldn't create import project, try a different file system path.");
-            Log.WriteLine(eLog.WARNING, "Error_ImportProjectDialog");
+            Log.WriteLine(eLog.Default, "Error_ImportProjectDialog");
         }
 
 		[PluginFunction("import_project_dialog_window", "", "Import Project", "command")]
 		public void ImportProject(string _importFrom, string _destination)
         {
-            Log.WriteLine(eLog.WARNING, "Importing project '" + _importFrom + "'");
+            Log.WriteLine(eLog.Default, "Importing project '" + _importFrom + "'");
 
             // Closing the current project while input is blocked can deadlock the main thread, so input is unblocked once the layout restoration completes.
             IDE.OnCompleteLayoutRestore.DoOnce(() => { IDE.UnblockInput(); });
@@ -892,7 +892,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     FileSystem.DirectoryExists(projectFolder,
                         (_result, _ud) =>
                         {
-                            if ((global::Core.CoreOS.FileAPI.FileError)_result == global::Core.CoreOS.FileAPI.FileError.NONE)
+                            if ((global::Core.CoreOS.FileAPI.FileError)_result == global::Core.CoreOS.FileAPI.FileError.OK)
                             {
                                 _onsuccess(_targetFilename);
                             }
@@ -927,7 +927,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     return;
                 }
 
-                if (_path.EndsWith(".yyp") && FileSystem.FileExists(_path).wait() == global::Core.CoreOS.FileAPI.FileError.NONE)
+                if (_path.EndsWith(".yyp") && FileSystem.FileExists(_path).wait() == global::Core.CoreOS.FileAPI.FileError.OK)
                 {
                     string projectDir = MacroExpansion.Expand("${project_dir}");
                     // This is an exact, case-sensitive comparison with the open project's folder.
@@ -998,7 +998,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     {
                         // A missing folder is created. An existing one is used as is, unless a
                         // project found in it must first be deleted with the user's consent.
-                        if (FileSystem.DirectoryExists(targetFolder).wait() != global::Core.CoreOS.FileAPI.FileError.NONE)
+                        if (FileSystem.DirectoryExists(targetFolder).wait() != global::Core.CoreOS.FileAPI.FileError.OK)
                         {
                             createProjectFolder(targetFilename);
                         }
@@ -1070,7 +1070,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 },
                 (_a, _c, _b) =>
                 {
-                    Log.WriteLine(eLog.ERROR, "No selection for 'Save As...'");
+                    Log.WriteLine(eLog.Critical, "No selection for 'Save As...'");
 
                     // Cancelling clears the conversion state so a later Save As is an ordinary
                     // save.
@@ -1120,7 +1120,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 string message = "'Save As...' failed for '" + result + "'";
                 StudioConsole.WriteLine(message);
-                Log.WriteLine(eLog.WARNING, message);
+                Log.WriteLine(eLog.Default, message);
                 // A failed Save As also ends any conversion in progress.
                 mIsConverting = false;
 
@@ -1205,7 +1205,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // that were actually registered.
                 if (hotkey == null)
                 {
-                    Log.WriteLine(eLog.DEBUG_KEYBOARD, "Error registering shortcut in ProgramFlowDialogs - hotkey was null");
+                    Log.WriteLine(eLog.Developer, "Error registering shortcut in ProgramFlowDialogs - hotkey was null");
                     return;
                 }
 

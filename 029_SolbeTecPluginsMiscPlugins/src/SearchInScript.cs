@@ -436,9 +436,9 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // into history.
                     m_searchTextbox.OnKeyUp.DoEveryTime((_key, _scanCode) =>
                     {
-                        if (Key.RETURN == _key || Key.KP_ENTER == _key)
+                        if (Key.Enter == _key || Key.NumPadEnter == _key)
                         {
-                            if (KeyboardManager.IsKeyDown(Key.LeftShift) || KeyboardManager.IsKeyDown(Key.RSHIFT))
+                            if (KeyboardManager.IsKeyDown(Key.LeftShift) || KeyboardManager.IsKeyDown(Key.RightShift))
                             {
                                 OnFindPrevious();
                             }
@@ -460,7 +460,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     });
                     m_replaceTextbox.OnKeyUp.DoEveryTime((_key, _scanCode) =>
                     {
-                        if (Key.RETURN == _key || Key.KP_ENTER == _key)
+                        if (Key.Enter == _key || Key.NumPadEnter == _key)
                         {
                             OnReplaceNext();
                         }

@@ -233,7 +233,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                 string searchTerm = cmd;
                 Command.execute("open_search_output_panel");
-                StudioConsole.Clear(eOutputStream.SearchReplace);
+                StudioConsole.Clear(eOutputStream.SearchResults);
 
                 var searchParams = new SearchReplace.SearchParams(
                     searchTerm, 
@@ -394,7 +394,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from SearchReplaceDialog");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from SearchReplaceDialog");
                 }
             }
         }
@@ -565,7 +565,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         private void OpenSearchOutput(string _searchTerm, string _replacement = null)
         {
             Command.execute("open_search_output_panel");
-            StudioConsole.Clear(eOutputStream.SearchReplace);
+            StudioConsole.Clear(eOutputStream.SearchResults);
             string search = string.Empty;
             // If the localised text does not match the format arguments, the header is written as
             // an empty string instead of throwing.
@@ -582,7 +582,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             catch (FormatException) { }
 
-            StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), search);
+            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), search);
         }
 
         private void OnFindNext()
@@ -1064,7 +1064,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         {
                             // Try setting text
                             replaced = true;
-                            StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), replaceResults);
+                            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), replaceResults);
                             editor.ReplaceSearchString(m_ReplaceTextbox.Text, true);
 
                             FendaRen.Document doc = editor.GetDocument();
@@ -1118,7 +1118,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                             m_CurrentIndex--;
 
-                            StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), replaceDelta);
+                            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), replaceDelta);
                         }
                     }
                 }
@@ -1316,7 +1316,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         public static void OnSearchResultHit(List<SearchReplace.Result> _results)
         {
-            StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), _results);
+            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), _results);
         }
 
         //-------------------------------------------------------
@@ -1375,7 +1375,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             switch (m_Command)
             {
                 case CurrentCommand.SEARCH:
-                    StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), "SearchReplace_Complete");
+                    StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
                     m_Command = CurrentCommand.IDLE;
                     break;
                 // Only Replace All changes files in bulk, so only Replace All reparses the
@@ -1383,7 +1383,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // message.
                 case CurrentCommand.REPLACE_ALL:
                     TriggerCodePublisher(_modifiedFiles);
-                    StudioConsole.Write(eOutputStream.SearchReplace, StudioConsole.GetKey(eOutputStream.SearchReplace), "SearchReplace_Complete");
+                    StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
                     m_Command = CurrentCommand.IDLE;
                     break;
                 case CurrentCommand.REPLACE:
@@ -1457,13 +1457,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(SearchReplaceDialog)} - Hotkey not found");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(SearchReplaceDialog)} - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(SearchReplaceDialog)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(SearchReplaceDialog)} - Action is required");
                 return null;
             }
 

@@ -243,31 +243,31 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// type missing here makes CreateSettingsGadget throw.
 			m_gadgetSetupFuncs = new Dictionary<ePrefType, PrefGadgetSetup>()
 			{
-				{ePrefType.BOOLEAN,             PrefSetup_boolean},
-				{ePrefType.SLIDER,              PrefSetup_slider},
-				{ePrefType.BOX,                 PrefSetup_box},
-				{ePrefType.TEXT_MULTILINE,      PrefSetup_text_multiline},
-				{ePrefType.TEXT_MULTILINE_LOC,  PrefSetup_text_multiline_loc},
-				{ePrefType.TEXT_MULTILINE_STANDALONE_BOX,  PrefSetup_text_multiline_standalone},
-				{ePrefType.TEXT_INT,            PrefSetup_text_int},
-				{ePrefType.TEXT_FLOAT,          PrefSetup_text_float},
-				{ePrefType.TEXT_STRING,         PrefSetup_text_string},
-				{ePrefType.TEXT_FILTERED,		PrefSetup_text_filtered},
-				{ePrefType.TEXT_PATH,           PrefSetup_text_path},
-				{ePrefType.TEXT_FILENAME,       PrefSetup_text_filename},
-				{ePrefType.TEXT_DATE,           PrefSetup_text_date},
-				{ePrefType.TEXT_EMAIL,          PrefSetup_text_email},
-				{ePrefType.WEB_LINK,            PrefSetup_weblink},
-				{ePrefType.LABEL,				PrefSetup_label},
-				{ePrefType.TEXT_IP,             PrefSetup_text_ip},
-				{ePrefType.TEXT_PASSWORD,       PrefSetup_text_password},
-				{ePrefType.TEXT_ID,             PrefSetup_text_id},
-				{ePrefType.TEXT_HEX,            PrefSetup_text_hex},
-				{ePrefType.COLOUR,              PrefSetup_colour},
-				{ePrefType.ENUM,                PrefSetup_Enum},
-				{ePrefType.IMAGE_PATH,          PrefSetup_image_path},
-				{ePrefType.FONT,                PrefSetup_font},
-				{ePrefType.BUTTON,              PrefSetup_button}
+				{ePrefType.boolean,             PrefSetup_boolean},
+				{ePrefType.slider,              PrefSetup_slider},
+				{ePrefType.box,                 PrefSetup_box},
+				{ePrefType.text_multiline,      PrefSetup_text_multiline},
+				{ePrefType.text_multiline_loc,  PrefSetup_text_multiline_loc},
+				{ePrefType.text_multiline_standalone,  PrefSetup_text_multiline_standalone},
+				{ePrefType.text_int,            PrefSetup_text_int},
+				{ePrefType.text_float,          PrefSetup_text_float},
+				{ePrefType.text_string,         PrefSetup_text_string},
+				{ePrefType.text_filtered,		PrefSetup_text_filtered},
+				{ePrefType.text_path,           PrefSetup_text_path},
+				{ePrefType.text_filename,       PrefSetup_text_filename},
+				{ePrefType.text_date,           PrefSetup_text_date},
+				{ePrefType.text_email,          PrefSetup_text_email},
+				{ePrefType.weblink,            PrefSetup_weblink},
+				{ePrefType.label,				PrefSetup_label},
+				{ePrefType.text_ip,             PrefSetup_text_ip},
+				{ePrefType.text_password,       PrefSetup_text_password},
+				{ePrefType.text_id,             PrefSetup_text_id},
+				{ePrefType.text_hex,            PrefSetup_text_hex},
+				{ePrefType.colour,              PrefSetup_colour},
+				{ePrefType.Enum,                PrefSetup_Enum},
+				{ePrefType.image_path,          PrefSetup_image_path},
+				{ePrefType.font,                PrefSetup_font},
+				{ePrefType.button,              PrefSetup_button}
 			};
 
 			m_contentTree = m_window.FindGadget("content_tree", true) as TreeView;
@@ -444,11 +444,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			switch (prefType)
 			{
-				case ePrefType.BOOLEAN:
+				case ePrefType.boolean:
 					CheckBox check = gadget as CheckBox;
 					SaveSetting(key, check.Checked);
 					break;
-				case ePrefType.ENUM:
+				case ePrefType.Enum:
 					{
 						string value = (gadget as IInputGadget).ValueToString();
 						// Case-sensitive parse of the displayed name into the preference's enum
@@ -457,16 +457,16 @@ namespace SolbeTec.Plugins.MiscPlugins
 						SaveSetting(key, e);
 					}
 					break;
-				case ePrefType.FONT:
+				case ePrefType.font:
 					{
 						string value = (gadget as IInputGadget).ValueToString();
 						SaveSetting(key, value);
 					}
 					break;
-				case ePrefType.BUTTON:
+				case ePrefType.button:
 					SaveSetting(key, false);
 					break;
-				case ePrefType.SLIDER:
+				case ePrefType.slider:
 					Slider slider = gadget as Slider;
 					// An increment of exactly 1.0 is set by PrefSetup_slider when parameter 0 is
 					// true. It marks an integer slider, so 3.6 is saved as 4.
@@ -480,27 +480,27 @@ namespace SolbeTec.Plugins.MiscPlugins
 						SaveSetting(key, slider.SliderValue);
 					}
 					break;
-				case ePrefType.TEXT_DATE:
+				case ePrefType.text_date:
 					// The value is converted but never passed to SaveSetting, so date preferences
 					// are not written here.
 					Convert.ToDateTime(Convert.ToInt32((gadget as IInputGadget).ValueToString()));
 					break;
-				case ePrefType.TEXT_INT:
-				case ePrefType.TEXT_FLOAT:
-				case ePrefType.TEXT_HEX:
+				case ePrefType.text_int:
+				case ePrefType.text_float:
+				case ePrefType.text_hex:
 					{
 						string value = (gadget as IInputGadget).ValueToString();
-						if (prefType == ePrefType.TEXT_FLOAT)
+						if (prefType == ePrefType.text_float)
 						{
 							float num = Convert.ToSingle(value);
 							SaveSetting(key, num);
 						}
-						else if (prefType == ePrefType.TEXT_INT)
+						else if (prefType == ePrefType.text_int)
 						{
 							int num = Convert.ToInt32(value);
 							SaveSetting(key, num);
 						}
-						else if (prefType == ePrefType.TEXT_HEX)
+						else if (prefType == ePrefType.text_hex)
 						{
 							// Hex text is parsed as base 16 with no prefix, e.g. "ff" gives 255.
 							// SetupNumericTextBox writes it back in the same form.
@@ -510,29 +510,29 @@ namespace SolbeTec.Plugins.MiscPlugins
 					}
 					break;
 
-				case ePrefType.COLOUR:
+				case ePrefType.colour:
 					ColourSelectButton csb = gadget as ColourSelectButton;
 					SaveSetting(key, csb.SelectedColour);
 					break;
 
-				case ePrefType.TEXT_MULTILINE:
-				case ePrefType.TEXT_MULTILINE_LOC:
-				case ePrefType.TEXT_MULTILINE_STANDALONE_BOX:
+				case ePrefType.text_multiline:
+				case ePrefType.text_multiline_loc:
+				case ePrefType.text_multiline_standalone:
 
-				case ePrefType.TEXT_PATH:
-				case ePrefType.TEXT_FILENAME:
-				case ePrefType.TEXT_EMAIL:
-				case ePrefType.TEXT_IP:
-				case ePrefType.TEXT_ID:
+				case ePrefType.text_path:
+				case ePrefType.text_filename:
+				case ePrefType.text_email:
+				case ePrefType.text_ip:
+				case ePrefType.text_id:
 
-				case ePrefType.TEXT_FILTERED:
-				case ePrefType.TEXT_STRING:
+				case ePrefType.text_filtered:
+				case ePrefType.text_string:
 					{
 						string value = (gadget as IInputGadget).ValueToString();
 						SaveSetting(key, value);
 						break;
 					}
-				case ePrefType.TEXT_PASSWORD:
+				case ePrefType.text_password:
 					{
 						// Save password using user's salt
 						string password = EncryptionUtil.Encrypt((gadget as StackPanel).FindGadget<TextBox>("password_box", true).ValueToString(), _pref.Attributes.Encryption, IDE.CurrentUser.EncryptionSalt);
@@ -540,7 +540,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					}
 					break;
 
-				case ePrefType.IMAGE_PATH:
+				case ePrefType.image_path:
 					{
 						// Full path and filename of file selected
 						Image image = (_valueGadget as Image);
@@ -615,14 +615,14 @@ namespace SolbeTec.Plugins.MiscPlugins
 						}
 					}
 					break;
-				case ePrefType.WEB_LINK:
-				case ePrefType.LABEL:
+				case ePrefType.weblink:
+				case ePrefType.label:
 					{
 						// Display-only types have nothing to save but still count as handled.
 						return true;	//Non-Op
 					}
 
-				case ePrefType.BOX:
+				case ePrefType.box:
 					{
 						break;
 					}
@@ -1437,7 +1437,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			ePrefType type = attributes.GadgetType;
 			string m_strErrorString = "";
 			string layoutLookup = "settings_layout_" + type.ToString();
-			if (type == ePrefType.ENUM)
+			if (type == ePrefType.Enum)
 			{
 				bool IsList = false;
 				object[] list = attributes.parameters;
@@ -2136,7 +2136,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			return false;
 		}
 
-		// Handles ePrefType.ENUM as a list box or a drop-down
+		// Handles ePrefType.Enum as a list box or a drop-down
 		private bool PrefSetup_Enum(SettingsEntry e, GUIBase _containerGadget)
 		{
 			object[] parameters = e.Attributes.parameters;
@@ -2241,7 +2241,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					imagePath = FileSystem.PlatformSafePath(MacroExpansion.Expand(e.Pref.value.ToString()));
 
 					// Optionally check file exists
-					if (FileSystem.FileExists(imagePath).wait() == FileError.SUCCESS)
+					if (FileSystem.FileExists(imagePath).wait() == FileError.OK)
 					{
 						image.ImagePath = imagePath;
 					}
@@ -2352,7 +2352,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 							 // Perform image dimension validation if the dimension checking was supplied in the pref paramater
 
 							 // Check that the file path is valid
-							 if (FileSystem.FileExists(imagePath).wait() != FileError.SUCCESS)
+							 if (FileSystem.FileExists(imagePath).wait() != FileError.OK)
 							 {
 								 // Error saving so leave
 								 return;
@@ -2645,46 +2645,46 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				switch (_pref.Attributes.GadgetType)
 				{
-					case ePrefType.BOOLEAN:
-					case ePrefType.CHECKBOX:
+					case ePrefType.boolean:
+					case ePrefType.boolean:
 						CheckBox check = entry.ValueGadget as CheckBox;
 						check.Checked = (bool)_value;
 						break;
-					case ePrefType.SLIDER:
+					case ePrefType.slider:
 						Slider slider = entry.ValueGadget as Slider;
 						// Unboxing requires a float value. Any other boxed type throws.
 						slider.SliderValue = (float)_value;
 						break;
-					case ePrefType.TEXT_INT:
-					case ePrefType.TEXT_FLOAT:
+					case ePrefType.text_int:
+					case ePrefType.text_float:
 						NumericTextBox numberInput = entry.ValueGadget as NumericTextBox;
 						numberInput.Text = Convert.ToString(_value);
 						break;
-					case ePrefType.TEXT_HEX:
+					case ePrefType.text_hex:
 						NumericTextBox numberInput2 = entry.ValueGadget as NumericTextBox;
 						numberInput2.Text = Convert.ToString((Int64)_value, 16);
 						break;
-					case ePrefType.TEXT_STRING:
-					case ePrefType.TEXT_PATH:
-					case ePrefType.TEXT_FILENAME:
-					case ePrefType.TEXT_EMAIL:
-					case ePrefType.TEXT_IP:
-					case ePrefType.TEXT_ID:
-					case ePrefType.TEXT_FILTERED:
+					case ePrefType.text_string:
+					case ePrefType.text_path:
+					case ePrefType.text_filename:
+					case ePrefType.text_email:
+					case ePrefType.text_ip:
+					case ePrefType.text_id:
+					case ePrefType.text_filtered:
 						TextBox texts = entry.ValueGadget as TextBox;
 						if (texts == null) break;
 						texts.Text = (string)_value;
 						break;
-					case ePrefType.TEXT_DATE:
+					case ePrefType.text_date:
 						TextBox textd = entry.ValueGadget as TextBox;
 						if (textd == null) break;
 						DateTime d = (DateTime)_value;
 						textd.Text = Convert.ToString(d);
 						break;
-					case ePrefType.COLOUR:
+					case ePrefType.colour:
 						(entry.ValueGadget as ColourSelectButton).SelectedColour = _value as Colour;
 						break;
-					case ePrefType.ENUM:
+					case ePrefType.Enum:
 						if (entry.ValueGadget is ListBox)
 						{
 							ListBox list = entry.ValueGadget as ListBox;
@@ -2696,11 +2696,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 							comboBox.SelectionListBox.SelectListItems(new List<string> { _value as string });
 						}
 						break;
-					case ePrefType.FONT:
+					case ePrefType.font:
 						ComboBox cbox = entry.ValueGadget as ComboBox;
 						cbox.SelectionListBox.SelectListItems(new List<string> { _value as string });
 						break;
-					case ePrefType.IMAGE_PATH:
+					case ePrefType.image_path:
 						Image image = entry.ValueGadget as Image;
 						image.ImagePath = (_value as string);
 						break;

@@ -8,7 +8,7 @@ namespace SolbeTec.Plugins.MiscPlugins
     class SteamPreferences
     {
         [DataMember]
-        [Prefs("machine.Platform Settings.Steam.steamsdk_path", "Path to Steam SDK", "steam_sdk_path", ePrefType.StringFolder, new object[] { "selectFolder" })]
+        [Prefs("machine.Platform Settings.Steam.steamsdk_path", "Path to Steam SDK", "steam_sdk_path", ePrefType.text_path, new object[] { "selectFolder" })]
         public string steamsdk_path { get; set; }
 
         public SteamPreferences()

@@ -129,7 +129,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             m_active.SelectListItem(-1);
             // Only a mouse click jumps straight away. Selection by keyboard flow waits for Alt to
             // be released, which OnPreProcess handles.
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((WindowManager.MouseButtons & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle)) == 0)
                 return;
             GoTo(_workspace.Tag);
             Close();
@@ -137,7 +137,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
         m_active.OnGadgetSelected.DoEveryTime((_active, _index) =>
         {
             m_workspaces.SelectListItem(-1);
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((WindowManager.MouseButtons & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle)) == 0)
                 return;
             GoTo(_active.Tag);
             Close();
@@ -378,7 +378,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
                 m_flowKeyHandled = false;
             // Left jumps to the first workspace once per key press; holding the key does not
             // repeat.
-            if (KeyboardManager.IsKeyDown(Key.LEFT))
+            if (KeyboardManager.IsKeyDown(Key.Left))
             {
                 if (!m_consumedLeft && m_workspaces.ItemCount > 0)
                 {
@@ -391,7 +391,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             // m_consumedRight is only reset while the active list has items.
             if (m_active != null && m_active.ItemCount > 0)
             {
-                if (KeyboardManager.IsKeyDown(Key.RIGHT))
+                if (KeyboardManager.IsKeyDown(Key.Right))
                 {
                     if (!m_consumedRight)
                     {
@@ -501,7 +501,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
     // -------------------waffle methods--------------
     static void LayoutError()
     {
-        Log.WriteLine(eLog.ERROR, "Workspace Overview is missing a layout!");
+        Log.WriteLine(eLog.Critical, "Workspace Overview is missing a layout!");
         StudioConsole.WriteLine("Workspace Overview is missing a layout!");
     }
 

@@ -73,7 +73,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			},
 				(_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.INFO, "YYZ Export: No project selected");
+					Log.WriteLine(eLog.Default, "YYZ Export: No project selected");
 					
 					Deactivate();
 				});
@@ -102,7 +102,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// "out/Game.yyz" saves "<temp folder>/Game.yyp".
 			string tempProjectPath = RalvoVel.Combine(m_tempPath, RalvoVel.GetFileNameWithoutExtension(this.m_exportPath) + ".yyp");
 			m_originalProjectPath = ProjectInfo.Current.pathToYYP;
-			Log.WriteLine(eLog.INFO, "YYZ Export: Saving temporarily to: " + tempProjectPath);
+			Log.WriteLine(eLog.Default, "YYZ Export: Saving temporarily to: " + tempProjectPath);
 
 			Core.Utils.SourceControl.SourceControl.Pause();
 
@@ -353,7 +353,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				try
 				{
-					Log.WriteLine(eLog.INFO, "YYZ Export: Compressing " + this.m_tempPath + " to " + this.m_exportPath);
+					Log.WriteLine(eLog.Default, "YYZ Export: Compressing " + this.m_tempPath + " to " + this.m_exportPath);
 					string error = "";
 					if (ZipUtil.CompressDirectoryToZip(this.m_exportPath, this.m_tempPath, OnProgress, ref error) == false)
 					{
@@ -373,7 +373,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				}
 				catch (Exception ex)
 				{
-					Log.WriteLine(eLog.INFO, "YYZ Export: Compression failed " + ex.ToString());
+					Log.WriteLine(eLog.Default, "YYZ Export: Compression failed " + ex.ToString());
 				}
 				// Reached after both a failed and a thrown compression, so input is always
 				// unblocked and the module deactivated once the task ends.

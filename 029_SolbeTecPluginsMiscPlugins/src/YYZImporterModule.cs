@@ -190,7 +190,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                return; 
            }
 
-           Log.WriteLine(eLog.INFO, "Importing '" + m_archive + "'");
+           Log.WriteLine(eLog.Default, "Importing '" + m_archive + "'");
 
            Command.execute(YYZImporterModule.ExtractYYZBegin);
            
@@ -397,7 +397,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                StopListeningProgress();
            }, (_eres, _emess, _eud) => {
-               Log.WriteLine(eLog.ERROR, "Failed to import '" + m_archive + "'. Could not copy extracted GMSS project");
+               Log.WriteLine(eLog.Critical, "Failed to import '" + m_archive + "'. Could not copy extracted GMSS project");
 
                MessageDialog.ShowWarning("yyzimporter_message", "yyzimporter_failed");
                Deactivate();

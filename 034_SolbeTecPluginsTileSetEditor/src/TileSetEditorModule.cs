@@ -1325,7 +1325,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             if (spriteSelector != null)
                 spriteSelector.RegisterShortcuts(this);
             else
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Warning, "Error registering spriteSelector shortcuts - spriteSelector gadget could not be found");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Error registering spriteSelector shortcuts - spriteSelector gadget could not be found");
         }
 
         private void RegisterShortcut(SolbeTec.KeyboardShortcuts.Shortcut shortcut)

@@ -339,7 +339,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                     int tilecount = TileSet.tile_count;
 
                     PrimitiveBuilder<VertexFormatXYCUV> backgroundList = m_backgroundtexture != null
-                        ? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLES, tileFrameCount * 6,
+                        ? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, tileFrameCount * 6,
                             "TileSetEditor_AnimationFrames Backgrounds") : null;
 
                     // A nine-part style frame can emit up to 9 quads of 6 vertices for each tile,
@@ -349,16 +349,16 @@ namespace SolbeTec.Plugins.TileSetEditor
                         && InvalidTileBackground.ContentColour != null
                         && InvalidTileBackground.ContentColour.Value != 0
                         ? new PrimitiveBuilder<
-                            VertexFormatXYCUV>(ePrimType.TRIANGLES, tileFrameCount * 6 * 9,
+                            VertexFormatXYCUV>(ePrimType.TriList, tileFrameCount * 6 * 9,
                         "TileSetEditor_AnimationFrames Invalid Backgrounds")
                             .SetTexture1(InvalidTileBackground.FrameTexture) : null;
 
                     // There are separate builders per texture so each pass draws in one batch. End
                     // order sets the layering: backgrounds, then tiles, then the invalid images.
-                    PrimitiveBuilder<VertexFormatXYCUV> tileList = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLES, tileFrameCount * 6,
+                    PrimitiveBuilder<VertexFormatXYCUV> tileList = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, tileFrameCount * 6,
                         "TileSetEditor_AnimationFrames Valid Tiles");
 
-                    PrimitiveBuilder<VertexFormatXYCUV> invalidtileList = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLES,
+                    PrimitiveBuilder<VertexFormatXYCUV> invalidtileList = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList,
                         tileFrameCount * 6, "TileSetEditor_AnimationFrames Invalid Tiles");
 
                     for (int i = 0; i < tileFrameCount; ++i)

@@ -113,15 +113,15 @@ namespace SolbeTec.Plugins.TileSetEditor
                     new GadgetShortcut("Delete", DeleteCurrentAnimation, this, module),
                     new GadgetShortcut("Backspace", DeleteCurrentAnimation, this, module),
 
-                    new GadgetShortcut("Select Previous Tile Animation", () => Animations_ChangeFocusedAnim(Key.UpArrow), this, module),
-                    new GadgetShortcut("Select Next Tile Animation", () => Animations_ChangeFocusedAnim(Key.DownArrow), this, module),
-                    new GadgetShortcut("Select Previous Tile Animation Frame", () => Animations_ChangeFocusedFrame(Key.LeftArrow), this, module),
-                    new GadgetShortcut("Select Next Tile Animation Frame", () => Animations_ChangeFocusedFrame(Key.RightArrow), this, module),
+                    new GadgetShortcut("Select Previous Tile Animation", () => Animations_ChangeFocusedAnim(Key.Up), this, module),
+                    new GadgetShortcut("Select Next Tile Animation", () => Animations_ChangeFocusedAnim(Key.Down), this, module),
+                    new GadgetShortcut("Select Previous Tile Animation Frame", () => Animations_ChangeFocusedFrame(Key.Left), this, module),
+                    new GadgetShortcut("Select Next Tile Animation Frame", () => Animations_ChangeFocusedFrame(Key.Right), this, module),
 
-                    new GadgetShortcut("Move Tile Animation Up", () => Animations_ShiftFocusedAnimation(Key.UpArrow), this, module),
-                    new GadgetShortcut("Move Tile Animation Down", () => Animations_ShiftFocusedAnimation(Key.DownArrow), this, module),
-                    new GadgetShortcut("Move Tile Animation Frame Left", () => Animations_ShiftFocusedFrame(Key.LeftArrow), this, module),
-                    new GadgetShortcut("Move Tile Animation Frame Right", () => Animations_ShiftFocusedFrame(Key.RightArrow), this, module)
+                    new GadgetShortcut("Move Tile Animation Up", () => Animations_ShiftFocusedAnimation(Key.Up), this, module),
+                    new GadgetShortcut("Move Tile Animation Down", () => Animations_ShiftFocusedAnimation(Key.Down), this, module),
+                    new GadgetShortcut("Move Tile Animation Frame Left", () => Animations_ShiftFocusedFrame(Key.Left), this, module),
+                    new GadgetShortcut("Move Tile Animation Frame Right", () => Animations_ShiftFocusedFrame(Key.Right), this, module)
                 };
 
                 return shortcuts;
@@ -404,11 +404,11 @@ namespace SolbeTec.Plugins.TileSetEditor
             int currentIndex = SelectedAnimationIndex;
             int direction = 0;
 
-            if (_key == Key.UpArrow)
+            if (_key == Key.Up)
             {
                 direction = -1;
             }
-            else if (_key == Key.DownArrow)
+            else if (_key == Key.Down)
             {
                 direction = 1;
             }
@@ -422,11 +422,11 @@ namespace SolbeTec.Plugins.TileSetEditor
             {
                 int direction = 0;
 
-                if (_key == Key.LeftArrow)
+                if (_key == Key.Left)
                 {
                     direction = -1;
                 }
-                else if (_key == Key.RightArrow)
+                else if (_key == Key.Right)
                 {
                     direction = 1;
                 }
@@ -454,11 +454,11 @@ namespace SolbeTec.Plugins.TileSetEditor
                     TileAnimation_UndoActionData undoState = CreateUndoActionData(SelectedAnimationIndex);
 
                     // update the selected entry on screen
-                    if (_key == Key.UpArrow)
+                    if (_key == Key.Up)
                     {
                         Animations_ReorderAnimations(SelectedAnimationIndex - 1);
                     }
-                    else if (_key == Key.DownArrow)
+                    else if (_key == Key.Down)
                     {
                         Animations_ReorderAnimations(SelectedAnimationIndex + 1);
                     }
@@ -486,11 +486,11 @@ namespace SolbeTec.Plugins.TileSetEditor
             {
                 int movementDirection = 0;
 
-                if (_key == Key.LeftArrow)
+                if (_key == Key.Left)
                 {
                     movementDirection = -1;
                 }
-                else if (_key == Key.RightArrow)
+                else if (_key == Key.Right)
                 {
                     movementDirection = 1;
                 }
@@ -931,7 +931,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
         private void Animations_MouseDown(float _mousex, float _mousey, eMouseButtons _buttons, int _listPosition)
         {
-            if (_buttons.HasFlag(eMouseButtons.LEFT))
+            if (_buttons.HasFlag(eMouseButtons.Left))
             {
                 if (_listPosition >= 0)
                 {
@@ -962,7 +962,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                     m_mouseDown = true;
                 }
             }
-            else if (_buttons.HasFlag(eMouseButtons.RIGHT))
+            else if (_buttons.HasFlag(eMouseButtons.Right))
             {
                 DeselectAnimation();
             }
@@ -972,7 +972,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
         private void Animations_MouseMove(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            if (_buttons.HasFlag(eMouseButtons.LEFT) && m_mouseDown)
+            if (_buttons.HasFlag(eMouseButtons.Left) && m_mouseDown)
             {
                 float childX, childY;
                 m_animScrollPanel.Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out childX, out childY);

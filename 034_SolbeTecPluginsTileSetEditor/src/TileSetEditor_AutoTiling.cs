@@ -850,12 +850,12 @@ namespace SolbeTec.Plugins.TileSetEditor
                 // Capacity of 6 vertices (two triangles) for each of 47 slots per entry, which is
                 // sized for the larger set type.
                 int totalTiles = m_autotileSetGadgets.Count * (47 * 6);
-                PrimitiveBuilder<VertexFormatXYC> renderBacking = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.Triangles, totalTiles, "TileSetEditor_AutoTiling Coloured Quads");
+                PrimitiveBuilder<VertexFormatXYC> renderBacking = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, totalTiles, "TileSetEditor_AutoTiling Coloured Quads");
 
                 // tile display variables
-                PrimitiveBuilder<VertexFormatXYCUV> tileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Triangles, totalTiles, "TileSetEditor_Autotiling Selected Tiles");
-                PrimitiveBuilder<VertexFormatXYCUV> tileGuideBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Triangles, totalTiles, "TileSetEditor_Autotiling Guide Tiles");
-                PrimitiveBuilder<VertexFormatXYCUV> invalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Triangles, totalTiles, "TileSetEditor_Autotiling Invalid Tiles");
+                PrimitiveBuilder<VertexFormatXYCUV> tileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, totalTiles, "TileSetEditor_Autotiling Selected Tiles");
+                PrimitiveBuilder<VertexFormatXYCUV> tileGuideBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, totalTiles, "TileSetEditor_Autotiling Guide Tiles");
+                PrimitiveBuilder<VertexFormatXYCUV> invalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, totalTiles, "TileSetEditor_Autotiling Invalid Tiles");
 
                 Colour selectedHighlight = SelectedTileHighlight;
                 Colour entryBackground = TileSetEditorModule.TileSetEditorSettings.AutoTilingTileBackgroundColour;

@@ -225,7 +225,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 					int sep_x = m_tileset.tilehsep;
 					int sep_y = m_tileset.tilevsep;
 
-					var primBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINE_LIST, 8, "TileSetEditor_InputDisplay::Render");
+					var primBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8, "TileSetEditor_InputDisplay::Render");
 
 					// Separators exist only between tiles, so one is added back before dividing.
 					// For example, a 100 px width with offset 0, tile 16 and separator 4 gives

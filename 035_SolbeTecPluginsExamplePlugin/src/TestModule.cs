@@ -19,7 +19,7 @@ namespace SolbeTec.Plugins.ExamplePlugin
         [PluginFunction("test_show_data", "", "Show some data from the test plugin", "command")]
         public object ShowData()
         {
-            Log.WriteLine(eLog.eDefault, "12");
+            Log.WriteLine(eLog.Default, "12");
             return 12;
         }
 

@@ -10,8 +10,6 @@ namespace SolbeTec.Inspector
 	{
 		Float,
 		Integer,
-		Int = Integer,
-		eDataType_Int = Integer,
 	}
 
 	/// <summary>

@@ -15,10 +15,6 @@ namespace SolbeTec.Resources
 		Auto = 3,
 		Content = 4,
 
-		YGUnitUndefined = Undefined, YG_UNDEFINED = Undefined,
-		YGUnitPoint = Point, POINT = Point, YG_PIXEL = Point,
-		YGUnitPercent = Percent, PERCENT = Percent, YG_PERCENT = Percent,
-		YGUnitAuto = Auto, AUTO = Auto, YG_AUTO = Auto,
 	}
 
 	/// <summary>How a text item breaks its lines: between words only, or inside a word too.</summary>
@@ -27,8 +23,6 @@ namespace SolbeTec.Resources
 		Word = 0,
 		SplitWord = 1,
 
-		WORD = Word, NOSPLIT = Word,
-		SPLIT_WORD = SplitWord, SPLITWORD = SplitWord, ByChar = SplitWord,
 	}
 
 	/// <summary>A size or position of the flex layout: a value and its unit.</summary>

@@ -328,7 +328,7 @@ namespace SolbeTec.Mac
         {
             void LogMissingEntry(string localisedTitle)
             {
-                Log.WriteLine(eLog.ERROR, $"Warning: Could not find application entry matching {localisedTitle}");
+                Log.WriteLine(eLog.Critical, $"Warning: Could not find application entry matching {localisedTitle}");
             }
 
             try
@@ -434,7 +434,7 @@ namespace SolbeTec.Mac
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, $"ERROR: Could not setup application menu properly, {e}");
+                Log.WriteLine(eLog.Critical, $"ERROR: Could not setup application menu properly, {e}");
             }
         }
 

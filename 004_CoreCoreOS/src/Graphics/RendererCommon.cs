@@ -62,26 +62,6 @@ namespace Core.CoreOS.Graphics
 
         Default = MinLinearMagPointMipLinear,
 
-        // Other spellings callers use (same values).
-        None = Linear,
-        none = Linear,
-        eRendererTextureFlags_MipMappingNone = Linear,
-        TEXFLAGS_FILTERING = Linear,
-        GP_Tex_Filter_NoFilter = Nearest,
-        AnisotropicFilter = Anisotropic,
-        // Clamping is a texture mode (RendererTextureMode.Clamp), not a filter: these carry no
-        // filter bits, so "filter | clamp" keeps the filter.
-        TEXFLAGS_CLAMP = 0,
-        GP_Tex_Wrap_Clamp = 0,
-        // Mipmaps are not made through the filter either: no filter bits.
-        GenerateMipMaps = 0,
-        // The image editor asks for linear min/mag filtering and names storage kinds (managed,
-        // dynamic): the latter carry no filter bits.
-        NONE = Linear,
-        MINLINEAR = Linear,
-        MAGLINEAR = Linear,
-        Managed = 0,
-        Dynamic = 0,
     };
 
     /// <summary>
@@ -96,10 +76,6 @@ namespace Core.CoreOS.Graphics
         Clamp,
         Mirror,
 
-        // Other spellings callers use (same values).
-        eRendererTextureMode_Default = Wrap,
-        Local = Wrap,
-        ReAlloc = Clamp,
     };
 
     /// <summary>

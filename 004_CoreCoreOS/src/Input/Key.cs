@@ -127,63 +127,15 @@ namespace Core.CoreOS.Input
 		RightAlt = 0x400000E6,
 		RightWindows = 0x400000E7,
 
-		// Other spellings callers use for the keys above (same values).
-		NONE = Unknown,
-		SDLK_MODIFIER_LSHIFT = LeftShift, SDLK_MODIFIER_RSHIFT = RightShift,
-		SDLK_MODIFIER_LCTRL = LeftControl, SDLK_MODIFIER_RCTRL = RightControl,
-		SDLK_MODIFIER_LALT = LeftAlt, SDLK_MODIFIER_RALT = RightAlt,
-		SDLK_MODIFIER_LSUPER = LeftWindows, SDLK_MODIFIER_RSUPER = RightWindows,
-		LGUI = LeftWindows, RGUI = RightWindows, MetaLeft = LeftWindows, MetaRight = RightWindows,
-		LCtrl = LeftControl, LeftCtrl = LeftControl, CTRL = LeftControl, ControlLeft = LeftControl,
-		RCtrl = RightControl, RightCtrl = RightControl, RCTRL = RightControl, ControlRight = RightControl,
-		LShift = LeftShift, SHIFT = LeftShift, ShiftLeft = LeftShift,
-		RShift = RightShift, RSHIFT = RightShift, ShiftRight = RightShift,
-		LAlt = LeftAlt, LALT = LeftAlt, ALT = LeftAlt, AltLeft = LeftAlt,
-		RAlt = RightAlt, RALT = RightAlt, AltRight = RightAlt,
-		Return = Enter, RETURN = Enter, ENTER = Enter, KEY_ENTER = Enter, enter = Enter,
-		ESCAPE = Escape, Esc = Escape, escape = Escape,
-		TAB = Tab, SPACE = Space, Backspace = BackSpace, BACKSPACE = BackSpace, DELETE = Delete,
-		LEFT = Left, KEY_LEFT = Left, LeftArrow = Left, RIGHT = Right, KEY_RIGHT = Right, RightArrow = Right,
-		UpArrow = Up, DOWN = Down, DownArrow = Down,
-		Key_NumLock = NumLock, KP_0 = NumPad0, KP_Enter = NumPadEnter, KP_ENTER = NumPadEnter,
-		KbEnter = NumPadEnter, RETURN_NUM = NumPadEnter,
-		KeypadPlus = NumPadAdd, KeypadPeriod = NumPadDecimal, KeypadDivide = NumPadDivide,
 		/// <summary>SDL's keypad "decimal" key, apart from the keypad period.</summary>
 		KeypadDecimal = 0x400000DC,
-		MENU = Menu, ContextMenu = Menu, Backquote = Grave, Apostrophe = Quote,
-		N0 = Num0, N9 = Num9, Alpha0 = Num0, Alpha1 = Num1, Alpha2 = Num2, Alpha9 = Num9,
-		a = A, r = R, s = S, t = T, z = Z,
-		VK_LSHIFT = LeftShift, VK_RSHIFT = RightShift, VK_LCTRL = LeftControl, VK_RCTRL = RightControl,
-		VK_LALT = LeftAlt, VK_RALT = RightAlt, VK_LMETA = LeftWindows, VK_RMETA = RightWindows,
-		/// <summary>SDL's application (context menu) key.</summary>
-		VK_APPLICATION = Menu,
 		/// <summary>SDL's menu key.</summary>
 		VK_MENU = 0x40000076,
 		VK_STOP = 0x40000078, VK_MUTE = 0x4000007F, VK_VOLUMEUP = 0x40000080, VK_VOLUMEDOWN = 0x40000081,
 		VK_SLEEP = 0x4000011A,
 		/// <summary>A code no keyboard sends (SDL keeps bit 30 for scancode keys only).</summary>
 		VK_FLOAT = 0x3FFFFFFF,
-		VK_F1 = F1, VK_F2 = F2, VK_F3 = F3, VK_F4 = F4, VK_F5 = F5, VK_F6 = F6, VK_F7 = F7, VK_F8 = F8,
-		VK_F9 = F9, VK_F10 = F10, VK_F11 = F11, VK_F12 = F12, VK_F13 = F13, VK_F14 = F14, VK_F15 = F15,
-		VK_F16 = F16, VK_F17 = F17, VK_F18 = F18, VK_F19 = F19, VK_F20 = F20, VK_F21 = F21, VK_F22 = F22,
-		VK_F23 = F23, VK_F24 = F24,
-		VK_UP = Up, VK_DOWN = Down, VK_LEFT = Left, VK_RIGHT = Right, VK_ENTER = Enter, VK_ESCAPE = Escape,
-		VK_SPACE = Space, VK_TAB = Tab, VK_BACKSPACE = BackSpace, VK_INSERT = Insert, VK_DELETE = Delete,
-		VK_PAGEUP = PageUp, VK_PAGEDOWN = PageDown, VK_HOME = Home, VK_END = End, VK_CAPSLOCK = CapsLock,
-		VK_SCROLLLOCK = ScrollLock, VK_PRINTSCREEN = PrintScreen, VK_PAUSE = Pause, VK_NUMLOCK = NumLock,
-		VK_CLEAR = Clear,
-		VK_KP_0 = NumPad0, VK_KP_1 = NumPad1, VK_KP_2 = NumPad2, VK_KP_3 = NumPad3, VK_KP_4 = NumPad4,
-		VK_KP_5 = NumPad5, VK_KP_6 = NumPad6, VK_KP_7 = NumPad7, VK_KP_8 = NumPad8, VK_KP_9 = NumPad9,
-		VK_KP_DIVIDE = NumPadDivide, VK_KP_MULTIPLY = NumPadMultiply, VK_KP_SUBTRACT = NumPadSub,
-		VK_KP_ADD = NumPadAdd, VK_KP_DECIMAL = KeypadDecimal, VK_KP_PERIOD = NumPadDecimal, VK_KP_ENTER = NumPadEnter,
-		VK_EQUAL = Equals, VK_PLUS = Plus, VK_MINUS = Minus, VK_ASCIITILDE = 126,
-		VK_BRACKETLEFT = LeftBracket, VK_BRACKETRIGHT = RightBracket, VK_SEMICOLON = Semicolon,
-		VK_APOSTROPHE = Quote, VK_COMMA = Comma, VK_PERIOD = Period, VK_SLASH = Slash, VK_BACKSLASH = BackSlash,
-		VK_A = A, VK_B = B, VK_C = C, VK_D = D, VK_E = E, VK_F = F, VK_G = G, VK_H = H, VK_I = I, VK_J = J,
-		VK_K = K, VK_L = L, VK_M = M, VK_N = N, VK_O = O, VK_P = P, VK_Q = Q, VK_R = R, VK_S = S, VK_T = T,
-		VK_U = U, VK_V = V, VK_W = W, VK_X = X, VK_Y = Y, VK_Z = Z,
-		VK_0 = Num0, VK_1 = Num1, VK_2 = Num2, VK_3 = Num3, VK_4 = Num4, VK_5 = Num5, VK_6 = Num6,
-		VK_7 = Num7, VK_8 = Num8, VK_9 = Num9,
+		VK_ASCIITILDE = 126,
 
 		/// <summary>
 		/// The bit SDL sets on key codes that are scancodes (every non-printable key).
@@ -320,12 +272,5 @@ namespace Core.CoreOS.Input
 		RightAlt = 230,
 		RightGui = 231,
 
-		// Other spellings callers use for the scancodes above (same values).
-		Scancode_Unknown = Unknown,
-		Scancode_LCTRL = LeftControl, Scancode_LSHIFT = LeftShift, Scancode_LALT = LeftAlt, Scancode_LGUI = LeftGui,
-		Scancode_RCTRL = RightControl, Scancode_RSHIFT = RightShift, Scancode_RALT = RightAlt, Scancode_RGUI = RightGui,
-		Scancode_Numpad0 = Numpad0, Scancode_Numpad1 = Numpad1, Scancode_Numpad2 = Numpad2, Scancode_Numpad3 = Numpad3,
-		Scancode_Numpad4 = Numpad4, Scancode_Numpad5 = Numpad5, Scancode_Numpad6 = Numpad6, Scancode_Numpad7 = Numpad7,
-		Scancode_Numpad8 = Numpad8, Scancode_Numpad9 = Numpad9, Scancode_NumpadPeriod = NumpadPeriod,
 	}
 }

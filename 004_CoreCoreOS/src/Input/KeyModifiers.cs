@@ -130,21 +130,9 @@ namespace Core.CoreOS.Input
 		/// </summary>
 		Command = Meta,
 
-		// Other spellings callers use for the flags above (same values).
-		NONE = None,
-		LeftCtrl = LeftControl, Left_Ctrl = LeftControl, CtrlLeft = LeftControl, LCtrl = LeftControl, KMOD_LCTRL = LeftControl,
-		RightCtrl = RightControl, Right_Ctrl = RightControl, CtrlRight = RightControl, RCtrl = RightControl, KMOD_RCTRL = RightControl,
-		Left_Shift = LeftShift, ShiftLeft = LeftShift, Right_Shift = RightShift, ShiftRight = RightShift,
-		Left_Alt = LeftAlt, AltLeft = LeftAlt, KMOD_LALT = LeftAlt, Right_Alt = RightAlt, AltRight = RightAlt, KMOD_RALT = RightAlt,
-		Left_Super = LeftMeta, LeftWindows = LeftMeta, LeftGui = LeftMeta, LGui = LeftMeta, MetaLeft = LeftMeta, LeftCmd = LeftMeta,
-		Right_Super = RightMeta, RightWindows = RightMeta, RightGui = RightMeta, RGui = RightMeta, MetaRight = RightMeta, RightCmd = RightMeta,
-		Ctrl = Control, EitherCtrl = Control, MOD_CTRL = Control,
-		EitherShift = Shift, EitherAlt = Alt, MOD_ALT = Alt,
-		Gui = Meta, EitherWindows = Meta, MOD_GUI = Meta, MacSuper = Meta, System = Meta, Application = Meta,
 		/// <summary>
 		/// Command on macOS or Control elsewhere: either key counts.
 		/// </summary>
-		MODIFIER_COMMAND_OR_CONTROL = Control | Meta,
-		EAll = Any
+		MODIFIER_COMMAND_OR_CONTROL = Control | Meta
 	}
 }

@@ -13,9 +13,6 @@ namespace Core.CoreOS.System
 		Linux = 2,
 
 		// Other spellings callers use (same values).
-		eWindows = Windows, win = Windows,
-		Mac = MacOS, OSX = MacOS, OS_OSX = MacOS, Darwin = MacOS, DARWIN = MacOS,
-		LINUX = Linux,
 	}
 
 	/// <summary>

@@ -94,7 +94,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
                     // right-clicking will edit the colour
                     cell.OnMouseDown.DoEveryTime((_mx, _my, _buttons) =>
                     {
-                        if ((_buttons & eMouseButtons.MB_RIGHT_BUTTON) != 0)
+                        if ((_buttons & eMouseButtons.Right) != 0)
                         {
                             if (colourIndex >= 0)
                             {
@@ -182,7 +182,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
                 cell.OnMouseDown.DoEveryTime( ( _mx, _my, _buttons ) =>
                 {
-                    if ((_buttons & eMouseButtons.MB_RIGHT_BUTTON) != 0)
+                    if ((_buttons & eMouseButtons.Right) != 0)
                     {
                         if ( cellIndex != 0 )
                         {

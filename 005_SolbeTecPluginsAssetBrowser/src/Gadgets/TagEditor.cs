@@ -340,7 +340,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			if ( focused == m_editBox )
 			{
 				// Might need to select the tag gadget
-				if ( _key == Key.Left || _key == Key.Backspace )
+				if ( _key == Key.Left || _key == Key.BackSpace )
 				{
 					// Only on a fresh press with the caret at the start, so holding Backspace to
 					// clear text does not jump onto the last tag.
@@ -350,7 +350,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
 				// While the completion list is open, Enter picks a suggestion through
 				// InsertCodeCompletion instead of adding the typed text.
-				if ( _key == Key.Return && !m_editBox.CodeCompletionWin.Active)	// also check if the code completion window is active (if it is, use enter to complete a tag
+				if ( _key == Key.Enter && !m_editBox.CodeCompletionWin.Active)	// also check if the code completion window is active (if it is, use enter to complete a tag
 				{
 					string txt = m_editBox.Text.Trim();
 					if ( txt.Length > 0 )
@@ -374,7 +374,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 					SelectNextPrevTag( false );
 				else if ( _key == Key.Right )
 					SelectNextPrevTag( true );
-				else if ( _key == Key.Backspace || _key == Key.Delete )
+				else if ( _key == Key.BackSpace || _key == Key.Delete )
 				{
 					bool selNext = _key == Key.Delete;
 					RemoveTag( tg, selNext );

@@ -534,7 +534,7 @@ namespace SolbeTec.Resources
         public void RenderGrid( rect _area, RenderStyle _rstyle, float dpiPixelToScreenConversion )
         {
 			// The primitive type is LINES, so every pair of vertices added is one segment.
-			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LINES ,100, "AnimCurveEditor:RenderGrid" );
+			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LineList ,100, "AnimCurveEditor:RenderGrid" );
             // The arrow tick length is 3 pixels, scaled by DPI.
             float width = 3 * dpiPixelToScreenConversion;
             Scene.DrawQuad(_area.x, _area.y, _area.w, _area.h, _rstyle.GraphBGColour);

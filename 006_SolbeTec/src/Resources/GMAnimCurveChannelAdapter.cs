@@ -490,7 +490,7 @@ namespace SolbeTec.Resources
             // Draw the curve
             if (_lineTex == null)
             {
-                var curvePrim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.eLineStrip, curvePts.Count + 1, "AnimCurveEditor:RenderGraph2");
+                var curvePrim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineStrip, curvePts.Count + 1, "AnimCurveEditor:RenderGraph2");
                 foreach (var pt in curvePts)
                 {
                     CurveToGraph(pt.x, pt.y, out sx, out sy);
@@ -501,7 +501,7 @@ namespace SolbeTec.Resources
             else
             {
                 int n = curvePts.Count;
-                var primitive = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.eTriList, n * 6, "PolyLine")
+                var primitive = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, n * 6, "PolyLine")
                     .SetTexture1(_lineTex);
                 var tr = new rect(0f, 0f, _lineTex.width, _lineTex.height);
 

@@ -147,7 +147,7 @@ namespace SolbeTec.Resources
                 // The same Curve object is reused and cleared between rebuilds to avoid
                 // reallocating it.
                 m_curve.ReuseComputeList = true;
-                m_curve.Type = CurveType.MOMENTUM;
+                m_curve.Type = CurveType.CatmullRom;
             }
             else
             {
@@ -336,18 +336,18 @@ namespace SolbeTec.Resources
             // back to the generic audio effect style.
             switch ((this.Resource as GMAudioEffectTrack).builtinName)
             {
-                case eBuiltinTrack.AUDIO_BUS: styleName = "sequence_dope_sheet_hierarchy_item_param_bus"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_BITCRUSHER: styleName = "sequence_dope_sheet_hierarchy_item_param_bitcrusherfx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_COMPRESSOR: styleName = "sequence_dope_sheet_hierarchy_item_param_compressorfx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_DELAY: styleName = "sequence_dope_sheet_hierarchy_item_param_delayfx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_GAIN: styleName = "sequence_dope_sheet_hierarchy_item_param_gainfx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_HI_SHELF: styleName = "sequence_dope_sheet_hierarchy_item_param_hishelffx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_HP_2: styleName = "sequence_dope_sheet_hierarchy_item_param_hpf2fx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_LO_SHELF: styleName = "sequence_dope_sheet_hierarchy_item_param_loshelffx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_LP_2: styleName = "sequence_dope_sheet_hierarchy_item_param_lpf2fx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_PEAK_EQ: styleName = "sequence_dope_sheet_hierarchy_item_param_peakeqfx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_REVERB1: styleName = "sequence_dope_sheet_hierarchy_item_param_reverb1fx"; break;
-                case eBuiltinTrack.AUDIO_EFFECT_TREMELO: styleName = "sequence_dope_sheet_hierarchy_item_param_tremolofx"; break;
+                case eBuiltinTrack.AudioFxBus: styleName = "sequence_dope_sheet_hierarchy_item_param_bus"; break;
+                case eBuiltinTrack.AudioFxBitcrusher: styleName = "sequence_dope_sheet_hierarchy_item_param_bitcrusherfx"; break;
+                case eBuiltinTrack.AudioFxCompressor: styleName = "sequence_dope_sheet_hierarchy_item_param_compressorfx"; break;
+                case eBuiltinTrack.AudioFxDelay: styleName = "sequence_dope_sheet_hierarchy_item_param_delayfx"; break;
+                case eBuiltinTrack.AudioFxGain: styleName = "sequence_dope_sheet_hierarchy_item_param_gainfx"; break;
+                case eBuiltinTrack.AudioFxHishelf: styleName = "sequence_dope_sheet_hierarchy_item_param_hishelffx"; break;
+                case eBuiltinTrack.AudioFxHpf2: styleName = "sequence_dope_sheet_hierarchy_item_param_hpf2fx"; break;
+                case eBuiltinTrack.AudioFxLoshelf: styleName = "sequence_dope_sheet_hierarchy_item_param_loshelffx"; break;
+                case eBuiltinTrack.AudioFxLpf2: styleName = "sequence_dope_sheet_hierarchy_item_param_lpf2fx"; break;
+                case eBuiltinTrack.AudioFxPeakeq: styleName = "sequence_dope_sheet_hierarchy_item_param_peakeqfx"; break;
+                case eBuiltinTrack.AudioFxReverb1: styleName = "sequence_dope_sheet_hierarchy_item_param_reverb1fx"; break;
+                case eBuiltinTrack.AudioFxTremolo: styleName = "sequence_dope_sheet_hierarchy_item_param_tremolofx"; break;
                 default: styleName = "sequence_dope_sheet_hierarchy_item_param_audio_effect"; break;
             }
             return new Dope_Sheet.SequenceDopeSheetHierarchyItem(_track, _dopesheet) { StyleName = styleName };

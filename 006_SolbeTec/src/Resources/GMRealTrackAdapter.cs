@@ -235,7 +235,7 @@ namespace SolbeTec.Resources
     {
       _hasKeys = false;
       GMRealTrack resource = Resource as GMRealTrack;
-      if (resource.builtinName != eBuiltinTrack.IMAGE_SPEED)
+      if (resource.builtinName != eBuiltinTrack.ImageSpeed)
         return 0.0f;
       IList<SolbeTec.Core.Utils.point> trackKeyPoints = getTrackKeyPoints(_channel, _length);
       _hasKeys = trackKeyPoints != null && System.Linq.Enumerable.Any<SolbeTec.Core.Utils.point>(trackKeyPoints);
@@ -353,43 +353,43 @@ namespace SolbeTec.Resources
       string str;
       switch ((Resource as GMRealTrack).builtinName)
       {
-        case eBuiltinTrack.POSITION:
+        case eBuiltinTrack.Position:
           str = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
-        case eBuiltinTrack.SCALE:
+        case eBuiltinTrack.Scale:
           str = "sequence_dope_sheet_hierarchy_item_param_scale";
           break;
-        case eBuiltinTrack.ROTATION:
+        case eBuiltinTrack.Rotation:
           str = "sequence_dope_sheet_hierarchy_item_param_rotation";
           break;
-        case eBuiltinTrack.ORIGIN:
+        case eBuiltinTrack.Origin:
           str = "sequence_dope_sheet_hierarchy_item_param_origin";
           break;
-        case eBuiltinTrack.IMAGE_SPEED:
+        case eBuiltinTrack.ImageSpeed:
           str = "sequence_dope_sheet_hierarchy_item_param_image_speed";
           break;
-        case eBuiltinTrack.IMAGE_INDEX:
+        case eBuiltinTrack.ImageIndex:
           str = "sequence_dope_sheet_hierarchy_item_param_image_index";
           break;
-        case eBuiltinTrack.GAIN:
+        case eBuiltinTrack.Gain:
           str = "sequence_dope_sheet_hierarchy_item_param_gain";
           break;
-        case eBuiltinTrack.PITCH:
+        case eBuiltinTrack.Pitch:
           str = "sequence_dope_sheet_hierarchy_item_param_pitch";
           break;
-        case eBuiltinTrack.FALLOFF:
+        case eBuiltinTrack.Falloff:
           str = "sequence_dope_sheet_hierarchy_item_param_falloff";
           break;
         // Effect and particle position tracks share the position style.
-        case eBuiltinTrack.EFFECT_CENTERPOSITION:
+        case eBuiltinTrack.EffectCentrePosition:
           str = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
-        case eBuiltinTrack.CHARACTER_SPACING:
-        case eBuiltinTrack.LINE_SPACING:
-        case eBuiltinTrack.PARAGRAPH_SPACING:
+        case eBuiltinTrack.CharacterSpacing:
+        case eBuiltinTrack.LineSpacing:
+        case eBuiltinTrack.ParagraphSpacing:
           str = "sequence_dope_sheet_hierarchy_item_param_spacing";
           break;
-        case eBuiltinTrack.PARTICLE_POS:
+        case eBuiltinTrack.ParticlePosition:
           str = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
         default:

@@ -244,7 +244,7 @@ namespace SolbeTec.Resources
             {
                 // Reached only if canAddResource accepted a type that has no track factory.
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.WARNING, "createResourceTrack called with unsupported resource type");
+                Log.WriteLine(eLog.Default, "createResourceTrack called with unsupported resource type");
             }
             
             return null;

@@ -50,7 +50,7 @@ namespace SolbeTec.Resources
         GMBaseTrack resource = Resource as GMBaseTrack;
         // A builtin track always shows its localised name. Other tracks show their own name unless
         // it is blank.
-        if (resource.builtinName == eBuiltinTrack.None && !string.IsNullOrWhiteSpace(Resource.name))
+        if (resource.builtinName == eBuiltinTrack.UserDefined && !string.IsNullOrWhiteSpace(Resource.name))
           return Resource.name;
         return TrackNames.GetLocalisedTrackName(resource.builtinName);
       }

@@ -376,8 +376,8 @@ namespace SolbeTec.Sequences
 
 			bool bSelectMultiple = Hotkey.IsPressed ("Select Multiple");
 
-			bool bLMB = _buttons.HasFlag (eMouseButtons.LEFT);
-			bool bRMB = _buttons.HasFlag (eMouseButtons.RIGHT);
+			bool bLMB = _buttons.HasFlag (eMouseButtons.Left);
+			bool bRMB = _buttons.HasFlag (eMouseButtons.Right);
 			if (MouseOverPtIndex >= 0 && (bLMB || bRMB))
 			{
 				if (!m_selectedPts.Contains (MouseOverPtIndex))
@@ -996,7 +996,7 @@ namespace SolbeTec.Sequences
 
 		public void OverlayRender (TimeSpan _deltatime, rect _contentArea)
 		{
-			FontTTFforDPI font = FontManager.GetFont (IDE.DefaultFont, 7, IDE.DefaultFontStyle, eRenderMode.GREYSCALE, IDE.DefaultFontStyleName, true).FontForCurrentDPI ();
+			FontTTFforDPI font = FontManager.GetFont (IDE.DefaultFont, 7, IDE.DefaultFontStyle, eRenderMode.Normal, IDE.DefaultFontStyleName, true).FontForCurrentDPI ();
 			float cx = m_panArea.Layout.ClipOffsetX;
 			float cy = m_panArea.Layout.ClipOffsetY;
 			float scale = m_panArea.Layout.ClipScale;
@@ -1242,7 +1242,7 @@ namespace SolbeTec.Sequences
 
 				if (!m_bThickLine)
 				{
-					PrimitiveBuilder<VertexFormatXYC> builder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.LINE_STRIP, nsamples + 1, "AnimCurveEditor::MotionPathDisplay");
+					PrimitiveBuilder<VertexFormatXYC> builder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.LineStrip, nsamples + 1, "AnimCurveEditor::MotionPathDisplay");
 					for (int i = 0; i < nsamples; i++)
 					{
 						float wx = xvals [i];
@@ -1255,7 +1255,7 @@ namespace SolbeTec.Sequences
 				}
 				else
 				{
-					PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV> (ePrimType.TRIANGLE_LIST, nsamples * 6, "PolyLine").SetTexture1 (m_texLine);
+					PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV> (ePrimType.TriList, nsamples * 6, "PolyLine").SetTexture1 (m_texLine);
 
 					rect uv = new rect (0, 0, m_texLine.width, m_texLine.height);
 
@@ -1272,7 +1272,7 @@ namespace SolbeTec.Sequences
 			}
 			else
 			{
-				PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV> (ePrimType.TRIANGLE_LIST, m_dashedPoints.Count * 3, "DashedLine").SetTexture1 (m_texLine);
+				PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV> (ePrimType.TriList, m_dashedPoints.Count * 3, "DashedLine").SetTexture1 (m_texLine);
 				rect uv = new rect (0, 0, m_texLine.width, m_texLine.height);
 				Scene.DrawPolyLineTextured (m_dashedPoints, DashThickness / xscale, LineColour, uv, m_texLine, builder, 2);
 				builder.End (true);
@@ -1281,8 +1281,8 @@ namespace SolbeTec.Sequences
 			int pointCount = m_pathPoints.Count;
 			bool bSelectMultiple = m_selectedPts.Any ();
 			int selectedPoint = bSelectMultiple ? m_lastSelectedPt : -1;
-			PrimitiveBuilder<VertexFormatXYC> tanBuilder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.LINES, pointCount * 2, "AnimCurveEditor::MotionPathDisplay");
-			PrimitiveBuilder<VertexFormatXYC> primBuilder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.TRIANGLE_LIST, pointCount * 6, "AnimCurveEditor::MotionPathDisplay2");
+			PrimitiveBuilder<VertexFormatXYC> tanBuilder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.LineList, pointCount * 2, "AnimCurveEditor::MotionPathDisplay");
+			PrimitiveBuilder<VertexFormatXYC> primBuilder = new PrimitiveBuilder<VertexFormatXYC> (ePrimType.TriList, pointCount * 6, "AnimCurveEditor::MotionPathDisplay2");
 
 			// Sizes are given in screen pixels and divided by the clip scale, so points stay a
 			// constant size on screen at any zoom.

@@ -385,7 +385,7 @@ public static bool TryGetParameters(GMBaseTrack _track, out IList<SequenceParame
 	if (_track == null)
 	{
 		YYDebug.BreakDebugger();
-		Log.WriteLine(eLog.Warning, "!!! TryGetParameters called with NULL _track !!!");
+		Log.WriteLine(eLog.Default, "!!! TryGetParameters called with NULL _track !!!");
 		return false;
 	}
 	Type type = _track.GetType();

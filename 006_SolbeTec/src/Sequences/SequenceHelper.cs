@@ -32,27 +32,27 @@ namespace SolbeTec.Sequences
                 
                 switch (track.builtinName)
                 {
-                    case eBuiltinTrack.blend_add:
+                    case eBuiltinTrack.BlendAdd:
                         // Colour and transform tracks default to identity values: black with no
                         // alpha for add, white for multiply, 0 for rotation and position, 1 for
                         // scale.
                         _result.colorAdd = adapter.evalValue<Colour>(0, _head, _length, Colour.NOALPHA_Black);
                         break;
-                    case eBuiltinTrack.blend_multiply:
+                    case eBuiltinTrack.BlendMultiply:
                         _result.colorMultiply = adapter.evalValue<Colour>(0, _head, _length, Colour.White);
                         break;
-                    case eBuiltinTrack.rotation:
+                    case eBuiltinTrack.Rotation:
                         _result.rotation = adapter.evalValue<float>(0, _head, _length, 0);    
                         break;
-                    case eBuiltinTrack.position:
+                    case eBuiltinTrack.Position:
                         _result.x = adapter.evalValue<float>(0, _head, _length, 0);
                         _result.y = adapter.evalValue<float>(1, _head, _length, 0);
                         break;
-                    case eBuiltinTrack.scale:
+                    case eBuiltinTrack.Scale:
                         _result.xscale = adapter.evalValue<float>(0, _head, _length, 1);
                         _result.yscale = adapter.evalValue<float>(1, _head, _length, 1);
                         break;
-                    case eBuiltinTrack.origin:
+                    case eBuiltinTrack.Origin:
                         // Origin falls back to the value already in _result rather than a
                         // constant, so the caller's seeded origin survives when the track gives no
                         // value.

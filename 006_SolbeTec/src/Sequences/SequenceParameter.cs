@@ -233,7 +233,7 @@ namespace SolbeTec.Sequences
             KeyChannels = keyChannels;
             AnimCurveChannels = curveChannels;
             InterpolationMode = eInterpolationMode.None;
-            BuiltInTrackType = eBuiltinTrack.UserTrack;
+            BuiltInTrackType = eBuiltinTrack.UserDefined;
             IsNonUnique = false;
         }
         public SequenceParameter(string name, string localisedName, Type valueType, bool _default, bool _createOnInit, KeyChannel[] defaultChannels, AnimCurveChannel[] curveChannels, eInterpolationMode interp) :

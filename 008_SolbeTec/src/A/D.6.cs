@@ -28,7 +28,7 @@ namespace A
 			bool result;
 			if (flag2)
 			{
-				Log.WriteLine(eLog.HTTP, fd.aru.Et(), Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, fd.aru.Et(), Array.Empty<object>());
 				result = flag;
 			}
 			else
@@ -64,7 +64,7 @@ namespace A
 				bool flag5 = string.IsNullOrEmpty(text) || string.IsNullOrEmpty(text2);
 				if (flag5)
 				{
-					Log.WriteLine(eLog.HTTP, fd.aru.EU(), Array.Empty<object>());
+					Log.WriteLine(eLog.Developer, fd.aru.EU(), Array.Empty<object>());
 					result = flag;
 				}
 				else
@@ -110,7 +110,7 @@ namespace A
 						// Set only after a response has been read; any WebException or protocol
 						// error leaves the result false.
 						flag = true;
-						Log.WriteLine(eLog.HTTP, fd.aru.EW(), new object[]
+						Log.WriteLine(eLog.Developer, fd.aru.EW(), new object[]
 						{
 						text3
 						});
@@ -120,7 +120,7 @@ namespace A
 						// With no HTTP response (for example a DNS or connection failure), 200 is
 						// logged as the status code.
 						HttpStatusCode httpStatusCode = (HttpStatusCode)((ex.Response is HttpWebResponse) ? ((int)(ex.Response as HttpWebResponse).StatusCode) : 200);
-						Log.WriteLine(eLog.HTTP, fd.aru.Ew(), new object[]
+						Log.WriteLine(eLog.Developer, fd.aru.Ew(), new object[]
 						{
 						httpStatusCode,
 						ex.ToString()
@@ -128,7 +128,7 @@ namespace A
 					}
 					catch (ProtocolViolationException value)
 					{
-						Log.WriteLine(eLog.HTTP, fd.aru.EX(), new object[]
+						Log.WriteLine(eLog.Developer, fd.aru.EX(), new object[]
 						{
 						value.ToString()
 						});
@@ -148,7 +148,7 @@ namespace A
 			bool flag = !HttpUtil.CheckForInternetConnection();
 			if (flag)
 			{
-				Log.WriteLine(eLog.HTTP, fd.aru.Cu(), Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, fd.aru.Cu(), Array.Empty<object>());
 			}
 			else
 			{
@@ -194,7 +194,7 @@ namespace A
 									text,
 									Path.GetFileName(text3)
 								});
-								Log.WriteLine(eLog.Runtime, fd.aru.EY(), new object[]
+								Log.WriteLine(eLog.Developer, fd.aru.EY(), new object[]
 								{
 								text3,
 								text4
@@ -226,7 +226,7 @@ namespace A
 				}
 				catch (Exception ex)
 				{
-					Log.WriteLine(eLog.Error, fd.aru.EZ() + feedUrl + fd.aru.Ez() + ex, Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, fd.aru.EZ() + feedUrl + fd.aru.Ez() + ex, Array.Empty<object>());
 					// On a malformed feed URL the cache path falls back to a fixed string; the
 					// emptiness check before the write guards the case where that fallback is
 					// empty.
@@ -273,7 +273,7 @@ namespace A
 					}
 					catch (Exception ex2)
 					{
-						Log.WriteLine(eLog.HTTP, fd.aru.eC(), new object[]
+						Log.WriteLine(eLog.Developer, fd.aru.eC(), new object[]
 						{
 						ex2.ToString()
 						});
@@ -330,7 +330,7 @@ namespace A
 						bool flag10 = UserAccountManager.bpz && !HttpUtil.ms_logging;
 						if (flag10)
 						{
-							Log.WriteLine(eLog.HTTP, fd.aru.cj(), Array.Empty<object>());
+							Log.WriteLine(eLog.Developer, fd.aru.cj(), Array.Empty<object>());
 							StringReader sr2 = new StringReader(body);
 							// Keeps only the last 50 lines of the body: once 50 have been queued,
 							// each new line drops the oldest.
@@ -349,13 +349,13 @@ namespace A
 							}
 							foreach (string arg in queue)
 							{
-								Log.WriteLine(eLog.HTTP, arg, Array.Empty<object>());
+								Log.WriteLine(eLog.Developer, arg, Array.Empty<object>());
 							}
 						}
 					}
 					catch (Exception ex3)
 					{
-						Log.WriteLine(eLog.HTTP, fd.aru.eC(), new object[]
+						Log.WriteLine(eLog.Developer, fd.aru.eC(), new object[]
 						{
 						ex3.ToString()
 						});
@@ -389,7 +389,7 @@ namespace A
 				}
 				catch (Exception ex4)
 				{
-					Log.WriteLine(eLog.HTTP, fd.aru.eC(), new object[]
+					Log.WriteLine(eLog.Developer, fd.aru.eC(), new object[]
 					{
 					ex4.ToString()
 					});
@@ -448,7 +448,7 @@ namespace A
 				catch (WebException ex)
 				{
 					HttpStatusCode httpStatusCode = (HttpStatusCode)((ex.Response is HttpWebResponse) ? ((int)(ex.Response as HttpWebResponse).StatusCode) : 200);
-					Log.WriteLine(eLog.HTTP, fd.aru.eE(), new object[]
+					Log.WriteLine(eLog.Developer, fd.aru.eE(), new object[]
 					{
 					httpStatusCode,
 					ex.ToString()
@@ -456,7 +456,7 @@ namespace A
 				}
 				catch (Exception ex2)
 				{
-					Log.WriteLine(eLog.HTTP, fd.aru.ee(), new object[]
+					Log.WriteLine(eLog.Developer, fd.aru.ee(), new object[]
 					{
 					ex2.ToString()
 					});
@@ -465,7 +465,7 @@ namespace A
 			}
 			else
 			{
-				Log.WriteLine(eLog.HTTP, fd.aru.eD(), Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, fd.aru.eD(), Array.Empty<object>());
 				result = tokenRefreshResponse;
 			}
 			return result;

@@ -90,7 +90,7 @@ namespace A
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void Write(string _msg)
         {
-            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.LICENSE, _msg);
+            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, _msg);
         }
     }
 }

@@ -172,7 +172,7 @@ namespace A
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.error, e.ToString());
+				Log.WriteLine(eLog.Critical, e.ToString());
 				return null;
 			}
 		}
@@ -274,7 +274,7 @@ namespace A
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.error, Strings.Table.ide_sso_localhost_failed(), e.ToString());
+				Log.WriteLine(eLog.Critical, Strings.Table.ide_sso_localhost_failed(), e.ToString());
 			}
 			bqq = urlReady && SSOGetResult().Result == 1;
 		}

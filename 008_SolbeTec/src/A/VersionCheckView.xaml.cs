@@ -247,7 +247,7 @@ namespace A
                 }
                 catch (Exception ex)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Error, ServersResources.SignInCheckFailed, ex.ToString());
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, ServersResources.SignInCheckFailed, ex.ToString());
                     bpg = ServersResources.MissingData;
                     bpi = new string[] { ex.Message };
                     resultCode = 2;

@@ -115,13 +115,13 @@ namespace A
                         break;
                     // Any state not listed here is only logged, and bqu is not moved to any state.
                     default:
-                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.eG(), state);
+                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.eG(), state);
                         break;
                 }
             }
             catch (WebException ex)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.eg(), ex.ToString());
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.eg(), ex.ToString());
                 bqu.GotoFail();
                 // On a transport failure, bpg and bpi are set after the move to the fail state,
                 // with bpi holding the exception message.
@@ -130,7 +130,7 @@ namespace A
             }
             catch (ProtocolViolationException ex)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.eg(), ex.ToString());
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.eg(), ex.ToString());
                 bqu.GotoFail();
                 bpg = fd.aru.cb();
                 bpi = new string[] { ex.Message };
@@ -179,7 +179,7 @@ namespace A
                     // Get the existing version
                     Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.EF(), currentVersion.ToString());
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.EF(), currentVersion.ToString());
 
                     Version availVersion = null;
                     XmlNode thisNode = null;
@@ -209,7 +209,7 @@ namespace A
 
                     if (availVersion != null)
                     {
-                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.Ef(), availVersion.ToString());
+                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.Ef(), availVersion.ToString());
                         // An update is offered only when the feed version is strictly higher. An
                         // equal version counts as up to date.
                         if (availVersion > currentVersion)
@@ -218,30 +218,30 @@ namespace A
                             // The chosen node is changed in place, with one child's text set to
                             // mark the build as beta or release before it is kept in bps.
                             bps[fd.aru.cO()].InnerText = isBeta ? fd.aru.cp() : fd.aru.co();
-                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.ei(), bps.InnerXml);
+                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.ei(), bps.InnerXml);
                             bqu.GotoSuccess();
                         }
                         else
                         {
-                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.eJ());
+                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.eJ());
                             bqu.GotoFail();
                         }
                     }
                     else
                     {
-                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.ej());
+                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.ej());
                         bqu.GotoFail();
                     }
                 }
                 catch (Exception ex)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.cc(), ex.ToString());
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.cc(), ex.ToString());
                     bqu.GotoFail();
                 }
             }
             catch (WebException ex)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.UPDATE, fd.aru.cc(), ex.ToString());
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, fd.aru.cc(), ex.ToString());
                 bqu.GotoFail();
                 bpg = fd.aru.cb();
                 bpi = new string[] { ex.Message };
@@ -293,7 +293,7 @@ namespace A
             }
             catch (Exception ex)
             {
-                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Exception, fd.aru.Q(), ex);
+                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Critical, fd.aru.Q(), ex);
                 return null;
             }
         }
@@ -343,7 +343,7 @@ namespace A
             }
             catch (Exception ex)
             {
-                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Exception, fd.aru.Q(), ex);
+                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Critical, fd.aru.Q(), ex);
                 return null;
             }
         }
@@ -391,7 +391,7 @@ namespace A
             }
             catch (Exception ex)
             {
-                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Exception, fd.aru.Q(), ex);
+                SolbeTec.Core.Utils.Log.Write(SolbeTec.Core.Utils.eLog.Critical, fd.aru.Q(), ex);
                 return null;
             }
         }

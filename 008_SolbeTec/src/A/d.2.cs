@@ -107,20 +107,20 @@ internal partial class UserAccountManager
 		string url = MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.bz())) + "/api/login";
 		if (UserAccountManager.bpz)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.bx(), new object[] { HttpUtil.Censor(loginData) });
+			Log.WriteLine(eLog.Developer, fd.aru.bx(), new object[] { HttpUtil.Censor(loginData) });
 		}
 		if (UserAccountManager.bpz)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.bt(), new object[] { url, machineId });
+			Log.WriteLine(eLog.Developer, fd.aru.bt(), new object[] { url, machineId });
 		}
 		if (UserAccountManager.bpz)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.by(), new object[] { url });
+			Log.WriteLine(eLog.Developer, fd.aru.by(), new object[] { url });
 		}
 		HttpCallResult callResult = await HttpUtil.HttpCall(url, false);
 		if (UserAccountManager.bpz)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.ca(), new object[] { callResult.Payload });
+			Log.WriteLine(eLog.Developer, fd.aru.ca(), new object[] { callResult.Payload });
 		}
 		eProcessLoginState state = this.A(callResult.Payload, callResult.Code, machineId);
 		if (state == eProcessLoginState.TrialExpired || state == eProcessLoginState.LicenseExpired)
@@ -176,7 +176,7 @@ internal partial class UserAccountManager
 		}
 		if (state == eProcessLoginState.LicenseExpired)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.bD());
+			Log.WriteLine(eLog.Developer, fd.aru.bD());
 		}
 		if (state == eProcessLoginState.OK)
 		{
@@ -194,7 +194,7 @@ internal partial class UserAccountManager
 		TokenRefreshResponse trr = new TokenRefreshResponse();
 		string requestFailReason = fd.aru.bE();
 		string url = MacroExpansion.Expand(SolbeTec.GUI.Preferences.GetPreference(fd.aru.bz())) + fd.aru.bF();
-		HttpCallResult callResult = await HttpUtil.HttpCall(url, capture_data: false, content, fd.aru.bG(), 30000, eLog.Trace);
+		HttpCallResult callResult = await HttpUtil.HttpCall(url, capture_data: false, content, fd.aru.bG(), 30000, eLog.Developer);
 		int code = callResult.Code;
 		string payload = callResult.Payload ?? "";
 		if (code == 200)
@@ -289,7 +289,7 @@ internal partial class UserAccountManager
 		this.bqy = false;
 		if (!callResult.Successful)
 		{
-			Log.WriteLine(eLog.WEBSOCKET, fd.aru.ab(), SolbeTec.IDE.YYC_WEBSITE_URL());
+			Log.WriteLine(eLog.Developer, fd.aru.ab(), SolbeTec.IDE.YYC_WEBSITE_URL());
 		}
 	}
 
@@ -306,7 +306,7 @@ internal partial class UserAccountManager
 		}
 		catch (Exception ex)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.bZ(), ex.Message);
+			Log.WriteLine(eLog.Developer, fd.aru.bZ(), ex.Message);
 		}
 		string text = this.bpk.id ?? "";
 		SolbeTec.UIAnalytics.SendEvent(fd.aru.Ca(), new SolbeTec.UIAnalytics.Event(fd.aru.Cb(), fd.aru.Cc()), string.IsNullOrEmpty(this.bpk.username) ? text : this.bpk.username, new SolbeTec.UIAnalytics.Event("Id", text));
@@ -333,7 +333,7 @@ internal partial class UserAccountManager
 	{
 		if (UserAccountManager.bpz && !HttpUtil.ms_logging)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.cj());
+			Log.WriteLine(eLog.Developer, fd.aru.cj());
 			StringReader stringReader = new StringReader(content);
 			Queue<string> queue = new Queue<string>(50);
 			for (int i = 0; stringReader.ReadLine() is string line; i++)
@@ -346,7 +346,7 @@ internal partial class UserAccountManager
 			}
 			foreach (string queuedLine in queue)
 			{
-				Log.WriteLine(eLog.YYCLUB, queuedLine);
+				Log.WriteLine(eLog.Developer, queuedLine);
 			}
 		}
 		XmlReader xmlReader = XmlReader.Create(new StringReader(content));
@@ -362,7 +362,7 @@ internal partial class UserAccountManager
 			return;
 		}
 		XmlNodeList xmlNodeList = xmlDocument.SelectNodes(fd.aru.cM());
-		Log.WriteLine(eLog.YYCLUB, fd.aru.cm(), xmlNodeList.Count);
+		Log.WriteLine(eLog.Developer, fd.aru.cm(), xmlNodeList.Count);
 		foreach (XmlNode item in xmlNodeList)
 		{
 			XmlNode xmlNode = item[fd.aru.cN()];
@@ -375,7 +375,7 @@ internal partial class UserAccountManager
 			{
 				bool flag = !item[fd.aru.cO()].InnerText.Contains(fd.aru.co());
 				hasRequiredUpdate |= flag;
-				Log.WriteLine(eLog.YYCLUB, fd.aru.cP(), version.ToString(), flag ? fd.aru.cp() : fd.aru.co(), hasRequiredUpdate ? fd.aru.cp() : fd.aru.co());
+				Log.WriteLine(eLog.Developer, fd.aru.cP(), version.ToString(), flag ? fd.aru.cp() : fd.aru.co(), hasRequiredUpdate ? fd.aru.cp() : fd.aru.co());
 			}
 			if (latestVersion == null || version > latestVersion)
 			{
@@ -481,7 +481,7 @@ internal partial class UserAccountManager
 		}
 		catch (Exception ex)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.cr(), token, ex.Message);
+			Log.WriteLine(eLog.Developer, fd.aru.cr(), token, ex.Message);
 		}
 		return result;
 	}
@@ -493,7 +493,7 @@ internal partial class UserAccountManager
 			DateTime dateTime = UserAccountManager.g(this.bov[fd.aru.BS()]);
 			if (UserAccountManager.g(refreshToken) < dateTime)
 			{
-				Log.WriteLine(eLog.WARNING, fd.aru.cS());
+				Log.WriteLine(eLog.Default, fd.aru.cS());
 			}
 			this.bov[fd.aru.BS()] = refreshToken;
 		}
@@ -508,7 +508,7 @@ internal partial class UserAccountManager
 		eProcessLoginState result = eProcessLoginState.Incomplete;
 		if (UserAccountManager.bqa)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.cs(), HttpUtil.Censor(response));
+			Log.WriteLine(eLog.Developer, fd.aru.cs(), HttpUtil.Censor(response));
 		}
 		MemoryStream memoryStream = new MemoryStream();
 		StreamWriter streamWriter = new StreamWriter(memoryStream);
@@ -526,18 +526,18 @@ internal partial class UserAccountManager
 			case 67:
 			{
 				result = eProcessLoginState.TrialExpired;
-				Log.WriteLine(eLog.YYCLUB, fd.aru.cT());
+				Log.WriteLine(eLog.Developer, fd.aru.cT());
 				break;
 			}
 			case 68:
 			{
 				result = eProcessLoginState.LicenseExpired;
-				Log.WriteLine(eLog.YYCLUB, fd.aru.ct());
+				Log.WriteLine(eLog.Developer, fd.aru.ct());
 				break;
 			}
 			case 69:
 			{
-				Log.WriteLine(eLog.YYCLUB, fd.aru.cU());
+				Log.WriteLine(eLog.Developer, fd.aru.cU());
 				break;
 			}
 			case 48:
@@ -573,7 +573,7 @@ internal partial class UserAccountManager
 				};
 				string[] array = obj;
 				d2.bpi = array;
-				Log.WriteLine(eLog.YYCLUB, fd.aru.cX(), this.bpk.status, this.bpk.code);
+				Log.WriteLine(eLog.Developer, fd.aru.cX(), this.bpk.status, this.bpk.code);
 				break;
 			}
 			case 36:
@@ -591,14 +591,14 @@ internal partial class UserAccountManager
 			}
 			default:
 			{
-				Log.WriteLine(eLog.YYCLUB, fd.aru.cx(), this.bpk.status, this.bpk.code);
+				Log.WriteLine(eLog.Developer, fd.aru.cx(), this.bpk.status, this.bpk.code);
 				break;
 			}
 			}
 		}
 		catch (SerializationException ex)
 		{
-			Log.WriteLine(eLog.YYCLUB, fd.aru.cY(), ex.ToString());
+			Log.WriteLine(eLog.Developer, fd.aru.cY(), ex.ToString());
 		}
 		if (!flag)
 		{

@@ -27,7 +27,7 @@ namespace A
 		{
 			UserAccountManager.RuntimeTreeDialogState state = new UserAccountManager.RuntimeTreeDialogState();
 			state.owner = this;
-			Log.WriteLine(eLog.ERROR, fd.aru.Dm(), new object[] { caption, message });
+			Log.WriteLine(eLog.Critical, fd.aru.Dm(), new object[] { caption, message });
 			// Expired trial or licence states always get the dedicated expiry dialog instead of
 			// the requested error dialog.
 			if (this.bpy == eProcessLoginState.TrialExpired || this.bpy == eProcessLoginState.LicenseExpired)
@@ -188,7 +188,7 @@ namespace A
 			int status = 3;
 			if (!HttpUtil.CheckForInternetConnection() || !HttpUtil.IsAccountsServerAvailable)
 			{
-				Log.WriteLine(eLog.ERROR, fd.aru.DZ(), Array.Empty<object>());
+				Log.WriteLine(eLog.Critical, fd.aru.DZ(), Array.Empty<object>());
 			}
 			else
 			{
@@ -269,14 +269,14 @@ namespace A
 					// A WebException without an HTTP response, such as a DNS or connection
 					// failure, is logged with OK because no real status code exists.
 					HttpStatusCode httpStatusCode = (ex.Response is HttpWebResponse) ? (ex.Response as HttpWebResponse).StatusCode : HttpStatusCode.OK;
-					Log.WriteLine(eLog.ERROR, fd.aru.dC(), new object[] { httpStatusCode, ex.ToString() });
+					Log.WriteLine(eLog.Critical, fd.aru.dC(), new object[] { httpStatusCode, ex.ToString() });
 					this.bpg = fd.aru.cb();
 					this.bpi = new string[] { ex.Message };
 					status = 1;
 				}
 				catch (Exception ex)
 				{
-					Log.WriteLine(eLog.ERROR, fd.aru.dc(), new object[] { ex.ToString() });
+					Log.WriteLine(eLog.Critical, fd.aru.dc(), new object[] { ex.ToString() });
 					this.bpg = fd.aru.cb();
 					this.bpi = new string[] { ex.Message };
 					status = 1;
@@ -313,7 +313,7 @@ namespace A
 							}
 							else
 							{
-								Log.WriteLine(eLog.DEBUG, fd.aru.dD(), new object[]
+								Log.WriteLine(eLog.Developer, fd.aru.dD(), new object[]
 								{
 									expiryTime.ToString(),
 									utcNow.ToString()
@@ -322,7 +322,7 @@ namespace A
 						}
 						else
 						{
-							Log.WriteLine(eLog.DEBUG, fd.aru.dd(), Array.Empty<object>());
+							Log.WriteLine(eLog.Developer, fd.aru.dd(), Array.Empty<object>());
 						}
 					}
 					else
@@ -330,7 +330,7 @@ namespace A
 						if (UserAccountManager.bqb)
 						{
 							string details = this.F();
-							Log.WriteLine(eLog.ERROR, fd.aru.dE(), new object[]
+							Log.WriteLine(eLog.Critical, fd.aru.dE(), new object[]
 							{
 								this.bov[fd.aru.bo()],
 								this.A(this.f()),
@@ -342,7 +342,7 @@ namespace A
 				}
 				else
 				{
-					Log.WriteLine(eLog.ERROR, fd.aru.dF(), Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, fd.aru.dF(), Array.Empty<object>());
 					this.bph = fd.aru.df();
 				}
 				// Every offline failure branch ends here with status 1 and a message in bpg; the
@@ -414,7 +414,7 @@ namespace A
 					// first and then the error is logged.
 					status = 0;
 					this.K();
-					Log.WriteLine(eLog.ERROR, fd.aru.dH(), Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, fd.aru.dH(), Array.Empty<object>());
 				}
 			}
 			return status;
@@ -485,8 +485,8 @@ namespace A
 				string licenceText = this.a(UserAccountManager.brc + fd.aru.bd(), nonce).GetAwaiter().GetResult();
 				if (!string.IsNullOrEmpty(licenceText))
 				{
-					Log.Write(eLog.INTERNAL, fd.aru.Q(), new object[] { licenceText });
-					IFileRequest fileRequest = FileSystem.WriteText(SolbeTec.IDE.UserManager.A().LicenseFile, licenceText, eFileMode.WRITE);
+					Log.Write(eLog.Developer, fd.aru.Q(), new object[] { licenceText });
+					IFileRequest fileRequest = FileSystem.WriteText(SolbeTec.IDE.UserManager.A().LicenseFile, licenceText, eFileMode.Create);
 					if (fileRequest != null)
 					{
 						fileRequest.wait();
@@ -507,7 +507,7 @@ namespace A
 								fileRequest.Result.ToString(),
 								((int)fileRequest.Result).ToString()
 							};
-							Log.WriteLine(eLog.ERROR, fd.aru.di(), new object[]
+							Log.WriteLine(eLog.Critical, fd.aru.di(), new object[]
 							{
 								SolbeTec.IDE.UserManager.A().LicenseFile,
 								fileRequest.Result,
@@ -519,7 +519,7 @@ namespace A
 					{
 						SolbeTec.IDE.UserManager.bpg = fd.aru.bg();
 						SolbeTec.IDE.UserManager.bpi = new string[] { SolbeTec.IDE.UserManager.A().LicenseFile };
-						Log.WriteLine(eLog.ERROR, fd.aru.dJ(), new object[] { SolbeTec.IDE.UserManager.A().LicenseFile });
+						Log.WriteLine(eLog.Critical, fd.aru.dJ(), new object[] { SolbeTec.IDE.UserManager.A().LicenseFile });
 					}
 				}
 			}
@@ -586,7 +586,7 @@ namespace A
 
 		private void Z()
 		{
-			FileSystem.WriteText(FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine(fd.aru.dj(), fd.aru.dK()))), this.bqn, eFileMode.WRITE).wait();
+			FileSystem.WriteText(FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine(fd.aru.dj(), fd.aru.dK()))), this.bqn, eFileMode.Create).wait();
 		}
 
 		internal static bool bqq = false;

@@ -101,7 +101,7 @@ namespace A
 					if (!redirected)
 					{
 						bqq = false;
-						Log.Write(eLog.All, fd.aru.dv(), Array.Empty<object>());
+						Log.Write(eLog.Verbose, fd.aru.dv(), Array.Empty<object>());
 						string page = fd.aru.dW();
 						byte[] bytes = Encoding.UTF8.GetBytes(page);
 						response.ContentLength64 = bytes.Length;
@@ -111,7 +111,7 @@ namespace A
 				}
 				else if (parameters.ContainsKey(fd.aru.dw()) && parameters.ContainsKey(fd.aru.dX()))
 				{
-					Log.Write(eLog.All, fd.aru.dx(), new object[] { parameters[fd.aru.dw()], parameters[fd.aru.dX()] });
+					Log.Write(eLog.Verbose, fd.aru.dx(), new object[] { parameters[fd.aru.dw()], parameters[fd.aru.dX()] });
 				}
 				else
 				{
@@ -124,12 +124,12 @@ namespace A
 						builder.AppendFormat(fd.aru.dy(), pair.Key, pair.Value);
 					}
 					builder.Append(fd.aru.dZ());
-					Log.Write(eLog.All, fd.aru.dz(), new object[] { builder.ToString() });
+					Log.Write(eLog.Verbose, fd.aru.dz(), new object[] { builder.ToString() });
 				}
 				((AutoResetEvent)completed).Set();
-				Log.WriteLine(eLog.Login, fd.aru.EA(), Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, fd.aru.EA(), Array.Empty<object>());
 				DesktopManager.BringToFront(WindowManager.CurrentDesktopID);
-				Log.WriteLine(eLog.Login, fd.aru.Ea(), Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, fd.aru.Ea(), Array.Empty<object>());
 				// One listener serves exactly one callback: it is stopped and closed after the
 				// first request that reaches here.
 				listener.Stop();
@@ -569,19 +569,19 @@ namespace A
 						text = text.Remove(0, preamble.Length);
 					}
 					Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
-					Log.WriteLine(eLog.Update, fd.aru.EF(), new object[] { currentVersion.ToString() });
+					Log.WriteLine(eLog.Developer, fd.aru.EF(), new object[] { currentVersion.ToString() });
 					Version latestVersion = null;
 					XmlNode releaseNode = null;
 					bool flag = false;
 					owner.A(url, text, currentVersion, ref latestVersion, ref releaseNode, ref flag);
 					if (latestVersion != null)
 					{
-						Log.WriteLine(eLog.Update, fd.aru.Ef(), new object[] { latestVersion.ToString() });
+						Log.WriteLine(eLog.Developer, fd.aru.Ef(), new object[] { latestVersion.ToString() });
 						// Only a strictly newer version is stored; an equal or older one keeps the
 						// previous release node.
 						if (latestVersion > currentVersion)
 						{
-							Log.WriteLine(eLog.Update, fd.aru.EG(), Array.Empty<object>());
+							Log.WriteLine(eLog.Developer, fd.aru.EG(), Array.Empty<object>());
 							owner.bps = releaseNode;
 							owner.bps[fd.aru.cO()].InnerText = flag ? fd.aru.cp() : fd.aru.co();
 							// With showOnlyWhenNewer the dialog opens only for a newer version;
@@ -595,7 +595,7 @@ namespace A
 				}
 				else
 				{
-					Log.WriteLine(eLog.Error, fd.aru.Eg() + url, Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, fd.aru.Eg() + url, Array.Empty<object>());
 				}
 				if (!showOnlyWhenNewer)
 				{
@@ -641,8 +641,8 @@ namespace A
 						{
 							owner.bqu.GotoTertiary();
 						}
-						Log.WriteLine(eLog.Error, fd.aru.Eh(), Array.Empty<object>());
-						Log.WriteLine(eLog.Error, message, Array.Empty<object>());
+						Log.WriteLine(eLog.Critical, fd.aru.Eh(), Array.Empty<object>());
+						Log.WriteLine(eLog.Critical, message, Array.Empty<object>());
 					}
 				}
 				else
@@ -652,8 +652,8 @@ namespace A
 					{
 						owner.bqu.GotoTertiary();
 					}
-					Log.WriteLine(eLog.Error, fd.aru.EI(), Array.Empty<object>());
-					Log.WriteLine(eLog.Error, message, Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, fd.aru.EI(), Array.Empty<object>());
+					Log.WriteLine(eLog.Critical, message, Array.Empty<object>());
 				}
 				WindowManager.OnPostLayout.DoOnce(kh.brp.B);
 				// A silent download opens the update dialog itself if none is showing.

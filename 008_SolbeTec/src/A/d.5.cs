@@ -126,7 +126,7 @@ namespace A
 					// the cached check above set it to OK.
 					if ( !m_steam_offline )
 					{
-						Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+						Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 						login_state = SolbeTec.User.eProcessLoginState.Fail;
 
 						m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -136,7 +136,7 @@ namespace A
 				else
 				{
 					// Problem with the request
-					Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+					Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 					login_state = SolbeTec.User.eProcessLoginState.Fail;
 
 					m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -145,7 +145,7 @@ namespace A
 			}
 			catch( ProtocolViolationException ex )
 			{
-				Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+				Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 				login_state = SolbeTec.User.eProcessLoginState.Fail;
 				m_tag = "HTTP_CONNECTION_PROBLEM";
 				m_user_message = new String[] { ex.Message };
@@ -189,7 +189,7 @@ namespace A
 						m_state.GotoFail();
 						break;
 					default:
-						Log.WriteLine( eLog.Error, "Login state not handled {0}", result );
+						Log.WriteLine( eLog.Critical, "Login state not handled {0}", result );
 						break;
 				}
 			}
@@ -210,13 +210,13 @@ namespace A
 						string login_params = GetLoginParams();
 						if( ms_log_login_details )
 						{
-							Log.WriteLine( eLog.Error, "Creating redirect link: {0}", m_response_data[ Login.KEY_MASTER_USER ], Encrypt( GetAttemptHash() ), login_params );
+							Log.WriteLine( eLog.Critical, "Creating redirect link: {0}", m_response_data[ Login.KEY_MASTER_USER ], Encrypt( GetAttemptHash() ), login_params );
 						}
 						m_action_tag = "OAUTH_LOGIN";
 					}
 					else
 					{
-						Log.WriteLine( eLog.Error, "Login failed." );
+						Log.WriteLine( eLog.Critical, "Login failed." );
 						m_action_tag = "RETRY_LOGIN";
 					}
 					m_state.GotoFail();
@@ -247,7 +247,7 @@ namespace A
 				{
 					//create the login web request
 					string url = MacroExpansion.Expand( "https://accounts.example/api/user/subscription/" );
-					Log.WriteLine( eLog.Message, "Sending two factor login: " + url );
+					Log.WriteLine( eLog.Default, "Sending two factor login: " + url );
 					req = HttpUtil.CreateWebRequest( url );
 					req.Credentials = CredentialCache.DefaultCredentials;
 					req.Method = "POST";
@@ -298,14 +298,14 @@ namespace A
 						m_error_message = message;
 					}
 					// No attempt param, probably the update of the subscription failed.
-					Log.WriteLine( eLog.Error, "Failed to update subscription. {0}", response );
+					Log.WriteLine( eLog.Critical, "Failed to update subscription. {0}", response );
 					m_state.GotoFail();
 					return;
 				}
 
 				// The whole reply body is saved as the licence file, and any existing file is
 				// overwritten.
-				IFileRequest file_request = FileSystem.WriteText( GetCurrentUser().LicenseFile, response, eFileMode.Overwrite );
+				IFileRequest file_request = FileSystem.WriteText( GetCurrentUser().LicenseFile, response, eFileMode.Create );
 				if( file_request != null )
 				{
 					// The write is waited on so the result can be checked before the stored
@@ -328,7 +328,7 @@ namespace A
 					{
 						m_tag = "LICENSE_FILE_WRITE_FAILED";
 						m_user_message = new String[] { GetCurrentUser().LicenseFile, file_request.Result.ToString(), ( (int)file_request.Result ).ToString() };
-						Log.WriteLine( eLog.Error, "Failed to write licence file {0}: {1} ({2})", GetCurrentUser().LicenseFile, file_request.Result, (int)file_request.Result );
+						Log.WriteLine( eLog.Critical, "Failed to write licence file {0}: {1} ({2})", GetCurrentUser().LicenseFile, file_request.Result, (int)file_request.Result );
 						m_state.GotoFail();
 					}
 				}
@@ -336,14 +336,14 @@ namespace A
 				{
 					m_tag = "LICENSE_FILE_CREATE_FAILED";
 					m_user_message = new String[] { GetCurrentUser().LicenseFile };
-					Log.WriteLine( eLog.Error, "Failed to create licence file {0}", GetCurrentUser().LicenseFile );
+					Log.WriteLine( eLog.Critical, "Failed to create licence file {0}", GetCurrentUser().LicenseFile );
 					m_state.GotoFail();
 				}
 			}
 			catch( WebException ex )
 			{
 				// Problem with the request
-				Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+				Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 				m_state.GotoFail();
 
 				m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -351,7 +351,7 @@ namespace A
 			}
 			catch( ProtocolViolationException ex )
 			{
-				Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+				Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 				m_state.GotoFail();
 
 				m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -491,7 +491,7 @@ namespace A
 							m_state.GotoFail();
 							break;
 						default:
-							Log.WriteLine( eLog.Error, "Login state not handled {0}", login_state );
+							Log.WriteLine( eLog.Critical, "Login state not handled {0}", login_state );
 							break;
 					}
 					// This break leaves the retry loop after the reply has been processed,
@@ -515,7 +515,7 @@ namespace A
 
 					if ( !m_steam_offline )
 					{
-						Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+						Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 						m_state.GotoFail();
 
 						m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -525,7 +525,7 @@ namespace A
 				else
 				{
 					// Problem with the request
-					Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+					Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 					m_state.GotoFail();
 
 					m_tag = "HTTP_CONNECTION_PROBLEM";
@@ -534,7 +534,7 @@ namespace A
 			}
 			catch( ProtocolViolationException ex )
 			{
-				Log.WriteLine( eLog.Error, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
+				Log.WriteLine( eLog.Critical, "WebException as a result of request to EvdaRen Games server. {0}", ex.ToString() );
 				m_state.GotoFail();
 
 				m_tag = "HTTP_CONNECTION_PROBLEM";

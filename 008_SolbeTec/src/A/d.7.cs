@@ -83,14 +83,14 @@ namespace A
           errorContext.error = (ServerErrorResponse) null;
           if (!string.IsNullOrEmpty(str1))
           {
-            Log.WriteLine(eLog.WEBREQUEST, fd.aru.ev(), (object) str1);
+            Log.WriteLine(eLog.Developer, fd.aru.ev(), (object) str1);
             try
             {
               errorContext.error = JsonConvert.DeserializeObject<ServerErrorResponse>(str1);
             }
             catch (Exception ex2)
             {
-              Log.WriteLine(eLog.WEBREQUEST, fd.aru.eW(), (object) ex2.ToString());
+              Log.WriteLine(eLog.Developer, fd.aru.eW(), (object) ex2.ToString());
             }
           }
           switch (statusCode)
@@ -121,7 +121,7 @@ namespace A
             case HttpStatusCode.TooManyRequests:
             case HttpStatusCode.RequestHeaderFieldsTooLarge:
             case HttpStatusCode.UnavailableForLegalReasons:
-              Log.WriteLine(eLog.WEBREQUEST, fd.aru.ew(), (object) (ex.Response as HttpWebResponse).StatusCode);
+              Log.WriteLine(eLog.Developer, fd.aru.ew(), (object) (ex.Response as HttpWebResponse).StatusCode);
               this.K();
               result = 0;
               break;
@@ -138,7 +138,7 @@ namespace A
                     {
                       string.Format(fd.aru.cv() + link + fd.aru.cW() + link + fd.aru.cw())
                     };
-                    Log.WriteLine(eLog.WEBREQUEST, fd.aru.cX(), (object) errorContext.error.status, (object) errorContext.error.code);
+                    Log.WriteLine(eLog.Developer, fd.aru.cX(), (object) errorContext.error.status, (object) errorContext.error.code);
                     result = 3;
                     break;
                   case 69:
@@ -174,9 +174,9 @@ namespace A
               break;
           }
           if (flag)
-            Log.WriteLine(eLog.WARNING, fd.aru.eX(), (object) ex.ToString());
+            Log.WriteLine(eLog.Default, fd.aru.eX(), (object) ex.ToString());
           else
-            Log.WriteLine(eLog.WARNING, fd.aru.ex(), (object) ex.ToString());
+            Log.WriteLine(eLog.Default, fd.aru.ex(), (object) ex.ToString());
           if (statusCode == HttpStatusCode.Forbidden && errorContext.error != null && errorContext.error.code == 99)
             OnPostInput.DoOnce(new PostInputEvent(errorContext.Show));
         }
@@ -219,7 +219,7 @@ namespace A
           case HttpStatusCode.OK:
           case HttpStatusCode.Created:
             result = 0;
-            eFileMode mode = eFileMode.WRITE_REPLACE;
+            eFileMode mode = eFileMode.Create;
             IFileRequest task = FileSystem.WriteText(this.A().LicenseFile, empty, mode);
             if (task != null)
             {
@@ -239,7 +239,7 @@ namespace A
                   task.Result.ToString(),
                   ((int) task.Result).ToString()
                 };
-                Log.WriteLine(eLog.WEBREQUEST, fd.aru.eZ(), (object) this.A().LicenseFile, (object) task.Result, (object) (int) task.Result);
+                Log.WriteLine(eLog.Developer, fd.aru.eZ(), (object) this.A().LicenseFile, (object) task.Result, (object) (int) task.Result);
                 result = 1;
               }
             }
@@ -250,7 +250,7 @@ namespace A
               {
                 this.A().LicenseFile
               };
-              Log.WriteLine(eLog.WEBREQUEST, fd.aru.ez(), (object) this.A().LicenseFile);
+              Log.WriteLine(eLog.Developer, fd.aru.ez(), (object) this.A().LicenseFile);
               result = 1;
             }
             break;
@@ -277,9 +277,9 @@ namespace A
           flag = (ex.Response as HttpWebResponse).StatusCode == HttpStatusCode.NotFound;
         }
         if (flag)
-          Log.WriteLine(eLog.WARNING, fd.aru.FA());
+          Log.WriteLine(eLog.Default, fd.aru.FA());
         else
-          Log.WriteLine(eLog.WARNING, fd.aru.Fa(), (object) ex.ToString());
+          Log.WriteLine(eLog.Default, fd.aru.Fa(), (object) ex.ToString());
         result = 1;
       }
       return result;

@@ -187,7 +187,7 @@ namespace A
 					{
 						ConfirmDialog.ShowDialog(fd.aru.be(), null, fd.aru.bF(), fd.aru.bf(), null, true, -1,
 							new string[]{UserManager.A().LicenseFile, _file_request.Result.ToString(), ((int)_file_request.Result).ToString()});
-						Log.WriteLine(eLog.ERROR, fd.aru.bG(), UserManager.A().LicenseFile, _file_request.Result, (int)_file_request.Result);
+						Log.WriteLine(eLog.Critical, fd.aru.bG(), UserManager.A().LicenseFile, _file_request.Result, (int)_file_request.Result);
 						bqq = false;
 						return;
 					}
@@ -196,7 +196,7 @@ namespace A
 				{
 					ConfirmDialog.ShowDialog(fd.aru.be(), null, fd.aru.bg(), fd.aru.bf(), null, true, -1,
 						new string[]{UserManager.A().LicenseFile});
-					Log.WriteLine(eLog.ERROR, fd.aru.bH(), UserManager.A().LicenseFile);
+					Log.WriteLine(eLog.Critical, fd.aru.bH(), UserManager.A().LicenseFile);
 					bqq = false;
 					return;
 				}
@@ -296,7 +296,7 @@ namespace A
 			}
 			catch (Exception ex)
 			{
-				Log.Write(eLog.INFO, fd.aru.Q(), ex.ToString());
+				Log.Write(eLog.Default, fd.aru.Q(), ex.ToString());
 				return null;
 			}
 
@@ -313,7 +313,7 @@ namespace A
 			IDE.OpenBrowser(authUrl, true);
 
 			// Log
-			Log.WriteLine(eLog.DEBUG, fd.aru.bj());
+			Log.WriteLine(eLog.Developer, fd.aru.bj());
 			
 			// Wait for the request to come back
 			bool exitIDE = false;
@@ -328,7 +328,7 @@ namespace A
 				// Catch us clicking x, preventing the IDE locking up
 				if (IDE.Exiting || IDE.ProjectClosing)
 				{
-					Log.WriteLine(eLog.DEBUG, fd.aru.bK());
+					Log.WriteLine(eLog.Developer, fd.aru.bK());
 					exitIDE = true;
 					break;
 				}
@@ -336,7 +336,7 @@ namespace A
 				timeout -= 1000;
 				if (timeout <= 0)
 				{
-					Log.WriteLine(eLog.DEBUG, fd.aru.bk());
+					Log.WriteLine(eLog.Developer, fd.aru.bk());
 					break;
 				}
 				
@@ -348,7 +348,7 @@ namespace A
 				}
 			}
 
-			Log.WriteLine(eLog.DEBUG, fd.aru.bL());
+			Log.WriteLine(eLog.Developer, fd.aru.bL());
 			
 			// On cancel or timeout the listener is stopped here and the returned content stays as
 			// it was reset above, normally null.
@@ -360,11 +360,11 @@ namespace A
 			}
 			else
 			{
-				Log.WriteLine(eLog.DEBUG, fd.aru.bl());
+				Log.WriteLine(eLog.Developer, fd.aru.bl());
 				// Waits with no timeout for the callback to finish reading the reply.
 				_callbackContext_WaitHandle.WaitOne();
 				_callbackContent = browserLogin.tokenResponse;
-				Log.WriteLine(eLog.DEBUG, fd.aru.bM());
+				Log.WriteLine(eLog.Developer, fd.aru.bM());
 			}
 
 			return _callbackContent;
@@ -403,7 +403,7 @@ namespace A
 
 		internal void Logout(bool isRuntimeSwitch = false)
 		{
-			Log.WriteLine(eLog.INFO,fd.aru.bO(), isRuntimeSwitch);
+			Log.WriteLine(eLog.Default,fd.aru.bO(), isRuntimeSwitch);
 			// Finishes any pending work before logging out.
 			if (b() == false)
 				m().Wait();
@@ -475,7 +475,7 @@ namespace A
 		
 		private static void LogError(string message)
 		{
-			Log.WriteLine(eLog.ERROR, message);
+			Log.WriteLine(eLog.Critical, message);
 		}
 
 		/// Whether to log all HTTP Traffic.
@@ -754,7 +754,7 @@ namespace A
 			bqf = null;
 			if (HttpUtil.CheckForInternetConnection())
 			{
-				Log.WriteLine(eLog.INFO,fd.aru.bZ());
+				Log.WriteLine(eLog.Default,fd.aru.bZ());
 				bqg = true;
 				SteamInterface.GetSessionTicket(k);
 				return true;

@@ -39,7 +39,7 @@ namespace SolbeTec.Compiler
         public static Dictionary<string, List<string>> ValidAssetScopes { get; } = new Dictionary<string, List<string>>();
         public static void Initialise()
         {
-            Log.WriteLine(eLog.OpCode, "CompilerManager - Initialise");
+            Log.WriteLine(eLog.Developer, "CompilerManager - Initialise");
             PackageManagerEvents.OnPackageManagerInitialised.DoEveryTime((installDir) =>
             {
                 SearchCompilers(installDir, SearchOption.AllDirectories);
@@ -76,7 +76,7 @@ namespace SolbeTec.Compiler
             }), null).wait();
             foreach ((string rootDir, CompilerConfig config) in configs)
             {
-                Log.WriteLine(eLog.OpCode, config.ToString());
+                Log.WriteLine(eLog.Developer, config.ToString());
                 Compiler compiler = new Compiler(config, rootDir);
                 string id = compiler.Config.Id;
                 // The first config for an id wins, so a later install with the same id does not

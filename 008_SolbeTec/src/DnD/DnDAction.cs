@@ -231,7 +231,7 @@ namespace SolbeTec.DnD
         {
             if(OwnerNode == null)
             {
-                Log.WriteLine(eLog.All, "DnD Failure: Cannot export action, owner is null!");
+                Log.WriteLine(eLog.Verbose, "DnD Failure: Cannot export action, owner is null!");
                 // Break to debugger to help aid diagnosing GMS-33145
                 YYDebug.BreakDebugger();
                 return;
@@ -373,7 +373,7 @@ namespace SolbeTec.DnD
             {
                 // Break to debugger to help aid diagnosing GMS-33145
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.All, "DnD code is NULL");
+                Log.WriteLine(eLog.Verbose, "DnD code is NULL");
                 StudioConsole.WriteLine("Cannot save DnD action '{0}', an error occurred.", QualifiedName);
             }
         }

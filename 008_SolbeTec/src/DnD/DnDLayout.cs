@@ -64,7 +64,7 @@ namespace SolbeTec.DnD
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.err, "DnD: cannot read layout {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "DnD: cannot read layout {0}: {1}", file, e.Message);
 				return new List<DnDLayoutItem>();
 			}
 		}
@@ -80,7 +80,7 @@ namespace SolbeTec.DnD
 			{
 				if (item.Gadget == null || !DnDManager.GadgetTable.TryGetValue(item.Gadget, out Type type))
 				{
-					Log.WriteLine(eLog.LOG_DEV, "DnD: layout gadget not installed: " + item.Gadget);
+					Log.WriteLine(eLog.Developer, "DnD: layout gadget not installed: " + item.Gadget);
 					continue;
 				}
 				var gadget = Activator.CreateInstance(type) as GUIBase;
@@ -116,7 +116,7 @@ namespace SolbeTec.DnD
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.LOG_DEV, "DnD: cannot set " + _name + ": " + e.Message);
+				Log.WriteLine(eLog.Developer, "DnD: cannot set " + _name + ": " + e.Message);
 			}
 		}
 	}

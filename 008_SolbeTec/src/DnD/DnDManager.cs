@@ -308,7 +308,7 @@ namespace SolbeTec.DnD
             }, (_a, _c, _d) =>
             {
                 _complete(new List<DnDNode>());
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, "Failed to load library " + _document.DocumentFile);
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "Failed to load library " + _document.DocumentFile);
             });
 
             // Blocking waits for the read callbacks, so the load finishes before this method
@@ -419,7 +419,7 @@ namespace SolbeTec.DnD
             string hashFollowingOurAction = null;
             foreach (GMLLexer.YYDocEntry entry in _gmlInfo.m_docEntries)
             {
-                if (entry.Type == GMLLexer.EDocTypes.Action)
+                if (entry.Type == GMLLexer.EDocTypes.DnDAction)
                 {
                     actionBlockNowWeAreFoundIt = entry.Value == "EvdaRen Games.Common.Function";
                     hashFollowingOurAction = null;
@@ -427,13 +427,13 @@ namespace SolbeTec.DnD
                 }
                 else if (actionBlockNowWeAreFoundIt)
                 {
-                    if (entry.Type == GMLLexer.EDocTypes.Hash)
+                    if (entry.Type == GMLLexer.EDocTypes.DnDHash)
                     {
                         hashFollowingOurAction = entry.Value;
                         if (funcNameAlreadyBeenDetected)
                             return hashFollowingOurAction;
                     }
-                    else if (entry.Type == GMLLexer.EDocTypes.Argument)
+                    else if (entry.Type == GMLLexer.EDocTypes.DnDArgument)
                     {
                         string argumentValue = RemoveQuotation(entry.Value);
                         // Arguments have the form name" "value once outer quotes are removed;
@@ -555,14 +555,14 @@ namespace SolbeTec.DnD
             {
                 if (entry == null)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.WARNING, "Drag and Drop parser entry null");
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Drag and Drop parser entry null");
                     YYDebug.BreakDebugger();
                     continue;
                 }
                 
                 switch (entry.Type)
                 {
-                    case GMLLexer.EDocTypes.Action:
+                    case GMLLexer.EDocTypes.DnDAction:
                     {
                         // add current to ret and create new current
                         if (null != current && !bisSubAction)
@@ -586,7 +586,7 @@ namespace SolbeTec.DnD
                         currentSave = new Dictionary<string, string>();
                     }
                         break;
-                    case GMLLexer.EDocTypes.ArgCount:
+                    case GMLLexer.EDocTypes.DnDInput:
                     {
                         int inputCount;
                         if (null != current && int.TryParse(entry.Value, out inputCount))
@@ -595,7 +595,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.LibraryVersion:
+                    case GMLLexer.EDocTypes.DnDVersion:
                     {
                         double version = 0;
                         if (null != current && double.TryParse(entry.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out version))
@@ -604,7 +604,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Hash:
+                    case GMLLexer.EDocTypes.DnDHash:
                     {
                         if (null != current)
                         {
@@ -613,7 +613,7 @@ namespace SolbeTec.DnD
                             // keeps the first action as the parent target.
                             if (actionHashTable.ContainsKey(current.Hash))
                             {
-                                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.WARNING, "Encountered DnD action with same hash");
+                                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Encountered DnD action with same hash");
                                 YYDebug.BreakDebugger();
                             }
                             else
@@ -621,7 +621,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Breakpoint:
+                    case GMLLexer.EDocTypes.DnDBreakpoint:
                     {
                         if (null != current)
                         {
@@ -629,7 +629,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Disabled:
+                    case GMLLexer.EDocTypes.DnDDisabled:
                     {
                         if (null != current)
                         {
@@ -637,7 +637,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Argument:
+                    case GMLLexer.EDocTypes.DnDArgument:
                     {
                         if (current != null)
                         {
@@ -649,7 +649,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Save:
+                    case GMLLexer.EDocTypes.DnDSaveInfo:
                     {
                         if (null != current)
                         {
@@ -663,7 +663,7 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Sub:
+                    case GMLLexer.EDocTypes.DnDParent:
                     {
                         if (null != current)
                         {
@@ -679,8 +679,8 @@ namespace SolbeTec.DnD
                         }
                     }
                         break;
-                    case GMLLexer.EDocTypes.Applyto:
-                    case GMLLexer.EDocTypes.ApplytoPrev:
+                    case GMLLexer.EDocTypes.DnDApplyTo:
+                    case GMLLexer.EDocTypes.DnDGroup:
                     {
                         if (null != current)
                         {
@@ -708,7 +708,7 @@ namespace SolbeTec.DnD
                     }
                         break;
 
-                    case GMLLexer.EDocTypes.Comment:
+                    case GMLLexer.EDocTypes.DnDComment:
                         if (current != null)
                             current.Comment = entry.Value.Replace("$(13_10)", "\n");
                         break;
@@ -940,11 +940,11 @@ namespace SolbeTec.DnD
         {
             if (_assembly == null)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, "DnD: Cannot install gadgets from null assembly.");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "DnD: Cannot install gadgets from null assembly.");
                 return;
             }
             
-            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, "DnD: Installing gadgets from " + _assembly.GetName().Name);
+            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "DnD: Installing gadgets from " + _assembly.GetName().Name);
 
             // The open generic base is skipped because it cannot be created; every other gadget
             // class must have a parameterless constructor.
@@ -975,7 +975,7 @@ namespace SolbeTec.DnD
                         // type registered wins.
                         if (GadgetTable.ContainsKey(gadgetName))
                         {
-                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, "DnD: Gadget name conflict on " + gadgetName + ", change gadget name.");
+                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "DnD: Gadget name conflict on " + gadgetName + ", change gadget name.");
                             continue;
                         }
                         else
@@ -993,7 +993,7 @@ namespace SolbeTec.DnD
                 }
                 catch (Exception e)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, "DnD: Installing gadget failed: {0}\n{1}", typeInfo.Name, e.ToString());
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "DnD: Installing gadget failed: {0}\n{1}", typeInfo.Name, e.ToString());
                 }
             }
         }

@@ -31,7 +31,7 @@ namespace SolbeTec.DnD
             }
             catch ( Exception e )
             {
-                Log.WriteLine ( eLog.LOG_USER, "DnDNode.CreateNew failed for action {0}. Reason: {1}", _actionName, e.ToString ( ) );
+                Log.WriteLine ( eLog.Default, "DnDNode.CreateNew failed for action {0}. Reason: {1}", _actionName, e.ToString ( ) );
                 StudioConsole.WriteLine ( "Can't create drag and drop node for action: " + _actionName );
             }
 
@@ -541,7 +541,7 @@ namespace SolbeTec.DnD
                 {
                     // This is a serious error; it means the layout has two gadgets with
                     // the same TagName2 (see TagName - format "x_y" and TagName2 - format "a_b_x_y")
-                    Log.WriteLine ( eLog.LOG_DEV, "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
+                    Log.WriteLine ( eLog.Developer, "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
                         Action.Definition.Name );
                     StudioConsole.WriteLine ( "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
                         Action.Definition.Name );
@@ -589,7 +589,7 @@ namespace SolbeTec.DnD
                 }
                 else
                 {
-                    Log.WriteLine ( eLog.LOG_DEV, "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
+                    Log.WriteLine ( eLog.Developer, "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
                         Action.Definition.Name );
                     StudioConsole.WriteLine ( "Duplicate argument tag name " + gadget.TagName2 + " in DnD node " +
                         Action.Definition.Name );
@@ -640,7 +640,7 @@ namespace SolbeTec.DnD
             IList<IGadget> gadgets = LayoutManager.CreateLayout ( _layoutName );
             if ( gadgets == null || !gadgets.Any ( ) )
             {
-                Log.WriteLine ( eLog.LOG_DEV, "DnD: No layout for action " + Action.QualifiedName );
+                Log.WriteLine ( eLog.Developer, "DnD: No layout for action " + Action.QualifiedName );
                 return;
             }
 
@@ -652,7 +652,7 @@ namespace SolbeTec.DnD
             // A null root leaves the previous layout and gadget list in place.
             if ( _root == null )
             {
-                Log.WriteLine ( eLog.LOG_DEV, "DnD: No layout for action " + Action.QualifiedName + " (2)" );
+                Log.WriteLine ( eLog.Developer, "DnD: No layout for action " + Action.QualifiedName + " (2)" );
                 return;
             }
 
@@ -697,11 +697,11 @@ namespace SolbeTec.DnD
             {
                 if ( Action != null )
                 {
-                    Log.WriteLine ( eLog.LOG_DEV, "Action " + Action.QualifiedName + " has no story." );
+                    Log.WriteLine ( eLog.Developer, "Action " + Action.QualifiedName + " has no story." );
                 }
                 else
                 {
-                    Log.WriteLine ( eLog.LOG_DEV, "Unknown action has no story. Action was null." );
+                    Log.WriteLine ( eLog.Developer, "Unknown action has no story. Action was null." );
                 }
 
                 return string.Empty;

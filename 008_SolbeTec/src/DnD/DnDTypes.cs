@@ -9,10 +9,6 @@ namespace SolbeTec.DnD
 	{
 		Default,
 		Shading,
-		GML = Default,
-		EXECUTABLE = Default,
-		BLOCKLY = Default,
-		HLSL = Shading,
 	}
 
 	/// <summary>

@@ -150,7 +150,7 @@ namespace SolbeTec.FileAPI
 
 		void Fail(string _message)
 		{
-			Log.WriteLine(eLog.err, "{0}: {1}", m_description, _message);
+			Log.WriteLine(eLog.Critical, "{0}: {1}", m_description, _message);
 			if (OnError.HasListeners)
 				OnError.Throw(m_description, m_userData);
 			RunNext();

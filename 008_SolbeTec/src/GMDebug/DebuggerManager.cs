@@ -100,7 +100,7 @@ namespace SolbeTec.GMDebug {
 
 		private static string m_cachePath = Core.Utils.RalvoVel.Combine("${user_cache_directory}", "${project_cache_directory_name}", "debugger.json");
 		private static DebuggerCache m_projectCache = null;
-		private static eProfileFilterType m_profileFilter = eProfileFilterType.eGML;
+		private static eProfileFilterType m_profileFilter = eProfileFilterType.eGameMaker;
 		private static eProfileViewType m_profileView = eProfileViewType.eTree;
 
 		private static int m_callstackHash = -1;
@@ -504,7 +504,7 @@ namespace SolbeTec.GMDebug {
 				{
 					if (container.VarType == eVariableKind.Object)
 					{
-						expressions = container.GetChildren(VarModel.eViewType.None, false);
+						expressions = container.GetChildren(VarModel.eViewType.VIEW_AS_NONE, false);
 						return expressions;
 					}
 
@@ -538,7 +538,7 @@ namespace SolbeTec.GMDebug {
 
 				if (instance == null)
 					return null;
-				expressions = instance.GetChildren(VarModel.eViewType.Instance, true);
+				expressions = instance.GetChildren(VarModel.eViewType.VIEW_AS_INSTANCE, true);
 			}
 
 			return expressions;
@@ -824,7 +824,7 @@ namespace SolbeTec.GMDebug {
 		private static void ParseOutputChannel(eOutputType _type, eOutputStream _stream, Guid _key, object _text)
 		{
 			// Only the running game's output is scanned. Editor and build output are ignored.
-			if (!_stream.HasFlag(eOutputStream.TARGET))
+			if (!_stream.HasFlag(eOutputStream.Output))
 				return;
 
 			var line = (string)_text;
@@ -1060,12 +1060,12 @@ namespace SolbeTec.GMDebug {
 							// or sent text that did not parse, so there is nothing to connect to.
 							if (serverPort < 0)
 							{
-								Log.WriteLine(eLog.DEBUGGER, "DebuggerManager:target failed to create debug server, disconnecting");
+								Log.WriteLine(eLog.Developer, "DebuggerManager:target failed to create debug server, disconnecting");
 								DebuggerComms.Disconnect();
 							} 
 							else if (serverPort != m_targetPort)
 							{
-								Log.WriteLine(eLog.DEBUGGER, "DebuggerManager:updated port:{0}", serverPort);
+								Log.WriteLine(eLog.Developer, "DebuggerManager:updated port:{0}", serverPort);
 								DebuggerComms.Connect(m_targetIP, (int)serverPort);
 							}
 						}

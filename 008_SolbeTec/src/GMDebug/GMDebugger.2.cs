@@ -107,7 +107,7 @@ namespace SolbeTec.GMDebug.Utils
 				{
 					FileSystem.CreateDirectory(folder, null, null).wait();
 				}
-				FileSystem.WriteText(_filename, strData, null, null, eFileMode.write);
+				FileSystem.WriteText(_filename, strData, null, null, eFileMode.Create);
 			}, null);
 		}
 	}

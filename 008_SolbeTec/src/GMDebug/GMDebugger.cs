@@ -47,7 +47,7 @@ namespace SolbeTec.GMDebug
         [Conditional("GMDEBUGGER_VERBOSE_LOG")]
         public static void LogDebug(string _text, params object[] _list)
         {
-             Log.WriteLine(eLog.eGMDebug, _text, _list);
+             Log.WriteLine(eLog.Developer, _text, _list);
         }
 
         public void Init(string _yyDebugFile, string _fileOutputDir = null, bool _bRemote = false)
@@ -470,7 +470,7 @@ namespace SolbeTec.GMDebug
                     if (m_reconnectTimer >= kReconnectTimeout)
                     {
                         m_bDisconnect = true;
-                        Log.WriteLine(eLog.eGMDebug, "Reconnect timeout");
+                        Log.WriteLine(eLog.Developer, "Reconnect timeout");
                     }
                 }
 
@@ -712,7 +712,7 @@ namespace SolbeTec.GMDebug
             
             // None asks for the default set of data. Surface ids are left out under the file
             // protocol, which matches RequestTexture and RequestSurface doing nothing there.
-            if (_flags == eRequestFlags.None)
+            if (_flags == eRequestFlags.All)
             {
                 flags |= eRequestFlags.eCallStack;
                 flags |= eRequestFlags.eLocals;
@@ -1063,7 +1063,7 @@ namespace SolbeTec.GMDebug
             // The output is always stored, but only non-empty text goes to the console.
             if (!string.IsNullOrEmpty(_output))
             {
-                StudioConsole.WriteLine(eOutputStream.Debug, _output);
+                StudioConsole.WriteLine(eOutputStream.Output, _output);
             }
         }
     }

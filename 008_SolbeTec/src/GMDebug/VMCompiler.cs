@@ -232,7 +232,7 @@ namespace SolbeTec.GMDebug
             }
             catch 
             {
-                Log.WriteLine(eLog.Warning, "Wrong asset compiler version for this IDE");
+                Log.WriteLine(eLog.Default, "Wrong asset compiler version for this IDE");
                 return null;
             }
             

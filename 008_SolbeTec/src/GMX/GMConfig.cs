@@ -2199,7 +2199,7 @@ namespace SolbeTec.GMX
                     if (icon != null)
                     {
                         FileSystem.CreateDirectory( RalvoVel.GetDirectoryName( _dest ) ).wait();
-                        FileSystem.WriteBinary( _dest, icon.GetBinaryFile( ImageFormat.PNGFormat ), null, null, SolbeTec.FileAPI.eFileMode.ReadWrite, 0, null, null ).wait();
+                        FileSystem.WriteBinary( _dest, icon.GetBinaryFile( ImageFormat.PNG ), null, null, SolbeTec.FileAPI.eFileMode.Create, 0, null, null ).wait();
                         GMXFile.WriteLocalisedConversionLog("ConversionLog_MacIcon", new string[] { _dest });
                     }
                     else

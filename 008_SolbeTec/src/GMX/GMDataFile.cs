@@ -84,7 +84,7 @@ namespace SolbeTec.GMX
             // a warning rather than replacing the existing one.
             if (ResourceManager.RetrieveResourceByName(res.resourceName()) != null)
             {
-                Log.WriteLine(eLog.WARNING, "WARNING: Duplicate DataFile resource encountered");
+                Log.WriteLine(eLog.Default, "WARNING: Duplicate DataFile resource encountered");
                 res.Delete();
                 res.Destroy();
                 return;
@@ -97,7 +97,7 @@ namespace SolbeTec.GMX
                 || res.name == ".."
                 || res.name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
             {
-                Log.WriteLine(eLog.WARNING, "WARNING: DataFile resource with an invalid file name encountered");
+                Log.WriteLine(eLog.Default, "WARNING: DataFile resource with an invalid file name encountered");
                 res.Delete();
                 res.Destroy();
                 return;

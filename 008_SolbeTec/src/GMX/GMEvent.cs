@@ -417,7 +417,7 @@ namespace SolbeTec.GMX
                                 else 
                                 {
                                     YYDebug.BreakDebugger();
-                                    Log.WriteLine(eLog.ERROR, "Importing: Failed to convert 1.x Drag and Drop action id: " + action.actionId);
+                                    Log.WriteLine(eLog.Critical, "Importing: Failed to convert 1.x Drag and Drop action id: " + action.actionId);
                                     StudioConsole.WriteLine("ERROR Importing: Failed to convert 1.x Drag and Drop action id: " + action.actionId);
                                     script += "// unknown action conversion\n";
                                     foreach (GMArgument_Model arg in action.arguments)

@@ -395,7 +395,7 @@ namespace SolbeTec.GMX
                     // The destination folder is created first, so that WriteText can write into
                     // it. Existing output is replaced.
                     FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(_destName)).wait();
-                    FileSystem.WriteText(_destName, reparsedCode, null, null, eFileMode.REPLACE).wait();
+                    FileSystem.WriteText(_destName, reparsedCode, null, null, eFileMode.Create).wait();
                 }, (a, b, c) => { }).wait();
             }
             else

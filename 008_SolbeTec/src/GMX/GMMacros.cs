@@ -106,7 +106,7 @@ namespace SolbeTec.GMX
                 FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(codePath), null, null).wait();
                 // Writes the whole text without a header, so a later call with the same cached
                 // script replaces its contents.
-                FileSystem.WriteText(codePath, macroScript, null, null, eFileMode.WRITE | eFileMode.NO_HEADER).wait();
+                FileSystem.WriteText(codePath, macroScript, null, null, eFileMode.Create | eFileMode.NO_HEADER).wait();
             }
         }
     }

@@ -128,7 +128,7 @@ namespace SolbeTec.GMX
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.Undefined, ex.Message);
+                Log.WriteLine(eLog.Spam, ex.Message);
             }
             return action;
         }

@@ -319,7 +319,7 @@ namespace SolbeTec.GMX
                         break;
 
                     default:
-                        Log.WriteLine(eLog.ERROR, "unknown resource typename:{0}",
+                        Log.WriteLine(eLog.Critical, "unknown resource typename:{0}",
                             typeName);
                         break;
                 }

@@ -44,7 +44,7 @@ namespace SolbeTec.GMX
                 moment_.evnt = evn;
                 res.momentList.Add(moment_);
                 FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(filename), null, null).wait();
-                FileSystem.WriteText(filename, resouce, null, null, eFileMode.WRITE, 0, null, null).wait();
+                FileSystem.WriteText(filename, resouce, null, null, eFileMode.Create, 0, null, null).wait();
             }
             res.Throw_OnChange("momentList");
         }

@@ -29,7 +29,6 @@ namespace SolbeTec.GUI
         Margin = 0,
         Content = 1,
         Clip = 2,
-        Padding = Content,
         Total = 3,
     }
 
@@ -53,7 +52,6 @@ namespace SolbeTec.GUI
         Right = 2,
         Bottom = 3,
         Total = 4,
-        Num = Total,
     }
 
     /// <summary>
@@ -64,7 +62,6 @@ namespace SolbeTec.GUI
     {
         None = 0,
         HandleMouseEvents = 1,
-        AcceptsMouse = HandleMouseEvents,
         AllowRender = 2,
         AllowClientRenderEvent = 4,
         ForcePostRender = 8,
@@ -84,7 +81,6 @@ namespace SolbeTec.GUI
         Pixel = 1,
         Percentage = 2,
         DpiPixel = 3,
-        AbsolutePixels = Pixel,
     }
 
     /// <summary>
@@ -94,10 +90,8 @@ namespace SolbeTec.GUI
     {
         Error = -1,
         Identical = 0,
-        HasValue = Identical,
         Differing = 1,
         Disallowed = 2,
-        e_ICRS_RESET = Identical,
     }
 
     public enum eSnappableWidgetOrientation : int

@@ -1156,7 +1156,7 @@ namespace SolbeTec.GUI
             }
             catch (GUILayoutException e)
             {
-                Log.WriteLine(eLog.DEBUG, "Caught exception for gadget of type '{1}' and style '{2}'- {0}", e.Message, Type, StyleName);
+                Log.WriteLine(eLog.Developer, "Caught exception for gadget of type '{1}' and style '{2}'- {0}", e.Message, Type, StyleName);
             }
 
             // Give control to the derived classes to update the layout
@@ -1249,7 +1249,7 @@ namespace SolbeTec.GUI
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.DEBUG, "UpdateLayout Children - Caught exception for gadget of type '{1}' and style '{2}', id '{3}' - {0}", e.Message, Type, StyleName, LayoutID?.Name ?? "(null)");
+                Log.WriteLine(eLog.Developer, "UpdateLayout Children - Caught exception for gadget of type '{1}' and style '{2}', id '{3}' - {0}", e.Message, Type, StyleName, LayoutID?.Name ?? "(null)");
                 Plugins.Command.execute("fatal_error", e);
             }
 
@@ -1507,7 +1507,7 @@ namespace SolbeTec.GUI
                 {
                     str += " '" + LayoutID.Name + "'";
                 }
-                Log.WriteLine(eLog.ERROR, "GUIBase::Render - {0} - exception: {1}", str, e.Message);
+                Log.WriteLine(eLog.Critical, "GUIBase::Render - {0} - exception: {1}", str, e.Message);
                 throw;
             }
         }
@@ -1573,7 +1573,7 @@ namespace SolbeTec.GUI
                 //rebuild
                 //create a render target
                 ImageRef imageRef = new ImageRef(GetNextPow2(_width), GetNextPow2(_height));
-                m_RenderTarget = TextureManager.CreateRenderTarget(imageRef, RendererTextureFlags.None, UseStencil);
+                m_RenderTarget = TextureManager.CreateRenderTarget(imageRef, RendererTextureFlags.Linear, UseStencil);
 
                 //display the new rendertarget
                 RequireRender = true;
@@ -1614,9 +1614,9 @@ namespace SolbeTec.GUI
 
                 // Start rendering to that texture
                 States.Set(eRenderState.CullMode, (uint)eCullMode.Disabled);
-                States.Set(eRenderState.ZBufferWrite, (uint)eZBufferWrite.Disabled);
+                States.Set(eRenderState.ZWriteEnable, (uint)eZBufferWrite.Disabled);
                 States.Set(eRenderState.ScissorTest, (uint)eScissorTest.Enabled);
-                States.Set(eRenderState.StencilTest, (uint)eStencilState.Equal);
+                States.Set(eRenderState.StencilEnable, (uint)eStencilState.Equal);
 
                 // this translation might not be neccessary any longer
                 Graphics.Scene.PushTranslationF(-areaToUseWhenConfiguringRT.x, -areaToUseWhenConfiguringRT.y);
@@ -1637,9 +1637,9 @@ namespace SolbeTec.GUI
 
             // Otherwise display what we made earlier, (or previously drawn)
             States.Set(eRenderState.CullMode, (uint)eCullMode.Anticlockwise);
-            States.Set(eRenderState.ZBufferWrite, (uint)eZBufferWrite.Disabled);
-            States.Set(eRenderState.ScissorTest, (uint)eScissorTest.Anticlockwise);
-            States.Set(eRenderState.StencilTest, (uint)eStencilState.Disabled);
+            States.Set(eRenderState.ZWriteEnable, (uint)eZBufferWrite.Disabled);
+            States.Set(eRenderState.ScissorTest, (uint)eScissorTest.Enabled);
+            States.Set(eRenderState.StencilEnable, (uint)eStencilState.Disabled);
 
             float originalWidth = areaToUseWhenConfiguringRT.w;
             float originalHeight = areaToUseWhenConfiguringRT.h;
@@ -1666,16 +1666,16 @@ namespace SolbeTec.GUI
             if (!Graphics.Scene.RenderTargetActive)
             {
                 States.Set(eRenderState.CullMode, (uint)eCullMode.Disabled);
-                States.Set(eRenderState.ZBufferWrite, (uint)eZBufferWrite.Disabled);
+                States.Set(eRenderState.ZWriteEnable, (uint)eZBufferWrite.Disabled);
                 States.Set(eRenderState.ScissorTest, (uint)eScissorTest.Disabled);
-                States.Set(eRenderState.StencilTest, (uint)eStencilState.Disabled);
+                States.Set(eRenderState.StencilEnable, (uint)eStencilState.Disabled);
             }
             else
             {
                 States.Set(eRenderState.CullMode, (uint)eCullMode.Disabled);
-                States.Set(eRenderState.ZBufferWrite, (uint)eZBufferWrite.Disabled);
+                States.Set(eRenderState.ZWriteEnable, (uint)eZBufferWrite.Disabled);
                 States.Set(eRenderState.ScissorTest, (uint)eScissorTest.Enabled);
-                States.Set(eRenderState.StencilTest, (uint)eStencilState.Equal);
+                States.Set(eRenderState.StencilEnable, (uint)eStencilState.Equal);
             }
 
             return true;
@@ -1904,8 +1904,8 @@ namespace SolbeTec.GUI
                 }
 
 
-                Log.WriteLine(eLog.ERROR, $"GUIBase::Draw - {str}\nexception: {e.Message}");
-                Log.Write(eLog.ERROR, e.StackTrace + "\n");
+                Log.WriteLine(eLog.Critical, $"GUIBase::Draw - {str}\nexception: {e.Message}");
+                Log.Write(eLog.Critical, e.StackTrace + "\n");
             }
         }
 
@@ -1989,7 +1989,7 @@ namespace SolbeTec.GUI
             if (colour != null && colour.Value != 0)
             {
                 var margin = MarginRenderRect;
-                var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriangleList, 6, "GUIBase:RenderMargin");
+                var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6, "GUIBase:RenderMargin");
 
                 builder.AddXYC(margin.left, margin.top, colour);
                 builder.AddXYC(margin.right, margin.top, colour);
@@ -2679,7 +2679,7 @@ namespace SolbeTec.GUI
             if (_tooltipGadget.IsSubclassOf(typeof(ToolTip)) == false)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.WARNING, "Custom tooltip must derive from class ToolTip");
+                Log.WriteLine(eLog.Default, "Custom tooltip must derive from class ToolTip");
                 return;
             }
 

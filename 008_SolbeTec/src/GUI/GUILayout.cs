@@ -1132,7 +1132,7 @@ namespace SolbeTec.GUI
 				return false;
 
 			//check (optional) content anchors => (eGUIEdge.Left == 0, eGUIEdge.Top == 1, eGUIEdge.Right == 2 & eGUIEdge.Bottom == 3)
-			for (int e = 0; e < (int)eGUIEdge.Num; ++e)
+			for (int e = 0; e < (int)eGUIEdge.Total; ++e)
 			{
 				bool checkEdge = (_checkwidth && (e == 0 || e == 2)) || (_checkheight && (e == 1 || e == 3));
 				if (!checkEdge)
@@ -1310,7 +1310,7 @@ namespace SolbeTec.GUI
 		{
 			//we can only convert if we're given a parent size; usually we can do this for border sizes
 			//but dimension calculations and min or max sizes need to be recalculated at runtime
-			for (int i = 0; i < (int)eGUIEdge.Num; ++i)
+			for (int i = 0; i < (int)eGUIEdge.Total; ++i)
 			{
 				//check its initialized and not pixels already
 				if (_inputs[i] != null && _inputs[i].mode == eGUIMeasurementMode.Percentage)

@@ -105,17 +105,17 @@ namespace SolbeTec.GUI
             // decides whether character events are suppressed.
             if (numlockEnabledOnMac)
             {
-                isMacNumpadKey = IsKeyDown(Scancode.Scancode_Numpad1) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad2) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad3) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad4) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad5) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad6) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad7) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad8) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad9) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad0) ||
-                                 IsKeyDown(Scancode.Scancode_NumpadPeriod);
+                isMacNumpadKey = IsKeyDown(Scancode.Numpad1) ||
+                                 IsKeyDown(Scancode.Numpad2) ||
+                                 IsKeyDown(Scancode.Numpad3) ||
+                                 IsKeyDown(Scancode.Numpad4) ||
+                                 IsKeyDown(Scancode.Numpad5) ||
+                                 IsKeyDown(Scancode.Numpad6) ||
+                                 IsKeyDown(Scancode.Numpad7) ||
+                                 IsKeyDown(Scancode.Numpad8) ||
+                                 IsKeyDown(Scancode.Numpad9) ||
+                                 IsKeyDown(Scancode.Numpad0) ||
+                                 IsKeyDown(Scancode.NumpadPeriod);
             }
         }
 
@@ -128,17 +128,17 @@ namespace SolbeTec.GUI
             // Recomputed on release so the flag drops only once every numpad key is up.
             if (isMacNumpadKey)
             {
-                isMacNumpadKey = IsKeyDown(Scancode.Scancode_Numpad1) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad2) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad3) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad4) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad5) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad6) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad7) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad8) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad9) ||
-                                 IsKeyDown(Scancode.Scancode_Numpad0) ||
-                                 IsKeyDown(Scancode.Scancode_NumpadPeriod);
+                isMacNumpadKey = IsKeyDown(Scancode.Numpad1) ||
+                                 IsKeyDown(Scancode.Numpad2) ||
+                                 IsKeyDown(Scancode.Numpad3) ||
+                                 IsKeyDown(Scancode.Numpad4) ||
+                                 IsKeyDown(Scancode.Numpad5) ||
+                                 IsKeyDown(Scancode.Numpad6) ||
+                                 IsKeyDown(Scancode.Numpad7) ||
+                                 IsKeyDown(Scancode.Numpad8) ||
+                                 IsKeyDown(Scancode.Numpad9) ||
+                                 IsKeyDown(Scancode.Numpad0) ||
+                                 IsKeyDown(Scancode.NumpadPeriod);
             }
         }
 
@@ -225,25 +225,25 @@ namespace SolbeTec.GUI
         public static KeyModifiers GetModifiers()
         {
             KeyModifiers modifiers = 0;
-            if (IsKeyDown(Key.SDLK_MODIFIER_LCTRL))
-                modifiers |= KeyModifiers.Left_Ctrl;
-            if (IsKeyDown(Key.SDLK_MODIFIER_RCTRL))
-                modifiers |= KeyModifiers.Right_Ctrl;
+            if (IsKeyDown(Key.LeftControl))
+                modifiers |= KeyModifiers.LeftControl;
+            if (IsKeyDown(Key.RightControl))
+                modifiers |= KeyModifiers.RightControl;
 
-            if (IsKeyDown(Key.SDLK_MODIFIER_LSHIFT))
-                modifiers |= KeyModifiers.Left_Shift;
-            if (IsKeyDown(Key.SDLK_MODIFIER_RSHIFT))
-                modifiers |= KeyModifiers.Right_Shift;
+            if (IsKeyDown(Key.LeftShift))
+                modifiers |= KeyModifiers.LeftShift;
+            if (IsKeyDown(Key.RightShift))
+                modifiers |= KeyModifiers.RightShift;
 
-            if (IsKeyDown(Key.SDLK_MODIFIER_LALT))
-                modifiers |= KeyModifiers.Left_Alt;
-            if (IsKeyDown(Key.SDLK_MODIFIER_RALT))
-                modifiers |= KeyModifiers.Right_Alt;
+            if (IsKeyDown(Key.LeftAlt))
+                modifiers |= KeyModifiers.LeftAlt;
+            if (IsKeyDown(Key.RightAlt))
+                modifiers |= KeyModifiers.RightAlt;
 
-            if (IsKeyDown(Key.SDLK_MODIFIER_LSUPER))
-                modifiers |= KeyModifiers.Left_Super;
-            if (IsKeyDown(Key.SDLK_MODIFIER_RSUPER))
-                modifiers |= KeyModifiers.Right_Super;
+            if (IsKeyDown(Key.LeftWindows))
+                modifiers |= KeyModifiers.LeftMeta;
+            if (IsKeyDown(Key.RightWindows))
+                modifiers |= KeyModifiers.RightMeta;
 
             return modifiers;
         }
@@ -251,25 +251,25 @@ namespace SolbeTec.GUI
         public static KeyModifiers GetScancodeModifiers()
         {
             KeyModifiers modifiers = 0;
-            if (IsKeyDown(Scancode.Scancode_LCTRL))
-                modifiers |= KeyModifiers.Left_Ctrl;
-            if (IsKeyDown(Scancode.Scancode_RCTRL))
-                modifiers |= KeyModifiers.Right_Ctrl;
+            if (IsKeyDown(Scancode.LeftControl))
+                modifiers |= KeyModifiers.LeftControl;
+            if (IsKeyDown(Scancode.RightControl))
+                modifiers |= KeyModifiers.RightControl;
 
-            if (IsKeyDown(Scancode.Scancode_LSHIFT))
-                modifiers |= KeyModifiers.Left_Shift;
-            if (IsKeyDown(Scancode.Scancode_RSHIFT))
-                modifiers |= KeyModifiers.Right_Shift;
+            if (IsKeyDown(Scancode.LeftShift))
+                modifiers |= KeyModifiers.LeftShift;
+            if (IsKeyDown(Scancode.RightShift))
+                modifiers |= KeyModifiers.RightShift;
 
-            if (IsKeyDown(Scancode.Scancode_LALT))
-                modifiers |= KeyModifiers.Left_Alt;
-            if (IsKeyDown(Scancode.Scancode_RALT))
-                modifiers |= KeyModifiers.Right_Alt;
+            if (IsKeyDown(Scancode.LeftAlt))
+                modifiers |= KeyModifiers.LeftAlt;
+            if (IsKeyDown(Scancode.RightAlt))
+                modifiers |= KeyModifiers.RightAlt;
 
-            if (IsKeyDown(Scancode.Scancode_LGUI))
-                modifiers |= KeyModifiers.Left_Super;
-            if (IsKeyDown(Scancode.Scancode_RGUI))
-                modifiers |= KeyModifiers.Right_Super;
+            if (IsKeyDown(Scancode.LeftGui))
+                modifiers |= KeyModifiers.LeftMeta;
+            if (IsKeyDown(Scancode.RightGui))
+                modifiers |= KeyModifiers.RightMeta;
 
             return modifiers;
         }
@@ -278,34 +278,34 @@ namespace SolbeTec.GUI
         public static bool IsModifierKey(Key key)
         {
             return
-                key == Key.SDLK_MODIFIER_LCTRL ||
-                key == Key.SDLK_MODIFIER_RCTRL ||
+                key == Key.LeftControl ||
+                key == Key.RightControl ||
 
-                key == Key.SDLK_MODIFIER_LSHIFT ||
-                key == Key.SDLK_MODIFIER_RSHIFT ||
+                key == Key.LeftShift ||
+                key == Key.RightShift ||
 
-                key == Key.SDLK_MODIFIER_LALT ||
-                key == Key.SDLK_MODIFIER_RALT ||
+                key == Key.LeftAlt ||
+                key == Key.RightAlt ||
 
-                key == Key.SDLK_MODIFIER_LSUPER ||
-                key == Key.SDLK_MODIFIER_RSUPER;
+                key == Key.LeftWindows ||
+                key == Key.RightWindows;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static bool IsModifierKey(Scancode key)
         {
             return
-                key == Scancode.Scancode_LCTRL ||
-                key == Scancode.Scancode_RCTRL ||
+                key == Scancode.LeftControl ||
+                key == Scancode.RightControl ||
 
-                key == Scancode.Scancode_LSHIFT ||
-                key == Scancode.Scancode_RSHIFT ||
+                key == Scancode.LeftShift ||
+                key == Scancode.RightShift ||
 
-                key == Scancode.Scancode_LALT ||
-                key == Scancode.Scancode_RALT ||
+                key == Scancode.LeftAlt ||
+                key == Scancode.RightAlt ||
 
-                key == Scancode.Scancode_LGUI ||
-                key == Scancode.Scancode_RGUI;
+                key == Scancode.LeftGui ||
+                key == Scancode.RightGui;
         }
 
         /// <summary>
@@ -315,14 +315,14 @@ namespace SolbeTec.GUI
         {
             switch (key)
             {
-                case Key.SDLK_MODIFIER_LSHIFT:  return Key.SDLK_MODIFIER_RSHIFT;
-                case Key.SDLK_MODIFIER_RSHIFT:  return Key.SDLK_MODIFIER_LSHIFT;
-                case Key.SDLK_MODIFIER_LCTRL:   return Key.SDLK_MODIFIER_RCTRL;
-                case Key.SDLK_MODIFIER_RCTRL:   return Key.SDLK_MODIFIER_LCTRL;
-                case Key.SDLK_MODIFIER_LALT:    return Key.SDLK_MODIFIER_RALT;
-                case Key.SDLK_MODIFIER_RALT:    return Key.SDLK_MODIFIER_LALT;
-                case Key.SDLK_MODIFIER_LSUPER:  return Key.SDLK_MODIFIER_RSUPER;
-                case Key.SDLK_MODIFIER_RSUPER:  return Key.SDLK_MODIFIER_LSUPER;
+                case Key.LeftShift:  return Key.RightShift;
+                case Key.RightShift:  return Key.LeftShift;
+                case Key.LeftControl:   return Key.RightControl;
+                case Key.RightControl:   return Key.LeftControl;
+                case Key.LeftAlt:    return Key.RightAlt;
+                case Key.RightAlt:    return Key.LeftAlt;
+                case Key.LeftWindows:  return Key.RightWindows;
+                case Key.RightWindows:  return Key.LeftWindows;
             }
             return Key.Unknown;
         }
@@ -331,16 +331,16 @@ namespace SolbeTec.GUI
         {
             switch (key)
             {
-                case Scancode.Scancode_LSHIFT:  return Scancode.Scancode_RSHIFT;
-                case Scancode.Scancode_RSHIFT:  return Scancode.Scancode_LSHIFT;
-                case Scancode.Scancode_LCTRL:   return Scancode.Scancode_RCTRL;
-                case Scancode.Scancode_RCTRL:   return Scancode.Scancode_LCTRL;
-                case Scancode.Scancode_LALT:    return Scancode.Scancode_RALT;
-                case Scancode.Scancode_RALT:    return Scancode.Scancode_LALT;
-                case Scancode.Scancode_LGUI:    return Scancode.Scancode_RGUI;
-                case Scancode.Scancode_RGUI:    return Scancode.Scancode_LGUI;
+                case Scancode.LeftShift:  return Scancode.RightShift;
+                case Scancode.RightShift:  return Scancode.LeftShift;
+                case Scancode.LeftControl:   return Scancode.RightControl;
+                case Scancode.RightControl:   return Scancode.LeftControl;
+                case Scancode.LeftAlt:    return Scancode.RightAlt;
+                case Scancode.RightAlt:    return Scancode.LeftAlt;
+                case Scancode.LeftGui:    return Scancode.RightGui;
+                case Scancode.RightGui:    return Scancode.LeftGui;
             }
-            return Scancode.Scancode_Unknown;
+            return Scancode.Unknown;
         }
 
         private static bool numlockEnabledOnMac = true;
@@ -399,23 +399,23 @@ namespace SolbeTec.GUI
         internal static bool HandleKeyEvent(KeyEventPacket _evnt, GUIBase _gadgetInFocus)
         {
             // Keep only the Shift, Ctrl, Alt and Super modifiers
-            _evnt.Modifiers &= KeyModifiers.Left_Shift | KeyModifiers.Right_Shift | KeyModifiers.Left_Ctrl | KeyModifiers.Right_Ctrl | KeyModifiers.Left_Alt | KeyModifiers.Right_Alt | KeyModifiers.Left_Super | KeyModifiers.Right_Super;
+            _evnt.Modifiers &= KeyModifiers.LeftShift | KeyModifiers.RightShift | KeyModifiers.LeftControl | KeyModifiers.RightControl | KeyModifiers.LeftAlt | KeyModifiers.RightAlt | KeyModifiers.LeftMeta | KeyModifiers.RightMeta;
 
             // Releasing NumLock resets all held-key state.
-            if (_evnt.Key == Key.Key_NumLock && _evnt.Type != KeyEventPacket.EventType.Down)
+            if (_evnt.Key == Key.NumLock && _evnt.Type != KeyEventPacket.EventType.Down)
                 Clear();
 
             if (Platform.OSType == OSType.Windows)
             {
                 // On Windows the Super keys are swallowed entirely: neither key state nor
                 // shortcuts see them.
-                if (_evnt.Key == Key.SDLK_MODIFIER_LSUPER || _evnt.Key == Key.SDLK_MODIFIER_RSUPER)
+                if (_evnt.Key == Key.LeftWindows || _evnt.Key == Key.RightWindows)
                 {
                     return false;
                 }
 
                 // Strip away the Super modifiers on Windows
-                _evnt.Modifiers &= ~(KeyModifiers.Left_Super | KeyModifiers.Right_Super);
+                _evnt.Modifiers &= ~(KeyModifiers.LeftMeta | KeyModifiers.RightMeta);
             }
 
             bool handled = false;
@@ -469,7 +469,7 @@ namespace SolbeTec.GUI
 
                     // For some reason, num lock on OS X causes the game to go in to a weird state
                     // To correct this, we need to toggle num lock again
-                    if (_evnt.Key == Key.Key_NumLock && OSType.MacOS == Platform.OSType)
+                    if (_evnt.Key == Key.NumLock && OSType.MacOS == Platform.OSType)
                     {
                         numlockEnabledOnMac = !numlockEnabledOnMac;
                     }
@@ -478,7 +478,7 @@ namespace SolbeTec.GUI
                     break;
                 }
 
-                case KeyEventPacket.EventType.Character:
+                case KeyEventPacket.EventType.Press:
                 {
                     // On macOS with the workaround active, characters typed while a numpad key is
                     // held are dropped.
@@ -487,7 +487,7 @@ namespace SolbeTec.GUI
                     break;
                 }
 
-                case KeyEventPacket.EventType.InputMethodEditor:
+                case KeyEventPacket.EventType.ImeCandidate:
                 {
                     _gadgetInFocus?.IMETextInput(_evnt.ImeText, _evnt.ImeStart, 0);
                     break;

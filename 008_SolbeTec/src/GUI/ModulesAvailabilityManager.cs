@@ -12,7 +12,7 @@ public class ModulesAvailabilityManager
     private readonly Dictionary<int, string[]> BasicModules = new Dictionary<int, string[]>
     {
         { (int)eOSType.Windows, new string[] { "base", "windows", "tormevia", "reddit"} },
-        { (int)eOSType.Mac, new string[] { "base", "mac", "tormevia", "reddit"} },
+        { (int)eOSType.MacOS, new string[] { "base", "mac", "tormevia", "reddit"} },
         { (int)eOSType.Linux, new string[] { "base", "linux", "tormevia", "reddit"} },
     };
 
@@ -20,7 +20,7 @@ public class ModulesAvailabilityManager
     {
         { (int)eOSType.Windows, new string[0] },
         // Mac and Linux cannot create the following builds, so it is safe to omit them in their respective selectors.
-        { (int)eOSType.Mac, new string[] { "windows", "ps4", "ps5", "switch", "switch2", "xboxseriesxs" } },
+        { (int)eOSType.MacOS, new string[] { "windows", "ps4", "ps5", "switch", "switch2", "xboxseriesxs" } },
         { (int)eOSType.Linux, new string[] { "windows", "ps4", "ps5", "switch", "switch2", "xboxseriesxs" } },
     };
 

@@ -68,7 +68,7 @@ internal sealed class RuntimeModuleSelector
                 case eOSType.Linux:
                     platformName = "linux";
                     break;
-                case eOSType.Mac:
+                case eOSType.MacOS:
                     platformName = "osx";
                     break;
             }

@@ -24,16 +24,16 @@ namespace SolbeTec.GUI
 			float x = 20;
 			float y = 20;
 
-			bool useAA = IDE.DefaultFontStyleAA != eRenderMode.PixelAligned;
-			FontTTFforDPI font = FontManager.GetFont(IDE.DefaultFont, 7.0f, IDE.DefaultFontStyle, useAA ? eRenderMode.AntiAliased : eRenderMode.PixelAligned, IDE.DefaultFontStyleName, true).FontForCurrentDPI();
+			bool useAA = IDE.DefaultFontStyleAA != eRenderMode.Mono;
+			FontTTFforDPI font = FontManager.GetFont(IDE.DefaultFont, 7.0f, IDE.DefaultFontStyle, useAA ? eRenderMode.Normal : eRenderMode.Mono, IDE.DefaultFontStyleName, true).FontForCurrentDPI();
 
 			float height = font.GetHeight();
 
 			foreach (var element in m_items)
 			{
-				TextRenderer.DrawText(element.Key, x, y, font, eFontAlign.Baseline, eFontAlign.Centre, Colour.White);
+				TextRenderer.DrawText(element.Key, x, y, font, eFontAlign.Left, eFontAlign.Centre, Colour.White);
 				// Values are drawn in a second column 100 pixels to the right of the names.
-				TextRenderer.DrawText(element.Value.ToString(), x + 100.0f, y, font, eFontAlign.Baseline, eFontAlign.Centre, Colour.White);
+				TextRenderer.DrawText(element.Value.ToString(), x + 100.0f, y, font, eFontAlign.Left, eFontAlign.Centre, Colour.White);
 				y += height;
 			}
 		}

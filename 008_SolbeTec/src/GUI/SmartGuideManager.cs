@@ -297,8 +297,8 @@ namespace SolbeTec.GUI
 			m_hostGadget.OnMouseUp.DoEveryTime( OnMouseUp );
 			m_hostGadget.OnMouseMove.DoEveryTime( OnMouseMove );
 
-			Graphics.eRenderMode renderMode = (IDE.DefaultFontStyleAA != Graphics.eRenderMode.AntiAlias) ? Graphics.eRenderMode.NoAntiAlias
-					: Graphics.eRenderMode.AntiAlias;
+			Graphics.eRenderMode renderMode = (IDE.DefaultFontStyleAA != Graphics.eRenderMode.Normal) ? Graphics.eRenderMode.Mono
+					: Graphics.eRenderMode.Normal;
 
 			m_rulerFont = FontManager.GetFont( IDE.DefaultFont, 7,
 				IDE.DefaultFontStyle,
@@ -1254,7 +1254,7 @@ namespace SolbeTec.GUI
 			Scene.DrawQuad( _area.x, _area.y, _area.w, rsscale, RulerBGColour, null );
 			Scene.DrawQuad( _area.x, _area.y, rsscale, _area.h, RulerBGColour, null);
 
-			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.Lines, 100, "SmartGuideManager::Render" );
+			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LineList, 100, "SmartGuideManager::Render" );
 
 			try
 			{
@@ -1302,7 +1302,7 @@ namespace SolbeTec.GUI
 						}
 
 						TextRenderer.DrawText( Math.Abs( clientX ).ToString(), curx + 2, ybottom - minorsz + 1, tfont,
-							SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Top, RulerTextColour );
+							SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Left, RulerTextColour );
 
 						clientX += tickdist;
 					}
@@ -1376,7 +1376,7 @@ namespace SolbeTec.GUI
 
 		private void RenderRulerLines( rect _area, rect _clientRect )
 		{
-			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.Lines, 100, "SmartGuideManager::Render" );
+			PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LineList, 100, "SmartGuideManager::Render" );
 
 			float rssize = kRulerWidth * DPIPixelToScreenConversion;
 			float clientXScale = m_clientToRenderScale.x;
@@ -1496,7 +1496,7 @@ namespace SolbeTec.GUI
 				if( m_selectionBounds == null || !DrawGuides )
 					return;
 
-				PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.Lines, 100, "SmartGuideManager::Render" );
+				PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.LineList, 100, "SmartGuideManager::Render" );
 
 				rect rmb = m_selectionBounds;
 				rect rSelectBnds = ClientToRender( m_selectionBounds );
@@ -1629,7 +1629,7 @@ namespace SolbeTec.GUI
 				DrawLine( x0, y, x1, y, GuideOffsetColour, prim );
 
 				float xcentre = ( x0 + x1 ) * 0.5f;
-				TextRenderer.DrawText( distPix.ToString(), xcentre, y, tFont, eFontAlign.Centre, eFontAlign.Top, GuideOffsetColour );
+				TextRenderer.DrawText( distPix.ToString(), xcentre, y, tFont, eFontAlign.Centre, eFontAlign.Left, GuideOffsetColour );
 			}
 			else
 			{

@@ -13,17 +13,17 @@ namespace SolbeTec.GUI
 	{
 		public const string EnableGuidesPref = "EnableSmartGuides";
 
-		[Prefs(EnableGuidesPref, 10, "Enable smart guides", "SmartGuidePref_EnableGuides", ePrefType.Default, new object[] { })]
+		[Prefs(EnableGuidesPref, 10, "Enable smart guides", "SmartGuidePref_EnableGuides", ePrefType.boolean, new object[] { })]
 		public bool EnableGuides { get; set; }
 
 		public const string EnableRulersPref = "EnableRulers";
 
-		[Prefs(EnableRulersPref, 20, "Enable smart guide rulers", "SmartGuidePref_EnableRulers", ePrefType.Default, new object[] { })]
+		[Prefs(EnableRulersPref, 20, "Enable smart guide rulers", "SmartGuidePref_EnableRulers", ePrefType.boolean, new object[] { })]
 		public bool EnableRulers { get; set; }
 
 		public const string SnapRulersPref = "SnapRulers";
 
-		[Prefs(SnapRulersPref, 20, "snap dragged rulers", "SmartGuidePref_SnapRulers", ePrefType.Default, new object[] { })]
+		[Prefs(SnapRulersPref, 20, "snap dragged rulers", "SmartGuidePref_SnapRulers", ePrefType.boolean, new object[] { })]
 		public bool SnapRulers { get; set; }
 
 		public const string SnapDistancePref = "SnapTolerance";
@@ -31,7 +31,7 @@ namespace SolbeTec.GUI
 		/// <summary>
 		/// Slider limited to 0 to 20 dpi pixels, default 6.
 		/// </summary>
-		[Prefs(SnapDistancePref, 30, "snap dpi pixel threshold", "SmartGuidePref_SnapDistance", ePrefType.Slider, new object[] {0, 20})]
+		[Prefs(SnapDistancePref, 30, "snap dpi pixel threshold", "SmartGuidePref_SnapDistance", ePrefType.slider, new object[] {0, 20})]
 		public int SnapDistance { get; set; }
 
 		public SmartGuideSettings()

@@ -66,13 +66,13 @@ namespace SolbeTec.GUI
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "Failed to load theme at '{0}', with exception '{1}'", path, e);
+                    Log.WriteLine(eLog.Critical, "Failed to load theme at '{0}', with exception '{1}'", path, e);
                     YYDebug.BreakDebugger();
                 }
             }
             else
             {
-                Log.WriteLine(eLog.warning, "Failed to load theme at '{0}'", path);
+                Log.WriteLine(eLog.Default, "Failed to load theme at '{0}'", path);
             }
         }
 

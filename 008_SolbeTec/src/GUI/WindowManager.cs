@@ -404,7 +404,7 @@ namespace SolbeTec.GUI
             m_lastButtons = _buttons;
             LastReleasedButtons = released;
 
-            if (pressed != eMouseButtons.Off && over != null)
+            if (pressed != eMouseButtons.None && over != null)
             {
                 m_mouseLockGadget = over;
                 SetActiveGadget(over);
@@ -420,10 +420,10 @@ namespace SolbeTec.GUI
                     SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeftDoubleClick(x, y, b));
                 }
             }
-            if (released != eMouseButtons.Off)
+            if (released != eMouseButtons.None)
             {
                 var up = m_mouseLockGadget ?? over;
-                if (Pressed(_buttons) == eMouseButtons.Off)
+                if (Pressed(_buttons) == eMouseButtons.None)
                     m_mouseLockGadget = null;
                 if (up != null && !up.Destroyed)
                 {

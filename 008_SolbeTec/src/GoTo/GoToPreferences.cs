@@ -31,7 +31,7 @@ namespace SolbeTec.GoTo
         /// Whatever is stored, the getter clamps on read. For example, a stored 5 reads as 10 and a
         /// stored 1000 reads as 250.
         /// </summary>
-        [Prefs(PrefMaxItemCount, "Maximum number of search results to display:", "GoToType_MaxItemPref", ePrefType.EXACT_INT_RANGE, MaxItemRangeMin, MaxItemRangeMax)]
+        [Prefs(PrefMaxItemCount, "Maximum number of search results to display:", "GoToType_MaxItemPref", ePrefType.text_int, MaxItemRangeMin, MaxItemRangeMax)]
         public int MaxItemCount
         { 
             get
@@ -45,42 +45,42 @@ namespace SolbeTec.GoTo
             } 
         }
 
-        [Prefs(PrefEnableStyling, "Enable styling on search results (turn off for better performance)", "GoToType_EnableStylingPref", ePrefType.BOOL)]
+        [Prefs(PrefEnableStyling, "Enable styling on search results (turn off for better performance)", "GoToType_EnableStylingPref", ePrefType.boolean)]
         public bool EnableStyling
         {
             get;
             set;
         }
 
-        [Prefs(PrefDriverResources, "Search in Resources", "GoTo_Pref_Resources", ePrefType.BOOL )]
+        [Prefs(PrefDriverResources, "Search in Resources", "GoTo_Pref_Resources", ePrefType.boolean )]
         public bool PrefSearchResources
         {
             get;
             set;
         }
 
-        [Prefs(PrefDriverPreferences, "Search in Preferences", "GoTo_Pref_Preferences", ePrefType.BOOL)]
+        [Prefs(PrefDriverPreferences, "Search in Preferences", "GoTo_Pref_Preferences", ePrefType.boolean)]
         public bool PrefSearchPreferences
         {
             get;
             set;
         }
 
-        [Prefs(PrefDriverRedefineKeys, "Search in Preferences", "GoTo_Pref_RedefineKeys", ePrefType.BOOL)]
+        [Prefs(PrefDriverRedefineKeys, "Search in Preferences", "GoTo_Pref_RedefineKeys", ePrefType.boolean)]
         public bool PrefSearchRedefineKeys
         {
             get;
             set;
         }
 
-        [Prefs(PrefDriverGameOptions, "Search in Game Options", "GoTo_Pref_GameOptions", ePrefType.BOOL)]
+        [Prefs(PrefDriverGameOptions, "Search in Game Options", "GoTo_Pref_GameOptions", ePrefType.boolean)]
         public bool PrefSearchGameOptions
         {
             get;
             set;
         }
 
-        [Prefs(PrefDriverUserFunctions, "Search in User Functions", "GoTo_Pref_Functions", ePrefType.BOOL)]
+        [Prefs(PrefDriverUserFunctions, "Search in User Functions", "GoTo_Pref_Functions", ePrefType.boolean)]
         public bool PrefSearchUserFunctions
         {
             get;

@@ -7,9 +7,7 @@ namespace SolbeTec.Inspector
         /// </summary>
         FullEdit,
         GhostEdit,
-        ViewOnly,
+        ViewOnly
 
-        // The spelling the sprite resize panel uses: no restriction, full editing.
-        NONE = FullEdit
     }
 }

@@ -736,7 +736,7 @@ namespace SolbeTec.Inspector
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "Error creating inspector layout - {0}", e);
+				Log.WriteLine(eLog.Critical, "Error creating inspector layout - {0}", e);
 				gad = new ErrorInspectorPanel() { LocalisationCaption = "InspectorGadget_UnknownLayoutErrorLabel" };
 			}
 

@@ -13,16 +13,16 @@ namespace SolbeTec.Inspector {
     public const string StickyHeaderPref                  = "cloud.Inspector.StickyHeader";
 
 
-    [Prefs( ScrollOnExpandPref, 10, "scroll category into view on expanding", "inspector_pref_scrollonexpand", ePrefType.eBool )]
+    [Prefs( ScrollOnExpandPref, 10, "scroll category into view on expanding", "inspector_pref_scrollonexpand", ePrefType.boolean )]
     public bool ScrollOnExpand { get; set; }
 
-    [Prefs( PreviewExpandPref, 20, "expand preview by default", "inspector_pref_previewexpand", ePrefType.eBool )]
+    [Prefs( PreviewExpandPref, 20, "expand preview by default", "inspector_pref_previewexpand", ePrefType.boolean )]
     public bool PreviewExpand { get; set; }
 
-    [Prefs( StickyHeaderPref, 30, "header section is sticky/pinned to top", "inspector_pref_stickyheader", ePrefType.eBool )]
+    [Prefs( StickyHeaderPref, 30, "header section is sticky/pinned to top", "inspector_pref_stickyheader", ePrefType.boolean )]
     public bool StickyHeader { get; set; }
 
-    [Prefs( ShowObjectVariableDisplayNamePref, 5, "show object variable display name in place of variable name, when set", "inspector_pref_objvarDisplayName", ePrefType.eBool )]
+    [Prefs( ShowObjectVariableDisplayNamePref, 5, "show object variable display name in place of variable name, when set", "inspector_pref_objvarDisplayName", ePrefType.boolean )]
     public bool ShowObjectVariableDisplayName { get; set; } = true;
 
     public InspectorPreferences() {

@@ -120,7 +120,7 @@ namespace SolbeTec.KeyboardShortcuts
         }
         private static IReadOnlySet<Key>? m_numericKeys = null;
         /// <summary>
-        /// Built once on first use; relies on Key.N0 through Key.N9 being consecutive values.
+        /// Built once on first use; relies on Key.Num0 through Key.Num9 being consecutive values.
         /// </summary>
         private static IReadOnlySet<Key> NumericKeys
         {
@@ -131,7 +131,7 @@ namespace SolbeTec.KeyboardShortcuts
                     return m_numericKeys;
                 }
                 HashSet<Key> keys = new();
-                for (Key key = Key.N0; key <= Key.N9; key++)
+                for (Key key = Key.Num0; key <= Key.Num9; key++)
                 {
                     keys.Add(key);
                 }

@@ -92,7 +92,7 @@ public class HotkeyCollection
 
 		if (string.IsNullOrEmpty(path) || !Path.Exists(path))
 		{
-			Log.WriteLine(eLog.Debug, $"Error loading hotkeys from file '{path}' - path does not exist");
+			Log.WriteLine(eLog.Developer, $"Error loading hotkeys from file '{path}' - path does not exist");
 			return null;
 		}
 
@@ -122,7 +122,7 @@ public class HotkeyCollection
 		}
 		catch (Exception exception)
 		{
-			Log.WriteLine(eLog.Debug, $"Error loading hotkeys from file '{path}' - {exception.Message}");
+			Log.WriteLine(eLog.Developer, $"Error loading hotkeys from file '{path}' - {exception.Message}");
 		}
 		return null;
 	}
@@ -148,7 +148,7 @@ public class HotkeyCollection
 		}
 		catch (Exception exception)
 		{
-			Log.WriteLine(eLog.Debug, $"Error saving hotkeys to file '{path}' - {exception.Message}");
+			Log.WriteLine(eLog.Developer, $"Error saving hotkeys to file '{path}' - {exception.Message}");
 		}
 	}
 

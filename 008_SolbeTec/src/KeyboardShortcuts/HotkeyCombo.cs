@@ -41,9 +41,9 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
     // As with KeyToScancodePairs, this is used as part of the v1 => v2 serialisation upgrade path
     private static Dictionary<string, Key> ScancodeToKeyPairs = new()
     {
-        { nameof(Scancode.LeftGui),     Key.LGUI                        },
-        { nameof(Scancode.RightGui),    Key.RGUI                        },
-        { nameof(Scancode.Apostrophe),  Key.Apostrophe                  },
+        { nameof(Scancode.LeftGui),     Key.LeftWindows                        },
+        { nameof(Scancode.RightGui),    Key.RightWindows                        },
+        { nameof(Scancode.Apostrophe),  Key.Quote                  },
         { nameof(Scancode.Grave),       Key.Grave                       },
         { nameof(Scancode.Equals),      Key.Plus                        },
     };
@@ -371,14 +371,14 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
             modifiers |= KeyModifiers.Alt;
         }
         
-        if ((modifiers & KeyModifiers.Ctrl) != KeyModifiers.None)
+        if ((modifiers & KeyModifiers.Control) != KeyModifiers.None)
         {
-            modifiers |= KeyModifiers.Ctrl;
+            modifiers |= KeyModifiers.Control;
         }
         
-        if ((modifiers & KeyModifiers.Gui) != KeyModifiers.None)
+        if ((modifiers & KeyModifiers.Meta) != KeyModifiers.None)
         {
-            modifiers |= KeyModifiers.Gui;
+            modifiers |= KeyModifiers.Meta;
         }
         
         if ((modifiers & KeyModifiers.Shift) != KeyModifiers.None)
@@ -419,9 +419,9 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
         
         #region Ctrl check
 
-        if (((target & KeyModifiers.Ctrl) != KeyModifiers.None) || ((current & KeyModifiers.Ctrl) != KeyModifiers.None))
+        if (((target & KeyModifiers.Control) != KeyModifiers.None) || ((current & KeyModifiers.Control) != KeyModifiers.None))
         {
-            if (((target & current) & KeyModifiers.Ctrl) == KeyModifiers.None)
+            if (((target & current) & KeyModifiers.Control) == KeyModifiers.None)
             {
                 return false;
             }
@@ -443,9 +443,9 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
         
         #region Gui check
 
-        if (((target & KeyModifiers.Gui) != KeyModifiers.None) || ((current & KeyModifiers.Gui) != KeyModifiers.None))
+        if (((target & KeyModifiers.Meta) != KeyModifiers.None) || ((current & KeyModifiers.Meta) != KeyModifiers.None))
         {
-            if (((target & current) & KeyModifiers.Gui) == KeyModifiers.None)
+            if (((target & current) & KeyModifiers.Meta) == KeyModifiers.None)
             {
                 return false;
             }
@@ -461,14 +461,14 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
     {
         return key switch
         {
-            Key.LAlt => KeyModifiers.LeftAlt,
-            Key.RAlt => KeyModifiers.RightAlt,
-            Key.LCtrl => KeyModifiers.LeftControl,
-            Key.RCtrl => KeyModifiers.RightControl,
-            Key.LGUI => KeyModifiers.LeftGui,
-            Key.RGUI => KeyModifiers.RightGui,
-            Key.LShift => KeyModifiers.LeftShift,
-            Key.RShift => KeyModifiers.RightShift,
+            Key.LeftAlt => KeyModifiers.LeftAlt,
+            Key.RightAlt => KeyModifiers.RightAlt,
+            Key.LeftControl => KeyModifiers.LeftControl,
+            Key.RightControl => KeyModifiers.RightControl,
+            Key.LeftWindows => KeyModifiers.LeftMeta,
+            Key.RightWindows => KeyModifiers.RightMeta,
+            Key.LeftShift => KeyModifiers.LeftShift,
+            Key.RightShift => KeyModifiers.RightShift,
             _ => KeyModifiers.None
         };
     }
@@ -477,35 +477,35 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
     {
         // The modifier set is compared after normalisation because held modifiers arrive
         // normalised from IsHeld; LAlt therefore needs exactly the Alt pair and nothing else.
-        if (key == Key.LAlt && modifiers == NormalizeModifiers(KeyModifiers.LeftAlt))
+        if (key == Key.LeftAlt && modifiers == NormalizeModifiers(KeyModifiers.LeftAlt))
         {
             return true;
         }   
-        if (key == Key.RAlt && modifiers == NormalizeModifiers(KeyModifiers.RightAlt))
+        if (key == Key.RightAlt && modifiers == NormalizeModifiers(KeyModifiers.RightAlt))
         {
             return true;
         }
-        if (key == Key.LCtrl && modifiers == NormalizeModifiers(KeyModifiers.LeftControl))
+        if (key == Key.LeftControl && modifiers == NormalizeModifiers(KeyModifiers.LeftControl))
         {
             return true;
         }
-        if (key == Key.RCtrl && modifiers == NormalizeModifiers(KeyModifiers.RightControl))
+        if (key == Key.RightControl && modifiers == NormalizeModifiers(KeyModifiers.RightControl))
         {
             return true;
         }
-        if (key == Key.LGUI && modifiers == NormalizeModifiers(KeyModifiers.LeftGui))
+        if (key == Key.LeftWindows && modifiers == NormalizeModifiers(KeyModifiers.LeftMeta))
         {
             return true;
         }
-        if (key == Key.RGUI && modifiers == NormalizeModifiers(KeyModifiers.RightGui))
+        if (key == Key.RightWindows && modifiers == NormalizeModifiers(KeyModifiers.RightMeta))
         {
             return true;
         }
-        if (key == Key.LShift && modifiers == NormalizeModifiers(KeyModifiers.LeftShift))
+        if (key == Key.LeftShift && modifiers == NormalizeModifiers(KeyModifiers.LeftShift))
         {
             return true;
         }
-        if (key == Key.RShift && modifiers == NormalizeModifiers(KeyModifiers.RightShift))
+        if (key == Key.RightShift && modifiers == NormalizeModifiers(KeyModifiers.RightShift))
         {
             return true;
         }
@@ -730,7 +730,7 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
                 ret |= keyMod;
                 continue;
             }
-            Log.WriteLine(eLog.Error, $"Error parsing {nameof(KeyModifiers)} from string - {part} is not a valid modifier string");
+            Log.WriteLine(eLog.Critical, $"Error parsing {nameof(KeyModifiers)} from string - {part} is not a valid modifier string");
             // One bad part fails the whole string, so a typo drops every modifier, not just the
             // unknown one.
             return null;
@@ -761,7 +761,7 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
                 ret.Add(key);
                 continue;
             }
-            Log.WriteLine(eLog.Error, $"Error parsing {nameof(Key)} from string - {part} is not a valid key string");
+            Log.WriteLine(eLog.Critical, $"Error parsing {nameof(Key)} from string - {part} is not a valid key string");
             return null;
         }
 

@@ -17,11 +17,11 @@ namespace SolbeTec.KeyboardShortcuts
         //anyway since a Dictionary doesn't allow the same key twice.
         private static Dictionary<Key, string> StringLookup = new Dictionary<Key, string>
         {
-            { Key.LeftCtrl, "Ctrl" },
+            { Key.LeftControl, "Ctrl" },
             { Key.LeftAlt, "Alt" },
             { Key.LeftShift, "Shift" },
             { Key.LeftWindows, "Windows" },
-            { Key.RightCtrl, "Ctrl" },
+            { Key.RightControl, "Ctrl" },
             { Key.RightAlt, "Alt" },
             { Key.RightShift, "Shift" },
             { Key.RightWindows, "Windows" },
@@ -33,11 +33,11 @@ namespace SolbeTec.KeyboardShortcuts
         /// </summary>
         private static Dictionary<Key, string> MacSymbolLookup = new Dictionary<Key, string>
         {
-            { Key.LeftCtrl, "⌃"},
+            { Key.LeftControl, "⌃"},
             { Key.LeftShift, "⇧"},
             { Key.LeftAlt, "⌥"},
             { Key.LeftWindows, "⌘"},
-            { Key.RightCtrl, "⌃"},
+            { Key.RightControl, "⌃"},
             { Key.RightShift, "⇧"},
             { Key.RightAlt, "⌥"},
             { Key.RightWindows, "⌘"},
@@ -50,7 +50,7 @@ namespace SolbeTec.KeyboardShortcuts
             { Key.Escape, "⎋"},
             { Key.Space, "␣"},
             { Key.Tab, "⇥"},
-            { Key.Backspace, "⌫"},
+            { Key.BackSpace, "⌫"},
             { Key.Delete, "⌦"},
 
             { Key.PageUp, "⇞"},
@@ -68,11 +68,11 @@ namespace SolbeTec.KeyboardShortcuts
         /// </summary>
         private static Dictionary<Key, string> MacSearchStringLookup = new Dictionary<Key, string>
         {
-            { Key.LeftCtrl, "LControl" },
+            { Key.LeftControl, "LControl" },
             { Key.LeftAlt, "LOption" },
             { Key.LeftWindows, "LCommand" },
             { Key.LeftShift, "LShift" },
-            { Key.RightCtrl, "RControl" },
+            { Key.RightControl, "RControl" },
             { Key.RightAlt, "ROption" },
             { Key.RightWindows, "RCommand" },
             { Key.RightShift, "RShift" },

@@ -26,62 +26,62 @@ namespace SolbeTec.KeyboardShortcuts
 
         private static Dictionary<KeyModifiers, string> ModifierToMacSymbolLookup = new Dictionary<KeyModifiers, string>
         {
-            { KeyModifiers.LeftCtrl, "⌃"},
+            { KeyModifiers.LeftControl, "⌃"},
             { KeyModifiers.LeftShift, "⇧"},
             { KeyModifiers.LeftAlt, "⌥"},
-            { KeyModifiers.LeftWindows, "⌘"},
+            { KeyModifiers.LeftMeta, "⌘"},
 
-            { KeyModifiers.RightCtrl, "⌃"},
+            { KeyModifiers.RightControl, "⌃"},
             { KeyModifiers.RightShift, "⇧"},
             { KeyModifiers.RightAlt, "⌥"},
-            { KeyModifiers.RightWindows, "⌘"},
+            { KeyModifiers.RightMeta, "⌘"},
 
-            { KeyModifiers.EitherCtrl, "⌃"},
-            { KeyModifiers.EitherShift, "⇧"},
-            { KeyModifiers.EitherAlt, "⌥"},
-            { KeyModifiers.EitherWindows, "⌘"},
+            { KeyModifiers.Control, "⌃"},
+            { KeyModifiers.Shift, "⇧"},
+            { KeyModifiers.Alt, "⌥"},
+            { KeyModifiers.Meta, "⌘"},
         };
 
         private static Dictionary<KeyModifiers, string> ModifierToWindowsStringLookup = new Dictionary<KeyModifiers, string>
         {
-            { KeyModifiers.LeftCtrl, "LCtrl"},
+            { KeyModifiers.LeftControl, "LCtrl"},
             { KeyModifiers.LeftShift, "LShift"},
             { KeyModifiers.LeftAlt, "LAlt"},
-            { KeyModifiers.LeftWindows, "LWindows"},
+            { KeyModifiers.LeftMeta, "LWindows"},
 
-            { KeyModifiers.RightCtrl, "RCtrl"},
+            { KeyModifiers.RightControl, "RCtrl"},
             { KeyModifiers.RightShift, "RShift"},
             { KeyModifiers.RightAlt, "RAlt"},
-            { KeyModifiers.RightWindows, "RWindows"},
+            { KeyModifiers.RightMeta, "RWindows"},
 
-            { KeyModifiers.EitherCtrl, "Ctrl"},
-            { KeyModifiers.EitherShift, "Shift"},
-            { KeyModifiers.EitherAlt, "Alt"},
-            { KeyModifiers.EitherWindows, "Windows"},
+            { KeyModifiers.Control, "Ctrl"},
+            { KeyModifiers.Shift, "Shift"},
+            { KeyModifiers.Alt, "Alt"},
+            { KeyModifiers.Meta, "Windows"},
         };
 
         private static Dictionary<KeyModifiers, string> ModifierToMacStringLookup = new Dictionary<KeyModifiers, string>
         {
-            { KeyModifiers.LeftCtrl, "Control"},
+            { KeyModifiers.LeftControl, "Control"},
             { KeyModifiers.LeftShift, "Shift"},
             { KeyModifiers.LeftAlt, "Option"},
-            { KeyModifiers.LeftWindows, "Command"},
+            { KeyModifiers.LeftMeta, "Command"},
 
-            { KeyModifiers.RightCtrl, "Control"},
+            { KeyModifiers.RightControl, "Control"},
             { KeyModifiers.RightShift, "Shift"},
             { KeyModifiers.RightAlt, "Option"},
-            { KeyModifiers.RightWindows, "Command"},
+            { KeyModifiers.RightMeta, "Command"},
 
-            { KeyModifiers.EitherCtrl, "Control"},
-            { KeyModifiers.EitherShift, "Shift"},
-            { KeyModifiers.EitherAlt, "Option"},
-            { KeyModifiers.EitherWindows, "Command"},
+            { KeyModifiers.Control, "Control"},
+            { KeyModifiers.Shift, "Shift"},
+            { KeyModifiers.Alt, "Option"},
+            { KeyModifiers.Meta, "Command"},
         };
 
         public static string ToDisplayString(this KeyModifiers modifiers)
         {
             // EAll gives empty text, the same as None, so it never lists every modifier.
-            if (modifiers == KeyModifiers.None || modifiers == KeyModifiers.EAll)
+            if (modifiers == KeyModifiers.None || modifiers == KeyModifiers.Any)
             {
                 return string.Empty;
             }
@@ -91,24 +91,24 @@ namespace SolbeTec.KeyboardShortcuts
             // Each Either flag is tested with a bitwise AND, so a left key, a right key or both
             // all match and give the same unsided text. The order is fixed at Ctrl, Alt, Shift,
             // Windows whatever the flag bit order.
-            if ((modifiers & KeyModifiers.EitherCtrl) != 0)
+            if ((modifiers & KeyModifiers.Control) != 0)
             {
-                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherCtrl));
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.Control));
                 builder.Append(DisplayJoinString);
             }
-            if ((modifiers & KeyModifiers.EitherAlt) != 0)
+            if ((modifiers & KeyModifiers.Alt) != 0)
             {
-                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherAlt));
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.Alt));
                 builder.Append(DisplayJoinString);
             }
-            if ((modifiers & KeyModifiers.EitherShift) != 0)
+            if ((modifiers & KeyModifiers.Shift) != 0)
             {
-                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherShift));
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.Shift));
                 builder.Append(DisplayJoinString);
             }
-            if ((modifiers & KeyModifiers.EitherWindows) != 0)
+            if ((modifiers & KeyModifiers.Meta) != 0)
             {
-                builder.Append(ModifierFlagToDisplayString(KeyModifiers.EitherWindows));
+                builder.Append(ModifierFlagToDisplayString(KeyModifiers.Meta));
                 builder.Append(DisplayJoinString);
             }
 

@@ -129,7 +129,7 @@ public static class KeyboardShortcutManager
         // outright.
         if (hotkeyCollections.Any(collection => collection.Source == hotkeyCollection.Source))
         {
-            Log.WriteLine(eLog.ERROR, $"Could not add hotkey collection {hotkeyCollection.Source}. A hotkey collection with that name already exists in the lookup.");
+            Log.WriteLine(eLog.Critical, $"Could not add hotkey collection {hotkeyCollection.Source}. A hotkey collection with that name already exists in the lookup.");
             return false;
         }
 
@@ -152,7 +152,7 @@ public static class KeyboardShortcutManager
 
         if (duplicateHotkeys.Count > 0)
         {
-            eLog level = eLog.ERROR;
+            eLog level = eLog.Critical;
 
             Log.WriteLine(level, $"Warning adding hotkey collection {hotkeyCollection.Source} - " +
                                  $"the following hotkeys are already present and will be skipped: {String.Join(", ", duplicateHotkeys.Select(h => h.Name))}");
@@ -482,14 +482,14 @@ public static class KeyboardShortcutManager
     {
         if (shortcut == null)
         {
-            Log.WriteLine(eLog.ERROR, "Failed registering shortcut - shortcut was null");
+            Log.WriteLine(eLog.Critical, "Failed registering shortcut - shortcut was null");
             return;
         }
 
         // A shortcut can only be registered after its hotkey's collection has been added.
         if (GetHotkeyByName(shortcut.HotkeyName) == null)
         {
-            Log.WriteLine(eLog.ERROR, $"Failed registering shortcut - hotkey '{shortcut.HotkeyName}' could not be found");
+            Log.WriteLine(eLog.Critical, $"Failed registering shortcut - hotkey '{shortcut.HotkeyName}' could not be found");
             return;
         }
 
@@ -534,7 +534,7 @@ public static class KeyboardShortcutManager
 
         if (!contextLookup.TryGetValue(derivedContextType, out List<Shortcut> shortcuts))
         {
-            Log.WriteLine(eLog.ERROR, $"Failed removing Shortcut {shortcut.HotkeyName} from KeyboardShortcutManager - {derivedContextType} was not found in context lookup");
+            Log.WriteLine(eLog.Critical, $"Failed removing Shortcut {shortcut.HotkeyName} from KeyboardShortcutManager - {derivedContextType} was not found in context lookup");
             return false;
         }
 
@@ -543,7 +543,7 @@ public static class KeyboardShortcutManager
 
         if (!didRemove)
         {
-            Log.WriteLine(eLog.ERROR, $"Failed removing Shortcut {shortcut.HotkeyName} from KeyboardShortcutManager - {shortcut} could not be removed from the list of contexts");
+            Log.WriteLine(eLog.Critical, $"Failed removing Shortcut {shortcut.HotkeyName} from KeyboardShortcutManager - {shortcut} could not be removed from the list of contexts");
             return false;
         }
 

@@ -108,7 +108,7 @@ namespace SolbeTec.KeyboardShortcuts
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, $"Error loading remaps from file '{path}' - {e.Message}");
+                Log.WriteLine(eLog.Critical, $"Error loading remaps from file '{path}' - {e.Message}");
                 return null;
             }
         }
@@ -139,7 +139,7 @@ namespace SolbeTec.KeyboardShortcuts
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, $"Error saving remaps to file '{path}' - {e.Message}");
+                Log.WriteLine(eLog.Critical, $"Error saving remaps to file '{path}' - {e.Message}");
             }
         }
 

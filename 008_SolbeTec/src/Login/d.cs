@@ -40,7 +40,7 @@ namespace A
 		/// </summary>
 		internal bool E(bool ah = false)
 		{
-			if (ah) Log.WriteLine(eLog.ide, Strings.Table.usermanager_debug_step() + bqu.State.ToString());
+			if (ah) Log.WriteLine(eLog.Developer, Strings.Table.usermanager_debug_step() + bqu.State.ToString());
 
 			switch (bqu.State)
 			{
@@ -523,7 +523,7 @@ namespace A
 								// written at 11:00 fails.
 								if (DateTime.Compare(cachedTimestamp.ToUniversalTime(), licenseWriteTime) > 0)
 								{
-									Log.WriteLine(eLog.error, Strings.Table.usermanager_marketing_failmsg_timestamp());
+									Log.WriteLine(eLog.Critical, Strings.Table.usermanager_marketing_failmsg_timestamp());
 
 									// set fail
 									bqu.GotoFail();
@@ -542,7 +542,7 @@ namespace A
 										// while one written six days ago passes.
 										if (DateTime.UtcNow.Subtract(licenseWriteTime) > oneWeek)
 										{
-											Log.WriteLine(eLog.error, Strings.Table.usermanager_marketing_failmsg_utc());
+											Log.WriteLine(eLog.Critical, Strings.Table.usermanager_marketing_failmsg_utc());
 
 											// set fail
 											bqu.GotoFail();
@@ -563,7 +563,7 @@ namespace A
 							else
 							{
 								// set fail
-								Log.WriteLine(eLog.error, Strings.Table.usermanager_marketing_failmsg_timestamp_loaderror());
+								Log.WriteLine(eLog.Critical, Strings.Table.usermanager_marketing_failmsg_timestamp_loaderror());
 								bqu.GotoFail();
 							}
 						}
@@ -828,7 +828,7 @@ namespace A
 						// Under Steam, the self-update check is skipped through the fail branch.
 						if (SteamInterface.IsInitialised)
 						{
-							Log.WriteLine(eLog.ide, Strings.Table.marketing_autoupdate_steam());
+							Log.WriteLine(eLog.Developer, Strings.Table.marketing_autoupdate_steam());
 							bqu.GotoFail();
 						}
 						else
@@ -863,7 +863,7 @@ namespace A
 
 						if (HttpUtil.CheckForInternetConnection() == false)
 						{
-							Log.WriteLine(eLog.error, Strings.Table.marketing_failmsg_requestfailedlocal());
+							Log.WriteLine(eLog.Critical, Strings.Table.marketing_failmsg_requestfailedlocal());
 							bqu.GotoFail();
 						}
 						else
@@ -1012,7 +1012,7 @@ namespace A
 												}
 												else
 												{
-													Log.WriteLine(eLog.error, Strings.Table.ide_runtime_preferred_not_found(), RuntimeEntry.RequestedRuntime);
+													Log.WriteLine(eLog.Critical, Strings.Table.ide_runtime_preferred_not_found(), RuntimeEntry.RequestedRuntime);
 												}
 
 											}
@@ -1059,7 +1059,7 @@ namespace A
 												if (selectedRuntime == null || !selectedRuntime.Installed)
 												{
 													string exception_block = Strings.Table.usermanager_ide_runtime_found_cancel();
-													Log.WriteLine(eLog.error, exception_block);
+													Log.WriteLine(eLog.Critical, exception_block);
 													SplashScreen.SplashScreenDialog.AddText(exception_block);
 
 													// With no runtime installed anywhere, the quit
@@ -1138,7 +1138,7 @@ namespace A
 							}
 							else
 							{
-								Log.WriteLine(eLog.error, Strings.Table.ide_runtime_list_not_found());
+								Log.WriteLine(eLog.Critical, Strings.Table.ide_runtime_list_not_found());
 								bqu.GotoFail();
 							}
 						}
@@ -1167,7 +1167,7 @@ namespace A
 						{
 							if (bpu.Exception != null)
 							{
-								Log.WriteLine(eLog.error, Strings.Table.ide_exception_updateasyncthrew(), bpu.Exception.ToString());
+								Log.WriteLine(eLog.Critical, Strings.Table.ide_exception_updateasyncthrew(), bpu.Exception.ToString());
 								// The task's exception is rethrown out of the state machine after
 								// it is logged.
 								throw bpu.Exception;
@@ -1286,7 +1286,7 @@ namespace A
 							}
 							catch (Exception e)
 							{
-								Log.WriteLine(eLog.error, Strings.Table.ide_sso_localhost_failed(), e.ToString());
+								Log.WriteLine(eLog.Critical, Strings.Table.ide_sso_localhost_failed(), e.ToString());
 								bpi = new String[1] { e.Message };
 								SSOFailover();
 								break;
@@ -1449,7 +1449,7 @@ namespace A
 
 			if (ah)
 			{
-				Log.WriteLine(eLog.ide, Strings.Table.usermanager_debug_result());
+				Log.WriteLine(eLog.Developer, Strings.Table.usermanager_debug_result());
 			}
 
 			// True only in Complete; every other state, including ExitIDEWait, returns false.

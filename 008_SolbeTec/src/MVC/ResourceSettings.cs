@@ -147,7 +147,7 @@ namespace SolbeTec.MVC
             StyleManager.Set(this, "room_defaults");
         }
 
-		[Prefs("cloud.Room Editor.AddDefaultLayers", 7, "Add default layers when creating a new room?", "adddefaultlayers_description", ePrefType.bool_)]
+		[Prefs("cloud.Room Editor.AddDefaultLayers", 7, "Add default layers when creating a new room?", "adddefaultlayers_description", ePrefType.boolean)]
 		public bool Room_AddDefaultLayers {get; set;}
 
 		[Prefs("cloud.Room Editor.DefaultBackgroundColour", "The colour for the default background layer added to new rooms", "defaultbackgroundroomcolour_description", ePrefType.colour)]
@@ -157,44 +157,44 @@ namespace SolbeTec.MVC
 		/// <summary>
 		/// The trailing 1 is the smallest width the preference will accept.
 		/// </summary>
-		[Prefs("cloud.Room Editor.DefaultWidth", 5, "The default width of a new room", "roomdefaultwidth", ePrefType.int_, 1)]
+		[Prefs("cloud.Room Editor.DefaultWidth", 5, "The default width of a new room", "roomdefaultwidth", ePrefType.text_int, 1)]
 		public int Room_DefaultWidth {get; set;}
 
-		[Prefs("cloud.Room Editor.DefaultHeight", 6, "The default height of a new room", "roomdefaultheight", ePrefType.int_, 1)]
+		[Prefs("cloud.Room Editor.DefaultHeight", 6, "The default height of a new room", "roomdefaultheight", ePrefType.text_int, 1)]
 		public int Room_DefaultHeight {get; set;}
 
 		/// <summary>
 		/// Accepted depth steps range from 0 to 99999.
 		/// </summary>
-		[Prefs("cloud.Room Editor.DefaultLayerDepthStep", 4, "The default increment in depth between room layers", "roomdefaultstep", ePrefType.int_, 0, 99999)]
+		[Prefs("cloud.Room Editor.DefaultLayerDepthStep", 4, "The default increment in depth between room layers", "roomdefaultstep", ePrefType.text_int, 0, 99999)]
 		public int Room_DefaultLayerDepthStep {get; set;}
 
-		[Prefs("cloud.Room Editor.Confirm Dialogs.LayerAutoDepthConfirm", "Automatic choice for updating layer depths automatically", "room_autodepthchoice", ePrefType.enum_, false, false)]
+		[Prefs("cloud.Room Editor.Confirm Dialogs.LayerAutoDepthConfirm", "Automatic choice for updating layer depths automatically", "room_autodepthchoice", ePrefType.Enum, false, false)]
 		public eStandardConfirmPreference Room_LayerAutoDepthConfirm {get; set;}
 
-		[Prefs("cloud.Room Editor.Confirm Dialogs.LayerFrozenConfirm", "Automatic choice for layer frozen warning", "room_frozenlayerchoice", ePrefType.enum_, false, false)]
+		[Prefs("cloud.Room Editor.Confirm Dialogs.LayerFrozenConfirm", "Automatic choice for layer frozen warning", "room_frozenlayerchoice", ePrefType.Enum, false, false)]
 		public eStandardAcceptancePreference Room_LayerFrozenConfirm {get; set;}
 
-		[Prefs("cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm", "Automatic choice for item frozen warning", "room_frozenitemchoice", ePrefType.enum_, false, false)]
+		[Prefs("cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm", "Automatic choice for item frozen warning", "room_frozenitemchoice", ePrefType.Enum, false, false)]
 		public eStandardAcceptancePreference Room_ItemFrozenConfirm {get; set;}
 
-		[Prefs("cloud.Room Editor.Confirm Dialogs.ItemOwnerLayerFrozenConfirm", "Automatic choice for item owner layer frozen warning", "room_frozenownerlayerchoice", ePrefType.enum_, false, false)]
+		[Prefs("cloud.Room Editor.Confirm Dialogs.ItemOwnerLayerFrozenConfirm", "Automatic choice for item owner layer frozen warning", "room_frozenownerlayerchoice", ePrefType.Enum, false, false)]
 		public eStandardAcceptancePreference Room_ItemOwnerLayerFrozenConfirm {get; set;}
 
 
-		[Prefs("cloud.Sprite Editor.DefaultAnimMode", 100, "The default animation mode for the sprite", "spriteanimmode", ePrefType.enum_, false, false)]
+		[Prefs("cloud.Sprite Editor.DefaultAnimMode", 100, "The default animation mode for the sprite", "spriteanimmode", ePrefType.Enum, false, false)]
 		public eAnimSpeedType Sprite_DefaultSpriteAnimMode { get; set; }
 
-		[Prefs("cloud.Sprite Editor.DefaultAnimSpeed", 200, "The default animation speed for the sprite", "spriteanimspeed", ePrefType.int_, 0)]
+		[Prefs("cloud.Sprite Editor.DefaultAnimSpeed", 200, "The default animation speed for the sprite", "spriteanimspeed", ePrefType.text_int, 0)]
 		public int Sprite_DefaultSpriteAnimSpeed { get; set; }
 
 		/// <summary>
 		/// New sprite sizes are limited to between 1 and 4096 pixels on each side.
 		/// </summary>
-		[Prefs("cloud.Sprite Editor.NewSpriteWidth", "The default width for new sprites", "NewSpriteWidth", ePrefType.int_, 1, 4096)]
+		[Prefs("cloud.Sprite Editor.NewSpriteWidth", "The default width for new sprites", "NewSpriteWidth", ePrefType.text_int, 1, 4096)]
 		public int Sprite_DefaultWidth {get; set;}
 
-		[Prefs("cloud.Sprite Editor.NewSpriteHeight", "The default height for new sprites", "NewSpriteHeight", ePrefType.int_, 1, 4096)]
+		[Prefs("cloud.Sprite Editor.NewSpriteHeight", "The default height for new sprites", "NewSpriteHeight", ePrefType.text_int, 1, 4096)]
 		public int Sprite_DefaultHeight {get; set;}
         
 		[Prefs("cloud.Sprite Editor.Nineslice.LeftGuideColour", 0, "nineslice default guide colour", "NineslicePref_LeftGuideColour", ePrefType.colour)]
@@ -220,49 +220,49 @@ namespace SolbeTec.MVC
 		[Prefs("cloud.Sprite Editor.Nineslice.HighlightColour", 40, "nineslice default highlight colour", "NineslicePref_HighlightColour", ePrefType.colour)]
 		public Colour NinesliceHighlightColour {get; set;}
 
-		[Prefs("cloud.Sprite Editor.Nineslice.HighlightStyle", 50, "nineslice default highlight style", "NineslicePref_HighlightStyle", ePrefType.enum_)]
+		[Prefs("cloud.Sprite Editor.Nineslice.HighlightStyle", 50, "nineslice default highlight style", "NineslicePref_HighlightStyle", ePrefType.Enum)]
 		public GMNineSliceData.eHighlightStyle NinesliceHighlightStyle {get; set;}
 
-		[Prefs("cloud.Sequences.Default Show Backdrop", "Show backdrop on newly created sequences", "SequenceEditor_Pref_ShowBackdrop", ePrefType.bool_)]
+		[Prefs("cloud.Sequences.Default Show Backdrop", "Show backdrop on newly created sequences", "SequenceEditor_Pref_ShowBackdrop", ePrefType.boolean)]
 		public bool DefaultShowBackdrop { get; set; }
 
-		[Prefs("cloud.Sequences.Default Backdrop Width", "Backdrop width on newly created sequences", "SequenceEditor_Pref_BackdropWidth", ePrefType.int_)]
+		[Prefs("cloud.Sequences.Default Backdrop Width", "Backdrop width on newly created sequences", "SequenceEditor_Pref_BackdropWidth", ePrefType.text_int)]
 		public int DefaultBackdropWidth { get; set; }
 
-		[Prefs("cloud.Sequences.Default Backdrop Height", "Backdrop height on newly created sequences", "SequenceEditor_Pref_BackdropHeight", ePrefType.int_)]
+		[Prefs("cloud.Sequences.Default Backdrop Height", "Backdrop height on newly created sequences", "SequenceEditor_Pref_BackdropHeight", ePrefType.text_int)]
 		public int DefaultBackdropHeight { get; set; }
 
-        [Prefs(DefaultSpriteOriginName, 0, "Default origin for new sprites", "ResourcePrefs_DefaultSpriteOrigin", ePrefType.enum_, false, false)]
+        [Prefs(DefaultSpriteOriginName, 0, "Default origin for new sprites", "ResourcePrefs_DefaultSpriteOrigin", ePrefType.Enum, false, false)]
         public eOrigin DefaultSpriteOrigin { get; set; }
 
-        [Prefs(DefaultSpriteCollisionMaskKindName, 0, "Default collision mask kind for new sprites", "ResourcePrefs_DefaultSpriteCollisionMaskKind", ePrefType.enum_, false, false)]
+        [Prefs(DefaultSpriteCollisionMaskKindName, 0, "Default collision mask kind for new sprites", "ResourcePrefs_DefaultSpriteCollisionMaskKind", ePrefType.Enum, false, false)]
         public eSpriteColKind DefaultSpriteCollisionMaskKind { get; set; }
 
         /// <summary>
         /// Accepted alpha ranges from 0.1 to 1.0, so inherited events can never be drawn fully
         /// transparent.
         /// </summary>
-        [Prefs("cloud.Object Editor.ghosteventalpha", 10, "Inherited Events Alpha", "ObjectEditor_InheritedEventAlpha", ePrefType.float_, 0.1, 1.0)]
+        [Prefs("cloud.Object Editor.ghosteventalpha", 10, "Inherited Events Alpha", "ObjectEditor_InheritedEventAlpha", ePrefType.text_float, 0.1, 1.0)]
 		public float InheritedEventAlpha { get; set; }
 
-		[Prefs("machine.Object Editor.showdefaulthelp", "Show default help comment in new events?", "ObjectEditor_ShowDefaultHelpPref", ePrefType.bool_)]
+		[Prefs("machine.Object Editor.showdefaulthelp", "Show default help comment in new events?", "ObjectEditor_ShowDefaultHelpPref", ePrefType.boolean)]
 		public bool Event_ShowDefaultComment { get; set; }
 
 		/// <summary>
 		/// The last argument names the language string that is used when the preference is empty,
 		/// matching the fallback in the load command.
 		/// </summary>
-		[Prefs("machine.Object Editor.defaultcomment", "Default Event Comment", "ObjectEditor_DefaultEventComment", ePrefType.multiline_text, "ObjectEditor_DefaultCodeComment")]
+		[Prefs("machine.Object Editor.defaultcomment", "Default Event Comment", "ObjectEditor_DefaultEventComment", ePrefType.text_multiline, "ObjectEditor_DefaultCodeComment")]
 		public string Event_DefaultComment { get; set; }
 
-		[Prefs("cloud.Object Editor.eventlabelformat", "format of object editor event labels", "ObjectEditor_EventFormatPref", ePrefType.string_)]
+		[Prefs("cloud.Object Editor.eventlabelformat", "format of object editor event labels", "ObjectEditor_EventFormatPref", ePrefType.text_string)]
 		public string EventLabelFormat { get; set; }
 
 
-		[Prefs("machine.Script Editor.showdefaultcomment", "Show default help comment in new scripts?", "ScriptEditor_ShowDefaultCommentPref", ePrefType.bool_)]
+		[Prefs("machine.Script Editor.showdefaultcomment", "Show default help comment in new scripts?", "ScriptEditor_ShowDefaultCommentPref", ePrefType.boolean)]
 		public bool Script_ShowDefaultComment { get; set; }
 
-		[Prefs("machine.Script Editor.defaultcomment", "Default Event Comment", "ScriptEditor_DefaultScriptCommentLabel", ePrefType.multiline_script, "GMScript_DefaultComment")]
+		[Prefs("machine.Script Editor.defaultcomment", "Default Event Comment", "ScriptEditor_DefaultScriptCommentLabel", ePrefType.text_multiline, "GMScript_DefaultComment")]
 		public string Script_DefaultComment { get; set; }
     }
 }

@@ -42,7 +42,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_sync_android",	
 		                                               "Inspector_Tooltip_option_amazonfire_sync_android",
 		                                               1396, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.sync_preferences", 2147483647, "Syncronise Settings", "sync_preferences", ePrefType.LABEL )]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.sync_preferences", 2147483647, "Syncronise Settings", "sync_preferences", ePrefType.label )]
 		public bool option_amazonfire_sync_android
 		{
 			get { return objectModel.option_amazonfire_sync_android; }
@@ -57,7 +57,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_display_name",	
 		                                               "Inspector_Tooltip_option_amazonfire_display_name",
 		                                               1407, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Product Information.display_name", 2147483647, "Display Name", "ggs_displayname", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Product Information.display_name", 2147483647, "Display Name", "ggs_displayname", ePrefType.text_string)]
 		public string option_amazonfire_display_name
 		{
 			get { return objectModel.option_amazonfire_display_name; }
@@ -72,7 +72,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_version",	
 		                                               "Inspector_Tooltip_option_amazonfire_version",
 		                                               1418, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Product Information.version", 2147483647, "Version", "ggs_version", ePrefType.VERSION, 3)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Product Information.version", 2147483647, "Version", "ggs_version", ePrefType.text_string, 3)]
 		public BuildVersion option_amazonfire_version
 		{
 			get { return objectModel.option_amazonfire_version; }
@@ -88,7 +88,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_tools_from_version",	
 		                                               "Inspector_Tooltip_option_amazonfire_tools_from_version",
 		                                               1429, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.build_tools_from_version", 2147483647, "", "", ePrefType.VERSION_FROM)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.build_tools_from_version", 2147483647, "", "", ePrefType.text_string)]
 		public bool option_amazonfire_tools_from_version
 		{
 			get { return objectModel.option_amazonfire_tools_from_version; }
@@ -98,7 +98,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_build_tools",	
 		                                               "Inspector_Tooltip_option_amazonfire_build_tools",
 		                                               1440, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.build_tools", 2147483647, "Build Tools", "ggs_build_tools", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.build_tools", 2147483647, "Build Tools", "ggs_build_tools", ePrefType.text_string)]
 		public string option_amazonfire_build_tools
 		{
 			get { return objectModel.option_amazonfire_build_tools; }
@@ -108,7 +108,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_support_lib",	
 		                                               "Inspector_Tooltip_option_amazonfire_support_lib",
 		                                               1451, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.support_lib", 2147483647, "Support Lib", "ggs_support_lib", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.support_lib", 2147483647, "Support Lib", "ggs_support_lib", ePrefType.text_string)]
 		public string option_amazonfire_support_lib
 		{
 			get { return objectModel.option_amazonfire_support_lib; }
@@ -118,7 +118,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_target_sdk",	
 		                                               "Inspector_Tooltip_option_amazonfire_target_sdk",
 		                                               1462, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.target_sdk", 2147483647, "Target SDK", "ggs_target_sdk", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.target_sdk", 2147483647, "Target SDK", "ggs_target_sdk", ePrefType.text_string)]
 		public string option_amazonfire_target_sdk
 		{
 			get { return objectModel.option_amazonfire_target_sdk; }
@@ -128,7 +128,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_minimum_sdk",	
 		                                               "Inspector_Tooltip_option_amazonfire_minimum_sdk",
 		                                               1473, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.minimum_sdk", 2147483647, "Minimum SDK", "ggs_minimum_sdk", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.minimum_sdk", 2147483647, "Minimum SDK", "ggs_minimum_sdk", ePrefType.text_string)]
 		public string option_amazonfire_minimum_sdk
 		{
 			get { return objectModel.option_amazonfire_minimum_sdk; }
@@ -138,7 +138,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_compile_sdk",	
 		                                               "Inspector_Tooltip_option_amazonfire_compile_sdk",
 		                                               1484, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.compile_sdk", 2147483647, "Compile SDK", "ggs_compile_sdk", ePrefType.STRING)]
+		[SolbeTec.Core.Utils.Preferences.Prefs( "game.Amazon Fire.General.Build Settings.compile_sdk", 2147483647, "Compile SDK", "ggs_compile_sdk", ePrefType.text_string)]
 		public string option_amazonfire_compile_sdk
 		{
 			get { return objectModel.option_amazonfire_compile_sdk; }
@@ -153,7 +153,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_package_domain",	
 		                                               "Inspector_Tooltip_option_amazonfire_package_domain",
 		                                               1495, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.domain", 2147483647, "Package Domain", "ggs_package_domain", ePrefType.VALIDATED_STRING, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.domain", 2147483647, "Package Domain", "ggs_package_domain", ePrefType.text_string, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
 		public 	string option_amazonfire_package_domain
 		{
 			get { return objectModel.option_amazonfire_package_domain; }
@@ -166,7 +166,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_package_company",	
 		                                               "Inspector_Tooltip_option_amazonfire_package_company",
 		                                               1506, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.company", 2147483647, "Package Company", "ggs_package_company", ePrefType.VALIDATED_STRING, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.company", 2147483647, "Package Company", "ggs_package_company", ePrefType.text_string, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
 		public 	string option_amazonfire_package_company
 		{
 			get { return objectModel.option_amazonfire_package_company; }
@@ -179,7 +179,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_package_product",	
 		                                               "Inspector_Tooltip_option_amazonfire_package_product",
 		                                               1517, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.product", 2147483647, "Package Product", "ggs_package_product", ePrefType.VALIDATED_STRING, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Product Information.product", 2147483647, "Package Product", "ggs_package_product", ePrefType.text_string, "InvalidCharString", "\\:*?\"<>|@#!£$%^&(){}[], ~`;_¬+='/", "NoStartingNumbers", "NoStartOrEndPeriods" )]
 		public 	string option_amazonfire_package_product
 		{
 			get { return objectModel.option_amazonfire_package_product; }
@@ -192,7 +192,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_orient_portrait",	
 		                                               "Inspector_Tooltip_option_amazonfire_orient_portrait",
 		                                               1528, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_portrait", 2147483647, "Allow Portrait Orientation", "ggs_portrait_orientation", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_portrait", 2147483647, "Allow Portrait Orientation", "ggs_portrait_orientation", ePrefType.boolean)]
 		public bool option_amazonfire_orient_portrait
 		{
 			get { return objectModel.option_amazonfire_orient_portrait; }
@@ -202,7 +202,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_orient_portrait_flipped",	
 		                                               "Inspector_Tooltip_option_amazonfire_orient_portrait_flipped",
 		                                               1539, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_portrait_flipped", 2147483647, "Allow Flipped Portrait Orientation", "ggs_flipped_portrait_orientation", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_portrait_flipped", 2147483647, "Allow Flipped Portrait Orientation", "ggs_flipped_portrait_orientation", ePrefType.boolean)]
 		public bool option_amazonfire_orient_portrait_flipped
 		{
 			get { return objectModel.option_amazonfire_orient_portrait_flipped; }
@@ -213,7 +213,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_orient_landscape",
 		                                               "Inspector_Tooltip_option_amazonfire_orient_landscape",
 		                                               1550, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_landscape", 2147483647, "Allow Landscape Orientation", "ggs_landscape_orientation", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_landscape", 2147483647, "Allow Landscape Orientation", "ggs_landscape_orientation", ePrefType.boolean)]
 		public bool option_amazonfire_orient_landscape
 		{
 			get { return objectModel.option_amazonfire_orient_landscape; }
@@ -223,7 +223,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_orient_landscape_flipped",	
 		                                               "Inspector_Tooltip_option_amazonfire_orient_landscape_flipped",
 		                                               1561, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_landscape_flipped", 2147483647, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Build Settings.Orientation.orient_landscape_flipped", 2147483647, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", ePrefType.boolean)]
 		public bool option_amazonfire_orient_landscape_flipped
 		{
 			get { return objectModel.option_amazonfire_orient_landscape_flipped; }
@@ -239,7 +239,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_gamepad_support",
 		                                               "Inspector_Tooltip_option_amazonfire_gamepad_support",
 		                                               1572, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.gamepad_support", 2147483647, "Enable Bluetooth/iCade Support", "ggs_bluetooth_icade_support", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.gamepad_support", 2147483647, "Enable Bluetooth/iCade Support", "ggs_bluetooth_icade_support", ePrefType.boolean)]
 		public bool option_amazonfire_gamepad_support
 		{
 		    get { return objectModel.option_amazonfire_gamepad_support; }
@@ -249,7 +249,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_lint",	
 		                                               "Inspector_Tooltip_option_amazonfire_lint",
 		                                               1583, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.lint", 2147483647, "Run Lint Code Analysis", "ggs_android_lint", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.lint", 2147483647, "Run Lint Code Analysis", "ggs_android_lint", ePrefType.boolean)]
 		public bool option_amazonfire_lint
 		{
 			get { return objectModel.option_amazonfire_lint; }
@@ -263,7 +263,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_install_location",	
 		                                               "Inspector_Tooltip_option_amazonfire_install_location",
 		                                               1594, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.install_location", 2147483647, "Install Location", "ggs_install_location", ePrefType.LIST_INDEX, "ggs_android_install_auto", "ggs_android_install_prefer_external" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.install_location", 2147483647, "Install Location", "ggs_install_location", ePrefType.Enum, "ggs_android_install_auto", "ggs_android_install_prefer_external" )]
 		public int option_amazonfire_install_location 
 		{
 			get { return objectModel.option_amazonfire_install_location; }
@@ -277,7 +277,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_sleep_margin",	
 		                                               "Inspector_Tooltip_option_amazonfire_sleep_margin",
 		                                               1605, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.sleep_margin", 2147483647, "Sleep Margin", "ggs_sleep_margin_android", ePrefType.INTEGER )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.General.Misc.sleep_margin", 2147483647, "Sleep Margin", "ggs_sleep_margin_android", ePrefType.text_int )]
 		public int option_amazonfire_sleep_margin
 		{
 			get { return objectModel.option_amazonfire_sleep_margin; }
@@ -296,7 +296,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_splash_screens_landscape",	
 		                                               "Inspector_Tooltip_option_amazonfire_splash_screens_landscape",
 		                                               1616, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.landscape", 2147483647, "Landscape Splash Screen", "ggs_landscape_splash_screen", ePrefType.OPTION_IMAGE, -1, -1, "splash\\landscape.png")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.landscape", 2147483647, "Landscape Splash Screen", "ggs_landscape_splash_screen", ePrefType.image_path, -1, -1, "splash\\landscape.png")]
 		public 	string option_amazonfire_splash_screens_landscape
 		{
 			get { return objectModel.option_amazonfire_splash_screens_landscape; }
@@ -306,7 +306,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_splash_screens_portrait",	
 		                                               "Inspector_Tooltip_option_amazonfire_splash_screens_portrait",
 		                                               1627, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.portrait", 2147483647, "Portrait Splash Screen", "ggs_portrait_splash_screen", ePrefType.OPTION_IMAGE, -1, -1, "splash\\portrait.png")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.portrait", 2147483647, "Portrait Splash Screen", "ggs_portrait_splash_screen", ePrefType.image_path, -1, -1, "splash\\portrait.png")]
 		public string option_amazonfire_splash_screens_portrait
 		{
 			get { return objectModel.option_amazonfire_splash_screens_portrait; }
@@ -321,7 +321,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_splash_time",	
 		                                               "Inspector_Tooltip_option_amazonfire_splash_time",
 		                                               1638, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.splash_time", 2147483647, "Minimum display time", "ggs_minimum_display_time", ePrefType.LIST_INDEX, "ggs_0_seconds", "ggs_1_seconds", "ggs_2_seconds", "ggs_3_seconds", "ggs_4_seconds", "ggs_5_seconds", "ggs_6_seconds", "ggs_7_seconds", "ggs_8_seconds", "ggs_9_seconds", "ggs_10_seconds" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.splash_time", 2147483647, "Minimum display time", "ggs_minimum_display_time", ePrefType.Enum, "ggs_0_seconds", "ggs_1_seconds", "ggs_2_seconds", "ggs_3_seconds", "ggs_4_seconds", "ggs_5_seconds", "ggs_6_seconds", "ggs_7_seconds", "ggs_8_seconds", "ggs_9_seconds", "ggs_10_seconds" )]
 		public int option_amazonfire_splash_time
 		{
 			get { return objectModel.option_amazonfire_splash_time; }
@@ -335,7 +335,7 @@ namespace SolbeTec.MVCFormat
 		[SolbeTec.Inspector.Inspectable( "option_amazonfire_launchscreen_fill",	
 		                                               "Inspector_Tooltip_option_amazonfire_launchscreen_fill",
 		                                               1649, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.launchscreen_fill", 2147483647, "Fill Type", "ggs_launchscreen_fill", ePrefType.LIST, "ListBoxEnum_eImageGenerationType_KeepAspectRatio","ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.launchscreen_fill", 2147483647, "Fill Type", "ggs_launchscreen_fill", ePrefType.Enum, "ListBoxEnum_eImageGenerationType_KeepAspectRatio","ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch")]
 		public int option_amazonfire_launchscreen_fill 
 		{
 			get { return objectModel.option_amazonfire_launchscreen_fill; }
@@ -349,7 +349,7 @@ namespace SolbeTec.MVCFormat
 		[SolbeTec.Inspector.Inspectable( "option_amazonfire_splashscreen_background_colour",
 		                                               "Inspector_Tooltip_option_amazonfire_splashscreen_background_colour",
 		                                               1660, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.background_colour", 0, "Background draw colour", "PlatformImage_BorderColour", ePrefType.COLOUR)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.background_colour", 0, "Background draw colour", "PlatformImage_BorderColour", ePrefType.colour)]
 		public Colour option_amazonfire_splashscreen_background_colour
 		{
 			get { return objectModel.option_amazonfire_splashscreen_background_colour; }
@@ -363,7 +363,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_tv_banner",	
 		                                               "Inspector_Tooltip_option_amazonfire_tv_banner",
 		                                               1671, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.banner", 2147483647, "Banner Image", "ggs_banner", ePrefType.OPTION_IMAGE, 320, 180, "banner.png")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Images.banner", 2147483647, "Banner Image", "ggs_banner", ePrefType.image_path, 320, 180, "banner.png")]
 		public string option_amazonfire_tv_banner
 		{
 			get { return objectModel.option_amazonfire_tv_banner; }
@@ -376,7 +376,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_interpolate_pixels",	
 		                                               "Inspector_Tooltip_option_amazonfire_interpolate_pixels",
 		                                               1682, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.interpolate_pixels", 2147483647, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.interpolate_pixels", 2147483647, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 		public bool option_amazonfire_interpolate_pixels
 		{
 			get { return objectModel.option_amazonfire_interpolate_pixels; }
@@ -389,7 +389,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_screen_depth",
 		                                               "Inspector_Tooltip_option_amazonfire_screen_depth",
 		                                               1693, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.screen_depth", 2147483647, "Screen Colour Depth", "ggs_screen_colour_depth", ePrefType.LIST, "ggs_16bit", "ggs_24bit")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.screen_depth", 2147483647, "Screen Colour Depth", "ggs_screen_colour_depth", ePrefType.Enum, "ggs_16bit", "ggs_24bit")]
 		public int option_amazonfire_screen_depth 
 		{
 			get { return objectModel.option_amazonfire_screen_depth; }
@@ -403,7 +403,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_scale",	
 		                                               "Inspector_Tooltip_option_amazonfire_scale",
 		                                               1704, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.scale", 2147483647, "Scaling", "ggs_scaling", ePrefType.LIST, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.scale", 2147483647, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
 		public int option_amazonfire_scale
 		{
 			get { return objectModel.option_amazonfire_scale; }
@@ -417,7 +417,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_texture_page",	
 		                                                 "Inspector_Tooltip_option_amazonfire_texture_page",
 		                                               1715, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.SIZELIST, "amazonfire", "256x256","512x512","1024x1024","2048x2048","4096x4096" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, "amazonfire", "256x256","512x512","1024x1024","2048x2048","4096x4096" )]
 		#endregion Graphic Options
 		public string option_amazonfire_texture_page 
 		{
@@ -434,7 +434,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_ldpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_ldpi",
 		                                               1726, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.ldpi", 2147483647, "Icon for ldpi", "ggs_ldpi_icon", ePrefType.OPTION_IMAGE, 36, 36, "icons\\ldpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.ldpi", 2147483647, "Icon for ldpi", "ggs_ldpi_icon", ePrefType.image_path, 36, 36, "icons\\ldpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_ldpi
 		{
 			get { return objectModel.option_amazonfire_icon_ldpi; }
@@ -444,7 +444,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_mdpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_mdpi",
 		                                               1737, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.mdpi", 2147483647, "Icon for mdpi", "ggs_mdpi_icon", ePrefType.OPTION_IMAGE, 48, 48, "icons\\mdpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.mdpi", 2147483647, "Icon for mdpi", "ggs_mdpi_icon", ePrefType.image_path, 48, 48, "icons\\mdpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_mdpi
 		{
 			get { return objectModel.option_amazonfire_icon_mdpi; }
@@ -454,7 +454,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_hdpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_hdpi",
 		                                               1748, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.hdpi", 2147483647, "Icon for hdpi", "ggs_hdpi_icon", ePrefType.OPTION_IMAGE, 72, 72, "icons\\hdpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.hdpi", 2147483647, "Icon for hdpi", "ggs_hdpi_icon", ePrefType.image_path, 72, 72, "icons\\hdpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_hdpi 
 		{
 			get { return objectModel.option_amazonfire_icon_hdpi; }
@@ -464,7 +464,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_xhdpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_xhdpi",
 		                                               1759, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xhdpi", 2147483647, "Icon for xhdpi", "ggs_xhdpi_icon", ePrefType.OPTION_IMAGE, 96, 96, "icons\\xhdpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xhdpi", 2147483647, "Icon for xhdpi", "ggs_xhdpi_icon", ePrefType.image_path, 96, 96, "icons\\xhdpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_xhdpi 
 		{
 			get { return objectModel.option_amazonfire_icon_xhdpi; }
@@ -474,7 +474,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_xxhdpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_xxhdpi",
 		                                               1770, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xxhdpi", 2147483647, "Icon for xxhdpi", "ggs_xxhdpi_icon", ePrefType.OPTION_IMAGE, 144, 144, "icons\\xxhdpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xxhdpi", 2147483647, "Icon for xxhdpi", "ggs_xxhdpi_icon", ePrefType.image_path, 144, 144, "icons\\xxhdpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_xxhdpi
 		{
 			get { return objectModel.option_amazonfire_icon_xxhdpi; }
@@ -484,7 +484,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_icon_xxxhdpi",	
 		                                               "Inspector_Tooltip_option_amazonfire_icon_xxxhdpi",
 		                                               1781, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xxxhdpi", 2147483647, "Icon for xxxhdpi", "ggs_xxxhdpi_icon", ePrefType.OPTION_IMAGE, 192, 192, "icons\\xxxhdpi.png", "", false, "icon" )]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Icons.xxxhdpi", 2147483647, "Icon for xxxhdpi", "ggs_xxxhdpi_icon", ePrefType.image_path, 192, 192, "icons\\xxxhdpi.png", "", false, "icon" )]
 		public string option_amazonfire_icon_xxxhdpi
 		{
 			get { return objectModel.option_amazonfire_icon_xxxhdpi; }
@@ -497,7 +497,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_write_external_storage",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_write_external_storage",
 		                                               1792, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_write_external_storage", 2147483647, "Enable WRITE_EXTERNAL_STORAGE permission", "ggs_enable_WRITE_EXTERNAL_STORAGE_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_write_external_storage", 2147483647, "Enable WRITE_EXTERNAL_STORAGE permission", "ggs_enable_WRITE_EXTERNAL_STORAGE_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_write_external_storage
 		{
 			get { return objectModel.option_amazonfire_permission_write_external_storage; }
@@ -507,7 +507,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_read_phone_state",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_read_phone_state",
 		                                               1803, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_read_phone_state", 2147483647, "Enable READ_PHONE_STATE permission", "ggs_enable_READ_PHONE_STATE_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_read_phone_state", 2147483647, "Enable READ_PHONE_STATE permission", "ggs_enable_READ_PHONE_STATE_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_read_phone_state
 		{
 			get { return objectModel.option_amazonfire_permission_read_phone_state; }
@@ -517,7 +517,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_network_state",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_network_state",
 		                                               1814, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_network_state", 2147483647, "Enable ACCESS_NETWORK_STATE permission", "ggs_enable_ACCESS_NETWORK_STATE_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_network_state", 2147483647, "Enable ACCESS_NETWORK_STATE permission", "ggs_enable_ACCESS_NETWORK_STATE_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_network_state
 		{
 			get { return objectModel.option_amazonfire_permission_network_state; }
@@ -527,7 +527,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_internet",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_internet",
 		                                               1825, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_internet", 2147483647, "Enable INTERNET permission", "ggs_enable_INTERNET_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_internet", 2147483647, "Enable INTERNET permission", "ggs_enable_INTERNET_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_internet
 		{
 			get { return objectModel.option_amazonfire_permission_internet; }
@@ -537,7 +537,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_bluetooth",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_bluetooth",
 		                                               1836, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_bluetooth", 2147483647, "Enable BLUETOOTH permission", "ggs_enable_BLUETOOTH_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_bluetooth", 2147483647, "Enable BLUETOOTH permission", "ggs_enable_BLUETOOTH_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_bluetooth
 		{
 			get { return objectModel.option_amazonfire_permission_bluetooth; }
@@ -547,7 +547,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_permission_record_audio",	
 		                                               "Inspector_Tooltip_option_amazonfire_permission_record_audio",
 		                                               1847, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_record_audio", 2147483647, "Enable RECORD_AUDIO permission", "ggs_enable_RECORD_AUDIO_permission", ePrefType.BOOLEAN)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.permission_record_audio", 2147483647, "Enable RECORD_AUDIO permission", "ggs_enable_RECORD_AUDIO_permission", ePrefType.boolean)]
 		public bool option_amazonfire_permission_record_audio 
 		{
 		    get { return objectModel.option_amazonfire_permission_record_audio; }
@@ -561,7 +561,7 @@ namespace SolbeTec.MVCFormat
 		[	SolbeTec.Inspector.Inspectable( "option_amazonfire_application_tag_inject",	
 		                                               "Inspector_Tooltip_option_amazonfire_application_tag_inject",
 		                                               1858, IsLocalised = false )]
-		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.option_amazonfire_application_tag_inject", 2147483647, "Inject to Android Application Tag", "ggs_android_application_tag_inject", ePrefType.MULTILINE)]
+		[SolbeTec.Core.Utils.Preferences.Prefs("game.Amazon Fire.Permissions.option_amazonfire_application_tag_inject", 2147483647, "Inject to Android Application Tag", "ggs_android_application_tag_inject", ePrefType.text_multiline)]
 		public string option_amazonfire_application_tag_inject
 		{
 			get { return objectModel.option_amazonfire_application_tag_inject; }

@@ -562,7 +562,7 @@ namespace SolbeTec.MVCFormat
 				track.parentTrack = controller;
 				return track.controller;
 			}
-			Log.WriteLine(eLog.Error, "createParameterTrack: track type " + _type + " is not supported by any loaded extension");
+			Log.WriteLine(eLog.Critical, "createParameterTrack: track type " + _type + " is not supported by any loaded extension");
 			return null;
 		}
 
@@ -574,7 +574,7 @@ namespace SolbeTec.MVCFormat
 				addTrack(track.controller);
 				return track.controller;
 			}
-			Log.WriteLine(eLog.Error, "addParameterTrack: track type " + _type + " is not supported by any loaded extension");
+			Log.WriteLine(eLog.Critical, "addParameterTrack: track type " + _type + " is not supported by any loaded extension");
 			return null;
 		}
 

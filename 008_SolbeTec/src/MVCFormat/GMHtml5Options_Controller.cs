@@ -36,7 +36,7 @@ namespace SolbeTec.MVCFormat
         /// theirs, or the inspector lists it out of place.
         /// </summary>
         [Inspectable("option_html5_browser_title",        "Inspector_Tooltip_option_html5_browser_title",        order : 1001,IsLocalised = false)]
-        [Prefs("game.HTML5.General.browser_title",       int.MaxValue, "Title for Browser",      "ggs_html5_browser_title", ePrefType.String)]
+        [Prefs("game.HTML5.General.browser_title",       int.MaxValue, "Title for Browser",      "ggs_html5_browser_title", ePrefType.text_string)]
         public string option_html5_browser_title
         {
             // While the model is locked the assignment is silently dropped. Nothing is thrown and
@@ -56,7 +56,7 @@ namespace SolbeTec.MVCFormat
         /// value.
         /// </summary>
         [Inspectable("option_html5_version",         "Inspector_Tooltip_option_html5_version",         order : 1012,IsLocalised = false)]
-        [Prefs("game.HTML5.General.version",      int.MaxValue, "Version",      "ggs_version", ePrefType.Version)]
+        [Prefs("game.HTML5.General.version",      int.MaxValue, "Version",      "ggs_version", ePrefType.text_string)]
         public BuildVersion option_html5_version
         {
             set
@@ -68,7 +68,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_foldername",      "Inspector_Tooltip_option_html5_foldername",      order : 1023,IsLocalised = false)]
-        [Prefs("game.HTML5.General.folder_name", int.MaxValue, "Name of Folder", "ggs_foldername", ePrefType.String)]
+        [Prefs("game.HTML5.General.folder_name", int.MaxValue, "Name of Folder", "ggs_foldername", ePrefType.text_string)]
         public string option_html5_foldername
         {
             set
@@ -80,7 +80,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_outputname",   "Inspector_Tooltip_option_html5_outputname",   order : 1034,IsLocalised = false)]
-        [Prefs("game.HTML5.General.output_name", int.MaxValue, "Output Name", "ggs_outputname", ePrefType.String)]
+        [Prefs("game.HTML5.General.output_name", int.MaxValue, "Output Name", "ggs_outputname", ePrefType.text_string)]
         public string option_html5_outputname
         {
             set
@@ -96,7 +96,7 @@ namespace SolbeTec.MVCFormat
         /// the splash on, and clearing the flag keeps the path.
         /// </summary>
         [Inspectable("option_html5_splash_png",  "Inspector_Tooltip_option_html5_splash_png",  order : 1045, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Texture, -1, -1, "splash.png")]
+        [Prefs("game.HTML5.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, -1, -1, "splash.png")]
         public string option_html5_splash_png
         {
             set
@@ -108,7 +108,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_usesplash",   "Inspector_Tooltip_option_html5_usesplash",   order : 1056, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.use_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.Bool)]
+        [Prefs("game.HTML5.Images.use_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.boolean)]
         public bool option_html5_usesplash
         {
             set
@@ -120,7 +120,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_outputdebugtoconsole", "Inspector_Tooltip_option_html5_outputdebugtoconsole", order : 1067, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.output_debug_to_console", int.MaxValue, "Output Debug to Console", "ggs_output_debug_to_console", ePrefType.Bool)]
+        [Prefs("game.HTML5.General.Options.output_debug_to_console", int.MaxValue, "Output Debug to Console", "ggs_output_debug_to_console", ePrefType.boolean)]
         public bool option_html5_outputdebugtoconsole
         {
             set
@@ -132,7 +132,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_display_cursor",       "Inspector_Tooltip_option_html5_display_cursor",       order : 1078, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.Bool)]
+        [Prefs("game.HTML5.General.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.boolean)]
         public bool option_html5_display_cursor
         {
             set
@@ -144,7 +144,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_localrunalert",        "Inspector_Tooltip_option_html5_localrunalert",        order : 1089, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.outside_server_error", int.MaxValue, "Display \"Running outside server\" alert", "ggs_display_outside_server_alert", ePrefType.Bool)]
+        [Prefs("game.HTML5.General.Options.outside_server_error", int.MaxValue, "Display \"Running outside server\" alert", "ggs_display_outside_server_alert", ePrefType.boolean)]
         public bool option_html5_localrunalert
         {
             set
@@ -156,7 +156,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_index",       "Inspector_Tooltip_option_html5_index",       order : 1100, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.index", int.MaxValue, "Included File as index.html", "ggs_included_file_as_index.html", ePrefType.IncludedFile)]
+        [Prefs("game.HTML5.General.Advanced.index", int.MaxValue, "Included File as index.html", "ggs_included_file_as_index.html", ePrefType.text_filename)]
         public string option_html5_index
         {
             set
@@ -168,7 +168,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_loadingbar",  "Inspector_Tooltip_option_html5_loadingbar",  order : 1111, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.loading_bar", int.MaxValue, "Loading Bar Extension", "ggs_loading_bar_extension", ePrefType.LoadingBarExtension)]
+        [Prefs("game.HTML5.General.Advanced.loading_bar", int.MaxValue, "Loading Bar Extension", "ggs_loading_bar_extension", ePrefType.html5loading)]
         public string option_html5_loadingbar
         {
             set
@@ -180,7 +180,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_jsprepend",   "Inspector_Tooltip_option_html5_jsprepend",   order : 1122, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.prepend_js", int.MaxValue, "Prepend output .js with", "ggs_prepend_js", ePrefType.Text)]
+        [Prefs("game.HTML5.General.Advanced.prepend_js", int.MaxValue, "Prepend output .js with", "ggs_prepend_js", ePrefType.text_string)]
         public string option_html5_jsprepend
         {
             set
@@ -197,7 +197,7 @@ namespace SolbeTec.MVCFormat
         /// default.
         /// </summary>
         [Inspectable("option_html5_icon",       "Inspector_Tooltip_option_html5_icon",       order : 1133, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.Texture, -1, -1, "fav.ico", "ico", false, "icon")]
+        [Prefs("game.HTML5.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, -1, -1, "fav.ico", "ico", false, "icon")]
         public string option_html5_icon
         {
             set
@@ -209,7 +209,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_allow_fullscreen",        "Inspector_Tooltip_option_html5_allow_fullscreen",        order : 1144, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen", "ggs_allow_fullscreen", ePrefType.Bool)]
+        [Prefs("game.HTML5.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen", "ggs_allow_fullscreen", ePrefType.boolean)]
         public bool option_html5_allow_fullscreen
         {
             set
@@ -221,7 +221,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_interpolate_pixels",        "Inspector_Tooltip_option_html5_interpolate_pixels",        order : 1155, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.Bool)]
+        [Prefs("game.HTML5.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
         public bool option_html5_interpolate_pixels
         {
             set
@@ -233,7 +233,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_centregame",        "Inspector_Tooltip_option_html5_centregame",        order : 1166, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.centre_game", int.MaxValue, "Centre game in browser window", "ggs_centre_game_in_browser", ePrefType.Bool)]
+        [Prefs("game.HTML5.Graphics.Options.centre_game", int.MaxValue, "Centre game in browser window", "ggs_centre_game_in_browser", ePrefType.boolean)]
         public bool option_html5_centregame
         {
             set
@@ -245,7 +245,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_usebuiltinparticles",        "Inspector_Tooltip_option_html5_usebuiltinparticles",        order : 1177, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.use_builtin_particles", int.MaxValue, "Use Built-in Particles", "ggs_use_builtin_particles", ePrefType.Bool)]
+        [Prefs("game.HTML5.Graphics.Options.use_builtin_particles", int.MaxValue, "Use Built-in Particles", "ggs_use_builtin_particles", ePrefType.boolean)]
         public bool option_html5_usebuiltinparticles
         {
             set
@@ -257,7 +257,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_usebuiltinfont",        "Inspector_Tooltip_option_html5_usebuiltinfont",        order : 1188, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.use_builtin_font", int.MaxValue, "Use Built-in Font", "ggs_use_builtin_font", ePrefType.Bool)]
+        [Prefs("game.HTML5.Graphics.Options.use_builtin_font", int.MaxValue, "Use Built-in Font", "ggs_use_builtin_font", ePrefType.boolean)]
         public bool option_html5_usebuiltinfont
         {
             set
@@ -307,7 +307,7 @@ namespace SolbeTec.MVCFormat
         [Inspectable("option_html5_texture_page", "Inspector_Tooltip_option_html5_texture_page", order : 1221,IsLocalised = false)]
         [Prefs("game.HTML5.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", 
                                                                                 "ggs_texturepage_size", 
-                                                                                ePrefType.MaxTexSize, 
+                                                                                ePrefType.texture_page_gadget, 
                                                                                 "html5",
                                                                                 "256x256",
                                                                                 "512x512",
@@ -332,7 +332,7 @@ namespace SolbeTec.MVCFormat
         /// this setter does not check that the extension is present.
         /// </summary>
         [Inspectable("option_html5_use_facebook",        "Inspector_Tooltip_option_html5_use_facebook",        order : 1232, IsLocalised = false)]
-        [Prefs("game.HTML5.Social.Facebook.use_facebook", int.MaxValue, "Use Facebook", "ggs_use_facebook", ePrefType.Extension, "ggs_use_facebook_extension", "com.yoyogames.facebookextension2", "com.yoyogames.facebookextension2", "https://assets.example/assets/259/facebook-as-extension", "https://marketplace.example/redirect/studio_fba")]
+        [Prefs("game.HTML5.Social.Facebook.use_facebook", int.MaxValue, "Use Facebook", "ggs_use_facebook", ePrefType.addon_extension, "ggs_use_facebook_extension", "com.yoyogames.facebookextension2", "com.yoyogames.facebookextension2", "https://assets.example/assets/259/facebook-as-extension", "https://marketplace.example/redirect/studio_fba")]
         public bool option_html5_use_facebook
         {
             set
@@ -348,7 +348,7 @@ namespace SolbeTec.MVCFormat
         /// leaves the id in place, and an id can be set while the flag is off.
         /// </summary>
         [Inspectable("option_html5_facebook_id",        "Inspector_Tooltip_option_html5_facebook_id",        order : 1243, IsLocalised = false)]
-        [Prefs("game.HTML5.Social.Facebook.facebook_id", int.MaxValue, "Facebook App Id", "ggs_facebook_id", ePrefType.String)]
+        [Prefs("game.HTML5.Social.Facebook.facebook_id", int.MaxValue, "Facebook App Id", "ggs_facebook_id", ePrefType.text_string)]
         public string option_html5_facebook_id
         {
             set
@@ -360,7 +360,7 @@ namespace SolbeTec.MVCFormat
         }
         
         [Inspectable("option_html5_facebook_app_display_name",        "Inspector_Tooltip_option_html5_facebook_app_display_name",        order : 1254, IsLocalised = false)]
-        [Prefs("game.HTML5.Social.Facebook.facebook_app_display_name", int.MaxValue, "Facebook Display Name", "ggs_facebook_app_name", ePrefType.String)]
+        [Prefs("game.HTML5.Social.Facebook.facebook_app_display_name", int.MaxValue, "Facebook Display Name", "ggs_facebook_app_name", ePrefType.text_string)]
         public string option_html5_facebook_app_display_name
         {
             set
@@ -372,7 +372,7 @@ namespace SolbeTec.MVCFormat
         }
             
         [Inspectable("option_html5_flurry_enable",        "Inspector_Tooltip_option_html5_flurry_enable",        order : 1265, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Flurry.enable", int.MaxValue, "Enable Flurry Analytics", "ggs_enable_flurry", ePrefType.Bool)]
+        [Prefs("game.HTML5.Analytics.Flurry.enable", int.MaxValue, "Enable Flurry Analytics", "ggs_enable_flurry", ePrefType.boolean)]
         public bool option_html5_flurry_enable
         {
             set
@@ -388,7 +388,7 @@ namespace SolbeTec.MVCFormat
         /// is turned off.
         /// </summary>
         [Inspectable("option_html5_flurry_id",        "Inspector_Tooltip_option_html5_flurry_id",        order : 1276, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Flurry.id", int.MaxValue, "Flurry Id", "ggs_flurry_id", ePrefType.String)]
+        [Prefs("game.HTML5.Analytics.Flurry.id", int.MaxValue, "Flurry Id", "ggs_flurry_id", ePrefType.text_string)]
         public string option_html5_flurry_id
         {
             set
@@ -401,7 +401,7 @@ namespace SolbeTec.MVCFormat
         
         
         [Inspectable("option_html5_google_analytics_enable",        "Inspector_Tooltip_option_html5_google_analytics_enable",        order : 1287, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Google.enable", int.MaxValue, "Enable Google Analytics", "ggs_enable_google_analytics", ePrefType.Bool)]
+        [Prefs("game.HTML5.Analytics.Google.enable", int.MaxValue, "Enable Google Analytics", "ggs_enable_google_analytics", ePrefType.boolean)]
         public bool option_html5_google_analytics_enable
         {
             set
@@ -416,7 +416,7 @@ namespace SolbeTec.MVCFormat
         /// Unchecked text that is kept whatever the Google Analytics enable flag holds.
         /// </summary>
         [Inspectable("option_html5_google_tracking_id",        "Inspector_Tooltip_option_html5_google_tracking_id",        order : 1298, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Google.id", int.MaxValue, "Google Analytics Id", "ggs_google_analytics_id", ePrefType.String)]
+        [Prefs("game.HTML5.Analytics.Google.id", int.MaxValue, "Google Analytics Id", "ggs_google_analytics_id", ePrefType.text_string)]
         public string option_html5_google_tracking_id
         {
             set

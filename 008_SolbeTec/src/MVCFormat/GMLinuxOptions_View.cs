@@ -36,49 +36,49 @@ namespace SolbeTec.MVCFormat
         public new GMOptionsBase_Controller parent { get { return this; } }
 
         [Inspectable("option_linux_display_name", "Inspector_Tooltip_option_linux_display_name", 737, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType._string, new object[] { })]
+		[Prefs("game.Linux.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string, new object[] { })]
         public string option_linux_display_name { get { return objectModel.option_linux_display_name; } set { if (!objectModel.locked) { objectModel.option_linux_display_name = value; } } }
         [Inspectable("option_linux_version", "Inspector_Tooltip_option_linux_version", 748, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType._buildver4, new object[] { 3 })]
+		[Prefs("game.Linux.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, new object[] { 3 })]
         public BuildVersion option_linux_version { get { return objectModel.option_linux_version; } set { if (!objectModel.locked) { objectModel.option_linux_version = value; } } }
         [Inspectable("option_linux_maintainer_email", "Inspector_Tooltip_option_linux_maintainer_email", 759, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.maintainer_email", int.MaxValue, "Maintainer Email", "ggs_maintainer_email", ePrefType._email, new object[] { })]
+		[Prefs("game.Linux.General.Product Information.maintainer_email", int.MaxValue, "Maintainer Email", "ggs_maintainer_email", ePrefType.text_email, new object[] { })]
 		public string option_linux_maintainer_email { get { return objectModel.option_linux_maintainer_email; } set { if (!objectModel.locked) { objectModel.option_linux_maintainer_email = value; } } }
         [Inspectable("option_linux_homepage", "Inspector_Tooltip_option_linux_homepage", 770, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.homepage", int.MaxValue, "Homepage", "ggs_homepage", ePrefType._string, new object[] { })]
+		[Prefs("game.Linux.General.Product Information.homepage", int.MaxValue, "Homepage", "ggs_homepage", ePrefType.text_string, new object[] { })]
 		public string option_linux_homepage { get { return objectModel.option_linux_homepage; } set { if (!objectModel.locked) { objectModel.option_linux_homepage = value; } } }
         [Inspectable("option_linux_short_desc", "Inspector_Tooltip_option_linux_short_desc", 781, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.short_description", int.MaxValue, "Short Description", "ggs_short_description", ePrefType._string, new object[] { })]
+		[Prefs("game.Linux.General.Product Information.short_description", int.MaxValue, "Short Description", "ggs_short_description", ePrefType.text_string, new object[] { })]
 		public string option_linux_short_desc { get { return objectModel.option_linux_short_desc; } set { if (!objectModel.locked) { objectModel.option_linux_short_desc = value; } } }
         [Inspectable("option_linux_long_desc", "Inspector_Tooltip_option_linux_long_desc", 792, IsLocalised = false)]
-		[Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType._blob, new object[] { })]
+		[Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType.text_multiline, new object[] { })]
 		public string option_linux_long_desc { get { return objectModel.option_linux_long_desc; } set { if (!objectModel.locked) { objectModel.option_linux_long_desc = value; } } }
         [Inspectable("option_linux_splash_screen", "Inspector_Tooltip_option_linux_splash_screen", 803, IsLocalised = false)]
-		[Prefs("game.Linux.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType._png2, new object[] { -1, -1, "splash\\splash.png" })]
+		[Prefs("game.Linux.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, new object[] { -1, -1, "splash\\splash.png" })]
 		public string option_linux_splash_screen { get { return objectModel.option_linux_splash_screen; } set { if (!objectModel.locked) { objectModel.option_linux_splash_screen = value; } } }
         [Inspectable("option_linux_display_splash", "Inspector_Tooltip_option_linux_display_splash", 814, IsLocalised = false)]
-		[Prefs("game.Linux.Images.display_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Images.display_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.boolean, new object[] { })]
 		public bool option_linux_display_splash { get { return objectModel.option_linux_display_splash; } set { if (!objectModel.locked) { objectModel.option_linux_display_splash = value; } } }
         [Inspectable("option_linux_icon", "Inspector_Tooltip_option_linux_icon", 825, IsLocalised = false)]
-		[Prefs("game.Linux.Images.game_icon", int.MaxValue, "Icon", "ggs_icon", ePrefType._png2, new object[] { 64, 64, "icons\\64.png", "png", false, "icon" })]
+		[Prefs("game.Linux.Images.game_icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, new object[] { 64, 64, "icons\\64.png", "png", false, "icon" })]
 		public string option_linux_icon { get { return objectModel.option_linux_icon; } set { if (!objectModel.locked) { objectModel.option_linux_icon = value; } } }
         [Inspectable("option_linux_start_fullscreen", "Inspector_Tooltip_option_linux_start_fullscreen", 836, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType.boolean, new object[] { })]
 		public bool option_linux_start_fullscreen { get { return objectModel.option_linux_start_fullscreen; } set { if (!objectModel.locked) { objectModel.option_linux_start_fullscreen = value; } } }
         [Inspectable("option_linux_allow_fullscreen", "Inspector_Tooltip_option_linux_allow_fullscreen", 847, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType.boolean, new object[] { })]
 		public bool option_linux_allow_fullscreen { get { return objectModel.option_linux_allow_fullscreen; } set { if (!objectModel.locked) { objectModel.option_linux_allow_fullscreen = value; } } }
         [Inspectable("option_linux_interpolate_pixels", "Inspector_Tooltip_option_linux_interpolate_pixels", 858, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new object[] { })]
 		public bool option_linux_interpolate_pixels { get { return objectModel.option_linux_interpolate_pixels; } set { if (!objectModel.locked) { objectModel.option_linux_interpolate_pixels = value; } } }
         [Inspectable("option_linux_display_cursor", "Inspector_Tooltip_option_linux_display_cursor", 869, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType.boolean, new object[] { })]
 		public bool option_linux_display_cursor { get { return objectModel.option_linux_display_cursor; } set { if (!objectModel.locked) { objectModel.option_linux_display_cursor = value; } } }
         [Inspectable("option_linux_sync", "Inspector_Tooltip_option_linux_sync", 880, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean, new object[] { })]
 		public bool option_linux_sync { get { return objectModel.option_linux_sync; } set { if (!objectModel.locked) { objectModel.option_linux_sync = value; } } }
         [Inspectable("option_linux_resize_window", "Inspector_Tooltip_option_linux_resize_window", 891, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType.boolean, new object[] { })]
 		public bool option_linux_resize_window { get { return objectModel.option_linux_resize_window; } set { if (!objectModel.locked) { objectModel.option_linux_resize_window = value; } } }
         /// <summary>
         /// The value is stored as an int while the choices are listed as localisation keys.
@@ -86,7 +86,7 @@ namespace SolbeTec.MVCFormat
         /// to.
         /// </summary>
         [Inspectable("option_linux_scale", "Inspector_Tooltip_option_linux_scale", 902, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType._enum, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+		[Prefs("game.Linux.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
 		public int option_linux_scale { get { return objectModel.option_linux_scale; } set { if (!objectModel.locked) { objectModel.option_linux_scale = value; } } }
         /// <summary>
         /// The first entry of the choice list is the platform name, not a size. The sizes that
@@ -94,13 +94,13 @@ namespace SolbeTec.MVCFormat
         /// chosen string itself, so it must match one of these texts exactly.
         /// </summary>
         [Inspectable("option_linux_texture_page", "Inspector_Tooltip_option_linux_texture_page", 913, IsLocalised = false)]
-		[Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType._temp_texpag, new object[] { "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" })]
+		[Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[] { "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" })]
 		public string option_linux_texture_page { get { return objectModel.option_linux_texture_page; } set { if (!objectModel.locked) { objectModel.option_linux_texture_page = value; } } }
         [Inspectable("option_linux_enable_steam", "Inspector_Tooltip_option_linux_enable_steam", 924, IsLocalised = false)]
-		[Prefs("game.Linux.General.enable", int.MaxValue, "Enable Steam", "ggs_enable_steam", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.General.enable", int.MaxValue, "Enable Steam", "ggs_enable_steam", ePrefType.boolean, new object[] { })]
 		public bool option_linux_enable_steam { get { return objectModel.option_linux_enable_steam; } set { if (!objectModel.locked) { objectModel.option_linux_enable_steam = value; } } }
         [Inspectable("option_linux_disable_sandbox", "Inspector_Tooltip_option_linux_disable_sandbox", 935, IsLocalised = false)]
-		[Prefs("game.Linux.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType._bool, new object[] { })]
+		[Prefs("game.Linux.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.boolean, new object[] { })]
 		public bool option_linux_disable_sandbox { get { return objectModel.option_linux_disable_sandbox; } set { if (!objectModel.locked) { objectModel.option_linux_disable_sandbox = value; } } }
 
         /// <summary>

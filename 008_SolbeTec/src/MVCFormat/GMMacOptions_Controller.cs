@@ -28,7 +28,7 @@ namespace SolbeTec.MVCFormat
         public GMOptionsBase_Controller parent { get { return this; } }
 
         [Inspectable("option_mac_display_name", "Inspector_Tooltip_option_mac_display_name", 948, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
         public string option_mac_display_name
         {
             get { return objectModel.option_mac_display_name; }
@@ -39,7 +39,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_app_id", "Inspector_Tooltip_option_mac_app_id", 959, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.app_id", int.MaxValue, "App Id", "ggs_app_id", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.app_id", int.MaxValue, "App Id", "ggs_app_id", SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
         public string option_mac_app_id
         {
             get { return objectModel.option_mac_app_id; }
@@ -51,7 +51,7 @@ namespace SolbeTec.MVCFormat
         /// carries an extra argument of 3 that the other string settings lack.
         /// </summary>
         [Inspectable("option_mac_version", "Inspector_Tooltip_option_mac_version", 970, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BUILD_VERSION, 3)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", SolbeTec.Core.Utils.Preferences.ePrefType.text_string, 3)]
         public BuildVersion option_mac_version
         {
             get { return objectModel.option_mac_version; }
@@ -59,7 +59,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_output_dir", "Inspector_Tooltip_option_mac_output_dir", 981, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.app_output", int.MaxValue, "App Output", "ggs_app_output", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.app_output", int.MaxValue, "App Output", "ggs_app_output", SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
         public string option_mac_output_dir
         {
             get { return objectModel.option_mac_output_dir; }
@@ -71,7 +71,7 @@ namespace SolbeTec.MVCFormat
         /// tooltip key, in the form "tooltip:&lt;key&gt;".
         /// </summary>
         [Inspectable("option_mac_team_id", "Inspector_Tooltip_option_mac_team_id", 992, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.team_id", int.MaxValue, "Team ID", "ggs_team_id", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING, "tooltip:ggs_team_id_tooltip")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.team_id", int.MaxValue, "Team ID", "ggs_team_id", SolbeTec.Core.Utils.Preferences.ePrefType.text_string, "tooltip:ggs_team_id_tooltip")]
         public string option_mac_team_id
         {
             get { return objectModel.option_mac_team_id; }
@@ -79,7 +79,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_signing_identity", "Inspector_Tooltip_option_mac_signing_identity", 1003, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.signing_identity", int.MaxValue, "Signing Identity", "ggs_signing_id", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING, "tooltip:ggs_signing_id_tooltip")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.signing_identity", int.MaxValue, "Signing Identity", "ggs_signing_id", SolbeTec.Core.Utils.Preferences.ePrefType.text_string, "tooltip:ggs_signing_id_tooltip")]
         public string option_mac_signing_identity
         {
             get { return objectModel.option_mac_signing_identity; }
@@ -87,7 +87,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_copyright", "Inspector_Tooltip_option_mac_copyright", 1014, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", SolbeTec.Core.Utils.Preferences.ePrefType.PST_STRING)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
         public string option_mac_copyright
         {
             get { return objectModel.option_mac_copyright; }
@@ -99,7 +99,7 @@ namespace SolbeTec.MVCFormat
         /// setting. The icon entry below instead passes 1024, 1024 together with its own path.
         /// </summary>
         [Inspectable("option_mac_splash_png", "Inspector_Tooltip_option_mac_splash_png", 1025, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", SolbeTec.Core.Utils.Preferences.ePrefType.PST_IMAGE, -1, -1, "splash\\splash.png")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", SolbeTec.Core.Utils.Preferences.ePrefType.image_path, -1, -1, "splash\\splash.png")]
         public string option_mac_splash_png
         {
             get { return objectModel.option_mac_splash_png; }
@@ -111,7 +111,7 @@ namespace SolbeTec.MVCFormat
         /// splash entry does not have.
         /// </summary>
         [Inspectable("option_mac_icon_png", "Inspector_Tooltip_option_mac_icon_png", 1036, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Images.icon", int.MaxValue, "Icon", "ggs_icon", SolbeTec.Core.Utils.Preferences.ePrefType.PST_IMAGE, 1024, 1024, "icons\\1024.png", "png", true, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Images.icon", int.MaxValue, "Icon", "ggs_icon", SolbeTec.Core.Utils.Preferences.ePrefType.image_path, 1024, 1024, "icons\\1024.png", "png", true, "icon")]
         public string option_mac_icon_png
         {
             get { return objectModel.option_mac_icon_png; }
@@ -119,7 +119,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_menu_dock", "Inspector_Tooltip_option_mac_menu_dock", 1047, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.menu_dock", int.MaxValue, "Allow Menu and Dock in Fullscreen", "ggs_allow_menu_dock_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.menu_dock", int.MaxValue, "Allow Menu and Dock in Fullscreen", "ggs_allow_menu_dock_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_menu_dock
         {
             get { return objectModel.option_mac_menu_dock; }
@@ -127,7 +127,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_display_cursor", "Inspector_Tooltip_option_mac_display_cursor", 1058, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_display_cursor
         {
             get { return objectModel.option_mac_display_cursor; }
@@ -135,7 +135,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_start_fullscreen", "Inspector_Tooltip_option_mac_start_fullscreen", 1069, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_start_fullscreen
         {
             get { return objectModel.option_mac_start_fullscreen; }
@@ -143,7 +143,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_allow_fullscreen", "Inspector_Tooltip_option_mac_allow_fullscreen", 1080, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_allow_fullscreen
         {
             get { return objectModel.option_mac_allow_fullscreen; }
@@ -151,7 +151,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_interpolate_pixels", "Inspector_Tooltip_option_mac_interpolate_pixels", 1091, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_interpolate_pixels
         {
             get { return objectModel.option_mac_interpolate_pixels; }
@@ -159,7 +159,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_vsync", "Inspector_Tooltip_option_mac_vsync", 1102, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_vsync
         {
             get { return objectModel.option_mac_vsync; }
@@ -167,7 +167,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_resize_window", "Inspector_Tooltip_option_mac_resize_window", 1113, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_resize_window
         {
             get { return objectModel.option_mac_resize_window; }
@@ -175,7 +175,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_enable_retina", "Inspector_Tooltip_option_mac_enable_retina", 1124, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.enable_retina", int.MaxValue, "Enable Retina", "ggs_enable_retina", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.enable_retina", int.MaxValue, "Enable Retina", "ggs_enable_retina", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_enable_retina
         {
             get { return objectModel.option_mac_enable_retina; }
@@ -187,7 +187,7 @@ namespace SolbeTec.MVCFormat
         /// Keep-aspect-ratio is listed first and full-scale second.
         /// </summary>
         [Inspectable("option_mac_scale", "Inspector_Tooltip_option_mac_scale", 1135, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", SolbeTec.Core.Utils.Preferences.ePrefType.PST_ENUM, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", SolbeTec.Core.Utils.Preferences.ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
         public int option_mac_scale
         {
             get { return objectModel.option_mac_scale; }
@@ -199,7 +199,7 @@ namespace SolbeTec.MVCFormat
         /// leading "mac" argument is passed to Prefs ahead of the size list.
         /// </summary>
         [Inspectable("option_mac_texture_page", "Inspector_Tooltip_option_mac_texture_page", 1146, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", SolbeTec.Core.Utils.Preferences.ePrefType.PST_ENUMSTRING, "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", SolbeTec.Core.Utils.Preferences.ePrefType.Enum, "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
         public string option_mac_texture_page
         {
             get { return objectModel.option_mac_texture_page; }
@@ -207,7 +207,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_build_app_store", "Inspector_Tooltip_option_mac_build_app_store", 1157, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.build_app_store", int.MaxValue, "Build for Mac App Store", "ggs_build_mac_app_store", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.build_app_store", int.MaxValue, "Build for Mac App Store", "ggs_build_mac_app_store", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_build_app_store
         {
             get { return objectModel.option_mac_build_app_store; }
@@ -215,7 +215,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_allow_incoming_network", "Inspector_Tooltip_option_mac_allow_incoming_network", 1168, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.Permissions.allow_incoming_network", int.MaxValue, "Allow Incoming Network Connections", "ggs_allow_incoming_network_connections", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.Permissions.allow_incoming_network", int.MaxValue, "Allow Incoming Network Connections", "ggs_allow_incoming_network_connections", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_allow_incoming_network
         {
             get { return objectModel.option_mac_allow_incoming_network; }
@@ -223,7 +223,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_allow_outgoing_network", "Inspector_Tooltip_option_mac_allow_outgoing_network", 1179, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.Permissions.allow_outgoing_network", int.MaxValue, "Allow Outgoing Network Connections", "ggs_allow_outgoing_network_connections", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.Permissions.allow_outgoing_network", int.MaxValue, "Allow Outgoing Network Connections", "ggs_allow_outgoing_network_connections", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_allow_outgoing_network
         {
             get { return objectModel.option_mac_allow_outgoing_network; }
@@ -235,7 +235,7 @@ namespace SolbeTec.MVCFormat
         /// changes the value that gets stored.
         /// </summary>
         [Inspectable("option_mac_app_category", "Inspector_Tooltip_option_mac_app_category", 1190, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", SolbeTec.Core.Utils.Preferences.ePrefType.PST_ENUMSINGLE,
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", SolbeTec.Core.Utils.Preferences.ePrefType.Enum,
             "Business",
             "Developer Tools",
             "Education",
@@ -288,7 +288,7 @@ namespace SolbeTec.MVCFormat
         /// The Steam switch sits under "game.macOS.General.enable", not under a Steam-named path.
         /// </summary>
         [Inspectable("option_mac_enable_steam", "Inspector_Tooltip_option_mac_enable_steam", 1201, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.enable", int.MaxValue, "Enable Steam", "ggs_enable_steam", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.enable", int.MaxValue, "Enable Steam", "ggs_enable_steam", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_enable_steam
         {
             get { return objectModel.option_mac_enable_steam; }
@@ -296,7 +296,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_disable_sandbox", "Inspector_Tooltip_option_mac_disable_sandbox", 1212, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_disable_sandbox
         {
             get { return objectModel.option_mac_disable_sandbox; }
@@ -304,7 +304,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mac_apple_sign_in", "Inspector_Tooltip_option_mac_apple_sign_in", 1223, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Social.apple_sign_in", int.MaxValue, "Enable Apple Sign In", "ggs_enable_apple_sign_in", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.Social.apple_sign_in", int.MaxValue, "Enable Apple Sign In", "ggs_enable_apple_sign_in", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public bool option_mac_apple_sign_in
         {
             get { return objectModel.option_mac_apple_sign_in; }
@@ -316,7 +316,7 @@ namespace SolbeTec.MVCFormat
         /// "ios_min_version" label key. The getter and setter pass the string through unchanged.
         /// </summary>
         [Inspectable("option_mac_min_version", "Inspector_Tooltip_option_mac_min_version", 1231, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", SolbeTec.Core.Utils.Preferences.ePrefType.PST_BOOLEAN)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
         public string option_mac_min_version
         {
             get { return objectModel.option_mac_min_version; }

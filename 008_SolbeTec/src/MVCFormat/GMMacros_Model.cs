@@ -218,7 +218,7 @@ namespace SolbeTec.MVCFormat
                     {
                         // A file that cannot be read is only logged. Conversion goes on with the
                         // other configs, and the resource is still deleted afterwards.
-                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.PRI_NONE_NO_SHOW, "Failed to read .yym macro file for conversion {0} to {1}", macroPath, savePath);
+                        SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Spam, "Failed to read .yym macro file for conversion {0} to {1}", macroPath, savePath);
                         return;
                     }).wait();
                 }

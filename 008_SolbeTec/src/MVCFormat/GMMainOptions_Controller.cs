@@ -35,7 +35,7 @@ namespace SolbeTec.MVCFormat
         /// bypasses it.
         /// </summary>
         [Inspectable("option_dndproject", "Inspector_Tooltip_option_dndproject", 803, IsLocalised = false)]
-        [Prefs("game.Main Options.General.option_dndproject", -9001, "Use DnD™ as default code choice", "ggs_isdnd", ePrefType.kPrefType_Bool)]
+        [Prefs("game.Main Options.General.option_dndproject", -9001, "Use DnD™ as default code choice", "ggs_isdnd", ePrefType.boolean)]
         public bool option_dndproject
         {
             get { return objectModel.option_dndproject; }
@@ -43,7 +43,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_gameguid", "Inspector_Tooltip_option_gameguid", 814, IsLocalised = false)]
-        [Prefs("game.Main Options.General.game_guid", int.MaxValue, "Game GUID", "ggs_game_guid", ePrefType.kPrefType_Guid)]
+        [Prefs("game.Main Options.General.game_guid", int.MaxValue, "Game GUID", "ggs_game_guid", ePrefType.guid_gadget)]
         public string option_gameguid
         {
             get { return objectModel.option_gameguid; }
@@ -55,7 +55,7 @@ namespace SolbeTec.MVCFormat
         /// same label text.
         /// </summary>
         [Inspectable("option_gameid", "Inspector_Tooltip_option_gameid", 825, IsLocalised = false)]
-        [Prefs("game.Main Options.General.game_id", int.MaxValue, "Game ID", "ggs_game_guid", ePrefType.kPrefType_String)]
+        [Prefs("game.Main Options.General.game_id", int.MaxValue, "Game ID", "ggs_game_guid", ePrefType.text_string)]
         public string option_gameid
         {
             get { return objectModel.option_gameid; }
@@ -67,7 +67,7 @@ namespace SolbeTec.MVCFormat
         /// negatives, reaches the model.
         /// </summary>
         [Inspectable("option_game_speed", "Inspector_Tooltip_option_game_speed", 836, IsLocalised = false)]
-        [Prefs("game.Main Options.General.game_speed", -1000, "Game frames per second", "ggs_game_speed", ePrefType.kPrefType_Int, 1, 99999)]
+        [Prefs("game.Main Options.General.game_speed", -1000, "Game frames per second", "ggs_game_speed", ePrefType.text_int, 1, 99999)]
         public int option_game_speed
         {
             get { return objectModel.option_game_speed; }
@@ -75,7 +75,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_mips_for_3d_textures", "Inspector_Tooltip_option_mips_for_3d_textures", 847, IsLocalised = false)]
-        [Prefs("game.Main Options.General.mips_for_3d_textures", int.MaxValue, "Enable mipmaps for seperate texture pages", "ggs_mips_for_3d_textures", ePrefType.kPrefType_Bool)]
+        [Prefs("game.Main Options.General.mips_for_3d_textures", int.MaxValue, "Enable mipmaps for seperate texture pages", "ggs_mips_for_3d_textures", ePrefType.boolean)]
         public bool option_mips_for_3d_textures
         {
             get { return objectModel.option_mips_for_3d_textures; }
@@ -83,7 +83,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_draw_colour", "Inspector_Tooltip_option_draw_colour", 858, IsLocalised = false)]
-        [Prefs("game.Main Options.General.draw_colour", -999, "Default draw colour", "ggs_draw_colour", ePrefType.kPrefType_Colour)]
+        [Prefs("game.Main Options.General.draw_colour", -999, "Default draw colour", "ggs_draw_colour", ePrefType.colour)]
         public Colour option_draw_colour
         {
             get { return objectModel.option_draw_colour; }
@@ -91,7 +91,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_window_colour", "Inspector_Tooltip_option_window_colour", 869, IsLocalised = false)]
-        [Prefs("game.Main Options.General.window_colour", -999, "Window draw colour", "ggs_window_colour", ePrefType.kPrefType_Colour)]
+        [Prefs("game.Main Options.General.window_colour", -999, "Window draw colour", "ggs_window_colour", ePrefType.colour)]
         public Colour option_window_colour
         {
             get { return objectModel.option_window_colour; }
@@ -99,7 +99,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_steam_app_id", "Inspector_Tooltip_option_steam_app_id", 880, IsLocalised = false)]
-        [Prefs("game.Main Options.General.app_id", int.MaxValue, "Steam App Id", "ggs_steam_id", ePrefType.kPrefType_SteamAppId)]
+        [Prefs("game.Main Options.General.app_id", int.MaxValue, "Steam App Id", "ggs_steam_id", ePrefType.steam_id)]
         public string option_steam_app_id
         {
             get { return objectModel.option_steam_app_id; }
@@ -107,7 +107,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_sci_usesci", "Inspector_Tooltip_option_sci_usesci", 891, IsLocalised = false)]
-        [Prefs("game.Main Options.General.enable", int.MaxValue, "Enable Source Control", "ggs_enable_source_control", ePrefType.kPrefType_Bool)]
+        [Prefs("game.Main Options.General.enable", int.MaxValue, "Enable Source Control", "ggs_enable_source_control", ePrefType.boolean)]
         public bool option_sci_usesci
         {
             get { return objectModel.option_sci_usesci; }
@@ -115,7 +115,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_author", "Inspector_Tooltip_option_author", 902, IsLocalised = false)]
-        [Prefs("game.Main Options.General.author", int.MaxValue, "Author", "ggs_author", ePrefType.kPrefType_String)]
+        [Prefs("game.Main Options.General.author", int.MaxValue, "Author", "ggs_author", ePrefType.text_string)]
         public string option_author
         {
             get { return objectModel.option_author; }
@@ -127,7 +127,7 @@ namespace SolbeTec.MVCFormat
         /// preference.
         /// </summary>
         [Inspectable("option_lastchanged", "Inspector_Tooltip_option_lastchanged", 913, IsLocalised = false)]
-        [Prefs("game.Main Options.General.last_changed", int.MaxValue, "Last Changed", "ggs_lastchanged", ePrefType.kPrefType_Hidden)]
+        [Prefs("game.Main Options.General.last_changed", int.MaxValue, "Last Changed", "ggs_lastchanged", ePrefType.hidden)]
         public string option_lastchanged
         {
             get { return objectModel.option_lastchanged; }
@@ -139,7 +139,7 @@ namespace SolbeTec.MVCFormat
         /// link text, platforms and failure message in positional order.
         /// </summary>
         [Inspectable("addon_amazon_apis", "Inspector_Tooltip_addon_amazon_apis", 924, IsLocalised = false)]
-        [Prefs("game.Main Options.AddOns.Amazon_Apis", int.MaxValue, "Amazon APIs", "addon_amazon_apis", ePrefType.kPrefType_Extension,
+        [Prefs("game.Main Options.AddOns.Amazon_Apis", int.MaxValue, "Amazon APIs", "addon_amazon_apis", ePrefType.addon_extension,
             /* "img" = */ "Addon/amazon.png",
             /* "lbl" = */ "addon_amazon_apis",
             /* "ext" = */ "com.zenlarel.amazonextension",
@@ -158,7 +158,7 @@ namespace SolbeTec.MVCFormat
         /// omitted here.
         /// </summary>
         [Inspectable("addon_google_play_services", "Inspector_Tooltip_addon_google_play_services", 935, IsLocalised = false)]
-        [Prefs("game.Main Options.AddOns.GooglePlayServices", int.MaxValue, "Google Play Services", "addon_google_play_services", ePrefType.kPrefType_Extension,
+        [Prefs("game.Main Options.AddOns.GooglePlayServices", int.MaxValue, "Google Play Services", "addon_google_play_services", ePrefType.addon_extension,
             /* "img" = */ "Addon/google_play.png",
             /* "lbl" = */ "addon_google_play_services",
             /* "ext" = */ "com.zenlarel.googleplayservicesextension",
@@ -196,7 +196,7 @@ namespace SolbeTec.MVCFormat
         /// as its licence acceptance label.
         /// </summary>
         [Inspectable("option_spine_licence", "Inspector_Tooltip_option_spine_licence", 966, IsLocalised = false)]
-        [Prefs("game.Main Options.General.spine_licence", int.MaxValue, "Spine licence accepted", "Spine_License_AcceptLabel", ePrefType.kPrefType_VisibleBool)]
+        [Prefs("game.Main Options.General.spine_licence", int.MaxValue, "Spine licence accepted", "Spine_License_AcceptLabel", ePrefType.boolean)]
         public bool option_spine_licence 
         {
             get { return objectModel.option_spine_licence; }

@@ -346,7 +346,7 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// editor kind. For BuildVersion the trailing 1 is passed as an extra editor argument.
 	/// </summary>
 	[Inspectable("option_ps3_version", "Inspector_Tooltip_option_ps3_version", 553, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.version", Int32.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion, 1)]
+	[Prefs("game.Playstation 3.General.Product Information.version", Int32.MaxValue, "Version", "ggs_version", ePrefType.text_string, 1)]
 	public BuildVersion option_ps3_version
 	{
 		get { return objectModel.option_ps3_version; }
@@ -355,14 +355,14 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 		set { if(!objectModel.locked) objectModel.option_ps3_version = value; }
 	}
 	[Inspectable("option_ps3_package_id", "Inspector_Tooltip_option_ps3_package_id", 564, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.content_id", Int32.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.Text)]
+	[Prefs("game.Playstation 3.General.Product Information.content_id", Int32.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.text_string)]
 	public string option_ps3_package_id
 	{
 		get { return objectModel.option_ps3_package_id; }
 		set { if(!objectModel.locked) objectModel.option_ps3_package_id = value; }
 	}
 	[Inspectable("option_ps3_passcode", "Inspector_Tooltip_option_ps3_passcode", 575, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.passcode", Int32.MaxValue, "Passcode", "ggs_passcode", ePrefType.Text)]
+	[Prefs("game.Playstation 3.General.Product Information.passcode", Int32.MaxValue, "Passcode", "ggs_passcode", ePrefType.text_string)]
 	public string option_ps3_passcode
 	{
 		get { return objectModel.option_ps3_passcode; }
@@ -373,21 +373,21 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// product fields above. They also default to empty strings in the model.
 	/// </summary>
 	[Inspectable("option_ps3_comms_id", "Inspector_Tooltip_option_ps3_comms_id", 586, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.comms_id", Int32.MaxValue, "SceNpCommunicationId", "", ePrefType.Text)]
+	[Prefs("game.Playstation 3.General.Product Information.comms_id", Int32.MaxValue, "SceNpCommunicationId", "", ePrefType.text_string)]
 	public string option_ps3_comms_id
 	{
 		get { return objectModel.option_ps3_comms_id; }
 		set { if(!objectModel.locked) objectModel.option_ps3_comms_id = value; }
 	}
 	[Inspectable("option_ps3_comms_sig", "Inspector_Tooltip_option_ps3_comms_sig", 597, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.comms_sig", Int32.MaxValue, "SceCommunicationSignature", "", ePrefType.Text)]
+	[Prefs("game.Playstation 3.General.Product Information.comms_sig", Int32.MaxValue, "SceCommunicationSignature", "", ePrefType.text_string)]
 	public string option_ps3_comms_sig
 	{
 		get { return objectModel.option_ps3_comms_sig; }
 		set { if(!objectModel.locked) objectModel.option_ps3_comms_sig = value; }
 	}
 	[Inspectable("option_ps3_comms_pass", "Inspector_Tooltip_option_ps3_comms_pass", 608, IsLocalised = false)]
-	[Prefs("game.Playstation 3.General.Product Information.comms_pass", Int32.MaxValue, "SceNpCommunicationPassphrase", "", ePrefType.Text)]
+	[Prefs("game.Playstation 3.General.Product Information.comms_pass", Int32.MaxValue, "SceNpCommunicationPassphrase", "", ePrefType.text_string)]
 	public string option_ps3_comms_pass
 	{
 		get { return objectModel.option_ps3_comms_pass; }
@@ -398,7 +398,7 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// here go with pic1.png, and the model's default path ends in the same file name.
 	/// </summary>
 	[Inspectable("option_ps3_hd_background", "Inspector_Tooltip_option_ps3_hd_background", 619, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Images.hd_background", Int32.MaxValue, "HD Background Image (PIC1.PNG)", "", ePrefType.FileImageWithResolution, 1920, 1080, "pic1.png")]
+	[Prefs("game.Playstation 3.Graphics.Images.hd_background", Int32.MaxValue, "HD Background Image (PIC1.PNG)", "", ePrefType.image_path, 1920, 1080, "pic1.png")]
 	public string option_ps3_hd_background
 	{
 		get { return objectModel.option_ps3_hd_background; }
@@ -409,21 +409,21 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// usrdir\savedata.png against icon0.png.
 	/// </summary>
 	[Inspectable("option_ps3_save_data_icon", "Inspector_Tooltip_option_ps3_save_data_icon", 630, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Images.save_data_icon", Int32.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.FileImageWithResolution, 320, 176, "usrdir\\savedata.png")]
+	[Prefs("game.Playstation 3.Graphics.Images.save_data_icon", Int32.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.image_path, 320, 176, "usrdir\\savedata.png")]
 	public string option_ps3_save_data_icon
 	{
 		get { return objectModel.option_ps3_save_data_icon; }
 		set { if(!objectModel.locked) objectModel.option_ps3_save_data_icon = value; }
 	}
 	[Inspectable("option_ps3_splash_screen", "Inspector_Tooltip_option_ps3_splash_screen", 641, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Images.splash_screen", Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.FileImageWithResolution, 1000, 560, "pic0.png")]
+	[Prefs("game.Playstation 3.Graphics.Images.splash_screen", Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, 1000, 560, "pic0.png")]
 	public string option_ps3_splash_screen
 	{
 		get { return objectModel.option_ps3_splash_screen; }
 		set { if(!objectModel.locked) objectModel.option_ps3_splash_screen = value; }
 	}
 	[Inspectable("option_ps3_interpolate_pixels", "Inspector_Tooltip_option_ps3_interpolate_pixels", 652, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Checkbox)]
+	[Prefs("game.Playstation 3.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 	public bool option_ps3_interpolate_pixels
 	{
 		get { return objectModel.option_ps3_interpolate_pixels; }
@@ -434,7 +434,7 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// second.
 	/// </summary>
 	[Inspectable("option_ps3_scale", "Inspector_Tooltip_option_ps3_scale", 663, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.ComboList, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+	[Prefs("game.Playstation 3.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
 	public int option_ps3_scale
 	{
 		get { return objectModel.option_ps3_scale; }
@@ -445,14 +445,14 @@ public class GMPS3Options_Controller : GMOptionsBase_Controller
 	/// the seven entries.
 	/// </summary>
 	[Inspectable("option_ps3_texture_page", "Inspector_Tooltip_option_ps3_texture_page", 674, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.EditableComboList, "256x256","512x512","1024x1024","2048x2048","4096x4096","8192x8192","16384x16384")]
+	[Prefs("game.Playstation 3.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, "256x256","512x512","1024x1024","2048x2048","4096x4096","8192x8192","16384x16384")]
 	public string option_ps3_texture_page
 	{
 		get { return objectModel.option_ps3_texture_page; }
 		set { if(!objectModel.locked) objectModel.option_ps3_texture_page = value; }
 	}
 	[Inspectable("option_ps3_icon", "Inspector_Tooltip_option_ps3_icon", 685, IsLocalised = false)]
-	[Prefs("game.Playstation 3.Graphics.Images.icon", Int32.MaxValue, "Icon", "ggs_icon", ePrefType.FileImageWithResolution, 320, 176, "icon0.png")]
+	[Prefs("game.Playstation 3.Graphics.Images.icon", Int32.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, 320, 176, "icon0.png")]
 	public string option_ps3_icon
 	{
 		get { return objectModel.option_ps3_icon; }

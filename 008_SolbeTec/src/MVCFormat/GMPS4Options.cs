@@ -43,7 +43,7 @@ namespace SolbeTec.MVCFormat
 		/// for option_ps4_neo_garlic.
 		/// </summary>
 		[Inspectable("option_ps4_version", "Inspector_Tooltip_option_ps4_version", 1082, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.version", int.MaxValue, "ggs_version", "", ePrefType.PrefBuildVersion, 4 )]
+		[Prefs("game.PlayStation 4.General.Product Information.version", int.MaxValue, "ggs_version", "", ePrefType.text_string, 4 )]
 		public BuildVersion option_ps4_version
 		{
 			get { return objectModel.option_ps4_version; }
@@ -54,7 +54,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_package_id", "Inspector_Tooltip_option_ps4_package_id", 1093, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.content_id", int.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.PrefString )]
+		[Prefs("game.PlayStation 4.General.Product Information.content_id", int.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.text_string )]
 		public string option_ps4_package_id
 		{
 			get { return objectModel.option_ps4_package_id; }
@@ -63,7 +63,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_passcode", "Inspector_Tooltip_option_ps4_passcode", 1104, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.passcode", int.MaxValue, "Passcode", "ggs_passcode", ePrefType.PrefString )]
+		[Prefs("game.PlayStation 4.General.Product Information.passcode", int.MaxValue, "Passcode", "ggs_passcode", ePrefType.text_string )]
 		public string option_ps4_passcode
 		{
 			get { return objectModel.option_ps4_passcode; }
@@ -72,7 +72,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_nptitleid", "Inspector_Tooltip_option_ps4_nptitleid", 1115, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.title_id", int.MaxValue, "NpTitleId", "", ePrefType.PrefString )]
+		[Prefs("game.PlayStation 4.General.Product Information.title_id", int.MaxValue, "NpTitleId", "", ePrefType.text_string )]
 		public string option_ps4_nptitleid
 		{
 			get { return objectModel.option_ps4_nptitleid; }
@@ -85,7 +85,7 @@ namespace SolbeTec.MVCFormat
 		/// out unchanged.
 		/// </summary>
 		[Inspectable("option_ps4_nptitlesecret", "Inspector_Tooltip_option_ps4_nptitlesecret", 1126, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.title_secret", int.MaxValue, "NpTitleSecret", "", ePrefType.PrefString )]
+		[Prefs("game.PlayStation 4.General.Product Information.title_secret", int.MaxValue, "NpTitleSecret", "", ePrefType.text_string )]
 		public string option_ps4_nptitlesecret
 		{
 			get { return objectModel.option_ps4_nptitlesecret; }
@@ -99,7 +99,7 @@ namespace SolbeTec.MVCFormat
 		/// entries.
 		/// </summary>
 		[Inspectable("option_ps4_paramsfo", "Inspector_Tooltip_option_ps4_paramsfo", 1137, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.param_sfo", int.MaxValue, "PARAM.SFO", "", ePrefType.PrefExtensionTextFile )]
+		[Prefs("game.PlayStation 4.General.Product Information.param_sfo", int.MaxValue, "PARAM.SFO", "", ePrefType.text_filename )]
 		public string option_ps4_paramsfo
 		{
 			get { return objectModel.option_ps4_paramsfo; }
@@ -108,7 +108,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_nptitledat", "Inspector_Tooltip_option_ps4_nptitledat", 1148, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.np_title_dat", int.MaxValue, "nptitle.dat", "", ePrefType.PrefItemTextFile )]
+		[Prefs("game.PlayStation 4.General.Product Information.np_title_dat", int.MaxValue, "nptitle.dat", "", ePrefType.text_filename )]
 		public string option_ps4_nptitledat
 		{
 			get { return objectModel.option_ps4_nptitledat; }
@@ -117,7 +117,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_trophyedit", "Inspector_Tooltip_option_ps4_trophyedit", 1159, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.trophy_edit", int.MaxValue, "Trophy Editor", "", ePrefType.PrefTrophyEdit )]
+		[Prefs("game.PlayStation 4.General.Product Information.trophy_edit", int.MaxValue, "Trophy Editor", "", ePrefType.ps4_trophy_edit )]
 		public string option_ps4_trophyedit
 		{
 			get { return objectModel.option_ps4_trophyedit; }
@@ -126,7 +126,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_shareparam", "Inspector_Tooltip_option_ps4_shareparam", 1170, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.share_param", int.MaxValue, "Share Param", "", ePrefType.PrefShareParam )]
+		[Prefs("game.PlayStation 4.General.Product Information.share_param", int.MaxValue, "Share Param", "", ePrefType.ps4_share_param )]
 		public string option_ps4_shareparam
 		{
 			get { return objectModel.option_ps4_shareparam; }
@@ -135,7 +135,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_pronunciation", "Inspector_Tooltip_option_ps4_pronunciation", 1181, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Product Information.pronunciation", int.MaxValue, "Voice Recognition", "", ePrefType.PrefPronunciation )]
+		[Prefs("game.PlayStation 4.General.Product Information.pronunciation", int.MaxValue, "Voice Recognition", "", ePrefType.ps4_voice_recognition )]
 		public string option_ps4_pronunciation
 		{
 			get { return objectModel.option_ps4_pronunciation; }
@@ -148,7 +148,7 @@ namespace SolbeTec.MVCFormat
 		/// same size. The setter stores any path and does not check the image dimensions.
 		/// </summary>
 		[Inspectable("option_ps4_splash_screen", "Inspector_Tooltip_option_ps4_splash_screen", 1192, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.PrefImageFile, 1920, 1080, @"sce_sys\pic1.png" )]
+		[Prefs("game.PlayStation 4.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, 1920, 1080, @"sce_sys\pic1.png" )]
 		public string option_ps4_splash_screen
 		{
 			get { return objectModel.option_ps4_splash_screen; }
@@ -160,7 +160,7 @@ namespace SolbeTec.MVCFormat
 		/// Declared at 228 by 128, which is not square, unlike the 512 by 512 icon.
 		/// </summary>
 		[Inspectable("option_ps4_save_data_icon", "Inspector_Tooltip_option_ps4_save_data_icon", 1203, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Images.save_data_icon", int.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.PrefImageFile, 228, 128, @"sce_sys\save_data.png", "", false, "icon" )]
+		[Prefs("game.PlayStation 4.Images.save_data_icon", int.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.image_path, 228, 128, @"sce_sys\save_data.png", "", false, "icon" )]
 		public string option_ps4_save_data_icon
 		{
 			get { return objectModel.option_ps4_save_data_icon; }
@@ -169,7 +169,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_trophy_screen", "Inspector_Tooltip_option_ps4_trophy_screen", 1214, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Images.trophy_screen", int.MaxValue, "Trophy Screen", "ggs_trophy_screen", ePrefType.PrefImageFile, 1920, 1080, @"sce_sys\pic0.png" )]
+		[Prefs("game.PlayStation 4.Images.trophy_screen", int.MaxValue, "Trophy Screen", "ggs_trophy_screen", ePrefType.image_path, 1920, 1080, @"sce_sys\pic0.png" )]
 		public string option_ps4_trophy_screen
 		{
 			get { return objectModel.option_ps4_trophy_screen; }
@@ -177,7 +177,7 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[Inspectable("option_ps4_interpolate_pixels", "Inspector_Tooltip_option_ps4_interpolate_pixels", 1225, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.PrefBool )]
+		[Prefs("game.PlayStation 4.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean )]
 		public bool option_ps4_interpolate_pixels
 		{
 			get { return objectModel.option_ps4_interpolate_pixels; }
@@ -186,7 +186,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_display_cursor", "Inspector_Tooltip_option_ps4_display_cursor", 1236, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor when Touchpad active", "ggs_display_cursor_when_touchpad_active", ePrefType.PrefBool )]
+		[Prefs("game.PlayStation 4.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor when Touchpad active", "ggs_display_cursor_when_touchpad_active", ePrefType.boolean )]
 		public bool option_ps4_display_cursor
 		{
 			get { return objectModel.option_ps4_display_cursor; }
@@ -199,7 +199,7 @@ namespace SolbeTec.MVCFormat
 		/// value against that list.
 		/// </summary>
 		[Inspectable("option_ps4_scale", "Inspector_Tooltip_option_ps4_scale", 1247, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.GraphicsScalingType, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" )]
+		[Prefs("game.PlayStation 4.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" )]
 		public int option_ps4_scale
 		{
 			get { return objectModel.option_ps4_scale; }
@@ -212,7 +212,7 @@ namespace SolbeTec.MVCFormat
 		/// 4096x4096 is the fifth. Any string is accepted here, including one outside the list.
 		/// </summary>
 		[Inspectable("option_ps4_texture_page", "Inspector_Tooltip_option_ps4_texture_page", 1258, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.PrefTextureGroup, "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" )]
+		[Prefs("game.PlayStation 4.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.image_path, "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" )]
 		public string option_ps4_texture_page
 		{
 			get { return objectModel.option_ps4_texture_page; }
@@ -225,7 +225,7 @@ namespace SolbeTec.MVCFormat
 		/// Width and height share one tooltip key.
 		/// </summary>
 		[Inspectable("option_ps4_max_display_width", "Inspector_Tooltip_option_ps4_max_display_width", 1269, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.max_display_width", int.MaxValue, "", "ggs_ps4_max_display_width", ePrefType.PrefInt, -1, 65536, "tooltip:ggs_ps4_max_display_tooltip" )]
+		[Prefs("game.PlayStation 4.Graphics.max_display_width", int.MaxValue, "", "ggs_ps4_max_display_width", ePrefType.text_int, -1, 65536, "tooltip:ggs_ps4_max_display_tooltip" )]
 		public int option_ps4_max_display_width
 		{
 			get { return objectModel.option_ps4_max_display_width; }
@@ -234,7 +234,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_max_display_height", "Inspector_Tooltip_option_ps4_max_display_height", 1280, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Graphics.max_display_height", int.MaxValue, "", "ggs_ps4_max_display_height", ePrefType.PrefInt, -1, 65536, "tooltip:ggs_ps4_max_display_tooltip" )]
+		[Prefs("game.PlayStation 4.Graphics.max_display_height", int.MaxValue, "", "ggs_ps4_max_display_height", ePrefType.text_int, -1, 65536, "tooltip:ggs_ps4_max_display_tooltip" )]
 		public int option_ps4_max_display_height
 		{
 			get { return objectModel.option_ps4_max_display_height; }
@@ -242,7 +242,7 @@ namespace SolbeTec.MVCFormat
 		}
 
 		[Inspectable("option_ps4_icon", "Inspector_Tooltip_option_ps4_icon", 1291, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.PrefImageFile, 512, 512, @"sce_sys\icon0.png", "", false, "icon" )]
+		[Prefs("game.PlayStation 4.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, 512, 512, @"sce_sys\icon0.png", "", false, "icon" )]
 		public string option_ps4_icon
 		{
 			get { return objectModel.option_ps4_icon; }
@@ -253,7 +253,7 @@ namespace SolbeTec.MVCFormat
 		/// Passes -1 for both sizes where the other images give pixel sizes.
 		/// </summary>
 		[Inspectable("option_ps4_shareoverlay_image", "Inspector_Tooltip_option_ps4_shareoverlay_image", 1302, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.Images.shareoverlay_image", int.MaxValue, "", "ggs_share_overlay", ePrefType.PrefImageFile, -1, -1, @"sce_sys\shareoverlayimage.png", "", false, "icon" )]
+		[Prefs("game.PlayStation 4.Images.shareoverlay_image", int.MaxValue, "", "ggs_share_overlay", ePrefType.image_path, -1, -1, @"sce_sys\shareoverlayimage.png", "", false, "icon" )]
 		public string option_ps4_shareoverlay_image
 		{
 			get { return objectModel.option_ps4_shareoverlay_image; }
@@ -261,7 +261,7 @@ namespace SolbeTec.MVCFormat
 		}
 		
 		[Inspectable("option_ps4_nptitledat_file", "Inspector_Tooltip_option_ps4_nptitledat_file", 1313, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.nptitledat", int.MaxValue, "nptitle.dat path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.nptitledat", int.MaxValue, "nptitle.dat path", "", ePrefType.text_filename )]
 		public string option_ps4_nptitledat_file
 		{
 			get { return objectModel.option_ps4_nptitledat_file; }
@@ -270,7 +270,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_paramsfo_file", "Inspector_Tooltip_option_ps4_paramsfo_file", 1324, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.paramsfo", int.MaxValue, "param.sfo path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.paramsfo", int.MaxValue, "param.sfo path", "", ePrefType.text_filename )]
 		public string option_ps4_paramsfo_file
 		{
 			get { return objectModel.option_ps4_paramsfo_file; }
@@ -279,7 +279,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_trophy00trp_file", "Inspector_Tooltip_option_ps4_trophy00trp_file", 1335, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.trophy00trp", int.MaxValue, "trophy00.trp path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.trophy00trp", int.MaxValue, "trophy00.trp path", "", ePrefType.text_filename )]
 		public string option_ps4_trophy00trp_file
 		{
 			get { return objectModel.option_ps4_trophy00trp_file; }
@@ -288,7 +288,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_shareparam_file", "Inspector_Tooltip_option_ps4_shareparam_file", 1346, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.shareparamjson", int.MaxValue, "shareparam.json path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.shareparamjson", int.MaxValue, "shareparam.json path", "", ePrefType.text_filename )]
 		public string option_ps4_shareparam_file
 		{
 			get { return objectModel.option_ps4_shareparam_file; }
@@ -301,7 +301,7 @@ namespace SolbeTec.MVCFormat
 		/// when tracing where this value is stored.
 		/// </summary>
 		[Inspectable("option_ps4_pronunciation_file", "Inspector_Tooltip_option_ps4_pronunciation_file", 1357, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.prnuncationxml", int.MaxValue, "pronunciation.xml path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.prnuncationxml", int.MaxValue, "pronunciation.xml path", "", ePrefType.text_filename )]
 		public string option_ps4_pronunciation_file
 		{
 			get { return objectModel.option_ps4_pronunciation_file; }
@@ -310,7 +310,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_pronunciation_sig", "Inspector_Tooltip_option_ps4_pronunciation_sig", 1368, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.debug.Files.pronunciationsig", int.MaxValue, "pronunciation.sig path", "", ePrefType.PrefFile )]
+		[Prefs("game.PlayStation 4.debug.Files.pronunciationsig", int.MaxValue, "pronunciation.sig path", "", ePrefType.text_filename )]
 		public string option_ps4_pronunciation_sig
 		{
 			get { return objectModel.option_ps4_pronunciation_sig; }
@@ -323,7 +323,7 @@ namespace SolbeTec.MVCFormat
 		/// for example, 3500 falls only within the Neo span. Nothing here enforces either span.
 		/// </summary>
 		[Inspectable("option_ps4_onion", "Inspector_Tooltip_option_ps4_onion", 1379, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Base_Unit_Memory.base_onion", int.MaxValue, "", "ggs_onion", ePrefType.PrefInt, 100, 3300, "tooltip:ggs_ps4_onion_memory_tooltip" )]
+		[Prefs("game.PlayStation 4.General.Base_Unit_Memory.base_onion", int.MaxValue, "", "ggs_onion", ePrefType.text_int, 100, 3300, "tooltip:ggs_ps4_onion_memory_tooltip" )]
 		public int option_ps4_onion
 		{
 			get { return objectModel.option_ps4_onion; }
@@ -332,7 +332,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_garlic", "Inspector_Tooltip_option_ps4_garlic", 1390, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Base_Unit_Memory.base_garlic", int.MaxValue, "", "ggs_garlic", ePrefType.PrefInt, 100, 3300, "tooltip:ggs_ps4_garlic_memory_tooltip" )]
+		[Prefs("game.PlayStation 4.General.Base_Unit_Memory.base_garlic", int.MaxValue, "", "ggs_garlic", ePrefType.text_int, 100, 3300, "tooltip:ggs_ps4_garlic_memory_tooltip" )]
 		public int option_ps4_garlic
 		{
 			get { return objectModel.option_ps4_garlic; }
@@ -345,7 +345,7 @@ namespace SolbeTec.MVCFormat
 		/// apart in the editor.
 		/// </summary>
 		[Inspectable("option_ps4_neo_onion", "Inspector_Tooltip_option_ps4_neo_onion", 1401, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Neo_Memory.neo_onion", int.MaxValue, "", "ggs_onion", ePrefType.PrefInt, 100, 3800, "tooltip:ggs_ps4_onion_memory_tooltip" )]
+		[Prefs("game.PlayStation 4.General.Neo_Memory.neo_onion", int.MaxValue, "", "ggs_onion", ePrefType.text_int, 100, 3800, "tooltip:ggs_ps4_onion_memory_tooltip" )]
 		public int option_ps4_neo_onion
 		{
 			get { return objectModel.option_ps4_neo_onion; }
@@ -354,7 +354,7 @@ namespace SolbeTec.MVCFormat
 		
 		
 		[Inspectable("option_ps4_neo_garlic", "Inspector_Tooltip_option_ps4_neo_garlic", 1412, IsLocalised = false)]
-		[Prefs("game.PlayStation 4.General.Neo_Memory.neo_garlic", int.MaxValue, "", "ggs_garlic", ePrefType.PrefInt, 100, 3800, "tooltip:ggs_ps4_garlic_memory_tooltip" )]
+		[Prefs("game.PlayStation 4.General.Neo_Memory.neo_garlic", int.MaxValue, "", "ggs_garlic", ePrefType.text_int, 100, 3800, "tooltip:ggs_ps4_garlic_memory_tooltip" )]
 		public int option_ps4_neo_garlic
 		{
 			get { return objectModel.option_ps4_neo_garlic; }

@@ -59,7 +59,7 @@ namespace SolbeTec.MVCFormat
         /// BuildVersion4 type, so the version is edited as a four-part value.
         /// </summary>
         [Inspectable("option_psvita_version", "Inspector_Tooltip_option_psvita_version", 735, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion4, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, new object[]
         {
             4
         })]
@@ -76,7 +76,7 @@ namespace SolbeTec.MVCFormat
         /// settings.
         /// </summary>
         [Inspectable("option_psvita_package_id", "Inspector_Tooltip_option_psvita_package_id", 746, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.content_id", int.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.content_id", int.MaxValue, "Package Content ID", "ggs_content_id", ePrefType.text_string, new object[]
         {
             
         })]
@@ -87,7 +87,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_passcode", "Inspector_Tooltip_option_psvita_passcode", 757, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.passcode", int.MaxValue, "Passcode", "ggs_passcode", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.passcode", int.MaxValue, "Passcode", "ggs_passcode", ePrefType.text_string, new object[]
         {
             
         })]
@@ -102,7 +102,7 @@ namespace SolbeTec.MVCFormat
         /// the literal names given here.
         /// </summary>
         [Inspectable("option_psvita_comms_id", "Inspector_Tooltip_option_psvita_comms_id", 768, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.comms_id", int.MaxValue, "SceNpCommunicationId", "", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.comms_id", int.MaxValue, "SceNpCommunicationId", "", ePrefType.text_string, new object[]
         {
             
         })]
@@ -113,7 +113,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_comms_sig", "Inspector_Tooltip_option_psvita_comms_sig", 779, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.comms_sig", int.MaxValue, "SceCommunicationSignature", "", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.comms_sig", int.MaxValue, "SceCommunicationSignature", "", ePrefType.text_string, new object[]
         {
             
         })]
@@ -124,7 +124,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_comms_pass", "Inspector_Tooltip_option_psvita_comms_pass", 790, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.comms_pass", int.MaxValue, "SceNpCommunicationPassphrase", "", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.comms_pass", int.MaxValue, "SceNpCommunicationPassphrase", "", ePrefType.text_string, new object[]
         {
             
         })]
@@ -135,7 +135,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_company", "Inspector_Tooltip_option_psvita_company", 801, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.company", int.MaxValue, "Company", "ggs_company", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.company", int.MaxValue, "Company", "ggs_company", ePrefType.text_string, new object[]
         {
             
         })]
@@ -146,7 +146,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_product", "Inspector_Tooltip_option_psvita_product", 812, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.product", int.MaxValue, "Product", "ggs_product", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.product", int.MaxValue, "Product", "ggs_product", ePrefType.text_string, new object[]
         {
             
         })]
@@ -157,7 +157,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_copyright", "Inspector_Tooltip_option_psvita_copyright", 823, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", ePrefType.text_string, new object[]
         {
             
         })]
@@ -168,7 +168,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_description", "Inspector_Tooltip_option_psvita_description", 834, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.String, new object[]
+        [Prefs("game.Playstation Vita.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.text_string, new object[]
         {
             
         })]
@@ -183,7 +183,7 @@ namespace SolbeTec.MVCFormat
         /// takes in the package; here that is 960 by 544.
         /// </summary>
         [Inspectable("option_psvita_splash_screen", "Inspector_Tooltip_option_psvita_splash_screen", 845, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Images.splash_screen", int.MaxValue, "Splash Screen (256 Colour Indexed)", "", ePrefType.Image, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Images.splash_screen", int.MaxValue, "Splash Screen (256 Colour Indexed)", "", ePrefType.image_path, new object[]
         {
             960,
             544,
@@ -201,7 +201,7 @@ namespace SolbeTec.MVCFormat
         /// Background image, 840 by 512, placed under the livearea contents folder.
         /// </summary>
         [Inspectable("option_psvita_background", "Inspector_Tooltip_option_psvita_background", 856, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Images.background", int.MaxValue, "Background (256 Colour Indexed)", "", ePrefType.Image, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Images.background", int.MaxValue, "Background (256 Colour Indexed)", "", ePrefType.image_path, new object[]
         {
             840,
             512,
@@ -217,7 +217,7 @@ namespace SolbeTec.MVCFormat
         /// Startup image, 290 by 164, also under the livearea contents folder.
         /// </summary>
         [Inspectable("option_psvita_startup", "Inspector_Tooltip_option_psvita_startup", 867, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Images.startup", int.MaxValue, "Startup (256 Colour Indexed)", "", ePrefType.Image, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Images.startup", int.MaxValue, "Startup (256 Colour Indexed)", "", ePrefType.image_path, new object[]
         {
             290,
             164,
@@ -233,7 +233,7 @@ namespace SolbeTec.MVCFormat
         /// Off keeps hard pixel edges; on blends colours between neighbouring pixels.
         /// </summary>
         [Inspectable("option_psvita_interpolate_pixels", "Inspector_Tooltip_option_psvita_interpolate_pixels", 878, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Bool, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new object[]
         {
             
         })]
@@ -244,7 +244,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_display_cursor", "Inspector_Tooltip_option_psvita_display_cursor", 889, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor when Touchpad Active", "ggs_display_cursor_when_touchpad_active", ePrefType.Bool, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor when Touchpad Active", "ggs_display_cursor_when_touchpad_active", ePrefType.boolean, new object[]
         {
             
         })]
@@ -259,7 +259,7 @@ namespace SolbeTec.MVCFormat
         /// without the other.
         /// </summary>
         [Inspectable("option_psvita_fronttouch", "Inspector_Tooltip_option_psvita_fronttouch", 900, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Options.enable_front_touch", int.MaxValue, "Enable Front Touch", "ggs_enable_front_touch", ePrefType.Bool, new object[]
+        [Prefs("game.Playstation Vita.General.Options.enable_front_touch", int.MaxValue, "Enable Front Touch", "ggs_enable_front_touch", ePrefType.boolean, new object[]
         {
 
         })]
@@ -270,7 +270,7 @@ namespace SolbeTec.MVCFormat
         }
 
         [Inspectable("option_psvita_reartouch", "Inspector_Tooltip_option_psvita_reartouch", 911, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.General.Options.enable_rear_touch", int.MaxValue, "Enable Rear Touch", "ggs_enable_rear_touch", ePrefType.Bool, new object[]
+        [Prefs("game.Playstation Vita.General.Options.enable_rear_touch", int.MaxValue, "Enable Rear Touch", "ggs_enable_rear_touch", ePrefType.boolean, new object[]
         {
 
         })]
@@ -285,7 +285,7 @@ namespace SolbeTec.MVCFormat
         /// holds an int.
         /// </summary>
         [Inspectable("option_psvita_scale", "Inspector_Tooltip_option_psvita_scale", 922, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.ComboString, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.combobox_string, new object[]
         {
             "ggs_graphics_scale_keepaspectratio",
             "ggs_graphics_scale_fullscale"
@@ -302,7 +302,7 @@ namespace SolbeTec.MVCFormat
         /// a string such as "1024x1024" and is not parsed here.
         /// </summary>
         [Inspectable("option_psvita_texture_page", "Inspector_Tooltip_option_psvita_texture_page", 933, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.EditComboString, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.combobox_string, new object[]
         {
             "256x256",
             "512x512",
@@ -322,7 +322,7 @@ namespace SolbeTec.MVCFormat
         /// other images, and those extras are handled by the preference system.
         /// </summary>
         [Inspectable("option_psvita_icon", "Inspector_Tooltip_option_psvita_icon", 944, IsLocalised = false)]
-        [Prefs("game.Playstation Vita.Graphics.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.Image, new object[]
+        [Prefs("game.Playstation Vita.Graphics.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, new object[]
         {
             128,
             128,

@@ -927,7 +927,7 @@ namespace SolbeTec.MVCFormat
             }
 
             YYDebug.BreakDebugger();
-            Log.WriteLine(eLog.Error, "createResourceTrack called with unsupported resource type");
+            Log.WriteLine(eLog.Critical, "createResourceTrack called with unsupported resource type");
             return null;
         }
 

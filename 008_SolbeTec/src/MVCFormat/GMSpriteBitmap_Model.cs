@@ -309,7 +309,7 @@ namespace SolbeTec.MVCFormat
             // and nothing changes.
             if (_from.type != type)
             {
-                Log.WriteLine(eLog.Warning, "Type mismatch between sprite image source and destination");
+                Log.WriteLine(eLog.Default, "Type mismatch between sprite image source and destination");
                 return;
             }
 

@@ -46,7 +46,7 @@ namespace SolbeTec.MVCFormat
 		/// </summary>
 		public static void PatchCompleted()
 		{
-			Log.WriteLine(eLog.IDE, "GMX import: sprite texture groups patched");
+			Log.WriteLine(eLog.Developer, "GMX import: sprite texture groups patched");
 		}
 
 		private eGMSpriteType m_type;

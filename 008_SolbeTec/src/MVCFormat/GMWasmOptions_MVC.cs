@@ -581,7 +581,7 @@ namespace SolbeTec.MVCFormat
          *  Properties 
          */
         [Inspectable("option_wasm_game_name", "Inspector_Tooltip_option_wasm_game_name", 425, IsLocalised = false)]
-		[Prefs("game.WebAssembly.General.Product Information.game_name", int.MaxValue, "Game Name", "ggs_game_name", ePrefType.Text, new object[] { })]
+		[Prefs("game.WebAssembly.General.Product Information.game_name", int.MaxValue, "Game Name", "ggs_game_name", ePrefType.text_string, new object[] { })]
 		public string option_wasm_game_name
         {
             get
@@ -600,7 +600,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_version", "Inspector_Tooltip_option_wasm_version", 436, IsLocalised = false)]
-		[Prefs("game.WebAssembly.General.Product Information.version", int.MaxValue, "ggs_version", "", ePrefType.BuildVersion, new object[] { 4 })]
+		[Prefs("game.WebAssembly.General.Product Information.version", int.MaxValue, "ggs_version", "", ePrefType.text_string, new object[] { 4 })]
 		public BuildVersion option_wasm_version
         {
             get
@@ -617,7 +617,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_splash_screen", "Inspector_Tooltip_option_wasm_splash_screen", 447, IsLocalised = false)]
-		[Prefs("game.WebAssembly.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.SingleInputPath, new object[] { 1920, 1080, "sce_sys\\pic1.png" })]
+		[Prefs("game.WebAssembly.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.text_path, new object[] { 1920, 1080, "sce_sys\\pic1.png" })]
 		public string option_wasm_splash_screen
         {
             get
@@ -634,7 +634,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_interpolate_pixels", "Inspector_Tooltip_option_wasm_interpolate_pixels", 458, IsLocalised = false)]
-		[Prefs("game.WebAssembly.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Checkbox, new object[] { })]
+		[Prefs("game.WebAssembly.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new object[] { })]
 		public bool option_wasm_interpolate_pixels
         {
             get
@@ -651,7 +651,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_scale", "Inspector_Tooltip_option_wasm_scale", 469, IsLocalised = false)]
-		[Prefs("game.WebAssembly.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.ScaleDropdown, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+		[Prefs("game.WebAssembly.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
 		public int option_wasm_scale
         {
             get
@@ -668,7 +668,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_texture_page", "Inspector_Tooltip_option_wasm_texture_page", 480, IsLocalised = false)]
-		[Prefs("game.WebAssembly.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.PlatformDropDown, new object[] { "wasm", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
+		[Prefs("game.WebAssembly.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] { "wasm", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
 		public string option_wasm_texture_page
         {
             get
@@ -685,7 +685,7 @@ namespace SolbeTec.MVCFormat
         }
 
 		[Inspectable("option_wasm_icon", "Inspector_Tooltip_option_wasm_icon", 491, IsLocalised = false)]
-		[Prefs("game.WebAssembly.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.SingleInputPath, new object[] { 512, 512, "icon.png", "", false, "icon" })]
+		[Prefs("game.WebAssembly.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.text_path, new object[] { 512, 512, "icon.png", "", false, "icon" })]
 		public string option_wasm_icon
         {
             get

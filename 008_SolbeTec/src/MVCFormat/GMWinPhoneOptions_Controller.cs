@@ -58,7 +58,7 @@ namespace SolbeTec.MVCFormat
 	/// "General.Product Information". Renaming a path or key here moves or relabels the option for
 	/// every stored project.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.General.Product Information.display_name", 2147483647, "Display Name", "ggs_displayname", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.General.Product Information.display_name", 2147483647, "Display Name", "ggs_displayname", ePrefType.text_string)]
 	public string option_winphone_display_name 
 	{
 			get 
@@ -76,7 +76,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Product Information.description", 2147483647, "Description", "ggs_description", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.General.Product Information.description", 2147483647, "Description", "ggs_description", ePrefType.text_string)]
 	public string option_winphone_description 
 	{
 			get 
@@ -90,7 +90,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Product Information.author", 2147483647, "Author", "ggs_author", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.General.Product Information.author", 2147483647, "Author", "ggs_author", ePrefType.text_string)]
 	public string option_winphone_author 
 	{
 			get 
@@ -104,7 +104,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Product Information.publisher", 2147483647, "Publisher", "ggs_publisher", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.General.Product Information.publisher", 2147483647, "Publisher", "ggs_publisher", ePrefType.text_string)]
 	public string option_winphone_publisher 
 	{
 			get 
@@ -118,7 +118,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Product Information.publisher_id", 2147483647, "Publisher Id", "ggs_publisher_id", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.General.Product Information.publisher_id", 2147483647, "Publisher Id", "ggs_publisher_id", ePrefType.text_string)]
 	public string option_winphone_publisher_id 
 	{
 			get 
@@ -136,7 +136,7 @@ namespace SolbeTec.MVCFormat
 	/// The trailing 4 is passed only to this BuildVersion option. Keep it alongside the type if the
 	/// version field is changed.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.General.Product Information.version", 2147483647, "Version", "ggs_version", ePrefType.BuildVersion, 4 )]
+	[Prefs(@"game.Windows Phone.General.Product Information.version", 2147483647, "Version", "ggs_version", ePrefType.text_string, 4 )]
 	public SolbeTec.Core.Utils.BuildVersion option_winphone_version 
 	{
 			get 
@@ -150,7 +150,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Orientation.landscape_allowed", 2147483647, "Allow Landscape Orientation", "ggs_landscape_orientation", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Orientation.landscape_allowed", 2147483647, "Allow Landscape Orientation", "ggs_landscape_orientation", ePrefType.boolean)]
 	public bool option_winphone_landscape_allowed 
 	{
 			get 
@@ -164,7 +164,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Orientation.portrait_allowed", 2147483647, "Allow Portrait Orientation", "ggs_portrait_orientation", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Orientation.portrait_allowed", 2147483647, "Allow Portrait Orientation", "ggs_portrait_orientation", ePrefType.boolean)]
 	public bool option_winphone_portrait_allowed 
 	{
 			get 
@@ -178,7 +178,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Orientation.landscape_flipped_allowed", 2147483647, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Orientation.landscape_flipped_allowed", 2147483647, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", ePrefType.boolean)]
 	public bool option_winphone_landscape_flipped_allowed 
 	{
 			get 
@@ -192,7 +192,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Resolution.supports_wvga", 2147483647, "Support WVGA Resolution", "ggs_wvga_resolution", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Resolution.supports_wvga", 2147483647, "Support WVGA Resolution", "ggs_wvga_resolution", ePrefType.boolean)]
 	public bool option_winphone_supports_wvga 
 	{
 			get 
@@ -206,7 +206,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Resolution.supports_wxga", 2147483647, "Support WXGA Resolution", "ggs_wxga_resolution", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Resolution.supports_wxga", 2147483647, "Support WXGA Resolution", "ggs_wxga_resolution", ePrefType.boolean)]
 	public bool option_winphone_supports_wxga 
 	{
 			get 
@@ -220,7 +220,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.General.Resolution.supports_720p", 2147483647, "Support 720p Resolution", "ggs_720p_resolution", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.General.Resolution.supports_720p", 2147483647, "Support 720p Resolution", "ggs_720p_resolution", ePrefType.boolean)]
 	public bool option_winphone_supports_720p 
 	{
 			get 
@@ -256,7 +256,7 @@ namespace SolbeTec.MVCFormat
 	/// The label names the platform capability this flag controls. Keep the label and the ggs key
 	/// consistent if the capability changes.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Permissions.record_audio_capability", 2147483647, "Enable ID_CAP_MICROPHONE permission", "ggs_enable_ID_CAP_MICROPHONE_permission", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.Permissions.record_audio_capability", 2147483647, "Enable ID_CAP_MICROPHONE permission", "ggs_enable_ID_CAP_MICROPHONE_permission", ePrefType.boolean)]
 	public bool option_winphone_record_audio_capability 
 	{
 			get 
@@ -270,7 +270,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.480", 2147483647, "480x800 splash screen", "ggs_480_splash", ePrefType.Image, new object[]{})]
+	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.480", 2147483647, "480x800 splash screen", "ggs_480_splash", ePrefType.image_path, new object[]{})]
 	public string option_winphone_480_splash_image 
 	{
 			get 
@@ -284,7 +284,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.720", 2147483647, "720x1280 splash screen", "ggs_720_splash", ePrefType.Image, new object[]{})]
+	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.720", 2147483647, "720x1280 splash screen", "ggs_720_splash", ePrefType.image_path, new object[]{})]
 	public string option_winphone_720_splash_image 
 	{
 			get 
@@ -298,7 +298,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.768", 2147483647, "768x1280 splash screen", "ggs_768_splash", ePrefType.Image, new object[]{})]
+	[Prefs(@"game.Windows Phone.Graphics.Images.Splash Screens.768", 2147483647, "768x1280 splash screen", "ggs_768_splash", ePrefType.image_path, new object[]{})]
 	public string option_winphone_768_splash_image 
 	{
 			get 
@@ -317,7 +317,7 @@ namespace SolbeTec.MVCFormat
 	/// plain flip and cycle images omit. Copy the full argument list when adding a similar image
 	/// option.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Images.icon_image", 2147483647, "Icon", "ggs_icon", ePrefType.Image, new object[]{(int)99,(int)99,@"icons\99.png","",false,@"icon"})]
+	[Prefs(@"game.Windows Phone.Graphics.Images.icon_image", 2147483647, "Icon", "ggs_icon", ePrefType.image_path, new object[]{(int)99,(int)99,@"icons\99.png","",false,@"icon"})]
 	public string option_winphone_icon_image 
 	{
 			get 
@@ -335,7 +335,7 @@ namespace SolbeTec.MVCFormat
 	/// The size is stored as the literal text of the chosen entry, e.g. "1024x1024", not as an
 	/// index. Code parsing it must accept exactly these spellings.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.ComboList, new object[] {@"256x256",@"512x512",@"1024x1024",@"2048x2048",@"4096x4096"})]
+	[Prefs(@"game.Windows Phone.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] {@"256x256",@"512x512",@"1024x1024",@"2048x2048",@"4096x4096"})]
 	public string option_winphone_texture_page 
 	{
 			get 
@@ -349,7 +349,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Options.interpolate_pixels", 2147483647, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.Graphics.Options.interpolate_pixels", 2147483647, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 	public bool option_winphone_interpolate_pixels 
 	{
 			get 
@@ -385,7 +385,7 @@ namespace SolbeTec.MVCFormat
 	/// ComboEnum keeps an int paired with flip, iconic and cycle in that order. The image groups
 	/// below are grouped under the matching tile headings.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.type", 2147483647, "Tile Type", "ggs_tile_type", ePrefType.ComboEnum, new object[] {@"ggs_tiles_flip",@"ggs_tiles_iconic",@"ggs_tiles_cycle"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.type", 2147483647, "Tile Type", "ggs_tile_type", ePrefType.Enum, new object[] {@"ggs_tiles_flip",@"ggs_tiles_iconic",@"ggs_tiles_cycle"})]
 	public int option_winphone_tile_type 
 	{
 			get 
@@ -403,7 +403,7 @@ namespace SolbeTec.MVCFormat
 	/// The flip, cycle and iconic image arguments give two integers and a default path. Flip and
 	/// cycle wide images share the 691 and 336 pair, while the square ones repeat one number twice.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.small_front", 2147483647, "Small Front Flip Image", "ggs_small_front_flip_image", ePrefType.Image, new object[]{(int)159,(int)159,@"flip\small_front.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.small_front", 2147483647, "Small Front Flip Image", "ggs_small_front_flip_image", ePrefType.image_path, new object[]{(int)159,(int)159,@"flip\small_front.png"})]
 	public string option_winphone_flip_small_front 
 	{
 			get 
@@ -417,7 +417,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.medium_front", 2147483647, "Medium Front Flip Image", "ggs_medium_front_flip_image", ePrefType.Image, new object[]{(int)336,(int)336,@"flip\medium_front.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.medium_front", 2147483647, "Medium Front Flip Image", "ggs_medium_front_flip_image", ePrefType.image_path, new object[]{(int)336,(int)336,@"flip\medium_front.png"})]
 	public string option_winphone_flip_medium_front 
 	{
 			get 
@@ -431,7 +431,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.medium_back", 2147483647, "Medium Back Flip Image", "ggs_medium_back_flip_image", ePrefType.Image, new object[]{(int)336,(int)336,@"flip\medium_back.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.medium_back", 2147483647, "Medium Back Flip Image", "ggs_medium_back_flip_image", ePrefType.image_path, new object[]{(int)336,(int)336,@"flip\medium_back.png"})]
 	public string option_winphone_flip_medium_back 
 	{
 			get 
@@ -445,7 +445,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.wide_front", 2147483647, "Wide Front Flip Image", "ggs_wide_front_flip_image", ePrefType.Image, new object[]{(int)691,(int)336,@"flip\wide_front.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.wide_front", 2147483647, "Wide Front Flip Image", "ggs_wide_front_flip_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"flip\wide_front.png"})]
 	public string option_winphone_flip_wide_front 
 	{
 			get 
@@ -459,7 +459,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.wide_back", 2147483647, "Wide Back Flip Image", "ggs_wide_back_flip_image", ePrefType.Image, new object[]{(int)691,(int)336,@"flip\wide_back.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.wide_back", 2147483647, "Wide Back Flip Image", "ggs_wide_back_flip_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"flip\wide_back.png"})]
 	public string option_winphone_flip_wide_back 
 	{
 			get 
@@ -473,7 +473,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.flip_content_front", 2147483647, "Flip Content Front", "ggs_front_flip_content", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.flip_content_front", 2147483647, "Flip Content Front", "ggs_front_flip_content", ePrefType.text_string)]
 	public string option_winphone_flip_content_front 
 	{
 			get 
@@ -487,7 +487,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.flip_content_back", 2147483647, "Flip Content Back", "ggs_back_flip_content", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Flip Images.flip_content_back", 2147483647, "Flip Content Back", "ggs_back_flip_content", ePrefType.text_string)]
 	public string option_winphone_flip_content_back 
 	{
 			get 
@@ -501,7 +501,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.small", 2147483647, "Small Iconic", "ggs_small_iconic", ePrefType.Image, new object[]{(int)110,(int)110,@"iconics\small.png","",false,@"icon"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.small", 2147483647, "Small Iconic", "ggs_small_iconic", ePrefType.image_path, new object[]{(int)110,(int)110,@"iconics\small.png","",false,@"icon"})]
 	public string option_winphone_iconics_small 
 	{
 			get 
@@ -519,7 +519,7 @@ namespace SolbeTec.MVCFormat
 	/// This option is typed object, unlike the other image options, which are string. Values pass
 	/// to the model without conversion.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.wide", 2147483647, "Wide Iconic", "ggs_wide_iconic", ePrefType.Image, new object[]{(int)202,(int)202,@"iconics\wide.png","",false,@"icon"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.wide", 2147483647, "Wide Iconic", "ggs_wide_iconic", ePrefType.image_path, new object[]{(int)202,(int)202,@"iconics\wide.png","",false,@"icon"})]
 	public object option_winphone_iconics_wide 
 	{
 			get 
@@ -533,7 +533,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_1", 2147483647, "Iconic Wide 1 Content", "ggs_iconic_wide_content1", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_1", 2147483647, "Iconic Wide 1 Content", "ggs_iconic_wide_content1", ePrefType.text_string)]
 	public string option_winphone_iconic_wide_content_1 
 	{
 			get 
@@ -547,7 +547,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_2", 2147483647, "Iconic Wide 2 Content", "ggs_iconic_wide_content2", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_2", 2147483647, "Iconic Wide 2 Content", "ggs_iconic_wide_content2", ePrefType.text_string)]
 	public string option_winphone_iconic_wide_content_2 
 	{
 			get 
@@ -561,7 +561,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_3", 2147483647, "Iconic Wide 3 Content", "ggs_iconic_wide_content3", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_wide_content_3", 2147483647, "Iconic Wide 3 Content", "ggs_iconic_wide_content3", ePrefType.text_string)]
 	public string option_winphone_iconic_wide_content_3 
 	{
 			get 
@@ -579,7 +579,7 @@ namespace SolbeTec.MVCFormat
 	/// The Colour value is handed to the model as given. Whether it is copied depends on the Colour
 	/// type.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_background_colour", 2147483647, "Iconic Background Colour", "ggs_iconic_background_colour", ePrefType.Colour)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_background_colour", 2147483647, "Iconic Background Colour", "ggs_iconic_background_colour", ePrefType.colour)]
 	public SolbeTec.Core.Utils.Colour option_winphone_iconic_background_colour 
 	{
 			get 
@@ -593,7 +593,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_message", 2147483647, "Iconic Message", "ggs_iconic_message", ePrefType.String)]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Iconics.iconic_message", 2147483647, "Iconic Message", "ggs_iconic_message", ePrefType.text_string)]
 	public string option_winphone_iconic_message 
 	{
 			get 
@@ -607,7 +607,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.small", 2147483647, "Small Cycle Image", "ggs_small_cycle_image", ePrefType.Image, new object[]{(int)159,(int)159,@"cycle\small.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.small", 2147483647, "Small Cycle Image", "ggs_small_cycle_image", ePrefType.image_path, new object[]{(int)159,(int)159,@"cycle\small.png"})]
 	public string option_winphone_cycleimage_small 
 	{
 			get 
@@ -625,7 +625,7 @@ namespace SolbeTec.MVCFormat
 	/// The nine wide cycle images differ only in their index, path segment and keys. Keep all three
 	/// in step when adding or renumbering one.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide1", 2147483647, "Wide 1 Cycle Image", "ggs_wide1_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide1.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide1", 2147483647, "Wide 1 Cycle Image", "ggs_wide1_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide1.png"})]
 	public string option_winphone_cycleimage_wide1 
 	{
 			get 
@@ -639,7 +639,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide2", 2147483647, "Wide 2 Cycle Image", "ggs_wide2_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide2.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide2", 2147483647, "Wide 2 Cycle Image", "ggs_wide2_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide2.png"})]
 	public string option_winphone_cycleimage_wide2 
 	{
 			get 
@@ -653,7 +653,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide3", 2147483647, "Wide 3 Cycle Image", "ggs_wide3_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide3.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide3", 2147483647, "Wide 3 Cycle Image", "ggs_wide3_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide3.png"})]
 	public string option_winphone_cycleimage_wide3 
 	{
 			get 
@@ -667,7 +667,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide4", 2147483647, "Wide 4 Cycle Image", "ggs_wide4_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide4.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide4", 2147483647, "Wide 4 Cycle Image", "ggs_wide4_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide4.png"})]
 	public string option_winphone_cycleimage_wide4 
 	{
 			get 
@@ -681,7 +681,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide5", 2147483647, "Wide 5 Cycle Image", "ggs_wide5_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide5.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide5", 2147483647, "Wide 5 Cycle Image", "ggs_wide5_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide5.png"})]
 	public string option_winphone_cycleimage_wide5 
 	{
 			get 
@@ -695,7 +695,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide6", 2147483647, "Wide 6 Cycle Image", "ggs_wide6_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide6.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide6", 2147483647, "Wide 6 Cycle Image", "ggs_wide6_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide6.png"})]
 	public string option_winphone_cycleimage_wide6 
 	{
 			get 
@@ -709,7 +709,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide7", 2147483647, "Wide 7 Cycle Image", "ggs_wide7_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide7.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide7", 2147483647, "Wide 7 Cycle Image", "ggs_wide7_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide7.png"})]
 	public string option_winphone_cycleimage_wide7 
 	{
 			get 
@@ -723,7 +723,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide8", 2147483647, "Wide 8 Cycle Image", "ggs_wide8_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide8.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide8", 2147483647, "Wide 8 Cycle Image", "ggs_wide8_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide8.png"})]
 	public string option_winphone_cycleimage_wide8 
 	{
 			get 
@@ -737,7 +737,7 @@ namespace SolbeTec.MVCFormat
 			}
 	}
 
-	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide9", 2147483647, "Wide 9 Cycle Image", "ggs_wide9_cycle_image", ePrefType.Image, new object[]{(int)691,(int)336,@"cycle\wide9.png"})]
+	[Prefs(@"game.Windows Phone.Graphics.Tiles.Cycle Images.wide9", 2147483647, "Wide 9 Cycle Image", "ggs_wide9_cycle_image", ePrefType.image_path, new object[]{(int)691,(int)336,@"cycle\wide9.png"})]
 	public string option_winphone_cycleimage_wide9 
 	{
 			get 
@@ -755,7 +755,7 @@ namespace SolbeTec.MVCFormat
 	/// Only the flag is stored here. Sandbox behaviour is decided wherever the exported project
 	/// reads it.
 	/// </summary>
-	[Prefs(@"game.Windows Phone.In App Purchases.Sandbox", 2147483647, "Enable IAP Sandbox", "ggs_enable_iap_sandbox", ePrefType.Boolean)]
+	[Prefs(@"game.Windows Phone.In App Purchases.Sandbox", 2147483647, "Enable IAP Sandbox", "ggs_enable_iap_sandbox", ePrefType.boolean)]
 	public bool option_winphone_iap_sandbox 
 	{
 			get 

@@ -59,7 +59,7 @@ namespace SolbeTec.MVCFormat
         /// with no error or notice. The getter keeps returning the old value, so a caller cannot
         /// tell the assignment was ignored unless it reads the value back.
         /// </summary>
-        [Prefs("game.Windows.General.Product Information.display_name", 0x7FFFFFFF, "Display Name", "ggs_displayname", ePrefType.String, new Object[] { }), Inspectable("option_windows_display_name", "Inspector_Tooltip_option_windows_display_name", 1006, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.display_name", 0x7FFFFFFF, "Display Name", "ggs_displayname", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_display_name", "Inspector_Tooltip_option_windows_display_name", 1006, IsLocalised = false)]
         public String option_windows_display_name
         {
             get { return objectModel.option_windows_display_name; }
@@ -72,7 +72,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Product Information.exe_name", 0x7FFFFFFF, "Executable Name", "ggs_exename", ePrefType.String, new Object[] { }), Inspectable("option_windows_executable_name", "Inspector_Tooltip_option_windows_executable_name", 1017, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.exe_name", 0x7FFFFFFF, "Executable Name", "ggs_exename", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_executable_name", "Inspector_Tooltip_option_windows_executable_name", 1017, IsLocalised = false)]
         public String option_windows_executable_name
         {
             get { return objectModel.option_windows_executable_name; }
@@ -89,7 +89,7 @@ namespace SolbeTec.MVCFormat
         /// The extra argument 4 is handed to the Version preference editor. Its meaning is decided
         /// by that editor, not here.
         /// </summary>
-        [Prefs("game.Windows.General.Product Information.version", 0x7FFFFFFF, "Version", "ggs_version", ePrefType.Version, new Object[] { 4 }), Inspectable("option_windows_version", "Inspector_Tooltip_option_windows_version", 1028, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.version", 0x7FFFFFFF, "Version", "ggs_version", ePrefType.text_string, new Object[] { 4 }), Inspectable("option_windows_version", "Inspector_Tooltip_option_windows_version", 1028, IsLocalised = false)]
         public BuildVersion option_windows_version
         {
             get { return objectModel.option_windows_version; }
@@ -102,7 +102,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Product Information.company_info", 0x7FFFFFFF, "Company Info", "ggs_company", ePrefType.String, new Object[] { }), Inspectable("option_windows_company_info", "Inspector_Tooltip_option_windows_company_info", 1039, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.company_info", 0x7FFFFFFF, "Company Info", "ggs_company", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_company_info", "Inspector_Tooltip_option_windows_company_info", 1039, IsLocalised = false)]
         public String option_windows_company_info
         {
             get { return objectModel.option_windows_company_info; }
@@ -115,7 +115,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Product Information.product_info", 0x7FFFFFFF, "Product Info", "ggs_product", ePrefType.String, new Object[] { }), Inspectable("option_windows_product_info", "Inspector_Tooltip_option_windows_product_info", 1050, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.product_info", 0x7FFFFFFF, "Product Info", "ggs_product", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_product_info", "Inspector_Tooltip_option_windows_product_info", 1050, IsLocalised = false)]
         public String option_windows_product_info
         {
             get { return objectModel.option_windows_product_info; }
@@ -128,7 +128,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Product Information.copyright_info", 0x7FFFFFFF, "Copyright Info", "ggs_copyright", ePrefType.String, new Object[] { }), Inspectable("option_windows_copyright_info", "Inspector_Tooltip_option_windows_copyright_info", 1061, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.copyright_info", 0x7FFFFFFF, "Copyright Info", "ggs_copyright", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_copyright_info", "Inspector_Tooltip_option_windows_copyright_info", 1061, IsLocalised = false)]
         public String option_windows_copyright_info
         {
             get { return objectModel.option_windows_copyright_info; }
@@ -141,7 +141,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Product Information.description", 0x7FFFFFFF, "Description", "ggs_description", ePrefType.String, new Object[] { }), Inspectable("option_windows_description_info", "Inspector_Tooltip_option_windows_description_info", 1072, IsLocalised = false)]
+        [Prefs("game.Windows.General.Product Information.description", 0x7FFFFFFF, "Description", "ggs_description", ePrefType.text_string, new Object[] { }), Inspectable("option_windows_description_info", "Inspector_Tooltip_option_windows_description_info", 1072, IsLocalised = false)]
         public String option_windows_description_info
         {
             get { return objectModel.option_windows_description_info; }
@@ -154,7 +154,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.display_cursor", 0x7FFFFFFF, "Display the cursor", "ggs_display_cursor", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_display_cursor", "Inspector_Tooltip_option_windows_display_cursor", 1083, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.display_cursor", 0x7FFFFFFF, "Display the cursor", "ggs_display_cursor", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_display_cursor", "Inspector_Tooltip_option_windows_display_cursor", 1083, IsLocalised = false)]
         public Boolean option_windows_display_cursor
         {
             get { return objectModel.option_windows_display_cursor; }
@@ -173,7 +173,7 @@ namespace SolbeTec.MVCFormat
         /// path uses a backslash separator in a string literal, so it stays fixed whatever platform
         /// builds the project.
         /// </summary>
-        [Prefs("game.Windows.Images.game_icon", 0x7FFFFFFF, "Game Icon", "ggs_icon", ePrefType.Image, new Object[] { -1, -1, "icons\\icon.ico", "ico", false, "icon", ImageFormat.Ico }), Inspectable("option_windows_icon", "Inspector_Tooltip_option_windows_icon", 1094, IsLocalised = false)]
+        [Prefs("game.Windows.Images.game_icon", 0x7FFFFFFF, "Game Icon", "ggs_icon", ePrefType.image_path, new Object[] { -1, -1, "icons\\icon.ico", "ico", false, "icon", ImageFormat.ICO }), Inspectable("option_windows_icon", "Inspector_Tooltip_option_windows_icon", 1094, IsLocalised = false)]
         public String option_windows_icon
         {
             get { return objectModel.option_windows_icon; }
@@ -191,7 +191,7 @@ namespace SolbeTec.MVCFormat
         /// second. Reordering or inserting entries in the list changes what values that are already
         /// saved mean.
         /// </summary>
-        [Prefs("game.Windows.General.Options.save_location", 0x7FFFFFFF, "Save Location", "ggs_save_location", ePrefType.Combo, new Object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" }), Inspectable("option_windows_save_location", "Inspector_Tooltip_option_windows_save_location", 1105, IsLocalised = false)]
+        [Prefs("game.Windows.General.Options.save_location", 0x7FFFFFFF, "Save Location", "ggs_save_location", ePrefType.Enum, new Object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" }), Inspectable("option_windows_save_location", "Inspector_Tooltip_option_windows_save_location", 1105, IsLocalised = false)]
         public int option_windows_save_location
         {
             get { return objectModel.option_windows_save_location; }
@@ -204,7 +204,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Images.splash_screen", 0x7FFFFFFF, "Splash Screen", "ggs_splash_screen", ePrefType.Image, new Object[] { -1, -1, "splash\\splash.png" }), Inspectable("option_windows_splash_screen", "Inspector_Tooltip_option_windows_splash_screen", 1116, IsLocalised = false)]
+        [Prefs("game.Windows.Images.splash_screen", 0x7FFFFFFF, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, new Object[] { -1, -1, "splash\\splash.png" }), Inspectable("option_windows_splash_screen", "Inspector_Tooltip_option_windows_splash_screen", 1116, IsLocalised = false)]
         public String option_windows_splash_screen
         {
             get { return objectModel.option_windows_splash_screen; }
@@ -217,7 +217,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Images.display_splash", 0x7FFFFFFF, "Display Splash Screen", "ggs_use_splash_screen", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_use_splash", "Inspector_Tooltip_option_windows_use_splash", 1127, IsLocalised = false)]
+        [Prefs("game.Windows.Images.display_splash", 0x7FFFFFFF, "Display Splash Screen", "ggs_use_splash_screen", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_use_splash", "Inspector_Tooltip_option_windows_use_splash", 1127, IsLocalised = false)]
         public Boolean option_windows_use_splash
         {
             get { return objectModel.option_windows_use_splash; }
@@ -230,7 +230,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.start_fullscreen", 0x7FFFFFFF, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_start_fullscreen", "Inspector_Tooltip_option_windows_start_fullscreen", 1138, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.start_fullscreen", 0x7FFFFFFF, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_start_fullscreen", "Inspector_Tooltip_option_windows_start_fullscreen", 1138, IsLocalised = false)]
         public Boolean option_windows_start_fullscreen
         {
             get { return objectModel.option_windows_start_fullscreen; }
@@ -243,7 +243,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.allow_fullscreen", 0x7FFFFFFF, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_allow_fullscreen_switching", "Inspector_Tooltip_option_windows_allow_fullscreen_switching", 1149, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.allow_fullscreen", 0x7FFFFFFF, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_allow_fullscreen_switching", "Inspector_Tooltip_option_windows_allow_fullscreen_switching", 1149, IsLocalised = false)]
         public Boolean option_windows_allow_fullscreen_switching
         {
             get { return objectModel.option_windows_allow_fullscreen_switching; }
@@ -256,7 +256,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.interpolate_pixels", 0x7FFFFFFF, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_interpolate_pixels", "Inspector_Tooltip_option_windows_interpolate_pixels", 1160, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.interpolate_pixels", 0x7FFFFFFF, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_interpolate_pixels", "Inspector_Tooltip_option_windows_interpolate_pixels", 1160, IsLocalised = false)]
         public Boolean option_windows_interpolate_pixels
         {
             get { return objectModel.option_windows_interpolate_pixels; }
@@ -269,7 +269,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.vsync", 0x7FFFFFFF, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_vsync", "Inspector_Tooltip_option_windows_vsync", 1171, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.vsync", 0x7FFFFFFF, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_vsync", "Inspector_Tooltip_option_windows_vsync", 1171, IsLocalised = false)]
         public Boolean option_windows_vsync
         {
             get { return objectModel.option_windows_vsync; }
@@ -282,7 +282,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.resize_window", 0x7FFFFFFF, "Allow the player to resize the game window", "ggs_player_resize_window", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_resize_window", "Inspector_Tooltip_option_windows_resize_window", 1182, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.resize_window", 0x7FFFFFFF, "Allow the player to resize the game window", "ggs_player_resize_window", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_resize_window", "Inspector_Tooltip_option_windows_resize_window", 1182, IsLocalised = false)]
         public Boolean option_windows_resize_window
         {
             get { return objectModel.option_windows_resize_window; }
@@ -295,7 +295,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Graphics.Options.borderless", 0x7FFFFFFF, "Borderless window", "ggs_borderless", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_borderless", "Inspector_Tooltip_option_windows_borderless", 1193, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.borderless", 0x7FFFFFFF, "Borderless window", "ggs_borderless", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_borderless", "Inspector_Tooltip_option_windows_borderless", 1193, IsLocalised = false)]
         public Boolean option_windows_borderless
         {
             get { return objectModel.option_windows_borderless; }
@@ -312,7 +312,7 @@ namespace SolbeTec.MVCFormat
         /// This is also a Combo index, so the same ordering rule applies: 0 is the first scaling
         /// entry and 1 is the second.
         /// </summary>
-        [Prefs("game.Windows.Graphics.Options.scale", 0x7FFFFFFF, "Scaling", "ggs_scaling", ePrefType.Combo, new Object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" }), Inspectable("option_windows_scale", "Inspector_Tooltip_option_windows_scale", 1204, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.scale", 0x7FFFFFFF, "Scaling", "ggs_scaling", ePrefType.Enum, new Object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" }), Inspectable("option_windows_scale", "Inspector_Tooltip_option_windows_scale", 1204, IsLocalised = false)]
         public int option_windows_scale
         {
             get { return objectModel.option_windows_scale; }
@@ -325,7 +325,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Options.copy_runner", 0x7FFFFFFF, "Copy runner exe to output folder", "ggs_copy_runner_to_dest", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_copy_exe_to_dest", "Inspector_Tooltip_option_windows_copy_exe_to_dest", 1215, IsLocalised = false)]
+        [Prefs("game.Windows.General.Options.copy_runner", 0x7FFFFFFF, "Copy runner exe to output folder", "ggs_copy_runner_to_dest", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_copy_exe_to_dest", "Inspector_Tooltip_option_windows_copy_exe_to_dest", 1215, IsLocalised = false)]
         public Boolean option_windows_copy_exe_to_dest
         {
             get { return objectModel.option_windows_copy_exe_to_dest; }
@@ -342,7 +342,7 @@ namespace SolbeTec.MVCFormat
         /// This takes any int and no range is enforced here. Negative or very large margins pass
         /// straight through to the model.
         /// </summary>
-        [Prefs("game.Windows.General.Options.sleep_margin", 0x7FFFFFFF, "Sleep Margin in ms", "ggs_sleep_margin_windows", ePrefType.Int, new Object[] { }), Inspectable("option_windows_sleep_margin", "Inspector_Tooltip_option_windows_sleep_margin", 1226, IsLocalised = false)]
+        [Prefs("game.Windows.General.Options.sleep_margin", 0x7FFFFFFF, "Sleep Margin in ms", "ggs_sleep_margin_windows", ePrefType.text_int, new Object[] { }), Inspectable("option_windows_sleep_margin", "Inspector_Tooltip_option_windows_sleep_margin", 1226, IsLocalised = false)]
         public int option_windows_sleep_margin
         {
             get { return objectModel.option_windows_sleep_margin; }
@@ -361,7 +361,7 @@ namespace SolbeTec.MVCFormat
         /// index. Editing a size string therefore leaves older saved values that no longer match an
         /// entry.
         /// </summary>
-        [Prefs("game.Windows.Graphics.Options.texture_page", 0x7FFFFFFF, "Texture Page Size", "ggs_texturepage_size", ePrefType.TexturePage, new Object[] { "windows", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" }), Inspectable("option_windows_texture_page", "Inspector_Tooltip_option_windows_texture_page", 1237, IsLocalised = false)]
+        [Prefs("game.Windows.Graphics.Options.texture_page", 0x7FFFFFFF, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new Object[] { "windows", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" }), Inspectable("option_windows_texture_page", "Inspector_Tooltip_option_windows_texture_page", 1237, IsLocalised = false)]
         public String option_windows_texture_page
         {
             get { return objectModel.option_windows_texture_page; }
@@ -378,7 +378,7 @@ namespace SolbeTec.MVCFormat
         /// The numbers 164 and 314 are the expected image size passed to the Image preference
         /// editor. Unlike the icon and splash entries, this entry gives a concrete size and not -1.
         /// </summary>
-        [Prefs("game.Windows.Installer.Images.installer_finished", 0x7FFFFFFF, "Installer Finished Image", "ggs_installer_finished_image", ePrefType.Image, new Object[] { 164, 314, "installer\\finished.bmp", "bmp" }), Inspectable("option_windows_installer_finished", "Inspector_Tooltip_option_windows_installer_finished", 1248, IsLocalised = false)]
+        [Prefs("game.Windows.Installer.Images.installer_finished", 0x7FFFFFFF, "Installer Finished Image", "ggs_installer_finished_image", ePrefType.image_path, new Object[] { 164, 314, "installer\\finished.bmp", "bmp" }), Inspectable("option_windows_installer_finished", "Inspector_Tooltip_option_windows_installer_finished", 1248, IsLocalised = false)]
         public String option_windows_installer_finished
         {
             get { return objectModel.option_windows_installer_finished; }
@@ -395,7 +395,7 @@ namespace SolbeTec.MVCFormat
         /// This entry uses the same Image argument layout, with 150 and 57 as the expected size for
         /// the header bitmap.
         /// </summary>
-        [Prefs("game.Windows.Installer.Images.installer_header", 0x7FFFFFFF, "Installer Header Image", "ggs_installer_header_image", ePrefType.Image, new Object[] { 150, 57, "installer\\header.bmp", "bmp" }), Inspectable("option_windows_installer_header", "Inspector_Tooltip_option_windows_installer_header", 1259, IsLocalised = false)]
+        [Prefs("game.Windows.Installer.Images.installer_header", 0x7FFFFFFF, "Installer Header Image", "ggs_installer_header_image", ePrefType.image_path, new Object[] { 150, 57, "installer\\header.bmp", "bmp" }), Inspectable("option_windows_installer_header", "Inspector_Tooltip_option_windows_installer_header", 1259, IsLocalised = false)]
         public String option_windows_installer_header
         {
             get { return objectModel.option_windows_installer_header; }
@@ -411,7 +411,7 @@ namespace SolbeTec.MVCFormat
         /// <summary>
         /// File preferences store a path string. Nothing here checks that the file exists.
         /// </summary>
-        [Prefs("game.Windows.Installer.license", 0x7FFFFFFF, "License Agreement", "ggs_license_agreement", ePrefType.File, new Object[] { }), Inspectable("option_windows_license", "Inspector_Tooltip_option_windows_license", 1270, IsLocalised = false)]
+        [Prefs("game.Windows.Installer.license", 0x7FFFFFFF, "License Agreement", "ggs_license_agreement", ePrefType.text_filename, new Object[] { }), Inspectable("option_windows_license", "Inspector_Tooltip_option_windows_license", 1270, IsLocalised = false)]
         public String option_windows_license
         {
             get { return objectModel.option_windows_license; }
@@ -424,7 +424,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.Installer.nsis_file", 0x7FFFFFFF, "Installer NSI Script", "ggs_installer_nsi_script", ePrefType.File, new Object[] { }), Inspectable("option_windows_nsis_file", "Inspector_Tooltip_option_windows_nsis_file", 1281, IsLocalised = false)]
+        [Prefs("game.Windows.Installer.nsis_file", 0x7FFFFFFF, "Installer NSI Script", "ggs_installer_nsi_script", ePrefType.text_filename, new Object[] { }), Inspectable("option_windows_nsis_file", "Inspector_Tooltip_option_windows_nsis_file", 1281, IsLocalised = false)]
         public String option_windows_nsis_file
         {
             get { return objectModel.option_windows_nsis_file; }
@@ -441,7 +441,7 @@ namespace SolbeTec.MVCFormat
 		/// The Prefs key ends only in "enable", while the other keys name their option. A key
 		/// change breaks the link with preferences that are already stored.
 		/// </summary>
-		[Prefs("game.Windows.General.Options.enable", 0x7FFFFFFF, "Enable Steam", "ggs_enable_steam", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_enable_steam", "Inspector_Tooltip_option_windows_enable_steam", 1292, IsLocalised = false)]
+		[Prefs("game.Windows.General.Options.enable", 0x7FFFFFFF, "Enable Steam", "ggs_enable_steam", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_enable_steam", "Inspector_Tooltip_option_windows_enable_steam", 1292, IsLocalised = false)]
         public Boolean option_windows_enable_steam
         {
             get { return objectModel.option_windows_enable_steam; }
@@ -457,7 +457,7 @@ namespace SolbeTec.MVCFormat
         /// <summary>
         /// This is stored on its own, and no check here ties it to the Enable Steam switch.
         /// </summary>
-        [Prefs("game.Windows.General.Options.steam_use_alternative_launcher", 0x7FFFFFFF, "Use Steam alternative launcher", "ggs_steam_alternative_launcher", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_steam_use_alternative_launcher", "Inspector_Tooltip_option_windows_steam_use_alternative_launcher", 1303, IsLocalised = false)]
+        [Prefs("game.Windows.General.Options.steam_use_alternative_launcher", 0x7FFFFFFF, "Use Steam alternative launcher", "ggs_steam_alternative_launcher", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_steam_use_alternative_launcher", "Inspector_Tooltip_option_windows_steam_use_alternative_launcher", 1303, IsLocalised = false)]
         public Boolean option_windows_steam_use_alternative_launcher
         {
             get { return objectModel.option_windows_steam_use_alternative_launcher; }
@@ -470,7 +470,7 @@ namespace SolbeTec.MVCFormat
             }
         }
 
-        [Prefs("game.Windows.General.Options.disable_sandbox", 0x7FFFFFFF, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.Bool, new Object[] { }), Inspectable("option_windows_disable_sandbox", "Inspector_Tooltip_option_windows_disable_sandbox", 1314, IsLocalised = false)]
+        [Prefs("game.Windows.General.Options.disable_sandbox", 0x7FFFFFFF, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.boolean, new Object[] { }), Inspectable("option_windows_disable_sandbox", "Inspector_Tooltip_option_windows_disable_sandbox", 1314, IsLocalised = false)]
         public Boolean option_windows_disable_sandbox
         {
             get { return objectModel.option_windows_disable_sandbox; }

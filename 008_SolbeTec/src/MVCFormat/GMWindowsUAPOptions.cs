@@ -41,7 +41,7 @@ namespace SolbeTec.MVCFormat
         /// the property name on several options, so search by the path string, not the property
         /// name, when renaming.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string)]
         public string option_windowsuap_display_name
         {
             // A write while locked is discarded with no exception or return value, so a caller
@@ -52,56 +52,56 @@ namespace SolbeTec.MVCFormat
             get { return objectModel.option_windowsuap_display_name; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.package_name", int.MaxValue, "Package Name", "ggs_package_name", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.package_name", int.MaxValue, "Package Name", "ggs_package_name", ePrefType.text_string)]
         public string option_windowsuap_package_name
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_package_name = value; }
             get { return objectModel.option_windowsuap_package_name; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.publisher_display_name", int.MaxValue, "Publisher Display Name", "ggs_publisher_display_name", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.publisher_display_name", int.MaxValue, "Publisher Display Name", "ggs_publisher_display_name", ePrefType.text_string)]
         public string option_windowsuap_publisher_display_name
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_publisher_display_name = value; }
             get { return objectModel.option_windowsuap_publisher_display_name; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.package_display_name", int.MaxValue, "Package Display Name", "ggs_package_display_name", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.package_display_name", int.MaxValue, "Package Display Name", "ggs_package_display_name", ePrefType.text_string)]
         public string option_windowsuap_package_display_name
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_package_display_name = value; }
             get { return objectModel.option_windowsuap_package_display_name; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.Version, 4)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, 4)]
         public BuildVersion option_windowsuap_version
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_version = value; }
             get { return objectModel.option_windowsuap_version; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_portrait", int.MaxValue, "Allow portrait orientation", "ggs_portrait_orientation", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_portrait", int.MaxValue, "Allow portrait orientation", "ggs_portrait_orientation", ePrefType.boolean)]
         public bool option_windowsuap_orient_portrait
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_orient_portrait = value; }
             get { return objectModel.option_windowsuap_orient_portrait; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_portrait_flipped", int.MaxValue, "Allow flipped portrait orientation", "ggs_flipped_portrait_orientation", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_portrait_flipped", int.MaxValue, "Allow flipped portrait orientation", "ggs_flipped_portrait_orientation", ePrefType.boolean)]
         public bool option_windowsuap_orient_portrait_flipped
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_orient_portrait_flipped = value; }
             get { return objectModel.option_windowsuap_orient_portrait_flipped; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_landscape", int.MaxValue, "Allow landscape orientation", "ggs_landscape_orientation", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_landscape", int.MaxValue, "Allow landscape orientation", "ggs_landscape_orientation", ePrefType.boolean)]
         public bool option_windowsuap_orient_landscape
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_orient_landscape = value; }
             get { return objectModel.option_windowsuap_orient_landscape; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_landscape_flipped", int.MaxValue, "Allow flipped landscape orientation", "ggs_flipped_landscape_orientation", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.Orientation.orient_landscape_flipped", int.MaxValue, "Allow flipped landscape orientation", "ggs_flipped_landscape_orientation", ePrefType.boolean)]
         public bool option_windowsuap_orient_landscape_flipped
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_orient_landscape_flipped = value; }
@@ -113,35 +113,35 @@ namespace SolbeTec.MVCFormat
         /// the small image pairs 44 and 44 with SmallLogo.scale-100.png, and the wide image pairs
         /// 310 and 150.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.small", int.MaxValue, "Small Image", "ggs_small_image", ePrefType.Image, 44, 44, "logos\\SmallLogo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.small", int.MaxValue, "Small Image", "ggs_small_image", ePrefType.image_path, 44, 44, "logos\\SmallLogo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_small_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_small_logo = value; }
             get { return objectModel.option_windowsuap_small_logo; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.smallish", int.MaxValue, "Smallish Image", "ggs_smallish_image", ePrefType.Image, 71, 71, "logos\\SmallishLogo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.smallish", int.MaxValue, "Smallish Image", "ggs_smallish_image", ePrefType.image_path, 71, 71, "logos\\SmallishLogo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_smallish_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_smallish_logo = value; }
             get { return objectModel.option_windowsuap_smallish_logo; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.store", int.MaxValue, "Store Image", "ggs_store_image", ePrefType.Image, 50, 50, "logos\\StoreLogo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.store", int.MaxValue, "Store Image", "ggs_store_image", ePrefType.image_path, 50, 50, "logos\\StoreLogo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_store_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_store_logo = value; }
             get { return objectModel.option_windowsuap_store_logo; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo", int.MaxValue, "Logo Image", "ggs_logo_image", ePrefType.Image, 150, 150, "logos\\Logo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo", int.MaxValue, "Logo Image", "ggs_logo_image", ePrefType.image_path, 150, 150, "logos\\Logo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_logo = value; }
             get { return objectModel.option_windowsuap_logo; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo_background_colour", int.MaxValue, "Logo Background Colour", "ggs_logo_background_colour", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo_background_colour", int.MaxValue, "Logo Background Colour", "ggs_logo_background_colour", ePrefType.colour)]
         public Colour option_windowsuap_logo_background_colour
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_logo_background_colour = value; }
@@ -152,21 +152,21 @@ namespace SolbeTec.MVCFormat
         /// Stored as an int that indexes the choice list that follows: 0 is light and 1 is dark.
         /// Reordering those names changes the meaning of values already saved.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo_foreground_text", int.MaxValue, "Logo Foreground Text Colour", "ggs_logo_foreground_colour", ePrefType.Choice, "ggs_light", "ggs_dark")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Logo.logo_foreground_text", int.MaxValue, "Logo Foreground Text Colour", "ggs_logo_foreground_colour", ePrefType.Enum, "ggs_light", "ggs_dark")]
         public int option_windowsuap_logo_foreground_text
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_logo_foreground_text = value; }
             get { return objectModel.option_windowsuap_logo_foreground_text; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.wide", int.MaxValue, "Wide Image", "ggs_wide_image", ePrefType.Image, 310, 150, "logos\\WideLogo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.wide", int.MaxValue, "Wide Image", "ggs_wide_image", ePrefType.image_path, 310, 150, "logos\\WideLogo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_wide_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_wide_logo = value; }
             get { return objectModel.option_windowsuap_wide_logo; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.large", int.MaxValue, "Large Image", "ggs_large_image", ePrefType.Image, 310, 310, "logos\\LargeLogo.scale-100.png", "", false, "icon")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.large", int.MaxValue, "Large Image", "ggs_large_image", ePrefType.image_path, 310, 310, "logos\\LargeLogo.scale-100.png", "", false, "icon")]
         public string option_windowsuap_large_logo
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_large_logo = value; }
@@ -177,42 +177,42 @@ namespace SolbeTec.MVCFormat
         /// Unlike the logo images, the splash entry stops after its default file and omits the
         /// trailing arguments the logos pass.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Splash Screen.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Image, 620, 300, "splash\\SplashScreen.scale-100.png")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Splash Screen.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, 620, 300, "splash\\SplashScreen.scale-100.png")]
         public string option_windowsuap_splash_png
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_splash_png = value; }
             get { return objectModel.option_windowsuap_splash_png; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Splash Screen.splash_background_colour", int.MaxValue, "Splash Background Colour", "ggs_splash_background_colour", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Images.Splash Screen.splash_background_colour", int.MaxValue, "Splash Background Colour", "ggs_splash_background_colour", ePrefType.colour)]
         public Colour option_windowsuap_splash_background_colour
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_splash_background_colour = value; }
             get { return objectModel.option_windowsuap_splash_background_colour; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
         public bool option_windowsuap_interpolate_pixels
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_interpolate_pixels = value; }
             get { return objectModel.option_windowsuap_interpolate_pixels; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType.boolean)]
         public bool option_windowsuap_display_cursor
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_display_cursor = value; }
             get { return objectModel.option_windowsuap_display_cursor; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.start_fullscreen", int.MaxValue, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.start_fullscreen", int.MaxValue, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.boolean)]
         public bool option_windowsuap_start_fullscreen
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_start_fullscreen = value; }
             get { return objectModel.option_windowsuap_start_fullscreen; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.boolean)]
         public bool option_windowsuap_allow_fullscreen_switching
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_allow_fullscreen_switching = value; }
@@ -223,7 +223,7 @@ namespace SolbeTec.MVCFormat
         /// This attribute also carries read-only and tooltip markers, unlike the other Bool
         /// options.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.use_synchronization", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.Bool, "isReadOnly", "tooltip:ggs_vsync_winuwp_tooltip")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.use_synchronization", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean, "isReadOnly", "tooltip:ggs_vsync_winuwp_tooltip")]
         public bool option_windowsuap_use_synchronization
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_use_synchronization = value; }
@@ -233,7 +233,7 @@ namespace SolbeTec.MVCFormat
         /// <summary>
         /// An index into the two choices in order: 0 keeps the aspect ratio and 1 is full scale.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Choice, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
         public int option_windowsuap_scale
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_scale = value; }
@@ -244,77 +244,77 @@ namespace SolbeTec.MVCFormat
         /// Stored as a string, not an index, so a saved value must match one of the listed size
         /// texts exactly, for example "1024x1024".
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.TexturePage, "windowsuap", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, "windowsuap", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
         public string option_windowsuap_texture_page
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_texture_page = value; }
             get { return objectModel.option_windowsuap_texture_page; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.certificate_location", int.MaxValue, "Certicate Location", "ggs_certificate_location", ePrefType.File)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.certificate_location", int.MaxValue, "Certicate Location", "ggs_certificate_location", ePrefType.text_filename)]
         public string option_windowsuap_certificate_location
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_certificate_location = value; }
             get { return objectModel.option_windowsuap_certificate_location; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.certificate_publishername", int.MaxValue, "Certicate Publisher Name", "ggs_certificate_publisher", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.certificate_publishername", int.MaxValue, "Certicate Publisher Name", "ggs_certificate_publisher", ePrefType.text_string)]
         public string option_windowsuap_certificate_publishername
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_certificate_publishername = value; }
             get { return objectModel.option_windowsuap_certificate_publishername; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.native_cpu", int.MaxValue, "Native CPU Target", "ggs_native_target", ePrefType.Version, "ggs_x86", "ggs_x64", "ggs_arm")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.native_cpu", int.MaxValue, "Native CPU Target", "ggs_native_target", ePrefType.text_string, "ggs_x86", "ggs_x64", "ggs_arm")]
         public int option_windowsuap_native_cpu
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_native_cpu = value; }
             get { return objectModel.option_windowsuap_native_cpu; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.internet_capable", int.MaxValue, "Enable Internet Permissions", "ggs_enable_INTERNET_permission", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.internet_capable", int.MaxValue, "Enable Internet Permissions", "ggs_enable_INTERNET_permission", ePrefType.boolean)]
         public bool option_windowsuap_internet_capable
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_internet_capable = value; }
             get { return objectModel.option_windowsuap_internet_capable; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.microphone_capable", int.MaxValue, "Enable Microphone Permissions", "ggs_enable_MICROPHONE_permission", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.microphone_capable", int.MaxValue, "Enable Microphone Permissions", "ggs_enable_MICROPHONE_permission", ePrefType.boolean)]
         public bool option_windowsuap_microphone_capable
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_microphone_capable = value; }
             get { return objectModel.option_windowsuap_microphone_capable; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.sandbox", int.MaxValue, "Enable IAP Sandbox", "ggs_enable_iap_sandbox", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.sandbox", int.MaxValue, "Enable IAP Sandbox", "ggs_enable_iap_sandbox", ePrefType.boolean)]
         public bool option_windowsuap_iap_sandbox
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_iap_sandbox = value; }
             get { return objectModel.option_windowsuap_iap_sandbox; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.target_platform_version", int.MaxValue, "Target Platform Version", "ggs_windows_target_platform_version", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.target_platform_version", int.MaxValue, "Target Platform Version", "ggs_windows_target_platform_version", ePrefType.text_string)]
         public string option_windowsuap_target_platform_version
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_target_platform_version = value; }
             get { return objectModel.option_windowsuap_target_platform_version; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.target_platform_min_version", int.MaxValue, "Target Platform Min Version", "ggs_windows_target_platform_min_version", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.General.target_platform_min_version", int.MaxValue, "Target Platform Min Version", "ggs_windows_target_platform_min_version", ePrefType.text_string)]
         public string option_windowsuap_target_platform_min_version
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_target_platform_min_version = value; }
             get { return objectModel.option_windowsuap_target_platform_min_version; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.enable", int.MaxValue, "Enable Xbox Live support", "ggs_windowsuap_enable_xbox_live", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.enable", int.MaxValue, "Enable Xbox Live support", "ggs_windowsuap_enable_xbox_live", ePrefType.boolean)]
         public bool option_windowsuap_xbox_live
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_xbox_live = value; }
             get { return objectModel.option_windowsuap_xbox_live; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.creators_program", int.MaxValue, "Creators Program App", "ggs_windowsuap_xbox_live_creators_program", ePrefType.Bool)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.creators_program", int.MaxValue, "Creators Program App", "ggs_windowsuap_xbox_live_creators_program", ePrefType.boolean)]
         public bool option_windowsuap_xbox_live_creators_program
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_xbox_live_creators_program = value; }
@@ -324,14 +324,14 @@ namespace SolbeTec.MVCFormat
         /// <summary>
         /// A plain Int32, so any value outside Int32's range cannot be held here.
         /// </summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.title_id", int.MaxValue, "Title ID", "ggs_windowsuap_xbox_live_title_id", ePrefType.Int)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.title_id", int.MaxValue, "Title ID", "ggs_windowsuap_xbox_live_title_id", ePrefType.text_int)]
         public Int32 option_windowsuap_xbox_live_title_id
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_xbox_live_title_id = value; }
             get { return objectModel.option_windowsuap_xbox_live_title_id; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.scid", int.MaxValue, "Service Configuration ID", "ggs_windowsuap_xbox_live_scid", ePrefType.String)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Xbox Live.scid", int.MaxValue, "Service Configuration ID", "ggs_windowsuap_xbox_live_scid", ePrefType.text_string)]
         public string option_windowsuap_xbox_live_scid
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_xbox_live_scid = value; }

@@ -39,7 +39,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// Information). They are written out by hand, so they cannot be rebuilt from the property
     /// name.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_display_name", "Inspector_Tooltip_option_xboxseriesxs_display_name", 1196, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_display_name", "Inspector_Tooltip_option_xboxseriesxs_display_name", 1196, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string )]
     public string option_xboxseriesxs_display_name
     {
         get => objectModel.option_xboxseriesxs_display_name;
@@ -51,7 +51,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_display_name = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_description", "Inspector_Tooltip_option_xboxseriesxs_description", 1207, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_description", "Inspector_Tooltip_option_xboxseriesxs_description", 1207, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.text_string )]
     public string option_xboxseriesxs_description
     {
         get => objectModel.option_xboxseriesxs_description;
@@ -61,7 +61,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_description = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_publisher", "Inspector_Tooltip_option_xboxseriesxs_publisher", 1218, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.publisher", int.MaxValue, "Publisher", "ggs_publisher", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_publisher", "Inspector_Tooltip_option_xboxseriesxs_publisher", 1218, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.publisher", int.MaxValue, "Publisher", "ggs_publisher", ePrefType.text_string )]
     public string option_xboxseriesxs_publisher
     {
         get => objectModel.option_xboxseriesxs_publisher;
@@ -71,7 +71,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_publisher = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_publisher_display_name", "Inspector_Tooltip_option_xboxseriesxs_publisher_display_name", 1229, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.publisher_display_name", int.MaxValue, "Publisher Display Name", "ggs_publisher_display_name", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_publisher_display_name", "Inspector_Tooltip_option_xboxseriesxs_publisher_display_name", 1229, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.publisher_display_name", int.MaxValue, "Publisher Display Name", "ggs_publisher_display_name", ePrefType.text_string )]
     public string option_xboxseriesxs_publisher_display_name
     {
         get => objectModel.option_xboxseriesxs_publisher_display_name;
@@ -81,7 +81,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_publisher_display_name = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_version", "Inspector_Tooltip_option_xboxseriesxs_version", 1240, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion, 4 )]
+    [Inspectable( "option_xboxseriesxs_version", "Inspector_Tooltip_option_xboxseriesxs_version", 1240, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, 4 )]
     public BuildVersion option_xboxseriesxs_version
     {
         get => objectModel.option_xboxseriesxs_version;
@@ -91,7 +91,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_version = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_product_id", "Inspector_Tooltip_option_xboxseriesxs_product_id", 1251, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.product_id", int.MaxValue, "Product Id", "ggs_product_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_product_id", "Inspector_Tooltip_option_xboxseriesxs_product_id", 1251, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.product_id", int.MaxValue, "Product Id", "ggs_product_id", ePrefType.text_string )]
     public string option_xboxseriesxs_product_id
     {
         get => objectModel.option_xboxseriesxs_product_id;
@@ -101,7 +101,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_product_id = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_title_id", "Inspector_Tooltip_option_xboxseriesxs_title_id", 1262, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.title_id", int.MaxValue, "Title Id", "ggs_title_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_title_id", "Inspector_Tooltip_option_xboxseriesxs_title_id", 1262, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.title_id", int.MaxValue, "Title Id", "ggs_title_id", ePrefType.text_string )]
     public string option_xboxseriesxs_title_id
     {
         get => objectModel.option_xboxseriesxs_title_id;
@@ -111,7 +111,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_title_id = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_service_config_id", "Inspector_Tooltip_option_xboxseriesxs_service_config_id", 1273, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.service_config_id", int.MaxValue, "Service Configuration Id", "ggs_service_configuration_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_service_config_id", "Inspector_Tooltip_option_xboxseriesxs_service_config_id", 1273, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.service_config_id", int.MaxValue, "Service Configuration Id", "ggs_service_configuration_id", ePrefType.text_string )]
     public string option_xboxseriesxs_service_config_id
     {
         get => objectModel.option_xboxseriesxs_service_config_id;
@@ -125,7 +125,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The property name says program_id, but the label and string id say Package Name. Searching
     /// the UI text for "Program" will not find this field.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_program_id", "Inspector_Tooltip_option_xboxseriesxs_program_id", 1284, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.program_id", int.MaxValue, "Package Name", "ggs_xboxseriesxs_package_name", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_program_id", "Inspector_Tooltip_option_xboxseriesxs_program_id", 1284, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.program_id", int.MaxValue, "Package Name", "ggs_xboxseriesxs_package_name", ePrefType.text_string )]
     public string option_xboxseriesxs_program_id
     {
         get => objectModel.option_xboxseriesxs_program_id;
@@ -135,7 +135,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_program_id = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_store_id", "Inspector_Tooltip_option_xboxseriesxs_store_id", 1295, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.store_id", int.MaxValue, "Store ID", "ggs_xboxseriesxs_store_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_store_id", "Inspector_Tooltip_option_xboxseriesxs_store_id", 1295, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.store_id", int.MaxValue, "Store ID", "ggs_xboxseriesxs_store_id", ePrefType.text_string )]
     public string option_xboxseriesxs_store_id
     {
         get => objectModel.option_xboxseriesxs_store_id;
@@ -145,7 +145,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_store_id = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_msaappid", "Inspector_Tooltip_option_xboxseriesxs_msaappid", 1306, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.msaappid", int.MaxValue, "MSA App ID", "ggs_xboxseriesxs_msaappid", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_msaappid", "Inspector_Tooltip_option_xboxseriesxs_msaappid", 1306, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.msaappid", int.MaxValue, "MSA App ID", "ggs_xboxseriesxs_msaappid", ePrefType.text_string )]
     public string option_xboxseriesxs_msaappid
     {
         get => objectModel.option_xboxseriesxs_msaappid;
@@ -155,7 +155,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_msaappid = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_content_id", "Inspector_Tooltip_option_xboxseriesxs_content_id", 1317, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.content_id", int.MaxValue, "Content ID (Development only)", "ggs_xboxseriesxs_content_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_content_id", "Inspector_Tooltip_option_xboxseriesxs_content_id", 1317, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.content_id", int.MaxValue, "Content ID (Development only)", "ggs_xboxseriesxs_content_id", ePrefType.text_string )]
     public string option_xboxseriesxs_content_id
     {
         get => objectModel.option_xboxseriesxs_content_id;
@@ -165,7 +165,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_content_id = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_ekbid", "Inspector_Tooltip_option_xboxseriesxs_ekbid", 1328, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.ekbid", int.MaxValue, "EKBID (Development only)", "ggs_xboxseriesxs_ekbid", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_ekbid", "Inspector_Tooltip_option_xboxseriesxs_ekbid", 1328, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.ekbid", int.MaxValue, "EKBID (Development only)", "ggs_xboxseriesxs_ekbid", ePrefType.text_string )]
     public string option_xboxseriesxs_ekbid
     {
         get => objectModel.option_xboxseriesxs_ekbid;
@@ -175,7 +175,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_ekbid = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_playfab_party_id", "Inspector_Tooltip_option_xboxseriesxs_playfab_party_id", 1339, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.playfab_party_id", int.MaxValue, "PlayFab Party Id", "ggs_playfab_party_id", ePrefType.String )]
+    [Inspectable( "option_xboxseriesxs_playfab_party_id", "Inspector_Tooltip_option_xboxseriesxs_playfab_party_id", 1339, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Product Information.playfab_party_id", int.MaxValue, "PlayFab Party Id", "ggs_playfab_party_id", ePrefType.text_string )]
     public string option_xboxseriesxs_playfab_party_id
     {
         get => objectModel.option_xboxseriesxs_playfab_party_id;
@@ -189,7 +189,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// Unlike its neighbours, this key sits directly under General, with no Product Information or
     /// Requirements segment.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_simplified_user_model", "Inspector_Tooltip_option_xboxseriesxs_simplified_user_model", 1350, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.simplified_user_model", int.MaxValue, "Simplified User Model", "ggs_simplified_user_model", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_simplified_user_model", "Inspector_Tooltip_option_xboxseriesxs_simplified_user_model", 1350, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.simplified_user_model", int.MaxValue, "Simplified User Model", "ggs_simplified_user_model", ePrefType.boolean )]
     public bool option_xboxseriesxs_simplified_user_model
     {
         get => objectModel.option_xboxseriesxs_simplified_user_model;
@@ -199,7 +199,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_simplified_user_model = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_require_xbox_live", "Inspector_Tooltip_option_xboxseriesxs_require_xbox_live", 1361, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_xbox_live", int.MaxValue, "Require Xbox Live", "ggs_require_xbox_live", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_require_xbox_live", "Inspector_Tooltip_option_xboxseriesxs_require_xbox_live", 1361, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_xbox_live", int.MaxValue, "Require Xbox Live", "ggs_require_xbox_live", ePrefType.boolean )]
     public bool option_xboxseriesxs_require_xbox_live
     {
         get => objectModel.option_xboxseriesxs_require_xbox_live;
@@ -213,7 +213,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The key spells gamechat as one word, while the property uses game_chat. The key for
     /// game_chat_slots does the same.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_require_game_chat", "Inspector_Tooltip_option_xboxseriesxs_require_game_chat", 1372, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_gamechat", int.MaxValue, "Require Game Chat", "ggs_require_game_chat", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_require_game_chat", "Inspector_Tooltip_option_xboxseriesxs_require_game_chat", 1372, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_gamechat", int.MaxValue, "Require Game Chat", "ggs_require_game_chat", ePrefType.boolean )]
     public bool option_xboxseriesxs_require_game_chat
     {
         get => objectModel.option_xboxseriesxs_require_game_chat;
@@ -227,7 +227,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The pref type is UInt but the property is int. No range check is made here, so a negative
     /// value reaches the model unchanged.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_game_chat_slots", "Inspector_Tooltip_option_xboxseriesxs_game_chat_slots", 1383, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.gamechat_slots", int.MaxValue, "Max GameChat Slots", "ggs_game_chat_slots", ePrefType.UInt )]
+    [Inspectable( "option_xboxseriesxs_game_chat_slots", "Inspector_Tooltip_option_xboxseriesxs_game_chat_slots", 1383, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.gamechat_slots", int.MaxValue, "Max GameChat Slots", "ggs_game_chat_slots", ePrefType.text_int )]
     public int option_xboxseriesxs_game_chat_slots
     {
         get => objectModel.option_xboxseriesxs_game_chat_slots;
@@ -237,7 +237,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_game_chat_slots = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_require_audio_recording", "Inspector_Tooltip_option_xboxseriesxs_require_audio_recording", 1394, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_audio_recording", int.MaxValue, "Require Audio Recording", "ggs_require_audio_recording", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_require_audio_recording", "Inspector_Tooltip_option_xboxseriesxs_require_audio_recording", 1394, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Requirements.require_audio_recording", int.MaxValue, "Require Audio Recording", "ggs_require_audio_recording", ePrefType.boolean )]
     public bool option_xboxseriesxs_require_audio_recording
     {
         get => objectModel.option_xboxseriesxs_require_audio_recording;
@@ -251,7 +251,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The label is empty, and the text comes from ggs_xboxone_* string ids shared with the Xbox
     /// One naming. The value is held as an int, not as the option id.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_stats_system", "Inspector_Tooltip_option_xboxseriesxs_stats_system", 1405, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.stats_system", int.MaxValue, "", "ggs_xboxone_stats_system", ePrefType.Selector, "ggs_xboxone_stats_2017", "ggs_xboxone_stats_2013", "tooltip:ggs_xboxone_stats_system_tooltip" )]
+    [Inspectable( "option_xboxseriesxs_stats_system", "Inspector_Tooltip_option_xboxseriesxs_stats_system", 1405, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.stats_system", int.MaxValue, "", "ggs_xboxone_stats_system", ePrefType.Enum, "ggs_xboxone_stats_2017", "ggs_xboxone_stats_2013", "tooltip:ggs_xboxone_stats_system_tooltip" )]
     public int option_xboxseriesxs_stats_system
     {
         get => objectModel.option_xboxseriesxs_stats_system;
@@ -265,7 +265,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// Uses FileIncludeDefault, while the network manifest below uses FileInclude. The two entries
     /// differ on purpose and are not copies. Both default to a .man file and filter on *.man.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_service_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_service_config_manifest", 1416, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.service_config_manifest", int.MaxValue, "Service Config Manifest", "ggs_service_config_manifest", ePrefType.FileIncludeDefault, "service_config.man", "ggs_service_config_manifest", "*.man" )]
+    [Inspectable( "option_xboxseriesxs_service_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_service_config_manifest", 1416, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.service_config_manifest", int.MaxValue, "Service Config Manifest", "ggs_service_config_manifest", ePrefType.text_filename, "service_config.man", "ggs_service_config_manifest", "*.man" )]
     public string option_xboxseriesxs_service_config_manifest
     {
         get => objectModel.option_xboxseriesxs_service_config_manifest;
@@ -279,7 +279,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// See the service manifest above for how the pref type differs. The default name and the *.man
     /// filter match it.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_network_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_network_config_manifest", 1427, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.network_config_manifest", int.MaxValue, "Network Config Manifest", "ggs_network_config_manifest", ePrefType.FileInclude, "network_config.man", "ggs_network_config_manifest", "*.man" )]
+    [Inspectable( "option_xboxseriesxs_network_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_network_config_manifest", 1427, IsLocalised = false ), Prefs( "game.Xbox Series XS.General.Config Files.network_config_manifest", int.MaxValue, "Network Config Manifest", "ggs_network_config_manifest", ePrefType.text_filename, "network_config.man", "ggs_network_config_manifest", "*.man" )]
     public string option_xboxseriesxs_network_config_manifest
     {
         get => objectModel.option_xboxseriesxs_network_config_manifest;
@@ -289,7 +289,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_network_config_manifest = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_splash_screen", "Inspector_Tooltip_option_xboxseriesxs_splash_screen", 1438, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Splash Screen.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.File, 1920, 1080, "SplashScreen.png" )]
+    [Inspectable( "option_xboxseriesxs_splash_screen", "Inspector_Tooltip_option_xboxseriesxs_splash_screen", 1438, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Splash Screen.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.text_filename, 1920, 1080, "SplashScreen.png" )]
     public string option_xboxseriesxs_splash_screen
     {
         get => objectModel.option_xboxseriesxs_splash_screen;
@@ -299,7 +299,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_splash_screen = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_splash_screen_colour", "Inspector_Tooltip_option_xboxseriesxs_splash_screen_colour", 1449, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Splash Screen.splash_screen_colour", int.MaxValue, "Splash Screen Colour", "ggs_splash_background_colour", ePrefType.Colour )]
+    [Inspectable( "option_xboxseriesxs_splash_screen_colour", "Inspector_Tooltip_option_xboxseriesxs_splash_screen_colour", 1449, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Splash Screen.splash_screen_colour", int.MaxValue, "Splash Screen Colour", "ggs_splash_background_colour", ePrefType.colour )]
     public Colour option_xboxseriesxs_splash_screen_colour
     {
         get => objectModel.option_xboxseriesxs_splash_screen_colour;
@@ -313,7 +313,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The doubled backslash is C# escaping, so the default path is logos\StoreLogo.png with a
     /// Windows separator. The other three logo defaults follow the same form.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_logo_store", "Inspector_Tooltip_option_xboxseriesxs_logo_store", 1460, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.store", int.MaxValue, "Store Logo", "ggs_store_logo", ePrefType.File, 100, 100, "logos\\StoreLogo.png", "", false, "icon" )]
+    [Inspectable( "option_xboxseriesxs_logo_store", "Inspector_Tooltip_option_xboxseriesxs_logo_store", 1460, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.store", int.MaxValue, "Store Logo", "ggs_store_logo", ePrefType.text_filename, 100, 100, "logos\\StoreLogo.png", "", false, "icon" )]
     public string option_xboxseriesxs_logo_store
     {
         get => objectModel.option_xboxseriesxs_logo_store;
@@ -323,7 +323,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_logo_store = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_logo_small", "Inspector_Tooltip_option_xboxseriesxs_logo_small", 1471, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.small", int.MaxValue, "Small Logo", "ggs_small_logo", ePrefType.File, 44, 44, "logos\\SmallLogo.png", "", false, "icon" )]
+    [Inspectable( "option_xboxseriesxs_logo_small", "Inspector_Tooltip_option_xboxseriesxs_logo_small", 1471, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.small", int.MaxValue, "Small Logo", "ggs_small_logo", ePrefType.text_filename, 44, 44, "logos\\SmallLogo.png", "", false, "icon" )]
     public string option_xboxseriesxs_logo_small
     {
         get => objectModel.option_xboxseriesxs_logo_small;
@@ -333,7 +333,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_logo_small = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_logo_medium", "Inspector_Tooltip_option_xboxseriesxs_logo_medium", 1482, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.medium", int.MaxValue, "Medium Logo", "ggs_medium_logo", ePrefType.File, 150, 150, "logos\\Logo.png", "", false, "icon" )]
+    [Inspectable( "option_xboxseriesxs_logo_medium", "Inspector_Tooltip_option_xboxseriesxs_logo_medium", 1482, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.medium", int.MaxValue, "Medium Logo", "ggs_medium_logo", ePrefType.text_filename, 150, 150, "logos\\Logo.png", "", false, "icon" )]
     public string option_xboxseriesxs_logo_medium
     {
         get => objectModel.option_xboxseriesxs_logo_medium;
@@ -343,7 +343,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_logo_medium = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_logo_large", "Inspector_Tooltip_option_xboxseriesxs_logo_large", 1493, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.large", int.MaxValue, "Large Logo", "ggs_large_logo", ePrefType.File, 480, 480, "logos\\LargeLogo.png", "", false, "icon" )]
+    [Inspectable( "option_xboxseriesxs_logo_large", "Inspector_Tooltip_option_xboxseriesxs_logo_large", 1493, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.large", int.MaxValue, "Large Logo", "ggs_large_logo", ePrefType.text_filename, 480, 480, "logos\\LargeLogo.png", "", false, "icon" )]
     public string option_xboxseriesxs_logo_large
     {
         get => objectModel.option_xboxseriesxs_logo_large;
@@ -353,7 +353,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_logo_large = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_logo_background_colour", "Inspector_Tooltip_option_xboxseriesxs_logo_background_colour", 1504, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.logo_background_colour", int.MaxValue, "Logo Background Colour", "ggs_logo_background_colour", ePrefType.Colour )]
+    [Inspectable( "option_xboxseriesxs_logo_background_colour", "Inspector_Tooltip_option_xboxseriesxs_logo_background_colour", 1504, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.logo_background_colour", int.MaxValue, "Logo Background Colour", "ggs_logo_background_colour", ePrefType.colour )]
     public Colour option_xboxseriesxs_logo_background_colour
     {
         get => objectModel.option_xboxseriesxs_logo_background_colour;
@@ -367,7 +367,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// Stored as an int selection between the ggs_light and ggs_dark entries, not as a Colour,
     /// unlike the two colour fields around it.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_foreground_text", "Inspector_Tooltip_option_xboxseriesxs_foreground_text", 1515, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.foreground_text", int.MaxValue, "Foreground Text Colour", "ggs_logo_foreground_colour", ePrefType.Selector, "ggs_light", "ggs_dark" )]
+    [Inspectable( "option_xboxseriesxs_foreground_text", "Inspector_Tooltip_option_xboxseriesxs_foreground_text", 1515, IsLocalised = false ), Prefs( "game.Xbox Series XS.Images.Logos.foreground_text", int.MaxValue, "Foreground Text Colour", "ggs_logo_foreground_colour", ePrefType.Enum, "ggs_light", "ggs_dark" )]
     public int option_xboxseriesxs_foreground_text
     {
         get => objectModel.option_xboxseriesxs_foreground_text;
@@ -377,7 +377,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_foreground_text = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_interpolate_pixels", "Inspector_Tooltip_option_xboxseriesxs_interpolate_pixels", 1526, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_interpolate_pixels", "Inspector_Tooltip_option_xboxseriesxs_interpolate_pixels", 1526, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.boolean )]
     public bool option_xboxseriesxs_interpolate_pixels
     {
         get => objectModel.option_xboxseriesxs_interpolate_pixels;
@@ -387,7 +387,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_interpolate_pixels = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_scale", "Inspector_Tooltip_option_xboxseriesxs_scale", 1537, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Selector, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" )]
+    [Inspectable( "option_xboxseriesxs_scale", "Inspector_Tooltip_option_xboxseriesxs_scale", 1537, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" )]
     public int option_xboxseriesxs_scale
     {
         get => objectModel.option_xboxseriesxs_scale;
@@ -416,7 +416,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// This setting sits under the Series XS keys but names Xbox One X, and its string id uses the
     /// ggs_xboxone_ prefix.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_support_4k_one_x", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_x", 1559, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.support_4k_one_x", int.MaxValue, "Support 4k on Xbox One X", "ggs_xboxone_support_4k_one_x", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_support_4k_one_x", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_x", 1559, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.support_4k_one_x", int.MaxValue, "Support 4k on Xbox One X", "ggs_xboxone_support_4k_one_x", ePrefType.boolean )]
     public bool option_xboxseriesxs_support_4k_one_x
     {
         get => objectModel.option_xboxseriesxs_support_4k_one_x;
@@ -426,7 +426,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
                 objectModel.option_xboxseriesxs_support_4k_one_x = value;
         }
     }
-    [Inspectable( "option_xboxseriesxs_support_4k_one_s", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_s", 1570, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.support_4k_one_s", int.MaxValue, "Support 4k on Xbox One S", "ggs_xboxone_support_4k_one_s", ePrefType.Bool )]
+    [Inspectable( "option_xboxseriesxs_support_4k_one_s", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_s", 1570, IsLocalised = false ), Prefs( "game.Xbox Series XS.Graphics.Options.support_4k_one_s", int.MaxValue, "Support 4k on Xbox One S", "ggs_xboxone_support_4k_one_s", ePrefType.boolean )]
     public bool option_xboxseriesxs_support_4k_one_s
     {
         get => objectModel.option_xboxseriesxs_support_4k_one_s;
@@ -440,7 +440,7 @@ public class GMXboxSeriesXSOptions_Controller : GMOptionsBase_Controller {
     /// The key ends in "xml", not "languages", and the pref type is Path rather than File, so it
     /// takes no image size or default name.
     /// </summary>
-    [Inspectable( "option_xboxseriesxs_languages", "Inspector_Tooltip_option_xboxseriesxs_languages", 1581, IsLocalised = false ), Prefs( "game.Xbox Series XS.Languages.xml", int.MaxValue, "Languages XML", "ggs_languages_xml", ePrefType.Path )]
+    [Inspectable( "option_xboxseriesxs_languages", "Inspector_Tooltip_option_xboxseriesxs_languages", 1581, IsLocalised = false ), Prefs( "game.Xbox Series XS.Languages.xml", int.MaxValue, "Languages XML", "ggs_languages_xml", ePrefType.text_path )]
     public string option_xboxseriesxs_languages
     {
         get => objectModel.option_xboxseriesxs_languages;

@@ -714,10 +714,10 @@ public class GMAnimCurve_Model : GMResource_Model
       // case here to get different behaviour.
       default:
       case eAnimCurveType.BezierPoints:
-        this.m_curve.Type = CurveType.BezierPoints;
+        this.m_curve.Type = CurveType.Bezier;
         break;
       case eAnimCurveType.CentripetalCatmullRom:
-        this.m_curve.Type = CurveType.CentripetalCatmullRom;
+        this.m_curve.Type = CurveType.CatmullRom;
         // Catmull-Rom needs a point before the first and after the last segment, so the first and
         // last control points are duplicated as phantom ends. Example: points A,B,C become
         // A,A,B,C,C. Count is read after the front insert, so Count - 1 still indexes the last

@@ -44,7 +44,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Display Name",
                                                 "ggs_displayname",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.String)]
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
       public string option_tvos_display_name
       {
         // Reads go straight to the model, so a locked model still reports its current value.
@@ -63,7 +63,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Bundle Id",
                                                 "ggs_bundle_id",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.String)]
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
       public string option_tvos_bundle_name
       {
         // The Prefs attribute above stores this value under the "Bundle Id" label.
@@ -82,7 +82,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Version",
                                                 "ggs_version",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.BuildVersion, 3)]
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_string, 3)]
       public SolbeTec.Core.Utils.BuildVersion option_tvos_version
       {
         // The version is a BuildVersion object, and the Prefs attribute passes 3 to the
@@ -102,7 +102,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "App Output",
                                                 "ggs_app_output",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.String)]
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
       public string option_tvos_output_dir
       {
         // The Prefs attribute stores this value as a string under the "App Output" label.
@@ -119,7 +119,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Team Identifier",
                                                 "ggs_team_identifier",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.String,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_string,
                                                 "tooltip:ggs_team_id_tooltip")]
       public string option_tvos_team_id
       {
@@ -138,7 +138,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "400x240 icon",
                                                 "ggs_icon_400",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 400,
                                                 240,
                                                 "icons\\400.png",
@@ -164,7 +164,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "400x240 2x icon",
                                                 "ggs_icon_400_2x",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 800,
                                                 480,
                                                 "icons\\400_2x.png",
@@ -187,7 +187,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "1280x768 icon",
                                                 "ggs_icon_1280",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 1280,
                                                 768,
                                                 "icons\\1280.png",
@@ -210,7 +210,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Top Shelf Image",
                                                 "ggs_top_shelf",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 1920,
                                                 720,
                                                 "topshelf\\topshelf.png")]
@@ -230,7 +230,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Top Shelf Image 2x",
                                                 "ggs_top_shelf_2x",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 3840,
                                                 1440,
                                                 "topshelf\\topshelf_2x.png")]
@@ -250,7 +250,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Top Shelf Image Wide",
                                                 "ggs_top_shelf_wide",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 2320,
                                                 720,
                                                 "topshelf\\topshelf_wide.png")]
@@ -270,7 +270,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Top Shelf Image Wide 2x",
                                                 "ggs_top_shelf_wide_2x",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 4640,
                                                 1440,
                                                 "topshelf\\topshelf_wide_2x.png")]
@@ -290,7 +290,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Splash Screen",
                                                 "ggs_splash_screen",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 1920,
                                                 1080,
                                                 "splash\\splash.png")]
@@ -310,7 +310,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Splash Screen 2x",
                                                 "ggs_splash_screen_2x",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.FileName,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.text_filename,
                                                 3840,
                                                 2160,
                                                 "splash\\splash_2x.png")]
@@ -330,7 +330,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Minimum Display Time",
                                                 "ggs_minimum_display_time",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.IntEnum,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.Enum,
                                                 "ggs_0_seconds",
                                                 "ggs_1_seconds",
                                                 "ggs_2_seconds",
@@ -359,7 +359,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Interpolate colours between pixels",
                                                 "ggs_interpolate_pixels",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.Bool)]
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
       public bool option_tvos_interpolate_pixels
       {
         // Bool preference labelled "Interpolate colours between pixels".
@@ -396,7 +396,7 @@ namespace SolbeTec.MVCFormat
                                                 int.MaxValue,
                                                 "Texture Page Size",
                                                 "ggs_texturepage_size",
-                                                SolbeTec.Core.Utils.Preferences.ePrefType.SmartEnum,
+                                                SolbeTec.Core.Utils.Preferences.ePrefType.Enum,
                                                 "tvos","256x256",
                                                 "512x512",
                                                 "1024x1024",
@@ -422,7 +422,7 @@ namespace SolbeTec.MVCFormat
                                                   int.MaxValue,
                                                   "Display the cursor",
                                                   "ggs_display_cursor",
-                                                  SolbeTec.Core.Utils.Preferences.ePrefType.Bool)]
+                                                  SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
       public bool option_tvos_display_cursor
       {
         // Bool preference labelled "Display the cursor".

@@ -28,7 +28,7 @@ namespace SolbeTec.Packages
 
         private static void LogCall(string message)
         {
-            Log.WriteLine(eLog.Debug, message);
+            Log.WriteLine(eLog.Developer, message);
         }
     }
 }

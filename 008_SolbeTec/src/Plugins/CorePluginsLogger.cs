@@ -13,18 +13,18 @@ public class CorePluginsLogger : CorePlugins.ILog
     private static Dictionary<PluginLogLevel, CoreLogLevel> logLevelLookup = new Dictionary<PluginLogLevel, CoreLogLevel>
     {
         { PluginLogLevel.None, CoreLogLevel.nologging },
-        { PluginLogLevel.Debug, CoreLogLevel.high },
-        { PluginLogLevel.Info, CoreLogLevel.low },
-        { PluginLogLevel.Warning, CoreLogLevel.warning },
-        { PluginLogLevel.Error, CoreLogLevel.error },
-        { PluginLogLevel.Verbose, CoreLogLevel.screen },
+        { PluginLogLevel.Developer, CoreLogLevel.HighFreq },
+        { PluginLogLevel.Default, CoreLogLevel.Default },
+        { PluginLogLevel.Default, CoreLogLevel.Default },
+        { PluginLogLevel.Critical, CoreLogLevel.Critical },
+        { PluginLogLevel.Verbose, CoreLogLevel.Verbose },
     };
 
     public void Write(PluginLogLevel level, string text, params object[] list)
     {
         // Any level missing from the table is logged as an error so the message is never lost.
         if (!logLevelLookup.TryGetValue(level, out CoreLogLevel loglevel))
-            loglevel = CoreLogLevel.error;
+            loglevel = CoreLogLevel.Critical;
 
         Log.Write(loglevel, text, list);
     }
@@ -32,7 +32,7 @@ public class CorePluginsLogger : CorePlugins.ILog
     public void WriteLine(PluginLogLevel level, string text, params object[] list)
     {
         if (!logLevelLookup.TryGetValue(level, out CoreLogLevel loglevel))
-            loglevel = CoreLogLevel.error;
+            loglevel = CoreLogLevel.Critical;
 
         Log.WriteLine(loglevel, text, list);
     }

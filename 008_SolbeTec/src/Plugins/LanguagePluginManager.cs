@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins
                 string path = Core.Utils.RalvoVel.GetFullPath(filename);
                 if (!File.Exists(path))
                 {
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.CONSOLE, "Failed to load language file " + path + " - file doesn't exist!");
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Failed to load language file " + path + " - file doesn't exist!");
                     continue;
                 }
 
@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins
                 }
                 catch (Exception ex)
                 {
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.CONSOLE, "Failed to load language file " + path + " - " + ex.Message);
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Failed to load language file " + path + " - " + ex.Message);
                     continue;
                 }
 

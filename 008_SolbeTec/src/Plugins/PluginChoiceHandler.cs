@@ -35,7 +35,7 @@ namespace SolbeTec.Plugins
 
 			if (duplicateBundles.Count == 1)
 			{
-				Log.WriteLine(eLog.General, "SelectChoiceFromDuplicates - Only one plugin provided in duplicateBundles");
+				Log.WriteLine(eLog.Default, "SelectChoiceFromDuplicates - Only one plugin provided in duplicateBundles");
 				return duplicateBundles.First();
 			}
 

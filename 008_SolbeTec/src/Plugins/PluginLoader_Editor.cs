@@ -132,7 +132,7 @@ class PluginLoader_Editor : PluginLoader
         // An assembly with no IPlugin types fails the whole plugin load and adds a warning.
         if (pluginTypes.Count == 0)
         {
-            Log.WriteLine(eLog.Warning, "Found 0 plugins in assembly " + assembly.FullName);
+            Log.WriteLine(eLog.Default, "Found 0 plugins in assembly " + assembly.FullName);
             AddWarning(new NoIPluginFoundError(pluginAssembly));
             return false;
         }

@@ -151,7 +151,7 @@ internal class PluginLoader_System : PluginLoader
 		if (pluginClasses.Count == 0)
 		{
 			// The interpolated 0 is a constant, so this always reports zero plugins.
-			Log.WriteLine(eLog.Warning, $"Found {0} plugins in assembly {assembly.FullName}");
+			Log.WriteLine(eLog.Default, $"Found {0} plugins in assembly {assembly.FullName}");
 			PluginWarningHandler.PluginWarningHandler.AddWarning(new NoIPluginFoundError(pluginAssembly));
 			return false;
 		}

@@ -156,7 +156,7 @@ namespace SolbeTec.Plugins
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.Error, $"Error deleting user plugin file {path} - {e.Message}");
+					Log.WriteLine(eLog.Critical, $"Error deleting user plugin file {path} - {e.Message}");
 				}
 			}
 
@@ -238,7 +238,7 @@ namespace SolbeTec.Plugins
 					break;
 
 				default:
-					Log.WriteLine(eLog.Error, "Unknown Startup load type. Aborting.");
+					Log.WriteLine(eLog.Critical, "Unknown Startup load type. Aborting.");
 					return false;
 			}
 
@@ -260,13 +260,13 @@ namespace SolbeTec.Plugins
 
 			if (loaders == null)
 			{
-				Log.WriteLine(eLog.Error, "Failed loading minimum loader set. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading minimum loader set. Aborting.");
 				return false;
 			}
 			
 			if (!LoadBundles(loaders))
 			{
-				Log.WriteLine(eLog.Error, "Failed loading minimum loaders. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading minimum loaders. Aborting.");
 				return false;
 			}
 			
@@ -288,13 +288,13 @@ namespace SolbeTec.Plugins
 			
 			if (plugins == null)
 			{
-				Log.WriteLine(eLog.Error, "Failed loading minimum plugin set. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading minimum plugin set. Aborting.");
 				return false;
 			}
 
 			if (!LoadBundles(plugins))
 			{
-				Log.WriteLine(eLog.Error, "Failed loading minimum plugins. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading minimum plugins. Aborting.");
 				return false;
 			}
 
@@ -312,13 +312,13 @@ namespace SolbeTec.Plugins
 
 			if (loaders == null)
 			{
-				Log.WriteLine(eLog.Error, "Failed loading loader set. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading loader set. Aborting.");
 				return false;
 			}
 			
 			if (!LoadBundles(loaders))
 			{
-				Log.WriteLine(eLog.Error, "Failed loading loaders. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading loaders. Aborting.");
 				return false;
 			}
 			
@@ -341,13 +341,13 @@ namespace SolbeTec.Plugins
 			
 			if (plugins == null)
 			{
-				Log.WriteLine(eLog.Error, "Failed loading our plugin set. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading our plugin set. Aborting.");
 				return false;
 			}
 
 			if (!LoadBundles(plugins))
 			{
-				Log.WriteLine(eLog.Error, "Failed loading our plugins. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading our plugins. Aborting.");
 				return false;
 			}
 
@@ -408,7 +408,7 @@ namespace SolbeTec.Plugins
 			if (lists == null)
 			{
 				errorMessage = "SplashScreen_PluginLoadFailedFallback";
-				Log.WriteLine(eLog.Error, "Failed loading user plugin set.");
+				Log.WriteLine(eLog.Critical, "Failed loading user plugin set.");
 				return true; // ok to fall back to default plugins.json
 			}
 
@@ -418,7 +418,7 @@ namespace SolbeTec.Plugins
 			{
 				errorMessage = "SplashScreen_PluginLoadFailedRestart";
 				WriteStartupLoadType(eStartupLoad.Startup);
-				Log.WriteLine(eLog.Error, "Failed loading user plugins. Aborting.");
+				Log.WriteLine(eLog.Critical, "Failed loading user plugins. Aborting.");
 				return false;
 			}
 			
@@ -452,7 +452,7 @@ namespace SolbeTec.Plugins
 				(result) => result.LoadOrder,
 				(error) =>
 				{
-					Log.WriteLine(eLog.Error, $"Error validating plugin files {files} - the dependency" +
+					Log.WriteLine(eLog.Critical, $"Error validating plugin files {files} - the dependency" +
 					                          $"graph is invalid");
 					CorePlugins.CorePlugins.ErrorQueue.Enqueue(error);
 					return null;
@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins
 		{
 			if (!File.Exists(path))
 			{
-				Log.WriteLine(eLog.Error, $"Failed loading plugin list '{path}' - the path does not exist.");
+				Log.WriteLine(eLog.Critical, $"Failed loading plugin list '{path}' - the path does not exist.");
 				return null;
 			}
 			
@@ -471,7 +471,7 @@ namespace SolbeTec.Plugins
 			
 			if (load is null)
 			{
-				Log.WriteLine(eLog.Error, $"Failed loading plugin list '{path}' - the collection was null.");
+				Log.WriteLine(eLog.Critical, $"Failed loading plugin list '{path}' - the collection was null.");
 				return null;
 			}
 			
@@ -485,7 +485,7 @@ namespace SolbeTec.Plugins
 				if (Bundles.FirstOrDefault(b => plugin.MatchesBundle(b)) is not {} bundle)
 				{
 					// bundle not loaded for some reason
-					Log.WriteLine(eLog.Error, $"Failed loading plugin list '{path}' - no matching plugin" +
+					Log.WriteLine(eLog.Critical, $"Failed loading plugin list '{path}' - no matching plugin" +
 					                          $" was found for entry '{plugin}'.");
 					continue;
 				}
@@ -648,7 +648,7 @@ namespace SolbeTec.Plugins
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Error, "Error loading start up load type: " + ex.Message);
+				Log.WriteLine(eLog.Critical, "Error loading start up load type: " + ex.Message);
 			}
 
 			return result;
@@ -670,7 +670,7 @@ namespace SolbeTec.Plugins
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Error, "Error writing to plugin safe mode file - " + ex.Message);
+				Log.WriteLine(eLog.Critical, "Error writing to plugin safe mode file - " + ex.Message);
 			}
 		}
 

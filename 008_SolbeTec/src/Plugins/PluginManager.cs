@@ -178,7 +178,7 @@ namespace SolbeTec.Plugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error deleting user plugin file {path} - " + e.Message);
+                    Log.WriteLine(eLog.Critical, $"Error deleting user plugin file {path} - " + e.Message);
                 }
             }
 
@@ -264,7 +264,7 @@ namespace SolbeTec.Plugins
                     break;
 
                 default:
-                    Log.WriteLine(eLog.ERROR, "Unknown Startup load type. Aborting.");
+                    Log.WriteLine(eLog.Critical, "Unknown Startup load type. Aborting.");
                     return false;
             }
 
@@ -280,13 +280,13 @@ namespace SolbeTec.Plugins
 
             if (bundles == null)
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading minimum loader set. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading minimum loader set. Aborting.");
                 return false;
             }
 
             if (!LoadBundles(bundles))
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading minimum loaders. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading minimum loaders. Aborting.");
                 return false;
             }
 
@@ -307,13 +307,13 @@ namespace SolbeTec.Plugins
 
             if (minimumSet == null)
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading minimum plugin set. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading minimum plugin set. Aborting.");
                 return false;
             }
 
             if (!LoadBundles(minimumSet))
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading minimum plugins. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading minimum plugins. Aborting.");
                 return false;
             }
 
@@ -330,13 +330,13 @@ namespace SolbeTec.Plugins
 
             if (bundles == null)
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading loader set. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading loader set. Aborting.");
                 return false;
             }
 
             if (!LoadBundles(bundles))
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading loaders. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading loaders. Aborting.");
                 return false;
             }
 
@@ -357,13 +357,13 @@ namespace SolbeTec.Plugins
             var ourBundle = LoadAndValidatePluginsFromFiles(new[] { "./plugins.json" });
             if (ourBundle == null)
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading our plugin set. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading our plugin set. Aborting.");
                 return false;
             }
 
             if (!LoadBundles(ourBundle))
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading our plugins. Aborting.");
+                Log.WriteLine(eLog.Critical, "Failed loading our plugins. Aborting.");
                 return false;
             }
 
@@ -417,7 +417,7 @@ namespace SolbeTec.Plugins
             {
                 errorMessage = "SplashScreen_PluginLoadFailedFallback";
 
-                Log.WriteLine(eLog.ERROR, "Failed loading user plugin set.");
+                Log.WriteLine(eLog.Critical, "Failed loading user plugin set.");
                 return true;
             }
             else
@@ -429,7 +429,7 @@ namespace SolbeTec.Plugins
                     // bad list at 375 does not.
                     WriteStartupLoadType(eStartupLoad.Startup);
 
-                    Log.WriteLine(eLog.ERROR, "Failed loading user plugins. Aborting.");
+                    Log.WriteLine(eLog.Critical, "Failed loading user plugins. Aborting.");
                     return false;
                 }
             }
@@ -487,7 +487,7 @@ namespace SolbeTec.Plugins
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.ERROR, $"FAILED DeferredPluginOp {op}:{kvp.Value.PluginDir} , {kvp.Value.PackageDir}\n" + e.ToString());
+                        Log.WriteLine(eLog.Critical, $"FAILED DeferredPluginOp {op}:{kvp.Value.PluginDir} , {kvp.Value.PackageDir}\n" + e.ToString());
                     }
                 }
                 DeferredPluginOps = null;
@@ -557,7 +557,7 @@ namespace SolbeTec.Plugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, e.ToString());
+                Log.WriteLine(eLog.Critical, e.ToString());
             }
         }
         private static void LoadDeferredOps()
@@ -576,7 +576,7 @@ namespace SolbeTec.Plugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, e.ToString());
+                Log.WriteLine(eLog.Critical, e.ToString());
             }
         }
 
@@ -607,7 +607,7 @@ namespace SolbeTec.Plugins
                 result => result.BundleLoadOrder,
                 error =>
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error validating plugin files {files} - the dependency" +
+                    Log.WriteLine(eLog.Critical, $"Error validating plugin files {files} - the dependency" +
                                                   $"graph is invalid");
                     CorePlugins.CorePlugins.ErrorQueue.Enqueue(error);
                     return null;
@@ -619,7 +619,7 @@ namespace SolbeTec.Plugins
         {
             if (!File.Exists(path))
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading plugin list '" + path + "' - the path does not exist.");
+                Log.WriteLine(eLog.Critical, "Failed loading plugin list '" + path + "' - the path does not exist.");
                 return null;
             }
 
@@ -627,7 +627,7 @@ namespace SolbeTec.Plugins
 
             if (collection == null)
             {
-                Log.WriteLine(eLog.ERROR, "Failed loading plugin list '" + path + "' - the collection was null.");
+                Log.WriteLine(eLog.Critical, "Failed loading plugin list '" + path + "' - the collection was null.");
                 return null;
             }
 
@@ -639,7 +639,7 @@ namespace SolbeTec.Plugins
                 var bundle = Bundles.FirstOrDefault(b => plugin.MatchesBundle(b));
                 if (bundle == null)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Failed loading plugin list '{path}' - no matching plugin" +
+                    Log.WriteLine(eLog.Critical, $"Failed loading plugin list '{path}' - no matching plugin" +
                                                   $" was found for entry '{plugin}'.");
                     continue;
                 }
@@ -820,7 +820,7 @@ namespace SolbeTec.Plugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "Error loading start up load type: " + e.Message);
+                Log.WriteLine(eLog.Critical, "Error loading start up load type: " + e.Message);
             }
 
             return startupLoadType;
@@ -840,7 +840,7 @@ namespace SolbeTec.Plugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "Error writing to plugin safe mode file - " + e.Message);
+                Log.WriteLine(eLog.Critical, "Error writing to plugin safe mode file - " + e.Message);
             }
         }
         #endregion

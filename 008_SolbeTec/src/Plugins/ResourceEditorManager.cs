@@ -238,14 +238,14 @@ namespace SolbeTec.Plugins
 
             if (!ActiveModules.TryGetValue(_module, out container))
             {
-                Log.WriteLine(eLog.Error, "Error: trying to deactivate an unregistered module.(type of {0})", _type.ToString());
+                Log.WriteLine(eLog.Critical, "Error: trying to deactivate an unregistered module.(type of {0})", _type.ToString());
                 return;
             }
 
             // check the type is allright
             if (container.ModuleType != _type)
             {
-                Log.WriteLine(eLog.Error, "Error: trying to deactivate a module of the wrong type.(type of {0})", _type.ToString());
+                Log.WriteLine(eLog.Critical, "Error: trying to deactivate a module of the wrong type.(type of {0})", _type.ToString());
                 return;
             }
 

@@ -85,7 +85,7 @@ namespace SolbeTec.Resources
             DropFileToDoItem[] filesToImport = _imageFiles.ToArray();
             m_fileCount = filesToImport.Length;
             m_failedFiles = new();
-            Log.WriteLine(eLog.feature, $"BulkImageImport BEGIN: {m_fileCount} files");
+            Log.WriteLine(eLog.Developer, $"BulkImageImport BEGIN: {m_fileCount} files");
             this.m_sw = System.Diagnostics.Stopwatch.StartNew();
             ShowProgressDialog();
             
@@ -176,7 +176,7 @@ namespace SolbeTec.Resources
                         // from zero.
                         if (m_pendingKB > 8*1024*1024)  // 8GB
                         {
-                            Log.WriteLine(eLog.feature, $"BulkImageImporter: Triggering Save pending:{m_pendingCount} images totalSize={(m_pendingKB/1024)} MB");
+                            Log.WriteLine(eLog.Developer, $"BulkImageImporter: Triggering Save pending:{m_pendingCount} images totalSize={(m_pendingKB/1024)} MB");
                             m_pendingKB = 0;
                             m_pendingCount = 0;
                             IDE.SaveProjectIncremental((Action<bool>)null);
@@ -310,18 +310,18 @@ namespace SolbeTec.Resources
                         {
                             // A file that throws is only logged. Nothing is enqueued for it, so it
                             // is not counted or listed in m_failedFiles.
-                            Log.WriteLine(eLog.feature, $"BulkImageImporter: failed to load file '{file.filepath}' : {e.Message}");
+                            Log.WriteLine(eLog.Developer, $"BulkImageImporter: failed to load file '{file.filepath}' : {e.Message}");
                         }
                     });
                 }
             }
             catch (OperationCanceledException)
             {
-                Log.WriteLine(eLog.feature, $"BulkImageImporter: CANCELLED");
+                Log.WriteLine(eLog.Developer, $"BulkImageImporter: CANCELLED");
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.feature, e.ToString());
+                Log.WriteLine(eLog.Developer, e.ToString());
             }
 
         }
@@ -329,7 +329,7 @@ namespace SolbeTec.Resources
         private void Close()
         {
             m_sw.Stop();
-            Log.WriteLine(eLog.feature, $"BulkImporter:Close elapsed time {m_sw.ElapsedMilliseconds} ms");
+            Log.WriteLine(eLog.Developer, $"BulkImporter:Close elapsed time {m_sw.ElapsedMilliseconds} ms");
             
             // Stops the loader. Images still queued are dropped because the tick handler is
             // removed next.

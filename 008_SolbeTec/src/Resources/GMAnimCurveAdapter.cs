@@ -498,7 +498,7 @@ namespace SolbeTec.Resources
 
 		public void RenderGrid(rect _area, RenderStyle _rstyle)
 		{
-			var pb = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_LINE_SEGMENTS, 100, "AnimCurveEditor:RenderGrid");
+			var pb = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 100, "AnimCurveEditor:RenderGrid");
 
 			float arrowSize = 3.0f * SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion;
 

@@ -168,11 +168,11 @@ namespace SolbeTec.Resources
 
                             if (fileExists)
                             {
-                                StudioConsole.WriteLine(eOutputStream.OSMessages, Language.GetString("Save_RegeneratedFont", font.name));
+                                StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("Save_RegeneratedFont", font.name));
                             }
                             else
                             {
-                                StudioConsole.WriteLine(eOutputStream.OSMessages, Language.GetString("Save_RegeneratedFont_NoneExisted", font.name));
+                                StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("Save_RegeneratedFont_NoneExisted", font.name));
                             }
                         }
 

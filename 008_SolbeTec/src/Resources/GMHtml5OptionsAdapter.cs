@@ -21,7 +21,7 @@ namespace SolbeTec.Resources
         /// appear in that place.
         /// </summary>
         [Inspectable("option_html5_browser_title", "Inspector_Tooltip_option_html5_browser_title", 15, IsLocalised = false)]
-        [Prefs("game.HTML5.General.browser_title", int.MaxValue, "Title for Browser", "ggs_html5_browser_title", ePrefType.String)]
+        [Prefs("game.HTML5.General.browser_title", int.MaxValue, "Title for Browser", "ggs_html5_browser_title", ePrefType.text_string)]
         public string option_html5_browser_title
         {
             // The getter returns the expanded title rather than the stored text, so callers never
@@ -34,7 +34,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_version", "Inspector_Tooltip_option_html5_version", 26, IsLocalised = false)]
-        [Prefs("game.HTML5.General.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion)]
+        [Prefs("game.HTML5.General.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string)]
         public BuildVersion option_html5_version
         {
             // Builds a new BuildVersion on every read from the stored string. The argument 4 is
@@ -56,7 +56,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_outputname", "Inspector_Tooltip_option_html5_outputname", 48, IsLocalised = false)]
-        [Prefs("game.HTML5.General.output_name", int.MaxValue, "Output Name", "ggs_outputname", ePrefType.String)]
+        [Prefs("game.HTML5.General.output_name", int.MaxValue, "Output Name", "ggs_outputname", ePrefType.text_string)]
         public string option_html5_outputname
         {
             get { return ((GMHtml5Options)Resource).option_html5_outputname; }
@@ -64,7 +64,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_splash_png", "Inspector_Tooltip_option_html5_splash_png", 59, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Image_Source, -1, -1, "splash.png")]
+        [Prefs("game.HTML5.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, -1, -1, "splash.png")]
         public string option_html5_splash_png
         {
             get { return ((GMHtml5Options)Resource).option_html5_splash_png; }
@@ -72,7 +72,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_usesplash", "Inspector_Tooltip_option_html5_usesplash", 70, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.use_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Images.use_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.boolean)]
         public bool option_html5_usesplash
         {
             get { return ((GMHtml5Options)Resource).option_html5_usesplash; }
@@ -80,7 +80,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_outputdebugtoconsole", "Inspector_Tooltip_option_html5_outputdebugtoconsole", 81, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.output_debug_to_console", int.MaxValue, "Output Debug to Console", "ggs_output_debug_to_console", ePrefType.Boolean)]
+        [Prefs("game.HTML5.General.Options.output_debug_to_console", int.MaxValue, "Output Debug to Console", "ggs_output_debug_to_console", ePrefType.boolean)]
         public bool option_html5_outputdebugtoconsole
         {
             get { return ((GMHtml5Options)Resource).option_html5_outputdebugtoconsole; }
@@ -88,7 +88,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_display_cursor", "Inspector_Tooltip_option_html5_display_cursor", 92, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.Boolean)]
+        [Prefs("game.HTML5.General.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.boolean)]
         public bool option_html5_display_cursor
         {
             get { return ((GMHtml5Options)Resource).option_html5_display_cursor; }
@@ -96,7 +96,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_localrunalert", "Inspector_Tooltip_option_html5_localrunalert", 103, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Options.outside_server_error", int.MaxValue, "Display \"Running outside server\" alert", "ggs_display_outside_server_alert", ePrefType.Boolean)]
+        [Prefs("game.HTML5.General.Options.outside_server_error", int.MaxValue, "Display \"Running outside server\" alert", "ggs_display_outside_server_alert", ePrefType.boolean)]
         public bool option_html5_localrunalert
         {
             get { return ((GMHtml5Options)Resource).option_html5_localrunalert; }
@@ -104,7 +104,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_index", "Inspector_Tooltip_option_html5_index", 114, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.index", int.MaxValue, "Included File as index.html", "ggs_included_file_as_index.html", ePrefType.HTML5_Index)]
+        [Prefs("game.HTML5.General.Advanced.index", int.MaxValue, "Included File as index.html", "ggs_included_file_as_index.html", ePrefType.html5index)]
         public string option_html5_index
         {
             get { return ((GMHtml5Options)Resource).option_html5_index; }
@@ -112,7 +112,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_loadingbar", "Inspector_Tooltip_option_html5_loadingbar", 125, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.loading_bar", int.MaxValue, "Loading Bar Extension", "ggs_loading_bar_extension", ePrefType.Loading_Bar)]
+        [Prefs("game.HTML5.General.Advanced.loading_bar", int.MaxValue, "Loading Bar Extension", "ggs_loading_bar_extension", ePrefType.html5loading)]
         public string option_html5_loadingbar
         {
             get { return ((GMHtml5Options)Resource).option_html5_loadingbar; }
@@ -120,7 +120,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_jsprepend", "Inspector_Tooltip_option_html5_jsprepend", 136, IsLocalised = false)]
-        [Prefs("game.HTML5.General.Advanced.prepend_js", int.MaxValue, "Prepend output .js with", "ggs_prepend_js", ePrefType.Filename)]
+        [Prefs("game.HTML5.General.Advanced.prepend_js", int.MaxValue, "Prepend output .js with", "ggs_prepend_js", ePrefType.text_filename)]
         public string option_html5_jsprepend
         {
             get { return ((GMHtml5Options)Resource).option_html5_jsprepend; }
@@ -128,7 +128,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_icon", "Inspector_Tooltip_option_html5_icon", 147, IsLocalised = false)]
-        [Prefs("game.HTML5.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.Image_Source, -1, -1, "fav.ico", "ico", false, "icon")]
+        [Prefs("game.HTML5.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, -1, -1, "fav.ico", "ico", false, "icon")]
         public string option_html5_icon
         {
             get { return ((GMHtml5Options)Resource).option_html5_icon; }
@@ -136,7 +136,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_allow_fullscreen", "Inspector_Tooltip_option_html5_allow_fullscreen", 158, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen", "ggs_allow_fullscreen", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen", "ggs_allow_fullscreen", ePrefType.boolean)]
         public bool option_html5_allow_fullscreen
         {
             get { return ((GMHtml5Options)Resource).option_html5_allow_fullscreen; }
@@ -144,7 +144,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_interpolate_pixels", "Inspector_Tooltip_option_html5_interpolate_pixels", 169, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colour between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
         public bool option_html5_interpolate_pixels
         {
             get { return ((GMHtml5Options)Resource).option_html5_interpolate_pixels; }
@@ -152,7 +152,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_centregame", "Inspector_Tooltip_option_html5_centregame", 180, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.centre_game", int.MaxValue, "Centre game in browser window", "ggs_centre_game_in_browser", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Graphics.Options.centre_game", int.MaxValue, "Centre game in browser window", "ggs_centre_game_in_browser", ePrefType.boolean)]
         public bool option_html5_centregame
         {
             get { return ((GMHtml5Options)Resource).option_html5_centregame; }
@@ -160,7 +160,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_usebuiltinparticles", "Inspector_Tooltip_option_html5_usebuiltinparticles", 191, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.use_builtin_particles", int.MaxValue, "Use Built-in Particles", "ggs_use_builtin_particles", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Graphics.Options.use_builtin_particles", int.MaxValue, "Use Built-in Particles", "ggs_use_builtin_particles", ePrefType.boolean)]
         public bool option_html5_usebuiltinparticles
         {
             get { return ((GMHtml5Options)Resource).option_html5_usebuiltinparticles; }
@@ -168,7 +168,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_usebuiltinfont", "Inspector_Tooltip_option_html5_usebuiltinfont", 202, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.use_builtin_font", int.MaxValue, "Use Built-in Font", "ggs_use_builtin_font", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Graphics.Options.use_builtin_font", int.MaxValue, "Use Built-in Font", "ggs_use_builtin_font", ePrefType.boolean)]
         public bool option_html5_usebuiltinfont
         {
             get { return ((GMHtml5Options)Resource).option_html5_usebuiltinfont; }
@@ -176,7 +176,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_webgl", "Inspector_Tooltip_option_html5_webgl", 213, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.webgl", int.MaxValue, "WebGL", "ggs_webgl", ePrefType.Enumeration, "ggs_webgl_disabled", "ggs_webgl_required", "ggs_webgl_autodetect")]
+        [Prefs("game.HTML5.Graphics.Options.webgl", int.MaxValue, "WebGL", "ggs_webgl", ePrefType.Enum, "ggs_webgl_disabled", "ggs_webgl_required", "ggs_webgl_autodetect")]
         public int option_html5_webgl
         {
             get { return ((GMHtml5Options)Resource).option_html5_webgl; }
@@ -184,7 +184,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_scale", "Inspector_Tooltip_option_html5_scale", 224, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enumeration, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+        [Prefs("game.HTML5.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
         public int option_html5_scale
         {
             get { return ((GMHtml5Options)Resource).option_html5_scale; }
@@ -192,7 +192,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_texture_page", "Inspector_Tooltip_option_html5_texture_page", 235, IsLocalised = false)]
-        [Prefs("game.HTML5.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Texture_Page_Size,
+        [Prefs("game.HTML5.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget,
                      "html5", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
         public string option_html5_texture_page
         {
@@ -201,7 +201,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_use_facebook", "Inspector_Tooltip_option_html5_use_facebook", 246, IsLocalised = false)]
-        [Prefs("game.HTML5.Social.Facebook.use_facebook", int.MaxValue, "Use Facebook", "ggs_use_facebook", ePrefType.Extension_Dropdown, "ggs_use_facebook_extension", "com.zenlarel.facebookextension2", "com.zenlarel.facebookextension2", "https://assets.vendor.example/assets/259/facebook-as-extension", "https://marketplace.vendor.example/redirect/studio_fba")]
+        [Prefs("game.HTML5.Social.Facebook.use_facebook", int.MaxValue, "Use Facebook", "ggs_use_facebook", ePrefType.Enum, "ggs_use_facebook_extension", "com.zenlarel.facebookextension2", "com.zenlarel.facebookextension2", "https://assets.vendor.example/assets/259/facebook-as-extension", "https://marketplace.vendor.example/redirect/studio_fba")]
         public bool option_html5_use_facebook
         {
             get { return ((GMHtml5Options)Resource).option_html5_use_facebook; }
@@ -225,7 +225,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_flurry_enable", "Inspector_Tooltip_option_html5_flurry_enable", 279, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Flurry.enable", int.MaxValue, "Enable Flurry Analytics", "ggs_enable_flurry", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Analytics.Flurry.enable", int.MaxValue, "Enable Flurry Analytics", "ggs_enable_flurry", ePrefType.boolean)]
         public bool option_html5_flurry_enable
         {
             get { return ((GMHtml5Options)Resource).option_html5_flurry_enable; }
@@ -241,7 +241,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_html5_google_analytics_enable", "Inspector_Tooltip_option_html5_google_analytics_enable", 301, IsLocalised = false)]
-        [Prefs("game.HTML5.Analytics.Google.enable", int.MaxValue, "Enable Google Analytics", "ggs_enable_google_analytics", ePrefType.Boolean)]
+        [Prefs("game.HTML5.Analytics.Google.enable", int.MaxValue, "Enable Google Analytics", "ggs_enable_google_analytics", ePrefType.boolean)]
         public bool option_html5_google_analytics_enable
         {
             get { return ((GMHtml5Options)Resource).option_html5_google_analytics_enable; }

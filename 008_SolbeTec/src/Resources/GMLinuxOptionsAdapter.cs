@@ -17,7 +17,7 @@ namespace SolbeTec.Resources
 
         //Display Name =================================================================================
         [Inspectable("option_linux_display_name", "Inspector_Tooltip_option_linux_display_name", 15, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.String)]
+        [Prefs("game.Linux.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string)]
         public string option_linux_display_name
         {
             // The stored value is expanded on every read, so the inspector and preferences never
@@ -31,7 +31,7 @@ namespace SolbeTec.Resources
 
         //Version ===============================================================================
         [Inspectable("option_linux_version", "Inspector_Tooltip_option_linux_version", 26, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion, 3)]
+        [Prefs("game.Linux.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, 3)]
         public BuildVersion option_linux_version
         {
             // The stored text is parsed into a four-part version each time it is read, so every
@@ -45,7 +45,7 @@ namespace SolbeTec.Resources
 
         //Maintainer ====================================================================================
         [Inspectable("option_linux_maintainer_email", "Inspector_Tooltip_option_linux_maintainer_email", 37, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.maintainer_email", int.MaxValue, "Maintainer Email", "ggs_maintainer_email", ePrefType.Email)]
+        [Prefs("game.Linux.General.Product Information.maintainer_email", int.MaxValue, "Maintainer Email", "ggs_maintainer_email", ePrefType.text_email)]
         public string option_linux_maintainer_email
         {
             // The preference is typed as Email, but the setter does not check the address;
@@ -56,7 +56,7 @@ namespace SolbeTec.Resources
 
         //Website ==========================================================================================
         [Inspectable("option_linux_homepage", "Inspector_Tooltip_option_linux_homepage", 48, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.homepage", int.MaxValue, "Homepage", "ggs_homepage", ePrefType.String)]
+        [Prefs("game.Linux.General.Product Information.homepage", int.MaxValue, "Homepage", "ggs_homepage", ePrefType.text_string)]
         public string option_linux_homepage
         {
             get { return (Resource as GMLinuxOptions).option_linux_homepage; }
@@ -66,7 +66,7 @@ namespace SolbeTec.Resources
 
         //Short Desc ==================================================================================
         [Inspectable("option_linux_short_desc", "Inspector_Tooltip_option_linux_short_desc", 59, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.short_description", int.MaxValue, "Short Description", "ggs_short_description", ePrefType.String)]
+        [Prefs("game.Linux.General.Product Information.short_description", int.MaxValue, "Short Description", "ggs_short_description", ePrefType.text_string)]
         public string option_linux_short_desc
         {
             get { return (Resource as GMLinuxOptions).option_linux_short_desc; }
@@ -75,7 +75,7 @@ namespace SolbeTec.Resources
 
         //Long Desc ===============================================================================
         [Inspectable("option_linux_long_desc", "Inspector_Tooltip_option_linux_long_desc", 70, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType.StringArray)]
+        [Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType.combobox_string_array)]
         public string option_linux_long_desc
         {
             // The preference type is StringArray, but the property is a single string that is
@@ -91,7 +91,7 @@ namespace SolbeTec.Resources
         //Splash Screen ==================================================================================
 
         [Inspectable("option_linux_splash_screen", "Inspector_Tooltip_option_linux_splash_screen", 81, IsLocalised = false)]
-        [Prefs("game.Linux.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Path, -1, -1, "splash\\splash.png")]
+        [Prefs("game.Linux.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.text_path, -1, -1, "splash\\splash.png")]
         public string option_linux_splash_screen
         {
             // The default path uses a backslash separator, "splash\\splash.png". It is stored
@@ -102,7 +102,7 @@ namespace SolbeTec.Resources
 
         //Display Splash ==================================================================================
         [Inspectable("option_linux_display_splash", "Inspector_Tooltip_option_linux_display_splash", 92, IsLocalised = false)]
-        [Prefs("game.Linux.Images.display_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Images.display_splash", int.MaxValue, "Use Splash Screen", "ggs_use_splash_screen", ePrefType.boolean)]
         public bool option_linux_display_splash
         {
             get { return (Resource as GMLinuxOptions).option_linux_display_splash; }
@@ -111,7 +111,7 @@ namespace SolbeTec.Resources
 
         //Icon ======================================================================================        
         [Inspectable("option_linux_icon", "Inspector_Tooltip_option_linux_icon", 103, IsLocalised = false)]
-        [Prefs("game.Linux.Images.game_icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.Path, 64, 64, "icons\\64.png", "png", false, "icon")]
+        [Prefs("game.Linux.Images.game_icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.text_path, 64, 64, "icons\\64.png", "png", false, "icon")]
         public string option_linux_icon
         {
             // The icon preference gives 64 and 64 with a png filter and the default
@@ -126,7 +126,7 @@ namespace SolbeTec.Resources
 
         //Start Fullscreen ===========================================================================
         [Inspectable("option_linux_start_fullscreen", "Inspector_Tooltip_option_linux_start_fullscreen", 114, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType.boolean)]
         public bool option_linux_start_fullscreen
         {
             get { return (Resource as GMLinuxOptions).option_linux_start_fullscreen; }
@@ -135,7 +135,7 @@ namespace SolbeTec.Resources
 
         //Allow Fullscreen Switching ==============================================================
         [Inspectable("option_linux_allow_fullscreen", "Inspector_Tooltip_option_linux_allow_fullscreen", 125, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType.boolean)]
         public bool option_linux_allow_fullscreen
         {
             get { return (Resource as GMLinuxOptions).option_linux_allow_fullscreen; }
@@ -144,7 +144,7 @@ namespace SolbeTec.Resources
 
         //Interpolate Pixels ========================================================================
         [Inspectable("option_linux_interpolate_pixels", "Inspector_Tooltip_option_linux_interpolate_pixels", 136, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
         public bool option_linux_interpolate_pixels
         {
             get { return (Resource as GMLinuxOptions).option_linux_interpolate_pixels; }
@@ -153,7 +153,7 @@ namespace SolbeTec.Resources
 
         //Display Cursor ==========================================================================
         [Inspectable("option_linux_display_cursor", "Inspector_Tooltip_option_linux_display_cursor", 147, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.display_cursor", int.MaxValue, "Display cursor", "ggs_display_cursor", ePrefType.boolean)]
         public bool option_linux_display_cursor
         {
             get { return (Resource as GMLinuxOptions).option_linux_display_cursor; }
@@ -162,7 +162,7 @@ namespace SolbeTec.Resources
 
         //Sync with monitor =========================================================================
         [Inspectable("option_linux_sync", "Inspector_Tooltip_option_linux_sync", 158, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean)]
         public bool option_linux_sync
         {
             get { return (Resource as GMLinuxOptions).option_linux_sync; }
@@ -171,7 +171,7 @@ namespace SolbeTec.Resources
 
         //Resize window ========================================================================
         [Inspectable("option_linux_resize_window", "Inspector_Tooltip_option_linux_resize_window", 169, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType.CheckBox)]
+        [Prefs("game.Linux.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType.boolean)]
         public bool option_linux_resize_window
         {
             get { return (Resource as GMLinuxOptions).option_linux_resize_window; }
@@ -180,7 +180,7 @@ namespace SolbeTec.Resources
 
         //Scaling =================================================================================
         [Inspectable("option_linux_scale", "Inspector_Tooltip_option_linux_scale", 180, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Dropdown, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+        [Prefs("game.Linux.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
         public int option_linux_scale
         {
             // The scale is stored as an int that indexes the two dropdown entries in attribute
@@ -192,7 +192,7 @@ namespace SolbeTec.Resources
 
         //Texture Sizes =============================================================================
         [Inspectable("option_linux_texture_page", "Inspector_Tooltip_option_linux_texture_page", 191, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.DynamicDropdown, "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
+        [Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
         public string option_linux_texture_page
         {
             // The dropdown lists six sizes from 256x256 to 8192x8192, each side twice the one
@@ -210,7 +210,7 @@ namespace SolbeTec.Resources
 
         //Disable Sandbox =========================================================================
         [Inspectable("option_linux_disable_sandbox", "Inspector_Tooltip_option_linux_disable_sandbox", 213, IsLocalised = false)]
-        [Prefs("game.Linux.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.CheckBox)]
+        [Prefs("game.Linux.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.boolean)]
         public bool option_linux_disable_sandbox
         {
             // Any value set here is written straight to the resource, and the adapter does not

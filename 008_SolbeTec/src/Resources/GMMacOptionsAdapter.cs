@@ -32,7 +32,7 @@ namespace SolbeTec.Resources
 		#region "General"
 		///<summary> Display Name </summary>
 		[Inspectable("option_mac_display_name", "Inspector_Tooltip_option_mac_display_name", order: 16, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.String)]
+		[Prefs("game.macOS.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string)]
 		public string option_mac_display_name
 		{
 			// The display name is macro-expanded on read as well as on write. Both the inspector
@@ -46,7 +46,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> App Id </summary>
 		[Inspectable("option_mac_app_id", "Inspector_Tooltip_option_mac_app_id", order: 27, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.app_id", int.MaxValue, "App Id", "ggs_app_id", ePrefType.String)]
+		[Prefs("game.macOS.General.Product Information.app_id", int.MaxValue, "App Id", "ggs_app_id", ePrefType.text_string)]
 		public string option_mac_app_id
 		{
 			// Stored verbatim with no expansion, unlike the display name.
@@ -55,7 +55,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Version </summary>
 		[Inspectable("option_mac_version", "Inspector_Tooltip_option_mac_version", order: 38, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion, new object[] { 3, } )]
+		[Prefs("game.macOS.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, new object[] { 3, } )]
 		public BuildVersion option_mac_version
 		{
 			// The version is kept as a string on the resource and wrapped in a BuildVersion on
@@ -69,7 +69,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Build Number </summary>
 		[Inspectable("option_mac_build_number", "Inspector_Tooltip_option_mac_build_number", order: 49, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.build_number", int.MaxValue, "Build", "ggs_build_number", ePrefType.Int, new object[] { 0, int.MaxValue, } )]
+		[Prefs("game.macOS.General.Product Information.build_number", int.MaxValue, "Build", "ggs_build_number", ePrefType.text_int, new object[] { 0, int.MaxValue, } )]
 		public int option_mac_build_number
 		{
 			// The Prefs attribute bounds this to 0..int.MaxValue for the editor. The adapter
@@ -79,7 +79,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Output directory </summary>
 		[Inspectable("option_mac_output_dir", "Inspector_Tooltip_option_mac_output_dir", order: 60, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.app_output", int.MaxValue, "App Output", "ggs_app_output", ePrefType.String)]
+		[Prefs("game.macOS.General.Product Information.app_output", int.MaxValue, "App Output", "ggs_app_output", ePrefType.text_string)]
 		public string option_mac_output_dir
 		{
 			get => (Resource as GMMacOptions).option_mac_output_dir;
@@ -87,7 +87,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Team ID </summary>
 		[Inspectable("option_mac_team_id", "Inspector_Tooltip_option_mac_team_id", order: 71, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.team_id", int.MaxValue, "Team ID", "ggs_team_id", ePrefType.String, new object[] { "tooltip:ggs_team_id_tooltip", })]
+		[Prefs("game.macOS.General.Product Information.team_id", int.MaxValue, "Team ID", "ggs_team_id", ePrefType.text_string, new object[] { "tooltip:ggs_team_id_tooltip", })]
 		public string option_mac_team_id
 		{
 			// The team ID and the signing identity below are plain strings passed through
@@ -97,7 +97,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Mac Signing Identity </summary>
 		[Inspectable("option_mac_signing_identity", "Inspector_Tooltip_option_mac_signing_identity", order: 82, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.signing_identity", int.MaxValue, "Signing Identity", "ggs_signing_id", ePrefType.String, new object[] { "tooltip:ggs_signing_id_tooltip", })]
+		[Prefs("game.macOS.General.Product Information.signing_identity", int.MaxValue, "Signing Identity", "ggs_signing_id", ePrefType.text_string, new object[] { "tooltip:ggs_signing_id_tooltip", })]
 		public string option_mac_signing_identity
 		{
 			get => (Resource as GMMacOptions).option_mac_signing_identity;
@@ -105,7 +105,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Copyright </summary>
 		[Inspectable("option_mac_copyright", "Inspector_Tooltip_option_mac_copyright", order: 93, IsLocalised = false)]
-		[Prefs("game.macOS.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", ePrefType.String)]
+		[Prefs("game.macOS.General.Product Information.copyright", int.MaxValue, "Copyright", "ggs_copyright", ePrefType.text_string)]
 		public string option_mac_copyright
 		{
 			get => (Resource as GMMacOptions).option_mac_copyright;
@@ -117,7 +117,7 @@ namespace SolbeTec.Resources
 
 		///<summary> Splash PNG </summary>
 		[Inspectable("option_mac_splash_png", "Inspector_Tooltip_option_mac_splash_png", order: 104, IsLocalised = false)]
-		[Prefs("game.macOS.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Texture, new object[] { -1, -1, "splash\\splash.png" } )]
+		[Prefs("game.macOS.Images.splash", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, new object[] { -1, -1, "splash\\splash.png" } )]
 		public string option_mac_splash_png
 		{
 			// For the splash image, the Prefs texture arguments give -1, -1 for the size, unlike
@@ -129,7 +129,7 @@ namespace SolbeTec.Resources
 
 		///<summary> Icon PNG </summary>
 		[Inspectable("option_mac_icon_png", "Inspector_Tooltip_option_mac_icon_png", order: 115, IsLocalised = false)]
-		[Prefs("game.macOS.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.Texture, new object[] { 1024, 1024, "icons\\1024.png", "png", true, "icon" } )]
+		[Prefs("game.macOS.Images.icon", int.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, new object[] { 1024, 1024, "icons\\1024.png", "png", true, "icon" } )]
 		public string option_mac_icon_png
 		{
 			// The Prefs arguments describe a 1024x1024 png with a default path of icons\1024.png.
@@ -140,7 +140,7 @@ namespace SolbeTec.Resources
 
 		///<summary> Installer Background PNG </summary>
 		[Inspectable("option_mac_installer_background_png", "Inspector_Tooltip_option_mac_installer_background_png", order: 123, IsLocalised = false)]
-		[Prefs("game.macOS.Images.installer_background", int.MaxValue, "Installer Background", "ggs_installer_background", ePrefType.Texture, new object[] { 800, 400, "splash\\installer_background.png", "png", false, "icon" } )]
+		[Prefs("game.macOS.Images.installer_background", int.MaxValue, "Installer Background", "ggs_installer_background", ePrefType.image_path, new object[] { 800, 400, "splash\\installer_background.png", "png", false, "icon" } )]
 		public string option_mac_installer_background_png
 		{
 			// The installer background is declared as 800x400 png with a default of
@@ -156,7 +156,7 @@ namespace SolbeTec.Resources
 		#region Graphics
 		///<summary> Menu and Dock in Fullscreen </summary>
 		[Inspectable("option_mac_menu_dock", "Inspector_Tooltip_option_mac_menu_dock", order: 134, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.menu_dock", int.MaxValue, "Allow Menu and Dock in Fullscreen", "ggs_allow_menu_dock_fullscreen", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.menu_dock", int.MaxValue, "Allow Menu and Dock in Fullscreen", "ggs_allow_menu_dock_fullscreen", ePrefType.boolean)]
 		public bool option_mac_menu_dock
 		{
 			get => (Resource as GMMacOptions).option_mac_menu_dock;
@@ -164,7 +164,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Option for disabling cursor </summary>
 		[Inspectable("option_mac_display_cursor", "Inspector_Tooltip_option_mac_display_cursor", order: 145, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.display_cursor", int.MaxValue, "Display Cursor", "ggs_display_cursor", ePrefType.boolean)]
 		public bool option_mac_display_cursor
 		{
 			get => (Resource as GMMacOptions).option_mac_display_cursor;
@@ -172,7 +172,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Option to start fullscreen </summary>
 		[Inspectable("option_mac_start_fullscreen", "Inspector_Tooltip_option_mac_start_fullscreen", order: 156, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.start_fullscreen", int.MaxValue, "Start Fullscreen", "ggs_start_fullscreen", ePrefType.boolean)]
 		public bool option_mac_start_fullscreen
 		{
 			get => (Resource as GMMacOptions).option_mac_start_fullscreen;
@@ -180,7 +180,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> option to disable fullscreen functionality </summary>
 		[Inspectable("option_mac_allow_fullscreen", "Inspector_Tooltip_option_mac_allow_fullscreen", order: 167, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow Fullscreen Switching", "ggs_allow_fullscreen", ePrefType.boolean)]
 		public bool option_mac_allow_fullscreen
 		{
 			get => (Resource as GMMacOptions).option_mac_allow_fullscreen;
@@ -188,7 +188,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Texture Interpolation between pixels </summary>
 		[Inspectable("option_mac_interpolate_pixels", "Inspector_Tooltip_option_mac_interpolate_pixels", order: 178, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 		public bool option_mac_interpolate_pixels
 		{
 			get => (Resource as GMMacOptions).option_mac_interpolate_pixels;
@@ -196,7 +196,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Option for VSync </summary>
 		[Inspectable("option_mac_vsync", "Inspector_Tooltip_option_mac_vsync", order: 189, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean)]
 		public bool option_mac_vsync
 		{
 			get => (Resource as GMMacOptions).option_mac_vsync;
@@ -204,7 +204,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Option for allowing player to resize window </summary>
 		[Inspectable("option_mac_resize_window", "Inspector_Tooltip_option_mac_resize_window", order: 200, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.resize_window", int.MaxValue, "Allow player to resize window", "ggs_player_resize_window", ePrefType.boolean)]
 		public bool option_mac_resize_window
 		{
 			get => (Resource as GMMacOptions).option_mac_resize_window;
@@ -212,7 +212,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Enable Retina </summary>
 		[Inspectable("option_mac_enable_retina", "Inspector_Tooltip_option_mac_enable_retina", order: 211, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.enable_retina", int.MaxValue, "Enable Retina", "ggs_enable_retina", ePrefType.Bool)]
+		[Prefs("game.macOS.Graphics.Options.enable_retina", int.MaxValue, "Enable Retina", "ggs_enable_retina", ePrefType.boolean)]
 		public bool option_mac_enable_retina
 		{
 			get => (Resource as GMMacOptions).option_mac_enable_retina;
@@ -230,7 +230,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> option_texturepage_size </summary>
 		[Inspectable("option_mac_texture_page", "Inspector_Tooltip_option_mac_texture_page", order: 233, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.StringEnum, new object[] { "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", } )]
+		[Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] { "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", } )]
 		public string option_mac_texture_page
 		{
 			// Stored as the chosen string itself rather than an index, so saved values must match
@@ -247,7 +247,7 @@ namespace SolbeTec.Resources
 		#region Packaging
 		///<summary> Build App Store Version? </summary>
 		[Inspectable("option_mac_build_app_store", "Inspector_Tooltip_option_mac_build_app_store", order: 244, IsLocalised = false)]
-		[Prefs("game.macOS.Packaging.App Store.build_app_store", int.MaxValue, "Build for Mac App Store", "ggs_build_mac_app_store", ePrefType.Bool)]
+		[Prefs("game.macOS.Packaging.App Store.build_app_store", int.MaxValue, "Build for Mac App Store", "ggs_build_mac_app_store", ePrefType.boolean)]
 		public bool option_mac_build_app_store
 		{
 			get => (Resource as GMMacOptions).option_mac_build_app_store;
@@ -257,7 +257,7 @@ namespace SolbeTec.Resources
 		#region "Permissions"
 		///<summary> Allow incoming network connections </summary>
 		[Inspectable("option_mac_allow_incoming_network", "Inspector_Tooltip_option_mac_allow_incoming_network", order: 255, IsLocalised = false)]
-		[Prefs("game.macOS.Packaging.App Store.Permissions.allow_incoming_network", int.MaxValue, "Allow Incoming Network Connections", "ggs_allow_incoming_network_connections", ePrefType.Bool)]
+		[Prefs("game.macOS.Packaging.App Store.Permissions.allow_incoming_network", int.MaxValue, "Allow Incoming Network Connections", "ggs_allow_incoming_network_connections", ePrefType.boolean)]
 		public bool option_mac_allow_incoming_network
 		{
 			// The two network permissions sit under the App Store key path. They are stored
@@ -267,7 +267,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> Allow outgoing network connections </summary>
 		[Inspectable("option_mac_allow_outgoing_network", "Inspector_Tooltip_option_mac_allow_outgoing_network", order: 266, IsLocalised = false)]
-		[Prefs("game.macOS.Packaging.App Store.Permissions.allow_outgoing_network", int.MaxValue, "Allow Outgoing Network Connections", "ggs_allow_outgoing_network_connections", ePrefType.Bool)]
+		[Prefs("game.macOS.Packaging.App Store.Permissions.allow_outgoing_network", int.MaxValue, "Allow Outgoing Network Connections", "ggs_allow_outgoing_network_connections", ePrefType.boolean)]
 		public bool option_mac_allow_outgoing_network
 		{
 			get => (Resource as GMMacOptions).option_mac_allow_outgoing_network;
@@ -277,7 +277,7 @@ namespace SolbeTec.Resources
 		#region "App Store"
 		///<summary> Category for the Mac App Store </summary>
 		[Inspectable("option_mac_app_category", "Inspector_Tooltip_option_mac_app_category", order: 277, IsLocalised = false)]
-		[Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", ePrefType.EnumString, new object[] { "Business", "Developer Tools", "Education", "Entertainment", "Finance", "Games", "Games - Action Games", "Games - Adventure Games", "Games - Arcade Games", "Games - Board Games", "Games - Card Games", "Games - Casino Games", "Games - Dice Games", "Games - Educational Games", "Games - Family Games", "Games - Kids Games", "Games - Music Games", "Games - Puzzle Games", "Games - Racing Games", "Games - Role Playing Games", "Games - Simulation Games", "Games - Sports Games", "Games - Strategy Games", "Games - Trivia Games", "Games - Word Games", "Graphics Design", "Healthcare & Fitness", "Lifestyle", "Medical", "Music", "News", "Photography", "Productivity", "Reference", "Social Networking", "Sports", "Travel", "Utilities", "Video", "Weather", } )]
+		[Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", ePrefType.Enum, new object[] { "Business", "Developer Tools", "Education", "Entertainment", "Finance", "Games", "Games - Action Games", "Games - Adventure Games", "Games - Arcade Games", "Games - Board Games", "Games - Card Games", "Games - Casino Games", "Games - Dice Games", "Games - Educational Games", "Games - Family Games", "Games - Kids Games", "Games - Music Games", "Games - Puzzle Games", "Games - Racing Games", "Games - Role Playing Games", "Games - Simulation Games", "Games - Sports Games", "Games - Strategy Games", "Games - Trivia Games", "Games - Word Games", "Graphics Design", "Healthcare & Fitness", "Lifestyle", "Medical", "Music", "News", "Photography", "Productivity", "Reference", "Social Networking", "Sports", "Travel", "Utilities", "Video", "Weather", } )]
 		public string option_mac_app_category
 		{
 			// EnumString keeps the category text itself. Editing an entry's wording means projects
@@ -288,7 +288,7 @@ namespace SolbeTec.Resources
 
 		///<summary> If true, no sandbox policy is applied </summary>
 		[Inspectable("option_mac_disable_sandbox", "Inspector_Tooltip_option_mac_disable_sandbox", order: 299, IsLocalised = false)]
-		[Prefs("game.macOS.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.Bool)]
+		[Prefs("game.macOS.General.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.boolean)]
 		public bool option_mac_disable_sandbox
 		{
 			// The sandbox flag's key lives under General, not the App Store section, even though
@@ -300,7 +300,7 @@ namespace SolbeTec.Resources
 
 		///<summary> X86_64 </summary>
 		[Inspectable("option_macos_arch_x86_64", "Inspector_Tooltip_option_android_arch_x86_64", order: 307, IsLocalised = false)]
-		[Prefs("game.macOS.General.ArchitectureMac.arch_x86_64", int.MaxValue, "Build for x86_64", "ggs_build_x86_64", ePrefType.Bool)]
+		[Prefs("game.macOS.General.ArchitectureMac.arch_x86_64", int.MaxValue, "Build for x86_64", "ggs_build_x86_64", ePrefType.boolean)]
 		public bool option_mac_x86_64
 		{
 			// The x86_64 and arm64 flags are stored separately. This adapter does not require at
@@ -311,7 +311,7 @@ namespace SolbeTec.Resources
 
 		///<summary> ARM64 </summary>
 		[Inspectable("option_macos_arch_arm64", "Inspector_Tooltip_option_android_arch_arm64", order: 318, IsLocalised = false)]
-		[Prefs("game.macOS.General.ArchitectureMac.arch_arm64", int.MaxValue, "Build for arm64", "ggs_build_arm64", ePrefType.Bool)]
+		[Prefs("game.macOS.General.ArchitectureMac.arch_arm64", int.MaxValue, "Build for arm64", "ggs_build_arm64", ePrefType.boolean)]
 		public bool option_mac_arm64
 		{
 			get => (Resource as GMMacOptions).option_mac_arm64;
@@ -324,7 +324,7 @@ namespace SolbeTec.Resources
 
 		///<summary> Sign In With Apple </summary>
 		[Inspectable("option_mac_apple_sign_in", "Inspector_Tooltip_option_mac_apple_sign_in", order: 329, IsLocalised = false)]
-		[Prefs("game.macOS.Social.apple_sign_in", int.MaxValue, "Enable Apple Sign In", "ggs_enable_apple_sign_in", ePrefType.Bool)]
+		[Prefs("game.macOS.Social.apple_sign_in", int.MaxValue, "Enable Apple Sign In", "ggs_enable_apple_sign_in", ePrefType.boolean)]
 		public bool option_mac_apple_sign_in
 		{
 			get => (Resource as GMMacOptions).option_mac_apple_sign_in;
@@ -337,7 +337,7 @@ namespace SolbeTec.Resources
 
 		///<summary> Minimum macOS Version </summary>
 		[Inspectable("option_mac_min_version", "Inspector_Tooltip_option_mac_min_version", order: 337, IsLocalised = false)]
-		[Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", ePrefType.String)]
+		[Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", ePrefType.text_string)]
 		public string option_mac_min_version
 		{
 			// This property is in the Hidden region, but it still carries Inspectable and Prefs

@@ -322,7 +322,7 @@ namespace SolbeTec.Resources
             IsLocalised = false), Prefs("game.TormeVia.Graphics.Options.scale",
              int.MaxValue,
             "Scaling",
-            "ggs_scaling", ePrefType.SUGGESTED, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+            "ggs_scaling", ePrefType.text_string, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
         public int option_tormevia_scale
         {
             get
@@ -340,7 +340,7 @@ namespace SolbeTec.Resources
             IsLocalised = false), Prefs("game.TormeVia.Graphics.Options.texture_page",
              int.MaxValue,
             "Texture Page Size",
-            "ggs_texturepage_size", ePrefType.SUGGESTED_EDITABLE, new object[] { "tormevia", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
+            "ggs_texturepage_size", ePrefType.text_string, new object[] { "tormevia", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
         public string option_tormevia_texture_page
         {
             get
@@ -361,13 +361,13 @@ namespace SolbeTec.Resources
         /// property.
         /// </summary>
         [Inspectable("sso_update_data_from_gxc", "Inspector_Tooltip_sso_update_data_from_gxc", 65, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.SSO_ACTION, new Object[] { })]
+        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
         public string sso_update_data_from_gxc { get; set; }
 
         // Game Name
         [Inspectable("option_tormevia_game_name", "Inspector_Tooltip_option_tormevia_game_name", 72,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.game_name", int.MaxValue,
-                "Game Name", "ggs_game_name", ePrefType.STRING)]
+                "Game Name", "ggs_game_name", ePrefType.text_string)]
         public string option_tormevia_game_name
         {
             get
@@ -388,14 +388,14 @@ namespace SolbeTec.Resources
         [Inspectable("option_tormevia_valid_characters_tip",
             "Inspector_Tooltip_option_tormevia_game_name", 83, IsLocalised = false),
             Prefs(GameNamespaceRoot + "Product Information.valid_characters_tip", int.MaxValue,
-                "Game Name", "ggs_valid_characters_tip", ePrefType.HELP_TEXT)]
+                "Game Name", "ggs_valid_characters_tip", ePrefType.label)]
         public string valid_characters_tip { get; set; }
 
         // Game Version
         [Inspectable("option_tormevia_version", "Inspector_Tooltip_option_tormevia_version", 90,
             IsLocalised = false), 
             Prefs(GameNamespaceRoot + "Product Information.version", int.MaxValue,
-            "ggs_version", "", ePrefType.TEXT, 4)]
+            "ggs_version", "", ePrefType.text_string, 4)]
         public BuildVersion option_tormevia_version
         {
             get
@@ -411,7 +411,7 @@ namespace SolbeTec.Resources
         // Next Version
         [Inspectable("option_tormevia_nextversion", null, 102, IsLocalised = false),
             Prefs(GameNamespaceRoot + "Product Information.nextversion", int.MaxValue, 
-                "ggs_version_new", "", ePrefType.TEXT, 4)]
+                "ggs_version_new", "", ePrefType.text_string, 4)]
         public BuildVersion option_tormevia_next_version
         {
             get
@@ -426,7 +426,7 @@ namespace SolbeTec.Resources
 
         // GUID
         [Inspectable("option_tormevia_project_id", null, 113, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.COMBO, typeof(GamesInformationManager))]
+        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.Enum, typeof(GamesInformationManager))]
         public string option_tormevia_guid
         {
             get
@@ -442,7 +442,7 @@ namespace SolbeTec.Resources
         [Inspectable("option_ios_podfile_lock",
             "Inspector_Tooltip_option_podfile", 124, IsLocalised = false),
         Prefs(GameNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.FILEOPEN, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
         public string option_sso_login
         {
             // Always returns an empty string and the private setter discards input; the property
@@ -460,7 +460,7 @@ namespace SolbeTec.Resources
         // Team Name
         [Inspectable("option_tormevia_team_name", "Inspector_Tooltip_option_tormevia_texture_page", 134,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.team_name", int.MaxValue,
-                "Team name", "ggs_team_name", ePrefType.READ_ONLY)]
+                "Team name", "ggs_team_name", ePrefType.label)]
         public string option_tormevia_team_name
         {
             get
@@ -476,7 +476,7 @@ namespace SolbeTec.Resources
         // Team (Group)
         [Inspectable("option_tormevia_team_id", "Inspector_Tooltip_option_tormevia_texture_page", 145,
             IsLocalised = false),Prefs(GameNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_group", ePrefType.COMBO, new object[] { typeof(GameGroupsInformationManager) })]
+            "Team ID", "ggs_gxc_group", ePrefType.Enum, new object[] { typeof(GameGroupsInformationManager) })]
         public string option_tormevia_team_id
         {
             get
@@ -492,13 +492,13 @@ namespace SolbeTec.Resources
         // Group Tip
         [Inspectable("option_tormevia_team_tip", "Inspector_Tooltip_option_tormevia_team_tip", 156,
             IsLocalised = false),Prefs(GameNamespaceRoot + "Product Information.team_tip", int.MaxValue,
-            "Team ID tip", "option_tormevia_team_tip", ePrefType.HELP_TEXT)]
+            "Team ID tip", "option_tormevia_team_tip", ePrefType.label)]
         public string option_tormevia_team_tip { get; set; }
 
         // Edit Url
         [Inspectable("option_tormevia_editUrl", "Inspector_Tooltip_option_tormevia_texture_page", 164,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web", ePrefType.ACTION, new Object[] { "option_tormevia_editUrl" })]
+                "Edit Url", "tormevia_view_on_web", ePrefType.button, new Object[] { "option_tormevia_editUrl" })]
         public string option_tormevia_editUrl
         {
             get
@@ -514,7 +514,7 @@ namespace SolbeTec.Resources
         // InternalShareUrl
         [Inspectable("option_tormevia_internalShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 174,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.ACTION, new Object[] { "option_tormevia_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_internalShareUrl" })]
         public string option_tormevia_internalShareUrl
         {
             get
@@ -530,7 +530,7 @@ namespace SolbeTec.Resources
         // PublicShareUrl
         [Inspectable("option_tormevia_publicShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 184,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.ACTION, new Object[] { "option_tormevia_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_publicShareUrl" })]
         public string option_tormevia_publicShareUrl
         {
             get
@@ -551,12 +551,12 @@ namespace SolbeTec.Resources
         /// The mod properties carry only Prefs and no Inspectable, so they appear in the preference
         /// list but not through the inspector attribute.
         /// </summary>
-        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.SSO_ACTION, new Object[] { })]
+        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
         public string mod_sso_update_data_from_gxc { get; set; }
 
         // Game Name
         [Prefs(ModNamespaceRoot + "Product Information.game_name", int.MaxValue,
-                "Game Name", "ggs_mod_name", ePrefType.STRING)]
+                "Game Name", "ggs_mod_name", ePrefType.text_string)]
         public string option_tormevia_mod_game_name
         {
             get
@@ -569,12 +569,12 @@ namespace SolbeTec.Resources
             }
         }
         [Prefs(ModNamespaceRoot + "Product Information.valid_characters_tip", int.MaxValue,
-                "Game Name", "ggs_valid_characters_tip", ePrefType.HELP_TEXT)]
+                "Game Name", "ggs_valid_characters_tip", ePrefType.label)]
         public string mod_valid_characters_tip { get; set; }
 
         // Game Version
         [Prefs(ModNamespaceRoot + "Product Information.version", int.MaxValue,
-            "ggs_version", "", ePrefType.TEXT, 3)]
+            "ggs_version", "", ePrefType.text_string, 3)]
         public BuildVersion option_tormevia_mod_version
         {
             get
@@ -588,7 +588,7 @@ namespace SolbeTec.Resources
         }
         // Next Version
         [Prefs(ModNamespaceRoot + "Product Information.nextversion", int.MaxValue, 
-            "ggs_version_new", "", ePrefType.TEXT, 3)]
+            "ggs_version_new", "", ePrefType.text_string, 3)]
         public BuildVersion option_tormevia_mod_next_version
         {
             get
@@ -602,7 +602,7 @@ namespace SolbeTec.Resources
         }
 
         // GUID
-        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.COMBO, typeof(ModsInformationManager))]
+        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.Enum, typeof(ModsInformationManager))]
         public string option_tormevia_mod_guid
         {
             get
@@ -617,7 +617,7 @@ namespace SolbeTec.Resources
 
 
         [Prefs(ModNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.FILEOPEN, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
         public string option_mod_sso_login
         {
             get
@@ -633,7 +633,7 @@ namespace SolbeTec.Resources
 
         // Team Name
         [Prefs(ModNamespaceRoot + "Product Information.team_name", int.MaxValue,
-                "Team name", "ggs_team_name", ePrefType.READ_ONLY)]
+                "Team name", "ggs_team_name", ePrefType.label)]
         public string option_tormevia_mod_team_name
         {
             get
@@ -648,7 +648,7 @@ namespace SolbeTec.Resources
 
         // Team (Group)
         [Prefs(ModNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_mod_group", ePrefType.COMBO, typeof(ModGroupsInformationManager))]
+            "Team ID", "ggs_gxc_mod_group", ePrefType.Enum, typeof(ModGroupsInformationManager))]
         public string option_tormevia_mod_team_id
         {
             get
@@ -663,12 +663,12 @@ namespace SolbeTec.Resources
 
         // Group Tip
         [Prefs(ModNamespaceRoot + "Product Information.team_tip", int.MaxValue,
-            "Team ID tip", "option_tormevia_mod_team_tip", ePrefType.HELP_TEXT)]
+            "Team ID tip", "option_tormevia_mod_team_tip", ePrefType.label)]
         public string option_tormevia_mod_team_tip { get; set; }
 
         // Edit Url
         [Prefs(ModNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web_mod", ePrefType.ACTION, new Object[] { "option_tormevia_mod_editUrl" })]
+                "Edit Url", "tormevia_view_on_web_mod", ePrefType.button, new Object[] { "option_tormevia_mod_editUrl" })]
         public string option_tormevia_mod_editUrl
         {
             get
@@ -683,7 +683,7 @@ namespace SolbeTec.Resources
 
         // InternalShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.ACTION, new Object[] { "option_tormevia_mod_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_internalShareUrl" })]
         public string option_tormevia_mod_internalShareUrl
         {
             get
@@ -698,7 +698,7 @@ namespace SolbeTec.Resources
 
         // PublicShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.ACTION, new Object[] { "option_tormevia_mod_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_publicShareUrl" })]
         public string option_tormevia_mod_publicShareUrl
         {
             get

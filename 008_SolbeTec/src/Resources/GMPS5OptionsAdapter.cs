@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_passcode", "Inspector_Tooltip_option_ps5_passcode",16,
 			IsLocalised = false), Prefs("game.PlayStation 5.General.Product Information.passcode",
-				Int32.MaxValue, "Passcode", "ggs_passcode", ePrefType.Text)]
+				Int32.MaxValue, "Passcode", "ggs_passcode", ePrefType.text_string)]
 		public string option_ps5_passcode
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_passcode;
@@ -28,7 +28,7 @@ namespace SolbeTec.Resources
 		
 		[Inspectable("option_ps5_sharedbinarysubconfigs", "Inspector_Tooltip_option_ps5_sharedbinarysubconfigs",29,
 			IsLocalised = false), Prefs("game.PlayStation 5.General.Product Information.sharedbinarysubconfigs",
-				Int32.MaxValue, "SharedBinary SubConfigs", "ggs_ps5_shared_binary", ePrefType.Text,
+				Int32.MaxValue, "SharedBinary SubConfigs", "ggs_ps5_shared_binary", ePrefType.text_string,
 					"tooltip:ggs_ps5_shared_binary_tooltip")]
 		public string option_ps5_sharedbinarysubconfigs
 		{
@@ -38,7 +38,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_paramsfo", "Inspector_Tooltip_option_ps5_paramsfo",40,
 			IsLocalised = false), Prefs("game.PlayStation 5.General.Product Information.param_json",
-				Int32.MaxValue, "PARAM.JSON", "", ePrefType.PS5PARAMSFO)]
+				Int32.MaxValue, "PARAM.JSON", "", ePrefType.ps5_param_json)]
 		public string option_ps5_paramsfo
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_paramsfo;
@@ -51,7 +51,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_trophy_screen", "Inspector_Tooltip_option_ps5_trophy_screen",87,
 			IsLocalised = false), Prefs("game.PlayStation 5.Images.trophy_screen",
-				Int32.MaxValue, "Trophy Screen", "ggs_trophy_screen", ePrefType.Image,3840,2160,
+				Int32.MaxValue, "Trophy Screen", "ggs_trophy_screen", ePrefType.image_path,3840,2160,
 					@"sce_sys\pic0.png","",false)]
 		public string option_ps5_trophy_screen
 		{
@@ -61,7 +61,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_splash_screen", "Inspector_Tooltip_option_ps5_splash_screen",97,
 			IsLocalised = false), Prefs("game.PlayStation 5.Images.splash_screen",
-				Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.Image,3840,2160,
+				Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path,3840,2160,
 					@"sce_sys\pic1.png","",false)]
 		public string option_ps5_splash_screen
 		{
@@ -75,7 +75,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_foreground_screen", "Inspector_Tooltip_option_ps5_foreground_screen",105,
 			IsLocalised = false), Prefs("game.PlayStation 5.Images.foreground_screen",
-				Int32.MaxValue, "Foreground Screen", "ggs_foreground_screen", ePrefType.Image,3840,2160,
+				Int32.MaxValue, "Foreground Screen", "ggs_foreground_screen", ePrefType.image_path,3840,2160,
 					@"sce_sys\pic2.png","",true)]
 		public string option_ps5_foreground_screen
 		{
@@ -89,7 +89,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_save_data_icon", "Inspector_Tooltip_option_ps5_save_data_icon",117,
 			IsLocalised = false), Prefs("game.PlayStation 5.Images.save_data_icon",
-				Int32.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.Image,688,388,
+				Int32.MaxValue, "Save Data Icon", "ggs_save_data_icon", ePrefType.image_path,688,388,
 					@"sce_sys\save_data.png","",false,"icon")]
 		public string option_ps5_save_data_icon
 		{
@@ -99,7 +99,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_interpolate_pixels", "Inspector_Tooltip_option_ps5_interpolate_pixels",130,
 			IsLocalised = false), Prefs("game.PlayStation 5.Graphics.Options.interpolate_pixels",
-				Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Checkbox)]
+				Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 		public bool option_ps5_interpolate_pixels
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_interpolate_pixels;
@@ -108,7 +108,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_display_cursor", "Inspector_Tooltip_option_ps5_display_cursor",141,
 			IsLocalised = false), Prefs("game.PlayStation 5.Graphics.Options.display_cursor",
-				Int32.MaxValue, "Display Cursor when Touchpad active", "ggs_display_cursor_when_touchpad_active", ePrefType.Checkbox)]
+				Int32.MaxValue, "Display Cursor when Touchpad active", "ggs_display_cursor_when_touchpad_active", ePrefType.boolean)]
 		public bool option_ps5_display_cursor
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_display_cursor;
@@ -121,7 +121,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_scale", "Inspector_Tooltip_option_ps5_scale",152,
 			IsLocalised = false), Prefs("game.PlayStation 5.Graphics.Options.scale", Int32.MaxValue,
-				"Scaling", "ggs_scaling", ePrefType.ComboBox, "ggs_graphics_scale_keepaspectratio",
+				"Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio",
 					"ggs_graphics_scale_fullscale")]
 		public int option_ps5_scale
 		{
@@ -135,7 +135,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_texture_page", "Inspector_Tooltip_option_ps5_texture_page",163,
 			IsLocalised = false), Prefs("game.PlayStation 5.Graphics.Options.texture_page",
-				Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.TexturePageSizeComboBox,
+				Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget,
 					"ps5", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192",
 					"16384x16384")]
 		public string option_ps5_texture_page
@@ -146,7 +146,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_icon", "Inspector_Tooltip_option_ps5_icon",197,
 			IsLocalised = false), Prefs("game.PlayStation 5.Images.icon", Int32.MaxValue,
-				"Icon", "ggs_icon", ePrefType.Image, 512, 512, @"sce_sys\icon0.png", "", false, "icon")]
+				"Icon", "ggs_icon", ePrefType.image_path, 512, 512, @"sce_sys\icon0.png", "", false, "icon")]
 		public string option_ps5_icon
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_icon;
@@ -159,7 +159,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_ps5_nptitledat_file", "Inspector_Tooltip_option_ps5_nptitledat_file",219,
 			IsLocalised = false), Prefs("game.PlayStation 5.debug.Files.nptitledat",
-				Int32.MaxValue, "nptitle.dat path", "", ePrefType.File)]
+				Int32.MaxValue, "nptitle.dat path", "", ePrefType.text_filename)]
 		public string option_ps5_nptitledat_file
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_nptitledat_file;
@@ -168,7 +168,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_paramsfo_file", "Inspector_Tooltip_option_ps5_paramsfo_file",230,
 			IsLocalised = false), Prefs("game.PlayStation 5.debug.Files.paramsfo",
-				Int32.MaxValue, "param.sfo path", "", ePrefType.File)]
+				Int32.MaxValue, "param.sfo path", "", ePrefType.text_filename)]
 		public string option_ps5_paramsfo_file
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_paramsfo_file;
@@ -177,7 +177,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_ps5_trophy00trp_file", "Inspector_Tooltip_option_ps5_trophy00trp_file",241,
 			IsLocalised = false), Prefs("game.PlayStation 5.debug.Files.trophy00trp",
-				Int32.MaxValue, "trophy00.trp path", "", ePrefType.File)]
+				Int32.MaxValue, "trophy00.trp path", "", ePrefType.text_filename)]
 		public string option_ps5_trophy00trp_file
 		{
 			get => (Resource as GMPS5Options)!.option_ps5_trophy00trp_file;

@@ -185,7 +185,7 @@ namespace SolbeTec.Resources
                 }
                 else
                 {
-                    Log.WriteLine(eLog.WARNING, "Unhandled layer type: " + layer.GetType().ToString());
+                    Log.WriteLine(eLog.Default, "Unhandled layer type: " + layer.GetType().ToString());
                 }
 
                 // Recursion handles nested layers.

@@ -204,7 +204,7 @@ namespace SolbeTec.Resources
 			// Reaching this point means the extension manager has no track type for the resource,
 			// even though canAddResource accepted it.
 			YYDebug.BreakDebugger();
-			SolbeTec.Core.Utils.Log.WriteLine(eLog.Error, "createResourceTrack called with unsupported resource type");
+			SolbeTec.Core.Utils.Log.WriteLine(eLog.Critical, "createResourceTrack called with unsupported resource type");
 
 			return null;
 		}

@@ -52,7 +52,7 @@ namespace SolbeTec.Graphics
 			}
 			catch (XmlException _e)
 			{
-				Log.WriteLine(eLog.Error, "SVG parse failed: " + _e.Message);
+				Log.WriteLine(eLog.Critical, "SVG parse failed: " + _e.Message);
 				return false;
 			}
 			var svg = new SVGFile();

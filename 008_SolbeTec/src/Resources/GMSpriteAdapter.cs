@@ -1574,7 +1574,7 @@ namespace SolbeTec.Resources
 
             if (self.type == eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Calling AddImages(IEnumerable<TelvoTia>) on a vector sprite");
+                Log.WriteLine(eLog.Default, "Calling AddImages(IEnumerable<TelvoTia>) on a vector sprite");
                 return;
             }
 
@@ -2222,7 +2222,7 @@ namespace SolbeTec.Resources
 
             if (sprite.type == eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Calling AddFrame(List<TelvoTia>,int) on a vector sprite");
+                Log.WriteLine(eLog.Default, "Calling AddFrame(List<TelvoTia>,int) on a vector sprite");
                 return null;
             }
 
@@ -2440,7 +2440,7 @@ namespace SolbeTec.Resources
 
             if (self.type != eGMSpriteType.SWF && self.type != eGMSpriteType.Spine && self.type != eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Cannot call GeneratePreview on sprite that's neither SWF, Spine nor vector");
+                Log.WriteLine(eLog.Default, "Cannot call GeneratePreview on sprite that's neither SWF, Spine nor vector");
                 return false;
             }
 
@@ -2583,7 +2583,7 @@ namespace SolbeTec.Resources
                         }
                     };
 
-                CmdProcess _process = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.STDOUT_STDERR, true);
+                CmdProcess _process = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.Output, true);
 
                 project2.Watcher.IgnoreResource(self);
 
@@ -2635,7 +2635,7 @@ namespace SolbeTec.Resources
                         if (self.type == eGMSpriteType.Spine)
                         {
                             command_line = ("/zpex /c /m=" + machine + " /td=\"" + tempDirectory + "\" /spinerootx=\"" + filename + "\"") + zpuf;
-                            CmdProcess processX = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.STDOUT,
+                            CmdProcess processX = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.Output,
                                 true);
                             // For the root offset processes, the exit code itself carries the
                             // offset value, so it is written straight into the sequence origin.
@@ -2648,7 +2648,7 @@ namespace SolbeTec.Resources
                             processX.RunAsync();
 
                             command_line = ("/zpex /c /m=" + machine + " /td=\"" + tempDirectory + "\" /spinerooty=\"" + filename + "\"") + zpuf;
-                            CmdProcess processY = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.STDOUT,
+                            CmdProcess processY = new CmdProcess(IDE.GetAssetCompilerEXEPath(), command_line, eOutputStream.Output,
                                 true);
                             processY.OnCompletion.DoEveryTime((_exitcodeY) =>
                             {
@@ -3034,7 +3034,7 @@ namespace SolbeTec.Resources
             {
                 // Sprites loaded without a sequence get a default one, with the frames track
                 // rebuilt from the frames.
-                Log.WriteLine(eLog.WARNING | eLog.CONSOLE, "Repairing null sequence for sprite:{0}", sprite.name);
+                Log.WriteLine(eLog.Default | eLog.Default, "Repairing null sequence for sprite:{0}", sprite.name);
                 CreateSequence();
                 SyncSequenceToFrames();
             }

@@ -92,7 +92,7 @@ namespace SolbeTec.Resources
         /// </summary>
         public override void CopyFrom(GMSpriteImage _from) {
             if ( _from.GetSpriteType() != type ) {
-                Log.WriteLine(eLog.Error, "Type mismatch between sprite image source and destination");
+                Log.WriteLine(eLog.Critical, "Type mismatch between sprite image source and destination");
                 return;
             }
             GMSpriteBitmap bitmap = (GMSpriteBitmap)_from;

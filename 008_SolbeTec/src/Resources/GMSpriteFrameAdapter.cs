@@ -176,7 +176,7 @@ namespace SolbeTec.Resources
                                 }
                             },
                             (_res, _msg, _ud) => {
-                                Log.WriteLine(eLog.Error, $"Spine atlas '{MacroExpansion.Expand(atlaspath)}' error: {_msg}");
+                                Log.WriteLine(eLog.Critical, $"Spine atlas '{MacroExpansion.Expand(atlaspath)}' error: {_msg}");
                             }, -999, null).wait();
 
                             // If no page was found, or no .atlas file exists, the stored texture

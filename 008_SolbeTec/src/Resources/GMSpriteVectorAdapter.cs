@@ -49,7 +49,7 @@ namespace SolbeTec.Resources
 			// and leaves the destination untouched.
 			if ( _from.GetType() != dest.GetType() )
 			{
-				Log.WriteLine( eLog.ERROR, "Type mismatch between sprite image source and destination" );
+				Log.WriteLine( eLog.Critical, "Type mismatch between sprite image source and destination" );
 				return;
 			}
 

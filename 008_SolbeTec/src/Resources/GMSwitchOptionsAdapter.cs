@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		[Inspectable("option_switch_project_nmeta", "Inspector_Tooltip_option_switch_project_nmeta",17,
 			IsLocalised = false),
 			Prefs("game.Switch.General.nmeta", Int32.MaxValue, "", "ggs_authoring",
-				ePrefType.NMeta)]
+				ePrefType.switch_authoring_editor)]
 		public string option_switch_project_nmeta
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_project_nmeta;
@@ -29,7 +29,7 @@ namespace SolbeTec.Resources
 		[Inspectable("option_switch_enable_nex_libraries", "Inspector_Tooltip_option_switch_enable_nex_libraries",28,
 			IsLocalised = false),
 			Prefs("game.Switch.General.Requirements.requires_nex", Int32.MaxValue, "Enable NEX libraries", "ggs_requires_nex",
-				ePrefType.Checkbox)]
+				ePrefType.boolean)]
 		public bool option_switch_enable_nex_libraries
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_enable_nex_libraries;
@@ -39,7 +39,7 @@ namespace SolbeTec.Resources
 		[Inspectable("option_switch_enable_npln_libraries", "Inspector_Tooltip_option_switch_enable_npln_libraries",39,
 			IsLocalised = false),
 			Prefs("game.Switch.General.Requirements.requires_npln", Int32.MaxValue, "Enable NPLN libraries", "ggs_requires_npln",
-				ePrefType.Checkbox)]
+				ePrefType.boolean)]
 		public bool option_switch_enable_npln_libraries
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_enable_npln_libraries;
@@ -48,7 +48,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_interpolate_pixels", "Inspector_Tooltip_option_switch_interpolate_pixels",50,
 			IsLocalised = false), Prefs("game.Switch.Graphics.Options.interpolate_pixels", Int32.MaxValue,
-				"Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Checkbox)]
+				"Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean)]
 		public bool option_switch_interpolate_pixels
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_interpolate_pixels;
@@ -57,7 +57,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_scale", "Inspector_Tooltip_option_switch_scale",61,
 			IsLocalised = false), Prefs("game.Switch.Graphics.Options.scale", Int32.MaxValue,
-				"Scaling", "ggs_scaling", ePrefType.ComboBox, "ggs_graphics_scale_keepaspectratio",
+				"Scaling", "ggs_scaling", ePrefType.Enum, "ggs_graphics_scale_keepaspectratio",
 					"ggs_graphics_scale_fullscale")]
 		public int option_switch_scale
 		{
@@ -67,7 +67,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_texture_page", "Inspector_Tooltip_option_switch_texture_page",72,
 			IsLocalised = false), Prefs("game.Switch.Graphics.Options.texture_page",
-				Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.TexturePageSizeComboBox,
+				Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget,
 					"switch", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192",
 					"16384x16384")]
 		public string option_switch_texture_page
@@ -81,7 +81,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_switch_gfx_mem_mb", "Inspector_Tooltip_option_switch_gfx_mem_mb",81,
 			IsLocalised = false), Prefs("game.Switch.Graphics.Options.gfx_mem_mb",
-				Int32.MaxValue, "GFX Mem MB", "ggs_gfx_mem_mb", ePrefType.Int, "32", "4095")]
+				Int32.MaxValue, "GFX Mem MB", "ggs_gfx_mem_mb", ePrefType.text_int, "32", "4095")]
 		public int option_switch_gfx_mem_mb
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_gfx_mem_mb;
@@ -90,7 +90,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_check_nsp_publish_errors", "Inspector_Tooltip_option_switch_check_nsp_publish_errors",92,
 			IsLocalised = false), Prefs("game.Switch.Packaging.check_nsp_publish_errors",
-				Int32.MaxValue, "Check for NSP Publishing Errors", "ggs_check_publishing_errors", ePrefType.Checkbox)]
+				Int32.MaxValue, "Check for NSP Publishing Errors", "ggs_check_publishing_errors", ePrefType.boolean)]
 		public bool option_switch_check_nsp_publish_errors
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_check_nsp_publish_errors;
@@ -99,7 +99,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_enable_fileaccess_checking", "Inspector_Tooltip_option_switch_enable_fileaccess_checking",103,
 			IsLocalised = false), Prefs("game.Switch.Packaging.enable_fileaccess_checking",
-				Int32.MaxValue, "Enable File Access Checking", "ggs_enable_file_access_checking", ePrefType.Checkbox)]
+				Int32.MaxValue, "Enable File Access Checking", "ggs_enable_file_access_checking", ePrefType.boolean)]
 		public bool option_switch_enable_fileaccess_checking
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_enable_fileaccess_checking;
@@ -112,7 +112,7 @@ namespace SolbeTec.Resources
 		/// </summary>
 		[Inspectable("option_switch_splash_screen", "Inspector_Tooltip_option_switch_splash_screen",114,
 			IsLocalised = false), Prefs("game.Switch.Images.splash_screen", Int32.MaxValue,
-				"Splash Screen", "ggs_splash_screen", ePrefType.Image, -1, -1, "splash.png")]
+				"Splash Screen", "ggs_splash_screen", ePrefType.image_path, -1, -1, "splash.png")]
 		public string option_switch_splash_screen
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_splash_screen;
@@ -121,7 +121,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_use_splash", "Inspector_Tooltip_option_switch_use_splash",125,
 			IsLocalised = false), Prefs("game.Switch.Images.display_splash", Int32.MaxValue,
-				"Display Splash Screen", "ggs_use_splash_screen", ePrefType.Checkbox)]
+				"Display Splash Screen", "ggs_use_splash_screen", ePrefType.boolean)]
 		public bool option_switch_use_splash
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_use_splash;
@@ -130,7 +130,7 @@ namespace SolbeTec.Resources
 
 		[Inspectable("option_switch_allow_debug_output", "Inspector_Tooltip_option_switch_allow_debug_output",136,
 			IsLocalised = false), Prefs("game.Switch.Packaging.allow_debug_output", Int32.MaxValue,
-				"Enable Debug Output in package", "ggs_enable_package_debug_output", ePrefType.Checkbox)]
+				"Enable Debug Output in package", "ggs_enable_package_debug_output", ePrefType.boolean)]
 		public bool option_switch_allow_debug_output
 		{
 			get => (Resource as GMSwitchOptions)!.option_switch_allow_debug_output;

@@ -17,7 +17,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Game Name
 	/// </summary>
 	[Inspectable("option_wasm_game_name", "Inspector_Tooltip_option_wasm_game_name", 15, IsLocalised = false)]
-	[Prefs("game.WebAssembly.General.Product Information.game_name", Int32.MaxValue, "Game Name", "ggs_game_name", ePrefType.STRING, new object[]{})]
+	[Prefs("game.WebAssembly.General.Product Information.game_name", Int32.MaxValue, "Game Name", "ggs_game_name", ePrefType.text_string, new object[]{})]
 	public string option_wasm_game_name
 	{
 		// The name is expanded both when read and when written, so the stored field holds expanded
@@ -30,7 +30,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Product Version
 	/// </summary>
 	[Inspectable("option_wasm_version", "Inspector_Tooltip_option_wasm_version", 26, IsLocalised = false)]
-	[Prefs("game.WebAssembly.General.Product Information.version", Int32.MaxValue, "ggs_version", "", ePrefType.BUILD_VERSION, new object[] { 4 })]
+	[Prefs("game.WebAssembly.General.Product Information.version", Int32.MaxValue, "ggs_version", "", ePrefType.text_string, new object[] { 4 })]
 	public BuildVersion option_wasm_version
 	{
 		// The version is parsed with four parts, matching the 4 passed to the Prefs entry.
@@ -42,7 +42,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Splash Screen
 	/// </summary>
 	[Inspectable("option_wasm_splash_screen", "Inspector_Tooltip_option_wasm_splash_screen", 37, IsLocalised = false)]
-	[Prefs("game.WebAssembly.Images.splash_screen", Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.RESOURCE ,new object[]{1920, 1080, "splash.png"})]
+	[Prefs("game.WebAssembly.Images.splash_screen", Int32.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path ,new object[]{1920, 1080, "splash.png"})]
 	public string option_wasm_splash_screen
 	{
 		get => (Resource as GMWasmOptions)!.option_wasm_splash_screen;
@@ -53,7 +53,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// option_wasm_interpolate_pixels
 	/// </summary>
 	[Inspectable("option_wasm_interpolate_pixels", "Inspector_Tooltip_option_wasm_interpolate_pixels", 48, IsLocalised = false)]
-	[Prefs("game.WebAssembly.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.BOOL, new object[]{})]
+	[Prefs("game.WebAssembly.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new object[]{})]
 	public bool option_wasm_interpolate_pixels
 	{
 		get => (Resource as GMWasmOptions)!.option_wasm_interpolate_pixels;
@@ -64,7 +64,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Scaling
 	/// </summary>
 	[Inspectable("option_wasm_scale", "Inspector_Tooltip_option_wasm_scale", 59, IsLocalised = false)]
-	[Prefs("game.WebAssembly.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.ENUM_TRANSLATED, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+	[Prefs("game.WebAssembly.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
 	public int option_wasm_scale
 	{
 		// Stored as an int index: 0 for keep aspect ratio, 1 for full scale.
@@ -76,7 +76,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Texture Page Size
 	/// </summary>
 	[Inspectable("option_wasm_texture_page", "Inspector_Tooltip_option_wasm_texture_page", 70, IsLocalised = false)]
-	[Prefs("game.WebAssembly.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.SIZE, new object[]{ "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
+	[Prefs("game.WebAssembly.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[]{ "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
 	public string option_wasm_texture_page
 	{
 		// The list here runs up to 16384x16384 and begins with "ps4" rather than a platform key
@@ -89,7 +89,7 @@ public class GMWasmOptionsAdapter : GMOptionsAdapter
 	/// Icon
 	/// </summary>
 	[Inspectable("option_wasm_icon", "Inspector_Tooltip_option_wasm_icon", 81, IsLocalised = false)]
-	[Prefs("game.WebAssembly.Images.icon", Int32.MaxValue, "Icon", "ggs_icon", ePrefType.RESOURCE, new object[]{ 512, 512, "icon.png", "", false, "icon" })]
+	[Prefs("game.WebAssembly.Images.icon", Int32.MaxValue, "Icon", "ggs_icon", ePrefType.image_path, new object[]{ 512, 512, "icon.png", "", false, "icon" })]
 	public string option_wasm_icon
 	{
 		get => (Resource as GMWasmOptions)!.option_wasm_icon;

@@ -22,7 +22,7 @@ namespace SolbeTec.Resources
         /// properties need a value that fits that sequence.
         /// </summary>
         [Inspectable(nameof(option_windows_display_name), "Inspector_Tooltip_option_windows_display_name", 15, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.display_name", int.MaxValue, "Display Name", "ggs_displayname", ePrefType.text_string, new object[] { })]
         public string option_windows_display_name
         {
             // The getter expands macros on every read, so the inspector and preferences see the
@@ -37,7 +37,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_executable_name), "Inspector_Tooltip_option_windows_executable_name", 26, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.exe_name", int.MaxValue, "Executable Name", "ggs_exename", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.exe_name", int.MaxValue, "Executable Name", "ggs_exename", ePrefType.text_string, new object[] { })]
         public string option_windows_executable_name
         {
             get => (Resource as GMWindowsOptions).option_windows_executable_name;
@@ -45,7 +45,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_version), "Inspector_Tooltip_option_windows_version", 37, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.BuildVersion, new object[] { 4 })]
+        [Prefs("game.Windows.General.Product Information.version", int.MaxValue, "Version", "ggs_version", ePrefType.text_string, new object[] { 4 })]
         public BuildVersion option_windows_version
         {
             // The resource stores the version as a string. It is parsed into a BuildVersion with 4
@@ -59,7 +59,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_company_info), "Inspector_Tooltip_option_windows_company_info", 48, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.company_info", int.MaxValue, "Company Info", "ggs_company", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.company_info", int.MaxValue, "Company Info", "ggs_company", ePrefType.text_string, new object[] { })]
         public string option_windows_company_info
         {
             get => (Resource as GMWindowsOptions).option_windows_company_info;
@@ -67,7 +67,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_product_info), "Inspector_Tooltip_option_windows_product_info", 59, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.product_info", int.MaxValue, "Product Info", "ggs_product", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.product_info", int.MaxValue, "Product Info", "ggs_product", ePrefType.text_string, new object[] { })]
         public string option_windows_product_info
         {
             get => (Resource as GMWindowsOptions).option_windows_product_info;
@@ -75,7 +75,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_copyright_info), "Inspector_Tooltip_option_windows_copyright_info", 70, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.copyright_info", int.MaxValue, "Copyright Info", "ggs_copyright", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.copyright_info", int.MaxValue, "Copyright Info", "ggs_copyright", ePrefType.text_string, new object[] { })]
         public string option_windows_copyright_info
         {
             get => (Resource as GMWindowsOptions).option_windows_copyright_info;
@@ -83,7 +83,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_description_info), "Inspector_Tooltip_option_windows_description_info", 81, IsLocalised = false)]
-        [Prefs("game.Windows.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.Text, new object[] { })]
+        [Prefs("game.Windows.General.Product Information.description", int.MaxValue, "Description", "ggs_description", ePrefType.text_string, new object[] { })]
         public string option_windows_description_info
         {
             get => (Resource as GMWindowsOptions).option_windows_description_info;
@@ -91,7 +91,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_display_cursor), "Inspector_Tooltip_option_windows_display_cursor", 92, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.display_cursor", int.MaxValue, "Display the cursor", "ggs_display_cursor", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.display_cursor", int.MaxValue, "Display the cursor", "ggs_display_cursor", ePrefType.boolean, new object[] { })]
         public bool option_windows_display_cursor
         {
             get => (Resource as GMWindowsOptions).option_windows_display_cursor;
@@ -103,7 +103,7 @@ namespace SolbeTec.Resources
         /// image format. The string itself is stored unchanged on the resource.
         /// </summary>
         [Inspectable(nameof(option_windows_icon), "Inspector_Tooltip_option_windows_icon", 103, IsLocalised = false)]
-        [Prefs("game.Windows.Images.game_icon", int.MaxValue, "Game Icon", "ggs_icon", ePrefType.ImagePanel, new object[] { -1, -1, "icons\\icon.ico", "ico", false, "icon", ImageFormat.icon })]
+        [Prefs("game.Windows.Images.game_icon", int.MaxValue, "Game Icon", "ggs_icon", ePrefType.image_path, new object[] { -1, -1, "icons\\icon.ico", "ico", false, "icon", ImageFormat.ICO })]
         public string option_windows_icon
         {
             get => (Resource as GMWindowsOptions).option_windows_icon;
@@ -115,7 +115,7 @@ namespace SolbeTec.Resources
         /// second, so reordering that array changes what existing saved values mean.
         /// </summary>
         [Inspectable(nameof(option_windows_save_location), "Inspector_Tooltip_option_windows_save_location", 114, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.save_location", int.MaxValue, "Save Location", "ggs_save_location", ePrefType.RadioOptions, new object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" })]
+        [Prefs("game.Windows.General.Options.save_location", int.MaxValue, "Save Location", "ggs_save_location", ePrefType.radio_group, new object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" })]
         public int option_windows_save_location
         {
             get => (Resource as GMWindowsOptions).option_windows_save_location;
@@ -123,7 +123,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_splash_screen), "Inspector_Tooltip_option_windows_splash_screen", 125, IsLocalised = false)]
-        [Prefs("game.Windows.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.ImagePanel, new object[] { -1, -1, "splash\\splash.png" })]
+        [Prefs("game.Windows.Images.splash_screen", int.MaxValue, "Splash Screen", "ggs_splash_screen", ePrefType.image_path, new object[] { -1, -1, "splash\\splash.png" })]
         public string option_windows_splash_screen
         {
             get => (Resource as GMWindowsOptions).option_windows_splash_screen;
@@ -131,7 +131,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_use_splash), "Inspector_Tooltip_option_windows_use_splash", 136, IsLocalised = false)]
-        [Prefs("game.Windows.Images.display_splash", int.MaxValue, "Display Splash Screen", "ggs_use_splash_screen", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Images.display_splash", int.MaxValue, "Display Splash Screen", "ggs_use_splash_screen", ePrefType.boolean, new object[] { })]
         public bool option_windows_use_splash
         {
             get => (Resource as GMWindowsOptions).option_windows_use_splash;
@@ -139,7 +139,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_start_fullscreen), "Inspector_Tooltip_option_windows_start_fullscreen", 147, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.start_fullscreen", int.MaxValue, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.start_fullscreen", int.MaxValue, "Start in fullscreen mode", "ggs_start_fullscreen", ePrefType.boolean, new object[] { })]
         public bool option_windows_start_fullscreen
         {
             get => (Resource as GMWindowsOptions).option_windows_start_fullscreen;
@@ -147,7 +147,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_allow_fullscreen_switching), "Inspector_Tooltip_option_windows_allow_fullscreen_switching", 158, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.allow_fullscreen", int.MaxValue, "Allow switching to fullscreen", "ggs_allow_fullscreen", ePrefType.boolean, new object[] { })]
         public bool option_windows_allow_fullscreen_switching
         {
             get => (Resource as GMWindowsOptions).option_windows_allow_fullscreen_switching;
@@ -155,7 +155,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_interpolate_pixels), "Inspector_Tooltip_option_windows_interpolate_pixels", 169, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.interpolate_pixels", int.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", ePrefType.boolean, new object[] { })]
         public bool option_windows_interpolate_pixels
         {
             get => (Resource as GMWindowsOptions).option_windows_interpolate_pixels;
@@ -163,7 +163,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_vsync), "Inspector_Tooltip_option_windows_vsync", 180, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.vsync", int.MaxValue, "Use synchronization to avoid tearing", "ggs_vsync", ePrefType.boolean, new object[] { })]
         public bool option_windows_vsync
         {
             get => (Resource as GMWindowsOptions).option_windows_vsync;
@@ -171,7 +171,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_resize_window), "Inspector_Tooltip_option_windows_resize_window", 191, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.resize_window", int.MaxValue, "Allow the player to resize the game window", "ggs_player_resize_window", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.resize_window", int.MaxValue, "Allow the player to resize the game window", "ggs_player_resize_window", ePrefType.boolean, new object[] { })]
         public bool option_windows_resize_window
         {
             get => (Resource as GMWindowsOptions).option_windows_resize_window;
@@ -179,7 +179,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_borderless), "Inspector_Tooltip_option_windows_borderless", 202, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.borderless", int.MaxValue, "Borderless window", "ggs_borderless", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.Graphics.Options.borderless", int.MaxValue, "Borderless window", "ggs_borderless", ePrefType.boolean, new object[] { })]
         public bool option_windows_borderless
         {
             get => (Resource as GMWindowsOptions).option_windows_borderless;
@@ -191,7 +191,7 @@ namespace SolbeTec.Resources
         /// order.
         /// </summary>
         [Inspectable(nameof(option_windows_scale), "Inspector_Tooltip_option_windows_scale", 213, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.RadioOptions, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+        [Prefs("game.Windows.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.radio_group, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
         public int option_windows_scale
         {
             get => (Resource as GMWindowsOptions).option_windows_scale;
@@ -199,7 +199,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_copy_exe_to_dest), "Inspector_Tooltip_option_windows_copy_exe_to_dest", 224, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.copy_runner", int.MaxValue, "Copy runner exe to output folder", "ggs_copy_runner_to_dest", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.General.Options.copy_runner", int.MaxValue, "Copy runner exe to output folder", "ggs_copy_runner_to_dest", ePrefType.boolean, new object[] { })]
         public bool option_windows_copy_exe_to_dest
         {
             get => (Resource as GMWindowsOptions).option_windows_copy_exe_to_dest;
@@ -211,7 +211,7 @@ namespace SolbeTec.Resources
         /// pass straight through to the resource.
         /// </summary>
         [Inspectable(nameof(option_windows_sleep_margin), "Inspector_Tooltip_option_windows_sleep_margin", 235, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.sleep_margin", int.MaxValue, "Sleep Margin in ms", "ggs_sleep_margin_windows", ePrefType.Number, new object[] { })]
+        [Prefs("game.Windows.General.Options.sleep_margin", int.MaxValue, "Sleep Margin in ms", "ggs_sleep_margin_windows", ePrefType.text_int, new object[] { })]
         public int option_windows_sleep_margin
         {
             get => (Resource as GMWindowsOptions).option_windows_sleep_margin;
@@ -223,7 +223,7 @@ namespace SolbeTec.Resources
         /// sizes, and the stored value is one of those size strings, such as "2048x2048".
         /// </summary>
         [Inspectable(nameof(option_windows_texture_page), "Inspector_Tooltip_option_windows_texture_page", 246, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.TexturePage, new object[] { "windows", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" })]
+        [Prefs("game.Windows.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[] { "windows", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192" })]
         public string option_windows_texture_page
         {
             get => (Resource as GMWindowsOptions).option_windows_texture_page;
@@ -235,7 +235,7 @@ namespace SolbeTec.Resources
         /// 57 for the header. The icon and splash entries use -1 for both instead.
         /// </summary>
         [Inspectable(nameof(option_windows_installer_finished), "Inspector_Tooltip_option_windows_installer_finished", 257, IsLocalised = false)]
-        [Prefs("game.Windows.Installer.Images.installer_finished", int.MaxValue, "Installer Finished Image", "ggs_installer_finished_image", ePrefType.ImagePanel, new object[] { 164, 314, "installer\\finished.bmp", "bmp" })]
+        [Prefs("game.Windows.Installer.Images.installer_finished", int.MaxValue, "Installer Finished Image", "ggs_installer_finished_image", ePrefType.image_path, new object[] { 164, 314, "installer\\finished.bmp", "bmp" })]
         public string option_windows_installer_finished
         {
             get => (Resource as GMWindowsOptions).option_windows_installer_finished;
@@ -243,7 +243,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_installer_header), "Inspector_Tooltip_option_windows_installer_header", 268, IsLocalised = false)]
-        [Prefs("game.Windows.Installer.Images.installer_header", int.MaxValue, "Installer Header Image", "ggs_installer_header_image", ePrefType.ImagePanel, new object[] { 150, 57, "installer\\header.bmp", "bmp" })]
+        [Prefs("game.Windows.Installer.Images.installer_header", int.MaxValue, "Installer Header Image", "ggs_installer_header_image", ePrefType.image_path, new object[] { 150, 57, "installer\\header.bmp", "bmp" })]
         public string option_windows_installer_header
         {
             get => (Resource as GMWindowsOptions).option_windows_installer_header;
@@ -255,7 +255,7 @@ namespace SolbeTec.Resources
         /// stores whatever path string it is given.
         /// </summary>
         [Inspectable(nameof(option_windows_license), "Inspector_Tooltip_option_windows_license", 279, IsLocalised = false)]
-        [Prefs("game.Windows.Installer.license", int.MaxValue, "License Agreement", "ggs_license_agreement", ePrefType.Filepath, new object[] { "search:UseDefaultLicenseAgreement" })]
+        [Prefs("game.Windows.Installer.license", int.MaxValue, "License Agreement", "ggs_license_agreement", ePrefType.text_path, new object[] { "search:UseDefaultLicenseAgreement" })]
         public string option_windows_license
         {
             get => (Resource as GMWindowsOptions).option_windows_license;
@@ -263,7 +263,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_nsis_file), "Inspector_Tooltip_option_windows_nsis_file", 290, IsLocalised = false)]
-        [Prefs("game.Windows.Installer.nsis_file", int.MaxValue, "Installer NSI Script", "ggs_installer_nsi_script", ePrefType.Filepath, new object[] { "search:UseDefaultNSISScript" })]
+        [Prefs("game.Windows.Installer.nsis_file", int.MaxValue, "Installer NSI Script", "ggs_installer_nsi_script", ePrefType.text_path, new object[] { "search:UseDefaultNSISScript" })]
         public string option_windows_nsis_file
         {
             get => (Resource as GMWindowsOptions).option_windows_nsis_file;
@@ -271,7 +271,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_steam_use_alternative_launcher), "Inspector_Tooltip_option_windows_steam_use_alternative_launcher", 312, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.steam_use_alternative_launcher", int.MaxValue, "Use Steam alternative launcher", "ggs_steam_alternative_launcher", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.General.Options.steam_use_alternative_launcher", int.MaxValue, "Use Steam alternative launcher", "ggs_steam_alternative_launcher", ePrefType.boolean, new object[] { })]
         public bool option_windows_steam_use_alternative_launcher
         {
             get => (Resource as GMWindowsOptions).option_windows_steam_use_alternative_launcher;
@@ -279,7 +279,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable(nameof(option_windows_disable_sandbox), "Inspector_Tooltip_option_windows_disable_sandbox", 323, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.Bool, new object[] { })]
+        [Prefs("game.Windows.General.Options.disable_sandbox", int.MaxValue, "Disable file sandboxing", "ggs_disable_sandbox", ePrefType.boolean, new object[] { })]
         public bool option_windows_disable_sandbox
         {
             get => (Resource as GMWindowsOptions).option_windows_disable_sandbox;

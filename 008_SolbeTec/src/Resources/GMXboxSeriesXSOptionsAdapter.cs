@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		// Product Information
 
         [Inspectable("option_xboxseriesxs_display_name", "Inspector_Tooltip_option_xboxseriesxs_display_name", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.display_name", Int32.MaxValue, "Display Name", @"ggs_displayname", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.display_name", Int32.MaxValue, "Display Name", @"ggs_displayname", ePrefType.text_string)]
         public string option_xboxseriesxs_display_name
         {
             // The display name is the only property that expands macros on both read and write.
@@ -32,7 +32,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_description", "Inspector_Tooltip_option_xboxseriesxs_description", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.description", Int32.MaxValue, "Description", @"ggs_description", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.description", Int32.MaxValue, "Description", @"ggs_description", ePrefType.text_string)]
         public string option_xboxseriesxs_description
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_description; }
@@ -40,7 +40,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_publisher", "Inspector_Tooltip_option_xboxseriesxs_publisher", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.publisher", Int32.MaxValue, "Publisher", @"ggs_publisher", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.publisher", Int32.MaxValue, "Publisher", @"ggs_publisher", ePrefType.text_string)]
         public string option_xboxseriesxs_publisher
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_publisher; }
@@ -48,7 +48,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_publisher_display_name", "Inspector_Tooltip_option_xboxseriesxs_publisher_display_name", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.publisher_display_name", Int32.MaxValue, "Publisher Display Name", @"ggs_publisher_display_name", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.publisher_display_name", Int32.MaxValue, "Publisher Display Name", @"ggs_publisher_display_name", ePrefType.text_string)]
         public string option_xboxseriesxs_publisher_display_name
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_publisher_display_name; }
@@ -56,7 +56,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_version", "Inspector_Tooltip_option_xboxseriesxs_version", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.version", Int32.MaxValue, "Version", @"ggs_version", ePrefType.Build, 4)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.version", Int32.MaxValue, "Version", @"ggs_version", ePrefType.text_string, 4)]
         public BuildVersion option_xboxseriesxs_version
         {
             // The version is kept as a string and wrapped on every read. The 4 here matches the 4
@@ -68,7 +68,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_product_id", "Inspector_Tooltip_option_xboxseriesxs_product_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.product_id", Int32.MaxValue, "Product Id", @"ggs_product_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.product_id", Int32.MaxValue, "Product Id", @"ggs_product_id", ePrefType.text_string)]
         public string option_xboxseriesxs_product_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_product_id; }
@@ -76,7 +76,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_title_id", "Inspector_Tooltip_option_xboxseriesxs_title_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.title_id", Int32.MaxValue, "Title Id", @"ggs_title_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.title_id", Int32.MaxValue, "Title Id", @"ggs_title_id", ePrefType.text_string)]
         public string option_xboxseriesxs_title_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_title_id; }
@@ -84,7 +84,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_service_config_id", "Inspector_Tooltip_option_xboxseriesxs_service_config_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.service_config_id", Int32.MaxValue, "Service Configuration Id", @"ggs_service_configuration_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.service_config_id", Int32.MaxValue, "Service Configuration Id", @"ggs_service_configuration_id", ePrefType.text_string)]
         public string option_xboxseriesxs_service_config_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_service_config_id; }
@@ -92,7 +92,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_program_id", "Inspector_Tooltip_option_xboxseriesxs_program_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.program_id", Int32.MaxValue, "Package Name", @"ggs_xboxseriesxs_package_name", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.program_id", Int32.MaxValue, "Package Name", @"ggs_xboxseriesxs_package_name", ePrefType.text_string)]
         public string option_xboxseriesxs_program_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_program_id; }
@@ -100,7 +100,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_store_id", "Inspector_Tooltip_option_xboxseriesxs_store_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.store_id", Int32.MaxValue, "Store ID", @"ggs_xboxseriesxs_store_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.store_id", Int32.MaxValue, "Store ID", @"ggs_xboxseriesxs_store_id", ePrefType.text_string)]
         public string option_xboxseriesxs_store_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_store_id; }
@@ -108,7 +108,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_msaappid", "Inspector_Tooltip_option_xboxseriesxs_msaappid", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.msaappid", Int32.MaxValue, "MSA App ID", @"ggs_xboxseriesxs_msaappid", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.msaappid", Int32.MaxValue, "MSA App ID", @"ggs_xboxseriesxs_msaappid", ePrefType.text_string)]
         public string option_xboxseriesxs_msaappid
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_msaappid; }
@@ -116,7 +116,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_content_id", "Inspector_Tooltip_option_xboxseriesxs_content_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.content_id", Int32.MaxValue, "Content ID (Development only)", @"ggs_xboxseriesxs_content_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.content_id", Int32.MaxValue, "Content ID (Development only)", @"ggs_xboxseriesxs_content_id", ePrefType.text_string)]
         public string option_xboxseriesxs_content_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_content_id; }
@@ -124,7 +124,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_ekbid", "Inspector_Tooltip_option_xboxseriesxs_ekbid", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.ekbid", Int32.MaxValue, "EKBID (Development only)", @"ggs_xboxseriesxs_ekbid", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.ekbid", Int32.MaxValue, "EKBID (Development only)", @"ggs_xboxseriesxs_ekbid", ePrefType.text_string)]
         public string option_xboxseriesxs_ekbid
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_ekbid; }
@@ -132,7 +132,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_playfab_party_id", "Inspector_Tooltip_option_xboxseriesxs_playfab_party_id", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Product Information.playfab_party_id", Int32.MaxValue, "PlayFab Party Id", @"ggs_playfab_party_id", ePrefType.Text)]
+        [Prefs(@"game.Xbox Series XS.General.Product Information.playfab_party_id", Int32.MaxValue, "PlayFab Party Id", @"ggs_playfab_party_id", ePrefType.text_string)]
         public string option_xboxseriesxs_playfab_party_id
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_playfab_party_id; }
@@ -142,7 +142,7 @@ namespace SolbeTec.Resources
         // General
 
         [Inspectable("option_xboxseriesxs_simplified_user_model", "Inspector_Tooltip_option_xboxseriesxs_simplified_user_model", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.simplified_user_model", Int32.MaxValue, "Simplified User Model", @"ggs_simplified_user_model", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.simplified_user_model", Int32.MaxValue, "Simplified User Model", @"ggs_simplified_user_model", ePrefType.boolean)]
         public bool option_xboxseriesxs_simplified_user_model
         {
             // This key sits directly under "General", not under a subgroup like "Requirements".
@@ -153,7 +153,7 @@ namespace SolbeTec.Resources
         // Requirements
 
         [Inspectable("option_xboxseriesxs_require_xbox_live", "Inspector_Tooltip_option_xboxseriesxs_require_xbox_live", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Requirements.require_xbox_live", Int32.MaxValue, "Require Xbox Live", @"ggs_require_xbox_live", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.Requirements.require_xbox_live", Int32.MaxValue, "Require Xbox Live", @"ggs_require_xbox_live", ePrefType.boolean)]
         public bool option_xboxseriesxs_require_xbox_live
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_require_xbox_live; }
@@ -161,7 +161,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_require_game_chat", "Inspector_Tooltip_option_xboxseriesxs_require_game_chat", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Requirements.require_gamechat", Int32.MaxValue, "Require Game Chat", @"ggs_require_game_chat", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.Requirements.require_gamechat", Int32.MaxValue, "Require Game Chat", @"ggs_require_game_chat", ePrefType.boolean)]
         public bool option_xboxseriesxs_require_game_chat
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_require_game_chat; }
@@ -169,7 +169,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_game_chat_slots", "Inspector_Tooltip_option_xboxseriesxs_game_chat_slots", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.Requirements.gamechat_slots", Int32.MaxValue, "Max GameChat Slots", @"ggs_game_chat_slots", ePrefType.Int)]
+        [Prefs(@"game.Xbox Series XS.General.Requirements.gamechat_slots", Int32.MaxValue, "Max GameChat Slots", @"ggs_game_chat_slots", ePrefType.text_int)]
         public int option_xboxseriesxs_game_chat_slots
         {
             // A plain Int with no bounds in the attribute. Zero and negative values pass straight
@@ -179,7 +179,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_require_audio_recording", "Inspector_Tooltip_option_xboxseriesxs_require_audio_recording", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.Requirements.require_audio_recording", Int32.MaxValue, "Require Audio Recording", @"ggs_require_audio_recording", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.Requirements.require_audio_recording", Int32.MaxValue, "Require Audio Recording", @"ggs_require_audio_recording", ePrefType.boolean)]
         public bool option_xboxseriesxs_require_audio_recording
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_require_audio_recording; }
@@ -201,7 +201,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_service_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_service_config_manifest", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Config Files.service_config_manifest", Int32.MaxValue, "Service Config Manifest", @"ggs_service_config_manifest", ePrefType.Resource_User, @"service_config.man", @"ggs_service_config_manifest", @"*.man")]
+        [Prefs(@"game.Xbox Series XS.General.Config Files.service_config_manifest", Int32.MaxValue, "Service Config Manifest", @"ggs_service_config_manifest", ePrefType.text_file_copy, @"service_config.man", @"ggs_service_config_manifest", @"*.man")]
         public string option_xboxseriesxs_service_config_manifest
         {
             // The attribute marks this as a Resource_User file defaulting to "service_config.man",
@@ -212,7 +212,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_network_config_manifest", "Inspector_Tooltip_option_xboxseriesxs_network_config_manifest", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.General.Config Files.network_config_manifest", Int32.MaxValue, "Network Config Manifest", @"ggs_network_config_manifest", ePrefType.Resource_Project, @"network_config.man", @"ggs_network_config_manifest", @"*.man")]
+        [Prefs(@"game.Xbox Series XS.General.Config Files.network_config_manifest", Int32.MaxValue, "Network Config Manifest", @"ggs_network_config_manifest", ePrefType.text_file_copy, @"network_config.man", @"ggs_network_config_manifest", @"*.man")]
         public string option_xboxseriesxs_network_config_manifest
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_network_config_manifest; }
@@ -224,7 +224,7 @@ namespace SolbeTec.Resources
         // Splash Screen
 
         [Inspectable("option_xboxseriesxs_splash_screen", "Inspector_Tooltip_option_xboxseriesxs_splash_screen", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Splash Screen.splash_screen", Int32.MaxValue, "Splash Screen", @"ggs_splash_screen", ePrefType.ImageResource, 1920, 1080, "SplashScreen.png", "", -1)]
+        [Prefs(@"game.Xbox Series XS.Images.Splash Screen.splash_screen", Int32.MaxValue, "Splash Screen", @"ggs_splash_screen", ePrefType.image_path, 1920, 1080, "SplashScreen.png", "", -1)]
         public string option_xboxseriesxs_splash_screen {
             // The attribute gives a 1920x1080 image with default "SplashScreen.png". Only the path
             // string is stored here, not the image data.
@@ -235,7 +235,7 @@ namespace SolbeTec.Resources
         // Logos
 
         [Inspectable("option_xboxseriesxs_logo_store", "Inspector_Tooltip_option_xboxseriesxs_logo_store", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Logos.store", Int32.MaxValue, "Store Logo", @"ggs_store_logo", ePrefType.ImageResource, 100, 100, "logos\\StoreLogo.png", "", -1, @"icon")]
+        [Prefs(@"game.Xbox Series XS.Images.Logos.store", Int32.MaxValue, "Store Logo", @"ggs_store_logo", ePrefType.image_path, 100, 100, "logos\\StoreLogo.png", "", -1, @"icon")]
         public string option_xboxseriesxs_logo_store
         {
             // The logo sizes in the attributes are 100, 44, 150 and 480 pixels square. Their
@@ -246,7 +246,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_logo_small", "Inspector_Tooltip_option_xboxseriesxs_logo_small", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Logos.small", Int32.MaxValue, "Small Logo", @"ggs_small_logo", ePrefType.ImageResource, 44, 44, "logos\\SmallLogo.png", "", -1, @"icon")]
+        [Prefs(@"game.Xbox Series XS.Images.Logos.small", Int32.MaxValue, "Small Logo", @"ggs_small_logo", ePrefType.image_path, 44, 44, "logos\\SmallLogo.png", "", -1, @"icon")]
         public string option_xboxseriesxs_logo_small
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_logo_small; }
@@ -254,7 +254,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_logo_medium", "Inspector_Tooltip_option_xboxseriesxs_logo_medium", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Logos.medium", Int32.MaxValue, "Mediumn Logo", @"ggs_medium_logo", ePrefType.ImageResource, 150, 150, "logos\\Logo.png", "", -1, @"icon")]
+        [Prefs(@"game.Xbox Series XS.Images.Logos.medium", Int32.MaxValue, "Mediumn Logo", @"ggs_medium_logo", ePrefType.image_path, 150, 150, "logos\\Logo.png", "", -1, @"icon")]
         public string option_xboxseriesxs_logo_medium
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_logo_medium; }
@@ -262,7 +262,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_logo_large", "Inspector_Tooltip_option_xboxseriesxs_logo_large", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Logos.large", Int32.MaxValue, "Large Logo", @"ggs_large_logo", ePrefType.ImageResource, 480, 480, "logos\\LargeLogo.png", "", -1, @"icon")]
+        [Prefs(@"game.Xbox Series XS.Images.Logos.large", Int32.MaxValue, "Large Logo", @"ggs_large_logo", ePrefType.image_path, 480, 480, "logos\\LargeLogo.png", "", -1, @"icon")]
         public string option_xboxseriesxs_logo_large
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_logo_large; }
@@ -270,7 +270,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_logo_background_colour", "Inspector_Tooltip_option_xboxseriesxs_logo_background_colour", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Images.Logos.logo_background_colour", Int32.MaxValue, "Logo Background Colour", @"ggs_gdk_images_background_colour", ePrefType.Colour)]
+        [Prefs(@"game.Xbox Series XS.Images.Logos.logo_background_colour", Int32.MaxValue, "Logo Background Colour", @"ggs_gdk_images_background_colour", ePrefType.colour)]
         public Colour option_xboxseriesxs_logo_background_colour
         {
             // A new Colour is built from the stored value on every read. Changing the returned
@@ -296,7 +296,7 @@ namespace SolbeTec.Resources
         // Options
 
         [Inspectable("option_xboxseriesxs_interpolate_pixels", "Inspector_Tooltip_option_xboxseriesxs_interpolate_pixels", IsLocalised=false)]
-        [Prefs(@"game.Xbox Series XS.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colour between pixels", @"ggs_interpolate_pixels", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colour between pixels", @"ggs_interpolate_pixels", ePrefType.boolean)]
         public bool option_xboxseriesxs_interpolate_pixels
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_interpolate_pixels; }
@@ -314,7 +314,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_texture_page", "Inspector_Tooltip_option_xboxseriesxs_texture_page", IsLocalised = false)]
-        [Prefs("game.Xbox Series XS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.TextPopup, "xboxseriesxs", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384")]
+        [Prefs("game.Xbox Series XS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.text_multiline, "xboxseriesxs", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384")]
         public string option_xboxseriesxs_texture_page
         {
             // Stored as the literal text of the chosen size, for example "2048x2048", not as an
@@ -325,7 +325,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_support_4k_one_x", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_x", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_one_x", Int32.MaxValue, "Support 4k on Xbox One X", @"ggs_xboxone_support_4k_one_x", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_one_x", Int32.MaxValue, "Support 4k on Xbox One X", @"ggs_xboxone_support_4k_one_x", ePrefType.boolean)]
         public bool option_xboxseriesxs_support_4k_one_x
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_support_4k_one_x; }
@@ -333,7 +333,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_support_4k_one_s", "Inspector_Tooltip_option_xboxseriesxs_support_4k_one_s", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_one_s", Int32.MaxValue, "Support 4k on Xbox One S", @"ggs_xboxone_support_4k_one_s", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_one_s", Int32.MaxValue, "Support 4k on Xbox One S", @"ggs_xboxone_support_4k_one_s", ePrefType.boolean)]
         public bool option_xboxseriesxs_support_4k_one_s
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_support_4k_one_s; }
@@ -341,7 +341,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_support_4k_sx", "Inspector_Tooltip_option_xboxseriesxs_support_4k_sx", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_sx", Int32.MaxValue, "Support 4k on Xbox One X", @"ggs_xboxone_support_4k_sx", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_sx", Int32.MaxValue, "Support 4k on Xbox One X", @"ggs_xboxone_support_4k_sx", ePrefType.boolean)]
         public bool option_xboxseriesxs_support_4k_sx
         {
             // This setting and support_4k_one_x show the same label "Support 4k on Xbox One X",
@@ -351,7 +351,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_support_4k_ss", "Inspector_Tooltip_option_xboxseriesxs_support_4k_ss", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_ss", Int32.MaxValue, "Support 4k on Xbox One S", @"ggs_xboxone_support_4k_ss", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.Graphics.Options.support_4k_ss", Int32.MaxValue, "Support 4k on Xbox One S", @"ggs_xboxone_support_4k_ss", ePrefType.boolean)]
         public bool option_xboxseriesxs_support_4k_ss
         {
             // This setting and support_4k_one_s show the same label "Support 4k on Xbox One S",
@@ -361,7 +361,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_advancedmemorymodel_one_x", "Inspector_Tooltip_option_xboxseriesxs_advancedmemorymodel_one_x", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_one_x", Int32.MaxValue, "Use Advanced Memory Model on Xbox One X", @"ggs_xboxseriesxs_advancedmemorymodel_one_x", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_one_x", Int32.MaxValue, "Use Advanced Memory Model on Xbox One X", @"ggs_xboxseriesxs_advancedmemorymodel_one_x", ePrefType.boolean)]
         public bool option_xboxseriesxs_advancedmemorymodel_one_x
         {
             // These memory-model keys sit under "General", not "Graphics.Options", even though the
@@ -372,7 +372,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_advancedmemorymodel_sx", "Inspector_Tooltip_option_xboxseriesxs_advancedmemorymodel_sx", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_sx", Int32.MaxValue, "Use Advanced Memory Model on Xbox Series X", @"ggs_xboxseriesxs_advancedmemorymodel_sx", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_sx", Int32.MaxValue, "Use Advanced Memory Model on Xbox Series X", @"ggs_xboxseriesxs_advancedmemorymodel_sx", ePrefType.boolean)]
         public bool option_xboxseriesxs_advancedmemorymodel_sx
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_advancedmemorymodel_sx; }
@@ -380,7 +380,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_advancedmemorymodel_ss", "Inspector_Tooltip_option_xboxseriesxs_advancedmemorymodel_ss", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_ss", Int32.MaxValue, "Use Advanced Memory Model on Xbox Series S", @"ggs_xboxseriesxs_advancedmemorymodel_ss", ePrefType.Boolean)]
+        [Prefs(@"game.Xbox Series XS.General.advancedmemorymodel_ss", Int32.MaxValue, "Use Advanced Memory Model on Xbox Series S", @"ggs_xboxseriesxs_advancedmemorymodel_ss", ePrefType.boolean)]
         public bool option_xboxseriesxs_advancedmemorymodel_ss
         {
             get { return (Resource as GMXboxSeriesXSOptions).option_xboxseriesxs_advancedmemorymodel_ss; }
@@ -390,7 +390,7 @@ namespace SolbeTec.Resources
         // Languages
 
         [Inspectable("option_xboxseriesxs_languages", "Inspector_Tooltip_option_xboxseriesxs_languages", IsLocalised=false)]
-        [Prefs("game.Xbox Series XS.Languages.xml", Int32.MaxValue, "Languages XML", "ggs_languages_xml", ePrefType.Resource)]
+        [Prefs("game.Xbox Series XS.Languages.xml", Int32.MaxValue, "Languages XML", "ggs_languages_xml", ePrefType.text_filename)]
         public string option_xboxseriesxs_languages
         {
             // Declared as a plain Resource, with no default file name or filter in the attribute,
@@ -412,7 +412,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_pls_size", "Inspector_Tooltip_option_xboxseriesxs_pls_size", IsLocalised = false)]
-        [Prefs(@"game.Xbox Series XS.Storage.pls_size", Int32.MaxValue, "", @"ggs_xboxseriesxs_pls_size", ePrefType.Int)]
+        [Prefs(@"game.Xbox Series XS.Storage.pls_size", Int32.MaxValue, "", @"ggs_xboxseriesxs_pls_size", ePrefType.text_int)]
         public int option_xboxseriesxs_pls_size
         {
             // A plain Int preference with no range given in the attribute, so any int is stored as

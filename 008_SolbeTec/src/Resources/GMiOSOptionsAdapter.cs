@@ -16,7 +16,7 @@ namespace SolbeTec.Resources
 		/* General tab */
 		
 		// Inspector: General - Product Information - Display Name
-		[Preferences.Prefs("game.iOS.General.Product Information.display_name", Int32.MaxValue, "Display Name", "ggs_displayname", Preferences.ePrefType.PREF_STRING)]
+		[Preferences.Prefs("game.iOS.General.Product Information.display_name", Int32.MaxValue, "Display Name", "ggs_displayname", Preferences.ePrefType.text_string)]
 		[Inspectable("option_ios_display_name", "Inspector_Tooltip_option_ios_display_name", 16, IsLocalised=false)]
 		public string option_ios_display_name
 		{
@@ -29,7 +29,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Product Information - Bundle Name
-		[Preferences.Prefs("game.iOS.General.Product Information.bundle_name", Int32.MaxValue, "Bundle Name", "ggs_bundlename", Preferences.ePrefType.PREF_SUFFIXED_STRING, "InvalidCharString", "\\:?\"<>|@#!£$%^&(){}[], ~`;_¬+='/")]
+		[Preferences.Prefs("game.iOS.General.Product Information.bundle_name", Int32.MaxValue, "Bundle Name", "ggs_bundlename", Preferences.ePrefType.text_string, "InvalidCharString", "\\:?\"<>|@#!£$%^&(){}[], ~`;_¬+='/")]
 		[Inspectable("option_ios_bundle_name", "Inspector_Tooltip_option_ios_bundle_name", 27, IsLocalised=false)]
 		public string option_ios_bundle_name
 		{
@@ -40,7 +40,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Product Information - Version
-		[Preferences.Prefs("game.iOS.General.Product Information.version", Int32.MaxValue, "Version", "ggs_version", Preferences.ePrefType.PREF_BUILD_VERSION, 3)]
+		[Preferences.Prefs("game.iOS.General.Product Information.version", Int32.MaxValue, "Version", "ggs_version", Preferences.ePrefType.text_string, 3)]
 		[Inspectable("option_ios_version", "Inspector_Tooltip_option_ios_version", 38, IsLocalised=false)]
 		public BuildVersion option_ios_version
 		{
@@ -54,7 +54,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Product Information - Build Number
-		[Preferences.Prefs("game.iOS.General.Product Information.build_number", Int32.MaxValue, "Build", "ggs_build_number", Preferences.ePrefType.PREF_INTEGER, 0, Int32.MaxValue)]
+		[Preferences.Prefs("game.iOS.General.Product Information.build_number", Int32.MaxValue, "Build", "ggs_build_number", Preferences.ePrefType.text_int, 0, Int32.MaxValue)]
 		[Inspectable("option_ios_build_number", "Inspector_Tooltip_option_ios_build_number", 49, IsLocalised=false)]
 		public int option_ios_build_number
 		{
@@ -65,7 +65,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Product Information - App Output
-		[Preferences.Prefs("game.iOS.General.Product Information.app_output", Int32.MaxValue, "App Output", "ggs_app_output", Preferences.ePrefType.PREF_STRING)]
+		[Preferences.Prefs("game.iOS.General.Product Information.app_output", Int32.MaxValue, "App Output", "ggs_app_output", Preferences.ePrefType.text_string)]
 		[Inspectable("option_ios_output_dir", "Inspector_Tooltip_option_ios_output_dir", 60, IsLocalised=false)]
 		public string option_ios_output_dir
 		{
@@ -76,7 +76,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Product Information - Team ID
-		[Preferences.Prefs("game.iOS.General.Product Information.team_identifier", Int32.MaxValue, "Team Identifier", "ggs_team_identifier", Preferences.ePrefType.PREF_STRING, "tooltip:ggs_team_id_tooltip")]
+		[Preferences.Prefs("game.iOS.General.Product Information.team_identifier", Int32.MaxValue, "Team Identifier", "ggs_team_identifier", Preferences.ePrefType.text_string, "tooltip:ggs_team_id_tooltip")]
 		[Inspectable("option_ios_team_id", "Inspector_Tooltip_option_ios_team_id", 71, IsLocalised=false)]
 		public string option_ios_team_id
 		{
@@ -86,7 +86,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Build Settings - Minimum Version
-		[Preferences.Prefs("game.iOS.General.Build Settings.option_ios_min_version", Int32.MaxValue, "Min Version", "ios_min_version", Preferences.ePrefType.PREF_STRING)]
+		[Preferences.Prefs("game.iOS.General.Build Settings.option_ios_min_version", Int32.MaxValue, "Min Version", "ios_min_version", Preferences.ePrefType.text_string)]
 		[Inspectable("option_ios_min_version", "Inspector_Tooltip_option_ios_min_version", 79, IsLocalised=false)]
 		public string option_ios_min_version
 		{
@@ -96,7 +96,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Build Settings - Orientation - Allow Portrait
-		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_portrait", Int32.MaxValue, "Allow Portrait Orientation", "ggs_portrait_orientation", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_portrait", Int32.MaxValue, "Allow Portrait Orientation", "ggs_portrait_orientation", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_orientation_portrait", "Inspector_Tooltip_option_ios_orientation_portrait", 90, IsLocalised=false)]
 		public bool option_ios_orientation_portrait
 		{
@@ -107,7 +107,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Build Settings - Orientation - Allow Portrait Flipped
-		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_portrait_flipped", Int32.MaxValue, "Allow Flipped Portrait Orientation", "ggs_flipped_portrait_orientation", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_portrait_flipped", Int32.MaxValue, "Allow Flipped Portrait Orientation", "ggs_flipped_portrait_orientation", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_orientation_portrait_flipped", "Inspector_Tooltip_option_ios_orientation_portrait_flipped", 101, IsLocalised=false)]
 		public bool option_ios_orientation_portrait_flipped
 		{
@@ -116,7 +116,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Build Settings - Orientation - Allow Landscape
-		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_landscape_left", Int32.MaxValue, "Allow Landscape Orientation", "ggs_landscape_orientation", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_landscape_left", Int32.MaxValue, "Allow Landscape Orientation", "ggs_landscape_orientation", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_orientation_landscape", "Inspector_Tooltip_option_ios_orientation_landscape", 112, IsLocalised=false)]
 		public bool option_ios_orientation_landscape
 		{
@@ -127,7 +127,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: General - Build Settings - Orientation - Allow Landscape Flipped
-		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_landscape_right", Int32.MaxValue, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.Build Settings.Orientation.orientation_landscape_right", Int32.MaxValue, "Allow Flipped Landscape Orientation", "ggs_flipped_landscape_orientation", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_orientation_landscape_flipped", "Inspector_Tooltip_option_ios_orientation_landscape_flipped", 123, IsLocalised=false)]
 		public bool option_ios_orientation_landscape_flipped
 		{
@@ -138,7 +138,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Build Settings - Devices
-		[Preferences.Prefs("game.iOS.General.Build Settings.devices", Int32.MaxValue, "Device Support", "ggs_device_support", Preferences.ePrefType.PREF_ENUM, "ggs_ios_devices_iphone_and_touch", "ggs_ios_devices_ipad", "ggs_both")]
+		[Preferences.Prefs("game.iOS.General.Build Settings.devices", Int32.MaxValue, "Device Support", "ggs_device_support", Preferences.ePrefType.Enum, "ggs_ios_devices_iphone_and_touch", "ggs_ios_devices_ipad", "ggs_both")]
 		[Inspectable("option_ios_devices", "Inspector_Tooltip_option_ios_devices", 134, IsLocalised=false)]
 		public int option_ios_devices
 		{
@@ -150,7 +150,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Defer home indicator
-		[Preferences.Prefs("game.iOS.General.option_ios_defer_home_indicator", Int32.MaxValue, "Defer Home Indicator Input", "ggs_ios_defer_home_indicator", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.option_ios_defer_home_indicator", Int32.MaxValue, "Defer Home Indicator Input", "ggs_ios_defer_home_indicator", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_defer_home_indicator", "Inspector_Tooltip_option_ios_defer_home_indicator", 145, IsLocalised=false)]
 		public bool option_ios_defer_home_indicator
 		{
@@ -159,7 +159,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: General - Broadcast Networking
-		[Preferences.Prefs("game.iOS.General.option_ios_enable_broadcast", Int32.MaxValue, "Enable broadcast networking", "ggs_ios_enable_broadcast", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.General.option_ios_enable_broadcast", Int32.MaxValue, "Enable broadcast networking", "ggs_ios_enable_broadcast", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_enable_broadcast", "Inspector_Tooltip_option_ios_enable_broadcast", 156, IsLocalised=false)]
 		public bool option_ios_enable_broadcast
 		{
@@ -170,7 +170,7 @@ namespace SolbeTec.Resources
 		/* Icons tab */
 		
 		// Inspector: Icons - App Icon - iPhone - 120
-		[Preferences.Prefs("game.iOS.Icons.App Icon.iPhone.120", 120, "120x120 Icon", "ggs_icon_iphone_app_120", Preferences.ePrefType.PREF_FILENAME_PNG, 120, 120, "icons\\app\\iphone_120.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.App Icon.iPhone.120", 120, "120x120 Icon", "ggs_icon_iphone_app_120", Preferences.ePrefType.image_path, 120, 120, "icons\\app\\iphone_120.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_app_120", "Inspector_Tooltip_option_ios_icon_iphone_app_120", 167, IsLocalised=false)]
 		public string option_ios_icon_iphone_app_120
 		{
@@ -182,7 +182,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - App Icon - iPhone - 180
-		[Preferences.Prefs("game.iOS.Icons.App Icon.iPhone.180", 180, "180x180 Icon", "ggs_icon_iphone_app_180", Preferences.ePrefType.PREF_FILENAME_PNG, 180, 180, "icons\\app\\iphone_180.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.App Icon.iPhone.180", 180, "180x180 Icon", "ggs_icon_iphone_app_180", Preferences.ePrefType.image_path, 180, 180, "icons\\app\\iphone_180.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_app_180", "Inspector_Tooltip_option_ios_icon_iphone_app_180", 178, IsLocalised=false)]
 		public string option_ios_icon_iphone_app_180
 		{
@@ -191,7 +191,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - App Icon - iPad - 76
-		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad.76", 76, "76x76 Icon", "ggs_icon_ipad_app_76", Preferences.ePrefType.PREF_FILENAME_PNG, 76, 76, "icons\\app\\ipad_76.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad.76", 76, "76x76 Icon", "ggs_icon_ipad_app_76", Preferences.ePrefType.image_path, 76, 76, "icons\\app\\ipad_76.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_app_76", "Inspector_Tooltip_option_ios_icon_ipad_app_76", 189, IsLocalised=false)]
 		public string option_ios_icon_ipad_app_76
 		{
@@ -200,7 +200,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - App Icon - iPad - 152
-		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad.152", 152, "152x152 Icon", "ggs_icon_ipad_app_152", Preferences.ePrefType.PREF_FILENAME_PNG, 152, 152, "icons\\app\\ipad_152.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad.152", 152, "152x152 Icon", "ggs_icon_ipad_app_152", Preferences.ePrefType.image_path, 152, 152, "icons\\app\\ipad_152.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_app_152", "Inspector_Tooltip_option_ios_icon_ipad_app_152", 200, IsLocalised=false)]
 		public string option_ios_icon_ipad_app_152
 		{
@@ -209,7 +209,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - App Icon - iPad Pro - 167
-		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad Pro.167", 76, "167x167 Icon", "ggs_icon_ipad_pro_app_167", Preferences.ePrefType.PREF_FILENAME_PNG, 167, 167, "icons\\app\\ipad_pro_167.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.App Icon.iPad Pro.167", 76, "167x167 Icon", "ggs_icon_ipad_pro_app_167", Preferences.ePrefType.image_path, 167, 167, "icons\\app\\ipad_pro_167.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_pro_app_167", "Inspector_Tooltip_option_ios_icon_ipad_pro_app_167", 211, IsLocalised=false)]
 		public string option_ios_icon_ipad_pro_app_167
 		{
@@ -220,7 +220,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - Notification - iPhone - 40
-		[Preferences.Prefs("game.iOS.Icons.Notification.iPhone.40", 40, "40x40 Icon", "ggs_icon_iphone_notification_40", Preferences.ePrefType.PREF_FILENAME_PNG, 40, 40, "icons\\notification\\iphone_40.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Notification.iPhone.40", 40, "40x40 Icon", "ggs_icon_iphone_notification_40", Preferences.ePrefType.image_path, 40, 40, "icons\\notification\\iphone_40.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_notification_40", "Inspector_Tooltip_option_ios_icon_iphone_notification_40", 222, IsLocalised=false)]
 		public string option_ios_icon_iphone_notification_40
 		{
@@ -229,7 +229,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Notification - iPhone - 60
-		[Preferences.Prefs("game.iOS.Icons.Notification.iPhone.60", 60, "60x60 Icon", "ggs_icon_iphone_notification_60", Preferences.ePrefType.PREF_FILENAME_PNG, 60, 60, "icons\\notification\\iphone_60.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Notification.iPhone.60", 60, "60x60 Icon", "ggs_icon_iphone_notification_60", Preferences.ePrefType.image_path, 60, 60, "icons\\notification\\iphone_60.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_notification_60", "Inspector_Tooltip_option_ios_icon_iphone_notification_60", 233, IsLocalised=false)]
 		public string option_ios_icon_iphone_notification_60
 		{
@@ -238,7 +238,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Notification - iPad - 20
-		[Preferences.Prefs("game.iOS.Icons.Notification.iPad.20", 20, "20x20 Icon", "ggs_icon_ipad_notification_20", Preferences.ePrefType.PREF_FILENAME_PNG, 20, 20, "icons\\notification\\ipad_20.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Notification.iPad.20", 20, "20x20 Icon", "ggs_icon_ipad_notification_20", Preferences.ePrefType.image_path, 20, 20, "icons\\notification\\ipad_20.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_notification_20", "Inspector_Tooltip_option_ios_icon_ipad_notification_20", 244, IsLocalised=false)]
 		public string option_ios_icon_ipad_notification_20
 		{
@@ -247,7 +247,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - Notification - iPad - 40
-		[Preferences.Prefs("game.iOS.Icons.Notification.iPad.40", 40, "40x40 Icon", "ggs_icon_ipad_notification_40", Preferences.ePrefType.PREF_FILENAME_PNG, 40, 40, "icons\\notification\\ipad_40.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Notification.iPad.40", 40, "40x40 Icon", "ggs_icon_ipad_notification_40", Preferences.ePrefType.image_path, 40, 40, "icons\\notification\\ipad_40.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_notification_40", "Inspector_Tooltip_option_ios_icon_ipad_notification_40", 255, IsLocalised=false)]
 		public string option_ios_icon_ipad_notification_40
 		{
@@ -256,7 +256,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - Spotlight - iPhone - 80
-		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPhone.80", 80, "80x80 Icon", "ggs_icon_iphone_spotlight_80", Preferences.ePrefType.PREF_FILENAME_PNG, 80, 80, "icons\\spotlight\\iphone_80.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPhone.80", 80, "80x80 Icon", "ggs_icon_iphone_spotlight_80", Preferences.ePrefType.image_path, 80, 80, "icons\\spotlight\\iphone_80.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_spotlight_80", "Inspector_Tooltip_option_ios_icon_iphone_spotlight_80", 266, IsLocalised=false)]
 		public string option_ios_icon_iphone_spotlight_80
 		{
@@ -265,7 +265,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Spotlight - iPhone - 120
-		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPhone.120", 120, "120x120 Icon", "ggs_icon_iphone_spotlight_120", Preferences.ePrefType.PREF_FILENAME_PNG, 120, 120, "icons\\spotlight\\iphone_120.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPhone.120", 120, "120x120 Icon", "ggs_icon_iphone_spotlight_120", Preferences.ePrefType.image_path, 120, 120, "icons\\spotlight\\iphone_120.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_spotlight_120", "Inspector_Tooltip_option_ios_icon_iphone_spotlight_120", 277, IsLocalised=false)]
 		public string option_ios_icon_iphone_spotlight_120
 		{
@@ -274,7 +274,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Spotlight - iPad - 40
-		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPad.40", 40, "40x40 Icon", "ggs_icon_ipad_spotlight_40", Preferences.ePrefType.PREF_FILENAME_PNG, 40, 40, "icons\\spotlight\\ipad_40.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPad.40", 40, "40x40 Icon", "ggs_icon_ipad_spotlight_40", Preferences.ePrefType.image_path, 40, 40, "icons\\spotlight\\ipad_40.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_spotlight_40", "Inspector_Tooltip_option_ios_icon_ipad_spotlight_40", 288, IsLocalised=false)]
 		public string option_ios_icon_ipad_spotlight_40
 		{
@@ -283,7 +283,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Spotlight - iPad - 80
-		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPad.80", 80, "80x80 Icon", "ggs_icon_ipad_spotlight_80", Preferences.ePrefType.PREF_FILENAME_PNG, 80, 80, "icons\\spotlight\\ipad_80.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Spotlight.iPad.80", 80, "80x80 Icon", "ggs_icon_ipad_spotlight_80", Preferences.ePrefType.image_path, 80, 80, "icons\\spotlight\\ipad_80.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_spotlight_80", "Inspector_Tooltip_option_ios_icon_ipad_spotlight_80", 299, IsLocalised=false)]
 		public string option_ios_icon_ipad_spotlight_80
 		{
@@ -292,7 +292,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - Settings - iPhone - 58
-		[Preferences.Prefs("game.iOS.Icons.Settings.iPhone.58", 58, "58x58 Icon", "ggs_icon_iphone_settings_58", Preferences.ePrefType.PREF_FILENAME_PNG, 58, 58, "icons\\settings\\iphone_58.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Settings.iPhone.58", 58, "58x58 Icon", "ggs_icon_iphone_settings_58", Preferences.ePrefType.image_path, 58, 58, "icons\\settings\\iphone_58.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_settings_58", "Inspector_Tooltip_option_ios_icon_iphone_settings_58", 310, IsLocalised=false)]
 		public string option_ios_icon_iphone_settings_58
 		{
@@ -301,7 +301,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Settings - iPhone - 87
-		[Preferences.Prefs("game.iOS.Icons.Settings.iPhone.87", 87, "87x87 Icon", "ggs_icon_iphone_settings_87", Preferences.ePrefType.PREF_FILENAME_PNG, 87, 87, "icons\\settings\\iphone_87.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Settings.iPhone.87", 87, "87x87 Icon", "ggs_icon_iphone_settings_87", Preferences.ePrefType.image_path, 87, 87, "icons\\settings\\iphone_87.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_iphone_settings_87", "Inspector_Tooltip_option_ios_icon_iphone_settings_87", 321, IsLocalised=false)]
 		public string option_ios_icon_iphone_settings_87
 		{
@@ -310,7 +310,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Settings - iPad - 29
-		[Preferences.Prefs("game.iOS.Icons.Settings.iPad.29", 29, "29x29 Icon", "ggs_icon_ipad_settings_29", Preferences.ePrefType.PREF_FILENAME_PNG, 29, 29, "icons\\settings\\ipad_29.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Settings.iPad.29", 29, "29x29 Icon", "ggs_icon_ipad_settings_29", Preferences.ePrefType.image_path, 29, 29, "icons\\settings\\ipad_29.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_settings_29", "Inspector_Tooltip_option_ios_icon_ipad_settings_29", 332, IsLocalised=false)]
 		public string option_ios_icon_ipad_settings_29
 		{
@@ -319,7 +319,7 @@ namespace SolbeTec.Resources
 		}
 		
 		// Inspector: Icons - Settings - iPad - 58
-		[Preferences.Prefs("game.iOS.Icons.Settings.iPad.58", 58, "58x58 Icon", "ggs_icon_ipad_settings_58", Preferences.ePrefType.PREF_FILENAME_PNG, 58, 58, "icons\\settings\\ipad_58.png", "", true, "icon")]
+		[Preferences.Prefs("game.iOS.Icons.Settings.iPad.58", 58, "58x58 Icon", "ggs_icon_ipad_settings_58", Preferences.ePrefType.image_path, 58, 58, "icons\\settings\\ipad_58.png", "", true, "icon")]
 		[Inspectable("option_ios_icon_ipad_settings_58", "Inspector_Tooltip_option_ios_icon_ipad_settings_58", 343, IsLocalised=false)]
 		public string option_ios_icon_ipad_settings_58
 		{
@@ -328,7 +328,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Icons - iTunes Artwork - 1024
-		[Preferences.Prefs("game.iOS.Icons.iTunes Artwork.1024", 1024, "1024x1024 Icon", "ggs_icon_itunes_artwork_1024", Preferences.ePrefType.PREF_FILENAME_PNG, 1024, 1024, "icons\\itunes\\itunes_1024.png", "", "dont_check_alpha", "icon")]
+		[Preferences.Prefs("game.iOS.Icons.iTunes Artwork.1024", 1024, "1024x1024 Icon", "ggs_icon_itunes_artwork_1024", Preferences.ePrefType.image_path, 1024, 1024, "icons\\itunes\\itunes_1024.png", "", "dont_check_alpha", "icon")]
 		[Inspectable("option_ios_icon_itunes_artwork_1024", "Inspector_Tooltip_option_ios_icon_itunes_artwork_1024", 354, IsLocalised=false)]
 		public string option_ios_icon_itunes_artwork_1024
 		{
@@ -341,7 +341,7 @@ namespace SolbeTec.Resources
 		/* Images tab */
 
 		// Inspector: Images - Background Colour
-		[Preferences.Prefs("game.iOS.Images.background_colour", 0, "Background draw colour", "PlatformImage_BorderColour", Preferences.ePrefType.PREF_COLOUR)]
+		[Preferences.Prefs("game.iOS.Images.background_colour", 0, "Background draw colour", "PlatformImage_BorderColour", Preferences.ePrefType.colour)]
 		[Inspectable("option_ios_splashscreen_background_colour", "Inspector_Tooltip_option_ios_splashscreen_background_colour", 365, IsLocalised=false)]
 		public Colour option_ios_splashscreen_background_colour
 		{
@@ -354,7 +354,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Images - Launchscreen Image
-		[Preferences.Prefs("game.iOS.Images.launchscreen", 0, "Launchscreen Image", "ggs_ios_launchscreen", Preferences.ePrefType.PREF_FILENAME_PNG, -1, -1, "splash\\launchscreen.png")]
+		[Preferences.Prefs("game.iOS.Images.launchscreen", 0, "Launchscreen Image", "ggs_ios_launchscreen", Preferences.ePrefType.image_path, -1, -1, "splash\\launchscreen.png")]
 		[Inspectable("option_ios_launchscreen_image", "Inspector_Tooltip_option_ios_launchscreen_image", 376, IsLocalised=false)]
 		public string option_ios_launchscreen_image
 		{
@@ -365,7 +365,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Images - Launchscreen Image Landscape
-		[Preferences.Prefs("game.iOS.Images.launchscreen_landscape", 0, "Launchscreen Landscape Image", "ggs_ios_launchscreen_landscape", Preferences.ePrefType.PREF_FILENAME_PNG, -1, -1, "splash\\launchscreen-landscape.png")]
+		[Preferences.Prefs("game.iOS.Images.launchscreen_landscape", 0, "Launchscreen Landscape Image", "ggs_ios_launchscreen_landscape", Preferences.ePrefType.image_path, -1, -1, "splash\\launchscreen-landscape.png")]
 		[Inspectable("option_ios_launchscreen_image_landscape", "Inspector_Tooltip_option_ios_launchscreen_image_landscape", 387, IsLocalised=false)]
 		public string option_ios_launchscreen_image_landscape
 		{
@@ -376,7 +376,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Images - Fill Type
-		[Preferences.Prefs("game.iOS.Images.launchscreen_fill", Int32.MaxValue, "Fill Type", "ggs_launchscreen_fill", Preferences.ePrefType.PREF_ENUM, "ListBoxEnum_eImageGenerationType_KeepAspectRatio", "ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch")]
+		[Preferences.Prefs("game.iOS.Images.launchscreen_fill", Int32.MaxValue, "Fill Type", "ggs_launchscreen_fill", Preferences.ePrefType.Enum, "ListBoxEnum_eImageGenerationType_KeepAspectRatio", "ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch")]
 		[Inspectable("option_ios_launchscreen_fill", "Inspector_Tooltip_option_ios_launchscreen_fill", 398, IsLocalised=false)]
 		public int option_ios_launchscreen_fill
 		{
@@ -389,7 +389,7 @@ namespace SolbeTec.Resources
 		/* Graphics tab */
 
 		// Inspector: Graphics - Options - Interpolate Pixels
-		[Preferences.Prefs("game.iOS.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.Graphics.Options.interpolate_pixels", Int32.MaxValue, "Interpolate colours between pixels", "ggs_interpolate_pixels", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_interpolate_pixels", "Inspector_Tooltip_option_ios_interpolate_pixels", 409, IsLocalised=false)]
 		public bool option_ios_interpolate_pixels
 		{
@@ -398,7 +398,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Graphics - Options - Half iPad 1 Texture Sizes
-		[Preferences.Prefs("game.iOS.Graphics.Options.half_ipad1_textures", Int32.MaxValue, "Half iPad1 Texture Sizes", "ggs_half_ipad1_textures", Preferences.ePrefType.PREF_BOOLEAN)]
+		[Preferences.Prefs("game.iOS.Graphics.Options.half_ipad1_textures", Int32.MaxValue, "Half iPad1 Texture Sizes", "ggs_half_ipad1_textures", Preferences.ePrefType.boolean)]
 		[Inspectable("option_ios_half_ipad1_textures", "Inspector_Tooltip_option_ios_half_ipad1_textures", 420, IsLocalised=false)]
 		public bool option_ios_half_ipad1_textures
 		{
@@ -408,7 +408,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Graphics - Options - Scale
-		[Preferences.Prefs("game.iOS.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", Preferences.ePrefType.PREF_ENUM, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
+		[Preferences.Prefs("game.iOS.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", Preferences.ePrefType.Enum, "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale")]
 		[Inspectable("option_ios_scale", "Inspector_Tooltip_option_ios_scale", 431, IsLocalised=false)]
 		public int option_ios_scale
 		{
@@ -419,7 +419,7 @@ namespace SolbeTec.Resources
 		}
 
 		// Inspector: Texture Page Information
-		[Preferences.Prefs("game.iOS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", Preferences.ePrefType.PREF_TEXTURE_PAGE, "ios", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096")]
+		[Preferences.Prefs("game.iOS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", Preferences.ePrefType.texture_page_gadget, "ios", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096")]
 		[Inspectable("option_ios_texture_page", "Inspector_Tooltip_option_ios_texture_page", 442, IsLocalised=false)]
 		public string option_ios_texture_page
 		{

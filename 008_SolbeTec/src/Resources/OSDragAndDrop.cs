@@ -395,7 +395,7 @@ namespace SolbeTec.Resources
 					}
 					catch (Exception e)
 					{
-						Log.WriteLine(eLog.ERROR, $"HandleDroppedFiles: {e.Message}");
+						Log.WriteLine(eLog.Critical, $"HandleDroppedFiles: {e.Message}");
 						TooLongPath = true;
 					}
 					if (TooLongPath)
@@ -555,7 +555,7 @@ namespace SolbeTec.Resources
 			});
 			_copyAction.OnError.DoOnce((description, userdata) =>
 			{
-				Log.WriteLine(eLog.ERROR, "Failed to copy audio file {0} to {1} ", _filename, resourcePath);
+				Log.WriteLine(eLog.Critical, "Failed to copy audio file {0} to {1} ", _filename, resourcePath);
 				if (bOpenResource)
 				{
 					ResourcesHelper.OpenResourceEditor(newSoundResource);

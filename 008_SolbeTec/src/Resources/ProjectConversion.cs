@@ -2823,7 +2823,7 @@ namespace SolbeTec.Resources
                                 lastBlockLine = docEntry.RI.start.m_line;
                                 break;
                             }
-                        case GMLLexer.EDocTypes.Action:
+                        case GMLLexer.EDocTypes.DnDAction:
                         case GMLLexer.EDocTypes.IncludedFile:
                         case GMLLexer.EDocTypes.MomentTimeline:
                         case GMLLexer.EDocTypes.Path:

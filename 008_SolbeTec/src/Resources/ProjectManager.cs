@@ -80,7 +80,7 @@ namespace SolbeTec.Resources
                     if (opts != null)
                         project.AddResourceToStorage(opts, true);
                     else
-                        Core.Utils.Log.WriteLine(Core.Utils.eLog.MSG_ERROR, "Failed to load options file '{0}'.", optionsRelPath);
+                        Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Failed to load options file '{0}'.", optionsRelPath);
                 }
 
                 //AddOptionsToProject inserts new options from the IDE - in the current context this only
@@ -598,7 +598,7 @@ namespace SolbeTec.Resources
 
             if (!FileIO.CheckFileExists(_packageProjectFilepath))
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.MSG_ERROR_POPUP, "Error: source project not found: {0}", _packageProjectFilepath);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Error: source project not found: {0}", _packageProjectFilepath);
                 _onComplete?.Invoke(null);
                 return;
             }
@@ -679,7 +679,7 @@ namespace SolbeTec.Resources
                 new FileOpErrorCallback(
                     (FileError _res, string _message, object _userData) =>
                     {
-                        Core.Utils.Log.WriteLine(Core.Utils.eLog.MSG_ERROR_POPUP, "Error: directory copy failed:{0}", _message);
+                        Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Error: directory copy failed:{0}", _message);
                         _onComplete?.Invoke(null);
                     }
                 )

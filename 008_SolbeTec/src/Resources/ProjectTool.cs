@@ -95,7 +95,7 @@ public static class ProjectTool
 			if (exitcode != 0 && exitcode != -2)
 			{
 				OfferProjectToolUpgrade();
-				Log.WriteLine(eLog.error, "ProjectTool Failed: {0}", _args);
+				Log.WriteLine(eLog.Critical, "ProjectTool Failed: {0}", _args);
 			}
 			_onCompletion(exitcode == 0);
 		}, _forceOutput);
@@ -118,7 +118,7 @@ public static class ProjectTool
 		if (string.IsNullOrEmpty(projectTool))
 		{
 			MessageDialog.ShowWarning("ProjectTool_Missing_Title", "ProjectTool_Missing");
-			Log.WriteLine(eLog.error, "Project tool not found.");
+			Log.WriteLine(eLog.Critical, "Project tool not found.");
 			_onCompletion(false, -1, ImmutableArray<string>.Empty);
 			return;
 		}
@@ -155,7 +155,7 @@ public static class ProjectTool
 
 			if (global::Core.CoreOS.System.Platform.OSType != OSType.MacOS)
 			{
-				prog = new CmdProcess("", "", eOutputStream.kNoOutput, true);
+				prog = new CmdProcess("", "", eOutputStream.None, true);
 			}
 			else
 			{
@@ -167,9 +167,9 @@ public static class ProjectTool
 						"1"
 					}
 				};
-				prog = new CmdProcess("", "", eOutputStream.kNoOutput, true, environmentVariables);
+				prog = new CmdProcess("", "", eOutputStream.None, true, environmentVariables);
 			}
-			prog.OutputStream = outputProjectTool ? eOutputStream.kCondOutput : eOutputStream.kNoOutput;
+			prog.OutputStream = outputProjectTool ? eOutputStream.Output : eOutputStream.None;
 			prog.Process = projectTool;
 
 			prog.Args = script + "SCRIPT PATH=\"" + projectToolScript + "\"";

@@ -14,10 +14,10 @@ public class ProjectToolPrefs
 	public const string ProjectToolOutputPref = Prefix + "ProjectToolOutput";
 
 
-	[Prefs(LocationOverrideName, "Path to Project Tool", "ProjectTool_PathToProjectTool", ePrefType.file)]
+	[Prefs(LocationOverrideName, "Path to Project Tool", "ProjectTool_PathToProjectTool", ePrefType.text_filename)]
 	public string Override { get; set; } = "";
 
-	[Prefs(ProjectToolOutputPref, "Project Tool Output","ProjectToolOutputPref", ePrefType.Bool)]
+	[Prefs(ProjectToolOutputPref, "Project Tool Output","ProjectToolOutputPref", ePrefType.boolean)]
 	public bool ProjectToolOutput { get; set; } = true;
 	
 	/// <summary>

@@ -80,17 +80,17 @@ namespace SolbeTec.Resources
         [Prefs("cloud.Room Editor.AddDefaultLayers", i:7, "Add default layers when creating a new room?", "adddefaultlayers_description")]
         public bool Room_AddDefaultLayers { get; set; }
 
-        [Prefs("cloud.Room Editor.DefaultBackgroundColour", "The colour for the default background layer added to new rooms", "defaultbackgroundroomcolour_description", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.DefaultBackgroundColour", "The colour for the default background layer added to new rooms", "defaultbackgroundroomcolour_description", ePrefType.colour)]
         [CSS("background_colour", "The colour for the default background layer added to new rooms", eCSSMode.Style)]
         public Colour Room_DefaultBackgroundColour { get; set; }
 
-        [Prefs(RoomDefaultWidthPref, 5, "The default width of a new room", "roomdefaultwidth", ePrefType.Int, 1)]
+        [Prefs(RoomDefaultWidthPref, 5, "The default width of a new room", "roomdefaultwidth", ePrefType.text_int, 1)]
         public int Room_DefaultWidth { get; set; }
 
-        [Prefs(RoomDefaultHeightPref, 6, "The default height of a new room", "roomdefaultheight", ePrefType.Int, 1)]
+        [Prefs(RoomDefaultHeightPref, 6, "The default height of a new room", "roomdefaultheight", ePrefType.text_int, 1)]
         public int Room_DefaultHeight { get; set; }
 
-        [Prefs("cloud.Room Editor.DefaultLayerDepthStep", 4, "The default increment in depth between room layers", "roomdefaultstep", ePrefType.Int, 0, 99999)]
+        [Prefs("cloud.Room Editor.DefaultLayerDepthStep", 4, "The default increment in depth between room layers", "roomdefaultstep", ePrefType.text_int, 0, 99999)]
         public int Room_DefaultLayerDepthStep { get; set; }
 
         [Prefs(LayerAutoDepthConfirmation, "Automatic choice for updating layer depths automatically", "room_autodepthchoice", ePrefType.Enum, false, false)]
@@ -112,39 +112,39 @@ namespace SolbeTec.Resources
         [Prefs("cloud.Sprite Editor.DefaultAnimMode", 100, "The default animation mode for the sprite", "spriteanimmode", ePrefType.Enum, false, false)]
         public eAnimSpeedType Sprite_DefaultSpriteAnimMode { get; set; }
 
-        [Prefs("cloud.Sprite Editor.DefaultAnimSpeed", 200, "The default animation speed for the sprite", "spriteanimspeed", ePrefType.Int, 0)]
+        [Prefs("cloud.Sprite Editor.DefaultAnimSpeed", 200, "The default animation speed for the sprite", "spriteanimspeed", ePrefType.text_int, 0)]
         public int Sprite_DefaultSpriteAnimSpeed { get; set; }
 
-        [Prefs("cloud.Sprite Editor.DefaultAnimAssetSpeed", 300, "The default animation speed for the sprite in an asset layer", "spriteanimassetspeed", ePrefType.Float, -99, 99)]
+        [Prefs("cloud.Sprite Editor.DefaultAnimAssetSpeed", 300, "The default animation speed for the sprite in an asset layer", "spriteanimassetspeed", ePrefType.text_float, -99, 99)]
         public float Sprite_DefaultSpriteAssetLayerAnimSpeed { get; set; }
 
 
-        [Prefs("cloud.Sprite Editor.NewSpriteWidth", 400, "The default width for new sprites", "NewSpriteWidth", ePrefType.Int, 1, 4096)]
+        [Prefs("cloud.Sprite Editor.NewSpriteWidth", 400, "The default width for new sprites", "NewSpriteWidth", ePrefType.text_int, 1, 4096)]
         public int Sprite_DefaultWidth { get; set; }
 
-        [Prefs("cloud.Sprite Editor.NewSpriteHeight", 500, "The default height for new sprites", "NewSpriteHeight", ePrefType.Int, 1, 4096)]
+        [Prefs("cloud.Sprite Editor.NewSpriteHeight", 500, "The default height for new sprites", "NewSpriteHeight", ePrefType.text_int, 1, 4096)]
         public int Sprite_DefaultHeight { get; set; }
 
-        [Prefs("cloud.Sprite Editor.NewSpriteSWFQuality", 600, "The default SWF quality for new sprites (1 low - 100 high)", "NewSpriteSWFQuality", ePrefType.Slider, true, 1, 100)]
+        [Prefs("cloud.Sprite Editor.NewSpriteSWFQuality", 600, "The default SWF quality for new sprites (1 low - 100 high)", "NewSpriteSWFQuality", ePrefType.slider, true, 1, 100)]
         public float Sprite_DefaultSWFQuality { get; set; }
 
         /// <summary>
         /// The key is written out here and also held in NinesliceGuideColourLeftPref, so both must
         /// change together to keep naming one preference.
         /// </summary>
-        [Prefs("cloud.Sprite Editor.Nineslice.LeftGuideColour", 0, "nineslice default guide colour", "NineslicePref_LeftGuideColour", ePrefType.Colour)]
+        [Prefs("cloud.Sprite Editor.Nineslice.LeftGuideColour", 0, "nineslice default guide colour", "NineslicePref_LeftGuideColour", ePrefType.colour)]
         public Colour NinesliceLeftGuideColour { get; set; }
 
-        [Prefs("cloud.Sprite Editor.Nineslice.RightGuideColour", 10, "nineslice default guide colour", "NineslicePref_RightGuideColour", ePrefType.Colour)]
+        [Prefs("cloud.Sprite Editor.Nineslice.RightGuideColour", 10, "nineslice default guide colour", "NineslicePref_RightGuideColour", ePrefType.colour)]
         public Colour NinesliceRightGuideColour { get; set; }
 
-        [Prefs("cloud.Sprite Editor.Nineslice.TopGuideColour", 20, "nineslice default guide colour", "NineslicePref_TopGuideColour", ePrefType.Colour)]
+        [Prefs("cloud.Sprite Editor.Nineslice.TopGuideColour", 20, "nineslice default guide colour", "NineslicePref_TopGuideColour", ePrefType.colour)]
         public Colour NinesliceTopGuideColour { get; set; }
 
-        [Prefs("cloud.Sprite Editor.Nineslice.BottomGuideColour", 30, "nineslice default guide colour", "NineslicePref_BottomGuideColour", ePrefType.Colour)]
+        [Prefs("cloud.Sprite Editor.Nineslice.BottomGuideColour", 30, "nineslice default guide colour", "NineslicePref_BottomGuideColour", ePrefType.colour)]
         public Colour NinesliceBottomGuideColour { get; set; }
 
-        [Prefs("cloud.Sprite Editor.Nineslice.HighlightColour", 40, "nineslice default highlight colour", "NineslicePref_HighlightColour", ePrefType.Colour)]
+        [Prefs("cloud.Sprite Editor.Nineslice.HighlightColour", 40, "nineslice default highlight colour", "NineslicePref_HighlightColour", ePrefType.colour)]
         public Colour NinesliceHighlightColour { get; set; }
 
         [Prefs("cloud.Sprite Editor.Nineslice.HighlightStyle", 50, "nineslice default highlight style", "NineslicePref_HighlightStyle", ePrefType.Enum)]
@@ -160,10 +160,10 @@ namespace SolbeTec.Resources
         [Prefs(SequenceSelectTogetherPref, i:20, description:"Select keys and keyframes together", how:"SequenceEditor_Pref_SelectTogether")]
         public bool SelectKeysTogether { get; set; }
 
-        [Prefs("cloud.Sequences.Default Backdrop Width", 30, "Backdrop width on newly created sequences", "SequenceEditor_Pref_BackdropWidth", ePrefType.Int)]
+        [Prefs("cloud.Sequences.Default Backdrop Width", 30, "Backdrop width on newly created sequences", "SequenceEditor_Pref_BackdropWidth", ePrefType.text_int)]
         public int DefaultBackdropWidth { get; set; }
 
-        [Prefs("cloud.Sequences.Default Backdrop Height", 40, "Backdrop height on newly created sequences", "SequenceEditor_Pref_BackdropHeight", ePrefType.Int)]
+        [Prefs("cloud.Sequences.Default Backdrop Height", 40, "Backdrop height on newly created sequences", "SequenceEditor_Pref_BackdropHeight", ePrefType.text_int)]
         public int DefaultBackdropHeight { get; set; }
 
         #endregion
@@ -180,16 +180,16 @@ namespace SolbeTec.Resources
 
         #region Object Editor
 
-        [Prefs(GhostEventAlpha, 10, "Inherited Events Alpha", "ObjectEditor_InheritedEventAlpha", ePrefType.Float, 0.1, 1d)]
+        [Prefs(GhostEventAlpha, 10, "Inherited Events Alpha", "ObjectEditor_InheritedEventAlpha", ePrefType.text_float, 0.1, 1d)]
         public float InheritedEventAlpha { get; set; }
 
         [Prefs(EventShowDefaultCommentPref, description: "Show default help comment in new events?", how: "ObjectEditor_ShowDefaultHelpPref")]
         public bool Event_ShowDefaultComment { get; set; }
 
-        [Prefs(DefaultEventComment, "Default Event Comment", "ObjectEditor_DefaultEventComment", ePrefType.EventComment)]
+        [Prefs(DefaultEventComment, "Default Event Comment", "ObjectEditor_DefaultEventComment", ePrefType.text_multiline)]
         public string Event_DefaultComment { get; set; }
 
-        [Prefs(EventLabelFormatPref, "format of object editor event labels", "ObjectEditor_EventFormatPref", ePrefType.MultilineText)]
+        [Prefs(EventLabelFormatPref, "format of object editor event labels", "ObjectEditor_EventFormatPref", ePrefType.text_multiline)]
         public string EventLabelFormat { get; set; }
 
         #endregion
@@ -199,18 +199,18 @@ namespace SolbeTec.Resources
         [Prefs(Script_ShowDefaultCommentPref, description:"Show default help comment in new scripts?", how:"ScriptEditor_ShowDefaultCommentPref")]
         public bool Script_ShowDefaultComment { get; set; }
 
-        [Prefs(Script_DefaultCommentPref, "Default Event Comment", "ScriptEditor_DefaultScriptCommentLabel", ePrefType.ScriptComment)]
+        [Prefs(Script_DefaultCommentPref, "Default Event Comment", "ScriptEditor_DefaultScriptCommentLabel", ePrefType.text_multiline)]
         public string Script_DefaultComment { get; set; }
 
         #endregion
 
         #region Project Defaults
 
-        [Prefs(ProjectDefaultDrawColour, "the default project draw colour in the runner", "defaultprojectdrawcolour_description", ePrefType.Colour)]
+        [Prefs(ProjectDefaultDrawColour, "the default project draw colour in the runner", "defaultprojectdrawcolour_description", ePrefType.colour)]
         [CSS("default_draw_colour", "the default project draw colour in the runner", eCSSMode.Style)]
         public Colour Project_DefaultDrawColour { get; set; }
 
-        [Prefs(ProjectDefaultWindowColour, "the default project window colour in the runner", "defaultprojectwindowcolour_description", ePrefType.Colour)]
+        [Prefs(ProjectDefaultWindowColour, "the default project window colour in the runner", "defaultprojectwindowcolour_description", ePrefType.colour)]
         [CSS("default_window_colour", "the default project window colour in the runner", eCSSMode.Style)]
         public Colour Project_DefaultWindowColour { get; set; }
 

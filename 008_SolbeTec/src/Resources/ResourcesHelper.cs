@@ -1121,7 +1121,7 @@ namespace SolbeTec.Resources
                     _userdata) => { ImportFromYY(new List<string> {(string) _filename}); },
                 (_result, _message, _userData) =>
                 {
-                    Log.WriteLine(eLog.WARNING,
+                    Log.WriteLine(eLog.Default,
                         "OpenBrowserToImportFromYY: ShowDialog Error: " + _message);
                 } );
         }
@@ -1203,7 +1203,7 @@ namespace SolbeTec.Resources
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine(eLog.WARNING,
+                            Log.WriteLine(eLog.Default,
                                 "Parse error loading " + file + " - " + e.Message);
                             oldVersion = true;
                         }

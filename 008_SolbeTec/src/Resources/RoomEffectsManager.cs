@@ -38,9 +38,6 @@ namespace SolbeTec.Resources
             SingleLayer,
             EffectLayer,
 
-            // The spellings the layer effect inspector uses (same values).
-            PARTICLE = EffectLayer,
-            LAYER = SingleLayer
         }
         
         public class EffectDef
@@ -260,7 +257,6 @@ namespace SolbeTec.Resources
             [IgnoreDataMember] public bool samplerRepeat { get; set; } = false;
             [IgnoreDataMember] public bool samplerFilter { get; set; } = false;
 
-
             /// <summary>
             /// "default" takes precedence over "defaults" when both are present.
             /// </summary>
@@ -392,7 +388,7 @@ namespace SolbeTec.Resources
                             ShaderManager.Load(effectDef.name, shaderPath);
                         else
                         {
-                            Log.WriteLine(eLog.error, "missing shader for effect {0}", shaderPath);
+                            Log.WriteLine(eLog.Critical, "missing shader for effect {0}", shaderPath);
                         }
                     }
 
@@ -436,7 +432,7 @@ namespace SolbeTec.Resources
             {
                 // Any parse or load failure is logged with the file name and gives null, so one
                 // bad definition doesn't stop project loading.
-                Log.WriteLine(eLog.error, "Error parsing effect definition {0}: {1}", _defFilename, e.Message);
+                Log.WriteLine(eLog.Critical, "Error parsing effect definition {0}: {1}", _defFilename, e.Message);
             }
 
             return null;
@@ -879,7 +875,6 @@ namespace SolbeTec.Resources
                     {
                         panel.AddChildGadget(childGadget);
                     }
-
 
                     if (prmGroup != null)
                     {

@@ -41,7 +41,7 @@ namespace SolbeTec.Resources
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Exception,
+                    Log.WriteLine(eLog.Critical,
                         "SaveCodeFile - " + _filename + ": " + e.Message);
                     // The error dialog is deferred to the next window-manager pre-process pass, so
                     // it is not opened from inside the save call.
@@ -67,7 +67,7 @@ namespace SolbeTec.Resources
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Exception,
+                    Log.WriteLine(eLog.Critical,
                         "SaveDnDFile - " + _filename + ": " + e.Message);
                     // Uses the same localised error text as code files, with the file name and the
                     // exception message as arguments.

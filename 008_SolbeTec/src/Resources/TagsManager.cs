@@ -153,7 +153,7 @@ namespace SolbeTec.Resources
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Exception, "TagsManager:Error loading data:{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "TagsManager:Error loading data:{0}", e.Message);
                 }
             }
         }
@@ -179,11 +179,11 @@ namespace SolbeTec.Resources
             {
                 string json = JsonConvert.SerializeObject(data, Formatting.Indented);
 
-                FileSystem.WriteText(savePath, json, eFileMode.TRUNCATE);
+                FileSystem.WriteText(savePath, json, eFileMode.Truncate);
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Exception, "TagsManager:Error saving data:{0}", e.Message);
+                Log.WriteLine(eLog.Critical, "TagsManager:Error saving data:{0}", e.Message);
             }
         }
 

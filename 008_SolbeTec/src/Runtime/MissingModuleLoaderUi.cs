@@ -73,12 +73,12 @@ namespace SolbeTec.Runtime
 
         public void OnInstallationStarted()
         {
-            StudioConsole.WriteLine(eOutputStream.NORMAL, Language.GetString("runtime_module_installation_started", DisplayedModuleName()));
+            StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("runtime_module_installation_started", DisplayedModuleName()));
         }
 
         public void OnInstalled()
         {
-            StudioConsole.WriteLine(eOutputStream.NORMAL, Language.GetString("runtime_module_installed_successfully", DisplayedModuleName()));
+            StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("runtime_module_installed_successfully", DisplayedModuleName()));
             // Raised only after the success message is written to the console.
             TargetManager.OnTargetInstalled.Throw();
         }
@@ -86,7 +86,7 @@ namespace SolbeTec.Runtime
         public void OnInstallationFailed()
         {
             string selectedModule = DisplayedModuleName();
-            StudioConsole.WriteLine(eOutputStream.NORMAL, Language.GetString("runtime_could_not_install_module", selectedModule));
+            StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("runtime_could_not_install_module", selectedModule));
 
             // Show the error message after everything else, because otherwise it might get closed automatically for some reason.
             WindowManager.OnPostLayout.DoOnce(() =>

@@ -77,7 +77,7 @@ namespace SolbeTec.Runtime
             if (RuntimeEntry.IsModuleInstalledForActiveRuntime(SelectedModule))
                 return true;
 
-            Log.WriteLine(eLog.Normal, "validate failed for {0} it is in _runtime not in json", SelectedModule);
+            Log.WriteLine(eLog.Default, "validate failed for {0} it is in _runtime not in json", SelectedModule);
             InstallNecessaryModule();
 
             return false;

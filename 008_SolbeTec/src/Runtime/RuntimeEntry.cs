@@ -100,7 +100,7 @@ namespace SolbeTec.Runtime
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "Runtime {0}: install failed: {1}", Version, e.Message);
+                Log.WriteLine(eLog.Critical, "Runtime {0}: install failed: {1}", Version, e.Message);
                 return RuntimeInstallStatus.Failed;
             }
         }
@@ -131,7 +131,7 @@ namespace SolbeTec.Runtime
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "Runtime list unreadable: {0}", e.Message);
+                Log.WriteLine(eLog.Critical, "Runtime list unreadable: {0}", e.Message);
             }
             return new List<RuntimeEntry>();
         }
@@ -145,7 +145,7 @@ namespace SolbeTec.Runtime
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "Runtime list not saved: {0}", e.Message);
+                Log.WriteLine(eLog.Critical, "Runtime list not saved: {0}", e.Message);
             }
         }
 

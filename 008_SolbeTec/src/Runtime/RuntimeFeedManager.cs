@@ -37,7 +37,7 @@ namespace SolbeTec.Runtime
         public static Dictionary<string, List<RuntimeEntry>> RuntimeFeeds;
         
         public const string DeleteOldRuntimesPreference = "machine.Runtime Feeds.deleteoldruntimes";
-        [Prefs(DeleteOldRuntimesPreference, "Automatically delete old runtimes", "runtime_delete_old", ePrefType.kBool)]
+        [Prefs(DeleteOldRuntimesPreference, "Automatically delete old runtimes", "runtime_delete_old", ePrefType.boolean)]
         public static bool DeleteOldRuntimes { get; set; }
 
         /// <summary>
@@ -65,13 +65,13 @@ namespace SolbeTec.Runtime
                 {
                     PreferencesManager.Add("machine.Runtime Feeds.Management", "", ePrefZone.Dynamic).Attributes =
                         new Core.Utils.Preferences.Prefs("machine.Runtime Feeds.Management", "manager", "",
-                            ePrefType.kManagerNonSerial);
+                            ePrefType.runtime_feed_manager);
                 }
                 else if (existingManagerPref?.Count == 1)
                 {
                     PreferencesManager.AddPrefsAttributeToPreference(existingManagerPref.First().Key, 
                         new Core.Utils.Preferences.Prefs("machine.Runtime Feeds.Management", "manager", "",
-                            ePrefType.kManagerNonSerial));
+                            ePrefType.runtime_feed_manager));
                 }
                 
                 UpdatePreferences();
@@ -206,7 +206,7 @@ namespace SolbeTec.Runtime
                 });
 
                 PreferencesManager.Add("machine.Runtime Feeds.Beta.feed", "", ePrefZone.Dynamic).Attributes =
-                    new Core.Utils.Preferences.Prefs("machine.Runtime Feeds.Beta.feed", "feed", "", ePrefType.kString, new object[] { "Beta" });
+                    new Core.Utils.Preferences.Prefs("machine.Runtime Feeds.Beta.feed", "feed", "", ePrefType.text_string, new object[] { "Beta" });
                 
                 // The opt-in is recorded as a file; turning the channel off just deletes that
                 // file.
@@ -231,7 +231,7 @@ namespace SolbeTec.Runtime
             foreach (var feed in RuntimeFeedURLs)
             {
                 PreferencesManager.Add("machine.Runtime Feeds."+ feed.Key +".feed","", ePrefZone.Dynamic).Attributes =
-                    new Core.Utils.Preferences.Prefs("machine.Runtime Feeds."+ feed.Key +".feed", "feed", "", ePrefType.kString, new object[] { feed.Key });
+                    new Core.Utils.Preferences.Prefs("machine.Runtime Feeds."+ feed.Key +".feed", "feed", "", ePrefType.text_string, new object[] { feed.Key });
             }
             // Recover the preference set
             object deleteOldRuntimes = Core.Utils.Preferences.PreferencesManager.Get<object>(DeleteOldRuntimesPreference);

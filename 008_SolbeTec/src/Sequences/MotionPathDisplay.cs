@@ -1020,15 +1020,15 @@ public class MotionPathDisplay
   public void OverlayRender(TimeSpan _deltatime, rect _contentArea)
   {
     FontTTF font = FontManager.GetFont(IDE.DefaultFont, 7, IDE.DefaultFontStyle,
-        eRenderMode.Standard, IDE.DefaultFontStyleName, 0, true);
+        eRenderMode.Normal, IDE.DefaultFontStyleName, 0, true);
 
     float cx = m_panArea.Layout.ClipOffsetX;
     float cy = m_panArea.Layout.ClipOffsetY;
     float cscale = m_panArea.Layout.ClipScale;
 
-    TextRenderer.DrawText($"cx={cx} cy={cy} cscale={cscale}", 10, 10, font, eFontAlign.Left, eFontAlign.Top);
-    TextRenderer.DrawText($"mouse({m_mousePos.x},{m_mousePos.y})", 10, 25, font, eFontAlign.Left, eFontAlign.Top);
-    TextRenderer.DrawText($"Insert ix:{m_insertPointIndex} time:{m_insertTime}", 10, 40, font, eFontAlign.Left, eFontAlign.Top);
+    TextRenderer.DrawText($"cx={cx} cy={cy} cscale={cscale}", 10, 10, font, eFontAlign.Left, eFontAlign.Left);
+    TextRenderer.DrawText($"mouse({m_mousePos.x},{m_mousePos.y})", 10, 25, font, eFontAlign.Left, eFontAlign.Left);
+    TextRenderer.DrawText($"Insert ix:{m_insertPointIndex} time:{m_insertTime}", 10, 40, font, eFontAlign.Left, eFontAlign.Left);
   }
 
   private void ComputeRenderPath(bool _bForce = false)
@@ -1306,7 +1306,7 @@ public class MotionPathDisplay
 
       if (m_bThickLine)
       {
-        PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLES, vallen * 6, "PolyLine").SetTexture1(m_texLine);
+        PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, vallen * 6, "PolyLine").SetTexture1(m_texLine);
         rect uvrect = new rect(0, 0, m_texLine.width, m_texLine.height);
 
         Vector2[] points = new Vector2[vallen];
@@ -1319,7 +1319,7 @@ public class MotionPathDisplay
       else
       {
         PrimitiveBuilder<VertexFormatXYC> builder = new PrimitiveBuilder<VertexFormatXYC>(
-          ePrimType.LINE_STRIP, vallen + 1, "AnimCurveEditor::MotionPathDisplay");
+          ePrimType.LineStrip, vallen + 1, "AnimCurveEditor::MotionPathDisplay");
 
         Colour linecol = LineColour;
 
@@ -1336,7 +1336,7 @@ public class MotionPathDisplay
     }
     else
     {
-      PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLES,
+      PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList,
         m_dashedPoints.Count * 3, "DashedLine").SetTexture1(m_texLine);
       rect uvrect = new rect(0, 0, m_texLine.width, m_texLine.height);
 
@@ -1350,8 +1350,8 @@ public class MotionPathDisplay
     bool bSelected = m_selectedPts.Any();
     int reftangPt = (bSelected) ? m_lastSelectedPt : -1;
 
-    PrimitiveBuilder<VertexFormatXYC> b2 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINES, ptCount * 2, "AnimCurveEditor::MotionPathDisplay");
-    PrimitiveBuilder<VertexFormatXYC> b1 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLES, ptCount * 6, "AnimCurveEditor::MotionPathDisplay2");
+    PrimitiveBuilder<VertexFormatXYC> b2 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, ptCount * 2, "AnimCurveEditor::MotionPathDisplay");
+    PrimitiveBuilder<VertexFormatXYC> b1 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, ptCount * 6, "AnimCurveEditor::MotionPathDisplay2");
 
     float size = PointSize.value / cscale;
     float thk = 1 / cscale;

@@ -186,7 +186,7 @@ namespace SolbeTec.Sound
                 // out. Input-only devices therefore never appear.
                 if (dev.ChannelCount != 0)
                 {
-                    Log.WriteLine(eLog.IdeInfo, "Found output sound device '" + dev.DeviceID + "', " + dev.FriendlyName);
+                    Log.WriteLine(eLog.Default, "Found output sound device '" + dev.DeviceID + "', " + dev.FriendlyName);
                     _audioDevices.Add(dev);
                 }
             }
@@ -213,7 +213,7 @@ namespace SolbeTec.Sound
 
             if (dev != null)
             {
-                Log.WriteLine(eLog.IdeInfo, "Setting audio device output to use device '" + dev.DeviceID + "', " + _name);
+                Log.WriteLine(eLog.Default, "Setting audio device output to use device '" + dev.DeviceID + "', " + _name);
                 _SetCurrentDevice( dev);
             }
         }
@@ -222,7 +222,7 @@ namespace SolbeTec.Sound
         {
             if (_device != null)
             {
-                Log.WriteLine(eLog.IdeInfo, "MacOS: Attempting to set audio device output to '" + _device.DeviceID + "', " + _device.FriendlyName);
+                Log.WriteLine(eLog.Default, "MacOS: Attempting to set audio device output to '" + _device.DeviceID + "', " + _device.FriendlyName);
                 uint devid = _device.DeviceID;
                 CoreAudioHelper.AudioObjectPropertyAddress addrstruct = new CoreAudioHelper.AudioObjectPropertyAddress() 
                     { mSelector = CoreAudioHelper.fourcc("dOut"), mScope = CoreAudioHelper.fourcc("glob"), mElement = 0 };
@@ -236,7 +236,7 @@ namespace SolbeTec.Sound
                 Marshal.FreeHGlobal(pv);
                 // The device is read back only so the log shows the ID actually in effect.
                 uint test = _GetCurrentDevice();
-                Log.WriteLine(eLog.IdeInfo, "...audio device output set to '" + test + "'");
+                Log.WriteLine(eLog.Default, "...audio device output set to '" + test + "'");
             }
         }
 
@@ -251,7 +251,7 @@ namespace SolbeTec.Sound
             // The property is an array of 4-byte IDs, so for example 24 bytes means 6 devices.
             // Input-only devices are included in this count.
             int propCount = (int)(propertySize / 4);
-            Log.WriteLine(eLog.IdeInfo, "MacOS: Found '" + propCount + "' input/output sound devices");
+            Log.WriteLine(eLog.Default, "MacOS: Found '" + propCount + "' input/output sound devices");
             return propCount;
         }
         private List<uint> _GetDeviceIDs(int _nprop)

@@ -1081,7 +1081,7 @@ namespace SolbeTec.TextEditor
                 }
                 else
                 {
-                    Log.WriteLine(eLog.Warning, "Not repeating a GML parse request for '{0}'", filename);
+                    Log.WriteLine(eLog.Default, "Not repeating a GML parse request for '{0}'", filename);
                 }                
             }
         }
@@ -1155,53 +1155,53 @@ namespace SolbeTec.TextEditor
             {
                 if (m_functionList != null && string.IsNullOrEmpty(idContext))
                 {
-                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionList, t => t.Name, func => new(eSymbolType.Function_Internal, func.Name, func.Args, null));
+                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionList, t => t.Name, func => new(eSymbolType.eFunction, func.Name, func.Args, null));
                 }
 
                 if (m_USSpelling && m_functionAmericanList != null && string.IsNullOrEmpty(idContext))
                 {
-                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionAmericanList, t => t.Name, func => new(eSymbolType.Function_Internal, func.Name, func.Args, null));
+                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionAmericanList, t => t.Name, func => new(eSymbolType.eFunction, func.Name, func.Args, null));
                 }
 
                 if (!m_USSpelling && m_functionUKList != null && string.IsNullOrEmpty(idContext))
                 {
-                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionUKList, t => t.Name, func => new(eSymbolType.Function_Internal, func.Name, func.Args, null));
+                    CheckListAndAddToCandidateList(_candidate, cclist, m_functionUKList, t => t.Name, func => new(eSymbolType.eFunction, func.Name, func.Args, null));
                 }
             }, () =>
             {
                 if (string.IsNullOrEmpty(idContext))
                 {
-                    AddMatchingSymbols(cclist, eSymbolType.Symbol_Keyword, m_keywordList, _candidate);
-                    AddMatchingSymbols(cclist, eSymbolType.Constant_Internal, m_constantList, _candidate);
-                    AddMatchingSymbols(cclist, eSymbolType.Variable_Global, m_varList, _candidate);
-                    AddMatchingSymbols(cclist, eSymbolType.Variable_Global, m_varInstanceList, _candidate);
+                    AddMatchingSymbols(cclist, eSymbolType.eKeyword, m_keywordList, _candidate);
+                    AddMatchingSymbols(cclist, eSymbolType.eConstant, m_constantList, _candidate);
+                    AddMatchingSymbols(cclist, eSymbolType.eBuiltInVariable, m_varList, _candidate);
+                    AddMatchingSymbols(cclist, eSymbolType.eBuiltInVariable, m_varInstanceList, _candidate);
                     if (m_USSpelling)
                     {
-                        AddMatchingSymbols(cclist, eSymbolType.Constant_Internal, m_constantAmericanList, _candidate);
-                        AddMatchingSymbols(cclist, eSymbolType.Variable_Global, m_varAmericanList, _candidate);
+                        AddMatchingSymbols(cclist, eSymbolType.eConstant, m_constantAmericanList, _candidate);
+                        AddMatchingSymbols(cclist, eSymbolType.eBuiltInVariable, m_varAmericanList, _candidate);
                     }
                     else
                     {
-                        AddMatchingSymbols(cclist, eSymbolType.Constant_Internal, m_constantUKList, _candidate);
-                        AddMatchingSymbols(cclist, eSymbolType.Variable_Global, m_varUKList, _candidate);
+                        AddMatchingSymbols(cclist, eSymbolType.eConstant, m_constantUKList, _candidate);
+                        AddMatchingSymbols(cclist, eSymbolType.eBuiltInVariable, m_varUKList, _candidate);
                     }
 
                     if (_bShowObsoletes)
                     {
-                        AddMatchingSymbols(cclist, eSymbolType.Function_Old, m_obsoleteList, _candidate);
+                        AddMatchingSymbols(cclist, eSymbolType.eObsolete, m_obsoleteList, _candidate);
                         if (m_USSpelling)
                         {
-                            AddMatchingSymbols(cclist, eSymbolType.Function_Old, m_obsoleteAmericanList, _candidate);
+                            AddMatchingSymbols(cclist, eSymbolType.eObsolete, m_obsoleteAmericanList, _candidate);
                         }
                         else
                         {
-                            AddMatchingSymbols(cclist, eSymbolType.Function_Old, m_obsoleteUKList, _candidate);
+                            AddMatchingSymbols(cclist, eSymbolType.eObsolete, m_obsoleteUKList, _candidate);
                         }
                     }
                 }
                 else if (!bGlobalContext)
                 {
-                    AddMatchingSymbols(cclist, eSymbolType.Variable_Global, m_varInstanceList, _candidate);
+                    AddMatchingSymbols(cclist, eSymbolType.eBuiltInVariable, m_varInstanceList, _candidate);
                     string field = Language.GetString("code_completion_builtin_struct");
                     foreach (var item in m_structs)
                     {
@@ -1213,7 +1213,7 @@ namespace SolbeTec.TextEditor
                                 {
                                     lock (cclist)
                                     {
-                                        cclist.Add(new(eSymbolType.Variable_External, inner_item.Key, "", string.Format(field, item.Key)));
+                                        cclist.Add(new(eSymbolType.eStructMember, inner_item.Key, "", string.Format(field, item.Key)));
                                     }
                                 }
                             }
@@ -1227,7 +1227,7 @@ namespace SolbeTec.TextEditor
                                 {
                                     lock (cclist)
                                     {
-                                        cclist.Add(new(eSymbolType.Variable_External, inner_item.Key, "", string.Format(field, item.Key)));
+                                        cclist.Add(new(eSymbolType.eStructMember, inner_item.Key, "", string.Format(field, item.Key)));
                                     }
                                 }
                             }
@@ -1240,7 +1240,7 @@ namespace SolbeTec.TextEditor
                 {
                     if (obj.properties != null)
                     {
-                        CheckListAndAddToCandidateList(_candidate, cclist, obj.properties, t => t.varName, prop => new(eSymbolType.Variable_Instance, prop.varName));
+                        CheckListAndAddToCandidateList(_candidate, cclist, obj.properties, t => t.varName, prop => new(eSymbolType.eVariable, prop.varName));
                     }
                 }
             }, () =>
@@ -1257,10 +1257,10 @@ namespace SolbeTec.TextEditor
                             {
                                 string val = func.name;
                                 string args = func.adapter<GMExtensionFunctionAdapter>().GetArgsString();
-                                return new(eSymbolType.Function_Internal, val, args);
+                                return new(eSymbolType.eFunction, val, args);
                             });
 
-                            CheckListAndAddToCandidateList(_candidate, cclist, file.constants, t => t.name, macro => new(eSymbolType.Constant_Internal, macro.name));
+                            CheckListAndAddToCandidateList(_candidate, cclist, file.constants, t => t.name, macro => new(eSymbolType.eConstant, macro.name));
                         }
                     }
                 }
@@ -1314,8 +1314,8 @@ namespace SolbeTec.TextEditor
         {
             if (string.IsNullOrEmpty(_idContext) | _bGlobalContext)
             {
-                CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_globals, eSymbolType.Variable_Script, true);
-                CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_globalVars, eSymbolType.Variable_Script);
+                CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_globals, eSymbolType.eGlobal, true);
+                CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_globalVars, eSymbolType.eGlobal);
             }
 
             if (string.IsNullOrEmpty(_idContext))
@@ -1326,7 +1326,7 @@ namespace SolbeTec.TextEditor
                     {
                         if (!CheckCCList(_cclist, en.Key))
                         {
-                            AddToCCList(_cclist, new(eSymbolType.Enum_Script, en.Key));
+                            AddToCCList(_cclist, new(eSymbolType.eEnum, en.Key));
                         }
                     }
 
@@ -1341,7 +1341,7 @@ namespace SolbeTec.TextEditor
                             if (!_enumFields.Contains(val))
                             {
                                 _enumFields.Add(val);
-                                AddToCCList(_cclist, new(eSymbolType.Constant_Script, en2.Key, val));
+                                AddToCCList(_cclist, new(eSymbolType.eEnumEntry, en2.Key, val));
                             }
                         }
                     }
@@ -1349,7 +1349,7 @@ namespace SolbeTec.TextEditor
 
                 foreach (var macro in _info.m_macros)
                 {
-                    CheckDictionaryAndAddToCandidateList(_candidate, _cclist, macro.Value, eSymbolType.Definition_Script);
+                    CheckDictionaryAndAddToCandidateList(_candidate, _cclist, macro.Value, eSymbolType.eMacro);
                 }
             }
             else
@@ -1362,7 +1362,7 @@ namespace SolbeTec.TextEditor
                         if (!_enumFields.Contains(val))
                         {
                             _enumFields.Add(val);
-                            AddToCCList(_cclist, new(eSymbolType.Constant_Script, item.Key, val));
+                            AddToCCList(_cclist, new(eSymbolType.eEnumEntry, item.Key, val));
                         }
                     }
                 }
@@ -1377,8 +1377,8 @@ namespace SolbeTec.TextEditor
 
         private static void LocalReferencesFromGMLInfo(string _candidate, List<CodeCompItem> _cclist, GMLInfo _info)
         {
-            CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_locals, eSymbolType.Variable_Local);
-            CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_statics, eSymbolType.Variable_Static);
+            CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_locals, eSymbolType.eLocal);
+            CheckDictionaryAndAddToCandidateList(_candidate, _cclist, _info.m_statics, eSymbolType.eStatic);
 
             foreach (GMLInfo subChild in _info.m_subFuncs)
             {
@@ -1398,7 +1398,7 @@ namespace SolbeTec.TextEditor
                 {
                     if (!_cclistRefs.ContainsKey(subChild.m_name) && ValidReference(subChild.m_name))
                     {
-                        _cclistRefs[subChild.m_name] = new(eSymbolType.Function_Internal, subChild.m_name);
+                        _cclistRefs[subChild.m_name] = new(eSymbolType.eFunction, subChild.m_name);
                     }
                 }
             }
@@ -1421,7 +1421,7 @@ namespace SolbeTec.TextEditor
                     {
                         if (!_cclistRefs.ContainsKey(item.Key) && ValidReference(item.Key))
                         {
-                            _cclistRefs[item.Key] = new(eSymbolType.Variable_Instance, item.Key);
+                            _cclistRefs[item.Key] = new(eSymbolType.eVariable, item.Key);
                         }
                     }
                 }
@@ -2035,44 +2035,44 @@ namespace SolbeTec.TextEditor
                 // extensions, builtin variables, then script-local symbols.
                 if (m_keywords.Find(_name))
                 {
-                    return eSymbolType.Symbol_Keyword;
+                    return eSymbolType.eKeyword;
                 }
 
                 if (m_constants.Find(_name))
                 {
-                    return eSymbolType.Constant_Internal;
+                    return eSymbolType.eConstant;
                 }
 
                 if (m_constantsAmerican.Find(_name))
                 {
-                    return eSymbolType.Constant_Internal;
+                    return eSymbolType.eConstant;
                 }
 
                 if (m_constantsUK.Find(_name))
                 {
-                    return eSymbolType.Constant_Internal;
+                    return eSymbolType.eConstant;
                 }
 
                 if (m_functions.Find(_name, out _))
                 {
-                    return eSymbolType.Function_Internal;
+                    return eSymbolType.eFunction;
                 }
 
                 if (m_functionsAmerican.Find(_name, out _))
                 {
-                    return eSymbolType.Function_Internal;
+                    return eSymbolType.eFunction;
                 }
 
                 if (m_functionsUK.Find(_name, out _))
                 {
-                    return eSymbolType.Function_Internal;
+                    return eSymbolType.eFunction;
                 }
 
                 foreach (FunctionSet fnSet in m_functionsUser.Values)
                 {
                     if (fnSet.Find(_name, out _))
                     {
-                        return eSymbolType.Function_Internal;
+                        return eSymbolType.eFunction;
                     }
                 }
 
@@ -2087,7 +2087,7 @@ namespace SolbeTec.TextEditor
                         {
                             if (file.functions[funcs].name == _name)
                             {
-                                return eSymbolType.Function_Internal;
+                                return eSymbolType.eFunction;
                             }
                         }
 
@@ -2095,7 +2095,7 @@ namespace SolbeTec.TextEditor
                         {
                             if (file.constants[consts].name == _name)
                             {
-                                return eSymbolType.Definition_Script;
+                                return eSymbolType.eMacro;
                             }
                         }
                     }
@@ -2103,24 +2103,24 @@ namespace SolbeTec.TextEditor
 
                 if (m_variables.Find(_name) || m_variableInstance.Find(_name))
                 {
-                    return eSymbolType.Variable_Global;
+                    return eSymbolType.eBuiltInVariable;
                 }
 
                 if (m_variablesAmerican.Find(_name))
                 {
-                    return eSymbolType.Variable_Global;
+                    return eSymbolType.eBuiltInVariable;
                 }
 
                 if (m_variablesUK.Find(_name))
                 {
-                    return eSymbolType.Variable_Global;
+                    return eSymbolType.eBuiltInVariable;
                 }
 
                 if (m_parsedScripts.ContainsKey(dndpath))
                 {
                     var info = m_parsedScripts[dndpath].Info;
                     var symType = SymbolTypeFromGMLInfo(_name, _lineNum, info);
-                    if (symType != eSymbolType.Max)
+                    if (symType != eSymbolType.eMaxTypes)
                     {
                         return symType;
                     }
@@ -2135,7 +2135,7 @@ namespace SolbeTec.TextEditor
                 var item = pso[i];
                 GMLInfo gmlInfo = item.Info;
                 eSymbolType symType = SymbolTypeCheckEnumsFromGMLInfo(_name, _context, contextNoDot, gmlInfo);
-                if (symType != eSymbolType.Max)
+                if (symType != eSymbolType.eMaxTypes)
                 {
                     return symType;
                 }
@@ -2152,29 +2152,29 @@ namespace SolbeTec.TextEditor
             {
                 if (m_variableInstance.Find(_name))
                 {
-                    return eSymbolType.Variable_Global;
+                    return eSymbolType.eBuiltInVariable;
                 }
 
                 if (_context == "global.")
                 {
-                    return eSymbolType.Variable_Script;
+                    return eSymbolType.eGlobal;
                 }
 
                 foreach (StructDef structDef in m_structs.Values)
                 {
                     if (structDef.Members.Find(_name))
                     {
-                        return eSymbolType.Variable_External;
+                        return eSymbolType.eStructMember;
                     }
 
                     if (structDef.MembersAmerican.Find(_name))
                     {
-                        return eSymbolType.Variable_External;
+                        return eSymbolType.eStructMember;
                     }
 
                     if (structDef.MembersBritish.Find(_name))
                     {
-                        return eSymbolType.Variable_External;
+                        return eSymbolType.eStructMember;
                     }
                 }
             }
@@ -2183,26 +2183,26 @@ namespace SolbeTec.TextEditor
             {
                 if (m_obsoletes.Find(_name) || m_obsoletesUK.Find(_name) || m_obsoletesAmerican.Find(_name))
                 {
-                    return eSymbolType.Function_Old;
+                    return eSymbolType.eObsolete;
                 }
             }
 
             if (string.IsNullOrEmpty(_context) && m_hiddenFunctions.Find(_name))
             {
-                return eSymbolType.Function_Internal;
+                return eSymbolType.eFunction;
             }
 
             if (!found)
             {
-                return eSymbolType.Nothing;
+                return eSymbolType.eNone;
             }
 
-            return eSymbolType.Variable_Instance;
+            return eSymbolType.eVariable;
         }
 
         private static eSymbolType SymbolTypeCheckEnumsFromGMLInfo(string _name, string _context, string contextNoDot, GMLInfo gli)
         {
-            eSymbolType ret = eSymbolType.Max;
+            eSymbolType ret = eSymbolType.eMaxTypes;
             var macroDict = (Dictionary<string, GMLMacro>)null;
             GMLEnum val;
 
@@ -2210,32 +2210,32 @@ namespace SolbeTec.TextEditor
             // different contexts.
             if (gli.m_macros.TryGetValue(_context, out macroDict) && macroDict.ContainsKey(_name))
             {
-                ret = eSymbolType.Definition_Script;
+                ret = eSymbolType.eMacro;
             }
             else if (string.IsNullOrEmpty(_context) && gli.m_globalVars.ContainsKey(_name))
             {
-                ret = eSymbolType.Variable_Script;
+                ret = eSymbolType.eGlobal;
             }
             else if (string.IsNullOrEmpty(_context) && gli.m_enums.ContainsKey(_name))
             {
-                ret = eSymbolType.Enum_Script;
+                ret = eSymbolType.eEnum;
             }
             else if (_context == "global." && gli.m_globals.ContainsKey(_name))
             {
-                ret = eSymbolType.Variable_Script;
+                ret = eSymbolType.eGlobal;
             }
             else if (gli.m_enums.TryGetValue(contextNoDot, out val) && val.m_entries.ContainsKey(_name))
             {
-                ret = eSymbolType.Constant_Script;
+                ret = eSymbolType.eEnumEntry;
             }
 
-            if (ret == eSymbolType.Max)
+            if (ret == eSymbolType.eMaxTypes)
             {
                 // recurse
                 foreach (GMLInfo subChild in gli.m_subFuncs)
                 {
                     ret = SymbolTypeCheckEnumsFromGMLInfo(_name, _context, contextNoDot, subChild);
-                    if (ret != eSymbolType.Max)
+                    if (ret != eSymbolType.eMaxTypes)
                     {
                         break;
                     }
@@ -2256,7 +2256,7 @@ namespace SolbeTec.TextEditor
             {
                 if (_name == _info.m_name)
                 {
-                    return eSymbolType.Function_Internal;
+                    return eSymbolType.eFunction;
                 }
             }
 
@@ -2284,20 +2284,20 @@ namespace SolbeTec.TextEditor
                     // need to check for local symbol definition reference / params too.  
                     if (_info.m_locals.ContainsKey(_name))
                     {
-                        return eSymbolType.Variable_Local;
+                        return eSymbolType.eLocal;
                     }
 
                     for (int i = 0; i < _info.m_args.Count; ++i)
                     {
                         if (_info.m_args[i].m_name == _name)
                         {
-                            return eSymbolType.Variable_Local;
+                            return eSymbolType.eLocal;
                         }
                     }
 
                     if (_info.m_statics.ContainsKey(_name))
                     {
-                        return eSymbolType.Variable_Static;
+                        return eSymbolType.eStatic;
                     }
                 }
             }
@@ -2310,7 +2310,7 @@ namespace SolbeTec.TextEditor
                 if (line >= rng.start.m_line && line <= rng.end.m_line)
                 {
                     eSymbolType testRef = SymbolTypeFromGMLInfo(_name, _lineNum, subFunc);
-                    if (testRef != eSymbolType.Max)
+                    if (testRef != eSymbolType.eMaxTypes)
                     {
                         return testRef;
                     }
@@ -2319,7 +2319,7 @@ namespace SolbeTec.TextEditor
 
             if (_name == _info.m_name)
             {
-                return eSymbolType.Function_Internal;
+                return eSymbolType.eFunction;
             }
 
             foreach (var item in _info.m_enums.Values)
@@ -2335,14 +2335,14 @@ namespace SolbeTec.TextEditor
                         {
                             if (item.m_entries.ContainsKey(_name))
                             {
-                                return eSymbolType.Constant_Script;
+                                return eSymbolType.eEnumEntry;
                             }
                         }
                     }
                 }
             }
 
-            return eSymbolType.Max;
+            return eSymbolType.eMaxTypes;
         }
 
         public override object GetResourceForSymbol(eSymbolType _type, string _word, string _context, out string _script, out int _line, out int _column)
@@ -2353,7 +2353,7 @@ namespace SolbeTec.TextEditor
             _script = "";
             switch (_type)
             {
-                case eSymbolType.Definition_Script:
+                case eSymbolType.eMacro:
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {
                         ParsedScript parsed = item.Value;
@@ -2366,7 +2366,7 @@ namespace SolbeTec.TextEditor
                     }
 
                     break;
-                case eSymbolType.Enum_Script:
+                case eSymbolType.eEnum:
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {
                         ParsedScript parsed = item.Value;
@@ -2379,7 +2379,7 @@ namespace SolbeTec.TextEditor
                     }
 
                     break;
-                case eSymbolType.Constant_Script:
+                case eSymbolType.eEnumEntry:
                     string contextNoDot = _context.Replace(".", "");
                     foreach (KeyValuePair<string, ParsedScript> item in m_parsedScripts)
                     {

@@ -16,7 +16,7 @@ namespace SolbeTec.TextEditor
         {
             // Parse exceptions are logged as errors rather than rethrown to the caller.
             var gmlParser = new GMLParserLibrary.GMLParser(NewIServicesToGMLASTCreator(),
-                (ex) => {Log.WriteLine(eLog.Error, "Parse Exception - {0}", ex);});
+                (ex) => {Log.WriteLine(eLog.Critical, "Parse Exception - {0}", ex);});
             return gmlParser;
         }
 

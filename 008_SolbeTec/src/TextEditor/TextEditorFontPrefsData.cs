@@ -47,53 +47,53 @@ namespace SolbeTec.TextEditor
         public TextEditorFontPrefsData (FendaRen.Preferences.ICodeEditorColours _config)
         {
             // Make the styles
-            m_textStyles = new StyleInfo[(int)eColourType.NUM_TYPES];
+            m_textStyles = new StyleInfo[(int)eColourType.NumTypes];
 
             // First line - the default foreground font style
-            SetStyle (eColourType.NORMAL, _def: _config.NormalText, _default: _config.DefaultText);
+            SetStyle (eColourType.PlainText, _def: _config.NormalText, _default: _config.DefaultText);
 
-            SetStyle(eColourType.WHITESPACEFG, _def: _config.WhiteSpaceText, _default: _config.DefaultText);
+            SetStyle(eColourType.WhiteSpace, _def: _config.WhiteSpaceText, _default: _config.DefaultText);
             // Line numbers inherit the default size scaled to three quarters only when their own
             // size is unset, e.g. a default size of 10 gives Ceiling(7.5) = 8.
-            SetStyle (eColourType.LINENO,               _def: _config.LineNumberText,           _default: _config.DefaultText, _defaultScale: 0.75f);
-            SetStyle (eColourType.LINENOFG,             _def: _config.ReadOnlyLineNumberText,   _default: _config.DefaultText, _defaultScale: 0.75f);
-            SetStyle (eColourType.LINENOBACK,           _def: _config.BookmarkLineNumberText,   _default: _config.DefaultText);
+            SetStyle (eColourType.LineNumbers,               _def: _config.LineNumberText,           _default: _config.DefaultText, _defaultScale: 0.75f);
+            SetStyle (eColourType.ReadOnlyLineNumbers,             _def: _config.ReadOnlyLineNumberText,   _default: _config.DefaultText, _defaultScale: 0.75f);
+            SetStyle (eColourType.BookmarkLineNumbers,           _def: _config.BookmarkLineNumberText,   _default: _config.DefaultText);
 
             // Language components
-            SetStyle(eColourType.KEYWORDS,              _def: _config.Keywords,                 _default: _config.DefaultText);
-            SetStyle(eColourType.VALUES,                _def: _config.Values,                   _default: _config.DefaultText);
-            SetStyle(eColourType.STRINGS,               _def: _config.Strings,                  _default: _config.DefaultText);
-            SetStyle(eColourType.COMMENTS,              _def: _config.Comments,                 _default: _config.DefaultText);
-            SetStyle(eColourType.CONSTANTS,             _def: _config.Constants,                _default: _config.DefaultText);
-            SetStyle(eColourType.BUILTIN_VARIABLES,     _def: _config.BuiltinVariables,         _default: _config.DefaultText);
-            SetStyle(eColourType.OBJECT_VARIABLES,      _def: _config.ObjectVariables,          _default: _config.DefaultText);
-            SetStyle(eColourType.FUNCTIONS,             _def: _config.Functions,                _default: _config.DefaultText);
-            SetStyle(eColourType.SCRIPTNAMES,           _def: _config.ScriptNames,              _default: _config.DefaultText);
-            SetStyle(eColourType.RESOURCENAMES,         _def: _config.ResourceNames,            _default: _config.DefaultText);
-            SetStyle(eColourType.ENUMS,                 _def: _config.Enums,                    _default: _config.DefaultText);
-            SetStyle(eColourType.ENUM_ENTRIES,          _def: _config.EnumEntries,              _default: _config.DefaultText);
-            SetStyle(eColourType.MACROS,                _def: _config.Macros,                   _default: _config.DefaultText);
-            SetStyle(eColourType.LOCAL_VARIABLES,       _def: _config.LocalVariables,           _default: _config.DefaultText);
-            SetStyle(eColourType.VARIABLES_DECLARED,    _def: _config.GlobalVariables,          _default: _config.DefaultText);
-            SetStyle(eColourType.STATIC_VARIABLES,      _def: _config.StaticVariables,          _default: _config.DefaultText);
-            SetStyle(eColourType.RESERVED,              _def: _config.ObsoleteSymbols,          _default: _config.DefaultText);
-            SetStyle(eColourType.STRUCT_MEMBER,         _def: _config.StructMember,             _default: _config.DefaultText);
+            SetStyle(eColourType.Keyword,              _def: _config.Keywords,                 _default: _config.DefaultText);
+            SetStyle(eColourType.Number,                _def: _config.Values,                   _default: _config.DefaultText);
+            SetStyle(eColourType.String,               _def: _config.Strings,                  _default: _config.DefaultText);
+            SetStyle(eColourType.Comment,              _def: _config.Comments,                 _default: _config.DefaultText);
+            SetStyle(eColourType.Constant,             _def: _config.Constants,                _default: _config.DefaultText);
+            SetStyle(eColourType.BuiltInVariable,     _def: _config.BuiltinVariables,         _default: _config.DefaultText);
+            SetStyle(eColourType.Variable,      _def: _config.ObjectVariables,          _default: _config.DefaultText);
+            SetStyle(eColourType.Function,             _def: _config.Functions,                _default: _config.DefaultText);
+            SetStyle(eColourType.Script,           _def: _config.ScriptNames,              _default: _config.DefaultText);
+            SetStyle(eColourType.Resource,         _def: _config.ResourceNames,            _default: _config.DefaultText);
+            SetStyle(eColourType.Enum,                 _def: _config.Enums,                    _default: _config.DefaultText);
+            SetStyle(eColourType.EnumEntry,          _def: _config.EnumEntries,              _default: _config.DefaultText);
+            SetStyle(eColourType.Macro,                _def: _config.Macros,                   _default: _config.DefaultText);
+            SetStyle(eColourType.LocalVariable,       _def: _config.LocalVariables,           _default: _config.DefaultText);
+            SetStyle(eColourType.GlobalVariable,    _def: _config.GlobalVariables,          _default: _config.DefaultText);
+            SetStyle(eColourType.StaticVariable,      _def: _config.StaticVariables,          _default: _config.DefaultText);
+            SetStyle(eColourType.ObsoleteSymbol,              _def: _config.ObsoleteSymbols,          _default: _config.DefaultText);
+            SetStyle(eColourType.StructMember,         _def: _config.StructMember,             _default: _config.DefaultText);
 
             // Anything not set that the compiler might flag - assign the broad colour section
-            SetStyle(eColourType.INVALID_IN_LANGUAGE, _def: _config.Comments, _default: _config.DefaultText);
-            SetStyle(eColourType.INVALID_STRING, _def: _config.Strings, _default: _config.DefaultText);
-            SetStyle(eColourType.UNTERMINATED_STRING, _def: _config.Strings, _default: _config.DefaultText);
-            SetStyle(eColourType.UNKNOWN_SYMBOL, _def: _config.Strings, _default: _config.DefaultText);
+            SetStyle(eColourType.GlobalComment, _def: _config.Comments, _default: _config.DefaultText);
+            SetStyle(eColourType.DoubleQuotedString, _def: _config.Strings, _default: _config.DefaultText);
+            SetStyle(eColourType.SingleQuotedString, _def: _config.Strings, _default: _config.DefaultText);
+            SetStyle(eColourType.TemplateQuotedString, _def: _config.Strings, _default: _config.DefaultText);
 
             // Extra stylings
-            SetStyle(eColourType.BRACES, _def: _config.Braces, _default: _config.DefaultText);
+            SetStyle(eColourType.Braces, _def: _config.Braces, _default: _config.DefaultText);
             // Folded regions take the Keywords font but their own colour, so the colour is
             // overwritten after SetStyle builds the style.
-            SetStyle(eColourType.FOLDED_REGION, _def: _config.Keywords, _default: _config.DefaultText);
-            m_textStyles[(int)eColourType.FOLDED_REGION].colour = _config.FoldedRegion;
+            SetStyle(eColourType.FoldedRegion, _def: _config.Keywords, _default: _config.DefaultText);
+            m_textStyles[(int)eColourType.FoldedRegion].colour = _config.FoldedRegion;
             // Same pattern as above: NormalText font, FoldedRegionTag colour.
-            SetStyle(eColourType.FOLDED_REGION_TAG, _def: _config.NormalText, _default: _config.DefaultText);
-            m_textStyles[(int)eColourType.FOLDED_REGION_TAG].colour = _config.FoldedRegionTag;
+            SetStyle(eColourType.FoldedRegionTag, _def: _config.NormalText, _default: _config.DefaultText);
+            m_textStyles[(int)eColourType.FoldedRegionTag].colour = _config.FoldedRegionTag;
 
             // Cache the g_lineHeightForDPI for the initial DPI
             CacheLineHeightForDPI(DesktopManager.CurrentDpiX);
@@ -179,23 +179,23 @@ namespace SolbeTec.TextEditor
             {
                 useClearType = (_default.aa == 0);
             }
-            if (style == FendaRen.Preferences.eFontStyle.UseDefaultStyle)
+            if (style == FendaRen.Preferences.eFontStyle.use_default)
             {
                 style = _default.style;
             }
 
 
             // Convert the style flags as they're separate bits
-            if ((style & FendaRen.Preferences.eFontStyle.Italic) != 0)
+            if ((style & FendaRen.Preferences.eFontStyle.italic) != 0)
             {
-                styleFlags |= eFontStyleFlags.FontStyleItalic;
+                styleFlags |= eFontStyleFlags.Italic;
             }
-            if ((style & FendaRen.Preferences.eFontStyle.Bold) != 0)
+            if ((style & FendaRen.Preferences.eFontStyle.bold) != 0)
             {
-                styleFlags |= eFontStyleFlags.FontStyleBold;
+                styleFlags |= eFontStyleFlags.Bold;
             }
 
-            FontTTF ttfFont = FontManager.GetFont(font, size, styleFlags, useClearType ? eRenderMode.eRenderMode_ClearType : eRenderMode.eRenderMode_Smooth);
+            FontTTF ttfFont = FontManager.GetFont(font, size, styleFlags, useClearType ? eRenderMode.Lcd : eRenderMode.Normal);
             m_textStyles[(int)_ctype] = new StyleInfo(col, ttfFont);
         }
 
@@ -208,7 +208,7 @@ namespace SolbeTec.TextEditor
             StyleInfo info = m_textStyles[(int)_colType];
             if (info == null)
             {
-                info = m_textStyles[(int)eColourType.NORMAL];
+                info = m_textStyles[(int)eColourType.PlainText];
             }
 
             _colour = info.colour;
@@ -236,7 +236,7 @@ namespace SolbeTec.TextEditor
             get
             {
                 // Space width comes from NORMAL at the current DPI.
-                return GetFont(eColourType.NORMAL).SpaceWidth;
+                return GetFont(eColourType.PlainText).SpaceWidth;
             }
         }
 

@@ -38,9 +38,9 @@ namespace SolbeTec.TextEditor
             // count as claimed by the editor when pressed with no Ctrl/Alt/GUI modifier.
             foreach (var key in System.Enum.GetValues<global::Core.CoreOS.Input.Key>()) // key codes are SDL's, far apart: walk the named ones
             {
-                if (key >= global::Core.CoreOS.Input.Key.KP_0 || key == global::Core.CoreOS.Input.Key.RETURN || key == global::Core.CoreOS.Input.Key.SPACE ||
-                    key == global::Core.CoreOS.Input.Key.TAB || key == global::Core.CoreOS.Input.Key.BACKSPACE || key == global::Core.CoreOS.Input.Key.DELETE ||
-                    key == global::Core.CoreOS.Input.Key.RETURN_NUM)
+                if (key >= global::Core.CoreOS.Input.Key.NumPad0 || key == global::Core.CoreOS.Input.Key.Enter || key == global::Core.CoreOS.Input.Key.Space ||
+                    key == global::Core.CoreOS.Input.Key.Tab || key == global::Core.CoreOS.Input.Key.BackSpace || key == global::Core.CoreOS.Input.Key.Delete ||
+                    key == global::Core.CoreOS.Input.Key.NumPadEnter)
                 {
                     m_keyMap.Add(key);
                 }
@@ -149,7 +149,7 @@ namespace SolbeTec.TextEditor
             m_inputState.KeyEvents.Add(keyEvent);
 
             // Ignore assigned keys (including modifiers) but map RETURN & SPACE & TAB to prevent the GUI loosing focus
-            if ((_modifiers & (global::Core.CoreOS.Input.KeyModifiers.MOD_CTRL | global::Core.CoreOS.Input.KeyModifiers.MOD_ALT | global::Core.CoreOS.Input.KeyModifiers.MOD_GUI)) == 0 && m_keyMap.Contains(_key))
+            if ((_modifiers & (global::Core.CoreOS.Input.KeyModifiers.Control | global::Core.CoreOS.Input.KeyModifiers.Alt | global::Core.CoreOS.Input.KeyModifiers.Meta)) == 0 && m_keyMap.Contains(_key))
             {
                 return true;
             }
@@ -195,7 +195,7 @@ namespace SolbeTec.TextEditor
         protected void InputHelper_MouseLeftDoubleClick(float _mouseX, float _mouseY, eMouseButtons _buttons)
         {
             // A double click is always reported as a left click, plus any numbered buttons.
-            eMouseButtons buttons = eMouseButtons.BTN_LEFT_CLICK | (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
+            eMouseButtons buttons = eMouseButtons.Left | (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
             AddMouseEvent(MouseEvent.eType.DoubleClick, buttons, _mouseX, _mouseY);
         }
 

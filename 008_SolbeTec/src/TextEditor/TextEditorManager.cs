@@ -233,7 +233,7 @@ namespace SolbeTec.TextEditor
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "TextEditorManager::FindStyleAttributes Exception:" + e.Message + "\n" + e.StackTrace);
+                Log.WriteLine(eLog.Critical, "TextEditorManager::FindStyleAttributes Exception:" + e.Message + "\n" + e.StackTrace);
             }
 
             m_jsDef = new JSDef(gmlDef, jsKeywords);
@@ -376,14 +376,14 @@ namespace SolbeTec.TextEditor
         public eCommand GetKeymapCommand(KeyPressEvent keyPressEvent)
         {
             if (keyPressEvent == null)
-                return eCommand.NONE;
+                return eCommand.None;
 
             // A modifier pressed while another key is already held does not start a new command,
             // so releasing or adding Shift partway through a chord never triggers a mapped
             // command.
             if (KeyboardManager.IsModifierKey(keyPressEvent.KeyCode) && KeyboardManager.IsAnyNonModifierKeyDown())
             {
-                return eCommand.NONE;
+                return eCommand.None;
             }
 
             // Modifiers are normalised so the combo can be compared against stored hotkeys
@@ -402,10 +402,10 @@ namespace SolbeTec.TextEditor
 
             if (Shortcuts.TryExecute(out _))
             {
-                return eCommand.SHORTCUTS;
+                return eCommand.ExecutedCommand;
             }
 
-            return eCommand.NONE;
+            return eCommand.None;
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace SolbeTec.TextEditor
                 if (FileSystem.FileExists(fnames, null, null).wait() == FileError.OK) {
                     FileSystem.ReadText(fnames, (a, b) => { m_gmlDef.AppendFNames((string)a); }, (a, b, c) => { }).wait();
                 } else {
-                    Log.WriteLine(eLog.ALL, "Fnames could not load", "");
+                    Log.WriteLine(eLog.Verbose, "Fnames could not load", "");
                 }
             }
 
@@ -454,7 +454,7 @@ namespace SolbeTec.TextEditor
 
                 if (!String.IsNullOrEmpty(text))
                 {
-                    Log.WriteLine(eLog.ERROR, "Adding fnames: {0}", platFNames);
+                    Log.WriteLine(eLog.Critical, "Adding fnames: {0}", platFNames);
                     m_gmlDef.AppendFNames(text);
                 }
 
@@ -473,7 +473,7 @@ namespace SolbeTec.TextEditor
                 if (String.IsNullOrEmpty(text))
                     continue;
 
-                Log.WriteLine(eLog.ERROR, "Adding snames: {0}", platFNames);
+                Log.WriteLine(eLog.Critical, "Adding snames: {0}", platFNames);
                 // The PSSL definition reuses the HLSL keyword list saved during Initialise, which
                 // is why Initialise has to run before this method.
                 m_psslDef = new ShaderDef(text, m_hlslKeywords);
@@ -665,7 +665,7 @@ namespace SolbeTec.TextEditor
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine(eLog.ERROR, "LoadFoldRegionStatesXML: {0}", e.Message);
+                            Log.WriteLine(eLog.Critical, "LoadFoldRegionStatesXML: {0}", e.Message);
                         }
                     }
 
@@ -964,7 +964,7 @@ namespace SolbeTec.TextEditor
                         }
                         catch (System.Exception e)
                         {
-                            Log.WriteLine(eLog.ERROR, "SaveCodeFile:{0} exception:{1}", _filename, e.Message);
+                            Log.WriteLine(eLog.Critical, "SaveCodeFile:{0} exception:{1}", _filename, e.Message);
                         }
                     }
                 }
@@ -1225,7 +1225,7 @@ namespace SolbeTec.TextEditor
                 return false;
             }
 
-            if (m_singleton.GetKeymapCommand(_keyEvent) != eCommand.NONE)
+            if (m_singleton.GetKeymapCommand(_keyEvent) != eCommand.None)
             {
                 return true;
             }
@@ -1321,7 +1321,7 @@ namespace SolbeTec.TextEditor
                 MenuEntry me = null;
                 if (String.IsNullOrEmpty(_item.HotKeyName))
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error creating hotkey {_item.HotKeyName} for menu item{_item.Description} - hotkey could not be found");
+                    Log.WriteLine(eLog.Critical, $"Error creating hotkey {_item.HotKeyName} for menu item{_item.Description} - hotkey could not be found");
                 }
 
                 if (_item.Localised)
@@ -1445,7 +1445,7 @@ namespace SolbeTec.TextEditor
                 int colonIndex = snippet.IndexOf(':');
                 if (colonIndex == -1)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error parsing user snippet '{snippet}' - no ':' found");
+                    Log.WriteLine(eLog.Critical, $"Error parsing user snippet '{snippet}' - no ':' found");
                 }
                 else
                 {
@@ -1521,7 +1521,7 @@ namespace SolbeTec.TextEditor
                 // member name parse. Any other binding is logged and the hotkey is left unbound.
                 if (!Enum.TryParse(bindingStr, out Key k))
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error creating hotkey from snippet {snippet}- " +
+                    Log.WriteLine(eLog.Critical, $"Error creating hotkey from snippet {snippet}- " +
                                                   $"could not parse a {nameof(Key)} from {bindingStr}");
                     return null;
                 }
@@ -1531,7 +1531,7 @@ namespace SolbeTec.TextEditor
             int colonIndex = snippet.IndexOf(':');
             if (colonIndex == -1)
             {
-                Log.WriteLine(eLog.ERROR, "Error creating hotkey from snippet '" + snippet + "' - no ':' found");
+                Log.WriteLine(eLog.Critical, "Error creating hotkey from snippet '" + snippet + "' - no ':' found");
                 return null;
             }
 

@@ -14,7 +14,7 @@ public static class TextRenderer
 	/// Draws every visible line and returns the widest line end in pixels, truncated to a whole
 	/// number. Null data draws nothing and returns 0.
 	/// </summary>
-	private static float DrawTextInternal(FendaRen.RenderData _data, point _renderOffset, float _tabWidth, ITextStyleConfig _styles, bool _renderTextCursor, bool _obscureText = false, char _obscureChar = '.', eFontAlign _vAlign = eFontAlign.Top)
+	private static float DrawTextInternal(FendaRen.RenderData _data, point _renderOffset, float _tabWidth, ITextStyleConfig _styles, bool _renderTextCursor, bool _obscureText = false, char _obscureChar = '.', eFontAlign _vAlign = eFontAlign.Left)
 	{
 		float lastX = 0;
 		if (_data != null)
@@ -22,8 +22,8 @@ public static class TextRenderer
 			List<FendaRen.RenderData.TextLine> lines = _data.TextLines;
 			bool renderWS = _data.ShowWhitespace;
 
-			Colour whitespaceCol = _styles.GetColour(FendaRen.Config.eColourType.Text);
-			FontTTFforDPI defaultFont = _styles.GetFont(FendaRen.Config.eColourType.Text);
+			Colour whitespaceCol = _styles.GetColour(FendaRen.Config.eColourType.PlainText);
+			FontTTFforDPI defaultFont = _styles.GetFont(FendaRen.Config.eColourType.PlainText);
 			float lineHeight = _styles.LineHeight;
 
 			Colour col;
@@ -155,7 +155,7 @@ public static class TextRenderer
 					// In masked mode the cursor x is measured across the obscured line's prefix up
 					// to the cursor column. CursorRenderLine has to index obscuredLines, and
 					// CursorColumn has to be within that line.
-					cursorX = (int)_data.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.Text).GetWidth(obscuredLines[_data.CursorRenderLine].Substring(0, _data.CursorColumn), 0);
+					cursorX = (int)_data.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.PlainText).GetWidth(obscuredLines[_data.CursorRenderLine].Substring(0, _data.CursorColumn), 0);
 				}
 
 				if (_data.OverwriteCursor && _data.CursorWidth > 0)
@@ -163,18 +163,18 @@ public static class TextRenderer
 					// An overwrite cursor is a 1px underline on the bottom row of the cursor line,
 					// for example the row 2 bottom at y = offset + 3*lineHeight - 1.
 					float cursorY = _renderOffset.y + (_data.CursorRenderLine + 1) * lineHeight - 1;
-					DrawRect(new rect(cursorX + _renderOffset.x, cursorY, _data.CursorWidth, 1f), _styles.GetColour(FendaRen.Config.eColourType.Cursor));
+					DrawRect(new rect(cursorX + _renderOffset.x, cursorY, _data.CursorWidth, 1f), _styles.GetColour(FendaRen.Config.eColourType.PlainText));
 				}
 				else
 				{
-					DrawRect(new rect(cursorX + _renderOffset.x, (_data.CursorRenderLine) * lineHeight + _renderOffset.y, 1f, lineHeight), _styles.GetColour(FendaRen.Config.eColourType.Cursor));
+					DrawRect(new rect(cursorX + _renderOffset.x, (_data.CursorRenderLine) * lineHeight + _renderOffset.y, 1f, lineHeight), _styles.GetColour(FendaRen.Config.eColourType.PlainText));
 				}
 			}
 
 			if (_data.SymbolMatchEnable != FendaRen.Config.CodeDefinition.ESymbolMatchType.E_MATCH_OFF)
 			{
 				// Handle filling in bracket matching
-				float spaceWidth = _data.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.Text).SpaceWidth;
+				float spaceWidth = _data.Settings.StyleConfig.GetFont(FendaRen.Config.eColourType.PlainText).SpaceWidth;
 				// The success or fail colour is used for both the matched symbol and the symbol at
 				// the cursor.
 				Colour matchColour = (_data.SymbolMatchEnable == FendaRen.Config.CodeDefinition.ESymbolMatchType.E_MATCH_SUCCESS) ? _styles.BracketSuccessColour : _styles.BracketFailColour;
@@ -223,7 +223,7 @@ public static class TextRenderer
 	{
 		return DrawTextInternal(_data, _renderOffset, _tabWidth, _styles, _renderTextCursor, true, _obscureChar);
 	}
-	public static float DrawText(FendaRen.RenderData _data, point _renderOffset, float _tabWidth, ITextStyleConfig _styles, bool _renderTextCursor, eFontAlign _vAlign = eFontAlign.Top)
+	public static float DrawText(FendaRen.RenderData _data, point _renderOffset, float _tabWidth, ITextStyleConfig _styles, bool _renderTextCursor, eFontAlign _vAlign = eFontAlign.Left)
 	{
 		return DrawTextInternal(_data, _renderOffset, _tabWidth, _styles, _renderTextCursor, false, '.', _vAlign);
 	}
@@ -232,7 +232,7 @@ public static class TextRenderer
 	{
 		// Two triangles, six vertices, make the rectangle: top-left, top-right, bottom-right, then
 		// bottom-right, bottom-left, top-left.
-		var vertexBuffer = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.eT, 6, "TextRenderer:RenderRect");
+		var vertexBuffer = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6, "TextRenderer:RenderRect");
 		vertexBuffer.AddXYC(_area.left, _area.top, _colour);
 		vertexBuffer.AddXYC(_area.right, _area.top, _colour);
 		vertexBuffer.AddXYC(_area.right, _area.bottom, _colour);
@@ -289,14 +289,14 @@ public static class TextRenderer
 
 	public static void DrawTab(float _x, float _y, FontTTFforDPI _font, Colour _colour, float _scale)
 	{
-		_font.DrawOrderedText(">", _x, _y, _scale, 1f, eFontAlign.Right, eFontAlign.Top, _colour);
+		_font.DrawOrderedText(">", _x, _y, _scale, 1f, eFontAlign.Right, eFontAlign.Left, _colour);
 	}
 
 	public static void DrawSpace(float _x, float _y, FontTTFforDPI _font, Colour _colour)
 	{
 		string spaceMarker = ".";
 		float gWidth = _font.GetGlyphWidth(spaceMarker[0]);
-		_font.DrawOrderedText(spaceMarker, _x - gWidth, _y, 1, 1f, eFontAlign.Left, eFontAlign.Top, _colour);
+		_font.DrawOrderedText(spaceMarker, _x - gWidth, _y, 1, 1f, eFontAlign.Left, eFontAlign.Left, _colour);
 	}
 
 	public static float DrawOrderedText(string _text, float _x, float _y, FontTTFforDPI _font, eFontAlign _halign, eFontAlign _valign, Colour _colour)

@@ -37,17 +37,17 @@ public class CodeEditorSettings
     /// The four-element array and the FeatureFlag are passed straight to the preferences system;
     /// this option is tied to the "code-editor" feature flag.
     /// </summary>
-    [Prefs($"{PreferenceNamespace}.Enabled", 1, "Enabled", "", ePrefType.Cb,
+    [Prefs($"{PreferenceNamespace}.Enabled", 1, "Enabled", "", ePrefType.boolean,
         [null, null, "CE1HotkeyChordResetConfirm", null],
         FeatureFlag = "code-editor")]
     public bool Enabled { get; set; }
 
     [Prefs($"{PreferenceNamespace}.OpenAssetInInspector", 2, "Open Asset in Inspector when Editor is opened.", "codeeditor_openassetininspector",
-        ePrefType.Bool, [])]
+        ePrefType.boolean, [])]
     public bool OpenAssetInInspector { get; set; }
 
     [Prefs($"{PreferenceNamespace}.DebuggerMakesDocumentsReadOnly", 3, "Lock Documents when Debugger is Active.", "codeeditor_debuggermakesdocumentsreadonly",
-        ePrefType.Bool, [])]
+        ePrefType.boolean, [])]
     public bool DebuggerMakesDocumentsReadOnly { get; set; }
     
     /// <summary>
@@ -63,29 +63,29 @@ public class CodeEditorSettings
     #region Prefs - Options > Editing > Code Editor-EditorView
     
     /// <summary>
-    /// Properties whose names start with a double underscore and use ePrefType.Lb hold no setting.
+    /// Properties whose names start with a double underscore and use ePrefType.Enum hold no setting.
     /// The order numbers 100, 200, 300 and so on open a section, and the options in that section
     /// follow in numeric order.
     /// </summary>
     [Prefs($"{PreferenceNamespace}.Label_EditorView", 100, "Editor View", "TextEditor_Options_Label_EditorView",
-        ePrefType.Lb, [])]
+        ePrefType.Enum, [])]
     public bool __Label_EditorView { get; set; }
     
     [Prefs($"{PreferenceNamespace}.NavigationOrientation", 101, "Navigation Orientation", "codeeditor_navigationorientation", ePrefType.Enum,
         [false, false])]
     public eCodeEditorSnappableWidgetOrientation NavigationOrientation { get; set; } 
     
-    [Prefs($"{PreferenceNamespace}.MultiDocumentMode", 102, "Show all documents in single view", "codeeditor_multidocumentmode", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.MultiDocumentMode", 102, "Show all documents in single view", "codeeditor_multidocumentmode", ePrefType.boolean, [])]
     public bool MultiDocumentMode { get; set; }
     
     /// <summary>
     /// The [0] argument appears to be a lower bound, so negative padding is not meant to be stored.
     /// The constructor defaults are 1 line before the document and 4 after it.
     /// </summary>
-    [Prefs($"{PreferenceNamespace}.PrecedingPadLines", 103, "Padding lines preceding Document", "codeeditor_preceding_pad_lines", ePrefType.Int, [0])]
+    [Prefs($"{PreferenceNamespace}.PrecedingPadLines", 103, "Padding lines preceding Document", "codeeditor_preceding_pad_lines", ePrefType.text_int, [0])]
     public int PrecedingPadLines { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.FollowingPadLines", 104, "Padding lines following Document", "codeeditor_following_pad_lines", ePrefType.Int, [0])]
+    [Prefs($"{PreferenceNamespace}.FollowingPadLines", 104, "Padding lines following Document", "codeeditor_following_pad_lines", ePrefType.text_int, [0])]
     public int FollowingPadLines { get; set; }
     
     #endregion Prefs - Options > Editing > Code Editor-EditorView - EditorView
@@ -93,10 +93,10 @@ public class CodeEditorSettings
     #region Prefs - Options > Editing > Code Editor-Gutter
     
     [Prefs($"{PreferenceNamespace}.Label_Gutter", 200, "Gutter", "TextEditor_Options_Label_Gutter",
-        ePrefType.Lb, [])]
+        ePrefType.Enum, [])]
     public bool __Label_Gutter { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.ShowLineNumbers", 201, "Show line numbers", "codeeditor_showlinenumbers", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.ShowLineNumbers", 201, "Show line numbers", "codeeditor_showlinenumbers", ePrefType.boolean, [])]
     public bool ShowLineNumbers { get; set; }
     
     #endregion Prefs - Options > Editing > Code Editor-Gutter
@@ -104,29 +104,29 @@ public class CodeEditorSettings
     #region Prefs - Options > Editing > Code Editor-Scrollbars
 
     [Prefs($"{PreferenceNamespace}.Label_Scrollbars", 300, "Scrollbars", "TextEditor_Options_Label_Scrollbars",
-        ePrefType.Lb, [])]
+        ePrefType.Enum, [])]
     public bool __Label_Scrollbars { get; set; }
     
     [Prefs($"{PreferenceNamespace}.VerticalScrollBarMode", 301, "Scrollbar Mode", "codeeditor_scrollbar_mode", ePrefType.Enum, [])]
     public eScrollBarMode VerticalScrollBarMode { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.VerticalScrollBarShowPreviewTooltip", 302, "Show preview tooltip in vertical scrollbar", "codeeditor_scrollbar_show_preview", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.VerticalScrollBarShowPreviewTooltip", 302, "Show preview tooltip in vertical scrollbar", "codeeditor_scrollbar_show_preview", ePrefType.boolean, [])]
     public bool VerticalScrollBarShowPreviewTooltip { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.VerticalScrollBarShowDiagnostics", 303, "Show diagnostics in scrollbar", "codeeditor_scrollbar_show_diagnostics", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.VerticalScrollBarShowDiagnostics", 303, "Show diagnostics in scrollbar", "codeeditor_scrollbar_show_diagnostics", ePrefType.boolean, [])]
     public bool VerticalScrollBarShowDiagnostics { get; set; }
     
     /// <summary>
     /// This shares order 303 with VerticalScrollBarShowDiagnostics. Where the two appear relative
     /// to each other depends on how the preferences system breaks the tie.
     /// </summary>
-    [Prefs($"{PreferenceNamespace}.AllowOverscroll", 303, "Allow overscroll", "codeeditor_overscroll", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AllowOverscroll", 303, "Allow overscroll", "codeeditor_overscroll", ePrefType.boolean, [])]
     public bool AllowOverscroll { get; set; }
 
-    [Prefs($"{PreferenceNamespace}.StickyHeaderForDocuments", 305, "Show Sticky Headers for Documents", "codeeditor_stickyheader_documents", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.StickyHeaderForDocuments", 305, "Show Sticky Headers for Documents", "codeeditor_stickyheader_documents", ePrefType.boolean, [])]
     public bool StickyHeaderForDocuments { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.StickyHeaderForStatements", 306, "Show Sticky Headers for Statements", "codeeditor_stickyheader_statements", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.StickyHeaderForStatements", 306, "Show Sticky Headers for Statements", "codeeditor_stickyheader_statements", ePrefType.boolean, [])]
     public bool StickyHeaderForStatements { get; set; }
     
     #endregion Prefs - Options > Editing > Code Editor-Scrollbars
@@ -134,14 +134,14 @@ public class CodeEditorSettings
     #region Prefs - Options > Editing > Code Editor-Editor
 
     [Prefs($"{PreferenceNamespace}.Label_Editor", 400, "Editor", "TextEditor_Options_Label_Editor",
-        ePrefType.Lb, [])]
+        ePrefType.Enum, [])]
     public bool __Label_Editor { get; set; }
     
     private int tabSize;
     /// <summary>
     /// The [1] argument appears to set a minimum tab size of 1.
     /// </summary>
-    [Prefs($"{PreferenceNamespace}.TabSize", 401, "Tab size", "codeeditor_tabsize", ePrefType.Int, [1])]
+    [Prefs($"{PreferenceNamespace}.TabSize", 401, "Tab size", "codeeditor_tabsize", ePrefType.text_int, [1])]
     public int TabSize
     {
         get => tabSize;
@@ -158,25 +158,25 @@ public class CodeEditorSettings
     [Prefs($"{PreferenceNamespace}.TabType", 402, "Tab Type", "codeeditor_tabtype", ePrefType.Enum, [])]
     public eTabType TabType { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.DetectTabType", 403, "Detect Tab Type", "codeeditor_detecttabtype", ePrefType.Bool, []) ]
+    [Prefs($"{PreferenceNamespace}.DetectTabType", 403, "Detect Tab Type", "codeeditor_detecttabtype", ePrefType.boolean, []) ]
     public bool DetectTabType { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.ShowIndentGuide", 404, "Show indent guide", "codeeditor_showindentguide", ePrefType.Bool, []) ]
+    [Prefs($"{PreferenceNamespace}.ShowIndentGuide", 404, "Show indent guide", "codeeditor_showindentguide", ePrefType.boolean, []) ]
     public bool ShowIndentGuide { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.ShowWhitespace", 405, "Show whitespace", "codeeditor_showwhitespace", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.ShowWhitespace", 405, "Show whitespace", "codeeditor_showwhitespace", ePrefType.boolean, [])]
     public bool ShowWhitespace { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.ShowRainbowBrackets", 406, "Show rainbow brackets", "codeeditor_showrainbowbrackets", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.ShowRainbowBrackets", 406, "Show rainbow brackets", "codeeditor_showrainbowbrackets", ePrefType.boolean, [])]
     public bool ShowRainbowBrackets { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.HighlightCursorLine", 407, "Highlight line caret is on", "codeeditor_highlightcursorline", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.HighlightCursorLine", 407, "Highlight line caret is on", "codeeditor_highlightcursorline", ePrefType.boolean, [])]
     public bool HighlightCursorLine { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.HighlightSelectionMatches", 408, "Highlight words which match selection", "codeeditor_highlightselectionmatches", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.HighlightSelectionMatches", 408, "Highlight words which match selection", "codeeditor_highlightselectionmatches", ePrefType.boolean, [])]
     public bool HighlightSelectionMatches { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.HighlightSymbolPairsMatches", 409, "Highlight symbol pairs", "codeeditor_highlightsymbolpairmatches", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.HighlightSymbolPairsMatches", 409, "Highlight symbol pairs", "codeeditor_highlightsymbolpairmatches", ePrefType.boolean, [])]
     public bool HighlightSymbolPairsMatches { get; set; }
     
     #endregion Prefs - Options > Editing > Code Editor-Editor
@@ -184,44 +184,44 @@ public class CodeEditorSettings
     #region Prefs - Options > Editing > Code Editor-Editing
     
     [Prefs($"{PreferenceNamespace}.Label_Editing", 500, "Editing", "TextEditor_Options_Label_Editing",
-        ePrefType.Lb, [])]
+        ePrefType.Enum, [])]
     public bool __Label_Editing { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.AutoFillJsDoc", 501, "Autofill jsdoc header comments", "codeeditor_autofilljsdoc", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AutoFillJsDoc", 501, "Autofill jsdoc header comments", "codeeditor_autofilljsdoc", ePrefType.boolean, [])]
     public bool AutoFillJsDoc { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.AutoExtendMultilineComments", 502, "Auto extend multiline comments on new line", "codeeditor_extendmultilinecomments", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AutoExtendMultilineComments", 502, "Auto extend multiline comments on new line", "codeeditor_extendmultilinecomments", ePrefType.boolean, [])]
     public bool AutoExtendMultilineComments { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.AutoInsertBraces", 503, "Auto insert braces", "codeeditor_autoinsertbraces", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AutoInsertBraces", 503, "Auto insert braces", "codeeditor_autoinsertbraces", ePrefType.boolean, [])]
     public bool AutoInsertBraces { get; set; }
 
-    [Prefs($"{PreferenceNamespace}.AllowOverwriteMode", 504, "Allow Overwrite Mode", "codeeditor_allow_overwritemode", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AllowOverwriteMode", 504, "Allow Overwrite Mode", "codeeditor_allow_overwritemode", ePrefType.boolean, [])]
     public bool AllowOverwriteMode { get; set; }
 
     [Prefs($"{PreferenceNamespace}.IndentMode", 505, "Auto Indent Mode", "codeeditor_indentmode", ePrefType.Enum, [])]
     public eIndentMode IndentMode { get; set; }
 
-    [Prefs($"{PreferenceNamespace}.AllowSelectionDragAndDrop", 507, "Allow selected text to be dragged and dropped", "codeeditor_selectiondraganddrop", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AllowSelectionDragAndDrop", 507, "Allow selected text to be dragged and dropped", "codeeditor_selectiondraganddrop", ePrefType.boolean, [])]
     public bool AllowSelectionDragAndDrop { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.AutoTrimLeadingWhitespaceOnBackspace", 508, "Trim leading whitespace on backspace", "codeeditor_autotrimwhitespaceonbackspace", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AutoTrimLeadingWhitespaceOnBackspace", 508, "Trim leading whitespace on backspace", "codeeditor_autotrimwhitespaceonbackspace", ePrefType.boolean, [])]
     public bool AutoTrimLeadingWhitespaceOnBackspace { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.AutoInsertWhitespaceOnLineJoin", 509, "Insert separating whitespace when joining lines", "codeeditor_autoinsertseparatingwhitespace", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.AutoInsertWhitespaceOnLineJoin", 509, "Insert separating whitespace when joining lines", "codeeditor_autoinsertseparatingwhitespace", ePrefType.boolean, [])]
     public bool AutoInsertWhitespaceOnLineJoin { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.UseStrictSelectionCommenting", 510, "Prefer strict commenting of selected text over commenting selected lines", "codeeditor_usestrictselectioncommenting", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.UseStrictSelectionCommenting", 510, "Prefer strict commenting of selected text over commenting selected lines", "codeeditor_usestrictselectioncommenting", ePrefType.boolean, [])]
     public bool UseStrictSelectionCommenting { get; set; }
     
-    [Prefs($"{PreferenceNamespace}.DisableEagerCodeCompletionInvocation", 511, "Disable Space Bar with Code Completion", "codeeditor_disableeagercodecompletioninvocation", ePrefType.Bool, [])]
+    [Prefs($"{PreferenceNamespace}.DisableEagerCodeCompletionInvocation", 511, "Disable Space Bar with Code Completion", "codeeditor_disableeagercodecompletioninvocation", ePrefType.boolean, [])]
     public bool DisableEagerCodeCompletionInvocation { get; set; }
     
     /// <summary>
     /// Per the label, a negative value means the undo stack has no limit. Order 599 keeps this
     /// option last in the Editing section.
     /// </summary>
-    [Prefs($"{PreferenceNamespace}.UndoStackSize", 599, "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize", ePrefType.Int, [])] 
+    [Prefs($"{PreferenceNamespace}.UndoStackSize", 599, "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize", ePrefType.text_int, [])] 
     public int UndoStackSize { get; set; }
     
     

@@ -36,7 +36,7 @@ namespace SolbeTec.TextEditor2
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.LSP, "EXCEPTION RefreshFoldingRegions - " + e.Message);
+                Log.WriteLine(eLog.Developer, "EXCEPTION RefreshFoldingRegions - " + e.Message);
             }
         }
 
@@ -436,7 +436,7 @@ namespace SolbeTec.TextEditor2
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "Document_OnChange EXCEPTION\n" + e.Message + "\n" + e.StackTrace);
+                Log.WriteLine(eLog.Critical, "Document_OnChange EXCEPTION\n" + e.Message + "\n" + e.StackTrace);
             }
         }
     }

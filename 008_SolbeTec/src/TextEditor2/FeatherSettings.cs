@@ -16,18 +16,18 @@ public sealed class FeatherSettings
     public event OnChangeDelegate OnChange;
 
     #region Prefs
-    [Prefs("cloud.Feather Settings.Enabled", "Enable Feather", "Feather_Enabled", "intellisense", ePrefType.Bool, [])]
+    [Prefs("cloud.Feather Settings.Enabled", "Enable Feather", "Feather_Enabled", "intellisense", ePrefType.boolean, [])]
     public bool Enabled { get; set; } = true;
     
     /// <summary>
     /// The default is 250 ms.
     /// </summary>
-    [Prefs("cloud.Feather Settings.DocumentParseDelayMs", "Document Parse Delay (ms)", "Feather_Delay", "intellisense", ePrefType.Int, [])]
+    [Prefs("cloud.Feather Settings.DocumentParseDelayMs", "Document Parse Delay (ms)", "Feather_Delay", "intellisense", ePrefType.text_int, [])]
     public int DocumentParseDelayMs { get; set; } = 250;
 
     [Prefs("cloud.Feather Settings.CompactTooltips", 
         "Compact Tooltips. Disables certain tooltip information, such as parameter descriptions.", 
-        "Feather_Tooltip", "intellisense", ePrefType.Bool, [])]
+        "Feather_Tooltip", "intellisense", ePrefType.boolean, [])]
     public bool CompactTooltips { get; set; } = false;
     
     /// <summary>
@@ -38,52 +38,52 @@ public sealed class FeatherSettings
         "The maximum number of struct fields that are displayed by tooltips.", 
         "Feather_TooltipLength", 
         "intellisense", 
-        ePrefType.Int, [])]
+        ePrefType.text_int, [])]
     public int MaxStructFieldCount { get; set; } = 5;
     
     [Prefs("cloud.Feather Settings.RenameAssets", 
         "Refactor references to asset name when asset is renamed in Asset Browser.", 
         "Feather_Rename", 
         "intellisense",
-        ePrefType.Bool, [])]
+        ePrefType.boolean, [])]
     public bool RefactorAssetNamesOnRename { get; set; } = true;
     
     [Prefs("cloud.Feather Settings.JsDocStylePreferMultiline", 
         "Prefer multiline jsdoc comment style when creating from Quick Fix.", 
         "Feather_JsDocStyle", 
         "intellisense",
-        ePrefType.Bool, [])]
+        ePrefType.boolean, [])]
     public bool JsDocStylePreferMultiline { get; set; } = true;
 
     [Prefs("cloud.Feather Settings.UseStrictTypes", 
         "Enable Strict Type mode.", 
         "Feather_StrictTypes", 
         "intellisense",
-        ePrefType.Bool, [])]
+        ePrefType.boolean, [])]
     public bool UseStrictTypes { get; set; } = false;
     
     /// <summary>
-    /// ePrefType.Obj entries are nested objects whose own Prefs members are stored under this key.
+    /// ePrefType.children entries are nested objects whose own Prefs members are stored under this key.
     /// </summary>
     [Prefs("cloud.Feather Settings.Highlighting", 
         "Highlighting", 
         "Feather_Highlighting", 
         "intellisense",
-        ePrefType.Obj, [])]
+        ePrefType.children, [])]
     public HighlightingSettings Highlighting { get; set; } = new HighlightingSettings();
     
     [Prefs("cloud.Feather Settings.Message Severity", 
         "Lint Message Severity", 
         "Feather_MessageSeverity", 
         "intellisense",
-        ePrefType.Obj, [])]
+        ePrefType.children, [])]
     public LintDatabase LintRule { get; set; } = new LintDatabase();
     
     [Prefs("cloud.Feather Settings.Naming Rules", 
         "Naming Rules", 
         "Feather_NamingRules", 
         "intellisense",
-        ePrefType.Obj, [])]
+        ePrefType.children, [])]
     public NamingRuleDatabase NamingRule { get; set; } = new NamingRuleDatabase();
     
     #endregion
@@ -155,12 +155,12 @@ public sealed class FeatherSettings
 /// </summary>
 public class HighlightingSettings
 {
-    [Prefs("ErrorColor", "Error Colour", "Feather_ErrorColour", "intellisense", ePrefType.Clr, [])]
+    [Prefs("ErrorColor", "Error Colour", "Feather_ErrorColour", "intellisense", ePrefType.colour, [])]
     public Colour Error { get; set; } = new Colour(212, 12, 13, 255);
     
-    [Prefs("WarningColor", "Warning Colour", "Feather_WarningColour", "intellisense", ePrefType.Clr, [])]
+    [Prefs("WarningColor", "Warning Colour", "Feather_WarningColour", "intellisense", ePrefType.colour, [])]
     public Colour Warning { get; set; } = new Colour(232, 232, 53, 255);
 
-    [Prefs("SuggestionColor", "Suggestion Colour", "Feather_SuggestionColour", "intellisense", ePrefType.Clr, [])]
+    [Prefs("SuggestionColor", "Suggestion Colour", "Feather_SuggestionColour", "intellisense", ePrefType.colour, [])]
     public Colour Suggestion { get; set; } = new Colour(86, 192, 242, 255);
 }

@@ -49,7 +49,7 @@ public static class LanguageManager
 
 	public static void Initialize()
 	{
-		Log.WriteLine(Core.Utils.eLog.DEBUG, "LanguageManager - Initialize");
+		Log.WriteLine(Core.Utils.eLog.Developer, "LanguageManager - Initialize");
 
 		IDE.OnProjectClosed.DoEveryTime(() =>
 		{
@@ -128,7 +128,7 @@ public static class LanguageManager
 
 		foreach ((string dir, LspConfig config) in configs)
 		{
-			Log.WriteLine(Core.Utils.eLog.DEBUG, config.ToString());
+			Log.WriteLine(Core.Utils.eLog.Developer, config.ToString());
 
 			ILanguageProvider serverProvider;
 			switch (config.Type)
@@ -184,7 +184,7 @@ public static class LanguageManager
 			catch (Exception e)
 			{
 				ShowNotification(MessageType.Error, "Initialization Failure - " + e.Message);
-				Log.WriteLine(Core.Utils.eLog.ERROR, "LSP Initialization Failure - " + e.Message);
+				Log.WriteLine(Core.Utils.eLog.Critical, "LSP Initialization Failure - " + e.Message);
 			}
 		}
 	}

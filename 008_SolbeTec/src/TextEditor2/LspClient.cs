@@ -98,7 +98,7 @@ namespace SolbeTec.TextEditor2
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.DEBUG, "LSP shutdown - " + e.Message);
+				Log.WriteLine(eLog.Developer, "LSP shutdown - " + e.Message);
 			}
 			IsInitialized = false;
 			m_provider.Exited -= Provider_Exited;

@@ -5,73 +5,73 @@ namespace SolbeTec.TextEditor2
 {
 	public class NamingRuleDatabase
 	{
-		[Prefs("GM2017HelpLabel", 0, "GM2017 Help Label", "Feather_GM2017Help", ePrefType.HelpLabel)]
+		[Prefs("GM2017HelpLabel", 0, "GM2017 Help Label", "Feather_GM2017Help", ePrefType.label)]
 		public bool GM2017HelpLabel { get; set; }
 
-		[Prefs("NameBlocklist", 1, "Identifier Blocklist", "Feather_NameBlocklist", "intellisense", ePrefType.string_)]
+		[Prefs("NameBlocklist", 1, "Identifier Blocklist", "Feather_NameBlocklist", "intellisense", ePrefType.text_string)]
 		public string Blocklist { get; set; }
 
-		[Prefs("InstanceVariableNameRule", 2, "Instance Variable Naming Rule", "Feather_InstanceVariable", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("InstanceVariableNameRule", 2, "Instance Variable Naming Rule", "Feather_InstanceVariable", "intellisense", ePrefType.children)]
 		public NamingRule InstanceVariable { get; set; }
 
-		[Prefs("LocalVariableNameRule", 2, "Local Variable Naming Rule", "Feather_LocalVariable", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("LocalVariableNameRule", 2, "Local Variable Naming Rule", "Feather_LocalVariable", "intellisense", ePrefType.children)]
 		public NamingRule LocalVariable { get; set; }
 
-		[Prefs("ParamVariableNameRule", 2, "Function Parameter Naming Rule", "Feather_ParamVariable", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("ParamVariableNameRule", 2, "Function Parameter Naming Rule", "Feather_ParamVariable", "intellisense", ePrefType.children)]
 		public NamingRule ParamVariable { get; set; }
 
-		[Prefs("EnumNameRule", 2, "Enum Naming Rule", "Feather_Enum", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("EnumNameRule", 2, "Enum Naming Rule", "Feather_Enum", "intellisense", ePrefType.children)]
 		public NamingRule Enum { get; set; }
 
-		[Prefs("EnumMemberNameRule", 2, "Enum Member Naming Rule", "Feather_EnumMember", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("EnumMemberNameRule", 2, "Enum Member Naming Rule", "Feather_EnumMember", "intellisense", ePrefType.children)]
 		public NamingRule EnumMember { get; set; }
 
-		[Prefs("MacroNameRule", 2, "Macro Naming Rule", "Feather_Macro", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("MacroNameRule", 2, "Macro Naming Rule", "Feather_Macro", "intellisense", ePrefType.children)]
 		public NamingRule Macro { get; set; }
 
-		[Prefs("FunctionNameRule", 2, "Function Naming Rule", "Feather_Function", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("FunctionNameRule", 2, "Function Naming Rule", "Feather_Function", "intellisense", ePrefType.children)]
 		public NamingRule Function { get; set; }
 
-		[Prefs("ConstructorFunctionNameRule", 2, "Constructor Function Naming Rule", "Feather_ConstructorFunction", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("ConstructorFunctionNameRule", 2, "Constructor Function Naming Rule", "Feather_ConstructorFunction", "intellisense", ePrefType.children)]
 		public NamingRule ConstructorFunction { get; set; }
 
-		[Prefs("AnimationCurveNameRule", 2, "Animation Curve Naming Rule", "Feather_AnimationCurve", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("AnimationCurveNameRule", 2, "Animation Curve Naming Rule", "Feather_AnimationCurve", "intellisense", ePrefType.children)]
 		public NamingRule AnimationCurve { get; set; }
 
-		[Prefs("SpriteNameRule", 2, "Sprite Naming Rule", "Feather_Sprite", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("SpriteNameRule", 2, "Sprite Naming Rule", "Feather_Sprite", "intellisense", ePrefType.children)]
 		public NamingRule Sprite { get; set; }
 
-		[Prefs("TileSetNameRule", 2, "TileSet Naming Rule", "Feather_TileSet", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("TileSetNameRule", 2, "TileSet Naming Rule", "Feather_TileSet", "intellisense", ePrefType.children)]
 		public NamingRule TileSet { get; set; }
 
-		[Prefs("SoundNameRule", 2, "Sound Naming Rule", "Feather_Sound", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("SoundNameRule", 2, "Sound Naming Rule", "Feather_Sound", "intellisense", ePrefType.children)]
 		public NamingRule Sound { get; set; }
 
-		[Prefs("PathNameRule", 2, "Path Naming Rule", "Feather_Path", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("PathNameRule", 2, "Path Naming Rule", "Feather_Path", "intellisense", ePrefType.children)]
 		public NamingRule Path { get; set; }
 
-		[Prefs("ScriptNameRule", 2, "Script Naming Rule", "Feather_Script", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("ScriptNameRule", 2, "Script Naming Rule", "Feather_Script", "intellisense", ePrefType.children)]
 		public NamingRule Script { get; set; }
 
-		[Prefs("ShaderNameRule", 2, "Shader Naming Rule", "Feather_Shader", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("ShaderNameRule", 2, "Shader Naming Rule", "Feather_Shader", "intellisense", ePrefType.children)]
 		public NamingRule Shader { get; set; }
 
-		[Prefs("FontNameRule", 2, "Font Naming Rule", "Feather_Font", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("FontNameRule", 2, "Font Naming Rule", "Feather_Font", "intellisense", ePrefType.children)]
 		public NamingRule Font { get; set; }
 
-		[Prefs("TimelineNameRule", 2, "Timeline Naming Rule", "Feather_Timeline", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("TimelineNameRule", 2, "Timeline Naming Rule", "Feather_Timeline", "intellisense", ePrefType.children)]
 		public NamingRule Timeline { get; set; }
 
-		[Prefs("ObjectNameRule", 2, "Object Naming Rule", "Feather_Object", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("ObjectNameRule", 2, "Object Naming Rule", "Feather_Object", "intellisense", ePrefType.children)]
 		public NamingRule Object { get; set; }
 
-		[Prefs("RoomNameRule", 2, "Room Naming Rule", "Feather_Room", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("RoomNameRule", 2, "Room Naming Rule", "Feather_Room", "intellisense", ePrefType.children)]
 		public NamingRule Room { get; set; }
 
-		[Prefs("SequenceNameRule", 2, "Sequence Naming Rule", "Feather_Sequence", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("SequenceNameRule", 2, "Sequence Naming Rule", "Feather_Sequence", "intellisense", ePrefType.children)]
 		public NamingRule Sequence { get; set; }
 
-		[Prefs("OtherResourceNameRule", 2, "Other Resource Naming Rule", "Feather_OtherResource", "intellisense", ePrefType.CategoryPage)]
+		[Prefs("OtherResourceNameRule", 2, "Other Resource Naming Rule", "Feather_OtherResource", "intellisense", ePrefType.children)]
 		public NamingRule OtherResource { get; set; }
 
 		public NamingRuleDatabase()
@@ -124,16 +124,16 @@ namespace SolbeTec.TextEditor2
 			all_lower,
 		}
 
-		[Prefs("NameStyle", "Naming Style", "Feather_NamingStyle", "intellisense", ePrefType.enum_)]
+		[Prefs("NameStyle", "Naming Style", "Feather_NamingStyle", "intellisense", ePrefType.Enum)]
 		public NameStyle Style { get; set; }
 
-		[Prefs("Prefix", "Prefix", "Feather_NamingPrefix", "intellisense", ePrefType.string_)]
+		[Prefs("Prefix", "Prefix", "Feather_NamingPrefix", "intellisense", ePrefType.text_string)]
 		public string Prefix { get; set; }
 
-		[Prefs("Suffix", "Suffix", "Feather_NamingSuffix", "intellisense", ePrefType.string_)]
+		[Prefs("Suffix", "Suffix", "Feather_NamingSuffix", "intellisense", ePrefType.text_string)]
 		public string Suffix { get; set; }
 
-		[Prefs("PreserveUnderscores", "PreserveUnderscores", "Feather_NamingPreserveUnderscores", "intellisense", ePrefType.bool_)]
+		[Prefs("PreserveUnderscores", "PreserveUnderscores", "Feather_NamingPreserveUnderscores", "intellisense", ePrefType.boolean)]
 		public bool PreserveUnderscores { get; set; }
 
 		public NamingRule()

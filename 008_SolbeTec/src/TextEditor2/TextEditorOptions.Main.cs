@@ -17,7 +17,7 @@ namespace SolbeTec.TextEditor2
         /// The trailing 1 is passed to the preference as an extra argument beside the INT type;
         /// what it constrains is decided by the Prefs attribute.
         /// </summary>
-        [Prefs("TabSize", "Tab size", "codeeditor_tabsize", ePrefType.INT, 1)]
+        [Prefs("TabSize", "Tab size", "codeeditor_tabsize", ePrefType.text_int, 1)]
         public int TabSize { get; set; }
 
         [Prefs("ShowWhitespace", "Show whitespace", "codeeditor_showwhitespace")]
@@ -51,7 +51,7 @@ namespace SolbeTec.TextEditor2
         /// Any value below zero means the undo and redo stacks are unlimited, as the label says;
         /// the default of -1 relies on this.
         /// </summary>
-        [Prefs("UndoStackSize", "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize", ePrefType.INT)]
+        [Prefs("UndoStackSize", "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize", ePrefType.text_int)]
         public int UndoStackSize { get; set; }
 
         [Prefs("HighlightMatches", "Highlight words which match selection", "codeeditor_highlightmatches")]
@@ -66,7 +66,7 @@ namespace SolbeTec.TextEditor2
         [Prefs("EnableLigatures", "Show ligatures", "codeeditor_show_ligatures")]
         public bool UseLigatures { get; set; }
         
-        [Prefs("VerticalScrollBarMode", "Scrollbar Mode", "codeeditor_scrollbar_mode", ePrefType.ENUM)]
+        [Prefs("VerticalScrollBarMode", "Scrollbar Mode", "codeeditor_scrollbar_mode", ePrefType.Enum)]
         public eScrollBarMode VerticalScrollBarMode { get; set; }
 
         [Prefs("VerticalScrollBarShowPreviewTooltip", "Show preview tooltip in vertical scrollbar", "codeeditor_scrollbar_show_preview")]

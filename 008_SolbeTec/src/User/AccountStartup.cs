@@ -117,7 +117,7 @@ namespace SolbeTec.Utils
 			lock (m_counts)
 			{
 				foreach (var pair in m_counts)
-					Log.WriteLine(eLog.IDE, "Run log: {0} = {1}", pair.Key, pair.Value);
+					Log.WriteLine(eLog.Developer, "Run log: {0} = {1}", pair.Key, pair.Value);
 				m_counts.Clear();
 			}
 		}

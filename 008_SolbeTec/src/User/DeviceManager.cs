@@ -25,7 +25,7 @@ namespace SolbeTec.User
         {
             if (ms_devicemanagers.ContainsKey(_platform.ToLower()))
             {
-                Log.WriteLine(eLog.warning, "Overriding existing Device Manager for " + _platform);
+                Log.WriteLine(eLog.Default, "Overriding existing Device Manager for " + _platform);
             }
 
             ms_devicemanagers[_platform.ToLower()] = _manager;
@@ -98,7 +98,7 @@ namespace SolbeTec.User
 
         private static void LoadFailed(FileError _result, string _message, object _userData)
         {
-            Log.WriteLine(eLog.warning, "Device Manager Load Failed: " + _message);
+            Log.WriteLine(eLog.Default, "Device Manager Load Failed: " + _message);
         }
 
         public static IPlatformDeviceManager GetPlatformDeviceManager(string _platform)

@@ -89,7 +89,7 @@ namespace SolbeTec.User
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void Report(string _logOutput)
         {
-            Log.WriteLine(eLog.LICENSE, _logOutput);
+            Log.WriteLine(eLog.Developer, _logOutput);
         }
 
         #endregion

@@ -40,7 +40,7 @@ namespace SolbeTec.GUI.Gadgets
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Warning, e.Message);
+				Log.WriteLine(eLog.Default, e.Message);
 			}
 			HasLoaded = true;
 
@@ -67,7 +67,7 @@ namespace SolbeTec.GUI.Gadgets
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Warning, e.Message);
+				Log.WriteLine(eLog.Default, e.Message);
 			}
 			Changed();
 		}

@@ -89,8 +89,8 @@ namespace SolbeTec.User
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat(format, parameters);
 
-            Log.WriteLine(eLog.ideOutputOnly, "{0}", sb.ToString());
-            StudioConsole.WriteLine(eOutputStream.StdOut, sb.ToString());
+            Log.WriteLine(eLog.Developer, "{0}", sb.ToString());
+            StudioConsole.WriteLine(eOutputStream.Output, sb.ToString());
         }
 
         public GUI.Gadgets.Window Window
@@ -222,14 +222,14 @@ namespace SolbeTec.User
 
                     (handle as AutoResetEvent).Set();
 
-                    Log.WriteLine(eLog.ideOutputOnly, "About to BringDesktopToFrontForGadget");
-                    Log.WriteLine(eLog.ideOutputOnly, "Finished BringDesktopToFrontForGadget");
+                    Log.WriteLine(eLog.Developer, "About to BringDesktopToFrontForGadget");
+                    Log.WriteLine(eLog.Developer, "Finished BringDesktopToFrontForGadget");
                 }
             }, listener);
 
             IDE.OpenTormeViaBrowser(authUrl);
 
-            Log.WriteLine(eLog.ideOutputOnly, "Begin HttpListener loop");
+            Log.WriteLine(eLog.Developer, "Begin HttpListener loop");
 
             bool cancelled = false;
             // 10,000,000 minus 1000 per pass allows 10,000 passes. Each pass waits up to 1 s, so
@@ -243,7 +243,7 @@ namespace SolbeTec.User
 
                 if (IDE.Exiting || IDE.ProjectClosing || _ct.IsCancellationRequested)
                 {
-                    Log.WriteLine(eLog.ideOutputOnly, "OAuth2 Exiting");
+                    Log.WriteLine(eLog.Developer, "OAuth2 Exiting");
                     outputTextProvider.Output("tormevia_out_auth_exiting");
                     cancelled = true;
                     break;
@@ -252,12 +252,12 @@ namespace SolbeTec.User
                 timeoutCount -= 1000;
                 if (timeoutCount <= 0)
                 {
-                    Log.WriteLine(eLog.ideOutputOnly, "OAuth2 Timeout");
+                    Log.WriteLine(eLog.Developer, "OAuth2 Timeout");
                     outputTextProvider.Output("tormevia_out_auth_timeout");
                     break;
                 }
             }
-            Log.WriteLine(eLog.ideOutputOnly, "End HttpListener loop");
+            Log.WriteLine(eLog.Developer, "End HttpListener loop");
 
             bool failed = cancelled || (timeoutCount <= 0);
             if (failed)
@@ -269,11 +269,11 @@ namespace SolbeTec.User
                 return failed;
             }
 
-            Log.WriteLine(eLog.ideOutputOnly, "Start GetToken WaitOne");
+            Log.WriteLine(eLog.Developer, "Start GetToken WaitOne");
             // The async handle signals when the request arrives, possibly before the callback has
             // finished. This wait covers the callback's work.
             handle.WaitOne();
-            Log.WriteLine(eLog.ideOutputOnly, "End GetToken WaitOne");
+            Log.WriteLine(eLog.Developer, "End GetToken WaitOne");
 
             // Get token via authorisation code
             if (!string.IsNullOrEmpty(code))
@@ -308,7 +308,7 @@ namespace SolbeTec.User
 
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.ideOutputOnly, "############################ OAuth2 request token ###############################");
+                Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                 HttpUtil.LogWebRequest(requestTokenRequest, System.Text.Encoding.UTF8.GetBytes(tokenRequestBody));
             }
 
@@ -325,7 +325,7 @@ namespace SolbeTec.User
 
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.ideOutputOnly, "############################ OAuth2 request token ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                     HttpUtil.LogHttpResponse(responseTokenRequest, null);
                 }
 
@@ -338,12 +338,12 @@ namespace SolbeTec.User
                 {
                     HttpUtil.LogHttpResponse(_ex.Response as HttpWebResponse, null);
                 }
-                Log.WriteLine(eLog.ideOutputOnly, "Exception (OAUth Token) : {0}", _ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", _ex);
             }
             catch (Exception _ex)
             {
                 outputTextProvider.Output("tormevia_out_auth_retrieve_error");
-                Log.WriteLine(eLog.ideOutputOnly, "Exception (OAUth Token) : {0}", _ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", _ex);
             }
             return success;
         }
@@ -370,8 +370,8 @@ namespace SolbeTec.User
             // Prints the raw access token to the console when this feature is on.
             if (IDE.IsFeatureEnabled("authlogs", false))
             {
-                StudioConsole.WriteLine(eOutputStream.StdOut, "OAUTH2_access_token  = {0}", OAUTH2_access_token);
-                StudioConsole.WriteLine(eOutputStream.StdOut, "OAUTH2_expires_in    = {0}", m_OAUTH2_expires_in);
+                StudioConsole.WriteLine(eOutputStream.Output, "OAUTH2_access_token  = {0}", OAUTH2_access_token);
+                StudioConsole.WriteLine(eOutputStream.Output, "OAUTH2_expires_in    = {0}", m_OAUTH2_expires_in);
             }
 
             outputTextProvider.Output("tormevia_out_auth_token_success");
@@ -450,7 +450,7 @@ namespace SolbeTec.User
                     ret.StatusCode = (_ex.Response as HttpWebResponse).StatusCode;
                 }
 
-                Log.WriteLine(eLog.ideOutputOnly, "############################ AI Web Exception ###############################");
+                Log.WriteLine(eLog.Developer, "############################ AI Web Exception ###############################");
                 if (_ex.Response != null)
                 {
                     using (var stream = _ex.Response.GetResponseStream())
@@ -458,14 +458,14 @@ namespace SolbeTec.User
                         await stream.CopyToAsync(ret.Result);
                     }
                 }
-                Log.WriteLine(eLog.ideOutputOnly, "AI (WebException) : {0}", UTF8Encoding.UTF8.GetString(ret.Result.ToArray()));
+                Log.WriteLine(eLog.Developer, "AI (WebException) : {0}", UTF8Encoding.UTF8.GetString(ret.Result.ToArray()));
 
                 if (HttpUtil.ms_logging && _ex.Response != null)
                 {
                     HttpUtil.LogHttpResponse(_ex.Response as HttpWebResponse, null);
                 }
 
-                Log.WriteLine(eLog.ideOutputOnly, "AI (WebException) : {0}", _ex);
+                Log.WriteLine(eLog.Developer, "AI (WebException) : {0}", _ex);
             }
             catch (Exception _ex)
             {
@@ -473,9 +473,9 @@ namespace SolbeTec.User
                 string exceptionString = _ex.ToString();
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(exceptionString);
                 ret.Result.Write(bytes, 0, bytes.Length);
-                Log.WriteLine(eLog.ideOutputOnly, "############################ AI Exception ###############################");
+                Log.WriteLine(eLog.Developer, "############################ AI Exception ###############################");
                 outputTextProvider.Output("tormevia_out_auth_retrieve_error");
-                Log.WriteLine(eLog.ideOutputOnly, "AI : {0}", exceptionString);
+                Log.WriteLine(eLog.Developer, "AI : {0}", exceptionString);
             }
             return ret;
         }
@@ -525,7 +525,7 @@ namespace SolbeTec.User
             task.Wait();
 
             string resultString = UTF8Encoding.UTF8.GetString(task.Result.Result.ToArray());
-            Log.WriteLine(eLog.ideOutputOnly, "AI : Q-{0}, A-{1}", _question, resultString);
+            Log.WriteLine(eLog.Developer, "AI : Q-{0}, A-{1}", _question, resultString);
         }
 
         public string FriendlyName => $"Opera AI";
@@ -592,7 +592,7 @@ namespace SolbeTec.User
                 }
                 catch (Exception _ex)
                 {
-                    Log.WriteLine(eLog.error, "Exception in UserAI::SendAIRequest: {0}", _ex.Message);
+                    Log.WriteLine(eLog.Critical, "Exception in UserAI::SendAIRequest: {0}", _ex.Message);
                 }
             });
             
@@ -646,14 +646,14 @@ namespace SolbeTec.User
             {
                 ret.State = AIResponseState.Error;
 
-                Log.WriteLine(eLog.ideOutputOnly, "############################ AI Web Exception ###############################");
+                Log.WriteLine(eLog.Developer, "############################ AI Web Exception ###############################");
                 if (_ex.Response != null)
                 {
                     using (var stream = _ex.Response.GetResponseStream())
                     {
                         stream.CopyTo(ret.Result);
                     }
-                    Log.WriteLine(eLog.ideOutputOnly, "AI (WebException) : {0}", UTF8Encoding.UTF8.GetString(ret.Result.ToArray()));
+                    Log.WriteLine(eLog.Developer, "AI (WebException) : {0}", UTF8Encoding.UTF8.GetString(ret.Result.ToArray()));
                     ret.StatusCode = ((_ex.Response)as HttpWebResponse).StatusCode;
 
                     if (HttpUtil.ms_logging)
@@ -671,7 +671,7 @@ namespace SolbeTec.User
                     }
                 }
 
-                Log.WriteLine(eLog.ideOutputOnly, "AI (WebException) : {0}", _ex);
+                Log.WriteLine(eLog.Developer, "AI (WebException) : {0}", _ex);
             }
             catch (Exception _ex)
             {
@@ -679,9 +679,9 @@ namespace SolbeTec.User
                 string exceptionString = _ex.ToString();
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(exceptionString);
                 ret.Result.Write(bytes, 0, bytes.Length);
-                Log.WriteLine(eLog.ideOutputOnly, "############################ AI Exception ###############################");
+                Log.WriteLine(eLog.Developer, "############################ AI Exception ###############################");
                 outputTextProvider.Output("tormevia_out_auth_retrieve_error");
-                Log.WriteLine(eLog.ideOutputOnly, "AI : {0}", exceptionString);
+                Log.WriteLine(eLog.Developer, "AI : {0}", exceptionString);
             }
         }
 
@@ -751,7 +751,7 @@ namespace SolbeTec.User
 
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.ideOutputOnly, "############################ OAuth2 request token ###############################");
+                Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                 HttpUtil.LogWebRequest(requestTokenRequest, System.Text.Encoding.UTF8.GetBytes(tokenRequestBody));
             }
 
@@ -767,7 +767,7 @@ namespace SolbeTec.User
 
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.ideOutputOnly, "############################ OAuth2 request token ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                     HttpUtil.LogHttpResponse(responseTokenRequest, null);
                 }
 
@@ -777,7 +777,7 @@ namespace SolbeTec.User
             catch (Exception _ex)
             {
                 outputTextProvider.Output("tormevia_out_auth_error");
-                Log.WriteLine(eLog.ideOutputOnly, "Exception (OAUth Token) : {0}", _ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", _ex);
             }
             return success;
         }

@@ -91,11 +91,11 @@ namespace SolbeTec.Utils
                 string filename = kStackDumpTextFile + "." + processId + ".txt";
                 string path = RalvoVel.Combine(m_dumpDirectory, filename);
                 File.WriteAllText(path, dumpString);
-                Log.WriteLine(eLog.Debug, "CrashReporter:Wrote exception file to {0}", new object[] { path });
+                Log.WriteLine(eLog.Developer, "CrashReporter:Wrote exception file to {0}", new object[] { path });
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.Debug, "WriteStackDumpFile: {0}", new object[] { ex.Message });
+                Log.WriteLine(eLog.Developer, "WriteStackDumpFile: {0}", new object[] { ex.Message });
             }
         }
 		
@@ -155,14 +155,14 @@ namespace SolbeTec.Utils
 				// If the runtime was told where to write minidumps, scan that folder; otherwise
 				// fall back to the Dumps folder under the system directory.
 				string envDumpName = Environment.GetEnvironmentVariable("DOTNET_DbgMiniDumpName");
-				Log.WriteLine(eLog.Debug, "envDumpName:{0}", new object[] { envDumpName });
+				Log.WriteLine(eLog.Developer, "envDumpName:{0}", new object[] { envDumpName });
 				if (!string.IsNullOrEmpty(envDumpName))
 				{
 					dumpDirectory = RalvoVel.GetDirectoryName(envDumpName);
 				}
 			} catch (Exception _ex)
             {
-				Log.WriteLine(eLog.Debug, "CrashReporter: exception setting dump folder: {0}", new object[] { _ex.Message });
+				Log.WriteLine(eLog.Developer, "CrashReporter: exception setting dump folder: {0}", new object[] { _ex.Message });
             }
 
             if (string.IsNullOrEmpty(dumpDirectory))
@@ -170,7 +170,7 @@ namespace SolbeTec.Utils
                 dumpDirectory = RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"), "Dumps");
             }
 
-			Log.WriteLine(eLog.Debug, "CrashReporter:Dump directory: {0}", new object[] { dumpDirectory });
+			Log.WriteLine(eLog.Developer, "CrashReporter:Dump directory: {0}", new object[] { dumpDirectory });
 			m_dumpDirectory = dumpDirectory;
 
 			// The timestamp file's last write time marks the previous start, so dumps older than
@@ -198,7 +198,7 @@ namespace SolbeTec.Utils
             sinceModified = today.ToString("MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
 
             // Rewritten now so the next start only considers dumps made after this point.
-            FileSystem.WriteText(timestampFile, sinceModified, eFileMode.eWriteAll);
+            FileSystem.WriteText(timestampFile, sinceModified, eFileMode.Create);
 
             int pid = Process.GetCurrentProcess().Id;
 			// dump_pid lists the pids of earlier IDE processes, one per line. Only dumps whose
@@ -227,7 +227,7 @@ namespace SolbeTec.Utils
 
 			//Update the pid file to reflect this process *before* we start looking for dumps, otherwise any dumps we generated will not match
 			//this back on the next IDE start and will not be offered to the user.
-			FileSystem.WriteText(dumpPidFile, pid + "\n", eFileMode.eWriteAll).wait();
+			FileSystem.WriteText(dumpPidFile, pid + "\n", eFileMode.Create).wait();
 
 			// Results arrive in a callback. Every gmdump file found, whether offered or not, is
 			// deleted in Finish.
@@ -259,7 +259,7 @@ namespace SolbeTec.Utils
 									} else
                                     {
 										string ftime2 = fileMod.ToString("MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
-										Log.WriteLine(eLog.Debug, "CrashReporter:ignoring old dump {0} fileTime:{1} minTime:{2}", new object[] { dumpFile, ftime2, tmin });
+										Log.WriteLine(eLog.Developer, "CrashReporter:ignoring old dump {0} fileTime:{1} minTime:{2}", new object[] { dumpFile, ftime2, tmin });
 									}
 								} catch (Exception)
 								{
@@ -281,7 +281,7 @@ namespace SolbeTec.Utils
 
 									if (!validPids.Contains(dumpPid))
 									{
-										Log.WriteLine(eLog.Debug, "CrashReporter:ignoring dump:{0} pid:{1}: pid does not match any expected:{2}", new object[] { dumpFile, dumpPid, string.Join(',', validPids) });
+										Log.WriteLine(eLog.Developer, "CrashReporter:ignoring dump:{0} pid:{1}: pid does not match any expected:{2}", new object[] { dumpFile, dumpPid, string.Join(',', validPids) });
                                         doit = false;
                                     }
 								 }
@@ -289,7 +289,7 @@ namespace SolbeTec.Utils
 								if (doit)
 								{
 									string ftime = fileMod.ToString("MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
-									Log.WriteLine(eLog.Debug, "CrashReporter:found new dump file: {0} fileTime:{1} minTime:{2}", new object[] { dumpFile, ftime, tmin });
+									Log.WriteLine(eLog.Developer, "CrashReporter:found new dump file: {0} fileTime:{1} minTime:{2}", new object[] { dumpFile, ftime, tmin });
                                     // Exception text dumps feed the error info and callstack;
                                     // every other matching file is offered as a process dump.
                                     if (fileName.Contains(CrashReporter.kStackDumpTextFile))
@@ -322,7 +322,7 @@ namespace SolbeTec.Utils
 				(FileOpErrorCallback)
 				delegate(FileError _result, System.String _message, System.Object _data)
 				{
-					Log.WriteLine(eLog.Debug, "ProcessCrashDumps failed to find files");
+					Log.WriteLine(eLog.Developer, "ProcessCrashDumps failed to find files");
 					Finish();
 				}
 
@@ -373,7 +373,7 @@ namespace SolbeTec.Utils
 			Window win = lWindowLayout?.FirstOrDefault() as Window;
 			if (win == null)
 			{
-				Log.WriteLine(eLog.Debug, "CrashReporter: failed to find dialog layout 'CrashDetectedDialog'");
+				Log.WriteLine(eLog.Developer, "CrashReporter: failed to find dialog layout 'CrashDetectedDialog'");
 				Finish();
 				return;
 			}
@@ -498,7 +498,7 @@ namespace SolbeTec.Utils
             var meta = new { IDE = assemblyVersion, Runtime = runtime, Online = ide, User = licenceUser, Licenses = licenses, Cpu = cpu, Renderer= renderer };
 
             string metaJson = JObject.FromObject(meta).ToString();
-            FileSystem.WriteText(RalvoVel.Combine(_pathToSave, "meta.json"), metaJson, eFileMode.eWriteAll).wait();
+            FileSystem.WriteText(RalvoVel.Combine(_pathToSave, "meta.json"), metaJson, eFileMode.Create).wait();
         }
 		
 		public static void SaveDXDiag(string _pathToSave)
@@ -517,7 +517,7 @@ namespace SolbeTec.Utils
 			int exitCode = process.Run();
 			if (exitCode != 0)
 			{
-				Log.WriteLine(eLog.Debug, "CrashReporter: dxdiag exit code:{0}", new object[] { exitCode });
+				Log.WriteLine(eLog.Developer, "CrashReporter: dxdiag exit code:{0}", new object[] { exitCode });
 			} else
 			{
 				//wait for file to be saved

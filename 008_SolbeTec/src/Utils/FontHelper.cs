@@ -59,10 +59,10 @@ namespace SolbeTec.Utils
 			switch(_font.pointRounding)
 			{
 			case eFixedPointRounding.Round:
-				_descriptor.PointConversion = ePointToIntRounding.Rounding;
+				_descriptor.PointConversion = ePointToIntRounding.Round;
 				break;
 			case eFixedPointRounding.Ceil:
-				_descriptor.PointConversion = ePointToIntRounding.Ceiling;
+				_descriptor.PointConversion = ePointToIntRounding.Ceil;
 				break;
 			default:
 				break;

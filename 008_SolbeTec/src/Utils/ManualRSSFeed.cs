@@ -73,7 +73,7 @@ namespace SolbeTec.Utils
                     // returns false either way.
                     if ((!res) && HttpUtil.ms_logging)
                     {
-                        Log.WriteLine(eLog.DEV, "FAIL - verifying file {0} does NOT match signature {1} calculated {2}", _filename, ByteArrayToHex(signature), ByteArrayToHex(sha1));
+                        Log.WriteLine(eLog.Developer, "FAIL - verifying file {0} does NOT match signature {1} calculated {2}", _filename, ByteArrayToHex(signature), ByteArrayToHex(sha1));
                     }
                     return res;
                 }
@@ -82,7 +82,7 @@ namespace SolbeTec.Utils
             {
                 // A missing file, bad base64 or key parse failure all end here, so any error
                 // counts as not verified.
-                Log.WriteLine(eLog.ERROR, "Error verifying file signature '" + _filename + "' - " + e.Message);
+                Log.WriteLine(eLog.Critical, "Error verifying file signature '" + _filename + "' - " + e.Message);
                 return false;
             }
         }
@@ -227,7 +227,7 @@ namespace SolbeTec.Utils
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.ERROR, "ManualRSSFeed.Download exception: {0}", ex.ToString());
+                Log.WriteLine(eLog.Critical, "ManualRSSFeed.Download exception: {0}", ex.ToString());
             }
             // The temporary file is removed on every path, and errors from removing it are
             // ignored.

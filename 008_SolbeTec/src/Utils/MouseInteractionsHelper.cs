@@ -101,7 +101,7 @@ namespace SolbeTec.Utils
         /// </summary>
         public void CalculateSnapPosition(ref float _posX, ref float _posY)
         {
-            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCtrl))
+            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LeftControl) && !KeyboardManager.IsKeyDown(Key.RightControl))
             {
                 if (GridSnapY > 0)
                 {
@@ -337,7 +337,7 @@ namespace SolbeTec.Utils
             float tdy;
 
             // snap to grid if required
-            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCtrl))
+            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LeftControl) && !KeyboardManager.IsKeyDown(Key.RightControl))
             {
                 // With no movement nothing snaps, so a click without a drag never jumps the item.
                 if (ox != 0 || oy != 0)

@@ -74,7 +74,7 @@ namespace SolbeTec.Utils {
         float anglefdeg = (float)MathHelper.RadiansToDegrees(angle);
 
         // snap to degrees
-        if (((int)_buttons & (int)eMouseButtons.METAKEY) != 0) {
+        if (((int)_buttons & (int)eMouseButtons.MetaMod) != 0) {
           const float SNAP = 15f;
 
           if (_items.Count == 1) {

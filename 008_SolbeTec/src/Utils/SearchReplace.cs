@@ -1001,7 +1001,7 @@ namespace SolbeTec.Utils
                         }, (_res, _msg, _ud) =>
                         {
                             OnRequestCompleted(_fileResult);
-                        }, eFileMode.Write);
+                        }, eFileMode.Create);
 
                         m_modifiedFiles.Add(_fileResult.script);
                         Command.execute("ce_notify_filesystem_changed", _fileResult.script, newText, false);
@@ -1072,7 +1072,7 @@ namespace SolbeTec.Utils
                         }, (_res, _msg, _ud) =>
                         {
                             OnRequestCompleted(_fileResult);
-                        }, eFileMode.Write);
+                        }, eFileMode.Create);
 
                         m_modifiedFiles.Add(_fileResult.script);
                     }
@@ -1178,7 +1178,7 @@ namespace SolbeTec.Utils
             }
             catch (ArgumentOutOfRangeException)
             {
-                Log.WriteLine(eLog.Debug, "SearchReplace: replace error occurred in {0}", _scriptFile);
+                Log.WriteLine(eLog.Developer, "SearchReplace: replace error occurred in {0}", _scriptFile);
             }
 
             return sb.ToString();

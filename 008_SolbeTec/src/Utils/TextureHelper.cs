@@ -34,7 +34,7 @@ namespace SolbeTec.Utils
         /// </summary>
         public static void ShowMaxTextureSizeExceededError(int _width, int _height, string _filename)
         {
-            Log.WriteLine(eLog.Warning, "Image {0} ({1}x{2}) exceeds the maximum texture size {3}", _filename, _width, _height, ms_maxTextureSize);
+            Log.WriteLine(eLog.Default, "Image {0} ({1}x{2}) exceeds the maximum texture size {3}", _filename, _width, _height, ms_maxTextureSize);
             MessageDialog.ShowError("TextureHelper_MaxTextureSizeExceeded", null, new[] { _filename, _width.ToString(), _height.ToString(), ms_maxTextureSize.ToString() });
         }
 

@@ -236,7 +236,7 @@ namespace RoomEditor
                 textFormattingParams.text,
                 dpiFont,
                 textFormattingParams.wrap,
-                textFormattingParams.wrapMode == eTextWrapMode.ByChar,
+                textFormattingParams.wrapMode == eTextWrapMode.SplitWord,
                 textFormattingParams.charSpacing,
                 textFormattingParams.lineSpacing,
                 textFormattingParams.paragraphSpacing,
@@ -316,8 +316,8 @@ namespace RoomEditor
 
             //only using the bold and italic flags
             eFontStyleFlags styleFlags = 0;
-            if (font.bold) styleFlags |= eFontStyleFlags.BOLD;
-            if (font.italic) styleFlags |= eFontStyleFlags.ITALIC;
+            if (font.bold) styleFlags |= eFontStyleFlags.Bold;
+            if (font.italic) styleFlags |= eFontStyleFlags.Italic;
 
             //aliasing
             FaceOpDescriptor faceOpDescriptor = new FaceOpDescriptor();
@@ -341,11 +341,11 @@ namespace RoomEditor
             }
             else if (font.AntiAlias == eAntiAliasMode.Mono)
             {
-                renderMode = eRenderMode.AA_Off;
+                renderMode = eRenderMode.Mono;
             }
             else
             {
-                renderMode = eRenderMode.AA_OnAlpha;
+                renderMode = eRenderMode.Normal;
             }
 
             FontTTFforDPI dpiFont = FontManager.GetFont(
@@ -401,7 +401,7 @@ namespace RoomEditor
                 textFormattingParams.text, 
                 m_dpiFont, 
                 textFormattingParams.wrap,
-                textFormattingParams.wrapMode == eTextWrapMode.ByChar,
+                textFormattingParams.wrapMode == eTextWrapMode.SplitWord,
                 textFormattingParams.charSpacing,
                 textFormattingParams.lineSpacing, 
                 textFormattingParams.paragraphSpacing,

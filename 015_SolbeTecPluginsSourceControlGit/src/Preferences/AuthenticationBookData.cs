@@ -156,13 +156,13 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
             serialized_text = JsonHelper.Serialize(SSHDictionary);
             if (null != serialized_text && false == string.IsNullOrEmpty(serialized_text))
             {
-                FileSystem.WriteText(ssh_file, serialized_text, eFileMode.Overwrite).wait();
+                FileSystem.WriteText(ssh_file, serialized_text, eFileMode.Create).wait();
             }
 
             serialized_text = JsonHelper.Serialize(UserPassDictionary);
             if (null != serialized_text && false == string.IsNullOrEmpty(serialized_text))
             {
-                FileSystem.WriteText(userpass_file, serialized_text, eFileMode.Overwrite).wait();
+                FileSystem.WriteText(userpass_file, serialized_text, eFileMode.Create).wait();
             }
         }
 

@@ -13,7 +13,7 @@ public class GitPathOptionsSetting : INotifyPropertyChanged
 
     private string _path = string.Empty;
 
-    [Prefs("ToolPath", "Path to Merge Tool", "sourcecontrolgit_mergetoolpath", ePrefType.TYPE_FILENAME)]
+    [Prefs("ToolPath", "Path to Merge Tool", "sourcecontrolgit_mergetoolpath", ePrefType.text_filename)]
     public string Path
     {
         get
@@ -28,7 +28,7 @@ public class GitPathOptionsSetting : INotifyPropertyChanged
 
     private string _options = string.Empty;
 
-    [Prefs("ToolOptions", "Merge Tool Options", "sourcecontrolgit_mergetooloptions", ePrefType.TYPE_STRING)]
+    [Prefs("ToolOptions", "Merge Tool Options", "sourcecontrolgit_mergetooloptions", ePrefType.text_string)]
     public string Options
     {
         get

@@ -41,7 +41,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
 
     private string _gitExecutablePath;
 
-    [Prefs(PluginGitExecutablePath, 0, PluginGitExecutablePathDescription, PluginGitExecutablePathLocalisation, ePrefType.TYPE_FILENAME)]
+    [Prefs(PluginGitExecutablePath, 0, PluginGitExecutablePathDescription, PluginGitExecutablePathLocalisation, ePrefType.text_filename)]
     public string GitExecutablePath
     {
         get
@@ -60,7 +60,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
     /// </summary>
     private GitPathOptionsSetting _mergeToolPathOptionsSetting;
 
-    [Prefs(PluginGitMergeToolPath, 50, PluginGitMergeToolPathDescription, PluginGitMergeToolPathLocalisation, ePrefType.TYPE_FILENAME_AND_STRING, new object[] { "MergeTool" })]
+    [Prefs(PluginGitMergeToolPath, 50, PluginGitMergeToolPathDescription, PluginGitMergeToolPathLocalisation, ePrefType.text_filename, new object[] { "MergeTool" })]
     public GitPathOptionsSetting MergeToolPathOptionsSetting
     {
         get
@@ -75,7 +75,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
 
     private GitPathOptionsSetting _diffToolPathOptionsSetting;
 
-    [Prefs(PluginGitDiffToolPath, 60, PluginGitDiffToolPathDescription, PluginGitDiffToolPathLocalisation, ePrefType.TYPE_FILENAME_AND_STRING, new object[] { "DiffTool" })]
+    [Prefs(PluginGitDiffToolPath, 60, PluginGitDiffToolPathDescription, PluginGitDiffToolPathLocalisation, ePrefType.text_filename, new object[] { "DiffTool" })]
     public GitPathOptionsSetting DiffToolPathOptionsSetting
     {
         get
@@ -90,7 +90,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
 
     private bool _addDefaultGitFilesNew;
 
-    [Prefs(PluginGitAddDefaultsNew, 70, PluginGitAddDefaultsNewDescription, PluginGitAddDefaultsNewLocalisation, ePrefType.TYPE_BOOLEAN)]
+    [Prefs(PluginGitAddDefaultsNew, 70, PluginGitAddDefaultsNewDescription, PluginGitAddDefaultsNewLocalisation, ePrefType.boolean)]
     public bool AddDefaultGitFilesNew
     {
         get
@@ -105,7 +105,7 @@ public class SourceControlGitPreferences : INotifyPropertyChanged
 
     private bool _addDefaultGitFilesImported;
 
-    [Prefs(PluginGitAddDefaultsImported, 80, PluginGitAddDefaultsImportedDescription, PluginGitAddDefaultsImportedLocalisation, ePrefType.TYPE_BOOLEAN)]
+    [Prefs(PluginGitAddDefaultsImported, 80, PluginGitAddDefaultsImportedDescription, PluginGitAddDefaultsImportedLocalisation, ePrefType.boolean)]
     public bool AddDefaultGitFilesImported
     {
         get

@@ -12,10 +12,10 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
         public const string ToolPath = "ToolPath";
         public const string ToolOptions = "ToolOptions";
 
-        [Core.Utils.Preferences.Prefs(ToolPath, "Path to Merge Tool", "sourcecontrolgit_mergetoolpath", Core.Utils.Preferences.ePrefType.File)]
+        [Core.Utils.Preferences.Prefs(ToolPath, "Path to Merge Tool", "sourcecontrolgit_mergetoolpath", Core.Utils.Preferences.ePrefType.text_filename)]
         public string Path { get; set; }
 
-        [Core.Utils.Preferences.Prefs(ToolOptions, "Merge Tool Options", "sourcecontrolgit_mergetooloptions", Core.Utils.Preferences.ePrefType.Path)]
+        [Core.Utils.Preferences.Prefs(ToolOptions, "Merge Tool Options", "sourcecontrolgit_mergetooloptions", Core.Utils.Preferences.ePrefType.text_path)]
         public string Options { get; set; }
 
         /// <summary>

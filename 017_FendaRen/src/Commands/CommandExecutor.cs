@@ -313,19 +313,19 @@ namespace FendaRen.Commands
 
         void DoCut(Command _cmd)
         {
-            Log.WriteLine(eLog.UNDO, "DoCut");
+            Log.WriteLine(eLog.Developer, "DoCut");
             m_view.DoCut();
         }
 
         void DoCopy(Command _cmd)
         {
-            Log.WriteLine(eLog.UNDO, "DoCopy");
+            Log.WriteLine(eLog.Developer, "DoCopy");
             m_view.DoCopy();
         }
 
         void DoPaste(Command _cmd)
         {
-            Log.WriteLine(eLog.UNDO, "DoPaste");
+            Log.WriteLine(eLog.Developer, "DoPaste");
             m_view.DoPaste();
         }
 

@@ -51,41 +51,6 @@ namespace FendaRen.Config
     FoldedRegionTag = 29,
     NumTypes,
 
-    // The names the IDE's older text editor uses for the types above. The four error kinds take
-    // the string and global-comment slots, whose styles they share there.
-    Text = PlainText,
-    Cursor = PlainText,
-    NORMAL = PlainText,
-    WHITESPACEFG = WhiteSpace,
-    LINENO = LineNumbers,
-    LINENOFG = ReadOnlyLineNumbers,
-    LINENOBACK = BookmarkLineNumbers,
-    KEYWORDS = Keyword,
-    VALUES = Number,
-    STRINGS = String,
-    COMMENTS = Comment,
-    CONSTANTS = Constant,
-    BUILTIN_VARIABLES = BuiltInVariable,
-    OBJECT_VARIABLES = Variable,
-    FUNCTIONS = Function,
-    SCRIPTNAMES = Script,
-    RESOURCENAMES = Resource,
-    ENUMS = Enum,
-    ENUM_ENTRIES = EnumEntry,
-    MACROS = Macro,
-    LOCAL_VARIABLES = LocalVariable,
-    VARIABLES_DECLARED = GlobalVariable,
-    STATIC_VARIABLES = StaticVariable,
-    RESERVED = ObsoleteSymbol,
-    STRUCT_MEMBER = StructMember,
-    INVALID_IN_LANGUAGE = GlobalComment,
-    INVALID_STRING = DoubleQuotedString,
-    UNTERMINATED_STRING = SingleQuotedString,
-    UNKNOWN_SYMBOL = TemplateQuotedString,
-    BRACES = Braces,
-    FOLDED_REGION = FoldedRegion,
-    FOLDED_REGION_TAG = FoldedRegionTag,
-    NUM_TYPES = NumTypes
   }
 }
 

@@ -107,7 +107,7 @@ namespace FendaRen.Input
 
                     if (setPosButton)
                     {
-                        if ((_ev.Button & SolbeTec.Core.Utils.eMouseButtons.Alt) != 0 && doc.Options.AllowColumnSelection)
+                        if ((_ev.Button & SolbeTec.Core.Utils.eMouseButtons.AltMod) != 0 && doc.Options.AllowColumnSelection)
                         {
                             cmdId |= Commands.eCommand.ExtendColumnSelection;
                         }
@@ -115,7 +115,7 @@ namespace FendaRen.Input
                         {
                             cmdId |= Commands.eCommand.ExtendSelection;
 
-                            if ((_ev.Button & SolbeTec.Core.Utils.eMouseButtons.Extend) != 0)
+                            if ((_ev.Button & SolbeTec.Core.Utils.eMouseButtons.XButton1) != 0)
                             {
                                 selMode = Commands.eSelectionStyle.ExtendCurrentSelection;
                             }
@@ -173,7 +173,7 @@ namespace FendaRen.Input
                     // mouse drag code
                     var cmdId = Commands.eCommand.SetCursorPos;
 
-                    if ((_input.MouseButtons & SolbeTec.Core.Utils.eMouseButtons.Alt) != 0)
+                    if ((_input.MouseButtons & SolbeTec.Core.Utils.eMouseButtons.AltMod) != 0)
                     {
                         cmdId |= Commands.eCommand.ExtendColumnSelection;
                     }

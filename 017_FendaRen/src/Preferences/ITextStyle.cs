@@ -21,12 +21,6 @@ namespace FendaRen.Preferences
         underline = 1 << 2,
         strikethrough = 1 << 3,
 
-        // The names the IDE's code editor preferences use for the values above.
-        UseDefault = use_default,
-        UseDefaultStyle = use_default,
-        Standard = regular,
-        Bold = bold,
-        Italic = italic,
     }
 
     public interface ITextStyle

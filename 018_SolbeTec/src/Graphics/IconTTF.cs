@@ -32,7 +32,7 @@ namespace Graphics
 				if (!m_map.TryAdd(_name, _glyph))
 				{
 					YYDebug.BreakDebugger(null);
-					Log.WriteLine(eLog.Error, "IconTTF.Indirection failed to add glyph name {0} for glyph {1}, already exists", _name, _glyph);
+					Log.WriteLine(eLog.Critical, "IconTTF.Indirection failed to add glyph name {0} for glyph {1}, already exists", _name, _glyph);
 				}
 			}
 
@@ -41,7 +41,7 @@ namespace Graphics
 				if (!m_map.TryRemove(_name, out uint _glyph))
 				{
 					YYDebug.BreakDebugger(null);
-					Log.WriteLine(eLog.Error, "IconTTF.Indirection failed to remove glyph name {0} for glyph {1}", _name, _glyph);
+					Log.WriteLine(eLog.Critical, "IconTTF.Indirection failed to remove glyph name {0} for glyph {1}", _name, _glyph);
 				}
 			}
 		}

@@ -12,7 +12,7 @@ namespace Graphics
 		{
 			if (m_tabletContext != null)
 			{
-				Log.WriteLine(eLog.Error, "Closing Graphics Tablet");
+				Log.WriteLine(eLog.Critical, "Closing Graphics Tablet");
 				m_tabletContext.Close();
 				// Cleared after closing, so repeated calls do nothing.
 				m_tabletContext = null;

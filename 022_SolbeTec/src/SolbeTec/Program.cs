@@ -219,7 +219,7 @@ namespace SolbeTec {
                 // Ends the timer period here as well, because this early return skips the call at
                 // the end of Main.
                 if (!_testinstaller.CheckDLLs()) {
-                    Log.WriteLine(eLog.Enhanced, "Unable to verify the installation... ejecting...");
+                    Log.WriteLine(eLog.Developer, "Unable to verify the installation... ejecting...");
                     TestInstall.timeEndPeriod(1);
                     return; // BAIL ! EJECT!!!
                 }
@@ -247,11 +247,11 @@ namespace SolbeTec {
                 eventArgs.SetObserved();
 
                 eventArgs.Exception.Handle((ex) => {
-                    Log.WriteLine(eLog.Crit_Exceptional, "--------------------------------------------------------------------------------");
-                    Log.WriteLine(eLog.Crit_Exceptional, "Unobserved Task Exception: {0}", ex.GetType());
-                    Log.WriteLine(eLog.Crit_Exceptional, "Exception message: {0}", ex.Message);
-                    Log.WriteLine(eLog.Crit_Exceptional, "Exception stack: {0}", ex.StackTrace);
-                    Log.WriteLine(eLog.Crit_Exceptional, "--------------------------------------------------------------------------------");
+                    Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
+                    Log.WriteLine(eLog.Critical, "Unobserved Task Exception: {0}", ex.GetType());
+                    Log.WriteLine(eLog.Critical, "Exception message: {0}", ex.Message);
+                    Log.WriteLine(eLog.Critical, "Exception stack: {0}", ex.StackTrace);
+                    Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
 
                     IDE.FatalErrorWarning(null, null, false);
                     return true;
@@ -263,18 +263,18 @@ namespace SolbeTec {
                 // this handler.
                 Exception _e = (Exception) _args.ExceptionObject;
 
-                Log.WriteLine(eLog.Crit_Exceptional, "--------------------------------------------------------------------------------");
-                Log.WriteLine(eLog.Crit_Exceptional, "Unhandled Exception: {0}", _e.GetType());
-                Log.WriteLine(eLog.Crit_Exceptional, "Exception message: {0}", _e.Message);
-                Log.WriteLine(eLog.Crit_Exceptional, "Exception stack: {0}", _e.StackTrace);
+                Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
+                Log.WriteLine(eLog.Critical, "Unhandled Exception: {0}", _e.GetType());
+                Log.WriteLine(eLog.Critical, "Exception message: {0}", _e.Message);
+                Log.WriteLine(eLog.Critical, "Exception stack: {0}", _e.StackTrace);
                 if (_e.InnerException != null) {
-                    Log.WriteLine(eLog.Crit_Exceptional, "----------------------------------------");
-                    Log.WriteLine(eLog.Crit_Exceptional, "Inner Exception: {0}", _e.InnerException.GetType());
-                    Log.WriteLine(eLog.Crit_Exceptional, "Inner Exception message: {0}", _e.InnerException.Message);
-                    Log.WriteLine(eLog.Crit_Exceptional, "Inner Exception stack: {0}", _e.InnerException.StackTrace);
+                    Log.WriteLine(eLog.Critical, "----------------------------------------");
+                    Log.WriteLine(eLog.Critical, "Inner Exception: {0}", _e.InnerException.GetType());
+                    Log.WriteLine(eLog.Critical, "Inner Exception message: {0}", _e.InnerException.Message);
+                    Log.WriteLine(eLog.Critical, "Inner Exception stack: {0}", _e.InnerException.StackTrace);
                 }
 
-                Log.WriteLine(eLog.Crit_Exceptional, "--------------------------------------------------------------------------------");
+                Log.WriteLine(eLog.Critical, "--------------------------------------------------------------------------------");
 
                 // When the runtime is not terminating, the IDE can still show its warning;
                 // otherwise only the fatal_error command runs before the process dies.

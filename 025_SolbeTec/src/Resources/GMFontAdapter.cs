@@ -120,9 +120,9 @@ namespace SolbeTec.Resources {
           // Recording the regeneration time here refreshes the cache without another file query.
           m_fontTexTimestamp = DateTime.UtcNow;
           if (fontExists) {
-            StudioConsole.WriteLine(eOutputStream.Message, Language.GetString("Save_RegeneratedFont", font.name));
+            StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("Save_RegeneratedFont", font.name));
           } else {
-            StudioConsole.WriteLine(eOutputStream.Message, Language.GetString("Save_RegeneratedFont_NoneExisted", font.name));
+            StudioConsole.WriteLine(eOutputStream.Output, Language.GetString("Save_RegeneratedFont_NoneExisted", font.name));
           }
           result = true;
         }

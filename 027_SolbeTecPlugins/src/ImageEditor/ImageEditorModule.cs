@@ -1337,7 +1337,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 bool success = KeyboardShortcutManager.UnregisterShortcut( shortcut );
                 if( !success)
                 {
-                    Log.WriteLine( eLog.ERROR, "Error removing shortcut from SpriteEditorModule" );
+                    Log.WriteLine( eLog.Critical, "Error removing shortcut from SpriteEditorModule" );
                 }
             }
         }
@@ -1347,7 +1347,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             if( action == null )
             {
-                Log.WriteLine( eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in SpriteEditorModule - Action is required" );
+                Log.WriteLine( eLog.Critical, $"Error registering shortcut '{hotkeyName}' in SpriteEditorModule - Action is required" );
                 return null;
             }
 
@@ -1485,7 +1485,7 @@ namespace SolbeTec.Plugins.ImageEditor
                     }
                     catch( Exception e )
                     {
-                        Log.WriteLine( eLog.ERROR, $"ImageEditor.EditCopy exception {brushIfAny.Width}x{brushIfAny.Height},{brushIfAny.Data.Length} :\n{e.ToString()}" );
+                        Log.WriteLine( eLog.Critical, $"ImageEditor.EditCopy exception {brushIfAny.Width}x{brushIfAny.Height},{brushIfAny.Data.Length} :\n{e.ToString()}" );
                     }
                 }
             }
@@ -2713,7 +2713,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             if( ImageViewport.ActiveView != null )
             {
-                ImageViewport.ActiveView.KeyUpEvent( Key.RETURN, 0 );
+                ImageViewport.ActiveView.KeyUpEvent( Key.Enter, 0 );
             }
         }
 
@@ -2966,14 +2966,14 @@ namespace SolbeTec.Plugins.ImageEditor
                 // begun.
                 if( frame == null )
                 {
-                    Log.WriteLine( eLog.ERROR, "BeginBitmapEdit: sprite '{0}' null frame for index {1}", SpriteResource.name, frameIndex );
-                    Log.WriteLine( eLog.ERROR, "resource frame count = {0} ({1})", ( SpriteResource.frames != null ) ? SpriteResource.frames.Count : -1, images.FrameCount );
+                    Log.WriteLine( eLog.Critical, "BeginBitmapEdit: sprite '{0}' null frame for index {1}", SpriteResource.name, frameIndex );
+                    Log.WriteLine( eLog.Critical, "resource frame count = {0} ({1})", ( SpriteResource.frames != null ) ? SpriteResource.frames.Count : -1, images.FrameCount );
                     return;
                 }
 
                 if( _layers == null)
                 {
-                    Log.WriteLine( eLog.ERROR, "BeginBitmapEdit: sprite '{0}' null layer list", SpriteResource.name );
+                    Log.WriteLine( eLog.Critical, "BeginBitmapEdit: sprite '{0}' null layer list", SpriteResource.name );
                     return;
                 }
 

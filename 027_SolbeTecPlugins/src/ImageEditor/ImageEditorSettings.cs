@@ -146,7 +146,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
         [Prefs("cloud.Image Editor.Overlay Default", 20, "Expand sprite controls overlay by default",
-            "imageeditor_expandoverlay", ePrefType.Bool)]
+            "imageeditor_expandoverlay", ePrefType.boolean)]
         public bool OverlayExpanded
         {
             get;
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
         [Prefs("cloud.Image Editor.ThinSelectionOutline", 40, "Draw thin selection outline",
-            "imageeditor_drawthinselection", ePrefType.Bool)]
+            "imageeditor_drawthinselection", ePrefType.boolean)]
         public bool DrawThinSelection
         {
             get;
@@ -169,7 +169,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
         [Prefs("cloud.Image Editor.SelectionColourA", 50, "Selection outline colour 1", "imageeditor_selectioncolour1",
-            ePrefType.Colour)]
+            ePrefType.colour)]
         public Colour SelectionColourA
         {
             get;
@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
         [Prefs("cloud.Image Editor.SelectionColourB", 60, "Selection outline colour 2", "imageeditor_selectioncolour2",
-            ePrefType.Colour)]
+            ePrefType.colour)]
         public Colour SelectionColourB
         {
             get;
@@ -190,7 +190,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// </summary>
         [CSS("view_background_colour", "image view background colour", eCSSMode.FOREGROUND)]
         [Prefs("cloud.Image Editor.BackgroundColour", 70, "Background colour in editor",
-            "imageeditor_backgroundcolour", ePrefType.Colour)]
+            "imageeditor_backgroundcolour", ePrefType.colour)]
         public Colour PaintPanelBackgroundColour
         {
             get;
@@ -219,7 +219,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// Only meaningful when ImageBGStyle is BlockPattern; user values are held to 2..256.
         /// </summary>
         [Prefs("cloud.Image Editor.Background.BlockSize", 2, "Transparent background block size (block pattern style)",
-            "imageeditor_transparentblocksize", ePrefType.Int, 2, 256)]
+            "imageeditor_transparentblocksize", ePrefType.text_int, 2, 256)]
         public int ImageBGBlockSize
         {
             get;
@@ -227,7 +227,7 @@ namespace SolbeTec.Plugins.ImageEditor
         }
 
         [Prefs("cloud.Image Editor.Background.Colour1", 3, "Transparent background colour 1",
-            "imageeditor_transparentcolour1", ePrefType.Colour)]
+            "imageeditor_transparentcolour1", ePrefType.colour)]
         public Colour ImageBGColour1
         {
             get;
@@ -239,7 +239,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// Only used by the block pattern style; SingleColour needs only the first colour.
         /// </summary>
         [Prefs("cloud.Image Editor.Background.Colour2", 4, "Transparent background colour 2 (block pattern style)",
-            "imageeditor_transparentcolour2", ePrefType.Colour)]
+            "imageeditor_transparentcolour2", ePrefType.colour)]
         public Colour ImageBGColour2
         {
             get;
@@ -251,7 +251,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// Stored as a single object value rather than per-field entries, so fields of GridSettings
         /// follow its own serialisation.
         /// </summary>
-        [Prefs(GridSettingsPref, "grid display settings", null, ePrefType.Object)]
+        [Prefs(GridSettingsPref, "grid display settings", null, ePrefType.children)]
         public GridSettings GridDisplaySettings
         {
             get;

@@ -120,7 +120,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			if ( !ImageEditorModule.PrefSettings.DrawThinSelection ) {
 				m_selectionEdgeBitmap = new Bitmap32 ( texWidth, texHeight );
 				ImageRef _imageRef = new ImageRef ( texWidth, texHeight );
-				m_selectionEdgeTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.MINLINEAR | global::Core.CoreOS.Graphics.RendererTextureFlags.MAGLINEAR );
+				m_selectionEdgeTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear | global::Core.CoreOS.Graphics.RendererTextureFlags.Linear );
 			}
 		}
 
@@ -406,7 +406,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				Int32 texHeight = imageData.Height;
 				m_selectionEdgeBitmap = new Bitmap32 ( texWidth, texHeight );
 				ImageRef _imageRef = new ImageRef ( texWidth, texHeight );
-				m_selectionEdgeTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.MINLINEAR | global::Core.CoreOS.Graphics.RendererTextureFlags.MAGLINEAR );
+				m_selectionEdgeTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear | global::Core.CoreOS.Graphics.RendererTextureFlags.Linear );
 			}
 		}
 
@@ -420,7 +420,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		{
 			if ( m_selectionLineTex == null ) {
 				ImageRef _imageRef = new ImageRef ( 16, 2 );
-				m_selectionLineTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.MINLINEAR | global::Core.CoreOS.Graphics.RendererTextureFlags.MAGLINEAR );
+				m_selectionLineTex = TextureManager.CreateEmpty ( _imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear | global::Core.CoreOS.Graphics.RendererTextureFlags.Linear );
 			}
 			UInt32 _CA = ImageUtils.ColourToInt ( ImageEditorModule.PrefSettings.SelectionColourA );
 			UInt32 _CB = ImageUtils.ColourToInt ( ImageEditorModule.PrefSettings.SelectionColourB );
@@ -781,7 +781,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
 			// We use a pair of lines for each selected pixel - one horizontal one vertical.
 			Int32 _lineCount = m_selectionLinePoints.Count * 2;
-			PrimitiveBuilder <VertexFormatXYCUV> _pb = new PrimitiveBuilder <VertexFormatXYCUV> ( ePrimType.LINELIST, _lineCount, "ImageEditorSelection" )
+			PrimitiveBuilder <VertexFormatXYCUV> _pb = new PrimitiveBuilder <VertexFormatXYCUV> ( ePrimType.LineList, _lineCount, "ImageEditorSelection" )
 				.SetTexture1 ( m_selectionLineTex )
 				;
 

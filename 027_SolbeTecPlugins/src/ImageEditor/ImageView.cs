@@ -1047,7 +1047,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			m_brushImg = newImageRef;
 
 			if( m_brushTex != null ) m_brushTex.Dispose();
-			m_brushTex = TextureManager.Create( newImageRef, RendererTextureFlags.Dynamic );
+			m_brushTex = TextureManager.Create( newImageRef, RendererTextureFlags.Linear );
 
 			for( int i = 0; i < 2; ++i )
 			{

@@ -1193,7 +1193,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
 		private void MergeAllLayers()
 		{
-			Log.WriteLine(eLog.MESSAGE, "Merge all Layers...");
+			Log.WriteLine(eLog.Default, "Merge all Layers...");
 
 			ImageData _data = m_editor.ImageManager.GetImageData();
 			var undoData = new List<object>() { m_resource, m_resource.frames };

@@ -165,7 +165,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 // without a hotkey still get their buttons.
                 if (hotkeyName == null)
                 {
-                    Log.WriteLine(eLog.ERROR, "Error registering shortcut in Toolbox - hotkeyName was null");
+                    Log.WriteLine(eLog.Critical, "Error registering shortcut in Toolbox - hotkeyName was null");
                     return;
                 }
                 

@@ -882,7 +882,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_previewCanvas.BackdropStyleName = null;
             m_previewCanvas.BackdropFitMargin = null;
             m_previewCanvas.CacheInView = false;
-            m_previewCanvas.EnableNineSlice = SequenceCanvas.eNineSliceRenderMode.None;
+            m_previewCanvas.EnableNineSlice = SequenceCanvas.eNineSliceRenderMode.Disabled;
 
             spriteHolder.AddChildGadget(m_previewCanvas);
 
@@ -1096,7 +1096,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         {
             if (_action == null)
             {
-                Log.WriteLine(eLog.Shortcuts, $"Error registering shortcut '{_hotkeyName}' in {nameof(SpriteEditorModule)} - Action is required");
+                Log.WriteLine(eLog.Developer, $"Error registering shortcut '{_hotkeyName}' in {nameof(SpriteEditorModule)} - Action is required");
                 return null;
             }
 
@@ -1118,7 +1118,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 if (!SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.UnregisterShortcut(s))
                 {
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Shortcuts, "Error removing shortcut from {0}",
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Developer, "Error removing shortcut from {0}",
                         nameof(SpriteEditorModule));
                 }
             }
@@ -1343,7 +1343,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                         if (frame == null)
                         {
                             YYDebug.BreakDebugger();
-                            Core.Utils.Log.WriteLine(Core.Utils.eLog.Error, "Trying to delete missing sprite frame with id " + sprKey.Id);
+                            Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Trying to delete missing sprite frame with id " + sprKey.Id);
                         }
                         else
                         {
@@ -1636,12 +1636,12 @@ namespace SolbeTec.Plugins.SpriteEditor
                 }
                 else
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Warning, "Cannot set sprite collision kind, no gadget with ID '{0}'", name);
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Cannot set sprite collision kind, no gadget with ID '{0}'", name);
                 }
             }
             else
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Error, "Cannot set sprite collision kind, wrong entry set");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "Cannot set sprite collision kind, wrong entry set");
                 YYDebug.BreakDebugger();
             }
 
@@ -1658,7 +1658,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             if (_item.LayoutID == null)
             {
                 m_skipeSpriteColKind = false;
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Warning, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
                 YYDebug.BreakDebugger();
                 return;
             }
@@ -1694,7 +1694,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     break;
 
                 default:
-                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Warning, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
+                    SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Default, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
                     YYDebug.BreakDebugger();
                     break;
             }
@@ -2771,7 +2771,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         private void Canvas_ClientRender(TimeSpan _deltatime, rect _contentArea)
         {
             PrimitiveBuilder<VertexFormatXYC> primitives = new PrimitiveBuilder<VertexFormatXYC>(
-                ePrimType.Lines,
+                ePrimType.LineList,
                 100, "NineSliceGuides");
             GUILayout layout = m_previewCanvas.Layout;
 
@@ -2823,7 +2823,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 int[] horz = { 0, ns.top, SpriteResource.height - ns.bottom, SpriteResource.height };
 
                 PrimitiveBuilder<VertexFormatXYC> quadPrimitive =
-                    new PrimitiveBuilder<VertexFormatXYC>(ePrimType.Triangles, 6, "Scene::DrawQuad");
+                    new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6, "Scene::DrawQuad");
 
                 int index = NineSliceHelper.SliceEnumToIndex(m_selectedSlice);
 
@@ -2860,7 +2860,7 @@ namespace SolbeTec.Plugins.SpriteEditor
         {
             // Only left and right clicks interact with guides. Left can only start a drag on a
             // hovered guide, and right also selects a slice.
-            if ((_buttons & (eMouseButtons.MouseLeft | eMouseButtons.MouseRight)) == 0)
+            if ((_buttons & (eMouseButtons.Left | eMouseButtons.Right)) == 0)
                 return;
 
             if (m_overGuide != GMNineSliceData.eSlice.None)
@@ -2871,7 +2871,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 // nine-slice data. Every guide move until mouse up becomes one undo step.
                 ninesliceGuideUndo = UndoManager.StartUndoableAction("move nineslice guide", new object[] { SpriteResource, SpriteResource.nineSlice });
             }
-            else if (_buttons.HasFlag(eMouseButtons.MouseRight))
+            else if (_buttons.HasFlag(eMouseButtons.Right))
             {
                 int x = 0, y = 0;
 
@@ -2979,7 +2979,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     // Guide hovering is only detected with no mouse button held, while the canvas
                     // isn't panning, and while the mask addon isn't handling input. Otherwise a
                     // pan or mask edit would also pick up a guide.
-                    if ((_buttons & eMouseButtons.MouseMask) == 0 && m_previewCanvas.DisplayedMouseAction != eUserInteraction.Pan && !m_maskAddon.HasMouseInputFocus)
+                    if ((_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS) == 0 && m_previewCanvas.DisplayedMouseAction != eUserInteraction.Pan && !m_maskAddon.HasMouseInputFocus)
                     {
                         // The grab radius is fixed in screen pixels, so it is converted to sprite
                         // units. At ClipScale 4 the 8-pixel radius becomes 2 sprite pixels, so

@@ -475,7 +475,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 var nineSlice = spr.nineSlice;
                 // Eight vertices make four line segments: left, right, top and bottom guides.
-                var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.PT_LINES, 8, "SpritePreviewGadget::NineSliceGuides");
+                var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8, "SpritePreviewGadget::NineSliceGuides");
 
                 // Guide colours are indexed as left 0, top 1, right 2, bottom 3, so guideColour
                 // needs at least four entries.

@@ -46,22 +46,6 @@ namespace SolbeTec.FileAPI
         Truncate = 5,
         Append = 6,
 
-        // The other names callers use: writing a whole file (made or replaced).
-        Write = Create,
-        WRITE = Create,
-        write = Create,
-        Overwrite = Create,
-        eWriteAll = Create,
-        ReadWrite = Create,
-        CreatePath = Create,
-        CreateAlways = Create,
-        CreateOrTruncate = Create,
-        CreateOrOverwrite = Create,
-        OverwriteOrCreate = Create,
-        WRITE_REPLACE = Create,
-        REPLACE = Create,
-        TRUNCATE = Truncate,
-        ASYNC_TASK = Create,
         NO_HEADER = 0,
     };
 

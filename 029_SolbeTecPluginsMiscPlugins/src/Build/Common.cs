@@ -321,7 +321,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{
 				// The path is quoted so that folder names containing spaces survive cmd parsing.
 				string cmd = string.Format("/c subst {0}: \"{1}\"", driveLetter, Macros[_macroName]);
-				int result = (new CmdProcess("cmd", cmd, eOutputStream.Important, true)
+				int result = (new CmdProcess("cmd", cmd, eOutputStream.Output, true)
 					.Run(true, null, 0)).CompareTo(0);
 				if (result >= 0)
 				{
@@ -341,7 +341,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// Only the first character of the recorded root, which is the drive letter, is used to
 			// delete the mapping.
 			string cmd = string.Format("/c subst {0}: /d", _mappedPath[0]);
-			new CmdProcess("cmd", cmd, eOutputStream.Important, true)
+			new CmdProcess("cmd", cmd, eOutputStream.Output, true)
 				.Run(true, null, 0);
 		}
 
@@ -444,7 +444,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					// process.
 					if (!IDE.CurrentUser.InternalDeveloper && !WinTrust.VerifySecurity(MacroExpansion.Expand("${igor_path}"), "Sample Studio Inc"))
 					{
-						Log.WriteLine(eLog.ERROR, "Corrupt or damaged GameMaker build tools.");
+						Log.WriteLine(eLog.Critical, "Corrupt or damaged GameMaker build tools.");
 						return;	
 					}
 
@@ -478,7 +478,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 
 					BuildProcess = new CmdProcess(MacroExpansion.Expand("${igor_path}"), 
-						igorArgs, eOutputStream.Error | eOutputStream.Important, commandShowLog);
+						igorArgs, eOutputStream.Output | eOutputStream.Output, commandShowLog);
 					// The state handler is registered before the caller's completion handler, so
 					// build state and BuildProcess are already reset when _onComplete runs.
 					BuildProcess.OnCompletion.DoEveryTime((_exitcode) =>
@@ -501,12 +501,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					BuildProcess.OnCompletion.DoEveryTime(_onComplete);
 					BuildProcess.RunAsync(true);
 				}, delegate (FileError _result, string _message, object _userData) {
-					Log.WriteLine(eLog.ERROR, string.Format("Failed to write \"{0}\"", BuildFilename));
-					Log.WriteLine(eLog.ERROR, _message);
-				}, eFileMode.CreateOrOverwrite);
+					Log.WriteLine(eLog.Critical, string.Format("Failed to write \"{0}\"", BuildFilename));
+					Log.WriteLine(eLog.Critical, _message);
+				}, eFileMode.Create);
 			}, delegate (FileError _result, string _message, object _userData) {
-				Log.WriteLine(eLog.ERROR, string.Format("Failed to create folder for \"{0}\"", BuildFilename));
-				Log.WriteLine(eLog.ERROR, _message);
+				Log.WriteLine(eLog.Critical, string.Format("Failed to create folder for \"{0}\"", BuildFilename));
+				Log.WriteLine(eLog.Critical, _message);
 			});
 		}
 
@@ -551,7 +551,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					_debugToolchain ? "Debug" : "Release", asDebug ? "build-debug" : "build-run", asDebug ? "Debug" : "Release",
 					_env["target-triple"], _env["cmake"], _env["generator"], _env["generator-path"], _env["clang"], _env["asset-compiler"], _env["asset-compiler-args"], _env["cache-dir"], _env["args"], _env["gmc-args"]);
 
-				BuildProcess = new CmdProcess(_env["yypc"], yypc_args, eOutputStream.Error | eOutputStream.Important, commandShowLog);
+				BuildProcess = new CmdProcess(_env["yypc"], yypc_args, eOutputStream.Output | eOutputStream.Output, commandShowLog);
 				BuildProcess.OnCompletion.DoEveryTime(delegate (int _exitcode)
 				{
 					if (resetBuildState)
@@ -563,8 +563,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				BuildProcess.RunAsync(true);
 			}, delegate (FileError _result, string _message, object _userData)
 			{
-				Log.WriteLine(eLog.ERROR, string.Format("Failed to create folder for \"{0}\"", BuildFilename));
-				Log.WriteLine(eLog.ERROR, _message);
+				Log.WriteLine(eLog.Critical, string.Format("Failed to create folder for \"{0}\"", BuildFilename));
+				Log.WriteLine(eLog.Critical, _message);
 			});
 		}
 
@@ -660,7 +660,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				}
 			}
 
-			Log.WriteLine(eLog.ERROR, "Failed to build for {0}. The licence does not have the module enabled.", TargetManager.Platform);
+			Log.WriteLine(eLog.Critical, "Failed to build for {0}. The licence does not have the module enabled.", TargetManager.Platform);
 			ShowWarningDialog("Dialog_Error", "LicensedModulesError");
 			return null;
 		}
@@ -769,7 +769,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 								if (args[i] != _arg0)
 								{
 									var errorMessage = String.Format("Error : Extension Function Invalid : Extension \"{0}\" has File \"{1}\" with Function \"{2}\" having more than 4 arguments which are not all the same type. This will cause a runtime error if called.", extension.name, file.filename, func.name);
-									StudioConsole.WriteLine(eOutputStream.Error, errorMessage);
+									StudioConsole.WriteLine(eOutputStream.Output, errorMessage);
 									invalidShaders.Add(func.name);
 									break;
 								}
@@ -888,7 +888,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 						Command.execute("show_compile_errors");
 
 						string message = Language.GetString("Spine_NeedLicenceAcceptance");
-						StudioConsole.WriteLine(eOutputStream.Error, "Error : {0}", message);
+						StudioConsole.WriteLine(eOutputStream.Output, "Error : {0}", message);
 
 						SpineLicenceGadget.ShowSpineLicenseDialog(() => { Command.execute(_runCommand, _params); });
 
@@ -1079,27 +1079,27 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         {
 			if (!ValidateHostName(_host))
 			{
-				StudioConsole.Write(eOutputStream.Important, "Connection misconfigured - hostname is not valid" + Environment.NewLine);
+				StudioConsole.Write(eOutputStream.Output, "Connection misconfigured - hostname is not valid" + Environment.NewLine);
 				return false;
 			}
 			if (string.IsNullOrWhiteSpace(_user))
 			{
-				StudioConsole.Write(eOutputStream.Important, "Connection misconfigured - username is empty" + Environment.NewLine);
+				StudioConsole.Write(eOutputStream.Output, "Connection misconfigured - username is empty" + Environment.NewLine);
 				return false;
 			}
 			if (_command == null) _command = MacroExpansion.Expand("${igor_path}");
 			if (_args == null) _args = string.Format("-password=\"{0}\" -username=\"{1}\" -hostname=\"{2}\" -- Test Test", _pass.Replace("\"", @"\""" ), _user.Replace("\"", @"\"""), _host);
 			StringBuilder cmdOutput = new StringBuilder();
 			bool success = false;
-			(new CmdProcess(_command, _args, eOutputStream.Error, true, null, cmdOutput))
+			(new CmdProcess(_command, _args, eOutputStream.Output, true, null, cmdOutput))
 				.Run(true, null, 0);
 			if (cmdOutput.ToString().Contains("hello world"))
 			{
-				StudioConsole.Write(eOutputStream.Important, "Connection successful!" + Environment.NewLine);
+				StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
 				success = true;
 			}
 			if(!success)
-				StudioConsole.Write(eOutputStream.Important, "Connection to host " + _host + " failed!" + Environment.NewLine);
+				StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
 			return success;
 		}
 
@@ -1132,7 +1132,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         {
 			bool commandShowLog = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
 
-			(new CmdProcess(MacroExpansion.Expand(RalvoVel.Combine("${runtimeLocation}", "bin", "putty", "pscp")), "-batch -q -pw \"" + _pass?.Replace("\"", "\\\"") + "\" \"" + _source + "\" \"" + _user + "@" + _host + ":" + _dest + "\"", eOutputStream.Important, commandShowLog))
+			(new CmdProcess(MacroExpansion.Expand(RalvoVel.Combine("${runtimeLocation}", "bin", "putty", "pscp")), "-batch -q -pw \"" + _pass?.Replace("\"", "\\\"") + "\" \"" + _source + "\" \"" + _user + "@" + _host + ":" + _dest + "\"", eOutputStream.Output, commandShowLog))
 				.Run(true, null, 0);
         }
 		#region Android
@@ -1209,7 +1209,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			void ReportAndroidProblem(string _message, string _link)
 			{
 				string error = Language.GetString("Configuration_Problem") + " : " + Language.GetString(_message);
-				StudioConsole.WriteLine(eOutputStream.Error, "{0}:" + error, _link);
+				StudioConsole.WriteLine(eOutputStream.Output, "{0}:" + error, _link);
 			}
 
 			// Checks run in order and stop at the first failure, which opens the matching settings
@@ -1434,7 +1434,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			var devices = new List<Dictionary<string, object>>();
 
 			var configure = MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", key + ".json"));
-			CmdProcess process = new CmdProcess(MacroExpansion.Expand("${igor_path}"), $"-of=\"{configure}\" -d=\"{_hostmac}\" -uf=\"{MacroExpansion.Expand("${user_directory}")}\" -rp=\"{MacroExpansion.Expand("${runtimeLocation}")}\" -- {_targetDeviceType} {command}", eOutputStream.Error | eOutputStream.Important, true);
+			CmdProcess process = new CmdProcess(MacroExpansion.Expand("${igor_path}"), $"-of=\"{configure}\" -d=\"{_hostmac}\" -uf=\"{MacroExpansion.Expand("${user_directory}")}\" -rp=\"{MacroExpansion.Expand("${runtimeLocation}")}\" -- {_targetDeviceType} {command}", eOutputStream.Output | eOutputStream.Output, true);
 			
 			if(process.Run(true, null, 0) != 0)
 			{
@@ -1553,7 +1553,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 		public static void LaunchSimulator(string _device_name, string _deviceTypeName = "ios")
 		{
 			var thread = new System.Threading.Tasks.Task(()=> {
-				(new CmdProcess(MacroExpansion.Expand("${igor_path}"), $"-d=\"{_device_name}\" -uf=\"{MacroExpansion.Expand("${user_directory}")}\" -rp=\"{MacroExpansion.Expand("${runtimeLocation}")}\" -- {_deviceTypeName} LaunchSimulator", eOutputStream.Error | eOutputStream.Important, true))
+				(new CmdProcess(MacroExpansion.Expand("${igor_path}"), $"-d=\"{_device_name}\" -uf=\"{MacroExpansion.Expand("${user_directory}")}\" -rp=\"{MacroExpansion.Expand("${runtimeLocation}")}\" -- {_deviceTypeName} LaunchSimulator", eOutputStream.Output | eOutputStream.Output, true))
 					.Run(true, null, 0);
 			});
 			thread.Start();
@@ -1564,12 +1564,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			var devices = DeviceManager.GetPlatformDeviceManager("ios").Save();
 			if (devices.Count == 0)
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_iOSDevice");
+				StudioConsole.WriteLine(eOutputStream.Output, CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_iOSDevice");
 				return false;
 			}
 			if (string.IsNullOrEmpty(Preferences.ios_preferences.remote_install_path))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.iOS.remote_install_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_iOSInstallPath", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.iOS.remote_install_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_iOSInstallPath", "open_prefs_tree");
 				return false;
 			}
 			return true;
@@ -1595,7 +1595,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			TelvoTia icon = string.IsNullOrEmpty(linuxOptions.option_linux_icon) ? null : TelvoTia.FromFilename(linuxOptions.option_linux_icon);
 			if (icon == null || icon.Format != ImageFormat.PNG)
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "open_options_editor,Linux,,,game.Linux.Images.game_icon" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_LinuxIcon");
+				StudioConsole.WriteLine(eOutputStream.Output, "open_options_editor,Linux,,,game.Linux.Images.game_icon" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_LinuxIcon");
 				return false;
 			}
 			return true;
@@ -1611,7 +1611,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if(devices.Count == 0 && Platform.OSType != eOperatingSystem.Darwin)
 			{
 				string str = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacDevice";
-				StudioConsole.WriteLine(eOutputStream.Error, str);
+				StudioConsole.WriteLine(eOutputStream.Output, str);
 				return false;
 			}
 
@@ -1619,13 +1619,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if (string.IsNullOrEmpty(macOptions.option_mac_app_id))
 			{
 				string str = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacID";
-				StudioConsole.WriteLine(eOutputStream.Error, str);
+				StudioConsole.WriteLine(eOutputStream.Output, str);
 				return false;
 			}
 			if (string.IsNullOrEmpty(macOptions.option_mac_output_dir))
 			{
 				string str = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_output" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacAppOutput";
-				StudioConsole.WriteLine(eOutputStream.Error, str);
+				StudioConsole.WriteLine(eOutputStream.Output, str);
 				return false;
 			}
 			return true;
@@ -1657,7 +1657,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				!Directory.Exists(Path.Combine(Preferences.ps4_preferences.sdk_dir, "host_tools", "bin")) ||
 				!File.Exists(RalvoVel.Combine(Preferences.ps4_preferences.sdk_dir, "host_tools", "bin" ,"orbis-bin.exe")))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS4.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4SDK", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS4.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4SDK", "open_prefs_tree");
 				return false;
 			}
 
@@ -1665,7 +1665,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				!Directory.Exists(Path.Combine(Preferences.ps4_preferences.tools_dir, "Tools", "Target Manager Server", "bin")) ||
 				!File.Exists(RalvoVel.Combine(Preferences.ps4_preferences.tools_dir, "Tools", "Target Manager Server", "bin", "orbis-ctrl.exe"))) 
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS4.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4Tools", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS4.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4Tools", "open_prefs_tree");
 				return false;
 			}
 			if (runtime == "YYC")
@@ -1673,7 +1673,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				if (!File.Exists(Preferences.ps4_preferences.visual_studio_path) ||
 					!Preferences.ps4_preferences.visual_studio_path.EndsWith(".bat"))
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS4.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4VSPath", "open_prefs_tree");
+					StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS4.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS4VSPath", "open_prefs_tree");
 					return false;
 				}
 			}
@@ -1691,14 +1691,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				!Directory.Exists(Path.Combine(Preferences.ps5_preferences.sdk_dir, "target", "sce_module")) ||
 				!Directory.Exists(Path.Combine(Preferences.ps5_preferences.sdk_dir, "host_tools", "bin")))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS5.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5SDK", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS5.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5SDK", "open_prefs_tree");
 				return false;
 			}
 
 			if (!Directory.Exists(Preferences.ps5_preferences.tools_dir) ||
 				!Directory.Exists(Path.Combine(Preferences.ps5_preferences.tools_dir, "Tools", "Target Manager Server", "bin")))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS5.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5Tools", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS5.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5Tools", "open_prefs_tree");
 				return false;
 			}
 
@@ -1707,7 +1707,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				if (!File.Exists(Preferences.ps5_preferences.visual_studio_path) ||
 					!Preferences.ps5_preferences.visual_studio_path.EndsWith(".bat"))
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.PS5.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5VSPath", "open_prefs_tree");
+					StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.PS5.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_PS5VSPath", "open_prefs_tree");
 					return false;
 				}
 			}
@@ -1730,7 +1730,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				!File.Exists(RalvoVel.Combine(Preferences.switch_preferences.sdk_dir, "Compilers", "NX", "bin", "nx-clang.exe")))
 			{
 				string error = Language.GetString("Configuration_Problem") + " : " + Language.GetString("Build_Switch_NoSDK");
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Switch.sdk_dir:" + error, "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Switch.sdk_dir:" + error, "open_prefs_tree");
 				Command.execute("open_prefs_tree", "machine.Platform Settings.Switch.sdk_dir");
 				return false;
 			}
@@ -1739,7 +1739,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if (!File.Exists(nMetaPath))
 			{
 				string error = Language.GetString("Configuration_Problem") + " : " + Language.GetString("Build_Switch_NoNMeta");
-				StudioConsole.WriteLine(eOutputStream.Error, "{0}:" + error, "open_options_editor,Switch,,,game.Switch.General.nmeta");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0}:" + error, "open_options_editor,Switch,,,game.Switch.General.nmeta");
 				Command.execute("open_options_editor", new List<ResourceBase> { switchOptions }, null, null, "game.Switch.General.nmeta");
 				return false;
 			}
@@ -1800,7 +1800,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if((switchOptions.option_switch_enable_nex_libraries) && !Directory.Exists(Preferences.switch_preferences.sdk_dir + "-NEX"))
 			{
 				string error = Language.GetString("Configuration_Problem") + " : " + Language.GetString("Build_Switch_NoNEXSDK");
-				StudioConsole.WriteLine(eOutputStream.Error, "{" + "}:" + error);
+				StudioConsole.WriteLine(eOutputStream.Output, "{" + "}:" + error);
 				return false;
 			}
 			
@@ -1848,13 +1848,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if (devices.Count == 0)
 			{
 				string str = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSDevice";
-				StudioConsole.WriteLine(eOutputStream.Error, str);
+				StudioConsole.WriteLine(eOutputStream.Output, str);
 				return false;
 			}
 			if (string.IsNullOrEmpty(Preferences.tvos_preferences.remote_install_path))
 			{
 				string str = "{0},machine.Platform Settings.tvOS.remote_install_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSPath";
-				StudioConsole.WriteLine(eOutputStream.Error, str, "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, str, "open_prefs_tree");
 				return false;
 			}
 			return true;
@@ -1883,19 +1883,19 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			GMWindowsOptions winOptions = windowsOptions;
 			if (_package && string.IsNullOrWhiteSpace(winOptions.option_windows_display_name))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "open_options_editor,Main,,,game.Main Options.General.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsPackageName");
+				StudioConsole.WriteLine(eOutputStream.Output, "open_options_editor,Main,,,game.Main Options.General.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsPackageName");
 				return false;
 			}
 			if (_package && string.IsNullOrWhiteSpace(winOptions.option_windows_executable_name))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "open_options_editor,Main,,,game.Main Options.General.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsExeName");
+				StudioConsole.WriteLine(eOutputStream.Output, "open_options_editor,Main,,,game.Main Options.General.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsExeName");
 				return false;
 			}
 			if (_package){
 				TelvoTia icon = string.IsNullOrEmpty(winOptions.option_windows_icon) ? null : TelvoTia.FromFilename(winOptions.option_windows_icon);
 				if (icon == null || ImageFormat.ICO != icon.Format)
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "open_options_editor,Windows,,,game.Windows.Images.game_icon" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsIcon");
+					StudioConsole.WriteLine(eOutputStream.Output, "open_options_editor,Windows,,,game.Windows.Images.game_icon" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsIcon");
 					return false;
 				}
 			}
@@ -1904,7 +1904,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				if (!File.Exists(Preferences.windows_preferences.visual_studio_path) ||
 					!Preferences.windows_preferences.visual_studio_path.EndsWith(".bat"))
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Windows.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsVSPath", "open_prefs_tree");
+					StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Windows.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_WindowsVSPath", "open_prefs_tree");
 					return false;
 				}
 			}
@@ -1919,14 +1919,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			if (!Directory.Exists(Preferences.xboxseriesxs_preferences.tools_dir) ||
 				!File.Exists(RalvoVel.Combine(Preferences.xboxseriesxs_preferences.tools_dir, "bin", "xbconnect.exe")))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Xbox Series XS.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSTools", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Xbox Series XS.tools_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSTools", "open_prefs_tree");
 				return false;
 			}
 
 			if (!Directory.Exists(Preferences.xboxseriesxs_preferences.sdk_dir) ||
 				!File.Exists(RalvoVel.Combine(Preferences.xboxseriesxs_preferences.sdk_dir, "GRDK", "grdk.ini")))
 			{
-				StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Xbox Series XS.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSSDK", "open_prefs_tree");
+				StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Xbox Series XS.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSSDK", "open_prefs_tree");
 				return false;
 			}
 
@@ -1951,7 +1951,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				}).wait();
 				if (!isCorrectVersion)
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Xbox Series XS.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSSDKVersion;" + XboxSeriesXSPreferences.SUPPORTED_XBOXSERIESXS_VERSION, "open_prefs_tree");
+					StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Xbox Series XS.sdk_dir" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSSDKVersion;" + XboxSeriesXSPreferences.SUPPORTED_XBOXSERIESXS_VERSION, "open_prefs_tree");
 					return false;
 				}
 			}
@@ -1961,7 +1961,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				if (!File.Exists(Preferences.xboxseriesxs_preferences.visual_studio_path) ||
 					!Preferences.xboxseriesxs_preferences.visual_studio_path.EndsWith(".bat"))
 				{
-					StudioConsole.WriteLine(eOutputStream.Error, "{0},machine.Platform Settings.Xbox Series XS.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSVSPath", "open_prefs_tree");
+					StudioConsole.WriteLine(eOutputStream.Output, "{0},machine.Platform Settings.Xbox Series XS.visual_studio_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_XboxSeriesXSVSPath", "open_prefs_tree");
 					return false;
 				}
 			}

@@ -31,43 +31,43 @@ namespace SolbeTec.Plugins.MiscPlugins.Build {
 		/// The numbers 0 to 7 order the page so each help label sits right above the setting it
 		/// describes.
 		/// </summary>
-		[Prefs("machine.GMPM.packagesFileHelpLabel", 0, "Packages File Help", "Cronus_GMPM_FileHelp", ePrefType.Label)]
+		[Prefs("machine.GMPM.packagesFileHelpLabel", 0, "Packages File Help", "Cronus_GMPM_FileHelp", ePrefType.label)]
 		public string packagesFileHelpLabel { get; set; }
 
-		[Prefs(PackagesFileId, 1, "Packages File", null, ePrefType.TextMultiLine)]
+		[Prefs(PackagesFileId, 1, "Packages File", null, ePrefType.text_multiline)]
 		public string packagesFile { get; set; } = DefaultPackageFileText;
 
-		[Prefs("machine.GMPM.packagesInstallPathHelpLabel", 2, "Packages Install Help", "Cronus_GMPM_InstallDir", ePrefType.Label)]
+		[Prefs("machine.GMPM.packagesInstallPathHelpLabel", 2, "Packages Install Help", "Cronus_GMPM_InstallDir", ePrefType.label)]
 		public string packagesInstallDirHelpLabel { get; set; }
 
-		[Prefs(PackagesInstallPathId, 3, "Packages Install Directory", null, ePrefType.Folder, "selectFolder")]
+		[Prefs(PackagesInstallPathId, 3, "Packages Install Directory", null, ePrefType.text_path, "selectFolder")]
 		public string packagesInstallDir { get; set; } = @"C:\.gmpm";
 
-		[Prefs("machine.GMPM.packagesRemoteHelpLabel", 4, "Packages Remote Help", "Cronus_GMPM_Remote", ePrefType.Label)]
+		[Prefs("machine.GMPM.packagesRemoteHelpLabel", 4, "Packages Remote Help", "Cronus_GMPM_Remote", ePrefType.label)]
 		public string packageRemoteHelpLabel { get; set; }
 
-		[Prefs(PackagesRemoteId, 5, "Registry", null, ePrefType.Combobox)]
+		[Prefs(PackagesRemoteId, 5, "Registry", null, ePrefType.Enum)]
 		public string packageRemote { get; set; } = "http://registry.example/";
 
-		[Prefs("machine.GMPM.packagesArgsHelpLabel", 6, "Packages Remote Help", "Cronus_GMPM_AdditionalArgs", ePrefType.Label)]
+		[Prefs("machine.GMPM.packagesArgsHelpLabel", 6, "Packages Remote Help", "Cronus_GMPM_AdditionalArgs", ePrefType.label)]
 		public string packageArgsHelpLabel { get; set; }
 
-		[Prefs(PackagesArgsId, 7, "Packages Additional Args", null, ePrefType.Combobox)]
+		[Prefs(PackagesArgsId, 7, "Packages Additional Args", null, ePrefType.Enum)]
 		public string packageArgs { get; set; } = "";
 
 		/// <summary>
 		/// The button, build type and target take no order number, unlike the settings above them.
 		/// </summary>
-		[Prefs(UpdatePackagesButtonId, "Update Packages", null, ePrefType.Button)]
+		[Prefs(UpdatePackagesButtonId, "Update Packages", null, ePrefType.button)]
 		public bool updatePackagesButtonPressed { get; set; } = false;
 
-		[Prefs(PackagesOptionsBuildType, "Build Type", null, ePrefType.Dropdown, "Debug", "Release")]
+		[Prefs(PackagesOptionsBuildType, "Build Type", null, ePrefType.Enum, "Debug", "Release")]
 		public string packageOptionsBuildType { get; set; } = "Release";
 
 		/// <summary>
 		/// The default must be one of the two dropdown values listed.
 		/// </summary>
-		[Prefs(PackagesOptionsTargetTriple, "Target Triple", null, ePrefType.Dropdown, "x86_64-pc-windows-msvc", "wasm32-unknown-emscripten")]
+		[Prefs(PackagesOptionsTargetTriple, "Target Triple", null, ePrefType.Enum, "x86_64-pc-windows-msvc", "wasm32-unknown-emscripten")]
 		public string packagesOptionsTargetTriple { get; set; } = "x86_64-pc-windows-msvc";
 	}
 }

@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     device["displayname"] = textEntry.Text;
                     device["hostname"] = hostEntry.Text;
                     device["username"] = usernameEntry.Text;
-                    device["encrypted_password"] = EncryptionUtil.Encrypt(passwordEntry.Text, eEncryptionApproach.CHARACTER_SHIFT, IDE.CurrentUser.EncryptionSalt);
+                    device["encrypted_password"] = EncryptionUtil.Encrypt(passwordEntry.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                     if (!string.IsNullOrEmpty(textEntry.Text))
                     {
                         ps5manager.UserDeviceSettings[textEntry.Text] = device;
@@ -232,14 +232,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             if (target.ContainsKey("password") && target["password"] != null)
             {
                 string password = target["password"] as string;
-                target["encrypted_password"] = EncryptionUtil.Encrypt(password, eEncryptionApproach.CHARACTER_SHIFT, IDE.CurrentUser.EncryptionSalt);
+                target["encrypted_password"] = EncryptionUtil.Encrypt(password, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 target.Remove("password");  // get rid of it's clear entry
             }
             // decrypted password for editor.
             if (target["encrypted_password"] != null)
             {
                 string encrypted_password = target["encrypted_password"] as string;
-                passwordEntry.Text = EncryptionUtil.Decrypt(encrypted_password, eEncryptionApproach.CHARACTER_SHIFT, IDE.CurrentUser.EncryptionSalt);
+                passwordEntry.Text = EncryptionUtil.Decrypt(encrypted_password, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
         }
 
@@ -297,11 +297,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             {
                 if (reader.ReadToEnd().Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
             while (!process.HasExited)
@@ -318,7 +318,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         private void ClearKeys()
         {
             bool show_window = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
-            new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.StdOut, show_window, null, null).RunAsync(true);
+            new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, show_window, null, null).RunAsync(true);
         }
 
         public void Dispose()

@@ -13,11 +13,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public bool use_subst { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS5.sdk_dir", "PS5 SDK Directory", "Preferences_ps5_sdk_dir", ePrefType.SELECT_FOLDER, "selectFolder")]
+        [Prefs("machine.Platform Settings.PS5.sdk_dir", "PS5 SDK Directory", "Preferences_ps5_sdk_dir", ePrefType.text_path, "selectFolder")]
         public string sdk_dir { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS5.tools_dir", "PS5 Tools Directory", "Preferences_ps5_tools_dir", ePrefType.SELECT_FOLDER, "selectFolder")]
+        [Prefs("machine.Platform Settings.PS5.tools_dir", "PS5 Tools Directory", "Preferences_ps5_tools_dir", ePrefType.text_path, "selectFolder")]
         public string tools_dir { get; set; }
 
         [DataMember]
@@ -25,11 +25,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public bool use_debug_runner { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS5.debug.runner_path", "Runner Path", null, ePrefType.STRING)]
+        [Prefs("machine.Platform Settings.PS5.debug.runner_path", "Runner Path", null, ePrefType.text_string)]
         public string runner_path { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.PS5.visual_studio_path", "Visual Studio Path", "Preferences_ps5_vs_path", ePrefType.SELECT_FILE, "vcvars32.bat", "vcvars32.bat")]
+        [Prefs("machine.Platform Settings.PS5.visual_studio_path", "Visual Studio Path", "Preferences_ps5_vs_path", ePrefType.text_filename, "vcvars32.bat", "vcvars32.bat")]
         public string visual_studio_path { get; set;  }
 
         public PS5Preferences()

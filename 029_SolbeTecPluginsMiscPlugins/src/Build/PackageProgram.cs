@@ -138,7 +138,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -225,7 +225,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -250,13 +250,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 					else
 					{
-						Log.WriteLine(eLog.ide, "Packaging cancelled");
+						Log.WriteLine(eLog.Developer, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 
 				}, (_a, _b, _c) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -347,7 +347,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -472,7 +472,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (result, message, userData) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 		}
@@ -511,7 +511,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				{
 					TextBox.Text = m_outputText.ToString();
 
-					Log.WriteLine(eLog.module, localisedFormat, _parameters);
+					Log.WriteLine(eLog.Developer, localisedFormat, _parameters);
 				});
 			}
 		}
@@ -776,31 +776,31 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				bool sizeIsCorrect = false;
 
-				Log.WriteLine(eLog.module, "Adding Compilation to Main Thread");
+				Log.WriteLine(eLog.Developer, "Adding Compilation to Main Thread");
 
 					// Writing macros, preferences and the build file is done inside the window
 					// manager's pre-process step rather than on this task.
 					SolbeTec.GUI.WindowManager.OnPreProcess.DoOnce((TimeSpan _delta) =>
 				{
-						Log.WriteLine(eLog.module, "Starting Compilation to Main Thread");
+						Log.WriteLine(eLog.Developer, "Starting Compilation to Main Thread");
 
-					Log.WriteLine(eLog.module, "Compilation: Setting BuildActive");
+					Log.WriteLine(eLog.Developer, "Compilation: Setting BuildActive");
 
 					Common.BuildActive = eBuildType.Package;
 
-						Log.WriteLine(eLog.module, "Compilation: WriteMacros");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteMacros");
 
 					Common.WriteMacros();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTormeViaPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTormeViaPreferences");
 
 					Preferences.WriteTormeViaPreferences();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTargetOptions");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTargetOptions");
 
 					Common.WriteTargetOptions( m_runtime, "" );
 
-						Log.WriteLine(eLog.module, "Compilation: WriteSteamPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteSteamPreferences");
 
 					Preferences.WriteSteamPreferences();
 
@@ -817,7 +817,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 						env["IsLiveWallpaper"] = "True";
 						env["OutputAllShaders"] = "True";
 					}
-					Log.WriteLine(eLog.module, "Compilation: WriteToBuildFile");
+					Log.WriteLine(eLog.Developer, "Compilation: WriteToBuildFile");
 
 					// The completion callback runs after the external build ends. It reports the
 					// exit code, checks the zip size, and then releases the waiting loop below.
@@ -825,7 +825,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					{
 						SendExitCodeToConsole(_exitcode);
 						OutputCompilationResult(_exitcode);
-						Log.WriteLine(eLog.module, "Compilation: finished - {0}", _exitcode);
+						Log.WriteLine(eLog.Developer, "Compilation: finished - {0}", _exitcode);
 
 						// Don't attempt to upload an empty or tiny file
 						if (FileIO.CheckFileExists(filename))
@@ -840,7 +840,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}, false );
 				});
 			
-				Log.WriteLine(eLog.module, "Starting Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Starting Wait for compilation loop");
 
 				// Waits in 500 ms slices and stops early on cancellation. When the wait is cut
 				// short, sizeIsCorrect is still false unless the callback has already finished.
@@ -854,7 +854,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 				}
 
-				Log.WriteLine(eLog.module, "Finished Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Finished Wait for compilation loop");
 
 				if ( sizeIsCorrect == false)
 				{
@@ -1207,14 +1207,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 	
 			if ( ProjectInfo.Current == null )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 				return;
 			}
 
 			if ( !Common.CheckProject() )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1223,7 +1223,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// User should be warned if they try to build without a licence
 			if ( !Common.CheckSpineLicence( "try_package_program", _ide.Params ) || !Common.CheckPlatformSettings( runtime, true ) )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1465,7 +1465,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1523,7 +1523,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1578,7 +1578,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1824,7 +1824,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1929,7 +1929,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				_pf(runtime, buildType, filename, ProcessComplete);
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}

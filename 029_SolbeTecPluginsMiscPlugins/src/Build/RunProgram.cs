@@ -508,7 +508,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     void ParseOutputChannel(eOutputType _type, eOutputStream _stream, System.Guid _key, object _text)
     {
       // Only the error stream is inspected, and the text must equal the phrase exactly.
-      if ((_stream & eOutputStream.Errors) == 0)
+      if ((_stream & eOutputStream.Output) == 0)
       { // only consider stderr messages for now
         return;
       }
@@ -599,7 +599,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             m_stopFirstDialog.Close();
           }
           m_stopFirstDialog = null;
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_SAVE);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_SAVE);
           return;
         }
 
@@ -777,12 +777,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
       if (_exitcode == 0 || Common.BuildActive == eBuildType.ForceStop)
       {
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_COMPLETE);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_COMPLETE);
       }
       else
       {
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
       }
       Common.BuildActive = eBuildType.Nothing;
     }
@@ -834,8 +834,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
       if (Common.CheckProject() == false)
       {
         m_state = BuildState.IDLE;
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
         return;
       }
 
@@ -844,8 +844,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
           || (Common.CheckPlatformSettings(sRuntime) == false))
       {
         m_state = BuildState.IDLE;
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
         return;
       }
       if (m_debug)
@@ -854,8 +854,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         if (DebuggerManager.ShowDeviceIPDialog())
         {
           m_state = BuildState.IDLE;
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
           return;
         }
       }

@@ -216,12 +216,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     {
                         // The publish is not awaited, so this method returns before delivery. The
                         // continuation runs only on a fault and logs it at info level.
-                        IDE.MqttClient.PublishAsync(applicationMessage, CancellationToken.None).ContinueWith(task => Log.WriteLine(eLog.eLOG_TYPE_INFO, "StopTormeVia : Exception : {0}", task.Exception),
+                        IDE.MqttClient.PublishAsync(applicationMessage, CancellationToken.None).ContinueWith(task => Log.WriteLine(eLog.Default, "StopTormeVia : Exception : {0}", task.Exception),
                                                                                                              TaskContinuationOptions.OnlyOnFaulted);
                     }
                 }
                 // This is logged for every popped entry, including ones that sent nothing.
-                Log.WriteLine(eLog.eLOG_TYPE_INFO, "MQTT - stopGame - id=" + stop.Value.ID + ", url=" + stop.Key);
+                Log.WriteLine(eLog.Default, "MQTT - stopGame - id=" + stop.Value.ID + ", url=" + stop.Key);
             }
         }
         
@@ -431,7 +431,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     catch (Exception)
                     {
                          // A failure on one process is logged, and the loop goes on to the rest.
-                         Log.WriteLine(eLog.eLOG_TYPE_WARNING, "Error: Kill process was not able to kill '{0}'", name );
+                         Log.WriteLine(eLog.Default, "Error: Kill process was not able to kill '{0}'", name );
                     }
                 }
             }
@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 name = name.Replace(" ", "\\ ");
                 
                 // find the process
-                Log.WriteLine(eLog.eLOG_TYPE_INFO, "Searching for processes named '" + name + "'");
+                Log.WriteLine(eLog.Default, "Searching for processes named '" + name + "'");
                 // The escaped name above is used only in the log message. The shell gets
                 // originalName as $1 ("bash" fills $0), so quotes and spaces reach grep unchanged.
                 // -F matches a fixed string, -- keeps a leading '-' from being read as an option,
@@ -531,7 +531,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// </summary>
         private void KillMacProcessTree(Process process, string pid)
         {
-            Log.WriteLine(eLog.eLOG_TYPE_INFO, "Killing process tree for process '" + process.ProcessName + ", " + pid + "'");
+            Log.WriteLine(eLog.Default, "Killing process tree for process '" + process.ProcessName + ", " + pid + "'");
             Process ProcessGrep = new Process
             {
                 StartInfo =

@@ -13,7 +13,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public bool use_subst { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Switch.sdk_dir", "Switch SDK Directory", "Preferences_switch_sdk_dir", ePrefType.SELECT_FOLDER, "selectFolder")]
+        [Prefs("machine.Platform Settings.Switch.sdk_dir", "Switch SDK Directory", "Preferences_switch_sdk_dir", ePrefType.text_path, "selectFolder")]
         public string sdk_dir { get; set; }
 
         [DataMember]
@@ -21,15 +21,15 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public bool use_debug_runner { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Switch.debug.runner_path", "Runner Path", null, ePrefType.SELECT_FOLDER, "selectFolder")]
+        [Prefs("machine.Platform Settings.Switch.debug.runner_path", "Runner Path", null, ePrefType.text_path, "selectFolder")]
         public string runner_path { get; set; }
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Switch.visual_studio_path", "Visual Studio Path", "Preferences_switch_vs_path", ePrefType.SELECT_FILE, "VsDevCmd.bat", "VsDevCmd.bat")]
+        [Prefs("machine.Platform Settings.Switch.visual_studio_path", "Visual Studio Path", "Preferences_switch_vs_path", ePrefType.text_filename, "VsDevCmd.bat", "VsDevCmd.bat")]
         public string visual_studio_path { get; set;  }
 
         [DataMember]
-        [Prefs("game.Switch.Patching.make_patch", "Patching", "Patching", ePrefType.BOOL)]
+        [Prefs("game.Switch.Patching.make_patch", "Patching", "Patching", ePrefType.boolean)]
         public bool patch_maker { get; set; }
 
         public SwitchPreferences()

@@ -96,7 +96,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 // the timeout once a second.
                 System.Threading.Tasks.Task<HttpResponseMessage> _t = httpClient.PostAsync(_url, form);
 
-                Log.WriteLine(eLog.SIGNIFICANT, "GXC_Upload: Start Wait Loop");
+                Log.WriteLine(eLog.Critical, "GXC_Upload: Start Wait Loop");
                 int timeout = 10000000; // give the operation 10000 seconds (~166 minutes) before logging a time out.
 
                 try
@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
                         if (IDE.Exiting || IDE.ProjectClosing || (packageProgram.CancelToken != null && packageProgram.CancelToken.IsCancellationRequested))
                         {
-                            Log.WriteLine(eLog.SIGNIFICANT, "GXC Upload Exiting");
+                            Log.WriteLine(eLog.Critical, "GXC Upload Exiting");
                             packageProgram.Output("tormevia_out_upload_exiting");
                             break;
                         }
@@ -126,13 +126,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                         if (timeout <= 0)
                         {
                             //TimedOut
-                            Log.WriteLine(eLog.SIGNIFICANT, "GXC Upload Timeout");
+                            Log.WriteLine(eLog.Critical, "GXC Upload Timeout");
                             packageProgram.Output("tormevia_out_upload_timeout");
                             break;
                         }
                     }
 
-                    Log.WriteLine(eLog.SIGNIFICANT, "GXC_Upload: End Wait Loop");
+                    Log.WriteLine(eLog.Critical, "GXC_Upload: End Wait Loop");
 
                     HttpResponseMessage response = null;
                     // Returns before touching Result; the using block still disposes the stream.
@@ -149,7 +149,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     {
                         string responsebody = response.Content.ReadAsStringAsync().Result;
                         packageProgram.Output("tormevia_out_upload_success");
-                        Log.WriteLine(eLog.SIGNIFICANT, "GXC_Upload: responsebody={0}", responsebody);
+                        Log.WriteLine(eLog.Critical, "GXC_Upload: responsebody={0}", responsebody);
 
                         if (!string.IsNullOrEmpty(responsebody))
                         {
@@ -200,17 +200,17 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                         string s = String.IsNullOrEmpty(errorCode) ? String.Empty : string.Format("'{0}'", errorCode);
                         packageProgram.Output("Status code from server : {0:D} - {0:F} {1}", response.StatusCode, s);
 
-                        Log.WriteLine(eLog.SIGNIFICANT, "FAILED UPLOAD : response from Game Upload - {0}", contentString);
+                        Log.WriteLine(eLog.Critical, "FAILED UPLOAD : response from Game Upload - {0}", contentString);
 
                         // Handle a problem we can correct for the user.
                         requestHandler.TryHandle(response.StatusCode, contentString);
                     }
-                    Log.WriteLine(eLog.SIGNIFICANT, "POST for Game Upload - {0}", response.RequestMessage.ToString());
+                    Log.WriteLine(eLog.Critical, "POST for Game Upload - {0}", response.RequestMessage.ToString());
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(eLog.ERROR, "Exception inside the post async task");
-                    Log.WriteLine(eLog.ERROR, "Exception: {0}%", ex);
+                    Log.WriteLine(eLog.Critical, "Exception inside the post async task");
+                    Log.WriteLine(eLog.Critical, "Exception: {0}%", ex);
                     // Any exception leaves the status Interrupted, so callers reading
                     // ContentStreamReadingStatus see the upload as not completed.
                     ContentStreamReadingStatus = ContentStreamReadingStatus.Interrupted;

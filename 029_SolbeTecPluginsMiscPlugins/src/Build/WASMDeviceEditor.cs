@@ -133,7 +133,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     map["username"] = username.Text;
                     // Only the encrypted form, under the current user's salt, is stored; the map
                     // never holds the plain password.
-                    map["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.kEncryption_ApplyLast, IDE.CurrentUser.EncryptionSalt);
+                    map["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                     
                     // Display names are the dictionary keys: rows with an empty name are not kept,
                     // and a repeated name makes Add throw.
@@ -235,14 +235,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             if (deviceData.ContainsKey("password") && deviceData["password"] != null)
             {
                 string rawPass = deviceData["password"] as string;
-                deviceData["encrypted_password"] = EncryptionUtil.Encrypt(rawPass, eEncryptionApproach.kEncryption_ApplyLast, IDE.CurrentUser.EncryptionSalt);
+                deviceData["encrypted_password"] = EncryptionUtil.Encrypt(rawPass, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 deviceData.Remove("password");
             }
             
             if (deviceData["encrypted_password"] != null)
             {
                 string encryptedPass = deviceData["encrypted_password"] as string;
-                password.Text = EncryptionUtil.Decrypt(encryptedPass, eEncryptionApproach.kEncryption_ApplyLast, IDE.CurrentUser.EncryptionSalt);
+                password.Text = EncryptionUtil.Decrypt(encryptedPass, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
         }
         
@@ -313,11 +313,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 // the output is the only test of success.
                 if (sr.ReadToEnd().Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.DebugMessage, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                     StudioConsole.Write(eOutputStream.DebugMessage, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                     StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
 
@@ -336,7 +336,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             bool showCommands = SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
             // The -cleanup switch removes PuTTY's stored data, including cached host keys, so the
             // next test meets the host-key prompt again.
-            new CmdProcess(@"${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.DebugMessage, showCommands).RunAsync(true);
+            new CmdProcess(@"${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, showCommands).RunAsync(true);
         }
         #endregion
 

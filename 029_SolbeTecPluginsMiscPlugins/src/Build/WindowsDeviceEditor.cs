@@ -156,7 +156,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     deviceData["hostname"] = hostname.Text;
                     deviceData["username"] = username.Text;
                     // Only the encrypted password is stored, salted with the current user's salt.
-                    deviceData["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(password.Text, SolbeTec.Core.Utils.eEncryptionApproach.Salted, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+                    deviceData["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(password.Text, SolbeTec.Core.Utils.eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
 
                     // The display name is the settings key, so rows with an empty name are not
                     // saved.
@@ -288,13 +288,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             if (device.ContainsKey("password") && device["password"] != null)
             {
                 string encrypted = device["password"] as string;
-                device["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(encrypted, SolbeTec.Core.Utils.eEncryptionApproach.Salted, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+                device["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(encrypted, SolbeTec.Core.Utils.eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
                 device.Remove("password");
             }
             if (device["encrypted_password"] != null)
             {
                 string encrypted = device["encrypted_password"] as string;
-                password.Text = SolbeTec.Core.Utils.EncryptionUtil.Decrypt(encrypted, SolbeTec.Core.Utils.eEncryptionApproach.Salted, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+                password.Text = SolbeTec.Core.Utils.EncryptionUtil.Decrypt(encrypted, SolbeTec.Core.Utils.eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
             }
 
         }
@@ -382,7 +382,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             CmdProcess puttyClean = new CmdProcess(
                 "${runtimeLocation}/bin/putty/putty.exe",
                 "-cleanup",
-                eOutputStream.StdError,
+                eOutputStream.Output,
                 true
                 );
 

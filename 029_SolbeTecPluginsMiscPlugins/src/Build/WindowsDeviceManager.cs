@@ -137,42 +137,42 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// Whether to use subst for drive paths.
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.use_subst", "Use subst for drive paths.", "usesubstfordrivepaths", ePrefType.Bool)]
+        [Prefs("machine.Platform Settings.Xbox Series XS.use_subst", "Use subst for drive paths.", "usesubstfordrivepaths", ePrefType.boolean)]
         public bool use_subst { get; set; }
 
         /// <summary>
         /// where the Xbox Series X|S SDK is installed
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.sdk_dir", "GDK Directory", "Preferences_xboxseriesxs_dir", ePrefType.DirectoryOrUnknown, "selectFolder")]
+        [Prefs("machine.Platform Settings.Xbox Series XS.sdk_dir", "GDK Directory", "Preferences_xboxseriesxs_dir", ePrefType.text_path, "selectFolder")]
         public string sdk_dir { get; set; }
 
         /// <summary>
         /// where the Xbox Series X|S SDK tools are installed
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.tools_dir", "GDK Tools Directory", "Preferences_xboxseriesxs_tools_dir", ePrefType.DirectoryOrUnknown, "selectFolder")]
+        [Prefs("machine.Platform Settings.Xbox Series XS.tools_dir", "GDK Tools Directory", "Preferences_xboxseriesxs_tools_dir", ePrefType.text_path, "selectFolder")]
         public string tools_dir { get; set; }
 
         /// <summary>
         /// Whether to use the debug runner.
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.debug.use_debug_runner", "Use Debug Runner", null, ePrefType.Bool)]
+        [Prefs("machine.Platform Settings.Xbox Series XS.debug.use_debug_runner", "Use Debug Runner", null, ePrefType.boolean)]
         public bool use_debug_runner { get; set; }
 
         /// <summary>
         /// Path to the Xbox Series X|S debug runner executable.
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.debug.runner_path", "Runner Path", null, ePrefType.File)]
+        [Prefs("machine.Platform Settings.Xbox Series XS.debug.runner_path", "Runner Path", null, ePrefType.text_filename)]
         public string runner_path { get; set; }
 
         /// <summary>
         /// Path to Visual Studio.
         /// </summary>
         [System.Runtime.Serialization.DataMember]
-        [Prefs("machine.Platform Settings.Xbox Series XS.visual_studio_path", "Visual Studio Path", "Preferences_xboxseriesxs_vs_path", ePrefType.FileOrUnknown, "VsDevCmd.bat", "VsDevCmd.bat")]
+        [Prefs("machine.Platform Settings.Xbox Series XS.visual_studio_path", "Visual Studio Path", "Preferences_xboxseriesxs_vs_path", ePrefType.text_filename, "VsDevCmd.bat", "VsDevCmd.bat")]
         public string visual_studio_path { get; set; }
     }
 

@@ -12,11 +12,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public const string DefaultPackagingChoice = "machine.Platform Settings.Windows.choice";
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Windows.visual_studio_path", "Visual Studio Path", "Preferences_windows_vs_path", ePrefType.kPrefType_FindExecutable, new object[] { "VsDevCmd.bat", "VsDevCmd.bat", "vcvars32.bat", "vcvars32.bat" })]
+        [Prefs("machine.Platform Settings.Windows.visual_studio_path", "Visual Studio Path", "Preferences_windows_vs_path", ePrefType.text_filename, new object[] { "VsDevCmd.bat", "VsDevCmd.bat", "vcvars32.bat", "vcvars32.bat" })]
         public string visual_studio_path { get; set; }
 
         [DataMember]
-        [Prefs(DefaultPackagingChoice, "Automatic Packaging Choice", "windows_package_default_type", ePrefType.kPrefType_Choice, false, false)]
+        [Prefs(DefaultPackagingChoice, "Automatic Packaging Choice", "windows_package_default_type", ePrefType.Enum, false, false)]
         public Preferences.WindowsPackageChoice default_packaging_choice { get; set; }
 
         /// <summary>

@@ -137,13 +137,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     if (values.ContainsKey("password") && values["password"] is not null)
                     {
                         string currentPass = values["password"] as string;
-                        values["encrypted_password"] = EncryptionUtil.Encrypt(currentPass, eEncryptionApproach.eEncryptionRuntimeUser_FastFlaws,IDE.CurrentUser.EncryptionSalt);
+                        values["encrypted_password"] = EncryptionUtil.Encrypt(currentPass, eEncryptionApproach.Password,IDE.CurrentUser.EncryptionSalt);
                         values.Remove("password");
                     }
 
                     if (values.ContainsKey("encrypted_password") && values["encrypted_password"] != null)
                     {
-                        string tmp = EncryptionUtil.Decrypt(values["encrypted_password"] as string, eEncryptionApproach.eEncryptionRuntimeUser_FastFlaws, IDE.CurrentUser.EncryptionSalt);
+                        string tmp = EncryptionUtil.Decrypt(values["encrypted_password"] as string, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                     }
 
                     // Display names key the settings, so rows with an empty name are not saved. A
@@ -277,13 +277,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             if (_dict.ContainsKey("password") && _dict["password"] is not null)
             {
                 string currentPass = _dict["password"] as string;
-                _dict["encrypted_password"] = EncryptionUtil.Encrypt(currentPass, eEncryptionApproach.eEncryptionRuntimeUser_FastFlaws, IDE.CurrentUser.EncryptionSalt);
+                _dict["encrypted_password"] = EncryptionUtil.Encrypt(currentPass, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 _dict.Remove("password");
             }
 
             if (_dict.ContainsKey("encrypted_password") && _dict["encrypted_password"] != null)
             {
-                plainPass = EncryptionUtil.Decrypt(_dict["encrypted_password"] as string, eEncryptionApproach.eEncryptionRuntimeUser_FastFlaws, IDE.CurrentUser.EncryptionSalt);
+                plainPass = EncryptionUtil.Decrypt(_dict["encrypted_password"] as string, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
 
             tbxPassword.Text = plainPass;
@@ -362,11 +362,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 // counts as failure.
                 if (stdout.ReadToEnd().Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                    StudioConsole.Write(eOutputStream.StdOut, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
             // Output is read to the end before waiting for exit, so a full stdout pipe cannot
@@ -384,7 +384,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         {
             // putty -cleanup clears PuTTY's cached host keys and stored data. It runs
             // asynchronously and its result is not awaited.
-            CmdProcess proccess = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.StdOut, true);
+            CmdProcess proccess = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, true);
 			_ = proccess.RunAsync();
         }
 

@@ -604,7 +604,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                   // default settings.
                   if (!restoredDesktops.ContainsKey(id))
                   {
-                     Log.WriteLine(eLog.WARNING, "Debugger missing desktop " + id);
+                     Log.WriteLine(eLog.Default, "Debugger missing desktop " + id);
                      continue;
                   }
 
@@ -711,7 +711,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                      window.Width = winfo.width;
                      window.Height = winfo.height;
 
-                     if (winfo.dock_type != eDockContainerType.NONE)
+                     if (winfo.dock_type != eDockContainerType.eNone)
                      {
                         window.UpdateLayout( false, false );
                         // Guid.Empty selects the desktop's fixed dock of this type. A floating
@@ -797,7 +797,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                   // Now that we're positioned correctly, make sure we're docked to the correct dock tab
                   foreach ( KeyValuePair<Window, WindowInfo> data in windowInformation )
                   {
-                     if ( data.Value.dock_type != eDockContainerType.NONE )
+                     if ( data.Value.dock_type != eDockContainerType.eNone )
                      {
                         Guid guid = (data.Value.floatingDockInfo != null) ? data.Value.floatingDockInfo.id : Guid.Empty;
                         IDockContainer dock = Ide.WindowManager.GetDock(data.Value.dock_type, data.Value.desktop, guid);
@@ -1317,7 +1317,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             // A failed unregistration is logged and the remaining shortcuts are still removed.
             if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
             {
-               Log.WriteLine(eLog.ERROR, "Error removing shortcut from DebuggerModule");
+               Log.WriteLine(eLog.Critical, "Error removing shortcut from DebuggerModule");
             }
          }
       }
@@ -1473,13 +1473,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       {
          if (hotkey == null)
          {
-            Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(DebuggerModule)} - Hotkey not found");
+            Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(DebuggerModule)} - Hotkey not found");
             return null;
          }
 
          if (action == null)
          {
-            Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(DebuggerModule)} - Action is required");
+            Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(DebuggerModule)} - Action is required");
             return null;
          }
 

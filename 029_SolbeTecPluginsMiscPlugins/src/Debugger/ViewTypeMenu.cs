@@ -90,9 +90,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 
             switch (_model.VarType)
             {
-                case eVariableKind.VARKIND_SCALAR:
-                case eVariableKind.VARKIND_REAL:
-                case eVariableKind.VARKIND_INT64:
+                case eVariableKind.Int32:
+                case eVariableKind.Real:
+                case eVariableKind.Int64:
                     break;
                 default:
                     return false;
@@ -140,7 +140,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                 Types.eDSType dsType = viewType.ToDSType();
                 // Entries without a data-structure type, such as real and instance, were handled
                 // above.
-                if (dsType == Types.eDSType.DS_TYPE_UNKNOWN)
+                if (dsType == Types.eDSType.eNone)
                     continue;
 
                 MenuEntry entry = m_menuEntries[i];
@@ -212,7 +212,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             if (_varModel.FixedViewType != VarModel.eViewType.VIEW_AS_NONE)
                 return _varModel.FixedViewType;
 
-            if (_varModel.VarType == eVariableKind.VARKIND_INSTANCE)
+            if (_varModel.VarType == eVariableKind.InstanceID)
                 return VarModel.eViewType.VIEW_AS_REAL;
 
             VarModel.eViewType viewType = GetViewType(_varModel.FullName);
@@ -220,9 +220,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             {
                 switch (_varModel.VarType)
                 {
-                    case eVariableKind.VARKIND_SCALAR:
-                    case eVariableKind.VARKIND_REAL:
-                    case eVariableKind.VARKIND_INT64:
+                    case eVariableKind.Int32:
+                    case eVariableKind.Real:
+                    case eVariableKind.Int64:
                         break;
                     default:
                         // If we can't view this type as something else now, let's change it back to real

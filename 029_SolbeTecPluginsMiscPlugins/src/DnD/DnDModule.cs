@@ -61,20 +61,20 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             /// The minimum, maximum and default sizes are each clamped to 16..512 independently;
             /// nothing here keeps the minimum below the maximum or the default between them.
             /// </summary>
-            [Prefs("cloud.Languages.GMLVisual.Maximum Thumbnail Size", 5, "The maximum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MaxThumbSize", ePrefType.Int, 16, 512)]
+            [Prefs("cloud.Languages.GMLVisual.Maximum Thumbnail Size", 5, "The maximum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MaxThumbSize", ePrefType.text_int, 16, 512)]
             public int MaxActionSize { get; set; }
 
-            [Prefs("cloud.Languages.GMLVisual.Minimum Thumbnail Size", 6, "The minimum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MinThumbSize", ePrefType.Int, 16, 512)]
+            [Prefs("cloud.Languages.GMLVisual.Minimum Thumbnail Size", 6, "The minimum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MinThumbSize", ePrefType.text_int, 16, 512)]
             public int MinActionSize { get; set; }
 
-            [Prefs(ActionSizePref, 7, "The default size of the Toolbox action thumbnails.", "GMLVisual_Pref_ThumbSize", ePrefType.Int, 16, 512)]
+            [Prefs(ActionSizePref, 7, "The default size of the Toolbox action thumbnails.", "GMLVisual_Pref_ThumbSize", ePrefType.text_int, 16, 512)]
             public int ActionSize { get; set; }
             public int ChainSoftness;
             
             /// <summary>
             /// Bounded to 0..64; 0 shows no recently used actions.
             /// </summary>
-            [Prefs("cloud.Languages.GMLVisual.Recently Used Items", 8, "The maximum amount of recently used actions to be displayed.", "GMLVisual_Pref_RecentlyUsed", ePrefType.Int, 0, 64)]
+            [Prefs("cloud.Languages.GMLVisual.Recently Used Items", 8, "The maximum amount of recently used actions to be displayed.", "GMLVisual_Pref_RecentlyUsed", ePrefType.text_int, 0, 64)]
             public int MaxRecentlyUsedItems { get; set; }
             
             public static int ActualActionSize { get; set; }
@@ -82,28 +82,28 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             /// <summary>
             /// Lower bound 0 with no upper bound; a value of 0 means no hold delay.
             /// </summary>
-            [Prefs(DragTimePref, 9, "The time in milliseconds to hold the mouse down to drag nodes.", "GMLVisual_Pref_DragTime", ePrefType.Int, 0)]
+            [Prefs(DragTimePref, 9, "The time in milliseconds to hold the mouse down to drag nodes.", "GMLVisual_Pref_DragTime", ePrefType.text_int, 0)]
             public int DragTime { get; set; }
             
             /// <summary>
             /// Bounded to 2..6.
             /// </summary>
-            [Prefs("cloud.Languages.GMLVisual.Chain Thickness", 10, "The thickness of the chain that connects actions", "GMLVisual_Pref_ChainThickness", ePrefType.Int, 2, 6)]
+            [Prefs("cloud.Languages.GMLVisual.Chain Thickness", 10, "The thickness of the chain that connects actions", "GMLVisual_Pref_ChainThickness", ePrefType.text_int, 2, 6)]
             public int ChainThickness { get; set; }
 
-            [Prefs("cloud.Languages.GMLVisual.Collapse New Toolbox", 11, "Should new toolboxes collapse if you have a floating toolbox?", "GMLVisual_Pref_CollapseToolbox", ePrefType.Bool)]
+            [Prefs("cloud.Languages.GMLVisual.Collapse New Toolbox", 11, "Should new toolboxes collapse if you have a floating toolbox?", "GMLVisual_Pref_CollapseToolbox", ePrefType.boolean)]
             public bool CollapseToolbox { get; set; }
 
-            [Prefs("cloud.Languages.GMLVisual.Collapse Story", 12, "Should the story panel be collapsed by default?", "GMLVisual_Pref_CollapseStory", ePrefType.Bool)]
+            [Prefs("cloud.Languages.GMLVisual.Collapse Story", 12, "Should the story panel be collapsed by default?", "GMLVisual_Pref_CollapseStory", ePrefType.boolean)]
             public bool CollapseStory { get; set; }
 
-            [Prefs("cloud.Languages.GMLVisual.ConvertCommentDisabledNode", 13, "should code for disabled nodes be commented out when converting to GML Code", "GMLVisual_Pref_ConvertCommentDisabledNodes", ePrefType.Bool)]
+            [Prefs("cloud.Languages.GMLVisual.ConvertCommentDisabledNode", 13, "should code for disabled nodes be commented out when converting to GML Code", "GMLVisual_Pref_ConvertCommentDisabledNodes", ePrefType.boolean)]
             public bool ConvertCommentDisabledNodeGML { get; set; }
 
-            [Prefs("cloud.Languages.GMLVisual.PreviewCommentDisabledNode", 14, "should code for disabled nodes be commented out when previewing GML Code", "GMLVisual_Pref_PreviewCommentDisabledNodes", ePrefType.Bool)]
+            [Prefs("cloud.Languages.GMLVisual.PreviewCommentDisabledNode", 14, "should code for disabled nodes be commented out when previewing GML Code", "GMLVisual_Pref_PreviewCommentDisabledNodes", ePrefType.boolean)]
             public bool PreviewCommentDisabledNodeGML { get; set; }
 
-            [Prefs(CommentStylePref, "Comment text style", "GMLVisual_Pref_CommentStyle", ePrefType.TextStyle)]
+            [Prefs(CommentStylePref, "Comment text style", "GMLVisual_Pref_CommentStyle", ePrefType.font)]
             public TextEditor.Preferences.TextStyle CommentStyle { get; set; }
             
             // enum for toolbox position
@@ -146,7 +146,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
                 // Chain softness is read from a general workspace setting rather than declared as
                 // a preference of this class, so it carries no Prefs attribute.
                 ChainSoftness = PreferencesManager.Get<int>("cloud.General Settings.Workspace.Chain Rendering Softness", false);
-                CommentStyle = new TextEditor.Preferences.TextStyle((Colour)"#FF70E253", TextEditor.Preferences.CodeEditorColours.UseDefaultFont, FendaRen.Preferences.eFontStyle.Italic, TextEditor.Preferences.CodeEditorColours.UseDefaultSize, TextEditor.Preferences.CodeEditorColours.UseDefaultAA);
+                CommentStyle = new TextEditor.Preferences.TextStyle((Colour)"#FF70E253", TextEditor.Preferences.CodeEditorColours.UseDefaultFont, FendaRen.Preferences.eFontStyle.italic, TextEditor.Preferences.CodeEditorColours.UseDefaultSize, TextEditor.Preferences.CodeEditorColours.UseDefaultAA);
                 ConvertCommentDisabledNodeGML = true;
                 PreviewCommentDisabledNodeGML = true;
             }
@@ -372,7 +372,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
                 // A null XML breaks into the debugger in debug builds and logs, then returns
                 // without creating any window.
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.Error, "DnD Module: load floating toolbox failed, XML is NULL");
+                Log.WriteLine(eLog.Critical, "DnD Module: load floating toolbox failed, XML is NULL");
                 return;
             }
 
@@ -679,7 +679,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
                             DnDNode node;
                             if (!DnDNode.CreateNew(action.QualifiedName, null, out node))
                             {
-                                Log.WriteLine(eLog.DnD, "Failed to get manual image for node " + action.QualifiedName);
+                                Log.WriteLine(eLog.Developer, "Failed to get manual image for node " + action.QualifiedName);
                                 continue;
                             }
 
@@ -825,8 +825,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             string extension = RalvoVel.GetExtension(_document.DocumentFile);
             // Only .fsh and .vsh select shader mode; the comparison is case-sensitive, so other
             // casings fall back to GML.
-            if ((extension == FSH) || (extension == VSH)) return eDnDMode.HLSL;
-            else return eDnDMode.GML;
+            if ((extension == FSH) || (extension == VSH)) return eDnDMode.Shading;
+            else return eDnDMode.Default;
         }
 
         // Set the resource as dirty when we've edited it
@@ -995,7 +995,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.Shortcuts, "Error removing shortcut from DnDModule");
+                    Log.WriteLine(eLog.Developer, "Error removing shortcut from DnDModule");
                 }
             }
         }
@@ -1012,13 +1012,13 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             // A missing hotkey or action is logged and yields null rather than throwing.
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.Shortcuts, $"Error registering shortcut '{hotkeyName}' in {DND_MODULE_NAME} - Hotkey not found");
+                Log.WriteLine(eLog.Developer, $"Error registering shortcut '{hotkeyName}' in {DND_MODULE_NAME} - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.Shortcuts, $"Error registering shortcut '{hotkeyName}' in {DND_MODULE_NAME} - Action is required");
+                Log.WriteLine(eLog.Developer, $"Error registering shortcut '{hotkeyName}' in {DND_MODULE_NAME} - Action is required");
                 return null;
             }
 

@@ -41,7 +41,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         StyleManager.Set(TextSettings, "compile_errors_default");
       }
 
-      [Prefs(TextSettingsPref, "Default Output Window Text Style", "CompileErrorsTextSettings", ePrefType.TEXTSTYLE, false)]
+      [Prefs(TextSettingsPref, "Default Output Window Text Style", "CompileErrorsTextSettings", ePrefType.font, false)]
       public TextStyle TextSettings { get; set; }
     }
 
@@ -88,15 +88,15 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     {
       // A value of 1 selects no anti-aliasing, and any other value selects high quality.
       eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.eAntiAliasNone : eAntiAliasMode.eAntiAliasHighQuality;
-      eFontStyleFlags style = eFontStyleFlags.eFontStyleNormal;
+      eFontStyleFlags style = eFontStyleFlags.None;
       // Only Bold and Italic are mapped. Any other style falls back to normal.
-      if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold)
+      if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold)
       {
-        style = eFontStyleFlags.eFontStyleBold;
+        style = eFontStyleFlags.Bold;
       }
-      else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Italic)
+      else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.italic)
       {
-        style = eFontStyleFlags.eFontStyleItalic;
+        style = eFontStyleFlags.Italic;
       }
       _label.SetFont(Settings.TextSettings.name, Settings.TextSettings.size, aa, style);
       _label.ContentColour = Settings.TextSettings.colour;
@@ -247,13 +247,13 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     {
       if (hotkey == null)
       {
-        Log.WriteLine(eLog.eLogTypeError, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Hotkey not found");
+        Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Hotkey not found");
         return null;
       }
 
       if (action == null)
       {
-        Log.WriteLine(eLog.eLogTypeError, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Action is required");
+        Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Action is required");
         return null;
       }
 
@@ -273,7 +273,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       {
         if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
         {
-          Log.WriteLine(eLog.eLogTypeError, "Error removing shortcut from CompileErrorsModule");
+          Log.WriteLine(eLog.Critical, "Error removing shortcut from CompileErrorsModule");
         }
       }
     }
@@ -368,7 +368,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     private static void Write(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
     {
       // Only write to the output console when the stream is dealing with output. 
-      if ((_stream & eOutputStream.eOutputStreamOutput) == 0)
+      if ((_stream & eOutputStream.Output) == 0)
       {
         return;
       }
@@ -540,7 +540,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       if (spr == null)
       {
         StudioConsole.WriteLine("Sprite {0} with spine error doesn't exist in project", spriteName);
-        Log.WriteLine(eLog.eLogTypeWarning, "Sprite {0} with spine error doesn't exist in project", spriteName);
+        Log.WriteLine(eLog.Default, "Sprite {0} with spine error doesn't exist in project", spriteName);
       }
       else
       {
@@ -569,7 +569,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       if (sequence == null)
       {
         StudioConsole.WriteLine("Sequence error cannot find the sequence in project",sequenceName);
-        Log.WriteLine(eLog.eLogTypeWarning, "Sequence error cannot find the sequence in project", sequenceName);
+        Log.WriteLine(eLog.Default, "Sequence error cannot find the sequence in project", sequenceName);
       }
       else
       {

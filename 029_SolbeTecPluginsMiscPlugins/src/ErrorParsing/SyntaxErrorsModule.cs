@@ -81,15 +81,15 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         {
             // Only an aa value of 1 turns anti-aliasing off. Every other value draws smooth.
             eAntiAliasMode aaMode = 1 == Settings.TextSettings.aa ? eAntiAliasMode.eAntiAlias_None : eAntiAliasMode.eAntiAlias_Smooth;
-            eFontStyleFlags flags = eFontStyleFlags.eFontStyle_None;
+            eFontStyleFlags flags = eFontStyleFlags.None;
             // Only italic or bold map to a flag. Any other style draws with no style flags.
             if (Settings.TextSettings.style == eFontStyle.eFontStyle_Italic)
             {
-                flags = eFontStyleFlags.eFontStyle_Italic;
+                flags = eFontStyleFlags.Italic;
             }
             else if (Settings.TextSettings.style == eFontStyle.eFontStyle_Bold)
             {
-                flags = eFontStyleFlags.eFontStyle_Bold;
+                flags = eFontStyleFlags.Bold;
             }
             _label.SetFont(Settings.TextSettings.name, Settings.TextSettings.size, aaMode, flags, null, true);
             _label.ContentColour = Settings.TextSettings.colour;
@@ -308,7 +308,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(current))
                 {
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from SyntaxErrorsModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from SyntaxErrorsModule");
                 }
             }
         }
@@ -530,7 +530,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.ERROR, "ParserError exception:{0}", ex.Message);
+                Log.WriteLine(eLog.Critical, "ParserError exception:{0}", ex.Message);
 
             }
         }
@@ -741,7 +741,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         {
             [SolbeTec.Core.Utils.Preferences.Prefs(
                 TextSettingsPref, "Default Output Window Text Style",
-                "SyntaxErrorsTextSettings", ePrefType.ePrefType_TextStyleWithoutHighlighting, new object[] { false })]
+                "SyntaxErrorsTextSettings", ePrefType.font, new object[] { false })]
             public SolbeTec.TextEditor.Preferences.TextStyle TextSettings { get; set; }
 
             public OutputWindowSettings()
@@ -768,12 +768,12 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             // Returns null instead of throwing. AddShortcuts removes the nulls.
             if (hotkey == null)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(SyntaxErrorsModule)} - Hotkey not found");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(SyntaxErrorsModule)} - Hotkey not found");
                 return null;
             }
             if (action == null)
             {
-                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(SyntaxErrorsModule)} - Action is required");
+                SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(SyntaxErrorsModule)} - Action is required");
                 return null;
             }
 

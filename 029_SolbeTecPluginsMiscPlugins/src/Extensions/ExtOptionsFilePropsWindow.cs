@@ -144,7 +144,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                             {
                                 // A failed size lookup is only logged, and the label keeps
                                 // whatever caption it had before.
-                                Core.Utils.Log.WriteLine(Core.Utils.eLog.eWARNING, _message);
+                                Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, _message);
                             }
                         );
             }
@@ -322,7 +322,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                                         // The existence check blocks on wait() so the overwrite
                                         // prompt is decided before moving on to the next selected
                                         // file.
-                                        if (FileSystem.FileExists(file).wait() == global::Core.CoreOS.FileAPI.FileError.NONE)
+                                        if (FileSystem.FileExists(file).wait() == global::Core.CoreOS.FileAPI.FileError.OK)
                                         {
                                             // Dialog message is "The file exists, would you like for it to be overwritten"
                                             ExtensionEditorModule.DialogYesNo("ExtensionEditor_FileExistsMessage",/* Title:*/"ExtensionEditor_FileExistsTitle", /*Yes*/() =>

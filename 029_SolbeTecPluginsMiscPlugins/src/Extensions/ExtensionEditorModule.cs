@@ -247,13 +247,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 if (hotkey == null)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Hotkey not found");
+                    Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Hotkey not found");
                     return null;
                 }
 
                 if (action == null)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Action is required");
+                    Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Action is required");
                     return null;
                 }
 
@@ -274,7 +274,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 if(!KeyboardShortcutManager.UnregisterShortcut(item))
                 {
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from ExtensionEditorModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from ExtensionEditorModule");
                 }
             }
         }

@@ -185,7 +185,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             mPropResourceList.OnMouseDown.DoEveryTime((_x, _y, _buttons) =>
             {
-                if (_buttons == eMouseButtons.Secondary)
+                if (_buttons == eMouseButtons.Right)
                 {
                     ShowContextMenu();
                 }
@@ -193,7 +193,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             mProxyTable.AddMouseDownCallback((_x, _y, _buttons) =>
             {
-                if (_buttons == eMouseButtons.Secondary)
+                if (_buttons == eMouseButtons.Right)
                 {
                     ShowProxyContextMenu();
                 }

@@ -359,7 +359,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             System.Text.StringBuilder outErrorString = new System.Text.StringBuilder();
 
-            CmdProcess cmdProcess = new CmdProcess(MacroExpansion.Expand("${igor_path}"), args, eOutputStream.StdErrStdOut, true, null, outErrorString);
+            CmdProcess cmdProcess = new CmdProcess(MacroExpansion.Expand("${igor_path}"), args, eOutputStream.Output, true, null, outErrorString);
             cmdProcess.OnCompletion.DoEveryTime((int _exitcode) =>
             {
                 if (_exitcode == 0)
@@ -529,7 +529,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                         Label realEntry = entry.Gadgets[0] as Label;
                         if (realEntry != null)
                         {
-                            realEntry.MouseSlowLeftDoubleClick(0, 0, eMouseButtons.eMouseButton_None);
+                            realEntry.MouseSlowLeftDoubleClick(0, 0, eMouseButtons.None);
                         }
                     }
                 }

@@ -116,7 +116,7 @@ public class ListExtras : IExtrasHelper
                     if (list == null || list.Count != 1)
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.Error, "No layout ExtensionEditor_Option_List_Item");
+                        Log.WriteLine(eLog.Critical, "No layout ExtensionEditor_Option_List_Item");
                         // One missing layout means none of the later rows could be built either,
                         // so the loop stops.
                         break;

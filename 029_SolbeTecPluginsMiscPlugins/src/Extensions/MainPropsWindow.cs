@@ -285,7 +285,7 @@ internal class MainPropsWindow : BasePropsWindow
 				else
 				{
 					YYDebug.BreakDebugger();
-					Log.WriteLine(eLog.MAJOR, "No ExtensionOptionsWindow in layout ExtensionEditor_OptionDefinitionsWindow");
+					Log.WriteLine(eLog.Critical, "No ExtensionOptionsWindow in layout ExtensionEditor_OptionDefinitionsWindow");
 					return;
 				}
 			}
@@ -398,7 +398,7 @@ internal class MainPropsWindow : BasePropsWindow
 		m_extensionConfigStack?.SetupStack(m_module.m_windowManager, m_controller);
 		m_propExtList.OnMouseDown.DoEveryTime(delegate(float _x, float _y, SolbeTec.Core.Utils.eMouseButtons _buttons)
 		{
-			if (_buttons == SolbeTec.Core.Utils.eMouseButtons.MOUSE_RIGHT)
+			if (_buttons == SolbeTec.Core.Utils.eMouseButtons.Right)
 			{
 				ShowContextMenu();
 			}
@@ -544,7 +544,7 @@ internal class MainPropsWindow : BasePropsWindow
 						project?.Watcher?.UnignoreResource(m_controller);
 					}, delegate
 					{
-					}, eFileMode.WRITE);
+					}, eFileMode.Create);
 				});
 			}
 			else
@@ -985,7 +985,7 @@ internal class MainPropsWindow : BasePropsWindow
 				_window = ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.HTML5_PROPS;
 				break;
 			default:
-				Log.WriteLine(eLog.ERROR, "AddFeaturePropsWindow: Unhandled feature: " + _feature);
+				Log.WriteLine(eLog.Critical, "AddFeaturePropsWindow: Unhandled feature: " + _feature);
 				YYDebug.BreakDebugger();
 				break;
 			}

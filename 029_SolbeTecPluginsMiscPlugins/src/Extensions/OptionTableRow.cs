@@ -319,14 +319,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             if (fromLayout == null || fromLayout.Count != 1)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Failed to create layout ExtensionEditor_OptionTableRow");
+                Log.WriteLine(eLog.Critical, "Failed to create layout ExtensionEditor_OptionTableRow");
                 return null;
             }
         
             if (!(fromLayout[0] is OptionTableRow row))
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, $"No {nameof(OptionTableRow)} in layout ExtensionEditor_OptionTableRow");
+                Log.WriteLine(eLog.Critical, $"No {nameof(OptionTableRow)} in layout ExtensionEditor_OptionTableRow");
                 return null;
             }
 

@@ -155,14 +155,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 if ((newlayout == null) || (newlayout.Count != 1))
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.Error, "Failed to create layout ExtensionEditor_OptionStackItem");
+                    Log.WriteLine(eLog.Critical, "Failed to create layout ExtensionEditor_OptionStackItem");
                     return null;
                 }
                 var result = newlayout[0] as OptionConfigItem;
                 if (result == null)
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.Error, "No OptionStackItem in layout ExtensionEditor_OptionStackItem");
+                    Log.WriteLine(eLog.Critical, "No OptionStackItem in layout ExtensionEditor_OptionStackItem");
                     return null;
                 }
 

@@ -345,7 +345,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
                                         // On failure only a warning is logged. The size label
                                         // stays empty and no completion event fires.
                                         mActiveFilesizeRes = null; 
-                                        Log.WriteLine(eLog.Log_Warning, _message );
+                                        Log.WriteLine(eLog.Default, _message );
                                     }, 
                                     0);
         }

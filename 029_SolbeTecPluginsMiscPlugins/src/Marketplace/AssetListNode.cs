@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 			IList<IGadget> layout = _windowMan.CreateLayout( "marketplace_library_item" );
 			if ( layout == null )
 			{
-				Log.WriteLine( eLog.MARKETPLACE, "Asset list node has no layout!" );
+				Log.WriteLine( eLog.Developer, "Asset list node has no layout!" );
 				YYDebug.BreakDebugger();
 				// When the layout is missing, no child gadgets exist, and RefreshGadgets would
 				// fail when it looks them up. That is why the constructor stops here.

@@ -175,7 +175,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             }, (_e, _m, _u) =>
             {
                 m_bExportingAssets = false;
-            }, eFileMode.Write);
+            }, eFileMode.Create);
         }
 
         /// <summary>

@@ -191,7 +191,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(eLog.eINFO, "ShowMarketplace:{0}: {1}", _marketplaceUrl, ex.Message);
+                    Log.WriteLine(eLog.Default, "ShowMarketplace:{0}: {1}", _marketplaceUrl, ex.Message);
                 }
             }
 
@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             {
                 string sessionToken = Convert.ToString(CurrentUser.SessionToken);
                 string loggedUrl = string.IsNullOrEmpty(sessionToken) ? _marketplaceUrl : _marketplaceUrl.Replace(sessionToken, "***");
-                Log.WriteLine(eLog.eDEBUG, "sending browser to MarketplaceURL - {0}", loggedUrl);
+                Log.WriteLine(eLog.Developer, "sending browser to MarketplaceURL - {0}", loggedUrl);
             }
 
             OpenBrowser(_marketplaceUrl);
@@ -405,7 +405,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                         {
                             _progressCallback(_packageId, eAssetDownloadStatus.Cancelled, 0);
                         }
-                        Log.WriteLine(eLog.eWARNING, "Download cancelled");
+                        Log.WriteLine(eLog.Default, "Download cancelled");
                     }
                     else
                     {
@@ -446,7 +446,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                 if (!m_inProgressPurchases.Contains(packageId))
                 {
                     m_inProgressPurchases.Add(packageId);
-                    Log.WriteLine(eLog.eINFO, "Purchase: {0}", _url);
+                    Log.WriteLine(eLog.Default, "Purchase: {0}", _url);
                     MarketplacePurchase.PurchaseAsset(packageId, (MarketplacePurchaseResponse result, string _errorMsg) =>
                     {
                         m_inProgressPurchases.Remove(packageId);
@@ -472,7 +472,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             }
             else if (path.EndsWith(kDownloadLink))
             {
-                Log.WriteLine(eLog.eINFO, "Download: {0}", _url);
+                Log.WriteLine(eLog.Default, "Download: {0}", _url);
 
                 CurrentUser.FindMarketplaceExtension(packageId, (MarketplaceExtension _ext) =>
                 {
@@ -484,7 +484,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                     }
                     else
                     {
-                        Log.WriteLine(eLog.eDEBUG, "Marketplace asset to download NOT FOUND: {0}", packageId);
+                        Log.WriteLine(eLog.Developer, "Marketplace asset to download NOT FOUND: {0}", packageId);
                     }
                 });
             }

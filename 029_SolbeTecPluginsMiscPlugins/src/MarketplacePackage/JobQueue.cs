@@ -82,7 +82,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
 
             Job currentJob = m_jobs.Dequeue();
-            Log.WriteLine(eLog.eDEBUG, "Starting job:{0}...", currentJob.m_name);
+            Log.WriteLine(eLog.Developer, "Starting job:{0}...", currentJob.m_name);
 
             try
             {
@@ -104,11 +104,11 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                     }
                     else
                     {
-                        Log.WriteLine(eLog.eDEBUG, "FAILED job:{0}", currentJob.m_name);
+                        Log.WriteLine(eLog.Developer, "FAILED job:{0}", currentJob.m_name);
                         string errorMsg = _msg as string;
                         if (errorMsg != null)
                         {
-                            Log.WriteLine(eLog.eDEBUG, "- with error:{0}", errorMsg);
+                            Log.WriteLine(eLog.Developer, "- with error:{0}", errorMsg);
                         }
 
                         FailedJob = currentJob.m_name;
@@ -118,7 +118,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.eDEBUG, "FAILED job:{0} with exception:{1}", currentJob.m_name, e.ToString());
+                Log.WriteLine(eLog.Developer, "FAILED job:{0} with exception:{1}", currentJob.m_name, e.ToString());
                 FailedJob = currentJob.m_name;
                 m_resultCallback(false, e.Message );
             }

@@ -256,7 +256,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             m_pkgDir = MacroExpansion.Expand(m_pkgDir);
 			FileAPI.FileSystem.CreateDirectory(m_pkgDir).wait();
 
-            Log.WriteLine(eLog.IMPORTANT, "Created package dir:{0}", MacroExpansion.Expand(m_pkgDir));
+            Log.WriteLine(eLog.Critical, "Created package dir:{0}", MacroExpansion.Expand(m_pkgDir));
 
             return m_pkgDir;
         }
@@ -372,7 +372,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
             if (_bSuccess)
             {
-                Log.WriteLine(eLog.INFO, "Created package file: {0}", m_pkgFile);
+                Log.WriteLine(eLog.Default, "Created package file: {0}", m_pkgFile);
 
                 StudioConsole.WriteLine(string.Format("Created package file: {0}", m_pkgFile));
                 if (m_bLocalPackage == false)
@@ -427,7 +427,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             {
                 m_bPackageCreateInProgress = false;
                 // zip up failed!
-                Log.WriteLine(eLog.INFO, "FAILED creating package at: {0}", m_pkgDir);
+                Log.WriteLine(eLog.Default, "FAILED creating package at: {0}", m_pkgDir);
                 JobQueue.ShowErrorDialog("Marketplace_Package_CreateError", _data);
             }
             m_windowMan.CompleteProgressBar("Export");
@@ -535,13 +535,13 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                             upOffset = resp.Headers["upload-offset"];
                         }
 
-                        Log.WriteLine(eLog.INFO,
+                        Log.WriteLine(eLog.Default,
                             "Tus Head response: upload-length:{0} upload-offset:{1} StatusCode:{2}", upLength,
                             upOffset, resp.StatusCode);
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteLine(eLog.INFO, "Tus Head exception: {0}", ex.Message);
+                        Log.WriteLine(eLog.Default, "Tus Head exception: {0}", ex.Message);
                     }
                 }
 
@@ -651,14 +651,14 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 {
                     if (HttpLogging)
                     {
-                        Log.WriteLine(eLog.IMPORTANT, "PostPackageMetadata success response:");
-                        Log.WriteLine(eLog.IMPORTANT, response);
+                        Log.WriteLine(eLog.Critical, "PostPackageMetadata success response:");
+                        Log.WriteLine(eLog.Critical, response);
                     }
                 }
             }
             else
             {
-                Log.WriteLine(eLog.INFO, "PostPackageMetadata error:{0}", _errorMessage);
+                Log.WriteLine(eLog.Default, "PostPackageMetadata error:{0}", _errorMessage);
             }
 
             return bres;
@@ -713,7 +713,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             catch(WebException ex)
             {
                 _errorMessage = ex.Message;
-                Log.WriteLine(eLog.IMPORTANT, "PackageExporter.SendRequest WebException: {0}",
+                Log.WriteLine(eLog.Critical, "PackageExporter.SendRequest WebException: {0}",
                     ex.ToString());
                 // An HTTP error status arrives as a WebException that still carries the response,
                 // whose body holds the server's error detail.
@@ -728,10 +728,10 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                             Console.WriteLine("StatusCode:{0} {1}", httpResponse.StatusCode, httpResponse.StatusDescription);
                         }
 
-                        Log.WriteLine(eLog.IMPORTANT, "Response Headers were - ");
+                        Log.WriteLine(eLog.Critical, "Response Headers were - ");
                         for (int i = 0; i < errResp.Headers.Count; i++)
                         {
-                            Log.WriteLine(eLog.IMPORTANT, "{0} :: \"{1}\" = \"{2}\"", i, errResp.Headers.Keys[i], errResp.Headers[i]);
+                            Log.WriteLine(eLog.Critical, "{0} :: \"{1}\" = \"{2}\"", i, errResp.Headers.Keys[i], errResp.Headers[i]);
                         }
                     }
                     if (errResp.GetResponseStream() != null)
@@ -743,7 +743,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             catch(Exception ex)
             {
                 _errorMessage = ex.Message;
-                Log.WriteLine(eLog.INFO, "PackageExporter.SendRequest exception: {0}",
+                Log.WriteLine(eLog.Default, "PackageExporter.SendRequest exception: {0}",
                     ex.ToString());
             }
 
@@ -753,7 +753,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 // body that does not parse is logged and ignored.
                 if (string.IsNullOrEmpty(errorBody) == false)
                 {
-                    Log.WriteLine(eLog.IMPORTANT, errorBody);
+                    Log.WriteLine(eLog.Critical, errorBody);
                     ErrorResponse response = JsonConvert.DeserializeObject<ErrorResponse>(errorBody);
                     var errors = response?.errors;
                     if (errors != null && errors.Length > 0)
@@ -768,7 +768,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
             catch(Exception ex)
             {
-                Log.WriteLine(eLog.INFO, "PackageExporter.SendRequest:Error parsing response: {0}",
+                Log.WriteLine(eLog.Default, "PackageExporter.SendRequest:Error parsing response: {0}",
                     ex.ToString());
             }
             // On failure the caller gets the error body instead of the response.

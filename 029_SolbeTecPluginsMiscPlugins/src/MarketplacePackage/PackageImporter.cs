@@ -165,7 +165,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
             else
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.DEFAULT, "Import package of unknown type:", _asset.LocalFilename);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Import package of unknown type:", _asset.LocalFilename);
             }
         }
 
@@ -479,7 +479,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                         ProjectInfo.PauseFileWatcher(true);
                     }
 
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "PackageImporter: retrying failed resource file copies...");
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "PackageImporter: retrying failed resource file copies...");
 
                     int retryCount = 3;
 
@@ -497,7 +497,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                         {
                             bool success2 = GMProject.CopyResourceFiles(info.Resource, info.SrcProjectDir, info.DestProjectDir, info.OrigName);
 
-                            Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Retry result:{0} for: {1}", success2, info.Resource.GetHostedFilePath());
+                            Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Retry result:{0} for: {1}", success2, info.Resource.GetHostedFilePath());
 
                             if (success2)
                             {
@@ -661,19 +661,19 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         void ExtractPackage(string _zipFile, string _destDir, JobResultCallback _result)
         {
             _zipFile = Core.Utils.MacroExpansion.Expand(_zipFile);
-            Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Extracting package: {0} to: {1}", _zipFile, _destDir);
+            Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Extracting package: {0} to: {1}", _zipFile, _destDir);
 
             Core.Utils.ZipUtil.ArchiveType archiveType = Core.Utils.ZipUtil.ArchiveType.DETECT;
 
             // Detect zip type to prevent Prompt popup causing the app to freeze.
             if (Core.Utils.ZipUtil.IsZipFile(_zipFile))
             {
-                archiveType = Core.Utils.ZipUtil.ArchiveType.ZIP;
+                archiveType = Core.Utils.ZipUtil.ArchiveType.Zip;
             }
 
             Core.Utils.ZipUtil.ExtractAsync(_zipFile, _destDir, (bool _success, string _errorMsg) => 
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Extract Complete:success={0}", _success);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Extract Complete:success={0}", _success);
                 ErrorResult errorResult = null;
                 if (!_success)
                 {
@@ -736,13 +736,13 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                     }
                     else
                     {
-                        Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Failed to parse assetpackage.yy");
+                        Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Failed to parse assetpackage.yy");
                         _result(false, null);
                     }
                 },
                 (FileError _res, string _message, object _userData) =>
                 {
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Failed to find assetpackage.yy :{0}", _message);
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Failed to find assetpackage.yy :{0}", _message);
                     _result(false, null);
                 });
         }
@@ -765,7 +765,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             {
                 IDE.SaveProjectIncremental();
 
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.INFO, "Import Completed successfully '{0}'", m_packageName);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Import Completed successfully '{0}'", m_packageName);
 
                 m_completionCallback?.Invoke();
             }

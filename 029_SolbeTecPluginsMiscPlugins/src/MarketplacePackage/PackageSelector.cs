@@ -482,7 +482,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 		private void OnPackageListUpdate( List<PublisherPackageItem> _packageList )
 		{
-			Log.WriteLine( eLog.message, "New publisher package list received!" );
+			Log.WriteLine( eLog.Default, "New publisher package list received!" );
 			if (_packageList != null)
 			{
 				m_packages = _packageList;

@@ -24,7 +24,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
     /// </summary>
     class OutputWindowSettings
     {
-      [Prefs(TextSettingsPref, "Default Output Window Text Style", "OutputWindowTextSettings", ePrefType.TextStyle)]
+      [Prefs(TextSettingsPref, "Default Output Window Text Style", "OutputWindowTextSettings", ePrefType.font)]
       public TextStyle TextSettings { get; set; }
 
       public OutputWindowSettings()
@@ -93,7 +93,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
     {
       // When Init fails, the module deactivates before registering the preference handler.
       // Shutdown removes that handler.
-      if (!Init(_ide, eOutputStream.Console, ref ms_window, "OutputPanel_Title"))
+      if (!Init(_ide, eOutputStream.Output, ref ms_window, "OutputPanel_Title"))
       {
         PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
         return;

@@ -311,7 +311,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
         var docBuilder = new StringBuilder();
         foreach (string line in strData)
         {
-          if (WriteType == eOutputType.eStdOutput)
+          if (WriteType == eOutputType.WriteLine)
           {
             docBuilder.AppendLine(line);
           }
@@ -325,7 +325,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
       else
       {
         // Debug Windows Don't append .. and always add a new line
-        if (WriteType == eOutputType.eStdOutput)
+        if (WriteType == eOutputType.WriteLine)
           totalOutputString = strSingleData + Environment.NewLine;
         else
           totalOutputString = strSingleData;

@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
       }
 
       [Preferences(TextSettingsPref, "Default Output Window Text Style", null,
-        Core.Utils.Preferences.ePrefType.TextStyle_Font_Style_Size_AA)]
+        Core.Utils.Preferences.ePrefType.font)]
       public TextStyle TextSettings { get; set; }
     }
 
@@ -70,7 +70,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
     public void Initialise(ModulePackage _ide)
     {
       // Create a new layout from the xml file
-      if (!Init(_ide, eOutputStream.SearchResult, ref ms_window, "OutputPanel_SearchResults"))
+      if (!Init(_ide, eOutputStream.SearchResults, ref ms_window, "OutputPanel_SearchResults"))
       {
         PluginManager.ResourceEditorManager.DeactivateModule(this.GetType(), this);
         return;

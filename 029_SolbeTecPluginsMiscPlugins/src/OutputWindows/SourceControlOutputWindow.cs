@@ -23,7 +23,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 	{
 		class OutputWindowSettings
 		{
-			[Prefs("cloud.General Settings.Output Windows.Source Control", "Source Control Output Window Text Style", "SourceControlTextSettings", SolbeTec.Core.Utils.Preferences.ePrefType.TextDisplayStyle)]
+			[Prefs("cloud.General Settings.Output Windows.Source Control", "Source Control Output Window Text Style", "SourceControlTextSettings", SolbeTec.Core.Utils.Preferences.ePrefType.font)]
 			public TextStyle TextSettings
 			{
 				get;
@@ -60,7 +60,7 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
 		public void Initialise(ModulePackage _ide)
 		{
 			// Call the base-class Init to set up the output window
-			if (Init(_ide, SolbeTec.Core.Utils.eOutputStream.eSourceControl, ref ms_window, "OutputPanel_SourceControl") == false)
+			if (Init(_ide, SolbeTec.Core.Utils.eOutputStream.SourceControl, ref ms_window, "OutputPanel_SourceControl") == false)
 			{
 				// closed already - make sure it knows it's dead!
 				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);

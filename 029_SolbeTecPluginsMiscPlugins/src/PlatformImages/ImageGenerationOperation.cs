@@ -41,18 +41,18 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
     {
       Task t = Task.Run(() =>
       {
-        Log.WriteLine(eLog.Debug, "---------------------------------------- w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
+        Log.WriteLine(eLog.Developer, "---------------------------------------- w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
         // process the image into all the required formats.
         foreach (var op in m_saveRequests)
         {
-          Log.WriteLine(eLog.Debug, "Converting Image to {2} w={0}, h={1}", m_outputImage.Width, m_outputImage.Height, m_outputImage.Format);
+          Log.WriteLine(eLog.Developer, "Converting Image to {2} w={0}, h={1}", m_outputImage.Width, m_outputImage.Height, m_outputImage.Format);
           foreach (var fmt in op.Value)
-            Log.WriteLine(eLog.Debug, "being written to - {0}", fmt.Location);
+            Log.WriteLine(eLog.Developer, "being written to - {0}", fmt.Location);
 
           lock (SyncObject)
             m_data[op.Key] = m_outputImage.GetBinaryFile(op.Key);
         }
-        Log.WriteLine(eLog.Debug, "######################################## w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
+        Log.WriteLine(eLog.Developer, "######################################## w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
       });
       t.ConfigureAwait(false);
       return t;

@@ -49,14 +49,14 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
     public static void ProcessOption(ResourceAdapter _adapter, Preference _option, string _location, int _width, int _height, int _sourceWidth, int _sourceHeight, bool _noAlpha, Dictionary<ipoint, Dictionary<ImageFormat, List<OptionInfo>>> _locationdata)
     {
       // select the correct format for the correct preference being used
-      ImageFormat imageFormat = ImageFormat.None;
+      ImageFormat imageFormat = ImageFormat.NONE;
       switch (RalvoVel.GetExtension(_location).ToLower())
       {
         case ".bmp":
           imageFormat = ImageFormat.BMP;
           break;
         case ".ico":
-          imageFormat = ImageFormat.ICONS;
+          imageFormat = ImageFormat.ICO;
           // An icon with no requested size becomes a square of the larger source side, capped at
           // 256. For example, 300x200 gives 256x256 and 100x40 gives 100x100.
           if (_width < 0 || _height < 0)
@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
           imageFormat = _noAlpha ? ImageFormat.PNG_NoAlpha : ImageFormat.PNG;
           break;
       }
-      if (imageFormat != ImageFormat.None)
+      if (imageFormat != ImageFormat.NONE)
       {
         // there is special handling for this name so the image is a busted size, this code what sizes it corectly.
         if (_option.name.Contains("shareoverlay_image"))

@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
         int destOffsetX = 0;
         int destOffsetY = 0;
 
-        TextureRef targetTexture = TextureManager.CreateRenderTarget(new ImageRef(destWidth, destHeight), RendererTextureFlags.None, false);
+        TextureRef targetTexture = TextureManager.CreateRenderTarget(new ImageRef(destWidth, destHeight), RendererTextureFlags.Linear, false);
         // Fit uses the smaller ratio, so the whole source shows with border bands. Fill uses the
         // larger ratio, so the target is covered and the overflow falls outside. For a 200x100
         // source at 64x64: Fit blits 64x32 at (0,16), and Fill blits 128x64 at (-32,0).

@@ -49,7 +49,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                 },
                 (_result, _message, _userData) =>
                 {
-                    Log.WriteLine(eLog.Error, "StartScreen: failed to enumerate blank template projects: {0}", _message);
+                    Log.WriteLine(eLog.Critical, "StartScreen: failed to enumerate blank template projects: {0}", _message);
                     // Finalise still runs on failure so listeners are told and the default entry
                     // is added.
                     Finalise();
@@ -103,14 +103,14 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                    }
                    else
                    {
-                       Log.WriteLine(eLog.Error, "Failed to parse new project template file:'{0}'", infoFile);
+                       Log.WriteLine(eLog.Critical, "Failed to parse new project template file:'{0}'", infoFile);
                    }
                   // Reports parse success either way so the caller's countdown always advances.
                   _callback(info != null);
                },
                (_result, _message, _userData) =>
                {
-                   Log.WriteLine(eLog.Error, "Failed to load new project template file:'{0}'", infoFile);
+                   Log.WriteLine(eLog.Critical, "Failed to load new project template file:'{0}'", infoFile);
                    _callback(false);
                }
             );

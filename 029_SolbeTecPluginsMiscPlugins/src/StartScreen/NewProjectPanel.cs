@@ -426,7 +426,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			// see the key.
 			m_nameTextbox.OnKeyDown.DoEveryTime((Key key, uint scanCode, KeyModifiers modifiers, bool repeat) =>
 			{
-				if (key == Key.Return || key == Key.KeypadEnter) 
+				if (key == Key.Enter || key == Key.KeypadEnter) 
 				{
 					m_btnGo.ClickButton();
 				}
@@ -1371,7 +1371,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			}
 			catch(Exception _ex)
 			{
-                Log.WriteLine(eLog.ERROR, "FormatLinks: error formatting text:'{0}' : {1}", _text, _ex.Message);
+                Log.WriteLine(eLog.Critical, "FormatLinks: error formatting text:'{0}' : {1}", _text, _ex.Message);
 				// Any exception leaves the caption unformatted rather than failing the details
 				// panel.
 				return _text; // return original
@@ -1516,7 +1516,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 				{
 					return MessageDialog.ShowWarning("Error_CreateNewProjectTitle", "Error_CreateNewProjectMessage");
 				});
-				Log.WriteLine(eLog.ERROR, "Error_CreateNewProjectDialog");
+				Log.WriteLine(eLog.Critical, "Error_CreateNewProjectDialog");
 				return;
 			}
 			m_projectFolder = dir;
@@ -1655,7 +1655,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			if( string.IsNullOrEmpty(downloadURL) || string.IsNullOrEmpty(localURL))
 			{
 				// log warning
-				Log.WriteLine(eLog.ERROR, "Unable to download template: download_url:{0} local_url:{1}", downloadURL, localURL);
+				Log.WriteLine(eLog.Critical, "Unable to download template: download_url:{0} local_url:{1}", downloadURL, localURL);
 
 
 				// The invalid-URL case reuses the download failure path, so the flag and loading

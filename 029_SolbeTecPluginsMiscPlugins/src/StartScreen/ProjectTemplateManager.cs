@@ -294,7 +294,7 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
                         if( ParseTemplateData(_response) )
                         {
                             string localPath = RalvoVel.Combine(SSDownloadCache.GetCacheDir(null), kTemplatesJsonFile);
-                            FileSystem.WriteText(localPath, _response, eFileMode.CreateOrTruncate);
+                            FileSystem.WriteText(localPath, _response, eFileMode.Create);
                             return;
                         }
                     }
@@ -302,7 +302,7 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
                     {
                         // The cached copy is used only when the request itself fails. If there is
                         // no cached file, ParseTemplateData gets null or empty and returns false.
-                        Log.WriteLine(eLog.LOG_ERROR, "Failed to retrieve project template list: {0}", _response);
+                        Log.WriteLine(eLog.Critical, "Failed to retrieve project template list: {0}", _response);
                         LoadCachedTemplateData();
                     }
                 });
@@ -330,7 +330,7 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
                 }
             },(_result, _message, _userData) =>
             {
-                Log.WriteLine(eLog.LOG_INFO, "StartScreen: failed to enumerate downloaded template projects: {0}", _message);
+                Log.WriteLine(eLog.Default, "StartScreen: failed to enumerate downloaded template projects: {0}", _message);
             });
         }
 
@@ -372,7 +372,7 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
             }
             catch(Exception e)
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.LOG_ERROR, "StartScreen:Error deserialising templateData: {0}", e.Message);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "StartScreen:Error deserialising templateData: {0}", e.Message);
                 bSuccess = false;
             }
             return bSuccess;
@@ -476,12 +476,12 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
 
                         FileSystem.WriteBinary(_localFile, _data, (_result, _ud) =>
                         {
-                            _resultCB(MarketplaceDownload.eResult.SUCCESS, _localFile);
+                            _resultCB(MarketplaceDownload.eResult.Success, _localFile);
                         },
                         (_result, _message, _userData) =>
                         {
-                            Core.Utils.Log.WriteLine(Core.Utils.eLog.LOG_WARN, _message);
-                            _resultCB(MarketplaceDownload.eResult.FAILED, null);
+                            Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, _message);
+                            _resultCB(MarketplaceDownload.eResult.Failed, null);
                         });
 
                     }
@@ -492,20 +492,20 @@ public WeakEvent<TemplateUpdateCallback> OnTemplatesUpdated = new WeakEvent<Temp
                         // failure, with that text passed along.
                         if (_response == "cancelled")
                         {
-                            _resultCB(MarketplaceDownload.eResult.CANCELLED, _response);
+                            _resultCB(MarketplaceDownload.eResult.Cancelled, _response);
                         }
                         else
                         {
                             string error = _response;
-                            _resultCB(MarketplaceDownload.eResult.FAILED, error);
+                            _resultCB(MarketplaceDownload.eResult.Failed, error);
                         }
                     }
                 }
                 else
                 {
-                    Log.WriteLine(eLog.LOG_ERROR, "download failed for {0}", _downloadUrl);
-                    Log.WriteLine(eLog.LOG_ERROR, _response);
-                    _resultCB(MarketplaceDownload.eResult.FAILED, _response);
+                    Log.WriteLine(eLog.Critical, "download failed for {0}", _downloadUrl);
+                    Log.WriteLine(eLog.Critical, _response);
+                    _resultCB(MarketplaceDownload.eResult.Failed, _response);
                 }
             }, 
             (_progPC) => 

@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 									},
 									(FileError _result, string _message, object _userData) =>
 									{
-										Log.WriteLine(eLog.eLOG_LEVEL_MESSAGE, _message);
+										Log.WriteLine(eLog.Default, _message);
 										_resultCB(false);
 									}
 									);

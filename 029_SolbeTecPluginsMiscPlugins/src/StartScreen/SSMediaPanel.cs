@@ -63,7 +63,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			{
 				uploadResult = Scene.DrawImageFromFile(
 					m_imageFilePath, _contentArea,
-					Scene.eImageStretchAndAlignment.CentrePreservingAspect, RendererTextureFlags.Linear, RendererTextureMode.ReAlloc
+					Scene.eImageStretchAndAlignment.CentrePreservingAspect, RendererTextureFlags.Linear, RendererTextureMode.Clamp
 				);
 			}
 

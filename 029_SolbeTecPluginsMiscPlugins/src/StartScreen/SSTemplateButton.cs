@@ -194,24 +194,24 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             if ((tex != null))
             {
                 // The write mask is saved because the mask pass below narrows it to alpha only.
-                var prevWriteMask = States.GetCurrent().GetRenderState(eRenderState.ColourWriteMask);
+                var prevWriteMask = States.GetCurrent().GetRenderState(eRenderState.ColourWriteEnable);
 
                 // write the frame mask into the alpha channel only
-                States.Set(eRenderState.SrcBlend, 1u);
-                States.Set(eRenderState.SrcBlendAlpha, 1u);
-                States.Set(eRenderState.DestBlend, 0u);
-                States.Set(eRenderState.DestBlendAlpha, 0u);
-                States.Set(eRenderState.ColourWriteMask, 8u);
+                States.Set(eRenderState.SrcColourBlend, 1u);
+                States.Set(eRenderState.SrcAlphaBlend, 1u);
+                States.Set(eRenderState.DestColourBlend, 0u);
+                States.Set(eRenderState.DestAlphaBlend, 0u);
+                States.Set(eRenderState.ColourWriteEnable, 8u);
                 // This pass fills only destination alpha with the frame shape; colour channels
                 // stay untouched.
                 m_maskFrame.Frame.RenderFrame(_contentArea.x, _contentArea.y, _contentArea.w, _contentArea.h, this.ContentColour, _cutouts: null, batch: null);
 
                 // draw the texture through the destination alpha
-                States.Set(eRenderState.ColourWriteMask, 15u);
-                States.Set(eRenderState.SrcBlend, 6u);
-                States.Set(eRenderState.SrcBlendAlpha, 6u);
-                States.Set(eRenderState.DestBlend, 7u);
-                States.Set(eRenderState.DestBlendAlpha, 7u);
+                States.Set(eRenderState.ColourWriteEnable, 15u);
+                States.Set(eRenderState.SrcColourBlend, 6u);
+                States.Set(eRenderState.SrcAlphaBlend, 6u);
+                States.Set(eRenderState.DestColourBlend, 7u);
+                States.Set(eRenderState.DestAlphaBlend, 7u);
 
                 // The whole texture, e.g. 256x128 maps to rect(0,0,256,128), is stretched onto the
                 // content area.
@@ -220,13 +220,13 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                 Scene.DrawTexturedQuadRegion(tex, _contentArea, area);
 
                 // Restored before the blend reset so later gadgets get the mask they had before.
-                States.Set(eRenderState.ColourWriteMask, (uint)prevWriteMask);
+                States.Set(eRenderState.ColourWriteEnable, (uint)prevWriteMask);
 
                 // back to standard alpha blending
-                States.Set(eRenderState.SrcBlend, 4u);
-                States.Set(eRenderState.SrcBlendAlpha, 4u);
-                States.Set(eRenderState.DestBlend, 5u);
-                States.Set(eRenderState.DestBlendAlpha, 5u);
+                States.Set(eRenderState.SrcColourBlend, 4u);
+                States.Set(eRenderState.SrcAlphaBlend, 4u);
+                States.Set(eRenderState.DestColourBlend, 5u);
+                States.Set(eRenderState.DestAlphaBlend, 5u);
             }
         }
     }

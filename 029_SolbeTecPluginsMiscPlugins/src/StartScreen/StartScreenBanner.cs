@@ -373,7 +373,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			{
 				// Any failure opening the link is logged and swallowed so a click never propagates
 				// an exception.
-				Log.WriteLine(eLog.eLog_Error, $"Start Page: Opening link failed.");
+				Log.WriteLine(eLog.Critical, $"Start Page: Opening link failed.");
 			}
 		}
 

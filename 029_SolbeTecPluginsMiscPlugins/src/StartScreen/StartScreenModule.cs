@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       if (flag)
       {
         YYDebug.BreakDebugger();
-        Log.WriteLine(eLog.ERROR, "Start Screen: No layout was found", new object[0]);
+        Log.WriteLine(eLog.Critical, "Start Screen: No layout was found", new object[0]);
       }
       else
       {
@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         }, delegate (FileError _result, string _message, object _data)
         {
           YYDebug.BreakDebugger();
-          Log.WriteLine(eLog.WARNING, "Carousel slide failed file check: " + _message, new object[0]);
+          Log.WriteLine(eLog.Default, "Carousel slide failed file check: " + _message, new object[0]);
         });
       }
     }
@@ -262,19 +262,19 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       switch (_reason)
       {
         case CarouselManager.eFailureReason.NoInternetConnection:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, no internet connection: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, no internet connection: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.ServerNotResponding:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, server not responding: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, server not responding: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.Timeout:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, timeout: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, timeout: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.SerializationError:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, serialization error: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, serialization error: " + _message, new object[0]);
           break;
         default:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, unknown reason: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, unknown reason: " + _message, new object[0]);
           break;
       }
     }
@@ -404,7 +404,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     public void Initialise(ModulePackage _ide)
     {
-      Log.WriteLine(eLog.DEBUG, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", new object[]
+      Log.WriteLine(eLog.Developer, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", new object[]
       {
         SolbeTec.GUI.WindowManager.Width,
         SolbeTec.GUI.WindowManager.Height,
@@ -1543,7 +1543,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         if (flag2)
         {
           YYDebug.BreakDebugger();
-          Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for licenses", new object[0]);
+          Log.WriteLine(eLog.Critical, "Start Page: No layout was found for licenses", new object[0]);
         }
         else
         {
@@ -1581,7 +1581,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         }
       }, delegate (FileError _result, string _message, object _data)
       {
-        Log.WriteLine(eLog.DEBUG, "Start screen failed to get licenses", new object[0]);
+        Log.WriteLine(eLog.Developer, "Start screen failed to get licenses", new object[0]);
       });
     }
 
@@ -1628,7 +1628,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           }
           catch (Exception ex)
           {
-            Log.WriteLine(eLog.DEBUG, "StartScreen:Error deserialising for url:{0} :'{1}'", new object[]
+            Log.WriteLine(eLog.Developer, "StartScreen:Error deserialising for url:{0} :'{1}'", new object[]
             {
               url,
               ex.Message

@@ -362,8 +362,8 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 				
 				if (valid_tile_count > 0)
 				{
-					var primBuilder = new Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST, valid_tile_count, "TileDisplay::RenderTiles");
-					var invalidBuilder = (invalid_tile_count > 0 && m_invalidtexture != null) ? new Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST, invalid_tile_count, "TIleDisplay::RenderTiles-Invalid") : null;
+					var primBuilder = new Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, valid_tile_count, "TileDisplay::RenderTiles");
+					var invalidBuilder = (invalid_tile_count > 0 && m_invalidtexture != null) ? new Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, invalid_tile_count, "TIleDisplay::RenderTiles-Invalid") : null;
 					
 					int tileCounter = 0;	
 					for (int i = 0; i < total_rows; ++i)
@@ -465,7 +465,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		{
 			// Only the first press records the drag start, and the brush is copied once per drag
 			// so later moves can restart from it.
-			if (ValidTextures && _buttons.HasFlag(eMouseButtons.MB_Left))
+			if (ValidTextures && _buttons.HasFlag(eMouseButtons.Left))
 			{
 				m_layout.ConvertRelativePositionToChildSpace(_mx, _my, out _mx, out _my);
 
@@ -484,7 +484,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		
 		protected void TileDisplay_SelectTiles(float _mx, float _my, eMouseButtons _buttons)
 		{
-			if (_buttons.HasFlag(eMouseButtons.MB_Left) && m_mouseDown != null)
+			if (_buttons.HasFlag(eMouseButtons.Left) && m_mouseDown != null)
 			{
 				if (!MultiSelect)
 				{
@@ -510,7 +510,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 					var selrect = GetSelectionRect(_mx, _my);	
 					if (selrect != null)
 					{
-						var eraser = _buttons.HasFlag(eMouseButtons.MB_Right);
+						var eraser = _buttons.HasFlag(eMouseButtons.Right);
 						// Holding "Select Multiple" with a brush already chosen adds the dragged
 						// cells to that brush at its current origin. Otherwise the drag replaces
 						// the brush. The right button held together with the left erases instead.
@@ -575,7 +575,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		protected void TileDisplay_TileSelectComplete(float _mx, float _my, eMouseButtons _buttons)
 		{
 			// The release event fires only when the button comes up over this panel.
-			if (!_buttons.HasFlag(eMouseButtons.MB_Left) && SysFlags.HasFlag(eSystemFlags.ON_MOUSEOVER))
+			if (!_buttons.HasFlag(eMouseButtons.Left) && SysFlags.HasFlag(eSystemFlags.ON_MOUSEOVER))
 			{
 				ThrowMouseSelectTileEvent(_mx, _my, true);
 			}	

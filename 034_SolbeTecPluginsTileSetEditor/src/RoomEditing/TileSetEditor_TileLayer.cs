@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		internal static void RoomEditor_TileLayer_Quit()
 		{	
 			if ( ms_TileBuilderLock.IsWriterLockHeld )
-				StudioConsole.WriteLine( eOutputStream.Error, "Room Editor TileBuilderLock Still Locked" );
+				StudioConsole.WriteLine( eOutputStream.Output, "Room Editor TileBuilderLock Still Locked" );
 
 			ms_TileBuilderLock.AcquireWriterLock( -1 );
 			
@@ -718,16 +718,16 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		private void LockAndAllocateTileBuilders()
 		{
 			if ( ms_TileBuilderLock.IsWriterLockHeld )
-                StudioConsole.WriteLine( eOutputStream.Error, "Room Editor TileBuilderLock Still Locked" );
+                StudioConsole.WriteLine( eOutputStream.Output, "Room Editor TileBuilderLock Still Locked" );
 
 			ms_TileBuilderLock.AcquireWriterLock( -1 );
 
 			if ( ms_TileBuilder == null )
-				ms_TileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TRILIST, MAX_VERTS, "RoomEditor_TileLayer" );
+				ms_TileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayer" );
 			if ( ms_InvalidTileBuilder == null )
-				ms_InvalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TRILIST, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles" );
+				ms_InvalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles" );
 			if ( ms_OverlayTileBuilder == null )
-				ms_OverlayTileBuilder = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.TRILIST, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection" );
+				ms_OverlayTileBuilder = new PrimitiveBuilder<VertexFormatXYC>( ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection" );
 		}
 
 		private void UnlockTileBuffers()

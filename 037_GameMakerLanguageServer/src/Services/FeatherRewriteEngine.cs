@@ -124,7 +124,7 @@ public sealed class FeatherRewriteEngine : IFeatherRewriteEngine {
                     return null;
                 }
                 catch (Exception e) {
-                    Log.Write(eLog.Line, ExceptionUtility.GenerateExceptionBlock(e));
+                    Log.Write(eLog.Default, ExceptionUtility.GenerateExceptionBlock(e));
                     Debugger.Break();
                     return null;
                 }
@@ -175,7 +175,7 @@ public sealed class FeatherRewriteEngine : IFeatherRewriteEngine {
             return false;
         }
         catch (Exception e) {
-            Log.Write(eLog.Line, ExceptionUtility.GenerateExceptionBlock(e));
+            Log.Write(eLog.Default, ExceptionUtility.GenerateExceptionBlock(e));
             Debugger.Break();
             return false;
         }

@@ -9,10 +9,10 @@ namespace SolbeTec.Tests.CoreUtils
 		[Fact]
 		public void StoredPasswordDecryptsBackWithTheSameSalt()
 		{
-			string stored = EncryptionUtil.Encrypt("s3cret pässword", eEncryptionApproach.Pony1, "user-salt");
+			string stored = EncryptionUtil.Encrypt("s3cret pässword", eEncryptionApproach.Password, "user-salt");
 
 			Assert.NotEqual("s3cret pässword", stored);
-			Assert.Equal("s3cret pässword", EncryptionUtil.Decrypt(stored, eEncryptionApproach.Pony1, "user-salt"));
+			Assert.Equal("s3cret pässword", EncryptionUtil.Decrypt(stored, eEncryptionApproach.Password, "user-salt"));
 			Assert.NotEqual("s3cret pässword", EncryptionUtil.Decrypt(stored, eEncryptionApproach.Password, "other-salt"));
 		}
 

@@ -44,7 +44,7 @@ namespace SolbeTec.Tests.GUI
 			rect r = ok.AbsoluteContentRect;
 			desk.Manager.HandleMouse((int)r.x + 5, (int)r.y + 5, eMouseButtons.Left);
 			desk.Manager.HandleMouse(300, 200, eMouseButtons.Left);
-			desk.Manager.HandleMouse(300, 200, eMouseButtons.Off);
+			desk.Manager.HandleMouse(300, 200, eMouseButtons.None);
 			Assert.Equal(0, okClicks);
 		}
 
@@ -61,7 +61,7 @@ namespace SolbeTec.Tests.GUI
 			Assert.False(panel.ScrollBars[(int)eGUIDirection.Vertical].RequestDisabled);
 			Assert.True(panel.ScrollBars[(int)eGUIDirection.Horizontal].RequestDisabled);
 
-			desk.Manager.HandleMouse(50, 50, eMouseButtons.Off);
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.None);
 			desk.Manager.HandleMouseWheel(-1, 0);
 			desk.Layout();
 			Assert.Equal(panel.WheelIncrement, panel.VerticalScrollValue);
@@ -178,7 +178,7 @@ namespace SolbeTec.Tests.GUI
 
 			desk.Manager.HandleMouse(102, 50, eMouseButtons.Left);
 			desk.Manager.HandleMouse(132, 50, eMouseButtons.Left);
-			desk.Manager.HandleMouse(132, 50, eMouseButtons.Off);
+			desk.Manager.HandleMouse(132, 50, eMouseButtons.None);
 			desk.Layout();
 			Assert.True(moves > 0);
 			Assert.Equal(130f, grid.ColumnPixels[0]);
@@ -189,7 +189,7 @@ namespace SolbeTec.Tests.GUI
 			splitter.MinPixelSize = 50;
 			desk.Manager.HandleMouse(132, 50, eMouseButtons.Left);
 			desk.Manager.HandleMouse(2, 50, eMouseButtons.Left);
-			desk.Manager.HandleMouse(2, 50, eMouseButtons.Off);
+			desk.Manager.HandleMouse(2, 50, eMouseButtons.None);
 			desk.Layout();
 			Assert.Equal(50f, grid.ColumnPixels[0]);
 		}

@@ -97,10 +97,10 @@ namespace SolbeTec.Tests.GUI
 		/// <summary>A press and release of _button at a desktop point, each followed by a layout pass.</summary>
 		public void Click(float _x, float _y, eMouseButtons _button = eMouseButtons.Left)
 		{
-			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.Off);
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.None);
 			Manager.HandleMouse((int)_x, (int)_y, _button);
 			Layout();
-			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.Off);
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.None);
 			Layout();
 		}
 
@@ -114,7 +114,7 @@ namespace SolbeTec.Tests.GUI
 		{
 			foreach (var window in m_windows)
 				Manager.RemoveWindow(window);
-			Manager.HandleMouse(-1, -1, eMouseButtons.Off);
+			Manager.HandleMouse(-1, -1, eMouseButtons.None);
 			foreach (var path in m_layoutFiles)
 			{
 				LayoutManager.UnregisterLayoutFile(path);

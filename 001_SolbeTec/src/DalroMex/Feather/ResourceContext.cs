@@ -373,7 +373,7 @@ namespace DalroMex.Feather
       }
       catch (Exception e)
       {
-        Log.Write(eLog.All, ExceptionUtility.GenerateExceptionBlock(e));
+        Log.Write(eLog.Verbose, ExceptionUtility.GenerateExceptionBlock(e));
         // Non-parser exceptions are logged and break into an attached debugger, then default(T) is
         // returned.
         System.Diagnostics.Debugger.Break();

@@ -362,7 +362,7 @@ public class AnimCurveDopeKey : SequenceDopeSheetKey
             // Opening a key without a curve breaks into the debugger and logs an error instead of
             // switching mode.
             YYDebug.BreakDebugger();
-            Log.WriteLine(eLog.Error, "Animation curve key, m_animCurve is null");
+            Log.WriteLine(eLog.Critical, "Animation curve key, m_animCurve is null");
         }
     }
 

@@ -63,12 +63,12 @@ namespace SolbeTec.Sequences.Extensions
         CodeKeyframe first = this.Keyframe?.First() as CodeKeyframe;
         if (first == null)
         {
-          Log.WriteLine(eLog.WARNING, "Missing code track keyframe data");
+          Log.WriteLine(eLog.Default, "Missing code track keyframe data");
           return;
         }
         if (first.Id == null)
         {
-          Log.WriteLine(eLog.WARNING, "Code track keyframe: script id is empty");
+          Log.WriteLine(eLog.Default, "Code track keyframe: script id is empty");
           return;
         }
         string _filename = "";
@@ -106,7 +106,7 @@ namespace SolbeTec.Sequences.Extensions
               // Keeping the warning dialog in m_window means a later click focuses that dialog
               // rather than retrying the open.
               this.m_window = MessageDialog.ShowWarning("CodeKey_ScriptDeletedTitle", "CodeKey_ScriptDeleted");
-              Log.WriteLine(eLog.WARNING, "Code track keyframe: script doesn't exist");
+              Log.WriteLine(eLog.Default, "Code track keyframe: script doesn't exist");
               return;
             }
           }

@@ -46,12 +46,12 @@ namespace SolbeTec.Sequences.Extensions
         /// </summary>
         private SequenceParameter[] m_parameters = new SequenceParameter[]
         {
-            SequenceParameter.LinearFloatScaled("gain", eBuiltinTrack.AudioGain, SequenceParameter.eValueLimit.LimitMin, 100,
+            SequenceParameter.LinearFloatScaled("gain", eBuiltinTrack.Gain, SequenceParameter.eValueLimit.LimitMin, 100,
                 [ new SequenceParameter.KeyChannel(1f, "Track_Param_Channel_Gain", ChannelColours.Blue, 0, 0) ]),
-            SequenceParameter.LinearFloatScaled("pitch", eBuiltinTrack.AudioPitch, SequenceParameter.eValueLimit.LimitMin, 100,
+            SequenceParameter.LinearFloatScaled("pitch", eBuiltinTrack.Pitch, SequenceParameter.eValueLimit.LimitMin, 100,
                 [ new SequenceParameter.KeyChannel(1f, "Track_Param_Channel_Pitch", ChannelColours.Blue, 0, 0) ]),
 
-            SequenceParameter.LinearFloat("falloff", eBuiltinTrack.AudioFalloff, SequenceParameter.eValueLimit.LimitMin,
+            SequenceParameter.LinearFloat("falloff", eBuiltinTrack.Falloff, SequenceParameter.eValueLimit.LimitMin,
                 [
                     new SequenceParameter.KeyChannel(100f, "Track_Param_Channel_Falloff_Ref", ChannelColours.Blue, 0, float.MaxValue),
                     new SequenceParameter.KeyChannel(10000f, "Track_Param_Channel_Falloff_Max", ChannelColours.Red, 0, float.MaxValue),

@@ -39,7 +39,7 @@ namespace SolbeTec.Sequences.Extensions
         /// </summary>
         private SequenceParameter[] m_parameters = new SequenceParameter[]
         {
-            SequenceParameter.Integer("image_index", eBuiltinTrack.InstanceImageIndex,
+            SequenceParameter.Integer("image_index", eBuiltinTrack.ImageIndex,
                 SequenceParameter.eValueLimit.LimitSpriteFrameCount,
                 [
                     new SequenceParameter.KeyChannel(0f, "Track_Param_Channel_Index", ChannelColours.Blue, 0, 0)
@@ -49,7 +49,7 @@ namespace SolbeTec.Sequences.Extensions
                 ]
             ),
             
-            SequenceParameter.LinearFloatScaled("image_speed", eBuiltinTrack.InstanceImageSpeed, SequenceParameter.eValueLimit.LimitNone, 100,
+            SequenceParameter.LinearFloatScaled("image_speed", eBuiltinTrack.ImageSpeed, SequenceParameter.eValueLimit.LimitNone, 100,
                 [
                     new SequenceParameter.KeyChannel(1f, "Track_Param_Channel_Speed", ChannelColours.Blue, 0, 0)
                 ],
@@ -72,7 +72,7 @@ namespace SolbeTec.Sequences.Extensions
                 ]
             ),
             
-            SequenceParameter.LinearColour("blend_multiply", eBuiltinTrack.Color, SequenceParameter.eValueLimit.LimitAll,
+            SequenceParameter.LinearColour("blend_multiply", eBuiltinTrack.BlendMultiply, SequenceParameter.eValueLimit.LimitAll,
                 [
                     new SequenceParameter.KeyChannel(new Colour(1f, 1f, 1f, 1f), "Track_Param_Channel_Colour", ChannelColours.Blue, 0, 0xFFFFFFFF)
                 ],

@@ -52,7 +52,7 @@ namespace SolbeTec.Sequences.Extensions
                 ]
             ),
             
-            SequenceParameter.LinearColour("blend_multiply", eBuiltinTrack.Color, SequenceParameter.eValueLimit.LimitAll,
+            SequenceParameter.LinearColour("blend_multiply", eBuiltinTrack.BlendMultiply, SequenceParameter.eValueLimit.LimitAll,
                 [
                     new SequenceParameter.KeyChannel(new Colour(1f, 1f, 1f, 1f), "Track_Param_Channel_Colour", ChannelColours.Blue, 0, 0xFFFFFFFF)
                 ],

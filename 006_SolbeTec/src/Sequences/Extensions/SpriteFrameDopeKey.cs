@@ -63,7 +63,7 @@ namespace SolbeTec.Sequences.Extensions
       if (frame == null)
       {
         YYDebug.BreakDebugger();
-        Log.WriteLine(eLog.WARNING, "Sprite doesn't contain frame " + keyframe?.ToString() + " present in the dope sheet");
+        Log.WriteLine(eLog.Default, "Sprite doesn't contain frame " + keyframe?.ToString() + " present in the dope sheet");
       }
       else
       {
@@ -137,7 +137,7 @@ namespace SolbeTec.Sequences.Extensions
       if (frameIndex == -1)
       {
         YYDebug.BreakDebugger();
-        Log.WriteLine(eLog.WARNING, "Sprite frame track " + track.name + " doesn't contain keyframe " + this.KeyframeId.ToString() + " present in the dope sheet");
+        Log.WriteLine(eLog.Default, "Sprite frame track " + track.name + " doesn't contain keyframe " + this.KeyframeId.ToString() + " present in the dope sheet");
       }
       else
         Plugins.Command.execute("open_image_editor", (object) parentSequence, (object) frameIndex);

@@ -29,7 +29,7 @@ namespace SolbeTec.Sequences.Render
                 StencilEnable = 1,
                 StencilRef = (uint)m_states.Count + 1,
                 StencilFunc = (uint)eCmpFunc.Greater,
-                StencilPass = (uint)eStencilOp.OP_REPLACE,
+                StencilPass = (uint)eStencilOp.Replace,
                 ColorWriteEnable = 0,
                 ZWriteEnable = 0,
                 AlphaTestEnable = 1,
@@ -49,7 +49,7 @@ namespace SolbeTec.Sequences.Render
             ClippingMaskState state = new ClippingMaskState()
             {
                 StencilFunc = (uint)(m_states.Count < 2 ? eCmpFunc.LessEqual : eCmpFunc.Equal),
-                StencilPass = (uint)eStencilOp.OP_INCR,
+                StencilPass = (uint)eStencilOp.Incr,
                 ColorWriteEnable = m_states.Count < 2 ? m_originalState.ColorWriteEnable : 0,
                 ZWriteEnable = m_states.Count < 2 ? m_originalState.ZWriteEnable : 0
             };
@@ -64,7 +64,7 @@ namespace SolbeTec.Sequences.Render
             ClippingMaskState state = new ClippingMaskState()
             {
                 StencilFunc = (uint)eCmpFunc.Equal,
-                StencilPass = (uint)eStencilOp.OP_ZERO,
+                StencilPass = (uint)eStencilOp.Zero,
                 ColorWriteEnable = 0,
                 ZWriteEnable = 0,
             };
@@ -145,7 +145,7 @@ namespace SolbeTec.Sequences.Render
             ClippingMaskState state = new ClippingMaskState()
             {
                 StencilEnable = 1u, StencilRef = _stencilRef, StencilFunc = (uint)eCmpFunc.Always,
-                StencilPass = (uint)eStencilOp.OP_REPLACE, ColorWriteEnable = 0u,
+                StencilPass = (uint)eStencilOp.Replace, ColorWriteEnable = 0u,
                 ZWriteEnable = 0u
             };
             state.Apply();
@@ -171,16 +171,16 @@ namespace SolbeTec.Sequences.Render
         {
 
             StateManager states = Graphics.States.GetCurrent();
-            StencilEnable = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILENABLE));
-            StencilFail = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILFAIL));
-            StencilZFail = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILZFAIL));
-            StencilPass = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILPASS));
-            StencilFunc = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILFUNC));
-            StencilRef = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILREF));
-            StencilMask = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILMASK));
-            StencilWriteMask = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_STENCILWRITEMASK));
-            ColorWriteEnable = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_COLORWRITEENABLE));
-            ZWriteEnable = states.GetRenderState((Graphics.eRenderState.DORBETOR_D3DRS_ZWRITEENABLE));
+            StencilEnable = states.GetRenderState((Graphics.eRenderState.StencilEnable));
+            StencilFail = states.GetRenderState((Graphics.eRenderState.StencilFail));
+            StencilZFail = states.GetRenderState((Graphics.eRenderState.StencilZFail));
+            StencilPass = states.GetRenderState((Graphics.eRenderState.StencilPass));
+            StencilFunc = states.GetRenderState((Graphics.eRenderState.StencilFunc));
+            StencilRef = states.GetRenderState((Graphics.eRenderState.StencilRef));
+            StencilMask = states.GetRenderState((Graphics.eRenderState.StencilMask));
+            StencilWriteMask = states.GetRenderState((Graphics.eRenderState.StencilWriteMask));
+            ColorWriteEnable = states.GetRenderState((Graphics.eRenderState.ColourWriteEnable));
+            ZWriteEnable = states.GetRenderState((Graphics.eRenderState.ZWriteEnable));
         }
 
         public void Apply()
@@ -189,52 +189,52 @@ namespace SolbeTec.Sequences.Render
             StateManager states = Graphics.States.GetCurrent();
             if (StencilEnable != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILENABLE, StencilEnable);
+                states.SetRenderState(Graphics.eRenderState.StencilEnable, StencilEnable);
             }
 
             if (StencilFail != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILFAIL, StencilFail);
+                states.SetRenderState(Graphics.eRenderState.StencilFail, StencilFail);
             }
 
             if (StencilZFail != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILZFAIL, StencilZFail);
+                states.SetRenderState(Graphics.eRenderState.StencilZFail, StencilZFail);
             }
 
             if (StencilPass != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILPASS, StencilPass);
+                states.SetRenderState(Graphics.eRenderState.StencilPass, StencilPass);
             }
 
             if (StencilFunc != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILFUNC, StencilFunc);
+                states.SetRenderState(Graphics.eRenderState.StencilFunc, StencilFunc);
             }
 
             if (StencilRef != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILREF, StencilRef);
+                states.SetRenderState(Graphics.eRenderState.StencilRef, StencilRef);
             }
 
             if (StencilMask != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILMASK, StencilMask);
+                states.SetRenderState(Graphics.eRenderState.StencilMask, StencilMask);
             }
 
             if (StencilWriteMask != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_STENCILWRITEMASK, StencilWriteMask);
+                states.SetRenderState(Graphics.eRenderState.StencilWriteMask, StencilWriteMask);
             }
 
             if (ColorWriteEnable != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_COLORWRITEENABLE, ColorWriteEnable);
+                states.SetRenderState(Graphics.eRenderState.ColourWriteEnable, ColorWriteEnable);
             }
 
             if (ZWriteEnable != ignoreValue)
             {
-                states.SetRenderState(Graphics.eRenderState.DORBETOR_D3DRS_ZWRITEENABLE, ZWriteEnable);
+                states.SetRenderState(Graphics.eRenderState.ZWriteEnable, ZWriteEnable);
             }
         }
 

@@ -219,7 +219,7 @@ namespace SolbeTec.Core.Utils
                 }
                 else
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine( eLog.Warning, SolbeTec.Core.Utils.Language.GetString("UndoAction_AmbigousPropertyMatch", _property) );
+                    SolbeTec.Core.Utils.Log.WriteLine( eLog.Default, SolbeTec.Core.Utils.Language.GetString("UndoAction_AmbigousPropertyMatch", _property) );
                     return;
                 }
             }

@@ -180,7 +180,7 @@ namespace SolbeTec.Core.Utils {
 			catch (Exception exc) {
 				// Only these two are logged and ignored; any other failure propagates.
 				if (exc is AmbiguousMatchException || exc is NullReferenceException) {
-					Log.WriteLine(eLog.WARNING, Language.GetString("UndoAction_AmbigousPropertyMatch", _property));
+					Log.WriteLine(eLog.Default, Language.GetString("UndoAction_AmbigousPropertyMatch", _property));
 					return;
 				}
 				else throw exc;

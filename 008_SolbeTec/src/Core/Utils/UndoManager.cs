@@ -128,7 +128,7 @@ namespace SolbeTec.Core.Utils
 				_context = IdentifyActionContext();
 				if (_context == null)
 				{
-					Log.WriteLine(eLog.ERROR, "Clear Undo/Redo failed to determine context");
+					Log.WriteLine(eLog.Critical, "Clear Undo/Redo failed to determine context");
 					return;
 				}
 			}
@@ -598,7 +598,7 @@ namespace SolbeTec.Core.Utils
 			// Issue: Sometimes we might attempt to extend
 			if (CurrentAction != null)
 			{
-				Log.WriteLine(eLog.WARNING, $"Warning: StartUndoableAction '{_description}': Multiple Undo actions attempted - discarding previous action '{CurrentAction.Description}'");
+				Log.WriteLine(eLog.Default, $"Warning: StartUndoableAction '{_description}': Multiple Undo actions attempted - discarding previous action '{CurrentAction.Description}'");
 				// Any action still open is cancelled rather than nested. ActionBegin would throw
 				// if CurrentAction were still set.
 				CancelUndoableAction(CurrentAction.id);
@@ -662,10 +662,10 @@ namespace SolbeTec.Core.Utils
 			UndoAction action = GetAction(_actionId);
 			if (action == null)
 			{
-				Log.WriteLine(eLog.STUPIDLY_VERBOSE, $"CancelUndoableAction does not exist: '{_actionId}'");
+				Log.WriteLine(eLog.Spam, $"CancelUndoableAction does not exist: '{_actionId}'");
 				return;
 			}
-			Log.WriteLine(eLog.STUPIDLY_VERBOSE, "CancelUndoableAction: '" + action.Description + "'");
+			Log.WriteLine(eLog.Spam, "CancelUndoableAction: '" + action.Description + "'");
 			action.Cancel();
 			CurrentAction = null;
 			ProjectInfo.Current?.ProjectUndo.Remove(action.undoActionCommand);
@@ -685,19 +685,19 @@ namespace SolbeTec.Core.Utils
             UndoFocus focus = NewFocus(CurrentFocus as IResourceEditor ?? _contextOverride as IResourceEditor);
 			if (focus == null)
 			{
-				Log.WriteLine(eLog.WARNING, "ERROR:DoUndoableAction:{0}: focus is null", _description);
+				Log.WriteLine(eLog.Default, "ERROR:DoUndoableAction:{0}: focus is null", _description);
 				// The delegate still runs without focus, so the edit happens but cannot be undone.
 				_actionDelegate?.Invoke();
 				return Guid.Empty;
 			}
-            Log.WriteLine(eLog.STUPIDLY_VERBOSE, "DoUndoableAction: '" + _description + "'");
+            Log.WriteLine(eLog.Spam, "DoUndoableAction: '" + _description + "'");
             ResourceUndoAction newAction = new ResourceUndoAction();
             try
             {
                 // Issue: Sometimes we might attempt to extend
                 if (CurrentAction != null)
                 {
-                    Log.WriteLine(eLog.WARNING, $"Warning: DoUndoableAction '{_description}': Multiple Undo actions attempted - discarding previous action '{CurrentAction.Description}'");
+                    Log.WriteLine(eLog.Default, $"Warning: DoUndoableAction '{_description}': Multiple Undo actions attempted - discarding previous action '{CurrentAction.Description}'");
                     CancelUndoableAction(CurrentAction.id);
                     CurrentAction = null;
                 }

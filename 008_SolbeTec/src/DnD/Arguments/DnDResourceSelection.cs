@@ -146,7 +146,7 @@ namespace SolbeTec.DnD.Arguments
                 YYDebug.BreakDebugger();
 
                 //textbox must exist!
-                Log.WriteLine(eLog.Error, "DnD_ResourceSelection has no textbox!");
+                Log.WriteLine(eLog.Critical, "DnD_ResourceSelection has no textbox!");
                 // Returning here skips all event wiring, so the widget shows but never syncs text
                 // and value.
                 return;

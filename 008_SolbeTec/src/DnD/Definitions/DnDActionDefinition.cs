@@ -21,10 +21,8 @@ namespace SolbeTec
 	{
 		None = 0,
 		ApplyTo = 1,
-		AllowApplyTo = ApplyTo,
 		RelativeToSelf = 2,
 		AllowAddFields = 4,
-		VariableInputs = AllowAddFields,
 		Resource = 8,
 	}
 }
@@ -193,13 +191,6 @@ namespace SolbeTec.DnD.Definitions
 		BranchContainer = 1 << 23,
 		HasChildContainer = 1 << 24,
 
-		IF = If,
-		ELSE = Else,
-		e_else = Else,
-		TYPE_TRUE_CHAIN = TRUE_CHAIN,
-		TYPE_FALSE_CHAIN = FALSE_CHAIN,
-		IsTrueBranch = TRUE_CHAIN,
-		IsElseBranch = FALSE_CHAIN,
 	}
 
 	/// <summary>
@@ -332,7 +323,7 @@ namespace SolbeTec.Core.Utils
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.err, "DnD: cannot read language lookups {0}: {1}", _file, e.Message);
+				Log.WriteLine(eLog.Critical, "DnD: cannot read language lookups {0}: {1}", _file, e.Message);
 			}
 		}
 

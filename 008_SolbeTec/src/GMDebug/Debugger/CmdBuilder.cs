@@ -42,7 +42,7 @@ internal sealed class CmdBuilder : IDisposable
         //totalSize
         mBuffer.Write(0u);
         //commandID
-        mBuffer.Write((uint)eNetworkCommand.eGetBatched);
+        mBuffer.Write((uint)eNetworkCommand.eBatchCommand);
 
         //start writing cmd count.
         mCmdCountOffset = mBuffer.Tell;

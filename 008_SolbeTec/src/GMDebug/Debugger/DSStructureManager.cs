@@ -102,7 +102,7 @@ internal class DSStructureManager
 
     public DSMap AddMap(int _index, uint _size)
     {
-        var map = StructureMaps[(int)eDSType.eDSMap];
+        var map = StructureMaps[(int)eDSType.eDS_Map];
         map.TryGetValue(_index, out var structure);
         // A cached entry of another subclass, or of a different size, is replaced with a fresh
         // DSMap.
@@ -118,7 +118,7 @@ internal class DSStructureManager
 
     public DSPriority AddPriority(int _index, uint _size)
     {
-        var map = StructureMaps[(int)eDSType.eDSPriority];
+        var map = StructureMaps[(int)eDSType.eDS_Priority];
         map.TryGetValue(_index, out var structure);
         if (structure is not DSPriority priority || priority.structSize != _size)
         {
@@ -132,7 +132,7 @@ internal class DSStructureManager
 
     public DSGrid AddGrid(int _index, uint _width, uint _height)
     {
-        var map = StructureMaps[(int)eDSType.eDSGrid];
+        var map = StructureMaps[(int)eDSType.eDS_Grid];
         map.TryGetValue(_index, out var structure);
         // A grid is rebuilt when either dimension differs from the cached one.
         if (structure is not DSGrid grid || grid.Width != (int)_width || grid.Height != (int)_height)

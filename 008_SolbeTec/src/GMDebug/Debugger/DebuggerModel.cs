@@ -40,7 +40,6 @@ namespace SolbeTec
 		Draw = 8,
 		KeyPress = 9,
 		KeyRelease = 10,
-		EV_COLLISION = Collision,
 	}
 }
 
@@ -67,15 +66,6 @@ namespace SolbeTec.GMDebug.Debugger
 		InstanceNode = 101,
 		Invalid = 102,
 
-		VARKIND_REAL = Real,
-		VARKIND_STRING = String,
-		VARKIND_SCALAR = Int32,
-		VARKIND_INT64 = Int64,
-		VARKIND_STRUCT = Object,
-		VARKIND_INSTANCE = InstanceID,
-		VARKIND_DUMMY = Invalid,
-		eValueKind_Object = Object,
-		eValueKind_Undefined = Undefined,
 	}
 
 	/// <summary>
@@ -158,10 +148,6 @@ namespace SolbeTec.GMDebug.Debugger
 			VIEW_AS_DS_PRIORITY_QUEUE,
 			VIEW_AS_DS_GRID,
 			VIEW_AS_INSTANCE,
-
-			None = VIEW_AS_NONE,
-			ViewType_Normal = VIEW_AS_REAL,
-			Instance = VIEW_AS_INSTANCE,
 		}
 
 		public Variable @var;
@@ -1036,7 +1022,7 @@ namespace SolbeTec.GMDebug.Loading
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.dbg, "yyDebug.Load: {0}", e.Message);
+				Log.WriteLine(eLog.Developer, "yyDebug.Load: {0}", e.Message);
 				return false;
 			}
 		}

@@ -68,7 +68,6 @@ internal enum eNetworkCommand
 	ePokeStructure = 17,
 	eGetTextures = 18,
 	eBatchCommand = 19,
-	eGetBatched = eBatchCommand,
 	eQuitDebugger = 20,
 	eGetYYDebug = 21,
 	eGetFlexPanelInstanceData = 22,
@@ -130,7 +129,6 @@ internal enum eProfileTag
 internal enum eRequestFlags
 {
 	All = 0,
-	None = All,
 	eInstanceIds = 1,
 	eRenderStates = 2,
 	eSurfaceIds = 4,

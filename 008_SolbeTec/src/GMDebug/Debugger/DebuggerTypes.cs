@@ -36,9 +36,5 @@ namespace SolbeTec.GMDebug.Debugger.Types
 		eDS_Grid,
 		eDSLast,
 		eNone = -1,
-		eDSMap = eDS_Map,
-		eDSGrid = eDS_Grid,
-		eDSPriority = eDS_Priority,
-		DS_TYPE_UNKNOWN = eNone,
 	}
 }

@@ -274,7 +274,7 @@ internal class InstanceManager
         instIdVar.type = eVariableKind.InstanceID;
         instIdVar.stringvalue = sObjName;
         instIdVar.arrayID = _instID;
-        instIdVar.fixedViewType = VarModel.eViewType.Instance;
+        instIdVar.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 
         InstIDList.Add(instIdVar);
 

@@ -10,8 +10,6 @@ public enum eProfileFilterType
     eGameMaker,
     eEngine,
     eCombined,
-    eGML = eGameMaker,
-    Stepped = eCombined,
 }
 
 /// <summary>
@@ -31,9 +29,6 @@ public enum eTagNameType : ushort
     eTagUserEvent,
     eTagGameEvent,
     eTagGraphicsEvent,
-    User = eTagUserEvent,
-    Reserved = eTagGameEvent,
-    Auto = eTagGraphicsEvent,
 }
 
 /// <summary>

@@ -408,7 +408,7 @@ namespace SolbeTec.GMDebug.Debugger
 					if (Update.Self != uint.MaxValue)
 					{
 						selfIdLocal.value = Update.Self;
-						selfIdLocal.fixedViewType = VarModel.eViewType.Instance;
+						selfIdLocal.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 					}
 					else
 					{
@@ -417,7 +417,7 @@ namespace SolbeTec.GMDebug.Debugger
 					if (Update.Other != uint.MaxValue)
 					{
 						otherIdLocal.value = Update.Other;
-						otherIdLocal.fixedViewType = VarModel.eViewType.Instance;
+						otherIdLocal.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 					}
 					else
 					{
@@ -428,9 +428,9 @@ namespace SolbeTec.GMDebug.Debugger
 				{
 					// Self / Other are instance IDs
 					selfIdLocal.value = Update.Self;
-					selfIdLocal.fixedViewType = VarModel.eViewType.Instance;
+					selfIdLocal.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 					otherIdLocal.value = Update.Other;
-					otherIdLocal.fixedViewType = VarModel.eViewType.Instance;
+					otherIdLocal.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 				}
 			}
 
@@ -514,9 +514,9 @@ namespace SolbeTec.GMDebug.Debugger
 				uint selfId = ReadInstanceIDFromBuffer(Buff, ref selfRV);
 				uint otherId = ReadInstanceIDFromBuffer(Buff, ref otherRV);
 				selfIdVar.value = selfId;
-				selfIdVar.fixedViewType = VarModel.eViewType.Instance;
+				selfIdVar.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 				otherIdVar.value = otherId;
-				otherIdVar.fixedViewType = VarModel.eViewType.Instance;
+				otherIdVar.fixedViewType = VarModel.eViewType.VIEW_AS_INSTANCE;
 				if (GameLayout.VersionCode >= 13)
 				{
 					if (selfId == uint.MaxValue)

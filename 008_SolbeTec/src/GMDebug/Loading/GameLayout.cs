@@ -554,7 +554,7 @@ namespace SolbeTec.GMDebug.Loading
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.dbg, "ParseGameLayout: {0}", e.Message);
+				Log.WriteLine(eLog.Developer, "ParseGameLayout: {0}", e.Message);
 			}
 
 			return bRet;
@@ -566,7 +566,7 @@ namespace SolbeTec.GMDebug.Loading
 			uint magic_marker = _pBuffer.ReadU32();
 			if (magic_marker != 2)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: invalid command");
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: invalid command");
 				return false;
 			}
 
@@ -582,7 +582,7 @@ namespace SolbeTec.GMDebug.Loading
 			// the caller can tell a version mismatch from a malformed message.
 			if (VersionCode < MIN_VERSION_CODE || VersionCode > MAX_VERSION_CODE)
 			{
-				Log.WriteLine(eLog.dbg, "ParseGameLayout: unsupported data version:{0}, supported range is {1} - {2}", VersionCode, MIN_VERSION_CODE, MAX_VERSION_CODE);
+				Log.WriteLine(eLog.Developer, "ParseGameLayout: unsupported data version:{0}, supported range is {1} - {2}", VersionCode, MIN_VERSION_CODE, MAX_VERSION_CODE);
 				_bVersionError = true;
 				return false;
 			}
@@ -591,7 +591,7 @@ namespace SolbeTec.GMDebug.Loading
 			chunk_id = _pBuffer.ReadU32();
 			if (chunk_id != VMCODE_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad CODE:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad CODE:{0:X}", chunk_id);
 				return false;
 			}
 			// Code has to be before FUNC so we can resolve function ids and so OBJ so we can reslove variable ids
@@ -600,7 +600,7 @@ namespace SolbeTec.GMDebug.Loading
 			chunk_id = _pBuffer.ReadU32();
 			if (chunk_id != OBJ_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad OBJ_:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad OBJ_:{0:X}", chunk_id);
 				return false;
 			}
 			ReadObjects(_pBuffer);
@@ -608,7 +608,7 @@ namespace SolbeTec.GMDebug.Loading
 			chunk_id = _pBuffer.ReadU32();
 			if (chunk_id != SCRT_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad SCRT:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad SCRT:{0:X}", chunk_id);
 				return false;
 			}
 			ReadScripts(_pBuffer);
@@ -616,7 +616,7 @@ namespace SolbeTec.GMDebug.Loading
 			chunk_id = _pBuffer.ReadU32();
 			if (chunk_id != FUNC_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad FUNC:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad FUNC:{0:X}", chunk_id);
 				return false;
 			}
 			ReadFunctionNames(_pBuffer);
@@ -624,7 +624,7 @@ namespace SolbeTec.GMDebug.Loading
 			chunk_id = _pBuffer.ReadU32();
 			if (chunk_id != CCOD_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad CCOD:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad CCOD:{0:X}", chunk_id);
 				return false;
 			}
 			ReadCreationCode(_pBuffer);
@@ -640,7 +640,7 @@ namespace SolbeTec.GMDebug.Loading
 
 			if (chunk_id != TMLN_CHUNK)
 			{
-				Log.WriteLine(eLog.err, "ParseGameLayout: bad TMLN:{0:X}", chunk_id);
+				Log.WriteLine(eLog.Critical, "ParseGameLayout: bad TMLN:{0:X}", chunk_id);
 				return false;
 			}
 

@@ -65,7 +65,7 @@ namespace SolbeTec.GMDebug.Networking
                 bool versionError = false;
                 if (GameLayout.ParseGameLayout(Buff, size, ref versionError) == false)
                 {
-                    Log.WriteLine(eLog.Error, "ERROR - Game structure data invalid");
+                    Log.WriteLine(eLog.Critical, "ERROR - Game structure data invalid");
                     state = eSocketState.Error;
                     return versionError ? eNetworkError.VersionError : eNetworkError.InvalidGameStructure;
                 }

@@ -51,7 +51,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "sender.shutdown exception: {0}", ex.Message);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "sender.shutdown exception: {0}", ex.Message);
                 }
 
                 try
@@ -60,7 +60,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "sender.close exception: {0}", ex.Message);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "sender.close exception: {0}", ex.Message);
                 }
 
                 sender = null;
@@ -83,7 +83,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "debugger connect exception: " + e.Message);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "debugger connect exception: " + e.Message);
                 }
             }
             if (m_remoteEP == null)
@@ -134,7 +134,7 @@ namespace SolbeTec.GMDebug.Networking
                             debugLoaded = GameLayout.ProjectDebugInfo.Load(Buff, recSize);
                         if (!debugLoaded)
                         {
-                            Log.WriteLine(eLog.Error | eLog.NoMsgBox, "ERROR - failed to load yydebug data");                            
+                            Log.WriteLine(eLog.Critical | eLog.Default, "ERROR - failed to load yydebug data");                            
                             state = eSocketState.Error;
                             return eNetworkError.NULL_Argument;
                         }
@@ -153,7 +153,7 @@ namespace SolbeTec.GMDebug.Networking
                     bool versionError = false;
                     if (GameLayout.ParseGameLayout(Buff, recSize, ref versionError) == false)
                     {
-                        Log.WriteLine(eLog.Error | eLog.NoMsgBox, "ERROR - Game structure data invalid");
+                        Log.WriteLine(eLog.Critical | eLog.Default, "ERROR - Game structure data invalid");
                         state = eSocketState.Error;
                         return versionError ? eNetworkError.VersionError : eNetworkError.InvalidGameStructure;
                     }
@@ -161,7 +161,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (ArgumentNullException ane)
             {
-                Log.WriteLine(eLog.Error | eLog.NoMsgBox, "ArgumentNullException : {0}", ane.ToString());
+                Log.WriteLine(eLog.Critical | eLog.Default, "ArgumentNullException : {0}", ane.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.NULL_Argument;
             }
@@ -174,7 +174,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                if (sender != null) Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Unexpected exception : {0}", e.ToString());
+                if (sender != null) Log.WriteLine(eLog.Critical | eLog.Default, "Unexpected exception : {0}", e.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.General_Exception;
             }
@@ -201,7 +201,7 @@ namespace SolbeTec.GMDebug.Networking
             if (count == 0)
             {
                 m_tell = 0;
-                Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Send Failed");
+                Log.WriteLine(eLog.Critical | eLog.Default, "Send Failed");
                 return false;
             }
 
@@ -232,21 +232,21 @@ namespace SolbeTec.GMDebug.Networking
                 msgSize = (int)HeaderBuff.ReadU32(4) - 8;
                 if (cnt != 8)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Failed to read packet header; read {0} bytes", cnt);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "Failed to read packet header; read {0} bytes", cnt);
                     state = eSocketState.Error;
                     return 0;
                 }
 
                 if (msgSIG != 0xBE11C0DE)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Socket receive: invalid SIG");
+                    Log.WriteLine(eLog.Critical | eLog.Default, "Socket receive: invalid SIG");
                     state = eSocketState.Error;
                     return 0;
                 }
 
                 if (msgSize > Buff.BufferSize)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Resize buffer for {0} bytes", msgSize);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "Resize buffer for {0} bytes", msgSize);
                     Buff.Resize(msgSize);
                 }
 
@@ -257,7 +257,7 @@ namespace SolbeTec.GMDebug.Networking
 
                     if (cnt <= 0)
                     {
-                        Log.WriteLine(eLog.Error | eLog.NoMsgBox, "got 0 bytes, received {0}/{1}", received, msgSize);
+                        Log.WriteLine(eLog.Critical | eLog.Default, "got 0 bytes, received {0}/{1}", received, msgSize);
                         state = eSocketState.Error;
                         return 0;
                     }
@@ -265,7 +265,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Socket Receive exception: " + e.Message);
+                Log.WriteLine(eLog.Critical | eLog.Default, "Socket Receive exception: " + e.Message);
                 received = 0;
             }
             if (Buff != null)
@@ -284,7 +284,7 @@ namespace SolbeTec.GMDebug.Networking
                 return;
             if (sender != null)
             {
-                Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Closing debugger socket");
+                Log.WriteLine(eLog.Critical | eLog.Default, "Closing debugger socket");
                 try
                 {
                     WriteCommand(eNetworkCommand.eQuitDebugger);
@@ -293,7 +293,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error | eLog.NoMsgBox, "Exception closing debugger socket:{0}", e.Message);
+                    Log.WriteLine(eLog.Critical | eLog.Default, "Exception closing debugger socket:{0}", e.Message);
                 }
             }
 

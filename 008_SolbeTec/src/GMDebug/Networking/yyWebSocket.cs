@@ -88,7 +88,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error, "sender.shutdown exception: {0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "sender.shutdown exception: {0}", e.Message);
                 }
                 // The reference is dropped even if the close threw, so the client is not reused
                 // after a failed close.
@@ -245,7 +245,7 @@ namespace SolbeTec.GMDebug.Networking
                         // connection.
                         if (parsed == false)
                         {
-                            Log.WriteLine(eLog.Error, "ERROR - failed to load yydebug data");
+                            Log.WriteLine(eLog.Critical, "ERROR - failed to load yydebug data");
                             state = eSocketState.Error;
                             return eNetworkError.NULL_Argument;
                         }
@@ -267,7 +267,7 @@ namespace SolbeTec.GMDebug.Networking
                     bool buildTypeWarning = false;
                     if (GameLayout.ParseGameLayout(this.Buff, bytesRead, ref buildTypeWarning) == false)
                     {
-                        Log.WriteLine(eLog.Error, "ERROR - Game structure data invalid");
+                        Log.WriteLine(eLog.Critical, "ERROR - Game structure data invalid");
                         state = eSocketState.Error;
 
                         // The parser's out flag picks which error code is returned when parsing
@@ -278,7 +278,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (ArgumentNullException ae)
             {
-                Log.WriteLine(eLog.Error, "ArgumentNullException : {0}", ae.ToString());
+                Log.WriteLine(eLog.Critical, "ArgumentNullException : {0}", ae.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.NULL_Argument;
             }
@@ -292,7 +292,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error, "Unexpected exception : {0}", e.ToString());
+                Log.WriteLine(eLog.Critical, "Unexpected exception : {0}", e.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.General_Exception;
             }
@@ -338,7 +338,7 @@ namespace SolbeTec.GMDebug.Networking
             {
                 // Queued data is dropped on failure. The caller has to queue the commands again.
                 m_tell = 0;
-                Log.WriteLine(eLog.Error, "Send Failed");
+                Log.WriteLine(eLog.Critical, "Send Failed");
                 return false;
             }
 
@@ -398,14 +398,14 @@ namespace SolbeTec.GMDebug.Networking
                 // Validate the packet header
                 if (nBytesReceived < 8)
                 {
-                    Log.WriteLine(eLog.Error, "Failed to read packet header; read {0} bytes", nBytesReceived);
+                    Log.WriteLine(eLog.Critical, "Failed to read packet header; read {0} bytes", nBytesReceived);
                     state = eSocketState.Error;
                     return 0;
                 }
 
                 if (packetSig != 0xbe0badde)
                 {
-                    Log.WriteLine(eLog.Error, "Socket receive: invalid SIG");
+                    Log.WriteLine(eLog.Critical, "Socket receive: invalid SIG");
                     state = eSocketState.Error;
                     return 0;
                 }
@@ -414,7 +414,7 @@ namespace SolbeTec.GMDebug.Networking
                 // than what arrived is rejected.
                 if (payload < 0 || payload > nBytesReceived - 8)
                 {
-                    Log.WriteLine(eLog.Error, "Socket receive: packet size {0} does not match {1} bytes read", payload, nBytesReceived);
+                    Log.WriteLine(eLog.Critical, "Socket receive: packet size {0} does not match {1} bytes read", payload, nBytesReceived);
                     state = eSocketState.Error;
                     return 0;
                 }
@@ -422,7 +422,7 @@ namespace SolbeTec.GMDebug.Networking
                 // Do we need to expand buffer to fit new data?
                 if (payload > Buff.BufferSize)
                 {
-                    Log.WriteLine(eLog.Error, "Resize buffer for {0} bytes", payload);
+                    Log.WriteLine(eLog.Critical, "Resize buffer for {0} bytes", payload);
                     Buff.Resize(payload);
                 }
 
@@ -438,7 +438,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error, "Socket Receive exception: " + e.Message);
+                Log.WriteLine(eLog.Critical, "Socket Receive exception: " + e.Message);
                 result = 0;
             }
 
@@ -470,7 +470,7 @@ namespace SolbeTec.GMDebug.Networking
 
             if (sender != null)
             {
-                Log.WriteLine(eLog.Error, "Closing debugger socket");
+                Log.WriteLine(eLog.Critical, "Closing debugger socket");
 
                 // Send a quit signal
                 try
@@ -483,7 +483,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error, "Exception closing debugger socket:{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "Exception closing debugger socket:{0}", e.Message);
                 }
             }
 

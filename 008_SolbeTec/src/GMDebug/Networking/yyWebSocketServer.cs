@@ -70,7 +70,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error, "Shutting down httplistener exception: {0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "Shutting down httplistener exception: {0}", e.Message);
                 }
             }
 
@@ -84,7 +84,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error, "Shutting down websocket server exception: {0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "Shutting down websocket server exception: {0}", e.Message);
                 }
 
                 // Only a socket that existed resets the state to None.
@@ -246,7 +246,7 @@ namespace SolbeTec.GMDebug.Networking
 
                         if (parsed == false)
                         {
-                            Log.WriteLine(eLog.Error, "ERROR - failed to load yydebug data");
+                            Log.WriteLine(eLog.Critical, "ERROR - failed to load yydebug data");
                             state = eSocketState.Error;
                             return eNetworkError.NULL_Argument;
                         }
@@ -268,7 +268,7 @@ namespace SolbeTec.GMDebug.Networking
                     bool buildTypeWarning = false;
                     if (GameLayout.ParseGameLayout(this.Buff, bytesRead, ref buildTypeWarning) == false)
                     {
-                        Log.WriteLine(eLog.Error, "ERROR - Game structure data invalid");
+                        Log.WriteLine(eLog.Critical, "ERROR - Game structure data invalid");
                         state = eSocketState.Error;
 
                         // The parser's out flag picks the error code that is returned.
@@ -278,7 +278,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (ArgumentNullException ae)
             {
-                Log.WriteLine(eLog.Error, "ArgumentNullException : {0}", ae.ToString());
+                Log.WriteLine(eLog.Critical, "ArgumentNullException : {0}", ae.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.NULL_Argument;
             }
@@ -291,7 +291,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error, "Unexpected exception : {0}", e.ToString());
+                Log.WriteLine(eLog.Critical, "Unexpected exception : {0}", e.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.General_Exception;
             }
@@ -332,7 +332,7 @@ namespace SolbeTec.GMDebug.Networking
             if (progess == 0)
             {
                 m_tell = 0;
-                Log.WriteLine(eLog.Error, "Send Failed");
+                Log.WriteLine(eLog.Critical, "Send Failed");
                 return false;
             }
 
@@ -388,14 +388,14 @@ namespace SolbeTec.GMDebug.Networking
                 // Validate the packet header
                 if (nBytesReceived < 8)
                 {
-                    Log.WriteLine(eLog.Error, "Failed to read packet header; read {0} bytes", nBytesReceived);
+                    Log.WriteLine(eLog.Critical, "Failed to read packet header; read {0} bytes", nBytesReceived);
                     state = eSocketState.Error;
                     return 0;
                 }
 
                 if (packetSig != 0xbe0badde)
                 {
-                    Log.WriteLine(eLog.Error, "Socket receive: invalid SIG");
+                    Log.WriteLine(eLog.Critical, "Socket receive: invalid SIG");
                     state = eSocketState.Error;
                     return 0;
                 }
@@ -403,7 +403,7 @@ namespace SolbeTec.GMDebug.Networking
                 // Trailing extra bytes are ignored. Too few bytes is rejected.
                 if (payload < 0 || payload > nBytesReceived - 8)
                 {
-                    Log.WriteLine(eLog.Error, "Socket receive: packet size {0} does not match {1} bytes read", payload, nBytesReceived);
+                    Log.WriteLine(eLog.Critical, "Socket receive: packet size {0} does not match {1} bytes read", payload, nBytesReceived);
                     state = eSocketState.Error;
                     return 0;
                 }
@@ -411,7 +411,7 @@ namespace SolbeTec.GMDebug.Networking
                 // Do we need to expand buffer to fit new data?
                 if (payload > Buff.BufferSize)
                 {
-                    Log.WriteLine(eLog.Error, "Resize buffer for {0} bytes", payload);
+                    Log.WriteLine(eLog.Critical, "Resize buffer for {0} bytes", payload);
                     Buff.Resize(payload);
                 }
 
@@ -426,7 +426,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error, "Socket Receive exception: " + e.Message);
+                Log.WriteLine(eLog.Critical, "Socket Receive exception: " + e.Message);
                 result = 0;
             }
 

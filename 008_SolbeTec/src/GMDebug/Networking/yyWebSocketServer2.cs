@@ -58,7 +58,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "Shutting down httplistener exception: {0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "Shutting down httplistener exception: {0}", e.Message);
                 }
             }
 
@@ -283,7 +283,7 @@ namespace SolbeTec.GMDebug.Networking
                                     bYYDebugDataLoaded = GameLayout.ProjectDebugInfo.Load(Buff, success);
                                 if (!bYYDebugDataLoaded)
                                 {
-                                    Log.WriteLine(eLog.error, "ERROR - failed to load yydebug data");
+                                    Log.WriteLine(eLog.Critical, "ERROR - failed to load yydebug data");
                                     state = eSocketState.Error;
                                     return eNetworkError.NULL_Argument;
                                 }
@@ -302,7 +302,7 @@ namespace SolbeTec.GMDebug.Networking
                             bool bYYDebugDataFixedUp = false;
                             if (!GameLayout.ParseGameLayout(Buff, success, ref bYYDebugDataFixedUp))
                             {
-                                Log.WriteLine(eLog.error, "ERROR - Game structure data invalid");
+                                Log.WriteLine(eLog.Critical, "ERROR - Game structure data invalid");
                                 state = eSocketState.Error;
                                 return bYYDebugDataFixedUp ? eNetworkError.World_Corrupt : eNetworkError.Mem_Corrupt;
                             }
@@ -318,7 +318,7 @@ namespace SolbeTec.GMDebug.Networking
             
             catch (ArgumentNullException e)
             {
-                Log.WriteLine(eLog.error, "ArgumentNullException : {0}", e.ToString());
+                Log.WriteLine(eLog.Critical, "ArgumentNullException : {0}", e.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.NULL_Argument;
             }
@@ -340,7 +340,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "Unexpected exception : {0}", e.ToString());
+                Log.WriteLine(eLog.Critical, "Unexpected exception : {0}", e.ToString());
                 state = eSocketState.Error;
                 return eNetworkError.General_Exception;
             }
@@ -423,7 +423,7 @@ namespace SolbeTec.GMDebug.Networking
             if (tries < 0)
             {
                 m_tell = 0;
-                Log.WriteLine(eLog.error, "Send Failed");
+                Log.WriteLine(eLog.Critical, "Send Failed");
                 return false;
             }
 
@@ -470,25 +470,25 @@ namespace SolbeTec.GMDebug.Networking
 
                 if (availableBytes < 8)
                 {
-                    Log.WriteLine(eLog.error, "Failed to read packet header; read {0} bytes", availableBytes);
+                    Log.WriteLine(eLog.Critical, "Failed to read packet header; read {0} bytes", availableBytes);
                     goto SocketError;
                 }
                 
                 if (sig != 0xBE11C0DE)
                 {
-                    Log.WriteLine(eLog.error, "Socket receive: invalid SIG");
+                    Log.WriteLine(eLog.Critical, "Socket receive: invalid SIG");
                     goto SocketError;
                 }
 
                 if (expectedBytes < 0)
                 {
-                    Log.WriteLine(eLog.error, "Socket receive: invalid packet size");
+                    Log.WriteLine(eLog.Critical, "Socket receive: invalid packet size");
                     goto SocketError;
                 }
 
                 if (expectedBytes > Buff.BufferSize)
                 {
-                    Log.WriteLine(eLog.error, "Resize buffer for {0} bytes", expectedBytes);
+                    Log.WriteLine(eLog.Critical, "Resize buffer for {0} bytes", expectedBytes);
                     Buff.Resize(expectedBytes);
                 }
              
@@ -516,7 +516,7 @@ namespace SolbeTec.GMDebug.Networking
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "Socket Receive exception: " + e.Message);
+                Log.WriteLine(eLog.Critical, "Socket Receive exception: " + e.Message);
                 bytesRead = 0;
             }
 

@@ -562,7 +562,7 @@ public class AngularSelect : GUIBase, IGadget, IInputGadget
             float _radiusy = _contentarea.h / 2;
             // The vertex count is computed from radian values, so it is far smaller than the
             // one-degree steps below produce.
-            PrimitiveBuilder<VertexFormatXYC> _builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIFAN, (int)Math.Abs(_p.y - _p.x) + 2, "AngularSelect::RenderRange");
+            PrimitiveBuilder<VertexFormatXYC> _builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)Math.Abs(_p.y - _p.x) + 2, "AngularSelect::RenderRange");
             _builder.AddXYC(
                 _center.x,
                 _center.y,
@@ -702,7 +702,7 @@ public class AngularSelect : GUIBase, IGadget, IInputGadget
         }
         // Logged after a parse failure and after an unknown target; successful cases return before
         // this line.
-        Log.WriteLine(eLog.INFO, "AngularSelect.ValueFromString failed; no binding target");
+        Log.WriteLine(eLog.Default, "AngularSelect.ValueFromString failed; no binding target");
     }
 
     private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();

@@ -691,7 +691,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             // A hooked gadget's mouse-down clicks immediately instead of waiting for release, and
             // passes whether the right button was down.
-            _gadget.OnMouseDown.DoEveryTime((float _mx, float _my, eMouseButtons _buttons) => { ClickButton(_buttons.HasFlag(eMouseButtons.RightButton));});
+            _gadget.OnMouseDown.DoEveryTime((float _mx, float _my, eMouseButtons _buttons) => { ClickButton(_buttons.HasFlag(eMouseButtons.Right));});
             _gadget.OnEnter.DoEveryTime(MouseEnterEvent);
             _gadget.OnLeave.DoEveryTime(MouseLeaveEvent);
             _gadget.OnFocusAccept.DoEveryTime(AcceptFlow);
@@ -1000,7 +1000,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             // The left button always presses. The right button presses only when AllowRightClick
             // is set.
-            if (_buttons.HasFlag(eMouseButtons.LeftButton) || (AllowRightClick && _buttons.HasFlag(eMouseButtons.RightButton)))
+            if (_buttons.HasFlag(eMouseButtons.Left) || (AllowRightClick && _buttons.HasFlag(eMouseButtons.Right)))
             {
                 // if it's an autorepeater & we aren't yet pressed - start us doing the checking in our process call
                 if (!MouseDownFlag)
@@ -1041,10 +1041,10 @@ namespace SolbeTec.GUI.Gadgets
         {
             // also handle system mouse buttons
             bool rightClick = AllowRightClick
-                && !_buttons.HasFlag(eMouseButtons.RightButton)
+                && !_buttons.HasFlag(eMouseButtons.Right)
                 && SysFlags.HasFlag(eSystemFlags.Mouse_Right);
 
-            bool leftClick = !_buttons.HasFlag(eMouseButtons.LeftButton)
+            bool leftClick = !_buttons.HasFlag(eMouseButtons.Left)
                 && SysFlags.HasFlag(eSystemFlags.Mouse_Left);
 
             if (leftClick || rightClick)

@@ -42,8 +42,8 @@ namespace SolbeTec.GUI.Gadgets
 			// Zero means a missing file is not checked again.
 			m_missingFilePollRateSeconds = 0;
 
-			Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.eRendererTextureFlags_MipMappingNone;
-			Mode = global::Core.CoreOS.Graphics.RendererTextureMode.eRendererTextureMode_Default;
+			Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.Linear;
+			Mode = global::Core.CoreOS.Graphics.RendererTextureMode.Wrap;
 
 			// Size starts at zero until the texture dimensions become available during rendering.
 			Width  = GUIMeasurement.ZeroDpiPixels;

@@ -22,9 +22,9 @@ namespace SolbeTec.GUI.Gadgets
 		string m_imageFilePath;
 		IconTTF m_iconTTF;
 		Colour mBackgroundColor = Colour.Transparent;
-		eImageStretchAndAlignment mImageFlags = eImageStretchAndAlignment.KeepAspectRatio;
+		eImageStretchAndAlignment mImageFlags = eImageStretchAndAlignment.CentrePreservingAspect;
 		RendererTextureFlags mFilter;
-		RendererTextureMode mMode = RendererTextureMode.Local;
+		RendererTextureMode mMode = RendererTextureMode.Wrap;
 		float mImageInnerFrameThicknessDpiPx;
 		object m_dataObj;
 

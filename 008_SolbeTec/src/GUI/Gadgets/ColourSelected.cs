@@ -81,7 +81,7 @@ namespace SolbeTec.GUI.Gadgets
 
 		private void DrawQuad(Graphics.TextureRef _texture, Colour _colourTop, Colour _colourBottom, float u0, float v0, float u1, float v1, rect _area)
 		{
-			var pB = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRILIST, 6, "ColourSelected").SetTexture1(_texture);
+			var pB = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "ColourSelected").SetTexture1(_texture);
 			// Two triangles sharing the top-left to bottom-right diagonal make up the six vertices
 			// reserved above. Top vertices take the top colour and bottom vertices the bottom
 			// colour.

@@ -1721,7 +1721,7 @@ namespace SolbeTec.GUI.Gadgets
 		{
             // With this option, Return on a parent toggles its expansion. On a leaf it raises the
             // node mouse down event as a left click without changing selection.
-            if( EnterKeySimulatesMouseDown && _key == Key.Return )
+            if( EnterKeySimulatesMouseDown && _key == Key.Enter )
             {
                 if( _nodeGadget.ViewItem.HasChildren )
 				{
@@ -1977,7 +1977,7 @@ namespace SolbeTec.GUI.Gadgets
 			{
 				AddSelectedNode( key, true );
 			}
-			else if( ( _buttons & eMouseButtons.Shift ) != 0  ) // Select range
+			else if( ( _buttons & eMouseButtons.ShiftMod ) != 0  ) // Select range
 			{
 				SelectNodeRange( m_lastSelectedNodeKey, key, !multipleSelection );
 			}

@@ -749,11 +749,11 @@ namespace SolbeTec.GUI.Gadgets
             switch (_direction)
             {
                 case eDockContainerType.eLeft:
-                    return Key.LEFT.ToString();
+                    return Key.Left.ToString();
                 case eDockContainerType.eRight:
-                    return Key.RIGHT.ToString();
+                    return Key.Right.ToString();
                 case eDockContainerType.eBottom:
-                    return Key.DOWN.ToString();
+                    return Key.Down.ToString();
                 default:
                     return null;
             }
@@ -1198,7 +1198,7 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         void Splitter_OnMouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            if ((_buttons & eMouseButtons.eMouse1) != eMouseButtons.eMouse0)
+            if ((_buttons & eMouseButtons.Right) != eMouseButtons.Left)
             {
                 RestoreSize = ParentGridLayout;
             }
@@ -1208,7 +1208,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             // Runs only once the primary button is up. A dock dragged to 50 px or less collapses
             // without overwriting the restore size captured at mouse down.
-            if ((_buttons & eMouseButtons.eMouse1) == eMouseButtons.eMouse0)
+            if ((_buttons & eMouseButtons.Right) == eMouseButtons.Left)
             {
                 rect abs = AbsoluteContentRect;
                 float sizePx = m_type == eDockContainerType.eBottom ? abs.h : abs.w;
@@ -1364,7 +1364,7 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             }
 
-            if ((dragged.WindowFlags & eWindowFlags.DockingDisabled) != eWindowFlags.eNone)
+            if ((dragged.WindowFlags & eWindowFlags.DockingDisabled) != eWindowFlags.None)
             {
                 m_hoverWindow = null;
                 return;

@@ -55,7 +55,6 @@ namespace SolbeTec.GUI.Gadgets
     public enum eDockContainerType : int
     {
         eNone = -1,
-        NONE = eNone,
         eLeft = 0,
         eRight = 1,
         eBottom = 2,
@@ -156,6 +155,5 @@ namespace SolbeTec.GUI.Gadgets
         Hex = 2,
         Expression = 3,
         Timestamp = 4,
-        Float = Real,
     }
 }

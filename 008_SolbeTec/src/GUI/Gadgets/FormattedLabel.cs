@@ -40,7 +40,7 @@ namespace SolbeTec.GUI.Gadgets
                     return;
 
                 if (Font == null)
-                    SetFont(IDE.DefaultFont, IDE.DefaultFontSize, IDE.DefaultFontStyleAA == SolbeTec.Graphics.eRenderMode.Simple ? SolbeTec.Resources.eAntiAliasMode.Mono : SolbeTec.Resources.eAntiAliasMode.Normal, IDE.DefaultFontStyle, IDE.DefaultFontStyleName, false);
+                    SetFont(IDE.DefaultFont, IDE.DefaultFontSize, IDE.DefaultFontStyleAA == SolbeTec.Graphics.eRenderMode.Mono ? SolbeTec.Resources.eAntiAliasMode.Mono : SolbeTec.Resources.eAntiAliasMode.Normal, IDE.DefaultFontStyle, IDE.DefaultFontStyleName, false);
 
                 float w, h;
                 MeasureString(txt, out w, out h);

@@ -269,7 +269,7 @@ namespace SolbeTec.GUI.Gadgets
 		public Colour BackgroundColor { get; set; }
 
 		[CSS("texture_flags", "texture filter setting", eCSSMode.Style)]
-		public global::Core.CoreOS.Graphics.RendererTextureFlags TextureFlags { get; set; } = global::Core.CoreOS.Graphics.RendererTextureFlags.TEXFLAGS_CLAMP | global::Core.CoreOS.Graphics.RendererTextureFlags.TEXFLAGS_FILTERING;
+		public global::Core.CoreOS.Graphics.RendererTextureFlags TextureFlags { get; set; } = global::Core.CoreOS.Graphics.RendererTextureFlags.Linear | global::Core.CoreOS.Graphics.RendererTextureFlags.Linear;
 
 		[CSS("font_icon", "the font icon to display", eCSSMode.Style)]
 		public IconTTF FontIcon
@@ -931,14 +931,14 @@ namespace SolbeTec.GUI.Gadgets
 				//there is no option for clipping, so clamp, or draw normally
 				if (RenderFlags != eTextureRenderFlags.None)
 				{
-					if (RenderFlags.HasFlag(eTextureRenderFlags.FlipHorizontally))
+					if (RenderFlags.HasFlag(eTextureRenderFlags.FlipHorizontal))
 					{
 						float tmp = u1;
 						u1 = u2;
 						u2 = tmp;
 					}
 
-					if (RenderFlags.HasFlag(eTextureRenderFlags.FlipVertically))
+					if (RenderFlags.HasFlag(eTextureRenderFlags.FlipVertical))
 					{
 						float tmp = v1;
 						v1 = v2;
@@ -946,7 +946,7 @@ namespace SolbeTec.GUI.Gadgets
 					}
 				}
 
-				PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriangleList, 6, "ImageGadget").SetTexture1(frame.Texture);
+				PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "ImageGadget").SetTexture1(frame.Texture);
 
 				if (!(tileHori || tileVert))
 				{

@@ -327,14 +327,14 @@ namespace SolbeTec.GUI.Gadgets
             if (rows == null || rows.Count != 1)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.error, "Failed to create layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "Failed to create layout ObjectEditor_PropertyTableRow");
                 return null;
             }
             InheritedVariableTableRow retval = rows[0] as InheritedVariableTableRow;
             if (retval == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.error, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
                 return null;
             }
             retval.WinInterface = _interface;

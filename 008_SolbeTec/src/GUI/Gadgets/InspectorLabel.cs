@@ -17,7 +17,7 @@ public class InspectorLabel : Label, IInspectorInputGadget, IInputGadget
 	public void ChangeInspectorState(eInspectorCoalesceState _state)
 	{
 		CurrentState = _state;
-		if (_state != eInspectorCoalesceState.HasValue)
+		if (_state != eInspectorCoalesceState.Identical)
 		{
 			Caption = "-";
 		}

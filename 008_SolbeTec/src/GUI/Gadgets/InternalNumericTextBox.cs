@@ -398,7 +398,7 @@ namespace SolbeTec.GUI.Gadgets
 
         protected override bool KeyDownEvent(Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
         {
-            if (_key == Key.ENTER || _key == Key.KP_ENTER)
+            if (_key == Key.Enter || _key == Key.NumPadEnter)
             {
                 // Enter commits the text before the base class handles the key, so it sees the
                 // verified value.

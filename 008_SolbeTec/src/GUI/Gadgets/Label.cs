@@ -79,7 +79,7 @@ namespace SolbeTec.GUI.Gadgets
         public eFontAlign HAlignment { get; set; } = eFontAlign.Left;
 
         [CSS("valign", "vertical alignment of the text", eCSSMode.Style)]
-        public eFontAlign VAlignment { get; set; } = eFontAlign.Top;
+        public eFontAlign VAlignment { get; set; } = eFontAlign.Left;
 
         //---------------------------------------------------------------------------
         public Label()
@@ -249,7 +249,7 @@ namespace SolbeTec.GUI.Gadgets
             m_fontAA = _antiAlias;
             m_fontStyle = _style;
             m_fontStyleName = _styleName;
-            m_font = FontManager.GetFont(FontName, FontSize, _style, _antiAlias == eAntiAliasMode.Mono ? eRenderMode.Simple : eRenderMode.Normal, _styleName);
+            m_font = FontManager.GetFont(FontName, FontSize, _style, _antiAlias == eAntiAliasMode.Mono ? eRenderMode.Mono : eRenderMode.Normal, _styleName);
             m_lastEllipsisWidth = -1;
             OnFontChanged.Throw(m_font);
             if (_resize)

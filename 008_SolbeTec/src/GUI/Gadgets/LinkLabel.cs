@@ -69,7 +69,7 @@ namespace SolbeTec.GUI.Gadgets
             }
 
             if (HttpUtil.ms_logging)
-                Log.WriteLine(eLog.HTTP, "LinkLabel : sending browser to URL - {0}", Url);
+                Log.WriteLine(eLog.Developer, "LinkLabel : sending browser to URL - {0}", Url);
 
             IDE.OpenBrowser(Url, OpenInExternalBrowser);
         }

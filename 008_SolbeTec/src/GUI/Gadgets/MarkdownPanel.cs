@@ -383,7 +383,7 @@ public class MarkdownPanel : StackPanel
     {
         // Opens the menu when the panel's right-button flag is set and the right button is no
         // longer held in this event, which is a right-button release over the panel.
-        if ((SysFlags & eSystemFlags.Mouse_Right) == eSystemFlags.Mouse_Right && (_buttons & eMouseButtons.Mouse_Right) == 0)
+        if ((SysFlags & eSystemFlags.Mouse_Right) == eSystemFlags.Mouse_Right && (_buttons & eMouseButtons.Right) == 0)
         {
             ContextMenu.ActivateMenuAtMousePos(this, false);
         }

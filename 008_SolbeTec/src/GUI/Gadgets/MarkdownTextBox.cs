@@ -248,7 +248,7 @@ namespace SolbeTec.GUI.Gadgets
 			StyleName = styleName;
 			Caption = caption ?? "";
 
-			GUIFlags &= ~eGUIFlags.AcceptsMouse;
+			GUIFlags &= ~eGUIFlags.HandleMouseEvents;
 
 			OnRender.DoEveryTime(Label_OnRender);
 			OnLayoutUpdate.DoEveryTime(Label_OnLayoutUpdate);

@@ -153,7 +153,7 @@ namespace SolbeTec.GUI.Gadgets
             m_scrollPanel.StyleName = "multiline_textbox_scroll_panel";
             AddGadget(m_scrollPanel);
 
-            m_styleConfig.SetFont(m_fontName, m_fontSize, m_fontAntiAlias, eFontStyleFlags.Default, m_fontStyleName);
+            m_styleConfig.SetFont(m_fontName, m_fontSize, m_fontAntiAlias, eFontStyleFlags.None, m_fontStyleName);
             m_settings = new MultiLineTextBoxEditorSettings(m_styleConfig);
 
             CodeEditor editor = GMEdit.TheCodeEditor;
@@ -628,7 +628,7 @@ namespace SolbeTec.GUI.Gadgets
             Selection selection = m_docView.CurrentSelection;
             // Only block selections are mapped onto visual lines. Any other selection clears the
             // spans.
-            if (!selection.IsValid() || selection.Type != eSelectionType.Block)
+            if (!selection.IsValid() || selection.Type != eSelectionType.Line)
             {
                 rd.Selection?.Spans?.Clear();
                 return;
@@ -851,11 +851,11 @@ namespace SolbeTec.GUI.Gadgets
 
                 if (WrapDefaultText)
                 {
-                    TextRenderer.DrawText(GetWrappedText(DefaultText, _contentArea.w, font), pos.x, pos.y, font, eFontAlign.Left, eFontAlign.Top, DefaultTextColour);
+                    TextRenderer.DrawText(GetWrappedText(DefaultText, _contentArea.w, font), pos.x, pos.y, font, eFontAlign.Left, eFontAlign.Left, DefaultTextColour);
                 }
                 else
                 {
-                    TextRenderer.DrawText(DefaultText, pos.x, pos.y, font, eFontAlign.Left, eFontAlign.Top, DefaultTextColour);
+                    TextRenderer.DrawText(DefaultText, pos.x, pos.y, font, eFontAlign.Left, eFontAlign.Left, DefaultTextColour);
                 }
             }
 

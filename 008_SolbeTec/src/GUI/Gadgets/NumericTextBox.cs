@@ -503,7 +503,7 @@ namespace SolbeTec.GUI.Gadgets
                     MaxValue = rangeAttrib.MaxRange;
                     // A range attribute also decides the input type: Int ranges take whole numbers
                     // and anything else takes real numbers.
-                    InputType = rangeAttrib.DataType == SolbeTec.Inspector.eInspectorRangeType.Int ? eNumericInputType.Integer : eNumericInputType.Real;
+                    InputType = rangeAttrib.DataType == SolbeTec.Inspector.eInspectorRangeType.Integer ? eNumericInputType.Integer : eNumericInputType.Real;
                 }
                 else
                 {

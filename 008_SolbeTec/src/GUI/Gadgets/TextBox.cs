@@ -71,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets
                     Document doc = m_docView.GetDocument();
                     if (doc is null)
                     {
-                        Log.WriteLine(eLog.ERROR, "TextBox.Text document null");
+                        Log.WriteLine(eLog.Critical, "TextBox.Text document null");
                         return;
                     }
 
@@ -961,7 +961,7 @@ namespace SolbeTec.GUI.Gadgets
         protected void TextBox_OpenDefaultContextMenu(float _mousex, float _mousey, eMouseButtons _buttons)
         {
             // The menu opens only on a right-button release.
-            if (!_buttons.HasFlag(eMouseButtons.MB_RIGHT) && (SysFlags & eSystemFlags.Mouse_Right) != 0)
+            if (!_buttons.HasFlag(eMouseButtons.Right) && (SysFlags & eSystemFlags.Mouse_Right) != 0)
             {
                 if (ContextMenu != null || !EnableDefaultContextMenu)
                     return;
@@ -1033,7 +1033,7 @@ namespace SolbeTec.GUI.Gadgets
             bool throwInputComplete = false;
             bool eatKey = false;
 
-            if (_key == Key.RETURN || _key == Key.KP_ENTER)
+            if (_key == Key.Enter || _key == Key.NumPadEnter)
             {
                 if (!ccActive)
                 {
@@ -1055,7 +1055,7 @@ namespace SolbeTec.GUI.Gadgets
                     eatKey = ConsumeEnter;
                 }
             }
-            else if (!BlockEscapeCancel && _key == Key.ESCAPE)
+            else if (!BlockEscapeCancel && _key == Key.Escape)
             {
                 if (EscapeClearText)
                 {
@@ -1196,7 +1196,7 @@ namespace SolbeTec.GUI.Gadgets
             float scale = DPIPixelToScreenConversion;
 
             // Document Width
-            float ret = Layout.GetRelativeAreaRect(eGUIArea.Padding).w - 4; // Leave room on the right for the cursor
+            float ret = Layout.GetRelativeAreaRect(eGUIArea.Content).w - 4; // Leave room on the right for the cursor
 
             // Offset Width
             if (TextHorizontalOffset != null)
@@ -1336,7 +1336,7 @@ namespace SolbeTec.GUI.Gadgets
                 if ((0 == renderData.TextLines.Count) || string.IsNullOrEmpty(renderData.TextLines[0].Text))
                 {
                     SolbeTec.TextEditor.TextRenderer.DrawText(DefaultText, pos.x, pos.y, font,
-                                     SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Center, _colour: DefaultTextColour);
+                                     SolbeTec.Graphics.eFontAlign.Left, SolbeTec.Graphics.eFontAlign.Centre, _colour: DefaultTextColour);
 
                     return;
                 }

@@ -54,10 +54,10 @@ namespace SolbeTec.GUI.Gadgets
             m_bracketFailColour     = new Colour( 200, 0, 0, 128 );
         }
 
-        public void SetFont(string _fontName, float _fontSize, eFontStyleFlags _style = eFontStyleFlags.NONE, string _styleName = null, FaceOpDescriptor _descriptor = null)
+        public void SetFont(string _fontName, float _fontSize, eFontStyleFlags _style = eFontStyleFlags.None, string _styleName = null, FaceOpDescriptor _descriptor = null)
         {
             // This overload always asks for anti-aliased rendering.
-            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, _descriptor : _descriptor, _aa : eRenderMode.antiAliased );
+            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, _descriptor : _descriptor, _aa : eRenderMode.Normal );
         }
 
         public void SetFont(FontTTF _font)
@@ -65,10 +65,10 @@ namespace SolbeTec.GUI.Gadgets
             Font = _font;
         }
 
-        public void SetFont(string _fontName, float _fontSize, bool _aa, eFontStyleFlags _style = eFontStyleFlags.NONE, string _styleName = null, FaceOpDescriptor _descriptor = null)
+        public void SetFont(string _fontName, float _fontSize, bool _aa, eFontStyleFlags _style = eFontStyleFlags.None, string _styleName = null, FaceOpDescriptor _descriptor = null)
         {
             // Here _aa chooses between anti-aliased and no-AA rendering.
-            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, (_aa) ? eRenderMode.antiAliased : eRenderMode.noAA, _descriptor );
+            Font = FontManager.GetFont( _fontName, _styleName, _fontSize, _style, (_aa) ? eRenderMode.Normal : eRenderMode.Mono, _descriptor );
         }
 
         public Colour TextColour

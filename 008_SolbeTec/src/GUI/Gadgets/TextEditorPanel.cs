@@ -387,7 +387,7 @@ namespace SolbeTec.GUI.Gadgets
             KeyboardShortcutManager.AddCommand("TextEditorEscape", "Escape", Type, "Cancel");
 
             // Goto Line
-            if (global::Core.CoreOS.System.Platform.OSType == eOSType.DARWIN)
+            if (global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS)
             {
                 KeyboardShortcutManager.AddCommand("TextEditorGotoLine", "Command+G", Type);
             }
@@ -840,7 +840,7 @@ namespace SolbeTec.GUI.Gadgets
             {
                 ToggleBreakpoint();
             }
-            else if (_key == global::Core.CoreOS.Input.Key.MENU)
+            else if (_key == global::Core.CoreOS.Input.Key.Menu)
             {
                 ShowContextMenu(true);
                 return true;
@@ -931,10 +931,10 @@ namespace SolbeTec.GUI.Gadgets
 
             switch (builtintype)
             {
-                case eSymbolType.BUILTIN_FUNCTION:     // do nothing else for these, for now
-                case eSymbolType.USER_DEFINED_FUNCTION:
-                case eSymbolType.NOT_DEFINED:
-                case eSymbolType.USER_DEFINED_MACRO:
+                case eSymbolType.eFunction:     // do nothing else for these, for now
+                case eSymbolType.eScript:
+                case eSymbolType.eNone:
+                case eSymbolType.eMacro:
                     // event_inherited opens the parent event on a plain press unless the
                     // preference says a modifier is required, in which case Ctrl is needed. If no
                     // parent event is found, it falls back to function help.
@@ -947,7 +947,7 @@ namespace SolbeTec.GUI.Gadgets
                     }
                     Command.execute("show_function_help", word, _method);
                     break;
-                case eSymbolType.SCRIPT:
+                case eSymbolType.eResource:
                 case eSymbolType.ROOM:
                 case eSymbolType.OBJECT:
                     {
@@ -965,7 +965,7 @@ namespace SolbeTec.GUI.Gadgets
                         }
                         break;
                     }
-                case eSymbolType.INSTANCE:
+                case eSymbolType.eVariable:
                     {
                         // Object variables are searched first, then room-instance variables.
                         if (!TryOpenObjectVariable(m_docView.GetDocument().Resource as GMObject, word))
@@ -1597,7 +1597,7 @@ namespace SolbeTec.GUI.Gadgets
                     RenderFoldPoints(_contentArea, gutterwidth, _contentArea.y - m_scrollOffset.y % LineHeight);
                 }
 
-                TextRenderer.DrawText(m_renderData, TextOffset, tabwidth, m_renderData.StyleConfig, drawcursor, eFontAlign.VCENTRE);
+                TextRenderer.DrawText(m_renderData, TextOffset, tabwidth, m_renderData.StyleConfig, drawcursor, eFontAlign.Middle);
             }
 
             // Gutter is drawn last so it covers text that scrolled under it horizontally.

@@ -203,7 +203,7 @@ public class ToolTip : GUIBase
         Graphics.Scene.PopRenderTarget();
             
         // The finished target is drawn back at the tooltip's position using the texture flip flag.
-        Graphics.Scene.DrawTexturedQuad(m_renderTarget, new point(_contentarea.x, _contentarea.y) , Graphics.eTextureRenderFlags.TEXTURE_FLIP_Y);
+        Graphics.Scene.DrawTexturedQuad(m_renderTarget, new point(_contentarea.x, _contentarea.y) , Graphics.eTextureRenderFlags.FlipVertical);
     }
 
     public override void Destroy()

@@ -846,10 +846,10 @@ namespace SolbeTec.GUI.Gadgets
 		private UInt32 GetKeyboardFlags()
 		{
 			uint keyModifierFlags = 0;
-			if ((KeyModifiers & KeyModifiers.ShiftLeft) != 0) keyModifierFlags |= 8u;
+			if ((KeyModifiers & KeyModifiers.LeftShift) != 0) keyModifierFlags |= 8u;
 			if ((KeyModifiers & KeyModifiers.Command) != 0) keyModifierFlags |= 16u;
 			if ((KeyModifiers & KeyModifiers.Alt) != 0) keyModifierFlags |= 32u;
-			if ((KeyModifiers & KeyModifiers.ShiftRight) != 0) keyModifierFlags |= 64u;
+			if ((KeyModifiers & KeyModifiers.RightShift) != 0) keyModifierFlags |= 64u;
 
 			return keyModifierFlags;
 		}

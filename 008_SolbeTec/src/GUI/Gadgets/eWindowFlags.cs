@@ -4,7 +4,6 @@ namespace SolbeTec.GUI.Gadgets
     public enum eWindowFlags : long
     {
         None = 0,
-        eNone = None,
         Borderless = 1 << 0,
         CloseButton = 1 << 1,
         MinimizeButton = 1 << 2,

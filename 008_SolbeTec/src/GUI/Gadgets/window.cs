@@ -1821,7 +1821,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (ClientPanel != null)
             {
-                States.Set(eRenderState.Depth, 0);
+                States.Set(eRenderState.ZEnable, 0);
 
                 var _desired = ClientPanel.parent;
                 var _traverse = new point();

@@ -44,7 +44,7 @@ namespace SolbeTec.GUI.Layout
                 },
                 (TypeInfo _clashingType) =>
                 {
-                    Log.WriteLine(eLog.Always, $"Layout Manager: Attempting to register '{_clashingType.FullName}' from assembly '{_gadgetAssembly.GetName().Name}'. The gadget name '{_clashingType.Name}' is already in use, this may be caused by conflicting plugins");
+                    Log.WriteLine(eLog.Critical, $"Layout Manager: Attempting to register '{_clashingType.FullName}' from assembly '{_gadgetAssembly.GetName().Name}'. The gadget name '{_clashingType.Name}' is already in use, this may be caused by conflicting plugins");
                 }
             );
         }
@@ -152,7 +152,7 @@ namespace SolbeTec.GUI.Layout
             {
                 WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(() =>
                 {
-                    Log.WriteLine(eLog.Always, message);
+                    Log.WriteLine(eLog.Critical, message);
                     Gadgets.ConfirmDialog.ShowDialog("ErrorDialog_AutoHeight", null, "LayoutLoadErrorMessage", "Dialog_Error", null, true, -1, new string[] { message }, false, null).StyleName = "confirm_dialog_auto_height";
                 }));
             });
@@ -239,7 +239,7 @@ namespace SolbeTec.GUI.Layout
                 {
                     string message = string.Format("Failed to load layout '{0}' from file '{1}' as it has a duplicate name", name, info.Filepath);
                     System.Diagnostics.Trace.WriteLine(message);
-                    Log.WriteLine(eLog.Warning, message);
+                    Log.WriteLine(eLog.Default, message);
                 }
             }
         }

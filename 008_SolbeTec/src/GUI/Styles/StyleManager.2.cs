@@ -302,7 +302,7 @@ namespace SolbeTec.GUI.Styles
                     }
                     else
                     {
-                        Log.WriteLine(eLog.FATAL, Language.GetString("StyleManager_DuplicateStyle", _name));
+                        Log.WriteLine(eLog.Critical, Language.GetString("StyleManager_DuplicateStyle", _name));
                     }
                 }
                 else
@@ -516,7 +516,7 @@ namespace SolbeTec.GUI.Styles
                 }
                 catch (Exception exc)
                 {
-                    Log.WriteLine(eLog.FATAL, "Failed to parse enum of type '{1}' using the value '{2}' - exception message: '{0}'", exc.Message, _type.Name, instr);
+                    Log.WriteLine(eLog.Critical, "Failed to parse enum of type '{1}' using the value '{2}' - exception message: '{0}'", exc.Message, _type.Name, instr);
                 }
             }
 
@@ -870,7 +870,7 @@ namespace SolbeTec.GUI.Styles
                 }
                 catch (Exception exc)
                 {
-                    Log.WriteLine(eLog.FATAL, "Failed to parse enum of type '{1}' using the value '{2}' - exception message: '{0}'", exc.Message, type.Name, _StyleValues as string);
+                    Log.WriteLine(eLog.Critical, "Failed to parse enum of type '{1}' using the value '{2}' - exception message: '{0}'", exc.Message, type.Name, _StyleValues as string);
                 }
             }
 
@@ -1000,7 +1000,7 @@ namespace SolbeTec.GUI.Styles
             }
             catch (Exception x)
             {
-                Log.WriteLine(eLog.ERROR, "StyleManager.ApplyStyleValue: " + setter.DeclaringType.Name + "." + _styleValue.Name + " -- " + _styleValue.Value.ToString() + " p: " + p.PropertyType.Name);
+                Log.WriteLine(eLog.Critical, "StyleManager.ApplyStyleValue: " + setter.DeclaringType.Name + "." + _styleValue.Name + " -- " + _styleValue.Value.ToString() + " p: " + p.PropertyType.Name);
                 throw x;
             }
 
@@ -1010,7 +1010,7 @@ namespace SolbeTec.GUI.Styles
             }
             catch (Exception x)
             {
-                Log.WriteLine(eLog.ERROR, "StyleManager.ApplyStyleValue.SetProperty: " + setter.DeclaringType.Name + "." + _styleValue.Name + " -- " + _styleValue.Value.ToString() + " p: " + p.PropertyType.Name);
+                Log.WriteLine(eLog.Critical, "StyleManager.ApplyStyleValue.SetProperty: " + setter.DeclaringType.Name + "." + _styleValue.Name + " -- " + _styleValue.Value.ToString() + " p: " + p.PropertyType.Name);
                 throw x;
             }
 

@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Themes
 
         public const string ThemeEditPref = "machine.Theme Editor.theme_editor";
 
-        [Prefs("machine.Theme Editor.theme_editor", "theme_editor", "theme_editor", Core.Utils.Preferences.ePrefType.String)]
+        [Prefs("machine.Theme Editor.theme_editor", "theme_editor", "theme_editor", Core.Utils.Preferences.ePrefType.text_string)]
         public string ThemeEdit { get; set; }
 
         #endregion

@@ -88,7 +88,7 @@ namespace SolbeTec.GUI.Themes
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.NORMAL, "Failed to load theme at '{0}', with exception '{1}'", expanded_path, e.Message);
+                    Log.WriteLine(eLog.Default, "Failed to load theme at '{0}', with exception '{1}'", expanded_path, e.Message);
                     // Deferred until after layout so the error dialog can be shown.
                     WindowManager.OnPostLayout.DoOnce(() => MessageDialog.ShowError("ThemeError_MissingComma", null, new[] { expanded_path }));
                     YYDebug.BreakDebugger();
@@ -96,7 +96,7 @@ namespace SolbeTec.GUI.Themes
             }
             else
             {
-                Log.WriteLine(eLog.CRITICAL, "Failed to load theme at '{0}'", expanded_path);
+                Log.WriteLine(eLog.Critical, "Failed to load theme at '{0}'", expanded_path);
             }
         }
 

@@ -291,7 +291,7 @@ namespace SolbeTec.GoTo.Drivers
 							if (attributes != null)
 							{
 								object[] parameters;
-								if (attributes.GadgetType == ePrefType.OPTION_EDITOR && (parameters = attributes.parameters) != null)
+								if (attributes.GadgetType == ePrefType.Enum && (parameters = attributes.parameters) != null)
 								{
 									// Only string parameters that have a localisation entry become
 									// search terms.
@@ -306,7 +306,7 @@ namespace SolbeTec.GoTo.Drivers
 																	}) select _str).ToList<string>();
 									extraTerms[i] = _extraTerms;
 								}
-								else if (attributes.GadgetType == ePrefType.MULTI_TOGGLE && attributes.parameters != null)
+								else if (attributes.GadgetType == ePrefType.boolean && attributes.parameters != null)
 								{
 									// Every parameter is localised through its ToString text.
 									extraTerms[i] = (_extraTerms = (from _p in attributes.parameters
@@ -323,7 +323,7 @@ namespace SolbeTec.GoTo.Drivers
 							ePrefType gadgetType = pref.Attributes.GadgetType;
 							// For these types, the current value read through the getter replaces
 							// the extra terms for this search only; the cache is left unchanged.
-							if (gadgetType == ePrefType.OPTIONS_DEFAULT_STRING || gadgetType == ePrefType.URL_HTML)
+							if (gadgetType == ePrefType.Enum || gadgetType == ePrefType.weblink)
 							{
 								string text2 = null;
 								try
@@ -433,7 +433,7 @@ namespace SolbeTec.GoTo.Drivers
 				});
 				return;
 			}
-			Log.WriteLine(eLog.ERROR, "Go To search result failed to open preferences, preference is null", new object[0]);
+			Log.WriteLine(eLog.Critical, "Go To search result failed to open preferences, preference is null", new object[0]);
 		}
 
 		private GUIBase CreateSearchResult(GoToGameOptionsDriver.DriverResult _result, GoToGameOptionsDriver.DriverGadget _reusedItem)

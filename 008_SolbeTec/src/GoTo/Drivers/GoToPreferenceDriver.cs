@@ -106,7 +106,7 @@ namespace SolbeTec.GoTo.Drivers
 						Prefs attrib = pref.Value.Attributes;
 						if (attrib != null)
 						{
-							if (attrib.GadgetType == ePrefType.ListBoxEnum)
+							if (attrib.GadgetType == ePrefType.Enum)
 							{
 								Type enumType = attrib.ReturnType;
 								if (!m_enumStrings.TryGetValue(enumType, out prefInfoTerm))
@@ -129,7 +129,7 @@ namespace SolbeTec.GoTo.Drivers
 									prefInfoTerm.occurrences++;
 								}
 							}
-							else if (attrib.GadgetType == ePrefType.StringArray) // gather options so users can search preferences by them
+							else if (attrib.GadgetType == ePrefType.combobox_string_array) // gather options so users can search preferences by them
 							{
 								Type arrayType = attrib.parameters.Any() ? attrib.parameters[0] as Type : null;
 
@@ -214,7 +214,7 @@ namespace SolbeTec.GoTo.Drivers
 				if (preference.Value.Attributes != null)
 				{
 					ePrefType type = preference.Value.Attributes.GadgetType;
-					if (type == ePrefType.Text || type == ePrefType.TextArea)
+					if (type == ePrefType.text_string || type == ePrefType.text_multiline)
 					{
 						var text = PreferencesManager.Get<string>(preference.Value.name);
 						if (!string.IsNullOrEmpty(text))
@@ -319,7 +319,7 @@ namespace SolbeTec.GoTo.Drivers
 					Plugins.Command.execute("open_prefs_tree", new object[] { driverResult.FuzzyResult.Namespace });
 			}
 			else
-				Log.WriteLine(eLog.warn, "Go To search result failed to open preferences, preference is null");
+				Log.WriteLine(eLog.Default, "Go To search result failed to open preferences, preference is null");
 			
 		}
 		

@@ -372,7 +372,7 @@ namespace SolbeTec.GoTo.Drivers
             }
             else
             {
-                Log.WriteLine(eLog.ERROR, "Go To search result failed to open redefine keys, key is null");
+                Log.WriteLine(eLog.Critical, "Go To search result failed to open redefine keys, key is null");
             }
         }
 

@@ -201,7 +201,7 @@ namespace SolbeTec.GoTo.Drivers
             }
             else
             {
-                Log.WriteLine(eLog.ERROR, "Go To search result failed to invoke resource, resource no longer exists");
+                Log.WriteLine(eLog.Critical, "Go To search result failed to invoke resource, resource no longer exists");
             }
         }
 		

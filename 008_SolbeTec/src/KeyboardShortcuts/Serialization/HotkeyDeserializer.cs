@@ -195,7 +195,7 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.All, $"Error loading hotkey data from file '{@path}' - {e.Message}");
+				Log.WriteLine(eLog.Verbose, $"Error loading hotkey data from file '{@path}' - {e.Message}");
 				return Array.Empty<HotkeyData>();
 			}
 
@@ -269,7 +269,7 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 
 			foreach (var ex in exceptions)
 			{
-				Log.WriteLine(eLog.All, $"Error loading hotkey data from file '{@path}' - {ex.Message}");
+				Log.WriteLine(eLog.Verbose, $"Error loading hotkey data from file '{@path}' - {ex.Message}");
 			}
 
 			return data;
@@ -328,7 +328,7 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 			// Conversion failures are logged only when a log file is open.
 			if (Log.LogFile != null)
 			{
-				Log.WriteLine(eLog.All, $"Error deserializing Hotkeys in file '{file}' - " +
+				Log.WriteLine(eLog.Verbose, $"Error deserializing Hotkeys in file '{file}' - " +
 				                        $"Key entry {keyString} is not a valid Key");
 			}
 			return null;
@@ -358,7 +358,7 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 					{
 						if (Log.LogFile != null)
 						{
-							Log.WriteLine(eLog.All, $"Error deserializing Hotkeys in file '{file}' - " +
+							Log.WriteLine(eLog.Verbose, $"Error deserializing Hotkeys in file '{file}' - " +
 							                        $"KeyModifier entry {modifierString} is not a valid KeyModifier");
 						}
 						// One unknown modifier invalidates the whole modifier string, which drops

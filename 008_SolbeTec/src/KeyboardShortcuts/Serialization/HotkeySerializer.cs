@@ -40,7 +40,7 @@ public class HotkeySerializer
 		}
 		catch (Exception e)
 		{
-			Log.WriteLine(eLog.All, $"Error saving hotkeys to file '{path}' - {e.Message}");
+			Log.WriteLine(eLog.Verbose, $"Error saving hotkeys to file '{path}' - {e.Message}");
 			return false;
 		}
 	}

@@ -24,7 +24,7 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, "Failed upgrading hotkey record - " + e.Message);
+                Log.WriteLine(eLog.Critical, "Failed upgrading hotkey record - " + e.Message);
             }
         }
 

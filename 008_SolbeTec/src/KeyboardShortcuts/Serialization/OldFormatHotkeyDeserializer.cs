@@ -33,7 +33,7 @@ public class OldFormatHotkeyDeserializer
 		{
 			// Only the message is logged, without the stack, so one broken file costs the user
 			// their old remaps and nothing more.
-			Log.WriteLine(eLog.ERROR,
+			Log.WriteLine(eLog.Critical,
 				$"Error loading hotkeys from file '{path}' - {ex.Message}");
 		}
 		
@@ -79,7 +79,7 @@ public class OldFormatHotkeyDeserializer
 			// A null result here means the old name has no entry in the lookup table.
 			if (string.IsNullOrEmpty(newCommandName))
 			{
-				Log.WriteLine(eLog.ERROR,
+				Log.WriteLine(eLog.Critical,
 					$"Skipped hotkey '{commandName}' when converting old user remaps to new format - no matching new hotkey exists");
 				continue;
 			}
@@ -118,23 +118,23 @@ public class OldFormatHotkeyDeserializer
 		foreach (var key in keysOld2)
 		{
 			var keyModifier = KeyModifiers.None;
-			if (key is Key.ControlLeft or Key.ControlRight)
+			if (key is Key.LeftControl or Key.RightControl)
 			{
 				keyModifier |= KeyModifiers.Control;
 			}
-			if (key is Key.ShiftLeft or Key.ShiftRight)
+			if (key is Key.LeftShift or Key.RightShift)
 			{
 				keyModifier |= KeyModifiers.Shift;
 			}
-			if (key is Key.AltLeft or Key.AltRight)
+			if (key is Key.LeftAlt or Key.RightAlt)
 			{
 				keyModifier |= KeyModifiers.Alt;
 			}
-			if (key is Key.MetaLeft or Key.MetaRight)
+			if (key is Key.LeftWindows or Key.RightWindows)
 			{
 				// Both Meta keys become the System modifier, and the old "Command" token maps to
 				// MetaLeft.
-				keyModifier |= KeyModifiers.System;
+				keyModifier |= KeyModifiers.Meta;
 			}
 
 			if (keyModifier == KeyModifiers.None)
@@ -165,7 +165,7 @@ public class OldFormatHotkeyDeserializer
 			return new HotkeyCombo(keysOld[0], modifiers);
 		}
 
-		Log.WriteLine(eLog.ERROR, $"Failed converting old hotkey format to new format in file '{file}' - " +
+		Log.WriteLine(eLog.Critical, $"Failed converting old hotkey format to new format in file '{file}' - " +
 		                          $"'{comboString}' cannot be converted");
 		return null;
 	}
@@ -201,23 +201,23 @@ public class OldFormatHotkeyDeserializer
 		// Grab modifiers, i.e. "SHIFT"
 		if (combo.Contains("+Command+"))
 		{
-			keys.Add(Key.MetaLeft);
+			keys.Add(Key.LeftWindows);
 		}
 		if (combo.Contains("+CTRL+"))
 		{
-			keys.Add(Key.ControlLeft);
+			keys.Add(Key.LeftControl);
 		}
 		if (combo.Contains("+ALT+"))
 		{
-			keys.Add(Key.AltLeft);
+			keys.Add(Key.LeftAlt);
 		}
 		if (combo.Contains("+Option+"))
 		{
-			keys.Add(Key.AltLeft);
+			keys.Add(Key.LeftAlt);
 		}
 		if (combo.Contains("+SHIFT+"))
 		{
-			keys.Add(Key.ShiftLeft);
+			keys.Add(Key.LeftShift);
 		}
 		// And non-modifier aliases, i.e. "Del"
 		if (combo.Contains("+SPACE+"))
@@ -230,7 +230,7 @@ public class OldFormatHotkeyDeserializer
 		}
 		if (combo.Contains("+Backspace+"))
 		{
-			keys.Add(Key.Backspace);
+			keys.Add(Key.BackSpace);
 		}
 
 		return keys.ToList();

@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.Build
                             // in new SSO world, log out and log in again is required
                             // there's nothing we can do about that
                             this.outputTextProvider.Output("tormevia_failed_to_refresh_token");
-                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.HTML, "failed to refresh token... logout of GameMaker and login again");
+                            SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Developer, "failed to refresh token... logout of GameMaker and login again");
                         }
                     }
                 }
@@ -253,7 +253,7 @@ namespace SolbeTec.Plugins.Build
 
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ GXC Create Game (gms/games/create) ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ GXC Create Game (gms/games/create) ###############################");
                     HttpUtil.LogWebRequest(webRequest, System.Text.Encoding.UTF8.GetBytes(postData));
                 }
 
@@ -267,7 +267,7 @@ namespace SolbeTec.Plugins.Build
                 }
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ GXC Create Game (gms/games/create) ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ GXC Create Game (gms/games/create) ###############################");
                     HttpUtil.LogHttpResponse(listTokenRequest);
                 }
                 outputTextProvider.Output("tormevia_out_game_created");
@@ -283,7 +283,7 @@ namespace SolbeTec.Plugins.Build
                         string name = data["name"].ToString();
                         string id = data["id"].ToString();
                         string projectId = data["projectId"].ToString();
-                        Log.WriteLine(eLog.HTML, "created game {0} id {1}", name, id);
+                        Log.WriteLine(eLog.Developer, "created game {0} id {1}", name, id);
                         // Throws if gamesList already holds this name; the game exists on the
                         // server by then, so the error path runs after a real creation.
                         gamesList.Add(name, new GXGameInfo(name, id, projectId));
@@ -315,12 +315,12 @@ namespace SolbeTec.Plugins.Build
                 {
                     this.outputTextProvider.Output("Create Error {0}", "Unknown Error - see log for details");
                 }
-                Log.WriteLine(eLog.HTML, "Exception (Create games) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (Create games) : {0}", ex);
             }
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_game_create_error");
-                Log.WriteLine(eLog.HTML, "Exception (Create games) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (Create games) : {0}", ex);
             }
             return success;
         }
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.Build
 
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ GXC Create Mod (gms/mods) ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ GXC Create Mod (gms/mods) ###############################");
                     HttpUtil.LogWebRequest(webRequest, System.Text.Encoding.UTF8.GetBytes(postData));
                 }
 
@@ -370,7 +370,7 @@ namespace SolbeTec.Plugins.Build
                 }
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ GXC Create Mod (gms/mods) ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ GXC Create Mod (gms/mods) ###############################");
                     HttpUtil.LogHttpResponse(listTokenRequest);
                 }
                 outputTextProvider.Output("tormevia_out_mod_created");
@@ -386,7 +386,7 @@ namespace SolbeTec.Plugins.Build
                         string name = data["title"].ToString();
                         string id = data["modId"].ToString();
                         string pid = data["projectId"].ToString();
-                        Log.WriteLine(eLog.HTML, "created mod {0} id {1} projectId {2}", name, id, pid);
+                        Log.WriteLine(eLog.Developer, "created mod {0} id {1} projectId {2}", name, id, pid);
                         // Mods are stored in the same list as games, keyed by title, with modId in
                         // the id slot.
                         gamesList.Add(name, new GXGameInfo(name, id, pid));
@@ -413,12 +413,12 @@ namespace SolbeTec.Plugins.Build
                 {
                     this.outputTextProvider.Output("Create Error {0}", "Unknown Error - see log for details");
                 }
-                Log.WriteLine(eLog.HTML, "Exception (Create mods) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (Create mods) : {0}", ex);
             }
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_game_create_error");
-                Log.WriteLine(eLog.HTML, "Exception (Create mods) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (Create mods) : {0}", ex);
             }
             return success;
         }
@@ -473,7 +473,7 @@ namespace SolbeTec.Plugins.Build
                             string id = jsonGame["id"].ToString();
                             string pid = jsonGame["projectId"].ToString();
 
-                            Log.WriteLine(eLog.HTML, "found game {0} id {1} projectId {2}", name, id, pid);
+                            Log.WriteLine(eLog.Developer, "found game {0} id {1} projectId {2}", name, id, pid);
                             // Games are keyed by name, so two games with the same name make Add
                             // throw and the list is reported as an error with the entries added so
                             // far.
@@ -486,7 +486,7 @@ namespace SolbeTec.Plugins.Build
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_game_list_error");
-                Log.WriteLine(eLog.HTML, "Exception (List games) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (List games) : {0}", ex);
             }
             return gamesList;
         }
@@ -538,7 +538,7 @@ namespace SolbeTec.Plugins.Build
                                         string id = jsonMod["modId"].ToString();
                                         string pid = jsonMod["projectId"].ToString();
 
-                                        Log.WriteLine(eLog.HTML, "found mod {0} id {1} projectId {2}", name, id, pid);
+                                        Log.WriteLine(eLog.Developer, "found mod {0} id {1} projectId {2}", name, id, pid);
                                         // Dictionary.Add throws on a duplicate title, which lands
                                         // in the outer catch and stops listing further pages.
                                         modsList.Add(name, new GXGameInfo(name, id, pid));
@@ -571,7 +571,7 @@ namespace SolbeTec.Plugins.Build
                 catch (Exception ex)
                 {
                     outputTextProvider.Output("tormevia_out_mod_list_error");
-                    Log.WriteLine(eLog.HTML, "Exception (List mods) : {0}", ex);
+                    Log.WriteLine(eLog.Developer, "Exception (List mods) : {0}", ex);
                 }
             }
             while (!queryAnother);
@@ -588,7 +588,7 @@ namespace SolbeTec.Plugins.Build
         {
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.HTML, "############################ GXC List games (gms/games) ###############################");
+                Log.WriteLine(eLog.Developer, "############################ GXC List games (gms/games) ###############################");
                 HttpUtil.LogWebRequest(listRequest, null);
             }
         }
@@ -596,7 +596,7 @@ namespace SolbeTec.Plugins.Build
         {
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.HTML, "############################ GXC List games (gms/games) ###############################");
+                Log.WriteLine(eLog.Developer, "############################ GXC List games (gms/games) ###############################");
                 HttpUtil.LogHttpResponse(listTokenRequest);
             }
         }
@@ -695,9 +695,9 @@ namespace SolbeTec.Plugins.Build
 
                 ((AutoResetEvent)handle).Set();
 
-                Log.WriteLine(eLog.HTML, "About to BringDesktopToFrontForGadget");
+                Log.WriteLine(eLog.Developer, "About to BringDesktopToFrontForGadget");
                 IDE.BringDesktopToFrontForGadget(outputTextProvider.Window);
-                Log.WriteLine(eLog.HTML, "Finished BringDesktopToFrontForGadget");
+                Log.WriteLine(eLog.Developer, "Finished BringDesktopToFrontForGadget");
 
             }, httplistener);
 
@@ -705,7 +705,7 @@ namespace SolbeTec.Plugins.Build
             // arrive before something is listening.
             IDE.OpenTormeViaBrowser(authString);
 
-            Log.WriteLine(eLog.HTML, "Begin HttpListener loop");
+            Log.WriteLine(eLog.Developer, "Begin HttpListener loop");
             bool bExiting = false;
             // The budget is in milliseconds and loses 1000 for each one-second wait, giving 10000
             // passes, roughly 10000 seconds before giving up.
@@ -718,7 +718,7 @@ namespace SolbeTec.Plugins.Build
                 System.Threading.Thread.Sleep(1);
                 if (IDE.Exiting || IDE.ProjectClosing || (CancelToken != null && CancelToken.IsCancellationRequested))
                 {
-                    Log.WriteLine(eLog.HTML, "OAuth2 Exiting");
+                    Log.WriteLine(eLog.Developer, "OAuth2 Exiting");
                     this.outputTextProvider.Output("tormevia_out_auth_exiting");
                     bExiting = true;
                     break;
@@ -727,13 +727,13 @@ namespace SolbeTec.Plugins.Build
                 timeOut -= 1000;
                 if (timeOut <= 0)
                 {
-                    Log.WriteLine(eLog.HTML, "OAuth2 Timeout");
+                    Log.WriteLine(eLog.Developer, "OAuth2 Timeout");
                     this.outputTextProvider.Output("tormevia_out_auth_timeout");
                     break;
                 }
 
             }
-            Log.WriteLine(eLog.HTML, "End HttpListener loop");
+            Log.WriteLine(eLog.Developer, "End HttpListener loop");
 
             // OAUTH2_GetToken returns true when the login did NOT complete (exit, cancel or
             // timeout) and false otherwise, and callers only run onTokenReceived on false. The
@@ -748,11 +748,11 @@ namespace SolbeTec.Plugins.Build
                 return fDidNotComplete;
             }
 
-            Log.WriteLine(eLog.HTML, "Start GetToken WaitOne");
+            Log.WriteLine(eLog.Developer, "Start GetToken WaitOne");
             // Reached only after the async result completed, so this waits for the callback body
             // to finish writing the code.
             handle.WaitOne();
-            Log.WriteLine(eLog.HTML, "End GetToken WaitOne");
+            Log.WriteLine(eLog.Developer, "End GetToken WaitOne");
 
             // The token exchange happens only when a state-checked code was captured; an error
             // callback leaves the tokens unchanged.
@@ -791,7 +791,7 @@ namespace SolbeTec.Plugins.Build
 
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.HTML, "############################ OAuth2 request token ###############################");
+                Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                 HttpUtil.LogWebRequest(webRequest, null);
             }
 
@@ -807,7 +807,7 @@ namespace SolbeTec.Plugins.Build
                 }
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ OAuth2 request token ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                     HttpUtil.LogHttpResponse(listTokenRequest);
                 }
                 HandleOAuthTokenResponse(serverResponse);
@@ -816,7 +816,7 @@ namespace SolbeTec.Plugins.Build
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_auth_error");
-                Log.WriteLine(eLog.HTML, "Exception (OAUth Token) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", ex);
             }
 
             return success;
@@ -854,7 +854,7 @@ namespace SolbeTec.Plugins.Build
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_auth_error");
-                Log.WriteLine(eLog.HTML, "Exception (OAUth Token) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", ex);
             }
 
             return success;
@@ -878,7 +878,7 @@ namespace SolbeTec.Plugins.Build
 
             if (HttpUtil.ms_logging)
             {
-                Log.WriteLine(eLog.HTML, "############################ OAuth2 request token ###############################");
+                Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                 HttpUtil.LogWebRequest(webRequest, null);
             }
 
@@ -894,7 +894,7 @@ namespace SolbeTec.Plugins.Build
                 }
                 if (HttpUtil.ms_logging)
                 {
-                    Log.WriteLine(eLog.HTML, "############################ OAuth2 request token ###############################");
+                    Log.WriteLine(eLog.Developer, "############################ OAuth2 request token ###############################");
                     HttpUtil.LogHttpResponse(listTokenRequest);
                 }
                 HandleOAuthTokenResponse(serverResponse);
@@ -903,7 +903,7 @@ namespace SolbeTec.Plugins.Build
             catch (Exception ex)
             {
                 outputTextProvider.Output("tormevia_out_auth_retrieve_error");
-                Log.WriteLine(eLog.HTML, "Exception (OAUth Token) : {0}", ex);
+                Log.WriteLine(eLog.Developer, "Exception (OAUth Token) : {0}", ex);
             }
 
             return success;

@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.Build
                 if(result.Count == 0)
                 {
                     outputTextProvider.Output("Error on getting a list of groups {0}.", "opera_sync_zero_groups");
-                    Log.WriteLine(eLog.Warning, "Error on getting a list of groups {0}.", "opera_sync_zero_groups");
+                    Log.WriteLine(eLog.Default, "Error on getting a list of groups {0}.", "opera_sync_zero_groups");
                 }
                 // Never null: failures of any kind yield an empty list.
                 return result;   
@@ -66,7 +66,7 @@ namespace SolbeTec.Plugins.Build
             catch (Exception e)
             {
                 outputTextProvider.Output("Error on getting a list of groups {0}.", "Unknown Error - see log for details");
-                Log.WriteLine(eLog.Warning, "Exception (Get Groups) : {0}", e);
+                Log.WriteLine(eLog.Default, "Exception (Get Groups) : {0}", e);
                 return result;
             }
         }

@@ -81,7 +81,7 @@ public sealed class PluginLoadCollection : HashSet<PluginToLoad>
         {
             // Every parse or upgrade failure is logged at debug level and reported to the caller
             // only as null.
-            Log.WriteLine(eLog.Debug, "Error loading plugin collection from file '" + path + "' - "
+            Log.WriteLine(eLog.Developer, "Error loading plugin collection from file '" + path + "' - "
                             + e.Message);
             return null;
         }
@@ -116,7 +116,7 @@ public sealed class PluginLoadCollection : HashSet<PluginToLoad>
         }
         catch (System.Exception e)
         {
-            Log.WriteLine(eLog.Debug, "Error saving plugin load collection to file '" + path + "' - "
+            Log.WriteLine(eLog.Developer, "Error saving plugin load collection to file '" + path + "' - "
                             + e.Message);
         }
 
@@ -141,14 +141,14 @@ public sealed class PluginLoadCollection : HashSet<PluginToLoad>
         {
             if (pluginNode is not GMRecord pluginRecord)
             {
-                Log.WriteLine(eLog.Debug, "Error loading plugin node \n'" + pluginNode.ToStringJsonFileImage() + "\'");
+                Log.WriteLine(eLog.Developer, "Error loading plugin node \n'" + pluginNode.ToStringJsonFileImage() + "\'");
                 continue;
             }
 
             PluginToLoad? pluginToLoad = PluginToLoad.TryFromGmRecord(pluginRecord);
             if (pluginToLoad is null)
             {
-                Log.WriteLine(eLog.Debug, "Error loading plugin record \n'"
+                Log.WriteLine(eLog.Developer, "Error loading plugin record \n'"
                                 + pluginRecord.ToStringJsonFileImage() + "\'");
                 continue;
             }

@@ -296,7 +296,7 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
                     if (layout == null || layout.Count != 1)
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.Error, "No layout PropertyOptions_List_Item");
+                        Log.WriteLine(eLog.Critical, "No layout PropertyOptions_List_Item");
                         return;
                     }
 

@@ -397,7 +397,7 @@ namespace SolbeTec.Sequences.Extensions
 			// Reaching this point means the key has no curve, so it breaks into the debugger and
 			// logs an error.
 			YYDebug.BreakDebugger();
-			Log.WriteLine(eLog.Error, "Animation curve key, m_animCurve is null");
+			Log.WriteLine(eLog.Critical, "Animation curve key, m_animCurve is null");
 		}
 		
 		

@@ -306,9 +306,9 @@ namespace SolbeTec.Sequences.Extensions
 
 			[InspectableRange( LocalisedName = "Track_BitcrusherFxGain", MinRange = 0, CustomLayout = InspectorLayout.SINGLE, Order = m_gainIdx )]
 			public float Gain { get => Get<float>( m_gainIdx ); set => Set( m_gainIdx, value ); }
-			[InspectableRange( LocalisedName = "Track_BitcrusherFxFactor", MinRange = 0, MaxRange = 100, DataType = eInspectorRangeType.eDataType_Int, CustomLayout = InspectorLayout.RANGE_INT, Order = m_factorIdx )]
+			[InspectableRange( LocalisedName = "Track_BitcrusherFxFactor", MinRange = 0, MaxRange = 100, DataType = eInspectorRangeType.Integer, CustomLayout = InspectorLayout.RANGE_INT, Order = m_factorIdx )]
 			public int Factor { get => Get<int>( m_factorIdx ); set => Set( m_factorIdx, value ); }
-			[InspectableRange( LocalisedName = "Track_BitcrusherFxResolution", MinRange = 2, MaxRange = 16, DataType = eInspectorRangeType.eDataType_Int, CustomLayout = InspectorLayout.RANGE_INT, Order = m_resolutionIdx )]
+			[InspectableRange( LocalisedName = "Track_BitcrusherFxResolution", MinRange = 2, MaxRange = 16, DataType = eInspectorRangeType.Integer, CustomLayout = InspectorLayout.RANGE_INT, Order = m_resolutionIdx )]
 			public int Resolution { get => Get<int>( m_resolutionIdx ); set => Set( m_resolutionIdx, value ); }
 			[InspectableRange( LocalisedName = "Track_BitcrusherFxMix", MinRange = 0, MaxRange = 1, CustomLayout = InspectorLayout.RANGE_FLOAT, Order = m_mixIdx )]
 			public float Mix { get => Get<float>( m_mixIdx ); set => Set( m_mixIdx, value ); }
@@ -343,7 +343,7 @@ namespace SolbeTec.Sequences.Extensions
 			const int m_frequencyIdx = 1;
 			const int m_qIdx = 2;
 
-			[InspectableRange( LocalisedName = "Track_FilterFxFrequency", MinRange = 10, MaxRange = 20000, DataType = eInspectorRangeType.eDataType_Int, CustomLayout = InspectorLayout.RANGE_FLOAT, Order = m_frequencyIdx )]
+			[InspectableRange( LocalisedName = "Track_FilterFxFrequency", MinRange = 10, MaxRange = 20000, DataType = eInspectorRangeType.Integer, CustomLayout = InspectorLayout.RANGE_FLOAT, Order = m_frequencyIdx )]
 			public float Frequency { get => Get<float>( m_frequencyIdx ); set => Set( m_frequencyIdx, value ); }
 			[InspectableRange( LocalisedName = "Track_FilterFxQ", MinRange = 1, MaxRange = 100, CustomLayout = InspectorLayout.RANGE_FLOAT, Order = m_qIdx )]
 			public float Q { get => Get<float>( m_qIdx ); set => Set( m_qIdx, value ); }
@@ -650,7 +650,7 @@ namespace SolbeTec.Sequences.Extensions
 		{
 			switch ( _int )
 			{
-				case eBuiltinTrack.eBuiltinTrack_AudioGain:
+				case eBuiltinTrack.Gain:
 					// Gain is combined with the parent tracks by multiplication with identity 1. A
 					// parent at 0.5 and a child at 0.8 give 0.4, before any unsaved delta is
 					// applied.
@@ -658,7 +658,7 @@ namespace SolbeTec.Sequences.Extensions
 					ApplyParameterDeltaChangeF( _parameter.name, 0, ref mVolume );
 					break;
 
-				case eBuiltinTrack.eBuiltinTrack_AudioPitch:
+				case eBuiltinTrack.Pitch:
 					// Pitch is inherited the same way as gain: by multiplication with a default of
 					// 1.
 					mPitch = SequenceHelper.GetInheritedParameter( Canvas, Track, _parameter.name, 0, _head, _length, CommonJoinOps.FloatMultiply, 1f );

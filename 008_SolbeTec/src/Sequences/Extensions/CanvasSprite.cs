@@ -407,10 +407,10 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
                         // Only the first associated path of each kind is used; the vector is
                         // rebuilt from the cache file when that loads, otherwise from the raw
                         // file, which is then written back to that cache path.
-                        string swfPath = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.TransparentUnmanaged)[0];
-                        string cachePath = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.CachedVector)[0];
+                        string swfPath = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0];
+                        string cachePath = frame.adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
                         var resp = FileSystem.FileExists(swfPath).wait();
-                        if (resp == FileError.SUCCESS && frame.compositeImage != null && frame.compositeImage is GMSpriteVector)
+                        if (resp == FileError.OK && frame.compositeImage != null && frame.compositeImage is GMSpriteVector)
                         {
                             bool cacheLoadOK = frame.compositeImage.adapter<GMSpriteVectorAdapter>().LoadFromCache(cachePath, m_sprite.swfPrecision);
                             
@@ -510,7 +510,7 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
     /// Nine-slicing applies only when the sprite has nine-slice data and the canvas mode is not
     /// Never. It then applies when the sprite enables it, or always when the canvas mode is Always.
     /// </summary>
-    bool RenderNinesliced => m_sprite?.nineSlice != null && Canvas.EnableNineSlice != SequenceCanvas.eNineSliceRenderMode.Never &&
+    bool RenderNinesliced => m_sprite?.nineSlice != null && Canvas.EnableNineSlice != SequenceCanvas.eNineSliceRenderMode.Disabled &&
         (m_sprite.nineSlice.enabled || Canvas.EnableNineSlice == SequenceCanvas.eNineSliceRenderMode.Always);
 
     protected override void RenderItem(TimeSpan _deltatime, GUILayout _canvasLayout, rect _contentarea)

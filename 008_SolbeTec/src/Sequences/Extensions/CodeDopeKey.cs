@@ -81,13 +81,13 @@ namespace SolbeTec.Sequences.Extensions
             CodeKeyframe keyframe = Keyframe?.First() as CodeKeyframe;
             if (keyframe == null)
             {
-                Log.WriteLine(eLog.ERROR, "Missing code track keyframe data");
+                Log.WriteLine(eLog.Critical, "Missing code track keyframe data");
                 return;
             }
 
             if (keyframe.Id == null)
             {
-                Log.WriteLine(eLog.ERROR, "Code track keyframe: script id is empty");
+                Log.WriteLine(eLog.Critical, "Code track keyframe: script id is empty");
                 return;
             }
 
@@ -136,7 +136,7 @@ namespace SolbeTec.Sequences.Extensions
                     else
                     {
                         m_window = MessageDialog.ShowWarning("CodeKey_ScriptDeletedTitle", "CodeKey_ScriptDeleted");
-                        Log.WriteLine(eLog.ERROR, "Code track keyframe: script doesn't exist");
+                        Log.WriteLine(eLog.Critical, "Code track keyframe: script doesn't exist");
                         return;
                     }
                 }
@@ -223,7 +223,7 @@ namespace SolbeTec.Sequences.Extensions
             // when the check reports an error.
             FileSystem.DirectoryExists(dir, (_result, _ud) =>
             {
-                if ((FileError)_result != FileError.NONE)
+                if ((FileError)_result != FileError.OK)
                 {
                     FileSystem.CreateDirectory(dir, (_dresult, _dud) =>
                     {

@@ -38,14 +38,14 @@ namespace SolbeTec.Sequences.Extensions
 		/// </summary>
 		private SequenceParameter[]         m_parameters        = new SequenceParameter[2]
 		{
-			SequenceParameter.CreationLinearFloat("scale", eBuiltinTrack.eBuiltinTrack_Scale, SequenceParameter.eValueLimit.LimitNone,
+			SequenceParameter.CreationLinearFloat("scale", eBuiltinTrack.Scale, SequenceParameter.eValueLimit.LimitNone,
 				new SequenceParameter.KeyChannel[]
 				{
 					new SequenceParameter.KeyChannel(1.0f, "Track_Param_Channel_X", ChannelColours.Blue, 0.0f, 0.0f),
 					new SequenceParameter.KeyChannel(1.0f, "Track_Param_Channel_Y", ChannelColours.Red, 0.0f, 0.0f)
 				}
 			),
-			SequenceParameter.CreationLinearFloat("origin", eBuiltinTrack.eBuiltinTrack_Origin, SequenceParameter.eValueLimit.LimitItemSize,
+			SequenceParameter.CreationLinearFloat("origin", eBuiltinTrack.Origin, SequenceParameter.eValueLimit.LimitItemSize,
 				new SequenceParameter.KeyChannel[]
 				{
 					new SequenceParameter.KeyChannel(0.0f, "Track_Param_Channel_X", ChannelColours.Blue, 0.0f, 0.0f),

@@ -26,7 +26,7 @@ namespace SolbeTec.Sequences.Extensions
         private SequenceParameter[] m_parameters = new SequenceParameter[] {
             SequenceParameter.Integer(
                 "image_index",
-                eBuiltinTrack.SPRITE_INDEX_BLEND,
+                eBuiltinTrack.ImageIndex,
                 SequenceParameter.eValueLimit.LimitSpriteFrameCount,
                 new SequenceParameter.KeyChannel[] {
                     new SequenceParameter.KeyChannel(
@@ -39,7 +39,7 @@ namespace SolbeTec.Sequences.Extensions
             ),
             SequenceParameter.LinearFloatScaled(
                 "image_speed",
-                eBuiltinTrack.SPRITE_SPEED_BLEND,
+                eBuiltinTrack.ImageSpeed,
                 SequenceParameter.eValueLimit.LimitNone,
                 100,
                 new SequenceParameter.KeyChannel[] {
@@ -54,7 +54,7 @@ namespace SolbeTec.Sequences.Extensions
             ),
             SequenceParameter.CreationLinearFloatScaled(
                 "scale",
-                eBuiltinTrack.X_SCALE_BLEND,
+                eBuiltinTrack.Scale,
                 SequenceParameter.eValueLimit.LimitNone,
                 100,
                 new SequenceParameter.KeyChannel[] {
@@ -67,7 +67,7 @@ namespace SolbeTec.Sequences.Extensions
             ),
             SequenceParameter.CreationLinearFloat(
                 "origin",
-                eBuiltinTrack.X_OFFSET_BLEND,
+                eBuiltinTrack.Origin,
                 SequenceParameter.eValueLimit.LimitItemSize,
                 new SequenceParameter.KeyChannel[] {
                     new SequenceParameter.KeyChannel(
@@ -79,7 +79,7 @@ namespace SolbeTec.Sequences.Extensions
             ),
             SequenceParameter.LinearColour(
                 "blend_multiply",
-                eBuiltinTrack.COLOUR_BLEND,
+                eBuiltinTrack.BlendMultiply,
                 SequenceParameter.eValueLimit.LimitAll,
                 new SequenceParameter.KeyChannel[] {
                     new SequenceParameter.KeyChannel(

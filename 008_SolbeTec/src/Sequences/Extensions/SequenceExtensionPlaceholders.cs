@@ -185,7 +185,7 @@ namespace SolbeTec.Sequences.Extensions
 					GMTrackAdapter adapter = track.adapter<GMTrackAdapter>();
 					if (adapter.hasModifier<DisableModifier>()) continue;
 
-					if (track.builtinName == eBuiltinTrack.transform)
+					if (track.builtinName == eBuiltinTrack.Position)
 					{
 						posx = adapter.evalValue<float>(0, Head, m_childSequence.length);
 						posy = adapter.evalValue<float>(1, Head, m_childSequence.length);

@@ -61,7 +61,7 @@ namespace SolbeTec.Sequences.Extensions
                     // If the sprite lacks the frame, construction stops here, so no render or key
                     // handlers are attached and the key draws nothing.
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR,
+                    Log.WriteLine(eLog.Critical,
                         "Sprite doesn't contain frame " + keyframe + " present in the dope sheet");
                     return;
                 }
@@ -84,9 +84,9 @@ namespace SolbeTec.Sequences.Extensions
                                 var swfFile = frame.adapter<GMSpriteFrameAdapter>()
                                     .GetAssociatedFilePath(eSpriteAssociatedFile.SWF)[0];
                                 var vsFile = frame.adapter<GMSpriteFrameAdapter>()
-                                    .GetAssociatedFilePath(eSpriteAssociatedFile.VecasSWF)[0];
+                                    .GetAssociatedFilePath(eSpriteAssociatedFile.RendererData)[0];
 
-                                if (FileSystem.FileExists(swfFile).wait() == FileError.NONE
+                                if (FileSystem.FileExists(swfFile).wait() == FileError.OK
                                     && frame.compositeImage != null
                                     && frame.compositeImage is GMSpriteVector
                                     && !frame.compositeImage.adapter<GMSpriteVectorAdapter>().LoadFromCache(
@@ -202,7 +202,7 @@ namespace SolbeTec.Sequences.Extensions
             if (keyframeIndex == -1)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Sprite frame track " + frameTrack.name + " doesn't contain keyframe " +
+                Log.WriteLine(eLog.Critical, "Sprite frame track " + frameTrack.name + " doesn't contain keyframe " +
                                           KeyframeId
                                           + " present in the dope sheet");
                 return;

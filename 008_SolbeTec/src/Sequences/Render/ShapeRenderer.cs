@@ -34,14 +34,14 @@ public static class ShapeRenderer
 
 		if (_drawWireframe)
 		{
-			uint oldBlend = States.GetCurrent().GetRenderState(eRenderState.BLENDMODE);
-			uint oldSrc = States.GetCurrent().GetRenderState(eRenderState.BLENDMODESRC);
-			uint oldDest = States.GetCurrent().GetRenderState(eRenderState.BLENDMODEDEST);
+			uint oldBlend = States.GetCurrent().GetRenderState(eRenderState.AlphaBlendEnable);
+			uint oldSrc = States.GetCurrent().GetRenderState(eRenderState.SrcColourBlend);
+			uint oldDest = States.GetCurrent().GetRenderState(eRenderState.DestColourBlend);
 
 			// Blend state is saved first and restored afterwards so the overlay's blend mode does
 			// not leak into later draws. The flush makes sure batched vertices are drawn under the
 			// new mode.
-			States.GetCurrent().SetRenderState( eRenderState.BLENDMODE, (uint)eBlendMode.MultiplyInverse);
+			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, (uint)eBlendMode.MultiplyInverse);
 			Graphics.VertexManager.Flush();
 			
 			if (_drawSolid)
@@ -56,9 +56,9 @@ public static class ShapeRenderer
 				DrawStyleGroup(_shape, styleGroup, _matrix, _colorMatrix);
 			}
 			
-			States.GetCurrent().SetRenderState( eRenderState.BLENDMODE, oldBlend);
-			States.GetCurrent().SetRenderState( eRenderState.BLENDMODESRC, oldSrc);
-			States.GetCurrent().SetRenderState( eRenderState.BLENDMODEDEST, oldDest);
+			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, oldBlend);
+			States.GetCurrent().SetRenderState( eRenderState.SrcColourBlend, oldSrc);
+			States.GetCurrent().SetRenderState( eRenderState.DestColourBlend, oldDest);
 			// Flushes so the overlay's vertices are drawn before the restored blend state applies
 			// to anything else.
 			Graphics.VertexManager.Flush();
@@ -94,13 +94,13 @@ public static class ShapeRenderer
 				if (fillStyleObj is BitmapFillStyleData)
 				{
 					if (builder != null) builder.End();
-					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLELIST);
+					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList);
 					prevBitmapId = -1;
 				}
 				else if (builder == null || prevBitmapId != -1)
 				{
 					if (builder != null) builder.End();
-					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLELIST);
+					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList);
 					prevBitmapId = -1;
 				}
 				
@@ -114,7 +114,7 @@ public static class ShapeRenderer
 				if (builder == null || prevBitmapId != -1)
 				{
 					if (builder != null) builder.End();
-					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLELIST);
+					builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList);
 					prevBitmapId = -1;
 				}
 				
@@ -178,7 +178,7 @@ public static class ShapeRenderer
 					drawPointColours = true;
 				}
 				
-				if(_builder.GetPrimType() == ePrimType.LINELIST)
+				if(_builder.GetPrimType() == ePrimType.LineList)
 				{
 					Colour fillcolour = Colour.White;
 					if(_fillStyle is GradientFillStyleData && pointColours != null && pointColours.Count == points.Count)
@@ -277,7 +277,7 @@ public static class ShapeRenderer
 					Vector3.TransformPosition( tpt, _matrix, out ms_transpoints[i] );
 				}
 				
-				if(_builder.GetPrimType() == ePrimType.LINELIST )
+				if(_builder.GetPrimType() == ePrimType.LineList )
 				{
 					Colour fillcolour = Colour.White;
 					SolidFillStyleData temp = _fillStyle as SolidFillStyleData;

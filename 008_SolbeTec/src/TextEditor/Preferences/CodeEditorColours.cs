@@ -48,9 +48,9 @@ namespace SolbeTec.TextEditor.Preferences
 		/// A mutable static field, not readonly. Assigning it changes the DefaultText style of
 		/// every CodeEditorColours built afterwards, but not of ones already built.
 		/// </summary>
-		public static eFontStyle DefaultCodeFontStyle = eFontStyle.Standard;
+		public static eFontStyle DefaultCodeFontStyle = eFontStyle.regular;
 
-        public static int DefaultCodeFontAA => (int)eAntiAliasType.Default;
+        public static int DefaultCodeFontAA => (int)eAntiAliasType.Crisp;
 
         /// <summary>
         /// This is the same packed value the constructor uses for DefaultText and NormalText and
@@ -71,7 +71,7 @@ namespace SolbeTec.TextEditor.Preferences
 		/// </summary>
 		public static int UseDefaultSize = -1;
 
-		public static eFontStyle UseDefaultStyle = eFontStyle.UseDefault;
+		public static eFontStyle UseDefaultStyle = eFontStyle.use_default;
 
 		public static int UseDefaultAA = (int)eAntiAliasType.UseDefault;
 
@@ -90,79 +90,79 @@ namespace SolbeTec.TextEditor.Preferences
         /// The Prefs arguments are display name, description, storage key and value type. Renaming
         /// a key stops values saved under the old key from being found.
         /// </summary>
-        [Prefs("Default", "Default Text Settings", "codeeditor_defaulttext", ePrefType.TextStyle)]
+        [Prefs("Default", "Default Text Settings", "codeeditor_defaulttext", ePrefType.font)]
         public ITextStyle DefaultText { get; set; }
 
-        [Prefs("Normal Text", "Normal Text", "codeeditor_normaltext", ePrefType.TextStyle)]
+        [Prefs("Normal Text", "Normal Text", "codeeditor_normaltext", ePrefType.font)]
         public ITextStyle NormalText { get; set; }
         
-        [Prefs("Keywords", "Keywords", "codeeditor_keywords", ePrefType.TextStyle)]
+        [Prefs("Keywords", "Keywords", "codeeditor_keywords", ePrefType.font)]
         public ITextStyle Keywords { get; set; }
 
-        [Prefs("Values", "Colour of values.", "codeeditor_values", ePrefType.TextStyle)]
+        [Prefs("Values", "Colour of values.", "codeeditor_values", ePrefType.font)]
         public ITextStyle Values { get; set; }
 
-        [Prefs("Strings", "Colour of strings.", "codeeditor_strings", ePrefType.TextStyle)]
+        [Prefs("Strings", "Colour of strings.", "codeeditor_strings", ePrefType.font)]
         public ITextStyle Strings { get; set; }
 
-        [Prefs("Comments", "Colour of comments.", "codeeditor_comments", ePrefType.TextStyle)]
+        [Prefs("Comments", "Colour of comments.", "codeeditor_comments", ePrefType.font)]
         public ITextStyle Comments { get; set; }
 
-        [Prefs("Constants", "Colour of constants.", "codeeditor_constants", ePrefType.TextStyle)]
+        [Prefs("Constants", "Colour of constants.", "codeeditor_constants", ePrefType.font)]
         public ITextStyle Constants { get; set; }
 
-        [Prefs("Builtin Variables", "Colour of built-in variables.", "codeeditor_builtinvariables", ePrefType.TextStyle)]
+        [Prefs("Builtin Variables", "Colour of built-in variables.", "codeeditor_builtinvariables", ePrefType.font)]
         public ITextStyle BuiltinVariables { get; set; }
 
-        [Prefs("Object Variables", "Colour of object variables.", "codeeditor_objectvariables", ePrefType.TextStyle)]
+        [Prefs("Object Variables", "Colour of object variables.", "codeeditor_objectvariables", ePrefType.font)]
         public ITextStyle ObjectVariables { get; set; }
 
-        [Prefs("Functions", "Colour of builtin function names.", "codeeditor_builtinfunctions", ePrefType.TextStyle)]
+        [Prefs("Functions", "Colour of builtin function names.", "codeeditor_builtinfunctions", ePrefType.font)]
         public ITextStyle Functions { get; set; }
 
-        [Prefs("Script Names", "Colour of script names.", "codeeditor_scriptnames", ePrefType.TextStyle)]
+        [Prefs("Script Names", "Colour of script names.", "codeeditor_scriptnames", ePrefType.font)]
         public ITextStyle ScriptNames { get; set; }
 
-        [Prefs("Resource Names", "Colour of resource names.", "codeeditor_resourcenames", ePrefType.TextStyle)]
+        [Prefs("Resource Names", "Colour of resource names.", "codeeditor_resourcenames", ePrefType.font)]
         public ITextStyle ResourceNames { get; set; }
 
-        [Prefs("Enums", "Colour of enumeration names.", "codeeditor_enums", ePrefType.TextStyle)]
+        [Prefs("Enums", "Colour of enumeration names.", "codeeditor_enums", ePrefType.font)]
         public ITextStyle Enums { get; set; }
 
-        [Prefs("Enum Entries", "Colour of enumeration entries.", "codeeditor_enumentries", ePrefType.TextStyle)]
+        [Prefs("Enum Entries", "Colour of enumeration entries.", "codeeditor_enumentries", ePrefType.font)]
         public ITextStyle EnumEntries { get; set; }
         
-        [Prefs("Macros", "Colour of macros.", "codeeditor_macros", ePrefType.TextStyle)]
+        [Prefs("Macros", "Colour of macros.", "codeeditor_macros", ePrefType.font)]
         public ITextStyle Macros { get; set; }
 
-        [Prefs("Local Variables", "Colour of local variables.", "codeeditor_localvars", ePrefType.TextStyle)]
+        [Prefs("Local Variables", "Colour of local variables.", "codeeditor_localvars", ePrefType.font)]
         public ITextStyle LocalVariables { get; set; }
         
-        [Prefs("Global Variables", "Colour of global variables.", "codeeditor_globalvars", ePrefType.TextStyle)]
+        [Prefs("Global Variables", "Colour of global variables.", "codeeditor_globalvars", ePrefType.font)]
         public ITextStyle GlobalVariables { get; set; }
         
-        [Prefs("Static Variables", "Colour of static variables.", "codeeditor_staticvars", ePrefType.TextStyle)]
+        [Prefs("Static Variables", "Colour of static variables.", "codeeditor_staticvars", ePrefType.font)]
         public ITextStyle StaticVariables { get; set; }
         
-        [Prefs("Line Number Text", "Colour of line number text.", "codeeditor_linenumber", ePrefType.TextStyle)]
+        [Prefs("Line Number Text", "Colour of line number text.", "codeeditor_linenumber", ePrefType.font)]
         public ITextStyle LineNumberText { get; set; }
 
-        [Prefs("Read Only Line Numbers", "style for read-only line number text.", "codeeditor_readonlylines", ePrefType.TextStyle)]
+        [Prefs("Read Only Line Numbers", "style for read-only line number text.", "codeeditor_readonlylines", ePrefType.font)]
         public ITextStyle ReadOnlyLineNumberText { get; set; }
 
-        [Prefs("Bookmark Line Numbers", "style for bookmark line number text.", "codeeditor_bookmarklines", ePrefType.TextStyle)]
+        [Prefs("Bookmark Line Numbers", "style for bookmark line number text.", "codeeditor_bookmarklines", ePrefType.font)]
         public ITextStyle BookmarkLineNumberText { get; set; }
 
-        [Prefs("White Space", "White space text style", "codeeditor_whitespacestyle", ePrefType.TextStyle)]
+        [Prefs("White Space", "White space text style", "codeeditor_whitespacestyle", ePrefType.font)]
         public ITextStyle WhiteSpaceText { get; set; }
 
-        [Prefs("Obsolete Symbols", "Obsolete symbols style", "codeeditor_obsolete_style", ePrefType.TextStyle)]
+        [Prefs("Obsolete Symbols", "Obsolete symbols style", "codeeditor_obsolete_style", ePrefType.font)]
         public ITextStyle ObsoleteSymbols { get; set; }
 
-        [Prefs("Struct Members", "Struct Member style", "codeeditor_struct_member_style", ePrefType.TextStyle)]
+        [Prefs("Struct Members", "Struct Member style", "codeeditor_struct_member_style", ePrefType.font)]
         public ITextStyle StructMember { get; set; }
 
-        [Prefs("Braces", "Brace style", "codeeditor_braces", ePrefType.TextStyle)]
+        [Prefs("Braces", "Brace style", "codeeditor_braces", ePrefType.font)]
         public ITextStyle Braces { get; set; }
 
         /// <summary>
@@ -170,63 +170,63 @@ namespace SolbeTec.TextEditor.Preferences
         /// as from saved preferences.
         /// </summary>
         [CSS("background", "Colour of the background")]
-        [Prefs("Background", "Colour of the background.", "codeeditor_backgroundcolour", ePrefType.Colour)]
+        [Prefs("Background", "Colour of the background.", "codeeditor_backgroundcolour", ePrefType.colour)]
         public Colour Background { get; set; }
 
         [CSS("current_line_colour", "Colour of the current line")]
-        [Prefs("CurrentLine", "Colour of the current line.", "codeeditor_currentline", ePrefType.Colour)]
+        [Prefs("CurrentLine", "Colour of the current line.", "codeeditor_currentline", ePrefType.colour)]
         public Colour CurrentLine { get; set; }
 
         [CSS("selection_colour", "Colour of selections")]
-        [Prefs("Selections", "Colour of selections.", "codeeditor_selection", ePrefType.Colour)]
+        [Prefs("Selections", "Colour of selections.", "codeeditor_selection", ePrefType.colour)]
         public Colour Selections { get; set; }
 
         [CSS("highlight_colour", "Colour of hightlighted text")]
-        [Prefs("HighlightColour", "Highlighted text colour", "codeeditor_highlight", ePrefType.Colour)]
+        [Prefs("HighlightColour", "Highlighted text colour", "codeeditor_highlight", ePrefType.colour)]
         public Colour HighlightColour { get; set; }
 
         [CSS("debugger_colour", "Colour of line debugger is on")]
-        [Prefs("DebuggerColour", "Colour of line debugger is on", "codeeditor_debugger", ePrefType.Colour)]
+        [Prefs("DebuggerColour", "Colour of line debugger is on", "codeeditor_debugger", ePrefType.colour)]
         public Colour DebuggerLineColour { get; set; }
 
         [CSS("error_line_colour", "Colour of an error line")]
-        [Prefs("ErrorLine", "Colour of an error line.", "codeeditor_errorline", ePrefType.Colour)]
+        [Prefs("ErrorLine", "Colour of an error line.", "codeeditor_errorline", ePrefType.colour)]
         public Colour ErrorLine { get; set; }
 
         [CSS("selected_line_colour", "Colour of a selected line number")]
-        [Prefs("SelectedLineNumber", "Colour of selected line number.", "codeeditor_selectedline", ePrefType.Colour)]
+        [Prefs("SelectedLineNumber", "Colour of selected line number.", "codeeditor_selectedline", ePrefType.colour)]
         public Colour SelectedLineNumber { get; set; }
 
         [CSS("line_change_colour", "Colour of a selected line number")]
-        [Prefs("LineChange", "Colour of changed line.", "codeeditor_changedline", ePrefType.Colour)]
+        [Prefs("LineChange", "Colour of changed line.", "codeeditor_changedline", ePrefType.colour)]
         public Colour LineChange { get; set; }
 
         [CSS("status_bar_text_selected", "The colour of the intellisense text up to the current point")]
-        [Prefs("StatusBarTextSelected", "The colour of the intellisense text up to the current point", "codeeditor_statusbarselected", ePrefType.Colour)]
+        [Prefs("StatusBarTextSelected", "The colour of the intellisense text up to the current point", "codeeditor_statusbarselected", ePrefType.colour)]
         public Colour StatusBarTextSelected { get; set; }
 
         [CSS("status_bar_text_left", "The colour of the intellisense text left")]
-        [Prefs("StatusBarTextLeft", "The colour of the intellisense text left", "codeeditor_intellisenseleft", ePrefType.Colour)]
+        [Prefs("StatusBarTextLeft", "The colour of the intellisense text left", "codeeditor_intellisenseleft", ePrefType.colour)]
         public Colour StatusBarTextLeft { get; set; }
 
         [CSS("bracket_match_success", "Colour of successful bracket/quote matches")]
-        [Prefs("BracketMatchSuccess", "Colour of successful bracket/quote matches", "codeeditor_bracketmatchsuccess", ePrefType.Colour)]
+        [Prefs("BracketMatchSuccess", "Colour of successful bracket/quote matches", "codeeditor_bracketmatchsuccess", ePrefType.colour)]
         public Colour BracketMatchSuccess { get; set; }
 
         [CSS("bracket_match_fail", "Colour of failed bracket/quote matches")]
-        [Prefs("BracketMatchFail", "Colour of failed bracket/quote matches", "codeeditor_bracketmatchfail", ePrefType.Colour)]
+        [Prefs("BracketMatchFail", "Colour of failed bracket/quote matches", "codeeditor_bracketmatchfail", ePrefType.colour)]
         public Colour BracketMatchFail { get; set; }
 
         [CSS("folded_region", "folded #region colour")]
-        [Prefs("FoldedRegion", "folded #region colour", "codeeditor_folded_region", ePrefType.Colour)]
+        [Prefs("FoldedRegion", "folded #region colour", "codeeditor_folded_region", ePrefType.colour)]
         public Colour FoldedRegion { get; set; }
 
         [CSS("folded_region_tag", "folded region tag colour")]
-        [Prefs("FoldedRegionTag", "folded region tag colour", "codeeditor_folded_region_tag", ePrefType.Colour)]
+        [Prefs("FoldedRegionTag", "folded region tag colour", "codeeditor_folded_region_tag", ePrefType.colour)]
         public Colour FoldedRegionTag { get; set; }
 
         [CSS("tab_lines_colour", "tab lines colour")]
-        [Prefs("TabLinesColour", "tab lines colour", "codeeditor_tab_lines_colour", ePrefType.Colour)]
+        [Prefs("TabLinesColour", "tab lines colour", "codeeditor_tab_lines_colour", ePrefType.colour)]
         public Colour TabLinesColour { get; set; }
 
 
@@ -243,7 +243,7 @@ namespace SolbeTec.TextEditor.Preferences
 	        this.NormalText = new TextStyle(new Colour(4290822336U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
 	        // Keywords and Braces override only the font style (Bold). Font, size and
 	        // anti-aliasing stay on the sentinels.
-	        this.Keywords = new TextStyle(new Colour(4285643007U), UseDefaultFont, eFontStyle.Bold, UseDefaultSize, UseDefaultAA);
+	        this.Keywords = new TextStyle(new Colour(4285643007U), UseDefaultFont, eFontStyle.bold, UseDefaultSize, UseDefaultAA);
 	        this.Values = new TextStyle(new Colour(4286611711U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
 	        this.Strings = new TextStyle(new Colour(4282417407U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
 	        this.Comments = new TextStyle(new Colour(4287623055U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
@@ -262,7 +262,7 @@ namespace SolbeTec.TextEditor.Preferences
 	        this.WhiteSpaceText = new TextStyle(new Colour(4294901760U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
 	        this.ObsoleteSymbols = new TextStyle(new Colour(4278190335U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
 	        this.StructMember = new TextStyle(new Colour(4286611711U), UseDefaultFont, UseDefaultStyle, UseDefaultSize, UseDefaultAA);
-	        this.Braces = new TextStyle(new Colour(4285643007U), UseDefaultFont, eFontStyle.Bold, UseDefaultSize, UseDefaultAA);
+	        this.Braces = new TextStyle(new Colour(4285643007U), UseDefaultFont, eFontStyle.bold, UseDefaultSize, UseDefaultAA);
 	        // Bookmark line numbers use a fixed size of 8 instead of UseDefaultSize. They do not
 	        // follow the per-OS DefaultCodeFontSize.
 	        this.BookmarkLineNumberText = new TextStyle(new Colour(4280427042U), UseDefaultFont, UseDefaultStyle, 8, UseDefaultAA);

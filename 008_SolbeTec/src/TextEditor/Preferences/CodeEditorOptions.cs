@@ -9,41 +9,41 @@ namespace SolbeTec.TextEditor.Preferences;
 /// </summary>
 public class CodeEditorOptions : ICodeEditorOptions
 {
-	[Prefs("KeepTabs", "Keep tabs", "codeeditor_keeptabs", ePrefType.Bool)]
+	[Prefs("KeepTabs", "Keep tabs", "codeeditor_keeptabs", ePrefType.boolean)]
 	public bool KeepTabs { get; set; }
 
-	[Prefs("TabSize", "Tab size", "codeeditor_tabsize", ePrefType.Int, 1)]
+	[Prefs("TabSize", "Tab size", "codeeditor_tabsize", ePrefType.text_int, 1)]
 	public int TabSize { get; set; }
 
-	[Prefs("ShowWhitespace", "Show whitespace", "codeeditor_showwhitespace", ePrefType.Bool)]
+	[Prefs("ShowWhitespace", "Show whitespace", "codeeditor_showwhitespace", ePrefType.boolean)]
 	public bool ShowWhitespace { get; set; }
 
-	[Prefs("ShowLineNumbers", "Show line numbers", "codeeditor_showlinenumbers", ePrefType.Bool)]
+	[Prefs("ShowLineNumbers", "Show line numbers", "codeeditor_showlinenumbers", ePrefType.boolean)]
 	public bool ShowLineNumbers { get; set; }
 
-	[Prefs("ShowTabLines", "Show tab lines", "codeeditor_showtablines", ePrefType.Bool)]
+	[Prefs("ShowTabLines", "Show tab lines", "codeeditor_showtablines", ePrefType.boolean)]
 	public bool ShowTabLines { get; set; }
 
-	[Prefs("EnableColourCoding", "Enable colour coding", "codeeditor_colourcoding", ePrefType.Bool)]
+	[Prefs("EnableColourCoding", "Enable colour coding", "codeeditor_colourcoding", ePrefType.boolean)]
 	public bool EnableColourCoding { get; set; }
 
 	/// <summary>
 	/// Per the description, zero or less means no line limit, so the default of 0 leaves documents
 	/// unlimited.
 	/// </summary>
-	[Prefs("MaxLineCount", "Document line limit (<=0 no limit)", "codeeditor_maxlinecount", ePrefType.Int)]
+	[Prefs("MaxLineCount", "Document line limit (<=0 no limit)", "codeeditor_maxlinecount", ePrefType.text_int)]
 	public int MaxLineCount { get; set; }
 
-	[Prefs("AutoIndent", "Match indent on new lines", "codeeditor_matchindent", ePrefType.Bool)]
+	[Prefs("AutoIndent", "Match indent on new lines", "codeeditor_matchindent", ePrefType.boolean)]
 	public bool AutoIndent { get; set; }
 
-	[Prefs("BraceIndent", "Auto indent after curly brace", "codeeditor_braceindent", ePrefType.Bool)]
+	[Prefs("BraceIndent", "Auto indent after curly brace", "codeeditor_braceindent", ePrefType.boolean)]
 	public bool BraceIndent { get; set; }
 
-	[Prefs("EnableCodeCompletion", "Enable Code Completion", "codeeditor_codecompletion", ePrefType.Bool)]
+	[Prefs("EnableCodeCompletion", "Enable Code Completion", "codeeditor_codecompletion", ePrefType.boolean)]
 	public bool EnableCodeCompletion { get; set; }
 
-	[Prefs("EnableFunctionBracketsCompletion", "Enable adding brackets to functions", "codeeditor_enablebrackets",ePrefType.Bool)]
+	[Prefs("EnableFunctionBracketsCompletion", "Enable adding brackets to functions", "codeeditor_enablebrackets",ePrefType.boolean)]
 	public bool EnableFunctionBracketsCompletion { get; set; }
 
 	/// <summary>
@@ -62,16 +62,16 @@ public class CodeEditorOptions : ICodeEditorOptions
 	/// Per the description, only negative values mean unlimited. Zero is a real limit, unlike
 	/// MaxLineCount where zero disables the limit.
 	/// </summary>
-	[Prefs("UndoStackSize", "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize",ePrefType.Int)]
+	[Prefs("UndoStackSize", "Undo/Redo stack limit (<0 unlimited)", "codeeditor_undostacksize",ePrefType.text_int)]
 	public int UndoStackSize { get; set; }
 
-	[Prefs("HighlightMatches", "Highlight words which match selection", "codeeditor_highlightselectionmatches",ePrefType.Bool)]
+	[Prefs("HighlightMatches", "Highlight words which match selection", "codeeditor_highlightselectionmatches",ePrefType.boolean)]
 	public bool HighlightMatches { get; set; }
 
-	[Prefs("HighlightSymbolPairs", "Highlight symbol pairs", "codeeditor_highlightsymbolpairmatches", ePrefType.Bool)]
+	[Prefs("HighlightSymbolPairs", "Highlight symbol pairs", "codeeditor_highlightsymbolpairmatches", ePrefType.boolean)]
 	public bool HighlightSymbolPairs { get; set; }
 
-	[Prefs("ShowObsolete", "Colour coding/code completion for obsolete symbols", "codeeditor_show_obsoletes", ePrefType.Bool)]
+	[Prefs("ShowObsolete", "Colour coding/code completion for obsolete symbols", "codeeditor_show_obsoletes", ePrefType.boolean)]
 	public bool ShowObsoletes { get; set; }
 
 	/// <summary>

@@ -31,7 +31,7 @@ namespace SolbeTec.TextEditor.Preferences
         }
 
         [CSS("colour", "Colour of text", eCSSMode.Style)]
-        [Prefs("colour", "Colour of text", "codeeditor_textcolour", ePrefType.Colour)]
+        [Prefs("colour", "Colour of text", "codeeditor_textcolour", ePrefType.colour)]
         public Colour colour
         {
             get;
@@ -40,7 +40,7 @@ namespace SolbeTec.TextEditor.Preferences
 
         // This was originally "font" but CSS load/save code no longer sets object members directly, so create a new member to store the font name
         [CSS("fontname", "Font to use", eCSSMode.Style)]
-        [Prefs("fontname", "Font to use", "codeeditor_font", ePrefType.FontName)]
+        [Prefs("fontname", "Font to use", "codeeditor_font", ePrefType.font)]
         public string name
         {
             get;
@@ -48,7 +48,7 @@ namespace SolbeTec.TextEditor.Preferences
         }
 
         [CSS("style", "Font style", eCSSMode.Style)]
-        [Prefs("style", "Font style", "codeeditor_fontstyle", ePrefType.List, new object[]
+        [Prefs("style", "Font style", "codeeditor_fontstyle", ePrefType.Enum, new object[]
         {
             true,
             true
@@ -60,7 +60,7 @@ namespace SolbeTec.TextEditor.Preferences
         }
 
         [CSS("antialias", "Font AA", eCSSMode.Style)]
-        [Prefs("antialias", "Font AA", "codeeditor_fontaa", ePrefType.IntRange)]
+        [Prefs("antialias", "Font AA", "codeeditor_fontaa", ePrefType.text_int)]
         public int aa
         {
             get;
@@ -68,7 +68,7 @@ namespace SolbeTec.TextEditor.Preferences
         }
 
         [CSS("size", "Size of text", eCSSMode.Style)]
-        [Prefs("size", "Size of text", "codeeditor_textsize", ePrefType.IntRange, new object[]
+        [Prefs("size", "Size of text", "codeeditor_textsize", ePrefType.text_int, new object[]
         {
             6,
             48

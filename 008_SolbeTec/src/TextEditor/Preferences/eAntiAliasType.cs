@@ -9,7 +9,6 @@ namespace SolbeTec.TextEditor.Preferences
 	{
 		UseDefault = -1,
 		Crisp = 0,
-		Smooth = 1,
-		Default = Crisp
+		Smooth = 1
 	}
 }

@@ -74,7 +74,7 @@ public static class TextMateThemeManager {
                     var theme = TextMateTheme.FromFile(entry);
                     // On a name clash the first file loaded wins and later ones are only logged.
                     if (collection.ContainsKey(theme.Name))
-                        Log.WriteLine(eLog.COMPILE, $"Error loading '{entry}' because the name '{theme.Name}' conflicts with an already loaded theme");
+                        Log.WriteLine(eLog.Developer, $"Error loading '{entry}' because the name '{theme.Name}' conflicts with an already loaded theme");
                     else
                         collection.Add(theme.Name, theme);
                 }

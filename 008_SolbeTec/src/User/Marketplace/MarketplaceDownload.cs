@@ -19,9 +19,6 @@ namespace SolbeTec.User.Marketplace
 			Cancelled,
 			DownloadFail,
 
-			SUCCESS = Success,
-			FAILED = Failed,
-			CANCELLED = Cancelled,
 		}
 
 		public delegate void DownloadResult(eResult _result, string _path);

@@ -24,13 +24,13 @@ public class CertificatePreferences
 
 public class CertificateSettings
 {
-    [Prefs("CertificateFile", "Certificate settings", "CertProperties_CertificateFile", ePrefType.FileOpen, "search:certificate_settings,CertProperties_CreateNewCertificate")]
+    [Prefs("CertificateFile", "Certificate settings", "CertProperties_CertificateFile", ePrefType.text_filename, "search:certificate_settings,CertProperties_CreateNewCertificate")]
     public string CertificateFile { get; set; }
 
     /// <summary>
     /// This is just here for migration. A stored value is moved to the encrypted preference.
     /// </summary>
-    [DeprecatedPref("CertificatePassword", "Certificate settings", "certificate_settings", ePrefType.String)]
+    [DeprecatedPref("CertificatePassword", "Certificate settings", "certificate_settings", ePrefType.text_string)]
     public string CertificatePassword_Old
     {
         get
@@ -46,7 +46,7 @@ public class CertificateSettings
                 return;
             }
             
-            string encrypted = EncryptionUtil.Encrypt(value, eEncryptionApproach.DPAPI_User, IDE.CurrentUser.EncryptionSalt);
+            string encrypted = EncryptionUtil.Encrypt(value, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             
             // Deleting the old plain key and writing the encrypted key in one update keeps the two
             // entries from both existing, then saves to the user directory.
@@ -61,7 +61,7 @@ public class CertificateSettings
         }
     }
     
-    [Prefs("Certificate_Password", "Certificate settings", "CertProperties_CertificatePassword", ePrefType.EncryptedString)]
+    [Prefs("Certificate_Password", "Certificate settings", "CertProperties_CertificatePassword", ePrefType.text_password)]
     public string CertificatePassword { get; set; }
 
     public CertificateSettings()
@@ -154,7 +154,7 @@ public class CertificateSettingsGadget : ScrollPanel, ISettingsGadget
         if (m_settings != null)
         {
             m_certFileSelect.Text = m_settings.CertificateFile;
-            m_passwordBox.Text = EncryptionUtil.Decrypt(m_settings.CertificatePassword, eEncryptionApproach.DPAPI_User, IDE.CurrentUser.EncryptionSalt);
+            m_passwordBox.Text = EncryptionUtil.Decrypt(m_settings.CertificatePassword, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
         }
         
         m_genCertButton.OnButtonClick.DoEveryTime(ShowGenerateCertificateDialog);
@@ -322,7 +322,7 @@ public class CertificateSettingsGadget : ScrollPanel, ISettingsGadget
             m_settings = new CertificateSettings();
             m_settings.CertificateFile = m_certFileSelect.Text;
         }
-        m_settings.CertificatePassword = EncryptionUtil.Encrypt(m_passwordBox.Text, eEncryptionApproach.DPAPI_User, IDE.CurrentUser.EncryptionSalt);
+        m_settings.CertificatePassword = EncryptionUtil.Encrypt(m_passwordBox.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
         return m_settings;
     }
 

@@ -40,12 +40,12 @@ namespace SolbeTec.User.Steam
 				// The file check runs first so SteamAPI.Init is only attempted when the native
 				// library sits beside the process.
 				m_bInitialised = LibraryExists() && SteamAPI.Init();
-				Log.WriteLine(eLog.Steam, "SteamAPI Init returned : {0}", m_bInitialised); 
+				Log.WriteLine(eLog.Developer, "SteamAPI Init returned : {0}", m_bInitialised); 
 			}
 			catch (DllNotFoundException e)
 			{
 				// Steamworks.NET throws an exception if it can't find the native libs
-				Log.WriteLine(eLog.Steam, e.Message); 
+				Log.WriteLine(eLog.Developer, e.Message); 
 				return;
 			}
 			
@@ -56,13 +56,13 @@ namespace SolbeTec.User.Steam
 			
 			if (!Packsize.Test())
 			{
-				Log.WriteLine(eLog.Steam, "You're using the wrong Steamworks.NET Assembly for this platform!"); 
+				Log.WriteLine(eLog.Developer, "You're using the wrong Steamworks.NET Assembly for this platform!"); 
 				return;
 			}
 			
 			if (!DllCheck.Test())
 			{
-				Log.WriteLine(eLog.Steam, "You're using the wrong dlls for this platform!"); 
+				Log.WriteLine(eLog.Developer, "You're using the wrong dlls for this platform!"); 
 				return;
 			}
 
@@ -81,7 +81,7 @@ namespace SolbeTec.User.Steam
 		{
 			var result = _callback.m_eResult;
 			var ticket = _callback.m_hAuthTicket;
-			Log.WriteLine(eLog.Steam, "Got Session Ticket callback result:{0} hTicket :{1}", result, ticket);
+			Log.WriteLine(eLog.Developer, "Got Session Ticket callback result:{0} hTicket :{1}", result, ticket);
 			
 			// Responses for a cancelled or older handle are ignored, so only the latest request's
 			// caller is answered, and only once.
@@ -150,7 +150,7 @@ namespace SolbeTec.User.Steam
 			}
 			else
 			{
-				Log.WriteLine(eLog.Steam, "Session ticket request failed"); 
+				Log.WriteLine(eLog.Developer, "Session ticket request failed"); 
 				m_sessionTicket = string.Empty;
 				_callback(m_sessionTicket);
 			}
@@ -169,7 +169,7 @@ namespace SolbeTec.User.Steam
 					var period = (DateTime.UtcNow - m_ticketRequestTime).TotalSeconds;
 					if (period > kTicketRequestTimeout)
 					{
-						Log.WriteLine(eLog.Steam, "Steam session ticket request timed out"); 
+						Log.WriteLine(eLog.Developer, "Steam session ticket request timed out"); 
 						m_sessionTicket = string.Empty;
 						m_ticketCallback(m_sessionTicket);
 						m_ticketCallback = null;

@@ -20,10 +20,10 @@ namespace SolbeTec.User.Survey
 	{
 		private sealed class Preferences
 		{
-			[SolbeTec.Core.Utils.Preferences.Prefs("machine.General Settings.show_surveys", "Show Surveys", "Surveys_OptIn", SolbeTec.Core.Utils.Preferences.ePrefType.Boolean, new object[] { "disabledForFree" })]
+			[SolbeTec.Core.Utils.Preferences.Prefs("machine.General Settings.show_surveys", "Show Surveys", "Surveys_OptIn", SolbeTec.Core.Utils.Preferences.ePrefType.boolean, new object[] { "disabledForFree" })]
 			public bool Show_Surveys { get; set; }
 
-			[SolbeTec.Core.Utils.Preferences.Prefs("machine.General Settings.Debug.Surveys.show_immediately", "Show Surveys Immediately", null, SolbeTec.Core.Utils.Preferences.ePrefType.Boolean, new object[] { })]
+			[SolbeTec.Core.Utils.Preferences.Prefs("machine.General Settings.Debug.Surveys.show_immediately", "Show Surveys Immediately", null, SolbeTec.Core.Utils.Preferences.ePrefType.boolean, new object[] { })]
 			public bool Show_Immediately { get; set; }
 
 			public Preferences()

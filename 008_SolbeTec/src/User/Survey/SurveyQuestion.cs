@@ -153,7 +153,7 @@ public class SurveyQuestion
                     }
                     else
                     {
-                        Log.WriteLine(eLog.Mobile,"SurveyQuestion :: No answers found");
+                        Log.WriteLine(eLog.Developer,"SurveyQuestion :: No answers found");
                     }
                     break;
                 }
@@ -169,14 +169,14 @@ public class SurveyQuestion
                 
                 default:
                 {
-                    Log.WriteLine(eLog.Mobile,"SurveyQuestion :: unkown question family \"{0}\"", _json["family"].ToString());
+                    Log.WriteLine(eLog.Developer,"SurveyQuestion :: unkown question family \"{0}\"", _json["family"].ToString());
                     break;
                 }
             }
         }
         else
         {
-            Log.WriteLine(eLog.Mobile,"SurveyQuestion :: Invalid JSON");
+            Log.WriteLine(eLog.Developer,"SurveyQuestion :: Invalid JSON");
         }
     }
 }

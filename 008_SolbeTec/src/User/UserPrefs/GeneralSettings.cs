@@ -146,7 +146,7 @@ namespace SolbeTec.User.UserPrefs
 			{
 				// a file still open (a running game, a watcher) keeps its folder
 				if (_reportErrors)
-					Log.WriteLine(eLog.Error, "Could not delete {0}: {1}", path, ex.Message);
+					Log.WriteLine(eLog.Critical, "Could not delete {0}: {1}", path, ex.Message);
 			}
 		}
 	}

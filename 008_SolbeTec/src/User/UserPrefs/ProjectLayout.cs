@@ -142,7 +142,7 @@ namespace SolbeTec.User.UserPrefs
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "Could not save the project layout {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "Could not save the project layout {0}: {1}", file, e.Message);
 			}
 		}
 
@@ -164,7 +164,7 @@ namespace SolbeTec.User.UserPrefs
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "Could not read the project layout {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "Could not read the project layout {0}: {1}", file, e.Message);
 				return;
 			}
 			XmlElement root = doc.DocumentElement;

@@ -185,7 +185,7 @@ internal class CanvasWidget : GUIBase
 
         var fv = GetFlexValue();
         // Auto values have no numeric size, so no drag or undo action starts for them.
-        if (fv is null || fv.unit == eYGUnit.YGUnitAuto) {
+        if (fv is null || fv.unit == eYGUnit.Auto) {
             return;
         }
 
@@ -440,16 +440,16 @@ internal class CanvasWidget : GUIBase
                 // The value is floored to whole units and never goes below zero. Initial 5.6 plus
                 // a delta of -7.2 floors to -2, which is clamped to 0.
                 var value   = Math.Max(0f, (float)Math.Floor(v + mod));
-                var unit    = eYGUnit.YGUnitPoint;
+                var unit    = eYGUnit.Point;
 
                 var fv      = GetFlexValue();
 
                 // Dragging works in pixels, so a percent value is converted back to percent and
                 // its unit is kept.
-                if (fv.unit == eYGUnit.YGUnitPercent) {
+                if (fv.unit == eYGUnit.Percent) {
                     var pName   = Section.FlexPropertyName();
                     value       = RoomUIMan.ConvertPxPercentValue(value, Resource, pName, true, DesktopId);
-                    unit        = eYGUnit.YGUnitPercent;
+                    unit        = eYGUnit.Percent;
                 }
 
                 // The property is written only on a real change, which avoids redundant sets and
@@ -497,9 +497,9 @@ internal class CanvasWidget : GUIBase
             var font    = SolbeTec.IDE.Font.FontForCurrentDPI();
 
             var valText = fv.value.ToString();
-            if (fv.unit == eYGUnit.YGUnitPercent) {
+            if (fv.unit == eYGUnit.Percent) {
                 valText += "%";
-            } else if (fv.unit == eYGUnit.YGUnitAuto) {
+            } else if (fv.unit == eYGUnit.Auto) {
                 valText = "Auto";
             }
 

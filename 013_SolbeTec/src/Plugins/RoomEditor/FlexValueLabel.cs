@@ -21,14 +21,14 @@ namespace SolbeTec.Plugins.RoomEditor
 
             switch (m_value.unit)
             {
-                case eYGUnit.POINT:
+                case eYGUnit.Point:
                     caption = string.Format("{0}px", m_value.value.ToString());
                     break;
-                case eYGUnit.PERCENT:
+                case eYGUnit.Percent:
                     caption = string.Format("{0}%", m_value.value.ToString());
                     break;
 
-                case eYGUnit.AUTO:
+                case eYGUnit.Auto:
                     caption = "Auto";
                     break;
                 default:

@@ -249,10 +249,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 // Unit names are compared with the enum's own names, so the skip follows any
                 // renaming of the members.
                 if (NoAuto)
-                    if (name == eYGUnit.YG_AUTO.ToString())
+                    if (name == eYGUnit.Auto.ToString())
                         continue;
                 if (NoUndefined)
-                    if (name == eYGUnit.YG_UNDEFINED.ToString())
+                    if (name == eYGUnit.Undefined.ToString())
                         continue;
 
                 GUIBase item = ListBox.MakeEnumItem(enumType, name);
@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.RoomEditor
             float gadgetValue;
             // For none and auto the text box shows a word rather than a number, so the stored
             // number is carried over instead of reading it.
-            if (m_value.unit == eYGUnit.YG_UNDEFINED || m_value.unit == eYGUnit.YG_AUTO)
+            if (m_value.unit == eYGUnit.Undefined || m_value.unit == eYGUnit.Auto)
             {
                 gadgetValue = m_value.value;
 
@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.RoomEditor
             bool selectionDifferFromCurrent = m_value.unit != gadgetSelected;
             // A number change only counts for px and percent units; under none or auto the number
             // is ignored.
-            bool valueDifferFromCurrent = m_value.value != gadgetValue && gadgetSelected != eYGUnit.YG_UNDEFINED && gadgetSelected != eYGUnit.YG_AUTO;
+            bool valueDifferFromCurrent = m_value.value != gadgetValue && gadgetSelected != eYGUnit.Undefined && gadgetSelected != eYGUnit.Auto;
             // While coalescing, any edit is applied even if it matches the current value, so all
             // targets receive it.
             if (CurrentState == eInspectorCoalesceState.COALESCING || selectionDifferFromCurrent || valueDifferFromCurrent)
@@ -318,11 +318,11 @@ namespace SolbeTec.Plugins.RoomEditor
                             (BoundInspectable?.AttachedProperty?.Name ?? PropertyName) is string propName)
                         {
 
-                            if (m_value.unit == eYGUnit.YG_PIXEL && gadgetSelected == eYGUnit.YG_PERCENT)
+                            if (m_value.unit == eYGUnit.Point && gadgetSelected == eYGUnit.Percent)
                             {
                                 gadgetValue = uiMan.ConvertPxToPercent(gadgetValue, resBase, propName);
                             }
-                            else if (m_value.unit == eYGUnit.YG_PERCENT && gadgetSelected == eYGUnit.YG_PIXEL)
+                            else if (m_value.unit == eYGUnit.Percent && gadgetSelected == eYGUnit.Point)
                             {
                                 gadgetValue = uiMan.ConvertPercentToPx(gadgetValue, resBase, propName);
                             }
@@ -348,13 +348,13 @@ namespace SolbeTec.Plugins.RoomEditor
             }
             m_ignoreInspectableChanged = true;
 
-            if (m_value.unit == eYGUnit.YG_UNDEFINED)
+            if (m_value.unit == eYGUnit.Undefined)
             {
                 // none and auto disable the text box because they carry no number.
                 m_textbox.Text = "none";
                 m_textbox.Deactivated = true;
             }
-            else if (m_value.unit == eYGUnit.YG_AUTO)
+            else if (m_value.unit == eYGUnit.Auto)
             {
                 m_textbox.Text = "auto";
                 m_textbox.Deactivated = true;
@@ -370,13 +370,13 @@ namespace SolbeTec.Plugins.RoomEditor
             string label;
             switch (m_value.unit)
             {
-                case eYGUnit.YG_AUTO:
+                case eYGUnit.Auto:
                     label = "A";
                     break;
-                case eYGUnit.YG_PIXEL:
+                case eYGUnit.Point:
                     label = "px";
                     break;
-                case eYGUnit.YG_PERCENT:
+                case eYGUnit.Percent:
                     label = "%";
                     break;
                 default:

@@ -584,11 +584,11 @@ namespace SolbeTec.Plugins.RoomEditor
     /// </summary>
     protected bool LayerContentsView_KeyDown( global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat )
     {
-      if( _key == global::Core.CoreOS.Input.Key.Delete || _key == global::Core.CoreOS.Input.Key.Backspace )
+      if( _key == global::Core.CoreOS.Input.Key.Delete || _key == global::Core.CoreOS.Input.Key.BackSpace )
       {
         // Backspace, or Delete on macOS, always deletes. Elsewhere Delete only deletes with no
         // shift-combined modifier held.
-        if ((_key == global::Core.CoreOS.Input.Key.Backspace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.eOSType.MacOS) ?
+        if ((_key == global::Core.CoreOS.Input.Key.BackSpace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.eOSType.MacOS) ?
             true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.ShiftCombinedMask) == global::Core.CoreOS.Input.KeyModifiers.None)
         {
           DeleteContentsNodes( BoundLayer );

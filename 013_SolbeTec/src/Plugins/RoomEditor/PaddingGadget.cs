@@ -366,7 +366,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // Without the modifier each click replaces the selection. With it, clicking a
                 // selected section removes it.
-                bool bMultiSelect = (_buttons & eMouseButtons.Modifier3) > 0;
+                bool bMultiSelect = (_buttons & eMouseButtons.MetaMod) > 0;
                 if (!bMultiSelect)
                 {
                     ClearSelection();

@@ -113,20 +113,20 @@ namespace SolbeTec.Plugins.RoomEditor
         /// constructor is only a fallback until the style pass runs.
         /// </summary>
         [CSS("link_colour", "The link colour for floating chains in the room editor")]
-        [Prefs("cloud.Room Editor.LinkColour", "The link colour for floating chains in the room editor", "roomeditor_linkcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.LinkColour", "The link colour for floating chains in the room editor", "roomeditor_linkcolour", ePrefType.colour)]
         public Colour LinkColour { get; set; }
 
         /// <summary>
         /// The start distance should stay at or below the stop distance (10 and 100 by default) so
         /// that the fade band is not empty.
         /// </summary>
-        [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff", ePrefType.Float, 0, 100)]
+        [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff", ePrefType.text_float, 0, 100)]
         public float AlphaFallOffStartDistance { get; set; }
 
-        [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance", ePrefType.Float, 0, 100)]
+        [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance", ePrefType.text_float, 0, 100)]
         public float AlphaFallOffStopDistance { get; set; }
 
-        [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha", ePrefType.Float, 0, 100)]
+        [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha", ePrefType.text_float, 0, 100)]
         public float MinFallOffAlpha { get; set; }
 
         #endregion
@@ -138,47 +138,47 @@ namespace SolbeTec.Plugins.RoomEditor
         /// style sheet or from a saved preference, and the constructor value is the starting point.
         /// </summary>
         [CSS("select_colour", "The selection frame colour for unlocked items in the room editor")]
-        [Prefs("cloud.Room Editor.SelectedColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectioncolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.SelectedColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectioncolour", ePrefType.colour)]
         public Colour SelectColour { get; set; }
 
         [CSS("select_lock_colour", "The selection frame colour for locked items in the room editor")]
-        [Prefs("cloud.Room Editor.SelectedLockedColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionlockedcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.SelectedLockedColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionlockedcolour", ePrefType.colour)]
         public Colour SelectLockedColour { get; set; }
 
         [CSS("properties_colour", "The properties frame colour for unlocked items in the room editor")]
-        [Prefs("cloud.Room Editor.PropertiesColour", "The properties frame colour for unlocked items in the room editor", "roomeditor_propertiescolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.PropertiesColour", "The properties frame colour for unlocked items in the room editor", "roomeditor_propertiescolour", ePrefType.colour)]
         public Colour PropertiesColour { get; set; }
 
         [CSS("properties_lock_colour", "The properties frame colour for locked items in the room editor")]
-        [Prefs("cloud.Room Editor.PropertiesLockedColour", "The properties frame colour for locked items in the room editor", "roomeditor_propertieslockedcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.PropertiesLockedColour", "The properties frame colour for locked items in the room editor", "roomeditor_propertieslockedcolour", ePrefType.colour)]
         public Colour PropertiesLockedColour { get; set; }
 
         [CSS("select_bounds_colour", "The selection frame colour for all unlocked item bounds in the room editor")]
-        [Prefs("cloud.Room Editor.SelectedBoundsColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectionboundscolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.SelectedBoundsColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectionboundscolour", ePrefType.colour)]
         public Colour SelectedBoundsColour { get; set; }
 
         [CSS("select_lock_bounds_colour", "The selection frame colour for all locked items in the room editor")]
-        [Prefs("cloud.Room Editor.SelectedLockedBoundsColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionboundslockedcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.SelectedLockedBoundsColour", "The selection frame colour for locked items in the room editor", "roomeditor_selectionboundslockedcolour", ePrefType.colour)]
         public Colour SelectedLockedBoundsColour { get; set; }
 
         [CSS("multi_select_colour", "The highight colour for the current shift multi select area")]
-        [Prefs("cloud.Room Editor.MultiSelectColour", "The highight colour for the current shift multi select area", "roomeditor_multiselectcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.MultiSelectColour", "The highight colour for the current shift multi select area", "roomeditor_multiselectcolour", ePrefType.colour)]
         public Colour MultiSelectColour { get; set; }
 
         [CSS("tile_select_colour", "the highight colour for selected tiles in the tile editor")]
-        [Prefs("cloud.Room Editor.TileSelectionColour", "The highight colour for selected tiles in the tile editor", "roomeditor_tileselectcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.TileSelectionColour", "The highight colour for selected tiles in the tile editor", "roomeditor_tileselectcolour", ePrefType.colour)]
         public Colour TileSelectionColour { get; set; }
 
         [CSS("tile_highlight_colour", "the highight colour for mouse over tiles in the tile editor")]
-        [Prefs("cloud.Room Editor.TileHighlightColour", "The highight colour for mouse over tiles in the tile editor", "roomeditor_tilehighlightcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.TileHighlightColour", "The highight colour for mouse over tiles in the tile editor", "roomeditor_tilehighlightcolour", ePrefType.colour)]
         public Colour TileHighlightColour { get; set; }
 
         [CSS("tile_inheritance_colour", "the highight colour for inherited tiles in the tile editor")]
-        [Prefs("cloud.Room Editor.TileInheritanceColour", "The highight colour for inherited tiles in the tile editor", "roomeditor_tileinheritcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.TileInheritanceColour", "The highight colour for inherited tiles in the tile editor", "roomeditor_tileinheritcolour", ePrefType.colour)]
         public Colour TileInheritanceColour { get; set; }
 
         [CSS("inspector_select_colour", "the highight colour for inspector selection")]
-        [Prefs("cloud.Room Editor.InspectorSelectColour", "the highight colour for inspector selection", "roomeditor_inspectorselectcolour", ePrefType.Colour)]
+        [Prefs("cloud.Room Editor.InspectorSelectColour", "the highight colour for inspector selection", "roomeditor_inspectorselectcolour", ePrefType.colour)]
         public Colour InspectorSelectColour { get; set; }
 
         #endregion
@@ -188,10 +188,10 @@ namespace SolbeTec.Plugins.RoomEditor
         /// <summary>
         /// Views are shown by default. The constructor sets this property to true.
         /// </summary>
-        [Prefs("cloud.Room Editor.ShowViews", 8, "whether views should be visible in the room by default", "roomeditor_showviews", ePrefType.Bool)]
+        [Prefs("cloud.Room Editor.ShowViews", 8, "whether views should be visible in the room by default", "roomeditor_showviews", ePrefType.boolean)]
         public bool ShowViews { get; set; }
 
-        [Prefs(RoomEditorSettings.TextItemDefaultTextPref, 10, "default text for new text track", "roomeditor_textItemDefaultText", ePrefType.Text)]
+        [Prefs(RoomEditorSettings.TextItemDefaultTextPref, 10, "default text for new text track", "roomeditor_textItemDefaultText", ePrefType.text_string)]
         public string TextItemDefaultText { get; set; }
 
         /// <summary>
@@ -214,17 +214,17 @@ namespace SolbeTec.Plugins.RoomEditor
                 9, 
                 "Switch off any-layer-select when tile/path layer auto-selected", 
                 "roomeditor_anylayerselect_reset", 
-                ePrefType.Bool)]
+                ePrefType.boolean)]
         public bool AnyLayerSelectReset { get; set; } = true;
 
         /// <summary>
         /// No help key is given (null) for the grid and smart-guide objects. They are stored as
         /// SimpleObject values rather than as single fields.
         /// </summary>
-        [Prefs(RoomEditorSettings.GridSettingsPref, "grid display settings", null, ePrefType.SimpleObject)]
+        [Prefs(RoomEditorSettings.GridSettingsPref, "grid display settings", null, ePrefType.children)]
         public GridSettings GridDisplaySettings { get; set; }
 
-        [Prefs(RoomEditorSettings.SmartGuideSettingsPref, "smart guide settings", null, ePrefType.SimpleObject)]
+        [Prefs(RoomEditorSettings.SmartGuideSettingsPref, "smart guide settings", null, ePrefType.children)]
         public SmartGuideSettings SmartGuidePrefs { get; set; }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace SolbeTec.Plugins.RoomEditor
         [Prefs( RoomEditorSettings.MasterVolumePref, 
                 "Master volume setting", 
                 "roomeditor_mastervolume", 
-                ePrefType.Float, 
+                ePrefType.text_float, 
                 false, 0, 1)]
         public float MasterVolume { get; set; }
 
@@ -249,7 +249,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 10, 
                 "Keep UIPanel visible", 
                 "roomeditor_uipanel_show", 
-                ePrefType.Bool, 
+                ePrefType.boolean, 
                 false, false)]
         public bool UIPanelKeepVisible { get; set; } = true;
 
@@ -257,7 +257,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 40, 
                 "room ui area select nodes", 
                 "roomeditor_ui_areaselectnodes", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIAreaSelectNodes { get; set; } = true;
 
@@ -265,7 +265,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 20, 
                 "ui layers keep viewspace heading visible", 
                 "roomeditor_ui_keepViewspaceVisible", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIKeepViewspaceVisible { get; set; }
 
@@ -273,14 +273,14 @@ namespace SolbeTec.Plugins.RoomEditor
                 25, 
                 "show ui node outlines", 
                 "roomeditor_ui_show_nodes", 
-                ePrefType.Bool)]
+                ePrefType.boolean)]
         public bool UIShowNodeOutlines { get; set; }
 
         [Prefs( RoomEditorSettings.UIGridSnapPref, 
                 30, 
                 "room ui grid snap", 
                 "roomeditor_ui_gridsnap", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIGridSnap { get; set; }
 
@@ -288,7 +288,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 70, 
                 "Auto-create instance flexpanel parent", 
                 "roomeditor_ui_autostretch", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIAutoStretch { get; set; }
 
@@ -296,7 +296,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 50, 
                 "Auto-create instance flexpanel parent", 
                 "roomeditor_ui_instance_flexnode", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIAutoCreateInstanceFlexNode { get; set; } = true;
 
@@ -304,7 +304,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 60, 
                 "Auto-create instance flexpanel parent", 
                 "roomeditor_ui_autosize", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIAutoSizeFlexPanel { get; set; } = true;
 
@@ -312,7 +312,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 85, 
                 "ui layers canvas deep select by default", 
                 "roomeditor_ui_deep_select", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UICanvasDeepSelect { get; set; }
 
@@ -320,7 +320,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 80, 
                 "ui layers convert pix/percent value", 
                 "roomeditor_ui_convert_pixpc", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIConvertPixPercent { get; set; } = true;
 
@@ -335,7 +335,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 100, 
                 "ui layers adjust offset on anchor change", 
                 "roomeditor_ui_anchor_adjust_offset", 
-                ePrefType.Bool,
+                ePrefType.boolean,
                 false, false)]
         public bool UIAnchorAdjustOffset { get; set; }
 

@@ -295,8 +295,8 @@ public class RoomEditor_Grid : GUIBase
 		// the origin.
 		if (boundLayer is GMRTileLayer gMRTileLayer)
 		{
-			base.Left = new GUIMeasurement(gMRTileLayer.x, eGUIMeasurementMode.AbsolutePixels);
-			base.Top = new GUIMeasurement(gMRTileLayer.y, eGUIMeasurementMode.AbsolutePixels);
+			base.Left = new GUIMeasurement(gMRTileLayer.x, eGUIMeasurementMode.Pixel);
+			base.Top = new GUIMeasurement(gMRTileLayer.y, eGUIMeasurementMode.Pixel);
 		}
 		else
 		{

@@ -850,7 +850,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         }
                         else
                         {
-                            geometry = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType._TRIANGLES, 3072, "RoomEditor_Graphics");
+                            geometry = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 3072, "RoomEditor_Graphics");
 
                             geometry.SetTexture1(texture);
                         }

@@ -139,7 +139,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 // The text is centred on the visible view, not on the image.
                 float           half_width  = ( content.right - content.left ) / 2.0f;
                 float           half_height = ( content.bottom - content.top ) / 2.0f;
-                font.FontForCurrentDPI().DrawOrderedText( txt, half_width, half_height, 1.0f, 1.0f, eFontAlign.CENTRE, eFontAlign.CENTRE, Colour.White );
+                font.FontForCurrentDPI().DrawOrderedText( txt, half_width, half_height, 1.0f, 1.0f, eFontAlign.Centre, eFontAlign.Centre, Colour.White );
                 return;
             }
 
@@ -155,7 +155,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     int             xInterval   = TileWidth;
                     int             yInterval   = TileHeight;
 
-                    PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINE_LIST, 8, "RoomEditor_PNGTileImporter::Render");
+                    PrimitiveBuilder<VertexFormatXYC> pb = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8, "RoomEditor_PNGTileImporter::Render");
 
                     // Only whole tiles between the edges count; edges are inclusive. E.g. left 0,
                     // right 40, width 16: 41/16 = 2 columns, and the grid ends at 32. A tile size

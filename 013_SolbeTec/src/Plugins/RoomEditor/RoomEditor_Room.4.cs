@@ -226,7 +226,7 @@ namespace SolbeTec.Plugins.RoomEditor
 									},
 									(FileError _result, string _error, object _userData) =>
 									{
-										Log.WriteLine(eLog.ERROR, _error);
+										Log.WriteLine(eLog.Critical, _error);
 										data.HasNoCreationCode();
 									});
 									// Pending reads are tracked so WaitForCopyToComplete can block
@@ -461,7 +461,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 			catch (Exception _ex)
 			{
-				Log.WriteLine(eLog.EXCEPTION, _ex.ToString());
+				Log.WriteLine(eLog.Critical, _ex.ToString());
 			}
 		}
 		#endregion

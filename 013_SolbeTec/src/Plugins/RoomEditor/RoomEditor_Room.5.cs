@@ -328,18 +328,18 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetDefaultBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
         }
 
         void SetRTBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
         }
 
         /// <summary>
@@ -420,10 +420,10 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 // Replace blend: the background colour overwrites whatever the buffer held from
                 // the previous frame.
-                States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-                States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-                States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.Zero);
-                States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.Zero);
+                States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.One);
+                States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.One);
+                States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.Zero);
+                States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.Zero);
                 Scene.DrawQuad(0, 0, ActiveRT.width, ActiveRT.height, BGColour, null);
             }
 
@@ -490,26 +490,26 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetCopyBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.Zero);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.Zero);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.Zero);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.Zero);
         }
 
         void SetMikesFunkyBlend1()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.DestAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.DestAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.One);
         }
 
         void SetMikesFunkyBlend2()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
         }
 
         void DrawRenderTarget(TextureRef _rtTex)
@@ -627,7 +627,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // draw using AddTexturedQuadRegion
                 rect rect = new rect(0, 0, lastRT.width, lastRT.height);
-                PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.eGNT_QUADLIST, 6, "ApplyEffectLayer");
+                PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "ApplyEffectLayer");
 
                 // set TEX2
                 builder.SetTexture2(tex2);
@@ -807,10 +807,10 @@ namespace SolbeTec.Plugins.RoomEditor
             // and now push it for use
             Scene.PushRenderTarget(ActiveRT);
 
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.DestAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.SourceAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.DestAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
 
             // draw
             ApplyPanMatrix(m_panX, m_panY);
@@ -852,10 +852,10 @@ namespace SolbeTec.Plugins.RoomEditor
             TextureRef tex2 = SetEffectShader(_layer, def, shader, true, _effectTex, out texParam);
 
             // blend for effect - alpha is premultiplied
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eColourBlendFormat.OneMinusSourceAlpha);
 
             // we need to render the texture stack back to the other one.
             RenderEffectRT(lastRT, tex2, texParam, _texFirstLoad);

@@ -137,8 +137,8 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 						if (panel != null)
 						{
 							//	correct for size differences caused by use of non natural dimensions
-							bool changeX = panel.width.unit == eYGUnit.POINT;
-							bool changeY = panel.height.unit == eYGUnit.POINT;
+							bool changeX = panel.width.unit == eYGUnit.Point;
+							bool changeY = panel.height.unit == eYGUnit.Point;
 							if (changeX || changeY)
 							{
 								point oldPos = new point();
@@ -201,8 +201,8 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 						panel = item.parent as GMRFlexPanel;
 						if (m_vCentreOffset == null && panel != null) {
 							//	correct for size differences caused by use of non standard dimensions
-							bool changeX = panel.width.unit == eYGUnit.POINT;
-							bool changeY = panel.height.unit == eYGUnit.POINT;
+							bool changeX = panel.width.unit == eYGUnit.Point;
+							bool changeY = panel.height.unit == eYGUnit.Point;
 							// Unlike scaling, the offset is only captured when both panel
 							// dimensions are in POINT units. Otherwise it stays null and the panel
 							// correction at line 223 is skipped.
@@ -670,7 +670,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 	{
 		// UI mode answers only this check. Otherwise the selected layer's contents can veto the
 		// press. A fixed (0,0) is passed, not the mouse position.
-		bool leftButtonOnly = _buttons.HasFlag(eMouseButtons.MB_LEFT) && ShouldListenToMouseEvents(_buttons) && IsRoomEditAreaActive();
+		bool leftButtonOnly = _buttons.HasFlag(eMouseButtons.Left) && ShouldListenToMouseEvents(_buttons) && IsRoomEditAreaActive();
 		if (RoomEditorModule.IsUIFolderSelected)
 		{
 			return leftButtonOnly;

@@ -104,7 +104,7 @@ namespace SolbeTec.Plugins.RoomEditor
 								}
 								catch (Exception e)
 								{
-									Log.WriteLine(eLog.DEBUG, $"PasteLayerMappings Duplicate failed for {ci.GetType().Name} '{ci.name}' :\n{e}");
+									Log.WriteLine(eLog.Developer, $"PasteLayerMappings Duplicate failed for {ci.GetType().Name} '{ci.name}' :\n{e}");
 								}
 								finally
 								{
@@ -207,7 +207,7 @@ namespace SolbeTec.Plugins.RoomEditor
 								}
 								catch (Exception e)
 								{
-									Log.WriteLine(eLog.DEBUG, $"PasteLayerMappings Duplicate failed for {GMRItem.GetType().Name} '{GMRItem.name}' :\n{e}");
+									Log.WriteLine(eLog.Developer, $"PasteLayerMappings Duplicate failed for {GMRItem.GetType().Name} '{GMRItem.name}' :\n{e}");
 								}
 								finally
 								{

@@ -966,7 +966,7 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
         {
-          Log.WriteLine(eLog.ERROR, "Error removing shortcut from RoomItemListBox");
+          Log.WriteLine(eLog.Critical, "Error removing shortcut from RoomItemListBox");
         }
       }
     }
@@ -1044,7 +1044,7 @@ namespace SolbeTec.Plugins.RoomEditor
     {
       if (action == null)
       {
-        Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {"RoomItemListBox"} - Action is required");
+        Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {"RoomItemListBox"} - Action is required");
         return null;
       }
 

@@ -485,12 +485,12 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (textItem == null)
                     return false;
 
-                return textItem.wrapMode == eTextWrapMode.SPLITWORD;
+                return textItem.wrapMode == eTextWrapMode.SplitWord;
             }
             set
             {
                 if(TextItemTarget != null)
-                    TextItemTarget.wrapMode = value ? eTextWrapMode.SPLITWORD : eTextWrapMode.NOSPLIT;
+                    TextItemTarget.wrapMode = value ? eTextWrapMode.SplitWord : eTextWrapMode.Word;
             }
         }
 

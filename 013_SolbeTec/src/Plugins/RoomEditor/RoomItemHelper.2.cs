@@ -510,7 +510,7 @@ public static class RoomItemHelper
         }
         catch (Exception ex)
         {
-            Log.WriteLine(eLog.error, "RoomItemHelper.CalculateItemArea : " + ex.Message);
+            Log.WriteLine(eLog.Critical, "RoomItemHelper.CalculateItemArea : " + ex.Message);
             string _line = $"  item:{_item?.GetType().FullName} '{_item?.name}' owner:'{_item?.OwnerResource?.name}'";
             GMSprite gmSprite = (GMSprite) null;
             if (_item is GMRInstance gmInstance)
@@ -522,7 +522,7 @@ public static class RoomItemHelper
                 GMSpriteAdapter spriteAdapter = gmSprite.adapter<GMSpriteAdapter>();
                 _line += $" sprite:'{gmSprite.name}' adapter:{spriteAdapter}\n {gmSprite.adapterTypeInfo} ; {typeof (GMSpriteAdapter).AssemblyQualifiedName}";
             }
-            Log.WriteLine(eLog.error, _line);
+            Log.WriteLine(eLog.Critical, _line);
         }
         float num = _item != null ? _item.x : 0.0f;
         float num11 = _item != null ? _item.y : 0.0f;

@@ -657,7 +657,7 @@ namespace SolbeTec.Plugins.RoomEditor
             }
             catch(Exception e)
             {
-                Log.WriteLine(eLog.Error, $"RoomItemHelper.CalculateItemArea : {e.Message}");
+                Log.WriteLine(eLog.Critical, $"RoomItemHelper.CalculateItemArea : {e.Message}");
                 string text = $"  item:{_item?.GetType().FullName} '{_item?.name}' owner:'{_item?.OwnerResource?.name}'";
                 GMSprite? sprite = null;
                 if (_item is GMRInstance instance)
@@ -673,7 +673,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     GMSpriteAdapter? adapter = sprite.adapter<GMSpriteAdapter>();
                     text = $"{text} sprite:'{sprite.name}' adapter:{adapter}\n {sprite.adapterTypeInfo} ; {typeof(GMSpriteAdapter).AssemblyQualifiedName}";
                 }
-                Log.WriteLine(eLog.Error, text);
+                Log.WriteLine(eLog.Critical, text);
             }
 
             // A null item yields the default box at (0,0).

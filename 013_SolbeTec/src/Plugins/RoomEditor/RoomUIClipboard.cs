@@ -170,7 +170,7 @@ internal static class RoomUIClipboard
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.DEBUG, $"RoomUIClipboard::PasteTo Duplicate failed for {item.GetType().Name} '{item.name}' :\n{e}");
+                    Log.WriteLine(eLog.Developer, $"RoomUIClipboard::PasteTo Duplicate failed for {item.GetType().Name} '{item.name}' :\n{e}");
                 }
                 finally
                 {

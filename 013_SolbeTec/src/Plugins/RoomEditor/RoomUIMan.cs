@@ -2172,7 +2172,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             DropTargetContainer = null;
 
-            if ((_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Centre | Utils.eMouseButtons.Right)) == 0)
+            if ((_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Middle | Utils.eMouseButtons.Right)) == 0)
             {
                 CalculateMouseOverAction(mx, my);
             }
@@ -2994,7 +2994,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         private void DrawDashedLineBox(Utils.point[] obb, float _clipScale, Utils.Colour col, Graphics.TextureRef _tex = null)
         {
-            var pb = new Graphics.PrimitiveBuilder<Graphics.VertexFormatXYCUV>(Graphics.ePrimType.Lines, 16, "DrawPolyLine");
+            var pb = new Graphics.PrimitiveBuilder<Graphics.VertexFormatXYCUV>(Graphics.ePrimType.LineList, 16, "DrawPolyLine");
 
             // Draw poly line tries to draw "nice" corners, best to do it in this backwards fashion.
             Utils.Vector2[] points = new Utils.Vector2[2];

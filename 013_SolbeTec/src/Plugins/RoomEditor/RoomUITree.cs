@@ -810,7 +810,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.ErrorCritical, $"Duplicate failed for Prefab UILayer '{prefabLayer.name}' from {prefabLayer.project.pathToYYP} :\n{e.ToString()}");
+					Log.WriteLine(eLog.Critical, $"Duplicate failed for Prefab UILayer '{prefabLayer.name}' from {prefabLayer.project.pathToYYP} :\n{e.ToString()}");
 				}
 
 				if (newLayer != null)
@@ -854,7 +854,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 								if (!FileIO.CopyFile(sourcePath, destPath))
 								{
-									Log.WriteLine(eLog.ErrorCritical, "Failed to copy Prefab UILayer instance creation code: " + sourcePath + " => " + destPath);
+									Log.WriteLine(eLog.Critical, "Failed to copy Prefab UILayer instance creation code: " + sourcePath + " => " + destPath);
 								}
 							}
 
@@ -1063,7 +1063,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.ErrorCritical, "RoomUITree:ReceiveDroppedItems Exception: {0}", e.Message);
+					Log.WriteLine(eLog.Critical, "RoomUITree:ReceiveDroppedItems Exception: {0}", e.Message);
 				}
 				finally
 				{

@@ -118,8 +118,8 @@ class YogaNodeManager {
 				GMRFlexPanel FlexParent = res.parent as GMRFlexPanel;
 				// Item changes matter only when the panel is auto-sized on some axis. With fixed
 				// width and height, the item cannot change the panel's size.
-				if (FlexParent != null && (FlexParent.width.unit == eYGUnit.YGUnitAuto
-										|| FlexParent.height.unit == eYGUnit.YGUnitAuto)) {
+				if (FlexParent != null && (FlexParent.width.unit == eYGUnit.Auto
+										|| FlexParent.height.unit == eYGUnit.Auto)) {
 
 					// For text items
 					if ((res is GMRTextItem && _property == "textArea")
@@ -149,8 +149,8 @@ class YogaNodeManager {
 				// Find the layout group containing the instance
 				GMRFlexPanel ParentLayout = (ifp.Owner as GMRItem)?.parent as GMRFlexPanel;
 				if (ParentLayout != null) {
-					if (ParentLayout.width.unit == eYGUnit.YGUnitAuto
-						|| ParentLayout.height.unit == eYGUnit.YGUnitAuto) {
+					if (ParentLayout.width.unit == eYGUnit.Auto
+						|| ParentLayout.height.unit == eYGUnit.Auto) {
 						MarkNodeDirty(ParentLayout);
 					}
 				}
@@ -636,10 +636,10 @@ class YogaNodeManager {
 
 	static void setPadding(IntPtr _ygNode, YGEdge _edge, FlexValue _flexValue) {
 		switch (_flexValue.unit) {
-		case eYGUnit.YGUnitPoint:
+		case eYGUnit.Point:
 			Yoga.YGNodeStyleSetPadding(_ygNode, _edge, _flexValue.value);
 			break;
-		case eYGUnit.YGUnitPercent:
+		case eYGUnit.Percent:
 			Yoga.YGNodeStyleSetPaddingPercent(_ygNode, _edge, _flexValue.value);
 			break;
 		default:
@@ -651,10 +651,10 @@ class YogaNodeManager {
 	}
 	static void setPosition(IntPtr _ygNode, YGEdge _edge, FlexValue _flexValue) {
 		switch (_flexValue.unit) {
-		case eYGUnit.YGUnitPoint:
+		case eYGUnit.Point:
 			Yoga.YGNodeStyleSetPosition(_ygNode, _edge, _flexValue.value);
 			break;
-		case eYGUnit.YGUnitPercent:
+		case eYGUnit.Percent:
 			Yoga.YGNodeStyleSetPositionPercent(_ygNode, _edge, _flexValue.value);
 			break;
 		default:
@@ -664,13 +664,13 @@ class YogaNodeManager {
 	}
 	static void setMargin(IntPtr _ygNode, YGEdge _edge, FlexValue _flexValue) {
 		switch (_flexValue.unit) {
-		case eYGUnit.YGUnitPoint:
+		case eYGUnit.Point:
 			Yoga.YGNodeStyleSetMargin(_ygNode, _edge, _flexValue.value);
 			break;
-		case eYGUnit.YGUnitPercent:
+		case eYGUnit.Percent:
 			Yoga.YGNodeStyleSetMarginPercent(_ygNode, _edge, _flexValue.value);
 			break;
-		case eYGUnit.YGUnitAuto:
+		case eYGUnit.Auto:
 			Yoga.YGNodeStyleSetMarginAuto(_ygNode, _edge);
 			break;
 		default:
@@ -696,8 +696,8 @@ class YogaNodeManager {
 					}
 				}
 				catch (Exception e) {
-					Log.WriteLine(eLog.ERROR, $"YGNodeMeasureFunc:Exception: {e.Message}");
-					Log.WriteLine(eLog.ERROR, $"{e.StackTrace}");
+					Log.WriteLine(eLog.Critical, $"YGNodeMeasureFunc:Exception: {e.Message}");
+					Log.WriteLine(eLog.Critical, $"{e.StackTrace}");
 				}
 			}
 		}
@@ -768,10 +768,10 @@ class YogaNodeManager {
 			setMargin(_ygNode, YGEdge.YGEdgeBottom, _child.marginBottom);
 
 			switch (_child.minWidth.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetMinWidth(_ygNode, _child.minWidth.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetMinWidthPercent(_ygNode, _child.minWidth.value);
 				break;
 			default:
@@ -780,10 +780,10 @@ class YogaNodeManager {
 			}
 
 			switch (_child.maxWidth.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetMaxWidth(_ygNode, _child.maxWidth.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetMaxWidthPercent(_ygNode, _child.maxWidth.value);
 				break;
 			default:
@@ -792,10 +792,10 @@ class YogaNodeManager {
 			}
 
 			switch (_child.minHeight.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetMinHeight(_ygNode, _child.minHeight.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetMinHeightPercent(_ygNode, _child.minHeight.value);
 				break;
 			default:
@@ -804,10 +804,10 @@ class YogaNodeManager {
 			}
 
 			switch (_child.maxHeight.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetMaxHeight(_ygNode, _child.maxHeight.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetMaxHeightPercent(_ygNode, _child.maxHeight.value);
 				break;
 			default:
@@ -816,10 +816,10 @@ class YogaNodeManager {
 			}
 
 			switch (_child.width.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetWidth(_ygNode, _child.width.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetWidthPercent(_ygNode, _child.width.value);
 				break;
 			default:
@@ -830,10 +830,10 @@ class YogaNodeManager {
 			}
 
 			switch (_child.height.unit) {
-			case eYGUnit.YGUnitPoint:
+			case eYGUnit.Point:
 				Yoga.YGNodeStyleSetHeight(_ygNode, _child.height.value);
 				break;
-			case eYGUnit.YGUnitPercent:
+			case eYGUnit.Percent:
 				Yoga.YGNodeStyleSetHeightPercent(_ygNode, _child.height.value);
 				break;
 			default:

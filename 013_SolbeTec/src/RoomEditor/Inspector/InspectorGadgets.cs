@@ -161,7 +161,7 @@ namespace RoomEditor.Inspector
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error removing shortcut from {nameof(InspectorLayerItemList)}");
+                    Log.WriteLine(eLog.Critical, $"Error removing shortcut from {nameof(InspectorLayerItemList)}");
                 }
             }
         }
@@ -202,13 +202,13 @@ namespace RoomEditor.Inspector
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(InspectorLayerItemList)} - Hotkey not found");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(InspectorLayerItemList)} - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(InspectorLayerItemList)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(InspectorLayerItemList)} - Action is required");
                 return null;
             }
 

@@ -99,8 +99,8 @@ public static class HbFontManager
 
         timer.Stop();
 
-        Log.WriteLine(eLog.e_log_info, "Discovered {0} fonts in {1}ms.", families.Count, timer.ElapsedMilliseconds);
-        Log.WriteLine(eLog.e_log_info, "Using {0}mb in font ram cache", TotalBytes / 1024f / 1024f);
+        Log.WriteLine(eLog.Default, "Discovered {0} fonts in {1}ms.", families.Count, timer.ElapsedMilliseconds);
+        Log.WriteLine(eLog.Default, "Using {0}mb in font ram cache", TotalBytes / 1024f / 1024f);
 
         // The preferred fallback is set once preferences load, and reset whenever its setting
         // changes.
@@ -125,7 +125,7 @@ public static class HbFontManager
 
         if (tertiaryFallbackFace is null)
         {
-            Log.WriteLine(eLog.e_log_error, "Unable to find 'Open Sans' fallback font");
+            Log.WriteLine(eLog.Critical, "Unable to find 'Open Sans' fallback font");
         }
     }
 
@@ -184,7 +184,7 @@ public static class HbFontManager
             }
             catch (Exception er)
             {
-                Log.WriteLine(eLog.e_log_info, "Failed to load font face '{0}': {1}", path, er.Message);
+                Log.WriteLine(eLog.Default, "Failed to load font face '{0}': {1}", path, er.Message);
                 return;
             }
 
@@ -763,7 +763,7 @@ public static class HbFontManager
 
             TelvoTia img = new TelvoTia(image.width, image.height, image.Raw);
 
-            byte[] imgData = img.GetBinaryFile(ImageFormat.Png);
+            byte[] imgData = img.GetBinaryFile(ImageFormat.PNG);
 
             File.WriteAllBytes(filename, imgData);
         }

@@ -88,7 +88,7 @@ namespace SolbeTec.Graphics
                 FontManager.ResetFontDPI();
             }
 
-            Log.WriteLine(eLog.Graphics,
+            Log.WriteLine(eLog.Developer,
                 $"Display scaling for desktop #{WindowDetails.WindowId} - " +
                 $"pointsToPixelsScaleFactor = {pointsToPixelsScaleFactor}, "+
                 $"dpiPxToPixelsScaleFactor = {m_hdpi_factor}");
@@ -478,7 +478,7 @@ namespace SolbeTec.Graphics
             if (_keepMouseModifiers)
                 DesktopManager.MouseButtons &= (eMouseButtons.AltMod | eMouseButtons.ControlMod | eMouseButtons.ShiftMod);
             else
-                DesktopManager.MouseButtons = eMouseButtons.Off;
+                DesktopManager.MouseButtons = eMouseButtons.None;
             DesktopManager.ClearMouseEvents();
             m_lock.ExitWriteLock();
         }
@@ -893,7 +893,7 @@ namespace SolbeTec.Graphics
                     }
                     else
                     {
-                        AcceptedMultiClick = eMouseButtons.Off;
+                        AcceptedMultiClick = eMouseButtons.None;
                     }
                 }
                 else
@@ -902,7 +902,7 @@ namespace SolbeTec.Graphics
                     MultipleLeftClickMouseX = MouseX;
                     MultipleLeftClickMouseY = MouseY;
                     MultipleLeftClickCount = 1;
-                    AcceptedMultiClick = eMouseButtons.Off;
+                    AcceptedMultiClick = eMouseButtons.None;
                 }
             }
             else
@@ -986,17 +986,17 @@ namespace SolbeTec.Graphics
 
         private bool DoDispatchDoubleClickEvent;
         private bool PendingMouseDoubleClickEvent;
-        private eMouseButtons AcceptedMultiClick = eMouseButtons.Off;
+        private eMouseButtons AcceptedMultiClick = eMouseButtons.None;
         
         void AddDoubleClickIfAny(ref eMouseButtons buttons) {
-            if (AcceptedMultiClick != eMouseButtons.Off) {
+            if (AcceptedMultiClick != eMouseButtons.None) {
                 // The position is checked again at dispatch time; if the pointer has moved beyond
                 // the tolerance since the first click, the double-click flag is dropped but the
                 // pending state is still cleared.
                 if(IsPositionValidMultipleClick()) {
                     buttons |= AcceptedMultiClick;
                 }
-                AcceptedMultiClick = eMouseButtons.Off;
+                AcceptedMultiClick = eMouseButtons.None;
                 // Restarting the start time means the click right after an accepted double click
                 // is timed from now, not from the first click of the pair.
                 MultipleLeftClickStartTime = DateTime.Now;

@@ -133,7 +133,7 @@ public static class DesktopManager
             OnWindowMoved.Throw(_window, _x, _y);
         };
 
-        MouseButtons = eMouseButtons.ebNone;
+        MouseButtons = eMouseButtons.None;
     }
 
     public static Desktop Get(int _desktop)

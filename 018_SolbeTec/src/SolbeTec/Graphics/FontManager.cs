@@ -32,7 +32,7 @@ namespace SolbeTec.Graphics
                     SystemFontsList = SystemFonts.GetSystemFonts();
                     RebuildFontList = false;
                     stopwatch.Stop();
-                    Log.WriteLine(eLog.Debug, "Discovered system fonts via kernel in {0}ms", stopwatch.ElapsedMilliseconds);
+                    Log.WriteLine(eLog.Developer, "Discovered system fonts via kernel in {0}ms", stopwatch.ElapsedMilliseconds);
                 }
 
                 return SystemFontsList;
@@ -282,14 +282,14 @@ namespace SolbeTec.Graphics
             // Faces without a family name can't be keyed in the family table.
             if (string.IsNullOrEmpty(_fontFace.FamilyName))
             {
-                Log.WriteLine(eLog.Debug, "Face with NULL family name is invalid: " + _file);
+                Log.WriteLine(eLog.Developer, "Face with NULL family name is invalid: " + _file);
                 return false;
             }
             // Bitmap-only fonts are rejected because sizes are chosen freely and need outline
             // scaling.
             if ((_fontFace.FaceFlags & SharpFont.FaceFlags.Scalable) == 0)
             {
-                Log.WriteLine(eLog.Debug, "Font that isn't scalable is invalid: " + _file);
+                Log.WriteLine(eLog.Developer, "Font that isn't scalable is invalid: " + _file);
                 return false;
             }
             return true;
@@ -322,7 +322,7 @@ namespace SolbeTec.Graphics
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Debug, "ValidateFont : Top Level Directory : Exception details - {0}", e);
+                    Log.WriteLine(eLog.Developer, "ValidateFont : Top Level Directory : Exception details - {0}", e);
                 }
 
                 // Check for a Mysql directory, a tell tale sign of the virus
@@ -353,7 +353,7 @@ namespace SolbeTec.Graphics
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Debug, "ValidateFont : Sub Directory : Exception details - {0}", e);
+                    Log.WriteLine(eLog.Developer, "ValidateFont : Sub Directory : Exception details - {0}", e);
                 }
 
                 m_fontDirectories.Add(_folderpath);
@@ -415,18 +415,18 @@ namespace SolbeTec.Graphics
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.Debug, "Failed to load font folder, file: " + path + " -> " + e);
+                        Log.WriteLine(eLog.Developer, "Failed to load font folder, file: " + path + " -> " + e);
                     }
                 }
             }
             catch (DirectoryNotFoundException)
             {
-                Log.WriteLine(eLog.Debug, "Path is not available '{0}'", _folderpath);
+                Log.WriteLine(eLog.Developer, "Path is not available '{0}'", _folderpath);
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Debug, "Unable to enumerate font path '{0}'", _folderpath);
-                Log.WriteLine(eLog.Debug, "Exception details - {0}", e);
+                Log.WriteLine(eLog.Developer, "Unable to enumerate font path '{0}'", _folderpath);
+                Log.WriteLine(eLog.Developer, "Exception details - {0}", e);
             }
         }
         /// <summary>
@@ -1059,13 +1059,13 @@ namespace SolbeTec.Graphics
             if (error != SharpFont.Error.Ok)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.Error, "Failed to set interpreter version " + value);
+                Log.WriteLine(eLog.Critical, "Failed to set interpreter version " + value);
 
                 // A failure while setting a non-default version retries with TrueType40. A failure
                 // while setting the default does not recurse again.
                 if (_interpreter != FontManager.DefaultInterpreter) // Don't outright assert? (Could be a nobrainer setting, but try to allow the user to continue?)
                 {
-                    Log.WriteLine(eLog.Error, ("Attempting to fall back to default interpreter " + eSupportedInterpreters.TrueType40));
+                    Log.WriteLine(eLog.Critical, ("Attempting to fall back to default interpreter " + eSupportedInterpreters.TrueType40));
                     FontManager.SetInterpreter(eSupportedInterpreters.TrueType40);
                 }
             }

@@ -97,8 +97,8 @@ namespace SolbeTec.Graphics
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Exception, ex.Message, new object[0]);
-				Log.WriteLine(eLog.Exception, ex.StackTrace, new object[0]);
+				Log.WriteLine(eLog.Critical, ex.Message, new object[0]);
+				Log.WriteLine(eLog.Critical, ex.StackTrace, new object[0]);
 				// If creation fails, the first Open Sans font is used for this DPI and cached
 				// here, so the failure is not retried. An exception thrown by this fallback
 				// propagates to the caller.

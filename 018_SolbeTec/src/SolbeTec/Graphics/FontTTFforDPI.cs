@@ -129,7 +129,7 @@ namespace SolbeTec.Graphics
       }
       catch (FreeTypeException e)
       {
-        Log.WriteLine(eLog.Fatal, "Error in font \"{0}\": {1}", Parent.FamilyName ?? "<NULL>", e.Message);
+        Log.WriteLine(eLog.Critical, "Error in font \"{0}\": {1}", Parent.FamilyName ?? "<NULL>", e.Message);
         YYDebug.BreakDebugger();
         throw;
       }
@@ -433,7 +433,7 @@ namespace SolbeTec.Graphics
         }
         catch (Exception)
         {
-          Log.WriteLine(eLog.Error, "FontFreeType failed to load glyph='" + glyphIndex + "', for face='" + TypeFace.FamilyName + "'");
+          Log.WriteLine(eLog.Critical, "FontFreeType failed to load glyph='" + glyphIndex + "', for face='" + TypeFace.FamilyName + "'");
         }
 
         var texture = TypeFace;

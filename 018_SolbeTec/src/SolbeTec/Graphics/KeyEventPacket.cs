@@ -23,7 +23,7 @@ namespace SolbeTec.Graphics
 
         public int ImeStart { get; }
 
-        public enum EventType { Down = 0, Up, Press, ImeCandidate, Character = Press, InputMethodEditor = ImeCandidate }
+        public enum EventType { Down = 0, Up, Press, ImeCandidate }
 
         public KeyEventPacket(EventType type, Key key, KeyModifiers modifiers, Scancode scancode, bool isRepeat)
         {

@@ -47,7 +47,7 @@ namespace SolbeTec.Graphics
             ScreenPos       = new ipoint(_screenpos);
             // The wheel flag is always added, so every packet built with wheel deltas reports the
             // wheel button even if the caller passed none.
-            this.Buttons         = _buttons | eMouseButtons.eMB_Wheel;
+            this.Buttons         = _buttons | eMouseButtons.Wheel;
             this.WheelDeltaY     = _wheelDeltaY;
             this.WheelValueY     = _wheelValueY;
             this.WheelDeltaX     = _wheelDeltaX;

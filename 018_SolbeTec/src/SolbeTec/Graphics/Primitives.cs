@@ -140,7 +140,7 @@ namespace SolbeTec.Graphics
 		{
 			if (m_Began)
 			{
-				Log.WriteLine(eLog.ERROR, "PrimitiveBuilder was not called finished correctly, you MUST call End() src: " + m_Description);
+				Log.WriteLine(eLog.Critical, "PrimitiveBuilder was not called finished correctly, you MUST call End() src: " + m_Description);
 			}
 			if (m_Space != IntPtr.Zero)
 			{

@@ -9,7 +9,6 @@ namespace SolbeTec.Graphics
 	public enum eRenderState
 	{
 		ZEnable,
-		Depth = ZEnable,
 		FillMode,
 		ShadeMode,
 		ZWriteEnable,
@@ -45,49 +44,6 @@ namespace SolbeTec.Graphics
 		AlphaBlendWriteMask,
 		MAX,
 
-		// The names other parts of the program use for the same values.
-		SrcBlend = SrcColourBlend,
-		SRCBLEND = SrcColourBlend,
-		SourceBlend = SrcColourBlend,
-		BlendSource = SrcColourBlend,
-		BLENDMODESRC = SrcColourBlend,
-		ColourBlendSrc = SrcColourBlend,
-		DestBlend = DestColourBlend,
-		DESTBLEND = DestColourBlend,
-		BlendDest = DestColourBlend,
-		BLENDMODEDEST = DestColourBlend,
-		ColourBlendDest = DestColourBlend,
-		SrcBlendAlpha = SrcAlphaBlend,
-		SRCBLENDALPHA = SrcAlphaBlend,
-		AlphaSrcBlend = SrcAlphaBlend,
-		AlphaBlendSrc = SrcAlphaBlend,
-		DestBlendAlpha = DestAlphaBlend,
-		DESTBLENDALPHA = DestAlphaBlend,
-		AlphaDestBlend = DestAlphaBlend,
-		AlphaDstBlend = DestAlphaBlend,
-		AlphaBlendDest = DestAlphaBlend,
-		AlphaBlend = AlphaBlendEnable,
-		BLENDMODE = AlphaBlendEnable,
-		// The dope sheet's blur pass sets AlphaBlend, Blender, TextureFilter, TextureWrap where its
-		// other copy sets AlphaBlend, SeparateAlpha, DestBlend, AlphaDestBlend, with the same values.
-		Blender = SeparateAlphaBlendEnable,
-		TextureFilter = DestColourBlend,
-		TextureWrap = DestAlphaBlend,
-		SeparateAlpha = SeparateAlphaBlendEnable,
-		ColourWriteMask = ColourWriteEnable,
-		BlendWriteMask = ColourWriteEnable,
-		DORBETOR_D3DRS_COLORWRITEENABLE = ColourWriteEnable,
-		ZBufferWrite = ZWriteEnable,
-		DORBETOR_D3DRS_ZWRITEENABLE = ZWriteEnable,
-		StencilTest = StencilEnable,
-		DORBETOR_D3DRS_STENCILENABLE = StencilEnable,
-		DORBETOR_D3DRS_STENCILFAIL = StencilFail,
-		DORBETOR_D3DRS_STENCILZFAIL = StencilZFail,
-		DORBETOR_D3DRS_STENCILPASS = StencilPass,
-		DORBETOR_D3DRS_STENCILFUNC = StencilFunc,
-		DORBETOR_D3DRS_STENCILREF = StencilRef,
-		DORBETOR_D3DRS_STENCILMASK = StencilMask,
-		DORBETOR_D3DRS_STENCILWRITEMASK = StencilWriteMask,
 	}
 
 	/// <summary>Primitive types, numbered as the renderer's.</summary>
@@ -100,50 +56,6 @@ namespace SolbeTec.Graphics
 		TriStrip = 5,
 		TriFan = 6,
 
-		// The names other parts of the program use for the same values.
-		LINELIST = LineList,
-		Quads = TriList,
-		LINE_LIST = LineList,
-		Lines = LineList,
-		LINES = LineList,
-		Line = LineList,
-		PT_LINES = LineList,
-		PT_LINE_SEGMENTS = LineList,
-		PRIM_LINES = LineList,
-		PRIMTYPE_LINELIST = LineList,
-		ePrimType_LINE_LIST = LineList,
-		eLine_L = LineList,
-		kPT_Lines = LineList,
-		LINESTRIP = LineStrip,
-		LINE_STRIP = LineStrip,
-		PT_LINESTRIPS = LineStrip,
-		eLineStrip = LineStrip,
-		TriangleList = TriList,
-		TrianglesList = TriList,
-		Triangles = TriList,
-		TRIANGLES = TriList,
-		_TRIANGLES = TriList,
-		TRIANGLELIST = TriList,
-		TRIANGLE_LIST = TriList,
-		TRIANGLE_LIST_TYPE = TriList,
-		TRILIST = TriList,
-		// Quads are built as two triangles each (six vertices), so a quad list is a triangle list.
-		QUAD_LIST = TriList,
-		QuadList = TriList,
-		eGNT_QUADLIST = TriList,
-		Tri = TriList,
-		Triangle = TriList,
-		PT_TRIANGLES = TriList,
-		PT_TRIANGLELIST = TriList,
-		PT_TriangleList = TriList,
-		PRIM_TYPE_TRIANGLELIST = TriList,
-		PRIMTYPE_TRILIST = TriList,
-		eTriList = TriList,
-		eTriangle_DL = TriList,
-		eT = TriList,
-		Primlist = TriList,
-		TRIFAN = TriFan,
-		TRIANGLE_FAN = TriFan,
 	}
 
 	/// <summary>
@@ -154,39 +66,12 @@ namespace SolbeTec.Graphics
 	public enum eFontAlign
 	{
 		Left = 0,
-		Top = 0,
 		Centre = 1 << 0,
 		Right = 1 << 1,
 		Middle = 1 << 2,
 		Bottom = 1 << 3,
 		LimitWidth = 1 << 4,
-		/// <summary>Text placed by its top, as the renderer has no baseline placement.</summary>
-		Baseline = Top,
 
-		// The names other parts of the program use for the same values.
-		LEFT = Left,
-		ALIGN_LEFT = Left,
-		fa_left = Left,
-		kFontAlignLeft = Left,
-		TOP = Top,
-		fa_top = Top,
-		CENTRE = Centre,
-		Center = Centre,
-		ALIGNHCENTRE = Centre,
-		AX_Centre = Centre,
-		kFontAlignCentre = Centre,
-		RIGHT = Right,
-		VCENTRE = Middle,
-		ALIGNVMIDDLE = Middle,
-		ALIGN_VCENTRE = Middle,
-		AX_Middle = Middle,
-		GUI_ALIGNVCENTRE = Middle,
-		MiddleY = Middle,
-		eFontAlignMiddle = Middle,
-		fa_middle = Middle,
-		kFontAlignVCentre = Middle,
-		BOTTOM = Bottom,
-		End = Bottom,
 	}
 
 	/// <summary>Font style bits; they share their values with FreeType's style flags.</summary>
@@ -197,29 +82,6 @@ namespace SolbeTec.Graphics
 		Italic = 1 << 0,
 		Bold = 1 << 1,
 
-		// The names other parts of the program use for the same values.
-		NONE = None,
-		NORMAL = None,
-		Normal = None,
-		Regular = None,
-		Default = None,
-		FontStyleFlags_None = None,
-		eFontStyleNormal = None,
-		eFontStyle_None = None,
-		eFontStyle_Regular = None,
-		ITALIC = Italic,
-		FontStyleItalic = Italic,
-		FontStyleFlags_Italic = Italic,
-		eFontStyleItalic = Italic,
-		eFontStyleFlags_Italic = Italic,
-		eFontStyle_Italic = Italic,
-		BOLD = Bold,
-		FS_BOLD = Bold,
-		FontStyleBold = Bold,
-		FontStyleFlags_Bold = Bold,
-		eFontStyleBold = Bold,
-		eFontStyleFlags_Bold = Bold,
-		eFontStyle_Bold = Bold,
 	}
 
 	/// <summary>How glyphs are rasterised; Normal (the default) is anti-aliased greys.</summary>
@@ -231,36 +93,6 @@ namespace SolbeTec.Graphics
 		VerticalLcd,
 		SDF,
 
-		// The names other parts of the program use for the same values.
-		Default = Normal,
-		AntiAlias = Normal,
-		Antialias = Normal,
-		AntiAliased = Normal,
-		antiAliased = Normal,
-		AntiAliasSmooth = Normal,
-		Standard = Normal,
-		GREYSCALE = Normal,
-		Grayscale = Normal,
-		FT_Render_Mode_Normal = Normal,
-		RENDERMODE_ANTIALIAS = Normal,
-		eRenderMode_AA = Normal,
-		eRenderMode_Smooth = Normal,
-		ePtdRenderMode_Normal = Normal,
-		AA_OnAlpha = Normal,
-		noAA = Mono,
-		Simple = Mono,
-		NoAntiAlias = Mono,
-		AntiAliasNone = Mono,
-		AA_Off = Mono,
-		FT_Render_Mode_Mono = Mono,
-		RENDERMODE_MONO = Mono,
-		ePtdRenderMode_Monochrome = Mono,
-		eRenderMode_NONE = Mono,
-		PixelAligned = Mono,
-		PixelPerfect = Mono,
-		LCD = Lcd,
-		eRenderMode_ClearType = Lcd,
-		SDFFont = SDF,
 	}
 
 	[Flags]
@@ -270,12 +102,6 @@ namespace SolbeTec.Graphics
 		FlipHorizontal = 1 << 0,
 		FlipVertical = 1 << 1,
 
-		// The names other parts of the program use for the same values.
-		noMirror = None,
-		noFlipInvert = None,
-		FlipHorizontally = FlipHorizontal,
-		FlipVertically = FlipVertical,
-		TEXTURE_FLIP_Y = FlipVertical,
 	}
 
 	/// <summary>The matrix slots of the scene, indexing its matrix array.</summary>
@@ -298,10 +124,6 @@ namespace SolbeTec.Graphics
 		Incr,
 		Decr,
 
-		// The names other parts of the program use for the same values.
-		OP_ZERO = Zero,
-		OP_REPLACE = Replace,
-		OP_INCR = Incr,
 	}
 
 	/// <summary>The TrueType hinting interpreter to select; none keeps the library's current one.</summary>
@@ -321,9 +143,6 @@ namespace SolbeTec.Graphics
 		Round,
 		Ceil,
 
-		// The names other parts of the program use for the same values.
-		Rounding = Round,
-		Ceiling = Ceil,
 	}
 }
 
@@ -397,7 +216,6 @@ namespace SolbeTec.Graphics
 	{
 		Disabled = 0,
 		Enabled = 1,
-		Anticlockwise = Enabled,
 	}
 
 	/// <summary>StencilEnable values: Equal turns the stencil test on (its function is set by StencilFunc).</summary>

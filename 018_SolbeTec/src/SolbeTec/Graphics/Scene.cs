@@ -20,11 +20,6 @@ public static class Scene
 		Stretch = 1,
 		CentrePreservingAspect = 2,
 
-		// Other spellings callers use (same values).
-		Contain = CentrePreservingAspect,
-		KeepAspectRatio = CentrePreservingAspect,
-		eCentre = CentrePreservingAspect,
-		FullNative = Stretch, // fills the whole area
 	}
 
 	/// <summary>

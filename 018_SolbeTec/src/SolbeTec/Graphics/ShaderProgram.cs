@@ -54,7 +54,7 @@ namespace SolbeTec.Graphics
 			catch (Exception ex)
 			{
 				Code = null;
-				Log.WriteLine(eLog.Error, "Shader: could not load {0}: {1}", m_FilePath, ex.Message);
+				Log.WriteLine(eLog.Critical, "Shader: could not load {0}: {1}", m_FilePath, ex.Message);
 			}
 		}
 

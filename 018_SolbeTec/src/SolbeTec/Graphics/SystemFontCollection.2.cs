@@ -26,7 +26,7 @@ namespace SolbeTec.Graphics
         public static void RegisterAll()
         {
             if ( FontManager.DebugLogging )
-                Log.WriteLine( eLog.Normal, "Getting system fonts" );
+                Log.WriteLine( eLog.Default, "Getting system fonts" );
 
             foreach (ISystemFontFamily f in FontManager.AvailableFonts )
             {
@@ -36,7 +36,7 @@ namespace SolbeTec.Graphics
             }
 
             if ( FontManager.DebugLogging )
-                Log.WriteLine( eLog.Normal, "Done getting system fonts" );
+                Log.WriteLine( eLog.Default, "Done getting system fonts" );
         }
 
         public static IEnumerable<string> GetFontFamilyNames()
@@ -67,7 +67,7 @@ namespace SolbeTec.Graphics
                             if ( typeFaceBytes == null||  typeFaceBytes.Length == 0) 
                             {
                                 if ( FontManager.DebugLogging )
-                                    Log.WriteLine( eLog.Warning, "LoadFont(): Failed to load system font face " + face.FaceName + " in family " + family.Family
+                                    Log.WriteLine( eLog.Default, "LoadFont(): Failed to load system font face " + face.FaceName + " in family " + family.Family
                                         + " (empty buffer)" );
 
                                 // An empty buffer skips only this face; the other faces in the
@@ -124,7 +124,7 @@ namespace SolbeTec.Graphics
                 else 
                 {
                     m_fontFamilyMap.Remove( _font );
-                    Log.WriteLine( eLog.Warning, "Removed font " + _font + " as we were unable to retrieve useful information from it" );
+                    Log.WriteLine( eLog.Default, "Removed font " + _font + " as we were unable to retrieve useful information from it" );
                 }
             }
 
@@ -156,7 +156,7 @@ namespace SolbeTec.Graphics
                             if ( typeFaceBytes == null ||  typeFaceBytes.Length == 0) 
                             {
                                 if ( FontManager.DebugLogging )
-                                    Log.WriteLine( eLog.Warning, "LoadFace(): Failed to load system font face " + face.FaceName + " in family " + family.Family
+                                    Log.WriteLine( eLog.Default, "LoadFace(): Failed to load system font face " + face.FaceName + " in family " + family.Family
                                     + " (empty buffer)" );
 
                                 continue;
@@ -242,7 +242,7 @@ namespace SolbeTec.Graphics
             }
             catch ( Exception e ) 
             {
-                Log.WriteLine( eLog.Error, "MM_GetStyleIndex for face: {0} exception:{1}", _face.FamilyName, e.Message );
+                Log.WriteLine( eLog.Critical, "MM_GetStyleIndex for face: {0} exception:{1}", _face.FamilyName, e.Message );
             }
 
             return -1;

@@ -30,7 +30,7 @@ namespace SolbeTec.Graphics
 		{
 			if (FontManager.DebugLogging)
 			{
-				Log.WriteLine(eLog.Debug, "Getting system fonts", Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, "Getting system fonts", Array.Empty<object>());
 			}
 			// The map is not cleared first, so a repeated call only adds or replaces families. A
 			// family name seen twice keeps the last entry.
@@ -40,7 +40,7 @@ namespace SolbeTec.Graphics
 			}
 			if (FontManager.DebugLogging)
 			{
-				Log.WriteLine(eLog.Debug, "Done getting system fonts", Array.Empty<object>());
+				Log.WriteLine(eLog.Developer, "Done getting system fonts", Array.Empty<object>());
 			}
 		}
 
@@ -79,7 +79,7 @@ namespace SolbeTec.Graphics
 							{
 								if (FontManager.DebugLogging)
 								{
-									Log.WriteLine(eLog.Error, "LoadFont(): Failed to load system font face " + systemFontFace.FaceName + " in family " + systemFontFamily.Family + " (empty buffer)", Array.Empty<object>());
+									Log.WriteLine(eLog.Critical, "LoadFont(): Failed to load system font face " + systemFontFace.FaceName + " in family " + systemFontFamily.Family + " (empty buffer)", Array.Empty<object>());
 								}
 								continue;
 							}
@@ -124,7 +124,7 @@ namespace SolbeTec.Graphics
 				}
 				// A family with no usable face is dropped, so it is neither listed nor retried.
 				SystemFontCollection.m_fontFamilyMap.Remove(_font);
-				Log.WriteLine(eLog.Error, "Removed font " + _font + " as we were unable to retrieve useful information from it", Array.Empty<object>());
+				Log.WriteLine(eLog.Critical, "Removed font " + _font + " as we were unable to retrieve useful information from it", Array.Empty<object>());
 			}
 			return null;
 		}
@@ -154,7 +154,7 @@ namespace SolbeTec.Graphics
 								{
 									if (FontManager.DebugLogging)
 									{
-										Log.WriteLine(eLog.Error, "LoadFace(): Failed to load system font face " + systemFontFace.FaceName + " in family " + systemFontFamily.Family + " (empty buffer)", Array.Empty<object>());
+										Log.WriteLine(eLog.Critical, "LoadFace(): Failed to load system font face " + systemFontFace.FaceName + " in family " + systemFontFamily.Family + " (empty buffer)", Array.Empty<object>());
 									}
 									continue;
 								}
@@ -239,7 +239,7 @@ namespace SolbeTec.Graphics
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Exception, "MM_GetStyleIndex for face: {0} exception:{1}", new object[]
+				Log.WriteLine(eLog.Critical, "MM_GetStyleIndex for face: {0} exception:{1}", new object[]
 				{
 					_face.FamilyName,
 					ex.Message

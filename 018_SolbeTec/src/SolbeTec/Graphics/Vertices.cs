@@ -26,7 +26,7 @@ namespace SolbeTec
 		{
 			if (ms_allocations != 0)
 			{
-				Log.WriteLine(eLog.Warning, "Memory: {0} blocks still allocated at exit", ms_allocations);
+				Log.WriteLine(eLog.Default, "Memory: {0} blocks still allocated at exit", ms_allocations);
 			}
 		}
 

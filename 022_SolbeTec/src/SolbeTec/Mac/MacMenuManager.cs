@@ -396,7 +396,7 @@ namespace SolbeTec.Mac
             }
             catch(Exception e)
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.fatal_error, "ERROR: Could not setup application menu properly, "+e.ToString());
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "ERROR: Could not setup application menu properly, "+e.ToString());
             }
         }
 

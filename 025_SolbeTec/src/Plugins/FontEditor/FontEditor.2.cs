@@ -514,14 +514,14 @@ namespace SolbeTec.Plugins.FontEditor
             eFontStyleFlags fontStyle = 0;
             if (Font.bold) {
 
-                fontStyle |= Graphics.eFontStyleFlags.eFontStyleFlags_Bold;
+                fontStyle |= Graphics.eFontStyleFlags.Bold;
             }
             if (Font.italic) {
-                fontStyle |= Graphics.eFontStyleFlags.eFontStyleFlags_Italic;
+                fontStyle |= Graphics.eFontStyleFlags.Italic;
             }
 
             var resource = FontManager.GetFont(Font.fontName, Font.size, fontStyle,
-                Font.AntiAlias == 0 ? eRenderMode.ePtdRenderMode_Normal : eRenderMode.ePtdRenderMode_Monochrome, Font.styleName, true);
+                Font.AntiAlias == 0 ? eRenderMode.Normal : eRenderMode.Mono, Font.styleName, true);
             // Glyph coverage is checked at unit DPI scale, matching the scale of the sample edit
             // box.
             FontTTFforDPI t = resource.FindByDPI(Dpi.UnitScale);
@@ -1795,7 +1795,7 @@ m_enablesdf.OnUpdated.DoEveryTime(EnableSDFClicked);
         {
             var label = new Label(_fontName);
             label.Tag = _fontName;
-            label.VAlignment = eFontAlign.eFontAlignMiddle;
+            label.VAlignment = eFontAlign.Middle;
 
             m_FontList.SelectionListBox.AddListItem(label, _index);
         }

@@ -1481,7 +1481,7 @@ namespace SolbeTec.Plugins.FontEditor
         {
             var newItem = new Label(_fontName)
                               {
-                                  VAlignment = eFontAlign.fa_middle,
+                                  VAlignment = eFontAlign.Middle,
                                   Tag = _fontName,
                               };
             m_FontList.SelectionListBox.AddListItem(newItem, _index);
@@ -1834,8 +1834,8 @@ namespace SolbeTec.Plugins.FontEditor
 
             var genericFont = FontManager.GetFont(Font.fontName, Font.size, flags,
                                                   Font.AntiAlias == eAntiAliasMode.Mono
-                                                      ? eRenderMode.AntiAliasNone
-                                                      : eRenderMode.AntiAliasSmooth,
+                                                      ? eRenderMode.Mono
+                                                      : eRenderMode.Normal,
                                                   Font.styleName, true);
 
             var dpiFont = genericFont.FindByDPI(Dpi.UnitScale);

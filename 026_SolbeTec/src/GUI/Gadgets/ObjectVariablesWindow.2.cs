@@ -293,14 +293,14 @@ namespace SolbeTec.GUI.Gadgets
 			if (list == null || list.Count != 1)
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine(eLog.Error, "Failed to create layout ObjectEditor_PropertyTableRow");
+				Log.WriteLine(eLog.Critical, "Failed to create layout ObjectEditor_PropertyTableRow");
 				return null;
 			}
 
 			if (!(list[0] is VariableTableRow result))
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine(eLog.Error, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
+				Log.WriteLine(eLog.Critical, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
 				return null;
 			}
 
@@ -676,14 +676,14 @@ namespace SolbeTec.GUI.Gadgets
 			if (list == null || list.Count != 1)
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine(eLog.Error, "Failed to create layout ObjectEditor_PropertyTableRow");
+				Log.WriteLine(eLog.Critical, "Failed to create layout ObjectEditor_PropertyTableRow");
 				return null;
 			}
 
 			if (!(list[0] is InheritedVariableTableRow result))
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine(eLog.Error, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
+				Log.WriteLine(eLog.Critical, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
 				return null;
 			}
 

@@ -739,7 +739,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             }
             else
             {
-                Log.WriteLine(eLog.eLog_Error,
+                Log.WriteLine(eLog.Critical,
                     "Error registering spriteSelector shortcuts - spriteSelector gadget could not be found");
             }
             // CreateShortcut returns null for a missing action, and those entries are dropped
@@ -755,7 +755,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.eLog_Error, $"Error removing shortcut from ObjectEditorModule");
+                    Log.WriteLine(eLog.Critical, $"Error removing shortcut from ObjectEditorModule");
                 }
             }
         }
@@ -836,7 +836,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             var _newParent = _newParentId as GMObject;
             if (_newParent == null && _newParentId != null)
             {
-                Log.WriteLine(eLog.eLog_Warning,
+                Log.WriteLine(eLog.Default,
                     "Trying to set non-object resource as parent.");
                 return;
             }
@@ -1261,7 +1261,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             {
                 if (child == null)
                 {
-                    Log.WriteLine(eLog.eLog_Error, "GetParentIgnoreList returns null child");
+                    Log.WriteLine(eLog.Critical, "GetParentIgnoreList returns null child");
                     YYDebug.BreakDebugger();
                     continue;
                 }
@@ -1315,7 +1315,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                     else
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.eLog_Error,
+                        Log.WriteLine(eLog.Critical,
                             "No ObjectVariablesWindow in layout ObjectEditor_InstancePropertiesWindow");
                         return;
                     }
@@ -2256,7 +2256,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             // A null action is logged and yields no shortcut, and AddShortcuts filters it out.
             if (action == null)
             {
-                Log.WriteLine(eLog.eLog_Error,
+                Log.WriteLine(eLog.Critical,
                     $"Error registering shortcut '{hotkeyName}' in {nameof(ObjectEditorModule)} - Action is required");
                 return null;
             }

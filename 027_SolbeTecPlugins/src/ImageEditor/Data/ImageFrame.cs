@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 			}
 			else
 			{
-				m_renderTarget = TextureManager.CreateRenderTarget(new ImageRef(_imageData.Width, _imageData.Height), RendererTextureFlags.Managed);
+				m_renderTarget = TextureManager.CreateRenderTarget(new ImageRef(_imageData.Width, _imageData.Height), RendererTextureFlags.Linear);
 			}
 		}
 

@@ -97,12 +97,12 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
       {
         eMouseButtons buttons = 0;
         // Only one button is reported, with left taking priority over right and right over middle.
-        if ((_buttons & eMouseButtons.MouseLeft) > 0)
-          buttons = eMouseButtons.MouseLeft;
-        else if ((_buttons & eMouseButtons.MouseRight) > 0)
-          buttons = eMouseButtons.MouseRight;
-        else if ((_buttons & eMouseButtons.MouseMiddle)>0)
-          buttons = eMouseButtons.MouseMiddle;
+        if ((_buttons & eMouseButtons.Left) > 0)
+          buttons = eMouseButtons.Left;
+        else if ((_buttons & eMouseButtons.Right) > 0)
+          buttons = eMouseButtons.Right;
+        else if ((_buttons & eMouseButtons.Middle)>0)
+          buttons = eMouseButtons.Middle;
 
         if (buttons != eMouseButtons.None)
         {

@@ -115,10 +115,10 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
       {
         eMouseButtons buttons = 0;
         // The middle button is ignored here, unlike in the picker.
-        if ((_buttons & eMouseButtons.MouseLeft) > 0)
-          buttons = eMouseButtons.MouseLeft;
-        else if ((_buttons & eMouseButtons.MouseRight) > 0)
-          buttons = eMouseButtons.MouseRight;
+        if ((_buttons & eMouseButtons.Left) > 0)
+          buttons = eMouseButtons.Left;
+        else if ((_buttons & eMouseButtons.Right) > 0)
+          buttons = eMouseButtons.Right;
 
         if (buttons != eMouseButtons.None)
         {

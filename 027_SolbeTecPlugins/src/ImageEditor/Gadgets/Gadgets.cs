@@ -875,7 +875,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
                 if (drawHorizLines) numVertexes += (int)(1 + 2*_contentArea.h / _gs.YSpacing);
 
 
-                var scene = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINES, numVertexes, "RoomEditor_Grid:Grid_Render");
+                var scene = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, numVertexes, "RoomEditor_Grid:Grid_Render");
 
                 if (drawVerticalLines) // column lines first
                 {

@@ -89,7 +89,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			IsMouseOver = HasFocus = true;
 
 			m_styleConfig = new TextBoxStyleConfig();
-			m_styleConfig.SetFont(FontName, FontSize, eFontStyleFlags.FontStyleFlags_None, FontStyleName);
+			m_styleConfig.SetFont(FontName, FontSize, eFontStyleFlags.None, FontStyleName);
 			m_styleConfig.TextColour = Colour;
 			m_settings = new MultiLineTextBoxEditorSettings(m_styleConfig);
 
@@ -106,7 +106,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			m_inputArea = new irect(_x, _y, 0, 0);
 			// The render target spans from the input origin to the bottom-right corner of the
 			// preview, so text can never be drawn past the image.
-			m_renderTarget = TextureManager.CreateRenderTarget(new ImageRef(m_editor.PreviewImage.Width - _x, m_editor.PreviewImage.Height - _y), global::Core.CoreOS.Graphics.RendererTextureFlags.NONE);
+			m_renderTarget = TextureManager.CreateRenderTarget(new ImageRef(m_editor.PreviewImage.Width - _x, m_editor.PreviewImage.Height - _y), global::Core.CoreOS.Graphics.RendererTextureFlags.Linear);
 			Bitmap32 = new Bitmap32(m_renderTarget.width, m_renderTarget.height);
 
 			UpdateFont();
@@ -123,15 +123,15 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 		public void UpdateFont()
 		{
-			eFontStyleFlags StyleFlags = eFontStyleFlags.FontStyleFlags_None;
+			eFontStyleFlags StyleFlags = eFontStyleFlags.None;
 
 			if (FontStyleName != null)
 			{
-				if (FontStyleName.ToLower().Contains("bold")) StyleFlags |= eFontStyleFlags.FontStyleFlags_Bold;
-				if (FontStyleName.ToLower().Contains("italic")) StyleFlags |= eFontStyleFlags.FontStyleFlags_Italic;
+				if (FontStyleName.ToLower().Contains("bold")) StyleFlags |= eFontStyleFlags.Bold;
+				if (FontStyleName.ToLower().Contains("italic")) StyleFlags |= eFontStyleFlags.Italic;
 			}
 
-			m_font = FontManager.GetFont(FontName, FontSize, StyleFlags, AA ? eRenderMode.RENDERMODE_ANTIALIAS : eRenderMode.RENDERMODE_MONO, FontStyleName);
+			m_font = FontManager.GetFont(FontName, FontSize, StyleFlags, AA ? eRenderMode.Normal : eRenderMode.Mono, FontStyleName);
 			m_styleConfig.SetFont(FontName, FontSize, AA, StyleFlags, FontStyleName);
 
 			// Adjust the render area

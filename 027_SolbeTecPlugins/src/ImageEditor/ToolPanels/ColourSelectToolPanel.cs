@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
             /// <summary>
             /// Preference range is 78 to 256 swatches, defaulting to 78.
             /// </summary>
-            [Prefs("cloud.Image Editor.Tools.Colour Select.numswatches", "Number of swatches", "colourselecttool_numberofswatches", ePrefType.Int, 78, 256)]
+            [Prefs("cloud.Image Editor.Tools.Colour Select.numswatches", "Number of swatches", "colourselecttool_numberofswatches", ePrefType.text_int, 78, 256)]
             public int NumSwatches { get; set; }
 
             public ColourSelectToolSettings()
@@ -305,7 +305,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
 
                 cell.OnMouseLeftDoubleClick.DoEveryTime((_mousex, _mousey, _buttons) =>
                 {           
-                    SwatchColourSelected(cell, (eMouseButtons.Left | eMouseButtons.Double), _bHistoryCell);
+                    SwatchColourSelected(cell, (eMouseButtons.Left | eMouseButtons.DblClick), _bHistoryCell);
                 });
             }
 

@@ -25,19 +25,19 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         PointSize = 10;
       }
 
-      [Prefs("cloud.Image Editor.Tools.Arc.knotcolour", "Colour of Knots", "arctool_colourofknots", ePrefType.Colour)]
+      [Prefs("cloud.Image Editor.Tools.Arc.knotcolour", "Colour of Knots", "arctool_colourofknots", ePrefType.colour)]
       public Colour KnotColour { get; set; }
 
-      [Prefs("cloud.Image Editor.Tools.Arc.controlpointcolour", "Colour of Control Points", "arctool_colourofcontrolpoints", ePrefType.Colour)]
+      [Prefs("cloud.Image Editor.Tools.Arc.controlpointcolour", "Colour of Control Points", "arctool_colourofcontrolpoints", ePrefType.colour)]
       public Colour ControlPointColour { get; set; }
 
-      [Prefs("cloud.Image Editor.Tools.Arc.controllinecolour", "Colour of Control Lines", "arctool_colourofcontrollines", ePrefType.Colour)]
+      [Prefs("cloud.Image Editor.Tools.Arc.controllinecolour", "Colour of Control Lines", "arctool_colourofcontrollines", ePrefType.colour)]
       public Colour ControlLineColour { get; set; }
 
-      [Prefs("cloud.Image Editor.Tools.Arc.selectioncolour", "Colour of Selected Points", "arctool_colourofselectedpoints", ePrefType.Colour)]
+      [Prefs("cloud.Image Editor.Tools.Arc.selectioncolour", "Colour of Selected Points", "arctool_colourofselectedpoints", ePrefType.colour)]
       public Colour SelectedColour { get; set; }
 
-      [Prefs("cloud.Image Editor.Tools.Arc.knotsize", "Size of Points", "arctool_sizeofpoints", ePrefType.Int, 1, 256)]
+      [Prefs("cloud.Image Editor.Tools.Arc.knotsize", "Size of Points", "arctool_sizeofpoints", ePrefType.text_int, 1, 256)]
       public int PointSize { get; set; }
 
       public delegate void SettingsChanged();
@@ -352,7 +352,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
     override public bool Activate(int _mode)
     {
-      m_curve.SetType(CurveType.CT_BEZIER);
+      m_curve.SetType(CurveType.Bezier);
 
       m_contextMenu = new ContextMenu();
       m_contextMenu.AddLocalisedEntry("SplineEditor_DeletePoints", string.Empty, null, new ButtonClick(DeletePointUnderMouse));
@@ -939,7 +939,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
     private void DrawControlLine(ipoint a, ipoint b)
     {
       Colour colour = m_PrefSettings.ControlLineColour;
-      PrimitiveBuilder<VertexFormatXYC> points = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINES, 2, "ArcTool::DrawControlLine");
+      PrimitiveBuilder<VertexFormatXYC> points = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 2, "ArcTool::DrawControlLine");
       float offset = 0.5f;
       points.AddXYC(a.x + offset, a.y + offset, colour);
       points.AddXYC(b.x + offset, b.y + offset, colour);
@@ -948,7 +948,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
     private void DrawControlPoint(ipoint point, bool isSelected = false, float _scale = 1.0f)
     {
-      PrimitiveBuilder<VertexFormatXYC> points = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINES, 6, "ArcTool::DrawControlPoint");
+      PrimitiveBuilder<VertexFormatXYC> points = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 6, "ArcTool::DrawControlPoint");
       Colour pointColour = isSelected ? m_PrefSettings.SelectedColour : m_PrefSettings.ControlPointColour;
       float size = m_PrefSettings.PointSize / _scale;
       size = System.Math.Max(1, size);

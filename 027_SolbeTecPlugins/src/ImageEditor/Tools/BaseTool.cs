@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         /// Static and shared by every tool that keeps the default CommitKeys, so changing its
         /// contents changes the commit keys for all of them.
         /// </summary>
-        private static List<Key> ms_commitKeys = new List<Key> { Key.ENTER, Key.KP_ENTER };
+        private static List<Key> ms_commitKeys = new List<Key> { Key.Enter, Key.NumPadEnter };
 
 
         public BaseTool()

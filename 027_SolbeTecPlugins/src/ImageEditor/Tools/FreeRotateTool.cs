@@ -278,7 +278,7 @@ public class FreeRotateTool : BaseTool
 
 	public override EditResult KeyboardInputUp(Key _key, Scancode _scancode, object _params = null)
 	{
-		if (_key == Key.Escape || _key == Key.ENTER || _key == Key.KP_ENTER)
+		if (_key == Key.Escape || _key == Key.Enter || _key == Key.NumPadEnter)
 		{
 			m_editor.SelectDefaultTool();
 		}
@@ -458,7 +458,7 @@ public class FreeRotateTool : BaseTool
 		float ty1 = 1.0f;
 
 		// Two triangles (p0,p1,p2) and (p2,p3,p0) with the whole texture mapped across them.
-		var prim = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST, 2 * 3, "EditImage:DrawBrush").SetTexture1(m_baseBrushTex);
+		var prim = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 2 * 3, "EditImage:DrawBrush").SetTexture1(m_baseBrushTex);
 
 		prim.AddXYCUV(p0.x, p0.y, col, tx0, ty0);
 
@@ -482,7 +482,7 @@ public class FreeRotateTool : BaseTool
 		Colour col = new Colour(1f, 0f, 0f, 0.5f);
 
 		// Eight vertices as four separate segment pairs closing p0..p3..p0.
-		var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINE_LIST, 8, "RotateTool::DrawBrushBounds");
+		var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8, "RotateTool::DrawBrushBounds");
 
 		prim.AddXYC(p0.x, p0.y, col);
 		prim.AddXYC(p1.x, p1.y, col);

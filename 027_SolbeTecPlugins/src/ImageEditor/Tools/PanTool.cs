@@ -221,7 +221,7 @@ class PanTool : BaseTool
 		float cy1 = ((y1-y0) * pixU) + animOfs;
 
 		Colour col = Colour.White;
-		PrimitiveBuilder<VertexFormatXYCUV> selectionLines = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.LINELIST, 8, "SelectRectTool::DrawLine")
+		PrimitiveBuilder<VertexFormatXYCUV> selectionLines = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.LineList, 8, "SelectRectTool::DrawLine")
 			.SetTexture1(m_editor.SelectionLineTexture);
 
 		selectionLines.AddXYCUV(x0, y0, col, cx0, 0);

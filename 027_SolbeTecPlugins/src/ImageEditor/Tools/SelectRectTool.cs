@@ -211,7 +211,7 @@ internal class SelectRectTool : BaseTool
         Colour col = Colour.White;
         // Eight vertices make four independent line segments, one per edge, each with its own
         // texture run.
-        PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Lines, 8, "SelectRectTool::DrawLine").SetTexture1(m_editor.SelectionLineTexture);
+        PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.LineList, 8, "SelectRectTool::DrawLine").SetTexture1(m_editor.SelectionLineTexture);
         primitiveBuilder.AddXYCUV(x0, y0, col, u, 0f);
         primitiveBuilder.AddXYCUV(x1, y0, col, u2, 0f);
         primitiveBuilder.AddXYCUV(x1, y0, col, num3, 0f);

@@ -341,7 +341,7 @@ internal class TextTool : BaseTool
     {
         // Turning smoothing off selects Grayscale rendering. Only the font height is read here, to
         // place the box.
-        FontTTF font = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.Regular, FontAA ? eRenderMode.Default : eRenderMode.Grayscale, FontStyleName, _alias: true);
+        FontTTF font = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.None, FontAA ? eRenderMode.Normal : eRenderMode.Normal, FontStyleName, _alias: true);
         ((GUIStyle)m_textBox)?.Destroy();
         m_buttonIndex = _buttonIndex;
         // The box is offset so the first line is vertically centred on the click.
@@ -509,7 +509,7 @@ internal class TextTool : BaseTool
             checkBox.Checked = FontAA;
         }
         // The preview caret uses the current font settings.
-        m_config.SetFont(FontName, FontSize, eFontStyleFlags.Regular, FontStyleName);
+        m_config.SetFont(FontName, FontSize, eFontStyleFlags.None, FontStyleName);
         return gUIBase;
     }
 

@@ -1221,7 +1221,7 @@ namespace SolbeTec.Resources
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERROR, e.ToString());
+                Log.WriteLine(eLog.Critical, e.ToString());
             }
         }
 
@@ -2388,7 +2388,7 @@ namespace SolbeTec.Resources
 
             if (resource.type == eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Calling AddImages(IEnumerable<TelvoTia>) on a vector sprite");
+                Log.WriteLine(eLog.Default, "Calling AddImages(IEnumerable<TelvoTia>) on a vector sprite");
                 return;
             }
 
@@ -2840,7 +2840,7 @@ namespace SolbeTec.Resources
 
             if (resource.type == eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Calling AddFrame(List<TelvoTia>,int) on a vector sprite");
+                Log.WriteLine(eLog.Default, "Calling AddFrame(List<TelvoTia>,int) on a vector sprite");
                 return null;
             }
 
@@ -3333,7 +3333,7 @@ namespace SolbeTec.Resources
 
             if (resource.sequence == null)
             {
-                Log.WriteLine(eLog.ERROR, "Repairing null sequence for sprite:{0}", resource.name);
+                Log.WriteLine(eLog.Critical, "Repairing null sequence for sprite:{0}", resource.name);
                 CreateSequence();
                 SyncSequenceToFrames();
             }
@@ -3379,7 +3379,7 @@ namespace SolbeTec.Resources
             var resource = (this.Resource as GMSprite);
             if (resource.type != eGMSpriteType.SWF && resource.type != eGMSpriteType.SPINE && resource.type != eGMSpriteType.Vector)
             {
-                Log.WriteLine(eLog.WARNING, "Cannot call GeneratePreview on sprite that's neither SWF, Spine nor vector");
+                Log.WriteLine(eLog.Default, "Cannot call GeneratePreview on sprite that's neither SWF, Spine nor vector");
                 return false;
             }
 
@@ -3430,7 +3430,7 @@ namespace SolbeTec.Resources
                             return;
                         }
 
-                        byte[] data = image.GetBinaryFile(ImageFormat.Png);
+                        byte[] data = image.GetBinaryFile(ImageFormat.PNG);
 
                         FileIO.CreateFolder(RalvoVel.GetDirectoryName(filepath));
                         FileIO.WriteDataFile(filepath, data);
@@ -3509,7 +3509,7 @@ namespace SolbeTec.Resources
                             // A negative exit code counts as failure. The origin queries return
                             // their coordinate as the exit code, so negative values there are
                             // ignored.
-                            if (RunAssetCompiler(cmdLine, eOutputStream.OM_STD_OUT, true) >= 0)
+                            if (RunAssetCompiler(cmdLine, eOutputStream.Output, true) >= 0)
                             {
                                 //Origins are lost after the Spine export, so should be re-imported
                                 bool originsAvailable = false;
@@ -3517,8 +3517,8 @@ namespace SolbeTec.Resources
                                 if (resource.type == eGMSpriteType.SPINE && resource.sequence != null)
                                 {
                                     //Get Request Origins (X & Y)
-                                    originX = RunAssetCompiler("/zpex /c /m=" + platform + " /td=\"" + outDirectory + "\" /spinerootx=\"" + filename + "\"" + profilerArg, eOutputStream.OM_REDIRECT, false);
-                                    originY = RunAssetCompiler("/zpex /c /m=" + platform + " /td=\"" + outDirectory + "\" /spinerooty=\"" + filename + "\"" + profilerArg, eOutputStream.OM_REDIRECT, false);
+                                    originX = RunAssetCompiler("/zpex /c /m=" + platform + " /td=\"" + outDirectory + "\" /spinerootx=\"" + filename + "\"" + profilerArg, eOutputStream.Output, false);
+                                    originY = RunAssetCompiler("/zpex /c /m=" + platform + " /td=\"" + outDirectory + "\" /spinerooty=\"" + filename + "\"" + profilerArg, eOutputStream.Output, false);
                                     originsAvailable = true;
                                 }
 

@@ -81,7 +81,7 @@ namespace SolbeTec.Resources
         {
             if (_from.GetSpriteType() != type)
             {
-                Log.WriteLine(eLog.Warning, "Type mismatch between sprite image source and destination");
+                Log.WriteLine(eLog.Default, "Type mismatch between sprite image source and destination");
                 return;
             }
 

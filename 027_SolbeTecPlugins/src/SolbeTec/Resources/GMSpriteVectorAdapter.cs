@@ -128,7 +128,7 @@ namespace SolbeTec.Resources
             GMSpriteVector to = Resource as GMSpriteVector;
             if (_from.GetType() != to.GetType())
             {
-                Log.WriteLine(eLog.Error, "Type mismatch between sprite image source and destination");
+                Log.WriteLine(eLog.Critical, "Type mismatch between sprite image source and destination");
                 return;
             }
             GMSpriteVector from = (GMSpriteVector)_from;
@@ -148,7 +148,7 @@ namespace SolbeTec.Resources
         public TextureRef CreatePreviewTexture(int _width, int _height)
         {
             GMSpriteVector spriteVector = Resource as GMSpriteVector;
-            TextureRef texture = GMS_TextureManager.CreateRenderTarget(new ImageRef(_width, _height), Core.CoreOS.Graphics.RendererTextureFlags.None, false);
+            TextureRef texture = GMS_TextureManager.CreateRenderTarget(new ImageRef(_width, _height), Core.CoreOS.Graphics.RendererTextureFlags.Linear, false);
 
             GMShape shape = spriteVector.shape;
             if (shape == null)
@@ -159,8 +159,8 @@ namespace SolbeTec.Resources
             //. state setup for rendering
             States.Set(eRenderState.FillMode, 1u);
             States.Set(eRenderState.AlphaBlendOp, 1u);
-            States.Set(eRenderState.AlphaSrcBlend, 0u);
-            States.Set(eRenderState.AlphaDstBlend, 0u);
+            States.Set(eRenderState.SrcAlphaBlend, 0u);
+            States.Set(eRenderState.DestAlphaBlend, 0u);
             
 
             GMS_Scene.PushRenderTarget(texture);
@@ -178,8 +178,8 @@ namespace SolbeTec.Resources
 
             States.Set(eRenderState.FillMode, 4u);
             States.Set(eRenderState.AlphaBlendOp, 4u);
-            States.Set(eRenderState.AlphaSrcBlend, 5u);
-            States.Set(eRenderState.AlphaDstBlend, 5u);
+            States.Set(eRenderState.SrcAlphaBlend, 5u);
+            States.Set(eRenderState.DestAlphaBlend, 5u);
 
             return texture;
         }

@@ -528,7 +528,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Addons
 			float bottom = (float)m_sprite.bbox_bottom + 1;
 
 			// 24 vertices make four quads of two triangles each.
-			var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriangleList, 24, "MaskEditor::DrawAnchors");
+			var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 24, "MaskEditor::DrawAnchors");
 			if (m_selectedAnchor != Anchor.All)
 			{
 				Scene.DrawQuad(right - size, bottom - size, anchorSize, anchorSize, m_selectedAnchor == Anchor.BottomRight ? SelectedAnchorColour : (m_activeAnchor == Anchor.BottomRight ? ActiveAnchorColour : AnchorColour), builder);

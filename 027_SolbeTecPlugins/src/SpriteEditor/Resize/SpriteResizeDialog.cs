@@ -589,14 +589,14 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                     0) //Growing the canvas size
                 {
                     imgRight.RenderFlags = 0;
-                    imgLeft.RenderFlags = eTextureRenderFlags.noMirror |
-                                          eTextureRenderFlags.noFlipInvert;
+                    imgLeft.RenderFlags = eTextureRenderFlags.None |
+                                          eTextureRenderFlags.None;
                     imgMiddle.StyleName = "button_scale_image_positive";
                 }
                 else
                 {
-                    imgRight.RenderFlags = eTextureRenderFlags.noMirror |
-                                           eTextureRenderFlags.noFlipInvert;
+                    imgRight.RenderFlags = eTextureRenderFlags.None |
+                                           eTextureRenderFlags.None;
                     imgLeft.RenderFlags = 0;
                     imgMiddle.StyleName = "button_scale_image_negative";
                 }
@@ -1052,7 +1052,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
             
             if (layout == null)
             {
-                Log.WriteLine(eLog.error, "AddTileSetToPickListBox :: no layout");
+                Log.WriteLine(eLog.Critical, "AddTileSetToPickListBox :: no layout");
                 return;
             }
 
@@ -1060,7 +1060,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
 
             if (gadget == null)
             {
-                Log.WriteLine(eLog.error, "AddTileSetToPickListBox :: no layout");
+                Log.WriteLine(eLog.Critical, "AddTileSetToPickListBox :: no layout");
                 return;
             }
 
@@ -1102,14 +1102,14 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
 
             eTextureRenderFlags[] flags =
             {
-                eTextureRenderFlags.noMirror,
+                eTextureRenderFlags.None,
                 0, 0,
-                eTextureRenderFlags.noMirror,
+                eTextureRenderFlags.None,
                 0, 0,
-                eTextureRenderFlags.noFlipInvert |
-                eTextureRenderFlags.noMirror,
-                eTextureRenderFlags.noFlipInvert,
-                eTextureRenderFlags.noFlipInvert,
+                eTextureRenderFlags.None |
+                eTextureRenderFlags.None,
+                eTextureRenderFlags.None,
+                eTextureRenderFlags.None,
             };
 
             void SetIcon(int _index)

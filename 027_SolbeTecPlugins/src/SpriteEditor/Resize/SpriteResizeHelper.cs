@@ -433,7 +433,7 @@ internal class SpriteResizeHelper
                 // reverted by this point, but pixels have not.
                 if (layers == null)
                 {
-                    Log.WriteLine(eLog.Warning, "Undo was probably called before do - sprite resize canvas");
+                    Log.WriteLine(eLog.Default, "Undo was probably called before do - sprite resize canvas");
                     return;
                 }
 
@@ -597,7 +597,7 @@ internal class SpriteResizeHelper
             GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_layerId);
             if (layerImage == null)
             {
-                Log.WriteLine(eLog.Error, "Resize sprite layer: layer image is null or deleted.");
+                Log.WriteLine(eLog.Critical, "Resize sprite layer: layer image is null or deleted.");
                 continue;
             }
             // Each frame's pixels are rebuilt from the image file on disk via ImageManager, not
@@ -615,7 +615,7 @@ internal class SpriteResizeHelper
             GMSpriteBitmap layerImage = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(_layerId);
             if (layerImage == null)
             {
-                Log.WriteLine(eLog.Error, "Scale sprite layer: layer image is null or deleted.");
+                Log.WriteLine(eLog.Critical, "Scale sprite layer: layer image is null or deleted.");
                 continue;
             }
             uint[]? data = ScaleSpriteBitmap(layerImage, _width, _height, _interpolator, out bool _);

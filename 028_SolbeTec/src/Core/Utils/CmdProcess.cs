@@ -141,7 +141,7 @@ namespace SolbeTec.Core.Utils
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "CmdProcess: cannot start {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "CmdProcess: cannot start {0}: {1}", file, e.Message);
 				m_process = null;
 				return false;
 			}

@@ -211,12 +211,12 @@ namespace SolbeTec.Core.Utils
 
 		public static void LogWebRequest(HttpWebRequest _request, byte[] _data = null)
 		{
-			Log.WriteLine(eLog.HTTP, "{0}", Censor($"HTTP {_request.Method} {_request.RequestUri}" + (_data != null ? " " + Encoding.UTF8.GetString(_data) : "")));
+			Log.WriteLine(eLog.Developer, "{0}", Censor($"HTTP {_request.Method} {_request.RequestUri}" + (_data != null ? " " + Encoding.UTF8.GetString(_data) : "")));
 		}
 
 		public static void LogHttpResponse(HttpWebResponse _response, string _body = null)
 		{
-			Log.WriteLine(eLog.HTTP, "{0}", Censor($"HTTP {(int)_response.StatusCode} {_response.ResponseUri}" + (_body != null ? " " + _body : "")));
+			Log.WriteLine(eLog.Developer, "{0}", Censor($"HTTP {(int)_response.StatusCode} {_response.ResponseUri}" + (_body != null ? " " + _body : "")));
 		}
 
 		/// <summary>
@@ -309,7 +309,7 @@ namespace SolbeTec.Core.Utils
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.HTTP, "Download of {0} failed: {1}", _url, e.Message);
+				Log.WriteLine(eLog.Developer, "Download of {0} failed: {1}", _url, e.Message);
 				return false;
 			}
 		}

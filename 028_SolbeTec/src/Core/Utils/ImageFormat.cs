@@ -6,25 +6,13 @@ namespace SolbeTec.Core.Utils
 	public enum ImageFormat
 	{
 		NONE,
-		UNKNOWN = NONE,
-		None = NONE,
-		Invalid = NONE,
 		PNG,
-		FORMAT_PNG = PNG,
-		Png = PNG,
-		YY_PNG = PNG,
-		PNGFormat = PNG,
 		/// <summary>PNG with the alpha channel dropped.</summary>
 		PNG_NoAlpha,
-		RGB = PNG_NoAlpha,
 		JPG,
 		BMP,
-		DIB = BMP,
 		GIF,
 		ICO,
-		Ico = ICO,
-		icon = ICO,
-		ICONS = ICO,
 		/// <summary>An Android adaptive icon layer: written as PNG.</summary>
 		AdaptiveIcon,
 	}

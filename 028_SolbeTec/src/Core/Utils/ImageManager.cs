@@ -42,7 +42,7 @@ namespace SolbeTec.Core.Utils
 		{
 			if (IsTextureSizeSupported(_width, _height))
 				return true;
-			Log.WriteLine(eLog.Error, "Image {0} is {1}x{2}, larger than the supported {3}x{3}", _name ?? "(generated)", _width, _height, TelvoTia.MaxTextureSize);
+			Log.WriteLine(eLog.Critical, "Image {0} is {1}x{2}, larger than the supported {3}x{3}", _name ?? "(generated)", _width, _height, TelvoTia.MaxTextureSize);
 			return false;
 		}
 

@@ -21,12 +21,12 @@ namespace SolbeTec.Core.Utils
 		/// </summary>
 		public static void MissingLayout(string _layoutName, [CallerMemberName] string _member = "", [CallerFilePath] string _file = "", [CallerLineNumber] int _line = 0)
 		{
-			Log.WriteLine(eLog.Error, "Missing layout \"" + _layoutName + "\" at " + Where(_member, _file, _line));
+			Log.WriteLine(eLog.Critical, "Missing layout \"" + _layoutName + "\" at " + Where(_member, _file, _line));
 		}
 
 		public static void BreakDebugger(string _message = null, [CallerMemberName] string _member = "", [CallerFilePath] string _file = "", [CallerLineNumber] int _line = 0)
 		{
-			Log.WriteLine(eLog.Error, "BreakDebugger at " + Where(_member, _file, _line) + (_message == null ? "" : ": " + _message));
+			Log.WriteLine(eLog.Critical, "BreakDebugger at " + Where(_member, _file, _line) + (_message == null ? "" : ": " + _message));
 			if (System.Diagnostics.Debugger.IsAttached)
 				System.Diagnostics.Debugger.Break();
 		}
@@ -39,7 +39,7 @@ namespace SolbeTec.Core.Utils
 
 		public static void PrintException(string _message, Exception _e, [CallerMemberName] string _member = "", [CallerFilePath] string _file = "", [CallerLineNumber] int _line = 0)
 		{
-			Log.WriteLine(eLog.Error, (_message ?? "Exception") + " at " + Where(_member, _file, _line) + ": " + _e);
+			Log.WriteLine(eLog.Critical, (_message ?? "Exception") + " at " + Where(_member, _file, _line) + ": " + _e);
 		}
 	}
 }

@@ -16,8 +16,6 @@ namespace SolbeTec.Core.Utils
 		{
 			DETECT,
 			Zip,
-			ZIP = Zip,
-			Archive = Zip,
 			GMAssetB64File,
 		}
 

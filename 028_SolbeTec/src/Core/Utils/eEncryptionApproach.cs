@@ -8,22 +8,5 @@ namespace SolbeTec.Core.Utils
 	{
 		None,
 		Password,
-		Pony1 = Password,
-		AES = Password,
-		AES_256 = Password,
-		Blowfish = Password,
-		CHARACTER_SHIFT = Password,
-		Constant_Key = Password,
-		DPAPI_User = Password,
-		EA_AESX2 = Password,
-		ENC_DEFAULT = Password,
-		Moderate = Password,
-		ProjectSaltApproach = Password,
-		Salted = Password,
-		UserTiedMachineSpecific = Password,
-		eDotNet = Password,
-		eEncryptionRuntimeUser_FastFlaws = Password,
-		kEncryption_ApplyLast = Password,
-		toAll = Password,
 	}
 }

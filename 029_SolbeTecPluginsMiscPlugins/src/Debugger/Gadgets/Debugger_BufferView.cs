@@ -77,7 +77,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 			this.FontAA							= true;
 			
 			this.StyleName						= "debugger_buffer_view";
-			this.m_font							= FontManager.GetFont(this.FontName, this.FontSize, eFontStyleFlags.None, (this.FontAA == true ? eRenderMode.Normal : eRenderMode.PixelPerfect), null, 0, true);
+			this.m_font							= FontManager.GetFont(this.FontName, this.FontSize, eFontStyleFlags.None, (this.FontAA == true ? eRenderMode.Normal : eRenderMode.Mono), null, 0, true);
 			this.m_fontHeight					= this.m_font.FontHeight;			
 			//work out the width of the widest digit glyph
 			this.m_slotWidth					= this.m_font.GetGlyphWidths("012346789").Max(_w => { return _w.glyphWidth; });
@@ -586,8 +586,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 					x,
 					y,
 					this.m_font,
-					eFontAlign.LEFT,
-					eFontAlign.TOP,
+					eFontAlign.Left,
+					eFontAlign.Left,
 					this.ColumnColor
 				);
 				return;
@@ -609,8 +609,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 					x,
 					y,
 					this.m_font,
-					eFontAlign.LEFT,
-					eFontAlign.TOP,
+					eFontAlign.Left,
+					eFontAlign.Left,
 					this.ColumnColor
 				);
 
@@ -621,8 +621,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 					x1,
 					y,
 					this.m_font,
-					eFontAlign.LEFT,
-					eFontAlign.TOP,
+					eFontAlign.Left,
+					eFontAlign.Left,
 					this.TextColor
 				);
 

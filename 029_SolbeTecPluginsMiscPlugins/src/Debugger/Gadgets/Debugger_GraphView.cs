@@ -338,7 +338,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     private void Callback_LayoutCreated()
     {
       GUIBase gapGadget = FindGadget("graph_help", true); //im lazy!
-      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == global::Core.PlatformUtils.eOSType.OSX ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
+      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == global::Core.PlatformUtils.eOSType.MacOS ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
 
       m_scrollparent = FindGadget<ScrollPanel>("scrollparent", true);
       m_scrollparent.OnMouseWheel.DoEveryTime(ZoomGraph);
@@ -377,7 +377,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         switch (graphType)
         {
           case eGraphType.Line: { builderPrimType = ePrimType.LineList; break; }
-          case eGraphType.Bar: { builderPrimType = ePrimType.TriangleList; break; }
+          case eGraphType.Bar: { builderPrimType = ePrimType.TriList; break; }
         }
         if (!m_builders.ContainsKey(graphType)) { m_builders[graphType] = new PrimitiveBuilder<VertexFormatXYC>(builderPrimType, 1536, "Debugger Graph View"); }
       }
@@ -927,7 +927,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       float y = _contentarea.y + 4;
 
       Scene.DrawQuad(x, y, width + 4, height + 4, TooltipColor);
-      TextEditor.TextRenderer.DrawText(m_hoverStr, x + 4, y + 4, m_font, eFontAlign.TOP | eFontAlign.LEFT, eFontAlign.CENTRE, TooltipTextColor);
+      TextEditor.TextRenderer.DrawText(m_hoverStr, x + 4, y + 4, m_font, eFontAlign.Left | eFontAlign.Left, eFontAlign.Centre, TooltipTextColor);
     }
 
     private const int POINT_LINE_DEVIATION = 10;
@@ -939,9 +939,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     {
       switch (_tag.Type)
       {
-        case eTagNameType.User: return Colour_eTagUserEvent;
-        case eTagNameType.Reserved: return Colour_eTagGameEvent;
-        case eTagNameType.Auto: return Colour_eTagGraphicsEvent;
+        case eTagNameType.eTagUserEvent: return Colour_eTagUserEvent;
+        case eTagNameType.eTagGameEvent: return Colour_eTagGameEvent;
+        case eTagNameType.eTagGraphicsEvent: return Colour_eTagGraphicsEvent;
       }
 
       // Any other tag type is drawn white.

@@ -246,7 +246,7 @@ internal class Debugger_ProfileView : GUIBase, IGadget, IDebugView
             {
                 // Gives the node's share of the total in percent, e.g. 5 ms of a 20 ms total shows
                 // 25; a zero total gives 0.
-                if (DebuggerManager.ProfilingFilter == eProfileFilterType.Stepped && m_stats.StepTimeTotal != 0)
+                if (DebuggerManager.ProfilingFilter == eProfileFilterType.eCombined && m_stats.StepTimeTotal != 0)
                 {
                     return profileNode3.TimeMilliseconds / m_stats.StepTimeTotal * 100f;
                 }

@@ -264,7 +264,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
             string varvName = variableName;
             string varvValue = var.DisplayValue();
-            if (var.VarType == eVariableKind.VARKIND_STRUCT)
+            if (var.VarType == eVariableKind.Object)
             {
                 List<VarModel> kids = var.GetObjectVars();
                 if (kids != null)
@@ -292,7 +292,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                     varvValue = sb.ToString();
                 }
             }
-            if (var.VarType == eVariableKind.VARKIND_DUMMY)
+            if (var.VarType == eVariableKind.Invalid)
             {
                 varvValue = Language.GetString("Debugger_UnableToEvaluate");
             }
@@ -334,7 +334,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
             if (resource == null)
             {
-                Log.WriteLine(eLog.Warning, "Debugger View Source :: No controller passed to method");
+                Log.WriteLine(eLog.Default, "Debugger View Source :: No controller passed to method");
                 return;
             }
 

@@ -327,7 +327,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
             // Draw texture info text.
             point centre = _contentarea.Centre();
 
-            TextEditor.TextRenderer.DrawText($"{m_tex.Texture.width} x {m_tex.Texture.height}", centre.x, _contentarea.top + 2, m_font, Graphics.eFontAlign.Top, Graphics.eFontAlign.Centre, TextColor);
+            TextEditor.TextRenderer.DrawText($"{m_tex.Texture.width} x {m_tex.Texture.height}", centre.x, _contentarea.top + 2, m_font, Graphics.eFontAlign.Left, Graphics.eFontAlign.Centre, TextColor);
         }
 
         public override void SetupLayout(ToolTipInfo _info) {

@@ -95,7 +95,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
             m_dataGrid.OnCellKeyPressed.DoEveryTime((_rowObject, _key) =>
             {
-                if (_key == Key.DELETE)
+                if (_key == Key.Delete)
                 {
                     WatchEntry watch = _rowObject as WatchEntry;
                     if (watch != null)

@@ -33,7 +33,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
             {
                 VarModel model = (VarModel)_rowObject;
                 // String values get a text view titled with the variable's display name.
-                if (model.VarType == eVariableKind.VARKIND_STRING)
+                if (model.VarType == eVariableKind.String)
                 {
                     _name = model.DisplayName;
                     return true;
@@ -91,7 +91,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
 
             _datagrid.OnCellClick.DoEveryTime((_args) =>
             {
-                if (_args.MouseButtons.HasFlag(eMouseButtons.ButtonLeft))
+                if (_args.MouseButtons.HasFlag(eMouseButtons.Left))
                 {
                     WatchEntry watch = _args.RowObject as WatchEntry;
                     // A left click on the name of the empty placeholder watch starts editing it
@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Utils
                         _datagrid.EditCell(_args.ColumnIndex, _args.RowIndex, true);
                     }
                 }
-                else if (_args.MouseButtons.HasFlag(eMouseButtons.ButtonRight))
+                else if (_args.MouseButtons.HasFlag(eMouseButtons.Right))
                 {
                     VarModel model = (VarModel)_args.RowObject;
                     WatchEntry watch = model as WatchEntry;

@@ -609,7 +609,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         private void Comment_OnMouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
         {
             // A summary cannot be dragged; only a left press starts a drag.
-            if (IsSummary || !_buttons.HasFlag(eMouseButtons.MOUSE_LEFT))
+            if (IsSummary || !_buttons.HasFlag(eMouseButtons.Left))
             {
                 return;
             }

@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 			// Built once and reused. Nested chains draw into the builder passed in, but each chain
 			// still lazily creates its own. The size of 9 per segment plus 3 suits one bezier of
 			// numSegments segments.
-			m_builder = m_builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLES, numSegments*9 + 3, "Node Chain");
+			m_builder = m_builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, numSegments*9 + 3, "Node Chain");
 
 			// Render chain
 			DnDNodeWindow prev = null;

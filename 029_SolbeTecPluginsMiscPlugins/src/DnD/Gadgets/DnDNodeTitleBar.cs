@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 		private void TitleBar_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
 			// show context menu immediately (no drag shenanigans)
-			if (SysFlags.HasFlag(eGuiSetupFlags.UseFullContextMenu) && !_buttons.HasFlag(eMouseButtons.MiddleButton))
+			if (SysFlags.HasFlag(eGuiSetupFlags.UseFullContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
 			{
 				m_nodeWindow.IsSelected = true;
 				// The previous menu is destroyed before a new one is built, so only one menu

@@ -413,7 +413,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             }
 
             // The add-input button is created only for editable nodes with variable inputs.
-            if (!ReadOnly && Node.ActionProperties.HasFlag(eActionProperties.VariableInputs)) {
+            if (!ReadOnly && Node.ActionProperties.HasFlag(eActionProperties.AllowAddFields)) {
 
                 if (m_addInput != null) {
                     RemoveGadget(m_addInput);
@@ -660,7 +660,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
                 if (_render && !string.IsNullOrEmpty(m_nodeStory)) {
                     // The story is centred on the header when the empty notice is also shown, and
                     // top-aligned from mid-header otherwise.
-                    TextRenderer.DrawText(m_nodeStory, Left.value + Width.value + StoryMarginLeft.value, Top.value + (int)(HeaderHeight.value * 0.5f), StoryFont, eFontAlign.Left, m_showEmptyNotice ? eFontAlign.Middle : eFontAlign.Top, StoryColor);
+                    TextRenderer.DrawText(m_nodeStory, Left.value + Width.value + StoryMarginLeft.value, Top.value + (int)(HeaderHeight.value * 0.5f), StoryFont, eFontAlign.Left, m_showEmptyNotice ? eFontAlign.Middle : eFontAlign.Left, StoryColor);
                 }
             }
         }
@@ -742,7 +742,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
 
             // Create new engine node from the current node
             if (!DnDNode.CreateNew(Node.QualifiedName, _targetModule.Document, out DnDNode _engineNode)) {
-                Log.WriteLine(eLog.Error, $"Can't copy node '{Node.QualifiedName}'");
+                Log.WriteLine(eLog.Critical, $"Can't copy node '{Node.QualifiedName}'");
                 return null;
             }
 

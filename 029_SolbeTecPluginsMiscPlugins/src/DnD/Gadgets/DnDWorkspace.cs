@@ -766,7 +766,7 @@ public class DnDWorkspace : PanArea
         string text = Language.GetString("GMLVisual_Message_InvalidSyntaxError", Language.GetString(_node.Name));
         text = $"Drag and Drop {@string} {text} (in {m_module.Document.DocumentFile})";
         StudioConsole.WriteLine(text);
-        Log.WriteLine(eLog.Error, text);
+        Log.WriteLine(eLog.Critical, text);
         return false;
     }
 
@@ -1226,7 +1226,7 @@ public class DnDWorkspace : PanArea
 
     private void Workspace_OnPostRender(TimeSpan _deltatime, rect _contentarea)
     {
-        TextRenderer.DrawText(Language.GetString("GMLVisualModule_LivePreview_Text"), _contentarea.left + 5f, _contentarea.top + 5f, m_font, eFontAlign.Left, eFontAlign.Top);
+        TextRenderer.DrawText(Language.GetString("GMLVisualModule_LivePreview_Text"), _contentarea.left + 5f, _contentarea.top + 5f, m_font, eFontAlign.Left, eFontAlign.Left);
     }
 
     /// <summary>
@@ -1236,7 +1236,7 @@ public class DnDWorkspace : PanArea
     /// </summary>
     private void Workspace_OnMouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
     {
-        if (!_buttons.HasFlag(eMouseButtons.LEFT))
+        if (!_buttons.HasFlag(eMouseButtons.Left))
         {
             return;
         }
@@ -1261,14 +1261,14 @@ public class DnDWorkspace : PanArea
 
     private void Workspace_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
     {
-        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.RIGHT))
+        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.Right))
         {
             base.ContextMenu?.Destroy();
             base.ContextMenu = DnDModule.CreateContextMenu(m_module);
             base.ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this);
             return;
         }
-        if (_buttons.HasFlag(eMouseButtons.LEFT) && m_reorderGhosts != null && m_reorderGhosts.Any())
+        if (_buttons.HasFlag(eMouseButtons.Left) && m_reorderGhosts != null && m_reorderGhosts.Any())
         {
             foreach (DnDNodeReorderGhost item in m_reorderGhosts.ToList())
             {
@@ -1280,7 +1280,7 @@ public class DnDWorkspace : PanArea
             m_selectionRectangle = null;
             base.RequireRender = true;
         }
-        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.RIGHT))
+        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.Right))
         {
             base.ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this);
         }
@@ -1501,7 +1501,7 @@ public class DnDWorkspace : PanArea
     {
         bool flag = KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey);
         _ = KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
-        bool AddSelection = _buttons.HasFlag(eMouseButtons.RIGHT);
+        bool AddSelection = _buttons.HasFlag(eMouseButtons.Right);
         if (flag)
         {
             if (KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey, eLaptopModeKey.None) && LastSelected != null)
@@ -1537,7 +1537,7 @@ public class DnDWorkspace : PanArea
     private void SelectNode(DnDNodeWindow _window, eMouseButtons _buttons)
     {
         bool flag = KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
-        bool flag2 = _buttons.HasFlag(eMouseButtons.RIGHT);
+        bool flag2 = _buttons.HasFlag(eMouseButtons.Right);
         m_selectOnMouseUp = false;
         if (flag)
         {

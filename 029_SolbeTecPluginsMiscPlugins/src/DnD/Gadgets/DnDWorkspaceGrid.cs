@@ -627,7 +627,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             var layout = _package.WindowManager.CreateLayout("DnD_ToolboxWindow");
             if (layout == null || !layout.Any())
             {
-                Log.WriteLine(eLog.Error, "Missing layout DnD_ToolboxWindow");
+                Log.WriteLine(eLog.Critical, "Missing layout DnD_ToolboxWindow");
                 return null;
             }
 

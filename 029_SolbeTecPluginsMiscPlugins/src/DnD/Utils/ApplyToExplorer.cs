@@ -82,7 +82,7 @@ public class ApplyToExplorer
 
         expression.TextBox.OnKeyUp.DoEveryTime(delegate (Key _key, Scancode _scancode)
         {
-            if (_key != Key.KEY_ENTER)
+            if (_key != Key.Enter)
             {
                 return;
             }

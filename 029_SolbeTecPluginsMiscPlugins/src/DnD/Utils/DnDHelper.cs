@@ -59,7 +59,7 @@ public class DnDHelper
         }
 
         // disallow the else to be inserted on its own
-        if (_actionType.HasFlag(eActionType.e_else))
+        if (_actionType.HasFlag(eActionType.Else))
         {
             // An else is valid only directly inside or next to a start block, and no later rule
             // applies to it.
@@ -114,7 +114,7 @@ public class DnDHelper
         {
             // An end action needs some enclosing control flow block or else at any depth, so
             // recursion is on.
-            return _dropTarget != null && ParentHasFlag(_dropTarget, _dropZone, _recurse: true, eActionType.eT_ControlFlowBlock, eActionType.e_else);
+            return _dropTarget != null && ParentHasFlag(_dropTarget, _dropZone, _recurse: true, eActionType.eT_ControlFlowBlock, eActionType.Else);
         }
 
         if (_dropTarget != null)

@@ -43,20 +43,7 @@ public class GMLLexer
         JSDescription,
         JSFunction,
         JSParam,
-        // The names the DnD loader reads the tags by.
-        Action = DnDAction,
-        Hash = DnDHash,
-        Breakpoint = DnDBreakpoint,
-        Disabled = DnDDisabled,
-        Argument = DnDArgument,
-        Sub = DnDParent,
-        Save = DnDSaveInfo,
-        Applyto = DnDApplyTo,
-        LibraryVersion = DnDVersion,
-        ArgCount = DnDInput,
-        Comment = DnDComment,
 #pragma warning disable CS0618
-        ApplytoPrev = DnDGroup,
 #pragma warning restore CS0618
     }
 

@@ -121,7 +121,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 
                 ipoint gridAdjust = new ipoint();
                 // Control held while releasing turns on snapping.
-                Draw(m_mouseDownPos, m_mouseCurPos, _brush, _tileset, ((int)_buttons & (int)eMouseButtons.Control) != 0, null, (ipoint _drawcoord) =>
+                Draw(m_mouseDownPos, m_mouseCurPos, _brush, _tileset, ((int)_buttons & (int)eMouseButtons.ControlMod) != 0, null, (ipoint _drawcoord) =>
                 {
                     // A stamp counts as valid if any part of the brush overlaps the map, even when
                     // its origin is negative.
@@ -224,7 +224,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
                 _previewMap = new uint[brushWidth, brushHeight];
                 uint[,] previewMap = null;
                 ipoint previewStart = null;
-                Draw(m_mouseDownPos != null ? m_mouseDownPos : m_mouseCurPos, m_mouseCurPos, _brush, _tileset, ((int)_buttons & (int)eMouseButtons.Control) != 0, (int _totalWidth, int _totalHeight, int _minX, int _minY) =>
+                Draw(m_mouseDownPos != null ? m_mouseDownPos : m_mouseCurPos, m_mouseCurPos, _brush, _tileset, ((int)_buttons & (int)eMouseButtons.ControlMod) != 0, (int _totalWidth, int _totalHeight, int _minX, int _minY) =>
                 {
                     if (ms_previewMap.GetLength(0) != _totalWidth || ms_previewMap.GetLength(1) != _totalHeight)
                     {

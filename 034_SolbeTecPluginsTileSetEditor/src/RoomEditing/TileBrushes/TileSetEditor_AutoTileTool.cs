@@ -115,7 +115,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
         {
             return base.MouseOver(_map, _brush, _layer, _tileset, _coord, _buttons);
         }
-        bool bIsPainting = _buttons.HasFlag(eMouseButtons.LeftButton);
+        bool bIsPainting = _buttons.HasFlag(eMouseButtons.Left);
         // Skips repeated events over the same snapped position so a held stroke does not re-tile
         // the same area again.
         if (ConvertCoord(_coord, bIsPainting, _brush.Width, _brush.Height).Equals(m_lastPaintPos))
@@ -128,7 +128,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
             return false;
         }
 
-        bool bPaintEmpty = !bIsPainting && _buttons.HasFlag(eMouseButtons.RightButton);
+        bool bPaintEmpty = !bIsPainting && _buttons.HasFlag(eMouseButtons.Right);
         m_bMapIsBoundToLayer = _layer != null;
 
         if (m_lastPaintPos != null)
@@ -232,7 +232,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
             return;
         }
 
-        if (_coord == null || _brush == null || !_brush.Valid || _buttons.HasFlag(eMouseButtons.LeftButton) || _buttons.HasFlag(eMouseButtons.RightButton))
+        if (_coord == null || _brush == null || !_brush.Valid || _buttons.HasFlag(eMouseButtons.Left) || _buttons.HasFlag(eMouseButtons.Right))
         {
             return;
         }

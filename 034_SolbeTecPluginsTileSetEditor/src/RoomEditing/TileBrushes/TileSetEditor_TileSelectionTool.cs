@@ -120,7 +120,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
             // Check if event called from a different tile-map to internally saved
             CheckTileMap(_map);
             // Right mouse button clears the current selection
-            if ((_buttons & eMouseButtons.RIGHT) != 0)
+            if ((_buttons & eMouseButtons.Right) != 0)
             {
                 // CheckTileMap above has already cleared the selection if the map changed. This
                 // clears it on the current map too.
@@ -163,7 +163,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
         public bool MouseOver(TileMap _map, ITileSetEditor_TileBrush _brush, GMRTileLayer _layer, GMTileSet _tileset, ipoint _coord, eMouseButtons _buttons) {
             // The drag proceeds only while left is held alone. Left plus right, or no left, goes
             // to the reset branch below.
-            if ((_buttons & (eMouseButtons.LEFT | eMouseButtons.RIGHT)) == eMouseButtons.LEFT) {
+            if ((_buttons & (eMouseButtons.Left | eMouseButtons.Right)) == eMouseButtons.Left) {
                 CheckTileMap(_map);
 
                 // With no layer and macro editing off, a click flood-fills the connected tiles
@@ -194,7 +194,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
                     if (brushselectionrect != null) {
                         // The HOVER flag turns the drag into erasing tiles from the existing
                         // selection.
-                        bool erasemode = _buttons.HasFlag(eMouseButtons.HOVER);
+                        bool erasemode = _buttons.HasFlag(eMouseButtons.Hover);
 
                         // If not erasing, and not adding to an existing selection, start a new selection.
                         if (!erasemode) {

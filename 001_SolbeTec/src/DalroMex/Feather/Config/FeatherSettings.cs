@@ -17,34 +17,34 @@ namespace DalroMex.Feather.Config
 		public delegate void OnChangeDelegate(object sender, IReadOnlyList<string> changed);
 		public event OnChangeDelegate? OnChange;
 
-		[Prefs("cloud.Feather Settings.Enabled", "Enable Feather", "Feather_Enabled", "intellisense", ePrefType.ePrefType_Bool, new object[] { })]
+		[Prefs("cloud.Feather Settings.Enabled", "Enable Feather", "Feather_Enabled", "intellisense", ePrefType.boolean, new object[] { })]
 		public bool Enabled { get; set; }
 
-		[Prefs("cloud.Feather Settings.DocumentParseDelayMs", "Document Parse Delay (ms)", "Feather_Delay", "intellisense", ePrefType.ePrefType_Int, new object[] { })]
+		[Prefs("cloud.Feather Settings.DocumentParseDelayMs", "Document Parse Delay (ms)", "Feather_Delay", "intellisense", ePrefType.text_int, new object[] { })]
 		public int DocumentParseDelayMs { get; set; }
 
-		[Prefs("cloud.Feather Settings.CompactTooltips", "Compact Tooltips. Disables certain tooltip information, such as parameter descriptions.", "Feather_Tooltip", "intellisense", ePrefType.ePrefType_Bool, new object[] { })]
+		[Prefs("cloud.Feather Settings.CompactTooltips", "Compact Tooltips. Disables certain tooltip information, such as parameter descriptions.", "Feather_Tooltip", "intellisense", ePrefType.boolean, new object[] { })]
 		public bool CompactTooltips { get; set; }
 
-		[Prefs("cloud.Feather Settings.MaxStructTooltipLength", "The maximum number of struct fields that are displayed by tooltips.", "Feather_TooltipLength", "intellisense", ePrefType.ePrefType_Int, new object[] { })]
+		[Prefs("cloud.Feather Settings.MaxStructTooltipLength", "The maximum number of struct fields that are displayed by tooltips.", "Feather_TooltipLength", "intellisense", ePrefType.text_int, new object[] { })]
 		public int MaxStructFieldCount { get; set; }
 
-		[Prefs("cloud.Feather Settings.RenameAssets", "Refactor references to asset name when asset is renamed in Asset Browser.", "Feather_Rename", "intellisense", ePrefType.ePrefType_Bool, new object[] { })]
+		[Prefs("cloud.Feather Settings.RenameAssets", "Refactor references to asset name when asset is renamed in Asset Browser.", "Feather_Rename", "intellisense", ePrefType.boolean, new object[] { })]
 		public bool RefactorAssetNamesOnRename { get; set; }
 
-		[Prefs("cloud.Feather Settings.JsDocStylePreferMultiline", "Prefer multiline jsdoc comment style when creating from Quick Fix.", "Feather_JsDocStyle", "intellisense", ePrefType.ePrefType_Bool, new object[] { })]
+		[Prefs("cloud.Feather Settings.JsDocStylePreferMultiline", "Prefer multiline jsdoc comment style when creating from Quick Fix.", "Feather_JsDocStyle", "intellisense", ePrefType.boolean, new object[] { })]
 		public bool JsDocStylePreferMultiline { get; set; }
 
-		[Prefs("cloud.Feather Settings.UseStrictTypes", "Enable Strict Type mode.", "Feather_StrictTypes", "intellisense", ePrefType.ePrefType_Bool, new object[] { })]
+		[Prefs("cloud.Feather Settings.UseStrictTypes", "Enable Strict Type mode.", "Feather_StrictTypes", "intellisense", ePrefType.boolean, new object[] { })]
 		public bool UseStrictTypes { get; set; }
 
-		[Prefs("cloud.Feather Settings.Highlighting", "Highlighting", "Feather_Highlighting", "intellisense", ePrefType.ePrefType_CustomType, new object[] { })]
+		[Prefs("cloud.Feather Settings.Highlighting", "Highlighting", "Feather_Highlighting", "intellisense", ePrefType.children, new object[] { })]
 		public HighlightingSettings Highlighting { get; set; }
 
-		[Prefs("cloud.Feather Settings.Message Severity", "Lint Message Severity", "Feather_MessageSeverity", "intellisense", ePrefType.ePrefType_CustomType, new object[] { })]
+		[Prefs("cloud.Feather Settings.Message Severity", "Lint Message Severity", "Feather_MessageSeverity", "intellisense", ePrefType.children, new object[] { })]
 		public LintDatabase LintRule { get; set; }
 
-		[Prefs("cloud.Feather Settings.Naming Rules", "Naming Rules", "Feather_NamingRules", "intellisense", ePrefType.ePrefType_CustomType, new object[] { })]
+		[Prefs("cloud.Feather Settings.Naming Rules", "Naming Rules", "Feather_NamingRules", "intellisense", ePrefType.children, new object[] { })]
 		public NamingRuleDatabase NamingRule { get; set; }
 
 		public FeatherSettings()
@@ -124,13 +124,13 @@ namespace DalroMex.Feather.Config
 
 	public class HighlightingSettings
 	{
-		[Prefs("ErrorColor", "Error Colour", "Feather_ErrorColour", "intellisense", ePrefType.ePrefType_Colour, new object[] { })]
+		[Prefs("ErrorColor", "Error Colour", "Feather_ErrorColour", "intellisense", ePrefType.colour, new object[] { })]
 		public Colour Error { get; set; }
 
-		[Prefs("WarningColor", "Warning Colour", "Feather_WarningColour", "intellisense", ePrefType.ePrefType_Colour, new object[] { })]
+		[Prefs("WarningColor", "Warning Colour", "Feather_WarningColour", "intellisense", ePrefType.colour, new object[] { })]
 		public Colour Warning { get; set; }
 
-		[Prefs("SuggestionColor", "Suggestion Colour", "Feather_SuggestionColour", "intellisense", ePrefType.ePrefType_Colour, new object[] { })]
+		[Prefs("SuggestionColor", "Suggestion Colour", "Feather_SuggestionColour", "intellisense", ePrefType.colour, new object[] { })]
 		public Colour Suggestion { get; set; }
 		
 		public HighlightingSettings()

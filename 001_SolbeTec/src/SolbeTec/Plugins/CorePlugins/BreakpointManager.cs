@@ -42,7 +42,7 @@ namespace SolbeTec.Plugins.CorePlugins
 		/// </summary>
 		private class OutputWindowSettings
 		{
-            [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.TextStyle, false)]
+            [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.font, false)]
             public TextStyle TextSettings { get; set; }
 
             public OutputWindowSettings()
@@ -345,14 +345,14 @@ namespace SolbeTec.Plugins.CorePlugins
                             else
                             {
                                 YYDebug.BreakDebugger();
-                                Log.WriteLine(eLog.error, "Failed to determine breakpoint type" );
+                                Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type" );
                                 return null;
                             }
                         }
                         else
                         {
                             YYDebug.BreakDebugger();
-                            Log.WriteLine(eLog.error, "Failed to determine breakpoint type" );
+                            Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type" );
                             return null;
                         }
                     }
@@ -374,7 +374,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     else
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.error, "Failed to determine breakpoint type" );
+                        Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type" );
                         return null;
                     }
 
@@ -394,7 +394,7 @@ namespace SolbeTec.Plugins.CorePlugins
                         else
                         {
                             YYDebug.BreakDebugger();
-                            Log.WriteLine(eLog.error, "Failed to determine breakpoint type");
+                            Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                             return null;
                         }
                     }
@@ -409,7 +409,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
                 default:
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.error, "Failed to determine breakpoint type");
+                    Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                     return null;
             }
 
@@ -620,15 +620,15 @@ namespace SolbeTec.Plugins.CorePlugins
             // Only On gives antialiased text; every other setting renders crisp.
             eAntiAliasMode aa = Settings.TextSettings.aa == eCodeFontAA.On ? eAntiAliasMode.ANTIALIAS : eAntiAliasMode.CRISP;
 
-            SolbeTec.Graphics.eFontStyleFlags style = SolbeTec.Graphics.eFontStyleFlags.NORMAL;
+            SolbeTec.Graphics.eFontStyleFlags style = SolbeTec.Graphics.eFontStyleFlags.None;
             // Only exact Italic or Bold change the weight. Any other style renders normal.
-            if (Settings.TextSettings.style == eFontStyle.Italic)
+            if (Settings.TextSettings.style == eFontStyle.italic)
             {
-                style = SolbeTec.Graphics.eFontStyleFlags.ITALIC;
+                style = SolbeTec.Graphics.eFontStyleFlags.Italic;
             }
-            else if (Settings.TextSettings.style == eFontStyle.Bold)
+            else if (Settings.TextSettings.style == eFontStyle.bold)
             {
-                style = SolbeTec.Graphics.eFontStyleFlags.BOLD;
+                style = SolbeTec.Graphics.eFontStyleFlags.Bold;
             }
 
             _label.SetFont(Settings.TextSettings.name, Settings.TextSettings.size, aa, style, null);
@@ -1118,7 +1118,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			}
 			catch ( Exception e )
 			{
-				Log.WriteLine( eLog.warning, "BreakpointManager:Error saving data:{0}", e.Message );
+				Log.WriteLine( eLog.Default, "BreakpointManager:Error saving data:{0}", e.Message );
 			}
 		}
 
@@ -1193,7 +1193,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				{
 					// Any read or parse failure is only logged as a warning, and loading carries
 					// on.
-					Log.WriteLine( eLog.warning, "Failed to read breakpoints file '{0}' with error:{1}", filename, e.Message );
+					Log.WriteLine( eLog.Default, "Failed to read breakpoints file '{0}' with error:{1}", filename, e.Message );
 				}
 			}
 

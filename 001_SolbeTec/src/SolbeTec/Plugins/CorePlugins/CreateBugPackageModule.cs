@@ -92,7 +92,7 @@ namespace SolbeTec.Plugins.CorePlugins
                         {
                             using var sr = new System.IO.StreamReader(errorResponse);
                             errorMsg = sr.ReadToEnd();
-                            Log.WriteLine(eLog.eError, errorMsg);
+                            Log.WriteLine(eLog.Critical, errorMsg);
 
                         }
                     }
@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 catch (Exception exc)
                 {
                     errorMsg = exc.Message;
-                    Log.WriteLine(eLog.eError, "Bug report upload failed. Exception: " + exc);
+                    Log.WriteLine(eLog.Critical, "Bug report upload failed. Exception: " + exc);
                 }
                 finally
                 {
@@ -267,7 +267,7 @@ namespace SolbeTec.Plugins.CorePlugins
                             }
                             catch (Exception exc)
                             {
-                                Log.WriteLine(eLog.eError, "ZipProjectWithPrefabs failed with exception:\n{0}", exc.Message);
+                                Log.WriteLine(eLog.Critical, "ZipProjectWithPrefabs failed with exception:\n{0}", exc.Message);
                                 success = false;
                                 error = exc.Message;
                             }
@@ -318,11 +318,11 @@ namespace SolbeTec.Plugins.CorePlugins
                                                                     };
                                                                 }, ref error);
                         if (!success)
-                            Log.WriteLine(eLog.eError, "CompressDirectory : Compression failed: " + error);
+                            Log.WriteLine(eLog.Critical, "CompressDirectory : Compression failed: " + error);
                     }
                     catch (Exception exc)
                     {
-                        Log.WriteLine(eLog.eDebug, "CompressDirectory : Compression failed: " + exc.ToString());
+                        Log.WriteLine(eLog.Developer, "CompressDirectory : Compression failed: " + exc.ToString());
                         error = exc.Message;
                     }
 
@@ -869,7 +869,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     // Check token is not expired
                     if (!IDE.CurrentUser.RefreshAccessToken())
                     {
-                        Log.WriteLine(eLog.eError, "GetUploadLink RefreshAccessToken failed");
+                        Log.WriteLine(eLog.Critical, "GetUploadLink RefreshAccessToken failed");
                     }
 
                     var request = HttpUtil.CreateWebRequest(MacroExpansion.Expand(apiURL)) as HttpWebRequest;
@@ -897,7 +897,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 }
                 catch (WebException wex)
                 {
-                    Log.WriteLine(eLog.eError, "GetUploadLink WebException: {0}", wex.ToString());
+                    Log.WriteLine(eLog.Critical, "GetUploadLink WebException: {0}", wex.ToString());
                     errorMessage = wex.Message;
                     if (wex.Response != null)
                     {
@@ -913,7 +913,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 }
                 catch (Exception exc)
                 {
-                    Log.WriteLine(eLog.eError, "GetUploadLink WebException: {0}", exc.ToString());
+                    Log.WriteLine(eLog.Critical, "GetUploadLink WebException: {0}", exc.ToString());
                     errorMessage = exc.Message;
                 }
                 WindowManager.OnPostInput += delegate
@@ -938,7 +938,7 @@ namespace SolbeTec.Plugins.CorePlugins
             }
             catch (Exception exc)
             {
-                Log.WriteLine(eLog.eError, "BugReport:Error parsing response:'{0}' :{1}", _json, exc.Message);
+                Log.WriteLine(eLog.Critical, "BugReport:Error parsing response:'{0}' :{1}", _json, exc.Message);
             }
             return response;
 

@@ -656,7 +656,7 @@ namespace SolbeTec.Plugins.CorePlugins
 					// zipped.
 					FileSystem.WriteText(RalvoVel.Combine(mTempDir, "output.txt")
 										, outText
-										, eFileMode.Write).wait()
+										, eFileMode.Create).wait()
 										;
 				}
 			}
@@ -664,7 +664,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			// save the bug report json
 			string bugJsonFilePath = RalvoVel.Combine(mTempDir, "bugreport.json");
 			string jsonBugReport = Newtonsoft.Json.JsonConvert.SerializeObject(ms_savedReport, Newtonsoft.Json.Formatting.Indented);
-			FileSystem.WriteText(bugJsonFilePath, jsonBugReport, eFileMode.Write).wait();
+			FileSystem.WriteText(bugJsonFilePath, jsonBugReport, eFileMode.Create).wait();
 
 			// *** Gather and copy log files
 
@@ -682,7 +682,7 @@ namespace SolbeTec.Plugins.CorePlugins
 								// A failed project zip is only logged; the report is still
 								// packaged and sent without it.
 								if (_error != null)
-									Log.WriteLine(eLog.ERROR, "BugReport:ZipProject failed with error: {0}", _error);
+									Log.WriteLine(eLog.Critical, "BugReport:ZipProject failed with error: {0}", _error);
 
 								PackageReport();
 
@@ -1132,7 +1132,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				{
 					// On failure both lists are null, so no logs are attached or deleted, and the
 					// submission chain still continues.
-					Log.WriteLine(eLog.ERROR, "BugReport: Error enumerating log gz files: {0}", e.Message);
+					Log.WriteLine(eLog.Critical, "BugReport: Error enumerating log gz files: {0}", e.Message);
 					m_gzLogsToInclude = null;
 					m_gzLogsToDelete = null;
 				}
@@ -1454,7 +1454,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				catch (WebException webException)
 				{
 					errorMsg = webException.Message;
-					Log.WriteLine(eLog.ERROR, "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
+					Log.WriteLine(eLog.Critical, "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
 					if (webException.Response != null)
 					{
 						using (Stream respStr = webException.Response.GetResponseStream())
@@ -1462,7 +1462,7 @@ namespace SolbeTec.Plugins.CorePlugins
 							using (StreamReader readStr = new StreamReader(respStr))
 							{
 								errorMsg = readStr.ReadToEnd();
-								Log.WriteLine(eLog.ERROR, errorMsg);
+								Log.WriteLine(eLog.Critical, errorMsg);
 							}
 						}
 					}
@@ -1470,7 +1470,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				catch (Exception e)
 				{
 					errorMsg = e.Message;
-					Log.WriteLine(eLog.ERROR, "Bug report upload failed. Exception: " + e);
+					Log.WriteLine(eLog.Critical, "Bug report upload failed. Exception: " + e);
 				}
 				finally
 				{
@@ -1569,7 +1569,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				catch (Exception e)
 				{
 					// If building the dialog fails, the error is logged and null is returned.
-					Log.WriteLine(eLog.ERROR, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
+					Log.WriteLine(eLog.Critical, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
 					win?.Destroy();
 					win = null;
 				}
@@ -1763,7 +1763,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				// refresh the user credentials if possible
 				if (!IDE.CurrentUser.RefreshAccessToken())
 				{
-					Log.WriteLine(eLog.ERROR, "BugReport:SendReport RefreshAccessToken failed");
+					Log.WriteLine(eLog.Critical, "BugReport:SendReport RefreshAccessToken failed");
 				}
 
 				// Send bug report to the server
@@ -1839,7 +1839,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				catch (WebException e)
 				{
 					// if we got a WebException we might need to actually read the response from e.Response - that's where the error message(s) live
-					Log.WriteLine(eLog.ERROR, "BugReport:SendReport WebException: {0}", e.ToString());
+					Log.WriteLine(eLog.Critical, "BugReport:SendReport WebException: {0}", e.ToString());
 
 					// compile an actual error message...
 					errorMessage = e.Message;
@@ -1865,7 +1865,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.ERROR, "BugReport:SendReport Exception: {0}", e.ToString());
+					Log.WriteLine(eLog.Critical, "BugReport:SendReport Exception: {0}", e.ToString());
 					errorMessage = e.Message;
 				}
 
@@ -1893,7 +1893,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.ERROR, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
+				Log.WriteLine(eLog.Critical, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
 			}
 
 			// gauranteed to be a serialized copy of something else???
@@ -1985,11 +1985,11 @@ namespace SolbeTec.Plugins.CorePlugins
 			try
 			{
 				string contents = JsonConvert.SerializeObject(ms_savedReport, Formatting.Indented);
-				FileSystem.WriteText(RalvoVel.Combine(savedDir, kBugReportJsonFile), contents, eFileMode.Write);
+				FileSystem.WriteText(RalvoVel.Combine(savedDir, kBugReportJsonFile), contents, eFileMode.Create);
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.ERROR, "BugReport:Error saving report:{0}", e.Message);
+				Log.WriteLine(eLog.Critical, "BugReport:Error saving report:{0}", e.Message);
 			}
 			CrashReporter.SaveUILog(savedDir, "original_ui.log");
 		}
@@ -2016,7 +2016,7 @@ namespace SolbeTec.Plugins.CorePlugins
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.ERROR, "BugReport:Error loading saved report:{0}", e.Message);
+					Log.WriteLine(eLog.Critical, "BugReport:Error loading saved report:{0}", e.Message);
 				}
 			}
 		}

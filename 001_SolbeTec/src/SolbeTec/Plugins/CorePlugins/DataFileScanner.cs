@@ -45,7 +45,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
 		private void FullScanResult( object _filesAndFolders, object _userdata )
 		{
-			Log.WriteLine( eLog.SYSTEM, "datafiles folder scan refresh" );
+			Log.WriteLine( eLog.Default, "datafiles folder scan refresh" );
 
 			string[] data = (string[])_filesAndFolders;
 
@@ -157,7 +157,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			//Remove any files that are in the project , but no longer on disk
 			foreach (GMIncludedFile_Controller res in resources)
 			{
-				Log.WriteLine( eLog.SYSTEM, "Removing resource:{0}", RalvoVel.Combine( res.filePath, res.fileName ) );
+				Log.WriteLine( eLog.Default, "Removing resource:{0}", RalvoVel.Combine( res.filePath, res.fileName ) );
 				ResourceManager.DeleteResource( res.id, true, true, false );
 			}
 

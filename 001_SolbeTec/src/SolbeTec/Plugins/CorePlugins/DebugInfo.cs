@@ -49,7 +49,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
 		private static void DebugInfo_Die()
 		{
-			Log.WriteLine( eLog.DEBUG, "Crash Test...." );
+			Log.WriteLine( eLog.Developer, "Crash Test...." );
 			try
 			{
 				// Runs from the crash button and is logged as a crash test. Only failures that
@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			}
 			catch(Exception e)
 			{
-				Log.WriteLine( eLog.DEBUG, "DebugInfo_Die(): {0}", e.Message );
+				Log.WriteLine( eLog.Developer, "DebugInfo_Die(): {0}", e.Message );
 			}
 		}
 
@@ -308,7 +308,7 @@ namespace SolbeTec.Plugins.CorePlugins
 					}
 				}
 
-				TextRenderer.DrawText(text, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Top, null );
+				TextRenderer.DrawText(text, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Left, null );
 			}
 
 		}

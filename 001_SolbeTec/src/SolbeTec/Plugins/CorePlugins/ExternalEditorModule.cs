@@ -51,7 +51,7 @@ namespace SolbeTec.Plugins.CorePlugins
                         // kind.
                         string args= spriteController.frames[0].GetAssociatedFilePath(fileType)[0];
 
-                        var process = new CmdProcess(path, args, eOutputStream.STDOUT);
+                        var process = new CmdProcess(path, args, eOutputStream.Output);
                         try
                         {
                             //We don't need to wait

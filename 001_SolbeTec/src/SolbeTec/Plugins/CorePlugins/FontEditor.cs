@@ -399,7 +399,7 @@ namespace SolbeTec.Plugins.CorePlugins
             eFontStyleFlags style = eFontStyleFlags.None;
             if (Font.bold) { style |= eFontStyleFlags.Bold; }
             if (Font.italic) { style |= eFontStyleFlags.Italic; }
-            FontTTF actualFont = FontManager.GetFont(Font.fontName, Font.size, style, (Font.AntiAlias == eAntiAliasMode.Off) ? eRenderMode.FT_Render_Mode_Mono : eRenderMode.FT_Render_Mode_Normal, Font.styleName);
+            FontTTF actualFont = FontManager.GetFont(Font.fontName, Font.size, style, (Font.AntiAlias == eAntiAliasMode.Off) ? eRenderMode.Mono : eRenderMode.Normal, Font.styleName);
             m_glyphError.LocalisationCaption = "FontEditor_ReplacementGlyphError";
             m_glyphError.ToolTipLocalisationCaption = "FontEditor_ReplacementGlyphError_Tooltip";
             m_glyphError.RequestDisabled = !(actualFont.UsesReplacementGlyphs);

@@ -64,7 +64,7 @@ internal class GmzImporterModule : IModule, IDisposable
         if (m_isExtracting)
             return; //already extracting stuff
 
-        Log.WriteLine(eLog.Trace, $"Importing '{m_archive}'");
+        Log.WriteLine(eLog.Developer, $"Importing '{m_archive}'");
         Command.execute(ExtractGMZBegin);
 
         m_isExtracting        = true;

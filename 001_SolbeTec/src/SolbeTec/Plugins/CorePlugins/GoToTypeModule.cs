@@ -152,7 +152,7 @@ internal class GoToTypeModule : IModule, IDisposable
         bool _repeat)
     {
         // Only Down arrow moves focus into the list, and only when the list has items.
-        if (_key != Core.CoreOS.Input.Key.DownArrow || m_listbox == null || m_listbox.ItemCount == 0)
+        if (_key != Core.CoreOS.Input.Key.Down || m_listbox == null || m_listbox.ItemCount == 0)
             return false;
 
         m_ide.WindowManager.MoveFlowTo(m_listbox.Items[0]);

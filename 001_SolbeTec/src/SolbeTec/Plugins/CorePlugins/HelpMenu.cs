@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.CorePlugins
 					if ((p > -50) && (p < m_ScrollBase + 50))
 					{
 						wipedone = false;
-						TextRenderer.DrawText(credit.text, 10, p, Fonts[credit.font], eFontAlign.ALIGN_LEFT, eFontAlign.ALIGN_VCENTRE, credit.col);
+						TextRenderer.DrawText(credit.text, 10, p, Fonts[credit.font], eFontAlign.Left, eFontAlign.Middle, credit.col);
 					}
 					// A null gap reuses the height of the line before it, so a gap at the very
 					// start adds no space.
@@ -398,7 +398,7 @@ namespace SolbeTec.Plugins.CorePlugins
 					Fonts = new List<FontTTF>();
 					// List order matters: index 0 is the bold size-16 heading font and index 1 the
 					// size-12 name font, matching [f:0] and [f:1].
-					Fonts.Add(FontManager.GetFont("Open Sans", 16, eFontStyleFlags.FS_BOLD, eRenderMode.FM_ANTIALIAS_GRID_FIT, "Regular", 0U, true));
+					Fonts.Add(FontManager.GetFont("Open Sans", 16, eFontStyleFlags.Bold, eRenderMode.FM_ANTIALIAS_GRID_FIT, "Regular", 0U, true));
 					Fonts.Add(FontManager.GetFont("Open Sans", 12, IDE.DefaultFontStyle, eRenderMode.FM_ANTIALIAS_GRID_FIT, "Regular", 0U, true));
 
 					Label versionLabel = m_AboutBox.FindGadget<Label>("aboutbox_version");

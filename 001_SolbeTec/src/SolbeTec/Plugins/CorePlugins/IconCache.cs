@@ -152,7 +152,7 @@ namespace SolbeTec.Plugins.CorePlugins
                                         (_result, _message, _userData) =>
                                         {
                                             if (_result != FileError.Success)
-                                                Log.WriteLine(eLog.Debug,
+                                                Log.WriteLine(eLog.Developer,
                                                     "IconCache: FileSystem.WriteBinary Failed: {0}: {1}",
                                                     _result.ToString(), _message);
                                             waitOnCallback = false;
@@ -160,7 +160,7 @@ namespace SolbeTec.Plugins.CorePlugins
                             },
                             (_result, _message, _userData) =>
                             {
-                                Log.WriteLine(eLog.Debug,
+                                Log.WriteLine(eLog.Developer,
                                     "IconCache: FileSystem.CreateDirectory Failed: {0}: {1}",
                                     _result.ToString(), _message);
                                 waitOnCallback = false;
@@ -170,7 +170,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(eLog.ErrorFatal, e.ToString());
+                        Log.WriteLine(eLog.Critical, e.ToString());
                     }
                 });
                 task.ConfigureAwait(false);

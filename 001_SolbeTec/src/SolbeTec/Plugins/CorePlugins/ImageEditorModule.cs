@@ -2290,14 +2290,14 @@ namespace SolbeTec.Plugins.CorePlugins
 
                 if (frame == null)
                 {
-                    Log.WriteLine(eLog.BugReport, "BeginBitmapEdit: sprite '{0}' null frame for index {1}", SpriteResource.name, ix );
-                    Log.WriteLine(eLog.BugReport, "resource frame count = {0} ({1})", SpriteResource.frames != null ? SpriteResource.frames.Count : -1, data.FrameCount );
+                    Log.WriteLine(eLog.Critical, "BeginBitmapEdit: sprite '{0}' null frame for index {1}", SpriteResource.name, ix );
+                    Log.WriteLine(eLog.Critical, "resource frame count = {0} ({1})", SpriteResource.frames != null ? SpriteResource.frames.Count : -1, data.FrameCount );
                     return;
                 }
                 
                 if (_layers == null)
                 {
-                    Log.WriteLine(eLog.BugReport, "BeginBitmapEdit: sprite '{0}' null layer list", SpriteResource.name );
+                    Log.WriteLine(eLog.Critical, "BeginBitmapEdit: sprite '{0}' null layer list", SpriteResource.name );
                     return;
                 }
 

@@ -491,7 +491,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     // Error
                     (_result, _message, _userData) =>
                     {
-                        Log.WriteLine(eLog.ERROR, _message);
+                        Log.WriteLine(eLog.Critical, _message);
                     });
             }
         }

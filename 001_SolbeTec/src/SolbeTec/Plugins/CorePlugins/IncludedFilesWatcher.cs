@@ -341,7 +341,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// </summary>
         private static void onDataFileError( string _message )
         {  
-            Log.WriteLine( eLog.Warning,  "Included Files Watcher: " + _message );
+            Log.WriteLine( eLog.Default,  "Included Files Watcher: " + _message );
             lostFilesHandler.OnDataFileError( mProjectPath, OnProjectLoaded );
         }
 
@@ -362,7 +362,7 @@ namespace SolbeTec.Plugins.CorePlugins
             }
             catch
             {
-                Log.WriteLine( eLog.Warning,  "Included Files Watcher: Exception when scanning directories" );
+                Log.WriteLine( eLog.Default,  "Included Files Watcher: Exception when scanning directories" );
                 lostFilesHandler.CloseProjectWithErrorMessageBox( );
             }
         }

@@ -108,16 +108,16 @@ namespace SolbeTec.Plugins.CorePlugins
             // SCROLL_EXT, so any later values are never shown.
             foreach( eMouseButtons value in Enum.GetValues( typeof( eMouseButtons ) ) )
             {
-                if( (DesktopManager.MouseButtons & value) != eMouseButtons.NONE )
+                if( (DesktopManager.MouseButtons & value) != eMouseButtons.None )
                 {
                     keyboard += space + value.ToString( );
                     space = ", ";
                 }
-                if( value == eMouseButtons.SCROLL_EXT )
+                if( value == eMouseButtons.Wheel )
                     break;
             }
 
-            TextEditor.TextRenderer.DrawText( keyboard, _content.x, _content.y, m_debugFont, eFontAlign.LEFT, eFontAlign.TOP );
+            TextEditor.TextRenderer.DrawText( keyboard, _content.x, _content.y, m_debugFont, eFontAlign.Left, eFontAlign.Left );
         }
     }
 }

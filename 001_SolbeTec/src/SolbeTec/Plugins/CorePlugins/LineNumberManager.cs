@@ -98,7 +98,7 @@ namespace SolbeTec.Plugins.CorePlugins
             {
                 // _lineNumber is zero-based; it is shown one-based, right-aligned m_margin in from
                 // the gutter's right edge.
-                TextRenderer.DrawNumber( _lineNumber + 1, _pluginArea.right - m_margin, _pluginArea.bottom, font, eFontAlign.RIGHT, eFontAlign.BOTTOM, colour );
+                TextRenderer.DrawNumber( _lineNumber + 1, _pluginArea.right - m_margin, _pluginArea.bottom, font, eFontAlign.Right, eFontAlign.Bottom, colour );
             }
 
         }

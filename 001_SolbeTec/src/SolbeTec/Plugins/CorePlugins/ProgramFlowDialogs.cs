@@ -121,7 +121,7 @@ namespace SolbeTec.Plugins.CorePlugins
         [Function("create_new_project_ss", "", "open new project via start screen - closes current project first", "command", null)]
         public void CreateNewProject_StartScreen()
         {
-            Log.WriteLine(eLog.All - eLog.Metrics, "CreateNewProject_StartScreen");
+            Log.WriteLine(eLog.Verbose - eLog.Developer, "CreateNewProject_StartScreen");
             if (ProjectManager.Current == null)
             {
                 // no current project, nothing to close just open the new project
@@ -138,7 +138,7 @@ namespace SolbeTec.Plugins.CorePlugins
         [Function("close_project_ss", "", "close project and return to start screen", "command", null)]
         public void CloseProject_StartScreen()
         {
-            Log.WriteLine(eLog.All - eLog.Metrics, "CloseProject_StartScreen");
+            Log.WriteLine(eLog.Verbose - eLog.Developer, "CloseProject_StartScreen");
 
             if (ProjectManager.Current == null)
             {

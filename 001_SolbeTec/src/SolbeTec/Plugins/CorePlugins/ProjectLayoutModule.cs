@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.CorePlugins
             },
             (_error, message, data) =>
             {
-                Log.WriteLine(eLog.SYSTEM, "No Filename selected for 'Project Layout Load'");
+                Log.WriteLine(eLog.Default, "No Filename selected for 'Project Layout Load'");
             });
         }
 
@@ -82,7 +82,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 },
                 delegate(global::Core.CoreOS.FileAPI.FileError _error, string message, object data)
                 {
-                    Log.WriteLine(eLog.SYSTEM, "No selection for 'Save As...'");
+                    Log.WriteLine(eLog.Default, "No selection for 'Save As...'");
                 });
         }
 

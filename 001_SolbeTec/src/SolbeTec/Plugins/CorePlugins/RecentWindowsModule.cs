@@ -845,7 +845,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
         private void OnSelectionChange(GUIBase _gadget, int _listIndex)
         {
-            if (eMouseButtons.LMB == WindowManager.MouseButtons)
+            if (eMouseButtons.Left == WindowManager.MouseButtons)
             {
                 RecentWindowInfo info = _gadget.Tag as RecentWindowInfo;
 
@@ -857,7 +857,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     Command.execute("restore_bookmark", info.bookmark);
                 }
             }
-            else if (eMouseButtons.RMB == WindowManager.MouseButtons)
+            else if (eMouseButtons.Right == WindowManager.MouseButtons)
             {
                 _gadget.ContextMenu.ActivateMenuAtMousePos(_gadget);
             }

@@ -417,13 +417,13 @@ namespace SolbeTec.Plugins.CorePlugins
           {
             string s = "Duplicate item ( " + _child.name + " ) found in ( " + _src.name + " - " + _src.folderName + " ) and ( " + _dest.name + " - " + _dest.folderName + " )";
             StudioConsole.WriteLine(s);
-            Log.WriteLine(eLog.WARNING, s);
+            Log.WriteLine(eLog.Default, s);
           }
           else
           {
             string s = "Lost item ( " + _guid.ToString() + " ) found in ( " + _src.name + " - " + _src.folderName + " ) and was potentially a " + _src.filterType;
             StudioConsole.WriteLine(s);
-            Log.WriteLine(eLog.WARNING, s);
+            Log.WriteLine(eLog.Default, s);
           }
         }
         else
@@ -446,7 +446,7 @@ namespace SolbeTec.Plugins.CorePlugins
             {
               string s = "Duplicate item ( " + _src1.name + " - " + _src1.folderName + " ) found in ( " + _src.name + " - " + _src.folderName + " ) and ( " + _dest.name + " - " + _dest.folderName + " )";
               StudioConsole.WriteLine(s);
-              Log.WriteLine(eLog.WARNING, s);
+              Log.WriteLine(eLog.Default, s);
             }
           }
           else
@@ -473,7 +473,7 @@ namespace SolbeTec.Plugins.CorePlugins
       if (1 < _rootFolderList.Count)
       {
         StudioConsole.WriteLine("More than one root view detected...");
-        Log.WriteLine(eLog.WARNING, "More than one root view detected...");
+        Log.WriteLine(eLog.Default, "More than one root view detected...");
         string projectPath = MacroExpansion.Expand("${project_full_filename}");
         // Merging changes the folder structure on disk. The confirmed path saves, closes and
         // reopens the project from the path captured before the dialog.
@@ -503,7 +503,7 @@ namespace SolbeTec.Plugins.CorePlugins
       else
       {
         StudioConsole.WriteLine("No root view detected... automatically creating one");
-        Log.WriteLine(eLog.WARNING, "No root view detected... automatically creating one");
+        Log.WriteLine(eLog.Default, "No root view detected... automatically creating one");
         if (ResourceManager.ProjectController != null)
           ResourceManager.ProjectController.SetDirty(true, false);
       }
@@ -683,7 +683,7 @@ namespace SolbeTec.Plugins.CorePlugins
     [Function("included_file_op_begin", "", "open included files UI", "command", null)]
     public void OpenIncludedFilesProgressDialog()
     {
-      Log.WriteLine(eLog.PROGRESS, "Included file operation has begun...");
+      Log.WriteLine(eLog.Default, "Included file operation has begun...");
       IDE.BlockInput();
       this.Ide.WindowManager.UpdateProgressBar("Process", 0.0f);
     }
@@ -694,7 +694,7 @@ namespace SolbeTec.Plugins.CorePlugins
     [Function("included_file_op_end", "", "close included files operation UI", "command", null)]
     public void CloseIncludedFilesProgressDialog()
     {
-      Log.WriteLine(eLog.PROGRESS, "Included file operation has ended");
+      Log.WriteLine(eLog.Default, "Included file operation has ended");
       IDE.UnblockInput();
       this.Ide.WindowManager.CompleteProgressBar("Process");
     }
@@ -964,7 +964,7 @@ namespace SolbeTec.Plugins.CorePlugins
     {
       // Enter opens the single selected resource as a double-click would, and returns true so the
       // key is consumed. Any other key or selection passes through.
-      if (_key == Key.ENTER || _key == Key.ALT_ENTER)
+      if (_key == Key.Enter || _key == Key.ALT_ENTER)
       {
         if (this.m_currentTree != null && this.m_currentTree.SelectedNodes.Count == 1 && this.m_currentTree.SelectedNode is ResourceTreeViewNode && this.m_currentTree.SelectedNode.Tag is GMResource_Controller tag)
         {
@@ -1691,7 +1691,7 @@ namespace SolbeTec.Plugins.CorePlugins
       if (!(this.CreateResourceDirect(this.m_currentTree.SelectedNode) is GMSprite_Controller resourceDirect))
       {
         YYDebug.BreakDebugger((string) null, nameof (CreateVectorSprite), "D:\\a\\SolbeTec\\SolbeTec\\SolbeTec\\IDE\\Plugins\\CorePlugins\\ResourceTree\\ResourceTree.cs", 2026);
-        Log.WriteLine(eLog.PROGRESS, "Creating a vector sprite created a non-sprite resource");
+        Log.WriteLine(eLog.Default, "Creating a vector sprite created a non-sprite resource");
       }
       else
       {
@@ -2241,7 +2241,7 @@ namespace SolbeTec.Plugins.CorePlugins
           this.AddResourceToTree((ControllerBase) addedResource);
           this.AddToDefaultView(addedResource);
         }));
-      }), (FileOpErrorCallback) ((_result, _message, _userData) => Log.WriteLine(eLog.ERROR, "MenuAddExistingSelected: ShowDialog Error: " + _message)));
+      }), (FileOpErrorCallback) ((_result, _message, _userData) => Log.WriteLine(eLog.Critical, "MenuAddExistingSelected: ShowDialog Error: " + _message)));
     }
 
     private void MenuAddFromLibrary()
@@ -2258,7 +2258,7 @@ namespace SolbeTec.Plugins.CorePlugins
       openFileDialog.ShowDialog((FileOpCompleteCallback) ((_filename, _user) =>
       {
         _filename.ToString();
-      }), (FileOpErrorCallback) ((_result, _message, _userData) => Log.WriteLine(eLog.ERROR, "MenuImportExtension: ShowDialog Error: " + _message)));
+      }), (FileOpErrorCallback) ((_result, _message, _userData) => Log.WriteLine(eLog.Critical, "MenuImportExtension: ShowDialog Error: " + _message)));
     }
 
     private void MenuAddDirectory()
@@ -2599,7 +2599,7 @@ namespace SolbeTec.Plugins.CorePlugins
       // AddConfigTreeNode is reached with a null parent.
       if (this.m_defaultTree.FindNodeFromTag(_configName) != null && parentNodeToAddTo != null)
       {
-        Log.WriteLine(eLog.PROGRESS, "Trying to add config '" + _configName + "', parent '" + _parentConfigName + "' to the resource view twice");
+        Log.WriteLine(eLog.Default, "Trying to add config '" + _configName + "', parent '" + _parentConfigName + "' to the resource view twice");
         return (ResourceTreeViewNode) null;
       }
       ResourceTreeViewNode newNode = this.m_defaultTree.AddConfigTreeNode(parentNodeToAddTo, _configName);
@@ -2773,7 +2773,7 @@ namespace SolbeTec.Plugins.CorePlugins
         default:
           return;
       }
-      Log.WriteLine(eLog.PROGRESS, "User declined to promote a config...");
+      Log.WriteLine(eLog.Default, "User declined to promote a config...");
     }), "Configurations_ConfirmPromote");
 
     /// <summary>

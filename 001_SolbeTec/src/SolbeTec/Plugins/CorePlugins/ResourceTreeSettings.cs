@@ -50,7 +50,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// The Int preference is bounded to 2..128. The constructor default of 20 lies inside that
         /// range.
         /// </summary>
-        [Prefs(MaxResourcesBeforeWarning, 10, "Maximum number of resources to open when ", "resourcetree_maxresourcesbeforewarning", ePrefType.Int, 2, 128)]
+        [Prefs(MaxResourcesBeforeWarning, 10, "Maximum number of resources to open when ", "resourcetree_maxresourcesbeforewarning", ePrefType.text_int, 2, 128)]
         public int maxResourcesBeforeWarning { get; set; }
 
         public const string ConfirmDeleteView = "cloud.Resource Tree.Confirm Dialogs.resourceDeleteView";
@@ -70,7 +70,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// false opens the sprite properties on double-click, and true opens the image editor. The
         /// constructor sets false.
         /// </summary>
-        [Prefs(EditImageOnDoubleClick, 20, "whether a double click on a sprite should edit the image or the sprite properties", "resourcetree_editimageondoubleclick", ePrefType.Bool)]
+        [Prefs(EditImageOnDoubleClick, 20, "whether a double click on a sprite should edit the image or the sprite properties", "resourcetree_editimageondoubleclick", ePrefType.boolean)]
         public bool editImageOnDoubleClick { get; set; }
         
         public const string OpenObjectEventsOnDoubleClick = "cloud.Resource Tree.objectEventsOnDoubleClick";
@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// false opens the object properties on double-click, and true opens all of its events. The
         /// constructor sets false.
         /// </summary>
-        [Prefs(OpenObjectEventsOnDoubleClick, 30, "whether a double click on an object should open all the events or the object properties", "ResourceTree_OpenObjectEventsDoubleClick", ePrefType.Bool)]
+        [Prefs(OpenObjectEventsOnDoubleClick, 30, "whether a double click on an object should open all the events or the object properties", "ResourceTree_OpenObjectEventsDoubleClick", ePrefType.boolean)]
         public bool openObjectEventsOnDoubleClick { get; set; }
 
         public const string ConfirmDuplicateMove = "cloud.Resource Tree.Confirm Dialogs.duplicateFolderMove";
@@ -96,12 +96,12 @@ namespace SolbeTec.Plugins.CorePlugins
         /// </summary>
         public const string AllowLabelBelowHundredPref = "cloud.Resource Tree.AllowLabelBelowHundred";
 
-        [Prefs(AllowLabelBelowHundredPref, 40, "Allow label font to scale below 100%", "ResourceTree_AllowLabelBelowHundred", ePrefType.Bool)]
+        [Prefs(AllowLabelBelowHundredPref, 40, "Allow label font to scale below 100%", "ResourceTree_AllowLabelBelowHundred", ePrefType.boolean)]
         public bool AllowLabelBelowHundred { get; set; }
 
         public const string AllowLabelAboveHundredPref = "cloud.Resource Tree.AllowLabelAboveHundred";
 
-        [Prefs(AllowLabelAboveHundredPref, 41, "Allow label font to scale above 100%", "ResourceTree_AllowLabelAboveHundred", ePrefType.Bool)]
+        [Prefs(AllowLabelAboveHundredPref, 41, "Allow label font to scale above 100%", "ResourceTree_AllowLabelAboveHundred", ePrefType.boolean)]
         public bool AllowLabelAboveHundred { get; set; }
 
         public const string DefaultItemSizePref = "cloud.Resource Tree.ResourceItemSize";
@@ -110,7 +110,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// The preference range is 50..500. The constructor default of 100 sits between the default
         /// minimum of 50 and the default maximum of 250.
         /// </summary>
-        [Prefs(DefaultItemSizePref, 50, "Resource item size in percentage", "ResourceTree_ItemSize", ePrefType.Int, 50, 500)]
+        [Prefs(DefaultItemSizePref, 50, "Resource item size in percentage", "ResourceTree_ItemSize", ePrefType.text_int, 50, 500)]
         public int DefaultResourceItemSize { get; set; }
 
         public const string MinItemSizePref = "cloud.Resource Tree.MinResourceItemSize";
@@ -119,22 +119,22 @@ namespace SolbeTec.Plugins.CorePlugins
         /// The minimum and maximum size preferences both accept 1..500. Nothing in this class keeps
         /// the minimum at or below the maximum.
         /// </summary>
-        [Prefs(MinItemSizePref, 51, "Minimum Resource Item Size", "ResourceTree_MinItemSize", ePrefType.Int, 1, 500)]
+        [Prefs(MinItemSizePref, 51, "Minimum Resource Item Size", "ResourceTree_MinItemSize", ePrefType.text_int, 1, 500)]
         public int MinResourceItemSize { get; set; }
 
         public const string MaxItemSizePref = "cloud.Resource Tree.MaxResourceItemSize";
 
-        [Prefs(MaxItemSizePref, 52, "Maximum Resource Item Size", "ResourceTree_MaxItemSize", ePrefType.Int, 1, 500)]
+        [Prefs(MaxItemSizePref, 52, "Maximum Resource Item Size", "ResourceTree_MaxItemSize", ePrefType.text_int, 1, 500)]
         public int MaxResourceItemSize { get; set; }
 
         public const string ShowHorizontalSeparatorsPref = "cloud.Resource Tree.ShowHorizontalSeparators";
 
-        [Prefs(ShowHorizontalSeparatorsPref, 60, "Show Horizontal Separators", "ResourceTree_HorizontalSeparators", ePrefType.Bool)]
+        [Prefs(ShowHorizontalSeparatorsPref, 60, "Show Horizontal Separators", "ResourceTree_HorizontalSeparators", ePrefType.boolean)]
         public bool ShowHorizontalSeparators { get; set; }
 
         public const string ShowTreeLinesPref = "cloud.Resource Tree.ShowTreeLines";
 
-        [Prefs(ShowTreeLinesPref, 61, "Show Tree Lines", "ResourceTree_ShowTreeLines", ePrefType.Bool)]
+        [Prefs(ShowTreeLinesPref, 61, "Show Tree Lines", "ResourceTree_ShowTreeLines", ePrefType.boolean)]
         public bool ShowTreeLines { get; set; }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// </summary>
         public const string ResourceTreeIconsPerf = "cloud.Resource Tree.ShowGroupIcons";
 
-        [Prefs(ResourceTreeIconsPerf, 62, "Show Group Icons", "ResourceTree_ShowGroupIcons", ePrefType.Bool)]
+        [Prefs(ResourceTreeIconsPerf, 62, "Show Group Icons", "ResourceTree_ShowGroupIcons", ePrefType.boolean)]
         public bool ShowGroupNodeIcons { get; set; }
 
         /// <summary>
@@ -158,17 +158,17 @@ namespace SolbeTec.Plugins.CorePlugins
         /// This colour and the tree line and selection colours start from hard-coded values in the
         /// constructor. The theme dictionary "resourcetree_colours" can then replace them.
         /// </summary>
-        [Prefs(HorizontalSeparatorColourPref, 0, "Horizontal Separator Colour", "ResourceTree_HorizontalSeparatorColour", ePrefType.Colour)]
+        [Prefs(HorizontalSeparatorColourPref, 0, "Horizontal Separator Colour", "ResourceTree_HorizontalSeparatorColour", ePrefType.colour)]
         public Colour HorizontalSeparatorColour { get; set; }
 
         public const string TreeLineColourPref = "cloud.Resource Tree.Colours.TreeLineColour";
 
-        [Prefs(TreeLineColourPref, 1, "TreeLine Colour", "ResourceTree_TreeLineColour", ePrefType.Colour)]
+        [Prefs(TreeLineColourPref, 1, "TreeLine Colour", "ResourceTree_TreeLineColour", ePrefType.colour)]
         public Colour TreeLineColour { get; set; }
 
         public const string NodeSelectHighlightPref = "cloud.Resource Tree.Colours.NodeSelectHighlight";
 
-        [Prefs(NodeSelectHighlightPref, 3, "Node Select Highlight", "ResourceTree_NodeSelectHighlight", ePrefType.Colour)]
+        [Prefs(NodeSelectHighlightPref, 3, "Node Select Highlight", "ResourceTree_NodeSelectHighlight", ePrefType.colour)]
         public Colour NodeSelectHighlight { get; set; }
 
 
@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// This is a Label-type entry, so the bool property carries no real setting. Order 99
         /// places it just before the background colours, which start at 100.
         /// </summary>
-        [Prefs("cloud.Resource Tree.Colours.Background.Help Label", 99, "Background Colour Help Label", "ResourceTree_BackgroundColourHelp", ePrefType.Label)]
+        [Prefs("cloud.Resource Tree.Colours.Background.Help Label", 99, "Background Colour Help Label", "ResourceTree_BackgroundColourHelp", ePrefType.label)]
         public bool BackgroundColourHelp { get; set; }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// <summary>
         /// The theme key "background_default" overrides this value in the constructor.
         /// </summary>
-        [Prefs(DefaultBackgroundColourPref, 100, "Default Background Colour", "ResourceTree_DefaultBackgroundColour", ePrefType.Colour)]
+        [Prefs(DefaultBackgroundColourPref, 100, "Default Background Colour", "ResourceTree_DefaultBackgroundColour", ePrefType.colour)]
         public Colour DefaultBackgroundColour { get; set; }
 
         public const string SpritesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Sprites";
@@ -197,79 +197,79 @@ namespace SolbeTec.Plugins.CorePlugins
         /// Per-type orders run from 101 upward, and 102 is not used. The icon (2xx) and label (3xx)
         /// blocks keep the same offsets per resource type.
         /// </summary>
-        [Prefs(SpritesBackgroundColourPref, 101, "Sprite Background Colour", "ResourceTree_SpriteBackgroundColour", ePrefType.Colour)]
+        [Prefs(SpritesBackgroundColourPref, 101, "Sprite Background Colour", "ResourceTree_SpriteBackgroundColour", ePrefType.colour)]
         public Colour SpritesBackgroundColour { get; set; }
 
         public const string TileSetsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Tile Sets";
-        [Prefs(TileSetsBackgroundColourPref, 103, "Tile Sets Background Colour", "ResourceTree_TileSetsBackgroundColour", ePrefType.Colour)]
+        [Prefs(TileSetsBackgroundColourPref, 103, "Tile Sets Background Colour", "ResourceTree_TileSetsBackgroundColour", ePrefType.colour)]
         public Colour TileSetsBackgroundColour { get; set; }
 
         public const string SoundsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Sounds";
-        [Prefs(SoundsBackgroundColourPref, 104, "Sounds Background Colour", "ResourceTree_SoundsBackgroundColour", ePrefType.Colour)]
+        [Prefs(SoundsBackgroundColourPref, 104, "Sounds Background Colour", "ResourceTree_SoundsBackgroundColour", ePrefType.colour)]
         public Colour SoundsBackgroundColour { get; set; }
 
         public const string AudioEmittersBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Audio Emitters";
-        [Prefs(AudioEmittersBackgroundColourPref, 105, "Audio Emitters Background Colour", "ResourceTree_AudioEmittersBackgroundColour", ePrefType.Colour)]
+        [Prefs(AudioEmittersBackgroundColourPref, 105, "Audio Emitters Background Colour", "ResourceTree_AudioEmittersBackgroundColour", ePrefType.colour)]
         public Colour AudioEmittersBackgroundColour { get; set; }
 
         public const string PathsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Paths";
-        [Prefs(PathsBackgroundColourPref, 106, "Paths Background Colour", "ResourceTree_PathsBackgroundColour", ePrefType.Colour)]
+        [Prefs(PathsBackgroundColourPref, 106, "Paths Background Colour", "ResourceTree_PathsBackgroundColour", ePrefType.colour)]
         public Colour PathsBackgroundColour { get; set; }
 
         public const string AnimCurvesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Animation Curves";
-        [Prefs(AnimCurvesBackgroundColourPref, 107, "Animation Curves Background Colour", "ResourceTree_AnimCurvesBackgroundColour", ePrefType.Colour)]
+        [Prefs(AnimCurvesBackgroundColourPref, 107, "Animation Curves Background Colour", "ResourceTree_AnimCurvesBackgroundColour", ePrefType.colour)]
         public Colour AnimCurvesBackgroundColour { get; set; }
 
         public const string ScriptsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Scripts";
-        [Prefs(ScriptsBackgroundColourPref, 108, "Scripts Background Colour", "ResourceTree_ScriptsBackgroundColour", ePrefType.Colour)]
+        [Prefs(ScriptsBackgroundColourPref, 108, "Scripts Background Colour", "ResourceTree_ScriptsBackgroundColour", ePrefType.colour)]
         public Colour ScriptsBackgroundColour { get; set; }
 
         public const string ShadersBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Shaders";
-        [Prefs(ShadersBackgroundColourPref, 109, "Shaders Background Colour", "ResourceTree_ShadersBackgroundColour", ePrefType.Colour)]
+        [Prefs(ShadersBackgroundColourPref, 109, "Shaders Background Colour", "ResourceTree_ShadersBackgroundColour", ePrefType.colour)]
         public Colour ShadersBackgroundColour { get; set; }
 
         public const string ParticleSystemsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Particle Systems";
-        [Prefs(ParticleSystemsBackgroundColourPref, 110, "Particle Systems Background Colour", "ResourceTree_ParticleSystemsBackgroundColour", ePrefType.Colour)]
+        [Prefs(ParticleSystemsBackgroundColourPref, 110, "Particle Systems Background Colour", "ResourceTree_ParticleSystemsBackgroundColour", ePrefType.colour)]
         public Colour ParticleSystemsBackgroundColour { get; set; }
 
         public const string FontsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Fonts";
-        [Prefs(FontsBackgroundColourPref, 111, "Fonts Background Colour", "ResourceTree_FontsBackgroundColour", ePrefType.Colour)]
+        [Prefs(FontsBackgroundColourPref, 111, "Fonts Background Colour", "ResourceTree_FontsBackgroundColour", ePrefType.colour)]
         public Colour FontsBackgroundColour { get; set; }
 
         public const string TimelinesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Timelines";
-        [Prefs(TimelinesBackgroundColourPref, 112, "Timelines Background Colour", "ResourceTree_TimelinesBackgroundColour", ePrefType.Colour)]
+        [Prefs(TimelinesBackgroundColourPref, 112, "Timelines Background Colour", "ResourceTree_TimelinesBackgroundColour", ePrefType.colour)]
         public Colour TimelinesBackgroundColour { get; set; }
 
         public const string SequencesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Sequences";
-        [Prefs(SequencesBackgroundColourPref, 113, "Sequences Background Colour", "ResourceTree_SequencesBackgroundColour", ePrefType.Colour)]
+        [Prefs(SequencesBackgroundColourPref, 113, "Sequences Background Colour", "ResourceTree_SequencesBackgroundColour", ePrefType.colour)]
         public Colour SequencesBackgroundColour { get; set; }
 
         public const string ObjectsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Objects";
-        [Prefs(ObjectsBackgroundColourPref, 114, "Objects Background Colour", "ResourceTree_ObjectsBackgroundColour", ePrefType.Colour)]
+        [Prefs(ObjectsBackgroundColourPref, 114, "Objects Background Colour", "ResourceTree_ObjectsBackgroundColour", ePrefType.colour)]
         public Colour ObjectsBackgroundColour { get; set; }
 
         public const string RoomBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Room";
-        [Prefs(RoomBackgroundColourPref, 115, "Room Background Colour", "ResourceTree_RoomBackgroundColour", ePrefType.Colour)]
+        [Prefs(RoomBackgroundColourPref, 115, "Room Background Colour", "ResourceTree_RoomBackgroundColour", ePrefType.colour)]
         public Colour RoomBackgroundColour { get; set; }
 
         public const string NotesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Notes";
-        [Prefs(NotesBackgroundColourPref, 116, "Notes Background Colour", "ResourceTree_NotesBackgroundColour", ePrefType.Colour)]
+        [Prefs(NotesBackgroundColourPref, 116, "Notes Background Colour", "ResourceTree_NotesBackgroundColour", ePrefType.colour)]
         public Colour NotesBackgroundColour { get; set; }
 
         public const string IncludedFilesBackgroundColourPref = "cloud.Resource Tree.Colours.Background.IncludedFiles";
-        [Prefs(IncludedFilesBackgroundColourPref, 117, "Included Files Background Colour", "ResourceTree_IncludedFilesBackgroundColour", ePrefType.Colour)]
+        [Prefs(IncludedFilesBackgroundColourPref, 117, "Included Files Background Colour", "ResourceTree_IncludedFilesBackgroundColour", ePrefType.colour)]
         public Colour IncludedFilesBackgroundColour { get; set; }
 
         public const string ExtensionsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Extensions";
-        [Prefs(ExtensionsBackgroundColourPref, 118, "Extensions Background Colour", "ResourceTree_ExtensionsBackgroundColour", ePrefType.Colour)]
+        [Prefs(ExtensionsBackgroundColourPref, 118, "Extensions Background Colour", "ResourceTree_ExtensionsBackgroundColour", ePrefType.colour)]
         public Colour ExtensionsBackgroundColour { get; set; }
 
         public const string OptionsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Options";
-        [Prefs(OptionsBackgroundColourPref, 119, "Options Background Colour", "ResourceTree_OptionsBackgroundColour", ePrefType.Colour)]
+        [Prefs(OptionsBackgroundColourPref, 119, "Options Background Colour", "ResourceTree_OptionsBackgroundColour", ePrefType.colour)]
         public Colour OptionsBackgroundColour { get; set; }
 
         public const string ConfigsBackgroundColourPref = "cloud.Resource Tree.Colours.Background.Configs";
-        [Prefs(ConfigsBackgroundColourPref, 120, "Configs Background Colour", "ResourceTree_ConfigsBackgroundColour", ePrefType.Colour)]
+        [Prefs(ConfigsBackgroundColourPref, 120, "Configs Background Colour", "ResourceTree_ConfigsBackgroundColour", ePrefType.colour)]
         public Colour ConfigsBackgroundColour { get; set; }
 
 
@@ -283,83 +283,83 @@ namespace SolbeTec.Plugins.CorePlugins
         /// <summary>
         /// The theme key "icon_default" overrides this value in the constructor.
         /// </summary>
-        [Prefs(DefaultIconColourPref, 200, "Default Icon Colour", "ResourceTree_DefaultIconColour", ePrefType.Colour)]
+        [Prefs(DefaultIconColourPref, 200, "Default Icon Colour", "ResourceTree_DefaultIconColour", ePrefType.colour)]
         public Colour DefaultIconColour { get; set; }
 
         public const string SpritesIconColourPref = "cloud.Resource Tree.Colours.Icon.Sprites";
-        [Prefs(SpritesIconColourPref, 201, "Sprite Icon Colour", "ResourceTree_SpriteIconColour", ePrefType.Colour)]
+        [Prefs(SpritesIconColourPref, 201, "Sprite Icon Colour", "ResourceTree_SpriteIconColour", ePrefType.colour)]
         public Colour SpritesIconColour { get; set; }
 
         public const string TileSetsIconColourPref = "cloud.Resource Tree.Colours.Icon.Tile Sets";
-        [Prefs(TileSetsIconColourPref, 203, "Tile Sets Icon Colour", "ResourceTree_TileSetsIconColour", ePrefType.Colour)]
+        [Prefs(TileSetsIconColourPref, 203, "Tile Sets Icon Colour", "ResourceTree_TileSetsIconColour", ePrefType.colour)]
         public Colour TileSetsIconColour { get; set; }
 
         public const string SoundsIconColourPref = "cloud.Resource Tree.Colours.Icon.Sounds";
-        [Prefs(SoundsIconColourPref, 204, "Sounds Icon Colour", "ResourceTree_SoundsIconColour", ePrefType.Colour)]
+        [Prefs(SoundsIconColourPref, 204, "Sounds Icon Colour", "ResourceTree_SoundsIconColour", ePrefType.colour)]
         public Colour SoundsIconColour { get; set; }
 
         public const string AudioEmittersIconColourPref = "cloud.Resource Tree.Colours.Icon.Audio Emitters";
-        [Prefs(AudioEmittersIconColourPref, 205, "Audio Emitters Icon Colour", "ResourceTree_AudioEmittersIconColour", ePrefType.Colour)]
+        [Prefs(AudioEmittersIconColourPref, 205, "Audio Emitters Icon Colour", "ResourceTree_AudioEmittersIconColour", ePrefType.colour)]
         public Colour AudioEmittersIconColour { get; set; }
 
         public const string PathsIconColourPref = "cloud.Resource Tree.Colours.Icon.Paths";
-        [Prefs(PathsIconColourPref, 206, "Paths Icon Colour", "ResourceTree_PathsIconColour", ePrefType.Colour)]
+        [Prefs(PathsIconColourPref, 206, "Paths Icon Colour", "ResourceTree_PathsIconColour", ePrefType.colour)]
         public Colour PathsIconColour { get; set; }
 
         public const string AnimCurvesIconColourPref = "cloud.Resource Tree.Colours.Icon.Animation Curves";
-        [Prefs(AnimCurvesIconColourPref, 207, "Animation Curves Icon Colour", "ResourceTree_AnimCurvesIconColour", ePrefType.Colour)]
+        [Prefs(AnimCurvesIconColourPref, 207, "Animation Curves Icon Colour", "ResourceTree_AnimCurvesIconColour", ePrefType.colour)]
         public Colour AnimCurvesIconColour { get; set; }
 
         public const string ScriptsIconColourPref = "cloud.Resource Tree.Colours.Icon.Scripts";
-        [Prefs(ScriptsIconColourPref, 208, "Scripts Icon Colour", "ResourceTree_ScriptsIconColour", ePrefType.Colour)]
+        [Prefs(ScriptsIconColourPref, 208, "Scripts Icon Colour", "ResourceTree_ScriptsIconColour", ePrefType.colour)]
         public Colour ScriptsIconColour { get; set; }
 
         public const string ShadersIconColourPref = "cloud.Resource Tree.Colours.Icon.Shaders";
-        [Prefs(ShadersIconColourPref, 209, "Shaders Icon Colour", "ResourceTree_ShadersIconColour", ePrefType.Colour)]
+        [Prefs(ShadersIconColourPref, 209, "Shaders Icon Colour", "ResourceTree_ShadersIconColour", ePrefType.colour)]
         public Colour ShadersIconColour { get; set; }
 
         public const string ParticleSystemsIconColourPref = "cloud.Resource Tree.Colours.Icon.Particle Systems";
-        [Prefs(ParticleSystemsIconColourPref, 210, "Particle Systems Icon Colour", "ResourceTree_ParticleSystemsIconColour", ePrefType.Colour)]
+        [Prefs(ParticleSystemsIconColourPref, 210, "Particle Systems Icon Colour", "ResourceTree_ParticleSystemsIconColour", ePrefType.colour)]
         public Colour ParticleSystemsIconColour { get; set; }
 
         public const string FontsIconColourPref = "cloud.Resource Tree.Colours.Icon.Fonts";
-        [Prefs(FontsIconColourPref, 211, "Fonts Icon Colour", "ResourceTree_FontsIconColour", ePrefType.Colour)]
+        [Prefs(FontsIconColourPref, 211, "Fonts Icon Colour", "ResourceTree_FontsIconColour", ePrefType.colour)]
         public Colour FontsIconColour { get; set; }
 
         public const string TimelinesIconColourPref = "cloud.Resource Tree.Colours.Icon.Timelines";
-        [Prefs(TimelinesIconColourPref, 212, "Timelines Icon Colour", "ResourceTree_TimelinesIconColour", ePrefType.Colour)]
+        [Prefs(TimelinesIconColourPref, 212, "Timelines Icon Colour", "ResourceTree_TimelinesIconColour", ePrefType.colour)]
         public Colour TimelinesIconColour { get; set; }
 
         public const string SequencesIconColourPref = "cloud.Resource Tree.Colours.Icon.Sequences";
-        [Prefs(SequencesIconColourPref, 213, "Timelines Icon Colour", "ResourceTree_SequencesIconColour", ePrefType.Colour)]
+        [Prefs(SequencesIconColourPref, 213, "Timelines Icon Colour", "ResourceTree_SequencesIconColour", ePrefType.colour)]
         public Colour SequencesIconColour { get; set; }
 
         public const string ObjectsIconColourPref = "cloud.Resource Tree.Colours.Icon.Objects";
-        [Prefs(ObjectsIconColourPref, 214, "Objects Icon Colour", "ResourceTree_ObjectsIconColour", ePrefType.Colour)]
+        [Prefs(ObjectsIconColourPref, 214, "Objects Icon Colour", "ResourceTree_ObjectsIconColour", ePrefType.colour)]
         public Colour ObjectsIconColour { get; set; }
 
         public const string RoomIconColourPref = "cloud.Resource Tree.Colours.Icon.Room";
-        [Prefs(RoomIconColourPref, 215, "Room Icon Colour", "ResourceTree_RoomIconColour", ePrefType.Colour)]
+        [Prefs(RoomIconColourPref, 215, "Room Icon Colour", "ResourceTree_RoomIconColour", ePrefType.colour)]
         public Colour RoomIconColour { get; set; }
 
         public const string NotesIconColourPref = "cloud.Resource Tree.Colours.Icon.Notes";
-        [Prefs(NotesIconColourPref, 216, "Notes Icon Colour", "ResourceTree_NotesIconColour", ePrefType.Colour)]
+        [Prefs(NotesIconColourPref, 216, "Notes Icon Colour", "ResourceTree_NotesIconColour", ePrefType.colour)]
         public Colour NotesIconColour { get; set; }
 
         public const string IncludedFilesIconColourPref = "cloud.Resource Tree.Colours.Icon.IncludedFiles";
-        [Prefs(IncludedFilesIconColourPref, 217, "Included Files Icon Colour", "ResourceTree_IncludedFilesIconColour", ePrefType.Colour)]
+        [Prefs(IncludedFilesIconColourPref, 217, "Included Files Icon Colour", "ResourceTree_IncludedFilesIconColour", ePrefType.colour)]
         public Colour IncludedFilesIconColour { get; set; }
 
         public const string ExtensionsIconColourPref = "cloud.Resource Tree.Colours.Icon.Extensions";
-        [Prefs(ExtensionsIconColourPref, 218, "Extensions Icon Colour", "ResourceTree_ExtensionsIconColour", ePrefType.Colour)]
+        [Prefs(ExtensionsIconColourPref, 218, "Extensions Icon Colour", "ResourceTree_ExtensionsIconColour", ePrefType.colour)]
         public Colour ExtensionsIconColour { get; set; }
 
         public const string OptionsIconColourPref = "cloud.Resource Tree.Colours.Icon.Options";
-        [Prefs(OptionsIconColourPref, 219, "Options Icon Colour", "ResourceTree_OptionsIconColour", ePrefType.Colour)]
+        [Prefs(OptionsIconColourPref, 219, "Options Icon Colour", "ResourceTree_OptionsIconColour", ePrefType.colour)]
         public Colour OptionsIconColour { get; set; }
 
         public const string ConfigsIconColourPref = "cloud.Resource Tree.Colours.Icon.Configs";
-        [Prefs(ConfigsIconColourPref, 220, "Configs Icon Colour", "ResourceTree_ConfigsIconColour", ePrefType.Colour)]
+        [Prefs(ConfigsIconColourPref, 220, "Configs Icon Colour", "ResourceTree_ConfigsIconColour", ePrefType.colour)]
         public Colour ConfigsIconColour { get; set; }
 
 
@@ -371,7 +371,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// DefaultLabelStyle is the source that ApplyLabelDefaults copies from, so it is never
         /// passed through that method itself.
         /// </summary>
-        [Prefs(DefaultLabelStylePref, 300, "Default Label Style", "ResourceTree_DefaultLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(DefaultLabelStylePref, 300, "Default Label Style", "ResourceTree_DefaultLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle DefaultLabelStyle { get; set; }
 
         public const string SpritesLabelStylePref = "cloud.Resource Tree.Colours.Label.Sprites";
@@ -379,82 +379,82 @@ namespace SolbeTec.Plugins.CorePlugins
         /// Each per-type label style starts with every field set to its UseDefault marker. After
         /// ApplyLabelDefaults, each field still at its marker takes the DefaultLabelStyle value.
         /// </summary>
-        [Prefs(SpritesLabelStylePref, 301, "Sprite Label Style", "ResourceTree_SpriteLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(SpritesLabelStylePref, 301, "Sprite Label Style", "ResourceTree_SpriteLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle SpritesLabelStyle { get; set; }
 
         public const string TileSetsLabelStylePref = "cloud.Resource Tree.Colours.Label.Tile Sets";
-        [Prefs(TileSetsLabelStylePref, 303, "Tile Sets Label Style", "ResourceTree_TileSetsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(TileSetsLabelStylePref, 303, "Tile Sets Label Style", "ResourceTree_TileSetsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle TileSetsLabelStyle { get; set; }
 
         public const string SoundsLabelStylePref = "cloud.Resource Tree.Colours.Label.Sounds";
-        [Prefs(SoundsLabelStylePref, 304, "Sounds Label Style", "ResourceTree_SoundsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(SoundsLabelStylePref, 304, "Sounds Label Style", "ResourceTree_SoundsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle SoundsLabelStyle { get; set; }
 
         public const string AudioEmittersLabelStylePref = "cloud.Resource Tree.Colours.Label.Audio Emitters";
-        [Prefs(AudioEmittersLabelStylePref, 305, "Audio Emitters Label Style", "ResourceTree_AudioEmittersLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(AudioEmittersLabelStylePref, 305, "Audio Emitters Label Style", "ResourceTree_AudioEmittersLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle AudioEmittersLabelStyle { get; set; }
 
         public const string PathsLabelStylePref = "cloud.Resource Tree.Colours.Label.Paths";
-        [Prefs(PathsLabelStylePref, 306, "Paths Label Style", "ResourceTree_PathsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(PathsLabelStylePref, 306, "Paths Label Style", "ResourceTree_PathsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle PathsLabelStyle { get; set; }
 
         public const string AnimCurvesLabelStylePref = "cloud.Resource Tree.Colours.Label.Animation Curves";
-        [Prefs(AnimCurvesLabelStylePref, 307, "Animation Curves Label Style", "ResourceTree_AnimationCurvesLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(AnimCurvesLabelStylePref, 307, "Animation Curves Label Style", "ResourceTree_AnimationCurvesLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle AnimCurvesLabelStyle { get; set; }
 
         public const string ScriptsLabelStylePref = "cloud.Resource Tree.Colours.Label.Scripts";
-        [Prefs(ScriptsLabelStylePref, 308, "Scripts Label Style", "ResourceTree_ScriptsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ScriptsLabelStylePref, 308, "Scripts Label Style", "ResourceTree_ScriptsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ScriptsLabelStyle { get; set; }
 
         public const string ShadersLabelStylePref = "cloud.Resource Tree.Colours.Label.Shaders";
-        [Prefs(ShadersLabelStylePref, 309, "Shaders Label Style", "ResourceTree_ShadersLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ShadersLabelStylePref, 309, "Shaders Label Style", "ResourceTree_ShadersLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ShadersLabelStyle { get; set; }
 
         public const string ParticleSystemsLabelStylePref = "cloud.Resource Tree.Colours.Label.Particle Systems";
-        [Prefs(ParticleSystemsLabelStylePref, 310, "Particle Systems Label Style", "ResourceTree_ParticleSystemsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ParticleSystemsLabelStylePref, 310, "Particle Systems Label Style", "ResourceTree_ParticleSystemsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ParticleSystemsLabelStyle { get; set; }
 
         public const string FontsLabelStylePref = "cloud.Resource Tree.Colours.Label.Fonts";
-        [Prefs(FontsLabelStylePref, 311, "Fonts Label Style", "ResourceTree_FontsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(FontsLabelStylePref, 311, "Fonts Label Style", "ResourceTree_FontsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle FontsLabelStyle { get; set; }
 
         public const string TimelinesLabelStylePref = "cloud.Resource Tree.Colours.Label.Timelines";
-        [Prefs(TimelinesLabelStylePref, 312, "Timelines Label Style", "ResourceTree_TimelinesLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(TimelinesLabelStylePref, 312, "Timelines Label Style", "ResourceTree_TimelinesLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle TimelinesLabelStyle { get; set; }
 
         public const string SequencesLabelStylePref = "cloud.Resource Tree.Colours.Label.Sequences";
-        [Prefs(SequencesLabelStylePref, 313, "Sequences Label Style", "ResourceTree_SequencesLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(SequencesLabelStylePref, 313, "Sequences Label Style", "ResourceTree_SequencesLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle SequencesLabelStyle { get; set; }
 
         public const string ObjectsLabelStylePref = "cloud.Resource Tree.Colours.Label.Objects";
-        [Prefs(ObjectsLabelStylePref, 314, "Objects Label Style", "ResourceTree_ObjectsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ObjectsLabelStylePref, 314, "Objects Label Style", "ResourceTree_ObjectsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ObjectsLabelStyle { get; set; }
 
         public const string RoomLabelStylePref = "cloud.Resource Tree.Colours.Label.Room";
-        [Prefs(RoomLabelStylePref, 315, "Room Label Style", "ResourceTree_RoomLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(RoomLabelStylePref, 315, "Room Label Style", "ResourceTree_RoomLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle RoomLabelStyle { get; set; }
 
         public const string NotesLabelStylePref = "cloud.Resource Tree.Colours.Label.Notes";
-        [Prefs(NotesLabelStylePref, 316, "Notes Label Style", "ResourceTree_NotesLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(NotesLabelStylePref, 316, "Notes Label Style", "ResourceTree_NotesLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle NotesLabelStyle { get; set; }
 
         public const string IncludedFilesLabelStylePref = "cloud.Resource Tree.Colours.Label.Included Files";
-        [Prefs(IncludedFilesLabelStylePref, 317, "Included Files Label Style", "ResourceTree_IncludedFilesLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(IncludedFilesLabelStylePref, 317, "Included Files Label Style", "ResourceTree_IncludedFilesLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle IncludedFilesLabelStyle { get; set; }
 
         public const string ExtensionsLabelStylePref = "cloud.Resource Tree.Colours.Label.Extensions";
-        [Prefs(ExtensionsLabelStylePref, 318, "Extensions Label Style", "ResourceTree_ExtensionsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ExtensionsLabelStylePref, 318, "Extensions Label Style", "ResourceTree_ExtensionsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ExtensionsLabelStyle { get; set; }
 
         public const string OptionsLabelStylePref = "cloud.Resource Tree.Colours.Label.Options";
-        [Prefs(OptionsLabelStylePref, 319, "Options Label Style", "ResourceTree_OptionsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(OptionsLabelStylePref, 319, "Options Label Style", "ResourceTree_OptionsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle OptionsLabelStyle { get; set; }
 
         /// <summary>
         /// The key ends in "Configurations", while the property and its label text say "Configs".
         /// </summary>
         public const string ConfigsLabelStylePref = "cloud.Resource Tree.Colours.Label.Configurations";
-        [Prefs(ConfigsLabelStylePref, 320, "Configs Label Style", "ResourceTree_ConfigsLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ConfigsLabelStylePref, 320, "Configs Label Style", "ResourceTree_ConfigsLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ConfigsLabelStyle { get; set; }
 
         /// <summary>
@@ -462,7 +462,7 @@ namespace SolbeTec.Plugins.CorePlugins
         /// it starts with concrete values rather than UseDefault markers.
         /// </summary>
         public const string ResourceLabelStylePref = "cloud.Resource Tree.Colours.Label.Resource Label";
-        [Prefs(ResourceLabelStylePref, 0, "Default Resource Label Style", "ResourceTree_DefaultResourceLabelStyle", ePrefType.TextStyle, true)]
+        [Prefs(ResourceLabelStylePref, 0, "Default Resource Label Style", "ResourceTree_DefaultResourceLabelStyle", ePrefType.font, true)]
         public TextEditor.Preferences.TextStyle ResourceLabelStyle { get; set; }
 
         #endregion
@@ -555,7 +555,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 IDE.DefaultFont, 
                 FendaRen.Preferences.eFontStyle.regular, 
                 IDE.DefaultFontSize, 
-                IDE.DefaultFontStyleAA == Graphics.eRenderMode.Default ? 0 : 1);
+                IDE.DefaultFontStyleAA == Graphics.eRenderMode.Normal ? 0 : 1);
 
             // Registers the default label style under the style name "resourcetree_label_default".
             GUI.Styles.StyleManager.Set(DefaultLabelStyle, "resourcetree_label_default");
@@ -584,13 +584,13 @@ namespace SolbeTec.Plugins.CorePlugins
             ConfigsLabelStyle = new TextEditor.Preferences.TextStyle(TextEditor.Preferences.CodeEditorColours.UseDefaultColour, TextEditor.Preferences.CodeEditorColours.UseDefaultFont, TextEditor.Preferences.CodeEditorColours.UseDefaultStyle, TextEditor.Preferences.CodeEditorColours.UseDefaultSize, TextEditor.Preferences.CodeEditorColours.UseDefaultAA);
 
             // This is built with the same concrete values as DefaultLabelStyle. The AA value is 0
-            // when IDE.DefaultFontStyleAA is eRenderMode.Default and 1 otherwise.
+            // when IDE.DefaultFontStyleAA is eRenderMode.Normal and 1 otherwise.
             ResourceLabelStyle = new TextEditor.Preferences.TextStyle(
                 Colour.White,
                 IDE.DefaultFont,
                 FendaRen.Preferences.eFontStyle.regular,
                 IDE.DefaultFontSize,
-                IDE.DefaultFontStyleAA == Graphics.eRenderMode.Default ? 0 : 1);
+                IDE.DefaultFontStyleAA == Graphics.eRenderMode.Normal ? 0 : 1);
 
             // The same style name as the call above is passed here with ResourceLabelStyle.
             GUI.Styles.StyleManager.Set(ResourceLabelStyle, "resourcetree_label_default");

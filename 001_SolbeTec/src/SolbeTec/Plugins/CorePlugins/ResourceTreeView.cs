@@ -768,7 +768,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
             // Any dragged gadget that is not a resource node, or is an options or config node,
             // means there is no drop target at all.
-            return base.PreviewMouseInputEvent(_mousex, _mousey, eMouseButtons.NONE);
+            return base.PreviewMouseInputEvent(_mousex, _mousey, eMouseButtons.None);
         }
 
         protected override void ReceiveDroppedFiles(IReadOnlyList<string> _fileNames, TreeViewNode _targetNode)

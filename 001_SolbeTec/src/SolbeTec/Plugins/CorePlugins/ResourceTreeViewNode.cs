@@ -174,7 +174,7 @@ namespace SolbeTec.Plugins.CorePlugins
             else if (!(_tag is string))
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.debug, "Unknown tag type: " + _tag);
+                Log.WriteLine(eLog.Developer, "Unknown tag type: " + _tag);
             }
 
             // Layout must run first so that Label.Height and Icon.Height resolve to real pixel
@@ -318,12 +318,12 @@ namespace SolbeTec.Plugins.CorePlugins
                     string styleName = "Regular";
                     eAntiAliasMode aa = LabelStyle.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.AnisotropicFiltering;
                     SolbeTec.Graphics.eFontStyleFlags style = SolbeTec.Graphics.eFontStyleFlags.None;
-                    if (LabelStyle.style == FendaRen.Preferences.eFontStyle.Bold)
+                    if (LabelStyle.style == FendaRen.Preferences.eFontStyle.bold)
                     {
                         style = SolbeTec.Graphics.eFontStyleFlags.Bold;
                         styleName = "Bold";
                     }
-                    else if (LabelStyle.style == FendaRen.Preferences.eFontStyle.Italic)
+                    else if (LabelStyle.style == FendaRen.Preferences.eFontStyle.italic)
                     {
                         style = SolbeTec.Graphics.eFontStyleFlags.Italic;
                         styleName = "Italic";
@@ -343,12 +343,12 @@ namespace SolbeTec.Plugins.CorePlugins
                     string styleName = "Regular";
                     eAntiAliasMode aa = defaultStyle.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.AnisotropicFiltering;
                     SolbeTec.Graphics.eFontStyleFlags style = SolbeTec.Graphics.eFontStyleFlags.None;
-                    if (defaultStyle.style == FendaRen.Preferences.eFontStyle.Bold)
+                    if (defaultStyle.style == FendaRen.Preferences.eFontStyle.bold)
                     {
                         style = SolbeTec.Graphics.eFontStyleFlags.Bold;
                         styleName = "Bold";
                     }
-                    else if (defaultStyle.style == FendaRen.Preferences.eFontStyle.Italic)
+                    else if (defaultStyle.style == FendaRen.Preferences.eFontStyle.italic)
                     {
                         style = SolbeTec.Graphics.eFontStyleFlags.Italic;
                         styleName = "Italic";

@@ -373,11 +373,11 @@ namespace SolbeTec.Plugins.CorePlugins
 					m_searchTextbox.OnKeyUp +=
 						delegate (Key _key, uint _scanCode)
 						{
-							if (Key.Return == _key || 
+							if (Key.Enter == _key || 
 								(int)Key.KpEnter == (int)_key)
 							{
-								if (KeyboardManager.IsKeyDown(Key.LShift) ||
-									KeyboardManager.IsKeyDown(Key.RShift))
+								if (KeyboardManager.IsKeyDown(Key.LeftShift) ||
+									KeyboardManager.IsKeyDown(Key.RightShift))
                                 {
                                     OnFindPrevious();
                                 }
@@ -399,7 +399,7 @@ namespace SolbeTec.Plugins.CorePlugins
 					m_replaceTextbox.OnKeyUp +=
 						delegate (Key _key, uint _scanCode)
 						{
-							if (Key.Return == _key ||
+							if (Key.Enter == _key ||
 								(int)Key.KpEnter == (int)_key)
 							{
 								OnReplaceNext();

@@ -246,7 +246,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 };
 
                 Command.execute("open_search_output_panel");
-                StudioConsole.Clear(eOutputStream.SEARCH);
+                StudioConsole.Clear(eOutputStream.SearchResults);
                 SearchParams p = new SearchParams(searchText, caseSensitive, wholeWord, ignoreComments);
                 SearchReplaceUtil.Search(category, p, null, (List<String> _modifiedFiles) => { onComplete(); });
             }
@@ -481,7 +481,7 @@ namespace SolbeTec.Plugins.CorePlugins
         void OpenSearchOutput(string _searchTerm, string _replacement = null)
         {
             Command.execute("open_search_output_panel");
-            StudioConsole.Clear(eOutputStream.SEARCH);
+            StudioConsole.Clear(eOutputStream.SearchResults);
             string formattedSearch = string.Empty;
             try
             {
@@ -495,7 +495,7 @@ namespace SolbeTec.Plugins.CorePlugins
             }
             catch (FormatException)
             { }
-            StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), formattedSearch);
+            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), formattedSearch);
         }
 
         void OnFindNext()
@@ -876,7 +876,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
                                 if (_replace)
                                 {
-                                    StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), res);
+                                    StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), res);
                                     view.ReplaceSearchString(m_ReplaceTextbox.Text, true);
                                     var doc = view.GetDocument();
                                     doc.OnDocumentChanged.Throw(view);
@@ -921,7 +921,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
                                     m_CurrentIndex--;
 
-                                    StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), replaces);
+                                    StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), replaces);
                                 }
                             }
                         }
@@ -1078,7 +1078,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
         public static void OnSearchResultHit(SearchResults _results)
         {
-            StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), _results);
+            StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), _results);
         }
 
         void SaveProjectLayout(XmlDocument _xmlDoc, XmlElement _layoutNode)
@@ -1139,7 +1139,7 @@ namespace SolbeTec.Plugins.CorePlugins
             {
                 case CurrentCommand.SEARCH:
                     {
-                        StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), "SearchReplace_Complete");
+                        StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
                         m_Command = CurrentCommand.IDLE;
                     }
                     break;
@@ -1147,7 +1147,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     {
                         TriggerCodePublisher(_modifiedFiles);
 
-                        StudioConsole.Write(eOutputStream.SEARCH, StudioConsole.GetKey(eOutputStream.SEARCH), "SearchReplace_Complete");
+                        StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
                         m_Command = CurrentCommand.IDLE;
                     }
                     break;

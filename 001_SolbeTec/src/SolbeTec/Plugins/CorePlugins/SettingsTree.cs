@@ -131,8 +131,8 @@ internal class SettingsTree : IOptionsSaver
 
             // one function per category / set of options
             m_gadgetSetupFuncs = new Dictionary<ePrefType, PrefGadgetSetup>();
-            m_gadgetSetupFuncs.Add( ePrefType.Bool, PrefSetup_boolean );
-            m_gadgetSetupFuncs.Add( ePrefType.Slider, PrefSetup_slider );
+            m_gadgetSetupFuncs.Add( ePrefType.boolean, PrefSetup_boolean );
+            m_gadgetSetupFuncs.Add( ePrefType.slider, PrefSetup_slider );
             m_gadgetSetupFuncs.Add( ePrefType.Box, PrefSetup_box );
             m_gadgetSetupFuncs.Add( ePrefType.TextMultiline, PrefSetup_text_multiline );
             m_gadgetSetupFuncs.Add( ePrefType.TextMultilineLocalised, PrefSetup_text_multiline_loc );
@@ -146,16 +146,16 @@ internal class SettingsTree : IOptionsSaver
             m_gadgetSetupFuncs.Add( ePrefType.TextDate, PrefSetup_text_date );
             m_gadgetSetupFuncs.Add( ePrefType.TextEmail, PrefSetup_text_email );
             m_gadgetSetupFuncs.Add( ePrefType.WebLink, PrefSetup_weblink );
-            m_gadgetSetupFuncs.Add( ePrefType.Label, PrefSetup_label );
+            m_gadgetSetupFuncs.Add( ePrefType.label, PrefSetup_label );
             m_gadgetSetupFuncs.Add( ePrefType.TextIP, PrefSetup_text_ip );
             m_gadgetSetupFuncs.Add( ePrefType.TextPassword, PrefSetup_text_password );
             m_gadgetSetupFuncs.Add( ePrefType.TextUid, PrefSetup_text_id );
             m_gadgetSetupFuncs.Add( ePrefType.TextHex, PrefSetup_text_hex );
-            m_gadgetSetupFuncs.Add( ePrefType.Colour, PrefSetup_colour );
+            m_gadgetSetupFuncs.Add( ePrefType.colour, PrefSetup_colour );
             m_gadgetSetupFuncs.Add( ePrefType.Enum, PrefSetup_Enum );
             m_gadgetSetupFuncs.Add( ePrefType.ImagePath, PrefSetup_image_path );
             m_gadgetSetupFuncs.Add( ePrefType.Font, PrefSetup_font );
-            m_gadgetSetupFuncs.Add( ePrefType.Button, PrefSetup_button );
+            m_gadgetSetupFuncs.Add( ePrefType.button, PrefSetup_button );
 
             
             // content window
@@ -323,11 +323,11 @@ internal class SettingsTree : IOptionsSaver
 
             switch (prefType)
             {
-                case ePrefType.Bool:
+                case ePrefType.boolean:
                     CheckBox cb = valueGadget as CheckBox;
                     SaveSetting(name, cb.Checked);
                     break;
-                case ePrefType.Button:
+                case ePrefType.button:
                     // value does not matter, just the on-click event 
                     SaveSetting(name, false);
                     break;
@@ -379,11 +379,11 @@ internal class SettingsTree : IOptionsSaver
                         SaveSetting(name, intValue);
                     }
                     break;
-                case ePrefType.Colour:
+                case ePrefType.colour:
                     ColourSelectButton colourSelectButton = valueGadget as ColourSelectButton;
                     SaveSetting(name, colourSelectButton.SelectedColour);
                     break;                    
-                case ePrefType.Slider:
+                case ePrefType.slider:
                     Slider slider = valueGadget as Slider;
                     float sliderValue = slider.SliderValue;
                     // An integer slider (step 1) stores a rounded int so the preference keeps an
@@ -456,7 +456,7 @@ internal class SettingsTree : IOptionsSaver
                         string dstExt = RalvoVel.GetExtension(srcImagePathExec);
 
                         SolbeTec.Core.Utils.TelvoTia srcImage = null;
-                        SolbeTec.Core.Utils.ImageFormat saveFormat = SolbeTec.Core.Utils.ImageFormat.UNKNOWN;
+                        SolbeTec.Core.Utils.ImageFormat saveFormat = SolbeTec.Core.Utils.ImageFormat.NONE;
                         // When extensions differ the source is re-encoded into the destination's
                         // format instead of copied byte for byte. If the format is unknown the
                         // plain copy below runs.
@@ -473,7 +473,7 @@ internal class SettingsTree : IOptionsSaver
                         // Grouped as one source-control action so the directory registration and
                         // the file write are tracked together.
                         sca.AddDirectory(RalvoVel.GetDirectoryName(srcImagePathExec));
-                        if ( srcImage != null && saveFormat != SolbeTec.Core.Utils.ImageFormat.UNKNOWN )
+                        if ( srcImage != null && saveFormat != SolbeTec.Core.Utils.ImageFormat.NONE )
                         {                        
                             sca.SaveImageFile(srcImagePathExec, srcImage, saveFormat);
                         }
@@ -488,7 +488,7 @@ internal class SettingsTree : IOptionsSaver
                         SaveSetting(name, newImagePath);
                     }
                     break;    
-                case ePrefType.Label:
+                case ePrefType.label:
                 case ePrefType.WebLink:
                     // nothing to save for these 
                     break;                        
@@ -1544,7 +1544,7 @@ internal class SettingsTree : IOptionsSaver
         }
         private bool PrefSetup_text_float(SettingsEntry e, GUIBase _containerGadget)
         {
-            return SetupNumericTextBox(e, eNumericInputType.Float);
+            return SetupNumericTextBox(e, eNumericInputType.Real);
         }
         private bool PrefSetup_text_hex(SettingsEntry e, GUIBase _containerGadget)
         {
@@ -2083,7 +2083,7 @@ internal class SettingsTree : IOptionsSaver
             bool bNeedsAlpha = false;
             bool checkAlpha = true;
             string copyPath = "";
-            ImageFormat validateFormat = ImageFormat.UNKNOWN;
+            ImageFormat validateFormat = ImageFormat.NONE;
             if(e.Attributes.parameters != null && e.Attributes.parameters.Length > 1)
             {
                 if(e.Attributes.parameters[0] is int)
@@ -2175,7 +2175,7 @@ internal class SettingsTree : IOptionsSaver
                                                                 if(FileSystem.FileExists(defaultDir).wait() != FileError.Success)
                                                                     return;
                                                                 if ( (-1 != expectedWidth && -1 != expectedHeight)
-                                                                  || ImageFormat.UNKNOWN != validateFormat )
+                                                                  || ImageFormat.NONE != validateFormat )
                                                                 {
                                                                     Core.Utils.TelvoTia _image = Core.Utils.TelvoTia.FromFilename(defaultDir);
                                                                     if(-1 != expectedHeight && -1 != expectedWidth && null != _image)
@@ -2186,7 +2186,7 @@ internal class SettingsTree : IOptionsSaver
                                                                             MessageDialog.ShowWarning("ImagePath_ImageError", "ImagePath_NotExpectedDimensions", new []{expectedWidth.ToString(), expectedHeight.ToString(), _image.Width.ToString(), _image.Height.ToString() });
                                                                             return;
                                                                         }
-                                                                        else if((ImageFormat.YY_PNG == _image.Format && !bNeedsAlpha) &&
+                                                                        else if((ImageFormat.PNG == _image.Format && !bNeedsAlpha) &&
                                                                         checkAlpha)
                                                                         {
                                                                             Hjg.Pngcs.ImageInfo yyInfo = new Hjg.Pngcs.PngReader(new System.IO.FileStream(defaultDir, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)).ImgInfo;
@@ -2197,7 +2197,7 @@ internal class SettingsTree : IOptionsSaver
                                                                             }
                                                                         }
                                                                     }
-                                                                    if ( ImageFormat.UNKNOWN != validateFormat )
+                                                                    if ( ImageFormat.NONE != validateFormat )
                                                                     {
                                                                         if ( null == _image || _image.Format != validateFormat )
                                                                         {
@@ -2385,11 +2385,11 @@ internal class SettingsTree : IOptionsSaver
 
                 switch (prefType)
                 {
-                    case ePrefType.Bool:
+                    case ePrefType.boolean:
                     case ePrefType.Toggle:
                         (foundPref.ValueGadget as CheckBox).Checked = (bool)_value;
                         break;
-                    case ePrefType.Slider:
+                    case ePrefType.slider:
                         (foundPref.ValueGadget as Slider).SliderValue = (float)_value;
                         break;
                     case ePrefType.TextInt:
@@ -2420,7 +2420,7 @@ internal class SettingsTree : IOptionsSaver
                     case ePrefType.Font:
                         (foundPref.ValueGadget as ComboBox).SelectionListBox.SelectListItems(new List<string>() { (string)_value });
                         break;
-                    case ePrefType.Colour:
+                    case ePrefType.colour:
                         (foundPref.ValueGadget as ColourSelectButton).SelectedColour = (Colour)_value;
                         break;
                     case ePrefType.Enum:

@@ -144,7 +144,7 @@ namespace SolbeTec.Plugins.CorePlugins
         public void CloseImportProgressDialog()
         {
             ImportTimer.Stop();
-            Log.WriteLine(eLog.user, "Import took " + ImportTimer.Elapsed.ToString());
+            Log.WriteLine(eLog.Default, "Import took " + ImportTimer.Elapsed.ToString());
             // Input is blocked from OnImportProjectBegin until this point.
             SolbeTec.IDE.UnblockInput();
             m_WindowManager.CompleteProgressBar("Import");

@@ -297,7 +297,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     if( count < focusIndex )
                         selectedLabel.ContentColour = Colour.Gray;
 
-                    selectedLabel.HAlignment = eFontAlign.fa_left;
+                    selectedLabel.HAlignment = eFontAlign.Left;
                     selectedLabel.Left = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.NODE );
 
                     m_displayPanel.AddChildGadget( selectedLabel );

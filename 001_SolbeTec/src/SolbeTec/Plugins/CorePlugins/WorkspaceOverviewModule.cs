@@ -141,7 +141,7 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
             // Flow and keyboard navigation also fire selection. Only a selection made while a
             // mouse button is down navigates and closes the popup.
             if ((WindowManager.MouseButtons &
-                 (eMouseButtons.MOUSE_LEFT | eMouseButtons.MOUSE_MIDDLE | eMouseButtons.MOUSE_RIGHT)) == 0)
+                 (eMouseButtons.Left | eMouseButtons.Middle | eMouseButtons.Right)) == 0)
             {
                 return;
             }
@@ -153,7 +153,7 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
             m_workspaces.SelectListItem(-1, true);
 
             if ((WindowManager.MouseButtons &
-                 (eMouseButtons.MOUSE_LEFT | eMouseButtons.MOUSE_MIDDLE | eMouseButtons.MOUSE_RIGHT)) == 0)
+                 (eMouseButtons.Left | eMouseButtons.Middle | eMouseButtons.Right)) == 0)
             {
                 return;
             }
@@ -476,7 +476,7 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
         }
 
         // Left arrow jumps once per press to the first workspace entry.
-        if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.KEY_LEFT))
+        if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.Left))
         {
             if (!m_consumedLeft && m_workspaces!.ItemCount > 0)
             {
@@ -493,7 +493,7 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
         {
             // Right arrow jumps once per press to the first active entry, but only when that list
             // has items.
-            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.KEY_RIGHT))
+            if (KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.Right))
             {
                 if (!m_consumedRight)
                 {
@@ -631,7 +631,7 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
 
     private static void LayoutError()
     {
-        Log.WriteLine(eLog.ERROR,
+        Log.WriteLine(eLog.Critical,
             "Workspace Overview is missing a layout!");
         StudioConsole.WriteLine("Workspace Overview is missing a layout!");
     }

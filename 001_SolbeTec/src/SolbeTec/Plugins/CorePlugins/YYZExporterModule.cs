@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 				string path = (string)_a;
 				ExportYYZ(path);
 			}, (_a, _c, _b) => {
-				Log.WriteLine(eLog.ide, "YYZ Export: No project selected");
+				Log.WriteLine(eLog.Developer, "YYZ Export: No project selected");
 				Deactivate();
 			});
 		}
@@ -81,7 +81,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 
 			//Now we need to save the project to the temp path.
 			m_originalProjectPath = ProjectInfo.GetProjectPath(ProjectInfo.Current);
-			Log.WriteLine(eLog.ide, "YYZ Export: Saving temporarily to: " + tempProjectPath);
+			Log.WriteLine(eLog.Developer, "YYZ Export: Saving temporarily to: " + tempProjectPath);
 
 			// Source control is paused and the file watcher turned off while the temp copy is
 			// written. The watcher's prior state is kept in m_bResumeWatcher so Deactivate
@@ -288,7 +288,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 			// handlers remove themselves, so each runs once.
 			Task CompressTask = new Task(() => {
 				try {
-					Log.WriteLine(eLog.ide, "YYZ Export: Compressing " + m_tempPath + " to " + m_exportPath);
+					Log.WriteLine(eLog.Developer, "YYZ Export: Compressing " + m_tempPath + " to " + m_exportPath);
 					string error = "";
 					if (!Core.Utils.ZipUtil.CompressDirectoryToZip(m_exportPath, m_tempPath, OnProgress, ref error)) {
 						WindowManager.OnPostInput += () => {
@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 					}
 				}
 				catch (Exception ex) {
-					Log.WriteLine(eLog.ide, "YYZ Export: Compression failed " + ex.ToString());
+					Log.WriteLine(eLog.Developer, "YYZ Export: Compression failed " + ex.ToString());
 				}
 				// This runs after success, failure or an exception, so input is unblocked and the
 				// module deactivated in every case.

@@ -228,7 +228,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 return; // Already extracting
 
             // Log
-            Log.WriteLine(eLog.Message, "Importing '" + m_archive + "'");
+            Log.WriteLine(eLog.Default, "Importing '" + m_archive + "'");
 
             // Page
             Command.execute(ExtractYYZBegin);
@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.CorePlugins
                                     },
                                         (_eres, _emess, _eud) =>
                                         {
-                                            Log.WriteLine(eLog.Error, $"Failed to import '{m_archive}'. Could not copy extracted GMSS project");
+                                            Log.WriteLine(eLog.Critical, $"Failed to import '{m_archive}'. Could not copy extracted GMSS project");
                                             MessageDialog.ShowWarning("yyzimporter_message", "yyzimporter_failed");
 
                                             // Cease operation
@@ -492,7 +492,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     },
                     (_eres, _emess, _eud) =>
                     {
-                        Log.WriteLine(eLog.Error, $"Failed to import '{m_archive}'. Could not copy extracted GMSS project");
+                        Log.WriteLine(eLog.Critical, $"Failed to import '{m_archive}'. Could not copy extracted GMSS project");
                         MessageDialog.ShowWarning("yyzimporter_message", "yyzimporter_failed");
 
                         Deactivate();

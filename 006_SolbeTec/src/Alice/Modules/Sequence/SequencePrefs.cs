@@ -33,7 +33,7 @@ namespace Alice.Modules.Sequence
 		[Prefs("cloud.Sequences.Stop Playback Canvas Click", "Pause when clicking on canvas", "SequenceEditor_Pref_PauseCanvas")]
 		public bool PauseClickCanvasPref { get; set; }
 
-		[Prefs("cloud.Sequences.Overlap Selection Delay", "Overlap Selection Delay (Milliseconds)", "SequenceEditor_Pref_OverlapDelay", ePrefType.Int)]
+		[Prefs("cloud.Sequences.Overlap Selection Delay", "Overlap Selection Delay (Milliseconds)", "SequenceEditor_Pref_OverlapDelay", ePrefType.text_int)]
 		public int OverlapGadgetDelayMs { get; set; }
 
 		/// <summary>
@@ -48,20 +48,20 @@ namespace Alice.Modules.Sequence
 		/// The attribute limits the margin to 2 to 128, and the constructor's default of 6 lies
 		/// inside that range.
 		/// </summary>
-		[Prefs(TranslationPathDistance, "Translation path point insertion margin", "SequencePref_TranslationPathInsertion", ePrefType.Int, 2, 128)]
+		[Prefs(TranslationPathDistance, "Translation path point insertion margin", "SequencePref_TranslationPathInsertion", ePrefType.text_int, 2, 128)]
 		public int TranslationPathInsertionMargin { get; set; }
 
 		public eStandardAcceptancePreference AddActionConfirmation { get; set; }
 
-		[Prefs(CreateDefaultParameterTracksPref, "Create default parameters for all assets added", "SequencePref_CreateDefaultParameterTracks", ePrefType.Bool)]
+		[Prefs(CreateDefaultParameterTracksPref, "Create default parameters for all assets added", "SequencePref_CreateDefaultParameterTracks", ePrefType.boolean)]
 		public bool CreateDefaultParameterTracks { get; set; }
-		[Prefs(AutoStretchTracksPref, "Create default parameters for all assets added", "SequencePref_AutoStretchResources", ePrefType.Bool)]
+		[Prefs(AutoStretchTracksPref, "Create default parameters for all assets added", "SequencePref_AutoStretchResources", ePrefType.boolean)]
 		public bool AutoStretchTracks { get; set; }
 
 		[Prefs("machine.Sequences.CurveTrackHeight", "Height of anim curve track in dopesheet", "SequencePref_CurveTrackHeight", ePrefType.Enum, new object[] {false, false})]
 		public eCurveTrackHeight CurveTrackHeight { get; set; }
 
-		[Prefs(SmartGuideSettingsPref, "smart guide settings", null, ePrefType.Object)]
+		[Prefs(SmartGuideSettingsPref, "smart guide settings", null, ePrefType.children)]
 		public SolbeTec.GUI.SmartGuideSettings SmartGuidePrefs { get; set; }
 
 		/// <summary>
@@ -76,10 +76,10 @@ namespace Alice.Modules.Sequence
 		[Prefs("machine.Sequences.Confirm Dialogs.ConvertKeys", "confirm choice for converting to keys", "SequencePref_ConvertToKeys", ePrefType.Enum, new object[] { false, false })]
 		public eStandardAcceptancePreference ConfirmConvertKeys { get; set; }
 
-		[Prefs("machine.Sequences.TextTrackDefaultText", "default text for new text track", "SequencePref_TextTrackDefault", ePrefType.String)]
+		[Prefs("machine.Sequences.TextTrackDefaultText", "default text for new text track", "SequencePref_TextTrackDefault", ePrefType.text_string)]
 		public string TextTrackDefaultText { get; set; }
 
-		[Prefs("machine.Sequences.InspectorSelectionColour", "inspector selection colour", "roomeditor_inspectorselectcolour", ePrefType.ColourPref3)]
+		[Prefs("machine.Sequences.InspectorSelectionColour", "inspector selection colour", "roomeditor_inspectorselectcolour", ePrefType.colour)]
 		public Colour InspectorSelectionColour { get; set; }
 
 		/// <summary>

@@ -2260,7 +2260,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					if (parentcanvas == null)
 					{
 						YYDebug.BreakDebugger("[ Sequences ] Bubble up to parent sequence failed, canvas is null");
-						Log.WriteLine(eLog.GUI, "[ Sequences ] Bubble up to parent sequence failed, canvas is null");
+						Log.WriteLine(eLog.Developer, "[ Sequences ] Bubble up to parent sequence failed, canvas is null");
 						return null;
 					}
 

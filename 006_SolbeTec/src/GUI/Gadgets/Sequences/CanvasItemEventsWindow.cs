@@ -991,7 +991,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					GMEvent newEvent = m_current.Track.adapter<GMTrackAdapter>().AddNewEvent(ms_copiedEventType, ms_copiedEventNum, ms_copiedEvent?.collisionObjectId, m_canvas);
 					if (newEvent == null)
 					{
-						Log.WriteLine(eLog.ERROR, "Failed to paste track event.");
+						Log.WriteLine(eLog.Critical, "Failed to paste track event.");
 						StudioConsole.WriteLine("Failed to paste track event.");
 
 						return;

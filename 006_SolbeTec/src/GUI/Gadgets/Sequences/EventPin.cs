@@ -207,8 +207,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			// Places the dialog above the pin, raised by 1.25 dialog heights and centred
 			// horizontally on its left edge.
 			SetKeyLabels();
-			((GUIStyle)m_dialog).Top = new GUIMeasurement(AbsoluteContentRect.y - ((GUIStyle)m_dialog).Height.ToPixels(this) * 1.25f, eGUIMeasurementMode.AbsolutePixels);
-			((GUIStyle)m_dialog).Left = new GUIMeasurement(AbsoluteContentRect.x - ((GUIStyle)m_dialog).Width.ToPixels(this ) * 0.5f, eGUIMeasurementMode.AbsolutePixels);
+			((GUIStyle)m_dialog).Top = new GUIMeasurement(AbsoluteContentRect.y - ((GUIStyle)m_dialog).Height.ToPixels(this) * 1.25f, eGUIMeasurementMode.Pixel);
+			((GUIStyle)m_dialog).Left = new GUIMeasurement(AbsoluteContentRect.x - ((GUIStyle)m_dialog).Width.ToPixels(this ) * 0.5f, eGUIMeasurementMode.Pixel);
 			
 			m_win.AddWindow(m_dialog, false);
 			m_win.SetFocus(tbEvents, true);
@@ -242,7 +242,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			if (m_frameLabel != null && label != null) {
 				switch (Sequence.timeUnits) {
 					case eSequenceTimeUnits.Time:
-						m_frameLabel.InputType = eNumericInputType.Float;
+						m_frameLabel.InputType = eNumericInputType.Real;
 						m_frameLabel.Value = Key / (float)Sequence.playbackSpeed;
 						label.AllowRender = false;
 						break;

@@ -644,14 +644,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 // Reaching here without a bound sequence breaks into the debugger and only logs a
                 // warning.
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.Warning, "Cannot toggle Add Tracks, no bound sequence");
+                Log.WriteLine(eLog.Default, "Cannot toggle Add Tracks, no bound sequence");
                 return;
             }
 
             var owner = this.GetModuleOwner();
             if (owner == null)
             {
-                Log.WriteLine(eLog.Info, "SequenceDopeSheet has no IModule owner");
+                Log.WriteLine(eLog.Default, "SequenceDopeSheet has no IModule owner");
                 return;
             }
 

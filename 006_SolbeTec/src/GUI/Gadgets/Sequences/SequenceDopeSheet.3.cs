@@ -87,7 +87,7 @@ public partial class SequenceDopeSheet :
         if (sequence is null)
         {
             YYDebug.BreakDebugger();
-            Log.WriteLine(eLog.warning,
+            Log.WriteLine(eLog.Default,
                           "Cannot toggle Add Components, no bound sequence");
             return;
         }
@@ -95,7 +95,7 @@ public partial class SequenceDopeSheet :
         var ide = GetModuleOwner();
         if (ide is null)
         {
-            Log.WriteLine(eLog.error, "SequenceDopeSheet has no IModule owner");
+            Log.WriteLine(eLog.Critical, "SequenceDopeSheet has no IModule owner");
             return;
         }
 
@@ -351,9 +351,9 @@ public partial class SequenceDopeSheet :
             case eSequenceTimeUnits.Seconds:
             {
                 if (m_textSequenceHead != null)
-                    m_textSequenceHead.InputType = eNumericInputType.Float;
+                    m_textSequenceHead.InputType = eNumericInputType.Real;
                 if (m_textSequenceLength != null)
-                    m_textSequenceLength.InputType = eNumericInputType.Float;
+                    m_textSequenceLength.InputType = eNumericInputType.Real;
                 if (m_menuTimeUnitsTimeEntry != null)
                     m_menuTimeUnitsTimeEntry.Checked = false;
                 if (m_menuTimeUnitsFramesEntry != null)

@@ -44,7 +44,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         {
             // The menu opens only when the sheet is editable, the middle button is not involved
             // and the key's flags allow right-click.
-            if (!m_dopesheet.ReadOnly && (_buttons & eMouseButtons.MIDDLE_BUTTON) == 0 && (SysFlags & eSeqKeySysFlags.EnableRightClick) != 0)
+            if (!m_dopesheet.ReadOnly && (_buttons & eMouseButtons.Middle) == 0 && (SysFlags & eSeqKeySysFlags.EnableRightClick) != 0)
             {
                 // Store where the menu was opened so shared menu options can place their result
                 // there.

@@ -64,7 +64,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     m_blurTarget.Dispose();
 
                 SolbeTec.Core.Utils.ImageRef imageRef = new ImageRef(colourTexture.width, colourTexture.height, mipmaps: false);
-                m_blurTarget = TextureManager.CreateRenderTarget(imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.None);
+                m_blurTarget = TextureManager.CreateRenderTarget(imageRef, global::Core.CoreOS.Graphics.RendererTextureFlags.Linear);
             }
 
             Shader prevShader;
@@ -76,10 +76,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             {
                 // These blend states apply while drawing into the intermediate target; they are
                 // put back after the final draws below.
-                States.Set(eRenderState.AlphaBlend, 1);
-                States.Set(eRenderState.SeparateAlpha, 1);
-                States.Set(eRenderState.DestBlend, 0);
-                States.Set(eRenderState.AlphaDestBlend, 0);
+                States.Set(eRenderState.AlphaBlendEnable, 1);
+                States.Set(eRenderState.SeparateAlphaBlendEnable, 1);
+                States.Set(eRenderState.DestColourBlend, 0);
+                States.Set(eRenderState.DestAlphaBlend, 0);
 
                 // The shader in use is kept so it can be restored once both blur passes have been
                 // drawn.
@@ -138,18 +138,18 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             if (!Scene.RenderTargetActive)
             {
                 // Restore blendstates
-                States.Set(eRenderState.AlphaBlend, 4);
-                States.Set(eRenderState.SeparateAlpha, 4);
-                States.Set(eRenderState.DestBlend, 5);
-                States.Set(eRenderState.AlphaDestBlend, 5);
+                States.Set(eRenderState.AlphaBlendEnable, 4);
+                States.Set(eRenderState.SeparateAlphaBlendEnable, 4);
+                States.Set(eRenderState.DestColourBlend, 5);
+                States.Set(eRenderState.DestAlphaBlend, 5);
             }
             else
             {
                 // Strictly speaking we need this to draw into non-fillable rendertargets, for some reason?
-                States.Set(eRenderState.AlphaBlend, 4);
-                States.Set(eRenderState.SeparateAlpha, 7);
-                States.Set(eRenderState.DestBlend, 5);
-                States.Set(eRenderState.AlphaDestBlend, 1);
+                States.Set(eRenderState.AlphaBlendEnable, 4);
+                States.Set(eRenderState.SeparateAlphaBlendEnable, 7);
+                States.Set(eRenderState.DestColourBlend, 5);
+                States.Set(eRenderState.DestAlphaBlend, 1);
             }
         }
         #endregion Blurred Overlay
@@ -326,10 +326,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
         public void ACEPanel_MouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            if (_buttons.HasFlag(eMouseButtons.MMB))
+            if (_buttons.HasFlag(eMouseButtons.Middle))
                 Tracks.DopeSheetPanel_MouseDown(_mousex, _mousey, _buttons);
             // Any left or right click in the editor stops playback.
-            if ((_buttons & (eMouseButtons.LMB | eMouseButtons.RMB)) != 0)
+            if ((_buttons & (eMouseButtons.Left | eMouseButtons.Right)) != 0)
                 OnRequestStopPlayback.Throw();
         }
 

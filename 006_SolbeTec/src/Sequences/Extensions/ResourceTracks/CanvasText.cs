@@ -167,7 +167,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
             {
                 font = kf.Font;
                 wrap = kf.Wrap;
-                splitword = kf.WrapMode == eTextWrapMode.SPLIT_WORD;
+                splitword = kf.WrapMode == eTextWrapMode.SplitWord;
                 text = kf.Text;
                 align = kf.Alignment;
                 origin = kf.Origin;
@@ -739,7 +739,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
             get
             {
                 AssetTextKeyframe kf = this.m_value ?? this.GetFirstKeyFrame();
-                return kf != null ? kf.WrapMode : eTextWrapMode.WORD;
+                return kf != null ? kf.WrapMode : eTextWrapMode.Word;
             }
             set
             {
@@ -990,7 +990,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
             public bool Wrap { get { return this.Item.WrapText; } set { this.Item.WrapText = value; } }
 
             [Inspectable("CanvasItem_WrapSplitWord", Category = "Inspector_Category_Properties", LocalisedDescription = "CanvasItem_WrapSplitWordTT", SameLine = true, Order = 325)]
-            public bool SplitWords { get { return this.Item.WrapMode == eTextWrapMode.SPLIT_WORD; } set { this.Item.WrapMode = value ? eTextWrapMode.SPLIT_WORD : eTextWrapMode.WORD; } }
+            public bool SplitWords { get { return this.Item.WrapMode == eTextWrapMode.SplitWord; } set { this.Item.WrapMode = value ? eTextWrapMode.SplitWord : eTextWrapMode.Word; } }
 
             /// <summary>
             /// Placeholder property that only exists to host the custom panel shown for fonts

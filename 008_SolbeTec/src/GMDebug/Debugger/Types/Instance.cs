@@ -440,7 +440,7 @@ namespace SolbeTec.GMDebug.Debugger.Types
 
         // Convert classic gml collision event object names to indexes
         // 
-        if (_eventIndex == (int)eEventType.EV_COLLISION)
+        if (_eventIndex == (int)eEventType.Collision)
           _subEvent = GameLayout.Instance.GetObjectIndex(_collisionObjName);
 
         foreach (yyEvent searchEvent in eventList)

@@ -898,7 +898,7 @@ namespace SolbeTec.GUI.Gadgets.Containers
             // It doesn't handle horizontal scrolling with a trackpad, because the OS does that under the hood.
 
             bool holdingModifier = Hotkey.IsHeld("Pan Area Zoom");
-            bool holdingShift = _buttons.HasFlag(eMouseButtons.MouseShift);
+            bool holdingShift = _buttons.HasFlag(eMouseButtons.ShiftMod);
             // With the ctrl-zoom preference on, the wheel zooms only while the modifier is held.
             // With it off, it zooms only when neither the modifier nor shift is held.
             if (Desktop.Preferences.CtrlMouseWheelZoom ? holdingModifier : !holdingModifier && !holdingShift)
@@ -1074,8 +1074,8 @@ namespace SolbeTec.GUI.Gadgets.Containers
 
         public static bool PerformMousePan(eMouseButtons _buttons, bool _allowWorkspacePan = true)
         {
-            return _buttons.HasFlag(eMouseButtons.MouseButton2) ||
-                (_buttons.HasFlag(eMouseButtons.MouseButton1) && Hotkey.IsPressed("Pan Area Pan"));
+            return _buttons.HasFlag(eMouseButtons.Right) ||
+                (_buttons.HasFlag(eMouseButtons.Left) && Hotkey.IsPressed("Pan Area Pan"));
         }
 
 
@@ -1212,7 +1212,7 @@ namespace SolbeTec.GUI.Gadgets.Containers
         void WorkspaceArea_KeyUp(Key _key, Scancode _scancode)
         {
             // Stop panning if the left alt key is released
-            if (_key == Key.LALT)
+            if (_key == Key.LeftAlt)
             {
                 EndPanning();
             }

@@ -33,9 +33,9 @@ namespace SolbeTec.GUI.Gadgets.Documents
             }
             // Only a type not already set is inferred from the extension; other extensions leave
             // it unspecified.
-            if (DocumentType == eDocumentType.Unspecified)
+            if (DocumentType == eDocumentType.None)
             {
-                if ((DocumentType == eDocumentType.Unspecified))
+                if ((DocumentType == eDocumentType.None))
                 {
                     if (_document.EndsWith(".vsh", System.StringComparison.OrdinalIgnoreCase))
                         DocumentType = eDocumentType.VertexShader;

@@ -6,7 +6,6 @@ namespace SolbeTec.GUI.Gadgets.Documents
 		/// None is zero, so an unset document type reads as None.
 		/// </summary>
 		None,
-		Unspecified = None,
 		Script,
 		VertexShader,
 		FragmentShader,

@@ -716,7 +716,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                         });
                         return;
                     }
-                    SolbeTec.Core.Utils.Log.WriteLine(eLog.Warning, "Document tab has no workspace in title changed");
+                    SolbeTec.Core.Utils.Log.WriteLine(eLog.Default, "Document tab has no workspace in title changed");
                     return;
                 }
 

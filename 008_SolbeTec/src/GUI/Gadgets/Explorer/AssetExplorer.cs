@@ -483,7 +483,7 @@ namespace SolbeTec.GUI.Gadgets.Explorer
                 item.OnSelected.Throw();
 
                 // if we have a right click, show the context menu
-                if ( WindowManager.MouseButtons.HasFlag(eMouseButtons.Mouse_2) && RightClickContext )
+                if ( WindowManager.MouseButtons.HasFlag(eMouseButtons.Right) && RightClickContext )
                 {
                     ShowItemContextMenu(item);
                 }

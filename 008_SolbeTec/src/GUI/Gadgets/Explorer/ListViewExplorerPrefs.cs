@@ -22,7 +22,7 @@ namespace SolbeTec.GUI.Gadgets.Explorer
         #endregion
 
         #region public property
-        [Prefs(DISPLAY_MODE, "Display Mode", "ListViewExplorer_Prefs_DisplayMode", ePrefType.eET_Enum_eLVEDisplayMode)]
+        [Prefs(DISPLAY_MODE, "Display Mode", "ListViewExplorer_Prefs_DisplayMode", ePrefType.Enum)]
         public eLVEDisplayMode DisplayMode 
         {
             get { return mDisplayMode; }

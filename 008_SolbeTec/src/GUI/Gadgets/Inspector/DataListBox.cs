@@ -762,7 +762,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
           }
           else
           {
-            Log.WriteLine(eLog.Error, $"Error registering shortcut in DataListBox - hotkeyName was null");
+            Log.WriteLine(eLog.Critical, $"Error registering shortcut in DataListBox - hotkeyName was null");
           }
         }
       }
@@ -814,7 +814,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
       if (!GridView)
       {
         //Handle UP / DOWN arrow for (1d) Nav)
-        if (_key == Key.UpArrow)
+        if (_key == Key.Up)
         {
           handled = true;
 
@@ -823,7 +823,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             moveSelectedViewIndex = Math.Max(selectedViewIndex - 1, 0);
           }
         }
-        else if (_key == Key.DownArrow)
+        else if (_key == Key.Down)
         {
           handled = true;
 
@@ -838,7 +838,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         int rowCount = Math.Max((int)(RelativeClipRect.w / ColW), 1);
 
         //Handle LEFT / RIGHT Arrow for (1d) Nav)
-        if (_key == Key.LeftArrow)
+        if (_key == Key.Left)
         {
           handled = true;
 
@@ -847,7 +847,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             moveSelectedViewIndex = Math.Max(selectedViewIndex - 1, 0);
           }
         }
-        else if (_key == Key.RightArrow)
+        else if (_key == Key.Right)
         {
           handled = true;
 
@@ -857,7 +857,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
           }
         }
         //Handle UP / DOWN Arrow for 2D Items (i.e. not for a single dimensional list that's on a single row!!)
-        else if (_key == Key.UpArrow)
+        else if (_key == Key.Up)
         {
           handled = true;
 
@@ -867,7 +867,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             moveSelectedViewIndex = Math.Max(selectedViewIndex - rowCount, 0);
           }
         }
-        else if (_key == Key.DownArrow)
+        else if (_key == Key.Down)
         {
           handled = true;
 
@@ -1219,7 +1219,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
           m_lastSelectedItem = item;
         }
         //if shift...
-        else if ((_buttons & eMouseButtons.Extra) != 0)
+        else if ((_buttons & eMouseButtons.XButton1) != 0)
         {
           // Shift plus the multi-select hotkey extends the existing selection; shift alone
           // replaces it with the range.

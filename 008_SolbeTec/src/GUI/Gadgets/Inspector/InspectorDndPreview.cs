@@ -201,12 +201,12 @@ public class InspectorDndPreview : DataListBox<InspectorDndPreview.NodeData>
       return new Colour(m_style.ApplyToColor);
     }
 
-    if (_node.ActionType.HasFlag(eActionType.IsTrueBranch))
+    if (_node.ActionType.HasFlag(eActionType.TRUE_CHAIN))
     {
       return new Colour(m_style.TrueChainColor);
     }
 
-    if (_node.ActionType.HasFlag(eActionType.IsElseBranch))
+    if (_node.ActionType.HasFlag(eActionType.FALSE_CHAIN))
     {
       return new Colour(m_style.FalseChainColor);
     }

@@ -150,7 +150,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			// suggestion instead of adding the raw text.
 			if ( !m_textbox.CodeCompletionWin.Active )
 			{
-				if ( _key == global::Core.CoreOS.Input.Key.enter )
+				if ( _key == global::Core.CoreOS.Input.Key.Enter )
 				{
 					string text = m_textbox.Text.Trim();
 					if ( text.Length > 0 )
@@ -162,7 +162,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 					// added.
 					return true;
 				}
-				else if ( _key == global::Core.CoreOS.Input.Key.escape )
+				else if ( _key == global::Core.CoreOS.Input.Key.Escape )
 				{
 					m_textbox.Text = string.Empty;
 					m_textbox.SetTextCursorToEnd();

@@ -227,8 +227,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             itemGadget.m_item = _item;
 
-            itemGadget.m_iconImage.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.FullNative;
-            itemGadget.m_iconImage.Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.AnisotropicFilter | global::Core.CoreOS.Graphics.RendererTextureFlags.GenerateMipMaps;
+            itemGadget.m_iconImage.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.Stretch;
+            itemGadget.m_iconImage.Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.Anisotropic | global::Core.CoreOS.Graphics.RendererTextureFlags.Linear;
             itemGadget.m_iconImage.DataSourceObj = _item;
         }
     }

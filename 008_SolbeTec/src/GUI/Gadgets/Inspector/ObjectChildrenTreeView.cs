@@ -72,7 +72,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                 // not just the one item.
                 if (childList == null || childList.Count == 0 || childObj == null)
                 {
-                    Log.WriteLine(eLog.Error, "Cannot show child item in object editor parent dialog, ChildList_Item");
+                    Log.WriteLine(eLog.Critical, "Cannot show child item in object editor parent dialog, ChildList_Item");
                     YYDebug.Assert(false, "Cannot show child item in object editor parent dialog, ChildList_Item");
                     return;
                 }

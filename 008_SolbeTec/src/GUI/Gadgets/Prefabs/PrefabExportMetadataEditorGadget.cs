@@ -65,7 +65,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
 			m_dependency_remove?.OnButtonClick.DoEveryTime(RemoveDependency);
 
 			m_cachedimage_icon.IconPathGetter = null;
-			m_cachedimage_icon.ImageFlags = eImageStretchAndAlignment.eCentre;
+			m_cachedimage_icon.ImageFlags = eImageStretchAndAlignment.CentrePreservingAspect;
 			m_cachedimage_icon.OnMouseDown.DoEveryTime((x, y, b) => { ChangeIconUnlessReadOnly(); });
 			
 			AddChildGadget(content);

@@ -217,9 +217,9 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
             if ( Graphics.Scene.DrawImageFromFile(
                 imageFilePath, 
                 imageRect, 
-                Graphics.Scene.eImageStretchAndAlignment.Contain,
+                Graphics.Scene.eImageStretchAndAlignment.CentrePreservingAspect,
                 RendererTextureFlags.Default,
-                RendererTextureMode.ReAlloc
+                RendererTextureMode.Clamp
                 ) != 0)
             {
                 string alternateImageFilePath = "";
@@ -232,9 +232,9 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
                     Graphics.Scene.DrawImageFromFile(
                         alternateImageFilePath,
                         imageRect,
-                        Graphics.Scene.eImageStretchAndAlignment.Contain,
+                        Graphics.Scene.eImageStretchAndAlignment.CentrePreservingAspect,
                         RendererTextureFlags.Default,
-                        RendererTextureMode.ReAlloc
+                        RendererTextureMode.Clamp
                         );
                 }
             }

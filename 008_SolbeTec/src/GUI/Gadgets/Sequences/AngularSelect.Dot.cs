@@ -115,7 +115,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         internal void Grab(float _mousex, float _mousey, eMouseButtons _buttons)
         {
             // Only the left button starts a drag.
-            if ((_buttons & eMouseButtons.LEFT) == 0)
+            if ((_buttons & eMouseButtons.Left) == 0)
                 return;
 
             m_grab = new point(_mousex, _mousey);

@@ -518,7 +518,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 float height = _contentarea.h / 2;
 
 
-                var batch = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLE_FAN, (int)Math.Abs(dir.y - dir.x) + 2, "AngularSelect::RenderRange");
+                var batch = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)Math.Abs(dir.y - dir.x) + 2, "AngularSelect::RenderRange");
                 // The fan starts and ends at the centre, closing the sector.
                 batch.AddXYC(centre.x, centre.y, HighlightColor);
 
@@ -661,7 +661,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             }
             // Reached when no case matched, and also after a failed parse, so a parse failure logs
             // both messages.
-            Log.WriteLine(eLog.ERROR, "AngularSelect.ValueFromString failed; no binding target");
+            Log.WriteLine(eLog.Critical, "AngularSelect.ValueFromString failed; no binding target");
         }
         WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
         /// <summary>

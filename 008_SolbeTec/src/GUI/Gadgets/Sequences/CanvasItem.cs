@@ -2242,7 +2242,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 				if (itemCanvas == null)
 				{
 					YYDebug.BreakDebugger("[ Sequences ] Bubble up to parent sequence failed, canvas is null");
-					Log.WriteLine(eLog.Error, "[ Sequences ] Bubble up to parent sequence failed, canvas is null");
+					Log.WriteLine(eLog.Critical, "[ Sequences ] Bubble up to parent sequence failed, canvas is null");
 					return null;
 				}
 				return itemCanvas.FindCanvasItem(parentTrack);

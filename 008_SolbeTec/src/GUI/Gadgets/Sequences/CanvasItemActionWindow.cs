@@ -326,7 +326,7 @@ public class CanvasItemActionWindow : CanvasWindow
                                                                                             // Apply-to is set only for actions that support it.
                                                                                             // Otherwise the action runs on self even if a target
                                                                                             // was chosen.
-                                                                                            if ((action.ActionProperties & eActionProperties.AllowApplyTo) != 0)
+                                                                                            if ((action.ActionProperties & eActionProperties.ApplyTo) != 0)
                                                                                             {
                                                                                                 action.ApplyTo.Expression = m_actionTargetItem.Track.name;
                                                                                             }

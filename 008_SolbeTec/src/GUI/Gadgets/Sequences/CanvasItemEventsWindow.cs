@@ -789,7 +789,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             // callback could overwrite the content after the new one has been set.
             if (ms_cutDocumentFq != null)
                 {
-                if (ms_cutDocumentFq.Result == FileError.Busy || ms_cutDocumentFq.Result == FileError.Pending)
+                if (ms_cutDocumentFq.Result == FileError.Processing || ms_cutDocumentFq.Result == FileError.Pending)
                     {
                     // Still running, wait for it to finish
                     ms_cutDocumentFq.done(
@@ -939,7 +939,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     GMEvent ev = m_current.Track.adapter<GMTrackAdapter>().AddNewEvent(ms_copiedEventType, ms_copiedEventNum, ms_copiedEvent?.collisionObjectId, m_canvas);
                     if (ev == null)
                         {
-                        Log.WriteLine(eLog.EditorInfo, "Failed to paste track event.");
+                        Log.WriteLine(eLog.Default, "Failed to paste track event.");
                         StudioConsole.WriteLine("Failed to paste track event.");
                         return;
                         }

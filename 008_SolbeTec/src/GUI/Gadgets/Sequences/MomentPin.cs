@@ -888,7 +888,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 						.Where(x => x.Kind == OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Function)
 						.Select(x => new CodeCompItem
 						(
-							FendaRen.Config.eSymbolType.ScriptName,
+							FendaRen.Config.eSymbolType.eScript,
 							x.Name,
 							"()",
 							null

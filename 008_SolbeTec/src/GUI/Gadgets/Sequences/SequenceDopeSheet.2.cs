@@ -318,14 +318,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			if ( seq == null )
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine( eLog.FATAL , "Cannot toggle Add Tracks, no bound sequence" );
+				Log.WriteLine( eLog.Critical , "Cannot toggle Add Tracks, no bound sequence" );
 				return;
 			}
 
 			IProvideIDE module = GetModuleOwner();
 			if ( module == null )
 			{
-				Log.WriteLine( eLog.ERROR , "SequenceDopeSheet has no IModule owner" );
+				Log.WriteLine( eLog.Critical , "SequenceDopeSheet has no IModule owner" );
 				return;
 			}
 
@@ -460,14 +460,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			if ( seq == null )
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine( eLog.FATAL , "Cannot toggle Add Components, no bound sequence" );
+				Log.WriteLine( eLog.Critical , "Cannot toggle Add Components, no bound sequence" );
 				return;
 			}
 
 			IProvideIDE module = GetModuleOwner();
 			if ( module == null )
 			{
-				Log.WriteLine( eLog.ERROR , "SequenceDopeSheet has no IModule owner" );
+				Log.WriteLine( eLog.Critical , "SequenceDopeSheet has no IModule owner" );
 				return;
 			}
 

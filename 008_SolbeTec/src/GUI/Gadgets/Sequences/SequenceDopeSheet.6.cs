@@ -518,10 +518,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 
 				// prepare rendering pass 1
 				Scene.PushRenderTarget(m_blurTarget, true);
-				States.Set(eRenderState.AlphaBlend, 1);
-				States.Set(eRenderState.Blender, 1);
-				States.Set(eRenderState.TextureFilter, 0);
-				States.Set(eRenderState.TextureWrap, 0);
+				States.Set(eRenderState.AlphaBlendEnable, 1);
+				States.Set(eRenderState.SeparateAlphaBlendEnable, 1);
+				States.Set(eRenderState.DestColourBlend, 0);
+				States.Set(eRenderState.DestAlphaBlend, 0);
 				renderShader = ShaderManager.SetGlobalTextureShader(m_blurShader);
 
 				// pass 1
@@ -553,17 +553,17 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 				// set state!
 				if (!Scene.RenderTargetActive)
 				{
-					States.Set(eRenderState.AlphaBlend, 4);
-					States.Set(eRenderState.Blender, 4);
-					States.Set(eRenderState.TextureFilter, 5);
-					States.Set(eRenderState.TextureWrap, 5);
+					States.Set(eRenderState.AlphaBlendEnable, 4);
+					States.Set(eRenderState.SeparateAlphaBlendEnable, 4);
+					States.Set(eRenderState.DestColourBlend, 5);
+					States.Set(eRenderState.DestAlphaBlend, 5);
 				}
 				else
 				{
-					States.Set(eRenderState.AlphaBlend, 4);
-					States.Set(eRenderState.Blender, 7);
-					States.Set(eRenderState.TextureFilter, 5);
-					States.Set(eRenderState.TextureWrap, 1);
+					States.Set(eRenderState.AlphaBlendEnable, 4);
+					States.Set(eRenderState.SeparateAlphaBlendEnable, 7);
+					States.Set(eRenderState.DestColourBlend, 5);
+					States.Set(eRenderState.DestAlphaBlend, 1);
 				}
 			}
 		}

@@ -591,7 +591,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             MenuEntry renameMenu = _menu.AddLocalisedEntry("Seq_ContextMenu_Rename", "", "Rename", () => seqHierarchyItem.DisplayRenamePrompt());
             // Stays inactive unless a track is known, allows renaming and has the builtinName the
             // condition tests for.
-            if (m_VisibleTrack == null || m_VisibleTrack.Resource?.adapter<GMTrackAdapter>().allowRename != true || m_VisibleTrack.Resource?.builtinName != eBuiltinTrack.Root)
+            if (m_VisibleTrack == null || m_VisibleTrack.Resource?.adapter<GMTrackAdapter>().allowRename != true || m_VisibleTrack.Resource?.builtinName != eBuiltinTrack.UserDefined)
                 renameMenu.Active = false;
 
             // Extension entries are only added when exactly one track is selected, because they

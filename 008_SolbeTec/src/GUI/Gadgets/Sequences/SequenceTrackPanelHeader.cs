@@ -194,7 +194,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 		private void OnTextSearchKeyPressed(Key _key, Scancode _scancode)
 		{
-			if (_key == Key.KEY_ENTER)
+			if (_key == Key.Enter)
 			{
 				SearchGoToNextResult(1);
 			}

@@ -118,7 +118,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		/// </summary>
 		public bool Handle_KeyPressed(DopeSheetKey _dskey, Key _key)
 		{
-			if (_key == Key.KEY_RIGHT || _key == Key.KEY_LEFT)
+			if (_key == Key.Right || _key == Key.Left)
 			{
 				select_next_frame();
 				return true;
@@ -138,7 +138,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				if (i == -1)
 					return;
 							
-				var i2 = _key == Key.KEY_LEFT ? i - 1 : i + 1;
+				var i2 = _key == Key.Left ? i - 1 : i + 1;
 				// There is no wraparound: at either end of the track the arrow does nothing.
 				if (i2 < 0 || i2 >= keyframes.Count)
 					return;

@@ -42,7 +42,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			{
 				// User tracks with a name show that name; built-in or unnamed tracks show the
 				// localised display name.
-				if (_track.builtinName == eBuiltinTrack.USER_TRACK && !string.IsNullOrEmpty(_track.name))
+				if (_track.builtinName == eBuiltinTrack.UserDefined && !string.IsNullOrEmpty(_track.name))
 					nameLabel.Caption = _track.name;
 				else
 					nameLabel.LocalisationCaption = _track.adapter<GMTrackAdapter>().displayName;

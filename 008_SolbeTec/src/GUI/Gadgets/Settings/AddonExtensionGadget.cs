@@ -18,7 +18,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Backs a string preference whose stored value records the installed extension ids and their
     /// function names.
     /// </summary>
-    [SettingsGadget(ePrefType.eET_string, null)]
+    [SettingsGadget(ePrefType.addon_extension, null)]
     public class AddonExtensionGadget : ScrollPanel, ISettingsGadget
     {
         private List<List<string>> mFunctionsToCheck;

@@ -12,7 +12,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// A preference editor gadget, that allows the user to select an installed device.
     /// </summary>
-    [SettingsGadget(ePrefType.PrefType_AudioDevice)]
+    [SettingsGadget(ePrefType.audio_device_gadget)]
     internal sealed class AudioDeviceGadget : StackPanel, ISettingsGadget
     {
         /// <summary>

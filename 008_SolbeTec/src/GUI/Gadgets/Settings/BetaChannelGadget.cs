@@ -33,7 +33,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     {
         /// <summary>	Gets or sets the status for the beta channel. </summary>
         /// <value>	The agreement. </value>
-        [Prefs("agreement", "agreement", null, ePrefType.PrefType_Bool)]
+        [Prefs("agreement", "agreement", null, ePrefType.boolean)]
         public bool agreement { get; set; }
 
         /// <summary>	Default constructor. </summary>
@@ -44,7 +44,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     }
 
     /// <summary>	Beta channel settings gadget. </summary>
-    [SettingsGadget(ePrefType.PrefType_BetaChannel, typeof(BetaChannelAgreementSetting))]
+    [SettingsGadget(ePrefType.beta_channel, typeof(BetaChannelAgreementSetting))]
     public class BetaChannelGadget : Grid, ISettingsGadget
     {
         /// <summary>	The settings. </summary>

@@ -11,7 +11,7 @@ using SolbeTec.Resources;
 namespace SolbeTec.GUI.Gadgets.Settings
 {
     /// <summary>   A preference editor gadget, that allows the user to enter a build version. </summary>
-    [SettingsGadget(ePrefType.PrefType_BuildVersion, typeof(BuildVersion))]
+    [SettingsGadget(ePrefType.text_string, typeof(BuildVersion))]
     public class BuildVersionGadget : StackPanel, ISettingsGadget
     {
         NumericTextBox m_major, m_minor, m_build, m_revision;

@@ -102,7 +102,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 // Any failure, including an unreadable file, falls back to defaults for every
                 // field.
-                Log.WriteLine(eLog.Trace, "DPI file corrupt, ignoring");
+                Log.WriteLine(eLog.Developer, "DPI file corrupt, ignoring");
                 // Ignore bad files
                 return Default;
             }
@@ -113,7 +113,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             var lResult = JsonFileContent;
             // Waits for the write to complete before returning. Overwrite replaces the whole file.
-            FileSystem.WriteText(path, lResult, eFileMode.Overwrite).wait();
+            FileSystem.WriteText(path, lResult, eFileMode.Create).wait();
         }
         #endregion
     }

@@ -17,7 +17,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// share its override file. It also asks the host to confirm changes through RunUI before
     /// saving.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_SCALING_VALUE)]
+    [SettingsGadget(ePrefType.dpi_override)]
     public class DPIOverrideGadget : StackPanel, ISettingsGadget, ISettingsGadgetConfirmation
     {
         #region Public Variables
@@ -256,12 +256,12 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             if (vsyncChanged)
             {
-                Log.WriteLine(eLog.eLOG_CLASS_IDE, "VSync change: {0}", m_enableVsync.Checked);
+                Log.WriteLine(eLog.Developer, "VSync change: {0}", m_enableVsync.Checked);
             }
 
             if (bitbltChanged)
             {
-                Log.WriteLine(eLog.eLOG_CLASS_IDE, "D3D11BitBlt change: {0}", m_enableBitblt.Checked);
+                Log.WriteLine(eLog.Developer, "D3D11BitBlt change: {0}", m_enableBitblt.Checked);
             }
 
             if (percentageValueChanged) 

@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// The stored value is the platform name kept in each option's Tag. The caption is only its
     /// localised display name.
     /// </summary>
-    [SettingsGadget(ePrefType.DEFAULT_BUILD_TARGET)]
+    [SettingsGadget(ePrefType.default_build_target_gadget)]
     internal sealed class DefaultBuildTargetGadget : StackPanel, ISettingsGadget
     {
         #region Fields
@@ -99,7 +99,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             if (!hasSelectedValue)
             {
                 string defaultTarget;
-                if (global::Core.CoreOS.System.Platform.OSType == OSType.OSX)
+                if (global::Core.CoreOS.System.Platform.OSType == OSType.MacOS)
                     defaultTarget = "Mac";
                 else if (global::Core.CoreOS.System.Platform.OSType == OSType.Linux)
                     defaultTarget = "Linux";

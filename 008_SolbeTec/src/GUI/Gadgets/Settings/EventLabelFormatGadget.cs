@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Edits a comma-separated list of the enabled label parts, "description" and "parent", in
     /// display order.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_EVENT_LABEL)]
+    [SettingsGadget(ePrefType.eventlabel_format_gadget)]
     public class EventLabelFormatGadget : StackPanel, ISettingsGadget
     {
         #region Public Variables

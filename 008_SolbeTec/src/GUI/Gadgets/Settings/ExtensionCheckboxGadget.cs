@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Checkbox that, when ticked, checks that a named extension is present in the project. If it
     /// is missing, it offers to install it or open its marketplace page.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_EXTENSION_CHECKBOX)]
+    [SettingsGadget(ePrefType.extension_checkbox)]
     public class ExtensionCheckboxGadget : CheckBox, ISettingsGadget
     {
         private WeakEventStruct<InputValueChanged> m_backing_OnForceSave = new WeakEventStruct<InputValueChanged>();

@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Button that copies a user-chosen file into a fixed path, relative to the project's
     /// configuration. The setting is that unexpanded path.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_FILE_COPY)]
+    [SettingsGadget(ePrefType.text_file_copy)]
     public class FileCopyButton : Button, ISettingsGadget
     {
         #region Public Variables
@@ -130,7 +130,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 },
                 delegate(FileError a, string b, object? c)
                 {
-                    Log.WriteLine(eLog.ePlugin, "No file selected");
+                    Log.WriteLine(eLog.Developer, "No file selected");
                 });
         }
 

@@ -10,7 +10,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Font chooser that validates each new pick and falls back to the previous font if the pick
     /// fails.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_FONT_GADGET)]
+    [SettingsGadget(ePrefType.combobox_font)]
     public class FontComboBoxGadget : ComboBoxStringArrayGadget, ISettingsGadget
     {
         protected override void ThisLayoutCreated()

@@ -12,7 +12,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Registers this gadget for font-face preferences; the stored value may be a FontFaceInfo or a
     /// dictionary that converts into one.
     /// </summary>
-    [SettingsGadget(ePrefType.std_fontface_info, typeof(SolbeTec.Core.Utils.FontFaceInfo))]
+    [SettingsGadget(ePrefType.font, typeof(SolbeTec.Core.Utils.FontFaceInfo))]
     public class FontFaceInfoGadget : Grid, ISettingsGadget
     {
         SolbeTec.Core.Utils.FontFaceInfo setting;

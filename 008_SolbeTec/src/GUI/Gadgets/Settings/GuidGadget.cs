@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Read-only identifier display. A new value is only generated after a yes/no confirmation.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_GUID)]  
+    [SettingsGadget(ePrefType.guid_gadget)]  
     public class GuidGadget : StackPanel, ISettingsGadget
     {
         #region Public Variables
@@ -116,7 +116,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// edits are not read back, because GetSettings returns only the last generated or initial
     /// value.
     /// </summary>
-    [SettingsGadget(ePrefType.TYPE_GUID_EDITABLE)]  
+    [SettingsGadget(ePrefType.guid_gadget_editable)]  
     public class GuidGadgetEditable : StackPanel, ISettingsGadget
     {
         #region Public Variables

@@ -9,7 +9,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Settings gadget for timestamp preferences; it only displays the project's last save time and
     /// never edits it.
     /// </summary>
-    [SettingsGadget(ePrefType.PREF_TIMESTAMP)]
+    [SettingsGadget(ePrefType.last_changed_label)]
     public class LastChangedLabel : StackPanel, ISettingsGadget
     {
         private TextBox m_textbox;

@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Apple provisioning choice shown as a labelled combo box with a refresh button.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_MacProvisioning)]
+    [SettingsGadget(ePrefType.mac_provisioning)]
     public class MacProvisioningGadget : Group, ISettingsGadget
     {
         private Button? m_refreshButton;

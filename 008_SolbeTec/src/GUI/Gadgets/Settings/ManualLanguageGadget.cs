@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Picks the documentation language from languages that have a manual feed module.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_ManualLanguage)]
+    [SettingsGadget(ePrefType.manual_language_gadget)]
     class ManualLanguageGadget : StackPanel, ISettingsGadget
     {
         private string m_setting;

@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Button that imports an nptitle.dat file into the project's PS4 options folder.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_NPTitleDat)]
+    [SettingsGadget(ePrefType.ps4_np_titledat)]
     public class NPTitleDatGadget : Button, ISettingsGadget
     {
         private Preference m_pref;
@@ -72,7 +72,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             (FileError a, string s, object b) =>
             {
                 // Cancelling the dialog is only logged; options stay unchanged.
-                Log.WriteLine(eLog.ide, "No nptitle.dat file selected");
+                Log.WriteLine(eLog.Developer, "No nptitle.dat file selected");
             });
         }
 

@@ -16,7 +16,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Opens param.sfo in the console SFO tool, seeding it from a default first if the project has
     /// none.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_ParamSFO)]
+    [SettingsGadget(ePrefType.ps4_param_sfo)]
     public class ParamSFOGadget : PS4ToolsButton
     {
         static CmdProcess? ms_paramSFOProcess;

@@ -17,7 +17,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// PS5 version: edits param.json with the vendor's param editor, using the same seeding and
     /// watcher rules as PS4.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_ParamSFO_PS5)]
+    [SettingsGadget(ePrefType.ps5_param_json)]
     public class ParamSFOGadgetPS5 : PS5ToolsButton
     {
         static CmdProcess? ms_paramSFOProcess;

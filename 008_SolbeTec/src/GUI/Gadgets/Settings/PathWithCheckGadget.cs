@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// Bound to IDE path preferences; parameters name files or "dir:" folders that must exist under
 	/// the chosen path, and "@"-prefixed entries name commands run on every value change.
 	/// </summary>
-	[SettingsGadget(ePrefType.ePref_IDEPath, null)]
+	[SettingsGadget(ePrefType.text_path, null)]
 	public class PathWithCheckGadget : StackPanel, ISettingsGadget
 	{
 		private WeakEventStruct<InputValueChanged> m_backing_OnForceSave = new WeakEventStruct<InputValueChanged>();

@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Settings gadget that opens the platform folder holding the Podfile, first copying the
     /// default Podfile there if none exists.
     /// </summary>
-    [SettingsGadget(ePrefType.PodfileGadget)]
+    [SettingsGadget(ePrefType.podfile)]
     [DoNotObfuscateType]
     public class PodfileGadget : iOSPathButtonCombo
     {

@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Same as PodfileGadget but for Podfile.lock, reusing the cocoapods layout with a restyled
     /// button and a disabled help button.
     /// </summary>
-    [SettingsGadget(ePrefType.PodfileLockGadget)]
+    [SettingsGadget(ePrefType.podfile_lock)]
     [DoNotObfuscateType]
     public class PodfileLockGadget : iOSPathButtonCombo
     {

@@ -6,7 +6,7 @@ using SolbeTec.Core.Utils;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-	[SettingsGadget( ePrefType.ePref_Proxy, null )]
+	[SettingsGadget( ePrefType.proxy_settings, null )]
 	public class ProxyGadget : Grid, ISettingsGadget
 	{
 		private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();

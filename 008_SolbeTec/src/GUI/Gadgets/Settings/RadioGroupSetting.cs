@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// The stored value is the index of the chosen option, in parameter order after tooltip entries
 	/// are removed.
 	/// </summary>
-	[SettingsGadget( ePrefType.ePref_Enum, null )]
+	[SettingsGadget( ePrefType.Enum, null )]
 	public class RadioGroupSetting : RadioGroupStack, ISettingsGadget
 	{
 		private WeakEventStruct< InputValueChanged > m_backing_OnForceSave = new WeakEventStruct< InputValueChanged >();

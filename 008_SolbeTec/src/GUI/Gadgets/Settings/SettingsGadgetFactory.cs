@@ -25,7 +25,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			{
 				// Class preferences are keyed by the class's short name, so two classes with the
 				// same name in different namespaces collide.
-				if ( attribute.GadgetType == ePrefType.ePref_Class  )
+				if ( attribute.GadgetType == ePrefType.children  )
 				{
 					if ( attribute.ClassType != null )
 					{
@@ -47,7 +47,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			if ( _pref.Attributes != null )
 			{
 				var prefType = _pref.Attributes.GadgetType;
-				if ( prefType == ePrefType.ePref_Class )
+				if ( prefType == ePrefType.children )
 				{
 					Type classType = _pref.Attributes.ReturnType;
 					m_classGadgets.TryGetValue( classType.Name, out type );

@@ -12,7 +12,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Stores the chosen option's index as an int. Each preference parameter becomes one option, in
     /// parameter order, so reordering the parameters changes what a saved index means.
     /// </summary>
-    [SettingsGadget(ePrefType.INT_COMBO_WRITE_ONLY)]
+    [SettingsGadget(ePrefType.combobox_int)]
     public class ComboBoxIntGadget : StackPanel, ISettingsGadget
     {
         private List<string> m_combosettings = new List<string>();
@@ -136,7 +136,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// the chosen string itself is stored. The type needs a public parameterless constructor for
     /// Activator.CreateInstance.
     /// </summary>
-    [SettingsGadget(ePrefType.STRING_ARRAY_COMBO)]
+    [SettingsGadget(ePrefType.combobox_string_array)]
     public class ComboBoxStringArrayGadget : StackPanel, ISettingsGadget
     {
         protected string m_setting = "";
@@ -267,7 +267,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Options are the parameters' ToString() texts shown as-is, and the selected caption text is
     /// stored.
     /// </summary>
-    [SettingsGadget(ePrefType.STRING_COMBO)]
+    [SettingsGadget(ePrefType.combobox_string)]
     public class ComboBoxStringGadget : StackPanel, ISettingsGadget
     {
         private string m_setting = "";

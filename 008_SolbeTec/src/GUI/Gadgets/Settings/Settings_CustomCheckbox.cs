@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// on-choice, off-message and off-choice for a confirmation dialog. Any parameter may also be
     /// "isReadOnly" or "tooltip:&lt;key&gt;".
     /// </summary>
-    [SettingsGadget(ePrefType.BOOLEAN)]
+    [SettingsGadget(ePrefType.boolean)]
     public class CustomCheckbox : CheckBox, ISettingsGadget
     {
         private string mCheckOnMessage = null;
@@ -238,7 +238,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         #endregion
     }
 
-    [SettingsGadget(ePrefType.HOTKEY_CHORD_WARNING)]
+    [SettingsGadget(ePrefType.boolean_hotkey_chords)]
     public class HotkeyChordWarningCheckbox : CustomCheckbox, ISettingsGadget
     {
         /// <summary>

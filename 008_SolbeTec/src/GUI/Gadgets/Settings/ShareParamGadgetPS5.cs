@@ -7,7 +7,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-	[SettingsGadget(ePrefType.PrefType_PS5_ShareParam)]
+	[SettingsGadget(ePrefType.ps5_share_param)]
 	public class ShareParamGadgetPS5 : PS5ToolsButton
 	{
 		private static CmdProcess ms_shareParamProcess;

@@ -16,7 +16,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Checkbox for accepting the animation runtime licence; ticking it only takes effect after the
     /// licence dialog is accepted.
     /// </summary>
-    [SettingsGadget(ePrefType.ePrefType_SpineLicence)]
+    [SettingsGadget(ePrefType.spine_licence_gadget)]
     public class SpineLicenceGadget : StackPanel, ISettingsGadget
     {
         private bool m_setting;

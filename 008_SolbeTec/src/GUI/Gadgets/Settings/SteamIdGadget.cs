@@ -8,7 +8,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// <summary>
 	/// Stores the account ID as text but accepts only values that parse as a 32-bit integer.
 	/// </summary>
-	[SettingsGadget( SolbeTec.Core.Utils.Preferences.ePrefType.ePref_SteamID, null)]
+	[SettingsGadget( SolbeTec.Core.Utils.Preferences.ePrefType.steam_id, null)]
 	public class SteamIdGadget : StackPanel, ISettingsGadget
 	{
 		private WeakEventStruct< InputValueChanged > m_backing_OnValueChanged = new WeakEventStruct< InputValueChanged >();

@@ -47,7 +47,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     }
 
 
-    [SettingsGadget(ePrefType.TabMinMax)]
+    [SettingsGadget(ePrefType.tab_min_max)]
     public class TabMinMaxSettingsGadget : StackPanel, ISettingsGadget
     {
         NumericTextBox m_minText;

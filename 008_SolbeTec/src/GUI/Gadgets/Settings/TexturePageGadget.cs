@@ -13,7 +13,7 @@ using static SolbeTec.Resources.ProjectInfo;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.std_texture_page, null)]
+    [SettingsGadget(ePrefType.texture_page_gadget, null)]
     public class TexturePageGadget : StackPanel, ISettingsGadget
     {
         private Preference m_pref;
@@ -248,7 +248,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
 
                 // Only standard output is captured from the compiler.
-                CmdProcess cmd = new CmdProcess(IDE.GetAssetCompilerEXEPath(), cmdline, eOutputStream.StdOut);
+                CmdProcess cmd = new CmdProcess(IDE.GetAssetCompilerEXEPath(), cmdline, eOutputStream.Output);
 
                 // What we will do after a texture page has been compiled for preview
                 CmdProcess.OnCmdCompletion doAfterTexturePageCompiled = (int _exitcode) =>
@@ -286,7 +286,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                 }
                                 catch (Exception e)
                                 {
-                                    Log.WriteLine(eLog.Error, "Open Error: " + e.Message);
+                                    Log.WriteLine(eLog.Critical, "Open Error: " + e.Message);
                                 }
                             }
                         },
@@ -297,7 +297,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                     // A non-zero exit code is logged, but the steps above have already run.
                     if (_exitcode != 0)
                     {
-                        Log.WriteLine(eLog.Error, "Error '{0}' creating texture page preview", _exitcode);
+                        Log.WriteLine(eLog.Critical, "Error '{0}' creating texture page preview", _exitcode);
                     }
                 };
 

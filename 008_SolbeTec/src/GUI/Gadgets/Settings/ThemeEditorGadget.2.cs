@@ -10,7 +10,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings;
 
-[SettingsGadget(ePrefType.TheThemEditor, null)]
+[SettingsGadget(ePrefType.theme_editor_gadget, null)]
 class ThemeEditorGadget : Grid, ISettingsGadget
 {
     private StackPanel mPalette = null;
@@ -53,7 +53,7 @@ class ThemeEditorGadget : Grid, ISettingsGadget
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.ERR, "Failed to load theme at '{0}', with exception '{1}'", skinDefaultThemePath, e.Message);
+                Log.WriteLine(eLog.Critical, "Failed to load theme at '{0}', with exception '{1}'", skinDefaultThemePath, e.Message);
                 // The error dialog is deferred to after the next layout pass rather than shown
                 // from inside this call.
                 WindowManager.OnPostLayout.DoOnce(() =>

@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Lists every colour of the palette. Edits are recorded and applied when the settings are
     /// read.
     /// </summary>
-    [SettingsGadget(ePrefType.ThemeEditor)]
+    [SettingsGadget(ePrefType.theme_editor_gadget)]
     class ThemeEditorGadget : Grid, ISettingsGadget
     {
         private StackPanel mPalette;
@@ -53,7 +53,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.Error, "Failed to load theme at '{0}', with exception '{1}'", skinDefaultThemePath, e.Message);
+                    Log.WriteLine(eLog.Critical, "Failed to load theme at '{0}', with exception '{1}'", skinDefaultThemePath, e.Message);
                     WindowManager.OnPostLayout.DoOnce(() =>
                     {
                         MessageDialog.ShowError("ThemeError_MissingComma", null, skinDefaultThemePath);

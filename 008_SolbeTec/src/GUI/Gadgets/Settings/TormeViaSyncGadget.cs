@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Implementation of ISettingsGadget
     /// </summary>
-    [SettingsGadget(ePrefType.eCustomGui, null)] public class TormeViaSyncGadget : StackPanel, ISettingsGadget
+    [SettingsGadget(ePrefType.children, null)] public class TormeViaSyncGadget : StackPanel, ISettingsGadget
     {
         #region Members
 
@@ -110,7 +110,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         public void UpdateValue(Preference _pref)
         {
             // Only logs; a change to the preference does not alter the button or the mediator.
-            StudioConsole.WriteLine(eOutputStream.Debug, "value updated");
+            StudioConsole.WriteLine(eOutputStream.Output, "value updated");
         }
         #endregion
     }

@@ -7,7 +7,7 @@ using CoreFileAPI = Core.CoreOS.FileAPI;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.trophy_editor)]
+    [SettingsGadget(ePrefType.ps4_trophy_edit)]
     public class TrophyGadget : PS4ToolsButton
     {
         /// <summary>

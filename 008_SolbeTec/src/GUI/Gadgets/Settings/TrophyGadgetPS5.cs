@@ -7,7 +7,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.Trophies)]
+    [SettingsGadget(ePrefType.ps5_trophy_edit)]
     public class TrophyGadgetPS5 : PS5ToolsButton
     {
         /// <summary>
@@ -78,7 +78,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                     else
                     {
                         // The path is quoted so spaces survive as one argument.
-                        ms_trophyProcess = new CmdProcess(full_path, "\"" + options_trophy_file + "\"", eOutputStream.DontShow, false, null, null);
+                        ms_trophyProcess = new CmdProcess(full_path, "\"" + options_trophy_file + "\"", eOutputStream.None, false, null, null);
                         ms_trophyProcess.OnCompletion.DoEveryTime((int _) =>
                         {
                             project?.Watcher?.UnignoreResource(optionsId);

@@ -7,7 +7,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings;
 
-[SettingsGadget(ePrefType.UIAnchorType, null)]
+[SettingsGadget(ePrefType.ui_anchor, null)]
 public class UIAnchorGadget : StackPanel, ISettingsGadget
 {
     private InspectorUIAnchor mAnchorGadget;

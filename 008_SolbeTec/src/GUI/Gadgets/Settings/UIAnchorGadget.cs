@@ -8,7 +8,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// A wrapper for the Inspector Gadget.
     /// </summary>
-    [SettingsGadget(ePrefType.UiAnchor)]
+    [SettingsGadget(ePrefType.ui_anchor)]
     public class UIAnchorGadget : StackPanel, ISettingsGadget
     {
         private InspectorUIAnchor mAnchorGadget;

@@ -10,7 +10,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// Settings button that opens the address held in its preference. It stays disabled while that
 	/// value is empty or the gadget itself is deactivated.
 	/// </summary>
-	[SettingsGadget(ePrefType.URL_BUTTON)]
+	[SettingsGadget(ePrefType.url_button)]
 	public class URLButonGadget : StackPanel, ISettingsGadget
 	{
 

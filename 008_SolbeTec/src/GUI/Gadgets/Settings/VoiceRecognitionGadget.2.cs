@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// Imports a pronunciation.xml and its matching .sig into the ps4 sce_sys folder of the
 	/// licensed options.
 	/// </summary>
-	[SettingsGadget(ePrefType.VOICE_RECOGNITION_BUTTON, null)]
+	[SettingsGadget(ePrefType.ps4_voice_recognition, null)]
 	public class VoiceRecognitionGadget : Button, ISettingsGadget
 	{
 		//--------------------------------------------------------------------------------
@@ -103,7 +103,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             delegate(FileError a, string b, object c)
             {
                 // Cancelling or failing the dialog only logs.
-                Log.WriteLine(eLog.download, "No pronunciation.xml file selected");
+                Log.WriteLine(eLog.Developer, "No pronunciation.xml file selected");
             });
 		}
 		

@@ -6,7 +6,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.VoiceRecog)]
+    [SettingsGadget(ePrefType.ps4_voice_recognition)]
     public class VoiceRecognitionGadget : Button, ISettingsGadget
     {
 
@@ -81,7 +81,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             (a,_msg,b) =>
             {
                 // Cancelling the dialog only logs.
-                Log.WriteLine(eLog.DEBUG, "No pronunciation.xml file selected");
+                Log.WriteLine(eLog.Developer, "No pronunciation.xml file selected");
             });
         }  
 

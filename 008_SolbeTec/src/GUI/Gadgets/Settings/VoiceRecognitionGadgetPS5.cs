@@ -9,7 +9,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-	[SettingsGadget(ePrefType.PrefType_PS5_VoiceRecognition)]
+	[SettingsGadget(ePrefType.ps5_voice_recognition)]
 	public class VoiceRecognitionGadgetPS5 : Button, ISettingsGadget
 	{
 		private Preference m_pref;

@@ -10,7 +10,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// Settings gadget for the certificate path: a textbox plus buttons to browse for a .pfx file
     /// and to run the install script.
     /// </summary>
-    [SettingsGadget(ePrefType.PREF_WINUAPCERTIFICATE)]
+    [SettingsGadget(ePrefType.windowsuapcertificate)]
     public class WindowsUAPCertificateGadget : StackPanel, ISettingsGadget
     {
         //Buttons

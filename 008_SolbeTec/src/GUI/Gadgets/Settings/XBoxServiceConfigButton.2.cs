@@ -13,7 +13,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 	/// Runs xcetool to convert a chosen Xbox service configuration into the options' config path.
 	/// Works on Windows only.
 	/// </summary>
-	[SettingsGadget(ePrefType.XBOX_SERVICE_CONFIGURATION, null)]
+	[SettingsGadget(ePrefType.xbox_service_config, null)]
 	public class XBoxServiceConfigButton : Button, ISettingsGadget
 	{
 		//--------------------------------------------------------------------------------
@@ -149,7 +149,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			}, 
 			delegate(FileError a, string b, object c)
 			{
-				Log.WriteLine(eLog.download, "No file selected");
+				Log.WriteLine(eLog.Developer, "No file selected");
 			});
 		}
 		

@@ -7,7 +7,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.ServiceConfig)]
+    [SettingsGadget(ePrefType.xbox_service_config)]
     public class XBoxServiceConfigButton : Button, ISettingsGadget
     {
         /// <summary>
@@ -121,7 +121,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                 // the exit code.
                                 project?.Watcher?.IgnoreResource(m_optionsID);
                                 // Arguments: quoted source, -etx, quoted destination.
-                                ms_xceProcess = new CmdProcess(full_path, "\"" + source + "\" -etx \"" + full_destination + "\"", eOutputStream.DontShow, false, null, null);
+                                ms_xceProcess = new CmdProcess(full_path, "\"" + source + "\" -etx \"" + full_destination + "\"", eOutputStream.None, false, null, null);
                                 ms_xceProcess.OnCompletion.DoEveryTime((int _exitCode) =>
                                 {
                                     project?.Watcher?.UnignoreResource(m_optionsID);
@@ -142,7 +142,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 },
                 (a, _msg, b) =>
                 {
-                    Log.WriteLine(eLog.DEBUG, "No file selected");
+                    Log.WriteLine(eLog.Developer, "No file selected");
                 });
             }
         }

@@ -1351,8 +1351,8 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
 
             // The segment highlight and the circle radius line go into this line list. Thick
             // strokes go into a separate quad list.
-            var renderer = _prim ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINE_LIST, m_curvePoints.Count, "PathEditor:PathLines");
-            var thickLine = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.QUAD_LIST, m_curvePoints.Count, "PathEditor:PathLines");
+            var renderer = _prim ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, m_curvePoints.Count, "PathEditor:PathLines");
+            var thickLine = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, m_curvePoints.Count, "PathEditor:PathLines");
 
             // While an anchor is active, no segment is highlighted.
             if (m_activeAnchor != -1 && this.ShowAnchorPoints)
@@ -1420,7 +1420,7 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
 
             if (this.m_textureAnchor != null)
             {
-                var anchorDraw = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.QUAD_LIST,
+                var anchorDraw = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList,
                     6*this.Curve.ControlPoints.Count, "SplineEditor::DrawAnchors");
                 // Anchors that would overlap one already drawn are skipped, so a stack of points
                 // shows a single marker.
@@ -1644,7 +1644,7 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
             var horizontalX = moveXPos;
             var verticalY = moveYPos;
 
-            var renderer = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINE_LIST, 24, "RoomEditor_Grid:Grid_Render");
+            var renderer = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 24, "RoomEditor_Grid:Grid_Render");
 
             // Grid lines closer than MinVisibleGridSize on screen are not drawn.
             if (this.GridX*m_zoom > this.MinVisibleGridSize)
@@ -1707,13 +1707,13 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
                 if (ruler.IsVerticalRuler)
                 {
                     TextRenderer.DrawText(ruler.Value, ruler.X - m_gridLeft,
-                        ruler.Y - m_gridTop * this.m_layout.ClipScale, font, eFontAlign.Left, eFontAlign.Center, this.RulerColour);
+                        ruler.Y - m_gridTop * this.m_layout.ClipScale, font, eFontAlign.Left, eFontAlign.Centre, this.RulerColour);
                 }
                 else
                 {
                     TextRenderer.DrawText(ruler.Value, ruler.X - m_gridLeft * this.m_layout.ClipScale,
                         ruler.Y - m_gridTop, font,
-                        eFontAlign.Right, eFontAlign.Top, this.RulerColour);
+                        eFontAlign.Right, eFontAlign.Left, this.RulerColour);
                 }
             }
         }
@@ -2571,7 +2571,7 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
 
                         if (m_shape != ShapeRestraint.Circle)
                         {
-                            if (_mouse.HasFlag(eMouseButtons.Shift))
+                            if (_mouse.HasFlag(eMouseButtons.ShiftMod))
                             {
                                 // Use a single scaling factor for both axes
                                 if (System.Math.Abs(diffX) > System.Math.Abs(diffY))
@@ -2768,9 +2768,9 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
                     if (!this.AllowSelection)
                         return false;
                     // HasFlag with a combined mask needs both the left and right modifier bits.
-                    if (_modifiers.HasFlag(KeyModifiers.KMOD_LALT | KeyModifiers.KMOD_RALT))
+                    if (_modifiers.HasFlag(KeyModifiers.LeftAlt | KeyModifiers.RightAlt))
                         Tool = SplineTool.Deselection;
-                    else if (_modifiers.HasFlag(KeyModifiers.KMOD_LCTRL | KeyModifiers.KMOD_RCTRL))
+                    else if (_modifiers.HasFlag(KeyModifiers.LeftControl | KeyModifiers.RightControl))
                         Tool = SplineTool.ContinuedSelection;
                     else
                         Tool = SplineTool.Selection;
@@ -2806,7 +2806,7 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
                     Tool = SplineTool.Default;
                     break;
                 }
-                case Key.r: // Rotate
+                case Key.R: // Rotate
                 {
                     Tool = SplineTool.Default;
                     m_toolRotate = false;
@@ -2815,14 +2815,14 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
                     m_bThrowChangeOnMouseUp = true;
                     break;
                 }
-                case Key.s: // Scale
+                case Key.S: // Scale
                 {
                     Tool = SplineTool.Default;
                     m_toolScale = false;
                     m_bThrowChangeOnMouseUp = true;
                     break;
                 }
-                case Key.t: // Translate
+                case Key.T: // Translate
                     Tool = SplineTool.Default;
                     break;
             }
@@ -2888,7 +2888,7 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
             if (this.m_shape == ShapeRestraint.Convex && m_splineInvalid)
             {
                 TextRenderer.DrawText(Language.GetString("SplineEditor_InvalidConvex"),
-                    _contentarea.left+10, _contentarea.top+10, font, eFontAlign.Left, eFontAlign.Top, this.LineErrorColour);
+                    _contentarea.left+10, _contentarea.top+10, font, eFontAlign.Left, eFontAlign.Left, this.LineErrorColour);
             }
         }
         #endregion

@@ -149,7 +149,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
         /// <returns>True if the gadgets should stop processing this message, false if the message should contintue to the next frame on the gadget stack</returns>
         protected virtual bool KeyDownEvent(global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat)
         {
-            if (_key == global::Core.CoreOS.Input.Key.RIGHT || _key == global::Core.CoreOS.Input.Key.LEFT)
+            if (_key == global::Core.CoreOS.Input.Key.Right || _key == global::Core.CoreOS.Input.Key.Left)
             {
                 // The gallery panel is found by walking up the parents, so a frame nested at any
                 // depth can move the gallery selection.
@@ -164,7 +164,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
                     {
                         // The selection is moved by one frame to the left or right. Any range
                         // checking is left to SelectFrame.
-                        int selFrame = (_key == global::Core.CoreOS.Input.Key.LEFT) ? imgg.SelectedFrame - 1 : imgg.SelectedFrame + 1;
+                        int selFrame = (_key == global::Core.CoreOS.Input.Key.Left) ? imgg.SelectedFrame - 1 : imgg.SelectedFrame + 1;
 
                         imgg.SelectFrame(selFrame, false);
                     }
@@ -331,7 +331,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
             ImageRef image = new ImageRef(16, 16, false);
             // No filtering keeps the block edges sharp when the small texture is scaled up for
             // drawing.
-            TextureRef t = TextureManager.CreateEmpty(image, RendererTextureFlags.GP_Tex_Filter_NoFilter | RendererTextureFlags.GP_Tex_Wrap_Clamp);
+            TextureRef t = TextureManager.CreateEmpty(image, RendererTextureFlags.Nearest | RendererTextureFlags.Linear);
 
             uint colour1 = ImageBGColour1;
             uint colour2 = ImageBGColour2;

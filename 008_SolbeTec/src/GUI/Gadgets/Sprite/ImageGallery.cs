@@ -694,8 +694,8 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 			// Cycling only starts while a key is held after NextFrame/PreviousFrame set the
 			// matching allow flag. Releasing the key clears the flag, so a later plain hold does
 			// nothing until the key is stepped again.
-			bool cycleBack = KeyboardManager.IsKeyDown(Key.Alpha1) && m_bAllowCycleBack;
-			bool cycleFwd = KeyboardManager.IsKeyDown(Key.Alpha2) && m_bAllowCycleFwd;
+			bool cycleBack = KeyboardManager.IsKeyDown(Key.Num1) && m_bAllowCycleBack;
+			bool cycleFwd = KeyboardManager.IsKeyDown(Key.Num2) && m_bAllowCycleFwd;
 			if (!cycleBack)
 				m_bAllowCycleBack = false;
 			if (!cycleFwd)
@@ -1075,7 +1075,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				}
 				catch (Exception e)
 				{
-					Log.WriteLine(eLog.messageBox, "Exception when trying to copy frame {0} of sprite {1}:\n{2}",
+					Log.WriteLine(eLog.Default, "Exception when trying to copy frame {0} of sprite {1}:\n{2}",
 						i, SpriteResource.name, e);
 					continue;
 				}

@@ -257,7 +257,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
             if (completeItems is not null)
             {
                 // One builder collects all quads for this frame and is flushed once with End.
-                var prim = new PrimitiveBuilder(ePrimType.TriangleList, kMaxRowCount * completeItems.Count, "CodeCompleteEntries");
+                var prim = new PrimitiveBuilder(ePrimType.TriList, kMaxRowCount * completeItems.Count, "CodeCompleteEntries");
                 float barThickness = BarThickness.ToPixels(m_codecomplete);
 
                 // Bounded by both lists, since the view may hold fewer rows than the completion
@@ -325,7 +325,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor
 
         private string LocalisedTypeName(CodeCompItem _item)
         {
-            if (_item.Type == FendaRen.Config.eSymbolType.AssetReference)
+            if (_item.Type == FendaRen.Config.eSymbolType.eResource)
             {
                 // Asset references show the asset's localised singular name; other types show
                 // their type name as given.

@@ -843,7 +843,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 _modifiers, bool _repeat) {
             if (Hotkey.IsPressed("Open Manual"))
             {
-                ShowResourceHelp(true, (_modifiers & (global::Core.CoreOS.Input.KeyModifiers.Gui | global::Core.CoreOS.Input.KeyModifiers.Application)) != 0);
+                ShowResourceHelp(true, (_modifiers & (global::Core.CoreOS.Input.KeyModifiers.Meta | global::Core.CoreOS.Input.KeyModifiers.Meta)) != 0);
                 return true;
             }
             if(Hotkey.IsPressed(ToggleBreakpointHotkey)) {
@@ -939,12 +939,12 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
             }
             global::FendaRen.Config.eSymbolType eSymbolType = wordAtCursor != null
                     ? m_docView.IsBuiltinSymbol(wordAtCursor, scriptContext)
-                    : global::FendaRen.Config.eSymbolType.NotSpecified;
+                    : global::FendaRen.Config.eSymbolType.eNone;
             switch(eSymbolType) {
-            case eSymbolType.FUNCTION_BUILTIN:
-            case eSymbolType.LIBRARY_FUNCTION:
-            case eSymbolType.LIBRARY_ENUM:
-            case eSymbolType.LIBRARY_CONSTANT:
+            case eSymbolType.eFunction:
+            case eSymbolType.eObsolete:
+            case eSymbolType.eBuiltInVariable:
+            case eSymbolType.eConstant:
                 // With the preference off, or with Ctrl or Cmd held, event_inherited opens the
                 // parent event. It falls back to the manual if there is none.
                 if(wordAtCursor == "event_inherited" && 
@@ -956,9 +956,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 Command.execute("show_function_help", wordAtCursor,
                                 _bShowHelpHome);
                 break;
-            case eSymbolType.RESOURCE_NAME:
-            case eSymbolType.RESOURCE_NAME_ENUM:
-            case eSymbolType.RESOURCE_CONSTANT: {
+            case eSymbolType.eMacro:
+            case eSymbolType.eEnum:
+            case eSymbolType.eEnumEntry: {
                 object res = m_docView.GetResourceForSymbol(
                         eSymbolType,
                         wordAtCursor,
@@ -982,7 +982,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 }
             }
             break;
-            case eSymbolType.INSTANCE_VARIABLE:
+            case eSymbolType.eVariable:
                 // The owning object's variables are tried first. Room instance overrides are tried
                 // only if that fails.
                 if(!TryOpenObjectVariable((m_docView.GetDocument().Resource as
@@ -1763,7 +1763,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 HandleCursorMoved(new CursorMovedArgs(pos.Line,
                                                       pos.Column,
                                                       pos.DisplayX,
-                                                      CursorMovedArgs.eMoveType.None));
+                                                      CursorMovedArgs.eMoveType.Default));
             }
         }
         protected void TextEditorPanel_OnScroll(float _direction) {
@@ -1800,7 +1800,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                     ? topActualLine + visibleRenderLine
                     : m_docView.GetVisibleLineIndex(_args.Line);
             if(bTestCursor) {
-                if(_args.MoveType == CursorMovedArgs.eMoveType.NextChar) {
+                if(_args.MoveType == CursorMovedArgs.eMoveType.MaintainViewOffset) {
                     // For NextChar moves the line keeps its on-screen pixel offset, taken from the
                     // last render's current-line highlight, so typing never scrolls the caret
                     // line. This relies on m_currentLineOffset having been set while
@@ -1813,11 +1813,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                     // instead of nudging it by the minimum amount.
                     if(visibleRenderLine < 0
                        && (_args.MoveType ==
-                           CursorMovedArgs.eMoveType.Page
+                           CursorMovedArgs.eMoveType.CentreInView
                            || _args.MoveType ==
-                           CursorMovedArgs.eMoveType.HomeEnd)) {
+                           CursorMovedArgs.eMoveType.ViewTop)) {
                         if(_args.MoveType ==
-                                CursorMovedArgs.eMoveType.Page) {
+                                CursorMovedArgs.eMoveType.CentreInView) {
                             // Roughly centres the target line. The Min against visibleIndex-1
                             // makes sure at least one line shows above the target when the page
                             // holds two lines or fewer. With MaxVisibleLines 20 and visibleIndex
@@ -1829,7 +1829,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                                              visibleIndex - 1);
                             m_scrollOffset.y = topLine * LineHeight;
                         } else if(_args.MoveType ==
-                                CursorMovedArgs.eMoveType.HomeEnd) { //at an offscreen fold
+                                CursorMovedArgs.eMoveType.ViewTop) { //at an offscreen fold
                             int topLine = Math.Max(visibleIndex - 2, 0);
                             m_scrollOffset.y = topLine * LineHeight;
                         }

@@ -158,7 +158,7 @@ public class CodeCompletionWindow
         catch (TaskCanceledException) { }
         catch (Exception e)
         {
-            Log.WriteLine(eLog.ERROR, $"CodeCompletionWindow Exception: {e.Message}\n{e.StackTrace}");
+            Log.WriteLine(eLog.Critical, $"CodeCompletionWindow Exception: {e.Message}\n{e.StackTrace}");
         }
     }
     (bool, bool)? _showArgs;
@@ -1162,7 +1162,7 @@ public class CodeCompletionWindow
         }
 
         var builder = new PrimitiveBuilder<VertexFormatXYCUV>(
-                ePrimType.TRIANGLES, 6, "Icon")
+                ePrimType.TriList, 6, "Icon")
             .SetTexture1(texture);
         RenderImage(builder, x, y, x + (width ?? texture.width), 
             y + (height ?? texture.height), u, v, u2, v2, 

@@ -208,7 +208,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine(eLog.ERROR, "Error saving included file:'{0}' : {1}", document.SourceFile, e.Message);
+                            Log.WriteLine(eLog.Critical, "Error saving included file:'{0}' : {1}", document.SourceFile, e.Message);
                         }
                         
                         // The document is marked as saved even when the write threw. The error is

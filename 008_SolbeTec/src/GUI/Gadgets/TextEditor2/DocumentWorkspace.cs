@@ -500,8 +500,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 AutoSize = true,
                 ContentColour = Colour.White,
                 WordWrap = true,
-                HAlignment = eFontAlign.AX_Centre,
-                VAlignment = eFontAlign.AX_Middle,
+                HAlignment = eFontAlign.Centre,
+                VAlignment = eFontAlign.Middle,
             }, 0, 1);
 
             {

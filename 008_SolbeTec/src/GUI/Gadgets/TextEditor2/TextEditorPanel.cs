@@ -552,7 +552,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     return true;
             }
 
-            if (key == Key.ContextMenu)
+            if (key == Key.Menu)
             {
                 LineColumnToXy(Cursor.Line, Cursor.Column, out float x, out float y);
                 // The menu opens one line below the caret, in absolute screen coordinates.
@@ -622,9 +622,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             // Use click instead of mouseup for double clicks, which act differently in other panels
             for (int i = 0; i < components.Count; i++)
             {
-                // Components receive a press with eMouseButtons.Start to tell a double click apart
+                // Components receive a press with eMouseButtons.Hover to tell a double click apart
                 // from a single press.
-                components[i].OnMouseDown(_mousex, _mousey, eMouseButtons.Start);
+                components[i].OnMouseDown(_mousex, _mousey, eMouseButtons.Hover);
             }
         }
 

@@ -449,7 +449,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
       if (ContentAreaRenderTarget == null || ContentAreaRenderTarget.width != texW || ContentAreaRenderTarget.height != texH)
       {
         ContentAreaRenderTarget?.Dispose();
-        ContentAreaRenderTarget = TextureManager.CreateRenderTarget(new ImageRef(texW, texH), global::Core.CoreOS.Graphics.RendererTextureFlags.None);
+        ContentAreaRenderTarget = TextureManager.CreateRenderTarget(new ImageRef(texW, texH), global::Core.CoreOS.Graphics.RendererTextureFlags.Linear);
       }
 
       Texture bf = ContentAreaRenderTarget.ActualTexture;

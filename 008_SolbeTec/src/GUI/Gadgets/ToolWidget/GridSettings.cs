@@ -16,10 +16,10 @@ namespace SolbeTec.GUI.Gadgets.ToolWidget
         /// The preference slider limits spacing to 1..1024; values loaded from XML are not clamped
         /// here.
         /// </summary>
-        [Prefs( "XSpacing", 1, "Horizontal pixel spacing", "gridsettings_xspacing", ePrefType.Slider, 1, 1024 )]
+        [Prefs( "XSpacing", 1, "Horizontal pixel spacing", "gridsettings_xspacing", ePrefType.slider, 1, 1024 )]
 		public int XSpacing { get; set; }
 
-        [Prefs( "YSpacing", 2, "Vertical pixel spacing", "gridsettings_yspacing", ePrefType.Slider, 1, 1024 )]
+        [Prefs( "YSpacing", 2, "Vertical pixel spacing", "gridsettings_yspacing", ePrefType.slider, 1, 1024 )]
 		public int YSpacing { get; set; }
 
         public const string DisplayGridPref = "DisplayGrid";
@@ -31,7 +31,7 @@ namespace SolbeTec.GUI.Gadgets.ToolWidget
         public bool SnapToGrid { get; set; }
 
         [CSS( "grid_colour", "Colour of the grid in the room editor" )]
-        [Prefs( "Colour", 5, "Line Colour", "gridsettings_colour", ePrefType.Colour )]
+        [Prefs( "Colour", 5, "Line Colour", "gridsettings_colour", ePrefType.colour )]
         public Colour GridColour { get; set; }
 
 		/// <summary>

@@ -122,7 +122,7 @@ namespace SolbeTec.GUI.Gadgets.ToolWidget
 
             if (m_shortcuts == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error converting {nameof(ZoomWidget)} gadget shortcuts to {module} shortcuts - {nameof(m_shortcuts)} is null");
+                Log.WriteLine(eLog.Critical, $"Error converting {nameof(ZoomWidget)} gadget shortcuts to {module} shortcuts - {nameof(m_shortcuts)} is null");
                 return;
             }
 

@@ -205,7 +205,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 		
 		protected override void PressButton( float _mousex, float _mousey, eMouseButtons _buttons )
 		{
-			if( _buttons.HasFlag( eMouseButtons.MB_Left ) )
+			if( _buttons.HasFlag( eMouseButtons.Left ) )
 			{
 				var splitIndex				= GetSplitIndex(_mousex, _mousey);
 				// NewPressed is true only when the clicked half was up before this press.
@@ -214,7 +214,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 				m_bSplitDown[(int)splitIndex]	= true;
 				// Without Shift the other half is released; with Shift both may stay down and
 				// listeners are told Both.
-				if (!_buttons.HasFlag(eMouseButtons.MB_Shift))
+				if (!_buttons.HasFlag(eMouseButtons.ShiftMod))
 				{
 					m_bSplitDown[(int)splitIndex ^ 1]	= false;
 				}
@@ -253,7 +253,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 		{
 			// Clears the mouse-down flags only on a left-button release, keeping the halves'
 			// pressed states.
-			if( !_buttons.HasFlag( eMouseButtons.MB_Left ) && SysFlags.HasFlag( eSystemFlags.Mouse_Left ) )
+			if( !_buttons.HasFlag( eMouseButtons.Left ) && SysFlags.HasFlag( eSystemFlags.Mouse_Left ) )
 			{
 				m_bMouseDown[0]				= m_bMouseDown[1] = false;
                 NewPressed = false;

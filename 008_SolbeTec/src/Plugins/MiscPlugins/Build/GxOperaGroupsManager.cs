@@ -78,7 +78,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 if (result.Count == 0)
                 {
                     outputTextProvider.Output("Error on getting a list of groups {0}.", errorMessage);
-                    Log.WriteLine(eLog.ef_error, "Error on getting a list of groups {0}.", errorMessage);
+                    Log.WriteLine(eLog.Critical, "Error on getting a list of groups {0}.", errorMessage);
                 }
 
                 return result;
@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             {
                 const string unknownError = "Unknown Error - see log for details";
                 outputTextProvider.Output("Error on getting a list of groups {0}.", unknownError);
-                Log.WriteLine(eLog.ef_error, "Exception (Get Groups) : {0}", ex);
+                Log.WriteLine(eLog.Critical, "Exception (Get Groups) : {0}", ex);
                 return result;
             }
         }

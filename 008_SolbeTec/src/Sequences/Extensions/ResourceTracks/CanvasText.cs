@@ -464,7 +464,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
         var adapter = Track.adapter<GMTrackAdapter>();
         switch (_int)
         {
-            case eBuiltinTrack.frameSize:
+            case eBuiltinTrack.FrameSize:
             {
                 float x = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 float y = adapter.getParameter<float>(_parameter.name, 1, _head, _length);
@@ -481,7 +481,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 mFrameH = Math.Max(y, 1f);
                 break;
             }
-            case eBuiltinTrack.characterSpacing:
+            case eBuiltinTrack.CharacterSpacing:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
@@ -489,7 +489,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 mCharSpacing = val;
                 break;
             }
-            case eBuiltinTrack.lineSpacing:
+            case eBuiltinTrack.LineSpacing:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
@@ -497,7 +497,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 mLineSpacing = val;
                 break;
             }
-            case eBuiltinTrack.paragraphSpacing:
+            case eBuiltinTrack.ParagraphSpacing:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
@@ -505,7 +505,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 mParaSpacing = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_thickness:
+            case eBuiltinTrack.TextEffectThickness:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
@@ -514,56 +514,56 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 m_effectParams.thickness = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_coreColour:
+            case eBuiltinTrack.TextEffectCoreColour:
             {
                 var val = adapter.getParameter<Colour>(_parameter.name, 0, _head, _length, Colour.White);
                 ApplyParameterDeltaChangeC(_parameter.name, 0, ref val);
                 m_effectParams.coreColour = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_glowStart:
+            case eBuiltinTrack.TextEffectGlowStart:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
                 m_effectParams.glowStart = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_glowEnd:
+            case eBuiltinTrack.TextEffectGlowEnd:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
                 m_effectParams.glowEnd = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_glowColour:
+            case eBuiltinTrack.TextEffectGlowColour:
             {
                 var val = adapter.getParameter<Colour>(_parameter.name, 0, _head, _length, Colour.White);
                 ApplyParameterDeltaChangeC(_parameter.name, 0, ref val);
                 m_effectParams.glowColour = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_outlineDist:
+            case eBuiltinTrack.TextEffectOutlineDist:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
                 m_effectParams.outlineDistance = val;
                 break;
             }
-            case eBuiltinTrack.texteffect_outlineColour:
+            case eBuiltinTrack.TextEffectOutlineColour:
             {
                 var val = adapter.getParameter<Colour>(_parameter.name, 0, _head, _length, Colour.Black);
                 ApplyParameterDeltaChangeC(_parameter.name, 0, ref val);
                 m_effectParams.outlineColour = val;
                 break;
             }
-            case eBuiltinTrack.textEffect_shadowSoftness:
+            case eBuiltinTrack.TextEffectShadowSoftness:
             {
                 float val = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 ApplyParameterDeltaChangeF(_parameter.name, 0, ref val);
                 m_effectParams.dropShadowSoftness = val;
                 break;
             }
-            case eBuiltinTrack.textEffect_shadowOffset:
+            case eBuiltinTrack.TextEffectShadowOffset:
             {
                 float x = adapter.getParameter<float>(_parameter.name, 0, _head, _length);
                 float y = adapter.getParameter<float>(_parameter.name, 1, _head, _length);
@@ -573,7 +573,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
                 m_effectParams.dropShadowOffsetY = y;
                 break;
             }
-            case eBuiltinTrack.textEffect_shadowColour:
+            case eBuiltinTrack.TextEffectShadowColour:
             {
                 var val = adapter.getParameter<Colour>(_parameter.name, 0, _head, _length, Colour.Black);
                 ApplyParameterDeltaChangeC(_parameter.name, 0, ref val);
@@ -721,7 +721,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    Graphics.eRenderMode renderMode;
 	    if (FontRes.usesSDF)
 	    {
-		    renderMode = Graphics.eRenderMode.SDFFont;
+		    renderMode = Graphics.eRenderMode.SDF;
 		    // The SDF spread is set on the shared FontManager, not per font. Changing it affects
 		    // every SDF font requested afterwards.
 		    if (Graphics.FontManager.GetSDFSpread() != FontRes.sdfSpread)
@@ -733,7 +733,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    {
 		    renderMode = FontRes.AntiAlias == eAntiAliasMode.Mono
 			    ? Graphics.eRenderMode.Mono
-			    : Graphics.eRenderMode.AntiAlias;
+			    : Graphics.eRenderMode.Normal;
 	    }
 
 	    m_fontTTF = Graphics.FontManager.GetFont(FontRes.fontName, FontRes.styleName, FontRes.size,

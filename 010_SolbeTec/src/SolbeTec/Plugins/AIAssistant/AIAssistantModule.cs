@@ -290,13 +290,13 @@ internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
     {
         if (_hotkey == null)
         {
-            Core.Utils.Log.WriteLine(Core.Utils.eLog.ERROR, $"Error registering shortcut '{_hotkeyName}' in {nameof(AIAssistantModule)} - Hotkey not found");
+            Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, $"Error registering shortcut '{_hotkeyName}' in {nameof(AIAssistantModule)} - Hotkey not found");
             return null;
         }
 
         if (_action == null)
         {
-            Core.Utils.Log.WriteLine(Core.Utils.eLog.ERROR, $"Error registering shortcut '{_hotkeyName}' in {nameof(AIAssistantModule)} - Action is required");
+            Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, $"Error registering shortcut '{_hotkeyName}' in {nameof(AIAssistantModule)} - Action is required");
             return null;
         }
 
@@ -321,7 +321,7 @@ internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
 
             if (!removed)
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.ERROR, $"Error removing shortcut from AIAssistantModule");
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, $"Error removing shortcut from AIAssistantModule");
             }
         }
     }

@@ -262,7 +262,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.m_promptBox.ConsumeEnter = false;
 			this.m_promptBox.OnKeyDown.DoEveryTime((Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat) =>
 			{
-				if(_key == Key.ENTER)
+				if(_key == Key.Enter)
 				{
 					SendQuery(this.m_promptBox.Text);
 					return true;

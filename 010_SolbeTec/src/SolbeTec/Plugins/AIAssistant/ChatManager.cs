@@ -221,7 +221,7 @@ namespace SolbeTec.Plugins.AIAssistant
                     }),
                     null,
                     _project => { 
-                        Log.WriteLine(eLog.error, "Error loading chat project: '{0}'", projectFile);
+                        Log.WriteLine(eLog.Critical, "Error loading chat project: '{0}'", projectFile);
                         WindowManager.OnPostInput.DoOnce(() => ChatsLoaded = true); 
                     },
                     true);
@@ -544,7 +544,7 @@ namespace SolbeTec.Plugins.AIAssistant
             if (logError != null)
             {
                 StudioConsole.WriteLine(logError);
-                Log.WriteLine(eLog.error, logError);
+                Log.WriteLine(eLog.Critical, logError);
                 responseText = Language.GetString("AIAsst_Undelivered");
             }
 
@@ -611,7 +611,7 @@ namespace SolbeTec.Plugins.AIAssistant
             GMProject fromProj = chat.project;
             if (fromProj == null)
             {
-                Log.WriteLine(eLog.error, "ChatManager:ChangeChatSharing: null chat.project for " + chat.name + ":" + chat.displayName);
+                Log.WriteLine(eLog.Critical, "ChatManager:ChangeChatSharing: null chat.project for " + chat.name + ":" + chat.displayName);
                 return;
             }
 
@@ -649,8 +649,8 @@ namespace SolbeTec.Plugins.AIAssistant
                 // A name clash in the destination stops the move before any files are touched.
                 if (res != null)
                 {
-                    Log.WriteLine(eLog.error, msg);
-                    Log.WriteLine(eLog.error, "FAILED - chat name already exists on destination project");
+                    Log.WriteLine(eLog.Critical, msg);
+                    Log.WriteLine(eLog.Critical, "FAILED - chat name already exists on destination project");
                     return;
                 }
 
@@ -663,8 +663,8 @@ namespace SolbeTec.Plugins.AIAssistant
                     // chat where it was.
                     if (!FileIO.CopyFolder(srcFolder, dstFolder, null))
                     {
-                        Log.WriteLine(eLog.error, msg);
-                        Log.WriteLine(eLog.error, $"FAILED - copying files from '{srcFolder}' to '{dstFolder}'");
+                        Log.WriteLine(eLog.Critical, msg);
+                        Log.WriteLine(eLog.Critical, $"FAILED - copying files from '{srcFolder}' to '{dstFolder}'");
                         return; // FAIL
                     }
                     else
@@ -687,8 +687,8 @@ namespace SolbeTec.Plugins.AIAssistant
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, $"ChatManager:Exception changing visiblilty for chat: {chat.name}:{chat.displayName} to {privOrPub}");
-                Log.WriteLine(eLog.error, e.ToString());
+                Log.WriteLine(eLog.Critical, $"ChatManager:Exception changing visiblilty for chat: {chat.name}:{chat.displayName} to {privOrPub}");
+                Log.WriteLine(eLog.Critical, e.ToString());
             }
         }
 

@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.AIAssistant
             }
             else
             {
-                Log.WriteLine(eLog.error, "Error registering shortcut Open AI Assistant in AIAssistantModule - Hotkey not found");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut Open AI Assistant in AIAssistantModule - Hotkey not found");
             }
         }
 

@@ -255,10 +255,10 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                         // Clamped to at least one column so the modulo and division by wtiles
                         // below never divide by zero.
                         int wtiles = Math.Max(1, (m_generatedtexture.width / (tilewidth + sep * 2)));
-                        PrimitiveBuilder<VertexFormatXYCUV> primitive = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.eTriangle_DL, verts, "BrushDisplay::RenderSelected").SetTexture1(m_generatedtexture);
+                        PrimitiveBuilder<VertexFormatXYCUV> primitive = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, verts, "BrushDisplay::RenderSelected").SetTexture1(m_generatedtexture);
                         // Out-of-range tiles go into a second primitive only when an invalid tile
                         // texture is styled; otherwise they are skipped.
-                        PrimitiveBuilder<VertexFormatXYCUV> invalidprimitive = (m_invalidtexture != null ? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.eTriangle_DL, verts, "BrushDisplay::RenderInvalidSelected").SetTexture1(m_invalidtexture) : null);
+                        PrimitiveBuilder<VertexFormatXYCUV> invalidprimitive = (m_invalidtexture != null ? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, verts, "BrushDisplay::RenderInvalidSelected").SetTexture1(m_invalidtexture) : null);
                         Colour col = Colour.White;
                         for (int i = 0; i < brushwidth; ++i)
                         {

@@ -245,7 +245,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                     int tileseph = m_tileset.tilehsep;
                     int tilesepw = m_tileset.tilevsep;
 
-                    PrimitiveBuilder<VertexFormatXYC> gridlines = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.eLine_L, 8, "TileSetEditor_InputDisplay::Render");
+                    PrimitiveBuilder<VertexFormatXYC> gridlines = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8, "TileSetEditor_InputDisplay::Render");
 
                     // Counts whole tiles after the offset, with the last tile not needing a
                     // trailing separator. A 100 px wide image with offset 2, 16 px tiles and 4 px

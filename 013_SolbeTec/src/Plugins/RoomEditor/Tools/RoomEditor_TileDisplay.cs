@@ -369,8 +369,8 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
 
             if (validPrimitiveCount > 0)
             {
-                var prim = new SolbeTec.Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.PT_TRIANGLELIST, validPrimitiveCount, "TileDisplay::RenderTiles");
-                var invalidPrim = invalidPrimitiveCount > 0 && m_invalidtexture != null ? new SolbeTec.Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.PT_TRIANGLELIST, invalidPrimitiveCount, "TIleDisplay::RenderTiles-Invalid") : null;
+                var prim = new SolbeTec.Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, validPrimitiveCount, "TileDisplay::RenderTiles");
+                var invalidPrim = invalidPrimitiveCount > 0 && m_invalidtexture != null ? new SolbeTec.Graphics.PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, invalidPrimitiveCount, "TIleDisplay::RenderTiles-Invalid") : null;
 
                 int tilecounter = 0;
                 for (int y = 0; y < tileRows; ++y)
@@ -451,7 +451,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
 
     protected void TileDisplay_StartSelection(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
-        if (ValidTextures && _buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) )
+        if (ValidTextures && _buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) )
         {
             Layout.ConvertRelativePositionToChildSpace(_mx, _my, out _mx, out _my);
             // Keep the first press point so that later events during the same drag measure from
@@ -473,7 +473,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
     }
     protected void TileDisplay_SelectTiles(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
-        if (_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) && m_mouseDown != null)
+        if (_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) && m_mouseDown != null)
         {   //  We are dragging
             if (!MultiSelect)
             {
@@ -499,7 +499,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                 SolbeTec.Core.Utils.irect select = GetSelectionRect(_mx, _my);
                 if (select != null)
                 {
-                    bool shiftclick = _buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_SHIFT );
+                    bool shiftclick = _buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.ShiftMod );
                     if (!shiftclick)
                     {   //  Not a shift click, we are selecting tiles
                         // Without "Select Multiple" the drag replaces the brush. With it, the drag
@@ -578,7 +578,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
     protected void TileDisplay_TileSelectComplete(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
         // Release only reports a tile when the pointer is still over the panel.
-        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) && SysFlags.HasFlag( eSystemFlags.HOVER_OVER ))
+        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) && SysFlags.HasFlag( eSystemFlags.HOVER_OVER ))
         {   //  Throw the mouse select tile event when we release the mouse
             ThrowMouseSelectTileEvent(_mx, _my, true);
         }

@@ -411,7 +411,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
         {
             if (ms_TileBuilderLock.IsWriterLockHeld)
             {
-                StudioConsole.WriteLine(eOutputStream.STANDARD, "Room Editor TileBuilderLock Still Locked");
+                StudioConsole.WriteLine(eOutputStream.Output, "Room Editor TileBuilderLock Still Locked");
             }
             // Waits without a time limit for any render in progress, then frees the shared
             // builders. The next render allocates them again.
@@ -770,20 +770,20 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
         {
             if (ms_TileBuilderLock.IsWriterLockHeld)
             {
-                StudioConsole.WriteLine(eOutputStream.STANDARD, "Room Editor TileBuilderLock Still Locked");
+                StudioConsole.WriteLine(eOutputStream.Output, "Room Editor TileBuilderLock Still Locked");
             }
             ms_TileBuilderLock.AcquireWriterLock(-1);
             if (ms_TileBuilder == null)
             {
-                ms_TileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST_TYPE, MAX_VERTS, "RoomEditor_TileLayer");
+                ms_TileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayer");
             }
             if (ms_InvalidTileBuilder == null)
             {
-                ms_InvalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST_TYPE, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles");
+                ms_InvalidTileBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles");
             }
             if (ms_OverlayTileBuilder == null)
             {
-                ms_OverlayTileBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLE_LIST_TYPE, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection");
+                ms_OverlayTileBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection");
             }
         }
         private void UnlockTileBuffers()
@@ -1297,11 +1297,11 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                     GMRTileLayer owner = BoundLayer;
                     // While any-layer select is on, mouse buttons are hidden from the tool, so
                     // hovering never paints.
-                    if (selectedtool.MouseOver(LayerTileMap, m_editingTool.SelectedTileBrush, owner, TileSet, m_mousecoord, OwnerRoomModule == null || !OwnerRoomModule.AllowAnyLayerSelect ? _buttons : eMouseButtons.NONE))
+                    if (selectedtool.MouseOver(LayerTileMap, m_editingTool.SelectedTileBrush, owner, TileSet, m_mousecoord, OwnerRoomModule == null || !OwnerRoomModule.AllowAnyLayerSelect ? _buttons : eMouseButtons.None))
                     {
                         // A left drag on a tileset page can resize the map, so the render area is
                         // recalculated.
-                        if (!m_isBoundToLayer && _buttons.HasFlag(eMouseButtons.LEFT))
+                        if (!m_isBoundToLayer && _buttons.HasFlag(eMouseButtons.Left))
                         {
                             SetRenderArea();
                         }

@@ -1008,7 +1008,7 @@ namespace SolbeTec.Plugins.SoundEditor
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Core.Utils.Log.WriteLine(Core.Utils.eLog.YYC_BUG, "Error removing shortcut from SoundEditorModule");
+                    Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Error removing shortcut from SoundEditorModule");
                 }
             }
         }
@@ -1017,7 +1017,7 @@ namespace SolbeTec.Plugins.SoundEditor
         {
             if (action == null)
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.YYC_BUG, $"Error registering shortcut '{hotkeyName}' in {nameof(SoundEditorModule)} - Action is required");
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(SoundEditorModule)} - Action is required");
                 return null;
             }
             

@@ -630,7 +630,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
             // nulls.
             if (action == null)
             {
-                Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(TimeLineEditorModule)} - Action is required");
+                Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(TimeLineEditorModule)} - Action is required");
                 return null;
             }
 
@@ -649,7 +649,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                 // A failed unregistration is logged, and the remaining shortcuts are still
                 // removed.
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from TimeLineEditorModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from TimeLineEditorModule");
             }
         }
 

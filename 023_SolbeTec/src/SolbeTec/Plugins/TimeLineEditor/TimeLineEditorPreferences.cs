@@ -18,16 +18,16 @@ namespace SolbeTec.Plugins.TimeLineEditor
         public const string ShowWarning = "machine.Timelines.Show Warning Dialog";
 
         [ Prefs(ConfirmConvertDnD, "Automatic button choice on Drag and Drop conversion to script", "Settings_GMLVisualConvert",
-            ePrefType.StandardAcceptance) ]
+            ePrefType.Enum) ]
         public ConfirmDialog.eStandardAcceptancePreference ConvertDnDChoice { get; set; }
 
         [ Prefs(ShowWarning, "Show a warning dialog on actions that can't be undone", "timeline_noundoactions",
-            ePrefType.StandardAcceptance) ]
+            ePrefType.Enum) ]
         public ConfirmDialog.eStandardAcceptancePreference ShowWarningChoice { get; set; }
 
         [ Prefs("machine.Timelines.Open New Moments", 
             "Open new moments for editing immediately", "timeline_opennewmoments",
-            ePrefType.Bool) ]
+            ePrefType.boolean) ]
         public bool OpenNewlyCreatedMoments { get; set; }
 
         /// <summary>

@@ -493,7 +493,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				                                           bool _repeat ) =>
 				                                         {
 					                                         // Return key pressed.
-					                                         if	( _key == global::Core.CoreOS.Input.Key.Return
+					                                         if	( _key == global::Core.CoreOS.Input.Key.Enter
 					                                          && !btnCreate.Deactivated )
 					                                         {
 						                                         btnCreate.ClickButton( false );

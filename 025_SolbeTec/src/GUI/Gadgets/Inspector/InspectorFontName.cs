@@ -95,7 +95,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         {
             Label fontLabel = new(_fontName)
             {
-                VAlignment = eFontAlign.GUI_ALIGNVCENTRE,
+                VAlignment = eFontAlign.Middle,
                 Tag = _fontName
             };
 

@@ -104,7 +104,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
                 if (gadgets == null || gadgets.Count == 0 || capture == null)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(eLog.ERROR, "Cannot show child item in object editor parent dialog, ChildList_Item");
+                    SolbeTec.Core.Utils.Log.WriteLine(eLog.Critical, "Cannot show child item in object editor parent dialog, ChildList_Item");
 					YYDebug.Assert(false, "Cannot show child item in object editor parent dialog, ChildList_Item");
                     return;
                 }

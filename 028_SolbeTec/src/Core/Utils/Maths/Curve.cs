@@ -10,15 +10,10 @@ namespace SolbeTec.Core.Utils
 	{
 		/// <summary>Straight lines between the points.</summary>
 		Linear,
-		Straight = Linear,
 		/// <summary>A smooth curve through the points.</summary>
 		CatmullRom,
-		CentripetalCatmullRom = CatmullRom,
-		MOMENTUM = CatmullRom,
 		/// <summary>Cubic Bezier segments: point, two control points, point, ...</summary>
 		Bezier,
-		BezierPoints = Bezier,
-		CT_BEZIER = Bezier,
 	}
 
 	/// <summary>

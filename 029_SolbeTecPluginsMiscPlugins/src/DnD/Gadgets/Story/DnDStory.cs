@@ -76,7 +76,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story {
 
 			// if the layout doesn't exist, it is an invalid yip file
 			if (gadgets == null || !gadgets.Any()) {
-				Core.Utils.Log.WriteLine(eLog.WARNING, "Story panel layout is missing!");
+				Core.Utils.Log.WriteLine(eLog.Default, "Story panel layout is missing!");
 
 				System.Console.WriteLine("################### Story panel layout is missing or wrong! ###################");
 				YYDebug.BreakDebugger();
@@ -203,7 +203,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story {
 			}
 
 			// Room is reserved for 16 vertices per entry.
-			PrimitiveBuilder<VertexFormatXYC> textureBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.Tri, Entries.Count * 16, "DnD Story");
+			PrimitiveBuilder<VertexFormatXYC> textureBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, Entries.Count * 16, "DnD Story");
 
 			for (int index = 0; index < m_listbox.Items.Count; index++) {
 				// Get the area of the listbox item

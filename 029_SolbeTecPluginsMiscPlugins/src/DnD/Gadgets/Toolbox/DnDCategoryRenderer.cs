@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             // selected; a middle-button release never opens it.
             if (m_mouseFocusIndex == INVALID || m_states.Length <= m_mouseFocusIndex || m_mouseFocusIndex < 0)
             {
-                if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.MouseMiddle))
+                if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
                 {
                     m_toolbox.ShowContextMenu(null);
                 }
@@ -263,7 +263,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 DnDWorkspace.DragActions = new string[] { };
             });
 
-            if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.MouseMiddle))
+            if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
             {
                 m_toolbox.ShowContextMenu(VisibleActions[m_mouseFocusIndex]);
             }
@@ -298,7 +298,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             // Selection happens before the button check, so any button selects the category.
             m_toolbox.SelectedSection = this;
 
-            if (!_buttons.HasFlag(eMouseButtons.MouseLeft))
+            if (!_buttons.HasFlag(eMouseButtons.Left))
             {
                 return;
             }

@@ -198,7 +198,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             StackPanel actions = toolboxLayout.FindGadget<StackPanel>("toolbox_actions");
             if (actions == null)
             {
-                Log.WriteLine(eLog.WARNING, "Missing DnD_Toolbox layout for toolbox_actions");
+                Log.WriteLine(eLog.Default, "Missing DnD_Toolbox layout for toolbox_actions");
                 // With no actions panel, the toolbox returns before search, rendering and section
                 // hooks are set up, and before it registers as floating.
                 return;
@@ -479,13 +479,13 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             IList<IGadget> list = _package.WindowManager.CreateLayout("DnD_Toolbox");
             if (list == null || !list.Any())
             {
-                Log.WriteLine(eLog.WARNING, "Missing layout DnD_Toolbox");
+                Log.WriteLine(eLog.Default, "Missing layout DnD_Toolbox");
                 return null;
             }
             GUIBase layout = list[0] as GUIBase;
             if (layout == null)
             {
-                Log.WriteLine(eLog.WARNING, "Missing layout DnD_Toolbox");
+                Log.WriteLine(eLog.Default, "Missing layout DnD_Toolbox");
                 return null;
             }
             AddChildGadget(layout);
@@ -809,8 +809,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             }
             var json = new ToolboxSaveData
             {
-                RecentlyUsed = RecentlyUsed[eDnDMode.EXECUTABLE].Select(_a => _a.QualifiedName).ToList(),
-                Favorites = Favorites[eDnDMode.EXECUTABLE].Select(_a => _a.QualifiedName).ToList(),
+                RecentlyUsed = RecentlyUsed[eDnDMode.Default].Select(_a => _a.QualifiedName).ToList(),
+                Favorites = Favorites[eDnDMode.Default].Select(_a => _a.QualifiedName).ToList(),
             };
             string s;
             using (MemoryStream stream = new MemoryStream())
@@ -827,7 +827,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 }
             }
             s = JsonHelper.FormatJson(s, true);
-            FileSystem.WriteText(CacheFile, s, null, null, eFileMode.ASYNC_TASK);
+            FileSystem.WriteText(CacheFile, s, null, null, eFileMode.Create);
             // The flag is cleared as soon as the asynchronous write is queued, not when it
             // completes.
             CacheInvalid = false;
@@ -859,35 +859,35 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                     // if you don't install the GM Library, this will mess up and break the visual editor... skip it for now
                     if (AllActions == null || !AllActions.Any())
                     {
-                        Log.WriteLine(eLog.ERROR, "No DnD libraries were loaded.");
+                        Log.WriteLine(eLog.Critical, "No DnD libraries were loaded.");
                         YYDebug.BreakDebugger();
                         return;
                     }
 
                     // Both modes are cleared, but only EXECUTABLE is filled again, which matches
                     // what SaveCache writes.
-                    RecentlyUsed[eDnDMode.EXECUTABLE].Clear();
-                    Favorites[eDnDMode.EXECUTABLE].Clear();
+                    RecentlyUsed[eDnDMode.Default].Clear();
+                    Favorites[eDnDMode.Default].Clear();
 
-                    RecentlyUsed[eDnDMode.BLOCKLY].Clear();
-                    Favorites[eDnDMode.BLOCKLY].Clear();
+                    RecentlyUsed[eDnDMode.Default].Clear();
+                    Favorites[eDnDMode.Default].Clear();
 
                     if (data.RecentlyUsed != null && data.RecentlyUsed.Any())
                     {
                         // The loaded lists follow the order of AllActions, not the saved order, so
                         // recently used order is lost across sessions. Names that no longer exist
                         // are dropped quietly.
-                        RecentlyUsed[eDnDMode.EXECUTABLE].AddRange(AllActions[eDnDMode.EXECUTABLE].Where(_a => data.RecentlyUsed.Contains(_a.QualifiedName)));
+                        RecentlyUsed[eDnDMode.Default].AddRange(AllActions[eDnDMode.Default].Where(_a => data.RecentlyUsed.Contains(_a.QualifiedName)));
                     }
 
                     if (data.Favorites != null && data.Favorites.Any())
                     {
-                        Favorites[eDnDMode.EXECUTABLE].AddRange(AllActions[eDnDMode.EXECUTABLE].Where(_a => data.Favorites.Contains(_a.QualifiedName)));
+                        Favorites[eDnDMode.Default].AddRange(AllActions[eDnDMode.Default].Where(_a => data.Favorites.Contains(_a.QualifiedName)));
                     }
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.WARNING, "DnD Toolbox couldn't load cache: " + e);
+                    Log.WriteLine(eLog.Default, "DnD Toolbox couldn't load cache: " + e);
                 }
             }, null);
         }

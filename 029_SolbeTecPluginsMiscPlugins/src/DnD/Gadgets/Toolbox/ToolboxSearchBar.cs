@@ -184,7 +184,7 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
         if (HasFocus || !string.IsNullOrEmpty(SearchQuery)) {
             TextRenderer.DrawText(DocView.GetRenderData(0, 1), new point(Left.value, Top.value), 1, m_styleConfig, m_showCursor, eFontAlign.Middle);
         } else {
-            TextRenderer.DrawText(Language.GetString("GMLVisualModule_Toolbox_SearchText"), Left.value, Top.value, Font, eFontAlign.Left, eFontAlign.Top, ContentColour);
+            TextRenderer.DrawText(Language.GetString("GMLVisualModule_Toolbox_SearchText"), Left.value, Top.value, Font, eFontAlign.Left, eFontAlign.Left, ContentColour);
         }
     }
 

@@ -94,7 +94,7 @@ namespace DalroMex.Feather.GML.Rewriting
 			}
 			catch (Exception e)
 			{
-				Log.Write(eLog.All, ExceptionUtility.GenerateExceptionBlock(e));
+				Log.Write(eLog.Verbose, ExceptionUtility.GenerateExceptionBlock(e));
 				return false;
 			}
 			return true;

@@ -43,7 +43,7 @@ namespace DalroMex.Feather.GUI.Gadgets
                 // highlighted on a later activation instead.
                 if (entryToActivate != null)
                 {
-                    entryToActivate.MouseEnter(0, 0, eMouseButtons.mbNone);
+                    entryToActivate.MouseEnter(0, 0, eMouseButtons.None);
                     initialized = true;
                 }
 
@@ -59,7 +59,7 @@ namespace DalroMex.Feather.GUI.Gadgets
 
             switch (key)
             {
-                case Key.DownArrow:
+                case Key.Down:
                     {
                         for (int j = 0; j < array.Length; j++)
                         {
@@ -68,15 +68,15 @@ namespace DalroMex.Feather.GUI.Gadgets
                                 continue;
                             }
 
-                            array[j].MouseLeave(0f, 0f, eMouseButtons.mbNone);
+                            array[j].MouseLeave(0f, 0f, eMouseButtons.None);
                             // Moving down wraps to the first entry past the end. For 3 entries,
                             // the step from index 2 goes to 0.
-                            array[(j + 1) % array.Length].MouseEnter(0f, 0f, eMouseButtons.mbNone);
+                            array[(j + 1) % array.Length].MouseEnter(0f, 0f, eMouseButtons.None);
                             break;
                         }
                         break;
                     }
-                case Key.UpArrow:
+                case Key.Up:
                     {
                         for (int i = array.Length - 1; i >= 0; i--)
                         {
@@ -92,8 +92,8 @@ namespace DalroMex.Feather.GUI.Gadgets
                                 num = array.Length - 1;
                             }
 
-                            array[i].MouseLeave(0f, 0f, eMouseButtons.mbNone);
-                            array[num].MouseEnter(0f, 0f, eMouseButtons.mbNone);
+                            array[i].MouseLeave(0f, 0f, eMouseButtons.None);
+                            array[num].MouseEnter(0f, 0f, eMouseButtons.None);
                             break;
                         }
                         break;
@@ -112,7 +112,7 @@ namespace DalroMex.Feather.GUI.Gadgets
                     }
                 // Only the highlighted submenu is opened. Clearing its active entry first makes it
                 // open with nothing expanded.
-                case Key.RightArrow:
+                case Key.Right:
                     for (int k = array.Length - 1; k >= 0; k--)
                     {
                         switch (array[k])
@@ -131,7 +131,7 @@ namespace DalroMex.Feather.GUI.Gadgets
                     // true is returned for every key, so this menu consumes all key presses while
                     // it has focus.
                     return true;
-                case Key.LeftArrow:
+                case Key.Left:
                     {
                         // Left arrow collapses back only when the parent is a menu. At the root,
                         // whose parent is the editor panel, it does nothing.

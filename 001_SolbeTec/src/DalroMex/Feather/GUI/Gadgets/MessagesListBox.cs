@@ -242,7 +242,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             if (buttons.HasFlag(eMouseButtons.Left)) {
                 // Holding either Ctrl key adds to the selection; without Ctrl, a click replaces
                 // it. A click on empty space with no Ctrl clears the selection.
-                if (!KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+                if (!KeyboardManager.IsKeyDown(Key.LeftControl) && !KeyboardManager.IsKeyDown(Key.RightControl))
                     this.selectedMessages.Clear();
                 LintMessage message = this.GetMouseOverGadget(mouseX, mouseY);
                 if (message != null)
@@ -279,7 +279,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             LintMessage message = this.GetMouseOverGadget(mouseX, mouseY);
             if (message != null) {
                 message.GoToInDocument();
-                if (!KeyboardManager.IsKeyDown(Key.LCtrl) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+                if (!KeyboardManager.IsKeyDown(Key.LeftControl) && !KeyboardManager.IsKeyDown(Key.RightControl))
                     this.selectedMessages.Clear();
                 this.selectedMessages.Add(message);
                 this.DirtyLayout();
@@ -355,8 +355,8 @@ namespace DalroMex.Feather.GUI.Gadgets
                     RenderTexture(MessagesListBox.Icons[message.Type], contentArea.left + 8, textY, default, default, null, Colour.White);
                     // Each column's text is followed by a back plate so that overflowing text is
                     // painted over. The column bound used is the next column's left minus 18.
-                    RenderBackPlate(TextRenderer.DrawOrderedText(message.Code, codeColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Top, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, codeColumnLeft, msgColumnLeft - 18, contentArea.right, backgroundColor);
-                    RenderBackPlate(TextRenderer.DrawOrderedText(message.Content, msgColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Top, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, msgColumnLeft, resColumnLeft - 18, contentArea.right, backgroundColor);
+                    RenderBackPlate(TextRenderer.DrawOrderedText(message.Code, codeColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Left, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, codeColumnLeft, msgColumnLeft - 18, contentArea.right, backgroundColor);
+                    RenderBackPlate(TextRenderer.DrawOrderedText(message.Content, msgColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Left, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, msgColumnLeft, resColumnLeft - 18, contentArea.right, backgroundColor);
 
                     // draw res icon if present
                     TextureRef resIcon = message.Icon;
@@ -383,11 +383,11 @@ namespace DalroMex.Feather.GUI.Gadgets
 
                     // The resource name starts one row height plus 4 px to the right of its
                     // column, which leaves room for the 16 px icon drawn before it.
-                    RenderBackPlate(TextRenderer.DrawOrderedText(message.ResourceName, resColumnLeft + rowHeight + 4, textY, this.Font, eFontAlign.Left | eFontAlign.Top, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, resColumnLeft + rowHeight + 4, lineColumnLeft - 18, contentArea.right, backgroundColor);
-                    RenderBackPlate(TextRenderer.DrawOrderedText(message.StartToken.Line.ToString(), lineColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Top, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, lineColumnLeft, colColumnLeft - 18, contentArea.right, backgroundColor);
+                    RenderBackPlate(TextRenderer.DrawOrderedText(message.ResourceName, resColumnLeft + rowHeight + 4, textY, this.Font, eFontAlign.Left | eFontAlign.Left, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, resColumnLeft + rowHeight + 4, lineColumnLeft - 18, contentArea.right, backgroundColor);
+                    RenderBackPlate(TextRenderer.DrawOrderedText(message.StartToken.Line.ToString(), lineColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Left, eFontAlign.LimitWidth, this.ContentColour), rowHeight, top, lineColumnLeft, colColumnLeft - 18, contentArea.right, backgroundColor);
                     // The last column has no column after it to overflow into, so it gets no back
                     // plate.
-                    TextRenderer.DrawOrderedText(message.StartToken.Column.ToString(), colColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Top, eFontAlign.LimitWidth, this.ContentColour);
+                    TextRenderer.DrawOrderedText(message.StartToken.Column.ToString(), colColumnLeft, textY, this.Font, eFontAlign.Left | eFontAlign.Left, eFontAlign.LimitWidth, this.ContentColour);
                 }
             }
         }

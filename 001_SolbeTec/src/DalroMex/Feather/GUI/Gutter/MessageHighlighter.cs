@@ -381,7 +381,7 @@ namespace DalroMex.Feather.GUI.Gutter
 			// commands are tracked.
 			return (command != eCommand.MoveLeft && command != eCommand.MoveRight && command != eCommand.MoveUp &&
 				command != eCommand.MoveDown && command != eCommand.DeleteBack && command != eCommand.Paste &&
-				command != eCommand.LineBreak && command != eCommand.DeleteFwd && command != eCommand.DeleteLineStart);
+				command != eCommand.LineBreak && command != eCommand.DeleteFwd && command != eCommand.DeleteLineBeforeCursor);
 		}
 
 		private static void DrawSquigglyUnderline(float x, float y, float width, Colour color)
@@ -391,7 +391,7 @@ namespace DalroMex.Feather.GUI.Gutter
 
 			// Each vertex alternates 2 px below and 1 px above the baseline every 3 px. Under
 			// LINES, consecutive pairs form the zigzag segments.
-			var pb = new PrimitiveBuilder(ePrimType.LINES, null, VertexFormat.Standard2D_NoTexture, (int)width / 3,
+			var pb = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, (int)width / 3,
 				"lintHighlighting");
 
 			while (offsetX <= width)

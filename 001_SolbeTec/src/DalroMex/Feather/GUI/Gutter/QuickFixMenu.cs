@@ -199,7 +199,7 @@ namespace DalroMex.Feather.GUI.Gutter
         {
             // isHovering is set only by MouseMove, so a click opens the menu only after the
             // pointer has moved over a visible icon.
-            if (buttons.HasFlag(eMouseButtons.mbLeft) && isHovering)
+            if (buttons.HasFlag(eMouseButtons.Left) && isHovering)
             {
                 Command.execute("feather_open_quickfix_menu");
                 // The flag is cleared so that a second click without moving the pointer does not

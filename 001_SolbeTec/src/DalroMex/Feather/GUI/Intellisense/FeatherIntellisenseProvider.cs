@@ -483,7 +483,7 @@ namespace DalroMex.Feather.GUI.Intellisense
                 this.argBuilder.Append(", ...");
 
             this.argBuilder.Append(')');
-            return new CodeCompItem(eSymbolType.FUNCTION_BUILTIN, def.Function.name, this.argBuilder.ToString(), def.ReturnType.ToString());
+            return new CodeCompItem(eSymbolType.eFunction, def.Function.name, this.argBuilder.ToString(), def.ReturnType.ToString());
         }
 
         private void RefreshLanguageSpecCache()

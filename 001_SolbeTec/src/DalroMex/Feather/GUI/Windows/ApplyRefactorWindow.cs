@@ -97,7 +97,7 @@ public sealed class ApplyRefactorWindow : Window
     /// </summary>
     private bool OnKeyDownCallback(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
     {
-        if (key == Key.Esc)
+        if (key == Key.Escape)
         {
             ButtonCancel_OnClick();
             return true;

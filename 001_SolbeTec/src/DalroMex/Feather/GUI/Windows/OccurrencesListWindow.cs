@@ -19,7 +19,7 @@ internal static class OccurrencesListWindow
             throw new System.ArgumentNullException(nameof(searchResults));
         }
 
-        StudioConsole.Clear(eOutputStream.eOS_SEARCH);
+        StudioConsole.Clear(eOutputStream.SearchResults);
 
         // Results will be printed here.
         List<Result> results = new List<Result>(searchResults.Count);
@@ -141,8 +141,8 @@ internal static class OccurrencesListWindow
         }
 
         // All results are written in one batch, then the completion message, then the panel opens.
-        StudioConsole.Write(eOutputStream.eOS_SEARCH, StudioConsole.GetKey(eOutputStream.eOS_SEARCH), new object[] { results });
-        StudioConsole.Write(eOutputStream.eOS_SEARCH, StudioConsole.GetKey(eOutputStream.eOS_SEARCH), "SearchReplace_Complete");
+        StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), new object[] { results });
+        StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
         Command.execute("open_search_output_panel");
     }
 }

@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			InstallScripts = new NSISInstallScripts();
 		}
 		
-		[Prefs("game.Windows.Installer", "NSIS Installer Scripts", "nsis_installer_scripts", ePrefType.NSISInstallScripts)]
+		[Prefs("game.Windows.Installer", "NSIS Installer Scripts", "nsis_installer_scripts", ePrefType.text_path)]
 		public NSISInstallScripts InstallScripts { get; set; }
 	}
 
@@ -26,7 +26,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			Proxy = String.Empty;
 		}
 
-		[Prefs("Proxy", "Proxy", null, ePrefType.STRING)]
+		[Prefs("Proxy", "Proxy", null, ePrefType.text_string)]
 		public string Proxy { get; set; }
 	}
 }

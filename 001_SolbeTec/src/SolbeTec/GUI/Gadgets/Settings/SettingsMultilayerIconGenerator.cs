@@ -551,7 +551,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
                 catch (Exception _ex)
                 {
-                    SolbeTec.Core.Utils.Log.WriteLine(Core.Utils.eLog.ERROR, _ex.ToString());
+                    SolbeTec.Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, _ex.ToString());
                     imageProcessor.CompleteGeneration();
                     return;
                 }

@@ -105,14 +105,14 @@ namespace SolbeTec.GUI.Gadgets.Settings
       void ApplySettings()
       {
          m_filename.Text = m_settings.filename;
-         m_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.EA_AESX2, IDE.CurrentUser.EncryptionSalt);
+         m_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
          m_alias.Text = m_settings.alias;
-         m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.alias_password, Core.Utils.eEncryptionApproach.EA_AESX2, IDE.CurrentUser.EncryptionSalt);
+         m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.alias_password, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
          // When there is no separate alias password, the store password is shown in its place, so
          // the alias password defaults to the store password.
          if (String.IsNullOrEmpty(m_settings.alias_password))
          {
-            m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.EA_AESX2, IDE.CurrentUser.EncryptionSalt);
+            m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
          }
          m_common_name.Text = m_settings.common_name;
          m_organisational_unit.Text = m_settings.organisation_unit;
@@ -128,8 +128,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
       public object GetSettings()
       {
          m_settings.filename = m_filename.Text;
-         m_settings.password = Core.Utils.EncryptionUtil.Encrypt(m_password.Text, Core.Utils.eEncryptionApproach.EA_AESX2, IDE.CurrentUser.EncryptionSalt);
-         m_settings.alias_password = Core.Utils.EncryptionUtil.Encrypt(m_alias_password.Text, Core.Utils.eEncryptionApproach.EA_AESX2, IDE.CurrentUser.EncryptionSalt);
+         m_settings.password = Core.Utils.EncryptionUtil.Encrypt(m_password.Text, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
+         m_settings.alias_password = Core.Utils.EncryptionUtil.Encrypt(m_alias_password.Text, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
          m_settings.alias = m_alias.Text;
          m_settings.common_name = m_common_name.Text;
          m_settings.organisation_unit = m_organisational_unit.Text;
@@ -420,7 +420,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
          },
          (_a, _c, _b) =>
          {
-            Core.Utils.Log.WriteLine(Core.Utils.eLog.MSG, "Keystore Generation Cancelled");
+            Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Keystore Generation Cancelled");
          });
          return;
       }

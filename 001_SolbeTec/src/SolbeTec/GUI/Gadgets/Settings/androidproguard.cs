@@ -24,7 +24,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
       /// <summary>
       /// Defaults to false.
       /// </summary>
-      [Prefs("Proxy", int.MaxValue, "Proxy", null, ePrefType.BOOL)]
+      [Prefs("Proxy", int.MaxValue, "Proxy", null, ePrefType.boolean)]
       public bool Proxy { get; set; }
 
       public AndroidProguardOptions()

@@ -1270,7 +1270,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
                 Scene.DrawQuad( _area.x, _area.y, _area.w, _area.h, GraphBGColour );
             }
 
-            PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.LINELIST, null, VertexFormat.Standard2D_NoTexture, 100, "AnimCurveEditor:RenderGrid" );
+            PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 100, "AnimCurveEditor:RenderGrid" );
 
             float boundarySize = 3.0f * GUILayout.DPIPixelToScreenConversion;
 
@@ -1383,7 +1383,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
             Colour ColourA = new Colour(_curveData.m_channel.colour);
             Colour ColourB = new Colour(_curveData.m_channel.colour);
 
-            PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.TRIANGLELIST, null, VertexFormat.Standard2D_NoTexture, points.Count * 6, "AnimCurveEditor:RenderGraphFill" );
+            PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, points.Count * 6, "AnimCurveEditor:RenderGraphFill" );
 
             CurveToGraph(points[0].x, points[0].y, out dummy, out y0);
 
@@ -1442,7 +1442,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
             if ( ms_thickLine == false )
             {
                 // draw graph lines
-                PrimitiveBuilder graphBuilder = new PrimitiveBuilder( ePrimType.LINESTRIP, null, VertexFormat.Standard2D_NoTexture, points.Count + 1 , "AnimCurveEditor:RenderGraph" );
+                PrimitiveBuilder graphBuilder = new PrimitiveBuilder( ePrimType.LineStrip, null, VertexFormat.Standard2D_NoTexture, points.Count + 1 , "AnimCurveEditor:RenderGraph" );
 
                 foreach ( point pt in points )
                 {
@@ -1460,7 +1460,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
                 // point with the next segment.
                 int ptsPerLine = channel.adapter<GMAnimCurveChannelAdapter>().PointsPerSegment;
                 int pointCount = points.Count;
-                PrimitiveBuilder polyBuilder = new PrimitiveBuilder( ePrimType.TRIANGLELIST, m_texLine, VertexFormat.Standard2D, pointCount * 6, "PolyLine" );
+                PrimitiveBuilder polyBuilder = new PrimitiveBuilder( ePrimType.TriList, m_texLine, VertexFormat.Standard2D, pointCount * 6, "PolyLine" );
                 rect texArea = new rect( 0.0f, 0.0f, m_texLine.width, m_texLine.height );
 
                 List<Vector2> segment = new List<Vector2>(pointCount);
@@ -1528,8 +1528,8 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
 
 			if ( _bVisible )
 			{
-				PrimitiveBuilder handleBuilder = new PrimitiveBuilder( ePrimType.LINELIST, null, VertexFormat.Standard2D_NoTexture, ( points.Count + 1 ) * 2, "AnimCurveEditor:RenderGraph2" );
-				PrimitiveBuilder pointBuilder = new PrimitiveBuilder( ePrimType.TRIANGLELIST, null, VertexFormat.Standard2D_NoTexture, channel.points.Count * 6, "AnimCurveEditor:RenderGraph3" );
+				PrimitiveBuilder handleBuilder = new PrimitiveBuilder( ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, ( points.Count + 1 ) * 2, "AnimCurveEditor:RenderGraph2" );
+				PrimitiveBuilder pointBuilder = new PrimitiveBuilder( ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, channel.points.Count * 6, "AnimCurveEditor:RenderGraph3" );
 
 				// Tangent branches are drawn around the most recently selected point, and only on
 				// that point's own channel. The value is -1 when nothing is selected.
@@ -2402,7 +2402,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
         {
             // The Key5 flag breaks the pairing for the rest of the drag. m_bPairTangent is only
             // set again on the next mouse down.
-            bool bFlipTangent = _mouse.HasFlag(eMouseButtons.Key5);
+            bool bFlipTangent = _mouse.HasFlag(eMouseButtons.XButton2);
 
             float px;
             float py;

@@ -818,7 +818,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
 			}
 			catch (Exception exc)
 			{
-				Log.WriteLine(eLog.general_debug, "LoadLibraryCurves:Exception: {0}", exc.Message);
+				Log.WriteLine(eLog.Developer, "LoadLibraryCurves:Exception: {0}", exc.Message);
 			}
 		}
 

@@ -2109,7 +2109,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
                     if ( DrawTreeLines )
                     {
                         // Tree lines (from root)
-                        PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.LINE_LIST, null, VertexFormat.Standard2D_NoTexture, 100, "FastAssetTree.ClientRender" );
+                        PrimitiveBuilder builder = new PrimitiveBuilder( ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 100, "FastAssetTree.ClientRender" );
 
                         ViewItem item = viewItem;
                         // The loop walks from the row's depth up to depth 1, drawing one vertical
@@ -2551,12 +2551,12 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
             {
                 // Pressing on an already selected row delays the selection change to mouse up, so
                 // a drag can start with the whole multi-selection intact.
-                if ( _buttons == eMouseButtons.eMouseRight || !SelectedNodes.Contains( _node.NodeKey ) )
+                if ( _buttons == eMouseButtons.Right || !SelectedNodes.Contains( _node.NodeKey ) )
                     SelectNode( _node, _buttons );
                 else
                     m_selectNodeOnMouseUp = true;
 
-                if ( ( _buttons & eMouseButtons.eMouseLeft ) != 0 )
+                if ( ( _buttons & eMouseButtons.Left ) != 0 )
                 {
                     Console.WriteLine( "mousedown:" + _node.m_label.Caption );
 
@@ -2584,7 +2584,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
                 }
 
                 // Node context menu
-                if ( ( _buttons & eMouseButtons.eMouseRight ) == 0 && ( _node.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 )
+                if ( ( _buttons & eMouseButtons.Right ) == 0 && ( _node.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 )
                 {
                     m_selectedNode = _node.NodeKey;
                     m_selectedViewItem = _node.ViewItem;
@@ -2719,7 +2719,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
 
             _panel.OnMouseUp += ( float _mx, float _my, eMouseButtons _buttons ) =>
             {
-                if ( ( _buttons & eMouseButtons.eMouseRight ) == 0 && ( _panel.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 )
+                if ( ( _buttons & eMouseButtons.Right ) == 0 && ( _panel.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 )
                 {
                     AssetContextMenu.ShowMenu( _panel );
                 }
@@ -2763,7 +2763,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
             // key moves to the next row or to the parent instead.
             if ( _node.ViewItem.HasChildren )
             {
-                if ( _key == Key.KEY_RIGHT )
+                if ( _key == Key.Right )
                 {
                     if ( !IsNodeExpanded( _node.ViewItem ) )
                     {
@@ -2772,7 +2772,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
                         return true; // stop event propagation
                     }
                 }
-                else if ( _key == Key.KEY_LEFT )
+                else if ( _key == Key.Left )
                 {
                     if ( IsNodeExpanded( _node.ViewItem ) )
                     {
@@ -2798,7 +2798,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
 
                 return true;
             }
-            else if ( _key == Key.KEY_DOWN || _key == Key.KEY_RIGHT )
+            else if ( _key == Key.KEY_DOWN || _key == Key.Right )
             {
                 int viewIndex = m_viewList.IndexOf( _node.ViewItem );
                 if ( viewIndex >= 0 )
@@ -2809,7 +2809,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
 
                 return true;
             }
-            else if ( _key == Key.KEY_LEFT )
+            else if ( _key == Key.Left )
             {
                 int viewIndex = 0;
                 if ( _node.ViewItem.Parent != null )
@@ -2827,7 +2827,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
         void NodeIcon_MouseUp( FAssetTreeNode _node, float _mousex, float _mousey, eMouseButtons _buttons )
         {
             FAssetTreeNode node = _node;
-            if ( ( _buttons & eMouseButtons.eMouseRight ) == 0 && ( node.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 && CanShowColourPicker() )
+            if ( ( _buttons & eMouseButtons.Right ) == 0 && ( node.SysFlags & eGUIFlags.SHOW_CONTEXT_MENU ) != 0 && CanShowColourPicker() )
             {
                 Core.Utils.point point = new Core.Utils.point( WindowManager.MouseX, WindowManager.MouseY );
                 m_assetBrowser.ColourPicker.ShowPickerWindow( point, this );
@@ -3208,9 +3208,9 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
             // Scrolls when the cursor is within two wheel increments of the top or bottom edge.
             // The speed is a fractional wheel step applied each frame.
             if ( my > AbsoluteContentRect.bottom - vScrollBar.WheelIncrement * 2 )
-                MouseWheel( -DragScrollSpeed, -DragScrollSpeed, 0, 0, eMouseButtons.eMouseNone );
+                MouseWheel( -DragScrollSpeed, -DragScrollSpeed, 0, 0, eMouseButtons.None );
             else if ( my < AbsoluteContentRect.top + vScrollBar.WheelIncrement * 2 )
-                MouseWheel( DragScrollSpeed, DragScrollSpeed, 0, 0, eMouseButtons.eMouseNone );
+                MouseWheel( DragScrollSpeed, DragScrollSpeed, 0, 0, eMouseButtons.None );
         }
 
         #endregion
@@ -3431,7 +3431,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
             {
                 AddSelectedNode( _node.ViewItem, true, true );
             }
-            else if ( ( _buttons & eMouseButtons.eMouseMiddle ) != 0 )
+            else if ( ( _buttons & eMouseButtons.Middle ) != 0 )
             {
                 SelectNodeRange( SelectedNode, _node.NodeKey, !bRangeSelect );
             }
@@ -3446,7 +3446,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
             {
                 bool selectNode = true;
 
-                if ( ( _buttons & eMouseButtons.eMouseRight ) != 0 )
+                if ( ( _buttons & eMouseButtons.Right ) != 0 )
                 {
                     // Clicking on a selected node displays a multiple node context menu
                     if ( SelectedNodes.Contains( _node.NodeKey ) )

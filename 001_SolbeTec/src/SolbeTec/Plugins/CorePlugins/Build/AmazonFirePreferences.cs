@@ -22,7 +22,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         public Boolean sync_preferences { get; set; } 
 
         [DataMember]
-        [Prefs("machine.Platform Settings.Amazon Fire.max_heap_size", -1, "JDK Max Heap Size", "android_maxheapsize", ePrefType.INTEGER, "tooltip:android_maxheapsize_tooltip")]
+        [Prefs("machine.Platform Settings.Amazon Fire.max_heap_size", -1, "JDK Max Heap Size", "android_maxheapsize", ePrefType.text_int, "tooltip:android_maxheapsize_tooltip")]
         public int max_heap_size { get; set; }
         
         /// <summary>
@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         /// Shown as a button, not an editable field.
         /// </summary>
         [DataMember]
-        [Prefs("machine.Platform Settings.Amazon Fire.Keystore", "Create Keystore", "android_keystore", ePrefType.BUTTON)]
+        [Prefs("machine.Platform Settings.Amazon Fire.Keystore", "Create Keystore", "android_keystore", ePrefType.button)]
         public AndroidKeystore keystore { get; set; } 
 
 

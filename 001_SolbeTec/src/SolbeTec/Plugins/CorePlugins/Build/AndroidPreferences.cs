@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // encrypted password.
                 if (!String.IsNullOrEmpty(value))
                 {
-                    string encryptedPassword = EncryptionUtil.Encrypt(value, eEncryptionApproach.ProjectSaltApproach, IDE.CurrentUser.EncryptionSalt);
+                    string encryptedPassword = EncryptionUtil.Encrypt(value, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                     PreferencesManager.UpdateBegin();
                     {
                         // The plain entry is deleted inside the same update batch as the encrypted

@@ -23,7 +23,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             switch (global::Core.CoreOS.System.Platform.OSType)
             {
                 case global::Core.CoreOS.System.eOSType.WINDOWS: return new BrowseInWindowsExplorerStrategy();
-                case global::Core.CoreOS.System.eOSType.LINUX: return GetStrategyToBrowseFor("Linux", "android", "HTML5");
+                case global::Core.CoreOS.System.eOSType.Linux: return GetStrategyToBrowseFor("Linux", "android", "HTML5");
                 case global::Core.CoreOS.System.eOSType.MACOS: return GetStrategyToBrowseFor("android", "HTML5");
                 default: throw new ArgumentException();
             }

@@ -152,7 +152,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         // Encrypted with the constant-key approach and the current user's salt.
                         // AddExistingDevice decrypts with the same pair, so both sides must change
                         // together.
-                        dict["encrypted_password"] = EncryptionUtil.Encrypt(Password.Text, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);                        
+                        dict["encrypted_password"] = EncryptionUtil.Encrypt(Password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);                        
                         dict["install_dir"] = InstallDirectory.Text;
 
                         if (!string.IsNullOrEmpty(DisplayName.Text))
@@ -260,7 +260,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 if (DeviceData["password"] != null)
                 {
                     string val = DeviceData["password"] as string;
-                    DeviceData["encrypted_password"] = EncryptionUtil.Encrypt(val, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);
+                    DeviceData["encrypted_password"] = EncryptionUtil.Encrypt(val, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                   
                     DeviceData.Remove("password");
                 }
@@ -268,7 +268,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (DeviceData["encrypted_password"] != null)
             {
                 string val = DeviceData["encrypted_password"] as string;
-                Password.Text = EncryptionUtil.Decrypt(val, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);
+                Password.Text = EncryptionUtil.Decrypt(val, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
 
             if (DeviceData["install_dir"] != null)
@@ -367,7 +367,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         {
             //putty.exe -cleanup
             bool verbose = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
-            CmdProcess cm = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.StdOut, verbose);
+            CmdProcess cm = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, verbose);
             cm.RunAsync(true);
 
         }

@@ -136,7 +136,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         // Encrypted with the constant-key approach and the current user's salt.
                         // AddExistingDevice decrypts with the same pair, so both sides must change
                         // together.
-                        dict["encrypted_password"] = EncryptionUtil.Encrypt(Password.Text, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);                        
+                        dict["encrypted_password"] = EncryptionUtil.Encrypt(Password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);                        
                         dict["install_dir"] = InstallDirectory.Text;
 
                         if (!string.IsNullOrEmpty(DisplayName.Text))
@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 if (DeviceData["password"] != null)
                 {
                     string val = DeviceData["password"] as string;
-                    DeviceData["encrypted_password"] = EncryptionUtil.Encrypt(val, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);
+                    DeviceData["encrypted_password"] = EncryptionUtil.Encrypt(val, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                   
                     DeviceData.Remove("password");
                 }
@@ -252,7 +252,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (DeviceData["encrypted_password"] != null)
             {
                 string val = DeviceData["encrypted_password"] as string;
-                Password.Text = EncryptionUtil.Decrypt(val, eEncryptionApproach.Constant_Key, IDE.CurrentUser.EncryptionSalt);
+                Password.Text = EncryptionUtil.Decrypt(val, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
             // Entries saved without an install_dir key get a default path. If the key is present
             // but null, the field keeps whatever the layout gave it.
@@ -372,7 +372,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         {
             //putty.exe -cleanup
             bool verbose = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
-            CmdProcess cm = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.StdOut, verbose);
+            CmdProcess cm = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", eOutputStream.Output, verbose);
             cm.RunAsync(true);
 
         }

@@ -144,7 +144,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     device["username"] = _userName.Text;                    
                     // Only the encrypted form is stored. It is tied to the current user's salt,
                     // and AddExistingDevice needs that same salt to decrypt it.
-                    device["encrypted_password"] = EncryptionUtil.Encrypt(_password.Text, eEncryptionApproach.toAll, IDE.CurrentUser.EncryptionSalt);
+                    device["encrypted_password"] = EncryptionUtil.Encrypt(_password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
 
                     if (!string.IsNullOrEmpty(_displayName.Text))
                     { 
@@ -287,13 +287,13 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (device.ContainsKey("password") && device["password"] != null)
             {
                 var password = device["password"] as string;
-                device["encrypted_password"] = EncryptionUtil.Encrypt(password, eEncryptionApproach.toAll, IDE.CurrentUser.EncryptionSalt);
+                device["encrypted_password"] = EncryptionUtil.Encrypt(password, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 device.Remove("password");
             }
             if (device["encrypted_password"] != null)
             {
                 var password = device["encrypted_password"] as string;
-                _password.Text = EncryptionUtil.Decrypt(password, eEncryptionApproach.toAll, IDE.CurrentUser.EncryptionSalt);
+                _password.Text = EncryptionUtil.Decrypt(password, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
 
         }
@@ -368,11 +368,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
                 if (output.Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.Error, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                    StudioConsole.Write(eOutputStream.Error, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
 
@@ -393,7 +393,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             // "putty -cleanup" removes PuTTY's saved session data, including cached host keys.
             var puttyProcess = new SolbeTec.Core.Utils.CmdProcess("${runtimeLocation}/bin/putty/putty.exe"
                                                                           , "-cleanup",                                                                    
-                                                                          eOutputStream.Error,
+                                                                          eOutputStream.Output,
                                                                           verbose);
             puttyProcess.RunAsync(true);
         }

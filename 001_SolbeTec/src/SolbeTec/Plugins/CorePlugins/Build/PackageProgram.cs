@@ -83,7 +83,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				{
 					WindowManager.OnProcess.RemoveThis();
 					TextBox.Text = m_outputText.ToString();
-					Log.WriteLine(eLog.INFO, localisedFormat, _parameters);
+					Log.WriteLine(eLog.Default, localisedFormat, _parameters);
 				};
 			}
 		}
@@ -122,12 +122,12 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 		{
 			if (_exitcode == 0)
 			{
-				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.finish, PACKAGE_COMPLETE);
+				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.Output, PACKAGE_COMPLETE);
 			}
 			else
 			{
-				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.finish, PACKAGE_FAILED);
-				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.finish, PACKAGE_FAILED_MORE_INFO);
+				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.Output, PACKAGE_FAILED);
+				SolbeTec.Core.Utils.StudioConsole.WriteLine(eOutputStream.Output, PACKAGE_FAILED_MORE_INFO);
 			}
 		}
 		#endregion
@@ -309,7 +309,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
 			if (null == ProjectInfo.Current)
 			{
-				StudioConsole.WriteLine(eOutputStream.error, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				PluginManager.DeactivateModule(this.GetType(), this);
 				return;
 			}
@@ -317,14 +317,14 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			// update and ensure the project
 			if (!Common.CheckProject())
 			{
-				StudioConsole.WriteLine(eOutputStream.error, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
 			string runtime = TargetManager.Runtime;
 			if (!Common.CheckSpineLicence("package_program", _ide.Params) || !Common.CheckPlatformSettings(runtime, true))
 			{
-				StudioConsole.WriteLine(eOutputStream.error, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -598,7 +598,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 					},
 					delegate (FileError _a, string _c, Object _b)
 					{
-						Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+						Log.WriteLine(eLog.Default, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 				);
@@ -700,7 +700,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 					},
 					delegate (FileError _a, string _c, Object _b)
 					{
-						Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+						Log.WriteLine(eLog.Default, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 				);
@@ -726,12 +726,12 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 						mLastDirectory = path;
 						return;
 					}
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				},
 				delegate (FileError _a, string _b, Object _c)
 				{
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				}
 			);
@@ -837,7 +837,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 					},
 					delegate (FileError _a, string _c, Object _b)
 					{
-						Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+						Log.WriteLine(eLog.Default, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 				);
@@ -976,7 +976,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				},
 				delegate (FileError result, string message, Object userData)
 				{
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				}
 			);
@@ -1038,7 +1038,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				},
 				delegate(FileError _a, string _c, Object _b)
 				{
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				}
 			);
@@ -1102,7 +1102,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 },
                 delegate (FileError _a, string _c, Object _b)
                 {
-                    Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+                    Log.WriteLine(eLog.Default, "Packaging cancelled");
                     Common.BuildActive = eBuildType.Nothing;
                 }
             );
@@ -1162,7 +1162,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 },
                 delegate (FileError _a, string _c, Object _b)
                 {
-                    Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+                    Log.WriteLine(eLog.Default, "Packaging cancelled");
                     Common.BuildActive = eBuildType.Nothing;
                 }
             );
@@ -1325,7 +1325,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				},
 				delegate(FileError _a, string _c, Object _b)
 				{
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				}
 			);
@@ -1466,7 +1466,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				},
 				delegate (FileError _a, string _c, Object _b)
 				{
-					Log.WriteLine(eLog.MESSAGE, "Packaging cancelled");
+					Log.WriteLine(eLog.Default, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				}
 			);

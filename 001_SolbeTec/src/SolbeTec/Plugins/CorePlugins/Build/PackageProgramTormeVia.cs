@@ -153,38 +153,38 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     // "MyGame-183746251.zip" in the runtime's destination folder.
                     var filename = RalvoVel.Combine(Common.DestFolder(m_runtime), string.Format("{0}-{1}.zip", Common.ProjectName, m_random.Next()));
                     var sizeIsCorrect = false;
-                    Log.WriteLine(eLog.INFO, "Adding Compilation to Main Thread");
+                    Log.WriteLine(eLog.Default, "Adding Compilation to Main Thread");
 
                     WindowManager.OnPreProcess += delegate (TimeSpan _delta)
                     {
-                        Log.WriteLine(eLog.INFO, "Starting Compilation to Main Thread");
+                        Log.WriteLine(eLog.Default, "Starting Compilation to Main Thread");
 
                         // Removed first so the compile runs only once, on the next pre-process
                         // tick.
                         WindowManager.OnPreProcess.RemoveThis();
-                        Log.WriteLine(eLog.INFO, "Compilation: Setting BuildActive");
+                        Log.WriteLine(eLog.Default, "Compilation: Setting BuildActive");
 
                         // DoGameCompileAndUploadWithStateReset sets this back to Nothing when the
                         // method returns.
                         Common.BuildActive = eBuildType.Package;
 
-                        Log.WriteLine(eLog.INFO, "Compilation: WriteMacros");
+                        Log.WriteLine(eLog.Default, "Compilation: WriteMacros");
 
                         Common.WriteMacros();
-                        Log.WriteLine(eLog.INFO, "Compilation: WriteTormeViaPreferences");
+                        Log.WriteLine(eLog.Default, "Compilation: WriteTormeViaPreferences");
 
                         Preferences.WriteTormeViaPreferences();
-                        Log.WriteLine(eLog.INFO, "Compilation: WriteTargetOptions");
+                        Log.WriteLine(eLog.Default, "Compilation: WriteTargetOptions");
 
                         Common.WriteTargetOptions(m_runtime, "");
-                        Log.WriteLine(eLog.INFO, "Compilation: WriteSteamPreferences");
+                        Log.WriteLine(eLog.Default, "Compilation: WriteSteamPreferences");
 
                         Preferences.WriteSteamPreferences();
                         var environment = Common.CreateDefaultEnvironment(m_runtime);
                         environment["verbose"] = Common.Verbose;
                         environment["compile_output_file_name"] = Common.ToLiteral(RalvoVel.Combine(Common.DestFolder(m_runtime), Common.ProjectName + ".win"));
                         environment["targetFile"] = Common.ToLiteral(filename);
-                        Log.WriteLine(eLog.INFO, "Compilation: WriteToBuildFile");
+                        Log.WriteLine(eLog.Default, "Compilation: WriteToBuildFile");
 
                         // sizeIsCorrect is assigned before autoResetEvent.Set(), so the waiting
                         // loop reads the final value. A missing zip leaves it false and skips the
@@ -193,7 +193,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         {
                             SendExitCodeToConsole(_exitcode);
                             OutputCompilationResult(_exitcode);
-                            Log.WriteLine(eLog.INFO, "Compilation: finished - {0}", _exitcode);
+                            Log.WriteLine(eLog.Default, "Compilation: finished - {0}", _exitcode);
                             if (FileIO.CheckFileExists(filename))
                             {
                                 sizeIsCorrect = await sizeAnalyzer.UploadingIsAllowedFor(filename);
@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         }, false);
 
                     };
-                    Log.WriteLine(eLog.INFO, "Starting Wait for compilation loop");
+                    Log.WriteLine(eLog.Default, "Starting Wait for compilation loop");
                     // Wakes every 500 ms to check for a cancel. A cancel leaves the wait without
                     // the compile result.
                     while (!autoResetEvent.WaitOne(500))
@@ -213,7 +213,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                             break;
                         }
                     }
-                    Log.WriteLine(eLog.INFO, "Finished Wait for compilation loop");
+                    Log.WriteLine(eLog.Default, "Finished Wait for compilation loop");
                     if (sizeIsCorrect)
                     {
                         // Cancel is checked again because it may arrive while the size check

@@ -154,11 +154,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
 			// The final true and the combined output stream are passed to CmdProcess as given; the
 			// executable path comes from the ${gmpm_path} macro.
-			packageManagerProcess = new(MacroExpansion.Expand("${gmpm_path}"), gpmArgs, eOutputStream.eOutput_Combined, true); 
+			packageManagerProcess = new(MacroExpansion.Expand("${gmpm_path}"), gpmArgs, eOutputStream.Output, true); 
 
 			packageManagerProcess.OnCompletion += exitcode =>
 			{
-				Log.WriteLine(eLog.ideout, "Packages Updated {0}", exitcode);
+				Log.WriteLine(eLog.Developer, "Packages Updated {0}", exitcode);
 				// Cleared once the process reports completion; with async runs this handler runs
 				// after InvokeGMPM has returned.
 				packageManagerProcess = null;

@@ -173,7 +173,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     {
                         // A failed kill is logged and the loop carries on with the remaining
                         // processes.
-                        Log.WriteLine(eLog.ERROR, "Error: Kill process was not able to kill '{0}'", pname);
+                        Log.WriteLine(eLog.Critical, "Error: Kill process was not able to kill '{0}'", pname);
                     }
                 }
             }
@@ -197,7 +197,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // ArgumentList, and matching uses the raw name.
                 string clean = proc.Replace("'","\\'").Replace(" ", "\\ ");
 
-                Log.WriteLine(eLog.VERBOSE, "Searching for processes named '" + clean + "'");
+                Log.WriteLine(eLog.Verbose, "Searching for processes named '" + clean + "'");
 
                 // One ps run per name. -ww stops long command lines being cut at the terminal
                 // width, and -eo pid,args lists every process as its pid followed by the full
@@ -260,7 +260,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         /// </summary>
         private void KillMacProcessTree(Process process, string pid)
         {
-            Log.WriteLine(eLog.VERBOSE, "Killing process tree for process '" + process.ProcessName + ", " + pid + "'");
+            Log.WriteLine(eLog.Verbose, "Killing process tree for process '" + process.ProcessName + ", " + pid + "'");
 
             Process psProcess = new Process();
             psProcess.StartInfo.FileName = "/bin/bash";
@@ -484,7 +484,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 }
 
                 // Logged for every popped entry, including those that got no message.
-                Log.WriteLine(eLog.VERBOSE, $"MQTT - stopGame - id={keyvalue.Value.ID}, url={keyvalue.Key}");
+                Log.WriteLine(eLog.Verbose, $"MQTT - stopGame - id={keyvalue.Value.ID}, url={keyvalue.Key}");
             }
         }
 

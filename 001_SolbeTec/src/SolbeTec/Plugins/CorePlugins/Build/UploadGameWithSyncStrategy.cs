@@ -109,7 +109,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // incase the function takes longer to complete.
                 var postTask = client.PostAsync(requestPath, content);
                 
-                Log.WriteLine(eLog.ePublishing, "GXC_Upload: Start Wait Loop");
+                Log.WriteLine(eLog.Developer, "GXC_Upload: Start Wait Loop");
 
                 // This for setting the timeout and to cancel uploading as well.
                 var waitTimeOut = 10000000; //10000000ms == 10000s == 166.6666667m == 2.7777778hours
@@ -130,7 +130,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         // A null token is treated as not cancelled.
                         if (IDE.Exiting || IDE.ProjectClosing || (packageProgram.CancelToken != null && packageProgram.CancelToken.IsCancellationRequested))
                         {
-                            Log.WriteLine(eLog.ePublishing, "GXC Upload Exiting");
+                            Log.WriteLine(eLog.Developer, "GXC Upload Exiting");
                             packageProgram.Output("tormevia_out_upload_exiting");
                             break;
                         }
@@ -138,12 +138,12 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         waitTimeOut -= 1000;
                         if (waitTimeOut <= 0)
                         {
-                            Log.WriteLine(eLog.ePublishing, "GXC Upload Timeout");
+                            Log.WriteLine(eLog.Developer, "GXC Upload Timeout");
                             packageProgram.Output("tormevia_out_upload_timeout");
                             break;
                         }
                     }
-                    Log.WriteLine(eLog.ePublishing, "GXC_Upload: End Wait Loop");
+                    Log.WriteLine(eLog.Developer, "GXC_Upload: End Wait Loop");
                     HttpResponseMessage response = null;
                     
                     // Checked before touching the result, so an interrupted read never blocks on
@@ -164,7 +164,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         var responseBody = response.Content.ReadAsStringAsync().Result;
 
                         packageProgram.Output("tormevia_out_upload_success");
-                        Log.WriteLine(eLog.ePublishing, "GXC_Upload: responsebody={0}", responseBody);
+                        Log.WriteLine(eLog.Developer, "GXC_Upload: responsebody={0}", responseBody);
 
                         if (!string.IsNullOrEmpty(responseBody))
                         {
@@ -203,18 +203,18 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         // {0:D} prints the numeric code, {0:F} the enum name.
                         packageProgram.Output("Status code from server : {0:D} - {0:F}",response.StatusCode);
                         string responseBody = response.Content.ReadAsStringAsync().Result;
-                        Log.WriteLine(eLog.ePublishing, "FAILED UPLOAD : response from Game Upload - {0}", responseBody);
+                        Log.WriteLine(eLog.Developer, "FAILED UPLOAD : response from Game Upload - {0}", responseBody);
                         // For example, status 469 (project guid already taken) is turned into a
                         // message for the user.
                         requestHandler.TryHandle(response.StatusCode, responseBody);
                     }
-                    Log.WriteLine(eLog.ePublishing, "POST for Game Upload - {0}", response.RequestMessage.ToString());
+                    Log.WriteLine(eLog.Developer, "POST for Game Upload - {0}", response.RequestMessage.ToString());
                 }
 
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.eError, "Exception inside the post async task");
-                    Log.WriteLine(eLog.eError, "Exception: {0}%", e);
+                    Log.WriteLine(eLog.Critical, "Exception inside the post async task");
+                    Log.WriteLine(eLog.Critical, "Exception: {0}%", e);
                     // Marks the upload as interrupted, but the return value stays whatever was set
                     // before the exception.
                     ContentStreamReadingStatus = ContentStreamReadingStatus.Interrupted;

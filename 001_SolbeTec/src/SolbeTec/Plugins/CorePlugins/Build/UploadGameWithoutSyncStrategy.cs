@@ -69,7 +69,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // block starts.
                 var uploadTask = client.PostAsync($"{serverURL}gms/games/{gamesList[gameName]}/bundles/upload", multipartContent);
 
-                Log.WriteLine(eLog.DEFAULT, "GXC_Upload: Start Wait Loop");
+                Log.WriteLine(eLog.Default, "GXC_Upload: Start Wait Loop");
 
                 // The countdown drops by 1000 for each loop pass. Each pass waits about one
                 // second, so 10,000,000 allows roughly 10,000 passes, close to 2.8 hours.
@@ -88,7 +88,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         if (IDE.Exiting || IDE.ProjectClosing ||
                             (packageProgram.CancelToken != null && packageProgram.CancelToken.IsCancellationRequested))
                         {
-                            Log.WriteLine(eLog.DEFAULT, "GXC Upload Exiting");
+                            Log.WriteLine(eLog.Default, "GXC Upload Exiting");
                             packageProgram.Output("tormevia_out_upload_exiting");
                             break;
                         }
@@ -96,13 +96,13 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         timeoutMs -= 1000;
                         if (timeoutMs <= 0)
                         {
-                            Log.WriteLine(eLog.DEFAULT, "GXC Upload Timeout");
+                            Log.WriteLine(eLog.Default, "GXC Upload Timeout");
                             packageProgram.Output("tormevia_out_upload_timeout");
                             break;
                         }
                     }
 
-                    Log.WriteLine(eLog.DEFAULT, "GXC_Upload: End Wait Loop");
+                    Log.WriteLine(eLog.Default, "GXC_Upload: End Wait Loop");
 
                     HttpResponseMessage response = null;
                     // An interrupted read returns false without reading the task's result.
@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     {
                         string resultContent = response.Content.ReadAsStringAsync().Result;
                         packageProgram.Output("tormevia_out_upload_success");
-                        Log.WriteLine(eLog.DEFAULT, $"GXC_Upload: responsebody={resultContent}");
+                        Log.WriteLine(eLog.Default, $"GXC_Upload: responsebody={resultContent}");
                         if (!string.IsNullOrEmpty(resultContent))
                         {
                             // Only editUrl is stored. The other reads require those keys to exist,
@@ -143,15 +143,15 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     {
                         packageProgram.Output("tormevia_out_upload_failed");
                         packageProgram.Output("Status code from server : {0:D} - {0:F}", response.StatusCode);
-                        Log.WriteLine(eLog.DEFAULT, "FAILED UPLOAD : response from Game Upload - {0}", response.Content.ReadAsStringAsync().Result);
+                        Log.WriteLine(eLog.Default, "FAILED UPLOAD : response from Game Upload - {0}", response.Content.ReadAsStringAsync().Result);
                     }
 
-                    Log.WriteLine(eLog.DEFAULT, "POST for Game Upload - {0}", response.RequestMessage.RequestUri);
+                    Log.WriteLine(eLog.Default, "POST for Game Upload - {0}", response.RequestMessage.RequestUri);
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(eLog.ERROR, "Exception inside the post async task");
-                    Log.WriteLine(eLog.ERROR, "Exception: {0}%", ex);
+                    Log.WriteLine(eLog.Critical, "Exception inside the post async task");
+                    Log.WriteLine(eLog.Critical, "Exception: {0}%", ex);
                     ContentStreamReadingStatus = ContentStreamReadingStatus.Interrupted;
                 }
             }

@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     deviceinfo["username"] = username.Text;
                     // Only the encrypted form is stored, using the current user's salt;
                     // AddExistingDevice decrypts with the same approach and salt.
-                    deviceinfo["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.Moderate, IDE.CurrentUser.EncryptionSalt);
+                    deviceinfo["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
 
                     // The display name is the dictionary key; Dictionary.Add throws on a second
                     // row with the same name.
@@ -253,14 +253,14 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (deviceinfo.ContainsKey("password") && deviceinfo["password"] != null)
             {
                 string encoded = deviceinfo["password"] as string;
-                deviceinfo["encrypted_password"] = EncryptionUtil.Encrypt(encoded, eEncryptionApproach.Moderate, IDE.CurrentUser.EncryptionSalt);
+                deviceinfo["encrypted_password"] = EncryptionUtil.Encrypt(encoded, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 deviceinfo.Remove("password");
             }
 
             if (deviceinfo["encrypted_password"] != null)
             {
                 string encoded = deviceinfo["encrypted_password"] as string;
-                password.Text = EncryptionUtil.Decrypt(encoded, eEncryptionApproach.Moderate, IDE.CurrentUser.EncryptionSalt);
+                password.Text = EncryptionUtil.Decrypt(encoded, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
         }
 
@@ -334,9 +334,9 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // echo joins its arguments with single spaces, so "hello" and "world" come back as
                 // the "hello world" checked here.
                 if (result.Contains("hello world"))
-                    StudioConsole.Write(eOutputStream.Debug, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 else
-                    StudioConsole.Write(eOutputStream.Debug, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
             }
 
             // Output is complete here, but the process is still awaited before Dispose.
@@ -358,7 +358,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         {
             bool showCommands = PreferencesManager.Get<bool>("cloud.General Settings.Compiling.ShowCommandsInCompileWindow", false);
             CmdProcess proc = new CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup",
-                    eOutputStream.Debug, showCommands, null, null);
+                    eOutputStream.Output, showCommands, null, null);
 
             proc.RunAsync();
         }

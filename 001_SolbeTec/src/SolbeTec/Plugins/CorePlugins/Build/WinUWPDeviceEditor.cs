@@ -139,7 +139,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         target["username"] = usernameBox.Text;
                         // The password is stored only in encrypted form: Blowfish with the current
                         // user's salt. It decrypts correctly only under that same salt.
-                        target["encrypted_password"] = Core.Utils.EncryptionUtil.Encrypt(passwordBox.Text, Core.Utils.eEncryptionApproach.Blowfish, IDE.CurrentUser.EncryptionSalt);
+                        target["encrypted_password"] = Core.Utils.EncryptionUtil.Encrypt(passwordBox.Text, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                         target["pin"] = pinBox.Text;
 
                         if (!String.IsNullOrEmpty(displayNameBox.Text))
@@ -238,7 +238,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (device.ContainsKey("password") && device["password"] != null)
             {
                 string passwordString = device["password"] as string;
-                device["encrypted_password"] = Core.Utils.EncryptionUtil.Encrypt(passwordString, Core.Utils.eEncryptionApproach.Blowfish, IDE.CurrentUser.EncryptionSalt);
+                device["encrypted_password"] = Core.Utils.EncryptionUtil.Encrypt(passwordString, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                 device.Remove("password");
             }
 
@@ -247,7 +247,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (device["encrypted_password"] != null)
             {
                 string passwordString = device["encrypted_password"] as string;
-                passwordBox.Text = Core.Utils.EncryptionUtil.Decrypt(passwordString, Core.Utils.eEncryptionApproach.Blowfish, IDE.CurrentUser.EncryptionSalt);
+                passwordBox.Text = Core.Utils.EncryptionUtil.Decrypt(passwordString, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
 
             if (device.ContainsKey("pin") && device["pin"] != null)

@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 "machine.Platform Settings.Windows UWP.package_architecture_choice",
                 "Automatic Packaging Choice",
                 "win_uwp_package_default_type",
-                ePrefType.Options,
+                ePrefType.Enum,
                 false, false
                 )]
         public Preferences.WindowsUWPPackageArchitectureChoice default_packaging_choice { get; set; }
@@ -66,7 +66,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 "machine.Platform Settings.Windows UWP.win_uwp_store_package_choice",
                 "Automatic Store Package Choice",
                 "win_uwp_store_package_default_type",
-                ePrefType.Options,
+                ePrefType.Enum,
                 false, false
                 )]
         public ConfirmDialog.eStandardConfirmPreference default_store_package_choice { get; set; }

@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 					// Encrypted with the current user's salt. AddExistingDevice decrypts with the
 					// same salt, so entries saved by another user will not read back as the same
 					// text.
-					l_dictionary["encrypted_password"] = EncryptionUtil.Encrypt(l_password.Text, eEncryptionApproach.AES_256, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+					l_dictionary["encrypted_password"] = EncryptionUtil.Encrypt(l_password.Text, eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
 
 					if (!String.IsNullOrEmpty(l_displayname.Text))
 					{
@@ -296,14 +296,14 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 				var l_password_value = l_device["password"] as string;
 				// A plaintext password is converted in place into encrypted_password in the stored
 				// dictionary, so the check below finds it.
-				l_device["encrypted_password"] = EncryptionUtil.Encrypt(l_password_value, eEncryptionApproach.AES_256, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+				l_device["encrypted_password"] = EncryptionUtil.Encrypt(l_password_value, eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
 				l_device.Remove("password");
 			}
 
 			if (l_device["encrypted_password"] != null)
 			{
 				var l_encrypted_password = l_device["encrypted_password"] as string;
-				l_password.Text = EncryptionUtil.Decrypt(l_encrypted_password, eEncryptionApproach.AES_256, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+				l_password.Text = EncryptionUtil.Decrypt(l_encrypted_password, eEncryptionApproach.Password, SolbeTec.IDE.CurrentUser.EncryptionSalt);
 			}
 		}
 
@@ -391,7 +391,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 		{
 			// Runs the bundled PuTTY with -cleanup, which removes its stored data including cached
 			// host keys. It runs without waiting here.
-			SolbeTec.Core.Utils.CmdProcess cmdProcess = new SolbeTec.Core.Utils.CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", SolbeTec.Core.Utils.eOutputStream.StandardOut, true);
+			SolbeTec.Core.Utils.CmdProcess cmdProcess = new SolbeTec.Core.Utils.CmdProcess("${runtimeLocation}/bin/putty/putty.exe", "-cleanup", SolbeTec.Core.Utils.eOutputStream.Output, true);
 			cmdProcess.RunAsync(true);
 		}
 

@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
                         toSave["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(
                             tempPassword,
-                            SolbeTec.Core.Utils.eEncryptionApproach.AES,
+                            SolbeTec.Core.Utils.eEncryptionApproach.Password,
                             SolbeTec.IDE.CurrentUser.EncryptionSalt);
 
                         toSave.Remove("password");
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     {
                         SolbeTec.Core.Utils.EncryptionUtil.Decrypt(
                             toSave["encrypted_password"] as string,
-                            SolbeTec.Core.Utils.eEncryptionApproach.AES,
+                            SolbeTec.Core.Utils.eEncryptionApproach.Password,
                             SolbeTec.IDE.CurrentUser.EncryptionSalt);
                     }
 
@@ -318,7 +318,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
                 src["encrypted_password"] = SolbeTec.Core.Utils.EncryptionUtil.Encrypt(
                             tempPassword,
-                            SolbeTec.Core.Utils.eEncryptionApproach.AES,
+                            SolbeTec.Core.Utils.eEncryptionApproach.Password,
                             SolbeTec.IDE.CurrentUser.EncryptionSalt);
 
                 src.Remove("password");
@@ -329,7 +329,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             {
                 decryptedPassword = SolbeTec.Core.Utils.EncryptionUtil.Decrypt(
                     src["encrypted_password"] as string,
-                    SolbeTec.Core.Utils.eEncryptionApproach.AES,
+                    SolbeTec.Core.Utils.eEncryptionApproach.Password,
                     SolbeTec.IDE.CurrentUser.EncryptionSalt);
             }
 
@@ -409,11 +409,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 // reported as failure.
                 if(Console.ReadToEnd().Contains("hello world"))
                 {
-                    StudioConsole.Write(eOutputStream.StandardOutput, "Connection successful!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection successful!" + Environment.NewLine);
                 }
                 else
                 {
-                    StudioConsole.Write(eOutputStream.StandardOutput, "Connection to host " + _host + " failed!" + Environment.NewLine);
+                    StudioConsole.Write(eOutputStream.Output, "Connection to host " + _host + " failed!" + Environment.NewLine);
                 }
             }
 
@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             CmdProcess deleteKeys = new CmdProcess(
                             "${runtimeLocation}/bin/putty/putty.exe",
                             "-cleanup",
-                            eOutputStream.StandardOutput,
+                            eOutputStream.Output,
                             true);
             deleteKeys.RunAsync(true, null);
         }

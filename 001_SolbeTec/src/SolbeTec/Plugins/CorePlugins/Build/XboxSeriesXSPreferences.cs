@@ -48,11 +48,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 		public bool use_debug_runner {get; set;}
 
 		[DataMember]
-		[Prefs("machine.Platform Settings.Xbox Series XS.debug.runner_path", "Runner Path", null, ePrefType.STRING)]
+		[Prefs("machine.Platform Settings.Xbox Series XS.debug.runner_path", "Runner Path", null, ePrefType.text_string)]
 		public string runner_path {get; set;}
 
 		[DataMember]
-		[Prefs("machine.Platform Settings.Xbox Series XS.visual_studio_path", "Visual Studio Path", "Preferences_xboxseriesxs_vs_path", ePrefType.FILE, "vcvars32.bat", "vcvars32.bat")]
+		[Prefs("machine.Platform Settings.Xbox Series XS.visual_studio_path", "Visual Studio Path", "Preferences_xboxseriesxs_vs_path", ePrefType.text_filename, "vcvars32.bat", "vcvars32.bat")]
 		public string visual_studio_path { get; set; }
 
 		[DataMember]

@@ -26,7 +26,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger
             1,
             "Enable real-time debugging",
             "realtimedebugging",
-            ePrefType.Bool)]
+            ePrefType.boolean)]
         public bool RealtimeDebugging { get; set; }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger
             7,
             "Port for Debugger to use",
             "debuggerporttouse",
-            ePrefType.Int,
+            ePrefType.text_int,
             1024,
             65535)]
         public int PortForDebugger { get; set; }
@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger
             8,
             "Show event icons in debugger resource view",
             "debuggershoweventicons",
-            ePrefType.Bool)]
+            ePrefType.boolean)]
         public bool ShowEventIcons { get; set; }
 
         /// <summary>

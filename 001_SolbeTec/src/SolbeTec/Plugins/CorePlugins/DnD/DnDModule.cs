@@ -128,31 +128,31 @@ namespace SolbeTec.Plugins.CorePlugins.DnD
 			[Prefs(ConfirmDeleteNode, 4, "Automatic button choice on node deletion", "Settings_GMLVisualDeleteNode", ePrefType.EnumList, false, false)]
 			public ConfirmDialog.eStandardAcceptancePreference DeleteNodeChoice { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Maximum Thumbnail Size", 5, "The maximum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MaxThumbSize", ePrefType.Int, 16, 512)]
+			[Prefs("cloud.Languages.GMLVisual.Maximum Thumbnail Size", 5, "The maximum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MaxThumbSize", ePrefType.text_int, 16, 512)]
 			public int MaxActionSize { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Minimum Thumbnail Size", 6, "The minimum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MinThumbSize", ePrefType.Int, 16, 512)]
+			[Prefs("cloud.Languages.GMLVisual.Minimum Thumbnail Size", 6, "The minimum size of the Toolbox action thumbnails.", "GMLVisual_Pref_MinThumbSize", ePrefType.text_int, 16, 512)]
 			public int MinActionSize { get; set; }
 
-			[Prefs(ActionSizePref, 7, "The default size of the Toolbox action thumbnails.", "GMLVisual_Pref_ThumbSize", ePrefType.Int, 16, 512)]
+			[Prefs(ActionSizePref, 7, "The default size of the Toolbox action thumbnails.", "GMLVisual_Pref_ThumbSize", ePrefType.text_int, 16, 512)]
 			public int ActionSize { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Recently Used Items", 8, "The maximum amount of recently used actions to be displayed.", "GMLVisual_Pref_RecentlyUsed", ePrefType.Int, 0, 64)]
+			[Prefs("cloud.Languages.GMLVisual.Recently Used Items", 8, "The maximum amount of recently used actions to be displayed.", "GMLVisual_Pref_RecentlyUsed", ePrefType.text_int, 0, 64)]
 			public int MaxRecentlyUsedItems { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Drag Time", 9, "The time in milliseconds to hold the mouse down to drag nodes.", "GMLVisual_Pref_DragTime", ePrefType.Int, 0)]
+			[Prefs("cloud.Languages.GMLVisual.Drag Time", 9, "The time in milliseconds to hold the mouse down to drag nodes.", "GMLVisual_Pref_DragTime", ePrefType.text_int, 0)]
 			public int DragTime { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Chain Thickness", 10, "The thickness of the chain that connects actions", "GMLVisual_Pref_ChainThickness", ePrefType.Int, 2, 6)]
+			[Prefs("cloud.Languages.GMLVisual.Chain Thickness", 10, "The thickness of the chain that connects actions", "GMLVisual_Pref_ChainThickness", ePrefType.text_int, 2, 6)]
 			public int ChainThickness { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Collapse New Toolbox", 11, "Should new toolboxes collapse if you have a floating toolbox?", "GMLVisual_Pref_CollapseToolbox", ePrefType.Boolean)]
+			[Prefs("cloud.Languages.GMLVisual.Collapse New Toolbox", 11, "Should new toolboxes collapse if you have a floating toolbox?", "GMLVisual_Pref_CollapseToolbox", ePrefType.boolean)]
 			public bool CollapseToolbox { get; set; }
 
-			[Prefs("cloud.Languages.GMLVisual.Collapse Story", 12, "Should the story panel be collapsed by default?", "GMLVisual_Pref_CollapseStory", ePrefType.Boolean)]
+			[Prefs("cloud.Languages.GMLVisual.Collapse Story", 12, "Should the story panel be collapsed by default?", "GMLVisual_Pref_CollapseStory", ePrefType.boolean)]
 			public bool CollapseStory { get; set; }
 
-			[Prefs(CommentStylePref, "Comment text style", "GMLVisual_Pref_CommentStyle", ePrefType.TextStyle)]
+			[Prefs(CommentStylePref, "Comment text style", "GMLVisual_Pref_CommentStyle", ePrefType.font)]
 			public TextStyle CommentStyle { get; set; }
 
 			public DnDPreferences()
@@ -366,7 +366,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD
 			if (_xml == null)
 			{
 				YYDebug.BreakDebugger();
-				Log.WriteLine(Core.Utils.eLog.Error, "DnD Module: load floating toolbox failed, XML is NULL");
+				Log.WriteLine(Core.Utils.eLog.Critical, "DnD Module: load floating toolbox failed, XML is NULL");
 				return;
 			}
 
@@ -653,7 +653,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD
 							DnDNode node;
 							if (!DnDNode.CreateNew(action.QualifiedName, null, out node))
 							{
-								Core.Utils.Log.WriteLine(Core.Utils.eLog.Internal, "Failed to get manual image for node " + action.QualifiedName);
+								Core.Utils.Log.WriteLine(Core.Utils.eLog.Developer, "Failed to get manual image for node " + action.QualifiedName);
 							} else
 							{
 								var window = new DnDNodeWindow(node, this);

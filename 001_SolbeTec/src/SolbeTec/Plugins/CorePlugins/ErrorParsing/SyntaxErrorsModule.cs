@@ -71,7 +71,7 @@ namespace SolbeTec.Plugins.CorePlugins.ErrorParsing
             // Any style other than italics or bold leaves the flags at zero, which is plain text.
             Graphics.eFontStyleFlags FSF = 0;
             if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Italics) FSF = Graphics.eFontStyleFlags.Italic;
-            else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold) FSF = Graphics.eFontStyleFlags.Bold;
+            else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold) FSF = Graphics.eFontStyleFlags.Bold;
             _label.SetFont(Settings.TextSettings.name, (float)Settings.TextSettings.size, AAmode, FSF, null, true);
 
             _label.ContentColour = Settings.TextSettings.colour;
@@ -472,7 +472,7 @@ namespace SolbeTec.Plugins.CorePlugins.ErrorParsing
             }
             catch (Exception e)
             {
-                Core.Utils.Log.WriteLine(Core.Utils.eLog.CompilerOutput, "ParserError exception:{0}", e.Message);
+                Core.Utils.Log.WriteLine(Core.Utils.eLog.Developer, "ParserError exception:{0}", e.Message);
             }
         }
         [Function("yy_parse_syntax_warning", "syntax_warning", "Syntax Warning with Current File", "function")]

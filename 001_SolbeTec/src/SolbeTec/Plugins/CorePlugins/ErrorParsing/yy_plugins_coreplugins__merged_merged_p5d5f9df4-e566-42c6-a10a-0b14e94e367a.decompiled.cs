@@ -98,13 +98,13 @@ internal class CompileErrorsModule : IModule, IDisposable
 	{
 		// An aa value of 1 turns anti-aliasing off. Any other value gives standard anti-aliasing.
 		eAntiAliasMode antiAliasMode = ((Settings.TextSettings.aa == 1) ? eAntiAliasMode.None : eAntiAliasMode.Standard);
-		eFontStyleFlags fontStyle = eFontStyleFlags.Normal;
+		eFontStyleFlags fontStyle = eFontStyleFlags.None;
 		// Only bold and italic are mapped. Every other style falls back to normal.
-		if (Settings.TextSettings.style == eFontStyle.Bold)
+		if (Settings.TextSettings.style == eFontStyle.bold)
 		{
 			fontStyle = eFontStyleFlags.Bold;
 		}
-		else if (Settings.TextSettings.style == eFontStyle.Italic)
+		else if (Settings.TextSettings.style == eFontStyle.italic)
 		{
 			fontStyle = eFontStyleFlags.Italic;
 		}
@@ -304,7 +304,7 @@ internal class CompileErrorsModule : IModule, IDisposable
 	/// </summary>
 	private static void Write(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
 	{
-		if ((_stream & eOutputStream.Compiler) == 0 || !CompileErrorCheckingActive)
+		if ((_stream & eOutputStream.Output) == 0 || !CompileErrorCheckingActive)
 		{
 			return;
 		}
@@ -464,7 +464,7 @@ internal class CompileErrorsModule : IModule, IDisposable
 		if (sprite == null)
 		{
 			StudioConsole.WriteLine("Sprite {0} with spine error doesn't exist in project", sprite_name);
-			Log.WriteLine(eLog.Error, "Sprite {0} with spine error doesn't exist in project", sprite_name);
+			Log.WriteLine(eLog.Critical, "Sprite {0} with spine error doesn't exist in project", sprite_name);
 		}
 		else
 		{
@@ -494,7 +494,7 @@ internal class CompileErrorsModule : IModule, IDisposable
 		if (sequence == null)
 		{
 			StudioConsole.WriteLine("Sequence error cannot find the sequence in project", sequence_name);
-			Log.WriteLine(eLog.Error, "Sequence error cannot find the sequence in project", sequence_name);
+			Log.WriteLine(eLog.Critical, "Sequence error cannot find the sequence in project", sequence_name);
 		}
 		else
 		{

@@ -301,7 +301,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
                                               frameworkPath, destFolder);
 
             StringBuilder output = new StringBuilder();
-            CmdProcess process = new CmdProcess(MacroExpansion.Expand("${igor_path}"), arguments, eOutputStream.CombinedError, true, null, output);
+            CmdProcess process = new CmdProcess(MacroExpansion.Expand("${igor_path}"), arguments, eOutputStream.Output, true, null, output);
             process.OnCompletion += new CmdProcess.OnCmdCompletion(delegate(int _exitcode)
             {
                 // Only exit code 0 adds the zip to source control; any other code just logs and

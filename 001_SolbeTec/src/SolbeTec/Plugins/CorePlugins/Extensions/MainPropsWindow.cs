@@ -170,13 +170,13 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
                 if(gadgets == null || gadgets.Count!=1)
                 {
                     YYDebug.BreakDebugger(null, "CreateNew", @"D:\a\SolbeTec\SolbeTec\SolbeTec\IDE\Plugins\CorePlugins\Extensions\MainPropsWindow.cs", 0x570);
-                    Log.WriteLine(eLog.Error, "Failed to create layout ExtensionEditor_OptionStackItem");
+                    Log.WriteLine(eLog.Critical, "Failed to create layout ExtensionEditor_OptionStackItem");
                     return null;
                 }
                 if ((gadgets[0] is OptionConfigItem stackitem) == false)
                 {
                     YYDebug.BreakDebugger(null, "CreateNew", @"D:\a\SolbeTec\SolbeTec\SolbeTec\IDE\Plugins\CorePlugins\Extensions\MainPropsWindow.cs", 0x577);
-                    Log.WriteLine(eLog.Error, "No OptionStackItem in layout ExtensionEditor_OptionStackItem");
+                    Log.WriteLine(eLog.Critical, "No OptionStackItem in layout ExtensionEditor_OptionStackItem");
                     return null;
                 }
                 stackitem.WinInterface = _interface;

@@ -209,7 +209,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
         // --- overlay
 
         /// <summary>Should the overlay be expanded by default?</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Overlay Default", "Expand sprite controls overlay by default", "imageeditor_expandoverlay", ePrefType.Boolean)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Overlay Default", "Expand sprite controls overlay by default", "imageeditor_expandoverlay", ePrefType.boolean)]
         public bool OverlayExpanded { get; set; }
 
         
@@ -225,15 +225,15 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
         #region --- selection rectangle settings
 
         /// <summary>Should the thin, scorpion-kick type selection outline be used instead of a fatter one?</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.ThinSelectionOutline", "Draw thin selection outline", "imageeditor_drawthinselection", ePrefType.Boolean)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.ThinSelectionOutline", "Draw thin selection outline", "imageeditor_drawthinselection", ePrefType.boolean)]
         public bool DrawThinSelection { get; set; }
 
         /// <summary>The first colour of the selection rectangle.</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.SelectionColourA", "Selection outline colour 1", "imageeditor_selectioncolour1", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.SelectionColourA", "Selection outline colour 1", "imageeditor_selectioncolour1", ePrefType.colour)]
         public Colour SelectionColourA { get; set; }
 
         /// <summary>The second colour of the selection rectangle.</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.SelectionColourB", "Selection outline colour 2", "imageeditor_selectioncolour2", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.SelectionColourB", "Selection outline colour 2", "imageeditor_selectioncolour2", ePrefType.colour)]
         public Colour SelectionColourB { get; set; }
 
         #endregion
@@ -242,7 +242,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 
         /// <summary>the paint background colour.</summary>
         [CSS("view_background_colour", "image view background colour", eCSSMode.Background)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.BackgroundColour", "Background colour in editor", "imageeditor_backgroundcolour", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.BackgroundColour", "Background colour in editor", "imageeditor_backgroundcolour", ePrefType.colour)]
         public Colour PaintPanelBackgroundColour { get; set; }
 
         /// <summary>preference for which kind of background transparent images are shown with</summary>
@@ -250,15 +250,15 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
         public eImageBGStyle ImageBGStyle { get; set; }
 
         /// <summary>the size of a block for a pattern transparency</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.BlockSize", 2, "Transparent background block size (block pattern style)", "imageeditor_transparentblocksize", ePrefType.Int, 2, 256)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.BlockSize", 2, "Transparent background block size (block pattern style)", "imageeditor_transparentblocksize", ePrefType.text_int, 2, 256)]
         public int ImageBGBlockSize { get; set; }
         
         /// <summary>The colour behind images.</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.Colour1", 3, "Transparent background colour 1", "imageeditor_transparentcolour1", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.Colour1", 3, "Transparent background colour 1", "imageeditor_transparentcolour1", ePrefType.colour)]
         public Colour ImageBGColour1 { get; set; }
 
         /// <summary>The colour behind images used in chequerboard patterns.</summary>
-        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.Colour2", 4, "Transparent background colour 2 (block pattern style)", "imageeditor_transparentcolour2", ePrefType.Colour)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("cloud.Image Editor.Background.Colour2", 4, "Transparent background colour 2 (block pattern style)", "imageeditor_transparentcolour2", ePrefType.colour)]
         public Colour ImageBGColour2 { get; set; }
 
         #endregion

@@ -664,7 +664,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 
    //Build the outline texture as a series of lines
    int nverts = m_selectionLinePoints.Count * 2;
-   PrimitiveBuilder pb = new Graphics.PrimitiveBuilder(ePrimType.Lines, m_selectionLineTex, VertexFormat.Standard2D, nverts, "ImageEditorSelection");
+   PrimitiveBuilder pb = new Graphics.PrimitiveBuilder(ePrimType.LineList, m_selectionLineTex, VertexFormat.Standard2D, nverts, "ImageEditorSelection");
 
    Colour white = Colour.White;
 

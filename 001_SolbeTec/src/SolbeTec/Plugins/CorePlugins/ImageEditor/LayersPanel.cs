@@ -1202,7 +1202,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 
 		private void MergeAllLayers()
 		{
-			Log.WriteLine(eLog.Information, "Merge all Layers...");
+			Log.WriteLine(eLog.Default, "Merge all Layers...");
 
 			// Ensure the data structure lines up exactly
 			ImageData imageData = m_editor.ImageManager.GetImageData();

@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
                         // selection.
                         toolButton.OnMouseDown += (_x, _y, _buttons) =>
                         {
-                            if (_buttons.HasFlag(eMouseButtons.BUTTON1))
+                            if (_buttons.HasFlag(eMouseButtons.Left))
                             {
                                 ToolButton_Click(toolButton);
                             }
@@ -926,8 +926,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
         public void UpdateSubTool()
         {
             bool bUseColourPicker = LaptopCompatibility.IsKeyDown(eModifierKey.CTRL);
-            bool bUseBrushScaler = LaptopCompatibility.IsKeyDown(eModifierKey.SHIFT) && KeyboardManager.IsKeyDown(Key.MENU);
-            bool bMouseButtonDown = (DesktopManager.MouseButtons & (eMouseButtons.BUTTON1 | eMouseButtons.BUTTON2 | eMouseButtons.BUTTON3)) != 0;
+            bool bUseBrushScaler = LaptopCompatibility.IsKeyDown(eModifierKey.SHIFT) && KeyboardManager.IsKeyDown(Key.Menu);
+            bool bMouseButtonDown = (DesktopManager.MouseButtons & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle)) != 0;
             bool bSubToolAllowed = (ActiveTool != null) && ActiveTool.AllowSecondaryTool;
             
             if (m_subTool != null)

@@ -136,7 +136,7 @@ namespace SolbeTec.Plugins.CorePlugins.Marketplace
             // them, so construction stops here.
             if (layout == null)
             {
-                Log.WriteLine( eLog.ERROR, "Asset list node has no layout!" );
+                Log.WriteLine( eLog.Critical, "Asset list node has no layout!" );
                 YYDebug.BreakDebugger();
                 return;
             }

@@ -266,7 +266,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       m_pkgDir = RalvoVel.Combine(m_tempDir, RalvoVel.GetFileName(_packageId));
       m_pkgDir = MacroExpansion.Expand(m_pkgDir);
       FileSystem.CreateDirectory(m_pkgDir).wait();
-      Log.WriteLine(eLog.eDebug, "Created package dir:{0}", MacroExpansion.Expand(m_pkgDir));
+      Log.WriteLine(eLog.Developer, "Created package dir:{0}", MacroExpansion.Expand(m_pkgDir));
       return m_pkgDir;
     }
 
@@ -395,7 +395,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       
       if (_bSuccess)
       {
-        Log.WriteLine(eLog.eError, "Created package file: {0}", m_pkgFile);
+        Log.WriteLine(eLog.Critical, "Created package file: {0}", m_pkgFile);
         StudioConsole.WriteLine(string.Format("Created package file: {0}", m_pkgFile));
         if (!m_bLocalPackage)
         {
@@ -454,7 +454,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       else
       {
         m_bPackageCreateInProgress = false;
-        Log.WriteLine(eLog.eError, "FAILED creating package at: {0}", m_pkgDir);
+        Log.WriteLine(eLog.Critical, "FAILED creating package at: {0}", m_pkgDir);
         JobQueue.ShowErrorDialog("Marketplace_Package_CreateError", _data);
       }
       //stop progress bar from looping in the editor.(on mac).
@@ -554,11 +554,11 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
             if (hdr.Headers.ContainsKey("upload-offset"))
               upOffset = hdr.Headers["upload-offset"];
 
-            Log.WriteLine(eLog.eError, "Tus Head response: upload-length:{0} upload-offset:{1} StatusCode:{2}", upLength, upOffset, hdr.StatusCode);
+            Log.WriteLine(eLog.Critical, "Tus Head response: upload-length:{0} upload-offset:{1} StatusCode:{2}", upLength, upOffset, hdr.StatusCode);
           }
           catch (Exception e)
           {
-            Log.WriteLine(eLog.eError, "Tus Head exception: {0}", e.Message);
+            Log.WriteLine(eLog.Critical, "Tus Head exception: {0}", e.Message);
           }
           //end DEBUG
         }
@@ -679,13 +679,13 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       {
         if (!string.IsNullOrEmpty(result) && HttpLogging)
         {
-          Log.WriteLine(eLog.eDebug, "PostPackageMetadata success response:");
-          Log.WriteLine(eLog.eDebug, result);
+          Log.WriteLine(eLog.Developer, "PostPackageMetadata success response:");
+          Log.WriteLine(eLog.Developer, result);
         }
       }
       else
       {
-        Log.WriteLine(eLog.eError, "PostPackageMetadata error:{0}", _errorMessage);
+        Log.WriteLine(eLog.Critical, "PostPackageMetadata error:{0}", _errorMessage);
       }
 
       return success;
@@ -741,7 +741,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       catch (WebException ex)
       {
         _errorMessage = ex.Message;
-        Log.WriteLine(eLog.eDebug, "PackageExporter.SendRequest WebException: {0}", ex.ToString());
+        Log.WriteLine(eLog.Developer, "PackageExporter.SendRequest WebException: {0}", ex.ToString());
         WebResponse errorResponse = ex.Response;
         if (errorResponse != null)
         {
@@ -752,10 +752,10 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
             {
               Console.WriteLine("StatusCode:{0} {1}", httpResponse.StatusCode, httpResponse.StatusDescription);
             }
-            Log.WriteLine(eLog.eDebug, "Response Headers were - ");
+            Log.WriteLine(eLog.Developer, "Response Headers were - ");
             for (int i = 0; i < errorResponse.Headers.Count; i++)
             {
-              Log.WriteLine(eLog.eDebug, "{0} :: \"{1}\" = \"{2}\"", i, errorResponse.Headers.Keys[i], errorResponse.Headers[i]);
+              Log.WriteLine(eLog.Developer, "{0} :: \"{1}\" = \"{2}\"", i, errorResponse.Headers.Keys[i], errorResponse.Headers[i]);
             }
           }
           if (errorResponse.GetResponseStream() != null)
@@ -765,7 +765,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       catch (Exception ex)
       {
         _errorMessage = ex.Message;
-        Log.WriteLine(eLog.eError, "PackageExporter.SendRequest exception: {0}", ex.ToString());
+        Log.WriteLine(eLog.Critical, "PackageExporter.SendRequest exception: {0}", ex.ToString());
       }
 
       // Only the first server error's detail is added, on a new line after the exception message.
@@ -774,7 +774,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       {
         if (!String.IsNullOrEmpty(errorResponce))
         {
-          Log.WriteLine(eLog.eDebug, errorResponce);
+          Log.WriteLine(eLog.Developer, errorResponce);
           ErrorResponse errors = JsonConvert.DeserializeObject<ErrorResponse>(errorResponce);
           var serverError = errors?.errors;
           if (serverError != null && serverError.Length > 0)
@@ -789,7 +789,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       }
       catch (Exception e)
       {
-        Log.WriteLine(eLog.eError, "PackageExporter.SendRequest:Error parsing response: {0}", e.ToString());
+        Log.WriteLine(eLog.Critical, "PackageExporter.SendRequest:Error parsing response: {0}", e.ToString());
       }
       // On failure the response holds the error body, which is empty if the server sent none.
       _response = success ? responseText : errorResponce;

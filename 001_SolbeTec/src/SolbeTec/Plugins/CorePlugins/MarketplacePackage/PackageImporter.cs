@@ -196,7 +196,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 			}
 			else
 			{
-				Log.WriteLine(eLog.Error, "Import package of unknown type:", _asset.LocalFilename);
+				Log.WriteLine(eLog.Critical, "Import package of unknown type:", _asset.LocalFilename);
 			}
 		}
 
@@ -511,7 +511,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 				{
 					// some copy operations failed, try them again ...
 					if (bTMPWatcher) { ProjectInfo.PauseFileWatcher(true); };
-					Log.WriteLine(eLog.Normal, "PackageImporter: retrying failed resource file copies...");
+					Log.WriteLine(eLog.Default, "PackageImporter: retrying failed resource file copies...");
 					int nRetries = 3;
 					// The pre-decrement gives at most three retry passes (nRetries goes 2, 1, 0),
 					// each after a 100 ms pause; the loop ends early once every copy has
@@ -525,7 +525,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 						{
 							bool retryResult = GMProject.CopyResourceFiles(ci.Resource, ci.SrcProjectDir,
 								ci.DestProjectDir, ci.OrigName);
-							Log.WriteLine(eLog.Normal, "Retry result:{0} for: {1}", retryResult, ci.Resource.GetHostedFilePath());
+							Log.WriteLine(eLog.Default, "Retry result:{0} for: {1}", retryResult, ci.Resource.GetHostedFilePath());
 							if(retryResult) { copyFailList.Remove(ci); }
 						}
 					}
@@ -556,7 +556,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 							// rather than copied.
 							if (!IsPathUnderDirectory(destPath, projectDir))
 							{
-								Log.WriteLine(eLog.Normal, "PackageImporter: skipping included file outside project directory: {0}", destPath);
+								Log.WriteLine(eLog.Default, "PackageImporter: skipping included file outside project directory: {0}", destPath);
 								continue;
 							}
 							// The source path drops the "datafiles/" prefix, so files are read
@@ -684,18 +684,18 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 		{
 			_zipFile = MacroExpansion.Expand(_zipFile);
 
-			Log.WriteLine(eLog.Normal, "Extracting package: {0} to: {1}", _zipFile, _destDir);
+			Log.WriteLine(eLog.Default, "Extracting package: {0} to: {1}", _zipFile, _destDir);
 
 			// Input that is not a zip archive is handled as the GMAssetB64File archive type.
 			ZipUtil.ArchiveType zipType = ZipUtil.ArchiveType.GMAssetB64File;
 			if (ZipUtil.IsZipFile(_zipFile))
 			{
-				zipType = ZipUtil.ArchiveType.Archive;
+				zipType = ZipUtil.ArchiveType.Zip;
 			}
 
 			ZipUtil.ExtractAsync(_zipFile, _destDir, (_success, _errorMsg) =>
 			{
-				Log.WriteLine(eLog.Normal, "Extract Complete:success={0}", _success);
+				Log.WriteLine(eLog.Default, "Extract Complete:success={0}", _success);
 				ErrorResult err = null;
 				if (!_success)
 				{
@@ -745,7 +745,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 					AssetPackage assetPackage = JsonHelper.Deserialize<AssetPackage>(_res as string, out string errMsg);
 					if (assetPackage == null)
 					{
-						Log.WriteLine(eLog.Normal, "Failed to parse assetpackage.yy");
+						Log.WriteLine(eLog.Default, "Failed to parse assetpackage.yy");
 						_result(false, null);
 						return;
 					}
@@ -762,7 +762,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 				},
 				(_res, _message, _userData) =>
 				{
-					Log.WriteLine(eLog.Normal, "Failed to find assetpackage.yy :{0}", _message);
+					Log.WriteLine(eLog.Default, "Failed to find assetpackage.yy :{0}", _message);
 					_result(false, null);
 					return;
 				}, 0);
@@ -791,7 +791,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 				},
 				(int _importedCount) =>
 				{
-					Log.WriteLine(eLog.Normal, "Imported {0} resources successfully", _importedCount);
+					Log.WriteLine(eLog.Default, "Imported {0} resources successfully", _importedCount);
 					_result(true, null);
 				});
 		}
@@ -814,7 +814,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 			{
 				// The current project is saved only after a successful import.
 				IDE.SaveProjectIncremental();
-				Log.WriteLine(eLog.Normal, "Import Completed successfully '{0}'", m_packageName);
+				Log.WriteLine(eLog.Default, "Import Completed successfully '{0}'", m_packageName);
 				if(m_completionCallback != null) { m_completionCallback(); }
 			}
 			else
@@ -937,7 +937,7 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Normal, "ParseExtensionGMXFile exception: " + e.ToString());
+				Log.WriteLine(eLog.Default, "ParseExtensionGMXFile exception: " + e.ToString());
 			}
 
 			return components;
@@ -988,14 +988,14 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
 					// 5 of 20 files shows as 0.25.
 					float progress = (float)(_args.FilesLoaded) / (float)(_args.FilesTotal) * 100.0f;
 					UpdateProgressIndicator(progress * 0.01f);
-					Log.WriteLine(eLog.Debug, "Importing GMX: {0}/{1}", _args.FilesLoaded, _args.FilesTotal);
+					Log.WriteLine(eLog.Developer, "Importing GMX: {0}/{1}", _args.FilesLoaded, _args.FilesTotal);
 				};
 
 				EventHandler<GMXFile.LoadCompleteArgs> loadCompHandler = (_sender, _args) =>
 				{
 					
 					IDE.UnblockInput();
-					Log.WriteLine(eLog.Normal, "GMX Import Succeeded:{0} loaded:{1} failed:{2}",
+					Log.WriteLine(eLog.Default, "GMX Import Succeeded:{0} loaded:{1} failed:{2}",
 						_args.Success, _args.FilesLoaded, _args.FilesFailed);
 					CompleteProgressIndicator();
 					_jobResult(true, null);

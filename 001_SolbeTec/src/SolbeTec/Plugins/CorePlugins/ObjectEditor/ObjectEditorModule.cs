@@ -1108,7 +1108,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor
 			GMObject parentObj = _newParentId.resource as GMObject;
 			if( null == parentObj )
 			{
-				Log.WriteLine( eLog.HIGH, "Trying to set non-object resource as parent." );
+				Log.WriteLine( eLog.Critical, "Trying to set non-object resource as parent." );
 				return;
 			}
 
@@ -1248,11 +1248,11 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor
 				// Arrow keys with an empty selection select the first (down) or last (up) event.
 				// With a selection, focus simply moves to it. Returns true only when it handled
 				// the key.
-				if( _key == Key.DownArrow )
+				if( _key == Key.Down )
 				{
 					selectNode = m_eventsListGadget.Nodes.First();
 				}
-				else if( _key == Key.UpArrow )
+				else if( _key == Key.Up )
 				{
 					selectNode = m_eventsListGadget.Nodes.Last();
 				}
@@ -1623,7 +1623,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor
 			{
 				if( go == null )
 				{
-					Log.WriteLine( eLog.HIGH, "GetParentIgnoreList returns null child" );
+					Log.WriteLine( eLog.Critical, "GetParentIgnoreList returns null child" );
 					NorraVio.BreakDebugger();
 				}
 				else
@@ -1681,7 +1681,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor
 					else
 					{
 						NorraVio.BreakDebugger();
-						Log.WriteLine( eLog.HIGH, "No ObjectVariablesWindow in layout ObjectEditor_InstancePropertiesWindow" );
+						Log.WriteLine( eLog.Critical, "No ObjectVariablesWindow in layout ObjectEditor_InstancePropertiesWindow" );
 						return;
 					}
 				}

@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.CorePlugins.OutputWindows
         {
             // If Init fails, the module deactivates itself and nothing below runs, so no OnChange
             // handler is attached.
-            if (!Init(_ide, eOutputStream.Default, ref ms_window, "OutputPanel_Title"))
+            if (!Init(_ide, eOutputStream.Output, ref ms_window, "OutputPanel_Title"))
             {
                 PluginManager.DeactivateModule(GetType(), this);
                 return;

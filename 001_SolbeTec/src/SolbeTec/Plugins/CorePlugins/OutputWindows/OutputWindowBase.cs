@@ -44,7 +44,7 @@ namespace SolbeTec.Plugins.CorePlugins.OutputWindows
 		protected bool disposed = false;
 		protected ConcurrentQueue<OutputPacket> StringsToOutput = null;
 
-		private eOutputStream m_streamType = eOutputStream.output_null;
+		private eOutputStream m_streamType = eOutputStream.None;
 		protected TextEditorPanel m_textPanel = null;
 		private Window m_window = null;
 		private ContextMenu m_contextMenu = null;
@@ -195,7 +195,7 @@ namespace SolbeTec.Plugins.CorePlugins.OutputWindows
 		protected void Write(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
 		{
 			////If this Window isn't the target output stream, no need to Write to it.
-			if ((m_streamType & _stream) == eOutputStream.output_null)
+			if ((m_streamType & _stream) == eOutputStream.None)
 			{
 				return;
 			}

@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.CorePlugins.OutputWindows
 		{
 			// If the window is already open or the layout fails, this module instance is
 			// deactivated instead of creating a second panel.
-			if (!Init(_ide, eOutputStream.output_search, ref ms_window, "OutputPanel_SearchResults"))
+			if (!Init(_ide, eOutputStream.SearchResults, ref ms_window, "OutputPanel_SearchResults"))
 			{
 				PluginManager.DeactivateModule(GetType(), this);
 				return;

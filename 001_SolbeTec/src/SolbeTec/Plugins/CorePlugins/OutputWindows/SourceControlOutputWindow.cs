@@ -45,7 +45,7 @@ namespace SolbeTec.Plugins.CorePlugins.OutputWindows
 			[Prefs("cloud.General Settings.Output Windows.Source Control",
 				"Source Control Output Window Text Style",
 				"SourceControlTextSettings",
-				ePrefType.TextStyle)]
+				ePrefType.font)]
 			public TextStyle TextSettings { get; set; }
 
 			public OutputWindowSettings()

@@ -28,14 +28,14 @@ namespace SolbeTec.Plugins.CorePlugins.PlatformImages
         {
             var task = Task.Run(() =>
             {
-                Log.WriteLine(eLog.Out_Detailed, "---------------------------------------- w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
+                Log.WriteLine(eLog.Developer, "---------------------------------------- w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
 
                 foreach (KeyValuePair<ImageFormat, List<OptionInfo>> formatGroup in m_saveRequests)
                 {
-                    Log.WriteLine(eLog.Out_Detailed, "Converting Image to {2} w={0}, h={1}", m_outputImage.Width, m_outputImage.Height, m_outputImage.Format);
+                    Log.WriteLine(eLog.Developer, "Converting Image to {2} w={0}, h={1}", m_outputImage.Width, m_outputImage.Height, m_outputImage.Format);
                     foreach (OptionInfo info in formatGroup.Value)
                     {
-                        Log.WriteLine(eLog.Out_Detailed, "being written to - {0}", info.Location);
+                        Log.WriteLine(eLog.Developer, "being written to - {0}", info.Location);
                     }
 
                     // The lock is static, so GetBinaryFile calls run one at a time across all
@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.CorePlugins.PlatformImages
                     }
                 }
 
-                Log.WriteLine(eLog.Out_Detailed, "######################################## w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
+                Log.WriteLine(eLog.Developer, "######################################## w={0}, h={1}", m_outputImage.Width, m_outputImage.Height);
 
             });
             task.ConfigureAwait(false);

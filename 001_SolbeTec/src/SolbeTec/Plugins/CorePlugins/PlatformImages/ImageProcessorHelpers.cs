@@ -50,12 +50,12 @@ namespace SolbeTec.Plugins.CorePlugins.PlatformImages
         /// </summary>
         public static void ProcessOption(ResourceAdapter _adapter, Preference _option, string _location, int _width, int _height, int _sourceWidth, int _sourceHeight, bool _noAlpha, Dictionary<ipoint, Dictionary<ImageFormat, List<OptionInfo>>> _locationdata)
         {
-            ImageFormat imageFormat = ImageFormat.Invalid;
+            ImageFormat imageFormat = ImageFormat.NONE;
 
             switch (RalvoVel.GetExtension(_location).ToLower())
             {
                 case ".bmp":
-                    imageFormat = ImageFormat.DIB;
+                    imageFormat = ImageFormat.BMP;
                     break;
 
                 case ".ico":
@@ -81,11 +81,11 @@ namespace SolbeTec.Plugins.CorePlugins.PlatformImages
                     break;
 
                 case ".png":
-                    imageFormat = _noAlpha ? ImageFormat.RGB : ImageFormat.PNG;
+                    imageFormat = _noAlpha ? ImageFormat.PNG_NoAlpha : ImageFormat.PNG;
                     break;
             }
 
-            if (imageFormat == ImageFormat.Invalid)
+            if (imageFormat == ImageFormat.NONE)
                 return;
 
             // This overrides any size from the parameters or the ICO rule. The ratio is

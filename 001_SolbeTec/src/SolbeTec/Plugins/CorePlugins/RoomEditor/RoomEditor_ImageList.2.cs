@@ -838,7 +838,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             }
             else
             {
-              builder = new PrimitiveBuilder(ePrimType.TRILIST, image, VertexFormat.Standard2D, 3072, "RoomEditor_Graphics");
+              builder = new PrimitiveBuilder(ePrimType.TriList, image, VertexFormat.Standard2D, 3072, "RoomEditor_Graphics");
             }
             last_image = image;
           }

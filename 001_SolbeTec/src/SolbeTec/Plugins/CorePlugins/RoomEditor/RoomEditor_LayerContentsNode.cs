@@ -328,8 +328,8 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
       // Text is drawn vertically centred on the middle of the render area.
       float y = (_renderArea.top + _renderArea.bottom) * 0.5f;
-      TextEditor.TextRenderer.DrawText(m_sourcename, _renderArea.x,               y, Font, Graphics.eFontAlign.kFontAlignLeft, Graphics.eFontAlign.kFontAlignVCentre, ContentColour);
-      TextEditor.TextRenderer.DrawText(m_itemname  , _renderArea.x + m_itemnameoffset, y, Font, Graphics.eFontAlign.kFontAlignLeft, Graphics.eFontAlign.kFontAlignVCentre, ContentColour);
+      TextEditor.TextRenderer.DrawText(m_sourcename, _renderArea.x,               y, Font, Graphics.eFontAlign.Left, Graphics.eFontAlign.Middle, ContentColour);
+      TextEditor.TextRenderer.DrawText(m_itemname  , _renderArea.x + m_itemnameoffset, y, Font, Graphics.eFontAlign.Left, Graphics.eFontAlign.Middle, ContentColour);
     }
 
     private void RequestUpdateLabelWidths(TreeView _tree)

@@ -518,11 +518,11 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
         protected bool LayerContentsView_KeyDown(Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
         {
-            if (_key == Key.DEL || _key == Key.BACKSPACE)
+            if (_key == Key.DEL || _key == Key.BackSpace)
             {
                 // Backspace always deletes. Delete also deletes, unless Alt is held; when OSType
                 // is 1, Alt is not checked.
-                if (_key == Key.BACKSPACE || Platform.OSType == 1 || (_modifiers & KeyModifiers.altKeyDown) == 0)
+                if (_key == Key.BackSpace || Platform.OSType == 1 || (_modifiers & KeyModifiers.altKeyDown) == 0)
                 {
                     DeleteContentsNodes(BoundLayer);
                     return true;

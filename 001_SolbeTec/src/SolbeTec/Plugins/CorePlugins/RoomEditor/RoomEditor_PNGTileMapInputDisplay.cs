@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 rect frame = Scene.CalculateRelativeView();
                 float x = (frame.right - frame.left) / 2;
                 float y = (frame.bottom - frame.top) / 2;
-                font.DrawOrderedText(warning, x, y, 1, 1, eFontAlign.kFontAlignCentre, eFontAlign.kFontAlignCentre, Colour.White);
+                font.DrawOrderedText(warning, x, y, 1, 1, eFontAlign.Centre, eFontAlign.Centre, Colour.White);
                 return;
             }
 
@@ -163,7 +163,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                     int W = TileWidth;
                     int H = TileHeight;
 
-                    PrimitiveBuilder gridlines = new PrimitiveBuilder(ePrimType.kPT_Lines, null, VertexFormat.Standard2D_NoTexture, 4 * 2, "RoomEditor_PNGTileImporter::Render");
+                    PrimitiveBuilder gridlines = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 4 * 2, "RoomEditor_PNGTileImporter::Render");
 
                     // Only whole tiles are gridded, and Math.Max guards against a zero tile size.
                     // Example: LeftEdge 0, RightEdge 99, W 16 gives 100 / 16 = 6 columns, with

@@ -473,7 +473,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                         }
 
                         // The preview is shown only when no button is held at all.
-                        if ((_buttons & eMouseButtons.ALL) == 0)
+                        if ((_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS) == 0)
                         {
                             contents.PreviewPaintControllers(clones, _mouseX, _mouseY);
                         }

@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
     protected bool RespondToMouseEvent(eMouseButtons _buttons)
     {
-      bool flag = _buttons.HasFlag(eMouseButtons.LeftBtn) && ShouldListenToMouseEvents(_buttons) && IsRoomEditAreaActive();
+      bool flag = _buttons.HasFlag(eMouseButtons.Left) && ShouldListenToMouseEvents(_buttons) && IsRoomEditAreaActive();
       // Only the first selected layer decides. If its gadget offers no IRoomLayerContents, the
       // event is allowed.
       if (flag && SelectedLayers != null && SelectedLayers.Count > 0 && SelectedLayers[0] != null)
@@ -275,7 +275,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
       List<GUIBase> layers = FindLayerGadgets(_source);
       int count = layers.Count;
       // Right-clicks hit items but do not replace the layer selection.
-      bool autoSelectLayer = !_buttons.HasFlag(eMouseButtons.RightBtn);
+      bool autoSelectLayer = !_buttons.HasFlag(eMouseButtons.Right);
       // Layers are scanned from last to first, so the topmost drawn layer wins a hit.
       for (int i = count - 1; i >= 0; --i)
       {
@@ -351,7 +351,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
     {
       List<GUIBase> layers = FindLayerGadgets(_source);
       int count = layers.Count;
-      bool autoSelectLayer = !_buttons.HasFlag(eMouseButtons.RightBtn);
+      bool autoSelectLayer = !_buttons.HasFlag(eMouseButtons.Right);
       for (int i = count - 1; i >= 0; --i)
       {
         RoomEditor_Layer current = layers[i] as RoomEditor_Layer;

@@ -103,12 +103,12 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
       }
       switch (_key)
       {
-        case Key.Backspace:
+        case Key.BackSpace:
         case Key.Delete:
       
           // Non-Mac Delete deletes only when no Ctrl key is held; Backspace always deletes, and so
           // does Delete on Mac. Nothing happens with an empty selection.
-          if (!(this.m_selections.Count > 0 & (_key == Key.Backspace || Platform.OSType == eOSType.Mac || (_modifiers & (KeyModifiers.RCtrl | KeyModifiers.LCtrl)) == KeyModifiers.NONE)))
+          if (!(this.m_selections.Count > 0 & (_key == Key.BackSpace || Platform.OSType == eOSType.MacOS || (_modifiers & (KeyModifiers.RightControl | KeyModifiers.LeftControl)) == KeyModifiers.None)))
             break;
           this.DeleteSelectedItems();
           return true;

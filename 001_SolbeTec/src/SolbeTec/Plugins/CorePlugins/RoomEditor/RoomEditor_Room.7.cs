@@ -206,7 +206,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                                         }, 
                                         (_result, _error, _userData) =>
                                         {
-                                            Log.WriteLine(eLog.eLog_ERROR, _error);
+                                            Log.WriteLine(eLog.Critical, _error);
                                             copyData.HasNoCreationCode();
                                         });
                                     ms_copying.Add(read);
@@ -505,7 +505,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                     // items keep their offsets from each other even when they are off-grid.
                     UndoManager.DoUndoableAction("Move Selection", selection, () =>
                     {
-                        if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+                        if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RightControl))
                         {
                             if (GridSnapX > 0 && _x > 0)
                             {
@@ -872,7 +872,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
         /// </summary>
         public void CalculateSnapPosition(ref float _posX, ref float _posY)
         {
-            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RCTRL))
+            if (SnapToGrid && !KeyboardManager.IsKeyDown(Key.LCTRL) && !KeyboardManager.IsKeyDown(Key.RightControl))
             {
                 if (GridSnapY > 0)
                 {

@@ -240,19 +240,19 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
         {
             // The normal alpha-blend state that the rest of the GUI expects after each effect
             // pass.
-            States.Set(eRenderState.SrcBlend, (uint)eBlendSource.SRCALPHA);
-            States.Set(eRenderState.SrcBlendAlpha, (uint)eBlendSource.SRCALPHA);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlendSource.SRCALPHA);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlendSource.SRCALPHA);
 
-            States.Set(eRenderState.DestBlend, (uint)eBlendDest.INVSRCALPHA);
-            States.Set(eRenderState.DestBlendAlpha, (uint)eBlendDest.INVSRCALPHA);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlendDest.INVSRCALPHA);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlendDest.INVSRCALPHA);
         }
 
         void SetRTBlend()
         {
-            States.Set(eRenderState.SrcBlend, (uint)eBlendSource.SRCALPHA);
-            States.Set(eRenderState.DestBlend, (uint)eBlendDest.INVSRCALPHA);
-            States.Set(eRenderState.SrcBlendAlpha, (uint)eBlendSource.SRCALPHA);
-            States.Set(eRenderState.DestBlendAlpha, (uint)eBlendDest.INVSRCALPHA);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlendSource.SRCALPHA);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlendDest.INVSRCALPHA);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlendSource.SRCALPHA);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlendDest.INVSRCALPHA);
         }
 
         void RoomDraw_PreRender(TimeSpan _delta, rect _contentRect)
@@ -322,11 +322,11 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             {
                 // The background is copied into the buffer as-is rather than blended, so it
                 // replaces the buffer's previous contents.
-                States.Set(eRenderState.SrcBlend, (uint)eBlendSource.ONE);
-                States.Set(eRenderState.SrcBlendAlpha, (uint)eBlendSource.ONE);
+                States.Set(eRenderState.SrcColourBlend, (uint)eBlendSource.ONE);
+                States.Set(eRenderState.SrcAlphaBlend, (uint)eBlendSource.ONE);
 
-                States.Set(eRenderState.DestBlend, (uint)eBlendDest.ZERO);
-                States.Set(eRenderState.DestBlendAlpha, (uint)eBlendDest.ZERO);
+                States.Set(eRenderState.DestColourBlend, (uint)eBlendDest.ZERO);
+                States.Set(eRenderState.DestAlphaBlend, (uint)eBlendDest.ZERO);
 
                 Scene.DrawQuad(0, 0, ActiveRT.width, ActiveRT.height, BGColour);
             }
@@ -386,10 +386,10 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             // Flushed first so that earlier queued draws keep their own blend state. The buffer is
             // then copied over them with no blending.
             VertexManager.Flush();
-            States.Set(eRenderState.SrcBlend, (uint)eBlendSource.ONE);
-            States.Set(eRenderState.SrcBlendAlpha, (uint)eBlendSource.ONE);
-            States.Set(eRenderState.DestBlend, (uint)eBlendDest.ZERO);
-            States.Set(eRenderState.DestBlendAlpha, (uint)eBlendDest.ZERO);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlendSource.ONE);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlendSource.ONE);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlendDest.ZERO);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlendDest.ZERO);
 
             // Negative offsets are treated as 0, because the buffer's contents start at the
             // top-left of the visible area.
@@ -487,7 +487,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             }
 
             // Copy of current texture filtering+params for later restoring
-            RendererTextureFlags curFilter = RendererTextureFlags.None;
+            RendererTextureFlags curFilter = RendererTextureFlags.Linear;
             RendererTextureMode curWrapMode = RendererTextureMode.Repeat;
 
 
@@ -538,7 +538,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                                     {
                                         // samplerFilter true means smooth filtering, and false
                                         // means point filtering.
-                                        curFilter = (param.samplerFilter) ? RendererTextureFlags.None : RendererTextureFlags.Pointfilter;
+                                        curFilter = (param.samplerFilter) ? RendererTextureFlags.Linear : RendererTextureFlags.Pointfilter;
                                         curWrapMode = (param.samplerRepeat) ? RendererTextureMode.Repeat : RendererTextureMode.Clamp;
                                     }
                                 }
@@ -556,10 +556,10 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
             // Replace rather than blend, so that the output buffer holds exactly what the shader
             // wrote, alpha included.
-            States.Set(eRenderState.SrcBlend, (uint)eBlendSource.ONE);
-            States.Set(eRenderState.SrcBlendAlpha, (uint)eBlendSource.ONE);
-            States.Set(eRenderState.DestBlend, (uint)eBlendDest.ZERO);
-            States.Set(eRenderState.DestBlendAlpha, (uint)eBlendDest.ZERO);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlendSource.ONE);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlendSource.ONE);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlendDest.ZERO);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlendDest.ZERO);
 
             RendererTextureFlags gmsTexFilter = (RendererTextureFlags)(RendererTextureFlags.Pointfilter | RendererTextureFlags.Loaded);
             RendererTextureMode gmsTexWrap = RendererTextureMode.Repeat;
@@ -579,7 +579,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 rect renderRect = new rect(0, 0, oldRTInput.width, oldRTInput.height, false);
 
                 // USE PRIMBUILDER AND DRAW TRIS, AND USE SAME FORMAT.
-                PrimitiveBuilder pb = new PrimitiveBuilder(ePrimType.TRILIST, oldRTInput, effectGMTex, VertexFormat.Standard2D, 6, "ApplyEffectLayer");
+                PrimitiveBuilder pb = new PrimitiveBuilder(ePrimType.TriList, oldRTInput, effectGMTex, VertexFormat.Standard2D, 6, "ApplyEffectLayer");
 
                 // The previous buffer is drawn at 0,0 at its full size with no pan matrix, so its
                 // pixels line up one-to-one with the destination. The source and UV regions are

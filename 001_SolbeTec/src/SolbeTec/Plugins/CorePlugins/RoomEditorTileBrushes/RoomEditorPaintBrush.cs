@@ -49,7 +49,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
         {
             // Any button combination without left erases using the brush shape instead of
             // painting.
-            if (!_buttons.HasFlag(Core.Utils.eMouseButtons.LEFT))
+            if (!_buttons.HasFlag(Core.Utils.eMouseButtons.Left))
             {
                 // The source rectangle picks the part of the brush to apply; _dest is where its
                 // corner lands in the map.

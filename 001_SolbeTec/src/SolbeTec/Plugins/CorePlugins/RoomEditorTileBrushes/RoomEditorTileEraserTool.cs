@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
             int xStart = _coord.x - brushSizeHalfFloor;
             int yStart = _coord.y - brushSizeHalfFloor;
 
-            if (_buttons.HasFlag(eMouseButtons.LEFT) || m_triggeredByKey)
+            if (_buttons.HasFlag(eMouseButtons.Left) || m_triggeredByKey)
             {
                 for (int x = xStart; x < xStart + brushSize; ++x)
                 {

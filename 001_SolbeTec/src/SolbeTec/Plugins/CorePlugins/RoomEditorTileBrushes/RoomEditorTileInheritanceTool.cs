@@ -95,8 +95,8 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
             {
                 // Left drag sets inheritance; right drag clears it. Left wins when both buttons
                 // are held.
-                bool erase_mode = _buttons.HasFlag(eMouseButtons.LEFT);
-                bool red_erase_mode = !erase_mode && _buttons.HasFlag(eMouseButtons.RIGHT);
+                bool erase_mode = _buttons.HasFlag(eMouseButtons.Left);
+                bool red_erase_mode = !erase_mode && _buttons.HasFlag(eMouseButtons.Right);
                 if (erase_mode || red_erase_mode)
                 {
                     int width = _map.Width;
@@ -157,7 +157,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
 
                 if (_coord != null)
                 {
-                    bool red_erase_mode = !_buttons.HasFlag(eMouseButtons.LEFT) && _buttons.HasFlag(eMouseButtons.RIGHT);
+                    bool red_erase_mode = !_buttons.HasFlag(eMouseButtons.Left) && _buttons.HasFlag(eMouseButtons.Right);
 
                     if (red_erase_mode)
                     {

@@ -113,8 +113,8 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
         {
             if (_brush != null)
             {
-                bool erase_mode = _buttons.HasFlag(eMouseButtons.LEFT);
-                bool red_erase_mode = !erase_mode && _buttons.HasFlag(eMouseButtons.RIGHT);
+                bool erase_mode = _buttons.HasFlag(eMouseButtons.Left);
+                bool red_erase_mode = !erase_mode && _buttons.HasFlag(eMouseButtons.Right);
 
                 // The temporary one-tile brush lets a right drag erase even when nothing is
                 // selected. It is deselected again after each step so the empty selection comes
@@ -250,13 +250,13 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
         {
             // No hover preview while the left button is down, because the stroke is already
             // painting into the map.
-            if (_coord != null && _brush != null && _brush.Valid && !_buttons.HasFlag(eMouseButtons.LEFT))
+            if (_coord != null && _brush != null && _brush.Valid && !_buttons.HasFlag(eMouseButtons.Left))
             {
                 int brushWidth = _brush.Width;
                 int brushHeight = _brush.Height;
 
                 _previewMap = new uint[brushWidth, brushHeight];
-                _previewStart = ConvertCoord(_coord, _buttons.HasFlag(eMouseButtons.LEFT), brushWidth, brushHeight);
+                _previewStart = ConvertCoord(_coord, _buttons.HasFlag(eMouseButtons.Left), brushWidth, brushHeight);
 
                 for (int x = 0; x < brushWidth; ++x)
                 {

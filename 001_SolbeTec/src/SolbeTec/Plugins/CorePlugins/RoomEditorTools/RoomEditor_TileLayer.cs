@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTools
         internal static void RoomEditor_TileLayer_Quit()
         {
             if (ms_TileBuilderLock.IsWriterLockHeld)
-                StudioConsole.WriteLine(eOutputStream.Error, "Room Editor TileBuilderLock Still Locked");
+                StudioConsole.WriteLine(eOutputStream.Output, "Room Editor TileBuilderLock Still Locked");
 
             // The writer lock is taken so no render thread is using a builder while it is freed.
             // Setting the fields to null makes the next render allocate new builders.
@@ -654,20 +654,20 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTools
             // Holding the lock on entry means an earlier render never released it. This only logs
             // the problem. The acquire below still goes ahead.
             if (ms_TileBuilderLock.IsWriterLockHeld)
-                StudioConsole.WriteLine(eOutputStream.Error, "Room Editor TileBuilderLock Still Locked");
+                StudioConsole.WriteLine(eOutputStream.Output, "Room Editor TileBuilderLock Still Locked");
 
             // The lock is not re-entrant in practice here: each Render* method pairs exactly one
             // acquire with one release, and the builders are created lazily on first use.
             ms_TileBuilderLock.AcquireWriterLock(-1);
 
             if (ms_TileBuilder == null)
-                ms_TileBuilder = new PrimitiveBuilder(ePrimType.Triangles, null, VertexFormat.Standard2D, MAX_VERTS, "RoomEditor_TileLayer");
+                ms_TileBuilder = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D, MAX_VERTS, "RoomEditor_TileLayer");
 
             if (ms_InvalidTileBuilder == null)
-                ms_InvalidTileBuilder = new PrimitiveBuilder(ePrimType.Triangles, null, VertexFormat.Standard2D, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles");
+                ms_InvalidTileBuilder = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D, MAX_VERTS, "RoomEditor_TileLayer_InvalidTiles");
 
             if (ms_OverlayTileBuilder == null)
-                ms_OverlayTileBuilder = new PrimitiveBuilder(ePrimType.Triangles, null, VertexFormat.Standard2D_NoTexture, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection");
+                ms_OverlayTileBuilder = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, MAX_VERTS, "RoomEditor_TileLayeOverlaySelection");
         }
         // Tile Buffers are a static singleton, unlock them when this layers tiles are done
         private void UnlockTileBuffers()

@@ -378,7 +378,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
             int spriteWidth = SpriteResource.width;
             int spriteHeight = SpriteResource.height;
 
-            PrimitiveBuilder pb = new PrimitiveBuilder(ePrimType.Lines, null, VertexFormat.Standard2D_NoTexture, 100, "NineSliceGuides");
+            PrimitiveBuilder pb = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 100, "NineSliceGuides");
 
             var layout = m_previewCanvas.Layout;
 
@@ -429,7 +429,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                 int[] x0 = { 0, ns.left, spriteWidth - ns.right, spriteWidth };
                 int[] y0 = { 0, ns.top, spriteHeight - ns.bottom, spriteHeight };
 
-                pb = new PrimitiveBuilder(ePrimType.TriangleList, null, VertexFormat.Standard2D_NoTexture, 6, "Scene::DrawQuad");
+                pb = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, 6, "Scene::DrawQuad");
 
                 int selectedIdx = NineSliceHelper.SliceEnumToIndex(m_selectedSlice);
 
@@ -648,7 +648,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                 get; set;
             }
 
-            [Preferences.Prefs("cloud.Sprite Editor.ResizeOrigin", "Apply resize and scale to sprite origin", "SpritePref_ResizeOrigin", Preferences.ePrefType.Bool, new object[] { })]
+            [Preferences.Prefs("cloud.Sprite Editor.ResizeOrigin", "Apply resize and scale to sprite origin", "SpritePref_ResizeOrigin", Preferences.ePrefType.boolean, new object[] { })]
             public bool ResizeApplyToOrigin { get; set; } = true;
 
             public SpriteEditorPrefs()
@@ -1504,12 +1504,12 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                 }
                 else
                 {
-                    Log.WriteLine(eLog.Warning, "Cannot set sprite collision kind, no gadget with ID '{0}'", collisionName);
+                    Log.WriteLine(eLog.Default, "Cannot set sprite collision kind, no gadget with ID '{0}'", collisionName);
                 }
             }
             else
             {
-                Log.WriteLine(eLog.Error, "Cannot set sprite collision kind, wrong entry set");
+                Log.WriteLine(eLog.Critical, "Cannot set sprite collision kind, wrong entry set");
 
                 YYDebug.BreakDebugger();
             }
@@ -1549,14 +1549,14 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                         UndoManager.DoUndoableAction("Changed sprite collision type", SpriteResource, () => SpriteResource.collisionKind = eSpriteColKind.Diamond);
                         break;
                     default:
-                        Log.WriteLine(eLog.Warning, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
+                        Log.WriteLine(eLog.Default, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
                         YYDebug.BreakDebugger();
                         break;
                 }
             }
             else
             {
-                Log.WriteLine(eLog.Warning, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
+                Log.WriteLine(eLog.Default, "Cannot set sprite collision kind, gadget does not specify an ID: rectangle/ellipse/diamond/precise/preciseperframe");
 
                 YYDebug.BreakDebugger();
             }
@@ -1843,7 +1843,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
             m_previewCanvas.BackdropStyleName = null;
             m_previewCanvas.BackdropFitMargin = null;
             m_previewCanvas.CacheInView = false;
-            m_previewCanvas.EnableNineSlice = SequenceCanvas.eNineSliceRenderMode.None;
+            m_previewCanvas.EnableNineSlice = SequenceCanvas.eNineSliceRenderMode.Disabled;
 
             canvas_container.AddChildGadget(m_previewCanvas);
 
@@ -2251,7 +2251,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                         if (spriteFrame == null)
                         {
                             YYDebug.BreakDebugger();
-                            Log.WriteLine(eLog.Error, "Trying to delete missing sprite frame with id " + oldKeyframe.Id);
+                            Log.WriteLine(eLog.Critical, "Trying to delete missing sprite frame with id " + oldKeyframe.Id);
                         }
                         else
                         {

@@ -400,7 +400,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
 
                 // Room is reserved for 8 vertices, which is two for each of the four guide lines.
                 // Each position is followed by its colour.
-                var lines = new PrimitiveBuilder(ePrimType.Lines, null, VertexFormat.Standard2D_NoTexture, 8, "SpritePreviewGadget::NineSliceGuides");
+                var lines = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 8, "SpritePreviewGadget::NineSliceGuides");
                 var colours = nineslice.guideColour.Select(_i => new Colour(_i)).ToArray();
 
                 float right = sprite.width;

@@ -176,7 +176,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 }
             }, (FileError _result, string _message, object _data) =>
             {
-                Log.WriteLine(eLog.WARNING, "Start page failed to get licenses");
+                Log.WriteLine(eLog.Default, "Start page failed to get licenses");
             });
 
             IDE.OnProjectLoaded += ProjectLoaded;
@@ -403,7 +403,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 }, (FileError _result, string _message, object _data) =>
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.DEBUG, "Carousel slide failed file check: " + _message);
+                    Log.WriteLine(eLog.Developer, "Carousel slide failed file check: " + _message);
                 });
             }
         }
@@ -528,19 +528,19 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             switch (_reason)
             {
                 case CarouselManager.eFailureReason.NoInternetConnection:
-                    Log.WriteLine(eLog.WARNING, "Start page carousel failed, no internet connection: " + _message);
+                    Log.WriteLine(eLog.Default, "Start page carousel failed, no internet connection: " + _message);
                     break;
                 case CarouselManager.eFailureReason.ServerNotResponding:
-                    Log.WriteLine(eLog.WARNING, "Start page carousel failed, server not responding: " + _message);
+                    Log.WriteLine(eLog.Default, "Start page carousel failed, server not responding: " + _message);
                     break;
                 case CarouselManager.eFailureReason.Timeout:
-                    Log.WriteLine(eLog.WARNING, "Start page carousel failed, timeout: " + _message);
+                    Log.WriteLine(eLog.Default, "Start page carousel failed, timeout: " + _message);
                     break;
                 case CarouselManager.eFailureReason.SerializationError:
-                    Log.WriteLine(eLog.WARNING, "Start page carousel failed, serialization error: " + _message);
+                    Log.WriteLine(eLog.Default, "Start page carousel failed, serialization error: " + _message);
                     break;
                 default:
-                    Log.WriteLine(eLog.WARNING, "Start page carousel failed, unknown reason: " + _message);
+                    Log.WriteLine(eLog.Default, "Start page carousel failed, unknown reason: " + _message);
                     break;
             }
         }
@@ -646,7 +646,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 if (layouts == null || layouts.Count == 0)
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for tutorials");
+                    Log.WriteLine(eLog.Critical, "Start Page: No layout was found for tutorials");
                 }
                 else
                 {
@@ -691,7 +691,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 if (layouts == null || layouts.Count == 0)
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for demos");
+                    Log.WriteLine(eLog.Critical, "Start Page: No layout was found for demos");
                 }
                 else
                 {
@@ -732,7 +732,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 if (layouts == null || layouts.Count == 0)
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for licenses");
+                    Log.WriteLine(eLog.Critical, "Start Page: No layout was found for licenses");
                 }
                 else
                 {
@@ -846,7 +846,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (titlelabel == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No recent projects label was found in layout");
+                Log.WriteLine(eLog.Critical, "Start Page: No recent projects label was found in layout");
                 return;
             }
             titlelabel.LocalisedCaption = "StartPage_Web_RecentProjects";
@@ -860,7 +860,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (titlelabel == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No recent projects label was found in layout");
+                Log.WriteLine(eLog.Critical, "Start Page: No recent projects label was found in layout");
                 return;
             }
             titlelabel.LocalisedCaption = "StartPage_Web_RecentTutorials";
@@ -874,7 +874,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (panel == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No recent projects area was found in layout");
+                Log.WriteLine(eLog.Critical, "Start Page: No recent projects area was found in layout");
                 return;
             }
             RemoveChildGadgets(panel);
@@ -1053,7 +1053,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                 }
             }, (FileError _state, string _message, object _userdata) =>
             {
-                Log.WriteLine(eLog.ERROR, "SP:: Write Recent Tutorials Failed");
+                Log.WriteLine(eLog.Critical, "SP:: Write Recent Tutorials Failed");
             });
         }
 
@@ -1096,7 +1096,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (layout == null || layout.Count == 0)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No layout was found");
+                Log.WriteLine(eLog.Critical, "Start Page: No layout was found");
                 return;
             }
             foreach (GUIBase newgadget in layout.OfType<GUIBase>())
@@ -1131,7 +1131,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (layouts == null || layouts.Count == 0)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for home");
+                Log.WriteLine(eLog.Critical, "Start Page: No layout was found for home");
             }
             else
             {
@@ -1143,7 +1143,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (layouts == null || layouts.Count == 0)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for new project");
+                Log.WriteLine(eLog.Critical, "Start Page: No layout was found for new project");
                 return;
             }
             m_pageNewProject = layouts[0] as GUIBase;
@@ -1185,7 +1185,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             {
                 openbtn.OnButtonClick += () =>
                 {
-                    Log.WriteLine(eLog.ERROR, "Open Project Button has been clicked...");
+                    Log.WriteLine(eLog.Critical, "Open Project Button has been clicked...");
                     Command.execute("load_project_dialog");
                 };
             }
@@ -1376,7 +1376,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             GUIBase container = m_pageLicenses.FindGadget("container_licenses");
             if (container == null)
             {
-                Log.WriteLine(eLog.WARNING, "Start page missing licenses contaner 'container_licenses' in layout");
+                Log.WriteLine(eLog.Default, "Start page missing licenses contaner 'container_licenses' in layout");
                 return;
             }
             RemoveChildGadgets(container);
@@ -1400,7 +1400,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (content == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.WARNING, "Start Page: Cannot expand / collapse owned tutorials, no grid");
+                Log.WriteLine(eLog.Default, "Start Page: Cannot expand / collapse owned tutorials, no grid");
                 return;
             }
 
@@ -1444,7 +1444,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             if (contentarea == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Start Page: No content area was found in layout");
+                Log.WriteLine(eLog.Critical, "Start Page: No content area was found in layout");
                 return null;
             }
             // Detaches without destroying, so the previous page keeps its handlers and can be

@@ -258,7 +258,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 			// is deactivated, and OnGoClick then rejects empty input itself.
 			m_nameTextbox.OnKeyDown += (global::Core.CoreOS.Input.Key _key, uint _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat) =>
 			{
-				if ((_key == global::Core.CoreOS.Input.Key.Return) || (_key == global::Core.CoreOS.Input.Key.Enter))
+				if ((_key == global::Core.CoreOS.Input.Key.Enter) || (_key == global::Core.CoreOS.Input.Key.Enter))
 				{
 					m_btnGo.ClickButton();
 				}
@@ -862,7 +862,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 			{
 				// If formatting throws, the raw description is shown instead.
 				output = _text;
-				Core.Utils.Log.WriteLine(Core.Utils.eLog.WARN, "FormatLinks: error formatting text:'{0}' : {1}", _text, _ex.Message);
+				Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "FormatLinks: error formatting text:'{0}' : {1}", _text, _ex.Message);
 			}
 			return output;
 		}
@@ -984,7 +984,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 				{
 					return MessageDialog.ShowWarning("Error_CreateNewProjectTitle", "Error_CreateNewProjectMessage");
 				});
-				Core.Utils.Log.WriteLine(Core.Utils.eLog.ERROR, "Error_CreateNewProjectDialog");
+				Core.Utils.Log.WriteLine(Core.Utils.eLog.Critical, "Error_CreateNewProjectDialog");
 				return;
 			}
 
@@ -1047,7 +1047,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 			if (string.IsNullOrEmpty(Demo.DownloadURL) || string.IsNullOrEmpty(Demo.GetLocalFilePath()))
 			{
 				// download fail
-				Core.Utils.Log.WriteLine(Core.Utils.eLog.WARN, "Unable to download template: download_url:{0} local_url:{1}", Demo.DownloadURL, Demo.GetLocalFilePath());
+				Core.Utils.Log.WriteLine(Core.Utils.eLog.Default, "Unable to download template: download_url:{0} local_url:{1}", Demo.DownloadURL, Demo.GetLocalFilePath());
 
 				// Download failure means don't proceed to trying to load
 				m_bDownloading = true;
@@ -1122,7 +1122,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 					_errorMsg = "TEST download error";
 				}
 
-				if (_result == MarketplaceDownload.eResult.SUCCESS)
+				if (_result == MarketplaceDownload.eResult.Success)
 				{
 					// A successful download is opened straight away. If the package can't be
 					// opened, the result is treated as a failure and falls through to the error

@@ -59,7 +59,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                     }
                     else
                     {
-                        Log.WriteLine(eLog.WARN, "Failed to retrieve project template list: {0}", _response);
+                        Log.WriteLine(eLog.Default, "Failed to retrieve project template list: {0}", _response);
                         LoadCachedTemplateData();
                     }
                 });
@@ -85,7 +85,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             },
             ((FileAPI.FileError _result, string _message, object _userData) =>
             {
-                Log.WriteLine(eLog.ERROR, "StartScreen: failed to enumerate downloaded template projects: {0}", _message);
+                Log.WriteLine(eLog.Critical, "StartScreen: failed to enumerate downloaded template projects: {0}", _message);
             }));
         }
 
@@ -127,7 +127,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.WARN, "StartScreen:Error deserialising templateData: {0}", e.Message);
+                Log.WriteLine(eLog.Default, "StartScreen:Error deserialising templateData: {0}", e.Message);
                 bSuccess = false;
             }
 
@@ -232,7 +232,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                                 },
                                 (FileAPI.FileError _result, string _message, object _userData) =>
                                 {
-                                    Log.WriteLine(eLog.ERROR, _message);
+                                    Log.WriteLine(eLog.Critical, _message);
                                     _resultCB(MarketplaceDownload.eResult.Error, null);
                                 });
                         }
@@ -253,8 +253,8 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                     }
                     else
                     {
-                        Log.WriteLine(eLog.WARN, "download failed for {0}", _downloadUrl);
-                        Log.WriteLine(eLog.WARN, _response);
+                        Log.WriteLine(eLog.Default, "download failed for {0}", _downloadUrl);
+                        Log.WriteLine(eLog.Default, _response);
                         _resultCB(MarketplaceDownload.eResult.Error, _response);
                     }
                 },

@@ -138,10 +138,10 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 				uint currentColourWriteState = States.GetCurrent().GetRenderState(eRenderState.ColourWriteEnable);
 
 				// Write the mask into the alpha channel only
-				States.Set(eRenderState.SrcBlend, BLEND_ONE);
-				States.Set(eRenderState.SrcBlendAlpha, BLEND_ONE);
-				States.Set(eRenderState.DestBlend, BLEND_ZERO);
-				States.Set(eRenderState.DestBlendAlpha, BLEND_ZERO);
+				States.Set(eRenderState.SrcColourBlend, BLEND_ONE);
+				States.Set(eRenderState.SrcAlphaBlend, BLEND_ONE);
+				States.Set(eRenderState.DestColourBlend, BLEND_ZERO);
+				States.Set(eRenderState.DestAlphaBlend, BLEND_ZERO);
 				States.Set(eRenderState.ColourWriteEnable, COLOUR_WRITE_ALPHA);
 
 				// Render the mask outline
@@ -151,19 +151,19 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 				States.Set(eRenderState.ColourWriteEnable, COLOUR_WRITE_ALL);
 				// Second pass: the texture is weighted by destination alpha, so it appears only
 				// where the mask was drawn.
-				States.Set(eRenderState.SrcBlend, BLEND_DEST_ALPHA);
-				States.Set(eRenderState.SrcBlendAlpha, BLEND_DEST_ALPHA);
-				States.Set(eRenderState.DestBlend, BLEND_INV_DEST_ALPHA);
-				States.Set(eRenderState.DestBlendAlpha, BLEND_INV_DEST_ALPHA);
+				States.Set(eRenderState.SrcColourBlend, BLEND_DEST_ALPHA);
+				States.Set(eRenderState.SrcAlphaBlend, BLEND_DEST_ALPHA);
+				States.Set(eRenderState.DestColourBlend, BLEND_INV_DEST_ALPHA);
+				States.Set(eRenderState.DestAlphaBlend, BLEND_INV_DEST_ALPHA);
 				rect texdim = new rect(0, 0, tex.width, tex.height, true);
 				Scene.DrawTexturedQuadRegion(tex, _contentArea, texdim);
 
 				// Restore the write mask and regular alpha blending
 				States.Set(eRenderState.ColourWriteEnable, currentColourWriteState);
-				States.Set(eRenderState.SrcBlend, BLEND_SRC_ALPHA);
-				States.Set(eRenderState.SrcBlendAlpha, BLEND_SRC_ALPHA);
-				States.Set(eRenderState.DestBlend, BLEND_INV_SRC_ALPHA);
-				States.Set(eRenderState.DestBlendAlpha, BLEND_INV_SRC_ALPHA);
+				States.Set(eRenderState.SrcColourBlend, BLEND_SRC_ALPHA);
+				States.Set(eRenderState.SrcAlphaBlend, BLEND_SRC_ALPHA);
+				States.Set(eRenderState.DestColourBlend, BLEND_INV_SRC_ALPHA);
+				States.Set(eRenderState.DestAlphaBlend, BLEND_INV_SRC_ALPHA);
 			}
 		}
 	}

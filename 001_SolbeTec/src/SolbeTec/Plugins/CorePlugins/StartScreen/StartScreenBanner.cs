@@ -398,7 +398,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 			}
 			catch
 			{
-				SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.HIGH, "Start Page: Opening link failed.");
+				SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Critical, "Start Page: Opening link failed.");
 			}
 		}
 

@@ -32,7 +32,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             if ( widgets == null || widgets.Count == 0 )
             {
                 Debug.BreakDebugger();
-                Log.WriteLine( eLog.Error, "Start Screen: No layout was found" );
+                Log.WriteLine( eLog.Critical, "Start Screen: No layout was found" );
                 return;
             }
 
@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                         ( FileError _result, string _message, object _data ) => // file error callback
                         {
                             Debug.BreakDebugger();
-                            Log.WriteLine( eLog.Warning, "Carousel slide failed file check: " + _message );
+                            Log.WriteLine( eLog.Default, "Carousel slide failed file check: " + _message );
                         } );
                 }
             }
@@ -274,27 +274,27 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             {
                 case CarouselManager.eFailureReason.NoInternetConnection:
                 {
-                    Log.WriteLine( eLog.Plugin, "Start page carousel failed, no internet connection: " + _message );
+                    Log.WriteLine( eLog.Developer, "Start page carousel failed, no internet connection: " + _message );
                     break;
                 }
                 case CarouselManager.eFailureReason.ServerNotResponding:
                 {
-                    Log.WriteLine( eLog.Plugin, "Start page carousel failed, server not responding: " + _message );
+                    Log.WriteLine( eLog.Developer, "Start page carousel failed, server not responding: " + _message );
                     break;
                 }
                 case CarouselManager.eFailureReason.Timeout:
                 {
-                    Log.WriteLine( eLog.Plugin, "Start page carousel failed, timeout: " + _message );
+                    Log.WriteLine( eLog.Developer, "Start page carousel failed, timeout: " + _message );
                     break;
                 }
                 case CarouselManager.eFailureReason.SerializationError:
                 {
-                    Log.WriteLine( eLog.Plugin, "Start page carousel failed, serialization error: " + _message );
+                    Log.WriteLine( eLog.Developer, "Start page carousel failed, serialization error: " + _message );
                     break;
                 }
                 default:
                 {
-                    Log.WriteLine( eLog.Plugin, "Start page carousel failed, unknown reason: " + _message );
+                    Log.WriteLine( eLog.Developer, "Start page carousel failed, unknown reason: " + _message );
                     break;
                 }
             }

@@ -266,7 +266,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
         /// </summary>
         public void Initialise( ModulePackage _ide )
         {
-            Log.WriteLine( eLog.Plugin, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", WindowManager.Width, WindowManager.Height, GUILayout.DPIPixelToScreenConversion );
+            Log.WriteLine( eLog.Developer, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", WindowManager.Width, WindowManager.Height, GUILayout.DPIPixelToScreenConversion );
 
             Ide = _ide;
 
@@ -1626,7 +1626,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             },
             (FileError _result, string _message, object _data ) =>
             {
-                Log.WriteLine( eLog.Plugin, "Start screen failed to get licenses" );
+                Log.WriteLine( eLog.Developer, "Start screen failed to get licenses" );
             } );
         }
 
@@ -1645,7 +1645,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                 if ( root == null || container == null )
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine( eLog.Error, "Start Page: No layout was found for licenses" );
+                    Log.WriteLine( eLog.Critical, "Start Page: No layout was found for licenses" );
                     return;
                 }
 
@@ -1725,7 +1725,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                     }
                     catch ( Exception e )
                     {
-                        Log.WriteLine( eLog.Plugin, "StartScreen:Error deserialising for url:{0} :'{1}'", url, e.Message );
+                        Log.WriteLine( eLog.Developer, "StartScreen:Error deserialising for url:{0} :'{1}'", url, e.Message );
                     }
                 }
             } );

@@ -8,7 +8,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
         public const string ShowSetupWizardPref = "cloud.Start Page.ShowSetupWizard";
         public const string RecentProjectsListStyle = "cloud.Start Page.RecentProjListStyle";
 
-        [Prefs(ShowSetupWizardPref, "show start screen setup wizard", "startscreen_pref_showSetupWizard", ePrefType.Bool)]
+        [Prefs(ShowSetupWizardPref, "show start screen setup wizard", "startscreen_pref_showSetupWizard", ePrefType.boolean)]
         public bool ShowSetupWizard { get; set; }
 
         [Prefs(RecentProjectsListStyle, "recent projects list style", "startscreen_pref_recentProjListStyle", ePrefType.ListStyle)]

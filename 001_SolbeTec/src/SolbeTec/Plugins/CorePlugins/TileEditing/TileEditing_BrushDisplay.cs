@@ -259,10 +259,10 @@ namespace SolbeTec.Plugins.CorePlugins.TileEditing {
                     // division below never divide by zero.
                     int numTilesX = Math.Max( 1, (int)( m_generatedtexture.width / ( tilewidth + border * 2 ) ) );
 
-                    PrimitiveBuilder primbuilder = new PrimitiveBuilder( ePrimType.Triangles, m_generatedtexture, VertexFormat.Standard2D, arraysize, "BrushDisplay::RenderSelected" );
+                    PrimitiveBuilder primbuilder = new PrimitiveBuilder( ePrimType.TriList, m_generatedtexture, VertexFormat.Standard2D, arraysize, "BrushDisplay::RenderSelected" );
 
                     PrimitiveBuilder invalidbuilder = ( m_invalidtexture != null )
-                                                          ? new PrimitiveBuilder( ePrimType.Triangles, m_invalidtexture, VertexFormat.Standard2D, arraysize, "BrushDisplay::RenderInvalidSelected" )
+                                                          ? new PrimitiveBuilder( ePrimType.TriList, m_invalidtexture, VertexFormat.Standard2D, arraysize, "BrushDisplay::RenderInvalidSelected" )
                                                           : null;
                     Colour colour = Colour.White;
 

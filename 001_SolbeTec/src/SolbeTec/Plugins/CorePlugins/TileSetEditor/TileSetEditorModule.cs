@@ -1616,7 +1616,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
         {
             if (AnimationsActive())
             {
-                m_animations.Animations_ChangeFocusedFrame(Key.KEY_LEFT);
+                m_animations.Animations_ChangeFocusedFrame(Key.Left);
             }
         }
 
@@ -1626,7 +1626,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
         {
             if (AnimationsActive())
             {
-                m_animations.Animations_ChangeFocusedFrame(Key.KEY_RIGHT);
+                m_animations.Animations_ChangeFocusedFrame(Key.Right);
             }
         }
 
@@ -1656,7 +1656,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
         {
             if (AnimationsActive())
             {
-                m_animations.Animations_ShiftFocusedFrame(Key.KEY_LEFT);
+                m_animations.Animations_ShiftFocusedFrame(Key.Left);
             }
         }
 
@@ -1666,7 +1666,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
         {
             if (AnimationsActive())
             {
-                m_animations.Animations_ShiftFocusedFrame(Key.KEY_RIGHT);
+                m_animations.Animations_ShiftFocusedFrame(Key.Right);
             }
         }
 

@@ -281,14 +281,14 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 					}
 					
 					int			tilecount			= TileSet.tile_count;
-					PrimitiveBuilder	backgroundPrims	= (m_backgroundtexture != null) ? new PrimitiveBuilder(ePrimType.PT_TriangleList, m_backgroundtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Backgrounds") : null;
+					PrimitiveBuilder	backgroundPrims	= (m_backgroundtexture != null) ? new PrimitiveBuilder(ePrimType.TriList, m_backgroundtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Backgrounds") : null;
 					// Nine quads of 6 vertices per tile are reserved because a frame is drawn as
 					// nine pieces.
-					PrimitiveBuilder	invalidBGPrims	= (InvalidTileBackground.Frame.Valid && InvalidTileBackground.ContentColour != null && InvalidTileBackground.ContentColour.Value != 0) ? new PrimitiveBuilder(ePrimType.PT_TriangleList, InvalidTileBackground.FrameTexture, VertexFormat.Standard2D, framecount * 6 * 9, "TileSetEditor_AnimationFrames Invalid Backgrounds") : null;
+					PrimitiveBuilder	invalidBGPrims	= (InvalidTileBackground.Frame.Valid && InvalidTileBackground.ContentColour != null && InvalidTileBackground.ContentColour.Value != 0) ? new PrimitiveBuilder(ePrimType.TriList, InvalidTileBackground.FrameTexture, VertexFormat.Standard2D, framecount * 6 * 9, "TileSetEditor_AnimationFrames Invalid Backgrounds") : null;
 					// Every tile is batched into per-texture builders, so the whole row costs a
 					// few draw calls, flushed after the loop.
-					PrimitiveBuilder	tilePrims		= new PrimitiveBuilder(ePrimType.PT_TriangleList, m_generatedtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Valid Tiles");
-					PrimitiveBuilder	invalidPrims	= new PrimitiveBuilder(ePrimType.PT_TriangleList, m_invalidtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Invalid Tiles");
+					PrimitiveBuilder	tilePrims		= new PrimitiveBuilder(ePrimType.TriList, m_generatedtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Valid Tiles");
+					PrimitiveBuilder	invalidPrims	= new PrimitiveBuilder(ePrimType.TriList, m_invalidtexture, VertexFormat.Standard2D, framecount * 6, "TileSetEditor_AnimationFrames Invalid Tiles");
 					
 					for (int framenum = 0; framenum < framecount; ++framenum)
 					{

@@ -463,8 +463,8 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
             // Keys other than Up and Down give offset 0, which reselects the same entry and
             // scrolls it back into view.
-            if (_key == Key.UpArrow) { offset = -1; }
-            else if (_key == Key.DownArrow) { offset = 1; }
+            if (_key == Key.Up) { offset = -1; }
+            else if (_key == Key.Down) { offset = 1; }
 
             SelectAnimation(index + offset);
         }
@@ -475,8 +475,8 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
             {
                 int offset = 0;
 
-                if (_key == Key.LeftArrow) { offset = -1; }
-                else if (_key == Key.RightArrow) { offset = 1; }
+                if (_key == Key.Left) { offset = -1; }
+                else if (_key == Key.Right) { offset = 1; }
 
                 // Clamped in SelectFrame: Left on frame 0 stays on 0 and Right on the last frame
                 // stays there.
@@ -505,8 +505,8 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
                         // Moving past either end is ignored by Animations_ReorderAnimations, which
                         // rejects negative or out-of-range targets.
-                        if (_key == Key.UpArrow) { Animations_ReorderAnimations(this.SelectedAnimationIndex - 1); }
-                        else if (_key == Key.DownArrow) { Animations_ReorderAnimations(this.SelectedAnimationIndex + 1); }
+                        if (_key == Key.Up) { Animations_ReorderAnimations(this.SelectedAnimationIndex - 1); }
+                        else if (_key == Key.Down) { Animations_ReorderAnimations(this.SelectedAnimationIndex + 1); }
 
                         TileAnimation_UndoActionData redoState = CreateUndoActionData(this.SelectedAnimationIndex);
 
@@ -529,8 +529,8 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
             {
                 int movementDirection = 0;
 
-                if (_key == Key.LeftArrow) { movementDirection = -1; }
-                else if (_key == Key.RightArrow) { movementDirection = 1; }
+                if (_key == Key.Left) { movementDirection = -1; }
+                else if (_key == Key.Right) { movementDirection = 1; }
 
                 if (movementDirection != 0)
                 {

@@ -601,7 +601,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
         private void AutoTiling_MouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            if (_buttons.HasFlag(eMouseButtons.eMB_Left))
+            if (_buttons.HasFlag(eMouseButtons.Left))
             {
                 m_autotilePanArea.Style.Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out var pointX, out var pointY);
 
@@ -643,7 +643,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
         private void AutoTiling_MouseMove(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            if (_buttons.HasFlag(eMouseButtons.eMB_Left) && m_bMouseIsDown)
+            if (_buttons.HasFlag(eMouseButtons.Left) && m_bMouseIsDown)
             {
                 m_autotilePanArea.Style.Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out var pointX, out var pointY);
 

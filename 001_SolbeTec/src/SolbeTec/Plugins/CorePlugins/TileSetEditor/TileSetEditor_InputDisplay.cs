@@ -192,7 +192,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 					int out_tilehsep = m_tileset.tilehsep;
 					int out_tilevsep = m_tileset.tilevsep;
 
-					PrimitiveBuilder prim = new PrimitiveBuilder(ePrimType.PRIM_LINES, null, VertexFormat.Standard2D_NoTexture, 8, "TileSetEditor_InputDisplay::Render");
+					PrimitiveBuilder prim = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 8, "TileSetEditor_InputDisplay::Render");
 
 					// Column count of whole tiles that fit, treating the last tile as needing no
 					// trailing separator. Example: width 100, offset 4, tile 16, sep 2 gives

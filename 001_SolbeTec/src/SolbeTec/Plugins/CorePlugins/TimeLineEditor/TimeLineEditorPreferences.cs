@@ -17,18 +17,18 @@ namespace SolbeTec.Plugins.CorePlugins.TimeLineEditor
         /// them.
         /// </summary>
         [Prefs( TimeLineEditorPreferences.ConfirmConvertDnD, "Automatic button choice on Drag and Drop conversion to script",
-            "Settings_DnDConvert", ePrefType.Combo, false, false )]
+            "Settings_DnDConvert", ePrefType.Enum, false, false )]
         public ConfirmDialog.eStandardAcceptancePreference ConvertDnDChoice { get; set; }
 
         [Prefs( TimeLineEditorPreferences.ShowWarning, "Show a warning dialog on actions that can't be undone", 
-            "timeline_noundoactions", ePrefType.Combo, false, false )]
+            "timeline_noundoactions", ePrefType.Enum, false, false )]
         public ConfirmDialog.eStandardAcceptancePreference ShowWarningChoice { get; set; }
 
         /// <summary>
         /// Unlike the other two, this key is an inline literal with no constant.
         /// </summary>
         [Prefs( "machine.Timelines.Open New Moments", "Open new moments for editing immediately",
-            "timeline_opennewmoments", ePrefType.Boolean, false, false )]
+            "timeline_opennewmoments", ePrefType.boolean, false, false )]
         public bool OpenNewlyCreatedMoments { get; set; }
 
         public TimeLineEditorPreferences()

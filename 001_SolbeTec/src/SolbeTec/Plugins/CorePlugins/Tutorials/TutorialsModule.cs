@@ -203,7 +203,7 @@ namespace SolbeTec.Plugins.CorePlugins.Tutorials
             {
                 MessageDialog.ShowWarning("Dialog_Error",
                     "Tutorial_ProjectFileMissing", new string[] { m_tutorialProjectFile }, true);
-                Log.WriteLine(eLog.ltVerbose, "Failed to find tutorial project:{0}", new object[] { m_tutorialProjectFile });
+                Log.WriteLine(eLog.Verbose, "Failed to find tutorial project:{0}", new object[] { m_tutorialProjectFile });
             }
 		}
 
@@ -282,7 +282,7 @@ namespace SolbeTec.Plugins.CorePlugins.Tutorials
 
 				BeginTutorialImport( projectFile );
 			}, ( _result, _message, _userData ) => {
-				Log.WriteLine( eLog.ltMandatory, "Tutorials: No project selected" );
+				Log.WriteLine( eLog.Critical, "Tutorials: No project selected" );
 			} );
 		}
 

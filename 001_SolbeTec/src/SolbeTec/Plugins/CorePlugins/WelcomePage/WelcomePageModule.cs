@@ -149,7 +149,7 @@ namespace SolbeTec.Plugins.CorePlugins.WelcomePage
             {
                 WebView.OnInitError.RemoveThis();
 
-                Log.WriteLine(eLog.Error, "Web Error: Page cannot load. Reason: " + _reason );
+                Log.WriteLine(eLog.Critical, "Web Error: Page cannot load. Reason: " + _reason );
                 Close();
             };
 

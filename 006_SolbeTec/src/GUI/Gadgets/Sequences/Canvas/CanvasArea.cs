@@ -66,7 +66,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			PrimitiveBuilder<VertexFormatXYCUV> ret;
 			if (m_builders.TryGetValue(_texture, out ret) == false)
 			{
-				ret = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TRIANGLE_LIST, 6, "CanvasArea::CachedBuilder");
+				ret = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "CanvasArea::CachedBuilder");
 				m_builders.Add(_texture, ret);
 			}
 			else

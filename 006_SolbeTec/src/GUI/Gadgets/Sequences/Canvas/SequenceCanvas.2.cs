@@ -105,7 +105,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     {
                         // Only the built-in position and orientation tracks are rewritten; scale
                         // and other real tracks are kept as they are.
-                        if (t.builtinName == eBuiltinTrack.position)
+                        if (t.builtinName == eBuiltinTrack.Position)
                         {
                             // Edits are made on a clone meant for undo and then swapped in, so the
                             // live store is never changed key by key.

@@ -187,7 +187,7 @@ public partial class SequenceCanvas
 		// convert the mouse coordinates to be relative to the canvas' child-space rect
 		Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out _mousex, out _mousey);
 
-		if ((_buttons & eMouseButtons.SingleButtons) != 0 && PanArea.ShouldListenToMouseEvents(_buttons))
+		if ((_buttons & eMouseButtons.BTN_ALL_BUTTONS) != 0 && PanArea.ShouldListenToMouseEvents(_buttons))
 		{
 			// either our tool pane was clicked, or no tool is open and the canvas is active.
 			if ( IsPanAreaActive() || (SolbeTec.IDE.WindowManager.ActiveGadget ?? SolbeTec.IDE.WindowManager.ActiveWindow) == null)
@@ -400,7 +400,7 @@ public partial class SequenceCanvas
 
 		m_displayedMouseAction = m_mouseAction;
 
-		if (m_selectRectStart != null && (_buttons & eMouseButtons.LeftButton) != 0)
+		if (m_selectRectStart != null && (_buttons & eMouseButtons.Left) != 0)
 		{
 			if (m_mouseAction == eUserInteraction.Select &&
 				Hotkey.IsPressed("Select Range") &&
@@ -440,7 +440,7 @@ public partial class SequenceCanvas
 		}
 
 		// Highlight the items under the cursor ONLY if we're showing the pointer cursor (indicating 'Select' action), and no buttons are down
-		if ( ((_buttons & eMouseButtons.AnyButton) == 0))
+		if ( ((_buttons & eMouseButtons.BTN_ALL_BUTTONS) == 0))
 		{
 			UpdateHighlightedItems(childx, childy, _buttons);
 		}
@@ -465,7 +465,7 @@ public partial class SequenceCanvas
 
 		// The context menu opens when the right button is not among the released buttons reported
 		// here.
-		if (!ReadOnly && (_buttons & eMouseButtons.RightButton) == 0 && (SysFlags & eSequenceEditorSysMenuFlags.ContextMenu) != 0)
+		if (!ReadOnly && (_buttons & eMouseButtons.Right) == 0 && (SysFlags & eSequenceEditorSysMenuFlags.ContextMenu) != 0)
 		{
 			// Mouse up with the right button is reserved for the context menu
 			ShowContextMenu(childx, childy);
@@ -587,7 +587,7 @@ public partial class SequenceCanvas
 	private void UpdateCursorState(float _mousex, float _mousey, float _childx, float _childy, eMouseButtons _buttons)
 	{
 		// Update the cursor to indicate the mouse action. Interactive items on the overlay can adjust the cursor independently.
-		m_displayedMouseAction = RelativeClipRect.Contains(_mousex, _mousey) && PanArea.ShouldListenToMouseEvents(eMouseButtons.LeftButton) ? CalculateMouseAction(_childx, _childy, _buttons) : eUserInteraction.Select;
+		m_displayedMouseAction = RelativeClipRect.Contains(_mousex, _mousey) && PanArea.ShouldListenToMouseEvents(eMouseButtons.Left) ? CalculateMouseAction(_childx, _childy, _buttons) : eUserInteraction.Select;
 
 		// Bypass update of cursor if we allow the smart guide to update!
 		if (m_smartGuide != null && m_smartGuide.BlockInput(_mousex, _mousey))
@@ -600,7 +600,7 @@ public partial class SequenceCanvas
 
 	private void UpdateHighlightedItems(float _childx, float _childy, eMouseButtons _buttons)
 	{
-		if (m_displayedMouseAction == eUserInteraction.Select && ((_buttons & eMouseButtons.SingleButtons) == 0))
+		if (m_displayedMouseAction == eUserInteraction.Select && ((_buttons & eMouseButtons.BTN_ALL_BUTTONS) == 0))
 		{
 			IList<CanvasItem> items = GetItemsUnderCursor(_childx, _childy);
 			HighlightItemsUnderCursor(items, _childx, _childy);
@@ -920,7 +920,7 @@ public partial class SequenceCanvas
 					
 					if (_dirty)
 					{
-						if ((_buttons & eMouseButtons.LeftButton) != 0)
+						if ((_buttons & eMouseButtons.Left) != 0)
 						{
 							// Without the Move gizmo and outside clone mode, items move directly
 							// with axis constraints. Otherwise the previous matrix is kept as the
@@ -943,7 +943,7 @@ public partial class SequenceCanvas
 							cumulativeTranslationX = item.MouseDelta.x;
 							cumulativeTranslationY = item.MouseDelta.y;
 						}
-						else if ((_buttons & eMouseButtons.RightButton) != 0)
+						else if ((_buttons & eMouseButtons.Right) != 0)
 						{
 							item.MoveItem((int)eUserInteraction.Translate | (int)modifierKeys);
 						}

@@ -82,7 +82,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// across frames instead of allocating one per draw.
 			if (!m_builder.TryGetValue(name, out builder))
 			{
-				builder = new SolbeTec.Graphics.PrimitiveBuilder<SolbeTec.Graphics.VertexFormatXYCUV>(SolbeTec.Graphics.ePrimType.TrianglesList, 6, "MultiSelectOriginGizmo (" + name + ")");
+				builder = new SolbeTec.Graphics.PrimitiveBuilder<SolbeTec.Graphics.VertexFormatXYCUV>(SolbeTec.Graphics.ePrimType.TriList, 6, "MultiSelectOriginGizmo (" + name + ")");
 				m_builder[name] = builder;
 			}
 

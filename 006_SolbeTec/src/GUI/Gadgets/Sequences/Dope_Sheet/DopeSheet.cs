@@ -342,7 +342,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if (m_grid.GridRowLayout == null || m_grid.GridRowLayout.Length == 0)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.error, "Dope Sheet layout is incorrect. dopesheet_grid must have at least 1 row.");
+                Log.WriteLine(eLog.Critical, "Dope Sheet layout is incorrect. dopesheet_grid must have at least 1 row.");
                 return;
             }
 

@@ -685,7 +685,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             FontSize = 7;
 
-            m_prims = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.ePrimType_LINE_LIST, 256, "Dope sheet keyframe column");
+            m_prims = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 256, "Dope sheet keyframe column");
             m_font  = FontManager.GetFont(IDE.DefaultFont, FontSize, IDE.DefaultFontStyle, IDE.DefaultFontStyleAA,
                                                 IDE.DefaultFontStyleName);
 
@@ -695,7 +695,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             m_timelineIndicatorHeight  = GUIMeasurement.DpiPixels(10);
             m_timelineIndicatorYOffset = GUIMeasurement.DpiPixels(12);
             
-            m_borderLines = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.ePrimType_LINE_LIST, 8,
+            m_borderLines = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 8,
                                                                   "DopeSheetPanel::BorderLines");
 
             MinDragDistance     = 10;
@@ -2043,7 +2043,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 }
 
                 // Control-wheel is left for other handlers.
-                if (_delta != 0 && ((_buttons & eMouseButtons.Control) == 0))
+                if (_delta != 0 && ((_buttons & eMouseButtons.ControlMod) == 0))
                 {
                     otherGadget.MouseWheel(_delta, _value, _deltaX, _valueX, _buttons);
                     return true;

@@ -743,13 +743,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 		
 		void KeyClickedDown(DopeSheetKey _key, eMouseButtons _buttons, float _mouseX, float _mouseY)
 		{
-			if (!_key.IsSelected && (_buttons.HasFlag(eMouseButtons.LEFT) || _buttons.HasFlag(eMouseButtons.RIGHT)))
+			if (!_key.IsSelected && (_buttons.HasFlag(eMouseButtons.Left) || _buttons.HasFlag(eMouseButtons.Right)))
 			{
 				m_owner.SelectKey(_key, !_key.IsSelected, _mouseX, _mouseY, _buttons);
 				return;
 			}
 			
-			if (_buttons.HasFlag(eMouseButtons.MIDDLE))
+			if (_buttons.HasFlag(eMouseButtons.Middle))
 				m_owner.SelectionOnMouseDown(WindowManager.MouseX, WindowManager.MouseY, _buttons);
 		}
 		
@@ -767,7 +767,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
 		void KeyMouseMove(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
-			if (_buttons.HasFlag(eMouseButtons.MIDDLE))
+			if (_buttons.HasFlag(eMouseButtons.Middle))
 				m_owner.SelectionOnMouseMove(WindowManager.MouseX, WindowManager.MouseY, _buttons); 
 		}
 		

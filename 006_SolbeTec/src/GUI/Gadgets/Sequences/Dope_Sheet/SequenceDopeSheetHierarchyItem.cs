@@ -553,7 +553,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             {
                 m_linkCheckbox.OnMouseDown.DoEveryTime((float _x, float _y, eMouseButtons _b) => 
                 {
-                    if ((_b & eMouseButtons.ANY_BUTTON) != 0)
+                    if ((_b & eMouseButtons.BTN_ALL_BUTTONS) != 0)
                     {
                         m_dopesheet.OnBeginTrackLink.Throw(this);
                     }

@@ -62,7 +62,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             m_colourBox.OnRenderTopLayer.DoEveryTime(RenderColourBoxOutline);
             m_colourBox.OnMouseDown.DoEveryTime((float _mousex, float _mousey, eMouseButtons _buttons) =>
             {
-                if (!m_colourBox.Deactivated && _buttons.HasFlag(eMouseButtons.LEFT))
+                if (!m_colourBox.Deactivated && _buttons.HasFlag(eMouseButtons.Left))
                     ShowColourDialog();
             });
 

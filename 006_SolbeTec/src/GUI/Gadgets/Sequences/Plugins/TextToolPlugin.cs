@@ -156,7 +156,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 
                     // Get a list of all properties that this resource has that take a frameSize
                     var allTracksForRes = SequenceExtensionManager.GetAllParametersForType(fontRes.GetType());
-                    var frameSizeParam = allTracksForRes.FirstOrDefault(_sp => _sp.BuiltInTrackType == eBuiltinTrack.frameSize);
+                    var frameSizeParam = allTracksForRes.FirstOrDefault(_sp => _sp.BuiltInTrackType == eBuiltinTrack.FrameSize);
 
                     if (frameSizeParam != null)
                     {

@@ -690,8 +690,8 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
             Scene.PushMatrix(Matrix4.CreateScale(1f / m_canvas.Layout.ClipScale, 1f / m_canvas.Layout.ClipScale, 1f));
         
         // Allocation sized such that potentially the sequence has a path of >64 control points
-        m_spline  = m_spline  ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriangleList, m_items.Count * 3 * 64, "Translation Path");
-        m_anchors = m_anchors ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriangleList, m_items.Count * 3 * 6, "Translation Path Anchor");
+        m_spline  = m_spline  ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, m_items.Count * 3 * 64, "Translation Path");
+        m_anchors = m_anchors ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, m_items.Count * 3 * 6, "Translation Path Anchor");
         
         foreach (CanvasItem item in m_items)
         {

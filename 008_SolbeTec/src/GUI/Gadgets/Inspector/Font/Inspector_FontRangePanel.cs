@@ -482,7 +482,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				(global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode,
 					global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat) =>
 			{
-				if (_key == global::Core.CoreOS.Input.Key.Enter || _key == global::Core.CoreOS.Input.Key.KbEnter)
+				if (_key == global::Core.CoreOS.Input.Key.Enter || _key == global::Core.CoreOS.Input.Key.NumPadEnter)
 				{
 					GotoCharCode(m_gotoTextbox.Text);
 				}
@@ -991,7 +991,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 		
 		private void GlyphPanelMouseDown(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
-			if ((_buttons & eMouseButtons.LeftButton) != 0)
+			if ((_buttons & eMouseButtons.Left) != 0)
 			{
 				// Find cell at click
 				// Could use row/col indexing in GUI grid but its quite a pain to set up and its pretty simple.
@@ -1306,7 +1306,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 								tempText.End(true);
 							}
 
-							tempText = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Primlist, 384, "fontDrawing");
+							tempText = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 384, "fontDrawing");
 							tempText.SetTexture1(glyph.slot.TexturePage);
 							currentRef = glyph.slot.TexturePage;
 						}

@@ -160,7 +160,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.RoomUI
       CurrentState = _state;
 
       // Only RESET gets the reset style. Every other state uses the differing style.
-      StyleName = (_state == eInspectorCoalesceState.e_ICRS_RESET) ? "button_inspector_reset" : "button_inspector_differing";
+      StyleName = (_state == eInspectorCoalesceState.Identical) ? "button_inspector_reset" : "button_inspector_differing";
     }
 
 

@@ -46,7 +46,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
 
         // Vector, SVG and Spine sprites, and sprites that already have an edit kind, leave the
         // button off.
-        if (m_sprite != null && m_sprite.type == eGMSpriteType.Bitmap && m_sprite.GetInspectableEditKind() == eEditKind.NONE)
+        if (m_sprite != null && m_sprite.type == eGMSpriteType.Bitmap && m_sprite.GetInspectableEditKind() == eEditKind.FullEdit)
           m_btnResize.Deactivated = false;
         else
           m_btnResize.Deactivated = true;
@@ -185,7 +185,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
     {
       // The edit kind is checked again at click time, because it may have changed since the button
       // was enabled.
-      if (SpriteRes != null && SpriteRes.GetInspectableEditKind() == eEditKind.NONE)
+      if (SpriteRes != null && SpriteRes.GetInspectableEditKind() == eEditKind.FullEdit)
       {
         ResourcesHelper.OpenResourceEditor(SpriteRes, null, "Resize");
       }

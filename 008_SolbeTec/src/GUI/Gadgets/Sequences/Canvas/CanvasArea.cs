@@ -71,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             PrimitiveBuilder<VertexFormatXYCUV> builder;
             if (!m_builders.TryGetValue(_texture, out builder))
             {
-                builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Quads, 6, "CanvasArea::CachedBuilder");
+                builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "CanvasArea::CachedBuilder");
 
                 m_builders.Add(_texture, builder);
             }

@@ -128,7 +128,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             PrimitiveBuilder<VertexFormatXYCUV> builder;
             if (!m_builder.TryGetValue(styleName, out builder))
             {
-                builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Quads, 6, "MultiSelectOriginGizmo (" + styleName + ")");
+                builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "MultiSelectOriginGizmo (" + styleName + ")");
                 // Batches are cached by style name, so On and Off each keep their own batch.
                 m_builder[styleName] = builder;
             }

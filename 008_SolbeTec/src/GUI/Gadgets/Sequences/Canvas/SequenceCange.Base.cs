@@ -637,7 +637,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			this.Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out _mousex, out _mousey);
 
 			// Perform selection action with left or right mouse buttons  
-			if ((_buttons & (Utils.eMouseButtons.MB_Left | Utils.eMouseButtons.MB_Right)) != 0 &&
+			if ((_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Right)) != 0 &&
 				PanArea.ShouldListenToMouseEvents(_buttons))
 			{
 				// Mouse input is ignored when another gadget or window is active and this pan area
@@ -836,7 +836,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// Only change cursor when its a different operation
 			m_displayedMouseAction = m_mouseAction;
 
-			if (m_selectRectStart != null && ((_buttons & Utils.eMouseButtons.MB_Left) != 0))
+			if (m_selectRectStart != null && ((_buttons & Utils.eMouseButtons.Left) != 0))
 			{
 				if(m_mouseAction == eUserInteraction.Select && Hotkey.IsPressed("Select Range") && PanArea.ShouldListenToMouseEvents(_buttons) && IsPanAreaActive())
 				{
@@ -874,7 +874,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			}
 
 			// Update mouse over item highlight state
-			if ((_buttons & (Utils.eMouseButtons.MB_Left | Utils.eMouseButtons.MB_Right | Utils.eMouseButtons.MB_Middle)) == 0)
+			if ((_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Right | Utils.eMouseButtons.Middle)) == 0)
 			{
 				UpdateHighlightedItems(childx, childy, _buttons);
 			}
@@ -892,7 +892,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			EndUndoableMouseInteraction(AutoRecord);
 
 			// Show context menu with right mouse
-			if (ReadOnly == false && (_buttons & Utils.eMouseButtons.MB_Right) == 0 &&
+			if (ReadOnly == false && (_buttons & Utils.eMouseButtons.Right) == 0 &&
 				(SysFlags & eSystemFlags.Mouse_Right) != 0)
 			{
 				ShowContextMenu(childx, childy);
@@ -1007,7 +1007,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// Poll modules for interactions
 			m_displayedMouseAction =
 				RelativeClipRect.Contains(_mousex, _mousey) &&
-				PanArea.ShouldListenToMouseEvents(Utils.eMouseButtons.MB_Left) ?
+				PanArea.ShouldListenToMouseEvents(Utils.eMouseButtons.Left) ?
 				CalculateMouseAction(_childx, _childy, _buttons) : eUserInteraction.Select;
 
 			// Input blocked by smart guides shows the plain select cursor.
@@ -1024,7 +1024,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// Hover highlighting happens only while selecting with the left and right buttons up.
 			// Otherwise the highlight is cleared.
 			if (m_displayedMouseAction == eUserInteraction.Select &&
-				(_buttons & (Utils.eMouseButtons.MB_Left | Utils.eMouseButtons.MB_Right)) == 0)
+				(_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Right)) == 0)
 			{
 				// Search for items under cursor
 				var itemsundercursor = GetItemsUnderCursor(_childx, _childy);

@@ -162,7 +162,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             {
                 if (_items.First() is CanvasMouseInteractionItem canvasItem)
                 {
-                    GMParameterTrack paramTrack = canvasItem.Item?.Track?.tracks?.FirstOrDefault(_track => _track.builtinName == eBuiltinTrack.ParameterTrack) as GMParameterTrack;
+                    GMParameterTrack paramTrack = canvasItem.Item?.Track?.tracks?.FirstOrDefault(_track => _track.builtinName == eBuiltinTrack.Position) as GMParameterTrack;
                     if (paramTrack != null)
                     {
                         GMAnimCurve animCurve = paramTrack.adapter<GMParameterTrackAdapter>().getAnimCurve();
@@ -362,7 +362,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     // by the height/width ratio, and a zero size falls back to a ratio of 1 to
                     // avoid division by zero. The sign products follow the local transform's
                     // flips.
-                    if ((_buttons & eMouseButtons.Shift) != 0)
+                    if ((_buttons & eMouseButtons.ShiftMod) != 0)
                     {
                         if (Math.Abs(xdiff) > Math.Abs(ydiff))
                         {

@@ -15,9 +15,6 @@ using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Timers;
 
-
-
-
 namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 {
 	public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideClient
@@ -43,10 +40,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			Disabled				=	0,
 			UseSpriteSetting		=	1,
 			Always					=	2,
-			// Names the sprite and sequence editors use for the same modes; Outline renders as
-			// the sprite's own setting.
-			Never					=	Disabled,
-			None					=	Disabled,
 			Outline					=	3
 		}
 

@@ -326,7 +326,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                         if (((AllowedInteractions & eUserInteraction.ScaleByBbox) != 0) && area.Hits(_mouseX, _mouseY)) {
                             // Right-dragging on the scale band gives a free scale instead of a
                             // bounding-box scale.
-                            if ((_buttons & eMouseButtons.MB_RIGHT) != 0 && (AllowedInteractions & eUserInteraction.Scale) != 0) {
+                            if ((_buttons & eMouseButtons.Right) != 0 && (AllowedInteractions & eUserInteraction.Scale) != 0) {
                                 return eUserInteraction.Scale;
                             }
 

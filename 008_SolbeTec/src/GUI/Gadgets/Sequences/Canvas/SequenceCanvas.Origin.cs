@@ -44,7 +44,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         private bool GrabOrigin(float _mousex, float _mousey, eMouseButtons _buttons)
         {
             // Only a left-button press can grab the origin.
-            if (FreezeOrigin || (_buttons & eMouseButtons.LMB) == 0) return false;
+            if (FreezeOrigin || (_buttons & eMouseButtons.Left) == 0) return false;
 
             m_grab = new point(_mousex, _mousey);
             m_origGrab = m_grab;

@@ -840,7 +840,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 							tempiteM.adapter<GMRealTrackAdapter>()?.clearCache();
 						}
 
-						if (tempiteM.builtinName == eBuiltinTrack.Orientation)
+						if (tempiteM.builtinName == eBuiltinTrack.Rotation)
 						{
 							KeyframeStore<RealKeyframe> temp2 = tempiteM.keyframes.CloneForUndoable(tempiteM) as KeyframeStore<RealKeyframe>;
 							foreach (Keyframe<RealKeyframe> x in temp2.Keyframes)

@@ -276,7 +276,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             VertexCXYUVPrimBuilder builder;
             if (!m_builder.TryGetValue(curkey, out builder))
             {
-                builder = new VertexCXYUVPrimBuilder(ePrimType.TriangleList, 6, "ViewportGizmo2D (" + curkey + ")");
+                builder = new VertexCXYUVPrimBuilder(ePrimType.TriList, 6, "ViewportGizmo2D (" + curkey + ")");
                 m_builder[curkey] = builder;
             }
             builder.SetTexture1(tool.FrameTexture);

@@ -1424,7 +1424,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     }
 
                     TextRenderer.DrawText(str, x, timestampYOffset - fontMeasureHeight,
-                        m_font, eFontAlign.Centre, eFontAlign.End, this.TextColor);
+                        m_font, eFontAlign.Centre, eFontAlign.Bottom, this.TextColor);
 
                     if (m_timelineTimestampSubdivs > 1)
                     {
@@ -1445,7 +1445,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                                 this.TickIndicatorColor); // Bottom (5)
                             TextRenderer.DrawText((subdivIncrement * i).ToString() + "f", xpos,
                                 timestampYOffset - fontMeasureHeight + (indicatorHeight * 0.5f), m_font,
-                                eFontAlign.Centre, eFontAlign.End, this.TextColor);
+                                eFontAlign.Centre, eFontAlign.Bottom, this.TextColor);
                         }
                     }
 
@@ -1607,7 +1607,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
                     var textX = (int)(lineXOffset + (pin.RelativeContentRect.w * 0.5f));
 
-                    TextRenderer.DrawNumber((int)pin.Key, textX, 0, m_font, eFontAlign.Centre, eFontAlign.End, PinTextColor);
+                    TextRenderer.DrawNumber((int)pin.Key, textX, 0, m_font, eFontAlign.Centre, eFontAlign.Bottom, PinTextColor);
                 }
 
                 // Render the caption
@@ -1615,7 +1615,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 {
                     var textX = lineXOffset + (pin.Clip != null ? (int)pin.Clip[0].CalculateValue() : 0);
                     var textY = (int)pin.RelativeContentRect.top + (pin.Clip != null ? (int)pin.Clip[1].CalculateValue() : 0);
-                    TextRenderer.DrawText(pin.RenderCaption, textX, textY, m_font, eFontAlign.Left, eFontAlign.End, pin.TextColour);
+                    TextRenderer.DrawText(pin.RenderCaption, textX, textY, m_font, eFontAlign.Left, eFontAlign.Bottom, pin.TextColour);
                 }
             }
 
@@ -1740,7 +1740,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 }                       
 
                 // Only non-zero vertical wheel input without VScrollLock is forwarded.
-                if (_delta != 0 && (_buttons & eMouseButtons.VScrollLock) == 0)
+                if (_delta != 0 && (_buttons & eMouseButtons.Wheel) == 0)
                 {
                     otherGadget.MouseWheel(_delta, _value, _deltaX, _valueX, _buttons);
                     return true;

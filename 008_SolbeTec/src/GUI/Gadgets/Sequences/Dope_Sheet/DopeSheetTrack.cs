@@ -285,7 +285,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
 
                 if(m_trackLabel == null) {
                     m_trackLabel = new Label();
-                    string trackLoc = Model.Resource.builtinName != eBuiltinTrack.none ? TrackNames.GetLocalisedTrackName(Model.Resource.builtinName) : null;
+                    string trackLoc = Model.Resource.builtinName != eBuiltinTrack.UserDefined ? TrackNames.GetLocalisedTrackName(Model.Resource.builtinName) : null;
                     if(!String.IsNullOrEmpty(trackLoc)) {
                         m_trackLabel.LocalisationCaption = trackLoc;
                     } else {
@@ -438,7 +438,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
             if(_property != nameof(Model.Resource.name)) 
                 return;
             
-            if(m_trackLabel != null && Model.Resource.builtinName == eBuiltinTrack.none) {
+            if(m_trackLabel != null && Model.Resource.builtinName == eBuiltinTrack.UserDefined) {
                 m_trackLabel.Caption = Model.Resource.name;
             }
         }
@@ -801,12 +801,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
         private void KeyClickedDown(DopeSheetKey _key, eMouseButtons _buttons, float _mouseX, float _mouseY) {
             if (
                 (!_key.IsSelected) &&
-                (_buttons.HasFlag(eMouseButtons.LEFT) || _buttons.HasFlag(eMouseButtons.RIGHT))
+                (_buttons.HasFlag(eMouseButtons.Left) || _buttons.HasFlag(eMouseButtons.Right))
                 )
             {
                 m_owner.SelectKey(_key, !_key.IsSelected, _mouseX, _mouseY, _buttons);
             }
-            else if (_buttons.HasFlag(eMouseButtons.MIDDLE))
+            else if (_buttons.HasFlag(eMouseButtons.Middle))
             {
                 m_owner.SelectionOnMouseDown(WindowManager.MouseX, WindowManager.MouseY, _buttons);
             }
@@ -832,7 +832,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
         }
 
         private void KeyMouseMove(float _mousex, float _mousey, eMouseButtons _buttons) {
-            if (_buttons.HasFlag(eMouseButtons.MIDDLE))
+            if (_buttons.HasFlag(eMouseButtons.Middle))
             {
                 m_owner.SelectionOnMouseMove(WindowManager.MouseX, WindowManager.MouseY, _buttons);
             }

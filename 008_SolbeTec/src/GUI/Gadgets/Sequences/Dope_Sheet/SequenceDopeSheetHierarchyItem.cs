@@ -474,7 +474,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             {
                 m_linkCheckbox.OnMouseDown.DoEveryTime((_mousex, _mousey, _buttons) =>
                 {
-                    if ((_buttons & eMouseButtons.Mouse_Left) == 0)
+                    if ((_buttons & eMouseButtons.Left) == 0)
                     {
                         return;
                     }

@@ -67,7 +67,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 			m_colourBox.OnRender.DoEveryTime(RenderColourBox);
 			m_colourBox.OnMouseDown.DoEveryTime((x, y, button) =>
 			{
-				if (!m_colourBox.Deactivated && button.HasFlag(eMouseButtons.LEFT))
+				if (!m_colourBox.Deactivated && button.HasFlag(eMouseButtons.Left))
 				{
 					ShowColourDialog();
 				}

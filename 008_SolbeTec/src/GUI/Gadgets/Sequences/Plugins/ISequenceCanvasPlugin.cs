@@ -362,7 +362,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Plugins
 					if (kf != null) { kf.Wrap = true; }
 
 					var Parameters = SequenceExtensionManager.GetAllParametersForType(font.GetType());
-					var textTrackMod = Parameters.FirstOrDefault(_sp => _sp.BuiltInTrackType == eBuiltinTrack.TextTrack);
+					var textTrackMod = Parameters.FirstOrDefault(_sp => _sp.BuiltInTrackType == eBuiltinTrack.FrameSize);
 					if (textTrackMod != null)
 					{
 						SequenceExtensionManager.AddParameterTrack(textTrack, textTrackMod, false);

@@ -126,7 +126,7 @@ internal class ComboDisplay : Grid
         
         // A lone MacSuper modifier is hidden on non-Mac systems. A mix of flags that includes
         // MacSuper still lists each flag.
-        if (modifier != KeyModifiers.None && modifier != KeyModifiers.MacSuper)
+        if (modifier != KeyModifiers.None && modifier != KeyModifiers.Meta)
         {
             foreach (KeyModifiers individualModifier in modifier.GetIndividualModifierFlags())
             {

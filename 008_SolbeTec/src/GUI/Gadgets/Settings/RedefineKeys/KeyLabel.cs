@@ -8,7 +8,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys
     {
         public Key Key { get; }
         public KeyModifiers KeyModifiers { get; }
-        public KeyLabel(Key _key, KeyModifiers keyModifiers = KeyModifiers.NONE)
+        public KeyLabel(Key _key, KeyModifiers keyModifiers = KeyModifiers.None)
         {
             Key = _key;
             KeyModifiers = keyModifiers;

@@ -17,7 +17,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys;
 
-[SettingsGadget(ePrefType.RedefineKeys)]
+[SettingsGadget(ePrefType.redefine_keys)]
 public class RedefineKeys : StackPanel, ISettingsGadget
 {
   [CSS("column_header_colour")]
@@ -1114,7 +1114,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
     {
       if (_result is not string path || string.IsNullOrEmpty(path))
       {
-        Log.WriteLine(eLog.LOG_ERR, "Error saving remaps to file - path was empty");
+        Log.WriteLine(eLog.Critical, "Error saving remaps to file - path was empty");
         return;
       }
 
@@ -1128,7 +1128,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
         return;
       }
 
-      Log.WriteLine(eLog.LOG_ERR, "Error opening remap save dialog - " + _message);
+      Log.WriteLine(eLog.Critical, "Error opening remap save dialog - " + _message);
     }
   }
 
@@ -1149,7 +1149,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
     return;
     void OnError(FileError _result, string _message, object _userData)
     {
-      Log.WriteLine(eLog.LOG_ERR, "Error loading remaps from '" + path + "' - " + _message);
+      Log.WriteLine(eLog.Critical, "Error loading remaps from '" + path + "' - " + _message);
     }
   }
   
@@ -1166,7 +1166,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
     {
       if (_result is not string path || string.IsNullOrEmpty(path))
       {
-        Log.WriteLine(eLog.LOG_ERR, "Error loading remaps from file - path was empty");
+        Log.WriteLine(eLog.Critical, "Error loading remaps from file - path was empty");
         return;
       }
 
@@ -1180,7 +1180,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
         return;
       }
 
-      Log.WriteLine(eLog.LOG_ERR, "Error opening remap load dialog - " + _message);
+      Log.WriteLine(eLog.Critical, "Error opening remap load dialog - " + _message);
     }
   }
 
@@ -1189,7 +1189,7 @@ public class RedefineKeys : StackPanel, ISettingsGadget
     RemapCollection newRemaps = RemapCollection.LoadFromFile(path, out bool updatedLegacyFormat);
     if (newRemaps == null)
     {
-      Log.WriteLine(eLog.LOG_ERR, "Could not load remaps from '" + path + "'");
+      Log.WriteLine(eLog.Critical, "Could not load remaps from '" + path + "'");
       MessageDialog.ShowError("RedefineKeys_LoadRemapsError");
       return;
     }
@@ -1231,13 +1231,13 @@ public class RedefineKeys : StackPanel, ISettingsGadget
 
     void OnError(FileError _result, string _message, object _userData)
     {
-      Log.WriteLine(eLog.LOG_ERR, "Error loading remaps from '" + path + "' - " + _message);
+      Log.WriteLine(eLog.Critical, "Error loading remaps from '" + path + "' - " + _message);
     }
   }
 
   private static void LayoutError(string errorMessage)
   {
-    Log.WriteLine(eLog.LOG_FATAL, $"Error creating layout for RedefineKeys - {errorMessage}");
+    Log.WriteLine(eLog.Critical, $"Error creating layout for RedefineKeys - {errorMessage}");
   }
 
   private void OnLanguageChanged(string _language)

@@ -8,7 +8,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
 {
-    [SettingsGadgetAttribute(ePrefType.Android_Tool_Version)]
+    [SettingsGadgetAttribute(ePrefType.android_build_tools_version)]
     public sealed class IdAndNameDropdownList : Grid, ISettingsGadget
     {
         private ComboBox m_comboBox;

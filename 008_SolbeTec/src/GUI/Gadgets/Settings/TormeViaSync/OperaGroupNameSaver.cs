@@ -4,7 +4,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
 {
-    [SettingsGadget(ePrefType.OperaGUID_GroupName_Saver)]
+    [SettingsGadget(ePrefType.tormevia_sso_groupName)]
     class OperaGroupNameSaver : StackPanel, ISettingsGadget
     {
         private IIdAndNameInforamitonManager groupsInforamiton;

@@ -87,8 +87,8 @@ public sealed class ProfileRequestManager
         {
             string str = string.Format(format: "Exception during receiving the profile information: {0}",
                 arg0: ex);
-            StudioConsole.WriteLine(eOutputStream.Error, str);
-            Log.WriteLine(eLog.Error, str);
+            StudioConsole.WriteLine(eOutputStream.Output, str);
+            Log.WriteLine(eLog.Critical, str);
             return "";
         }
     }

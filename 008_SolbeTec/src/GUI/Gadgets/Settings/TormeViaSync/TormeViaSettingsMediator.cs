@@ -211,7 +211,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
             var localisedParameters = Language.GetLocalisedParameters(_parameters);
             var lStringBuilder = new StringBuilder();
             lStringBuilder.AppendFormat(formatString, localisedParameters);
-            StudioConsole.WriteLine(eOutputStream.stdOut, lStringBuilder.ToString());
+            StudioConsole.WriteLine(eOutputStream.Output, lStringBuilder.ToString());
         }
 
         private void SynchronizeWithGxcAfterUpdatingUserData()

@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync;
 /// Settings gadget that shows the sign-in state and signed-in name, and triggers a data refresh
 /// when its button is clicked.
 /// </summary>
-[SettingsGadget(ePrefType.TORMEVIA_UPDATE_DATA)]
+[SettingsGadget(ePrefType.tormevia_sso_update_user_data)]
 internal class TormeViaUpdateDataGadget : StackPanel, ISettingsGadget
 {
     private TormeViaSettingsMediator synchronizer;

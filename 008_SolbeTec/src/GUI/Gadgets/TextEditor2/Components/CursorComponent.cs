@@ -694,13 +694,13 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		StateManager current = States.GetCurrent();
 		uint renderState = current.GetRenderState(eRenderState.AlphaFunc);
-		uint renderState2 = current.GetRenderState(eRenderState.DestBlend);
-		uint renderState3 = current.GetRenderState(eRenderState.SourceBlend);
-		uint renderState4 = current.GetRenderState(eRenderState.DestBlendAlpha);
+		uint renderState2 = current.GetRenderState(eRenderState.DestColourBlend);
+		uint renderState3 = current.GetRenderState(eRenderState.SrcColourBlend);
+		uint renderState4 = current.GetRenderState(eRenderState.DestAlphaBlend);
 		States.Set(eRenderState.AlphaFunc, 4u);
-		States.Set(eRenderState.DestBlend, 3u);
-		States.Set(eRenderState.SourceBlend, 4u);
-		States.Set(eRenderState.DestBlendAlpha, 3u);
+		States.Set(eRenderState.DestColourBlend, 3u);
+		States.Set(eRenderState.SrcColourBlend, 4u);
+		States.Set(eRenderState.DestAlphaBlend, 3u);
 		TextBuffer lines = Document.Lines;
 		SolbeTec.TextEditor2.Document document = Document;
 		float spaceWidth = TextEditorPanel.Theme.SpaceWidth;
@@ -777,9 +777,9 @@ public sealed class CursorComponent : TextEditorComponent
 			}
 		}
 		States.Set(eRenderState.AlphaFunc, renderState);
-		States.Set(eRenderState.DestBlendAlpha, renderState4);
-		States.Set(eRenderState.DestBlend, renderState2);
-		States.Set(eRenderState.SourceBlend, renderState3);
+		States.Set(eRenderState.DestAlphaBlend, renderState4);
+		States.Set(eRenderState.DestColourBlend, renderState2);
+		States.Set(eRenderState.SrcColourBlend, renderState3);
 	}
 
 	private void MoveCursorLeft(eCursorMode cursorMode)

@@ -95,7 +95,7 @@ public sealed class DiagnosticsComponent : TextEditorComponent {
 		var xLength = 0f;
 		var flip = false;
 
-		var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LINES, (int) width / 3, "lintHighlighting");
+		var builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, (int) width / 3, "lintHighlighting");
 
 		// Emits one vertex every 3 pixels, alternating between 1 above and 2 below the baseline,
 		// so a 9-pixel width gives 4 points.

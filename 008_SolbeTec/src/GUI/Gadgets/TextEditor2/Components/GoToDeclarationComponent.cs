@@ -258,7 +258,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 		{
 			// Control plus left click, or a middle click alone, triggers go-to-definition; &&
 			// binds tighter than ||, so the middle button needs no modifier.
-			if (buttons.HasFlag(Core.Utils.eMouseButtons.MB_CTRL) && buttons.HasFlag(Core.Utils.eMouseButtons.MB_LEFT) || buttons.HasFlag(Core.Utils.eMouseButtons.MB_MIDDLE))
+			if (buttons.HasFlag(Core.Utils.eMouseButtons.ControlMod) && buttons.HasFlag(Core.Utils.eMouseButtons.Left) || buttons.HasFlag(Core.Utils.eMouseButtons.Middle))
 			{
 				Panel.XyToLineColumn(mousex, mousey, out int line, out int column, false);
 				GoToDefinition(line, column, false);
@@ -268,7 +268,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 		public override void OnMouseMove(float mousex, float mousey, Core.Utils.eMouseButtons buttons)
 		{
 			bool showCursor;
-			if (buttons.HasFlag(Core.Utils.eMouseButtons.MB_CTRL))
+			if (buttons.HasFlag(Core.Utils.eMouseButtons.ControlMod))
 			{
 				Panel.Layout.ConvertRelativePositionToGadgetOrigin((int)mousex, (int)mousey, out mousex, out mousey);
 
@@ -460,10 +460,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 			// thread after ConfigureAwait(false).
 			WindowManager.OnPostLayout.DoOnce(() =>
 			{
-				StudioConsole.Clear(eOutputStream.SEARCH_OUTPUT);
-				StudioConsole.Write(eOutputStream.SEARCH_OUTPUT, StudioConsole.GetKey(eOutputStream.SEARCH_OUTPUT), Language.GetString("TextEditor_SearchOutput_FindAllReferences", word));
-				StudioConsole.Write(eOutputStream.SEARCH_OUTPUT, StudioConsole.GetKey(eOutputStream.SEARCH_OUTPUT), parsedResults);
-				StudioConsole.Write(eOutputStream.SEARCH_OUTPUT, StudioConsole.GetKey(eOutputStream.SEARCH_OUTPUT), "SearchReplace_Complete");
+				StudioConsole.Clear(eOutputStream.SearchResults);
+				StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), Language.GetString("TextEditor_SearchOutput_FindAllReferences", word));
+				StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), parsedResults);
+				StudioConsole.Write(eOutputStream.SearchResults, StudioConsole.GetKey(eOutputStream.SearchResults), "SearchReplace_Complete");
 				Command.execute("open_search_output_panel");
 			});
 		}

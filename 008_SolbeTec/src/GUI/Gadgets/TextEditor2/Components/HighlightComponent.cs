@@ -244,18 +244,18 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             var states = States.GetCurrent();
             // The four blend states are captured first so they can be put back after drawing.
             // Other components rendering later depend on their own states.
-            uint dBlendType = states.GetRenderState(eRenderState.SRCBLEND);
-            uint dDestBlend = states.GetRenderState(eRenderState.DESTBLEND);
-            uint dAlphaBlendType = states.GetRenderState(eRenderState.SRCBLENDALPHA);
-            uint dAlphaDestBlend = states.GetRenderState(eRenderState.DESTBLENDALPHA);
+            uint dBlendType = states.GetRenderState(eRenderState.SrcColourBlend);
+            uint dDestBlend = states.GetRenderState(eRenderState.DestColourBlend);
+            uint dAlphaBlendType = states.GetRenderState(eRenderState.SrcAlphaBlend);
+            uint dAlphaDestBlend = states.GetRenderState(eRenderState.DestAlphaBlend);
 
-            States.Set(eRenderState.SRCBLEND, 4u);
-            States.Set(eRenderState.DESTBLEND, 3u);
-            States.Set(eRenderState.SRCBLENDALPHA, 4u);
-            States.Set(eRenderState.DESTBLENDALPHA, 3u);
+            States.Set(eRenderState.SrcColourBlend, 4u);
+            States.Set(eRenderState.DestColourBlend, 3u);
+            States.Set(eRenderState.SrcAlphaBlend, 4u);
+            States.Set(eRenderState.DestAlphaBlend, 3u);
 
             // Draw triangles
-            var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TRIANGLELIST, 6 * spans.Count, $"{nameof(HighlightComponent)}::{nameof(RenderHighlights)}");
+            var prim = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6 * spans.Count, $"{nameof(HighlightComponent)}::{nameof(RenderHighlights)}");
 
             var tBuf = Document.Lines;
 
@@ -326,10 +326,10 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             prim.End(true);
 
             // Reset states
-            States.Set(eRenderState.SRCBLEND, dBlendType);
-            States.Set(eRenderState.SRCBLENDALPHA, dAlphaBlendType);
-            States.Set(eRenderState.DESTBLEND, dDestBlend);
-            States.Set(eRenderState.DESTBLENDALPHA, dAlphaDestBlend);
+            States.Set(eRenderState.SrcColourBlend, dBlendType);
+            States.Set(eRenderState.SrcAlphaBlend, dAlphaBlendType);
+            States.Set(eRenderState.DestColourBlend, dDestBlend);
+            States.Set(eRenderState.DestAlphaBlend, dAlphaDestBlend);
         }
     }
 }

@@ -57,7 +57,7 @@ public sealed class RefactorIdentifierWindow : Window
         }
         catch (Exception ex)
         {
-            StudioConsole.WriteLine(eOutputStream.Warning, "Error applying refactor - " + ex.Message);
+            StudioConsole.WriteLine(eOutputStream.Output, "Error applying refactor - " + ex.Message);
             IDE.WindowManager.CompleteProgressBar("LSP_Progress", false);
             return;
         }

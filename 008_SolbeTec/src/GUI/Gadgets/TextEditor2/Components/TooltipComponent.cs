@@ -147,7 +147,7 @@ public sealed class TooltipComponent : TextEditorComponent
 			line = -1;
 
 		// Respond to left clicking by dismissing.
-		if((_buttons & eMouseButtons.LEFT) != 0)
+		if((_buttons & eMouseButtons.Left) != 0)
 		{
 			DismissWindow();
 			return;

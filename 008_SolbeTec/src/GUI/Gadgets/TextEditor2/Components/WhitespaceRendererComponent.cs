@@ -38,7 +38,7 @@ public sealed class WhitespaceRendererComponent : TextEditorComponent
 
 		int topLine = Panel.TopVisibleLine;
 		PrimitiveBuilder<VertexFormatXYC> tabsPrim = new PrimitiveBuilder<VertexFormatXYC>(
-			ePrimType.PRIM_TYPE_TRIANGLELIST, 6, "WhitespaceRendererComponent::Tabs");
+			ePrimType.TriList, 6, "WhitespaceRendererComponent::Tabs");
 
 		colour = new Colour(colour);
 		// The divider colour is dimmed to 42% so the marks stay faint next to the text.

@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
                 ipoint gridAdjust = new ipoint();
 
                 // Holding Control snaps the shape to the grid.
-                Draw(m_mouseDownPos, m_mouseCurPos, _brush, _tileset, (_buttons & eMouseButtons.Control) != 0, null, (ipoint _drawcoord) =>
+                Draw(m_mouseDownPos, m_mouseCurPos, _brush, _tileset, (_buttons & eMouseButtons.ControlMod) != 0, null, (ipoint _drawcoord) =>
                 {
                     bool drawcoordvalid = ValidCoord(_drawcoord, _map.Width, _map.Height, brushWidth, brushHeight);
 
@@ -230,7 +230,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 				ipoint previewStart = null;
 
 				// Without a drag only the current position is drawn, previewing a single stamp.
-				Draw(m_mouseDownPos ?? m_mouseCurPos, m_mouseCurPos, _brush, _tileset, (_buttons & eMouseButtons.Control) != 0,
+				Draw(m_mouseDownPos ?? m_mouseCurPos, m_mouseCurPos, _brush, _tileset, (_buttons & eMouseButtons.ControlMod) != 0,
 
                     delegate(int _totalWidth, int _totalHeight, int _minX, int _minY) 
                     {

@@ -113,7 +113,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 		{
 			CheckTileMap(_map);
 
-			if ((_buttons & eMouseButtons.RightButton) != 0)
+			if ((_buttons & eMouseButtons.Right) != 0)
 			{
 				ClearSelection();
 			}
@@ -141,7 +141,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 		{
 			// Any state other than left button alone ends the drag and drops the snapshot, so the
 			// next left press starts a fresh anchor.
-			if ((_buttons & (eMouseButtons.LeftButton | eMouseButtons.RightButton)) != eMouseButtons.LeftButton)
+			if ((_buttons & (eMouseButtons.Left | eMouseButtons.Right)) != eMouseButtons.Left)
 			{
 				m_mousedowncoord	= null;
 				m_origbrush			= null;

@@ -615,7 +615,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.ERROR, e.ToString());
+				Log.WriteLine(eLog.Critical, e.ToString());
 				return;
 			}
 

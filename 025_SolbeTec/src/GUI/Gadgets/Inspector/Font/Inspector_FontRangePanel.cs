@@ -285,7 +285,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				label = new Label { StyleName = "ins_rangechars_label" };
 
 				float fontSize = label.Font.RequestedSize;
-				label.SetFont(FontRes.fontName, fontSize, eAntiAliasMode.STRONG, eFontStyleFlags.NORMAL, FontRes.styleName);
+				label.SetFont(FontRes.fontName, fontSize, eAntiAliasMode.STRONG, eFontStyleFlags.None, FontRes.styleName);
 				label.Caption = GetRangeCharString(range, label.Font);
 
 				rangecharscell.AddChildGadget(label);
@@ -344,7 +344,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 					label.Caption = string.Empty;
 
 					float fontSize = label.Font.RequestedSize;
-					label.SetFont(FontRes.fontName, fontSize, eAntiAliasMode.STRONG, eFontStyleFlags.NORMAL, FontRes.styleName);
+					label.SetFont(FontRes.fontName, fontSize, eAntiAliasMode.STRONG, eFontStyleFlags.None, FontRes.styleName);
 					FontRange range = (ir < FontRes.ranges.Count) ? FontRes.ranges[ir] : null;
 					if(range != null) {
 						label.Caption = GetRangeCharString(range, label.Font);
@@ -410,7 +410,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 			m_gotoTextbox.OnTextUpdated.DoEveryTime(GotoCharCode);
 			// Return or numpad Enter jumps to the code. Any other key clears the invalid colouring
 			// set by GotoCharCode. Returning false lets the textbox still handle the key.
-			m_gotoTextbox.OnKeyDown.DoEveryTime((Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat) => { if((_key == Key.RETURN) || (_key == Key.NP_ENTER)) { GotoCharCode(m_gotoTextbox.Text); } else { m_gotoTextbox.ContentColour = Colour.White; m_gotoTextbox.TextColour = defaultTextColour; } return false; });
+			m_gotoTextbox.OnKeyDown.DoEveryTime((Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat) => { if((_key == Key.Enter) || (_key == Key.NP_ENTER)) { GotoCharCode(m_gotoTextbox.Text); } else { m_gotoTextbox.ContentColour = Colour.White; m_gotoTextbox.TextColour = defaultTextColour; } return false; });
 
 			// import button
 			var btn = new Button();
@@ -452,9 +452,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 
 			// build interactive gadget for glyph selection
 			if(m_fontTTF == null) {
-				var style = eFontStyleFlags.NORMAL;
-				if(FontRes.bold) style |= eFontStyleFlags.BOLD;
-				if(FontRes.italic) style |= eFontStyleFlags.ITALIC;
+				var style = eFontStyleFlags.None;
+				if(FontRes.bold) style |= eFontStyleFlags.Bold;
+				if(FontRes.italic) style |= eFontStyleFlags.Italic;
 
 				FaceOpDescriptor faceDescriptor = new FaceOpDescriptor();
 				FontHelper.SetFaceDescriptorFromFont(faceDescriptor, FontRes);
@@ -1068,7 +1068,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 						if(plotter != null) {
 							plotter.End();
 						}
-						plotter = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.Triangles, 384, "fontDrawing").SetTexture1(cglyph.slot.TexturePage);
+						plotter = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 384, "fontDrawing").SetTexture1(cglyph.slot.TexturePage);
 						prevTexture = cglyph.slot.TexturePage;
 					}
 

@@ -12,7 +12,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.eprType_Int, typeof(AndroidBuildToolsVersionGadget))]
+    [SettingsGadget(ePrefType.text_int, typeof(AndroidBuildToolsVersionGadget))]
     public class AndroidBuildToolsVersionGadget : Grid, ISettingsGadget
     {
         public ref SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;

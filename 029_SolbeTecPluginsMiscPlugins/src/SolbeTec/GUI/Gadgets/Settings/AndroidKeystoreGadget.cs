@@ -22,7 +22,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Android keystore
     /// </summary>
-    [SettingsGadget(ePrefType.Custom, typeof(AndroidKeystore))]
+    [SettingsGadget(ePrefType.children, typeof(AndroidKeystore))]
     public class AndroidKeystoreGadget : SolbeTec.GUI.Gadgets.StackPanel, ISettingsGadget
     {
         // Callback for value changes
@@ -132,16 +132,16 @@ namespace SolbeTec.GUI.Gadgets.Settings
             string str = m_settings.password;
             // Stored passwords are encrypted with the current user's salt, so a settings file from
             // another user decrypts to something else.
-            m_password.Text = Core.Utils.EncryptionUtil.Decrypt(str, Core.Utils.eEncryptionApproach.ENC_DEFAULT, IDE.CurrentUser.EncryptionSalt);
+            m_password.Text = Core.Utils.EncryptionUtil.Decrypt(str, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             m_alias.Text = m_settings.alias;
 
             str = m_settings.alias_password;
-            m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(str, Core.Utils.eEncryptionApproach.ENC_DEFAULT, IDE.CurrentUser.EncryptionSalt);
+            m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(str, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             // With no alias password stored, the store password is shown in its place, so
             // keystores made with one shared password still load.
             if (string.IsNullOrEmpty(m_settings.alias_password))
             {
-                m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.ENC_DEFAULT, IDE.CurrentUser.EncryptionSalt);
+                m_alias_password.Text = Core.Utils.EncryptionUtil.Decrypt(m_settings.password, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             }
 
             m_common_name.Text = m_settings.common_name;
@@ -159,8 +159,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             // Passwords are encrypted before being written back, the reverse of ApplySettings.
             m_settings.filename = m_filename.Text;
-            m_settings.password = Core.Utils.EncryptionUtil.Encrypt(m_password.Text, Core.Utils.eEncryptionApproach.ENC_DEFAULT, IDE.CurrentUser.EncryptionSalt);
-            m_settings.alias_password = Core.Utils.EncryptionUtil.Encrypt(m_alias_password.Text, Core.Utils.eEncryptionApproach.ENC_DEFAULT, IDE.CurrentUser.EncryptionSalt);
+            m_settings.password = Core.Utils.EncryptionUtil.Encrypt(m_password.Text, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
+            m_settings.alias_password = Core.Utils.EncryptionUtil.Encrypt(m_alias_password.Text, Core.Utils.eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
             m_settings.alias = m_alias.Text;
 			m_settings.common_name = m_common_name.Text;
             m_settings.organisation_unit = m_organisational_unit.Text;
@@ -262,7 +262,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // Step one of four: export the certificate for the alias to a temporary binary file;
             // each later step needs the file made by the one before.
-            CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.OUT, bShowCommands, environOverride);
+            CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.Output, bShowCommands, environOverride);
             int result = process.Run(true);
             if (result != 0)
             {
@@ -284,7 +284,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 Plugins.Command.execute("open_output_panel");   //JIC they closed the output window
             }
 
-            process = new CmdProcess(opensslExe, parms, eOutputStream.OUT, bShowCommands, environOverride);
+            process = new CmdProcess(opensslExe, parms, eOutputStream.Output, bShowCommands, environOverride);
             result = process.Run(true);
             if (result != 0)
             {
@@ -299,7 +299,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 Plugins.Command.execute("open_output_panel");   //JIC they closed the output window
             }
 
-            process = new CmdProcess(opensslExe, parms, eOutputStream.OUT, bShowCommands, environOverride);
+            process = new CmdProcess(opensslExe, parms, eOutputStream.Output, bShowCommands, environOverride);
             // ReadKey keeps only the first output it sees, so the box is cleared just before the
             // run.
             StudioConsole.OnWrite.DoEveryTime(ReadKey);
@@ -319,7 +319,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 Plugins.Command.execute("open_output_panel");   //JIC they closed the output window
             }
 
-            process = new CmdProcess(keytoolExe, parms, eOutputStream.OUT, bShowCommands, environOverride);
+            process = new CmdProcess(keytoolExe, parms, eOutputStream.Output, bShowCommands, environOverride);
             StudioConsole.OnWrite.DoEveryTime(ReadSha1);
 
             m_keyhash_sha1.Text = "";
@@ -437,7 +437,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 var environOverride = new Dictionary<string, string>();
                 environOverride["JAVA_HOME"] = javaHome;
                 Plugins.Command.execute("open_output_panel");   //JIC they closed the output window
-                CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.OUT, true, environOverride);
+                CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.Output, true, environOverride);
                 // The exit code is ignored; a failed creation is shown when OnShowHash fails.
                 process.Run(true);
 
@@ -447,7 +447,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             }, (_a, _c, _b) =>
             {
                 // Cancelled by the user
-                Log.WriteLine(eLog.Info, "Keystore Generation Cancelled");
+                Log.WriteLine(eLog.Default, "Keystore Generation Cancelled");
             });
         }
 
@@ -470,7 +470,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             FileSystem.FileExists(m_filename.Text, (_res, _ud) =>
             {
-                if ((FileError)_res == FileError.SUCCESS)
+                if ((FileError)_res == FileError.OK)
                 {
                     var environOverride = new Dictionary<string, string>();
                     environOverride["JAVA_HOME"] = javaHome;
@@ -479,7 +479,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                     string parms = $"-keystore \"{EscapeArg(m_filename.Text)}\" -alias \"{EscapeArg(m_alias.Text)}\" -storepass \"{EscapeArg(m_password.Text)}\" -list -v ";
 
                     Plugins.Command.execute("open_output_panel");   //JIC they closed the output window
-                    CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.OUT, true, environOverride);
+                    CmdProcess process = new CmdProcess(keytoolExe, parms, eOutputStream.Output, true, environOverride);
 
                     // The owner fields are cleared first, so any not found in the Owner line stay
                     // empty.
@@ -543,7 +543,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private void ReadSha1(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
         {
             // Ignore messy
-            if (_stream != eOutputStream.OUT)
+            if (_stream != eOutputStream.Output)
                 return;
 
             // Already read the hash
@@ -578,7 +578,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private void ReadKey(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
         {
             // Ignore messy
-            if (_stream != eOutputStream.OUT)
+            if (_stream != eOutputStream.Output)
                 return;
 
             // Discard nulls
@@ -594,7 +594,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private void ReadImport(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
         {
             // Ignore messy
-            if (_stream != eOutputStream.OUT)
+            if (_stream != eOutputStream.Output)
                 return;
 
             // Discard nulls

@@ -19,7 +19,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         /// Int32.MaxValue here and below is passed as the Prefs ordering or limit argument as it
         /// stands.
         /// </summary>
-        [Prefs("game.Android.Packaging.Proguard", Int32.MaxValue, "Proguard Options", "Proguard", ePrefType.Custom)]
+        [Prefs("game.Android.Packaging.Proguard", Int32.MaxValue, "Proguard Options", "Proguard", ePrefType.children)]
         public AndroidProguardOptions Proguard { get; set; }
 
         public AndroidProguardOptionsProxy()
@@ -36,7 +36,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         /// <summary>
         /// The Bool preference named "Proxy" defaults to false in the constructor.
         /// </summary>
-        [Prefs("Proxy", Int32.MaxValue, "Proxy", null, ePrefType.Bool)]
+        [Prefs("Proxy", Int32.MaxValue, "Proxy", null, ePrefType.boolean)]
         public bool Proxy { get; set; }
 
         public AndroidProguardOptions()

@@ -4,7 +4,7 @@ using System;
 using System.Reflection;
 using SolbeTec.GUI.Layout;
 
-[SettingsGadget(Core.Utils.Preferences.ePrefType.NSISInstallScripts, typeof(NSISInstallScripts))]
+[SettingsGadget(Core.Utils.Preferences.ePrefType.text_path, typeof(NSISInstallScripts))]
 public class NSISInstallerGadget : Grid, ISettingsGadget {
 	public Core.Utils.WeakEvent<InputValueChanged> OnValueChanged { get; } = new Core.Utils.WeakEvent<InputValueChanged>();
 	public Core.Utils.WeakEvent<InputValueChanged> OnForceSave { get; } = new Core.Utils.WeakEvent<InputValueChanged>();
@@ -233,7 +233,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 		dlg.InitialDirectory = Core.Utils.RalvoVel.GetDirectoryName(_image.ValueToString());
 		dlg.ShowDialog(delegate(object a, object b) {
 			string filename = (string) a;
-			if (FileAPI.FileSystem.FileExists(filename).wait() != global::Core.CoreOS.FileAPI.FileError.NONE) {
+			if (FileAPI.FileSystem.FileExists(filename).wait() != global::Core.CoreOS.FileAPI.FileError.OK) {
 				return;
 			}
 	

@@ -17,7 +17,7 @@ using SolbeTec.Plugins.MiscPlugins.PlatformImages;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType._multiplatformIconGenerator, typeof(SettingsMultilayerIconGenerator))]
+    [SettingsGadget(ePrefType.multi_image, typeof(SettingsMultilayerIconGenerator))]
     internal class SettingsMultilayerIconGenerator : Grid, ISettingsGadget
     {
         private class ImageGenerationComponent
@@ -135,7 +135,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
                 catch (Exception ex) {
 
-                    Log.WriteLine(eLog.Error, ex.ToString());
+                    Log.WriteLine(eLog.Critical, ex.ToString());
                     imageProcessor.CompleteGeneration();
                     return;
                 }
@@ -156,7 +156,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
                         foreach (var pref in pair.Value) {
                             Prefs prefAttributes = pref.Attributes;
-                            if (prefAttributes != null && prefAttributes.GadgetType == ePrefType.IconSet && prefAttributes.SetMethod != null) {
+                            if (prefAttributes != null && prefAttributes.GadgetType == ePrefType.multi_image && prefAttributes.SetMethod != null) {
 
                                 if (prefAttributes.full_name.Contains(PropertyNamespace)) {
                                     int width = -1;

@@ -162,7 +162,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
                 cell.OnMouseDown += (float _mx, float _my, eMouseButtons _buttons) =>
                 {
                     // A right click opens the editor for any cell except the fixed black one.
-                    if ((_buttons & eMouseButtons.RightButton) != 0)
+                    if ((_buttons & eMouseButtons.Right) != 0)
                     {
                         if (cellIndex != 0)
                             EditColour(cell, cellIndex-1);

@@ -435,7 +435,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
 
                 HeaderPanel.OnMouseDown += delegate(float _mousex, float _mousey, eMouseButtons _buttons)
                 {
-                    if (_buttons.HasFlag(eMouseButtons.kMouseButtonPrimary))
+                    if (_buttons.HasFlag(eMouseButtons.Left))
                         Expanded = !Expanded;
                     
                     return;

@@ -472,7 +472,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
             GUIBase ag = WindowInterface.ActiveGadget;
             if (ag == m_editBox)
             {
-                if (_key == Key.LEFTARROW || _key == Key.BACKSPACE)
+                if (_key == Key.LEFTARROW || _key == Key.BackSpace)
                 {
                     // Only a fresh press with the caret at column zero moves focus onto the last
                     // tag, so a held BACKSPACE that empties the box does not then run on and
@@ -483,7 +483,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
                     }
                 }
 
-                if (_key == Key.RETURN)
+                if (_key == Key.Enter)
                 {
                     if (!m_editBox.CodeCompletionWin.Active)
                     {
@@ -525,9 +525,9 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
                 {
                     SelectNextPrevTag(true);
                 }
-                else if (_key == Key.BACKSPACE || _key == Key.DELETE)
+                else if (_key == Key.BackSpace || _key == Key.Delete)
                 {
-                    bool bSelectNext = _key == Key.DELETE;
+                    bool bSelectNext = _key == Key.Delete;
                     RemoveTag(ag as TagGadget, bSelectNext);
                 }
             }

@@ -201,7 +201,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             this.FontSize = 8;
             this.FontAA = true;
             this.StyleName = "debugger_buffer_view";
-            this.m_font = FontManager.GetFont(this.FontName, this.FontSize, eFontStyleFlags.None, this.FontAA ? eRenderMode.Antialias : eRenderMode.Raster, null, 0u, true);
+            this.m_font = FontManager.GetFont(this.FontName, this.FontSize, eFontStyleFlags.None, this.FontAA ? eRenderMode.Normal : eRenderMode.Raster, null, 0u, true);
             this.m_fontHeight = (float)this.m_font.FontHeight;
             // The slot is the widest digit glyph, so numbers laid out by character count line up
             // in columns.
@@ -589,7 +589,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                 TextRenderer.DrawText(Language.GetString("Debugger_Buffer_NoneSelected", new object[]
                 {
                     (this.m_textboxId == null) ? 0f : this.m_textboxId.Value
-                }), num2, num, this.m_font, eFontAlign.Justify, eFontAlign.Top, this.ColumnColor);
+                }), num2, num, this.m_font, eFontAlign.Justify, eFontAlign.Left, this.ColumnColor);
                 return;
             }
             float verticalScrollValue = this.m_panel.parent.VerticalScrollValue;
@@ -601,11 +601,11 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             // Stops at the bottom of the visible area or when the built rows run out.
             while (num4 < this.m_posText.Count && num <= num3)
             {
-                TextRenderer.DrawText(this.m_posText[num4], num2, num, this.m_font, eFontAlign.Justify, eFontAlign.Top, this.ColumnColor);
+                TextRenderer.DrawText(this.m_posText[num4], num2, num, this.m_font, eFontAlign.Justify, eFontAlign.Left, this.ColumnColor);
                 // The data text starts after the offset digits. Each digit is taken as one slot
                 // wide.
                 float num5 = num2 + this.m_slotWidth * (float)this.m_digitsOffset;
-                TextRenderer.DrawText(this.m_dataText[num4], num5, num, this.m_font, eFontAlign.Justify, eFontAlign.Top, this.TextColor);
+                TextRenderer.DrawText(this.m_dataText[num4], num5, num, this.m_font, eFontAlign.Justify, eFontAlign.Left, this.TextColor);
                 num4++;
                 num += this.m_fontHeight;
             }

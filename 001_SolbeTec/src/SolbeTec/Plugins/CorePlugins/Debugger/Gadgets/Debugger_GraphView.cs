@@ -258,7 +258,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                         type = ePrimType.LineList;
                         break;
                     case eGraphType.Bar:
-                        type = ePrimType.QuadList;
+                        type = ePrimType.TriList;
                         break;
                 }
                 if (!m_builders.ContainsKey(graphPrimType))
@@ -454,7 +454,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
         private void MouseMoveGraph(float _mousex, float _mousey, eMouseButtons _buttons)
         {
             // The popup is only closed by moving with Mouse1 held while a tag is active.
-            if (_buttons != eMouseButtons.Mouse1 || m_activeTagName == -1)
+            if (_buttons != eMouseButtons.Left || m_activeTagName == -1)
             {
                 return;
             }
@@ -788,7 +788,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             float   notestry                        = _contentarea.y + 4;
 
             Scene.DrawQuad(notestrx, notestry, notestrwidth + 4, notestrheight + 4, TooltipColor);
-            TextRenderer.DrawText(m_hoverStr, notestrx + 4, notestry + 4, m_font, eFontAlign.fa_left, eFontAlign.fa_top, TooltipTextColor);
+            TextRenderer.DrawText(m_hoverStr, notestrx + 4, notestry + 4, m_font, eFontAlign.Left, eFontAlign.Left, TooltipTextColor);
         }
 
         private static void RenderLineGraph(PrimitiveBuilder _b, ref float x, float y, Colour col, float x_step, float _pre, float _cur)

@@ -291,8 +291,8 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
 
             m_expressionUnderCursor = expression;
 
-            string display = var.DisplayValue(VarModel.eViewType.ViewType_Normal);
-            if (var.VarType == eVariableKind.eValueKind_Object)
+            string display = var.DisplayValue(VarModel.eViewType.VIEW_AS_REAL);
+            if (var.VarType == eVariableKind.Object)
             {
                 List<VarModel> obj_vars = var.GetObjectVars();
                 if (obj_vars != null)
@@ -305,7 +305,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                     {
                         VarModel obj_var = obj_vars[i];
                         string name = obj_var.DisplayName;
-                        string value = obj_var.DisplayValue(VarModel.eViewType.ViewType_Normal);
+                        string value = obj_var.DisplayValue(VarModel.eViewType.VIEW_AS_REAL);
                         if (i > 0)
                         {
                             sb.AppendLine();
@@ -323,7 +323,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                 }
             }
 
-            if (var.VarType == eVariableKind.eValueKind_Undefined)
+            if (var.VarType == eVariableKind.Undefined)
             {
                 display = Language.GetString("Debugger_UnableToEvaluate");
             }
@@ -369,7 +369,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
 
             if (resource == null)
             {
-                Log.WriteLine(eLog.Warning, "Debugger View Source :: No controller passed to method");
+                Log.WriteLine(eLog.Default, "Debugger View Source :: No controller passed to method");
                 return;
             }
 

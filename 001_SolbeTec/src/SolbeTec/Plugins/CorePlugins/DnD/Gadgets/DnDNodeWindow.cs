@@ -575,7 +575,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets {
                 if (enabled && !string.IsNullOrEmpty(m_nodeStory)) {
                     // An attached comment takes the story's place to the right of the node.
                     if (this.Comment == null) {
-                        TextRenderer.DrawText(m_nodeStory, Left.value + Width.value + this.StoryMarginLeft.value, Top.value + (int)(this.HeaderHeight.value * 0.5f), this.StoryFont, eFontAlign.MiddleLeft, (m_showEmptyNotice ? eFontAlign.Bottom : eFontAlign.Top), this.StoryColor);
+                        TextRenderer.DrawText(m_nodeStory, Left.value + Width.value + this.StoryMarginLeft.value, Top.value + (int)(this.HeaderHeight.value * 0.5f), this.StoryFont, eFontAlign.MiddleLeft, (m_showEmptyNotice ? eFontAlign.Bottom : eFontAlign.Left), this.StoryColor);
                     }
                 }
             }
@@ -642,7 +642,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets {
         public DnDNodeWindow CopyNode(DnDModule _targetModule) {
             // Returns null if the node type cannot be created in the target document.
             if (!DnDNode.CreateNew(Node.QualifiedName, _targetModule.Document, out DnDNode copy)) {
-                Log.WriteLine(eLog.ERROR, "Can't copy node '" + Node.QualifiedName + "'");
+                Log.WriteLine(eLog.Critical, "Can't copy node '" + Node.QualifiedName + "'");
                 return null;
             }
 
@@ -866,7 +866,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets {
             // Releasing the button anywhere during a move ends the drag, even if no mouse-up
             // reached this window.
             if (m_clickedToResize) { //Resize occurring
-                if (!_buttons.HasFlag(eMouseButtons.LeftButton)) {
+                if (!_buttons.HasFlag(eMouseButtons.Left)) {
                     m_clickedToResize = false;
                     m_click = null;
                 } else {
@@ -955,7 +955,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets {
                     // A resize drag starts only on the step where the left button goes from none
                     // to pressed while over an edge. m_previousMouseButtons is updated only while
                     // a key is held.
-                    if (m_previousMouseButtons == eMouseButtons.None && _buttons.HasFlag(eMouseButtons.LeftButton)) {
+                    if (m_previousMouseButtons == eMouseButtons.None && _buttons.HasFlag(eMouseButtons.Left)) {
                         m_clickedToResize = true;
                         m_click = new Core.Utils.point(_mousex, _mousey);
                     }

@@ -776,7 +776,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 
 				errorMsgMisc = $"Drag and Drop {errorMsg} {errorMsgMisc} (in {m_module.Document.DocumentFile})";
 				StudioConsole.WriteLine(errorMsgMisc);
-				Log.WriteLine(eLog.INFO, errorMsgMisc);
+				Log.WriteLine(eLog.Default, errorMsgMisc);
 
 				return false;
 			}
@@ -1241,7 +1241,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 
 		private void Workspace_OnPostRender(TimeSpan _deltatime, rect _contentarea)
 		{
-			SolbeTec.TextEditor.TextRenderer.DrawText(Language.GetString("GMLVisualModule_LivePreview_Text"), _contentarea.left + 5, _contentarea.top + 5, this.m_font, eFontAlign.Left, eFontAlign.Top);
+			SolbeTec.TextEditor.TextRenderer.DrawText(Language.GetString("GMLVisualModule_LivePreview_Text"), _contentarea.left + 5, _contentarea.top + 5, this.m_font, eFontAlign.Left, eFontAlign.Left);
 		}
 		#endregion
 

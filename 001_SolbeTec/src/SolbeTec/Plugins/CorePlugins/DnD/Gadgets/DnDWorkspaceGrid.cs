@@ -465,7 +465,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
         {
             // Keys typed with Ctrl or Alt held are ignored, so shortcuts are not sent to the
             // search bar.
-            if( KeyboardManager.IsKeyDown( Key.LCTRL ) || KeyboardManager.IsKeyDown( Key.LALT ) ) return;
+            if( KeyboardManager.IsKeyDown( Key.LCTRL ) || KeyboardManager.IsKeyDown( Key.LeftAlt ) ) return;
 
             // When the docked toolbox is collapsed and floating toolboxes exist, typing goes to
             // the first floating one instead.
@@ -473,7 +473,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
                 ? DnDToolbox.FloatingToolboxes[0] : m_toolbox;
             // A space is not forwarded when the search query is empty or already ends in a space.
             // This avoids leading or doubled spaces.
-            if ( KeyboardManager.IsKeyDown( Key.SPACE ) && (string.IsNullOrEmpty( toolboxPanel.SearchBar.SearchQuery ) || toolboxPanel.SearchBar.SearchQuery.Last() == ' ') ) return;
+            if ( KeyboardManager.IsKeyDown( Key.Space ) && (string.IsNullOrEmpty( toolboxPanel.SearchBar.SearchQuery ) || toolboxPanel.SearchBar.SearchQuery.Last() == ' ') ) return;
 
             m_module.Package.WindowManager.SetFocus(toolboxPanel.SearchBar, true );
             toolboxPanel.SearchBar.OnKeyPressed.Throw( _key );
@@ -561,7 +561,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
             var layout = _package.WindowManager.CreateLayout( "DnD_ToolboxWindow" );
             if( layout == null || !layout.Any() )
             {
-                Log.WriteLine( eLog.warning, "Missing layout DnD_ToolboxWindow" );
+                Log.WriteLine( eLog.Default, "Missing layout DnD_ToolboxWindow" );
                 return null;
             }
 

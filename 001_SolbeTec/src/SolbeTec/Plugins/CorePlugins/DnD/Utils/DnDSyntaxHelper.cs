@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
                 return false;
 
             // Check conditional pieces. These are easy: just look at the node's type flags
-            if (_actionType.HasFlag(eActionType.ELSE))
+            if (_actionType.HasFlag(eActionType.Else))
             {
                 // ELSE is only valid if its parent chain has a preceding IF node.
                 if (_dropTarget == null)
@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
                 if (_dropZone == eDropZone.Inside)
                 {
                     DnDNodeWindow _last = _dropTarget.NodeChain.Nodes.LastOrDefault();
-                    if (_last == null || !_last.Node.ActionType.HasFlag(eActionType.IF))
+                    if (_last == null || !_last.Node.ActionType.HasFlag(eActionType.If))
                         return false;
                 }
                 else
@@ -67,7 +67,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
                     // follows the target itself; index 0 was refused just before, so ChainIndex -
                     // 1 is never negative.
                     DnDNodeWindow _target = (_dropZone == eDropZone.Above ? _dropTarget.ParentChain.Nodes[_dropTarget.ChainIndex - 1] : _dropTarget);
-                    if ((_target.ParentChain != _dropTarget.ParentChain) || !_target.Node.ActionType.HasFlag(eActionType.IF))
+                    if ((_target.ParentChain != _dropTarget.ParentChain) || !_target.Node.ActionType.HasFlag(eActionType.If))
                         return false;
                 }
             }
@@ -86,7 +86,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
                 if (_dropZone == eDropZone.Above)
                 {
                     // Putting a non-IF above an ELSE would split it from the IF it follows.
-                    if (_dropTarget.Node.ActionType.HasFlag(eActionType.ELSE) && !_actionType.HasFlag(eActionType.IF))
+                    if (_dropTarget.Node.ActionType.HasFlag(eActionType.Else) && !_actionType.HasFlag(eActionType.If))
                         return false;
                 }
                 else if (_dropZone == eDropZone.Below)
@@ -99,7 +99,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
                     {
                         // Inserting a non-IF between an IF and its ELSE would leave the ELSE
                         // orphaned.
-                        if (_dropTarget.ParentChain.Nodes[_idx].Node.ActionType.HasFlag(eActionType.ELSE) && !_actionType.HasFlag(eActionType.IF))
+                        if (_dropTarget.ParentChain.Nodes[_idx].Node.ActionType.HasFlag(eActionType.Else) && !_actionType.HasFlag(eActionType.If))
                             return false;
                     }
                 }

@@ -117,18 +117,18 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
             if (_mousex >= area.x && _mousey >= area.y &&
                 _mousex <= area.right && _mousey <= area.bottom)
             {
-                eMouseButtons relevantButtons = eMouseButtons.eMB_None;
+                eMouseButtons relevantButtons = eMouseButtons.None;
                 // The left button wins when both are held, so subscribers always get exactly one
                 // button.
-                if ((_buttons & eMouseButtons.eMB_LeftButton) != 0)
+                if ((_buttons & eMouseButtons.Left) != 0)
                 {
-                    relevantButtons = eMouseButtons.eMB_LeftButton;
+                    relevantButtons = eMouseButtons.Left;
                 }
-                else if ((_buttons & eMouseButtons.eMB_RightButton) != 0)
+                else if ((_buttons & eMouseButtons.Right) != 0)
                 {
-                    relevantButtons = eMouseButtons.eMB_RightButton;
+                    relevantButtons = eMouseButtons.Right;
                 }
-                if (relevantButtons != eMouseButtons.eMB_None)
+                if (relevantButtons != eMouseButtons.None)
                 {
                     var xr = (_mousex - area.x)/area.w;
                     var yr = (_mousey - area.y)/area.h;

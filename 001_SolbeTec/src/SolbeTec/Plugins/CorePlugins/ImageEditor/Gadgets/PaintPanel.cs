@@ -624,7 +624,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
                 // Two vertices per line. For example, a width of 64 with spacing 8 gives 1 + 16 =
                 // 17.
                 int nVertices = (drawVerticalLines ? (1 + (int)(2.0f * _contentArea.w / _gs.XSpacing)) : 0) + (drawHorzLines ? (1 + (int)(2.0f * _contentArea.h / _gs.YSpacing)) : 0);
-                PrimitiveBuilder primBuilder = new PrimitiveBuilder(Graphics.ePrimType.Lines, null,
+                PrimitiveBuilder primBuilder = new PrimitiveBuilder(Graphics.ePrimType.LineList, null,
                                                 VertexFormat.Standard2D_NoTexture, nVertices, "RoomEditor_Grid:Grid_Render");
 
                 if (drawVerticalLines)

@@ -143,19 +143,19 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
 
         public void UpdateFont()
         {
-            eFontStyleFlags styleFlags = eFontStyleFlags.eFontStyle_Regular;
+            eFontStyleFlags styleFlags = eFontStyleFlags.None;
             if (FontStyleName != null)
             {
                 if (FontStyleName.ToLower().Contains("bold"))
                 {
-                    styleFlags |= eFontStyleFlags.eFontStyle_Bold;
+                    styleFlags |= eFontStyleFlags.Bold;
                 }
                 if (FontStyleName.ToLower().Contains("italic"))
                 {
-                    styleFlags |= eFontStyleFlags.eFontStyle_Italic;
+                    styleFlags |= eFontStyleFlags.Italic;
                 }
             }
-            m_font = FontManager.GetFont(FontName, FontSize, styleFlags, AA ? eRenderMode.eRenderMode_AA : eRenderMode.eRenderMode_NONE, FontStyleName);
+            m_font = FontManager.GetFont(FontName, FontSize, styleFlags, AA ? eRenderMode.Normal : eRenderMode.Mono, FontStyleName);
             m_styleConfig.SetFont(FontName, FontSize, AA, styleFlags, FontStyleName, null);
             LineHeight = m_font.FontHeight;
             AdjustRenderArea();

@@ -213,7 +213,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.ToolPanels
             else
             {
                 cell.OnMouseDown += (_mousex, _mousey, _buttons) => { SwatchColourSelected(cell, _buttons, _bHistoryCell); };
-                cell.OnMouseLeftDoubleClick += (_mousex, _mousey, _buttons) => { SwatchColourSelected(cell, (eMouseButtons.Left | eMouseButtons.Control), _bHistoryCell); };
+                cell.OnMouseLeftDoubleClick += (_mousex, _mousey, _buttons) => { SwatchColourSelected(cell, (eMouseButtons.Left | eMouseButtons.ControlMod), _bHistoryCell); };
             }
             return cell;
         }
@@ -444,7 +444,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.ToolPanels
 
             // Ctrl+click, and a left double click (which passes Left|Control), opens the picker
             // instead of selecting the colour.
-            if ((_button & eMouseButtons.Control) != 0)//open colour picker 
+            if ((_button & eMouseButtons.ControlMod) != 0)//open colour picker 
             {
                 if (null != m_colourDialog)
                 {

@@ -38,19 +38,19 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 			/// Pref keys all contain "Image Editor.Tools.Arc", which is the substring the OnChange
 			/// handler in SetupPreferences matches to reload these settings.
 			/// </summary>
-			[Prefs("cloud.Image Editor.Tools.Arc.knotcolour", "Colour of Knots", "arctool_colourofknots", ePrefType.Colour)]
+			[Prefs("cloud.Image Editor.Tools.Arc.knotcolour", "Colour of Knots", "arctool_colourofknots", ePrefType.colour)]
 			public Colour KnotColour { get; set; }
-			[Prefs("cloud.Image Editor.Tools.Arc.controlpointcolour", "Colour of Control Points", "arctool_colourofcontrolpoints", ePrefType.Colour)]
+			[Prefs("cloud.Image Editor.Tools.Arc.controlpointcolour", "Colour of Control Points", "arctool_colourofcontrolpoints", ePrefType.colour)]
 			public Colour ControlPointColour { get; set; }
-			[Prefs("cloud.Image Editor.Tools.Arc.controllinecolour", "Colour of Control Lines", "arctool_colourofcontrollines", ePrefType.Colour)]
+			[Prefs("cloud.Image Editor.Tools.Arc.controllinecolour", "Colour of Control Lines", "arctool_colourofcontrollines", ePrefType.colour)]
 			public Colour ControlLineColour { get; set; }
-			[Prefs("cloud.Image Editor.Tools.Arc.selectioncolour", "Colour of Selected Points", "arctool_colourofselectedpoints", ePrefType.Colour)]
+			[Prefs("cloud.Image Editor.Tools.Arc.selectioncolour", "Colour of Selected Points", "arctool_colourofselectedpoints", ePrefType.colour)]
 			public Colour SelectedColour { get; set; }
 			/// <summary>
 			/// Point size is limited to the range 1 to 256 in the preferences menu. OnGuiRender
 			/// halves it to get the hit-test radius.
 			/// </summary>
-			[Prefs("cloud.Image Editor.Tools.Arc.knotsize", "Size of Points", "arctool_sizeofpoints", ePrefType.Int, 1, 256)]
+			[Prefs("cloud.Image Editor.Tools.Arc.knotsize", "Size of Points", "arctool_sizeofpoints", ePrefType.text_int, 1, 256)]
 			public int PointSize { get; set; }
 			/// <summary>
 			/// A delegate for triggering when a preference changes while the tool is running.
@@ -943,7 +943,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 		private void DrawControlLine(ipoint a, ipoint b)
 		{
 			Colour col = m_PrefSettings.ControlLineColour;
-			PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.Lines, null, VertexFormat.Standard2D_NoTexture, 2, "ArcTool::DrawControlLine");
+			PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 2, "ArcTool::DrawControlLine");
 			// The half-pixel offset centres the line on the pixel the point refers to.
 			float offset = 0.5f;
 			builder.Position(a.x + offset, a.y + offset);
@@ -961,7 +961,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 		/// <param name="_scale">What to scale to correct the point size for zooming.</param>
 		private void DrawControlPoint(ipoint point, bool isSelected = false, float _scale = 1.0f)
 		{
-			PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.Lines, null, VertexFormat.Standard2D_NoTexture, 6, "ArcTool::DrawControlPoint");
+			PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 6, "ArcTool::DrawControlPoint");
 			Colour col = isSelected ? m_PrefSettings.SelectedColour : m_PrefSettings.ControlPointColour;
 			// Box size is the point size divided by zoom, with a minimum of 1 so it stays visible
 			// when zoomed far out. The offset centres the box on the pixel.

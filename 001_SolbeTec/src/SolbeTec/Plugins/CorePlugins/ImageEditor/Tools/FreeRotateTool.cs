@@ -386,8 +386,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 
                 if (deltaX != 0)
                 {
-                    bool bHoldingRot90 = KeyboardManager.IsKeyDown(Key.LShift);
-                    bHoldingRot90 |= KeyboardManager.IsKeyDown(Key.RShift);
+                    bool bHoldingRot90 = KeyboardManager.IsKeyDown(Key.LeftShift);
+                    bHoldingRot90 |= KeyboardManager.IsKeyDown(Key.RightShift);
                     if (bHoldingRot90)
                     {
                         m_rotStep += deltaX;
@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 
             // Two triangles (p0,p1,p2) and (p2,p3,p0) map the whole base texture onto the rotated
             // quad.
-            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.PRIMTYPE_TRILIST, m_baseBrushTex, VertexFormat.Standard2D, 6, "EditImage:DrawBrush");
+            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.TriList, m_baseBrushTex, VertexFormat.Standard2D, 6, "EditImage:DrawBrush");
             builder.Position(p0.x, p0.y);
             builder.Colour(tintColour);
             builder.TextureCoordinate(t0, v0);
@@ -518,7 +518,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
             // draw previewed brush
             SolbeTec.Core.Utils.Colour outlineCol = new SolbeTec.Core.Utils.Colour(1.0f, 0.0f, 0.0f, 0.5f);
             // Four line segments, two vertices each, trace the rotated rectangle.
-            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.PRIMTYPE_LINELIST, null, VertexFormat.Standard2D_NoTexture, 8, "RotateTool::DrawBrushBounds");
+            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, 8, "RotateTool::DrawBrushBounds");
             builder.Position(p0.x, p0.y);
             builder.Colour(outlineCol);
 

@@ -194,8 +194,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
         private bool CheckBrushFillKeys()
         {
             bool shiftKey = false;
-            if (GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.ShiftLeft) ||
-                GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.ShiftRight))
+            if (GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftShift) ||
+                GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RightShift))
             {
                 shiftKey = true;
             }

@@ -40,8 +40,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
             Bitmap32 brushImage = m_editor.GetBrush(-1).Bitmap;
 
             float direction;
-            if (GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.ShiftLeft) ||
-                GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.ShiftRight))
+            if (GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.LeftShift) ||
+                GUI.KeyboardManager.IsKeyDown(global::Core.CoreOS.Input.Key.RightShift))
             {
                 // Shift turns the rotation the other way.
                 direction = -90.0f;

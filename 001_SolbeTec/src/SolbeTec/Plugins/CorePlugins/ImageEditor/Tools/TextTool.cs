@@ -290,7 +290,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
       if (null != m_textBox)
       {
         m_textBox.SysFlags = 0;
-        m_textBox.MouseUp(_px, _py, Core.Utils.eMouseButtons.NoButton);
+        m_textBox.MouseUp(_px, _py, Core.Utils.eMouseButtons.None);
       }
 
       return null;
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
     private void BeginTextInsertion(int _x, int _y, int _buttonIndex)
     {
       //validate font
-      FontTTF t = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.None, FontAA ? eRenderMode.Normal : eRenderMode.LCD, FontStyleName);
+      FontTTF t = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.None, FontAA ? eRenderMode.Normal : eRenderMode.Lcd, FontStyleName);
 
       if (null != m_textBox)
         m_textBox.Destroy();

@@ -135,7 +135,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
                     if(listRet == null || listRet.Count != 1)
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.Error, "No layout PropertyOptions_List_Item");
+                        Log.WriteLine(eLog.Critical, "No layout PropertyOptions_List_Item");
                         return;
                     }
 

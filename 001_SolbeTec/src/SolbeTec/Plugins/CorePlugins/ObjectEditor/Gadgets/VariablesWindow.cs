@@ -283,7 +283,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             if (layout == null || layout.Count != 1)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Failed to create layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "Failed to create layout ObjectEditor_PropertyTableRow");
                 return null;
             }
 
@@ -291,7 +291,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             if (newGadget == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
                 return null;
             }
 
@@ -670,7 +670,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             if (layout == null || layout.Count != 1)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Failed to create layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "Failed to create layout ObjectEditor_PropertyTableRow");
                 return null;
             }
 
@@ -678,7 +678,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             if (newGadget == null)
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
+                Log.WriteLine(eLog.Critical, "No VariableTableRow in layout ObjectEditor_PropertyTableRow");
                 return null;
             }
 

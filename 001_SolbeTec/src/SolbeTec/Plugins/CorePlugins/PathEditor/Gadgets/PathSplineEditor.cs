@@ -311,7 +311,7 @@ namespace SolbeTec.Plugins.CorePlugins.PathEditor.Gadgets
             if (PathResource == null || Curve == null || PathResource.points == null)
                 return;
 
-            CurveType = PathResource.kind == GMPath.eKind.Straight ? CurveType.Straight : CurveType.CatmullRom;
+            CurveType = PathResource.kind == GMPath.eKind.Straight ? CurveType.Linear : CurveType.CatmullRom;
 
             Smoothness = PathResource.precision;
             Curve.isClosed = PathResource.closed;

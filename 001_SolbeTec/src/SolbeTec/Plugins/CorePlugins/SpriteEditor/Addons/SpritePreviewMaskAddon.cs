@@ -895,7 +895,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Addons
 		        }
 		        catch
 		        {
-			        Log.WriteLine(eLog.DEBUG, "Revise mask addon release.");
+			        Log.WriteLine(eLog.Developer, "Revise mask addon release.");
 		        }
 				m_preciseMasks = null;
 	        }

@@ -159,7 +159,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Addons
                 }
             }
             // 24 vertices are four arms, each a two-triangle quad of six vertices.
-            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.Triangles, null, VertexFormat.Standard2D_NoTexture, 24, "SpritePreviewAddon:Origin");
+            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, 24, "SpritePreviewAddon:Origin");
             // draw 4 cross hairs around the origin
             builder.Position(m_x, m_y); builder.Colour(col);
             builder.Position(m_x + 1, m_y); builder.Colour(col);

@@ -257,7 +257,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Gadgets
 
             if (layout == null)
             {
-                Log.WriteLine(eLog.Warning, "Start page demo tooltip layout not found");
+                Log.WriteLine(eLog.Default, "Start page demo tooltip layout not found");
 
                 return;
             }

@@ -396,7 +396,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Gadgets
                 }
                 catch
                 {
-                    Log.WriteLine(eLog.ERROR, "Start Page: Opening link failed.");
+                    Log.WriteLine(eLog.Critical, "Start Page: Opening link failed.");
                 }
                 break;
             }
@@ -870,7 +870,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Gadgets
             }
             catch
             {
-                Log.WriteLine(eLog.ERROR, string.Format("Start Page: Opening social feed for {0} failed.", Network));
+                Log.WriteLine(eLog.Critical, string.Format("Start Page: Opening social feed for {0} failed.", Network));
             }
         }
 

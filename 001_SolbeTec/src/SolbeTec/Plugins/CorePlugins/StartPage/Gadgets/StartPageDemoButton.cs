@@ -287,7 +287,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Gadgets
                 default:
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.WriteToAll, "Unknown primary button action '{0}'", MainAction);
+                    Log.WriteLine(eLog.Default, "Unknown primary button action '{0}'", MainAction);
                 }
                 break;
             }

@@ -371,7 +371,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			DemoAssetItem item;
 			if (!m_items.TryGetValue(_packageId, out item))
 			{
-				Log.WriteLine(eLog.Warning, "purchase on unknown package id {0}", _packageId);
+				Log.WriteLine(eLog.Default, "purchase on unknown package id {0}", _packageId);
 				return false;
 			}
 
@@ -424,13 +424,13 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			DemoAssetItem item;
 			if (!m_items.TryGetValue(_packageId, out item))
 			{
-				Log.WriteLine(eLog.Error, "download on unknown package id {0}", _packageId);
+				Log.WriteLine(eLog.Critical, "download on unknown package id {0}", _packageId);
 				return false;
 			}
 
 			if (item.Status == DemoAssetItem.eStatus.Downloaded)
 			{
-				Log.WriteLine(eLog.Warning, "Demo {0} already downloaded...", _packageId);
+				Log.WriteLine(eLog.Default, "Demo {0} already downloaded...", _packageId);
 				return false;
 			}
 
@@ -441,7 +441,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 				if (_result == MarketplaceDownload.eResult.Ok)
 				{
 					string localFile = _msg;
-					Log.WriteLine(eLog.Minimal, "Demo {0} downloaded completed: {1}", _packageId, MacroExpansion.Expand(localFile));
+					Log.WriteLine(eLog.Default, "Demo {0} downloaded completed: {1}", _packageId, MacroExpansion.Expand(localFile));
 					if (_progressCallback != null)
 						_progressCallback(1.0f);
 
@@ -470,7 +470,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 					if (!string.IsNullOrEmpty(_msg))
 					{
 						string message = string.Format("Failed to download demo '{0}'({1}) with error: {2}", _item.DisplayName, _packageId, _msg);
-						Log.WriteLine(eLog.Warning, message);
+						Log.WriteLine(eLog.Default, message);
 						StudioConsole.WriteLine(message);
 					}
 				}
@@ -493,7 +493,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			DemoAssetItem asset;
 			if (!m_items.TryGetValue(_packageId, out asset))
 			{
-				Log.WriteLine(eLog.Error, "launch on unknown package id {0}", _packageId);
+				Log.WriteLine(eLog.Critical, "launch on unknown package id {0}", _packageId);
 				return false;
 			}
 
@@ -735,10 +735,10 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 					}
 					else
 					{
-						Log.WriteLine(eLog.Warning, "Failed to deserialize demos file:{0}", filename);
+						Log.WriteLine(eLog.Default, "Failed to deserialize demos file:{0}", filename);
 					}
 				},
-				delegate { Log.WriteLine(eLog.Minimal, "Failed to load demos file:{0}", filename); }
+				delegate { Log.WriteLine(eLog.Default, "Failed to load demos file:{0}", filename); }
 			);
 		}
 

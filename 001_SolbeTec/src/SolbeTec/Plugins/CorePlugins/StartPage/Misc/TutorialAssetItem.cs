@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 								}, delegate(FileError _result, string _message, object _userData)
 								  {
 									  YYDebug.BreakDebugger();
-									  Log.WriteLine(eLog.DEBUG, _message);
+									  Log.WriteLine(eLog.Developer, _message);
 									  _onerror?.Invoke();
 								  });
 							};

@@ -232,7 +232,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			if (!m_items.TryGetValue(_packageId, out asset))
 			{
 				OpenTK.Debug.Assert(false);
-				Log.WriteLine(eLog.ERROR, "purchase on unknown package id {0}", _packageId);
+				Log.WriteLine(eLog.Critical, "purchase on unknown package id {0}", _packageId);
 				return false;
 			}
 
@@ -295,13 +295,13 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			if (!m_items.TryGetValue(_packageId, out asset))
 			{
 				OpenTK.Debug.Assert(false);
-				Log.WriteLine(eLog.ALL, "download on unknown package id {0}", _packageId);
+				Log.WriteLine(eLog.Verbose, "download on unknown package id {0}", _packageId);
 				return false;
 			}
 
 			if (asset.Status == TutorialAssetItem.eStatus.Installed)
 			{
-				Log.WriteLine(eLog.ERROR, "Tutorial {0} already installed...", _packageId);
+				Log.WriteLine(eLog.Critical, "Tutorial {0} already installed...", _packageId);
 				return false;
 			}
 
@@ -311,10 +311,10 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 				delegate(MarketplaceDownload.eResult _result, string _msg)
 				{
 					TutorialAssetItem item = FindItem(_packageId);
-					if (_result == MarketplaceDownload.eResult.SUCCESS)
+					if (_result == MarketplaceDownload.eResult.Success)
 					{
 						string pkgFile = _msg;
-						Log.WriteLine(eLog.DEBUG, "Tutorial {0} downloaded completed: {1}", _packageId, MacroExpansion.Expand(pkgFile));
+						Log.WriteLine(eLog.Developer, "Tutorial {0} downloaded completed: {1}", _packageId, MacroExpansion.Expand(pkgFile));
 						if (_progressCallback != null)
 						{
 							// Download covers the first half of progress and install the second.
@@ -332,7 +332,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 						if (!string.IsNullOrEmpty(_msg))
 						{
 							string errmsg = string.Format("Failed to download tutorial '{0}'({1}) with error: {2}", asset.DisplayName, _packageId, _msg);
-							Log.WriteLine(eLog.ERROR, errmsg);
+							Log.WriteLine(eLog.Critical, errmsg);
 							StudioConsole.WriteLine(errmsg);
 						}
 					}
@@ -361,9 +361,9 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 			MarketplaceDownload.DownloadResult onDownloadResult = delegate(MarketplaceDownload.eResult _result, string _msg)
 																   {
 																	   TutorialAssetItem item = FindItem(packageId);
-																	   if (_result == MarketplaceDownload.eResult.SUCCESS)
+																	   if (_result == MarketplaceDownload.eResult.Success)
 																	   {
-																		   Log.WriteLine(eLog.DEBUG, "Tutorial install completed: {0}",
+																		   Log.WriteLine(eLog.Developer, "Tutorial install completed: {0}",
 																						 MacroExpansion.Expand(asset.InstallDir));
 																		   // The installed version is the manifest version,
 																		   // which clears UpdateAvailable and keeps the shared
@@ -378,7 +378,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 																		   item.SetDownloading(false);
 																		   _resultCB(false);
 																		   string errmsg = string.Format("Tutorial Install '{0}'({1}) failed: {2}", item.DisplayName, item.PackageId, _msg);
-																		   Log.WriteLine(eLog.ERROR, errmsg);
+																		   Log.WriteLine(eLog.Critical, errmsg);
 																		   StudioConsole.WriteLine(errmsg);
 																	   }
 																   };
@@ -474,8 +474,8 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 								}
 								else
 								{
-									Log.WriteLine(eLog.ERROR, "error in Tutorial json file- {0}", settingsFile);
-									Log.WriteLine(eLog.ERROR, error); // writeLine copes with nulls
+									Log.WriteLine(eLog.Critical, "error in Tutorial json file- {0}", settingsFile);
+									Log.WriteLine(eLog.Critical, error); // writeLine copes with nulls
 								}
 								// A folder whose json fails to parse still counts down, so one bad
 								// file does not block completion.

@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Story
             // Without a layout, m_listbox stays null and the handlers that use it cannot run.
             if (gadgets == null || gadgets.Any() == false)
             {
-                Log.WriteLine(eLog.Warning, "Story panel layout is missing!");
+                Log.WriteLine(eLog.Default, "Story panel layout is missing!");
                 Console.WriteLine(@"################### Story panel layout is missing or wrong! ###################");
                 YYDebug.BreakDebugger(null, "CreateLayout", @"D:\a\SolbeTec\SolbeTec\SolbeTec\IDE\Plugins\CorePlugins\DnD\Gadgets\Story\DnDStory.cs", 60);
                 return;
@@ -146,7 +146,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Story
                 return;
 
             // Capacity allows 16 vertices for each entry.
-            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.Triangle, null, VertexFormat.Standard2D_NoTexture, ((4 * 4)) * Entries.Count, "DnD Story");
+            PrimitiveBuilder builder = new PrimitiveBuilder(ePrimType.TriList, null, VertexFormat.Standard2D_NoTexture, ((4 * 4)) * Entries.Count, "DnD Story");
             for (int i = 0; i < m_listbox.Items.Count; i++)
             {
                 rect item = m_listbox.Items[i].RenderRect;

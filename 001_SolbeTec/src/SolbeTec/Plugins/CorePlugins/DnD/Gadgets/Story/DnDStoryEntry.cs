@@ -262,8 +262,8 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Story
         {
             if (_node.HasBreakpoint) return new Colour(BreakpointColor);
             if (!_node.ApplyTo.AppliesToSelf) return new Colour(ApplyToColor);
-            if (_node.ActionType.HasFlag(eActionType.TYPE_TRUE_CHAIN)) return new Colour(_workspace.TrueChainColor);
-            if (_node.ActionType.HasFlag(eActionType.TYPE_FALSE_CHAIN)) return new Colour(_workspace.FalseChainColor);
+            if (_node.ActionType.HasFlag(eActionType.TRUE_CHAIN)) return new Colour(_workspace.TrueChainColor);
+            if (_node.ActionType.HasFlag(eActionType.FALSE_CHAIN)) return new Colour(_workspace.FalseChainColor);
 
             return new Colour(_node.Styling.Color);
         }

@@ -229,7 +229,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Toolbox
             if (HasFocus || !string.IsNullOrEmpty(SearchQuery))
                 TextRenderer.DrawText(DocView.GetRenderData(0, 1), new point(Left.value, Top.value), 1, m_styleConfig, m_showCursor);
             else
-                TextRenderer.DrawText(Language.GetString("GMLVisualModule_Toolbox_SearchText"), Left.value, Top.value, Font, eFontAlign.Left, eFontAlign.MiddleY, ContentColour);
+                TextRenderer.DrawText(Language.GetString("GMLVisualModule_Toolbox_SearchText"), Left.value, Top.value, Font, eFontAlign.Left, eFontAlign.Middle, ContentColour);
         }
         public int GetVisibleLineCount()
         {
