@@ -99,8 +99,6 @@ namespace SolbeTec.MVC.Sequences
 		AudioFxPeakeq,
 		AudioFxReverb1,
 		AudioFxTremolo,
-
-		// Other spellings callers use.
 	}
 }
 

@@ -6,7 +6,7 @@ using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources
 {
-	/// <summary>The unit of a flex layout value (the layout library's units; the other names are the spellings callers use).</summary>
+	/// <summary>The unit of a flex layout value (the layout library's units).</summary>
 	public enum eYGUnit
 	{
 		Undefined = 0,

@@ -11,8 +11,6 @@ namespace Core.CoreOS.System
 		Windows = 0,
 		MacOS = 1,
 		Linux = 2,
-
-		// Other spellings callers use (same values).
 	}
 
 	/// <summary>

@@ -13,10 +13,10 @@ public class CorePluginsLogger : CorePlugins.ILog
     private static Dictionary<PluginLogLevel, CoreLogLevel> logLevelLookup = new Dictionary<PluginLogLevel, CoreLogLevel>
     {
         { PluginLogLevel.None, CoreLogLevel.nologging },
-        { PluginLogLevel.Developer, CoreLogLevel.HighFreq },
-        { PluginLogLevel.Default, CoreLogLevel.Default },
-        { PluginLogLevel.Default, CoreLogLevel.Default },
-        { PluginLogLevel.Critical, CoreLogLevel.Critical },
+        { PluginLogLevel.Debug, CoreLogLevel.HighFreq },
+        { PluginLogLevel.Info, CoreLogLevel.Default },
+        { PluginLogLevel.Warning, CoreLogLevel.Default },
+        { PluginLogLevel.Error, CoreLogLevel.Critical },
         { PluginLogLevel.Verbose, CoreLogLevel.Verbose },
     };
 

@@ -39,23 +39,27 @@ namespace SolbeTec.Tests.KeyboardShortcuts
 			{
 				// the user's remaps (none yet), then the key remapped in the keys dialog
 				KeyboardShortcutManager.LoadRemaps();
-				KeyboardShortcutManager.RemapHotkey(hotkey, new HotkeyCombo(Key.K, Ctrl));
+				KeyboardShortcutManager.RemapHotkey(hotkey, new HotkeyCombo(Key.Left, Ctrl));
+				Assert.Equal("Ctrl+Left", hotkey.Caption);
 				KeyboardShortcutManager.SaveRemappedHotkeysToFile();
-				Assert.True(File.Exists(Path.Combine(dir, "remapped_hotkeys.json")));
+				// the key and modifier are written under their own names
+				string remaps = File.ReadAllText(Path.Combine(dir, "remapped_hotkeys.json"));
+				Assert.Contains("\"Modifier\": \"LeftControl\"", remaps);
+				Assert.Contains("\"Keys\": \"Left\"", remaps);
 
 				// the next start: nothing remapped in memory, the file gives the remap back
 				KeyboardShortcutManager.RemapCollection = new RemapCollection();
 				hotkey.Chords = hotkey.DefaultChords;
 				KeyboardShortcutManager.LoadRemaps();
-				Assert.Equal(new HotkeyCombo(Key.K, Ctrl), Assert.Single(hotkey.Chords));
+				Assert.Equal(new HotkeyCombo(Key.Left, Ctrl), Assert.Single(hotkey.Chords));
 
 				Press(Key.J, Ctrl);
 				Assert.Equal(0, fired);
-				KeyboardShortcutManager.KeyDown(Key.K, Ctrl, false);
-				Assert.True(KeyboardShortcutManager.IsComboPressed("CTRL+K", true));
+				KeyboardShortcutManager.KeyDown(Key.Left, Ctrl, false);
+				Assert.True(KeyboardShortcutManager.IsComboPressed("CTRL+Left", true));
 				Assert.False(KeyboardShortcutManager.IsComboPressed("CTRL+J"));
-				KeyboardShortcutManager.ExecuteShortcut(null, Key.K, Ctrl);
-				KeyboardShortcutManager.KeyUp(Key.K, KeyModifiers.None);
+				KeyboardShortcutManager.ExecuteShortcut(null, Key.Left, Ctrl);
+				KeyboardShortcutManager.KeyUp(Key.Left, KeyModifiers.None);
 				Assert.Equal(1, fired);
 
 				// mapped back to its default, the hotkey is no remap: with none left the file goes

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
 using SolbeTec.Resources;
 using Xunit;
 
@@ -82,6 +83,17 @@ namespace SolbeTec.Tests.Sequences
 			Assert.Equal(new[] { 30f, 40f }, keys.Select(k => k.Key));
 			Assert.Equal((5f, 3f), (keys[1].Channels[0].RealValue, keys[1].Length));
 			Assert.Equal(6f, adapter.evalValue<float>(0, 35f, seq.length, -1f));
+		}
+
+		[Fact]
+		public void BuiltinTrackKeepsItsTypeThroughTheYy()
+		{
+			var (seq, track) = NewTrack("rotation");
+			track.builtinName = eBuiltinTrack.Rotation;
+
+			var loaded = (GMSequence)seq.Deserialise(seq.Serialise());
+
+			Assert.Equal(eBuiltinTrack.Rotation, Assert.Single(loaded.tracks).builtinName);
 		}
 	}
 }

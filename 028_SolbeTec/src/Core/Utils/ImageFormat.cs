@@ -1,7 +1,7 @@
 namespace SolbeTec.Core.Utils
 {
 	/// <summary>
-	/// Image file formats TelvoTia reads and writes. The other names callers use are aliases.
+	/// Image file formats TelvoTia reads and writes.
 	/// </summary>
 	public enum ImageFormat
 	{

@@ -2,7 +2,7 @@ namespace SolbeTec.Core.Utils
 {
 	/// <summary>
 	/// Log levels: a message is written when its level is less than or equal to the logger's
-	/// threshold, so lower values are more important. The other names callers use are aliases.
+	/// threshold, so lower values are more important.
 	/// </summary>
 	public enum eLog
 	{

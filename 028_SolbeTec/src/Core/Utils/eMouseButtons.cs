@@ -4,7 +4,6 @@ namespace SolbeTec.Core.Utils
 {
 	/// <summary>
 	/// Mouse buttons held, as flags, with the keyboard modifiers held at the same time.
-	/// The other names callers use are aliases.
 	/// </summary>
 	[Flags]
 	public enum eMouseButtons
