@@ -60,8 +60,7 @@ namespace Core.CoreOS.Graphics
         MinPointMagLinearMipLinear,
         MinPointMagLinearMipPoint,
 
-        Default = MinLinearMagPointMipLinear,
-
+        Default = MinLinearMagPointMipLinear
     };
 
     /// <summary>
@@ -75,7 +74,6 @@ namespace Core.CoreOS.Graphics
         Wrap = 0,
         Clamp,
         Mirror,
-
     };
 
     /// <summary>

@@ -8,6 +8,5 @@ namespace SolbeTec.Inspector
         FullEdit,
         GhostEdit,
         ViewOnly
-
     }
 }

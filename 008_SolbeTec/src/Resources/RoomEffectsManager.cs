@@ -36,8 +36,7 @@ namespace SolbeTec.Resources
         {
             None,
             SingleLayer,
-            EffectLayer,
-
+            EffectLayer
         }
         
         public class EffectDef

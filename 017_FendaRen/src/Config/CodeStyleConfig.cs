@@ -49,8 +49,7 @@ namespace FendaRen.Config
     /// </summary>
     FoldedRegion = 28,
     FoldedRegionTag = 29,
-    NumTypes,
-
+    NumTypes
   }
 }
 

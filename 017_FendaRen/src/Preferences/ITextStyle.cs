@@ -19,8 +19,7 @@ namespace FendaRen.Preferences
         italic = 1 << 1,
         bold_italic = 1 << 0 | 1 << 1,
         underline = 1 << 2,
-        strikethrough = 1 << 3,
-
+        strikethrough = 1 << 3
     }
 
     public interface ITextStyle

@@ -132,8 +132,8 @@ public class OldFormatHotkeyDeserializer
 			}
 			if (key is Key.LeftWindows or Key.RightWindows)
 			{
-				// Both Meta keys become the System modifier, and the old "Command" token maps to
-				// MetaLeft.
+				// Both Meta keys become the Meta modifier, and the old "Command" token maps to
+				// LeftWindows.
 				keyModifier |= KeyModifiers.Meta;
 			}
 
@@ -150,7 +150,7 @@ public class OldFormatHotkeyDeserializer
 		}
 
 		// A combo made of a single modifier, such as "SHIFT", would end up with no main key. The
-		// modifier is put back as the key, and it keeps its own flag too, giving ShiftLeft with
+		// modifier is put back as the key, and it keeps its own flag too, giving LeftShift with
 		// Shift. Two modifiers alone, such as "CTRL+SHIFT", still fail.
 		if (keysOld.Count == 0 && keysOld2.Count == 1)
 		{
@@ -171,7 +171,7 @@ public class OldFormatHotkeyDeserializer
 	}
 
 	/// <summary>
-	/// The set removes duplicates, so "ALT+Option" yields one AltLeft. The output is sorted by enum
+	/// The set removes duplicates, so "ALT+Option" yields one LeftAlt. The output is sorted by enum
 	/// value, not by position in the text.
 	/// </summary>
 	private IReadOnlyList<Key> OldStringFormatToKeys(string combo)

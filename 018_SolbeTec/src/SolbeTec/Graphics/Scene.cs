@@ -18,8 +18,7 @@ public static class Scene
 	public enum eImageStretchAndAlignment
 	{
 		Stretch = 1,
-		CentrePreservingAspect = 2,
-
+		CentrePreservingAspect = 2
 	}
 
 	/// <summary>

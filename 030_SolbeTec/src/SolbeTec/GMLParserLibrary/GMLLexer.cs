@@ -42,9 +42,7 @@ public class GMLLexer
         DnDMaxEntry,
         JSDescription,
         JSFunction,
-        JSParam,
-#pragma warning disable CS0618
-#pragma warning restore CS0618
+        JSParam
     }
 
     public enum ELexTypes
