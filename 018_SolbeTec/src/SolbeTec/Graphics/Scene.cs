@@ -18,13 +18,7 @@ public static class Scene
 	public enum eImageStretchAndAlignment
 	{
 		Stretch = 1,
-		CentrePreservingAspect = 2,
-
-		// Other spellings callers use (same values).
-		Contain = CentrePreservingAspect,
-		KeepAspectRatio = CentrePreservingAspect,
-		eCentre = CentrePreservingAspect,
-		FullNative = Stretch, // fills the whole area
+		CentrePreservingAspect = 2
 	}
 
 	/// <summary>
