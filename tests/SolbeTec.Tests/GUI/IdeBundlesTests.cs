@@ -73,7 +73,7 @@ namespace SolbeTec.Tests.GUI
 			// a new window settles over its first frames
 			Layout();
 			Layout();
-			foreach (eMouseButtons buttons in new[] { eMouseButtons.Off, eMouseButtons.Left, eMouseButtons.Off })
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
 			{
 				rect r = _gadget.AbsoluteContentRect;
 				Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
