@@ -72,29 +72,29 @@ namespace SolbeTec.Resources
 		}
 	}
 
-	/// <summary>A UI layer: a container with its own visibility, lock, grid and layout direction.</summary>
+	/// <summary>A UI layer: a flex container with its own visibility, lock and grid.</summary>
 	[DataContract]
-	public class GMRUILayer : GMRUIContainer
+	public class GMRUILayer : GMRFlexContainer, IUILayerLockVis
 	{
 		private bool m_visible = true;
 		[DataMember]
 		public bool visible { get { return GetValue(m_visible); } set { SetValueAndThrowChange(value, ref m_visible); } }
 		private bool m_locked;
 		[DataMember]
-		public bool IsLocked { get { return GetValue(m_locked); } set { SetValueAndThrowChange(value, ref m_locked); } }
+		public bool locked { get { return GetValue(m_locked); } set { SetValueAndThrowChange(value, ref m_locked); } }
 		private int m_gridX = 32;
 		[DataMember]
 		public int gridX { get { return GetValue(m_gridX); } set { SetValueAndThrowChange(value, ref m_gridX); } }
 		private int m_gridY = 32;
 		[DataMember]
 		public int gridY { get { return GetValue(m_gridY); } set { SetValueAndThrowChange(value, ref m_gridY); } }
-		private string m_layoutDirection = "LTR";
-		/// <summary>The direction the layer lays its children out in ("LTR" or "RTL").</summary>
-		[DataMember]
-		public string layoutDirection { get { return GetValue(m_layoutDirection); } set { SetValueAndThrowChange(value, ref m_layoutDirection); } }
 
-		/// <summary>Visible only when it and every UI layer above it is.</summary>
-		public bool IsVisible => visible && ((parent as GMRUILayer)?.IsVisible ?? true);
+		/// <summary>Visible only when it and every node above it is.</summary>
+		public bool IsVisible => UILockVis.IsVisible(this);
+		/// <summary>Locked when it or any node above it is.</summary>
+		public bool IsLocked => UILockVis.IsLocked(this);
+		public bool GetVisibleState(out bool _deactivated) => UILockVis.GetVisibleState(this, out _deactivated);
+		public bool GetLockedState(out bool _deactivated) => UILockVis.GetLockedState(this, out _deactivated);
 	}
 
 	/// <summary>A UI layer that runs a filter or effect over what is below it.</summary>
@@ -119,7 +119,7 @@ namespace SolbeTec.Resources
 	/// view space, and every instance placed in them.
 	/// </summary>
 	[DataContract]
-	public class GMRoomUI : GMRUIContainer
+	public class GMRoomUI : GMRUIContainer, IUILayerLockVis
 	{
 		private ResourceList<GMRUIContainer> m_viewspaceChildren = new ResourceList<GMRUIContainer>();
 		[DataMember]
@@ -127,6 +127,13 @@ namespace SolbeTec.Resources
 		private bool m_visible = true;
 		[DataMember]
 		public bool visible { get { return GetValue(m_visible); } set { SetValueAndThrowChange(value, ref m_visible); } }
+		private bool m_locked;
+		[DataMember]
+		public bool locked { get { return GetValue(m_locked); } set { SetValueAndThrowChange(value, ref m_locked); } }
+
+		public bool IsVisible => visible;
+		public bool GetVisibleState(out bool _deactivated) { _deactivated = false; return visible; }
+		public bool GetLockedState(out bool _deactivated) { _deactivated = false; return locked; }
 
 		/// <summary>While set, the instance list is not rebuilt for each change (e.g. during a bulk move).</summary>
 		public bool SuspendInstanceListUpdates { get; set; }

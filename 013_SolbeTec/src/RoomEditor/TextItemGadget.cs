@@ -157,8 +157,8 @@ namespace RoomEditor
             // scissor are turned off.
             GUIFlags |= eGUIFlags.CUSTOM_RENDER | eGUIFlags.CUSTOM_SCISSOR;
             OnRender.DoEveryTime(RenderTextItem);
-            Width = new GUIMeasurement(16, eGUIMeasurementMode.Pixels);
-            Height = new GUIMeasurement(16, eGUIMeasurementMode.Pixels);
+            Width = new GUIMeasurement(16, eGUIMeasurementMode.Pixel);
+            Height = new GUIMeasurement(16, eGUIMeasurementMode.Pixel);
         }
 
         public override void Destroy()

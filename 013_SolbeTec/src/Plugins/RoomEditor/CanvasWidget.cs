@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 
 namespace SolbeTec.Plugins.RoomEditor;
@@ -61,7 +62,7 @@ internal class CanvasWidget : GUIBase
         var rFlags      = _mp.ResizeFlag();
         // East and West edges move horizontally, so they take the vertical splitter cursor, and
         // North and South take the horizontal one.
-        m_cursor        = rFlags == eResizeFlags.East || rFlags == eResizeFlags.West ? kVCursor : kHCursor;
+        m_cursor        = rFlags == eResizeFlags.Right || rFlags == eResizeFlags.Left ? kVCursor : kHCursor;
 
         var bIsMargin   = _mp.IsMargin();
 
@@ -69,9 +70,9 @@ internal class CanvasWidget : GUIBase
         // two for the same edge.
         switch (rFlags)
         {
-            case eResizeFlags.West:     m_edgeCursor = bIsMargin ? kCursorLeft : kCursorRight;  break;
-            case eResizeFlags.East:     m_edgeCursor = bIsMargin ? kCursorRight : kCursorLeft;  break;
-            case eResizeFlags.North:    m_edgeCursor = bIsMargin ? kCursorUp : kCursorDown;     break;
+            case eResizeFlags.Left:     m_edgeCursor = bIsMargin ? kCursorLeft : kCursorRight;  break;
+            case eResizeFlags.Right:     m_edgeCursor = bIsMargin ? kCursorRight : kCursorLeft;  break;
+            case eResizeFlags.Top:    m_edgeCursor = bIsMargin ? kCursorUp : kCursorDown;     break;
             default:                    m_edgeCursor = bIsMargin ? kCursorDown : kCursorUp;     break;
         }
 
@@ -82,7 +83,7 @@ internal class CanvasWidget : GUIBase
 
         // Left and right handles are tall and thin (10 by 28 before DPI scaling), and top and
         // bottom handles are wide and flat (28 by 10).
-        var bVertical   = rFlags == eResizeFlags.East || rFlags == eResizeFlags.West;
+        var bVertical   = rFlags == eResizeFlags.Right || rFlags == eResizeFlags.Left;
         var w           = bVertical ? szMin : szMax;
         var h           = bVertical ? szMax : szMin;
 
@@ -426,10 +427,10 @@ internal class CanvasWidget : GUIBase
                 switch (flags) {
                     // Left and up mouse movement count as negative. A margin grows when dragged
                     // away from the element, for example the West edge dragged left.
-                    case eResizeFlags.West:     mod = -dx;  break;
-                    case eResizeFlags.East:     mod = dx;   break;
-                    case eResizeFlags.North:    mod = -dy;  break;
-                    case eResizeFlags.South:    mod = dy;   break;
+                    case eResizeFlags.Left:     mod = -dx;  break;
+                    case eResizeFlags.Right:     mod = dx;   break;
+                    case eResizeFlags.Top:    mod = -dy;  break;
+                    case eResizeFlags.Bottom:    mod = dy;   break;
                 }
 
                 // Padding grows inward, so the direction is reversed.

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.RoomEditor;
 using SolbeTec.Resources;
@@ -45,8 +47,8 @@ namespace SolbeTec.Plugins.RoomEditor
       // end.
       parentRect = new rect(results.GetNodeRect(targetCon));
 
-      eYGFlexDirection flexDirection = flexC.flexDirection;
-      eYGDirection layoutDirection = flexC.layoutDirection;
+      Yoga.YGFlexDirection flexDirection = flexC.flexDirection;
+      Yoga.YGDirection layoutDirection = flexC.layoutDirection;
 
       // find the nearest layout direction on the chain in case we have inherited
       GMRUIContainer theParent = targetCon;
@@ -54,7 +56,7 @@ namespace SolbeTec.Plugins.RoomEditor
       // it stays inherit and is treated as LTR.
       while (theParent != null)
       {
-        if (layoutDirection != eYGDirection.YGDirectionInherit)
+        if (layoutDirection != Yoga.YGDirection.YGDirectionInherit)
           break;
         theParent = theParent.parent as GMRUIContainer;
         IFlexCommon pFlexC = theParent as IFlexCommon;
@@ -63,12 +65,12 @@ namespace SolbeTec.Plugins.RoomEditor
       }
 
       // if we're RTL then invert the row layout direction, as layout will just reverse the order of the children
-      if (layoutDirection == eYGDirection.YGDirectionRTL)
+      if (layoutDirection == Yoga.YGDirection.YGDirectionRTL)
       {
-        if (flexDirection == eYGFlexDirection.YGFlexDirectionRow)
-          flexDirection = eYGFlexDirection.YGFlexDirectionRowReverse;
-        else if (flexDirection == eYGFlexDirection.YGFlexDirectionRowReverse)
-          flexDirection = eYGFlexDirection.YGFlexDirectionRow;
+        if (flexDirection == Yoga.YGFlexDirection.YGFlexDirectionRow)
+          flexDirection = Yoga.YGFlexDirection.YGFlexDirectionRowReverse;
+        else if (flexDirection == Yoga.YGFlexDirection.YGFlexDirectionRowReverse)
+          flexDirection = Yoga.YGFlexDirection.YGFlexDirectionRow;
       }
 
       // calculate direction
@@ -78,33 +80,33 @@ namespace SolbeTec.Plugins.RoomEditor
       // backward on screen.
       switch (flexDirection)
       {
-        case eYGFlexDirection.YGFlexDirectionColumn:
+        case Yoga.YGFlexDirection.YGFlexDirectionColumn:
           primeDir = 0;
           secondDir = 1;
           break;
-        case eYGFlexDirection.YGFlexDirectionColumnReverse:
+        case Yoga.YGFlexDirection.YGFlexDirectionColumnReverse:
           primeDir = 0;
           secondDir = -1;
           break;
-        case eYGFlexDirection.YGFlexDirectionRow:
+        case Yoga.YGFlexDirection.YGFlexDirectionRow:
           primeDir = 1;
           secondDir = 0;
           break;
         default:
         // Any unknown direction is treated as row-reverse.
-        case eYGFlexDirection.YGFlexDirectionRowReverse:
+        case Yoga.YGFlexDirection.YGFlexDirectionRowReverse:
           primeDir = -1;
           secondDir = 0;
           break;
       }
 
-      wrapped = (flexC.flexWrap != eYGWrap.YGWrapNoWrap);
+      wrapped = (flexC.flexWrap != Yoga.YGWrap.YGWrapNoWrap);
       vertical = secondDir != 0;
       reverse = (primeDir < 0 || secondDir < 0);
-      wrapReverse = (flexC.flexWrap == eYGWrap.YGWrapWrapReverse);
+      wrapReverse = (flexC.flexWrap == Yoga.YGWrap.YGWrapWrapReverse);
 
       // Columns wrap across the horizontal axis, so RTL also flips the order of their lines.
-      if (secondDir != 0 && layoutDirection == eYGDirection.YGDirectionRTL)
+      if (secondDir != 0 && layoutDirection == Yoga.YGDirection.YGDirectionRTL)
         wrapReverse = !wrapReverse;
 
       // build the lines out of the children
@@ -121,7 +123,7 @@ namespace SolbeTec.Plugins.RoomEditor
           continue;
 
         // don't allow absolutely positioned children to impact drag-drop layout
-        if (childContainer.positionType == eYGPositionType.YGPositionTypeAbsolute)
+        if (childContainer.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
           continue;
 
         // A child being dragged uses the given rect instead of its laid-out rect, so its line is

@@ -20,13 +20,13 @@ namespace SolbeTec.Plugins.RoomEditor
     public class InspectorFlexValueCompact : ScrollPanel, IInspectorInputGadget, IInputGadget
     {
 
-        [CSS("no_auto", "omit auto from unit type selection", eCSSMode.SELECTOR)]
+        [CSS("no_auto", "omit auto from unit type selection", eCSSMode.Style)]
         public bool NoAuto { get; set; }
 
-        [CSS("no_undefined", "omit undefined from unit type selection", eCSSMode.SELECTOR)]
+        [CSS("no_undefined", "omit undefined from unit type selection", eCSSMode.Style)]
         public bool NoUndefined { get; set; }
 
-        [CSS("value_help", "show help for dropdown values", eCSSMode.SELECTOR)]
+        [CSS("value_help", "show help for dropdown values", eCSSMode.Style)]
         public bool ValueHelp { get; set; }
 
         public NumericTextBox m_textbox;
@@ -71,7 +71,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             m_textbox = new NumericTextBox();
             m_textbox.StyleName = "inspector_numeric_textbox";
-            m_textbox.InputType = eNumericInputType.INT;
+            m_textbox.InputType = eNumericInputType.Integer;
             m_textbox.TextBoxHasButtons = false;
             m_textbox.Width = null;
             // The right edge of the text is clipped by the button width so typed digits do not run
@@ -305,7 +305,7 @@ namespace SolbeTec.Plugins.RoomEditor
             bool valueDifferFromCurrent = m_value.value != gadgetValue && gadgetSelected != eYGUnit.YG_UNDEFINED && gadgetSelected != eYGUnit.YG_AUTO;
             // While coalescing, any edit is applied even if it matches the current value, so all
             // targets receive it.
-            if (CurrentState == eInspectorCoalesceState.COALESCING || selectionDifferFromCurrent || valueDifferFromCurrent)
+            if (CurrentState == eInspectorCoalesceState.Differing || selectionDifferFromCurrent || valueDifferFromCurrent)
             {
                 if (_convertPxPercent && selectionDifferFromCurrent)
                 {

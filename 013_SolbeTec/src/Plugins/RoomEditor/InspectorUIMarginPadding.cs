@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.RoomEditor
             //btns at top
             mButtonStack = new StackPanel
             {
-                ResizeMode = eStackPanelResizeMode.GridRow,
+                ResizeMode = eStackPanelResizeMode.ResizeHeight,
                 Top = GUIMeasurement.ZeroDpiPixels
             };
             AddChildGadget(mButtonStack);
@@ -70,7 +70,7 @@ namespace SolbeTec.Plugins.RoomEditor
             mDisplayGuidesCheck = new CheckBox
             {
                 LocalisedLabel = "Inspector_PaddingShowPreview",
-                StackOrder = eStackOrder.GridRow
+                StackOrder = eStackOrder.LeftToRight
             };
             AddGadget(mDisplayGuidesCheck, 2, 0, 1, 1);
 

@@ -456,7 +456,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                   // Any result other than Accept or Cancel still deletes when child rooms exist.
                   // Without children it does nothing.
-                  if( _result != ConfirmDialog.eResult.Accept )
+                  if( _result != ConfirmDialog.eResult.Confirm )
                   {
                     // If parent deletion is unaccepted and we have no children we can exit now
                     if( !hasChildren )
@@ -502,7 +502,7 @@ namespace SolbeTec.Plugins.RoomEditor
             else
             {
               // No children so avoid displaying a confirm dialog
-              result( ConfirmDialog.eResult.Accept );
+              result( ConfirmDialog.eResult.Confirm );
             }
           }
         }
@@ -589,7 +589,7 @@ namespace SolbeTec.Plugins.RoomEditor
         // Backspace, or Delete on macOS, always deletes. Elsewhere Delete only deletes with no
         // shift-combined modifier held.
         if ((_key == global::Core.CoreOS.Input.Key.Backspace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.eOSType.MacOS) ?
-            true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.ShiftCombinedMask) == global::Core.CoreOS.Input.KeyModifiers.None)
+            true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) == global::Core.CoreOS.Input.KeyModifiers.None)
         {
           DeleteContentsNodes( BoundLayer );
           return true;

@@ -415,7 +415,7 @@ namespace SolbeTec.Plugins.RoomEditor
             // After a write all targets share one value, so a differing display is cleared.
             if (mFlexValueEditor.CurrentState == eInspectorCoalesceState.Differing)
             {
-                mFlexValueEditor.ChangeInspectorState(eInspectorCoalesceState.Normal);
+                mFlexValueEditor.ChangeInspectorState(eInspectorCoalesceState.Identical);
             }
         }
 
@@ -495,7 +495,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 .Where(_label => mSelectedSections.Any(_section => _section.attr == _label.BoundInspectable))
                 .ToList();
 
-            var targetState = eInspectorCoalesceState.Normal;
+            var targetState = eInspectorCoalesceState.Identical;
             if (foundLabels.Any(_sectionLabel => _sectionLabel.CurrentState == eInspectorCoalesceState.Differing))
             {
                 targetState = eInspectorCoalesceState.Differing;

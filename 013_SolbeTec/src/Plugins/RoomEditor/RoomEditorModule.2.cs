@@ -225,12 +225,12 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
             if (ms_layerWindow != null)
             {
-                ms_layerWindow.Close(eWindowCloseReason.Framework);
+                ms_layerWindow.Close(eWindowCloseReason.NotClosed);
             }
 
             if (ms_instanceCreationWindow != null)
             {
-                ms_instanceCreationWindow.Close(eWindowCloseReason.Framework);
+                ms_instanceCreationWindow.Close(eWindowCloseReason.NotClosed);
             }
 
             ms_activeModule = null;
@@ -651,7 +651,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
             if (_addWindow)
             {
-                var dock = _bindModule.Package.WindowManager.GetDock(eDockContainerType.RightDock);
+                var dock = _bindModule.Package.WindowManager.GetDock(eDockContainerType.eRight);
                 dock?.DockGadget(ms_layerWindow);
             }
 

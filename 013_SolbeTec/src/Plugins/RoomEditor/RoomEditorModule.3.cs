@@ -207,7 +207,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     _window.Width = wi.width;
                     _window.Height = wi.height;
 
-                    if (wi.dock_type != eDockContainerType.None)
+                    if (wi.dock_type != eDockContainerType.eNone)
                     {
                         // With no floating dock info, the default Guid is passed to GetDock. A
                         // saved floating dock that is not found is recreated from its info.
@@ -290,7 +290,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             // A window with no Right value goes to the left dock, otherwise to the right. All of
             // them share one room editor tab, which is created on first use.
-            eDockContainerType _containerType = _window.Right == null ? eDockContainerType.Left : eDockContainerType.Right;
+            eDockContainerType _containerType = _window.Right == null ? eDockContainerType.eLeft : eDockContainerType.eRight;
             IDockContainer _dock = IDEPackage.WindowManager.GetDock(_containerType);
             int _tab = _dock.FindDockTab("room_editor_tab");
             if (_tab < 0)

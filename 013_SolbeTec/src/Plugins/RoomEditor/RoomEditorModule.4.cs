@@ -15,7 +15,7 @@ using SolbeTec.Plugins.CodeEditor2.GUI;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
 using SearchReplace = SolbeTec.Utils.SearchReplace;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.RoomEditor
 {
@@ -186,7 +186,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         var expectedRoomCreationCodePath = m_room.GetFullCreationCodePath();
                         if (roomCreationCodeEditor == null || roomCreationCodeEditor.GetDocument().SourceFile != expectedRoomCreationCodePath)
                         {
-                            m_creationCodeWindow.Close(eWindowCloseReason.ALICESCRIPT);
+                            m_creationCodeWindow.Close(eWindowCloseReason.NotClosed);
 
                             // A null search result opens the code without jumping to a position.
                             SearchReplace.Result result = null;
@@ -272,7 +272,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     CreateRoomCreationCodeChain();
 
                     var rect = m_creationCodeChain.WorkspaceAreaCommonParent != null ? m_creationCodeChain.WorkspaceAreaCommonParent.AbsoluteContentRect : null;
-                    InitialiseRoomCreationCodeWindow(new DocumentWindow(eWindowFlags.STANDARD_WINDOW, rect));
+                    InitialiseRoomCreationCodeWindow(new DocumentWindow(eWindowFlags.Default, rect));
 
                     var creationCodePath = RoomId.GetFullCreationCodePath();
                     m_creationCodeWindow.OpenDocumentTab(RoomId, null, creationCodePath, -1, false, RoomId.inheritCode).LayoutID = "text_editor_tab";
@@ -316,7 +316,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // For text results, an open source tab for the room jumps to the match and takes
                 // focus.
-                var existingVisibleTabItem = DocumentTabItem.FindDocumentTab(RoomId, eDocumentType.SOURCE_CODE) as TextDocumentTabItem;
+                var existingVisibleTabItem = DocumentTabItem.FindDocumentTab(RoomId, eDocumentType.RoomCreationCode) as TextDocumentTabItem;
                 if (existingVisibleTabItem != null)
                 {
                     if (_searchResult != null)
@@ -419,7 +419,7 @@ namespace SolbeTec.Plugins.RoomEditor
         public void OpenRoomInstanceCreationCode(GMRInstance _instance, SearchReplace.Result _searchResult)
         {
             // Acts only on instances whose state is INITIALISED_INVALID.
-            if (RoomEditArea != null && _instance.State == ResourceState.INITIALISED_INVALID)
+            if (RoomEditArea != null && _instance.State == ResourceState.Created)
             {
                 if (TextEditorPanel.IsEnabled)
                 {

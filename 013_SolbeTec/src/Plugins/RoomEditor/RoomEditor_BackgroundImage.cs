@@ -52,14 +52,14 @@ namespace SolbeTec.Plugins.RoomEditor
                 // back to the layer's base position.
                 Origin.x = bg.x + m_animated_offset.x;
                 Origin.y = bg.y + m_animated_offset.y;
-                ImageFlags = eImageFlags.Flag_Trans;
+                ImageFlags = eImageFlags.None;
                 UpdateSpeed = 0;
                 if (bg.stretch == true)
-                    ImageFlags |= eImageFlags.Flag_Stretch;
+                    ImageFlags |= eImageFlags.Stretch;
                 if (bg.htiled == true)
-                    ImageFlags |= eImageFlags.Flag_TileX;
+                    ImageFlags |= eImageFlags.TileHorizontally;
                 if (bg.vtiled == true)
-                    ImageFlags |= eImageFlags.Flag_TileY;
+                    ImageFlags |= eImageFlags.TileVertically;
 
                 GMSprite spr = bg.spriteId;
                 // A sprite with no frames falls through to a plain colour fill.

@@ -80,8 +80,8 @@ namespace SolbeTec.Plugins.RoomEditor
 					}
 					// Particle and text gadgets are placed relative to the content rect, so moving
 					// the view needs another Update call.
-					gadget.Left = new GUIMeasurement(psGItem.x - RelativeContentRect.x, eGUIMeasurementMode.PIXEL);
-					gadget.Top = new GUIMeasurement(psGItem.y - RelativeContentRect.y, eGUIMeasurementMode.PIXEL);
+					gadget.Left = new GUIMeasurement(psGItem.x - RelativeContentRect.x, eGUIMeasurementMode.Pixel);
+					gadget.Top = new GUIMeasurement(psGItem.y - RelativeContentRect.y, eGUIMeasurementMode.Pixel);
 
 					_this.Area = CalculateItemArea(gadget, _this.Controller);
 				};
@@ -107,8 +107,8 @@ namespace SolbeTec.Plugins.RoomEditor
 					var txtGItem = (GMRTextItem)_this.Controller;
 					GUIStyle gadget = (GUIStyle)_this.Gadget;
 					var txtItem = gadget as TextItemGadget;
-					gadget.Left = new GUIMeasurement(txtGItem.x - RelativeContentRect.x, eGUIMeasurementMode.PIXEL);
-					gadget.Top = new GUIMeasurement(txtGItem.y - RelativeContentRect.y, eGUIMeasurementMode.PIXEL);
+					gadget.Left = new GUIMeasurement(txtGItem.x - RelativeContentRect.x, eGUIMeasurementMode.Pixel);
+					gadget.Top = new GUIMeasurement(txtGItem.y - RelativeContentRect.y, eGUIMeasurementMode.Pixel);
 
 					// Text items take their area from the gadget's oriented box, not from
 					// CalculateItemArea.
@@ -238,8 +238,8 @@ namespace SolbeTec.Plugins.RoomEditor
 					}
 					// Positions are relative to the content rect and shifted by the scaled origin,
 					// so the item's x/y marks its origin, not the canvas corner.
-					seqCanvas.Left = new GUIMeasurement(_this.Controller.x - RelativeContentRect.x - seqCanvas.RootScaledOriginX, eGUIMeasurementMode.PIXEL);
-					seqCanvas.Top = new GUIMeasurement(_this.Controller.y - RelativeContentRect.y - seqCanvas.RootScaledOriginY, eGUIMeasurementMode.PIXEL);
+					seqCanvas.Left = new GUIMeasurement(_this.Controller.x - RelativeContentRect.x - seqCanvas.RootScaledOriginX, eGUIMeasurementMode.Pixel);
+					seqCanvas.Top = new GUIMeasurement(_this.Controller.y - RelativeContentRect.y - seqCanvas.RootScaledOriginY, eGUIMeasurementMode.Pixel);
 
 					_this.Area = CalculateItemArea(seqCanvas, _this.Controller);
 
@@ -293,7 +293,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						info.PlaybackSpeed = seq.playbackSpeed;
 						// Dragged sequences always preview in FPS mode, whatever playback type the
 						// sequence stores.
-						info.PlaybackType = eAnimSpeedType.FPS;
+						info.PlaybackType = eAnimSpeedType.FramesPerSecond;
 					}
 					else
 					{
@@ -330,8 +330,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
 						if (seqCanvas.BoundObject != seq) seqCanvas.BindModelObject(seq);
 
-						seqCanvas.Left = new GUIMeasurement(_x - RelativeContentRect.x - seqCanvas.RootScaledOriginX, eGUIMeasurementMode.PIXEL);
-						seqCanvas.Top = new GUIMeasurement(_y - RelativeContentRect.y - seqCanvas.RootScaledOriginY, eGUIMeasurementMode.PIXEL);
+						seqCanvas.Left = new GUIMeasurement(_x - RelativeContentRect.x - seqCanvas.RootScaledOriginX, eGUIMeasurementMode.Pixel);
+						seqCanvas.Top = new GUIMeasurement(_y - RelativeContentRect.y - seqCanvas.RootScaledOriginY, eGUIMeasurementMode.Pixel);
 
 						_this.Area = CalculateDraggedItemArea(seqCanvas, _this.Source, _x, _y);
 

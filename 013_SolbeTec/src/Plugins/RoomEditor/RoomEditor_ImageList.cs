@@ -13,7 +13,7 @@ using SolbeTec;
 using SolbeTec.GUI;
 
 using SolbeTec.Graphics;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.RoomEditor
 {
@@ -1191,7 +1191,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 return 0;
             }
 
-            if (_speedType != eAnimSpeedType.AnimSpeedType_GameFrames)
+            if (_speedType != eAnimSpeedType.FramesPerGameFrame)
             {
                 // For non-game-frame speed types, the speed is taken as frames per second, so the
                 // frame length is its reciprocal. For example, a speed of 15 gives about 0.067
@@ -1319,11 +1319,11 @@ namespace SolbeTec.Plugins.RoomEditor
                 float width = Dimensions[2] - Dimensions[0];
                 float height = Dimensions[3] - Dimensions[1];
 
-                GUIMeasurement gwidth = new GUIMeasurement(width, eGUIMeasurementMode.NATIVE_PIXEL);
-                GUIMeasurement gheight = new GUIMeasurement(height, eGUIMeasurementMode.NATIVE_PIXEL);
+                GUIMeasurement gwidth = new GUIMeasurement(width, eGUIMeasurementMode.AbsolutePixels);
+                GUIMeasurement gheight = new GUIMeasurement(height, eGUIMeasurementMode.AbsolutePixels);
 
-                GUIMeasurement gleft = new GUIMeasurement(Dimensions[0], eGUIMeasurementMode.NATIVE_PIXEL);
-                GUIMeasurement gtop = new GUIMeasurement(Dimensions[1], eGUIMeasurementMode.NATIVE_PIXEL);
+                GUIMeasurement gleft = new GUIMeasurement(Dimensions[0], eGUIMeasurementMode.AbsolutePixels);
+                GUIMeasurement gtop = new GUIMeasurement(Dimensions[1], eGUIMeasurementMode.AbsolutePixels);
 
                 // The layout work is done only when the measured rectangle actually changed.
                 // Without this check, every input tick would re-run layout on the parent.
@@ -1355,8 +1355,8 @@ namespace SolbeTec.Plugins.RoomEditor
                     {
                         ForEachGadget((_item) =>
                         {
-                            _item.Gadget.Left = new GUIMeasurement(_item.Gadget.Left.ToPixels(this) + xdiff, eGUIMeasurementMode.NATIVE_PIXEL);
-                            _item.Gadget.Top = new GUIMeasurement(_item.Gadget.Top.ToPixels(this) + ydiff, eGUIMeasurementMode.NATIVE_PIXEL);
+                            _item.Gadget.Left = new GUIMeasurement(_item.Gadget.Left.ToPixels(this) + xdiff, eGUIMeasurementMode.AbsolutePixels);
+                            _item.Gadget.Top = new GUIMeasurement(_item.Gadget.Top.ToPixels(this) + ydiff, eGUIMeasurementMode.AbsolutePixels);
 
                             EarlyUpdateGadget(_item.Gadget, true, true);
                         });

@@ -82,10 +82,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 // Size and position are only reassigned when the value differs, so an unchanged
                 // instance does not get a new measurement every update.
                 if (m_canvas.Width?.value != scaledWidth)
-                    m_canvas.Width = new GUIMeasurement(scaledWidth, eGUIMeasurementMode.Pixels);
+                    m_canvas.Width = new GUIMeasurement(scaledWidth, eGUIMeasurementMode.Pixel);
 
                 if (m_canvas.Height?.value != scaledHeight)
-                    m_canvas.Height = new GUIMeasurement(scaledHeight, eGUIMeasurementMode.Pixels);
+                    m_canvas.Height = new GUIMeasurement(scaledHeight, eGUIMeasurementMode.Pixel);
 
                 m_canvas.RootScaleX = inst.scaleX;
                 m_canvas.RootScaleY = inst.scaleY;
@@ -97,12 +97,12 @@ namespace SolbeTec.Plugins.RoomEditor
                 float adjustedX = _this.Controller.x - RelativeContentRect.x - m_canvas.RootScaledOriginX;
 
                 if (m_canvas.Left?.value != adjustedX)
-                    m_canvas.Left = new GUIMeasurement(adjustedX, eGUIMeasurementMode.Pixels);
+                    m_canvas.Left = new GUIMeasurement(adjustedX, eGUIMeasurementMode.Pixel);
 
                 float adjustedY = _this.Controller.y - RelativeContentRect.y - m_canvas.RootScaledOriginY;
 
                 if (m_canvas.Top?.value != adjustedY)
-                    m_canvas.Top = new GUIMeasurement( adjustedY, eGUIMeasurementMode.Pixels );
+                    m_canvas.Top = new GUIMeasurement( adjustedY, eGUIMeasurementMode.Pixel );
 
                 _this.Area = CalculateItemArea(m_canvas, _this.Controller);
                 
@@ -142,21 +142,21 @@ namespace SolbeTec.Plugins.RoomEditor
                     _this.PlaybackSpeed = sprite.sequence.playbackSpeed;
                     _this.PlaybackType = sprite.sequence.playbackSpeedType;
 
-                    m_canvas.Width = new GUIMeasurement( sprite.width, eGUIMeasurementMode.Pixels );
-                    m_canvas.Height = new GUIMeasurement( sprite.height, eGUIMeasurementMode.Pixels );
+                    m_canvas.Width = new GUIMeasurement( sprite.width, eGUIMeasurementMode.Pixel );
+                    m_canvas.Height = new GUIMeasurement( sprite.height, eGUIMeasurementMode.Pixel );
                 }
                 else
                 {
-                    m_canvas.Width = new GUIMeasurement( 16.0f, eGUIMeasurementMode.Pixels );
-                    m_canvas.Height = new GUIMeasurement( 16.0f, eGUIMeasurementMode.Pixels );
+                    m_canvas.Width = new GUIMeasurement( 16.0f, eGUIMeasurementMode.Pixel );
+                    m_canvas.Height = new GUIMeasurement( 16.0f, eGUIMeasurementMode.Pixel );
                 }
 
                 // The dragged area is worked out from the canvas size just set and the cursor
                 // position.
                 _this.Area = CalculateDraggedItemArea(m_canvas, _this.Source, _x, _y);
 
-                m_canvas.Left = new GUIMeasurement( _x - RelativeContentRect.x, eGUIMeasurementMode.Pixels );
-                m_canvas.Top = new GUIMeasurement( _y - RelativeContentRect.y, eGUIMeasurementMode.Pixels );
+                m_canvas.Left = new GUIMeasurement( _x - RelativeContentRect.x, eGUIMeasurementMode.Pixel );
+                m_canvas.Top = new GUIMeasurement( _y - RelativeContentRect.y, eGUIMeasurementMode.Pixel );
 
                 if (ParentRoom != null)
                     m_canvas.MasterVolume = ParentRoom.BoundRoom.volume * ( RoomEditorModule.RoomEditorSettings == null ? 1f : RoomEditorModule.RoomEditorSettings.MasterVolume );

@@ -1,5 +1,5 @@
 using System;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.Plugins.RoomEditor.Tools;
@@ -206,7 +206,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (_sender is GMEffectProp prop)
             {
                 // Only a sprite property's value change can alter the effect texture.
-                if ( prop.type == eEffectPropType.Sprite && _prop == "value" )
+                if ( prop.type == eEffectPropType.Sampler && _prop == "value" )
                     UpdateEffectTexture( );
             }
             else if (_sender is GMRLayer layer)
@@ -233,7 +233,7 @@ namespace SolbeTec.Plugins.RoomEditor
         private void UpdateEffectTexture()
         {
             string type = BoundLayer.effectType;
-            var texProp = BoundLayer.properties.FirstOrDefault( _prop => _prop.type == eEffectPropType.Sprite );
+            var texProp = BoundLayer.properties.FirstOrDefault( _prop => _prop.type == eEffectPropType.Sampler );
 
             string path = null;
 

@@ -28,10 +28,10 @@ namespace SolbeTec.Plugins.RoomEditor
         string m_itemname = "";
         string m_sourcename = "";
 
-        [CSS("font", "Font used for drawing this label", eCSSMode.Inherited)]
+        [CSS("font", "Font used for drawing this label", eCSSMode.Style)]
         public Graphics.FontTTF Font { get; set; }
 
-        [CSS("min_spacing", "The minimum amount of space between the source and item name", eCSSMode.Inherited)]
+        [CSS("min_spacing", "The minimum amount of space between the source and item name", eCSSMode.Style)]
         public int MinSpacing { get; set; }
 
         GMRItem BoundItem
@@ -130,8 +130,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // The label height follows the font height of the item name in native pixels, and
                 // it is reassigned only when it differs.
-                if (Height == null || !Height.Equals(h, eGUIMeasurementMode.NativePixels))
-                    Height = new GUIMeasurement(h, eGUIMeasurementMode.NativePixels);
+                if (Height == null || !Height.Equals(h, eGUIMeasurementMode.AbsolutePixels))
+                    Height = new GUIMeasurement(h, eGUIMeasurementMode.AbsolutePixels);
 
                 m_itemname = itemname;
                 m_sourcename = sourcename;
@@ -199,8 +199,8 @@ namespace SolbeTec.Plugins.RoomEditor
                     RoomEditor_LayerItemLabel label = node != null ? node.Label : null;
                     if (label != null)
                     {
-                        if (label.Width == null || !label.Width.Equals(totalwidth, eGUIMeasurementMode.NativePixels))
-                            label.Width = new GUIMeasurement(totalwidth, eGUIMeasurementMode.NativePixels);
+                        if (label.Width == null || !label.Width.Equals(totalwidth, eGUIMeasurementMode.AbsolutePixels))
+                            label.Width = new GUIMeasurement(totalwidth, eGUIMeasurementMode.AbsolutePixels);
                         label.m_itemnameoffset = sourceoffset;
                     }
                 }

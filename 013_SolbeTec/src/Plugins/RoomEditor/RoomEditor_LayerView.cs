@@ -17,31 +17,31 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
 
     protected ResourceList<GMRLayer> m_boundList;
 
-    [CSS("inherit_sublayers_colour", "Colour for when the layer is inheriting sub layers", eCSSMode.Normal)]
+    [CSS("inherit_sublayers_colour", "Colour for when the layer is inheriting sub layers", eCSSMode.Style)]
     public Colour InheritColour { get; set; }
 
-    [CSS("has_parent_colour", "Colour for when the layer has a parent but is not inheriting sub layers", eCSSMode.Normal)]
+    [CSS("has_parent_colour", "Colour for when the layer has a parent but is not inheriting sub layers", eCSSMode.Style)]
     public Colour ParentColour { get; set; }
 
-    [CSS("background_icon", "icon for background layers", eCSSMode.Normal)]
+    [CSS("background_icon", "icon for background layers", eCSSMode.Style)]
     public string BackgroundIcon { get; set; }
 
-    [CSS("instance_icon", "icon for instance layers", eCSSMode.Normal)]
+    [CSS("instance_icon", "icon for instance layers", eCSSMode.Style)]
     public string InstanceIcon { get; set; }
 
-    [CSS("asset_icon", "icon for asset layers", eCSSMode.Normal)]
+    [CSS("asset_icon", "icon for asset layers", eCSSMode.Style)]
     public string AssetIcon { get; set; }
 
-    [CSS("tile_icon", "icon for tile layers", eCSSMode.Normal)]
+    [CSS("tile_icon", "icon for tile layers", eCSSMode.Style)]
     public string TileIcon { get; set; }
 
-    [CSS("path_icon", "icon for path layers", eCSSMode.Normal)]
+    [CSS("path_icon", "icon for path layers", eCSSMode.Style)]
     public string PathIcon { get; set; }
 
-    [CSS("effect_icon", "icon for filter/effect layers", eCSSMode.Normal)]
+    [CSS("effect_icon", "icon for filter/effect layers", eCSSMode.Style)]
     public string EffectIcon { get; set; }
 
-    [CSS("folder_icon", "icon for folder layers", eCSSMode.Normal)]
+    [CSS("folder_icon", "icon for folder layers", eCSSMode.Style)]
     public string FolderIcon { get; set; }
 
     public GMRoom BoundRoom => BoundObject as GMRoom;
@@ -346,7 +346,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
             UndoAction action = UndoManager.CurrentAction;
             // Hooks are attached only while the current action is still being built; once it is
             // finished, adding callbacks would not affect its undo or redo.
-            if (action != null && action.ActionState == eUndoActionState.Build)
+            if (action != null && action.ActionState == eUndoActionState.Creating)
             {
                 Action r = (() => room.adapter<GMRoomAdapter>().updatingLayers = true);
                 Action r2 = (() => room.adapter<GMRoomAdapter>().updatingLayers = false);

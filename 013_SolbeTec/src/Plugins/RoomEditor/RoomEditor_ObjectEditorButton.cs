@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     // The open editor shows the old object, so it is closed and a new one opened
                     // for the new value.
-                    object_editor_window.Close(eWindowCloseReason.RESET);
+                    object_editor_window.Close(eWindowCloseReason.NotClosed);
                     OpenObjectEditor(workspace);
                 }
             }

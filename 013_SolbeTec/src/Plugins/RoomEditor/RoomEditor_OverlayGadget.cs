@@ -87,10 +87,10 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // Offsets are multiplied by scale, and the size is the scale itself in native pixels,
             // so children sized in room units follow the zoom.
-            Left    = new GUIMeasurement( offsetx * scale, eGUIMeasurementMode.NATIVE_PIXELS );
-            Top     = new GUIMeasurement( offsety * scale, eGUIMeasurementMode.NATIVE_PIXELS );
-            Width   = new GUIMeasurement( scale, eGUIMeasurementMode.NATIVE_PIXELS );
-            Height  = new GUIMeasurement( scale, eGUIMeasurementMode.NATIVE_PIXELS );
+            Left    = new GUIMeasurement( offsetx * scale, eGUIMeasurementMode.AbsolutePixels );
+            Top     = new GUIMeasurement( offsety * scale, eGUIMeasurementMode.AbsolutePixels );
+            Width   = new GUIMeasurement( scale, eGUIMeasurementMode.AbsolutePixels );
+            Height  = new GUIMeasurement( scale, eGUIMeasurementMode.AbsolutePixels );
 
             // Unit width and height, so ToPixels in UpdatePropertiesChain measures against the
             // previous scale alone.
@@ -122,15 +122,15 @@ namespace SolbeTec.Plugins.RoomEditor
             float   panTileToWindowScale                    = _newscale / _prevScale;
             // Relative measurements are first fixed to native pixels at the old scale, so the
             // scaling below works on absolute values.
-            if( _chainArea.Left.mode != eGUIMeasurementMode.NATIVE_PIXELS )
+            if( _chainArea.Left.mode != eGUIMeasurementMode.AbsolutePixels )
             {
                 _chainArea.Left                             = GUIMeasurement.NativePixels( _chainArea.Left.ToPixels( _w * _prevScale, this )      );
             }
-            if( _chainArea.MarginLeft.mode != eGUIMeasurementMode.NATIVE_PIXELS )
+            if( _chainArea.MarginLeft.mode != eGUIMeasurementMode.AbsolutePixels )
             {
                 _chainArea.MarginLeft                       = GUIMeasurement.NativePixels( _chainArea.MarginLeft.ToPixels( _w * _prevScale, this ) );
             }
-            if( _chainArea.Top.mode != eGUIMeasurementMode.NATIVE_PIXELS )
+            if( _chainArea.Top.mode != eGUIMeasurementMode.AbsolutePixels )
             {
                 _chainArea.Top                              = GUIMeasurement.NativePixels( _chainArea.Top.ToPixels( _h * _prevScale, this )  );
             }

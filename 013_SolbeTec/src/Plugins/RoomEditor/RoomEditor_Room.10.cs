@@ -588,7 +588,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			public override float FrameW		{ get { return m_item.RoomItem is GMRTextItem ? (m_item.RoomItem as GMRTextItem).frameW : 0; } }
 			public override float FrameH		{ get { return m_item.RoomItem is GMRTextItem ? (m_item.RoomItem as GMRTextItem).frameH : 0;	} }
 			public override bool CentreOrigin	{ get { return false; } }
-			public override eOrigin FrameOrigin	{ get { return m_item.RoomItem is GMRTextItem ? (m_item.RoomItem as GMRTextItem).origin : eOrigin.TOP_LEFT;	} }
+			public override eOrigin FrameOrigin	{ get { return m_item.RoomItem is GMRTextItem ? (m_item.RoomItem as GMRTextItem).origin : eOrigin.TopLeft;	} }
 		}
 
 		[Flags]

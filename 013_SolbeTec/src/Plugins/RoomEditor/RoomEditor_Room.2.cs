@@ -40,10 +40,10 @@ namespace SolbeTec.Plugins.RoomEditor
 		
 		private string[] RotatedScaleCursors = new [] { "cursor_scale_r0", "cursor_scale_r45", "cursor_scale_r90", "cursor_scale_r135" };
 		
-		[CSS("mouse_status_colour_in", "The mouse position status bar label colour when within room bounds", mode: eCSSMode.NoInherit)]
+		[CSS("mouse_status_colour_in", "The mouse position status bar label colour when within room bounds", _mode: eCSSMode.Style)]
 		public Colour MousePosLabelColourInBounds { get; set; } = Colour.White;
 		
-		[CSS("mouse_status_colour_out", "The mouse position status bar label colour when outwith room bounds", mode: eCSSMode.NoInherit)]
+		[CSS("mouse_status_colour_out", "The mouse position status bar label colour when outwith room bounds", _mode: eCSSMode.Style)]
 		public Colour MousePosLabelColourOutBounds { get; set; } = Colour.Gray;
 		
 		protected int m_cursorID = -1;
@@ -379,7 +379,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				// With rulers shown, the zoom widget and the centre-fit margin move down by 17
 				// pixels to clear them.
-				m_zoomWidget.Top = _settings.EnableRulers ? new GUIMeasurement( 17, eGUIMeasurementMode.Pixels ) : new GUIMeasurement( 10, eGUIMeasurementMode.Pixels );
+				m_zoomWidget.Top = _settings.EnableRulers ? new GUIMeasurement( 17, eGUIMeasurementMode.Pixel ) : new GUIMeasurement( 10, eGUIMeasurementMode.Pixel );
 				CentreFitMargin = _settings.EnableRulers ? 17 : 0;
 			}	
 		}
@@ -484,9 +484,9 @@ namespace SolbeTec.Plugins.RoomEditor
 				//Draw 2 sets of bounds when we have locked objects present in the selection
 				if( selectedLockedBoundsColour != null && selectedLockedBoundsColour.alpha != 0 && m_selections.Any( x => !SelectedItemIsEditable( x ) ) )
 				{
-					rect bounds = GetSelectedBounds( eGUIArea.Screen );
+					rect bounds = GetSelectedBounds( eGUIArea.Total );
 					bounds.Floor();
-					rect boundsLocked = GetSelectedBounds( eGUIArea.Screen, true );
+					rect boundsLocked = GetSelectedBounds( eGUIArea.Total, true );
 					boundsLocked.Floor();
 					// When both bounds floor to the same rect, the locked frame is skipped so it
 					// would not be painted over by the main frame.
@@ -498,7 +498,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				}
 				else
 				{
-					rect bounds = GetSelectedBounds( eGUIArea.Screen, true );
+					rect bounds = GetSelectedBounds( eGUIArea.Total, true );
 					bounds.Floor();
 					Frame.RenderFrame( bounds.x, bounds.y, bounds.w, bounds.h, RoomEditorModule.RoomEditorSettings.SelectedBoundsColour, dpiScale );
 				}

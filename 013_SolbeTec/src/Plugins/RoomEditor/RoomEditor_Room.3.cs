@@ -28,12 +28,12 @@ namespace SolbeTec.Plugins.RoomEditor
 
             switch (_key) {
                 case Key.BACKSPACE:
-                case Key.DEL: // Cmd+BackSpace is Mac's delete shortcut (since the Mac Delete key is just Backspace)
+                case Key.Delete: // Cmd+BackSpace is Mac's delete shortcut (since the Mac Delete key is just Backspace)
                     // Delete triggers on Backspace, on any Delete key on macOS, or on Delete
                     // without Ctrl elsewhere; Ctrl+Delete is left for other handlers off macOS.
                     bool _deleteShortcut = _key == Key.BACKSPACE ||
-                                          Platform.OSType == OSType.macOS ||
-                                          ((_modifiers & KeyModifiers.CTRL) == 0);
+                                          Platform.OSType == OSType.MacOS ||
+                                          ((_modifiers & KeyModifiers.Control) == 0);
                     
                     var _uiManager = OwnerModule?.RoomUIMan;
                     // With a UI folder selected the UI manager owns the delete, and the key is not
@@ -61,11 +61,11 @@ namespace SolbeTec.Plugins.RoomEditor
                 case Key.RIGHT:
                 case Key.LEFT:
                 case Key.DOWN:
-                case Key.UP:
+                case Key.Up:
                     // One unit per press along the pressed axis; for example LEFT gives (-1, 0)
                     // and DOWN gives (0, 1).
                     float _x = _key == Key.LEFT ? -1.0f : (_key == Key.RIGHT)? 1.0f : 0.0f;
-                    float _y = _key == Key.UP ? -1.0f : (_key == Key.DOWN)? 1.0f : 0.0f;
+                    float _y = _key == Key.Up ? -1.0f : (_key == Key.DOWN)? 1.0f : 0.0f;
                     
                     MoveSelection(_x, _y);
                     return true;
@@ -122,7 +122,7 @@ namespace SolbeTec.Plugins.RoomEditor
             bool hasChildren = children.Count > 0;
             
             ConfirmDialog.ConfirmDialogResult _confirm = (_result) => {
-                if (_result == ConfirmDialog.eResult.CANCEL)
+                if (_result == ConfirmDialog.eResult.Cancel)
                     return;
                 
                 // Delete the items from their layers and then the project so they get re-added when the action undos
@@ -168,10 +168,10 @@ namespace SolbeTec.Plugins.RoomEditor
                     // DELETE skips the inheritance step; any other non-cancel result breaks
                     // inheritance on the child items first, except that RETAIN keeps items whose
                     // inheritItemSettings is true.
-                    if (_result != ConfirmDialog.eResult.DELETE) {
+                    if (_result != ConfirmDialog.eResult.Yes) {
                         if (!hasChildren) return;
 
-                        bool _retain = _result == ConfirmDialog.eResult.RETAIN;
+                        bool _retain = _result == ConfirmDialog.eResult.No;
                         foreach (var _child in childItems)
                             if (!_retain || _child.inheritItemSettings == false)
                                 // remove inheritance for the child items
@@ -204,7 +204,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 var _dialog = CreateConfirmDeleteDialog(_topMessage, _confirm, _title, _messages, _docLink);
                 OwnerModule.ActionConfirmDialog = _dialog;
             } else {
-                _confirm(ConfirmDialog.eResult.DELETE);
+                _confirm(ConfirmDialog.eResult.Yes);
             }
             
             // When child rooms exist the delete runs later from the dialog callback, so this
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (_item == null) return eTransformInteractions.None;
             var transformInteractions = eTransformInteractions.All;
             if (_item is GMRSequenceGraphic)
-                transformInteractions &= ~(eTransformInteractions.Scale2D | eTransformInteractions.ScaleX | eTransformInteractions.ScaleY);
+                transformInteractions &= ~((eTransformInteractions.ScaleX | eTransformInteractions.ScaleY) | eTransformInteractions.ScaleX | eTransformInteractions.ScaleY);
             var flexProps = _item?.flexProperties;
             if (flexProps != null) {
                 bool _isSprite = _item is GMRSpriteGraphic;
@@ -364,9 +364,9 @@ namespace SolbeTec.Plugins.RoomEditor
                 bool _xStretch = flexProps.stretchWidth || (flexProps.tileH && _isSprite);
                 bool _yStretch = flexProps.stretchHeight || (flexProps.tileV && _isSprite);
                 if (_yStretch) 
-                    transformInteractions &= ~(eTransformInteractions.ScaleY | eTransformInteractions.Scale2D);
+                    transformInteractions &= ~(eTransformInteractions.ScaleY | (eTransformInteractions.ScaleX | eTransformInteractions.ScaleY));
                 if (_xStretch) 
-                    transformInteractions &= ~(eTransformInteractions.ScaleX | eTransformInteractions.Scale2D);
+                    transformInteractions &= ~(eTransformInteractions.ScaleX | (eTransformInteractions.ScaleX | eTransformInteractions.ScaleY));
                 if (flexProps.keepAspect && (_xStretch || _yStretch))
                     transformInteractions &= ~(eTransformInteractions.ScaleX | eTransformInteractions.ScaleY);
             }
@@ -377,8 +377,8 @@ namespace SolbeTec.Plugins.RoomEditor
             if (!InternalContainer.Destroyed) {
                 var _room = BoundRoom;
                 if (_room != null) {
-                    InternalContainer.Width  = new GUIMeasurement(_room.roomSettings.Width,  eGUIMeasurementMode.EX_PIXEL);
-                    InternalContainer.Height = new GUIMeasurement(_room.roomSettings.Height, eGUIMeasurementMode.EX_PIXEL);
+                    InternalContainer.Width  = new GUIMeasurement(_room.roomSettings.Width,  eGUIMeasurementMode.AbsolutePixels);
+                    InternalContainer.Height = new GUIMeasurement(_room.roomSettings.Height, eGUIMeasurementMode.AbsolutePixels);
                 }
                 // With no bound room an empty list is passed, so every existing layer gadget is
                 // destroyed.

@@ -327,7 +327,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			// dropped without waiting.
 			while (ms_copying.Count > 0)
 			{
-				if (ms_copying[0].Result == FileError.FS_ERROR_PENDING || ms_copying[0].Result == FileError.FS_ERROR_EXECUTING)
+				if (ms_copying[0].Result == FileError.Pending || ms_copying[0].Result == FileError.Processing)
 					ms_copying[0].wait();
 				ms_copying.RemoveAt(0);
 			}

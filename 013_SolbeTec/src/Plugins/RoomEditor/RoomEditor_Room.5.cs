@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (scale >= MinScale)
                 {
                     // scale is big enough - centre whole room
-                    base.PanAreaZoom(PanDestination.Centre, (float)Math.Floor(cx), (float)Math.Floor(cy), scale - m_layout.ClipScale, true);
+                    base.PanAreaZoom(PanDestination.MiddleCenter, (float)Math.Floor(cx), (float)Math.Floor(cy), scale - m_layout.ClipScale, true);
                 }
                 else
                 {
@@ -153,7 +153,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             // Relies on enum order: guides take input only for mouse actions declared at or before
             // eRMA_Panning.
-            return m_displayedMouseAction <= eRoomMouseAction.eRMA_Panning;
+            return m_displayedMouseAction <= eRoomMouseAction.None;
         }
 
         public void GetGridSnapParams(out float _xsnap, out float _ysnap)
@@ -267,7 +267,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     RoomEffectsManager.EffectDef def = RoomEffectsManager.GetEffectDef(layer.effectType);
                     if (def != null)
                     {
-                        if (def.EffectType == RoomEffectsManager.eEffectType.eET_GMEffect)
+                        if (def.EffectType == RoomEffectsManager.eEffectType.Effect)
                         {
                             hasFilters = true;
                             break;
@@ -328,18 +328,18 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetDefaultBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
         }
 
         void SetRTBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
         }
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         if (m_roomRTs[i] != null) m_roomRTs[i].Dispose();
 
                         ImageRef img = new ImageRef(wResolution, hResolution);
-                        m_roomRTs[i] = TextureManager.CreateRenderTarget(img, RendererTextureFlags.TextureFlags_TargetOnly);
+                        m_roomRTs[i] = TextureManager.CreateRenderTarget(img, RendererTextureFlags.Default);
                     }
                 }
             }
@@ -420,10 +420,10 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 // Replace blend: the background colour overwrites whatever the buffer held from
                 // the previous frame.
-                States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-                States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-                States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.Zero);
-                States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.Zero);
+                States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
+                States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
+                States.Set(eRenderState.ColourBlendDest, (uint)eBlend.Zero);
+                States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.Zero);
                 Scene.DrawQuad(0, 0, ActiveRT.width, ActiveRT.height, BGColour, null);
             }
 
@@ -490,26 +490,26 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetCopyBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.Zero);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.Zero);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.Zero);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.Zero);
         }
 
         void SetMikesFunkyBlend1()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.DestAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.One);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.DestAlpha);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.One);
         }
 
         void SetMikesFunkyBlend2()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
         }
 
         void DrawRenderTarget(TextureRef _rtTex)
@@ -546,7 +546,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // is our shader valid?
             RoomEffectsManager.EffectDef def = RoomEffectsManager.GetEffectDef(_effectLayer.effectType);
-            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.eET_GMEffect) return;
+            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.Effect) return;
 
             Shader shader = ShaderManager.Get(_effectLayer.effectType);
             if (shader == null) return;
@@ -599,8 +599,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void RenderEffectRT(TextureRef lastRT, TextureRef tex2, RoomEffectsManager.GMEffectParam texParam, bool _texFirstLoad)
         {
-            RendererTextureFlags filter = RendererTextureFlags.TextureFlags_Default;
-            RendererTextureMode mode = RendererTextureMode.TextureMode_Default;
+            RendererTextureFlags filter = RendererTextureFlags.Default;
+            RendererTextureMode mode = RendererTextureMode.eRendererTextureMode_Default;
 
             // Holding the underlying texture here keeps it alive until its sampler state is
             // restored below.
@@ -609,12 +609,12 @@ namespace SolbeTec.Plugins.RoomEditor
             if (tex2 != null && tex2real != null)
             {
                 // set sampler state
-                RendererTextureFlags newFilter = RendererTextureFlags.TextureFlags_Default;
-                RendererTextureMode newMode = RendererTextureMode.TextureMode_Default;
+                RendererTextureFlags newFilter = RendererTextureFlags.Default;
+                RendererTextureMode newMode = RendererTextureMode.eRendererTextureMode_Default;
                 if (texParam != null)
                 {
-                    newFilter = texParam.samplerFilter ? RendererTextureFlags.TextureFlags_Default : RendererTextureFlags.TextureFlags_NoFilter;
-                    newMode = texParam.samplerRepeat ? RendererTextureMode.TextureMode_Default : RendererTextureMode.TextureMode_Clamp;
+                    newFilter = texParam.samplerFilter ? RendererTextureFlags.Default : RendererTextureFlags.Nearest;
+                    newMode = texParam.samplerRepeat ? RendererTextureMode.eRendererTextureMode_Default : RendererTextureMode.Clamp;
                 }
 
                 // push old
@@ -790,7 +790,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (!UseEffectRender) return;
 
             RoomEffectsManager.EffectDef def = RoomEffectsManager.GetEffectDef(_layer.effectType);
-            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.eET_GMEffect) return;
+            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.Effect) return;
 
             Shader shader = ShaderManager.Get(_layer.effectType);
             if (shader == null) return;
@@ -807,10 +807,10 @@ namespace SolbeTec.Plugins.RoomEditor
             // and now push it for use
             Scene.PushRenderTarget(ActiveRT);
 
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.SourceAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.DestAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.DestAlpha);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.One);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
 
             // draw
             ApplyPanMatrix(m_panX, m_panY);
@@ -825,7 +825,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (!UseEffectRender) return;
 
             RoomEffectsManager.EffectDef def = RoomEffectsManager.GetEffectDef(_layer.effectType);
-            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.eET_GMEffect) return;
+            if (def == null || def.EffectType != RoomEffectsManager.eEffectType.Effect) return;
 
             Shader shader = ShaderManager.Get(_layer.effectType);
             if (shader == null) return;
@@ -852,10 +852,10 @@ namespace SolbeTec.Plugins.RoomEditor
             TextureRef tex2 = SetEffectShader(_layer, def, shader, true, _effectTex, out texParam);
 
             // blend for effect - alpha is premultiplied
-            States.Set(eRenderState.ColourBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eColourBlendFormat.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eColourBlendFormat.OneMinusSourceAlpha);
+            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
+            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
 
             // we need to render the texture stack back to the other one.
             RenderEffectRT(lastRT, tex2, texParam, _texFirstLoad);

@@ -226,7 +226,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				{
 					_created = true;
 
-					instance_code = new DocumentWindow(eWindowFlags.CLOSE_BUTTON | eWindowFlags.RESIZE_WIDTH | eWindowFlags.RESIZE_HEIGHT | eWindowFlags.RESIZE_BUTTON, AbsoluteContentRect);
+					instance_code = new DocumentWindow(eWindowFlags.CloseButton | eWindowFlags.ResizeLeft | eWindowFlags.ResizeRight | eWindowFlags.ResizeTop | eWindowFlags.ResizeBottom | eWindowFlags.ResizeButton, AbsoluteContentRect);
 					InitialiseInstanceCodeWindow(_instance, instance_code, chain);
 
 					string expected_creation_code_path = _instance.GetFullCreationCodePath();
@@ -336,7 +336,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				if (_property == "inheritCode")
 				{
-					_creationcode.Close(eWindowCloseReason.AUTOMATIC);
+					_creationcode.Close(eWindowCloseReason.NotClosed);
 					OpenInstanceCreationCode(_instance, false, false);
 				}
 			};
@@ -477,8 +477,8 @@ namespace SolbeTec.Plugins.RoomEditor
 									// between the old and new scale, so the window stays fixed on
 									// screen while zooming. Both scrolls and the scale change are
 									// deferred to the next pre-process, so they land together.
-									Scroll(eGUIDirection.VERTICAL, Layout.ClipOffsetY - (newChildSpaceMouseY - originalChildSpaceMouseY));
-									Scroll(eGUIDirection.HORIZONTAL, Layout.ClipOffsetX - (newChildSpaceMouseX - originalChildSpaceMouseX));
+									Scroll(eGUIDirection.Vertical, Layout.ClipOffsetY - (newChildSpaceMouseY - originalChildSpaceMouseY));
+									Scroll(eGUIDirection.Horizontal, Layout.ClipOffsetX - (newChildSpaceMouseX - originalChildSpaceMouseX));
 									m_layout.ClipScale = (float)_value;
 
 									if (OnZoom.HasListeners)
@@ -499,8 +499,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
 								WindowManager.OnPreProcess.DoOnce((TimeSpan _delta) =>
 								{
-									Scroll(eGUIDirection.VERTICAL, Layout.ClipOffsetY + offset.y);
-									Scroll(eGUIDirection.HORIZONTAL, Layout.ClipOffsetX + offset.x);
+									Scroll(eGUIDirection.Vertical, Layout.ClipOffsetY + offset.y);
+									Scroll(eGUIDirection.Horizontal, Layout.ClipOffsetX + offset.x);
 								});
 							}
 						};

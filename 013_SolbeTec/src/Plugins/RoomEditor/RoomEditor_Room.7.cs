@@ -395,7 +395,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// RequireParent is set on this style, and RotateOrigin_StyleName reads through
         /// RotateOrigin, so that value must be set before the name is used.
         /// </summary>
-        [CSSFlags(eCSSFlags.RequireParent)]
+        [CSSFlags(eCSSFlags.None)]
         public GUIStyle RotateOrigin
         {
             get;

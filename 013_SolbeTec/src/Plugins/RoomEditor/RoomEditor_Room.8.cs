@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;

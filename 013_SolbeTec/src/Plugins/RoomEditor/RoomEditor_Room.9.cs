@@ -9,7 +9,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Plugins.RoomEditor.Tools;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.RoomEditor {
 public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
@@ -314,7 +314,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 			}
 			else
 			{
-				area = this.GetSelectedBounds(eGUIArea.CONTENT, true);
+				area = this.GetSelectedBounds(eGUIArea.Content, true);
 			}
 
 			float resizeThickness = ResizeThickness.ToPixels(this);
@@ -366,9 +366,9 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 					var allowedVertical = (allowedAction & eTransformInteractions.ScaleY) != eTransformInteractions.None;
 					// A scale zone is refused if it would move an axis the item doesn't allow. A
 					// corner needs both axes.
-					if (!allowedHorizontal && (scaleFlags & (eResizeFlags.LEFT | eResizeFlags.RIGHT)) != 0)
+					if (!allowedHorizontal && (scaleFlags & (eResizeFlags.Left | eResizeFlags.Right)) != 0)
 						scaleAllowed = false;
-					if (!allowedVertical && (scaleFlags & (eResizeFlags.TOP | eResizeFlags.BOTTOM)) != 0)
+					if (!allowedVertical && (scaleFlags & (eResizeFlags.Top | eResizeFlags.Bottom)) != 0)
 						scaleAllowed = false;
 					if (scaleAllowed)
 					{
@@ -438,19 +438,19 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 		float tdist = Math.Abs(_bounds.top - _mouseY);
 		float bdist = Math.Abs(_bounds.bottom - _mouseY);
 
-		eResizeFlags horzdir = eResizeFlags.LEFT;
-		eResizeFlags verdir = eResizeFlags.TOP;
+		eResizeFlags horzdir = eResizeFlags.Left;
+		eResizeFlags verdir = eResizeFlags.Top;
 		float horzResize = ldist;
 		float vertResize = tdist;
 
 		float threshold = ResizeThickness.ToPixels(this);
 
 		if (ldist > rdist) {
-			horzdir = eResizeFlags.RIGHT;
+			horzdir = eResizeFlags.Right;
 			horzResize = rdist;
 		}
 		if (tdist > bdist) {
-			verdir = eResizeFlags.BOTTOM;
+			verdir = eResizeFlags.Bottom;
 			vertResize = bdist;
 		}
 		if (vertResize < threshold && horzResize < threshold)

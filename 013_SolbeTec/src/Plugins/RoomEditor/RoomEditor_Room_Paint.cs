@@ -835,7 +835,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		private rect GetRoomItemBounds()
 		{
 			var contents = new List<GUIBase>();
-			InternalContainer.FindGadgets(typeof(CommonPluginFunctionality.RoomInterfaces.IRoomLayerContents),
+			InternalContainer.FindGadgets(typeof(SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces.IRoomLayerContents),
 				contents, true, true, true);
 
 			// account for room size

@@ -421,12 +421,12 @@ namespace SolbeTec.Plugins.RoomEditor
             // GUIMeasurement objects every update.
             if (newX != Left?.value)
             {
-                Left = new GUIMeasurement(newX, eGUIMeasurementMode.AUTO);
+                Left = new GUIMeasurement(newX, eGUIMeasurementMode.Pixel);
             }
             float newY = (minPoint.y + gadY) * gadZoom;
             if (newY != Top?.value)
             {
-                Top = new GUIMeasurement(newY, eGUIMeasurementMode.AUTO);
+                Top = new GUIMeasurement(newY, eGUIMeasurementMode.Pixel);
             }
             float realWidth = maxPoint.x - minPoint.x;
             float realHeight = maxPoint.y - minPoint.y;
@@ -436,12 +436,12 @@ namespace SolbeTec.Plugins.RoomEditor
 
             if (w != Width?.value)
             {
-                Width = new GUIMeasurement(w, eGUIMeasurementMode.AUTO);
+                Width = new GUIMeasurement(w, eGUIMeasurementMode.Pixel);
             }
 
             if (h != Height?.value)
             {
-                Height = new GUIMeasurement(h, eGUIMeasurementMode.AUTO);
+                Height = new GUIMeasurement(h, eGUIMeasurementMode.Pixel);
             }
 
             // UpdatePropertiesChains takes the unzoomed size plus the zoom separately, matching
@@ -719,10 +719,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 GetRoomGadgetAdjustment(out float x, out float y, out float gadZoom);
 
                 // Resize appropriately
-                Left = new GUIMeasurement((float)(bound.x + x) * gadZoom, eGUIMeasurementMode.AUTO);
-                Top = new GUIMeasurement((float)(bound.y + y) * gadZoom, eGUIMeasurementMode.AUTO);
-                Width = new GUIMeasurement((float)bound.w * gadZoom, eGUIMeasurementMode.AUTO);
-                Height = new GUIMeasurement((float)bound.h * gadZoom, eGUIMeasurementMode.AUTO);
+                Left = new GUIMeasurement((float)(bound.x + x) * gadZoom, eGUIMeasurementMode.Pixel);
+                Top = new GUIMeasurement((float)(bound.y + y) * gadZoom, eGUIMeasurementMode.Pixel);
+                Width = new GUIMeasurement((float)bound.w * gadZoom, eGUIMeasurementMode.Pixel);
+                Height = new GUIMeasurement((float)bound.h * gadZoom, eGUIMeasurementMode.Pixel);
 
                 ContentColour = bound.CanEdit() ? EditableColour : FrozenColour;
 

@@ -47,8 +47,8 @@ namespace SolbeTec.Plugins.RoomEditor
     #region SnappableWidget Implementation
 
     [EvdaRenBinding]
-    private eSnappableWidgetOrientation m_snappableOrientation = eSnappableWidgetOrientation.kRight;
-    public eSnappableWidgetOrientation SnappableOrientationDefault { get; set; } = eSnappableWidgetOrientation.kRight;
+    private eSnappableWidgetOrientation m_snappableOrientation = eSnappableWidgetOrientation.Right;
+    public eSnappableWidgetOrientation SnappableOrientationDefault { get; set; } = eSnappableWidgetOrientation.Right;
     public eSnappableWidgetOrientation SnappableOrientation
     {
       get { return m_snappableOrientation; }

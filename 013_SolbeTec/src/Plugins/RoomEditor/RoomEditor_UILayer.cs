@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (_sender is GMEffectProp effectProp)
             {
                 // Only a change to a sprite property's value alters the effect texture.
-                if (effectProp.type == eEffectPropType.sprite && _property == "value")
+                if (effectProp.type == eEffectPropType.Sampler && _property == "value")
                     UpdateEffectTexture();
             }
             else if (_sender is IEffectLayer effectLayer)
@@ -248,7 +248,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // A speed in frames per second is multiplied by the project's game speed, so the frame
             // = head + time * speed step advances in game frames.
-            if (speedType == eAnimSpeedType.framesSecond)
+            if (speedType == eAnimSpeedType.FramesPerSecond)
                 trueSpeed = (float)(trueSpeed * (ProjectInfo.Current.adapter<GMProjectAdapter>().GetMainOptions().option_game_speed));
 
             float frame = trueHead + (float)(totaltime * trueSpeed);
@@ -391,10 +391,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 var textGadget = new TextItemGadget(_item as GMRTextItem);
                 textGadget.TextRenderParams = new TextItemGadget.RenderParams();
 
-                textGadget.Width = new GUIMeasurement(16.0f, eGUIMeasurementMode.PIXEL);
-                textGadget.Height = new GUIMeasurement(16.0f, eGUIMeasurementMode.PIXEL);
-                textGadget.Left = new GUIMeasurement(0, eGUIMeasurementMode.PIXEL);
-                textGadget.Top = new GUIMeasurement(0, eGUIMeasurementMode.PIXEL);
+                textGadget.Width = new GUIMeasurement(16.0f, eGUIMeasurementMode.Pixel);
+                textGadget.Height = new GUIMeasurement(16.0f, eGUIMeasurementMode.Pixel);
+                textGadget.Left = new GUIMeasurement(0, eGUIMeasurementMode.Pixel);
+                textGadget.Top = new GUIMeasurement(0, eGUIMeasurementMode.Pixel);
 
                 itemGadgetInner = textGadget;
             }
@@ -779,11 +779,11 @@ namespace SolbeTec.Plugins.RoomEditor
                 y -= (sequence.yorigin * yImageScale);
             }
 
-            gadget.Left = new GUIMeasurement(x, eGUIMeasurementMode.PIXEL);
-            gadget.Top = new GUIMeasurement(y, eGUIMeasurementMode.PIXEL);
+            gadget.Left = new GUIMeasurement(x, eGUIMeasurementMode.Pixel);
+            gadget.Top = new GUIMeasurement(y, eGUIMeasurementMode.Pixel);
 
-            gadget.Width = new GUIMeasurement(w, eGUIMeasurementMode.PIXEL);
-            gadget.Height = new GUIMeasurement(h, eGUIMeasurementMode.PIXEL);
+            gadget.Width = new GUIMeasurement(w, eGUIMeasurementMode.Pixel);
+            gadget.Height = new GUIMeasurement(h, eGUIMeasurementMode.Pixel);
 
             if (seqCanvas != null)
             {
@@ -884,7 +884,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             string effectType = effectLayer.effectType;
 
-            GMEffectProp prop = effectLayer.properties.FirstOrDefault(_prop => _prop.type == eEffectPropType.sprite);
+            GMEffectProp prop = effectLayer.properties.FirstOrDefault(_prop => _prop.type == eEffectPropType.Sampler);
 
             string texPath = null;
             if (prop != null)

@@ -930,7 +930,7 @@ namespace SolbeTec.Plugins.RoomEditor
         m_tree.UpdateSourceList(items);
 
         // Drops expand-state entries for deleted resources so they do not pile up.
-        m_tree.TrimExpandMap(_node => (_node is ResourceBase _res && _res.State == ResourceState.Deleted));
+        m_tree.TrimExpandMap(_node => (_node is ResourceBase _res && _res.State == ResourceState.Destroyed));
       }
     }
 

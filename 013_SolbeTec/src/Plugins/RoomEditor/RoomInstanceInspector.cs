@@ -69,7 +69,7 @@ namespace SolbeTec.Plugins.RoomEditor
             get
             {
                 if (FlexProps == null)
-                    return eOrigin.TOP_LEFT;
+                    return eOrigin.TopLeft;
 
                 return FlexProps.anchor;
             }
@@ -138,9 +138,9 @@ namespace SolbeTec.Plugins.RoomEditor
                 () =>
                 {
                     // special case where we want to distribute them evenly
-                    if (_alignOp == eAlignOp.EVEN)
+                    if (_alignOp == eAlignOp.Distribute)
                     {
-                        if (_axis == eAlignAxis.HORIZONTAL)
+                        if (_axis == eAlignAxis.Horizontal)
                         {
                             float sectionW = parentRect.w / items.Count;
 
@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.RoomEditor
                             {
                                 // halfElem + i* elemwidth + area.left
                                 float xpos = parentRect.x + sectionW * 0.5f + i * sectionW;
-                                AlignItem(items[i], xpos, _axis, eAlignOp.CENTRE, parentRect);
+                                AlignItem(items[i], xpos, _axis, eAlignOp.Centre, parentRect);
                             }
                         }
                         else
@@ -159,24 +159,24 @@ namespace SolbeTec.Plugins.RoomEditor
                             {
                                 // halfElem + i* elemwidth + area.left
                                 float ypos = parentRect.top + sectionH * 0.5f + i * sectionH;
-                                AlignItem(items[i], ypos, _axis, eAlignOp.CENTRE, parentRect);
+                                AlignItem(items[i], ypos, _axis, eAlignOp.Centre, parentRect);
                             }
                         }
                     }
                     else
                     {
-                        if (_axis == eAlignAxis.HORIZONTAL)
+                        if (_axis == eAlignAxis.Horizontal)
                         {
                             float boundPos = 0.0f;
                             switch (_alignOp)
                             {
-                                case eAlignOp.LEFT:
+                                case eAlignOp.Min:
                                     boundPos = parentRect.left;
                                     break;
-                                case eAlignOp.CENTRE:
+                                case eAlignOp.Centre:
                                     boundPos = parentRect.Centre().x;
                                     break;
-                                case eAlignOp.RIGHT:
+                                case eAlignOp.Max:
                                     boundPos = parentRect.right;
                                     break;
                             }
@@ -191,13 +191,13 @@ namespace SolbeTec.Plugins.RoomEditor
                             float boundPos = 0.0f;
                             switch (_alignOp)
                             {
-                                case eAlignOp.TOP:
+                                case eAlignOp.Min:
                                     boundPos = parentRect.top;
                                     break;
-                                case eAlignOp.CENTRE:
+                                case eAlignOp.Centre:
                                     boundPos = parentRect.Centre().y;
                                     break;
-                                case eAlignOp.BOTTOM:
+                                case eAlignOp.Max:
                                     boundPos = parentRect.bottom;
                                     break;
                             }
@@ -227,9 +227,9 @@ namespace SolbeTec.Plugins.RoomEditor
                 return;
 
             // left = 0.5, centre = 0, right =  -0.5
-            float halfScale = _alignOp == eAlignOp.LEFT ? 0.5f : (_alignOp == eAlignOp.RIGHT ? -0.5f : 0f);
+            float halfScale = _alignOp == eAlignOp.Min ? 0.5f : (_alignOp == eAlignOp.Max ? -0.5f : 0f);
 
-            if (_axis == eAlignAxis.HORIZONTAL) // horizontal
+            if (_axis == eAlignAxis.Horizontal) // horizontal
             {
                 // anchoredBound is filled in by CalculateItemAABB and shifts the result from the
                 // bound's reference point back to the item's own x.
@@ -368,7 +368,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             UndoManager.DoUndoableAction(string.Format("Flip room item(s): {0}", _axis), items, () =>
             {
-                if (_axis == eAlignAxis.HORIZONTAL)
+                if (_axis == eAlignAxis.Horizontal)
                 {
                     foreach (GMRInstance item in items)
                     {
@@ -431,7 +431,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             UndoManager.DoUndoableAction(string.Format("Flip room item(s): {0}", _axis), items, () =>
             {
-                if (_axis == eAlignAxis.HORIZONTAL)
+                if (_axis == eAlignAxis.Horizontal)
                 {
                     foreach (GMRSpriteGraphic item in items)
                     {

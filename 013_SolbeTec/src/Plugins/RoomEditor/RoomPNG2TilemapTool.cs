@@ -80,7 +80,7 @@ namespace SolbeTec.Plugins.RoomEditor
             // Closes the open import window so it does not outlive the editor.
             if (ImportPNGMapActive)
             {
-                m_PNG2Tileset_layout.Close(eWindowCloseReason.Forced);
+                m_PNG2Tileset_layout.Close(eWindowCloseReason.NotClosed);
             }
 
             UnregisterShortcuts(m_shortcuts);
@@ -330,7 +330,7 @@ namespace SolbeTec.Plugins.RoomEditor
             spr.name = proj.MakeUniqueResourceName(SpritePrefix, spr.GetType());
             spr.width = nw;
             spr.height = nh;
-            spr.type = eGMSpriteType.SPRITETYPE_NORMAL;
+            spr.type = eGMSpriteType.Bitmap;
 
             IResourceContainer folder = RoomResource.parent as IResourceContainer ?? proj;
             proj.AddResourceToProject(spriteResource, folder, true, true);
@@ -630,7 +630,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 }
                 _image = null;
 
-                m_PNG2Tileset_layout.Close(eWindowCloseReason.Forced);
+                m_PNG2Tileset_layout.Close(eWindowCloseReason.NotClosed);
                 ImportPNGMapActive = false;
             });
 
@@ -644,7 +644,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 // The lambda captures the local values, so the generation uses whatever the boxes
                 // last accepted.
                 StartProcess(_image, tile_width, tile_height, left_edge, top_edge, right_edge, bottom_edge, dest_width);
-                m_PNG2Tileset_layout.Close(eWindowCloseReason.Forced);
+                m_PNG2Tileset_layout.Close(eWindowCloseReason.NotClosed);
                 return;
             });
 

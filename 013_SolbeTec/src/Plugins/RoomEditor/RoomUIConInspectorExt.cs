@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
+using SolbeTec.Core.Utils;
 
 using System.Linq;
 
@@ -59,7 +60,7 @@ class RoomUIConInspectorExt : InspectorResourceExt
         {
             // alignContent stays enabled if at least one selected flex item wraps, and is disabled
             // only when none do.
-            bool anyWrap = flexItems.Any((_fc) => _fc.flexWrap != eYGWrap.Wrap_NoWrap);
+            bool anyWrap = flexItems.Any((_fc) => _fc.flexWrap != Yoga.YGWrap.YGWrapNoWrap);
 
             _module.DisableProperty("alignContent", !anyWrap, true);
         }
@@ -93,9 +94,9 @@ class RoomUIFlexPanelInspectorExt : RoomUIConInspectorExt, IInspectorProxy
 
 
     [Inspectable("Flex_PositionType", Category = "Inspector_Category_Properties", Order = 310, LocalisedDescription = "Flex_TT_PositionType", Separator = true)]
-    public eYGPositionType positionType { 
+    public Yoga.YGPositionType positionType { 
         // With no panel, the getter reports absolute positioning.
-        get => m_flexPanel?.positionType ?? eYGPositionType.Position_Absolute;
+        get => m_flexPanel?.positionType ?? Yoga.YGPositionType.YGPositionTypeAbsolute;
         set
         {
             if (m_flexPanel != null)
@@ -106,7 +107,7 @@ class RoomUIFlexPanelInspectorExt : RoomUIConInspectorExt, IInspectorProxy
                     // Leaving static positioning resets all four offsets to default values first.
                     // Old offsets, which have no effect under static, then don't suddenly apply
                     // under the new type.
-                    if (oldPosType == eYGPositionType.Position_Static)
+                    if (oldPosType == Yoga.YGPositionType.YGPositionTypeStatic)
                     {
                         m_flexPanel.positionLeft = new FlexValue();
                         m_flexPanel.positionRight = new FlexValue();

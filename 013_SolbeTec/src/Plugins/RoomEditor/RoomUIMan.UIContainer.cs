@@ -30,8 +30,8 @@ namespace SolbeTec.Plugins.RoomEditor
             _area.h = System.Math.Max(_area.h, 1);
             point[] rect = new point[]
             {
-                new Utils.point(_area.left, _area.top), new Utils.point(_area.right, _area.top),
-                new Utils.point(_area.right, _area.bottom), new Utils.point(_area.left, _area.bottom)
+                new SolbeTec.Core.Utils.point(_area.left, _area.top), new SolbeTec.Core.Utils.point(_area.right, _area.top),
+                new SolbeTec.Core.Utils.point(_area.right, _area.bottom), new SolbeTec.Core.Utils.point(_area.left, _area.bottom)
             };
 
             // Select items
@@ -158,7 +158,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 var layout = YogaNodeManager.Instance.GetNodeRect(_res, _ownerLayer, DesktopId);
                 if (layout != null)
                 {
-                    output = new Utils.point[]
+                    output = new SolbeTec.Core.Utils.point[]
                     {
                         new point(layout.left, layout.top), new point(layout.right, layout.top),
                         new point(layout.right, layout.bottom), new point(layout.left, layout.bottom)
@@ -328,7 +328,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     var def = RoomEffectsManager.GetEffectDef(effectLayer.effectType);
                     if (def != null)
                     {
-                        if (def.EffectType == RoomEffectsManager.eEffectType.PostProcessing)
+                        if (def.EffectType == RoomEffectsManager.eEffectType.Filter)
                         {
                             bHasActiveEffects = true;
 

@@ -169,8 +169,8 @@ namespace SolbeTec.Plugins.RoomEditor
             StyleManager.Set(this, "room_ui_node_style");
             // The margin and padding colours are copied with alpha forced to 255, so the widgets
             // draw opaque. The drawn guides use the CSS colours with their own alpha.
-            CanvasWidget.marginColour = new Utils.Colour(MarginColour.red, MarginColour.green, MarginColour.blue, 255);
-            CanvasWidget.paddingColour = new Utils.Colour(PaddingColour.red, PaddingColour.green, PaddingColour.blue, 255);
+            CanvasWidget.marginColour = new SolbeTec.Core.Utils.Colour(MarginColour.red, MarginColour.green, MarginColour.blue, 255);
+            CanvasWidget.paddingColour = new SolbeTec.Core.Utils.Colour(PaddingColour.red, PaddingColour.green, PaddingColour.blue, 255);
             
             // DesktopId is set before RoomUI because in the latter's set property setter we
             // access DesktopId
@@ -525,23 +525,23 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public RoomEditor_UIPanel RoomUIPanel { get; private set; }
 
-        [CSS("selected_node_colour", "selected node outline colour", eCSSMode.Property)]
-        public Utils.Colour SelectedNodeColour { get; set; }
+        [CSS("selected_node_colour", "selected node outline colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour SelectedNodeColour { get; set; }
 
-        [CSS("node_over_colour", "node over highlight colour", eCSSMode.Property)]
-        public Utils.Colour NodeOverColour { get; set; }
+        [CSS("node_over_colour", "node over highlight colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour NodeOverColour { get; set; }
 
-        [CSS("dashed_line_colour", "selected panel label colour", eCSSMode.Property)]
-        public Utils.Colour DashedLineColour { get; set; }
+        [CSS("dashed_line_colour", "selected panel label colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour DashedLineColour { get; set; }
 
-        [CSS("margin_colour", "node margin colour", eCSSMode.Property)]
-        public Utils.Colour MarginColour { get; set; }
+        [CSS("margin_colour", "node margin colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour MarginColour { get; set; }
 
-        [CSS("padding_colour", "node margin colour", eCSSMode.Property)]
-        public Utils.Colour PaddingColour { get; set; }
+        [CSS("padding_colour", "node margin colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour PaddingColour { get; set; }
 
-        [CSS("insert_colour", "canvas insert indicator colour", eCSSMode.Property)]
-        public Utils.Colour InsertColour { get; set; }
+        [CSS("insert_colour", "canvas insert indicator colour", eCSSMode.Style)]
+        public SolbeTec.Core.Utils.Colour InsertColour { get; set; }
 
         // If true, the selected item's children remain visible when the item is mouse'd over
         bool m_bShowHoverNodeChildren = true;
@@ -885,7 +885,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     ActiveRoomEditor.IDEPackage.WindowManager.SetFocus(roomEditArea, true, false, false);
                 }
-                RoomUIPanel.RoomUITree.CreateAndAddDraggedItems(DropTargetContainer, resList, _offsetPos, eDropLocation.Inside, _insertIx, null);
+                RoomUIPanel.RoomUITree.CreateAndAddDraggedItems(DropTargetContainer, resList, _offsetPos, eDropLocation.Into, _insertIx, null);
             }
 
             if (resList.Any())
@@ -949,7 +949,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 var anchor = RoomEditorModule.RoomEditorSettings.UIDefaultAnchor;
                 offsetPos = RoomItemHelper.RoomPosToParentOffset(_mousePos.x, _mousePos.y, anchor, targetRect);
             }
-            RoomUIPanel.RoomUITree.CreateAndAddDraggedItems(targetCon, resList, offsetPos, eDropLocation.Inside, mDragInsertIndex, _frameSize);
+            RoomUIPanel.RoomUITree.CreateAndAddDraggedItems(targetCon, resList, offsetPos, eDropLocation.Into, mDragInsertIndex, _frameSize);
             return false;
         }
 
@@ -1089,11 +1089,11 @@ namespace SolbeTec.Plugins.RoomEditor
                         {
                             if (ct < distance)
                             {
-                                resize |= eResizeFlags.Up;
+                                resize |= eResizeFlags.Top;
                             }
                             else if (cb < distance)
                             {
-                                resize |= eResizeFlags.Down;
+                                resize |= eResizeFlags.Bottom;
                             }
                         }
                         if (resize != eResizeFlags.None)
@@ -1109,16 +1109,16 @@ namespace SolbeTec.Plugins.RoomEditor
                                 case eResizeFlags.Right:
                                     dirIx = 0;
                                     break;
-                                case eResizeFlags.Left | eResizeFlags.Up:
-                                case eResizeFlags.Right | eResizeFlags.Down:
+                                case eResizeFlags.Left | eResizeFlags.Top:
+                                case eResizeFlags.Right | eResizeFlags.Bottom:
                                     dirIx = 1;
                                     break;
-                                case eResizeFlags.Up:
-                                case eResizeFlags.Down:
+                                case eResizeFlags.Top:
+                                case eResizeFlags.Bottom:
                                     dirIx = 2;
                                     break;
-                                case eResizeFlags.Left | eResizeFlags.Down:
-                                case eResizeFlags.Right | eResizeFlags.Up:
+                                case eResizeFlags.Left | eResizeFlags.Bottom:
+                                case eResizeFlags.Right | eResizeFlags.Top:
                                     dirIx = 3;
                                     break;
                             }
@@ -1398,11 +1398,11 @@ namespace SolbeTec.Plugins.RoomEditor
             }
 
             // Vertical resize height
-            if ((m_ResizeFlags & eResizeFlags.Up) != eResizeFlags.None)
+            if ((m_ResizeFlags & eResizeFlags.Top) != eResizeFlags.None)
             {
                 hd = m_mouseDownPos.y - my;
             }
-            else if ((m_ResizeFlags & eResizeFlags.Down) != eResizeFlags.None)
+            else if ((m_ResizeFlags & eResizeFlags.Bottom) != eResizeFlags.None)
             {
                 hd = my - m_mouseDownPos.y;
             }
@@ -1480,7 +1480,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     float shiftY = 0;
                     float shiftH = hd;
-                    if ((m_ResizeFlags & eResizeFlags.Up) != eResizeFlags.None)
+                    if ((m_ResizeFlags & eResizeFlags.Top) != eResizeFlags.None)
                     {
                         hd *= -1;
                         shiftY = hd;
@@ -1731,7 +1731,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         // Paste
                         RoomUIClipboard.PasteTo(parentCon, out _, mDragInsertIndex, false);
 
-                        if (m_moveTarget.positionType == eYGPositionType.Absolute)
+                        if (m_moveTarget.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
                         {
                             SetPositionAbs(mx, my);
                         }
@@ -1741,7 +1741,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 mDragInsertIndex = -1;
                 mDragInsertRect = null;
             }
-            else if (m_dragType == eDragType.Reparent || m_moveTarget.positionType == eYGPositionType.Absolute)
+            else if (m_dragType == eDragType.Reparent || m_moveTarget.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
             {
                 // Try to reparent
                 if (MoveTargetContainer != null)
@@ -1772,7 +1772,7 @@ namespace SolbeTec.Plugins.RoomEditor
                             m_moveTarget.parent = targetCon;
 
                             // Set abs position values again if UIContainer has absolute
-                            if (m_moveTarget.positionType == eYGPositionType.Absolute)
+                            if (m_moveTarget.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
                             {
                                SetPositionAbs(mx, my);
                             }
@@ -1894,9 +1894,9 @@ namespace SolbeTec.Plugins.RoomEditor
 
                     int newTgtIx = 0;
                     // Clone or Reparent: Work out which slot the gadget should go into
-                    if (m_dragType != eDragType.Reorder || m_moveTarget.positionType == eYGPositionType.Absolute)
+                    if (m_dragType != eDragType.Reorder || m_moveTarget.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
                     {
-                        if (m_moveTarget.positionType == eYGPositionType.Absolute)
+                        if (m_moveTarget.positionType == Yoga.YGPositionType.YGPositionTypeAbsolute)
                         {
                             mDragInsertIndex = 0;
                             return;
@@ -2131,7 +2131,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         // Called whenever the mouse cursor moves over the Room window.
         // Used to determine "mouse over" items, and to start item resizing if in the right place
-        public void RoomCanvasMouseMove(float mx, float my, Utils.eMouseButtons _buttons, bool _mouseOverCanvas)
+        public void RoomCanvasMouseMove(float mx, float my, SolbeTec.Core.Utils.eMouseButtons _buttons, bool _mouseOverCanvas)
         {
             // Resize or move takes over mouse moves, even outside the canvas. Hover picking runs
             // only over the canvas.
@@ -2172,7 +2172,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             DropTargetContainer = null;
 
-            if ((_buttons & (Utils.eMouseButtons.Left | Utils.eMouseButtons.Centre | Utils.eMouseButtons.Right)) == 0)
+            if ((_buttons & (SolbeTec.Core.Utils.eMouseButtons.Left | SolbeTec.Core.Utils.eMouseButtons.Centre | SolbeTec.Core.Utils.eMouseButtons.Right)) == 0)
             {
                 CalculateMouseOverAction(mx, my);
             }
@@ -2328,7 +2328,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// An item opens its properties. Otherwise, the first child of the selected container under
         /// the cursor is selected, with an item search as fallback.
         /// </summary>
-        public void RoomCanvasDoubleClick(RoomEditor.RoomEditor_Room roomEditArea, float mouseX, float mouseY, Utils.eMouseButtons _buttons)
+        public void RoomCanvasDoubleClick(RoomEditor.RoomEditor_Room roomEditArea, float mouseX, float mouseY, SolbeTec.Core.Utils.eMouseButtons _buttons)
         {
             var item = CanvasMouseOverNode as Resources.GMRItem;
             if (item != null)
@@ -2390,13 +2390,13 @@ namespace SolbeTec.Plugins.RoomEditor
 
         // Called when the user presses down the mouse in the Room window
         // Used to start dragging items, and resizing flex panels
-        public Resources.ResourceBase RoomCanvasMouseDown(RoomEditor.RoomEditor_Room roomEditArea, float mouseX, float mouseY, Utils.eMouseButtons _buttons)
+        public Resources.ResourceBase RoomCanvasMouseDown(RoomEditor.RoomEditor_Room roomEditArea, float mouseX, float mouseY, SolbeTec.Core.Utils.eMouseButtons _buttons)
         {
             if (m_disposed)
             {
                 return null;
             }
-            if ((_buttons & Utils.eMouseButtons.Left) == 0)
+            if ((_buttons & SolbeTec.Core.Utils.eMouseButtons.Left) == 0)
             {
                 return null;
             }
@@ -2814,11 +2814,11 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public class RenderInfo
         {
-            public Utils.point[] Area;
+            public SolbeTec.Core.Utils.point[] Area;
             public bool Solid;
             public bool Highlighted;
 
-            public RenderInfo(Utils.point[] _area, bool _solid)
+            public RenderInfo(SolbeTec.Core.Utils.point[] _area, bool _solid)
             {
                 Area = _area;
                 Solid = _solid;
@@ -2845,7 +2845,7 @@ namespace SolbeTec.Plugins.RoomEditor
         /// Draws the preview canvas and optionally pushes a clip. PostRender pops that clip, using
         /// mbPushedClip.
         /// </summary>
-        private void UIContainer_PreRender(TimeSpan _deltatime, Utils.rect _contentArea)
+        private void UIContainer_PreRender(TimeSpan _deltatime, SolbeTec.Core.Utils.rect _contentArea)
         {
             var clipScale = ActiveRoomEditor.RoomEditArea.Layout.ClipScale;
 
@@ -2861,17 +2861,17 @@ namespace SolbeTec.Plugins.RoomEditor
 
                     var pw = (float)pres.W;
                     var ph = (float)pres.H;
-                    Graphics.Scene.DrawBox(x1, y1, pw, ph, Utils.Colour.HALFALPHA_White, null, 1.0f / clipScale);
+                    Graphics.Scene.DrawBox(x1, y1, pw, ph, SolbeTec.Core.Utils.Colour.HALFALPHA_White, null, 1.0f / clipScale);
 
-                    string canvasInfo = Utils.Language.GetString(pres.Name);
+                    string canvasInfo = SolbeTec.Core.Utils.Language.GetString(pres.Name);
                     string canvasText = $"{canvasInfo} {pres.W} x {pres.H}";
 
                     float textScale = 1.0f / clipScale;
                     // Text is scaled down by the zoom so it keeps a constant screen size.
-                    Graphics.Scene.PushMatrix(Utils.Matrix4.CreateScale(textScale, textScale, 1.0f));
+                    Graphics.Scene.PushMatrix(SolbeTec.Core.Utils.Matrix4.CreateScale(textScale, textScale, 1.0f));
                     var font = IDE.Font.FontForCurrentDPI();
                     TextRenderer.DrawText(canvasText, x1 * clipScale, y1 * clipScale, font,
-                        Graphics.eFontAlign.Right, Graphics.eFontAlign.Bottom, Utils.Colour.HALFALPHA_White);
+                        Graphics.eFontAlign.Right, Graphics.eFontAlign.Bottom, SolbeTec.Core.Utils.Colour.HALFALPHA_White);
                     Graphics.Scene.PopMatrix();
 
                     if (previewProperties.Clip)
@@ -2916,7 +2916,7 @@ namespace SolbeTec.Plugins.RoomEditor
             roomEdGad.UIEffects_PreRender();
         }
 
-        void UIContainer_PostRender(TimeSpan _deltatime, Utils.rect _contentArea)
+        void UIContainer_PostRender(TimeSpan _deltatime, SolbeTec.Core.Utils.rect _contentArea)
         {
             if (mbPushedClip)
             {
@@ -2963,7 +2963,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         // Draw cloned item outline
                         if (m_dragPos != null)
                         {
-                            Utils.Colour outlineCol = new Utils.Colour(NodeOverColour.red, NodeOverColour.green, NodeOverColour.blue, 128);
+                            SolbeTec.Core.Utils.Colour outlineCol = new SolbeTec.Core.Utils.Colour(NodeOverColour.red, NodeOverColour.green, NodeOverColour.blue, 128);
                             rect outlineRect = new rect((float)m_dragPos.x, (float)m_dragPos.y, m_dragLayoutRect.w, m_dragLayoutRect.h, true);
                             DrawSolidLineBox(outlineRect, clipScale, outlineCol);
                         }
@@ -2977,12 +2977,12 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
-        private void DrawDashedLine(float x0, float y0, float x1, float y1, Utils.Colour col, float _clipScale,
+        private void DrawDashedLine(float x0, float y0, float x1, float y1, SolbeTec.Core.Utils.Colour col, float _clipScale,
             Graphics.TextureRef _tex = null, float _thickness = 0)
         {
-            Utils.Vector2[] points = new Utils.Vector2[2];
-            points[0] = new Utils.Vector2(x0, y0);
-            points[1] = new Utils.Vector2(x1, y1);
+            SolbeTec.Core.Utils.Vector2[] points = new SolbeTec.Core.Utils.Vector2[2];
+            points[0] = new SolbeTec.Core.Utils.Vector2(x0, y0);
+            points[1] = new SolbeTec.Core.Utils.Vector2(x1, y1);
 
             float len = (points[1] - points[0]).Length;
 
@@ -2992,16 +2992,16 @@ namespace SolbeTec.Plugins.RoomEditor
             Graphics.Scene.DrawPolyLineTextured(points, (thickness) / _clipScale, col, repeatrect, tex);
         }
 
-        private void DrawDashedLineBox(Utils.point[] obb, float _clipScale, Utils.Colour col, Graphics.TextureRef _tex = null)
+        private void DrawDashedLineBox(SolbeTec.Core.Utils.point[] obb, float _clipScale, SolbeTec.Core.Utils.Colour col, Graphics.TextureRef _tex = null)
         {
             var pb = new Graphics.PrimitiveBuilder<Graphics.VertexFormatXYCUV>(Graphics.ePrimType.Lines, 16, "DrawPolyLine");
 
             // Draw poly line tries to draw "nice" corners, best to do it in this backwards fashion.
-            Utils.Vector2[] points = new Utils.Vector2[2];
+            SolbeTec.Core.Utils.Vector2[] points = new SolbeTec.Core.Utils.Vector2[2];
             var tex = _tex ?? m_texLineDashed;
 
-            points[0] = new Utils.Vector2(obb[0].x, obb[0].y);
-            points[1] = new Utils.Vector2(obb[1].x, obb[1].y);
+            points[0] = new SolbeTec.Core.Utils.Vector2(obb[0].x, obb[0].y);
+            points[1] = new SolbeTec.Core.Utils.Vector2(obb[1].x, obb[1].y);
 
             float len = (points[1] - points[0]).Length * _clipScale;
 
@@ -3009,18 +3009,18 @@ namespace SolbeTec.Plugins.RoomEditor
             Graphics.Scene.DrawPolyLineTextured(points, (s_lineThickness) / _clipScale, col, repeatrect,
                 tex, pb);
 
-	        points[0] = new Utils.Vector2(obb[2].x, obb[2].y);
-            points[1] = new Utils.Vector2(obb[3].x, obb[3].y);
+	        points[0] = new SolbeTec.Core.Utils.Vector2(obb[2].x, obb[2].y);
+            points[1] = new SolbeTec.Core.Utils.Vector2(obb[3].x, obb[3].y);
             Graphics.Scene.DrawPolyLineTextured(points, ( s_lineThickness) / _clipScale, col, repeatrect, tex, pb);
 
-            points[0] = new Utils.Vector2(obb[1].x, obb[1].y);
-            points[1] = new Utils.Vector2(obb[2].x, obb[2].y);
+            points[0] = new SolbeTec.Core.Utils.Vector2(obb[1].x, obb[1].y);
+            points[1] = new SolbeTec.Core.Utils.Vector2(obb[2].x, obb[2].y);
             len = (points[1] - points[0]).Length * _clipScale;
             repeatrect = new rect(0, 0, len, tex.height, false);
             Graphics.Scene.DrawPolyLineTextured(points, ( s_lineThickness) / _clipScale, col, repeatrect, tex, pb);
 
-            points[0] = new Utils.Vector2(obb[3].x, obb[3].y);
-            points[1] = new Utils.Vector2(obb[0].x, obb[0].y);
+            points[0] = new SolbeTec.Core.Utils.Vector2(obb[3].x, obb[3].y);
+            points[1] = new SolbeTec.Core.Utils.Vector2(obb[0].x, obb[0].y);
             Graphics.Scene.DrawPolyLineTextured(points, (s_lineThickness) / _clipScale, col, repeatrect,
                 tex, pb);
 
@@ -3125,7 +3125,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // Draw line to where shape origin is
                 var shapePos = new point(item.x + anchorPos.x, item.y + anchorPos.y);
-                DrawDashedLine(anchorPos.x, anchorPos.y, shapePos.x, shapePos.y, new Utils.Colour(0x80FFFF00u), clipScale);
+                DrawDashedLine(anchorPos.x, anchorPos.y, shapePos.x, shapePos.y, new SolbeTec.Core.Utils.Colour(0x80FFFF00u), clipScale);
             }
         }
 
@@ -3161,17 +3161,17 @@ namespace SolbeTec.Plugins.RoomEditor
                     // Padding highlights
                     rect baseRect = nodeLayout.rect;
 
-                    Utils.Colour highlightCol = PaddingColour;
+                    SolbeTec.Core.Utils.Colour highlightCol = PaddingColour;
                     YogaNodeManager.YogaLayoutNode.EdgeValues paddingValues = nodeLayout.padding;
                     // A guide is drawn when the inspector flag is set or when that edge is
                     // hovered.
                     float pt = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.PaddingTop) ||
-                               (paddingHover & eResizeFlags.Up) !=
+                               (paddingHover & eResizeFlags.Top) !=
                                eResizeFlags.None
                         ? paddingValues.top
                         : 0;
                     float pb = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.PaddingBottom) ||
-                               (paddingHover & eResizeFlags.Down) != eResizeFlags.None
+                               (paddingHover & eResizeFlags.Bottom) != eResizeFlags.None
                         ? paddingValues.bottom
                         : 0;
                     float pl = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.PaddingLeft) ||
@@ -3212,12 +3212,12 @@ namespace SolbeTec.Plugins.RoomEditor
                     highlightCol = MarginColour;
                     YogaNodeManager.YogaLayoutNode.EdgeValues marginValues = nodeLayout.margin;
                     float mt = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.MarginTop) ||
-                               (marginHover & eResizeFlags.Up) !=
+                               (marginHover & eResizeFlags.Top) !=
                                eResizeFlags.None
                         ? marginValues.top
                         : 0;
                     float mb = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.MarginBottom) ||
-                               (marginHover & eResizeFlags.Down) != eResizeFlags.None
+                               (marginHover & eResizeFlags.Bottom) != eResizeFlags.None
                         ? marginValues.bottom
                         : 0;
                     float ml = InspectorUIMarginPadding.DisplayGuideForEdge(eMarginPadding.MarginLeft) ||
@@ -3388,36 +3388,36 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
-        void DrawSolidLineBox(Utils.point[] obb, float _clipScale, Utils.Colour col)
+        void DrawSolidLineBox(SolbeTec.Core.Utils.point[] obb, float _clipScale, SolbeTec.Core.Utils.Colour col)
         {
-            var arr = new Utils.Vector2[5];
+            var arr = new SolbeTec.Core.Utils.Vector2[5];
             for (int i = 0; i < 4; ++i)
             {
-                arr[i] = new Utils.Vector2(obb[i].x, obb[i].y);
+                arr[i] = new SolbeTec.Core.Utils.Vector2(obb[i].x, obb[i].y);
             }
-            arr[4] = new Utils.Vector2(obb[0].x, obb[0].y);
+            arr[4] = new SolbeTec.Core.Utils.Vector2(obb[0].x, obb[0].y);
 
             var tex = m_texLineSolid;
             rect repeatrect = new rect(0, 0, tex.width, tex.height, false);
             Graphics.Scene.DrawPolyLineTextured(arr, ( s_lineThickness) / _clipScale, col, repeatrect, tex);
         }
-        void DrawSolidLineBox(rect r, float _clipScale, Utils.Colour col)
+        void DrawSolidLineBox(rect r, float _clipScale, SolbeTec.Core.Utils.Colour col)
         {
-            Utils.point[] arr = new Utils.point[]
+            SolbeTec.Core.Utils.point[] arr = new SolbeTec.Core.Utils.point[]
             {
-                new Utils.point(r.left, r.top), new Utils.point(r.right, r.top), new Utils.point(r.right, r.bottom),
-                new Utils.point(r.left, r.bottom)
+                new SolbeTec.Core.Utils.point(r.left, r.top), new SolbeTec.Core.Utils.point(r.right, r.top), new SolbeTec.Core.Utils.point(r.right, r.bottom),
+                new SolbeTec.Core.Utils.point(r.left, r.bottom)
             };
 
             DrawSolidLineBox(arr, _clipScale, col);
         }
 
-        void DrawDashedLineBox(Utils.rect r, float _clipScale, Utils.Colour col, Graphics.TextureRef _tex = null)
+        void DrawDashedLineBox(SolbeTec.Core.Utils.rect r, float _clipScale, SolbeTec.Core.Utils.Colour col, Graphics.TextureRef _tex = null)
         {
-            Utils.point[] arr = new Utils.point[]
+            SolbeTec.Core.Utils.point[] arr = new SolbeTec.Core.Utils.point[]
             {
-                new Utils.point(r.left, r.top), new Utils.point(r.right, r.top), new Utils.point(r.right, r.bottom),
-                new Utils.point(r.left, r.bottom)
+                new SolbeTec.Core.Utils.point(r.left, r.top), new SolbeTec.Core.Utils.point(r.right, r.top), new SolbeTec.Core.Utils.point(r.right, r.bottom),
+                new SolbeTec.Core.Utils.point(r.left, r.bottom)
             };
 
             DrawDashedLineBox(arr, _clipScale, col, _tex);

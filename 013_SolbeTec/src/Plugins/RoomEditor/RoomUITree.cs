@@ -110,7 +110,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// Stack for the label and label2
 					if (mLabelStack == null)
 					{
-						mLabelStack = new Gadgets.StackPanel { StackFlags = eStackFlags.CenterAlign };
+						mLabelStack = new Gadgets.StackPanel { StackFlags = eStackFlags.None };
 					}
 
 					if (mExportCheck == null)
@@ -140,11 +140,11 @@ namespace SolbeTec.Plugins.RoomEditor
 					GridColumnLayout = new GridLayout[]
 					{
 						new GridLayout(1f),										// mIcon
-						new GridLayout(1f, eGridLayoutMode.KeepMinSize),		// mLabel
-						new GridLayout(0f, eGridLayoutMode.KeepCurrentSize),	// Unused
+						new GridLayout(1f, eGridLayoutMode.RemainderProportion),		// mLabel
+						new GridLayout(0f, eGridLayoutMode.Auto),	// Unused
 						new GridLayout(1f),										// mVisCheck
 						new GridLayout(1f),										// mLockCheck
-						new GridLayout(8f, eGridLayoutMode.DpiPixels),			// mColourIndicator
+						new GridLayout(8f, eGridLayoutMode.DpiPixel),			// mColourIndicator
 					};
 
 					mLabel.AutoSize = false;
@@ -913,7 +913,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 
 			// Validation - prevent any movement if the move will affect a frozen layer
-			GMRUILayer targetLayer = YogaNodeManager.GetOwnerUILayer(_dropLocation == eDropLocation.On ? targetRes : targetRes.parent);
+			GMRUILayer targetLayer = YogaNodeManager.GetOwnerUILayer(_dropLocation == eDropLocation.Into ? targetRes : targetRes.parent);
 			if (targetLayer != null && targetLayer.IsLocked)
 			{
 				ValidationHelper.WarningDialog = MessageDialog.ShowWarning("Validation_Error",
@@ -959,7 +959,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						{
 							bool addedResource = false;
 
-							if (_dropLocation == eDropLocation.On)
+							if (_dropLocation == eDropLocation.Into)
 							{
 								if (_targetNode is ViewspaceNode)
 								{
@@ -1075,7 +1075,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		}
 
 		internal void CreateAndAddDraggedItems(ResourceBase _target, IEnumerable<ResourceBase> resItems, point _offsetPos = null,
-			eDropLocation _dropLocation = eDropLocation.On, int _insertIx = -1, point _textFrame = null)
+			eDropLocation _dropLocation = eDropLocation.Into, int _insertIx = -1, point _textFrame = null)
 		{
 			if (_target == null || !resItems.Any())
 			{

@@ -312,7 +312,7 @@ class YogaNodeManager {
 		}
 	}
 
-	public record YogaLayoutSize(rect Rect, eYGDirection LayoutDirection);
+	public record YogaLayoutSize(rect Rect, Yoga.YGDirection LayoutDirection);
 
 	public class YogaLayoutResults {
 		public YogaLayoutSize CalculatedLayoutSize = null;

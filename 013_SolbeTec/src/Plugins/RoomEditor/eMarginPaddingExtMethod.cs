@@ -20,21 +20,21 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 case eMarginPadding.MarginLeft:
                 case eMarginPadding.PaddingLeft:
-                    return eResizeFlags.LEFT;
+                    return eResizeFlags.Left;
 
                 case eMarginPadding.MarginRight:
                 case eMarginPadding.PaddingRight:
-                    return eResizeFlags.RIGHT;
+                    return eResizeFlags.Right;
 
                 case eMarginPadding.MarginTop:
                 case eMarginPadding.PaddingTop:
-                    return eResizeFlags.TOP;
+                    return eResizeFlags.Top;
 
                 case eMarginPadding.MarginBottom:
                 case eMarginPadding.PaddingBottom:
-                    return eResizeFlags.BOTTOM;
+                    return eResizeFlags.Bottom;
             }
-            return eResizeFlags.NONE;
+            return eResizeFlags.None;
         }
 
         /// <summary>

@@ -740,10 +740,10 @@ namespace RoomEditor.Inspector
         public RoomItemGadget()
         {
             //properties
-            GridColumnLayout = new GridLayout[] { new GridLayout( 24, eGridLayoutMode.PIXELS, true),       //< Export checkbox
-                                                  new GridLayout( 24, eGridLayoutMode.PIXELS, true),       //< Icon
-                                                  new GridLayout( 1,  eGridLayoutMode.WEIGHTS, false),     //< First label
-                                                  new GridLayout( 1,  eGridLayoutMode.WEIGHTS, false) };   //< Second label
+            GridColumnLayout = new GridLayout[] { new GridLayout( 24, eGridLayoutMode.Pixel, true),       //< Export checkbox
+                                                  new GridLayout( 24, eGridLayoutMode.Pixel, true),       //< Icon
+                                                  new GridLayout( 1,  eGridLayoutMode.RemainderProportion, false),     //< First label
+                                                  new GridLayout( 1,  eGridLayoutMode.RemainderProportion, false) };   //< Second label
 
             //initial layout
             LayoutManager.AddLayout(this, LayoutManager.RetrieveLayoutID("Inspector_LayerItemContent"));
@@ -753,7 +753,7 @@ namespace RoomEditor.Inspector
             m_name1 = FindGadget<Label>("name1");
             m_name2 = FindGadget<Label>("name2");
 
-            Height = new GUIAlignmentInput(kHeight, eGUIAlignmentMode.PIXELS);
+            Height = new GUIAlignmentInput(kHeight, eGUIAlignmentMode.Pixel);
         }
 
         internal void Setup(GMRItem _item)

@@ -42,9 +42,9 @@ namespace RoomEditor.Inspector
         public RoomInspectorViewList()
         {
             AllowInspectableBinding = true;
-            StackOrder = eStackOrder.TOP_TO_BOTTOM;
-            StackFlags = eStackFlags.REVERSE_STACKING;
-            ResizeMode = eStackPanelResizeMode.MATCH_TARGET_SIZE_TO_TALLEST;
+            StackOrder = eStackOrder.TopToBottom;
+            StackFlags = eStackFlags.None;
+            ResizeMode = eStackPanelResizeMode.ResizeHeight;
             Top = GUIMeasurement.NativePixels(0f);
         }
 

@@ -34,8 +34,8 @@ namespace RoomEditor.SnapPanel
 
         public CanvasItemStack()
         {
-            ResizeMode = eStackPanelResizeMode.MATCH_PARENT;
-            StackOrder = eStackOrder.RIGHT_TO_LEFT;            
+            ResizeMode = eStackPanelResizeMode.ResizeAll;
+            StackOrder = eStackOrder.RightToLeft;            
         }
 
         void SetResource(ResourceBase _res)

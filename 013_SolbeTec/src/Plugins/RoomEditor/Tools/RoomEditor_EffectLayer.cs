@@ -135,7 +135,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             var typeCombo = m_propsPanel.FindGadget<ComboBox>("type_combo");
             if (typeCombo != null)
             {
-                var defs = RoomEffectsManager.GetFilterEffectDefs(RoomEffectsManager.eEffectLayerType.gmObject);
+                var defs = RoomEffectsManager.GetFilterEffectDefs(RoomEffectsManager.eEffectLayerType.SingleLayer);
                 var noneLabel = new Label { StyleName = "list_box_enum_label", LocalisationCaption = "RoomEffect_EffectNone" };
                 typeCombo.AddItem(noneLabel);
 

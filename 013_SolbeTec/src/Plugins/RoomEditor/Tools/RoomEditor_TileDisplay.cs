@@ -18,16 +18,16 @@ using SolbeTec.Resources;
 
 public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI.IImageLoadCompletionListener
 {
-    [SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Style)]
     public int                                                                      MinGridSpacing { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.Style)]
     public bool                                                                     ApplyToTool { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.Style)]
     public bool                                                                     MultiSelect { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
     public string                                                                   InvalidTileTexture
     {
         get => (m_invalidtexture != null && m_invalidtexture.GetActualTexture() != null) ? m_invalidtexture.GetActualTexture().ImageRef.filename : "";
@@ -578,7 +578,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
     protected void TileDisplay_TileSelectComplete(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
         // Release only reports a tile when the pointer is still over the panel.
-        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) && SysFlags.HasFlag( eSystemFlags.HOVER_OVER ))
+        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) && SysFlags.HasFlag( eSystemFlags.MouseIn ))
         {   //  Throw the mouse select tile event when we release the mouse
             ThrowMouseSelectTileEvent(_mx, _my, true);
         }

@@ -565,7 +565,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                         if (ms_tileWindow != null)
                         {
                             ms_activeTool = null;
-                            ms_tileWindow.Close(eWindowCloseReason.Programmatic);
+                            ms_tileWindow.Close(eWindowCloseReason.NotClosed);
                         }
                     }
                 }

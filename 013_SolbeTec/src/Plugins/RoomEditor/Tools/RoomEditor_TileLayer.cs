@@ -1,6 +1,6 @@
 namespace SolbeTec.Plugins.RoomEditor.Tools
 {
-    using CommonPluginFunctionality.RoomInterfaces;
+    using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
     using System;
     using System.Collections.Generic;
     using SolbeTec.Core.Utils;
@@ -282,8 +282,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
                         if (value != null)
                         {
-                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.ABSOLUTE);
-                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.ABSOLUTE);
+                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.AbsolutePixels);
+                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.AbsolutePixels);
                         }
                     }
 
@@ -356,14 +356,14 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
             if (m_isBoundToLayer)
             {
-                this.WidthFlags = eGUIAlignmentFlags.PARENT;
-                this.HeightFlags = eGUIAlignmentFlags.PARENT;
+                this.WidthFlags = eGUIAlignmentFlags.ScaleToFit;
+                this.HeightFlags = eGUIAlignmentFlags.ScaleToFit;
                 this.StyleName = "room_editor_tile_layer";
             }
             else
             {
-                this.WidthFlags = eGUIAlignmentFlags.NONE;
-                this.HeightFlags = eGUIAlignmentFlags.NONE;
+                this.WidthFlags = eGUIAlignmentFlags.None;
+                this.HeightFlags = eGUIAlignmentFlags.None;
                 this.StyleName = "tileset_editor_tile_layer";
             }
 
@@ -646,11 +646,11 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 {
                     if (_property == "x")
                     {
-                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.ABSOLUTE);
+                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.AbsolutePixels);
                     }
                     if (_property == "y")
                     {
-                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.ABSOLUTE);
+                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.AbsolutePixels);
                     }
                 }
                 this.RequireRender = true;
@@ -1514,8 +1514,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 // An unbound tileset layer sizes itself to the whole macro-page map in pixels.
                 // This needs LayerTileMap and m_tileset to be non-null.
-                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.ABSOLUTE);
-                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.ABSOLUTE);
+                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.AbsolutePixels);
+                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.AbsolutePixels);
             }
         }
         protected override bool IsInView()

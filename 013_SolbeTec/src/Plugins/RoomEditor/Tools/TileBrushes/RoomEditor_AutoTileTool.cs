@@ -390,7 +390,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
                                        eMouseButtons _buttons)
         {
             // The standard type, or no set selected, falls back to the plain pen.
-            if (m_autoTileSet != null && m_autoTileSetType != eAutoTileType.STANDARD)
+            if (m_autoTileSet != null && m_autoTileSetType != eAutoTileType.Full)
             {
                 bool isLeftMouseButtonPressed = _buttons.HasFlag(eMouseButtons.Left);
 
@@ -420,7 +420,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 
                             eAutoTileState[,] outerPaintedTiles = null;
 
-                            if (m_autoTileSetType == eAutoTileType.WANG)
+                            if (m_autoTileSetType == eAutoTileType.Transition)
                             {
                                 // In the case that we are left clicking on the tilemap itself and reach a new edge of the tilemap, we can't
                                 // paint the tiles that would need to be painted (this only applies for wang-based sets) so we need to adjust the
@@ -561,7 +561,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
         {
             Set_AutoTileSetValues();
 
-            if (m_autoTileSet != null && m_autoTileSetType != eAutoTileType.STANDARD)
+            if (m_autoTileSet != null && m_autoTileSetType != eAutoTileType.Full)
             {
                 if (_coord != null && _brush != null && _brush.Valid
                     && !_buttons.HasFlag(eMouseButtons.Left)
@@ -821,7 +821,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
             // Eight-tile-compact sets recompute each painted tile from its eight neighbours; other
             // types (such as wang) update only the neighbours outside the painted area, through
             // the 16-piece transition set.
-            bool updateAllTiles = (m_autoTileSetType == eAutoTileType.EIGHT_TILE_COMPACT);
+            bool updateAllTiles = (m_autoTileSetType == eAutoTileType.Transition);
 
             for (int _brushX = 0; _brushX < brushWidth; ++_brushX)
             {
@@ -990,7 +990,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
             {
                 m_autoTileSet = null;
                 m_closededge = false;
-                m_autoTileSetType = eAutoTileType.STANDARD;
+                m_autoTileSetType = eAutoTileType.Full;
                 m_filledTileValue = 0;
                 m_emptyTileValue = 0;
                 m_tileValueLookup = null;
