@@ -376,7 +376,7 @@ namespace SolbeTec.Resources
             var project = Resource.project;
             GMRoomUI uiToOrder = project?.GetResourcesByType<GMRoomUI>()?.FirstOrDefault() as GMRoomUI;
 
-            if (uiToOrder != null && uiToOrder.State != ResourceState.Destroyed)
+            if (uiToOrder != null && uiToOrder.State != ResourceState.Deleted)
             {
                 GMRoom firstRoom = project.FirstRoom;
                 if (currentRoom == firstRoom) // put UI instances at the top of the list. They are customizable anyway

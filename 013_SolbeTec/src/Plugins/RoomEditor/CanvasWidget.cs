@@ -11,7 +11,7 @@ using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
-using WindowManager = SolbeTec.IDE.WindowManager;
+using WindowManager = SolbeTec.GUI.WindowManager;
 
 /// <summary>
 /// Handle for one margin or padding edge of a layout element. Dragging changes the value, a click

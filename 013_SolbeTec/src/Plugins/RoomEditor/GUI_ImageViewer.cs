@@ -7,7 +7,6 @@ using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
 using static SolbeTec.Resources.GMResourceInfo;
 using SolbeTec.Core.Utils;
-using SolbeTec.IDE.OS;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using Core.CoreOS.Graphics;
 

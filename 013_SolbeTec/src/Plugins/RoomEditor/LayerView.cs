@@ -253,7 +253,7 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         // On Windows and Linux a Delete pressed together with Ctrl+Alt is left unhandled; on Mac
         // every Delete deletes.
-        if (Platform.OSType == PlatformType.Macintosh || (_modifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == KeyModifiers.None)
+        if (global::Core.CoreOS.System.Platform.OSType == OSType.MacOS || (_modifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == KeyModifiers.None)
         {
           // Copies the selection first, because removing nodes changes SelectedNodes while it is
           // being walked.

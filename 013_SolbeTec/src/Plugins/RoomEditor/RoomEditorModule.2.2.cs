@@ -505,11 +505,11 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 if (ms_layerWindow != null)
                 {
-                    ms_layerWindow.Close(eWindowCloseReason.NotClosed);
+                    ms_layerWindow.Close(eWindowCloseReason.Programmatic);
                 }
                 if (ms_instanceCreationWindow != null)
                 {
-                    ms_instanceCreationWindow.Close(eWindowCloseReason.NotClosed);
+                    ms_instanceCreationWindow.Close(eWindowCloseReason.Programmatic);
                 }
                 ms_activeModule = null;
                 // Reset so the next session does not reuse a font from the closed project's rooms.

@@ -15,6 +15,7 @@ using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 
+using SolbeTec.User;
 namespace SolbeTec.Plugins.RoomEditor;
 
 /// <summary>

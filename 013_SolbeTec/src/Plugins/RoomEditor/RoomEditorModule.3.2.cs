@@ -201,7 +201,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					win.Right = winfo.right;
 					win.Width = winfo.width;
 					win.Height = winfo.height;
-					if (winfo.dock_type != eDockContainerType.eNone)
+					if (winfo.dock_type != eDockContainerType.None)
 					{
 						Guid floatid = winfo.floatingDockInfo != null ? winfo.floatingDockInfo.id : Guid.Empty;
 						IDockContainer dock = IDEPackage.WindowManager.GetDock(winfo.dock_type, winfo.desktop, floatid);

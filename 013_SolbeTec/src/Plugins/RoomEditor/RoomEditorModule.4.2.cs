@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
+using CommonPluginFunctionality.RoomInterfaces;
 using CorePlugins;
 using CorePlugins.Attributes;
 using CorePlugins.Attributes.CommandAttributes;
@@ -192,7 +192,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         // can move that path.
                         if (documentView == null || documentView.GetDocument().SourceFile != m_room.GetFullCreationCodePath("${project_dir}"))
                         {
-                            m_creationCodeWindow.Close(eWindowCloseReason.ButtonPressed);
+                            m_creationCodeWindow.Close(eWindowCloseReason.Manual);
                             Result searchResult = null;
                             Command.execute_object(OpenCreationCode, this, searchResult);
                         }

@@ -11,12 +11,12 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using FendaRen;
-using SolbeTec.Plugins.CodeEditor2.GUI;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
 using SearchReplace = SolbeTec.Utils.SearchReplace;
 using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor

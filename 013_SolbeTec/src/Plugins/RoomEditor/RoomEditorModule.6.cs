@@ -15,9 +15,6 @@ using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
-using Align = SolbeTec.GUI.Align;
-using AnchorStyle = SolbeTec.GUI.AnchorStyle;
-using AssetManager = SolbeTec.Plugins.OTE2.AssetManager;
 using SolbeTec.GUI.Layout;
 using IOPath = System.IO.Path;
 

@@ -3,7 +3,6 @@ using SolbeTec.GUI.Gadgets;
 using System;
 using System.Collections.Generic;
 using SolbeTec.Resources;
-using SolbeTec.IDE.ProjectManagement;
 using SolbeTec.GUI;
 
 namespace SolbeTec.Plugins.RoomEditor

@@ -1,5 +1,4 @@
 using System;
-using Alice;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
@@ -13,7 +12,6 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Plugins.RoomEditor.Tools;
-using SolbeTec.Plugins.ObjectEditor;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Inspector;
@@ -21,10 +19,11 @@ using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using System.Linq;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
 	[Module("Room Editor", "The Room editor")]
-	public partial class RoomEditorModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, SolbeTec.Core.IResourceEditor
+	public partial class RoomEditorModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, SolbeTec.Plugins.IResourceEditor
 	{
 		#region Command Context Constants
 

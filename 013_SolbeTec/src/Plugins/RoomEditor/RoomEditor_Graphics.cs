@@ -9,7 +9,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
-using SolbeTec.Serialization;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

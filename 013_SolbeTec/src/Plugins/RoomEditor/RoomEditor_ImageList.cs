@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 
 using SolbeTec.Resources;
-using SolbeTec.Plugins.ObjectEditor;
-using SolbeTec.Plugins.TileSetEditor;
 
 using SolbeTec;
 using SolbeTec.GUI;

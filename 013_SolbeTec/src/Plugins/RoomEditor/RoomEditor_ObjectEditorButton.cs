@@ -5,6 +5,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 
+using Gadgets = SolbeTec.GUI.Gadgets;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public class RoomEditor_ObjectEditorButton : Gadgets.Button

@@ -14,7 +14,6 @@ using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Sequences.Helpers;
 using SolbeTec.Utils;
-using RoomLayers = MonoDevelop.Collections.Generic.OrderedDictionary<string, SolbeTec.Resources.GMRLayer>;
 using KeyboardShortcutManager = SolbeTec.KeyboardShortcuts.KeyboardShortcutManager;
 using System.Runtime.InteropServices;
 using SolbeTec.Graphics;

@@ -32,7 +32,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     // Delete triggers on Backspace, on any Delete key on macOS, or on Delete
                     // without Ctrl elsewhere; Ctrl+Delete is left for other handlers off macOS.
                     bool _deleteShortcut = _key == Key.BACKSPACE ||
-                                          Platform.OSType == OSType.MacOS ||
+                                          global::Core.CoreOS.System.Platform.OSType == OSType.MacOS ||
                                           ((_modifiers & KeyModifiers.Control) == 0);
                     
                     var _uiManager = OwnerModule?.RoomUIMan;

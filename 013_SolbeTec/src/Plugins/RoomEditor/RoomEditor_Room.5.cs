@@ -4,14 +4,12 @@ using System.Collections.Generic;
 
 using SolbeTec.Resources;
 using SolbeTec.GUI;
-using SolbeTec.IDE.Editors.RoomEditor;
 using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Styles;
 
 using Core.CoreOS.Graphics;
-using SolbeTec.IDE.Tools;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

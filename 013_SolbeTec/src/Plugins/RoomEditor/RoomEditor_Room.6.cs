@@ -14,6 +14,7 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.Core;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
 	public partial class RoomEditor_Room : PanArea, ISmartGuideClient

@@ -10,10 +10,10 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Prefabs;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditor_Room : PanArea, ISmartGuideClient

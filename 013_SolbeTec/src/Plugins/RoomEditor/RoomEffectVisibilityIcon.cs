@@ -6,6 +6,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 
+using Gadgets = SolbeTec.GUI.Gadgets;
 namespace SolbeTec.Plugins.RoomEditor
 {
     /// <summary>

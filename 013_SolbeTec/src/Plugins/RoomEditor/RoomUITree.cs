@@ -12,6 +12,7 @@ using SolbeTec.Graphics;
 using static SolbeTec.IDE;
 using SolbeTec.Resources;
 
+using Gadgets = SolbeTec.GUI.Gadgets;
 namespace SolbeTec.Plugins.RoomEditor
 {
 	/// <summary>
