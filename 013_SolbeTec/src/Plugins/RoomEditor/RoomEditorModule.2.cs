@@ -15,7 +15,6 @@ using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 
-using SolbeTec.User;
 namespace SolbeTec.Plugins.RoomEditor;
 
 /// <summary>
@@ -200,7 +199,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
         UICanvasPreviewSettings.SaveToXml(xmlDoc, roomEditorNode);
 
-        UserPrefs.ProjectLayout.RegisterModuleData(typeof(RoomEditorModule), xmlDoc);
+        SolbeTec.User.UserPrefs.ProjectLayout.RegisterModuleData(typeof(RoomEditorModule), xmlDoc);
     }
 
     public static void SaveRoomWindowLayout(XmlDocument _xmlDoc, XmlElement _append, int _defaultDesktop, Window _window, string _name)
@@ -434,7 +433,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
         }
 
         _tab.OnBeginDestroyed.DoEveryTime(TabCloseCallback);
-        UserPrefs.ProjectLayout.RegisterForSave(RoomEditArea, this, SaveProjectLayout, "open_room_editor");
+        SolbeTec.User.UserPrefs.ProjectLayout.RegisterForSave(RoomEditArea, this, SaveProjectLayout, "open_room_editor");
         Command.execute("register_bookmark_type", this, "open_room_editor");
 
         var playanimbutton = RoomEditArea.FindGadget<Button>("play_animation", true);

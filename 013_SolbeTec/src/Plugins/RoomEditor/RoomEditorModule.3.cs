@@ -197,7 +197,7 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 if (_winElement != null)
                 {
-                    UserPrefs.WindowInfo wi = new UserPrefs.WindowInfo(_winElement.Name);
+                    SolbeTec.User.UserPrefs.WindowInfo wi = new SolbeTec.User.UserPrefs.WindowInfo(_winElement.Name);
                     wi.LoadLayout(_winElement);
 
                     _window.Top = wi.top;

@@ -19,7 +19,7 @@ namespace SolbeTec.Plugins.RoomEditor
 {
 	public partial class RoomEditor_Room : PanArea, ISmartGuideClient
 	{
-		protected WorkspaceChain GetItemPropertiesChain(GMRItem _item, bool _create, UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
+		protected WorkspaceChain GetItemPropertiesChain(GMRItem _item, bool _create, SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
 		{
 			GUIBase properties = GetItemPropertiesGadget(_item, _create);
 			if (properties != null)
@@ -66,7 +66,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			return rval;
 		}
 
-		protected Window GetItemPropertiesWindow(GMRItem _item, bool _create, UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
+		protected Window GetItemPropertiesWindow(GMRItem _item, bool _create, SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
 		{
 			GMRInstance instance = _item as GMRInstance;
 			GMRGraphic graphic = _item as GMRGraphic;

@@ -143,7 +143,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 _owner = OwnerModule,
 
                 _roomId = BoundRoom,
-                _panArea = new UserPrefs.PanAreaInfo(this, "PanArea")
+                _panArea = new SolbeTec.User.UserPrefs.PanAreaInfo(this, "PanArea")
             };
 
             // A non-null result means the room creation code window is open, so it becomes the
@@ -185,7 +185,7 @@ namespace SolbeTec.Plugins.RoomEditor
                             {
                                 bookmark._instance = new RoomBookmark.ObjectInstancePropertiesGadget();
                                 bookmark._instance._id = inst.BoundItem as ResourceBase;
-                                bookmark._instance._workspaceInfo = new UserPrefs.FloatingWorkspaceAreaInfo(instChain.parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
+                                bookmark._instance._workspaceInfo = new SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo(instChain.parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
 
                                 var instEditObjectButton = instProperties.FindGadget<Button>("instance_editobject", true);
                                 // Finds the object editor window reached through this instance's
@@ -251,7 +251,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         {
                             bookmark._instance = new RoomBookmark.InstancePropertiesGadget();
                             bookmark._instance._id = resource;
-                            bookmark._instance._workspaceInfo = new UserPrefs.FloatingWorkspaceAreaInfo(GetItemPropertiesChain(resource, false).parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
+                            bookmark._instance._workspaceInfo = new SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo(GetItemPropertiesChain(resource, false).parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
 
                             bookmark._activeWindow = RoomBookmark.ActiveWindow.INSTANCE_PROPERTIES;
                         }

@@ -808,7 +808,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 RoomEditorModule.SaveRoomWindowLayout(document, root, _defaultDesktop, ms_tileWindow, "TileSet");
                 // Layout is stored per project under this type, in a "TileSet" element that
                 // CreateTileWindow reads back.
-                UserPrefs.ProjectLayout.RegisterModuleData(this.GetType(), document);
+                SolbeTec.User.UserPrefs.ProjectLayout.RegisterModuleData(this.GetType(), document);
             }
         }
 
@@ -1225,7 +1225,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 XmlElement element = null;
                 if (_loadxml)
                 {
-                    XmlElement moduleData = UserPrefs.ProjectLayout.RetrieveModuleData(typeof(RoomEditor_TileEditing));
+                    XmlElement moduleData = SolbeTec.User.UserPrefs.ProjectLayout.RetrieveModuleData(typeof(RoomEditor_TileEditing));
                     element = ((moduleData != null) ? (moduleData.SelectSingleNode("TileSet") as XmlElement) : null);
                 }
                 module.AddWindow(ms_tileWindow, element);
