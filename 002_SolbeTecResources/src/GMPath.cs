@@ -19,6 +19,9 @@ namespace SolbeTec.Resources
         private bool mClosed = false;
         private ResourceList<PathPoint> mPoints = new ResourceList<PathPoint>();
 
+        /// <summary>The values of kind: straight lines between the points, or a smooth curve through them.</summary>
+        public enum eKind { Straight, Smooth }
+
         [DataMember]
         [Inspectable("PathEditor_StraightLines", null, 16,
                     CustomLayout = "Inspector_SplitRadio",

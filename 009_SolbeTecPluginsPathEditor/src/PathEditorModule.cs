@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Xml;
 using CorePlugins.Attributes;
-using CorePlugins.Helpers;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -18,8 +17,8 @@ using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.PathEditor
 {
-    [Module("Path Editor", "Handle editing of paths")]
-    internal sealed class PathEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
+    [global::CorePlugins.Attributes.Module("Path Editor", "Handle editing of paths")]
+    internal sealed class PathEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor, IPathEditorModule
     {
         private const string NAME_PROPERTY = "name";
         private const string POINTS_PROPERTY = "points";
@@ -503,7 +502,7 @@ namespace SolbeTec.Plugins.PathEditor
             {
                 // Cleared before closing so the close handler does not touch this path again.
                 CurrentPath = null;
-                m_currentWindow.Close(eWindowCloseReason.Custom);
+                m_currentWindow.Close(eWindowCloseReason.Cancel);
             }
         }
 
@@ -541,7 +540,7 @@ namespace SolbeTec.Plugins.PathEditor
                 {
                     panAreaInfo.LoadLayout(elem);
 
-                    m_splineEditor.Zoom = m_splineEditor.ZoomTo = panAreaInfo.zoom;
+                    m_splineEditor.Zoom = panAreaInfo.zoom;
                     m_splineEditor.Layout.ClipOffsetX = panAreaInfo.pan.x;
                     m_splineEditor.Layout.ClipOffsetY = panAreaInfo.pan.y;
                 }
@@ -871,7 +870,6 @@ namespace SolbeTec.Plugins.PathEditor
         #endregion
 
         #region Events
-        public delegate void OnCloseDelegate();
         private readonly WeakEvent<OnCloseDelegate> m_OnClose = new WeakEvent<OnCloseDelegate>();
         #endregion
         #region Keys

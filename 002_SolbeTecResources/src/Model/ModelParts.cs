@@ -354,14 +354,15 @@ namespace SolbeTec.Resources
 
 	/// <summary>A point of a path and the speed there (100 = the path's own speed).</summary>
 	[DataContract]
-	public class PathPoint
+	public class PathPoint : Point
 	{
-		[DataMember] public float x { get; set; }
-		[DataMember] public float y { get; set; }
-		[DataMember] public float speed { get; set; } = 100f;
+		protected float mSpeed = 100f;
+
+		[DataMember]
+		public float speed { get { return Changeable.GetValue(mSpeed); } set { Changeable.SetValueAndThrowChangeIn(value, ref mSpeed, this, nameof(speed), true); } }
 
 		public PathPoint() { }
-		public PathPoint(float _x, float _y, float _speed) { x = _x; y = _y; speed = _speed; }
+		public PathPoint(float _x, float _y, float _speed) : base(_x, _y) { mSpeed = _speed; }
 	}
 
 	/// <summary>One character of a font's texture page.</summary>
