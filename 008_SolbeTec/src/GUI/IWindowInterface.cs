@@ -13,6 +13,10 @@ namespace SolbeTec.GUI
         GUIBase ActiveWindow { get; }
         SolbeTec.GUI.Gadgets.TabItem CurrentWorkspace { get; }
         /// <summary>
+        /// The workspace tab an editor opens in when its caller names none: the current one.
+        /// </summary>
+        SolbeTec.GUI.Gadgets.TabItem ActiveTab { get; }
+        /// <summary>
         /// By default this also activates the parent workspace, is not flow-driven, and leaves the
         /// desktop where it is.
         /// </summary>

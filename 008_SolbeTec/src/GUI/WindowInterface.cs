@@ -26,6 +26,7 @@ namespace SolbeTec.GUI
         public GUIBase ActiveWindow { get { return m_WindowManager.ActiveWindow; } }
 
         public TabItem CurrentWorkspace { get { return m_WindowManager.CurrentWorkspace; } }
+        public TabItem ActiveTab { get { return m_WindowManager.CurrentWorkspace; } }
 
         public WindowInterface(WindowManager _WindowManager, object _owner)
         {
