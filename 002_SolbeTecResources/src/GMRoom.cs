@@ -537,6 +537,9 @@ namespace SolbeTec.Resources
                    select _asset;
         }
 
+        /// <summary>Every item of the room: its instances, then the items of its asset layers.</summary>
+        public IEnumerable<GMRItem> AllItems() => AllInstances().Cast<GMRItem>().Concat(AllAssets());
+
         public List<GMRLayer> AllLayers()
         {
             return RetrieveAllSubLayers(layers);

@@ -95,6 +95,9 @@ namespace SolbeTec.Resources
 		public bool IsLocked => UILockVis.IsLocked(this);
 		public bool GetVisibleState(out bool _deactivated) => UILockVis.GetVisibleState(this, out _deactivated);
 		public bool GetLockedState(out bool _deactivated) => UILockVis.GetLockedState(this, out _deactivated);
+
+		/// <summary>Whether the layer is attached to the view space (rather than placed in the UI tree).</summary>
+		public bool IsViewspace() => parent is GMRoomUI ui && ui.viewspaceChildren.Contains(this);
 	}
 
 	/// <summary>A UI layer that runs a filter or effect over what is below it.</summary>

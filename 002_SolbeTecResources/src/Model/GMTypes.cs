@@ -467,6 +467,12 @@ namespace SolbeTec.Resources
 		[DataMember]
 		[JsonConverter(typeof(ResourceLinkConverter))]
 		public GMSprite spriteId { get { return GetValue(m_spriteId); } set { UpdateResourceReference(value, ref m_spriteId); } }
+		private bool m_flipX;
+		[DataMember]
+		public bool flipX { get { return GetValue(m_flipX); } set { SetValueAndThrowChange(value, ref m_flipX); } }
+		private bool m_flipY;
+		[DataMember]
+		public bool flipY { get { return GetValue(m_flipY); } set { SetValueAndThrowChange(value, ref m_flipY); } }
 		private float m_headPosition;
 		[DataMember]
 		public float headPosition { get { return GetValue(m_headPosition); } set { SetValueAndThrowChange(value, ref m_headPosition); } }
@@ -627,6 +633,9 @@ namespace SolbeTec.Resources
 		}
 
 		public override bool RemoveResource(ResourceBase _res) => _res is GMRItem item ? assets.Remove(item) : base.RemoveResource(_res);
+
+		/// <summary>Whether items of _type go on an asset layer (sprites, sequences, texts, particle systems...; not instances).</summary>
+		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMRItem).IsAssignableFrom(_type) && !typeof(GMRInstance).IsAssignableFrom(_type);
 	}
 
 	/// <summary>A room layer showing a path.</summary>

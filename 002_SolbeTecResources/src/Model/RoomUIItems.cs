@@ -55,6 +55,8 @@ namespace SolbeTec.Resources
 		private bool mStretchWidth;
 		private bool mStretchHeight;
 		private bool mKeepAspect;
+		private bool mTileH;
+		private bool mTileV;
 
 		[DataMember]
 		public eOrigin anchor { get { return Changeable.GetValue(mAnchor); } set { Changeable.SetValueAndThrowChangeIn(value, ref mAnchor, this, nameof(anchor), true); } }
@@ -64,6 +66,11 @@ namespace SolbeTec.Resources
 		public bool stretchHeight { get { return Changeable.GetValue(mStretchHeight); } set { Changeable.SetValueAndThrowChangeIn(value, ref mStretchHeight, this, nameof(stretchHeight), true); } }
 		[DataMember]
 		public bool keepAspect { get { return Changeable.GetValue(mKeepAspect); } set { Changeable.SetValueAndThrowChangeIn(value, ref mKeepAspect, this, nameof(keepAspect), true); } }
+		/// <summary>A sprite item repeats across its width (tileH) or height (tileV) in place of stretching.</summary>
+		[DataMember]
+		public bool tileH { get { return Changeable.GetValue(mTileH); } set { Changeable.SetValueAndThrowChangeIn(value, ref mTileH, this, nameof(tileH), true); } }
+		[DataMember]
+		public bool tileV { get { return Changeable.GetValue(mTileV); } set { Changeable.SetValueAndThrowChangeIn(value, ref mTileV, this, nameof(tileV), true); } }
 
 		private readonly Dictionary<string, List<ChangedEventCallback>> watchedProperties = new Dictionary<string, List<ChangedEventCallback>>();
 		[InspectableIgnore][UndoDisable][IgnoreDataMember] public IChangeable Owner { get; set; }
@@ -97,6 +104,9 @@ namespace SolbeTec.Resources
 		/// <summary>Set for an item placed in the UI (its anchor and stretching); null for an item of a room layer.</summary>
 		[DataMember]
 		public InstanceFlexProps flexProperties { get { return GetValue(m_flexProperties); } set { if (value != null) value.Owner = this; SetValueAndAlwaysThrowChange(value, ref m_flexProperties); } }
+
+		/// <summary>Gives an item placed in the UI its flex properties (anchor and stretching), keeping those it has.</summary>
+		public void CreateItemFlexProperties() { if (flexProperties == null) flexProperties = new InstanceFlexProps(); }
 
 		/// <summary>A frozen item cannot be selected or changed in the room editor.</summary>
 		public bool CanEdit() => !frozen;

@@ -155,7 +155,7 @@ namespace RoomEditor
             HandleMouseEvents = false;
             // This gadget draws itself and handles its own clipping, so the default render and
             // scissor are turned off.
-            GUIFlags |= eGUIFlags.CUSTOM_RENDER | eGUIFlags.CUSTOM_SCISSOR;
+            GUIFlags |= eGUIFlags.AllowClientRenderEvent | eGUIFlags.NoClipping;
             OnRender.DoEveryTime(RenderTextItem);
             Width = new GUIMeasurement(16, eGUIMeasurementMode.Pixel);
             Height = new GUIMeasurement(16, eGUIMeasurementMode.Pixel);

@@ -87,8 +87,8 @@ internal class CanvasWidget : GUIBase
         var w           = bVertical ? szMin : szMax;
         var h           = bVertical ? szMax : szMin;
 
-        Width   = w.dpi();
-        Height  = h.dpi();
+        Width   = GUIMeasurement.DpiPixels(w);
+        Height  = GUIMeasurement.DpiPixels(h);
 
         OnRender.DoEveryTime(Widget_RenderContent);
         OnEnter.DoEveryTime(MouseOverEvent);
@@ -278,14 +278,14 @@ internal class CanvasWidget : GUIBase
             m_editorPanel.Owner             = FindOwnerModule();
             m_editorPanel.HandleMouseEvents = true;
 
-            m_editorPanel.Width         = 72.dpi();
-            m_editorPanel.Height        = 36.dpi();
+            m_editorPanel.Width         = GUIMeasurement.DpiPixels(72);
+            m_editorPanel.Height        = GUIMeasurement.DpiPixels(36);
 
             m_flexValueEditor = new InspectorFlexValueCompact();
             m_flexValueEditor.AllowInspectableBinding = false;
 
-            m_flexValueEditor.Left  = 8.dpi();
-            m_flexValueEditor.Right = 8.dpi();
+            m_flexValueEditor.Left  = GUIMeasurement.DpiPixels(8);
+            m_flexValueEditor.Right = GUIMeasurement.DpiPixels(8);
 
             m_editorPanel.AddChildGadget(m_flexValueEditor);
 

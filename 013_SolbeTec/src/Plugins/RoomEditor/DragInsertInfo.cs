@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Plugins.RoomEditor;
 using SolbeTec.Resources;

@@ -82,7 +82,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			ImageInfo = _info;
 
 			ItemGadget = _itemGadget;
-			GUIFlags |= eGUIFlags.CLIPCHILDREN;
+			GUIFlags |= eGUIFlags.None;
 			HandleMouseEvents = false;
 			OnRender.DoEveryTime(Render);
 		}

@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             // Rows: toggle buttons, padding editor taking the rest, guide checkbox.
             GridRowLayout = new[] {GridLayout.DpiPixels(32), GridLayout.RemainderProportion(1), GridLayout.DpiPixels(28)};
-            Height = 190.DpiPixels();
+            Height = GUIMeasurement.DpiPixels(190);
 
             //btns at top
             mButtonStack = new StackPanel
@@ -138,7 +138,7 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 mPaddingBtn = new ToggleButton
                 {
-                    StyleName = "rounded_button_up", Width = 100.DpiPixels(), LocalisedLabel = "Flex_Padding"
+                    StyleName = "rounded_button_up", Width = GUIMeasurement.DpiPixels(100), LocalisedLabel = "Flex_Padding"
                 };
 
                 mButtonStack.AddChildGadget(mPaddingBtn);
@@ -156,8 +156,8 @@ namespace SolbeTec.Plugins.RoomEditor
                     mMarginBtn = new ToggleButton
                     {
                         StyleName = "rounded_button_up",
-                        Width = 100.DpiPixels(),
-                        MarginRight = 12.DpiPixels(),
+                        Width = GUIMeasurement.DpiPixels(100),
+                        MarginRight = GUIMeasurement.DpiPixels(12),
                         LocalisedLabel = "Flex_Margin"
                     };
 

@@ -56,7 +56,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public LayerPropertyCheckbox ( )
         {
-            GUIFlags |= eGUIFlags.AutoSelect;
+            GUIFlags |= eGUIFlags.None;
         }
 
         protected override void ApplyToBoundProperty( )

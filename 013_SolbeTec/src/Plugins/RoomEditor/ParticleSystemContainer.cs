@@ -104,7 +104,7 @@ class ParticleSystemContainer : GUIBase
 
         HandleMouseEvents = false;
 
-        GUIFlags |= eGUIFlags.OverrideCursor | eGUIFlags.UseMouseOverHighlighting;
+        GUIFlags |= eGUIFlags.None | eGUIFlags.None;
 
         mIconTexture = SolbeTec.Graphics.TextureManager.Load(GUIStyle.ResolveGUIPath(kIconImage));
 

@@ -538,7 +538,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				// The watcher ignores this resource while its creation-code file is deleted and
 				// the flag cleared. It resumes only after both steps.
 				instRes.project.Watcher.IgnoreResource( asset );
-				string path = instRes.CreationCodePath;
+				string path = instRes.GetFullCreationCodePath();
 				if (FileIO.CheckFileExists( path ))
 				{
 					FileIO.DeleteFile( path );

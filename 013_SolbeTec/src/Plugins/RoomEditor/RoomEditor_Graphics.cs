@@ -123,7 +123,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				var seqCanvas = new SequenceCanvas();
 				seqCanvas.BindPropertyName = "tracks";
-				seqCanvas.GUIFlags |= eGUIFlags.ALLOW_CHILDREN_ONLY;
+				seqCanvas.GUIFlags |= eGUIFlags.None;
 				seqCanvas.CacheInView = false;
 				var newInfo = new ImageInfo()
 				{
@@ -274,7 +274,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				var seqCanvas = new SequenceCanvas();
 				seqCanvas.BindPropertyName = "tracks";
-				seqCanvas.GUIFlags |= eGUIFlags.ALLOW_CHILDREN_ONLY;
+				seqCanvas.GUIFlags |= eGUIFlags.None;
 				seqCanvas.CacheInView = false;
 				info = new ImageInfo()
 				{

@@ -32,7 +32,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             SequenceCanvas m_canvas = new SequenceCanvas( );
             m_canvas.BindPropertyName = "tracks";
-            m_canvas.GUIFlags |= eGUIFlags.UpdateWhenClosed;
+            m_canvas.GUIFlags |= eGUIFlags.None;
             m_canvas.CacheInView = false;
             
             ImageInfo image = new ImageInfo( ) { Controller = _item, Gadget = m_canvas };
@@ -124,7 +124,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             SequenceCanvas m_canvas = new SequenceCanvas( );
             m_canvas.BindPropertyName = "tracks";
-            m_canvas.GUIFlags |= eGUIFlags.UpdateWhenClosed;
+            m_canvas.GUIFlags |= eGUIFlags.None;
             m_canvas.CacheInView = false;
 
             ImageInfo image = new ImageInfo( ) { Source = _controller, Gadget = m_canvas };

@@ -1,4 +1,5 @@
 using SolbeTec.Core.Utils;
+using System.Linq;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;

@@ -403,7 +403,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 var itemSequenceCanvas = new SequenceCanvas();
 
                 itemSequenceCanvas.BindPropertyName = "tracks";
-                itemSequenceCanvas.GUIFlags |= eGUIFlags.NO_MOUSE;
+                itemSequenceCanvas.GUIFlags &= ~eGUIFlags.HandleMouseEvents;
                 itemSequenceCanvas.CacheInView = false;
 
                 itemGadgetInner = itemSequenceCanvas;

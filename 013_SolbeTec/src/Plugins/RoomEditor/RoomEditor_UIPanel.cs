@@ -88,7 +88,7 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         // EndsWith catches property names that carry a prefix ahead of the member name as well as
         // the bare name.
-        if (_property.EndsWith(nameof(GMRItem.iconPath)) || _property == nameof(GMRItem.ignore) || _property.EndsWith("name") || _property == nameof(GMRItem.objectId) || _property.EndsWith(nameof(GMRItem.spriteId)) || (_sender is GMRInstance && _property == nameof(GMRInstance.previewSprite)))
+        if (_property.EndsWith("iconPath") || _property == nameof(GMRItem.ignore) || _property.EndsWith("name") || _property == nameof(GMRInstance.objectId) || _property.EndsWith(nameof(GMRSpriteGraphic.spriteId)) || (_sender is GMRInstance && _property == nameof(GMRInstance.SpriteResource)))
         {
           m_tree.RefreshGadgets();
         }

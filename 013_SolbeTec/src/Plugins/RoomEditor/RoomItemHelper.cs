@@ -671,7 +671,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if(sprite != null)
                 {
                     GMSpriteAdapter? adapter = sprite.adapter<GMSpriteAdapter>();
-                    text = $"{text} sprite:'{sprite.name}' adapter:{adapter}\n {sprite.adapterTypeInfo} ; {typeof(GMSpriteAdapter).AssemblyQualifiedName}";
+                    text = $"{text} sprite:'{sprite.name}' adapter:{adapter}\n {sprite.adapter<GMSpriteAdapter>()?.GetType()} ; {typeof(GMSpriteAdapter).AssemblyQualifiedName}";
                 }
                 Log.WriteLine(eLog.Error, text);
             }

@@ -197,11 +197,11 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 //Handle the preview sprite specifically, we bodge a full path in to it
                 var instance = m_item as GMRInstance;
-                if(instance != null && instance.previewSprite != null)
+                if(instance != null && instance.SpriteResource != null)
                 {
                     //Make sure the frame will be valid in the next step!
-                    int frameNum = instance.imageIndex % instance.previewSprite.frames.Count;
-                    fullPath = instance.previewSprite.frames[frameNum].GetFullCompositePath();
+                    int frameNum = instance.imageIndex % instance.SpriteResource.frames.Count;
+                    fullPath = instance.SpriteResource.frames[frameNum].GetFullCompositePath();
                 }
 
                 if(string.IsNullOrEmpty(fullPath))

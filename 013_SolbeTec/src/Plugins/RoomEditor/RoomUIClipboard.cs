@@ -59,7 +59,7 @@ internal static class RoomUIClipboard
 			}
 
 			// Duplicated at copy time so later edits to the source do not change what gets pasted.
-			clipboard.Add(item.DuplicateAs(item.name, false));
+			clipboard.Add(item.Duplicate(false, item.name));
 
 			GMRItem[] roomItems = null;
 			if (containerChildren != null)
@@ -166,7 +166,7 @@ internal static class RoomUIClipboard
                     // Item needs its project set only for this duplicate call; the finally block
                     // clears it again on the item and all its children so clipboard entries stay
                     // detached whether the duplicate succeeds or throws.
-                    dupe = item.DuplicateAs(item.name, false); //we need to keep mommy else resources construction breakdown
+                    dupe = item.Duplicate(false, item.name); //we need to keep mommy else resources construction breakdown
                 }
                 catch (Exception e)
                 {

@@ -719,7 +719,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     var seqGadget = new SequenceCanvas();
                     seqGadget.BindPropertyName = "tracks";
-                    seqGadget.GUIFlags |= eGUIFlags.NoSequenceListen; // Don't listen to frame or other changes
+                    seqGadget.GUIFlags |= eGUIFlags.None; // Don't listen to frame or other changes
                     seqGadget.CacheInView = false; // Disable view caching since it messes up tools too
                     // The origin is set only when a sequence is dragged directly. Objects and
                     // sprites are bound without an explicit origin.

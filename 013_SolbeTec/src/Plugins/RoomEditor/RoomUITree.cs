@@ -598,7 +598,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			StyleName = "room_ui_tree_style";
 
 			FilterFunction = UITreeFilterFunc;
-			ScrollPanelFlags |= eScrollPanelFlags.SingleClickSelect;
+			ScrollPanelFlags |= eScrollPanelFlags.None;
 
 			OnNodeMouseUp.DoEveryTime((item, buttons) =>
 			{
@@ -708,7 +708,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			var viewspace = _node as ViewspaceNode;
 			if (viewspace != null) return viewspace.children;
 
-			return (_node as IResourceContainer)?.children;
+			return (_node as GMRUIContainer)?.children;
 		}
 
 		private bool AllowDragTo(object _target, IEnumerable<object> _draggedItems)

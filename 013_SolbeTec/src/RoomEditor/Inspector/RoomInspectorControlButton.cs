@@ -25,13 +25,13 @@ namespace RoomEditor.Inspector
             AllowInspectableBinding = false;
             GridColumnLayout = new GridLayout[]
             {
-                new GridLayout(1.0f, Gadgets.eGridLayoutMode.WEIGHTED),
-                new GridLayout(1.0f, Gadgets.eGridLayoutMode.FIXED),
+                new GridLayout(1.0f, SolbeTec.GUI.Gadgets.eGridLayoutMode.RemainderProportion),
+                new GridLayout(1.0f, SolbeTec.GUI.Gadgets.eGridLayoutMode.Pixel),
             };
             Height = GUI.GUIMeasurement.DpiPixels(24);
             Left = GUI.GUIMeasurement.DpiPixels(5);
             Right = GUI.GUIMeasurement.DpiPixels(5);
-            GridResizeMode = Gadgets.eGridResizeMode.NONE;
+            GridResizeMode = SolbeTec.GUI.Gadgets.eGridResizeMode.None;
 
             m_ccbutton = new Button();
             m_ccbutton.LocalisedLabel = "RoomProperties_CreationCode";

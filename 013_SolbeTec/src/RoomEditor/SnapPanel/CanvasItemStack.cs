@@ -2,7 +2,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using System.Linq;
 using GUI = SolbeTec.GUI;
-using Core = SolbeTec.Core;
 using Gadgets = SolbeTec.GUI.Gadgets;
 
 namespace RoomEditor.SnapPanel
@@ -30,7 +29,7 @@ namespace RoomEditor.SnapPanel
 
         // When an entry Grid is clicked
         public delegate void EntrySelectCallback(ResourceBase _selected);
-        public Core.Utils.WeakEventStruct<EntrySelectCallback> OnEntrySelected = new Core.Utils.WeakEventStruct<EntrySelectCallback>();
+        public SolbeTec.Core.Utils.WeakEventStruct<EntrySelectCallback> OnEntrySelected = new SolbeTec.Core.Utils.WeakEventStruct<EntrySelectCallback>();
 
         public CanvasItemStack()
         {
@@ -54,8 +53,8 @@ namespace RoomEditor.SnapPanel
                 AddChildGadget(entry);
                 entry.LayoutID = new GUI.Layout.LayoutID("firstEntry");
 
-                entry.mInnerGrid.OnMouseDown.DoEveryTime((float _x, float _y, Core.Utils.eMouseButtons _buttons) => {
-                    if ((_buttons & Core.Utils.eMouseButtons.Left) != 0)
+                entry.mInnerGrid.OnMouseDown.DoEveryTime((float _x, float _y, SolbeTec.Core.Utils.eMouseButtons _buttons) => {
+                    if ((_buttons & SolbeTec.Core.Utils.eMouseButtons.Left) != 0)
                     {
                         ToggleExpand();
                     }
@@ -102,8 +101,8 @@ namespace RoomEditor.SnapPanel
                     CanvasItemEntry entry = new CanvasItemEntry(resourceToAdd);
                     AddChildGadget(entry);
 
-                    entry.mInnerGrid.OnMouseDown.DoEveryTime((float _x, float _y, Core.Utils.eMouseButtons _buttons) => {
-                        if ((_buttons & Core.Utils.eMouseButtons.Left) != 0)
+                    entry.mInnerGrid.OnMouseDown.DoEveryTime((float _x, float _y, SolbeTec.Core.Utils.eMouseButtons _buttons) => {
+                        if ((_buttons & SolbeTec.Core.Utils.eMouseButtons.Left) != 0)
                         {
                             // entry is declared inside the loop, so each handler captures its own
                             // entry.
@@ -194,9 +193,9 @@ namespace RoomEditor.SnapPanel
 
             GridColumnLayout = new GridLayout[]
             {
-                new GridLayout(1.0f, Gadgets.eGridLayoutMode.WEIGHTED),
+                new GridLayout(1.0f, SolbeTec.GUI.Gadgets.eGridLayoutMode.RemainderProportion),
             };
-            GridResizeMode = Gadgets.eGridResizeMode.STRETCHED_REPEAT_LAST;
+            GridResizeMode = SolbeTec.GUI.Gadgets.eGridResizeMode.ResizeLast;
 
             HandleMouseEvents = true;
 
@@ -222,11 +221,11 @@ namespace RoomEditor.SnapPanel
 
             HandleMouseEvents = true;
 
-            mInnerGrid.OnEnter.DoEveryTime((float _x, float _y, Core.Utils.eMouseButtons _buttons) => {
+            mInnerGrid.OnEnter.DoEveryTime((float _x, float _y, SolbeTec.Core.Utils.eMouseButtons _buttons) => {
                 IsMouseOver = true;
             });
 
-            mInnerGrid.OnLeave.DoEveryTime((float _x, float _y, Core.Utils.eMouseButtons _buttons) => {
+            mInnerGrid.OnLeave.DoEveryTime((float _x, float _y, SolbeTec.Core.Utils.eMouseButtons _buttons) => {
                 IsMouseOver = false;
             });
             // Set after the label and icon exist, because the Resource setter writes to both.
@@ -238,7 +237,7 @@ namespace RoomEditor.SnapPanel
             {
                 mLabel.StyleName = "ui_itembox_default_colour";
                 mIcon.StyleName = "ui_itembox_default_colour";
-                mInnerGrid.ContentColour = Core.Utils.Colour.NOALPHA_Black;
+                mInnerGrid.ContentColour = SolbeTec.Core.Utils.Colour.NOALPHA_Black;
                 HandleMouseEvents = false;
                 mInnerGrid.HandleMouseEvents = false;
             }

@@ -566,7 +566,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                     m_nextFrame = 0;
                     // The frame count has a floor of 1 so the modulo never divides by zero. An
                     // animation speed of 0 is treated as 1000 frames per second.
-                    int framecount = Math.Max(1, TileSet.tileAnimation.FrameData_FrameCount);
+                    int framecount = Math.Max(1, TileSet.tileAnimation.GetFrameCount());
                     float speed = m_tileset.tileAnimationSpeed != 0 ? m_tileset.tileAnimationSpeed : 1000;
                     double frametime = 1f / speed;
 
