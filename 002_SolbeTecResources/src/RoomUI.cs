@@ -124,9 +124,9 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public class GMRoomUI : GMRUIContainer, IUILayerLockVis
 	{
-		private ResourceList<GMRUIContainer> m_viewspaceChildren = new ResourceList<GMRUIContainer>();
+		private ResourceList<ResourceBase> m_viewspaceChildren = new ResourceList<ResourceBase>();
 		[DataMember]
-		public ResourceList<GMRUIContainer> viewspaceChildren { get { return GetValue(m_viewspaceChildren); } set { SetValueAndAlwaysThrowChange(value, ref m_viewspaceChildren); } }
+		public ResourceList<ResourceBase> viewspaceChildren { get { return GetValue(m_viewspaceChildren); } set { SetValueAndAlwaysThrowChange(value, ref m_viewspaceChildren); } }
 		private bool m_visible = true;
 		[DataMember]
 		public bool visible { get { return GetValue(m_visible); } set { SetValueAndThrowChange(value, ref m_visible); } }
@@ -149,7 +149,7 @@ namespace SolbeTec.Resources
 
 		/// <summary>Every UI container of the tree and of the view space, parents before their children.</summary>
 		public List<GMRUIContainer> GetAllLayers()
-			=> GetResources(ContainerSorting.None, true).Concat(viewspaceChildren.SelectMany(_v => new ResourceBase[] { _v }.Concat(_v.GetResources(ContainerSorting.None, true))))
+			=> GetResources(ContainerSorting.None, true).Concat(viewspaceChildren.OfType<GMRUIContainer>().SelectMany(_v => new ResourceBase[] { _v }.Concat(_v.GetResources(ContainerSorting.None, true))))
 				.OfType<GMRUIContainer>().ToList();
 
 		public IEnumerable<GMRUILayer> GetUILayers() => GetAllLayers().OfType<GMRUILayer>();
@@ -161,9 +161,9 @@ namespace SolbeTec.Resources
 		/// <summary>Attaches a UI container to the view space at _index.</summary>
 		public bool InsertResourceToViewspace(ResourceBase _res, int _index)
 		{
-			if (!(_res is GMRUIContainer container) || _res == this) return false;
-			viewspaceChildren.Remove(container);
-			viewspaceChildren.Insert(Math.Clamp(_index, 0, viewspaceChildren.Count), container);
+			if (!(_res is GMRUIContainer) || _res == this) return false;
+			viewspaceChildren.Remove(_res);
+			viewspaceChildren.Insert(Math.Clamp(_index, 0, viewspaceChildren.Count), _res);
 			_res.parent = this;
 			Throw_Change(nameof(viewspaceChildren));
 			return true;

@@ -455,7 +455,7 @@ namespace RoomEditor
             if (_vOrigin != null)
             {
                 // Half of each edge vector points at the box centre.
-                var v = vX * 0.5 + vY * 0.5;
+                var v = vX * 0.5f + vY * 0.5f;
 
                 _vOrigin.x = -(vOrigin.x + v.x);
                 _vOrigin.y = -(vOrigin.y + v.y);
@@ -601,11 +601,11 @@ namespace RoomEditor
                 // top to baseline.
                 if (m_dpiFont.Parent.RenderMode != eRenderMode.SDF)
                 {
-                    m_dpiFont.DrawTextLtoR(line.text, x + line.x, y + line.y + m_dpiFont.m_cachedDescender, height, colour, mTextItem.charSpacing, line.wordSpacing);
+                    m_dpiFont.DrawTextLtoR(line.text, x + line.x, y + line.y + m_dpiFont.m_cachedDescender, height, colour, mTextItem.charSpacing, line.wordSpacing, null);
                 }
                 else
                 {
-                    m_dpiFont.DrawTextSDF(line.text, x + line.x, y + line.y + m_dpiFont.m_cachedDescender, height, colour, mTextItem.charSpacing, line.wordSpacing);
+                    m_dpiFont.DrawTextSDF(line.text, x + line.x, y + line.y + m_dpiFont.m_cachedDescender, height, colour, mTextItem.charSpacing, line.wordSpacing, null, default);
                 }
             }
 

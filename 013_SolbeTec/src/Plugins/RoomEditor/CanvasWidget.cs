@@ -289,7 +289,7 @@ internal class CanvasWidget : GUIBase
 
             m_editorPanel.AddChildGadget(m_flexValueEditor);
 
-            m_flexValueEditor.SetTargets(Resource);
+            m_flexValueEditor.SetTargets(new object[] { Resource });
             m_flexValueEditor.OnValueChanged.DoEveryTime(OnEditorValueChanged);
             m_registration_ProcessFocus = SolbeTec.GUI.WindowManager.OnPostInput.DoEveryTime(ProcessEditorFocus);
 

@@ -22,6 +22,20 @@ namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
+        /// <summary>Copies the UI layers dragged in from another project into _roomUI, as one undoable step.</summary>
+        void AddPrefabUILayers(List<GMRUILayer> _prefabUILayers, GMRoomUI _roomUI)
+        {
+            UndoManager.DoUndoableAction("AddPrefabUILayers", _roomUI, () =>
+            {
+                foreach (GMRUILayer layer in _prefabUILayers)
+                {
+                    var copy = (GMRUILayer)layer.Duplicate(false, layer.name);
+                    copy.name = RoomEditor_UIPanel.MakeUniqueUILayerName(copy, layer.name);
+                    _roomUI.AddResource(copy);
+                }
+            });
+        }
+
         internal static void AddPrefabUILayers(List<GMRUILayer> prefabUILayers)
         {
             if (!prefabUILayers.Any())
@@ -439,7 +453,7 @@ namespace SolbeTec.Plugins.RoomEditor
         }
 
         static void InitAddLayerButton<T>(string _layoutid, string _defaultName, GUIBase _ownerWindow, bool _addInsideLayer,
-                                          bool _addInsideFolder, string _hotkeyName, bool _enabled = true) where T : GMRLayer, new()
+                                          bool _addInsideFolder = false, string _hotkeyName = null, bool _enabled = true) where T : GMRLayer, new()
         {
             Button button = _ownerWindow.FindGadget<Button>(_layoutid, true);
             if (button != null)

@@ -275,7 +275,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     InitialiseRoomCreationCodeWindow(new DocumentWindow(eWindowFlags.Default, rect));
 
                     var creationCodePath = RoomId.GetFullCreationCodePath();
-                    m_creationCodeWindow.OpenDocumentTab(RoomId, null, creationCodePath, -1, false, RoomId.inheritCode).LayoutID = "text_editor_tab";
+                    m_creationCodeWindow.OpenDocumentTab(RoomId, null, creationCodePath, -1, false, RoomId.inheritCode).LayoutID = new SolbeTec.GUI.Layout.LayoutID("text_editor_tab");
                     RoomEditArea.UpdateBookmark(m_creationCodeWindow, null, RoomEditor_Room.RoomBookmark.ActiveWindow.ROOM_CREATION_CODE);
 
                     openingWindow = false;

@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						// Params[2] is an optional TabItem. Without it the desktop index is -1.
 						var currentTab = (IDEPackage.Params.Length > 2 ? IDEPackage.Params[2] as TabItem : null);
 						int  currentDesktopIndex = (currentTab != null ? IDEPackage.WindowManager.FindContainingDesktop( currentTab ) : -1);
-						var tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, null, true, currentDesktopIndex );
+						var tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, true, currentDesktopIndex );
 						InitRoomEditor( tab, room, false );
 						RoomId = room;
 						IDEPackage.WindowManager.SetFocus( RoomEditArea, true, false, false);
@@ -607,7 +607,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				GMRoom room = bookmark._roomId;
 				if (room != null)
 				{
-					TabItem tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, null, true, -1 );
+					TabItem tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, true, -1 );
 					tab.TabControlGadget.ActivateTab(tab);
                     InitRoomEditor( tab, bookmark._roomId, false );
 					// RoomId must be set before the recursive call. The call then takes the

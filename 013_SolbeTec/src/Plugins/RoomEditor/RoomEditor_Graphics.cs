@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			var texBasedGraphic = _image as GMRGraphic;
 			if (texBasedGraphic != null)
 			{
-				var retTex = GetTextureFileName(texBasedGraphic.spriteId);
+				var retTex = GetTextureFileName(texBasedGraphic.spriteId, 0);
 				if (!string.IsNullOrEmpty(retTex))
 				{
 					retVal = new List<string> {

@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// The modulo wraps an image index past the last frame back to the start, for
 					// example index 5 with 3 frames shows frame 2. This assumes the sprite has at
 					// least one frame.
-					int index = inst.imageIndex % spr.frames.Count;
+					int index = (int)inst.imageIndex % spr.frames.Count;
 					ImagePath = spr.frames[index].GetFullCompositePath();
 					Left = GUIMeasurement.NativePixels(Left.value - spr.adapter<GMSpriteAdapter>().xorigin);
 					Top = GUIMeasurement.NativePixels(Top.value - spr.adapter<GMSpriteAdapter>().yorigin);

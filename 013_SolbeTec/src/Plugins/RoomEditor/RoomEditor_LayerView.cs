@@ -90,7 +90,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
     {
         StyleName = "room_layer_view";
         OnUserSelectedNode.DoEveryTime(LayerView_OnUserSelectedNode);
-        OnNodeDropCompleted.DoEveryTime(NodeDropCompleted);
+        OnNodeDropCompleted.DoEveryTime((_node, _parent, _index) => NodeDropCompleted(new List<TreeViewNode> { _node }));
     }
 
     private void LayerView_OnUserSelectedNode(List<TreeViewNode> _selectedNodes)

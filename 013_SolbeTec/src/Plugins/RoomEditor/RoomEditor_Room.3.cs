@@ -78,12 +78,12 @@ namespace SolbeTec.Plugins.RoomEditor
             foreach (RoomEditor_SelectedItem _selection in m_selections) {
                 _selection.EditableColour = _settings.SelectColour;
                 _selection.FrozenColour = _settings.SelectLockedColour;
-                _selection.UpdateProperties();
+                _selection.UpdateProperties(false);
             }
             foreach (RoomEditor_SelectedItem _selection in m_properties) {
                 _selection.EditableColour = _settings.PropertiesColour;
                 _selection.FrozenColour = _settings.PropertiesLockedColour;
-                _selection.UpdateProperties();
+                _selection.UpdateProperties(false);
             }
             
             InitSmartGuides(_settings.SmartGuidePrefs);
@@ -274,7 +274,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (layer is GMRInstanceLayer _instLay) {
                     var _instances = _instLay.instances;
                     foreach (var _instance in _kvp.Value)
-                        if (_instances.Remove(_instance))
+                        if (_instance is GMRInstance _inst && _instances.Remove(_inst))
                             _removals.Add(_instance);
                     // The list is assigned back to the property so the layer registers the change.
                     _instLay.instances = _instances;

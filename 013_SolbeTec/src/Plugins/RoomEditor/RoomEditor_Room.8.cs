@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 roomUIMan.ClearUITreeSelection();
 
                 // If any of the resource selections are a UI type, the UI should handle selection logic instead
-                if (m_selections.Any(_item => _item.Tag is GMRItem gmrItem && RoomEditorModule.RoomUIMan.ItemTypeSupported(gmrItem)))
+                if (m_selections.Any(_item => _item.Tag is GMRItem gmrItem && OwnerModule.RoomUIMan.ItemTypeSupported(gmrItem)))
                 {
                     // A UI-type item in the old selection forces a full clear, even with the
                     // multi-select hotkey held, so UI and room selections are never mixed.
@@ -266,7 +266,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 if (mouseoverItem != null)
                 {
-                    OpenItemProperties(mouseoverItem, true);
+                    OpenItemProperties(mouseoverItem, true, false);
                 }
             }
         }
@@ -398,7 +398,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                         // isOver tells the UI whether the pointer is inside the content rect,
                         // measured in relative coordinates before conversion.
-                        OwnerModule.RoomUIMan.RoomCanvasMouseMove(relativeX, relativeY, _buttons, isOver: mouseInRect);
+                        OwnerModule.RoomUIMan.RoomCanvasMouseMove(relativeX, relativeY, _buttons, _mouseOverCanvas: mouseInRect);
                     }
                 }
                 else

@@ -35,7 +35,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 				// interaction.
 				WindowManager.OnPostLayout.DoOnce(delegate() {
 					var items = new List<GMRItem>();
-					m_interactionItems = this.SelectionToInteractionItems(m_selections, out items);
+					m_interactionItems = SelectionToInteractionItems(m_selections, out items);
 
 					// Set SmartGuideManager
 					m_scaleHelper.SmartGuide = (m_scaleHelper.SnapToGrid || !SmartGuidesEnabled) ? null : m_smartGuide;
@@ -182,7 +182,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 
 				WindowManager.OnPostLayout.DoOnce(delegate() {
 					var items = new List<GMRItem>();
-					m_interactionItems = this.SelectionToInteractionItems(m_selections, out items);
+					m_interactionItems = SelectionToInteractionItems(m_selections, out items);
 
 					m_rotateHelper.BeginInteraction(_mouseX, _mouseY, _buttons, m_interactionItems, CalculateRotationPoint, delegate() {
 						StartUndoAction("Rotate Room Item(s)", items);
@@ -361,7 +361,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 				{
 					//set the scale direction
 					eResizeFlags scaleFlags = 0;
-					m_scaleCursorDir = m_scaleHelper.CalculateScaleCursorDirection(area, rotation, _mouseX, _mouseY, ref scaleFlags);
+					m_scaleCursorDir = m_scaleHelper.CalculateScaleCursorDirection(area, rotation, _mouseX, _mouseY, out scaleFlags);
 					var allowedHorizontal = (allowedAction & eTransformInteractions.ScaleX) != eTransformInteractions.None;
 					var allowedVertical = (allowedAction & eTransformInteractions.ScaleY) != eTransformInteractions.None;
 					// A scale zone is refused if it would move an axis the item doesn't allow. A

@@ -175,7 +175,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         // in that mode.
                         var instCode = IDE.IsCodeEditor2Enabled ? null : GetInstanceCodeWindow(inst.BoundInstance, false);
                         var instChain = GetItemPropertiesChain(inst.BoundInstance, false);
-                        var instVariables = GetInstanceVariableWindow(inst.BoundInstance, false);
+                        var instVariables = GetInstanceVariableWindow(inst.BoundInstance, false, null);
                         // The chain check ties the active window to this instance. Any window
                         // linked into its properties chain counts, including the object editor
                         // opened from it.
@@ -296,7 +296,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     }
                     else if (_bookmark._activeWindow == RoomBookmark.ActiveWindow.VARIABLES)
                     {
-                        activeWindow = GetInstanceVariableWindow(_bookmark._instance._id as GMRInstance, true);
+                        activeWindow = GetInstanceVariableWindow(_bookmark._instance._id as GMRInstance, true, null);
                     }
                     if (propertiesGadgetBookmark._creationCode != null)
                     {

@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public void SelectedItem_Render(TimeSpan _delta, rect _content)
         {
-            ResourceBase item = BoundItem;
+            ResourceBase item = BoundItem as ResourceBase;
 
             // With RenderAABB set, the axis-aligned box computed in SetAxisAlignedBounds is drawn
             // directly, with no rotation.
@@ -237,7 +237,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // This is the same local size scaled by zoom, in the same way as the sprite-based
             // GetDimensions.
-            return dimensions * (double)gadZoom;
+            return dimensions * (float)gadZoom;
         }
 
 

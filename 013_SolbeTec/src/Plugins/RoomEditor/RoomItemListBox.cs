@@ -67,7 +67,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 this.GridColumnLayout = new []{
                     GridLayout.DpiPixels(22),
                     GridLayout.DpiPixels(22),
-                    GridLayout.RemainderProportion(1, 92 * DPIPixelToScreenConversion, 250 * DPIPixelToScreenConversion), 
+                    GridLayout.RemainderProportion(1, new[] { 92 * DPIPixelToScreenConversion, 250 * DPIPixelToScreenConversion }), 
                     GridLayout.DpiPixels(4),
                     GridLayout.RemainderProportion(1),
                 };
@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if(instance != null && instance.SpriteResource != null)
                 {
                     //Make sure the frame will be valid in the next step!
-                    int frameNum = instance.imageIndex % instance.SpriteResource.frames.Count;
+                    int frameNum = (int)instance.imageIndex % instance.SpriteResource.frames.Count;
                     fullPath = instance.SpriteResource.frames[frameNum].GetFullCompositePath();
                 }
 

@@ -664,7 +664,7 @@ namespace SolbeTec.Plugins.RoomEditor
             pan_area.RightEdge = right_edge;
             pan_area.BottomEdge = bottom_edge;
 
-            windowManager.AddWindow(m_PNG2Tileset_layout, doModal: false, positionInstance: false);
+            windowManager.AddWindow(m_PNG2Tileset_layout, false, false);
 
             box_tile_width.OnInputComplete.DoEveryTime((_value) =>
             {
@@ -785,7 +785,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (filename is null) return;
 
                 // DoImportDialog is called with the loaded image and a success flag.
-                ms_png = Core.Utils.ImageManager.Load(filename, DoImportDialog);
+                ms_png = Core.Utils.ImageManager.Load(filename, (_image, _success, _manualUpdate, _dirtyRect) => DoImportDialog(_image, _success));
             }, (FileError error, string errorMessage, object param) =>
             {
                 ImportPNGMapActive = false;

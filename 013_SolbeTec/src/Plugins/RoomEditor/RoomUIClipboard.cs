@@ -53,7 +53,7 @@ internal static class RoomUIClipboard
 			List<ResourceBase> containerChildren = null;
 			if (item is GMRUIContainer container)
 			{
-				containerChildren = container.GetResources(_addCons: true).ToList(); 
+				containerChildren = container.GetResources(ContainerSorting.None, false).ToList(); 
                 allSelected.UnionWith(containerChildren);
 				copied.AddRange(containerChildren);
 			}
@@ -177,7 +177,7 @@ internal static class RoomUIClipboard
                     item.project = null;
                     if (item is IResourceContainer itemContainer)
                     {
-                        foreach (var child in itemContainer.GetResources(_addCons: true))
+                        foreach (var child in itemContainer.GetResources(ContainerSorting.None, false))
                         {
                             child.project = null;
                         }
@@ -190,7 +190,7 @@ internal static class RoomUIClipboard
                     var resources = new List<ResourceBase>() { dupe };
                     if (dupe is IResourceContainer dupeContainer)
                     {
-                        var subResources = dupeContainer.GetResources(_addCons: true);
+                        var subResources = dupeContainer.GetResources(ContainerSorting.None, false);
                         resources.AddRange(subResources);
                     }
                     allPasted.AddRange(resources);

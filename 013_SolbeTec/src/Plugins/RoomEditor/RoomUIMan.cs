@@ -1370,8 +1370,8 @@ namespace SolbeTec.Plugins.RoomEditor
             var flexPanel = m_resizeTarget as Resources.GMRFlexPanel;
             if (flexPanel != null)
             {
-                m_resizeStartWidth = new Resources.FlexValue(flexPanel.width);
-                m_resizeStartHeight = new Resources.FlexValue(flexPanel.height);
+                m_resizeStartWidth = new Resources.FlexValue(flexPanel.width.value, flexPanel.width.unit);
+                m_resizeStartHeight = new Resources.FlexValue(flexPanel.height.value, flexPanel.height.unit);
                 m_resizeUndoAction = Core.Utils.UndoManager.StartUndoableAction("Resize FlexPanel", m_resizeTarget, UndoContextObject);
             }
             else

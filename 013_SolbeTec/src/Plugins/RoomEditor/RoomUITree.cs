@@ -140,11 +140,11 @@ namespace SolbeTec.Plugins.RoomEditor
 				{
 					GridColumnLayout = new GridLayout[]
 					{
-						new GridLayout(1f),										// mIcon
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mIcon
 						new GridLayout(1f, eGridLayoutMode.RemainderProportion),		// mLabel
 						new GridLayout(0f, eGridLayoutMode.Auto),	// Unused
-						new GridLayout(1f),										// mVisCheck
-						new GridLayout(1f),										// mLockCheck
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mVisCheck
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mLockCheck
 						new GridLayout(8f, eGridLayoutMode.DpiPixel),			// mColourIndicator
 					};
 
@@ -919,8 +919,8 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				ValidationHelper.WarningDialog = MessageDialog.ShowWarning("Validation_Error",
 													"Validation_SelectedItemsFrozen",
-													showPromptToDisableWarning: true,
-													promptWarningID: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
+													_allowCopyToClipboard: true,
+													_pref: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
 													);
 				return;
 			}
@@ -1111,8 +1111,8 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				ValidationHelper.WarningDialog = MessageDialog.ShowWarning("Validation_Error",
 													"Validation_SelectedItemsFrozen",
-													showPromptToDisableWarning: true,
-													promptWarningID: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
+													_allowCopyToClipboard: true,
+													_pref: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
 													);
 				return;
 			}
@@ -1217,14 +1217,14 @@ namespace SolbeTec.Plugins.RoomEditor
 						// Select the text if it's text, else select the created flexpanel (which it's in)
 						lastListItemSelect = (textInstance != null) ? (ResourceBase)textInstance : (ResourceBase)flexPanel;
 
-						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanel, index));
+						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanel, index, false));
 					}
 					else
 					{
 						// otherwise, just drop it in
 						container.InsertResource((ResourceBase)flexPanelInstance, index);
 						lastListItemSelect = flexPanelInstance;
-						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanelInstance, index));
+						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanelInstance, index, false));
 					}
 
 					ExpandNodeParents(flexPanelInstance);

@@ -214,7 +214,7 @@ namespace RoomEditor.Inspector
 
             // The shortcut is tied to this gadget and the owner module, and stays registered until
             // Destroy unregisters it.
-            GadgetShortcut shortcut = new GadgetShortcut(hotkey, action, this, ModuleOwner);
+            GadgetShortcut shortcut = new GadgetShortcut(hotkey.Name, action, this, ModuleOwner);
             KeyboardShortcutManager.RegisterShortcut(shortcut);
             return shortcut;
         }

@@ -191,7 +191,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                         {
                             node = new TreeViewNode();
                             node.SetExpandCollapseStyleName(NodeStyleName);
-                            AddNode_Internal(node);
+                            AddNode_Internal(node, null);
                         }
                         
                         foreach (GUIBase child in layout)

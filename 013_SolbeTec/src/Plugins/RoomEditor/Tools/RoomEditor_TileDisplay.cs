@@ -384,7 +384,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                         // real tiles and the rest are invalid.
                         if (tilecounter++ < totalTiles)
                         {
-                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(prim, m_generatedtexture, render, texturecoord);
+                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(prim, m_generatedtexture, render, texturecoord, Colour.White);
 
                             texturecoord.x += tileWWithBorder;
                             // Wrap to the next row of the generated map once the next tile would
@@ -398,7 +398,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                         }
                         else if (invalidPrim != null)
                         {
-                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(invalidPrim, m_invalidtexture, render, invalidTextureCoord);
+                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(invalidPrim, m_invalidtexture, render, invalidTextureCoord, Colour.White);
                         }
                     }
                 }
@@ -658,7 +658,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
         y = Math.Max(0, y);                                         //  Can't select from above the map
         yy = Math.Min(TotalSourceTileRows, (int)( yy + 1));    
 
-        return new SolbeTec.Core.Utils.irect(x, y, xx, yy, normalise: false);
+        return new SolbeTec.Core.Utils.irect(x, y, xx, yy, _widthHeight: false);
     }
 
     protected void SetBrushTile(int _x, int _y, uint _tileIndex)
@@ -672,7 +672,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
         if (_x < 0) { m_brushcoord.x += _x; _x = 0; }
         if (_y < 0) { m_brushcoord.y += _y; _y = 0; }
 
-        SelectedTileBrush.InheritTile(_x, _y, inheritrot: false);
+        SelectedTileBrush.InheritTile(_x, _y, _inheritrot: false);
 
         // An all-bits mask keeps every part of the tile index when painting.
         SelectedTileBrush.Mask = 0xFFFFFFFF;

@@ -1060,7 +1060,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
                     // Close and destroy both reset the static references, so the next activation
                     // builds a fresh window.
-                    ms_tileWindow.OnCloseBegin.DoEveryTime(new OnCloseDelegate(TileEditing_OnWindowClose));
+                    ms_tileWindow.OnCloseBegin.DoEveryTime(new Window.OnCloseDelegate(TileEditing_OnWindowClose));
                     ((GUIBase)ms_tileWindow).OnDestroyed.DoEveryTime(delegate(GUIBase _destroyed)
                     {
                         if (_destroyed == ms_tileWindow)

@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
             Set_AutoTileSetValues();
 
             // Only unbound maps (brush painting) take the map as the undo context.
-            m_undoContext = _layer == null ? (object)_map : null;
+            m_undoContext = _layer == null ? _map : null;
             m_bMapIsBoundToLayer = (_layer != null);
 
             OnBeginUse?.Invoke(this);
