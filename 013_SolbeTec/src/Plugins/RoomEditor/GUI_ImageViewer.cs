@@ -5,7 +5,6 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
-using static SolbeTec.Resources.GMResourceInfo;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using Core.CoreOS.Graphics;

@@ -76,7 +76,7 @@ namespace SolbeTec.Plugins.RoomEditor
             m_textbox.Width = null;
             // The right edge of the text is clipped by the button width so typed digits do not run
             // under the unit button.
-            m_textbox.TextBox.Clip[(int)eBorder.BORDER_RIGHT] = GUIMeasurement.DpiPixels((float)kButtonWidth);
+            m_textbox.TextBox.Clip[(int)eGUIEdge.Right] = GUIMeasurement.DpiPixels((float)kButtonWidth);
 
             m_button = new Button();
             m_button.Label = "px";
@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     popupHeight += GUILayout.CalculateValue(screenConversion, listClip[3], 0f, 0f, 1f);
                 }
 
-                ScrollBar horizontalBar = m_listbox.ScrollBars[Layout_Orientation.HORIZONTAL];
+                ScrollBar horizontalBar = m_listbox.ScrollBars[(int)eGUIDirection.Horizontal];
                 bool overflowsWidth = m_listbox.Layout.ChildAreaRect.right > m_listbox.RelativeClipRect.w;
                 if (horizontalBar != null && overflowsWidth)
                 {

@@ -22,7 +22,7 @@ using System.Linq;
 using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
-	[Module("Room Editor", "The Room editor")]
+	[global::CorePlugins.Attributes.Module("Room Editor", "The Room editor")]
 	public partial class RoomEditorModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, SolbeTec.Plugins.IResourceEditor
 	{
 		#region Command Context Constants

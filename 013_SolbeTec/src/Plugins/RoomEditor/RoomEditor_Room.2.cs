@@ -102,7 +102,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					m_showview.Pressed = RoomEditorModule.RoomEditorSettings.ShowViews;
 				}
 
-				m_showUINodes = m_zoomWidget.AddToolButton(null, "ui_show_nodes", "RoomEditor_ShowUINodes", true, UIPlugin.eUsedSide.Both) as ToggleButton;
+				m_showUINodes = m_zoomWidget.AddToolButton(null, "ui_show_nodes", "RoomEditor_ShowUINodes", true) as ToggleButton;
 				m_showUINodes.StyleName = "roomui_shownodes_icon";
 				m_showUINodes.Pressed = RoomEditorModule.RoomEditorSettings.UIShowNodeOutlines;
 				m_showUINodes.OnButtonStateChange.DoEveryTime( (_active) =>
@@ -129,7 +129,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						(_settings,_toolId) =>
 						{
 							settingsGadget.OnSettingsClosed();
-						}, UIPlugin.eUsedSide.Both) as ToggleButton;
+						}) as ToggleButton;
 					ShowUICanvasSettingsButton( RoomUIMan.ProjectHasRoomUI );
 					m_uiCanvasSettingsButton.Pressed = RoomEditorModule.UICanvasPreviewSettings.PreviewEnabled;
 					m_uiCanvasSettingsButton.OnButtonClick.DoEveryTime( () =>

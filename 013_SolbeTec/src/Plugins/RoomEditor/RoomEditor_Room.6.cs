@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						// ItemPropertiesWindow_UpdateTitle refreshes it on rename.
 						properties.WindowTitleBar.LocalisationArguments = new string[] { _item.name };
 						properties.BindModelObject(_item);
-						properties.LayoutID = new Layout.LayoutID(window_name);
+						properties.LayoutID = new SolbeTec.GUI.Layout.LayoutID(window_name);
 						properties.OnCloseBegin.DoEveryTime(() =>
 						{
 							properties.LayoutID = null;
@@ -235,7 +235,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// UpdateInstanceCreationCodeFiles keeps open documents in step when that path
 					// changes.
 					var tab = instance_code.OpenDocumentTab(BoundRoom, _instance, expected_creation_code_path, -1,false,_instance.inheritCode); //should create an empty tab if file does not exist
-					tab.LayoutID = new Layout.LayoutID("text_editor_tab");
+					tab.LayoutID = new SolbeTec.GUI.Layout.LayoutID("text_editor_tab");
 
 					tab.Document.DocumentClosed.DoOnce(_docRef =>
 					{
@@ -316,7 +316,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		protected void InitialiseInstanceCodeWindow(GMRInstance _instance, DocumentWindow _creationcode, WorkspaceChain _workspace)
 		{
 			_creationcode.LocaliseTitle = "InstanceProperties_CreationCode";
-			_creationcode.LayoutID = new Layout.LayoutID("instance_code_window");
+			_creationcode.LayoutID = new SolbeTec.GUI.Layout.LayoutID("instance_code_window");
 			_creationcode.OnCloseBegin.DoEveryTime(() =>
 			{
 				_creationcode.LayoutID = null;
@@ -409,7 +409,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		{
 			DirtyLayout();
 
-			ResetZoomLevels();
+			ZoomReset();
 
 			// The offsets are read after the next layout pass, so the window's rect reflects the
 			// layout that was just dirtied.

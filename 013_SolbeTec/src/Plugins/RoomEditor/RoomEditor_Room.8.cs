@@ -227,7 +227,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // The UI counts a release as inside the content only when the right button is not
                 // part of it and this canvas has the mouse over flag set.
-                bool mouseReleasedInContent = (_buttons & eMouseButtons.Right) == 0 && (SysFlags & SYS_MOUSEOVER) != 0;
+                bool mouseReleasedInContent = (_buttons & eMouseButtons.Right) == 0 && (SysFlags & eSystemFlags.MouseIn) != 0;
                 roomUIMan.Room_OnMouseUp(relativeX, relativeY, mouseReleasedInContent);
             }
         }
@@ -801,7 +801,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                     // begin the translate interaction
                     m_translateHelper.BeginInteraction(_mouseX, _mouseY, _buttons, m_interactionItems,
-                        OffsetInteractionCoordsIfNeeded, () =>
+                        null, () =>
                         {
                             // The undo step opens from the helper's callback rather than here, so
                             // a press that never moves leaves no empty undo entry.
@@ -820,7 +820,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     }
                     
                     m_translateHelper.UpdateInteraction(_mouseX, _mouseY, _buttons, m_interactionItems,
-                        OffsetInteractionCoordsIfNeeded, (_item, _xdiff, _ydiff, _scalex, _scaley, _angle, _resizeFlags) =>
+                        null, (_item, _xdiff, _ydiff, _scalex, _scaley, _angle, _resizeFlags) =>
                         {
                             GMRItem gmr = ((RoomMouseInteractionItem) _item).m_controller;
                             eTransformInteractions allowedInteractions = ItemAllowedInteractions(gmr);

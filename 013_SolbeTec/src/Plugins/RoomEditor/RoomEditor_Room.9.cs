@@ -168,6 +168,20 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 	}
 
 	/// <summary>
+	/// The pivot a single item turns about: its position, except for an item placed in the UI, whose x/y are an
+	/// offset from its anchor, which turns about the centre of its drawn area.
+	/// </summary>
+	void CalculateRotationPoint(MouseInteractionItem _item, ref float _x, ref float _y) {
+		GMRItem item = (_item as RoomMouseInteractionItem)?.m_item.BoundItem as GMRItem;
+		if (item?.flexProperties == null) return;
+		ImageInfo info = OwnerModule.RoomUIMan.GetInfoForItem(item);
+		if (info?.Area == null) return;
+		point centre = RoomItemHelper.CalculateAABounds(info.Area).Centre();
+		_x = centre.x;
+		_y = centre.y;
+	}
+
+	/// <summary>
 	/// Rotation works like scaling: the first call arms the helper after layout, and later calls
 	/// apply the angle. CalculateRotationPoint supplies the pivot.
 	/// </summary>
@@ -416,9 +430,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 						float angle = (float)(Math.Acos(dotProduct) / Math.PI) * 180.0f;
 						if (dirX < 0)
 							angle = -angle;
-						// The cursor offset is 5 plus round(angle/45) % 8. For angle 90 that is 5
-						// + 2 = 7. For -90, C#'s % keeps the sign, giving 5 + (-2) = 3.
-						SetCursor((uint)(eCursors.ROOMEDITORZERO + 5 + ((int)Math.Round(angle / 45)) % 8));
+						SetCursor(RotateCursor);
 						mouseAction = eRoomMouseAction.Rotate;
 					}
 				}

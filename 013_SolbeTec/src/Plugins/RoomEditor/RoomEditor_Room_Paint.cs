@@ -847,7 +847,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				// count.
 				if (item.parent?.Disabled != true)
 				{
-					rect rect = item.Layout.GetRelativeAreaRect(ComponentConsiderArea.ClipRect);
+					rect rect = item.Layout.GetRelativeAreaRect((int)eGUIArea.Clip);
 					// Zero-size areas are left out so they cannot stretch the bounds.
 					if (rect.w > 0 && rect.h > 0)
 					{

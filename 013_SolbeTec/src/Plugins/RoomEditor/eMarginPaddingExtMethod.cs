@@ -1,5 +1,4 @@
 using SolbeTec.GUI.Gadgets;
-using static SolbeTec.Plugins.RoomEditor.WYSIWYGGadget;
 
 namespace SolbeTec.Plugins.RoomEditor
 {

@@ -1,9 +1,5 @@
 namespace SolbeTec.Plugins.RoomEditor.Tools;
 
-using LabelIds = ResourceBuilder.LabelIds;
-using DataType = ResourceBuilder.DataType;
-using ESynType = ResourceBuilder.ESynType;
-using eAction = ResourceBuilder.eAction;
 
 using System;
 using System.Collections.Generic;
