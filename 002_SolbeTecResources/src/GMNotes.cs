@@ -31,6 +31,30 @@ namespace SolbeTec.Resources
 			}
 		}
 
+		/// <summary>
+		/// The note opens as rendered markdown when its project loads (a note named readme always does).
+		/// </summary>
+		[DataMember]
+		[Inspectable("Inspector_Notes_OpenOnLoad", null, 26)]
+		public bool shouldOpenOnLoad
+		{
+			get { return GetValue(mShouldOpenOnLoad); }
+			set { SetValueAndThrowChangeIn(value, ref mShouldOpenOnLoad, this, "shouldOpenOnLoad", true); }
+		}
+		private bool mShouldOpenOnLoad;
+
+		/// <summary>
+		/// Set once the note has been opened on a project load, so later loads leave it shut.
+		/// </summary>
+		[DataMember]
+		[InspectableIgnore]
+		public bool openedOnFirstLoad
+		{
+			get { return GetValue(mOpenedOnFirstLoad); }
+			set { SetValueAndThrowChangeIn(value, ref mOpenedOnFirstLoad, this, "openedOnFirstLoad", true); }
+		}
+		private bool mOpenedOnFirstLoad;
+
 		public override List<string> GetAllFilePaths() { return new() { path, FileIO.PathCombine(GetDirectory(), GetNotesPath()) }; }
 
 		protected override bool Rename(string _newName)

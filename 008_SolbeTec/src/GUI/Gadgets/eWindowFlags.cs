@@ -29,6 +29,9 @@ namespace SolbeTec.GUI.Gadgets
         IgnoreLayoutSerialization = 1 << 17,
         DropShadow = 1 << 18,
         ModalSibling = 1 << 19,
+        AutoClose = 1 << 20,
+        AcceptsFocus = 1 << 21,
+        Splittable = 1 << 22,
         /// <summary>
         /// Default = 2 + 4 + 240 + 32768 = 33014; MaximizeButton is not included.
         /// </summary>

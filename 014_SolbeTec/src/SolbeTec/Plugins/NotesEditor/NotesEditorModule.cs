@@ -6,22 +6,16 @@ using SolbeTec.Resources;
 using SolbeTec.User;
 using System.Collections.Generic;
 using System.Xml;
-using SolbeTec.ModulePackages;
 using SolbeTec.GUI;
-using SolbeTec.Plugins.EditorCommands;
 using CorePlugins.Attributes;
-using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.GUI.Gadgets.Documents2;
+using TextDocumentTabItem = SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem;
 using SolbeTec.Utils;
 using System.Linq;
 using SolbeTec.Resources.ExecutableCommandFramework;
-using SolbeTec.Utils.ExecutableCommandExtensions;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.Gadgets.Documents.TextDocuments;
-using SolbeTec.Core.FeatureFlags;
-using SolbeTec.Utils.Markdown;
 using SolbeTec.Core.Utils.Preferences;
-using Core.CoreOS.Diagnostics;
 
 namespace SolbeTec.Plugins.NotesEditor
 {
@@ -29,7 +23,7 @@ namespace SolbeTec.Plugins.NotesEditor
     /// The module is activated to handle one request and, past the parameter checks, deactivates
     /// itself when done.
     /// </summary>
-    [Module("Notes", "Notes editor")]
+    [global::CorePlugins.Attributes.Module("Notes", "Notes editor")]
     public class NotesEditorModule : IProvideIDE, IDisposable, IShortcutContext
     {
         #region Fields
@@ -140,7 +134,7 @@ namespace SolbeTec.Plugins.NotesEditor
                     } else if (resourceToFocusOn != null) {
                         // A single note reuses the window of its existing tab. Otherwise a tab is
                         // added to an editor window.
-                        var tab = DocumentTabItem.FindDocumentTab(resourceToFocusOn, eDocumentType.ANY, false, null);
+                        var tab = DocumentTabItem.FindDocumentTab(resourceToFocusOn, eDocumentType.None, false, null);
                         if (tab != null) {
                             w = tab.TabControlGadget.GetParentWindow() as DocumentWindow; // if a window was actually specified in w's args, use that instead
                         } else {
@@ -153,7 +147,7 @@ namespace SolbeTec.Plugins.NotesEditor
                         /* Chunk to goto line */
                         var searchMatch = _ide.Params.Length > 1 ? _ide.Params[1] as SearchReplace.Result : null;
                         if (searchMatch != null) {
-                            var textTab = tab as TextDocumentTabItem;
+                            var textTab = (TabItem)tab as TextDocumentTabItem;
                             if (textTab != null) {
                                 textTab.GetDocument().GotoPositionInEditor(searchMatch.matched, searchMatch.lineNum, searchMatch.charNum);
                             }
@@ -233,7 +227,7 @@ namespace SolbeTec.Plugins.NotesEditor
         {
             var markdownViews = new Dictionary<string, NotesMarkdownView>();
 
-            foreach (var note in ProjectManager.Current.GetResourcesByType<GMNotes>())
+            foreach (GMNotes note in ProjectManager.Current.GetResourcesByType<GMNotes>() ?? new List<ResourceBase>())
             {
                 string noteName = note.name.ToLower();
 

@@ -1,19 +1,16 @@
 using System.Linq;
 using Core;
-using Core.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Menus;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
-using SolbeTec.Plugins.ResourceTree;
 using SolbeTec.Resources;
 using SolbeTec.User;
+using UserPrefs = SolbeTec.User.UserPrefs;
 using System.Xml;
 using SolbeTec.Utils;
-using SolbeTec.Core.FeatureFlags;
 
 namespace SolbeTec.Plugins.NotesEditor
 {
@@ -47,7 +44,7 @@ namespace SolbeTec.Plugins.NotesEditor
             if (_noteTab == null)
             {
                 // With no tab given, a new tab named after the note opens on the current desktop.
-                _noteTab = IDE.WindowManager.OpenDesktopTab(Resource.name, null, true, GUI.WindowManager.CurrentDesktopID);
+                _noteTab = IDE.WindowManager.OpenDesktopTab(Resource.name, true, GUI.WindowManager.CurrentDesktopID);
             }
 
             // A tab that already holds gadgets is left alone. Tab then stays unset and

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Core.Graphics;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using System.Linq;
