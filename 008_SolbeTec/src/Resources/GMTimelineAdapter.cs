@@ -9,6 +9,9 @@ using SolbeTec.FileAPI;
 using SolbeTec.Plugins;
 using SolbeTec.TextEditor;
 using SolbeTec.Utils;
+using SolbeTec.DnD;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Documents;
 
 namespace SolbeTec.Resources
 {
@@ -121,5 +124,66 @@ namespace SolbeTec.Resources
         {
         }
         #endregion
+
+        public void ConvertMomentDndType(GMMoment _moment, System.Action<bool> _onComplete)
+        {
+            if (_moment == null)
+            {
+                return;
+            }
+
+            GMTimeline timeline = Resource as GMTimeline;
+
+            if (timeline == null)
+            {
+                return;
+            }
+
+            // Only moments belonging to this adapter's timeline are converted.
+            if (timeline != _moment.parent)
+            {
+                return;
+            }
+
+            GMEvent _event = _moment.evnt;
+            if (_event.isDnD)
+            {
+                ConfirmDialog.ShowDialog("OKCancelDialog", _result =>
+                {
+                    if (_result == ConfirmDialog.eResult.Yes)
+                    {
+                        // The timeline is saved before the flag flips and the document is
+                        // converted, so pending edits go into the conversion.
+                        timeline.Save();
+                        _event.isDnD = false;
+                        // The flag is cleared before conversion starts, so the moment counts as
+                        // code even while the conversion is still running.
+                        DnDManager.ConvertDocument(_event.GetFullCodePath(), eDnDConversionFlags.ToCleanScript,
+                            (_converted) =>
+                            {
+                                DocumentTabItem.CloseTabs(_event, eDocumentType.TimelineMoment, (_closedAnyTabs) =>
+                                {
+                                    _onComplete?.Invoke(_closedAnyTabs);
+                                });
+
+                                FileIO.RequestProjectSave();
+                            }, true, false, false);
+                    }
+                }, "GMLVisualConvert_Warning", "GMLVisualConvert_WarningTitle", "machine.Object Editor.Confirm Dialogs.convertDnDConfirm");
+            }
+            else
+            {
+                timeline.Save();
+                DocumentTabItem.CloseTabs(_event, eDocumentType.TimelineMoment, (_closedAnyTabs) =>
+                {
+                    // Switching to visual form only flips the flag after the tabs close. The text
+                    // is not converted.
+                    _event.isDnD = true;
+                    FileIO.RequestProjectSave();
+
+                    _onComplete?.Invoke(_closedAnyTabs);
+                });
+            }
+        }
     }
 }

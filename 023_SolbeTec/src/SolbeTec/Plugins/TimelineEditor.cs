@@ -18,7 +18,7 @@ namespace SolbeTec.Plugins
 {
 	namespace TimeLineEditor
 	{
-		public sealed class EntryPoint : CorePlugins.IPlugin
+		public sealed class EntryPoint : global::CorePlugins.IPlugin
 		{
 			public string Name
 			{
@@ -30,12 +30,12 @@ namespace SolbeTec.Plugins
 				get { return ""; }
 			}
 
-			public void Initialise(out List<PluginFunction> pluginCommands)
+			public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands)
 			{
-				pluginCommands = new List<PluginFunction>();
+				pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
 				//Function to be called when the menu item is pressed.
-				pluginCommands.Add(new PluginFunction("open_yy_timeline_editor", "open_timeline_editor", "Open the time line editor", "create", typeof(TimeLineEditorModule)));
-				pluginCommands.Add(new PluginFunction("timelineeditor2_initialize", "ide_loaded", "Initialize CE2 Hooks on IDE Load", "create", typeof(TimelineEditorModule2)));
+				pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_timeline_editor", "open_timeline_editor", "Open the time line editor", "create", typeof(TimeLineEditorModule)));
+				pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("timelineeditor2_initialize", "ide_loaded", "Initialize CE2 Hooks on IDE Load", "create", typeof(TimelineEditorModule2)));
 				TimeLineEditorModule.PluginInitialised();
 			}
 
@@ -295,7 +295,7 @@ namespace SolbeTec.Plugins
 					{
 						// Conversion happens in memory only, so only the text merged here changes
 						// form.
-						DnDManager.ConvertDocument(_filename, eDnDConversionFlags.InMemoryOnly, _converted =>
+						DnDManager.ConvertDocument(_filename, eDnDConversionFlags.ToCleanScript, _converted =>
 						{
 							begin();
 						}, true, false, false);

@@ -11,6 +11,7 @@ using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
@@ -19,7 +20,7 @@ using TextEditorManager = SolbeTec.TextEditor.TextEditorManager;
 
 namespace SolbeTec.Plugins.TimeLineEditor
 {
-    [CorePlugins.Attributes.Module("Timeline Editor", "Allows you to edit timelines")]
+    [global::CorePlugins.Attributes.Module("Timeline Editor", "Allows you to edit timelines")]
     public class TimeLineEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
         public IReadOnlyList<ResourceBase> GetResourceIds()
@@ -291,7 +292,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
                             }
 
                             //Standard string highlighting
-                            TextDocumentTabItem tab = documentWindow.FindDocumentTab(moment, eDocumentType.Text, -1) as TextDocumentTabItem;
+                            TextDocumentTabItem tab = documentWindow.FindDocumentTab(moment, eDocumentType.TimelineMoment, -1) as TextDocumentTabItem;
 
                             if (tab != null)
                             {
@@ -1060,7 +1061,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
         /// <param name="_document"></param>
         private void ConvertMomentFromDnD(GMEvent _ev, string _document)
         {
-            DnDManager.ConvertDocument(_document, eDnDConversionFlags.SaveToRecent, (converted) =>
+            DnDManager.ConvertDocument(_document, eDnDConversionFlags.ToCleanScript, (converted) =>
             {
                 _ev.isDnD = false;
                 DocumentTabItem.CloseTabs(_document, (bool _closedAny) =>
@@ -1227,7 +1228,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
         private void CloseMomentScriptTab(GMEvent _event)
         {
             // Close any script windows
-            foreach (DocumentTabItem tab in DocumentTabItem.FindAllDocumentTabs(_event, eDocumentType.Meme).ToList())
+            foreach (DocumentTabItem tab in DocumentTabItem.FindAllDocumentTabs(_event, eDocumentType.TimelineMoment).ToList())
                 tab.TabControlGadget.CloseTab(tab);
         }
 
@@ -1566,7 +1567,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
             {
                 // A moment already open in any of this editor's code windows is focused rather
                 // than opened again.
-                DocumentTabItem docItem = codeWindow.FindDocumentTab(_event, eDocumentType.Text, -1);
+                DocumentTabItem docItem = codeWindow.FindDocumentTab(_event, eDocumentType.TimelineMoment, -1);
 
                 if (docItem != null)
                 {
@@ -1726,7 +1727,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 
             if (OpenCodeEditor(_item, moment) is DocumentWindow documentWindow)
             {
-                TextDocumentTabItem docItem = documentWindow.FindDocumentTab(_bookmark._eventId, eDocumentType.Text, -1) as TextDocumentTabItem;
+                TextDocumentTabItem docItem = documentWindow.FindDocumentTab(_bookmark._eventId, eDocumentType.TimelineMoment, -1) as TextDocumentTabItem;
 
                 if (docItem != null)
                 {

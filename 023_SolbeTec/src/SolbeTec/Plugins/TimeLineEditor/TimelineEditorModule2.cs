@@ -23,7 +23,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 	/// <summary>
 	/// The module class for the TimelineEditor module.
 	/// </summary>
-	[CorePlugins.Attributes.Module("Timeline Editor 2", "Allows you to edit timelines")]
+	[global::CorePlugins.Attributes.Module("Timeline Editor 2", "Allows you to edit timelines")]
 	public sealed class TimelineEditorModule2 : IProvideIDE, IDisposable, IShortcutContext
 	{
 		#region Properties
@@ -210,7 +210,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 					newStep = timeline.momentList.Any() ? timeline.momentList.Max((m) => m.moment) + 1 : 0;	// Start appending to end of timeline
 				else
 					newStep = moment.moment;
-				var copy = new MomentCopy(moment, newStep);
+				var copy = new MomentCopy(moment, newStep, newStep);
 				CopyBuffer.Add(copy);
 				
 				if (_onComplete != null)
