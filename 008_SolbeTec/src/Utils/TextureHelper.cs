@@ -39,6 +39,20 @@ namespace SolbeTec.Utils
         }
 
         /// <summary>
+        /// Tells the user, on desktop _desktopId, how a font texture regeneration went: how many
+        /// fonts were regenerated, and how many were skipped as legacy fonts or fonts that can make
+        /// no bitmap. Each outcome's message can be turned off through its own preference.
+        /// </summary>
+        public static void ShowRegeneratedFontTextureMessage(bool _success, int _desktopId, int _regenerated, int _legacy, int _unavailable, string _successPref, string _failurePref)
+        {
+            string[] args = { _regenerated.ToString(), _legacy.ToString(), _unavailable.ToString() };
+            if (_success)
+                MessageDialog.ShowSuccess("fonteditor_regenerated_title", "fonteditor_regenerated_message", args, true, _successPref, _desktopId);
+            else
+                MessageDialog.ShowWarning("fonteditor_regenerated_title", "fonteditor_regenerate_failed_message", args, true, _failurePref, _desktopId);
+        }
+
+        /// <summary>
         /// Renders the characters of _font's ranges into one texture page (the font at its size and
         /// style, unscaled, through the glyph cache) and writes where each sits into the font: every
         /// glyph cell is a line high with the glyph on the baseline (ascender: top to baseline);

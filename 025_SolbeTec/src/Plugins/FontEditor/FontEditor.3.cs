@@ -8,7 +8,7 @@ namespace SolbeTec.Plugins.FontEditor {
   /// <summary>
   /// The plugin is registered under the name FontEditor. An empty FeatureFlag is returned.
   /// </summary>
-  public sealed class EntryPoint : CorePlugins.IPlugin {
+  public sealed class EntryPoint : global::CorePlugins.IPlugin {
     public string Name {
       get { return "FontEditor"; }
     }
@@ -17,10 +17,10 @@ namespace SolbeTec.Plugins.FontEditor {
       get { return ""; }
     }
 
-    public void Initialise(out List<PluginFunction> pluginCommands) {
-      pluginCommands = new List<PluginFunction>();
+    public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands) {
+      pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
       // This registers one command that opens the FontEditor type.
-      pluginCommands.Add(new PluginFunction("open_yy_font_editor", "open_font_editor", "Open the font editor", "create", typeof(FontEditor)));
+      pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_font_editor", "open_font_editor", "Open the font editor", "create", typeof(FontEditor)));
       // Static editor setup runs once the command list is built, and Unload hands teardown to
       // FontEditor.
       FontEditor.PluginInitialised();

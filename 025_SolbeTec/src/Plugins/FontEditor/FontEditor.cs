@@ -19,7 +19,7 @@ using SolbeTec.GUI.Gadgets.Radio;
 
 namespace SolbeTec.Plugins.FontEditor
 {
-    [CorePlugins.Attributes.Module("Font Editor", "Add and edit fonts and their settings")]
+    [global::CorePlugins.Attributes.Module("Font Editor", "Add and edit fonts and their settings")]
     public class FontEditor : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
 
@@ -110,7 +110,7 @@ namespace SolbeTec.Plugins.FontEditor
 
         private IBookmarkManager BookmarkManager { get { return IDE.BookmarkManager; } }
 
-        [CorePlugins.Attributes.PluginFunction("close_font_editor", "close_project_layout",
+        [global::CorePlugins.Attributes.PluginFunction("close_font_editor", "close_project_layout",
            "Close script editor", "function", null)]
         public void close_font_editor()
         {
@@ -118,7 +118,7 @@ namespace SolbeTec.Plugins.FontEditor
                 m_FontEditor.Close(eWindowCloseReason.Cancel);
         }
 
-        [CorePlugins.Attributes.PluginFunction("set_bookmark", "",
+        [global::CorePlugins.Attributes.PluginFunction("set_bookmark", "",
             "Set a bookmark", "function", null)]
         public FontBookmark SetBookmark()
         {
@@ -627,9 +627,9 @@ namespace SolbeTec.Plugins.FontEditor
             foreach (FontRange range in Font.ranges)
             {
                 Grid grid = new Grid();
-                grid.GridResizeMode = eGridResizeMode.ScaleToAvailableSpace;
-                grid.GridRowLayout = new GridLayout[1] { new GridLayout(1) };
-                grid.GridColumnLayout = new GridLayout[2] { new GridLayout(40, eGridLayoutMode.FixedRange), new GridLayout(1, eGridLayoutMode.FixedRange) };
+                grid.GridResizeMode = eGridResizeMode.ResizeGrid;
+                grid.GridRowLayout = new GridLayout[1] { new GridLayout() };
+                grid.GridColumnLayout = new GridLayout[2] { new GridLayout(40, eGridLayoutMode.RemainderProportion), new GridLayout(1, eGridLayoutMode.RemainderProportion) };
                 grid.Left = GUIMeasurement.ZeroNativePixels;
                 grid.Tag = range;
 
@@ -637,7 +637,7 @@ namespace SolbeTec.Plugins.FontEditor
                 rangedisplay.Left = GUIMeasurement.NativePixels(0);
 
                 float width = 0, height = 0;
-                rangedisplay.Font.FontForCurrentDPI().MeasureString(rangedisplay.Caption, ref width, ref height);
+                rangedisplay.Font.FontForCurrentDPI().MeasureString(rangedisplay.Caption, out width, out height);
                 tabSize = Math.Max(width + padding, tabSize);
 
                 grid.AddChildGadget(rangedisplay, 0, 0);

@@ -124,8 +124,8 @@ namespace SolbeTec.Plugins.FontEditor
 
 		public FontPreviewGadget(IInspectorModule _module)
 		{
-			GridRowLayout = new[] { new GridLayout(1) };
-			GridResizeMode = eGridResizeMode.eGridResizeMode_All;
+			GridRowLayout = new[] { new GridLayout() };
+			GridResizeMode = eGridResizeMode.ResizeGrid;
 
 			GUIBase folder_gadget =
 				_module.Package.WindowManager.CreateLayout("InspectorFontPreview")[0] as GUIBase;
