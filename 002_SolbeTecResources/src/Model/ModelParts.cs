@@ -622,6 +622,17 @@ namespace SolbeTec.Resources
 		public List<uint> GetFrameData() => FrameData;
 		public int GetFrameCount() => SerialiseFrameCount;
 
+		/// <summary>The tile drawn at _frame in place of _tile: the table holds the frames of each tile in turn; a tile past it shows itself.</summary>
+		public uint this[int _tile, int _frame]
+		{
+			get
+			{
+				int count = Math.Max(1, SerialiseFrameCount);
+				int i = _tile * count + _frame % count;
+				return i >= 0 && i < FrameData.Count ? FrameData[i] : (uint)_tile;
+			}
+		}
+
 		public void RegenerateFrameData(GMTileSet _tileSet)
 		{
 			var anims = _tileSet?.tileAnimationFrames?.Where(a => a?.frames != null && a.frames.Count != 0).ToList() ?? new List<GMTileAnimation>();

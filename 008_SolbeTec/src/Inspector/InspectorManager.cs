@@ -450,6 +450,15 @@ namespace SolbeTec.Inspector
    
 
     /// <summary>
+    /// Runs _action once the inspectors have been restored from a saved layout. They are restored with the
+    /// layout itself, so it runs now.
+    /// </summary>
+    public static void OnCompleteInspectorRestoreDo(Action _action)
+    {
+      _action?.Invoke();
+    }
+
+    /// <summary>
     /// Should be raised whenever the inspector needs to refresh
     /// </summary>
     public static void UpdateInspector()

@@ -95,7 +95,7 @@ namespace SolbeTec.GUI.Gadgets
             return !_buttons.HasFlag(eMouseButtons.Middle) && !ms_spaceHeld;
         }
 
-        public bool IsPanAreaActive() => HasFocus || WindowManager.MouseIsOverGadget(this, WindowManager.MouseX, WindowManager.MouseY);
+        public virtual bool IsPanAreaActive() => HasFocus || WindowManager.MouseIsOverGadget(this, WindowManager.MouseX, WindowManager.MouseY);
 
         #region Zoom and pan
         //---------------------------------------------------------------------------
@@ -199,7 +199,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// Zooms so the fit area fills the view (less CentreFitMargin) and centres it.
         /// </summary>
-        public void ZoomCentreFit(bool _notify = true)
+        public virtual void ZoomCentreFit(bool _notify = true)
         {
             GetCentreFitArea(out float w, out float h, out float cx, out float cy);
             float viewW = Math.Max(1, RelativeClipRect.w - CentreFitMargin * 2);

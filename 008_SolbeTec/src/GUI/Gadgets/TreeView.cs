@@ -339,7 +339,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// A node cannot be dropped onto itself or below itself.
         /// </summary>
-        public bool IsValidDropTarget(TreeViewNode _dragged, TreeViewNode _target)
+        public virtual bool IsValidDropTarget(TreeViewNode _dragged, TreeViewNode _target)
         {
             for (var p = _target; p != null; p = p.ParentNode)
             {
@@ -352,8 +352,9 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         public virtual void ReceiveDroppedGadgets(List<GUIBase> _gadgets, TreeViewNode _target, NodePreDropVerification _verify)
         {
-            var parent = _target ?? RootNode;
-            int index = parent.Nodes.Count;
+            FindDroppedGadgetParentAndIndex(_gadgets.FirstOrDefault(), _target, null, null, out var parent, out int index);
+            if (parent == null)
+                return;
             _verify?.Invoke(ref parent, ref index, _target);
             foreach (var node in _gadgets.OfType<TreeViewNode>())
             {
@@ -367,6 +368,17 @@ namespace SolbeTec.GUI.Gadgets
                     OnNodeDropCompleted.Throw(node, parent, index - 1);
                 });
             }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Where _dropped goes when dropped on _dropTargetNode (between _preceeding and _succeeding when known): at the
+        /// end of the target (the root when null). A null _parent refuses the drop.
+        /// </summary>
+        protected virtual void FindDroppedGadgetParentAndIndex(GUIBase _dropped, TreeViewNode _dropTargetNode, TreeViewNode _preceeding, TreeViewNode _succeeding, out TreeViewNode _parent, out int _index)
+        {
+            _parent = _dropTargetNode ?? RootNode;
+            _index = _parent.Nodes.Count;
         }
 
         //---------------------------------------------------------------------------

@@ -231,7 +231,7 @@ namespace SolbeTec.Plugins.RoomEditor
         if( i < currentCount )
         {
           node = Nodes[i];
-          m_updateNodes = true;
+          RequestUpdateTreeLayout();
         }
         else
         {
@@ -543,7 +543,7 @@ namespace SolbeTec.Plugins.RoomEditor
     /// Override of TreeView::ReceiveDroppedGadgets.
     /// Provides a pre and post-handle for gadgets dropped on the layer contents view.
     /// </summary>
-    protected override void ReceiveDroppedGadgets( List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerifiction = null )
+    public override void ReceiveDroppedGadgets( List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerifiction = null )
     {
       // Drops on a frozen layer are refused with a warning before the base class moves any node.
       if( !EditEnabled && BoundLayer != null )

@@ -180,6 +180,8 @@ namespace SolbeTec.Plugins.RoomEditor
       }
     }
 
+    bool m_CanAcceptCurrentGadgets;
+
     protected override bool NodeWillAcceptDragGadget(TreeViewNode _node, List<GUIBase> _gadgets)
     {
       // Only the first dragged gadget is checked; a non-node gadget reaches IsValidDropTarget as

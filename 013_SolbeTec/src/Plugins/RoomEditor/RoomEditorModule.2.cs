@@ -710,7 +710,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
         // to other gadgets.
         layersCell.OnPreviewDropTarget.DoEveryTime((_dragGadgets, _mousex, _mousey) =>
         {
-            if (CanAcceptPrefabsForLayerPanel(_dragGadgets, _mousex, _mousey))
+            if (AcceptsPrefabUILayerDrop(_dragGadgets, _mousex, _mousey))
             {
                 return layersCell;
             }
@@ -718,7 +718,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
             return null;
         });
 
-        layersCell.OnWillAcceptDragGadget.DoEveryTime((_gadgets, _mousex, _mousey) => CanAcceptPrefabsForLayerPanel(_gadgets, _mousex, _mousey));
+        layersCell.OnWillAcceptDragGadget.DoEveryTime((_gadgets, _mousex, _mousey) => AcceptsPrefabUILayerDrop(_gadgets, _mousex, _mousey));
 
         layersCell.OnGadgetDropped.DoEveryTime((_dragGadgets, _mousex, _mousey) =>
         {

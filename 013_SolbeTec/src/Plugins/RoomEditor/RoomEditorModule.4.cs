@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             InitialiseRoomCreationCode(() =>
             {
-                if (TextEditorPanel.IsEnabled)
+                if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
                 {
                     Command.execute("open_script_editor", new List<ResourceBase>() { RoomId }, _searchResult);
                     return;
@@ -421,7 +421,7 @@ namespace SolbeTec.Plugins.RoomEditor
             // Acts only on instances whose state is INITIALISED_INVALID.
             if (RoomEditArea != null && _instance.State == ResourceState.Created)
             {
-                if (TextEditorPanel.IsEnabled)
+                if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
                 {
                     Command.execute("open_script_editor", new List<ResourceBase>() { RoomId }, _searchResult);
                     return;

@@ -56,13 +56,13 @@ namespace SolbeTec.Plugins.RoomEditor
 				( "Toggle Smart Guide Snapping",		SmartGuides_ToggleSnapping  ),
 				( "Delete",						DeleteLayersAction ),
                 ( "Backspace",						DeleteLayersAction ),
-		        ( "Create Background Layer",		() => AddLayer<GMRBackgroundLayer>( "Backgrounds_" ) ),
-		        ( "Create Instance Layer",			() => AddLayer<GMRInstanceLayer>( "Instances_" ) ),
-		        ( "Create Tile Layer",				() => AddLayer<GMRTileLayer>( "Tiles_" ) ),
-		        ( "Create Path Layer",				() => AddLayer<GMRPathLayer>( "Path_" ) ),
-		        ( "Create Asset Layer",				() => AddLayer<GMRAssetLayer>( "Assets_" ) ),
-		        ( "Create Effect Layer",			() => AddLayer<GMREffectLayer>( "Effect_" ) ),
-                ( "Create Layer Folder",			() => AddLayer<GMRLayer>( "Folder_" ) ),
+		        ( "Create Background Layer",		() => AddLayerToLayerWindow<GMRBackgroundLayer>( "Backgrounds_" ) ),
+		        ( "Create Instance Layer",			() => AddLayerToLayerWindow<GMRInstanceLayer>( "Instances_" ) ),
+		        ( "Create Tile Layer",				() => AddLayerToLayerWindow<GMRTileLayer>( "Tiles_" ) ),
+		        ( "Create Path Layer",				() => AddLayerToLayerWindow<GMRPathLayer>( "Path_" ) ),
+		        ( "Create Asset Layer",				() => AddLayerToLayerWindow<GMRAssetLayer>( "Assets_" ) ),
+		        ( "Create Effect Layer",			() => AddLayerToLayerWindow<GMREffectLayer>( "Effect_" ) ),
+                ( "Create Layer Folder",			() => AddLayerToLayerWindow<GMRLayer>( "Folder_" ) ),
                 ( "Create UI Layer",                () => AddUILayer() ),
 		        ( "Rename",							RenameSelectedLayer )
             };
@@ -500,7 +500,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				SearchReplace.Result searchResult = (IDEPackage.Params[1] as SearchReplace.Result);
 				GMRInstance inst = searchResult.subresource as GMRInstance;
-				if (searchResult.type == SearchReplace.Where.ObjectVariable)
+				if (searchResult.type == SearchReplace.ResultType.ROOM_INST_VAR)
 				{
 					Command.execute_object( RoomEditorModule.OpenInstanceVariable, _module, inst, searchResult.ObjectVariableName );
 				}

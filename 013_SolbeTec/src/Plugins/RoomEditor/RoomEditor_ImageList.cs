@@ -796,7 +796,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             if (sequence != null)
             {
-                rect sequenceArea = RoomSequenceHelper.GetSequenceArea(_gadget as SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas);
+                rect sequenceArea = RoomSequenceHelper.GetSequenceArea(_gadget as SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas, 1f, 1f);
 
                 point origin = new point(_mouseX - sequence.xorigin + sequenceArea.x, _mouseY - sequence.yorigin + sequenceArea.y);
 

@@ -89,7 +89,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
     public RoomEditor_LayerView()
     {
         StyleName = "room_layer_view";
-        OnUserSelectedNode.DoEveryTime(LayerView_OnUserSelectedNode);
+        OnSelectedNodesChanged.DoEveryTime(LayerView_OnUserSelectedNode);
         OnNodeDropCompleted.DoEveryTime((_node, _parent, _index) => NodeDropCompleted(new List<TreeViewNode> { _node }));
     }
 
@@ -168,7 +168,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
                 }
 
                 // Reparenting a reused node changes the tree shape, so a refresh is flagged.
-                m_updateNodes = true;
+                RequestUpdateTreeLayout();
             }
             else
             {
@@ -539,7 +539,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
         }
     }
 
-    protected override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
+    public override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
     {
         if (_dropNode == null)
             return false;
@@ -591,7 +591,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
         _droppedGadgets.AddRange(filteredgadgets);
     }
 
-    protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
+    public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
     {
         List<string> frozenparents = new List<string>();
 

@@ -466,7 +466,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				}
 			}
 		}
-		protected override bool IsPanAreaActive()
+		public override bool IsPanAreaActive()
 		{
 			// The "Laptop Mode Pan" hotkey forces panning on. Otherwise panning is blocked while
 			// the room creation code window is active.

@@ -597,7 +597,7 @@ namespace SolbeTec.Plugins.RoomEditor
             List<ResourceBase> droppedResources = objs.OfType<ResourceBase>().ToList();
 
             // Don't accept drag-drops to the room editor if it's a prefab proper.
-            var prefabDropTarget = WindowManager.DragObject as List<PackageIdAndVersion>;
+            var prefabDropTarget = WindowManager.DragGadget?.Tag as List<(string PackageID, string Version)>;
             // A drag carrying package/version pairs is a prefab package drag, and the canvas never
             // previews it as a drop.
             if (prefabDropTarget != null && prefabDropTarget.Any())

@@ -674,7 +674,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 delete.Delete();
               }
             }, 
-            (_) => { }, RoomUIMan.UndoContextObject
+            RoomUIMan.UndoContextObject
           );
 
           RoomUI?.project?.Watcher?.UnignoreResource(RoomUI);

@@ -2129,6 +2129,9 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
+        /// <summary>Whether the UI handles _item: items placed in the UI carry flex properties, room-layer items none.</summary>
+        public bool ItemTypeSupported(Resources.GMRItem _item) => _item?.flexProperties != null;
+
         // Called whenever the mouse cursor moves over the Room window.
         // Used to determine "mouse over" items, and to start item resizing if in the right place
         public void RoomCanvasMouseMove(float mx, float my, SolbeTec.Core.Utils.eMouseButtons _buttons, bool _mouseOverCanvas)

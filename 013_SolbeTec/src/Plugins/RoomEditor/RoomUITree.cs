@@ -160,8 +160,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						{
 							Width = null,
 							Height = null,
-							AllowAlphaChannel = false,
-							RealTimeBinding = false
+							AllowAlphaChannel = false
 						};
 
 						mColourIndicator.OnValueChanged.DoEveryTime(_strVal =>
@@ -429,7 +428,7 @@ namespace SolbeTec.Plugins.RoomEditor
 							{
 								container.nodeColour = RoomUIMan.NodeColourRandomizer.NextColour().Value;
 							}
-							mColourIndicator.SetSelectedColour(new Colour(container.nodeColour), false);
+							mColourIndicator.SelectedColour = new Colour(container.nodeColour);
 						}
 
 						// Returning here keeps the indicator enabled. Every other path falls

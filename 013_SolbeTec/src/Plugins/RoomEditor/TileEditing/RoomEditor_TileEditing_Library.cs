@@ -178,7 +178,7 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                             gadget.BindModelObject(entry);
                     }
                     
-                    m_updateNodes = true;
+                    RequestUpdateTreeLayout();
                 }
                 else
                 {
