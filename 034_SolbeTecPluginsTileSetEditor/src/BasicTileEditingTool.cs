@@ -271,7 +271,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 				SelectedTileBrush = _brush;
 				if (SelectedTileBrush != null)
 				{
-					SelectedTileBrush.BrushSelected(BrushSelection);
+					SelectedTileBrush.BrushSelected(BrushSelection, null);
 				}
 
 				if (OnBrushSelected.HasListeners)
@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 				foreach (var instance in ButtonInstances)
 				{
 					// Only paired toggle buttons that have a layout reflect the selected tool.
-					if (instance.LayoutID != null && instance.Flags.HasFlag(eButtonFlags.Pair))
+					if (instance.LayoutID != null && instance.Flags.HasFlag(eButtonFlags.ToggleButton))
 					{
 						instance.Pressed = SelectedTileTool != null && instance.LayoutID.Name == SelectedTileTool.ButtonLayoutID;
 					}

@@ -7,7 +7,7 @@ using SolbeTec.Core.Utils;
 
 namespace SolbeTec.Plugins.TileSetEditor
 {
-	public sealed class EntryPoint : CorePlugins.IPlugin
+	public sealed class EntryPoint : global::CorePlugins.IPlugin
 	{
 		private long registerToolsCommandID;
 

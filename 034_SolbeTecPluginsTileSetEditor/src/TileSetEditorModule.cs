@@ -15,7 +15,7 @@ using SolbeTec.Plugins.TileSetEditor.RoomEditing;
 
 namespace SolbeTec.Plugins.TileSetEditor
 {
-    [CorePlugins.Attributes.Module("Tileset Editor", "Allows creation and editing of tilesets")]
+    [global::CorePlugins.Attributes.Module("Tileset Editor", "Allows creation and editing of tilesets")]
     public class TileSetEditorModule : IProvideIDE, IDisposable, SolbeTec.KeyboardShortcuts.IShortcutContext, IResourceEditor
     {
         internal const string ToolKeyboardShortcut = "tileset_editor_tools_keyboard_shortcut";
@@ -223,7 +223,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             if (_sender == TileSet)
             {
                 TileSet = null;
-                m_editorWindow.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.eWindowCloseReason_Script);
+                m_editorWindow.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.Cancel);
             }
         }
 
@@ -446,7 +446,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                         if(tilewidth != null)
                         {
-                            tilewidth.GUIFlags |= eGUIFlags.eGadget_AllowCopyButton;
+                            tilewidth.GUIFlags |= eGUIFlags.None;
 
                             tilewidth.OnInputComplete.DoEveryTime(_value =>
                             {
@@ -464,7 +464,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                         if(tileheight != null)
                         {
-                            tileheight.GUIFlags |= eGUIFlags.eGadget_AllowCopyButton;
+                            tileheight.GUIFlags |= eGUIFlags.None;
                             tileheight.OnInputComplete.DoEveryTime(_value =>
                             {
                                 int newheight = (int)(tileheight.Value);
@@ -625,7 +625,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
             if (_secondaryConfirm != null)
             {
-                _secondaryConfirm.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.eWindowCloseReason_Script);
+                _secondaryConfirm.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.Cancel);
             }
 
             _primaryConfirm = SolbeTec.GUI.Gadgets.ConfirmDialog.ShowDialog("OKCancelDialog", (SolbeTec.GUI.Gadgets.ConfirmDialog.eResult _result) =>
@@ -980,7 +980,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         {
             if (m_editorWindow != null)
             {
-                m_editorWindow.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.eWindowCloseReason_Script);
+                m_editorWindow.Close(SolbeTec.GUI.Gadgets.eWindowCloseReason.Cancel);
             }
         }
 

@@ -30,7 +30,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         /// Each style is its own GUIStyle so the panel can switch to it per frame; the style name
         /// properties below forward to it.
         /// </summary>
-        [CSSFlags(eCSSFlags.CopyOnWrite)]
+        [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle InvalidFrame { get; private set; }
         [CSS("invalid_frame", "Style applied to frame when it is an invalid animation", eCSSMode.Style)]
         public string InvalidFrame_StyleName
@@ -38,7 +38,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             get { return InvalidFrame.StyleName; }
             set { InvalidFrame.StyleName = value; }
         }
-        [CSSFlags(eCSSFlags.CopyOnWrite)]
+        [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle SelectedTileBackground { get; private set; }
         [CSS("selected_tile_background", "Style applied behind selected tile frame", eCSSMode.Style)]
         public string SelectedTileBackground_StyleName
@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             get { return SelectedTileBackground.StyleName; }
             set { SelectedTileBackground.StyleName = value; }
         }
-        [CSSFlags(eCSSFlags.CopyOnWrite)]
+        [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle InvalidTileBackground { get; private set; }
         [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Style)]
         public string InvalidTileBackground_StyleName
@@ -380,9 +380,9 @@ namespace SolbeTec.Plugins.TileSetEditor
                             // Background texture renders behind the tile image
                             if (backgroundList != null)
                                 Scene.AddTexturedQuadRegion(backgroundList, m_backgroundtexture,
-                                    drawDest, dst);
+                                    drawDest, dst, Colour.White);
 
-                            Scene.AddTexturedQuadRegion(tileList, m_generatedtexture, drawDest, src);
+                            Scene.AddTexturedQuadRegion(tileList, m_generatedtexture, drawDest, src, Colour.White);
                         }
                         else
                         {
@@ -392,7 +392,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                             {
                                 InvalidTileBackground.Frame.RenderFrame(drawDest.x, drawDest.y,
                                     drawDest.w, drawDest.h, InvalidTileBackground.ContentColour,
-                                    scale, builder: invalidBackgroundList);
+                                    scale, batch: invalidBackgroundList);
                             }
 
                             // Index 0 gets only the invalid background; only out-of-range indices
@@ -400,7 +400,7 @@ namespace SolbeTec.Plugins.TileSetEditor
                             if (index > 0 && m_invalidtexture != null)
                             {
                                 Scene.AddTexturedQuadRegion(invalidtileList, m_invalidtexture,
-                                    drawDest, invalidsrc);
+                                    drawDest, invalidsrc, Colour.White);
                             }
                         }
                     }

@@ -264,7 +264,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         private void SelectAnimation(int _animPosition)
         {
             int count = m_animations.Count;
-            int newIndex = _animPosition.Clamp(0, count - 1);
+            int newIndex = MathHelper.Clamp(_animPosition, 0, count - 1);
 
             if (count == 0)
             {
@@ -297,7 +297,7 @@ namespace SolbeTec.Plugins.TileSetEditor
             {
                 var anims = m_tileset.tileAnimationFrames;
                 int frameCount = SelectedAnimationIndex >= 0 && SelectedAnimationIndex < anims.Count ? anims[SelectedAnimationIndex].frames.Count : 1;
-                m_currentFrame = _frameIndex.Clamp(0, frameCount - 1);
+                m_currentFrame = MathHelper.Clamp(_frameIndex, 0, frameCount - 1);
             }
 
             m_animList.RequireRender = true;
@@ -1107,7 +1107,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                     if (m_currentFrame < frameCount)
                     {
-                        _newPosition = _newPosition.Clamp(0, frameCount - 1);
+                        _newPosition = MathHelper.Clamp(_newPosition, 0, frameCount - 1);
 
                         var frame = frames[m_currentFrame];
                         frames.RemoveAt(m_currentFrame);

@@ -215,8 +215,8 @@ namespace SolbeTec.Plugins.TileSetEditor
         /// Thickness of the vertical bar while it is shown, and 0 otherwise. It extends the
         /// horizontal scroll range so the last column is not hidden under the bar.
         /// </summary>
-        private float m_horizontalScrollBarAdjustAmount => !m_vertScrollbar.RequestDisabled ? m_vertScrollbar.OpposingAdjustment_ScrollArea.ToPixels(m_vertScrollbar.ParentDimensions.x, this) : 0.0f;
-        private float m_verticalScrollBarAdjustAmount => !m_horScrollbar.RequestDisabled ? m_horScrollbar.OpposingAdjustment_ScrollArea.ToPixels(m_horScrollbar.ParentDimensions.y, this) : 0.0f;
+        private float m_horizontalScrollBarAdjustAmount => !m_vertScrollbar.RequestDisabled ? m_vertScrollbar.Thickness : 0.0f;
+        private float m_verticalScrollBarAdjustAmount => !m_horScrollbar.RequestDisabled ? m_horScrollbar.Thickness : 0.0f;
 
         public WeakEventStruct<AutoTileSelected> OnAutoTileSetSelected;             // Event to be thrown when the selected autotile is valid
 
@@ -306,8 +306,8 @@ namespace SolbeTec.Plugins.TileSetEditor
         /// </summary>
         private void UpdateTileDisplayEntryTotalSize()      { TileDisplayEntryTotalSize = new ipoint(TileDisplayEntrySize.ToPixels(this) + TileDisplayBorderWidth, TileDisplayEntrySize.ToPixels(this) + TileDisplayBorderHeight); }
 
-        public void AddNewFullAutoTileSet()                 { AddNewAutoTileSet(eAutoTileType.full_type_set); }
-        public void AddNewTransitionAutoTileSet()           { AddNewAutoTileSet(eAutoTileType.transition_type_set); }
+        public void AddNewFullAutoTileSet()                 { AddNewAutoTileSet(eAutoTileType.Full); }
+        public void AddNewTransitionAutoTileSet()           { AddNewAutoTileSet(eAutoTileType.Transition); }
         public void AddNewAutoTileSet(eAutoTileType _autoTileSetType)
         {
             UndoManager.DoUndoableAction("Add AutoTile Set", m_tileset, () =>
@@ -558,7 +558,7 @@ namespace SolbeTec.Plugins.TileSetEditor
         private void Autotiling_OnScroll(eGUIDirection _scrollDirection, float _scrollValue)
         {
             // Only single-axis scrolls are clamped.
-            if(_scrollDirection != eGUIDirection.Both )
+            if(_scrollDirection != eGUIDirection.Total )
             {
                 // The corner cover is shown only when both scrollbars are shown, filling the
                 // square where they meet.

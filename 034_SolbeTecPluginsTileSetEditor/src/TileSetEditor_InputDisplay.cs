@@ -168,7 +168,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 		{
 			// A sprite-view rename moves the image only once the project is saved, so the reload
 			// waits for the save. Every other property reloads at once.
-			if (_property == nameof(GMTileSet.spriteView) + "." + nameof(ISpriteViewer.name))
+			if (_property == nameof(GMTileSet.spriteId) + "." + nameof(GMSprite.name))
 			{
 				AttachProjectSavedEvent();
 			}

@@ -345,7 +345,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
 		#endregion
 
-		[CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Measured)]
+		[CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Style)]
 		public int MinGridSpacing { get; set; }
 
 		public TileSetEditor_Page()

@@ -18,7 +18,7 @@ namespace SolbeTec.Plugins.TileSetEditor
     /// </summary>
     public class TileSetEditor_PlayAnimationFrame : GUIBase, IGadget, IImageLoadCompletionListener
     {
-        [CSSFlags(eCSSFlags.NoRenderHint_CSS)]
+        [CSSFlags(eCSSFlags.StyleNameRecurse)]
         public GUIStyle InvalidTileBackground {get; private set;}
         [CSS("invalid_tile_background", "Style applied behind an invalid tile", eCSSMode.Style)]
         public string InvalidTileBackground_StyleName

@@ -313,7 +313,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
             if (SelectedTileBrush != null)
             {
-                SelectedTileBrush.UpdateBrush(resizedbrush);
+                SelectedTileBrush.UpdateBrush(resizedbrush, null);
             }
 
             m_module.UpdateBrush(brush);

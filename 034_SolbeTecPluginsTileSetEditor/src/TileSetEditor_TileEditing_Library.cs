@@ -119,7 +119,7 @@ public class TileSetEditor_TileEditing_Library<T> : TreeView where T : ResourceB
 					if (gadget.BoundObject != entry)
 						gadget.BindModelObject(entry);
 
-				m_updateNodes = true;
+				RequestUpdateTreeLayout();
 			}
 			else // need to create new node
 			{

@@ -622,13 +622,37 @@ namespace SolbeTec.Resources
 		public List<uint> GetFrameData() => FrameData;
 		public int GetFrameCount() => SerialiseFrameCount;
 
+		/// <summary>
+		/// The tile drawn for tile _tile at frame _frame: FrameData holds SerialiseFrameCount entries
+		/// per tile of the set. A tile outside the data is drawn as itself.
+		/// </summary>
+		public uint this[int _tile, int _frame]
+		{
+			get
+			{
+				int count = Math.Max(1, SerialiseFrameCount);
+				int index = _tile * count + (_frame % count);
+				return _tile >= 0 && index < FrameData.Count ? FrameData[index] : (uint)_tile;
+			}
+		}
+
+		/// <summary>
+		/// Every tile shows itself on every frame, but the first tile of an animation, which plays
+		/// the animation's frames (repeated up to the longest animation's length).
+		/// </summary>
 		public void RegenerateFrameData(GMTileSet _tileSet)
 		{
 			var anims = _tileSet?.tileAnimationFrames?.Where(a => a?.frames != null && a.frames.Count != 0).ToList() ?? new List<GMTileAnimation>();
 			int count = Math.Max(1, anims.Count == 0 ? 1 : anims.Max(a => a.frames.Count));
-			var data = new List<uint>();
+			int tileCount = Math.Max(0, _tileSet?.tile_count ?? 0);
+			var data = new List<uint>(tileCount * count);
+			for (int tile = 0; tile < tileCount; ++tile)
+				for (int i = 0; i < count; ++i) data.Add((uint)tile);
 			foreach (var anim in anims)
-				for (int i = 0; i < count; ++i) data.Add(anim.frames[i % anim.frames.Count]);
+			{
+				if (anim.frames[0] >= tileCount) continue;
+				for (int i = 0; i < count; ++i) data[(int)anim.frames[0] * count + i] = anim.frames[i % anim.frames.Count];
+			}
 			FrameData = data;
 			SerialiseFrameCount = count;
 			OnChange?.Invoke(this);

@@ -8,6 +8,7 @@ using SolbeTec.Resources;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 {
@@ -213,14 +214,14 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 			Height	= GUIMeasurement.Percentage( 100.0f );
 			if ( m_isBoundToLayer )
 			{
-				WidthFlags	= eGUIAlignmentFlags.Align_Percentage;
-				HeightFlags	= eGUIAlignmentFlags.Align_Percentage;
+				WidthFlags	= eGUIAlignmentFlags.None;
+				HeightFlags	= eGUIAlignmentFlags.None;
 				StyleName = "room_editor_tile_layer";
 			}
 			else
 			{
-				WidthFlags	= eGUIAlignmentFlags.Align_Pixels;
-				HeightFlags	= eGUIAlignmentFlags.Align_Pixels;
+				WidthFlags	= eGUIAlignmentFlags.None;
+				HeightFlags	= eGUIAlignmentFlags.None;
 				StyleName = "tileset_editor_tile_layer";
 			}
 

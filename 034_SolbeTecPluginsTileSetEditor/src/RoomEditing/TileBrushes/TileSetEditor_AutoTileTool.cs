@@ -94,7 +94,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
     {
         Set_AutoTileSetValues();
         // A free-standing map is its own undo context, and layer edits leave it unset.
-        m_undoContext = (_layer == null ? (object)_map : null);
+        m_undoContext = (_layer == null ? _map : null);
 
         m_bMapIsBoundToLayer = _layer != null;
         return false;
@@ -145,7 +145,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
 
             eAutoTileState[,] brushTileIsInAutoTileSet;
 
-            if (m_autoTileSetType == eAutoTileType.Transitional)
+            if (m_autoTileSetType == eAutoTileType.Transition)
             {
                 if (bIsPainting && !m_bMapIsBoundToLayer)
                 {
@@ -412,7 +412,7 @@ internal class TileSetEditor_AutoTileTool : TileSetEditor_TilePenTool
 
         ipoint offset = new ipoint(0, 0);
         //Control loop for the checking order list, runs brushWidth * brushHeight * checkOrder Count
-        bool isNonTransitionalTransition = m_autoTileSetType == eAutoTileType._47;
+        bool isNonTransitionalTransition = m_autoTileSetType == eAutoTileType.Full;
         for (int relativeBrushX = 0; relativeBrushX < brushWidth; relativeBrushX++)
         {
             for (int relativeBrushY = 0; relativeBrushY < brushHeight; relativeBrushY++)

@@ -125,7 +125,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 			bool used = false;
 
 			// A key-triggered erase only continues while Control is held.
-			if (m_triggeredByKey && !KeyboardManager.IsKeyDown(Key.Key_Control))
+			if (m_triggeredByKey && !KeyboardManager.IsKeyDown(Key.LeftControl))
 			{
 				m_triggeredByKey = false;
 			}
