@@ -116,6 +116,9 @@ namespace SolbeTec.Plugins.CommonPluginFunctionality
             // We dont need the panel stuff if we're just running as an editor.
             if (!RunsInRoomEditor)
             {
+                // The editor's own window has a zoom widget (the module sets up its shortcuts); in
+                // a room the room's canvas has one.
+                ShowZoomWidget = true;
                 AddSelfToContainer();
 
                 Button shift_path = m_currentWindow.FindGadget<Button>("btn_shiftpath");
