@@ -584,7 +584,7 @@ namespace SolbeTec.Plugins.RoomEditor
     /// </summary>
     protected bool LayerContentsView_KeyDown( global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scanCode, global::Core.CoreOS.Input.KeyModifiers _modifiers, bool _repeat )
     {
-      if( _key == global::Core.CoreOS.Input.Key.Delete || _key == global::Core.CoreOS.Input.Key.Backspace )
+      if( _key == global::Core.CoreOS.Input.Key.Delete || _key == global::Core.CoreOS.Input.Key.BackSpace )
       {
         // Backspace, or Delete on macOS, always deletes. Elsewhere Delete only deletes with no
         // shift-combined modifier held.

@@ -46,7 +46,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         return true;
                     }
                     break;
-                case Key.ESCAPE:
+                case Key.Escape:
                     _uiManager = OwnerModule?.RoomUIMan;
                     if (IsUIFolderSelected && _uiManager != null) {
                         _uiManager.RoomCanvas_EscapeKey();

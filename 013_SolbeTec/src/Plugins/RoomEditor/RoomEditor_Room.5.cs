@@ -625,7 +625,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // draw using AddTexturedQuadRegion
                 rect rect = new rect(0, 0, lastRT.width, lastRT.height);
-                PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.eGNT_QUADLIST, 6, "ApplyEffectLayer");
+                PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6, "ApplyEffectLayer");
 
                 // set TEX2
                 builder.SetTexture2(tex2);

@@ -2997,7 +2997,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         private void DrawDashedLineBox(SolbeTec.Core.Utils.point[] obb, float _clipScale, SolbeTec.Core.Utils.Colour col, Graphics.TextureRef _tex = null)
         {
-            var pb = new Graphics.PrimitiveBuilder<Graphics.VertexFormatXYCUV>(Graphics.ePrimType.Lines, 16, "DrawPolyLine");
+            var pb = new Graphics.PrimitiveBuilder<Graphics.VertexFormatXYCUV>(Graphics.ePrimType.LineList, 16, "DrawPolyLine");
 
             // Draw poly line tries to draw "nice" corners, best to do it in this backwards fashion.
             SolbeTec.Core.Utils.Vector2[] points = new SolbeTec.Core.Utils.Vector2[2];
