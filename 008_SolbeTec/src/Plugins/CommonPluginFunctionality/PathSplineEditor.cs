@@ -311,7 +311,7 @@ namespace SolbeTec.Plugins.CommonPluginFunctionality
             if (PathResource == null || Curve == null || PathResource.points == null)
                 return;
 
-            CurveType = (GMPath.eKind)PathResource.kind == GMPath.eKind.Straight ? CurveType.Straight : CurveType.CatmullRom;
+            CurveType = (GMPath.eKind)PathResource.kind == GMPath.eKind.Straight ? CurveType.Linear : CurveType.CatmullRom;
 
             Smoothness = PathResource.precision;
             Curve.isClosed = PathResource.closed;

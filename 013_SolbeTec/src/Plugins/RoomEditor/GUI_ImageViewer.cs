@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     string path = GUIStyle.ResolveGUIPath(kNoSpriteIcon);
                     rect rbounds = new rect(0, 0, _contentArea.w, _contentArea.h);
-                    Scene.DrawImageFromFile(path, rbounds, Scene.eImageStretchAndAlignment.Stretch, RendererTextureFlags.None, RendererTextureMode.Clamp);
+                    Scene.DrawImageFromFile(path, rbounds, Scene.eImageStretchAndAlignment.Stretch, RendererTextureFlags.Linear, RendererTextureMode.Clamp);
                 }
                 else
                 {

@@ -588,7 +588,7 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         // Backspace, or Delete on macOS, always deletes. Elsewhere Delete only deletes with no
         // shift-combined modifier held.
-        if ((_key == global::Core.CoreOS.Input.Key.Backspace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) ?
+        if ((_key == global::Core.CoreOS.Input.Key.BackSpace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) ?
             true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) == global::Core.CoreOS.Input.KeyModifiers.None)
         {
           DeleteContentsNodes( BoundLayer );

@@ -1317,11 +1317,11 @@ namespace SolbeTec.Plugins.RoomEditor
                 float width = Dimensions[2] - Dimensions[0];
                 float height = Dimensions[3] - Dimensions[1];
 
-                GUIMeasurement gwidth = new GUIMeasurement(width, eGUIMeasurementMode.AbsolutePixels);
-                GUIMeasurement gheight = new GUIMeasurement(height, eGUIMeasurementMode.AbsolutePixels);
+                GUIMeasurement gwidth = new GUIMeasurement(width, eGUIMeasurementMode.Pixel);
+                GUIMeasurement gheight = new GUIMeasurement(height, eGUIMeasurementMode.Pixel);
 
-                GUIMeasurement gleft = new GUIMeasurement(Dimensions[0], eGUIMeasurementMode.AbsolutePixels);
-                GUIMeasurement gtop = new GUIMeasurement(Dimensions[1], eGUIMeasurementMode.AbsolutePixels);
+                GUIMeasurement gleft = new GUIMeasurement(Dimensions[0], eGUIMeasurementMode.Pixel);
+                GUIMeasurement gtop = new GUIMeasurement(Dimensions[1], eGUIMeasurementMode.Pixel);
 
                 // The layout work is done only when the measured rectangle actually changed.
                 // Without this check, every input tick would re-run layout on the parent.
@@ -1353,8 +1353,8 @@ namespace SolbeTec.Plugins.RoomEditor
                     {
                         ForEachGadget((_item) =>
                         {
-                            _item.Gadget.Left = new GUIMeasurement(_item.Gadget.Left.ToPixels(this) + xdiff, eGUIMeasurementMode.AbsolutePixels);
-                            _item.Gadget.Top = new GUIMeasurement(_item.Gadget.Top.ToPixels(this) + ydiff, eGUIMeasurementMode.AbsolutePixels);
+                            _item.Gadget.Left = new GUIMeasurement(_item.Gadget.Left.ToPixels(this) + xdiff, eGUIMeasurementMode.Pixel);
+                            _item.Gadget.Top = new GUIMeasurement(_item.Gadget.Top.ToPixels(this) + ydiff, eGUIMeasurementMode.Pixel);
 
                             EarlyUpdateGadget(_item.Gadget, true, true);
                         });

@@ -15,8 +15,8 @@ namespace SolbeTec.Plugins.RoomEditor
 				GMObject obj = inst.objectId;
 				// The position starts at the instance's room position, and the sprite origin is
 				// subtracted below so the origin sits on that point.
-				Left = new GUIMeasurement((float)inst.x, eGUIMeasurementMode.AbsolutePixels);
-				Top = new GUIMeasurement((float)inst.y, eGUIMeasurementMode.AbsolutePixels);
+				Left = new GUIMeasurement((float)inst.x, eGUIMeasurementMode.Pixel);
+				Top = new GUIMeasurement((float)inst.y, eGUIMeasurementMode.Pixel);
 				ContentColour = new Colour(inst.colour);
 
 				GMSprite spr = inst.SpriteResource;

@@ -130,8 +130,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // The label height follows the font height of the item name in native pixels, and
                 // it is reassigned only when it differs.
-                if (Height == null || !Height.Equals(h, eGUIMeasurementMode.AbsolutePixels))
-                    Height = new GUIMeasurement(h, eGUIMeasurementMode.AbsolutePixels);
+                if (Height == null || !Height.Equals(h, eGUIMeasurementMode.Pixel))
+                    Height = new GUIMeasurement(h, eGUIMeasurementMode.Pixel);
 
                 m_itemname = itemname;
                 m_sourcename = sourcename;
@@ -199,8 +199,8 @@ namespace SolbeTec.Plugins.RoomEditor
                     RoomEditor_LayerItemLabel label = node != null ? node.Label : null;
                     if (label != null)
                     {
-                        if (label.Width == null || !label.Width.Equals(totalwidth, eGUIMeasurementMode.AbsolutePixels))
-                            label.Width = new GUIMeasurement(totalwidth, eGUIMeasurementMode.AbsolutePixels);
+                        if (label.Width == null || !label.Width.Equals(totalwidth, eGUIMeasurementMode.Pixel))
+                            label.Width = new GUIMeasurement(totalwidth, eGUIMeasurementMode.Pixel);
                         label.m_itemnameoffset = sourceoffset;
                     }
                 }

@@ -87,10 +87,10 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // Offsets are multiplied by scale, and the size is the scale itself in native pixels,
             // so children sized in room units follow the zoom.
-            Left    = new GUIMeasurement( offsetx * scale, eGUIMeasurementMode.AbsolutePixels );
-            Top     = new GUIMeasurement( offsety * scale, eGUIMeasurementMode.AbsolutePixels );
-            Width   = new GUIMeasurement( scale, eGUIMeasurementMode.AbsolutePixels );
-            Height  = new GUIMeasurement( scale, eGUIMeasurementMode.AbsolutePixels );
+            Left    = new GUIMeasurement( offsetx * scale, eGUIMeasurementMode.Pixel );
+            Top     = new GUIMeasurement( offsety * scale, eGUIMeasurementMode.Pixel );
+            Width   = new GUIMeasurement( scale, eGUIMeasurementMode.Pixel );
+            Height  = new GUIMeasurement( scale, eGUIMeasurementMode.Pixel );
 
             // Unit width and height, so ToPixels in UpdatePropertiesChain measures against the
             // previous scale alone.
@@ -122,15 +122,15 @@ namespace SolbeTec.Plugins.RoomEditor
             float   panTileToWindowScale                    = _newscale / _prevScale;
             // Relative measurements are first fixed to native pixels at the old scale, so the
             // scaling below works on absolute values.
-            if( _chainArea.Left.mode != eGUIMeasurementMode.AbsolutePixels )
+            if( _chainArea.Left.mode != eGUIMeasurementMode.Pixel )
             {
                 _chainArea.Left                             = GUIMeasurement.NativePixels( _chainArea.Left.ToPixels( _w * _prevScale, this )      );
             }
-            if( _chainArea.MarginLeft.mode != eGUIMeasurementMode.AbsolutePixels )
+            if( _chainArea.MarginLeft.mode != eGUIMeasurementMode.Pixel )
             {
                 _chainArea.MarginLeft                       = GUIMeasurement.NativePixels( _chainArea.MarginLeft.ToPixels( _w * _prevScale, this ) );
             }
-            if( _chainArea.Top.mode != eGUIMeasurementMode.AbsolutePixels )
+            if( _chainArea.Top.mode != eGUIMeasurementMode.Pixel )
             {
                 _chainArea.Top                              = GUIMeasurement.NativePixels( _chainArea.Top.ToPixels( _h * _prevScale, this )  );
             }

@@ -27,11 +27,11 @@ namespace SolbeTec.Plugins.RoomEditor
             }
 
             switch (_key) {
-                case Key.BACKSPACE:
+                case Key.BackSpace:
                 case Key.Delete: // Cmd+BackSpace is Mac's delete shortcut (since the Mac Delete key is just Backspace)
                     // Delete triggers on Backspace, on any Delete key on macOS, or on Delete
                     // without Ctrl elsewhere; Ctrl+Delete is left for other handlers off macOS.
-                    bool _deleteShortcut = _key == Key.BACKSPACE ||
+                    bool _deleteShortcut = _key == Key.BackSpace ||
                                           global::Core.CoreOS.System.Platform.OSType == OSType.MacOS ||
                                           ((_modifiers & KeyModifiers.Control) == 0);
                     
@@ -58,14 +58,14 @@ namespace SolbeTec.Plugins.RoomEditor
                     return true;
                 
                 // Arrow Keys.
-                case Key.RIGHT:
-                case Key.LEFT:
-                case Key.DOWN:
+                case Key.Right:
+                case Key.Left:
+                case Key.Down:
                 case Key.Up:
                     // One unit per press along the pressed axis; for example LEFT gives (-1, 0)
                     // and DOWN gives (0, 1).
-                    float _x = _key == Key.LEFT ? -1.0f : (_key == Key.RIGHT)? 1.0f : 0.0f;
-                    float _y = _key == Key.Up ? -1.0f : (_key == Key.DOWN)? 1.0f : 0.0f;
+                    float _x = _key == Key.Left ? -1.0f : (_key == Key.Right)? 1.0f : 0.0f;
+                    float _y = _key == Key.Up ? -1.0f : (_key == Key.Down)? 1.0f : 0.0f;
                     
                     MoveSelection(_x, _y);
                     return true;
@@ -377,8 +377,8 @@ namespace SolbeTec.Plugins.RoomEditor
             if (!InternalContainer.Destroyed) {
                 var _room = BoundRoom;
                 if (_room != null) {
-                    InternalContainer.Width  = new GUIMeasurement(_room.roomSettings.Width,  eGUIMeasurementMode.AbsolutePixels);
-                    InternalContainer.Height = new GUIMeasurement(_room.roomSettings.Height, eGUIMeasurementMode.AbsolutePixels);
+                    InternalContainer.Width  = new GUIMeasurement(_room.roomSettings.Width,  eGUIMeasurementMode.Pixel);
+                    InternalContainer.Height = new GUIMeasurement(_room.roomSettings.Height, eGUIMeasurementMode.Pixel);
                 }
                 // With no bound room an empty list is passed, so every existing layer gadget is
                 // destroyed.

@@ -326,18 +326,18 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetDefaultBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.InvSrcAlpha);
         }
 
         void SetRTBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.InvSrcAlpha);
         }
 
         /// <summary>
@@ -418,10 +418,10 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 // Replace blend: the background colour overwrites whatever the buffer held from
                 // the previous frame.
-                States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
-                States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
-                States.Set(eRenderState.ColourBlendDest, (uint)eBlend.Zero);
-                States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.Zero);
+                States.Set(eRenderState.SrcColourBlend, (uint)eBlend.One);
+                States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.One);
+                States.Set(eRenderState.DestColourBlend, (uint)eBlend.Zero);
+                States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.Zero);
                 Scene.DrawQuad(0, 0, ActiveRT.width, ActiveRT.height, BGColour, null);
             }
 
@@ -488,26 +488,26 @@ namespace SolbeTec.Plugins.RoomEditor
 
         void SetCopyBlend()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.Zero);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.Zero);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.One);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.Zero);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.Zero);
         }
 
         void SetMikesFunkyBlend1()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.DestAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.One);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.DestAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.One);
         }
 
         void SetMikesFunkyBlend2()
         {
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.One);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.InvSrcAlpha);
         }
 
         void DrawRenderTarget(TextureRef _rtTex)
@@ -598,7 +598,7 @@ namespace SolbeTec.Plugins.RoomEditor
         void RenderEffectRT(TextureRef lastRT, TextureRef tex2, RoomEffectsManager.GMEffectParam texParam, bool _texFirstLoad)
         {
             RendererTextureFlags filter = RendererTextureFlags.Default;
-            RendererTextureMode mode = RendererTextureMode.eRendererTextureMode_Default;
+            RendererTextureMode mode = RendererTextureMode.Wrap;
 
             // Holding the underlying texture here keeps it alive until its sampler state is
             // restored below.
@@ -608,11 +608,11 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 // set sampler state
                 RendererTextureFlags newFilter = RendererTextureFlags.Default;
-                RendererTextureMode newMode = RendererTextureMode.eRendererTextureMode_Default;
+                RendererTextureMode newMode = RendererTextureMode.Wrap;
                 if (texParam != null)
                 {
                     newFilter = texParam.samplerFilter ? RendererTextureFlags.Default : RendererTextureFlags.Nearest;
-                    newMode = texParam.samplerRepeat ? RendererTextureMode.eRendererTextureMode_Default : RendererTextureMode.Clamp;
+                    newMode = texParam.samplerRepeat ? RendererTextureMode.Wrap : RendererTextureMode.Clamp;
                 }
 
                 // push old
@@ -805,10 +805,10 @@ namespace SolbeTec.Plugins.RoomEditor
             // and now push it for use
             Scene.PushRenderTarget(ActiveRT);
 
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.SrcAlpha);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.DestAlpha);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.One);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.SrcAlpha);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.DestAlpha);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.One);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.InvSrcAlpha);
 
             // draw
             ApplyPanMatrix(m_panX, m_panY);
@@ -850,10 +850,10 @@ namespace SolbeTec.Plugins.RoomEditor
             TextureRef tex2 = SetEffectShader(_layer, def, shader, true, _effectTex, out texParam);
 
             // blend for effect - alpha is premultiplied
-            States.Set(eRenderState.ColourBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.AlphaBlendSrc, (uint)eBlend.One);
-            States.Set(eRenderState.ColourBlendDest, (uint)eBlend.InvSrcAlpha);
-            States.Set(eRenderState.AlphaBlendDest, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.SrcColourBlend, (uint)eBlend.One);
+            States.Set(eRenderState.SrcAlphaBlend, (uint)eBlend.One);
+            States.Set(eRenderState.DestColourBlend, (uint)eBlend.InvSrcAlpha);
+            States.Set(eRenderState.DestAlphaBlend, (uint)eBlend.InvSrcAlpha);
 
             // we need to render the texture stack back to the other one.
             RenderEffectRT(lastRT, tex2, texParam, _texFirstLoad);

@@ -82,8 +82,8 @@ namespace SolbeTec.Plugins.RoomEditor
                 Height = GUIMeasurement.DpiPixels(kHeight);
 
                 m_icon.IconPathGetter = GetRoomItemIconPath;
-                m_icon.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.Contain;
-                m_icon.Filter = RendererTextureFlags.Linear | RendererTextureFlags.GenerateMipMaps;
+                m_icon.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.CentrePreservingAspect;
+                m_icon.Filter = RendererTextureFlags.Linear | RendererTextureFlags.Linear;
 
                 // Clicking the checkbox on an unselected row selects that row first, so the toggle
                 // below applies to it and to the rest of the selection together.

@@ -2175,7 +2175,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             DropTargetContainer = null;
 
-            if ((_buttons & (SolbeTec.Core.Utils.eMouseButtons.Left | SolbeTec.Core.Utils.eMouseButtons.Centre | SolbeTec.Core.Utils.eMouseButtons.Right)) == 0)
+            if ((_buttons & (SolbeTec.Core.Utils.eMouseButtons.Left | SolbeTec.Core.Utils.eMouseButtons.Middle | SolbeTec.Core.Utils.eMouseButtons.Right)) == 0)
             {
                 CalculateMouseOverAction(mx, my);
             }

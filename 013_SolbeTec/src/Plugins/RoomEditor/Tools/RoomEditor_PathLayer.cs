@@ -488,10 +488,10 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             // by 16..48 give left 32, top 16, width 64, height 32.
             rect r = _editor.Curve.Area();
 
-            _editor.Left = new GUIMeasurement(r.left, eGUIMeasurementMode.AbsolutePixels);
-            _editor.Top = new GUIMeasurement(r.top, eGUIMeasurementMode.AbsolutePixels);
-            _editor.Width = new GUIMeasurement(r.w, eGUIMeasurementMode.AbsolutePixels);
-            _editor.Height = new GUIMeasurement(r.h, eGUIMeasurementMode.AbsolutePixels);
+            _editor.Left = new GUIMeasurement(r.left, eGUIMeasurementMode.Pixel);
+            _editor.Top = new GUIMeasurement(r.top, eGUIMeasurementMode.Pixel);
+            _editor.Width = new GUIMeasurement(r.w, eGUIMeasurementMode.Pixel);
+            _editor.Height = new GUIMeasurement(r.h, eGUIMeasurementMode.Pixel);
         }
 
         protected void PathLayer_RoomGridChanged(RoomEditor_Grid _grid)

@@ -574,7 +574,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
     protected void TileDisplay_TileSelectComplete(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
         // Release only reports a tile when the pointer is still over the panel.
-        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.MOUSE_LEFT ) && SysFlags.HasFlag( eSystemFlags.MouseIn ))
+        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) && SysFlags.HasFlag( eSystemFlags.MouseIn ))
         {   //  Throw the mouse select tile event when we release the mouse
             ThrowMouseSelectTileEvent(_mx, _my, true);
         }

@@ -282,8 +282,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
                         if (value != null)
                         {
-                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.AbsolutePixels);
-                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.AbsolutePixels);
+                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.Pixel);
+                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.Pixel);
                         }
                     }
 
@@ -646,11 +646,11 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 {
                     if (_property == "x")
                     {
-                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.AbsolutePixels);
+                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.Pixel);
                     }
                     if (_property == "y")
                     {
-                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.AbsolutePixels);
+                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.Pixel);
                     }
                 }
                 this.RequireRender = true;
@@ -1514,8 +1514,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 // An unbound tileset layer sizes itself to the whole macro-page map in pixels.
                 // This needs LayerTileMap and m_tileset to be non-null.
-                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.AbsolutePixels);
-                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.AbsolutePixels);
+                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.Pixel);
+                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.Pixel);
             }
         }
         protected override bool IsInView()
