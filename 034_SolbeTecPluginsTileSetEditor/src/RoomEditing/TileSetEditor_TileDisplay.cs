@@ -575,7 +575,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		protected void TileDisplay_TileSelectComplete(float _mx, float _my, eMouseButtons _buttons)
 		{
 			// The release event fires only when the button comes up over this panel.
-			if (!_buttons.HasFlag(eMouseButtons.MB_Left) && SysFlags.HasFlag(eSystemFlags.MouseIn))
+			if (!_buttons.HasFlag(eMouseButtons.Left) && SysFlags.HasFlag(eSystemFlags.MouseIn))
 			{
 				ThrowMouseSelectTileEvent(_mx, _my, true);
 			}	
