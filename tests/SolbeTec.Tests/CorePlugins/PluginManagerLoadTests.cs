@@ -43,6 +43,9 @@ namespace SolbeTec.Tests.CorePluginsTests
 		private static void FromFolder(string _folder, Action _test)
 		{
 			IdeSetUp.Start("plugin_load_");
+			// the style table, which the IDE's Initialise reads in before plugins load (the room editor's settings take styles)
+			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();

@@ -13,6 +13,13 @@ namespace SolbeTec.Tests.Resources
 	/// </summary>
 	public class RoomUIFlexTests
 	{
+		public RoomUIFlexTests()
+		{
+			// as the program has them by the time a room is edited: the file functions, the resource kinds (ide_loaded's scan)
+			FileIO.SetDefaultFileFunctions();
+			ResourceInfo.FindAllResources();
+		}
+
 		[Fact]
 		public void FlexPanelTreeIsSavedAndReadBack()
 		{
@@ -28,7 +35,7 @@ namespace SolbeTec.Tests.Resources
 			Assert.True(folder.AddResource(layer));
 			Assert.True(ui.AddResource(folder));
 
-			string json = Encoding.UTF8.GetString(YYPSerialiser.Code.ToJsonUtf8FileImage(ui));
+			string json = Encoding.UTF8.GetString(global::SolbeTec.Resources.YYPSerialiser.Code.ToJsonUtf8FileImage(ui));
 			var back = JsonConvert.DeserializeObject<GMRoomUI>(json, JSONSerialiseInfo.DefaultSettings);
 
 			var backLayer = Assert.IsType<GMRUILayer>(Assert.IsType<GMRUIFolder>(back.children.Single()).children.Single());
