@@ -149,8 +149,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public bool AllowSmartGuideInput()
         {
-            // Relies on enum order: guides take input only for mouse actions declared at or before
-            // eRMA_Panning.
+            // Guides take input only while no mouse action is under way.
             return m_displayedMouseAction <= eRoomMouseAction.None;
         }
 

@@ -392,8 +392,8 @@ namespace SolbeTec.Plugins.RoomEditor
         #region --- ACCESSORS - ROOMEDITOR ---
 
         /// <summary>
-        /// RequireParent is set on this style, and RotateOrigin_StyleName reads through
-        /// RotateOrigin, so that value must be set before the name is used.
+        /// RotateOrigin_StyleName reads through RotateOrigin, so that value must be set before the
+        /// name is used.
         /// </summary>
         [CSSFlags(eCSSFlags.None)]
         public GUIStyle RotateOrigin
