@@ -320,14 +320,15 @@ namespace SolbeTec.Resources
 
 	/// <summary>A point of a path and the speed there (100 = the path's own speed).</summary>
 	[DataContract]
-	public class PathPoint
+	public class PathPoint : Point
 	{
-		[DataMember] public float x { get; set; }
-		[DataMember] public float y { get; set; }
-		[DataMember] public float speed { get; set; } = 100f;
+		protected float mSpeed = 100f;
+
+		[DataMember]
+		public float speed { get { return Changeable.GetValue(mSpeed); } set { Changeable.SetValueAndThrowChangeIn(value, ref mSpeed, this, nameof(speed), true); } }
 
 		public PathPoint() { }
-		public PathPoint(float _x, float _y, float _speed) { x = _x; y = _y; speed = _speed; }
+		public PathPoint(float _x, float _y, float _speed) : base(_x, _y) { mSpeed = _speed; }
 	}
 
 	/// <summary>One character of a font's texture page.</summary>
@@ -587,13 +588,37 @@ namespace SolbeTec.Resources
 		public List<uint> GetFrameData() => FrameData;
 		public int GetFrameCount() => SerialiseFrameCount;
 
+		/// <summary>
+		/// The tile drawn for tile _tile at frame _frame: FrameData holds SerialiseFrameCount entries
+		/// per tile of the set. A tile outside the data is drawn as itself.
+		/// </summary>
+		public uint this[int _tile, int _frame]
+		{
+			get
+			{
+				int count = Math.Max(1, SerialiseFrameCount);
+				int index = _tile * count + (_frame % count);
+				return _tile >= 0 && index < FrameData.Count ? FrameData[index] : (uint)_tile;
+			}
+		}
+
+		/// <summary>
+		/// Every tile shows itself on every frame, but the first tile of an animation, which plays
+		/// the animation's frames (repeated up to the longest animation's length).
+		/// </summary>
 		public void RegenerateFrameData(GMTileSet _tileSet)
 		{
 			var anims = _tileSet?.tileAnimationFrames?.Where(a => a?.frames != null && a.frames.Count != 0).ToList() ?? new List<GMTileAnimation>();
 			int count = Math.Max(1, anims.Count == 0 ? 1 : anims.Max(a => a.frames.Count));
-			var data = new List<uint>();
+			int tileCount = Math.Max(0, _tileSet?.tile_count ?? 0);
+			var data = new List<uint>(tileCount * count);
+			for (int tile = 0; tile < tileCount; ++tile)
+				for (int i = 0; i < count; ++i) data.Add((uint)tile);
 			foreach (var anim in anims)
-				for (int i = 0; i < count; ++i) data.Add(anim.frames[i % anim.frames.Count]);
+			{
+				if (anim.frames[0] >= tileCount) continue;
+				for (int i = 0; i < count; ++i) data[(int)anim.frames[0] * count + i] = anim.frames[i % anim.frames.Count];
+			}
 			FrameData = data;
 			SerialiseFrameCount = count;
 			OnChange?.Invoke(this);

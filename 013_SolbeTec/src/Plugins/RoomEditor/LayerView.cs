@@ -180,6 +180,8 @@ namespace SolbeTec.Plugins.RoomEditor
       }
     }
 
+    bool m_CanAcceptCurrentGadgets;
+
     protected override bool NodeWillAcceptDragGadget(TreeViewNode _node, List<GUIBase> _gadgets)
     {
       // Only the first dragged gadget is checked; a non-node gadget reaches IsValidDropTarget as
@@ -253,7 +255,7 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         // On Windows and Linux a Delete pressed together with Ctrl+Alt is left unhandled; on Mac
         // every Delete deletes.
-        if (Platform.OSType == PlatformType.Macintosh || (_modifiers & KeyModifiers.CtrlAlt) == KeyModifiers.None)
+        if (global::Core.CoreOS.System.Platform.OSType == OSType.MacOS || (_modifiers & (KeyModifiers.Control | KeyModifiers.Alt)) == KeyModifiers.None)
         {
           // Copies the selection first, because removing nodes changes SelectedNodes while it is
           // being walked.

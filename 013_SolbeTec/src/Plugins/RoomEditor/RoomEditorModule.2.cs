@@ -199,7 +199,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
         UICanvasPreviewSettings.SaveToXml(xmlDoc, roomEditorNode);
 
-        UserPrefs.ProjectLayout.RegisterModuleData(typeof(RoomEditorModule), xmlDoc);
+        SolbeTec.User.UserPrefs.ProjectLayout.RegisterModuleData(typeof(RoomEditorModule), xmlDoc);
     }
 
     public static void SaveRoomWindowLayout(XmlDocument _xmlDoc, XmlElement _append, int _defaultDesktop, Window _window, string _name)
@@ -225,12 +225,12 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
             if (ms_layerWindow != null)
             {
-                ms_layerWindow.Close(eWindowCloseReason.Framework);
+                ms_layerWindow.Close(eWindowCloseReason.NotClosed);
             }
 
             if (ms_instanceCreationWindow != null)
             {
-                ms_instanceCreationWindow.Close(eWindowCloseReason.Framework);
+                ms_instanceCreationWindow.Close(eWindowCloseReason.NotClosed);
             }
 
             ms_activeModule = null;
@@ -433,7 +433,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
         }
 
         _tab.OnBeginDestroyed.DoEveryTime(TabCloseCallback);
-        UserPrefs.ProjectLayout.RegisterForSave(RoomEditArea, this, SaveProjectLayout, "open_room_editor");
+        SolbeTec.User.UserPrefs.ProjectLayout.RegisterForSave(RoomEditArea, this, SaveProjectLayout, "open_room_editor");
         Command.execute("register_bookmark_type", this, "open_room_editor");
 
         var playanimbutton = RoomEditArea.FindGadget<Button>("play_animation", true);
@@ -651,7 +651,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
             if (_addWindow)
             {
-                var dock = _bindModule.Package.WindowManager.GetDock(eDockContainerType.RightDock);
+                var dock = _bindModule.Package.WindowManager.GetDock(eDockContainerType.eRight);
                 dock?.DockGadget(ms_layerWindow);
             }
 
@@ -710,7 +710,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
         // to other gadgets.
         layersCell.OnPreviewDropTarget.DoEveryTime((_dragGadgets, _mousex, _mousey) =>
         {
-            if (CanAcceptPrefabsForLayerPanel(_dragGadgets, _mousex, _mousey))
+            if (AcceptsPrefabUILayerDrop(_dragGadgets, _mousex, _mousey))
             {
                 return layersCell;
             }
@@ -718,7 +718,7 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
             return null;
         });
 
-        layersCell.OnWillAcceptDragGadget.DoEveryTime((_gadgets, _mousex, _mousey) => CanAcceptPrefabsForLayerPanel(_gadgets, _mousex, _mousey));
+        layersCell.OnWillAcceptDragGadget.DoEveryTime((_gadgets, _mousex, _mousey) => AcceptsPrefabUILayerDrop(_gadgets, _mousex, _mousey));
 
         layersCell.OnGadgetDropped.DoEveryTime((_dragGadgets, _mousex, _mousey) =>
         {

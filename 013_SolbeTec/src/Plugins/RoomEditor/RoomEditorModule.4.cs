@@ -11,12 +11,12 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using FendaRen;
-using SolbeTec.Plugins.CodeEditor2.GUI;
 using SolbeTec.Plugins.RoomEditor.Tools;
 using SolbeTec.Resources;
 using SearchReplace = SolbeTec.Utils.SearchReplace;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
@@ -186,7 +186,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         var expectedRoomCreationCodePath = m_room.GetFullCreationCodePath();
                         if (roomCreationCodeEditor == null || roomCreationCodeEditor.GetDocument().SourceFile != expectedRoomCreationCodePath)
                         {
-                            m_creationCodeWindow.Close(eWindowCloseReason.ALICESCRIPT);
+                            m_creationCodeWindow.Close(eWindowCloseReason.NotClosed);
 
                             // A null search result opens the code without jumping to a position.
                             SearchReplace.Result result = null;
@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             InitialiseRoomCreationCode(() =>
             {
-                if (TextEditorPanel.IsEnabled)
+                if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
                 {
                     Command.execute("open_script_editor", new List<ResourceBase>() { RoomId }, _searchResult);
                     return;
@@ -272,10 +272,10 @@ namespace SolbeTec.Plugins.RoomEditor
                     CreateRoomCreationCodeChain();
 
                     var rect = m_creationCodeChain.WorkspaceAreaCommonParent != null ? m_creationCodeChain.WorkspaceAreaCommonParent.AbsoluteContentRect : null;
-                    InitialiseRoomCreationCodeWindow(new DocumentWindow(eWindowFlags.STANDARD_WINDOW, rect));
+                    InitialiseRoomCreationCodeWindow(new DocumentWindow(eWindowFlags.Default, rect));
 
                     var creationCodePath = RoomId.GetFullCreationCodePath();
-                    m_creationCodeWindow.OpenDocumentTab(RoomId, null, creationCodePath, -1, false, RoomId.inheritCode).LayoutID = "text_editor_tab";
+                    m_creationCodeWindow.OpenDocumentTab(RoomId, null, creationCodePath, -1, false, RoomId.inheritCode).LayoutID = new SolbeTec.GUI.Layout.LayoutID("text_editor_tab");
                     RoomEditArea.UpdateBookmark(m_creationCodeWindow, null, RoomEditor_Room.RoomBookmark.ActiveWindow.ROOM_CREATION_CODE);
 
                     openingWindow = false;
@@ -316,7 +316,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // For text results, an open source tab for the room jumps to the match and takes
                 // focus.
-                var existingVisibleTabItem = DocumentTabItem.FindDocumentTab(RoomId, eDocumentType.SOURCE_CODE) as TextDocumentTabItem;
+                var existingVisibleTabItem = DocumentTabItem.FindDocumentTab(RoomId, eDocumentType.RoomCreationCode) as TextDocumentTabItem;
                 if (existingVisibleTabItem != null)
                 {
                     if (_searchResult != null)
@@ -419,9 +419,9 @@ namespace SolbeTec.Plugins.RoomEditor
         public void OpenRoomInstanceCreationCode(GMRInstance _instance, SearchReplace.Result _searchResult)
         {
             // Acts only on instances whose state is INITIALISED_INVALID.
-            if (RoomEditArea != null && _instance.State == ResourceState.INITIALISED_INVALID)
+            if (RoomEditArea != null && _instance.State == ResourceState.Created)
             {
-                if (TextEditorPanel.IsEnabled)
+                if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
                 {
                     Command.execute("open_script_editor", new List<ResourceBase>() { RoomId }, _searchResult);
                     return;

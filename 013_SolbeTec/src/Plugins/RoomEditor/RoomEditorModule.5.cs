@@ -56,13 +56,13 @@ namespace SolbeTec.Plugins.RoomEditor
 				( "Toggle Smart Guide Snapping",		SmartGuides_ToggleSnapping  ),
 				( "Delete",						DeleteLayersAction ),
                 ( "Backspace",						DeleteLayersAction ),
-		        ( "Create Background Layer",		() => AddLayer<GMRBackgroundLayer>( "Backgrounds_" ) ),
-		        ( "Create Instance Layer",			() => AddLayer<GMRInstanceLayer>( "Instances_" ) ),
-		        ( "Create Tile Layer",				() => AddLayer<GMRTileLayer>( "Tiles_" ) ),
-		        ( "Create Path Layer",				() => AddLayer<GMRPathLayer>( "Path_" ) ),
-		        ( "Create Asset Layer",				() => AddLayer<GMRAssetLayer>( "Assets_" ) ),
-		        ( "Create Effect Layer",			() => AddLayer<GMREffectLayer>( "Effect_" ) ),
-                ( "Create Layer Folder",			() => AddLayer<GMRLayer>( "Folder_" ) ),
+		        ( "Create Background Layer",		() => AddLayerToLayerWindow<GMRBackgroundLayer>( "Backgrounds_" ) ),
+		        ( "Create Instance Layer",			() => AddLayerToLayerWindow<GMRInstanceLayer>( "Instances_" ) ),
+		        ( "Create Tile Layer",				() => AddLayerToLayerWindow<GMRTileLayer>( "Tiles_" ) ),
+		        ( "Create Path Layer",				() => AddLayerToLayerWindow<GMRPathLayer>( "Path_" ) ),
+		        ( "Create Asset Layer",				() => AddLayerToLayerWindow<GMRAssetLayer>( "Assets_" ) ),
+		        ( "Create Effect Layer",			() => AddLayerToLayerWindow<GMREffectLayer>( "Effect_" ) ),
+                ( "Create Layer Folder",			() => AddLayerToLayerWindow<GMRLayer>( "Folder_" ) ),
                 ( "Create UI Layer",                () => AddUILayer() ),
 		        ( "Rename",							RenameSelectedLayer )
             };
@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						// Params[2] is an optional TabItem. Without it the desktop index is -1.
 						var currentTab = (IDEPackage.Params.Length > 2 ? IDEPackage.Params[2] as TabItem : null);
 						int  currentDesktopIndex = (currentTab != null ? IDEPackage.WindowManager.FindContainingDesktop( currentTab ) : -1);
-						var tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, null, true, currentDesktopIndex );
+						var tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, true, currentDesktopIndex );
 						InitRoomEditor( tab, room, false );
 						RoomId = room;
 						IDEPackage.WindowManager.SetFocus( RoomEditArea, true, false, false);
@@ -500,7 +500,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				SearchReplace.Result searchResult = (IDEPackage.Params[1] as SearchReplace.Result);
 				GMRInstance inst = searchResult.subresource as GMRInstance;
-				if (searchResult.type == SearchReplace.Where.ObjectVariable)
+				if (searchResult.type == SearchReplace.ResultType.ROOM_INST_VAR)
 				{
 					Command.execute_object( RoomEditorModule.OpenInstanceVariable, _module, inst, searchResult.ObjectVariableName );
 				}
@@ -538,7 +538,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				// The watcher ignores this resource while its creation-code file is deleted and
 				// the flag cleared. It resumes only after both steps.
 				instRes.project.Watcher.IgnoreResource( asset );
-				string path = instRes.CreationCodePath;
+				string path = instRes.GetFullCreationCodePath();
 				if (FileIO.CheckFileExists( path ))
 				{
 					FileIO.DeleteFile( path );
@@ -607,7 +607,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				GMRoom room = bookmark._roomId;
 				if (room != null)
 				{
-					TabItem tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, null, true, -1 );
+					TabItem tab = IDEPackage.WindowManager.OpenDesktopTab( room.name, true, -1 );
 					tab.TabControlGadget.ActivateTab(tab);
                     InitRoomEditor( tab, bookmark._roomId, false );
 					// RoomId must be set before the recursive call. The call then takes the

@@ -15,8 +15,8 @@ namespace SolbeTec.Plugins.RoomEditor
 				GMObject obj = inst.objectId;
 				// The position starts at the instance's room position, and the sprite origin is
 				// subtracted below so the origin sits on that point.
-				Left = new GUIMeasurement((float)inst.x, eGUIMeasurementMode.NativePixels);
-				Top = new GUIMeasurement((float)inst.y, eGUIMeasurementMode.NativePixels);
+				Left = new GUIMeasurement((float)inst.x, eGUIMeasurementMode.Pixel);
+				Top = new GUIMeasurement((float)inst.y, eGUIMeasurementMode.Pixel);
 				ContentColour = new Colour(inst.colour);
 
 				GMSprite spr = inst.SpriteResource;
@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// The modulo wraps an image index past the last frame back to the start, for
 					// example index 5 with 3 frames shows frame 2. This assumes the sprite has at
 					// least one frame.
-					int index = inst.imageIndex % spr.frames.Count;
+					int index = (int)inst.imageIndex % spr.frames.Count;
 					ImagePath = spr.frames[index].GetFullCompositePath();
 					Left = GUIMeasurement.NativePixels(Left.value - spr.adapter<GMSpriteAdapter>().xorigin);
 					Top = GUIMeasurement.NativePixels(Top.value - spr.adapter<GMSpriteAdapter>().yorigin);

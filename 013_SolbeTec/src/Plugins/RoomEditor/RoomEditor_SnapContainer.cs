@@ -1,4 +1,5 @@
 using SolbeTec.Core.Utils;
+using System.Linq;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -47,8 +48,8 @@ namespace SolbeTec.Plugins.RoomEditor
     #region SnappableWidget Implementation
 
     [EvdaRenBinding]
-    private eSnappableWidgetOrientation m_snappableOrientation = eSnappableWidgetOrientation.kRight;
-    public eSnappableWidgetOrientation SnappableOrientationDefault { get; set; } = eSnappableWidgetOrientation.kRight;
+    private eSnappableWidgetOrientation m_snappableOrientation = eSnappableWidgetOrientation.Right;
+    public eSnappableWidgetOrientation SnappableOrientationDefault { get; set; } = eSnappableWidgetOrientation.Right;
     public eSnappableWidgetOrientation SnappableOrientation
     {
       get { return m_snappableOrientation; }

@@ -67,7 +67,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 this.GridColumnLayout = new []{
                     GridLayout.DpiPixels(22),
                     GridLayout.DpiPixels(22),
-                    GridLayout.RemainderProportion(1, 92 * DPIPixelToScreenConversion, 250 * DPIPixelToScreenConversion), 
+                    GridLayout.RemainderProportion(1, new[] { 92 * DPIPixelToScreenConversion, 250 * DPIPixelToScreenConversion }), 
                     GridLayout.DpiPixels(4),
                     GridLayout.RemainderProportion(1),
                 };
@@ -82,8 +82,8 @@ namespace SolbeTec.Plugins.RoomEditor
                 Height = GUIMeasurement.DpiPixels(kHeight);
 
                 m_icon.IconPathGetter = GetRoomItemIconPath;
-                m_icon.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.eImageStretchAndAlign_Fit;
-                m_icon.Filter = RendererTextureFlags.Linear | RendererTextureFlags.MipMap;
+                m_icon.ImageFlags = SolbeTec.Graphics.Scene.eImageStretchAndAlignment.CentrePreservingAspect;
+                m_icon.Filter = RendererTextureFlags.Linear | RendererTextureFlags.Linear;
 
                 // Clicking the checkbox on an unselected row selects that row first, so the toggle
                 // below applies to it and to the rest of the selection together.
@@ -197,11 +197,11 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 //Handle the preview sprite specifically, we bodge a full path in to it
                 var instance = m_item as GMRInstance;
-                if(instance != null && instance.previewSprite != null)
+                if(instance != null && instance.SpriteResource != null)
                 {
                     //Make sure the frame will be valid in the next step!
-                    int frameNum = instance.imageIndex % instance.previewSprite.frames.Count;
-                    fullPath = instance.previewSprite.frames[frameNum].GetFullCompositePath();
+                    int frameNum = (int)instance.imageIndex % instance.SpriteResource.frames.Count;
+                    fullPath = instance.SpriteResource.frames[frameNum].GetFullCompositePath();
                 }
 
                 if(string.IsNullOrEmpty(fullPath))

@@ -1,9 +1,5 @@
 namespace SolbeTec.Plugins.RoomEditor.Tools;
 
-using LabelIds = ResourceBuilder.LabelIds;
-using DataType = ResourceBuilder.DataType;
-using ESynType = ResourceBuilder.ESynType;
-using eAction = ResourceBuilder.eAction;
 
 using System;
 using System.Collections.Generic;
@@ -18,16 +14,16 @@ using SolbeTec.Resources;
 
 public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI.IImageLoadCompletionListener
 {
-    [SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("min_pixel_grid_spacing", "The minimum pixels between grid row/columns for it to render", eCSSMode.Style)]
     public int                                                                      MinGridSpacing { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("apply_to_tool", "The brush selection will be applied to the editing tool for use in painting", eCSSMode.Style)]
     public bool                                                                     ApplyToTool { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("multi_select", "Allow multiple tiles to be selected", eCSSMode.Style)]
     public bool                                                                     MultiSelect { get; set; }
 
-    [SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.PrimaryState)]
+    [SolbeTec.GUI.Styles.CSS("invalid_tile_image", "the texture file path for rendering an invalid tile index", eCSSMode.Style)]
     public string                                                                   InvalidTileTexture
     {
         get => (m_invalidtexture != null && m_invalidtexture.GetActualTexture() != null) ? m_invalidtexture.GetActualTexture().ImageRef.filename : "";
@@ -384,7 +380,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                         // real tiles and the rest are invalid.
                         if (tilecounter++ < totalTiles)
                         {
-                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(prim, m_generatedtexture, render, texturecoord);
+                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(prim, m_generatedtexture, render, texturecoord, Colour.White);
 
                             texturecoord.x += tileWWithBorder;
                             // Wrap to the next row of the generated map once the next tile would
@@ -398,7 +394,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                         }
                         else if (invalidPrim != null)
                         {
-                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(invalidPrim, m_invalidtexture, render, invalidTextureCoord);
+                            SolbeTec.Graphics.Scene.AddTexturedQuadRegion(invalidPrim, m_invalidtexture, render, invalidTextureCoord, Colour.White);
                         }
                     }
                 }
@@ -578,7 +574,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
     protected void TileDisplay_TileSelectComplete(float _mx, float _my, SolbeTec.Core.Utils.eMouseButtons _buttons)
     {
         // Release only reports a tile when the pointer is still over the panel.
-        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) && SysFlags.HasFlag( eSystemFlags.HOVER_OVER ))
+        if (!_buttons.HasFlag( SolbeTec.Core.Utils.eMouseButtons.Left ) && SysFlags.HasFlag( eSystemFlags.MouseIn ))
         {   //  Throw the mouse select tile event when we release the mouse
             ThrowMouseSelectTileEvent(_mx, _my, true);
         }
@@ -658,7 +654,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
         y = Math.Max(0, y);                                         //  Can't select from above the map
         yy = Math.Min(TotalSourceTileRows, (int)( yy + 1));    
 
-        return new SolbeTec.Core.Utils.irect(x, y, xx, yy, normalise: false);
+        return new SolbeTec.Core.Utils.irect(x, y, xx, yy, _widthHeight: false);
     }
 
     protected void SetBrushTile(int _x, int _y, uint _tileIndex)
@@ -672,7 +668,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
         if (_x < 0) { m_brushcoord.x += _x; _x = 0; }
         if (_y < 0) { m_brushcoord.y += _y; _y = 0; }
 
-        SelectedTileBrush.InheritTile(_x, _y, inheritrot: false);
+        SelectedTileBrush.InheritTile(_x, _y, _inheritrot: false);
 
         // An all-bits mask keeps every part of the tile index when painting.
         SelectedTileBrush.Mask = 0xFFFFFFFF;

@@ -565,7 +565,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                         if (ms_tileWindow != null)
                         {
                             ms_activeTool = null;
-                            ms_tileWindow.Close(eWindowCloseReason.Programmatic);
+                            ms_tileWindow.Close(eWindowCloseReason.NotClosed);
                         }
                     }
                 }
@@ -808,7 +808,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 RoomEditorModule.SaveRoomWindowLayout(document, root, _defaultDesktop, ms_tileWindow, "TileSet");
                 // Layout is stored per project under this type, in a "TileSet" element that
                 // CreateTileWindow reads back.
-                UserPrefs.ProjectLayout.RegisterModuleData(this.GetType(), document);
+                SolbeTec.User.UserPrefs.ProjectLayout.RegisterModuleData(this.GetType(), document);
             }
         }
 
@@ -1060,7 +1060,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
                     // Close and destroy both reset the static references, so the next activation
                     // builds a fresh window.
-                    ms_tileWindow.OnCloseBegin.DoEveryTime(new OnCloseDelegate(TileEditing_OnWindowClose));
+                    ms_tileWindow.OnCloseBegin.DoEveryTime(new Window.OnCloseDelegate(TileEditing_OnWindowClose));
                     ((GUIBase)ms_tileWindow).OnDestroyed.DoEveryTime(delegate(GUIBase _destroyed)
                     {
                         if (_destroyed == ms_tileWindow)
@@ -1225,7 +1225,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 XmlElement element = null;
                 if (_loadxml)
                 {
-                    XmlElement moduleData = UserPrefs.ProjectLayout.RetrieveModuleData(typeof(RoomEditor_TileEditing));
+                    XmlElement moduleData = SolbeTec.User.UserPrefs.ProjectLayout.RetrieveModuleData(typeof(RoomEditor_TileEditing));
                     element = ((moduleData != null) ? (moduleData.SelectSingleNode("TileSet") as XmlElement) : null);
                 }
                 module.AddWindow(ms_tileWindow, element);

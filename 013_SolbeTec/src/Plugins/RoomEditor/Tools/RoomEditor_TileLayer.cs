@@ -1,6 +1,6 @@
 namespace SolbeTec.Plugins.RoomEditor.Tools
 {
-    using CommonPluginFunctionality.RoomInterfaces;
+    using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
     using System;
     using System.Collections.Generic;
     using SolbeTec.Core.Utils;
@@ -282,8 +282,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
                         if (value != null)
                         {
-                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.ABSOLUTE);
-                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.ABSOLUTE);
+                            this.Left = new GUIMeasurement((float)value.x, eGUIMeasurementMode.Pixel);
+                            this.Top = new GUIMeasurement((float)value.y, eGUIMeasurementMode.Pixel);
                         }
                     }
 
@@ -356,14 +356,14 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
             if (m_isBoundToLayer)
             {
-                this.WidthFlags = eGUIAlignmentFlags.PARENT;
-                this.HeightFlags = eGUIAlignmentFlags.PARENT;
+                this.WidthFlags = eGUIAlignmentFlags.ScaleToFit;
+                this.HeightFlags = eGUIAlignmentFlags.ScaleToFit;
                 this.StyleName = "room_editor_tile_layer";
             }
             else
             {
-                this.WidthFlags = eGUIAlignmentFlags.NONE;
-                this.HeightFlags = eGUIAlignmentFlags.NONE;
+                this.WidthFlags = eGUIAlignmentFlags.None;
+                this.HeightFlags = eGUIAlignmentFlags.None;
                 this.StyleName = "tileset_editor_tile_layer";
             }
 
@@ -566,7 +566,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                     m_nextFrame = 0;
                     // The frame count has a floor of 1 so the modulo never divides by zero. An
                     // animation speed of 0 is treated as 1000 frames per second.
-                    int framecount = Math.Max(1, TileSet.tileAnimation.FrameData_FrameCount);
+                    int framecount = Math.Max(1, TileSet.tileAnimation.GetFrameCount());
                     float speed = m_tileset.tileAnimationSpeed != 0 ? m_tileset.tileAnimationSpeed : 1000;
                     double frametime = 1f / speed;
 
@@ -646,11 +646,11 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 {
                     if (_property == "x")
                     {
-                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.ABSOLUTE);
+                        this.Left = new GUIMeasurement((float)BoundLayer.x, eGUIMeasurementMode.Pixel);
                     }
                     if (_property == "y")
                     {
-                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.ABSOLUTE);
+                        this.Top = new GUIMeasurement((float)BoundLayer.y, eGUIMeasurementMode.Pixel);
                     }
                 }
                 this.RequireRender = true;
@@ -1514,8 +1514,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 // An unbound tileset layer sizes itself to the whole macro-page map in pixels.
                 // This needs LayerTileMap and m_tileset to be non-null.
-                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.ABSOLUTE);
-                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.ABSOLUTE);
+                this.Width = new GUIMeasurement(LayerTileMap.Width * m_tileset.tileWidth, eGUIMeasurementMode.Pixel);
+                this.Height = new GUIMeasurement(LayerTileMap.Height * m_tileset.tileHeight, eGUIMeasurementMode.Pixel);
             }
         }
         protected override bool IsInView()
