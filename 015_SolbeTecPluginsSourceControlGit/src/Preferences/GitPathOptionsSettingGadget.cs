@@ -16,7 +16,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
 	/// Edits a path and argument pair for an external merge or diff tool; the first preference
 	/// parameter decides which.
 	/// </summary>
-	[SettingsGadget(ePrefType.Enum, typeof(GitPathOptionsSetting))]
+	[SettingsGadget(ePrefType.kPT_SourceControlGitToolOptions, typeof(GitPathOptionsSetting))]
 	internal class GitPathOptionsSettingGadget: Grid, ISettingsGadget
 	{
 		private const string GadgetStyleName = "sourcecontrolgit_mergetooloptions";

@@ -18,6 +18,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 	/// Bundles go through the framework as the IDE's plugin manager drives it: metadata, dependency
 	/// order, then one bundle at a time, with editors arriving through the loader's events.
 	/// </summary>
+	[Xunit.Collection("CoreOS SDL")]
 	public class PluginBundleTests
 	{
 		private static ResourceEditorPluginLoader EditorLoader =>

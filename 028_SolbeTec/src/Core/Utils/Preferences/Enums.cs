@@ -130,6 +130,7 @@ namespace SolbeTec.Core.Utils.Preferences
         beta_channel,
         tab_min_max,
         hidden,
+        kPT_SourceControlGitToolOptions,
 
         // User preferences passed in: the number is
         // the offset from the start of this enum to
