@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.GUI;
@@ -8,9 +9,9 @@ using Xunit;
 namespace SolbeTec.Tests.Editors
 {
 	/// <summary>
-	/// An editor plugin as the program loads it: its bundle, written by the build into the IDE's
-	/// Plugins folder, listed in plugins.json beside the loader list (the hotkey bundle) in the
-	/// working folder, and loaded by PluginManager; its layouts from the skin's per-part file.
+	/// The editor plugins as the program loads them: their bundles, written by the build into the
+	/// IDE's Plugins folder, listed in plugins.json beside the loader list (the hotkey bundle) in
+	/// the working folder, and loaded by PluginManager; their layouts from the skin's per-part files.
 	/// </summary>
 	internal sealed class EditorPlugin : IDisposable
 	{
@@ -36,11 +37,16 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
+		private static readonly string[] ms_bundles = { "PathEditor", "TileSetEditor" };
+		private static readonly object ms_lock = new object();
+		private static bool ms_loaded;
+
 		/// <summary>
-		/// Loads _bundle behind what the IDE's Initialise has set up by then: the system folder and
-		/// preferences (the ones the editors read), and the code editor whose views the text boxes are.
+		/// Behind what the IDE's Initialise has set up by then (the system folder, the preferences
+		/// the editors read, the code editor whose views the text boxes are), the editor bundles
+		/// are loaded once, as the program loads its plugins once.
 		/// </summary>
-		internal EditorPlugin(string _bundle, GuiDesk _desk)
+		internal EditorPlugin(GuiDesk _desk)
 		{
 			// the skin's frame and tool widget layouts, where the skin does not give them
 			if (LayoutManager.RetrieveLayoutID("BasicWindowFrame") == null)
@@ -48,11 +54,24 @@ namespace SolbeTec.Tests.Editors
 					+ "<Cell row='1' column='0'><ScrollPanel layout_id='window_client_panel'/></Cell></Layout>");
 			if (LayoutManager.RetrieveLayoutID("ToolbarWidgetLayout") == null)
 				_desk.RegisterLayouts("<Layout layout_name='ToolbarWidgetLayout'><ChildGadgets><Image layout_id='grab_handle'/><StackPanel layout_id='button_stack'/></ChildGadgets></Layout>");
-			string dir = m_dir = SolbeTec.Tests.IDE.IdeSetUp.Start("solbetec-editor-");
+			m_dir = SolbeTec.Tests.IDE.IdeSetUp.Start("solbetec-editor-");
 			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
 			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
 			SolbeTec.TextEditor.TextEditorManager.Initialise();
-			foreach (string bundle in new[] { "Hotkeys", _bundle })
+			lock (ms_lock)
+			{
+				if (!ms_loaded)
+					LoadPlugins();
+				ms_loaded = true;
+			}
+			// the scan "ide_loaded" runs after the plugins
+			SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+		}
+
+		private static void LoadPlugins()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editor-plugins-" + Guid.NewGuid().ToString("N"));
+			foreach (string bundle in ms_bundles.Append("Hotkeys"))
 			{
 				string from = Path.Combine(IdeOutput, "Plugins", bundle);
 				Directory.CreateDirectory(Path.Combine(dir, "Plugins", bundle));
@@ -60,7 +79,7 @@ namespace SolbeTec.Tests.Editors
 					File.Copy(file, Path.Combine(dir, "Plugins", bundle, Path.GetFileName(file)));
 			}
 			File.WriteAllText(Path.Combine(dir, "plugin-loaders.json"), "[{\"Name\":\"SolbeTecHotkeys\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
-			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[{\"Name\":\"" + _bundle + "\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
+			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[" + string.Join(",", ms_bundles.Select(_b => "{\"Name\":\"" + _b + "\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}")) + "]");
 
 			string cwd = Directory.GetCurrentDirectory();
 			Directory.SetCurrentDirectory(dir);
@@ -73,7 +92,8 @@ namespace SolbeTec.Tests.Editors
 			{
 				Directory.SetCurrentDirectory(cwd);
 			}
-			LayoutManager.RegisterLayoutFile(Path.Combine(RepoRoot, "008_SolbeTec", "Plugins", "Skin", "Dark", "Layouts", _bundle + ".xml"));
+			foreach (string bundle in ms_bundles)
+				LayoutManager.RegisterLayoutFile(Path.Combine(RepoRoot, "008_SolbeTec", "Plugins", "Skin", "Dark", "Layouts", bundle + ".xml"));
 		}
 
 		public void Dispose()

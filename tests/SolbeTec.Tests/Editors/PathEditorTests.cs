@@ -21,12 +21,12 @@ namespace SolbeTec.Tests.Editors
 		public void PointsEditedInThePathEditorChangeThePath()
 		{
 			using var desk = new GuiDesk();
-			using var plugin = new EditorPlugin("PathEditor", desk);
+			using var plugin = new EditorPlugin(desk);
 			var path = new GMPath { name = "path_edited" };
 			path.points = new ResourceList<PathPoint> { new PathPoint(0, 0, 100), new PathPoint(64, 0, 50), new PathPoint(64, 32, 100) };
 
 			var module = Command.execute("open_path_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { path });
-			var editor = Assert.IsAssignableFrom<IPathEditorModule>(module);
+			Assert.IsAssignableFrom<IPathEditorModule>(module);
 			var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
 			var found = new List<GUIBase>();
 			window.FindGadgets(typeof(PathSplineEditor), found);
