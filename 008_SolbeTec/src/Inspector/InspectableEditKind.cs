@@ -7,9 +7,6 @@ namespace SolbeTec.Inspector
         /// </summary>
         FullEdit,
         GhostEdit,
-        ViewOnly,
-
-        // The spelling the sprite resize panel uses: no restriction, full editing.
-        NONE = FullEdit
+        ViewOnly
     }
 }
