@@ -1,52 +1,24 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
 using SolbeTec.Tests.GUI;
 using Xunit;
 
 namespace SolbeTec.Tests.Editors
 {
 	/// <summary>
-	/// The editor plugins as the program loads them: their bundles, written by the build into the
-	/// IDE's Plugins folder, listed in plugins.json beside the loader list (the hotkey bundle) in
-	/// the working folder, and loaded by PluginManager; their layouts from the skin's per-part files.
+	/// The editor plugins as the program loads them: the plugin manager's start over the lists and
+	/// bundles the build wrote into the IDE's output folder, behind what the IDE's Initialise
+	/// has set up by then (the preferences the editors read, the code editor whose views the text
+	/// boxes are); then the "ide_loaded" resource scan, and the editors' layouts where no skin
+	/// bundle gave them.
 	/// </summary>
-	internal sealed class EditorPlugin : IDisposable
+	internal static class EditorPlugin
 	{
-		private readonly string m_dir;
-
-		internal static string RepoRoot
-		{
-			get
-			{
-				var dir = new DirectoryInfo(AppContext.BaseDirectory);
-				while (!File.Exists(Path.Combine(dir.FullName, "SolbeTec.sln"))) dir = dir.Parent;
-				return dir.FullName;
-			}
-		}
-
-		/// <summary>The IDE's output folder in the tests' own configuration (bin/&lt;config&gt;/net10.0).</summary>
-		private static string IdeOutput
-		{
-			get
-			{
-				var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-				return Path.Combine(RepoRoot, "008_SolbeTec", "bin", tfm.Parent.Name, tfm.Name);
-			}
-		}
-
-		private static readonly string[] ms_bundles = { "PathEditor", "TileSetEditor" };
-		private static readonly object ms_lock = new object();
-		private static bool ms_loaded;
-
-		/// <summary>
-		/// Behind what the IDE's Initialise has set up by then (the system folder, the preferences
-		/// the editors read, the code editor whose views the text boxes are), the editor bundles
-		/// are loaded once, as the program loads its plugins once.
-		/// </summary>
-		internal EditorPlugin(GuiDesk _desk)
+		internal static void Run(GuiDesk _desk, Action _test)
 		{
 			// the skin's frame and tool widget layouts, where the skin does not give them
 			if (LayoutManager.RetrieveLayoutID("BasicWindowFrame") == null)
@@ -54,53 +26,53 @@ namespace SolbeTec.Tests.Editors
 					+ "<Cell row='1' column='0'><ScrollPanel layout_id='window_client_panel'/></Cell></Layout>");
 			if (LayoutManager.RetrieveLayoutID("ToolbarWidgetLayout") == null)
 				_desk.RegisterLayouts("<Layout layout_name='ToolbarWidgetLayout'><ChildGadgets><Image layout_id='grab_handle'/><StackPanel layout_id='button_stack'/></ChildGadgets></Layout>");
-			m_dir = SolbeTec.Tests.IDE.IdeSetUp.Start("solbetec-editor-");
-			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
-			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
-			SolbeTec.TextEditor.TextEditorManager.Initialise();
-			lock (ms_lock)
-			{
-				if (!ms_loaded)
-					LoadPlugins();
-				ms_loaded = true;
-			}
-			// the scan "ide_loaded" runs after the plugins
-			SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-		}
 
-		private static void LoadPlugins()
-		{
-			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editor-plugins-" + Guid.NewGuid().ToString("N"));
-			foreach (string bundle in ms_bundles.Append("Hotkeys"))
+			// the output folder's loader list and the editors' bundles (the other listed plugins are
+			// loaded by the plugin load tests)
+			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editors-" + Guid.NewGuid().ToString("N"));
+			foreach (string bundle in new[] { "Hotkeys", "PathEditor", "TileSetEditor" })
 			{
-				string from = Path.Combine(IdeOutput, "Plugins", bundle);
 				Directory.CreateDirectory(Path.Combine(dir, "Plugins", bundle));
-				foreach (string file in Directory.GetFiles(from))
+				foreach (string file in Directory.GetFiles(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", bundle)))
 					File.Copy(file, Path.Combine(dir, "Plugins", bundle, Path.GetFileName(file)));
 			}
-			File.WriteAllText(Path.Combine(dir, "plugin-loaders.json"), "[{\"Name\":\"SolbeTecHotkeys\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
-			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[" + string.Join(",", ms_bundles.Select(_b => "{\"Name\":\"" + _b + "\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}")) + "]");
+			File.Copy(Path.Combine(PluginManagerLoadTests.IdeOutput, "plugin-loaders.json"), Path.Combine(dir, "plugin-loaders.json"));
+			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[{\"Name\":\"PathEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"},"
+				+ "{\"Name\":\"TileSetEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
 
-			string cwd = Directory.GetCurrentDirectory();
-			Directory.SetCurrentDirectory(dir);
 			try
 			{
-				Assert.True(PluginManager.Initialise());
-				Assert.True(PluginManager.LoadPlugins(out string error), error);
+				PluginManagerLoadTests.FromFolder(dir, () =>
+				{
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
+					SolbeTec.TextEditor.TextEditorManager.Initialise();
+					var layouts = new List<string>();
+					try
+					{
+						Assert.True(PluginManager.LoadPlugins(out string error), error);
+						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+						foreach (string part in new[] { "PathEditor", "TileSetEditor" })
+						{
+							if (LayoutManager.RetrieveLayoutID(part) != null)
+								continue;
+							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
+							LayoutManager.RegisterLayoutFile(layouts[^1]);
+						}
+						_test();
+					}
+					finally
+					{
+						layouts.ForEach(LayoutManager.UnregisterLayoutFile);
+						SolbeTec.TextEditor.TextEditorManager.Quit();
+						SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.ClearListeners();
+					}
+				});
 			}
 			finally
 			{
-				Directory.SetCurrentDirectory(cwd);
+				try { Directory.Delete(dir, true); } catch (IOException) { }
 			}
-			foreach (string bundle in ms_bundles)
-				LayoutManager.RegisterLayoutFile(Path.Combine(RepoRoot, "008_SolbeTec", "Plugins", "Skin", "Dark", "Layouts", bundle + ".xml"));
-		}
-
-		public void Dispose()
-		{
-			SolbeTec.TextEditor.TextEditorManager.Quit();
-			SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.ClearListeners();
-			try { Directory.Delete(m_dir, true); } catch (IOException) { }
 		}
 	}
 }

@@ -21,24 +21,26 @@ namespace SolbeTec.Tests.Editors
 		public void PointsEditedInThePathEditorChangeThePath()
 		{
 			using var desk = new GuiDesk();
-			using var plugin = new EditorPlugin(desk);
-			var path = new GMPath { name = "path_edited" };
-			path.points = new ResourceList<PathPoint> { new PathPoint(0, 0, 100), new PathPoint(64, 0, 50), new PathPoint(64, 32, 100) };
+			EditorPlugin.Run(desk, () =>
+			{
+				var path = new GMPath { name = "path_edited" };
+				path.points = new ResourceList<PathPoint> { new PathPoint(0, 0, 100), new PathPoint(64, 0, 50), new PathPoint(64, 32, 100) };
 
-			var module = Command.execute("open_path_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { path });
-			Assert.IsAssignableFrom<IPathEditorModule>(module);
-			var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
-			var found = new List<GUIBase>();
-			window.FindGadgets(typeof(PathSplineEditor), found);
-			var spline = Assert.IsType<PathSplineEditor>(Assert.Single(found));
+				var module = Command.execute("open_path_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { path });
+				Assert.IsAssignableFrom<IPathEditorModule>(module);
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				var found = new List<GUIBase>();
+				window.FindGadgets(typeof(PathSplineEditor), found);
+				var spline = Assert.IsType<PathSplineEditor>(Assert.Single(found));
 
-			spline.SelectPoint(1);
-			Command.execute("delete_points");
-			Assert.Equal(new[] { (0f, 0f), (64f, 32f) }, path.points.Select(_p => (_p.x, _p.y)));
+				spline.SelectPoint(1);
+				Command.execute("delete_points");
+				Assert.Equal(new[] { (0f, 0f), (64f, 32f) }, path.points.Select(_p => (_p.x, _p.y)));
 
-			Command.execute("mirror_path");
-			Assert.Equal(new[] { 64f, 0f }, path.points.Select(_p => _p.x));
-			window.Close(eWindowCloseReason.Cancel);
+				Command.execute("mirror_path");
+				Assert.Equal(new[] { 64f, 0f }, path.points.Select(_p => _p.x));
+				window.Close(eWindowCloseReason.Cancel);
+			});
 		}
 	}
 }
