@@ -231,7 +231,7 @@ namespace SolbeTec.Plugins.RoomEditor
         if( i < currentCount )
         {
           node = Nodes[i];
-          m_updateNodes = true;
+          RequestUpdateTreeLayout();
         }
         else
         {
@@ -456,7 +456,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                   // Any result other than Accept or Cancel still deletes when child rooms exist.
                   // Without children it does nothing.
-                  if( _result != ConfirmDialog.eResult.Accept )
+                  if( _result != ConfirmDialog.eResult.Confirm )
                   {
                     // If parent deletion is unaccepted and we have no children we can exit now
                     if( !hasChildren )
@@ -502,7 +502,7 @@ namespace SolbeTec.Plugins.RoomEditor
             else
             {
               // No children so avoid displaying a confirm dialog
-              result( ConfirmDialog.eResult.Accept );
+              result( ConfirmDialog.eResult.Confirm );
             }
           }
         }
@@ -543,7 +543,7 @@ namespace SolbeTec.Plugins.RoomEditor
     /// Override of TreeView::ReceiveDroppedGadgets.
     /// Provides a pre and post-handle for gadgets dropped on the layer contents view.
     /// </summary>
-    protected override void ReceiveDroppedGadgets( List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerifiction = null )
+    public override void ReceiveDroppedGadgets( List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerifiction = null )
     {
       // Drops on a frozen layer are refused with a warning before the base class moves any node.
       if( !EditEnabled && BoundLayer != null )
@@ -588,8 +588,8 @@ namespace SolbeTec.Plugins.RoomEditor
       {
         // Backspace, or Delete on macOS, always deletes. Elsewhere Delete only deletes with no
         // shift-combined modifier held.
-        if ((_key == global::Core.CoreOS.Input.Key.BackSpace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.eOSType.MacOS) ?
-            true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.ShiftCombinedMask) == global::Core.CoreOS.Input.KeyModifiers.None)
+        if ((_key == global::Core.CoreOS.Input.Key.BackSpace || global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS) ?
+            true : (_modifiers & global::Core.CoreOS.Input.KeyModifiers.Shift) == global::Core.CoreOS.Input.KeyModifiers.None)
         {
           DeleteContentsNodes( BoundLayer );
           return true;

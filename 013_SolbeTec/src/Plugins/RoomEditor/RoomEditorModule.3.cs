@@ -22,6 +22,20 @@ namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
+        /// <summary>Copies the UI layers dragged in from another project into _roomUI, as one undoable step.</summary>
+        void AddPrefabUILayers(List<GMRUILayer> _prefabUILayers, GMRoomUI _roomUI)
+        {
+            UndoManager.DoUndoableAction("AddPrefabUILayers", _roomUI, () =>
+            {
+                foreach (GMRUILayer layer in _prefabUILayers)
+                {
+                    var copy = (GMRUILayer)layer.Duplicate(false, layer.name);
+                    copy.name = RoomEditor_UIPanel.MakeUniqueUILayerName(copy, layer.name);
+                    _roomUI.AddResource(copy);
+                }
+            });
+        }
+
         internal static void AddPrefabUILayers(List<GMRUILayer> prefabUILayers)
         {
             if (!prefabUILayers.Any())
@@ -116,6 +130,33 @@ namespace SolbeTec.Plugins.RoomEditor
             }
         }
 
+        /// <summary>
+        /// Moves the project UI's instances, as one block, one place earlier (_dir -1) or later (+1) among the other
+        /// instances of the first room's creation order.
+        /// </summary>
+        static void ShiftUIStack(int _dir)
+        {
+            GMRoom room = ms_activeModule?.RoomId;
+            GMRoomUI roomUI = RoomUIMan.ProjectRoomUI;
+            if (room == null || roomUI == null) return;
+            var uiInstances = roomUI.AllInstances().ToHashSet();
+            var order = room.instanceCreationOrder;
+            int first = order.FindIndex(uiInstances.Contains);
+            if (first < 0) return;
+            var block = order.Where(uiInstances.Contains).ToList();
+            var rest = order.Where(_i => !uiInstances.Contains(_i)).ToList();
+            rest.InsertRange(Math.Clamp(first + _dir, 0, rest.Count), block);
+            UndoManager.DoUndoableAction("ShiftUIStack", room, () =>
+            {
+                order.Clear();
+                foreach (GMRInstance inst in rest) order.Add(inst);
+                room.instanceCreationOrder = order;
+            });
+        }
+
+        static void ShiftUpStack() => ShiftUIStack(-1);
+        static void ShiftDownStack() => ShiftUIStack(1);
+
         static Window CreateInstanceCreationOrderWindow(RoomEditorModule _bindModule, bool _addWindow = true,
                                                         IWindowInterface _iwin = null, GMRoom _room = null)
         {
@@ -197,7 +238,7 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 if (_winElement != null)
                 {
-                    UserPrefs.WindowInfo wi = new UserPrefs.WindowInfo(_winElement.Name);
+                    SolbeTec.User.UserPrefs.WindowInfo wi = new SolbeTec.User.UserPrefs.WindowInfo(_winElement.Name);
                     wi.LoadLayout(_winElement);
 
                     _window.Top = wi.top;
@@ -207,7 +248,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     _window.Width = wi.width;
                     _window.Height = wi.height;
 
-                    if (wi.dock_type != eDockContainerType.None)
+                    if (wi.dock_type != eDockContainerType.eNone)
                     {
                         // With no floating dock info, the default Guid is passed to GetDock. A
                         // saved floating dock that is not found is recreated from its info.
@@ -290,7 +331,7 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             // A window with no Right value goes to the left dock, otherwise to the right. All of
             // them share one room editor tab, which is created on first use.
-            eDockContainerType _containerType = _window.Right == null ? eDockContainerType.Left : eDockContainerType.Right;
+            eDockContainerType _containerType = _window.Right == null ? eDockContainerType.eLeft : eDockContainerType.eRight;
             IDockContainer _dock = IDEPackage.WindowManager.GetDock(_containerType);
             int _tab = _dock.FindDockTab("room_editor_tab");
             if (_tab < 0)
@@ -439,7 +480,7 @@ namespace SolbeTec.Plugins.RoomEditor
         }
 
         static void InitAddLayerButton<T>(string _layoutid, string _defaultName, GUIBase _ownerWindow, bool _addInsideLayer,
-                                          bool _addInsideFolder, string _hotkeyName, bool _enabled = true) where T : GMRLayer, new()
+                                          bool _addInsideFolder = false, string _hotkeyName = null, bool _enabled = true) where T : GMRLayer, new()
         {
             Button button = _ownerWindow.FindGadget<Button>(_layoutid, true);
             if (button != null)

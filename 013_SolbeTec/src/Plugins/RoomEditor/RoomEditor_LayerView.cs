@@ -17,31 +17,31 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
 
     protected ResourceList<GMRLayer> m_boundList;
 
-    [CSS("inherit_sublayers_colour", "Colour for when the layer is inheriting sub layers", eCSSMode.Normal)]
+    [CSS("inherit_sublayers_colour", "Colour for when the layer is inheriting sub layers", eCSSMode.Style)]
     public Colour InheritColour { get; set; }
 
-    [CSS("has_parent_colour", "Colour for when the layer has a parent but is not inheriting sub layers", eCSSMode.Normal)]
+    [CSS("has_parent_colour", "Colour for when the layer has a parent but is not inheriting sub layers", eCSSMode.Style)]
     public Colour ParentColour { get; set; }
 
-    [CSS("background_icon", "icon for background layers", eCSSMode.Normal)]
+    [CSS("background_icon", "icon for background layers", eCSSMode.Style)]
     public string BackgroundIcon { get; set; }
 
-    [CSS("instance_icon", "icon for instance layers", eCSSMode.Normal)]
+    [CSS("instance_icon", "icon for instance layers", eCSSMode.Style)]
     public string InstanceIcon { get; set; }
 
-    [CSS("asset_icon", "icon for asset layers", eCSSMode.Normal)]
+    [CSS("asset_icon", "icon for asset layers", eCSSMode.Style)]
     public string AssetIcon { get; set; }
 
-    [CSS("tile_icon", "icon for tile layers", eCSSMode.Normal)]
+    [CSS("tile_icon", "icon for tile layers", eCSSMode.Style)]
     public string TileIcon { get; set; }
 
-    [CSS("path_icon", "icon for path layers", eCSSMode.Normal)]
+    [CSS("path_icon", "icon for path layers", eCSSMode.Style)]
     public string PathIcon { get; set; }
 
-    [CSS("effect_icon", "icon for filter/effect layers", eCSSMode.Normal)]
+    [CSS("effect_icon", "icon for filter/effect layers", eCSSMode.Style)]
     public string EffectIcon { get; set; }
 
-    [CSS("folder_icon", "icon for folder layers", eCSSMode.Normal)]
+    [CSS("folder_icon", "icon for folder layers", eCSSMode.Style)]
     public string FolderIcon { get; set; }
 
     public GMRoom BoundRoom => BoundObject as GMRoom;
@@ -89,8 +89,8 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
     public RoomEditor_LayerView()
     {
         StyleName = "room_layer_view";
-        OnUserSelectedNode.DoEveryTime(LayerView_OnUserSelectedNode);
-        OnNodeDropCompleted.DoEveryTime(NodeDropCompleted);
+        OnSelectedNodesChanged.DoEveryTime(LayerView_OnUserSelectedNode);
+        OnNodeDropCompleted.DoEveryTime((_node, _parent, _index) => NodeDropCompleted(new List<TreeViewNode> { _node }));
     }
 
     private void LayerView_OnUserSelectedNode(List<TreeViewNode> _selectedNodes)
@@ -168,7 +168,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
                 }
 
                 // Reparenting a reused node changes the tree shape, so a refresh is flagged.
-                m_updateNodes = true;
+                RequestUpdateTreeLayout();
             }
             else
             {
@@ -346,7 +346,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
             UndoAction action = UndoManager.CurrentAction;
             // Hooks are attached only while the current action is still being built; once it is
             // finished, adding callbacks would not affect its undo or redo.
-            if (action != null && action.ActionState == eUndoActionState.Build)
+            if (action != null && action.ActionState == eUndoActionState.Creating)
             {
                 Action r = (() => room.adapter<GMRoomAdapter>().updatingLayers = true);
                 Action r2 = (() => room.adapter<GMRoomAdapter>().updatingLayers = false);
@@ -539,7 +539,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
         }
     }
 
-    protected override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
+    public override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
     {
         if (_dropNode == null)
             return false;
@@ -591,7 +591,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
         _droppedGadgets.AddRange(filteredgadgets);
     }
 
-    protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
+    public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
     {
         List<string> frozenparents = new List<string>();
 

@@ -5,6 +5,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 
+using Gadgets = SolbeTec.GUI.Gadgets;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public class RoomEditor_ObjectEditorButton : Gadgets.Button
@@ -43,7 +44,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     // The open editor shows the old object, so it is closed and a new one opened
                     // for the new value.
-                    object_editor_window.Close(eWindowCloseReason.RESET);
+                    object_editor_window.Close(eWindowCloseReason.NotClosed);
                     OpenObjectEditor(workspace);
                 }
             }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 using SolbeTec;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
@@ -143,7 +143,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 _owner = OwnerModule,
 
                 _roomId = BoundRoom,
-                _panArea = new UserPrefs.PanAreaInfo(this, "PanArea")
+                _panArea = new SolbeTec.User.UserPrefs.PanAreaInfo(this, "PanArea")
             };
 
             // A non-null result means the room creation code window is open, so it becomes the
@@ -175,7 +175,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         // in that mode.
                         var instCode = IDE.IsCodeEditor2Enabled ? null : GetInstanceCodeWindow(inst.BoundInstance, false);
                         var instChain = GetItemPropertiesChain(inst.BoundInstance, false);
-                        var instVariables = GetInstanceVariableWindow(inst.BoundInstance, false);
+                        var instVariables = GetInstanceVariableWindow(inst.BoundInstance, false, null);
                         // The chain check ties the active window to this instance. Any window
                         // linked into its properties chain counts, including the object editor
                         // opened from it.
@@ -185,7 +185,7 @@ namespace SolbeTec.Plugins.RoomEditor
                             {
                                 bookmark._instance = new RoomBookmark.ObjectInstancePropertiesGadget();
                                 bookmark._instance._id = inst.BoundItem as ResourceBase;
-                                bookmark._instance._workspaceInfo = new UserPrefs.FloatingWorkspaceAreaInfo(instChain.parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
+                                bookmark._instance._workspaceInfo = new SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo(instChain.parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
 
                                 var instEditObjectButton = instProperties.FindGadget<Button>("instance_editobject", true);
                                 // Finds the object editor window reached through this instance's
@@ -251,7 +251,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         {
                             bookmark._instance = new RoomBookmark.InstancePropertiesGadget();
                             bookmark._instance._id = resource;
-                            bookmark._instance._workspaceInfo = new UserPrefs.FloatingWorkspaceAreaInfo(GetItemPropertiesChain(resource, false).parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
+                            bookmark._instance._workspaceInfo = new SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo(GetItemPropertiesChain(resource, false).parent as SolbeTec.GUI.Gadgets.Containers.FloatingWorkspaceArea, "FloatingWorkspaceArea");
 
                             bookmark._activeWindow = RoomBookmark.ActiveWindow.INSTANCE_PROPERTIES;
                         }
@@ -296,7 +296,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     }
                     else if (_bookmark._activeWindow == RoomBookmark.ActiveWindow.VARIABLES)
                     {
-                        activeWindow = GetInstanceVariableWindow(_bookmark._instance._id as GMRInstance, true);
+                        activeWindow = GetInstanceVariableWindow(_bookmark._instance._id as GMRInstance, true, null);
                     }
                     if (propertiesGadgetBookmark._creationCode != null)
                     {

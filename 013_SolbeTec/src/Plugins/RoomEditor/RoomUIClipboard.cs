@@ -53,13 +53,13 @@ internal static class RoomUIClipboard
 			List<ResourceBase> containerChildren = null;
 			if (item is GMRUIContainer container)
 			{
-				containerChildren = container.GetResources(_addCons: true).ToList(); 
+				containerChildren = container.GetResources(ContainerSorting.None, false).ToList(); 
                 allSelected.UnionWith(containerChildren);
 				copied.AddRange(containerChildren);
 			}
 
 			// Duplicated at copy time so later edits to the source do not change what gets pasted.
-			clipboard.Add(item.DuplicateAs(item.name, false));
+			clipboard.Add(item.Duplicate(false, item.name));
 
 			GMRItem[] roomItems = null;
 			if (containerChildren != null)
@@ -166,7 +166,7 @@ internal static class RoomUIClipboard
                     // Item needs its project set only for this duplicate call; the finally block
                     // clears it again on the item and all its children so clipboard entries stay
                     // detached whether the duplicate succeeds or throws.
-                    dupe = item.DuplicateAs(item.name, false); //we need to keep mommy else resources construction breakdown
+                    dupe = item.Duplicate(false, item.name); //we need to keep mommy else resources construction breakdown
                 }
                 catch (Exception e)
                 {
@@ -177,7 +177,7 @@ internal static class RoomUIClipboard
                     item.project = null;
                     if (item is IResourceContainer itemContainer)
                     {
-                        foreach (var child in itemContainer.GetResources(_addCons: true))
+                        foreach (var child in itemContainer.GetResources(ContainerSorting.None, false))
                         {
                             child.project = null;
                         }
@@ -190,7 +190,7 @@ internal static class RoomUIClipboard
                     var resources = new List<ResourceBase>() { dupe };
                     if (dupe is IResourceContainer dupeContainer)
                     {
-                        var subResources = dupeContainer.GetResources(_addCons: true);
+                        var subResources = dupeContainer.GetResources(ContainerSorting.None, false);
                         resources.AddRange(subResources);
                     }
                     allPasted.AddRange(resources);

@@ -12,6 +12,7 @@ using SolbeTec.Graphics;
 using static SolbeTec.IDE;
 using SolbeTec.Resources;
 
+using Gadgets = SolbeTec.GUI.Gadgets;
 namespace SolbeTec.Plugins.RoomEditor
 {
 	/// <summary>
@@ -110,7 +111,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// Stack for the label and label2
 					if (mLabelStack == null)
 					{
-						mLabelStack = new Gadgets.StackPanel { StackFlags = eStackFlags.CenterAlign };
+						mLabelStack = new Gadgets.StackPanel { StackFlags = eStackFlags.None };
 					}
 
 					if (mExportCheck == null)
@@ -139,12 +140,12 @@ namespace SolbeTec.Plugins.RoomEditor
 				{
 					GridColumnLayout = new GridLayout[]
 					{
-						new GridLayout(1f),										// mIcon
-						new GridLayout(1f, eGridLayoutMode.KeepMinSize),		// mLabel
-						new GridLayout(0f, eGridLayoutMode.KeepCurrentSize),	// Unused
-						new GridLayout(1f),										// mVisCheck
-						new GridLayout(1f),										// mLockCheck
-						new GridLayout(8f, eGridLayoutMode.DpiPixels),			// mColourIndicator
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mIcon
+						new GridLayout(1f, eGridLayoutMode.RemainderProportion),		// mLabel
+						new GridLayout(0f, eGridLayoutMode.Auto),	// Unused
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mVisCheck
+						new GridLayout(1f, eGridLayoutMode.Auto),										// mLockCheck
+						new GridLayout(8f, eGridLayoutMode.DpiPixel),			// mColourIndicator
 					};
 
 					mLabel.AutoSize = false;
@@ -159,8 +160,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						{
 							Width = null,
 							Height = null,
-							AllowAlphaChannel = false,
-							RealTimeBinding = false
+							AllowAlphaChannel = false
 						};
 
 						mColourIndicator.OnValueChanged.DoEveryTime(_strVal =>
@@ -428,7 +428,7 @@ namespace SolbeTec.Plugins.RoomEditor
 							{
 								container.nodeColour = RoomUIMan.NodeColourRandomizer.NextColour().Value;
 							}
-							mColourIndicator.SetSelectedColour(new Colour(container.nodeColour), false);
+							mColourIndicator.SelectedColour = new Colour(container.nodeColour);
 						}
 
 						// Returning here keeps the indicator enabled. Every other path falls
@@ -597,7 +597,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			StyleName = "room_ui_tree_style";
 
 			FilterFunction = UITreeFilterFunc;
-			ScrollPanelFlags |= eScrollPanelFlags.SingleClickSelect;
+			ScrollPanelFlags |= eScrollPanelFlags.None;
 
 			OnNodeMouseUp.DoEveryTime((item, buttons) =>
 			{
@@ -707,7 +707,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			var viewspace = _node as ViewspaceNode;
 			if (viewspace != null) return viewspace.children;
 
-			return (_node as IResourceContainer)?.children;
+			return (_node as GMRUIContainer)?.children;
 		}
 
 		private bool AllowDragTo(object _target, IEnumerable<object> _draggedItems)
@@ -913,13 +913,13 @@ namespace SolbeTec.Plugins.RoomEditor
 			}
 
 			// Validation - prevent any movement if the move will affect a frozen layer
-			GMRUILayer targetLayer = YogaNodeManager.GetOwnerUILayer(_dropLocation == eDropLocation.On ? targetRes : targetRes.parent);
+			GMRUILayer targetLayer = YogaNodeManager.GetOwnerUILayer(_dropLocation == eDropLocation.Into ? targetRes : targetRes.parent);
 			if (targetLayer != null && targetLayer.IsLocked)
 			{
 				ValidationHelper.WarningDialog = MessageDialog.ShowWarning("Validation_Error",
 													"Validation_SelectedItemsFrozen",
-													showPromptToDisableWarning: true,
-													promptWarningID: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
+													_allowCopyToClipboard: true,
+													_pref: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
 													);
 				return;
 			}
@@ -959,7 +959,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						{
 							bool addedResource = false;
 
-							if (_dropLocation == eDropLocation.On)
+							if (_dropLocation == eDropLocation.Into)
 							{
 								if (_targetNode is ViewspaceNode)
 								{
@@ -1075,7 +1075,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		}
 
 		internal void CreateAndAddDraggedItems(ResourceBase _target, IEnumerable<ResourceBase> resItems, point _offsetPos = null,
-			eDropLocation _dropLocation = eDropLocation.On, int _insertIx = -1, point _textFrame = null)
+			eDropLocation _dropLocation = eDropLocation.Into, int _insertIx = -1, point _textFrame = null)
 		{
 			if (_target == null || !resItems.Any())
 			{
@@ -1110,8 +1110,8 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				ValidationHelper.WarningDialog = MessageDialog.ShowWarning("Validation_Error",
 													"Validation_SelectedItemsFrozen",
-													showPromptToDisableWarning: true,
-													promptWarningID: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
+													_allowCopyToClipboard: true,
+													_pref: "cloud.Room Editor.Confirm Dialogs.ItemFrozenConfirm"
 													);
 				return;
 			}
@@ -1216,14 +1216,14 @@ namespace SolbeTec.Plugins.RoomEditor
 						// Select the text if it's text, else select the created flexpanel (which it's in)
 						lastListItemSelect = (textInstance != null) ? (ResourceBase)textInstance : (ResourceBase)flexPanel;
 
-						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanel, index));
+						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanel, index, false));
 					}
 					else
 					{
 						// otherwise, just drop it in
 						container.InsertResource((ResourceBase)flexPanelInstance, index);
 						lastListItemSelect = flexPanelInstance;
-						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanelInstance, index));
+						dataToAdd.Add(new UIConAdd_UndoAction.ItemData(flexPanelInstance, index, false));
 					}
 
 					ExpandNodeParents(flexPanelInstance);
