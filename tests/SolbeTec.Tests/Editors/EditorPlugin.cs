@@ -4,7 +4,6 @@ using System.IO;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.CorePluginsTests;
-using SolbeTec.Tests.GUI;
 using Xunit;
 
 namespace SolbeTec.Tests.Editors
@@ -13,20 +12,13 @@ namespace SolbeTec.Tests.Editors
 	/// The editor plugins as the program loads them: the plugin manager's start over the lists and
 	/// bundles the build wrote into the IDE's output folder, behind what the IDE's Initialise
 	/// has set up by then (the preferences the editors read, the code editor whose views the text
-	/// boxes are); then the "ide_loaded" resource scan, and the editors' layouts where no skin
+	/// boxes are); then the "ide_loaded" resource scan, and the skin's layout files where no skin
 	/// bundle gave them.
 	/// </summary>
 	internal static class EditorPlugin
 	{
-		internal static void Run(GuiDesk _desk, Action _test)
+		internal static void Run(Action _test)
 		{
-			// the skin's frame and tool widget layouts, where the skin does not give them
-			if (LayoutManager.RetrieveLayoutID("BasicWindowFrame") == null)
-				_desk.RegisterLayouts("<Layout layout_name='BasicWindowFrame'><Cell row='0' column='0'><TitleBar layout_id='window_title_bar'/></Cell>"
-					+ "<Cell row='1' column='0'><ScrollPanel layout_id='window_client_panel'/></Cell></Layout>");
-			if (LayoutManager.RetrieveLayoutID("ToolbarWidgetLayout") == null)
-				_desk.RegisterLayouts("<Layout layout_name='ToolbarWidgetLayout'><ChildGadgets><Image layout_id='grab_handle'/><StackPanel layout_id='button_stack'/></ChildGadgets></Layout>");
-
 			// the output folder's loader list and the editors' bundles (the other listed plugins are
 			// loaded by the plugin load tests)
 			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editors-" + Guid.NewGuid().ToString("N"));
@@ -52,9 +44,10 @@ namespace SolbeTec.Tests.Editors
 					{
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-						foreach (string part in new[] { "PathEditor", "TileSetEditor" })
+						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor") })
 						{
-							if (LayoutManager.RetrieveLayoutID(part) != null)
+							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;
 							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
 							LayoutManager.RegisterLayoutFile(layouts[^1]);

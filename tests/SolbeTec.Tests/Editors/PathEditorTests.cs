@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.Editors
 		public void PointsEditedInThePathEditorChangeThePath()
 		{
 			using var desk = new GuiDesk();
-			EditorPlugin.Run(desk, () =>
+			EditorPlugin.Run(() =>
 			{
 				var path = new GMPath { name = "path_edited" };
 				path.points = new ResourceList<PathPoint> { new PathPoint(0, 0, 100), new PathPoint(64, 0, 50), new PathPoint(64, 32, 100) };

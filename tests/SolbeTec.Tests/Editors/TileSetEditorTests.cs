@@ -19,7 +19,7 @@ namespace SolbeTec.Tests.Editors
 		public void AnAnimationMadeInTheEditorIsAddedToTheTileSet()
 		{
 			using var desk = new GuiDesk();
-			EditorPlugin.Run(desk, () =>
+			EditorPlugin.Run(() =>
 			{
 				var tileSet = new GMTileSet { name = "ts_edited", tile_count = 16 };
 
