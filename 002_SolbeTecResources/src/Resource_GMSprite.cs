@@ -13,7 +13,9 @@ public enum eGMSpriteType
 	[Hidden]
 	NineSlice,
 	[Hidden]
-	Invalid = -1
+	Invalid = -1,
+	[Hidden]
+	Flex = 5,
 }
 
 /// <summary>
@@ -33,6 +35,10 @@ public enum eSpriteColKind: int
 	Disabled = 6,
 	[Hidden]
 	RecTrue = 7,
+	[Hidden]
+	SpineMesh = 8,
+	[Hidden]
+	PolygonalCollision = 9,
 }
 
 /// <summary>

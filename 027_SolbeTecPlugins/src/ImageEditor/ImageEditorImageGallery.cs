@@ -73,7 +73,7 @@ namespace SolbeTec.Plugins.ImageEditor
             {
                 if (m_miniFunction == eButtonFunction.Loop)
                 {
-                    m_miniFunctionButton.Pressed = m_loopType != eLoopType.None;
+                    m_miniFunctionButton.Pressed = m_loopType != eLoopType.PlayOnce;
                 }
                 m_buttonLoop.Pressed = m_miniFunctionButton.Pressed;
             });

@@ -1008,7 +1008,7 @@ namespace SolbeTec.Plugins.ImageEditor
                     // sprite. The same test decides below whether a project save is requested.
                     if( SpriteResource.isDirty && SpriteResource.State != ResourceState.Destroyed )
                     {
-                        if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
+                        if( SpriteResource.type == eGMSpriteType.Bitmap )
                         {
                             SpriteResource.adapter<GMSpriteAdapter>().RecompositeFrames();
                         }
@@ -1022,7 +1022,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
                     if( SpriteResource.isDirty && SpriteResource.State != ResourceState.Destroyed )
                     {
-                        if( SpriteResource.type == eGMSpriteType.Bitmap || SpriteResource.type == eGMSpriteType.bitmapStrip )
+                        if( SpriteResource.type == eGMSpriteType.Bitmap )
                         {
                             FileIO.RequestProjectSave();
                         }
@@ -1422,7 +1422,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 // The preference is read on each call, so a change takes effect without reopening
                 // the editor.
                 ImageEditorSettings.eImagePasteMode mode = PreferencesManager.Get<ImageEditorSettings.eImagePasteMode>( "cloud.Image Editor.pasteMode", true );
-                if( mode == ImageEditorSettings.eImagePasteMode.CutGetBrush )
+                if( mode == ImageEditorSettings.eImagePasteMode.PasteAsBrush )
                 {
                     // The colour is switched to white only when the cut actually produced a brush.
                     if( Selection.CutSelection( true ) ) // true = make brush
@@ -1451,7 +1451,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 Bitmap32 brushIfAny = null;
 
                 ImageEditorSettings.eImagePasteMode mode = PreferencesManager.Get<ImageEditorSettings.eImagePasteMode>( "cloud.Image Editor.pasteMode", true );
-                if( mode == ImageEditorSettings.eImagePasteMode.CutGetBrush )
+                if( mode == ImageEditorSettings.eImagePasteMode.PasteAsBrush )
                 {
                     brushIfAny = Selection.CopySelection( true ); // true = make brush
                     // Both modes cancel the selection after copying.
@@ -1503,7 +1503,7 @@ namespace SolbeTec.Plugins.ImageEditor
             else
             {
                 ImageEditorSettings.eImagePasteMode mode = PreferencesManager.Get<ImageEditorSettings.eImagePasteMode>( "cloud.Image Editor.pasteMode", true );
-                if( mode == ImageEditorSettings.eImagePasteMode.CutGetBrush )
+                if( mode == ImageEditorSettings.eImagePasteMode.PasteAsBrush )
                 {
                     // get bitmap
                     Bitmap32 ret = TryGetImageFromClipboard();
@@ -2046,9 +2046,9 @@ namespace SolbeTec.Plugins.ImageEditor
         [global::CorePlugins.Attributes.PluginFunction( "increment_brush_size", "", "increase size of current brush", "command")]        // bind as key repeat
         public void IncrementBrushSize()
         {
-            // The repeater polls Key.GEQUAL. If this command is bound to another key, holding it
+            // The repeater polls Key.Equals. If this command is bound to another key, holding it
             // fires only once.
-            AutoRepeat( Key.GEQUAL, () => ToolBox.AdjustBrushSize( 1 ) );
+            AutoRepeat( Key.Equals, () => ToolBox.AdjustBrushSize( 1 ) );
         }
 
         [global::CorePlugins.Attributes.PluginFunction( "decrement_brush_size", "", "decrease size of current brush", "command")]        // bind as key repeat

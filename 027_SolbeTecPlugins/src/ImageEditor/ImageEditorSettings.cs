@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             ImageToolChangeConfirm = 
-                ConfirmDialog.eStandardConfirmPreference.Undefined;
+                ConfirmDialog.eStandardConfirmPreference.ShowDialog;
 
             LayerLockedDialogPref =
                 ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
@@ -62,7 +62,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             CreateFromStripDialogPref = 
-                ConfirmDialog.eStandardConfirmPreference.Undefined;
+                ConfirmDialog.eStandardConfirmPreference.ShowDialog;
 
             // Defaults give a two-grey checkerboard of 16-pixel blocks; the block size lies inside
             // the 2..256 range that the preference allows.
@@ -188,7 +188,7 @@ namespace SolbeTec.Plugins.ImageEditor
         /// Besides being a user preference, this colour can also be driven by the style sheet key
         /// view_background_colour.
         /// </summary>
-        [CSS("view_background_colour", "image view background colour", eCSSMode.FOREGROUND)]
+        [CSS("view_background_colour", "image view background colour", eCSSMode.Style)]
         [Prefs("cloud.Image Editor.BackgroundColour", 70, "Background colour in editor",
             "imageeditor_backgroundcolour", ePrefType.Colour)]
         public Colour PaintPanelBackgroundColour

@@ -300,7 +300,7 @@ namespace SolbeTec.Plugins.ImageEditor
             _droppedGadgets.AddRange(preProcessedGadgets);
         }
 
-        protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
+        public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
             NodePreDropVerification _preHandleVerification = null)
         {
             PreProcessDroppedGadgets(_droppedGadgets);

@@ -191,18 +191,18 @@ namespace SolbeTec.Plugins.ImageEditor
 							// Both branches assign only when the mode actually changes, so
 							// repeated layout updates do not keep resetting MinHeight and
 							// ResizeMode.
-							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.FILL)
+							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.ResizeAll)
 							{
 								titlePanel.MinHeight = GUIMeasurement.DpiPixels(kDefaultLayerPanelHeight);
-								toolPanelStack.ResizeMode = eStackPanelResizeMode.FILL;
+								toolPanelStack.ResizeMode = eStackPanelResizeMode.ResizeAll;
 							}
 						}
 						else
 						{
-							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.NORMAL)
+							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.None)
 							{
 								titlePanel.MinHeight = GUIMeasurement.DpiPixels(kMinLayerPanelHeight);
-								toolPanelStack.ResizeMode = eStackPanelResizeMode.NORMAL;
+								toolPanelStack.ResizeMode = eStackPanelResizeMode.None;
 							}
 						}
 					});
@@ -267,7 +267,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		{
 			// Empty drops are ignored, and only a completed drop imports files.
 			if (_filenames == null || !_filenames.Any()) return;
-			if (_type == eOSDndEventType.COMPLETED) {
+			if (_type == eOSDndEventType.Drop) {
 				ImportLayerImages(_filenames);
 			}
 		}

@@ -682,7 +682,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 int newSize = Math.Max(_bitmapBrush.Width, _bitmapBrush.Height);
                 m_brushSizeSlider.SliderValue = newSize;
 
-                eImageFlags flags = eImageFlags.ScalingMask | eImageFlags.NeedsUpdate;
+                eImageFlags flags = eImageFlags.Stretch | eImageFlags.KeepAspectRatio;
                 brushButton.SetIconImage(_brushImg, flags);
                 m_bIgnoreBrushSliderChangeEvent = false;
             });
@@ -812,7 +812,7 @@ namespace SolbeTec.Plugins.ImageEditor
                         tool.Type = attr.Type;
                     }
 
-                    if (tool.Category != eCategory.None && !m_toolCategories.Contains(tool.Category))
+                    if (tool.Category != eCategory.NONE && !m_toolCategories.Contains(tool.Category))
                     {
                         m_toolCategories.Add(tool.Category);
                     }

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using SolbeTec.Core.Utils.Interfaces;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
@@ -175,16 +174,16 @@ namespace SolbeTec.Plugins.SpriteEditor
             public const string LoadVectorSpritesAsVectorsPref = "cloud.Sprite Editor.Confirm Dialogs.LoadVectorSpriteAsVectors";
 
             [Prefs(ConfirmImport, "Automatic dialog choice on file import", "SpriteEditorPref_ImportImages",
-                ConfirmDialog.eDefaultValue.AskUser, false, false)]
+                ePrefType.list, new object[] { false, false })]
             public ConfirmDialog.eStandardAcceptancePreference ConfirmImportPref { get; set; } = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             [Prefs(FailedToLoad, "Automatic choice for images that failed to load", "SpriteEditorPref_FailedToLoadImages",
-                ConfirmDialog.eDefaultValue.AskUser, false, false)]
+                ePrefType.list, new object[] { false, false })]
             public ConfirmDialog.eStandardAcceptancePreference ChoiceFailedToLoad { get; set; } = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
 
             [Prefs(LoadVectorSpritesAsVectorsPref, "Load vector sprites as vectors", "SpritePref_LoadVectorSpritesAsVectors",
-                ConfirmDialog.eDefaultValue.AskUser, false, false)]
-            public ConfirmDialog.eStandardLoadVectorSpritesAsVectorsPreference LoadVectorSpritesAsVectors { get; set; } = ConfirmDialog.eStandardLoadVectorSpritesAsVectorsPreference.AskUser;
+                ePrefType.list, new object[] { false, false })]
+            public ConfirmDialog.eStandardConfirmPreference LoadVectorSpritesAsVectors { get; set; } = ConfirmDialog.eStandardConfirmPreference.ShowDialog;
 
             [Prefs(ResizeOrigin, "Apply resize and scale to sprite origin", "SpritePref_ResizeOrigin")]
             public bool ResizeApplyToOrigin { get; set; } = true;
@@ -499,7 +498,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     if (SequenceResource != null)
                         m_previewCanvas.ZoomCentreFit(false);
                     else
-                        m_previewCanvas.PanAreaZoom(PanDestination.Reset, 0, 0, 0, false);
+                        m_previewCanvas.PanAreaZoom(PanDestination.MiddleCenter, 0, 0, 0, false);
                 };
                 m_window.OnLayoutUpdate.DoEveryTime(onLayoutUpdate);
             }
@@ -591,7 +590,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             if (_type == eGMSpriteType.Vector)
             {
-                m_renderModeGizmoToggleTool = new SpriteEditorRenderModeGizmoToggleTool(m_previewCanvas, SequenceCanvas.eVectorSpriteRenderMode.Origin);
+                m_renderModeGizmoToggleTool = new SpriteEditorRenderModeGizmoToggleTool(m_previewCanvas, SequenceCanvas.eVectorSpriteRenderMode.Solid);
 
                 m_btnToggleRenderModeGizmos = m_previewCanvas.ZoomWidget.AddSettingsToolButton(
                     "Sequence/icon_backdrop.png", "settings_backdrop",
@@ -628,7 +627,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void ToggleBboxUI()
         {
-            ToggleEnableBboxInput(SpriteResource.bboxMode == eBboxMode.UserDefined);
+            ToggleEnableBboxInput(SpriteResource.bboxMode == eBboxMode.Manual);
             // Tolerance is enabled for automatic masks and precise collision. By C# precedence,
             // the full-image check applies only to precise-per-frame.
             ToggleSliderControls(SpriteResource.bboxMode == eBboxMode.Automatic || (SpriteResource.collisionKind == eSpriteColKind.Precise || SpriteResource.collisionKind == eSpriteColKind.PrecisePerFrame && SpriteResource.bboxMode != eBboxMode.FullImage));
@@ -875,7 +874,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_previewCanvas.BindPropertyName = "headPosition";
             m_previewCanvas.BindModelObject(SequenceResource);
             m_previewCanvas.ReadOnly = true;
-            m_previewCanvas.AllowedInteractions = eUserInteraction.Pan; // deactivate zoom
+            m_previewCanvas.AllowedInteractions = eUserInteraction.ViewportGizmo; // deactivate zoom
             m_previewCanvas.OnOSDnd.DoEveryTime(OnOsDndEvent);
             m_previewCanvas.ShowZoomWidget = true;
             m_previewCanvas.ZoomWidget.ToolFlags = SolbeTec.GUI.Gadgets.ToolWidget.ZoomWidget.eToolFlags.None;
@@ -915,8 +914,8 @@ namespace SolbeTec.Plugins.SpriteEditor
             {
                 // Mask editing only takes the mouse when the mask addon is on and the mode is
                 // user-defined. Panning is turned off then so the two do not compete.
-                bool bEnable = _active && SpriteResource.bboxMode == eBboxMode.UserDefined;
-                m_previewCanvas.AllowedInteractions = bEnable ? eUserInteraction.None : eUserInteraction.Pan;
+                bool bEnable = _active && SpriteResource.bboxMode == eBboxMode.Manual;
+                m_previewCanvas.AllowedInteractions = bEnable ? eUserInteraction.None : eUserInteraction.ViewportGizmo;
             });
 
         }
@@ -1502,8 +1501,8 @@ namespace SolbeTec.Plugins.SpriteEditor
                     // This reselection is what the m_ignoreColMode flag guards against.
                     m_collisionMode.SelectionListBox.SelectListItem((int)(SpriteResource.bboxMode), true);
 
-                    bool bEnable = m_maskAddon != null && m_maskAddon.Enabled && SpriteResource.bboxMode == eBboxMode.UserDefined;
-                    m_previewCanvas.AllowedInteractions = bEnable ? eUserInteraction.None : eUserInteraction.Pan;
+                    bool bEnable = m_maskAddon != null && m_maskAddon.Enabled && SpriteResource.bboxMode == eBboxMode.Manual;
+                    m_previewCanvas.AllowedInteractions = bEnable ? eUserInteraction.None : eUserInteraction.ViewportGizmo;
                     break;
 
                 case "swfPrecision":
@@ -2479,7 +2478,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             SpriteResource.nineSlice?.StartWatchingForChange(OnTileModeChanged, "tileMode");
 
             m_previewGrid = m_window.FindGadget<Grid>("sprite_preview_grid");
-            m_previewGrid.SplitterThickness = new GUIMeasurement(12, eGUIMeasurementMode.DPIPixels);
+            m_previewGrid.SplitterThickness = new GUIMeasurement(12, eGUIMeasurementMode.DpiPixel);
 
             if (m_ninesliceWin != null)
             {
@@ -2616,12 +2615,12 @@ namespace SolbeTec.Plugins.SpriteEditor
 
                 m_previewGrid.InsertColumn(1, new GridLayout());
 
-                m_splitter = m_previewGrid.AddDockSplitter(GUI.eGUIDirection.Right, 0, 1, 1, 1);
+                m_splitter = m_previewGrid.AddDockSplitter(GUI.eGUIDirection.Horizontal, 0, 1, 1, 1);
                 m_previewGrid[1, 0].StyleName = "bordered_scrollpanel_dark";
                 // The nine-slice column takes m_gridSplitPC percent (40 by default), and the
                 // preview column fills the rest.
                 m_previewGrid.GridColumnLayout[1] = new GridLayout(m_gridSplitPC, eGridLayoutMode.Percentage);
-                m_previewGrid.GridColumnLayout[0] = new GridLayout(1f, eGridLayoutMode.Fill);
+                m_previewGrid.GridColumnLayout[0] = new GridLayout(1f, eGridLayoutMode.RemainderProportion);
 
                 if (m_nineSliceCanvas == null)
                 {
@@ -2816,7 +2815,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
                 // Cache highlight box colour
                 Colour highlightColour = new Colour(ns.highlightColour);
-                bool fill = ns.highlightStyle == GMNineSliceData.eHighlightStyle.Fill;
+                bool fill = ns.highlightStyle == GMNineSliceData.eHighlightStyle.Overlay;
 
                 // Find slice edges for both axis
                 int[] vert = { 0, ns.left, SpriteResource.width - ns.right, SpriteResource.width };
@@ -2979,7 +2978,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     // Guide hovering is only detected with no mouse button held, while the canvas
                     // isn't panning, and while the mask addon isn't handling input. Otherwise a
                     // pan or mask edit would also pick up a guide.
-                    if ((_buttons & eMouseButtons.MouseMask) == 0 && m_previewCanvas.DisplayedMouseAction != eUserInteraction.Pan && !m_maskAddon.HasMouseInputFocus)
+                    if ((_buttons & eMouseButtons.MouseMask) == 0 && m_previewCanvas.DisplayedMouseAction != eUserInteraction.ViewportGizmo && !m_maskAddon.HasMouseInputFocus)
                     {
                         // The grab radius is fixed in screen pixels, so it is converted to sprite
                         // units. At ClipScale 4 the 8-pixel radius becomes 2 sprite pixels, so
@@ -3103,7 +3102,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             m_nineSliceCanvas.GizmosEnabled = false;
             // The sprite can be moved, rotated and scaled in this view to preview nine-slice
             // stretching. ReadOnly keeps those changes from being written to the sprite.
-            m_nineSliceCanvas.AllowedInteractions = eUserInteraction.Move | eUserInteraction.Rotate | eUserInteraction.Scale;
+            m_nineSliceCanvas.AllowedInteractions = eUserInteraction.Translate | eUserInteraction.Rotate | eUserInteraction.Scale;
             m_nineSliceCanvas.ShowZoomWidget = true;
             m_nineSliceCanvas.ZoomWidget.ToolFlags = SolbeTec.GUI.Gadgets.ToolWidget.ZoomWidget.eToolFlags.None;
             m_nineSliceCanvas.BackdropStyleName = null;

@@ -57,9 +57,9 @@ namespace SolbeTec.Plugins.SpriteEditor
         {
             m_owner = _owner;
             m_currentGizmo = _currentTool;
-            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.SolidOnly, "SpriteEditor_ToggleGizmoSolid", "SpriteEditor/icon_rendermode_solid.png");
-            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.WireFrameOnly, "SpriteEditor_ToggleGizmoWireframe", "SpriteEditor/icon_rendermode_wireframe.png");
-            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.SolidAndWireFrame, "SpriteEditor_ToggleGizmoSolidAndWireframe", "SpriteEditor/icon_rendermode_solidandwireframe.png");
+            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.Solid, "SpriteEditor_ToggleGizmoSolid", "SpriteEditor/icon_rendermode_solid.png");
+            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.Wireframe, "SpriteEditor_ToggleGizmoWireframe", "SpriteEditor/icon_rendermode_wireframe.png");
+            AddEntry(SequenceCanvas.eVectorSpriteRenderMode.SolidAndWireframe, "SpriteEditor_ToggleGizmoSolidAndWireframe", "SpriteEditor/icon_rendermode_solidandwireframe.png");
         }
 
         private void AddEntry(SequenceCanvas.eVectorSpriteRenderMode _tool, string _name, string _icon)
@@ -206,7 +206,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             int nextToolId = (int)m_currentGizmo + 1;
             if (nextToolId >= 3)
             {
-                SetCurrentGizmo(SequenceCanvas.eVectorSpriteRenderMode.SolidOnly);
+                SetCurrentGizmo(SequenceCanvas.eVectorSpriteRenderMode.Solid);
             }
             else
             {

@@ -78,7 +78,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             // Tolerance is locked for any sprite that has a collision kind, is not in Automatic
             // mode, and is not polygonal, or is polygonal with FullImage bounds; Automatic mode or
             // NoCollision leaves it editable.
-            bool collisionToleranceShouldBeDisabled = sprites.Any(s => s.bboxMode != eBboxMode.Automatic && (s.collisionKind != eSpriteColKind.NoCollision && (s.collisionKind != eSpriteColKind.PolygonalCollision || s.bboxMode == eBboxMode.FullImage)));
+            bool collisionToleranceShouldBeDisabled = sprites.Any(s => s.bboxMode != eBboxMode.Automatic && (s.collisionKind != eSpriteColKind.Disabled && (s.collisionKind != eSpriteColKind.PolygonalCollision || s.bboxMode == eBboxMode.FullImage)));
             bool textureGroupIdDisabled = false;
 
             // Always true here, so DynamicTexturePage is never editable from this inspector.

@@ -93,7 +93,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             switch (_sprite.bboxMode)
             {
-                case eBboxMode.BboxMode_Automatic:
+                case eBboxMode.Automatic:
                     bboxRect = CropSpriteByTolerance(_textures, _sprite.collisionTolerance);
 
                     // In automatic mode the shape is anchored at 0,0. The inclusive right and
@@ -105,8 +105,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     bboxRect.bottom++;
 
                     break;
-                case eBboxMode.BboxMode_FullImage:
-                case eBboxMode.BboxMode_PartiallyAutomatic:
+                case eBboxMode.FullImage:
                     bboxRect = new irect(0, 0, _textureRef.width, _textureRef.height);
                     break;
             }
@@ -115,7 +114,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             Scene.PushRenderTarget(_textureRef, true);
             switch (_sprite.collisionKind)
             {
-                case eSpriteColKind.SpriteKind_Ellipse:
+                case eSpriteColKind.Ellipse:
                     {
                         point ellipseCenter = bboxRect.Centre();
                         Scene.DrawEllipse(ellipseCenter.x, ellipseCenter.y,
@@ -124,7 +123,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                                         MASK_ELLIPSE_SMOOTHNESS, Colour.Black);
                         break;
                     }
-                case eSpriteColKind.SpriteKind_Diamond:
+                case eSpriteColKind.Diamond:
                     {
                         Scene.DrawDiamond(bboxRect.left, bboxRect.top,
                                         bboxRect.w, bboxRect.h,

@@ -61,8 +61,8 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         public SpritePreviewGadget(IInspectorModule _module)
         {
-            StackOrder = eStackOrder.StackBottom;
-            ResizeMode = eStackPanelResizeMode.StretchAddChildrenY;
+            StackOrder = eStackOrder.BottomToTop;
+            ResizeMode = eStackPanelResizeMode.ResizeHeight;
 
             m_imagePreview = new InspectorImagePreview();
             m_imagePreview.Image.ImageFlags = eImageFlags.None;
@@ -260,7 +260,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             float fps = sequence.actualSpeed;
 
             var newHead = m_animHead + (float)_delta.TotalSeconds * fps;
-            newHead = SequencePlayback.GetHead(sequence, newHead, eSequencePlayback.PLAYBACK_START_TO_END);
+            newHead = SequencePlayback.GetHead(sequence, newHead, eSequencePlayback.Normal);
 
             var newFrame = m_sprite.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(newHead);
             // The head is held back until the target frame's image has loaded, so playback pauses

@@ -81,14 +81,17 @@ namespace SolbeTec.GUI.Gadgets
             {
                 TreeViewNode target = DropTargetNode;
                 DropTargetNode = null;
-                TreeViewNode parent = RootNode;
-                int index = RootNode.Nodes.Count;
+                TreeViewNode preceding = null, succeeding = null;
                 if (target != null)
                 {
-                    GetDropLocation(target, out bool added, out bool above, out bool below);
-                    parent = added ? target : (target.ParentNode ?? RootNode);
-                    index = added ? target.Nodes.Count : parent.Nodes.IndexOf(target) + (below ? 1 : 0);
+                    var siblings = (target.ParentNode ?? RootNode).Nodes;
+                    int at = siblings.IndexOf(target);
+                    preceding = at > 0 ? siblings[at - 1] : null;
+                    succeeding = at >= 0 && at + 1 < siblings.Count ? siblings[at + 1] : null;
                 }
+                FindDroppedGadgetParentAndIndex(_g.FirstOrDefault(), target, preceding, succeeding, out TreeViewNode parent, out int index);
+                if (parent == null)
+                    return;
                 foreach (var gadget in _g.Where(_d => !(_d is TreeViewNode)))
                     OnReceiveDroppedGadget.Throw(gadget, parent, index);
                 var nodes = _g.OfType<TreeViewNode>().ToList<GUIBase>();
@@ -196,6 +199,47 @@ namespace SolbeTec.GUI.Gadgets
             (_newParent ?? RootNode).AddNode(_node, _index);
             RequestUpdateTreeLayout();
         }
+
+        //---------------------------------------------------------------------------
+        /// <summary>Moves _node _direction places among its siblings (negative: up), within their bounds.</summary>
+        public void ShiftNode(TreeViewNode _node, int _direction)
+        {
+            var parent = _node?.ParentNode;
+            if (parent == null)
+                return;
+            int index = Math.Clamp(parent.Nodes.IndexOf(_node) + _direction, 0, parent.Nodes.Count - 1);
+            MoveNode(_node, parent, index);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Set after nodes were moved in the Nodes lists themselves: each node's panel is made to
+        /// show its Nodes again, in their order.
+        /// </summary>
+        protected bool m_updateNodes
+        {
+            get => false;
+            set
+            {
+                if (!value)
+                    return;
+                VisitNodes(RootNode, _n =>
+                {
+                    foreach (var shown in _n.NodePanel.ChildGadgets.OfType<TreeViewNode>().Where(_c => !_n.Nodes.Contains(_c)).ToList())
+                        _n.NodePanel.RemoveGadget(shown);
+                    for (int i = 0; i < _n.Nodes.Count; i++)
+                    {
+                        _n.Nodes[i].ParentNode = _n;
+                        if (_n.NodePanel.ChildGadgets.IndexOf(_n.Nodes[i]) != i)
+                            _n.NodePanel.AddChildGadget(_n.Nodes[i], i);
+                    }
+                });
+                RequestUpdateTreeLayout();
+            }
+        }
+
+        /// <summary>Whether the gadgets dragged over the tree now may be dropped, as last worked out.</summary>
+        protected bool m_CanAcceptCurrentGadgets;
 
         //---------------------------------------------------------------------------
         public bool NodeExists(TreeViewNode _node, TreeViewNode _from = null)
@@ -337,9 +381,31 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// Where a gadget dropped on _dropTargetNode (null: below the last node) goes, from the last
+        /// drag position; _preceeding and _succeeding are the target's siblings. A null _parent refuses it.
+        /// </summary>
+        protected virtual void FindDroppedGadgetParentAndIndex(GUIBase _dropped, TreeViewNode _dropTargetNode, TreeViewNode _preceeding, TreeViewNode _succeeding, out TreeViewNode _parent, out int _index)
+        {
+            _parent = RootNode;
+            _index = RootNode.Nodes.Count;
+            if (_dropTargetNode == null)
+                return;
+            GetDropLocation(_dropTargetNode, out bool added, out bool above, out bool below);
+            _parent = added ? _dropTargetNode : (_dropTargetNode.ParentNode ?? RootNode);
+            _index = added ? _dropTargetNode.Nodes.Count : _parent.Nodes.IndexOf(_dropTargetNode) + (below ? 1 : 0);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>Files dropped from the desktop onto _targetNode (null: the tree itself).</summary>
+        protected virtual void ReceiveDroppedFiles(IReadOnlyList<string> _fileNames, TreeViewNode _targetNode)
+        {
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// A node cannot be dropped onto itself or below itself.
         /// </summary>
-        public bool IsValidDropTarget(TreeViewNode _dragged, TreeViewNode _target)
+        public virtual bool IsValidDropTarget(TreeViewNode _dragged, TreeViewNode _target)
         {
             for (var p = _target; p != null; p = p.ParentNode)
             {

@@ -412,9 +412,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 		private void InitZoomWidget()
 		{
-			const ZoomWidget.eToolFlags moreToolFlags = (ZoomWidget.eToolFlags.Zoom |
-			                           ZoomWidget.eToolFlags.CentreUnit |
-			                           ZoomWidget.eToolFlags.Settings);
+			const ZoomWidget.eToolFlags moreToolFlags = ZoomWidget.eToolFlags.Default;
 			ZoomWidget widget = new ZoomWidget(moreToolFlags);
 			m_zoomWidget = widget;
 			widget.Top = GUIMeasurement.NativePixels(0);
@@ -905,7 +903,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
         {
             // The zoom change is 1 minus the current scale, which brings the view to scale 1
             // centred on the image.
-            PanAreaZoom(PanDestination.Middle,
+            PanAreaZoom(PanDestination.MiddleCenter,
                 m_image.Width.ToPixels(m_image) * 0.5f,
                 m_image.Height.ToPixels(m_image) * 0.5f,
                 1.0f - Layout.ClipScale,

@@ -116,7 +116,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 		}
 		
 		/////////////////////////////////////////////////
-		protected override void AddLayerNodes(ResourceList<GMRLayer> _layers, TreeViewNode _parent, IModule _ownerModule, List<TreeViewNode> _oldNodes)
+		protected override void AddLayerNodes(ResourceList<GMRLayer> _layers, TreeViewNode _parent, IProvideIDE _ownerModule, List<TreeViewNode> _oldNodes)
 		{
 			foreach ( GMRLayer layer in _layers ) {
 				// Reuses an existing node for this layer so its gadgets and expanded state survive
@@ -269,7 +269,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
                 // While an undo action is recording, the room adapter is flagged as updating for
                 // the whole span of its later undo or redo.
                 UndoAction ua = UndoManager.CurrentAction;
-                if(ua != null && ua.ActionState == eUndoActionState.RECORDING)
+                if(ua != null && ua.ActionState == eUndoActionState.Creating)
                 {
                     ua.OnUndoActionBegin.DoEveryTime(new Action(() => 
                     {
@@ -366,7 +366,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 			}
 		}
 		
-		override protected bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
+		public override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
 		{
 			if ( _dropNode == null ) return false;
 			if ( base.IsValidDropTarget(_dropNode, _targetNode) == false ) return false;
@@ -410,7 +410,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 		}
 
 		/////////////////////////////////////////////////
-		protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
+		public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
 		{
 			List<string> frozenLayers = new List<string>();
 			foreach ( var cGadget in _droppedGadgets ) {

@@ -55,7 +55,6 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 
         public LayerPropertyCheckbox() : base()
         {
-            GUIFlags |= SolbeTec.GUI.eGUIFlags.PrefersIntegerCoordinates;
         }
 
         protected override void ApplyToBoundProperty()

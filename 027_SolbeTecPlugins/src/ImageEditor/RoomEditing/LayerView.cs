@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
             // The | binds looser than ==, but && binds looser than both. On Mac, Delete always
             // deletes. On other systems it deletes only when neither Control nor Command is held.
             if (_key == Key.Delete &&
-                Platform.OSType == OperatingSystemType.Mac | (_modifiers & (KeyModifiers.ControlKeyDown | KeyModifiers.CommandKeyDown)) == 0)
+                Platform.OSType == OperatingSystemType.Mac | (_modifiers & (KeyModifiers.Control | KeyModifiers.Command)) == 0)
             {
                 // Passes a copy, because RemoveNodes removes entries from SelectedNodes while it
                 // iterates the list it is given.

@@ -30,7 +30,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
       KeepChanged = 3, //keep changed, ie layers with adhoc instances/tiles on them
     }
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.parentRoomItemDeleteConfirm", "Automatic button choice on parent room item deletion", "roomeditor_automaticparentitemdeletion", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.parentRoomItemDeleteConfirm", "Automatic button choice on parent room item deletion", "roomeditor_automaticparentitemdeletion", ePrefType.Enum, false, false)]
     public eRoomEditorParentDeletePreference parentRoomItemDeleteConfirm { get; set; }
     /// <summary>
     /// Must stay equal to the key in the Prefs attribute above, since code looking the setting up
@@ -38,30 +38,30 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// </summary>
     public const string ConfirmParentRoomItemDelete = "cloud.Room Editor.Confirm Dialogs.parentRoomItemDeleteConfirm";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.parentRoomLayerDeleteConfirm", "Automatic button choice on parent room layer deletion", "roomeditor_automaticparentlayerdeletion", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.parentRoomLayerDeleteConfirm", "Automatic button choice on parent room layer deletion", "roomeditor_automaticparentlayerdeletion", ePrefType.Enum, false, false)]
     public eRoomEditorParentDeletePreference parentRoomLayerDeleteConfirm { get; set; }
     public const string ConfirmParentRoomLayerDelete = "cloud.Room Editor.Confirm Dialogs.parentRoomLayerDeleteConfirm";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResources", "Automatic acceptance when dragging an invalid resource type in the room editor", "roomeditor_automaticacceptitemdrag", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResources", "Automatic acceptance when dragging an invalid resource type in the room editor", "roomeditor_automaticacceptitemdrag", ePrefType.Enum, false, false)]
     public eStandardAcceptancePreference InvalidDragResourcesAcceptance { get; set; }
     /// <summary>
     /// Same key as the attribute above; keep both in step when renaming.
     /// </summary>
     public const string InvalidDragResources = "cloud.Room Editor.Confirm Dialogs.invalidDragResources";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewInstanceLayer", "Automatic acceptance when dragging an invalid instance resource type in the room editor and creating a new layer for that resource", "roomeditor_automaticacceptitemdrag_createinstancelayer", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewInstanceLayer", "Automatic acceptance when dragging an invalid instance resource type in the room editor and creating a new layer for that resource", "roomeditor_automaticacceptitemdrag_createinstancelayer", ePrefType.Enum, false, false)]
     public eStandardConfirmPreference InvalidDragResourcesCreateNewInstanceLayerAcceptance { get; set; }
     public const string InvalidDragResourcesCreateNewInstanceLayer = "cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewInstanceLayer";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewAssetLayer", "Automatic acceptance when dragging an invalid asset resource type in the room editor and creating a new layer for that resource", "roomeditor_automaticacceptitemdrag_createassetlayer", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewAssetLayer", "Automatic acceptance when dragging an invalid asset resource type in the room editor and creating a new layer for that resource", "roomeditor_automaticacceptitemdrag_createassetlayer", ePrefType.Enum, false, false)]
     public eStandardConfirmPreference InvalidDragResourcesCreateNewAssetLayerAcceptance { get; set; }
     public const string InvalidDragResourcesCreateNewAssetLayer = "cloud.Room Editor.Confirm Dialogs.invalidDragResourcesCreateNewAssetLayer";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragLayers", "Automatic acceptance when the user has no or multiple layers selected and is attempting to drag resources", "roomeditor_automaticacceptlayerdrag", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragLayers", "Automatic acceptance when the user has no or multiple layers selected and is attempting to drag resources", "roomeditor_automaticacceptlayerdrag", ePrefType.Enum, false, false)]
     public eStandardAcceptancePreference InvalidDragLayersAcceptance { get; set; }
     public const string InvalidDragLayers = "cloud.Room Editor.Confirm Dialogs.invalidDragLayers";
 
-    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragLockedInvisibleLayer", "Automatic acceptance when the user has a locked or invisible layer selected", "roomeditor_automaticacceptlockedinvisiblelayerdrag", ePrefType.ENUM, false, false)]
+    [Prefs("cloud.Room Editor.Confirm Dialogs.invalidDragLockedInvisibleLayer", "Automatic acceptance when the user has a locked or invisible layer selected", "roomeditor_automaticacceptlockedinvisiblelayerdrag", ePrefType.Enum, false, false)]
     public eStandardAcceptancePreference InvalidDragLockedInvisibleLayersAcceptance { get; set; }
     public const string InvalidDragLockedInvisibleLayer = "cloud.Room Editor.Confirm Dialogs.invalidDragLockedInvisibleLayer";
 
@@ -77,17 +77,17 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// Chain links start fading at this distance. The default of 10 must stay below the stop
     /// distance of 100 for the fade to have any span.
     /// </summary>
-    [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, 0, 100, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff")]
+    [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff", ePrefType.text_float, 0, 100)]
     public float AlphaFallOffStartDistance { get; set; }
 
-    [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, 0, 100, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance")]
+    [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance", ePrefType.text_float, 0, 100)]
     public float AlphaFallOffStopDistance { get; set; }
 
     /// <summary>
     /// Alpha left at the stop distance; the default is 0.3, a fraction rather than a 0 to 100
     /// value.
     /// </summary>
-    [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, 0, 100, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha")]
+    [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha", ePrefType.text_float, 0, 100)]
     public float MinFallOffAlpha { get; set; }
 
     [Prefs("cloud.Room Editor.SelectedColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectioncolour")]
@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// <summary>
     /// A slider limited to 0 to 1; the default of 1.0 is the top of that range.
     /// </summary>
-    [Prefs("cloud.Room Editor.Master Volume", "Master volume setting", "roomeditor_mastervolume", ePrefType.SLIDER, false, 0, 1)]
+    [Prefs("cloud.Room Editor.Master Volume", "Master volume setting", "roomeditor_mastervolume", ePrefType.slider, false, 0, 1)]
     public float MasterVolume { get; set; }
 
     public const string MasterVolumePref = "cloud.Room Editor.Master Volume";
@@ -176,11 +176,11 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
       // NotSet.
       parentRoomItemDeleteConfirm = eRoomEditorParentDeletePreference.ShowDialog;
       parentRoomLayerDeleteConfirm = eRoomEditorParentDeletePreference.ShowDialog;
-      InvalidDragResourcesAcceptance = eStandardAcceptancePreference.NotSet;
-      InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.NotSet;
-      InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.NotSet;
-      InvalidDragLayersAcceptance = eStandardAcceptancePreference.NotSet;
-      InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.NotSet;
+      InvalidDragResourcesAcceptance = eStandardAcceptancePreference.ShowDialog;
+      InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+      InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+      InvalidDragLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
+      InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
 
       LinkColour = Colour.Blue;
       AlphaFallOffStartDistance = 10.0f;

@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         num4 += num1;
       }
       ImageRef image = new ImageRef(num1, num2, numArray, false);
-      eImageFlags flags = eImageFlags.Space | eImageFlags.Stretch;
+      eImageFlags flags = eImageFlags.KeepAspectRatio | eImageFlags.Stretch;
       // Only when the icon is larger than the button is the border painted, so scaled-down icons
       // keep a visible outline.
       if (image.width > ((GUIStyle) button).Width.ToPixelsWithSpecificDpi(dpiScale) || image.height > ((GUIStyle) button).Height.ToPixelsWithSpecificDpi(dpiScale))
@@ -259,7 +259,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
             return;
           BrushButtonClickEvent(button);
         }));
-        eImageFlags flags = eImageFlags.Space | eImageFlags.Stretch;
+        eImageFlags flags = eImageFlags.KeepAspectRatio | eImageFlags.Stretch;
         if (brushImg.width > ((GUIStyle) button).Width.ToPixels((GUIBase) m_customBrushPanel) || brushImg.height > ((GUIStyle) button).Height.ToPixels((GUIBase) m_customBrushPanel))
           flags |= eImageFlags.Centre;
         ((LabelAndIconCollection) button).SetIconImage(brushImg, flags);

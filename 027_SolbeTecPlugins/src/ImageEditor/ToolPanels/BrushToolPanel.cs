@@ -95,7 +95,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         m_customBrushButton = button;
       }
       ((GUIBase) m_customBrushButton).Tag = (object) _brush;
-      ((LabelAndIconCollection) m_customBrushButton).SetIconImage(_brushImg, eImageFlags.Centre | eImageFlags.Space | eImageFlags.Stretch);
+      ((LabelAndIconCollection) m_customBrushButton).SetIconImage(_brushImg, eImageFlags.Centre | eImageFlags.KeepAspectRatio | eImageFlags.Stretch);
       m_customBrushButton.Pressed = true;
       ((GUIBase) m_customBrushButton).RequireRender = true;
       this.ButtonClickEvent(m_customBrushButton);

@@ -565,7 +565,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                                 // restores the initial colour to both the button and the cell.
                                 UpdateColour(_cell, _colpick, index, true);
                                 break;
-                            case ColourDialog.DialogResult.Cancelled:
+                            case ColourDialog.DialogResult.Cancel:
                                 UpdateColour(_cell, _initialColour, index, false);
                                 break;
                         }

@@ -211,9 +211,9 @@ public sealed class LineTool : BaseTool
 		return null;
 	}
 
-	public override EditResult KeyboardInputDown(Core.CoreOS.Input.Key _key,
-		Core.CoreOS.Input.Scancode _scancode,
-		Core.CoreOS.Input.KeyModifiers _modifiers,
+	public override EditResult KeyboardInputDown(global::Core.CoreOS.Input.Key _key,
+		global::Core.CoreOS.Input.Scancode _scancode,
+		global::Core.CoreOS.Input.KeyModifiers _modifiers,
 		bool _repeat,
 		object _params = null)
 	{
@@ -225,8 +225,8 @@ public sealed class LineTool : BaseTool
 		return null;
 	}
 
-	public override EditResult KeyboardInputUp(Core.CoreOS.Input.Key _key,
-		Core.CoreOS.Input.Scancode _scancode,
+	public override EditResult KeyboardInputUp(global::Core.CoreOS.Input.Key _key,
+		global::Core.CoreOS.Input.Scancode _scancode,
 		object _params = null)
 	{
 		// Snap ends only once the modifier is released; it turns on only while a line is being

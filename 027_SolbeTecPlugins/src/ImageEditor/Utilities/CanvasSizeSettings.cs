@@ -58,9 +58,9 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
             Height = m_origHeight = _height;
             m_options = _options;
             m_widthTextbox = g.FindGadget<NumericTextBox>("width_textbox", true);
-            m_widthTextbox.InputType = eNumericInputType.ImageSize;
+            m_widthTextbox.InputType = eNumericInputType.Integer;
             m_heightTextbox = g.FindGadget<NumericTextBox>("height_textbox", true);
-            m_heightTextbox.InputType = eNumericInputType.ImageSize;
+            m_heightTextbox.InputType = eNumericInputType.Integer;
             m_aspectCheck = g.FindGadget<CheckBox>("keep_aspect_check", true);
             m_pixelSizeLabel = g.FindGadget<Label>("pixel_size_label", true);
 

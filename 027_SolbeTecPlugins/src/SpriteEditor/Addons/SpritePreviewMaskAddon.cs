@@ -464,7 +464,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Addons
 				break;
 
 
-			case eSpriteColKind.PerFrame:
+			case eSpriteColKind.PrecisePerFrame:
 				curFrame = GetCurrentFrame();
 				texture = m_sprite.adapter<GMSpriteAdapter>().GetCollisionMaskTexture(curFrame);
 				if (texture != null)
@@ -489,7 +489,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Addons
 			}
 
 			//Also render the bounding box for rectangle masks or when the mask is set manually
-			if (m_sprite.collisionKind != eSpriteColKind.Rectangle && m_sprite.collisionKind != eSpriteColKind.RotatedRectangle && m_sprite.bboxMode != eBboxMode.Manual)
+			if (m_sprite.collisionKind != eSpriteColKind.Rectangle && m_sprite.collisionKind != eSpriteColKind.RectangleRotation && m_sprite.bboxMode != eBboxMode.Manual)
 				return;
 
 			// Ellipse and Diamond drew their anchors above. Here Precise and PerFrame get the
@@ -498,8 +498,8 @@ namespace SolbeTec.Plugins.SpriteEditor.Addons
 			{
 			case eSpriteColKind.Precise:
 			case eSpriteColKind.Rectangle:
-			case eSpriteColKind.PerFrame:
-			case eSpriteColKind.RotatedRectangle:
+			case eSpriteColKind.PrecisePerFrame:
+			case eSpriteColKind.RectangleRotation:
 				// +1 because right and bottom are inclusive.
 				Scene.DrawQuad(m_sprite.bbox_left, m_sprite.bbox_top, m_sprite.bbox_right - m_sprite.bbox_left + 1, m_sprite.bbox_bottom - m_sprite.bbox_top + 1, MaskColour, null);
 				RenderAnchorPoints();
