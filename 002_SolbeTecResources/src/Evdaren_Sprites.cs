@@ -101,6 +101,17 @@ namespace SolbeTec.Resources
 		private uint mCollisionTolerance;
 
 
+		/// <summary>
+		/// Whether geometry hidden behind other shapes is clipped away when a vector sprite is
+		/// built (the inspector's "clip hidden geometry"); kept with the sprite while it is open.
+		/// </summary>
+		public bool vectorHiddenGeoClipped
+		{
+			get { return GetValue<bool>(mVectorHiddenGeoClipped); }
+			set { SetValueAndThrowChange<bool>(value, ref mVectorHiddenGeoClipped); }
+		}
+		private bool mVectorHiddenGeoClipped;
+
 		[System.Runtime.Serialization.DataMember]
 		public float swfPrecision
 		{

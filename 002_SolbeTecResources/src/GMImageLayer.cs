@@ -17,6 +17,17 @@ namespace SolbeTec.Resources
 		[DataMember] [InspectableIgnore]
 		public ResourceList<GMImageLayer> layers { get { return GetValue( mLayers ); } set{ SetValueAndAlwaysThrowChange(value, ref mLayers); } }
 
+		/// <summary>
+		/// The layers directly in this folder, in order.
+		/// </summary>
+		public List<GMImageLayer> GetChildLayers()
+		{
+			List<GMImageLayer> children = new List<GMImageLayer>();
+			if (layers != null)
+				children.AddRange(layers.Where(_layer => _layer != null));
+			return children;
+		}
+
 		public override string GetPath( string _name = null )
 		{
 			return string.Empty;

@@ -1102,6 +1102,40 @@ namespace SolbeTec.Resources
             return _frames_track;
         }
 
+        /// <summary>
+        /// A .svg file with _importAsVector is imported as a vector sprite through ImportImageFiles
+        /// (the strip's cells are not cut from a vector); any other file is loaded and cut into frames.
+        /// </summary>
+        public bool ImportImageStrip(string _filename, StripImportParams _params, bool _importAsVector)
+        {
+            if (_importAsVector && RalvoVel.GetExtension(_filename).ToLower() == ".svg")
+                return ImportImageFiles(new List<string> { _filename }, null, true);
+            TelvoTia image = TelvoTia.FromFilename(_filename);
+            return image != null && ImportImageStrip(image, _params);
+        }
+
+        /// <summary>
+        /// Adds .svg files to a vector sprite, warning when files were given but none is an svg. A
+        /// sprite with no frames yet takes them as its vector frames; frames already there stay.
+        /// </summary>
+        public void AddVectorImages(IReadOnlyList<string> _images)
+        {
+            GMSprite sprite = Resource as GMSprite;
+            if (sprite.type != eGMSpriteType.Vector)
+                return;
+            var filteredImages = _images.Where(_fname => RalvoVel.GetExtension(_fname).ToLower() == ".svg").ToList();
+            if (filteredImages.Count == 0)
+            {
+                if (_images.Any())
+                    MessageDialog.ShowWarning("SpriteEditor_ImportImagesTitle", "SVGSpriteFileTypeImportWarning");
+                return;
+            }
+            if (sprite.frames == null || sprite.frames.Count == 0)
+                ImportImageFiles(filteredImages, null, true);
+            else
+                Log.WriteLine(eLog.WARNING, "AddVectorImages: vector frames are only taken by a sprite with no frames");
+        }
+
         public bool ImportImageStrip(TelvoTia _image, StripImportParams _params)
         {
             IReadOnlyList<TelvoTia> images = TelvoTia.GetStripFrames(_image, _params);
@@ -3069,6 +3103,22 @@ namespace SolbeTec.Resources
             // Duration is the length divided by the playback speed, so a length of 10 at speed 5
             // gives 2. A speed of zero returns 0 instead of dividing.
             return _spr.sequence.length / _spr.sequence.playbackSpeed;
+        }
+    }
+
+    /// <summary>The sprite model members the editors call, done by its adapter.</summary>
+    public static class GMSpriteModelExtensions
+    {
+        /// <summary>Replaces the sprite's frames with the images in _filenames (ImportImageFiles of its adapter).</summary>
+        public static bool ImportImageFiles(this GMSprite _sprite, IReadOnlyList<string> _filenames)
+        {
+            return _sprite.adapter<GMSpriteAdapter>().ImportImageFiles(_filenames);
+        }
+
+        extension(GMSequence _sequence)
+        {
+            /// <summary>Frames per second: playbackSpeed, scaled by the game's speed when it counts per game frame.</summary>
+            public float actualSpeed => _sequence.playbackSpeedType == eAnimSpeedType.FramesPerGameFrame ? _sequence.playbackSpeed * SolbeTec.MVC.ResourceManager.GetGameFramesPerSecond() : _sequence.playbackSpeed;
         }
     }
 }

@@ -265,7 +265,7 @@ namespace SolbeTec.Plugins.ImageEditor
                                 bOpened = true;
 
                                 string name = sprite.name;
-                                TabItem tab = m_ide.WindowManager.OpenDesktopTab( name );
+                                TabItem tab = m_ide.WindowManager.OpenDesktopTab( name, true );
 
                                 // No frame given (-1) opens at frame 0.
                                 InitImageEditor( tab, sprite, Math.Max( 0, selectFrame ) );
@@ -1425,7 +1425,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 if( mode == ImageEditorSettings.eImagePasteMode.PasteAsBrush )
                 {
                     // The colour is switched to white only when the cut actually produced a brush.
-                    if( Selection.CutSelection( true ) ) // true = make brush
+                    if( Selection.CutSelection( true, false ) ) // true = make brush
                     {
                         // auto switch to paintbrush
                         SetDrawColour( new Colour( Colour.White ), 0, true );
@@ -1433,7 +1433,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 }
                 else
                 {
-                    Selection.CutSelection();
+                    Selection.CutSelection( false, true );
                 }
             }
         }
@@ -1539,7 +1539,7 @@ namespace SolbeTec.Plugins.ImageEditor
                         ShowDialog( dlg, null );
                         dlg.OnDialogConfirm.DoEveryTime( ( ImportImageDialog.eResizeType _resizeType, bool _bScale, eImageInterp _interp, int _cropPos ) =>
                         {
-                            if( _bScale ) { SpriteResizeHelper.ScaleCanvas( newWidth, newHeight, _interp, SpriteResource ); } else { SpriteResizeHelper.ResizeCanvas( newWidth, newHeight, (eAnchor)_cropPos, SpriteResource ); }
+                            if( _bScale ) { SpriteResizeHelper.ScaleCanvas( newWidth, newHeight, _interp, SpriteResource, false ); } else { SpriteResizeHelper.ResizeCanvas( newWidth, newHeight, (eAnchor)_cropPos, SpriteResource, false ); }
                         } );
                     }
                 }
@@ -2783,7 +2783,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 GMSprite sprite = bookmark._resId;
                 if( sprite != null )
                 {
-                    TabItem tab = m_ide.WindowManager.OpenDesktopTab( sprite.name );
+                    TabItem tab = m_ide.WindowManager.OpenDesktopTab( sprite.name, true );
                     tab.TabControlGadget.ActivateTab( tab );
                     InitImageEditor( tab, sprite, bookmark._frameId );
                     bookmark._gadget = tab.TabPanel;
@@ -2848,7 +2848,7 @@ namespace SolbeTec.Plugins.ImageEditor
         public void SelectDefaultTool()
         {
             // HACK: knows that PaintbrushTool is the default tool
-            ToolBox.ActivateTool( typeof( PaintbrushTool ) );
+            ToolBox.ActivateTool( typeof( PaintbrushTool ), 0 );
         }
 
         public TextureRef GetBrushTexture()

@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		public void Initialise( GUIBase _parent )
 		{
 			m_grid = new Grid( 1, 1, "grid_container" );
-			GUIBase mainGrid = _parent.FindGadget<Grid>( "main_grid", true );
+			Grid mainGrid = _parent.FindGadget<Grid>( "main_grid", true );
 			mainGrid.AddChildGadget( m_grid, 1, 0, 1, 1 );
 
 			ImageEditorModule.OnSettingsChanged.DoEveryTime( OnSettingsChanged );
@@ -913,7 +913,7 @@ namespace SolbeTec.Plugins.ImageEditor
 				rect clippingRegion = m_editor.ImageViewport.ActiveView.GetVisiblePixelArea();
 				int texWidth = m_editor.SpriteResource.width;
 				int texHeight = m_editor.SpriteResource.height;
-				point cameraVisibleCentre = ImageUtils.ClampRegion( new irect( clippingRegion ), texWidth, texHeight ).Centre();
+				point cameraVisibleCentre = ImageUtils.ClampRegion( new irect( (int)clippingRegion.x, (int)clippingRegion.y, (int)clippingRegion.w, (int)clippingRegion.h ), texWidth, texHeight ).Centre();
 				
 				// If the paste is at least as wide as the sprite, it is centred on the sprite, and
 				// the offset is zero or negative. A 100-wide paste on a 64-wide sprite gets x =
@@ -1182,8 +1182,8 @@ namespace SolbeTec.Plugins.ImageEditor
 				float mouseX;
 				float mouseY;
 				// use the second panel to perform mouse testing in.
-				m_paintPanels[ 1 ].Layout.ConvertScreenPositionToRelative( WindowManager.MouseX, 
-																		   WindowManager.MouseY, 
+				m_paintPanels[ 1 ].Layout.ConvertScreenPositionToRelative( IDE.WindowManager.MouseX, 
+																		   IDE.WindowManager.MouseY, 
 																		   out mouseX,
 																		   out mouseY );
 

@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             OnNodeSelected.DoEveryTime(LayerView_NodeSelected);
 
-            OnNodeDropCompleted.DoEveryTime(NodeDropCompleted);
+            OnNodeDropCompleted.DoEveryTime((_node, _parent, _index) => NodeDropCompleted(new List<TreeViewNode> { _node }));
         }
 
         /// <summary>

@@ -258,9 +258,9 @@ namespace SolbeTec.Plugins.ImageEditor
 		{
 			// A drop target takes precedence over the selection; the target becomes the import
 			// folder only when it is a folder.
-			m_editor.ImageImporter.LayerFolder = (m_tree.OSDndTargetNode == null) ? GetSelectedLayer() as GMImageFolderLayer : m_tree.OSDndTargetNode.Tag as GMImageFolderLayer;
-			m_editor.ImageImporter.LayerIndex = this.GetInsertionPoint(m_tree.OSDndTargetNode).index;
-			m_editor.ImageImporter.ImportImageFiles(_filenames);
+			m_editor.ImageImporter.LayerFolder = (m_tree.DropTargetNode == null) ? GetSelectedLayer() as GMImageFolderLayer : m_tree.DropTargetNode.Tag as GMImageFolderLayer;
+			m_editor.ImageImporter.LayerIndex = this.GetInsertionPoint(m_tree.DropTargetNode).index;
+			m_editor.ImageImporter.ImportImageFiles(_filenames, true);
 		}
 
 		private void OnOsDndEvent(eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)

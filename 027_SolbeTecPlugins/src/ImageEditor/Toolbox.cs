@@ -176,7 +176,7 @@ namespace SolbeTec.Plugins.ImageEditor
             
             // Create the tool panels
 
-            GUIBase panelContainer = IDE.WindowManager.CreateLayout("ToolPanelContainer")[0];
+            GUIBase panelContainer = IDE.WindowManager.CreateLayout("ToolPanelContainer")[0] as GUIBase;
             m_toolPanelContainer = panelContainer as ScrollPanel;
             
             StackPanel toolPanelStack = panelContainer.FindGadget<StackPanel>(kToolPanelGadgetName, true);
@@ -655,7 +655,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         private GUIBase CreateBrushScalePanel()
         {
-            GUIBase scalePanel = IDE.WindowManager.CreateLayout("BrushSizeToolbar")[0];
+            GUIBase scalePanel = IDE.WindowManager.CreateLayout("BrushSizeToolbar")[0] as GUIBase;
 
             Button brushButton = scalePanel.FindGadget<Button>("brush_button", true);
             

@@ -390,7 +390,7 @@ internal class CollisionMaskGenerator
             if (mask == null || mask.width != m_maskTexW || mask.height != m_maskTexH)
             {
                 mask?.Dispose();
-                m_preciseMasks[i] = TextureManager.CreateEmpty(new SolbeTec.Core.Utils.ImageRef(m_maskTexW, m_maskTexH), RendererTextureFlags.WrapClamp);
+                m_preciseMasks[i] = TextureManager.CreateEmpty(new SolbeTec.Core.Utils.ImageRef(m_maskTexW, m_maskTexH), RendererTextureFlags.Nearest);
             }
         }
     }
@@ -550,7 +550,7 @@ internal class CollisionMaskGenerator
             {
                 m_bitmapMask.Dispose();
             }
-            m_bitmapMask = TextureManager.CreateRenderTarget(new SolbeTec.Core.Utils.ImageRef(w, h), RendererTextureFlags.WrapClamp, false);
+            m_bitmapMask = TextureManager.CreateRenderTarget(new SolbeTec.Core.Utils.ImageRef(w, h), RendererTextureFlags.Nearest, false);
         }
         
         var newlist = new List<TextureRef>(m_sprite.frames.Count);

@@ -584,7 +584,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             // The zoom widget is rebuilt on every type change, so the vector render-mode button
             // exists only for vector sprites and is never added twice.
-            m_previewCanvas.DestroyZoomWidget();
+            m_previewCanvas.ShowZoomWidget = false;
             m_previewCanvas.ShowZoomWidget = true;
             m_previewCanvas.ZoomWidget.ToolFlags = SolbeTec.GUI.Gadgets.ToolWidget.ZoomWidget.eToolFlags.None;
 
@@ -1854,7 +1854,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                                         GMShape shape = new GMShape();
                                         // The strip dialog opens only when the vector shape was
                                         // created.
-                                        if (GMSpriteVectorAdapter.Create(null, shape, null, _filename, 0.5f, false, null, true, false))
+                                        if (shape.adapter<GMShapeAdapter>().ParseSVG(_filename))
                                         {
                                             var stripDialog = new SolbeTec.GUI.Gadgets.StripImportDialog(shape);
                                             stripDialog.OnResult.DoEveryTime((StripImportParams _params) => this.ImportImageStrip(_filename, _params, true));
@@ -2468,14 +2468,14 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         private void NinesliceShutdown()
         {
-            SpriteResource.nineSlice?.StopWatchingForChange(OnTileModeChanged, "tileMode");
+            ((IChangeable)SpriteResource.nineSlice)?.StopWatchingForChange(OnTileModeChanged, "tileMode");
         }
 
         private void NinesliceInit()
         {
             // The tileMode watcher is added only when data exists. Nine-slice mode adds it later
             // if the data is created.
-            SpriteResource.nineSlice?.StartWatchingForChange(OnTileModeChanged, "tileMode");
+            ((IChangeable)SpriteResource.nineSlice)?.StartWatchingForChange(OnTileModeChanged, "tileMode");
 
             m_previewGrid = m_window.FindGadget<Grid>("sprite_preview_grid");
             m_previewGrid.SplitterThickness = new GUIMeasurement(12, eGUIMeasurementMode.DpiPixel);
@@ -2502,7 +2502,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     {
                         string sliceName = Enum.GetName(sliceEnum, slice);
 
-                        ListBoxItem item = ListBox.MakeEnumItem(sliceEnum, sliceName);
+                        Label item = ListBox.MakeEnumItem(sliceEnum, sliceName);
                         listBox.AddListItem(item, -1);
                     }
 
@@ -2610,7 +2610,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     SpriteResource.nineSlice = data;
 
                     m_ninesliceWin.BindModelObject(SpriteResource);
-                    SpriteResource.nineSlice.StartWatchingForChange(OnTileModeChanged, "tileMode");
+                    ((IChangeable)SpriteResource.nineSlice).StartWatchingForChange(OnTileModeChanged, "tileMode");
                 }
 
                 m_previewGrid.InsertColumn(1, new GridLayout());

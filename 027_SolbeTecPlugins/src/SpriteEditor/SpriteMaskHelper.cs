@@ -10,6 +10,9 @@ namespace SolbeTec.Plugins.SpriteEditor
 {
     static class SpriteMaskHelper
     {
+        /// <summary>The alpha of a texel as the texture data holds it (its top byte).</summary>
+        private static uint Alpha(this uint _texel) => _texel >> 24;
+
         public const int MASK_ELLIPSE_SMOOTHNESS = 32;
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 return;
 
             // Use the external editor for non-normal sprites or when one is configured
-            if (m_sprite.type != eGMSpriteType.Bitmap || !string.IsNullOrEmpty(Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
+            if (m_sprite.type != eGMSpriteType.Bitmap || !string.IsNullOrEmpty(SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
             {
                 Command.execute("open_external_editor", m_sprite);
                 return;
@@ -387,8 +387,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
                 UpdateSpriteFrame();
 
-                m_imagePreview.ContentWidth = gmsprite.width;
-                m_imagePreview.ContentHeight = gmsprite.height;
+                m_imagePreview.SetContentSize(gmsprite.width, gmsprite.height);
             }
             else
             {

@@ -369,6 +369,9 @@ namespace SolbeTec.GUI.Gadgets
         public bool IgnoreLayoutSerialization { get; set; }
         public bool UserEdited { get; set; }
         public bool DragReceiveEvents { get; set; }
+        /// <summary>The resource an editor shows in this tab (SetResource), else null.</summary>
+        public SolbeTec.Resources.ResourceBase Resource { get; private set; }
+        public void SetResource(SolbeTec.Resources.ResourceBase _resource) => Resource = _resource;
         /// <summary>
         /// True while this tab is the gadget being dragged.
         /// </summary>

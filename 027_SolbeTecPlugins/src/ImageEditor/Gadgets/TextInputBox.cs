@@ -171,7 +171,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 		public void MouseOver(float _mousex, float _mousey)
 		{
-			base.MouseOver(_mousex, _mousey);
+			base.MouseOver(_mousex, _mousey, IDE.WindowManager.MouseButtons);
 
 			m_mousePos.x = (int)_mousex;
 			m_mousePos.y = (int)_mousey;

@@ -316,7 +316,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 					}
 					// A sub-layer is also reported when it is frozen and not itself selected,
 					// since deleting its parent would take it too.
-					foreach ( var subLayer in GmLayer.layers.RetrieveAllSubLayers() ) {
+					foreach ( var subLayer in GMRoom.RetrieveAllSubLayers(GmLayer.layers) ) {
 						if ( _nodes.FindIndex(_x => ReferenceEquals(_x.Tag, subLayer)) == -1 && subLayer.hierarchyFrozen ) {
 							frozenLayers.Add(subLayer.name);
 						}
@@ -338,9 +338,9 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 				(multiple ? "Validation_Error"	 : "Validation_Error"),
 				(multiple ? "Validation_LayersFrozen" : "Validation_LayerFrozen"),	new string[] { layerList }, true, "cloud.Room Editor.Confirm Dialogs.LayerFrozenConfirm", -1);
 			}else {
-				int childRooms = BoundRoom.RetrieveAllChildRooms(false).Count;
+				int childRooms = GMRoom.RetrieveAllChildRooms(BoundRoom, false).Count;
 				var undoList = new List<ResourceBase>{BoundRoom};
-				undoList.AddRange(BoundRoom.layers.RetrieveAllSubLayers());
+				undoList.AddRange(GMRoom.RetrieveAllSubLayers(BoundRoom.layers));
 			}
 		}
 		

@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
             // The | binds looser than ==, but && binds looser than both. On Mac, Delete always
             // deletes. On other systems it deletes only when neither Control nor Command is held.
             if (_key == Key.Delete &&
-                Platform.OSType == OperatingSystemType.Mac | (_modifiers & (KeyModifiers.Control | KeyModifiers.Command)) == 0)
+                global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS | (_modifiers & (KeyModifiers.Control | KeyModifiers.Command)) == 0)
             {
                 // Passes a copy, because RemoveNodes removes entries from SelectedNodes while it
                 // iterates the list it is given.
@@ -485,7 +485,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 
             foreach (TreeViewNode node in _rootNode.Nodes)
             {
-                if (_layers.Contains(node.Tag))
+                if (_layers.Contains(node.Tag as LayerType))
                 {
                     _nodes.Add(node);
                 }

@@ -40,7 +40,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       RegisterBrushes(Assembly.GetCallingAssembly());
       // One extra row beyond the plugins; the last row is reserved for custom brushes.
       int count = m_brushPlugins.Count + 1;
-      WindowManager windowManager = _package.WindowManager;
+      IWindowInterface windowManager = _package.WindowManager;
       StackPanel stackPanel1 = new StackPanel();
       ((GUIStyle) stackPanel1).StyleName = "brush_vstack_panel";
       m_brushPanels = new List<StackPanel>(count);

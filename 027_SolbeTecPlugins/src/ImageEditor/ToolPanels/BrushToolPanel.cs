@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
     public void Initialise(IImageEditor _hostEditor, ModulePackage _package)
     {
       m_editor = _hostEditor;
-      WindowManager windowManager = _package.WindowManager;
+      IWindowInterface windowManager = _package.WindowManager;
       
       GUIBase element = windowManager.CreateLayout("BrushToolPanel")[0] as GUIBase;
       m_panel = element.FindGadget<StackPanel>("brush_stackpanel", true);

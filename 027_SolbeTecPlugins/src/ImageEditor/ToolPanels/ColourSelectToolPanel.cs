@@ -104,8 +104,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
             m_colourSelectButtons[Axis.LEFT].UseAlphaGradient = false;
             m_colourSelectButtons[Axis.RIGHT].UseAlphaGradient = false;
 
-            m_editor.SetDrawColour(Colour.White, Axis.LEFT, bSetPaintColour:false);    // Default to left being white
-            m_editor.SetDrawColour(Colour.Black, Axis.RIGHT, bSetPaintColour:false);   // Default to right being black
+            m_editor.SetDrawColour(Colour.White, Axis.LEFT, _bThrowEvent:false);    // Default to left being white
+            m_editor.SetDrawColour(Colour.Black, Axis.RIGHT, _bThrowEvent:false);   // Default to right being black
 
             // Monitor tool's setting of the colour:
             ImageEditorModule ime = _hostEditor as ImageEditorModule;
@@ -139,7 +139,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                     SetDialogPosition();
 
                     //Gain focus
-                    m_ide.WindowManager.SetFocus(_dialog, bForceFocus: true);
+                    m_ide.WindowManager.SetFocus(_dialog, true);
 
                     //Hook up close handling to remember the dialog position if the user moved it.
                     m_colourDialog.OnCloseBegin.DoEveryTime(() =>
@@ -266,8 +266,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
                 // The saved position is clamped so the dialog's right and bottom edges stay inside
                 // the editor canvas if the canvas has shrunk since it was last closed; only the
                 // far edges are clamped.
-                int pX = Math.Min(m_dialogPos.x, canvas.w - m_colourDialog.Width.ToPixels(m_colourDialog));
-                int pY = Math.Min(m_dialogPos.y, canvas.h - m_colourDialog.Height.ToPixels(m_colourDialog));
+                int pX = (int)Math.Min(m_dialogPos.x, canvas.w - m_colourDialog.Width.ToPixels(m_colourDialog));
+                int pY = (int)Math.Min(m_dialogPos.y, canvas.h - m_colourDialog.Height.ToPixels(m_colourDialog));
                 m_colourDialog.Left = new GUIMeasurement(pX, eGUIMeasurementMode.Pixel);
                 m_colourDialog.Top = new GUIMeasurement(pY, eGUIMeasurementMode.Pixel);
             }

@@ -259,7 +259,7 @@ public class FreeRotateTool : BaseTool
 		}
 
 		m_bMouseDown = true;
-		m_lastPos = new ipoint(WindowManager.MouseX, WindowManager.MouseY);
+		m_lastPos = new ipoint(IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
 		OnBeginUse.Invoke(this);
 		return null;
 	}
@@ -373,8 +373,8 @@ public class FreeRotateTool : BaseTool
 
 		// @HACK: we want the more 'integer' mouse positions as we lose a lot of precision when zoomed in in a big editor image, but the coords come over as floats to us.
 		//	that wouldn't matter a lot, except for hold-down rotating. So the rotation is done in terms of ints...slight hack...
-		int mx = WindowManager.MouseX;
-		int my = WindowManager.MouseY;
+		int mx = IDE.WindowManager.MouseX;
+		int my = IDE.WindowManager.MouseY;
 
 		// Only horizontal movement turns the brush; m_lastPos.y is stored but unused here.
 		int dx = mx - m_lastPos.x;
@@ -437,7 +437,7 @@ public class FreeRotateTool : BaseTool
 		point centre = new point(_centre.x, _centre.y);
 
 		// p0..p3 go round the quad in order, which both the two triangles and the outline rely on.
-		p0 = centre - u * 0.5 - v * 0.5;
+		p0 = centre - u * 0.5f - v * 0.5f;
 		p1 = p0 + u;
 		p2 = p1 + v;
 		p3 = p0 + v;

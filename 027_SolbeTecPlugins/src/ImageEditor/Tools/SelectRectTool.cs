@@ -140,12 +140,12 @@ internal class SelectRectTool : BaseTool
         Bitmap8 bitmap8 = m_editor.RequestSelectionMask(_selMode == eImageSelectionMode.Replace);
         // The dragged rectangle can extend past the image, so it is clipped to the mask size
         // before clearing.
-        _r = ImageUtils.ClampRegion(_r, (uint)bitmap8.Width, (uint)bitmap8.Height, true);
+        _r = ImageUtils.ClampRegion(_r, (int)bitmap8.Width, (int)bitmap8.Height, true);
         // Subtract writes 0 and the other modes write 255. The whole rectangle is set to that
         // value at once.
         bitmap8.ClearRegion((byte)((_selMode == eImageSelectionMode.Subtract) ? 0 : 255), _r);
         m_hasSelection = true;
-        m_editor.UpdateSelectionMask(_r, _apply: true);
+        m_editor.UpdateSelectionMask(_r, _bRecordHistory: true);
     }
 
     /// <summary>

@@ -157,7 +157,7 @@ internal class SelectionPaintTool : BaseTool
             {
                 // Strokes are only previewed while the button is down. The mask is applied once,
                 // on release.
-                m_editor.UpdateSelectionMask(null, _apply: true);
+                m_editor.UpdateSelectionMask(null, _bRecordHistory: true);
             }
         }
         OnEndUse(this);
@@ -170,7 +170,7 @@ internal class SelectionPaintTool : BaseTool
         // 255 marks a pixel selected and 0 clears it.
         byte b = (byte)(m_bErase ? 0 : 255);
         _ret |= m_target.DrawLine(m_lastPos, pt, m_brush, b);
-        m_editor.UpdateSelectionMask(null, _apply: false);
+        m_editor.UpdateSelectionMask(null, _bRecordHistory: false);
         return _ret;
     }
 }

@@ -138,7 +138,7 @@ internal class TextTool : BaseTool
         if (m_caretTimer == null)
         {
             // Toggles caret visibility every 500 ms to make it blink.
-            m_caretTimer = new DranoTor(_loop: true, 500f, CanRenderCaret);
+            m_caretTimer = new DranoTor(_repeat: true, 500f, CanRenderCaret);
             m_caretTimer.Start();
         }
         // Set to -1 so the first mouse move always counts as movement.
@@ -268,8 +268,8 @@ internal class TextTool : BaseTool
         }
         // Copies the low three mouse-button bits into the box flags so it sees held buttons during
         // drags. MouseInputUp clears them.
-        m_textBox.SysFlags |= (eSystemFlags)((long)WindowManager.MouseButtons & 7L);
-        m_textBox.MouseMove(_px, _py, WindowManager.MouseButtons);
+        m_textBox.SysFlags |= (eSystemFlags)((long)IDE.WindowManager.MouseButtons & 7L);
+        m_textBox.MouseMove(_px, _py, IDE.WindowManager.MouseButtons);
         return null;
     }
 
@@ -341,7 +341,7 @@ internal class TextTool : BaseTool
     {
         // Turning smoothing off selects Grayscale rendering. Only the font height is read here, to
         // place the box.
-        FontTTF font = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.Regular, FontAA ? eRenderMode.Default : eRenderMode.Grayscale, FontStyleName, _alias: true);
+        FontTTF font = FontManager.GetFont(FontName, FontSize, eFontStyleFlags.Regular, FontAA ? eRenderMode.Default : eRenderMode.Grayscale, FontStyleName);
         ((GUIStyle)m_textBox)?.Destroy();
         m_buttonIndex = _buttonIndex;
         // The box is offset so the first line is vertically centred on the click.
@@ -356,7 +356,7 @@ internal class TextTool : BaseTool
         };
         m_editor.GUIContainer.AddChildGadget(m_textBox);
         // The preview must be started before the first font update draws into it.
-        m_editor.PreviewBegin(_transparent: false);
+        m_editor.PreviewBegin(bMultiFrame: false);
         m_textBox.UpdateFont();
     }
 
@@ -383,7 +383,7 @@ internal class TextTool : BaseTool
         m_editor.PreviewUpdateEnd(m_textBox.TextRegion);
         if (!_writeChanges)
         {
-            m_editor.PreviewEnd(_write: false);
+            m_editor.PreviewEnd(bApply: false);
         }
         else
         {
@@ -394,7 +394,7 @@ internal class TextTool : BaseTool
             m_textBox.AllowRender = true;
             m_textBox.ClearSelection();
             m_textBox.Render();
-            m_editor.PreviewEnd(_write: true);
+            m_editor.PreviewEnd(bApply: true);
             m_editor.CommitBitmapEdit(m_textBox.TextRegion);
         }
         ((GUIStyle)m_textBox).Destroy();

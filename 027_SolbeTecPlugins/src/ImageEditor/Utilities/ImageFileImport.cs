@@ -78,7 +78,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
             foreach (string filename in imageFiles)
             {
                 string filename1 = filename; //Thread copy
-                ImageManager.Load(filename, ((_imgRef, _bSuccess) =>
+                ImageManager.Load(filename, ((_imgRef, _bSuccess, _manualUpdate, _dirtyRect) =>
                 {
                     Bitmap32 bitmap = null;
                     if (_bSuccess)
@@ -170,7 +170,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
             {
                 //open import confirm dialog
                 ImportImageDialog importDlg = new ImportImageDialog(m_editor.ModulePackage.WindowManager, maxVal); 
-                m_editor.ShowDialog(importDlg);
+                m_editor.ShowDialog(importDlg, null);
 
                 // The dialog event may fire more than once, so the resize runs on each confirm.
                 importDlg.OnDialogConfirm.DoEveryTime((_resizeType, _bScale, _interp, _cropPos) =>
@@ -206,9 +206,9 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                     maxH = Math.Max(b.Height, maxH);
                 }
                 if (_bScale)
-                    SpriteResizeHelper.ScaleCanvas(maxW, maxH, _interp, m_spriteResource);
+                    SpriteResizeHelper.ScaleCanvas(maxW, maxH, _interp, m_spriteResource, false);
                 else
-                    SpriteResizeHelper.ResizeCanvas(maxW, maxH, (eAnchor)_cropPos, m_spriteResource);
+                    SpriteResizeHelper.ResizeCanvas(maxW, maxH, (eAnchor)_cropPos, m_spriteResource, false);
             }
 
             Action action = () =>

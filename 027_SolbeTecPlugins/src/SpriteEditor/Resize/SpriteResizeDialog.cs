@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                         }
 
                         if (m_tilesetListBox != null)
-                            m_tilesetListBox.RemoveListItem(m_tilesetListBox.Items.FindIndex(_i => _i.Tag == tileset));
+                            m_tilesetListBox.RemoveListItem(m_tilesetListBox.Items.Find(_i => _i.Tag == tileset));
                     }
                     
                     break;

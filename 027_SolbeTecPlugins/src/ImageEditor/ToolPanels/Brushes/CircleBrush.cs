@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels.Brushes
             {
                 // Copied per iteration so each load callback writes its own slot.
                 int nBrush = b;
-                ImageManager.Load(RalvoVel.Combine(kBrushImagePath, m_brushFiles[b]), (ImageRef _imgRef, bool _bSuccess) =>
+                ImageManager.Load(RalvoVel.Combine(kBrushImagePath, m_brushFiles[b]), (ImageRef _imgRef, bool _bSuccess, bool _manualUpdate, irect _dirtyRect) =>
                 {
                     if (_bSuccess)
                     {
