@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -7,7 +8,8 @@ using System.Text.Json.Nodes;
 
 // Build tool: writes a signed plugin bundle (.gmplugin) for the IDE's Plugins folder (see Directory.Build.targets).
 // usage: BundleSigner DESTINATION --source TEMPLATE
-//        BundleSigner DESTINATION --bundle NAME --plugin NAME --assembly DLL [--type TYPE] [--feature-flag FLAG]
+//        BundleSigner DESTINATION --bundle NAME --plugin NAME[;NAME...] --assembly DLL [--type TYPE] [--feature-flag FLAG]
+// Several plugin names (one DLL holding several IPlugins) give one plugin entry each, all naming the DLL.
 public class SignPluginBundle
 {
     public static int Main(string[] args)
@@ -57,10 +59,10 @@ public class SignPluginBundle
                 ["author"] = "SolbeTec",
                 ["required"] = false,
                 ["feature_flag"] = FeatureFlag ?? "",
-                ["plugins"] = new JsonArray(new JsonObject
+                ["plugins"] = new JsonArray(PluginName.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(name => (JsonNode)new JsonObject
                 {
-                    ["plugin_name"] = PluginName,
-                    ["localised_name"] = PluginName,
+                    ["plugin_name"] = name,
+                    ["localised_name"] = name,
                     ["plugin_version"] = version,
                     ["type"] = string.IsNullOrEmpty(PluginType) ? "system" : PluginType,
                     ["required_assemblies"] = new JsonArray(new JsonObject
@@ -71,7 +73,7 @@ public class SignPluginBundle
                         ["checksum"] = "",
                     }),
                     ["dependencies"] = new JsonArray(),
-                }),
+                }).ToArray()),
             };
         }
         json.Remove("signature");
