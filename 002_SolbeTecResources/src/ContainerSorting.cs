@@ -37,6 +37,12 @@ namespace SolbeTec.Resources
       return _in.Where(_res => _res is IResourceContainer && ((IResourceContainer)_res).ContainsChildren());
     }
 
+    /// <summary>Folders and the resources that are assets of their own (not parts of another).</summary>
+    public static IEnumerable<ResourceBase> PrimaryResOrFolder(IEnumerable<ResourceBase> _in)
+    {
+      return _in.Where(_res => _res is GMFolder || _res.IsPrimary);
+    }
+
     public static IEnumerable<ResourceBase> FoldersOnly(IEnumerable<ResourceBase> _in)
     {
       return _in.Where(_res => _res is GMFolder);

@@ -19,7 +19,7 @@ namespace SolbeTec.Resources {
 		/// <summary>
 		/// Entry of the resources list: the resource plus the order written to the project file.
 		/// </summary>
-		private class ResourceWeight {
+		public class ResourceWeight {
 			[DataMember]
 			[JsonConverter(typeof(ResourceLinkConverter))]
 			public ResourceBase id;
@@ -52,7 +52,7 @@ namespace SolbeTec.Resources {
 
 		[DataMember]
 		[UndoDisable]
-		private ResourceList<ResourceWeight> resources = new ResourceList<ResourceWeight>();
+		public ResourceList<ResourceWeight> resources = new ResourceList<ResourceWeight>();
 		[DataMember]
 		public ResourceList<GMFolder> Folders { get; private set; } = new ResourceList<GMFolder>();
     private GMProjectConfig mConfigs = new GMProjectConfig();

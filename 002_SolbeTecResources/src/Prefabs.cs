@@ -44,6 +44,8 @@ namespace SolbeTec.Resources
 	public class ResourceGhostInfo
 	{
 		public SerialiserFileId BackLinkSerialiserFileId { get; set; }
+		/// <summary>The resource's name in the package it comes from.</summary>
+		public string OldResourceName { get; set; }
 	}
 
 	public partial class GMProject
@@ -55,6 +57,12 @@ namespace SolbeTec.Resources
 		public string PackageIdAndVersionLink => mPrefabMetadata?.PackageIdAndVersion;
 
 		public bool IsPrefabProject() => mPrefabMetadata != null;
+
+		/// <summary>A resource that stands for one of a prefab package (a ghost) and is an asset of its own can be customised: copied into the project, linked back.</summary>
+		public static bool ResourceIsSuitableForCustomisation(ResourceBase _res) => _res != null && _res.IsGhost() && _res.IsPrimary;
+
+		/// <summary>An asset of its own (not a folder) can be duplicated into the project.</summary>
+		public static bool ResourceIsSuitableForDuplication(ResourceBase _res) => _res != null && _res.IsPrimary && !(_res is GMFolder);
 
 		/// <summary>The prefab package's id and version; both null for a user's project.</summary>
 		public (string PackageID, string Version) PackageIdAndVersion => (mPrefabMetadata?.PackageId, mPrefabMetadata?.Version);

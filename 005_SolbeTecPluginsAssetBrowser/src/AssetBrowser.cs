@@ -30,7 +30,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
         public QARoomOrderChild(AssetBrowserModule _assetBrowser,
                                 GMRoomOrderNode _node)
-            : base(string.Empty, null, eViewType.GridRoots)
+            : base(string.Empty, null, (int)eCustomNodeId.QARoomOrderChild)
         {
             m_assetBrowser = _assetBrowser;
             m_node = _node;

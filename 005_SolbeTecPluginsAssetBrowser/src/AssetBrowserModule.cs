@@ -24,7 +24,7 @@ namespace SolbeTec.Plugins.AssetBrowser
     /// the palette are static, shared by all windows, and saved per project to asset_browser.json.
     /// Per-window sort, zoom and placement go into the project layout.
     /// </summary>
-    [CorePlugins.Attributes.Module("Asset Browser", "The Asset Browser")]
+    [global::CorePlugins.Attributes.Module("Asset Browser", "The Asset Browser")]
     public class AssetBrowserModule : IProvideIDE, IDisposable, IShortcutContext, IAssetBrowser, IResourceEditor
     {
         public ModulePackage Package => Ide;
@@ -897,7 +897,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             if ((MostRecentlyFocused == this) && (_result != null)) {
                 ResourceBase selectedResId = FastAssetTree.ResIdFromKey(m_assetTree.SelectedNode);
                 IResourceContainer selectedContainer = AssetHelper.GetTargetContainer(RootContainer, selectedResId);
-                if (selectedContainer is ResourceBase selected && selected.State == ResourceState.IsDisabled) {
+                if (selectedContainer is ResourceBase selected && selected.State == ResourceState.Destroyed) {
                     // Cannot add stuff to obsolete containers
                     selectedContainer = null;
                 }
@@ -1110,7 +1110,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
         public void OpenRoomManagerWindow(ResourceBase _selectResource)
         {
-            IDE.LogEditorUsageAnalytic("room_manager");
+            IDE.LogEditorUsageAnalytic("room_manager", true);
             // One room manager per browser; a second request only focuses it.
             if (m_roomManager != null) {
                 Ide.WindowManager.SetFocus(m_roomManager.Window, true, false);
@@ -1524,7 +1524,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                     subWindow.Width = roomInfo.width;
                     subWindow.Height = roomInfo.height;
 
-                    if (roomInfo.dock_type != eDockType.None) {
+                    if (roomInfo.dock_type != eDockContainerType.eNone) {
                         subWindow.UpdateLayout(false, false, null, null, null );
 
                         Guid floatingDockId = roomInfo.floatingDockInfo?.id ?? Guid.Empty; 

@@ -114,7 +114,7 @@ internal static class AssetExtensionManager
 	{
 		return ms_menuExtensions.Where(ext =>
 		{
-			return AssetExtensionManager.DefaultTypeSupportCheck(ext.AssetMenuType, _typeList[0]);
+			return ext.SupportedTypes.Any(_supported => AssetExtensionManager.DefaultTypeSupportCheck(_supported, _typeList[0]));
 		});
 	}
 

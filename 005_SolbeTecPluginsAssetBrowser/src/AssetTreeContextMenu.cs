@@ -145,7 +145,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 return true;
             }
 
-            return container.GetResources().Any(HasResourceInHierarchy);
+            return container.GetResources(ContainerSorting.None, false).Any(HasResourceInHierarchy);
         }
 
         private IEnumerable<ResourceBase> GetResourcesInHeirarchy(ResourceBase _resId, bool _includeFolders)
@@ -169,7 +169,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
             if (folderId != null)
             {
-                foreach (ResourceBase child in folderId.GetResources())
+                foreach (ResourceBase child in folderId.GetResources(ContainerSorting.None, false))
                 {
                     CollectChildResources(child, _resList, _includeFolders);
                 }
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                     // Prefab export menu item
                     string _cmd = null;
                     bool addSeparator = false;
-                    if (PluginManager.HasPluginFlag("PrefabBuilder", ref _cmd))
+                    if (PluginManager.HasPluginFlag("PrefabBuilder", out _cmd))
                     {
                         menu.AddLocalisedEntry("AssetBrowser_ExportPrefab", () =>
                         {
@@ -497,7 +497,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             {
                 // This block places its separator in front of its entries with InsertSeparator,
                 // rather than after them.
-                int startCount = menu.Entries.Count;
+                int startCount = menu.Entries.Count();
 
                 // Shown for a single node in the main tree that has a resource and a custom node
                 // type.
@@ -547,7 +547,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                     }
                 }
                 
-                if (menu.Entries.Count > startCount)
+                if (menu.Entries.Count() > startCount)
                 {
                     menu.InsertSeparator(startCount);
                 }
@@ -565,12 +565,12 @@ namespace SolbeTec.Plugins.AssetBrowser
                 GUIBase palGadget = m_assetBrowser.ColourPicker.MenuColourPicker(m_treeView, itemSelectAction);
 
                 menu.AddSeparator();
-                menu.AddMenuGadget(palGadget, new GridLayout(1.0f, eGridLayoutMode.EqualAmountEachRow));
+                menu.AddMenuGadget(palGadget, new GridLayout(1.0f, eGridLayoutMode.Auto));
                 // The palette width is set once, from the first layout, to match the menu's
                 // content width.
                 menu.OnLayoutUpdate.DoOnce((_updated, _contentArea, _clipArea) =>
                 {
-                    palGadget.Width = new GUIMeasurement(_contentArea.w, eGUIMeasurementMode.SameAsParent);
+                    palGadget.Width = new GUIMeasurement(_contentArea.w, eGUIMeasurementMode.Pixel);
                 });
             }
 
@@ -619,7 +619,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 return;
             }
 
-            int countBeforeAdd = menu.Entries.Count;
+            int countBeforeAdd = menu.Entries.Count();
             foreach (IAssetMenuExtension mExtension in AssetExtensionManager.MenuExtensions)
             {
                 List<ResourceBase> extensionAssets = new List<ResourceBase>();
@@ -645,7 +645,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 mExtension.AddMenuEntries(m_assetBrowser, extensionAssets, selectedAsset, menu);
             }
 
-            int countAfterAdd = menu.Entries.Count;
+            int countAfterAdd = menu.Entries.Count();
             if (countAfterAdd > countBeforeAdd)
             {
                 // Every entry the extensions added, apart from separators, also reselects new
@@ -955,7 +955,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                 {
                     parent = selNode;
                     searchList = parent.children;
-                    m_treeView.SetNodeKeyExpanded(new RoomOrderNodeKey(null, eCustomNodeId.QARoomOrderChild, parent), true);
+                    m_treeView.SetNodeKeyExpanded(new RoomOrderNodeKey(null, (int)eCustomNodeId.QARoomOrderChild, parent), true);
                 }
                 else
                 {
@@ -978,7 +978,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             }
 
             GMRoomOrderNode newGroup = project.AddRoomOrderGroup(defGroupName, parent, nodeIndex);
-            RoomOrderNodeKey key = new RoomOrderNodeKey(null, eCustomNodeId.QARoomOrderChild, newGroup);
+            RoomOrderNodeKey key = new RoomOrderNodeKey(null, (int)eCustomNodeId.QARoomOrderChild, newGroup);
 
             bool renameGroup = true;
             // With several nodes selected, they are moved into the new group and no rename starts.
@@ -1224,7 +1224,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
                         // For a single resource, referencing resources in the FAIL state are
                         // listed as dependants.
-                        IEnumerable<ResourceBase> dependants = deleteList[0]?.references.Where(r => r.State == ResourceState.FAIL);
+                        IEnumerable<ResourceBase> dependants = deleteList[0]?.references.Where(r => r.State == ResourceState.Active);
                         if (dependants != null)
                         {
                             foreach (ResourceBase dependant in dependants)
@@ -1240,7 +1240,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                                     d = d.parent;
                                 }
 
-                                if (d.State == ResourceState.FAIL && !string.IsNullOrEmpty(d.name) && !dependantsNames.Contains(d.name))
+                                if (d.State == ResourceState.Active && !string.IsNullOrEmpty(d.name) && !dependantsNames.Contains(d.name))
                                 {
                                     dependantsNames.Add(d.name);
                                 }

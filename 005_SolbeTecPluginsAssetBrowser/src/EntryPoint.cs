@@ -8,7 +8,7 @@ using SolbeTec.KeyboardShortcuts;
 using Config = SolbeTec.Core.Utils.Preferences.PreferencesManager;
 
 namespace SolbeTec.Plugins.AssetBrowser;
-public sealed class EntryPoint : CorePlugins.IPlugin
+public sealed class EntryPoint : global::CorePlugins.IPlugin
 {
 	public string Name { get { return "AssetBrowser"; } }
 

@@ -8,7 +8,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using SolbeTec.Utils.SCM;
 
 namespace SolbeTec.Plugins.AssetBrowser
 {
@@ -61,7 +60,7 @@ namespace SolbeTec.Plugins.AssetBrowser
 
             // Build the expand collapse icons.
             m_gadgetImage = new Image();
-            m_gadgetImage.ImageFlags = eImageFlags.EntireImage;
+            m_gadgetImage.ImageFlags = eImageFlags.KeepAspectRatio;
             m_gadgetImage.StyleName = "ab_treeview_folder_neutral";
             m_gadgetImage.HandleMouseEvents = false;
             m_gadgetImage.ContentColour = ExpandArrowColour;
@@ -74,7 +73,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             m_icon = new CachedResourceImage();
             m_icon.IconPathGetter = FastAssetTree.IconPathGetter;
             m_icon.StyleName = "ab_tree_resource_icon";
-            m_icon.Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.Mipmapping | global::Core.CoreOS.Graphics.RendererTextureFlags.MinificationFilter;
+            m_icon.Filter = global::Core.CoreOS.Graphics.RendererTextureFlags.MinLinearMagPointMipLinear;
 
             // Set up SCM Status Icon.
             m_scmIcon = new Image();
@@ -299,7 +298,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             ResourceBase res = ViewItem.Key as ResourceBase;
             if (res != null)
             {
-                GhostLinkFile ghostInfo = res.ResourceGhostInfo;
+                ResourceGhostInfo ghostInfo = res.ResourceGhostInfo;
                 if (ghostInfo != null)
                 {
                     return Language.GetString("AssetBrowser_Tooltip_CustomisationOf", ghostInfo.OldResourceName,
@@ -414,7 +413,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             m_icon.VectorIconSize = GUIMeasurement.DpiPixels(vectorIconSize * _scaleFactor);
             m_icon.ContentColour = ResourceIconColour;
             m_icon.ImageInnerFrameThicknessDpiPx = 1.0f;
-            m_icon.ImageFlags = eImageStretchAndAlignment.CenterInFreeSpace;
+            m_icon.ImageFlags = eImageStretchAndAlignment.eCentre;
             if (iconName != null)
             {
                 m_icon.ShowIcon(iconName);

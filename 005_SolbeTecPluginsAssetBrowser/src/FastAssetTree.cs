@@ -284,7 +284,7 @@ public class FastAssetTree : ScrollPanel
 
     public FastAssetTree(AssetBrowserModule _assetBrowser, eType _treeType = eType.Default, bool _bIsPrimaryTree = true)
     {
-        ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.ConstantContentSize;
+        ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
         OnClientRender.DoEveryTime(ClientRender);
 
         m_currentExpandMap = m_defaultExpandMap;
@@ -1416,7 +1416,7 @@ public class FastAssetTree : ScrollPanel
             FAssetTreeNode gadget = SelectedNodeGadget;
             if (gadget != null)
             {
-                WindowInterface.MoveFlowTo(gadget);
+                WindowInterface.MoveFlowTo(gadget, true);
             }
         });
     }
@@ -1859,7 +1859,7 @@ public class FastAssetTree : ScrollPanel
         foldersToMove = foldersToMove.Where((_folderId) => _folderId.parent != _targetCon);
         if (!foldersToMove.Any())
             return true;
-        var targetChildFolders = _targetCon.GetResources(ContainerSorting.FoldersOnly);
+        var targetChildFolders = _targetCon.GetResources(ContainerSorting.FoldersOnly, false);
         if (!targetChildFolders.Any())
             return true;
         var targetNames = targetChildFolders.Select((_resId) => _resId.name).ToList();
@@ -2444,7 +2444,7 @@ public class FastAssetTree : ScrollPanel
         }
         else
         {
-            resourceList = RootContainer.GetResources(ContainerSorting.PrimaryResOrFolder);
+            resourceList = RootContainer.GetResources(ContainerSorting.PrimaryResOrFolder, false);
         }
 
         List<ViewItem> mainList = new List<ViewItem>();
@@ -2557,7 +2557,7 @@ public class FastAssetTree : ScrollPanel
             {
                 // An empty container returns null, so callers treat it as having no children and
                 // no expander is shown.
-                var children = container.GetResources(ContainerSorting.None);
+                var children = container.GetResources(ContainerSorting.None, false);
                 if (!children.Any())
                     return null;
                 return children;
@@ -2601,7 +2601,7 @@ public class FastAssetTree : ScrollPanel
     private void BuildFilteredTree()
     {
         Console.WriteLine("Rebuilding filtered tree:{0}", m_assetBrowser.RootResource.name);
-        var resources = RootContainer.GetResources(ContainerSorting.PrimaryResOrFolder);
+        var resources = RootContainer.GetResources(ContainerSorting.PrimaryResOrFolder, false);
         var resMap = new Dictionary<ResourceBase, bool>();
         foreach (var res in resources)
         {
@@ -2699,7 +2699,7 @@ public class FastAssetTree : ScrollPanel
             if (container != null && container.ContainsChildren())
             {
                 // Get children unsorted - we sort them later when we rebuild the view
-                var resources = container.GetResources(ContainerSorting.None);
+                var resources = container.GetResources(ContainerSorting.None, false);
                 foreach (var res in resources)
                 {
                     BuildFilteredTree(res, _resMap, children);
@@ -2730,7 +2730,7 @@ public class FastAssetTree : ScrollPanel
         if (container != null && container.ContainsChildren())
         {
             // Get children unsorted - we sort them later when we rebuild the view
-            var resources = container.GetResources(ContainerSorting.None);
+            var resources = container.GetResources(ContainerSorting.None, false);
             foreach (var res in resources)
             {
                 containerExpanded |= BuildFilterList(res, _params, _map);

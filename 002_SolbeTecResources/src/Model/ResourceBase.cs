@@ -244,6 +244,36 @@ namespace SolbeTec.Resources
 		/// <summary>For a ghost, the prefab package file it was read from; null otherwise.</summary>
 		public ResourceGhostInfo ResourceGhostInfo { get; set; }
 
+		/// <summary>
+		/// Makes a ghost a resource of the project itself: it no longer links back to the package
+		/// it came from, and is written with the project.
+		/// </summary>
+		public void ConvertGhostToFullResource()
+		{
+			if (ResourceGhostInfo == null) return;
+			ResourceGhostInfo = null;
+			SetDirty();
+		}
+
+		/// <summary>
+		/// A copy of the resource (Duplicate, under a unique name) put into its project beside it,
+		/// in the same folder. False, with no copy, when the resource has no project or the
+		/// project refuses the copy.
+		/// </summary>
+		public bool DuplicateResource(out ResourceBase _newResource)
+		{
+			_newResource = null;
+			if (project == null) return false;
+			IResourceContainer container = (parent as IResourceContainer) ?? project;
+			ResourceBase copy = Duplicate(true);
+			if (copy == null) return false;
+			copy.parent = null;
+			if (!project.AddResourceToProject(copy, container)) return false;
+			copy.PostDuplicate(this);
+			_newResource = copy;
+			return true;
+		}
+
 		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
 		public void WhileNotWatchingFilesDo(Action _action)
 		{

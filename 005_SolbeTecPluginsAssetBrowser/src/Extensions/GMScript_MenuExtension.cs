@@ -113,7 +113,7 @@ class GMScript_MenuExtension : IAssetMenuExtension
                 FileIO.RequestProjectSave();
             }
 
-            DnDManager.ConvertDocument(scriptPath, eDnDConversionFlags.EraseDnD, onConversionComplete);
+            DnDManager.ConvertDocument(scriptPath, eDnDConversionFlags.ToCleanScript, onConversionComplete);
         }
         else
         {

@@ -34,7 +34,7 @@ class GMShader_MenuExtension : IAssetMenuExtension
                 shaderTypes.Add(eShaderType.PSSL);
             if (TargetManager.UserAllowedPlatforms.Contains("ps5"))
                 shaderTypes.Add(eShaderType.PSSL);
-            var enumerable = shaders as GMShader[] ?? shaders.ToArray();
+            var enumerable = shaders.ToArray();
             // This is lazy and is re-evaluated on each use, including inside the loop.
             var existingShaderTypes = enumerable.Select(_shader => _shader.type).Distinct();
             foreach (var stype in shaderTypes)

@@ -32,7 +32,7 @@ class GMSprite_MenuExtension : IAssetExtension, IAssetMenuExtension
         var spriteId = _resId as GMSprite;
         // Only Image-type sprites open on double-click, and only when the preference is set.
         // Otherwise false lets default handling run.
-        if ((spriteId is not null) && AssetBrowserModule.Preferences.editImageOnDoubleClick && spriteId.type == eGMSpriteType.Image)
+        if ((spriteId is not null) && AssetBrowserModule.Preferences.editImageOnDoubleClick && spriteId.type == eGMSpriteType.Bitmap)
         {
             Command.execute("open_image_editor", spriteId);
             return true;

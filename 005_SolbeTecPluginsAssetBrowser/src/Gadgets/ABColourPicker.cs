@@ -207,7 +207,6 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             }
 
             m_window = win;
-            m_window.WindowFlags |= eWindowFlags.DoNotUpdateSize;
 
             // Repositions once after the first layout pass, when the real window size is known;
             // the call below uses the size available now.
@@ -356,13 +355,13 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
                 rect windowRect = m_window.AbsoluteContentRect;
                 // Dialog sits a quarter of its height above the picker's top, kept on screen with
                 // a 2 px margin.
-                float top = MathHelper.Clamp( windowRect.top - dialogHeight * 0.25f, 0, WindowManager.Height - dialogHeight - 2);
+                float top = MathHelper.Clamp( windowRect.top - dialogHeight * 0.25f, 0, IDE.WindowManager.Height - dialogHeight - 2);
                 float left = windowRect.left - dialogWidth - 2;
                 // No room on the left, so it goes right of the picker, limited to the screen
                 // width.
                 if (left < 0)
                 {
-                    left = Math.Min(windowRect.right + 2, WindowManager.Width - dialogWidth - 2);
+                    left = Math.Min(windowRect.right + 2, IDE.WindowManager.Width - dialogWidth - 2);
                 }
                 m_colourDialog.Left = GUIMeasurement.NativePixels(left);
                 m_colourDialog.Top = GUIMeasurement.NativePixels(top);

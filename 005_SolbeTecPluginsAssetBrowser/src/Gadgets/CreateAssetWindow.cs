@@ -247,7 +247,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 				// The script-language dialog is skipped unless a script type is among those
 				// selected.
 				bool skipScriptLang = ! selected.Any(_g => (_g.Tag as IDEAssetData)?.type == typeof(GMScript));
-				ScriptLangSelect.ShowDialog(() =>
+				IDE.ScriptLangSelect.ShowDialog(() =>
 				{
 					foreach (var g in selected)
 					{
@@ -257,7 +257,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 							AssetTree.AddNewResource(resource, targetLocation, false);
 						}
 					}
-				},skipScriptLang: skipScriptLang);
+				},_skip: skipScriptLang);
 			};
 			
 			if ( 10 < total)
@@ -271,7 +271,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 					if (_result == ConfirmDialog.eResult.Yes)
 						addResources();
 
-				}, "AssetBrowser_CreateLotsOfResourcesWarning","AssetBrowser_CreateLotsOfResourcesTitle",subStrings: new string[]  { total.ToString() });
+				}, "AssetBrowser_CreateLotsOfResourcesWarning","AssetBrowser_CreateLotsOfResourcesTitle",_locArgs: new string[]  { total.ToString() });
 
 				// Clears the static so a dialog that is already gone is not destroyed a second
 				// time.

@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			Height = GUIMeasurement.NativePixels(1);
 
 			m_stack = new StackPanel();
-			m_stack.ResizeMode = eStackPanelResizeMode.Horizontal;
+			m_stack.ResizeMode = eStackPanelResizeMode.ResizeWidth;
 			m_stack.Left = GUIMeasurement.NativePixels(0);
 			m_stack.Top = GUIMeasurement.NativePixels(0);
 

@@ -5,7 +5,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE.Modularity;
 using SolbeTec.Resources;
 
 
@@ -123,7 +122,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
             // Limit height to the space between the click point and the bottom of the screen,
             // leaving a 10 px margin.
-            float height = WindowManager.Height - _location.y - 10;
+            float height = IDE.WindowManager.Height - _location.y - 10;
 			win.MaxHeight = GUIMeasurement.NativePixels(height);
             // Right-align the popup to the click point by shifting it left by its own width.
             win.Left = GUIMeasurement.NativePixels(_location.x - win.Width.ToPixels(win));

@@ -47,8 +47,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
 			Window w = tagEdit.m_window;
 
-			float winWidth = WindowManager.Width - w.Width.ToPixels( w );
-			float winHeight = WindowManager.Height - w.Height.ToPixels( w );
+			float winWidth = IDE.WindowManager.Width - w.Width.ToPixels( w );
+			float winHeight = IDE.WindowManager.Height - w.Height.ToPixels( w );
 			// Clamps the position so the whole window stays on screen, placing it just below the
 			// gadget that opened it.
 			float left = Math.Min( _gadget.AbsoluteContentRect.x + 4 * _gadget.DPIPixelToScreenConversion, winWidth );
@@ -200,11 +200,11 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 				Vector2 editBoxSize;
 				// Measures with one extra character so the box widens before the caret reaches its
 				// edge; it only grows here and is reset in AddTag.
-				m_editBox.StyleConfig.DpiFont.MeasureString( _text + "W", out editBoxSize.x, out editBoxSize.y );
+				m_editBox.StyleConfig.DpiFont.MeasureString( _text + "W", out editBoxSize.X, out editBoxSize.Y );
 
-				if ( editBoxSize.x > m_editBox.Width.ToPixels( m_editBox ) )
+				if ( editBoxSize.X > m_editBox.Width.ToPixels( m_editBox ) )
 				{
-					m_editBox.Width = new GUIMeasurement( editBoxSize.x );
+					m_editBox.Width = new GUIMeasurement( editBoxSize.X );
 					AdjustWindowSize();
 				}
 			} );
@@ -321,7 +321,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 				{
 					m_window.Height = GUIMeasurement.NativePixels( req_h );
 
-					float screenHeight = WindowManager.Height;
+					float screenHeight = IDE.WindowManager.Height;
 					float windowTop = m_window.Top.ToPixels( m_window );
 					// Moves the window up when the taller height would run past the bottom of the
 					// screen.
@@ -612,9 +612,9 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 				m_label.Left = GUIMeasurement.DpiPixels( kLabelLeft );
 
 				Vector2 size;
-				m_label.Font.FontForCurrentDPI().MeasureString( _tag, out size.x, out size.y );
+				m_label.Font.FontForCurrentDPI().MeasureString( _tag, out size.X, out size.Y );
 
-				Width = GUIMeasurement.DpiPixels( size.x + kMargin * DPIPixelToScreenConversion );
+				Width = GUIMeasurement.DpiPixels( size.X + kMargin * DPIPixelToScreenConversion );
 
 				AddChildGadget( m_label );
 
@@ -694,7 +694,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
 					// Insets the content by 3 pixels on each side so a coloured border stays
 					// visible around it.
-					adjRa = new rect( adjRa.x + 3.0f, adjRa.y + 3.0f, adjRa.w - 6.0f, adjRa.h - 6.0f, normalised: true );
+					adjRa = new rect( adjRa.x + 3.0f, adjRa.y + 3.0f, adjRa.w - 6.0f, adjRa.h - 6.0f );
 				}
 
 				RenderContent( _deltatime, adjRa );
@@ -728,7 +728,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 
 					foreach ( var str in orderedSuggestions )
 					{
-						results.Add( new CodeCompItem( eSymbolType.Variable, str, null, null ) );
+						results.Add( new CodeCompItem( eSymbolType.eVariable, str, null, null ) );
 					}
 				}
 			}
