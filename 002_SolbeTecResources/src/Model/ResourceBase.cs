@@ -684,9 +684,24 @@ namespace SolbeTec.Resources
 		public static bool SetValueAndAlwaysThrowChangeIn<T>(T _value, ref T _toSet, IChangeable _object, [CallerMemberName] string _property = null, bool _setDirty = true)
 			=> Changeable.SetValueAndAlwaysThrowChangeIn(_value, ref _toSet, _object, _property, _setDirty);
 
-		/// <summary>Sets a property that holds another resource.</summary>
+		/// <summary>
+		/// Sets a property that holds another resource. It is a link: the resource linked to keeps
+		/// its own owner (an owned value's changes go up to its owner, so owning a link would loop
+		/// when the two link each other, as a frame and its composite image do).
+		/// </summary>
 		public bool UpdateResourceReference<T>(T _value, ref T _toSet, [CallerMemberName] string _property = null) where T : ResourceBase
-			=> Changeable.SetValueAndThrowChangeIn(_value, ref _toSet, this, _property);
+		{
+			if (ProjectInfo.Loading != null || ProjectInfo.Converting || EventsSuppressed)
+			{
+				_toSet = _value;
+				return false;
+			}
+			if (ReferenceEquals(_toSet, _value)) return false;
+			StoreUndoCommand(PropertyUndoCommand<T>.Create(_toSet, _value, this, _property));
+			_toSet = _value;
+			Throw_Change(_property, this, true);
+			return true;
+		}
 
 		/// <summary>Sets a per-config property that holds another resource.</summary>
 		public bool UpdateConfigResourceReference<T>(T _value, ref T _toSet, [CallerMemberName] string _property = null) where T : ResourceBase

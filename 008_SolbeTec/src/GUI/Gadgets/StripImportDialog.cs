@@ -83,8 +83,11 @@ namespace SolbeTec.GUI.Gadgets
             var label = new Label();
             label.LocalisationCaption = "StripImportDialog_" + _name;
             _stack.AddChildGadget(label);
-            var input = new NumericTextBox(_value.ToString(), _min, int.MaxValue, null);
+            var input = new NumericTextBox();
             input.InputType = eNumericInputType.Integer;
+            input.MinValue = _min;
+            input.MaxValue = int.MaxValue;
+            input.Value = _value;
             input.LayoutID = new LayoutID(_name);
             m_inputs[_name] = input;
             _stack.AddChildGadget(input);

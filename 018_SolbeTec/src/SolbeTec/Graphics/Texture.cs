@@ -579,13 +579,15 @@ namespace SolbeTec.Graphics
 
 			if (mutableTexture != null)
 			{
-				// The TextureRef holds a reference while this texture is pushed as render target
-				// for the read-back.
+				// The TextureRef holds a reference while a render target is bound for the read-back
+				// (kept as drawn: not cleared); any other texture is read as it is.
 				using (TextureRef texRef = new TextureRef(this))
 				{
-					Scene.PushRenderTarget(texRef, true);
+					if (IsRenderTarget)
+						Scene.PushRenderTarget(texRef, false);
 					uint[] data = mutableTexture.GetTextureData2D(0, 0, width, height, 0);
-					Scene.PopRenderTarget();
+					if (IsRenderTarget)
+						Scene.PopRenderTarget();
 
 					return data;
 				}
