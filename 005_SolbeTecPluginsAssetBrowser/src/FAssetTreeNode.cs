@@ -413,7 +413,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             m_icon.VectorIconSize = GUIMeasurement.DpiPixels(vectorIconSize * _scaleFactor);
             m_icon.ContentColour = ResourceIconColour;
             m_icon.ImageInnerFrameThicknessDpiPx = 1.0f;
-            m_icon.ImageFlags = eImageStretchAndAlignment.eCentre;
+            m_icon.ImageFlags = eImageStretchAndAlignment.CentrePreservingAspect;
             if (iconName != null)
             {
                 m_icon.ShowIcon(iconName);
