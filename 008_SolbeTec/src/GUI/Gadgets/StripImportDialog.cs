@@ -69,11 +69,11 @@ namespace SolbeTec.GUI.Gadgets
             AddInput(stack, "SeparationY", Params.SeparationY, 0);
 
             var ok = new Button(eButtonFlags.None, "button") { LayoutID = new LayoutID("ok_button") };
-            ok.LocalisedLabel = "Dialog_OK";
+            ok.LocalisedLabel = "StripImportDialog_OK";
             ok.OnButtonClick.DoEveryTime(Accept);
             stack.AddChildGadget(ok);
             var cancel = new Button(eButtonFlags.None, "button") { LayoutID = new LayoutID("cancel_button") };
-            cancel.LocalisedLabel = "Dialog_Cancel";
+            cancel.LocalisedLabel = "StripImportDialog_Cancel";
             cancel.OnButtonClick.DoEveryTime(() => Close(eWindowCloseReason.Cancel));
             stack.AddChildGadget(cancel);
         }
