@@ -244,6 +244,36 @@ namespace SolbeTec.Resources
 		/// <summary>For a ghost, the prefab package file it was read from; null otherwise.</summary>
 		public ResourceGhostInfo ResourceGhostInfo { get; set; }
 
+		/// <summary>
+		/// Makes a ghost a resource of the project itself: it no longer links back to the package
+		/// it came from, and is written with the project.
+		/// </summary>
+		public void ConvertGhostToFullResource()
+		{
+			if (ResourceGhostInfo == null) return;
+			ResourceGhostInfo = null;
+			SetDirty();
+		}
+
+		/// <summary>
+		/// A copy of the resource (Duplicate, under a unique name) put into its project beside it,
+		/// in the same folder. False, with no copy, when the resource has no project or the
+		/// project refuses the copy.
+		/// </summary>
+		public bool DuplicateResource(out ResourceBase _newResource)
+		{
+			_newResource = null;
+			if (project == null) return false;
+			IResourceContainer container = (parent as IResourceContainer) ?? project;
+			ResourceBase copy = Duplicate(true);
+			if (copy == null) return false;
+			copy.parent = null;
+			if (!project.AddResourceToProject(copy, container)) return false;
+			copy.PostDuplicate(this);
+			_newResource = copy;
+			return true;
+		}
+
 		/// <summary>Runs an action with the project's file watcher off, e.g. while writing the resource's own files.</summary>
 		public void WhileNotWatchingFilesDo(Action _action)
 		{
@@ -654,9 +684,24 @@ namespace SolbeTec.Resources
 		public static bool SetValueAndAlwaysThrowChangeIn<T>(T _value, ref T _toSet, IChangeable _object, [CallerMemberName] string _property = null, bool _setDirty = true)
 			=> Changeable.SetValueAndAlwaysThrowChangeIn(_value, ref _toSet, _object, _property, _setDirty);
 
-		/// <summary>Sets a property that holds another resource.</summary>
+		/// <summary>
+		/// Sets a property that holds another resource. It is a link: the resource linked to keeps
+		/// its own owner (an owned value's changes go up to its owner, so owning a link would loop
+		/// when the two link each other, as a frame and its composite image do).
+		/// </summary>
 		public bool UpdateResourceReference<T>(T _value, ref T _toSet, [CallerMemberName] string _property = null) where T : ResourceBase
-			=> Changeable.SetValueAndThrowChangeIn(_value, ref _toSet, this, _property);
+		{
+			if (ProjectInfo.Loading != null || ProjectInfo.Converting || EventsSuppressed)
+			{
+				_toSet = _value;
+				return false;
+			}
+			if (ReferenceEquals(_toSet, _value)) return false;
+			StoreUndoCommand(PropertyUndoCommand<T>.Create(_toSet, _value, this, _property));
+			_toSet = _value;
+			Throw_Change(_property, this, true);
+			return true;
+		}
 
 		/// <summary>Sets a per-config property that holds another resource.</summary>
 		public bool UpdateConfigResourceReference<T>(T _value, ref T _toSet, [CallerMemberName] string _property = null) where T : ResourceBase

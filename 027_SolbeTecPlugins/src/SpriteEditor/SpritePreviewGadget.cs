@@ -61,8 +61,8 @@ namespace SolbeTec.Plugins.SpriteEditor
 
         public SpritePreviewGadget(IInspectorModule _module)
         {
-            StackOrder = eStackOrder.StackBottom;
-            ResizeMode = eStackPanelResizeMode.StretchAddChildrenY;
+            StackOrder = eStackOrder.BottomToTop;
+            ResizeMode = eStackPanelResizeMode.ResizeHeight;
 
             m_imagePreview = new InspectorImagePreview();
             m_imagePreview.Image.ImageFlags = eImageFlags.None;
@@ -174,7 +174,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 return;
 
             // Use the external editor for non-normal sprites or when one is configured
-            if (m_sprite.type != eGMSpriteType.Bitmap || !string.IsNullOrEmpty(Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
+            if (m_sprite.type != eGMSpriteType.Bitmap || !string.IsNullOrEmpty(SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>("machine.General Settings.Paths.External Editors.Bitmap_Editor")))
             {
                 Command.execute("open_external_editor", m_sprite);
                 return;
@@ -260,7 +260,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             float fps = sequence.actualSpeed;
 
             var newHead = m_animHead + (float)_delta.TotalSeconds * fps;
-            newHead = SequencePlayback.GetHead(sequence, newHead, eSequencePlayback.PLAYBACK_START_TO_END);
+            newHead = SequencePlayback.GetHead(sequence, newHead, eSequencePlayback.Normal);
 
             var newFrame = m_sprite.adapter<GMSpriteAdapter>().GetFrameIndexAtHead(newHead);
             // The head is held back until the target frame's image has loaded, so playback pauses
@@ -387,8 +387,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
                 UpdateSpriteFrame();
 
-                m_imagePreview.ContentWidth = gmsprite.width;
-                m_imagePreview.ContentHeight = gmsprite.height;
+                m_imagePreview.SetContentSize(gmsprite.width, gmsprite.height);
             }
             else
             {
