@@ -74,7 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                         // the save completes. The Exporting flag is cleared only
                                         // here, and the project is compressed only if the save
                                         // succeeded.
-                                        SolbeTec.IDE.OnProjectSaved.DoOnce(delegate (bool _success)
+                                        SolbeTec.IDE.OnProjectSaved.DoOnce(delegate (bool _success, Exception _e)
                                         {
                                             ProjectInfo.Exporting = false;
                                             if (_success)

@@ -1144,7 +1144,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // The save-complete handler is registered before save_project is issued so the
                 // completion cannot be missed; the temp project folder is then zipped into
                 // mTempDir as a .yyz so it is packaged with the rest.
-                IDE.OnProjectSaved.DoOnce((a) =>
+                IDE.OnProjectSaved.DoOnce((a, _e) =>
                 {
                     Exporting = false;
                     // zip temp project

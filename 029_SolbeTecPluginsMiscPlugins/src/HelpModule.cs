@@ -17,7 +17,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using YYProject.XMLSerialiser;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
@@ -204,7 +203,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             string downloadUrl = _module.Uri;
 
-            m_ide.WindowManager.UpdateProgressBar("DownloadManual", 0.0f, string.Empty);
+            m_ide.WindowManager.UpdateProgressBar("DownloadManual", 0.0f, false, string.Empty);
             string downloadFilename = Path.GetFileName(downloadUrl);
             // The download goes to "<name>.tmp" next to the destination. The existing manual stays
             // in place until the signature has been checked.
@@ -221,12 +220,12 @@ namespace SolbeTec.Plugins.MiscPlugins
                     float f = (float)(((double)a)/((double)b));
                     if (f < 1.0f)
                     {
-                        m_ide.WindowManager.UpdateProgressBar("DownloadManual", f, string.Empty);
+                        m_ide.WindowManager.UpdateProgressBar("DownloadManual", f, false, string.Empty);
                     }
                 });
             });
 
-            if (!_module.verifySignature(tmpFile))
+            if (!_module.VerifySignature(tmpFile))
             {
                 download = false;
             }

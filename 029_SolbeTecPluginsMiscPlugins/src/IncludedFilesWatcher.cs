@@ -83,7 +83,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             IDE.OnProjectLoaded.DoEveryTime( OnProjectLoaded );
             IDE.OnProjectClosed.DoEveryTime( OnProjectClosed );
-            IDE.OnProjectSaved.DoEveryTime( OnProjectSaved );
+            IDE.OnProjectSaved.DoEveryTime((_success, _e) => OnProjectSaved(_success));
         }
 
         public static void OnProjectLoaded()

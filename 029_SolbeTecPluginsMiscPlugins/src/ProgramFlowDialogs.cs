@@ -973,7 +973,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         string[] files = null;
                         // wait() blocks until enumeration finishes. files stays null if the
                         // callback never ran, and then no replacement is offered.
-                        FileSystem.GetDirectoryEntries(targetFolder, "*.*",
+                        FileSystem.GetDirectoryEntries(targetFolder, "*.*", System.IO.SearchOption.TopDirectoryOnly,
                                                         (_res, _ud) =>
                                                         {
                                                             files = (string[])_res;
@@ -1092,7 +1092,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 UpdateDialogs(_projectFileName);
 
                 // Registered before the save starts so the completion command fires for this save.
-                IDE.OnProjectSaved.DoOnce((_success) => { Command.execute("save_project_as_complete"); });
+                IDE.OnProjectSaved.DoOnce((_success, _e) => { Command.execute("save_project_as_complete"); });
 
                 if (!mIsConverting)
                 {
@@ -1143,7 +1143,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // Set paths first to avoid resource being saved to old project path
                 string filename = RalvoVel.GetFileNameWithoutExtension(_projectPath);
 
-                project.SerialiserSetpathToYYP(_projectPath);
+                ProjectInfo.AddProjectPath(project, _projectPath);
                 project.isReadOnly = true;
                 project.name = filename;
                 project.isReadOnly = false; // Need to release the old files!
@@ -1164,13 +1164,13 @@ namespace SolbeTec.Plugins.MiscPlugins
                     }
                 }
 
-                ProjectManager.SaveProject(project, (_project, _success) =>
+                ProjectManager.SaveProject(project, (_project, _success, _e) =>
                 {
                     // Without relocation the project keeps pointing at its previous path after
                     // saving a copy.
                     if (!_relocateProject && _previousProjectPath != _projectPath)
                     {
-                        project.SerialiserSetpathToYYP(_previousProjectPath);
+                        ProjectInfo.AddProjectPath(project, _previousProjectPath);
                     }
 
                     if (relocateWatcher)

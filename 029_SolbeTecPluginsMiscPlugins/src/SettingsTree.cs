@@ -14,7 +14,6 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Core.Utils;
-using SolbeTec.Graphics.Text;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.Graphics;
@@ -2831,7 +2830,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				|| _namespace.StartsWith("machine.GMPM.", StringComparison.OrdinalIgnoreCase)
 				|| _namespace.StartsWith("machine.Cronus.", StringComparison.OrdinalIgnoreCase))
 			{
-				if (!IDE.Cronus_FeatureAllowed)
+				if (!IDE.GMRT_FeatureAllowed)
 				{
 					return false;
 				}

@@ -7,7 +7,6 @@ using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils;
-using PixelUtils = SolbeTec.Utils.PixelUtils;
 using TextureHelper = SolbeTec.Utils.TextureHelper;
 using Exception = System.Exception;
 

@@ -118,7 +118,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				// Subscribed before save_project is run so the save event that command raises is
 				// the one that triggers compression; DoOnce keeps later project saves from
 				// compressing again.
-				IDE.OnProjectSaved.DoOnce(CompressYYZ);
+				IDE.OnProjectSaved.DoOnce((_success, _e) => CompressYYZ(_success));
 				Command.execute("save_project", new object[] { tempProjectPath, m_originalProjectPath, false });
 			});
 		}
@@ -387,7 +387,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		public void OnCompressBegin()
 		{
 			IDE.BlockInput();
-			IDE.WindowManager.UpdateProgressBar("Archiving", 0, new string[] { });
+			IDE.WindowManager.UpdateProgressBar("Archiving", 0, false, new string[] { });
 		}
 
 		//-------------------------------------------------------------------------
@@ -397,7 +397,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// the window manager's main loop instead of being made directly.
 			WindowManager.OnPreProcess.DoOnce((_dt) =>
 			{
-				IDE.WindowManager.UpdateProgressBar("Archiving", _progress, new string[] { });
+				IDE.WindowManager.UpdateProgressBar("Archiving", _progress, false, new string[] { });
 			});
 		}
 
@@ -406,7 +406,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			WindowManager.OnPreProcess.DoOnce((_dt) =>
 			{
-				IDE.WindowManager.UpdateProgressBar("Archiving", -1, new string[] { });
+				IDE.WindowManager.UpdateProgressBar("Archiving", -1, false, new string[] { });
 				IDE.WindowManager.CompleteProgressBar("Archiving");
 				IDE.UnblockInput();
 

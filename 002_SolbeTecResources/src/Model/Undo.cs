@@ -133,6 +133,35 @@ namespace SolbeTec.Resources
 		}
 
 		public IEnumerable<IUndoCommand> ReadStack(ResourceBase _context = null) => m_commands.Where(c => Matches(c, _context)).ToList();
+
+		private static readonly Newtonsoft.Json.JsonSerializerSettings ms_stackFileSettings = new Newtonsoft.Json.JsonSerializerSettings
+		{
+			TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto,
+			ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore,
+			Formatting = Newtonsoft.Json.Formatting.Indented,
+		};
+
+		/// <summary>
+		/// Writes the commands and the current index to _file (the undo viewer's save button);
+		/// each command keeps its [DataMember] members and its type name.
+		/// </summary>
+		public void SaveStack(string _file)
+		{
+			var data = new KeyValuePair<int, List<IUndoCommand>>(m_index, m_commands.ToList());
+			System.IO.File.WriteAllText(_file, Newtonsoft.Json.JsonConvert.SerializeObject(data, ms_stackFileSettings));
+		}
+
+		/// <summary>
+		/// Replaces the commands with those SaveStack wrote to _file.
+		/// </summary>
+		public void LoadStack(string _file)
+		{
+			var data = Newtonsoft.Json.JsonConvert.DeserializeObject<KeyValuePair<int, List<IUndoCommand>>>(System.IO.File.ReadAllText(_file), ms_stackFileSettings);
+			m_commands.Clear();
+			m_commands.AddRange(data.Value ?? new List<IUndoCommand>());
+			m_index = Math.Min(data.Key, m_commands.Count);
+			ThrowChange();
+		}
 	}
 
 	/// <summary>

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using Core.CoreOS;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
-using SolbeTec.Plugins.CorePlugins.WorkspaceBrowser;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build;
 
@@ -120,21 +119,21 @@ internal class AndroidPreferences
 	/// </summary>
 	public AndroidPreferences()
 	{
-		switch (Core.CoreOS.System.Platform.OSType)
+		switch (global::Core.CoreOS.System.Platform.OSType)
 		{
-			case (OSType.LINUX):
+			case (eOSType.Linux):
 				sdk_location = MacroExpansion.Expand("${UserProfile}/Android/Sdk");
 				// The NDK default is derived from the SDK default, so the SDK path must be set
 				// first.
 				ndk_location = RalvoVel.Combine(sdk_location, "ndk");
 				jdk_location = MacroExpansion.Expand("${UserProfile}/android-studio/jre");
 				break;
-			case (OSType.OSX):
+			case (eOSType.MacOS):
 				sdk_location = MacroExpansion.Expand("${UserProfile}/Library/Android/sdk");
 				ndk_location = RalvoVel.Combine(sdk_location, "ndk");
 				jdk_location = MacroExpansion.Expand("${ProgramFiles}/Android Studio.app/Contents/jre/Contents/Home");
 				break;
-			case (OSType.WIN):
+			case (eOSType.Windows):
 			default:
 				sdk_location = MacroExpansion.Expand("${LocalApplicationData}\\Android\\Sdk");
 				ndk_location = RalvoVel.Combine(sdk_location, "ndk");

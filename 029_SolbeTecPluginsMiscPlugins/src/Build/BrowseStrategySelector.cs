@@ -26,9 +26,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
             switch (global::Core.CoreOS.System.Platform.OSType)
             {
-                case ePlatform.PlatformWindows: return new BrowseInWindowsExplorerStrategy();
-                case ePlatform.PlatformMacOS: return new UniversalBrowseStrategy();
-                case ePlatform.PlatformLinux: return GetStrategyToBrowseFor("android", "HTML5");
+                case eOSType.Windows: return new BrowseInWindowsExplorerStrategy();
+                case eOSType.MacOS: return new UniversalBrowseStrategy();
+                case eOSType.Linux: return GetStrategyToBrowseFor("android", "HTML5");
                 default: throw new ArgumentException();
             }
         }

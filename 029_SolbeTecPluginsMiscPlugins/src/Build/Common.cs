@@ -21,7 +21,6 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.User;
 using SolbeTec.Runtime;
 
-using SolbeTec.Compiler.Interfaces;
 using SolbeTec.Plugins.MiscPlugins.ErrorParsing;
 using Core.CoreOS;
 using Core.CoreOS.System;
@@ -710,7 +709,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			}
 
 			{
-				IEnumerable<ResourceBase> rooms = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMRoom>);
+				IEnumerable<ResourceBase> rooms = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMRoom>, true);
 				if (!rooms.Any())
 				{
 					StudioConsole.WriteLine("Project Error : No rooms found - you need at least one room to run.");
@@ -719,11 +718,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				}
 			}
 
-			IEnumerable<ResourceBase> shaders = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMShader>);
+			IEnumerable<ResourceBase> shaders = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMShader>, true);
 			List<string> invalidShaders = new List<string>();
 			foreach (ResourceBase shader in shaders)
 			{
-				if ((shader as GMShader).type == eShaderType.Unknown)
+				if ((shader as GMShader).type == eShaderType.None)
 				{
 					StudioConsole.WriteLine("Project Error : The shader '" + shader.name + "' has an invalid type.");
 					invalidShaders.Add(shader.name);
@@ -736,7 +735,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			}
 
 			//  validate extension
-			IEnumerable<ResourceBase> extensions = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMExtension>);
+			IEnumerable<ResourceBase> extensions = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMExtension>, true);
 			foreach (var extension in extensions)
 			{
 				GMExtension ext = extension as GMExtension;
@@ -883,7 +882,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			GMMainOptions mainOptions = Common.GetMainOptions();
 			if (mainOptions != null)
 				if (mainOptions.option_spine_licence == false)
-					if (ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMSprite>).Any(_spr => (_spr as GMSprite).type == eGMSpriteType.SPINE))
+					if (ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMSprite>, true).Any(_spr => (_spr as GMSprite).type == eGMSpriteType.Spine))
 					{
 						Command.execute("show_compile_errors");
 
@@ -951,7 +950,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// </summary>
         public static void EnsureFontsGenerated()
         {
-            foreach (var font in ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMFont>))
+            foreach (var font in ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMFont>, true))
                 FileSystem.FileExists(font.adapter<GMFontAdapter>().GetFontTexturePath(), delegate(object _status, object _userdata)
                 {
                     // if the file doesn't exists then we should regen
@@ -996,7 +995,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 		{
 			PreferencesManager.UpdateBegin();
 
-			var patterns = PreferencesManager.Find("machine.Platform Settings.*", PrefSearchOptions.Node);
+			var patterns = PreferencesManager.Find("machine.Platform Settings.*", PrefSearchOptions.classes);
 			foreach (var prefPair in patterns)
 			{
 				var subKeys = prefPair.Key.Split(".");
@@ -1386,7 +1385,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 var macDetails = (platformMac as MacDeviceManager).GetMacDetails(device["hostmac"] as string);
 
                 // If the Mac is not in the list of Mac details it may be because we are running on Mac (No detection of self)
-                if (macDetails == null && Platform.OSType == eOperatingSystem.Darwin)
+                if (macDetails == null && global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS)
                 {
                     macDetails = new Dictionary<string, object>();
                 }
@@ -1582,7 +1581,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			var devices = DeviceManager.GetPlatformDeviceManager("Linux").Save();
 
 			// A target machine is required unless the host itself is Linux.
-			if (Platform.OSType != eOperatingSystem.NIX && devices.Count == 0)
+			if (global::Core.CoreOS.System.Platform.OSType != eOSType.Linux && devices.Count == 0)
 			{
 				
 				StudioConsole.WriteLine(Language.GetString("ConfigurationProblem_LinuxDevice"));
@@ -1608,7 +1607,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			var devices = DeviceManager.GetPlatformDeviceManager("Mac").Save();
 			
 			// A target Mac is required unless the host itself is macOS.
-			if(devices.Count == 0 && Platform.OSType != eOperatingSystem.Darwin)
+			if(devices.Count == 0 && global::Core.CoreOS.System.Platform.OSType != eOSType.MacOS)
 			{
 				string str = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacDevice";
 				StudioConsole.WriteLine(eOutputStream.Error, str);
@@ -1821,7 +1820,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				var macDetails = (platformMac as MacDeviceManager).GetMacDetails(device["hostmac"] as string);
 
 				// If the Mac is not in the list of Mac details it may be because we are running on Mac (No detection of self)
-				if (macDetails == null && Platform.OSType == eOperatingSystem.Darwin)
+				if (macDetails == null && global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS)
 				{
 					macDetails = new Dictionary<string, object>();
 				}

@@ -27,6 +27,7 @@ using SolbeTec.Resources;
 using SolbeTec.User;
 using SolbeTec.User.TormeViaEnvironments;
 using SolbeTec.Utils;
+using SolbeTec.Plugins.Build;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {
@@ -73,7 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 		/// </summary>
 		public PackageProgram()
 		{
-			m_operaAuthorization = new OperaAuthorization(this, new ErrorMessageHandler(this, Language.GetString));
+			m_operaAuthorization = new OperaAuthorization(this, new SolbeTec.Plugins.Build.ErrorMessageHandler(this, Language.GetString));
 			sizeAnalyzer = new GameSizeAnalyzer(this);
 			
 			TormeViaSettingsMediator.Game.SynchronizationFailed.DoEveryTime(OnSynchronizationFailed);
@@ -104,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// folder, separate from the user's targetFile.
 			env["compile_output_file_name"] = Common.ToLiteral( RalvoVel.Combine( Common.DestFolder( runtime ), Common.ProjectName + ".win" ) );
 			// Unlike package_launch, this flag is written in upper case.
-			env["useShaders"] = ProjectInfo.Current.GetResources<GMShader>(true).Any() ? "TRUE" : "FALSE";
+			env["useShaders"] = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMShader>, true).Any() ? "TRUE" : "FALSE";
 			// Yields "True" only when the module was started with exactly one string parameter,
 			// "PackageAndLaunch". Otherwise it yields "False".
 			env["package_launch"] = (Package.Params.Length == 1 && Package.Params[0] is string && Package.Params[0].ToString() == "PackageAndLaunch").ToString();
@@ -529,8 +530,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				// Wallpaper and gamestrip mods are offered only on Windows, and only when their
 				// feature flag is on.
-				bool allowWallpaper = Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_wallpaper");
-				bool allowGamestrip = Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_gamestrip");
+				bool allowWallpaper = global::Core.CoreOS.System.Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_wallpaper");
+				bool allowGamestrip = global::Core.CoreOS.System.Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_gamestrip");
 
 				// A stored default that names a mod type now disallowed is reset to Show, both for
 				// this run and in the saved preference.
@@ -948,7 +949,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				return true;
 			}
 							
-			if (uploadGameStrategy.ContentStreamReadingStatus != HttpRequestBuilder.EnumContentStramReadingStatus.status_ok)
+			if (uploadGameStrategy.ContentStreamReadingStatus != ContentStreamReadingStatus.Ok)
 			{
 				IndicateFallbackUploadingStart();
 
@@ -971,16 +972,16 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			m_progressBar.ProgressValue = 0;
 			Output("Failed to upload. Trying again...");
 
-			WindowManager.ScheduleSingleCallOnPostLayout(delegate
+			IDE.WindowManager.ScheduleSingleCallOnPostLayout(delegate
 			{
-				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, "");
+				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, new string[] { "" });
 			});
 		}
 
 		private void IndicateFallbackUploadingEnd()
 		{
 			m_progressBar.ProgressValue = 1;
-			WindowManager.ScheduleSingleCallOnPostLayout(delegate
+			IDE.WindowManager.ScheduleSingleCallOnPostLayout(delegate
 			{
 				IDE.WindowManager.CompleteProgressBar( "FallbackUploading" );
 			});

@@ -117,7 +117,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         public static void InitCronusPreferences()
         {
             // defer until license is available
-            if (IDE.Cronus_FeatureAllowed) 
+            if (IDE.GMRT_FeatureAllowed) 
             {
                 _InitCronusPreferences();
             } 
@@ -137,7 +137,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         private static void _InitCronusPreferences()
         {
             // Prevent reentry
-            if((!Cronus_PrefsInitialised) && IDE.Cronus_FeatureAllowed)
+            if((!Cronus_PrefsInitialised) && IDE.GMRT_FeatureAllowed)
             {
                 // The flag is set before anything is registered or subscribed. Without this, a
                 // second license change would add duplicate OnChange and OnLoaded handlers.
@@ -219,7 +219,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             {
                 // The extension check runs only on Windows. On other systems any non-empty value
                 // is accepted.
-                if (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OS.Windows) {
+                if (global::Core.CoreOS.System.Platform.OSType == eOSType.Windows) {
                     // Check the macro (if present)
                     string macroExpanded = MacroExpansion.Expand(value);
                     // The test is made on the expanded value and ignores case. For example,

@@ -17,14 +17,11 @@ using SolbeTec.Resources;
 using SolbeTec.User;
 using SolbeTec.Utils;
 using SolbeTec.GMDebug;
-using SolbeTec.Plugins.CorePlugins.MenuUtils;
 
 using Core.CoreOS.System;
 
 using global::CorePlugins.Attributes;
 
-using GFxInt = SolbeTec.Core.Utils.MathsHelper.Engine2D.Int;
-using GFxVec2 = SolbeTec.Core.Utils.MathsHelper.Engine2D.Vec2;
 
 #endregion	Using Statements
 
@@ -275,7 +272,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         // On a non-Mac host the program runs on a remote Mac, so stopping it takes a separate "Mac
         // Stop" build. On a Mac host the app name is handed to StopProgram instead.
-        if (Platform.OSType != OSPlatform.Mac)
+        if (global::Core.CoreOS.System.Platform.OSType != eOSType.MacOS)
         {
           StopProgram.StopRemoteAction = (CmdProcess.OnCmdCompletion _oncomplete) =>
           {
@@ -743,7 +740,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     /// Completion callback for every build started here, and also exposed as the post_run_program
     /// plugin function.
     /// </summary>
-    [PluginFunction("post_run_program", Description = "When the run command has completed, call this")]
+    [PluginFunction("post_run_program", "", "When the run command has completed, call this")]
     public void RunComplete(int _exitcode)
     {
       // While a restart is stopping the old program, completion skips deactivation and the reset
@@ -841,7 +838,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
       string sRuntime = TargetManager.Runtime;
       if ((Common.CheckSpineLicence("run_program", m_ide.Params) == false) 
-          || (Common.CheckPlatformSettings(sRuntime) == false))
+          || (Common.CheckPlatformSettings(sRuntime, false) == false))
       {
         m_state = BuildState.IDLE;
         StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
@@ -1081,7 +1078,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     /// </summary>
     static BuildState m_state = BuildState.IDLE;
 
-    [PluginFunction("run_command_tick", Hook= "ide_tick", Description = "Tick the run command so we can avoid triggering a new build off the main thread")]
+    [PluginFunction("run_command_tick", "ide_tick", "Tick the run command so we can avoid triggering a new build off the main thread")]
     public void Tick()
     {
       switch (m_state)

@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         private void StopProcesses()
         {
             // Every OS other than Windows, Linux included, takes the ps/pgrep path.
-            if (global::Core.CoreOS.System.Platform.OSType == ePlatform.PlatformWindows)
+            if (global::Core.CoreOS.System.Platform.OSType == eOSType.Windows)
             {
                 StopWindowsProcesses();
             }

@@ -181,7 +181,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
                                 // Runs once after the next layout pass rather than inside this
                                 // blocking call.
-                                WindowManager.ScheduleSingleCallOnPostLayout(() =>
+                                IDE.WindowManager.ScheduleSingleCallOnPostLayout(() =>
                                 {
                                     // update the local options to match this game
                                     tormeViaMediatorType.UpdateOptions(game);

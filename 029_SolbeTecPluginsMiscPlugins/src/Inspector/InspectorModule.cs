@@ -18,7 +18,6 @@ using SolbeTec.Inspector;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins.MiscPlugins.Inspector.Tests;
 using SolbeTec.Resources;
-using SolbeTec.Serialization;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
 using static SolbeTec.Utils.SearchReplace;

@@ -11,6 +11,7 @@ using System.Runtime.Serialization.Json;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
 using static SolbeTec.Core.Utils.FuzzySearch;
+using static SolbeTec.Plugins.MiscPlugins.Marketplace.MarketplaceModule;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -18,7 +19,6 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
 using SolbeTec.User;
-using static SolbeTec.Plugins.MarketplaceModule;
 using ResponsivenessStyle = SolbeTec.GUI.Layout.Responsiveness;
 
 namespace SolbeTec.Plugins.MiscPlugins.Marketplace

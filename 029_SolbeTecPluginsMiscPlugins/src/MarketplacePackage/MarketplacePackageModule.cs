@@ -14,7 +14,6 @@ using SolbeTec.User.Marketplace;
 using SolbeTec.Utils;
 
 using CorePlugins.Attributes;
-using SolbeTec.Integration;
 using HtmlAgilityPack;
 using SolbeTec.Dialogs;
 

@@ -1576,7 +1576,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 				if(project == null)
 					return;
 
-				IEnumerable<ResourceBase> existingResources = project.GetResources(ContainerSorting.PrimaryResOrFolder);
+				IEnumerable<ResourceBase> existingResources = project.GetResources(ContainerSorting.PrimaryResOrFolder, true);
 				// Existing resources are captured before default folders are added, so only
 				// resources from the archive are moved into them.
 				Dictionary<Type, IResourceContainer> defaultFolders = ProjectManager.AddDefaultFoldersToProject(project);

@@ -87,6 +87,7 @@ namespace SolbeTec.GUI.Gadgets
         public Button Button_Yes;
         public Button Button_No;
         public Button Button_Cancel;
+        public Button Button_User1;
         public CheckBox CheckBox_DontShowAgain;
 
         private string m_pref;
@@ -118,6 +119,7 @@ namespace SolbeTec.GUI.Gadgets
             Button_Yes = FindGadget<Button>("yes_button", true);
             Button_No = FindGadget<Button>("no_button", true);
             Button_Cancel = FindGadget<Button>("cancel_button", true);
+            Button_User1 = FindGadget<Button>("user1_button", true);
             MessageLabel = FindGadget<Label>("message_label", true);
             MessageLabel2 = FindGadget<Label>("message_label2", true);
             CheckBox_DontShowAgain = FindGadget<CheckBox>("dontshowagain_checkbox", true);
@@ -136,6 +138,7 @@ namespace SolbeTec.GUI.Gadgets
             Button_Yes?.OnButtonClick.DoEveryTime(() => Finish(Button_No == null && Button_Cancel != null ? eResult.OK : eResult.Yes));
             Button_No?.OnButtonClick.DoEveryTime(() => Finish(eResult.No));
             Button_Cancel?.OnButtonClick.DoEveryTime(() => Finish(eResult.Cancel));
+            Button_User1?.OnButtonClick.DoEveryTime(() => Finish(eResult.UserResult1));
         }
 
         //---------------------------------------------------------------------------

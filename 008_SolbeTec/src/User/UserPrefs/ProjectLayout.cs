@@ -108,7 +108,15 @@ namespace SolbeTec.User.UserPrefs
 			string file = project != null ? LayoutFile(project) : null;
 			if (!SaveLayout || file == null)
 				return;
+			SaveAtPath(file);
+		}
 
+		/// <summary>
+		/// Writes the current layout to _file (the save-layout command's chosen file).
+		/// </summary>
+		public static void SaveAtPath(string _file)
+		{
+			string file = _file;
 			XmlDocument doc = new XmlDocument();
 			XmlElement root = doc.CreateElement(NODE_ROOT);
 			doc.AppendChild(root);
@@ -147,6 +155,20 @@ namespace SolbeTec.User.UserPrefs
 		}
 
 		/// <summary>
+		/// Forgets the current project's saved layout, so it opens with none next time.
+		/// </summary>
+		public static void ResetLayout()
+		{
+			lock (ms_gadgets)
+				ms_gadgets.Clear();
+			ms_moduleData.Clear();
+			GMProject project = ProjectInfo.Current;
+			string file = project != null ? LayoutFile(project) : null;
+			if (file != null && File.Exists(file))
+				File.Delete(file);
+		}
+
+		/// <summary>
 		/// Reads the current project's layout: module data first, then each saved gadget's node
 		/// goes to its load command.
 		/// </summary>
@@ -156,7 +178,15 @@ namespace SolbeTec.User.UserPrefs
 			string file = project != null ? LayoutFile(project) : null;
 			if (file == null || !File.Exists(file))
 				return;
+			LoadLayoutFile(file);
+		}
 
+		/// <summary>
+		/// Reads the layout in _file (the current project's, or one the load-layout command chose).
+		/// </summary>
+		public static void LoadLayoutFile(string _file)
+		{
+			string file = _file;
 			XmlDocument doc = new XmlDocument();
 			try
 			{

@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             // Two passes over the resources: the first marks every resource that has code or
             // contains something with code; the second builds only those, sorted A to Z with
             // folders first.
-            IEnumerable<ResourceBase> resRefs = ProjectManager.Current.GetResources(ContainerSorting.None);
+            IEnumerable<ResourceBase> resRefs = ProjectManager.Current.GetResources(ContainerSorting.None, true);
             HashSet<ResourceBase> resMap = new HashSet<ResourceBase>();
 
             // For filtering
@@ -389,7 +389,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                 // Regular sub-folder - recursion.
                 if(folder != null)
                 {
-                    foreach(ResourceBase subId in ContainerSorting.AtoZFoldersFirst(folder.GetResources(ContainerSorting.None).Where(_idRef => _resMap.Contains(_idRef))))
+                    foreach(ResourceBase subId in ContainerSorting.AtoZFoldersFirst(folder.GetResources(ContainerSorting.None, true).Where(_idRef => _resMap.Contains(_idRef))))
                     {
                         BuildTree(subId, _resMap, node);
                     }
@@ -491,7 +491,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             // recorded as well.
             if((container != null) && container.ContainsChildren())
             {
-                foreach(ResourceBase subId in container.GetResources(ContainerSorting.None))
+                foreach(ResourceBase subId in container.GetResources(ContainerSorting.None, true))
                 {
                     included |= BuildFilterList(subId, _resMap);
                 }
