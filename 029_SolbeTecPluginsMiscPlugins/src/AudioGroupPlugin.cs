@@ -315,7 +315,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     () => m_helper.ShowAssetExplorer(
                         new[] { typeof(GMSound) },
                         ResourceSelectedExplorer,
-                        ResourcesHelper.RetrieveResourceListByType<GMSound>().Where(_snd => _snd.compression == eGMSoundCompression.Both).ToArray())
+                        ResourcesHelper.RetrieveResourceListByType<GMSound>().Where(_snd => _snd.compression == eGMSoundCompression.CompressedAndStreamed).ToArray())
                     );
             }
 
@@ -371,7 +371,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                         foreach (GUIBase item in m_resourceListBox.GadgetSelections)
                                         {
                                             // if some selected sound is not both format then move is active
-                                            if ((item.Tag as GMSound).compression != eGMSoundCompression.Both)
+                                            if ((item.Tag as GMSound).compression != eGMSoundCompression.CompressedAndStreamed)
                                             {
                                                 active = true;
                                                 break;
@@ -413,7 +413,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
 
             var newItem = new GMAudioGroup { name = GetUniqueGroupName(selectedItemCaption) };
-            Resources.ProjectManager.AddResourceToProject(Project, newItem);
+            Project.AddResourceToProject(newItem, Project);
             ConfigChanged();
 
             // A new group is added at the end of AudioGroups, so the last combo item is the one
@@ -437,7 +437,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // deleting index 3 selects index 2.
             ResetResourceToDefault(resources);
             NextGroup = SelectedGroupIndex - 1;
-            Resources.ProjectManager.RemoveResourceFromProject(CurrentBaseGroup);
+            CurrentBaseGroup.RemoveResourceFromProject();
         }
         private void RenameCurrentAudioGroup()
         {
@@ -668,7 +668,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             if(selection.Tag is GMSound sound)
                             {
                                 // if Both then can not move from default to other group
-                                if (sound.compression != eGMSoundCompression.Both || !IsDefaultGroup)
+                                if (sound.compression != eGMSoundCompression.CompressedAndStreamed || !IsDefaultGroup)
                                 {
                                     sound.audioGroupId = audioGroup;
                                 }
@@ -716,8 +716,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 _basedOn = _basedOn.Substring(0, _basedOn.Length - 1);
             }
 
-            return ResourcesHelper.MakeUniqueResourceName(
-                Resources.ProjectManager.Current,
+            return Resources.ProjectManager.Current.MakeUniqueResourceName(
                 _basedOn,
                 typeof(GMAudioGroup)
                 );

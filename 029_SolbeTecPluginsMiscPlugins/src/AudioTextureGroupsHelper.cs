@@ -5,6 +5,7 @@ using Microsoft.Win32;
 
 using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.GUI.Styles;
@@ -244,7 +245,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			AssetExplorer ae = new AssetExplorer(m_plugin as IProvideIDE, "TextureAudioGroups_SelectResource", null, null);
 			ae.OnItemSelected.DoEveryTime(_resourceSelectedExplorer);
 
-			foreach (ListViewItem item in ResourcesHelper.BuildResourceListView(new ResourceListViewParams(m_plugin as IProvideIDE, _resourceTypes, _ignoreList)))
+			foreach (ListViewItem item in ResourcesHelper.BuildResourceListView(new ResourceListViewParams(m_plugin as IProvideIDE, _resourceTypes, _ignoreList), ae))
 			{
 				ae.AddChildGadget(item);
 			}

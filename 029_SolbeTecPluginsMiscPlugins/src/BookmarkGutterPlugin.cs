@@ -108,7 +108,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 	public void Setup(DocumentView _file, SolbeTec.Resources.ResourceBase _res, float _left)
 	{
 		// Fetch the font and colour for the lines' numbers
-		_file.GetDocument().Settings.StyleConfig.GetColourAndFont(eColourType.LINE_NUMBERS, out m_numColour, out m_numFont);
+		_file.GetDocument().Settings.StyleConfig.GetColourAndFont(eColourType.LineNumbers, out m_numColour, out m_numFont);
 		
 		// Get the bookmark list way up here
 		m_bookmarkList = BookmarkManager?.GetDocumentBookmarks(_res);

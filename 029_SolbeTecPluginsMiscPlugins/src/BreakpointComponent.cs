@@ -51,7 +51,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             var gutter = this.Panel.GetGutterRail(this.GutterRail);
 
             // Render a grey breakpoint at the mouse position if free
-            this.Panel.Layout.ConvertScreenPositionToRelative(WindowManager.MouseX, WindowManager.MouseY, out var mouseX, out var mouseY);
+            this.Panel.Layout.ConvertScreenPositionToRelative(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, out var mouseX, out var mouseY);
             // The hover preview is drawn only while the mouse is inside this rail and within the
             // content height.
             if (mouseX >= gutter.X && mouseX <= gutter.X + gutter.Width && mouseY >= 0 && mouseY <= contentArea.h)
@@ -112,7 +112,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             var lineHoverNumber = -1;
             var gutter = this.Panel.GetGutterRail(this.GutterRail);
-            this.Panel.Layout.ConvertScreenPositionToRelative(WindowManager.MouseX, WindowManager.MouseY, out var mouseX, out var mouseY);
+            this.Panel.Layout.ConvertScreenPositionToRelative(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, out var mouseX, out var mouseY);
             // The panel height is the bound here, unlike the content height used when rendering.
             if (mouseX >= gutter.X && mouseX <= gutter.X + gutter.Width && mouseY >= 0 && mouseY <= this.Panel.Height.value)
             {

@@ -184,7 +184,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         else
         if (_bp.Resource is GMTimeline)
         {
-            debugBreak.Type = eScriptType.TimelineMoment;
+            debugBreak.Type = eScriptType.TimelineAction;
             // A GMMoment gives its own moment value. A GMEvent instead gives its index in
             // momentList, which is how events are also stored on save.
             var moment = _bp.SubResource as GMMoment;
@@ -220,7 +220,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         }
         else if (_bp.Resource is GMObject)
         {
-            debugBreak.Type = eScriptType.ObjectEvent;
+            debugBreak.Type = eScriptType.Object;
             var evnt = _bp.SubResource as GMEvent;
             if (evnt != null)
             {
@@ -244,11 +244,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             // be a room instance, identified to the debugger by name.
             if (_bp.SubResource == null)
             {
-                debugBreak.Type = eScriptType.RoomPreCreate;
+                debugBreak.Type = eScriptType.RoomCreation;
             }
             else
             {
-                debugBreak.Type = eScriptType.RoomInstancePreCreate;
+                debugBreak.Type = eScriptType.InstanceCreation;
                 var instance = _bp.SubResource as GMRInstance;
                 if (instance != null)
                 {
@@ -616,7 +616,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     void UpdateLabelFont(Label _label)
     {
         // An aa value of 1 selects no antialiasing; every other value antialiases.
-        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.Antialias;
+        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
         var bold = eFontStyleFlags.Regular;
 
         // Only Italic and Bold map to a font flag; any other style is drawn regular.
@@ -651,7 +651,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         var contentPanel = new ScrollPanel();
         m_panel = contentPanel;
 
-        contentPanel.ScrollPanelFlags = eScrollPanelFlags.CopyTextToClipboard;
+        contentPanel.ScrollPanelFlags = eScrollPanelFlags.None;
 
         HandlePanelMouseEvents();
         
@@ -804,7 +804,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         return false;
     }
 
-    private bool LabelKeyDownEvent(Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
+    private bool LabelKeyDownEvent(Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
     {
         if (_key == Key.Delete)
         {
@@ -891,7 +891,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         m_breakpointContainer = new StackPanel();
         m_breakpointContainer.StackOrder = eStackOrder.LeftToRight;
         m_breakpointContainer.Top = 0;
-        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.Horizontal;
+        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.ResizeWidth;
         
         m_panel.AddChildGadget(m_breakpointContainer);
         

@@ -75,7 +75,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             
             if (_root != null)
             {
-                _ide.WindowManager.SetFocus(_root, brememberFocus: true, bmoveToFront: true, bmoveToFirst: true);
+                _ide.WindowManager.SetFocus(_root, true);
                 return;
             }
             else
@@ -85,7 +85,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 {
                     if (_ide.Params?.FirstOrDefault(x => x is Window) is Window sourceWindow)
                     {
-                        _root?.PositionBeside(sourceWindow, left: false);
+                        _root?.PositionBeside(sourceWindow);
                     }
 
                     if (ProjectManager.Current != null)
@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 else
                 {
-                    _ide.WindowManager.SetFocus(_root, brememberFocus: true, bmoveToFront: false, bmoveToFirst: false);
+                    _ide.WindowManager.SetFocus(_root, true);
                     PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
                 }
             }
@@ -385,7 +385,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // Accepting flow input on a node's expand/collapse control makes that node's config
             // active.
-            node.ExpandCollapseNode.OnFlowInputAccept.DoEveryTime(ChangeConfig);
+            node.ExpandCollapseNode.OnButtonClick.DoEveryTime(ChangeConfig);
 
             // Each node gets the shared context menu, so right-clicking any config offers the same
             // entries.
@@ -421,7 +421,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         #endregion Node Creation
 
-        [PluginFunction("close_config_editor", "close_project_layout", "Close config editor window", PluginAttribute.PluginType.Function)]
+        [PluginFunction("close_config_editor", "close_project_layout", "Close config editor window", "function")]
         public void CloseEditor()
         {
             Shutdown();
@@ -467,13 +467,13 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
         }
 
-        [PluginFunction("rename_config", "", "rename the selected config", PluginAttribute.PluginType.Command)]
+        [PluginFunction("rename_config", "", "rename the selected config", "command")]
         public void Shortcut_RenameConfig()
         {
             RenameConfig();
         }
 
-        [PluginFunction("delete_config", "", "delete the selected config", PluginAttribute.PluginType.Command)]
+        [PluginFunction("delete_config", "", "delete the selected config", "command")]
         public void Shortcut_DeleteConfig()
         {
             DeleteConfig();
@@ -597,7 +597,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             _selectedConfigName = selectedConfig;
             // Deletion waits for the YesNo dialog. OnDeleteConfigsDialogResult reads
             // _selectedConfigName and removes the currently selected node.
-            _confirmDialog = ShowDialog(DeleteConfigType, OnDeleteConfigsDialogResult, DeleteConfigMessage, DeleteConfigTitle, args: new[] { selectedConfig });
+            _confirmDialog = ShowDialog(DeleteConfigType, OnDeleteConfigsDialogResult, DeleteConfigMessage, DeleteConfigTitle, _locArgs: new[] { selectedConfig });
         }
 
         private void OnDeleteConfigsDialogResult(eResult result)
@@ -629,7 +629,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             SetTitle();
         }
 
-        [PluginFunction("set_bookmark", "", "Set a bookmark", PluginAttribute.PluginType.Function)]
+        [PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
         public Bookmark SetBookmark()
         {
             return new Bookmark()

@@ -6,6 +6,7 @@ using CorePlugins;
 using CorePlugins.Attributes;
 using Core.CoreOS;
 using SolbeTec.FileAPI;
+using Core.CoreOS.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
@@ -117,7 +118,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 string newTempDir = FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", tempRandom.Next().ToString())));
                 // Random names are tried until the check returns exactly No. Any other result
                 // counts as taken and draws again.
-                while (FileSystem.DirectoryExists(newTempDir).wait() != SolbeTec.FileAPI.eDirectoryExists.No)
+                while (FileSystem.DirectoryExists(newTempDir).wait() != FileError.DirectoryNotFound)
                 {
                     newTempDir = FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", tempRandom.Next().ToString())));
                 }
@@ -134,14 +135,14 @@ namespace SolbeTec.Plugins.MiscPlugins
                     saveDialog.ShowDialog((_result, _userData) =>
                     {
                         string destination = _result as string;
-                        SolbeTec.FileAPI.eFileExists fileExists = FileSystem.FileExists(destination).wait();
+                        FileError fileExists = FileSystem.FileExists(destination).wait();
                         // An existing file is deleted first. If it is locked, a warning is shown
                         // and nothing is archived.
-                        if (fileExists != SolbeTec.FileAPI.eFileExists.No)
+                        if (fileExists != FileError.FileNotFound)
                         {
                             // Give up if the existing file is locked
-                            SolbeTec.FileAPI.eFileDelete deleteResult = FileSystem.DeleteFile(destination).wait();
-                            if (deleteResult == SolbeTec.FileAPI.eFileDelete.Locked)
+                            FileError deleteResult = FileSystem.DeleteFile(destination).wait();
+                            if (deleteResult == FileError.Locked)
                             {
                                 MessageDialog.ShowWarning("FileError_Locked", "ImagePath_FileError", new string[1] { destination });
                                 return;
@@ -152,7 +153,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         DoCompression(destination, tempDir, delegate ()
                         {
                             FileSystem.OpenLocation(destination);
-                            FileSystem.DeleteDirectory(tempDir).wait();
+                            FileSystem.DeleteDirectory(tempDir, null, null, 0, null).wait();
                         });
                     });
                 });
@@ -188,7 +189,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                   }
                   catch (Exception ex)
                   {
-                      Log.WriteLine(eLog.Error, "Create Bug Package : Compression failed " + ex.ToString());
+                      SolbeTec.Core.Utils.Log.WriteLine(eLog.Error, "Create Bug Package : Compression failed " + ex.ToString());
                   }
                   // This is reached after success, after a reported failure and after a caught
                   // exception alike, so the progress bar is always completed and UnblockInput is

@@ -243,7 +243,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // maximum height for window
             var kwindowMaxHeight = 100 * GUILayout.DPIPixelToScreenConversion;
-            var maxHeight = WindowManager.Height - (int)kwindowMaxHeight;
+            var maxHeight = SolbeTec.IDE.WindowManager.Height - (int)kwindowMaxHeight;
             if (win.Height.value > maxHeight)
             {
                 win.Height = new GUIAlignmentInput(maxHeight);
@@ -414,17 +414,17 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             switch (_type)
             {
-                case eOSDndEventType.DragEnter:
+                case eOSDndEventType.Enter:
                     HighlightAttachPanel(true);
                     break;
-                case eOSDndEventType.DragExit:
+                case eOSDndEventType.Leave:
                     HighlightAttachPanel(false);
                     break;
                 case eOSDndEventType.Drop:
                     HighlightAttachPanel(false);
                     AddAttachedFiles(_fileNames);
                     break;
-                case eOSDndEventType.DragUpdate:
+                case eOSDndEventType.Move:
                 default:
                     break;
             }
@@ -895,7 +895,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     ZipProject(yyzTempDir, (_error) =>
                     {
                         // cleanupTemp dir that made the yyz
-                        FileSystem.DeleteDirectory(yyzTempDir);
+                        FileSystem.DeleteDirectory(yyzTempDir, null, null, 0, null);
                         // A project zip failure is only logged; the report is still packaged
                         // without the project.
                         if (_error != null)
@@ -1041,7 +1041,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             DoCompression(zipDest, mTempDir, delegate (string _error)
             {
                 // mTempDir is deleted whether compression succeeded or failed.
-                FileSystem.DeleteDirectory(mTempDir);
+                FileSystem.DeleteDirectory(mTempDir, null, null, 0, null);
                 mTempDir = null;
 
                 // DoCompression passes null only on success; an empty error string still counts as
@@ -1166,7 +1166,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             Random r = new Random();
             string tempDirRoot = FileSystem.PlatformSafePath(Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", r.Next().ToString())));
 
-            while (eFileAPI.FileExists != FileSystem.DirectoryExists(tempDirRoot).wait())
+            while (FileError.DirectoryNotFound != FileSystem.DirectoryExists(tempDirRoot).wait())
             {
                 tempDirRoot = FileSystem.PlatformSafePath(Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", r.Next().ToString())));
             }
@@ -1718,7 +1718,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     sb.AppendLine();
                     sb.AppendLine("### Which version of GameMaker are you reporting this issue for?");
                     string ideVerStr = $"IDE v{ideVersion} Runtime v{runtimeVersion}";
-                    string osVerStr = Platform.OSTypeFullName + " " + Platform.OSVersionNumber;
+                    string osVerStr = global::Core.CoreOS.System.Platform.OSTypeFullName + " " + global::Core.CoreOS.System.Platform.OSVersionNumber;
 
                     sb.AppendLine(ideVerStr);
                     sb.AppendLine();

@@ -152,7 +152,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			[DocumentDiagnosticSeverity.Error] = LoadTexture( "${current_skin}", "Images", "Feather", "LintError.png" ),
 			[DocumentDiagnosticSeverity.Warn] = LoadTexture( "${current_skin}", "Images", "Feather", "LintWarn.png" ),
-			[DocumentDiagnosticSeverity.Info] = LoadTexture( "${current_skin}", "Images", "Feather", "LintSuggestion.png" )
+			[DocumentDiagnosticSeverity.Hint] = LoadTexture( "${current_skin}", "Images", "Feather", "LintSuggestion.png" )
 		};
 
 		public DiagnosticsListBox( Grid headerGrid, ScrollPanel scrollPanel ) : base( "grid_container" )
@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						{
 							warnCount++;
 						}
-						else if( diagnostic.Severity == DocumentDiagnosticSeverity.Info )
+						else if( diagnostic.Severity == DocumentDiagnosticSeverity.Hint )
 						{
 							suggestionCount++;
 						}
@@ -294,7 +294,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			DirtyLayout();
 		}
 
-		private bool HandleKeyDown( Key key, uint scancode, KeyModifiers modifiers, bool repeat )
+		private bool HandleKeyDown(Key key, global::Core.CoreOS.Input.Scancode scancode, KeyModifiers modifiers, bool repeat )
 		{
 			if( this.diagnostics.Count == 0 )
 			{
@@ -330,7 +330,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					selectionIndex = this.diagnostics.Count - 1;
 					break;
 				case Key.Return:
-				case Key.KpReturn:
+				case Key.NumPadEnter:
 					foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
 					{
 						diagnostic.GoToInDocument();
@@ -375,7 +375,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			// Mouse-over events stop once the pointer leaves, so the hover highlight is cleared
 			// here instead.
-			if( !WindowManager.MouseIsOverGadget( this, WindowManager.MouseX, WindowManager.MouseY ) && this.mouseOverDiagnostic != null )
+			if( !WindowManager.MouseIsOverGadget( this, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY ) && this.mouseOverDiagnostic != null )
 			{
 				this.mouseOverDiagnostic = null;
 				DirtyLayout();
@@ -455,7 +455,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		private DocumentDiagnostic GetMouseOverGadget( float mouseX, float mouseY )
 		{
 			var textHeight = ( int )Font.RequestedSize;
-			var hoverIndex = ( int )( ( WindowManager.MouseY - Layout.AbsoluteContentRect.y ) / ( this.font.GetLineHeight( textHeight ) + RowMargin ) );
+			var hoverIndex = ( int )( ( SolbeTec.IDE.WindowManager.MouseY - Layout.AbsoluteContentRect.y ) / ( this.font.GetLineHeight( textHeight ) + RowMargin ) );
 			lock( padLock )
 			{
 				return hoverIndex >= 0 && hoverIndex < this.diagnostics.Count ? this.diagnostics[ hoverIndex ] : null;
@@ -769,7 +769,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				DocumentDiagnosticSeverity.Parser => true,
 				DocumentDiagnosticSeverity.Error => FilterErrors,
 				DocumentDiagnosticSeverity.Warn => FilterWarns,
-				DocumentDiagnosticSeverity.Info => FilterSuggestions,
+				DocumentDiagnosticSeverity.Hint => FilterSuggestions,
 				_ => false
 			};
 		}

@@ -86,7 +86,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
 
             var selectedOptions = new List<GMOptionsBase>();
-            var allOptions = ProjectInfo._Current.adapter<GMProjectAdapter>().GetLicensedOptions();
+            var allOptions = ProjectInfo.Current.adapter<GMProjectAdapter>().GetLicensedOptions();
 
             // With no parameters, only the main options are shown.
             if (m_ide.Params.Length == 0)
@@ -299,7 +299,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     _option.adapter<GMTormeViaOptionsAdapter>().ModOptions,
                     settings_tree);
                 
-                settings_tree.LayoutMediators = new ILayoutMediator[]
+                settings_tree.LayoutMediators = new SolbeTec.GUI.ILayoutMediator[]
                 {
                     TormeViaSettingsMediator.Game,
                     TormeViaSettingsMediator.Mod,
@@ -361,7 +361,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             platformsLabel.LocalisationCaption = "Platform Settings";
             TreeViewNode platformsNode = _options.settings_tree.m_tree.AddNode(platformsLabel);
             
-            var platforms = ProjectInfo._Current.adapter<GMProjectAdapter>().GetLicensedOptions();
+            var platforms = ProjectInfo.Current.adapter<GMProjectAdapter>().GetLicensedOptions();
             platforms.Sort((_a, _b) =>
             {
                 var aType = _a.GetType().Name;
@@ -731,13 +731,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             // Ignore project file watcher changes due to the win8 options generating splash screens and assets
             // If we get these false changed events, the win8 options are wiped out
-            ProjectInfo._Current?.Watcher?.IgnoreResource(OptionsId);
+            ProjectInfo.Current?.Watcher?.IgnoreResource(OptionsId);
             SetPreferences();
             if (_bCloseWindow)
                 m_window.Close(eWindowCloseReason.Confirm);
             // Unignored only after the preferences are written and the window closed, so change
             // events from that work are not taken as external edits.
-            ProjectInfo._Current?.Watcher?.UnignoreResource(OptionsId);
+            ProjectInfo.Current?.Watcher?.UnignoreResource(OptionsId);
         }
 
         protected override void PostProcessGadgets()
@@ -761,7 +761,7 @@ namespace SolbeTec.Plugins.MiscPlugins
          if (pref.Attributes.full_name.StartsWith("game.TormeVia.Mod."))
          {
              // Disable "TormeVia.Mod" when not running on Windows
-             if (Platform.OSType != Platform.OperatingSystem.Windows)
+             if (global::Core.CoreOS.System.Platform.OSType != eOSType.Windows)
              {
                  return true;
              }

@@ -183,7 +183,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			});
 		}
 #endregion IProvideIDE
-		bool NavigateToListBox(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
+		bool NavigateToListBox(Key _key, global::Core.CoreOS.Input.Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
 			// down arrow - navigate to list
 			if (_key != Key.DOWN || m_listbox == null || m_listbox.ItemCount == 0)
@@ -293,7 +293,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			if (gadgetunder?.Tag is IDriverGadget driverrow)
             {
 				// in name
-				int mousex = WindowManager.MouseX;
+				int mousex = SolbeTec.IDE.WindowManager.MouseX;
 				if (driverrow.NameTooltip != null && driverrow.NameCell != null)
                 {
 					var namerect = driverrow.NameCell.AbsoluteMouseInputRect;
@@ -414,7 +414,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			return group;
 		}
 
-		bool SearchBox_SelectOnEnter(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
+		bool SearchBox_SelectOnEnter(Key _key, global::Core.CoreOS.Input.Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
             if (_key != Key.ENTER)
             { 
@@ -493,7 +493,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			Close();
 		}
 
-		void OnWindowResize(GUIAlignmentInput[] _anchors, GUIAlignmentInput _width, GUIAlignmentInput _height)
+		void OnWindowResize(GUIMeasurement[] _anchors, GUIMeasurement _width, GUIMeasurement _height)
 		{
 			m_resized = true;
 			UpdateListBoxMaxHeight();

@@ -74,9 +74,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             public NodeGadget()
             {
-                StackOrder = eStackOrder.LEFT_TO_RIGHT;
-                StackFlags = eStackFlags.SHRINK;
-                ResizeMode = eStackPanelResizeMode.MINIMIZE;
+                StackOrder = eStackOrder.LeftToRight;
+                StackFlags = eStackFlags.None;
+                ResizeMode = eStackPanelResizeMode.None;
 
                 mLabel = new Label();
                 mLabel.StyleName = "resource_label";
@@ -654,7 +654,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 
                 switch (includedFileOption)
                 {
-                    case ResourcesHelper.eIncludedFileOption.ResourceEditor:
+                    case ResourcesHelper.eIncludedFileOption.Properties:
                         Command.execute("open_inspector", new List<ResourceBase> { incFile }, true);
                         break;
                     case ResourcesHelper.eIncludedFileOption.ExternalEditor:

@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // These are duplicate entries, not files missing from disk.
             foreach( GMIncludedFile deleted in projectFiles.Except( observedFiles ) )
             {
-                ProjectManager.RemoveResourceFromProject( deleted );
+                deleted.RemoveResourceFromProject();
             }
 
             // sort included files
@@ -409,7 +409,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             // gives filePath "datafiles/a" and name "b.txt".
                             includedFile.filePath = RalvoVel.GetDirectoryName( _path.Substring( mProjectPath.Length + 1 ) );
 
-                            ProjectManager.AddResourceToProject( ProjectInfo.Current, includedFile );
+                            ProjectInfo.Current.AddResourceToProject( includedFile, ProjectInfo.Current );
                             includedFile.parent = ProjectInfo.Current;
 
                             mFileRefs.Add( _path, includedFile );
@@ -476,7 +476,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             if( mFileRefs.TryGetValue( _path, out includedFile ) )
             {
-                ProjectManager.RemoveResourceFromProject( includedFile );
+                includedFile.RemoveResourceFromProject();
                 mFileRefs.Remove( _path );
             }
 

@@ -65,7 +65,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             m_ide = _ide;
 
-            m_window = new Window( eWindowFlags.Solid | eWindowFlags.Pinnable | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton | eWindowFlags.Overlay );
+            m_window = new Window( eWindowFlags.None | eWindowFlags.None | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton | eWindowFlags.None );
             m_window.Title = "Key & Mouse States";
             m_window.Width = new GUIAlignmentInput( 256 );
             m_window.Height = new GUIAlignmentInput( 64 );

@@ -27,7 +27,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         static float m_left;
 
         public int Priority { get { return 100; } }
-        public eGutterPluginType PluginType { get { return eGutterPluginType.LineNumbers; } }
+        public eGutterPluginType PluginType { get { return eGutterPluginType.LineNumber; } }
 
         public int GetWidth( DocumentView _file )
         {
@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             ms_currentFile = _file;
             ITextStyleConfig style = _file.GetDocument().Settings.StyleConfig;
             style.GetColourAndFont( eColourType.LineNumbers, out ms_lineNumColour, out ms_lineNumFont );
-            style.GetColourAndFont( eColourType.ReadOnly, out ms_readOnlyColour, out ms_readOnlyFont );
+            style.GetColourAndFont( eColourType.ReadOnlyLineNumbers, out ms_readOnlyColour, out ms_readOnlyFont );
             m_left = _left;
         }
 

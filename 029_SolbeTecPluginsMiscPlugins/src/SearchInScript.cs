@@ -797,11 +797,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                 if(m_window.AbsoluteClipRect.h > cursorY)
                 {
                     float lastScroll = textPanel.VerticalScrollValue;
-                    textPanel.Scroll(eGUIDirection.GUI_DIRECTION_VERTICAL, (float)Math.Max(0.0, textPanel.VerticalScrollValue - m_window.AbsoluteClipRect.h));
+                    textPanel.Scroll(eGUIDirection.Vertical, (float)Math.Max(0.0, textPanel.VerticalScrollValue - m_window.AbsoluteClipRect.h));
                     float scrolled = lastScroll - textPanel.VerticalScrollValue;
                     if ((cursorY + scrolled) < m_window.AbsoluteClipRect.h && m_window.MarginRenderRect.left < cursorX)
                     {
-                        textPanel.Scroll(eGUIDirection.GUI_DIRECTION_HORIZONTAL, (float)Math.Max(0.0, textPanel.HorizontalScrollValue + (cursorX - m_window.MarginRenderRect.left + 10)));
+                        textPanel.Scroll(eGUIDirection.Horizontal, (float)Math.Max(0.0, textPanel.HorizontalScrollValue + (cursorX - m_window.MarginRenderRect.left + 10)));
                     }
                 }
             }

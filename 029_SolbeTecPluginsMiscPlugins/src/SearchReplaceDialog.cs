@@ -334,7 +334,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                     // If we start typing (not a shortcut/hotkey but alphanumeric character), remove the last search string, so that
                     // we don't trigger the 'Close search and Replace' hotkey and close the panel.
-                    m_SearchTextbox.OnKeyUp.DoEveryTime((Key _key, uint _scanCode) =>
+                    m_SearchTextbox.OnKeyUp.DoEveryTime((Key _key, global::Core.CoreOS.Input.Scancode _scanCode) =>
                     {
                         m_LastSearchString = "";
                     });

@@ -28,7 +28,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 	/// category, a content tree of editing gadgets. SettingsEntry items in m_valueGadgets are
 	/// written back to preferences on OK or Apply.
 	/// </summary>
-	class SettingsTree : TormeViaSync.IOptionsSaver
+	class SettingsTree : SolbeTec.GUI.Gadgets.Settings.TormeViaSync.IOptionsSaver
 	{
 		private const string AppIconWarningTitleKey = "Warning_AppIconAlpha_Title";
 		private const string AppIconWarningMessageKey = "Warning_AppIconAlpha_Message";
@@ -69,7 +69,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		/// <summary>
 		/// Native CSS only attribute that allows each SettginsTree instantiator to map the prefs to the relevant help pages.
 		/// </summary>
-		[CSS("help_tags", "set of preference path to help tag pairs for help lookup", eCSSMode.NativeOnly)]
+		[CSS("help_tags", "set of preference path to help tag pairs for help lookup", eCSSMode.Style)]
 		public string[] PrefsHelpTags { get; set; }
 		internal WeakEvent<GetSettingsList> OnGetSettings = new WeakEvent<GetSettingsList>();
 		internal WeakEvent<SaveSettingValue> OnSaveSetting = new WeakEvent<SaveSettingValue>();
@@ -232,7 +232,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			// Cleanup runs both on close and on destroy. WindowCloseEvent must tolerate running
 			// twice; the cleared collections and the null-checked dialog allow that.
-			m_window.OnCloseBegin.DoEveryTime(new OnCloseDelegate(WindowCloseEvent));
+			m_window.OnCloseBegin.DoEveryTime(new Window.OnCloseDelegate(WindowCloseEvent));
 			m_window.OnDestroyed.DoEveryTime((GUIBase _g) => { WindowCloseEvent(); });
 
 			m_nodeLookup = new Dictionary<string, TreeViewNode>();
@@ -369,7 +369,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// Options now saved in project per scale and local/main options
 			if (this is GameOptionsTree)
 			{
-				IDE.SaveProjectIncremental(null);
+				IDE.SaveProjectIncremental((Action<bool>)null);
 			}
 
 			if (_bCloseWindow)
@@ -1081,7 +1081,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 		}
 
-		public ILayoutMediator[] LayoutMediators { get; set; } = null;
+		public SolbeTec.GUI.ILayoutMediator[] LayoutMediators { get; set; } = null;
 
 		#region Remote pref panel related functions
 		/// <summary>
@@ -1429,7 +1429,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			else
 			{
-				if (attributes.GadgetType == ePrefType.BINARY)
+				if (attributes.GadgetType == ePrefType.hidden)
 					return null;
 			}
 
@@ -1635,17 +1635,17 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		private bool PrefSetup_text_int(SettingsEntry e, GUIBase _containerGadget)
 		{
-			return SetupNumericTextBox(e, eNumericInputType.NUMBER);
+			return SetupNumericTextBox(e, eNumericInputType.Integer);
 		}
 
 		private bool PrefSetup_text_float(SettingsEntry e, GUIBase _containerGadget)
 		{
-			return SetupNumericTextBox(e, eNumericInputType.FLOAT);
+			return SetupNumericTextBox(e, eNumericInputType.Real);
 		}
 
 		private bool PrefSetup_text_hex(SettingsEntry e, GUIBase _containerGadget)
 		{
-			return SetupNumericTextBox(e, eNumericInputType.HEX);
+			return SetupNumericTextBox(e, eNumericInputType.Hex);
 		}
 
 		private bool PrefSetup_text_multiline(SettingsEntry e, GUIBase _containerGadget)
@@ -1764,8 +1764,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 					&& e.Attributes.parameters[0] is int
 					&& e.Attributes.parameters[1] is int)
 					{
-						tbox.Width.value = (int)e.Attributes.parameters[0];
-						tbox.Height.value = (int)e.Attributes.parameters[1];
+						tbox.Width = tbox.Width.WithValue((int)e.Attributes.parameters[0]);
+						tbox.Height = tbox.Height.WithValue((int)e.Attributes.parameters[1]);
 					}
 				}
 
@@ -2210,7 +2210,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		private bool PrefSetup_image_path(SettingsEntry e, GUIBase _containerGadget)
 		{
 
-			Group containerGadget = _containerGadget as Group;
+			SolbeTec.GUI.Gadgets.Group containerGadget = _containerGadget as SolbeTec.GUI.Gadgets.Group;
 			Image image = e.ValueGadget as Image;
 			Button button = (_containerGadget.FindGadget("setting_button", true) as Button);
 			Label dimensions = (_containerGadget.FindGadget("dimensions", true) as Label);
@@ -2374,7 +2374,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 									 else if ((yyImage.Format == ImageFormat.BMP) && (!needsAlpha) && checkAlpha)
 									 {
 										 var stream = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-										 TelvoTia pngImage = new TelvoTia(stream, imagePath);
+										 TelvoTia pngImage = TelvoTia.FromStream(stream, imagePath);
 										 if (pngImage.HasAlpha)
 										 {
 											 MessageDialog.ShowWarning( AppIconWarningTitleKey, AppIconWarningMessageKey);
@@ -2399,7 +2399,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 							 if ( (needsAlpha && checkAlpha) )
 							 {
 								 var stream = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-								 TelvoTia pngImage = new TelvoTia(stream, imagePath);
+								 TelvoTia pngImage = TelvoTia.FromStream(stream, imagePath);
 								 if (!pngImage.HasAlpha)
 								 {
 									 MessageDialog.ShowWarning(
@@ -2437,7 +2437,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						  {
 							  // A cancelled or missing selection reported as FAIL_EXIST is silent.
 							  // Other errors warn.
-							  if (ex != FileError.FAIL_EXIST)
+							  if (ex != FileError.FileNotFound)
 							  {
 								  MessageDialog.ShowWarning(
 								 "ImagePath_ImageError",
@@ -2558,7 +2558,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 
 				// Now that we have Unicode functions working, only "HEX" needs conversion
-				if (_inputType == eNumericInputType.HEX)
+				if (_inputType == eNumericInputType.Hex)
 				{
 					// HEX values must be stored as Int64 or this cast throws.
 					tbox.Text = Convert.ToString((Int64)e.Pref.value, 16);
@@ -2645,7 +2645,6 @@ namespace SolbeTec.Plugins.MiscPlugins
 				switch (_pref.Attributes.GadgetType)
 				{
 					case ePrefType.BOOLEAN:
-					case ePrefType.CHECKBOX:
 						CheckBox check = entry.ValueGadget as CheckBox;
 						check.Checked = (bool)_value;
 						break;

@@ -620,7 +620,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			var tg = new GMTextureGroup();
 			tg.name = GetUniqueGroupName(name);
-			ProjectManager.AddResourceToProject(Project, tg, Project);
+			Project.AddResourceToProject(tg, Project);
 			ConfigChanged();
 			// The new group is the last item, so selecting the last item selects it.
 			m_comboCurrentGroup.SelectionListBox.SelectLastItem();
@@ -640,7 +640,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// keeps pointing at a deleted group.
 			var assign = GetResourcesInGroup();
 			ResetResourceToDefault(assign);
-			ProjectManager.RemoveResourceFromProject(CurrentBaseGroup);
+			CurrentBaseGroup.RemoveResourceFromProject();
 		}
 
 		private IEnumerable<ResourceBase> GetResourcesInGroup()
@@ -1250,7 +1250,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			// Check for trailing number
 			if (char.IsDigit(_basedOn.Last()))
 				_basedOn = _basedOn.Substring(0, _basedOn.Length - 1);
-			return ResourcesHelper.MakeUniqueResourceName(ProjectManager.Current, _basedOn, typeof(GMTextureGroup));
+			return ProjectManager.Current.MakeUniqueResourceName(_basedOn, typeof(GMTextureGroup));
 		}
 
 		private void UpdateTextureGroups(bool _selectFirstItem = true)

@@ -120,7 +120,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             int index = m_active.ItemCount > 1 ? 1 : 0;
             m_active.SelectListItem(index);
             if (m_active.GadgetSelections.Any())
-                m_ide.WindowManager.MoveFlowTo(m_active.GadgetSelections[0]);
+                m_ide.WindowManager.MoveFlowTo(m_active.GadgetSelections[0], true);
         }
         m_workspaces.OnGadgetSelected.DoEveryTime((_workspace, _index) =>
         {
@@ -129,7 +129,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             m_active.SelectListItem(-1);
             // Only a mouse click jumps straight away. Selection by keyboard flow waits for Alt to
             // be released, which OnPreProcess handles.
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((SolbeTec.IDE.WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
                 return;
             GoTo(_workspace.Tag);
             Close();
@@ -137,14 +137,14 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
         m_active.OnGadgetSelected.DoEveryTime((_active, _index) =>
         {
             m_workspaces.SelectListItem(-1);
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((SolbeTec.IDE.WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
                 return;
             GoTo(_active.Tag);
             Close();
         });
     }
 
-    void OnResize(GUIAlignmentInput[] _anchors, GUIAlignmentInput _width, GUIAlignmentInput _height)
+    void OnResize(GUIMeasurement[] _anchors, GUIMeasurement _width, GUIMeasurement _height)
     {
         m_resized = true;
     }
@@ -365,13 +365,13 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             if (IsHotkeyPressed(FlowForwardHotkey))
             {
                 if (!m_flowKeyHandled)
-                    m_ide.WindowManager.MoveFlow(eFlowDirection.FORWARD);
+                    m_ide.WindowManager.MoveFlow(eFlowDirection.Next);
                 m_flowKeyHandled = true;
             }
             else if (IsHotkeyPressed(FlowBackwardHotkey))
             {
                 if (!m_flowKeyHandled)
-                    m_ide.WindowManager.MoveFlow(eFlowDirection.BACKWARD);
+                    m_ide.WindowManager.MoveFlow(eFlowDirection.Previous);
                 m_flowKeyHandled = true;
             }
             else if (m_flowKeyHandled)
@@ -382,7 +382,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             {
                 if (!m_consumedLeft && m_workspaces.ItemCount > 0)
                 {
-                    m_ide.WindowManager.MoveFlowTo(m_workspaces.Items[0]);
+                    m_ide.WindowManager.MoveFlowTo(m_workspaces.Items[0], true);
                     m_consumedLeft = true;
                 }
             }
@@ -395,7 +395,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
                 {
                     if (!m_consumedRight)
                     {
-                        m_ide.WindowManager.MoveFlowTo(m_active.Items[0]);
+                        m_ide.WindowManager.MoveFlowTo(m_active.Items[0], true);
                         m_consumedRight = true;
                     }
                 }

@@ -297,7 +297,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				// Saving to the temporary copy leaves the project pointing at that copy, so the
 				// path and name are put back first, on both the success and the failure branch.
-				ProjectInfo.Current.SerialiserSetpathToYYP(m_originalProjectPath);
+				ProjectInfo.AddProjectPath(ProjectInfo.Current, m_originalProjectPath);
 				ProjectInfo.Current.name = RalvoVel.GetFileNameWithoutExtension(m_originalProjectPath);
 			}
 

@@ -363,7 +363,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             string destinationDir = RalvoVel.GetDirectoryName(m_destination);
             if(FileSystem.DirectoryExists(destinationDir).wait() == FileError.OK)
             {
-                FileSystem.DeleteDirectory(destinationDir).wait();
+                FileSystem.DeleteDirectory(destinationDir, null, null, 0, null).wait();
             }
            // Listening starts before the copy so that every processed file is counted.
            StartListeningProgress();

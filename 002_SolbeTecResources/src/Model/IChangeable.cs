@@ -75,6 +75,11 @@ namespace SolbeTec.Resources
 	public interface ILostFilesHandler
 	{
 		void OnDataFileError(string projectPath, Action projectExistsCallback);
+
+		/// <summary>
+		/// Closes the project after a scan of its files failed, telling the user why.
+		/// </summary>
+		void CloseProjectWithErrorMessageBox();
 	}
 
 	/// <summary>
@@ -173,6 +178,13 @@ namespace SolbeTec.Resources
 		public bool Exists(Predicate<T> _match) => m_list.Exists(_match);
 		public void ForEach(Action<T> _action) => m_list.ForEach(_action);
 		public void Sort(Comparison<T> _comparison) => m_list.Sort(_comparison);
+		/// <summary>True when every item compares no greater than the one after it.</summary>
+		public bool IsOrdered(Comparison<T> _comparison)
+		{
+			for (int i = 1; i < m_list.Count; i++)
+				if (_comparison(m_list[i - 1], m_list[i]) > 0) return false;
+			return true;
+		}
 		public void Sort(IComparer<T> _comparer) => m_list.Sort(_comparer);
 		public void Sort() => m_list.Sort();
 		public List<T> GetRange(int _index, int _count) => m_list.GetRange(_index, _count);

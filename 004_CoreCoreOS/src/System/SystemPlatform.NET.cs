@@ -51,6 +51,14 @@ public static class SystemPlatform
 
 
 	public static string Renderer { get; set; }
+
+	/// <summary>
+	/// The renderer as the about box shows it: the driver is the renderer's name; the renderer
+	/// reports no adapter, vendor or version, which stay empty.
+	/// </summary>
+	public readonly record struct RendererDescription(string Driver, string Adapter, string Vendor, string Version);
+
+	public static RendererDescription RendererInfo => new RendererDescription(Renderer ?? string.Empty, string.Empty, string.Empty, string.Empty);
     /// <summary>
     /// Derived on every read from ForceRenderer, so changing ForceRenderer after the device is
     /// created changes what this reports without touching the live backbuffer.

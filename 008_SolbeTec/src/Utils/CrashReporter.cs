@@ -464,6 +464,15 @@ namespace SolbeTec.Utils
 			}
 		}
 		
+		/// <summary>
+		/// Copies the IDE's ui.log into _pathToSave under the name _filename.
+		/// </summary>
+		public static void SaveUILog(string _pathToSave, string _filename)
+		{
+			string uiLocation = RalvoVel.Combine(RalvoVel.GetDirectoryName(Log.LogFile), "ui.log");
+			FileSystem.CopyFile(uiLocation, RalvoVel.Combine(_pathToSave, _filename)).wait();
+		}
+
 		static public void SaveLogFiles(string _pathToSave, string _prepend = null)
         {
 			SaveLogFile("ui", _pathToSave, _prepend);

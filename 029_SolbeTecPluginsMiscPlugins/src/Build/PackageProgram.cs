@@ -974,7 +974,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			IDE.WindowManager.ScheduleSingleCallOnPostLayout(delegate
 			{
-				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, new string[] { "" });
+				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, false, new string[] { "" });
 			});
 		}
 

@@ -596,7 +596,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                   {
                      // Width and height are clamped to at least 1. The flag argument is false only
                      // for the desktop that held the debugger tab.
-                     id = Ide.WindowManager.AddDesktop(Math.Max(1, (int)info.width), Math.Max(1, (int)info.height), MacroExpansion.Expand("${project_name}"), id != debuggerTab, WindowState.WINDOW_STATE_VISIBLE);
+                     id = Ide.WindowManager.AddDesktop(Math.Max(1, (int)info.width), Math.Max(1, (int)info.height), MacroExpansion.Expand("${project_name}"), id != debuggerTab, WindowState.Normal);
                   }
 
                   // An id returned by AddDesktop is configured only if it also appears among the

@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                         Core.Utils.rect bounds = tabWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                        documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, false);
+                        documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, false);
 
                         Package.WindowManager.AddChainLink(initialWindow, documentWindow);
                     }
@@ -112,7 +112,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                     Core.Utils.rect bounds = currentWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                    documentWindow = new DocumentWindow(eWindowFlags.Normal | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, true);
+                    documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, true);
 
                     Package.WindowManager.AddWindow(documentWindow);
                 }
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
             // Null nodes are converted as an empty list. The generated text reaches the tab
             // through DocumentUpdated.
-            DnDManager.SaveDocumentAsync(_nodes ?? new List<DnDNode>(), DocumentRef, null, eDnDConversionFlags.DnDConversion_Live);
+            DnDManager.SaveDocumentAsync(_nodes ?? new List<DnDNode>(), DocumentRef, null, eDnDConversionFlags.ToPreview);
         }
 
         [PluginFunction("close_dnd_preview", "", "Update live D&D preview")]

@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     private static void UpdateLabelFont(Label _label)
     {
       // A value of 1 selects no anti-aliasing, and any other value selects high quality.
-      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.eAntiAliasNone : eAntiAliasMode.eAntiAliasHighQuality;
+      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
       eFontStyleFlags style = eFontStyleFlags.eFontStyleNormal;
       // Only Bold and Italic are mapped. Any other style falls back to normal.
       if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold)
@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
 
       // The output visualisation is a table box.
       m_errors = new TableListBox();
-      m_errors.ScrollPanelFlags = eScrollPanelFlags.eScrollPanelFlagsAlignToBottom | eScrollPanelFlags.WidthAlignToContents | eScrollPanelFlags.WidthAlignToFit;
+      m_errors.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.None | eScrollPanelFlags.None;
       m_errors.MultiSelect = true;
       ms_window.AddChildGadget(m_errors, true);
       _ide.WindowManager.AddWindow(ms_window, false, false);
@@ -171,7 +171,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       // If we're not restoring the layout, we'll put it in a tab by default
       if (!layoutRestored)
       {
-        IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eDockContainerTypeSide);
+        IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eLeft);
         // The tab takes its name from LocaliseTitle, so the title must be set before this call.
         int tabIdx = dock.CreateTab(ms_window.LocaliseTitle);
         dock.DockGadget(ms_window, tabIdx, true);

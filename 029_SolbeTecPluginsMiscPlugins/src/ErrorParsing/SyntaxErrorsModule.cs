@@ -80,14 +80,14 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         void UpdateLabelFont(Label _label)
         {
             // Only an aa value of 1 turns anti-aliasing off. Every other value draws smooth.
-            eAntiAliasMode aaMode = 1 == Settings.TextSettings.aa ? eAntiAliasMode.eAntiAlias_None : eAntiAliasMode.eAntiAlias_Smooth;
+            eAntiAliasMode aaMode = 1 == Settings.TextSettings.aa ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
             eFontStyleFlags flags = eFontStyleFlags.eFontStyle_None;
             // Only italic or bold map to a flag. Any other style draws with no style flags.
-            if (Settings.TextSettings.style == eFontStyle.eFontStyle_Italic)
+            if (Settings.TextSettings.style == eFontStyle.italic)
             {
                 flags = eFontStyleFlags.eFontStyle_Italic;
             }
-            else if (Settings.TextSettings.style == eFontStyle.eFontStyle_Bold)
+            else if (Settings.TextSettings.style == eFontStyle.bold)
             {
                 flags = eFontStyleFlags.eFontStyle_Bold;
             }
@@ -231,7 +231,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
             }
             ms_window.LocaliseTitle = "SyntaxErrors";
             m_errors = new TableListBox();
-            m_errors.ScrollPanelFlags = eScrollPanelFlags.eScrollPanelFlags_VerticalScrollBar | eScrollPanelFlags.eScrollPanelFlags_DragVertical | eScrollPanelFlags.eScrollPanelFlags_ShortCut;
+            m_errors.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.None;
             m_errors.MultiSelect = true;
             ms_window.AddChildGadget(m_errors, true);
 

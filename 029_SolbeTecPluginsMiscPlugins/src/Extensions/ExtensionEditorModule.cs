@@ -350,7 +350,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             GUIBase popupLayout = Package.WindowManager.CreateLayout("ABPopupFrame")[0] as GUIBase;
             popupLayout.FindGadget<TitleBar>("title_bar", true).LocaliseTitle = "ExtensionEditorModule_AddFile";
             ScrollPanel clientPanel = popupLayout.FindGadget<ScrollPanel>("client_panel", true);
-            clientPanel.ScrollPanelFlags = eScrollPanelFlags.HorizClipContent | eScrollPanelFlags.VertClipContent;
+            clientPanel.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.None;
             popupLayout.FindGadget<Button>("close_button", true).RequestDisabled = true;
 
             var layout = new StackPanel()
@@ -675,9 +675,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             if ( TextEditorPanel.IsEnabled && !initializedTE2Commands )
             {
-                SolbeTec.Utils.Command.add(new Action<ResourceBase, GUIBase>((asset, focusParent) => GMExtensionFile_CreateNewDocumentCommand(asset, focusParent)), "g_gmextensionfile_create_new_document", "gmextensionfile_create_new_document", "", "function");
+                SolbeTec.Plugins.Command.add(new Action<ResourceBase, GUIBase>((asset, focusParent) => GMExtensionFile_CreateNewDocumentCommand(asset, focusParent)), "g_gmextensionfile_create_new_document", "gmextensionfile_create_new_document", "", "function");
 
-                SolbeTec.Utils.Command.add(new Action<ResourceBase>((asset) => GMExtensionFile_DeleteDocumentCommand(asset)), "g_gmextensionfile_delete_document", "gmextensionfile_delete_document", "", "function");
+                SolbeTec.Plugins.Command.add(new Action<ResourceBase>((asset) => GMExtensionFile_DeleteDocumentCommand(asset)), "g_gmextensionfile_delete_document", "gmextensionfile_delete_document", "", "function");
 
                 initializedTE2Commands = true;
             }

@@ -190,7 +190,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         {
             // This platform value selects the route that zips the framework locally with bash.
             // Every other value asks a paired Mac for the copy.
-            if (global::Core.CoreOS.System.Platform.OSType == 1)
+            if (global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS)
             {
                 AddFramework_Mac();
             }

@@ -65,17 +65,17 @@ internal class ListVariableHelper : IOptionInputHelper
             m_baseProperty.value = value;
         }
         // The flag is held only while clearing the items and dropped before the new ones go in.
-        m_combo.GUIFlags |= eGUIFlags.Mask_0x10;
+        m_combo.GUIFlags |= eGUIFlags.BlockApplyToBoundProperty;
         m_combo.RemoveAllItems();
-        m_combo.GUIFlags &= ~eGUIFlags.Mask_0x10;
+        m_combo.GUIFlags &= ~eGUIFlags.BlockApplyToBoundProperty;
         if (listItems != null)
         {
             m_combo.SelectionListBox.AddList(listItems);
         }
         // The flag is held only while the selection is set from the value.
-        m_combo.GUIFlags |= eGUIFlags.Mask_0x20;
+        m_combo.GUIFlags |= eGUIFlags.NoBoundUndoAction;
         m_combo.ValueFromString(value);
-        m_combo.GUIFlags &= ~eGUIFlags.Mask_0x20;
+        m_combo.GUIFlags &= ~eGUIFlags.NoBoundUndoAction;
     }
 
     public void Override()

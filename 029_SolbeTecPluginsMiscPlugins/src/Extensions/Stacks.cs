@@ -183,7 +183,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 // Options of type ConfigValue show their default value greyed out with the reset
                 // button disabled; other types show the display name, or the name when the display
                 // name is empty.
-                if (Option.optType == eExtensionOptionType.ConfigValue)
+                if (Option.optType == eExtensionOptionType.String)
                 {
                     m_displayLabel.Caption = Option.defaultValue;
                     m_displayLabel.ContentColour = new Color("#FF888888");
@@ -237,7 +237,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             this.m_interface = _interface;
             this.m_extension = _obj;
 
-            this.StackFlags = eStackFlags.VERTICAL;
+            this.StackFlags = eStackFlags.None;
 
             PostSetup();
         }

@@ -54,7 +54,9 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
         /// </summary>
         private bool        m_bForceSetAllBits = false;
 
-        public WeakEvent<InputValueChanged>                 OnValueChanged  { get; } = new WeakEvent<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged>          m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged>       OnValueChanged => ref m_backing_OnValueChanged;
+        public bool BlockShiftShortcuts => false;
 
         //---------------------------------------------------------------------------------
         public InspectorIncludedFileGadget()
@@ -83,7 +85,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
             {
                 // In multipart mode the event fires even for an unchanged value, so every checkbox
                 // click reaches the apply step.
-                if (value != m_currentValue || CurrentState == eInspectorCoalesceState.Multipart)
+                if (value != m_currentValue || CurrentState == eInspectorCoalesceState.Differing)
                 {
                     m_currentValue = value;
                     OnValueChanged.Throw(m_currentValue.ToString());
@@ -108,7 +110,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
                     CheckBox newcb = new CheckBox();
                     newcb.LocalisedLabel = td.Value;
                     newcb.Tag = td.Key;
-                    newcb.ResizeMode = eStackPanelResizeMode.NONE;
+                    newcb.ResizeMode = eStackPanelResizeMode.None;
 
                     // Any checkbox change rebuilds the whole mask from all checkboxes rather than
                     // flipping one bit.
@@ -207,7 +209,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
             // In multipart mode SetDifferingCheckboxState drives the checkboxes, so a single
             // incoming value is ignored. A missing or non-long value becomes -1, so every box is
             // ticked.
-            if (CurrentState != eInspectorCoalesceState.Multipart)
+            if (CurrentState != eInspectorCoalesceState.Differing)
             {
                 m_currentValue = _value as long? ?? -1L;
                 long actualValue = m_currentValue;
@@ -221,7 +223,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
             // Applying a multipart state is NOT allowed. We shouldn't be able to hit this code with
             // a multipart state but if we AREN'T in multipart, or we Ctrl+click to force ALL state, we 
             // write out the list of checkboxes, or if not then we apply changed flags to all objects
-            if (CurrentState != eInspectorCoalesceState.Multipart || m_bForceSetAllBits)
+            if (CurrentState != eInspectorCoalesceState.Differing || m_bForceSetAllBits)
             {
                 long newValue = Value;
                 // An explicit long argument wins over the checkbox value; null or any other type
@@ -392,7 +394,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
         {
             CurrentState = _state;
 
-            if (_state == eInspectorCoalesceState.Multipart)
+            if (_state == eInspectorCoalesceState.Differing)
             {
                 SetDifferingCheckboxState();
             }
@@ -413,7 +415,7 @@ namespace SolbeTec.Plugins.MiscPlugins.IncludedFiles
         //---------------------------------------------------------------------------------
         private void InspectorUpdateEvent(bool _forceUpdate)
         {
-            if (CurrentState == eInspectorCoalesceState.Multipart)
+            if (CurrentState == eInspectorCoalesceState.Differing)
             {
                 SetDifferingCheckboxState();
             }

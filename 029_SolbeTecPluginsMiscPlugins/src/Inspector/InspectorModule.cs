@@ -64,7 +64,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 		private IInspectorAssetExt m_typeExt;
 		private eInspectorSelectionType m_selectionType;
 		private InspectorLayoutInfo m_layoutInfo;
-		private eMultiSortMode m_multiSortMode = eMultiSortMode.ByType;
+		private eMultiSortMode m_multiSortMode = eMultiSortMode.AssetType;
 		ContextMenu m_menu;
 		List<MenuEntry> m_sortModeEntries;
 		private ResourceBase m_targetResId;
@@ -356,7 +356,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				if ( m_bStickyHeader && (_scrollDirection == eGUIDirection.Vertical) )
 				{
 					m_stickyPanel.Top = new GUIAlignmentInput(_scrollValue, eGUIAlignmentMode.Pixel);
-					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel, allowNestedEarlyUpdate: true);
+					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel);
 				}
 			} );
 
@@ -407,12 +407,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				int dockIndex = _dockIndex;
 				if ( _targetDock != eDockContainerType.eNone )
 				{
-					Ide.WindowManager.GetDock( _targetDock, -1, default(Guid) ).DockGadget( m_window, _targetTab, true, dockIndex: -1 );
+					Ide.WindowManager.GetDock( _targetDock, -1, default(Guid) ).DockGadget( m_window, _targetTab, true, _insertindex: -1 );
 				}
 				else
 				{
-					var viewport = Ide.WindowManager.GetDock( eDockContainerType.Main, -1, default(Guid) );
-					var fullScreen = Ide.WindowManager.GetDock( eDockContainerType.FullScreen, -1, default(Guid) );
+					var viewport = Ide.WindowManager.GetDock( eDockContainerType.eNone, -1, default(Guid) );
+					var fullScreen = Ide.WindowManager.GetDock( eDockContainerType.eNone, -1, default(Guid) );
 
 					// If we have a main viewport, it should be there first
 					if ( viewport != null )
@@ -420,7 +420,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 						viewport.DockGadget( m_window, -1, true, dockIndex );
 					}
 					// If we've clicked on an inspect button from a fullscreen, try and group it
-					else if ( fullScreen != null && fullScreen.DockState == eDockState.FullScreen )
+					else if ( fullScreen != null && fullScreen.DockState == eDockState.Expanded )
 					{
 						fullScreen.DockGadget( m_window, -1, true, dockIndex );
 					}
@@ -449,7 +449,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 					// Turning the sticky header off puts the panel back at the top of the content.
 					float newTop = (m_bStickyHeader && m_inspectorScrollPanel != null) ? m_inspectorScrollPanel.VerticalScrollValue : 0.0f;
 					m_stickyPanel.Top = new GUIAlignmentInput(newTop, eGUIAlignmentMode.Pixel);
-					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel, allowNestedEarlyUpdate: true);
+					m_stickyPanel.EarlyUpdateGadget(m_stickyPanel);
 				}
 			}
 		}
@@ -638,9 +638,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			if ( m_testWindow != null )
 				return;
 
-			m_testWindow = new Window( eWindowFlags.ResizeButton | eWindowFlags.CloseButton | eWindowFlags.eWindowFlag_CloseOnFocusLoss );
+			m_testWindow = new Window( eWindowFlags.ResizeButton | eWindowFlags.CloseButton );
 
-			m_testWindow.Left = new GUIAlignmentInput( WindowManager.Width - 290, eGUIAlignmentMode.Pixel );
+			m_testWindow.Left = new GUIAlignmentInput( SolbeTec.IDE.WindowManager.Width - 290, eGUIAlignmentMode.Pixel );
 			m_testWindow.Top = new GUIAlignmentInput( 300, eGUIAlignmentMode.Pixel );
 			m_testWindow.Width = new GUIAlignmentInput( 278, eGUIAlignmentMode.Pixel, true );
 			m_testWindow.Height = new GUIAlignmentInput( 151, eGUIAlignmentMode.Pixel, true );
@@ -652,7 +652,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			StackPanel stackPanel = new StackPanel();
 			stackPanel.Top = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
 			stackPanel.Left = new GUIAlignmentInput( 0, eGUIAlignmentMode.Pixel );
-			stackPanel.StackOrder = eStackOrder.eStackOrder_TopDown;
+			stackPanel.StackOrder = eStackOrder.TopToBottom;
 
 			scrollPanel.AddChildGadget( stackPanel );
 
@@ -747,7 +747,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				}
 
 				// Get closest class or interface
-				if ( elements.Count > 1 && m_selectionType != eInspectorSelectionType.Original )
+				if ( elements.Count > 1 && m_selectionType != eInspectorSelectionType.SingleSelect )
 				{
 					// Find single edit target, and convert into single type if that is a match
 					object singleSelect = m_multiSelListBox.SelectedItem;
@@ -786,10 +786,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			bool isMulti = elements.Count > 1;
 
 			// determine selection type
-			eInspectorSelectionType newSelType = eInspectorSelectionType.Original;
+			eInspectorSelectionType newSelType = eInspectorSelectionType.SingleSelect;
 			if ( elements.Count > 1 )
 			{
-				newSelType = ( singleEdit == null ) ? eInspectorSelectionType.MergedEditable : eInspectorSelectionType.MergedSingle;
+				newSelType = ( singleEdit == null ) ? eInspectorSelectionType.MultiSelect : eInspectorSelectionType.MultiSingle;
 			}
 
 			// The layout is rebuilt only when the type or the selection mode changes. Otherwise
@@ -886,7 +886,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 					m_layoutInfo = new InspectorLayoutInfo();
 					// The layout is always generated into the stack panel. For fill layouts its
 					// gadgets are then moved into grid rows.
-					InspectorLayout.GenerateLayoutFromStructure(m_inspectorPanel, m_stickyPanel, first, newType, newSelType, this, m_layoutInfo );
+					InspectorLayout.GenerateLayoutFromStructure(m_inspectorPanel, m_stickyPanel, first, newType, newSelType, this );
 
 					recreateLayout = false;
 					m_bDeactivated = false;
@@ -1080,6 +1080,55 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				catPanel.RequestDisabled = _hide;
 		}
 
+		public InspectorLayoutInfo LayoutInfo => m_layoutInfo;
+
+		public void CollapseCategory( string catName, bool _collapse )
+		{
+			CollapsibleInspectorPanel catPanel;
+			if ( null != m_layoutInfo && m_layoutInfo.categoryMap.TryGetValue( catName, out catPanel ) )
+				catPanel.IsExpanded = !_collapse;
+		}
+
+		public void HideProperty( string propName, bool _hide )
+		{
+			GUIBase gadget = FindPropertyGadget( propName );
+			if ( gadget != null )
+				gadget.RequestDisabled = _hide;
+		}
+
+		public void HideAttribute( string attrLocName, bool _hide )
+		{
+			GUIBase gadget;
+			if ( null != m_layoutInfo && m_layoutInfo.attrGadgetMap.TryGetValue( attrLocName, out gadget ) )
+				gadget.RequestDisabled = _hide;
+		}
+
+		/// <summary>
+		/// Marks the property's row as modified when _target is one of the inspected objects.
+		/// </summary>
+		public void SetModifiedPropertyState( object _target, string _propName, bool _modified )
+		{
+			if ( !m_currentSelection.Contains( _target ) )
+				return;
+			( FindPropertyGadget( _propName ) as LabeledInspectorPanel )?.SetModifiedState( _modified );
+		}
+
+		public void SetModifiedCategoryState( object _target, string _keyName, bool _modified )
+		{
+			CollapsibleInspectorPanel catPanel;
+			if ( m_currentSelection.Contains( _target ) && null != m_layoutInfo && m_layoutInfo.categoryMap.TryGetValue( _keyName, out catPanel ) )
+				catPanel.SetModifiedState( _modified );
+		}
+
+		/// <summary>
+		/// Selects the property and hands the arguments to its gadget when it takes focus requests.
+		/// </summary>
+		public void FocusProperty( string _propName, string _args = null )
+		{
+			SelectProperty( _propName );
+			( FindPropertyGadget( _propName ) as IInspectorFocusable )?.FocusProperty( _propName, _args );
+		}
+
 		public void Deactivate( bool _deactivate )
 		{
 			if ( _deactivate == m_bDeactivated )
@@ -1087,7 +1136,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			m_bDeactivated = _deactivate;
 
 			// This needs m_layoutInfo, which exists only after a layout has been generated.
-			foreach ( GUIBase gadget in m_layoutInfo.propertyMap.Values )
+			foreach ( GUIBase gadget in m_layoutInfo.propertyMap.Values.Select( _info => _info.gadget ) )
 			{
 				var labeledPanel = gadget as LabeledInspectorPanel;
 				if ( labeledPanel != null )
@@ -1107,9 +1156,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			if ( m_bDeactivated )
 				return;
 
-			GUIBase gadget;
-			if ( null != m_layoutInfo && m_layoutInfo.propertyMap.TryGetValue( propName, out gadget ) )
+			if ( null != m_layoutInfo && m_layoutInfo.propertyMap.TryGetValue( propName, out InspectorLayoutInfo.PropInfo info ) )
 			{
+				GUIBase gadget = info.gadget;
 				var labeledGadget = gadget as LabeledInspectorPanel;
 				if ( labeledGadget != null )
 				{
@@ -1148,8 +1197,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 		private GUIBase FindPropertyGadget( string propName )
 		{
 			GUIBase outPanel = null;
-			if ( null != m_layoutInfo )
-				m_layoutInfo.propertyMap.TryGetValue( propName, out outPanel );
+			if ( null != m_layoutInfo && m_layoutInfo.propertyMap.TryGetValue( propName, out InspectorLayoutInfo.PropInfo info ) )
+				outPanel = info.gadget;
 
 			// A destroyed gadget is treated as not found.
 			if ( outPanel?.Destroyed == true )
@@ -1546,13 +1595,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 			// Next/prev
 			searchPrev.OnButtonClick.DoEveryTime( () => { SearchNextPrev( false ); } );
 			searchNext.OnButtonClick.DoEveryTime( () => { SearchNextPrev( true ); } );
-			m_searchbox.OnKeyDown.DoEveryTime( ( Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat ) =>
+			m_searchbox.OnKeyDown.DoEveryTime( (Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat ) =>
 			{
-				if ( _key == Key.kKeyUp )
+				if ( _key == Key.Up )
 				{
 					SearchNextPrev( false );
 				}
-				else if ( _key == Key.kKeyDown )
+				else if ( _key == Key.Down )
 				{
 					SearchNextPrev( true );
 				}
@@ -1648,7 +1697,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 					}
 
 					return true;
-				}, recurseChildClipPanels: true );
+				} );
 			}
 		}
 

@@ -157,7 +157,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 		/// </summary>
 		private void TrackMouseHighlight( float _mousex, float _mousey, eMouseButtons _buttons )
 		{
-			if ( !WindowManager.MouseIsOverGadget( Row, WindowManager.MouseX, WindowManager.MouseY ) )
+			if ( !WindowManager.MouseIsOverGadget( Row, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY ) )
 			{
 				Row.OnMouseMove.Remove( TrackMouseHighlight );
 				if ( !Selected )

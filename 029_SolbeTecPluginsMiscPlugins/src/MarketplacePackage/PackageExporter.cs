@@ -361,7 +361,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         void OnCreatePackageDone(bool _bSuccess, object _data)
         {
             // remove the actual package dir as we won't need it any more
-            FileAPI.FileSystem.DeleteDirectory(m_tempDir, null, null, 999);
+            FileAPI.FileSystem.DeleteDirectory(m_tempDir, null, null, 999, null);
 
             // The export project is a separate copy made for packaging and is deleted once the
             // archive exists, whatever the outcome.

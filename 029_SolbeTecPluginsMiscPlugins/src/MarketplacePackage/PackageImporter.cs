@@ -81,7 +81,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
             // Any leftover directory is removed and recreated before the subfolders are made, so
             // every import starts empty. Each call blocks until it completes.
-            FileSystem.DeleteDirectory(m_tempRootDir, null, null).wait();
+            FileSystem.DeleteDirectory(m_tempRootDir, null, null, 0, null).wait();
             FileSystem.CreateDirectory(m_tempRootDir, null, null).wait();
 
             m_tempExtractDir = RalvoVel.Combine(m_tempRootDir, "extract");

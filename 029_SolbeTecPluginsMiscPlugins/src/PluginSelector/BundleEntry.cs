@@ -88,9 +88,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				bool disabled = false;
 				// Name comparison is ordinal and case-sensitive, and the reference check excludes
 				// this bundle itself.
-				bool otherVersion = PluginManager.AllPluginBundles.Where(b => string.Equals(b.Name, Metadata.Name) && b != Metadata).Where(b => b.LoadState == global::CorePlugins.GMPluginBundle.eLoadState.YESNO).Any();
+				bool otherVersion = PluginManager.Bundles.Where(b => string.Equals(b.Name, Metadata.Name) && b != Metadata).Where(b => b.LoadState == global::CorePlugins.GMPluginBundle.eLoadState.Loaded).Any();
 				string disabledText = "";
-				if (Metadata.LoadState != global::CorePlugins.GMPluginBundle.eLoadState.YESNO)
+				if (Metadata.LoadState != global::CorePlugins.GMPluginBundle.eLoadState.Loaded)
 				{
 					if (otherVersion)
 					{
@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 
 				// Checked state comes from the active list, not the load state, so the box shows
 				// what the manager considers active.
-				bundleCheckbox.SetChecked(PluginManager.ActivePluginBundles.Contains(Metadata));
+				bundleCheckbox.SetChecked(global::CorePlugins.CorePlugins.ActivePluginBundles.Contains(Metadata));
 				bundleCheckbox.Deactivated = disabled;
 				// A null caption clears any earlier "another version" tooltip once the conflict is
 				// gone.
@@ -121,7 +121,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				if (!(g is ScrollPanel))
 					throw new System.Exception("Error with layouts somewhere");
 				OuterGrid = new Grid(1, 0, "grid_container");
-				OuterGrid.GridResizeMode = eGridResizeMode.StretchAllSubGadgets;
+				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
 				OuterGrid.InsertRow(0, new GridLayout(1, eGridLayoutMode.Auto, false));
 
 				LayoutID bundleHeader = LayoutManager.RetrieveLayoutID("bundle_entry_header");
@@ -144,7 +144,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				// Rows start collapsed with zero body height.
 				CloseBody();
 
-				BundleHeader.GUIFlags |= eGUIFlags.HitTest;
+				BundleHeader.GUIFlags |= eGUIFlags.HandleMouseEvents;
 				BundleHeader.OnMouseDown.DoEveryTime(OnMouseDown);
 
 				bundleContainer.AddChildGadget(OuterGrid);
@@ -187,9 +187,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				bundleCheckbox.OnUpdated.DoEveryTime((bool _bool) =>
 				{
 					if (_bool)
-						PluginManager.AddBundlesToLoadQueue(new List<global::CorePlugins.GMPluginBundle>() { Metadata });
+						global::CorePlugins.CorePlugins.AddPluginBundlesToLoadQueue(new List<global::CorePlugins.GMPluginBundle>() { Metadata });
 					else
-						PluginManager.UnloadPluginBundle(Metadata);
+						global::CorePlugins.CorePlugins.UnloadPluginBundle(Metadata);
 					DetermineCheckboxes();
 				});
 			}

@@ -20,9 +20,9 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 		{
 			// User has updated bundles
 			if (global::CorePlugins.CorePlugins.HasLoadPluginsToResolve)
-				PluginManager.ResolveBundleLoadQueue();
+				_ = global::CorePlugins.CorePlugins.ResolvePluginBundlesToLoad();
 			if (global::CorePlugins.CorePlugins.HasPluginsToLoad)
-				PluginManager.LoadPluginBundles();
+				global::CorePlugins.CorePlugins.LoadPluginBundles();
 		}
 		#endregion
 
@@ -32,13 +32,13 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			// Otherwise rows from an earlier panel would stay in it and DetermineCheckboxes would
 			// touch gadgets that are no longer shown.
 			BundleEntries.Clear();
-			PluginManager.RefreshAvailablePlugins();
+			global::CorePlugins.CorePlugins.RefreshAvailablePlugins();
 			ScrollPanelFlags = eScrollPanelFlags.None;
 
-			m_outerGrid.GridResizeMode = eGridResizeMode.StretchAllSubGadgets;
+			m_outerGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
 			m_outerGrid.RowSpacing = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, true);
 
-			foreach (global::CorePlugins.GMPluginBundle pluginBundle in PluginManager.AllPluginBundles)
+			foreach (global::CorePlugins.GMPluginBundle pluginBundle in PluginManager.Bundles)
 			{
 				m_outerGrid.InsertRow(m_outerGrid.NumRows, new GridLayout(1, eGridLayoutMode.Auto, false));
 				BundleEntry bundleEntry = new BundleEntry(m_outerGrid[0, m_outerGrid.NumRows-1] as IGadget, pluginBundle);
@@ -52,7 +52,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			m_outerGrid.Right = new GUIAlignmentInput(24, eGUIAlignmentMode.Pixel, true);
 			m_outerGrid.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 			AddChildGadget(m_outerGrid);
-			m_outerGrid.GUIFlags |= eGUIFlags.HitTest;
+			m_outerGrid.GUIFlags |= eGUIFlags.HandleMouseEvents;
 
 			// Each construction registers another Tick handler and another OnBundleLoaded handler.
 			// Neither is removed here.

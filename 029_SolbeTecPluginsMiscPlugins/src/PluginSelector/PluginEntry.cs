@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				if (!(g is GUIBase))
 					throw new System.Exception("Error with layouts somewhere");
 				OuterGrid = new Grid(1, 0, "grid_container");
-				OuterGrid.GridResizeMode = eGridResizeMode.StretchAllSubGadgets;
+				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
 				// The header row here is created with the last GridLayout argument set to true,
 				// unlike the bundle header row.
 				OuterGrid.InsertRow(0, new GridLayout(1, eGridLayoutMode.Auto, true));
@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				OuterGrid[0, 1].AddChildGadget(PluginBody);
 				CloseBody();
 
-				PluginHeader.GUIFlags |= eGUIFlags.HitTest;
+				PluginHeader.GUIFlags |= eGUIFlags.HandleMouseEvents;
 				PluginHeader.OnMouseDown.DoEveryTime(OnMouseDown);
 				PluginHeader.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 

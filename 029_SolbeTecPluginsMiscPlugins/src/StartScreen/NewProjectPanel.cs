@@ -351,7 +351,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			m_dndRadio				 = rootPanel.FindGadget<RadioButton>("radio_dnd");
 
 			m_gmlRadio.OnSelected.DoEveryTime(() => { ms_lastSelectedScriptType = SolbeTec.Resources.eDefaultScriptType.GML; });
-			m_dndRadio.OnSelected.DoEveryTime(() => { ms_lastSelectedScriptType = SolbeTec.Resources.eDefaultScriptType.DnD; });
+			m_dndRadio.OnSelected.DoEveryTime(() => { ms_lastSelectedScriptType = SolbeTec.Resources.eDefaultScriptType.GMLVisual; });
 
 			m_projNamePanel          = rootPanel.FindGadget("projname_stack");
 
@@ -402,7 +402,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			// Filter combo
 			if (m_filterCombo != null)
 			{
-				m_filterCombo.SelectionListBox.AddEnumList(typeof(eTemplateFilter), null);
+				m_filterCombo.SelectionListBox.AddEnumList(typeof(eTemplateFilter), (Func<string, bool>)null);
 				m_filterCombo.SelectionListBox.SelectListItem((int)m_templateFilter, true);
 				m_filterCombo.OnSelectionChange.DoEveryTime(FilterTypeChanged);
 			}
@@ -424,9 +424,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			m_nameTextbox.ConsumeEnter = false;
 			// Enter in the name box acts as the Go button; returning false lets the textbox still
 			// see the key.
-			m_nameTextbox.OnKeyDown.DoEveryTime((Key key, uint scanCode, KeyModifiers modifiers, bool repeat) =>
+			m_nameTextbox.OnKeyDown.DoEveryTime((Key key, global::Core.CoreOS.Input.Scancode scanCode, KeyModifiers modifiers, bool repeat) =>
 			{
-				if (key == Key.Return || key == Key.KeypadEnter) 
+				if (key == Key.Return || key == Key.NumPadEnter) 
 				{
 					m_btnGo.ClickButton();
 				}
@@ -1104,7 +1104,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 					if( item.ImageFilePath == null)
 						return;
 						
-					m_templateImage.ImageFlags = eImageFlags.HAlignCenter | eImageFlags.VAlignCenter | eImageFlags.FitToWidthOrHeight;
+					m_templateImage.ImageFlags = eImageFlags.Centre | eImageFlags.Centre | eImageFlags.KeepAspectRatio;
 					m_templateImage.FontImagePath = item.ImageFilePath;
 				});
 			}
@@ -1141,13 +1141,13 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			{
 				// Hover preview (_allowSelect false) shows the radios with black icons and leaves
 				// the current selection untouched.
-				m_gmlRadio.Icon.ContentColour = Colour.NOALPHA_Black;
-				m_dndRadio.Icon.ContentColour = Colour.NOALPHA_Black;
+				m_gmlRadio.IconColour = Colour.NOALPHA_Black;
+				m_dndRadio.IconColour = Colour.NOALPHA_Black;
 			}
 			else
 			{
-				m_gmlRadio.Icon.ContentColour = Colour.White;
-				m_dndRadio.Icon.ContentColour = Colour.White;
+				m_gmlRadio.IconColour = Colour.White;
+				m_dndRadio.IconColour = Colour.White;
 
 				// Selecting a radio fires its OnSelected handler, which overwrites
 				// ms_lastSelectedScriptType; the saved value is restored afterwards so a forced
@@ -1159,7 +1159,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 					m_gmlRadio.Selected = true;
 				else if (m_gmlRadio.RequestDisabled || m_gmlRadio.Deactivated)
 					m_dndRadio.Selected = true;
-				else if (savedScriptType == eDefaultScriptType.DnD)
+				else if (savedScriptType == eDefaultScriptType.GMLVisual)
 					m_dndRadio.Selected = true;
 				else
 					m_gmlRadio.Selected = true;

@@ -222,10 +222,10 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			}
 			else
 			{
-				viewStack.StackOrder = eStackOrder.Forward;
-				viewStack.ResizeMode = eStackPanelResizeMode.NotifyParent;
+				viewStack.StackOrder = eStackOrder.TopToBottom;
+				viewStack.ResizeMode = eStackPanelResizeMode.ResizeHeight;
 				viewStack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
-				viewStack.StackFlags = eStackFlags.UseMinHeight;
+				viewStack.StackFlags = eStackFlags.None;
 				viewStack.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false);
 				viewStack.Right = new GUIAlignmentInput(40, eGUIAlignmentMode.Pixel, true);
 			}
@@ -431,7 +431,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
 			private void MouseClick(float _mousex, float _mousey, eMouseButtons _buttons)
 			{
-				if ((SysFlags & gadget_sys_flags.e_buttondisabled) == 0)
+				if (!Deactivated)
 				{
 					return;
 				}

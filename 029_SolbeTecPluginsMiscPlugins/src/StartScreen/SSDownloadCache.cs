@@ -282,7 +282,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 					Console.WriteLine("removing old file: {0}", cacheFile);
 					FileAPI.FileSystem.DeleteFile(cacheFile, null, null);
 				}
-			});
+			}, null);
 		}
 	}
 }

@@ -406,8 +406,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       Log.WriteLine(eLog.DEBUG, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", new object[]
       {
-        SolbeTec.GUI.WindowManager.Width,
-        SolbeTec.GUI.WindowManager.Height,
+        SolbeTec.IDE.WindowManager.Width,
+        SolbeTec.IDE.WindowManager.Height,
         GUILayout.DPIPixelToScreenConversion
       });
       StartScreenModule.Ide = _ide;
@@ -546,7 +546,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_buttons[2] = surrounder.FindGadget<SSTourButton>("button_import");
       m_buttons[3] = surrounder.FindGadget<SSTourButton>("button_browse");
       gadget.AddChildGadget(surrounder, -1);
-      m_buttons[0].m_button.Flags |= eButtonFlags.PRESSED;
+      m_buttons[0].m_button.Pressed = true;
       m_buttons[0].m_button.OnButtonClick.DoEveryTime(new ButtonClick(NewProjectClick));
       m_buttons[1].m_button.OnButtonClick.DoEveryTime(new ButtonClick(OpenProjectClick));
       m_buttons[2].m_button.OnButtonClick.DoEveryTime(new ButtonClick(ImportClick));
@@ -637,7 +637,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           // keep the aspect. For example, at w=400, h=785 and a conversion of 1, num3=490 and
           // num4=-90, clamped to -80. That gives h3≈769, so width grows by 80 and height shrinks
           // by about 16.
-          m_mediaCell.Layout.AdjustAreaDimensions(-num4, h3 - h, true);
+          m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, -num4, h3 - h, true);
           // Shifts by half the height change so the shrunken panel stays vertically centred.
           m_mediaCell.Layout.AdjustAreaPositions(0f, (h3 - h) * 0.5f);
         }
@@ -649,7 +649,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             // The cell is wider than the aspect, so trim the width to h*0.624. At w=600, h=785,
             // the target is 490 and the width shrinks by 110.
             float h4 = h * num;
-            m_mediaCell.Layout.AdjustAreaDimensions(h4 - w, 0f, true);
+            m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, h4 - w, 0f, true);
           }
         }
       }
@@ -1465,7 +1465,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       bool flag = m_dialog != null;
       if (flag)
       {
-        WeakEventLazy<DestroyedCallback> onDestroyed = m_dialog.OnDestroyed;
+        var onDestroyed = m_dialog.OnDestroyed;
         onDestroyed.DoEveryTime(delegate (GUIBase _g)
         {
           // The identity check stops a dialog that is destroyed later from clearing a newer one.

@@ -35,6 +35,24 @@ namespace SolbeTec.GUI.Gadgets
             }
         }
 
+        /// <summary>
+        /// The caption as plain (not localised) text.
+        /// </summary>
+        public string Label
+        {
+            get { return LabelGadget?.Caption; }
+            set
+            {
+                LocalisedLabel = string.Empty;
+                m_label.Caption = value;
+            }
+        }
+
+        /// <summary>
+        /// The caption's label gadget (null until a caption is set).
+        /// </summary>
+        public Label LabelGadget => m_label;
+
         public virtual void Load(XmlElement _node)
         {
             LayoutManager.BasicLoad(this, _node);

@@ -271,7 +271,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        protected virtual string GetAutoSizeMeasureString()
+        public virtual string GetAutoSizeMeasureString()
         {
             return m_caption;
         }

@@ -27,7 +27,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 
 			Window window = new Window(eWindowFlags.LowTitle | eWindowFlags.DevTint | eWindowFlags.DockingDisabled);
 			CustomScrollPanel panel = new CustomScrollPanel();
-			panel.ScrollPanelFlags = eScrollPanelFlags.V;
+			panel.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
 			// The fixed 5000-pixel height is what sets the scroll range. It does not depend on how
 			// tall the drawn fonts are.
 			panel.ScrollAreaRect = new rect(0, 0, 0, 5000);

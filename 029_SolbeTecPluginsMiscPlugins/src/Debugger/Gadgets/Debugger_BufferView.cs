@@ -559,11 +559,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 					// parent.
 					if (this.m_panel.Width == null || this.m_panel.Width.value <= this.m_panel.ParentDimensions.x)
 					{
-						scroll.ScrollPanelFlags &= ~eScrollPanelFlags.HORIZONTAL_SCROLLABLE;
+						scroll.ScrollPanelFlags &= ~eScrollPanelFlags.HorizontalScroll;
 					}
 					else
 					{
-						scroll.ScrollPanelFlags |= eScrollPanelFlags.HORIZONTAL_SCROLLABLE;
+						scroll.ScrollPanelFlags |= eScrollPanelFlags.HorizontalScroll;
 						UpdateScrollBars();
 					}
 				}

@@ -343,7 +343,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       m_scrollparent = FindGadget<ScrollPanel>("scrollparent", true);
       m_scrollparent.OnMouseWheel.DoEveryTime(ZoomGraph);
       // Leaves the vertical bar out: the graph only scrolls horizontally.
-      m_scrollparent.ScrollPanelFlags = eScrollPanelFlags.Mouse | eScrollPanelFlags.RenderHor; // disaable vert scrollbar
+      m_scrollparent.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.HorizontalScroll; // disaable vert scrollbar
       m_scrollparent.OnMouseOver.DoEveryTime(MouseOverGraph);
       m_scrollparent.OnMouseMove.DoEveryTime(MouseMoveGraph);
       m_scrollparent.OnLeave.DoEveryTime(MouseLeaveGraph);
@@ -426,7 +426,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     /// </summary>
     private void ScrollParent_Scroll(eGUIDirection _scrolldirection, float _scrollvalue)
     {
-      if(_scrolldirection == eGUIDirection.Hor)
+      if(_scrolldirection == eGUIDirection.Horizontal)
       {
         if (m_preHorScrollValue == 0 && _scrollvalue != 0) { m_freezeScroll++; }
         else if (m_preHorScrollValue != 0 && _scrollvalue == 0) { m_freezeScroll--; }
@@ -515,7 +515,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
           // Detached while scrolling in code, so this scroll does not change m_freezeScroll.
           m_scrollparent.OnScroll.Remove(ScrollParent_Scroll);
-          m_scrollparent.Scroll(eGUIDirection.Hor, (m_scrollparent.HorizontalScrollValue+((max-1)* m_convertedXstep) - newsize));
+          m_scrollparent.Scroll(eGUIDirection.Horizontal, (m_scrollparent.HorizontalScrollValue+((max-1)* m_convertedXstep) - newsize));
           m_scrollparent.OnScroll.DoEveryTime(ScrollParent_Scroll);
           RequireRender = true;
         }
@@ -548,7 +548,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
           ActivateTagToolTip(tags);
           // Remembered so later moves can be measured from where the popup opened.
-          m_tagTooltipScreenPos = new ipoint(WindowManager.MouseX, WindowManager.MouseY);
+          m_tagTooltipScreenPos = new ipoint(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY);
           return;
         }
       }
@@ -580,7 +580,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       if (m_activeTagName == -1) { return; }
       if (m_tagTooltipScreenPos == null) { DeactivateTagToolTip(); return; }
 
-      point mousePoint_screenSpace = new point(WindowManager.MouseX, WindowManager.MouseY);
+      point mousePoint_screenSpace = new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY);
       // No movement since the popup opened, so the popup stays.
       if ((point)m_tagTooltipScreenPos == mousePoint_screenSpace) { return; }
       // Moving onto the popup itself keeps it open.
@@ -605,7 +605,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       m_tagTagPopupWindow.SetTags(m_activeTagName, _tagPair.Item2);
       float tagHeight = GUILayout.CalculateValue(TagHeight, 0, m_graphPanel.RelativeContentRect.h);
       // Opened below the cursor by one tag height, so it does not cover the tag icon.
-      m_tagTagPopupWindow.ActivateAt(new point(WindowManager.MouseX, WindowManager.MouseY + tagHeight), null, true);
+      m_tagTagPopupWindow.ActivateAt(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY + tagHeight), null, true);
     }
 
     private void DeactivateTagToolTip()

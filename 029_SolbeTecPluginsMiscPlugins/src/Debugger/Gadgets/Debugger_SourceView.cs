@@ -157,8 +157,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             float left = WindowOffsetX == null ? 0f : GUILayout.CalculateValue(WindowOffsetX, 0f, 0f, 1f);
             float top = WindowOffsetY == null ? 0f : GUILayout.CalculateValue(WindowOffsetY, 0f, 0f, 1f);
 
-            float mouseX = WindowManager.MouseX + left;
-            float mouseY = WindowManager.MouseY + top;
+            float mouseX = SolbeTec.IDE.WindowManager.MouseX + left;
+            float mouseY = SolbeTec.IDE.WindowManager.MouseY + top;
 
             // The popup's state follows m_variableValue: it is opened when a value exists and
             // closed when there is none. Opening and closing return at once, so it is only moved
@@ -185,8 +185,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                 // The tip stack is limited to the space left between the mouse and the window edge
                 // less a 50-pixel DPI-scaled margin, and never below 50. On a 1920-wide window at
                 // scale 1 with the mouse at x=1800 this gives max(70, 50) = 70.
-                float maxWidth = Math.Max(WindowManager.Width - mouseX - 50.0f * GUILayout.DPIPixelToScreenConversion, 50.0f);
-                float maxHeight = Math.Max(WindowManager.Height - mouseY - 50.0f * GUILayout.DPIPixelToScreenConversion, 50.0f);
+                float maxWidth = Math.Max(SolbeTec.IDE.WindowManager.Width - mouseX - 50.0f * GUILayout.DPIPixelToScreenConversion, 50.0f);
+                float maxHeight = Math.Max(SolbeTec.IDE.WindowManager.Height - mouseY - 50.0f * GUILayout.DPIPixelToScreenConversion, 50.0f);
 
                 m_tipStack.MaxWidth = new GUIAlignmentInput(maxWidth, eGUIAlignmentMode.Pixel, false);
                 m_tipStack.MaxHeight = new GUIAlignmentInput(maxHeight, eGUIAlignmentMode.Pixel, false);

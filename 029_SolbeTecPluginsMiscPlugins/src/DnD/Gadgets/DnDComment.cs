@@ -205,8 +205,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             m_textbox.FontAntiAlias = (style.aa == -1) ? (CodeEditorColours.DefaultCodeFontAA == 0) : (style.aa == 0);
             // A style of -1 means use the default; otherwise only BOLD or BOLD|ITALIC turn bold
             // on. FontItalic below follows the same rule.
-            m_textbox.FontBold = ((int)style.style == -1) ? CodeEditorColours.DefaultCodeFontStyle.HasFlag(FendaRen.Preferences.eFontStyle.BOLD) : ((style.style == FendaRen.Preferences.eFontStyle.BOLD) || (style.style == (FendaRen.Preferences.eFontStyle.BOLD | FendaRen.Preferences.eFontStyle.ITALIC)));
-            m_textbox.FontItalic = ((int)style.style == -1) ? CodeEditorColours.DefaultCodeFontStyle.HasFlag(FendaRen.Preferences.eFontStyle.ITALIC) : ((style.style == FendaRen.Preferences.eFontStyle.ITALIC) || (style.style == (FendaRen.Preferences.eFontStyle.BOLD | FendaRen.Preferences.eFontStyle.ITALIC)));
+            m_textbox.FontBold = ((int)style.style == -1) ? CodeEditorColours.DefaultCodeFontStyle.HasFlag(FendaRen.Preferences.eFontStyle.bold) : ((style.style == FendaRen.Preferences.eFontStyle.bold) || (style.style == (FendaRen.Preferences.eFontStyle.bold | FendaRen.Preferences.eFontStyle.italic)));
+            m_textbox.FontItalic = ((int)style.style == -1) ? CodeEditorColours.DefaultCodeFontStyle.HasFlag(FendaRen.Preferences.eFontStyle.italic) : ((style.style == FendaRen.Preferences.eFontStyle.italic) || (style.style == (FendaRen.Preferences.eFontStyle.bold | FendaRen.Preferences.eFontStyle.italic)));
             m_textbox.FontStyleName = null;
             m_textbox.EndUpdateFont();
 

@@ -262,7 +262,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 				// exists per title bar.
 				ContextMenu?.Destroy();
 				ContextMenu = CreateContextMenu();
-				ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this, false);
+				ContextMenu.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this, false);
 				return;
 			}
             

@@ -345,7 +345,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
 
             _node.StyleName = "dnd_node_window_panel";
 
-            GridResizeMode = eGridResizeMode.AutoFit;
+            GridResizeMode = eGridResizeMode.ResizeGrid;
             // Row 0 holds the title bar at its own size, and row 1 holds the node filling the
             // rest.
             GridRowLayout = new[] {

@@ -990,7 +990,7 @@ public class DnDWorkspace : PanArea
         if (_centerNode)
         {
             point point = rect2.Centre();
-            PanAreaZoom(PanDestination.Centre, point.x, rect2.top - base.RelativeClipRect.h * 0.33f, 1f - base.Layout.ClipScale);
+            PanAreaZoom(PanDestination.MiddleCenter, point.x, rect2.top - base.RelativeClipRect.h * 0.33f, 1f - base.Layout.ClipScale);
             return;
         }
         float num = base.RelativeClipRect.w * 0.05f;
@@ -1265,7 +1265,7 @@ public class DnDWorkspace : PanArea
         {
             base.ContextMenu?.Destroy();
             base.ContextMenu = DnDModule.CreateContextMenu(m_module);
-            base.ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this);
+            base.ContextMenu.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this);
             return;
         }
         if (_buttons.HasFlag(eMouseButtons.LEFT) && m_reorderGhosts != null && m_reorderGhosts.Any())
@@ -1282,7 +1282,7 @@ public class DnDWorkspace : PanArea
         }
         if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.RIGHT))
         {
-            base.ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this);
+            base.ContextMenu.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this);
         }
     }
 
@@ -1293,7 +1293,7 @@ public class DnDWorkspace : PanArea
     /// </summary>
     private void Workspace_OnMouseMove(float _mousex, float _mousey, eMouseButtons _buttons)
     {
-        if (HasPendingUpdate && WindowManager.MouseIsOverGadget(m_module.WorkspaceArea, WindowManager.MouseX, WindowManager.MouseY))
+        if (HasPendingUpdate && WindowManager.MouseIsOverGadget(m_module.WorkspaceArea, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY))
         {
             if (m_module.Package.WindowManager.ActiveWindow == GetParentWindow())
             {

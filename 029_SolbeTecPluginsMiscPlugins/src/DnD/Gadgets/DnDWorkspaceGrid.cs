@@ -143,7 +143,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             {
                 case eSite.Toolbox:
                     m_toolboxSplitter = AddDockSplitter(eGUIDirection.Vertical, 0, 1, 1, 1);
-                    m_toolboxSplitter.Anchor = eDockSplitterAnchor.Right;
+                    m_toolboxSplitter.Anchor = eDockSplitterAnchor.Last;
                     m_toolboxSplitter.OnSplitterMoved.DoEveryTime(Splitter_Moved);
                     m_toolboxSplitter.OnSplitterExpandedPanel.DoEveryTime(delegate(bool _first)
                     {
@@ -156,7 +156,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                     break;
                 case eSite.Story:
                     m_storySplitter = m_workspaceGrid.AddDockSplitter(eGUIDirection.Vertical, 0, 1, 1, 1);
-                    m_storySplitter.Anchor = eDockSplitterAnchor.Left;
+                    m_storySplitter.Anchor = eDockSplitterAnchor.First;
                     m_storySplitter.OnSplitterMoved.DoEveryTime(Splitter_Moved);
                     break;
             }
@@ -294,7 +294,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                             // Only a Left anchor leads to a flip; a saved Right anchor while the
                             // toolbox sits on the left sets the anchor but leaves the columns
                             // unmoved.
-                            if (m_toolboxSplitter.Anchor == eDockSplitterAnchor.Left && (int)m_toolboxIndex != (int)eLocation.Left)
+                            if (m_toolboxSplitter.Anchor == eDockSplitterAnchor.First && (int)m_toolboxIndex != (int)eLocation.Left)
                             {
                                 FlipToolboxLocation();
                             }
@@ -612,8 +612,8 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             // Places the window so the grab point keeps the same offset under the cursor as in the
             // docked toolbox.
-            window.Left = new GUIAlignmentInput(WindowManager.MouseX - _relativeX, eGUIAlignmentMode.Pixel);
-            window.Top = new GUIAlignmentInput(WindowManager.MouseY - _relativeY, eGUIAlignmentMode.Pixel);
+            window.Left = new GUIAlignmentInput(SolbeTec.IDE.WindowManager.MouseX - _relativeX, eGUIAlignmentMode.Pixel);
+            window.Top = new GUIAlignmentInput(SolbeTec.IDE.WindowManager.MouseY - _relativeY, eGUIAlignmentMode.Pixel);
             window.DirtyLayout();
             window.UpdateLayout();
 
@@ -649,7 +649,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             RequireRender = true;
 
-            m_toolboxSplitter.Anchor = m_toolboxIndex == eLocation.Left ? eDockSplitterAnchor.Left : eDockSplitterAnchor.Right;
+            m_toolboxSplitter.Anchor = m_toolboxIndex == eLocation.Left ? eDockSplitterAnchor.First : eDockSplitterAnchor.Last;
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story
 				// time.
 				ContextMenu?.Destroy();
 				ContextMenu = NodeWindow.TitleBar.CreateContextMenu();
-				ContextMenu!.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this);
+				ContextMenu!.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this);
 			}
 			else
 			{

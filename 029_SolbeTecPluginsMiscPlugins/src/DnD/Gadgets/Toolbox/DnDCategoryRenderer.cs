@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
         private readonly DnDToolbox m_toolbox;
         private readonly bool m_allowAddByDrop;
 
-        [CSS("icon_margin", "the margin from the action icon to the edges of the button", eCSSMode.Value)]
+        [CSS("icon_margin", "the margin from the action icon to the edges of the button", eCSSMode.Style)]
         public int IconMargin { get; set; }
 
         private int m_actionsPerRow;
@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 // The drag preview is suppressed when dropping would land on the workspace the
                 // toolbox is attached to, either as a floating toolbox or in the pressed tab on
                 // the same desktop.
-                if (WindowManager.MouseIsOverGadget(window, WindowManager.MouseX, WindowManager.MouseY))
+                if (WindowManager.MouseIsOverGadget(window, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY))
                 {
                     int desktopid = m_toolbox.Module.Package.WindowManager.FindContainingDesktop(window);
                     TabItem item = m_toolbox.Module.Package.WindowManager.FindContainingWorkspace(this);
@@ -230,9 +230,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
             // Dragging near an edge scrolls the toolbox; down is tried only when up did not
             // scroll.
-            if (!m_toolbox.ScrollUp(new point(WindowManager.MouseX, WindowManager.MouseY)))
+            if (!m_toolbox.ScrollUp(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY)))
             {
-                m_toolbox.ScrollDown(new point(WindowManager.MouseX, WindowManager.MouseY));
+                m_toolbox.ScrollDown(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY));
             }
         }
 

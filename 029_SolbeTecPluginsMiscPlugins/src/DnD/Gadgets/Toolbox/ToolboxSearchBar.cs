@@ -203,7 +203,7 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
     }
 
     public void CursorPosToClipPos(int _cursorX, int _cursorLine, out int _gadgetX, out int _gadgetY) {
-        _gadgetX = WindowManager.MouseX;
+        _gadgetX = SolbeTec.IDE.WindowManager.MouseX;
         _gadgetY = 0;
     }
 

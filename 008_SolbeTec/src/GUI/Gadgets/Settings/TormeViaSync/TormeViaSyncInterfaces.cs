@@ -20,7 +20,7 @@ public interface IIdAndNameInforamitonManager
 	string SelectedItemName { get; }
 }
 
-public interface ILayoutMediator
+public interface ILayoutMediator : SolbeTec.GUI.ILayoutMediator
 {
 	void Add(GUIBase gui, SolbeTec.Core.Utils.Preferences.Preference pref);
 

@@ -501,7 +501,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
 
                 // Only a missing file opens the browser; other errors do nothing.
-                if ((int)_res == (int)FileError.FILE_NOT_FOUND)
+                if ((int)_res == (int)FileError.FileNotFound)
                 {
                     m_filename.Browse();
                 }

@@ -288,7 +288,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 			string filename = b;
 			// Cancelling the dialog is silent. Any other file error shows a warning naming the
 			// file.
-			if (readErr != global::Core.CoreOS.FileAPI.FileError.CANCELED) {
+			if (readErr != global::Core.CoreOS.FileAPI.FileError.Cancelled) {
 				MessageDialog.ShowWarning("ImagePath_ImageError", "ImagePath_FileError", new string[] { filename });
 			}
 		});

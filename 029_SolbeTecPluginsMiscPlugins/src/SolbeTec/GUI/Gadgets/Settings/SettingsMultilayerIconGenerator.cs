@@ -425,7 +425,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
         private void OnFileInputOSDNDEvent(FileInputGadget _fileInput, eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)
         {
-            if (_type == eOSDndEventType.DROP) {
+            if (_type == eOSDndEventType.Drop) {
                 if (_filenames != null && _filenames.Count > 0) {
                     // Extension patterns such as "*.png" become ".png" suffixes. The first dropped
                     // file that matches is used and the rest are ignored. Matching is
@@ -615,7 +615,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 //These image should be displayed keeping ratio such that the image doesn't stretch. Note that this will make it such
                 //that the cell's height may not be entirely utilised, but this is fine for now
-                _img.ImageFlags = eImageFlags.KeepRatioLargest | eImageFlags.NoScale;
+                _img.ImageFlags = eImageFlags.KeepAspectRatio | eImageFlags.None;
                 _img.Left = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
                 _img.Top = new GUIAlignmentInput(m_label.Height.value + 6f, m_label.Height.mode);
                 _img.Width = Width;
