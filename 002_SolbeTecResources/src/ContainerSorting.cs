@@ -37,6 +37,14 @@ namespace SolbeTec.Resources
       return _in.Where(_res => _res is IResourceContainer && ((IResourceContainer)_res).ContainsChildren());
     }
 
+    /// <summary>
+    /// The primary resources (those whose meta data marks them primary) and the folders.
+    /// </summary>
+    public static IEnumerable<ResourceBase> PrimaryResOrFolder(IEnumerable<ResourceBase> _in)
+    {
+      return _in.Where(_res => _res.IsPrimary || _res is GMFolder);
+    }
+
     public static IEnumerable<ResourceBase> FoldersOnly(IEnumerable<ResourceBase> _in)
     {
       return _in.Where(_res => _res is GMFolder);

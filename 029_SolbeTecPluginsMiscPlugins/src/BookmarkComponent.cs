@@ -34,7 +34,12 @@ namespace SolbeTec.Plugins.MiscPlugins
 			texUv = new rect();
 		}
 
-		public override float RenderGutter(System.TimeSpan deltaTime, rect contentArea)
+		/// <summary>
+		/// The rail is one icon (see RenderGutter) plus 2 px wide, bookmarks or not.
+		/// </summary>
+		public override float GutterWidth => (int)Math.Min(TextEditorPanel.Theme.LineHeight - 4f * SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion, 16f * SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion) + 2;
+
+		public override void RenderGutter(System.TimeSpan deltaTime, rect contentArea, Folding.VirtualPage page)
 		{
 			float dpiScale = SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion;
 			// The icon is 4 px (scaled) smaller than a line but no larger than 16 px (scaled). At
@@ -44,7 +49,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			IReadOnlyList<Document2Bookmark> vs = IDE.BookmarkManager.GetDocument2Bookmarks(Document.Link.Resource);
 			// With no bookmarks the gutter still reserves its width, so text does not shift when
 			// the first bookmark is added.
-			if (vs == null) return maximumIconSize + 2;
+			if (vs == null) return;
 
 			texPos.x = contentArea.x + 1;
 			texPos.w = maximumIconSize;
@@ -70,7 +75,6 @@ namespace SolbeTec.Plugins.MiscPlugins
 			    
 			}
 			
-			return maximumIconSize + 2;
 		}
 	}
 }

@@ -33,7 +33,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 		get { return -100; }
 	}
 	
-	public int GetWidth(DocumentView _file)
+	public int GetWidth(DocumentView _file, float dpiPixelToScreenConversion)
 	{
 		// A fixed 12 pixel column scaled by DPI, so at a conversion of 1.5 the gutter is 18 screen
 		// pixels wide.
@@ -47,13 +47,13 @@ class BookmarkGutterPlugin : IGutterPlugin
 	{
 		get
 		{
-			return eGutterPluginType.LEFT;
+			return eGutterPluginType.Bookmark;
 		}
 	}
 
 	Utils.IBookmarkManager BookmarkManager => IDE.BookmarkManager;
 
-	FontTTF m_numFont;
+	FontTTFforDPI m_numFont;
 	Colour m_numColour;
 
 	/// <summary>
@@ -125,7 +125,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 	}
 
 	/// <inheritdoc/>
-	public void RenderLine(DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines)
+	public void RenderLine(DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines, float dpiPixelToScreenConversion)
 	{
 		// Return if the icon texture isn't loaded or the document bookmark list isn't valid.
 		if (m_iconTex == null || m_bookmarkList == null)

@@ -33,7 +33,12 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         int prevMouseLine;
 
-        public override float RenderGutter(TimeSpan deltaTime, rect contentArea)
+        /// <summary>
+        /// The rail is one icon (see RenderGutter) plus 2 px wide, breakpoints or not.
+        /// </summary>
+        public override float GutterWidth => (int)Math.Min(TextEditorPanel.Theme.LineHeight - 4f * GUILayout.DPIPixelToScreenConversion, 16f * GUILayout.DPIPixelToScreenConversion) + 2;
+
+        public override void RenderGutter(TimeSpan deltaTime, rect contentArea, Folding.VirtualPage page)
         {
             var dpi = GUILayout.DPIPixelToScreenConversion;
             // The icon leaves 4 scaled pixels of line padding and is capped at 16, so a 20 pixel
@@ -66,9 +71,9 @@ namespace SolbeTec.Plugins.MiscPlugins
             var bps = BreakpointManager.GetBreakpointsForDocument(this.Document.Link.Resource);
             if (bps == null)
             {
-                // The rail width is returned even with no breakpoints so the gutter layout stays
-                // stable.
-                return textureSize + 2;
+                // GutterWidth keeps the rail's width even with no breakpoints, so the gutter
+                // layout stays stable.
+                return;
             }
             
 
@@ -79,10 +84,10 @@ namespace SolbeTec.Plugins.MiscPlugins
                 Scene.DrawTexturedQuadRegion(breakpoint.Disabled ? DisabledTexture : BreakpointTexture, this.texPos, this.texUv);
             }
             
-            return textureSize + 2;
+            return;
         }
 
-        public override bool OnKeyDown(global::Core.CoreOS.Input.Key key, uint scanCode, global::Core.CoreOS.Input.KeyModifiers modifiers, bool repeat)
+        public override bool OnKeyDown(global::Core.CoreOS.Input.Key key, global::Core.CoreOS.Input.Scancode scanCode, global::Core.CoreOS.Input.KeyModifiers modifiers, bool repeat)
         {
             if (key == global::Core.CoreOS.Input.Key.F9)
             {
@@ -100,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             var gutter = this.Panel.GetGutterRail(this.GutterRail);
             // The left button flag has already cleared on release, so a zero check marks the end
             // of a left click; clicks are ignored unless the panel has focus.
-            if ((this.Panel.SysFlags & SystemFlags.Focussed) == SystemFlags.Focussed && (buttons & eMouseButtons.LEFT) == 0 &&
+            if (this.Panel.HasFocus && (buttons & eMouseButtons.LEFT) == 0 &&
                 mousex >= gutter.X && mousex <= gutter.X + gutter.Width)
             {
                 this.Panel.XyToLineColumn(mousex, mousey, out var ml, out var mc, false);

@@ -45,10 +45,10 @@ class BreakpointGutterPlugin : GUIBase, IGutterPlugin
 	public int Priority => 0;
 
 	/// <inheritdoc/>
-    public eGutterPluginType PluginType => eGutterPluginType.RIGHT;
+    public eGutterPluginType PluginType => eGutterPluginType.Breakpoint;
 
     /// <inheritdoc/>
-    public int GetWidth(DocumentView _document)
+    public int GetWidth(DocumentView _document, float dpiPixelToScreenConversion)
     {
 	    // A null view reserves no gutter width.
 	    if (_document is null)
@@ -123,7 +123,7 @@ class BreakpointGutterPlugin : GUIBase, IGutterPlugin
 	}
 
 	/// <inheritdoc/>
-	public void RenderLine(DocumentView _document, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines)
+	public void RenderLine(DocumentView _document, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines, float dpiPixelToScreenConversion)
 	{
 		// The flag is cleared on the first line drawn, so one repaint consumes any pending
 		// request.

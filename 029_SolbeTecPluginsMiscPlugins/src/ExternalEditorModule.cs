@@ -48,7 +48,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 					// SWF and Spine sprites open their own associated file; every other type,
 					// Bitmap included, opens the PNG.
-					var filetype = spr.type == eGMSpriteType.SWF ? eSpriteAssociatedFile.SWF : spr.type == eGMSpriteType.Spine ? eSpriteAssociatedFile.Spine : eSpriteAssociatedFile.PNG;
+					var filetype = spr.type == eGMSpriteType.SWF ? eSpriteAssociatedFile.SWF : spr.type == eGMSpriteType.Spine ? eSpriteAssociatedFile.Json : eSpriteAssociatedFile.Png;
 					// Only the first frame is opened, using the first path it reports.
 					string spritefile = MacroExpansion.Expand(spr.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(filetype)[0]);
 
@@ -84,7 +84,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						_ = Task.Run(async () =>
 						{
 							// Only used for Spine projects
-							CmdProcess cmd = new();
+							CmdProcess cmd = null;
 
 							// The path is quoted so that paths with spaces reach the editor as one
 							// argument.

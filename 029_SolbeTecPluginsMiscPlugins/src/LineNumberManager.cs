@@ -18,8 +18,8 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// different view draws.
         /// </summary>
         static DocumentView ms_currentFile = null;
-        static FontTTF ms_lineNumFont;
-        static FontTTF ms_readOnlyFont;
+        static FontTTFforDPI ms_lineNumFont;
+        static FontTTFforDPI ms_readOnlyFont;
         static Colour ms_lineNumColour;
         static Colour ms_readOnlyColour;
 
@@ -29,7 +29,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         public int Priority { get { return 100; } }
         public eGutterPluginType PluginType { get { return eGutterPluginType.LineNumber; } }
 
-        public int GetWidth( DocumentView _file )
+        public int GetWidth( DocumentView _file, float dpiPixelToScreenConversion )
         {
             if( _file != null )
             {
@@ -40,7 +40,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // At least three digits are reserved. Example: 1234 lines gives 4 × width of
                     // "0" + 8 scaled pixels.
                     int maxWidth = Math.Max( lineCount.ToString().Length, 3 );
-                    float lineNumWidth = ms_lineNumFont != null ? ms_lineNumFont.GetWidth( "0", 0 ) : 0;
+                    float lineNumWidth = ms_lineNumFont != null ? ms_lineNumFont.Parent.GetWidth( "0", 0 ) : 0;
                     // RenderLine reads this margin too, so GetWidth must run before lines are
                     // drawn.
                     m_margin = 8 * GUILayout.DPIPixelToScreenConversion;
@@ -63,7 +63,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             return false;
         }
-        public void RenderLine( DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines )
+        public void RenderLine( DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines, float dpiPixelToScreenConversion )
         {
             if( _file != ms_currentFile )
             {
@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
 
             Colour textCol = _readOnly ? ms_readOnlyColour : ms_lineNumColour;
-            FontTTF font = _readOnly ? ms_readOnlyFont : ms_lineNumFont;
+            FontTTFforDPI font = _readOnly ? ms_readOnlyFont : ms_lineNumFont;
 
             Document file = _file.GetDocument();
             if( file?.Options.ShowLineNumbers == true )

@@ -30,7 +30,7 @@ internal class CommonErrorParsing
         _subType = 0;
 
         _type = EventToString.GetEventNumFromString(typeString);
-        if (_type == (int)eGMEventType.EV_COLLISION)
+        if (_type == (int)SolbeTec.Resources.eventtype_t.ev_collision)
         {
             _collisionObjectId = ResourcesHelper.RetrieveResourceByName(subTypeString) as GMObject;
         }
@@ -41,7 +41,7 @@ internal class CommonErrorParsing
         }
 
         // Create and Destroy have only one subtype each, so any parsed subtype is forced to 0.
-        if ((int)eGMEventType.EV_CREATE == _type || (int)eGMEventType.EV_DESTROY == _type)
+        if ((int)SolbeTec.Resources.eventtype_t.ev_create == _type || (int)SolbeTec.Resources.eventtype_t.ev_destroy == _type)
         {
             _subType = 0;
         }
@@ -430,22 +430,22 @@ internal class CommonErrorParsing
             if (sub == evt.eventNum && evt.eventType == type)
             {
                 String eventkey = "CompileError_Event";
-                if ((int)eGMEventType.EV_COLLISION == type)
+                if ((int)SolbeTec.Resources.eventtype_t.ev_collision == type)
                 {
                     // Check collision object
                     if (evt.collisionObjectId == null || evt.collisionObjectId != collisionObj)
                         continue;
                     eventkey = "CompileError_Collision";
                 }
-                if ((int)eGMEventType.EV_KEYBOARD == type)
+                if ((int)SolbeTec.Resources.eventtype_t.ev_keyboard == type)
                 {
                     eventkey = "CompileError_KeyEvent";
                 }
-                if ((int)eGMEventType.EV_KEYPRESS == type)
+                if ((int)SolbeTec.Resources.eventtype_t.ev_keypress == type)
                 {
                     eventkey = "CompileError_KeyPressed";
                 }
-                if ((int)eGMEventType.EV_KEYRELEASE == type)
+                if ((int)SolbeTec.Resources.eventtype_t.ev_keyrelease == type)
                 {
                     eventkey = "CompileError_KeyReleased";
                 }

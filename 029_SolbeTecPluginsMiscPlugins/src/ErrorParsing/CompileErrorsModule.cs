@@ -282,12 +282,12 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     public void CopySelectedNodes()
     {
       string compileOutput = "";
-      // Each row is expected to hold a GridRow whose first gadget is a Label, which is how every
+      // Each row is expected to hold a TableRow whose first gadget is a Label, which is how every
       // AddRow call here builds it. Each caption is followed by '\n'.
       foreach(GUIBase item in ((ListBox)m_errors).GadgetSelections)
       {
         //Last gadget inside row is the label of the compile error
-        compileOutput += (((item.Gadgets[0] as GridRow).Gadgets[0] as Label).Caption) + '\n';
+        compileOutput += (((item.Gadgets[0] as TableRow).Gadgets[0] as Label).Caption) + '\n';
       }
       SystemClipboard.SetText(compileOutput);
     }
@@ -434,7 +434,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
 
       //-- Clear out the "no errors" code here if it still exists
-      if (1 == m_errors.ItemCount && "CompileErrors_NoErrors" == ((m_errors.Items[0].Gadgets[0] as GridRow).Gadgets[0] as Label).LocalisationCaption)
+      if (1 == m_errors.ItemCount && "CompileErrors_NoErrors" == ((m_errors.Items[0].Gadgets[0] as TableRow).Gadgets[0] as Label).LocalisationCaption)
       {
         m_errors.RemoveAllListItems(false);
       }
