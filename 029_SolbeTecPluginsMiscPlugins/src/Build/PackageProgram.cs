@@ -139,7 +139,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -226,7 +226,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -251,13 +251,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 					else
 					{
-						Log.WriteLine(eLog.ide, "Packaging cancelled");
+						Log.WriteLine(eLog.Developer, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 
 				}, (_a, _b, _c) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -348,7 +348,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -473,7 +473,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (result, message, userData) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 		}
@@ -512,7 +512,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				{
 					TextBox.Text = m_outputText.ToString();
 
-					Log.WriteLine(eLog.module, localisedFormat, _parameters);
+					Log.WriteLine(eLog.Developer, localisedFormat, _parameters);
 				});
 			}
 		}
@@ -777,31 +777,31 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				bool sizeIsCorrect = false;
 
-				Log.WriteLine(eLog.module, "Adding Compilation to Main Thread");
+				Log.WriteLine(eLog.Developer, "Adding Compilation to Main Thread");
 
 					// Writing macros, preferences and the build file is done inside the window
 					// manager's pre-process step rather than on this task.
 					SolbeTec.GUI.WindowManager.OnPreProcess.DoOnce((TimeSpan _delta) =>
 				{
-						Log.WriteLine(eLog.module, "Starting Compilation to Main Thread");
+						Log.WriteLine(eLog.Developer, "Starting Compilation to Main Thread");
 
-					Log.WriteLine(eLog.module, "Compilation: Setting BuildActive");
+					Log.WriteLine(eLog.Developer, "Compilation: Setting BuildActive");
 
 					Common.BuildActive = eBuildType.Package;
 
-						Log.WriteLine(eLog.module, "Compilation: WriteMacros");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteMacros");
 
 					Common.WriteMacros();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTormeViaPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTormeViaPreferences");
 
 					Preferences.WriteTormeViaPreferences();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTargetOptions");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTargetOptions");
 
 					Common.WriteTargetOptions( m_runtime, "" );
 
-						Log.WriteLine(eLog.module, "Compilation: WriteSteamPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteSteamPreferences");
 
 					Preferences.WriteSteamPreferences();
 
@@ -818,7 +818,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 						env["IsLiveWallpaper"] = "True";
 						env["OutputAllShaders"] = "True";
 					}
-					Log.WriteLine(eLog.module, "Compilation: WriteToBuildFile");
+					Log.WriteLine(eLog.Developer, "Compilation: WriteToBuildFile");
 
 					// The completion callback runs after the external build ends. It reports the
 					// exit code, checks the zip size, and then releases the waiting loop below.
@@ -826,7 +826,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					{
 						SendExitCodeToConsole(_exitcode);
 						OutputCompilationResult(_exitcode);
-						Log.WriteLine(eLog.module, "Compilation: finished - {0}", _exitcode);
+						Log.WriteLine(eLog.Developer, "Compilation: finished - {0}", _exitcode);
 
 						// Don't attempt to upload an empty or tiny file
 						if (FileIO.CheckFileExists(filename))
@@ -841,7 +841,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}, false );
 				});
 			
-				Log.WriteLine(eLog.module, "Starting Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Starting Wait for compilation loop");
 
 				// Waits in 500 ms slices and stops early on cancellation. When the wait is cut
 				// short, sizeIsCorrect is still false unless the callback has already finished.
@@ -855,7 +855,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 				}
 
-				Log.WriteLine(eLog.module, "Finished Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Finished Wait for compilation loop");
 
 				if ( sizeIsCorrect == false)
 				{
@@ -1208,14 +1208,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 	
 			if ( ProjectInfo.Current == null )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 				return;
 			}
 
 			if ( !Common.CheckProject() )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1224,7 +1224,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// User should be warned if they try to build without a licence
 			if ( !Common.CheckSpineLicence( "try_package_program", _ide.Params ) || !Common.CheckPlatformSettings( runtime, true ) )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1466,7 +1466,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1524,7 +1524,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1579,7 +1579,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1825,7 +1825,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1930,7 +1930,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				_pf(runtime, buildType, filename, ProcessComplete);
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}

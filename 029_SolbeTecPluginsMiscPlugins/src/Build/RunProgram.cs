@@ -505,7 +505,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     void ParseOutputChannel(eOutputType _type, eOutputStream _stream, System.Guid _key, object _text)
     {
       // Only the error stream is inspected, and the text must equal the phrase exactly.
-      if ((_stream & eOutputStream.Errors) == 0)
+      if ((_stream & eOutputStream.Output) == 0)
       { // only consider stderr messages for now
         return;
       }
@@ -596,7 +596,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             m_stopFirstDialog.Close();
           }
           m_stopFirstDialog = null;
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_SAVE);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_SAVE);
           return;
         }
 
@@ -774,12 +774,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
       if (_exitcode == 0 || Common.BuildActive == eBuildType.ForceStop)
       {
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_COMPLETE);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_COMPLETE);
       }
       else
       {
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
       }
       Common.BuildActive = eBuildType.Nothing;
     }
@@ -831,8 +831,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
       if (Common.CheckProject() == false)
       {
         m_state = BuildState.IDLE;
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
         return;
       }
 
@@ -841,8 +841,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
           || (Common.CheckPlatformSettings(sRuntime, false) == false))
       {
         m_state = BuildState.IDLE;
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-        StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+        StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
         return;
       }
       if (m_debug)
@@ -851,8 +851,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         if (DebuggerManager.ShowDeviceIPDialog())
         {
           m_state = BuildState.IDLE;
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED);
-          StudioConsole.WriteLine(eOutputStream.ProgramOutput, RUN_FAILED_MORE_INFO);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED);
+          StudioConsole.WriteLine(eOutputStream.Output, RUN_FAILED_MORE_INFO);
           return;
         }
       }
