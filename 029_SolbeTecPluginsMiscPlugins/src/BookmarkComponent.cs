@@ -39,7 +39,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		/// </summary>
 		public override float GutterWidth => (int)Math.Min(TextEditorPanel.Theme.LineHeight - 4f * SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion, 16f * SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion) + 2;
 
-		public override void RenderGutter(System.TimeSpan deltaTime, rect contentArea, Folding.VirtualPage page)
+		public override void RenderGutter(System.TimeSpan deltaTime, rect contentArea, SolbeTec.TextEditor2.Folding.VirtualPage page)
 		{
 			float dpiScale = SolbeTec.GUI.GUILayout.DPIPixelToScreenConversion;
 			// The icon is 4 px (scaled) smaller than a line but no larger than 16 px (scaled). At

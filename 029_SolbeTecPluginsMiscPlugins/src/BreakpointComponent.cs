@@ -38,7 +38,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// </summary>
         public override float GutterWidth => (int)Math.Min(TextEditorPanel.Theme.LineHeight - 4f * GUILayout.DPIPixelToScreenConversion, 16f * GUILayout.DPIPixelToScreenConversion) + 2;
 
-        public override void RenderGutter(TimeSpan deltaTime, rect contentArea, Folding.VirtualPage page)
+        public override void RenderGutter(TimeSpan deltaTime, rect contentArea, SolbeTec.TextEditor2.Folding.VirtualPage page)
         {
             var dpi = GUILayout.DPIPixelToScreenConversion;
             // The icon leaves 4 scaled pixels of line padding and is capped at 16, so a 20 pixel

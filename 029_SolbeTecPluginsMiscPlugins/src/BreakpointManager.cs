@@ -16,7 +16,6 @@ using global::Core.CoreOS.FileAPI;
 using Core.Utils;
 using Core.Utils.Preferences;
 using FileAPI;
-using global::IDE;
 using Graphics;
 using User.UserPrefs;
 using Utils;
@@ -616,7 +615,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     void UpdateLabelFont(Label _label)
     {
         // An aa value of 1 selects no antialiasing; every other value antialiases.
-        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.Antialias;
+        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
         var bold = eFontStyleFlags.None;
 
         // Only Italic and Bold map to a font flag; any other style is drawn regular.
@@ -890,7 +889,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
         m_breakpointContainer = new StackPanel();
         m_breakpointContainer.StackOrder = eStackOrder.LeftToRight;
-        m_breakpointContainer.Top = 0;
+        m_breakpointContainer.Top = GUIMeasurement.NativePixels(0);
         m_breakpointContainer.ResizeMode = eStackPanelResizeMode.ResizeWidth;
         
         m_panel.AddChildGadget(m_breakpointContainer);
@@ -957,7 +956,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         if (allBreakpoints.Count == 0)
         {
             Label lbl = new Label("Breakpoint Help");
-            lbl.MarginLeft = 3;
+            lbl.MarginLeft = GUIMeasurement.NativePixels(3);
             lbl.LocalisationCaption = "Breakpoint_Help";
             UpdateLabelFont(lbl);
             m_breakpointContainer.AddChildGadget(lbl);

@@ -330,7 +330,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					selectionIndex = this.diagnostics.Count - 1;
 					break;
 				case Key.Enter:
-				case Key.KpReturn:
+				case Key.NumPadEnter:
 					foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
 					{
 						diagnostic.GoToInDocument();
@@ -477,7 +477,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				contentHeight = this.diagnostics.Count * ( this.font.GetLineHeight( Font.FontHeight ) + RowMargin );
 			}
 
-			Layout.AdjustAreaDimensions( 0, contentHeight - contentArea.h, true );
+			Layout.AdjustAreaDimensions( GUILayout.DPIPixelToScreenConversion, 0, contentHeight - contentArea.h, true );
 			Layout.AdjustAreaPositions( 0, -( contentArea.y - ( contentHeight - contentArea.h ) ) );
 		}
 
@@ -766,7 +766,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			return diagnostic.Severity switch
 			{
-				DocumentDiagnosticSeverity.Parser => true,
+				DocumentDiagnosticSeverity.None => true,
 				DocumentDiagnosticSeverity.Error => FilterErrors,
 				DocumentDiagnosticSeverity.Warn => FilterWarns,
 				DocumentDiagnosticSeverity.Hint => FilterSuggestions,

@@ -51,7 +51,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		protected void PreferencesDialog_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
 			// Acts only when the left button is not among _buttons.
-			if ((_buttons & eMouseButtons.LeftButton) == 0)
+			if ((_buttons & eMouseButtons.Left) == 0)
 			{
 				GUIBase dragGadget = m_settingsTree.m_window.WindowTitleBar.DragGadget;
 				if (dragGadget != null && m_settingsTree.m_window.WindowTitleBar.IsTopLevelWindow())

@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             },
             (_error, message, data) =>
             {
-                Log.WriteLine(eLog.SYSTEM, "No Filename selected for 'Project Layout Load'");
+                Log.WriteLine(eLog.Default, "No Filename selected for 'Project Layout Load'");
             });
         }
 
@@ -81,7 +81,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 },
                 delegate(global::Core.CoreOS.FileAPI.FileError _error, string message, object data)
                 {
-                    Log.WriteLine(eLog.SYSTEM, "No selection for 'Save As...'");
+                    Log.WriteLine(eLog.Default, "No selection for 'Save As...'");
                 });
         }
 

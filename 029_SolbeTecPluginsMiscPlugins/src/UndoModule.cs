@@ -295,7 +295,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     if( count < focusIndex )
                         selectedLabel.ContentColour = Colour.Gray;
 
-                    selectedLabel.HAlignment = eFontAlign.fa_left;
+                    selectedLabel.HAlignment = eFontAlign.Left;
                     selectedLabel.Left = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.Pixel );
 
                     m_displayPanel.AddChildGadget( selectedLabel );

@@ -9,7 +9,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     [DataContract]
     class LinuxPreferences
     {
-        [DataMember, Prefs("machine.Platform Settings.Linux.steamrt_sdk_dir", "Steam Runtime SDK Directory", "Preferences_linux_steamrt_sdk_dir", ePrefType.Folder)]
+        [DataMember, Prefs("machine.Platform Settings.Linux.steamrt_sdk_dir", "Steam Runtime SDK Directory", "Preferences_linux_steamrt_sdk_dir", ePrefType.text_path)]
         public string steamrt_sdk_dir{ get; set; }
 
         public LinuxPreferences()

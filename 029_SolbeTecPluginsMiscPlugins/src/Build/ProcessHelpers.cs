@@ -30,7 +30,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.Error, "No valid signature on {0}: {1}", _path, e.Message);
+                Log.WriteLine(eLog.Critical, "No valid signature on {0}: {1}", _path, e.Message);
                 return false;
             }
         }
@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             }
             catch (System.ComponentModel.Win32Exception e)
             {
-                Log.WriteLine(eLog.Error, "Could not end process {0}: {1}", _process.Id, e.Message);
+                Log.WriteLine(eLog.Critical, "Could not end process {0}: {1}", _process.Id, e.Message);
             }
         }
     }

@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             if (options == null)
                 return false;
             options.option_gameguid = Guid.NewGuid().ToString();
-            Log.WriteLine(eLog.SIGNIFICANT, "Project id taken on the server; a new game id was given to the project");
+            Log.WriteLine(eLog.Critical, "Project id taken on the server; a new game id was given to the project");
             return true;
         }
     }

@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     private static void UpdateLabelFont(Label _label)
     {
       // A value of 1 selects no anti-aliasing, and any other value selects high quality.
-      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.eAntiAliasNone : eAntiAliasMode.eAntiAliasHighQuality;
+      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
       eFontStyleFlags style = eFontStyleFlags.None;
       // Only Bold and Italic are mapped. Any other style falls back to normal.
       if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold)

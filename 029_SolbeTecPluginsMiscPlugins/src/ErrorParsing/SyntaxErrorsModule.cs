@@ -80,7 +80,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         void UpdateLabelFont(Label _label)
         {
             // Only an aa value of 1 turns anti-aliasing off. Every other value draws smooth.
-            eAntiAliasMode aaMode = 1 == Settings.TextSettings.aa ? eAntiAliasMode.eAntiAlias_None : eAntiAliasMode.eAntiAlias_Smooth;
+            eAntiAliasMode aaMode = 1 == Settings.TextSettings.aa ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
             eFontStyleFlags flags = eFontStyleFlags.None;
             // Only italic or bold map to a flag. Any other style draws with no style flags.
             if (Settings.TextSettings.style == eFontStyle.italic)

@@ -407,7 +407,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector
 				int dockIndex = _dockIndex;
 				if ( _targetDock != eDockContainerType.eNone )
 				{
-					Ide.WindowManager.GetDock( _targetDock, -1, default(Guid) ).DockGadget( m_window, _targetTab, true, _insertindex: -1 );
+					Ide.WindowManager.GetDock( _targetDock, -1, default(Guid) ).DockGadget( m_window, _targetTab, true, _docklistindex: -1 );
 				}
 				else
 				{

@@ -426,7 +426,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 			// see the key.
 			m_nameTextbox.OnKeyDown.DoEveryTime((Key key, global::Core.CoreOS.Input.Scancode scanCode, KeyModifiers modifiers, bool repeat) =>
 			{
-				if (key == Key.Enter || key == Key.KeypadEnter) 
+				if (key == Key.Enter || key == Key.NumPadEnter) 
 				{
 					m_btnGo.ClickButton();
 				}
