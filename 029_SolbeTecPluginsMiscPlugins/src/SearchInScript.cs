@@ -13,6 +13,7 @@ using FendaRen.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
 using SolbeTec.KeyboardShortcuts;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils;
 
@@ -158,7 +159,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             replaceAll.RequestDisabled = !replaceMode;
             // Row 2 of the grid is the replace row. It is collapsed to zero height rather than
             // hidden, and restored from the height saved at creation.
-            m_window.GridRowLayout[2].value = replaceMode ? m_replaceCellHeight : 0.0f;
+            m_window.GridRowLayout[2] = m_window.GridRowLayout[2].WithValue(replaceMode ? m_replaceCellHeight : 0.0f);
             m_replaceTextbox.DirtyLayout();
             // The window can only be laid out again after the replace box has its new size, so its
             // relayout is chained to the box's next layout update.
@@ -169,7 +170,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             void AddShortcut(KeyboardShortcuts.Hotkey hotkey, Action action)
             {
-                GadgetShortcut s = new GadgetShortcut(hotkey, action, window, null);
+                GadgetShortcut s = new GadgetShortcut(hotkey.Name, action, window, null);
                 m_shortcuts.Add(s);
                 KeyboardShortcuts.KeyboardShortcutManager.RegisterShortcut(s);
             }
@@ -262,7 +263,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                 // The search hotkey refills the existing bar from the current selection, as a
                 // fresh open does.
-                if (KeyboardShortcutManager.IsHotkeyPressed(SearchInScriptHotkey, SolbeTec.LaptopCompatibility.eLaptopModeKey.Off))
+                if (KeyboardShortcutManager.IsHotkeyPressed(SearchInScriptHotkey))
                 {
                     var text = textPanel.DocumentView.GetSelectedText();
 
@@ -295,7 +296,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                         searchTextBox.SelectAll();
                     }
                 }
-                if (KeyboardShortcutManager.IsHotkeyPressed(ReplaceInScriptHotkey, SolbeTec.LaptopCompatibility.eLaptopModeKey.Off))
+                if (KeyboardShortcutManager.IsHotkeyPressed(ReplaceInScriptHotkey))
                 {
                     var toggleReplace = grid.FindGadget<ToggleButton>("toggle_replace");
                     ComboBox replaceTextBox = grid.FindGadget<ComboBox>("replace");
@@ -377,13 +378,13 @@ namespace SolbeTec.Plugins.MiscPlugins
                     m_replaceTextbox.RequestDisabled = true;
                     replaceButton.RequestDisabled = true;
                     replaceAllButton.RequestDisabled = true;
-                    m_window.GridRowLayout[2].value = 0.0f;
+                    m_window.GridRowLayout[2] = m_window.GridRowLayout[2].WithValue(0.0f);
 
                     ToggleButton toggleReplace = m_window.FindGadget<ToggleButton>("toggle_replace");
                     toggleReplace.Deactivated = m_docView.ReadOnly;
                     toggleReplace.OnButtonStateChange.DoEveryTime((_state)=> SetReplaceMode(_state));
                     if (!toggleReplace.Deactivated &&
-                        KeyboardShortcutManager.IsHotkeyPressed(ReplaceInScriptHotkey, SolbeTec.LaptopCompatibility.eLaptopModeKey.Off))
+                        KeyboardShortcutManager.IsHotkeyPressed(ReplaceInScriptHotkey))
                     {
                         if (toggleReplace.Pressed == false)
                         {
@@ -885,7 +886,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 m_docView.SelectSearchResult(found.lineNum, found.charNum, found.matched.Length);
                 if (found.lineNum == tSelectionEndLine && found.charNum == tSelectionEndColumn)
                 {
-                    m_docView.ReplaceSearchString(m_lastReplaceString);
+                    m_docView.ReplaceSearchString(m_lastReplaceString, true);
                     OnFindNext();
                 }
             }
@@ -944,7 +945,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // offset 1, so the second match is selected at column 7.
                 int currentLine = -1;
                 int offset = 0;
-                TextEditInfo editInfo = m_docView.BeginEdit();
+                TextEditInfo editInfo = m_docView.BeginEdit(false);
                 foreach (var found in foundResults)
                 {
                     if (found.lineNum != currentLine)
@@ -968,7 +969,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                 if (m_selectionOnly.Checked)
                 {
-                    m_docView.SetGhostSelection(ghostSelectionBeginLine, ghostSelectionBeginColumn, ghostSelectionEndLine, ghostSelectionEndColumn);
+                    m_docView.SetGhostSelection(ghostSelectionBeginLine, ghostSelectionBeginColumn, ghostSelectionEndLine, ghostSelectionEndColumn, eSelectionType.None);
                 }
             }
 
@@ -1024,7 +1025,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 m_docView.SelectSearchResult(previous.lineNum, previous.charNum, previous.matched.Length);
                 if (_replace)
                 {
-                    m_docView.ReplaceSearchString(m_lastReplaceString);
+                    m_docView.ReplaceSearchString(m_lastReplaceString, true);
                 }
 
                 TextEditorPanel textPanel = m_docView.Viewer as TextEditorPanel;

@@ -9,6 +9,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.KeyboardShortcuts;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Plugins.MiscPlugins;
 
@@ -468,7 +469,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
 
     static bool IsHotkeyPressed(Hotkey _hotkey)
     {
-        return KeyboardShortcutManager.IsHotkeyPressed(_hotkey, default(LaptopCompatibility.eLaptopModeKey));
+        return KeyboardShortcutManager.IsHotkeyPressed(_hotkey);
     }
 
     void OnClose()
