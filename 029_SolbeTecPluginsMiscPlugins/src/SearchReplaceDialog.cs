@@ -529,8 +529,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // Any state other than IDLE disables the search and replace buttons. Stop is enabled
             // only while RUNNING.
-            bool idle = SearchReplace.SearchState == SearchReplace.eSearchState.IDLE;
-            bool running = SearchReplace.SearchState == SearchReplace.eSearchState.RUNNING;
+            bool idle = SearchReplace.SearchState == SearchReplace.eSearchState.Idle;
+            bool running = SearchReplace.SearchState == SearchReplace.eSearchState.Searching;
 
             m_findNextButton.Deactivated = (!idle);
             m_findAllButton.Deactivated = (!idle);
@@ -760,7 +760,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // For DnD results, any selection in the result's view counts as highlighted.
                     // For scripts, the selection must start at the result's line and character in
                     // one of the open views.
-                    DocumentView dv = currResult.DocView;
+                    DocumentView dv = currResult.DocView as DocumentView;
                     if (dv != null && dv.HasSelection())
                     {
                         return true;
@@ -907,7 +907,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             m_ReplaceAllConfirmDialog = ConfirmDialog.ShowDialog(
                 "YesNoDialog", confirmResult,
                 "SearchReplace_ReplaceAllQuery", "Dialog_Confirm",
-            bModal: true, iChosenButton: -1);
+            bModal: true);
 
             // if there are any security restricted dnd results, there will be problems collecting and writing
             // so warn the user
@@ -1038,7 +1038,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 if (replaceResults.isDnd)
                 {
                     // there is only 1 possible editor for a dnd
-                    views = new List<DocumentView>() { replaceResults.DocView };
+                    views = new List<DocumentView>() { replaceResults.DocView as DocumentView };
                 }
                 else
                 {
@@ -1348,7 +1348,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         }
 
         //-------------------------------------------------------
-        [PluginFunction("close_search_replace", "close_project_layout", "Close search and replace", functionType: "function")]
+        [PluginFunction("close_search_replace", "close_project_layout", "Close search and replace", "function")]
         public void close_search_replace()
         {
             // Also deactivates the module here, since closing alone leaves deactivation to

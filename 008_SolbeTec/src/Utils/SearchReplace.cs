@@ -39,6 +39,8 @@ namespace SolbeTec.Utils
             NOTES = 64,
             EXTENSION = 128,
             SEQUENCE = 256,
+            // the search dialog's own category; no resource type is searched for it yet
+            CONSTANTS_AND_MACROS = 512,
         }
         public enum ResultType
         {

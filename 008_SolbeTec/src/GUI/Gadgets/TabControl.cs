@@ -172,6 +172,7 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             bool changed = ActiveTab != _tab;
             ActiveTab = _tab;
+            _tab.ActiveTimestamp = DateTime.Now;
             foreach (var tab in m_tabs)
             {
                 bool active = tab == _tab;
@@ -373,6 +374,10 @@ namespace SolbeTec.GUI.Gadgets
         /// True while this tab is the gadget being dragged.
         /// </summary>
         public bool Dragging => WindowManager?.DragGadget == this;
+        /// <summary>
+        /// When the tab was last made its control's active tab.
+        /// </summary>
+        public DateTime ActiveTimestamp { get; internal set; }
 
         //---------------------------------------------------------------------------
         public TabItem()

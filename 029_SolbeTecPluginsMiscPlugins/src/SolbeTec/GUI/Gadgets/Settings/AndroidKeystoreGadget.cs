@@ -26,10 +26,12 @@ namespace SolbeTec.GUI.Gadgets.Settings
     public class AndroidKeystoreGadget : SolbeTec.GUI.Gadgets.StackPanel, ISettingsGadget
     {
         // Callback for value changes
-        public WeakEvent<InputValueChanged> OnValueChanged { get; } = new WeakEvent<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
 
         // Callback for save value changes
-        public WeakEvent<InputValueChanged> OnForceSave { get; } = new WeakEvent<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
 
         private AndroidKeystore m_settings;
 
@@ -234,8 +236,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
             string opensslExe = RalvoVel.Combine("${runtimeLocation}", MacroExpansion.Expand("${openssl_exe_path}"));
             
             // Let's use openssl installed on Mac/Linux, as the one provided in our runtime isn't capable of accessing a keystore file.
-            if (global::Core.CoreOS.System.Platform.OSType == YYTargetRuntime.Core.Platform.OS_MACOSX ||
-                global::Core.CoreOS.System.Platform.OSType == YYTargetRuntime.Core.Platform.OS_LINUX)
+            if (global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS ||
+                global::Core.CoreOS.System.Platform.OSType == eOSType.Linux)
             {
                 // On macOS and Linux the system openssl on the PATH is used instead.
                 opensslExe = "openssl";

@@ -6,21 +6,23 @@ using SolbeTec.GUI.Layout;
 
 [SettingsGadget(Core.Utils.Preferences.ePrefType.text_path, typeof(NSISInstallScripts))]
 public class NSISInstallerGadget : Grid, ISettingsGadget {
-	public Core.Utils.WeakEvent<InputValueChanged> OnValueChanged { get; } = new Core.Utils.WeakEvent<InputValueChanged>();
-	public Core.Utils.WeakEvent<InputValueChanged> OnForceSave { get; } = new Core.Utils.WeakEvent<InputValueChanged>();
+	private Core.Utils.WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new Core.Utils.WeakEventStruct<InputValueChanged>();
+	public ref Core.Utils.WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+	private Core.Utils.WeakEventStruct<InputValueChanged> m_backing_OnForceSave = new Core.Utils.WeakEventStruct<InputValueChanged>();
+	public ref Core.Utils.WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
 
 	/// <summary>
 	/// Both casts use as, so mSettings or mOptions becomes null if the preference value or options
 	/// resource is another type. The handlers use mOptions without checking it.
 	/// </summary>
-	public void Initialise(Core.Utils.Preferences.Preference _pref, Resources.GMOptionsBase _optionsResourceID) {
+	public void Initialise(Core.Utils.Preferences.Preference _pref, SolbeTec.Resources.GMOptionsBase _optionsResourceID) {
 		StyleName = "nsisinstallergadget_style";
 		
 		OnRender.DoEveryTime(base.RenderContent);
 		OnLayoutCreated.DoOnce(Gadget_LayoutCreated);
 		
 		mSettings = (_pref.value as NSISInstallScripts);
-		mOptions = (_optionsResourceID as Resources.GMWindowsOptions);
+		mOptions = (_optionsResourceID as SolbeTec.Resources.GMWindowsOptions);
 	
 		AddLayout(LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("settings_layout_nsisinstallergadget")));	
 
@@ -113,7 +115,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 	
 			if (mLicensePath != null) {
 				mLicensePath.OnValueChanged.DoEveryTime(delegate(string value) {
-					if (!Resources.FileIO.CheckFileExists(value)) {
+					if (!SolbeTec.Resources.FileIO.CheckFileExists(value)) {
 						return;
 					}
 	
@@ -131,11 +133,11 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 					// The options resource is ignored by the watcher only while its config file is
 					// overwritten, so the copy doesn't look like an outside change. Unignore must
 					// follow the copy.
-					Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
+					SolbeTec.Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
 	
-					Resources.FileIO.CopyFile(value, Core.Utils.MacroExpansion.Expand(file));
+					SolbeTec.Resources.FileIO.CopyFile(value, Core.Utils.MacroExpansion.Expand(file));
 	
-					Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(mOptions);
+					SolbeTec.Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(mOptions);
 	
 					// The event is raised with the project-relative path, and that path is stored.
 					// It is not the source path the user picked.
@@ -147,7 +149,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 	
 			if (mScriptPath != null) {
 				mScriptPath.OnValueChanged.DoEveryTime(delegate(string value) {
-					if (!Resources.FileIO.CheckFileExists(value)) {
+					if (!SolbeTec.Resources.FileIO.CheckFileExists(value)) {
 						return;
 					}
 	
@@ -159,11 +161,11 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 					string savePath = Core.Utils.RalvoVel.Combine("installer", fileName);
 					var file = mOptions.GetConfigFilePath(savePath);
 	
-					Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
+					SolbeTec.Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
 	
-					Resources.FileIO.CopyFile(value, Core.Utils.MacroExpansion.Expand(file));
+					SolbeTec.Resources.FileIO.CopyFile(value, Core.Utils.MacroExpansion.Expand(file));
 	
-					Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(mOptions);
+					SolbeTec.Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(mOptions);
 	
 					OnValueChanged.Throw(savePath);
 	
@@ -223,7 +225,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 	}
 
 	public void UpdateSettings() {
-		Resources.FileIO.RequestProjectSave();
+		SolbeTec.Resources.FileIO.RequestProjectSave();
 	}
 		
 	public void BrowseForImage(Image _image, string _path, int _width, int _height) { 
@@ -297,14 +299,14 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 	public void OnEdit(string _copyTo, FileInputGadget _gadget) {
 		// Clean up macros so we copy the full path.
 		string newPath = Core.Utils.MacroExpansion.Expand(_copyTo);
-		string oldPath = Core.Utils.MacroExpansion.Expand(Resources.FileIO.ResourceReferencePath(_gadget.ValueToString()));
+		string oldPath = Core.Utils.MacroExpansion.Expand(SolbeTec.Resources.FileIO.ResourceReferencePath(_gadget.ValueToString()));
 	
 		// Ok, we might need to copy this bad boy.
-		Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
+		SolbeTec.Resources.ProjectInfo.Current?.Watcher?.IgnoreResource(mOptions);
 		// Copies when the paths differ (compared ignoring case) or when the target file is
 		// missing, then opens the editor only after the copy completes, so the editor never opens
 		// a file that is not there yet. Otherwise it opens the existing file directly.
-		if (!newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase) || Resources.FileIO.CheckFileExists(newPath) == false) {
+		if (!newPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase) || SolbeTec.Resources.FileIO.CheckFileExists(newPath) == false) {
 			// we need to copy the file.
 			FileAPI.SourceControlAction scmEditCopy = new FileAPI.SourceControlAction("NSIS: script copy");
 			scmEditCopy.AddDirectory(Core.Utils.RalvoVel.GetDirectoryName(newPath));
@@ -320,11 +322,11 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 		}
 	}
 
-	private void OpenExternalTextEditor(string _path, Resources.ResourceBase _optionId) {
+	private void OpenExternalTextEditor(string _path, SolbeTec.Resources.ResourceBase _optionId) {
 		System.Diagnostics.Process proc = new System.Diagnostics.Process();
 	
 		switch(global::Core.CoreOS.System.Platform.OSType) {
-			case global::Core.CoreOS.System.Platform.POSType.OT_WINDOWS: {
+			case eOSType.Windows: {
 				string progPath = (string) Microsoft.Win32.Registry.GetValue("HKEY_CLASSES_ROOT\\SystemFileAssociations\\text\\shell\\edit\\command", null, null);
 				// The registry command holds a %1 placeholder for the file. It is stripped here
 				// and the path is passed as a separate argument instead.
@@ -332,7 +334,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 				proc.StartInfo = new System.Diagnostics.ProcessStartInfo(Core.Utils.MacroExpansion.Expand(progPath));
 				proc.StartInfo.ArgumentList.Add(Core.Utils.MacroExpansion.Expand(_path));
 			} break;
-			case global::Core.CoreOS.System.Platform.POSType.OT_OSX: {
+			case eOSType.MacOS: {
 				proc.StartInfo = new System.Diagnostics.ProcessStartInfo("open");
 				// -W makes open wait until the app quits, so Exited fires when editing ends
 				// instead of straight away. -t picks the default text editor.
@@ -341,7 +343,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 				proc.StartInfo.ArgumentList.Add(Core.Utils.MacroExpansion.Expand(_path));
 				proc.StartInfo.UseShellExecute = false;
 			} break;
-			case global::Core.CoreOS.System.Platform.POSType.OT_POSIX: {
+			case eOSType.Linux: {
 				proc.StartInfo = new System.Diagnostics.ProcessStartInfo("sensible-editor");
 				proc.StartInfo.ArgumentList.Add(Core.Utils.MacroExpansion.Expand(_path));
 			} break;
@@ -352,7 +354,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 		// made while the editor is open therefore don't trigger a project reload, and this handler
 		// needs EnableRaisingEvents to fire.
 		proc.Exited += (object _sender, System.EventArgs _args) => {
-			Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(_optionId);
+			SolbeTec.Resources.ProjectInfo.Current?.Watcher?.UnignoreResource(_optionId);
 			proc.Close();
 		};
 	
@@ -360,7 +362,7 @@ public class NSISInstallerGadget : Grid, ISettingsGadget {
 	}
 
 	private NSISInstallScripts mSettings;
-	private Resources.GMWindowsOptions mOptions;
+	private SolbeTec.Resources.GMWindowsOptions mOptions;
 	
 	private Image mFinishedImage;
 	private Image mHeaderImage;

@@ -142,7 +142,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
                 var options = ProjectInfo.Current.adapter<GMProjectAdapter>().GetLicensedOptions();
 
-                srcTexture = TextureManager.CreateUncached(m_imageRef);
+                srcTexture = TextureManager.CreateUncached(m_imageRef, RendererTextureFlags.Linear);
 
                 mapping = new Dictionary<ipoint, Dictionary<ImageFormat, List<OptionInfo>>>();
 
@@ -213,7 +213,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 IDE.CompleteProgressBar("Process");
 
                 Status = ProgressStatus.Finished;
-                IDE.SaveProjectIncremental(null); // Save here to make sure the project points to saved files, in the rare chance that the user immediately closes IDE after generation
+                IDE.SaveProjectIncremental((Action<bool>)null); // Save here to make sure the project points to saved files, in the rare chance that the user immediately closes IDE after generation
                 if (m_imageRef != null) {
                     m_imageRef.DecRefCount();
                     m_imageRef = null;
@@ -236,8 +236,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
             }
         }
 
-        public WeakEvent<InputValueChanged> OnValueChanged { get; } = new WeakEvent<InputValueChanged>();
-        public WeakEvent<InputValueChanged> OnForceSave { get; } = new WeakEvent<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
+        private WeakEventStruct<InputValueChanged> m_backing_OnForceSave = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnForceSave => ref m_backing_OnForceSave;
 
         private Button m_generateButton;
         private string m_generateButtonId;
@@ -329,7 +331,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // Row height is the designed grid height split evenly across the designed rows, e.g.
             // 300 px over 3 rows gives 100 px per preview row.
-            GUIAlignmentInput initialHeight = new GUIAlignmentInput(m_previewGrid.Height.value / (float)m_previewGrid.NumRows, m_previewGrid.Height.mode, false);
+            GUIMeasurement initialHeight = m_previewGrid.Height.WithValue(m_previewGrid.Height.value / (float)m_previewGrid.NumRows);
 
             ipoint gridLoc = GadgetGridLocation(m_previewGrid);
 
@@ -357,9 +359,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                     int nextCellRow = m_previewGridCellCount / m_previewGrid.NumColumns;
                                     //Each cell is initialised to being an actual row, so if we exceed the space we need to update, add more rows
                                     if (nextCellRow >= m_previewGrid.NumRows) {
-                                        m_previewGrid.InsertRow(nextCellRow, new GridLayout(initialHeight.value));
-                                        m_previewGrid.Height = new GUIAlignmentInput(initialHeight.value * (nextCellRow + 1), initialHeight.mode, false);
-                                        Height.value += initialHeight.value;
+                                        m_previewGrid.InsertRow(nextCellRow, new GridLayout(initialHeight));
+                                        m_previewGrid.Height = initialHeight.WithValue(initialHeight.value * (nextCellRow + 1));
+                                        Height = Height.WithValue(Height.value + initialHeight.value);
                                         GridRowLayout[gridLoc.y] = new GridLayout(m_previewGrid.Height.value);
                                     }
 
@@ -617,7 +619,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 //that the cell's height may not be entirely utilised, but this is fine for now
                 _img.ImageFlags = eImageFlags.KeepAspectRatio | eImageFlags.None;
                 _img.Left = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
-                _img.Top = new GUIAlignmentInput(m_label.Height.value + 6f, m_label.Height.mode);
+                _img.Top = m_label.Height.WithValue(m_label.Height.value + 6f);
                 _img.Width = Width;
                 _img.MaxWidth = _img.Width;
                 // The image gets the panel height minus the label and a 6 px gap, e.g. 100 − 20 −
