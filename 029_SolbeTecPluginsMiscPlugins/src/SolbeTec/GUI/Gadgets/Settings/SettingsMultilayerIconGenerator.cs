@@ -362,7 +362,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                                         m_previewGrid.InsertRow(nextCellRow, new GridLayout(initialHeight));
                                         m_previewGrid.Height = initialHeight.WithValue(initialHeight.value * (nextCellRow + 1));
                                         Height = Height.WithValue(Height.value + initialHeight.value);
-                                        GridRowLayout[gridLoc.y] = new GridLayout(m_previewGrid.Height.value);
+                                        GridRowLayout[gridLoc.y] = new GridLayout(m_previewGrid.Height);
                                     }
 
                                     m_previewGrid.AddChildGadget(widget, nextCellRow, m_previewGridCellCount % m_previewGrid.NumColumns);
