@@ -16,7 +16,6 @@ using global::Core.CoreOS.FileAPI;
 using Core.Utils;
 using Core.Utils.Preferences;
 using FileAPI;
-using global::IDE;
 using Graphics;
 using User.UserPrefs;
 using Utils;
@@ -184,7 +183,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         else
         if (_bp.Resource is GMTimeline)
         {
-            debugBreak.Type = eScriptType.TimelineMoment;
+            debugBreak.Type = eScriptType.TimelineAction;
             // A GMMoment gives its own moment value. A GMEvent instead gives its index in
             // momentList, which is how events are also stored on save.
             var moment = _bp.SubResource as GMMoment;
@@ -220,7 +219,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         }
         else if (_bp.Resource is GMObject)
         {
-            debugBreak.Type = eScriptType.ObjectEvent;
+            debugBreak.Type = eScriptType.Object;
             var evnt = _bp.SubResource as GMEvent;
             if (evnt != null)
             {
@@ -244,11 +243,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             // be a room instance, identified to the debugger by name.
             if (_bp.SubResource == null)
             {
-                debugBreak.Type = eScriptType.RoomPreCreate;
+                debugBreak.Type = eScriptType.RoomCreation;
             }
             else
             {
-                debugBreak.Type = eScriptType.RoomInstancePreCreate;
+                debugBreak.Type = eScriptType.InstanceCreation;
                 var instance = _bp.SubResource as GMRInstance;
                 if (instance != null)
                 {
@@ -616,7 +615,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     void UpdateLabelFont(Label _label)
     {
         // An aa value of 1 selects no antialiasing; every other value antialiases.
-        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.Antialias;
+        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
         var bold = eFontStyleFlags.None;
 
         // Only Italic and Bold map to a font flag; any other style is drawn regular.
@@ -651,7 +650,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         var contentPanel = new ScrollPanel();
         m_panel = contentPanel;
 
-        contentPanel.ScrollPanelFlags = eScrollPanelFlags.CopyTextToClipboard;
+        contentPanel.ScrollPanelFlags = eScrollPanelFlags.None;
 
         HandlePanelMouseEvents();
         
@@ -804,7 +803,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         return false;
     }
 
-    private bool LabelKeyDownEvent(Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
+    private bool LabelKeyDownEvent(Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
     {
         if (_key == Key.Delete)
         {
@@ -890,8 +889,8 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
         m_breakpointContainer = new StackPanel();
         m_breakpointContainer.StackOrder = eStackOrder.LeftToRight;
-        m_breakpointContainer.Top = 0;
-        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.Horizontal;
+        m_breakpointContainer.Top = GUIMeasurement.NativePixels(0);
+        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.ResizeWidth;
         
         m_panel.AddChildGadget(m_breakpointContainer);
         
@@ -957,7 +956,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         if (allBreakpoints.Count == 0)
         {
             Label lbl = new Label("Breakpoint Help");
-            lbl.MarginLeft = 3;
+            lbl.MarginLeft = GUIMeasurement.NativePixels(3);
             lbl.LocalisationCaption = "Breakpoint_Help";
             UpdateLabelFont(lbl);
             m_breakpointContainer.AddChildGadget(lbl);
