@@ -26,9 +26,20 @@ namespace SolbeTec.Runtime
         }
 
         /// <summary>
-        /// The runtime in use; set through Activate.
+        /// The runtime in use; setting it (directly or through Activate) sets ${runtimeLocation}.
         /// </summary>
-        public static RuntimeEntry Active { get; set; }
+        public static RuntimeEntry Active
+        {
+            get => ms_active;
+            set
+            {
+                ms_active = value;
+                if (value != null)
+                    MacroExpansion.Add("runtimeLocation", value.InstallFolder);
+            }
+        }
+
+        private static RuntimeEntry ms_active;
 
         /// <summary>
         /// The runtime version asked for (by a project or the command line), as text.
@@ -108,8 +119,6 @@ namespace SolbeTec.Runtime
         public static void Activate(RuntimeEntry _entry)
         {
             Active = _entry;
-            if (_entry != null)
-                MacroExpansion.Add("runtimeLocation", _entry.InstallFolder);
         }
 
         public static bool IsModuleInstalledForActiveRuntime(string _module)
