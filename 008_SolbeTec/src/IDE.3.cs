@@ -262,6 +262,7 @@ namespace SolbeTec
 
             CodeDefinition.featureEnabledCheckStrategy = IsFeatureEnabled;
             ProjectManager.Initialise();
+            ProjectTool.Initialize();
             TagsManager.Initialise();
             GoToManager.InitialisePreferences();
 
