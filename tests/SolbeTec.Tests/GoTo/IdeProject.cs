@@ -47,7 +47,7 @@ namespace SolbeTec.Tests.GoTo
 			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
 		}
 
-		public IdeProject()
+		public IdeProject(string _scriptCode = ScriptCode)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -63,7 +63,7 @@ namespace SolbeTec.Tests.GoTo
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
   ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
-			Write("scripts/scr_player_move/scr_player_move.gml", ScriptCode);
+			Write("scripts/scr_player_move/scr_player_move.gml", _scriptCode);
 			Write("objects/obj_player/obj_player.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_player"",
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
   ""parent"": {Link("Game", "Game.yyp")} }}");

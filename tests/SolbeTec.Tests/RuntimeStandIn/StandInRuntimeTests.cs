@@ -2,13 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using FendaRen;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
+using SolbeTec.GUI;
+using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.FendaRen;
+using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.IDE;
+using SolbeTec.TextEditor;
 using SolbeTec.User;
 using Xunit;
 
@@ -156,6 +165,67 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				Assert.Contains(output, line => line != null && line.StartsWith("Resource types: {"));
 				Assert.Contains(output, line => line != null && line.Contains("cannot convert the older project " + gmx));
 			}
+		}
+
+		[Fact]
+		public void TheLinterKnowsTheSpecsBuiltInFunctions()
+		{
+			var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
+			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
+			{
+				// what the signed configuration and the start give: the linter's feature, the platform
+				// table, the unlicensed offline user the login tests use, the first code editor (the linter hooks it)
+				MacroExpansion.Add("feature_flags_enable", "intellisense");
+				features.SetValue(null, null);
+				global::A.RuntimeTargets.Initialize();
+				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				Language.Initialise();
+				PreferencesManager.Register(typeof(GMLPreferences));
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
+				TextEditorManager.Initialise();
+				ActivateStandIn();
+				dynamic linter = null;
+				IdeProject project = null;
+				try
+				{
+					Assert.True(PluginManager.LoadPlugins(out string error), error);
+					Command.execute("feather_module");
+					linter = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().FullName == "DalroMex.Feather.FeatherModule");
+					project = new IdeProject("function player_jump(_height)\n{\n\treturn point_distance(0, 0, _height);\n}\n");
+					// the script type's IDE data, which the resource plugin attaches as the IDE loads
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(nameof(GMScript));
+					if (meta.GetUserData<IDEAssetData>() == null)
+						meta.SetUserData(new IDEAssetData(meta, "ResourceTree_GMScript", null, null));
+					// every project has its main options
+					project.Project.Options.Add(new GMMainOptions());
+
+					// the linter turned on, and the project reopened as its settings handler does (which first
+					// relabels the main menu, absent here): it lints the project
+					linter.Settings.Enabled = true;
+					((Task)linter.ReloadFeatherProject()).Wait(TimeSpan.FromSeconds(30));
+					var messages = new List<string>();
+					foreach (dynamic context in linter.Project.Contexts)
+						foreach (dynamic message in context.Messages)
+							messages.Add((string)message.Code + " " + (string)message.Content);
+					// point_distance takes four arguments
+					Assert.Contains(messages, message => message.StartsWith("GM1020 ") && message.Contains("point_distance"));
+				}
+				finally
+				{
+					if (linter != null)
+					{
+						// the linter's parse thread runs while it has a project
+						try { ((Task)((object)linter).GetType().GetMethod("CloseFeatherProject", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(linter, null)).Wait(TimeSpan.FromSeconds(10)); }
+						catch (AggregateException) { }
+						PluginManager.ResourceEditorManager.DeactivateModule(((object)linter).GetType(), linter);
+					}
+					project?.Dispose();
+					SolbeTec.IDE.UserManager.A((User.User)null);
+					features.SetValue(null, null);
+					TextEditorManager.Quit();
+					PreferencesManager.OnLoaded.ClearListeners();
+				}
+			});
 		}
 	}
 }

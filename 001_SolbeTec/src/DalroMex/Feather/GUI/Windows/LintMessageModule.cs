@@ -16,8 +16,8 @@ namespace DalroMex.Feather.GUI.Windows;
 /// Dockable lint message panel; the window and its gadgets are static, so one panel is shared by
 /// every instance of the module.
 /// </summary>
-[ModuleName("Lint Messages", "Displays Lint Messages from Feather")]
-internal sealed class LintMessageModule : IModule
+[global::CorePlugins.Attributes.Module("Lint Messages", "Displays Lint Messages from Feather")]
+internal sealed class LintMessageModule : IProvideIDE
 {
     private static Window? window;
     private static MessagesListBox? messageListBox;
