@@ -33,7 +33,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 		get { return -100; }
 	}
 	
-	public int GetWidth(DocumentView _file)
+	public int GetWidth(DocumentView _file, float dpiPixelToScreenConversion)
 	{
 		// A fixed 12 pixel column scaled by DPI, so at a conversion of 1.5 the gutter is 18 screen
 		// pixels wide.
@@ -47,13 +47,13 @@ class BookmarkGutterPlugin : IGutterPlugin
 	{
 		get
 		{
-			return eGutterPluginType.LEFT;
+			return eGutterPluginType.Bookmark;
 		}
 	}
 
 	Utils.IBookmarkManager BookmarkManager => IDE.BookmarkManager;
 
-	FontTTF m_numFont;
+	FontTTFforDPI m_numFont;
 	Colour m_numColour;
 
 	/// <summary>
@@ -108,7 +108,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 	public void Setup(DocumentView _file, SolbeTec.Resources.ResourceBase _res, float _left)
 	{
 		// Fetch the font and colour for the lines' numbers
-		_file.GetDocument().Settings.StyleConfig.GetColourAndFont(eColourType.LINE_NUMBERS, out m_numColour, out m_numFont);
+		_file.GetDocument().Settings.StyleConfig.GetColourAndFont(eColourType.LineNumbers, out m_numColour, out m_numFont);
 		
 		// Get the bookmark list way up here
 		m_bookmarkList = BookmarkManager?.GetDocumentBookmarks(_res);
@@ -125,7 +125,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 	}
 
 	/// <inheritdoc/>
-	public void RenderLine(DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines)
+	public void RenderLine(DocumentView _file, int _lineNumber, rect _pluginArea, rect _fullLineArea, bool _readOnly, int _foldedLines, float dpiPixelToScreenConversion)
 	{
 		// Return if the icon texture isn't loaded or the document bookmark list isn't valid.
 		if (m_iconTex == null || m_bookmarkList == null)
@@ -152,7 +152,7 @@ class BookmarkGutterPlugin : IGutterPlugin
 			
 			// Render bookmark ID number
 			TextRenderer.DrawNumber(bookmarkID, numCenter, numMiddle,
-				m_numFont, eFontAlign.ALIGNHCENTRE, eFontAlign.ALIGNVMIDDLE, m_numColour);
+				m_numFont, eFontAlign.Centre, eFontAlign.Middle, m_numColour);
 		}
 	}
 }

@@ -16,7 +16,6 @@ using global::Core.CoreOS.FileAPI;
 using Core.Utils;
 using Core.Utils.Preferences;
 using FileAPI;
-using global::IDE;
 using Graphics;
 using User.UserPrefs;
 using Utils;
@@ -184,7 +183,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         else
         if (_bp.Resource is GMTimeline)
         {
-            debugBreak.Type = eScriptType.TimelineMoment;
+            debugBreak.Type = eScriptType.TimelineAction;
             // A GMMoment gives its own moment value. A GMEvent instead gives its index in
             // momentList, which is how events are also stored on save.
             var moment = _bp.SubResource as GMMoment;
@@ -206,21 +205,21 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
                     else
                     {
                         YYDebug.BreakDebugger();
-                        Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                        Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                         return null;
                     }
                 }
                 else
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                    Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                     return null;
                 }
             }
         }
         else if (_bp.Resource is GMObject)
         {
-            debugBreak.Type = eScriptType.ObjectEvent;
+            debugBreak.Type = eScriptType.Object;
             var evnt = _bp.SubResource as GMEvent;
             if (evnt != null)
             {
@@ -234,7 +233,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             else
             {
                 YYDebug.BreakDebugger();
-                Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                 return null;
             }
         }
@@ -244,11 +243,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             // be a room instance, identified to the debugger by name.
             if (_bp.SubResource == null)
             {
-                debugBreak.Type = eScriptType.RoomPreCreate;
+                debugBreak.Type = eScriptType.RoomCreation;
             }
             else
             {
-                debugBreak.Type = eScriptType.RoomInstancePreCreate;
+                debugBreak.Type = eScriptType.InstanceCreation;
                 var instance = _bp.SubResource as GMRInstance;
                 if (instance != null)
                 {
@@ -257,7 +256,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
                 else
                 {
                     YYDebug.BreakDebugger();
-                    Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+                    Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
                     return null;
                 }
             }
@@ -271,7 +270,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         else
         {
             YYDebug.BreakDebugger();
-            Log.WriteLine(eLog.ERROR, "Failed to determine breakpoint type");
+            Log.WriteLine(eLog.Critical, "Failed to determine breakpoint type");
             return null;
         }
 
@@ -603,7 +602,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     
     class OutputWindowSettings
     {
-        [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.TextStyle, false)]
+        [Prefs("cloud.General Settings.Output Windows.Breakpoints", "Default Output Window Text Style", "BreakpointTextSettings", ePrefType.font, false)]
         public TextStyle TextSettings { get; set; }
 
         public OutputWindowSettings()
@@ -616,16 +615,16 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     void UpdateLabelFont(Label _label)
     {
         // An aa value of 1 selects no antialiasing; every other value antialiases.
-        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.None : eAntiAliasMode.Antialias;
-        var bold = eFontStyleFlags.Regular;
+        var aa = Settings.TextSettings.aa == 1 ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
+        var bold = eFontStyleFlags.None;
 
         // Only Italic and Bold map to a font flag; any other style is drawn regular.
-        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Italic)
+        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.italic)
         {
             bold = eFontStyleFlags.Italic;
         }
         else
-        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold)
+        if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold)
         {
             bold = eFontStyleFlags.Bold;
         }
@@ -651,7 +650,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         var contentPanel = new ScrollPanel();
         m_panel = contentPanel;
 
-        contentPanel.ScrollPanelFlags = eScrollPanelFlags.CopyTextToClipboard;
+        contentPanel.ScrollPanelFlags = eScrollPanelFlags.None;
 
         HandlePanelMouseEvents();
         
@@ -804,7 +803,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         return false;
     }
 
-    private bool LabelKeyDownEvent(Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat)
+    private bool LabelKeyDownEvent(Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
     {
         if (_key == Key.Delete)
         {
@@ -890,8 +889,8 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
         m_breakpointContainer = new StackPanel();
         m_breakpointContainer.StackOrder = eStackOrder.LeftToRight;
-        m_breakpointContainer.Top = 0;
-        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.Horizontal;
+        m_breakpointContainer.Top = GUIMeasurement.NativePixels(0);
+        m_breakpointContainer.ResizeMode = eStackPanelResizeMode.ResizeWidth;
         
         m_panel.AddChildGadget(m_breakpointContainer);
         
@@ -957,7 +956,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         if (allBreakpoints.Count == 0)
         {
             Label lbl = new Label("Breakpoint Help");
-            lbl.MarginLeft = 3;
+            lbl.MarginLeft = GUIMeasurement.NativePixels(3);
             lbl.LocalisationCaption = "Breakpoint_Help";
             UpdateLabelFont(lbl);
             m_breakpointContainer.AddChildGadget(lbl);
@@ -1163,11 +1162,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         try
         {
             var json = JsonConvert.SerializeObject(breakpointList, Newtonsoft.Json.Formatting.Indented);
-            FileSystem.WriteText(filename, json, eFileMode.CreateAlways);
+            FileSystem.WriteText(filename, json, eFileMode.Create);
         }
         catch (Exception ex)
         {
-            Log.WriteLine(eLog.ERROR, "BreakpointManager:Error saving data:{0}", ex.Message);
+            Log.WriteLine(eLog.Critical, "BreakpointManager:Error saving data:{0}", ex.Message);
         }
     }
 
@@ -1250,7 +1249,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
             }
             catch (Exception ex)
             {
-                Log.WriteLine(eLog.ERROR, "Failed to read breakpoints file '{0}' with error:{1}", filename, ex.Message);
+                Log.WriteLine(eLog.Critical, "Failed to read breakpoints file '{0}' with error:{1}", filename, ex.Message);
             }
         }
 

@@ -243,7 +243,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // maximum height for window
             var kwindowMaxHeight = 100 * GUILayout.DPIPixelToScreenConversion;
-            var maxHeight = WindowManager.Height - (int)kwindowMaxHeight;
+            var maxHeight = SolbeTec.IDE.WindowManager.Height - (int)kwindowMaxHeight;
             if (win.Height.value > maxHeight)
             {
                 win.Height = new GUIAlignmentInput(maxHeight);
@@ -414,17 +414,17 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             switch (_type)
             {
-                case eOSDndEventType.DragEnter:
+                case eOSDndEventType.Enter:
                     HighlightAttachPanel(true);
                     break;
-                case eOSDndEventType.DragExit:
+                case eOSDndEventType.Leave:
                     HighlightAttachPanel(false);
                     break;
                 case eOSDndEventType.Drop:
                     HighlightAttachPanel(false);
                     AddAttachedFiles(_fileNames);
                     break;
-                case eOSDndEventType.DragUpdate:
+                case eOSDndEventType.Move:
                 default:
                     break;
             }
@@ -877,14 +877,14 @@ namespace SolbeTec.Plugins.MiscPlugins
             string consoleText = Command.execute("get_output_panel_text") as string;
             if (!string.IsNullOrWhiteSpace(consoleText))
             {
-                FileSystem.WriteText(RalvoVel.Combine(mTempDir, "output.txt"), consoleText, eFileMode.Write).wait();
+                FileSystem.WriteText(RalvoVel.Combine(mTempDir, "output.txt"), consoleText, eFileMode.Create).wait();
             }
 
             string jsonPath = RalvoVel.Combine(mTempDir, "bugreport.json");
             // The packaged JSON is the same SavedReport, including the local paths of the
             // attachments.
             string serializedData = JsonConvert.SerializeObject(ms_savedReport, Formatting.Indented);
-            FileSystem.WriteText(jsonPath, serializedData, eFileMode.Write).wait();
+            FileSystem.WriteText(jsonPath, serializedData, eFileMode.Create).wait();
 
             CopyAttachedFiles(delegate ()
             {
@@ -895,12 +895,12 @@ namespace SolbeTec.Plugins.MiscPlugins
                     ZipProject(yyzTempDir, (_error) =>
                     {
                         // cleanupTemp dir that made the yyz
-                        FileSystem.DeleteDirectory(yyzTempDir);
+                        FileSystem.DeleteDirectory(yyzTempDir, null, null, 0, null);
                         // A project zip failure is only logged; the report is still packaged
                         // without the project.
                         if (_error != null)
                         {
-                            Log.WriteLine(eLog.error, "BugReport:ZipProject failed with error: {0}", _error);
+                            Log.WriteLine(eLog.Critical, "BugReport:ZipProject failed with error: {0}", _error);
                         }
                         PackageReport();
                     });
@@ -1041,7 +1041,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             DoCompression(zipDest, mTempDir, delegate (string _error)
             {
                 // mTempDir is deleted whether compression succeeded or failed.
-                FileSystem.DeleteDirectory(mTempDir);
+                FileSystem.DeleteDirectory(mTempDir, null, null, 0, null);
                 mTempDir = null;
 
                 // DoCompression passes null only on success; an empty error string still counts as
@@ -1144,7 +1144,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // The save-complete handler is registered before save_project is issued so the
                 // completion cannot be missed; the temp project folder is then zipped into
                 // mTempDir as a .yyz so it is packaged with the rest.
-                IDE.OnProjectSaved.DoOnce((a) =>
+                IDE.OnProjectSaved.DoOnce((a, _e) =>
                 {
                     Exporting = false;
                     // zip temp project
@@ -1166,7 +1166,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             Random r = new Random();
             string tempDirRoot = FileSystem.PlatformSafePath(Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", r.Next().ToString())));
 
-            while (eFileAPI.FileExists != FileSystem.DirectoryExists(tempDirRoot).wait())
+            while (FileError.DirectoryNotFound != FileSystem.DirectoryExists(tempDirRoot).wait())
             {
                 tempDirRoot = FileSystem.PlatformSafePath(Core.Utils.MacroExpansion.Expand(RalvoVel.Combine("${temp_directory}", r.Next().ToString())));
             }
@@ -1236,7 +1236,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (WebException e)
                 {
-                    Log.WriteLine(eLog.error,  "BugReport:SendReport WebException: {0}", e.ToString());
+                    Log.WriteLine(eLog.Critical,  "BugReport:SendReport WebException: {0}", e.ToString());
                     errorMessage = e.Message;
 
                     // Error replies still carry a body, which is parsed so GitHub error codes
@@ -1261,7 +1261,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error,  "BugReport:SendReport Exception: {0}", e.ToString());
+                    Log.WriteLine(eLog.Critical,  "BugReport:SendReport Exception: {0}", e.ToString());
                     errorMessage = e.Message;
                 }
                 // The result is always delivered on the UI side through OnPostInput, whichever
@@ -1326,7 +1326,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
+                Log.WriteLine(eLog.Critical, "BugReport:Error parsing response:'{0}' :{1}", _json, e.Message);
             }
 
             // "Validation Failed" details arrive as a raw json string
@@ -1529,7 +1529,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 catch (WebException webExc)
                 {
                     errorMsg = webExc.Message;
-                    Log.WriteLine( eLog.error,  "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
+                    Log.WriteLine( eLog.Critical,  "BugReport: upload failed for {0} : {1}", strIssue, errorMsg);
 
                     if (webExc.Response != null)
                     {
@@ -1538,7 +1538,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             using (StreamReader reader = new StreamReader(dataStream))
                             {
                                 errorMsg = reader.ReadToEnd();
-                                Log.WriteLine( eLog.error, errorMsg);
+                                Log.WriteLine( eLog.Critical, errorMsg);
                             }
                         }
                     }
@@ -1546,7 +1546,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 catch (Exception e)
                 {
                     errorMsg = e.Message;
-                    Log.WriteLine( eLog.error, "Bug report upload failed. Exception: " + e?.ToString());
+                    Log.WriteLine( eLog.Critical, "Bug report upload failed. Exception: " + e?.ToString());
                 }
                 finally
                 {
@@ -1661,7 +1661,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "BugReport:ShowUploadFailDialog exception :{0}", e.Message);
                     win?.Destroy();
                     win = null;
 
@@ -1718,7 +1718,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     sb.AppendLine();
                     sb.AppendLine("### Which version of GameMaker are you reporting this issue for?");
                     string ideVerStr = $"IDE v{ideVersion} Runtime v{runtimeVersion}";
-                    string osVerStr = Platform.OSTypeFullName + " " + Platform.OSVersionNumber;
+                    string osVerStr = global::Core.CoreOS.System.Platform.OSTypeFullName + " " + global::Core.CoreOS.System.Platform.OSVersionNumber;
 
                     sb.AppendLine(ideVerStr);
                     sb.AppendLine();
@@ -1780,11 +1780,11 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // CompressDirectoryToZip() calls OnProgress callback
                     success = ZipUtil.CompressDirectoryToZip(_destination, _source, OnProgress, ref error);
                     if (!success)
-                        Log.WriteLine(eLog.error, "Create Bug Package : Compression failed: " + error);
+                        Log.WriteLine(eLog.Critical, "Create Bug Package : Compression failed: " + error);
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.fatal, "Create Bug Package : Compression failed: " + e.ToString());
+                    Log.WriteLine(eLog.Critical, "Create Bug Package : Compression failed: " + e.ToString());
 
                     error = e.Message;
                 }
@@ -1910,11 +1910,11 @@ namespace SolbeTec.Plugins.MiscPlugins
             try
             {
                 string serializedData = JsonConvert.SerializeObject(ms_savedReport, Formatting.Indented);
-                FileSystem.WriteText(RalvoVel.Combine(savedReportDir, kBugReportJsonFile), serializedData, eFileMode.Write);
+                FileSystem.WriteText(RalvoVel.Combine(savedReportDir, kBugReportJsonFile), serializedData, eFileMode.Create);
             }
             catch (Exception e)
             {
-                Log.WriteLine(eLog.error, "BugReport:Error saving report:{0}", e.Message);
+                Log.WriteLine(eLog.Critical, "BugReport:Error saving report:{0}", e.Message);
             }
 
             // Save our UI behaviour in case of an issue we're able to reproduce
@@ -1945,7 +1945,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(eLog.error, "BugReport:Error loading saved report:{0}", e.Message);
+                    Log.WriteLine(eLog.Critical, "BugReport:Error loading saved report:{0}", e.Message);
                 }
             }
         }

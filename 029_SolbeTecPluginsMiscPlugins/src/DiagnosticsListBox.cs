@@ -152,7 +152,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			[DocumentDiagnosticSeverity.Error] = LoadTexture( "${current_skin}", "Images", "Feather", "LintError.png" ),
 			[DocumentDiagnosticSeverity.Warn] = LoadTexture( "${current_skin}", "Images", "Feather", "LintWarn.png" ),
-			[DocumentDiagnosticSeverity.Info] = LoadTexture( "${current_skin}", "Images", "Feather", "LintSuggestion.png" )
+			[DocumentDiagnosticSeverity.Hint] = LoadTexture( "${current_skin}", "Images", "Feather", "LintSuggestion.png" )
 		};
 
 		public DiagnosticsListBox( Grid headerGrid, ScrollPanel scrollPanel ) : base( "grid_container" )
@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						{
 							warnCount++;
 						}
-						else if( diagnostic.Severity == DocumentDiagnosticSeverity.Info )
+						else if( diagnostic.Severity == DocumentDiagnosticSeverity.Hint )
 						{
 							suggestionCount++;
 						}
@@ -294,7 +294,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			DirtyLayout();
 		}
 
-		private bool HandleKeyDown( Key key, uint scancode, KeyModifiers modifiers, bool repeat )
+		private bool HandleKeyDown(Key key, global::Core.CoreOS.Input.Scancode scancode, KeyModifiers modifiers, bool repeat )
 		{
 			if( this.diagnostics.Count == 0 )
 			{
@@ -329,8 +329,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 				case Key.End:
 					selectionIndex = this.diagnostics.Count - 1;
 					break;
-				case Key.Return:
-				case Key.KpReturn:
+				case Key.Enter:
+				case Key.NumPadEnter:
 					foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
 					{
 						diagnostic.GoToInDocument();
@@ -375,7 +375,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			// Mouse-over events stop once the pointer leaves, so the hover highlight is cleared
 			// here instead.
-			if( !WindowManager.MouseIsOverGadget( this, WindowManager.MouseX, WindowManager.MouseY ) && this.mouseOverDiagnostic != null )
+			if( !WindowManager.MouseIsOverGadget( this, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY ) && this.mouseOverDiagnostic != null )
 			{
 				this.mouseOverDiagnostic = null;
 				DirtyLayout();
@@ -384,11 +384,11 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		private void HandleMouseDown( float mouseX, float mouseY, eMouseButtons buttons )
 		{
-			if( buttons.HasFlag( eMouseButtons.LEFT ) )
+			if( buttons.HasFlag( eMouseButtons.Left ) )
 			{
 				// Holding either Ctrl key adds to the selection; otherwise a click replaces it. A
 				// click below the last row just clears the selection.
-				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RightControl ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}
@@ -401,7 +401,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 				DirtyLayout();
 			}
-			else if( buttons.HasFlag( eMouseButtons.RIGHT ) )
+			else if( buttons.HasFlag( eMouseButtons.Right ) )
 			{
 				DocumentDiagnostic message = GetMouseOverGadget( mouseX, mouseY );
 
@@ -438,7 +438,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 				message.GoToInDocument();
 
-				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RCTRL ) )
+				if( !KeyboardManager.IsKeyDown( Key.LeftControl ) && !KeyboardManager.IsKeyDown( Key.RightControl ) )
 				{
 					this.selectedDiagnostics.Clear();
 				}
@@ -455,7 +455,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 		private DocumentDiagnostic GetMouseOverGadget( float mouseX, float mouseY )
 		{
 			var textHeight = ( int )Font.RequestedSize;
-			var hoverIndex = ( int )( ( WindowManager.MouseY - Layout.AbsoluteContentRect.y ) / ( this.font.GetLineHeight( textHeight ) + RowMargin ) );
+			var hoverIndex = ( int )( ( SolbeTec.IDE.WindowManager.MouseY - Layout.AbsoluteContentRect.y ) / ( this.font.GetLineHeight( textHeight ) + RowMargin ) );
 			lock( padLock )
 			{
 				return hoverIndex >= 0 && hoverIndex < this.diagnostics.Count ? this.diagnostics[ hoverIndex ] : null;
@@ -477,7 +477,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				contentHeight = this.diagnostics.Count * ( this.font.GetLineHeight( Font.FontHeight ) + RowMargin );
 			}
 
-			Layout.AdjustAreaDimensions( 0, contentHeight - contentArea.h, true );
+			Layout.AdjustAreaDimensions( GUILayout.DPIPixelToScreenConversion, 0, contentHeight - contentArea.h, true );
 			Layout.AdjustAreaPositions( 0, -( contentArea.y - ( contentHeight - contentArea.h ) ) );
 		}
 
@@ -658,7 +658,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				v1 = ( region.y + region.h ) / h;
 			}
 
-			var builder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriangleList, 6, "Icon" ).SetTexture1( texture );
+			var builder = new PrimitiveBuilder<VertexFormatXYCUV>( ePrimType.TriList, 6, "Icon" ).SetTexture1( texture );
 			// Width or height left null falls back to the texture's own pixel size.
 			RenderImage( builder, x, y, x + ( width ?? texture.width ), y + ( height ?? texture.height ), u0, v0, u1, v1, color );
 			builder.End();
@@ -766,10 +766,10 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			return diagnostic.Severity switch
 			{
-				DocumentDiagnosticSeverity.Parser => true,
+				DocumentDiagnosticSeverity.None => true,
 				DocumentDiagnosticSeverity.Error => FilterErrors,
 				DocumentDiagnosticSeverity.Warn => FilterWarns,
-				DocumentDiagnosticSeverity.Info => FilterSuggestions,
+				DocumentDiagnosticSeverity.Hint => FilterSuggestions,
 				_ => false
 			};
 		}

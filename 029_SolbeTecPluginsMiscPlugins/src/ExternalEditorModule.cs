@@ -48,7 +48,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 					// SWF and Spine sprites open their own associated file; every other type,
 					// Bitmap included, opens the PNG.
-					var filetype = spr.type == eGMSpriteType.SWF ? eSpriteAssociatedFile.SWF : spr.type == eGMSpriteType.Spine ? eSpriteAssociatedFile.Spine : eSpriteAssociatedFile.PNG;
+					var filetype = spr.type == eGMSpriteType.SWF ? eSpriteAssociatedFile.SWF : spr.type == eGMSpriteType.Spine ? eSpriteAssociatedFile.Json : eSpriteAssociatedFile.Png;
 					// Only the first frame is opened, using the first path it reports.
 					string spritefile = MacroExpansion.Expand(spr.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(filetype)[0]);
 
@@ -84,18 +84,18 @@ namespace SolbeTec.Plugins.MiscPlugins
 						_ = Task.Run(async () =>
 						{
 							// Only used for Spine projects
-							CmdProcess cmd = new();
+							CmdProcess cmd = null;
 
 							// The path is quoted so that paths with spaces reach the editor as one
 							// argument.
-							CmdProcess editorProc = new(editor, "\"" + spritefile + "\"", eOutputStream.NONE, true);
+							CmdProcess editorProc = new(editor, "\"" + spritefile + "\"", eOutputStream.None, true);
 
 							if (spr.type == eGMSpriteType.Spine)
 							{
 								// For Spine the editor first runs with spineArgs to build the
 								// project; the bar shows 0.5 during that run and completes when it
 								// exits.
-								cmd = new(editor, spineArgs, eOutputStream.NONE, true);
+								cmd = new(editor, spineArgs, eOutputStream.None, true);
 								cmd.OnCompletion.DoOnce((_exitCode) =>
 								{
 									WindowManager.OnPostLayout.DoOnce(() =>
@@ -161,7 +161,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					{
 						if (!string.IsNullOrEmpty(editor) && File.Exists(editor))
 						{
-							CmdProcess editorProc = new CmdProcess(editor, "\"" + sndpath + "\"", eOutputStream.NONE, true);
+							CmdProcess editorProc = new CmdProcess(editor, "\"" + sndpath + "\"", eOutputStream.None, true);
 							try
 							{
 								editorProc.RunAsync(false, RalvoVel.GetDirectoryName(editor));

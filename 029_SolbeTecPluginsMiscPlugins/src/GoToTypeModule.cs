@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			{
 			    if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
 			    {
-			        Log.WriteLine(eLog.ERROR, "Error removing shortcut from GoToTypeModule");
+			        Log.WriteLine(eLog.Critical, "Error removing shortcut from GoToTypeModule");
 			    }
 			}
 		}
@@ -183,10 +183,10 @@ namespace SolbeTec.Plugins.MiscPlugins
 			});
 		}
 #endregion IProvideIDE
-		bool NavigateToListBox(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
+		bool NavigateToListBox(Key _key, global::Core.CoreOS.Input.Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
 			// down arrow - navigate to list
-			if (_key != Key.DOWN || m_listbox == null || m_listbox.ItemCount == 0)
+			if (_key != Key.Down || m_listbox == null || m_listbox.ItemCount == 0)
 				return false;
 			m_ide.WindowManager.MoveFlowTo(m_listbox.Items[0], true);
 			return true;
@@ -293,7 +293,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			if (gadgetunder?.Tag is IDriverGadget driverrow)
             {
 				// in name
-				int mousex = WindowManager.MouseX;
+				int mousex = SolbeTec.IDE.WindowManager.MouseX;
 				if (driverrow.NameTooltip != null && driverrow.NameCell != null)
                 {
 					var namerect = driverrow.NameCell.AbsoluteMouseInputRect;
@@ -414,9 +414,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 			return group;
 		}
 
-		bool SearchBox_SelectOnEnter(Key _key, uint _scancode, KeyModifiers _modifiers, bool _repeat)
+		bool SearchBox_SelectOnEnter(Key _key, global::Core.CoreOS.Input.Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
 		{
-            if (_key != Key.ENTER)
+            if (_key != Key.Enter)
             { 
 				// Keys other than Enter fall through to the down-arrow handling.
 				return NavigateToListBox(_key, _scancode, _modifiers, _repeat);
@@ -493,7 +493,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			Close();
 		}
 
-		void OnWindowResize(GUIAlignmentInput[] _anchors, GUIAlignmentInput _width, GUIAlignmentInput _height)
+		void OnWindowResize(GUIMeasurement[] _anchors, GUIMeasurement _width, GUIMeasurement _height)
 		{
 			m_resized = true;
 			UpdateListBoxMaxHeight();
@@ -550,12 +550,12 @@ namespace SolbeTec.Plugins.MiscPlugins
 		{
 			if (hotkey == null)
 			{
-				Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Hotkey not found");
+				Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Hotkey not found");
 				return null;
 			}
 			if (action == null)
 			{
-				Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Action is required");
+				Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(GoToTypeModule)} - Action is required");
 				return null;
 			}
 			var shortcut = new ModuleShortcut(hotkey, action, this) { IsDeveloperOnly = isDeveloper };

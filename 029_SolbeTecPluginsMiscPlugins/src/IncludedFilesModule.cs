@@ -74,9 +74,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             public NodeGadget()
             {
-                StackOrder = eStackOrder.LEFT_TO_RIGHT;
-                StackFlags = eStackFlags.SHRINK;
-                ResizeMode = eStackPanelResizeMode.MINIMIZE;
+                StackOrder = eStackOrder.LeftToRight;
+                StackFlags = eStackFlags.None;
+                ResizeMode = eStackPanelResizeMode.None;
 
                 mLabel = new Label();
                 mLabel.StyleName = "resource_label";
@@ -654,7 +654,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 
                 switch (includedFileOption)
                 {
-                    case ResourcesHelper.eIncludedFileOption.ResourceEditor:
+                    case ResourcesHelper.eIncludedFileOption.Properties:
                         Command.execute("open_inspector", new List<ResourceBase> { incFile }, true);
                         break;
                     case ResourcesHelper.eIncludedFileOption.ExternalEditor:
@@ -729,7 +729,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
                 {
-                    Log.WriteLine(eLog.Error, "Error removing shortcut from IncludedFilesModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from IncludedFilesModule");
                 }
             }
         }
@@ -738,13 +738,13 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (hotkey == null)
             {
-                Log.WriteLine(eLog.Error, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Hotkey not found");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Hotkey not found");
                 return null;
             }
 
             if (action == null)
             {
-                Log.WriteLine(eLog.Error, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Action is required");
+                Log.WriteLine(eLog.Critical, "Error registering shortcut '" + hotkeyName + "' in " + nameof(IncludedFilesModule) + " - Action is required");
                 return null;
             }
 

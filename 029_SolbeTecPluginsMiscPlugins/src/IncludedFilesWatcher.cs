@@ -83,7 +83,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             IDE.OnProjectLoaded.DoEveryTime( OnProjectLoaded );
             IDE.OnProjectClosed.DoEveryTime( OnProjectClosed );
-            IDE.OnProjectSaved.DoEveryTime( OnProjectSaved );
+            IDE.OnProjectSaved.DoEveryTime((_success, _e) => OnProjectSaved(_success));
         }
 
         public static void OnProjectLoaded()
@@ -105,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             // The folder is created up front because FileSystemWatcher throws if the directory it
             // watches does not exist.
-            if( FileSystem.DirectoryExists( mDataFilePath ).wait() != FileError.SUCCESS )
+            if( FileSystem.DirectoryExists( mDataFilePath ).wait() != FileError.OK )
             {
                 FileSystem.CreateDirectory( mDataFilePath ).wait();
             }
@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // These are duplicate entries, not files missing from disk.
             foreach( GMIncludedFile deleted in projectFiles.Except( observedFiles ) )
             {
-                ProjectManager.RemoveResourceFromProject( deleted );
+                deleted.RemoveResourceFromProject();
             }
 
             // sort included files
@@ -396,7 +396,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // check if file is in list 
                 if( ProjectInfo.Current != null )
                 {
-                    if( ( FileError ) _success == FileError.SUCCESS )
+                    if( ( FileError ) _success == FileError.OK )
                     {
                         GMIncludedFile includedFile = null;
 
@@ -409,7 +409,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             // gives filePath "datafiles/a" and name "b.txt".
                             includedFile.filePath = RalvoVel.GetDirectoryName( _path.Substring( mProjectPath.Length + 1 ) );
 
-                            ProjectManager.AddResourceToProject( ProjectInfo.Current, includedFile );
+                            ProjectInfo.Current.AddResourceToProject( includedFile, ProjectInfo.Current );
                             includedFile.parent = ProjectInfo.Current;
 
                             mFileRefs.Add( _path, includedFile );
@@ -476,7 +476,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
             if( mFileRefs.TryGetValue( _path, out includedFile ) )
             {
-                ProjectManager.RemoveResourceFromProject( includedFile );
+                includedFile.RemoveResourceFromProject();
                 mFileRefs.Remove( _path );
             }
 
@@ -547,7 +547,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private static void onDataFileError( string _message )
         {
-            Log.WriteLine( eLog.Console, "Included Files Watcher: " + _message );
+            Log.WriteLine( eLog.Default, "Included Files Watcher: " + _message );
             lostFilesHandler.OnDataFileError( mProjectPath, OnProjectLoaded );
         }
 
@@ -580,7 +580,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             }
             catch
             {
-                Log.WriteLine( eLog.Console, "Included Files Watcher: Exception when scanning directories" );
+                Log.WriteLine( eLog.Default, "Included Files Watcher: Exception when scanning directories" );
                 lostFilesHandler.CloseProjectWithErrorMessageBox();
             }
         }

@@ -9,6 +9,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.KeyboardShortcuts;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Plugins.MiscPlugins;
 
@@ -120,7 +121,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             int index = m_active.ItemCount > 1 ? 1 : 0;
             m_active.SelectListItem(index);
             if (m_active.GadgetSelections.Any())
-                m_ide.WindowManager.MoveFlowTo(m_active.GadgetSelections[0]);
+                m_ide.WindowManager.MoveFlowTo(m_active.GadgetSelections[0], true);
         }
         m_workspaces.OnGadgetSelected.DoEveryTime((_workspace, _index) =>
         {
@@ -129,7 +130,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             m_active.SelectListItem(-1);
             // Only a mouse click jumps straight away. Selection by keyboard flow waits for Alt to
             // be released, which OnPreProcess handles.
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((SolbeTec.IDE.WindowManager.MouseButtons & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle)) == 0)
                 return;
             GoTo(_workspace.Tag);
             Close();
@@ -137,14 +138,14 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
         m_active.OnGadgetSelected.DoEveryTime((_active, _index) =>
         {
             m_workspaces.SelectListItem(-1);
-            if ((WindowManager.MouseButtons & (eMouseButtons.BTN1 | eMouseButtons.BTN2 | eMouseButtons.BTN3)) == 0)
+            if ((SolbeTec.IDE.WindowManager.MouseButtons & (eMouseButtons.Left | eMouseButtons.Right | eMouseButtons.Middle)) == 0)
                 return;
             GoTo(_active.Tag);
             Close();
         });
     }
 
-    void OnResize(GUIAlignmentInput[] _anchors, GUIAlignmentInput _width, GUIAlignmentInput _height)
+    void OnResize(GUIMeasurement[] _anchors, GUIMeasurement _width, GUIMeasurement _height)
     {
         m_resized = true;
     }
@@ -365,24 +366,24 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             if (IsHotkeyPressed(FlowForwardHotkey))
             {
                 if (!m_flowKeyHandled)
-                    m_ide.WindowManager.MoveFlow(eFlowDirection.FORWARD);
+                    m_ide.WindowManager.MoveFlow(eFlowDirection.Next);
                 m_flowKeyHandled = true;
             }
             else if (IsHotkeyPressed(FlowBackwardHotkey))
             {
                 if (!m_flowKeyHandled)
-                    m_ide.WindowManager.MoveFlow(eFlowDirection.BACKWARD);
+                    m_ide.WindowManager.MoveFlow(eFlowDirection.Previous);
                 m_flowKeyHandled = true;
             }
             else if (m_flowKeyHandled)
                 m_flowKeyHandled = false;
             // Left jumps to the first workspace once per key press; holding the key does not
             // repeat.
-            if (KeyboardManager.IsKeyDown(Key.LEFT))
+            if (KeyboardManager.IsKeyDown(Key.Left))
             {
                 if (!m_consumedLeft && m_workspaces.ItemCount > 0)
                 {
-                    m_ide.WindowManager.MoveFlowTo(m_workspaces.Items[0]);
+                    m_ide.WindowManager.MoveFlowTo(m_workspaces.Items[0], true);
                     m_consumedLeft = true;
                 }
             }
@@ -391,11 +392,11 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             // m_consumedRight is only reset while the active list has items.
             if (m_active != null && m_active.ItemCount > 0)
             {
-                if (KeyboardManager.IsKeyDown(Key.RIGHT))
+                if (KeyboardManager.IsKeyDown(Key.Right))
                 {
                     if (!m_consumedRight)
                     {
-                        m_ide.WindowManager.MoveFlowTo(m_active.Items[0]);
+                        m_ide.WindowManager.MoveFlowTo(m_active.Items[0], true);
                         m_consumedRight = true;
                     }
                 }
@@ -468,7 +469,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
 
     static bool IsHotkeyPressed(Hotkey _hotkey)
     {
-        return KeyboardShortcutManager.IsHotkeyPressed(_hotkey, default(LaptopCompatibility.eLaptopModeKey));
+        return KeyboardShortcutManager.IsHotkeyPressed(_hotkey);
     }
 
     void OnClose()
@@ -501,7 +502,7 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
     // -------------------waffle methods--------------
     static void LayoutError()
     {
-        Log.WriteLine(eLog.ERROR, "Workspace Overview is missing a layout!");
+        Log.WriteLine(eLog.Critical, "Workspace Overview is missing a layout!");
         StudioConsole.WriteLine("Workspace Overview is missing a layout!");
     }
 

@@ -190,7 +190,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                return; 
            }
 
-           Log.WriteLine(eLog.INFO, "Importing '" + m_archive + "'");
+           Log.WriteLine(eLog.Default, "Importing '" + m_archive + "'");
 
            Command.execute(YYZImporterModule.ExtractYYZBegin);
            
@@ -363,7 +363,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             string destinationDir = RalvoVel.GetDirectoryName(m_destination);
             if(FileSystem.DirectoryExists(destinationDir).wait() == FileError.OK)
             {
-                FileSystem.DeleteDirectory(destinationDir).wait();
+                FileSystem.DeleteDirectory(destinationDir, null, null, 0, null).wait();
             }
            // Listening starts before the copy so that every processed file is counted.
            StartListeningProgress();
@@ -397,7 +397,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                StopListeningProgress();
            }, (_eres, _emess, _eud) => {
-               Log.WriteLine(eLog.ERROR, "Failed to import '" + m_archive + "'. Could not copy extracted GMSS project");
+               Log.WriteLine(eLog.Critical, "Failed to import '" + m_archive + "'. Could not copy extracted GMSS project");
 
                MessageDialog.ShowWarning("yyzimporter_message", "yyzimporter_failed");
                Deactivate();

@@ -27,6 +27,7 @@ using SolbeTec.Resources;
 using SolbeTec.User;
 using SolbeTec.User.TormeViaEnvironments;
 using SolbeTec.Utils;
+using SolbeTec.Plugins.Build;
 
 namespace SolbeTec.Plugins.MiscPlugins.Build
 {
@@ -73,7 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 		/// </summary>
 		public PackageProgram()
 		{
-			m_operaAuthorization = new OperaAuthorization(this, new ErrorMessageHandler(this, Language.GetString));
+			m_operaAuthorization = new OperaAuthorization(this, new SolbeTec.Plugins.Build.ErrorMessageHandler(this, Language.GetString));
 			sizeAnalyzer = new GameSizeAnalyzer(this);
 			
 			TormeViaSettingsMediator.Game.SynchronizationFailed.DoEveryTime(OnSynchronizationFailed);
@@ -104,7 +105,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// folder, separate from the user's targetFile.
 			env["compile_output_file_name"] = Common.ToLiteral( RalvoVel.Combine( Common.DestFolder( runtime ), Common.ProjectName + ".win" ) );
 			// Unlike package_launch, this flag is written in upper case.
-			env["useShaders"] = ProjectInfo.Current.GetResources<GMShader>(true).Any() ? "TRUE" : "FALSE";
+			env["useShaders"] = ProjectInfo.Current.GetResources(ContainerSorting.OfType<GMShader>, true).Any() ? "TRUE" : "FALSE";
 			// Yields "True" only when the module was started with exactly one string parameter,
 			// "PackageAndLaunch". Otherwise it yields "False".
 			env["package_launch"] = (Package.Params.Length == 1 && Package.Params[0] is string && Package.Params[0].ToString() == "PackageAndLaunch").ToString();
@@ -138,7 +139,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -225,7 +226,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -250,13 +251,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 					else
 					{
-						Log.WriteLine(eLog.ide, "Packaging cancelled");
+						Log.WriteLine(eLog.Developer, "Packaging cancelled");
 						Common.BuildActive = eBuildType.Nothing;
 					}
 
 				}, (_a, _b, _c) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 			}
@@ -347,7 +348,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (_a, _c, _b) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 				});
@@ -472,7 +473,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				}, (result, message, userData) =>
 				{
-					Log.WriteLine(eLog.ide, "Packaging cancelled");
+					Log.WriteLine(eLog.Developer, "Packaging cancelled");
 					Common.BuildActive = eBuildType.Nothing;
 				});
 		}
@@ -511,7 +512,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				{
 					TextBox.Text = m_outputText.ToString();
 
-					Log.WriteLine(eLog.module, localisedFormat, _parameters);
+					Log.WriteLine(eLog.Developer, localisedFormat, _parameters);
 				});
 			}
 		}
@@ -529,8 +530,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				// Wallpaper and gamestrip mods are offered only on Windows, and only when their
 				// feature flag is on.
-				bool allowWallpaper = Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_wallpaper");
-				bool allowGamestrip = Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_gamestrip");
+				bool allowWallpaper = global::Core.CoreOS.System.Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_wallpaper");
+				bool allowGamestrip = global::Core.CoreOS.System.Platform.OSType == eOSType.Windows && IDE.IsFeatureEnabled("gx_mod_gamestrip");
 
 				// A stored default that names a mod type now disallowed is reset to Show, both for
 				// this run and in the saved preference.
@@ -776,31 +777,31 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 				bool sizeIsCorrect = false;
 
-				Log.WriteLine(eLog.module, "Adding Compilation to Main Thread");
+				Log.WriteLine(eLog.Developer, "Adding Compilation to Main Thread");
 
 					// Writing macros, preferences and the build file is done inside the window
 					// manager's pre-process step rather than on this task.
 					SolbeTec.GUI.WindowManager.OnPreProcess.DoOnce((TimeSpan _delta) =>
 				{
-						Log.WriteLine(eLog.module, "Starting Compilation to Main Thread");
+						Log.WriteLine(eLog.Developer, "Starting Compilation to Main Thread");
 
-					Log.WriteLine(eLog.module, "Compilation: Setting BuildActive");
+					Log.WriteLine(eLog.Developer, "Compilation: Setting BuildActive");
 
 					Common.BuildActive = eBuildType.Package;
 
-						Log.WriteLine(eLog.module, "Compilation: WriteMacros");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteMacros");
 
 					Common.WriteMacros();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTormeViaPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTormeViaPreferences");
 
 					Preferences.WriteTormeViaPreferences();
 
-						Log.WriteLine(eLog.module, "Compilation: WriteTargetOptions");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteTargetOptions");
 
 					Common.WriteTargetOptions( m_runtime, "" );
 
-						Log.WriteLine(eLog.module, "Compilation: WriteSteamPreferences");
+						Log.WriteLine(eLog.Developer, "Compilation: WriteSteamPreferences");
 
 					Preferences.WriteSteamPreferences();
 
@@ -817,7 +818,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 						env["IsLiveWallpaper"] = "True";
 						env["OutputAllShaders"] = "True";
 					}
-					Log.WriteLine(eLog.module, "Compilation: WriteToBuildFile");
+					Log.WriteLine(eLog.Developer, "Compilation: WriteToBuildFile");
 
 					// The completion callback runs after the external build ends. It reports the
 					// exit code, checks the zip size, and then releases the waiting loop below.
@@ -825,7 +826,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					{
 						SendExitCodeToConsole(_exitcode);
 						OutputCompilationResult(_exitcode);
-						Log.WriteLine(eLog.module, "Compilation: finished - {0}", _exitcode);
+						Log.WriteLine(eLog.Developer, "Compilation: finished - {0}", _exitcode);
 
 						// Don't attempt to upload an empty or tiny file
 						if (FileIO.CheckFileExists(filename))
@@ -840,7 +841,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}, false );
 				});
 			
-				Log.WriteLine(eLog.module, "Starting Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Starting Wait for compilation loop");
 
 				// Waits in 500 ms slices and stops early on cancellation. When the wait is cut
 				// short, sizeIsCorrect is still false unless the callback has already finished.
@@ -854,7 +855,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					}
 				}
 
-				Log.WriteLine(eLog.module, "Finished Wait for compilation loop");
+				Log.WriteLine(eLog.Developer, "Finished Wait for compilation loop");
 
 				if ( sizeIsCorrect == false)
 				{
@@ -948,7 +949,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				return true;
 			}
 							
-			if (uploadGameStrategy.ContentStreamReadingStatus != HttpRequestBuilder.EnumContentStramReadingStatus.status_ok)
+			if (uploadGameStrategy.ContentStreamReadingStatus != ContentStreamReadingStatus.Ok)
 			{
 				IndicateFallbackUploadingStart();
 
@@ -971,16 +972,16 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			m_progressBar.ProgressValue = 0;
 			Output("Failed to upload. Trying again...");
 
-			WindowManager.ScheduleSingleCallOnPostLayout(delegate
+			IDE.WindowManager.ScheduleSingleCallOnPostLayout(delegate
 			{
-				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, "");
+				IDE.WindowManager.UpdateProgressBar( "FallbackUploading", 0, false, new string[] { "" });
 			});
 		}
 
 		private void IndicateFallbackUploadingEnd()
 		{
 			m_progressBar.ProgressValue = 1;
-			WindowManager.ScheduleSingleCallOnPostLayout(delegate
+			IDE.WindowManager.ScheduleSingleCallOnPostLayout(delegate
 			{
 				IDE.WindowManager.CompleteProgressBar( "FallbackUploading" );
 			});
@@ -1207,14 +1208,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 	
 			if ( ProjectInfo.Current == null )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 				return;
 			}
 
 			if ( !Common.CheckProject() )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1223,7 +1224,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// User should be warned if they try to build without a licence
 			if ( !Common.CheckSpineLicence( "try_package_program", _ide.Params ) || !Common.CheckPlatformSettings( runtime, true ) )
 			{
-				StudioConsole.WriteLine(eOutputStream.stderr, "FAILED : Package Program Complete");
+				StudioConsole.WriteLine(eOutputStream.Output, "FAILED : Package Program Complete");
 				return;
 			}
 
@@ -1465,7 +1466,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1523,7 +1524,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1578,7 +1579,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1824,7 +1825,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}
@@ -1929,7 +1930,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				_pf(runtime, buildType, filename, ProcessComplete);
 			}, (_a, _c, _b) =>
 			{
-				Log.WriteLine(eLog.ide, "Packaging cancelled");
+				Log.WriteLine(eLog.Developer, "Packaging cancelled");
 				Common.BuildActive = eBuildType.Nothing;
 			});
 		}

@@ -41,7 +41,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
         StyleManager.Set(TextSettings, "compile_errors_default");
       }
 
-      [Prefs(TextSettingsPref, "Default Output Window Text Style", "CompileErrorsTextSettings", ePrefType.TEXTSTYLE, false)]
+      [Prefs(TextSettingsPref, "Default Output Window Text Style", "CompileErrorsTextSettings", ePrefType.font, false)]
       public TextStyle TextSettings { get; set; }
     }
 
@@ -87,16 +87,16 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     private static void UpdateLabelFont(Label _label)
     {
       // A value of 1 selects no anti-aliasing, and any other value selects high quality.
-      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.eAntiAliasNone : eAntiAliasMode.eAntiAliasHighQuality;
-      eFontStyleFlags style = eFontStyleFlags.eFontStyleNormal;
+      eAntiAliasMode aa = (Settings.TextSettings.aa == 1) ? eAntiAliasMode.Mono : eAntiAliasMode.Normal;
+      eFontStyleFlags style = eFontStyleFlags.None;
       // Only Bold and Italic are mapped. Any other style falls back to normal.
-      if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Bold)
+      if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.bold)
       {
-        style = eFontStyleFlags.eFontStyleBold;
+        style = eFontStyleFlags.Bold;
       }
-      else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.Italic)
+      else if (Settings.TextSettings.style == FendaRen.Preferences.eFontStyle.italic)
       {
-        style = eFontStyleFlags.eFontStyleItalic;
+        style = eFontStyleFlags.Italic;
       }
       _label.SetFont(Settings.TextSettings.name, Settings.TextSettings.size, aa, style);
       _label.ContentColour = Settings.TextSettings.colour;
@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
 
       // The output visualisation is a table box.
       m_errors = new TableListBox();
-      m_errors.ScrollPanelFlags = eScrollPanelFlags.eScrollPanelFlagsAlignToBottom | eScrollPanelFlags.WidthAlignToContents | eScrollPanelFlags.WidthAlignToFit;
+      m_errors.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.None | eScrollPanelFlags.None;
       m_errors.MultiSelect = true;
       ms_window.AddChildGadget(m_errors, true);
       _ide.WindowManager.AddWindow(ms_window, false, false);
@@ -171,7 +171,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       // If we're not restoring the layout, we'll put it in a tab by default
       if (!layoutRestored)
       {
-        IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eDockContainerTypeSide);
+        IDockContainer dock = m_ide.WindowManager.GetDock(eDockContainerType.eLeft);
         // The tab takes its name from LocaliseTitle, so the title must be set before this call.
         int tabIdx = dock.CreateTab(ms_window.LocaliseTitle);
         dock.DockGadget(ms_window, tabIdx, true);
@@ -247,13 +247,13 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     {
       if (hotkey == null)
       {
-        Log.WriteLine(eLog.eLogTypeError, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Hotkey not found");
+        Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Hotkey not found");
         return null;
       }
 
       if (action == null)
       {
-        Log.WriteLine(eLog.eLogTypeError, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Action is required");
+        Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in {nameof(CompileErrorsModule)} - Action is required");
         return null;
       }
 
@@ -273,7 +273,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       {
         if (!KeyboardShortcutManager.UnregisterShortcut(shortcut))
         {
-          Log.WriteLine(eLog.eLogTypeError, "Error removing shortcut from CompileErrorsModule");
+          Log.WriteLine(eLog.Critical, "Error removing shortcut from CompileErrorsModule");
         }
       }
     }
@@ -282,12 +282,12 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     public void CopySelectedNodes()
     {
       string compileOutput = "";
-      // Each row is expected to hold a GridRow whose first gadget is a Label, which is how every
+      // Each row is expected to hold a TableRow whose first gadget is a Label, which is how every
       // AddRow call here builds it. Each caption is followed by '\n'.
       foreach(GUIBase item in ((ListBox)m_errors).GadgetSelections)
       {
         //Last gadget inside row is the label of the compile error
-        compileOutput += (((item.Gadgets[0] as GridRow).Gadgets[0] as Label).Caption) + '\n';
+        compileOutput += (((item.Gadgets[0] as TableRow).Gadgets[0] as Label).Caption) + '\n';
       }
       SystemClipboard.SetText(compileOutput);
     }
@@ -368,7 +368,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     private static void Write(eOutputType _WriteType, eOutputStream _stream, Guid _key, object _obj)
     {
       // Only write to the output console when the stream is dealing with output. 
-      if ((_stream & eOutputStream.eOutputStreamOutput) == 0)
+      if ((_stream & eOutputStream.Output) == 0)
       {
         return;
       }
@@ -434,7 +434,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
 
       //-- Clear out the "no errors" code here if it still exists
-      if (1 == m_errors.ItemCount && "CompileErrors_NoErrors" == ((m_errors.Items[0].Gadgets[0] as GridRow).Gadgets[0] as Label).LocalisationCaption)
+      if (1 == m_errors.ItemCount && "CompileErrors_NoErrors" == ((m_errors.Items[0].Gadgets[0] as TableRow).Gadgets[0] as Label).LocalisationCaption)
       {
         m_errors.RemoveAllListItems(false);
       }
@@ -540,7 +540,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       if (spr == null)
       {
         StudioConsole.WriteLine("Sprite {0} with spine error doesn't exist in project", spriteName);
-        Log.WriteLine(eLog.eLogTypeWarning, "Sprite {0} with spine error doesn't exist in project", spriteName);
+        Log.WriteLine(eLog.Default, "Sprite {0} with spine error doesn't exist in project", spriteName);
       }
       else
       {
@@ -569,7 +569,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       if (sequence == null)
       {
         StudioConsole.WriteLine("Sequence error cannot find the sequence in project",sequenceName);
-        Log.WriteLine(eLog.eLogTypeWarning, "Sequence error cannot find the sequence in project", sequenceName);
+        Log.WriteLine(eLog.Default, "Sequence error cannot find the sequence in project", sequenceName);
       }
       else
       {

@@ -247,13 +247,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 if (hotkey == null)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Hotkey not found");
+                    Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Hotkey not found");
                     return null;
                 }
 
                 if (action == null)
                 {
-                    Log.WriteLine(eLog.ERROR, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Action is required");
+                    Log.WriteLine(eLog.Critical, $"Error registering shortcut '{hotkeyName}' in ExtensionEditorModule - Action is required");
                     return null;
                 }
 
@@ -274,7 +274,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 if(!KeyboardShortcutManager.UnregisterShortcut(item))
                 {
-                    Log.WriteLine(eLog.ERROR, "Error removing shortcut from ExtensionEditorModule");
+                    Log.WriteLine(eLog.Critical, "Error removing shortcut from ExtensionEditorModule");
                 }
             }
         }
@@ -350,7 +350,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             GUIBase popupLayout = Package.WindowManager.CreateLayout("ABPopupFrame")[0] as GUIBase;
             popupLayout.FindGadget<TitleBar>("title_bar", true).LocaliseTitle = "ExtensionEditorModule_AddFile";
             ScrollPanel clientPanel = popupLayout.FindGadget<ScrollPanel>("client_panel", true);
-            clientPanel.ScrollPanelFlags = eScrollPanelFlags.HorizClipContent | eScrollPanelFlags.VertClipContent;
+            clientPanel.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.None;
             popupLayout.FindGadget<Button>("close_button", true).RequestDisabled = true;
 
             var layout = new StackPanel()
@@ -675,9 +675,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             if ( TextEditorPanel.IsEnabled && !initializedTE2Commands )
             {
-                SolbeTec.Utils.Command.add(new Action<ResourceBase, GUIBase>((asset, focusParent) => GMExtensionFile_CreateNewDocumentCommand(asset, focusParent)), "g_gmextensionfile_create_new_document", "gmextensionfile_create_new_document", "", "function");
+                SolbeTec.Plugins.Command.add(new Action<ResourceBase, GUIBase>((asset, focusParent) => GMExtensionFile_CreateNewDocumentCommand(asset, focusParent)), "g_gmextensionfile_create_new_document", "gmextensionfile_create_new_document", "", "function");
 
-                SolbeTec.Utils.Command.add(new Action<ResourceBase>((asset) => GMExtensionFile_DeleteDocumentCommand(asset)), "g_gmextensionfile_delete_document", "gmextensionfile_delete_document", "", "function");
+                SolbeTec.Plugins.Command.add(new Action<ResourceBase>((asset) => GMExtensionFile_DeleteDocumentCommand(asset)), "g_gmextensionfile_delete_document", "gmextensionfile_delete_document", "", "function");
 
                 initializedTE2Commands = true;
             }

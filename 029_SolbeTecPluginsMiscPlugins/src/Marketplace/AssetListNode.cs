@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 			IList<IGadget> layout = _windowMan.CreateLayout( "marketplace_library_item" );
 			if ( layout == null )
 			{
-				Log.WriteLine( eLog.MARKETPLACE, "Asset list node has no layout!" );
+				Log.WriteLine( eLog.Developer, "Asset list node has no layout!" );
 				YYDebug.BreakDebugger();
 				// When the layout is missing, no child gadgets exist, and RefreshGadgets would
 				// fail when it looks them up. That is why the constructor stops here.
@@ -157,7 +157,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 		/// </summary>
 		private void TrackMouseHighlight( float _mousex, float _mousey, eMouseButtons _buttons )
 		{
-			if ( !WindowManager.MouseIsOverGadget( Row, WindowManager.MouseX, WindowManager.MouseY ) )
+			if ( !WindowManager.MouseIsOverGadget( Row, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY ) )
 			{
 				Row.OnMouseMove.Remove( TrackMouseHighlight );
 				if ( !Selected )

@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 									},
 									(FileError _result, string _message, object _userData) =>
 									{
-										Log.WriteLine(eLog.eLOG_LEVEL_MESSAGE, _message);
+										Log.WriteLine(eLog.Default, _message);
 										_resultCB(false);
 									}
 									);
@@ -282,7 +282,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 					Console.WriteLine("removing old file: {0}", cacheFile);
 					FileAPI.FileSystem.DeleteFile(cacheFile, null, null);
 				}
-			});
+			}, null);
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       if (flag)
       {
         YYDebug.BreakDebugger();
-        Log.WriteLine(eLog.ERROR, "Start Screen: No layout was found", new object[0]);
+        Log.WriteLine(eLog.Critical, "Start Screen: No layout was found", new object[0]);
       }
       else
       {
@@ -147,7 +147,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         }, delegate (FileError _result, string _message, object _data)
         {
           YYDebug.BreakDebugger();
-          Log.WriteLine(eLog.WARNING, "Carousel slide failed file check: " + _message, new object[0]);
+          Log.WriteLine(eLog.Default, "Carousel slide failed file check: " + _message, new object[0]);
         });
       }
     }
@@ -262,19 +262,19 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       switch (_reason)
       {
         case CarouselManager.eFailureReason.NoInternetConnection:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, no internet connection: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, no internet connection: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.ServerNotResponding:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, server not responding: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, server not responding: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.Timeout:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, timeout: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, timeout: " + _message, new object[0]);
           break;
         case CarouselManager.eFailureReason.SerializationError:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, serialization error: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, serialization error: " + _message, new object[0]);
           break;
         default:
-          Log.WriteLine(eLog.DEBUG, "Start page carousel failed, unknown reason: " + _message, new object[0]);
+          Log.WriteLine(eLog.Developer, "Start page carousel failed, unknown reason: " + _message, new object[0]);
           break;
       }
     }
@@ -404,10 +404,10 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     public void Initialise(ModulePackage _ide)
     {
-      Log.WriteLine(eLog.DEBUG, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", new object[]
+      Log.WriteLine(eLog.Developer, "StartScreen Init: Display Size w:{0} h:{1} dpiScale:{2}", new object[]
       {
-        SolbeTec.GUI.WindowManager.Width,
-        SolbeTec.GUI.WindowManager.Height,
+        SolbeTec.IDE.WindowManager.Width,
+        SolbeTec.IDE.WindowManager.Height,
         GUILayout.DPIPixelToScreenConversion
       });
       StartScreenModule.Ide = _ide;
@@ -546,7 +546,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_buttons[2] = surrounder.FindGadget<SSTourButton>("button_import");
       m_buttons[3] = surrounder.FindGadget<SSTourButton>("button_browse");
       gadget.AddChildGadget(surrounder, -1);
-      m_buttons[0].m_button.Flags |= eButtonFlags.PRESSED;
+      m_buttons[0].m_button.Pressed = true;
       m_buttons[0].m_button.OnButtonClick.DoEveryTime(new ButtonClick(NewProjectClick));
       m_buttons[1].m_button.OnButtonClick.DoEveryTime(new ButtonClick(OpenProjectClick));
       m_buttons[2].m_button.OnButtonClick.DoEveryTime(new ButtonClick(ImportClick));
@@ -637,7 +637,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           // keep the aspect. For example, at w=400, h=785 and a conversion of 1, num3=490 and
           // num4=-90, clamped to -80. That gives h3≈769, so width grows by 80 and height shrinks
           // by about 16.
-          m_mediaCell.Layout.AdjustAreaDimensions(-num4, h3 - h, true);
+          m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, -num4, h3 - h, true);
           // Shifts by half the height change so the shrunken panel stays vertically centred.
           m_mediaCell.Layout.AdjustAreaPositions(0f, (h3 - h) * 0.5f);
         }
@@ -649,7 +649,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             // The cell is wider than the aspect, so trim the width to h*0.624. At w=600, h=785,
             // the target is 490 and the width shrinks by 110.
             float h4 = h * num;
-            m_mediaCell.Layout.AdjustAreaDimensions(h4 - w, 0f, true);
+            m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, h4 - w, 0f, true);
           }
         }
       }
@@ -1465,7 +1465,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       bool flag = m_dialog != null;
       if (flag)
       {
-        WeakEventLazy<DestroyedCallback> onDestroyed = m_dialog.OnDestroyed;
+        var onDestroyed = m_dialog.OnDestroyed;
         onDestroyed.DoEveryTime(delegate (GUIBase _g)
         {
           // The identity check stops a dialog that is destroyed later from clearing a newer one.
@@ -1543,7 +1543,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         if (flag2)
         {
           YYDebug.BreakDebugger();
-          Log.WriteLine(eLog.ERROR, "Start Page: No layout was found for licenses", new object[0]);
+          Log.WriteLine(eLog.Critical, "Start Page: No layout was found for licenses", new object[0]);
         }
         else
         {
@@ -1581,7 +1581,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         }
       }, delegate (FileError _result, string _message, object _data)
       {
-        Log.WriteLine(eLog.DEBUG, "Start screen failed to get licenses", new object[0]);
+        Log.WriteLine(eLog.Developer, "Start screen failed to get licenses", new object[0]);
       });
     }
 
@@ -1628,7 +1628,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           }
           catch (Exception ex)
           {
-            Log.WriteLine(eLog.DEBUG, "StartScreen:Error deserialising for url:{0} :'{1}'", new object[]
+            Log.WriteLine(eLog.Developer, "StartScreen:Error deserialising for url:{0} :'{1}'", new object[]
             {
               url,
               ex.Message

@@ -108,7 +108,15 @@ namespace SolbeTec.User.UserPrefs
 			string file = project != null ? LayoutFile(project) : null;
 			if (!SaveLayout || file == null)
 				return;
+			SaveAtPath(file);
+		}
 
+		/// <summary>
+		/// Writes the current layout to _file (the save-layout command's chosen file).
+		/// </summary>
+		public static void SaveAtPath(string _file)
+		{
+			string file = _file;
 			XmlDocument doc = new XmlDocument();
 			XmlElement root = doc.CreateElement(NODE_ROOT);
 			doc.AppendChild(root);
@@ -142,8 +150,22 @@ namespace SolbeTec.User.UserPrefs
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "Could not save the project layout {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "Could not save the project layout {0}: {1}", file, e.Message);
 			}
+		}
+
+		/// <summary>
+		/// Forgets the current project's saved layout, so it opens with none next time.
+		/// </summary>
+		public static void ResetLayout()
+		{
+			lock (ms_gadgets)
+				ms_gadgets.Clear();
+			ms_moduleData.Clear();
+			GMProject project = ProjectInfo.Current;
+			string file = project != null ? LayoutFile(project) : null;
+			if (file != null && File.Exists(file))
+				File.Delete(file);
 		}
 
 		/// <summary>
@@ -156,7 +178,15 @@ namespace SolbeTec.User.UserPrefs
 			string file = project != null ? LayoutFile(project) : null;
 			if (file == null || !File.Exists(file))
 				return;
+			LoadLayoutFile(file);
+		}
 
+		/// <summary>
+		/// Reads the layout in _file (the current project's, or one the load-layout command chose).
+		/// </summary>
+		public static void LoadLayoutFile(string _file)
+		{
+			string file = _file;
 			XmlDocument doc = new XmlDocument();
 			try
 			{
@@ -164,7 +194,7 @@ namespace SolbeTec.User.UserPrefs
 			}
 			catch (Exception e)
 			{
-				Log.WriteLine(eLog.Error, "Could not read the project layout {0}: {1}", file, e.Message);
+				Log.WriteLine(eLog.Critical, "Could not read the project layout {0}: {1}", file, e.Message);
 				return;
 			}
 			XmlElement root = doc.DocumentElement;

@@ -338,12 +338,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     private void Callback_LayoutCreated()
     {
       GUIBase gapGadget = FindGadget("graph_help", true); //im lazy!
-      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == global::Core.PlatformUtils.eOSType.OSX ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
+      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == global::Core.PlatformUtils.eOSType.MacOS ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
 
       m_scrollparent = FindGadget<ScrollPanel>("scrollparent", true);
       m_scrollparent.OnMouseWheel.DoEveryTime(ZoomGraph);
       // Leaves the vertical bar out: the graph only scrolls horizontally.
-      m_scrollparent.ScrollPanelFlags = eScrollPanelFlags.Mouse | eScrollPanelFlags.RenderHor; // disaable vert scrollbar
+      m_scrollparent.ScrollPanelFlags = eScrollPanelFlags.None | eScrollPanelFlags.HorizontalScroll; // disaable vert scrollbar
       m_scrollparent.OnMouseOver.DoEveryTime(MouseOverGraph);
       m_scrollparent.OnMouseMove.DoEveryTime(MouseMoveGraph);
       m_scrollparent.OnLeave.DoEveryTime(MouseLeaveGraph);
@@ -377,7 +377,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         switch (graphType)
         {
           case eGraphType.Line: { builderPrimType = ePrimType.LineList; break; }
-          case eGraphType.Bar: { builderPrimType = ePrimType.TriangleList; break; }
+          case eGraphType.Bar: { builderPrimType = ePrimType.TriList; break; }
         }
         if (!m_builders.ContainsKey(graphType)) { m_builders[graphType] = new PrimitiveBuilder<VertexFormatXYC>(builderPrimType, 1536, "Debugger Graph View"); }
       }
@@ -426,7 +426,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     /// </summary>
     private void ScrollParent_Scroll(eGUIDirection _scrolldirection, float _scrollvalue)
     {
-      if(_scrolldirection == eGUIDirection.Hor)
+      if(_scrolldirection == eGUIDirection.Horizontal)
       {
         if (m_preHorScrollValue == 0 && _scrollvalue != 0) { m_freezeScroll++; }
         else if (m_preHorScrollValue != 0 && _scrollvalue == 0) { m_freezeScroll--; }
@@ -515,7 +515,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
           // Detached while scrolling in code, so this scroll does not change m_freezeScroll.
           m_scrollparent.OnScroll.Remove(ScrollParent_Scroll);
-          m_scrollparent.Scroll(eGUIDirection.Hor, (m_scrollparent.HorizontalScrollValue+((max-1)* m_convertedXstep) - newsize));
+          m_scrollparent.Scroll(eGUIDirection.Horizontal, (m_scrollparent.HorizontalScrollValue+((max-1)* m_convertedXstep) - newsize));
           m_scrollparent.OnScroll.DoEveryTime(ScrollParent_Scroll);
           RequireRender = true;
         }
@@ -548,7 +548,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         {
           ActivateTagToolTip(tags);
           // Remembered so later moves can be measured from where the popup opened.
-          m_tagTooltipScreenPos = new ipoint(WindowManager.MouseX, WindowManager.MouseY);
+          m_tagTooltipScreenPos = new ipoint(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY);
           return;
         }
       }
@@ -580,7 +580,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       if (m_activeTagName == -1) { return; }
       if (m_tagTooltipScreenPos == null) { DeactivateTagToolTip(); return; }
 
-      point mousePoint_screenSpace = new point(WindowManager.MouseX, WindowManager.MouseY);
+      point mousePoint_screenSpace = new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY);
       // No movement since the popup opened, so the popup stays.
       if ((point)m_tagTooltipScreenPos == mousePoint_screenSpace) { return; }
       // Moving onto the popup itself keeps it open.
@@ -605,7 +605,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       m_tagTagPopupWindow.SetTags(m_activeTagName, _tagPair.Item2);
       float tagHeight = GUILayout.CalculateValue(TagHeight, 0, m_graphPanel.RelativeContentRect.h);
       // Opened below the cursor by one tag height, so it does not cover the tag icon.
-      m_tagTagPopupWindow.ActivateAt(new point(WindowManager.MouseX, WindowManager.MouseY + tagHeight), null, true);
+      m_tagTagPopupWindow.ActivateAt(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY + tagHeight), null, true);
     }
 
     private void DeactivateTagToolTip()
@@ -927,7 +927,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       float y = _contentarea.y + 4;
 
       Scene.DrawQuad(x, y, width + 4, height + 4, TooltipColor);
-      TextEditor.TextRenderer.DrawText(m_hoverStr, x + 4, y + 4, m_font, eFontAlign.TOP | eFontAlign.LEFT, eFontAlign.CENTRE, TooltipTextColor);
+      TextEditor.TextRenderer.DrawText(m_hoverStr, x + 4, y + 4, m_font, eFontAlign.Left | eFontAlign.Left, eFontAlign.Centre, TooltipTextColor);
     }
 
     private const int POINT_LINE_DEVIATION = 10;
@@ -939,9 +939,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     {
       switch (_tag.Type)
       {
-        case eTagNameType.User: return Colour_eTagUserEvent;
-        case eTagNameType.Reserved: return Colour_eTagGameEvent;
-        case eTagNameType.Auto: return Colour_eTagGraphicsEvent;
+        case eTagNameType.eTagUserEvent: return Colour_eTagUserEvent;
+        case eTagNameType.eTagGameEvent: return Colour_eTagGameEvent;
+        case eTagNameType.eTagGraphicsEvent: return Colour_eTagGraphicsEvent;
       }
 
       // Any other tag type is drawn white.

@@ -255,14 +255,14 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 		private void TitleBar_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
 			// show context menu immediately (no drag shenanigans)
-			if (SysFlags.HasFlag(eGuiSetupFlags.UseFullContextMenu) && !_buttons.HasFlag(eMouseButtons.MiddleButton))
+			if (SysFlags.HasFlag(eGuiSetupFlags.UseFullContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
 			{
 				m_nodeWindow.IsSelected = true;
 				// The previous menu is destroyed before a new one is built, so only one menu
 				// exists per title bar.
 				ContextMenu?.Destroy();
 				ContextMenu = CreateContextMenu();
-				ContextMenu.ActivateMenuAtDesktopPos(WindowManager.MouseX, WindowManager.MouseY, this, false);
+				ContextMenu.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this, false);
 				return;
 			}
             

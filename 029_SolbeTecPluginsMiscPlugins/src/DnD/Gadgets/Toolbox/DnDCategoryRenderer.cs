@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
         private readonly DnDToolbox m_toolbox;
         private readonly bool m_allowAddByDrop;
 
-        [CSS("icon_margin", "the margin from the action icon to the edges of the button", eCSSMode.Value)]
+        [CSS("icon_margin", "the margin from the action icon to the edges of the button", eCSSMode.Style)]
         public int IconMargin { get; set; }
 
         private int m_actionsPerRow;
@@ -202,7 +202,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 // The drag preview is suppressed when dropping would land on the workspace the
                 // toolbox is attached to, either as a floating toolbox or in the pressed tab on
                 // the same desktop.
-                if (WindowManager.MouseIsOverGadget(window, WindowManager.MouseX, WindowManager.MouseY))
+                if (WindowManager.MouseIsOverGadget(window, SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY))
                 {
                     int desktopid = m_toolbox.Module.Package.WindowManager.FindContainingDesktop(window);
                     TabItem item = m_toolbox.Module.Package.WindowManager.FindContainingWorkspace(this);
@@ -230,9 +230,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
             // Dragging near an edge scrolls the toolbox; down is tried only when up did not
             // scroll.
-            if (!m_toolbox.ScrollUp(new point(WindowManager.MouseX, WindowManager.MouseY)))
+            if (!m_toolbox.ScrollUp(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY)))
             {
-                m_toolbox.ScrollDown(new point(WindowManager.MouseX, WindowManager.MouseY));
+                m_toolbox.ScrollDown(new point(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY));
             }
         }
 
@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             // selected; a middle-button release never opens it.
             if (m_mouseFocusIndex == INVALID || m_states.Length <= m_mouseFocusIndex || m_mouseFocusIndex < 0)
             {
-                if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.MouseMiddle))
+                if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
                 {
                     m_toolbox.ShowContextMenu(null);
                 }
@@ -263,7 +263,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 DnDWorkspace.DragActions = new string[] { };
             });
 
-            if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.MouseMiddle))
+            if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
             {
                 m_toolbox.ShowContextMenu(VisibleActions[m_mouseFocusIndex]);
             }
@@ -298,7 +298,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             // Selection happens before the button check, so any button selects the category.
             m_toolbox.SelectedSection = this;
 
-            if (!_buttons.HasFlag(eMouseButtons.MouseLeft))
+            if (!_buttons.HasFlag(eMouseButtons.Left))
             {
                 return;
             }
