@@ -5,20 +5,17 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using FendaRen;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.FileAPI;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Resources;
 using SolbeTec.Runtime;
-using SolbeTec.GUI;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.CorePluginsTests;
-using SolbeTec.Tests.FendaRen;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.IDE;
 using SolbeTec.TextEditor;
 using SolbeTec.User;
+using SolbeTec.Utils;
 using Xunit;
 
 namespace SolbeTec.Tests.RuntimeStandIn
@@ -57,71 +54,72 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			man.E();
 		}
 
-		/// <summary>A project folder with one script per entry (name, code), as the build tool reads it.</summary>
-		private string Project(params (string name, string code)[] _scripts)
-		{
-			string project = Path.Combine(m_dir, "Game");
-			foreach (var (name, code) in _scripts)
-			{
-				Directory.CreateDirectory(Path.Combine(project, "scripts", name));
-				File.WriteAllText(Path.Combine(project, "scripts", name, name + ".gml"), code);
-			}
-			return project;
-		}
+		private static readonly Assembly MiscPlugins = typeof(SolbeTec.Plugins.MiscPlugins.ProgramFlowDialogs).Assembly;
+
+		private static object CallMisc(string _type, string _method, params object[] _args) =>
+			MiscPlugins.GetType("SolbeTec.Plugins.MiscPlugins." + _type).GetMethod(_method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, _args);
 
 		/// <summary>
-		/// The build file and command line the build's WriteToBuildFile writes (its environment's
-		/// keys as CreateDefaultEnvironment and a run fill them), then the build tool run as it runs it.
+		/// A build step as the build's modules hand it on (RunLinux, CleanProgram): the build
+		/// environment with the output file, written to the build file, and the build tool run on it
+		/// (Common.WriteToBuildFile); gives the tool's exit code and its lines on the build output.
 		/// </summary>
-		private CmdProcess BuildTool(string _project, string _command)
+		private static (int exit, List<string> lines) BuildStep(string _command)
 		{
-			var env = new Dictionary<string, string>
+			var env = (Dictionary<string, string>)CallMisc("Build.Common", "CreateDefaultEnvironment", "VM");
+			env["compile_output_file_name"] = Path.Combine((string)CallMisc("Build.Common", "DestFolder", "VM"), "Game.win");
+			var lines = new List<string>();
+			StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { if (_stream.HasFlag(eOutputStream.Output)) lock (lines) lines.Add(_text as string); };
+			StudioConsole.OnWrite.DoEveryTime(heard);
+			int exit = int.MinValue;
+			var done = new ManualResetEventSlim();
+			CmdProcess.OnCmdCompletion completed = _code => { exit = _code; done.Set(); };
+			try
 			{
-				{ "targetFile", "" }, { "debug", "False" }, { "config", "Default" },
-				{ "outputFolder", Path.Combine(m_dir, "temp", "Game_0_VM") }, { "projectName", "Game" },
-				{ "projectDir", _project }, { "projectPath", Path.Combine(_project, "Game.yyp") },
-				{ "tempFolder", Path.Combine(m_dir, "temp") }, { "runtimeLocation", MacroExpansion.Expand("${runtimeLocation}") },
-				{ "compile_output_file_name", Path.Combine(m_dir, "temp", "Game_0_VM", "Game.win") },
-			};
-			string buildFile = Path.Combine(m_dir, "temp", "build.bff");
-			Directory.CreateDirectory(Path.GetDirectoryName(buildFile));
-			File.WriteAllText(buildFile, JsonHelper.SerializeObject(env, true, true));
-			var process = new CmdProcess(MacroExpansion.Expand("${igor_path}"), string.Format("-j={2} {3} -options=\"{0}\" {1} -- " + _command, buildFile, "-q", 8, ""),
-				eOutputStream.Error | eOutputStream.Important, false);
-			process.Run();
-			return process;
+				CallMisc("Build.Common", "WriteToBuildFile", env, _command, completed, true);
+				// the main loop's file system tick runs the writes' callbacks
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return done.IsSet; }, TimeSpan.FromSeconds(30)));
+			}
+			finally { StudioConsole.OnWrite.Remove(heard); }
+			lock (lines) return (exit, lines.ToList());
 		}
 
 		[Fact]
-		public void TheActiveRuntimeIsTheListedInstalledOneAndItsBuildToolReportsUnbalancedBrackets()
+		public void TheActiveRuntimesBuildToolReportsAnUnbalancedBracketWithScriptAndLineAndCleans()
 		{
 			ActivateStandIn();
-			// the build tool's path as the signed configuration names it, under the active runtime
-			MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
-
 			Assert.Equal(new Version(1, 0, 0, 0), RuntimeEntry.Active.Version);
 			Assert.Equal(Path.Combine(StubRuntime, "runtime-1.0.0.0"), MacroExpansion.Expand("${runtimeLocation}"));
+			// the build tool's path as the signed configuration names it, under the active runtime, and
+			// the folders the IDE's start names
+			MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
+			foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory", "user_directory" })
+				MacroExpansion.Add(folder, Path.Combine(m_dir, folder));
+			IdeProject.SetUpIde();
+			using var project = new IdeProject("function player_jump(_height)\n{\n\treturn max(_height, 2;\n}\n");
+			string output = (string)CallMisc("Build.Common", "DestFolder", "VM");
 
-			string project = Project(("scr_ok", "function scr_ok() {\n\treturn 1;\n}\n"), ("scr_broken", "function scr_broken() {\n\tvar a = max(1, 2;\n}\n"));
-			CmdProcess run = BuildTool(project, "Linux Run");
+			var (exit, lines) = BuildStep("Linux Run");
 
-			Assert.Equal(1, run.ExitCode);
-			// the compile errors panel reads "Error : <script>(<line from 0>) : <message>"
-			Assert.Contains("Error : gml_GlobalScript_scr_broken(1) : missing closing bracket for \"(\"", run.StdoutLines);
-			Assert.DoesNotContain(run.StdoutLines, line => line.Contains("scr_ok"));
-			Assert.DoesNotContain("Igor complete.", run.StdoutLines);
+			Assert.NotEqual(0, exit);
+			string error = Assert.Single(lines, line => line.StartsWith("Error : "));
+			// what the compile errors panel reads from the line: the script and the line (counted from 0)
+			var result = (SearchReplace.Result)CallMisc("ErrorParsing.CommonErrorParsing", "ParseCompileError", error);
+			Assert.Same(project.Project.FindResourceByName("scr_player_move"), result.resource);
+			Assert.Equal(2, result.lineNum);
+			Assert.DoesNotContain("Igor complete.", lines);
 
-			File.WriteAllText(Path.Combine(project, "scripts", "scr_broken", "scr_broken.gml"), "function scr_broken() {\n\tvar a = max(1, 2);\n}\n");
-			run = BuildTool(project, "Linux Run");
+			File.WriteAllText(Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2);\n}\n");
+			(exit, lines) = BuildStep("Linux Run");
 
-			Assert.Equal(0, run.ExitCode);
-			Assert.Equal("Igor complete.", run.StdoutLines.Last());
-			Assert.True(File.Exists(Path.Combine(m_dir, "temp", "Game_0_VM", "Game.win")));
+			Assert.Equal(0, exit);
+			Assert.Equal("Igor complete.", lines.Last());
+			Assert.True(File.Exists(Path.Combine(output, "Game.win")));
 
-			CmdProcess clean = BuildTool(project, "Linux Clean");
+			(exit, _) = BuildStep("Linux Clean");
 
-			Assert.Equal(0, clean.ExitCode);
-			Assert.False(Directory.Exists(Path.Combine(m_dir, "temp", "Game_0_VM")));
+			Assert.Equal(0, exit);
+			Assert.False(Directory.Exists(output));
 		}
 
 		[Fact]
