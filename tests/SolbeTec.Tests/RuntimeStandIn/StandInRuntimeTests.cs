@@ -135,34 +135,30 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			Directory.CreateDirectory(Path.GetDirectoryName(gmx));
 			File.WriteAllText(gmx, "<assets><scripts name=\"scripts\"/></assets>");
 			string destination = Path.Combine(m_dir, "New", "Old.yyp");
-			var output = new List<string>();
-			StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { lock (output) output.Add(_text as string); };
-			StudioConsole.OnWrite.DoEveryTime(heard);
 			var done = new ManualResetEventSlim();
-			bool? succeeded = null;
+			(bool started, int exit, System.Collections.Immutable.ImmutableArray<string> output) result = default;
 			try
 			{
-				// what the import command hands the project tool
-				ProjectManager.CallProjectTool("PROJECT SAVE SOURCE=\"" + gmx + "\" DESTINATION=\"" + destination + "\"", _success =>
+				// what the import command hands the project tool (ProjectManager.CallProjectTool, whose
+				// failure path then offers a project tool upgrade and shows the conversion failed)
+				ProjectTool.Run("PROJECT SAVE SOURCE=\"" + gmx + "\" DESTINATION=\"" + destination + "\"", (_started, _exit, _output) =>
 				{
-					succeeded = _success;
+					result = (_started, _exit, _output);
 					done.Set();
-				}, false);
+				});
 				Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
 			}
 			finally
 			{
-				StudioConsole.OnWrite.Remove(heard);
 				ProjectTool.EnsureResourceTypesListFileDeleted();
 			}
 
-			Assert.False(succeeded);
+			Assert.True(result.started);
+			Assert.Equal(1, result.exit);
 			Assert.False(File.Exists(destination));
-			lock (output)
-			{
-				Assert.Contains(output, line => line != null && line.StartsWith("Resource types: {"));
-				Assert.Contains(output, line => line != null && line.Contains("cannot convert the older project " + gmx));
-			}
+			// the tool's output, which the IDE shows in its project tool output
+			Assert.Contains(result.output, line => line.StartsWith("Resource types: {"));
+			Assert.Contains(result.output, line => line.Contains("cannot convert the older project " + gmx));
 		}
 
 		[Fact]
