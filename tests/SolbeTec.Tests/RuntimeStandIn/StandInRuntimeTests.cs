@@ -167,6 +167,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
 			{
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
 				// what the signed configuration and the start give: the linter's feature, the platform
 				// table, the unlicensed offline user the login tests use, the first code editor (the linter hooks it)
 				MacroExpansion.Add("feature_flags_enable", "intellisense");
@@ -182,7 +183,6 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				IdeProject project = null;
 				try
 				{
-					Assert.True(PluginManager.LoadPlugins(out string error), error);
 					Command.execute("feather_module");
 					linter = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().FullName == "DalroMex.Feather.FeatherModule");
 					project = new IdeProject("function player_jump(_height)\n{\n\treturn point_distance(0, 0, _height);\n}\n");
