@@ -29,7 +29,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 	[Collection("CoreOS SDL")]
 	public class StandInRuntimeTests : IDisposable
 	{
-		internal static readonly string StubRuntime = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime"));
+		private static readonly string StubRuntime = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime"));
 
 		private readonly string m_dir = IdeSetUp.Start("runtime-standin-");
 
@@ -43,7 +43,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		/// The runtime base folder as the signed configuration gives it, then the account code's
 		/// step that picks the runtime from the runtime list (as it runs after a sign-in).
 		/// </summary>
-		internal static void ActivateStandIn()
+		private static void ActivateStandIn()
 		{
 			MacroExpansion.Add("runtimeBaseLocation", StubRuntime);
 			// IDE.Initialise makes the runtime list before the account code fills it
