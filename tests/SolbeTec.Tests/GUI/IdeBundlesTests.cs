@@ -26,6 +26,7 @@ namespace SolbeTec.Tests.GUI
 		private readonly string m_oldDirectory = Directory.GetCurrentDirectory();
 		private readonly Desktop m_oldDesktop;
 		private readonly int m_desktopId;
+		private readonly System.Collections.Generic.List<(object loader, FieldInfo field, object value)> m_hooks;
 
 		public GuiDesk Desk { get; }
 		public DesktopDetails Details { get; }
@@ -44,6 +45,12 @@ namespace SolbeTec.Tests.GUI
 			// desktop; then, at the splash, the plugins
 			typeof(global::SolbeTec.IDE).GetMethod("InitialiseMessageIO", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 			KeyboardShortcutManager.Initialize();
+			// the loaders' hooks PluginManager adds go again on dispose, so a later plugin start hooks them once
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::CorePlugins.CorePlugins).TypeHandle);
+			m_hooks = global::CorePlugins.Loading.PluginLoaderManager.PluginLoaders
+				.SelectMany(loader => loader.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+					.Where(field => typeof(Delegate).IsAssignableFrom(field.FieldType))
+					.Select(field => (loader: (object)loader, field, value: field.GetValue(loader)))).ToList();
 			PluginManager.Initialise();
 			DesktopPreferences.InitialisePreferences();
 			PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.CodeEditorSettings));
@@ -86,6 +93,7 @@ namespace SolbeTec.Tests.GUI
 			// the bundles go again (their layouts, strings and hotkeys with them), for the tests that follow
 			foreach (var bundle in PluginManager.LoadedBundles.ToList())
 				global::CorePlugins.CorePlugins.UnloadPluginBundle(bundle);
+			m_hooks.ForEach(hook => hook.field.SetValue(hook.loader, hook.value));
 			// the code editor core's preference listeners go with this fixture (the program never drops them)
 			var editor = typeof(global::SolbeTec.TextEditor.TextEditorManager);
 			foreach (object target in new[] { editor.GetNestedType("<>c", BindingFlags.NonPublic).GetField("<>9").GetValue(null),

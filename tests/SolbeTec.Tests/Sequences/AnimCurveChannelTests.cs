@@ -18,12 +18,12 @@ namespace SolbeTec.Tests.Sequences
 			var editor = curve.adapter<GMAnimCurveAdapter>();
 			// new channels are named from the language pack
 			Language.Initialise();
-			var pack = new LanguagePack("English", "English", "en", new Dictionary<string, string> { ["AnimCurve_DefaultChannelName"] = "c{0}" });
+			var pack = new LanguagePack("Channels", "Channels", "xc", new Dictionary<string, string> { ["AnimCurve_DefaultChannelName"] = "c{0}" });
 			Language.AddLanguagePack(pack);
-			Language.Select("English");
+			Language.Select("Channels");
 			GMAnimCurveChannel channel;
 			try { channel = editor.AddNewChannel(); }
-			finally { Language.RemoveLanguagePack(pack); }
+			finally { Language.RemoveLanguagePack(pack); Language.Select("English"); }
 			Assert.Equal("c1", channel.name);
 			var values = channel.adapter<GMAnimCurveChannelAdapter>();
 			Assert.Equal(0f, values.GetGraphValue(0.5f));
