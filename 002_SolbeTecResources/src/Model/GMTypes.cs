@@ -93,15 +93,25 @@ namespace SolbeTec.Resources
 		/// <summary>The code a new event starts with: the default comment for code events, nothing for DnD ones.</summary>
 		public static string GetDefaultEventContent(bool _isDnD) => ShowDefaultComment && !_isDnD ? DefaultComment : string.Empty;
 
-		/// <summary>Removes the events from the object, telling the caller about each one removed.</summary>
-		public void DeleteEvents(List<GMEvent> _events, Action<GMEvent> _onDeleted = null)
+		/// <summary>
+		/// Removes those of the events that belong to the object. The removal is handed to
+		/// _confirmDelete, which runs it when (and as) it sees fit, e.g. after asking the user and
+		/// inside an undoable action; with none it runs at once.
+		/// </summary>
+		public void DeleteEvents(List<GMEvent> _events, Action<Action> _confirmDelete = null)
 		{
-			foreach (var ev in _events.ToList())
+			List<GMEvent> toDelete = _events.Intersect(eventList).ToList();
+			if (!toDelete.Any()) return;
+			Action delete = () =>
 			{
-				if (!eventList.Remove(ev)) continue;
-				ev.Delete();
-				_onDeleted?.Invoke(ev);
-			}
+				ResourceList<GMEvent> events = eventList;
+				foreach (var ev in toDelete)
+				{
+					if (events.Remove(ev)) ev.Delete();
+				}
+				eventList = events;
+			};
+			if (_confirmDelete != null) _confirmDelete(delete); else delete();
 		}
 
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("objects", _name ?? name ?? string.Empty);

@@ -74,6 +74,7 @@ namespace SolbeTec.GUI
         AllowInspectableBinding = 128,
         NoClipping = 256,
         IgnoreViewCheck = 512,
+        AffectParentLayout = 1024,
     }
 
     /// <summary>

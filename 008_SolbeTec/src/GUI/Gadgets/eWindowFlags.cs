@@ -32,6 +32,10 @@ namespace SolbeTec.GUI.Gadgets
         AutoClose = 1 << 20,
         AcceptsFocus = 1 << 21,
         Splittable = 1 << 22,
+        CantTile = 1 << 23,
+        HideOnClose = 1 << 24,
+        HideOnInactive = 1 << 25,
+        StayOnTop = 1 << 26,
         /// <summary>
         /// Default = 2 + 4 + 240 + 32768 = 33014; MaximizeButton is not included.
         /// </summary>

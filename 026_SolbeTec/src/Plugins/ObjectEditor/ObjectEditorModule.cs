@@ -12,6 +12,8 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Explorer;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.GUI.Gadgets.Documents;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Gadgets.Resources;
 using SolbeTec.GUI.Gadgets.TextEditor;
@@ -24,7 +26,6 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using Boolean = System.Boolean;
 using Byte = System.Byte;
-using Exception = SolbeTec.Core.Utils.YYException;
 using Guid = System.Guid;
 using String = System.String;
 using TScript = SolbeTec.Resources.GMEvent;
@@ -34,7 +35,7 @@ using Math = System.Math;
 
 namespace SolbeTec.Plugins.ObjectEditor
 {
-    [CorePlugins.Attributes.Module("Object Editor", "Handle editing of objects and their events")]
+    [global::CorePlugins.Attributes.Module("Object Editor", "Handle editing of objects and their events")]
     public class ObjectEditorModule : IProvideIDE, IDisposable, IResourceEditor, ISaveLayout, IShortcutContext
     {
         public const String HighlightEventSearchResult = "highlight_event_search_result";
@@ -203,7 +204,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             // When the newer text editor panel is enabled, a different module handles the request.
             // This instance returns before it gets a package, so it also skips the deactivate
             // check at the end.
-            if (SolbeTec.Plugins.CodeEditor2.GUI.TextEditorPanel.IsEnabled)
+            if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
             {
                 var m = new ObjectEditorModule2();
                 m.Initialise(_ide);
@@ -650,7 +651,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                     return;
                 }
 
-                var _tabItem = window.FindDocumentTab(_event, eDocumentType.eDocType_Script, -1) as
+                var _tabItem = window.FindDocumentTab(_event, eDocumentType.Event, -1) as
                     TextDocumentTabItem;
                 if (_tabItem != null)
                 {
@@ -865,7 +866,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             var item = new ListViewItem(ObjectResource.spriteId, "ObjectEditor_MaskSameAsSprite");
             _explorer.AddChildGadget(item);
 
-            List<ListViewItem> _resourceItemList =
+            IList<ListViewItem> _resourceItemList =
                 ResourcesHelper.BuildResourceListView(new ResourceListViewParams(this, new[] {typeof(GMSprite)}), null);
             foreach (ListViewItem _resourceItem in _resourceItemList)
             {
@@ -1583,7 +1584,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                     DocumentWindow docLink = link as DocumentWindow;
                     if (docLink != null)
                     {
-                        _tabItem = docLink.FindDocumentTab(_event, eDocumentType.eDocType_Script);
+                        _tabItem = docLink.FindDocumentTab(_event, eDocumentType.Event);
                         if (_tabItem != null) break;
                     }
                 }
@@ -1594,7 +1595,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                 // The fallback search pins the tab unless focus-pan is on and fullscreen is off.
                 bool bPin = !bFocusPan || bFullScreen;
                 TabItem _workspaceTab = ModulePackage.WindowManager.CurrentWorkspace;
-                _tabItem = DocumentTabItem.FindDocumentTab(_event, eDocumentType.eDocType_Script, bPin, _workspaceTab);
+                _tabItem = DocumentTabItem.FindDocumentTab(_event, eDocumentType.Event, bPin, _workspaceTab);
             }
 
             // For the object's own events, a read-only tab is not reused, so a new editable tab is
@@ -1639,9 +1640,7 @@ namespace SolbeTec.Plugins.ObjectEditor
 
                 if (_pathToEvent != null && _docWin != null)
                 {
-                    // New tabs are pinned only for parent events outside fullscreen.
-                    bool bPin = _parentObj != null && !bFullScreen;
-                    var _newTabItem = _docWin.OpenDocumentTab(_srcParentObj, _event, _pathToEvent, -1, pin: bPin);
+                    var _newTabItem = _docWin.OpenDocumentTab(_srcParentObj, _event, _pathToEvent, -1);
                     // Fullscreen editors are not added to any chain.
                     if (!bFullScreen)
                         ModulePackage.WindowManager.AddChainLink(_workspaceParent, _docWin, m_editorWorkspace ?? _chain);
@@ -2057,7 +2056,7 @@ namespace SolbeTec.Plugins.ObjectEditor
             DocumentWindow docWin = OnEventClicked(_node, _event) as DocumentWindow;
             if (docWin != null)
             {
-                var _tabItem = docWin.FindDocumentTab(_bookmark._eventId, eDocumentType.eDocType_Script, -1) as TextDocumentTabItem;
+                var _tabItem = docWin.FindDocumentTab(_bookmark._eventId, eDocumentType.Event, -1) as TextDocumentTabItem;
                 if (_tabItem != null)
                 {
                     var _doc = _tabItem.GetDocument();

@@ -11,6 +11,8 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
+using SolbeTec.GUI.Gadgets.TextEditor2;
+using SolbeTec.TextEditor2;
 using static SolbeTec.Utils.SearchReplace;
 
 #endregion
@@ -22,7 +24,7 @@ namespace SolbeTec.Plugins.ObjectEditor {
     /// Editor module that registers the object-event commands and builds the right-click menu for a
     /// single event.
     /// </summary>
-    [CorePlugins.Attributes.Module("Object Editor 2", "Handle editing of objects and their events")]
+    [global::CorePlugins.Attributes.Module("Object Editor 2", "Handle editing of objects and their events")]
     public sealed class ObjectEditorModule2 : IProvideIDE, IDisposable, IShortcutContext {
 
         /// <summary>
@@ -39,9 +41,9 @@ namespace SolbeTec.Plugins.ObjectEditor {
             // Command.add runs only on the first Initialise; later instances reuse the handlers
             // bound to the first instance.
             if( !initializedTE2Commands ) {
-                Command.add( new Action<ResourceBase, GUIBase>( GMObject_CreateNewDocumentCommand ), "g_gmobject_create_new_document", "gmobject_create_new_document" );
-                Command.add( new Action<ResourceBase>( GMObject_DeleteDocumentCommand ), "g_gmobject_delete_document", "gmobject_delete_document" );
-                Command.add( new Action<ResourceBase, GUIBase>( GMObject_DocumentContextMenu ), "g_gmobject_document_context_menu", "gmobject_document_context_menu" );
+                Command.add( new Action<ResourceBase, GUIBase>( GMObject_CreateNewDocumentCommand ), "g_gmobject_create_new_document", "gmobject_create_new_document", "" );
+                Command.add( new Action<ResourceBase>( GMObject_DeleteDocumentCommand ), "g_gmobject_delete_document", "gmobject_delete_document", "" );
+                Command.add( new Action<ResourceBase, GUIBase>( GMObject_DocumentContextMenu ), "g_gmobject_document_context_menu", "gmobject_document_context_menu", "" );
 
                 initializedTE2Commands = true;
             }
@@ -67,7 +69,7 @@ namespace SolbeTec.Plugins.ObjectEditor {
                 (nEventNum, nSubEvent, collisionObj) => {
                     AddNewEvent( gmObject, nEventNum, nSubEvent, collisionObj, false, focusParent );
                 } )
-            .ActivateMenuAtGadgetPos( focusParent, borderLess: true );
+            .ActivateMenuAtGadgetPos( focusParent );
         }
 
         /// <summary>
@@ -259,7 +261,7 @@ namespace SolbeTec.Plugins.ObjectEditor {
                 List<ResourceBase> assets = [parentObject];
                 Command.execute( "open_object_editor", assets,
                     new Result {
-                        type = ResultType.OBJECT_EVENT,
+                        type = ResultType.OBJECT,
                         resource = parentObject,
                         subresource = ancestralEvent
                     } );

@@ -96,7 +96,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             base.Destroy();
         }
 
-        public delegate void TabSelectedCallback(TabControl control, DocumentTabItem tabItem);
+        public delegate void TabSelectedCallback(TabControl control, Documents.DocumentTabItem tabItem);
         public WeakEvent<TabSelectedCallback> OnTabSelected;
 
         public bool IsFullscreen()
@@ -610,7 +610,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
 
                 if (OnTabSelected != null)
                 {
-                    OnTabSelected.Throw(new object[] { _tabCon, _tab as DocumentTabItem });
+                    OnTabSelected.Throw(new object[] { _tabCon, _tab as Documents.DocumentTabItem });
                 }
             });
             tabCon.OnTabGainFocus.DoEveryTime((TabControl _tabCon, TabItem _tab) =>

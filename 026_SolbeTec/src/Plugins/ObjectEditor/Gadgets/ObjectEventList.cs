@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 					if (!Destroyed)
 					{
 						PopulateEventsList(ObjectResource);
-						TreeView_PostInput();
+						RequestUpdateTreeLayout();
 					}
 				});
 			}
@@ -1006,10 +1006,10 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 					otherWindows.AddRange(WindowInterface.GetChainLinksFrom(n));
 					foreach(var win in otherWindows)
 					{
-						if (win is GUI.Gadgets.Documents.DocumentWindow docWindow)
+						if (win is GUI.Gadgets.Documents2.DocumentWindow docWindow)
 						{
 							//Correct the event and look for it in the project!
-							tab = docWindow.FindDocumentTab(n.Tag as GMEvent);
+							tab = docWindow.FindDocumentTab(n.Tag as GMEvent, GUI.Gadgets.Documents.eDocumentType.None);
 							if (tab != null)
 								break;
 						}

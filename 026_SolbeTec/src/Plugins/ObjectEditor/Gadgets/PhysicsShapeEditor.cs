@@ -98,7 +98,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 			spr_sequence_container.AddChildGadget(m_dopesheet);
 
 			InitToolbar();
-			m_canvas = new SequenceCanvas(true);
+			m_canvas = new SequenceCanvas(true, false, true);
 			m_canvas.BindPropertyName = "headPosition";
 			m_canvas.BindModelObject(m_sequence);
 			m_canvas.ReadOnly = true;
@@ -353,7 +353,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 					});
 					break;
 				case ColShape.Convex:
-					m_splineEditor?.SetShape(SplineEditor.ShapeRestraint.Polygon, null);
+					m_splineEditor?.SetShape(SplineEditor.ShapeRestraint.Convex, null);
 					break;
 			}
 		}
@@ -446,7 +446,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 			}
 			else
 			{
-				m_splineEditor.UpdateSpline(m_object.physicsShapePoints.Select(_p => new point(_p.x, _p.y)).ToList());
+				m_splineEditor.UpdateSpline(m_object.physicsShapePoints.Select(_p => new point(_p.x, _p.y)).ToList(), false);
 				IList<point> controlPoints = new List<point>(m_splineEditor.Curve.ControlPoints);
 				if (m_colShape != ColShape.Circle)
 				{
@@ -659,7 +659,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 				m_object.physicsShapePoints = new ResourceList<Resources.Point>();
 			}
 			VerifyValidity();
-			m_splineEditor.UpdateSpline(m_object.physicsShapePoints.Select(_p => new point(_p.x, _p.y)).ToList());
+			m_splineEditor.UpdateSpline(m_object.physicsShapePoints.Select(_p => new point(_p.x, _p.y)).ToList(), false);
 		}
 
 		private Resources.Point CreatePoint(float _x, float _y)
