@@ -2,21 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using CorePlugins.Attributes;
-using SolbeTec.Core.CommandSystem;
 using SolbeTec.FileAPI;
 using SolbeTec.Resources;
-using SolbeTec.Resources.FileIO;
+using static SolbeTec.Resources.FileIO;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.KeyboardShortcuts;
 using File = System.IO.File;
 using SolbeTec.Core;
 using System.Reflection.Metadata;
 using ResourceStateFlag = SolbeTec.Resources.ResourceSCMState;
-using SCIMAPI;
 
 namespace SolbeTec.Plugins.SourceControlStatus
 {
-	[Module( "SCM Status", "Gets the status of an SCM repository" )]
+	[global::CorePlugins.Attributes.Module( "SCM Status", "Gets the status of an SCM repository" )]
 	public class SourceControlStatus : IProvideIDE, IDisposable, IShortcutContext
 	{
 		private static SourceControlStatus ms_instance;
@@ -51,17 +49,17 @@ namespace SolbeTec.Plugins.SourceControlStatus
 			PluginManager.ResourceEditorManager.DeactivateModule( GetType(), this );
 		}
 
-		[PluginFunction("source_control_update_status_all", "source_control_status_all", "Trigger status update", ActionType = "command")]
+		[PluginFunction("source_control_update_status_all", "source_control_status_all", "Trigger status update", "command")]
 		public void UpdateStatus()
 		{
 			StatusAll();
 		}
-		[PluginFunction("source_control_status_finished_importing", "import_project_end", "Add Callbacks", ActionType = "command")]
+		[PluginFunction("source_control_status_finished_importing", "import_project_end", "Add Callbacks", "command")]
 		public void OnFinishedImport()
 		{
 			StatusAll();
 		}
-		[PluginFunction("save_project_as_complete", "", "be notified when a project is saved to a new location as our icons are likely wrong", ActionType ="command")]
+		[PluginFunction("save_project_as_complete", "", "be notified when a project is saved to a new location as our icons are likely wrong", "command")]
 		public void SaveProjectAs()
 		{
 			if(!IsActive())
@@ -70,7 +68,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
 			}
 			// Every item and the project are cleared first, because a status update only touches
 			// the paths it reports and would leave stale states on the rest.
-			foreach(var rb in SolbeTec.Resources.ProjectInfo.Current.GetProjectResources(ContainerSorting.None))
+			foreach(var rb in SolbeTec.Resources.ProjectInfo.Current.GetProjectResources(ContainerSorting.None, true))
 			{
 				rb.SCMState = ResourceSCMState.none;
 			}
@@ -88,7 +86,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
 			sca.End( false );
 		}
 
-		[PluginFunction( "source_control_status_update", "update_source_control_status", "Update Source Control Status", ActionType = "command" )]
+		[PluginFunction( "source_control_status_update", "update_source_control_status", "Update Source Control Status", "command" )]
 		public void StatusUpdate( SourceControl.FileStatus _status, List<string> _paths )
 		{
 			if ( _paths == null )
@@ -143,14 +141,14 @@ namespace SolbeTec.Plugins.SourceControlStatus
 					{
 						switch ( _status )
 						{
-						case SourceControl.FileStatus.CHANGED:
+						case SourceControl.FileStatus.Dirty:
 							resource.SCMState = ResourceSCMState.changed;
 							break;
-						case SourceControl.FileStatus.PENDING:
+						case SourceControl.FileStatus.NotReady:
 							resource.SCMState = ResourceSCMState.pending;
 							break;
 						// Up to date and any unrecognised status both clear the item's state.
-						case SourceControl.FileStatus.UPTODATE:
+						case SourceControl.FileStatus.Clean:
 							resource.SCMState = ResourceSCMState.none;
 							break;
 						default:
@@ -201,7 +199,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
 		#endregion
 	}
 
-	public class SourceControlStatusPlugin : CorePlugins.IPlugin
+	public class SourceControlStatusPlugin : global::CorePlugins.IPlugin
 	{
 		public string Name
 		{
@@ -209,11 +207,11 @@ namespace SolbeTec.Plugins.SourceControlStatus
 		}
 
 		public string FeatureFlag => "";
-		public void Initialise( out List<PluginFunction> pluginCommands )
+		public void Initialise( out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands )
 		{
-			pluginCommands = new List<PluginFunction>();
+			pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
 
-			pluginCommands.Add( new PluginFunction( "source_control_status", "source_control_git_status", "Source Control Status", "create", typeof( SourceControlStatus ) ) );
+			pluginCommands.Add( new global::CorePlugins.Attributes.PluginFunction( "source_control_status", "source_control_git_status", "Source Control Status", "create", typeof( SourceControlStatus ) ) );
 		}
 
 		public void Unload()
