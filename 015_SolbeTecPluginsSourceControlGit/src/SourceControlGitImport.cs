@@ -60,6 +60,11 @@ namespace SolbeTec.Plugins.SourceControlGit
         // Implement: IModule
         //=========================================================================
 
+        public ModulePackage Package
+        {
+            get { return m_ide; }
+        }
+
         public void Initialise(ModulePackage _ide)
         {
             m_ide = _ide;
