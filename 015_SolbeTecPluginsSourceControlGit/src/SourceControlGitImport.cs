@@ -14,7 +14,7 @@ namespace SolbeTec.Plugins.SourceControlGit
     /// deactivates the plugin.
     /// </summary>
     [ModuleName("GIT Import", "Imports a GIT repository")]
-    public class SourceControlGitImport : IModule, IDisposable
+    public class SourceControlGitImport : IProvideIDE, IDisposable
     {
         #region Members
         //=========================================================================
@@ -96,13 +96,13 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.End(false);
 
             m_window.Close(eWindowCloseReason.Cancel);
-            PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
+            PluginManager.ResourceEditorManager.DeactivateModule(typeof(SourceControlGitImport), this);
         }
 
         private void Cancel_OnClick()
         {
             m_window.Close(eWindowCloseReason.Cancel);
-            PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
+            PluginManager.ResourceEditorManager.DeactivateModule(typeof(SourceControlGitImport), this);
         }
 
         /// <summary>
