@@ -29,7 +29,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
     //
     //-----------------------------------------------------------------------------
 
-    [ CorePlugins.Attributes.Module("Anim Curve Editor", "The Anim Curve editor") ]
+    [ global::CorePlugins.Attributes.Module("Anim Curve Editor", "The Anim Curve editor") ]
     public partial class AnimCurveEditorModule : AnimCurveEditorBase, 
         IProvideIDE, IDisposable, IShortcutContext, IResourceEditor, ISeqAnimCurveEditor
     {
@@ -216,8 +216,8 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         public bool SequenceEditorOptionsEnabled { get; set; } = false;
 
 
-        GUIMeasurement m_gridSpacingX = new GUIMeasurement(52.0f, eGUIMeasurementMode.eSU);
-        GUIMeasurement m_gridSpacingY = new GUIMeasurement(22.0f, eGUIMeasurementMode.eSU);
+        GUIMeasurement m_gridSpacingX = new GUIMeasurement(52.0f, eGUIMeasurementMode.DpiPixel);
+        GUIMeasurement m_gridSpacingY = new GUIMeasurement(22.0f, eGUIMeasurementMode.DpiPixel);
         PointIndex m_mouseOverHandle = PointIndex.Undefined;
         PointIndex m_dragHandleIndex = PointIndex.Undefined;
         point m_dragHandleOffset = new point();
@@ -572,6 +572,23 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         return sRangeVal;
     }
 
+    /// <summary>
+    /// Sets up the channel panel in the editor client under the current panel layout (the normal or
+    /// the minimum one, chosen by width): the channel stack of the curve, made once and added to the
+    /// client, which PopulateChannels then fills.
+    /// </summary>
+    private void InitEditorPanel()
+    {
+        if (m_channelStack == null)
+        {
+            m_channelStack = new ChannelStack(m_animCurve, this, m_editorClient, Ide.WindowManager);
+            m_channelStack.Top = GUIMeasurement.NativePixels(0.0f);
+            m_editorClient.HandleMouseEvents = true;
+            m_editorClient.AddChildGadget(m_channelStack);
+        }
+        m_channelStack.LayoutID = new LayoutID(m_currentPanelLayout);
+    }
+
     // .. Create brand new
     private void CreateEditor(GMAnimCurve _animCurve, bool _floatingWindow)
     {
@@ -622,14 +639,14 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         // the handlers below.
         m_graphPanel.InputOnlyMode = true;
 
-        m_graphPanel.OnPanInput += (float _panX, float _panY) =>
+        m_graphPanel.OnPanInput.DoEveryTime((float _panX, float _panY) =>
         {
             // Only vertical panning changes the value range. The sign is flipped for PanRange.
             if (_panY != 0.0f)
                 PanRange(-_panY);
-        };
+        });
 
-        m_graphPanel.OnZoomInput += (float _zoomAdjust, bool _altZoom) =>
+        m_graphPanel.OnZoomInput.DoEveryTime((float _zoomAdjust, bool _altZoom) =>
         {
             // Inside a sequence host, only alt-zoom changes the value range.
             if (m_sequenceInterface == null || _altZoom)  // Free zoom
@@ -640,9 +657,9 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 if (_zoomAdjust < 0.0f)
                     ZoomOut(-_zoomAdjust);
             }
-        };
-        m_graphPanel.OnMultigestureInput += GraphMultigesture;
-        m_graphPanel.OnFingerUpEvent += GraphFingerUp;
+        });
+        m_graphPanel.OnMultiGesture.DoEveryTime(GraphMultigesture);
+        m_graphPanel.OnFingerUp.DoEveryTime(GraphFingerUp);
 
         m_graphPanel.HandleMouseEvents = true;
         m_graphPanel.OnMouseDown.DoEveryTime(GraphMouseDownEvent);
@@ -1107,7 +1124,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         m_libraryWindow = lib;
         m_libraryWindow.FocusParent = m_editorWindow ?? m_editorClient;
 
-        point posWorkspace = new point(WindowManager.MouseX, WindowManager.MouseY);
+        point posWorkspace = new point(IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
 
         lib.ActivateAt(posWorkspace, null, true, false, -1, true);
     }
@@ -2112,7 +2129,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         }
 
         // Pop-up menus
-        if(!_buttons.HasFlag(eMouseButtons.Right) && m_graphPanel.SysFlags.HasFlag(eSysFlags.RightClicked))
+        if(!_buttons.HasFlag(eMouseButtons.Right) && m_graphPanel.SysFlags.HasFlag(eSystemFlags.Mouse_Right))
         {
             // Menus open on release of a right click: the point menu over a point, otherwise the
             // library window for bezier curves.
@@ -2410,7 +2427,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         }
         else
         { 
-            point posScreen = new point(WindowManager.MouseX, WindowManager.MouseY);
+            point posScreen = new point(IDE.WindowManager.MouseX, IDE.WindowManager.MouseY);
             ShowRangeDialog(posScreen);
         }
 

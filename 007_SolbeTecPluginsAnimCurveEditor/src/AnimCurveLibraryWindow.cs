@@ -993,8 +993,8 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 Scene.DrawLine(pCurveFrame, bgRect.top, pCurveFrame, bgRect.bottom, 1.0f, AxisColour2);
 
                 // dots
-                m_blobIcon.Draw(pCurveFrame, pCurveCurveFrameCounter);
-                m_blobIcon.Draw(bgRect.right, pCurveCurveFrameCounter);
+                m_blobIcon.Draw(pCurveFrame, pCurveCurveFrameCounter, true);
+                m_blobIcon.Draw(bgRect.right, pCurveCurveFrameCounter, true);
             }
         }
     }

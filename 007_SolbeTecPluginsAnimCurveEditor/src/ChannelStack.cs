@@ -269,7 +269,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
                 return;
             }
             // Only fires when no right button is set and the pointer is still over this item.
-            if(((_buttons & eMouseButtons.Right) == 0) && (_ptItem.SysFlags & GUIBase.eSysFlags.FirstMouseOver_This) != 0)
+            if(((_buttons & eMouseButtons.Right) == 0) && (_ptItem.SysFlags & eSystemFlags.MouseIn) != 0)
             {
                 m_module.ShowPointContextMenu( this );
             }
@@ -694,7 +694,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 
               ms_confirmDialog = null;
             },
-            _locMessage, null, _prefName, true, locMessageArgs: _locArgs);
+            _locMessage, null, _prefName, true, _locArgs: _locArgs);
 
             if( ms_confirmDialog != null )
             {

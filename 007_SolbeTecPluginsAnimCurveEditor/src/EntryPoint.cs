@@ -15,9 +15,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 {
     /// This is the utility class that is responsible for exposing the messages and comms with the plugin in the IDE. Refer to IPlugin for details about the functions.
     /// 
-    /// !IMPORTANT! make sure the Plugin class has the [Plugin] attribute so that it can be discovered by the MEF plugin loader.
-    [Plugin]
-	public sealed class EntryPoint : CorePlugins.IPlugin
+	public sealed class EntryPoint : global::CorePlugins.IPlugin
 	{
 		/// <summary>
 		/// Fixed plugin name the IDE uses to identify this plugin; changing it changes how the IDE
@@ -36,13 +34,13 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 		/// Registers the open and close commands under their script names, then runs the module's
 		/// one-time setup.
 		/// </summary>
-		public void Initialise(out List<PluginFunction> pluginCommands)
+		public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands)
 		{
-			pluginCommands = new List<PluginFunction>();
+			pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
 			// Only the open command names AnimCurveEditorModule as the type to create; the close
 			// command acts on an editor instance that already exists.
-			pluginCommands.Add(new PluginFunction("yy_open_animcurve_editor", "open_anim_curve_editor", "Opens workspace anim curve editor", "create", typeof(AnimCurveEditorModule)));
-			pluginCommands.Add(new PluginFunction("yy_close_animcurve_editor_instance", "close_anim_curve_editor", "Close the given instance of an anim curve editor", "function"));
+			pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_animcurve_editor", "open_anim_curve_editor", "Opens workspace anim curve editor", "create", typeof(AnimCurveEditorModule)));
+			pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_close_animcurve_editor_instance", "close_anim_curve_editor", "Close the given instance of an anim curve editor", "function"));
 
 			// Runs after the commands are registered, so the module's setup can rely on them.
 			AnimCurveEditorModule.PluginInitialised();

@@ -48,7 +48,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         public void Initialise()
         {
             // Stays on top so the path window is not hidden behind the editor it came from.
-            m_window = new Window(eWindowFlags.ResizeButton | eWindowFlags.Stayontop | eWindowFlags.MinimizeButton | eWindowFlags.None);
+            m_window = new Window(eWindowFlags.ResizeButton | eWindowFlags.StayOnTop | eWindowFlags.MinimizeButton | eWindowFlags.None);
 
             Ide.WindowManager.SetOwner(m_window);
             Ide.WindowManager.AddWindow(m_window, false, false);

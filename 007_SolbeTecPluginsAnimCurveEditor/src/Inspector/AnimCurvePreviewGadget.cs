@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.AnimCurveEditor.Inspector
 
             // The grid is drawn even when no channel is visible, so the preview never comes out
             // blank.
-            curveAdapter.RenderGrid(_contentArea, m_rstyle, pts_to_px);
+            curveAdapter.RenderGrid(_contentArea, m_rstyle);
 
             var visChannels = AnimCurve.channels.Where((_chan) => _chan.visible);
             if (!visChannels.Any())

@@ -55,4 +55,8 @@ namespace SolbeTec.GUI.Gadgets
     public delegate void TreeViewNodeChanged(TreeViewNode _self);
     public delegate void TreeViewNodeGadgetAdded(GUIBase _gadget);
     public delegate void ZoomCallback(float _zoomScale);
+    /// <summary>How far a pan area's view was (or, in input-only mode, would have been) panned.</summary>
+    public delegate void PanInputCallback(float _panX, float _panY);
+    /// <summary>A pan area's zoom input: positive zooms in; _altZoom when it came with the alternate modifier.</summary>
+    public delegate void ZoomInputCallback(float _zoomAdjust, bool _altZoom);
 }

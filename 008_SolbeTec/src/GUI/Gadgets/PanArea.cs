@@ -19,8 +19,8 @@ namespace SolbeTec.GUI.Gadgets
     {
         public WeakEventStruct<ZoomCallback> OnZoom = new WeakEventStruct<ZoomCallback>();
         public WeakEventStruct<ZoomCallback> OnZoomFinished = new WeakEventStruct<ZoomCallback>();
-        public WeakEventStruct<EmptyCallback> OnPanInput = new WeakEventStruct<EmptyCallback>();
-        public WeakEventStruct<EmptyCallback> OnZoomInput = new WeakEventStruct<EmptyCallback>();
+        public WeakEventStruct<PanInputCallback> OnPanInput = new WeakEventStruct<PanInputCallback>();
+        public WeakEventStruct<ZoomInputCallback> OnZoomInput = new WeakEventStruct<ZoomInputCallback>();
 
         protected ZoomWidget m_zoomWidget;
         private point m_panFrom;
@@ -38,6 +38,9 @@ namespace SolbeTec.GUI.Gadgets
         public bool AllowVerticalScrolling { get; set; } = true;
         public bool AllowHorizontalScrolling { get; set; } = true;
         public bool AltZoom { get; set; }
+        /// <summary>
+        /// The mouse's pan and zoom input is only reported (OnPanInput, OnZoomInput): the view stays.
+        /// </summary>
         public bool InputOnlyMode { get; set; }
         public bool UseMiniZoomWidget { get; set; }
 
@@ -112,9 +115,11 @@ namespace SolbeTec.GUI.Gadgets
             {
                 if (value == null)
                     return;
+                float dx = value.x - HorizontalScrollValue;
+                float dy = value.y - VerticalScrollValue;
                 Scroll(eGUIDirection.Horizontal, value.x);
                 Scroll(eGUIDirection.Vertical, value.y);
-                OnPanInput.Throw();
+                OnPanInput.Throw(dx, dy);
             }
         }
 
@@ -170,7 +175,7 @@ namespace SolbeTec.GUI.Gadgets
             float canvasY = VerticalScrollValue + _vy / oldZoom;
             SetZoom(oldZoom * _factor);
             Pan = new point(canvasX - _vx / Zoom, canvasY - _vy / Zoom);
-            OnZoomInput.Throw();
+            OnZoomInput.Throw(Zoom - oldZoom, false);
         }
 
         public void ZoomIn() => ZoomAbout(RelativeClipRect.w * 0.5f, RelativeClipRect.h * 0.5f, 1.0f + WheelZoomIncrement * 2);
@@ -240,6 +245,11 @@ namespace SolbeTec.GUI.Gadgets
             float dx = (WindowManager.MouseX - m_panFrom.x) * MouseMoveIncrement / Zoom;
             float dy = (WindowManager.MouseY - m_panFrom.y) * MouseMoveIncrement / Zoom;
             m_panFrom = new point(WindowManager.MouseX, WindowManager.MouseY);
+            if (InputOnlyMode)
+            {
+                OnPanInput.Throw(AllowHorizontalScrolling ? -dx : 0, AllowVerticalScrolling ? -dy : 0);
+                return;
+            }
             Pan = new point(HorizontalScrollValue - (AllowHorizontalScrolling ? dx : 0), VerticalScrollValue - (AllowVerticalScrolling ? dy : 0));
         }
 
@@ -249,6 +259,11 @@ namespace SolbeTec.GUI.Gadgets
             bool zoom = AltZoom ? _buttons.HasFlag(eMouseButtons.AltMod) : _buttons.HasFlag(eMouseButtons.ControlMod);
             if (zoom && AllowZooming && _wheelDelta != 0)
             {
+                if (InputOnlyMode)
+                {
+                    OnZoomInput.Throw(_wheelDelta * WheelZoomIncrement, _buttons.HasFlag(eMouseButtons.AltMod));
+                    return true;
+                }
                 var local = new point(WindowManager.MouseX - AbsoluteClipRect.x, WindowManager.MouseY - AbsoluteClipRect.y);
                 ZoomAbout(local.x, local.y, _wheelDelta > 0 ? 1.0f + WheelZoomIncrement : 1.0f / (1.0f + WheelZoomIncrement));
                 return true;
@@ -257,6 +272,11 @@ namespace SolbeTec.GUI.Gadgets
             float dx = AllowHorizontalScrolling ? _wheelDeltaX * WheelScrollIncrement / Zoom : 0;
             if (dx == 0 && dy == 0)
                 return false;
+            if (InputOnlyMode)
+            {
+                OnPanInput.Throw(dx, dy);
+                return true;
+            }
             Pan = new point(HorizontalScrollValue + dx, VerticalScrollValue + dy);
             return true;
         }
