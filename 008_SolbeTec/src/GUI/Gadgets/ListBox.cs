@@ -41,6 +41,10 @@ namespace SolbeTec.GUI.Gadgets
         public bool LeftSelectOnly { get; set; }
         public bool ClearSelectionOnEmptyClick { get; set; } = true;
         public Colour HighlightColour { get; set; }
+        /// <summary>
+        /// The list draws no highlight behind its picked items (its rows show their own state).
+        /// </summary>
+        public bool DisableHighlightRendering { get; set; }
         public Colour MouseOverColour { get; set; }
         public GUIBase MouseOverGadget { get; private set; }
 

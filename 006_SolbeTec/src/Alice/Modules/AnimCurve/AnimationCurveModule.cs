@@ -9,23 +9,21 @@ using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Inspector;
-using SolbeTec.IO;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.User.Preferences;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.GUI.Gadgets.Sequences;
 
 namespace Alice.Modules.AnimCurve
 {
 	using GUIBase = SolbeTec.GUI.GUIBase;
-	using Module = CorePlugins.Attributes.ModuleAttribute;
+	using Module = global::CorePlugins.Attributes.Module;
 	/// <summary>
 	/// This class implements the animation curve editor as a GameMaker: Studio 2 Module
 	/// 
 	/// </summary>
-	[Module("Animation Curve")]
+	[Module("Animation Curve", "")]
     public class AnimationCurveModule : IProvideIDE, IDisposable, IShortcutContext
     {
 		/// <summary>
@@ -209,7 +207,7 @@ namespace Alice.Modules.AnimCurve
 
 			if (_floating)
 			{
-				m_ide.WindowManager.AddWindow(window, _restoreLayout: false);
+				m_ide.WindowManager.AddWindow(window);
 			}
 			else
 			{
@@ -293,7 +291,7 @@ namespace Alice.Modules.AnimCurve
 			// Destroying the window causes this to be called again, hence the early out if we are being re-entered
 			if (m_window != null)
 			{
-				m_window?.Close(eWindowCloseReason.ResourceDeleted);
+				m_window?.Close(eWindowCloseReason.Cancel);
 			}
 			else
 			{

@@ -14,7 +14,7 @@ using SolbeTec.User.UserPrefs;
 
 namespace Alice.Modules.AudioEmitter
 {
-	[Module("Audio Emitter", "")]
+	[global::CorePlugins.Attributes.Module("Audio Emitter", "")]
 	public class AudioEmitterModule : IProvideIDE, IDisposable, IShortcutContext
 	{
 		private ModulePackage m_ide;

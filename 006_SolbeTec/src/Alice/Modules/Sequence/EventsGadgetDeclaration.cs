@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SolbeTec.Resources;
 using System.Threading.Tasks;
-using SolbeTec.Compilers;
 
 namespace Alice.Modules.Sequence
 {

@@ -1,7 +1,5 @@
 using SolbeTec;
-using SolbeTec.App;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Values;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using System;
@@ -11,8 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
-using Event = SolbeTec.Resources.Event;
-using SolbeTec.Algorithms;
 using Graphics;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -20,9 +16,7 @@ using SolbeTec.Resources;
 using SolbeTec.Plugins;
 using SolbeTec.Utils;
 using SolbeTec.FileAPI;
-using SolbeTec.Settings;
 using FendaRen;
-using static SolbeTec.App.Native;
 using static SolbeTec.Resources.ExtensionsForGMProject;
 namespace Alice.Modules.Sequence
 {
@@ -66,7 +60,7 @@ namespace Alice.Modules.Sequence
             CloseOnFocusLost = false;
             TestCanClose += CanClose;
             Init(_module);
-            WindowFlags |= eWindowFlags.WINDOW_NO_MINIMISE_BUTTON;
+            WindowFlags &= ~eWindowFlags.MinimizeButton;
         }
 
         public override void Destroy()
@@ -372,7 +366,7 @@ namespace Alice.Modules.Sequence
                 {
                     WindowInterface.SetFocus(this, true, false, false);
                     
-                    if (_result == ConfirmDialog.eResult.YES)
+                    if (_result == ConfirmDialog.eResult.Yes)
                     {
                         await CreateNewFunctionStubs();
                     }
@@ -394,7 +388,7 @@ namespace Alice.Modules.Sequence
                     float offset = 13f * DPIPixelToScreenConversion;
                     float height = m_dialog.Height.ToPixels(this);
                     height += offset * AutoGenFunctions.Length;
-                    m_dialog.Height = new GUIMeasurement(height, eGUIMeasurementMode.MODE_PIXELS);
+                    m_dialog.Height = new GUIMeasurement(height, eGUIMeasurementMode.Pixel);
                 }
             }
         }
@@ -498,7 +492,7 @@ namespace Alice.Modules.Sequence
 
             // Gives a unique name such as "<sequence>_Events", so an existing resource with that
             // name is not reused.
-            string uniqueName = MakeUniqueResourceName(ProjectManager.Current, newResourceName, typeof(GMScript));
+            string uniqueName = ProjectManager.Current.MakeUniqueResourceName(newResourceName, typeof(GMScript));
             GMScript scriptResource = ResourcesHelper.CreateNewResource(typeof(GMScript), uniqueName, null, true) as GMScript;
             // The file is written only after the project save succeeds. The watcher ignores the
             // resource during the write, so the new file is not picked up as an outside change.

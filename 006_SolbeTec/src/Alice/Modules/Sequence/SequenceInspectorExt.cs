@@ -1,19 +1,12 @@
 using System;
 using System.Collections.Generic;
-using SolbeTec.Core.Localisation;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.Menus;
-using SolbeTec.GUI.Gadgets.Menus.Interfaces;
-using SolbeTec.Core.Schedule;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
-using SolbeTec.GUI.Image;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 using SolbeTec.Sequences.Render;
-using SolbeTec.Sequences.Tracks;
-using SolbeTec.Sequences.Tracks.Dopesheet;
 using SolbeTec.Core.Utils;
 using SolbeTec.Properties;
 

@@ -2,7 +2,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Gadgets.ConfirmDialog;
+using static SolbeTec.GUI.Gadgets.ConfirmDialog;
 using SolbeTec.Sequences;
 using eStandardAcceptancePreference = SolbeTec.GUI.Gadgets.ConfirmDialog.eStandardAcceptancePreference;
 
@@ -83,7 +83,7 @@ namespace Alice.Modules.Sequence
 		public Colour InspectorSelectionColour { get; set; }
 
 		/// <summary>
-		/// Every confirmation choice starts at AlwaysShowDialog, so each dialog appears until the
+		/// Every confirmation choice starts at ShowDialog, so each dialog appears until the
 		/// user picks a lasting answer.
 		/// </summary>
 		public SequencePrefs()
@@ -95,13 +95,13 @@ namespace Alice.Modules.Sequence
 
 			PauseClickCanvasPref = true;
 
-			AddActionConfirmation = eStandardAcceptancePreference.AlwaysShowDialog;
-			ShowParameterAddedDialog = eStandardAcceptancePreference.AlwaysShowDialog;
-			ShowTagRemoveDialog = eStandardAcceptancePreference.AlwaysShowDialog;
-			EventConvertDnDChoice = eStandardAcceptancePreference.AlwaysShowDialog;
-			EventDeletionChoice = eStandardAcceptancePreference.AlwaysShowDialog;
-			ConfirmEmbedCurve = eStandardConfirmPreference.AlwaysShowDialog;
-			ConfirmConvertKeys = eStandardAcceptancePreference.AlwaysShowDialog;
+			AddActionConfirmation = eStandardAcceptancePreference.ShowDialog;
+			ShowParameterAddedDialog = eStandardAcceptancePreference.ShowDialog;
+			ShowTagRemoveDialog = eStandardAcceptancePreference.ShowDialog;
+			EventConvertDnDChoice = eStandardAcceptancePreference.ShowDialog;
+			EventDeletionChoice = eStandardAcceptancePreference.ShowDialog;
+			ConfirmEmbedCurve = eStandardConfirmPreference.ShowDialog;
+			ConfirmConvertKeys = eStandardAcceptancePreference.ShowDialog;
 
 			CurveTrackHeight = eCurveTrackHeight.Double;
 			CreateDefaultParameterTracks = false;

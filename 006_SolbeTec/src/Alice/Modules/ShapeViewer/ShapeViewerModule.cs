@@ -19,7 +19,7 @@ using CorePlugins.Attributes;
 
 namespace Alice.Modules.ShapeViewer
 {
-    [Module("Shape Viewer", "")]
+    [global::CorePlugins.Attributes.Module("Shape Viewer", "")]
     public class ShapeViewerModule : IProvideIDE, IDisposable, IShortcutContext
     {
         /// <summary>
@@ -89,7 +89,7 @@ namespace Alice.Modules.ShapeViewer
             // resource type.
             foreach(GMSprite sprite in _controllers) {
                 // Only vector sprites can be viewed here
-                if(sprite == null || sprite.type != eGMSpriteType.VectorShape) {
+                if(sprite == null || sprite.type != eGMSpriteType.Vector) {
                     continue;
                 }
                 ShapeViewerModule editor;
@@ -237,7 +237,7 @@ namespace Alice.Modules.ShapeViewer
                 SetWindowTitleIfAny(m_window);
             }
             else if(_propertyname == "type") { // Theoretical change of type to become no-longer a vector sprite
-                if(m_sprite.type != eGMSpriteType.VectorShape) {
+                if(m_sprite.type != eGMSpriteType.Vector) {
                     CloseThisModule(false);
                 }
             }

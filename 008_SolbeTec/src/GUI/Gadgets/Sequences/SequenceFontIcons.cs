@@ -5,7 +5,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences;
 /// <summary>
 /// Maps the canvas and dope-sheet icon names used in layouts to glyph codes in the icon font.
 /// </summary>
-internal static class SequenceFontIcons
+public static class SequenceFontIcons
 {
 	/// <summary>
 	/// Call once: Indirection.Add with a key already present throws if Indirection is a standard
