@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 	[Collection("CoreOS SDL")]
 	public class PluginManagerLoadTests
 	{
-		private static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+		internal static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
 			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
 		/// <summary>Bundles the build writes for the IDE, whatever else the lists name.</summary>
@@ -40,7 +40,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 		/// changes for the whole process: working directory, command bus, loader hooks, licence
 		/// hook, loaded bundles and the warnings they left.
 		/// </summary>
-		private static void FromFolder(string _folder, Action _test)
+		internal static void FromFolder(string _folder, Action _test)
 		{
 			IdeSetUp.Start("plugin_load_");
 			string cwd = Directory.GetCurrentDirectory();

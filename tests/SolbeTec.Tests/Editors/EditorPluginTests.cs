@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.Linq;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.SourceControl;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The editor plugins as the program loads them (PluginManager over the bundles the build
+	/// wrote), their commands run through the command bus on a project opened in the IDE.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class EditorPluginTests
+	{
+		[Fact]
+		public void SourceControlStatusShowsAFileTheGitPluginReportsAsDirty()
+		{
+			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
+			{
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
+				using var project = new IdeProject();
+				// what the project's main options give a project under source control
+				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				ResourceBase player = project.Project.FindResourceByName("obj_player", null);
+				ResourceBase enemy = project.Project.FindResourceByName("spr_enemy", null);
+				Command.execute("source_control_git_status");
+				var module = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(m => m.GetType().Name == "SourceControlStatus");
+				try
+				{
+					// as the git plugin reports a status pass of its work tree
+					Command.execute("update_source_control_status", SourceControl.FileStatus.Dirty, new List<string> { "objects/obj_player/obj_player.yy" });
+					Command.execute("update_source_control_status", SourceControl.FileStatus.Clean, new List<string> { "sprites/spr_enemy/spr_enemy.yy", "datafiles/spr_enemy/x.txt" });
+
+					Assert.Equal(ResourceSCMState.changed, player.SCMState);
+					Assert.Equal(ResourceSCMState.none, enemy.SCMState);
+
+					Command.execute("update_source_control_status", SourceControl.FileStatus.Clean, new List<string> { "objects/obj_player/obj_player.yy" });
+					Assert.Equal(ResourceSCMState.none, player.SCMState);
+				}
+				finally
+				{
+					PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
+				}
+			});
+		}
+
+		[Fact]
+		public void DeletingObjectEventsWaitsForTheEditorsConfirmation()
+		{
+			var obj = new GMObject();
+			var create = new GMEvent { eventType = 0 };
+			var step = new GMEvent { eventType = 3 };
+			obj.eventList.Add(create);
+			obj.eventList.Add(step);
+			System.Action confirm = null;
+
+			obj.DeleteEvents(new List<GMEvent> { step, new GMEvent() }, _delete => confirm = _delete);
+			Assert.Equal(2, obj.eventList.Count);
+
+			confirm();
+			Assert.Equal(new[] { create }, obj.eventList.ToArray());
+		}
+
+		[Fact]
+		public void AnInputOnlyPanAreaReportsWheelInputAndKeepsItsView()
+		{
+			using var desk = new GuiDesk();
+			var pan = new PanArea { InputOnlyMode = true, AltZoom = true };
+			pan.Width = GUIMeasurement.NativePixels(200);
+			pan.Height = GUIMeasurement.NativePixels(100);
+			var panned = new List<(float, float)>();
+			var zoomed = new List<(float, bool)>();
+			pan.OnPanInput.DoEveryTime((float _x, float _y) => panned.Add((_x, _y)));
+			pan.OnZoomInput.DoEveryTime((float _zoom, bool _alt) => zoomed.Add((_zoom, _alt)));
+			desk.Window(pan);
+			desk.Layout();
+
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.None);
+			desk.Manager.HandleMouseWheel(-1, 0);
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.AltMod);
+			desk.Manager.HandleMouseWheel(1, 0);
+
+			Assert.Equal(new[] { (0f, pan.WheelScrollIncrement) }, panned);
+			Assert.Equal(new[] { (pan.WheelZoomIncrement, true) }, zoomed);
+			Assert.Equal(0f, pan.VerticalScrollValue);
+			Assert.Equal(1f, pan.Zoom);
+		}
+	}
+}
