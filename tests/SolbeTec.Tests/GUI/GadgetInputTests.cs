@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -192,6 +193,33 @@ namespace SolbeTec.Tests.GUI
 			desk.Manager.HandleMouse(2, 50, eMouseButtons.None);
 			desk.Layout();
 			Assert.Equal(50f, grid.ColumnPixels[0]);
+		}
+
+		[Fact]
+		public void AnInputOnlyPanAreaReportsWheelInputAndKeepsItsView()
+		{
+			using var desk = new GuiDesk();
+			var pan = new PanArea { InputOnlyMode = true, AltZoom = true };
+			pan.Width = GUIMeasurement.NativePixels(200);
+			pan.Height = GUIMeasurement.NativePixels(100);
+			var panned = new List<(float, float)>();
+			var zoomed = new List<(float, bool)>();
+			pan.OnPanInput.DoEveryTime((float _x, float _y) => panned.Add((_x, _y)));
+			pan.OnZoomInput.DoEveryTime((float _zoom, bool _alt) => zoomed.Add((_zoom, _alt)));
+			desk.Window(pan);
+			desk.Layout();
+
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.None);
+			desk.Manager.HandleMouseWheel(-1, 0);
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.AltMod);
+			desk.Manager.HandleMouseWheel(1, 0);
+			desk.Manager.HandleMouse(50, 50, eMouseButtons.None);
+
+			Assert.Equal(new[] { (0f, pan.WheelScrollIncrement) }, panned);
+			Assert.Equal(new[] { (pan.WheelZoomIncrement, true) }, zoomed);
+			Assert.Equal(0f, pan.VerticalScrollValue);
+			Assert.Equal(1f, pan.Zoom);
+			pan.Destroy();
 		}
 	}
 }

@@ -2,16 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
-using SolbeTec.GUI;
-using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
-using SolbeTec.Tests.CorePluginsTests;
 using SolbeTec.Tests.GoTo;
-using SolbeTec.Tests.GUI;
 using Xunit;
 
-namespace SolbeTec.Tests.Editors
+namespace SolbeTec.Tests.CorePluginsTests
 {
 	/// <summary>
 	/// The editor plugins as the program loads them (PluginManager over the bundles the build
@@ -67,31 +63,6 @@ namespace SolbeTec.Tests.Editors
 
 			confirm();
 			Assert.Equal(new[] { create }, obj.eventList.ToArray());
-		}
-
-		[Fact]
-		public void AnInputOnlyPanAreaReportsWheelInputAndKeepsItsView()
-		{
-			using var desk = new GuiDesk();
-			var pan = new PanArea { InputOnlyMode = true, AltZoom = true };
-			pan.Width = GUIMeasurement.NativePixels(200);
-			pan.Height = GUIMeasurement.NativePixels(100);
-			var panned = new List<(float, float)>();
-			var zoomed = new List<(float, bool)>();
-			pan.OnPanInput.DoEveryTime((float _x, float _y) => panned.Add((_x, _y)));
-			pan.OnZoomInput.DoEveryTime((float _zoom, bool _alt) => zoomed.Add((_zoom, _alt)));
-			desk.Window(pan);
-			desk.Layout();
-
-			desk.Manager.HandleMouse(50, 50, eMouseButtons.None);
-			desk.Manager.HandleMouseWheel(-1, 0);
-			desk.Manager.HandleMouse(50, 50, eMouseButtons.AltMod);
-			desk.Manager.HandleMouseWheel(1, 0);
-
-			Assert.Equal(new[] { (0f, pan.WheelScrollIncrement) }, panned);
-			Assert.Equal(new[] { (pan.WheelZoomIncrement, true) }, zoomed);
-			Assert.Equal(0f, pan.VerticalScrollValue);
-			Assert.Equal(1f, pan.Zoom);
 		}
 	}
 }
