@@ -172,6 +172,7 @@ namespace SolbeTec
 			DnDManager.Initialise();
 			InspectorManager.Initialise();
 			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
+			StyleManager.Initialise();
 			GUIStyle.Initialise();
 			DockManager.Initialise();
 			SolbeTec.GoTo.GoToManager.Initialise();
@@ -210,6 +211,8 @@ namespace SolbeTec
 			ProjectManager									.Initialise();
 			TagsManager										.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
+			// The code editor core behind every text box (its preferences are registered above)
+			TextEditor.TextEditorManager.Initialise();
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();

@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.ImageEditor
         {
             OnNodeSelected.DoEveryTime(LayerView_NodeSelected);
 
-            OnNodeDropCompleted.DoEveryTime(NodeDropCompleted);
+            OnNodeDropCompleted.DoEveryTime((_node, _parent, _index) => NodeDropCompleted(new List<TreeViewNode> { _node }));
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace SolbeTec.Plugins.ImageEditor
             _droppedGadgets.AddRange(preProcessedGadgets);
         }
 
-        protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
+        public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode,
             NodePreDropVerification _preHandleVerification = null)
         {
             PreProcessDroppedGadgets(_droppedGadgets);

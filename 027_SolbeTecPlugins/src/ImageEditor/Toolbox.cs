@@ -176,7 +176,7 @@ namespace SolbeTec.Plugins.ImageEditor
             
             // Create the tool panels
 
-            GUIBase panelContainer = IDE.WindowManager.CreateLayout("ToolPanelContainer")[0];
+            GUIBase panelContainer = IDE.WindowManager.CreateLayout("ToolPanelContainer")[0] as GUIBase;
             m_toolPanelContainer = panelContainer as ScrollPanel;
             
             StackPanel toolPanelStack = panelContainer.FindGadget<StackPanel>(kToolPanelGadgetName, true);
@@ -655,7 +655,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
         private GUIBase CreateBrushScalePanel()
         {
-            GUIBase scalePanel = IDE.WindowManager.CreateLayout("BrushSizeToolbar")[0];
+            GUIBase scalePanel = IDE.WindowManager.CreateLayout("BrushSizeToolbar")[0] as GUIBase;
 
             Button brushButton = scalePanel.FindGadget<Button>("brush_button", true);
             
@@ -682,7 +682,7 @@ namespace SolbeTec.Plugins.ImageEditor
                 int newSize = Math.Max(_bitmapBrush.Width, _bitmapBrush.Height);
                 m_brushSizeSlider.SliderValue = newSize;
 
-                eImageFlags flags = eImageFlags.ScalingMask | eImageFlags.NeedsUpdate;
+                eImageFlags flags = eImageFlags.Stretch | eImageFlags.KeepAspectRatio;
                 brushButton.SetIconImage(_brushImg, flags);
                 m_bIgnoreBrushSliderChangeEvent = false;
             });
@@ -812,7 +812,7 @@ namespace SolbeTec.Plugins.ImageEditor
                         tool.Type = attr.Type;
                     }
 
-                    if (tool.Category != eCategory.None && !m_toolCategories.Contains(tool.Category))
+                    if (tool.Category != eCategory.NONE && !m_toolCategories.Contains(tool.Category))
                     {
                         m_toolCategories.Add(tool.Category);
                     }

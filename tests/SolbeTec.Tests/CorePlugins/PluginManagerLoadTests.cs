@@ -25,7 +25,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
 		/// <summary>Bundles the build writes for the IDE, whatever else the lists name.</summary>
-		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin" };
+		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin", "ImageEditor", "AssetBrowser" };
 
 		private static string SafeModeFile => Path.Combine(SolbeTec.Core.Utils.MacroExpansion.Expand("${system_directory}"), "Plugins", "plugin_safe_mode");
 
@@ -42,7 +42,21 @@ namespace SolbeTec.Tests.CorePluginsTests
 		/// </summary>
 		internal static void FromFolder(string _folder, Action _test)
 		{
+			// the display and the style table come before the plugins (the image editor makes
+			// textures and takes styles as it starts), as in IDE.Initialise
+			if (global::SolbeTec.Graphics.DesktopManager.Current == null)
+			{
+				global::Core.CoreOS.Library.UserIdleTimeActionManager.Init(() => 0);
+				global::Core.CoreOS.Library.WeakReferenceUpdateManager.Init();
+				SolbeTec.Graphics.Scene.Initialise();
+				global::SolbeTec.Graphics.DesktopManager.Current = new global::SolbeTec.Graphics.Desktop(0, 0, 320, 240, "plugin load tests", global::Core.CoreOS.Graphics.WindowState.Normal);
+			}
+			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
 			IdeSetUp.Start("plugin_load_");
+			// the style table, which the IDE's Initialise reads in before plugins load (the room editor's settings take styles)
+			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();
@@ -115,7 +129,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 				Assert.Subset(PluginManager.LoadedBundles.Select(bundle => bundle.Name).ToHashSet(), shipped.ToHashSet());
 				var bus = Command.GetCommands();
 				var editors = PluginManager.ResourceEditorManager.ResourceEditors.Where(editor => shipped.Contains(editor.Plugin.ParentBundle.Name)).ToList();
-				Assert.Subset(editors.Select(editor => editor.Plugin.ParentBundle.Name).ToHashSet(), new HashSet<string> { "ExamplePlugin", "Feather", "SourceControlGit" });
+				Assert.Subset(editors.Select(editor => editor.Plugin.ParentBundle.Name).ToHashSet(), new HashSet<string> { "ExamplePlugin", "Feather", "SourceControlGit", "ImageEditor", "AssetBrowser" });
 				Assert.All(editors.SelectMany(editor => editor.PluginCommands), command => Assert.Contains(command.Function.name, bus.Keys));
 			});
 		}

@@ -5,9 +5,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.GUI.Gadgets;
-using static SolbeTec.Resources.GMResourceInfo;
 using SolbeTec.Core.Utils;
-using SolbeTec.IDE.OS;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using Core.CoreOS.Graphics;
 
@@ -83,7 +81,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			ImageInfo = _info;
 
 			ItemGadget = _itemGadget;
-			GUIFlags |= eGUIFlags.CLIPCHILDREN;
+			GUIFlags |= eGUIFlags.None;
 			HandleMouseEvents = false;
 			OnRender.DoEveryTime(Render);
 		}
@@ -121,7 +119,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     string path = GUIStyle.ResolveGUIPath(kNoSpriteIcon);
                     rect rbounds = new rect(0, 0, _contentArea.w, _contentArea.h);
-                    Scene.DrawImageFromFile(path, rbounds, Scene.eImageStretchAndAlignment.STRETCH, RendererTextureFlags.Linear, RendererTextureMode.WrapMode_Clamp);
+                    Scene.DrawImageFromFile(path, rbounds, Scene.eImageStretchAndAlignment.Stretch, RendererTextureFlags.Linear, RendererTextureMode.Clamp);
                 }
                 else
                 {

@@ -14,11 +14,12 @@ using SolbeTec.Graphics;
 using SolbeTec.GUI.Gadgets.Containers;
 using SolbeTec.Core;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
 	public partial class RoomEditor_Room : PanArea, ISmartGuideClient
 	{
-		protected WorkspaceChain GetItemPropertiesChain(GMRItem _item, bool _create, UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
+		protected WorkspaceChain GetItemPropertiesChain(GMRItem _item, bool _create, SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
 		{
 			GUIBase properties = GetItemPropertiesGadget(_item, _create);
 			if (properties != null)
@@ -65,7 +66,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			return rval;
 		}
 
-		protected Window GetItemPropertiesWindow(GMRItem _item, bool _create, UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
+		protected Window GetItemPropertiesWindow(GMRItem _item, bool _create, SolbeTec.User.UserPrefs.FloatingWorkspaceAreaInfo _createAreaInfo = null)
 		{
 			GMRInstance instance = _item as GMRInstance;
 			GMRGraphic graphic = _item as GMRGraphic;
@@ -133,7 +134,7 @@ namespace SolbeTec.Plugins.RoomEditor
 						// ItemPropertiesWindow_UpdateTitle refreshes it on rename.
 						properties.WindowTitleBar.LocalisationArguments = new string[] { _item.name };
 						properties.BindModelObject(_item);
-						properties.LayoutID = new Layout.LayoutID(window_name);
+						properties.LayoutID = new SolbeTec.GUI.Layout.LayoutID(window_name);
 						properties.OnCloseBegin.DoEveryTime(() =>
 						{
 							properties.LayoutID = null;
@@ -226,7 +227,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				{
 					_created = true;
 
-					instance_code = new DocumentWindow(eWindowFlags.CLOSE_BUTTON | eWindowFlags.RESIZE_WIDTH | eWindowFlags.RESIZE_HEIGHT | eWindowFlags.RESIZE_BUTTON, AbsoluteContentRect);
+					instance_code = new DocumentWindow(eWindowFlags.CloseButton | eWindowFlags.ResizeLeft | eWindowFlags.ResizeRight | eWindowFlags.ResizeTop | eWindowFlags.ResizeBottom | eWindowFlags.ResizeButton, AbsoluteContentRect);
 					InitialiseInstanceCodeWindow(_instance, instance_code, chain);
 
 					string expected_creation_code_path = _instance.GetFullCreationCodePath();
@@ -234,7 +235,7 @@ namespace SolbeTec.Plugins.RoomEditor
 					// UpdateInstanceCreationCodeFiles keeps open documents in step when that path
 					// changes.
 					var tab = instance_code.OpenDocumentTab(BoundRoom, _instance, expected_creation_code_path, -1,false,_instance.inheritCode); //should create an empty tab if file does not exist
-					tab.LayoutID = new Layout.LayoutID("text_editor_tab");
+					tab.LayoutID = new SolbeTec.GUI.Layout.LayoutID("text_editor_tab");
 
 					tab.Document.DocumentClosed.DoOnce(_docRef =>
 					{
@@ -315,7 +316,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		protected void InitialiseInstanceCodeWindow(GMRInstance _instance, DocumentWindow _creationcode, WorkspaceChain _workspace)
 		{
 			_creationcode.LocaliseTitle = "InstanceProperties_CreationCode";
-			_creationcode.LayoutID = new Layout.LayoutID("instance_code_window");
+			_creationcode.LayoutID = new SolbeTec.GUI.Layout.LayoutID("instance_code_window");
 			_creationcode.OnCloseBegin.DoEveryTime(() =>
 			{
 				_creationcode.LayoutID = null;
@@ -336,7 +337,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				if (_property == "inheritCode")
 				{
-					_creationcode.Close(eWindowCloseReason.AUTOMATIC);
+					_creationcode.Close(eWindowCloseReason.NotClosed);
 					OpenInstanceCreationCode(_instance, false, false);
 				}
 			};
@@ -408,7 +409,7 @@ namespace SolbeTec.Plugins.RoomEditor
 		{
 			DirtyLayout();
 
-			ResetZoomLevels();
+			ZoomReset();
 
 			// The offsets are read after the next layout pass, so the window's rect reflects the
 			// layout that was just dirtied.
@@ -477,8 +478,8 @@ namespace SolbeTec.Plugins.RoomEditor
 									// between the old and new scale, so the window stays fixed on
 									// screen while zooming. Both scrolls and the scale change are
 									// deferred to the next pre-process, so they land together.
-									Scroll(eGUIDirection.VERTICAL, Layout.ClipOffsetY - (newChildSpaceMouseY - originalChildSpaceMouseY));
-									Scroll(eGUIDirection.HORIZONTAL, Layout.ClipOffsetX - (newChildSpaceMouseX - originalChildSpaceMouseX));
+									Scroll(eGUIDirection.Vertical, Layout.ClipOffsetY - (newChildSpaceMouseY - originalChildSpaceMouseY));
+									Scroll(eGUIDirection.Horizontal, Layout.ClipOffsetX - (newChildSpaceMouseX - originalChildSpaceMouseX));
 									m_layout.ClipScale = (float)_value;
 
 									if (OnZoom.HasListeners)
@@ -499,8 +500,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
 								WindowManager.OnPreProcess.DoOnce((TimeSpan _delta) =>
 								{
-									Scroll(eGUIDirection.VERTICAL, Layout.ClipOffsetY + offset.y);
-									Scroll(eGUIDirection.HORIZONTAL, Layout.ClipOffsetX + offset.x);
+									Scroll(eGUIDirection.Vertical, Layout.ClipOffsetY + offset.y);
+									Scroll(eGUIDirection.Horizontal, Layout.ClipOffsetX + offset.x);
 								});
 							}
 						};

@@ -10,10 +10,10 @@ using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Styles;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
-using SolbeTec.Resources.Prefabs;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
 
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 namespace SolbeTec.Plugins.RoomEditor
 {
     public partial class RoomEditor_Room : PanArea, ISmartGuideClient
@@ -392,10 +392,10 @@ namespace SolbeTec.Plugins.RoomEditor
         #region --- ACCESSORS - ROOMEDITOR ---
 
         /// <summary>
-        /// RequireParent is set on this style, and RotateOrigin_StyleName reads through
-        /// RotateOrigin, so that value must be set before the name is used.
+        /// RotateOrigin_StyleName reads through RotateOrigin, so that value must be set before the
+        /// name is used.
         /// </summary>
-        [CSSFlags(eCSSFlags.RequireParent)]
+        [CSSFlags(eCSSFlags.None)]
         public GUIStyle RotateOrigin
         {
             get;
@@ -597,7 +597,7 @@ namespace SolbeTec.Plugins.RoomEditor
             List<ResourceBase> droppedResources = objs.OfType<ResourceBase>().ToList();
 
             // Don't accept drag-drops to the room editor if it's a prefab proper.
-            var prefabDropTarget = WindowManager.DragObject as List<PackageIdAndVersion>;
+            var prefabDropTarget = WindowManager.DragGadget?.Tag as List<(string PackageID, string Version)>;
             // A drag carrying package/version pairs is a prefab package drag, and the canvas never
             // previews it as a drop.
             if (prefabDropTarget != null && prefabDropTarget.Any())

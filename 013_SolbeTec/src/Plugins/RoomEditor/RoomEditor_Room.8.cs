@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 using SolbeTec.Core.Graphics;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
@@ -115,7 +115,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 roomUIMan.ClearUITreeSelection();
 
                 // If any of the resource selections are a UI type, the UI should handle selection logic instead
-                if (m_selections.Any(_item => _item.Tag is GMRItem gmrItem && RoomEditorModule.RoomUIMan.ItemTypeSupported(gmrItem)))
+                if (m_selections.Any(_item => _item.Tag is GMRItem gmrItem && OwnerModule.RoomUIMan.ItemTypeSupported(gmrItem)))
                 {
                     // A UI-type item in the old selection forces a full clear, even with the
                     // multi-select hotkey held, so UI and room selections are never mixed.
@@ -227,7 +227,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 // The UI counts a release as inside the content only when the right button is not
                 // part of it and this canvas has the mouse over flag set.
-                bool mouseReleasedInContent = (_buttons & eMouseButtons.Right) == 0 && (SysFlags & SYS_MOUSEOVER) != 0;
+                bool mouseReleasedInContent = (_buttons & eMouseButtons.Right) == 0 && (SysFlags & eSystemFlags.MouseIn) != 0;
                 roomUIMan.Room_OnMouseUp(relativeX, relativeY, mouseReleasedInContent);
             }
         }
@@ -266,7 +266,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                 if (mouseoverItem != null)
                 {
-                    OpenItemProperties(mouseoverItem, true);
+                    OpenItemProperties(mouseoverItem, true, false);
                 }
             }
         }
@@ -398,7 +398,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                         // isOver tells the UI whether the pointer is inside the content rect,
                         // measured in relative coordinates before conversion.
-                        OwnerModule.RoomUIMan.RoomCanvasMouseMove(relativeX, relativeY, _buttons, isOver: mouseInRect);
+                        OwnerModule.RoomUIMan.RoomCanvasMouseMove(relativeX, relativeY, _buttons, _mouseOverCanvas: mouseInRect);
                     }
                 }
                 else
@@ -801,7 +801,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
                     // begin the translate interaction
                     m_translateHelper.BeginInteraction(_mouseX, _mouseY, _buttons, m_interactionItems,
-                        OffsetInteractionCoordsIfNeeded, () =>
+                        null, () =>
                         {
                             // The undo step opens from the helper's callback rather than here, so
                             // a press that never moves leaves no empty undo entry.
@@ -820,7 +820,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     }
                     
                     m_translateHelper.UpdateInteraction(_mouseX, _mouseY, _buttons, m_interactionItems,
-                        OffsetInteractionCoordsIfNeeded, (_item, _xdiff, _ydiff, _scalex, _scaley, _angle, _resizeFlags) =>
+                        null, (_item, _xdiff, _ydiff, _scalex, _scaley, _angle, _resizeFlags) =>
                         {
                             GMRItem gmr = ((RoomMouseInteractionItem) _item).m_controller;
                             eTransformInteractions allowedInteractions = ItemAllowedInteractions(gmr);

@@ -9,7 +9,7 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Plugins.RoomEditor.Tools;
-using CommonPluginFunctionality.RoomInterfaces;
+using SolbeTec.Plugins.CommonPluginFunctionality.RoomInterfaces;
 
 namespace SolbeTec.Plugins.RoomEditor {
 public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
@@ -35,7 +35,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 				// interaction.
 				WindowManager.OnPostLayout.DoOnce(delegate() {
 					var items = new List<GMRItem>();
-					m_interactionItems = this.SelectionToInteractionItems(m_selections, out items);
+					m_interactionItems = SelectionToInteractionItems(m_selections, out items);
 
 					// Set SmartGuideManager
 					m_scaleHelper.SmartGuide = (m_scaleHelper.SnapToGrid || !SmartGuidesEnabled) ? null : m_smartGuide;
@@ -168,6 +168,20 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 	}
 
 	/// <summary>
+	/// The pivot a single item turns about: its position, except for an item placed in the UI, whose x/y are an
+	/// offset from its anchor, which turns about the centre of its drawn area.
+	/// </summary>
+	void CalculateRotationPoint(MouseInteractionItem _item, ref float _x, ref float _y) {
+		GMRItem item = (_item as RoomMouseInteractionItem)?.m_item.BoundItem as GMRItem;
+		if (item?.flexProperties == null) return;
+		ImageInfo info = OwnerModule.RoomUIMan.GetInfoForItem(item);
+		if (info?.Area == null) return;
+		point centre = RoomItemHelper.CalculateAABounds(info.Area).Centre();
+		_x = centre.x;
+		_y = centre.y;
+	}
+
+	/// <summary>
 	/// Rotation works like scaling: the first call arms the helper after layout, and later calls
 	/// apply the angle. CalculateRotationPoint supplies the pivot.
 	/// </summary>
@@ -182,7 +196,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 
 				WindowManager.OnPostLayout.DoOnce(delegate() {
 					var items = new List<GMRItem>();
-					m_interactionItems = this.SelectionToInteractionItems(m_selections, out items);
+					m_interactionItems = SelectionToInteractionItems(m_selections, out items);
 
 					m_rotateHelper.BeginInteraction(_mouseX, _mouseY, _buttons, m_interactionItems, CalculateRotationPoint, delegate() {
 						StartUndoAction("Rotate Room Item(s)", items);
@@ -314,7 +328,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 			}
 			else
 			{
-				area = this.GetSelectedBounds(eGUIArea.CONTENT, true);
+				area = this.GetSelectedBounds(eGUIArea.Content, true);
 			}
 
 			float resizeThickness = ResizeThickness.ToPixels(this);
@@ -361,14 +375,14 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 				{
 					//set the scale direction
 					eResizeFlags scaleFlags = 0;
-					m_scaleCursorDir = m_scaleHelper.CalculateScaleCursorDirection(area, rotation, _mouseX, _mouseY, ref scaleFlags);
+					m_scaleCursorDir = m_scaleHelper.CalculateScaleCursorDirection(area, rotation, _mouseX, _mouseY, out scaleFlags);
 					var allowedHorizontal = (allowedAction & eTransformInteractions.ScaleX) != eTransformInteractions.None;
 					var allowedVertical = (allowedAction & eTransformInteractions.ScaleY) != eTransformInteractions.None;
 					// A scale zone is refused if it would move an axis the item doesn't allow. A
 					// corner needs both axes.
-					if (!allowedHorizontal && (scaleFlags & (eResizeFlags.LEFT | eResizeFlags.RIGHT)) != 0)
+					if (!allowedHorizontal && (scaleFlags & (eResizeFlags.Left | eResizeFlags.Right)) != 0)
 						scaleAllowed = false;
-					if (!allowedVertical && (scaleFlags & (eResizeFlags.TOP | eResizeFlags.BOTTOM)) != 0)
+					if (!allowedVertical && (scaleFlags & (eResizeFlags.Top | eResizeFlags.Bottom)) != 0)
 						scaleAllowed = false;
 					if (scaleAllowed)
 					{
@@ -416,9 +430,7 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 						float angle = (float)(Math.Acos(dotProduct) / Math.PI) * 180.0f;
 						if (dirX < 0)
 							angle = -angle;
-						// The cursor offset is 5 plus round(angle/45) % 8. For angle 90 that is 5
-						// + 2 = 7. For -90, C#'s % keeps the sign, giving 5 + (-2) = 3.
-						SetCursor((uint)(eCursors.ROOMEDITORZERO + 5 + ((int)Math.Round(angle / 45)) % 8));
+						SetCursor(RotateCursor);
 						mouseAction = eRoomMouseAction.Rotate;
 					}
 				}
@@ -438,19 +450,19 @@ public partial class RoomEditor_Room : PanArea, ISmartGuideClient {
 		float tdist = Math.Abs(_bounds.top - _mouseY);
 		float bdist = Math.Abs(_bounds.bottom - _mouseY);
 
-		eResizeFlags horzdir = eResizeFlags.LEFT;
-		eResizeFlags verdir = eResizeFlags.TOP;
+		eResizeFlags horzdir = eResizeFlags.Left;
+		eResizeFlags verdir = eResizeFlags.Top;
 		float horzResize = ldist;
 		float vertResize = tdist;
 
 		float threshold = ResizeThickness.ToPixels(this);
 
 		if (ldist > rdist) {
-			horzdir = eResizeFlags.RIGHT;
+			horzdir = eResizeFlags.Right;
 			horzResize = rdist;
 		}
 		if (tdist > bdist) {
-			verdir = eResizeFlags.BOTTOM;
+			verdir = eResizeFlags.Bottom;
 			vertResize = bdist;
 		}
 		if (vertResize < threshold && horzResize < threshold)

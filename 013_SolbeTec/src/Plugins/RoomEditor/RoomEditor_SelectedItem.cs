@@ -87,7 +87,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
         public void SelectedItem_Render(TimeSpan _delta, rect _content)
         {
-            ResourceBase item = BoundItem;
+            ResourceBase item = BoundItem as ResourceBase;
 
             // With RenderAABB set, the axis-aligned box computed in SetAxisAlignedBounds is drawn
             // directly, with no rotation.
@@ -237,7 +237,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             // This is the same local size scaled by zoom, in the same way as the sprite-based
             // GetDimensions.
-            return dimensions * (double)gadZoom;
+            return dimensions * (float)gadZoom;
         }
 
 
@@ -421,12 +421,12 @@ namespace SolbeTec.Plugins.RoomEditor
             // GUIMeasurement objects every update.
             if (newX != Left?.value)
             {
-                Left = new GUIMeasurement(newX, eGUIMeasurementMode.AUTO);
+                Left = new GUIMeasurement(newX, eGUIMeasurementMode.Pixel);
             }
             float newY = (minPoint.y + gadY) * gadZoom;
             if (newY != Top?.value)
             {
-                Top = new GUIMeasurement(newY, eGUIMeasurementMode.AUTO);
+                Top = new GUIMeasurement(newY, eGUIMeasurementMode.Pixel);
             }
             float realWidth = maxPoint.x - minPoint.x;
             float realHeight = maxPoint.y - minPoint.y;
@@ -436,12 +436,12 @@ namespace SolbeTec.Plugins.RoomEditor
 
             if (w != Width?.value)
             {
-                Width = new GUIMeasurement(w, eGUIMeasurementMode.AUTO);
+                Width = new GUIMeasurement(w, eGUIMeasurementMode.Pixel);
             }
 
             if (h != Height?.value)
             {
-                Height = new GUIMeasurement(h, eGUIMeasurementMode.AUTO);
+                Height = new GUIMeasurement(h, eGUIMeasurementMode.Pixel);
             }
 
             // UpdatePropertiesChains takes the unzoomed size plus the zoom separately, matching
@@ -719,10 +719,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 GetRoomGadgetAdjustment(out float x, out float y, out float gadZoom);
 
                 // Resize appropriately
-                Left = new GUIMeasurement((float)(bound.x + x) * gadZoom, eGUIMeasurementMode.AUTO);
-                Top = new GUIMeasurement((float)(bound.y + y) * gadZoom, eGUIMeasurementMode.AUTO);
-                Width = new GUIMeasurement((float)bound.w * gadZoom, eGUIMeasurementMode.AUTO);
-                Height = new GUIMeasurement((float)bound.h * gadZoom, eGUIMeasurementMode.AUTO);
+                Left = new GUIMeasurement((float)(bound.x + x) * gadZoom, eGUIMeasurementMode.Pixel);
+                Top = new GUIMeasurement((float)(bound.y + y) * gadZoom, eGUIMeasurementMode.Pixel);
+                Width = new GUIMeasurement((float)bound.w * gadZoom, eGUIMeasurementMode.Pixel);
+                Height = new GUIMeasurement((float)bound.h * gadZoom, eGUIMeasurementMode.Pixel);
 
                 ContentColour = bound.CanEdit() ? EditableColour : FrozenColour;
 

@@ -116,7 +116,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 		}
 		
 		/////////////////////////////////////////////////
-		protected override void AddLayerNodes(ResourceList<GMRLayer> _layers, TreeViewNode _parent, IModule _ownerModule, List<TreeViewNode> _oldNodes)
+		protected override void AddLayerNodes(ResourceList<GMRLayer> _layers, TreeViewNode _parent, IProvideIDE _ownerModule, List<TreeViewNode> _oldNodes)
 		{
 			foreach ( GMRLayer layer in _layers ) {
 				// Reuses an existing node for this layer so its gadgets and expanded state survive
@@ -269,7 +269,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
                 // While an undo action is recording, the room adapter is flagged as updating for
                 // the whole span of its later undo or redo.
                 UndoAction ua = UndoManager.CurrentAction;
-                if(ua != null && ua.ActionState == eUndoActionState.RECORDING)
+                if(ua != null && ua.ActionState == eUndoActionState.Creating)
                 {
                     ua.OnUndoActionBegin.DoEveryTime(new Action(() => 
                     {
@@ -316,7 +316,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 					}
 					// A sub-layer is also reported when it is frozen and not itself selected,
 					// since deleting its parent would take it too.
-					foreach ( var subLayer in GmLayer.layers.RetrieveAllSubLayers() ) {
+					foreach ( var subLayer in GMRoom.RetrieveAllSubLayers(GmLayer.layers) ) {
 						if ( _nodes.FindIndex(_x => ReferenceEquals(_x.Tag, subLayer)) == -1 && subLayer.hierarchyFrozen ) {
 							frozenLayers.Add(subLayer.name);
 						}
@@ -338,9 +338,9 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 				(multiple ? "Validation_Error"	 : "Validation_Error"),
 				(multiple ? "Validation_LayersFrozen" : "Validation_LayerFrozen"),	new string[] { layerList }, true, "cloud.Room Editor.Confirm Dialogs.LayerFrozenConfirm", -1);
 			}else {
-				int childRooms = BoundRoom.RetrieveAllChildRooms(false).Count;
+				int childRooms = GMRoom.RetrieveAllChildRooms(BoundRoom, false).Count;
 				var undoList = new List<ResourceBase>{BoundRoom};
-				undoList.AddRange(BoundRoom.layers.RetrieveAllSubLayers());
+				undoList.AddRange(GMRoom.RetrieveAllSubLayers(BoundRoom.layers));
 			}
 		}
 		
@@ -366,7 +366,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 			}
 		}
 		
-		override protected bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
+		public override bool IsValidDropTarget(TreeViewNode _dropNode, TreeViewNode _targetNode)
 		{
 			if ( _dropNode == null ) return false;
 			if ( base.IsValidDropTarget(_dropNode, _targetNode) == false ) return false;
@@ -410,7 +410,7 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
 		}
 
 		/////////////////////////////////////////////////
-		protected override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
+		public override void ReceiveDroppedGadgets(List<GUIBase> _droppedGadgets, TreeViewNode _targetNode, NodePreDropVerification _preHandleVerification = null)
 		{
 			List<string> frozenLayers = new List<string>();
 			foreach ( var cGadget in _droppedGadgets ) {

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SolbeTec.GUI.Layout;
+using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The editor plugins as the program loads them: the plugin manager's start over the lists and
+	/// bundles the build wrote into the IDE's output folder, behind what the IDE's Initialise
+	/// has set up by then (the preferences the editors read, the code editor whose views the text
+	/// boxes are); then the "ide_loaded" resource scan, and the skin's layout files where no skin
+	/// bundle gave them.
+	/// </summary>
+	internal static class EditorPlugin
+	{
+		internal static void Run(Action _test)
+		{
+			// the output folder's loader list and the editors' bundles (the other listed plugins are
+			// loaded by the plugin load tests)
+			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editors-" + Guid.NewGuid().ToString("N"));
+			foreach (string bundle in new[] { "Hotkeys", "PathEditor", "TileSetEditor" })
+			{
+				Directory.CreateDirectory(Path.Combine(dir, "Plugins", bundle));
+				foreach (string file in Directory.GetFiles(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", bundle)))
+					File.Copy(file, Path.Combine(dir, "Plugins", bundle, Path.GetFileName(file)));
+			}
+			File.Copy(Path.Combine(PluginManagerLoadTests.IdeOutput, "plugin-loaders.json"), Path.Combine(dir, "plugin-loaders.json"));
+			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[{\"Name\":\"PathEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"},"
+				+ "{\"Name\":\"TileSetEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
+
+			try
+			{
+				PluginManagerLoadTests.FromFolder(dir, () =>
+				{
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
+					SolbeTec.TextEditor.TextEditorManager.Initialise();
+					var layouts = new List<string>();
+					try
+					{
+						Assert.True(PluginManager.LoadPlugins(out string error), error);
+						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor") })
+						{
+							if (LayoutManager.RetrieveLayoutID(layout) != null)
+								continue;
+							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
+							LayoutManager.RegisterLayoutFile(layouts[^1]);
+						}
+						_test();
+					}
+					finally
+					{
+						layouts.ForEach(LayoutManager.UnregisterLayoutFile);
+						SolbeTec.TextEditor.TextEditorManager.Quit();
+						SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.ClearListeners();
+					}
+				});
+			}
+			finally
+			{
+				try { Directory.Delete(dir, true); } catch (IOException) { }
+			}
+		}
+	}
+}
