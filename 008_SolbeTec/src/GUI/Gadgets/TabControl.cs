@@ -370,9 +370,9 @@ namespace SolbeTec.GUI.Gadgets
         public bool IgnoreLayoutSerialization { get; set; }
         public bool UserEdited { get; set; }
         public bool DragReceiveEvents { get; set; }
-        /// <summary>The resource an editor shows in this tab (SetResource), else null.</summary>
+        /// <summary>The resource an editor shows in this tab (SetResource, which also makes it the tab's Tag), else null.</summary>
         public SolbeTec.Resources.ResourceBase Resource { get; private set; }
-        public void SetResource(SolbeTec.Resources.ResourceBase _resource) => Resource = _resource;
+        public void SetResource(SolbeTec.Resources.ResourceBase _resource) { Resource = _resource; Tag = _resource; }
         /// <summary>
         /// True while this tab is the gadget being dragged.
         /// </summary>
@@ -381,10 +381,6 @@ namespace SolbeTec.GUI.Gadgets
         /// When the tab was last made its control's active tab.
         /// </summary>
         public DateTime ActiveTimestamp { get; internal set; }
-
-        //---------------------------------------------------------------------------
-        /// <summary>Binds the tab to the resource it shows (held as its Tag, as gadgets hold their bound object).</summary>
-        public void SetResource(SolbeTec.Resources.ResourceBase _resource) => Tag = _resource;
 
         public TabItem()
             : base(eButtonFlags.ToggleButton, "tab_item")
