@@ -14,7 +14,7 @@ namespace SolbeTec.Plugins.SourceControlGit
     /// deactivates the plugin.
     /// </summary>
     [ModuleName("GIT Import", "Imports a GIT repository")]
-    public class SourceControlGitImport : IModule, IDisposable
+    public class SourceControlGitImport : IProvideIDE, IDisposable
     {
         #region Members
         //=========================================================================
@@ -60,6 +60,11 @@ namespace SolbeTec.Plugins.SourceControlGit
         // Implement: IModule
         //=========================================================================
 
+        public ModulePackage Package
+        {
+            get { return m_ide; }
+        }
+
         public void Initialise(ModulePackage _ide)
         {
             m_ide = _ide;
@@ -91,13 +96,13 @@ namespace SolbeTec.Plugins.SourceControlGit
             action.End(false);
 
             m_window.Close(eWindowCloseReason.Cancel);
-            PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
+            PluginManager.ResourceEditorManager.DeactivateModule(typeof(SourceControlGitImport), this);
         }
 
         private void Cancel_OnClick()
         {
             m_window.Close(eWindowCloseReason.Cancel);
-            PluginManager.DeactivatePlugin(typeof(SourceControlGitImport), this);
+            PluginManager.ResourceEditorManager.DeactivateModule(typeof(SourceControlGitImport), this);
         }
 
         /// <summary>
