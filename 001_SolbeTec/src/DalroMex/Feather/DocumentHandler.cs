@@ -43,6 +43,17 @@ namespace DalroMex.Feather
 		/// <returns>A Document Handler for the specified resource</returns>
 		public static DocumentHandler ResolveFor([NotNull]ResourceBase controller)
 		{
+			// A host that registered its own activators (the language server) is asked first, in order.
+			if (activators.Count > 0) {
+				foreach (var activator in activators) {
+					DocumentHandler handler = activator(controller);
+					if (handler != null) {
+						return handler;
+					}
+				}
+				return null;
+			}
+
 			// an active document takes precedence, is live and always refreshed
 			DocumentHandler resolved = ActiveDocumentHandler.TryCreate(controller);
 
@@ -61,11 +72,23 @@ namespace DalroMex.Feather
 		/// </summary>
 		[NotNull]public ResourceBase Resource { get; }
 
+		private static readonly System.Collections.Generic.List<Func<ResourceBase, DocumentHandler>> activators = new();
+
 		/// <summary>
-		/// The constructor is private, so only the two nested handlers below can derive from this
-		/// class.
+		/// Adds a way to make a handler for a resource; once any is added, ResolveFor tries them in order instead
+		/// of the code editor's documents and the files.
 		/// </summary>
-		private DocumentHandler([NotNull]ResourceBase resource)
+		public static void AddActivator(Func<ResourceBase, DocumentHandler> activator)
+		{
+			activators.Add(activator);
+		}
+
+		/// <summary>
+		/// The path of the script file behind this handler, where it has one.
+		/// </summary>
+		public virtual string Path => null;
+
+		protected DocumentHandler([NotNull]ResourceBase resource)
 		{
 			Resource = resource ?? throw new ArgumentException("Resource ID cannot be empty", nameof(resource));
 		}
@@ -90,13 +113,15 @@ namespace DalroMex.Feather
 		/// </summary>
 		/// <param name="path">Relative or absolute path to the file to check for existence.</param>
 		/// <returns><c>true</c> if path points to a file that exists, otherwise <c>false</c>.</returns>
-		private static bool SafeAndFastPathFileExists(string path) => Core.CoreOS.System.Platform.OSType == Core.CoreOS.System.OSType.Windows ? PathFileExists(path) : FileIO.CheckFileExists(path); // use WIN32 API on windows as it's faster
+		internal static bool SafeAndFastPathFileExists(string path) => Core.CoreOS.System.Platform.OSType == Core.CoreOS.System.OSType.Windows ? PathFileExists(path) : FileIO.CheckFileExists(path); // use WIN32 API on windows as it's faster
 			
 		/// <summary>
 		/// Handler for a script that is open in the code editor; reads and writes go straight to
 		/// the live editor document.
 		/// </summary>
-		private sealed class ActiveDocumentHandler : DocumentHandler
+	}
+
+		public sealed class ActiveDocumentHandler : DocumentHandler
 		{
 			[NotNull]private readonly Document document;
 
@@ -163,7 +188,7 @@ namespace DalroMex.Feather
 
 				// Any cached file read for this resource is dropped, so a later handler made for a
 				// closed document won't return stale text.
-				FileCache.Remove(Resource);
+				FeatherRuntime.HACK_FileCache_Remove(Resource);
 			}
 
 			[CanBeNull]
@@ -182,7 +207,7 @@ namespace DalroMex.Feather
 		/// Handler for a script that isn't open; reads come from FileCache and writes are queued
 		/// for FileCache.ProcessContentToSave.
 		/// </summary>
-		private sealed class InactiveDocumentHandler : DocumentHandler
+		public sealed class InactiveDocumentHandler : DocumentHandler
 		{
 			public static InactiveDocumentHandler TryCreate(ResourceBase controller)
 			{
@@ -193,6 +218,11 @@ namespace DalroMex.Feather
 			/// One shared builder serves all calls, so every use of it must stay inside the lock
 			/// below.
 			/// </summary>
+			/// <summary>
+			/// The project's folder, the root of the script paths.
+			/// </summary>
+			public static string ProjectDirectory { get; set; }
+
 			private readonly static StringBuilder sbScriptPath = new StringBuilder(128);
 
 			private static string ResolveScriptPath([NotNull]ResourceBase resource)
@@ -206,7 +236,7 @@ namespace DalroMex.Feather
 				string path = "";
 				lock (sbScriptPath) {
 					sbScriptPath.Clear();
-					sbScriptPath.Append(FeatherModule.Instance.ProjectDirectory);
+					sbScriptPath.Append(ProjectDirectory);
 					sbScriptPath.Append('/');
 
 					switch (resource) {
@@ -274,6 +304,8 @@ namespace DalroMex.Feather
 			/// </summary>
 			private string ScriptPath => scriptPath ?? (scriptPath = ResolveScriptPath(Resource));
 
+			public override string Path => ScriptPath;
+
 			private InactiveDocumentHandler([NotNull] ResourceBase resource) : base(resource)
 			{
 			}
@@ -299,5 +331,5 @@ namespace DalroMex.Feather
 				}
 			}
 		}
-	}
+	
 }

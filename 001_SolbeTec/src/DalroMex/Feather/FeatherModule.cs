@@ -14,6 +14,8 @@ using DalroMex.Feather.GUI.Intellisense;
 using DalroMex.Feather.GUI.Windows;
 using DalroMex.Feather.Rule.Compiler;
 using DalroMex.Feather.Rule.Rewriting;
+using DalroMex.Feather.GML.Rewriting;
+using SolbeTec.Resources;
 using SolbeTec;
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
@@ -29,7 +31,7 @@ using FendaRen;
 namespace DalroMex.Feather
 {
 	[global::CorePlugins.Attributes.Module("Feather", "The Feather code linter")]
-	public sealed class FeatherModule : IProvideIDE, IDisposable
+	public sealed class FeatherModule : IProvideIDE, IDisposable, IFeatherRuntime
 	{
 		public delegate void ProjectClosedDelegate();
 
@@ -56,9 +58,11 @@ namespace DalroMex.Feather
 		
 		public ModulePackage Ide { get; private set; } = null;
 		public IntellisenseManager Intellisense { get; private set; } = null;
-		public string ProjectDirectory { get; private set; } = null;
+		public string ProjectDirectory { get => InactiveDocumentHandler.ProjectDirectory; private set => InactiveDocumentHandler.ProjectDirectory = value; }
 		public FeatherProject Project { get; private set; } = null;
 		public FeatherSettings Settings { get; private set; } = null;
+		IFeatherSettings IFeatherRuntime.Settings => Settings;
+		public IFeatherRewriteEngine Rewriter { get; } = new RewriteEngine();
 
 		/// <summary>
 		/// ModulePackage that represents interface with the IDE
@@ -78,6 +82,7 @@ namespace DalroMex.Feather
 			}
 
 			Instance = this;
+			FeatherRuntime.Initialize(this);
 
 			Package = ide ?? throw new ArgumentNullException(nameof(ide));
 			Ide = ide;
@@ -406,6 +411,57 @@ namespace DalroMex.Feather
 			}
 		}
 		
+		public void SetAnalysisProgress(float progress, string title)
+		{
+			UiDispatcher.Invoke(() =>
+			{
+				if (progress >= 1.0f)
+				{
+					Ide.WindowManager.CompleteProgressBar(title);
+				}
+				else
+				{
+					Ide.WindowManager.UpdateProgressBar(title, progress);
+				}
+			});
+		}
+
+		public void HACK_FileCache_Remove(ResourceBase resource) => FileCache.Remove(resource);
+
+		public void HACK_CreateAsset(string assetType, string name)
+		{
+			var newResource = ResourcesHelper.CreateNewResource(IDEAssetData.GetData(assetType).type, name, null, true);
+			if (newResource != null && SolbeTec.Core.Utils.Preferences.PreferencesManager.Get("cloud.General Settings.AlwaysOpenNewResources", false))
+				ResourcesHelper.OpenResourceEditor(newResource, null);
+		}
+
+		public void HACK_OpenSearchResult(ResourceBase resource, ResourceBase subresource)
+		{
+			// Highlighting touches the editor UI, so it is queued on the UI dispatcher.
+			UiDispatcher.Enqueue(delegate
+			{
+				Command.execute("highlight_event_search_result", new SolbeTec.Utils.SearchReplace.Result
+				{
+					resource = resource,
+					subresource = subresource,
+					charNum = 0,
+					lineNum = -1
+				});
+			});
+		}
+
+		public void HACK_MessageHighlighter_ResetCursorTracking(ResourceContext resourceContext) => MessageHighlighter.ResetCursorTracking(resourceContext);
+
+		public void HACK_LintMessageModule_Refresh(bool uiOnly)
+		{
+			if (uiOnly)
+				LintMessageModule.Instance.RefreshUi();
+			else
+				LintMessageModule.Instance.Refresh();
+		}
+
+		public string HACK_Language_GetString(string key) => Language.GetString(key);
+
 		private DocumentView GetActiveDocumentView()
 		{
 			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as TextEditorPanel)?.DocumentView;

@@ -118,7 +118,7 @@ namespace DalroMex.Feather
 			// exception.
 			SetAnalysisProgress(1.0f);
 			OnParseAllComplete?.Invoke(this);
-			LintMessageModule.Instance.RefreshUi();
+			FeatherRuntime.HACK_LintMessageModule_Refresh(true);
 		}
 
 		/// <summary>
@@ -206,7 +206,7 @@ namespace DalroMex.Feather
 						// Only the new contexts are rediscovered here, not the whole collection.
 						Contexts.Rediscover(createdContexts);
 					}
-					FeatherModule.Instance.ParseProject(true);
+					FeatherRuntime.ParseProject(true);
 				}
 			}
 			catch { }
@@ -279,7 +279,7 @@ namespace DalroMex.Feather
 
 				if (!surpressParsing)
 				{
-					FeatherModule.Instance.ParseProject(true);
+					FeatherRuntime.ParseProject(true);
 				}
 			}
 			catch { }
@@ -304,7 +304,7 @@ namespace DalroMex.Feather
 				}
 
 				Contexts.AddRange(moments.Select(x => x.evnt).Select(x => new ResourceContext(ContextType.Moment, x, this)));
-				FeatherModule.Instance.ParseProject(false);
+				FeatherRuntime.ParseProject(false);
 			}
 			catch { }
 		}
@@ -328,7 +328,7 @@ namespace DalroMex.Feather
 				}
 
 				Contexts.AddRange(instances.Select(x => new ResourceContext(ContextType.InstanceCreationCode, x, this)));
-				FeatherModule.Instance.ParseProject(false);
+				FeatherRuntime.ParseProject(false);
 			}
 			catch { }
 		}
@@ -352,7 +352,7 @@ namespace DalroMex.Feather
 				}
 
 				Contexts.AddRange(events.Select(x => new ResourceContext(ContextType.Event, x, this)));
-				FeatherModule.Instance.ParseProject(true);
+				FeatherRuntime.ParseProject(true);
 			}
 			catch { }
 		}
@@ -365,7 +365,7 @@ namespace DalroMex.Feather
 				if (resource == null) { return; }
 				var context = Contexts[resource];
 				if (context == null) { return; }
-				FeatherModule.Instance.ParseContext(context);
+				FeatherRuntime.ParseContext(context);
 			}
 			catch { }
 		}
@@ -400,11 +400,11 @@ namespace DalroMex.Feather
 					surpressParsing = oldParsing;
 				}
 
-				if (FeatherModule.Instance.Settings.RefactorAssetNamesOnRename)
+				if (FeatherRuntime.Settings.RefactorAssetNamesOnRename)
 				{
 					// The rewriter is left to cause the re-parse, so ParseProject is only called
 					// in the else branch.
-					RewriteEngine.ApplyToAll(new RenameIdentifierRewriter(oldContext, resource.name)
+					FeatherRuntime.Rewriter.ApplyToAll(new RenameIdentifierRewriter(oldContext, resource.name)
 					{
 						RenamedAssets = { { oldName, resource } }
 					}, false);
@@ -412,7 +412,7 @@ namespace DalroMex.Feather
 				else
 				{
 					// We no longer need a full re-discovery in this mode
-					FeatherModule.Instance.ParseProject(true);
+					FeatherRuntime.ParseProject(true);
 				}
 			}
 			catch { }
@@ -442,7 +442,7 @@ namespace DalroMex.Feather
 				var context = Contexts[resource];
 				if (context != null)
 				{
-					FeatherModule.Instance.ParseContext(context);
+					FeatherRuntime.ParseContext(context);
 				}
 			}
 			catch { }
@@ -475,7 +475,7 @@ namespace DalroMex.Feather
 
 				if (!surpressParsing)
 				{   // We don't rebuild the list if parsing is disabled, because the contexts are initialized before parsing
-					FeatherModule.Instance.ParseProject(true);
+					FeatherRuntime.ParseProject(true);
 				}
 			}
 			catch { }
@@ -500,13 +500,13 @@ namespace DalroMex.Feather
 			// Dependencies are re-registered after discovery, since discovery can change what each
 			// context defines.
 			Dependencies.AddRange(Contexts);
-			FeatherModule.Instance.ParseProject(true);
+			FeatherRuntime.ParseProject(true);
 		}
 
 		public async static Task<FeatherProject> FromCurrentProject()
 		{
 			// Returns null when no project is open or the module is disabled.
-			if (ProjectInfo.Current == null || !FeatherModule.Instance.IsEnabled) { return null; }
+			if (ProjectInfo.Current == null || !FeatherRuntime.IsEnabled) { return null; }
 			var controllers = ProjectInfo.Current.GetResources(ContainerSorting.None, true).ToList();
 			FeatherProject project = new(controllers.Count);
 
@@ -542,17 +542,7 @@ namespace DalroMex.Feather
 
 		private static void SetAnalysisProgress(float progress)
 		{
-			UiDispatcher.Invoke(() =>
-			{
-				if (progress >= 1.0f)
-				{
-					FeatherModule.Instance.Ide.WindowManager.CompleteProgressBar("Feather_ParseProject");
-				}
-				else
-				{
-					FeatherModule.Instance.Ide.WindowManager.UpdateProgressBar("Feather_ParseProject", progress);
-				}
-			});
+			FeatherRuntime.SetAnalysisProgress(progress, "Feather_ParseProject");
 		}
 	}
 }

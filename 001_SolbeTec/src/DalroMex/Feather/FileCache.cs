@@ -17,7 +17,7 @@ namespace DalroMex.Feather
 	///
 	/// To be used when reading files wihch are currently not open in the editor.
 	/// </summary>
-	internal static class FileCache
+	public static class FileCache
 	{
 		/// <summary>
 		/// The static constructor hooks file-system and project-closed events the first time

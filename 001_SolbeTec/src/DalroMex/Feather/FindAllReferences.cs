@@ -17,7 +17,7 @@ namespace DalroMex.Feather
         public static IReadOnlyList<Token> SearchForVariable(GmlVariable target)
         {
             if (target == null) throw new ArgumentNullException(nameof(target));
-            var project = FeatherModule.Instance.Project;
+            var project = FeatherRuntime.Project;
             // With no project or no target context there is nothing to compare against, so the
             // result is an empty list rather than an exception.
             if (project == null || target.Context == null) return new List<Token>();

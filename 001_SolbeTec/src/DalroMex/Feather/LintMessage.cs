@@ -37,7 +37,7 @@ public sealed class LintMessage : IDisposable
 
             if ( icon is null && iconImageRef is null )
             {
-                ResourceContext ctx = FeatherModule.Instance.Project?.Contexts[StartToken.Resource];
+                ResourceContext ctx = FeatherRuntime.Project?.Contexts[StartToken.Resource];
                 if ( ctx is null )
                     return null;
 
@@ -96,7 +96,7 @@ public sealed class LintMessage : IDisposable
         {
             if ( resourceName is null )
             {
-                ResourceContext ctx = FeatherModule.Instance.Project?.Contexts[StartToken.Resource];
+                ResourceContext ctx = FeatherRuntime.Project?.Contexts[StartToken.Resource];
                 // This fallback is not cached, so the name is looked up again once the context
                 // exists.
                 if ( ctx is null )

@@ -233,8 +233,8 @@ namespace DalroMex.Feather
       
       // These are the global defaults. UseProfile directives above the token can replace them for
       // this one check without touching the settings.
-      LintProfile profile = FeatherModule.Instance.Settings.LintRule.Profile;
-      bool compilerStrict = FeatherModule.Instance.Settings.UseStrictTypes;
+      LintProfile profile = FeatherRuntime.Settings.LintRule.Profile;
+      bool compilerStrict = FeatherRuntime.Settings.UseStrictTypes;
       int tokenLine = token.Line;
       bool result = false;
 

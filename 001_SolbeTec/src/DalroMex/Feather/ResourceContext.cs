@@ -320,7 +320,7 @@ namespace DalroMex.Feather
         if (current == null) return; // Not much we can do with no AST. Syntax errors are automatically added by the property.
 
         // Reset the context here.
-        MessageHighlighter.ResetCursorTracking(this);
+        FeatherRuntime.HACK_MessageHighlighter_ResetCursorTracking(this);
         this.QuickFixes.Clear();
 
         // Re-add cached syntax messages.
@@ -355,7 +355,7 @@ namespace DalroMex.Feather
       }
       // Runs after both a normal parse and a fatal parser error, but not after the early return
       // above.
-      LintMessageModule.Instance.Refresh();
+      FeatherRuntime.HACK_LintMessageModule_Refresh(false);
     }
 
     [System.Diagnostics.DebuggerStepperBoundary]
@@ -398,7 +398,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, params object[] args)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       // Quick fixes are offered only when the message survived suppression.
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, args)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
@@ -410,7 +410,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, template.Message))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -421,7 +421,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, object arg0)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, arg0)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -432,7 +432,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, object arg0, object arg1)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, arg0, arg1)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -462,7 +462,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, string code, object arg0)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, null, code, string.Format(template.Message, arg0)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, null, template);
     }
@@ -473,7 +473,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, string code, object arg0, object arg1)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, null, code, string.Format(template.Message, arg0, arg1)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, null, template);
     }

@@ -8,7 +8,7 @@ using SolbeTec.Core.Utils.Preferences;
 
 namespace DalroMex.Feather.Config
 {
-	public sealed class FeatherSettings
+	public sealed class FeatherSettings : IFeatherSettings
 	{
 		/// <summary>
 		/// changed holds the full preference keys that changed, each one containing "Feather

@@ -544,7 +544,7 @@ namespace DalroMex.Feather.Config
         /// Returns the cached metadata for a code such as "GM1000". Unknown codes throw instead of
         /// returning null. A null code makes the dictionary lookup throw ArgumentNullException.
         /// </summary>
-        internal LintMessageMetadata Get(string code)
+        public LintMessageMetadata Get(string code)
         {
             if (!propertyInfoCache.TryGetValue(code, out LintMessageMetadata instance))
                 throw new System.ArgumentException($"The lint code '{code}' could not be found in the database.", nameof(code));

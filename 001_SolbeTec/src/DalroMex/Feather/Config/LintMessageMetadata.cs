@@ -8,7 +8,7 @@ namespace DalroMex.Feather.Config
     /// A collection of metadata for Feather lint messages, including a Preferences.Prefs object,
     /// and type getters and setters for a given LintDatabase object
     /// </summary>
-    internal sealed class LintMessageMetadata
+    public sealed class LintMessageMetadata
     {
         private readonly PropertyInfo typeProperty;
         private readonly LintDatabase lintDatabase;

@@ -19,7 +19,7 @@ namespace DalroMex.Feather.GML
     /// Holds the process-wide language spec and reloads it when the active runtime's version
     /// differs from the loaded one.
     /// </summary>
-    internal static class LanguageSpec
+    public static class LanguageSpec
     {
         public static event EventHandler OnSpecChanged;
 
@@ -61,6 +61,15 @@ namespace DalroMex.Feather.GML
             }
 
             Spec = GameMakerLanguageSpec.FromRuntime(RuntimeEntry.Active);
+        }
+
+        /// <summary>
+        /// Loads the spec of the runtime in the given folder (the language server's client names it); with no
+        /// folder the spec is the empty one.
+        /// </summary>
+        public static void SyncLanguageSpecWithRuntime(string runtimeDirectory, Version runtimeVersion, IReadOnlyList<string> platforms)
+        {
+            Spec = runtimeDirectory == null ? GameMakerLanguageSpec.Empty : GameMakerLanguageSpec.FromRuntime(runtimeDirectory, runtimeVersion, platforms);
         }
 
         private static void PreferencesManager_OnChange(List<string> changed)
@@ -471,8 +480,13 @@ namespace DalroMex.Feather.GML
                 throw new ArgumentNullException(nameof(runtime));
             }
 
+            return FromRuntime(runtime.InstallFolder, runtime.Version, IDE.CurrentUser.GetAllRunnablePlatforms());
+        }
+
+        internal static GameMakerLanguageSpec FromRuntime(string installFolder, Version version, IReadOnlyList<string> platforms)
+        {
             var xml = new GameMakerLanguageSpecXml();
-            var platformFeeds = IDE.CurrentUser.GetAllRunnablePlatforms();
+            var platformFeeds = new List<string>(platforms ?? Array.Empty<string>());
 
             // The empty entry adds the spec from the install root, merged last, so specs from
             // platform folders take precedence over it.
@@ -481,7 +495,7 @@ namespace DalroMex.Feather.GML
             foreach (string platformFeed in platformFeeds)
             {
                 // Folders that have no spec file are skipped without an error.
-                string xmlPath = Path.Combine(runtime.InstallFolder, platformFeed, "GmlSpec.xml");
+                string xmlPath = Path.Combine(installFolder, platformFeed, "GmlSpec.xml");
 
                 if (!File.Exists(xmlPath))
                 {
@@ -492,7 +506,7 @@ namespace DalroMex.Feather.GML
                 xml.Merge(res);
             }
             
-            return new GameMakerLanguageSpec(xml, runtime.Version);
+            return new GameMakerLanguageSpec(xml, version);
         }
         
         private static T ReadXmlObject<T>(string path)

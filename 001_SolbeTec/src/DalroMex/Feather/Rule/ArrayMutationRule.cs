@@ -148,7 +148,7 @@ namespace DalroMex.Feather.Rule
         {
             // Both guards return before a scope is pushed, so with the rule ignored or
             // copy-on-write off no child is visited and nothing is reported.
-            if (FeatherModule.Instance.Settings.LintRule.GM2038 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2038 == LintType.Ignore)
             {
                 return 0;
             }
@@ -182,7 +182,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(FunctionExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2038 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2038 == LintType.Ignore)
             {
                 return 0;
             }
@@ -228,7 +228,7 @@ namespace DalroMex.Feather.Rule
             Context.RaiseLintMessage(startToken, endToken, "GM2038");
             Context.RaiseQuickFix(startToken, endToken, "Mutate via accessor", new ButtonClick(() =>
             {
-                RewriteEngine.ApplyTo(cc, new MutateViaAccessorRewriter(arrayExpr));
+                FeatherRuntime.Rewriter.ApplyTo(cc, new MutateViaAccessorRewriter(arrayExpr));
             }));
 
             Context.RaiseQuickFix(startToken, endToken, "Return array at end of script", new ButtonClick(() =>
@@ -240,7 +240,7 @@ namespace DalroMex.Feather.Rule
                     ["Ident"] = arrayExpr.Left
                 });
 
-                RewriteEngine.ApplyTo(cc, AppendExpressionRewriter.AtEnd(ast));
+                FeatherRuntime.Rewriter.ApplyTo(cc, AppendExpressionRewriter.AtEnd(ast));
             }));
         }
 

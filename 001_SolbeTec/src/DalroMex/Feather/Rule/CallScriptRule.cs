@@ -20,7 +20,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(ScriptExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2039 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2039 == LintType.Ignore)
             {
                 return 0;
             }

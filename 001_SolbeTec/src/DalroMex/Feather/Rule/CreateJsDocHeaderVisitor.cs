@@ -13,7 +13,7 @@ using SolbeTec.Resources;
 namespace DalroMex.Feather.Rule
 {
     [GmlVisitor]
-    internal sealed class CreateJsDocHeaderVisitor : ContextualVisitor
+    public sealed class CreateJsDocHeaderVisitor : ContextualVisitor
     {
         private Token currentVarDeclToken;
         private string currentVarDeclIdent;
@@ -143,11 +143,11 @@ namespace DalroMex.Feather.Rule
 
             Context.RaiseQuickFix(startToken, endToken, "Create JSDoc Header", new ButtonClick(() =>
             {
-                RewriteEngine.ApplyTo(Context, new Rewriter(startToken, context));
+                FeatherRuntime.Rewriter.ApplyTo(Context, new Rewriter(startToken, context));
             }));
         }
 
-        private sealed class Rewriter : RewriteVisitor
+        public sealed class Rewriter : RewriteVisitor
         {
             private readonly ResourceContext targetContext;
             private readonly Token targetToken;
@@ -213,7 +213,7 @@ namespace DalroMex.Feather.Rule
                 JsDocCommentStyle commentStyleToUse;
                 if (preferReplaceWhitespace)
                 {
-                    commentStyleToUse = FeatherModule.Instance.Settings.JsDocStylePreferMultiline ?
+                    commentStyleToUse = FeatherRuntime.Settings.JsDocStylePreferMultiline ?
                                         JsDocCommentStyle.MultiLine :
                                         JsDocCommentStyle.SingleLine;
                 }

@@ -45,7 +45,7 @@ namespace DalroMex.Feather.Rule
         public override int Visit(ScriptExpression expression)
         {
             // The rule is disabled in settings, so the tree is not walked at all.
-            if (FeatherModule.Instance.Settings.LintRule.GM2040 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2040 == LintType.Ignore)
                 return default;
 
             return base.Visit(expression);

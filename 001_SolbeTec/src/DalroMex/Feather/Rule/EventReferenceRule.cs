@@ -116,7 +116,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(ScriptExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2025 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2025 == LintType.Ignore)
                 return default;
 
             return base.Visit(expression);
@@ -212,17 +212,7 @@ namespace DalroMex.Feather.Rule
                     // goes to that object, which may differ from the one linted inside a with.
                     GMEvent @event = ObjectUtility.CreateEvent(SelfContext, eventtype, enumb);
 
-                    // Highlighting touches the editor UI, so it is queued on the UI dispatcher.
-                    GUI.UiDispatcher.Enqueue(delegate
-                    {
-                        SolbeTec.Plugins.Command.execute("highlight_event_search_result", new SolbeTec.Utils.SearchReplace.Result
-                        {
-                            resource = Context.Container.parent,
-                            subresource = @event,
-                            charNum = 0,
-                            lineNum = -1
-                        });
-                    });
+                    FeatherRuntime.HACK_OpenSearchResult(Context.Container.parent, @event);
                 });
             }
         }

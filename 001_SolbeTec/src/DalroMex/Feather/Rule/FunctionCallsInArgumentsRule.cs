@@ -19,7 +19,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(ScriptExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2023 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2023 == LintType.Ignore)
                 return default;
 
             return base.Visit(expression);

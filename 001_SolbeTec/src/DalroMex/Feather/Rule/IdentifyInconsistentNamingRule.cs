@@ -34,7 +34,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(ScriptExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2017 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2017 == LintType.Ignore)
                 return default;
 
             return base.Visit(expression);
@@ -139,7 +139,7 @@ namespace DalroMex.Feather.Rule
             if (string.IsNullOrEmpty(oldIdent) || LanguageSpec.Spec.IsBuiltInIdentifier(oldIdent))
                 return;
 
-            if (FeatherModule.Instance.Settings.NamingRule.IsNameBlocked(oldIdent))
+            if (FeatherRuntime.Settings.NamingRule.IsNameBlocked(oldIdent))
                 return;
 
             // A null rule means no convention applies to this name.
@@ -152,7 +152,7 @@ namespace DalroMex.Feather.Rule
             {
                 GmlVariable variable = new(oldIdent, Context);
                 // The rename runs across every script, not only this one.
-                RewriteEngine.ApplyToAll(new RenameIdentifierRewriter(variable, newIdent));
+                FeatherRuntime.Rewriter.ApplyToAll(new RenameIdentifierRewriter(variable, newIdent));
             });
 
 
@@ -175,26 +175,26 @@ namespace DalroMex.Feather.Rule
             {
                 if (LanguageSpec.Spec.TryGetEnumeration(currentEnumClass, out _))
                     return null;
-                return FeatherModule.Instance.Settings.NamingRule.EnumMember;
+                return FeatherRuntime.Settings.NamingRule.EnumMember;
             }
 
             if (Context.Project.Enums.ContainsKey(token.Value))
-                return FeatherModule.Instance.Settings.NamingRule.Enum;
+                return FeatherRuntime.Settings.NamingRule.Enum;
 
             if (Context.Project.Macros.ContainsKey(token.Value))
-                return FeatherModule.Instance.Settings.NamingRule.Macro;
+                return FeatherRuntime.Settings.NamingRule.Macro;
 
             // Instance variables assigned inside a constructor use the function rule, and this is
             // checked before resources and locals.
             if (Context.Type == ContextType.Function && Context.Meta.IsConstructor && Context.Meta.InstanceVariables.ContainsKey(token.Value))
-                return FeatherModule.Instance.Settings.NamingRule.Function;
+                return FeatherRuntime.Settings.NamingRule.Function;
 
             if (Context.Project.Contexts.TryGetFunction(token.Value, out var context))
             {
                 if (!context.Meta.IsConstructor)
-                    return FeatherModule.Instance.Settings.NamingRule.Function;
+                    return FeatherRuntime.Settings.NamingRule.Function;
                 else
-                    return FeatherModule.Instance.Settings.NamingRule.ConstructorFunction;
+                    return FeatherRuntime.Settings.NamingRule.ConstructorFunction;
             }
 
             // Order matters: enums, macros, functions and resources take precedence over
@@ -204,32 +204,32 @@ namespace DalroMex.Feather.Rule
             {
                 return resource switch
                 {
-                    GMSprite => FeatherModule.Instance.Settings.NamingRule.Sprite,
-                    GMTileSet => FeatherModule.Instance.Settings.NamingRule.TileSet,
-                    GMSound => FeatherModule.Instance.Settings.NamingRule.Sound,
-                    GMPath => FeatherModule.Instance.Settings.NamingRule.Path,
-                    GMScript => FeatherModule.Instance.Settings.NamingRule.Script,
-                    GMShader => FeatherModule.Instance.Settings.NamingRule.Shader,
-                    GMFont => FeatherModule.Instance.Settings.NamingRule.Font,
-                    GMTimeline => FeatherModule.Instance.Settings.NamingRule.Timeline,
-                    GMObject => FeatherModule.Instance.Settings.NamingRule.Object,
-                    GMRoom => FeatherModule.Instance.Settings.NamingRule.Room,
-                    GMAnimCurve => FeatherModule.Instance.Settings.NamingRule.AnimationCurve,
-                    GMSequence => FeatherModule.Instance.Settings.NamingRule.Sequence,
-                    _ => FeatherModule.Instance.Settings.NamingRule.OtherResource
+                    GMSprite => FeatherRuntime.Settings.NamingRule.Sprite,
+                    GMTileSet => FeatherRuntime.Settings.NamingRule.TileSet,
+                    GMSound => FeatherRuntime.Settings.NamingRule.Sound,
+                    GMPath => FeatherRuntime.Settings.NamingRule.Path,
+                    GMScript => FeatherRuntime.Settings.NamingRule.Script,
+                    GMShader => FeatherRuntime.Settings.NamingRule.Shader,
+                    GMFont => FeatherRuntime.Settings.NamingRule.Font,
+                    GMTimeline => FeatherRuntime.Settings.NamingRule.Timeline,
+                    GMObject => FeatherRuntime.Settings.NamingRule.Object,
+                    GMRoom => FeatherRuntime.Settings.NamingRule.Room,
+                    GMAnimCurve => FeatherRuntime.Settings.NamingRule.AnimationCurve,
+                    GMSequence => FeatherRuntime.Settings.NamingRule.Sequence,
+                    _ => FeatherRuntime.Settings.NamingRule.OtherResource
                 };
             }
 
             if (Context.Type == ContextType.Function && Context.Meta.Parameters.Any(x => x.Name == token.Value))
-                return FeatherModule.Instance.Settings.NamingRule.ParamVariable;
+                return FeatherRuntime.Settings.NamingRule.ParamVariable;
 
             // Locals captured from an enclosing context fall through to the instance-variable
             // rule.
             if (Context.Meta.LocalVariables.TryGetValue(token.Value, out var variable) && variable.Context == Context)
-                return FeatherModule.Instance.Settings.NamingRule.LocalVariable;
+                return FeatherRuntime.Settings.NamingRule.LocalVariable;
 
             // Anything unresolved is treated as an instance variable.
-            return FeatherModule.Instance.Settings.NamingRule.InstanceVariable;
+            return FeatherRuntime.Settings.NamingRule.InstanceVariable;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace DalroMex.Feather.Rule
 
         public override int Visit(ScriptExpression expression)
         {
-            if (FeatherModule.Instance.Settings.LintRule.GM2001 == LintType.Ignore)
+            if (FeatherRuntime.Settings.LintRule.GM2001 == LintType.Ignore)
                 return default;
 
             return base.Visit(expression);
@@ -46,7 +46,7 @@ namespace DalroMex.Feather.Rule
                         Context.RaiseLintMessage(left.StartToken, right.EndToken, "GM2001");
                         // The fix range spans from the left operand's start column to the right
                         // operand's end, with columns turned to zero-based.
-                        Context.RaiseQuickFix(expression.Token, left.Token.Column - 1, right.Token.Column + right.Token.Value.Length - 1, "Change expression to use '\\/' instead", () => RewriteEngine.ApplyTo(Context, new Rewriter(binOp.Token)));
+                        Context.RaiseQuickFix(expression.Token, left.Token.Column - 1, right.Token.Column + right.Token.Value.Length - 1, "Change expression to use '\\/' instead", () => FeatherRuntime.Rewriter.ApplyTo(Context, new Rewriter(binOp.Token)));
                     }
                 }
             }

@@ -51,7 +51,7 @@ namespace DalroMex.Feather.Rule
 
 		public override int Visit(ScriptExpression expression)
 		{
-			if (FeatherModule.Instance.Settings.LintRule.GM1046 == LintType.Ignore)
+			if (FeatherRuntime.Settings.LintRule.GM1046 == LintType.Ignore)
 				return 0;
 
 			var ev = Context.Container as GMEvent;
@@ -170,10 +170,7 @@ namespace DalroMex.Feather.Rule
 					{
 						// Runs only when the user picks the quick fix; the asset is created under
 						// the identifier's own name.
-						var newResource = ResourcesHelper.CreateNewResource(IDEAssetData.GetData(resourceType.Specifier).type,
-							argIdent.Value, null, true);
-						if (newResource != null && PreferencesManager.Get("cloud.General Settings.AlwaysOpenNewResources", false))
-							ResourcesHelper.OpenResourceEditor(newResource, null);
+						FeatherRuntime.HACK_CreateAsset(resourceType.Specifier, argIdent.Value);
 					}, "10_Ungrouped");
 				}
 			}
@@ -188,7 +185,7 @@ namespace DalroMex.Feather.Rule
 			// visiting their bodies.
 			if (Context.RootExpression != expression)
 				return 0;
-			if (FeatherModule.Instance.Settings.LintRule.GM1046 == LintType.Ignore)
+			if (FeatherRuntime.Settings.LintRule.GM1046 == LintType.Ignore)
 				return 0;
 
 			if (Context.ParentContext.Type != ContextType.Function)

@@ -20,7 +20,7 @@ namespace DalroMex.Feather.Rule
 
 		public override int Visit(ScriptExpression expression)
 		{
-			if (FeatherModule.Instance.Settings.LintRule.GM2061 == LintType.Ignore)
+			if (FeatherRuntime.Settings.LintRule.GM2061 == LintType.Ignore)
 				return 0;
 
 			return base.Visit(expression);
@@ -78,7 +78,7 @@ namespace DalroMex.Feather.Rule
 			Context.RaiseQuickFix(expression.StartToken, expression.EndToken, "Change 'if' statement to '??=' statement", () =>
 			{
 				var rewriter = new Rewriter(expression.Token, binopExpr.Left, binopExpr.Right);
-				RewriteEngine.ApplyTo(Context, rewriter, true, true);
+				FeatherRuntime.Rewriter.ApplyTo(Context, rewriter, true, true);
 			}, "10_Ungrouped");
 
 			return base.Visit(expression);

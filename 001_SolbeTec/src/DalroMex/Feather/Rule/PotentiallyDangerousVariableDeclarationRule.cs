@@ -31,7 +31,7 @@ namespace DalroMex.Feather.Rule
 
 		public override int Visit(ScriptExpression expression)
 		{
-			if (FeatherModule.Instance.Settings.LintRule.GM2018 == LintType.Ignore)
+			if (FeatherRuntime.Settings.LintRule.GM2018 == LintType.Ignore)
 				return 0;
 
 			return base.Visit(expression);
@@ -116,7 +116,7 @@ namespace DalroMex.Feather.Rule
 			Context.RaiseQuickFix(token, "Fix potentially dangerous variable declaration", () =>
 			{
 				var rewriter = new Rewriter(token);
-				RewriteEngine.ApplyTo(Context, rewriter, true, true);
+				FeatherRuntime.Rewriter.ApplyTo(Context, rewriter, true, true);
 			}, "10_Ungrouped");
 		}
 

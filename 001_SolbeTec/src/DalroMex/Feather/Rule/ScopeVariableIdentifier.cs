@@ -57,7 +57,7 @@ namespace DalroMex.Feather.Rule
 			Context.RaiseQuickFix(token, message, () =>
 			{
 				var rewriter = new ScopeVariable(token);
-				RewriteEngine.ApplyTo(Context, rewriter, true, true);
+				FeatherRuntime.Rewriter.ApplyTo(Context, rewriter, true, true);
 			}, "10_Ungrouped");
 		}
 	}

@@ -44,7 +44,7 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
         
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2004 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2004 == LintType.Ignore)
             return 0;
             
         // Tracking happens during the walk; lint messages are only raised afterwards, once every
@@ -60,7 +60,7 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
             Context.RaiseQuickFix(trackedIndex.AssociatedStatement, "Change 'for' statement to 'repeat' statement", 
                 () =>
                 {
-                    RewriteEngine.ApplyTo(Context, new Rewriter(trackedIndex.AssociatedStatement), true, true);
+                    FeatherRuntime.Rewriter.ApplyTo(Context, new Rewriter(trackedIndex.AssociatedStatement), true, true);
                 }, "10_Ungrouped");
         }
             

@@ -31,7 +31,7 @@ internal sealed class ValidAllIdentifierRule : ContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2020 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2020 == LintType.Ignore)
             return 0;
             
         return base.Visit(expression);
@@ -90,7 +90,7 @@ internal sealed class ValidAllIdentifierRule : ContextualVisitor
         Context.RaiseQuickFix(token, "Wrap in with(all)", 
             () =>
             {
-                RewriteEngine.ApplyTo(Context, new WrapRewriter(token), true, true);
+                FeatherRuntime.Rewriter.ApplyTo(Context, new WrapRewriter(token), true, true);
             }, "10_Ungrouped");
     }
         
@@ -103,7 +103,7 @@ internal sealed class ValidAllIdentifierRule : ContextualVisitor
         Context.RaiseQuickFix(token, "Remove usage of all", 
             () =>
             {
-                RewriteEngine.ApplyTo(Context, new RemoveRewriter(token), true, true);
+                FeatherRuntime.Rewriter.ApplyTo(Context, new RemoveRewriter(token), true, true);
             }, "10_Ungrouped");
     }
 
@@ -116,7 +116,7 @@ internal sealed class ValidAllIdentifierRule : ContextualVisitor
         Context.RaiseQuickFix(token, "Replace with 'global'",
             () =>
             {
-                RewriteEngine.ApplyTo(Context, new ReplaceWithGlobalRewriter(token), true, true);
+                FeatherRuntime.Rewriter.ApplyTo(Context, new ReplaceWithGlobalRewriter(token), true, true);
             }, "10_Ungrouped");
     }
         

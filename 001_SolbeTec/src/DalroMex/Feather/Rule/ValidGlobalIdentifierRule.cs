@@ -26,7 +26,7 @@ internal sealed class ValidGlobalIdentifierRule : ContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2021 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2021 == LintType.Ignore)
             return 0;
             
         return base.Visit(expression);
@@ -74,7 +74,7 @@ internal sealed class ValidGlobalIdentifierRule : ContextualVisitor
         this.Context.RaiseQuickFix(token, "Replace with 'all'", 
             () =>
             {
-                RewriteEngine.ApplyTo(Context, new Rewriter(token), true, true);
+                FeatherRuntime.Rewriter.ApplyTo(Context, new Rewriter(token), true, true);
             }, "10_Ungrouped");
     }
         

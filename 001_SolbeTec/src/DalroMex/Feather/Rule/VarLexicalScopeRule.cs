@@ -36,8 +36,8 @@ internal sealed class VarLexicalScopeRule : ContextualVisitor
 	public override int Visit(ScriptExpression expression)
 	{
 		// Quick out if both checks are turned off.
-		if (FeatherModule.Instance.Settings.LintRule.GM2043 == LintType.Ignore
-		 && FeatherModule.Instance.Settings.LintRule.GM2044 == LintType.Ignore)
+		if (FeatherRuntime.Settings.LintRule.GM2043 == LintType.Ignore
+		 && FeatherRuntime.Settings.LintRule.GM2044 == LintType.Ignore)
 		{
 			return 0;
 		}

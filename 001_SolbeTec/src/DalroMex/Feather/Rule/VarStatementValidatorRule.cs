@@ -29,7 +29,7 @@ internal sealed class VarStatementValidatorRule : ContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2007 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2007 == LintType.Ignore)
             return 0;
             
         return base.Visit(expression);
@@ -86,7 +86,7 @@ internal sealed class VarStatementValidatorRule : ContextualVisitor
         this.Context.RaiseQuickFix(expression.StartToken, actual?.Token, "Append ';' to end of var statement", 
             () =>
             {
-                RewriteEngine.ApplyTo(Context, new Rewriter(expression.Token), true, true);
+                FeatherRuntime.Rewriter.ApplyTo(Context, new Rewriter(expression.Token), true, true);
             }, "10_Ungrouped");
     }
 

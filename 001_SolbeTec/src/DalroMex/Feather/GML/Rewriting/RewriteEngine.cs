@@ -12,15 +12,15 @@ namespace DalroMex.Feather.GML.Rewriting
 	/// each document is parsed afresh, the rewriter builds the new tree, and the tree printed back
 	/// replaces the document's text when it differs.
 	/// </summary>
-	internal static class RewriteEngine
+	public sealed class RewriteEngine : IFeatherRewriteEngine
 	{
 		// One pass over every context blocks any other pass until it ends.
 		private static bool ms_blockApply = false;
 
-		public static void ApplyToAll(RewriteVisitor visitor, bool notifyUser = true)
+		public void ApplyToAll(RewriteVisitor visitor, bool notifyUser = true)
 		{
 			if (visitor == null) throw new ArgumentNullException(nameof(visitor));
-			FeatherProject project = FeatherModule.Instance?.Project;
+			FeatherProject project = FeatherRuntime.Project;
 			if (project == null || ms_blockApply) return;
 
 			ms_blockApply = true;
@@ -39,14 +39,14 @@ namespace DalroMex.Feather.GML.Rewriting
 			}
 
 			FileCache.ProcessContentToSave();
-			FeatherModule.Instance.ParseProject(true);
+			FeatherRuntime.ParseProject(true);
 		}
 
-		public static bool ApplyTo(ResourceContext context, RewriteVisitor visitor, bool notifyUser = true, bool reparse = true)
+		public bool ApplyTo(ResourceContext context, RewriteVisitor visitor, bool notifyUser = true, bool reparse = true)
 		{
 			if (context == null) throw new ArgumentNullException(nameof(context));
 			if (visitor == null) throw new ArgumentNullException(nameof(visitor));
-			if (FeatherModule.Instance?.Project == null) return false;
+			if (FeatherRuntime.Project == null) return false;
 
 			var messages = new LintMessageCollection();
 			bool success = Rewrite(context, visitor, messages);
@@ -58,10 +58,15 @@ namespace DalroMex.Feather.GML.Rewriting
 			if (reparse)
 			{
 				FileCache.ProcessContentToSave();
-				FeatherModule.Instance.ParseContext(context);
+				FeatherRuntime.ParseContext(context);
 			}
 			return success;
 		}
+
+		/// <summary>
+		/// The IDE writes each rewrite through its documents; a workspace edit is only the language server's.
+		/// </summary>
+		public object GenerateWorkspaceEdit(RewriteVisitor visitor, bool notifyUser = true) => throw new NotSupportedException();
 
 		private static bool Rewrite(ResourceContext context, RewriteVisitor visitor, LintMessageCollection messages)
 		{

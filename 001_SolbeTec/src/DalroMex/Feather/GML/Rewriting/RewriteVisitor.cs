@@ -7,7 +7,7 @@ using DalroMex.Feather.GML.Parser.Visitors;
 
 namespace DalroMex.Feather.GML.Rewriting {
 	[System.Diagnostics.DebuggerStepThrough]
-	internal abstract class RewriteVisitor : IExpressionVisitor<Expression> {
+	public abstract class RewriteVisitor : IExpressionVisitor<Expression> {
 		/// <summary>
 		/// Whether the visited AST was changed.
 		/// </summary>

@@ -64,7 +64,7 @@ public sealed class ApplyRefactorWindow : Window
         string newName = TextBoxNewIdentifier.Text;
 
         // Perform the variable rename across all scripts.
-        RewriteEngine.ApplyToAll(new RenameIdentifierRewriter(oldVariable, newName), true);
+        FeatherRuntime.Rewriter.ApplyToAll(new RenameIdentifierRewriter(oldVariable, newName), true);
 
         // Assets are renamed by name lookup using the old identifier; if no resource has that
         // name, only the scripts change.

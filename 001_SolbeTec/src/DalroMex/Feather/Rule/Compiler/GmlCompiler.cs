@@ -3165,10 +3165,7 @@ namespace DalroMex.Feather.Rule.Compiler
 				{
 					Context.RaiseQuickFix(ircall.Token, $"Create new {resourceType.Specifier} asset", () =>
 					{
-						var resType = IDEAssetData.GetData(resourceType.Specifier).type;
-						var newResource = ResourcesHelper.CreateNewResource(resType, arg.Identifier);
-						if (newResource != null && PreferencesManager.Get("cloud.General Settings.AlwaysOpenNewResources", false))
-							ResourcesHelper.OpenResourceEditor(newResource);
+						FeatherRuntime.HACK_CreateAsset(resourceType.Specifier, arg.Identifier);
 					});
 				}
 			}
@@ -3332,21 +3329,21 @@ namespace DalroMex.Feather.Rule.Compiler
 						current = Context.Project.Contexts[val];
 					}
 
-					RewriteEngine.ApplyTo(current, (RewriteVisitor)AppendExpressionRewriter.AtStart(AstBuilder.Build(text + " = undefined;", token.Resource)), true, true);
+					FeatherRuntime.Rewriter.ApplyTo(current, (RewriteVisitor)AppendExpressionRewriter.AtStart(AstBuilder.Build(text + " = undefined;", token.Resource)), true, true);
 				}), "10_Ungrouped");
 				Context.RaiseQuickFix(token, "Declare as Variable Definition in '" + Context.Container.parent.name + "'", new ButtonClick(delegate
 				{
 					if (Context.Container.parent is GMObject parentObject)
 					{
 						ObjectUtility.AddNewProperty(parentObject, text);
-						FeatherModule.Instance.ParseContext(Context);
+						FeatherRuntime.ParseContext(Context);
 					}
 				}), "10_Ungrouped");
 			}
 
 			Context.RaiseQuickFix(token, "Declare as local variable", new ButtonClick(delegate
 			{
-				RewriteEngine.ApplyTo(Context, (RewriteVisitor)AppendExpressionRewriter.BeforeExpression(AstBuilder.Build("var " + text + " = undefined;", token.Resource), expression), true, true);
+				FeatherRuntime.Rewriter.ApplyTo(Context, (RewriteVisitor)AppendExpressionRewriter.BeforeExpression(AstBuilder.Build("var " + text + " = undefined;", token.Resource), expression), true, true);
 			}), "10_Ungrouped");
 		}
 		#endregion

@@ -327,7 +327,7 @@ namespace DalroMex.Feather.Rule.Feather
                 {
                     // Each fix builds its own rewriter, because the earliest and latest tokens
                     // carry state from one traversal.
-                    RewriteEngine.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Once, lintCode, startToken), true, true);
+                    FeatherRuntime.Rewriter.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Once, lintCode, startToken), true, true);
                 }),
                 "100_ConfigureRule"
             );
@@ -337,7 +337,7 @@ namespace DalroMex.Feather.Rule.Feather
                 "Configure Rule '" + lintItem.Code + "'/Disable once with comment/Disable in script with comment",
                 new ButtonClick(() => 
                 {
-                    RewriteEngine.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Script, lintCode, startToken), true, true);
+                    FeatherRuntime.Rewriter.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Script, lintCode, startToken), true, true);
                 }),
                 "100_ConfigureRule"
             );
@@ -347,7 +347,7 @@ namespace DalroMex.Feather.Rule.Feather
                 "Configure Rule '" + lintItem.Code + "'/Disable once with comment/Disable and restore with comments",
                 new ButtonClick(() => 
                 {
-                    RewriteEngine.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Scoped, lintCode, startToken), true, true);
+                    FeatherRuntime.Rewriter.ApplyTo(context, new DisableRuleWithCommentRewriter(DisableRuleMode.Scoped, lintCode, startToken), true, true);
                 }),
                 "100_ConfigureRule"
             );
@@ -360,7 +360,7 @@ namespace DalroMex.Feather.Rule.Feather
                     // Severity fixes change the shared rule metadata and save settings; they do
                     // not edit the script.
                     lintItem.Type = LintType.Ignore;
-                    FeatherModule.Instance.Settings.Save();
+                    FeatherRuntime.Settings.Save();
                 }),
                 "100_ConfigureRule"
             );
@@ -371,7 +371,7 @@ namespace DalroMex.Feather.Rule.Feather
                 new ButtonClick(() =>
                 {
                     lintItem.Type = LintType.Suggestion;
-                    FeatherModule.Instance.Settings.Save();
+                    FeatherRuntime.Settings.Save();
                 }),
                 "100_ConfigureRule"
             );
@@ -382,7 +382,7 @@ namespace DalroMex.Feather.Rule.Feather
                 new ButtonClick(() =>
                 {
                     lintItem.Type = LintType.Warn;
-                    FeatherModule.Instance.Settings.Save();
+                    FeatherRuntime.Settings.Save();
                 }),
                 "100_ConfigureRule"
             );
@@ -393,7 +393,7 @@ namespace DalroMex.Feather.Rule.Feather
                 new ButtonClick(() =>
                 {
                     lintItem.Type = LintType.Error;
-                    FeatherModule.Instance.Settings.Save();
+                    FeatherRuntime.Settings.Save();
                 }),
                 "100_ConfigureRule"
             );

@@ -18,7 +18,7 @@ namespace DalroMex.Feather.Rule.Rewriting {
 	/// its name and owning context both match the target. DidModifyAst reports whether anything
 	/// changed.
 	/// </summary>
-	internal sealed class RenameIdentifierRewriter : DalroMex.Feather.GML.Rewriting.RewriteVisitor {
+	public sealed class RenameIdentifierRewriter : DalroMex.Feather.GML.Rewriting.RewriteVisitor {
 		private int assignmentStack = 0;
 		private int conditionalStack = 0;
 		private int derefStack = 0;

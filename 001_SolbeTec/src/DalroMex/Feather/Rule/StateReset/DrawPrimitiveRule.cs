@@ -34,7 +34,7 @@ internal sealed class DrawPrimitiveRule : SemanticContextualVisitor
         // some path already closed, so no fix is offered.
         if (!InconsistentCodePaths)
             Context.RaiseQuickFix(token: token, name: "Close Primitive Block",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 draw_primitive_end();", resource: token.Resource))));
     }
 
@@ -42,9 +42,9 @@ draw_primitive_end();", resource: token.Resource))));
     {
         // Skips the whole walk only when every code this rule raises is ignored; GM2029 is not
         // checked here.
-        if (FeatherModule.Instance.Settings.LintRule.GM2030 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2027 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2028 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2030 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2027 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2028 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

@@ -24,7 +24,7 @@ internal abstract class DrawStateRuleBase : SemanticContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.Get(code: errorCode).Type == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.Get(code: errorCode).Type == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);
@@ -58,7 +58,7 @@ internal abstract class DrawStateRuleBase : SemanticContextualVisitor
         // A null fix still raises the message but offers no quick fix.
         if (quickFix != null)
             Context.RaiseQuickFix(token: token, name: "Reset Draw Setting",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 " + quickFix, resource: token.Resource))));
     }
 }

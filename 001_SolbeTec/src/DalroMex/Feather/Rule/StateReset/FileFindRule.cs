@@ -30,10 +30,10 @@ internal sealed class FileFindRule : SemanticContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2034 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2031 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2032 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2033 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2034 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2031 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2032 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2033 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

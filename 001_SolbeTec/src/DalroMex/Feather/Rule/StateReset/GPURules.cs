@@ -24,7 +24,7 @@ internal abstract class GpuStateRuleBase : SemanticContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.Get(code: errorCode).Type == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.Get(code: errorCode).Type == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);
@@ -80,7 +80,7 @@ internal abstract class GpuStateRuleBase : SemanticContextualVisitor
 
         if (quickFix != null)
             Context.RaiseQuickFix(token: token, name: "Reset GPU Setting",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 " + quickFix, resource: token.Resource))));
     }
 }
@@ -310,7 +310,7 @@ internal sealed class GpuStackRule : SemanticContextualVisitor
         }
 
         Context.RaiseQuickFix(token: token, name: "Reset GPU Stack",
-            method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+            method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 " + quickFix, resource: token.Resource))));
     }
 }

@@ -23,13 +23,13 @@ internal sealed class ShaderResetRule : SemanticContextualVisitor
 
         Context.RaiseLintMessage(token: token, code: "GM2003");
         Context.RaiseQuickFix(token: token, name: "Reset Shader",
-            method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+            method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 shader_reset();", resource: token.Resource))));
     }
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2003 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2003 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

@@ -33,15 +33,15 @@ internal sealed class SurfaceSetTarget : SemanticContextualVisitor
         {
             Context.RaiseLintMessage(token: token, code: "GM2005");
             Context.RaiseQuickFix(token: token, name: "Reset Surface",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 surface_reset_target();", resource: token.Resource))));
         }
     }
 
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2005 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2046 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2005 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2046 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

@@ -20,7 +20,7 @@ namespace DalroMex.Feather.Rule.StateReset
         {
             // With GM2047 set to Ignore, the script is not walked at all, so no nested node raises
             // it.
-            if (FeatherModule.Instance.Settings.LintRule.GM2047 == LintType.Ignore) return 0;
+            if (FeatherRuntime.Settings.LintRule.GM2047 == LintType.Ignore) return 0;
 
             return base.Visit(expression);
         }

@@ -27,7 +27,7 @@ internal sealed class VertexFormatRule : SemanticContextualVisitor
         // being open.
         if (!InconsistentCodePaths)
             Context.RaiseQuickFix(token: token, name: "Close Vertex Format Block",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 vertex_format_end();", resource: token.Resource))));
     }
 
@@ -35,8 +35,8 @@ vertex_format_end();", resource: token.Resource))));
     {
         // GM2012 and GM2013 do not take part in this check, so they are silenced only when GM2014
         // and GM2015 are both ignored.
-        if (FeatherModule.Instance.Settings.LintRule.GM2014 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2015 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2014 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2015 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);

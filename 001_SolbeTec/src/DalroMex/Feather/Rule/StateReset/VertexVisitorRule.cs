@@ -29,10 +29,10 @@ internal sealed class VertexVisitorRule : SemanticContextualVisitor
     /// </summary>
     public override int Visit(ScriptExpression expression)
     {
-        if (FeatherModule.Instance.Settings.LintRule.GM2011 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2010 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2009 == LintType.Ignore &&
-            FeatherModule.Instance.Settings.LintRule.GM2008 == LintType.Ignore)
+        if (FeatherRuntime.Settings.LintRule.GM2011 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2010 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2009 == LintType.Ignore &&
+            FeatherRuntime.Settings.LintRule.GM2008 == LintType.Ignore)
             return 0;
 
         return base.Visit(expression);
@@ -48,7 +48,7 @@ internal sealed class VertexVisitorRule : SemanticContextualVisitor
         // No appended vertex_end is offered when the block is open on only some paths.
         if (!InconsistentCodePaths)
             Context.RaiseQuickFix(token: token, name: "Close Vertex Block",
-                method: () => RewriteEngine.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
+                method: () => FeatherRuntime.Rewriter.ApplyTo(Context, AppendExpressionRewriter.AtEnd(AstBuilder.Build(@"
 vertex_end();", resource: token.Resource))));
     }
 
