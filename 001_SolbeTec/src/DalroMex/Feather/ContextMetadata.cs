@@ -588,7 +588,7 @@ namespace DalroMex.Feather
                 // single type. The local is registered under its identifier, replacing any local
                 // of the same name.
                 var baseType = type.AsSingleOrDefault(eGmlType.Any);
-                var local = new GmlVariable(nameToken.Value, baseType, meta.Context);
+                var local = new GmlVariable(nameToken.Value, baseType, meta.Context) { Token = nameToken };
                 meta.LocalVariables[local.Identifier] = local;
 
                 var param = new NamedParameter()

@@ -483,7 +483,7 @@ namespace DalroMex.Feather
 				return;
 			}
 
-			var variable = SolbeTec.Plugins.CorePlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
+			var variable = SolbeTec.Plugins.MiscPlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
 			if (variable != null) {
 				// A new search runs only when no occurrences gadget is open or it targets another
 				// variable; otherwise F3 moves on through the existing results.
@@ -516,7 +516,7 @@ namespace DalroMex.Feather
 				return;
 			}
 
-			var variable = SolbeTec.Plugins.CorePlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
+			var variable = SolbeTec.Plugins.MiscPlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
 			if (variable == null) {
 				return;
 			}
@@ -537,7 +537,7 @@ namespace DalroMex.Feather
 				return;
 			}
 
-			GmlVariable var = SolbeTec.Plugins.CorePlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
+			GmlVariable var = SolbeTec.Plugins.MiscPlugins.Feather.Utility.ContextUtility.GetVariableUnderCursor(docView);
 			if (var == null) {
 				return;
 			}

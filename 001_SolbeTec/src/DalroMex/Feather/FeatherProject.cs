@@ -25,6 +25,13 @@ namespace DalroMex.Feather
 		/// Event fired at the end of a parse
 		/// </summary>
 		public event DelOnParseAllComplete OnParseAllComplete;
+
+		/// <summary>
+		/// Raised after each context of this project is parsed.
+		/// </summary>
+		public event Action<ResourceContext> OnContextParsed;
+
+		internal void RaiseContextParsed(ResourceContext context) => OnContextParsed?.Invoke(context);
 		/// <summary>
 		/// All known resource contexts
 		/// </summary>

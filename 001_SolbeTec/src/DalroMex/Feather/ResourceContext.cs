@@ -289,6 +289,34 @@ namespace DalroMex.Feather
       return name;
     }
 
+    /// <summary>
+    /// The name token of a function context's declaration.
+    /// </summary>
+    public Token DeclarationToken => (this.rootExpression as FunctionExpression)?.Identifier;
+
+    /// <summary>
+    /// The dotted identifier path at a line and column of the script (both from 0), the character before it
+    /// and the column it starts at.
+    /// </summary>
+    public void GetExpressionAtPosition(int line, int column, out string expression, out char lastChar, out int offset)
+    {
+      string[] lines = (this.ScriptContents ?? "").Split('\n');
+      string text = line >= 0 && line < lines.Length ? lines[line].TrimEnd('\r') : "";
+      column = Math.Clamp(column, 0, text.Length);
+      int start = column;
+      while (start > 0 && (char.IsLetterOrDigit(text[start - 1]) || text[start - 1] == '_' || text[start - 1] == '.'))
+        start--;
+      // A colour constant keeps its '#'.
+      if (start > 0 && text[start - 1] == '#')
+        start--;
+      int end = column;
+      while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_'))
+        end++;
+      expression = text.Substring(start, end - start);
+      lastChar = start > 0 ? text[start - 1] : '\0';
+      offset = start;
+    }
+
     public void Parse(bool mandatory)
     {
       try
@@ -356,6 +384,7 @@ namespace DalroMex.Feather
       // Runs after both a normal parse and a fatal parser error, but not after the early return
       // above.
       FeatherRuntime.HACK_LintMessageModule_Refresh(false);
+      this.Project.RaiseContextParsed(this);
     }
 
     [System.Diagnostics.DebuggerStepperBoundary]

@@ -9,7 +9,7 @@ using System.Text;
 using SolbeTec;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
-using SolbeTec.Plugins.CorePlugins.Feather.Utility;
+using SolbeTec.Plugins.MiscPlugins.Feather.Utility;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using FendaRen;

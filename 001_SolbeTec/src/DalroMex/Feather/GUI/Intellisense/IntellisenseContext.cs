@@ -127,6 +127,8 @@ namespace DalroMex.Feather.GUI.Intellisense
 		/// one with the highest priority will be reported.
 		/// </summary>
 		/// <param name="pos">An editor position.</param>
+		public ScopeCapture GetScopeAtCursorPos(int line, int column) => GetScopeAtCursorPos(new CursorPos { Line = line, Column = column });
+
 		public ScopeCapture GetScopeAtCursorPos(CursorPos pos)
 		{
 			if (pos == null)

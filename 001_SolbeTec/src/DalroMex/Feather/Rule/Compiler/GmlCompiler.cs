@@ -2337,7 +2337,7 @@ namespace DalroMex.Feather.Rule.Compiler
 					{
 						if (!InstanceVariables.ContainsKey(expression.FunctionName))
 						{
-							InstanceVariables.Add(expression.FunctionName, new GmlVariable(expression.FunctionName, new GmlType(eGmlType.Function, funCtx), Context));
+							InstanceVariables.Add(expression.FunctionName, new GmlVariable(expression.FunctionName, new GmlType(eGmlType.Function, funCtx), Context) { Token = expression.Identifier });
 						}
 					}
 				}
@@ -2706,7 +2706,7 @@ namespace DalroMex.Feather.Rule.Compiler
 				}
 				
 				// Every declaration's context is the local one, including statics and globals.
-				target[declaration.Name] = new GmlVariable(declaration.Name, init, LocalContext);
+				target[declaration.Name] = new GmlVariable(declaration.Name, init, LocalContext) { Token = declaration.Token };
 				ignores?.Add(declaration.Name);
 
 				currentVarDeclIdent = null;

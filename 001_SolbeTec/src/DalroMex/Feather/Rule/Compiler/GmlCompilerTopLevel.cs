@@ -232,7 +232,7 @@ namespace DalroMex.Feather.Rule.Compiler
                 {
                     if (!InstanceVariables.ContainsKey(expression.FunctionName))
                     {
-                        InstanceVariables.Add(expression.FunctionName, new GmlVariable(expression.FunctionName, new GmlType(eGmlType.Function, ctx), Context));
+                        InstanceVariables.Add(expression.FunctionName, new GmlVariable(expression.FunctionName, new GmlType(eGmlType.Function, ctx), Context) { Token = expression.Identifier });
                     }
                 }
             }

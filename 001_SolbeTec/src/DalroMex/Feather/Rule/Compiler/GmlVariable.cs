@@ -1,3 +1,4 @@
+using DalroMex.Feather.GML.Lexer;
 using System;
 using SolbeTec.Resources;
 using FendaRen;
@@ -13,6 +14,11 @@ namespace DalroMex.Feather.Rule.Compiler
         public string Identifier { get; }
         public GmlType Type { get; set; }
         public ResourceContext Context { get; }
+
+        /// <summary>
+        /// The token that declares this variable, where the compiler saw one.
+        /// </summary>
+        public Token Token { get; set; }
 
         public GmlVariable(string identifier, GmlType type, ResourceContext context)
         {
@@ -36,6 +42,7 @@ namespace DalroMex.Feather.Rule.Compiler
         /// </summary>
         public GmlVariable(GmlVariable other) : this(other.Identifier, new GmlType(other.Type), other.Context)
         {
+            this.Token = other.Token;
         }
 
         /// <summary>

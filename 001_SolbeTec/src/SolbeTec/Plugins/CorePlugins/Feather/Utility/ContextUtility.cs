@@ -13,10 +13,10 @@ using System.Linq;
 
 using SolbeTec.Resources;
 
-namespace SolbeTec.Plugins.CorePlugins.Feather.Utility;
+namespace SolbeTec.Plugins.MiscPlugins.Feather.Utility;
 
 /// <summary>Provides helper code for resolving contextual data.</summary>
-internal static class ContextUtility
+public static class ContextUtility
 {
 
 	/// <summary>
@@ -67,6 +67,14 @@ internal static class ContextUtility
 			selfContext = scopeCapture.Self;
 			otherContext = scopeCapture.Other;
 		} while (!ommitDive);
+	}
+
+	/// <summary>
+	/// As above, at a line and column given as numbers (the language server's positions).
+	/// </summary>
+	public static void ResolveContextAtPosition(ResourceContext targetContext, int line, int column, ref ResourceContext localContext, ref ResourceContext selfContext, ref ResourceContext otherContext)
+	{
+		ResolveContextAtPosition(targetContext, new FendaRen.CursorPos { Line = line, Column = column }, out localContext, out selfContext, out otherContext);
 	}
 
 	public static List<IntellisenseContext.ScopeCapture> LastCaptureDive = new List<IntellisenseContext.ScopeCapture>();
