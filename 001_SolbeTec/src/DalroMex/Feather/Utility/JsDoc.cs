@@ -26,6 +26,11 @@ public sealed class JsDoc
 	/// </summary>
 	public string Context { get; set; }
 
+	/// <summary>
+	/// The address given by @url: where the function is documented.
+	/// </summary>
+	public string Url { get; set; }
+
 	public HashSet<string> IgnoredVariables { get; } = new HashSet<string>();
 
 	/// <summary>

@@ -161,6 +161,9 @@ public static class JsDocParser
 			case "@context":
 				doc.Context = rest.Trim();
 				break;
+			case "@url":
+				doc.Url = rest.Trim();
+				break;
 		}
 	}
 

@@ -20,21 +20,58 @@ namespace DalroMex.Feather.GUI.Intellisense
 {
     /// <summary>
     /// An implementation of the <see cref="FendaRen.IIntellisenseProvider"/>, which provides
-    /// intellisense for many YYC codebase-specific constructs.
+    /// intellisense for many YYC codebase-specific constructs; the editor-free work is the
+    /// <see cref="CodeCompletionDriver"/>'s.
     /// </summary>
     internal sealed class FeatherIntellisenseProvider : FendaRen.IIntellisenseProvider
+    {
+        private readonly CodeCompletionDriver driver = new CodeCompletionDriver(true);
+
+        public void RequestCodeCompletions(Document doc, string candidate, string context, TextPos wordPos,
+                                           CompletionResultsCB callback)
+        {
+            var codeCompItems = this.driver.RequestCodeCompletions(doc.Subresource ?? doc.Resource, candidate, context, wordPos.Line, wordPos.Column);
+            if (codeCompItems != null)
+                callback(codeCompItems);
+        }
+
+        public void InformSelectedItem(Document doc, CodeCompItem item)
+        {
+            if (item == null)
+                return;
+
+            this.driver.InformSelectedItem(doc.Subresource ?? doc.Resource, item.Name);
+        }
+    }
+
+    /// <summary>
+    /// Code completion over the project's contexts and the language spec, for a resource and a
+    /// position in it.
+    /// </summary>
+    public sealed class CodeCompletionDriver
     {
         private readonly StringBuilder argBuilder = new StringBuilder();
         private IReadOnlyList<FendaRen.CodeCompItem> languageDefinition;
         private IReadOnlyList<FendaRen.CodeCompItem> instanceVariablesDefinition;
         private GmlLocale currentLocale;
 
-        public FeatherIntellisenseProvider()
+        public GmlLocale CurrentLocale
+        {
+            get => this.currentLocale;
+            set => this.currentLocale = value;
+        }
+
+        /// <param name="followPreferences">Whether the spelling locale comes from the IDE's preferences and the
+        /// cache follows the spec and preference changes.</param>
+        public CodeCompletionDriver(bool followPreferences)
         {
             this.identifierHistory = new Dictionary<ResourceBase, List<string>>();
 
-            this.RefreshPreferences();
+            if (followPreferences)
+                this.RefreshPreferences();
             this.RefreshLanguageSpecCache();
+            if (!followPreferences)
+                return;
 
             // The cached lists are rebuilt whenever the language spec changes or a GML preference
             // changes, since the spelling locale decides which spec entries are kept.
@@ -56,18 +93,17 @@ namespace DalroMex.Feather.GUI.Intellisense
             };
         }
 
-        public void RequestCodeCompletions(Document doc, string candidate, string context, TextPos wordPos,
-                                           CompletionResultsCB callback)
+        public List<CodeCompItem> RequestCodeCompletions(ResourceBase resource, string candidate, string context, int line, int column)
         {
             try
             {
                 // Completion needs a parsed context for the subresource or resource being edited.
-                // With no project or context, the callback is never invoked.
-                var localContext = FeatherModule.Instance.Project?.Contexts[doc.Subresource ?? doc.Resource];
+                // With no project or context, there are no results.
+                var localContext = FeatherRuntime.Project?.Contexts[resource];
                 if (localContext == null)
-                    return;
+                    return null;
 
-                var previouslySelectedIdentifiers = this.GetIdentifierHistoryForDocument(doc);
+                var previouslySelectedIdentifiers = this.GetIdentifierHistoryForDocument(resource);
                 var collection = new RankedCodeCompItemCollection(candidate, previouslySelectedIdentifiers);
 
                 bool isDot;
@@ -92,14 +128,14 @@ namespace DalroMex.Feather.GUI.Intellisense
                     isDot = false;
                 }
 
-                this.ResolveStatic(doc, fullPath, wordPos, collection, localContext, isDot);
-                var codeCompItems = collection.ToCodeCompList();
-                callback(codeCompItems);
+                this.ResolveStatic(fullPath, line, column, collection, localContext, isDot);
+                return collection.ToCodeCompList();
             }
             catch
             {
                 // This function is called by the UI thread. An uncaught exception would thus crash the whole
                 // thing. So. yeah.
+                return null;
             }
         }
 
@@ -107,20 +143,17 @@ namespace DalroMex.Feather.GUI.Intellisense
         /// Records the chosen item in the document's history so that RankedCodeCompItemCollection
         /// can rank recent names higher. A null item, or a document with no resource, is ignored.
         /// </summary>
-        public void InformSelectedItem(Document doc, CodeCompItem item)
+        public void InformSelectedItem(ResourceBase resource, string name)
         {
-            if (item == null)
-                return;
-
-            var previouslySelectedIdentifiers = this.GetIdentifierHistoryForDocument(doc);
+            var previouslySelectedIdentifiers = this.GetIdentifierHistoryForDocument(resource);
             if (previouslySelectedIdentifiers == null)
                 return;
 
-            var existing = previouslySelectedIdentifiers.FindIndex(x => x == item.Name);
+            var existing = previouslySelectedIdentifiers.FindIndex(x => x == name);
             if (existing != -1)
                 previouslySelectedIdentifiers.RemoveAt(existing);
 
-            previouslySelectedIdentifiers.Insert(0, item.Name);
+            previouslySelectedIdentifiers.Insert(0, name);
             if (previouslySelectedIdentifiers.Count > MaxIdentifierHistory)
                 previouslySelectedIdentifiers.RemoveRange(10, previouslySelectedIdentifiers.Count - 10);
         }
@@ -170,16 +203,16 @@ namespace DalroMex.Feather.GUI.Intellisense
         /// Attempts to locate all static code candidates for the specified candidate list.
         /// </summary>
         private void ResolveStatic(
-            Document doc, string fullPath, TextPos wordPos, RankedCodeCompItemCollection items,
+            string fullPath, int line, int wordColumn, RankedCodeCompItemCollection items,
             ResourceContext localContext, bool isNewKeyword)
         {
-            var cursorPos = new CursorPos(wordPos);
+            var cursorPos = new CursorPos { Line = line, Column = wordColumn };
 
             var lastDotIndex = fullPath.LastIndexOf('.');
             // With no dot in the path the column moves one to the right, so context resolution
             // sees a position inside the word and not just before it. The result is clamped to at
             // least 1, so a word at the start of a line still resolves.
-            var column = wordPos.Column + (lastDotIndex == -1 ? 1 : 0);
+            var column = wordColumn + (lastDotIndex == -1 ? 1 : 0);
 
             if (column < 1)
                 column = 1;
@@ -201,7 +234,7 @@ namespace DalroMex.Feather.GUI.Intellisense
             if (isNewKeyword)
             {
                 // Limit candidates to valid constructors
-                items.AddRange(FeatherModule.Instance.Project.Contexts
+                items.AddRange(FeatherRuntime.Project.Contexts
                     .Where(x => x.Type == ContextType.Function)
                     .Where(x => !x.Meta.Documentation.Ignore)
                     .Where(x => !x.Meta.IsAnonymous)
@@ -344,7 +377,7 @@ namespace DalroMex.Feather.GUI.Intellisense
 
                 // Constructors are left out here and offered only after "new ". Functions nested
                 // inside other functions are skipped as well.
-                items.AddRange(FeatherModule.Instance.Project.Contexts
+                items.AddRange(FeatherRuntime.Project.Contexts
                     .Where(x => x.Type == ContextType.Function)
                     .Where(x => !x.Meta.Documentation.Ignore)
                     .Where(x => !x.Meta.IsAnonymous)
@@ -354,14 +387,14 @@ namespace DalroMex.Feather.GUI.Intellisense
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
-                items.AddRange(FeatherModule.Instance.Project.ExtensionFunctions.Values
+                items.AddRange(FeatherRuntime.Project.ExtensionFunctions.Values
                     .Where(x => !x.Function.hidden)
                     .Select(x => this.RenderFunctionContext(x, fullPath)),
                     (short)eResourceCompletionFlags.IgnoreSpecial
                 );
 
                 items.AddRange(
-                    FeatherModule.Instance.Project.ExtensionConstants.Values
+                    FeatherRuntime.Project.ExtensionConstants.Values
                         .Where(x => !x.hidden)
                         .Select(x => new CodeCompItem(eSymbolType.eConstant, x.name)),
                     (short)eResourceCompletionFlags.IgnoreSpecial
@@ -486,7 +519,7 @@ namespace DalroMex.Feather.GUI.Intellisense
             return new CodeCompItem(eSymbolType.eFunction, def.Function.name, this.argBuilder.ToString(), def.ReturnType.ToString());
         }
 
-        private void RefreshLanguageSpecCache()
+        public void RefreshLanguageSpecCache()
         {
             // We need these two memory-stored lists for func completion
             var languageDefinition = new List<CodeCompItem>();
@@ -548,11 +581,10 @@ namespace DalroMex.Feather.GUI.Intellisense
             this.currentLocale = gmlPrefs.USSpelling ? GmlLocale.US : GmlLocale.GB;
         }
 
-        private List<string> GetIdentifierHistoryForDocument(Document doc)
+        private List<string> GetIdentifierHistoryForDocument(ResourceBase res)
         {
             // History is kept per resource, with the subresource taking priority, so documents
             // that share a resource also share their history.
-            var res = doc.Subresource ?? doc.Resource;
             if (res == null)
                 return null;
 
