@@ -4,16 +4,19 @@ using Newtonsoft.Json.Linq;
 using DalroMex.Feather.Config;
 using DalroMex.Feather.GML;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using SolbeTec.Resources;
 
 namespace GameMakerLanguageServer
 {
-    public sealed class ClientConfiguration
+    public sealed class ClientConfiguration : ILicenseModulesSource
     {
         public string RuntimeDirectory { get; set; }
         public Version RuntimeVersion { get; set; }
 
         public IReadOnlyList<string> Platforms { get; set; }
         public IReadOnlyList<string> Modules { get; set; }
+
+        IEnumerable<string> ILicenseModulesSource.Modules => Modules ?? Array.Empty<string>();
 
         public GmlLocale Locale { get; set; }
         public FeatherSettings Feather { get; set; }
@@ -69,8 +72,8 @@ namespace GameMakerLanguageServer
         public bool IgnoreRoomInstances { get; set; }
         public int MaxDereferenceCount { get; set; }
 
-        public ILintDatabase LintRule { get; }
-        public INamingRuleDatabase NamingRule { get; }
+        public LintDatabase LintRule { get; }
+        public NamingRuleDatabase NamingRule { get; }
 
         public FeatherSettings()
         {

@@ -1,5 +1,8 @@
 using System.IO.Pipelines;
 
+using GameMakerLanguageServer.Handlers;
+using GameMakerLanguageServer.Services;
+using Microsoft.Extensions.DependencyInjection;
 using OmniSharp.Extensions.LanguageServer.Server;
 
 namespace GameMakerLanguageServer;
@@ -24,7 +27,36 @@ public sealed class GmlLanguageServer
 	{
 		server = LanguageServer.PreInit(options => options
 			.WithInput(input)
-			.WithOutput(output));
+			.WithOutput(output)
+			.WithServices(services => services
+				.AddSingleton<GMProjectService>()
+				.AddSingleton<FeatherService>()
+				.AddSingleton<LanguageService>()
+				.AddSingleton<CompletionHandler>())
+			.WithHandler<TextDocumentHandler>()
+			.WithHandler<ConfigurationHandler>()
+			.WithHandler<WorkspaceChangeHandler>()
+			.WithHandler<DidChangeWatchedFilesHandler>()
+			.WithHandler<DidCreateFileHandler>()
+			.WithHandler<DidDeleteFileHandler>()
+			.WithHandler<DidRenameFileHandler>()
+			.WithHandler<CompletionHandler>()
+			.WithHandler<HoverHandler>()
+			.WithHandler<DefinitionHandler>()
+			.WithHandler<RenameHandler>()
+			.WithHandler<CodeActionHandler>()
+			.WithHandler<ExecuteCommandHandler>()
+			.WithHandler<DocumentSymbolHandler>()
+			.WithHandler<WorkspaceSymbolsHandler>()
+			.WithHandler<FoldingRangeHandler>()
+			.WithHandler<SemanticTokensHandler>()
+			// Feather subscribes to the project service's events, so it starts first; the project
+			// named by the workspace folders is then loaded.
+			.OnInitialize(async (languageServer, request, cancellationToken) =>
+			{
+				languageServer.GetRequiredService<FeatherService>().Initialize(languageServer, ClientConfiguration.FromWire(request));
+				await languageServer.GetRequiredService<GMProjectService>().Initialize(languageServer, request);
+			}));
 
 		initialized = server.Initialize(CancellationToken.None);
 	}

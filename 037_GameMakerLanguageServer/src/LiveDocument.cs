@@ -21,6 +21,8 @@ namespace GameMakerLanguageServer
 		/// Contents are read from the buffer on every call, so edits made to the buffer show up.
 		/// </summary>
 		public override string GetContents() { return Buffer.GetContent(); }
+
+		public override string Path => Buffer.Path;
 		/// <summary>
 		/// Edits are not written through this wrapper; the call is only logged as a warning and the
 		/// buffer is left unchanged.

@@ -2,6 +2,7 @@ using DalroMex.Feather;
 using DalroMex.Feather.GML.Parser.Visitors;
 using OmniSharp.Extensions.LanguageServer.Protocol.Document;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 
 
 namespace GameMakerLanguageServer

@@ -131,7 +131,7 @@ internal class SemanticTokensVisitor : ContextualVisitor {
 
     //handle dotting
     public override int Visit(BinaryOperatorExpression expression) {
-        if (expression.Operator == TokenType.DOT) {
+        if (expression.Operator == TokenType.Dot) {
             //handle dotting to targeted context
             if (expression.Left is IdentifierExpression iex) {
                 // The enum or global name on the left is pushed first. The state field is then set

@@ -9,7 +9,7 @@ namespace GameMakerLanguageServer
 	/// Because there's so much different types of ranges in the compiler,
 	/// don't assume these are character indices unless you KNOW they are.
 	/// </summary>
-	record struct SourceRange(int Start, int End)
+	public record struct SourceRange(int Start, int End)
 	{
 		// Returns the absolute index gived a tranversed offset.
 		public int? OffsetInto(int offset) 

@@ -127,8 +127,8 @@ namespace GameMakerLanguageServer.Handlers
         {
             return new CodeActionRegistrationOptions()
             {
-                DocumentSelector = new DocumentSelector(
-                    new DocumentFilter()
+                DocumentSelector = new TextDocumentSelector(
+                    new TextDocumentFilter()
                     {
                         Pattern = "**/*.gml",
                     }

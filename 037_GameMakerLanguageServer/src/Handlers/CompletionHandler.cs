@@ -14,6 +14,8 @@ using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using SolbeTec.Resources;
+using FendaRen;
+using FendaRen.Config;
 
 namespace GameMakerLanguageServer.Handlers
 {
@@ -119,8 +121,8 @@ namespace GameMakerLanguageServer.Handlers
         {
             return new CompletionRegistrationOptions()
             {
-                DocumentSelector = new DocumentSelector(
-                    new DocumentFilter()
+                DocumentSelector = new TextDocumentSelector(
+                    new TextDocumentFilter()
                     {
                         Pattern = "**/*.gml",
                     }
@@ -160,55 +162,44 @@ namespace GameMakerLanguageServer.Handlers
         /// (event to property, struct to module, macro to reference), and any unknown kind becomes
         /// text.
         /// </summary>
-        private static CompletionItem ToCodeCompItem(FeatherCompletionItem item)
+        private static CompletionItem ToCodeCompItem(CodeCompItem item)
         {
             CompletionItemKind kind;
-            switch (item.Kind)
+            switch (item.Type)
             {
-                case FeatherCompletionItemKind.Function:
+                case eSymbolType.eFunction:
                 kind = CompletionItemKind.Function;
                     break;
-                case FeatherCompletionItemKind.Constructor:
-                kind = CompletionItemKind.Constructor;
-                    break;
-                case FeatherCompletionItemKind.Variable:
+                case eSymbolType.eVariable:
                 kind = CompletionItemKind.Variable;
                     break;
-                case FeatherCompletionItemKind.Field:
+                case eSymbolType.eStructMember:
                 kind = CompletionItemKind.Field;
                     break;
-                case FeatherCompletionItemKind.Event:
-                kind = CompletionItemKind.Property;
-                    break;
-                case FeatherCompletionItemKind.Struct:
-                kind = CompletionItemKind.Module;
-                    break;
-                case FeatherCompletionItemKind.Enum:
+                case eSymbolType.eEnum:
                 kind = CompletionItemKind.Enum;
                     break;
-                case FeatherCompletionItemKind.EnumField:
+                case eSymbolType.eEnumEntry:
                 kind = CompletionItemKind.EnumMember;
                     break;
-                case FeatherCompletionItemKind.Keyword:
+                case eSymbolType.eKeyword:
                 kind = CompletionItemKind.Keyword;
                     break;
-                case FeatherCompletionItemKind.Constant:
+                case eSymbolType.eConstant:
                 kind = CompletionItemKind.Constant;
                     break;
-                case FeatherCompletionItemKind.Macro:
+                case eSymbolType.eMacro:
                 kind = CompletionItemKind.Reference;
-                    break;
-                case FeatherCompletionItemKind.Snippet:
-                kind = CompletionItemKind.Snippet;
                     break;
                 default:
                 kind = CompletionItemKind.Text;
                     break;
             }
 
-            string name = item.Name;
-            string insert = item.Name;
-            string detail = item.Type?.ToString();
+            // The name holds its parameter list, as "foo" and "(a, b)" together.
+            string name = item.Name + item.Args;
+            string insert = name;
+            string detail = item.TypeName;
 
             // Names with a parameter list are cut at the first '(' so that only the bare name is
             // used as label and insert text, e.g. "foo(a, b)" becomes "foo".
@@ -220,19 +211,17 @@ namespace GameMakerLanguageServer.Handlers
                 name = name.Substring(0, parenthisIndex);
             }
 
-            if (item.Kind == FeatherCompletionItemKind.Constructor)
+            if (item.TypeName == "constructor")
             {
-                detail = "constructor";
+                kind = CompletionItemKind.Constructor;
             }
 
-            // The detail string built above is not used; Detail is taken from the item's
-            // documentation.
             return new CompletionItem()
             {
                 Label = name,
                 Kind = kind,
-                Detail = item.Documentation,
-                InsertText = item.InsertText ?? insert,
+                Detail = detail,
+                InsertText = insert,
                 InsertTextFormat = kind == CompletionItemKind.Snippet ? InsertTextFormat.Snippet : InsertTextFormat.PlainText,
             };
         }
@@ -241,7 +230,7 @@ namespace GameMakerLanguageServer.Handlers
         {
             // An unknown locale leaves the current completion locale in place rather than
             // resetting it.
-            if (clientConfig.Locale == GmlLocale.Unknown)
+            if (clientConfig.Locale == GmlLocale.None)
             {
                 return;
             }

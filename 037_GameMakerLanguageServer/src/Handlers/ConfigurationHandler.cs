@@ -10,7 +10,6 @@ using DalroMex.Feather;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
-using OmniSharp.Extensions.LanguageServer.Protocol.Types;
 using OmniSharp.Extensions.LanguageServer.Protocol.Workspace;
 
 namespace GameMakerLanguageServer.Handlers

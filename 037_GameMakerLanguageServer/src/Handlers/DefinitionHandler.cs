@@ -8,6 +8,7 @@ using OmniSharp.Extensions.LanguageServer.Protocol;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Document;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using SolbeTec.Plugins.MiscPlugins.Feather.Utility;
 using SolbeTec.Resources;
@@ -76,14 +77,14 @@ namespace GameMakerLanguageServer.Handlers
             ContextUtility.ResolveContextAtPosition(context, fromLine, fromColumn, ref context, ref assocInst,
                 ref assocObject);
 
-            var result = ContextUtility.ResolveVariableFromPath(expr, context, assocInst, assocObject, false).member;
+            var result = ContextUtility.ResolveVariableFromPath(expr, context, assocInst, assocObject, false).Variable;
             if (result != null)
             {
                 var token = result.Token;
                 LocationLink? link;
                 // Resource-typed names link to the resource's file with no range, because there is
                 // no token position to point at.
-                if (result.Type.Type == eGmlType.Resource)
+                if (result.Type.Type == eGmlType.Asset)
                 {
                     var res = ProjectInfo.Current.FindResourceByName(result.Identifier);
                     if (res == null)
@@ -108,7 +109,7 @@ namespace GameMakerLanguageServer.Handlers
                 {
                     // Constructors that have a documentation url link to that url instead of to
                     // their source.
-                    if (result.Type == eGmlType.Constructor && !string.IsNullOrEmpty(result.Type.Context?.Meta.Documentation.Url))
+                    if (result.Type.Type == eGmlType.Function && result.Type.Context?.Meta.IsConstructor == true && !string.IsNullOrEmpty(result.Type.Context?.Meta.Documentation.Url))
                     {
                         link = new LocationLink
                         {
@@ -140,8 +141,8 @@ namespace GameMakerLanguageServer.Handlers
         {
             return new DefinitionRegistrationOptions()
             {
-                DocumentSelector = new DocumentSelector(
-                    new DocumentFilter()
+                DocumentSelector = new TextDocumentSelector(
+                    new TextDocumentFilter()
                     {
                         Pattern = "**/*.gml",
                     }

@@ -13,6 +13,7 @@ using OmniSharp.Extensions.LanguageServer.Protocol.Client;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Document;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using SolbeTec.Resources;
@@ -115,8 +116,8 @@ public sealed class DocumentSymbolHandler : DocumentSymbolHandlerBase
     {
         return new()
         {
-            DocumentSelector = new DocumentSelector(
-                new DocumentFilter
+            DocumentSelector = new TextDocumentSelector(
+                new TextDocumentFilter
                 {
                     Pattern = "**/*.gml"
                 }
@@ -131,7 +132,7 @@ public sealed class DocumentSymbolHandler : DocumentSymbolHandlerBase
     private SymbolInformationOrDocumentSymbol? GmlVariableToDocumentSymbol(GmlVariable variable, SymbolKind symbolKind)
     {
         Token? token = variable.Token;
-        if (token == null && variable.Type == eGmlType.Resource && variable.Type.Context != null)
+        if (token == null && variable.Type == eGmlType.Function && variable.Type.Context != null)
         {
             token = variable.Type.Context.DeclarationToken;
         }

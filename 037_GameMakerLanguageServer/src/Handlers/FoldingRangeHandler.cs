@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using GameMakerLanguageServer.Language;
 using GameMakerLanguageServer.Services;
-using DalroMex.Feather.GML.Language.Types;
 using DalroMex.Feather.GML.Parser.Visitors;
 using OmniSharp.Extensions.LanguageServer.Protocol;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
@@ -44,7 +42,7 @@ namespace GameMakerLanguageServer.Handlers
             ClientCapabilities clientCapabilities
         ) => new FoldingRangeRegistrationOptions
         {
-            DocumentSelector = DocumentSelector.ForPattern("**/*.gml"),
+            DocumentSelector = TextDocumentSelector.ForPattern("**/*.gml"),
         };
 
         #endregion

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using DalroMex.Feather;
 using DalroMex.Feather.GML.Lexer;
-using DalroMex.Feather.GML.Language.Types;
 using DalroMex.Feather.GML.Parser;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;

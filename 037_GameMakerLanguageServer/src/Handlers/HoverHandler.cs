@@ -102,7 +102,7 @@ public sealed class HoverHandler : HoverHandlerBase
         {
             // Built-in functions are checked first, then extension functions; only when both fail
             // is the variable's own context used as a user-defined function.
-            if (v.Type.Type == eGmlType.Method)
+            if (v.Type.Type == eGmlType.Function)
             {
                 // Check to see if this is a valid function
                 if (v.Type.Specifier is not null)
@@ -233,7 +233,7 @@ public sealed class HoverHandler : HoverHandlerBase
 
     protected override HoverRegistrationOptions CreateRegistrationOptions(HoverCapability capability, ClientCapabilities clientCapabilities) => new HoverRegistrationOptions()
     {
-        DocumentSelector = new DocumentSelector(new DocumentFilter()
+        DocumentSelector = new TextDocumentSelector(new TextDocumentFilter()
         {
             Pattern = "**/*.gml"
         })
@@ -810,7 +810,7 @@ public sealed class HoverHandler : HoverHandlerBase
                 PrettyTypeStruct(sb, type.Context);
             }
         }
-        else if (type.Type == eGmlType.Method && type.Specifier is null && type.Context is not null)
+        else if (type.Type == eGmlType.Function && type.Specifier is null && type.Context is not null)
         {
             var meta = type.Context.Meta;
             var functionParams = new List<FunctionParameter>(meta.Parameters.Count);

@@ -78,7 +78,7 @@ public sealed class RenameHandler : RenameHandlerBase
         if (accessor != null)
         {
             // The rewriter produces edits across the whole project, not just this document.
-            var result = FeatherRuntime.Rewriter.GenerateWorkspaceEdit(new RenameIdentifierRewriter(accessor, request.NewName), true);
+            var result = (WorkspaceEdit)FeatherRuntime.Rewriter.GenerateWorkspaceEdit(new RenameIdentifierRewriter(accessor, request.NewName), true);
             return result;
         }
 
@@ -89,8 +89,8 @@ public sealed class RenameHandler : RenameHandlerBase
     {
         return new()
         {
-            DocumentSelector = new DocumentSelector(
-                new DocumentFilter
+            DocumentSelector = new TextDocumentSelector(
+                new TextDocumentFilter
                 {
                     Pattern = "**/*.gml"
                 }

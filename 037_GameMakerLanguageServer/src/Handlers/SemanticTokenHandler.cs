@@ -14,10 +14,7 @@ using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Workspace;
 
-using static GameMakerLanguageServer.WordParser;
 using DalroMex.Feather;
-using DalroMex.Feather.Types.Nodes;
-using DalroMex.Feather.Language;
 
 namespace GameMakerLanguageServer.Handlers;
 

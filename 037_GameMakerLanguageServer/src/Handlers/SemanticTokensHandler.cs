@@ -6,6 +6,7 @@ using GameMakerLanguageServer.Services;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Document;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using DalroMex.Feather;
@@ -58,16 +59,8 @@ public sealed class SemanticTokensHandler : SemanticTokensHandlerBase
         if (context == null)
             return;
 
-        var tokens = new List<TokenInfo>();
-        var handler = new SemanticTokensVisitor(context, tokens, range, cancellationToken);
-        context.Visit<GmlType>(handler);
-
-        // The builder encodes each token relative to the previous one, so tokens must be pushed
-        // sorted by line and then by column; out-of-order pushes would give wrong deltas.
-        foreach (var token in tokens.OrderBy(x => x.Line).ThenBy(x => x.Column))
-        {
-            builder.Push(token.Line, token.Column, token.Length, token.Type, token.Modifiers);
-        }
+        // The visitor pushes the tokens in the order of the script, as the builder needs them.
+        SemanticTokensProvider.Populate(context, range, builder);
 
         // Commit finalizes the builder once all tokens have been pushed.
         builder.Commit();
@@ -85,8 +78,8 @@ public sealed class SemanticTokensHandler : SemanticTokensHandlerBase
     {
         return new()
         {
-            DocumentSelector = new DocumentSelector(
-                new DocumentFilter
+            DocumentSelector = new TextDocumentSelector(
+                new TextDocumentFilter
                 {
                     Pattern = "**/*.gml"
                 }

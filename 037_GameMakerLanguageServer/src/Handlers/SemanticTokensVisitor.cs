@@ -15,6 +15,7 @@ using DalroMex.Feather.Rule.Compiler;
 
 using OmniSharp.Extensions.JsonRpc;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 
 using SolbeTec.Resources;
 

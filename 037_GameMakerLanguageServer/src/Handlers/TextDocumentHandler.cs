@@ -118,11 +118,11 @@ public sealed class TextDocumentHandler : TextDocumentSyncHandlerBase
     /// UpdateDocument receives complete replacements. Only files matching *.gml are registered.
     /// </summary>
     protected override TextDocumentSyncRegistrationOptions CreateRegistrationOptions(
-        SynchronizationCapability capability,
+        TextSynchronizationCapability capability,
         ClientCapabilities clientCapabilities) => new TextDocumentSyncRegistrationOptions()
         {
-            DocumentSelector = new DocumentSelector(
-                new DocumentFilter()
+            DocumentSelector = new TextDocumentSelector(
+                new TextDocumentFilter()
                 {
                     Pattern = "**/*.gml"
                 }

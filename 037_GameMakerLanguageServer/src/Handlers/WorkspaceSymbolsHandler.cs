@@ -8,6 +8,7 @@ using DalroMex.Feather.Rule.Compiler;
 using OmniSharp.Extensions.LanguageServer.Protocol.Client.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Document;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
+using Range = OmniSharp.Extensions.LanguageServer.Protocol.Models.Range;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using OmniSharp.Extensions.LanguageServer.Protocol.Workspace;
@@ -17,7 +18,7 @@ namespace GameMakerLanguageServer.Handlers
 {
     public sealed class WorkspaceSymbolsHandler : WorkspaceSymbolsHandlerBase
     {
-        private static readonly Container<SymbolInformation> EmptySymbols = new Container<SymbolInformation>();
+        private static readonly Container<WorkspaceSymbol> EmptySymbols = new Container<WorkspaceSymbol>();
 
         private readonly GMProjectService gmProjectService;
         private readonly FeatherService feather;
@@ -41,7 +42,7 @@ namespace GameMakerLanguageServer.Handlers
         /// Returns an empty container rather than null when the project is not loaded or the query
         /// is blank, so the client gets an empty list instead of no result.
         /// </summary>
-        public override async Task<Container<SymbolInformation>?> Handle(
+        public override async Task<Container<WorkspaceSymbol>?> Handle(
             WorkspaceSymbolParams request,
             CancellationToken cancellationToken
         )
@@ -80,7 +81,7 @@ namespace GameMakerLanguageServer.Handlers
             return ResolveFromStringQuery(request.Query);
         }
 
-        private Container<SymbolInformation>? ResolveFromLocationQuery(string docUri, int cursorLine, int cursorColumn)
+        private Container<WorkspaceSymbol>? ResolveFromLocationQuery(string docUri, int cursorLine, int cursorColumn)
         {
             var docResource = gmProjectService.ResolveResourceViaUri(docUri);
             if (docResource == null)
@@ -111,7 +112,7 @@ namespace GameMakerLanguageServer.Handlers
             // Reference positions are passed to the protocol as they are, with no one-based
             // adjustment, unlike the declaration ranges built in ToSymbolInformation.
             return Container.From(
-                FindAllReferences.SearchForVariable(objectVariable).Select(x => new SymbolInformation()
+                FindAllReferences.SearchForVariable(objectVariable).Select(x => new WorkspaceSymbol()
                 {
                     Name = x.Value, Kind = SymbolKind.Variable, Location = new Location()
                     {
@@ -125,9 +126,9 @@ namespace GameMakerLanguageServer.Handlers
             );
         }
 
-        private Container<SymbolInformation>? ResolveFromStringQuery(string query)
+        private Container<WorkspaceSymbol>? ResolveFromStringQuery(string query)
         {
-            var list = new System.Collections.Generic.List<SymbolInformation>();
+            var list = new System.Collections.Generic.List<WorkspaceSymbol>();
 
             // The string query is resolved against the global context, which serves as both
             // resource and block context.
@@ -145,7 +146,7 @@ namespace GameMakerLanguageServer.Handlers
                         .Where(x => x != null)!
                 );
 
-                if (objectVariable.Type.Type == eGmlType.Function || objectVariable.Type.Type == eGmlType.ResourceRef)
+                if (objectVariable.Type.Type == eGmlType.Function || objectVariable.Type.Type == eGmlType.Function)
                 {
                     list.AddRange(
                         resCon.Meta.StaticVariables.Values
@@ -205,7 +206,7 @@ namespace GameMakerLanguageServer.Handlers
         /// Returns null for variables that have no name, context, token or document, and those
         /// results are dropped by the callers.
         /// </summary>
-        private SymbolInformation? ToSymbolInformation(GmlVariable x, SymbolKind kind)
+        private WorkspaceSymbol? ToSymbolInformation(GmlVariable x, SymbolKind kind)
         {
             if (string.IsNullOrWhiteSpace(x.Identifier) || x.Context == null || x.Token == null)
             {
@@ -215,7 +216,7 @@ namespace GameMakerLanguageServer.Handlers
             var type = x.Type;
             // A resource reference that carries a context is reported as a function whatever kind
             // was requested.
-            if (type == eGmlType.ResourceRef && type.Context != null)
+            if (type == eGmlType.Function && type.Context != null)
             {
                 kind = SymbolKind.Function;
             }
@@ -226,11 +227,11 @@ namespace GameMakerLanguageServer.Handlers
                 return null;
             }
 
-            return new SymbolInformation()
+            return new WorkspaceSymbol()
             {
                 Name = x.Identifier,
                 ContainerName = x.Context.Name,
-                Deprecated = x.Context.Meta.Documentation.Deprecated,
+                Tags = x.Context.Meta.Documentation.Deprecated ? new Container<SymbolTag>(SymbolTag.Deprecated) : null,
                 Kind = kind,
                 Location = new Location()
                 {
@@ -247,7 +248,7 @@ namespace GameMakerLanguageServer.Handlers
         /// <summary>
         /// The context's own name is also used as its container name.
         /// </summary>
-        private SymbolInformation? ToSymbolInformation(ResourceContext x, SymbolKind kind)
+        private WorkspaceSymbol? ToSymbolInformation(ResourceContext x, SymbolKind kind)
         {
             if (string.IsNullOrWhiteSpace(x.Name) || x.DeclarationToken == null)
             {
@@ -260,11 +261,11 @@ namespace GameMakerLanguageServer.Handlers
                 return null;
             }
 
-            return new SymbolInformation()
+            return new WorkspaceSymbol()
             {
                 Name = x.Name,
                 ContainerName = x.Name,
-                Deprecated = x.Meta.Documentation.Deprecated,
+                Tags = x.Meta.Documentation.Deprecated ? new Container<SymbolTag>(SymbolTag.Deprecated) : null,
                 Kind = kind,
                 Location = new Location()
                 {
@@ -278,7 +279,7 @@ namespace GameMakerLanguageServer.Handlers
             };
         }
 
-        private SymbolInformation? ToSymbolInformation(GmlMacro x, SymbolKind kind)
+        private WorkspaceSymbol? ToSymbolInformation(GmlMacro x, SymbolKind kind)
         {
             if (x.NameToken == null || string.IsNullOrWhiteSpace(x.NameToken.Value))
             {
@@ -291,7 +292,7 @@ namespace GameMakerLanguageServer.Handlers
                 return null;
             }
 
-            return new SymbolInformation()
+            return new WorkspaceSymbol()
             {
                 Name = x.NameToken.Value,
                 Kind = kind,
@@ -313,7 +314,7 @@ namespace GameMakerLanguageServer.Handlers
         /// </summary>
         private static bool IsVariableDisplayed(GmlVariable variable)
         {
-            if (variable.Type.Type == eGmlType.ResourceRef)
+            if (variable.Type.Type == eGmlType.Function)
             {
                 return variable.Type.Context == null || !variable.Type.Context.Meta.Documentation.Ignore;
             }

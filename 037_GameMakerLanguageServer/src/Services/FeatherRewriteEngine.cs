@@ -80,7 +80,7 @@ public sealed class FeatherRewriteEngine : IFeatherRewriteEngine {
                 var context = contexts[i];
                 if (!context.OwnsScript) continue;
                 
-                var messages = new LintMessageCollection(context.Project);
+                var messages = new LintMessageCollection();
                 // Climbs to the nearest ancestor that owns the script, since only that context has
                 // a document to rewrite.
                 while (context != null && !context.OwnsScript) {
@@ -144,7 +144,7 @@ public sealed class FeatherRewriteEngine : IFeatherRewriteEngine {
     private static bool ApplyTo(ResourceContext context, RewriteVisitor visitor, out LintMessageCollection messages) {
         if (context == null) throw new ArgumentNullException(nameof(context));
         if (visitor == null) throw new ArgumentNullException(nameof(visitor));
-        messages = new(context.Project);
+        messages = new();
 
         while (context != null && !context.OwnsScript) {
             context = context.ParentContext;

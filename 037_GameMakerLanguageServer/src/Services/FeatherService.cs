@@ -14,6 +14,7 @@ using DalroMex.Feather.Config;
 using DalroMex.Feather.GML;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.Utility;
+using DalroMex.Feather.GML.Rewriting;
 using OmniSharp.Extensions.LanguageServer.Protocol;
 using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
@@ -72,11 +73,12 @@ public sealed class FeatherService : IFeatherRuntime {
             clientConfig.RuntimeVersion,
             clientConfig.Platforms
         );
-        DocumentHandler.AddActivator(ActiveDocumentHandler.TryCreate);
-        DocumentHandler.AddActivator(InactiveDocumentHandler.TryCreate);
-        
         // Register dependencies
         gmProjectService = server.GetRequiredService<GMProjectService>();
+        // The documents the client has open are the live ones; the rest are read from their files.
+        DocumentHandler.AddActivator(r => gmProjectService.GetDocument(r) is { } buffer ? new LiveDocument(r, buffer) : null);
+        DocumentHandler.AddActivator(InactiveDocumentHandler.TryCreate);
+        
         gmProjectService.OnProjectLoaded.DoEveryTime(IDE_OnProjectLoaded);
         gmProjectService.OnProjectClosed.DoEveryTime(IDE_OnProjectClosed);
         
@@ -301,13 +303,13 @@ public sealed class FeatherService : IFeatherRuntime {
         var allParsed = false;
         for (var i = 0; i < dependencyOrder.Count && i < depth; i++) {
             var ctx = dependencyOrder[i];
-            ctx.Parse();
+            ctx.Parse(true);
             allParsed = allParsed || ctx == context;
         }
         // If the depth cap cut the list before reaching the edited context, it is parsed on its
         // own so its diagnostics are still refreshed.
         if (!allParsed) {
-            context.Parse();
+            context.Parse(true);
         }
     }
 
@@ -377,7 +379,7 @@ public sealed class FeatherService : IFeatherRuntime {
     public List<Diagnostic> CollectDiagnostics(List<Diagnostic> result, ResourceContext context) {
         for (var i = 0; i < context.Messages.Count; i++) {
             var msg = context.Messages[i];
-            if (msg.Type == LintType.Hidden) continue;
+            if (msg.Type == LintType.Ignore) continue;
             // A message with no start token has no position and cannot form a range.
             if (msg.StartToken == null) continue; // Shouldn't happen, but best to be safe.
             var end = msg.EndToken ?? msg.StartToken;
@@ -389,7 +391,7 @@ public sealed class FeatherService : IFeatherRuntime {
                 Message  = msg.Content,
                 Severity = msg.Type switch {
                     LintType.Error      => DiagnosticSeverity.Error,
-                    LintType.Warning    => DiagnosticSeverity.Warning,
+                    LintType.Warn       => DiagnosticSeverity.Warning,
                     LintType.Suggestion => DiagnosticSeverity.Hint,
                     _                   => null
                 },
@@ -444,6 +446,9 @@ public sealed class FeatherService : IFeatherRuntime {
         DebugLsp.WriteLine(LogLevel.Warning, "IGNORED HACK_OpenSearchResult");
     }
     public void HACK_MessageHighlighter_ResetCursorTracking(ResourceContext resourceContext) {
+    }
+    public void HACK_LintMessageModule_Refresh(bool uiOnly) {
+        // The messages go out as diagnostics as each context is parsed.
     }
 
     public string HACK_Language_GetString(string key) {

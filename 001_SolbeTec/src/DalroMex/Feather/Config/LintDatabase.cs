@@ -544,6 +544,15 @@ namespace DalroMex.Feather.Config
         /// Returns the cached metadata for a code such as "GM1000". Unknown codes throw instead of
         /// returning null. A null code makes the dictionary lookup throw ArgumentNullException.
         /// </summary>
+        /// <summary>
+        /// Has every message look its text up again on next use (after the language changes).
+        /// </summary>
+        public void InvalidateLocalization()
+        {
+            foreach (LintMessageMetadata metadata in propertyInfoCache.Values)
+                metadata.InvalidateLocalization();
+        }
+
         public LintMessageMetadata Get(string code)
         {
             if (!propertyInfoCache.TryGetValue(code, out LintMessageMetadata instance))

@@ -14,7 +14,16 @@ namespace DalroMex.Feather.Config
         private readonly LintDatabase lintDatabase;
 
         public string Code { get; }
-        public string Message { get; }
+
+        /// <summary>
+        /// The message text: the language packs' text under the code's localisation key when they hold one,
+        /// otherwise the English description; looked up on first use after InvalidateLocalization.
+        /// </summary>
+        public string Message => localisedMessage ??= Localise();
+
+        private readonly string message;
+        private readonly string localisationKey;
+        private string localisedMessage;
 
         /// <summary>
         /// The severity type of this particular lint message
@@ -33,12 +42,35 @@ namespace DalroMex.Feather.Config
             }
         }
 
-        private LintMessageMetadata(string code, string message, PropertyInfo typeProperty, LintDatabase lintDatabase)
+        private LintMessageMetadata(string code, string message, string localisationKey, PropertyInfo typeProperty, LintDatabase lintDatabase)
         {
             Code = code ?? throw new ArgumentNullException(nameof(code));
-            Message = message ?? throw new ArgumentNullException(nameof(message));
+            this.message = message ?? throw new ArgumentNullException(nameof(message));
+            this.localisationKey = localisationKey;
             this.typeProperty = typeProperty ?? throw new ArgumentNullException(nameof(typeProperty));
             this.lintDatabase = lintDatabase ?? throw new ArgumentNullException(nameof(lintDatabase));
+        }
+
+        /// <summary>
+        /// Drops the looked-up text, so the next use reads the language packs again.
+        /// </summary>
+        public void InvalidateLocalization()
+        {
+            localisedMessage = null;
+        }
+
+        private string Localise()
+        {
+            if (string.IsNullOrEmpty(localisationKey))
+                return message;
+
+            // The packs' text reads like the description, "GMxxxx - message"; a missing string comes back as
+            // the language's not-found text, and then the description stands.
+            string text = SolbeTec.Core.Utils.Language.GetString(localisationKey);
+            int splitDashIndex = text.IndexOf('-');
+            if (!text.StartsWith(Code) || splitDashIndex == -1)
+                return message;
+            return text[(splitDashIndex + 1)..].TrimStart();
         }
 
         public static LintMessageMetadata FromPropertyInfo (PropertyInfo info, LintDatabase lintDatabase)
@@ -67,6 +99,7 @@ namespace DalroMex.Feather.Config
             return new LintMessageMetadata(
                 prefsAttribute.full_name,
                 prefsAttribute.description[(splitDashIndex + 1)..].TrimStart(),
+                prefsAttribute.localised_description,
                 info,
                 lintDatabase
             );

@@ -158,6 +158,14 @@ namespace DalroMex.Feather.Rule
                 this.targetContext = targetContext;
             }
 
+            /// <param name="preferMultiline">The style of a new header, in place of the setting.</param>
+            public Rewriter(Token targetToken, ResourceContext targetContext, bool preferMultiline) : this(targetToken, targetContext)
+            {
+                this.preferMultiline = preferMultiline;
+            }
+
+            private readonly bool? preferMultiline;
+
             public override Expression Visit(FunctionExpression expression)
             {
                 // Tokens are compared with object.Equals, so the header goes only on the node
@@ -213,7 +221,7 @@ namespace DalroMex.Feather.Rule
                 JsDocCommentStyle commentStyleToUse;
                 if (preferReplaceWhitespace)
                 {
-                    commentStyleToUse = FeatherRuntime.Settings.JsDocStylePreferMultiline ?
+                    commentStyleToUse = (preferMultiline ?? FeatherRuntime.Settings.JsDocStylePreferMultiline) ?
                                         JsDocCommentStyle.MultiLine :
                                         JsDocCommentStyle.SingleLine;
                 }
