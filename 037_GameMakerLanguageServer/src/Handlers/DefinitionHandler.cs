@@ -124,7 +124,7 @@ namespace GameMakerLanguageServer.Handlers
                         var position = new Position(token.Line - 1, token.Column - 1);
                         link = new LocationLink
                         {
-                            TargetUri = token.Resource.GetHostedFilePath(),
+                            TargetUri = gmProjectService.GetDocumentPath(token.Resource),
                             TargetRange = new Range(position.Line, position.Character,
                                 position.Line, position.Character + result.Identifier.Length),
                         };

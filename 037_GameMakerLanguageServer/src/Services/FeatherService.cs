@@ -358,7 +358,9 @@ public sealed class FeatherService : IFeatherRuntime {
                 ev.GetCodePath() ?? ""
             );
         } else {
-            actualPath = context.Container.path;
+            // The code file of a script, room or instance (the resource's own path is its .yy).
+            actualPath = ResourceManager.GetScriptPath(context.Container);
+            if (actualPath == null) return;
         }
         actualPath = RalvoVel.Combine(
             InactiveDocumentHandler.ProjectDirectory,

@@ -225,7 +225,7 @@ public static class ContextUtility
 			else if (!macroExpanded && localContext.Project.Contexts.TryGetNamedFunction(part, out ResourceContext namedFuncContext))
 			{
 				GmlType type = new(eGmlType.Function, namedFuncContext);
-				variable = new(part, type, selfContext);
+				variable = new(part, type, selfContext) { Token = namedFuncContext.DeclarationToken };
 			}
 			else if (!macroExpanded && Spec.TryGetEnumeration(part, out GMLSpecEnumeration specEnum))
 			{
