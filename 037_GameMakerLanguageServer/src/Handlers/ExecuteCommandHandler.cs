@@ -52,6 +52,9 @@ public sealed class ExecuteCommandHandler : ExecuteCommandHandlerBase
     /// </summary>
     public override Task<Unit> Handle(ExecuteCommandParams request, CancellationToken cancellationToken)
     {
+        // The work runs beside the request: a rewrite of the whole project reports its progress
+        // to the client, which answers only once this request has been answered.
+        _ = Task.Run(() => {
         switch (request.Command)
         {
             case ResolveQuickFix:
@@ -64,6 +67,7 @@ public sealed class ExecuteCommandHandler : ExecuteCommandHandlerBase
                 DoReanalyzeProject();
                 break;
         }
+        });
         return Unit.Task;
     }
 
