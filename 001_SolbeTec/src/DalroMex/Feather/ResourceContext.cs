@@ -289,6 +289,34 @@ namespace DalroMex.Feather
       return name;
     }
 
+    /// <summary>
+    /// The name token of a function context's declaration.
+    /// </summary>
+    public Token DeclarationToken => (this.rootExpression as FunctionExpression)?.Identifier;
+
+    /// <summary>
+    /// The dotted identifier path at a line and column of the script (both from 0), the character before it
+    /// and the column it starts at.
+    /// </summary>
+    public void GetExpressionAtPosition(int line, int column, out string expression, out char lastChar, out int offset)
+    {
+      string[] lines = (this.ScriptContents ?? "").Split('\n');
+      string text = line >= 0 && line < lines.Length ? lines[line].TrimEnd('\r') : "";
+      column = Math.Clamp(column, 0, text.Length);
+      int start = column;
+      while (start > 0 && (char.IsLetterOrDigit(text[start - 1]) || text[start - 1] == '_' || text[start - 1] == '.'))
+        start--;
+      // A colour constant keeps its '#'.
+      if (start > 0 && text[start - 1] == '#')
+        start--;
+      int end = column;
+      while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_'))
+        end++;
+      expression = text.Substring(start, end - start);
+      lastChar = start > 0 ? text[start - 1] : '\0';
+      offset = start;
+    }
+
     public void Parse(bool mandatory)
     {
       try
@@ -320,7 +348,7 @@ namespace DalroMex.Feather
         if (current == null) return; // Not much we can do with no AST. Syntax errors are automatically added by the property.
 
         // Reset the context here.
-        MessageHighlighter.ResetCursorTracking(this);
+        FeatherRuntime.HACK_MessageHighlighter_ResetCursorTracking(this);
         this.QuickFixes.Clear();
 
         // Re-add cached syntax messages.
@@ -355,7 +383,8 @@ namespace DalroMex.Feather
       }
       // Runs after both a normal parse and a fatal parser error, but not after the early return
       // above.
-      LintMessageModule.Instance.Refresh();
+      FeatherRuntime.HACK_LintMessageModule_Refresh(false);
+      this.Project.RaiseContextParsed(this);
     }
 
     [System.Diagnostics.DebuggerStepperBoundary]
@@ -398,7 +427,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, params object[] args)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       // Quick fixes are offered only when the message survived suppression.
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, args)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
@@ -410,7 +439,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, template.Message))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -421,7 +450,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, object arg0)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, arg0)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -432,7 +461,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, Token endToken, string code, object arg0, object arg1)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, endToken, code, string.Format(template.Message, arg0, arg1)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, endToken, template);
     }
@@ -462,7 +491,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, string code, object arg0)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, null, code, string.Format(template.Message, arg0)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, null, template);
     }
@@ -473,7 +502,7 @@ namespace DalroMex.Feather
     public void RaiseLintMessage(Token startToken, string code, object arg0, object arg1)
     {
       if (code == null) throw new ArgumentNullException(nameof(code));
-      LintMessageMetadata template = FeatherModule.Instance.Settings.LintRule.Get(code);
+      LintMessageMetadata template = FeatherRuntime.Settings.LintRule.Get(code);
       if (Messages.Add(template.Type, startToken, null, code, string.Format(template.Message, arg0, arg1)))
         DisableRuleWithCommentRewriter.RaiseQuickFixes(this, startToken, null, template);
     }
