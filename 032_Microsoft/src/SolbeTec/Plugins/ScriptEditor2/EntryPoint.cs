@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using SolbeTec.Plugins;
-using SolbeTec.Plugins.Attributes;
 using SolbeTec.Resources;
 
 using SolbeTec.GUI;
@@ -13,10 +12,12 @@ using SolbeTec.Utils;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 
 namespace SolbeTec.Plugins.ScriptEditor2
 {
-    public sealed class EntryPoint : IPlugin
+    public sealed class EntryPoint : global::CorePlugins.IPlugin
     {
         public string Name
         {
@@ -27,10 +28,14 @@ namespace SolbeTec.Plugins.ScriptEditor2
             get { return "code-editor"; }
         }
 
-        public void Initialise(out List<Function> pluginCommands)
+        public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands)
         {
-            pluginCommands = new List<Function>();
-            pluginCommands.Add(new Function
+            // Code editor 2 starts with the plugin; its "onPluginsLoaded" step runs on ide_loaded,
+            // once every plugin's components can be collected
+            TextEditorPanel.Initialize();
+
+            pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction
                 (
                     "open_yy_script_editor",
                     "open_script_editor",
@@ -46,8 +51,8 @@ namespace SolbeTec.Plugins.ScriptEditor2
         }
     }
 
-    [ModuleName("Script Editor 2", "Manages all scripts being edited")]
-    internal class ScriptEditor2Module : IModule, IDisposable
+    [global::CorePlugins.Attributes.Module("Script Editor 2", "Manages all scripts being edited")]
+    internal class ScriptEditor2Module : IProvideIDE, IDisposable
     {
         public ModulePackage Package { get; private set; }
 
@@ -182,7 +187,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
                             }
                             else
                             {
-                                var textResult = resultTab as TextDocumentTabItem;
+                                var textResult = resultTab;
                                 if (textResult != null)
                                 {
                                     var docview = textResult.TabPanel as TextEditorPanel;
@@ -234,7 +239,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
 
             // The module deactivates itself on every path, including when the text editor is
             // disabled, because each command invocation is a one-shot.
-            PluginManager.DeactivateModule(GetType(), this);
+            PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
         }
 
         //Add #7870 - ability to open script editors along a chain of findall results
@@ -301,7 +306,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
                 // The new window is placed over the content area of the workspace holding the
                 // source, or gets a null rect when there is no such panel.
                 rect rect = (work != null && work.TabPanel != null) ? work.TabPanel.AbsoluteContentRect : null;
-                docWindow = new DocumentWindow(eWindowFlags.ResizeButton | eWindowFlags.SaveState | eWindowFlags.ChainLink | eWindowFlags.Default, rect, false);
+                docWindow = new DocumentWindow(eWindowFlags.ResizeButton | eWindowFlags.Default, rect, false);
                 // Clearing firstWindow marks the window as new, so it gets linked into the chain
                 // below; a reused chained window is already linked.
                 firstWindow = null;
