@@ -43,6 +43,8 @@ namespace SolbeTec.Plugins.ScriptEditor2
                     "create",
                     typeof(ScriptEditor2Module)
                 ));
+            // the IDE's bookmarks (IDE.BookmarkManager), made once the IDE has loaded
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_bookmark_manager", "ide_loaded", "Open the bookmark manager", "create", typeof(BookmarkManager)));
         }
 
         // Called when the plugin is unloaded
