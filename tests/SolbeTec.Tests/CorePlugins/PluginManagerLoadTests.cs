@@ -8,6 +8,8 @@ using CorePlugins.LoadingErrors;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.IDE;
 using Xunit;
+using SolbeTec.TextEditor2.TextMate;
+using TextEditor2Panel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using CoreApi = CorePlugins.CorePlugins;
 using LoadWarnings = CorePlugins.PluginWarningHandler;
 
@@ -43,6 +45,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 		private static void FromFolder(string _folder, Action _test)
 		{
 			IdeSetUp.Start("plugin_load_");
+			// the renderer and the desktop, made before the splash loads plugins (code editor 2 starts with its plugin)
+			SolbeTec.Tests.GUI.GuiDesk.StartRenderer();
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();
@@ -56,6 +60,10 @@ namespace SolbeTec.Tests.CorePluginsTests
 				.Select(registry => (System.Collections.IDictionary)registry.Item1.GetField(registry.Item2, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
 				.Select(registry => (registry, keys: registry.Keys.Cast<object>().ToList())).ToList();
 			var bundles = CoreApi.AllPluginBundles.ToList();
+			// code editor 2 starts with its plugin, once per plugin load: its components collected by an earlier start wait aside
+			var codeEditor2Components = (List<Type>)typeof(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel).GetField("ComponentTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var components = codeEditor2Components.ToList();
+			codeEditor2Components.Clear();
 			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
 			Directory.SetCurrentDirectory(_folder);
 			try
@@ -66,6 +74,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 			finally
 			{
 				Directory.SetCurrentDirectory(cwd);
+				codeEditor2Components.Clear();
+				codeEditor2Components.AddRange(components);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
 				foreach (var bundle in added)
 				{
@@ -194,6 +204,47 @@ namespace SolbeTec.Tests.CorePluginsTests
 				}
 				finally
 				{
+					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
+				}
+			});
+		}
+
+		[Fact]
+		public void CodeEditor2StartsWithItsPluginOnItsFlagAndTheBookmarkManagerComesOnIdeLoaded()
+		{
+			var enabled = CoreApi.FeatureFlagsEnable.Keys.ToList();
+			var disabled = CoreApi.FeatureFlagsDisable.Keys.ToList();
+			bool developer = CoreApi.IsInternalDeveloper;
+
+			FromFolder(IdeOutput, () =>
+			{
+				try
+				{
+					// the test's own call: the feature the licence would give, and the user's choice of editor
+					CoreApi.UpdateFeatureFlags(new List<string> { "code-editor" }, new List<string>(), false);
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.Code Editor 2.Enabled", true);
+
+					Assert.True(PluginManager.LoadPlugins(out string error), error);
+
+					Assert.Contains(PluginManager.LoadedBundles, bundle => bundle.Name == "ScriptEditor2");
+					Assert.True(TextEditor2Panel.IsEnabled);
+					Assert.Equal("GameMaker Dark", TextMateThemeManager.Default.Name);
+					var grammar = TextMateGrammarManager.GetAllViaFileExtension("scr_player.gml").Single();
+					var lines = grammar.Tokenizer.TokenizeMultiLine("var s = \"a\"; // b\nreturn 0x1F + 2.5;");
+					string Scope(int line, int index) => lines[line].Last(t => t.StartIndex <= index && index < t.EndIndex).Scope.Last();
+					Assert.Equal(new[] { "keyword.control.gml", "string.quoted.double.gml", "comment.line.double-slash.gml" }, new[] { Scope(0, 0), Scope(0, 8), Scope(0, 13) });
+					Assert.Equal(new[] { "keyword.control.gml", "constant.numeric.gml", "constant.numeric.gml" }, new[] { Scope(1, 0), Scope(1, 7), Scope(1, 14) });
+
+					// ide_loaded makes the bookmark manager, which the resource editor manager installs
+					Command.execute("open_bookmark_manager");
+					var bookmarks = Assert.Single(PluginManager.ResourceEditorManager.ActiveModules.Keys, module => module.GetType().Name == "BookmarkManager");
+					Assert.Same(bookmarks, SolbeTec.IDE.BookmarkManager);
+					PluginManager.ResourceEditorManager.DeactivateModule(bookmarks.GetType(), bookmarks);
+					Assert.Null(SolbeTec.IDE.BookmarkManager);
+				}
+				finally
+				{
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.Code Editor 2.Enabled", false);
 					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
 				}
 			});

@@ -28,13 +28,7 @@ namespace SolbeTec.Tests.GUI
 		{
 			lock (ms_lock)
 			{
-				if (DesktopManager.Current == null)
-				{
-					UserIdleTimeActionManager.Init(() => 0);
-					WeakReferenceUpdateManager.Init();
-					Scene.Initialise();
-					DesktopManager.Current = new Desktop(0, 0, 320, 240, "gui tests", WindowState.Normal);
-				}
+				StartRenderer();
 				// The IDE's statics are made before the file system exists, as in the program (its
 				// account manager then skips reading its file, whose name is in the hidden strings)
 				if (!ms_gadgetsRegistered)
@@ -62,6 +56,23 @@ namespace SolbeTec.Tests.GUI
 					StyleManager.Initialise();
 				// the window manager's Initialise has registered the toolkit's gadgets
 				ms_gadgetsRegistered = true;
+			}
+		}
+
+		/// <summary>The renderer, a desktop and the style table, as the program makes them before anything is drawn.</summary>
+		public static void StartRenderer()
+		{
+			lock (ms_lock)
+			{
+				if (DesktopManager.Current == null)
+				{
+					UserIdleTimeActionManager.Init(() => 0);
+					WeakReferenceUpdateManager.Init();
+					Scene.Initialise();
+					DesktopManager.Current = new Desktop(0, 0, 320, 240, "gui tests", WindowState.Normal);
+				}
+				if (typeof(StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
+					StyleManager.Initialise();
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace SolbeTec.Tests.TextEditor
 		/// <summary>The code editor set up as at start-up, once per process.</summary>
 		private static void SetUpCodeEditor(string _dir)
 		{
-			if (TextEditorPanel.Options != null)
+			if (TextEditorPanel.IsInitialized)
 				return;
 			HbFontManager.Initialize();
 			HbFontManager.SetDefaultFont("DejaVu Sans");
