@@ -10,8 +10,12 @@ using Xunit;
 
 namespace SolbeTec.Tests.TextEditor
 {
+	[Collection("CoreOS SDL")]
 	public class CodeCompletionTests
 	{
+		private static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+
 		[Fact]
 		public void Completion_offers_a_function_the_project_defines()
 		{
@@ -21,7 +25,17 @@ namespace SolbeTec.Tests.TextEditor
 			PreferencesManager.Initialise(prefs);
 			PreferencesManager.Register(typeof(GMLPreferences));
 			SolbeTec.GUI.Styles.StyleManager.Initialise();
-			TextEditorManager.Initialise();
+			// the code editor reads its keyword and name lists from beside the program
+			string cwd = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(IdeOutput);
+			try
+			{
+				TextEditorManager.Initialise();
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(cwd);
+			}
 			// the first code editor's settings switch the code publisher on (the second editor is off)
 			SolbeTec.Resources.CodePublisher.SetActive(true);
 			using var project = new IdeProject();
@@ -41,13 +55,16 @@ namespace SolbeTec.Tests.TextEditor
 				Document doc = host.Editor.AddDocument("scr_b.gml", null, null, "", host, TextEditorManager.CodeDef);
 				DocumentView view = host.Editor.AddDocumentView(doc, null);
 				host.Editor.ActiveView = view;
-				host.Type("y = player_j");
+				host.Type("var y = player_j");
+				// the GML definition colours the language's keywords as the shipped list gives them
+				var spans = doc.GetDataForLine(0).colourSpans;
+				Assert.Equal(global::FendaRen.Config.eColourType.Keyword, spans.First(span => span.span.Start == 0).type);
 				CodeEditor.CodeCompletion.RequestCodeCompletion(view);
 				var items = CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items;
 				int index = items.FindIndex(i => i.Name == "player_jump");
 				Assert.True(index >= 0);
 				host.Editor.SelectCodeCompletion(index, true);
-				Assert.Equal("y = player_jump", doc.GetText());
+				Assert.Equal("var y = player_jump", doc.GetText());
 			}
 			finally
 			{
