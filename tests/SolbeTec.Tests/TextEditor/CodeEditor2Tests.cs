@@ -20,20 +20,6 @@ namespace SolbeTec.Tests.TextEditor
 	[Collection("CoreOS SDL")]
 	public class CodeEditor2Tests
 	{
-		/// <summary>
-		/// Stand-in for the bookmark module (a plugin module not in the build): the editor tells it of
-		/// each edit; there are no bookmarks.
-		/// </summary>
-		private sealed class NoBookmarks : IBookmarkManager
-		{
-			public event Action OnBookmarksChanged { add { } remove { } }
-			public void UnsetBookmark(Bookmark bookmark) { }
-			public List<DocumentBookmark> GetDocumentBookmarks(ResourceBase _doc) => new List<DocumentBookmark>();
-			public IReadOnlyList<Document2Bookmark> GetDocument2Bookmarks(ResourceBase _doc) => Array.Empty<Document2Bookmark>();
-			public void UpdateDocument2(ResourceBase doc, int startLine, int endLine, string text) { }
-			public void ApplyActiveBookmarks<T>(SolbeTec.GUI.Gadgets.Window _window, Func<Bookmark, bool> _compare) where T : Bookmark { }
-		}
-
 		private const string Theme = @"<?xml version=""1.0"" encoding=""UTF-8""?>
 <plist version=""1.0""><dict><key>name</key><string>Tests Plain</string><key>settings</key><array>
 <dict><key>settings</key><dict><key>background</key><string>#1E1E1E</string><key>foreground</key><string>#DDDDDD</string></dict></dict>
@@ -72,8 +58,11 @@ namespace SolbeTec.Tests.TextEditor
 			// the undo key, as the editor's hotkey file gives it
 			var undo = new HotkeyCollection("Code editor tests", new Hotkey("Undo", "Undo", new[] { new HotkeyCombo(Key.Z, KeyModifiers.LeftControl) }));
 			bool added = KeyboardShortcutManager.AddHotkeyCollection(undo);
-			IBookmarkManager bookmarks = SolbeTec.IDE.BookmarkManager;
-			SolbeTec.IDE.BookmarkManager ??= new NoBookmarks();
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			// the bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it
+			var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+			bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(desk.Manager, bookmarks), Array.Empty<object>()));
+			SolbeTec.IDE.BookmarkManager = bookmarks;
 			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
 			var preview = new DocumentPreviewWindow(script, script);
 			try
@@ -87,6 +76,9 @@ namespace SolbeTec.Tests.TextEditor
 				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
 
 				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+				// a bookmark on the cursor's line is listed for the script
+				bookmarks.SetBookmark1();
+				Assert.Equal(2, Assert.Single(bookmarks.GetDocument2Bookmarks(script)).Line);
 				foreach (char c in "jump();")
 					desk.Manager.HandleKeyPressed(c);
 				Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
@@ -103,7 +95,7 @@ namespace SolbeTec.Tests.TextEditor
 			finally
 			{
 				preview.Destroy();
-				SolbeTec.IDE.BookmarkManager = bookmarks;
+				SolbeTec.IDE.BookmarkManager = installed;
 				if (added)
 					KeyboardShortcutManager.RemoveHotkeyCollection(undo);
 				KeyboardShortcutManager.ClearState();
