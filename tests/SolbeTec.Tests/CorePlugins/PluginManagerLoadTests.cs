@@ -228,7 +228,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 
 					Assert.Contains(PluginManager.LoadedBundles, bundle => bundle.Name == "ScriptEditor2");
 					Assert.True(TextEditor2Panel.IsEnabled);
-					Assert.Equal("GameMaker Dark", TextMateThemeManager.Default.Name);
+					// the default theme, found by the name the code looks up
+					Assert.Equal("Dark.tmTheme", Path.GetFileName(TextMateThemeManager.Default.Path));
 					var grammar = TextMateGrammarManager.GetAllViaFileExtension("scr_player.gml").Single();
 					var lines = grammar.Tokenizer.TokenizeMultiLine("var s = \"a\"; // b\nreturn 0x1F + 2.5;");
 					string Scope(int line, int index) => lines[line].Last(t => t.StartIndex <= index && index < t.EndIndex).Scope.Last();
