@@ -151,6 +151,9 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			finally
 			{
 				ProjectTool.EnsureResourceTypesListFileDeleted();
+				// the start's preference hooks go with this test (the next preferences load would run them)
+				PreferencesManager.OnLoaded.Remove((PreferencesManager.PreferenceLoadedEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceLoadedEvent), typeof(ProjectToolPrefs).GetMethod("UpdateProjectToolPath", BindingFlags.NonPublic | BindingFlags.Static)));
+				PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent), typeof(ProjectToolPrefs).GetMethod("OnPreferencesUpdated", BindingFlags.NonPublic | BindingFlags.Static)));
 			}
 
 			Assert.True(result.started);
