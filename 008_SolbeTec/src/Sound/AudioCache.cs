@@ -23,6 +23,9 @@ namespace SolbeTec.Sound
     {
         public delegate void AudioImageCallback (string imgPath);
 
+        /// <summary>Raised with each picture ConvertImage hands back.</summary>
+        public static WeakEvent<AudioImageCallback> OnImageConversion { get; } = new WeakEvent<AudioImageCallback>();
+
         static bool initialised   = false;
         static string ffMpeg;
         static string ffMpegDir;
@@ -60,6 +63,14 @@ namespace SolbeTec.Sound
             string fileName = RalvoVel.GetFileNameWithoutExtension(path);
 			string outFile  = fileName + ".ogg";
             return RalvoVel.Combine(cacheDir, outFile);
+        }
+
+        /// <summary>Where _sound's file is converted to.</summary>
+        public static string GetAudioCachePath(GMSound _sound)
+        {
+            if (!initialised)
+                Init();
+            return GetAudioCachePath(_sound.GetFullSoundPath());
         }
 
         static string GetImageCachePath(string path)
@@ -146,6 +157,7 @@ namespace SolbeTec.Sound
 
             if (File.Exists(dst) && File.GetLastWriteTime(dst) > File.GetLastWriteTime(src))
             {
+                OnImageConversion.Throw(dst);
                 callback?.Invoke(dst);
                 return;
             }
@@ -164,6 +176,7 @@ namespace SolbeTec.Sound
                 WindowManager.OnPostInput.DoOnce(() =>
                 {
                     string path = FileIO.CheckFileExists(dst) ? dst : null;
+                    OnImageConversion.Throw(path);
                     callback?.Invoke(path);
                 });
 

@@ -11,6 +11,8 @@ namespace SolbeTec.Sound
         public float offset;
         public float pitch;
         public int emitterHandle;
+        /// <summary>The sound resource to play (its file), in place of path.</summary>
+        public GMSound sound;
 
         /// <summary>
         /// These defaults apply only through new(). default(PlaybackConfiguration) skips this
@@ -25,6 +27,7 @@ namespace SolbeTec.Sound
             offset = 0.0f;
             pitch = 1.0f;
             emitterHandle = -1;
+            sound = null;
         }
     }
 }

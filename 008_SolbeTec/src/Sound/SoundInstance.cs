@@ -1,5 +1,8 @@
+using System;
 using System.Threading.Tasks;
 using Core.CoreOS.Audio.YYAL;
+using SolbeTec.Core.Utils;
+using SolbeTec.Resources;
 
 namespace SolbeTec.Sound
 {
@@ -28,6 +31,19 @@ namespace SolbeTec.Sound
         private SoundState m_state = SoundState.Stopped;
         private bool m_starting;
         private float m_offset;
+        private GMSound m_sound;
+        private string m_source;
+
+        public WeakEvent<Action> OnConversionStart { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnConversionSuccess { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnConversionFailure { get; } = new WeakEvent<Action>();
+        /// <summary>Raised instead of a conversion when the sound has no file.</summary>
+        public WeakEvent<Action> OnConversionEmptyAsset { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnAssetChange { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnEnableLoop { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnDisableLoop { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnPlay { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnStop { get; } = new WeakEvent<Action>();
 
         public SoundInstance(PlaybackConfiguration _config)
         {
@@ -36,21 +52,78 @@ namespace SolbeTec.Sound
             m_instance.Gain = _config.gain;
             if (_config.offset > 0)
                 Offset = _config.offset;
-            if (!string.IsNullOrEmpty(_config.path))
+            if (_config.sound != null)
+                SwapAsset(_config.sound);
+            else if (!string.IsNullOrEmpty(_config.path))
                 _ = LoadAsset(_config.path);
         }
 
+        /// <summary>The converted file the engine plays (null until a conversion succeeds).</summary>
+        public string Path { get; private set; }
+
         private async Task LoadAsset(string _path)
         {
-            string ogg = await AudioCache.ConvertAudio(_path, System.Threading.CancellationToken.None);
+            m_source = _path;
+            OnConversionStart.Throw();
+            string ogg;
+            try
+            {
+                ogg = await AudioCache.ConvertAudio(_path, System.Threading.CancellationToken.None);
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                ogg = null; // no converter to run
+            }
+            if (_path != m_source)
+                return; // swapped meanwhile
             if (ogg == null)
+            {
+                OnConversionFailure.Throw();
                 return;
+            }
             YYAL.AssetProperties asset = await YYAL.RegisterAsset(ogg, new OggFileAudioStream(ogg));
             if (!asset.IsValid)
+            {
+                OnConversionFailure.Throw();
                 return;
+            }
             m_asset = asset;
+            Path = ogg;
+            OnConversionSuccess.Throw();
             if (m_state == SoundState.Playing)
                 _ = Start();
+        }
+
+        /// <summary>Stops the sound and plays _sound's file from now on.</summary>
+        public void SwapAsset(GMSound _sound)
+        {
+            Reset();
+            m_sound = _sound;
+            string path = _sound?.GetFullSoundPath();
+            OnAssetChange.Throw();
+            if (string.IsNullOrEmpty(_sound?.soundFile) || string.IsNullOrEmpty(path))
+                OnConversionEmptyAsset.Throw();
+            else
+                _ = LoadAsset(path);
+        }
+
+        /// <summary>A property that changes the converted file: the sound is converted again.</summary>
+        public void SoundPropertyUpdated(string _property)
+        {
+            if (m_sound != null)
+                SwapAsset(m_sound);
+        }
+
+        /// <summary>Stops the sound and lets go of its asset.</summary>
+        public void Reset()
+        {
+            if (m_state != SoundState.Stopped)
+                Stop();
+            if (m_asset != null)
+                YYAL.DeregisterAsset(m_asset);
+            m_asset = null;
+            m_source = null;
+            Path = null;
         }
 
         /// <summary>
@@ -64,6 +137,7 @@ namespace SolbeTec.Sound
                 {
                     m_instance.handle = -1;
                     m_state = SoundState.Stopped;
+                    OnStop.Throw();
                 }
                 return m_state;
             }
@@ -87,7 +161,11 @@ namespace SolbeTec.Sound
         public bool Loop
         {
             get => m_instance.Loop;
-            set => m_instance.Loop = value;
+            set
+            {
+                m_instance.Loop = value;
+                (value ? OnEnableLoop : OnDisableLoop).Throw();
+            }
         }
 
         public float Gain
@@ -106,6 +184,7 @@ namespace SolbeTec.Sound
             else if (m_instance.handle == -1 && m_asset != null)
                 _ = Start();
             m_state = SoundState.Playing;
+            OnPlay.Throw();
         }
 
         private async Task Start()
@@ -134,6 +213,7 @@ namespace SolbeTec.Sound
             YYAL.AudioStop(m_instance);
             m_instance.handle = -1;
             m_state = SoundState.Stopped;
+            OnStop.Throw();
             return true;
         }
     }

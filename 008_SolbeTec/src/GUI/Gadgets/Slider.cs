@@ -20,10 +20,17 @@ namespace SolbeTec.GUI.Gadgets
         public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
 
         private float m_value;
-        private bool m_dragging;
 
         public GUIBase Bar { get; private set; }
-        public GUIBase Thumb { get; private set; }
+        public SliderThumb Thumb { get; private set; }
+
+        /// <summary>The slider's thumb, pressed while the mouse drags it.</summary>
+        public sealed class SliderThumb : GUIBase
+        {
+            internal SliderThumb() : base("slider_thumb") { }
+
+            public bool Pressed { get; internal set; }
+        }
         public NumericTextBox InternalTextBox { get; private set; }
         public float MinValue { get; set; } = 0.0f;
         public float MaxValue { get; set; } = 100.0f;
@@ -48,7 +55,7 @@ namespace SolbeTec.GUI.Gadgets
             Bar.Top = GUIMeasurement.ZeroNativePixels;
             Bar.Bottom = GUIMeasurement.ZeroNativePixels;
             AddGadget(Bar);
-            Thumb = new GUIBase("slider_thumb");
+            Thumb = new SliderThumb();
             Thumb.HandleMouseEvents = false;
             Thumb.Top = GUIMeasurement.ZeroNativePixels;
             Thumb.Bottom = GUIMeasurement.ZeroNativePixels;
@@ -58,14 +65,14 @@ namespace SolbeTec.GUI.Gadgets
             OnMouseDown.DoEveryTime(Slider_MouseDown);
             OnMouseMove.DoEveryTime((_x, _y, _b) =>
             {
-                if (m_dragging && _b.HasFlag(eMouseButtons.Left))
+                if (Thumb.Pressed && _b.HasFlag(eMouseButtons.Left))
                     SetFromPosition(_x);
             });
             OnMouseUp.DoEveryTime((_x, _y, _b) =>
             {
-                if (!m_dragging)
+                if (!Thumb.Pressed)
                     return;
-                m_dragging = false;
+                Thumb.Pressed = false;
                 OnSliderChangeComplete.Throw(m_value);
             });
             OnLayoutUpdate.DoEveryTime((_u, _c, _cl) => PlaceThumb());
@@ -142,7 +149,7 @@ namespace SolbeTec.GUI.Gadgets
                 OnSliderChangeComplete.Throw(m_value);
                 return;
             }
-            m_dragging = true;
+            Thumb.Pressed = true;
             SetFromPosition(_mx);
         }
 

@@ -10,17 +10,15 @@ using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.Home;
 using SolbeTec.KeyboardShortcuts;
-using SolbeTec.Platforms;
-using SolbeTec.Plugins.Audio;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
+using SolbeTec.Sound;
 
 namespace SolbeTec.Plugins.SoundEditor
 {
-    [Module("Sound Editor", "Allows editing and playing of sound resources")]
+    [global::CorePlugins.Attributes.Module("Sound Editor", "Allows editing and playing of sound resources")]
     public class SoundEditorModule : IProvideIDE, IDisposable, IShortcutContext, IResourceEditor
     {
         public ModulePackage Package => m_ide;
@@ -181,9 +179,9 @@ namespace SolbeTec.Plugins.SoundEditor
                     // These rules also apply at setup and in PopulateAudioGroups. Streamed sounds
                     // cannot pick an audio group, bit depth applies only to wav, and quality
                     // applies to everything except wav.
-                    m_audiogroups.Deactivated = sound.compression == eGMSoundCompression.stream;
-                    m_bitDepth.Deactivated = Sound.compression != eGMSoundCompression.wav;
-                    m_compressionQuality.Deactivated = Sound.compression == eGMSoundCompression.wav;
+                    m_audiogroups.Deactivated = sound.compression == eGMSoundCompression.CompressedAndStreamed;
+                    m_bitDepth.Deactivated = Sound.compression != eGMSoundCompression.Uncompressed;
+                    m_compressionQuality.Deactivated = Sound.compression == eGMSoundCompression.Uncompressed;
 
                     m_lastCompression = sound.compression; // update in case property set by any other means (eg. undo/redo)
                     
@@ -196,10 +194,10 @@ namespace SolbeTec.Plugins.SoundEditor
                     UpdateSoundFile();
                     break;
 
-                case nameof(sound.channelFormat):
+                case nameof(sound.type):
                 case nameof(sound.sampleRate):
                 case nameof(sound.bitDepth):
-                case nameof(sound.compressionQuality):
+                case nameof(sound.bitRate):
                     m_soundInstance.SoundPropertyUpdated(_property);
                     break;
             }
@@ -250,7 +248,7 @@ namespace SolbeTec.Plugins.SoundEditor
         ComboBox m_conversionOption;
         ComboBox m_bitDepth;
         ComboBox m_compressionQuality;
-        Radio.RadioGroup m_compressionRadio;
+        SolbeTec.GUI.Gadgets.Radio.RadioGroup m_compressionRadio;
 
         bool m_bIgnoreCompressionChange = false;
         private TextBox m_exportDir;
@@ -320,7 +318,7 @@ namespace SolbeTec.Plugins.SoundEditor
             var volBox = m_editorWindow.FindGadget<NumericTextBox>("VolumeBox");
             if (volBox != null)
             {
-                volBox.InputType = eNumericInputType.floatingPoint;
+                volBox.InputType = eNumericInputType.Real;
             }
             
             m_volumeSlider.OnSliderValueChanged.DoEveryTime(volume =>
@@ -334,7 +332,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 
                 // Gain is applied live while dragging, but Sound.volume is written only on
                 // OnSliderChangeComplete. A drag therefore changes the resource once.
-                Asset.SetGain(m_soundInstance.AssetHandle, volume);                
+                SoundAsset.SetGain(m_soundInstance.AssetHandle, volume);                
             });
             
             
@@ -413,7 +411,7 @@ namespace SolbeTec.Plugins.SoundEditor
             m_mixerButton = m_editorWindow.FindGadget<Button>("MixerButton");
  
             // Note: assumption that the order of child gadgets is the same as the enumeration
-            m_compressionRadio = m_editorWindow.FindGadget<Radio.RadioGroup>("compression_radio");
+            m_compressionRadio = m_editorWindow.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioGroup>("compression_radio");
             m_compressionRadio.SelectedIndex = (int)Sound.compression;
             m_compressionRadio.OnValueChanged.DoEveryTime(strVal =>
             {
@@ -429,7 +427,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 // Switching to stream away from the default group is not applied directly. The
                 // radio is put back to the current compression, and the confirm dialog then
                 // applies the group and compression together.
-                if (compression == eGMSoundCompression.stream && Sound.audioGroupId != defaultAudioGroup)
+                if (compression == eGMSoundCompression.CompressedAndStreamed && Sound.audioGroupId != defaultAudioGroup)
                 {
                     // audio group will be set to the default audio group as expected for streamed sound
                     
@@ -490,7 +488,7 @@ namespace SolbeTec.Plugins.SoundEditor
             // Play controls stay locked until the source file is confirmed to exist.
             FileSystem.FileExists(Sound.GetFullSoundPath(), (_success, _userData) =>
             {
-                if ((FileError) _success == FileError.None)
+                if ((FileError) _success == FileError.OK)
                 {
                     m_status.LocalisationCaption = "SoundEditor_SoundLoaded";
                     UnlockPlayButtons();
@@ -524,10 +522,10 @@ namespace SolbeTec.Plugins.SoundEditor
             InitializeConversionOptionUi();
 
             m_bitDepth = m_editorWindow.FindGadget<ComboBox>("bitdepth_combobox");
-            m_bitDepth.Deactivated = Sound.compression != eGMSoundCompression.wav;
+            m_bitDepth.Deactivated = Sound.compression != eGMSoundCompression.Uncompressed;
             
             m_compressionQuality = m_editorWindow.FindGadget<ComboBox>("compressionQuality_combobox");
-            m_compressionQuality.Deactivated = Sound.compression == eGMSoundCompression.wav;
+            m_compressionQuality.Deactivated = Sound.compression == eGMSoundCompression.Uncompressed;
 
             m_exportDir = m_editorWindow.FindGadget<TextBox>("textbox_exportdir");
             
@@ -549,7 +547,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 {
                     // Group and compression change in one undoable action, so a single undo
                     // restores both.
-                    UndoManager.DoUndoableAction($"{Sound.name} compression=>{eGMSoundCompression.stream.ToString()}", Sound,
+                    UndoManager.DoUndoableAction($"{Sound.name} compression=>{eGMSoundCompression.CompressedAndStreamed.ToString()}", Sound,
                         () =>
                         {
                             // OnClose sets Sound to null, so the action does nothing if it runs
@@ -557,7 +555,7 @@ namespace SolbeTec.Plugins.SoundEditor
                             if (Sound != null)
                             {
                                 Sound.audioGroupId = GetDefaultAudioGroupId();
-                                Sound.compression = eGMSoundCompression.stream;
+                                Sound.compression = eGMSoundCompression.CompressedAndStreamed;
                             }
                         });
                 }
@@ -568,7 +566,7 @@ namespace SolbeTec.Plugins.SoundEditor
         
         void PlaySound()
         {
-            if (DeviceManager.Count() <= 0)
+            if (SoundDeviceManager.GetAllDevices().Count <= 0)
             {
                DisplayDeviceErrorDialog(m_ide.WindowManager);
                return;
@@ -578,13 +576,13 @@ namespace SolbeTec.Plugins.SoundEditor
             // state.
             if (m_playButton.Icon.Contains(RalvoVel.GetFileName(PlayButtonImage)))
             {
-                if (m_soundInstance.State != SoundInstance.SoundState.playing)
+                if (m_soundInstance.State != SoundInstance.SoundState.Playing)
                 {
                     float pos = m_position.SliderValue;
                     
                     // The slider position is used only when starting from stopped. Resuming from
                     // pause keeps the paused offset. The offset is applied after Play.
-                    bool needToSeek = m_soundInstance.State != SoundInstance.SoundState.paused;
+                    bool needToSeek = m_soundInstance.State != SoundInstance.SoundState.Paused;
                     
                     m_soundInstance.Play();
 					
@@ -602,7 +600,7 @@ namespace SolbeTec.Plugins.SoundEditor
 
                 // If Pause did not leave the instance paused, it is stopped, so the button never
                 // shows Play while sound continues.
-                if (m_soundInstance.State != SoundInstance.SoundState.paused)
+                if (m_soundInstance.State != SoundInstance.SoundState.Paused)
                 {
                     m_soundInstance.Stop();
                 }
@@ -787,7 +785,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 m_audioGroupListenersAdded = true;
             }
             
-            m_audiogroups.Deactivated = Sound.compression == eGMSoundCompression.stream;
+            m_audiogroups.Deactivated = Sound.compression == eGMSoundCompression.CompressedAndStreamed;
         }
         
         void OnGroupChanged(object _sender, string _propertyName)
@@ -825,7 +823,7 @@ namespace SolbeTec.Plugins.SoundEditor
         {
         }
 
-        [CorePlugins.Attributes.PluginFunction("soundeditor_stop_sound", "stop_sound", "Stop sound in mixer playing", "function")]
+        [global::CorePlugins.Attributes.PluginFunction("soundeditor_stop_sound", "stop_sound", "Stop sound in mixer playing", "function")]
         public void StopSound(GMSound _sound)
         {
             if (Sound == _sound && m_soundInstance != null)
@@ -878,7 +876,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 OpenSoundEditors.Remove(Sound);
                 
                 // if compression set to stream ensure audio group is set to default audio group
-                if (Sound.compression == eGMSoundCompression.stream)
+                if (Sound.compression == eGMSoundCompression.CompressedAndStreamed)
                 {
                     var defaultAudioGroup = GetDefaultAudioGroupId();
                     if (Sound.audioGroupId != defaultAudioGroup)
@@ -897,12 +895,12 @@ namespace SolbeTec.Plugins.SoundEditor
             PluginManager.ResourceEditorManager.DeactivateModule(typeof(SoundEditorModule), this);
         }
 
-        [CorePlugins.Attributes.PluginFunction("close_sound_editor", "close_project_layout", "Close sound editor", "function")]
+        [global::CorePlugins.Attributes.PluginFunction("close_sound_editor", "close_project_layout", "Close sound editor", "function")]
         public void close_sound_editor()
         {
             if (m_editorWindow != null)
             {
-                m_editorWindow.Close(eWindowCloseReason.Programatically);
+                m_editorWindow.Close(eWindowCloseReason.Cancel);
             }
 
             if (Sound != null)
@@ -1026,12 +1024,12 @@ namespace SolbeTec.Plugins.SoundEditor
             return shortcut;
         }
         
-        [CorePlugins.Attributes.PluginFunction("sound_editor_tick", "ide_tick", "Tick the module...", "command")]
+        [global::CorePlugins.Attributes.PluginFunction("sound_editor_tick", "ide_tick", "Tick the module...", "command")]
         public void Tick()
         {
             // The slider follows playback only while a sound is playing, the thumb is not held,
             // and no bar or thumb press is pending release.
-            if (m_position != null && !m_position.Thumb.Pressed && m_soundInstance != null && m_soundInstance.State == SoundInstance.SoundState.playing && m_updatePosition)
+            if (m_position != null && !m_position.Thumb.Pressed && m_soundInstance != null && m_soundInstance.State == SoundInstance.SoundState.Playing && m_updatePosition)
             {
                 // SeekCallback is detached while the slider is moved to the playback offset, so
                 // this update cannot come back as a seek if assigning SliderValue raises
@@ -1081,7 +1079,7 @@ namespace SolbeTec.Plugins.SoundEditor
             }
         }
 
-        [CorePlugins.Attributes.PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
+        [global::CorePlugins.Attributes.PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
         public SoundEditorBookmark SetBookmark()
         {
             SoundEditorBookmark bookmark = new SoundEditorBookmark()

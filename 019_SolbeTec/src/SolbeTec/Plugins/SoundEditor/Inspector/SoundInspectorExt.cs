@@ -35,7 +35,7 @@ internal class SoundInspectorExt : InspectorResourceExt
         // The extension test is case-sensitive and includes the dot, so only a lowercase ".ogg"
         // counts; "track.OGG" does not.
         bool anyOgg = sounds.Any((GMSound _s) => Path.GetExtension(_s.soundFile) == ".ogg");
-        bool anyStreamed = sounds.Any((GMSound _s) => _s.compression == eGMSoundCompression.CompressedStreamed);
+        bool anyStreamed = sounds.Any((GMSound _s) => _s.compression == eGMSoundCompression.CompressedAndStreamed);
         bool anyNotUncompressed = sounds.Any((GMSound _s) => _s.compression != eGMSoundCompression.Uncompressed);
         bool anyUncompressed = sounds.Any((GMSound _s) => _s.compression == eGMSoundCompression.Uncompressed);
         // Each flag asks whether any selected sound has the trait, so a mixed selection greys out

@@ -4,15 +4,11 @@ using System.IO;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
-using SolbeTec.GUI.Commands;
-using SolbeTec.GUI.Documents;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Layouts;
+using SolbeTec.Sound;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
-using SolbeTec.Plugins.Audio;
 using SolbeTec.Resources;
-using SolbeTec.Services;
 using SolbeTec.Utils;
 
 namespace SolbeTec.Plugins.SoundEditor.Inspector
@@ -175,11 +171,11 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 			// generate GUI layout
 			this.GridRowLayout = new GridLayout[]
 			{
-				new GridLayout(1.0f, eGridLayoutMode.StarProportion)
+				new GridLayout(1.0f, eGridLayoutMode.RemainderProportion)
 			};
-			this.GridResizeMode = eGridResizeMode.BothAxes;
+			this.GridResizeMode = eGridResizeMode.ResizeGrid;
 
-			List<object> gui = m_iwin.CreateLayout("Ins_SoundPreviewPanel");
+			var gui = m_iwin.CreateLayout("Ins_SoundPreviewPanel");
 			GUIBase panel = gui[0] as GUIBase;
 			AddChildGadget(panel, 0, 0, 1, 1);
 
@@ -223,7 +219,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 			m_graphImagePath = string.Empty;
 			// Keeps the last converted image path; PopulatePreviewArea shows it once the
 			// conversion succeeds.
-			Cache.OnImageConversion.DoEveryTime((string imgPath) =>
+			AudioCache.OnImageConversion.DoEveryTime((string imgPath) =>
 			{
 				m_graphImagePath = imgPath;
 			});
@@ -328,7 +324,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 		private void PlayClick()
 		{
 			// With no audio device the play button only shows an error dialog.
-			if (DeviceManager.Count() <= 0)
+			if (SoundDeviceManager.GetAllDevices().Count <= 0)
 			{
 				// there is no sound device, inform the user
 				SoundEditorModule.DisplayDeviceErrorDialog(m_iwin);
@@ -483,8 +479,8 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 			{
 				m_sizeGraphGrid.GridColumnLayout = new GridLayout[]
 				{
-					new GridLayout(155.0f, eGridLayoutMode.FixedImageSize),
-					new GridLayout(1.0f, eGridLayoutMode.StarProportion),
+					new GridLayout(155.0f, eGridLayoutMode.DpiPixel),
+					new GridLayout(1.0f, eGridLayoutMode.RemainderProportion),
 				};
 				m_sizeGraphGrid.DirtyLayout();
 				m_showSizeLabelsButton.RequestDisabled = true;
@@ -498,7 +494,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 				m_sizeGraphGrid.GridColumnLayout = new GridLayout[]
 				{
 					new GridLayout(GUIMeasurement.ZeroDpiPixels),
-					new GridLayout(1.0f, eGridLayoutMode.StarProportion),
+					new GridLayout(1.0f, eGridLayoutMode.RemainderProportion),
 				};
 				m_sizeGraphGrid.DirtyLayout();
 				m_showSizeLabelsButton.RequestDisabled = false;
@@ -542,7 +538,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 						// the gain on.
 						if (assetHandle >= 0)
 						{
-							Asset.SetGain(assetHandle, Sound.volume, 0.0f);
+							SoundAsset.SetGain(assetHandle, Sound.volume, 0);
 						}
 					}
 					break;
@@ -563,10 +559,10 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 					break;
 
 				case "compression":
-				case "channelFormat":
+				case "type":
 				case "sampleRate":
 				case "bitDepth":
-				case "compressionQuality":
+				case "bitRate":
 					{
 						m_soundInstance.SoundPropertyUpdated(_property);
 					}
@@ -611,7 +607,7 @@ namespace SolbeTec.Plugins.SoundEditor.Inspector
 			try
 			{
 				original = new FileInfo(Sound.GetFullSoundPath());
-				converted = new FileInfo(Cache.GetAudioCachePath(Sound));
+				converted = new FileInfo(AudioCache.GetAudioCachePath(Sound));
 			}
 			catch (Exception e)
 			{
