@@ -1,3 +1,4 @@
+using static SolbeTec.IDE;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
@@ -6,8 +7,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.GUI.TweenSimple;
-using SolbeTec.IDE;
 using SolbeTec.Plugins.AIAssistant;
 using SolbeTec.Resources;
 
@@ -36,11 +35,11 @@ namespace AIAssistant.Components
         public ChatHistoryPanel(AIAsstWindowPanel _owner)
         {
             Container = _owner;
-            ScrollPanelFlags = eScrollPanelFlags.VScroll;
+            ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
             
             mChatListBox = new ChatListBox(this);
-            mChatListBox.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixels, true);
-            mChatListBox.Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixels, true);
+            mChatListBox.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
+            mChatListBox.Right = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 
             this.AddChildGadget(mChatListBox);
             
@@ -232,7 +231,7 @@ namespace AIAssistant.Components
             if (active)
             {
                 Container.SetTitleGadget(mTitleGadget);
-                Container.ShowSearchBar();
+                Container.ShowSearchBar(true);
                 
                 searchBar.FilterStyle = true;
                 searchBar.OnSearchTextUpdated.DoEveryTime(OnSearchTextChange);

@@ -1,17 +1,15 @@
+using static SolbeTec.IDE;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using SolbeTec.Core.Plugins;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Utils.FileSystem;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
-using SolbeTec.IDE;
 using SolbeTec.Plugins.AIAssistant;
 using SolbeTec.Resources;
 
@@ -164,6 +162,7 @@ namespace AIAssistant.Components
         {
             StyleName = @"aiasst_chatlistbox";
             mOwner = _owner;
+            AllowMultiSelect = true;
 
             var headerGadgets = LayoutManager.CreateLayout("AIAsst_ChatListHeader");
             mHeaderGadget = headerGadgets[0] as Grid;
@@ -305,7 +304,7 @@ namespace AIAssistant.Components
             base.Destroy();
         }
 
-        protected override GUIBase CreateItemGadget(GMAIChat _item)
+        protected override GUIBase CreateItemGadget()
         {
             var gadget = new ChatItemGadget(this);
             gadget.mBtnOptions.OnButtonClick.DoEveryTime(() =>
@@ -319,7 +318,7 @@ namespace AIAssistant.Components
             gadget.OnMouseUp.DoEveryTime((mousex, mousey, buttons) =>
             {
                 if ( (((int)buttons) & ((int)eMouseButtons.Right)) == 0
-                     && (((long)gadget.SysFlags) & ((long)GUISystemFlags.MouseIsOver))!=0)
+                     && (((long)gadget.SysFlags) & ((long)eSystemFlags.MouseIn))!=0)
                 {
                     (SelectedItemCount>1? mMultiItemContextMenu : mItemContextMenu).ActivateMenuAtMousePos(gadget);
                 }
@@ -346,7 +345,7 @@ namespace AIAssistant.Components
             return gadget;
         }
 
-        protected override void InitItemGadget(GUIBase _gadget, GMAIChat _item)
+        protected override void InitItemGadget(GUIBase _gadget, GMAIChat _item, bool _itemNewThisTime)
         {
             var entryGadget = _gadget as ChatItemGadget;
             if (entryGadget == null || _item == null)
@@ -359,11 +358,6 @@ namespace AIAssistant.Components
         {
             // 40 logical pixels, such as 60 at a scale of 1.5.
             return (int)(40 * GUILayout.DPIPixelToScreenConversion);
-        }
-
-        protected override bool AllowMultiSelect()
-        {
-            return true;
         }
 
         protected override Colour RowBGColour(int _index)

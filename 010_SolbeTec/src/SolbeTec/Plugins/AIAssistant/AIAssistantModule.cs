@@ -1,10 +1,10 @@
+using Graphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using CorePlugins.Attributes;
-using Graphics.IconTTF;
-using OSCore;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
@@ -16,7 +16,7 @@ namespace SolbeTec.Plugins.AIAssistant;
 /// <summary>
 /// Module for the chat window. Only one window exists across instances because m_window is static.
 /// </summary>
-[Module("AI Assistant", "")]
+[global::CorePlugins.Attributes.Module("AI Assistant", "")]
 internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
 {
     public static float minDockSizeDPI = 400;
@@ -188,7 +188,7 @@ internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
 
             CreateWindow(openNewChat);
 
-            UserPrefs.ProjectLayout.RegisterForSave(m_window, this, SaveProjectLayout, "open_ai_assistant");
+            ProjectLayout.RegisterForSave(m_window, this, SaveProjectLayout, "open_ai_assistant");
 
             // Clearing the static lets the next activation create a fresh window. Shortcuts are
             // unregistered and nulled so they are removed only once.
@@ -212,9 +212,9 @@ internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
 
             // ConsumerWindow leaves the window floating. Any other value docks it left or right
             // and widens the dock to minDockSizeDPI.
-            if (defaultPosition != eAIAssistantPosition.ConsumerWindow)
+            if (defaultPosition != eAIAssistantPosition.FloatingWindow)
             {
-                var dock = m_ide.WindowManager.GetDock(defaultPosition == eAIAssistantPosition.LeftDock ? eDockContainerType.MainWindowLeftMiddle : eDockContainerType.MainWindowMiddleRight);
+                var dock = m_ide.WindowManager.GetDock(defaultPosition == eAIAssistantPosition.LeftDock ? eDockContainerType.eLeft : eDockContainerType.eRight);
 
                 dock.DockGadget(m_window);
 
@@ -240,7 +240,7 @@ internal class AIAssistantModule : IProvideIDE, IDisposable, IShortcutContext
 
     private void CreateWindow(bool _openNewChat = false)
     {
-        m_window = new Window(eWindowFlags.SAVE_WINDOW_POS | eWindowFlags.DEFAULT_ON_LOAD);
+        m_window = new Window(eWindowFlags.Default);
         m_window.StyleName = "ai_assistant_window";
 
         m_ide.WindowManager.SetOwner(m_window);

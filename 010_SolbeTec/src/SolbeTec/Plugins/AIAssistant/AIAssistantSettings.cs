@@ -37,8 +37,8 @@ internal class AIAssistantSettings
     {
         ShowWelcomeScreen = true;
         DefaultPosition = eAIAssistantPosition.RightDock;
-        DeleteConversationConfirm = ConfirmDialog.eStandardAcceptancePreference.Always;
-        DeleteResponseConfirm = ConfirmDialog.eStandardAcceptancePreference.Always;
+        DeleteConversationConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
+        DeleteResponseConfirm = ConfirmDialog.eStandardAcceptancePreference.ShowDialog;
     }
 
 }

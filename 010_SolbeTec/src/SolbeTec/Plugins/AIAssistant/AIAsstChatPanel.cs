@@ -1,28 +1,21 @@
+using static SolbeTec.IDE;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Core.CoreOS;
 using Core.CoreOS.Input;
-using GXC_CorePlugins;
 using SolbeTec;
 using SolbeTec.Core;
-using SolbeTec.Core.CoreHook;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.ExportableTypes;
-using SolbeTec.Core.Platform;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.ProjectWindows;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 using SolbeTec.User;
 using SolbeTec.Utils;
-using SolbeTec.Utils.JsonData;
 
 
 namespace SolbeTec.Plugins.AIAssistant
@@ -98,7 +91,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.mTitleGadget = LayoutManager.CreateLayout("AIAsst_ChatTitle")[0] as GUIBase;
 			this.mTitleLabel = this.mTitleGadget.FindGadget<Label>("title_label");
 			this.mTitleLabel.AllowEditInPlace = true;
-			this.mTitleLabel.MaxWidth = new GUIAlignmentInput(kMaxTitleWidth, eGUIAlignmentMode.FixedSize);
+			this.mTitleLabel.MaxWidth = new GUIAlignmentInput(kMaxTitleWidth, eGUIAlignmentMode.Pixel);
 			this.mTitleLabel.HandleMouseEvents = true;
 			// Renaming targets whatever chat is current when the edit finishes, not the chat at
 			// the time editing began.
@@ -111,7 +104,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.mRecentButton = this.mTitleGadget.FindGadget<Button>("btn_recent");
 			this.mRecentLabel = this.mTitleGadget.FindGadget<Label>("recent_label");
 			this.mRecentPopup = new PopupWindow();
-			this.mRecentPopup.Width = new GUIAlignmentInput(200f, eGUIAlignmentMode.FixedSize);
+			this.mRecentPopup.Width = new GUIAlignmentInput(200f, eGUIAlignmentMode.Pixel);
 			this.mRecentListbox = new ListBox();
 			this.mRecentListbox.StyleName = "aiasst_recent_listbox";
 			this.mRecentPopup.AddChildGadget(this.mRecentListbox);
@@ -144,7 +137,7 @@ namespace SolbeTec.Plugins.AIAssistant
 					// retrigger this layout handler endlessly.
 					if(this.mTitleLabel.MaxWidth.value != max)
 					{
-						this.mTitleLabel.MaxWidth = new GUIAlignmentInput(max, eGUIAlignmentMode.FixedSize, false);
+						this.mTitleLabel.MaxWidth = new GUIAlignmentInput(max, eGUIAlignmentMode.Pixel, false);
 						this.mTitleGadget.DirtyLayout();
 					}
 				}
@@ -217,7 +210,7 @@ namespace SolbeTec.Plugins.AIAssistant
 				}
 
 				// Roughly 24 units per row plus 8 padding: five chats give 128.
-				this.mRecentPopup.Height = new GUIAlignmentInput(subList.Count * 24 + 8, eGUIAlignmentMode.FixedSize);
+				this.mRecentPopup.Height = new GUIAlignmentInput(subList.Count * 24 + 8, eGUIAlignmentMode.Pixel);
 			}
 			else
 			{
@@ -260,7 +253,7 @@ namespace SolbeTec.Plugins.AIAssistant
 					
 			//Pressing return while focused on text box - send query
 			this.m_promptBox.ConsumeEnter = false;
-			this.m_promptBox.OnKeyDown.DoEveryTime((Key _key, uint _scanCode, KeyModifiers _modifiers, bool _repeat) =>
+			this.m_promptBox.OnKeyDown.DoEveryTime((Key _key, global::Core.CoreOS.Input.Scancode _scanCode, KeyModifiers _modifiers, bool _repeat) =>
 			{
 				if(_key == Key.Enter)
 				{
@@ -331,7 +324,7 @@ namespace SolbeTec.Plugins.AIAssistant
 				{
 					bool isShared = ChatManager.IsChatShared(this.Chat);
 					shareEntry.LocalisedLabel = isShared ? "AIAsst_UnshareChat" : "AIAsst_ShareChat";
-					shareEntry.Deactivated = !CurrentUser.IsLoggedIn;
+					shareEntry.Deactivated = !IDE.CurrentUser.IsLoggedIn;
 				}
 			});
 		}
@@ -350,7 +343,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.mConfirmDialog?.Destroy();
 			this.mConfirmDialog = ConfirmDialog.ShowDialog("OKCancelDialog",(_result)=>
 				{
-					if(_result == ConfirmDialog.eResult.OK_Pressed)
+					if(_result == ConfirmDialog.eResult.OK)
 					{
 						// Chat is read when OK is pressed, so if the current chat changed
 						// meanwhile, that one is deleted.
@@ -424,7 +417,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.m_offlineLabel.RequestDisabled = connected;
 		}
 
-		eChatFilter mFilterMode = eChatFilter.None;
+		eChatFilter mFilterMode = eChatFilter.AllUsers;
 		public eChatFilter FilterMode
 		{
 			get{ return mFilterMode; }
@@ -438,7 +431,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			}
 		}
 
-		eChatSort mSortMode = eChatSort.Origin;
+		eChatSort mSortMode = eChatSort.NewLast;
 		public eChatSort SortMode
 		{
 			get{ return mSortMode; }
@@ -461,7 +454,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			{
 				this.mTitleLabel.Caption = this.Chat.displayName;
 			}
-			this.m_contentPanel.Refresh(forceRefresh:_forceRefresh);
+			this.m_contentPanel.Refresh(_forceUpdate:_forceRefresh);
 		}
 
 		void SendQuery(string _query)

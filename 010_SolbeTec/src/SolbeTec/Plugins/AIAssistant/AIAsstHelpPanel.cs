@@ -1,23 +1,16 @@
 using System;
 using System.Linq;
 using Core.CoreOS;
-using GXC_CorePlugins;
 using SolbeTec;
 using SolbeTec.Core;
-using SolbeTec.Core.CoreHook;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.ExportableTypes;
-using SolbeTec.Core.Platform;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.GUI.ProjectWindows;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Graphics;
 using SolbeTec.Resources;
 using SolbeTec.Utils;
-using SolbeTec.Utils.JsonData;
 
 namespace SolbeTec.Plugins.AIAssistant
 {
@@ -36,7 +29,7 @@ namespace SolbeTec.Plugins.AIAssistant
 		{
 			this.Container = _owner;
 			// Scrollbars appear only when the topic list overflows.
-			this.ScrollPanelFlags = eScrollPanelFlags.AutoHideScrollbars;
+			this.ScrollPanelFlags = eScrollPanelFlags.AdjustToScrollBars;
 
 			this.mTitleLabel = new Label();
 			this.mTitleLabel.StyleName = "aiasst_label_title";
@@ -44,10 +37,10 @@ namespace SolbeTec.Plugins.AIAssistant
 			this.mContentStack = new StackPanel()
 			{
 				StackOrder = eStackOrder.TopToBottom,
-				ResizeMode = eStackPanelResizeMode.KeepWidthFillSpace,
-				Top = new GUIAlignmentInput(0, eGUIAlignmentMode.FixedSize, false),
-				Left = new GUIAlignmentInput(10, eGUIAlignmentMode.FixedSize, false),
-				Right = new GUIAlignmentInput(10, eGUIAlignmentMode.FixedSize, false),
+				ResizeMode = eStackPanelResizeMode.ResizeWidth,
+				Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false),
+				Left = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel, false),
+				Right = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel, false),
 			};
 			this.AddChildGadget(mContentStack);
 

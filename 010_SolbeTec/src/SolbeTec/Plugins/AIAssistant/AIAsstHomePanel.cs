@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using Graphics;
-using Utils;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.Resources;
@@ -35,7 +34,7 @@ namespace SolbeTec.Plugins.AIAssistant
         public AIAsstHomePanel(AIAsstWindowPanel _owner)
         { 
             Container = _owner;
-            ScrollPanelFlags = eScrollPanelFlags.ScrollVert | eScrollPanelFlags.NoScrollbars;
+            ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.None;
 
             mTitleLabel = new Label();
             mTitleLabel.StyleName = "aiasst_label_title";
@@ -43,12 +42,12 @@ namespace SolbeTec.Plugins.AIAssistant
 
             mContentStack = new StackPanel()
             {
-                StackOrder = eStackOrder.eStackOrder_TopDown,
-                ResizeMode = eStackPanelResizeMode.eStackPanelResizeMode_FillEvenly,
+                StackOrder = eStackOrder.TopToBottom,
+                ResizeMode = eStackPanelResizeMode.ResizeAll,
 
-                Top = new GUIAlignmentInput(0, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled, false),
-                Left = new GUIAlignmentInput(10, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled, false),
-                Right = new GUIAlignmentInput(10, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled, false),
+                Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, false),
+                Left = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel, false),
+                Right = new GUIAlignmentInput(10, eGUIAlignmentMode.Pixel, false),
             };
 
             AddChildGadget(mContentStack);
@@ -56,8 +55,8 @@ namespace SolbeTec.Plugins.AIAssistant
             HomePanelButton newchat = new HomePanelButton("AIAsst_StartNewChat", null, "icon_ai_send", () => {
                 Container?.OpenNewChat();
             });
-            newchat.MarginTop = new GUIAlignmentInput(20, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled,true);
-            newchat.MarginBottom = new GUIAlignmentInput(20, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled, true);
+            newchat.MarginTop = new GUIAlignmentInput(20, eGUIAlignmentMode.Pixel,true);
+            newchat.MarginBottom = new GUIAlignmentInput(20, eGUIAlignmentMode.Pixel, true);
             mContentStack.AddChildGadget(newchat);
 
 
@@ -84,7 +83,7 @@ namespace SolbeTec.Plugins.AIAssistant
             HomePanelButton viewhistory = new HomePanelButton("AIAsst_ViewChatHistory", null, "icon_ai_send", () => {
                 Container.GotoPage(eAIAsst_Page.ChatHistory);
             });
-            viewhistory.MarginTop = new GUIAlignmentInput(20, eGUIAlignmentMode.eGUIAlignment_AbsoluteScaled, true);
+            viewhistory.MarginTop = new GUIAlignmentInput(20, eGUIAlignmentMode.Pixel, true);
             mContentStack.AddChildGadget(viewhistory);
 
             mHeaderContextMenu = new ContextMenu();

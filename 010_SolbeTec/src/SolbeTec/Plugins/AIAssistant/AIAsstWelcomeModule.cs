@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CorePlugins.Attributes;
-using OSCore;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -13,7 +12,7 @@ namespace SolbeTec.Plugins.AIAssistant;
 /// <summary>
 /// Shows the intro window on every project load while the ShowWelcomeScreen preference is true.
 /// </summary>
-[Module("AI Assistant Welcome", "")]
+[global::CorePlugins.Attributes.Module("AI Assistant Welcome", "")]
 internal class AIAsstWelcomeModule : IProvideIDE, IDisposable, IShortcutContext
 {
     // module runtime
@@ -85,11 +84,11 @@ internal class AIAsstWelcomeModule : IProvideIDE, IDisposable, IShortcutContext
         // it.
         dontShowCheck.SetChecked(true);
 
-        btnOk.OnButtonClick.DoEveryTime(() => { w.Close(eWindowCloseReason.USER_INPUT); });
+        btnOk.OnButtonClick.DoEveryTime(() => { w.Close(eWindowCloseReason.ButtonPressed); });
 
         btnStartChat.OnButtonClick.DoEveryTime(() =>
         {
-            w.Close(eWindowCloseReason.USER_INPUT);
+            w.Close(eWindowCloseReason.ButtonPressed);
             // AIAssistantModule.Initialise reads a bool first param as openNewChat.
             Command.execute("open_ai_assistant", true);
         });

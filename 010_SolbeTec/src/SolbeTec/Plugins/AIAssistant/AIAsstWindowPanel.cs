@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Plugins.AIAssistant;
-using Utils;
 
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -104,7 +103,7 @@ namespace SolbeTec.Plugins.AIAssistant
         {
             for(int i = mRecentChats.Count - 1; i >= 0; i--)
             {
-                if (mRecentChats[i].State == ResourceState.Deleted)
+                if (mRecentChats[i].State == ResourceState.Destroyed)
                 {
                     mRecentChats.RemoveAt(i);
                 }
@@ -120,11 +119,11 @@ namespace SolbeTec.Plugins.AIAssistant
             GridRowLayout = new GridLayout[]
             {
                 
-                new GridLayout(50, eGridLayoutMode.eGridLayout_AbsoluteFixed, true),      // title
-                new GridLayout(32, eGridLayoutMode.eGridLayout_AbsoluteScaled, false),      // search
+                new GridLayout(50, eGridLayoutMode.Pixel, true),      // title
+                new GridLayout(32, eGridLayoutMode.DpiPixel, false),      // search
 
-                new GridLayout(1, eGridLayoutMode.eGridLayout_Remainder),       // main part
-                new GridLayout(1, eGridLayoutMode.eGridLayout_AbsoluteScaled),  // footer, doesn't use by default
+                new GridLayout(1, eGridLayoutMode.RemainderProportion),       // main part
+                new GridLayout(1, eGridLayoutMode.DpiPixel),  // footer, doesn't use by default
 
             };
 

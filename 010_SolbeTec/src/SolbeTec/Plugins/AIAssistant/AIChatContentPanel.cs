@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CorePlugins.Resources;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
@@ -57,7 +56,7 @@ namespace SolbeTec.Plugins.AIAssistant
 
 			LayoutID = new LayoutID("AIChatContentPanel");
 
-			ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.TakeHScrollFromParent;
+			ScrollPanelFlags = eScrollPanelFlags.VerticalScroll | eScrollPanelFlags.None;
 
             ChatManager.OnChatUpdated.DoEveryTime(OnChatUpdated);
             
@@ -94,7 +93,7 @@ namespace SolbeTec.Plugins.AIAssistant
                         // left edge. E.g. width 500, margin 20, min width 200 gives left = 260.
                         var left = Math.Max(_contentArea.w - marginX * 2f - query.mMinWidth, marginX);
                         if (left != query.Left.value)
-                            query.Left = new GUIAlignmentInput(left, eGUIAlignmentMode.GUIAlignMode_PixelRelative);
+                            query.Left = new GUIAlignmentInput(left, eGUIAlignmentMode.Pixel);
                     }
                 }
             }
@@ -222,8 +221,8 @@ namespace SolbeTec.Plugins.AIAssistant
 				x = MathHelper.Clamp(x, margin, WindowManager.Width - popup.Width.value - margin);
 				y = Math.Min(y, WindowManager.Height - popup.Height.value - margin);
 				
-				popup.Left = new GUIAlignmentInput(x, eGUIAlignmentMode.GUIAlignMode_PixelRelative);
-				popup.Top = new GUIAlignmentInput(y, eGUIAlignmentMode.GUIAlignMode_PixelRelative);
+				popup.Left = new GUIAlignmentInput(x, eGUIAlignmentMode.Pixel);
+				popup.Top = new GUIAlignmentInput(y, eGUIAlignmentMode.Pixel);
 				popup.StyleName = "ab_drop_shadow";
 				
 				popup.ActivatePopup(true);
@@ -273,7 +272,7 @@ namespace SolbeTec.Plugins.AIAssistant
 														 {	ChatManager.DeleteChatResponse(Chat, chatEntry);
 														 }
 
-														 m_flagWindow.Close(eWindowCloseReason.Close_User);
+														 m_flagWindow.Close(eWindowCloseReason.ButtonPressed);
 
 														 IDE.LogUsageCountAnalytic("aiasst_flagged");
 													 });
@@ -373,10 +372,10 @@ namespace SolbeTec.Plugins.AIAssistant
         private void CreateStack()
 		{
 			m_stack = new StackPanel();
-			m_stack.StackFlags = eStackFlags.RestrictHorizontal;
-			m_stack.StackOrder = eStackOrder.VerticalDown;
-			m_stack.ResizeMode = eStackPanelResizeMode.ListGadgetResize;
-			m_stack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.GUIAlignMode_PixelRelative);
+			m_stack.StackFlags = eStackFlags.None;
+			m_stack.StackOrder = eStackOrder.TopToBottom;
+			m_stack.ResizeMode = eStackPanelResizeMode.ResizeWidth;
+			m_stack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel);
 			m_stack.LayoutID = new LayoutID("Chat_Content_Stack");
 			AddChildGadget(m_stack);
         }
@@ -892,11 +891,11 @@ namespace SolbeTec.Plugins.AIAssistant
 				Entry = _entry;
 				OwnerPanel = _owner;
 				
-				StackOrder = eStackOrder.VerticalDown;
-				ResizeMode = eStackPanelResizeMode.ListGadgetResize;
-				StackFlags = eStackFlags.RestrictHorizontal;
+				StackOrder = eStackOrder.TopToBottom;
+				ResizeMode = eStackPanelResizeMode.ResizeWidth;
+				StackFlags = eStackFlags.None;
 
-				MarginTop  = new GUIAlignmentInput( 8.0f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, true);
+				MarginTop  = new GUIAlignmentInput( 8.0f, eGUIAlignmentMode.Pixel, true);
 			}
 			
 			protected string GetTimeString(DateTime dt)
@@ -931,8 +930,8 @@ namespace SolbeTec.Plugins.AIAssistant
 			{
 				isResponse = false;
 				
-				Left  = new GUIAlignmentInput(20.0f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, true);
-				Right = new GUIAlignmentInput(20.0f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, true);
+				Left  = new GUIAlignmentInput(20.0f, eGUIAlignmentMode.Pixel, true);
+				Right = new GUIAlignmentInput(20.0f, eGUIAlignmentMode.Pixel, true);
 				
 				LayoutManager.AddLayout(this, LayoutManager.RetrieveLayoutID("AIAsst_QueryPanel_Content"));
 
@@ -980,8 +979,8 @@ namespace SolbeTec.Plugins.AIAssistant
 			{
 				isResponse = true;
 				
-				Left  = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, false);
-				Right = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.GUIAlignMode_PixelAbsolute, false);
+				Left  = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.Pixel, false);
+				Right = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.Pixel, false);
 
 				LayoutManager.AddLayout(this, LayoutManager.RetrieveLayoutID("AIAsst_ResponsePanel_Content"));
 				
@@ -993,9 +992,9 @@ namespace SolbeTec.Plugins.AIAssistant
 				mContentFrame = FindGadget("content_frame");
 
 				mMarkdownPanel = new MarkdownPanel();
-				mMarkdownPanel.Left = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, false);
+				mMarkdownPanel.Left = new GUIAlignmentInput( 0.0f, eGUIAlignmentMode.Pixel, false);
 				mMarkdownPanel.Settings.CodeBoxCreate = CreateCodeBox;
-				mMarkdownPanel.Settings.CodeLabelStyle = "markdown_code_default";
+				mMarkdownPanel.Settings.CodeDefaultStyle = "markdown_code_default";
 
 				mMarkdownPanel.ContextMenu = OwnerPanel.m_responseMenu;
 				mMarkdownPanel.Tag = this;
@@ -1047,10 +1046,11 @@ namespace SolbeTec.Plugins.AIAssistant
         private class CodeBox : Grid, IMarkdownCodeBox
         {
             public GUIBase ContentPanel => mContentStack;
+            public bool WrapLines => false; // scrolled sideways (HScroll)
             private Button mExpandButton;
             private StackPanel mContentStack;
             private readonly GUIAlignmentInput
-                mCollapsedHeight = new GUIAlignmentInput(59f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, true);
+                mCollapsedHeight = new GUIAlignmentInput(59f, eGUIAlignmentMode.Pixel, true);
             private bool mbExpanded = false;
 
             public void Expand()
@@ -1083,7 +1083,7 @@ namespace SolbeTec.Plugins.AIAssistant
                 mContentStack = new StackPanel();
                 mContentStack.StyleName = "aiasst_codebox_stack";
                 (RetrieveGridCell(0, 0) as ScrollPanel).ScrollPanelFlags = eScrollPanelFlags.HorizontalScroll;
-                mContentStack.MarginBottom = new GUIAlignmentInput(12f, eGUIAlignmentMode.GUIAlignMode_PixelRelative, true);
+                mContentStack.MarginBottom = new GUIAlignmentInput(12f, eGUIAlignmentMode.Pixel, true);
                 
                 AddChildGadget(mContentStack, 0, 0);
                 AddChildGadget(mExpandButton, 0, 1);
@@ -1097,12 +1097,12 @@ namespace SolbeTec.Plugins.AIAssistant
                 {
                     // Expanded, the code row takes all of the proportional space; collapsed, it is
                     // held at the fixed 59-pixel height.
-                    GridRowLayout[0] = new GridLayout(1, eGridLayoutMode.GridLayout_Proportional);
+                    GridRowLayout[0] = new GridLayout(1, eGridLayoutMode.RemainderProportion);
                     StyleManager.Set(mExpandButton, "aiasst_icon_chevron_up");
                 }
                 else
                 {
-                    GridRowLayout[0] = new GridLayout(mCollapsedHeight.value);
+                    GridRowLayout[0] = new GridLayout(mCollapsedHeight.value, eGridLayoutMode.Pixel);
                     StyleManager.Set(mExpandButton, "aiasst_icon_chevron_down");
                 }
 

@@ -223,8 +223,7 @@ namespace SolbeTec.Plugins.AIAssistant
                     _project => { 
                         Log.WriteLine(eLog.Critical, "Error loading chat project: '{0}'", projectFile);
                         WindowManager.OnPostInput.DoOnce(() => ChatsLoaded = true); 
-                    },
-                    true);
+                    });
             }
             else
             {
@@ -294,7 +293,7 @@ namespace SolbeTec.Plugins.AIAssistant
             string displayName = _displayName ?? Language.GetString("AIAsst_DefaultNewChatName");
             GMAIChat chat = GMAIChat.CreateNew(chatResName, displayName, AuthorId, DateTime.UtcNow);
 
-            if (!ProjectManager.AddResourceToProject(targetProj, chat, targetProj, true))
+            if (!targetProj.AddResourceToProject(chat, targetProj, true))
             {
                 return null;
             }
@@ -372,7 +371,7 @@ namespace SolbeTec.Plugins.AIAssistant
             {
                 if (chat != null)
                 {
-                    ProjectManager.RemoveResourceFromProject(chat);
+                    chat.RemoveResourceFromProject();
                     chat.Delete();
                 }
             }
@@ -421,13 +420,13 @@ namespace SolbeTec.Plugins.AIAssistant
             // If no chats in a project, delete it
             if (!LocalChats.Any())
             {
-                string projectPath = mLocalProject.pathToYYP.String;
+                string projectPath = mLocalProject.pathToYYP;
                 if (!string.IsNullOrEmpty(projectPath))
                 {
                     string folderPath = FileIO.FolderName(projectPath);
                     mLocalProject.Delete();
                     mLocalProject = null;
-                    FileAPI.FileSystem.DeleteDirectory(folderPath);
+                    FileAPI.FileSystem.DeleteDirectory(folderPath, null, null, 0, null);
                 }
                 return;
             }
@@ -523,7 +522,7 @@ namespace SolbeTec.Plugins.AIAssistant
             string responseText = null;
             string logError = null;
 
-            if (_response.State == AIResponseState.Aborted)
+            if (_response.State == AIResponseState.Cancelled)
             {
                 return null;
             }
@@ -532,7 +531,7 @@ namespace SolbeTec.Plugins.AIAssistant
             {
                 logError = "AIAssistant: Authorization failed";
             }
-            else if (_response.State != AIResponseState.OK)
+            else if (_response.State != AIResponseState.Success)
             {
                 logError = $"AIAssistant Error: {_response.State} : {_response.GetResultString()}";
             }
@@ -619,7 +618,7 @@ namespace SolbeTec.Plugins.AIAssistant
             GMProject ipProj = ProjectInfo.Current;
             string localProjectDir = RalvoVel.GetDirectoryName(LocalChatProjectPath);
             // ProjectInfo.Current is dereferenced here, so a main project must be open.
-            string sharedProjDir = RalvoVel.GetDirectoryName(ProjectInfo.Current.pathToYYP.String);
+            string sharedProjDir = RalvoVel.GetDirectoryName(ProjectInfo.Current.pathToYYP);
             string src;
             string dst;
             GMProject toProj;
@@ -669,16 +668,16 @@ namespace SolbeTec.Plugins.AIAssistant
                     }
                     else
                     {
-                        FileAPI.FileSystem.DeleteDirectory(srcFolder);
+                        FileAPI.FileSystem.DeleteDirectory(srcFolder, null, null, 0, null);
                     }
                 }
 
-                fromProj.RemoveResourceFromStorage(chat, true);
+                fromProj.RemoveResourceFromStorage(chat);
                 fromProj.RemoveResource(chat);
                 // The chat's project link is cleared after removal so it can be added to the
                 // destination.
                 chat.project = null;
-                ProjectManager.AddResourceToProject(toProj, chat, toProj, true);
+                toProj.AddResourceToProject(chat, toProj, true);
                 FileIO.RequestProjectSave();
 
                 // Saves the local project too, which also deletes it from disk if it no longer

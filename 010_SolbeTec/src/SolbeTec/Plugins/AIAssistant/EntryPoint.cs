@@ -6,18 +6,18 @@ using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.AIAssistant
 {
-    public sealed class EntryPoint : IPlugin
+    public sealed class EntryPoint : global::CorePlugins.IPlugin
     {
         public string Name => "AIAssistant";
         private Shortcut OpenShortcut { get; set; }
         
-        public void Initialise(out List<PluginFunction> pluginCommands)
+        public void Initialise(out List<global::CorePlugins.Attributes.PluginFunction> pluginCommands)
         {
-            pluginCommands = new List<PluginFunction>();
+            pluginCommands = new List<global::CorePlugins.Attributes.PluginFunction>();
 
             // The command id is what the shortcut below executes to open the assistant.
-            pluginCommands.Add(new PluginFunction("yy_open_ai_assistant", "open_ai_assistant", "Opens ai assistant", "create", typeof(AIAssistantModule)));
-            pluginCommands.Add(new PluginFunction("open_aiasst_welcome_module", "ide_loaded", "Open the ai assistant welcome module", "create", typeof(AIAsstWelcomeModule)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_ai_assistant", "open_ai_assistant", "Opens ai assistant", "create", typeof(AIAssistantModule)));
+            pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_aiasst_welcome_module", "ide_loaded", "Open the ai assistant welcome module", "create", typeof(AIAsstWelcomeModule)));
 
             AIAssistantModule.PluginInitialised();
             // If the hotkey is not defined, no shortcut is registered and the plugin still loads;
@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.AIAssistant
             }
             else
             {
-                Log.WriteLine(eLog.Critical, "Error registering shortcut Open AI Assistant in AIAssistantModule - Hotkey not found");
+                SolbeTec.Core.Utils.Log.WriteLine(eLog.Critical, "Error registering shortcut Open AI Assistant in AIAssistantModule - Hotkey not found");
             }
         }
 
