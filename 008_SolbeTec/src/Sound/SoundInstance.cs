@@ -44,6 +44,11 @@ namespace SolbeTec.Sound
         public WeakEvent<Action> OnDisableLoop { get; } = new WeakEvent<Action>();
         public WeakEvent<Action> OnPlay { get; } = new WeakEvent<Action>();
         public WeakEvent<Action> OnStop { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnPause { get; } = new WeakEvent<Action>();
+        public WeakEvent<Action> OnUnPause { get; } = new WeakEvent<Action>();
+
+        /// <summary>Set by a holder that renamed the sound's file, to tidy up once the sound stops.</summary>
+        public bool PathRenamed { get; set; }
 
         public SoundInstance(PlaybackConfiguration _config)
         {
@@ -179,12 +184,13 @@ namespace SolbeTec.Sound
 
         public void Play()
         {
-            if (m_state == SoundState.Paused && m_instance.handle != -1)
+            bool resume = m_state == SoundState.Paused;
+            if (resume && m_instance.handle != -1)
                 YYAL.AudioResume(m_instance);
             else if (m_instance.handle == -1 && m_asset != null)
                 _ = Start();
             m_state = SoundState.Playing;
-            OnPlay.Throw();
+            (resume ? OnUnPause : OnPlay).Throw();
         }
 
         private async Task Start()
@@ -206,6 +212,7 @@ namespace SolbeTec.Sound
         {
             YYAL.AudioPause(m_instance);
             m_state = SoundState.Paused;
+            OnPause.Throw();
         }
 
         public bool Stop()

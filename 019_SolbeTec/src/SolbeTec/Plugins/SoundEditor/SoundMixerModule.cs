@@ -17,11 +17,12 @@ using Core.CoreOS.FileAPI;
 using FileError = Core.CoreOS.FileAPI.FileError;
 using yySoundAsset = SolbeTec.Resources.GMSound;   // avoids a class name clash
 using SolbeTec.Core.Utils;
+using SolbeTec.KeyboardShortcuts;
 
 namespace SolbeTec.Plugins.SoundEditor
 {
 	[global::CorePlugins.Attributes.Module("Sound Mixer", "Allows you to adjust volumes of many sounds at once")]
-	internal class SoundMixerModule: IModule, IDisposable, IResourceEditor
+	internal class SoundMixerModule: IProvideIDE, IDisposable, IResourceEditor
 	{
 		private sealed class MinimumWidths
 		{
@@ -87,6 +88,8 @@ namespace SolbeTec.Plugins.SoundEditor
 		private MessageDialog m_tooManyGroupsWarning;
 
 		private ModulePackage m_ide;
+		/// <summary>The group buttons' shortcuts (RegisterShortcuts), dropped on Dispose.</summary>
+		private readonly List<Shortcut> m_shortcuts = new List<Shortcut>();
 
 		private Guid m_id;
 		private Window m_editorWindow;
@@ -181,13 +184,13 @@ namespace SolbeTec.Plugins.SoundEditor
 					IReadOnlyList<IdReference> incoming = (IReadOnlyList<IdReference>)m_ide.Params[0];
 					if (incoming == null)
 					{
-						PluginManager.DeactivatePlugin(typeof(SoundMixerModule), this);
+						PluginManager.ResourceEditorManager.DeactivateModule(typeof(SoundMixerModule), this);
 						return;
 					}
 
 					for (int i = 0; i < incoming.Count; i++)
 					{
-						if (incoming[i].type == typeof(yySoundAsset))
+						if (incoming[i].resource is yySoundAsset)
 						{
 							sounds.Add(incoming[i]);
 						}
@@ -291,7 +294,7 @@ namespace SolbeTec.Plugins.SoundEditor
 					{
 						if (m_tooManyGroupsWarning != null)
 						{
-							m_tooManyGroupsWarning.Close(eWindowCloseReason.UserClose);
+							m_tooManyGroupsWarning.Close(eWindowCloseReason.Cancel);
 						}
 
 						m_tooManyGroupsWarning = MessageDialog.ShowWarning("SoundMixer_TooManyGroupsTitle", "SoundMixer_TooManyGroups", null, true);
@@ -319,9 +322,9 @@ namespace SolbeTec.Plugins.SoundEditor
 			return m_editorWindow;
 		}
 
-		private void Project_OnResourceAddedRemoved(IdReference _id)
+		private void Project_OnResourceAddedRemoved(ResourceBase _res)
 		{
-			if (_id.resource is GMAudioGroup)
+			if (_res is GMAudioGroup)
 			{
 				OnAudioGroupsChanged();
 			}
@@ -330,7 +333,7 @@ namespace SolbeTec.Plugins.SoundEditor
 		protected Grid SetupMixerGrid()
 		{
 			Grid mixerGrid = m_editorWindow.FindGadget<Grid>("mixer_grid");
-			mixerGrid.SplitterThickness.value = 2;
+			mixerGrid.SplitterThickness = GUIMeasurement.DpiPixels(2);
 
 			mixerGrid.OnPreviewDropTarget += (List<GUIBase> _dragGadgets, float _mousex, float _mousey) =>
 			{
@@ -486,7 +489,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			{
 				if (m_tooManyGroupsWarning != null)
 				{
-					m_tooManyGroupsWarning.Close(eWindowCloseReason.UserClose);
+					m_tooManyGroupsWarning.Close(eWindowCloseReason.Cancel);
 				}
 
 				m_tooManyGroupsWarning = MessageDialog.ShowWarning("SoundMixer_TooManyGroupsTitle", "SoundMixer_TooManyGroups", null, true);
@@ -596,7 +599,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				_index = mixerGrid.NumColumns - 1;
 			}
 
-			mixerGrid.InsertColumn(_index, new GridLayout(1));
+			mixerGrid.InsertColumn(_index, new GridLayout(1, eGridLayoutMode.RemainderProportion));
 			mixerGrid.AddChildGadget(mixerGroup, 0, _index, 1, 1);
 
 			UpdateMixerLinks(mixerGrid);
@@ -684,7 +687,7 @@ namespace SolbeTec.Plugins.SoundEditor
 
 				if (mixerGrid.NumColumns == 0)
 				{
-					m_editorWindow.Close(eWindowCloseReason.UserClose);
+					m_editorWindow.Close(eWindowCloseReason.Cancel);
 				}
 
 				UpdateMixerLinks(mixerGrid);
@@ -709,7 +712,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			// Choosing an audio group replaces the whole column. Every control is destroyed, which
 			// stops its sound and unlinks it from the group, and then every sound whose
 			// audioGroupId matches is added.
-			comboBox.OnSelectionChange += (GUIBase _selection) =>
+			comboBox.OnSelectionChange.DoEveryTime((GUIBase _selection) =>
 			{
 				var currentGroup = _selection.Tag as GMAudioGroup;
 
@@ -723,9 +726,9 @@ namespace SolbeTec.Plugins.SoundEditor
 
 				mixerColumn.Gadgets.Clear();
 
-				List<IdReference> sounds = ResourcesHelper.RetrieveResourceIdListByType<GMSound>().Where(_snd => ((GMSound)_snd.resource).audioGroupId == currentGroup.id).ToList();
+				List<IdReference> sounds = ResourcesHelper.RetrieveResourceIdListByType<GMSound>().Where(_snd => _snd.audioGroupId == currentGroup).Select(_snd => _snd.id).ToList();
 				AddSoundsToColumn(mixerGroup, sounds.ToList());
-			};
+			});
 
 			mixerGroupInfo.CheckActive();
 
@@ -746,8 +749,8 @@ namespace SolbeTec.Plugins.SoundEditor
 			fMinWidth += m_groupCount / 2 * (MinimumWidths.MINIMUM_LINK_SIZE + MinimumWidths.MARGIN);
 			fMinWidth += MinimumWidths.MINIMUM_ADD_BUTTON_SIZE + MinimumWidths.MARGIN;
 
-			m_editorWindow.SetMinimumSize(new GUIAlignmentInput(fMinWidth, eGUIAlignmentMode.FixedPixels, true), m_editorWindow.MinHeight);
-			m_editorWindow.Resize(new GUIAlignmentInput[] { m_editorWindow.Left, m_editorWindow.Top, m_editorWindow.Right, m_editorWindow.Bottom }, new GUIAlignmentInput(fMinWidth, eGUIAlignmentMode.FixedPixels, true), new GUIAlignmentInput(m_editorWindow.Height));
+			m_editorWindow.SetMinimumSize(new GUIAlignmentInput(fMinWidth, eGUIAlignmentMode.Pixel, true), m_editorWindow.MinHeight);
+			m_editorWindow.Resize(new GUIMeasurement[] { m_editorWindow.Left, m_editorWindow.Top, m_editorWindow.Right, m_editorWindow.Bottom }, new GUIAlignmentInput(fMinWidth, eGUIAlignmentMode.Pixel, true), new GUIAlignmentInput(m_editorWindow.Height));
 		}
 
 		private void SetMixerColumnDelegates(StackPanel _mixerColumn, GUIBase _mixerGroup)
@@ -778,10 +781,10 @@ namespace SolbeTec.Plugins.SoundEditor
 				return dropIndex;
 			};
 
-			_mixerColumn.OnDragEnter += (List<GUIBase> _dragGadgets, float _mousex, float _mousey) =>
+			_mixerColumn.OnDragEnter.DoEveryTime((List<GUIBase> _dragGadgets, float _mousex, float _mousey) =>
 			{
 				dragActionInProgress = true;
-			};
+			});
 
 			_mixerColumn.OnWillAcceptDragGadget += (List<GUIBase> _dragGadgets, float _mousex, float _mousey) =>
 			{
@@ -952,7 +955,7 @@ namespace SolbeTec.Plugins.SoundEditor
 
 					// Link columns have a fixed width made of the link layout width plus its left
 					// and right margins.
-					_mixerGrid.InsertColumn(linkCell, new GridLayout(linkWidth, eGridLayoutMode.Fixed));
+					_mixerGrid.InsertColumn(linkCell, new GridLayout(linkWidth, eGridLayoutMode.Pixel));
 					_mixerGrid.AddChildGadget(linkerSplit, 0, linkCell, 1, 1);
 				}
 
@@ -1411,10 +1414,13 @@ namespace SolbeTec.Plugins.SoundEditor
 
 			public void RegisterShortcuts(object owner)
 			{
-				KeyboardShortcutManager.RegisterButton("Sound Mixer", "mute_all", MuteButton, owner);
-				KeyboardShortcutManager.RegisterButton("Sound Mixer", "loop_all", LoopButton, owner);
-				KeyboardShortcutManager.RegisterButton("Sound Mixer", "play_all", PlayButton, owner);
-				KeyboardShortcutManager.RegisterButton("Sound Mixer", "rewind_all", StopButton, owner);
+				var module = (SoundMixerModule)owner;
+				foreach (var (name, button) in new (string, Button)[] { ("mute_all", MuteButton), ("loop_all", LoopButton), ("play_all", PlayButton), ("rewind_all", StopButton) })
+				{
+					var shortcut = new ModuleShortcut(name, () => button.ClickButton(false), module);
+					KeyboardShortcutManager.RegisterShortcut(shortcut);
+					module.m_shortcuts.Add(shortcut);
+				}
 			}
 
 			/// <summary>
@@ -1743,7 +1749,7 @@ namespace SolbeTec.Plugins.SoundEditor
 							titleBar.ToolTipCaption = sound.name;
 						}
 
-						instance.PathToSound = sound.adapter<GMSoundAdapter>().GetSoundPath();
+						instance.SwapAsset(sound);
 					}
 					else if ("volume" == _property)
 					{
@@ -1772,7 +1778,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			}
 		}
 
-		[SolbeTec.Plugins.Attributes.Function("mixer_stop_sound", "stop_sound", "Stop sound in mixer playing", "function")]
+		[global::CorePlugins.Attributes.PluginFunction("mixer_stop_sound", "stop_sound", "Stop sound in mixer playing", "function")]
 		public void StopSound(IdReference _controller)
 		{
 			List<SoundMixerInfo> mixerInfos;
@@ -1789,24 +1795,24 @@ namespace SolbeTec.Plugins.SoundEditor
 		{
 			// This is a depth-first search. It returns true as soon as any dragged resource node,
 			// or any leaf below one, is tagged with an IdReference.
-			Stack<ResourceTreeViewNode> nodes = new Stack<ResourceTreeViewNode>();
+			Stack<TreeViewNode> nodes = new Stack<TreeViewNode>();
 			for (int i = 0; i < _gadgets.Count; ++i)
 			{
-				if (_gadgets[i] is ResourceTreeViewNode)
+				if (_gadgets[i] is TreeViewNode)
 				{
-					nodes.Push(_gadgets[i] as ResourceTreeViewNode);
+					nodes.Push(_gadgets[i] as TreeViewNode);
 				}
 			}
 
 			while (nodes.Count != 0)
 			{
-				ResourceTreeViewNode node = nodes.Pop();
+				TreeViewNode node = nodes.Pop();
 				if (node.Tag is IdReference)
 					return true;
 
 				foreach (TreeViewNode child in node.Nodes)
 				{
-					ResourceTreeViewNode resourceChild = child as ResourceTreeViewNode;
+					TreeViewNode resourceChild = child as TreeViewNode;
 					if (child.Nodes.Count == 0)
 					{
 						if (resourceChild.Tag is IdReference)
@@ -1869,15 +1875,15 @@ namespace SolbeTec.Plugins.SoundEditor
 			m_dropTargetIndicator.Destroy();
 			m_editorWindow = null;
 
-			PluginManager.DeactivatePlugin(typeof(SoundMixerModule), this);
+			PluginManager.ResourceEditorManager.DeactivateModule(typeof(SoundMixerModule), this);
 		}
 
-		[SolbeTec.Plugins.Attributes.Function("close_sound_mixer", "close_project_layout", "Close sound mixer", "function")]
+		[global::CorePlugins.Attributes.PluginFunction("close_sound_mixer", "close_project_layout", "Close sound mixer", "function")]
 		public void close_sound_mixer()
 		{
 			if (m_editorWindow != null)
 			{
-				m_editorWindow.Close(eWindowCloseReason.UserClose);
+				m_editorWindow.Close(eWindowCloseReason.Cancel);
 			}
 		}
 
@@ -1934,7 +1940,7 @@ namespace SolbeTec.Plugins.SoundEditor
 								XmlElement soundElement = _xmlDoc.CreateElement("sound");
                                 var ctrlInfo = soundControl.Tag as MixerControlInfo;
 								if (ctrlInfo != null) {
-									soundElement.SetAttribute("name", ctrlInfo.sound.name);
+									soundElement.SetAttribute("name", ctrlInfo.sound.resource.name);
 
 									mixerColumn.AppendChild(soundElement);
                                     ++numSounds;
@@ -2165,12 +2171,12 @@ namespace SolbeTec.Plugins.SoundEditor
 			// The UI thread waits at most 5 × 100 ms = 0.5 s for the stream properties. If they
 			// are still missing, the control is built anyway and the slider maximum uses whatever
 			// Duration reports at that point.
-			SoundInstance iSound = new SoundInstance(_sound.adapter<GMSoundAdapter>().GetSoundPath());
+			SoundInstance iSound = new SoundInstance(new PlaybackConfiguration { sound = _sound.resource as GMSound });
 
 			// Give the sound a short while to retrieve its properties (e.g. duration)
 			for (int i = 0; i < 5; ++i)
 			{
-				if (iSound.AudioStream.HasRetrievedProperties)
+				if (iSound.AssetHandle != -1)
 				{
 					break;
 				}
@@ -2201,7 +2207,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			mixerControl.BindModelObject(sndObj);
 			mixerControl.StyleName = InactiveMixerControl;
 			// The control fills the full width of its column.
-			mixerControl.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Proportional, false);
+			mixerControl.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Percentage, false);
 
 			Button playButton = mixerControl.FindGadget<Button>("play_button");
 			ToggleButton loopButton = mixerControl.FindGadget<ToggleButton>("loop_button");
@@ -2223,11 +2229,11 @@ namespace SolbeTec.Plugins.SoundEditor
 
 			Group titleGroup = mixerControl.FindGadget<Group>("titlebar");
 
-			windowTitle.Caption = _sound.name;
-			titleGroup.ToolTipCaption = _sound.name;
+			windowTitle.Caption = _sound.resource.name;
+			titleGroup.ToolTipCaption = _sound.resource.name;
 
 			positionSlider.MinValue = 0;
-			positionSlider.MaxValue = iSound.AudioStream.Duration;
+			positionSlider.MaxValue = iSound.Duration;
 
 			compactDuration.Caption = "";
 
@@ -2241,7 +2247,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				// click starts or resumes it.
 				if (playButton.Icon.Contains(RalvoVel.GetFileName(PlayButtonImage)))
 				{
-					if (AudioDeviceManager.PreferredDevice == null)
+					if (SoundDeviceManager.PreferredDevice == null)
 					{
 						DisplayDeviceErrorDialog();
 						return;
@@ -2256,7 +2262,7 @@ namespace SolbeTec.Plugins.SoundEditor
 						iSound.Play();
 						if (restorePosition)
 						{
-							iSound.Seek(positionToStartFrom);
+							iSound.Offset = positionToStartFrom;
 						}
 
 						playButton.Icon = PauseButtonImage;
@@ -2277,18 +2283,18 @@ namespace SolbeTec.Plugins.SoundEditor
 			};
 			info.onSeekCallback = (float _value) =>
 			{
-				iSound.Seek(_value);
+				iSound.Offset = _value;
 			};
 			info.duration = expandedDuration;
 			info.positionSlider = positionSlider;
 			mixerControl.Tag = info;
 
 			info.duration.LocalisationCaption = "SoundMixer_Duration";
-			info.duration.LocalisationArguments = new string[] { (iSound.AudioStream.StreamPositionInSeconds).ToString("0.00"), (iSound.AudioStream.Duration).ToString("0.00") };
+			info.duration.LocalisationArguments = new string[] { (iSound.Offset).ToString("0.00"), (iSound.Duration).ToString("0.00") };
 
 			positionSlider.OnSliderValueChanged += (float _value) =>
 			{
-				info.duration.LocalisationArguments = new string[] { _value.ToString("0.00"), (iSound.AudioStream.Duration).ToString("0.00") };
+				info.duration.LocalisationArguments = new string[] { _value.ToString("0.00"), (iSound.Duration).ToString("0.00") };
 			};
 
 			List<GUIBase> flowGadgets = new List<GUIBase>();
@@ -2299,13 +2305,13 @@ namespace SolbeTec.Plugins.SoundEditor
 			float controlGridHeight = mixerControl.GridRowLayout[2].value;
 
 			// Sound Toggle Button
-			expand.OnButtonClick += () =>
+			expand.OnButtonClick.DoEveryTime(() =>
 			{
 				if (expand.Icon.Contains(RalvoVel.GetFileName(ExpandDownButtonImage)))
 				{
 					// controlGridHeight is the expanded height of row 2, taken when the control
 					// was created. Setting the row to 0 collapses it.
-					mixerControl.GridRowLayout[2].value = controlGridHeight;
+					mixerControl.GridRowLayout[2] = new GridLayout(controlGridHeight, mixerControl.GridRowLayout[2].mode);
 
 					foreach (GUIBase f in flowGadgets)
 						f.AcceptsFlow = true;
@@ -2318,7 +2324,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				}
 				else
 				{
-					mixerControl.GridRowLayout[2].value = 0;
+					mixerControl.GridRowLayout[2] = new GridLayout(0, mixerControl.GridRowLayout[2].mode);
 
 					foreach (GUIBase f in flowGadgets)
 						f.AcceptsFlow = false;
@@ -2331,7 +2337,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				}
 
 				info.duration.LocalisationCaption = "SoundMixer_Duration";
-				info.duration.LocalisationArguments = new string[] { (iSound.AudioStream.StreamPositionInSeconds).ToString("0.00"), (iSound.AudioStream.Duration).ToString("0.00") };
+				info.duration.LocalisationArguments = new string[] { (iSound.Offset).ToString("0.00"), (iSound.Duration).ToString("0.00") };
 
 				mixerControl.DirtyLayout();
 
@@ -2344,7 +2350,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				};
 
 				mixerControl.OnLayoutUpdate += dirtyCols;
-			};
+			});
 
 			// The play button toggles between play and pause
 			playButton.OnButtonClick += () =>
@@ -2352,7 +2358,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				// If the state was stopped, start from the beginning once all clicks have been resolved
 				if (playButton.Icon.Contains(RalvoVel.GetFileName(PlayButtonImage)))
 				{
-					if (AudioDeviceManager.PreferredDevice == null)
+					if (SoundDeviceManager.PreferredDevice == null)
 					{
 						DisplayDeviceErrorDialog();
 						return;
@@ -2364,7 +2370,7 @@ namespace SolbeTec.Plugins.SoundEditor
 					iSound.Play();
 					if (restorePosition)
 					{
-						iSound.Seek(positionToStartFrom);
+						iSound.Offset = positionToStartFrom;
 					}
 
 					playButton.Icon = PauseButtonImage;
@@ -2402,12 +2408,12 @@ namespace SolbeTec.Plugins.SoundEditor
 				info.Muted = _mute;
 				if (_mute)
 				{
-					iSound.Volume = 0;
+					iSound.Gain = 0;
 					muteButton.Icon = MuteButtonImage;
 				}
 				else
 				{
-					iSound.Volume = ((GMSound)_sound.resource).volume;
+					iSound.Gain = ((GMSound)_sound.resource).volume;
 					muteButton.Icon = VolumeButtonImage;
 				}
 			};
@@ -2431,7 +2437,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			LoopEvent onLoop = (bool _loop) =>
 			{
 				info.Looped = _loop;
-				iSound.IsLooping = _loop;
+				iSound.Loop = _loop;
 				loopButton.Pressed = _loop;
 			};
 			info.OnLoop += onLoop;
@@ -2454,7 +2460,7 @@ namespace SolbeTec.Plugins.SoundEditor
 					info.MuteChanged();
 				}
 
-				iSound.Volume = _value;
+				iSound.Gain = _value;
 			};
 
 			info.onVolumeChangeComplete = (float _value) =>
@@ -2505,49 +2511,45 @@ namespace SolbeTec.Plugins.SoundEditor
 			_sound.resource.OnDeleted += OnSoundDelete;
 
 			/* Sound Events */
-			iSound.OnStartLoop += () =>
+			iSound.OnEnableLoop.DoEveryTime(() =>
 			{
 				// Playback events do not touch the UI directly. They queue a one-shot handler for
 				// the next post-layout pass, and the handler removes itself the first time it
 				// runs.
-				WindowManager.OnPostLayout += toggleLoop;
+				WindowManager.OnPostLayout.DoOnce(toggleLoop);
 				void toggleLoop()
 				{
-					WindowManager.OnPostLayout -= toggleLoop;
 					loopButton.Pressed = true;
 				}
-			};
+			});
 
-			iSound.OnStopLoop += () =>
+			iSound.OnDisableLoop.DoEveryTime(() =>
 			{
-				WindowManager.OnPostLayout += toggleLoop;
+				WindowManager.OnPostLayout.DoOnce(toggleLoop);
 				void toggleLoop()
 				{
-					WindowManager.OnPostLayout -= toggleLoop;
 					loopButton.Pressed = false;
 				}
-			};
+			});
 
 
-			iSound.OnStartPlay += () =>
+			iSound.OnPlay.DoEveryTime(() =>
 			{
-				WindowManager.OnPostLayout += toggleplay;
+				WindowManager.OnPostLayout.DoOnce(toggleplay);
 				void toggleplay()
 				{
-					WindowManager.OnPostLayout -= toggleplay;
 					windowTitleBar.StyleName = ActiveMixerTitle;
 					mixerControl.StyleName = ActiveMixerControl;
 					info.Playing = true;
 					info.PlayChanged();
 				}
-			};
+			});
 
-			iSound.OnPause += () =>
+			iSound.OnPause.DoEveryTime(() =>
 			{
-				WindowManager.OnPostLayout += toggleplay;
+				WindowManager.OnPostLayout.DoOnce(toggleplay);
 				void toggleplay()
 				{
-					WindowManager.OnPostLayout -= toggleplay;
 					if (!windowTitleBar.HasFocus)
 					{
 						windowTitleBar.StyleName = InactiveMixerTitle;
@@ -2557,28 +2559,26 @@ namespace SolbeTec.Plugins.SoundEditor
 					info.Playing = false;
 					info.PlayChanged();
 				}
-			};
+			});
 
-			iSound.OnUnPause += () =>
+			iSound.OnUnPause.DoEveryTime(() =>
 			{
-				WindowManager.OnPostLayout += toggleplay;
+				WindowManager.OnPostLayout.DoOnce(toggleplay);
 				void toggleplay()
 				{
-					WindowManager.OnPostLayout -= toggleplay;
 					windowTitleBar.StyleName = ActiveMixerTitle;
 
 					mixerControl.StyleName = ActiveMixerControl;
 					info.Playing = true;
 					info.PlayChanged();
 				}
-			};
+			});
 
-			iSound.OnStopPlay += () =>
+			iSound.OnStop.DoEveryTime(() =>
 			{
-				WindowManager.OnPostLayout += toggleplay;
+				WindowManager.OnPostLayout.DoOnce(toggleplay);
 				void toggleplay()
 				{
-					WindowManager.OnPostLayout -= toggleplay;
 					// Tidying up after a rename is left until playback has really stopped.
 					// OnSoundChange sets PathRenamed when its Stop call succeeds.
 					if (iSound.PathRenamed)
@@ -2606,7 +2606,7 @@ namespace SolbeTec.Plugins.SoundEditor
 						info.PlayChanged();
 					}
 				}
-			};
+			});
 
 			volumeSlider.SliderValue = (_sound.resource as GMSound).volume;
 			volumeSlider.OnSliderValueChanged += info.onVolumeChanged;
@@ -2618,7 +2618,7 @@ namespace SolbeTec.Plugins.SoundEditor
 			sndInfo.Panel = mixerControl;
 			sndInfo.Instance = iSound;
 
-			iSound.Volume = ((GMSound)_sound.resource).volume;
+			iSound.Gain = ((GMSound)_sound.resource).volume;
 			sndInfo.Controller = _sound;
 
 			List<SoundMixerInfo> list;
@@ -2630,9 +2630,9 @@ namespace SolbeTec.Plugins.SoundEditor
 			m_sounds[_sound].Add(sndInfo);
 			// If the sound file is missing, every playback control is disabled and the control
 			// counts as disabled for the group's active check.
-			FileSystem.FileExists(iSound.PathToSound, (FileOpCompleteCallback)((object _status, object _userData) =>
+			FileSystem.FileExists(((GMSound)_sound.resource).GetFullSoundPath(), (FileOpCompleteCallback)((object _status, object _userData) =>
 			{
-				if ((FileError)_status != FileError.FL_NO_ERROR)
+				if ((FileError)_status != FileError.OK)
 				{
 					playButton.Deactivated = true;
 					stopButton.Deactivated = true;
@@ -2656,7 +2656,7 @@ namespace SolbeTec.Plugins.SoundEditor
 				info.CheckActive();
 			};
 
-			WindowManager.OnPostLayout += fixupFooter;
+			WindowManager.OnPostLayout.DoOnce(fixupFooter);
 
 			return mixerControl;
 		}
@@ -2668,7 +2668,7 @@ namespace SolbeTec.Plugins.SoundEditor
 		 * need to check the file exists, as this function is called whether the file copy was a
 		 * success or not.
 		 */
-		[SolbeTec.Plugins.Attributes.Function("sound_mixer_file_updated", "sound_file_updated", "Sound Editor has updated the file, so we need to check and enable our buttons", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("sound_mixer_file_updated", "sound_file_updated", "Sound Editor has updated the file, so we need to check and enable our buttons", "command")]
 		public void OnSoundFileChanged(IdReference _resource)
 		{
 			List<SoundMixerInfo> mixerInfos;
@@ -2677,14 +2677,14 @@ namespace SolbeTec.Plugins.SoundEditor
 
 			// The path is macro-expanded before the file check. Every control for the resource
 			// takes the new path and is then enabled or disabled.
-			string soundFilePath = MacroExpansion.Expand(_resource.adapter<GMSoundAdapter>().GetSoundPath());
+			string soundFilePath = ((GMSound)_resource.resource).GetFullSoundPath();
 			FileSystem.FileExists(soundFilePath, (FileOpCompleteCallback)((object _status, object _userData) =>
 			{
 				foreach(SoundMixerInfo info in mixerInfos)
 				{
-					info.Instance.PathToSound = soundFilePath;
+					info.Instance.SwapAsset((GMSound)_resource.resource);
 
-					if ((FileError)_status == FileError.FL_NO_ERROR)
+					if ((FileError)_status == FileError.OK)
 					{
 						UnlockPlayButtons(info);
 					}
@@ -2746,9 +2746,9 @@ namespace SolbeTec.Plugins.SoundEditor
 
 				// The file may have been replaced, so the duration is read again and the position
 				// goes back to zero.
-				float soundDuration = _info.Instance.AudioStream.Duration;
+				float soundDuration = _info.Instance.Duration;
 
-				ctrlInfo.duration.Caption = _info.Instance.AudioStream.StreamPositionInSeconds.ToString("0.00") + " / " + soundDuration.ToString("0.00") + "s";
+				ctrlInfo.duration.Caption = _info.Instance.Offset.ToString("0.00") + " / " + soundDuration.ToString("0.00") + "s";
 				positionSlider.MaxValue = soundDuration;
 				positionSlider.SliderValue = 0.0f;
 			}
@@ -2757,7 +2757,7 @@ namespace SolbeTec.Plugins.SoundEditor
 		/*
 		 * Bookmarks
 		 */
-		[SolbeTec.Plugins.Attributes.Function("set_bookmark", "", "Set a bookmark", "function")]
+		[global::CorePlugins.Attributes.PluginFunction("set_bookmark", "", "Set a bookmark", "function")]
 		public SoundMixerBookmark SetBookmark()
 		{
 			SoundMixerBookmark bookmark = new SoundMixerBookmark();
@@ -2793,7 +2793,7 @@ namespace SolbeTec.Plugins.SoundEditor
 					{
 						MixerControlInfo ctrlInfo = soundControl.Tag as MixerControlInfo;
 						if (ctrlInfo != null)
-							groupSounds.Add(ctrlInfo.sound.name);
+							groupSounds.Add(ctrlInfo.sound.resource.name);
 					}
 				}
 
@@ -2845,7 +2845,7 @@ namespace SolbeTec.Plugins.SoundEditor
                     openSoundMixer = module.m_editorWindow;
                     m_ide.WindowManager.SetFocus(openSoundMixer);
                     m_ide.WindowManager.PanToGadget(openSoundMixer);
-                    PluginManager.DeactivatePlugin(this.GetType(), this);
+                    PluginManager.ResourceEditorManager.DeactivateModule(this.GetType(), this);
                 }
                 else
                 {
@@ -2863,7 +2863,7 @@ namespace SolbeTec.Plugins.SoundEditor
             }
 		}
 
-		[SolbeTec.Plugins.Attributes.Function("sound_mixer_tick", "ide_tick", "Tick the module...", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("sound_mixer_tick", "ide_tick", "Tick the module...", "command")]
 		public void Tick()
 		{
 			if (m_sounds == null)
@@ -2883,7 +2883,7 @@ namespace SolbeTec.Plugins.SoundEditor
 							{
 								// Need to detach the delegate callback for one frame so we can update the position
 								ctrlInfo.positionSlider.OnSliderChangeComplete -= ctrlInfo.onSeekCallback;
-								ctrlInfo.positionSlider.SliderValue = info.Instance.AudioStream.StreamPositionInSeconds;
+								ctrlInfo.positionSlider.SliderValue = info.Instance.Offset;
 								ctrlInfo.positionSlider.OnSliderChangeComplete += ctrlInfo.onSeekCallback;
 							}
 						}
@@ -2907,7 +2907,9 @@ namespace SolbeTec.Plugins.SoundEditor
 				if (disposing)
 				{
 					// Dispose of managed resources here.
-					KeyboardShortcutManager.UnregisterModuleButtons("Sound Mixer", this);
+					foreach (Shortcut shortcut in m_shortcuts)
+						KeyboardShortcutManager.UnregisterShortcut(shortcut);
+					m_shortcuts.Clear();
 				}
 
 				disposed = true;
