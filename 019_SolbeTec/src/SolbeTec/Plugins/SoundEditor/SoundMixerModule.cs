@@ -181,7 +181,8 @@ namespace SolbeTec.Plugins.SoundEditor
 				else
 				{
 					// Get Sounds parameter
-					IReadOnlyList<IdReference> incoming = (IReadOnlyList<IdReference>)m_ide.Params[0];
+					// The sound editor and asset menus hand over a list of the sounds themselves.
+					IReadOnlyList<ResourceBase> incoming = m_ide.Params[0] as IReadOnlyList<ResourceBase>;
 					if (incoming == null)
 					{
 						PluginManager.ResourceEditorManager.DeactivateModule(typeof(SoundMixerModule), this);
@@ -190,9 +191,9 @@ namespace SolbeTec.Plugins.SoundEditor
 
 					for (int i = 0; i < incoming.Count; i++)
 					{
-						if (incoming[i].resource is yySoundAsset)
+						if (incoming[i] is yySoundAsset)
 						{
-							sounds.Add(incoming[i]);
+							sounds.Add(incoming[i].id);
 						}
 					}
 				}
