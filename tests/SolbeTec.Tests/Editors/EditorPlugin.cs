@@ -10,7 +10,7 @@ namespace SolbeTec.Tests.Editors
 	/// <summary>
 	/// An editor plugin as the program loads it: its bundle, written by the build into the IDE's
 	/// Plugins folder, listed in plugins.json beside the loader list (the hotkey bundle) in the
-	/// working folder, and loaded by PluginManager; its layouts from the skin's per-part file.
+	/// working folder, and loaded by PluginManager; its layouts and styles from the skin's per-part files.
 	/// </summary>
 	internal sealed class EditorPlugin : IDisposable
 	{
@@ -74,6 +74,9 @@ namespace SolbeTec.Tests.Editors
 				Directory.SetCurrentDirectory(cwd);
 			}
 			LayoutManager.RegisterLayoutFile(Path.Combine(RepoRoot, "008_SolbeTec", "Plugins", "Skin", "Dark", "Layouts", _bundle + ".xml"));
+			string styles = Path.Combine(RepoRoot, "008_SolbeTec", "Plugins", "Skin", "Dark", "Styles", _bundle + ".json");
+			if (File.Exists(styles))
+				SolbeTec.GUI.Styles.StyleManager.Load(styles).wait();
 		}
 
 		public void Dispose()

@@ -14,26 +14,52 @@ using Xunit;
 namespace SolbeTec.Tests.Editors
 {
 	/// <summary>
-	/// The sound editor plugin loaded by the plugin manager, opened on a sound of an open project by
-	/// its create command, the sound's volume and compression changed in it and the project saved.
+	/// The sound editor plugin loaded by the plugin manager: its editor and its mixer opened on a
+	/// sound of an open project by their create commands.
 	/// </summary>
 	[Collection("CoreOS SDL")]
-	public class SoundEditorTests
+	public class SoundEditorTests : IClassFixture<SoundEditorTests.SoundPlugin>
 	{
+		/// <summary>The plugin, loaded once for the class, behind the audio devices the IDE has set up.</summary>
+		public sealed class SoundPlugin : IDisposable
+		{
+			public readonly GuiDesk Desk = new GuiDesk();
+			private readonly EditorPlugin m_plugin;
+
+			public SoundPlugin()
+			{
+				m_plugin = new EditorPlugin("SoundEditor", Desk);
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+			}
+
+			public void Dispose()
+			{
+				m_plugin.Dispose();
+				Desk.Dispose();
+			}
+		}
+
+		private readonly GuiDesk m_desk;
+
+		public SoundEditorTests(SoundPlugin _plugin) => m_desk = _plugin.Desk;
+
+		/// <summary>A sound with its file in the project, opened by _command.</summary>
+		private static (GMSound, Window) Open(GuiDesk _desk, IdeProject _project, string _command)
+		{
+			var sound = new GMSound { name = "snd_hit" };
+			Assert.True(_project.Project.AddResourceToProject(sound, _project.Project, true, true));
+			Directory.CreateDirectory(Path.Combine(_project.Dir, "sounds", "snd_hit"));
+			File.WriteAllBytes(Path.Combine(_project.Dir, "sounds", "snd_hit", "snd_hit.wav"), new byte[44]);
+			sound.SetSoundPath(".wav");
+			Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
+			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()));
+		}
+
 		[Fact]
 		public void VolumeAndCompressionEditedInTheSoundEditorAreSavedToTheSoundsYy()
 		{
-			using var desk = new GuiDesk();
-			using var plugin = new EditorPlugin("SoundEditor", desk);
 			using var project = new IdeProject();
-			var sound = new GMSound { name = "snd_hit" };
-			Assert.True(project.Project.AddResourceToProject(sound, project.Project, true, true));
-			Directory.CreateDirectory(Path.Combine(project.Dir, "sounds", "snd_hit"));
-			File.WriteAllBytes(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.wav"), new byte[44]);
-			sound.SetSoundPath(".wav");
-
-			Command.execute("open_sound_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
-			var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+			var (_, window) = Open(m_desk, project, "open_sound_editor");
 			window.FindGadget<Slider>("VolumeSlider").OnSliderChangeComplete.Throw(0.25f);
 			var radio = window.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioGroup>("compression_radio");
 			radio.SelectedIndex = (int)eGMSoundCompression.Compressed;
@@ -46,6 +72,21 @@ namespace SolbeTec.Tests.Editors
 			var yy = JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.yy")));
 			Assert.Equal(0.25f, (float)yy["volume"]);
 			Assert.Equal((int)eGMSoundCompression.Compressed, (int)yy["compression"]);
+			window.Close(eWindowCloseReason.Cancel);
+		}
+
+		[Fact]
+		public void TheMixerListsASoundAndPlaysAndStopsItThroughTheAudioEngine()
+		{
+			using var project = new IdeProject();
+			var (_, window) = Open(m_desk, project, "open_sound_mixer");
+
+			Assert.Equal("snd_hit", window.FindGadget<Label>("sound_name").Caption);
+			var play = window.FindGadget<Button>("play_button");
+			play.ClickButton();
+			Assert.Contains("pause", play.Icon);
+			window.FindGadget<Button>("stop_button").ClickButton();
+			Assert.Contains("play", play.Icon);
 			window.Close(eWindowCloseReason.Cancel);
 		}
 	}
