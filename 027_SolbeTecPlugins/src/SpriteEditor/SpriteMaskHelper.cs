@@ -10,6 +10,9 @@ namespace SolbeTec.Plugins.SpriteEditor
 {
     static class SpriteMaskHelper
     {
+        /// <summary>The alpha of a texel as the texture data holds it (its top byte).</summary>
+        private static uint Alpha(this uint _texel) => _texel >> 24;
+
         public const int MASK_ELLIPSE_SMOOTHNESS = 32;
 
         /// <summary>
@@ -93,7 +96,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             switch (_sprite.bboxMode)
             {
-                case eBboxMode.BboxMode_Automatic:
+                case eBboxMode.Automatic:
                     bboxRect = CropSpriteByTolerance(_textures, _sprite.collisionTolerance);
 
                     // In automatic mode the shape is anchored at 0,0. The inclusive right and
@@ -105,8 +108,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                     bboxRect.bottom++;
 
                     break;
-                case eBboxMode.BboxMode_FullImage:
-                case eBboxMode.BboxMode_PartiallyAutomatic:
+                case eBboxMode.FullImage:
                     bboxRect = new irect(0, 0, _textureRef.width, _textureRef.height);
                     break;
             }
@@ -115,7 +117,7 @@ namespace SolbeTec.Plugins.SpriteEditor
             Scene.PushRenderTarget(_textureRef, true);
             switch (_sprite.collisionKind)
             {
-                case eSpriteColKind.SpriteKind_Ellipse:
+                case eSpriteColKind.Ellipse:
                     {
                         point ellipseCenter = bboxRect.Centre();
                         Scene.DrawEllipse(ellipseCenter.x, ellipseCenter.y,
@@ -124,7 +126,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                                         MASK_ELLIPSE_SMOOTHNESS, Colour.Black);
                         break;
                     }
-                case eSpriteColKind.SpriteKind_Diamond:
+                case eSpriteColKind.Diamond:
                     {
                         Scene.DrawDiamond(bboxRect.left, bboxRect.top,
                                         bboxRect.w, bboxRect.h,

@@ -18,31 +18,8 @@ namespace SolbeTec.Tests.Editors
 	/// sound of an open project by their create commands.
 	/// </summary>
 	[Collection("CoreOS SDL")]
-	public class SoundEditorTests : IClassFixture<SoundEditorTests.SoundPlugin>
+	public class SoundEditorTests
 	{
-		/// <summary>The plugin, loaded once for the class, behind the audio devices the IDE has set up.</summary>
-		public sealed class SoundPlugin : IDisposable
-		{
-			public readonly GuiDesk Desk = new GuiDesk();
-			private readonly EditorPlugin m_plugin;
-
-			public SoundPlugin()
-			{
-				m_plugin = new EditorPlugin("SoundEditor", Desk);
-				SolbeTec.Sound.SoundDeviceManager.Initialise();
-			}
-
-			public void Dispose()
-			{
-				m_plugin.Dispose();
-				Desk.Dispose();
-			}
-		}
-
-		private readonly GuiDesk m_desk;
-
-		public SoundEditorTests(SoundPlugin _plugin) => m_desk = _plugin.Desk;
-
 		/// <summary>A sound with its file in the project, opened by _command.</summary>
 		private static (GMSound, Window) Open(GuiDesk _desk, IdeProject _project, string _command)
 		{
@@ -58,36 +35,45 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void VolumeAndCompressionEditedInTheSoundEditorAreSavedToTheSoundsYy()
 		{
-			using var project = new IdeProject();
-			var (_, window) = Open(m_desk, project, "open_sound_editor");
-			window.FindGadget<Slider>("VolumeSlider").OnSliderChangeComplete.Throw(0.25f);
-			var radio = window.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioGroup>("compression_radio");
-			radio.SelectedIndex = (int)eGMSoundCompression.Compressed;
-			radio.OnValueChanged.Throw(radio.ValueToString());
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (_, window) = Open(desk, project, "open_sound_editor");
+				window.FindGadget<Slider>("VolumeSlider").OnSliderChangeComplete.Throw(0.25f);
+				var radio = window.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioGroup>("compression_radio");
+				radio.SelectedIndex = (int)eGMSoundCompression.Compressed;
+				radio.OnValueChanged.Throw(radio.ValueToString());
 
-			var done = new ManualResetEventSlim();
-			bool ok = false;
-			project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
-			Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
-			var yy = JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.yy")));
-			Assert.Equal(0.25f, (float)yy["volume"]);
-			Assert.Equal((int)eGMSoundCompression.Compressed, (int)yy["compression"]);
-			window.Close(eWindowCloseReason.Cancel);
+				var done = new ManualResetEventSlim();
+				bool ok = false;
+				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
+				var yy = JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.yy")));
+				Assert.Equal(0.25f, (float)yy["volume"]);
+				Assert.Equal((int)eGMSoundCompression.Compressed, (int)yy["compression"]);
+				window.Close(eWindowCloseReason.Cancel);
+			});
 		}
 
 		[Fact]
 		public void TheMixerListsASoundAndPlaysAndStopsItThroughTheAudioEngine()
 		{
-			using var project = new IdeProject();
-			var (_, window) = Open(m_desk, project, "open_sound_mixer");
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+				var (_, window) = Open(desk, project, "open_sound_mixer");
 
-			Assert.Equal("snd_hit", window.FindGadget<Label>("sound_name").Caption);
-			var play = window.FindGadget<Button>("play_button");
-			play.ClickButton();
-			Assert.Contains("pause", play.Icon);
-			window.FindGadget<Button>("stop_button").ClickButton();
-			Assert.Contains("play", play.Icon);
-			window.Close(eWindowCloseReason.Cancel);
+				Assert.Equal("snd_hit", window.FindGadget<Label>("sound_name").Caption);
+				var play = window.FindGadget<Button>("play_button");
+				play.ClickButton();
+				Assert.Contains("pause", play.Icon);
+				window.FindGadget<Button>("stop_button").ClickButton();
+				Assert.Contains("play", play.Icon);
+				window.Close(eWindowCloseReason.Cancel);
+			});
 		}
 	}
 }

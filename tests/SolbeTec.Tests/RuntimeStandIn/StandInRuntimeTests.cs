@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Resources;
+using SolbeTec.Runtime;
+using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.IDE;
+using SolbeTec.TextEditor;
+using SolbeTec.User;
+using SolbeTec.Utils;
+using Xunit;
+
+namespace SolbeTec.Tests.RuntimeStandIn
+{
+	/// <summary>
+	/// The installed runtime the IDE builds with and converts projects through, found as the program
+	/// finds it: the runtime base folder (a macro of the signed configuration) holds the runtime list
+	/// and the runtime's folder, and the account code's runtime step makes the installed one active,
+	/// which sets ${runtimeLocation}. No one signs in: the tests start at that step.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class StandInRuntimeTests : IDisposable
+	{
+		private static readonly string StubRuntime = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime"));
+
+		private readonly string m_dir = IdeSetUp.Start("runtime-standin-");
+
+		public void Dispose()
+		{
+			RuntimeEntry.Active = null;
+			try { Directory.Delete(m_dir, true); } catch (IOException) { }
+		}
+
+		/// <summary>
+		/// The runtime base folder as the signed configuration gives it, then the account code's
+		/// step that picks the runtime from the runtime list (as it runs after a sign-in).
+		/// </summary>
+		private static void ActivateStandIn()
+		{
+			MacroExpansion.Add("runtimeBaseLocation", StubRuntime);
+			// IDE.Initialise makes the runtime list before the account code fills it
+			typeof(SolbeTec.IDE).GetProperty("Runtimes").SetValue(null, new List<RuntimeEntry>());
+			RuntimeEntry.Active = null;
+			global::A.UserAccountManager man = SolbeTec.IDE.UserManager;
+			man.bqu.State = eLoginState.RuntimeRSSDownloaded;
+			man.E();
+		}
+
+		private static readonly Assembly MiscPlugins = typeof(SolbeTec.Plugins.MiscPlugins.ProgramFlowDialogs).Assembly;
+
+		private static object CallMisc(string _type, string _method, params object[] _args) =>
+			MiscPlugins.GetType("SolbeTec.Plugins.MiscPlugins." + _type).GetMethod(_method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, _args);
+
+		/// <summary>
+		/// A build step as the build's modules hand it on (RunLinux, CleanProgram): the build
+		/// environment with the output file, written to the build file, and the build tool run on it
+		/// (Common.WriteToBuildFile); gives the tool's exit code and its lines on the build output.
+		/// </summary>
+		private static (int exit, List<string> lines) BuildStep(string _command)
+		{
+			var env = (Dictionary<string, string>)CallMisc("Build.Common", "CreateDefaultEnvironment", "VM");
+			env["compile_output_file_name"] = Path.Combine((string)CallMisc("Build.Common", "DestFolder", "VM"), "Game.win");
+			var lines = new List<string>();
+			StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { if (_stream.HasFlag(eOutputStream.Output)) lock (lines) lines.Add(_text as string); };
+			StudioConsole.OnWrite.DoEveryTime(heard);
+			int exit = int.MinValue;
+			var done = new ManualResetEventSlim();
+			CmdProcess.OnCmdCompletion completed = _code => { exit = _code; done.Set(); };
+			try
+			{
+				CallMisc("Build.Common", "WriteToBuildFile", env, _command, completed, true);
+				// the main loop's file system tick runs the writes' callbacks
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return done.IsSet; }, TimeSpan.FromSeconds(30)));
+			}
+			finally { StudioConsole.OnWrite.Remove(heard); }
+			lock (lines) return (exit, lines.ToList());
+		}
+
+		[Fact]
+		public void TheActiveRuntimesBuildToolReportsAnUnbalancedBracketWithScriptAndLineAndCleans()
+		{
+			ActivateStandIn();
+			Assert.Equal(new Version(1, 0, 0, 0), RuntimeEntry.Active.Version);
+			Assert.Equal(Path.Combine(StubRuntime, "runtime-1.0.0.0"), MacroExpansion.Expand("${runtimeLocation}"));
+			// the build tool's path as the signed configuration names it, under the active runtime, and
+			// the folders the IDE's start names
+			MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
+			foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory", "user_directory" })
+				MacroExpansion.Add(folder, Path.Combine(m_dir, folder));
+			IdeProject.SetUpIde();
+			using var project = new IdeProject("function player_jump(_height)\n{\n\treturn max(_height, 2;\n}\n");
+			string output = (string)CallMisc("Build.Common", "DestFolder", "VM");
+
+			var (exit, lines) = BuildStep("Linux Run");
+
+			Assert.NotEqual(0, exit);
+			string error = Assert.Single(lines, line => line.StartsWith("Error : "));
+			// what the compile errors panel reads from the line: the script and the line (counted from 0)
+			var result = (SearchReplace.Result)CallMisc("ErrorParsing.CommonErrorParsing", "ParseCompileError", error);
+			Assert.Same(project.Project.FindResourceByName("scr_player_move"), result.resource);
+			Assert.Equal(2, result.lineNum);
+			Assert.DoesNotContain("Igor complete.", lines);
+
+			File.WriteAllText(Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2);\n}\n");
+			(exit, lines) = BuildStep("Linux Run");
+
+			Assert.Equal(0, exit);
+			Assert.Equal("Igor complete.", lines.Last());
+			Assert.True(File.Exists(Path.Combine(output, "Game.win")));
+
+			(exit, _) = BuildStep("Linux Clean");
+
+			Assert.Equal(0, exit);
+			Assert.False(Directory.Exists(output));
+		}
+
+		[Fact]
+		public void AnOlderProjectsImportIsRefusedByTheProjectTool()
+		{
+			ActivateStandIn();
+			MacroExpansion.Add("temp_directory", Path.Combine(m_dir, "temp"));
+			// the IDE's start: the project tool's preferences, then the resource types list it hands the tool
+			ProjectTool.Initialize();
+			ProjectTool.EnsureResourceTypesListFileCreated();
+			PreferencesManager.Set(ProjectToolPrefs.LocationOverrideName, MacroExpansion.Expand("${runtimeLocation}/bin/ProjectTool"));
+			string gmx = Path.Combine(m_dir, "Old", "Old.project.gmx");
+			Directory.CreateDirectory(Path.GetDirectoryName(gmx));
+			File.WriteAllText(gmx, "<assets><scripts name=\"scripts\"/></assets>");
+			string destination = Path.Combine(m_dir, "New", "Old.yyp");
+			var done = new ManualResetEventSlim();
+			(bool started, int exit, System.Collections.Immutable.ImmutableArray<string> output) result = default;
+			try
+			{
+				// what the import command hands the project tool (ProjectManager.CallProjectTool, whose
+				// failure path then offers a project tool upgrade and shows the conversion failed)
+				ProjectTool.Run("PROJECT SAVE SOURCE=\"" + gmx + "\" DESTINATION=\"" + destination + "\"", (_started, _exit, _output) =>
+				{
+					result = (_started, _exit, _output);
+					done.Set();
+				});
+				Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+			}
+			finally
+			{
+				ProjectTool.EnsureResourceTypesListFileDeleted();
+			}
+
+			Assert.True(result.started);
+			Assert.Equal(1, result.exit);
+			Assert.False(File.Exists(destination));
+			// the tool's output, which the IDE shows in its project tool output
+			Assert.Contains(result.output, line => line.StartsWith("Resource types: {"));
+			Assert.Contains(result.output, line => line.Contains("cannot convert the older project " + gmx));
+		}
+
+		[Fact]
+		public void TheLinterKnowsTheSpecsBuiltInFunctions()
+		{
+			var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
+			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
+			{
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
+				// what the signed configuration and the start give: the linter's feature, the platform
+				// table, the unlicensed offline user the login tests use, the first code editor (the linter hooks it)
+				MacroExpansion.Add("feature_flags_enable", "intellisense");
+				features.SetValue(null, null);
+				global::A.RuntimeTargets.Initialize();
+				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				Language.Initialise();
+				PreferencesManager.Register(typeof(GMLPreferences));
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
+				TextEditorManager.Initialise();
+				ActivateStandIn();
+				dynamic linter = null;
+				IdeProject project = null;
+				try
+				{
+					Command.execute("feather_module");
+					linter = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().FullName == "DalroMex.Feather.FeatherModule");
+					project = new IdeProject("function player_jump(_height)\n{\n\treturn point_distance(0, 0, _height);\n}\n");
+					// the script type's IDE data, which the resource plugin attaches as the IDE loads
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(nameof(GMScript));
+					if (meta.GetUserData<IDEAssetData>() == null)
+						meta.SetUserData(new IDEAssetData(meta, "ResourceTree_GMScript", null, null));
+					// every project has its main options
+					project.Project.Options.Add(new GMMainOptions());
+
+					// the linter turned on, and the project reopened as its settings handler does (which first
+					// relabels the main menu, absent here): it lints the project
+					linter.Settings.Enabled = true;
+					((Task)linter.ReloadFeatherProject()).Wait(TimeSpan.FromSeconds(30));
+					var messages = new List<string>();
+					foreach (dynamic context in linter.Project.Contexts)
+						foreach (dynamic message in context.Messages)
+							messages.Add((string)message.Code + " " + (string)message.Content);
+					// point_distance takes four arguments
+					Assert.Contains(messages, message => message.StartsWith("GM1020 ") && message.Contains("point_distance"));
+				}
+				finally
+				{
+					if (linter != null)
+					{
+						// the linter's parse thread runs while it has a project
+						try { ((Task)((object)linter).GetType().GetMethod("CloseFeatherProject", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(linter, null)).Wait(TimeSpan.FromSeconds(10)); }
+						catch (AggregateException) { }
+						PluginManager.ResourceEditorManager.DeactivateModule(((object)linter).GetType(), linter);
+					}
+					project?.Dispose();
+					SolbeTec.IDE.UserManager.A((User.User)null);
+					features.SetValue(null, null);
+					TextEditorManager.Quit();
+					PreferencesManager.OnLoaded.ClearListeners();
+				}
+			});
+		}
+	}
+}
