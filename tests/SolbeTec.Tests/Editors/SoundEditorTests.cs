@@ -72,6 +72,8 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("pause", play.Icon);
 				window.FindGadget<Button>("stop_button").ClickButton();
 				Assert.Contains("play", play.Icon);
+				// the mixer shows play-state changes after the next layout pass, as a frame of the program runs it
+				desk.Manager.PostLayout();
 				window.Close(eWindowCloseReason.Cancel);
 			});
 		}
