@@ -382,9 +382,6 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         public DateTime ActiveTimestamp { get; internal set; }
 
-        //---------------------------------------------------------------------------
-        /// <summary>Binds the tab to the resource it shows (held as its Tag, as gadgets hold their bound object).</summary>
-        public void SetResource(SolbeTec.Resources.ResourceBase _resource) => Tag = _resource;
 
         public TabItem()
             : base(eButtonFlags.ToggleButton, "tab_item")

@@ -438,17 +438,6 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// Where _dropped goes when dropped on _dropTargetNode (between _preceeding and _succeeding when known): at the
-        /// end of the target (the root when null). A null _parent refuses the drop.
-        /// </summary>
-        protected virtual void FindDroppedGadgetParentAndIndex(GUIBase _dropped, TreeViewNode _dropTargetNode, TreeViewNode _preceeding, TreeViewNode _succeeding, out TreeViewNode _parent, out int _index)
-        {
-            _parent = _dropTargetNode ?? RootNode;
-            _index = _parent.Nodes.Count;
-        }
-
-        //---------------------------------------------------------------------------
-        /// <summary>
         /// Runs before a dropped node moves; _nodeTransferOp does the move, so an override that
         /// returns without calling base cancels it.
         /// </summary>
