@@ -15,7 +15,6 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
-using CoreConstants = SolbeTec.Core.Utils.CoreConstants;
 using FontManager = SolbeTec.Graphics.FontManager;
 using RalvoVel = SolbeTec.Core.Utils.RalvoVel;
 using SolbeTec.KeyboardShortcuts;
@@ -58,14 +57,14 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// </summary>
         static void DebugInfo_Die()
         {
-            Log.WriteLine(CoreConstants.V_PARANOIA, "Crash Test....");
+            Log.WriteLine(eLog.Developer, "Crash Test....");
             try
             {
                 DieDieDie();
             }
             catch (Exception e)
             {
-                Log.WriteLine(CoreConstants.V_PARANOIA, "DebugInfo_Die(): {0}", e.Message);
+                Log.WriteLine(eLog.Developer, "DebugInfo_Die(): {0}", e.Message);
             }
         }
 
@@ -91,7 +90,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             m_ide.WindowManager.AddWindow(m_window, false);
             var dpiBox = m_window.FindGadget<NumericTextBox>("textbox_dpi");
             // Start from the DPI of the desktop under the mouse.
-            dpiBox.Value = (float)DesktopManager.Get(WindowManager.MouseOverDesktopID).DpiX;
+            dpiBox.Value = DesktopManager.Get(WindowManager.MouseOverDesktopID).DpiX.dpi;
             dpiBox.OnValueChanged.DoEveryTime(_value =>
             {
                 // The value is truncated to int and applied to both X and Y.

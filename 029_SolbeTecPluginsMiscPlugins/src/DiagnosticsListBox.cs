@@ -51,6 +51,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		private const int RowMargin = 8;
 
+		/// <summary>The IDE's default font, which the rows are measured and drawn in.</summary>
+		private static FontTTF Font => FontManager.GetFont( IDE.DefaultFont, IDE.DefaultFontSize );
+
 		public DiagnosticSortBy SortByMethod
 		{
 			get => sortByMethod;

@@ -683,6 +683,27 @@ public static class KeyboardShortcutManager
 
     delegate bool ExecuteDelegate(IShortcutContext context);
 
+    /// <summary>
+    /// For the debug info window: the first gadget and the first module, on the walk a shortcut
+    /// pressed in _focus takes, that have shortcuts registered.
+    /// </summary>
+    public static (GUIBase, IProvideIDE) Debug_GetFirstGadgetsWithShortcuts(GUIBase _focus)
+    {
+        GUIBase gadget = null;
+        IProvideIDE module = null;
+        WalkGadgetStack(_focus, context =>
+        {
+            if (context == null || !contextLookup.ContainsKey(context.GetType()))
+                return false;
+            if (context is GUIBase g)
+                gadget ??= g;
+            else if (context is IProvideIDE m)
+                module ??= m;
+            return gadget != null && module != null;
+        });
+        return (gadget, module);
+    }
+
     private static bool WalkGadgetStack(GUIBase gadgetInFocus, ExecuteDelegate executeAction)
     {
         HashSet<GUIBase> seenGadgets = new();

@@ -7,7 +7,7 @@ namespace SolbeTec.GMDebug.Utils
 	/// <summary>
 	/// Handles data storage and retrieval.
 	/// </summary>
-	internal sealed class DataBuffer : IDisposable
+	public sealed class DataBuffer : IDisposable
 	{
 		/// <summary>
 		/// Default size of data stream.

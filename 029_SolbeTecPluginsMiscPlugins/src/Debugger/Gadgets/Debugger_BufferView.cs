@@ -5,6 +5,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.GMDebug;
+using SolbeTec.GMDebug.Utils;
 using SolbeTec.Graphics;
 using System.Xml;
 using System.Linq;

@@ -8,6 +8,7 @@ using SolbeTec.GMDebug.Debugger.Types;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
     internal class Debugger_SurfacesView : GUIBase, IGadget, IDebugView {
