@@ -13,7 +13,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
 		/// Divides by 1024 once for each step of _size. For example, 3145728 with _size 2 gives
 		/// "3.00" in decimal mode and "3" otherwise.
 		/// </summary>
-		public static string PrettyBytes(double _bytes, int _size, bool _decimal)
+		public static string PrettyBytes(this int _bytes, int _size, bool _decimal = false) => PrettyBytes((double)_bytes, _size, _decimal);
+
+		public static string PrettyBytes(this double _bytes, int _size = 2, bool _decimal = true)
 		{
 			int i = 0;
 			while (i++ < _size) _bytes /= 1024;

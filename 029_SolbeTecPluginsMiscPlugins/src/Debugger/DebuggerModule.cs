@@ -540,7 +540,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          {
             if ((FileError)_result != FileError.OK)
                FileSystem.CreateDirectory(folder).wait();
-            FileSystem.WriteXML(path, layout).wait();
+            FileSystem.WriteXML(path, layout, null, null).wait();
          });
       }
 
@@ -596,7 +596,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
                   {
                      // Width and height are clamped to at least 1. The flag argument is false only
                      // for the desktop that held the debugger tab.
-                     id = Ide.WindowManager.AddDesktop(Math.Max(1, (int)info.width), Math.Max(1, (int)info.height), MacroExpansion.Expand("${project_name}"), id != debuggerTab, WindowState.Normal);
+                     id = Ide.WindowManager.AddDesktop(0, 0, Math.Max(1, (int)info.width), Math.Max(1, (int)info.height), MacroExpansion.Expand("${project_name}"), id != debuggerTab, WindowState.Normal);
                   }
 
                   // An id returned by AddDesktop is configured only if it also appears among the
@@ -1200,7 +1200,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
       {
          // The wrapper is created before the lookups. If either lookup fails, the wrapper is
          // dropped and null is returned.
-         Window wrapper = new Window(eWindowFlags.Align | eWindowFlags.Dockable | eWindowFlags.MaximizeButton | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton | eWindowFlags.Tracking);
+         Window wrapper = new Window(eWindowFlags.MaximizeButton | eWindowFlags.MinimizeButton | eWindowFlags.ResizeButton);
          Ide.WindowManager.SetOwner(wrapper);
 
          Type type;

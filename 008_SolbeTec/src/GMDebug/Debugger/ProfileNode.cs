@@ -98,6 +98,17 @@ public class ProfileNode
         Time += _time;
     }
 
+    /// <summary>
+    /// Where the function this node times is, found by its runner name in the game's debug info;
+    /// null for engine and step nodes and for names the debug info does not hold.
+    /// </summary>
+    public ScriptLocation GetScriptLocation()
+    {
+        if (GetNodeType() != eType.eFunction || SolbeTec.GMDebug.Loading.GameLayout.ProjectDebugInfo == null)
+            return null;
+        return SolbeTec.GMDebug.Loading.GameLayout.ProjectDebugInfo.ScriptKeyMap.TryGetValue(Name, out var script) ? new ScriptLocation(script, 0) : null;
+    }
+
     public void AddChild(ProfileNode _node)
     {
         if (children == null)

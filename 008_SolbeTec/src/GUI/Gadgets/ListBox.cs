@@ -122,6 +122,22 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
+        /// As AddList, each item getting the help (a localisation key) at its index in _help as its tooltip.
+        /// </summary>
+        public void AddListWithHelp(IList<string> _items, bool _clear, IList<string> _help)
+        {
+            if (_clear)
+                RemoveAllListItems();
+            for (int i = 0; i < _items.Count; i++)
+            {
+                var item = AddListItem(_items[i]);
+                if (i < _help.Count)
+                    item.ToolTipLocalisationCaption = _help[i];
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
         /// One item per name of the enum, tagged with its value.
         /// </summary>
         public void AddEnumList(Type _enumType, Func<string, bool> _include = null)

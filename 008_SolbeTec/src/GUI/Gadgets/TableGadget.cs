@@ -86,6 +86,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         public TableRow AddRow(Label[] _labels, bool ignoreOnSelection = false) => AddRow(_labels.Cast<GUIBase>().ToArray(), ignoreOnSelection);
+        public TableRow AddRow(GUIBase[] _gadgets, GridLayout[] _colLayouts) => ListBox.AddRow(_gadgets, _colLayouts);
 
         /// <summary>
         /// Puts a row made before into the table at _index (-1 for the end).
@@ -106,6 +107,7 @@ namespace SolbeTec.GUI.Gadgets
         public TableRow GetRowByTag(object _tag) => GetRows().FirstOrDefault(_r => Equals(_r.Tag, _tag));
         public void RemoveSelectedRows() => ListBox.RemoveSelectedRows();
         public void RemoveListItem(GUIBase _row, bool _destroy) => ListBox.RemoveListItem(ListBox.GetListItemIndex(_row), _destroy);
+        public void RemoveListItem(int _index, bool _destroy) => ListBox.RemoveListItem(_index, _destroy);
         public void RemoveAllItems(bool removeGadgets = true) => ListBox.RemoveAllListItems(removeGadgets);
         public void ClearContents(bool _destroy = true) => ListBox.RemoveAllListItems(_destroy);
         public void AddMouseDownCallback(MouseCallback _callback) => ListBox.OnRowMouseDown.DoEveryTime(_callback);

@@ -72,6 +72,7 @@ namespace SolbeTec.Graphics
 		public void MeasureString(string _text, out float _width, out float _height) => FontForCurrentDPI().MeasureString(_text, out _width, out _height);
 		public bool HasCharacter(uint _charCode) => FontForCurrentDPI().HasCharacter(_charCode);
 		public List<uint> GetAvailableChars() => FontForCurrentDPI().GetAvailableChars();
+		public List<FontTTFforDPI.SGlyphWidth> GetGlyphWidths(string _text) => FontForCurrentDPI().GetGlyphWidths(_text);
 		public CachedGlyph GetGlyph(uint _chr, bool _updateTextureSlotCache = false, bool _allowReplacements = true) => FontForCurrentDPI().GetGlyph(_chr, _updateTextureSlotCache, _allowReplacements);
 		public static void DrawGlyph(PrimitiveBuilder<VertexFormatXYCUV> _builder, CachedGlyph _glyph, float _x, float _y, Colour _col, float _scaleX = 1f, float _scaleY = 1f) => FontTTFforDPI.DrawGlyph(_builder, _glyph, _x, _y, _col, _scaleX, _scaleY);
 		public void DrawTextLtoR(string _text, float _currX, float _currY, float _lineHeight, Colour _col, float _charSpacing, float _wordSpacing, rect _clip) => FontForCurrentDPI().DrawTextLtoR(_text, _currX, _currY, _lineHeight, _col, _charSpacing, _wordSpacing, _clip);

@@ -150,7 +150,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
 		void BufferPanelMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
-			if ((this.m_panel.SysFlags & eGUISysFlags.MouseOverGadget) != 0)
+			if (WindowManager.GetMouseOverGadget() == this.m_panel)
 			{
 				AddBufferContextMenu(this.m_panel);
 			}
@@ -274,7 +274,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
 			//update labels
 			if (this.m_labelType != null)
-				this.m_labelType.LocalisationArguments			= new string[]{ (_buff == null) ? "-" : _buff.GetBufferType() };
+				this.m_labelType.LocalisationArguments			= new string[]{ (_buff == null) ? "-" : _buff.GetBufferType().ToString() };
 			if (this.m_labelSize != null)
 				this.m_labelSize.LocalisationArguments			= new string[]{ (_buff == null) ? "-" : _buff.Size.ToString() };
 			if (this.m_labelTell != null)
@@ -469,7 +469,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 						if (newHeight > this.m_panel.parent.RelativeClipRect.h)
 						{
 							GUIAlignmentInput newHeightInput = new GUIAlignmentInput(newHeight, eGUIAlignmentMode.Pixel, false);
-							if (this.m_panel.Height != newHeightInput)
+							if (this.m_panel.Height != (GUIMeasurement)newHeightInput)
 								this.m_panel.Height = newHeightInput;
 						}
 						else if (this.m_panel.Height != null)
@@ -494,7 +494,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 							if (newWidth > this.m_panel.parent.RelativeClipRect.w)
 							{
 								GUIAlignmentInput newWidthtInput = new GUIAlignmentInput(newWidth, eGUIAlignmentMode.Pixel, false);
-								if (this.m_panel.Width != newWidthtInput)
+								if (this.m_panel.Width != (GUIMeasurement)newWidthtInput)
 									this.m_panel.Width = newWidthtInput;
 							}
 							else if (this.m_panel.Width != null)

@@ -99,7 +99,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
       StyleName = "debugger_graph_view";
       OnLayoutCreated.DoEveryTime(Callback_LayoutCreated);
 
-      GUILayout layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("Debugger_GraphView"));
+      var layout = LayoutManager.RetrieveLayout(LayoutManager.RetrieveLayoutID("Debugger_GraphView"));
       AddLayout(layout, null);
       LayoutCreated();
 
@@ -338,7 +338,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     private void Callback_LayoutCreated()
     {
       GUIBase gapGadget = FindGadget("graph_help", true); //im lazy!
-      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == global::Core.PlatformUtils.eOSType.MacOS ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
+      if (gapGadget != null) { gapGadget.ToolTipLocalisationCaption = global::Core.CoreOS.System.Platform.OSType == eOSType.MacOS ? "Debugger_Graph_Help_Mac" : "Debugger_Graph_Help"; }
 
       m_scrollparent = FindGadget<ScrollPanel>("scrollparent", true);
       m_scrollparent.OnMouseWheel.DoEveryTime(ZoomGraph);

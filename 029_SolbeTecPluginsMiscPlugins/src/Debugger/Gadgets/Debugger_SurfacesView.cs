@@ -43,7 +43,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
             m_table = FindGadget<TableGadget>("table");
 
             if (m_table == null) {
-                YYDebug.MissingLayout("Debugger_SurfacesView", "Callback_LayoutCreated", CoreHelpers.GetCurrentSourceFilePath(), CoreHelpers.GetCurrentLineNumber());
+                YYDebug.MissingLayout("Debugger_SurfacesView", "Callback_LayoutCreated");
                 return;
             }
 
@@ -285,9 +285,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
                 return;
             }
 
-            uint[] pixels = TelvoTiaUtils.ByteToUintArray(_tex.width, _tex.height, _tex.pTexData);
+            uint[] pixels = TelvoTiaUtils.ByteToUintArray((int)_tex.width, (int)_tex.height, _tex.pTexData);
 
-            ImageRef img = new(_tex.width, _tex.height, pixels, true);
+            ImageRef img = new((int)_tex.width, (int)_tex.height, pixels, true);
             SetFrame(img, 0);
         }
     }
@@ -368,9 +368,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets {
                 StyleName = "debugger_texture_tooltip_image",
             };
 
-            uint[] pixels = TelvoTiaUtils.ByteToUintArray(m_tex.Texture.width, m_tex.Texture.height, m_tex.Texture.pTexData);
+            uint[] pixels = TelvoTiaUtils.ByteToUintArray((int)m_tex.Texture.width, (int)m_tex.Texture.height, m_tex.Texture.pTexData);
 
-            ImageRef img = new(m_tex.Texture.width, m_tex.Texture.height, pixels, true);
+            ImageRef img = new((int)m_tex.Texture.width, (int)m_tex.Texture.height, pixels, true);
             m_img.SetFrame(img, 0);
 
             AddChildGadget(m_img);

@@ -66,8 +66,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                 m_tagWindow.WindowFlags = eWindowFlags.CloseButton
                                            | eWindowFlags.MinimizeButton
                                            | eWindowFlags.ResizeButton
-                                           | eWindowFlags.MaximizeButton
-                                           | eWindowFlags.SAVE_CRITICAL;
+                                           | eWindowFlags.MaximizeButton;
 
                 // Clearing the field on destroy makes the next click build a new window.
                 m_tagWindow.OnDestroyed.DoEveryTime((_gadget) =>

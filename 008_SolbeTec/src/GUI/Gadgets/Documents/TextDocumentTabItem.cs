@@ -49,8 +49,20 @@ namespace SolbeTec.GUI.Gadgets.Documents
         /// when asked, in the debugger's view when asked, brought to the front when asked.
         /// </summary>
         public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, string _document, string _contents, IDocumentSettings _settings, bool _readOnly, bool _debuggerView = false, bool _activate = true)
+            => AddTextDocumentTab(_tabs, null, null, _document, _contents, _settings, _readOnly, _debuggerView, _activate);
+
+        /// <summary>
+        /// As above, for the file of _resource (or its part _subResource) read from disk.
+        /// </summary>
+        public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, IDocumentSettings _settings, bool _readOnly)
+            => AddTextDocumentTab(_tabs, _resource, _subResource, _document, null, _settings, _readOnly);
+
+        /// <summary>
+        /// As above, the tab standing for _resource (or its part _subResource).
+        /// </summary>
+        public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, string _contents, IDocumentSettings _settings, bool _readOnly, bool _debuggerView = false, bool _activate = true)
         {
-            var tab = new TextDocumentTabItem(null, null, _document, _readOnly);
+            var tab = new TextDocumentTabItem(_resource, _subResource, _document, _readOnly);
             var panel = new TextEditorPanel();
             panel.DebuggerView = _debuggerView;
             panel.Left = GUIMeasurement.ZeroNativePixels;
