@@ -76,6 +76,19 @@ namespace SolbeTec.Graphics
 		public CachedGlyph GetGlyph(uint _chr, bool _updateTextureSlotCache = false, bool _allowReplacements = true) => FontForCurrentDPI().GetGlyph(_chr, _updateTextureSlotCache, _allowReplacements);
 		public static void DrawGlyph(PrimitiveBuilder<VertexFormatXYCUV> _builder, CachedGlyph _glyph, float _x, float _y, Colour _col, float _scaleX = 1f, float _scaleY = 1f) => FontTTFforDPI.DrawGlyph(_builder, _glyph, _x, _y, _col, _scaleX, _scaleY);
 		public void DrawTextLtoR(string _text, float _currX, float _currY, float _lineHeight, Colour _col, float _charSpacing, float _wordSpacing, rect _clip) => FontForCurrentDPI().DrawTextLtoR(_text, _currX, _currY, _lineHeight, _col, _charSpacing, _wordSpacing, _clip);
+
+		/// <summary>
+		/// For the developer font viewer: the font's name and size, then a sample line, drawn at
+		/// (_x, _y); gives the height used.
+		/// </summary>
+		public int DrawDebug(float _x, float _y)
+		{
+			int h = FontHeight;
+			var clip = new rect(_x, _y, 1e6f, 2 * h);
+			DrawTextLtoR($"{FamilyName} {RequestedSize}", _x, _y, h, Colour.White, 0, 0, clip);
+			DrawTextLtoR("ABCDEFGHIJKLMNOPQRSTUVWXYZ abcdefghijklmnopqrstuvwxyz 0123456789", _x, _y + h, h, Colour.White, 0, 0, clip);
+			return 2 * h;
+		}
 		public void DrawTextSDF(string _text, float _currX, float _currY, float _lineHeight, Colour _col, float _charSpacing, float _wordSpacing, rect _clip, FontTTFforDPI.SDFEffectParams _ef) => FontForCurrentDPI().DrawTextSDF(_text, _currX, _currY, _lineHeight, _col, _charSpacing, _wordSpacing, _clip, _ef);
 
 		public FontTTFforDPI FindByDPI(Dpi dpi)

@@ -25,7 +25,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DebugTools.FontViewer
 			// Captured by both lambdas. A null value means nothing is drawn.
 			IList<FontTTF> selectedFonts = null;
 
-			Window window = new Window(eWindowFlags.LowTitle | eWindowFlags.DevTint | eWindowFlags.DockingDisabled);
+			Window window = new Window(eWindowFlags.DockingDisabled);
 			CustomScrollPanel panel = new CustomScrollPanel();
 			panel.ScrollPanelFlags = eScrollPanelFlags.VerticalScroll;
 			// The fixed 5000-pixel height is what sets the scroll range. It does not depend on how
