@@ -6,7 +6,8 @@ using GameMakerLanguageServer.Services;
 using MediatR;
 using Newtonsoft.Json.Linq;
 using DalroMex.Feather;
-using DalroMex.Feather.FeatherRuntime;
+using static DalroMex.Feather.FeatherRuntime;
+using DalroMex.Feather.GUI.Gutter;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.Rule;
 using DalroMex.Feather.Rule.Compiler;
@@ -51,6 +52,9 @@ public sealed class ExecuteCommandHandler : ExecuteCommandHandlerBase
     /// </summary>
     public override Task<Unit> Handle(ExecuteCommandParams request, CancellationToken cancellationToken)
     {
+        // The work runs beside the request: a rewrite of the whole project reports its progress
+        // to the client, which answers only once this request has been answered.
+        _ = Task.Run(() => {
         switch (request.Command)
         {
             case ResolveQuickFix:
@@ -63,6 +67,7 @@ public sealed class ExecuteCommandHandler : ExecuteCommandHandlerBase
                 DoReanalyzeProject();
                 break;
         }
+        });
         return Unit.Task;
     }
 

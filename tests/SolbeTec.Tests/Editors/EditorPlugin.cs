@@ -22,7 +22,7 @@ namespace SolbeTec.Tests.Editors
 			// the output folder's loader list and the editors' bundles (the other listed plugins are
 			// loaded by the plugin load tests)
 			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editors-" + Guid.NewGuid().ToString("N"));
-			foreach (string bundle in new[] { "Hotkeys", "PathEditor", "TileSetEditor" })
+			foreach (string bundle in new[] { "Hotkeys", "PathEditor", "TileSetEditor", "SoundEditor" })
 			{
 				Directory.CreateDirectory(Path.Combine(dir, "Plugins", bundle));
 				foreach (string file in Directory.GetFiles(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", bundle)))
@@ -30,7 +30,8 @@ namespace SolbeTec.Tests.Editors
 			}
 			File.Copy(Path.Combine(PluginManagerLoadTests.IdeOutput, "plugin-loaders.json"), Path.Combine(dir, "plugin-loaders.json"));
 			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[{\"Name\":\"PathEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"},"
-				+ "{\"Name\":\"TileSetEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
+				+ "{\"Name\":\"TileSetEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"},"
+				+ "{\"Name\":\"SoundEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
 
 			try
 			{
@@ -45,13 +46,16 @@ namespace SolbeTec.Tests.Editors
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;
 							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
 							LayoutManager.RegisterLayoutFile(layouts[^1]);
 						}
+						// and the styles of a part that has its own file
+						if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary("soundmixer_minimum_widths") == null)
+							SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "SoundEditor.json")).wait();
 						_test();
 					}
 					finally
