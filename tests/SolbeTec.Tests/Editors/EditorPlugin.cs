@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.CorePluginsTests;
@@ -17,20 +18,26 @@ namespace SolbeTec.Tests.Editors
 	/// </summary>
 	internal static class EditorPlugin
 	{
-		internal static void Run(Action _test)
+		internal static void Run(Action _test) => Run(_test, ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"));
+
+		/// <summary>As Run, with these bundles (their output folder and name) beside the hotkeys.</summary>
+		internal static void Run(Action _test, params (string folder, string name)[] _bundles)
 		{
 			// the output folder's loader list and the editors' bundles (the other listed plugins are
 			// loaded by the plugin load tests)
 			string dir = Path.Combine(Path.GetTempPath(), "solbetec-editors-" + Guid.NewGuid().ToString("N"));
-			foreach (string bundle in new[] { "Hotkeys", "PathEditor", "TileSetEditor" })
+			foreach (string bundle in _bundles.Select(_b => _b.folder).Append("Hotkeys"))
 			{
-				Directory.CreateDirectory(Path.Combine(dir, "Plugins", bundle));
-				foreach (string file in Directory.GetFiles(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", bundle)))
-					File.Copy(file, Path.Combine(dir, "Plugins", bundle, Path.GetFileName(file)));
+				string from = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", bundle);
+				foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+				{
+					string to = Path.Combine(dir, "Plugins", bundle, Path.GetRelativePath(from, file));
+					Directory.CreateDirectory(Path.GetDirectoryName(to));
+					File.Copy(file, to);
+				}
 			}
 			File.Copy(Path.Combine(PluginManagerLoadTests.IdeOutput, "plugin-loaders.json"), Path.Combine(dir, "plugin-loaders.json"));
-			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[{\"Name\":\"PathEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"},"
-				+ "{\"Name\":\"TileSetEditor\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}]");
+			File.WriteAllText(Path.Combine(dir, "plugins.json"), "[" + string.Join(",", _bundles.Select(_b => $"{{\"Name\":\"{_b.name}\",\"Author\":\"SolbeTec\",\"Version\":\"1.0.0\"}}")) + "]");
 
 			try
 			{

@@ -47,7 +47,8 @@ namespace SolbeTec.Tests.GoTo
 			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
 		}
 
-		public IdeProject()
+		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>
+		public IdeProject(string _roomLayers = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -58,7 +59,8 @@ namespace SolbeTec.Tests.GoTo
   ""resources"": [
     {{ ""id"": {Link("scr_player_move", "scripts/scr_player_move/scr_player_move.yy")}, ""order"": 0 }},
     {{ ""id"": {Link("obj_player", "objects/obj_player/obj_player.yy")}, ""order"": 1 }},
-    {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }} ],
+    {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }}{(_roomLayers == null ? "" : $@",
+    {{ ""id"": {Link("rm_edit", "rooms/rm_edit/rm_edit.yy")}, ""order"": 3 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
@@ -69,6 +71,11 @@ namespace SolbeTec.Tests.GoTo
   ""parent"": {Link("Game", "Game.yyp")} }}");
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
   ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
+
+			if (_roomLayers != null)
+				Write("rooms/rm_edit/rm_edit.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_edit"", ""layers"": [ {_roomLayers} ],
+  ""instanceCreationOrder"": [], ""roomSettings"": {{ ""inheritRoomSettings"": false, ""Width"": 640, ""Height"": 480, ""persistent"": false }},
+  ""views"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
 
 			// the macros the IDE sets at start-up and as it opens a project
 			if (!MacroExpansion.IsReady())

@@ -393,6 +393,15 @@ namespace SolbeTec.GUI.Gadgets
         #endregion
 
         #region IGadget
+        // nodes given in the tree's layout go under its root
+        public override void AddChildGadget(GUIBase _gadget, int _index = -1)
+        {
+            if (_gadget is TreeViewNode node && node != RootNode)
+                AddNode(node, null, _index);
+            else
+                base.AddChildGadget(_gadget, _index);
+        }
+
         public override XmlElement Save(XmlElement _parentNode, XmlDocument _document)
         {
             return LayoutManager.BasicSave(this, _parentNode, _document);
