@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -17,14 +20,18 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class RoomEditorTests
 	{
-		private const string Layers = @"{ ""resourceType"": ""GMRInstanceLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Instances"", ""depth"": 0, ""visible"": true, ""instances"": [], ""layers"": [] }";
+		private const string Layers = @"{ ""resourceType"": ""GMRInstanceLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Instances"", ""depth"": 0, ""visible"": true, ""instances"": [], ""layers"": [] },
+  { ""resourceType"": ""GMRPathLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Path"", ""depth"": 100, ""visible"": true, ""pathId"": null, ""colour"": 4278190335, ""layers"": [] },
+  { ""resourceType"": ""GMRBackgroundLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Background"", ""depth"": 200, ""visible"": true, ""spriteId"": null, ""colour"": 4294967295, ""layers"": [] }";
 
-		private static void InRoomEditor(System.Action<IdeProject, GMRoom, object> _test)
+		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
 			EditorPlugin.Run(() =>
 			{
+				// the splash screen's "ide_loaded", on which the room editor registers its layer tools
+				Command.execute("ide_loaded");
 				using var project = new IdeProject(Layers);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
@@ -33,11 +40,63 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor"));
 		}
 
+		/// <summary>The editable contents of the room edit area's gadget for _layer (the plugin's types are reached by name).</summary>
+		private static GUIBase LayerContents(object _module, GMRLayer _layer)
+		{
+			var found = new List<GUIBase>();
+			GUIBase area = ((dynamic)_module).RoomEditArea;
+			area.FindGadgets(_module.GetType().Assembly.GetType("SolbeTec.Plugins.RoomEditor.RoomEditor_Layer"), found);
+			GUIBase gadget = found.Single(_g => _g.GetType().GetProperty("BoundLayer").GetValue(_g) == _layer);
+			return (GUIBase)gadget.GetType().GetMethod("GetEditableLayerContents").Invoke(gadget, null);
+		}
+
+		private static string SavedRoom(IdeProject _project)
+		{
+			var done = new ManualResetEventSlim();
+			bool ok = false;
+			_project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+			Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
+			return File.ReadAllText(Path.Combine(_project.Dir, "rooms", "rm_edit", "rm_edit.yy"));
+		}
+
+		private static void Drop(GUIBase _target, ResourceBase _resource, float _x, float _y)
+			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, _x, _y);
+
 		[Fact]
-		public void AnInstanceAddedInTheRoomEditorIsSavedInTheRoomFile()
+		public void ResourcesDroppedOnLayersAreSavedInTheRoomFile()
 		{
 			InRoomEditor((_project, _room, _module) =>
 			{
+				// an object on the instance layer makes an instance there
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				GMRInstance instance = Assert.Single(layer.instances);
+				Assert.Equal((64f, 32f), (instance.x, instance.y));
+
+				// a sprite on the background layer is its sprite
+				var background = (GMRBackgroundLayer)_room.layers.Single(_l => _l.name == "Background");
+				var sprite = (GMSprite)_project.Project.FindResourceByName("spr_enemy");
+				sprite.sequence = new GMSequence { playbackSpeed = 15 };
+				Drop(LayerContents(_module, background), sprite, 0f, 0f);
+				Assert.Same(sprite, background.spriteId);
+
+				string yy = SavedRoom(_project);
+				Assert.Contains("\"obj_player\"", yy);
+				Assert.Contains("\"" + instance.name + "\"", yy);
+				Assert.Contains("\"spr_enemy\"", yy);
+			});
+		}
+
+		[Fact]
+		public void APathDroppedOnTheSelectedPathLayerIsItsPath()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var layer = (GMRPathLayer)_room.layers.Single(_l => _l.name == "Path");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				var path = new GMPath { name = "path_walk" };
+				Drop(LayerContents(_module, layer), path, 0f, 0f);
+				Assert.Same(path, layer.pathId);
 			});
 		}
 	}
