@@ -94,6 +94,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				var layer = (GMRPathLayer)_room.layers.Single(_l => _l.name == "Path");
 				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				Assert.Same(layer, Assert.Single((IEnumerable<GMRLayer>)((dynamic)_module).RoomEditArea.SelectedLayers));
 				var path = new GMPath { name = "path_walk" };
 				Drop(LayerContents(_module, layer), path, 0f, 0f);
 				Assert.Same(path, layer.pathId);
