@@ -37,6 +37,8 @@ namespace SolbeTec.Tests.Editors
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
 				_test(project, room, module);
+				// a frame's input pass, on which the editor's panels take the selected layer
+				desk.Manager.PostInput();
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor"));
 		}
 
