@@ -191,18 +191,18 @@ namespace SolbeTec.Plugins.ImageEditor
 							// Both branches assign only when the mode actually changes, so
 							// repeated layout updates do not keep resetting MinHeight and
 							// ResizeMode.
-							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.FILL)
+							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.ResizeAll)
 							{
 								titlePanel.MinHeight = GUIMeasurement.DpiPixels(kDefaultLayerPanelHeight);
-								toolPanelStack.ResizeMode = eStackPanelResizeMode.FILL;
+								toolPanelStack.ResizeMode = eStackPanelResizeMode.ResizeAll;
 							}
 						}
 						else
 						{
-							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.NORMAL)
+							if (toolPanelStack.ResizeMode != eStackPanelResizeMode.None)
 							{
 								titlePanel.MinHeight = GUIMeasurement.DpiPixels(kMinLayerPanelHeight);
-								toolPanelStack.ResizeMode = eStackPanelResizeMode.NORMAL;
+								toolPanelStack.ResizeMode = eStackPanelResizeMode.None;
 							}
 						}
 					});
@@ -258,16 +258,16 @@ namespace SolbeTec.Plugins.ImageEditor
 		{
 			// A drop target takes precedence over the selection; the target becomes the import
 			// folder only when it is a folder.
-			m_editor.ImageImporter.LayerFolder = (m_tree.OSDndTargetNode == null) ? GetSelectedLayer() as GMImageFolderLayer : m_tree.OSDndTargetNode.Tag as GMImageFolderLayer;
-			m_editor.ImageImporter.LayerIndex = this.GetInsertionPoint(m_tree.OSDndTargetNode).index;
-			m_editor.ImageImporter.ImportImageFiles(_filenames);
+			m_editor.ImageImporter.LayerFolder = (m_tree.DropTargetNode == null) ? GetSelectedLayer() as GMImageFolderLayer : m_tree.DropTargetNode.Tag as GMImageFolderLayer;
+			m_editor.ImageImporter.LayerIndex = this.GetInsertionPoint(m_tree.DropTargetNode).index;
+			m_editor.ImageImporter.ImportImageFiles(_filenames, true);
 		}
 
 		private void OnOsDndEvent(eOSDndEventType _type, float _mousex, float _mousey, IReadOnlyList<string> _filenames)
 		{
 			// Empty drops are ignored, and only a completed drop imports files.
 			if (_filenames == null || !_filenames.Any()) return;
-			if (_type == eOSDndEventType.COMPLETED) {
+			if (_type == eOSDndEventType.Drop) {
 				ImportLayerImages(_filenames);
 			}
 		}

@@ -18,7 +18,7 @@ namespace SolbeTec.Tests.Editors
 	/// </summary>
 	internal static class EditorPlugin
 	{
-		internal static void Run(Action _test) => Run(_test, ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"));
+		internal static void Run(Action _test) => Run(_test, ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"));
 
 		/// <summary>As Run, with these bundles (their output folder and name) beside the hotkeys.</summary>
 		internal static void Run(Action _test, params (string folder, string name)[] _bundles)
@@ -52,13 +52,16 @@ namespace SolbeTec.Tests.Editors
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;
 							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
 							LayoutManager.RegisterLayoutFile(layouts[^1]);
 						}
+						// and the styles of a part that has its own file
+						if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary("soundmixer_minimum_widths") == null)
+							SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "SoundEditor.json")).wait();
 						_test();
 					}
 					finally

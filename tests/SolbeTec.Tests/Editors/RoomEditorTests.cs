@@ -32,7 +32,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				// the splash screen's "ide_loaded", on which the room editor registers its layer tools
 				Command.execute("ide_loaded");
-				using var project = new IdeProject(Layers);
+				using var project = new IdeProject(_roomLayers: Layers);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);

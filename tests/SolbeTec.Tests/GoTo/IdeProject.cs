@@ -48,7 +48,7 @@ namespace SolbeTec.Tests.GoTo
 		}
 
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>
-		public IdeProject(string _roomLayers = null)
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -65,7 +65,7 @@ namespace SolbeTec.Tests.GoTo
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
   ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
-			Write("scripts/scr_player_move/scr_player_move.gml", ScriptCode);
+			Write("scripts/scr_player_move/scr_player_move.gml", _scriptCode);
 			Write("objects/obj_player/obj_player.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_player"",
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
   ""parent"": {Link("Game", "Game.yyp")} }}");

@@ -77,17 +77,17 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
     /// Chain links start fading at this distance. The default of 10 must stay below the stop
     /// distance of 100 for the fade to have any span.
     /// </summary>
-    [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, 0, 100, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff")]
+    [Prefs("cloud.Room Editor.AlphaFallOffStartDistance", 1, "The distance in pixels that the chain alpha begins to fade out", "roomeditor_chainalphafalloff", ePrefType.text_float, 0, 100)]
     public float AlphaFallOffStartDistance { get; set; }
 
-    [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, 0, 100, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance")]
+    [Prefs("cloud.Room Editor.AlphaFallOffStopDistance", 2, "The distance in pixels that the chain alpha stops fading out", "roomeditor_chainalphadistance", ePrefType.text_float, 0, 100)]
     public float AlphaFallOffStopDistance { get; set; }
 
     /// <summary>
     /// Alpha left at the stop distance; the default is 0.3, a fraction rather than a 0 to 100
     /// value.
     /// </summary>
-    [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, 0, 100, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha")]
+    [Prefs("cloud.Room Editor.MinFallOffAlpha", 3, "The chain link alpha at the the falloff stop distance", "roomeditor_minfalloffalpha", ePrefType.text_float, 0, 100)]
     public float MinFallOffAlpha { get; set; }
 
     [Prefs("cloud.Room Editor.SelectedColour", "The selection frame colour for unlocked items in the room editor", "roomeditor_selectioncolour")]
@@ -176,11 +176,11 @@ namespace SolbeTec.Plugins.ImageEditor.RoomEditing
       // NotSet.
       parentRoomItemDeleteConfirm = eRoomEditorParentDeletePreference.ShowDialog;
       parentRoomLayerDeleteConfirm = eRoomEditorParentDeletePreference.ShowDialog;
-      InvalidDragResourcesAcceptance = eStandardAcceptancePreference.NotSet;
-      InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.NotSet;
-      InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.NotSet;
-      InvalidDragLayersAcceptance = eStandardAcceptancePreference.NotSet;
-      InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.NotSet;
+      InvalidDragResourcesAcceptance = eStandardAcceptancePreference.ShowDialog;
+      InvalidDragResourcesCreateNewInstanceLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+      InvalidDragResourcesCreateNewAssetLayerAcceptance = eStandardConfirmPreference.ShowDialog;
+      InvalidDragLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
+      InvalidDragLockedInvisibleLayersAcceptance = eStandardAcceptancePreference.ShowDialog;
 
       LinkColour = Colour.Blue;
       AlphaFallOffStartDistance = 10.0f;

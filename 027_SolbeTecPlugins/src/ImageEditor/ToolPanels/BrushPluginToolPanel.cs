@@ -40,7 +40,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       RegisterBrushes(Assembly.GetCallingAssembly());
       // One extra row beyond the plugins; the last row is reserved for custom brushes.
       int count = m_brushPlugins.Count + 1;
-      WindowManager windowManager = _package.WindowManager;
+      IWindowInterface windowManager = _package.WindowManager;
       StackPanel stackPanel1 = new StackPanel();
       ((GUIStyle) stackPanel1).StyleName = "brush_vstack_panel";
       m_brushPanels = new List<StackPanel>(count);
@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         num4 += num1;
       }
       ImageRef image = new ImageRef(num1, num2, numArray, false);
-      eImageFlags flags = eImageFlags.Space | eImageFlags.Stretch;
+      eImageFlags flags = eImageFlags.KeepAspectRatio | eImageFlags.Stretch;
       // Only when the icon is larger than the button is the border painted, so scaled-down icons
       // keep a visible outline.
       if (image.width > ((GUIStyle) button).Width.ToPixelsWithSpecificDpi(dpiScale) || image.height > ((GUIStyle) button).Height.ToPixelsWithSpecificDpi(dpiScale))
@@ -259,7 +259,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
             return;
           BrushButtonClickEvent(button);
         }));
-        eImageFlags flags = eImageFlags.Space | eImageFlags.Stretch;
+        eImageFlags flags = eImageFlags.KeepAspectRatio | eImageFlags.Stretch;
         if (brushImg.width > ((GUIStyle) button).Width.ToPixels((GUIBase) m_customBrushPanel) || brushImg.height > ((GUIStyle) button).Height.ToPixels((GUIBase) m_customBrushPanel))
           flags |= eImageFlags.Centre;
         ((LabelAndIconCollection) button).SetIconImage(brushImg, flags);
