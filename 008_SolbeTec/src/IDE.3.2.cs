@@ -209,6 +209,7 @@ namespace SolbeTec
 			TormeViaEnvironmentsManager.Initialize();
 			FendaRen.Config.CodeDefinition.featureEnabledCheckStrategy = IsFeatureEnabled;
 			ProjectManager									.Initialise();
+			ProjectTool										.Initialize();
 			TagsManager										.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)

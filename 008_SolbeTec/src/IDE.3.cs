@@ -262,7 +262,6 @@ namespace SolbeTec
 
             CodeDefinition.featureEnabledCheckStrategy = IsFeatureEnabled;
             ProjectManager.Initialise();
-            ProjectTool.Initialize();
             TagsManager.Initialise();
             GoToManager.InitialisePreferences();
 
