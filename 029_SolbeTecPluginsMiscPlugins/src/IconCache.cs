@@ -12,7 +12,7 @@ using SolbeTec.Resources;
 namespace SolbeTec.Plugins.MiscPlugins
 {
   [global::CorePlugins.Attributes.Module("Icon Cache", "Generates and updates all icons in the resource tree")]
-  class IconCache : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext
+  class IconCache : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutContext, IIconCache
   {
     public delegate void GenerateIconOpCompleteCallback(uint[] _pixels, int _width, int _height);
 
@@ -159,6 +159,8 @@ namespace SolbeTec.Plugins.MiscPlugins
             ii.IconImage.UpdateData(m_iconWidth, m_iconHeight, m_iconPixels, null);
 
           res.adapter<IDEResourceAdapter>().iconFile = m_cacheFilename;
+          if (cache.m_listeners.HasListeners)
+            cache.m_listeners.Throw(m_cacheFilename);
         }
 
         m_iconPixels = null;
@@ -392,8 +394,6 @@ namespace SolbeTec.Plugins.MiscPlugins
       IconInfo ii;
       lock (ms_resourceImages)
       {
-        _resource.adapter<IDEResourceAdapter>().OnIconRequested.DoEveryTime(() => EnqueueForLoading(sourceImage, cacheInstance));
-
         if (!ms_resourceImages.TryGetValue(_resource, out ii))
         {
           // Save immediately (non-hi-res)
@@ -438,6 +438,28 @@ namespace SolbeTec.Plugins.MiscPlugins
       cacheInstance.imagesToLoad.Enqueue(sourceImage);
     }
 
+    /// <summary>
+    /// A sprite's icon is asked for (IDEResourceAdapter.iconFile) before it has one: its source
+    /// image is queued for loading, and the load builds the icon.
+    /// </summary>
+    public void RequestIcon(GMSprite _sprite)
+    {
+      IconInfo ii;
+      lock (ms_resourceImages)
+      {
+        if (!ms_resourceImages.TryGetValue(_sprite, out ii))
+          return;
+      }
+      EnqueueForLoading(ii.SourceImage, this);
+    }
+
+    /// <summary>
+    /// The listener is told the cache file of every icon built.
+    /// </summary>
+    public void AddListener(IconCacheFileUpdatedDelegate listener) => m_listeners.DoEveryTime(listener);
+
+    public void RemoveListener(IconCacheFileUpdatedDelegate listener) => m_listeners.Remove(listener);
+
     ImageRef currentLoadingImage;
     void LoadIconFromQueue()
     {
@@ -460,7 +482,7 @@ namespace SolbeTec.Plugins.MiscPlugins
       if (ProjectInfo.Current == null)
         return;
 
-      if (ResourceState.Removing == _spr.project.State)
+      if (ResourceState.Destroyed == _spr.project.State)
         return;
 
       string resname = _spr.name;
@@ -554,8 +576,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 
       // If no frames then also no thumbnail to try to load
       if (_spr.frames.Count <= 0
-        && _spr.type != eGMSpriteType.ASYNCSPRITE
-        && _spr.type != eGMSpriteType.FONTSPRITE)
+        && _spr.type != eGMSpriteType.SWF
+        && _spr.type != eGMSpriteType.Spine
+        && _spr.type != eGMSpriteType.Vector)
         return;
 
       // Fallback: attempt load extant icon file.
@@ -582,11 +605,11 @@ namespace SolbeTec.Plugins.MiscPlugins
               }
               else
               {
-                // The creation of fonts and asyncs always change resource tree icon, so don't make initially
+                // Generating the preview of an SWF, Spine or vector sprite changes its resource tree icon, so none is made here first
                 bool hasCreatedThumbnail = true;
                 // For these types, RefreshIcon runs only when GeneratePreview returns false.
-                if (_spr.type == eGMSpriteType.ASYNCSPRITE || _spr.type == eGMSpriteType.FONTSPRITE)
-                  hasCreatedThumbnail = !_spr.adapter<GMSpriteAdapter>().GeneratePreview();
+                if (_spr.type == eGMSpriteType.SWF || _spr.type == eGMSpriteType.Spine || _spr.type == eGMSpriteType.Vector)
+                  hasCreatedThumbnail = !_spr.adapter<GMSpriteAdapter>().GeneratePreview(false);
 
                 // No file so attempt to generate one.
                 if (hasCreatedThumbnail)
@@ -656,7 +679,7 @@ namespace SolbeTec.Plugins.MiscPlugins
       // Icons are copied, not moved, and the old folder is left in place.
       if (FileIO.CheckFolderExists(oldCacheDir) == true)
       {
-        string[] icons = FileIO.GetFileNamesFromFolder(oldCacheDir);
+        List<string> icons = FileIO.GetFileNamesFromFolder(oldCacheDir);
         foreach (string icon in icons)
         {
           var result = System.IO.Path.Combine(cacheDir, SolbeTec.Resources.FileIO.GetFileName(icon));
@@ -675,7 +698,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         var sprite = resource as GMSprite;
         LoadOrBuildIcon(sprite);
 
-        if (sprite.type == eGMSpriteType.ASYNCSPRITE || sprite.type == eGMSpriteType.FONTSPRITE)
+        if (sprite.type == eGMSpriteType.SWF || sprite.type == eGMSpriteType.Spine || sprite.type == eGMSpriteType.Vector)
           sprite.adapter<GMSpriteAdapter>().GeneratePreview(true);
 
       }
@@ -746,5 +769,6 @@ namespace SolbeTec.Plugins.MiscPlugins
 
     private GMProject m_project;
     private bool disposed = false;
+    private readonly WeakEvent<IconCacheFileUpdatedDelegate> m_listeners = new WeakEvent<IconCacheFileUpdatedDelegate>();
   }
 }

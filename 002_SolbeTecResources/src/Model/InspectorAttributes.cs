@@ -226,7 +226,12 @@ namespace SolbeTec.Inspector
 	public class InspectableIgnoreAttribute : Attribute { }
 
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-	public class InspectableReadOnlyAttribute : InspectableAttribute { }
+	public class InspectableReadOnlyAttribute : InspectableAttribute
+	{
+		public InspectableReadOnlyAttribute() { }
+
+		public InspectableReadOnlyAttribute(string _label, string _tooltip = null, int order = 0) : base(_label, _tooltip, order) { }
+	}
 
 	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
 	public class InspectableClassAttribute : Attribute { }
@@ -241,9 +246,34 @@ namespace SolbeTec.Inspector
 	/// A fixed-length array the inspector shows element by element.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-	public class InspectableFixedSizeArrayAttribute : Attribute
+	public class InspectableFixedSizeArrayAttribute : InspectableAttribute
 	{
 		public bool AllowReorder { get; set; } = true;
+
+		public InspectableFixedSizeArrayAttribute() { }
+
+		public InspectableFixedSizeArrayAttribute(string _label, string _tooltip, bool _allowReorder, int order) : base(_label, _tooltip, order)
+		{
+			AllowReorder = _allowReorder;
+		}
+	}
+
+	/// <summary>
+	/// An inspectable list whose add and remove run static methods, each given as
+	/// { declaring type, method name }.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+	public class InspectableArrayAttribute : InspectableAttribute
+	{
+		public object[] AddFunction { get; private set; }
+		public object[] RemoveFunction { get; private set; }
+		public bool AllowReorder { get; set; }
+
+		public InspectableArrayAttribute(string _label, string _tooltip, object[] _addFunction, object[] _removeFunction, int order) : base(_label, _tooltip, order)
+		{
+			AddFunction = _addFunction;
+			RemoveFunction = _removeFunction;
+		}
 	}
 
 	/// <summary>

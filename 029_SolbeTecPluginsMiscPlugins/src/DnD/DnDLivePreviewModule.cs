@@ -14,6 +14,7 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Resources;
 using SolbeTec.TextEditor;
 using FendaRen;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Plugins.MiscPlugins.DnD
 {
@@ -101,7 +102,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                         Core.Utils.rect bounds = tabWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                        documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, false);
+                        documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton, bounds, false);
 
                         Package.WindowManager.AddChainLink(initialWindow, documentWindow);
                     }
@@ -112,7 +113,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 
                     Core.Utils.rect bounds = currentWorkspace?.TabPanel?.AbsoluteContentRect;
 
-                    documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton | eWindowFlags.PowerToys, bounds, true);
+                    documentWindow = new DocumentWindow(eWindowFlags.Default | eWindowFlags.ResizeButton, bounds, true);
 
                     Package.WindowManager.AddWindow(documentWindow);
                 }

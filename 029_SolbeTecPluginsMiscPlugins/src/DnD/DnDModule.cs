@@ -23,6 +23,7 @@ using SolbeTec.User;
 using static SolbeTec.Utils.SearchReplace;
 using FendaRen;
 using MessageDialog=SolbeTec.GUI.Gadgets.MessageDialog;
+using DocumentWindow = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow;
 
 namespace SolbeTec.Plugins.MiscPlugins.DnD
 {
@@ -784,7 +785,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
                         // tab has been requested.
                         project.Watcher.IgnoreResource(_module.Resource);
 
-                        DnDManager.ConvertDocument(_module.Document.DocumentFile, eDnDConversionFlags.ShowErrorDialog, (_converted) =>
+                        DnDManager.ConvertDocument(_module.Document.DocumentFile, eDnDConversionFlags.ToCleanScript, (_converted) =>
                         {
                             ResourcesHelper.SetDnD(_module.Resource, _module.Subresource, false); // replaces script in GML File
 

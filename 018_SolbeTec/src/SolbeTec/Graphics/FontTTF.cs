@@ -70,6 +70,8 @@ namespace SolbeTec.Graphics
 		public int FontHeight => FontForCurrentDPI().FontHeight;
 		public float GetWidth(string _text, float _charSpacing = 0) => FontForCurrentDPI().GetWidth(_text, _charSpacing);
 		public void MeasureString(string _text, out float _width, out float _height) => FontForCurrentDPI().MeasureString(_text, out _width, out _height);
+		public void MeasureStringLines(string _text, out float _w, out float _h) => FontForCurrentDPI().MeasureStringLines(_text, out _w, out _h);
+		public float GetHeight() => FontForCurrentDPI().GetHeight();
 		public bool HasCharacter(uint _charCode) => FontForCurrentDPI().HasCharacter(_charCode);
 		public List<uint> GetAvailableChars() => FontForCurrentDPI().GetAvailableChars();
 		public List<FontTTFforDPI.SGlyphWidth> GetGlyphWidths(string _text) => FontForCurrentDPI().GetGlyphWidths(_text);

@@ -224,6 +224,15 @@ namespace SolbeTec.Core.Utils
 			private set;
 		}
 
+		/// <summary>
+		/// Whether the last load started by AsyncLoad has finished, successfully or not.
+		/// </summary>
+		public bool LoadingProcessCompleted
+		{
+			get;
+			private set;
+		}
+
 		public bool LoadFailed
 		{
 			get
@@ -315,11 +324,12 @@ namespace SolbeTec.Core.Utils
 			Log.WriteLine(eLog.Default, "Failed to load image: {0} {1}", filename, e.Message);
 		}
 
-		private void AsyncLoad( bool _forcedReload = false )
+		public void AsyncLoad( bool _forcedReload = false )
 		{
 			//only do this (re)load if 1) we are not pregenerated, or 2) if we are pregenerated then it is a forced reload
 			if ((!m_PreGenerated | _forcedReload))
 			{
+				LoadingProcessCompleted = false;
 				FileSystem.ReadBinary(filename, delegate (object _result, object _userData)
 				{
 					if ((!m_PreGenerated | _forcedReload))
@@ -356,6 +366,7 @@ namespace SolbeTec.Core.Utils
 		private void ThrowLoadOrUpdateEvents(bool loadWasSuccessful, bool reloadWasForced, irect updateRegionOrNull)
 		{
 			LoadingProcessSuccessful = loadWasSuccessful;
+			LoadingProcessCompleted = true;
 			if (loadWasSuccessful)
 			{
 				if (OnLoad.HasListeners)

@@ -629,7 +629,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             if (GetLeftOffset() != m_originalLeftOffset || GetTopOffset() != m_originalTopOffset)
             {
                 // Update the workspace to say its been modified
-                m_module.Workspace.SetModified(true);
+                m_module.Workspace.SetModified(true, false);
             }
         }
 
@@ -663,7 +663,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             }
         }
 
-        internal DocumentView HighlightSearchResult(SearchReplace.Result _result)
+        internal DocumentView HighlightSearchResult(SolbeTec.Utils.SearchReplace.Result _result)
         {
             DocumentView doc = null;
             if (m_textbox != null)

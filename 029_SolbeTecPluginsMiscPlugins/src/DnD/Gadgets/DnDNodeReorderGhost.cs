@@ -88,8 +88,6 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
             if (m_throwCompleteReorder)
             {
-                SysFlags = eSystemFlags.OverrideMouseInteraction | eSystemFlags.AlwaysTop;
-                
                 // Only assigned in complete-reorder mode; FindTargetNode and ValidateDropZone
                 // index into this list and are only reached when the flag is set.
                 m_windows = _module.Workspace.AllNodes;

@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 		private void TitleBar_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
 			// show context menu immediately (no drag shenanigans)
-			if (SysFlags.HasFlag(eGuiSetupFlags.UseFullContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
+			if (SysFlags.HasFlag(eSystemFlags.Mouse_Right) && !_buttons.HasFlag(eMouseButtons.Middle))
 			{
 				m_nodeWindow.IsSelected = true;
 				// The previous menu is destroyed before a new one is built, so only one menu
@@ -383,7 +383,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
 			var usingResource = NodeWindow.Node.ApplyTo.ApplyToResource;
 			bool foundResource = false;
-			foreach(var item in ResourcesHelper.BuildResourceListView(new ResourceListViewParams(NodeWindow.Module, new[] { typeof(GMObject) })))
+			foreach(var item in ResourcesHelper.BuildResourceListView(new ResourceListViewParams(NodeWindow.Module, new[] { typeof(GMObject) }), null))
 			{
                 options.Add(item);
 				// Only the first list entry whose tag is the current resource is highlighted.

@@ -587,7 +587,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
 
                     // The field's offset from the window top is divided by the scale to give
                     // unscaled units. Example: 60 pixels at scale 1.5 gives a Top of 40.
-                    var _newTop = new GUIAlignmentInput(((_field.AbsoluteContentRect.top - AbsoluteContentRect.top) / Layout.AbsoluteScale));
+                    GUIMeasurement _newTop = new GUIAlignmentInput(((_field.AbsoluteContentRect.top - AbsoluteContentRect.top) / Layout.AbsoluteScale));
 
                     // This early return avoids a window layout pass every time the field lays out
                     // without moving.
@@ -1273,7 +1273,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
             if (!UseRenderTarget || m_RenderTarget == null) {
                 UseRenderTarget = true;
                 RequireRender = true;
-                RenderWithRenderTarget();
+                RenderWithRenderTarget(TimeSpan.Zero);
                 RequireRender = false;
                 UseRenderTarget = false;
             }

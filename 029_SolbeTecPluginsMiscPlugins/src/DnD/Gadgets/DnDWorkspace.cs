@@ -535,14 +535,14 @@ public class DnDWorkspace : PanArea
         {
             if (_updated)
             {
-                m_dragActionGhost = new DnDNodeReorderGhost(m_module, window, _isMainGhost: true);
+                m_dragActionGhost = new DnDNodeReorderGhost(m_module, window, _throwCompleteReorder: true);
                 AddChildGadget(m_dragActionGhost);
                 window.OnPostLayoutUpdate.Remove(onLayoutUpdated);
             }
         };
         window.OnPostLayoutUpdate.DoEveryTime(onLayoutUpdated);
         window.DirtyLayout();
-        window.UpdateLayout(_updatePosition: false, _updateSize: false, null, null, null);
+        window.UpdateLayout(false, false, null, null, null);
     }
 
     /// <summary>
@@ -1022,7 +1022,7 @@ public class DnDWorkspace : PanArea
         {
             newY = m_layout.ClipOffsetY;
         }
-        PanAreaZoom(PanDestination.Custom, newX, newY, 0f);
+        PanAreaZoom(PanDestination.TopLeft, newX, newY, 0f);
     }
 
     public float GetYAt(int _index)
@@ -1204,7 +1204,7 @@ public class DnDWorkspace : PanArea
         {
             allComment.Node?.RenderCommentLink(m_commentChain);
         }
-        m_commentChain.End(resetAttributes: false);
+        m_commentChain.End(false);
         m_commentChain.Reset();
     }
 
@@ -1250,18 +1250,18 @@ public class DnDWorkspace : PanArea
             base.Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out var xout, out var yout);
             if (KeyboardShortcutManager.IsHotkeyPressed(SubtractSelectionHotkey))
             {
-                m_selectionRectangle = new SelectionRectangle(new List<DnDNodeWindow>(SelectedNodes), new point(xout, yout), _includeSelected: true);
+                m_selectionRectangle = new SelectionRectangle(new List<DnDNodeWindow>(SelectedNodes), new point(xout, yout), _deselectMode: true);
             }
             else
             {
-                m_selectionRectangle = new SelectionRectangle(AllNodes.Except(SelectedNodes).ToList(), new point(xout, yout));
+                m_selectionRectangle = new SelectionRectangle(AllNodes.Except(SelectedNodes).ToList(), new point(xout, yout), _deselectMode: false);
             }
         }
     }
 
     private void Workspace_OnMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
     {
-        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.Right))
+        if (SysFlags.HasFlag(eSystemFlags.Mouse_Right) && !_buttons.HasFlag(eMouseButtons.Right))
         {
             base.ContextMenu?.Destroy();
             base.ContextMenu = DnDModule.CreateContextMenu(m_module);
@@ -1280,7 +1280,7 @@ public class DnDWorkspace : PanArea
             m_selectionRectangle = null;
             base.RequireRender = true;
         }
-        if (SysFlags.HasFlag(WindowManager.SysFlag.CONTEXT_MENU_PD_FIX) && !_buttons.HasFlag(eMouseButtons.Right))
+        if (SysFlags.HasFlag(eSystemFlags.Mouse_Right) && !_buttons.HasFlag(eMouseButtons.Right))
         {
             base.ContextMenu.ActivateMenuAtDesktopPos(SolbeTec.IDE.WindowManager.MouseX, SolbeTec.IDE.WindowManager.MouseY, this);
         }
@@ -1307,7 +1307,7 @@ public class DnDWorkspace : PanArea
             {
                 return;
             }
-            if (!KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey, eLaptopModeKey.None))
+            if (!KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey))
             {
                 m_selectionRectangle = null;
                 return;
@@ -1382,7 +1382,7 @@ public class DnDWorkspace : PanArea
     {
         if (m_saveTimerInputDelay == null)
         {
-            m_saveTimerInputDelay = new DranoTor(_autoReset: false, 300f);
+            m_saveTimerInputDelay = new DranoTor(_repeat: false, 300f);
             m_saveTimerInputDelay.Tag = _makeUndo;
             m_saveTimerInputDelay.OnElapse.DoEveryTime(delegate
             {
@@ -1504,7 +1504,7 @@ public class DnDWorkspace : PanArea
         bool AddSelection = _buttons.HasFlag(eMouseButtons.Right);
         if (flag)
         {
-            if (KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey, eLaptopModeKey.None) && LastSelected != null)
+            if (KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey) && LastSelected != null)
             {
                 // Example: LastSelected at 8 and a click at 3 select indexes 3 through 8, six
                 // nodes.
@@ -1570,7 +1570,7 @@ public class DnDWorkspace : PanArea
     private void Node_BeginReorder(DnDNodeWindow _window, object[] _args)
     {
         m_reorderGhosts = new List<DnDNodeReorderGhost>();
-        DnDNodeReorderGhost dnDNodeReorderGhost = new DnDNodeReorderGhost(m_module, _window, _isMainGhost: true);
+        DnDNodeReorderGhost dnDNodeReorderGhost = new DnDNodeReorderGhost(m_module, _window, _throwCompleteReorder: true);
         AddChildGadget(dnDNodeReorderGhost);
         // The reorder ends when the title bar that started the drag receives mouse-up.
         _window.TitleBar.OnMouseUp.DoEveryTime(dnDNodeReorderGhost.MouseUp);
@@ -2252,7 +2252,7 @@ public class DnDWorkspace : PanArea
         {
             if (!KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey))
             {
-                return KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey, eLaptopModeKey.None);
+                return KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey);
             }
             return true;
         }

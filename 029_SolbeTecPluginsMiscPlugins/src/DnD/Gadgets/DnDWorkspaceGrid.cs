@@ -162,7 +162,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             }
         }
 
-        public void Load(DocumentRef _document, bool _clear, bool _panIfNoLayout, Action _complete)
+        public void Load(DocumentRef _document, bool _clear = true, bool _panIfNoLayout = false, Action _complete = null)
         {
             m_module.IsLoading = true;
             Workspace.AllowRender = false;
@@ -212,7 +212,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                             newnode.SetArguments(new List<string> {_document.DocumentContent});
                             Workspace.AddNewNodeToRoot(newnode);
                         }
-                        DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document);
+                        DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document, null);
                         m_module.SetResourceDirty();
                     }
 

@@ -29,8 +29,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Inspector.Tests
         /// Combined flags check that more than one bit can be shown and set.
         /// </summary>
         [InspectableAttribute ( "GUI Flags", "GUI Flags enum", 20, IsLocalised = false )]
-        public eGUIFlags GuiFlags { get; set; } = eGUIFlags.Anchor_Right |
-            eGUIFlags.AutoSize_Horizontal;
+        public eGUIFlags GuiFlags { get; set; } = eGUIFlags.HandleMouseEvents |
+            eGUIFlags.AllowRender;
 
         /// <summary>
         /// An enum from the resources namespace, so types from outside the GUI are covered too.

@@ -118,10 +118,10 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story
 
 		private void EntryMouseUp(eMouseButtons _buttons)
 		{
-			// When the row has focus and the release is not a right click, the node is selected
-			// and its title bar context menu opens at the mouse. Every other release goes to the
+			// A right click on the row (the right button pressed on it and now released) selects the
+			// node and opens its title bar context menu at the mouse. Every other release goes to the
 			// workspace.
-			if ((SysFlags & SysFlags.Focused) == SysFlags.Focused &&
+			if ((SysFlags & eSystemFlags.Mouse_Right) == eSystemFlags.Mouse_Right &&
 				(_buttons & eMouseButtons.Right) == eMouseButtons.None)
 			{
 				NodeWindow.IsSelected = true;

@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             // selected; a middle-button release never opens it.
             if (m_mouseFocusIndex == INVALID || m_states.Length <= m_mouseFocusIndex || m_mouseFocusIndex < 0)
             {
-                if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
+                if (SysFlags.HasFlag(eSystemFlags.Mouse_Right) && !_buttons.HasFlag(eMouseButtons.Middle))
                 {
                     m_toolbox.ShowContextMenu(null);
                 }
@@ -263,7 +263,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
                 DnDWorkspace.DragActions = new string[] { };
             });
 
-            if (SysFlags.HasFlag(eSystemFlags.PropagateContextMenu) && !_buttons.HasFlag(eMouseButtons.Middle))
+            if (SysFlags.HasFlag(eSystemFlags.Mouse_Right) && !_buttons.HasFlag(eMouseButtons.Middle))
             {
                 m_toolbox.ShowContextMenu(VisibleActions[m_mouseFocusIndex]);
             }

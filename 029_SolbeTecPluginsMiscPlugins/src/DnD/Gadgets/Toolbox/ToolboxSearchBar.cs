@@ -64,7 +64,8 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
 
     #region --IGadget impl--
 
-    public WeakEvent<InputValueChanged> OnValueChanged { get; } = new WeakEvent<InputValueChanged>();
+    private WeakEventStruct<InputValueChanged> m_onValueChanged = new WeakEventStruct<InputValueChanged>();
+    public ref WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;
 
     #endregion
 
@@ -209,6 +210,8 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
 
     public bool IsLengthyInputOperation => true;
 
+    public bool BlockShiftShortcuts => true;
+
     #endregion
 
     #region --IGadget impl--
@@ -239,13 +242,13 @@ internal class ToolboxSearchBarStyle : ITextStyleConfig {
         m_lineHeight = m_searchBar.Font.FontHeight;
     }
 
-    public void GetColourAndFont(eColourType _colType, out Colour _colour, out FontTTF _font) {
+    public void GetColourAndFont(eColourType _colType, out Colour _colour, out FontTTFforDPI _font) {
         _colour = m_searchBar.OverrideColor;
         _font   = m_searchBar.Font;
     }
 
     public Colour GetColour(eColourType _colType) => m_searchBar.OverrideColor;
-    public FontTTF GetFont(eColourType _colType) => m_searchBar.Font;
+    public FontTTFforDPI GetFont(eColourType _colType) => m_searchBar.Font;
     public float SpaceWidth => m_space;
     public float LineHeight => m_lineHeight;
     public Colour SelectionColour => m_searchBar.SelectionColor;
