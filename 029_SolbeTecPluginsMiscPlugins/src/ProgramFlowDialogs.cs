@@ -428,7 +428,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 ConfirmDialog.ConfirmDialogResult resultAction = async _result =>
                 {
-                    if (_result == ConfirmDialog.eResult.Yes)
+                    if (_result == ConfirmDialog.eResult.OK)
                     {
                         if (_onYes != null)
                         {
@@ -503,7 +503,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 {
                     if (!ProjectManager.NeedsSave())
                     {
-                        if (_result == ConfirmDialog.eResult.Yes)
+                        if (_result == ConfirmDialog.eResult.OK)
                         {
                             IDE.Close(true);
                         }
@@ -522,7 +522,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // stays null, so CheckExitConfirm goes straight to the save prompt.
                 if (_isRestarting)
                 {
-                    resultAction(ConfirmDialog.eResult.Yes);
+                    resultAction(ConfirmDialog.eResult.OK);
                 }
                 else
                 {
@@ -553,7 +553,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private void CheckExitConfirm(ConfirmDialog.eResult _result)
         {
-            if (_result == ConfirmDialog.eResult.Yes)
+            if (_result == ConfirmDialog.eResult.OK)
             {
                 if (m_checkExitDialog != null)
                 {
@@ -916,7 +916,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                              _result =>
                                              {
                                                  _onerror();
-                                                 if (_result == ConfirmDialog.eResult.Yes)
+                                                 if (_result == ConfirmDialog.eResult.OK)
                                                  {
                                                      SaveProjectDialog();
                                                  }

@@ -173,7 +173,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 						"OKCancelDialog",
 						(_result) =>
 						{
-							if (_result == ConfirmDialog.eResult.Yes)
+							if (_result == ConfirmDialog.eResult.OK)
 							{
 								exportTemplate();
 							}

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.MiscPlugins;
@@ -37,6 +38,52 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.False(SolbeTec.IDE.Exiting);
 
 				flow.CheckSourceControlConflictsBeforeExit(true);
+
+				Assert.True(SolbeTec.IDE.Exiting);
+			}
+			finally
+			{
+				exiting.SetValue(null, false);
+				startArgs.SetValue(null, args);
+			}
+		}
+	}
+}
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>The exit confirmation, shown from the skin's OK/Cancel layout.</summary>
+	[Collection("CoreOS SDL")]
+	public class ExitConfirmTests : IClassFixture<SolbeTec.Tests.GUI.IdeBundles>
+	{
+		private readonly SolbeTec.Tests.GUI.IdeBundles m_ide;
+
+		public ExitConfirmTests(SolbeTec.Tests.GUI.IdeBundles _ide) => m_ide = _ide;
+
+		// An exit request (not a restart) with nothing unsaved asks first; its OK button (which
+		// answers OK) ends the main loop.
+		[Fact]
+		public void ExitRequestAsksAndOKEndsTheMainLoop()
+		{
+			using var project = new IdeProject();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			PropertyInfo exiting = typeof(SolbeTec.IDE).GetProperty("Exiting");
+			FieldInfo startArgs = typeof(SolbeTec.IDE).GetField("ms_StartArgs", BindingFlags.NonPublic | BindingFlags.Static);
+			object args = startArgs.GetValue(null);
+			PropertyInfo timers = typeof(SolbeTec.IDE).GetProperty("RunTimers");
+			timers.SetValue(null, timers.GetValue(null) ?? new RunTimer());
+			try
+			{
+				var flow = new ProgramFlowDialogs();
+				flow.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(m_ide.Desk.Manager, flow), new object[0]));
+				project.Project.isDirty = false;
+
+				flow.CheckSourceControlConflictsBeforeExit(false);
+				m_ide.Layout();
+				Assert.False(SolbeTec.IDE.Exiting);
+				var confirm = m_ide.Details.OnTopWindowList.Concat(m_ide.Details.WindowList).OfType<SolbeTec.GUI.Gadgets.ConfirmDialog>().Single(_d => !_d.Closing);
+				m_ide.Click(confirm.Button_Yes);
 
 				Assert.True(SolbeTec.IDE.Exiting);
 			}

@@ -151,7 +151,7 @@ namespace SolbeTec.GUI.Gadgets
             Result = _result;
             if (!string.IsNullOrEmpty(m_pref) && CheckBox_DontShowAgain != null && CheckBox_DontShowAgain.Checked && _result != eResult.Cancel)
             {
-                PreferencesManager.Set(m_pref, _result == eResult.No ? eStandardAcceptancePreference.No : eStandardAcceptancePreference.Yes);
+                PreferencesManager.Set(m_pref, _result == eResult.No ? eStandardAcceptancePreference.No : _result == eResult.OK ? eStandardAcceptancePreference.OK : eStandardAcceptancePreference.Yes);
                 PreferencesManager.Save("${user_directory}", true);
             }
             if (!KeepOpen)
