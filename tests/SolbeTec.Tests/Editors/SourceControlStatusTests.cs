@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The source-control status plugin beside the git plugin, both loaded by the plugin manager, on
+	/// a project opened in a git work tree.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class SourceControlStatusTests
+	{
+		private static void Git(string _dir, string _args)
+		{
+			using var git = Process.Start(new ProcessStartInfo("git", _args) { WorkingDirectory = _dir, RedirectStandardOutput = true, RedirectStandardError = true });
+			git.WaitForExit();
+			Assert.True(git.ExitCode == 0, git.StandardError.ReadToEnd());
+		}
+
+		[Fact]
+		public void AFileEditedInTheWorkTreeShowsAsChanged()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			// as IDE.Initialise starts it
+			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				Git(project.Dir, "init -q");
+				Git(project.Dir, "add -A");
+				Git(project.Dir, "-c user.name=test -c user.email=test@localhost commit -q -m first");
+				// what the project's main options give a project under source control
+				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				var player = project.Project.FindResourceByName("obj_player", null);
+				var enemy = project.Project.FindResourceByName("spr_enemy", null);
+
+				// the git plugin starts with the start screen, the status module by its command
+				Command.execute("start_screen_ready");
+				Command.execute("source_control_git_status");
+				var module = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(_m => _m.GetType().Name == "SourceControlStatus");
+				try
+				{
+					File.AppendAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy"), "\n");
+					Command.execute("source_control_status_all");
+					Assert.True(SpinWait.SpinUntil(() => player.SCMState == ResourceSCMState.changed, TimeSpan.FromSeconds(30)), "no status came back");
+					Assert.Equal(ResourceSCMState.none, enemy.SCMState);
+				}
+				finally
+				{
+					PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
+				}
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("SourceControlGit", "SourceControlGit"), ("SourceControlStatus", "SourceControlStatus"));
+		}
+	}
+}
