@@ -162,8 +162,8 @@ namespace SolbeTec.Resources
 			return null;
 		}
 
-		/// <summary>Adds a new event to the object; null when it already has it.</summary>
-		public GMEvent AddNewEvent(int _eventType, int _eventNum, GMObject _collisionObject, string _code = null, string _name = null)
+		/// <summary>Adds a new event to the object (its code file holding _code when given); null when it already has it.</summary>
+		public GMEvent AddNewEvent(int _eventType, int _eventNum, GMObject _collisionObject, object _undoContext = null, string _code = null)
 		{
 			if (FindEvent(_eventType, _eventNum, _collisionObject) != null) return null;
 			var ev = new GMEvent { eventType = _eventType, eventNum = _eventNum, collisionObjectId = _collisionObject, isDnD = ProjectInfo.isDnD };

@@ -48,7 +48,8 @@ namespace SolbeTec.Tests.GoTo
 		}
 
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null)
+		/// <param name="_otherObject">when given, the project also holds an object of this name</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -60,7 +61,8 @@ namespace SolbeTec.Tests.GoTo
     {{ ""id"": {Link("scr_player_move", "scripts/scr_player_move/scr_player_move.yy")}, ""order"": 0 }},
     {{ ""id"": {Link("obj_player", "objects/obj_player/obj_player.yy")}, ""order"": 1 }},
     {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }}{(_roomLayers == null ? "" : $@",
-    {{ ""id"": {Link("rm_edit", "rooms/rm_edit/rm_edit.yy")}, ""order"": 3 }}")} ],
+    {{ ""id"": {Link("rm_edit", "rooms/rm_edit/rm_edit.yy")}, ""order"": 3 }}")}{(_otherObject == null ? "" : $@",
+    {{ ""id"": {Link(_otherObject, $"objects/{_otherObject}/{_otherObject}.yy")}, ""order"": 4 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
@@ -72,6 +74,10 @@ namespace SolbeTec.Tests.GoTo
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
   ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
 
+			if (_otherObject != null)
+				Write($"objects/{_otherObject}/{_otherObject}.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""{_otherObject}"",
+  ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
+  ""parent"": {Link("Game", "Game.yyp")} }}");
 			if (_roomLayers != null)
 				Write("rooms/rm_edit/rm_edit.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_edit"", ""layers"": [ {_roomLayers} ],
   ""instanceCreationOrder"": [], ""roomSettings"": {{ ""inheritRoomSettings"": false, ""Width"": 640, ""Height"": 480, ""persistent"": false }},

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The object editor plugin loaded by the plugin manager beside the IDE's skin and strings,
+	/// opened by its open command on an object of an opened project, and the object edited in its
+	/// windows.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class ObjectEditorTests
+	{
+		private static void Drop(GUIBase _target, ResourceBase _resource)
+			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, 0f, 0f);
+
+		/// <summary>The window the editor has just opened (and focused).</summary>
+		private static GUIBase Opened(GuiDesk _desk) => _desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow();
+
+		[Fact]
+		public void AnObjectGetsACreateEventAParentAndASprite()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			// as IDE.Initialise makes it
+			typeof(SolbeTec.IDE).GetProperty("ScriptLangSelect").SetValue(null, new ScriptLangSelectDialog());
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_otherObject: "obj_base");
+				// the plugins' resource adapters, which the project's resource scan dropped
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				// a project whose new scripts and events are code
+				project.Project.defaultScriptType = eDefaultScriptType.GML;
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
+				var parent = (GMObject)project.Project.FindResourceByName("obj_base");
+
+				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { player });
+				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+
+				// the events window opens with the editor; its add button shows the events menu
+				GUIBase events = Opened(desk);
+				events.FindGadget<Button>("add_event_button").ClickButton();
+				var menu = desk.Manager.GetDesktopDetails(desk.Manager.FindContainingDesktop(events)).OnTopWindowList.OfType<ContextMenu>().Single(_m => _m.IsActive);
+				((Button)menu.RetrieveEntry("create", true)).ClickButton();
+				GMEvent create = Assert.Single(player.eventList);
+				Assert.Equal(GMEvent.EV_CREATE, create.eventType);
+				Assert.True(File.Exists(Path.Combine(project.Dir, "objects", "obj_player", create.GetCodePath())));
+
+				Drop(editor.FindGadget("sprite_selector"), sprite);
+				Assert.Same(sprite, player.spriteId);
+
+				editor.FindGadget<Button>("parent_button").ClickButton();
+				Drop(Opened(desk).FindGadget("parent_drop_panel"), parent);
+				Assert.Same(parent, player.parentObjectId);
+
+				var done = new ManualResetEventSlim();
+				bool ok = false;
+				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(30000) && ok, "save failed");
+				string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy"));
+				Assert.Contains("\"spr_enemy\"", yy);
+				Assert.Contains("\"obj_base\"", yy);
+				Assert.Contains("\"eventType\":0", yy.Replace(" ", ""));
+				editor.Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
+		}
+	}
+}
