@@ -38,8 +38,6 @@ namespace SolbeTec.Tests.Editors
 			EditorPlugin.Run(() =>
 			{
 				using var project = new IdeProject(_otherObject: "obj_base");
-				// the plugins' resource adapters, which the project's resource scan dropped
-				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				// a project whose new scripts and events are code
 				project.Project.defaultScriptType = eDefaultScriptType.GML;
 				var player = (GMObject)project.Project.FindResourceByName("obj_player");
@@ -57,12 +55,15 @@ namespace SolbeTec.Tests.Editors
 				GMEvent create = Assert.Single(player.eventList);
 				Assert.Equal(GMEvent.EV_CREATE, create.eventType);
 				Assert.True(File.Exists(Path.Combine(project.Dir, "objects", "obj_player", create.GetCodePath())));
+				// a frame's input pass, on which the event list opens the new event's code
+				desk.Manager.PostInput();
 
 				Drop(editor.FindGadget("sprite_selector"), sprite);
 				Assert.Same(sprite, player.spriteId);
 
 				editor.FindGadget<Button>("parent_button").ClickButton();
-				Drop(Opened(desk).FindGadget("parent_drop_panel"), parent);
+				var parentWindow = (Window)Opened(desk);
+				Drop(parentWindow.FindGadget("parent_drop_panel"), parent);
 				Assert.Same(parent, player.parentObjectId);
 
 				var done = new ManualResetEventSlim();
@@ -73,7 +74,8 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"spr_enemy\"", yy);
 				Assert.Contains("\"obj_base\"", yy);
 				Assert.Contains("\"eventType\":0", yy.Replace(" ", ""));
-				editor.Close(eWindowCloseReason.Cancel);
+				foreach (Window window in new[] { parentWindow, (Window)events, editor })
+					window.Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
 	}

@@ -49,11 +49,14 @@ namespace SolbeTec.Tests.GoTo
 
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>
 		/// <param name="_otherObject">when given, the project also holds an object of this name</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null)
+		/// <param name="_font">when true, the project also holds a font fnt_main (DejaVu Sans 12, characters 32 to 127)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
 			ResourceInfo.FindAllResources();
+			// and the loaded plugins' adapters, which the program attaches before any project opens
+			ResourceInfo.FindAllResourceAdapters();
 			GMProject.LicenseModules = new NoModules();
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
 			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",
@@ -62,7 +65,8 @@ namespace SolbeTec.Tests.GoTo
     {{ ""id"": {Link("obj_player", "objects/obj_player/obj_player.yy")}, ""order"": 1 }},
     {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }}{(_roomLayers == null ? "" : $@",
     {{ ""id"": {Link("rm_edit", "rooms/rm_edit/rm_edit.yy")}, ""order"": 3 }}")}{(_otherObject == null ? "" : $@",
-    {{ ""id"": {Link(_otherObject, $"objects/{_otherObject}/{_otherObject}.yy")}, ""order"": 4 }}")} ],
+    {{ ""id"": {Link(_otherObject, $"objects/{_otherObject}/{_otherObject}.yy")}, ""order"": 4 }}")}{(!_font ? "" : $@",
+    {{ ""id"": {Link("fnt_main", "fonts/fnt_main/fnt_main.yy")}, ""order"": 5 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
@@ -77,6 +81,11 @@ namespace SolbeTec.Tests.GoTo
 			if (_otherObject != null)
 				Write($"objects/{_otherObject}/{_otherObject}.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""{_otherObject}"",
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
+  ""parent"": {Link("Game", "Game.yyp")} }}");
+			if (_font)
+				Write("fonts/fnt_main/fnt_main.yy", $@"{{ ""resourceType"": ""GMFont"", ""resourceVersion"": ""1.0"", ""name"": ""fnt_main"",
+  ""fontName"": ""DejaVu Sans"", ""styleName"": ""Book"", ""size"": 12.0, ""bold"": false, ""italic"": false, ""AntiAlias"": 1,
+  ""ranges"": [ {{ ""lower"": 32, ""upper"": 127 }} ], ""sampleText"": ""abc"", ""includeTTF"": false, ""canGenerateBitmap"": true,
   ""parent"": {Link("Game", "Game.yyp")} }}");
 			if (_roomLayers != null)
 				Write("rooms/rm_edit/rm_edit.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_edit"", ""layers"": [ {_roomLayers} ],
