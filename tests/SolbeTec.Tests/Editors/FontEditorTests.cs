@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The font editor plugin loaded by the plugin manager beside the IDE's skin and strings, opened
+	/// by its open command on a font of an opened project.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class FontEditorTests
+	{
+		private static GUIBase Opened(GuiDesk _desk) => _desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow();
+
+		[Fact]
+		public void ASizeAndARangeAreChangedInTheEditor()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_font: true);
+				var font = (GMFont)project.Project.FindResourceByName("fnt_main");
+
+				Command.execute("open_font_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { font });
+				GUIBase editor = Opened(desk);
+				var size = editor.FindGadget<NumericTextBox>("font_size");
+				size.ValueFromString("20");
+				size.OnValueChanged.Throw("20");
+				Assert.Equal(20f, font.size);
+
+				editor.FindGadget<Button>("font_add_range").ClickButton();
+				GUIBase rangeDialog = Opened(desk);
+				rangeDialog.FindGadget<Button>("fontrange_digits_button").ClickButton();
+				rangeDialog.FindGadget<Button>("fontrange_add_range").ClickButton();
+				desk.Manager.PostInput();
+				Assert.Contains(font.ranges, _r => _r.lower <= '0' && _r.upper >= '9');
+
+				// regenerating the texture page (font_regenerate) is not reached: see the README
+				((Window)editor).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
+		}
+	}
+}
