@@ -115,6 +115,7 @@ public class ResourceProvider : IProvideResources
 		((System.Func<SerialiseMetaData>)(() => { var folderMeta = ResourceMetaData.Create(false, typeof(GMFolder                ), "ListViewExplorer/folder_icon.png", "RT_Unknown",							    null); folderMeta.nameValidator = CoreValidation.FolderNameValidator; return folderMeta; }))(),
 		ResourceMetaData.Create(true , typeof(GMIncludedFile          ), "ResourceIcons/icon_RT_datafile.png", "ResourceTree_IncludedFiles",                              null),
 		ResourceMetaData.Create(true , typeof(GMNotes                 ), "ResourceIcons/icon_RT_notes.png", "ResourceTree_Notes",                                         null),
+		ResourceMetaData.Create(false, typeof(GMAIChat                ), "ResourceIcons/icon_default.png", "RT_Unknown",                                                  null),
 		ResourceMetaData.Create(true , typeof(GMScript                ), "ResourceIcons/icon_RT_script.png", "ResourceTree_Scripts",                                      null),
 		ResourceMetaData.Create(true , typeof(GMShader                ), "ResourceIcons/icon_RT_shader.png", "ResourceTree_Shaders",                                      null),
 		ResourceMetaData.Create(true , typeof(GMSound                 ), "ResourceIcons/icon_RT_sound.png", "ResourceTree_Sounds",                                        null),

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SolbeTec.GUI;
@@ -52,6 +53,95 @@ namespace SolbeTec.Tests.Editors
 				var yy = JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.yy")));
 				Assert.Equal(0.25f, (float)yy["volume"]);
 				Assert.Equal((int)eGMSoundCompression.Compressed, (int)yy["compression"]);
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		/// <summary>The open-file dialog the program's file system makes: the user picks File.</summary>
+		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog
+		{
+			public static string File;
+			public string InitialDirectory { get; set; }
+			public bool MultiSelect { get; set; }
+			public bool SelectFolder { get; set; }
+			public string Title { get; set; }
+			public bool AppsAsFolder { get; set; }
+			public bool ShowNewFolder { get; set; }
+			public Func<string> FindInitialDirectoryStrategy { get; set; }
+			public List<Tuple<string, string>> Filters { get; set; } = new List<Tuple<string, string>>();
+			public void ShowDialog(global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete, global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror) => _oncomplete(File, null);
+		}
+
+		/// <summary>A second of 8 kHz 16-bit mono PCM (a tone), as a .wav file.</summary>
+		private static byte[] Wav()
+		{
+			var stream = new MemoryStream();
+			using (var w = new BinaryWriter(stream))
+			{
+				w.Write("RIFF"u8.ToArray()); w.Write(36 + 16000); w.Write("WAVEfmt "u8.ToArray());
+				w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+				w.Write("data"u8.ToArray()); w.Write(16000);
+				for (int i = 0; i < 8000; i++)
+					w.Write((short)(Math.Sin(i * 0.2) * 8000));
+			}
+			return stream.ToArray();
+		}
+
+		[Fact]
+		public void AWavPickedInTheSoundEditorIsCopiedIntoTheSoundAtFullVolume()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (sound, window) = Open(desk, project, "open_sound_editor");
+				byte[] wav = Wav();
+				PickedFile.File = Path.Combine(project.Dir, "tone.wav");
+				File.WriteAllBytes(PickedFile.File, wav);
+				var dialog = global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog;
+				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new PickedFile();
+				try
+				{
+					sound.volume = 0.5f;
+					window.FindGadget<Button>("OpenSoundButton").ClickButton();
+					string imported = Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.wav");
+					Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return sound.volume == 1f && File.ReadAllBytes(imported).Length == wav.Length; }, 10000), "not imported");
+					Assert.Equal(wav, File.ReadAllBytes(imported));
+				}
+				finally
+				{
+					global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = dialog;
+				}
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		[Fact]
+		public void AGroupChosenInTheMixerListsItsSoundAndTheGroupsGainSetsTheSoundsVolume()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+				var (sound, window) = Open(desk, project, "open_sound_mixer");
+				var group = new GMAudioGroup { name = "audiogroup_sfx" };
+				Assert.True(project.Project.AddResourceToProject(group, project.Project, true, true));
+				sound.audioGroupId = group;
+
+				window.FindGadget<Button>("add_group").ClickButton();
+				var combos = new List<GUIBase>();
+				window.FindGadgets(ref combos, _g => _g.LayoutID?.Name == "group_list");
+				var combo = Assert.IsType<ComboBox>(combos.Last());
+				combo.SelectionListBox.SelectListItem(combo.SelectionListBox.Items.ToList().FindIndex(_i => _i.Tag == group), true);
+				GUIBase column = combo;
+				while (column.LayoutID?.Name != "soundmixer_group")
+					column = column.FocusParent;
+				Assert.Equal("snd_hit", column.FindGadget<Label>("sound_name").Caption);
+
+				column.FindGadget<Slider>("group_volume").OnSliderChangeComplete.Throw(0.5f);
+				Assert.Equal(0.5f, sound.volume);
+				desk.Manager.PostLayout();
 				window.Close(eWindowCloseReason.Cancel);
 			});
 		}

@@ -52,7 +52,9 @@ namespace SolbeTec.Tests.GoTo
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
+			// the IDE's resource scan (its "ide_loaded" handler): the types, then the editors' adapters for them
 			ResourceInfo.FindAllResources();
+			ResourceInfo.FindAllResourceAdapters();
 			GMProject.LicenseModules = new NoModules();
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
 			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",

@@ -1,0 +1,155 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The AI assistant plugin loaded by the plugin manager. Its window opens only for a licence
+	/// that names an internal developer, so the tests begin behind that check: they drive its chat
+	/// manager, as the window's pages do, on the open project.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class AIAssistantTests
+	{
+		/// <summary>The loaded plugin's chat manager.</summary>
+		private static Type ChatManager => PluginManager.ResourceEditorManager.ResourceEditors
+			.Single(_e => _e.Plugin.ParentBundle.Name == "AIAssistant").PluginInterface.GetType().Assembly
+			.GetType("SolbeTec.Plugins.AIAssistant.ChatManager");
+
+		private static object Call(string _method, params object[] _args)
+			=> ChatManager.GetMethod(_method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, _args);
+
+		/// <summary>The plugin loaded, a project open and a user at the IDE who has not signed in (as the account manager leaves one offline).</summary>
+		private static void Run(Action<IdeProject> _test)
+		{
+			EditorPlugin.Run(() =>
+			{
+				SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				try
+				{
+					using var project = new IdeProject();
+					Call("Initialise");
+					_test(project);
+				}
+				finally
+				{
+					SolbeTec.IDE.UserManager.A((SolbeTec.User.User)null);
+				}
+			}, ("AIAssistant", "AIAssistant"));
+		}
+
+		private static IList<SolbeTec.User.IAIChatService> Services
+			=> (IList<SolbeTec.User.IAIChatService>)ChatManager.GetProperty("ChatServices").GetValue(null);
+
+		/// <summary>A question sent to _service in _chat, and the frames run until its answer is in.</summary>
+		private static GMAIChatEntry Ask(GuiDesk _desk, GMAIChat _chat, SolbeTec.User.IAIChatService _service, string _query, Action _whileWaiting = null)
+		{
+			Call("SendQuery", _query, _chat, _service);
+			GMAIChatEntry entry = _chat.entries.Last();
+			Assert.Equal(_query, entry.query);
+			for (int i = 0; i < 300 && entry.response == null; i++)
+			{
+				_whileWaiting?.Invoke();
+				Thread.Sleep(50);
+				_desk.Manager.PostInput();
+			}
+			return entry;
+		}
+
+		[Fact]
+		public void AChatsEntriesAreListedFlaggedDeletedAndSavedWithTheProject()
+		{
+			using var desk = new GuiDesk();
+			Run(project =>
+			{
+				var chat = Assert.IsType<GMAIChat>(Call("CreateNewChat", new object[] { null }));
+				var local = Services.Single(_s => _s.IsLocal);
+				GMAIChatEntry kept = Ask(desk, chat, local, "How do I jump?");
+				Assert.Contains("How do I jump?", kept.response);
+				GMAIChatEntry dropped = Ask(desk, chat, local, "And how do I fall?");
+
+				Type sort = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.eChatSort");
+				Type filter = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.eChatFilter");
+				Assert.Contains(chat, ((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>());
+				Assert.Equal(new[] { kept, dropped }, ((IEnumerable)Call("GetChatEntries", chat, Enum.ToObject(sort, 0), Enum.ToObject(filter, 0))).Cast<GMAIChatEntry>());
+				// the flag dialog's send: the chosen reason's index plus one
+				kept.responseFlag = (GMAIChatEntry.eResponseFlag)1;
+				Call("DeleteChatResponse", chat, dropped);
+				Assert.Equal(new[] { kept }, chat.entries);
+
+				var done = new ManualResetEventSlim();
+				bool ok = false;
+				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
+
+				SolbeTec.IDE.CloseProjectImmediate();
+				done.Reset();
+				Assert.True(ProjectInfo.LoadProject(Path.Combine(project.Dir, "Game.yyp"), true, _r => done.Set(), (_r, _p) => { }, _r => done.Set()));
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && SpinWait.SpinUntil(() => ProjectInfo.Loading == null, 5000), "load failed");
+				Call("Initialise");
+				GMAIChat read = Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>());
+				Assert.Equal(chat.displayName, read.displayName);
+				GMAIChatEntry entry = Assert.Single(read.entries);
+				Assert.Equal((kept.query, kept.response), (entry.query, entry.response));
+				Assert.True(entry.IsFlagged);
+			});
+		}
+
+		[Fact]
+		public void AQuestionToTheSignedInAssistantIsAnsweredWithTheUndeliveredMessage()
+		{
+			using var desk = new GuiDesk();
+			Run(project =>
+			{
+				var server = new Stubs.AccountServer.AccountServer();
+				server.StartAsync().Wait();
+				// what the signed configuration gives: the sign-in's redirect address on this machine
+				var free = new TcpListener(IPAddress.Loopback, 0);
+				free.Start();
+				string redirect = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
+				free.Stop();
+				MacroExpansion.Add("oauth_redirect_url", redirect);
+				// and the IDE's proxy setting, which points the assistant's requests at the stand-in
+				File.WriteAllText(Path.Combine(MacroExpansion.Expand("${system_directory}"), "proxy_settings.json"), $"{{ \"proxy\" : \"{server.BaseUrl}\" }}");
+				IWebProxy proxy = WebRequest.DefaultWebProxy;
+				WebRequest.DefaultWebProxy = new GMSProxy.NetworkProxy();
+				try
+				{
+					var chat = Assert.IsType<GMAIChat>(Call("CreateNewChat", new object[] { null }));
+					using var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
+					bool refused = false;
+					// the sign-in page refuses, and sends the browser back to the redirect address with its error
+					GMAIChatEntry entry = Ask(desk, chat, Services.Single(_s => !_s.IsLocal), "How do I jump?", () =>
+					{
+						// (the sign-in's listener takes the request and leaves it unanswered)
+						try { refused = refused || browser.GetAsync(redirect + "?error=access_denied&error_description=refused").Wait(2000); }
+						catch (AggregateException _e) { refused = _e.InnerException is TaskCanceledException; }
+					});
+					Assert.Equal(Language.GetString("AIAsst_Undelivered"), entry.response);
+					Assert.NotEmpty(server.Requests);
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = proxy;
+					server.DisposeAsync().AsTask().Wait();
+				}
+			});
+		}
+	}
+}
