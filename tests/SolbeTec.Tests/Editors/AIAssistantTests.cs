@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
@@ -78,15 +79,23 @@ namespace SolbeTec.Tests.Editors
 			using var desk = new GuiDesk();
 			Run(project =>
 			{
-				var chat = Assert.IsType<GMAIChat>(Call("CreateNewChat", new object[] { null }));
-				var local = Services.Single(_s => _s.IsLocal);
-				GMAIChatEntry kept = Ask(desk, chat, local, "How do I jump?");
+				// the assistant's window as its module makes it, a new chat opened in it and a question typed and sent
+				Type panelType = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.AIAsstWindowPanel");
+				var panel = (GUIBase)Activator.CreateInstance(panelType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { new WindowInterface(desk.Manager, null) }, null);
+				desk.Window(panel, 400, 600);
+				panelType.GetMethod("OpenNewChat").Invoke(panel, new object[] { null, null });
+				var chat = Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>());
+				panel.FindGadget<TextBox>("entry_text").Text = "How do I jump?";
+				panel.FindGadget<Button>("btn_send").ClickButton();
+				GMAIChatEntry kept = Assert.Single(chat.entries);
+				Assert.True(SpinWait.SpinUntil(() => { desk.Manager.PostInput(); return kept.response != null; }, 15000), "no answer");
 				Assert.Contains("How do I jump?", kept.response);
+				Assert.Equal("How do I jump?", chat.displayName);
+				var local = Services.Single(_s => _s.IsLocal);
 				GMAIChatEntry dropped = Ask(desk, chat, local, "And how do I fall?");
 
 				Type sort = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.eChatSort");
 				Type filter = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.eChatFilter");
-				Assert.Contains(chat, ((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>());
 				Assert.Equal(new[] { kept, dropped }, ((IEnumerable)Call("GetChatEntries", chat, Enum.ToObject(sort, 0), Enum.ToObject(filter, 0))).Cast<GMAIChatEntry>());
 				// the flag dialog's send: the chosen reason's index plus one
 				kept.responseFlag = (GMAIChatEntry.eResponseFlag)1;

@@ -82,7 +82,8 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public ReadOnlyCollection<GUIBase> StackedGadgets => ChildGadgets.AsReadOnly();
+        /// <summary>The stacked gadgets as they are now (callers remove them while going through it).</summary>
+        public ReadOnlyCollection<GUIBase> StackedGadgets => ChildGadgets.ToList().AsReadOnly();
 
         public bool IsVertical => m_stackOrder == eStackOrder.TopToBottom || m_stackOrder == eStackOrder.BottomToTop;
 
