@@ -102,11 +102,13 @@ namespace SolbeTec.Tests.Editors
 				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new PickedFile();
 				try
 				{
+					// a sound whose file is not there yet
+					sound.SetSoundPath(".ogg");
 					sound.volume = 0.5f;
 					window.FindGadget<Button>("OpenSoundButton").ClickButton();
-					string imported = Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.wav");
-					Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return sound.volume == 1f && File.ReadAllBytes(imported).Length == wav.Length; }, 10000), "not imported");
-					Assert.Equal(wav, File.ReadAllBytes(imported));
+					Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return sound.soundFile.EndsWith(".wav"); }, 10000), "not imported");
+					Assert.Equal(1f, sound.volume);
+					Assert.Equal(wav, File.ReadAllBytes(Path.Combine(project.Dir, "sounds", "snd_hit", "snd_hit.wav")));
 				}
 				finally
 				{
