@@ -21,9 +21,10 @@ using Xunit;
 namespace SolbeTec.Tests.Editors
 {
 	/// <summary>
-	/// The AI assistant plugin loaded by the plugin manager. Its window opens only for a licence
-	/// that names an internal developer, so the tests begin behind that check: they drive its chat
-	/// manager, as the window's pages do, on the open project.
+	/// The AI assistant plugin loaded by the plugin manager. Its module opens the window only for a
+	/// licence that names an internal developer, and the premium assistant only for a signed-in user,
+	/// so the tests begin behind those checks: they build the window's panel as the module does and
+	/// drive its chat manager as the window's pages do, on the open project.
 	/// </summary>
 	[Collection("CoreOS SDL")]
 	public class AIAssistantTests
