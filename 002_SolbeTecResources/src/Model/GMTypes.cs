@@ -767,6 +767,12 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMExtensionFile : ResourceBase, IResourceContainer
 	{
+		/// <summary>A source file of the extension on disk that the editor lists and opens by its path (not a resource of the project).</summary>
+		public class GMExtensionFile_FilesystemLink : ResourceBase
+		{
+			public string Path { get; set; }
+		}
+
 		private string m_filename;
 		[DataMember]
 		public string filename { get { return GetValue(m_filename); } set { SetValueAndThrowChange(value, ref m_filename); } }
@@ -952,9 +958,9 @@ namespace SolbeTec.Resources
 		private bool m_hidden;
 		[DataMember]
 		public bool hidden { get { return GetValue(m_hidden); } set { SetValueAndThrowChange(value, ref m_hidden); } }
-		private int m_optType;
+		private eExtensionOptionType m_optType;
 		[DataMember]
-		public int optType { get { return GetValue(m_optType); } set { SetValueAndThrowChange(value, ref m_optType); } }
+		public eExtensionOptionType optType { get { return GetValue(m_optType); } set { SetValueAndThrowChange(value, ref m_optType); } }
 		private string m_optName;
 		[DataMember]
 		public string optName { get { return GetValue(m_optName); } set { SetValueAndThrowChange(value, ref m_optName); } }
@@ -964,6 +970,44 @@ namespace SolbeTec.Resources
 
 		/// <summary>The value per config: config name to property name to value.</summary>
 		public Dictionary<string, Dictionary<string, string>> ExternalConfigValues { get; set; }
+
+		/// <summary>
+		/// The option's value in its config (that of the project when not set): the value the config
+		/// gives it in ExternalConfigValues, else the default. Setting the default removes the
+		/// config's value.
+		/// </summary>
+		[InspectableIgnore]
+		public string value
+		{
+			get
+			{
+				string v = null;
+				if (ExternalConfigValues != null && ExternalConfigValues.TryGetValue(config ?? string.Empty, out var props))
+					props?.TryGetValue(nameof(value), out v);
+				return v ?? defaultValue;
+			}
+			set
+			{
+				if (value == this.value) return;
+				string key = config ?? string.Empty;
+				if (value == defaultValue)
+				{
+					if (ExternalConfigValues != null && ExternalConfigValues.TryGetValue(key, out var props))
+					{
+						props?.Remove(nameof(value));
+						if (props == null || props.Count == 0) ExternalConfigValues.Remove(key);
+					}
+				}
+				else
+				{
+					ExternalConfigValues ??= new Dictionary<string, Dictionary<string, string>>();
+					if (!ExternalConfigValues.TryGetValue(key, out var props) || props == null)
+						ExternalConfigValues[key] = props = new Dictionary<string, string>();
+					props[nameof(value)] = value;
+				}
+				Throw_Change(nameof(value));
+			}
+		}
 
 		public override bool ShouldSerializeparent() => false;
 		public override bool NameMustBeUnique() => false;

@@ -53,6 +53,36 @@ namespace SolbeTec.Core.Utils
 			}
 		}
 
+		/// <summary>
+		/// A scored match of a text (the marketplace library derives its results from it).
+		/// </summary>
+		public class SearchResult
+		{
+			public readonly string Text;
+			public readonly uint Priority;
+			public float SimilarityScore;
+
+			public SearchResult(string _text, uint _priority = 0)
+			{
+				Text = _text;
+				Priority = _priority;
+			}
+		}
+
+		/// <summary>
+		/// Orders results best first: higher score, then higher priority, then by text.
+		/// </summary>
+		public class Search : IComparer<SearchResult>
+		{
+			public int Compare(SearchResult _a, SearchResult _b)
+			{
+				int order = _b.SimilarityScore.CompareTo(_a.SimilarityScore);
+				if (order == 0)
+					order = _b.Priority.CompareTo(_a.Priority);
+				return order != 0 ? order : string.Compare(_a.Text, _b.Text, StringComparison.OrdinalIgnoreCase);
+			}
+		}
+
 		// #############################################################################################
 		/// <summary>
 		/// Scores _text against _query. Runs follow each other along the text unless matchJumps is

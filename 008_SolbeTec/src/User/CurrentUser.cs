@@ -13,7 +13,7 @@ namespace SolbeTec.User
     /// Snapshot of the logged-in user's details, copied from IDE.UserManager.LoggedInUser by Setup
     /// and refreshed by Verify.
     /// </summary>
-    public class CurrentUser
+    public partial class CurrentUser
     {
         public string Email { get; private set; }
         public string LoginName { get; private set; }

@@ -217,8 +217,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             newLabel.HandleMouseEvents = false;
             newLabel.AllowEditInPlace = false;
             newLabel.AutoSize = false;
-            newLabel.GadgetStyle.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Pixel);
-            newLabel.GadgetStyle.Height = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.Pixel, true);
+            newLabel.Width = new GUIAlignmentInput(100.0f, eGUIAlignmentMode.Pixel);
+            newLabel.Height = new GUIAlignmentInput(15.0f, eGUIAlignmentMode.Pixel, true);
             newLabel.OnEditComplete.DoEveryTime(
                 delegate (string caption, string oldCaption)
                 {

@@ -131,7 +131,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     // Section rows are Label options, given a unique placeholder name because the
                     // row does not show a name input for them.
                     newOption.optName = m_extension.GetUniqueOptionName("__extOptLabel", newOption);
-                    newOption.optType = (int)eExtensionOptionType.Label;
+                    newOption.optType = eExtensionOptionType.Label;
                     FocusVariableEntry(newOption, false);
                 });
             }

@@ -35,7 +35,7 @@ public class ListExtras : IExtrasHelper
         Update();
     }
 
-    private void NodeReordered(List<TreeViewNode> _gadgetsselected)
+    private void NodeReordered(TreeViewNode _gadgetDropped, TreeViewNode _newParent, int _newIndex)
     {
         // Reads Tag rather than the text box, so Tag must be kept in step with every rename.
         m_option.listItems = m_tree.Nodes.Select((TreeViewNode x) => (string)x.Tag).ToList();

@@ -22,7 +22,7 @@ internal class PathVariableHelper : IOptionInputHelper
             m_fileinput = _root.FindGadget<FileInputGadget>("input");
         }
         // Only Folder options restrict the picker to folders; every other type picks files.
-        m_fileinput.FolderOnly = _option.optType == (int)eExtensionOptionType.FolderPath;
+        m_fileinput.FolderOnly = _option.optType == eExtensionOptionType.FolderPath;
         // The option window edits the default value; other windows edit the current value.
         m_fileinput.BindPropertyName = (fromOptionWindow ? "defaultValue" : "value");
     }

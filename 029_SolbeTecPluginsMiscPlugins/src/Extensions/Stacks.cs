@@ -380,7 +380,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             foreach (var target in Targets.TargetList)
             {
                 // The tvOS row is omitted unless the current user can run that platform.
-                if (!CurrentUser.CanRunPlatform("tvos") && target.Key == (int)Targets.Target.TVOS)
+                if (!IDE.CurrentUser.CanRunPlatform("tvos") && target.Key == Targets.kTARGET_APPLE_TV)
                     continue;
 
                 var cbox = new CheckBox();
@@ -395,6 +395,19 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             }
             UpdateRowColouring();
             OnGadgetSelected.DoEveryTime(GadgetSelected);
+        }
+
+        /// <summary>
+        /// A click on a row toggles its target's checkbox (the checkboxes take no clicks
+        /// themselves) and writes the mask back.
+        /// </summary>
+        void GadgetSelected(GUIBase _gadget, int _listIndex)
+        {
+            if (_gadget is TableRow row && row.GetGadget(0) is CheckBox cbox)
+            {
+                cbox.Checked = !cbox.Checked;
+                ApplyToBoundProperty();
+            }
         }
 
         protected override void SetFromBoundProperty(object _propertyValue)

@@ -8,6 +8,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
         Downloading = 1,
         Cancelled = 2,
         Failed = 3,
+        Pending = 4,
+        Verifying = 5,
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
 using SolbeTec.User;
-using ResponsivenessStyle = SolbeTec.GUI.Layout.Responsiveness;
+using ResponsivenessStyle = SolbeTec.Plugins.MiscPlugins.Marketplace.ResponsivenessStyle;
 
 namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 {
@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
         private Button[] m_overviewRating;
         private LinkLabel m_assetDeveloper;
         private bool m_bOfflineMode;
-        private eFilters m_filters = eFilters.Empty;
+        private eFilters m_filters = eFilters.None;
         private Label m_offlineLabel;
         private Label m_loadingLabel;
         private Image m_loadingSpinner;
@@ -379,7 +379,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             IDE.CurrentUser.OnMarketplaceManifestLoading.DoEveryTime(OnManifestLoading);
             IDE.CurrentUser.OnMarketplaceManifestUpdated.DoEveryTime(OnManifestUpdated);
 
-            TabItem tabItem = m_ide.WindowManager.OpenLocalisedDesktopTab("Marketplace_MyLibrary_Title");
+            TabItem tabItem = m_ide.WindowManager.OpenLocalisedDesktopTab("Marketplace_MyLibrary_Title", false);
             tabItem.IgnoreLayoutSerialization = true;
             tabItem.AllowEditTitle = false;
             m_ide.WindowManager.AddWindowToWorkspace(m_assetsWindow, tabItem);
@@ -1234,7 +1234,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             m_allExtensions = IDE.CurrentUser.GetMarketplaceExtensions().ToList(); 
 
             var allExts = m_allExtensions.OrderBy(_e => _e.Name);
-            if (m_filters == eFilters.Empty)
+            if (m_filters == eFilters.None)
             {
                 return allExts.ToList();
             }
@@ -1244,18 +1244,18 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             {
                 bool use = true;
                 
-                if (use && (m_filters & eFilters.Gms2) != eFilters.Empty)
+                if (use && (m_filters & eFilters.Gms2) != eFilters.None)
                     use = ext.MadeWithVersion == "zeus";
                 
                 // With Gms1 set, use becomes true only for "studio" assets.
-                if (use && (m_filters & eFilters.Gms1) != eFilters.Empty)
+                if (use && (m_filters & eFilters.Gms1) != eFilters.None)
                     use = ext.MadeWithVersion == "studio";
 
                 // This test also runs when use is already false and overwrites it.
-                if ((m_filters & eFilters.Gms2_3) != eFilters.Empty)
+                if ((m_filters & eFilters.Gms2_3) != eFilters.None)
                     use = ext.MadeWithVersion == "2.3";
 
-                if (use && (m_filters & eFilters.Downloaded) != eFilters.Empty)
+                if (use && (m_filters & eFilters.Downloaded) != eFilters.None)
                 {
                     // Downloaded means a matching local record flagged as downloaded, not merely a
                     // recorded filename.

@@ -126,7 +126,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
         public void ShowMarketplace(string _marketplaceUrl = null)
         {
             if (ms_waitingForServer) return;
-            if (CurrentUser.Offline)
+            if (IDE.CurrentUser.Offline)
             {
                 MessageDialog.ShowWarning("Dialog_Error", "Marketplace_Offline");
                 return;
@@ -170,7 +170,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             if (_marketplaceUrl == null)
             {
                 // For example, this becomes "<expanded marketplace URI>?s=<token>".
-                _marketplaceUrl = MacroExpansion.Expand(MarketplaceURL) + "?s=" + CurrentUser.SessionToken;
+                _marketplaceUrl = MacroExpansion.Expand(MarketplaceURL) + "?s=" + IDE.CurrentUser.SessionToken;
             }
             else // A URL already exists so just needs the session token appending but as a query.
             {
@@ -178,7 +178,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                 {
                     var uri = new System.Uri(_marketplaceUrl);
                     var query = uri.Query;
-                    var ssParam = string.Format("s={0}", CurrentUser.SessionToken);
+                    var ssParam = string.Format("s={0}", IDE.CurrentUser.SessionToken);
 
                     // Appends the token only if it is not already in the query. "?" is used when
                     // there is no query and "&" when there is one. For example, ".../a" becomes
@@ -198,7 +198,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             // The session token is masked as "***" so it never reaches the log.
             if( HttpUtil.ms_logging )
             {
-                string sessionToken = Convert.ToString(CurrentUser.SessionToken);
+                string sessionToken = Convert.ToString(IDE.CurrentUser.SessionToken);
                 string loggedUrl = string.IsNullOrEmpty(sessionToken) ? _marketplaceUrl : _marketplaceUrl.Replace(sessionToken, "***");
                 Log.WriteLine(eLog.Developer, "sending browser to MarketplaceURL - {0}", loggedUrl);
             }
@@ -217,7 +217,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                 return;
             }
 
-            m_workspace = Ide.WindowManager.OpenLocalisedDesktopTab("Marketplace_WindowTitle");
+            m_workspace = Ide.WindowManager.OpenLocalisedDesktopTab("Marketplace_WindowTitle", false);
             m_workspace.AllowEditTitle = false;
             m_workspace.IgnoreLayoutSerialization = true;
             m_workspace.OnDestroyed.DoEveryTime((GUIBase a) => { m_workspace = null; });
@@ -255,7 +255,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
         public void RateAsset(MarketplaceExtension _ext, int _rating, Action _success, Action<string> _failure)
         {
             string webRequest = string.Format("{0}review?session={1}&package_id={2}&rating={3}",
-                MacroExpansion.Expand(this.Api2URL), CurrentUser.SessionToken, _ext.PackageName, _rating);
+                MacroExpansion.Expand(this.Api2URL), IDE.CurrentUser.SessionToken, _ext.PackageName, _rating);
             using (WebClient client = new WebClient())
             {
                 client.DownloadStringCompleted += (object _sender, DownloadStringCompletedEventArgs _e) =>
@@ -289,7 +289,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                             }
                         }
 
-                        WindowManager.OnProcess.DoOnce((TimeSpan _elapsed) =>
+                        SolbeTec.GUI.WindowManager.OnProcess.DoOnce((TimeSpan _elapsed) =>
                         {
                             if (response == null)
                             {
@@ -317,7 +317,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                     }
                     catch
                     {
-                        WindowManager.OnProcess.DoOnce((TimeSpan _elapsed) =>
+                        SolbeTec.GUI.WindowManager.OnProcess.DoOnce((TimeSpan _elapsed) =>
                         {
                             if (_failure != null)
                             {
@@ -454,7 +454,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
                         {
                             // The library opens on the asset only once the purchased extension can
                             // be found for the user.
-                            CurrentUser.FindMarketplaceExtension(packageId, (MarketplaceExtension _ext) =>
+                            IDE.CurrentUser.FindMarketplaceExtension(packageId, (MarketplaceExtension _ext) =>
                             {
                                 if (_ext != null)
                                 {
@@ -474,7 +474,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             {
                 Log.WriteLine(eLog.Default, "Download: {0}", _url);
 
-                CurrentUser.FindMarketplaceExtension(packageId, (MarketplaceExtension _ext) =>
+                IDE.CurrentUser.FindMarketplaceExtension(packageId, (MarketplaceExtension _ext) =>
                 {
                     if (_ext != null)
                     {

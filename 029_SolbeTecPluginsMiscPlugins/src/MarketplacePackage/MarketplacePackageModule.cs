@@ -9,7 +9,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.FileAPI;
 using SolbeTec.GUI;
-using SolbeTec.IDE.ViewModel;
+using SolbeTec.User.Packaging;
 using SolbeTec.User.Marketplace;
 using SolbeTec.Utils;
 
@@ -53,7 +53,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 		internal const string kPackageExtension = ".yymps";
 		internal const string kGMS2PackageExtension = ".yymp";
 		internal const string k1xPackageExtension = ".gmez";
-		internal static MarketplacePreferences MarketplaceSettings { get; private set; }
+		internal static CertificatePreferences MarketplaceSettings { get; private set; }
 
 		#region init
 
@@ -73,14 +73,14 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 		public static void PluginInitialised()
 		{
-			MarketplaceSettings = PreferencesManager.Get<MarketplacePreferences>();
+			MarketplaceSettings = PreferencesManager.Get<CertificatePreferences>();
 			PreferencesManager.OnChange.DoEveryTime(delegate (List<string> _settings)
 			{
-				// Reloads only when a changed setting name contains "Marketplace"
-				// (case-sensitive), so unrelated preference changes keep the cached object.
-				if ((from _s in _settings where _s.Contains ("Marketplace") select _s).Any ())
+				// Reloads only when a changed setting is a certificate setting, so unrelated
+				// preference changes keep the cached object.
+				if ((from _s in _settings where _s.Contains (CertificatePreferences.kCertificateSettingsPref) select _s).Any ())
 				{
-					MarketplaceSettings = PreferencesManager.Get<MarketplacePreferences>();
+					MarketplaceSettings = PreferencesManager.Get<CertificatePreferences>();
 				}
 			} );
 		}

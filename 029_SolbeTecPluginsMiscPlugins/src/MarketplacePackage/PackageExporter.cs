@@ -16,6 +16,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Resources;
 using SolbeTec.User.Marketplace;
+using SolbeTec.User.Packaging;
 
 namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 {
@@ -31,7 +32,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         const string kCreatePublisherURL = "${marketplaceURI}/registration";
         const string kIDEPackageVersion = "2.3";
 
-        ResourceSelector m_resSelector;
+        ResourceSelector2 m_resSelector;
 
         PackageSelector m_packageSelector;
 
@@ -93,7 +94,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 md.OnDestroyed.DoEveryTime((_g) => { m_messageDialog = null; });
                 md.Button_OK.LocalisedLabel = "Marketplace_Package_CertFileSettingsButton";
                 md.Button_OK.OnButtonClick.DoEveryTime(
-                    () => { Command.execute("open_prefs_tree", "cloud.Marketplace"); });
+                    () => { Command.execute("open_prefs_tree", CertificatePreferences.kCertificateSettingsPref); });
                 return;
             }
 
@@ -193,7 +194,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 }
             }
 
-            m_activeTab = m_windowMan.OpenLocalisedDesktopTab(tabTitle);
+            m_activeTab = m_windowMan.OpenLocalisedDesktopTab(tabTitle, true);
             m_activeTab.IgnoreLayoutSerialization = true;
 
             m_activeTab.AllowEditTitle = false;
@@ -236,7 +237,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             m_packageSelector = new PackageSelector(m_windowMan, _bCreateNewPackageID, _bLocalPackage, _bHaveCertificate, m_ExportPanel);
             m_packageSelector.OnPackageSelected.DoEveryTime(() => { UpdateSelectedResources(); });
 
-            m_resSelector = new ResourceSelector(m_ExportPanel, m_windowMan, "Marketplace_Package_ExportNoResources", m_packageSelector);
+            m_resSelector = new ResourceSelector2(m_ExportPanel, m_windowMan, "Marketplace_Package_ExportNoResources", m_packageSelector);
             UpdateSelectedResources();
         }
 

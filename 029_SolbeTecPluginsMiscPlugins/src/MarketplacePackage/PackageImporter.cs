@@ -17,7 +17,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 	class PackageImporter
     {
         IWindowInterface m_windowMan;
-        ResourceSelector m_resSelector;
+        ResourceSelector2 m_resSelector;
         PackageInfo m_asset;
         string m_packageName;
         AssetPackage m_assetPackage;
@@ -36,7 +36,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         Action m_completionCallback;
         bool m_bImportInProgress = false;
 
-        Gadgets.Window ActiveWindow { get; set; }
+        GUI.Gadgets.Window ActiveWindow { get; set; }
 
         const string kResourceSelectorImportLayout = "ResourceSelectorImport";
 
@@ -144,7 +144,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 AddImportJobs(m_asset, m_destProjectFilepath);
             }
 
-            job.Run(ImportComplete);
+            job.Run(ImportComplete, null);
         }
 
         private void AddImportJobs(PackageInfo _asset, string _newProjectFilepath)
@@ -338,7 +338,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             ProjectManager.OpenNewProjectFromPackage(_packageProjectFilePath, _destProjectFilePath, (GMProject _project) =>
             {
                 _cb(_project != null, null);
-            }, m_bSendProjectOpenAnalytic);
+            }, m_bSendProjectOpenAnalytic ? IDE.ProjectOpenedAnalytic : null);
         }
 
         private void LoadPackageProject(string _packageProjectDir, JobResultCallback _cb)
@@ -390,7 +390,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                     System.Console.WriteLine("FAIL#2 - project load failed");
                     _cb(false, null);
                 }));
-                }, true);
+                });
             }, false);
         }
 
@@ -408,7 +408,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             InputBlocked = false;
 
             // show the ui here
-            m_resSelector = new ResourceSelector(kResourceSelectorImportLayout, m_windowMan, m_packageName);
+            m_resSelector = new ResourceSelector2(kResourceSelectorImportLayout, m_windowMan, m_packageName);
 
             // Filter the resources inside the project
             m_resSelector.SetSourceProject(m_packageProject);
@@ -452,7 +452,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             // "All assets" excludes audio groups, texture groups, folders and the project itself.
             // Only the assets that remain are copied.
             var selectedResources = m_bImportAllAssets 
-                ? m_packageProject.GetProjectResources(_in => _in.Where(_resId => _resId is not GMAudioGroup && _resId is not GMTextureGroup && _resId is not GMFolder && _resId != m_packageProject)).ToList()
+                ? m_packageProject.GetProjectResources(_in => _in.Where(_resId => _resId is not GMAudioGroup && _resId is not GMTextureGroup && _resId is not GMFolder && _resId != m_packageProject), true).ToList()
                 : m_resSelector.SelectedResources;
 
             bool success = true;
@@ -467,7 +467,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 // Suspended for the whole import and always resumed in finally, including when
                 // ImportResources or the retries throw.
                 CodePublisher.Suspend(true);
-                var addedResources = ProjectManager.Current.ImportResources(selectedResources, m_packageProject, copyInfo: failedCopies);
+                var addedResources = ProjectManager.Current.ImportResources(selectedResources, m_packageProject, _failedCopies: failedCopies);
 
                 if (failedCopies.Any())
                 {

@@ -154,7 +154,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 			if (m_packageTypeCombo != null)
 			{
-				m_packageTypeCombo.SelectionListBox.AddEnumList( typeof( PackageExporter.ePackageType ), null );
+				m_packageTypeCombo.SelectionListBox.AddEnumList( typeof( PackageExporter.ePackageType ) );
 				m_packageTypeCombo.SelectionListBox.SelectFirstItem( true );
 				m_packageTypeCombo.OnSelectionChange.DoEveryTime( PackageSelector_OnPackageTypeChanged );
 			}
@@ -204,7 +204,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 				m_changelogTextBox = packageTab.FindGadget<TextBox>("changelog_textbox");
 
 				m_packageIdCombo = packageTab.FindGadget<ComboBox>( "package_id_combo" );
-				m_packages = CurrentUser.GetCurrentPublisherPackageList();
+				m_packages = IDE.CurrentUser.GetCurrentPublisherPackageList();
 
 				// The handler is hooked before the first fill so that the first-item selection
 				// inside PopulatePackageCombo fills the id and version boxes.
@@ -212,7 +212,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 				PopulatePackageCombo();
 				// The cached list is shown at once, and the refreshed list replaces it when it
 				// arrives.
-				CurrentUser.UpdatePublisherPackageList( OnPackageListUpdate );
+				IDE.CurrentUser.UpdatePublisherPackageList( OnPackageListUpdate );
 			}
 		}
 
@@ -444,7 +444,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
 		private void RequestPublisherAccountList()
 		{
-			CurrentUser.UpdatePublisherAccountsList( (List<PublisherAccountItem> _accountList) => 
+			IDE.CurrentUser.UpdatePublisherAccountsList( (List<PublisherAccountItem> _accountList) => 
 			{
 				if (m_publisherAccountCombo != null && !m_publisherAccountCombo.Destroyed)
 				{
