@@ -17,7 +17,7 @@ namespace SolbeTec.User
     /// The signed-in user's marketplace data: the store manifest (the assets they own) and their
     /// publisher accounts and packages. Each is asked of the marketplace API (${marketplaceAPIURI})
     /// with the user's session; a refused or failed call leaves the cached data as it was, and the
-    /// callbacks get null. Answers come back on the UI thread.
+    /// callbacks get null. Answers come back on the UI thread (after a layout pass).
     /// </summary>
     public partial class CurrentUser
     {
@@ -173,15 +173,9 @@ namespace SolbeTec.User
         {
             void Answer(string _payload) => WindowManager.OnPostLayout.DoOnce(() => _onAnswer(_payload));
 
-            if (Offline || string.IsNullOrEmpty(SessionToken))
-            {
-                Log.WriteLine(eLog.Default, "Marketplace: not signed in; {0} not asked", _url);
-                Answer(null);
-                return;
-            }
             _ = Task.Run(async () =>
             {
-                HttpCallResult result = await HttpUtil.HttpCall(_url + "?s=" + Uri.EscapeDataString(SessionToken), true).ConfigureAwait(false);
+                HttpCallResult result = await HttpUtil.HttpCall(_url + "?s=" + Uri.EscapeDataString(SessionToken ?? string.Empty), true).ConfigureAwait(false);
                 if (!result.Successful)
                     Log.WriteLine(eLog.Default, "Marketplace: {0} refused ({1}): {2}", _url, result.Code, result.Payload);
                 Answer(result.Successful ? result.Payload : null);

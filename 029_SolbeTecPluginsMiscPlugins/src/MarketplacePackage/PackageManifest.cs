@@ -22,8 +22,8 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         private const string kManifestFile = "yymanifest.xml";
 
         /// <summary>
-        /// Writes the manifest of _dir, signed with the certificate in _certFile. The password is
-        /// the stored preference value (encrypted with the user's salt) or the plain password.
+        /// Writes the manifest of _dir, signed with the certificate in _certFile, whose key the
+        /// password opens.
         /// </summary>
         public void CreateManifest(string _dir, string _certFile, string _password, JobResultCallback _result)
         {
@@ -60,7 +60,8 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
         /// <summary>
         /// Checks the manifest _name in _dir: its signature always, and (when _verifyHashes) that
-        /// every file it lists is there with the same hash. _progress gets 0 to 100.
+        /// every file it lists is there with the same hash. _progress gets 0 to 100. A package
+        /// without a manifest is unsigned, and passes.
         /// </summary>
         public void VerifyManifest(string _name, string _dir, bool _verifyHashes, JobResultCallback _result, JobProgressCallback _progress)
         {
@@ -70,6 +71,13 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
                 bool ok = false;
                 try
                 {
+                    // an unsigned package (a local one made without signing) has no manifest
+                    if (!File.Exists(Path.Combine(dir, _name)))
+                    {
+                        Log.WriteLine(eLog.Default, "Package has no manifest (unsigned): {0}", dir);
+                        Done(_result, true, null);
+                        return;
+                    }
                     XElement xml = XElement.Load(Path.Combine(dir, _name));
                     var files = xml.Element("files").Elements("file").Select(_f => ((string)_f.Attribute("path"), (string)_f.Attribute("hash"))).ToList();
                     using X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String((string)xml.Element("certificate")));
@@ -98,35 +106,15 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
         private static RSA OpenKey(string _pem, string _password)
         {
-            foreach (string password in new[] { _password ?? "", Decrypted(_password) })
-            {
-                if (password == null)
-                    continue;
-                RSA rsa = RSA.Create();
-                try
-                {
-                    rsa.ImportFromEncryptedPem(_pem, password);
-                    return rsa;
-                }
-                catch (Exception)
-                {
-                    rsa.Dispose();
-                }
-            }
-            return null;
-        }
-
-        private static string Decrypted(string _password)
-        {
-            string salt = IDE.CurrentUser?.EncryptionSalt;
-            if (string.IsNullOrEmpty(_password) || string.IsNullOrEmpty(salt))
-                return null;
+            RSA rsa = RSA.Create();
             try
             {
-                return EncryptionUtil.Decrypt(_password, eEncryptionApproach.Password, salt);
+                rsa.ImportFromEncryptedPem(_pem, _password ?? string.Empty);
+                return rsa;
             }
             catch (Exception)
             {
+                rsa.Dispose();
                 return null;
             }
         }

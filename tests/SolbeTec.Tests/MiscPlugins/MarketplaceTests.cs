@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.User.Packaging;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>
+	/// The marketplace package module as the program makes it, with a project open and the user's
+	/// signing certificate set: its store and publisher calls go to the account stand-in, which
+	/// refuses.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class MarketplaceTests
+	{
+		/// <summary>
+		/// The IDE's desktop with its skin, language and hotkey bundles, an open project, and the
+		/// signed-in user's preferences in its folder with a signing certificate made by the
+		/// certificate preferences' own generator.
+		/// </summary>
+		internal static void WithProject(Action<IdeBundles, IdeProject> _test)
+		{
+			using var ide = new IdeBundles();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			// the signed-in user's preferences (their salt opens the stored password)
+			PreferencesManager.InitialiseUser(prefs, "someone@example.invalid");
+			PreferencesManager.Register(typeof(CertificatePreferences));
+			string cert = Path.Combine(prefs, "author.pem");
+			Assert.True(PackageSigning.Generate_Certificate_PEM(cert, "Author", "secret"));
+			PreferencesManager.Set("cloud.Certificate.CertificateFile", cert);
+			_test(ide, project);
+		}
+
+		/// <summary>Frames of the main loop (layout, post-layout, process) until _done, for at most 20 seconds.</summary>
+		internal static void Pump(IdeBundles _ide, Func<bool> _done)
+		{
+			for (int i = 0; i < 1000 && !_done(); i++)
+			{
+				_ide.Layout();
+				_ide.Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+				Thread.Sleep(20);
+			}
+			Assert.True(_done(), "did not happen");
+		}
+
+		internal static T Module<T>() where T : SolbeTec.Plugins.IProvideIDE, new()
+		{
+			var module = new T();
+			module.Initialise(new SolbeTec.Plugins.ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), null));
+			return module;
+		}
+
+		// Updating a store package asks for the user's publisher accounts; the stand-in refuses, and
+		// the exporter offers the publisher registration instead.
+		[Fact]
+		public async Task UpdatingAStorePackageAsksTheStandInAndShowsNoPublisher()
+		{
+			await using var server = new Stubs.AccountServer.AccountServer();
+			await server.StartAsync();
+			WithProject((ide, project) =>
+			{
+				MacroExpansion.Add("marketplaceAPIURI", server.BaseUrl);
+				MarketplacePackageModule.PluginInitialised();
+				var module = Module<MarketplacePackageModule>();
+
+				module.UpdateMarketplacePackage();
+				Pump(ide, () => ide.Desk.Manager.ActiveWindow is ConfirmDialog);
+
+				Assert.Contains("/publisher/v1/accounts", server.Requests);
+				var dialog = (ConfirmDialog)ide.Desk.Manager.ActiveWindow;
+				Assert.Equal("Marketplace_NoPublisherMessage", dialog.MessageLabel.LocalisationCaption);
+				Assert.Null(SolbeTec.IDE.CurrentUser.Publisher);
+				dialog.Close(eWindowCloseReason.Cancel);
+			});
+		}
+	}
+}
