@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Linq;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Layout;
+using SolbeTec.Plugins;
+using SolbeTec.Plugins.MiscPlugins.Extensions;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>The extension editor module as the program makes it, opened on an extension of the open project.</summary>
+	[Collection("CoreOS SDL")]
+	public class ExtensionEditorTests
+	{
+		private static TabItem ms_workspace;
+
+		/// <summary>The named gadget in the desktop's windows or the workspace.</summary>
+		private static T Find<T>(IdeBundles _ide, string _name) where T : GUIBase
+		{
+			var roots = _ide.Details.WindowList.Concat(_ide.Details.OnTopWindowList).Append(_ide.Desk.Manager.GetWorkspaceArea(ms_workspace));
+			return roots.Where(_w => _w != null).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
+		}
+
+		// The editor opens on the extension in the workspace, with its name and its files listed.
+		[Fact]
+		public void TheEditorOpensOnTheExtensionWithItsFiles()
+		{
+			MarketplaceTests.WithProject((ide, project) =>
+			{
+				// the plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
+				// settings gadgets left out: one claims a preference type the IDE's own gadget has)
+				var factory = (System.Collections.IDictionary)typeof(LayoutManager).GetField("ms_gadgetFactory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				LayoutManager.ForEachGadgetInAssemblyDo(typeof(ExtensionEditorModule).Assembly, _t => { if (!factory.Contains(_t.Name)) factory.Add(_t.Name, _t); }, _ => { }, _ => { });
+				ExtensionEditorModule.PluginInitialised();
+				// the signed-in user the account manager holds after a sign-in (offline; their
+				// licence grants no platform)
+				SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				try
+				{
+					var ext = new GMExtension { name = "ext_tools" };
+					var file = new GMExtensionFile { filename = "tools.js", kind = 5 };
+					ext.files.Add(file);
+					file.parent = ext;
+					project.Project.AddResource(ext);
+
+					// the desktop's workspace, where the editor's windows open
+					ms_workspace = ide.Desk.Manager.OpenLocalisedWorkspaceTab("ExtensionEditor_Title");
+					var module = new ExtensionEditorModule();
+					module.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), new object[] { (IReadOnlyList<ResourceBase>)new List<ResourceBase> { ext } }));
+					MarketplaceTests.Pump(ide, () => Find<ListBox>(ide, "extEditorExtensionList") != null);
+
+					// the extension's name and its file's row
+					Assert.Equal("ext_tools", Find<TextBox>(ide, "extEditorMainName").Text);
+					var rows = new List<GUIBase>();
+					Find<ListBox>(ide, "extEditorExtensionList").FindGadgets(typeof(Label), rows);
+					Assert.Equal("tools.js", ((Label)rows.Single(_r => _r.Tag == file)).Caption);
+				}
+				finally
+				{
+					SolbeTec.IDE.UserManager.A((SolbeTec.User.User)null);
+				}
+			});
+		}
+	}
+}
