@@ -127,8 +127,8 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 		private IWindowInterface				m_windowMan;
 		public Window							Window			{ get { return m_win; } }
 
-		private ResourceSelectorTreeView		m_sourceTree;
-		private ResourceSelectorTreeView		m_destTree;
+		private GUI.Gadgets.ResourceSelectorTreeView		m_sourceTree;
+		private GUI.Gadgets.ResourceSelectorTreeView		m_destTree;
 
 		private Button							m_addButton;
 		private Button							m_addAllButton;
@@ -194,8 +194,8 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 		{
 			m_win				= _window as Window;
 
-			m_sourceTree		= _window.FindGadget<ResourceSelectorTreeView>("source_treeview");
-			m_destTree			= _window.FindGadget<ResourceSelectorTreeView>("dest_treeview");
+			m_sourceTree		= _window.FindGadget<GUI.Gadgets.ResourceSelectorTreeView>("source_treeview");
+			m_destTree			= _window.FindGadget<GUI.Gadgets.ResourceSelectorTreeView>("dest_treeview");
 
 			m_addButton			= _window.FindGadget<Button>("button_add");
 			m_removeButton		= _window.FindGadget<Button>("button_remove");
