@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Core.CoreOS.Input;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -24,10 +25,16 @@ namespace SolbeTec.Tests.Editors
   { ""resourceType"": ""GMRPathLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Path"", ""depth"": 100, ""visible"": true, ""pathId"": null, ""colour"": 4278190335, ""layers"": [] },
   { ""resourceType"": ""GMRBackgroundLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Background"", ""depth"": 200, ""visible"": true, ""spriteId"": null, ""colour"": 4294967295, ""layers"": [] }";
 
+		private static bool ms_undoFollowsFocus;
+
 		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
+			// IDE.Initialise's undo set-up: the undo context follows the window focus
+			if (!ms_undoFollowsFocus)
+				SolbeTec.Core.Utils.UndoManager.Initialise();
+			ms_undoFollowsFocus = true;
 			EditorPlugin.Run(() =>
 			{
 				// the splash screen's "ide_loaded", on which the room editor registers its layer tools
@@ -61,6 +68,8 @@ namespace SolbeTec.Tests.Editors
 			return File.ReadAllText(Path.Combine(_project.Dir, "rooms", "rm_edit", "rm_edit.yy"));
 		}
 
+		private static void Undo(IdeProject _project) => _project.Project.ProjectUndo.Undo(SolbeTec.Core.Utils.UndoManager.GetParentContext());
+
 		private static void Drop(GUIBase _target, ResourceBase _resource, float _x, float _y)
 			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, _x, _y);
 
@@ -86,6 +95,31 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"obj_player\"", yy);
 				Assert.Contains("\"" + instance.name + "\"", yy);
 				Assert.Contains("\"spr_enemy\"", yy);
+			});
+		}
+
+		[Fact]
+		public void AnInstancePlacedIsMovedAndDeletedWithUndo()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				GMRInstance instance = Assert.Single(layer.instances);
+				dynamic area = ((dynamic)_module).RoomEditArea;
+				area.SelectItems(new List<ResourceBase> { instance });
+
+				// the arrow key's command moves the selection a grid step
+				Command.execute("move_selection_right");
+				Assert.True(instance.x > 64f);
+				Undo(_project);
+				Assert.Equal(64f, instance.x);
+
+				// the delete key takes it off the layer; undone, it is back
+				((GUIBase)area).OnKeyDown.Throw(Key.Delete, Scancode.Delete, KeyModifiers.None, false);
+				Assert.Empty(layer.instances);
+				Undo(_project);
+				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
 			});
 		}
 

@@ -53,6 +53,7 @@ namespace SolbeTec.Tests.GoTo
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
 			ResourceInfo.FindAllResources();
+			ResourceInfo.FindAllResourceAdapters();
 			GMProject.LicenseModules = new NoModules();
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
 			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",
