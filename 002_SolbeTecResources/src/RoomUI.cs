@@ -72,10 +72,20 @@ namespace SolbeTec.Resources
 		}
 	}
 
-	/// <summary>A UI layer: a flex container with its own visibility, lock and grid.</summary>
+	/// <summary>A UI layer: a flex container with its own visibility, lock, grid and effect.</summary>
 	[DataContract]
-	public class GMRUILayer : GMRFlexContainer, IUILayerLockVis
+	public class GMRUILayer : GMRFlexContainer, IUILayerLockVis, IEffectLayer
 	{
+		private string m_effectType;
+		[DataMember]
+		public string effectType { get { return GetValue(m_effectType); } set { SetValueAndThrowChange(value, ref m_effectType); } }
+		private bool m_effectEnabled = true;
+		[DataMember]
+		public bool effectEnabled { get { return GetValue(m_effectEnabled); } set { SetValueAndThrowChange(value, ref m_effectEnabled); } }
+		private ResourceList<GMEffectProp> m_properties = new ResourceList<GMEffectProp>();
+		[DataMember]
+		public ResourceList<GMEffectProp> properties { get { return GetValue(m_properties); } set { SetValueAndAlwaysThrowChange(value, ref m_properties); } }
+
 		private bool m_visible = true;
 		[DataMember]
 		public bool visible { get { return GetValue(m_visible); } set { SetValueAndThrowChange(value, ref m_visible); } }

@@ -1,6 +1,6 @@
 /* Stand-in for the yoga layout library (yoga.dll), which cannot be had: every function the
  * program imports, keeping nodes, their children, context, size and position, and a "layout" that
- * places each node at its set position with its set size (points; percentages of the parent).
+ * places each node at its set position with its set size (points; percentages of the parent; a NaN point is unset).
  * No flexbox rules are applied. Built with Debian's C compiler into stubs/yoga/obj/native/yoga.dll. */
 #include <stdlib.h>
 #include <string.h>
@@ -12,7 +12,7 @@ typedef struct Node { struct Node* owner; struct Node** children; int count, cap
   YGValue width, height, position[9]; float left, top, lwidth, lheight; } Node;
 
 static YGValue undefined_value(void) { YGValue v = { NAN, 0 }; return v; }
-static YGValue point(float f) { YGValue v = { f, 1 }; return v; }
+static YGValue point(float f) { YGValue v = { f, 1 }; return isnan(f) ? undefined_value() : v; }
 static YGValue percent(float f) { YGValue v = { f, 2 }; return v; }
 static void node_init(Node* n) { n->width = n->height = undefined_value(); for (int i = 0; i < 9; i++) n->position[i] = undefined_value(); }
 static Node* node_new(void) { Node* n = calloc(1, sizeof(Node)); node_init(n); return n; }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -25,19 +27,24 @@ namespace SolbeTec.Tests.Editors
   { ""resourceType"": ""GMRPathLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Path"", ""depth"": 100, ""visible"": true, ""pathId"": null, ""colour"": 4278190335, ""layers"": [] },
   { ""resourceType"": ""GMRBackgroundLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Background"", ""depth"": 200, ""visible"": true, ""spriteId"": null, ""colour"": 4294967295, ""layers"": [] }";
 
-		private static bool ms_undoFollowsFocus;
+		private static bool ms_ideInitialised;
 
 		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
-			// IDE.Initialise's undo set-up: the undo context follows the window focus
-			if (!ms_undoFollowsFocus)
+			// IDE.Initialise's shortcut and undo set-up (the undo context follows the window focus)
+			if (!ms_ideInitialised)
+			{
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				SolbeTec.Core.Utils.UndoManager.Initialise();
-			ms_undoFollowsFocus = true;
+			}
+			ms_ideInitialised = true;
 			EditorPlugin.Run(() =>
 			{
-				// the splash screen's "ide_loaded", on which the room editor registers its layer tools
+				// IDE.Initialise's desktop preferences, then the splash screen's "ide_loaded", on which the
+				// room editor registers its layer tools
+				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
 				using var project = new IdeProject(_roomLayers: Layers);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
@@ -59,14 +66,28 @@ namespace SolbeTec.Tests.Editors
 			return (GUIBase)gadget.GetType().GetMethod("GetEditableLayerContents").Invoke(gadget, null);
 		}
 
-		private static string SavedRoom(IdeProject _project)
+		/// <summary>The project saved, then loaded again from its folder (not made the current one); its rm_edit.</summary>
+		private static GMRoom SavedAndLoadedBack(IdeProject _project)
 		{
 			var done = new ManualResetEventSlim();
 			bool ok = false;
 			_project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
 			Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
-			return File.ReadAllText(Path.Combine(_project.Dir, "rooms", "rm_edit", "rm_edit.yy"));
+			done.Reset();
+			GMProject loaded = null;
+			Assert.True(ProjectInfo.LoadProject(Path.Combine(_project.Dir, "Game.yyp"), false, _r => { loaded = _r as GMProject; done.Set(); }, (_r, _p) => { }, _r => done.Set()));
+			Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && loaded != null, "load failed");
+			Assert.True(SpinWait.SpinUntil(() => ProjectInfo.Loading == null, 5000));
+			return (GMRoom)loaded.FindResourceByName("rm_edit");
 		}
+
+		/// <summary>The layer window's tree of the room's layers.</summary>
+		private static TreeView LayersView(object _module)
+			=> ((GUIBase)_module.GetType().GetField("ms_layerWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).FindGadget<TreeView>("layers_view");
+
+		/// <summary>A method of one of the plugin's own (non-public) types.</summary>
+		private static object Call(object _target, string _method, params object[] _args)
+			=> _target.GetType().GetMethod(_method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(_target, _args);
 
 		private static void Undo(IdeProject _project) => _project.Project.ProjectUndo.Undo(SolbeTec.Core.Utils.UndoManager.GetParentContext());
 
@@ -74,7 +95,7 @@ namespace SolbeTec.Tests.Editors
 			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, _x, _y);
 
 		[Fact]
-		public void ResourcesDroppedOnLayersAreSavedInTheRoomFile()
+		public void ResourcesDroppedOnLayersAreSavedAndLoadedBack()
 		{
 			InRoomEditor((_project, _room, _module) =>
 			{
@@ -91,10 +112,12 @@ namespace SolbeTec.Tests.Editors
 				Drop(LayerContents(_module, background), sprite, 0f, 0f);
 				Assert.Same(sprite, background.spriteId);
 
-				string yy = SavedRoom(_project);
-				Assert.Contains("\"obj_player\"", yy);
-				Assert.Contains("\"" + instance.name + "\"", yy);
-				Assert.Contains("\"spr_enemy\"", yy);
+				// saved, and loaded back from its files, the room has the same layers and items
+				GMRoom loaded = SavedAndLoadedBack(_project);
+				Assert.Equal(_room.layers.Select(_l => (_l.GetType(), _l.name)), loaded.layers.Select(_l => (_l.GetType(), _l.name)));
+				GMRInstance back = Assert.Single(((GMRInstanceLayer)loaded.layers.Single(_l => _l.name == "Instances")).instances);
+				Assert.Equal((instance.name, "obj_player", 64f, 32f), (back.name, back.objectId.name, back.x, back.y));
+				Assert.Equal("spr_enemy", ((GMRBackgroundLayer)loaded.layers.Single(_l => _l.name == "Background")).spriteId.name);
 			});
 		}
 
@@ -120,6 +143,91 @@ namespace SolbeTec.Tests.Editors
 				Assert.Empty(layer.instances);
 				Undo(_project);
 				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
+			});
+		}
+
+		[Fact]
+		public void ALayerAddedIsRenamedReorderedAndHidden()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				TreeView view = LayersView(_module);
+
+				// the layer panel's menu adds an instance layer on top
+				view.ContextMenu.FindGadget<Button>("add_root_instance").OnButtonClick.Throw();
+				GMRLayer added = _room.layers[0];
+				Assert.Equal((typeof(GMRInstanceLayer), "Instances_1"), (added.GetType(), added.name));
+
+				// selected, its node's label is edited in place
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { added }, added);
+				Command.execute("rename_selected_layer", _room);
+				TreeViewNode node = view.Nodes.Single(_n => _n.Tag == added);
+				Label label = node.FindGadget<Label>("layer_editlabel");
+				label.EditBox.Text = "Enemies";
+				label.EditBox.OnInputComplete.Throw("Enemies");
+				Assert.Equal("Enemies", added.name);
+
+				// its node dragged below the background's node goes to the bottom
+				SolbeTec.IDE.WindowManager.UpdateLayout(320, 240);
+				TreeViewNode last = view.Nodes[^1];
+				rect row = last.NodeRow.AbsoluteContentRect;
+				var dragged = new List<GUIBase> { node };
+				view.OnDragOver.Throw(dragged, row.x + 2, row.y + row.h - 1);
+				view.OnGadgetDropped.Throw(dragged, row.x + 2, row.y + row.h - 1);
+				Assert.Same(added, _room.layers[^1]);
+
+				// and its visibility box hides it
+				CheckBox visible = node.FindGadget<CheckBox>("layer_visible");
+				Assert.True(visible.Checked);
+				visible.MouseUpEvent(0f, 0f, eMouseButtons.Left);
+				Assert.False(added.visible);
+			});
+		}
+
+		[Fact]
+		public void AUILayersFlexPanelGivenASizeIsFollowedByItsChild()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				// the layer panel's menu makes the project's room UI with a UI layer (its manager finds the
+				// room's desktop among the program's desktops)
+				SolbeTec.IDE.WindowManager.AddDesktopEmpty(0, 0, 320, 240, "room ui");
+				Command.execute("open_layer_view");
+				LayersView(_module).ContextMenu.FindGadget<Button>("add_root_uilayer").OnButtonClick.Throw();
+				var ui = (GMRoomUI)_project.Project.GetResourcesByType<GMRoomUI>().Single();
+				GMRUILayer layer = Assert.Single(ui.GetUILayers());
+
+				// the UI panel's "add flex panel" into the layer, then into that panel
+				object uiPanel = Call(_module, "get_RoomUIPanel");
+				var panel = (GMRFlexPanel)Call(uiPanel, "AddNewLayer", typeof(GMRFlexPanel), layer);
+				var child = (GMRFlexPanel)Call(uiPanel, "AddNewLayer", typeof(GMRFlexPanel), panel);
+				// the layout the editor keeps (its tick lays the layers out again after a change)
+				object layout = _module.GetType().Assembly.GetType("SolbeTec.Plugins.RoomEditor.YogaNodeManager").GetProperty("Instance").GetValue(null);
+				float ChildWidth()
+				{
+					Call(layout, "Refresh");
+					return ((rect)Call(layout, "GetNodeRect", child, layer, Call(_module, "get_DesktopId"))).w;
+				}
+				ChildWidth();
+				child.width = new FlexValue(50f, eYGUnit.Percent);
+				panel.width = new FlexValue(200f);
+				Assert.Equal(100f, ChildWidth());
+				panel.width = new FlexValue(300f);
+				Assert.Equal(150f, ChildWidth());
+			});
+		}
+
+		[Fact]
+		public void ClosingTheRoomTabClosesTheRoom()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				TabItem tab = ((dynamic)_module).RoomTab;
+				Command.execute("close_room_editor");
+				Assert.Null(tab.TabControlGadget);
+				var open = (System.Collections.IDictionary)_module.GetType().GetField("OpenRooms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				Assert.False(open.Contains(_room));
 			});
 		}
 

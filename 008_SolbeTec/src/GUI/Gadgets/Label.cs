@@ -523,11 +523,11 @@ namespace SolbeTec.GUI.Gadgets
             EditBox = null;
             string oldCaption = m_caption;
             string newCaption = box.Text;
-            box.RemoveFromParent();
             box.Destroy();
             if (_accept && newCaption != oldCaption)
             {
                 Caption = newCaption;
+                SetBoundProperty(newCaption);
                 OnEditComplete.Throw(newCaption, oldCaption);
             }
             ResizeToText();

@@ -198,8 +198,8 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             OnTabRemove.Throw(this, _tab);
             RemoveTabInternal(_tab);
-            _tab.TabPanel.Destroy();
             _tab.Destroy();
+            _tab.TabPanel.Destroy();
             if (ActiveTab == _tab)
             {
                 ActiveTab = null;
