@@ -33,13 +33,23 @@ namespace SolbeTec.Tests.Editors
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
-			// IDE.Initialise's shortcut and undo set-up (the undo context follows the window focus)
+			// IDE.Initialise's shortcut set-up
 			if (!ms_ideInitialised)
-			{
 				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
-				SolbeTec.Core.Utils.UndoManager.Initialise();
-			}
 			ms_ideInitialised = true;
+			try
+			{
+				InRoomEditor(desk, _test);
+			}
+			finally
+			{
+				// the editor's undo focus goes with it
+				SolbeTec.Core.Utils.UndoManager.SetContext(null);
+			}
+		}
+
+		private static void InRoomEditor(GuiDesk _desk, Action<IdeProject, GMRoom, object> _test)
+		{
 			EditorPlugin.Run(() =>
 			{
 				// IDE.Initialise's desktop preferences, then the splash screen's "ide_loaded", on which the
@@ -50,9 +60,11 @@ namespace SolbeTec.Tests.Editors
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
+				// the undo context, as the IDE's undo set-up gives it to the focused room tab's editor
+				SolbeTec.Core.Utils.UndoManager.SetContext(module);
 				_test(project, room, module);
 				// a frame's input pass, on which the editor's panels take the selected layer
-				desk.Manager.PostInput();
+				_desk.Manager.PostInput();
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor"));
 		}
 
