@@ -470,7 +470,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         private int m_trackKeyPadding;
         private bool m_ignoreZoomChanged = false;
         private GUIAlignmentInput m_keyframeWidthInitial;
-        private GUIAlignmentInput m_keyframeOffset;
+        private GUIAlignmentInput m_keyframeOffset = new GUIAlignmentInput();
 
         [CSS("max_key_width", "The minimum range between subdivisions in the timeline", eCSSMode.Style)]
         public GUIAlignmentInput KeyWidthMax { get; set; }
