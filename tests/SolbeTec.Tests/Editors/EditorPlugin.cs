@@ -45,6 +45,7 @@ namespace SolbeTec.Tests.Editors
 				{
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.Resources.ResourceSettings));
 					SolbeTec.TextEditor.TextEditorManager.Initialise();
 					var layouts = new List<string>();
 					try

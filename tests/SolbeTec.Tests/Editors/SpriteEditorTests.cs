@@ -1,8 +1,15 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Core.CoreOS.FileAPI;
+using Core.CoreOS.Graphics;
+using SolbeTec.Core.Utils;
+using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
@@ -18,22 +25,87 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class SpriteEditorTests
 	{
+		const uint Red = 0xff0000ff, Green = 0xff00ff00, Blue = 0xffff0000;
+
+		/// <summary>The open window of type T on the current desktop (a dialog the editor opened).</summary>
+		internal static T Top<T>(GuiDesk _desk) where T : Window
+		{
+			var details = _desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID);
+			return details.OnTopWindowList.Concat(details.WindowList).OfType<T>().Last(_d => !_d.Closing);
+		}
+
 		[Fact]
-		public void FramesOriginAndMaskEditedInTheSpriteEditorAreSaved()
+		public void FramesStripOriginAndMaskEditedInTheSpriteEditorAreSaved()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
 			EditorPlugin.Run(() =>
 			{
+				// the desktop the editor's dialogs open on
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
-				// the project's load scans the resource types afresh: the plugin's adapters again
+				// the project's load scans the resource types afresh: the plugin's adapters again, and
+				// their repair of a loaded sprite (its sequence of frames)
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				object module = Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
+				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
+				dynamic module = Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
 				Assert.NotNull(module);
-				desk.Layout();
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ImageEditor", "ImageEditor"));
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+
+				// a strip of three 16x16 cells, imported from a PNG through the strip dialog
+				string png = Path.Combine(project.Dir, "strip.png");
+				var pixels = new uint[48 * 16];
+				for (int i = 0; i < pixels.Length; i++)
+					pixels[i] = new[] { Red, Green, Blue }[i % 48 / 16];
+				File.WriteAllBytes(png, TelvoTia.GetBinaryPNG(48, 16, pixels));
+				module.DoImportStrip(png);
+				Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				var strip = Top<StripImportDialog>(desk);
+				strip.FindGadget<NumericTextBox>("NumFrames", true).Value = 3;
+				strip.FindGadget<NumericTextBox>("FramesPerRow", true).Value = 3;
+				strip.FindGadget<NumericTextBox>("FrameWidth", true).Value = 16;
+				strip.Accept();
+				Func<uint[]> colours = () => sprite.frames.Select(_f => _f.GetCompositeImage().adapter<GMSpriteBitmapAdapter>().ImageRef.ReadRaw[0]).ToArray();
+				Assert.Equal(new[] { Red, Green, Blue }, colours());
+
+				// a frame added, the first dragged behind the second, the last deleted
+				Command.execute("add_sprite_frame");
+				Assert.Equal(4, sprite.frames.Count);
+				var found = new List<GUIBase>();
+				window.FindGadgets(typeof(SpriteDopeSheet), found);
+				var dopesheet = (SpriteDopeSheet)Assert.Single(found);
+				var keys = dopesheet.Items[0].Keyframes;
+				keys[0].Key = 1;
+				keys[1].Key = 0;
+				keys[0].OnMoved.Throw(keys[0], 1, false);
+				Assert.Equal(new[] { Green, Red, Blue }, colours().Take(3));
+				dopesheet.SelectKeys(new[] { dopesheet.Items[0].Keyframes.Last() });
+				Command.execute("delete_frames");
+				Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				Assert.Equal(3, sprite.frames.Count);
+
+				// the origin typed in, the collision mask made an ellipse
+				window.FindGadget<NumericTextBox>("textbox_xorig").ValueFromString("5");
+				Assert.Equal(5, sprite.xorigin);
+				var kinds = window.FindGadget<ComboBox>("combo_collisiontype");
+				kinds.SelectionListBox.SelectSingleGadget(kinds.FindGadget("ellipse"));
+				Assert.Equal(eSpriteColKind.Ellipse, sprite.collisionKind);
+
+				var done = new ManualResetEventSlim();
+				bool ok = false;
+				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
+				string yy = File.ReadAllText(Path.Combine(project.Dir, "sprites", "spr_enemy", "spr_enemy.yy"));
+				Assert.Contains("\"xorigin\": 5", yy);
+				Assert.Contains("\"collisionKind\": 2", yy);
+				Assert.Equal(3, sprite.frames.Select(_f => _f.name).Count(_n => yy.Contains(_n)));
+				window.Close(eWindowCloseReason.Cancel);
+				desk.Manager.CloseDesktop(desktop);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 	}
 }

@@ -454,7 +454,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         private GUIAlignmentInput m_timelineBgHeight;
         private GUIAlignmentInput m_timelineIndicatorHeight;
         private GUIAlignmentInput m_timelineIndicatorYOffset;
-        private GUIAlignmentInput m_borderThickness;
+        private GUIAlignmentInput m_borderThickness = new GUIAlignmentInput();
         private point m_mouseDragStartAbs = new point(0, 0);
         private point m_mouseDragEndAbs = new point(0, 0);        
         private point m_mouseDragStartRel = new point(0, 0);
@@ -1762,8 +1762,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
         public void ResizeWidth(GUIAlignmentInput _width)
         {
-            this.m_headerArea.MinWidth = new GUIAlignmentInput(_width);
-            this.TrackPanel.MinWidth = new GUIAlignmentInput(_width);
+            // a null width (no length) leaves no minimum width
+            this.m_headerArea.MinWidth = _width == null ? null : new GUIAlignmentInput(_width);
+            this.TrackPanel.MinWidth = _width == null ? null : new GUIAlignmentInput(_width);
             UpdateZoomBar();
         }
 
