@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Graphics;
@@ -20,7 +21,7 @@ namespace SolbeTec.Tests.Editors
 	public class AssetBrowserTests
 	{
 		[Fact]
-		public void ResourcesAreCreatedRenamedDuplicatedMovedFoundAndDeletedInTheAssetBrowser()
+		public void ResourcesAreCreatedInAFolderDuplicatedFoundAndDeletedInTheAssetBrowser()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -34,8 +35,51 @@ namespace SolbeTec.Tests.Editors
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				// the asset types the IDE's resource plugin describes
+				foreach (Type type in new[] { typeof(GMFolder), typeof(GMScript) })
+				{
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
+					if (meta.GetUserData<IDEAssetData>() == null)
+						meta.SetUserData(new IDEAssetData(meta, "ResourceTree_" + type.Name, null, null));
+				}
 				dynamic module = Command.execute("open_asset_browser", (object)null);
-				Assert.NotNull(module);
+				dynamic tree = module.AssetTree;
+				Func<string, ResourceBase> find = _name => project.Project.FindResourceByName(_name);
+				// a frame's update, on which the tree takes in what was added and selects it
+				Action frame = () => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); };
+
+				// a folder, and a script created in it
+				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
+				frame();
+				var folder = (GMFolder)Assert.Single(tree.SelectedAssets);
+				tree.SelectResourceNode(folder);
+				frame();
+				tree.AddNewResource(IDEAssetData.GetData<GMScript>(), tree.SelectedViewItem, false);
+				frame();
+				var script = (GMScript)Assert.Single(tree.SelectedAssets);
+				Assert.Same(folder, script.parent);
+
+				// duplicated
+				Command.execute("ab_duplicate_resource");
+				frame();
+				var copy = Assert.IsType<GMScript>(Assert.Single(tree.SelectedAssets));
+				Assert.NotSame(script, copy);
+				Assert.Same(folder, copy.parent);
+
+				// searched by name: fewer rows, the match among them
+				int rows = tree.ItemCount;
+				var search = ((GUIBase)tree).GetParentWindow().FindGadget<TextBox>("search_text");
+				search.Text = copy.name;
+				search.OnDelayedTextChanged.Throw(copy.name);
+				frame();
+				Assert.InRange((int)tree.ItemCount, 1, rows - 1);
+
+				// the copy deleted
+				Command.execute("ab_delete_resource");
+				SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				var scripts = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
+				Assert.Contains(script, scripts);
+				Assert.DoesNotContain(copy, scripts);
 				desk.Manager.CloseDesktop(desktop);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
 		}

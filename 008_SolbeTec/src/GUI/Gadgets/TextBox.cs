@@ -704,10 +704,11 @@ namespace SolbeTec.GUI.Gadgets
             // over the popup.
             m_docView.GetDocument().Destroy();
             m_docView.Destroy();
-            m_docView = null;
             RemoveMouseCursor();
             EnableCodeCompletion(false, "", null, null, true);
+            // the view is let go after the base's teardown, whose focus change still reaches it
             base.Destroy();
+            m_docView = null;
         }
 
 
