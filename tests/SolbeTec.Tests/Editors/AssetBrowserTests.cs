@@ -29,18 +29,18 @@ namespace SolbeTec.Tests.Editors
 			{
 				DesktopPreferences.InitialisePreferences();
 				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "asset browser", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
 				global::SolbeTec.IDE.MasterDesktopID = desktop;
 				// as the IDE's Initialise: the tags the browser's quick access lists
 				TagsManager.Initialise();
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				// the asset types the IDE's resource plugin describes
-				foreach (Type type in new[] { typeof(GMFolder), typeof(GMScript) })
+				// the asset types as the IDE's resource plugin describes them
+				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts") })
 				{
 					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
-					if (meta.GetUserData<IDEAssetData>() == null)
-						meta.SetUserData(new IDEAssetData(meta, "ResourceTree_" + type.Name, null, null));
+					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
 				}
 				dynamic module = Command.execute("open_asset_browser", (object)null);
 				dynamic tree = module.AssetTree;
@@ -81,6 +81,7 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains(script, scripts);
 				Assert.DoesNotContain(copy, scripts);
 				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
 		}
 	}

@@ -44,6 +44,7 @@ namespace SolbeTec.Tests.Editors
 				// the desktop the editor's dialogs open on
 				DesktopPreferences.InitialisePreferences();
 				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
 				global::SolbeTec.IDE.MasterDesktopID = desktop;
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
@@ -105,6 +106,7 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(3, sprite.frames.Select(_f => _f.name).Count(_n => yy.Contains(_n)));
 				window.Close(eWindowCloseReason.Cancel);
 				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 	}
