@@ -376,14 +376,14 @@ namespace SolbeTec.TextEditor
         public eCommand GetKeymapCommand(KeyPressEvent keyPressEvent)
         {
             if (keyPressEvent == null)
-                return eCommand.None;
+                return eCommand.Invalid;
 
             // A modifier pressed while another key is already held does not start a new command,
             // so releasing or adding Shift partway through a chord never triggers a mapped
             // command.
             if (KeyboardManager.IsModifierKey(keyPressEvent.KeyCode) && KeyboardManager.IsAnyNonModifierKeyDown())
             {
-                return eCommand.None;
+                return eCommand.Invalid;
             }
 
             // Modifiers are normalised so the combo can be compared against stored hotkeys
@@ -405,7 +405,7 @@ namespace SolbeTec.TextEditor
                 return eCommand.ExecutedCommand;
             }
 
-            return eCommand.None;
+            return eCommand.Invalid;
         }
 
         /// <summary>
@@ -879,6 +879,7 @@ namespace SolbeTec.TextEditor
                 SaveHelper.SaveDnDCallback = new SaveHelper.SaveDnDDelegate(SaveDnDFile1);
 
                 RegisterCommand("ce_open_document", new Action<ResourceBase, int, int>(Function_OpenDocument));
+                RegisterCommand("open_script_editor", new Action<IReadOnlyList<ResourceBase>, object>(Function_OpenScriptEditor));
             }
             else
             {
@@ -922,6 +923,22 @@ namespace SolbeTec.TextEditor
                               lineNum = line,
                               charNum = column,
                           });
+        }
+
+        /// <summary>
+        /// The first editor's answer to open_script_editor (the second editor's plugin answers it
+        /// when that editor is on): each script's tab in the current workspace's editor window, an
+        /// open one reused, and for a search result the cursor taken to it.
+        /// </summary>
+        private static void Function_OpenScriptEditor(IReadOnlyList<ResourceBase> _resources, object _from = null)
+        {
+            var window = SolbeTec.GUI.Gadgets.Documents2.DocumentWindow.FindOrCreateEditorWindow(out _, IDE.WindowManager.CurrentWorkspace, false);
+            TextDocumentTabItem tab = null;
+            foreach (GMScript script in _resources.OfType<GMScript>())
+                tab = window.OpenDocumentTab(script, null, script.GetFullScriptPath()) as TextDocumentTabItem;
+            IDE.WindowManager.SetFocus(window);
+            if (_from is SearchReplace.Result result)
+                tab?.GetDocument()?.GotoPositionInEditor(result.matched, result.lineNum, result.charNum);
         }
 
         /// <summary>v1 Driver callback</summary>
@@ -1225,7 +1242,7 @@ namespace SolbeTec.TextEditor
                 return false;
             }
 
-            if (m_singleton.GetKeymapCommand(_keyEvent) != eCommand.None)
+            if (m_singleton.GetKeymapCommand(_keyEvent) != eCommand.Invalid)
             {
                 return true;
             }

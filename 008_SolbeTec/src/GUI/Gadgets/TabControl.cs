@@ -150,7 +150,8 @@ namespace SolbeTec.GUI.Gadgets
         /// </summary>
         /// <summary>
         /// Shows the document tab of a resource: the one this control has for it, or a new
-        /// content tab added at the end (the text tab of this set is not built: its frame is a
+        /// content tab added at the end, which holds the second code editor on the resource's text
+        /// when that editor is on (the text tab of this set is not built: its frame is a
         /// prototype, see the README).
         /// </summary>
         public Documents2.DocumentTabItem OpenDocumentTab2(SolbeTec.Resources.ResourceBase _resource)
@@ -159,6 +160,8 @@ namespace SolbeTec.GUI.Gadgets
             if (tab == null)
             {
                 tab = new Documents2.ContentDocumentTabItem(_resource);
+                if (TextEditor2.TextEditorPanel.IsEnabled && _resource is SolbeTec.Resources.IProvideText)
+                    tab.TabPanel.AddChildGadget(new TextEditor2.DocumentPreviewWindow(_resource, _resource) { Left = GUIMeasurement.ZeroNativePixels, Top = GUIMeasurement.ZeroNativePixels, Right = GUIMeasurement.ZeroNativePixels, Bottom = GUIMeasurement.ZeroNativePixels });
                 AddTab(tab);
             }
             ActivateTab(tab);

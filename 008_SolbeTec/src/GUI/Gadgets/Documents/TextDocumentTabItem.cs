@@ -55,7 +55,11 @@ namespace SolbeTec.GUI.Gadgets.Documents
         /// As above, for the file of _resource (or its part _subResource) read from disk.
         /// </summary>
         public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, IDocumentSettings _settings, bool _readOnly)
-            => AddTextDocumentTab(_tabs, _resource, _subResource, _document, null, _settings, _readOnly);
+        {
+            string text = null;
+            SolbeTec.FileAPI.FileSystem.ReadText(_document, (_result, _progress) => { text = (string)_result; }, null).wait();
+            return AddTextDocumentTab(_tabs, _resource, _subResource, _document, text ?? "", _settings, _readOnly);
+        }
 
         /// <summary>
         /// As above, the tab standing for _resource (or its part _subResource).

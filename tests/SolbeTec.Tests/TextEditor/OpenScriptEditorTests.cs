@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Core.CoreOS.Input;
+using FendaRen;
+using FendaRen.Input;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.TextEditor;
+using SolbeTec.Utils;
+using Xunit;
+using CoreApi = CorePlugins.CorePlugins;
+
+namespace SolbeTec.Tests.TextEditor
+{
+	/// <summary>
+	/// A script opened through the command every opener of a script calls (open_script_editor), in the
+	/// code editor the IDE has on.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class OpenScriptEditorTests
+	{
+		/// <summary>Keys as the first editor's panel hands them on (TextEditorInputHelper).</summary>
+		private static void Keys(DocumentView _view, params KeyPressEvent[] _keys)
+		{
+			var input = new InputState();
+			input.KeyEvents.AddRange(_keys);
+			TextEditorManager.ProcessInput(_view, input);
+		}
+
+		[Fact]
+		public void Code_editor_1_opens_a_script_coloured_and_types_undoes_and_completes_in_it()
+		{
+			using var desk = new GuiDesk();
+			string prefs = Path.Combine(Path.GetTempPath(), "ce1-prefs-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(prefs);
+			IdeProject.SetUpIde();
+			PreferencesManager.Initialise(prefs);
+			// the editors' preferences, as the IDE's start registers them
+			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
+			PreferencesManager.Register(typeof(GMLPreferences));
+			// the code editor reads its keyword and name lists from beside the program
+			string cwd = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(PluginManagerLoadTests.IdeOutput);
+			try { TextEditorManager.Initialise(); }
+			finally { Directory.SetCurrentDirectory(cwd); }
+			// the user's preferences load: with code editor 2 off, code editor 1 installs its commands
+			PreferencesManager.InitialiseUser(prefs, "salt");
+			// the keys as the hotkey bundle gives them
+			var keys = new HotkeyCollection("Code editor 1 tests",
+				new Hotkey("Undo", "Undo", new[] { new HotkeyCombo(Key.Z, KeyModifiers.LeftControl) }),
+				new Hotkey("Code Complete", "Code Complete", new[] { new HotkeyCombo(Key.Space, KeyModifiers.LeftControl) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(keys);
+			// the skin's window frames, as its bundle gives them
+			string frames = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "ide.xml");
+			bool framed = SolbeTec.GUI.Layout.LayoutManager.RetrieveLayoutID("BasicWindowFrame") == null;
+			if (framed)
+				SolbeTec.GUI.Layout.LayoutManager.RegisterLayoutFile(frames);
+			using var project = new IdeProject();
+			try
+			{
+				var until = DateTime.UtcNow.AddSeconds(10);
+				while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
+				{
+					Command.execute("ide_tick");
+					System.Threading.Thread.Sleep(20);
+				}
+				var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+
+				Command.execute("open_script_editor", new List<ResourceBase> { script });
+
+				var tab = Assert.IsType<TextDocumentTabItem>(Assert.Single(DocumentTabItem.FindAllDocumentTabs(script)));
+				DocumentView view = tab.GetDocument();
+				Document doc = view.GetDocument();
+				// the main loop's file system tick hands the script's text in
+				System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return doc.GetText().Length > 0; }, TimeSpan.FromSeconds(10));
+				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
+				// coloured by the GML definition: "function" is a keyword
+				Assert.Equal(global::FendaRen.Config.eColourType.Keyword, doc.GetDataForLine(0).colourSpans.First(span => span.span.Start == 0).type);
+
+				view.SetCursorToPosition(1, 2);
+
+				Keys(view, "var y = player_j".Select(c => new KeyPressEvent(c)).ToArray());
+				Assert.Equal("function player_jump(_height)\n{\n\tvar y = player_jreturn _height * 2;\n}\n", doc.GetText());
+				Keys(view, new KeyPressEvent(Key.Space, 0, KeyModifiers.LeftControl));
+				var items = CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items;
+				Assert.Contains(items, item => item.Name == "player_jump");
+
+				// Ctrl+Z takes the typing back a word at a time
+				for (int i = 0; i < 5 && doc.GetText() != IdeProject.ScriptCode; i++)
+					Keys(view, new KeyPressEvent(Key.Z, 0, KeyModifiers.LeftControl));
+				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
+			}
+			finally
+			{
+				if (framed)
+					SolbeTec.GUI.Layout.LayoutManager.UnregisterLayoutFile(frames);
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(keys);
+				TextEditorManager.Quit();
+				PreferencesManager.OnLoaded.ClearListeners();
+				Directory.Delete(prefs, true);
+			}
+		}
+		[Fact]
+		public void Code_editor_2_on_its_flag_opens_a_script_through_its_plugins_command_coloured_editable_and_bookmarked()
+		{
+			var enabled = CoreApi.FeatureFlagsEnable.Keys.ToList();
+			var disabled = CoreApi.FeatureFlagsDisable.Keys.ToList();
+			bool developer = CoreApi.IsInternalDeveloper;
+			using var desk = new GuiDesk();
+			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
+			{
+				IdeProject project = null;
+				try
+				{
+					// the fonts, as the IDE's start finds them before plugins load
+					if (global::Graphics.Text.HbFontManager.DefaultFace == null)
+					{
+						global::Graphics.Text.HbFontManager.Initialize();
+						global::Graphics.Text.HbFontManager.SetDefaultFont("DejaVu Sans");
+					}
+					// the test's own call: the feature the licence would give, and the user's choice of editor
+					CoreApi.UpdateFeatureFlags(new List<string> { "code-editor" }, new List<string>(), false);
+					PreferencesManager.Set("cloud.Code Editor 2.Enabled", true);
+					Assert.True(PluginManager.LoadPlugins(out string error), error);
+					Command.execute("open_bookmark_manager");
+					IdeProject.SetUpIde();
+					project = new IdeProject();
+					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+
+					Command.execute("open_script_editor", new List<ResourceBase> { script });
+
+					var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(script));
+					var preview = Assert.IsType<SolbeTec.GUI.Gadgets.TextEditor2.DocumentPreviewWindow>(Assert.Single(tab.TabPanel.ChildGadgets));
+					var panel = preview.GetPanelForAsset<SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel>(script);
+					Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
+					// its tokens coloured by the GML grammar
+					Assert.Equal("keyword.control.gml", panel.Document.Lines[0].FullTokens[0].Scope.Last());
+
+					desk.Manager.SetFocus(panel, true);
+					panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+					// a bookmark on the cursor's line is listed for the script
+					Command.execute("set_bookmark_1");
+					Assert.Equal(2, Assert.Single(SolbeTec.IDE.BookmarkManager.GetDocument2Bookmarks(script)).Line);
+					foreach (char c in "jump();")
+						desk.Manager.HandleKeyPressed(c);
+					Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
+				}
+				finally
+				{
+					project?.Dispose();
+					PreferencesManager.Set("cloud.Code Editor 2.Enabled", false);
+					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
+				}
+			});
+		}
+	}
+}
