@@ -132,6 +132,8 @@ namespace SolbeTec.Tests.TextEditor
 					CoreApi.UpdateFeatureFlags(new List<string> { "code-editor" }, new List<string>(), false);
 					PreferencesManager.Set("cloud.Code Editor 2.Enabled", true);
 					Assert.True(PluginManager.LoadPlugins(out string error), error);
+					// the code editor's ide_loaded steps: its components collected, the bookmark manager made
+					Command.execute("onPluginsLoaded");
 					Command.execute("open_bookmark_manager");
 					IdeProject.SetUpIde();
 					project = new IdeProject();
