@@ -14,6 +14,8 @@ namespace FendaRen
         private CodeCompData m_data;
         private int m_wordStart;
         private int m_wordEnd;
+        // an intellisense provider handed in by name (the linter's); without one the code definition lists
+        private IIntellisenseProvider m_ISProvider;
 
         public bool IsActive()
         {
@@ -77,6 +79,10 @@ namespace FendaRen
             if (provider != null)
             {
                 provider.RequestCodeCompletion(candidate, _items => Show(candidate, context, _items, _view, at));
+            }
+            else if (m_ISProvider != null)
+            {
+                m_ISProvider.RequestCodeCompletions(doc, candidate, context, new TextPos(pos.Line, start), _items => Show(candidate, context, _items, _view, at));
             }
             else
             {

@@ -22,7 +22,9 @@ namespace FendaRen
 
         public static EditorConfig Config { get; } = new EditorConfig();
 
-        public static CodeCompletionManager CodeCompletion { get; } = new CodeCompletionManager();
+        // the field the linter's intellisense reaches by name to hand in its provider
+        private static readonly CodeCompletionManager m_codeCompletion = new CodeCompletionManager();
+        public static CodeCompletionManager CodeCompletion => m_codeCompletion;
 
         public static ContextMenuManager ContextMenu { get; } = new ContextMenuManager();
 

@@ -167,6 +167,12 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		[Fact]
 		public void TheLinterKnowsTheSpecsBuiltInFunctions()
 		{
+			// the window manager and the master desktop, as IDE.Initialise makes them (the linter shows its
+			// progress and its panel there)
+			using var desk = new SolbeTec.Tests.GUI.GuiDesk();
+			var desktop = SolbeTec.Graphics.DesktopManager.Current;
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			int master = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "linter", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
 			var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
 			{
@@ -178,9 +184,13 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				global::A.RuntimeTargets.Initialize();
 				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
 				Language.Initialise();
+				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 				PreferencesManager.Register(typeof(GMLPreferences));
 				SolbeTec.GUI.Styles.StyleManager.Initialise();
 				TextEditorManager.Initialise();
+				// the user's preferences load: the code editor's settings
+				PreferencesManager.InitialiseUser(m_dir, "salt");
 				ActivateStandIn();
 				dynamic linter = null;
 				IdeProject project = null;
@@ -206,6 +216,15 @@ namespace SolbeTec.Tests.RuntimeStandIn
 							messages.Add((string)message.Code + " " + (string)message.Content);
 					// point_distance takes four arguments
 					Assert.Contains(messages, message => message.StartsWith("GM1020 ") && message.Contains("point_distance"));
+
+					// code editor 1, handed the linter's completion as the project loaded (on the main loop's
+					// pre-process pass), offers the spec's function
+					SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
+					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+					var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", TextEditorManager.DefaultEditorSettings, false);
+					view.SetCursorToEnd();
+					global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
+					Assert.Contains(global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items, item => item.Name == "point_distance");
 				}
 				finally
 				{
@@ -215,10 +234,15 @@ namespace SolbeTec.Tests.RuntimeStandIn
 						try { ((Task)((object)linter).GetType().GetMethod("CloseFeatherProject", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(linter, null)).Wait(TimeSpan.FromSeconds(10)); }
 						catch (AggregateException) { }
 						PluginManager.ResourceEditorManager.DeactivateModule(((object)linter).GetType(), linter);
+						// the linter hears every later project load for the program's life
+						SolbeTec.IDE.OnProjectLoaded.Remove((Action)Delegate.CreateDelegate(typeof(Action), (object)linter, ((object)linter).GetType().GetMethod("IDE_OnProjectLoaded", BindingFlags.NonPublic | BindingFlags.Instance)));
 					}
 					project?.Dispose();
 					SolbeTec.IDE.UserManager.A((User.User)null);
 					features.SetValue(null, null);
+					desk.Manager.CloseDesktop(master);
+					SolbeTec.Graphics.DesktopManager.Current = desktop;
+					SolbeTec.Resources.CodePublisher.SetActive(false);
 					TextEditorManager.Quit();
 					PreferencesManager.OnLoaded.ClearListeners();
 				}

@@ -105,6 +105,8 @@ namespace SolbeTec.Tests.TextEditor
 					SolbeTec.GUI.Layout.LayoutManager.UnregisterLayoutFile(frames);
 				if (added)
 					KeyboardShortcutManager.RemoveHotkeyCollection(keys);
+				// the first editor's settings switched the code publisher on
+				SolbeTec.Resources.CodePublisher.SetActive(false);
 				TextEditorManager.Quit();
 				PreferencesManager.OnLoaded.ClearListeners();
 				Directory.Delete(prefs, true);
