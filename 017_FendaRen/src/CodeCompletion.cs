@@ -14,8 +14,8 @@ namespace FendaRen
         private CodeCompData m_data;
         private int m_wordStart;
         private int m_wordEnd;
-        // an intellisense provider handed in by name (the linter's); without one the code definition lists
-        private IIntellisenseProvider m_ISProvider;
+        // the intellisense provider, handed in by name (the linter's), else the editor's own
+        private IIntellisenseProvider m_ISProvider = new SimpleISProvider();
 
         public bool IsActive()
         {
@@ -80,13 +80,9 @@ namespace FendaRen
             {
                 provider.RequestCodeCompletion(candidate, _items => Show(candidate, context, _items, _view, at));
             }
-            else if (m_ISProvider != null)
-            {
-                m_ISProvider.RequestCodeCompletions(doc, candidate, context, new TextPos(pos.Line, start), _items => Show(candidate, context, _items, _view, at));
-            }
             else
             {
-                Show(candidate, context, doc.CodeDef.GetCodeCompletionList(doc, candidate, context, new TextPos(pos.Line, start)), _view, at);
+                m_ISProvider.RequestCodeCompletions(doc, candidate, context, new TextPos(pos.Line, start), _items => Show(candidate, context, _items, _view, at));
             }
         }
 
@@ -240,6 +236,20 @@ namespace FendaRen
                 });
             }
             return menu;
+        }
+    }
+
+    /// <summary>
+    /// The editor's own intellisense: the document's code definition list (the provider the
+    /// linter hands back, by this name, when its project closes).
+    /// </summary>
+    public sealed class SimpleISProvider : IIntellisenseProvider
+    {
+        public void RequestCodeCompletions(Document _doc, string _candidate, string _context, TextPos _wordPos, CompletionResultsCB _callback)
+            => _callback(_doc.CodeDef.GetCodeCompletionList(_doc, _candidate, _context, _wordPos));
+
+        public void InformSelectedItem(Document _doc, CodeCompItem _item)
+        {
         }
     }
 }

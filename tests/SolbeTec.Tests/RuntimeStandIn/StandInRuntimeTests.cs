@@ -185,12 +185,9 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
 				Language.Initialise();
 				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
-				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 				PreferencesManager.Register(typeof(GMLPreferences));
 				SolbeTec.GUI.Styles.StyleManager.Initialise();
 				TextEditorManager.Initialise();
-				// the user's preferences load: the code editor's settings
-				PreferencesManager.InitialiseUser(m_dir, "salt");
 				ActivateStandIn();
 				dynamic linter = null;
 				IdeProject project = null;
@@ -221,7 +218,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 					// pre-process pass), offers the spec's function
 					SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
 					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
-					var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", TextEditorManager.DefaultEditorSettings, false);
+					var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", new DocumentSettings(PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>()), false);
 					view.SetCursorToEnd();
 					global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
 					Assert.Contains(global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items, item => item.Name == "point_distance");
@@ -233,6 +230,8 @@ namespace SolbeTec.Tests.RuntimeStandIn
 						// the linter's parse thread runs while it has a project
 						try { ((Task)((object)linter).GetType().GetMethod("CloseFeatherProject", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(linter, null)).Wait(TimeSpan.FromSeconds(10)); }
 						catch (AggregateException) { }
+						// its closing steps on the main loop's pre-process pass (code editor 1 gets its own completion back)
+						SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
 						PluginManager.ResourceEditorManager.DeactivateModule(((object)linter).GetType(), linter);
 						// the linter hears every later project load for the program's life
 						SolbeTec.IDE.OnProjectLoaded.Remove((Action)Delegate.CreateDelegate(typeof(Action), (object)linter, ((object)linter).GetType().GetMethod("IDE_OnProjectLoaded", BindingFlags.NonPublic | BindingFlags.Instance)));
@@ -242,7 +241,6 @@ namespace SolbeTec.Tests.RuntimeStandIn
 					features.SetValue(null, null);
 					desk.Manager.CloseDesktop(master);
 					SolbeTec.Graphics.DesktopManager.Current = desktop;
-					SolbeTec.Resources.CodePublisher.SetActive(false);
 					TextEditorManager.Quit();
 					PreferencesManager.OnLoaded.ClearListeners();
 				}
