@@ -12,6 +12,10 @@ using SolbeTec.TextEditor2.TextMate;
 using TextEditor2Panel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using CoreApi = CorePlugins.CorePlugins;
 using LoadWarnings = CorePlugins.PluginWarningHandler;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
 
 namespace SolbeTec.Tests.CorePluginsTests
 {
@@ -260,6 +264,70 @@ namespace SolbeTec.Tests.CorePluginsTests
 				finally
 				{
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.Code Editor 2.Enabled", false);
+					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
+				}
+			});
+		}
+
+		[Fact]
+		public void Code_editor_2_on_its_flag_opens_a_script_through_its_plugins_command_coloured_editable_and_bookmarked()
+		{
+			var enabled = CoreApi.FeatureFlagsEnable.Keys.ToList();
+			var disabled = CoreApi.FeatureFlagsDisable.Keys.ToList();
+			bool developer = CoreApi.IsInternalDeveloper;
+			using var desk = new GuiDesk();
+			FromFolder(IdeOutput, () =>
+			{
+				IdeProject project = null;
+				SolbeTec.GUI.GUIBase editorWindow = null, editor = null;
+				try
+				{
+					// the fonts, as the IDE's start finds them before plugins load
+					if (global::Graphics.Text.HbFontManager.DefaultFace == null)
+					{
+						global::Graphics.Text.HbFontManager.Initialize();
+						global::Graphics.Text.HbFontManager.SetDefaultFont("DejaVu Sans");
+					}
+					// the test's own call: the feature the licence would give, and the user's choice of editor
+					CoreApi.UpdateFeatureFlags(new List<string> { "code-editor" }, new List<string>(), false);
+					PreferencesManager.Set("cloud.Code Editor 2.Enabled", true);
+					Assert.True(PluginManager.LoadPlugins(out string error), error);
+					// the code editor's ide_loaded steps: its components collected, the bookmark manager made
+					Command.execute("onPluginsLoaded");
+					Command.execute("open_bookmark_manager");
+					IdeProject.SetUpIde();
+					project = new IdeProject();
+					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+
+					Command.execute("open_script_editor", new List<ResourceBase> { script });
+
+					var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(script));
+					editorWindow = tab.GetParentWindow();
+					var preview = Assert.IsType<SolbeTec.GUI.Gadgets.TextEditor2.DocumentPreviewWindow>(Assert.Single(tab.TabPanel.ChildGadgets));
+					editor = preview;
+					var panel = preview.GetPanelForAsset<SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel>(script);
+					Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
+					// its tokens coloured by the GML grammar
+					Assert.Equal("keyword.control.gml", panel.Document.Lines[0].FullTokens[0].Scope.Last());
+
+					desk.Manager.SetFocus(panel, true);
+					panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+					// a bookmark on the cursor's line is listed for the script
+					Command.execute("set_bookmark_1");
+					Assert.Equal(2, Assert.Single(SolbeTec.IDE.BookmarkManager.GetDocument2Bookmarks(script)).Line);
+					foreach (char c in "jump();")
+						desk.Manager.HandleKeyPressed(c);
+					Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
+				}
+				finally
+				{
+					// the editor window goes with the test, and the minimap refresh its typing queued for the next
+					// frame's post-layout runs here (there is no frame to draw it into)
+					try { desk.Manager.PostLayout(); } catch (InvalidOperationException) { }
+					editor?.Destroy();
+					editorWindow?.Destroy();
+					project?.Dispose();
+					PreferencesManager.Set("cloud.Code Editor 2.Enabled", false);
 					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
 				}
 			});

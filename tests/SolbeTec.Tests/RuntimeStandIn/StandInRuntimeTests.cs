@@ -238,6 +238,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 					}
 					project?.Dispose();
 					SolbeTec.IDE.UserManager.A((User.User)null);
+					MacroExpansion.Remove("feature_flags_enable");
 					features.SetValue(null, null);
 					desk.Manager.CloseDesktop(master);
 					SolbeTec.Graphics.DesktopManager.Current = desktop;
