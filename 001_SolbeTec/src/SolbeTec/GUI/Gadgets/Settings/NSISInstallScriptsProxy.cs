@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			InstallScripts = new NSISInstallScripts();
 		}
 		
-		[Prefs("game.Windows.Installer", "NSIS Installer Scripts", "nsis_installer_scripts", ePrefType.text_path)]
+		[Prefs("game.Windows.Installer", "NSIS Installer Scripts", "nsis_installer_scripts", ePrefType.children)]
 		public NSISInstallScripts InstallScripts { get; set; }
 	}
 

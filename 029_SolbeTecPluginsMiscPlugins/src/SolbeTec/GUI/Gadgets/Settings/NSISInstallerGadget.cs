@@ -4,7 +4,7 @@ using System;
 using System.Reflection;
 using SolbeTec.GUI.Layout;
 
-[SettingsGadget(Core.Utils.Preferences.ePrefType.text_path, typeof(NSISInstallScripts))]
+[SettingsGadget(Core.Utils.Preferences.ePrefType.children, typeof(NSISInstallScripts))]
 public class NSISInstallerGadget : Grid, ISettingsGadget {
 	private Core.Utils.WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new Core.Utils.WeakEventStruct<InputValueChanged>();
 	public ref Core.Utils.WeakEventStruct<InputValueChanged> OnValueChanged => ref m_backing_OnValueChanged;
