@@ -281,9 +281,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                 }
                 else
                 {
-                    // The macro is updated with the raw unexpanded value, and only when the value
-                    // is valid. An invalid path leaves the previous macro in place.
-                    DefaultMacros.UpdateHtml5RunnerPath(html5RunnerPath);
+                    // The macro is updated with the expanded value (the default value is the macro
+                    // itself), and only when the value is valid. An invalid path leaves the previous
+                    // macro in place.
+                    DefaultMacros.UpdateHtml5RunnerPath(MacroExpansion.Expand(html5RunnerPath));
                 }
             }
         }

@@ -21,7 +21,10 @@ namespace SolbeTec.Tests.Editors
 		internal static void Run(Action _test) => Run(_test, ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"));
 
 		/// <summary>As Run, with these bundles (their output folder and name) beside the hotkeys.</summary>
-		internal static void Run(Action _test, params (string folder, string name)[] _bundles)
+		internal static void Run(Action _test, params (string folder, string name)[] _bundles) => Run(null, _test, _bundles);
+
+		/// <summary>As Run, with _setUp run after the start's set-up, before the plugins load.</summary>
+		internal static void Run(Action _setUp, Action _test, params (string folder, string name)[] _bundles)
 		{
 			// the output folder's loader list and the editors' bundles (the other listed plugins are
 			// loaded by the plugin load tests)
@@ -43,6 +46,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				PluginManagerLoadTests.FromFolder(dir, () =>
 				{
+					_setUp?.Invoke();
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.Resources.ResourceSettings));

@@ -1,4 +1,3 @@
-using System.Linq;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.Editors;
@@ -24,8 +23,7 @@ namespace SolbeTec.Tests.MiscPlugins
 
 				var script = ResourcesHelper.CreateNewResource(typeof(GMScript), "scr_new", null, false);
 
-				Assert.IsType<GMScript>(script);
-				Assert.Contains(project.Project.resources, link => link.id.name == "scr_new");
+				Assert.Same(script, project.Project.FindResourceByName("scr_new", typeof(GMScript)));
 			}, ("MiscPlugins", "MiscPlugins"));
 		}
 	}
