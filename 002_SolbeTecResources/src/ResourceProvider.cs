@@ -116,6 +116,8 @@ public class ResourceProvider : IProvideResources
 		ResourceMetaData.Create(true , typeof(GMIncludedFile          ), "ResourceIcons/icon_RT_datafile.png", "ResourceTree_IncludedFiles",                              null),
 		ResourceMetaData.Create(true , typeof(GMNotes                 ), "ResourceIcons/icon_RT_notes.png", "ResourceTree_Notes",                                         null),
 		ResourceMetaData.Create(false, typeof(GMAIChat                ), "ResourceIcons/icon_default.png", "RT_Unknown",                                                  null),
+		ResourceMetaData.Create(true , typeof(GMParticleSystem        ), "ResourceIcons/icon_default.png", "ResourceTree_ParticleSystems",                                null),
+		ResourceMetaData.Create(false, typeof(GMPSEmitter             ), "ResourceIcons/icon_default.png", "ResourceTree_ParticleEmitters",                               null),
 		ResourceMetaData.Create(true , typeof(GMScript                ), "ResourceIcons/icon_RT_script.png", "ResourceTree_Scripts",                                      null),
 		ResourceMetaData.Create(true , typeof(GMShader                ), "ResourceIcons/icon_RT_shader.png", "ResourceTree_Shaders",                                      null),
 		ResourceMetaData.Create(true , typeof(GMSound                 ), "ResourceIcons/icon_RT_sound.png", "ResourceTree_Sounds",                                        null),

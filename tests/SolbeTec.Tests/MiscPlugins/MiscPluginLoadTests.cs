@@ -1,13 +1,21 @@
+using System.IO;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.Editors;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
+using SolbeTec.Tests.IDE;
 using Xunit;
 
 namespace SolbeTec.Tests.MiscPlugins
 {
-	/// <summary>The MiscPlugins bundle loaded by the plugin manager, then the IDE's "ide_loaded".</summary>
+	/// <summary>
+	/// The MiscPlugins bundle loaded by the plugin manager, behind what the IDE has by then: a signed-in
+	/// user's preferences, the master desktop with its chrome (the plugin puts in its build menu) and
+	/// the signed file's macros; then the IDE's "ide_loaded".
+	/// </summary>
 	[Collection("CoreOS SDL")]
 	public class MiscPluginLoadTests
 	{
@@ -15,16 +23,33 @@ namespace SolbeTec.Tests.MiscPlugins
 		[Fact]
 		public void AfterIdeLoadedANewScriptIsCreatedInTheOpenProject()
 		{
+			string system = IdeSetUp.Start("misc-plugin-");
+			PreferencesManager.InitialiseUser(system, "someone@example.invalid");
+			GuiDesk.StartRenderer();
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 			using var desk = new GuiDesk();
-			EditorPlugin.Run(() =>
+			var current = SolbeTec.Graphics.DesktopManager.Current;
+			int master = SolbeTec.IDE.MasterDesktopID;
+			var details = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "misc plugins", global::Core.CoreOS.Graphics.WindowState.Normal, true);
+			SolbeTec.IDE.MasterDesktopID = details.DesktopId;
+			try
 			{
-				using var project = new IdeProject();
-				Command.execute("ide_loaded");
+				EditorPlugin.Run(() => MacroExpansion.Add("html5_runner_path", Path.Combine(system, "scripts.html5.zip")), () =>
+				{
+					using var project = new IdeProject();
+					Command.execute("ide_loaded");
 
-				var script = ResourcesHelper.CreateNewResource(typeof(GMScript), "scr_new", null, false);
+					var script = ResourcesHelper.CreateNewResource(typeof(GMScript), "scr_new", null, false);
 
-				Assert.Same(script, project.Project.FindResourceByName("scr_new", typeof(GMScript)));
-			}, ("MiscPlugins", "MiscPlugins"));
+					Assert.Same(script, project.Project.FindResourceByName("scr_new", typeof(GMScript)));
+				}, ("MiscPlugins", "MiscPlugins"));
+			}
+			finally
+			{
+				SolbeTec.IDE.MasterDesktopID = master;
+				desk.Manager.CloseDesktop(details.DesktopId);
+				SolbeTec.Graphics.DesktopManager.Current = current;
+			}
 		}
 	}
 }
