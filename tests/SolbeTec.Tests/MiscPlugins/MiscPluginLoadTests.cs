@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
@@ -14,7 +15,7 @@ namespace SolbeTec.Tests.MiscPlugins
 	/// <summary>
 	/// The MiscPlugins bundle loaded by the plugin manager, behind what the IDE has by then: a signed-in
 	/// user's preferences, the master desktop with its chrome (the plugin puts in its build menu) and
-	/// the signed file's macros; then the IDE's "ide_loaded".
+	/// the signed file's macros; then its "ide_loaded" handler.
 	/// </summary>
 	[Collection("CoreOS SDL")]
 	public class MiscPluginLoadTests
@@ -37,7 +38,8 @@ namespace SolbeTec.Tests.MiscPlugins
 				EditorPlugin.Run(() => MacroExpansion.Add("html5_runner_path", Path.Combine(system, "scripts.html5.zip")), () =>
 				{
 					using var project = new IdeProject();
-					Command.execute("ide_loaded");
+					// the plugin's own "ide_loaded" handler (the start screen's, on the same command, has no skin layouts yet)
+					Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
 
 					var script = ResourcesHelper.CreateNewResource(typeof(GMScript), "scr_new", null, false);
 
