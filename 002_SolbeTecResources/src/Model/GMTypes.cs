@@ -243,9 +243,10 @@ namespace SolbeTec.Resources
 		public override bool HasOwnDirectory() => false;
 		public override string GetDirectory(string _name = null) => parent?.GetDirectory() ?? string.Empty;
 
-		/// <summary>The code file name, e.g. "Step_0.gml" or "Collision_obj_wall.gml".</summary>
+		/// <summary>The code file name, e.g. "Step_0.gml", "Collision_obj_wall.gml" or a moment's "moment_3.gml".</summary>
 		public string GetCodePath(string _name = null)
 		{
+			if (parent is GMMoment) return "moment_" + eventNum + ".gml";
 			string[] names = { "Create", "Destroy", "Alarm", "Step", "Collision", "Keyboard", "Mouse", "Other", "Draw", "KeyPress", "KeyRelease", "Trigger", "CleanUp", "Gesture", "PreCreate" };
 			string type = eventType >= 0 && eventType < names.Length ? names[eventType] : "Event" + eventType;
 			string num = eventType == EV_COLLISION ? (_name ?? collisionObjectId?.name ?? eventNum.ToString()) : eventNum.ToString();

@@ -537,9 +537,10 @@ namespace SolbeTec.Resources
 			_onSuccess?.Invoke(this);
 		}
 
-		/// <summary>Called after the .yy is written; resources with more files write them here.</summary>
+		/// <summary>Called after the .yy is written; resources with more files write them here, and the adapter writes what the editor keeps beside it.</summary>
 		public virtual void Save(OnLoadSaveSuccess _onSuccess, OnLoadSaveUpdate _onUpdate, OnLoadSaveFailed _onFailed)
 		{
+			adapter<ResourceAdapter>()?.Save();
 			isDirty = false;
 			_onUpdate?.Invoke(this, 1.0f);
 			_onSuccess?.Invoke(this);

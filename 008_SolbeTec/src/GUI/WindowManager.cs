@@ -263,6 +263,8 @@ namespace SolbeTec.GUI
                 return;
             ActiveByFlow = _byFlow;
             var old = ActiveGadget;
+            // set first: a gadget that destroys itself as it loses focus must not be told twice
+            ActiveGadget = _gadget;
             var newChain = new HashSet<GUIBase>();
             for (var g = _gadget; g != null; g = g.FocusParent ?? g.parent)
                 newChain.Add(g);
@@ -271,7 +273,6 @@ namespace SolbeTec.GUI
                 if (!newChain.Contains(g) && !g.Destroyed)
                     g.FocusChange(false);
             }
-            ActiveGadget = _gadget;
             if (_gadget != null)
             {
                 var oldChain = new HashSet<GUIBase>();

@@ -44,15 +44,20 @@ namespace SolbeTec.Tests.Editors
 				PluginManagerLoadTests.FromFolder(dir, () =>
 				{
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
 					SolbeTec.TextEditor.TextEditorManager.Initialise();
+					// the preferences' load, which gives the code editor its settings and save hooks
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+					typeof(SolbeTec.IDE).GetProperty(nameof(SolbeTec.IDE.ScriptLangSelect)).SetValue(null, new SolbeTec.ScriptLangSelectDialog());
 					var layouts = new List<string>();
 					try
 					{
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("TimelineEditor", "TimeLineEditorLayout") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;

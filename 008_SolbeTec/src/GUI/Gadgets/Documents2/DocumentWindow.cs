@@ -1124,10 +1124,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 return null;
             var tab = FindDocumentTab(_subResource ?? _resource, Documents.eDocumentType.None, -1);
             if (tab == null)
-            {
-                tab = new Documents.TextDocumentTabItem(_resource, _subResource, _document, _readOnly);
-                tabCon.AddTab(tab);
-            }
+                tab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _resource, _subResource, _document, global::SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, _readOnly);
             tabCon.ActivateTab(tab);
             return tab;
         }
