@@ -48,8 +48,6 @@ namespace SolbeTec.Tests.Editors
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
 					SolbeTec.TextEditor.TextEditorManager.Initialise();
-					// the preferences' load, which gives the code editor its settings and save hooks
-					SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
 					typeof(SolbeTec.IDE).GetProperty(nameof(SolbeTec.IDE.ScriptLangSelect)).SetValue(null, new SolbeTec.ScriptLangSelectDialog());
 					var layouts = new List<string>();
 					try
@@ -57,16 +55,17 @@ namespace SolbeTec.Tests.Editors
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact"), ("SequenceEditor", "SequenceDopeSheet") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;
 							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
 							LayoutManager.RegisterLayoutFile(layouts[^1]);
 						}
-						// and the styles of a part that has its own file
-						if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary("soundmixer_minimum_widths") == null)
-							SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "SoundEditor.json")).wait();
+						// and the styles of the parts that have their own file
+						foreach ((string part, string style) in new[] { ("SoundEditor", "soundmixer_minimum_widths"), ("SequenceEditor", "sequence_translation_path") })
+							if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary(style) == null)
+								SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", part + ".json")).wait();
 						_test();
 					}
 					finally

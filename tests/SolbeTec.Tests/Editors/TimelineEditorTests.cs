@@ -27,6 +27,8 @@ namespace SolbeTec.Tests.Editors
 			using var desk = new GuiDesk();
 			EditorPlugin.Run(() =>
 			{
+				// the preferences' load, which gives the code editor its settings and save hooks
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
 				using var project = new IdeProject();
 				// the adapters again (the project's set-up scanned the resource kinds afresh); the moments'
 				// code adapter is the object editor's

@@ -14,6 +14,7 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.User.UserPrefs;
+using SolbeTec.Utils;
 
 namespace Alice.Modules.Sequence
 {
@@ -44,6 +45,8 @@ namespace Alice.Modules.Sequence
 		public SequenceDopeSheet DopeSheet { get; private set; }
 
 		private bool m_disposed;
+		private ModuleShortcut m_playShortcut;
+		private float m_animHead;
 
 		/// <summary>
 		/// Registers the sequence preferences; the entry point calls it before any sequence gadget
@@ -153,6 +156,31 @@ namespace Alice.Modules.Sequence
 			});
 
 			ProjectLayout.RegisterForSave(Window, this, SaveProjectLayout, "open_sequence_editor");
+
+			// playback: the play hotkey starts and stops the head, which moves on each frame
+			m_playShortcut = new ModuleShortcut(Alice.Hotkeys.HotkeyNames.Play, TogglePlay, this);
+			KeyboardShortcutManager.RegisterShortcut(m_playShortcut);
+			DopeSheet.OnRequestStopPlayback.DoEveryTime(() => Canvas.IsSequencePlaying = false);
+			WindowManager.OnProcess.DoEveryTime(Tick);
+		}
+
+		/// <summary>Starts the head from where it stands, or stops it.</summary>
+		public void TogglePlay()
+		{
+			m_animHead = Sequence.headPosition;
+			Canvas.IsSequencePlaying = !Canvas.IsSequencePlaying;
+		}
+
+		/// <summary>Moves a playing head on by the frame's time at the sequence's speed, as its playback mode folds it; a head that stays at the end of a one-shot sequence stops.</summary>
+		private void Tick(TimeSpan _delta)
+		{
+			if (Sequence == null || Canvas?.IsSequencePlaying != true)
+				return;
+			m_animHead += Sequence.adapter<GMSequenceAdapter>().actualSpeed * (float)_delta.TotalSeconds;
+			float head = SequencePlayback.GetHead(Sequence, m_animHead);
+			if (head == Sequence.headPosition && Sequence.playback == eSequencePlayback.Normal)
+				Canvas.IsSequencePlaying = false;
+			Sequence.headPosition = head;
 		}
 
 		private void Sequence_OnChange(object _sender, string _propertyName)
@@ -223,6 +251,9 @@ namespace Alice.Modules.Sequence
 			if (m_disposed)
 				return;
 			m_disposed = true;
+			WindowManager.OnProcess.Remove(Tick);
+			if (m_playShortcut != null)
+				KeyboardShortcutManager.UnregisterShortcut(m_playShortcut);
 			if (Sequence != null)
 			{
 				ms_openEditors.Remove(Sequence);
