@@ -61,6 +61,8 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal("spawn_wave(1);\n", File.ReadAllText(Path.Combine(dir, "moment_1.gml")));
 				Assert.Contains("\"moment\":0", File.ReadAllText(Path.Combine(dir, "tl_waves.yy")).Replace(" ", ""));
 				window.Close(eWindowCloseReason.Cancel);
+				// the code publisher the load switched on goes off with the test
+				CodePublisher.SetActive(false);
 			}, ("TimelineEditor", "TimelineEditor"), ("ObjectEditor", "ObjectEditor"));
 		}
 	}
