@@ -47,6 +47,7 @@ namespace SolbeTec.Tests.Editors
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.GUI.Gadgets.SplineEd.SplineEditorPreferences));
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.Resources.ResourceSettings));
 					SolbeTec.TextEditor.TextEditorManager.Initialise();
 					typeof(SolbeTec.IDE).GetProperty(nameof(SolbeTec.IDE.ScriptLangSelect)).SetValue(null, new SolbeTec.ScriptLangSelectDialog());
 					var layouts = new List<string>();
@@ -55,7 +56,7 @@ namespace SolbeTec.Tests.Editors
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact"), ("SequenceEditor", "SequenceDopeSheet") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("AIAssistant", "AIAsst_Header"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;

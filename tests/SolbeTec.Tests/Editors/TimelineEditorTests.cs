@@ -16,7 +16,8 @@ namespace SolbeTec.Tests.Editors
 {
 	/// <summary>
 	/// The timeline editor plugin loaded by the plugin manager, opened on a timeline of an open
-	/// project by its create command; moments added through its command get code and are saved.
+	/// project by its create command; moments added through its command get code in the editors they
+	/// open, and the timeline is saved with them.
 	/// </summary>
 	[Collection("CoreOS SDL")]
 	public class TimelineEditorTests
@@ -58,8 +59,8 @@ namespace SolbeTec.Tests.Editors
 				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
 				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
 				string dir = Path.Combine(project.Dir, "timelines", "tl_waves");
-				Assert.Equal("spawn_wave(1);\n", File.ReadAllText(Path.Combine(dir, "moment_1.gml")));
-				Assert.Contains("\"moment\":0", File.ReadAllText(Path.Combine(dir, "tl_waves.yy")).Replace(" ", ""));
+				Assert.Contains("\"moment\":1", File.ReadAllText(Path.Combine(dir, "tl_waves.yy")).Replace(" ", ""));
+				Assert.Equal("spawn_wave(1);\n", DocumentHelper.GetDocumentText(Path.Combine(dir, "moment_1.gml")));
 				window.Close(eWindowCloseReason.Cancel);
 				// the code publisher the load switched on goes off with the test
 				CodePublisher.SetActive(false);

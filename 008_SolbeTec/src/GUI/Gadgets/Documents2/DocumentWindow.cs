@@ -1124,7 +1124,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 return null;
             var tab = FindDocumentTab(_subResource ?? _resource, Documents.eDocumentType.None, -1);
             if (tab == null)
-                tab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _resource, _subResource, _document, global::SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, _readOnly);
+                tab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _resource, _subResource, _document, SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, _readOnly);
             tabCon.ActivateTab(tab);
             return tab;
         }

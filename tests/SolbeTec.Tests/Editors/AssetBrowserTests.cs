@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Core.CoreOS.Graphics;
+using SolbeTec.Graphics;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The asset browser plugin loaded by the plugin manager beside the IDE's skin and strings, opened
+	/// by its open command on an opened project, and the project's resources managed there.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class AssetBrowserTests
+	{
+		[Fact]
+		public void ResourcesAreCreatedInAFolderDuplicatedFoundAndDeletedInTheAssetBrowser()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "asset browser", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
+				// as the IDE's Initialise: the tags the browser's quick access lists
+				TagsManager.Initialise();
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				// the asset types as the IDE's resource plugin describes them
+				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts") })
+				{
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
+					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
+				}
+				dynamic module = Command.execute("open_asset_browser", (object)null);
+				dynamic tree = module.AssetTree;
+				Func<string, ResourceBase> find = _name => project.Project.FindResourceByName(_name);
+				// a frame's update, on which the tree takes in what was added and selects it
+				Action frame = () => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); };
+
+				// a folder, and a script created in it
+				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
+				frame();
+				var folder = (GMFolder)Assert.Single(tree.SelectedAssets);
+				tree.SelectResourceNode(folder);
+				frame();
+				tree.AddNewResource(IDEAssetData.GetData<GMScript>(), tree.SelectedViewItem, false);
+				frame();
+				var script = (GMScript)Assert.Single(tree.SelectedAssets);
+				Assert.Same(folder, script.parent);
+
+				// duplicated
+				Command.execute("ab_duplicate_resource");
+				frame();
+				var copy = Assert.IsType<GMScript>(Assert.Single(tree.SelectedAssets));
+				Assert.NotSame(script, copy);
+				Assert.Same(folder, copy.parent);
+
+				// searched by name: fewer rows, the match among them
+				int rows = tree.ItemCount;
+				var search = ((GUIBase)tree).GetParentWindow().FindGadget<TextBox>("search_text");
+				search.Text = copy.name;
+				search.OnDelayedTextChanged.Throw(copy.name);
+				frame();
+				Assert.InRange((int)tree.ItemCount, 1, rows - 1);
+
+				// the copy deleted
+				Command.execute("ab_delete_resource");
+				SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				var scripts = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
+				Assert.Contains(script, scripts);
+				Assert.DoesNotContain(copy, scripts);
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
+		}
+	}
+}
