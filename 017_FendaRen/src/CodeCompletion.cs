@@ -14,6 +14,8 @@ namespace FendaRen
         private CodeCompData m_data;
         private int m_wordStart;
         private int m_wordEnd;
+        // the intellisense provider, handed in by name (the linter's), else the editor's own
+        private IIntellisenseProvider m_ISProvider = new SimpleISProvider();
 
         public bool IsActive()
         {
@@ -80,7 +82,7 @@ namespace FendaRen
             }
             else
             {
-                Show(candidate, context, doc.CodeDef.GetCodeCompletionList(doc, candidate, context, new TextPos(pos.Line, start)), _view, at);
+                m_ISProvider.RequestCodeCompletions(doc, candidate, context, new TextPos(pos.Line, start), _items => Show(candidate, context, _items, _view, at));
             }
         }
 
@@ -234,6 +236,20 @@ namespace FendaRen
                 });
             }
             return menu;
+        }
+    }
+
+    /// <summary>
+    /// The editor's own intellisense: the document's code definition list (the provider the
+    /// linter hands back, by this name, when its project closes).
+    /// </summary>
+    public sealed class SimpleISProvider : IIntellisenseProvider
+    {
+        public void RequestCodeCompletions(Document _doc, string _candidate, string _context, TextPos _wordPos, CompletionResultsCB _callback)
+            => _callback(_doc.CodeDef.GetCodeCompletionList(_doc, _candidate, _context, _wordPos));
+
+        public void InformSelectedItem(Document _doc, CodeCompItem _item)
+        {
         }
     }
 }
