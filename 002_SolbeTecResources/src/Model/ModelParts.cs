@@ -433,6 +433,8 @@ namespace SolbeTec.Resources
 		public TileMap(TileMap _other) : this(0, 0) { if (_other?.Tiles != null) Tiles = (uint[,])_other.Tiles.Clone(); }
 		public TileMap(uint[,] _tiles) { Tiles = _tiles ?? new uint[0, 0]; }
 
+		/// <summary>One cell; an undo snapshot takes the cells through Tiles.</summary>
+		[UndoDisable]
 		public uint this[int _x, int _y]
 		{
 			get { return Tiles[_x, _y]; }

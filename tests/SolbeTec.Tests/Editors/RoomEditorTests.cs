@@ -27,9 +27,12 @@ namespace SolbeTec.Tests.Editors
   { ""resourceType"": ""GMRPathLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Path"", ""depth"": 100, ""visible"": true, ""pathId"": null, ""colour"": 4278190335, ""layers"": [] },
   { ""resourceType"": ""GMRBackgroundLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Background"", ""depth"": 200, ""visible"": true, ""spriteId"": null, ""colour"": 4294967295, ""layers"": [] }";
 
+		private const string TileLayer = @"{ ""resourceType"": ""GMRTileLayer"", ""resourceVersion"": ""1.1"", ""name"": ""Tiles"", ""depth"": 300, ""visible"": true, ""x"": 0, ""y"": 0,
+  ""tilesetId"": { ""name"": ""ts_tiles"", ""path"": ""tilesets/ts_tiles/ts_tiles.yy"" }, ""tiles"": { ""SerialiseWidth"": 40, ""SerialiseHeight"": 30, ""TileSerialiseData"": [] }, ""layers"": [] }";
+
 		private static bool ms_ideInitialised;
 
-		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test)
+		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -39,7 +42,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test);
+				InRoomEditor(desk, _test, _tiles);
 			}
 			finally
 			{
@@ -48,7 +51,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<IdeProject, GMRoom, object> _test)
+		private static void InRoomEditor(GuiDesk _desk, Action<IdeProject, GMRoom, object> _test, bool _tiles)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -56,7 +59,7 @@ namespace SolbeTec.Tests.Editors
 				// room editor registers its layer tools
 				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject(_roomLayers: Layers);
+				using var project = new IdeProject(_roomLayers: _tiles ? Layers + ",\n  " + TileLayer : Layers, _tileSet: _tiles);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
@@ -65,7 +68,9 @@ namespace SolbeTec.Tests.Editors
 				_test(project, room, module);
 				// a frame's input pass, on which the editor's panels take the selected layer
 				_desk.Manager.PostInput();
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor"));
+			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor") }
+				// the tile set's adapter comes with the tile set editor plugin
+				.Concat(_tiles ? new[] { ("TileSetEditor", "TileSetEditor") } : new (string, string)[0]).ToArray());
 		}
 
 		/// <summary>The editable contents of the room edit area's gadget for _layer (the plugin's types are reached by name).</summary>
@@ -255,6 +260,38 @@ namespace SolbeTec.Tests.Editors
 				Drop(LayerContents(_module, layer), path, 0f, 0f);
 				Assert.Same(path, layer.pathId);
 			});
+		}
+			[Fact]
+		public void ATilePaintedWithTheBrushIsErased()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var layer = (GMRTileLayer)_room.layers.Single(_l => _l.name == "Tiles");
+				// the selected tile layer opens the tile window, where the second tile is picked
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				Assert.Equal("ts_tiles", layer.tilesetId.name);
+				GUIBase tiles = LayerContents(_module, layer);
+				dynamic editing = tiles.GetType().GetProperty("EditingTool").GetValue(tiles);
+				editing.SelectSingleTileBrush(1u, true, false);
+
+				// the brush (the default tool) paints where the left button is held on the layer
+				void Stroke()
+				{
+					tiles.OnEnter.Throw(40f, 20f, eMouseButtons.None);
+					tiles.OnMouseDown.Throw(40f, 20f, eMouseButtons.Left);
+					tiles.OnMouseOver.Throw(40f, 20f, eMouseButtons.Left);
+					tiles.OnMouseUp.Throw(40f, 20f, eMouseButtons.None);
+					tiles.OnMouseOver.Throw(40f, 20f, eMouseButtons.None);
+				}
+				Stroke();
+				Assert.Equal(1u, layer.tiles.GetTileIndex(2, 1));
+
+				// the eraser's tool button, then the same stroke clears it
+				Button eraser = ((List<Button>)editing.ButtonInstances).Single(_b => _b.LayoutID?.Name == "tile_eraser");
+				eraser.OnButtonStateChange.Throw(true);
+				Stroke();
+				Assert.Equal(0u, layer.tiles[2, 1]);
+			}, _tiles: true);
 		}
 	}
 }

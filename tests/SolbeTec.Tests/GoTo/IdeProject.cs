@@ -50,7 +50,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>
 		/// <param name="_otherObject">when given, the project also holds an object of this name</param>
 		/// <param name="_font">when true, the project also holds a font fnt_main (DejaVu Sans 12, characters 32 to 127)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false)
+		/// <param name="_tileSet">when true, the project also holds a tile set ts_tiles of 16x16 tiles on a sprite spr_tiles (one 32x16 frame)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -66,9 +67,12 @@ namespace SolbeTec.Tests.GoTo
     {{ ""id"": {Link("spr_enemy", "sprites/spr_enemy/spr_enemy.yy")}, ""order"": 2 }}{(_roomLayers == null ? "" : $@",
     {{ ""id"": {Link("rm_edit", "rooms/rm_edit/rm_edit.yy")}, ""order"": 3 }}")}{(_otherObject == null ? "" : $@",
     {{ ""id"": {Link(_otherObject, $"objects/{_otherObject}/{_otherObject}.yy")}, ""order"": 4 }}")}{(!_font ? "" : $@",
-    {{ ""id"": {Link("fnt_main", "fonts/fnt_main/fnt_main.yy")}, ""order"": 5 }}")} ],
+    {{ ""id"": {Link("fnt_main", "fonts/fnt_main/fnt_main.yy")}, ""order"": 5 }}")}{(!_tileSet ? "" : $@",
+    {{ ""id"": {Link("spr_tiles", "sprites/spr_tiles/spr_tiles.yy")}, ""order"": 6 }},
+    {{ ""id"": {Link("ts_tiles", "tilesets/ts_tiles/ts_tiles.yy")}, ""order"": 7 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
-  ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
+  ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [{(!_tileSet ? "" : @"{ ""resourceType"": ""GMTextureGroup"", ""resourceVersion"": ""1.3"", ""name"": ""Default"", ""isScaled"": true, ""compressFormat"": ""bz2"",
+  ""loadType"": ""default"", ""directory"": """", ""autocrop"": true, ""border"": 2, ""mipsToGenerate"": 0, ""groupParent"": null, ""targets"": 0, ""customOptions"": """" }")}], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
 			Write("scripts/scr_player_move/scr_player_move.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_player_move"",
   ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
 			Write("scripts/scr_player_move/scr_player_move.gml", _scriptCode);
@@ -87,6 +91,16 @@ namespace SolbeTec.Tests.GoTo
   ""fontName"": ""DejaVu Sans"", ""styleName"": ""Book"", ""size"": 12.0, ""bold"": false, ""italic"": false, ""AntiAlias"": 1,
   ""ranges"": [ {{ ""lower"": 32, ""upper"": 127 }} ], ""sampleText"": ""abc"", ""includeTTF"": false, ""canGenerateBitmap"": true,
   ""parent"": {Link("Game", "Game.yyp")} }}");
+			if (_tileSet)
+			{
+				Write("sprites/spr_tiles/spr_tiles.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_tiles"",
+  ""width"": 32, ""height"": 16, ""frames"": [ {{ ""resourceType"": ""GMSpriteFrame"", ""resourceVersion"": ""1.1"", ""name"": ""f0"" }} ], ""layers"": [],
+  ""parent"": {Link("Game", "Game.yyp")} }}");
+				File.WriteAllBytes(Path.Combine(Dir, "sprites/spr_tiles/f0.png"), TelvoTia.GetBinaryPNG(32, 16, Enumerable.Repeat(0xFF0000FFu, 32 * 16).ToArray()));
+				Write("tilesets/ts_tiles/ts_tiles.yy", $@"{{ ""resourceType"": ""GMTileSet"", ""resourceVersion"": ""1.0"", ""name"": ""ts_tiles"",
+  ""spriteId"": {Link("spr_tiles", "sprites/spr_tiles/spr_tiles.yy")}, ""tileWidth"": 16, ""tileHeight"": 16, ""tile_count"": 2, ""out_columns"": 2,
+  ""autoTileSets"": [], ""tileAnimationFrames"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
+			}
 			if (_roomLayers != null)
 				Write("rooms/rm_edit/rm_edit.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_edit"", ""layers"": [ {_roomLayers} ],
   ""instanceCreationOrder"": [], ""roomSettings"": {{ ""inheritRoomSettings"": false, ""Width"": 640, ""Height"": 480, ""persistent"": false }},
