@@ -293,5 +293,30 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(0u, layer.tiles[2, 1]);
 			}, _tiles: true);
 		}
+			[Fact]
+		public void TheUIInstancesAreShiftedInTheCreationOrder()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				// a room instance, and an instance on the project room UI's layer, in that order
+				SolbeTec.IDE.WindowManager.AddDesktopEmpty(0, 0, 320, 240, "room ui");
+				Command.execute("open_layer_view");
+				LayersView(_module).ContextMenu.FindGadget<Button>("add_root_uilayer").OnButtonClick.Throw();
+				GMRUILayer uiLayer = Assert.Single(((GMRoomUI)_project.Project.GetResourcesByType<GMRoomUI>().Single()).GetUILayers());
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				GMRInstance placed = Assert.Single(layer.instances);
+				var onUI = new GMRInstance { name = "inst_ui" };
+				uiLayer.children.Add(onUI);
+				_room.instanceCreationOrder = new ResourceList<GMRInstance> { placed, onUI };
+
+				// the creation order window's "shift up" moves the UI's instances one place earlier, "shift down" back
+				Window window = ((dynamic)_module).OpenInstanceCreationOrder();
+				window.FindGadget<Button>("shift_ui_up", true).OnButtonClick.Throw();
+				Assert.Equal(new[] { onUI, placed }, _room.instanceCreationOrder);
+				window.FindGadget<Button>("shift_ui_down", true).OnButtonClick.Throw();
+				Assert.Equal(new[] { placed, onUI }, _room.instanceCreationOrder);
+			});
+		}
 	}
 }
