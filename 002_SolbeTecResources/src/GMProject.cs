@@ -86,6 +86,9 @@ namespace SolbeTec.Resources {
     public event GMProject.ResourceCallback OnResourceRemoved;
     public event System.Action OnSaveBegin;
 
+    /// <summary>Tells the save-begin listeners, as Save does, when only some resources are saved.</summary>
+    public void Throw_OnSaveBegin() { if ( OnSaveBegin != null ) OnSaveBegin(); }
+
     #endregion
 
     #region Project Watcher

@@ -194,6 +194,7 @@ namespace SolbeTec
 				return;
 			}
 			Throw_OnProjectSaving();
+			ProjectInfo.Current?.Throw_OnSaveBegin();
 			void done(bool _ok)
 			{
 				allSaved &= _ok;

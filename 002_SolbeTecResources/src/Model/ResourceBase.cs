@@ -405,7 +405,7 @@ namespace SolbeTec.Resources
 		#region Lifetime
 		/// <summary>
 		/// After the project and every resource are read and links patched: take the project, make
-		/// the resource live and set the owners of its changeable parts.
+		/// the resource live, set the owners of its changeable parts and hand the project to its adapter.
 		/// </summary>
 		public virtual void PostDeserialise(GMProject _project)
 		{
@@ -413,6 +413,7 @@ namespace SolbeTec.Resources
 			if (mParent != null && !mParent.references.Contains(this)) mParent.references.Add(this);
 			State = ResourceState.Active;
 			SetIChangeableOwners();
+			adapter<ResourceAdapter>()?.PostDeserialise(_project);
 		}
 
 		public virtual void PostImport(GMProject _project) { PostDeserialise(_project); }

@@ -21,10 +21,15 @@ namespace SolbeTec.Tests.CorePluginsTests
 		{
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
 			{
+				// as the IDE registers them at start-up
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(ResourceSettings));
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 				using var project = new IdeProject();
 				// what the project's main options give a project under source control
-				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				GMMainOptions main = project.Project.GetOptions<GMMainOptions>();
+				if (main == null)
+					project.Project.Options.Add(main = new GMMainOptions());
+				main.option_sci_usesci = true;
 				ResourceBase player = project.Project.FindResourceByName("obj_player", null);
 				ResourceBase enemy = project.Project.FindResourceByName("spr_enemy", null);
 				Command.execute("source_control_git_status");

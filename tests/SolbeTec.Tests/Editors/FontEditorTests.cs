@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -42,7 +43,10 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.PostInput();
 				Assert.Contains(font.ranges, _r => _r.lower <= '0' && _r.upper >= '9');
 
-				// regenerating the texture page (font_regenerate) is not reached: see the README
+				// its texture page is written as the font is saved
+				string page = Path.Combine(project.Dir, "fonts", "fnt_main", "fnt_main.png");
+				editor.FindGadget<Button>("font_regenerate").ClickButton();
+				Assert.True(new FileInfo(page).Length > 0);
 				((Window)editor).Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
 		}

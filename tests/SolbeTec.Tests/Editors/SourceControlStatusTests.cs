@@ -39,7 +39,10 @@ namespace SolbeTec.Tests.Editors
 				Git(project.Dir, "add -A");
 				Git(project.Dir, "-c user.name=test -c user.email=test@localhost commit -q -m first");
 				// what the project's main options give a project under source control
-				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				GMMainOptions main = project.Project.GetOptions<GMMainOptions>();
+				if (main == null)
+					project.Project.Options.Add(main = new GMMainOptions());
+				main.option_sci_usesci = true;
 				var player = project.Project.FindResourceByName("obj_player", null);
 				var enemy = project.Project.FindResourceByName("spr_enemy", null);
 
