@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -43,9 +45,13 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.PostInput();
 				Assert.Contains(font.ranges, _r => _r.lower <= '0' && _r.upper >= '9');
 
-				// its texture page is written as the font is saved
+				// its texture page is written as the font is saved, on the thread IDE.Initialise marks as the main one
 				string page = Path.Combine(project.Dir, "fonts", "fnt_main", "fnt_main.png");
-				editor.FindGadget<Button>("font_regenerate").ClickButton();
+				FieldInfo mainThread = typeof(SolbeTec.IDE).GetField("MainThreadId", BindingFlags.NonPublic | BindingFlags.Static);
+				object started = mainThread.GetValue(null);
+				mainThread.SetValue(null, Environment.CurrentManagedThreadId);
+				try { editor.FindGadget<Button>("font_regenerate").ClickButton(); }
+				finally { mainThread.SetValue(null, started); }
 				Assert.True(new FileInfo(page).Length > 0);
 				((Window)editor).Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
