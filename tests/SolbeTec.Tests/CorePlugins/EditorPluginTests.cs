@@ -21,8 +21,6 @@ namespace SolbeTec.Tests.CorePluginsTests
 		{
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
 			{
-				// as the IDE registers them at start-up
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(ResourceSettings));
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 				using var project = new IdeProject();
 				// what the project's main options give a project under source control
