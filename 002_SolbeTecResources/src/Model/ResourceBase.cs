@@ -399,13 +399,31 @@ namespace SolbeTec.Resources
 			return _res != null && references.Remove(_res);
 		}
 
+		/// <summary>
+		/// Points each of this resource's resource properties that holds _old at _new (a package
+		/// import's replaced resource hands its referrers on this way).
+		/// </summary>
+		public void ChangeReferences(ResourceBase _old, ResourceBase _new)
+		{
+			if (_old == null || _new == null)
+				return;
+			foreach (var prop in GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+			{
+				if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0 && typeof(ResourceBase).IsAssignableFrom(prop.PropertyType)
+					&& prop.PropertyType.IsInstanceOfType(_new) && ReferenceEquals(prop.GetValue(this), _old))
+				{
+					prop.SetValue(this, _new);
+				}
+			}
+		}
+
 		public virtual void AddedToProject(GMProject _project) { }
 		#endregion
 
 		#region Lifetime
 		/// <summary>
 		/// After the project and every resource are read and links patched: take the project, make
-		/// the resource live, set the owners of its changeable parts and hand the project to its adapter.
+		/// the resource live and set the owners of its changeable parts.
 		/// </summary>
 		public virtual void PostDeserialise(GMProject _project)
 		{
@@ -413,7 +431,6 @@ namespace SolbeTec.Resources
 			if (mParent != null && !mParent.references.Contains(this)) mParent.references.Add(this);
 			State = ResourceState.Active;
 			SetIChangeableOwners();
-			adapter<ResourceAdapter>()?.PostDeserialise(_project);
 		}
 
 		public virtual void PostImport(GMProject _project) { PostDeserialise(_project); }

@@ -54,11 +54,9 @@ namespace SolbeTec.Tests.GoTo
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
+			// the IDE's resource scan (its "ide_loaded" handler): the types, then the editors' adapters for them
 			ResourceInfo.FindAllResources();
-			// and the loaded plugins' adapters, which the program attaches before any project opens
 			ResourceInfo.FindAllResourceAdapters();
-			// and the resource settings it registers at start-up (an adapter gives a repaired resource their defaults)
-			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(ResourceSettings));
 			GMProject.LicenseModules = new NoModules();
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
 			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",
