@@ -399,24 +399,6 @@ namespace SolbeTec.Resources
 			return _res != null && references.Remove(_res);
 		}
 
-		/// <summary>
-		/// Points each of this resource's resource properties that holds _old at _new (a package
-		/// import's replaced resource hands its referrers on this way).
-		/// </summary>
-		public void ChangeReferences(ResourceBase _old, ResourceBase _new)
-		{
-			if (_old == null || _new == null)
-				return;
-			foreach (var prop in GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
-			{
-				if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0 && typeof(ResourceBase).IsAssignableFrom(prop.PropertyType)
-					&& prop.PropertyType.IsInstanceOfType(_new) && ReferenceEquals(prop.GetValue(this), _old))
-				{
-					prop.SetValue(this, _new);
-				}
-			}
-		}
-
 		public virtual void AddedToProject(GMProject _project) { }
 		#endregion
 

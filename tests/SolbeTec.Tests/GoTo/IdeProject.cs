@@ -54,8 +54,8 @@ namespace SolbeTec.Tests.GoTo
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
-			// the IDE's resource scan (its "ide_loaded" handler): the types, then the editors' adapters for them
 			ResourceInfo.FindAllResources();
+			// and the loaded plugins' adapters, which the program attaches before any project opens
 			ResourceInfo.FindAllResourceAdapters();
 			GMProject.LicenseModules = new NoModules();
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
