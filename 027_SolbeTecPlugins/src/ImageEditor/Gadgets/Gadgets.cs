@@ -412,7 +412,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 		private void InitZoomWidget()
 		{
-			const ZoomWidget.eToolFlags moreToolFlags = ZoomWidget.eToolFlags.Default;
+			const ZoomWidget.eToolFlags moreToolFlags = ZoomWidget.eToolFlags.Default | ZoomWidget.eToolFlags.SplitToggleButton;
 			ZoomWidget widget = new ZoomWidget(moreToolFlags);
 			m_zoomWidget = widget;
 			widget.Top = GUIMeasurement.NativePixels(0);

@@ -45,7 +45,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
 		#endregion
 
-		public TitlePanel(IWindowInterface _iwin, IContextMenuProvider _menuProvider = null, string _style = "title_panel_style")
+		public TitlePanel(IWindowInterface _iwin, IContextMenuProvider _menuProvider = null, string _style = "title_panel_style") : base(3, 2, _style)
 		{
 			StyleName = _style;
 
