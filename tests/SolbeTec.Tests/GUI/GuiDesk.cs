@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Core.CoreOS.Graphics;
 using Core.CoreOS.Library;
@@ -56,7 +57,28 @@ namespace SolbeTec.Tests.GUI
 					StyleManager.Initialise();
 				// the window manager's Initialise has registered the toolkit's gadgets
 				ms_gadgetsRegistered = true;
+				m_master = global::SolbeTec.IDE.MasterDesktopID;
+				m_before = Manager.Desktops.ToDictionary(_id => _id, _id => Windows(_id));
 			}
+		}
+
+		private readonly int m_master;
+		private readonly Dictionary<int, List<GUIBase>> m_before;
+
+		private static bool Inside(GUIBase _gadget, GUIBase _window)
+		{
+			for (var g = _gadget; g != null; g = g.parent)
+				if (g == _window)
+					return true;
+			return false;
+		}
+
+		/// <summary>The windows (and on-top windows) of a desktop.</summary>
+		private List<GUIBase> Windows(int _desktop)
+		{
+			var details = Manager.GetDesktopDetails(_desktop);
+			// (not the desktop's chrome, which the window manager keeps for the desktop's life)
+			return details == null ? new List<GUIBase>() : details.WindowList.Concat(details.OnTopWindowList).Where(_w => !Inside(details.Chrome?.tabControl, _w)).ToList();
 		}
 
 		/// <summary>The renderer, a desktop and the style table, as the program makes them before anything is drawn.</summary>
@@ -125,6 +147,19 @@ namespace SolbeTec.Tests.GUI
 		{
 			foreach (var window in m_windows)
 				Manager.RemoveWindow(window);
+			// what the test's editors left on the desktops, and the desktops they added, go (their
+			// gadgets would go on answering the window manager's frame events in later tests)
+			foreach (int desktop in Manager.Desktops)
+			{
+				foreach (var window in Windows(desktop).Except(m_before.GetValueOrDefault(desktop) ?? new List<GUIBase>()))
+				{
+					Manager.RemoveWindow(window);
+					window.Destroy();
+				}
+				if (!m_before.ContainsKey(desktop))
+					Manager.CloseDesktop(desktop);
+			}
+			global::SolbeTec.IDE.MasterDesktopID = m_master;
 			Manager.HandleMouse(-1, -1, eMouseButtons.None);
 			foreach (var path in m_layoutFiles)
 			{

@@ -110,6 +110,19 @@ namespace SolbeTec.Tests.GoTo
 		public void Dispose()
 		{
 			SolbeTec.IDE.CloseProjectImmediate();
+			// the file and source-control operations still queued run out, as the IDE's frames would run them
+			// (one left waiting holds up every later project's operations)
+			var running = typeof(SolbeTec.FileAPI.SourceControlAction).GetField("ms_running", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			var scmQueue = typeof(SolbeTec.Core.Utils.SourceControl.SourceControl).GetField("FileQueue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			SpinWait.SpinUntil(() =>
+			{
+				if (running.GetValue(null) == null)
+					return true;
+				FileSystem.Tick(false);
+				if (scmQueue.GetValue(null) != null)
+					SolbeTec.Core.Utils.SourceControl.SourceControl.Tick();
+				return running.GetValue(null) == null;
+			}, 10000);
 			try { Directory.Delete(Dir, true); } catch (IOException) { }
 		}
 	}
