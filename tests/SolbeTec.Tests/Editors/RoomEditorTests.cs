@@ -62,9 +62,17 @@ namespace SolbeTec.Tests.Editors
 				Assert.NotNull(module);
 				// the undo context, as the IDE's undo set-up gives it to the focused room tab's editor
 				SolbeTec.Core.Utils.UndoManager.SetContext(module);
-				_test(project, room, module);
-				// a frame's input pass, on which the editor's panels take the selected layer
-				_desk.Manager.PostInput();
+				try
+				{
+					_test(project, room, module);
+					// a frame's input pass, on which the editor's panels take the selected layer
+					_desk.Manager.PostInput();
+				}
+				finally
+				{
+					// its tab closed, as the user leaves it (its panels would go on taking frames in later tests)
+					Command.execute("close_room_editor");
+				}
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor"));
 		}
 

@@ -212,10 +212,11 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
     {
         OpenRooms.Remove(_resourceid);
         // When the last room closes, the layout is saved against the desktop holding the active
-        // room's tab, or -1 when there is none. The shared windows are then closed and the static
-        // state and focus hook are cleared.
+        // room's tab, or -1 when there is none. The focus hook is cleared first (closing the shared
+        // windows moves the focus, with no room left to look in), then the windows and static state.
         if (OpenRooms.Count == 0)
         {
+            WindowManager.OnFocusChange.Remove(RoomEditor_Focus);
             var autolayoutdesk = ms_activeModule != null ? ms_activeModule.IDEPackage.WindowManager.FindContainingDesktop(ms_activeModule.RoomTab) : -1;
             SaveRoomWindowLayout(autolayoutdesk);
             if (ms_activeModule != null && ms_activeModule.RoomTools != null)
@@ -235,7 +236,6 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
 
             ms_activeModule = null;
             RoomEditor_TextTool.LastUsedFont = null;
-            WindowManager.OnFocusChange.Remove(RoomEditor_Focus);
         }
         else if (ms_activeModule == _removeModule)
         {
