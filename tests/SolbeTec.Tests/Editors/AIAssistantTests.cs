@@ -51,6 +51,11 @@ namespace SolbeTec.Tests.Editors
 				}
 				finally
 				{
+					// the chat manager's hooks on the IDE go with the plugin (its first-time set-up made them)
+					Type chats = ChatManager;
+					Action Hook(string _name) => (Action)Delegate.CreateDelegate(typeof(Action), chats.GetMethod(_name, BindingFlags.NonPublic | BindingFlags.Static));
+					SolbeTec.IDE.OnUserChanged.Remove(Hook("OnUserChanged"));
+					SolbeTec.IDE.OnProjectClosed.Remove(Hook("OnMainProjectClosed"));
 					SolbeTec.IDE.UserManager.A((SolbeTec.User.User)null);
 				}
 			}, ("AIAssistant", "AIAssistant"));
