@@ -54,11 +54,13 @@ namespace SolbeTec.Tests.CorePluginsTests
 		[Fact]
 		public void DeletingObjectEventsWaitsForTheEditorsConfirmation()
 		{
-			var obj = new GMObject();
-			var create = new GMEvent { eventType = 0 };
-			var step = new GMEvent { eventType = 3 };
-			obj.eventList.Add(create);
-			obj.eventList.Add(step);
+			// an object of an opened project with its events added as the object editor adds them (an event's
+			// adapter, once the editors' adapters are scanned, keeps its code file in the trash can)
+			using var project = new SolbeTec.Tests.GoTo.IdeProject();
+			var obj = (GMObject)project.Project.FindResourceByName("obj_player", typeof(GMObject));
+			obj.eventList.Clear();
+			var create = obj.AddNewEvent(0, 0, null, null, "// create");
+			var step = obj.AddNewEvent(3, 0, null, null, "// step");
 			System.Action confirm = null;
 
 			obj.DeleteEvents(new List<GMEvent> { step, new GMEvent() }, _delete => confirm = _delete);

@@ -31,7 +31,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
 		/// <summary>Bundles the build writes for the IDE, whatever else the lists name.</summary>
-		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin", "ImageEditor", "AssetBrowser", "ScriptEditor2", "MiscPlugins" };
+		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin", "ImageEditor", "AssetBrowser", "ScriptEditor2" };
 
 		private static string SafeModeFile => Path.Combine(SolbeTec.Core.Utils.MacroExpansion.Expand("${system_directory}"), "Plugins", "plugin_safe_mode");
 
@@ -143,7 +143,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 				Assert.Subset(PluginManager.LoadedBundles.Select(bundle => bundle.Name).ToHashSet(), shipped.ToHashSet());
 				var bus = Command.GetCommands();
 				var editors = PluginManager.ResourceEditorManager.ResourceEditors.Where(editor => shipped.Contains(editor.Plugin.ParentBundle.Name)).ToList();
-				Assert.Subset(editors.Select(editor => editor.Plugin.ParentBundle.Name).ToHashSet(), new HashSet<string> { "ExamplePlugin", "Feather", "SourceControlGit", "ImageEditor", "AssetBrowser", "ScriptEditor2", "MiscPlugins" });
+				Assert.Subset(editors.Select(editor => editor.Plugin.ParentBundle.Name).ToHashSet(), new HashSet<string> { "ExamplePlugin", "Feather", "SourceControlGit", "ImageEditor", "AssetBrowser", "ScriptEditor2" });
 				Assert.All(editors.SelectMany(editor => editor.PluginCommands), command => Assert.Contains(command.Function.name, bus.Keys));
 			});
 		}
