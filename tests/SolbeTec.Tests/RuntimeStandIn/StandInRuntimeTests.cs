@@ -216,11 +216,16 @@ namespace SolbeTec.Tests.RuntimeStandIn
 
 					// code editor 1, handed the linter's completion as the project loaded (on the main loop's
 					// pre-process pass), offers the spec's function
-					SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
 					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
 					var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", new DocumentSettings(PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>()), false);
 					view.SetCursorToEnd();
-					global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
+					// (the linter's parse runs on its own thread: frames go on until the completion comes)
+					System.Threading.SpinWait.SpinUntil(() =>
+					{
+						SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
+						global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
+						return global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view)?.Items != null;
+					}, TimeSpan.FromSeconds(10));
 					Assert.Contains(global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items, item => item.Name == "point_distance");
 				}
 				finally
