@@ -81,7 +81,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             else
             {
                 CreateUI();
-                if (_root == null)
+                if (_root != null)
                 {
                     if (_ide.Params?.FirstOrDefault(x => x is Window) is Window sourceWindow)
                     {

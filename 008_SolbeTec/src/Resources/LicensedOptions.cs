@@ -77,8 +77,9 @@ public class GMProjectAdapter : IDEResourceAdapter
             var option = project.Options.FirstOrDefault(x => x?.GetType().Name.ToLower() == md.name.ToLower());
             var rmd = md as ResourceMetaData;
             // Retired sets are never recreated, even when licensed and absent.
-            if (option == null && !rmd.IsDeprecated() && rmd.createResource() is { } resource)
-                project.AddResourceToStorage(resource, false);
+            // A new set is made live in the project as a loaded one is, so its config values apply.
+            if (option == null && !rmd.IsDeprecated() && rmd.createResource() is { } resource && project.AddResourceToStorage(resource, false))
+                resource.PostDeserialise(project);
         }
     }
 }

@@ -1,0 +1,141 @@
+using System;
+using System.IO;
+using System.Linq;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Layout;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.Editors;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.Tests.IDE;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>
+	/// The project's windows MiscPlugins opens from its commands, with the plugin loaded by the plugin
+	/// manager (as MiscPluginLoadTests sets it up) and a project open.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class ProjectJobsTests
+	{
+		/// <summary>The desktop the windows open on, with the plugin loaded and a project open.</summary>
+		internal sealed class Misc
+		{
+			public GuiDesk Desk;
+			public DesktopDetails Details;
+			public IdeProject Project;
+			public string Dir;
+
+			/// <summary>Frames of the main loop until _done, for at most 20 seconds.</summary>
+			public void Pump(Func<bool> _done)
+			{
+				for (int i = 0; i < 1000 && !_done(); i++)
+					Frame();
+				Assert.True(_done(), "did not happen");
+			}
+
+			/// <summary>A frame of the main loop: layout, post-layout, process, the file system's tick.</summary>
+			public void Frame()
+			{
+				Desk.Manager.UpdateLayout(1024, 768);
+				Desk.Manager.PostLayout();
+				Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+				SolbeTec.FileAPI.FileSystem.Tick(false);
+				global::System.Threading.Thread.Sleep(10);
+			}
+
+			/// <summary>A press and release on the middle of _gadget.</summary>
+			public void Click(GUIBase _gadget)
+			{
+				Frame();
+				Frame();
+				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+				{
+					rect r = _gadget.AbsoluteContentRect;
+					Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					Frame();
+				}
+			}
+
+			/// <summary>The named gadget in the desktop's windows.</summary>
+			public T Find<T>(string _name) where T : GUIBase =>
+				Details.WindowList.Concat(Details.OnTopWindowList).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
+		}
+
+		internal static void WithMisc(Action<Misc> _test, Action _setUp = null)
+		{
+			var misc = new Misc { Dir = IdeSetUp.Start("misc-project-") };
+			PreferencesManager.InitialiseUser(misc.Dir, "someone@example.invalid");
+			GuiDesk.StartRenderer();
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			using var desk = new GuiDesk();
+			misc.Desk = desk;
+			var current = SolbeTec.Graphics.DesktopManager.Current;
+			int master = SolbeTec.IDE.MasterDesktopID;
+			misc.Details = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "misc project", global::Core.CoreOS.Graphics.WindowState.Normal, true);
+			SolbeTec.IDE.MasterDesktopID = misc.Details.DesktopId;
+			string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscProject.xml");
+			try
+			{
+				EditorPlugin.Run(() => { MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")); _setUp?.Invoke(); }, () =>
+				{
+					using var project = new IdeProject();
+					misc.Project = project;
+					// the project has no options files: the IDE adds the missing ones (main and the desktop's)
+					ProjectManager.AddOptionsToProject(project.Project);
+					Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
+					LayoutManager.RegisterLayoutFile(layouts);
+					try { _test(misc); }
+					finally { LayoutManager.UnregisterLayoutFile(layouts); }
+				}, ("MiscPlugins", "MiscPlugins"));
+			}
+			finally
+			{
+				SolbeTec.IDE.MasterDesktopID = master;
+				desk.Manager.CloseDesktop(misc.Details.DesktopId);
+				SolbeTec.Graphics.DesktopManager.Current = current;
+			}
+		}
+
+		// The config editor's create button adds a configuration under the default one; a value set
+		// while it is active is its own, the default keeps its value.
+		[Fact]
+		public void AConfigurationAddedHasItsOwnValue()
+		{
+			WithMisc(misc =>
+			{
+				Command.execute("open_config_editor");
+				misc.Pump(() => misc.Find<Button>("create") != null);
+				var create = misc.Find<Button>("create");
+				misc.Pump(() => !create.Deactivated);
+				misc.Click(create);
+
+				GMProject project = misc.Project.Project;
+				Assert.Contains("NewConfig1", project.GetConfigNames(project.configs.name));
+				var options = project.Options.OfType<GMLinuxOptions>().Single();
+				options.option_linux_display_name = "Game";
+				// a double click on a node makes its configuration the active one
+				var tree = misc.Find<TreeView>("tree");
+				void Activate(string _config)
+				{
+					var node = tree.FindNode(_n => (_n.Tag as string) == _config);
+					tree.SelectNode(node);
+					node.OnMouseLeftDoubleClick.Throw(0f, 0f, eMouseButtons.Left);
+					Assert.Equal(_config, project.config);
+				}
+				Activate("NewConfig1");
+				options.option_linux_display_name = "Own";
+
+				Assert.Equal("Own", options.option_linux_display_name);
+				Activate(project.configs.name);
+				Assert.Equal("Game", options.option_linux_display_name);
+			});
+		}
+	}
+}
