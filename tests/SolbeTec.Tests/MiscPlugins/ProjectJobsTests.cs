@@ -40,13 +40,16 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.True(_done(), "did not happen");
 			}
 
-			/// <summary>A frame of the main loop: layout, post-layout, process, the file system's tick.</summary>
+			/// <summary>A frame of the main loop: queued calls, pre-process, layout, post-layout, process, the file system's tick.</summary>
 			public void Frame()
 			{
+				Desk.Manager.Tick();
+				Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
 				Desk.Manager.UpdateLayout(1024, 768);
 				Desk.Manager.PostLayout();
 				Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
 				SolbeTec.FileAPI.FileSystem.Tick(false);
+				Command.execute("ide_tick");
 				global::System.Threading.Thread.Sleep(10);
 			}
 
@@ -135,6 +138,26 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal("Own", options.option_linux_display_name);
 				Activate(project.configs.name);
 				Assert.Equal("Game", options.option_linux_display_name);
+			});
+		}
+	
+		// A file put in the project's datafiles folder is found by the included files' watcher,
+		// added to the project and listed in the included files editor.
+		[Fact]
+		public void AnIncludedFileAddedIsListed()
+		{
+			WithMisc(misc =>
+			{
+				Command.execute("open_included_files_editor");
+				misc.Pump(() => misc.Find<GUIBase>("tree_cell") != null);
+				misc.Frame();
+
+				File.WriteAllText(Path.Combine(misc.Project.Dir, "datafiles", "readme.txt"), "hello");
+				misc.Pump(() => misc.Project.Project.IncludedFiles.Any(_f => _f.name == "readme.txt"));
+
+				var labels = new System.Collections.Generic.List<GUIBase>();
+				misc.Pump(() => { labels.Clear(); misc.Find<GUIBase>("tree_cell").FindGadgets(typeof(Label), labels); return labels.Any(_l => ((Label)_l).Caption == "readme.txt"); });
+				Assert.Equal("datafiles", misc.Project.Project.IncludedFiles.Single().filePath);
 			});
 		}
 	}
