@@ -53,7 +53,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				global::System.Threading.Thread.Sleep(10);
 			}
 
-			/// <summary>A press and release on the middle of _gadget.</summary>
+			/// <summary>A press and release on _gadget, near its top left.</summary>
 			public void Click(GUIBase _gadget)
 			{
 				Frame();
@@ -61,7 +61,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
 				{
 					rect r = _gadget.AbsoluteContentRect;
-					Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					Desk.Manager.HandleMouse((int)(r.x + Math.Min(r.w / 2, 10)), (int)(r.y + Math.Min(r.h / 2, 10)), buttons);
 					Frame();
 				}
 			}
@@ -158,6 +158,35 @@ namespace SolbeTec.Tests.MiscPlugins
 				var labels = new System.Collections.Generic.List<GUIBase>();
 				misc.Pump(() => { labels.Clear(); misc.Find<GUIBase>("tree_cell").FindGadgets(typeof(Label), labels); return labels.Any(_l => ((Label)_l).Caption == "readme.txt"); });
 				Assert.Equal("datafiles", misc.Project.Project.IncludedFiles.Single().filePath);
+			});
+		}
+	
+		// A preference changed on its page of the preferences window is saved with OK and read back
+		// from the user's preferences file.
+		[Fact]
+		public void APreferenceChangedInThePreferencesWindowIsSavedAndReadBack()
+		{
+			WithMisc(misc =>
+			{
+				const string name = "cloud.Start Page.ShowSetupWizard";
+				MacroExpansion.Add("user_directory", misc.Dir);
+				bool was = PreferencesManager.Get<bool>(name);
+				Command.execute("open_preferences_tree", name);
+				var boxes = new System.Collections.Generic.List<GUIBase>();
+				misc.Pump(() => { boxes.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(typeof(CheckBox), boxes, true, true); return boxes.Count > 0; });
+				var box = (CheckBox)boxes.Single(_b => ((CheckBox)_b).LocalisedLabel == "startscreen_pref_showSetupWizard");
+				Assert.Equal(was, box.Checked);
+
+				misc.Click(box);
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				try
+				{
+					Assert.Equal(!was, PreferencesManager.Get<bool>(name));
+					string saved = Directory.GetFiles(misc.Dir, "*", SearchOption.AllDirectories).Select(File.ReadAllText).Single(_t => _t.Contains("ShowSetupWizard"));
+					Assert.Contains((!was).ToString().ToLowerInvariant(), saved.Substring(saved.IndexOf("ShowSetupWizard")).Split('\n')[0].ToLowerInvariant());
+				}
+				finally { PreferencesManager.Set(name, was); }
 			});
 		}
 	}
