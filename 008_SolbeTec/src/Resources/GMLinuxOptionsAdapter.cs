@@ -75,11 +75,11 @@ namespace SolbeTec.Resources
 
         //Long Desc ===============================================================================
         [Inspectable("option_linux_long_desc", "Inspector_Tooltip_option_linux_long_desc", 70, IsLocalised = false)]
-        [Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType.combobox_string_array)]
+        [Prefs("game.Linux.General.Product Information.long_description", int.MaxValue, "Long Description", "ggs_long_description", ePrefType.text_multiline)]
         public string option_linux_long_desc
         {
-            // The preference type is StringArray, but the property is a single string that is
-            // passed through unchanged. Any splitting into lines happens outside this adapter.
+            // A free text of several lines (as the options' view declares it), passed through
+            // unchanged. Any splitting into lines happens outside this adapter.
             get { return (Resource as GMLinuxOptions).option_linux_long_desc; }
             set { (Resource as GMLinuxOptions).option_linux_long_desc = value; }
         }

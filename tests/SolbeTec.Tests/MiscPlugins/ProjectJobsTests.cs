@@ -66,9 +66,9 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 			}
 
-			/// <summary>The named gadget in the desktop's windows.</summary>
+			/// <summary>The named gadget in the desktop's windows or its current workspace.</summary>
 			public T Find<T>(string _name) where T : GUIBase =>
-				Details.WindowList.Concat(Details.OnTopWindowList).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
+				Details.WindowList.Concat(Details.OnTopWindowList).Append(Desk.Manager.GetWorkspaceArea(Desk.Manager.CurrentWorkspace)).Where(_w => _w != null).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
 		}
 
 		internal static void WithMisc(Action<Misc> _test, Action _setUp = null)
@@ -81,9 +81,16 @@ namespace SolbeTec.Tests.MiscPlugins
 			misc.Desk = desk;
 			var current = SolbeTec.Graphics.DesktopManager.Current;
 			int master = SolbeTec.IDE.MasterDesktopID;
+			// the skin's frames and desktop chrome (the workspaces), and this part's windows
+			var files = new System.Collections.Generic.List<string>();
+			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout") })
+				if (LayoutManager.RetrieveLayoutID(layout) == null)
+				{
+					files.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
+					LayoutManager.RegisterLayoutFile(files[^1]);
+				}
 			misc.Details = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "misc project", global::Core.CoreOS.Graphics.WindowState.Normal, true);
 			SolbeTec.IDE.MasterDesktopID = misc.Details.DesktopId;
-			string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscProject.xml");
 			try
 			{
 				EditorPlugin.Run(() => { MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")); _setUp?.Invoke(); }, () =>
@@ -93,9 +100,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					// the project has no options files: the IDE adds the missing ones (main and the desktop's)
 					ProjectManager.AddOptionsToProject(project.Project);
 					Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
-					LayoutManager.RegisterLayoutFile(layouts);
-					try { _test(misc); }
-					finally { LayoutManager.UnregisterLayoutFile(layouts); }
+					_test(misc);
 				}, ("MiscPlugins", "MiscPlugins"));
 			}
 			finally
@@ -103,6 +108,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				SolbeTec.IDE.MasterDesktopID = master;
 				desk.Manager.CloseDesktop(misc.Details.DesktopId);
 				SolbeTec.Graphics.DesktopManager.Current = current;
+				files.ForEach(LayoutManager.UnregisterLayoutFile);
 			}
 		}
 
@@ -187,6 +193,31 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.Contains((!was).ToString().ToLowerInvariant(), saved.Substring(saved.IndexOf("ShowSetupWizard")).Split('\n')[0].ToLowerInvariant());
 				}
 				finally { PreferencesManager.Set(name, was); }
+			});
+		}
+	
+		// The desktop platform's game options: a value changed in their window is saved with OK
+		// into the project's options file and read back from it.
+		[Fact]
+		public void GameOptionsChangedForTheDesktopPlatformAreSavedAndReadBack()
+		{
+			WithMisc(misc =>
+			{
+				var options = misc.Project.Project.Options.OfType<GMLinuxOptions>().Single();
+				// the workspace the options window opens in
+				misc.Desk.Manager.OpenLocalisedWorkspaceTab("Game_Options");
+				Command.execute("open_options_editor", (System.Collections.Generic.IReadOnlyList<ResourceBase>)new ResourceBase[] { options });
+				var labels = new System.Collections.Generic.List<GUIBase>();
+				misc.Pump(() => { labels.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(typeof(Label), labels, true, true); return labels.Any(_l => ((Label)_l).LocalisationCaption == "ggs_displayname"); });
+				var box = labels.First(_l => ((Label)_l).LocalisationCaption == "ggs_displayname").parent.FindGadget<TextBox>("setting_value");
+
+				box.Text = "Linux Game";
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				Assert.Equal("Linux Game", options.option_linux_display_name);
+				string file = Path.Combine(misc.Project.Dir, "options", "linux", "options_linux.yy");
+				misc.Pump(() => File.Exists(file) && File.ReadAllText(file).Contains("Linux Game"));
+				Assert.Equal("Linux Game", ((GMLinuxOptions)GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/linux/options_linux.yy")).option_linux_display_name);
 			});
 		}
 	}

@@ -11,7 +11,8 @@ using SolbeTec.Resources;
 namespace SolbeTec.GUI.Gadgets.Settings
 {
     /// <summary>   A preference editor gadget, that allows the user to enter a build version. </summary>
-    [SettingsGadget(ePrefType.text_string, typeof(BuildVersion))]
+    /// <remarks>Found by its class (a BuildVersion preference), not for every text preference.</remarks>
+    [SettingsGadget(ePrefType.children, typeof(BuildVersion))]
     public class BuildVersionGadget : StackPanel, ISettingsGadget
     {
         NumericTextBox m_major, m_minor, m_build, m_revision;

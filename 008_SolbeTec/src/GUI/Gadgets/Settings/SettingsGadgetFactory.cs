@@ -47,7 +47,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			if ( _pref.Attributes != null )
 			{
 				var prefType = _pref.Attributes.GadgetType;
-				if ( prefType == ePrefType.children )
+				// A preference of a class that has its own gadget (a BuildVersion) takes it, whatever its type.
+				if ( prefType == ePrefType.children || ( _pref.Attributes.ReturnType != null && m_classGadgets.ContainsKey( _pref.Attributes.ReturnType.Name ) ) )
 				{
 					Type classType = _pref.Attributes.ReturnType;
 					m_classGadgets.TryGetValue( classType.Name, out type );
