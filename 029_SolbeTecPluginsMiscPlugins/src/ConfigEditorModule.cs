@@ -208,8 +208,8 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 _root.Left = windowInfo.left;
                 _root.Top = windowInfo.top;
-                _root.Right = windowInfo.width;
-                _root.Bottom = windowInfo.height;
+                _root.Width = windowInfo.width;
+                _root.Height = windowInfo.height;
             }
             _ide.RestoreDockState(_root);
         }

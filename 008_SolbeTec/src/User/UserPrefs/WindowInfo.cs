@@ -126,11 +126,13 @@ namespace SolbeTec.User.UserPrefs
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// Reads a node SaveLayout wrote; a node of another name leaves everything as it is and
-        /// gives null.
+        /// Reads a node SaveLayout wrote, or the node it wrote into (the one the save was handed);
+        /// a node of another name leaves everything as it is and gives null.
         /// </summary>
         public XmlNode LoadLayout(XmlNode _currentNode)
         {
+            if (_currentNode != null && _currentNode.Name != xmlNodeName)
+                _currentNode = _currentNode.SelectSingleNode(xmlNodeName);
             if (_currentNode == null || _currentNode.Name != xmlNodeName)
                 return null;
 
