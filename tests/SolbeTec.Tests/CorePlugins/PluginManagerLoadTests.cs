@@ -78,6 +78,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 				.Select(registry => (System.Collections.IDictionary)registry.Item1.GetField(registry.Item2, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
 				.Select(registry => (registry, keys: registry.Keys.Cast<object>().ToList())).ToList();
 			var bundles = CoreApi.AllPluginBundles.ToList();
+			// a bundle whose metadata an earlier start read stays known unloaded, and is loaded by this one
+			var unloaded = bundles.Where(bundle => !bundle.IsLoaded).ToList();
 			// code editor 2 starts with its plugin, once per plugin load: its components collected by an earlier start wait aside
 			var codeEditor2Components = (List<Type>)typeof(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel).GetField("ComponentTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			var components = codeEditor2Components.ToList();
@@ -100,6 +102,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 					CoreApi.UnloadPluginBundle(bundle);
 				}
 				CoreApi.AllPluginBundles.RemoveAll(bundle => added.Any(ours => ReferenceEquals(ours, bundle)));
+				unloaded.Where(bundle => bundle.IsLoaded).ToList().ForEach(bundle => CoreApi.UnloadPluginBundle(bundle));
 				registries.ForEach(registry => registry.registry.Keys.Cast<object>().Except(registry.keys).ToList().ForEach(registry.registry.Remove));
 				hooks.ForEach(hook => hook.field.SetValue(hook.loader, hook.value));
 				commandFields.ForEach(field => field.SetValue(null, commands[commandFields.IndexOf(field)]));
