@@ -100,7 +100,13 @@ namespace SolbeTec.Tests.MiscPlugins
 					// the project has no options files: the IDE adds the missing ones (main and the desktop's)
 					ProjectManager.AddOptionsToProject(project.Project);
 					Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
-					_test(misc);
+					try { _test(misc); }
+					finally
+					{
+						// the windows close as the project's closing closes them (their places leave the project layout)
+						Command.execute("close_project_layout");
+						misc.Frame();
+					}
 				}, ("MiscPlugins", "MiscPlugins"));
 			}
 			finally
@@ -218,6 +224,71 @@ namespace SolbeTec.Tests.MiscPlugins
 				string file = Path.Combine(misc.Project.Dir, "options", "linux", "options_linux.yy");
 				misc.Pump(() => File.Exists(file) && File.ReadAllText(file).Contains("Linux Game"));
 				Assert.Equal("Linux Game", ((GMLinuxOptions)GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/linux/options_linux.yy")).option_linux_display_name);
+			});
+		}
+		/// <summary>The file dialogs the program's file system makes: the user picks File.</summary>
+		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog, global::Core.CoreOS.FileAPI.ISaveFileDialog
+		{
+			public static string File;
+			public string InitialDirectory { get; set; }
+			public string FileName { get; set; }
+			public string MessageString { get; set; }
+			public bool MultiSelect { get; set; }
+			public bool SelectFolder { get; set; }
+			public string Title { get; set; }
+			public bool AppsAsFolder { get; set; }
+			public bool ShowNewFolder { get; set; }
+			public Func<string> FindInitialDirectoryStrategy { get; set; }
+			public System.Collections.Generic.List<Tuple<string, string>> Filters { get; set; } = new System.Collections.Generic.List<Tuple<string, string>>();
+			public void ShowDialog(global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete, global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror) => _oncomplete(File, null);
+		}
+
+		/// <summary>Runs _test with the file dialogs answering PickedFile.File.</summary>
+		internal static void WithPickedFile(string _file, Action _test)
+		{
+			var open = global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog;
+			var save = global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog;
+			PickedFile.File = _file;
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new PickedFile();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog = new PickedFile();
+			try { _test(); }
+			finally
+			{
+				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = open;
+				global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog = save;
+			}
+		}
+
+		// The project layout saved to a file keeps the open config editor and where it stood;
+		// loaded back after its windows closed, it reopens the editor there.
+		[Fact]
+		public void TheProjectLayoutIsSavedAndRestored()
+		{
+			WithMisc(misc =>
+			{
+				// the plugin's "ide_loaded" function that creates the project layout module, as that command runs it
+				var create = Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "Create the project layout management module");
+				typeof(Command).GetMethod("CreateModule", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { create, new object[0], null });
+				Command.execute("open_config_editor");
+				misc.Pump(() => misc.Find<Button>("create") != null);
+				var editor = misc.Find<Button>("create").GetParentWindow();
+				editor.Left = new GUIAlignmentInput(120f, eGUIAlignmentMode.Pixel);
+				editor.Top = new GUIAlignmentInput(80f, eGUIAlignmentMode.Pixel);
+				misc.Frame();
+
+				WithPickedFile(Path.Combine(misc.Dir, "layout.xml"), () =>
+				{
+					Command.execute("save_project_layout");
+					Command.execute("close_project_layout");
+					misc.Pump(() => misc.Find<Button>("create") == null);
+
+					Command.execute("load_project_layout");
+				});
+
+				// the editor reopened, placed where it stood
+				var restored = misc.Find<Button>("create").GetParentWindow();
+				Assert.NotSame(editor, restored);
+				Assert.Equal(("120px", "80px", "320dpi_px"), (GUIMeasurement.ToString(restored.Left), GUIMeasurement.ToString(restored.Top), GUIMeasurement.ToString(restored.Width)));
 			});
 		}
 	}
