@@ -71,7 +71,8 @@ namespace SolbeTec.Tests.MiscPlugins
 				Details.WindowList.Concat(Details.OnTopWindowList).Append(Desk.Manager.GetWorkspaceArea(Desk.Manager.CurrentWorkspace)).Where(_w => _w != null).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
 		}
 
-		internal static void WithMisc(Action<Misc> _test, Action _setUp = null)
+		/// <param name="_roomLayers">when given, the project also holds a room with these layers</param>
+		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null)
 		{
 			var misc = new Misc { Dir = IdeSetUp.Start("misc-project-") };
 			PreferencesManager.InitialiseUser(misc.Dir, "someone@example.invalid");
@@ -93,9 +94,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			SolbeTec.IDE.MasterDesktopID = misc.Details.DesktopId;
 			try
 			{
-				EditorPlugin.Run(() => { MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")); _setUp?.Invoke(); }, () =>
+				EditorPlugin.Run(() => MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")), () =>
 				{
-					using var project = new IdeProject();
+					using var project = new IdeProject(_roomLayers: _roomLayers);
 					misc.Project = project;
 					// the project has no options files: the IDE adds the missing ones (main and the desktop's)
 					ProjectManager.AddOptionsToProject(project.Project);
@@ -290,6 +291,59 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.NotSame(editor, restored);
 				Assert.Equal(("120px", "80px", "320dpi_px"), (GUIMeasurement.ToString(restored.Left), GUIMeasurement.ToString(restored.Top), GUIMeasurement.ToString(restored.Width)));
 			});
+		}
+
+		// run_program hands the project to the active runtime's build tool (the stand-in) and the
+		// output shows its lines and the result; clean_program has it remove the build output.
+		[Fact]
+		public void RunAndCleanCallTheBuildToolAndShowItsOutputAndResult()
+		{
+			WithMisc(misc =>
+			{
+				// the runtime base folder (a macro of the signed configuration) and the account code's
+				// runtime step, as after a sign-in (tests/SolbeTec.Tests/RuntimeStandIn); the build
+				// tool as the signed configuration names it, and the folders the IDE's start names
+				MacroExpansion.Add("runtimeBaseLocation", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime")));
+				typeof(SolbeTec.IDE).GetProperty("Runtimes").SetValue(null, new System.Collections.Generic.List<SolbeTec.Runtime.RuntimeEntry>());
+				global::A.UserAccountManager man = SolbeTec.IDE.UserManager;
+				man.bqu.State = SolbeTec.User.eLoginState.RuntimeRSSDownloaded;
+				man.E();
+				MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
+				foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory" })
+					MacroExpansion.Add(folder, Path.Combine(misc.Dir, folder));
+				// the desktop platform's default icon, in the base project the install ships
+				MacroExpansion.Add("base_options_dir", Path.Combine(misc.Dir, "BaseProject", "options"));
+				string icon = Path.Combine(misc.Dir, "BaseProject", "options", "linux", "icons", "64.png");
+				Directory.CreateDirectory(Path.GetDirectoryName(icon));
+				File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(64, 64, Enumerable.Repeat(0xFF0000FFu, 64 * 64).ToArray()));
+				var lines = new System.Collections.Generic.List<string>();
+				StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { if (_stream.HasFlag(eOutputStream.Output)) lock (lines) lines.Add(_text as string); };
+				StudioConsole.OnWrite.DoEveryTime(heard);
+				try
+				{
+					Command.execute("run_program");
+					misc.Pump(() => { lock (lines) return lines.Contains(SolbeTec.Plugins.MiscPlugins.Build.RunProgram.RUN_COMPLETE) || lines.Contains(SolbeTec.Plugins.MiscPlugins.Build.RunProgram.RUN_FAILED); });
+
+					// the tool was handed the project and wrote the game where the build's output goes
+					Assert.Contains("Loading project " + misc.Project.Dir, lines);
+					Assert.Equal(new[] { "Igor complete.", SolbeTec.Plugins.MiscPlugins.Build.RunProgram.RUN_COMPLETE }, lines.TakeLast(2));
+					string game = lines.Single(_l => _l.StartsWith("Writing output ")).Substring("Writing output ".Length);
+					Assert.True(File.Exists(game));
+
+					// a clean (each build draws its own output folder) has the tool clean the output
+					lines.Clear();
+					Command.execute("clean_program");
+					misc.Pump(() => { lock (lines) return lines.Contains("Igor complete."); });
+					misc.Pump(() => SolbeTec.Plugins.MiscPlugins.Build.Common.BuildActive == SolbeTec.Plugins.MiscPlugins.Build.eBuildType.Nothing);
+					Assert.Equal("---------- CLEANING ----------", lines[0]);
+					Assert.StartsWith("Cleaning Linux output folder " + Path.Combine(misc.Dir, "temp_directory", "Game_"), lines[1]);
+				}
+				finally
+				{
+					StudioConsole.OnWrite.Remove(heard);
+					SolbeTec.Runtime.RuntimeEntry.Active = null;
+				}
+			}, "");
 		}
 	}
 }

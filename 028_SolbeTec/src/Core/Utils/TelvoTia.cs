@@ -108,7 +108,8 @@ namespace SolbeTec.Core.Utils
 		{
 			try
 			{
-				using (FileStream stream = File.OpenRead(_filename))
+				// options name their images by macro (${options_dir}/...), as the file system reads them
+				using (FileStream stream = File.OpenRead(MacroExpansion.Expand(_filename)))
 					return FromStream(stream, _filename);
 			}
 			catch (Exception e)
