@@ -423,7 +423,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
             m_editorWindow = gad.FindGadget<GUIBase>( "client_panel" );
 			             
-            _tab.AddChildGadget( gad );
+            _tab.AddChildGadget( gad, true );
             	
             // setup loading overlay
             m_loadingOverlay = gad.FindGadget( "loading_overlay" ); // since it's not a required element, not checking for existence

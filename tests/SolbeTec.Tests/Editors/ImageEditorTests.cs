@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Core.CoreOS.FileAPI;
+using Core.CoreOS.Graphics;
+using SolbeTec.Core.Utils;
+using SolbeTec.Graphics;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The image editor plugin loaded by the plugin manager beside the IDE's skin and strings,
+	/// opened by its open command on a sprite of an opened project, and its first frame painted.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class ImageEditorTests
+	{
+		[Fact]
+		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "image editor", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
+				// IDE.Initialise's shortcut manager (the tools read held hotkeys), once per process
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
+				// the layer a sprite made in the IDE has (the project's sprite file lists none)
+				sprite.adapter<GMSpriteAdapter>().AddLayer();
+				// the plugin's own copy of its assembly: its types reached by name
+				dynamic editor = Command.execute("open_image_editor", sprite);
+				Assert.NotNull(editor);
+				// the undo context, as the IDE's undo set-up gives it to the focused editor tab
+				SolbeTec.Core.Utils.UndoManager.SetContext((object)editor);
+				// the frames load in the background; the editor's per-frame process ends its loading
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					SolbeTec.FileAPI.FileSystem.Tick(false);
+					return (bool)editor.ImageManager.IsLoaded();
+				}, 30000), "frames did not load");
+				WindowManager.OnProcess.Throw(TimeSpan.FromMilliseconds(16));
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					SolbeTec.FileAPI.FileSystem.Tick(false);
+					return editor.ImageManager.GetFrame(0)?.GetLayerBitmap(0) != null;
+				}, 30000), "the first frame's layer did not load");
+				// a frame: its layout, then its update (which runs what the editor left for it)
+				void Frame()
+				{
+					desk.Manager.UpdateLayout(1024, 768);
+					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+				}
+				Frame();
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				var found = new List<GUIBase>();
+				root.FindGadgets(ref found, _g => _g is Button);
+				var panels = new List<GUIBase>();
+				root.FindGadgets(ref panels, _g => _g.GetType().Name == "PaintPanel");
+				GUIBase canvas = panels.First();
+				Button ToolButton(string _tool) => found.OfType<Button>().First(_b => _b.Tag?.GetType().Name == _tool);
+				// a pixel of the sprite's own layer (a layer added later goes above it)
+				GMImageLayer first = sprite.layers[0];
+				Func<int, int, uint> pixel = (_x, _y) =>
+				{
+					dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap((int)editor.ImageManager.GetImageData().GetLayerIndex(first));
+					return (uint)bitmap.Data[_y * (int)bitmap.Width + _x];
+				};
+				// the canvas's mouse at an image pixel's centre
+				void Mouse(MouseCallback _event, float _px, float _py, eMouseButtons _buttons)
+				{
+					float scale = canvas.Layout.ClipScale;
+					_event((_px + 0.5f - canvas.Layout.ClipOffsetX) * scale, (_py + 0.5f - canvas.Layout.ClipOffsetY) * scale, _buttons);
+				}
+				void Drag(int _x0, int _y0, int _x1, int _y1)
+				{
+					Mouse((_x, _y, _b) => canvas.OnMouseOver.Throw(_x, _y, _b), _x0, _y0, eMouseButtons.None);
+					Mouse((_x, _y, _b) => canvas.OnMouseDown.Throw(_x, _y, _b), _x0, _y0, eMouseButtons.Left);
+					Mouse((_x, _y, _b) => canvas.OnMouseOver.Throw(_x, _y, _b), _x1, _y1, eMouseButtons.Left);
+					Mouse((_x, _y, _b) => canvas.OnMouseUp.Throw(_x, _y, _b), _x1, _y1, eMouseButtons.None);
+					Frame();
+				}
+
+				// a pencil stroke along the top row
+				uint blank = pixel(1, 0);
+				ToolButton("PaintbrushTool").OnButtonClick.Throw();
+				Drag(0, 0, 3, 0);
+				uint ink = pixel(1, 0);
+				Assert.NotEqual(blank, ink);
+				Assert.Equal(ink, pixel(3, 0));
+
+				// its first two pixels selected, moved two rows down by the editor's command
+				ToolButton("SelectRectTool").OnButtonClick.Throw();
+				Drag(0, 0, 1, 0);
+				Command.execute("move_selection_down");
+				Command.execute("move_selection_down");
+				Assert.Equal(new[] { blank, blank, ink, ink, ink }, new[] { pixel(0, 0), pixel(1, 0), pixel(2, 0), pixel(0, 2), pixel(1, 2) });
+
+				// the whole frame selected, and a fill from the bottom-right corner takes the stroke's colour
+				Command.execute("select_all");
+				dynamic size = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
+				int bx = (int)size.Width - 1, by = (int)size.Height - 1;
+				ToolButton("FillTool").OnButtonClick.Throw();
+				Drag(bx, by, bx, by);
+				Assert.Equal(ink, pixel(bx, by));
+
+				// a layer added through the layers panel, hidden by its node's check box
+				int layers = sprite.layers.Count;
+				root.FindGadget<Button>("button_add_layer").OnButtonClick.Throw();
+				Frame();
+				Assert.Equal(layers + 1, sprite.layers.Count);
+				GMImageLayer added = (GMImageLayer)editor.LayerView.SelectedLayer;
+				Assert.Contains(added, sprite.layers);
+				TreeViewNode node = null;
+				TreeView.VisitNodes((TreeViewNode)editor.LayerView.m_tree.RootNode, _n => { if (_n.Tag == added) node = _n; });
+				node.FindGadget<CheckBox>("layer_visible_check", true).Checked = false;
+				Assert.False(added.visible);
+
+				// undo takes the layer back off, then the fill
+				UndoManager.UndoLastAction();
+				Frame();
+				Assert.Equal(layers, sprite.layers.Count);
+				UndoManager.UndoLastAction();
+				Frame();
+				Assert.Equal(blank, pixel(bx, by));
+				Assert.Equal(ink, pixel(0, 2));
+
+				SolbeTec.Core.Utils.UndoManager.SetContext(null);
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+	}
+}
