@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.Editors
 	public class AssetBrowserTests
 	{
 		[Fact]
-		public void ResourcesAreCreatedInAFolderDuplicatedFoundAndDeletedInTheAssetBrowser()
+		public void ResourcesAreCreatedInAFolderRenamedDuplicatedFoundAndDeletedInTheAssetBrowser()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -58,6 +58,17 @@ namespace SolbeTec.Tests.Editors
 				frame();
 				var script = (GMScript)Assert.Single(tree.SelectedAssets);
 				Assert.Same(folder, script.parent);
+
+				// renamed in its node's edit box
+				Command.execute("ab_rename_resource");
+				frame();
+				// the node being renamed (the tree's own record of it) and its label's edit box
+				dynamic renaming = ((GUIBase)tree).GetType().GetField("m_renamingNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tree);
+				TextBox edit = renaming.LabelEditTextBox;
+				edit.Text = "scr_renamed";
+				edit.OnInputComplete.Throw(edit.Text);
+				frame();
+				Assert.Equal("scr_renamed", script.name);
 
 				// duplicated
 				Command.execute("ab_duplicate_resource");

@@ -523,7 +523,9 @@ namespace SolbeTec.GUI.Gadgets
             EditBox = null;
             string oldCaption = m_caption;
             string newCaption = box.Text;
-            box.Destroy();
+            // the box goes after the raise that ends the edit, whose later listeners (the caller's) still run
+            RemoveGadget(box);
+            WindowManager.OnPreProcess.DoOnce(_delta => box.Destroy());
             if (_accept && newCaption != oldCaption)
             {
                 Caption = newCaption;
