@@ -143,6 +143,8 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(blank, pixel(bx, by));
 				Assert.Equal(ink, pixel(0, 2));
 
+				// its tab closed, as the user leaves it (its per-frame process would go on in later tests)
+				Command.execute("close_image_editor");
 				SolbeTec.Core.Utils.UndoManager.SetContext(null);
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
