@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.Editors
 	public class AssetBrowserTests
 	{
 		[Fact]
-		public void ResourcesAreCreatedInAFolderRenamedDuplicatedFoundAndDeletedInTheAssetBrowser()
+		public void ResourcesAreCreatedInAFolderRenamedMovedDuplicatedFoundAndDeletedInTheAssetBrowser()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -70,12 +70,30 @@ namespace SolbeTec.Tests.Editors
 				frame();
 				Assert.Equal("scr_renamed", script.name);
 
+				// moved into a second folder by dragging its node onto the folder's node
+				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
+				frame();
+				var other = (GMFolder)Assert.Single(tree.SelectedAssets);
+				tree.SelectResourceNode(script);
+				frame();
+				// the tree's row gadgets (the plugin's node type, reached by name)
+				var pool = new List<GUIBase>();
+				((GUIBase)tree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
+				Func<ResourceBase, GUIBase> row = _res => pool.First(_n => ((dynamic)_n).ViewItem?.ResId == _res);
+				var dragged = new List<GUIBase> { row(script) };
+				dragged[0].OnBeginDrag.Throw(dragged);
+				var target = row(other).RelativeContentRect;
+				row(other).OnDragOver.Throw(dragged, target.w / 2, target.h / 2);
+				row(other).OnGadgetDropped.Throw(dragged, target.w / 2, target.h / 2);
+				frame();
+				Assert.Same(other, script.parent);
+
 				// duplicated
 				Command.execute("ab_duplicate_resource");
 				frame();
 				var copy = Assert.IsType<GMScript>(Assert.Single(tree.SelectedAssets));
 				Assert.NotSame(script, copy);
-				Assert.Same(folder, copy.parent);
+				Assert.Same(other, copy.parent);
 
 				// searched by name: fewer rows, the match among them
 				int rows = tree.ItemCount;
