@@ -142,6 +142,9 @@ namespace SolbeTec.Resources
 
         public GMBaseTrack parentTrack => parent as GMBaseTrack;
 
+        /// <summary>The sequence or track a track sits under owns it (its adapter finds its sequence through its owner).</summary>
+        protected override void UpdateParent(ResourceBase _oldParent) { base.UpdateParent(_oldParent); Owner = parent; }
+
         /// <summary>
         /// The asset the track shows: the one its earliest asset keyframe holds (a graphic track's
         /// sprite, an audio track's sound...); null for a track without asset keys.

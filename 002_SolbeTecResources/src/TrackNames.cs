@@ -49,6 +49,7 @@ public static class TrackNames
         {  eBuiltinTrack.Origin,        "Track_Origin" },
         {  eBuiltinTrack.ImageSpeed,    "Track_ImageSpeed" },
         {  eBuiltinTrack.ImageIndex,    "Track_ImageIndex" },
+        {  eBuiltinTrack.ImageAngle,    "Track_ImageAngle" },
         {  eBuiltinTrack.ClippingMask,  "Track_ClipMask" },
         {  eBuiltinTrack.Group,         "Track_Group" },
         {  eBuiltinTrack.FrameSize,     "Track_FrameSize" },

@@ -6,7 +6,7 @@ namespace SolbeTec.GUI
 	/// The older form of a gadget measurement: a value, its unit (pixels or percent) and whether it
 	/// snaps to whole pixels. It converts both ways to GUIMeasurement, which the layout uses.
 	/// </summary>
-	public class GUIAlignmentInput
+	public class GUIAlignmentInput : System.ICloneable
 	{
 		public float value;
 		public eGUIAlignmentMode mode = eGUIAlignmentMode.Pixel;
@@ -63,6 +63,8 @@ namespace SolbeTec.GUI
 		{
 			return new GUIAlignmentInput(value, mode, snapToInt);
 		}
+
+		object System.ICloneable.Clone() => Clone();
 
 		public bool Equals(GUIMeasurement _other)
 		{

@@ -86,14 +86,13 @@ namespace SolbeTec.Resources
             FileAPI.FileSystem.OnFilesChanged.DoEveryTime(ProjectFilesModified);
             m_md5 = MD5.Create();
             DocumentRef.OnDocumentRenamed.DoEveryTime(DocumentRef_OnDocumentRenamed);
+            // Set before the project's resources are registered: OnResourceAdded returns early
+            // until it is.
+            isInitialized = true;
             // If the project finished loading before initialization, the OnProjectLoaded event has
             // already passed, so resources are registered here instead.
             if (IDE.IsProjectLoadingComplete)
                 OnProjectLoaded(); // someone has misordered the Load code!
-
-            // Set only at the end, but OnProjectLoaded above already calls OnResourceAdded, which
-            // returns early until this flag is set.
-            isInitialized = true;
         }
 
         /// <summary>

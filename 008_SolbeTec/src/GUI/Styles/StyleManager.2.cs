@@ -702,6 +702,10 @@ namespace SolbeTec.GUI.Styles
             {
                 return ConvertToGUIMeasurement(_StyleValues);
             }
+            else if (type == typeof(SolbeTec.GUI.GUIAlignmentInput))
+            {
+                return (SolbeTec.GUI.GUIAlignmentInput)ConvertToGUIMeasurement(_StyleValues);
+            }
             else if (type == styleTypes.typeof_System_String)
             {
                 return ConvertToString(_StyleValues);

@@ -137,9 +137,13 @@ namespace Alice.Modules.Sequence
 			grid.AddChildGadget(Canvas, 0, 0);
 
 			DopeSheet = new SequenceDopeSheet(this);
+			// bound through the sequence's tracks, as the sprite editor's dope sheet is
+			DopeSheet.BindPropertyName = "tracks";
 			DopeSheet.BindModelObject(Sequence);
 			grid.AddChildGadget(DopeSheet, 1, 0);
 
+			// the canvas and the dope sheet colour new tracks from one randomizer
+			Canvas.TrackColourRandomizer = DopeSheet.TrackColourRandomizer = new HSVColourRandomizer();
 			Window.ClientPanel.AddChildGadget(grid);
 
 			Ide.WindowManager.AddChainRoot(Window, _workspace);

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Sequences;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.Editors
+{
+	/// <summary>
+	/// The sequence editor plugin loaded by the plugin manager beside the IDE's skin, opened on a
+	/// sequence of an open project by its create command, and the sequence edited in its dope sheet.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class SequenceEditorTests
+	{
+		[Fact]
+		public void ASequenceGetsASpriteTrackKeysAndAMomentAndPlaysItsHeadForward()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				// the preferences' load, which gives the code editor (the moment popup's text box) its settings
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				// the desktop the moment's popup opens on
+				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "sequence editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				// the splash screen's "ide_loaded", on which the sequence extensions (the track kinds) are found
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
+				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
+				var sequence = new GMSequence { name = "seq_intro", length = 120 };
+				Assert.True(project.Project.AddResourceToProject(sequence, project.Project, true, true));
+				object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
+				var window = Assert.IsType<Window>(editor.GetType().GetProperty("Window").GetValue(editor));
+				var dopeSheet = Assert.IsType<SequenceDopeSheet>(editor.GetType().GetProperty("DopeSheet").GetValue(editor));
+				desk.Manager.UpdateLayout(1280, 800);
+
+				// the sprite dropped on the track list makes its track, keyed from the head for a second; a second key after it
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
+				var track = Assert.IsAssignableFrom<GMGraphicTrack>(Assert.Single(sequence.tracks));
+				dopeSheet.AddKey(60, new List<GMBaseTrack> { track }, false);
+				Assert.Equal(new[] { 0f, 60f }, track.adapter<GMTrackAdapter>().getKeyframes().Select(_k => _k.Key));
+				desk.Manager.UpdateLayout(1280, 800);
+
+				// a moment at frame 10 calls the project's function (known once the code publisher has parsed its
+				// script), named in the moment's popup
+				CodePublisher.SetActive(true);
+				var code = (SolbeTec.TextEditor.GMLDef)SolbeTec.TextEditor.TextEditorManager.CodeDef;
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); code.Tick(); return code.GetFunctionsCodeCompletionList("", true).Any(_f => _f.Name == "player_jump"); }, 10000), "not parsed");
+				dopeSheet.BeginEditMoment(10);
+				var popup = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList.OfType<Window>().Last(_w => _w.FindGadget("textbox_events") != null);
+				popup.FindGadget<TextBox>("textbox_events").Text = "player_jump";
+				popup.FindGadget<Button>("btn_ok").ClickButton();
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { desk.Manager.UpdateLayout(1280, 800); desk.Manager.PostLayout(); return sequence.moments?.Keyframes?.Count == 1; }, 5000), "no moment");
+				Assert.Equal("player_jump", Assert.Single(sequence.moments.Keyframes[0].GetValue(0).Events));
+
+				// the play hotkey's action starts the head, which each frame moves on
+				editor.GetType().GetMethod("TogglePlay").Invoke(editor, null);
+				WindowManager.OnProcess.Throw(TimeSpan.FromSeconds(0.5));
+				Assert.True(sequence.headPosition > 0, $"head at {sequence.headPosition}");
+				window.Close(eWindowCloseReason.Cancel);
+				CodePublisher.SetActive(false);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+	}
+}
