@@ -90,9 +90,6 @@ namespace SolbeTec.Resources
 		public static bool ShowDefaultComment = false;
 		public static string DefaultComment = string.Empty;
 
-		/// <summary>The code a new event starts with: the default comment for code events, nothing for DnD ones.</summary>
-		public static string GetDefaultEventContent(bool _isDnD) => ShowDefaultComment && !_isDnD ? DefaultComment : string.Empty;
-
 		/// <summary>
 		/// Removes those of the events that belong to the object. The removal is handed to
 		/// _confirmDelete, which runs it when (and as) it sees fit, e.g. after asking the user and

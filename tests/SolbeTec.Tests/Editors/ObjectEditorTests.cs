@@ -51,10 +51,15 @@ namespace SolbeTec.Tests.Editors
 				GUIBase events = Opened(desk);
 				events.FindGadget<Button>("add_event_button").ClickButton();
 				var menu = desk.Manager.GetDesktopDetails(desk.Manager.FindContainingDesktop(events)).OnTopWindowList.OfType<ContextMenu>().Single(_m => _m.IsActive);
-				((Button)menu.RetrieveEntry("create", true)).ClickButton();
+				// the user's default comment for new events
+				string comment = SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>("machine.Object Editor.defaultcomment", "");
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("machine.Object Editor.defaultcomment", "// made in the test\n");
+				try { ((Button)menu.RetrieveEntry("create", true)).ClickButton(); }
+				finally { SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("machine.Object Editor.defaultcomment", comment); }
 				GMEvent create = Assert.Single(player.eventList);
 				Assert.Equal(GMEvent.EV_CREATE, create.eventType);
-				Assert.True(File.Exists(Path.Combine(project.Dir, "objects", "obj_player", create.GetCodePath())));
+				string code = Path.Combine(project.Dir, "objects", "obj_player", create.GetCodePath());
+				Assert.Equal("// made in the test\n", File.ReadAllText(code));
 				// a frame's input pass, on which the event list opens the new event's code
 				desk.Manager.PostInput();
 

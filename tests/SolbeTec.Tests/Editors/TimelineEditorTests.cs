@@ -54,11 +54,15 @@ namespace SolbeTec.Tests.Editors
 					DocumentHelper.UpdateDocument(file, $"spawn_wave({moment.moment});\n");
 				}
 
+				// the timeline saved alone writes its moments' code
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { timeline });
+				string dir = Path.Combine(project.Dir, "timelines", "tl_waves");
+				Assert.Equal("spawn_wave(1);\n", File.ReadAllText(Path.Combine(dir, "moment_1.gml")));
+
 				var done = new ManualResetEventSlim();
 				bool ok = false;
 				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
 				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
-				string dir = Path.Combine(project.Dir, "timelines", "tl_waves");
 				Assert.Contains("\"moment\":1", File.ReadAllText(Path.Combine(dir, "tl_waves.yy")).Replace(" ", ""));
 				Assert.Equal("spawn_wave(1);\n", DocumentHelper.GetDocumentText(Path.Combine(dir, "moment_1.gml")));
 				window.Close(eWindowCloseReason.Cancel);

@@ -149,7 +149,7 @@ namespace SolbeTec.Plugins.ObjectEditor {
             // nothing.
             IDE.ScriptLangSelect.ShowDialog(
                 () => {
-                    string eventContent = GMObject.GetDefaultEventContent( _inheritEvent );
+                    string eventContent = targetObject.adapter<GMObjectAdapter>().GetDefaultEventContent( _inheritEvent );
 
                     GMEvent newEvent = targetObject.AddNewEvent( nEventNum, nSubEvent, collisionObject, default, eventContent );
                     if( newEvent != null && window != null ) {

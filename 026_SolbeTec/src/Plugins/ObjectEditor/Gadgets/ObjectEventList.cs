@@ -642,7 +642,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Gadgets
 				// if _createFile is false, in-memory changes only.
 				string content = null;
 				if (_createFile)
-					content = GMObject.GetDefaultEventContent(_inheritEvent);
+					content = ObjectResource.adapter<GMObjectAdapter>().GetDefaultEventContent(_inheritEvent);
 
 				GMEvent newEvent = null;
 				UndoManager.DoUndoableAction("create event", ObjectResource, () =>
