@@ -282,9 +282,13 @@ namespace SolbeTec.GUI
                     if (!oldChain.Contains(g))
                         g.FocusChange(true);
                 }
+                // the outermost window holding the focus (a window in a workspace area is under the chrome's root)
                 ActiveWindow = _gadget.DisplayTreeRootGadget;
+                for (var g = _gadget; g != null; g = g.parent)
+                    if (g is Window)
+                        ActiveWindow = g;
                 if (_raiseWindow)
-                    BringWindowToFront(ActiveWindow);
+                    BringWindowToFront(_gadget.DisplayTreeRootGadget);
             }
             if (!_silent && OnFocusChange.HasListeners)
                 OnFocusChange.Throw(ActiveGadget, ActiveWindow);

@@ -4,6 +4,8 @@ using SolbeTec.GUI.Gadgets.TextEditor;
 
 namespace SolbeTec.GUI.Gadgets.Documents
 {
+    using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
+
     /// <summary>
     /// A document tab whose panel is a code editor (TextEditorPanel); its document view is the
     /// panel's.

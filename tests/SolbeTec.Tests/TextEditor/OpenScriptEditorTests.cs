@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Core.CoreOS.Input;
+using FendaRen;
+using FendaRen.Input;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.DnD.Arguments;
+using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.TextEditor;
+using SolbeTec.Utils;
+using Xunit;
+
+namespace SolbeTec.Tests.TextEditor
+{
+	/// <summary>
+	/// A script opened through the command every opener of a script calls (open_script_editor) while
+	/// code editor 2 is off (with it on: PluginManagerLoadTests).
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class OpenScriptEditorTests
+	{
+		/// <summary>Keys as the first editor's panel hands them on (TextEditorInputHelper).</summary>
+		private static void Keys(DocumentView _view, params KeyPressEvent[] _keys)
+		{
+			var input = new InputState();
+			input.KeyEvents.AddRange(_keys);
+			TextEditorManager.ProcessInput(_view, input);
+		}
+
+		[Fact]
+		public void Code_editor_1_opens_a_script_coloured_and_types_undoes_completes_and_bookmarks_in_it()
+		{
+			// the skin, language and hotkey bundles, code editor 1's core and the master desktop with its chrome
+			using var ide = new IdeBundles();
+			// what code editor 1 installs as the user's preferences load, put back after the test
+			var once = typeof(TextEditorManager).GetField("m_bSettingsInitialised", BindingFlags.NonPublic | BindingFlags.Static);
+			object settingsMade = once.GetValue(null);
+			var (saveCode, saveDnD, search, publisher, proxy, published) = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType, CodePublisher.IsActive);
+			var bookmarksMade = typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", BindingFlags.NonPublic | BindingFlags.Static);
+			object bookmarksBefore = bookmarksMade.GetValue(null);
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			IdeProject project = null;
+			try
+			{
+				// the user's preferences load: with code editor 2 off, code editor 1 installs its commands
+				once.SetValue(null, false);
+				PreferencesManager.InitialiseUser(Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")), "salt");
+				IdeProject.SetUpIde();
+				project = new IdeProject();
+				var until = DateTime.UtcNow.AddSeconds(10);
+				while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
+				{
+					Command.execute("ide_tick");
+					System.Threading.Thread.Sleep(20);
+				}
+				ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+				var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+
+				Command.execute("open_script_editor", new List<ResourceBase> { script });
+
+				var tab = Assert.IsType<TextDocumentTabItem>(Assert.Single(DocumentTabItem.FindAllDocumentTabs(script)));
+				DocumentView view = tab.GetDocument();
+				Document doc = view.GetDocument();
+				// the main loop's file system tick hands the script's text in
+				System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return doc.GetText().Length > 0; }, TimeSpan.FromSeconds(10));
+				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
+				// coloured by the GML definition: "function" is a keyword
+				Assert.Equal(global::FendaRen.Config.eColourType.Keyword, doc.GetDataForLine(0).colourSpans.First(span => span.span.Start == 0).type);
+
+				view.SetCursorToPosition(1, 2);
+				// a bookmark on the cursor's line is listed for the script (the manager as the resource editor manager makes it)
+				bookmarksMade.SetValue(null, null);
+				var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+				bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(ide.Desk.Manager, bookmarks), Array.Empty<object>()));
+				bookmarks.SetBookmark1();
+				Assert.Equal(2, Assert.Single(bookmarks.GetDocumentBookmarks(script))._line);
+
+				Keys(view, "var y = player_j".Select(c => new KeyPressEvent(c)).ToArray());
+				Assert.Equal("function player_jump(_height)\n{\n\tvar y = player_jreturn _height * 2;\n}\n", doc.GetText());
+				Keys(view, new KeyPressEvent(Key.Space, 0, KeyModifiers.LeftControl));
+				var items = CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items;
+				Assert.Contains(items, item => item.Name == "player_jump");
+
+				// Ctrl+Z takes the typing back a word at a time
+				for (int i = 0; i < 5 && doc.GetText() != IdeProject.ScriptCode; i++)
+					Keys(view, new KeyPressEvent(Key.Z, 0, KeyModifiers.LeftControl));
+				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
+			}
+			finally
+			{
+				typeof(TextEditorManager).GetMethod("ClearRegisteredCommands", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+				(SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType) = (saveCode, saveDnD, search, publisher, proxy);
+				CodePublisher.SetActive(published);
+				once.SetValue(null, settingsMade);
+				bookmarksMade.SetValue(null, bookmarksBefore);
+				SolbeTec.IDE.BookmarkManager = installed;
+				TextEditorManager.Quit();
+				project?.Dispose();
+			}
+		}
+	}
+}
