@@ -558,6 +558,8 @@ namespace SolbeTec.Resources
 		/// <summary>Called after the .yy is written; resources with more files write them here.</summary>
 		public virtual void Save(OnLoadSaveSuccess _onSuccess, OnLoadSaveUpdate _onUpdate, OnLoadSaveFailed _onFailed)
 		{
+			// the editor side writes them (told whether the resource was modified)
+			adapter<ResourceAdapter>()?.Save();
 			isDirty = false;
 			_onUpdate?.Invoke(this, 1.0f);
 			_onSuccess?.Invoke(this);

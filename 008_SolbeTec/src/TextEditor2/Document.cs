@@ -150,7 +150,8 @@ namespace SolbeTec.TextEditor2
                     text = "";
             }
 
-            Lines.SetText(text);
+            // the text as on disk is the unmodified state
+            Lines.SetText(text, true);
         }
 
         public void SetGrammar(TextMateGrammar grammar)

@@ -97,6 +97,25 @@ namespace SolbeTec.TextEditor2
         }
 
         /// <summary>
+        /// The second editor's save of a code file (SaveHelper's callback while it is on): the open
+        /// document of _fileName is written when it is modified or _forceSave, or deleted when it is
+        /// empty and _deleteIfEmpty. False when no document of it is open or nothing was written.
+        /// </summary>
+        public static bool SaveCodeFile(string _fileName, bool _deleteIfEmpty, bool _forceSave)
+        {
+            Document doc = FindDocument(_fileName);
+            if (doc == null || !(doc.Lines.Modified || _forceSave))
+                return false;
+            string text = doc.Lines.ToString();
+            if (_deleteIfEmpty && string.IsNullOrEmpty(text))
+                FileIO.DeleteFile(_fileName);
+            else
+                FileIO.WriteTextFile(_fileName, text);
+            doc.Lines.MarkCurrentStateAsOriginal();
+            return true;
+        }
+
+        /// <summary>
         /// Get all open documents.
         /// </summary>
         public static ICollection<Document> GetOpenDocuments()

@@ -270,11 +270,12 @@ namespace SolbeTec.Tests.CorePluginsTests
 		}
 
 		[Fact]
-		public void Code_editor_2_on_its_flag_opens_a_script_through_its_plugins_command_coloured_editable_and_bookmarked()
+		public void Code_editor_2_on_its_flag_opens_a_script_through_its_plugins_command_coloured_editable_bookmarked_and_saved()
 		{
 			var enabled = CoreApi.FeatureFlagsEnable.Keys.ToList();
 			var disabled = CoreApi.FeatureFlagsDisable.Keys.ToList();
 			bool developer = CoreApi.IsInternalDeveloper;
+			var saveCode = SaveHelper.SaveCodeCallback;
 			using var desk = new GuiDesk();
 			FromFolder(IdeOutput, () =>
 			{
@@ -318,6 +319,14 @@ namespace SolbeTec.Tests.CorePluginsTests
 					foreach (char c in "jump();")
 						desk.Manager.HandleKeyPressed(c);
 					Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
+
+					// the project saved as the program saves it: the script's file holds the edit
+					bool? saved = null;
+					SolbeTec.IDE.SaveProjectIncremental((_ok, _) => saved = _ok);
+					// (its end comes back on the main loop's tick)
+					System.Threading.SpinWait.SpinUntil(() => { desk.Manager.Tick(); return saved != null; }, TimeSpan.FromSeconds(30));
+					Assert.True(saved);
+					Assert.Equal(panel.Document.Lines.ToString(), File.ReadAllText(script.GetFullScriptPath()));
 				}
 				finally
 				{
@@ -327,6 +336,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 					editor?.Destroy();
 					editorWindow?.Destroy();
 					project?.Dispose();
+					SaveHelper.SaveCodeCallback = saveCode;
 					PreferencesManager.Set("cloud.Code Editor 2.Enabled", false);
 					CoreApi.UpdateFeatureFlags(enabled, disabled, developer);
 				}

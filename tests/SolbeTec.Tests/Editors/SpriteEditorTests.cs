@@ -70,7 +70,8 @@ namespace SolbeTec.Tests.Editors
 				strip.FindGadget<NumericTextBox>("FramesPerRow", true).Value = 3;
 				strip.FindGadget<NumericTextBox>("FrameWidth", true).Value = 16;
 				strip.Accept();
-				Func<uint[]> colours = () => sprite.frames.Select(_f => _f.GetCompositeImage().adapter<GMSpriteBitmapAdapter>().ImageRef.ReadRaw[0]).ToArray();
+				// (the import saves the sprite, whose images are then read from its files again)
+				Func<uint[]> colours = () => sprite.frames.Select(_f => _f.GetCompositeImage().adapter<GMSpriteBitmapAdapter>().GetPixels()[0]).ToArray();
 				Assert.Equal(new[] { Red, Green, Blue }, colours());
 
 				// a frame added, the first dragged behind the second, the last deleted

@@ -412,6 +412,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             // start in the background.
             if (IsEnabled)
             {
+                // scripts, events and the other code files are saved from this editor's documents
+                SolbeTec.Resources.SaveHelper.SaveCodeCallback = DocumentManager.SaveCodeFile;
                 foreach (DocumentWorkspace window in DocumentWorkspaceManager.GetOpenEditors().ToList())
                 {
                     DocumentWorkspaceManager.Close(window);
