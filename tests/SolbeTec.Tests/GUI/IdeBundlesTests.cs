@@ -27,6 +27,7 @@ namespace SolbeTec.Tests.GUI
 		private readonly Desktop m_oldDesktop;
 		private readonly int m_desktopId;
 		private readonly System.Collections.Generic.List<(object loader, FieldInfo field, object value)> m_hooks;
+		private readonly System.Collections.Generic.List<global::CorePlugins.GMPluginBundle> m_bundles;
 
 		public GuiDesk Desk { get; }
 		public DesktopDetails Details { get; }
@@ -51,6 +52,7 @@ namespace SolbeTec.Tests.GUI
 				.SelectMany(loader => loader.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
 					.Where(field => typeof(Delegate).IsAssignableFrom(field.FieldType))
 					.Select(field => (loader: (object)loader, field, value: field.GetValue(loader)))).ToList();
+			m_bundles = global::CorePlugins.CorePlugins.AllPluginBundles.ToList();
 			PluginManager.Initialise();
 			DesktopPreferences.InitialisePreferences();
 			PreferencesManager.Register(typeof(global::SolbeTec.TextEditor.Preferences.CodeEditorSettings));
@@ -93,6 +95,7 @@ namespace SolbeTec.Tests.GUI
 			// the bundles go again (their layouts, strings and hotkeys with them), for the tests that follow
 			foreach (var bundle in PluginManager.LoadedBundles.ToList())
 				global::CorePlugins.CorePlugins.UnloadPluginBundle(bundle);
+			global::CorePlugins.CorePlugins.AllPluginBundles.RemoveAll(bundle => !m_bundles.Any(before => ReferenceEquals(before, bundle)));
 			m_hooks.ForEach(hook => hook.field.SetValue(hook.loader, hook.value));
 			// the code editor core's preference listeners go with this fixture (the program never drops them)
 			var editor = typeof(global::SolbeTec.TextEditor.TextEditorManager);

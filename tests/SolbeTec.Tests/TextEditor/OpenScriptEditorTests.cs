@@ -99,6 +99,8 @@ namespace SolbeTec.Tests.TextEditor
 				(SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType) = (saveCode, saveDnD, search, publisher, proxy);
 				CodePublisher.SetActive(published);
 				once.SetValue(null, settingsMade);
+				PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent),
+					typeof(TextEditorManager).GetMethod("OnPreferencesChanged", BindingFlags.NonPublic | BindingFlags.Static)));
 				bookmarksMade.SetValue(null, bookmarksBefore);
 				SolbeTec.IDE.BookmarkManager = installed;
 				TextEditorManager.Quit();
