@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
@@ -25,9 +26,8 @@ namespace SolbeTec.Tests.MiscPlugins
 			return roots.Where(_w => _w != null).Select(_w => _w is T self && self.LayoutID?.ToString() == _name ? self : _w.FindGadget<T>(_name)).FirstOrDefault(_g => _g != null);
 		}
 
-		// The editor opens on the extension in the workspace, with its name and its files listed.
-		[Fact]
-		public void TheEditorOpensOnTheExtensionWithItsFiles()
+		/// <summary>The editor opened on an extension "ext_tools" with one file (tools.js) of one function (tools_run, two arguments).</summary>
+		private static void WithEditor(Action<IdeBundles, ExtensionEditorModule, GMExtension> _test)
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
@@ -43,6 +43,9 @@ namespace SolbeTec.Tests.MiscPlugins
 				{
 					var ext = new GMExtension { name = "ext_tools" };
 					var file = new GMExtensionFile { filename = "tools.js", kind = 5 };
+					var function = new GMExtensionFunction { name = "tools_run", kind = 5, returnType = 2, argCount = 2 };
+					function.args = new ResourceList<int> { 1, 2 };
+					file.functions.Add(function);
 					ext.files.Add(file);
 					file.parent = ext;
 					project.Project.AddResource(ext);
@@ -52,17 +55,45 @@ namespace SolbeTec.Tests.MiscPlugins
 					var module = new ExtensionEditorModule();
 					module.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), new object[] { (IReadOnlyList<ResourceBase>)new List<ResourceBase> { ext } }));
 					MarketplaceTests.Pump(ide, () => Find<ListBox>(ide, "extEditorExtensionList") != null);
-
-					// the extension's name and its file's row
-					Assert.Equal("ext_tools", Find<TextBox>(ide, "extEditorMainName").Text);
-					var rows = new List<GUIBase>();
-					Find<ListBox>(ide, "extEditorExtensionList").FindGadgets(typeof(Label), rows);
-					Assert.Equal("tools.js", ((Label)rows.Single(_r => _r.Tag == file)).Caption);
+					_test(ide, module, ext);
 				}
 				finally
 				{
 					SolbeTec.IDE.UserManager.A((SolbeTec.User.User)null);
 				}
+			});
+		}
+
+		// The editor opens on the extension in the workspace, with its name and its files listed.
+		[Fact]
+		public void TheEditorOpensOnTheExtensionWithItsFiles()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				Assert.Equal("ext_tools", Find<TextBox>(ide, "extEditorMainName").Text);
+				var rows = new List<GUIBase>();
+				Find<ListBox>(ide, "extEditorExtensionList").FindGadgets(typeof(Label), rows);
+				Assert.Equal("tools.js", ((Label)rows.Single(_r => _r.Tag == ext.files[0])).Caption);
+			});
+		}
+
+		// A bookmark on a file's function window opens it (its arguments table from the layout, a
+		// row per argument); its add button gives the function another argument.
+		[Fact]
+		public void TheFunctionWindowListsAndAddsArguments()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var function = ext.files[0].functions[0];
+				module.GetBookmark(new ExtensionEditorModule.ExtensionEditorBookmark { _extensionId = ext, _window = ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FUNC_PROPS, _extFileId = ext.files[0], _functionsOpen = new List<GMExtensionFunction> { function } });
+				MarketplaceTests.Pump(ide, () => Find<TableGadget>(ide, "extEditorFunctionArgumentsTable") != null);
+
+				var table = Find<TableGadget>(ide, "extEditorFunctionArgumentsTable");
+				Assert.Equal(2, table.ItemCount);
+				Find<Button>(ide, "extEditorFunctionPropAddArgument").OnButtonClick.Throw();
+
+				Assert.Equal(new[] { 1, 2, 1 }, function.args);
+				Assert.Equal(3, table.ItemCount);
 			});
 		}
 	}

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using SolbeTec.Core.Utils;
+using SolbeTec.GUI.Layout;
 
 namespace SolbeTec.GUI.Gadgets
 {
@@ -10,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets
     /// A table: a heading row over a scrolling list of rows (TableListBox), each row a line of
     /// gadgets in the same columns as the headings.
     /// </summary>
-    public class TableGadget : GUIBase
+    public class TableGadget : GUIBase, IGadget
     //---------------------------------------------------------------------------
     {
         private GridLayout[] m_columnLayout;
@@ -133,5 +134,10 @@ namespace SolbeTec.GUI.Gadgets
             foreach (var row in GetRows())
                 row.GridColumnLayout = m_columnLayout;
         }
+
+        //---------------------------------------------------------------------------
+        public void Load(XmlElement _node) => LayoutManager.BasicLoad(this, _node);
+        public void AddLayout(XmlElement _node, LayoutInstanceID _layout) => LayoutManager.BasicAddLayout(this, _node, _layout, true);
+        public XmlElement Save(XmlElement _parentNode, XmlDocument _document) => LayoutManager.BasicSave(this, _parentNode, _document);
     }
 }
