@@ -390,6 +390,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             {
                 m_categoryToGadget.Clear();
                 m_assetsWindow = null;
+                WindowManager.OnPostLayout.Remove(AdjustAssetList);
                 IDE.CurrentUser.OnMarketplaceManifestLoading.Remove(OnManifestLoading);
                 IDE.CurrentUser.OnMarketplaceManifestUpdated.Remove(OnManifestUpdated);
             });

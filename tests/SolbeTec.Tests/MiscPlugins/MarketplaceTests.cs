@@ -7,6 +7,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins.MiscPlugins.Marketplace;
 using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
@@ -83,6 +84,47 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal("Marketplace_NoPublisherMessage", dialog.MessageLabel.LocalisationCaption);
 				Assert.Null(SolbeTec.IDE.CurrentUser.Publisher);
 				dialog.Close(eWindowCloseReason.Cancel);
+			});
+		}
+		// The library ("assets") lists the assets of the user's manifest that were downloaded, each
+		// in a row from the skin's item layout.
+		[Fact]
+		public void TheLibraryListsTheManifestsAssetsInItsRows()
+		{
+			WithProject((ide, project) =>
+			{
+				// the manifest a store answer would give (the stand-in refuses it), set by the test
+				var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+				var field = typeof(SolbeTec.User.CurrentUser).GetField("m_manifest", flags);
+				dynamic manifest = Activator.CreateInstance(field.FieldType, true);
+				var ext = new SolbeTec.User.MarketplaceExtension { Name = "Tools", PackageName = "com.example.tools", PublisherName = "Author", Category = "Scripts", Version = "1.0.0", Screenshots = new string[0] };
+				manifest.Extensions = new System.Collections.Generic.Dictionary<string, SolbeTec.User.MarketplaceExtension> { [ext.PackageName] = ext };
+				field.SetValue(SolbeTec.IDE.CurrentUser, (object)manifest);
+				// downloaded before with its icon (offline, the library lists only what has a local file)
+				string assets = MacroExpansion.Expand("${user_directory}/Marketplace/Assets.json");
+				Directory.CreateDirectory(Path.GetDirectoryName(assets));
+				string icon = MacroExpansion.Expand("${user_cache_directory}/Marketplace/com.example.tools_ICON.png");
+				Directory.CreateDirectory(Path.GetDirectoryName(icon));
+				File.WriteAllBytes(icon, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+				File.WriteAllText(assets, "[{\"package\":\"com.example.tools\",\"version\":\"1.0.0\",\"filename\":\"tools.yymps\",\"downloaded\":true}]");
+				try
+				{
+					var module = new MarketplaceModule();
+					module.Initialise(new SolbeTec.Plugins.ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), new object[] { "assets" }));
+					var list = (TableListBox)typeof(MarketplaceLibrary).GetField("m_assetsContainer", flags).GetValue(MarketplaceModule.Library);
+					Pump(ide, () => list.ItemCount == 1);
+
+					var node = (AssetListNode)list.GetRow(0).GetGadget(0);
+					Assert.Equal("Tools", node.Title.Caption);
+					Assert.Equal("Author", node.Author.Caption);
+				}
+				finally
+				{
+					field.SetValue(SolbeTec.IDE.CurrentUser, null);
+					File.Delete(assets);
+					File.Delete(icon);
+					typeof(MarketplaceModule).GetField("ms_purchasedLibrary", flags).SetValue(null, null);
+				}
 			});
 		}
 	}
