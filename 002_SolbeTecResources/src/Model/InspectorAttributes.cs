@@ -119,7 +119,7 @@ namespace SolbeTec.Inspector
 			return null;
 		}
 
-		public void SetValue(object _target, object _value)
+		public void SetValue(object _value, object _target)
 		{
 			if (AttachedProperty != null) AttachedProperty.SetValue(_target, _value);
 			else if (AttachedField != null) AttachedField.SetValue(_target, _value);

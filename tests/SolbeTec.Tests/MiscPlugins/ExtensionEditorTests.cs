@@ -4,7 +4,6 @@ using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
-using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.MiscPlugins.Extensions;
 using SolbeTec.Resources;
@@ -31,10 +30,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
-				// the plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
-				// settings gadgets left out: one claims a preference type the IDE's own gadget has)
-				var factory = (System.Collections.IDictionary)typeof(LayoutManager).GetField("ms_gadgetFactory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-				LayoutManager.ForEachGadgetInAssemblyDo(typeof(ExtensionEditorModule).Assembly, _t => { if (!factory.Contains(_t.Name)) factory.Add(_t.Name, _t); }, _ => { }, _ => { });
+				MarketplaceTests.RegisterPluginGadgets();
 				ExtensionEditorModule.PluginInitialised();
 				// the signed-in user the account manager holds after a sign-in (offline; their
 				// licence grants no platform)

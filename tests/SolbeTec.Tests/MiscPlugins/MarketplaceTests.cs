@@ -56,6 +56,16 @@ namespace SolbeTec.Tests.MiscPlugins
 			Assert.True(_done(), "did not happen");
 		}
 
+		/// <summary>
+		/// The plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
+		/// settings gadgets left out: one claims a preference type the IDE's own gadget has).
+		/// </summary>
+		internal static void RegisterPluginGadgets()
+		{
+			var factory = (System.Collections.IDictionary)typeof(SolbeTec.GUI.Layout.LayoutManager).GetField("ms_gadgetFactory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			SolbeTec.GUI.Layout.LayoutManager.ForEachGadgetInAssemblyDo(typeof(MarketplaceModule).Assembly, _t => { if (!factory.Contains(_t.Name)) factory.Add(_t.Name, _t); }, _ => { }, _ => { });
+		}
+
 		internal static T Module<T>() where T : SolbeTec.Plugins.IProvideIDE, new()
 		{
 			var module = new T();

@@ -29,7 +29,7 @@ namespace SolbeTec.Tests.Sequences
 			var changes = new List<string>();
 			seq.StartWatchingForChange((_s, _p) => changes.Add(_p));
 			InspectableAttribute speed = root.Children.First(e => e.Attribute.AttachedProperty?.Name == "playbackSpeed").Attribute;
-			speed.SetValue(speed.InvocationTarget, 24f);
+			speed.SetValue(24f, speed.InvocationTarget);
 
 			Assert.Equal(24f, seq.playbackSpeed);
 			Assert.Equal(24f, speed.GetValue(seq));

@@ -54,6 +54,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             m_headerPanel = new Grid();
             m_headerPanel.StyleName = "ins_collapsible_header_grid";
+            // the expand icon's column and the label's (a style gives a grid no columns)
+            m_headerPanel.GridColumnLayout = new[] { new GridLayout(16, eGridLayoutMode.DpiPixel), new GridLayout(1, eGridLayoutMode.RemainderProportion) };
             m_headerPanel.HandleMouseEvents = true;
             m_headerPanel.Top = GUIMeasurement.NativePixels(0);
             m_headerPanel.Height = GUIMeasurement.DpiPixels(kHeaderPanelHeight);
