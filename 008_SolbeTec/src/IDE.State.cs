@@ -74,10 +74,12 @@ namespace SolbeTec
 		private static Dictionary<string, List<string>> DebugServerPrefs = new Dictionary<string, List<string>>();
 
 		/// <summary>
-		/// Once a UTC day: moves CurrentDay on.
+		/// Each frame: hands the file system's finished requests to their callbacks (on this, the
+		/// main thread); once a UTC day: moves CurrentDay on.
 		/// </summary>
 		private static void Tick()
 		{
+			SolbeTec.FileAPI.FileSystem.Tick(false);
 			DateTime now = DateTime.UtcNow;
 			if (now.Date != CurrentDay.Date)
 				CurrentDay = now;

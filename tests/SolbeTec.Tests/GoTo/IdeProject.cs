@@ -51,7 +51,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_otherObject">when given, the project also holds an object of this name</param>
 		/// <param name="_font">when true, the project also holds a font fnt_main (DejaVu Sans 12, characters 32 to 127)</param>
 		/// <param name="_tileSet">when true, the project also holds a tile set ts_tiles of 16x16 tiles on a sprite spr_tiles (one 32x16 frame)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false)
+		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -69,7 +70,8 @@ namespace SolbeTec.Tests.GoTo
     {{ ""id"": {Link(_otherObject, $"objects/{_otherObject}/{_otherObject}.yy")}, ""order"": 4 }}")}{(!_font ? "" : $@",
     {{ ""id"": {Link("fnt_main", "fonts/fnt_main/fnt_main.yy")}, ""order"": 5 }}")}{(!_tileSet ? "" : $@",
     {{ ""id"": {Link("spr_tiles", "sprites/spr_tiles/spr_tiles.yy")}, ""order"": 6 }},
-    {{ ""id"": {Link("ts_tiles", "tilesets/ts_tiles/ts_tiles.yy")}, ""order"": 7 }}")} ],
+    {{ ""id"": {Link("ts_tiles", "tilesets/ts_tiles/ts_tiles.yy")}, ""order"": 7 }}")}{(_otherScript == null ? "" : $@",
+    {{ ""id"": {Link("scr_other", "scripts/scr_other/scr_other.yy")}, ""order"": 8 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [{(!_tileSet ? "" : @"{ ""resourceType"": ""GMTextureGroup"", ""resourceVersion"": ""1.3"", ""name"": ""Default"", ""isScaled"": true, ""compressFormat"": ""bz2"",
   ""loadType"": ""default"", ""directory"": """", ""autocrop"": true, ""border"": 2, ""mipsToGenerate"": 0, ""groupParent"": null, ""targets"": 0, ""customOptions"": """" }")}], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
@@ -82,6 +84,12 @@ namespace SolbeTec.Tests.GoTo
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
   ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
 
+			if (_otherScript != null)
+			{
+				Write("scripts/scr_other/scr_other.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_other"",
+  ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
+				Write("scripts/scr_other/scr_other.gml", _otherScript);
+			}
 			if (_otherObject != null)
 				Write($"objects/{_otherObject}/{_otherObject}.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""{_otherObject}"",
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],

@@ -44,12 +44,15 @@ namespace SolbeTec.Tests.MiscPlugins
 			_test(ide, project);
 		}
 
-		/// <summary>Frames of the main loop (layout, post-layout, process) until _done, for at most 20 seconds.</summary>
+		/// <summary>Frames of the main loop (main-thread work, finished file requests, layout, post-layout, process) until _done, for at most 20 seconds.</summary>
 		internal static void Pump(IdeBundles _ide, Func<bool> _done)
 		{
 			for (int i = 0; i < 1000 && !_done(); i++)
 			{
 				_ide.Layout();
+				// the work handed to the main thread (a project save's answer) and the finished file requests, as the IDE's loop runs them
+				_ide.Desk.Manager.Tick();
+				SolbeTec.FileAPI.FileSystem.Tick(false);
 				_ide.Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
 				Thread.Sleep(20);
 			}
