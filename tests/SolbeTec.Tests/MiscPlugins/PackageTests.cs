@@ -14,7 +14,7 @@ using Xunit;
 
 namespace SolbeTec.Tests.MiscPlugins
 {
-	/// <summary>The package module's local export, as the program makes it.</summary>
+	/// <summary>The package module's local export and import, as the program makes them, between two projects.</summary>
 	[Collection("CoreOS SDL")]
 	public class PackageTests
 	{
@@ -37,10 +37,10 @@ namespace SolbeTec.Tests.MiscPlugins
 			_panel.FindGadget<Button>("button_add").OnButtonClick.Throw();
 		}
 
-		// A local package of two scripts is written where the user saves it, and the exporter
-		// says so.
+		// A local package of a script and a font is written where the user saves it; importing it
+		// into another project adds both there.
 		[Fact]
-		public void ALocalPackageOfTwoScriptsIsWritten()
+		public void ALocalPackageOfTwoResourcesImportsIntoAnotherProject()
 		{
 			using var ide = new IdeBundles();
 			string dir = Directory.CreateTempSubdirectory("solbetec-package-").FullName;
@@ -54,9 +54,14 @@ namespace SolbeTec.Tests.MiscPlugins
 				SolbeTec.Core.Utils.MacroExpansion.Add("temp_directory", dir);
 				PreferencesManager.InitialiseUser(dir, "someone@example.invalid");
 				PreferencesManager.Register(typeof(SolbeTec.User.Packaging.CertificatePreferences));
+				// the project tool as the IDE's start readies it (its preferences, the resource types
+				// list it hands the tool), set to the runtime stand-in's
+				ProjectTool.Initialize();
+				ProjectTool.EnsureResourceTypesListFileCreated();
+				PreferencesManager.Set(ProjectToolPrefs.LocationOverrideName, Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime", "runtime-1.0.0.0", "bin", "ProjectTool")));
 				MarketplacePackageModule.PluginInitialised();
 				var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-				using (var project = new IdeProject(_otherScript: "player_jump(4);\n"))
+				using (var project = new IdeProject(_otherScript: "player_jump(4);\n", _font: true))
 				{
 					var module = MarketplaceTests.Module<MarketplacePackageModule>();
 					module.CreateLocalPackage();
@@ -65,17 +70,34 @@ namespace SolbeTec.Tests.MiscPlugins
 					panel.FindGadget<TextBox>("package_id_textbox").Text = "tools";
 					panel.FindGadget<TextBox>("display_name_textbox").Text = "Tools";
 					panel.FindGadget<TextBox>("publisher_name_textbox").Text = "Author";
-					SelectAndAdd(panel, project.Project.FindResourceByName("scr_player_move", typeof(GMScript)), project.Project.FindResourceByName("scr_other", typeof(GMScript)));
+					SelectAndAdd(panel, project.Project.FindResourceByName("scr_other", typeof(GMScript)), project.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 					panel.FindGadget<Button>("button_ok").OnButtonClick.Throw();
 					MarketplaceTests.Pump(ide, () => File.Exists(PickedFile.Path) && ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).Any(_w => _w.FindGadget<Button>("open_button") != null));
-					using var zip = System.IO.Compression.ZipFile.OpenRead(PickedFile.Path);
-					Assert.Contains(zip.Entries, _e => _e.FullName.EndsWith("scr_other.gml"));
-					Assert.Contains(zip.Entries, _e => _e.FullName.EndsWith("scr_player_move.gml"));
+				}
+
+				using (var other = new IdeProject(_scriptCode: "x = 1;\n"))
+				{
+					var module = MarketplaceTests.Module<MarketplacePackageModule>();
+					Assert.Null(other.Project.FindResourceByName("scr_other", typeof(GMScript)));
+					Assert.Null(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+					module.ImportLocalPackageFile(PickedFile.Path);
+					GUIBase selector = null;
+					MarketplaceTests.Pump(ide, () => (selector = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("ok_button") != null)) != null);
+					selector.FindGadget<Button>("button_add_all").OnButtonClick.Throw();
+					selector.FindGadget<Button>("ok_button").OnButtonClick.Throw();
+					MarketplaceTests.Pump(ide, () => other.Project.FindResourceByName("scr_other", typeof(GMScript)) != null);
+
+					Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(other.Dir, "scripts", "scr_other", "scr_other.gml")));
+					Assert.NotNull(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 				}
 			}
 			finally
 			{
 				NativeFileAPI.SaveFileDialog = dialog;
+				ProjectTool.EnsureResourceTypesListFileDeleted();
+				// the start's preference hooks go with this test (the next preferences load would run them)
+				PreferencesManager.OnLoaded.Remove((PreferencesManager.PreferenceLoadedEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceLoadedEvent), typeof(ProjectToolPrefs).GetMethod("UpdateProjectToolPath", BindingFlags.NonPublic | BindingFlags.Static)));
+				PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent), typeof(ProjectToolPrefs).GetMethod("OnPreferencesUpdated", BindingFlags.NonPublic | BindingFlags.Static)));
 				SolbeTec.Core.Utils.MacroExpansion.Add("temp_directory", temp);
 				Directory.Delete(dir, true);
 			}
