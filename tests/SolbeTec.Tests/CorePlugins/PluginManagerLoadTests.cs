@@ -59,12 +59,27 @@ namespace SolbeTec.Tests.CorePluginsTests
 			}
 			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
 				SolbeTec.GUI.Styles.StyleManager.Initialise();
-			IdeSetUp.Start("plugin_load_");
+			string system = IdeSetUp.Start("plugin_load_");
+			// the signed-in (offline, unlicensed) user and their preferences, whose salt reads the password preferences a
+			// plugin registers (MiscPlugins' platforms)
+			var user = SolbeTec.IDE.UserManager.GetCurrentUser();
+			SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+			var salt = typeof(PreferencesManager).GetField("m_encryptionSalt", BindingFlags.NonPublic | BindingFlags.Static);
+			object userSalt = salt.GetValue(null);
+			PreferencesManager.InitialiseUser(system, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+			// a macro of the signed configuration (MiscPlugins checks the HTML5 runner's path it names)
+			SolbeTec.Core.Utils.MacroExpansion.Add("html5_runner_path", Path.Combine(system, "scripts.html5.zip"));
 			// the style table, which the IDE's Initialise reads in before plugins load (the room editor's settings take styles)
 			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null)
 				SolbeTec.GUI.Styles.StyleManager.Initialise();
 			// the renderer and the desktop, made before the splash loads plugins (code editor 2 starts with its plugin)
 			SolbeTec.Tests.GUI.GuiDesk.StartRenderer();
+			// the window manager and the master desktop Initialise makes before the splash (the skin's bundle gives it its chrome)
+			var desk = new GuiDesk();
+			var desktop = SolbeTec.Graphics.DesktopManager.Current;
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			if (desk.Manager.GetDesktopDetails(SolbeTec.IDE.MasterDesktopID) == null)
+				SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "master", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();
@@ -92,6 +107,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 			finally
 			{
 				Directory.SetCurrentDirectory(cwd);
+				salt.SetValue(null, userSalt);
+				SolbeTec.IDE.UserManager.A(user);
 				codeEditor2Components.Clear();
 				codeEditor2Components.AddRange(components);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
@@ -106,6 +123,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
 					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
 				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
+				desk.Dispose();
+				SolbeTec.Graphics.DesktopManager.Current = desktop;
 			}
 		}
 

@@ -50,7 +50,8 @@ namespace SolbeTec.Tests.Editors
 				// the events window opens with the editor; its add button shows the events menu
 				GUIBase events = Opened(desk);
 				events.FindGadget<Button>("add_event_button").ClickButton();
-				var menu = desk.Manager.GetDesktopDetails(desk.Manager.FindContainingDesktop(events)).OnTopWindowList.OfType<ContextMenu>().Single(_m => _m.IsActive);
+				// (on the master desktop, whose chrome docks the events window)
+				var menu = desk.Manager.Desktops.SelectMany(_d => desk.Manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive);
 				((Button)menu.RetrieveEntry("create", true)).ClickButton();
 				GMEvent create = Assert.Single(player.eventList);
 				Assert.Equal(GMEvent.EV_CREATE, create.eventType);
