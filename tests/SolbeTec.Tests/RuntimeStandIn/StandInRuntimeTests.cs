@@ -43,7 +43,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		/// The runtime base folder as the signed configuration gives it, then the account code's
 		/// step that picks the runtime from the runtime list (as it runs after a sign-in).
 		/// </summary>
-		private static void ActivateStandIn()
+		internal static void ActivateStandIn()
 		{
 			MacroExpansion.Add("runtimeBaseLocation", StubRuntime);
 			// IDE.Initialise makes the runtime list before the account code fills it
