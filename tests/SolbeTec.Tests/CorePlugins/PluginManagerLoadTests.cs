@@ -93,6 +93,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 				.Select(registry => (System.Collections.IDictionary)registry.Item1.GetField(registry.Item2, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
 				.Select(registry => (registry, keys: registry.Keys.Cast<object>().ToList())).ToList();
 			var bundles = CoreApi.AllPluginBundles.ToList();
+			var loaded = bundles.Where(bundle => bundle.IsLoaded).ToList();
 			// code editor 2 starts with its plugin, once per plugin load: its components collected by an earlier start wait aside
 			var codeEditor2Components = (List<Type>)typeof(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel).GetField("ComponentTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			var components = codeEditor2Components.ToList();
@@ -112,7 +113,8 @@ namespace SolbeTec.Tests.CorePluginsTests
 				codeEditor2Components.Clear();
 				codeEditor2Components.AddRange(components);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
-				foreach (var bundle in added)
+				// (a bundle an earlier start left known but unloaded is loaded again by this one's lists)
+				foreach (var bundle in CoreApi.AllPluginBundles.Where(bundle => bundle.IsLoaded && !loaded.Contains(bundle)).ToList())
 				{
 					CoreApi.UnloadPluginBundle(bundle);
 				}

@@ -1,97 +1,58 @@
 using System.Linq;
 using System.Reflection;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
-using SolbeTec.Plugins.MiscPlugins;
 using SolbeTec.Tests.GoTo;
 using Xunit;
 
 namespace SolbeTec.Tests.MiscPlugins
 {
-	/// <summary>The program-flow module's exit path, from its request_exit_ide handler.</summary>
+	/// <summary>The program-flow module's exit path, from its request_exit_ide command once the IDE has loaded.</summary>
 	[Collection("CoreOS SDL")]
 	public class ProgramFlowTests
 	{
-		// A restart's exit request with nothing unsaved asks nothing and ends the main loop
-		// (IDE.Exiting, which the run loop checks before tearing down).
-		[Fact]
-		public void RestartRequestWithNothingUnsavedEndsTheMainLoop()
+		/// <summary>The one confirmation shown and still open, after a frame.</summary>
+		private static ConfirmDialog Shown()
 		{
-			IdeProject.SetUpIde();
-			using var project = new IdeProject();
-			string prefs = System.IO.Path.Combine(project.Dir, "prefs");
-			System.IO.Directory.CreateDirectory(prefs);
-			SolbeTec.Core.Utils.Preferences.PreferencesManager.Initialise(prefs);
-			// the file dialogs Program.Main registers for Linux
-			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
-			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			var manager = SolbeTec.IDE.WindowManager;
+			manager.UpdateLayout(1920, 1080);
+			manager.PostLayout();
+			return manager.Desktops.Select(manager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<ConfirmDialog>().Distinct().Single(_d => !_d.Closing && !_d.Destroyed);
+		}
+
+		// An exit request with unsaved changes asks to exit, then whether to save; the main loop
+		// ends (IDE.Exiting, which the run loop checks) only after the answers.
+		[Fact]
+		public void AnExitRequestWithUnsavedChangesAsksAndEndsTheMainLoopAfterTheAnswer()
+		{
 			PropertyInfo exiting = typeof(SolbeTec.IDE).GetProperty("Exiting");
-			FieldInfo startArgs = typeof(SolbeTec.IDE).GetField("ms_StartArgs", BindingFlags.NonPublic | BindingFlags.Static);
-			object args = startArgs.GetValue(null);
 			// the session timer Initialise starts (the exit sends the session's length)
 			PropertyInfo timers = typeof(SolbeTec.IDE).GetProperty("RunTimers");
 			timers.SetValue(null, timers.GetValue(null) ?? new RunTimer());
-			try
+			StartScreenTests.IdeLoaded(() =>
 			{
-				var flow = new ProgramFlowDialogs();
-				flow.Initialise(new ModulePackage(null, new object[0]));
-				project.Project.isDirty = false;
-				Assert.False(SolbeTec.IDE.Exiting);
+				using var project = new IdeProject();
+				try
+				{
+					project.Project.isDirty = true;
 
-				flow.CheckSourceControlConflictsBeforeExit(true);
+					Command.execute("request_exit_ide", false);
+					var sure = Shown();
+					Assert.Equal("Are you sure you want to exit?", sure.MessageLabel.Caption);
+					sure.Button_Yes.ClickButton();
+					Assert.False(SolbeTec.IDE.Exiting);
+					var save = Shown();
+					Assert.Equal("Do you want to save the changes to the project?", save.MessageLabel.Caption);
+					save.Button_No.ClickButton();
 
-				Assert.True(SolbeTec.IDE.Exiting);
-			}
-			finally
-			{
-				exiting.SetValue(null, false);
-				startArgs.SetValue(null, args);
-			}
-		}
-	}
-}
-
-namespace SolbeTec.Tests.MiscPlugins
-{
-	/// <summary>The exit confirmation, shown from the skin's OK/Cancel layout.</summary>
-	[Collection("CoreOS SDL")]
-	public class ExitConfirmTests : IClassFixture<SolbeTec.Tests.GUI.IdeBundles>
-	{
-		private readonly SolbeTec.Tests.GUI.IdeBundles m_ide;
-
-		public ExitConfirmTests(SolbeTec.Tests.GUI.IdeBundles _ide) => m_ide = _ide;
-
-		// An exit request (not a restart) with nothing unsaved asks first; its OK button (which
-		// answers OK) ends the main loop.
-		[Fact]
-		public void ExitRequestAsksAndOKEndsTheMainLoop()
-		{
-			using var project = new IdeProject();
-			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
-			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
-			PropertyInfo exiting = typeof(SolbeTec.IDE).GetProperty("Exiting");
-			FieldInfo startArgs = typeof(SolbeTec.IDE).GetField("ms_StartArgs", BindingFlags.NonPublic | BindingFlags.Static);
-			object args = startArgs.GetValue(null);
-			PropertyInfo timers = typeof(SolbeTec.IDE).GetProperty("RunTimers");
-			timers.SetValue(null, timers.GetValue(null) ?? new RunTimer());
-			try
-			{
-				var flow = new ProgramFlowDialogs();
-				flow.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(m_ide.Desk.Manager, flow), new object[0]));
-				project.Project.isDirty = false;
-
-				flow.CheckSourceControlConflictsBeforeExit(false);
-				m_ide.Layout();
-				Assert.False(SolbeTec.IDE.Exiting);
-				var confirm = m_ide.Details.OnTopWindowList.Concat(m_ide.Details.WindowList).OfType<SolbeTec.GUI.Gadgets.ConfirmDialog>().Single(_d => !_d.Closing);
-				m_ide.Click(confirm.Button_Yes);
-
-				Assert.True(SolbeTec.IDE.Exiting);
-			}
-			finally
-			{
-				exiting.SetValue(null, false);
-				startArgs.SetValue(null, args);
-			}
+					Assert.True(SolbeTec.IDE.Exiting);
+				}
+				finally
+				{
+					exiting.SetValue(null, false);
+					project.Project.isDirty = false;
+				}
+			});
 		}
 	}
 }

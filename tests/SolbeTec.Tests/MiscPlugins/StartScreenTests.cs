@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.CorePluginsTests;
 using Xunit;
@@ -57,6 +61,44 @@ namespace SolbeTec.Tests.MiscPlugins
 			IdeLoaded(() =>
 			{
 				Assert.Contains(PluginManager.ResourceEditorManager.ActiveModules.Keys, module => module.GetType().Name == "StartScreenModule");
+			});
+		}
+
+		// the help command starts the program's help server on 127.0.0.1 over the installed manual and opens its page
+		[Fact]
+		public void TheHelpCommandOpensTheHelpPageThroughTheLocalHelpServer()
+		{
+			IdeLoaded(() =>
+			{
+				// the user's choice: the installed English manual, served on a free port
+				var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				probe.Start();
+				int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+				probe.Stop();
+				PreferencesManager.Set("machine.General Settings.Help.Manual_Language", "English");
+				PreferencesManager.Set("machine.General Settings.Help.WebServerPort", port);
+				object help = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "HelpModule");
+				// the manual, installed where the module looks for it
+				string manual = (string)help.GetType().GetMethod("GetManualZipFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help, new object[] { null });
+				Directory.CreateDirectory(Path.GetDirectoryName(manual));
+				using (ZipArchive zip = ZipFile.Open(manual, ZipArchiveMode.Create))
+					foreach ((string name, string text) in new[] { ("index.htm", "<html>manual</html>"), ("helpdocs_keywords.json", "{}"), ("helpdocs_tags.json", "{}") })
+						using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+							writer.Write(text);
+				PreferencesManager.Set("machine.General Settings.Help.OnlineManual", false);
+				FieldInfo server = help.GetType().GetField("m_webServer", BindingFlags.NonPublic | BindingFlags.Static);
+				try
+				{
+					Command.execute("show_ide_help", "");
+
+					using var http = new HttpClient();
+					Assert.Equal("<html>manual</html>", http.GetStringAsync($"http://127.0.0.1:{port}/index.htm").Result);
+				}
+				finally
+				{
+					((SolbeTec.Core.Utils.yyWebServer)server.GetValue(null))?.DoShutdown();
+					server.SetValue(null, null);
+				}
 			});
 		}
 	}
