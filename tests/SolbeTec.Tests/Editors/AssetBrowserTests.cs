@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.Editors
 	public class AssetBrowserTests
 	{
 		[Fact]
-		public void ResourcesAreCreatedInAFolderDuplicatedFoundAndDeletedInTheAssetBrowser()
+		public void ResourcesAreCreatedInAFolderRenamedMovedDuplicatedFoundAndDeletedInTheAssetBrowser()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -59,12 +59,41 @@ namespace SolbeTec.Tests.Editors
 				var script = (GMScript)Assert.Single(tree.SelectedAssets);
 				Assert.Same(folder, script.parent);
 
+				// renamed in its node's edit box
+				Command.execute("ab_rename_resource");
+				frame();
+				// the node being renamed (the tree's own record of it) and its label's edit box
+				dynamic renaming = ((GUIBase)tree).GetType().GetField("m_renamingNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(tree);
+				TextBox edit = renaming.LabelEditTextBox;
+				edit.Text = "scr_renamed";
+				edit.OnInputComplete.Throw(edit.Text);
+				frame();
+				Assert.Equal("scr_renamed", script.name);
+
+				// moved into a second folder by dragging its node onto the folder's node
+				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
+				frame();
+				var other = (GMFolder)Assert.Single(tree.SelectedAssets);
+				tree.SelectResourceNode(script);
+				frame();
+				// the tree's row gadgets (the plugin's node type, reached by name)
+				var pool = new List<GUIBase>();
+				((GUIBase)tree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
+				Func<ResourceBase, GUIBase> row = _res => pool.First(_n => ((dynamic)_n).ViewItem?.ResId == _res);
+				var dragged = new List<GUIBase> { row(script) };
+				dragged[0].OnBeginDrag.Throw(dragged);
+				var target = row(other).RelativeContentRect;
+				row(other).OnDragOver.Throw(dragged, target.w / 2, target.h / 2);
+				row(other).OnGadgetDropped.Throw(dragged, target.w / 2, target.h / 2);
+				frame();
+				Assert.Same(other, script.parent);
+
 				// duplicated
 				Command.execute("ab_duplicate_resource");
 				frame();
 				var copy = Assert.IsType<GMScript>(Assert.Single(tree.SelectedAssets));
 				Assert.NotSame(script, copy);
-				Assert.Same(folder, copy.parent);
+				Assert.Same(other, copy.parent);
 
 				// searched by name: fewer rows, the match among them
 				int rows = tree.ItemCount;

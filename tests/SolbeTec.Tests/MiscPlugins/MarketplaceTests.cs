@@ -7,6 +7,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins.MiscPlugins.Marketplace;
 using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
@@ -43,16 +44,29 @@ namespace SolbeTec.Tests.MiscPlugins
 			_test(ide, project);
 		}
 
-		/// <summary>Frames of the main loop (layout, post-layout, process) until _done, for at most 20 seconds.</summary>
+		/// <summary>Frames of the main loop (main-thread work, finished file requests, layout, post-layout, process) until _done, for at most 20 seconds.</summary>
 		internal static void Pump(IdeBundles _ide, Func<bool> _done)
 		{
 			for (int i = 0; i < 1000 && !_done(); i++)
 			{
 				_ide.Layout();
+				// the work handed to the main thread (a project save's answer) and the finished file requests, as the IDE's loop runs them
+				_ide.Desk.Manager.Tick();
+				SolbeTec.FileAPI.FileSystem.Tick(false);
 				_ide.Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
 				Thread.Sleep(20);
 			}
 			Assert.True(_done(), "did not happen");
+		}
+
+		/// <summary>
+		/// The plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
+		/// settings gadgets left out: one claims a preference type the IDE's own gadget has).
+		/// </summary>
+		internal static void RegisterPluginGadgets()
+		{
+			var factory = (System.Collections.IDictionary)typeof(SolbeTec.GUI.Layout.LayoutManager).GetField("ms_gadgetFactory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			SolbeTec.GUI.Layout.LayoutManager.ForEachGadgetInAssemblyDo(typeof(MarketplaceModule).Assembly, _t => { if (!factory.Contains(_t.Name)) factory.Add(_t.Name, _t); }, _ => { }, _ => { });
 		}
 
 		internal static T Module<T>() where T : SolbeTec.Plugins.IProvideIDE, new()
@@ -83,6 +97,47 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal("Marketplace_NoPublisherMessage", dialog.MessageLabel.LocalisationCaption);
 				Assert.Null(SolbeTec.IDE.CurrentUser.Publisher);
 				dialog.Close(eWindowCloseReason.Cancel);
+			});
+		}
+		// The library ("assets") lists the assets of the user's manifest that were downloaded, each
+		// in a row from the skin's item layout.
+		[Fact]
+		public void TheLibraryListsTheManifestsAssetsInItsRows()
+		{
+			WithProject((ide, project) =>
+			{
+				// the manifest a store answer would give (the stand-in refuses it), set by the test
+				var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+				var field = typeof(SolbeTec.User.CurrentUser).GetField("m_manifest", flags);
+				dynamic manifest = Activator.CreateInstance(field.FieldType, true);
+				var ext = new SolbeTec.User.MarketplaceExtension { Name = "Tools", PackageName = "com.example.tools", PublisherName = "Author", Category = "Scripts", Version = "1.0.0", Screenshots = new string[0] };
+				manifest.Extensions = new System.Collections.Generic.Dictionary<string, SolbeTec.User.MarketplaceExtension> { [ext.PackageName] = ext };
+				field.SetValue(SolbeTec.IDE.CurrentUser, (object)manifest);
+				// downloaded before with its icon (offline, the library lists only what has a local file)
+				string assets = MacroExpansion.Expand("${user_directory}/Marketplace/Assets.json");
+				Directory.CreateDirectory(Path.GetDirectoryName(assets));
+				string icon = MacroExpansion.Expand("${user_cache_directory}/Marketplace/com.example.tools_ICON.png");
+				Directory.CreateDirectory(Path.GetDirectoryName(icon));
+				File.WriteAllBytes(icon, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+				File.WriteAllText(assets, "[{\"package\":\"com.example.tools\",\"version\":\"1.0.0\",\"filename\":\"tools.yymps\",\"downloaded\":true}]");
+				try
+				{
+					var module = new MarketplaceModule();
+					module.Initialise(new SolbeTec.Plugins.ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), new object[] { "assets" }));
+					var list = (TableListBox)typeof(MarketplaceLibrary).GetField("m_assetsContainer", flags).GetValue(MarketplaceModule.Library);
+					Pump(ide, () => list.ItemCount == 1);
+
+					var node = (AssetListNode)list.GetRow(0).GetGadget(0);
+					Assert.Equal("Tools", node.Title.Caption);
+					Assert.Equal("Author", node.Author.Caption);
+				}
+				finally
+				{
+					field.SetValue(SolbeTec.IDE.CurrentUser, null);
+					File.Delete(assets);
+					File.Delete(icon);
+					typeof(MarketplaceModule).GetField("ms_purchasedLibrary", flags).SetValue(null, null);
+				}
 			});
 		}
 	}

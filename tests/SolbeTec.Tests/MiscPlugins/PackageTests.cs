@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Core.CoreOS.FileAPI;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins.MiscPlugins.MarketplacePackage;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>The package module's local export and import, as the program makes them, between two projects.</summary>
+	[Collection("CoreOS SDL")]
+	public class PackageTests
+	{
+		/// <summary>The save dialog as the user answers it: the path the test picked.</summary>
+		public sealed class PickedFile : ISaveFileDialog
+		{
+			public static string Path;
+			public string InitialDirectory { get; set; }
+			public string FileName { get; set; }
+			public System.Collections.Generic.List<Tuple<string, string>> Filters { get; set; } = new System.Collections.Generic.List<Tuple<string, string>>();
+			public string MessageString { get; set; }
+			public Func<string> FindInitialDirectoryStrategy { get; set; }
+			public void ShowDialog(FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror) => _oncomplete(Path, null);
+		}
+
+		private static void SelectAndAdd(GUIBase _panel, params ResourceBase[] _resources)
+		{
+			var tree = _panel.FindGadget<SolbeTec.GUI.Gadgets.ResourceSelectorTreeView>("source_treeview");
+			TreeView.VisitNodes(tree.RootNode, _n => { if (_resources.Contains(_n.Tag)) tree.SelectedNodes.Add(_n); });
+			_panel.FindGadget<Button>("button_add").OnButtonClick.Throw();
+		}
+
+		// A local package of a script and a font is written where the user saves it; importing it
+		// into another project adds both there.
+		[Fact]
+		public void ALocalPackageOfTwoResourcesImportsIntoAnotherProject()
+		{
+			using var ide = new IdeBundles();
+			string dir = Directory.CreateTempSubdirectory("solbetec-package-").FullName;
+			PickedFile.Path = Path.Combine(dir, "tools.yymps");
+			var dialog = NativeFileAPI.SaveFileDialog;
+			string temp = SolbeTec.Core.Utils.MacroExpansion.Expand("${temp_directory}");
+			NativeFileAPI.SaveFileDialog = new PickedFile();
+			try
+			{
+				// where the IDE keeps its temporary files
+				SolbeTec.Core.Utils.MacroExpansion.Add("temp_directory", dir);
+				PreferencesManager.InitialiseUser(dir, "someone@example.invalid");
+				PreferencesManager.Register(typeof(SolbeTec.User.Packaging.CertificatePreferences));
+				// the project tool as the IDE's start readies it (its preferences, the resource types
+				// list it hands the tool), set to the runtime stand-in's
+				ProjectTool.Initialize();
+				ProjectTool.EnsureResourceTypesListFileCreated();
+				PreferencesManager.Set(ProjectToolPrefs.LocationOverrideName, Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime", "runtime-1.0.0.0", "bin", "ProjectTool")));
+				MarketplacePackageModule.PluginInitialised();
+				var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+				using (var project = new IdeProject(_otherScript: "player_jump(4);\n", _font: true))
+				{
+					var module = MarketplaceTests.Module<MarketplacePackageModule>();
+					module.CreateLocalPackage();
+					object exporter = typeof(MarketplacePackageModule).GetField("ms_packageExporter", flags).GetValue(null);
+					var panel = ((TabItem)exporter.GetType().GetField("m_activeTab", flags).GetValue(exporter)).TabPanel;
+					panel.FindGadget<TextBox>("package_id_textbox").Text = "tools";
+					panel.FindGadget<TextBox>("display_name_textbox").Text = "Tools";
+					panel.FindGadget<TextBox>("publisher_name_textbox").Text = "Author";
+					SelectAndAdd(panel, project.Project.FindResourceByName("scr_other", typeof(GMScript)), project.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+					panel.FindGadget<Button>("button_ok").OnButtonClick.Throw();
+					MarketplaceTests.Pump(ide, () => File.Exists(PickedFile.Path) && ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).Any(_w => _w.FindGadget<Button>("open_button") != null));
+				}
+
+				using (var other = new IdeProject(_scriptCode: "x = 1;\n"))
+				{
+					var module = MarketplaceTests.Module<MarketplacePackageModule>();
+					Assert.Null(other.Project.FindResourceByName("scr_other", typeof(GMScript)));
+					Assert.Null(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+					module.ImportLocalPackageFile(PickedFile.Path);
+					GUIBase selector = null;
+					MarketplaceTests.Pump(ide, () => (selector = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("ok_button") != null)) != null);
+					selector.FindGadget<Button>("button_add_all").OnButtonClick.Throw();
+					selector.FindGadget<Button>("ok_button").OnButtonClick.Throw();
+					MarketplaceTests.Pump(ide, () => other.Project.FindResourceByName("scr_other", typeof(GMScript)) != null);
+
+					Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(other.Dir, "scripts", "scr_other", "scr_other.gml")));
+					Assert.NotNull(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+				}
+			}
+			finally
+			{
+				NativeFileAPI.SaveFileDialog = dialog;
+				ProjectTool.EnsureResourceTypesListFileDeleted();
+				// the start's preference hooks go with this test (the next preferences load would run them)
+				PreferencesManager.OnLoaded.Remove((PreferencesManager.PreferenceLoadedEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceLoadedEvent), typeof(ProjectToolPrefs).GetMethod("UpdateProjectToolPath", BindingFlags.NonPublic | BindingFlags.Static)));
+				PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent), typeof(ProjectToolPrefs).GetMethod("OnPreferencesUpdated", BindingFlags.NonPublic | BindingFlags.Static)));
+				SolbeTec.Core.Utils.MacroExpansion.Add("temp_directory", temp);
+				Directory.Delete(dir, true);
+			}
+		}
+	}
+}
