@@ -28,11 +28,12 @@ namespace SolbeTec.Tests.MiscPlugins
 				var path = new GMPath { name = "pth_route" };
 				project.Project.AddResource(path);
 				var module = new InspectorModule();
-				// (selected first: the inspector opens on the last selection, which an earlier project's may be)
+				// (selected before too: the inspector opens on the last selection, which may be an earlier project's)
 				InspectorManager.InspectSingle(path);
 				try
 				{
 					module.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), null));
+					InspectorManager.InspectSingle(path);
 					ide.Layout();
 
 					var rows = new List<GUIBase>();
