@@ -624,11 +624,11 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         {
             if (m_progressType != null)
             {
-                // The bar id is captured when the lambda runs, not now. m_progressType is set to
-                // null right after, so the lambda may see null.
+                // The bar id is taken now: m_progressType is set to null right after.
+                string progressType = m_progressType;
                 WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(() =>
                 {
-                    m_windowMan.CompleteProgressBar(m_progressType);
+                    m_windowMan.CompleteProgressBar(progressType);
                 }));
             }
 
