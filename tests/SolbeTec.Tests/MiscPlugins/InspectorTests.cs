@@ -28,8 +28,11 @@ namespace SolbeTec.Tests.MiscPlugins
 				var path = new GMPath { name = "pth_route" };
 				project.Project.AddResource(path);
 				var module = new InspectorModule();
+				var dropSelection = typeof(InspectorManager).GetMethod("OnProjectClosed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 				try
 				{
+					// the selection an earlier project left is dropped, as the IDE drops it when a project closes
+					dropSelection.Invoke(null, null);
 					module.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), null));
 					InspectorManager.InspectSingle(path);
 					ide.Layout();
@@ -45,6 +48,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				finally
 				{
 					module.Dispose();
+					dropSelection.Invoke(null, null);
 				}
 			});
 		}
