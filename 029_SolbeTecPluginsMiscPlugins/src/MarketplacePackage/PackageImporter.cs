@@ -624,6 +624,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
         {
             if (m_progressType != null)
             {
+                // The bar id is taken now: m_progressType is set to null right after.
                 string progressType = m_progressType;
                 WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(() =>
                 {
