@@ -151,7 +151,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>
         /// Shows the document tab of a resource: the one this control has for it, or a new
         /// content tab added at the end, which holds the second code editor on the resource's text
-        /// when that editor is on (the text tab of this set is not built: its frame is a
+        /// when that editor is on, else the first one on a note's text (the text tab of this set is not built: its frame is a
         /// prototype, see the README).
         /// </summary>
         public Documents2.DocumentTabItem OpenDocumentTab2(SolbeTec.Resources.ResourceBase _resource)
@@ -162,6 +162,8 @@ namespace SolbeTec.GUI.Gadgets
                 tab = new Documents2.ContentDocumentTabItem(_resource);
                 if (TextEditor2.TextEditorPanel.IsEnabled && _resource is SolbeTec.Resources.IProvideText)
                     tab.TabPanel.AddChildGadget(new TextEditor2.DocumentPreviewWindow(_resource, _resource) { Left = GUIMeasurement.ZeroNativePixels, Top = GUIMeasurement.ZeroNativePixels, Right = GUIMeasurement.ZeroNativePixels, Bottom = GUIMeasurement.ZeroNativePixels });
+                else if (!TextEditor2.TextEditorPanel.IsEnabled && _resource is SolbeTec.Resources.GMNotes notes)
+                    tab.TabPanel.AddChildGadget(Documents.TextDocumentTabs.TextEditorOn(notes, SolbeTec.Resources.ResourceFilePaths.GetFullNotesPath(notes)));
                 AddTab(tab);
             }
             ActivateTab(tab);

@@ -64,6 +64,18 @@ namespace SolbeTec.GUI.Gadgets.Documents
         }
 
         /// <summary>
+        /// A code editor panel on the file _document of _resource, its text read from disk (a
+        /// note's content tab holds it while the second code editor is off).
+        /// </summary>
+        public static TextEditorPanel TextEditorOn(SolbeTec.Resources.ResourceBase _resource, string _document)
+        {
+            string text = null;
+            SolbeTec.FileAPI.FileSystem.ReadText(_document, (_result, _progress) => { text = (string)_result; }, null).wait();
+            return new TextEditorPanel { Left = GUIMeasurement.ZeroNativePixels, Top = GUIMeasurement.ZeroNativePixels, Right = GUIMeasurement.ZeroNativePixels, Bottom = GUIMeasurement.ZeroNativePixels,
+                DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, _resource, null, text ?? "", SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false) };
+        }
+
+        /// <summary>
         /// As above, the tab standing for _resource (or its part _subResource).
         /// </summary>
         public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, string _contents, IDocumentSettings _settings, bool _readOnly, bool _debuggerView = false, bool _activate = true)
