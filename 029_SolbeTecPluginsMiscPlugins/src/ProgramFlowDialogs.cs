@@ -1164,7 +1164,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     }
                 }
 
-                ProjectManager.SaveProject(project, (_project, _success, _e) =>
+                ProjectManager.FullSaveProject(project, (_project, _success, _e) =>
                 {
                     // Without relocation the project keeps pointing at its previous path after
                     // saving a copy.
@@ -1186,7 +1186,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     // above.
                     IDE.UnblockInput();
                     IDE.SaveProjectComplete(_success);
-                });
+                }, null);
             }
 		}
 
