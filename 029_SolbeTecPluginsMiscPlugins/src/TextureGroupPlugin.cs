@@ -829,7 +829,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			// The "empty" placeholder is detached before RemoveAllNodes(true), so it is kept for
 			// reuse. It is destroyed only in Dispose.
-			m_nodeSprites.RemoveNode(m_nodeSpritesEmpty);
+			m_nodeSprites.RemoveNode(m_nodeSpritesEmpty, false);
 			m_nodeSprites.RemoveAllNodes(true);
 			IEnumerable<GMSprite> sprs = ResourcesHelper.RetrieveResourceListByType<GMSprite>().Where(spr => spr.textureGroupId == CurrentGroup).OrderBy(res => res.name);
 			foreach (GMSprite spr in sprs)
@@ -842,7 +842,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				m_resourceMenu.AttachToGadget(node, true);
 			}
 
-			m_nodeTilesets.RemoveNode(m_nodeTilesetsEmpty);
+			m_nodeTilesets.RemoveNode(m_nodeTilesetsEmpty, false);
 			m_nodeTilesets.RemoveAllNodes(true);
 			IEnumerable<GMTileSet> tilesets = ResourcesHelper.RetrieveResourceListByType<GMTileSet>().Where(ts => ts.textureGroupId == CurrentGroup).OrderBy(res => res.name);
 			foreach (GMTileSet ts in tilesets)
@@ -855,7 +855,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 				m_resourceMenu.AttachToGadget(node, true);
 			}
 
-			m_nodeFonts.RemoveNode(m_nodeFontsEmpty);
+			m_nodeFonts.RemoveNode(m_nodeFontsEmpty, false);
 			m_nodeFonts.RemoveAllNodes(true);
 			IEnumerable<GMFont> fonts = ResourcesHelper.RetrieveResourceListByType<GMFont>().Where(fnt => fnt.textureGroupId == CurrentGroup).OrderBy(res => res.name);
 			foreach (GMFont fnt in fonts)

@@ -830,6 +830,8 @@ namespace SolbeTec.Resources
 			Changeable.ThrowChangeIn(m_watchedProperties, _property, _object);
 			if (Owner != null) Owner.Throw_Change(_property, _object, _setDirty);
 			else if (mParent != null && _setDirty && GetHostedFilePath() == mParent.GetHostedFilePath() && !(mParent is GMProject)) mParent.Throw_Change(_property, _object, _setDirty);
+			// the project's watchers hear of every change in its resources
+			else if (project != null && project != this) Changeable.ThrowChangeIn(project.m_watchedProperties, _property, _object);
 		}
 
 		public void StartWatchingForChange(ChangedEventCallback _callback, string _property = null)

@@ -583,6 +583,12 @@ namespace SolbeTec.GUI.Gadgets
             OnNodeGadgetAdded.Throw(_gadget);
         }
 
+        // nodes given in a node's layout go under it
+        public override void AddChildGadget(GUIBase _gadget, int _index = -1)
+        {
+            if (_gadget is TreeViewNode node) AddNode(node, _index); else base.AddChildGadget(_gadget, _index);
+        }
+
         //---------------------------------------------------------------------------
         public void AddNode(TreeViewNode _node, int _index = -1)
         {

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Styles;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.CorePluginsTests;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	[Collection("CoreOS SDL")]
+	public class TextureGroupTests
+	{
+		// The texture groups' window (manage_texture_groups): its add button makes a group; the asset
+		// explorer its explorer button opens puts the sprite picked there in it, and its tree lists it.
+		[Fact]
+		public void ATextureGroupMadeAndASpritePutInIt()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// this part's styles (the size of the explorer's items), as the skin's bundle gives them
+				string styles = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "MiscProject.json");
+				StyleManager.Load(styles).wait();
+				try
+				{
+					// IDE.Initialise's shortcut manager (the explorer's list reads held hotkeys), once per process
+					if (KeyboardShortcutManager.CurrentCombo == null)
+						KeyboardShortcutManager.Initialize();
+					// the workspace the window opens in
+					misc.Desk.Manager.OpenLocalisedWorkspaceTab("TextureGroups_Title");
+					Command.execute("manage_texture_groups");
+					misc.Pump(() => misc.Find<Button>("btn_addnew") != null);
+					misc.Click(misc.Find<Button>("btn_addnew"));
+					GMTextureGroup group = misc.Project.Project.TextureGroups.Single(_g => _g.name == "texgroup");
+
+					misc.Click(misc.Find<Button>("btn_explorer"));
+					GMSprite sprite = ResourcesHelper.RetrieveResourceListByType<GMSprite>().Single();
+					var items = new List<GUIBase>();
+					misc.Pump(() => { items.Clear(); misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).ToList().ForEach(_w => _w.FindGadgets(typeof(ListViewItem), items, true, true)); return items.Any(_i => _i.Tag == sprite); });
+					misc.Click(items.First(_i => _i.Tag == sprite));
+
+					Assert.Same(group, sprite.textureGroupId);
+					var sprites = misc.Find<TreeViewNode>("node_sprites");
+					misc.Pump(() => sprites.Nodes.Any(_n => _n.Tag == sprite));
+				}
+				finally { StyleManager.Unload(styles).wait(); }
+			});
+		}
+	}
+}
