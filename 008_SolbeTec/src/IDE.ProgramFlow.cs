@@ -55,12 +55,11 @@ namespace SolbeTec
 		}
 
 		/// <summary>
-		/// The same check for the project file found in _folder.
+		/// The same check for an extracted project file (the importer's).
 		/// </summary>
-		public static bool CheckForNewProjectFormat(string _folder)
+		public static bool CheckForNewProjectFormat(string _projectPath)
 		{
-			string yyp = Directory.EnumerateFiles(_folder, "*.yyp", SearchOption.AllDirectories).FirstOrDefault();
-			return yyp != null && IsProjectInLatestFormat(yyp);
+			return IsProjectInLatestFormat(_projectPath);
 		}
 
 		/// <summary>

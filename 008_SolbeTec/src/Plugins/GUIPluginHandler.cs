@@ -72,6 +72,7 @@ public static class GUIPluginHandler
         if (darkSkin != currentSkin && currentSkin != null)
             RegisterSkinFiles(currentSkin);
 
+        StyleManager.SetSkinDefaults();
         // Raised only after skin folders and their files are registered, as listeners expect.
         OnGuiPluginLoaded.Throw();
     }

@@ -616,7 +616,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 	       m_userTemplates.Clear();
 
 	       // scan for .yyz files in ${my_template_projects_directory}
-	       string myTemplatesDir = PreferencesManager.Get<string>("machine.General Settings.Paths.IDE.MyTemplateProjectsFolder");
+	       string myTemplatesDir = MacroExpansion.Expand(PreferencesManager.Get<string>("machine.General Settings.Paths.IDE.MyTemplateProjectsFolder"));
 	       // Only one folder level is searched: each direct subfolder of the templates folder is
 	       // checked for .yyz files directly inside it.
 	       var templateDirs = Directory.GetDirectories(myTemplatesDir, "*", SearchOption.TopDirectoryOnly);

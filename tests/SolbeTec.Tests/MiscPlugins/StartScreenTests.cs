@@ -4,8 +4,12 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
+using SolbeTec.Resources;
 using SolbeTec.Tests.CorePluginsTests;
 using Xunit;
 
@@ -27,6 +31,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
 				global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
 				// the code editor core behind every text box, which Initialise starts before the splash
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
@@ -53,6 +58,24 @@ namespace SolbeTec.Tests.MiscPlugins
 					SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.ClearListeners();
 				}
 			});
+		}
+
+		/// <summary>Frames of the main loop until _done, for at most 20 seconds.</summary>
+		private static void Pump(Func<bool> _done)
+		{
+			var manager = SolbeTec.IDE.WindowManager;
+			for (int i = 0; i < 1000 && !_done(); i++)
+			{
+				manager.Tick();
+				manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				manager.UpdateLayout(1024, 768);
+				manager.PostLayout();
+				manager.Process(TimeSpan.FromMilliseconds(20));
+				SolbeTec.FileAPI.FileSystem.Tick(false);
+				Command.execute("ide_tick");
+				System.Threading.Thread.Sleep(10);
+			}
+			Assert.True(_done(), "did not happen");
 		}
 
 		[Fact]
@@ -98,6 +121,65 @@ namespace SolbeTec.Tests.MiscPlugins
 				{
 					((SolbeTec.Core.Utils.yyWebServer)server.GetValue(null))?.DoShutdown();
 					server.SetValue(null, null);
+				}
+			});
+		}
+
+		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
+		// the project made from the template opens, and the start page lists it among the recent projects
+		[Fact]
+		public void ANewProjectFromTheBlankTemplateOpensAndIsListedInRecentProjects()
+		{
+			IdeLoaded(() =>
+			{
+				// the folders the IDE's macros name: the user's projects (with its templates folder), the
+				// program's (where the blank templates ship), temporary files, caches and the user's local files
+				string dir = MacroExpansion.Expand("${system_directory}"), projects = Path.Combine(dir, "Projects"), exe = MacroExpansion.Expand("${exe_path}");
+				var macros = new[] { ("my_projects_directory", projects), ("my_template_projects_directory", "${my_projects_directory}/Templates"), ("exe_path", PluginManagerLoadTests.IdeOutput),
+					("temp_directory", dir + "/Temp"), ("ide_cache_directory", dir + "/Cache"), ("local_directory", dir + "/Local") };
+				foreach ((string name, string value) in macros)
+					MacroExpansion.Add(name, value);
+				Directory.CreateDirectory(Path.Combine(projects, "Templates"));
+				// the recent projects the sign-in reads
+				RecentProjects.Load();
+				var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+				object start = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "StartScreenModule");
+				GUIBase Panel(string _field)
+				{
+					object panel = start.GetType().GetField(_field, flags).GetValue(start);
+					return (GUIBase)((dynamic)panel).RootPanel;
+				}
+				try
+				{
+					var tour = ((GUIBase)start.GetType().GetField("m_rootGrid", flags).GetValue(start)).FindGadget("button_new");
+					((Button)tour.GetType().GetField("m_button").GetValue(tour)).OnButtonClick.Throw();
+					GUIBase root = Panel("m_newProjectPanel");
+					root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
+					root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
+					root.FindGadget<TextBox>("name_textbox").Text = "Blank";
+					root.FindGadget<FileInputGadget>("location_browse").TextBox.Text = projects;
+					root.FindGadget<Button>("go_button").ClickButton();
+
+					string yyp = Path.Combine(projects, "Blank", "Blank.yyp");
+					Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
+					Assert.True(File.Exists(Path.Combine(projects, "Blank", "options", "main", "options_main.yy")));
+					Command.execute("show_start_page");
+					var labels = new System.Collections.Generic.List<GUIBase>();
+					Panel("m_recentProjects").FindGadgets(typeof(Label), labels, true, true);
+					Assert.Contains(labels, label => ((Label)label).Caption == yyp);
+				}
+				finally
+				{
+					SolbeTec.IDE.CloseProjectImmediate();
+					// the recent projects go back to unread, their project-loaded listener with them
+					typeof(SolbeTec.IDE.ProjectLoadedEvent).GetField("m_withMessage", flags).GetValue(SolbeTec.IDE.OnProjectLoaded).GetType().GetMethod("RemoveTarget")
+						.Invoke(typeof(SolbeTec.IDE.ProjectLoadedEvent).GetField("m_withMessage", flags).GetValue(SolbeTec.IDE.OnProjectLoaded), new[] { typeof(RecentProjects).GetNestedType("<>c", BindingFlags.NonPublic).GetField("<>9").GetValue(null) });
+					typeof(RecentProjects).GetField("ms_listening", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+					typeof(RecentProjects).GetProperty("HasLoaded").SetValue(null, false);
+					((System.Collections.IList)typeof(RecentProjects).GetField("ms_list", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+					foreach ((string name, string value) in macros)
+						MacroExpansion.Remove(name);
+					MacroExpansion.Add("exe_path", exe);
 				}
 			});
 		}
