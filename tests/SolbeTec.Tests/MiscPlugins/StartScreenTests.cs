@@ -67,7 +67,6 @@ namespace SolbeTec.Tests.MiscPlugins
 			for (int i = 0; i < 1000 && !_done(); i++)
 			{
 				manager.Tick();
-				manager.PreProcess(TimeSpan.FromMilliseconds(20));
 				manager.UpdateLayout(1024, 768);
 				manager.PostLayout();
 				manager.Process(TimeSpan.FromMilliseconds(20));

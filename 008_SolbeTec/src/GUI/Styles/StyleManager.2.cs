@@ -293,10 +293,10 @@ namespace SolbeTec.GUI.Styles
                             }
                             else
                             {
-                                // Only Value is replaced; OriginalValue and Converted keep their
-                                // old state, so Reset returns to the first file's value and an
-                                // already converted entry is not converted again.
+                                // Only Value is replaced, so Reset returns to the first file's
+                                // value; the new value is converted again when next set.
                                 youngster.Value = value.Value;
+                                youngster.Converted = false;
                             }
                         }
                     }
