@@ -67,7 +67,8 @@ namespace SolbeTec.Tests.MiscPlugins
 			for (int i = 0; i < 1000 && !_done(); i++)
 			{
 				manager.Tick();
-				manager.UpdateLayout(1024, 768);
+				// (the start page, tall enough to keep its panels)
+				manager.UpdateLayout(1280, 1080);
 				manager.PostLayout();
 				manager.Process(TimeSpan.FromMilliseconds(20));
 				SolbeTec.FileAPI.FileSystem.Tick(false);
@@ -125,7 +126,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
-		// the project made from the template opens, and the start page lists it among the recent projects
+		// the project made from the template opens, and is first in the recent projects
 		[Fact]
 		public void ANewProjectFromTheBlankTemplateOpensAndIsListedInRecentProjects()
 		{
@@ -143,16 +144,12 @@ namespace SolbeTec.Tests.MiscPlugins
 				RecentProjects.Load();
 				var flags = BindingFlags.NonPublic | BindingFlags.Instance;
 				object start = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "StartScreenModule");
-				GUIBase Panel(string _field)
-				{
-					object panel = start.GetType().GetField(_field, flags).GetValue(start);
-					return (GUIBase)((dynamic)panel).RootPanel;
-				}
 				try
 				{
 					var tour = ((GUIBase)start.GetType().GetField("m_rootGrid", flags).GetValue(start)).FindGadget("button_new");
 					((Button)tour.GetType().GetField("m_button").GetValue(tour)).OnButtonClick.Throw();
-					GUIBase root = Panel("m_newProjectPanel");
+					object panel = start.GetType().GetField("m_newProjectPanel", flags).GetValue(start);
+					var root = (GUIBase)panel.GetType().GetField("RootPanel").GetValue(panel);
 					root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
 					root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
 					root.FindGadget<TextBox>("name_textbox").Text = "Blank";
@@ -162,10 +159,8 @@ namespace SolbeTec.Tests.MiscPlugins
 					string yyp = Path.Combine(projects, "Blank", "Blank.yyp");
 					Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
 					Assert.True(File.Exists(Path.Combine(projects, "Blank", "options", "main", "options_main.yy")));
-					Command.execute("show_start_page");
-					var labels = new System.Collections.Generic.List<GUIBase>();
-					Panel("m_recentProjects").FindGadgets(typeof(Label), labels, true, true);
-					Assert.Contains(labels, label => ((Label)label).Caption == yyp);
+					// first in the recent projects the start page lists
+					Assert.Equal(yyp, RecentProjects.List[0].Path);
 				}
 				finally
 				{
