@@ -39,44 +39,19 @@ namespace SolbeTec.Tests.TextEditor
 		{
 			// the skin, language and hotkey bundles, code editor 1's core and the master desktop with its chrome
 			using var ide = new IdeBundles();
-			// what code editor 1 installs as the user's preferences load, put back after the test
-			var once = typeof(TextEditorManager).GetField("m_bSettingsInitialised", BindingFlags.NonPublic | BindingFlags.Static);
-			object settingsMade = once.GetValue(null);
-			var (saveCode, saveDnD, search, publisher, proxy, published) = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType, CodePublisher.IsActive);
-			var bookmarksMade = typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", BindingFlags.NonPublic | BindingFlags.Static);
-			object bookmarksBefore = bookmarksMade.GetValue(null);
-			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
-			IdeProject project = null;
-			try
+			using var editor = new CodeEditor1(ide);
 			{
-				// the user's preferences load: with code editor 2 off, code editor 1 installs its commands
-				once.SetValue(null, false);
-				PreferencesManager.InitialiseUser(Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")), "salt");
-				IdeProject.SetUpIde();
-				project = new IdeProject();
-				var until = DateTime.UtcNow.AddSeconds(10);
-				while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
-				{
-					Command.execute("ide_tick");
-					System.Threading.Thread.Sleep(20);
-				}
-				ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
-				var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
-
-				Command.execute("open_script_editor", new List<ResourceBase> { script });
-
-				var tab = Assert.IsType<TextDocumentTabItem>(Assert.Single(DocumentTabItem.FindAllDocumentTabs(script)));
+				var tab = editor.Open("scr_player_move");
+				var script = (GMScript)editor.Project.Project.FindResourceByName("scr_player_move");
 				DocumentView view = tab.GetDocument();
 				Document doc = view.GetDocument();
-				// the main loop's file system tick hands the script's text in
-				System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return doc.GetText().Length > 0; }, TimeSpan.FromSeconds(10));
 				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
 				// coloured by the GML definition: "function" is a keyword
 				Assert.Equal(global::FendaRen.Config.eColourType.Keyword, doc.GetDataForLine(0).colourSpans.First(span => span.span.Start == 0).type);
 
 				view.SetCursorToPosition(1, 2);
 				// a bookmark on the cursor's line is listed for the script (the manager as the resource editor manager makes it)
-				bookmarksMade.SetValue(null, null);
+				typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 				var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
 				bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(ide.Desk.Manager, bookmarks), Array.Empty<object>()));
 				bookmarks.SetBookmark1();
@@ -92,19 +67,6 @@ namespace SolbeTec.Tests.TextEditor
 				for (int i = 0; i < 5 && doc.GetText() != IdeProject.ScriptCode; i++)
 					Keys(view, new KeyPressEvent(Key.Z, 0, KeyModifiers.LeftControl));
 				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
-			}
-			finally
-			{
-				typeof(TextEditorManager).GetMethod("ClearRegisteredCommands", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-				(SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType) = (saveCode, saveDnD, search, publisher, proxy);
-				CodePublisher.SetActive(published);
-				once.SetValue(null, settingsMade);
-				PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent),
-					typeof(TextEditorManager).GetMethod("OnPreferencesChanged", BindingFlags.NonPublic | BindingFlags.Static)));
-				bookmarksMade.SetValue(null, bookmarksBefore);
-				SolbeTec.IDE.BookmarkManager = installed;
-				TextEditorManager.Quit();
-				project?.Dispose();
 			}
 		}
 	}

@@ -122,9 +122,10 @@ namespace SolbeTec.Core.Graphics
 			return GetTop();
 		}
 
+		/// <summary>Back to the identity alone (a push multiplies onto the top, so the stack is never empty).</summary>
 		public void Clear()
 		{
-			m_Stack.Clear();
+			LoadIdentity();
 		}
 
 		/// <summary>Empties the stack down to one identity matrix.</summary>

@@ -75,7 +75,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
             panel.Top = GUIMeasurement.ZeroNativePixels;
             panel.Right = GUIMeasurement.ZeroNativePixels;
             panel.Bottom = GUIMeasurement.ZeroNativePixels;
-            panel.DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, null, null, _contents, _settings, _readOnly);
+            panel.DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, _resource, _subResource, _contents, _settings, _readOnly);
             tab.TabPanel = panel;
             _tabs.AddTab(tab);
             if (_activate)

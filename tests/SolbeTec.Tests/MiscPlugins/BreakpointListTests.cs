@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Core.CoreOS.Graphics;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Plugins.MiscPlugins;
+using SolbeTec.Tests.GUI;
+using SolbeTec.Tests.TextEditor;
+using SolbeTec.TextEditor;
+using Xunit;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>Code editor 1's gutter with MiscPlugins' breakpoint gutter plugin, and the breakpoint manager's list.</summary>
+	[Collection("CoreOS SDL")]
+	public class BreakpointListTests
+	{
+		private static (string, int)[] Sizes(int _w, int _h) => new[] { ("cloud.Text Editors.DefaultWindowWidth", _w), ("cloud.Text Editors.DefaultWindowHeight", _h),
+			("cloud.Text Editors.MinWindowWidth", _w / 4), ("cloud.Text Editors.MinWindowHeight", _h / 4) };
+
+		// a click in the breakpoint column on the caret's line toggles a breakpoint there, which the list shows
+		[Fact]
+		public void ABreakpointToggledInTheGutterIsListed()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			// MiscPlugins' gutter plugins (bookmarks, breakpoints, line numbers), as the code editor takes a loaded plugin's
+			var gutters = typeof(BreakpointGutterPlugin).Assembly.DefinedTypes.Where(_t => _t.GetInterface(nameof(IGutterPlugin)) != null)
+				.Select(_t => (IGutterPlugin)Activator.CreateInstance(_t)).ToList();
+			// the module as the resource editor manager makes it, its toggle command bound to it
+			var manager = new BreakpointManager();
+			var toggle = typeof(BreakpointManager).GetMethod(nameof(BreakpointManager.ToggleBreakpoint));
+			var function = toggle.GetCustomAttribute<global::CorePlugins.Attributes.PluginFunction>();
+			long command = Command.add(new SolbeTec.Plugins.Attributes.Function(function.name, function.command, function.description, "function") { method = new MethodContainer(toggle) }, manager);
+			try
+			{
+				// as MiscPlugins' Initialise registers its preferences
+				BreakpointManager.InitialisePreferences();
+				TextEditorManager.GutterPlugins.AddRange(gutters);
+				typeof(TextEditorManager).GetMethod("SortGutterPlugins", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+				manager.Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, manager), Array.Empty<object>()));
+				manager.ShowBreakpointsWindow();
+				// the editor window's size, as the user's choice (no type registers these preferences)
+				foreach ((string pref, int value) in Sizes(800, 600))
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(pref, value);
+				ide.Layout();
+				var tab = editor.Open("scr_player_move");
+				var panel = (TextEditorPanel)tab.TabPanel;
+				tab.GetDocument().SetCursorToPosition(0, 1);
+				// a frame: laid out, then drawn (the gutter's plugins size its columns as it is drawn)
+				ide.Layout();
+				ide.Details.ForceRender = true;
+				Assert.True(SolbeTec.IDE.DisplayDesktop(ide.Details.DesktopId));
+
+				var area = (rect)typeof(TextEditorPanel).GetField("m_breakpointGutterArea", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+				panel.CursorPosToClipPos(0, 1, out int _, out int y);
+				float height = (float)typeof(TextEditorPanel).GetProperty("LineHeight", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+				rect box = panel.AbsoluteClipRect;
+				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+				{
+					ide.Desk.Manager.HandleMouse((int)(box.x + (area.left + 40 + area.right + 24) / 2), (int)(box.y + y + height / 2), buttons);
+					ide.Layout();
+				}
+				ide.Desk.Manager.PreProcess(TimeSpan.Zero);
+
+				var window = (GUIBase)typeof(BreakpointManager).GetField("m_window", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+				Assert.Equal("scr_player_move (line 2)", window.FindGadget<Label>("bp_label").Caption);
+			}
+			finally
+			{
+				foreach ((string pref, int value) in Sizes(0, 0))
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(pref, value);
+				TextEditorManager.GutterPlugins.RemoveAll(gutters.Contains);
+				Command.remove(command);
+				manager.Dispose();
+				typeof(BreakpointManager).GetProperty(nameof(BreakpointManager.Instance)).SetValue(null, null);
+				WindowManager.OnPreProcess.RemoveTarget(manager);
+				SolbeTec.Core.Utils.Language.OnLanguageUpdated.RemoveTarget(manager);
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnChange.RemoveTarget(manager);
+			}
+		}
+	}
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using FendaRen;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.DnD.Arguments;
+using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.TextEditor;
+using SolbeTec.Utils;
+
+namespace SolbeTec.Tests.TextEditor
+{
+	/// <summary>
+	/// Code editor 1 as the user's preferences load it while code editor 2 is off (its commands installed),
+	/// over an opened project whose functions it has read, with the workspace tab open; all put back on dispose.
+	/// </summary>
+	internal sealed class CodeEditor1 : IDisposable
+	{
+		private readonly FieldInfo m_once = typeof(TextEditorManager).GetField("m_bSettingsInitialised", BindingFlags.NonPublic | BindingFlags.Static);
+		private readonly object m_settingsMade;
+		private readonly (SaveHelper.SaveCodeDelegate, SaveHelper.SaveDnDDelegate, ISearchReplaceDriver, ICodePublisher2Driver, Type) m_installed;
+		private readonly bool m_published;
+		private readonly FieldInfo m_bookmarksMade = typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", BindingFlags.NonPublic | BindingFlags.Static);
+		private readonly object m_bookmarksBefore;
+		private readonly IBookmarkManager m_bookmarkManager = SolbeTec.IDE.BookmarkManager;
+
+		public IdeProject Project { get; }
+
+		public CodeEditor1(IdeBundles _ide)
+		{
+			m_settingsMade = m_once.GetValue(null);
+			m_installed = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType);
+			m_published = CodePublisher.IsActive;
+			m_bookmarksBefore = m_bookmarksMade.GetValue(null);
+			// the user's preferences load: with code editor 2 off, code editor 1 installs its commands
+			m_once.SetValue(null, false);
+			PreferencesManager.InitialiseUser(Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")), "salt");
+			IdeProject.SetUpIde();
+			Project = new IdeProject();
+			var until = DateTime.UtcNow.AddSeconds(10);
+			while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
+			{
+				Command.execute("ide_tick");
+				System.Threading.Thread.Sleep(20);
+			}
+			_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+		}
+
+		/// <summary>The project's script opened through "open_script_editor", its text handed in by the file system tick.</summary>
+		public TextDocumentTabItem Open(string _script)
+		{
+			var script = Project.Project.FindResourceByName(_script);
+			Command.execute("open_script_editor", new List<ResourceBase> { script });
+			var tab = (TextDocumentTabItem)DocumentTabItem.FindAllDocumentTabs(script).Single();
+			Document doc = tab.GetDocument().GetDocument();
+			System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return doc.GetText().Length > 0; }, TimeSpan.FromSeconds(10));
+			return tab;
+		}
+
+		public void Dispose()
+		{
+			typeof(TextEditorManager).GetMethod("ClearRegisteredCommands", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			(SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType) = m_installed;
+			CodePublisher.SetActive(m_published);
+			m_once.SetValue(null, m_settingsMade);
+			PreferencesManager.OnChange.Remove((PreferencesManager.PreferenceChangeEvent)Delegate.CreateDelegate(typeof(PreferencesManager.PreferenceChangeEvent),
+				typeof(TextEditorManager).GetMethod("OnPreferencesChanged", BindingFlags.NonPublic | BindingFlags.Static)));
+			m_bookmarksMade.SetValue(null, m_bookmarksBefore);
+			SolbeTec.IDE.BookmarkManager = m_bookmarkManager;
+			TextEditorManager.Quit();
+			Project.Dispose();
+		}
+	}
+}
