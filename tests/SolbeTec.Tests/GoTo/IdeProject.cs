@@ -39,6 +39,8 @@ namespace SolbeTec.Tests.GoTo
 		}
 
 		/// <summary>As at start-up: the IDE class is set up before there is a file system, then the file system and languages.</summary>
+		/// <remarks>Also as the test assembly loads, so a test that touches the IDE class first, in whatever order, finds it set up so.</remarks>
+		[System.Runtime.CompilerServices.ModuleInitializer]
 		public static void SetUpIde()
 		{
 			Language.Initialise();
