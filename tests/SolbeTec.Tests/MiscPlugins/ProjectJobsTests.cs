@@ -40,11 +40,12 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.True(_done(), "did not happen");
 			}
 
-			/// <summary>A frame of the main loop: queued calls, pre-process, layout, post-layout, process, the file system's tick.</summary>
+			/// <summary>A frame of the main loop: queued calls, pre-process, post-input, layout, post-layout, process, the file system's tick.</summary>
 			public void Frame()
 			{
 				Desk.Manager.Tick();
 				Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				Desk.Manager.PostInput();
 				Desk.Manager.UpdateLayout(1024, 768);
 				Desk.Manager.PostLayout();
 				Desk.Manager.Process(TimeSpan.FromMilliseconds(20));
@@ -200,6 +201,21 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.Contains((!was).ToString().ToLowerInvariant(), saved.Substring(saved.IndexOf("ShowSetupWizard")).Split('\n')[0].ToLowerInvariant());
 				}
 				finally { PreferencesManager.Set(name, was); }
+			});
+		}
+
+		// An integer preference's row, with the plugin's settings gadgets registered, is a number box holding its value.
+		[Fact]
+		public void AnIntegerPreferenceIsShownOnItsPageAsANumberBox()
+		{
+			WithMisc(misc =>
+			{
+				const string name = "machine.General Settings.Input.UnmaximiseDragDist";
+				Command.execute("open_preferences_tree", name);
+				var boxes = new System.Collections.Generic.List<GUIBase>();
+				misc.Pump(() => { boxes.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(typeof(NumericTextBox), boxes, true, true); return boxes.Count > 0; });
+				Assert.Contains(boxes, _b => ((NumericTextBox)_b).Text == PreferencesManager.Get<int>(name).ToString());
+				misc.Click(misc.Find<Button>("pref_ok_button"));
 			});
 		}
 	

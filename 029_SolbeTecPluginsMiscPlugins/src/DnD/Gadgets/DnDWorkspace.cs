@@ -132,6 +132,7 @@ public class DnDWorkspace : PanArea
         m_module = _module;
         m_grid = _grid;
         base.UseRenderTarget = true;
+        ShowZoomWidget = true;
         SelectedNodes = new List<DnDNodeWindow>();
         base.DragReceiveEvents = true;
         OnClientRender.DoEveryTime(Workspace_OnClientRender);

@@ -8,7 +8,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
 {
-    [SettingsGadgetAttribute(ePrefType.android_build_tools_version)]
+    [SettingsGadgetAttribute(ePrefType.tormevia_sso_id_name_dropdown_list)]
     public sealed class IdAndNameDropdownList : Grid, ISettingsGadget
     {
         private ComboBox m_comboBox;

@@ -12,7 +12,7 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-    [SettingsGadget(ePrefType.text_int, typeof(AndroidBuildToolsVersionGadget))]
+    [SettingsGadget(ePrefType.android_build_tools_version, typeof(AndroidBuildToolsVersionGadget))]
     public class AndroidBuildToolsVersionGadget : Grid, ISettingsGadget
     {
         public ref SolbeTec.Core.Utils.WeakEventStruct<InputValueChanged> OnValueChanged => ref m_onValueChanged;

@@ -1,0 +1,71 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using SolbeTec.Core.Utils;
+using SolbeTec.DnD;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets.Documents;
+using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>MiscPlugins' drag-and-drop editor opened on a script of actions.</summary>
+	[Collection("CoreOS SDL")]
+	public class DnDEditorTests
+	{
+		private static string DataDir([CallerFilePath] string _here = "") => Path.Combine(Path.GetDirectoryName(_here), "..", "DnD", "Data");
+
+		[Fact]
+		public void AnActionListOpensInItsEditorAndAnEditGivesItsCode()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string data = DataDir();
+				DnDManager.LoadLibraries(Path.Combine(data, "Libs"));
+				// the editor's layouts and styles, and the categories' (in the debug part's styles), as the skin's bundle gives them
+				string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
+				string layouts = Path.Combine(skin, "Layouts", "MiscDnD.xml");
+				string[] styles = { Path.Combine(skin, "Styles", "MiscDnD.json"), Path.Combine(skin, "Styles", "MiscDebug.json") };
+				LayoutManager.RegisterLayoutFile(layouts);
+				foreach (string s in styles) StyleManager.Load(s).wait();
+				// the script's document holds the action list
+				var script = misc.Project.Project.FindResourceByName("scr_player_move");
+				var document = DocumentRef.Create(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), script, null);
+				document.Update(File.ReadAllText(Path.Combine(data, "actions.gml")));
+				// IDE.Initialise's keyboard state (the workspace reads held arrow keys)
+				KeyboardManager.Initialise();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+				var host = new GUIBase();
+				misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace).AddChildGadget(host);
+				dynamic module = null;
+				try
+				{
+					// the module, of the plugin's own load context
+					module = Command.execute("yy_dnd_editor", host, document, script);
+					misc.Pump(() => !module.IsLoading && module.Workspace.AllNodes.Count == 3);
+					// the first action disabled in the editor: the document's code keeps only the second
+					module.Workspace.SelectNodes("0A1B2C3D");
+					module.DisableSelectedNodes();
+					misc.Pump(() => !document.DocumentContent.Contains("score = 10;"));
+					Assert.Contains("lives = 3;", document.DocumentContent);
+					Assert.Equal(2, document.DocumentContent.Split("@DnDDisabled : 1").Length - 1);
+				}
+				finally
+				{
+					module?.Dispose();
+					host.RemoveFromParent();
+					document.RemoveThisReference();
+					LayoutManager.UnregisterLayoutFile(layouts);
+					foreach (string s in styles) StyleManager.Unload(s).wait();
+				}
+			});
+		}
+	}
+}
