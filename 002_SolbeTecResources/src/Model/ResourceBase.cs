@@ -466,12 +466,12 @@ namespace SolbeTec.Resources
 			OnDestroyed?.Invoke(this);
 		}
 
-		/// <summary>Takes the resource out of its project's storage and out of its parent.</summary>
+		/// <summary>Takes the resource out of its project's storage and name lookup and out of its parent.</summary>
 		public void RemoveResourceFromProject()
 		{
 			GMProject p = project;
 			ResourceBase par = mParent;
-			if (p != null && p != this) p.RemoveResourceFromStorage(this);
+			if (p != null && p != this) { p.RemoveResourceFromStorage(this); p.RemoveResourceNameLookup(this); }
 			(par as IResourceContainer)?.RemoveResource(this);
 			// The project drops the resource's entry from its list once it is out of storage.
 			if (p != null && p != this && par != p) p.RemoveResource(this);

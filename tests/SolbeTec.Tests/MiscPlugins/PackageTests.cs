@@ -90,6 +90,22 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(other.Dir, "scripts", "scr_other", "scr_other.gml")));
 					Assert.NotNull(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 				}
+
+				// into a project with a script of the same name, the conflict dialog's "replace" (its default) puts the package's in its place
+				using (var other = new IdeProject(_otherScript: "x = 2;\n"))
+				{
+					var old = other.Project.FindResourceByName("scr_other", typeof(GMScript));
+					MarketplaceTests.Module<MarketplacePackageModule>().ImportLocalPackageFile(PickedFile.Path);
+					GUIBase selector = null, conflict = null;
+					MarketplaceTests.Pump(ide, () => (selector = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("ok_button") != null)) != null);
+					selector.FindGadget<Button>("button_add_all").OnButtonClick.Throw();
+					selector.FindGadget<Button>("ok_button").OnButtonClick.Throw();
+					MarketplaceTests.Pump(ide, () => (conflict = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("button_import") != null)) != null);
+					conflict.FindGadget<Button>("button_import").OnButtonClick.Throw();
+					MarketplaceTests.Pump(ide, () => other.Project.FindResourceByName("scr_other", typeof(GMScript)) is { } _s && _s != old);
+
+					Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(other.Dir, "scripts", "scr_other", "scr_other.gml")));
+				}
 			}
 			finally
 			{
