@@ -61,7 +61,7 @@ namespace SolbeTec.Tests.MiscPlugins
 
 		/// <summary>
 		/// The plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
-		/// settings gadgets left out: one claims a preference type the IDE's own gadget has).
+		/// settings gadgets left out: the settings gadget factory takes each preference type once).
 		/// </summary>
 		internal static void RegisterPluginGadgets()
 		{
