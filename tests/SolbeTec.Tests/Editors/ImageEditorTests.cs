@@ -84,11 +84,13 @@ namespace SolbeTec.Tests.Editors
 					dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap((int)editor.ImageManager.GetImageData().GetLayerIndex(first));
 					return (uint)bitmap.Data[_y * (int)bitmap.Width + _x];
 				};
-				// the canvas's mouse at an image pixel's centre
+				// the canvas's mouse at an image pixel's centre, where the fitted view shows the image
+				GUIBase image = (GUIBase)((dynamic)canvas).m_image;
 				void Mouse(MouseCallback _event, float _px, float _py, eMouseButtons _buttons)
 				{
 					float scale = canvas.Layout.ClipScale;
-					_event((_px + 0.5f - canvas.Layout.ClipOffsetX) * scale, (_py + 0.5f - canvas.Layout.ClipOffsetY) * scale, _buttons);
+					rect at = image.AbsoluteContentRect, view = canvas.AbsoluteContentRect;
+					_event(at.x - view.x + (_px + 0.5f) * scale, at.y - view.y + (_py + 0.5f) * scale, _buttons);
 				}
 				void Drag(int _x0, int _y0, int _x1, int _y1)
 				{
@@ -107,12 +109,17 @@ namespace SolbeTec.Tests.Editors
 				Assert.NotEqual(blank, ink);
 				Assert.Equal(ink, pixel(3, 0));
 
-				// its first two pixels selected, moved two rows down by the editor's command
+				// its first two pixels selected by a mouse drag (the dragged rectangle), moved two rows down by the
+				// editor's command, then dragged two pixels right by the mouse from inside the selection
 				ToolButton("SelectRectTool").OnButtonClick.Throw();
 				Drag(0, 0, 1, 0);
+				dynamic region = editor.SelectionMaskRegion;
+				Assert.Equal((0, 0, 2, 1), ((int)region.x, (int)region.y, (int)region.w, (int)region.h));
 				Command.execute("move_selection_down");
 				Command.execute("move_selection_down");
 				Assert.Equal(new[] { blank, blank, ink, ink, ink }, new[] { pixel(0, 0), pixel(1, 0), pixel(2, 0), pixel(0, 2), pixel(1, 2) });
+				Drag(0, 2, 2, 2);
+				Assert.Equal(new[] { blank, blank, ink, ink }, new[] { pixel(0, 2), pixel(1, 2), pixel(2, 2), pixel(3, 2) });
 
 				// the whole frame selected, and a fill from the bottom-right corner takes the stroke's colour
 				Command.execute("select_all");
@@ -141,7 +148,7 @@ namespace SolbeTec.Tests.Editors
 				UndoManager.UndoLastAction();
 				Frame();
 				Assert.Equal(blank, pixel(bx, by));
-				Assert.Equal(ink, pixel(0, 2));
+				Assert.Equal(ink, pixel(2, 2));
 
 				// its tab closed, as the user leaves it (its per-frame process would go on in later tests)
 				Command.execute("close_image_editor");

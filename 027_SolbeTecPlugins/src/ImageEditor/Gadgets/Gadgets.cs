@@ -372,6 +372,9 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 
             EditImage img = new EditImage();
 			img.HandleMouseEvents = false;
+			// at the canvas origin, where the pixel positions below count from (unanchored it is centred)
+			img.Left = GUIMeasurement.NativePixels(0);
+			img.Top = GUIMeasurement.NativePixels(0);
             AddChildGadget(img);
 			m_image = img;
 			OnRender.DoEveryTime(PaintPanel_RenderContent);
