@@ -315,10 +315,10 @@ namespace SolbeTec.Tests.Editors
 				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
 				GMRInstance placed = Assert.Single(layer.instances);
 				var onUI = new GMRInstance { name = "inst_ui" };
-				uiLayer.children.Add(onUI);
+				uiLayer.AddResource(onUI);
 				_room.instanceCreationOrder = new ResourceList<GMRInstance> { placed, onUI };
 
-				// the creation order window's "shift up" moves the UI's instances one place earlier, "shift down" back
+				// the creation order window's "shift up" moves the UI's instances to the start, "shift down" to the end
 				Window window = ((dynamic)_module).OpenInstanceCreationOrder();
 				window.FindGadget<Button>("shift_ui_up", true).OnButtonClick.Throw();
 				Assert.Equal(new[] { onUI, placed }, _room.instanceCreationOrder);

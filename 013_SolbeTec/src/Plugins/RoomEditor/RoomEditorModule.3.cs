@@ -131,31 +131,18 @@ namespace SolbeTec.Plugins.RoomEditor
         }
 
         /// <summary>
-        /// Moves the project UI's instances, as one block, one place earlier (_dir -1) or later (+1) among the other
-        /// instances of the first room's creation order.
+        /// Moves the project UI's instances to the start (_shiftUp) or the end of the active room's creation order, as
+        /// one undoable step of the room editor (the room adapter's shift).
         /// </summary>
-        static void ShiftUIStack(int _dir)
+        static void ShiftUIStack(bool _shiftUp)
         {
             GMRoom room = ms_activeModule?.RoomId;
-            GMRoomUI roomUI = RoomUIMan.ProjectRoomUI;
-            if (room == null || roomUI == null) return;
-            var uiInstances = roomUI.AllInstances().ToHashSet();
-            var order = room.instanceCreationOrder;
-            int first = order.FindIndex(uiInstances.Contains);
-            if (first < 0) return;
-            var block = order.Where(uiInstances.Contains).ToList();
-            var rest = order.Where(_i => !uiInstances.Contains(_i)).ToList();
-            rest.InsertRange(Math.Clamp(first + _dir, 0, rest.Count), block);
-            UndoManager.DoUndoableAction("ShiftUIStack", room, () =>
-            {
-                order.Clear();
-                foreach (GMRInstance inst in rest) order.Add(inst);
-                room.instanceCreationOrder = order;
-            });
+            if (room == null) return;
+            UndoManager.DoUndoableAction("ShiftUIStack", room, () => room.adapter<GMRoomAdapter>()?.ShiftUIInstanceCreationOrder(_shiftUp));
         }
 
-        static void ShiftUpStack() => ShiftUIStack(-1);
-        static void ShiftDownStack() => ShiftUIStack(1);
+        static void ShiftUpStack() => ShiftUIStack(true);
+        static void ShiftDownStack() => ShiftUIStack(false);
 
         static Window CreateInstanceCreationOrderWindow(RoomEditorModule _bindModule, bool _addWindow = true,
                                                         IWindowInterface _iwin = null, GMRoom _room = null)
