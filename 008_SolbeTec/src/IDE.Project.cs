@@ -32,6 +32,7 @@ namespace SolbeTec
 		{
 			Log.WriteLine(eLog.Developer, "Opening project {0}", _path);
 			IsProjectLoadingComplete = false;
+			SetProjectFile(_path);
 			if (OnProjectLoadBegun.HasListeners)
 				OnProjectLoadBegun.Throw();
 

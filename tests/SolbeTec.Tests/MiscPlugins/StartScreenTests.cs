@@ -125,6 +125,31 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// a project opened as the start screen opens one names the project macros: its icon cache goes to the folder named after it
+		[Fact]
+		public void AnOpenedProjectsCacheFolderIsNamedAfterIt()
+		{
+			IdeLoaded(() =>
+			{
+				string dir = Path.Combine(MacroExpansion.Expand("${system_directory}"), "Opened"), yyp = Path.Combine(dir, "Opened.yyp");
+				Directory.CreateDirectory(dir);
+				File.WriteAllText(yyp, @"{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Opened"", ""resources"": [], ""Options"": [], ""isEcma"": false,
+  ""configs"": { ""name"": ""Default"", ""children"": [] }, ""RoomOrderNodes"": [], ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": { ""IDEVersion"": ""1.0"" } }");
+				try
+				{
+					SolbeTec.IDE.OpenProject(yyp, false);
+					Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+
+					Assert.Equal(yyp, MacroExpansion.Expand("${project_full_filename}"));
+					Assert.Single(Directory.GetDirectories(MacroExpansion.Expand("${ide_cache_directory}"), "Opened_*"), cache => Directory.Exists(Path.Combine(cache, "Icons")));
+				}
+				finally
+				{
+					SolbeTec.IDE.CloseProjectImmediate();
+				}
+			});
+		}
+
 		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
 		// the project made from the template opens, and is first in the recent projects
 		[Fact]
