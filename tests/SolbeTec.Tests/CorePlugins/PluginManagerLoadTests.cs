@@ -80,6 +80,9 @@ namespace SolbeTec.Tests.CorePluginsTests
 			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 			if (desk.Manager.GetDesktopDetails(SolbeTec.IDE.MasterDesktopID) == null)
 				SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "master", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+			// the first desktop has the start page's title Initialise gives it (an opened project's name replaces its first part)
+			if (SolbeTec.Graphics.DesktopManager.Get(SolbeTec.Graphics.DesktopManager.PrimaryDesktop) is { } primary)
+				primary.Title = SolbeTec.IDE.FormatWindowTitle(SolbeTec.Core.Utils.Language.GetString("StartPage_Title"));
 			string cwd = Directory.GetCurrentDirectory();
 			var commandFields = new[] { "ms_Commands", "ms_Functions" }.Select(name => typeof(Command).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
 			var commands = commandFields.Select(field => field.GetValue(null)).ToList();

@@ -131,21 +131,28 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			IdeLoaded(() =>
 			{
-				string dir = Path.Combine(MacroExpansion.Expand("${system_directory}"), "Opened"), yyp = Path.Combine(dir, "Opened.yyp");
+				string dir = Path.Combine(MacroExpansion.Expand("${system_directory}"), "Opened"), yyp = Path.Combine(dir, "Opened.yyp"), cache = Path.Combine(dir, "Cache");
 				Directory.CreateDirectory(dir);
 				File.WriteAllText(yyp, @"{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Opened"", ""resources"": [], ""Options"": [], ""isEcma"": false,
   ""configs"": { ""name"": ""Default"", ""children"": [] }, ""RoomOrderNodes"": [], ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": { ""IDEVersion"": ""1.0"" } }");
+				// the IDE's cache folder (a macro the start registers)
+				bool had = MacroExpansion.GetMacros().TryGetValue("ide_cache_directory", out string before);
+				MacroExpansion.Add("ide_cache_directory", cache);
 				try
 				{
 					SolbeTec.IDE.OpenProject(yyp, false);
 					Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
 
 					Assert.Equal(yyp, MacroExpansion.Expand("${project_full_filename}"));
-					Assert.Single(Directory.GetDirectories(MacroExpansion.Expand("${ide_cache_directory}"), "Opened_*"), cache => Directory.Exists(Path.Combine(cache, "Icons")));
+					Assert.Single(Directory.GetDirectories(cache), folder => Path.GetFileName(folder).StartsWith("Opened_") && Directory.Exists(Path.Combine(folder, "Icons")));
 				}
 				finally
 				{
 					SolbeTec.IDE.CloseProjectImmediate();
+					if (had)
+						MacroExpansion.Add("ide_cache_directory", before);
+					else
+						MacroExpansion.Remove("ide_cache_directory");
 				}
 			});
 		}
