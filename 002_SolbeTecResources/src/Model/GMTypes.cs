@@ -168,6 +168,8 @@ namespace SolbeTec.Resources
 			ev.project = project;
 			ev.State = State;
 			eventList.Add(ev);
+			// the list's own change names no property: its watchers (the event list) hear of it by name
+			Throw_Change(nameof(eventList));
 			if (_code != null && project != null)
 			{
 				string file = FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), GetDirectory(), ev.GetCodePath());

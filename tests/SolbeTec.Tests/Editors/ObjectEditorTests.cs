@@ -33,10 +33,13 @@ namespace SolbeTec.Tests.Editors
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
-			// as IDE.Initialise makes it
+			// as IDE.Initialise makes them (the shortcuts read the keys typed in the code editor)
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 			typeof(SolbeTec.IDE).GetProperty("ScriptLangSelect").SetValue(null, new ScriptLangSelectDialog());
 			EditorPlugin.Run(() =>
 			{
+				// the preferences' load, which sets code editor 1 up
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
 				using var project = new IdeProject(_otherObject: "obj_base");
 				// a project whose new scripts and events are code
 				project.Project.defaultScriptType = eDefaultScriptType.GML;
@@ -63,6 +66,12 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal("// made in the test\n", File.ReadAllText(code));
 				// a frame's input pass, on which the event list opens the new event's code
 				desk.Manager.PostInput();
+				// it holds code editor 1 on the event's code; typing reaches the event's document
+				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)Assert.Single(SolbeTec.GUI.Gadgets.Documents.DocumentTabItem.FindAllDocumentTabs(create));
+				var input = new global::FendaRen.Input.InputState();
+				input.KeyEvents.AddRange("x = 1;".Select(_c => new global::FendaRen.Input.KeyPressEvent(_c)));
+				SolbeTec.TextEditor.TextEditorManager.ProcessInput(tab.GetDocument(), input);
+				Assert.Equal("x = 1;// made in the test\n", tab.GetDocument().GetDocument().GetText());
 
 				Drop(editor.FindGadget("sprite_selector"), sprite);
 				Assert.Same(sprite, player.spriteId);
@@ -80,8 +89,9 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"spr_enemy\"", yy);
 				Assert.Contains("\"obj_base\"", yy);
 				Assert.Contains("\"eventType\":0", yy.Replace(" ", ""));
-				foreach (Window window in new[] { parentWindow, (Window)events, editor })
+				foreach (Window window in new[] { parentWindow, (Window)events, (Window)tab.GetParentWindow(), editor })
 					window.Close(eWindowCloseReason.Cancel);
+				CodePublisher.SetActive(false);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
 	}

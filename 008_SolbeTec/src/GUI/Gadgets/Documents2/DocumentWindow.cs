@@ -97,7 +97,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
         }
 
         public delegate void TabSelectedCallback(TabControl control, Documents.DocumentTabItem tabItem);
-        public WeakEvent<TabSelectedCallback> OnTabSelected;
+        public WeakEvent<TabSelectedCallback> OnTabSelected = new WeakEvent<TabSelectedCallback>();
 
         public bool IsFullscreen()
         {
