@@ -138,7 +138,11 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             GMRoom room = ms_activeModule?.RoomId;
             if (room == null) return;
-            UndoManager.DoUndoableAction("ShiftUIStack", room, () => room.adapter<GMRoomAdapter>()?.ShiftUIInstanceCreationOrder(_shiftUp));
+            // the room's instanceCreationOrder is [UndoDisable] (a tracked room records no change of it), so the step keeps the list before and after
+            var before = room.instanceCreationOrder;
+            room.adapter<GMRoomAdapter>()?.ShiftUIInstanceCreationOrder(_shiftUp);
+            var after = room.instanceCreationOrder;
+            if (after != before) UndoManager.UndoableAction("ShiftUIStack", () => room.instanceCreationOrder = before, () => room.instanceCreationOrder = after);
         }
 
         static void ShiftUpStack() => ShiftUIStack(true);
