@@ -318,11 +318,11 @@ namespace SolbeTec.Tests.Editors
 				uiLayer.AddResource(onUI);
 				_room.instanceCreationOrder = new ResourceList<GMRInstance> { placed, onUI };
 
-				// the creation order window's "shift up" moves the UI's instances to the start; the project's undo puts them back
+				// the creation order window's "shift up" moves the UI's instances to the start, "shift down" to the end
 				Window window = ((dynamic)_module).OpenInstanceCreationOrder();
 				window.FindGadget<Button>("shift_ui_up", true).OnButtonClick.Throw();
 				Assert.Equal(new[] { onUI, placed }, _room.instanceCreationOrder);
-				Undo(_project);
+				window.FindGadget<Button>("shift_ui_down", true).OnButtonClick.Throw();
 				Assert.Equal(new[] { placed, onUI }, _room.instanceCreationOrder);
 			});
 		}

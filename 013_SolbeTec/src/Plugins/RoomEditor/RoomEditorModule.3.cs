@@ -131,19 +131,10 @@ namespace SolbeTec.Plugins.RoomEditor
         }
 
         /// <summary>
-        /// Moves the project UI's instances to the start (_shiftUp) or the end of the active room's creation order, as
-        /// one undoable step of the room editor (the room adapter's shift).
+        /// Moves the project UI's instances to the start (_shiftUp) or the end of the active room's creation order (the
+        /// room adapter's shift; the order is [UndoDisable] in the model, so no undo step records it).
         /// </summary>
-        static void ShiftUIStack(bool _shiftUp)
-        {
-            GMRoom room = ms_activeModule?.RoomId;
-            if (room == null) return;
-            // the room's instanceCreationOrder is [UndoDisable] (a tracked room records no change of it), so the step keeps the list before and after
-            var before = room.instanceCreationOrder;
-            room.adapter<GMRoomAdapter>()?.ShiftUIInstanceCreationOrder(_shiftUp);
-            var after = room.instanceCreationOrder;
-            if (after != before) UndoManager.UndoableAction("ShiftUIStack", () => room.instanceCreationOrder = before, () => room.instanceCreationOrder = after);
-        }
+        static void ShiftUIStack(bool _shiftUp) => ms_activeModule?.RoomId?.adapter<GMRoomAdapter>()?.ShiftUIInstanceCreationOrder(_shiftUp);
 
         static void ShiftUpStack() => ShiftUIStack(true);
         static void ShiftDownStack() => ShiftUIStack(false);
