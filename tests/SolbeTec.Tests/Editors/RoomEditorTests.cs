@@ -275,12 +275,25 @@ namespace SolbeTec.Tests.Editors
 			InRoomEditor((_project, _room, _module) =>
 			{
 				var layer = (GMRTileLayer)_room.layers.Single(_l => _l.name == "Tiles");
-				// the selected tile layer opens the tile window, where the second tile is picked
+				// the selected tile layer opens the tile window, where the second tile is picked in its display
 				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
 				Assert.Equal("ts_tiles", layer.tilesetId.name);
 				GUIBase tiles = LayerContents(_module, layer);
 				dynamic editing = tiles.GetType().GetProperty("EditingTool").GetValue(tiles);
-				editing.SelectSingleTileBrush(1u, true, false);
+				var window = (GUIBase)_module.GetType().Assembly.GetType("SolbeTec.Plugins.RoomEditor.Tools.RoomEditor_TileEditing")
+					.GetField("ms_tileWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				var display = window.FindGadget<PanArea>("display_panel");
+				// the display (bound to the layer's tile set) takes tiles once the tile set's sprite has loaded
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					SolbeTec.FileAPI.FileSystem.Tick(false);
+					return (bool)display.GetType().GetProperty("ValidTextures", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(display);
+				}, 10000), "the display holds no loaded tile set");
+				// a click on the second tile as the display shows it (16x16 tiles from its top left, unzoomed)
+				display.OnMouseDown.Throw(24f, 8f, eMouseButtons.Left);
+				display.OnMouseOver.Throw(24f, 8f, eMouseButtons.Left);
+				display.OnMouseUp.Throw(24f, 8f, eMouseButtons.None);
+				display.OnMouseOver.Throw(24f, 8f, eMouseButtons.None);
 
 				// the brush (the default tool) paints where the left button is held on the layer
 				void Stroke()
