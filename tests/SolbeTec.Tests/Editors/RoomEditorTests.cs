@@ -282,6 +282,8 @@ namespace SolbeTec.Tests.Editors
 				dynamic editing = tiles.GetType().GetProperty("EditingTool").GetValue(tiles);
 				var window = (GUIBase)_module.GetType().Assembly.GetType("SolbeTec.Plugins.RoomEditor.Tools.RoomEditor_TileEditing")
 					.GetField("ms_tileWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				// docked beside the room (a dock's new tab keeps its panel in the tab's page)
+				Assert.NotNull(SolbeTec.IDE.WindowManager.FindContainingDock(window, out _, out _, out _));
 				var display = window.FindGadget<PanArea>("display_panel");
 				// the display (bound to the layer's tile set) takes tiles once the tile set's sprite has loaded
 				Assert.True(SpinWait.SpinUntil(() =>

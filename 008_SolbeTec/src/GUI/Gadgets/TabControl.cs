@@ -419,7 +419,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public void AddChildGadget(GUIBase _gadget, bool _inPanel)
+        public void AddChildGadget(GUIBase _gadget, bool _inPanel = true)
         {
             if (_inPanel)
                 TabPanel.AddChildGadget(_gadget);
