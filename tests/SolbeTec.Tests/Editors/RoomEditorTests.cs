@@ -285,6 +285,8 @@ namespace SolbeTec.Tests.Editors
 				// docked beside the room (a dock's new tab keeps its panel in the tab's page)
 				Assert.NotNull(SolbeTec.IDE.WindowManager.FindContainingDock(window, out _, out _, out _));
 				var display = window.FindGadget<PanArea>("display_panel");
+				// the tab's layout children are in its page, not on its 24 px button
+				Assert.Same(window.FindGadget<TabItem>("standard_tab").TabPanel, display.parent);
 				// the display (bound to the layer's tile set) takes tiles once the tile set's sprite has loaded
 				Assert.True(SpinWait.SpinUntil(() =>
 				{

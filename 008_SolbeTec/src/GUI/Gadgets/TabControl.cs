@@ -419,6 +419,16 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
+        /// <summary>The layout's child gadgets go into the tab's page; its label and icon stay on the button.</summary>
+        public override void AddLayout(XmlElement _node, LayoutInstanceID _instance)
+        {
+            int own = ChildGadgets.Count;
+            base.AddLayout(_node, _instance);
+            foreach (GUIBase gadget in ChildGadgets.Skip(own).ToList())
+                TabPanel.AddChildGadget(gadget);
+        }
+
+        //---------------------------------------------------------------------------
         public void AddChildGadget(GUIBase _gadget, bool _inPanel = true)
         {
             if (_inPanel)
