@@ -1800,6 +1800,17 @@ namespace SolbeTec.Resources {
       else Save(onSuccess, onUpdate, onFailed);
     }
 
+    /// <summary>Writes one resource's .yy as Save writes each resource it saves (before the resource's own Save).</summary>
+    public void SaveResourceFile( ResourceBase _resource ) {
+      string projectPath = ProjectInfo.GetProjectPath( this );
+      string resPath = FileIO.PathCombine( FileIO.FolderName( string.IsNullOrWhiteSpace( projectPath ) ? path : projectPath ), _resource.path );
+      StringWriter writer = new StringWriter( new StringBuilder( 256 ), System.Globalization.CultureInfo.InvariantCulture );
+      using ( ResourceWriter jsonWriter = _resource.GetType() == typeof( GMRoom ) ? new RoomResourceWriter( _resource, writer ) : new ResourceWriter( _resource, writer ) )
+        JSONSerialiseInfo.DefaultSerialiser.Serialize( jsonWriter, _resource );
+      FileIO.CreateFolder( FileIO.FolderName( resPath ) );
+      FileIO.WriteTextFile( resPath, writer.ToString() );
+    }
+
     public void SetSaveFrom(string _saveFrom) {
       mSaveFrom = _saveFrom;
     }

@@ -194,16 +194,27 @@ namespace SolbeTec
 				_onComplete?.Invoke(true, null);
 				return;
 			}
+			Exception serialiseException = null;
 			Throw_OnProjectSaving();
 			ProjectInfo.Current?.Throw_OnSaveBegin();
 			void done(bool _ok)
 			{
 				allSaved &= _ok;
 				if (--pending == 0)
-					_onComplete?.Invoke(allSaved, null);
+					_onComplete?.Invoke(allSaved, serialiseException);
 			}
 			foreach (ResourceBase resource in _resources)
-				resource.Save(_r => done(true), null, _r => done(false));
+			{
+				// its .yy, then its own Save, hidden from the file watcher as in the project save
+				resource.project?.Watcher.IgnoreResource(resource);
+				try
+				{
+					resource.project?.SaveResourceFile(resource);
+					resource.Save(_r => done(true), null, _r => done(false));
+				}
+				catch (Exception e) { serialiseException = e; done(false); }
+				resource.project?.Watcher.UnignoreResource(resource);
+			}
 		}
 
 		/// <summary>

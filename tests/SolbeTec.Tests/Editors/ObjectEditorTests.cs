@@ -94,5 +94,15 @@ namespace SolbeTec.Tests.Editors
 				CodePublisher.SetActive(false);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
+
+		[Fact]
+		public void AnObjectSavedAloneWritesItsFile()
+		{
+			using var project = new IdeProject();
+			var player = (GMObject)project.Project.FindResourceByName("obj_player");
+			player.visible = false;
+			SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+			Assert.Contains("\"visible\":false", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", ""));
+		}
 	}
 }
