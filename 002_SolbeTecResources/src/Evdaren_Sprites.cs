@@ -583,6 +583,7 @@ namespace SolbeTec.Resources
 			if (frames != null) frames.Owner = this;
 			if (layers != null) layers.Owner = this;
 			if (nineSlice != null) nineSlice.Owner = this;
+			if (sequence != null) sequence.Owner = this;
 		}
 
 		private void FixFrameLayerIds()

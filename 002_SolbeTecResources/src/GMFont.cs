@@ -411,8 +411,6 @@ namespace SolbeTec.Resources
             textureGroupId?.AddReference(this);
 
             base.PostDeserialise(_project);
-            // Its adapter subscribes to the project's save begin here, to regenerate the texture page.
-            adapter<ResourceAdapter>()?.PostDeserialise(_project);
 
             // The field is written directly, so no change notification is raised.
             mCanGenerateBitmap = true; //Force this true.

@@ -430,6 +430,8 @@ namespace SolbeTec.Resources
 			if (_project != null && !(this is GMProject)) mProject = _project;
 			if (mParent != null && !mParent.references.Contains(this)) mParent.references.Add(this);
 			State = ResourceState.Active;
+			// the editor side's own post-load (e.g. a sprite's missing sequence made), before the owners are set
+			adapter<ResourceAdapter>()?.PostDeserialise(_project);
 			SetIChangeableOwners();
 		}
 

@@ -41,7 +41,6 @@ namespace SolbeTec.Tests.Editors
 				using var project = new IdeProject();
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
 				// the layer a sprite made in the IDE has (the project's sprite file lists none)
 				sprite.adapter<GMSpriteAdapter>().AddLayer();
 				// the plugin's own copy of its assembly: its types reached by name

@@ -35,7 +35,6 @@ namespace SolbeTec.Tests.Editors
 				using var project = new IdeProject();
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
-				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
 				var sequence = new GMSequence { name = "seq_intro", length = 120 };
 				Assert.True(project.Project.AddResourceToProject(sequence, project.Project, true, true));
 				object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });

@@ -49,10 +49,8 @@ namespace SolbeTec.Tests.Editors
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
-				// the project's load scans the resource types afresh: the plugin's adapters again, and
-				// their repair of a loaded sprite (its sequence of frames)
+				// the project's load scans the resource types afresh: the plugin's adapters again
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				sprite.adapter<GMSpriteAdapter>().PostDeserialise(project.Project);
 				dynamic module = Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
 				Assert.NotNull(module);
 				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());

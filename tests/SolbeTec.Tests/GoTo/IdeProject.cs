@@ -62,6 +62,14 @@ namespace SolbeTec.Tests.GoTo
 			ResourceInfo.FindAllResources();
 			ResourceInfo.FindAllResourceAdapters();
 			GMProject.LicenseModules = new NoModules();
+			// the sequence plugin's adapters (it loads at start), and the preferences, resource preferences and styles
+			// IDE.Initialise sets up: a sprite loaded without its sequence gets one from them
+			SolbeTec.Tests.Sequences.SequenceEditing.SetAdapters();
+			if (typeof(SolbeTec.Core.Utils.Preferences.PreferencesManager).GetField("PrefsLookup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null) == null)
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.Initialise(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solbetec-ide-prefs")).FullName);
+			if (typeof(SolbeTec.GUI.Styles.StyleManager).GetField("Styles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null) == null)
+				SolbeTec.GUI.Styles.StyleManager.Initialise();
+			SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(ResourceSettings));
 			Dir = Path.Combine(Path.GetTempPath(), "solbetec-ide-" + Guid.NewGuid().ToString("N"));
 			Write("Game.yyp", $@"{{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Game"",
   ""resources"": [

@@ -21,13 +21,19 @@ namespace SolbeTec.Tests.Sequences
 			(typeof(GMSequence), typeof(GMSequenceAdapter)),
 		};
 
+		/// <summary>The plugin's adapters alone, on the resource types found.</summary>
+		public static void SetAdapters()
+		{
+			foreach (var (res, adapter) in ms_adapters)
+				(SerialiseInfo.GetMetaData(res.Name) as ResourceMetaData)?.SetAdapterType(adapter);
+		}
+
 		public static void Load()
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
 			ResourceInfo.FindAllResources();
-			foreach (var (res, adapter) in ms_adapters)
-				(SerialiseInfo.GetMetaData(res.Name) as ResourceMetaData)?.SetAdapterType(adapter);
+			SetAdapters();
 			if (SequenceExtensionManager.GetExtensions() == null)
 			{
 				SequenceExtensionManager.Initialise();
