@@ -1652,26 +1652,9 @@ namespace SolbeTec.Resources {
                     CopyResourceFiles( resource, mSaveFrom, projectDir );
                   }
 
-                  StringWriter writer = new StringWriter( new StringBuilder( 256 ), System.Globalization.CultureInfo.InvariantCulture );
                   string json = "";
-
-                  ResourceWriter jsonWriter;
-                  // If resource is a Room use RoomWriter to adjust JSON properties
-                  if (resource.GetType() == typeof(GMRoom)) {
-                    jsonWriter = new RoomResourceWriter(resource, writer);
-                   } else {
-                    jsonWriter = new ResourceWriter(resource, writer);
-                  }
                   try {
-                    jsonWriter.Formatting = Formatting.Indented;
-                    serialiser.Serialize( jsonWriter, resource );
-
-                    json = writer.ToString();
-                    writer.Close();
-                    writer.Dispose();
-
-                    FileIO.CreateFolder( FileIO.FolderName( resPath ) );
-                    FileIO.WriteTextFile( resPath, json );
+                    json = SaveResourceFile( resource, resPath );
 
                     // Resources must implement Save()
                     resource.Save(( ResourceBase _success ) => {
@@ -1800,15 +1783,27 @@ namespace SolbeTec.Resources {
       else Save(onSuccess, onUpdate, onFailed);
     }
 
-    /// <summary>Writes one resource's .yy as Save writes each resource it saves (before the resource's own Save).</summary>
-    public void SaveResourceFile( ResourceBase _resource ) {
-      string projectPath = ProjectInfo.GetProjectPath( this );
-      string resPath = FileIO.PathCombine( FileIO.FolderName( string.IsNullOrWhiteSpace( projectPath ) ? path : projectPath ), _resource.path );
+    /// <summary>Writes one resource's .yy at _resPath, as the project save writes each resource it saves (before the
+    /// resource's own Save); returns the written JSON.</summary>
+    public string SaveResourceFile( ResourceBase _resource, string _resPath ) {
       StringWriter writer = new StringWriter( new StringBuilder( 256 ), System.Globalization.CultureInfo.InvariantCulture );
-      using ( ResourceWriter jsonWriter = _resource.GetType() == typeof( GMRoom ) ? new RoomResourceWriter( _resource, writer ) : new ResourceWriter( _resource, writer ) )
-        JSONSerialiseInfo.DefaultSerialiser.Serialize( jsonWriter, _resource );
-      FileIO.CreateFolder( FileIO.FolderName( resPath ) );
-      FileIO.WriteTextFile( resPath, writer.ToString() );
+      ResourceWriter jsonWriter;
+      // If resource is a Room use RoomWriter to adjust JSON properties
+      if (_resource.GetType() == typeof(GMRoom)) {
+        jsonWriter = new RoomResourceWriter(_resource, writer);
+      } else {
+        jsonWriter = new ResourceWriter(_resource, writer);
+      }
+      jsonWriter.Formatting = Formatting.Indented;
+      JSONSerialiseInfo.DefaultSerialiser.Serialize( jsonWriter, _resource );
+
+      string json = writer.ToString();
+      writer.Close();
+      writer.Dispose();
+
+      FileIO.CreateFolder( FileIO.FolderName( _resPath ) );
+      FileIO.WriteTextFile( _resPath, json );
+      return json;
     }
 
     public void SetSaveFrom(string _saveFrom) {

@@ -209,7 +209,7 @@ namespace SolbeTec
 				resource.project?.Watcher.IgnoreResource(resource);
 				try
 				{
-					resource.project?.SaveResourceFile(resource);
+					resource.project?.SaveResourceFile(resource, FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(resource.project)), resource.path));
 					resource.Save(_r => done(true), null, _r => done(false));
 				}
 				catch (Exception e) { serialiseException = e; done(false); }
