@@ -108,5 +108,39 @@ namespace SolbeTec.Tests.Editors
 				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
+
+		[Fact]
+		public void ResizeButtonOpensTheResizeDialogWhoseApplyScalesTheSprite()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				int width = sprite.width, height = sprite.height;
+
+				// the editor's resize button opens the dialog; its scale doubles the width (the aspect kept)
+				window.FindGadget<Button>("btn_resize").OnButtonClick.Throw();
+				var dialog = Top<Window>(desk);
+				var scale = dialog.FindGadget<ScrollPanel>("scrollpanel_scale");
+				Assert.NotNull(scale);
+				scale.FindGadget<NumericTextBox>("width_textbox").ValueFromString((width * 2).ToString());
+				dialog.FindGadget<Button>("btn_apply").OnButtonClick.Throw();
+				Assert.Equal((width * 2, height * 2), (sprite.width, sprite.height));
+				Assert.True(dialog.Closing || dialog.Destroyed);
+				window.Close(eWindowCloseReason.Cancel);
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
 	}
 }
