@@ -110,7 +110,7 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		[Fact]
-		public void ResizeButtonOpensTheResizeDialogWhoseApplyScalesTheSprite()
+		public void ResizeDialogScalesTheSpriteAndTheNineSlicePanelEnablesNineSlicing()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -137,6 +137,15 @@ namespace SolbeTec.Tests.Editors
 				dialog.FindGadget<Button>("btn_apply").OnButtonClick.Throw();
 				Assert.Equal((width * 2, height * 2), (sprite.width, sprite.height));
 				Assert.True(dialog.Closing || dialog.Destroyed);
+
+				// restoring the nine-slice panel shows the nine-slice canvas beside the preview; its box enables nine-slicing
+				var nineSlice = window.FindGadget<Window>("nslice_settings_window");
+				nineSlice.Minimize(false, true);
+				var canvases = new List<GUIBase>();
+				window.FindGadget<Grid>("sprite_preview_grid").FindGadgets(ref canvases, _g => _g.GetType().Name == "SequenceCanvas");
+				Assert.Equal(2, canvases.Count);
+				nineSlice.FindGadget<CheckBox>("ns_enabled_checkbox").Checked = true;
+				Assert.True(sprite.nineSlice.enabled);
 				window.Close(eWindowCloseReason.Cancel);
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
