@@ -34,8 +34,8 @@ namespace SolbeTec.Tests.Editors
 			return details.OnTopWindowList.Concat(details.WindowList).OfType<T>().Last(_d => !_d.Closing);
 		}
 
-		[Fact]
-		public void FramesStripOriginAndMaskEditedInTheSpriteEditorAreSaved()
+		/// <summary>The sprite editor opened through its command on the project's sprite spr_enemy, on a desktop of its own.</summary>
+		private static void InSpriteEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic, Window> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -54,6 +54,18 @@ namespace SolbeTec.Tests.Editors
 				dynamic module = Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
 				Assert.NotNull(module);
 				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				_test(desk, project, sprite, module, window);
+				window.Close(eWindowCloseReason.Cancel);
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		[Fact]
+		public void FramesStripOriginAndMaskEditedInTheSpriteEditorAreSaved()
+		{
+			InSpriteEditor((desk, project, sprite, module, window) =>
+			{
 
 				// a strip of three 16x16 cells, imported from a PNG through the strip dialog
 				string png = Path.Combine(project.Dir, "strip.png");
@@ -103,29 +115,14 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"xorigin\": 5", yy);
 				Assert.Contains("\"collisionKind\": 2", yy);
 				Assert.Equal(3, sprite.frames.Select(_f => _f.name).Count(_n => yy.Contains(_n)));
-				window.Close(eWindowCloseReason.Cancel);
-				desk.Manager.CloseDesktop(desktop);
-				global::SolbeTec.IDE.MasterDesktopID = master;
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+			});
 		}
 
 		[Fact]
 		public void ResizeDialogScalesTheSpriteAndTheNineSlicePanelEnablesNineSlicing()
 		{
-			using var desk = new GuiDesk();
-			IdeProject.SetUpIde();
-			EditorPlugin.Run(() =>
+			InSpriteEditor((desk, project, sprite, module, window) =>
 			{
-				DesktopPreferences.InitialisePreferences();
-				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
-				int master = global::SolbeTec.IDE.MasterDesktopID;
-				global::SolbeTec.IDE.MasterDesktopID = desktop;
-				Command.execute("ide_loaded");
-				using var project = new IdeProject();
-				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
-				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				Command.execute("open_sprite_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sprite });
-				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
 				int width = sprite.width, height = sprite.height;
 
 				// the editor's resize button opens the dialog; its scale doubles the width (the aspect kept)
@@ -146,10 +143,7 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(2, canvases.Count);
 				nineSlice.FindGadget<CheckBox>("ns_enabled_checkbox").Checked = true;
 				Assert.True(sprite.nineSlice.enabled);
-				window.Close(eWindowCloseReason.Cancel);
-				desk.Manager.CloseDesktop(desktop);
-				global::SolbeTec.IDE.MasterDesktopID = master;
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+			});
 		}
 	}
 }
