@@ -1,0 +1,75 @@
+using System;
+using System.Linq;
+using Core.CoreOS.Graphics;
+using SolbeTec.Graphics;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.Editors;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.AssetBrowser
+{
+	/// <summary>
+	/// The asset browser's own windows (create asset, room manager), opened from the loaded browser on an opened project.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class AssetBrowserWindowsTests
+	{
+		// As AssetBrowserTests: the browser opened by its command on a project, then _test(module, project, frame).
+		static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "asset browser", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
+				TagsManager.Initialise();
+				// IDE.Initialise's shortcut manager (the grid items read held hotkeys), once per process
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms") })
+				{
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
+					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
+				}
+				dynamic module = Command.execute("open_asset_browser", (object)null);
+				_test(desk, module, project, (Action)(() => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); }));
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
+		}
+
+		[Fact]
+		public void AScriptPickedInTheCreateAssetWindowIsCreatedInTheProject()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// the project's scripts are code (else the script language is asked first)
+				ProjectInfo.Current.defaultScriptType = eDefaultScriptType.GML;
+				var before = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
+				((Window)module.Window).FindGadget<Button>("button_add").OnButtonClick.Throw();
+				frame();
+				var window = SpriteEditorTests.Top<PopupWindow>(desk);
+				Assert.Equal("CreateAssetWindow", window.GetType().Name);
+				// the grid view (the preference's default): the script type's item clicked
+				var item = window.FindGadget<StackPanel>("wrap_panel").ChildGadgets.First(_g => ((IDEAssetData)_g.Tag).type == typeof(GMScript));
+				item.OnMouseDown.Throw(4, 4, 1);
+				window.FindGadget<Button>("create_button").OnButtonClick.Throw();
+				frame();
+				var created = Assert.Single(ResourcesHelper.RetrieveResourceListByType<GMScript>().Except(before));
+				Assert.Same(created, project.Project.FindResourceByName(created.name, typeof(GMScript)));
+				Assert.True(window.Destroyed);
+			});
+		}
+	}
+}
