@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -63,12 +65,39 @@ namespace SolbeTec.Tests.AssetBrowser
 				Assert.Equal("CreateAssetWindow", window.GetType().Name);
 				// the grid view (the preference's default): the script type's item clicked
 				var item = window.FindGadget<StackPanel>("wrap_panel").ChildGadgets.First(_g => ((IDEAssetData)_g.Tag).type == typeof(GMScript));
-				item.OnMouseDown.Throw(4, 4, 1);
+				item.OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
 				window.FindGadget<Button>("create_button").OnButtonClick.Throw();
 				frame();
 				var created = Assert.Single(ResourcesHelper.RetrieveResourceListByType<GMScript>().Except(before));
 				Assert.Same(created, project.Project.FindResourceByName(created.name, typeof(GMScript)));
 				Assert.True(window.Destroyed);
+			});
+		}
+
+		[Fact]
+		public void TheRoomManagerOpenedFromTheBrowserMenuMovesARoomUpTheProjectsRoomOrder()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// two rooms, made in the browser
+				for (int i = 0; i < 2; ++i)
+					module.AssetTree.AddNewResource(IDEAssetData.GetData<GMRoom>(), null, false);
+				frame();
+				List<GMRoom> order = project.Project.RoomOrder;
+				Assert.Equal(2, order.Count);
+
+				// the browser's menu button, and the room manager's entry on its menu
+				((Window)module.Window).FindGadget<Button>("button_menu").OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().Last();
+				menu.RetrieveEntry("AssetBrowser_RoomManager").OnButtonClick.Throw();
+				frame();
+				var window = SpriteEditorTests.Top<Window>(desk);
+				dynamic tree = window.FindGadget("tree_cell").ChildGadgets.Single();
+				tree.SelectResourceNode(order[1]);
+				frame();
+				window.FindGadget<Button>("button_up").OnButtonClick.Throw();
+				frame();
+				Assert.Equal(new[] { order[1], order[0] }, project.Project.RoomOrder);
 			});
 		}
 	}
