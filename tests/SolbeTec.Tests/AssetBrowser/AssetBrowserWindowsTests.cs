@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -98,6 +99,39 @@ namespace SolbeTec.Tests.AssetBrowser
 				window.FindGadget<Button>("button_up").OnButtonClick.Throw();
 				frame();
 				Assert.Equal(new[] { order[1], order[0] }, project.Project.RoomOrder);
+			});
+		}
+
+		[Fact]
+		public void ATagTypedInTheTagEditorIsOnTheAssetOnceItCloses()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// the code editor's settings as the preferences' load makes them (the tag box's code completion reads them)
+				var settings = SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings;
+				SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings ??= new SolbeTec.TextEditor.DocumentSettings(SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>());
+				var script = (GMScript)project.Project.FindResourceByName("scr_player_move", typeof(GMScript));
+				module.AssetTree.SelectResourceNode(script);
+				frame();
+				// the script's row right-clicked (its release, with the press the window manager keeps on it), and the menu's tag entry
+				var rows = new List<GUIBase>();
+				((GUIBase)module.AssetTree).FindGadgets(ref rows, _g => _g.GetType().Name == "FAssetTreeNode" && (object)((dynamic)_g).ViewItem?.ResId == script);
+				rows.Single().SysFlags |= eSystemFlags.Mouse_Right;
+				rows.Single().OnMouseUp.Throw(4f, 4f, eMouseButtons.None);
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().Last();
+				menu.RetrieveEntry("AssetBrowser_EditTags").OnButtonClick.Throw();
+				var window = SpriteEditorTests.Top<Window>(desk);
+				var edit = (TextBox)window.FindGadget<StackPanel>("tag_stack").StackedGadgets.Last();
+				// a font the machine has (the skin's default font is set at start)
+				edit.FontName = "DejaVu Sans";
+				edit.Text = "enemy";
+				edit.OnKeyDown.Throw(Key.Enter, Scancode.Return, KeyModifiers.None, false);
+				Assert.DoesNotContain("enemy", script.tags ?? new List<string>());
+				window.Close();
+				frame();
+				Assert.True(window.Destroyed);
+				Assert.Contains("enemy", script.tags);
+				SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings = settings;
 			});
 		}
 	}
