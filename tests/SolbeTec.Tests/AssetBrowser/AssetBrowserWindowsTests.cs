@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Core.CoreOS.Graphics;
+using SolbeTec.Graphics;
+using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.Tests.Editors;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using Xunit;
+
+namespace SolbeTec.Tests.AssetBrowser
+{
+	/// <summary>
+	/// The asset browser's own windows (create asset, room manager), opened from the loaded browser on an opened project.
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class AssetBrowserWindowsTests
+	{
+		// As AssetBrowserTests: the browser opened by its command on a project, then _test(module, project, frame).
+		static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				DesktopPreferences.InitialisePreferences();
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "asset browser", WindowState.Normal, true).DesktopId;
+				int master = global::SolbeTec.IDE.MasterDesktopID;
+				global::SolbeTec.IDE.MasterDesktopID = desktop;
+				TagsManager.Initialise();
+				// IDE.Initialise's shortcut manager (the grid items read held hotkeys), once per process
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms") })
+				{
+					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
+					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
+				}
+				dynamic module = Command.execute("open_asset_browser", (object)null);
+				_test(desk, module, project, (Action)(() => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); }));
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
+		}
+
+		[Fact]
+		public void AScriptPickedInTheCreateAssetWindowIsCreatedInTheProject()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// the project's scripts are code (else the script language is asked first)
+				ProjectInfo.Current.defaultScriptType = eDefaultScriptType.GML;
+				var before = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
+				((Window)module.Window).FindGadget<Button>("button_add").OnButtonClick.Throw();
+				frame();
+				var window = SpriteEditorTests.Top<PopupWindow>(desk);
+				Assert.Equal("CreateAssetWindow", window.GetType().Name);
+				// the grid view (the preference's default): the script type's item clicked
+				var item = window.FindGadget<StackPanel>("wrap_panel").ChildGadgets.First(_g => ((IDEAssetData)_g.Tag).type == typeof(GMScript));
+				item.OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
+				window.FindGadget<Button>("create_button").OnButtonClick.Throw();
+				frame();
+				var created = Assert.Single(ResourcesHelper.RetrieveResourceListByType<GMScript>().Except(before));
+				Assert.Same(created, project.Project.FindResourceByName(created.name, typeof(GMScript)));
+				Assert.True(window.Destroyed);
+			});
+		}
+
+		[Fact]
+		public void TheRoomManagerOpenedFromTheBrowserMenuMovesARoomUpTheProjectsRoomOrder()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// two rooms, made in the browser
+				for (int i = 0; i < 2; ++i)
+					module.AssetTree.AddNewResource(IDEAssetData.GetData<GMRoom>(), null, false);
+				frame();
+				List<GMRoom> order = project.Project.RoomOrder;
+				Assert.Equal(2, order.Count);
+
+				// the browser's menu button, and the room manager's entry on its menu
+				((Window)module.Window).FindGadget<Button>("button_menu").OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().Last();
+				menu.RetrieveEntry("AssetBrowser_RoomManager").OnButtonClick.Throw();
+				frame();
+				var window = SpriteEditorTests.Top<Window>(desk);
+				dynamic tree = window.FindGadget("tree_cell").ChildGadgets.Single();
+				tree.SelectResourceNode(order[1]);
+				frame();
+				window.FindGadget<Button>("button_up").OnButtonClick.Throw();
+				frame();
+				Assert.Equal(new[] { order[1], order[0] }, project.Project.RoomOrder);
+			});
+		}
+
+		[Fact]
+		public void ATagTypedInTheTagEditorIsOnTheAssetOnceItCloses()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				// the code editor's settings as the preferences' load makes them (the tag box's code completion reads them)
+				var settings = SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings;
+				SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings ??= new SolbeTec.TextEditor.DocumentSettings(SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>());
+				var script = (GMScript)project.Project.FindResourceByName("scr_player_move", typeof(GMScript));
+				module.AssetTree.SelectResourceNode(script);
+				frame();
+				// the script's row right-clicked (its release, with the press the window manager keeps on it), and the menu's tag entry
+				var rows = new List<GUIBase>();
+				((GUIBase)module.AssetTree).FindGadgets(ref rows, _g => _g.GetType().Name == "FAssetTreeNode" && (object)((dynamic)_g).ViewItem?.ResId == script);
+				rows.Single().SysFlags |= eSystemFlags.Mouse_Right;
+				rows.Single().OnMouseUp.Throw(4f, 4f, eMouseButtons.None);
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().Last();
+				menu.RetrieveEntry("AssetBrowser_EditTags").OnButtonClick.Throw();
+				var window = SpriteEditorTests.Top<Window>(desk);
+				var edit = (TextBox)window.FindGadget<StackPanel>("tag_stack").StackedGadgets.Last();
+				// a font the machine has (the skin's default font is set at start)
+				edit.FontName = "DejaVu Sans";
+				edit.Text = "enemy";
+				edit.OnKeyDown.Throw(Key.Enter, Scancode.Return, KeyModifiers.None, false);
+				Assert.DoesNotContain("enemy", script.tags ?? new List<string>());
+				window.Close();
+				frame();
+				Assert.True(window.Destroyed);
+				Assert.Contains("enemy", script.tags);
+				SolbeTec.TextEditor.TextEditorManager.m_defaultEditorSettings = settings;
+			});
+		}
+	}
+}
