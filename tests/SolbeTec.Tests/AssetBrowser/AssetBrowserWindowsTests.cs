@@ -22,8 +22,9 @@ namespace SolbeTec.Tests.AssetBrowser
 	[Collection("CoreOS SDL")]
 	public class AssetBrowserWindowsTests
 	{
-		// As AssetBrowserTests: the browser opened by its command on a project, then _test(module, project, frame).
-		static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
+		/// <summary>The browser opened by its command on a project, then _test(desk, module, project, frame): a frame's
+		/// update, on which the tree takes in what was added and selects it.</summary>
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();

@@ -23,30 +23,10 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void ResourcesAreCreatedInAFolderRenamedMovedDuplicatedFoundAndDeletedInTheAssetBrowser()
 		{
-			using var desk = new GuiDesk();
-			IdeProject.SetUpIde();
-			EditorPlugin.Run(() =>
+			SolbeTec.Tests.AssetBrowser.AssetBrowserWindowsTests.Browser((desk, module, project, frame) =>
 			{
-				DesktopPreferences.InitialisePreferences();
-				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "asset browser", WindowState.Normal, true).DesktopId;
-				int master = global::SolbeTec.IDE.MasterDesktopID;
-				global::SolbeTec.IDE.MasterDesktopID = desktop;
-				// as the IDE's Initialise: the tags the browser's quick access lists
-				TagsManager.Initialise();
-				Command.execute("ide_loaded");
-				using var project = new IdeProject();
-				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				// the asset types as the IDE's resource plugin describes them
-				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts") })
-				{
-					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
-					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
-				}
-				dynamic module = Command.execute("open_asset_browser", (object)null);
 				dynamic tree = module.AssetTree;
 				Func<string, ResourceBase> find = _name => project.Project.FindResourceByName(_name);
-				// a frame's update, on which the tree takes in what was added and selects it
-				Action frame = () => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); };
 
 				// a folder, and a script created in it
 				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
@@ -109,9 +89,7 @@ namespace SolbeTec.Tests.Editors
 				var scripts = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
 				Assert.Contains(script, scripts);
 				Assert.DoesNotContain(copy, scripts);
-				desk.Manager.CloseDesktop(desktop);
-				global::SolbeTec.IDE.MasterDesktopID = master;
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
+			});
 		}
 	}
 }
