@@ -57,22 +57,32 @@ namespace SolbeTec.GUI.Gadgets.Documents
         /// As above, for the file of _resource (or its part _subResource) read from disk.
         /// </summary>
         public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, IDocumentSettings _settings, bool _readOnly)
-        {
-            string text = null;
-            SolbeTec.FileAPI.FileSystem.ReadText(_document, (_result, _progress) => { text = (string)_result; }, null).wait();
-            return AddTextDocumentTab(_tabs, _resource, _subResource, _document, text ?? "", _settings, _readOnly);
-        }
+            => AddTextDocumentTab(_tabs, _resource, _subResource, _document, ReadText(_document), _settings, _readOnly);
 
         /// <summary>
         /// A code editor panel on the file _document of _resource, its text read from disk (a
         /// note's content tab holds it while the second code editor is off).
         /// </summary>
         public static TextEditorPanel TextEditorOn(SolbeTec.Resources.ResourceBase _resource, string _document)
+            => TextEditorOn(_resource, null, _document, ReadText(_document), SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false);
+
+        /// <summary>A code editor panel, filling its parent, on _contents as the document _document of _resource (or its part _subResource).</summary>
+        private static TextEditorPanel TextEditorOn(SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, string _contents, IDocumentSettings _settings, bool _readOnly)
+        {
+            var panel = new TextEditorPanel();
+            panel.Left = GUIMeasurement.ZeroNativePixels;
+            panel.Top = GUIMeasurement.ZeroNativePixels;
+            panel.Right = GUIMeasurement.ZeroNativePixels;
+            panel.Bottom = GUIMeasurement.ZeroNativePixels;
+            panel.DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, _resource, _subResource, _contents, _settings, _readOnly);
+            return panel;
+        }
+
+        private static string ReadText(string _document)
         {
             string text = null;
             SolbeTec.FileAPI.FileSystem.ReadText(_document, (_result, _progress) => { text = (string)_result; }, null).wait();
-            return new TextEditorPanel { Left = GUIMeasurement.ZeroNativePixels, Top = GUIMeasurement.ZeroNativePixels, Right = GUIMeasurement.ZeroNativePixels, Bottom = GUIMeasurement.ZeroNativePixels,
-                DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, _resource, null, text ?? "", SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false) };
+            return text ?? "";
         }
 
         /// <summary>
@@ -81,13 +91,8 @@ namespace SolbeTec.GUI.Gadgets.Documents
         public static TextDocumentTabItem AddTextDocumentTab(this TabControl _tabs, SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, string _contents, IDocumentSettings _settings, bool _readOnly, bool _debuggerView = false, bool _activate = true)
         {
             var tab = new TextDocumentTabItem(_resource, _subResource, _document, _readOnly);
-            var panel = new TextEditorPanel();
+            var panel = TextEditorOn(_resource, _subResource, _document, _contents, _settings, _readOnly);
             panel.DebuggerView = _debuggerView;
-            panel.Left = GUIMeasurement.ZeroNativePixels;
-            panel.Top = GUIMeasurement.ZeroNativePixels;
-            panel.Right = GUIMeasurement.ZeroNativePixels;
-            panel.Bottom = GUIMeasurement.ZeroNativePixels;
-            panel.DocumentView = SolbeTec.TextEditor.TextEditorManager.RequestDocumentView(_document, _resource, _subResource, _contents, _settings, _readOnly);
             tab.TabPanel = panel;
             _tabs.AddTab(tab);
             if (_activate)
