@@ -64,10 +64,13 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		/// environment with the output file, written to the build file, and the build tool run on it
 		/// (Common.WriteToBuildFile); gives the tool's exit code and its lines on the build output.
 		/// </summary>
-		private static (int exit, List<string> lines) BuildStep(string _command)
+		private static (int exit, List<string> lines) BuildStep(string _command, string _targetFile = null)
 		{
 			var env = (Dictionary<string, string>)CallMisc("Build.Common", "CreateDefaultEnvironment", "VM");
 			env["compile_output_file_name"] = Path.Combine((string)CallMisc("Build.Common", "DestFolder", "VM"), "Game.win");
+			// a package step names the package the user chose (PackageProgram.DoLinuxPackageBuild)
+			if (_targetFile != null)
+				env["targetFile"] = _targetFile;
 			var lines = new List<string>();
 			StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { if (_stream.HasFlag(eOutputStream.Output)) lock (lines) lines.Add(_text as string); };
 			StudioConsole.OnWrite.DoEveryTime(heard);
@@ -85,7 +88,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		}
 
 		[Fact]
-		public void TheActiveRuntimesBuildToolReportsAnUnbalancedBracketWithScriptAndLineAndCleans()
+		public void TheActiveRuntimesBuildToolReportsAnUnbalancedBracketWithScriptAndLinePackagesStopsAndCleans()
 		{
 			ActivateStandIn();
 			Assert.Equal(new Version(1, 0, 0, 0), RuntimeEntry.Active.Version);
@@ -109,12 +112,28 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			Assert.Equal(2, result.lineNum);
 			Assert.DoesNotContain("Igor complete.", lines);
 
-			File.WriteAllText(Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2);\n}\n");
+			// brackets in a string and in comments are not the code's
+			File.WriteAllText(Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\tshow_debug_message(\"(:\"); // )\n\t/* { */ return max(_height, 2);\n}\n");
 			(exit, lines) = BuildStep("Linux Run");
 
 			Assert.Equal(0, exit);
 			Assert.Equal("Igor complete.", lines.Last());
 			Assert.True(File.Exists(Path.Combine(output, "Game.win")));
+
+			// a stop: no game runs, so nothing is built
+			File.Delete(Path.Combine(output, "Game.win"));
+			(exit, lines) = BuildStep("Linux Stop");
+			Assert.Equal(0, exit);
+			Assert.Equal("Stopping Linux: no game is running", Assert.Single(lines));
+			Assert.False(File.Exists(Path.Combine(output, "Game.win")));
+
+			// a package is written where the user chose, a zip of the build
+			string package = Path.Combine(m_dir, "chosen", "Game.zip");
+			Directory.CreateDirectory(Path.GetDirectoryName(package));
+			(exit, lines) = BuildStep("Linux Package", package);
+			Assert.Equal(0, exit);
+			using (var zip = System.IO.Compression.ZipFile.OpenRead(package))
+				Assert.NotEmpty(zip.Entries);
 
 			(exit, _) = BuildStep("Linux Clean");
 
