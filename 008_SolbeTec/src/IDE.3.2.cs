@@ -211,6 +211,7 @@ namespace SolbeTec
 			ProjectManager									.Initialise();
 			ProjectTool										.Initialize();
 			TagsManager										.Initialise();
+			OSDragAndDrop									.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)
 			TextEditor.TextEditorManager.Initialise();

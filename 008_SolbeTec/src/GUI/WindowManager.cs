@@ -48,6 +48,11 @@ namespace SolbeTec.GUI
         private eMouseButtons m_lastButtons;
         private int m_lastClickTime;
         private GUIBase m_lastClickGadget;
+        // the press a drag may begin from, the dragged gadgets and the gadget the drag is over
+        private (int x, int y)? m_dragFrom;
+        private List<GUIBase> m_dragList;
+        private GUIBase m_dropTarget;
+        private const int kDragStartDistance = 4;
 
         public int MouseX { get; private set; }
         public int MouseY { get; private set; }
@@ -367,17 +372,23 @@ namespace SolbeTec.GUI
         public void TransferGadgetMouseEvents(GUIBase _gadget)
         {
             if (_gadget != null && m_mouseLockGadget != null)
+            {
                 m_mouseLockGadget = _gadget;
+                OnGadgetLocked.Throw(_gadget);
+            }
         }
 
         //---------------------------------------------------------------------------
         /// <summary>
         /// Routes a mouse state (position and buttons, in desktop pixels) to the gadgets: enter and
         /// leave, move, a press (which focuses the gadget and keeps the mouse on it until the
-        /// release), the release, and left double clicks.
+        /// release), the release, and left double clicks. A left or middle press on a gadget that
+        /// allows dragging (or in one), moved past a few pixels, drags it (see Drag); a mouse
+        /// resting on a gadget asks it for its tooltip.
         /// </summary>
         public void HandleMouse(int _mx, int _my, eMouseButtons _buttons)
         {
+            bool rest = _mx == MouseX && _my == MouseY;
             MouseX = _mx;
             MouseY = _my;
             MouseButtons = _buttons;
@@ -405,6 +416,21 @@ namespace SolbeTec.GUI
             bool moved = true;
             if (target != null && moved)
                 SendRelative(target, _mx, _my, _buttons, (g, x, y, b) => g.MouseMove(x, y, b));
+            if (!DraggingActive && m_dragFrom is (int fx, int fy) && Math.Abs(_mx - fx) + Math.Abs(_my - fy) > kDragStartDistance)
+            {
+                // the pressed gadget, or the first of its parents, that allows dragging (a row's parts drag the row)
+                var source = m_mouseLockGadget;
+                while (source != null && !source.AllowDrag)
+                    source = source.parent;
+                if (source != null)
+                    BeginDragging(source);
+                else
+                    m_dragFrom = null;
+            }
+            if (DraggingActive)
+                DragOverGadget(over, _mx, _my);
+            else if (rest && over != null)
+                SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseOverToolTip(x, y, b), true);
 
             var pressed = Pressed(_buttons) & ~Pressed(m_lastButtons);
             var released = Pressed(m_lastButtons) & ~Pressed(_buttons);
@@ -414,6 +440,8 @@ namespace SolbeTec.GUI
             if (pressed != eMouseButtons.None && over != null)
             {
                 m_mouseLockGadget = over;
+                m_dragFrom = (pressed & (eMouseButtons.Left | eMouseButtons.Middle)) != 0 ? (_mx, _my) : null;
+                OnGadgetLocked.Throw(over);
                 SetActiveGadget(over);
                 bool doubleClick = pressed.HasFlag(eMouseButtons.Left) && over == m_lastClickGadget && (Environment.TickCount - m_lastClickTime) <= DoubleClickTime;
                 m_lastClickGadget = pressed.HasFlag(eMouseButtons.Left) ? over : null;
@@ -430,15 +458,107 @@ namespace SolbeTec.GUI
             if (released != eMouseButtons.None)
             {
                 var up = m_mouseLockGadget ?? over;
-                if (Pressed(_buttons) == eMouseButtons.None)
+                if (DraggingActive)
+                    Drop(_mx, _my);
+                m_dragFrom = null;
+                bool unlocked = Pressed(_buttons) == eMouseButtons.None && m_mouseLockGadget != null;
+                if (unlocked)
                     m_mouseLockGadget = null;
                 if (up != null && !up.Destroyed)
                 {
                     SendRelative(up, _mx, _my, _buttons, (g, x, y, b) => g.MouseUp(x, y, b));
                     up.SysFlags &= ~(eSystemFlags)(long)released;
                 }
+                if (unlocked)
+                    OnGadgetLocked.Throw((GUIBase)null);
             }
         }
+
+        #region Drag
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// Starts dragging _gadget: it and the gadgets its BeginDrag adds to the list are the
+        /// dragged gadgets until the release.
+        /// </summary>
+        private void BeginDragging(GUIBase _gadget)
+        {
+            m_dragList = new List<GUIBase> { _gadget };
+            DragGadget = _gadget;
+            DraggingActive = true;
+            _gadget.BeginDrag(m_dragList);
+            OnBeginDrag.Throw(m_dragList);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The gadget a drag over _over goes to: the first of it and its parents whose
+        /// PreviewDropTarget names one, else the first that will take the dragged gadgets, else _over.
+        /// </summary>
+        private GUIBase FindDropTarget(GUIBase _over, int _mx, int _my)
+        {
+            for (var g = _over; g != null; g = g.parent)
+            {
+                g.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
+                var preview = g.PreviewDropTarget(m_dragList, rx, ry);
+                if (preview != null)
+                    return preview;
+            }
+            for (var g = _over; g != null; g = g.parent)
+            {
+                g.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
+                if (g.WillAcceptDragGadget(m_dragList, rx, ry))
+                    return g;
+            }
+            return _over;
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// While dragging: the gadget the drag leaves is told so, the one it enters too, and the
+        /// one it is over gets DragOver (each with the mouse relative to it).
+        /// </summary>
+        private void DragOverGadget(GUIBase _over, int _mx, int _my)
+        {
+            var target = FindDropTarget(_over, _mx, _my);
+            if (target != m_dropTarget)
+            {
+                if (m_dropTarget != null && !m_dropTarget.Destroyed)
+                    SendRelative(m_dropTarget, _mx, _my, MouseButtons, (g, x, y, b) => g.DragLeave(m_dragList, x, y), true);
+                m_dropTarget = target;
+                if (target != null)
+                    SendRelative(target, _mx, _my, MouseButtons, (g, x, y, b) => g.DragEnter(m_dragList, x, y), true);
+            }
+            if (target != null)
+                SendRelative(target, _mx, _my, MouseButtons, (g, x, y, b) => g.DragOver(m_dragList, x, y), true);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The release of a drag: the gadget it is over gets the dragged gadgets if it will take
+        /// them (GadgetDropped), else InvalidGadgetDropped; then the drag ends (OnEndDrag, with
+        /// whether they were taken).
+        /// </summary>
+        private void Drop(int _mx, int _my)
+        {
+            var list = m_dragList;
+            var target = FindDropTarget(GetMouseOverGadget(_mx, _my), _mx, _my);
+            bool accepted = false;
+            if (target != null && !target.Destroyed)
+            {
+                target.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
+                accepted = target.WillAcceptDragGadget(list, rx, ry);
+                if (accepted)
+                    target.GadgetDropped(list, rx, ry);
+                else
+                    target.InvalidGadgetDropped(list, rx, ry);
+            }
+            DraggingActive = false;
+            DragGadget = null;
+            m_dragList = null;
+            m_dropTarget = null;
+            OnEndDrag.Throw(list, accepted);
+        }
+        #endregion
 
         //---------------------------------------------------------------------------
         /// <summary>
@@ -458,9 +578,11 @@ namespace SolbeTec.GUI
         }
 
         //---------------------------------------------------------------------------
-        private static void SendRelative(GUIBase _g, int _mx, int _my, eMouseButtons _b, Action<GUIBase, float, float, eMouseButtons> _send)
+        private static void SendRelative(GUIBase _g, int _mx, int _my, eMouseButtons _b, Action<GUIBase, float, float, eMouseButtons> _send, bool _always = false)
         {
-            if (!_g.HandleMouseEvents)
+            // (drag events go to the gadget a drop target names, and tooltips to a gadget that has one,
+            // whether or not they take the mouse)
+            if (!_g.HandleMouseEvents && !_always)
                 return;
             _g.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
             _send(_g, rx, ry, _b);
@@ -627,6 +749,7 @@ namespace SolbeTec.GUI
         {
             TickMouse();
             TickKeyboard();
+            TickOSDnd();
         }
 
         //---------------------------------------------------------------------------
@@ -692,6 +815,8 @@ namespace SolbeTec.GUI
             {
                 window.Render(_delta);
             }
+            if (DraggingActive)
+                DragGadget?.RenderDragged(_delta, MouseX, MouseY, m_dropTarget);
             details.ForceRender = false;
             OnPostRender.Throw(CurrentDesktopID, _delta);
         }

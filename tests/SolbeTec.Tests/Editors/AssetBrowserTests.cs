@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -50,7 +51,7 @@ namespace SolbeTec.Tests.Editors
 				frame();
 				Assert.Equal("scr_renamed", script.name);
 
-				// moved into a second folder by dragging its node onto the folder's node
+				// dragged with the mouse and let go where nothing takes it (below the window), it stays
 				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
 				frame();
 				var other = (GMFolder)Assert.Single(tree.SelectedAssets);
@@ -60,11 +61,13 @@ namespace SolbeTec.Tests.Editors
 				var pool = new List<GUIBase>();
 				((GUIBase)tree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
 				Func<ResourceBase, GUIBase> row = _res => pool.First(_n => ((dynamic)_n).ViewItem?.ResId == _res);
-				var dragged = new List<GUIBase> { row(script) };
-				dragged[0].OnBeginDrag.Throw(dragged);
-				var target = row(other).RelativeContentRect;
-				row(other).OnDragOver.Throw(dragged, target.w / 2, target.h / 2);
-				row(other).OnGadgetDropped.Throw(dragged, target.w / 2, target.h / 2);
+				rect window = ((GUIBase)tree).GetParentWindow().AbsoluteContentRect;
+				desk.Drag(row(script), window.x + window.w / 2, window.bottom + 20);
+				frame();
+				Assert.Same(folder, script.parent);
+				// and onto the second folder's node, it moves there
+				rect target = row(other).AbsoluteContentRect;
+				desk.Drag(row(script), target.x + target.w / 2, target.y + target.h / 2);
 				frame();
 				Assert.Same(other, script.parent);
 

@@ -196,6 +196,28 @@ namespace SolbeTec.Tests.GUI
 		}
 
 		[Fact]
+		public void AButtonsToolTipShowsOnceTheMouseRestsOnIt()
+		{
+			using var desk = new GuiDesk();
+			var save = Place(new Button(eButtonFlags.None, "Save", 80, 30), 10, 10, 80, 30);
+			save.ToolTipCaption = "Saves the file";
+			desk.Window(save);
+			// frames as the main loop runs them, the mouse on the button; the button's delay is half a second
+			void Frame(int _x)
+			{
+				desk.Manager.PreProcess(System.TimeSpan.FromMilliseconds(300));
+				desk.Manager.HandleMouse(_x, 20, eMouseButtons.None);
+				desk.Manager.PostInput();
+			}
+			for (int x = 20; x < 60; x += 10)
+				Frame(x);
+			Assert.Null(save.ToolTipInfo.ToolTip);
+			for (int i = 0; i < 4; i++)
+				Frame(60);
+			Assert.True(save.ToolTipInfo.ToolTip?.IsShowing);
+		}
+
+		[Fact]
 		public void AnInputOnlyPanAreaReportsWheelInputAndKeepsItsView()
 		{
 			using var desk = new GuiDesk();

@@ -143,6 +143,37 @@ namespace SolbeTec.Tests.GUI
 			Click(r.x + r.w / 2, r.y + r.h / 2, _button);
 		}
 
+		/// <summary>A left press on the middle of _gadget, a move to a desktop point and the release there, each followed by a layout pass.</summary>
+		public void Drag(GUIBase _gadget, float _x, float _y)
+		{
+			rect r = _gadget.AbsoluteContentRect;
+			Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), eMouseButtons.None);
+			Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), eMouseButtons.Left);
+			Layout();
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.Left);
+			Layout();
+			Manager.HandleMouse((int)_x, (int)_y, eMouseButtons.None);
+			Layout();
+		}
+
+		/// <summary>A gadget carrying _tag (as the asset browser's rows carry their resource), in a small window of its own
+		/// at the desktop's origin, dragged with the mouse onto a desktop point; the window then goes.</summary>
+		public void DragTag(object _tag, float _x, float _y)
+		{
+			GUIBase window = Window(null, 16, 16);
+			window.Tag = _tag;
+			window.AllowDrag = true;
+			Drag(window, _x, _y);
+			Manager.RemoveWindow(window);
+		}
+
+		/// <summary>As DragTag, onto the middle of _gadget.</summary>
+		public void DragTag(object _tag, GUIBase _gadget)
+		{
+			rect r = _gadget.AbsoluteContentRect;
+			DragTag(_tag, r.x + r.w / 2, r.y + r.h / 2);
+		}
+
 		public void Dispose()
 		{
 			foreach (var window in m_windows)
