@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -22,9 +23,6 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class ObjectEditorTests
 	{
-		private static void Drop(GUIBase _target, ResourceBase _resource)
-			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, 0f, 0f);
-
 		/// <summary>The window the editor has just opened (and focused).</summary>
 		private static GUIBase Opened(GuiDesk _desk) => _desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow();
 
@@ -73,12 +71,19 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.TextEditor.TextEditorManager.ProcessInput(tab.GetDocument(), input);
 				Assert.Equal("x = 1;// made in the test\n", tab.GetDocument().GetDocument().GetText());
 
-				Drop(editor.FindGadget("sprite_selector"), sprite);
+				// (the editor's window, which the test's IDE has no workspace for, on the desktop)
+				desk.Manager.AddWindow(editor);
+				desk.Layout();
+				desk.DragTag(sprite, editor.FindGadget("sprite_selector"));
 				Assert.Same(sprite, player.spriteId);
 
 				editor.FindGadget<Button>("parent_button").ClickButton();
 				var parentWindow = (Window)Opened(desk);
-				Drop(parentWindow.FindGadget("parent_drop_panel"), parent);
+				desk.Manager.AddWindow(parentWindow);
+				desk.Layout();
+				// (onto the panel's lower edge: the window is placed above the small desktop's top)
+				rect panel = parentWindow.FindGadget("parent_drop_panel").AbsoluteContentRect;
+				desk.DragTag(parent, panel.x + panel.w / 2, panel.bottom - 4);
 				Assert.Same(parent, player.parentObjectId);
 
 				var done = new ManualResetEventSlim();
