@@ -730,6 +730,7 @@ namespace A
 					}
 				case eLoginState.CheckCustomFeeds:
 					{
+						SolbeTec.Core.Utils.Preferences.PreferencesManager.InitialiseUser("${user_directory}", IDE.CurrentUser.EncryptionSalt);
 						// Both the runtime URL and the welcome text keys must exist, even if
 						// empty, for feed handling to run.
 						if (!bov.ContainsKey(Strings.Table.usermanager_runtime_url()) || !bov.ContainsKey(Strings.Table.usermanager_runtime_welcometext()))

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core.Utils;
@@ -34,6 +35,31 @@ namespace SolbeTec.Tests.IDE
 			MacroExpansion.Add("system_directory", dir);
 			SolbeTec.Core.Utils.Preferences.PreferencesManager.Initialise(dir);
 			return dir;
+		}
+
+		/// <summary>
+		/// The account code's step after a sign-in and its licence check (CheckCustomFeeds), with the user the
+		/// sign-in made: the user's preferences load from _userDirectory (the start's ${user_directory}). No one
+		/// signs in: the test starts at that step. Disposing puts the user back.
+		/// </summary>
+		internal static IDisposable SignedIn(string _userDirectory)
+		{
+			MacroExpansion.Add("user_directory", _userDirectory);
+			global::A.UserAccountManager man = SolbeTec.IDE.UserManager;
+			var user = man.GetCurrentUser();
+			var salt = typeof(SolbeTec.Core.Utils.Preferences.PreferencesManager).GetField("m_encryptionSalt", BindingFlags.NonPublic | BindingFlags.Static);
+			object userSalt = salt.GetValue(null);
+			man.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+			man.bqu.State = SolbeTec.User.eLoginState.CheckCustomFeeds;
+			man.E();
+			return new Undo(() => { man.A(user); salt.SetValue(null, userSalt); });
+		}
+
+		private sealed class Undo : IDisposable
+		{
+			private readonly Action m_undo;
+			public Undo(Action _undo) => m_undo = _undo;
+			public void Dispose() => m_undo();
 		}
 
 		/// <summary>

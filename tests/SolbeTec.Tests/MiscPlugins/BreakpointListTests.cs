@@ -19,9 +19,6 @@ namespace SolbeTec.Tests.MiscPlugins
 	[Collection("CoreOS SDL")]
 	public class BreakpointListTests
 	{
-		private static (string, int)[] Sizes(int _w, int _h) => new[] { ("cloud.Text Editors.DefaultWindowWidth", _w), ("cloud.Text Editors.DefaultWindowHeight", _h),
-			("cloud.Text Editors.MinWindowWidth", _w / 4), ("cloud.Text Editors.MinWindowHeight", _h / 4) };
-
 		// a click in the breakpoint column on the caret's line toggles a breakpoint there, which the list shows
 		[Fact]
 		public void ABreakpointToggledInTheGutterIsListed()
@@ -44,9 +41,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				typeof(TextEditorManager).GetMethod("SortGutterPlugins", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 				manager.Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, manager), Array.Empty<object>()));
 				manager.ShowBreakpointsWindow();
-				// the editor window's size, as the user's choice (no type registers these preferences)
-				foreach ((string pref, int value) in Sizes(800, 600))
-					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(pref, value);
 				ide.Layout();
 				var tab = editor.Open("scr_player_move");
 				var panel = (TextEditorPanel)tab.TabPanel;
@@ -72,8 +66,6 @@ namespace SolbeTec.Tests.MiscPlugins
 			}
 			finally
 			{
-				foreach ((string pref, int value) in Sizes(0, 0))
-					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(pref, value);
 				TextEditorManager.GutterPlugins.RemoveAll(gutters.Contains);
 				Command.remove(command);
 				manager.Dispose();

@@ -29,18 +29,19 @@ namespace SolbeTec.Tests.TextEditor
 		private readonly FieldInfo m_bookmarksMade = typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", BindingFlags.NonPublic | BindingFlags.Static);
 		private readonly object m_bookmarksBefore;
 		private readonly IBookmarkManager m_bookmarkManager = SolbeTec.IDE.BookmarkManager;
+		private readonly IDisposable m_signedIn;
 
 		public IdeProject Project { get; }
 
-		public CodeEditor1(IdeBundles _ide)
+		public CodeEditor1(IdeBundles _ide, string _userDirectory = null)
 		{
 			m_settingsMade = m_once.GetValue(null);
 			m_installed = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType);
 			m_published = CodePublisher.IsActive;
 			m_bookmarksBefore = m_bookmarksMade.GetValue(null);
-			// the user's preferences load: with code editor 2 off, code editor 1 installs its commands
+			// the user's preferences load at the sign-in: with code editor 2 off, code editor 1 installs its commands
 			m_once.SetValue(null, false);
-			PreferencesManager.InitialiseUser(Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")), "salt");
+			m_signedIn = SolbeTec.Tests.IDE.IdeSetUp.SignedIn(_userDirectory ?? Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")));
 			IdeProject.SetUpIde();
 			Project = new IdeProject();
 			var until = DateTime.UtcNow.AddSeconds(10);
@@ -75,6 +76,7 @@ namespace SolbeTec.Tests.TextEditor
 			SolbeTec.IDE.BookmarkManager = m_bookmarkManager;
 			TextEditorManager.Quit();
 			Project.Dispose();
+			m_signedIn.Dispose();
 		}
 	}
 }

@@ -8,6 +8,7 @@ using FendaRen;
 using FendaRen.Input;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.DnD.Arguments;
+using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -34,6 +35,26 @@ namespace SolbeTec.Tests.TextEditor
 			TextEditorManager.ProcessInput(_view, input);
 		}
 
+		// a preference the user changed and saved is read back as their settings load at the sign-in, where
+		// code editor 1 installs its open command: the script opens in a window of the saved width
+		[Fact]
+		public void A_saved_preference_is_read_back_at_the_sign_in_and_code_editor_1_opens_scripts()
+		{
+			using var ide = new IdeBundles();
+			string user = Directory.CreateTempSubdirectory("solbetec-user-").FullName;
+			PreferencesManager.Set("cloud.Text Editors.DefaultWindowWidth", 640);
+			PreferencesManager.Save(user);
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return File.Exists(Path.Combine(user, "cloud_settings.json")); }, 10000));
+			PreferencesManager.Reset("cloud.Text Editors.DefaultWindowWidth");
+			Assert.Equal(800, PreferencesManager.Get<int>("cloud.Text Editors.DefaultWindowWidth"));
+
+			using var editor = new CodeEditor1(ide, user);
+
+			Assert.Equal(640, PreferencesManager.Get<int>("cloud.Text Editors.DefaultWindowWidth"));
+			ide.Layout();
+			Assert.Equal($"{640 * GUILayout.DPIPixelToScreenConversion}px", editor.Open("scr_player_move").GetParentWindow().Width.ToString());
+		}
+
 		[Fact]
 		public void Code_editor_1_opens_a_script_coloured_and_types_undoes_completes_and_bookmarks_in_it()
 		{
@@ -41,7 +62,12 @@ namespace SolbeTec.Tests.TextEditor
 			using var ide = new IdeBundles();
 			using var editor = new CodeEditor1(ide);
 			{
+				ide.Layout();
 				var tab = editor.Open("scr_player_move");
+				// in an editor window of the default size (org_settings.json beside the program)
+				var window = tab.GetParentWindow();
+				float conv = GUILayout.DPIPixelToScreenConversion;
+				Assert.Equal(($"{800 * conv}px", $"{600 * conv}px"), (window.Width.ToString(), window.Height.ToString()));
 				var script = (GMScript)editor.Project.Project.FindResourceByName("scr_player_move");
 				DocumentView view = tab.GetDocument();
 				Document doc = view.GetDocument();
