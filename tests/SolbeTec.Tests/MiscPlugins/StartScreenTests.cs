@@ -93,13 +93,9 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			IdeLoaded(() =>
 			{
-				// the user's choice: the installed English manual, served on a free port
-				var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-				probe.Start();
-				int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-				PreferencesManager.Set("machine.General Settings.Help.Manual_Language", "English");
-				PreferencesManager.Set("machine.General Settings.Help.WebServerPort", port);
+				// the help preferences' defaults (the general settings Initialise registers): the installed English
+				// manual, served on the help port
+				int port = PreferencesManager.Get<int>("machine.General Settings.Help.WebServerPort");
 				object help = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "HelpModule");
 				// the manual, installed where the module looks for it
 				string manual = (string)help.GetType().GetMethod("GetManualZipFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help, new object[] { null });
@@ -108,7 +104,6 @@ namespace SolbeTec.Tests.MiscPlugins
 					foreach ((string name, string text) in new[] { ("index.htm", "<html>manual</html>"), ("helpdocs_keywords.json", "{}"), ("helpdocs_tags.json", "{}") })
 						using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
 							writer.Write(text);
-				PreferencesManager.Set("machine.General Settings.Help.OnlineManual", false);
 				FieldInfo server = help.GetType().GetField("m_webServer", BindingFlags.NonPublic | BindingFlags.Static);
 				try
 				{

@@ -101,6 +101,18 @@ namespace SolbeTec.User.UserPrefs
 		public bool ProxySettings { get; set; } = false;
 
 		// #############################################################################################
+		// Help: the installed manual, served on this port, or the online one
+		// #############################################################################################
+		[Prefs(Root + "Help.Manual_Language", 600, "Manual language", "GeneralSettings_ManualLanguage", ePrefType.manual_language_gadget)]
+		public string ManualLanguage { get; set; } = "English";
+
+		[Prefs(Root + "Help.WebServerPort", 610, "Help server port", "GeneralSettings_HelpWebServerPort", ePrefType.text_int, 1024, 65535)]
+		public int WebServerPort { get; set; } = 51290;
+
+		[Prefs(Root + "Help.OnlineManual", 620, "Use the online manual", "GeneralSettings_OnlineManual", ePrefType.boolean)]
+		public bool OnlineManual { get; set; } = false;
+
+		// #############################################################################################
 		/// <summary>
 		///		Empty the folders builds write their temporary files to.
 		/// </summary>
