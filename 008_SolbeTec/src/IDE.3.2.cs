@@ -156,6 +156,7 @@ namespace SolbeTec
 
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.0)");
 
+			PreferencesManager.Initialise("${system_directory}");
 			// If plugins fail, Initialise returns false and none of the later managers,
 			// preferences or windows are set up.
 			if (!PluginManager.Initialise())
@@ -194,7 +195,6 @@ namespace SolbeTec
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.1)");
 
 			// Preferences
-			PreferencesManager.Initialise("${system_directory}");
 			PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));

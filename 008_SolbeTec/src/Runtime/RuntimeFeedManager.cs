@@ -55,6 +55,7 @@ namespace SolbeTec.Runtime
             RuntimeFeeds = new Dictionary<string, List<RuntimeEntry>>();
             RuntimeFeedURLs = new Dictionary<string, string>();
             LoadFeedData();
+            PreferencesManager.Register(typeof(RuntimeFeedManager));
 
             PreferencesManager.OnLoaded.DoEveryTime(() =>
             {

@@ -973,6 +973,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			Preferences.InitXboxSeriesXSPreferences();
 			Preferences.InitSwitchPreferences();
 			Preferences.InitTormeViaPreferences();
+			Preferences.InitWASMPreferences();
 			Preferences.InitCronusPreferences();
 			Preferences.InitMiscPreferences();
 			Preferences.InitSteamPreferences();

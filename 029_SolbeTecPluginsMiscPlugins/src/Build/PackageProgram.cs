@@ -539,7 +539,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				   || ( packaging_choice == Preferences.TormeViaPackageChoice.TormeViaPackage_Wallpaper &&!allowWallpaper ) )
 				{
 					packaging_choice = Preferences.TormeViaPackageChoice.TormeViaPackage_Show;
-					PreferencesManager.Set<Preferences.TormeViaPackageChoice>("machine.Platform Settings.tormevia.default_package_choice", Preferences.TormeViaPackageChoice.TormeViaPackage_Show);
+					PreferencesManager.Set<Preferences.TormeViaPackageChoice>("machine.Platform Settings.tormevia.default_packaging_choice", Preferences.TormeViaPackageChoice.TormeViaPackage_Show);
 				}
 
 				// With neither mod type allowed, the only option is a game package, so no dialog
@@ -571,7 +571,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 						}
 					};
 
-					var confirmDialog = ConfirmDialog.ShowDialog("TormeViaPackageType", resultCallback, null, null, "machine.Platform Settings.tormevia.default_package_choice");
+					var confirmDialog = ConfirmDialog.ShowDialog("TormeViaPackageType", resultCallback, null, null, "machine.Platform Settings.tormevia.default_packaging_choice");
 
 					if ( confirmDialog != null )
 					{

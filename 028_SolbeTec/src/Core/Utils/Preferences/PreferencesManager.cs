@@ -494,10 +494,11 @@ namespace SolbeTec.Core.Utils.Preferences
 
             List<Prefs> aReturn = new List<Prefs>();
 
-            if (_default == null)
+            if (_default == null && !(_t.IsAbstract && _t.IsSealed))
             {
                 // With no instance supplied, a fresh one is created, so registered types need a
-                // public parameterless constructor. Its property values become the defaults.
+                // public parameterless constructor (a static class's properties are read without
+                // one). Its property values become the defaults.
                 _default = Activator.CreateInstance(_t);
             }
 
