@@ -62,11 +62,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			string system = IdeSetUp.Start("plugin_load_");
 			// the signed-in (offline, unlicensed) user and their preferences, whose salt reads the password preferences a
 			// plugin registers (MiscPlugins' platforms)
-			var user = SolbeTec.IDE.UserManager.GetCurrentUser();
-			SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
-			var salt = typeof(PreferencesManager).GetField("m_encryptionSalt", BindingFlags.NonPublic | BindingFlags.Static);
-			object userSalt = salt.GetValue(null);
-			PreferencesManager.InitialiseUser(system, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+			var signedIn = IdeSetUp.SignedIn(system);
 			// a macro of the signed configuration (MiscPlugins checks the HTML5 runner's path it names)
 			SolbeTec.Core.Utils.MacroExpansion.Add("html5_runner_path", Path.Combine(system, "scripts.html5.zip"));
 			// the style table, which the IDE's Initialise reads in before plugins load (the room editor's settings take styles)
@@ -111,8 +107,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			finally
 			{
 				Directory.SetCurrentDirectory(cwd);
-				salt.SetValue(null, userSalt);
-				SolbeTec.IDE.UserManager.A(user);
+				signedIn.Dispose();
 				codeEditor2Components.Clear();
 				codeEditor2Components.AddRange(components);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();

@@ -76,7 +76,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null)
 		{
 			var misc = new Misc { Dir = IdeSetUp.Start("misc-project-") };
-			PreferencesManager.InitialiseUser(misc.Dir, "someone@example.invalid");
+			using var signedIn = IdeSetUp.SignedIn(misc.Dir);
 			GuiDesk.StartRenderer();
 			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 			using var desk = new GuiDesk();
