@@ -82,6 +82,14 @@ namespace Alice.Modules.Sequence
 		[Prefs("machine.Sequences.InspectorSelectionColour", "inspector selection colour", "roomeditor_inspectorselectcolour", ePrefType.colour)]
 		public Colour InspectorSelectionColour { get; set; }
 
+		/// <summary>The chain the action window draws from the acting item to its target.</summary>
+		[Prefs(CanvasChainSegments, "chain segments", "SequencePref_ChainSegments", ePrefType.text_int, 2, 64)]
+		public int ChainSegments { get; set; } = 16;
+		[Prefs(CanvasThickness, "chain thickness", "SequencePref_ChainThickness", ePrefType.text_int, 1, 8)]
+		public int ChainThickness { get; set; } = 2;
+		[Prefs(CanvasChainColor, "chain colour", "SequencePref_ChainColor", ePrefType.colour)]
+		public Colour ChainColor { get; set; } = new Colour(0xFFFFFFFF);
+
 		/// <summary>
 		/// Every confirmation choice starts at ShowDialog, so each dialog appears until the
 		/// user picks a lasting answer.
