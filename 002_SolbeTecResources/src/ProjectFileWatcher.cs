@@ -460,7 +460,7 @@ namespace SolbeTec.Resources
 						// Union merges with files already recorded from earlier ticks, so repeated
 						// events for one file are stored once.
 						kvp.Key.modifiedFiles = kvp.Key.modifiedFiles.Union( kvp.Value ).Distinct().ToList();
-						kvp.Key.needsRefresh = true;
+						kvp.Key.PendingRefresh();
 					}
 
 					UpdatedRefs.Clear();

@@ -35,6 +35,7 @@ namespace SolbeTec
 			SetProjectFile(_path);
 			if (OnProjectLoadBegun.HasListeners)
 				OnProjectLoadBegun.Throw();
+			Command.execute("load_project_begin");
 
 			ProjectManager.LoadProject(_path, new SolbeTec.Resources.YYPSerialiser.SerialiserSettings(true, true), false, (ProjectManager.ProjectLoadResult _result) =>
 			{
@@ -68,12 +69,15 @@ namespace SolbeTec
 		}
 
 		/// <summary>
-		/// The current project has loaded: listeners of OnProjectLoaded are told.
+		/// The current project has loaded: listeners of OnProjectLoaded and of the load_project_end and
+		/// load_project commands are told.
 		/// </summary>
 		public static void LoadProjectComplete()
 		{
 			IsProjectLoadingComplete = true;
 			OnProjectLoaded.Throw(new ProjectLoadedMessage(ProjectInfo.Current));
+			Command.execute("load_project_end");
+			Command.execute("load_project");
 		}
 
 		/// <summary>
@@ -108,8 +112,11 @@ namespace SolbeTec
 		{
 			if (ProjectInfo.Current == null)
 				return;
+			// the project's windows keep their state for its layout, which is saved as the close begins, then close
+			Command.execute("before_close_project_layout");
 			if (_throwEvents && OnProjectCloseBegin.HasListeners)
 				OnProjectCloseBegin.Throw();
+			Command.execute("close_project_layout");
 			ProjectManager.CloseProject();
 			IsProjectLoadingComplete = false;
 			if (_throwEvents && OnProjectClosed.HasListeners)
@@ -165,13 +172,22 @@ namespace SolbeTec
 		}
 
 		/// <summary>
-		/// Saves the current project, every file when _fullSave.
+		/// Saves the current project, every file when _fullSave; to another project file (a Save As),
+		/// the save_project command saves it whole there and the project moves with it.
 		/// </summary>
 		public static void SaveProject(string _projectFileName, bool _fullSave = false, Action<bool> _onComplete = null)
 		{
 			if (ProjectInfo.Current == null)
 			{
 				_onComplete?.Invoke(false);
+				return;
+			}
+			string current = ProjectInfo.GetProjectPath(ProjectInfo.Current);
+			if (!string.IsNullOrEmpty(_projectFileName) && !string.IsNullOrEmpty(current) && System.IO.Path.GetFullPath(_projectFileName) != System.IO.Path.GetFullPath(current))
+			{
+				if (_onComplete != null)
+					OnProjectSaved.DoOnce((bool _success, Exception _e) => _onComplete(_success));
+				Command.execute("save_project", _projectFileName, current, true);
 				return;
 			}
 			ProjectManager.SaveCallback callback = (GMProject _project, bool _success, Exception _e) => OnSaved(_onComplete, _success, _e);

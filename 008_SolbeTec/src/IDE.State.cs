@@ -75,11 +75,12 @@ namespace SolbeTec
 
 		/// <summary>
 		/// Each frame: hands the file system's finished requests to their callbacks (on this, the
-		/// main thread); once a UTC day: moves CurrentDay on.
+		/// main thread) and the project's file changes to its resources; once a UTC day: moves CurrentDay on.
 		/// </summary>
 		private static void Tick()
 		{
 			SolbeTec.FileAPI.FileSystem.Tick(false);
+			SolbeTec.Resources.ProjectInfo.Current?.Watcher.Tick();
 			DateTime now = DateTime.UtcNow;
 			if (now.Date != CurrentDay.Date)
 				CurrentDay = now;
@@ -122,9 +123,9 @@ namespace SolbeTec
 		#region Menu commands
 
 		private static void ata() => Shutdown();
-		private static void atb() => Command.execute("save_project_incremental");
-		private static void atc() => Command.execute("save_project_as");
-		private static void atd() => Command.execute("export_project");
+		private static void atb() => SaveProjectIncremental();
+		private static void atc() => Command.execute("menu_save_project_as");
+		private static void atd() => Command.execute("menu_export_yyz_project");
 
 		#endregion
 

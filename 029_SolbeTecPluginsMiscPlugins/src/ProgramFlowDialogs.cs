@@ -781,8 +781,9 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             Log.WriteLine(eLog.Default, "Importing project '" + _importFrom + "'");
 
-            // Closing the current project while input is blocked can deadlock the main thread, so input is unblocked once the layout restoration completes.
-            IDE.OnCompleteLayoutRestore.DoOnce(() => { IDE.UnblockInput(); });
+            // Closing the current project while input is blocked can deadlock the main thread, so input is unblocked (and the import's end told) once the layout restoration completes.
+            IDE.OnCompleteLayoutRestore.DoOnce(() => { IDE.UnblockInput(); Command.execute("import_project_end"); });
+            Command.execute("import_project_begin");
 
             // The file dialogs next start in the parent of the new project folder. For example,
             // "D:/Projects/Foo/Foo.yyp" gives "D:/Projects".

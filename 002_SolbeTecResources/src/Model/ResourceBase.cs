@@ -864,7 +864,8 @@ namespace SolbeTec.Resources
 		public void PendingRefresh()
 		{
 			needsRefresh = true;
-			OnPendingRefresh?.Invoke(this);
+			// a resource's change goes to its project's listeners (the reload review listens on the project)
+			(OnPendingRefresh ?? project?.OnPendingRefresh)?.Invoke(this);
 		}
 		#endregion
 

@@ -343,5 +343,29 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(new[] { placed, onUI }, _room.instanceCreationOrder);
 			});
 		}
+	
+
+		// The project closed with the room's editor open closes the editor, its place kept in the
+		// project's layout; opened again, the project reopens the room's editor once the layout is restored.
+		[Fact]
+		public void ARoomOpenAsTheProjectClosesClosesWithItAndReopensWithIt()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var open = (System.Collections.IDictionary)_module.GetType().GetField("OpenRooms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				MacroExpansion.Add("local_directory", Path.Combine(_project.Dir, "local"));
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.WithProjectLayout(() =>
+				{
+					SolbeTec.IDE.CloseProject();
+					Assert.Empty(open);
+
+					// the workspace the IDE always has open
+					SolbeTec.IDE.WindowManager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+					SolbeTec.IDE.OpenProject(Path.Combine(_project.Dir, "Game.yyp"), false);
+					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => open.Count > 0);
+					Assert.Equal("rm_edit", Assert.Single(open.Keys.Cast<GMRoom>()).name);
+				});
+			});
+		}
 	}
 }

@@ -170,19 +170,21 @@ namespace SolbeTec.User.UserPrefs
 
 		/// <summary>
 		/// Reads the current project's layout: module data first, then each saved gadget's node
-		/// goes to its load command.
+		/// goes to its load command. With none, what waits on the layout restore goes on.
 		/// </summary>
 		private static void Load()
 		{
 			GMProject project = ProjectInfo.Current;
 			string file = project != null ? LayoutFile(project) : null;
-			if (file == null || !File.Exists(file))
-				return;
-			LoadLayoutFile(file);
+			if (file != null && File.Exists(file))
+				LoadLayoutFile(file);
+			else if (project != null)
+				IDE.OnCompleteLayoutRestore.Throw();
 		}
 
 		/// <summary>
-		/// Reads the layout in _file (the current project's, or one the load-layout command chose).
+		/// Reads the layout in _file (the current project's, or one the load-layout command chose);
+		/// its gadgets are restored between OnRestoreLayout and OnCompleteLayoutRestore.
 		/// </summary>
 		public static void LoadLayoutFile(string _file)
 		{
@@ -215,6 +217,7 @@ namespace SolbeTec.User.UserPrefs
 				OnProjectNodeLoad.Throw(root);
 
 			RestoringDesktops = true;
+			IDE.OnRestoreLayout.Throw();
 			try
 			{
 				foreach (XmlElement node in root.SelectNodes(NODE_GADGET).OfType<XmlElement>())
@@ -227,6 +230,7 @@ namespace SolbeTec.User.UserPrefs
 			finally
 			{
 				RestoringDesktops = false;
+				IDE.OnCompleteLayoutRestore.Throw();
 			}
 		}
 	}

@@ -490,7 +490,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public bool LoadProjectLayout(XmlNode _layoutNode)
 		{
-			XmlElement roomNode = _layoutNode as XmlElement;
+			// the room's node, which SaveProjectLayout writes under its gadget's node
+			XmlElement roomNode = _layoutNode?.SelectSingleNode("Room") as XmlElement;
 			bool result = false;
 			if (roomNode != null && roomNode.LocalName == "Room")
 			{
@@ -499,7 +500,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				// A Room node with an empty id is skipped and the method returns false.
 				if (resource != String.Empty)
 				{
-					GMRoom res = null;
+					GMRoom res = ResourcesHelper.RetrieveResourceByName(resource) as GMRoom;
 					TabItem workspaceTab = IDEPackage.WindowManager.ActiveTab;
 					result = workspaceTab != null;
 					XmlNode snappableNode = roomNode.SelectSingleNode("EditorContainer");
@@ -510,6 +511,8 @@ namespace SolbeTec.Plugins.RoomEditor
 					{
 						if (res != null)
 						{
+							InitRoomEditor(IDEPackage.WindowManager.OpenDesktopTab(res.name, true, -1), res, true);
+							RoomId = res;
 							RestoreLayout(roomNode);
 
 							InspectorManager.OnCompleteInspectorRestoreDo(delegate ()

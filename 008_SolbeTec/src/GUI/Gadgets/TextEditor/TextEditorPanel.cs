@@ -1708,6 +1708,9 @@ namespace SolbeTec.GUI.Gadgets.TextEditor {
                 string label = AssociatedTab.Label;
                 // The modified marker is a leading '*'. It is added or stripped only when needed,
                 // so repeated events never stack it.
+                // an edit marks the script or event changed, as the other editors do, so the save writes it
+                if(_bModified)
+                    AssociatedTab.LookupResource?.Throw_Change("document");
                 if(_bModified && !AssociatedTab.Label.StartsWith("*")) {
                     AssociatedTab.Label = "*" + label;
                 } else if(!_bModified && AssociatedTab.Label.StartsWith("*")) {

@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using Core.CoreOS.Input;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.KeyboardShortcuts;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using SolbeTec.User.UserPrefs;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>
+	/// The project opened, saved, exported, imported and closed as the IDE's start, frames, shortcuts and
+	/// commands drive it, with MiscPlugins loaded (ProjectJobsTests' set-up).
+	/// </summary>
+	[Collection("CoreOS SDL")]
+	public class ProjectLifeCycleTests
+	{
+		/// <summary>The project layout kept as the IDE's start keeps it (ProjectLayout.Initialise), for _test.</summary>
+		internal static void WithProjectLayout(Action _test)
+		{
+			ProjectLayout.Initialise(SolbeTec.IDE.WindowManager);
+			try { _test(); }
+			finally
+			{
+				Type layout = typeof(ProjectLayout);
+				SolbeTec.IDE.OnProjectLoaded.Remove((Action)Delegate.CreateDelegate(typeof(Action), layout.GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)));
+				SolbeTec.IDE.OnProjectCloseBegin.RemoveTarget(layout.GetNestedType("<>c", BindingFlags.NonPublic).GetField("<>9").GetValue(null));
+			}
+		}
+
+		/// <summary>Frames of the IDE's main loop (the window manager's passes, the IDE's tick, "ide_tick") until _done, for at most 20 seconds.</summary>
+		internal static void Pump(Func<bool> _done)
+		{
+			var manager = SolbeTec.IDE.WindowManager;
+			MethodInfo tick = typeof(SolbeTec.IDE).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Static, Type.EmptyTypes);
+			for (int i = 0; i < 1000 && !_done(); i++)
+			{
+				manager.Tick();
+				manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				manager.PostInput();
+				manager.UpdateLayout(1024, 768);
+				manager.PostLayout();
+				manager.Process(TimeSpan.FromMilliseconds(20));
+				tick.Invoke(null, null);
+				Command.execute("ide_tick");
+				System.Threading.Thread.Sleep(10);
+			}
+			Assert.True(_done(), "did not happen");
+		}
+
+		/// <summary>The IDE's project shortcuts (Save, Save As, Export Project) as its start registers them once the bundles load, for _test.</summary>
+		internal static void WithProjectShortcuts(Action _test)
+		{
+			var shortcuts = new[] { ("Save", "atb"), ("Save As", "atc"), ("Export Project", "atd") }.Select(_s => new GlobalShortcut(_s.Item1,
+				(Action)Delegate.CreateDelegate(typeof(Action), typeof(SolbeTec.IDE).GetMethod(_s.Item2, BindingFlags.NonPublic | BindingFlags.Static)))).ToList();
+			shortcuts.ForEach(KeyboardShortcutManager.RegisterShortcut);
+			try { _test(); }
+			finally { shortcuts.ForEach(_s => KeyboardShortcutManager.UnregisterShortcut(_s)); }
+		}
+
+		/// <summary>A key pressed as the keyboard manager passes on one no gadget takes: to the shortcuts, from the focused gadget.</summary>
+		internal static void Press(Key _key, KeyModifiers _modifiers)
+		{
+			KeyboardShortcutManager.ClearState();
+			KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
+			KeyboardShortcutManager.ExecuteShortcut(SolbeTec.IDE.WindowManager.ActiveGadget, _key, _modifiers);
+			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+		}
+
+		private static bool Active(string _module) => PluginManager.ResourceEditorManager.ActiveModules.Keys.Any(_m => _m.GetType().Name == _module);
+
+		/// <summary>_test with the plugin's program-flow module made by its "ide_loaded" function (its file dialogs answer _file); the modules it starts go after.</summary>
+		private static void WithProgramFlow(string _file, Action _test)
+		{
+			var before = PluginManager.ResourceEditorManager.ActiveModules.Keys.ToList();
+			try
+			{
+				ProjectJobsTests.WithPickedFile(_file, () =>
+				{
+					var create = Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "Create the program flow dialogs module");
+					typeof(Command).GetMethod("CreateModule", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { create, new object[0], null });
+					_test();
+				});
+			}
+			finally
+			{
+				foreach (var module in PluginManager.ResourceEditorManager.ActiveModules.Keys.Except(before).ToList())
+					PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
+			}
+		}
+
+		// Ctrl+Shift+S saves the project whole into the folder picked; Ctrl+Shift+E exports it into the archive picked.
+		[Fact]
+		public void SaveAsAndExportFromTheirShortcutsWriteTheProjectElsewhereAndToAnArchive()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string copy = Path.Combine(misc.Dir, "saved", "Copy");
+				WithProgramFlow(copy, () => WithProjectShortcuts(() =>
+				{
+					Press(Key.S, KeyModifiers.LeftControl | KeyModifiers.LeftShift);
+					Pump(() => File.Exists(Path.Combine(copy, "Copy.yyp")) && !SolbeTec.IDE.InputBlocked);
+					Assert.Equal(SolbeTec.Tests.GoTo.IdeProject.ScriptCode, File.ReadAllText(Path.Combine(copy, "scripts", "scr_player_move", "scr_player_move.gml")));
+
+					string yyz = Path.Combine(misc.Dir, "Game.yyz");
+					ProjectJobsTests.WithPickedFile(yyz, () => Press(Key.E, KeyModifiers.LeftControl | KeyModifiers.LeftShift));
+					Pump(() => !Active("YYZExporterModule") && File.Exists(yyz));
+					using ZipArchive zip = ZipFile.OpenRead(yyz);
+					Assert.Contains(zip.Entries, _e => _e.FullName == "scripts/scr_player_move/scr_player_move.gml");
+				}));
+			});
+		}
+
+		// An archive of a project in the current format, imported, is opened with input let through again.
+		[Fact]
+		public void AnArchiveInTheCurrentFormatImportedLeavesInputUnblocked()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// the project's folder archived, its project file in the current format
+				string yyz = Path.Combine(misc.Dir, "Current.yyz");
+				using (ZipArchive zip = ZipFile.Open(yyz, ZipArchiveMode.Create))
+					foreach (string file in Directory.GetFiles(misc.Project.Dir, "*", SearchOption.AllDirectories))
+					{
+						string name = Path.GetRelativePath(misc.Project.Dir, file).Replace('\\', '/');
+						using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+						string text = File.ReadAllText(file);
+						writer.Write(name == "Game.yyp" ? text.Replace("\"name\": \"Game\",", "\"%Name\": \"Game\", \"name\": \"Game\",") : text);
+					}
+				string imported = Path.Combine(misc.Dir, "imported", "Current", "Current.yyp");
+				WithProgramFlow(Path.Combine(misc.Dir, "imported", "Current"), () => WithProjectLayout(() =>
+				{
+					Command.execute("import_specific_project_dialog", yyz);
+					Pump(() => !Active("YYZImporterModule") && ProjectInfo.GetProjectPath(ProjectInfo.Current) == imported && SolbeTec.IDE.IsProjectLoadingComplete);
+					Pump(() => !SolbeTec.IDE.InputBlocked);
+				}));
+			});
+		}
+
+		// A script's file changed on disk while the project is open is listed in the dialog offering to reload it.
+		[Fact]
+		public void AScriptChangedOnDiskIsOfferedForReload()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// the file watcher as the user's preferences turn it on
+				bool watching = ProjectInfo.EnableFileWatcher;
+				ProjectInfo.EnableFileWatcher = true;
+				try
+				{
+					string yyp = ProjectInfo.GetProjectPath(ProjectInfo.Current);
+					SolbeTec.IDE.CloseProject();
+					SolbeTec.IDE.OpenProject(yyp, false);
+					Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+					System.Threading.Thread.Sleep(2500);
+					File.AppendAllText(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "// changed\n");
+					var dialog = typeof(ProjectManager).GetField("ModificationsDialog", BindingFlags.NonPublic | BindingFlags.Static);
+					Pump(() => dialog.GetValue(null) != null);
+					var labels = new System.Collections.Generic.List<SolbeTec.GUI.GUIBase>();
+					Pump(() => { labels.Clear(); ((ConfirmDialog)dialog.GetValue(null)).FindGadget<ListBox>("reload_files")?.FindGadgets(typeof(Label), labels, true, true); return labels.Count > 0; });
+					Assert.Equal("scr_player_move", ((Label)Assert.Single(labels)).Caption);
+					((ConfirmDialog)dialog.GetValue(null)).Close();
+				}
+				finally { ProjectInfo.EnableFileWatcher = watching; }
+			});
+		}
+	}
+}
