@@ -68,10 +68,15 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.PostInput();
 				// it holds code editor 1 on the event's code; typing reaches the event's document
 				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)Assert.Single(SolbeTec.GUI.Gadgets.Documents.DocumentTabItem.FindAllDocumentTabs(create));
+				// (the new event saved with the project first, so only the typing below leaves it changed)
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
 				var input = new global::FendaRen.Input.InputState();
 				input.KeyEvents.AddRange("x = 1;".Select(_c => new global::FendaRen.Input.KeyPressEvent(_c)));
 				SolbeTec.TextEditor.TextEditorManager.ProcessInput(tab.GetDocument(), input);
 				Assert.Equal("x = 1;// made in the test\n", tab.GetDocument().GetDocument().GetText());
+				// Ctrl+S writes the event's code
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.Equal("x = 1;// made in the test\n", File.ReadAllText(code));
 
 				Drop(editor.FindGadget("sprite_selector"), sprite);
 				Assert.Same(sprite, player.spriteId);

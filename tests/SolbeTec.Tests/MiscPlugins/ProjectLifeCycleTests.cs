@@ -72,6 +72,17 @@ namespace SolbeTec.Tests.MiscPlugins
 			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
 		}
 
+		/// <summary>Ctrl+S as the user presses it, then frames until the save it starts has finished.</summary>
+		internal static void CtrlS()
+		{
+			bool saved = false;
+			SolbeTec.IDE.ProjectSavedEvent heard = (_success, _e) => saved = true;
+			SolbeTec.IDE.OnProjectSaved.DoOnce(heard);
+			WithProjectShortcuts(() => Press(Key.S, KeyModifiers.LeftControl));
+			Pump(() => saved);
+			GC.KeepAlive(heard);
+		}
+
 		private static bool Active(string _module) => PluginManager.ResourceEditorManager.ActiveModules.Keys.Any(_m => _m.GetType().Name == _module);
 
 		/// <summary>_test with the plugin's program-flow module made by its "ide_loaded" function (its file dialogs answer _file); the modules it starts go after.</summary>

@@ -69,5 +69,17 @@ namespace SolbeTec.Tests.TextEditor
 				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
 			}
 		}
+
+		// Ctrl+S after typing writes the script (the save writes changed resources only)
+		[Fact]
+		public void Ctrl_S_after_typing_in_code_editor_1_writes_the_script()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			DocumentView view = editor.Open("scr_player_move").GetDocument();
+			Keys(view, "var x = 1; ".Select(c => new KeyPressEvent(c)).ToArray());
+			SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+			Assert.Equal("var x = 1; " + IdeProject.ScriptCode, File.ReadAllText(Path.Combine(editor.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml")));
+		}
 	}
 }

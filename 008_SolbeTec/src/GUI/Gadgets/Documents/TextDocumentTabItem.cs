@@ -93,6 +93,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
             var tab = new TextDocumentTabItem(_resource, _subResource, _document, _readOnly);
             var panel = TextEditorOn(_resource, _subResource, _document, _contents, _settings, _readOnly);
             panel.DebuggerView = _debuggerView;
+            panel.AssociatedTab = tab;
             tab.TabPanel = panel;
             _tabs.AddTab(tab);
             if (_activate)
