@@ -177,6 +177,7 @@ namespace SolbeTec
 			DockManager.Initialise();
 			SolbeTec.GoTo.GoToManager.Initialise();
 			DeviceEditor.Initialise();
+			SolbeTec.GMDebug.DebuggerManager.Initialise();
 
 			ModuleStartup.Run();
 
@@ -214,6 +215,9 @@ namespace SolbeTec
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)
 			TextEditor.TextEditorManager.Initialise();
+			SolbeTec.Sound.SoundDeviceManager.Initialise();
+			global::Core.CoreOS.Audio.YYAL.YYAL.Init();
+			Command.add(global::Core.CoreOS.Audio.YYAL.YYAL.Tick, "yyal_tick", "ide_tick", "Audio engine tick");
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();

@@ -273,6 +273,7 @@ namespace SolbeTec
             ProjectTool.EnsureResourceTypesListFileDeleted();
 
             SteamInterface.Shutdown();
+            global::Core.CoreOS.Audio.YYAL.YYAL.Quit();
             DnD.DnDManager.Free();
             RuntimeFeedManager.SaveFeedData();
             RunTimers.Shutdown();

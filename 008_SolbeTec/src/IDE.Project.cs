@@ -73,6 +73,7 @@ namespace SolbeTec
 		public static void LoadProjectComplete()
 		{
 			IsProjectLoadingComplete = true;
+			RoomEffectsManager.LoadFilterEffects(MacroExpansion.Expand("${project_dir}"));
 			OnProjectLoaded.Throw(new ProjectLoadedMessage(ProjectInfo.Current));
 		}
 

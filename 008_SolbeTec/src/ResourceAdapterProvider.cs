@@ -38,6 +38,9 @@ public class ResourceAdapterProvider : IProvideResourceAdapters
 			new Tuple<Type, Type>(typeof(GMXboxSeriesXSOptions), typeof(GMXboxSeriesXSOptionsAdapter)),
 			new Tuple<Type, Type>(typeof(GMSwitchOptions), typeof(GMSwitchOptionsAdapter)),
 			new Tuple<Type, Type>(typeof(GMWasmOptions), typeof(GMWasmOptionsAdapter)),
+			new Tuple<Type, Type>(typeof(GMHtml5Options), typeof(GMHtml5OptionsAdapter)),
+			new Tuple<Type, Type>(typeof(GMPS4Options), typeof(GMPS4OptionsAdapter)),
+			new Tuple<Type, Type>(typeof(GMPS5Options), typeof(GMPS5OptionsAdapter)),
 			new Tuple<Type, Type>(typeof(GMTormeViaOptions), typeof(GMTormeViaOptionsAdapter)),
 		};
 	}

@@ -61,6 +61,11 @@ namespace SolbeTec
 				SplashScreenDialog?.AddText(errorMessage ?? "Plugin loading failed");
 				IDE.FatalErrorWarning(errorMessage ?? "Plugin loading failed");
 			}
+			// the devices saved for the platforms whose device managers the plugins registered
+			SolbeTec.User.DeviceManager.Initialise();
+			// the drag-and-drop nodes' argument gadgets (built on the skin's layouts) and the action libraries shipped beside the program
+			DnD.DnDManager.Load();
+			DnD.DnDManager.LoadLibraries(MacroExpansion.Expand("${exe_path}/DnD"));
 
 			SplashScreenDialog = null;
 			Command.execute("ide_loaded");

@@ -210,6 +210,13 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         CreateShortcut("Open Inspector", "open_inspector", System.Array.Empty<object>());
 
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_config_editor", "open_config_editor", "Open config editor", "create", typeof(ConfigEditorModule)));
+
+        // The device editors the platforms' device managers open (IPlatformDeviceManager.EditDevices)
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_windows_device_editor", "windows_device_editor", "Open the Windows device editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.WindowsDeviceEditor)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_ps4_device_editor", "ps4_device_editor", "Open the PS4 device editor", "create", typeof(PS4DeviceEditor)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_ps5_device_editor", "ps5_device_editor", "Open the PS5 device editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.PS5DeviceEditor)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_xboxseriesxs_device_editor", "xboxseriesxs_device_editor", "Open the Xbox Series device editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.XboxSeriesXSDeviceEditor)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_wasm_device_editor", "wasm_device_editor", "Open the WASM device editor", "create", typeof(SolbeTec.Plugins.MiscPlugins.Build.WASMDeviceEditor)));
         
         // Unlike the other entries, this one uses "PluginFunction" as its kind and passes no
         // module type.

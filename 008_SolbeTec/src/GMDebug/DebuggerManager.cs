@@ -217,8 +217,20 @@ namespace SolbeTec.GMDebug {
 				method = new MethodContainer(ev_OnAttachToProgram.Method)
 			}, ev_OnAttachToProgram.Target);
 
+			Action<ResourceBase, ResourceBase> ev_OnViewFromTextEditor = ViewSourceFromTextEditor;
+			Command.add(new Function("debugger_view_from_text_editor", "OpenDebuggerViewFromTextEditor", "View a resource in the debugger", "function")
+			{
+				method = new MethodContainer(ev_OnViewFromTextEditor.Method)
+			}, ev_OnViewFromTextEditor.Target);
+
 			IDE.OnProjectLoaded.DoEveryTime(ProjectLoaded);
 			OnToggleRealtimeUpdates.DoEveryTime(ev_OnToggleRealtimeUpdates);
+		}
+
+		/// <summary>A resource (and the object's event, timeline's moment or room's code) opened from a code editor while debugging.</summary>
+		private static void ViewSourceFromTextEditor(ResourceBase _res, ResourceBase _subresource)
+		{
+			ViewSource(new ScriptLocation(_res, _subresource, 0));
 		}
 
 		/// <summary>

@@ -243,6 +243,12 @@ namespace SolbeTec.User
             }
 
             PopulateDevices();
+            // A platform with no page here edits its devices in the editor its device manager opens.
+            if (!m_devices.ContainsKey(_platform) && DeviceManager.GetPlatformDeviceManager(_platform) is IPlatformDeviceManager manager)
+            {
+                manager.EditDevices();
+                return;
+            }
 
             ms_window = LayoutManager.CreateLayout("device_manager_layout")[0] as Window;
 

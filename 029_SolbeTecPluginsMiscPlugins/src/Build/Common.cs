@@ -971,6 +971,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			Preferences.InittvOSPreferences();
 			Preferences.InitWindowsPreferences();
 			Preferences.InitXboxSeriesXSPreferences();
+			Preferences.InitWASMPreferences();
 			Preferences.InitSwitchPreferences();
 			Preferences.InitTormeViaPreferences();
 			Preferences.InitCronusPreferences();
