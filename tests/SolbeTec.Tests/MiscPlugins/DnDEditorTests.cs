@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using SolbeTec.Core.Utils;
 using SolbeTec.DnD;
 using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.GUI.Layout;
 using SolbeTec.GUI.Styles;
@@ -56,6 +57,51 @@ namespace SolbeTec.Tests.MiscPlugins
 					misc.Pump(() => !document.DocumentContent.Contains("score = 10;"));
 					Assert.Contains("lives = 3;", document.DocumentContent);
 					Assert.Equal(2, document.DocumentContent.Split("@DnDDisabled : 1").Length - 1);
+				}
+				finally
+				{
+					module?.Dispose();
+					host.RemoveFromParent();
+					document.RemoveThisReference();
+					LayoutManager.UnregisterLayoutFile(layouts);
+					foreach (string s in styles) StyleManager.Unload(s).wait();
+				}
+			});
+		}
+
+		// A plain script opens as the shipped library's code action, its field showing the script.
+		[Fact]
+		public void APlainScriptOpensAsTheShippedLibrarysCodeActionShowingTheScript()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// what the start does once the plugins and the skin are loaded (SplashScreen.Run): the
+				// argument gadgets of the IDE's assembly, the library shipped beside the program
+				DnDManager.InstallDnD(typeof(DnDManager).Assembly);
+				DnDManager.LoadLibraries(Path.Combine(PluginManagerLoadTests.IdeOutput, "DnD"));
+				string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
+				string layouts = Path.Combine(skin, "Layouts", "MiscDnD.xml");
+				string[] styles = { Path.Combine(skin, "Styles", "MiscDnD.json"), Path.Combine(skin, "Styles", "MiscDebug.json") };
+				LayoutManager.RegisterLayoutFile(layouts);
+				foreach (string s in styles) StyleManager.Load(s).wait();
+				var script = misc.Project.Project.FindResourceByName("scr_player_move");
+				var document = DocumentRef.Create(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), script, null);
+				document.Update("lives = 3;");
+				KeyboardManager.Initialise();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+				var host = new GUIBase();
+				misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace).AddChildGadget(host);
+				dynamic module = null;
+				try
+				{
+					module = Command.execute("yy_dnd_editor", host, document, script);
+					misc.Pump(() => !module.IsLoading && module.Workspace.AllNodes.Count == 1);
+					GUIBase node = module.Workspace.AllNodes[0];
+					var fields = new System.Collections.Generic.List<GUIBase>();
+					node.FindGadgets(typeof(MultiLineTextBox), fields, true, true);
+					Assert.Equal("lives = 3;", ((MultiLineTextBox)Assert.Single(fields)).Text);
 				}
 				finally
 				{
