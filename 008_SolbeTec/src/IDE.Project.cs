@@ -75,6 +75,7 @@ namespace SolbeTec
 		public static void LoadProjectComplete()
 		{
 			IsProjectLoadingComplete = true;
+			RoomEffectsManager.LoadFilterEffects(MacroExpansion.Expand("${project_dir}"));
 			OnProjectLoaded.Throw(new ProjectLoadedMessage(ProjectInfo.Current));
 			Command.execute("load_project_end");
 			Command.execute("load_project");
