@@ -974,7 +974,6 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			Preferences.InitWASMPreferences();
 			Preferences.InitSwitchPreferences();
 			Preferences.InitTormeViaPreferences();
-			Preferences.InitWASMPreferences();
 			Preferences.InitCronusPreferences();
 			Preferences.InitMiscPreferences();
 			Preferences.InitSteamPreferences();
