@@ -172,6 +172,46 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		[Fact]
+		public void AnInstancePlacedIsListedWithItsObjectsName()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				// the layer selected, the instance panel lists its items; the next frames lay its rows out
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				var panel = (GUIBase)_module.GetType().GetField("InstancePanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_module);
+				for (int i = 0; i < 3; i++)
+				{
+					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+					SolbeTec.IDE.WindowManager.PostInput();
+					SolbeTec.IDE.WindowManager.UpdateLayout(320, 240);
+				}
+				Assert.Single(layer.instances);
+				var labels = new List<GUIBase>();
+				panel.FindGadgets(typeof(Label), labels);
+				Assert.Contains(labels, _l => ((Label)_l).Caption == "obj_player");
+			});
+		}
+
+		[Fact]
+		public void ALayerNameRefusedLeavesTheLabelShowingTheLayersName()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				var layer = _room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				Command.execute("rename_selected_layer", _room);
+				Label label = LayersView(_module).Nodes.Single(_n => _n.Tag == layer).FindGadget<Label>("layer_editlabel");
+				// a blank name is refused by the layer
+				label.EditBox.Text = " ";
+				label.EditBox.OnInputComplete.Throw(" ");
+				Assert.Equal(("Instances", "Instances"), (layer.name, label.Caption));
+			});
+		}
+
+		[Fact]
 		public void ALayerAddedIsRenamedReorderedAndHidden()
 		{
 			InRoomEditor((_project, _room, _module) =>

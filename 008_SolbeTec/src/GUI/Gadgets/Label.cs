@@ -15,7 +15,7 @@ namespace SolbeTec.GUI.Gadgets
     /// AutoSize on, the gadget takes the size of its text; with AutoEllipsis on, text wider than
     /// the gadget ends in "...". A label can be edited in place through a text box.
     /// </summary>
-    public class Label : GUIBase, IGadget
+    public class Label : GUIBase, IGadget, IInputGadget
     //---------------------------------------------------------------------------
     {
         public delegate void LabelEditComplete(string _newCaption, string _oldCaption);
