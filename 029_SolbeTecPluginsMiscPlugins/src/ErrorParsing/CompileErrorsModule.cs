@@ -131,7 +131,7 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
       }
       // Only the first window of the created layout is used. Anything else makes the module
       // deactivate itself.
-      ms_window = _ide.WindowManager.CreateLayout("OutputPanel")[0] as Window;
+      ms_window = _ide.WindowManager.CreateLayout("OutputPanel")?[0] as Window;
       if (ms_window == null)
       {
         PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this as IProvideIDE);
@@ -403,6 +403,9 @@ namespace SolbeTec.Plugins.MiscPlugins.ErrorParsing
     /// </summary>
     private static void ProcessErrors(TimeSpan _dt)
     {
+      // A build's first error lines open the window, which has not existed yet (ParseError reopens it later).
+      if (m_errors == null && m_output.Count > 0)
+        Command.execute("show_compile_errors");
       if (m_errors == null)
       {
         return;

@@ -102,6 +102,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			var components = codeEditor2Components.ToList();
 			codeEditor2Components.Clear();
 			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
+			var assemblies = AppDomain.CurrentDomain.GetAssemblies().ToList();
 			Directory.SetCurrentDirectory(_folder);
 			try
 			{
@@ -128,6 +129,12 @@ namespace SolbeTec.Tests.CorePluginsTests
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
 					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
 				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
+				// the compile errors panel's frame and console listeners (added as its plugin starts) go with the plugin
+				foreach (Type errors in AppDomain.CurrentDomain.GetAssemblies().Except(assemblies).Select(_a => _a.GetType("SolbeTec.Plugins.MiscPlugins.ErrorParsing.CompileErrorsModule")).Where(_t => _t != null))
+				{
+					SolbeTec.GUI.WindowManager.OnPreProcess.Remove((SolbeTec.GUI.PreProcessEvent)Delegate.CreateDelegate(typeof(SolbeTec.GUI.PreProcessEvent), errors.GetMethod("ProcessErrors", BindingFlags.NonPublic | BindingFlags.Static)));
+					SolbeTec.Core.Utils.StudioConsole.OnWrite.Remove((SolbeTec.Core.Utils.StudioConsoleWriteDelegate)Delegate.CreateDelegate(typeof(SolbeTec.Core.Utils.StudioConsoleWriteDelegate), errors.GetMethod("Write", BindingFlags.NonPublic | BindingFlags.Static)));
+				}
 				desk.Dispose();
 				SolbeTec.Graphics.DesktopManager.Current = desktop;
 			}

@@ -109,7 +109,7 @@ namespace SolbeTec.Tests.MiscPlugins
 						Command.execute("close_project_layout");
 						misc.Frame();
 					}
-				}, ("MiscPlugins", "MiscPlugins"));
+				}, ("MiscPlugins", "MiscPlugins"), ("Languages", "SolbeTecLanguages"));
 			}
 			finally
 			{
@@ -309,6 +309,28 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		/// <summary>
+		/// The runtime base folder (a macro of the signed configuration) and the account code's
+		/// runtime step, as after a sign-in (tests/SolbeTec.Tests/RuntimeStandIn); the build tool as
+		/// the signed configuration names it, the folders the IDE's start names, and the desktop
+		/// platform's default icon in the base project the install ships.
+		/// </summary>
+		private static void SetUpBuild(Misc misc)
+		{
+			MacroExpansion.Add("runtimeBaseLocation", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime")));
+			typeof(SolbeTec.IDE).GetProperty("Runtimes").SetValue(null, new System.Collections.Generic.List<SolbeTec.Runtime.RuntimeEntry>());
+			global::A.UserAccountManager man = SolbeTec.IDE.UserManager;
+			man.bqu.State = SolbeTec.User.eLoginState.RuntimeRSSDownloaded;
+			man.E();
+			MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
+			foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory" })
+				MacroExpansion.Add(folder, Path.Combine(misc.Dir, folder));
+			MacroExpansion.Add("base_options_dir", Path.Combine(misc.Dir, "BaseProject", "options"));
+			string icon = Path.Combine(misc.Dir, "BaseProject", "options", "linux", "icons", "64.png");
+			Directory.CreateDirectory(Path.GetDirectoryName(icon));
+			File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(64, 64, Enumerable.Repeat(0xFF0000FFu, 64 * 64).ToArray()));
+		}
+
 		// run_program hands the project to the active runtime's build tool (the stand-in) and the
 		// output shows its lines and the result; clean_program has it remove the build output.
 		[Fact]
@@ -316,22 +338,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			WithMisc(misc =>
 			{
-				// the runtime base folder (a macro of the signed configuration) and the account code's
-				// runtime step, as after a sign-in (tests/SolbeTec.Tests/RuntimeStandIn); the build
-				// tool as the signed configuration names it, and the folders the IDE's start names
-				MacroExpansion.Add("runtimeBaseLocation", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime")));
-				typeof(SolbeTec.IDE).GetProperty("Runtimes").SetValue(null, new System.Collections.Generic.List<SolbeTec.Runtime.RuntimeEntry>());
-				global::A.UserAccountManager man = SolbeTec.IDE.UserManager;
-				man.bqu.State = SolbeTec.User.eLoginState.RuntimeRSSDownloaded;
-				man.E();
-				MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
-				foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory" })
-					MacroExpansion.Add(folder, Path.Combine(misc.Dir, folder));
-				// the desktop platform's default icon, in the base project the install ships
-				MacroExpansion.Add("base_options_dir", Path.Combine(misc.Dir, "BaseProject", "options"));
-				string icon = Path.Combine(misc.Dir, "BaseProject", "options", "linux", "icons", "64.png");
-				Directory.CreateDirectory(Path.GetDirectoryName(icon));
-				File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(64, 64, Enumerable.Repeat(0xFF0000FFu, 64 * 64).ToArray()));
+				SetUpBuild(misc);
 				var lines = new System.Collections.Generic.List<string>();
 				StudioConsoleWriteDelegate heard = (_type, _stream, _key, _text) => { if (_stream.HasFlag(eOutputStream.Output)) lock (lines) lines.Add(_text as string); };
 				StudioConsole.OnWrite.DoEveryTime(heard);
@@ -357,6 +364,36 @@ namespace SolbeTec.Tests.MiscPlugins
 				finally
 				{
 					StudioConsole.OnWrite.Remove(heard);
+					SolbeTec.Runtime.RuntimeEntry.Active = null;
+				}
+			}, "");
+		}
+
+		// A run whose script does not compile: the build tool's error line opens the compile errors
+		// window by itself, its row naming the script, the line and the error.
+		[Fact]
+		public void ABuildWithAFaultyScriptOpensTheCompileErrorsWindowWithTheError()
+		{
+			WithMisc(misc =>
+			{
+				SetUpBuild(misc);
+				// the module the plugin's show command makes (its window is the module's own)
+				var bf = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
+				var module = (Type)Command.GetCommands()["show_compile_errors"].Last().payload;
+				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDebug.xml");
+				LayoutManager.RegisterLayoutFile(layouts);
+				try
+				{
+					File.WriteAllText(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2;\n}\n");
+					Command.execute("run_program");
+					var labels = new System.Collections.Generic.List<GUIBase>();
+					misc.Pump(() => { labels.Clear(); (module.GetField("ms_window", bf).GetValue(null) as Window)?.FindGadgets(typeof(Label), labels); return labels.Any(_l => ((Label)_l).Caption.Contains("scr_player_move")); });
+					Assert.Equal("Compile Errors", ((Window)module.GetField("ms_window", bf).GetValue(null)).Title);
+					Assert.Contains(labels, _l => ((Label)_l).Caption.StartsWith("Script: scr_player_move at line 3 : missing closing bracket"));
+				}
+				finally
+				{
+					LayoutManager.UnregisterLayoutFile(layouts);
 					SolbeTec.Runtime.RuntimeEntry.Active = null;
 				}
 			}, "");
