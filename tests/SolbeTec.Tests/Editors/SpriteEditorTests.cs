@@ -5,11 +5,13 @@ using System.Linq;
 using System.Threading;
 using Core.CoreOS.FileAPI;
 using Core.CoreOS.Graphics;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sequences;
+using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
@@ -143,6 +145,34 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(2, canvases.Count);
 				nineSlice.FindGadget<CheckBox>("ns_enabled_checkbox").Checked = true;
 				Assert.True(sprite.nineSlice.enabled);
+			});
+		}
+
+		[Fact]
+		public void ThePlayHotkeyPlaysTheSpritesFrames()
+		{
+			InSpriteEditor((desk, project, sprite, module, window) =>
+			{
+				Command.execute("add_sprite_frame");
+				Command.execute("add_sprite_frame");
+				var found = new List<GUIBase>();
+				window.FindGadgets(typeof(SpriteDopeSheet), found);
+				var dopesheet = (SpriteDopeSheet)Assert.Single(found);
+				dopesheet.SetSequenceHead(0f, true);
+
+				// Space as the keyboard manager passes it on: the shortcut state, the focused gadget, then the shortcuts
+				GUIBase focus = desk.Manager.ActiveGadget;
+				KeyboardShortcutManager.ClearState();
+				KeyboardShortcutManager.KeyDown(Key.Space, KeyModifiers.None, false);
+				if (focus == null || !focus.KeyDown(Key.Space, Scancode.Space, KeyModifiers.None, false))
+					KeyboardShortcutManager.ExecuteShortcut(focus, Key.Space, KeyModifiers.None);
+				KeyboardShortcutManager.KeyUp(Key.Space, KeyModifiers.None);
+				Assert.True(dopesheet.IsSequencePlaying);
+
+				// the frames' process passes move the head on through the frames
+				for (int i = 0; i < 5; i++)
+					desk.Manager.Process(TimeSpan.FromMilliseconds(50));
+				Assert.True(dopesheet.SequenceDisplayHead > 0f);
 			});
 		}
 	}
