@@ -63,5 +63,43 @@ namespace SolbeTec.Tests.Editors
 				}
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("SourceControlGit", "SourceControlGit"), ("SourceControlStatus", "SourceControlStatus"));
 		}
+
+		// A project under source control opened (its load's check) shows a file edited while it was closed as changed.
+		[Fact]
+		public void AProjectOpenedRunsTheSourceControlCheck()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				// the project's main options, saved, say it is under source control
+				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				var done = new ManualResetEventSlim();
+				project.Project.FullSave(_r => done.Set(), (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(30000));
+				Git(project.Dir, "init -q");
+				Git(project.Dir, "add -A");
+				Git(project.Dir, "-c user.name=test -c user.email=test@localhost commit -q -m first");
+				Command.execute("start_screen_ready");
+				SolbeTec.IDE.CloseProject();
+				File.AppendAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy"), "\n");
+				// the status module (it goes with a closed project) as the git plugin starts it
+				Command.execute("source_control_git_status");
+				var module = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(_m => _m.GetType().Name == "SourceControlStatus");
+				try
+				{
+
+					SolbeTec.IDE.OpenProject(Path.Combine(project.Dir, "Game.yyp"), false);
+					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => ProjectInfo.Current?.FindResourceByName("obj_player", null)?.SCMState == ResourceSCMState.changed);
+					Assert.Equal(ResourceSCMState.none, ProjectInfo.Current.FindResourceByName("spr_enemy", null).SCMState);
+				}
+				finally
+				{
+					PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
+				}
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("SourceControlGit", "SourceControlGit"), ("SourceControlStatus", "SourceControlStatus"));
+		}
 	}
 }
