@@ -17,8 +17,10 @@ namespace SolbeTec.Tests.Account
 	/// The program's account manager (SolbeTec.IDE.UserManager) driven one login step at a time (E), as
 	/// the splash phase would. The hidden string tables give the code no names: its account
 	/// values file has none (so the file system is kept down while the manager saves), its login
-	/// address preference has none, and so on. Nothing here signs in or makes a licence.
+	/// address preference has none, and so on. Nothing here signs in or makes a licence. (One manager:
+	/// the other tests that drive its steps are in the same collection.)
 	/// </summary>
+	[Collection("CoreOS SDL")]
 	public class LoginStateTests : IDisposable
 	{
 		private readonly string m_dir = Path.Combine(Path.GetTempPath(), "account-" + Path.GetRandomFileName());

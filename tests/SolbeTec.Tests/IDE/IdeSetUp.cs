@@ -50,6 +50,8 @@ namespace SolbeTec.Tests.IDE
 			var salt = typeof(SolbeTec.Core.Utils.Preferences.PreferencesManager).GetField("m_encryptionSalt", BindingFlags.NonPublic | BindingFlags.Static);
 			object userSalt = salt.GetValue(null);
 			man.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+			// no custom runtime feed or welcome text from the account (the hidden tables name every stored value "")
+			man.bov.Remove(string.Empty);
 			man.bqu.State = SolbeTec.User.eLoginState.CheckCustomFeeds;
 			man.E();
 			return new Undo(() => { man.A(user); salt.SetValue(null, userSalt); });

@@ -94,8 +94,12 @@ namespace SolbeTec.Tests.MiscPlugins
 			IdeLoaded(() =>
 			{
 				// the help preferences' defaults (the general settings Initialise registers): the installed English
-				// manual, served on the help port
-				int port = PreferencesManager.Get<int>("machine.General Settings.Help.WebServerPort");
+				// manual; the user's choice of a free port to serve it on
+				var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				probe.Start();
+				int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+				probe.Stop();
+				PreferencesManager.Set("machine.General Settings.Help.WebServerPort", port);
 				object help = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "HelpModule");
 				// the manual, installed where the module looks for it
 				string manual = (string)help.GetType().GetMethod("GetManualZipFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help, new object[] { null });
