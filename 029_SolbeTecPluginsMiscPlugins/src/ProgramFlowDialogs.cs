@@ -192,6 +192,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                 _res => {
                                     switch (_res)
                                     {
+                                        case ConfirmDialog.eResult.OK:
                                         case ConfirmDialog.eResult.Yes:
                                             m_bSaveBeforeClose = true;
                                             FlowState = eFlowState.Next;

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
+using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
 using Xunit;
 
@@ -51,6 +52,42 @@ namespace SolbeTec.Tests.MiscPlugins
 				{
 					exiting.SetValue(null, false);
 					project.Project.isDirty = false;
+				}
+			});
+		}
+
+		// Closing the open project asks through its dialog (the big OK/Cancel one, the big
+		// Yes/No/Cancel one with unsaved changes); the answer runs on: OK saves and closes it,
+		// No closes it without saving.
+		[Fact]
+		public void ClosingTheOpenProjectAsksAndTheAnswerClosesIt()
+		{
+			StartScreenTests.IdeLoaded(() =>
+			{
+				using (var project = new IdeProject())
+				{
+					project.Project.isDirty = false;
+					Command.execute("close_project_ss");
+					var ask = Shown();
+					Assert.Equal("Are you sure you want to close the project?", ask.MessageLabel.Caption);
+					Assert.Equal("Close Project", ask.Button_Yes.Label);
+					ask.Button_Yes.ClickButton();
+					for (int i = 0; i < 500 && ProjectManager.Current != null; i++)
+					{
+						SolbeTec.IDE.WindowManager.Tick();
+						SolbeTec.FileAPI.FileSystem.Tick(false);
+						System.Threading.Thread.Sleep(10);
+					}
+					Assert.Null(ProjectManager.Current);
+				}
+				using (var project = new IdeProject())
+				{
+					project.Project.isDirty = true;
+					Command.execute("close_project_ss");
+					var save = Shown();
+					Assert.Equal("The project has unsaved changes. Save them before it is closed?", save.MessageLabel.Caption);
+					save.Button_No.ClickButton();
+					Assert.Null(ProjectManager.Current);
 				}
 			});
 		}

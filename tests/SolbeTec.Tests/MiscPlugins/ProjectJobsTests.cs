@@ -218,6 +218,20 @@ namespace SolbeTec.Tests.MiscPlugins
 				misc.Click(misc.Find<Button>("pref_ok_button"));
 			});
 		}
+
+		// A page holding a slider row (the sprite editor's SWF quality) builds, its slider over the preference's range.
+		[Fact]
+		public void APreferencesPageWithASliderRowBuilds()
+		{
+			WithMisc(misc =>
+			{
+				Command.execute("open_preferences_tree", "cloud.Sprite Editor.NewSpriteSWFQuality");
+				var sliders = new System.Collections.Generic.List<GUIBase>();
+				misc.Pump(() => { sliders.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(typeof(Slider), sliders, true, true); return sliders.Count > 0; });
+				Assert.Contains(sliders, _s => ((Slider)_s).MinValue == 1 && ((Slider)_s).MaxValue == 100);
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+			});
+		}
 	
 		// The desktop platform's game options: a value changed in their window is saved with OK
 		// into the project's options file and read back from it.

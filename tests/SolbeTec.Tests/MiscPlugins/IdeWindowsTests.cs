@@ -1,0 +1,134 @@
+using System;
+using System.Linq;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.GoTo;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
+using SolbeTec.Plugins;
+using SolbeTec.Plugins.MiscPlugins;
+using SolbeTec.Tests.GoTo;
+using SolbeTec.Tests.GUI;
+using SolbeTec.Tests.TextEditor;
+using Xunit;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>MiscPlugins' small IDE windows, opened from their commands from the skin's layouts.</summary>
+	[Collection("CoreOS SDL")]
+	public class IdeWindowsTests
+	{
+		/// <summary>Frames of the main loop until _done, for at most 10 seconds.</summary>
+		private static void Pump(Func<bool> _done)
+		{
+			var manager = SolbeTec.IDE.WindowManager;
+			for (int i = 0; i < 500 && !_done(); i++)
+			{
+				manager.Tick();
+				manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				manager.PostInput();
+				manager.UpdateLayout(1280, 1024);
+				manager.PostLayout();
+				manager.Process(TimeSpan.FromMilliseconds(20));
+				SolbeTec.FileAPI.FileSystem.Tick(false);
+				System.Threading.Thread.Sleep(20);
+			}
+			Assert.True(_done(), "did not happen");
+		}
+
+		/// <summary>The open window holding the named gadget.</summary>
+		private static Window Holding<T>(string _name) where T : GUIBase
+		{
+			var manager = SolbeTec.IDE.WindowManager;
+			return manager.Desktops.Select(manager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<Window>()
+				.FirstOrDefault(_w => !_w.Closing && !_w.Destroyed && _w.FindGadget<T>(_name) != null);
+		}
+
+		// Go to: the name typed finds the resource, and picking it opens it in its editor.
+		[Fact]
+		public void GoToFindsAResourceByNameAndOpensIt()
+		{
+			StartScreenTests.IdeLoaded(() =>
+			{
+				using var project = new IdeProject();
+				// the asset types MiscPlugins describes (the project's opening scanned them again), then the
+				// drivers and their switches, as IDE.Initialise makes them; only resources searched
+				Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
+				bool made = !GoToManager.GetDrivers().Any();
+				if (made)
+					GoToManager.Initialise();
+				GoToManager.InitialisePreferences();
+				foreach (string pref in new[] { GoToPreferences.PrefDriverUserFunctions, GoToPreferences.PrefDriverPreferences,
+					GoToPreferences.PrefDriverRedefineKeys, GoToPreferences.PrefDriverGameOptions })
+					PreferencesManager.Set(pref, false);
+				PreferencesManager.Set(GoToPreferences.PrefDriverResources, true);
+
+				// what the script's editor is handed
+				object opened = null;
+				long editor = Command.add(new Action<System.Collections.Generic.List<SolbeTec.Resources.ResourceBase>>(_list => opened = _list.Single()), "goto_test_open", "open_script_editor", "");
+				Command.execute("goto_type");
+				Window window = Holding<TextBox>("textbox");
+				var textbox = window.FindGadget<TextBox>("textbox");
+				textbox.Text = "scr_player_move";
+				var list = window.FindGadget<ListBox>("listbox");
+				Pump(() => list.ItemCount == 1);
+				// as Enter in the query box does: the first row picked
+				list.SelectFirstItem(true);
+
+				Command.remove(editor);
+				if (made)
+					GoToManager.Free();
+				Assert.Same(project.Project.FindResourceByName("scr_player_move"), opened);
+				Assert.True(window.Closing || window.Destroyed);
+			});
+		}
+
+		// Help: About shows the box, filled in.
+		[Fact]
+		public void TheAboutBoxOpensFromItsCommand()
+		{
+			// the session timer Initialise starts (the box shows the time used)
+			var timers = typeof(SolbeTec.IDE).GetProperty("RunTimers");
+			timers.SetValue(null, timers.GetValue(null) ?? new RunTimer());
+			StartScreenTests.IdeLoaded(() =>
+			{
+				Command.execute("open_about_box");
+				Window box = Holding<Label>("aboutbox_username");
+				Assert.NotNull(box);
+				try
+				{
+					Assert.Equal("Not signed in", box.FindGadget<Label>("aboutbox_username").Caption);
+					Assert.Equal("Credits", box.FindGadget<LinkLabel>("aboutbox_credits").Caption);
+				}
+				finally { box.Close(); Pump(() => box.Destroyed); }
+			});
+		}
+
+		// Search in script over the open script: the word typed is found, the editor's selection on it.
+		[Fact]
+		public void SearchInScriptFindsAWordInTheOpenScript()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			var tab = editor.Open("scr_player_move");
+			var panel = (TextEditorPanel)tab.TabPanel;
+			ide.Layout();
+			ide.Desk.Manager.SetFocus(panel);
+			var search = new SearchInScript();
+			search.Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, search), null));
+			try
+			{
+				var bar = panel.FindGadget<ComboBox>("search");
+				((TextBox)bar.DisplayGadget).Text = "_height";
+				Assert.Equal(("_height", 0), (tab.GetDocument().GetSelectedText(), tab.GetDocument().CursorPos.Line));
+				panel.FindGadget<Button>("next").OnButtonClick.Throw();
+				Assert.Equal(("_height", 2), (tab.GetDocument().GetSelectedText(), tab.GetDocument().CursorPos.Line));
+			}
+			finally
+			{
+				panel.FindGadget<CloseButton>("close")?.OnButtonClick.Throw();
+				search.Dispose();
+			}
+		}
+	}
+}
