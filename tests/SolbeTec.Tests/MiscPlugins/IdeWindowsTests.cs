@@ -6,6 +6,7 @@ using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.MiscPlugins;
+using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
 using SolbeTec.Tests.TextEditor;
@@ -44,29 +45,35 @@ namespace SolbeTec.Tests.MiscPlugins
 				.FirstOrDefault(_w => !_w.Closing && !_w.Destroyed && _w.FindGadget<T>(_name) != null);
 		}
 
-		// Go to: the name typed finds the resource, and picking it opens it in its editor.
+		// Go to (MiscPlugins' GoToTypeModule, made as its command makes it): the name typed finds the resource, and picking it opens
+		// it in its editor.
 		[Fact]
 		public void GoToFindsAResourceByNameAndOpensIt()
 		{
-			StartScreenTests.IdeLoaded(() =>
-			{
-				using var project = new IdeProject();
-				// the asset types MiscPlugins describes (the project's opening scanned them again), then the
-				// drivers and their switches, as IDE.Initialise makes them; only resources searched
-				Command.GetCommands()["ide_loaded"].Single(function => function.description == "scan for resources").method.Call();
-				bool made = !GoToManager.GetDrivers().Any();
-				if (made)
-					GoToManager.Initialise();
-				GoToManager.InitialisePreferences();
-				foreach (string pref in new[] { GoToPreferences.PrefDriverUserFunctions, GoToPreferences.PrefDriverPreferences,
-					GoToPreferences.PrefDriverRedefineKeys, GoToPreferences.PrefDriverGameOptions })
-					PreferencesManager.Set(pref, false);
-				PreferencesManager.Set(GoToPreferences.PrefDriverResources, true);
+			using var ide = new IdeBundles();
+			using var project = new IdeProject();
+			// the asset types MiscPlugins describes (here a script opens with a test's command), then the drivers and
+			// their switches, as IDE.Initialise makes them; only resources searched
+			var metas = new[] { typeof(GMScript), typeof(GMObject), typeof(GMSprite) }.Select(_t => (ResourceMetaData)SerialiseInfo.GetMetaData(_t.Name)).ToArray();
+			var before = metas.Select(_m => _m.GetUserData<IDEAssetData>()).ToArray();
+			foreach (var meta in metas)
+				meta.SetUserData(new IDEAssetData(meta, "ResourceTree_" + meta.name, null, meta == metas[0] ? "goto_test_open" : null) { singularName = "ResourceTree_" + meta.name });
+			bool made = !GoToManager.GetDrivers().Any();
+			if (made)
+				GoToManager.Initialise();
+			GoToManager.InitialisePreferences();
+			foreach (string pref in new[] { GoToPreferences.PrefDriverUserFunctions, GoToPreferences.PrefDriverPreferences,
+				GoToPreferences.PrefDriverRedefineKeys, GoToPreferences.PrefDriverGameOptions })
+				PreferencesManager.Set(pref, false);
+			PreferencesManager.Set(GoToPreferences.PrefDriverResources, true);
 
-				// what the script's editor is handed
-				object opened = null;
-				long editor = Command.add(new Action<System.Collections.Generic.List<SolbeTec.Resources.ResourceBase>>(_list => opened = _list.Single()), "goto_test_open", "open_script_editor", "");
-				Command.execute("goto_type");
+			// what the script's editor command is handed
+			object opened = null;
+			long editor = Command.add(new Action<System.Collections.Generic.List<ResourceBase>>(_list => opened = _list.Single()), "goto_test_open", "goto_test_open", "");
+			GoToTypeModule goTo = null;
+			try
+			{
+				goTo = MarketplaceTests.Module<GoToTypeModule>();
 				Window window = Holding<TextBox>("textbox");
 				var textbox = window.FindGadget<TextBox>("textbox");
 				textbox.Text = "scr_player_move";
@@ -75,33 +82,42 @@ namespace SolbeTec.Tests.MiscPlugins
 				// as Enter in the query box does: the first row picked
 				list.SelectFirstItem(true);
 
-				Command.remove(editor);
-				if (made)
-					GoToManager.Free();
 				Assert.Same(project.Project.FindResourceByName("scr_player_move"), opened);
 				Assert.True(window.Closing || window.Destroyed);
-			});
+			}
+			finally
+			{
+				Command.remove(editor);
+				// as the resource editor manager disposes a module it deactivates
+				goTo?.Dispose();
+				if (made)
+					GoToManager.Free();
+				for (int i = 0; i < metas.Length; i++)
+					metas[i].SetUserData(before[i]);
+			}
 		}
 
-		// Help: About shows the box, filled in.
+		// Help: About (the open_about_box method of MiscPlugins' HelpMenu) shows the box, filled in.
 		[Fact]
 		public void TheAboutBoxOpensFromItsCommand()
 		{
+			using var ide = new IdeBundles();
 			// the session timer Initialise starts (the box shows the time used)
 			var timers = typeof(SolbeTec.IDE).GetProperty("RunTimers");
 			timers.SetValue(null, timers.GetValue(null) ?? new RunTimer());
-			StartScreenTests.IdeLoaded(() =>
+			// the offline user start-up signs in (as the plugin-load tests set it up)
+			var user = SolbeTec.IDE.UserManager.GetCurrentUser();
+			SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+			try
 			{
-				Command.execute("open_about_box");
+				MarketplaceTests.Module<HelpMenu>().DisplayAboutBox();
 				Window box = Holding<Label>("aboutbox_username");
-				Assert.NotNull(box);
-				try
-				{
-					Assert.Equal("Not signed in", box.FindGadget<Label>("aboutbox_username").Caption);
-					Assert.Equal("Credits", box.FindGadget<LinkLabel>("aboutbox_credits").Caption);
-				}
-				finally { box.Close(); Pump(() => box.Destroyed); }
-			});
+				Assert.Equal("Not signed in", box.FindGadget<Label>("aboutbox_username").Caption);
+				Assert.Equal("Credits", box.FindGadget<LinkLabel>("aboutbox_credits").Caption);
+				box.Close();
+				Pump(() => box.Destroyed);
+			}
+			finally { SolbeTec.IDE.UserManager.A(user); }
 		}
 
 		// Search in script over the open script: the word typed is found, the editor's selection on it.
