@@ -44,7 +44,9 @@ namespace SolbeTec.Inspector
 		public bool GhostEdit { get; set; }
 		public bool WideField { get; set; }
 		public bool Ignore { get; set; }
-		public bool PrefersGeneratedName { get; set; }
+		// an attribute that names no label takes the name generated from its member
+		public bool PrefersGeneratedName { get => m_prefersGeneratedName || Label == null; set => m_prefersGeneratedName = value; }
+		private bool m_prefersGeneratedName;
 		public string FieldIconStyle { get; set; }
 		public string CategoryIcon { get; set; }
 		public string CategoryIconStyle { get; set; }

@@ -15,18 +15,15 @@ namespace SolbeTec.Tests.MiscPlugins
 	[Collection("CoreOS SDL")]
 	public class InspectorTests
 	{
-		// A path selected for inspection shows its members as rows (its "closed" flag a check box
-		// bound to it); ticking the box closes the path.
-		[Fact]
-		public void TheInspectorShowsTheSelectedPathAndAnEditChangesIt()
+		/// <summary>_resource, in a project, selected for inspection in the inspector module as the program makes it; its rows' panel.</summary>
+		private static void Inspect(ResourceBase _resource, System.Action<SolbeTec.Tests.GUI.IdeBundles, GUIBase> _test)
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
 				MarketplaceTests.RegisterPluginGadgets();
 				// the inspector's layout framework, as the IDE's start-up readies it
 				InspectorLayout.Initialise();
-				var path = new GMPath { name = "pth_route" };
-				project.Project.AddResource(path);
+				project.Project.AddResource(_resource);
 				var module = new InspectorModule();
 				var dropSelection = typeof(InspectorManager).GetMethod("OnProjectClosed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 				try
@@ -34,22 +31,56 @@ namespace SolbeTec.Tests.MiscPlugins
 					// the selection an earlier project left is dropped, as the IDE drops it when a project closes
 					dropSelection.Invoke(null, null);
 					module.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), null));
-					InspectorManager.InspectSingle(path);
+					InspectorManager.InspectSingle(_resource);
 					ide.Layout();
-
-					var rows = new List<GUIBase>();
-					module.m_inspectorPanel.FindGadgets(typeof(InspectorCheckbox), rows);
-					var closed = (InspectorCheckbox)rows.Single();
-					Assert.False(closed.Checked);
-					closed.Checked = true;
-
-					Assert.True(path.closed);
+					_test(ide, module.m_inspectorPanel);
 				}
 				finally
 				{
 					module.Dispose();
 					dropSelection.Invoke(null, null);
 				}
+			});
+		}
+
+		private static List<GUIBase> Rows(GUIBase _panel, System.Type _type)
+		{
+			var rows = new List<GUIBase>();
+			_panel.FindGadgets(_type, rows, true, true);
+			return rows;
+		}
+
+		// A path selected for inspection shows its members as rows (its "closed" flag a check box
+		// bound to it); ticking the box closes the path.
+		[Fact]
+		public void TheInspectorShowsTheSelectedPathAndAnEditChangesIt()
+		{
+			var path = new GMPath { name = "pth_route" };
+			Inspect(path, (ide, panel) =>
+			{
+				var closed = (InspectorCheckbox)Rows(panel, typeof(InspectorCheckbox)).Single();
+				Assert.False(closed.Checked);
+				closed.Checked = true;
+
+				Assert.True(path.closed);
+			});
+		}
+
+		// A sprite's rows (its size, its texture group) and a sound's (compression, rates, audio
+		// group) are built from the skin's layouts, none an error row.
+		[Fact]
+		public void TheInspectorShowsASpritesAndASoundsRows()
+		{
+			Inspect(new GMSprite { name = "spr_box", width = 48, height = 32 }, (ide, panel) =>
+			{
+				Assert.Empty(Rows(panel, typeof(ErrorInspectorPanel)));
+				Assert.Single(Rows(panel, typeof(SolbeTec.GUI.Gadgets.Inspector.Sprite.InspectorSpriteResizePanel)));
+				Assert.Equal(new[] { "48", "32" }, Rows(panel, typeof(InspectorLabel)).Select(_l => ((Label)_l).Caption));
+			});
+			Inspect(new GMSound { name = "snd_bell", bitRate = 192 }, (ide, panel) =>
+			{
+				Assert.Empty(Rows(panel, typeof(ErrorInspectorPanel)));
+				Assert.Contains(Rows(panel, typeof(ComboBox)), _c => (((ComboBox)_c).SelectedItem as Label)?.Caption == "192");
 			});
 		}
 	}

@@ -567,6 +567,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			// With an icon style the first cell holds an image and no label, so Label and
 			// LocalisedFieldCaption are then null.
 			StyleName = _styleName ?? ( "inspector_field_panel" );
+			GridColumnLayout = new[] { new GridLayout( 1f, eGridLayoutMode.Auto ), new GridLayout( 1f, eGridLayoutMode.RemainderProportion ) };
 
 			var marginheight = 2;
 

@@ -55,6 +55,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         public LabeledInspectorPanel( )
         {
             StyleName = "labeled_inspector_panelgrid";
+            GridColumnLayout = new[] { new GridLayout(40f, eGridLayoutMode.Percentage), new GridLayout(1f, eGridLayoutMode.RemainderProportion) };
 
             m_label = new Label();
             m_label.StyleName = "inspector_panel_label_wrap";
