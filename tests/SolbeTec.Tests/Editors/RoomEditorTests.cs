@@ -210,6 +210,41 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		/// <summary>A press and release of the left button on the middle of _gadget, through the window manager.</summary>
+		private static void Click(GUIBase _gadget)
+		{
+			WindowManager manager = SolbeTec.IDE.WindowManager;
+			manager.UpdateLayout(1024, 768);
+			rect r = _gadget.AbsoluteContentRect;
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				manager.UpdateLayout(1024, 768);
+			}
+		}
+
+		// The layer window's add button opens the add-layer grid at the mouse; its instance layer
+		// button adds an instance layer on top.
+		[Fact]
+		public void TheAddLayerGridAddsALayer()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				var layers = (GUIBase)_module.GetType().GetField("ms_layerWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				// the window's add button, pressed with the mouse over the room (the grid opens at the mouse)
+				SolbeTec.IDE.WindowManager.HandleMouse(100, 100, eMouseButtons.None);
+				layers.FindGadget<Button>("add_layer_button").OnButtonClick.Throw();
+				var desktop = SolbeTec.IDE.WindowManager.GetDesktopDetails(WindowManager.CurrentDesktopID);
+				var grid = desktop.OnTopWindowList.Concat(desktop.WindowList).OfType<PopupWindow>().Single(_w => _w.GetType().Name == "RoomEditor_CreateLayerWindow");
+				var labels = new List<GUIBase>();
+				grid.FindGadgets(typeof(Label), labels);
+				Click(labels.Single(_l => ((Label)_l).LocalisationCaption == "RoomEdLayer_Instance").parent);
+				Assert.Equal((typeof(GMRInstanceLayer), "Instances_1"), (_room.layers[0].GetType(), _room.layers[0].name));
+				Assert.True(grid.Closing || grid.parent == null);
+			});
+		}
+
 		[Fact]
 		public void AUILayersFlexPanelGivenASizeIsFollowedByItsChild()
 		{
