@@ -23,8 +23,8 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class ImageEditorTests
 	{
-		[Fact]
-		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
+		/// <summary>The image editor opened through its command on the project's sprite spr_enemy (given a layer), its first frame loaded, on a desktop of its own.</summary>
+		private static void InImageEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic> _test)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -60,6 +60,43 @@ namespace SolbeTec.Tests.Editors
 					SolbeTec.FileAPI.FileSystem.Tick(false);
 					return editor.ImageManager.GetFrame(0)?.GetLayerBitmap(0) != null;
 				}, 30000), "the first frame's layer did not load");
+				_test(desk, project, sprite, editor);
+				// its tab closed, as the user leaves it (its per-frame process would go on in later tests)
+				Command.execute("close_image_editor");
+				SolbeTec.Core.Utils.UndoManager.SetContext(null);
+				desk.Manager.CloseDesktop(desktop);
+				global::SolbeTec.IDE.MasterDesktopID = master;
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		// An image larger than the canvas dropped on the editor's image area asks how to fit it in
+		// the import image dialog.
+		[Fact]
+		public void AnImageLargerThanTheCanvasDroppedOnTheEditorOpensTheImportDialog()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				string png = System.IO.Path.Combine(project.Dir, "big.png");
+				System.IO.File.WriteAllBytes(png, TelvoTia.GetBinaryPNG((uint)sprite.width + 8, (uint)sprite.height + 8, new uint[(sprite.width + 8) * (sprite.height + 8)]));
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				root.FindGadget("image_cell").OnOSDnd.Throw(global::Core.CoreOS.System.eOSDndEventType.Drop, 0f, 0f, (IReadOnlyList<string>)new List<string> { png });
+				Window dialog = null;
+				// the dialog the editor hosts in its window
+				var active = ((object)editor).GetType().GetField("m_activeDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); dialog = (Window)active.GetValue(editor); return dialog?.GetType().Name == "ImportImageDialog"; }, 10000), "no import dialog");
+				Assert.NotNull(dialog.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioButton>("scale_radio"));
+				dialog.FindGadget<Button>("button_cancel").OnButtonClick.Throw();
+				Assert.True(dialog.Closing);
+			});
+		}
+
+		[Fact]
+		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
 				// a frame: its layout, then its update (which runs what the editor left for it)
 				void Frame()
 				{
@@ -149,12 +186,7 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(blank, pixel(bx, by));
 				Assert.Equal(ink, pixel(2, 2));
 
-				// its tab closed, as the user leaves it (its per-frame process would go on in later tests)
-				Command.execute("close_image_editor");
-				SolbeTec.Core.Utils.UndoManager.SetContext(null);
-				desk.Manager.CloseDesktop(desktop);
-				global::SolbeTec.IDE.MasterDesktopID = master;
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+			});
 		}
 	}
 }
