@@ -73,6 +73,8 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.AddWindow(window);
 				desk.Layout();
 				desk.Click(window.FindGadget<PanArea>("pan_area"), eMouseButtons.Right);
+				// the frame's post-layout calls, which the layouts left
+				desk.Manager.PostLayout();
 				var library = (GUIBase)module.GetType().GetField("m_libraryWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(module);
 				var types = library.FindGadget<ListBox>("list_curve_type");
 				Assert.Equal(new[] { "Linear", "CentripetalCatmullRom", "Bezier2D" }.Select(_t => "ListBoxEnum_eAnimCurveType_" + _t), types.Items.Select(_i => _i.FindGadget<Label>("label").LocalisationCaption));

@@ -220,6 +220,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
 				manager.UpdateLayout(1024, 768);
+				manager.PostLayout();
 			}
 		}
 
