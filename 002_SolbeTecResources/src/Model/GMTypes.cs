@@ -539,8 +539,8 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public partial class GMRInstanceLayer : GMRLayer
 	{
-		/// <summary>Whether items of the type can be placed on an instance layer.</summary>
-		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMRInstance).IsAssignableFrom(_type);
+		/// <summary>Whether resources of the type dropped on an instance layer are placed there (objects, as instances).</summary>
+		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMObject).IsAssignableFrom(_type);
 
 		private ResourceList<GMRInstance> m_instances = new ResourceList<GMRInstance>();
 		[DataMember]

@@ -32,7 +32,9 @@ namespace SolbeTec.Tests.Editors
 
 		private static bool ms_ideInitialised;
 
-		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false)
+		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false) => InRoomEditor((_desk, _project, _room, _module) => _test(_project, _room, _module), _tiles);
+
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -42,7 +44,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles);
+				InRoomEditor(desk, _test, _tiles, _browser);
 			}
 			finally
 			{
@@ -51,7 +53,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<IdeProject, GMRoom, object> _test, bool _tiles)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -67,7 +69,7 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.Core.Utils.UndoManager.SetContext(module);
 				try
 				{
-					_test(project, room, module);
+					_test(_desk, project, room, module);
 					// a frame's input pass, on which the editor's panels take the selected layer
 					_desk.Manager.PostInput();
 				}
@@ -78,7 +80,8 @@ namespace SolbeTec.Tests.Editors
 				}
 			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor") }
 				// the tile set's adapter comes with the tile set editor plugin
-				.Concat(_tiles ? new[] { ("TileSetEditor", "TileSetEditor") } : new (string, string)[0]).ToArray());
+				.Concat(_tiles ? new[] { ("TileSetEditor", "TileSetEditor") } : new (string, string)[0])
+				.Concat(_browser ? new[] { ("AssetBrowser", "AssetBrowser") } : new (string, string)[0]).ToArray());
 		}
 
 		/// <summary>The editable contents of the room edit area's gadget for _layer (the plugin's types are reached by name).</summary>
@@ -144,6 +147,37 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal((instance.name, "obj_player", 64f, 32f), (back.name, back.objectId.name, back.x, back.y));
 				Assert.Equal("spr_enemy", ((GMRBackgroundLayer)loaded.layers.Single(_l => _l.name == "Background")).spriteId.name);
 			});
+		}
+
+		[Fact]
+		public void AnObjectDraggedFromTheAssetBrowserOntoTheInstanceLayerMakesAnInstance()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				// the asset browser, opened by its command (its tag tree reads the tags manager)
+				TagsManager.Initialise();
+				dynamic browser = Command.execute("open_asset_browser", (object)null);
+				// its window moved beside the room, as the user would
+				var window = (GUIBase)browser.Window;
+				window.Left = GUIMeasurement.NativePixels(160);
+				window.Top = GUIMeasurement.NativePixels(0);
+				window.Width = GUIMeasurement.NativePixels(160);
+				window.Height = GUIMeasurement.NativePixels(240);
+				browser.AssetTree.SelectResourceNode(_project.Project.FindResourceByName("obj_player"));
+				WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+				_desk.Layout();
+				_desk.Layout();
+				var pool = new List<GUIBase>();
+				((GUIBase)browser.AssetTree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
+				GUIBase row = pool.Single(_n => ((dynamic)_n).ViewItem?.ResId?.name == "obj_player");
+
+				// its row dragged with the mouse onto the room makes an instance on the selected layer
+				rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
+				_desk.Drag(row, room.x + 40, room.y + 10);
+				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
+			}, _browser: true);
 		}
 
 		[Fact]
