@@ -24,7 +24,7 @@ namespace SolbeTec.Tests.AssetBrowser
 	{
 		/// <summary>The browser opened by its command on a project, then _test(desk, module, project, frame): a frame's
 		/// update, on which the tree takes in what was added and selects it.</summary>
-		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -41,7 +41,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				Command.execute("ide_loaded");
 				using var project = new IdeProject();
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
-				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms") })
+				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms"), (typeof(GMSprite), "ResourceTree_Sprites") })
 				{
 					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
 					meta.SetUserData(new IDEAssetData(meta, name, null, null) { singularName = name + "_Singular" });
@@ -50,7 +50,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				_test(desk, module, project, (Action)(() => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); }));
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser"));
+			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser") }.Concat(_bundles).ToArray());
 		}
 
 		[Fact]

@@ -94,5 +94,38 @@ namespace SolbeTec.Tests.Editors
 				Assert.DoesNotContain(copy, scripts);
 			});
 		}
+
+		[Fact]
+		public void AnImageFileDroppedOnTheWindowIsImportedAsASprite()
+		{
+			SolbeTec.Tests.AssetBrowser.AssetBrowserWindowsTests.Browser((desk, module, project, frame) =>
+			{
+				string png = System.IO.Path.Combine(project.Dir, "..", "spr_dropped.png");
+				System.IO.File.WriteAllBytes(png, TelvoTia.GetBinaryPNG(8, 8, Enumerable.Repeat(0xFF0000FFu, 64).ToArray()));
+				// the file dropped on the tree: SDL's drop events, at the mouse (put on the tree), as the desktop's
+				// window gets them; then a frame of the main loop
+				frame();
+				Desktop desktop = desk.Manager.GetDesktop(WindowManager.CurrentDesktopID);
+				rect tree = ((GUIBase)module.AssetTree).AbsoluteContentRect;
+				uint id = (uint)desktop.WindowDetails.WindowId;
+				SDL2.SDL.SDL_WarpMouseInWindow(SDL2.SDL.SDL_GetWindowFromID(id), (int)(tree.x + tree.w / 2), (int)(tree.y + tree.h / 2));
+				foreach (var type in new[] { SDL2.SDL.SDL_EventType.SDL_DROPBEGIN, SDL2.SDL.SDL_EventType.SDL_DROPFILE, SDL2.SDL.SDL_EventType.SDL_DROPCOMPLETE })
+				{
+					var e = new SDL2.SDL.SDL_Event { type = type };
+					e.drop.windowID = id;
+					if (type == SDL2.SDL.SDL_EventType.SDL_DROPFILE)
+						e.drop.file = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(png);
+					SDL2.SDL.SDL_PushEvent(ref e);
+				}
+				global::Core.CoreOS.System.SystemPlatform.Update();
+				desktop.DoUpdate();
+				desk.Manager.DispatchEvents();
+				// the import's question answered (the sprite's adapter comes with the image editor plugin)
+				SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				frame();
+				Assert.Contains("spr_dropped", ResourcesHelper.RetrieveResourceListByType<GMSprite>().Select(_s => _s.name));
+				System.IO.File.Delete(png);
+			}, ("ImageEditor", "ImageEditor"));
+		}
 	}
 }
