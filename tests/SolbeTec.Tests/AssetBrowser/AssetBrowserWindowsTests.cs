@@ -48,6 +48,8 @@ namespace SolbeTec.Tests.AssetBrowser
 				}
 				dynamic module = Command.execute("open_asset_browser", (object)null);
 				_test(desk, module, project, (Action)(() => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); }));
+				// the browser's tree goes with its window (it would go on answering frames after the project)
+				((GUIBase)module.Window).Destroy();
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser") }.Concat(_bundles).ToArray());
