@@ -383,7 +383,7 @@ namespace SolbeTec.GUI
         /// Routes a mouse state (position and buttons, in desktop pixels) to the gadgets: enter and
         /// leave, move, a press (which focuses the gadget and keeps the mouse on it until the
         /// release), the release, and left double clicks. A left or middle press on a gadget that
-        /// allows dragging (or in one), moved past a few pixels, drags it (see Drag); a mouse
+        /// allows dragging (or in one), moved past a few pixels, drags it (region Drag); a mouse
         /// resting on a gadget asks it for its tooltip.
         /// </summary>
         public void HandleMouse(int _mx, int _my, eMouseButtons _buttons)
