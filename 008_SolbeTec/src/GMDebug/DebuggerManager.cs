@@ -363,7 +363,7 @@ namespace SolbeTec.GMDebug {
 		public static TargetStats GetStats()
 		{
 			if (m_targetState == null)
-				return default(TargetStats);
+				return new TargetStats();
 			return m_targetState.GetStats();
 		}
 

@@ -338,9 +338,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
          {
             DesktopBackup backup = new DesktopBackup();
             backup.id = DesktopManager.DesktopDepthOrder[i];
-            backup.leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty).DockState;
-            backup.bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, backup.id, Guid.Empty).DockState;
-            backup.rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, backup.id, Guid.Empty).DockState;
+            backup.leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty)?.DockState ?? default;
+            backup.bottomdock = Ide.WindowManager.GetDock(eDockContainerType.eBottom, backup.id, Guid.Empty)?.DockState ?? default;
+            backup.rightdock = Ide.WindowManager.GetDock(eDockContainerType.eRight, backup.id, Guid.Empty)?.DockState ?? default;
             backup.info = new DesktopInfo(DesktopManager.Get(backup.id), backup.id, "Desktop");
             m_desktopBackups[i] = backup;
          }
@@ -357,6 +357,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             {
                backup.info.ApplyDesktopInfo(desktop);
             }
+            // a desktop without the window manager's docks (no chrome) has no dock states to restore
+            if (Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty) == null)
+               continue;
 
             IDockContainer leftdock = Ide.WindowManager.GetDock(eDockContainerType.eLeft, backup.id, Guid.Empty);
             // Collapsed and Hidden are restored as they were; any other saved state expands the
@@ -447,7 +450,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger
             m_tab.AddChildGadget(i, true);
          }
 
-         m_panel = m_tab.FindGadget("main_panel");
+         m_panel = m_tab.TabPanel.FindGadget("main_panel");
          // Save on closing rather than on destroy, so the views are still in m_activeViews and
          // still parented when their positions are read.
          m_tab.OnTabClosing.DoEveryTime(SaveDebuggerLayout);

@@ -40,14 +40,14 @@ namespace SolbeTec.GUI.Gadgets
         {
             get
             {
-                // Takes only the first child of each cell and skips empty cells. Indexes into this
-                // list can therefore differ from GridCells indexes while an emptied cell is still
-                // in the grid.
+                // Takes only the first child of each cell and skips empty cells and the splitters'
+                // cells. Indexes into this list can therefore differ from GridCells indexes while an
+                // emptied cell is still in the grid.
                 List<GUIBase> ret = new List<GUIBase>();
 
                 foreach (var cell in GridCells)
                 {
-                    if (cell.ChildGadgets.Count > 0)
+                    if (cell.ChildGadgets.Count > 0 && !(cell.ChildGadgets[0] is GridSplitter))
                     {
                         ret.Add(cell.ChildGadgets[0]);
                     }

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using SolbeTec.Core.Utils;
+using SolbeTec.GMDebug;
+using SolbeTec.GMDebug.Networking;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Layout;
+using SolbeTec.Plugins;
+using SolbeTec.Runtime;
+using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.RuntimeStandIn;
+using Xunit;
+
+namespace SolbeTec.Tests.MiscPlugins
+{
+	/// <summary>The debugger, armed by the start, on a debug run through the runtime stand-in.</summary>
+	[Collection("CoreOS SDL")]
+	public class DebuggerTests
+	{
+		private static readonly Assembly Misc = typeof(SolbeTec.Plugins.MiscPlugins.ProgramFlowDialogs).Assembly;
+
+		private static object CallCommon(string _method, params object[] _args) =>
+			Misc.GetType("SolbeTec.Plugins.MiscPlugins.Build.Common").GetMethod(_method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, _args);
+
+		// The run prints the runner's launch line; the debugger opens its tab with its views and, the
+		// game never answering, stays unconnected until the run is stopped.
+		[Fact]
+		public void ADebugRunOpensTheDebuggerWithItsViewsWhichWaitsForTheGame()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// the desktops earlier tests closed are gone before the debugger takes its snapshot of them
+				for (int i = 0; i < 5; i++) misc.Frame();
+				// the start (IDE.Initialise) and the skin's debugger layouts
+				DebuggerManager.Initialise();
+				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "Debugger.xml");
+				LayoutManager.RegisterLayoutFile(layouts);
+				StandInRuntimeTests.ActivateStandIn();
+				MacroExpansion.Add("igor_path", "${runtimeLocation}/bin/Igor");
+				foreach (string folder in new[] { "temp_directory", "asset_compiler_cache_directory" })
+					MacroExpansion.Add(folder, Path.Combine(misc.Dir, folder));
+				try
+				{
+					// what the run module does for a debug run on this machine (RunProgram: run_start, RunLinux)
+					string output = (string)CallCommon("DestFolder", "VM");
+					Command.execute("run_start", output, true);
+					var env = (Dictionary<string, string>)CallCommon("CreateDefaultEnvironment", "VM");
+					env["compile_output_file_name"] = Path.Combine(output, "Game.win");
+					env["debug"] = "True";
+					int exit = int.MinValue;
+					CmdProcess.OnCmdCompletion completed = _code => exit = _code;
+					CallCommon("WriteToBuildFile", env, "Linux Run", completed, true);
+					misc.Pump(() => exit != int.MinValue && DebuggerManager.IsDebuggerOpen);
+					Assert.Equal(0, exit);
+
+					// the debugger's tab, its source view in it and its other views in the docks
+					var views = new List<GUIBase>();
+					foreach (var details in SolbeTec.Graphics.DesktopManager.DesktopDepthOrder.Select(misc.Desk.Manager.GetDesktopDetails).Where(_d => _d != null))
+						foreach (var window in details.WindowList)
+							window.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
+					misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace)?.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
+					Assert.Contains(views, _v => _v.GetType().Name == "Debugger_SourceView");
+					Assert.Contains(views, _v => _v.GetType().Name == "Debugger_LocalsView");
+
+					// no game answers: frames go on and the debugger is still not connected
+					for (int i = 0; i < 20; i++) misc.Frame();
+					Assert.NotEqual(eConnectionState.Connected, DebuggerManager.Connection);
+				}
+				finally
+				{
+					Command.execute("stop_program");
+					DebuggerManager.StopSession();
+					Command.execute("close_debugger");
+					misc.Frame();
+					LayoutManager.UnregisterLayoutFile(layouts);
+					RuntimeEntry.Active = null;
+				}
+			});
+		}
+	}
+}
