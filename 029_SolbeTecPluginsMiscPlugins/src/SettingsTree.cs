@@ -251,6 +251,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 				{ePrefType.text_int,            PrefSetup_text_int},
 				{ePrefType.text_float,          PrefSetup_text_float},
 				{ePrefType.text_string,         PrefSetup_text_string},
+				{ePrefType.html5index,          PrefSetup_text_string},
+				{ePrefType.html5loading,        PrefSetup_text_string},
 				{ePrefType.text_filtered,		PrefSetup_text_filtered},
 				{ePrefType.text_path,           PrefSetup_text_path},
 				{ePrefType.text_filename,       PrefSetup_text_filename},
