@@ -218,6 +218,9 @@ namespace SolbeTec
 			SolbeTec.Sound.SoundDeviceManager.Initialise();
 			global::Core.CoreOS.Audio.YYAL.YYAL.Init();
 			Command.add(global::Core.CoreOS.Audio.YYAL.YYAL.Tick, "yyal_tick", "ide_tick", "Audio engine tick");
+			// the audio engine's gain of a sound or instance (SoundAsset)
+			Command.add((Action<int, float, int>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioSetGain, "yyal_set_gain", "yyal_audio_set_gain", "Set a sound's gain in the audio engine", "function");
+			Command.add((Func<int, float>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioGetGain, "yyal_get_gain", "yyal_audio_get_gain", "A sound's gain in the audio engine", "function");
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();

@@ -214,6 +214,9 @@ namespace Core.CoreOS.Audio.YYAL
         [DllImport("yyal.dll", EntryPoint = "YYAL_AudioSetGain")]
         private static extern void __AudioSetGain(int handle, float gain, int rampTimeMs);
 
+        [DllImport("yyal.dll", EntryPoint = "YYAL_AudioGetGain")]
+        private static extern float __AudioGetGain(int handle);
+
         [DllImport("yyal.dll", EntryPoint = "YYAL_LoopGetState")]
         private static extern bool __LoopGetState(int handle);
 
@@ -458,12 +461,18 @@ namespace Core.CoreOS.Audio.YYAL
             return finishedInstances.Remove(props.handle);
         }
 
-        private static void AudioSetGain(int handle, float gain, int rampTimeMs)
+        /// <summary>The gain of a sound (its asset handle) or of one playing instance.</summary>
+        public static void AudioSetGain(int handle, float gain, int rampTimeMs)
         {
             if (handle == -1)
                 return;
 
             __AudioSetGain(handle, gain, rampTimeMs);
+        }
+
+        public static float AudioGetGain(int handle)
+        {
+            return __AudioGetGain(handle);
         }
 
         private static bool AudioLoopGetState(int handle)
