@@ -156,6 +156,7 @@ namespace SolbeTec
 
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.0)");
 
+			PreferencesManager.Initialise("${system_directory}");
 			// If plugins fail, Initialise returns false and none of the later managers,
 			// preferences or windows are set up.
 			if (!PluginManager.Initialise())
@@ -195,7 +196,6 @@ namespace SolbeTec
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.1)");
 
 			// Preferences
-			PreferencesManager.Initialise("${system_directory}");
 			PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
@@ -212,6 +212,7 @@ namespace SolbeTec
 			ProjectManager									.Initialise();
 			ProjectTool										.Initialize();
 			TagsManager										.Initialise();
+			OSDragAndDrop									.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)
 			TextEditor.TextEditorManager.Initialise();

@@ -93,12 +93,12 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			IdeLoaded(() =>
 			{
-				// the user's choice: the installed English manual, served on a free port
+				// the help preferences' defaults (the general settings Initialise registers): the installed English
+				// manual; the user's choice of a free port to serve it on
 				var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
 				probe.Start();
 				int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
 				probe.Stop();
-				PreferencesManager.Set("machine.General Settings.Help.Manual_Language", "English");
 				PreferencesManager.Set("machine.General Settings.Help.WebServerPort", port);
 				object help = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "HelpModule");
 				// the manual, installed where the module looks for it
@@ -108,7 +108,6 @@ namespace SolbeTec.Tests.MiscPlugins
 					foreach ((string name, string text) in new[] { ("index.htm", "<html>manual</html>"), ("helpdocs_keywords.json", "{}"), ("helpdocs_tags.json", "{}") })
 						using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
 							writer.Write(text);
-				PreferencesManager.Set("machine.General Settings.Help.OnlineManual", false);
 				FieldInfo server = help.GetType().GetField("m_webServer", BindingFlags.NonPublic | BindingFlags.Static);
 				try
 				{
