@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private void AddToPanel(StackPanel _stack, GUIBase _targetGadget)
         {
-            _stack.AddGadget(_targetGadget);
+            _stack.AddChildGadget(_targetGadget);
             // Removing a row only affects the panel; stored devices change when the window closes.
             _targetGadget.FindGadget<Button>("remove").OnButtonClick.DoEveryTime(() =>
             {

@@ -386,7 +386,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         }
         void AddToPanel(StackPanel _stack, GUIBase _targetGadget)
         {
-            _stack.AddGadget(_targetGadget, -1);
+            _stack.AddChildGadget(_targetGadget, -1);
             Button b = _targetGadget.FindGadget<Button>(@"remove", true);
 
             // Removing a row only changes the UI. The saved settings change on the next

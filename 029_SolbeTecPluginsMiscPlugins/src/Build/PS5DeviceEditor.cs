@@ -245,7 +245,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
         private void AddToPanel(StackPanel _stack, GUIBase _targetGadget)
         {
-            _stack.AddGadget(_targetGadget, -1);
+            _stack.AddChildGadget(_targetGadget, -1);
             _targetGadget.FindGadget<Button>("remove").OnButtonClick.DoEveryTime(delegate ()
             {
                 _stack.RemoveGadget(_targetGadget);

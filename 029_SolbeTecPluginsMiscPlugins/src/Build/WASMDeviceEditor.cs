@@ -248,7 +248,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         
         private void AddToPanel(StackPanel _stack, GUIBase _targetGadget)
         {
-            _stack.AddGadget(_targetGadget);
+            _stack.AddChildGadget(_targetGadget);
             
             Button remove = _targetGadget.FindGadget<Button>("remove", true);
             // Once removed from the stack the row is no longer visited by OnCloseBegin, so it is

@@ -309,7 +309,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             // connection test nor the saved settings.
             hostname.OnInputComplete.DoEveryTime((_) => { hostname.Text = hostname.Text.Trim(); });
 
-            _stack.AddGadget(_targetGadget);
+            _stack.AddChildGadget(_targetGadget);
             // Remove takes the row out of the stack before destroying it. OnCloseBegin reads only
             // rows still in the stack.
             _targetGadget.FindGadget<Button>("remove").OnButtonClick.DoEveryTime(() => { _stack.RemoveGadget(_targetGadget); _targetGadget.Destroy(); });

@@ -296,7 +296,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         private void AddToPanel(StackPanel _stack, GUIBase _targetGadget)
         {
 
-			_stack.AddGadget(_targetGadget);
+			_stack.AddChildGadget(_targetGadget);
 
             // Removing a row only changes the panel; settings are rewritten from the panel on
             // close.

@@ -95,10 +95,6 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        /// <summary>A gadget added to a stack panel is stacked (the device editors add their rows so).</summary>
-        public override void AddGadget(GUIBase _gadget, int _index = -1) => AddChildGadget(_gadget, _index);
-
-        //---------------------------------------------------------------------------
         public override bool RemoveGadget(GUIBase _gadget)
         {
             bool removed = base.RemoveGadget(_gadget);
