@@ -141,7 +141,16 @@ namespace SolbeTec.Resources
 				{
 					IJSONSerialise js = _res;
 					bool versionChanged = js.loadedVersion is not null && js.resourceVersion != null && js.loadedVersion.ToString() != js.resourceVersion;
-					_onSuccess?.Invoke( new ResourceBaseLoadSuccess( _res, versionChanged ) );
+					// each link whose resource was not found is left null, unless the settings choose failing
+					bool fail = false;
+					// (an import load keeps its whole links table)
+					if( !ImportLoad )
+						foreach( var link in ( (GMProject)_res ).PatchupReferences.Values.SelectMany( _file => _file.Values ).SelectMany( _sources => _sources ) )
+							fail |= _settings?.ChooseExceptionOverNull?.Invoke( new YYPSerialiser.LookupFailDecisionMessage() ) == true;
+					if( fail )
+						_onFailed?.Invoke( new ResourceBaseLoadFailed( _res, new Exception( "Missing links in project " + _path ) ) );
+					else
+						_onSuccess?.Invoke( new ResourceBaseLoadSuccess( _res, versionChanged ) );
 				},
 				( ResourceBase _res, float _progress ) => _onProgress?.Invoke( _progress ),
 				( ResourceBase _res ) => _onFailed?.Invoke( new ResourceBaseLoadFailed( _res, new Exception( "Could not load project " + _path ) ) ) );

@@ -142,6 +142,13 @@ namespace SolbeTec.Plugins.MiscPlugins
             FlowState = eFlowState.ShowDialog;
         }
 
+        /// <summary>A project whose links to other resources were not all found: "load" opens it without them, "close" closes it.</summary>
+        [PluginFunction("show_missing_links_dialog", "", "Ask whether to open a project with missing links", "command")]
+        public void ShowMissingLinksDialog(List<SolbeTec.Resources.YYPSerialiser.LookupFailDecisionMessage> _missing, Action<string> _onAnswer)
+        {
+            ConfirmDialog.ShowDialog("YesNoDialog", _res => _onAnswer(_res == ConfirmDialog.eResult.Yes ? "load" : "close"), "MissingLinks_Message", "MissingLinks_Title", null, true, -1, new[] { _missing.Count.ToString() });
+        }
+
         [PluginFunction("close_project_ss", "", "close project and return to start screen", "command")]
         public void CloseProject_StartScreen()
         {

@@ -880,6 +880,9 @@ namespace SolbeTec.TextEditor
 
                 RegisterCommand("ce_open_document", new Action<ResourceBase, int, int>(Function_OpenDocument));
                 RegisterCommand("open_script_editor", new Action<IReadOnlyList<ResourceBase>, object>(Function_OpenScriptEditor));
+                // a file written under an open document (room, timeline, search and replace): the document takes its new text
+                RegisterCommand("ce_refresh_document", new Action<string>(_file => TheCodeEditor.GetDocument(_file)?.SetText(System.IO.File.ReadAllText(MacroExpansion.Expand(_file)))));
+                RegisterCommand("ce_notify_filesystem_changed", new Action<string, string, bool>((_file, _text, _) => TheCodeEditor.GetDocument(_file)?.SetText(_text)));
             }
             else
             {

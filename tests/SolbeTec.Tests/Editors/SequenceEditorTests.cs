@@ -69,5 +69,34 @@ namespace SolbeTec.Tests.Editors
 				CodePublisher.SetActive(false);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
+
+		[Fact]
+		public void ATrackCopiedAndPastedThroughTheDopeSheetsCommandsIsThereTwice()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				var sequence = new GMSequence { name = "seq_copy", length = 60 };
+				Assert.True(project.Project.AddResourceToProject(sequence, project.Project, true, true));
+				object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
+				var dopeSheet = (SequenceDopeSheet)editor.GetType().GetProperty("DopeSheet").GetValue(editor);
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = project.Project.FindResourceByName("spr_enemy") }, null, 0);
+				var track = Assert.Single(sequence.tracks);
+				// (no key held: the keyboard's state as the start leaves it)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+				dopeSheet.SelectTrack(track);
+
+				// the track menu's Copy and Paste, as its entries run them
+				Command.execute("sequence_editor_copy");
+				Command.execute("sequence_editor_paste");
+
+				Assert.Equal(2, sequence.tracks.Count);
+				Assert.NotSame(track, sequence.tracks[0]);
+				Assert.Equal(track.name, sequence.tracks[0].name);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
 	}
 }

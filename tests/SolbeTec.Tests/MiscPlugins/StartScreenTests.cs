@@ -157,6 +157,38 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// a project whose object links to a sprite it lacks asks first; answered Yes, it finishes opening
+		[Fact]
+		public void AProjectWithAMissingLinkAsksAndOpensOnYes()
+		{
+			IdeLoaded(() =>
+			{
+				string dir = Path.Combine(MacroExpansion.Expand("${system_directory}"), "Broken"), yyp = Path.Combine(dir, "Broken.yyp");
+				Directory.CreateDirectory(Path.Combine(dir, "objects", "obj_a"));
+				File.WriteAllText(yyp, @"{ ""resourceType"": ""GMProject"", ""resourceVersion"": ""1.6"", ""name"": ""Broken"", ""resources"": [ { ""id"": { ""name"": ""obj_a"", ""path"": ""objects/obj_a/obj_a.yy"" }, ""order"": 0 } ],
+  ""Options"": [], ""isEcma"": false, ""configs"": { ""name"": ""Default"", ""children"": [] }, ""RoomOrderNodes"": [], ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [], ""IncludedFiles"": [], ""MetaData"": { ""IDEVersion"": ""1.0"" } }");
+				File.WriteAllText(Path.Combine(dir, "objects", "obj_a", "obj_a.yy"), @"{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_a"",
+  ""spriteId"": { ""name"": ""spr_gone"", ""path"": ""sprites/spr_gone/spr_gone.yy"" }, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
+  ""parent"": { ""name"": ""Broken"", ""path"": ""Broken.yyp"" } }");
+				try
+				{
+					SolbeTec.IDE.OpenProject(yyp, null);
+					ConfirmDialog asked = null;
+					Pump(() => (asked = SolbeTec.IDE.WindowManager.Desktops.Select(SolbeTec.IDE.WindowManager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
+					Assert.Equal("1 links to other resources could not be found. Open the project without them?", asked.MessageLabel.Caption);
+					Assert.False(SolbeTec.IDE.IsProjectLoadingComplete);
+
+					asked.Button_Yes.ClickButton();
+					Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+					Assert.Equal(yyp, ProjectManager.Current.pathToYYP);
+				}
+				finally
+				{
+					SolbeTec.IDE.CloseProjectImmediate();
+				}
+			});
+		}
+
 		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
 		// the project made from the template opens, and is first in the recent projects
 		[Fact]

@@ -69,5 +69,21 @@ namespace SolbeTec.Tests.TextEditor
 				Assert.Equal(IdeProject.ScriptCode, doc.GetText());
 			}
 		}
+
+		// a script's file written under its open editor (as the room, timeline and object editors write code files): the
+		// writer's refresh command, with the path in its project form, gives the editor the file's text
+		[Fact]
+		public void A_refreshed_document_shows_its_file_s_new_text()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			Document doc = editor.Open("scr_player_move").GetDocument().GetDocument();
+			string file = ((GMScript)editor.Project.Project.FindResourceByName("scr_player_move")).GetFullScriptPath();
+			File.WriteAllText(file, "function player_run() {}\n");
+
+			Command.execute("ce_refresh_document", SolbeTec.Core.Utils.MacroExpansion.Collapse("${project_dir}", file));
+
+			Assert.Equal("function player_run() {}\n", doc.GetText());
+		}
 	}
 }

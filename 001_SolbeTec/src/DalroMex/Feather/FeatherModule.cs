@@ -470,7 +470,7 @@ namespace DalroMex.Feather
 		/// <summary>
 		/// Jumps to the next occurrence of a given part of the codebase
 		/// </summary>
-		[Function("enumerate_references", "", "Enumerate through all references of a variable", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("enumerate_references", "", "Enumerate through all references of a variable", "command")]
 		[InputDefault("F3", Level = eInputLevel.Local)]
 		public void EnumerateReferences()
 		{
@@ -503,7 +503,7 @@ namespace DalroMex.Feather
 		/// <summary>
 		/// Prints all references to the variable under the cursor to the search output window.
 		/// </summary>
-		[Function("find_all_references", "", "Prints all references to a variable to the Search Output window", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("find_all_references", "", "Prints all references to a variable to the Search Output window", "command")]
 		[InputDefault("SHIFT+F3", Level = eInputLevel.Local)]
 		public void OutputFindAllReferences()
 		{
@@ -524,7 +524,7 @@ namespace DalroMex.Feather
 			OccurrencesListWindow.PrintSearchResults(childrenReferences);
 		}
 
-		[Function("rename_identifier", "", "Renames an identifier", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("rename_identifier", "", "Renames an identifier", "command")]
 		[SolbeTec.Plugins.Attributes.InputDefault("CTRL+SHIFT+R", Level = eInputLevel.Local)]
 		public void HandleRenameVariableIdentifier()
 		{

@@ -13,6 +13,7 @@ using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
+using SolbeTec.Sequences;
 using SolbeTec.User.UserPrefs;
 using SolbeTec.Utils;
 
@@ -166,6 +167,62 @@ namespace Alice.Modules.Sequence
 			KeyboardShortcutManager.RegisterShortcut(m_playShortcut);
 			DopeSheet.OnRequestStopPlayback.DoEveryTime(() => Canvas.IsSequencePlaying = false);
 			WindowManager.OnProcess.DoEveryTime(Tick);
+		}
+
+		/// <summary>The tracks last copied or cut in a sequence editor; keys go to the dope sheet's own clipboard.</summary>
+		private static List<GMBaseTrack> ms_copiedTracks = new List<GMBaseTrack>();
+		private static bool ms_keysCopied;
+
+		private List<GMBaseTrack> SelectedTracks => DopeSheet.SelectedTracks?.Select(m => m.Resource as GMBaseTrack).ToList() ?? new List<GMBaseTrack>();
+
+		/// <summary>The edit commands of the dope sheet's menus act on the focused editor: its selected keys, or else its selected tracks.</summary>
+		[global::CorePlugins.Attributes.PluginFunction("sequence_editor_copy", "", "Copies the selected keys or tracks", "command")]
+		public void Copy()
+		{
+			if (Ide.WindowManager.ActiveWindow != Window)
+				return;
+			ms_keysCopied = DopeSheet.SelectedKeys.Count > 0;
+			if (ms_keysCopied)
+				DopeSheet.CopySelectedKeys();
+			else
+				ms_copiedTracks = SelectedTracks;
+		}
+
+		[global::CorePlugins.Attributes.PluginFunction("sequence_editor_cut", "", "Cuts the selected keys or tracks", "command")]
+		public void Cut()
+		{
+			if (Ide.WindowManager.ActiveWindow != Window)
+				return;
+			Copy();
+			if (ms_keysCopied)
+				DopeSheet.DeleteSelectedKeys();
+			else
+				DopeSheet.DeleteSelectedTracks();
+		}
+
+		[global::CorePlugins.Attributes.PluginFunction("sequence_editor_paste", "", "Pastes the copied keys at the head, or the copied tracks", "command")]
+		public void Paste()
+		{
+			if (Ide.WindowManager.ActiveWindow != Window)
+				return;
+			if (ms_keysCopied)
+				DopeSheet.PasteKeys(Sequence.headPosition);
+			else
+				UndoManager.DoUndoableAction("Paste tracks", new List<ResourceBase> { Sequence }, () => DopeSheet.PasteTracks(ms_copiedTracks, SelectedTracks));
+		}
+
+		[global::CorePlugins.Attributes.PluginFunction("sequence_editor_duplicate", "", "Duplicates the selected tracks", "command")]
+		public void Duplicate()
+		{
+			if (Ide.WindowManager.ActiveWindow == Window)
+				DopeSheet.DuplicateSelectedTracks();
+		}
+
+		[global::CorePlugins.Attributes.PluginFunction("sequence_editor_group_selected", "", "Groups the selected tracks", "command")]
+		public void GroupSelected()
+		{
+			if (Ide.WindowManager.ActiveWindow == Window)
+				Canvas.GroupSelected(Canvas.GetSelected().FilterOutChildren(new GenericTrackIterator<CanvasItem>(ci => ci.Track)).ToArray());
 		}
 
 		/// <summary>Starts the head from where it stands, or stops it.</summary>

@@ -734,7 +734,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             }
         }
 
-        private void GroupSelected(IList<CanvasItem> items)
+        public void GroupSelected(IList<CanvasItem> items)
         {
             //Do the Logic of Group! Has to be a Undoable step!
             this.OnBeforeModifySequence.Throw();
