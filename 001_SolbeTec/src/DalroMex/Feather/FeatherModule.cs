@@ -464,7 +464,7 @@ namespace DalroMex.Feather
 
 		private DocumentView GetActiveDocumentView()
 		{
-			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as TextEditorPanel)?.DocumentView;
+			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel)?.DocumentView;
 		}
 
 		/// <summary>
