@@ -128,7 +128,7 @@ public static class LanguageManager
 
 		foreach ((string dir, LspConfig config) in configs)
 		{
-			Log.WriteLine(Core.Utils.eLog.Developer, config.ToString());
+			Log.WriteLine(Core.Utils.eLog.Developer, "{0}", config);
 
 			ILanguageProvider serverProvider;
 			switch (config.Type)

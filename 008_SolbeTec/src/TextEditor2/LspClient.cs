@@ -21,7 +21,8 @@ namespace SolbeTec.TextEditor2
 	/// <summary>
 	/// Talks JSON-RPC (LSP framing: a Content-Length header, then the body) to the server a
 	/// language provider starts. Requests wait for the answer with their id; requests the server
-	/// makes are answered with a null result; other notifications are dropped.
+	/// makes are answered with a null result; published diagnostics are handed to the language manager
+	/// on the main thread, other notifications are dropped.
 	/// </summary>
 	public sealed partial class LspClient
 	{
@@ -75,6 +76,8 @@ namespace SolbeTec.TextEditor2
 				RootUri = OpenWorkspace.Uri,
 				Capabilities = new ClientCapabilities(),
 				WorkspaceFolders = new Container<WorkspaceFolder>(OpenWorkspace),
+				// the linter on or off, as the user chose for code editor 2
+				InitializationOptions = new JObject { ["Feather"] = new JObject { ["Enabled"] = FeatherSettings.LoadFromPreferences().Enabled } },
 			};
 			JToken result = await Request("initialize", initialize).ConfigureAwait(false);
 			Capabilities = result?["capabilities"]?.ToObject<ServerCapabilities>(m_serializer) ?? new ServerCapabilities();
@@ -341,6 +344,12 @@ namespace SolbeTec.TextEditor2
 				// A request from the server: answered with a null result.
 				if (id != null)
 					_ = Send(new JObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone(), ["result"] = JValue.CreateNull() });
+				else if ((string)message["method"] == "textDocument/publishDiagnostics")
+				{
+					var published = message["params"].ToObject<PublishDiagnosticsParams>(m_serializer);
+					string file = published.Uri.GetFileSystemPath();
+					GUI.WindowManager.DoLaterOnMainThread(() => LanguageManager.DispatchPublishDiagnostics(file, published.Diagnostics.Select(d => new DocumentDiagnostic(d, file)).ToList()));
+				}
 				return;
 			}
 			if (id == null || !m_pending.TryRemove(id.Value<long>(), out var answer))

@@ -101,5 +101,40 @@ namespace SolbeTec.Tests.TextEditor
 				KeyboardShortcutManager.ClearState();
 			}
 		}
+
+		[Fact]
+		public void A_script_the_linter_flags_shows_its_diagnostic()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject("function player_jump(_height)\n{\n\treturn _height * 2;\n}\nbreak;\n");
+			Directory.CreateDirectory(Path.Combine(project.Dir, "options", "main"));
+			File.WriteAllText(Path.Combine(project.Dir, "options", "main", "options_main.yy"), @"{ ""resourceType"": ""GMMainOptions"", ""resourceVersion"": ""1.4"", ""name"": ""Main"" }");
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the language server a package installs: its lsp file under the package's folder (which lies in the project)
+			var root = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
+			string server = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
+			string package = Path.Combine(project.Dir, "packages", "gml");
+			Directory.CreateDirectory(package);
+			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			try
+			{
+				SolbeTec.Packages.PackageManagerEvents.OnPackageManagerInstallComplete.Throw(Path.Combine(project.Dir, "packages"), "gml");
+				List<SolbeTec.TextEditor2.DocumentDiagnostic> shown = null;
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { desk.Manager.Tick(); return SolbeTec.TextEditor2.LanguageManager.Diagnostics.TryGetValue(script, out shown) && shown.Count > 0; }, TimeSpan.FromSeconds(60)));
+				// break outside a loop, on its line (as the diagnostics component draws it)
+				Assert.Equal("GM1000", shown[0].Code);
+				Assert.Equal(4, shown[0].StartLine);
+			}
+			finally
+			{
+				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+			}
+		}
 	}
 }
