@@ -183,6 +183,7 @@ namespace SolbeTec
 			OptionalComponents.Initialise();
 			DnsResolver.Initialize();
 			CompilerManager.Initialise();
+			SolbeTec.Packages.PackageManager.Initialise();
 			SecurityChecks.VerifyDLLs();
 			NotificationManager.Initialise();
 			RenewalNotifications.Initialise();

@@ -26,6 +26,7 @@ namespace gmpm.PackageClients
             "    }}\r\n" +
             "}}";
 
+        /// <summary>The npm command as a shell takes it (the IDE hands node and npm's script, each quoted).</summary>
         internal static string NPMPath { get; set; } = "npm";
         private static string nodePath = "node";
 
@@ -395,7 +396,7 @@ namespace gmpm.PackageClients
         /// <returns>Non-zero if there were errors, otherwise zero.</returns>
         private int NPMRemote(string installDir, string registry)
         {
-            return RunShellCommand(installDir, "\"" + NPMPath + "\" config set @gm:registry " + QuoteArgument(registry),
+            return RunShellCommand(installDir, NPMPath + " config set @gm:registry " + QuoteArgument(registry),
                 verbose: true);
         }
 
@@ -410,13 +411,13 @@ namespace gmpm.PackageClients
         {
             CleanModules(installDir);
             return RunShellCommand(installDir,
-                $"\"{NPMPath}\" install --registry {QuoteArgument(registry)} --loglevel verbose", verbose: true);
+                $"{NPMPath} install --registry {QuoteArgument(registry)} --loglevel verbose", verbose: true);
         }
 
         private int NPMPublish(string packagePath, string registry)
         {
             return RunShellCommand(packagePath,
-                "\"" + NPMPath + "\" publish --registry " + QuoteArgument(registry), verbose: true);
+                NPMPath + " publish --registry " + QuoteArgument(registry), verbose: true);
         }
 
         private (int status, string output) NPMGetAttribute(string installDir, string attribute)
