@@ -63,7 +63,7 @@ namespace SolbeTec.Packages
         {
             var result = GMPMUtil.InvokeGMPMRunInstallProcessFromDictionary(new Dictionary<string, string> { [_package] = "*" }, PackageManagerEvents.InstallDir, _registry).Result;
             if (result.success)
-                PackageManagerEvents.OnPackageManagerInstallComplete.Throw(PackageManagerEvents.InstallDir, null);
+                PackageManagerEvents.OnPackageManagerInstallComplete.Throw(PackageManagerEvents.InstallDir, "");
         }
     }
 }

@@ -14,6 +14,7 @@ using OmniSharp.Extensions.LanguageServer.Protocol.Models;
 using OmniSharp.Extensions.LanguageServer.Protocol.Serialization;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server.Capabilities;
 using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.TextEditor2.TextMate;
 
 namespace SolbeTec.TextEditor2
@@ -77,7 +78,7 @@ namespace SolbeTec.TextEditor2
 				Capabilities = new ClientCapabilities(),
 				WorkspaceFolders = new Container<WorkspaceFolder>(OpenWorkspace),
 				// the linter on or off, as the user chose for code editor 2
-				InitializationOptions = new JObject { ["Feather"] = new JObject { ["Enabled"] = FeatherSettings.LoadFromPreferences().Enabled } },
+				InitializationOptions = new JObject { ["Feather"] = new JObject { ["Enabled"] = PreferencesManager.Get<bool>("cloud.Feather Settings.Enabled", true) } },
 			};
 			JToken result = await Request("initialize", initialize).ConfigureAwait(false);
 			Capabilities = result?["capabilities"]?.ToObject<ServerCapabilities>(m_serializer) ?? new ServerCapabilities();

@@ -13,6 +13,14 @@ namespace SolbeTec.Tests.TextEditor
 {
 	public class LspClientTests
 	{
+		/// <summary>The user's preferences, loaded before any editor talks to a server (the client reads the linter's switch).</summary>
+		public LspClientTests()
+		{
+			string prefs = Path.Combine(Path.GetTempPath(), "lsp-client-prefs-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(prefs);
+			SolbeTec.Core.Utils.Preferences.PreferencesManager.Initialise(prefs);
+		}
+
 		/// <summary>
 		/// Stand-in for a language server's process: a server of the served LSP library on the
 		/// other end of two pipes.
