@@ -156,6 +156,7 @@ namespace SolbeTec
 
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.0)");
 
+			PreferencesManager.Initialise("${system_directory}");
 			// If plugins fail, Initialise returns false and none of the later managers,
 			// preferences or windows are set up.
 			if (!PluginManager.Initialise())
@@ -177,6 +178,7 @@ namespace SolbeTec
 			DockManager.Initialise();
 			SolbeTec.GoTo.GoToManager.Initialise();
 			DeviceEditor.Initialise();
+			SolbeTec.GMDebug.DebuggerManager.Initialise();
 
 			ModuleStartup.Run();
 
@@ -195,7 +197,6 @@ namespace SolbeTec
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.1)");
 
 			// Preferences
-			PreferencesManager.Initialise("${system_directory}");
 			PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
 			PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
@@ -212,9 +213,13 @@ namespace SolbeTec
 			ProjectManager									.Initialise();
 			ProjectTool										.Initialize();
 			TagsManager										.Initialise();
+			OSDragAndDrop									.Initialise();
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)
 			TextEditor.TextEditorManager.Initialise();
+			SolbeTec.Sound.SoundDeviceManager.Initialise();
+			global::Core.CoreOS.Audio.YYAL.YYAL.Init();
+			Command.add(global::Core.CoreOS.Audio.YYAL.YYAL.Tick, "yyal_tick", "ide_tick", "Audio engine tick");
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();

@@ -62,11 +62,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			string system = IdeSetUp.Start("plugin_load_");
 			// the signed-in (offline, unlicensed) user and their preferences, whose salt reads the password preferences a
 			// plugin registers (MiscPlugins' platforms)
-			var user = SolbeTec.IDE.UserManager.GetCurrentUser();
-			SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
-			var salt = typeof(PreferencesManager).GetField("m_encryptionSalt", BindingFlags.NonPublic | BindingFlags.Static);
-			object userSalt = salt.GetValue(null);
-			PreferencesManager.InitialiseUser(system, SolbeTec.IDE.CurrentUser.EncryptionSalt);
+			var signedIn = IdeSetUp.SignedIn(system);
 			// a macro of the signed configuration (MiscPlugins checks the HTML5 runner's path it names)
 			SolbeTec.Core.Utils.MacroExpansion.Add("html5_runner_path", Path.Combine(system, "scripts.html5.zip"));
 			// the style table, which the IDE's Initialise reads in before plugins load (the room editor's settings take styles)
@@ -102,6 +98,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			var components = codeEditor2Components.ToList();
 			codeEditor2Components.Clear();
 			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
+			var assemblies = AppDomain.CurrentDomain.GetAssemblies().ToList();
 			Directory.SetCurrentDirectory(_folder);
 			try
 			{
@@ -111,8 +108,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			finally
 			{
 				Directory.SetCurrentDirectory(cwd);
-				salt.SetValue(null, userSalt);
-				SolbeTec.IDE.UserManager.A(user);
+				signedIn.Dispose();
 				codeEditor2Components.Clear();
 				codeEditor2Components.AddRange(components);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
@@ -128,6 +124,12 @@ namespace SolbeTec.Tests.CorePluginsTests
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
 					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
 				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
+				// the compile errors panel's frame and console listeners (added as its plugin starts) go with the plugin
+				foreach (Type errors in AppDomain.CurrentDomain.GetAssemblies().Except(assemblies).Select(_a => _a.GetType("SolbeTec.Plugins.MiscPlugins.ErrorParsing.CompileErrorsModule")).Where(_t => _t != null))
+				{
+					SolbeTec.GUI.WindowManager.OnPreProcess.Remove((SolbeTec.GUI.PreProcessEvent)Delegate.CreateDelegate(typeof(SolbeTec.GUI.PreProcessEvent), errors.GetMethod("ProcessErrors", BindingFlags.NonPublic | BindingFlags.Static)));
+					SolbeTec.Core.Utils.StudioConsole.OnWrite.Remove((SolbeTec.Core.Utils.StudioConsoleWriteDelegate)Delegate.CreateDelegate(typeof(SolbeTec.Core.Utils.StudioConsoleWriteDelegate), errors.GetMethod("Write", BindingFlags.NonPublic | BindingFlags.Static)));
+				}
 				desk.Dispose();
 				SolbeTec.Graphics.DesktopManager.Current = desktop;
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -50,7 +51,7 @@ namespace SolbeTec.Tests.Editors
 				frame();
 				Assert.Equal("scr_renamed", script.name);
 
-				// moved into a second folder by dragging its node onto the folder's node
+				// dragged with the mouse and let go where nothing takes it (below the window), it stays
 				tree.AddNewResource(IDEAssetData.GetData<GMFolder>(), null, false);
 				frame();
 				var other = (GMFolder)Assert.Single(tree.SelectedAssets);
@@ -60,11 +61,13 @@ namespace SolbeTec.Tests.Editors
 				var pool = new List<GUIBase>();
 				((GUIBase)tree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
 				Func<ResourceBase, GUIBase> row = _res => pool.First(_n => ((dynamic)_n).ViewItem?.ResId == _res);
-				var dragged = new List<GUIBase> { row(script) };
-				dragged[0].OnBeginDrag.Throw(dragged);
-				var target = row(other).RelativeContentRect;
-				row(other).OnDragOver.Throw(dragged, target.w / 2, target.h / 2);
-				row(other).OnGadgetDropped.Throw(dragged, target.w / 2, target.h / 2);
+				rect window = ((GUIBase)tree).GetParentWindow().AbsoluteContentRect;
+				desk.Drag(row(script), window.x + window.w / 2, window.bottom + 20);
+				frame();
+				Assert.Same(folder, script.parent);
+				// and onto the second folder's node, it moves there
+				rect target = row(other).AbsoluteContentRect;
+				desk.Drag(row(script), target.x + target.w / 2, target.y + target.h / 2);
 				frame();
 				Assert.Same(other, script.parent);
 
@@ -90,6 +93,39 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains(script, scripts);
 				Assert.DoesNotContain(copy, scripts);
 			});
+		}
+
+		[Fact]
+		public void AnImageFileDroppedOnTheWindowIsImportedAsASprite()
+		{
+			SolbeTec.Tests.AssetBrowser.AssetBrowserWindowsTests.Browser((desk, module, project, frame) =>
+			{
+				string png = System.IO.Path.Combine(project.Dir, "..", "spr_dropped.png");
+				System.IO.File.WriteAllBytes(png, TelvoTia.GetBinaryPNG(8, 8, Enumerable.Repeat(0xFF0000FFu, 64).ToArray()));
+				// the file dropped on the tree: SDL's drop events, at the mouse (put on the tree), as the desktop's
+				// window gets them; then a frame of the main loop
+				frame();
+				Desktop desktop = desk.Manager.GetDesktop(WindowManager.CurrentDesktopID);
+				rect tree = ((GUIBase)module.AssetTree).AbsoluteContentRect;
+				uint id = (uint)desktop.WindowDetails.WindowId;
+				SDL2.SDL.SDL_WarpMouseInWindow(SDL2.SDL.SDL_GetWindowFromID(id), (int)(tree.x + tree.w / 2), (int)(tree.y + tree.h / 2));
+				foreach (var type in new[] { SDL2.SDL.SDL_EventType.SDL_DROPBEGIN, SDL2.SDL.SDL_EventType.SDL_DROPFILE, SDL2.SDL.SDL_EventType.SDL_DROPCOMPLETE })
+				{
+					var e = new SDL2.SDL.SDL_Event { type = type };
+					e.drop.windowID = id;
+					if (type == SDL2.SDL.SDL_EventType.SDL_DROPFILE)
+						e.drop.file = System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(png);
+					SDL2.SDL.SDL_PushEvent(ref e);
+				}
+				global::Core.CoreOS.System.SystemPlatform.Update();
+				desktop.DoUpdate();
+				desk.Manager.DispatchEvents();
+				// the import's question answered (the sprite's adapter comes with the image editor plugin)
+				SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes.OnButtonClick.Throw();
+				frame();
+				Assert.Contains("spr_dropped", ResourcesHelper.RetrieveResourceListByType<GMSprite>().Select(_s => _s.name));
+				System.IO.File.Delete(png);
+			}, ("ImageEditor", "ImageEditor"));
 		}
 	}
 }

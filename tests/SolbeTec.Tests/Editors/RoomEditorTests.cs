@@ -32,7 +32,9 @@ namespace SolbeTec.Tests.Editors
 
 		private static bool ms_ideInitialised;
 
-		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false)
+		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false) => InRoomEditor((_desk, _project, _room, _module) => _test(_project, _room, _module), _tiles);
+
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -42,7 +44,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles);
+				InRoomEditor(desk, _test, _tiles, _browser);
 			}
 			finally
 			{
@@ -51,7 +53,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<IdeProject, GMRoom, object> _test, bool _tiles)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -67,7 +69,7 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.Core.Utils.UndoManager.SetContext(module);
 				try
 				{
-					_test(project, room, module);
+					_test(_desk, project, room, module);
 					// a frame's input pass, on which the editor's panels take the selected layer
 					_desk.Manager.PostInput();
 				}
@@ -78,7 +80,8 @@ namespace SolbeTec.Tests.Editors
 				}
 			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("RoomEditor", "RoomEditor") }
 				// the tile set's adapter comes with the tile set editor plugin
-				.Concat(_tiles ? new[] { ("TileSetEditor", "TileSetEditor") } : new (string, string)[0]).ToArray());
+				.Concat(_tiles ? new[] { ("TileSetEditor", "TileSetEditor") } : new (string, string)[0])
+				.Concat(_browser ? new[] { ("AssetBrowser", "AssetBrowser") } : new (string, string)[0]).ToArray());
 		}
 
 		/// <summary>The editable contents of the room edit area's gadget for _layer (the plugin's types are reached by name).</summary>
@@ -147,6 +150,37 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		[Fact]
+		public void AnObjectDraggedFromTheAssetBrowserOntoTheInstanceLayerMakesAnInstance()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				// the asset browser, opened by its command (its tag tree reads the tags manager)
+				TagsManager.Initialise();
+				dynamic browser = Command.execute("open_asset_browser", (object)null);
+				// its window moved beside the room, as the user would
+				var window = (GUIBase)browser.Window;
+				window.Left = GUIMeasurement.NativePixels(160);
+				window.Top = GUIMeasurement.NativePixels(0);
+				window.Width = GUIMeasurement.NativePixels(160);
+				window.Height = GUIMeasurement.NativePixels(240);
+				browser.AssetTree.SelectResourceNode(_project.Project.FindResourceByName("obj_player"));
+				WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+				_desk.Layout();
+				_desk.Layout();
+				var pool = new List<GUIBase>();
+				((GUIBase)browser.AssetTree).FindGadgets(ref pool, _g => _g.GetType().Name == "FAssetTreeNode");
+				GUIBase row = pool.Single(_n => ((dynamic)_n).ViewItem?.ResId?.name == "obj_player");
+
+				// its row dragged with the mouse onto the room makes an instance on the selected layer
+				rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
+				_desk.Drag(row, room.x + 40, room.y + 10);
+				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
+			}, _browser: true);
+		}
+
+		[Fact]
 		public void AnInstancePlacedIsMovedAndDeletedWithUndo()
 		{
 			InRoomEditor((_project, _room, _module) =>
@@ -168,6 +202,46 @@ namespace SolbeTec.Tests.Editors
 				Assert.Empty(layer.instances);
 				Undo(_project);
 				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
+			});
+		}
+
+		[Fact]
+		public void AnInstancePlacedIsListedWithItsObjectsName()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				// the layer selected, the instance panel lists its items; the next frames lay its rows out
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				var panel = (GUIBase)_module.GetType().GetField("InstancePanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_module);
+				for (int i = 0; i < 3; i++)
+				{
+					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+					SolbeTec.IDE.WindowManager.PostInput();
+					SolbeTec.IDE.WindowManager.UpdateLayout(320, 240);
+				}
+				Assert.Single(layer.instances);
+				var labels = new List<GUIBase>();
+				panel.FindGadgets(typeof(Label), labels);
+				Assert.Contains(labels, _l => ((Label)_l).Caption == "obj_player");
+			});
+		}
+
+		[Fact]
+		public void ALayerNameRefusedLeavesTheLabelShowingTheLayersName()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				var layer = _room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				Command.execute("rename_selected_layer", _room);
+				Label label = LayersView(_module).Nodes.Single(_n => _n.Tag == layer).FindGadget<Label>("layer_editlabel");
+				// a blank name is refused by the layer
+				label.EditBox.Text = " ";
+				label.EditBox.OnInputComplete.Throw(" ");
+				Assert.Equal(("Instances", "Instances"), (layer.name, label.Caption));
 			});
 		}
 
@@ -207,6 +281,42 @@ namespace SolbeTec.Tests.Editors
 				Assert.True(visible.Checked);
 				visible.MouseUpEvent(0f, 0f, eMouseButtons.Left);
 				Assert.False(added.visible);
+			});
+		}
+
+		/// <summary>A press and release of the left button on the middle of _gadget, through the window manager.</summary>
+		private static void Click(GUIBase _gadget)
+		{
+			WindowManager manager = SolbeTec.IDE.WindowManager;
+			manager.UpdateLayout(1024, 768);
+			rect r = _gadget.AbsoluteContentRect;
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				manager.UpdateLayout(1024, 768);
+				manager.PostLayout();
+			}
+		}
+
+		// The layer window's add button opens the add-layer grid at the mouse; its instance layer
+		// button adds an instance layer on top.
+		[Fact]
+		public void TheAddLayerGridAddsALayer()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				var layers = (GUIBase)_module.GetType().GetField("ms_layerWindow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				// the window's add button, pressed with the mouse over the room (the grid opens at the mouse)
+				SolbeTec.IDE.WindowManager.HandleMouse(100, 100, eMouseButtons.None);
+				layers.FindGadget<Button>("add_layer_button").OnButtonClick.Throw();
+				var desktop = SolbeTec.IDE.WindowManager.GetDesktopDetails(WindowManager.CurrentDesktopID);
+				var grid = desktop.OnTopWindowList.Concat(desktop.WindowList).OfType<PopupWindow>().Single(_w => _w.GetType().Name == "RoomEditor_CreateLayerWindow");
+				var labels = new List<GUIBase>();
+				grid.FindGadgets(typeof(Label), labels);
+				Click(labels.Single(_l => ((Label)_l).LocalisationCaption == "RoomEdLayer_Instance").parent);
+				Assert.Equal((typeof(GMRInstanceLayer), "Instances_1"), (_room.layers[0].GetType(), _room.layers[0].name));
+				Assert.True(grid.Closing || grid.parent == null);
 			});
 		}
 
@@ -341,6 +451,30 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(new[] { onUI, placed }, _room.instanceCreationOrder);
 				window.FindGadget<Button>("shift_ui_down", true).OnButtonClick.Throw();
 				Assert.Equal(new[] { placed, onUI }, _room.instanceCreationOrder);
+			});
+		}
+	
+
+		// The project closed with the room's editor open closes the editor, its place kept in the
+		// project's layout; opened again, the project reopens the room's editor once the layout is restored.
+		[Fact]
+		public void ARoomOpenAsTheProjectClosesClosesWithItAndReopensWithIt()
+		{
+			InRoomEditor((_project, _room, _module) =>
+			{
+				var open = (System.Collections.IDictionary)_module.GetType().GetField("OpenRooms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				MacroExpansion.Add("local_directory", Path.Combine(_project.Dir, "local"));
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.WithProjectLayout(() =>
+				{
+					SolbeTec.IDE.CloseProject();
+					Assert.Empty(open);
+
+					// the workspace the IDE always has open
+					SolbeTec.IDE.WindowManager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+					SolbeTec.IDE.OpenProject(Path.Combine(_project.Dir, "Game.yyp"), false);
+					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => open.Count > 0);
+					Assert.Equal("rm_edit", Assert.Single(open.Keys.Cast<GMRoom>()).name);
+				});
 			});
 		}
 	}
