@@ -464,13 +464,13 @@ namespace DalroMex.Feather
 
 		private DocumentView GetActiveDocumentView()
 		{
-			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as TextEditorPanel)?.DocumentView;
+			return ((Ide.WindowManager.ActiveWindow as SolbeTec.GUI.Gadgets.Documents2.DocumentWindow)?.GetActiveTabControl()?.ActiveTab?.TabPanel as SolbeTec.GUI.Gadgets.TextEditor.TextEditorPanel)?.DocumentView;
 		}
 
 		/// <summary>
 		/// Jumps to the next occurrence of a given part of the codebase
 		/// </summary>
-		[Function("enumerate_references", "", "Enumerate through all references of a variable", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("enumerate_references", "", "Enumerate through all references of a variable", "command")]
 		[InputDefault("F3", Level = eInputLevel.Local)]
 		public void EnumerateReferences()
 		{
@@ -503,7 +503,7 @@ namespace DalroMex.Feather
 		/// <summary>
 		/// Prints all references to the variable under the cursor to the search output window.
 		/// </summary>
-		[Function("find_all_references", "", "Prints all references to a variable to the Search Output window", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("find_all_references", "", "Prints all references to a variable to the Search Output window", "command")]
 		[InputDefault("SHIFT+F3", Level = eInputLevel.Local)]
 		public void OutputFindAllReferences()
 		{
@@ -524,7 +524,7 @@ namespace DalroMex.Feather
 			OccurrencesListWindow.PrintSearchResults(childrenReferences);
 		}
 
-		[Function("rename_identifier", "", "Renames an identifier", "command")]
+		[global::CorePlugins.Attributes.PluginFunction("rename_identifier", "", "Renames an identifier", "command")]
 		[SolbeTec.Plugins.Attributes.InputDefault("CTRL+SHIFT+R", Level = eInputLevel.Local)]
 		public void HandleRenameVariableIdentifier()
 		{
