@@ -30,6 +30,8 @@ namespace SolbeTec.Tests.TextEditor
 		private readonly object m_bookmarksBefore;
 		private readonly IBookmarkManager m_bookmarkManager = SolbeTec.IDE.BookmarkManager;
 		private readonly IDisposable m_signedIn;
+		// the tabs opened, closed on dispose: each holds its script's document (kept by its macro path, the next project's too)
+		private readonly List<TextDocumentTabItem> m_tabs = new List<TextDocumentTabItem>();
 
 		public IdeProject Project { get; }
 
@@ -61,11 +63,13 @@ namespace SolbeTec.Tests.TextEditor
 			var tab = (TextDocumentTabItem)DocumentTabItem.FindAllDocumentTabs(script).Single();
 			Document doc = tab.GetDocument().GetDocument();
 			System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return doc.GetText().Length > 0; }, TimeSpan.FromSeconds(10));
+			m_tabs.Add(tab);
 			return tab;
 		}
 
 		public void Dispose()
 		{
+			m_tabs.Where(_t => !_t.Destroyed).ToList().ForEach(_t => _t.Destroy());
 			typeof(TextEditorManager).GetMethod("ClearRegisteredCommands", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 			(SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType) = m_installed;
 			CodePublisher.SetActive(m_published);
