@@ -119,6 +119,9 @@ namespace SolbeTec
 				OnProjectCloseBegin.Throw();
 			Command.execute("close_project_layout");
 			ProjectManager.CloseProject();
+			// the code publisher's and the code editor's record of the closed project's scripts go with it
+			SolbeTec.Resources.CodePublisher.CloseProject();
+			SolbeTec.TextEditor.TextEditorManager.CloseProject();
 			IsProjectLoadingComplete = false;
 			if (_throwEvents && OnProjectClosed.HasListeners)
 				OnProjectClosed.Throw();
