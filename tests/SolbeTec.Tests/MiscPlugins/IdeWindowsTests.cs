@@ -58,9 +58,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			var before = metas.Select(_m => _m.GetUserData<IDEAssetData>()).ToArray();
 			foreach (var meta in metas)
 				meta.SetUserData(new IDEAssetData(meta, "ResourceTree_" + meta.name, null, meta == metas[0] ? "goto_test_open" : null) { singularName = "ResourceTree_" + meta.name });
-			bool made = !GoToManager.GetDrivers().Any();
-			if (made)
-				GoToManager.Initialise();
+			// made anew: a driver reads the asset types' names at its first search, and ones an earlier start made read that start's
+			GoToManager.Free();
+			GoToManager.Initialise();
 			GoToManager.InitialisePreferences();
 			foreach (string pref in new[] { GoToPreferences.PrefDriverUserFunctions, GoToPreferences.PrefDriverPreferences,
 				GoToPreferences.PrefDriverRedefineKeys, GoToPreferences.PrefDriverGameOptions })
@@ -90,8 +90,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				Command.remove(editor);
 				// as the resource editor manager disposes a module it deactivates
 				goTo?.Dispose();
-				if (made)
-					GoToManager.Free();
+				GoToManager.Free();
 				for (int i = 0; i < metas.Length; i++)
 					metas[i].SetUserData(before[i]);
 			}
