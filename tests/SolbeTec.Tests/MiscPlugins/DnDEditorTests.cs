@@ -21,6 +21,47 @@ namespace SolbeTec.Tests.MiscPlugins
 	{
 		private static string DataDir([CallerFilePath] string _here = "") => Path.Combine(Path.GetDirectoryName(_here), "..", "DnD", "Data");
 
+		/// <summary>
+		/// The editor (`yy_dnd_editor`) opened on the script's document holding _code, with the skin's editor layouts and
+		/// styles and the categories' (in the debug part's styles), in a workspace tab's host; _test is given the module and
+		/// the document once _nodes nodes stand.
+		/// </summary>
+		private static void InEditor(ProjectJobsTests.Misc _misc, string _code, int _nodes, System.Action<dynamic, DocumentRef> _test)
+		{
+			string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
+			string layouts = Path.Combine(skin, "Layouts", "MiscDnD.xml");
+			string[] styles = { Path.Combine(skin, "Styles", "MiscDnD.json"), Path.Combine(skin, "Styles", "MiscDebug.json") };
+			LayoutManager.RegisterLayoutFile(layouts);
+			foreach (string s in styles) StyleManager.Load(s).wait();
+			// the script's document holds the code
+			var script = _misc.Project.Project.FindResourceByName("scr_player_move");
+			var document = DocumentRef.Create(Path.Combine(_misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), script, null);
+			document.Update(_code);
+			// IDE.Initialise's keyboard state (the workspace reads held arrow keys)
+			KeyboardManager.Initialise();
+			if (KeyboardShortcutManager.CurrentCombo == null)
+				KeyboardShortcutManager.Initialize();
+			_misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+			var host = new GUIBase();
+			_misc.Desk.Manager.GetWorkspaceArea(_misc.Desk.Manager.CurrentWorkspace).AddChildGadget(host);
+			dynamic module = null;
+			try
+			{
+				// the module, of the plugin's own load context
+				module = Command.execute("yy_dnd_editor", host, document, script);
+				_misc.Pump(() => !module.IsLoading && module.Workspace.AllNodes.Count == _nodes);
+				_test(module, document);
+			}
+			finally
+			{
+				module?.Dispose();
+				host.RemoveFromParent();
+				document.RemoveThisReference();
+				LayoutManager.UnregisterLayoutFile(layouts);
+				foreach (string s in styles) StyleManager.Unload(s).wait();
+			}
+		}
+
 		[Fact]
 		public void AnActionListOpensInItsEditorAndAnEditGivesItsCode()
 		{
@@ -28,44 +69,15 @@ namespace SolbeTec.Tests.MiscPlugins
 			{
 				string data = DataDir();
 				DnDManager.LoadLibraries(Path.Combine(data, "Libs"));
-				// the editor's layouts and styles, and the categories' (in the debug part's styles), as the skin's bundle gives them
-				string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
-				string layouts = Path.Combine(skin, "Layouts", "MiscDnD.xml");
-				string[] styles = { Path.Combine(skin, "Styles", "MiscDnD.json"), Path.Combine(skin, "Styles", "MiscDebug.json") };
-				LayoutManager.RegisterLayoutFile(layouts);
-				foreach (string s in styles) StyleManager.Load(s).wait();
-				// the script's document holds the action list
-				var script = misc.Project.Project.FindResourceByName("scr_player_move");
-				var document = DocumentRef.Create(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), script, null);
-				document.Update(File.ReadAllText(Path.Combine(data, "actions.gml")));
-				// IDE.Initialise's keyboard state (the workspace reads held arrow keys)
-				KeyboardManager.Initialise();
-				if (KeyboardShortcutManager.CurrentCombo == null)
-					KeyboardShortcutManager.Initialize();
-				misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
-				var host = new GUIBase();
-				misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace).AddChildGadget(host);
-				dynamic module = null;
-				try
+				InEditor(misc, File.ReadAllText(Path.Combine(data, "actions.gml")), 3, (module, document) =>
 				{
-					// the module, of the plugin's own load context
-					module = Command.execute("yy_dnd_editor", host, document, script);
-					misc.Pump(() => !module.IsLoading && module.Workspace.AllNodes.Count == 3);
 					// the first action disabled in the editor: the document's code keeps only the second
 					module.Workspace.SelectNodes("0A1B2C3D");
 					module.DisableSelectedNodes();
 					misc.Pump(() => !document.DocumentContent.Contains("score = 10;"));
 					Assert.Contains("lives = 3;", document.DocumentContent);
 					Assert.Equal(2, document.DocumentContent.Split("@DnDDisabled : 1").Length - 1);
-				}
-				finally
-				{
-					module?.Dispose();
-					host.RemoveFromParent();
-					document.RemoveThisReference();
-					LayoutManager.UnregisterLayoutFile(layouts);
-					foreach (string s in styles) StyleManager.Unload(s).wait();
-				}
+				});
 			});
 		}
 
@@ -79,38 +91,13 @@ namespace SolbeTec.Tests.MiscPlugins
 				// argument gadgets of the IDE's assembly, the library shipped beside the program
 				DnDManager.InstallDnD(typeof(DnDManager).Assembly);
 				DnDManager.LoadLibraries(Path.Combine(PluginManagerLoadTests.IdeOutput, "DnD"));
-				string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
-				string layouts = Path.Combine(skin, "Layouts", "MiscDnD.xml");
-				string[] styles = { Path.Combine(skin, "Styles", "MiscDnD.json"), Path.Combine(skin, "Styles", "MiscDebug.json") };
-				LayoutManager.RegisterLayoutFile(layouts);
-				foreach (string s in styles) StyleManager.Load(s).wait();
-				var script = misc.Project.Project.FindResourceByName("scr_player_move");
-				var document = DocumentRef.Create(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), script, null);
-				document.Update("lives = 3;");
-				KeyboardManager.Initialise();
-				if (KeyboardShortcutManager.CurrentCombo == null)
-					KeyboardShortcutManager.Initialize();
-				misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
-				var host = new GUIBase();
-				misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace).AddChildGadget(host);
-				dynamic module = null;
-				try
+				InEditor(misc, "lives = 3;", 1, (module, document) =>
 				{
-					module = Command.execute("yy_dnd_editor", host, document, script);
-					misc.Pump(() => !module.IsLoading && module.Workspace.AllNodes.Count == 1);
 					GUIBase node = module.Workspace.AllNodes[0];
 					var fields = new System.Collections.Generic.List<GUIBase>();
 					node.FindGadgets(typeof(MultiLineTextBox), fields, true, true);
 					Assert.Equal("lives = 3;", ((MultiLineTextBox)Assert.Single(fields)).Text);
-				}
-				finally
-				{
-					module?.Dispose();
-					host.RemoveFromParent();
-					document.RemoveThisReference();
-					LayoutManager.UnregisterLayoutFile(layouts);
-					foreach (string s in styles) StyleManager.Unload(s).wait();
-				}
+				});
 			});
 		}
 	}
