@@ -217,12 +217,7 @@ namespace SolbeTec
 			SolbeTec.GoTo.GoToManager.InitialisePreferences();
 			// The code editor core behind every text box (its preferences are registered above)
 			TextEditor.TextEditorManager.Initialise();
-			SolbeTec.Sound.SoundDeviceManager.Initialise();
-			global::Core.CoreOS.Audio.YYAL.YYAL.Init();
-			Command.add(global::Core.CoreOS.Audio.YYAL.YYAL.Tick, "yyal_tick", "ide_tick", "Audio engine tick");
-			// the audio engine's gain of a sound or instance (SoundAsset)
-			Command.add((Action<int, float, int>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioSetGain, "yyal_set_gain", "yyal_audio_set_gain", "Set a sound's gain in the audio engine", "function");
-			Command.add((Func<int, float>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioGetGain, "yyal_get_gain", "yyal_audio_get_gain", "A sound's gain in the audio engine", "function");
+			StartAudio();
 			Log.WriteLine(eLog.HighFreq, "Initialise(0.2)");
 
 			DesktopPreferences.InitialisePreferences();
@@ -525,6 +520,17 @@ namespace SolbeTec
 		static string StartPageWindowTitle => FormatWindowTitle(Language.GetString("StartPage_Title"));
 
 		
+		/// <summary>The sound device manager and the audio engine, its tick on "ide_tick" and its gain calls (SoundAsset).</summary>
+		internal static void StartAudio()
+		{
+			SolbeTec.Sound.SoundDeviceManager.Initialise();
+			global::Core.CoreOS.Audio.YYAL.YYAL.Init();
+			Command.add(global::Core.CoreOS.Audio.YYAL.YYAL.Tick, "yyal_tick", "ide_tick", "Audio engine tick");
+			// the audio engine's gain of a sound or instance (SoundAsset)
+			Command.add((Action<int, float, int>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioSetGain, "yyal_set_gain", "yyal_audio_set_gain", "Set a sound's gain in the audio engine", "function");
+			Command.add((Func<int, float>)global::Core.CoreOS.Audio.YYAL.YYAL.AudioGetGain, "yyal_get_gain", "yyal_audio_get_gain", "A sound's gain in the audio engine", "function");
+		}
+
 		private static void AddCheckIdeUpdateCommand()
 		{
 			// This runs on "ide_loaded" and not during start-up, so the update dialog appears

@@ -2,7 +2,7 @@ using SolbeTec.Plugins;
 
 namespace SolbeTec.Sound
 {
-    public sealed class AudioDevice
+    public sealed class AudioDevice : IAudioDevice
     {
         /// <summary>
         /// A null device name stands for the system default and is shown as "Default".

@@ -69,19 +69,20 @@ namespace SolbeTec.Sound
     }
 
     /// <summary>
-    /// The sound device manager where the platform has no device choice: no devices, the default
-    /// device is whatever the audio engine opens.
+    /// The sound device manager where the platform has no device choice: its one device is the
+    /// default ("Default"), whatever the audio engine opens.
     /// </summary>
     internal sealed class NoSoundDeviceManager : ISoundDeviceManager
     {
+        private readonly IAudioDevice m_default = new AudioDevice(null);
         public void Initialise() { }
         public string PreferredDevice => string.Empty;
         public string DefaultDevice => string.Empty;
         public void Shutdown() { }
-        public bool DefaultDeviceAvailable() => false;
+        public bool DefaultDeviceAvailable() => true;
         public bool DeviceRefreshRequired() => false;
-        public IAudioDevice GetDefaultDevice() => null;
-        public IList<IAudioDevice> GetAllDevices() => new List<IAudioDevice>();
+        public IAudioDevice GetDefaultDevice() => m_default;
+        public IList<IAudioDevice> GetAllDevices() => new List<IAudioDevice> { m_default };
     }
 
     /// <summary>

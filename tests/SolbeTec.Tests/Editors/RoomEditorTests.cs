@@ -285,7 +285,7 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		/// <summary>A press and release of the left button on the middle of _gadget, through the window manager.</summary>
-		private static void Click(GUIBase _gadget)
+		internal static void Click(GUIBase _gadget)
 		{
 			WindowManager manager = SolbeTec.IDE.WindowManager;
 			manager.UpdateLayout(1024, 768);

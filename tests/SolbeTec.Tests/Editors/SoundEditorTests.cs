@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SolbeTec.GUI;
@@ -10,6 +11,7 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
+using SolbeTec.Tests.MiscPlugins;
 using Xunit;
 
 namespace SolbeTec.Tests.Editors
@@ -21,16 +23,17 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class SoundEditorTests
 	{
-		/// <summary>A sound with its file in the project, opened by _command.</summary>
-		private static (GMSound, Window) Open(GuiDesk _desk, IdeProject _project, string _command)
+		/// <summary>A sound with its file in the project (_file, else an empty .wav), opened by _command after _before.</summary>
+		private static (GMSound, Window, object) Open(GuiDesk _desk, IdeProject _project, string _command, string _name = "snd_hit", string _file = null, Action<GMSound> _before = null)
 		{
-			var sound = new GMSound { name = "snd_hit" };
+			var sound = new GMSound { name = _name };
 			Assert.True(_project.Project.AddResourceToProject(sound, _project.Project, true, true));
-			Directory.CreateDirectory(Path.Combine(_project.Dir, "sounds", "snd_hit"));
-			File.WriteAllBytes(Path.Combine(_project.Dir, "sounds", "snd_hit", "snd_hit.wav"), new byte[44]);
-			sound.SetSoundPath(".wav");
-			Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
-			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()));
+			Directory.CreateDirectory(Path.Combine(_project.Dir, "sounds", _name));
+			File.WriteAllBytes(Path.Combine(_project.Dir, "sounds", _name, _name + Path.GetExtension(_file ?? ".wav")), _file == null ? new byte[44] : File.ReadAllBytes(_file));
+			sound.SetSoundPath(Path.GetExtension(_file ?? ".wav"));
+			_before?.Invoke(sound);
+			object module = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
+			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()), module);
 		}
 
 		[Fact]
@@ -40,7 +43,7 @@ namespace SolbeTec.Tests.Editors
 			EditorPlugin.Run(() =>
 			{
 				using var project = new IdeProject();
-				var (_, window) = Open(desk, project, "open_sound_editor");
+				var (_, window, _) = Open(desk, project, "open_sound_editor");
 				window.FindGadget<Slider>("VolumeSlider").OnSliderChangeComplete.Throw(0.25f);
 				var radio = window.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioGroup>("compression_radio");
 				radio.SelectedIndex = (int)eGMSoundCompression.Compressed;
@@ -94,7 +97,7 @@ namespace SolbeTec.Tests.Editors
 			EditorPlugin.Run(() =>
 			{
 				using var project = new IdeProject();
-				var (sound, window) = Open(desk, project, "open_sound_editor");
+				var (sound, window, _) = Open(desk, project, "open_sound_editor");
 				byte[] wav = Wav();
 				PickedFile.File = Path.Combine(project.Dir, "tone.wav");
 				File.WriteAllBytes(PickedFile.File, wav);
@@ -126,7 +129,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				using var project = new IdeProject();
 				SolbeTec.Sound.SoundDeviceManager.Initialise();
-				var (sound, window) = Open(desk, project, "open_sound_mixer");
+				var (sound, window, _) = Open(desk, project, "open_sound_mixer");
 				var group = new GMAudioGroup { name = "audiogroup_sfx" };
 				Assert.True(project.Project.AddResourceToProject(group, project.Project, true, true));
 				sound.audioGroupId = group;
@@ -148,6 +151,46 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		private static string DataDir([CallerFilePath] string _here = "") => Path.Combine(Path.GetDirectoryName(_here), "Data");
+
+		// The sound editor's play button, pressed with the mouse, plays the sound through the audio engine to its end,
+		// which the editor shows; a press on its volume slider sets the sound's gain in the engine.
+		[Fact]
+		public void ASoundPlayedFromTheSoundEditorPlaysToItsEndAndItsVolumeReachesTheAudioEngine()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.IDE.StartAudio();
+				// half a second of Ogg Vorbis, and its copy in the audio cache as an earlier conversion left it
+				// (the converter, ffmpeg, is not here)
+				var (sound, window, module) = Open(desk, project, "open_sound_editor", "snd_tone", Path.Combine(DataDir(), "tone.ogg"), _s =>
+				{
+					string cached = SolbeTec.Sound.AudioCache.GetAudioCachePath(_s);
+					File.Copy(_s.GetFullSoundPath(), cached, true);
+					File.SetLastWriteTime(cached, DateTime.Now.AddMinutes(1));
+				});
+				var play = window.FindGadget<Button>("PlaySoundButton");
+				ProjectLifeCycleTests.Pump(() => !play.Deactivated);
+
+				// the editor's window on the desktop (in the IDE its workspace tab lays it out), its play button pressed with the mouse
+				desk.Manager.AddWindow(window);
+				RoomEditorTests.Click(play);
+				Assert.Contains("pause", play.Icon);
+				// the engine ends it, and the editor shows it stopped
+				ProjectLifeCycleTests.Pump(() => play.Icon.Contains("play"));
+
+				var volume = window.FindGadget<Slider>("VolumeSlider");
+				// a press on its bar, left of the thumb (at full volume)
+				RoomEditorTests.Click(volume);
+				Assert.Equal(0.9f, volume.SliderValue, 3);
+				var instance = (SolbeTec.Sound.SoundInstance)module.GetType().GetField("m_soundInstance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(module);
+				Assert.Equal(volume.SliderValue, (float)Command.execute("yyal_audio_get_gain", instance.AssetHandle));
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
 		[Fact]
 		public void TheMixerListsASoundAndPlaysAndStopsItThroughTheAudioEngine()
 		{
@@ -156,7 +199,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				using var project = new IdeProject();
 				SolbeTec.Sound.SoundDeviceManager.Initialise();
-				var (_, window) = Open(desk, project, "open_sound_mixer");
+				var (_, window, _) = Open(desk, project, "open_sound_mixer");
 
 				Assert.Equal("snd_hit", window.FindGadget<Label>("sound_name").Caption);
 				var play = window.FindGadget<Button>("play_button");
