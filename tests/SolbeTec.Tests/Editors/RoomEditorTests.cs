@@ -34,7 +34,7 @@ namespace SolbeTec.Tests.Editors
 
 		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false) => InRoomEditor((_desk, _project, _room, _module) => _test(_project, _room, _module), _tiles);
 
-		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false)
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -44,7 +44,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles, _browser);
+				InRoomEditor(desk, _test, _tiles, _browser, _filterDef);
 			}
 			finally
 			{
@@ -53,7 +53,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -61,7 +61,7 @@ namespace SolbeTec.Tests.Editors
 				// room editor registers its layer tools
 				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject(_roomLayers: _tiles ? Layers + ",\n  " + TileLayer : Layers, _tileSet: _tiles);
+				using var project = new IdeProject(_roomLayers: _tiles ? Layers + ",\n  " + TileLayer : Layers, _tileSet: _tiles, _filterDef: _filterDef);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
@@ -454,6 +454,32 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 	
+
+		// A project whose included files define a room effect (datafiles/filterdef.json, here a filter with no
+		// parameters) lists it, once opened, in the effect types the inspector shows for a layer selected in the room editor.
+		[Fact]
+		public void AnEffectTheProjectDefinesIsListedForALayerSelectedInTheRoomEditor()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				SolbeTec.Inspector.InspectorLayout.Initialise();
+				var inspector = SolbeTec.Tests.MiscPlugins.MarketplaceTests.Module<SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule>();
+				try
+				{
+					Command.execute("open_layer_view");
+					var layer = _room.layers.Single(_l => _l.name == "Instances");
+					Click(LayersView(_module).Nodes.Single(_n => _n.Tag == layer).NodeRow);
+					var types = new List<GUIBase>();
+					inspector.m_inspectorPanel.FindGadgets(typeof(SolbeTec.GUI.Gadgets.Inspector.Room.InspectorLayerEffectType), types, true, true);
+					Assert.Contains(((ComboBox)Assert.Single(types)).SelectionListBox.Items, _i => ((Label)_i).Caption == "Tint");
+				}
+				finally
+				{
+					inspector.Dispose();
+				}
+			}, _filterDef: @"{ ""name"": ""tint"", ""displayname"": ""Tint"", ""type"": ""filter"", ""parameters"": [] }");
+		}
 
 		// The project closed with the room's editor open closes the editor, its place kept in the
 		// project's layout; opened again, the project reopens the room's editor once the layout is restored.

@@ -54,7 +54,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_font">when true, the project also holds a font fnt_main (DejaVu Sans 12, characters 32 to 127)</param>
 		/// <param name="_tileSet">when true, the project also holds a tile set ts_tiles of 16x16 tiles on a sprite spr_tiles (one 32x16 frame)</param>
 		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null)
+		/// <param name="_filterDef">when given, the project's included files hold this room effect definition (datafiles/filterdef.json)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -123,6 +124,9 @@ namespace SolbeTec.Tests.GoTo
 				Write("rooms/rm_edit/rm_edit.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_edit"", ""layers"": [ {_roomLayers} ],
   ""instanceCreationOrder"": [], ""roomSettings"": {{ ""inheritRoomSettings"": false, ""Width"": 640, ""Height"": 480, ""persistent"": false }},
   ""views"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
+
+			if (_filterDef != null)
+				Write("datafiles/filterdef.json", _filterDef);
 
 			// the macros the IDE sets at start-up and as it opens a project
 			if (!MacroExpansion.IsReady())
