@@ -65,7 +65,7 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		// A project under source control opened (its load's check) shows a file edited while it was closed as changed.
-		[Fact(Skip = "order-dependent: after the other test its load's status is lost in about half the runs (cause not found yet; README)")]
+		[Fact]
 		public void AProjectOpenedRunsTheSourceControlCheck()
 		{
 			using var desk = new GuiDesk();
@@ -74,8 +74,8 @@ namespace SolbeTec.Tests.Editors
 			EditorPlugin.Run(() =>
 			{
 				using var project = new IdeProject();
-				// the project's main options, saved, say it is under source control
-				project.Project.Options.Add(new GMMainOptions { option_sci_usesci = true });
+				// the project's main options (the ones its load made: a second set would save to the same file), saved, say it is under source control
+				project.Project.GetOptions<GMMainOptions>().option_sci_usesci = true;
 				var done = new ManualResetEventSlim();
 				project.Project.FullSave(_r => done.Set(), (_r, _p) => { }, _r => done.Set());
 				Assert.True(done.Wait(30000));
