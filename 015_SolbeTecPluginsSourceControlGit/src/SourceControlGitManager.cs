@@ -233,6 +233,8 @@ namespace SolbeTec.Plugins.SourceControlGit
         // Check if the current active project should display source control plugin UI.
         if(isActive())
         {
+          // the status module, which goes with each closed project, for this one's results
+          Command.execute("source_control_git_status");
           status((List<string>)null);
         }
       }

@@ -64,7 +64,8 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("SourceControlGit", "SourceControlGit"), ("SourceControlStatus", "SourceControlStatus"));
 		}
 
-		// A project under source control opened (its load's check) shows a file edited while it was closed as changed.
+		// A project under source control opened (its load's check, which starts the status module) shows a file edited
+		// while it was closed as changed; so does the next project opened (the module went with the one closed).
 		[Fact]
 		public void AProjectOpenedRunsTheSourceControlCheck()
 		{
@@ -83,21 +84,21 @@ namespace SolbeTec.Tests.Editors
 				Git(project.Dir, "add -A");
 				Git(project.Dir, "-c user.name=test -c user.email=test@localhost commit -q -m first");
 				Command.execute("start_screen_ready");
-				SolbeTec.IDE.CloseProject();
-				File.AppendAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy"), "\n");
-				// the status module (it goes with a closed project) as the git plugin starts it
-				Command.execute("source_control_git_status");
-				var module = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(_m => _m.GetType().Name == "SourceControlStatus");
 				try
 				{
-
-					SolbeTec.IDE.OpenProject(Path.Combine(project.Dir, "Game.yyp"), false);
-					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => ProjectInfo.Current?.FindResourceByName("obj_player", null)?.SCMState == ResourceSCMState.changed);
-					Assert.Equal(ResourceSCMState.none, ProjectInfo.Current.FindResourceByName("spr_enemy", null).SCMState);
+					foreach ((string folder, string edited) in new[] { ("objects", "obj_player"), ("sprites", "spr_enemy") })
+					{
+						SolbeTec.IDE.CloseProject();
+						File.AppendAllText(Path.Combine(project.Dir, folder, edited, edited + ".yy"), "\n");
+						SolbeTec.IDE.OpenProject(Path.Combine(project.Dir, "Game.yyp"), false);
+						SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => ProjectInfo.Current?.FindResourceByName(edited, null)?.SCMState == ResourceSCMState.changed);
+					}
+					Assert.Equal(ResourceSCMState.none, ProjectInfo.Current.FindResourceByName("scr_player_move", null).SCMState);
 				}
 				finally
 				{
-					PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
+					foreach (var module in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Name == "SourceControlStatus").ToList())
+						PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
 				}
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("SourceControlGit", "SourceControlGit"), ("SourceControlStatus", "SourceControlStatus"));
 		}
