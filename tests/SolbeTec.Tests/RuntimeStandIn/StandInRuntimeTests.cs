@@ -183,14 +183,20 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			Assert.Contains(result.output, line => line.Contains("cannot convert the older project " + gmx));
 		}
 
-		[Fact]
-		public void TheLinterKnowsTheSpecsBuiltInFunctions()
+		/// <summary>
+		/// The linter's module as the IDE starts it, then the project _open makes (disposing what it hands
+		/// back closes it), turned on and linted as its settings handler reopens it; _test gets the module.
+		/// </summary>
+		private static void InLinter(Func<SolbeTec.Tests.GUI.GuiDesk, (IdeProject project, IDisposable owner)> _open, Action<dynamic, IdeProject> _test)
 		{
 			// the window manager and the master desktop, as IDE.Initialise makes them (the linter shows its
 			// progress and its panel there)
 			using var desk = new SolbeTec.Tests.GUI.GuiDesk();
 			var desktop = SolbeTec.Graphics.DesktopManager.Current;
 			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			// IDE.Initialise's shortcut manager (a text box reads the pressed hotkeys), once per process
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 			int master = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "linter", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
 			var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
@@ -204,17 +210,18 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
 				Language.Initialise();
 				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
 				PreferencesManager.Register(typeof(GMLPreferences));
 				SolbeTec.GUI.Styles.StyleManager.Initialise();
 				TextEditorManager.Initialise();
 				ActivateStandIn();
 				dynamic linter = null;
-				IdeProject project = null;
+				IDisposable owner = null;
 				try
 				{
 					Command.execute("feather_module");
 					linter = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().FullName == "DalroMex.Feather.FeatherModule");
-					project = new IdeProject("function player_jump(_height)\n{\n\treturn point_distance(0, 0, _height);\n}\n");
+					(IdeProject project, owner) = _open(desk);
 					// the script type's IDE data, which the resource plugin attaches as the IDE loads
 					var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(nameof(GMScript));
 					if (meta.GetUserData<IDEAssetData>() == null)
@@ -226,26 +233,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 					// relabels the main menu, absent here): it lints the project
 					linter.Settings.Enabled = true;
 					((Task)linter.ReloadFeatherProject()).Wait(TimeSpan.FromSeconds(30));
-					var messages = new List<string>();
-					foreach (dynamic context in linter.Project.Contexts)
-						foreach (dynamic message in context.Messages)
-							messages.Add((string)message.Code + " " + (string)message.Content);
-					// point_distance takes four arguments
-					Assert.Contains(messages, message => message.StartsWith("GM1020 ") && message.Contains("point_distance"));
-
-					// code editor 1, handed the linter's completion as the project loaded (on the main loop's
-					// pre-process pass), offers the spec's function
-					var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
-					var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", new DocumentSettings(PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>()), false);
-					view.SetCursorToEnd();
-					// (the linter's parse runs on its own thread: frames go on until the completion comes)
-					System.Threading.SpinWait.SpinUntil(() =>
-					{
-						SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
-						global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
-						return global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view)?.Items != null;
-					}, TimeSpan.FromSeconds(10));
-					Assert.Contains(global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items, item => item.Name == "point_distance");
+					_test(linter, project);
 				}
 				finally
 				{
@@ -260,7 +248,7 @@ namespace SolbeTec.Tests.RuntimeStandIn
 						// the linter hears every later project load for the program's life
 						SolbeTec.IDE.OnProjectLoaded.Remove((Action)Delegate.CreateDelegate(typeof(Action), (object)linter, ((object)linter).GetType().GetMethod("IDE_OnProjectLoaded", BindingFlags.NonPublic | BindingFlags.Instance)));
 					}
-					project?.Dispose();
+					owner?.Dispose();
 					SolbeTec.IDE.UserManager.A((User.User)null);
 					MacroExpansion.Remove("feature_flags_enable");
 					features.SetValue(null, null);
@@ -269,6 +257,71 @@ namespace SolbeTec.Tests.RuntimeStandIn
 					TextEditorManager.Quit();
 					PreferencesManager.OnLoaded.ClearListeners();
 				}
+			});
+		}
+
+		[Fact]
+		public void TheLinterKnowsTheSpecsBuiltInFunctions()
+		{
+			InLinter(_ => { var made = new IdeProject("function player_jump(_height)\n{\n\treturn point_distance(0, 0, _height);\n}\n"); return (made, made); }, (linter, project) =>
+			{
+				var messages = new List<string>();
+				foreach (dynamic context in linter.Project.Contexts)
+					foreach (dynamic message in context.Messages)
+						messages.Add((string)message.Code + " " + (string)message.Content);
+				// point_distance takes four arguments
+				Assert.Contains(messages, message => message.StartsWith("GM1020 ") && message.Contains("point_distance"));
+
+				// code editor 1, handed the linter's completion as the project loaded (on the main loop's
+				// pre-process pass), offers the spec's function
+				var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+				var view = TextEditorManager.RequestDocumentView(script.GetFullScriptPath(), script, null, "var d = point_d", new DocumentSettings(PreferencesManager.Get<SolbeTec.TextEditor.Preferences.CodeEditorSettings>()), false);
+				view.SetCursorToEnd();
+				// (the linter's parse runs on its own thread: frames go on until the completion comes)
+				System.Threading.SpinWait.SpinUntil(() =>
+				{
+					SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
+					global::FendaRen.CodeEditor.CodeCompletion.RequestCodeCompletion(view);
+					return global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view)?.Items != null;
+				}, TimeSpan.FromSeconds(10));
+				Assert.Contains(global::FendaRen.CodeEditor.CodeCompletion.GetCurrentCodeCompletions(view).Items, item => item.Name == "point_distance");
+			});
+		}
+
+		[Fact]
+		public void RenamingAFunctionThroughTheLintersCommandRenamesItInBothScripts()
+		{
+			SolbeTec.Tests.TextEditor.CodeEditor1 editor = null;
+			InLinter(_desk => { editor = new SolbeTec.Tests.TextEditor.CodeEditor1(_desk, _otherScript: "var h = player_jump(3);\n"); return (editor.Project, editor); }, (linter, project) =>
+			{
+				// the linter's panel opened on the main loop's pre-process pass; the call in the other script, opened
+				// in code editor 1 with the cursor on the name
+				SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
+				var view = editor.Open("scr_other").GetDocument();
+				view.SetCursorToPosition(10, 0);
+
+				Command.execute("rename_identifier");
+
+				// the linter's rename window, its field focused with the old name selected: the new name typed, then Enter
+				var desk = SolbeTec.IDE.WindowManager;
+				var window = (SolbeTec.GUI.Gadgets.Window)desk.ActiveWindow;
+				Assert.Equal("ApplyRefactorWindow", window.GetType().Name);
+				foreach (char c in "player_leap")
+					desk.HandleKeyPressed(c);
+				// (the field's editor takes the keys on the frame's post-input pass; the keyboard manager hands a key
+				// down to the shortcut state, then to the focused gadget)
+				desk.PostInput();
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(global::Core.CoreOS.Input.Key.Enter, default, false);
+				desk.HandleKeyDown(global::Core.CoreOS.Input.Key.Enter, default, default, false);
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(global::Core.CoreOS.Input.Key.Enter, default);
+
+				Assert.True(window.Closing);
+				// the open script's document and the other script's file; then the save writes the open one
+				Assert.Equal("var h = player_leap(3);\n", view.GetDocument().GetText());
+				string declaration = Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml");
+				Assert.Equal("function player_leap(_height)\n{\n\treturn _height * 2;\n}\n", File.ReadAllText(declaration));
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.Equal("var h = player_leap(3);\n", File.ReadAllText(Path.Combine(project.Dir, "scripts", "scr_other", "scr_other.gml")));
 			});
 		}
 	}

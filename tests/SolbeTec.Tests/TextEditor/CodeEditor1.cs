@@ -35,7 +35,10 @@ namespace SolbeTec.Tests.TextEditor
 
 		public IdeProject Project { get; }
 
-		public CodeEditor1(IdeBundles _ide, string _userDirectory = null)
+		public CodeEditor1(IdeBundles _ide, string _userDirectory = null) : this(_ide.Desk, _userDirectory) { }
+
+		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
+		public CodeEditor1(GuiDesk _desk, string _userDirectory = null, string _otherScript = null)
 		{
 			m_settingsMade = m_once.GetValue(null);
 			m_installed = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType);
@@ -45,14 +48,14 @@ namespace SolbeTec.Tests.TextEditor
 			m_once.SetValue(null, false);
 			m_signedIn = SolbeTec.Tests.IDE.IdeSetUp.SignedIn(_userDirectory ?? Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")));
 			IdeProject.SetUpIde();
-			Project = new IdeProject();
+			Project = new IdeProject(_otherScript: _otherScript);
 			var until = DateTime.UtcNow.AddSeconds(10);
 			while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
 			{
 				Command.execute("ide_tick");
 				System.Threading.Thread.Sleep(20);
 			}
-			_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+			_desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
 		}
 
 		/// <summary>The project's script opened through "open_script_editor", its text handed in by the file system tick.</summary>
