@@ -292,13 +292,17 @@ namespace SolbeTec.Tests.RuntimeStandIn
 		public void RenamingAFunctionThroughTheLintersCommandRenamesItInBothScripts()
 		{
 			SolbeTec.Tests.TextEditor.CodeEditor1 editor = null;
-			InLinter(_desk => { editor = new SolbeTec.Tests.TextEditor.CodeEditor1(_desk, _otherScript: "var h = player_jump(3);\n"); return (editor.Project, editor); }, (linter, project) =>
+			InLinter(_desk => { editor = new SolbeTec.Tests.TextEditor.CodeEditor1(_desk, _otherScript: "player_jump(3);\n"); return (editor.Project, editor); }, (linter, project) =>
 			{
 				// the linter's panel opened on the main loop's pre-process pass; the call in the other script, opened
-				// in code editor 1 with the cursor on the name
+				// in code editor 1 with the cursor at the start of the name (the script's first column)
 				SolbeTec.GUI.WindowManager.OnPreProcess.Throw(TimeSpan.Zero);
 				var view = editor.Open("scr_other").GetDocument();
-				view.SetCursorToPosition(10, 0);
+				view.SetCursorToPosition(0, 0);
+				// (the linter parses an opened script again on its own thread: it is let finish, as the user's pause would)
+				Func<string, object> field = _name => ((object)linter).GetType().GetField(_name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(linter);
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => ((System.Collections.ICollection)field("parseQueue")).Count == 0
+					&& ((System.Threading.Thread)field("bgThread")).ThreadState.HasFlag(System.Threading.ThreadState.WaitSleepJoin), TimeSpan.FromSeconds(10)));
 
 				Command.execute("rename_identifier");
 
@@ -317,11 +321,11 @@ namespace SolbeTec.Tests.RuntimeStandIn
 
 				Assert.True(window.Closing);
 				// the open script's document and the other script's file; then the save writes the open one
-				Assert.Equal("var h = player_leap(3);\n", view.GetDocument().GetText());
+				Assert.Equal("player_leap(3);\n", view.GetDocument().GetText());
 				string declaration = Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml");
 				Assert.Equal("function player_leap(_height)\n{\n\treturn _height * 2;\n}\n", File.ReadAllText(declaration));
 				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
-				Assert.Equal("var h = player_leap(3);\n", File.ReadAllText(Path.Combine(project.Dir, "scripts", "scr_other", "scr_other.gml")));
+				Assert.Equal("player_leap(3);\n", File.ReadAllText(Path.Combine(project.Dir, "scripts", "scr_other", "scr_other.gml")));
 			});
 		}
 	}

@@ -70,15 +70,15 @@ namespace DalroMex.Feather.GUI.Intellisense
 				if (end == null)
 					throw new ArgumentNullException(nameof(end));
 
-				// Token lines are one-based and the editor's CursorPos lines are zero-based, so
-				// the start and end lines both subtract one.
+				// Token lines and columns are one-based and the editor's CursorPos ones are
+				// zero-based, so the start and end lines and columns all subtract one.
 				int startLine = start.Line - 1;
-				int startColumn = start.Column;
+				int startColumn = start.Column - 1;
 
 				int endLine = end.Line - 1;
 				// The end column points past the last character of the end token. A token with no
 				// value adds nothing, so the end stays at its column.
-				int endColumn = end.Column + (end.Value?.Length ?? 0);
+				int endColumn = end.Column - 1 + (end.Value?.Length ?? 0);
 
 				// Script and event scopes cover the whole resource, so their end is pushed to the
 				// last possible line. A cursor below the last token still resolves to them.
