@@ -416,6 +416,9 @@ namespace SolbeTec.GUI
             bool moved = true;
             if (target != null && moved)
                 SendRelative(target, _mx, _my, _buttons, (g, x, y, b) => g.MouseMove(x, y, b));
+            // the gadget under the mouse and its parents are told the mouse is over them
+            for (var g = over; g != null; g = g.parent)
+                SendRelative(g, _mx, _my, _buttons, (o, x, y, b) => o.MouseOver(x, y, b));
             if (!DraggingActive && m_dragFrom is (int fx, int fy) && Math.Abs(_mx - fx) + Math.Abs(_my - fy) > kDragStartDistance)
             {
                 // the pressed gadget, or the first of its parents, that allows dragging (a row's parts drag the row)

@@ -100,5 +100,40 @@ namespace SolbeTec.Tests.MiscPlugins
 				});
 			});
 		}
+
+		// An action dragged by mouse from the toolbox onto the script's node chain writes its code into the script.
+		[Fact]
+		public void AnActionDraggedFromTheToolboxOntoTheChainWritesItsCode()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				DnDManager.InstallDnD(typeof(DnDManager).Assembly);
+				DnDManager.LoadLibraries(Path.Combine(PluginManagerLoadTests.IdeOutput, "DnD"));
+				// the preferences loaded, as at start (the new node's field takes the code editor's settings)
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				InEditor(misc, "lives = 3;", 1, (module, document) =>
+				{
+					// a frame drawn, as before any drag in the program (the drag's ghost draws its node into a texture)
+					misc.Frame();
+					SolbeTec.Graphics.DesktopManager.Current.BeginFrame();
+					SolbeTec.Graphics.DesktopManager.Current.EndFrame();
+					// a library's section (the first loaded in the test run: the toolbox keeps the libraries of its first opening):
+					// its header, then rows of 32-pixel icons (the preferences' size)
+					var sections = new System.Collections.Generic.List<GUIBase>();
+					((GUIBase)module.WorkspaceArea).FindGadgets(ref sections, _g => _g is ExpandableCategory && _g.AbsoluteContentRect.h > 48);
+					rect icons = sections.First().AbsoluteContentRect;
+					rect node = ((GUIBase)module.Workspace.AllNodes[0]).AbsoluteContentRect;
+					foreach ((float x, float y, eMouseButtons buttons) in new[] { (icons.x + 16, icons.bottom - 16, eMouseButtons.None), (icons.x + 16, icons.bottom - 16, eMouseButtons.Left),
+						(node.x + 20, node.bottom + 10, eMouseButtons.Left), (node.x + 20, node.bottom + 10, eMouseButtons.None) })
+					{
+						misc.Desk.Manager.HandleMouse((int)x, (int)y, buttons);
+						misc.Frame();
+					}
+					misc.Pump(() => document.DocumentContent.Split("@DnDAction :").Length == 3);
+					Assert.Equal(2, module.Workspace.RootChain.Nodes.Count);
+					Assert.Contains("lives = 3;", document.DocumentContent);
+				});
+			});
+		}
 	}
 }

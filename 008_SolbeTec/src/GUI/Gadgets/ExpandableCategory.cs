@@ -245,6 +245,8 @@ namespace SolbeTec.GUI.Gadgets
 
             grid.Top = GUIMeasurement.NativePixels(0);
             grid.Height = GUIMeasurement.Percentage(100);
+            // (the mouse goes through the grid to the header and to the category under it)
+            grid.HandleMouseEvents = false;
             return grid;
         }
 

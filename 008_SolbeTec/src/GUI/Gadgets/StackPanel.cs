@@ -210,6 +210,9 @@ namespace SolbeTec.GUI.Gadgets
                 var height = GUIMeasurement.NativePixels(_h);
                 if (Height != height) Height = height;
             }
+            // (a size set in the layout pass is laid out in the next: the parents clear the flag it raises as their pass ends)
+            if (Layout.DirtyLayout)
+                WindowManager.OnPostLayout.DoOnce(() => DirtyLayout());
         }
 
         #region IGadget

@@ -136,10 +136,11 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
                 NodeWindow.OnNodeCompleteReorder.Throw(
                                                        NodeWindow,
+                                                       new object[] {
                                                        chain,
                                                        index,
                                                        m_dropZone,
-                                                       relativePos 
+                                                       relativePos }
                                                       );
             }
         }

@@ -527,8 +527,8 @@ public class DnDWorkspace : PanArea
         // workspace's child space.
         Layout.ConvertScreenPositionToRelative(_mousex, _mousey, out _mousex, out _mousey);
         Layout.ConvertRelativePositionToChildSpace(_mousex, _mousey, out _mousex, out _mousey);
-        window.Left = new GUIAlignmentInput(_mousex, eGUIAlignmentMode.Percentage);
-        window.Top = new GUIAlignmentInput(_mousey, eGUIAlignmentMode.Percentage);
+        window.Left = new GUIAlignmentInput(_mousex, eGUIAlignmentMode.Pixel);
+        window.Top = new GUIAlignmentInput(_mousey, eGUIAlignmentMode.Pixel);
         // The callback removes itself after the first real update so later layout passes do not
         // add more ghosts. It is declared before assignment so the lambda can refer to itself.
         LayoutCallback onLayoutUpdated = null;
@@ -738,8 +738,8 @@ public class DnDWorkspace : PanArea
         LoadNode(dnDNodeWindow);
         if (_point != null)
         {
-            dnDNodeWindow.Left = new GUIAlignmentInput(_point.x, eGUIAlignmentMode.Percentage);
-            dnDNodeWindow.Top = new GUIAlignmentInput(_point.y, eGUIAlignmentMode.Percentage);
+            dnDNodeWindow.Left = new GUIAlignmentInput(_point.x, eGUIAlignmentMode.Pixel);
+            dnDNodeWindow.Top = new GUIAlignmentInput(_point.y, eGUIAlignmentMode.Pixel);
         }
         else if (_panTo)
         {
@@ -1615,7 +1615,7 @@ public class DnDWorkspace : PanArea
         // not depend on the user's locale.
         foreach (DnDNodeWindow allNode in AllNodes.Skip(_window.GlobalIndex + 1))
         {
-            allNode.Top = new GUIAlignmentInput(allNode.Top.value + result, eGUIAlignmentMode.Percentage);
+            allNode.Top = new GUIAlignmentInput(allNode.Top.value + result, eGUIAlignmentMode.Pixel);
             allNode.NodePositionChanged();
         }
         if (_window.HasChain)
@@ -1805,7 +1805,7 @@ public class DnDWorkspace : PanArea
             {
                 foreach (DnDNodeWindow item in list2)
                 {
-                    item.Top = new GUIAlignmentInput(item.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
+                    item.Top = new GUIAlignmentInput(item.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
                     item.NodePositionChanged();
                 }
             }
@@ -1830,7 +1830,7 @@ public class DnDWorkspace : PanArea
             {
                 foreach (DnDNodeWindow item2 in list2)
                 {
-                    item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
+                    item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
                     item2.NodePositionChanged();
                 }
             }
@@ -1839,7 +1839,7 @@ public class DnDWorkspace : PanArea
         {
             foreach (DnDNodeWindow item3 in list2)
             {
-                item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.Percentage);
+                item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
                 item3.NodePositionChanged();
             }
         }
@@ -1854,11 +1854,11 @@ public class DnDWorkspace : PanArea
             }
             if (_deltaY != 0f)
             {
-                selectedNode2.Top = new GUIAlignmentInput(selectedNode2.Top.value + _deltaY, eGUIAlignmentMode.Percentage);
+                selectedNode2.Top = new GUIAlignmentInput(selectedNode2.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
             }
             if (_deltaX != 0f)
             {
-                selectedNode2.Left = new GUIAlignmentInput(selectedNode2.Left.value + _deltaX, eGUIAlignmentMode.Percentage);
+                selectedNode2.Left = new GUIAlignmentInput(selectedNode2.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
             }
             selectedNode2.NodePositionChanged();
         }
@@ -1924,7 +1924,7 @@ public class DnDWorkspace : PanArea
             float heightAt = GetHeightAt(globalIndex - 1);
             if (!(dnDNodeWindow.Top.value >= heightAt))
             {
-                dnDNodeWindow.Top = new GUIAlignmentInput(heightAt, eGUIAlignmentMode.Percentage);
+                dnDNodeWindow.Top = new GUIAlignmentInput(heightAt, eGUIAlignmentMode.Pixel);
                 dnDNodeWindow.NodePositionChanged();
             }
         }
@@ -1974,7 +1974,7 @@ public class DnDWorkspace : PanArea
                         {
                             break;
                         }
-                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + num3, eGUIAlignmentMode.Percentage);
+                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + num3, eGUIAlignmentMode.Pixel);
                         allNode.NodePositionChanged();
                     }
                 }
@@ -1994,7 +1994,7 @@ public class DnDWorkspace : PanArea
         }
         foreach (DnDNodeWindow item in AllNodes.Take(_window.GlobalIndex))
         {
-            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Percentage);
+            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Pixel);
             item.NodePositionChanged();
         }
     }
@@ -2011,7 +2011,7 @@ public class DnDWorkspace : PanArea
         }
         foreach (DnDNodeWindow item in AllNodes.Skip(_window.GlobalIndex + 1))
         {
-            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Percentage);
+            item.Top = new GUIAlignmentInput(item.Top.value + _distance, eGUIAlignmentMode.Pixel);
             item.NodePositionChanged();
         }
     }

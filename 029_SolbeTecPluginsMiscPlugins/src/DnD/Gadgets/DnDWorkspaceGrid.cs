@@ -82,9 +82,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             OnWillAcceptDragGadget.DoEveryTime(ReserveDragGadget);
 
             // The extra 0.1 makes this first layout differ from the one set after the first layout
-            // pass, which always replaces it with the plain ToolboxDefaultSplit fraction (25 by
+            // pass, which always replaces it with the plain ToolboxDefaultSplit percentage (25 by
             // default).
-            InsertColumn((int) m_toolboxIndex, new GridLayout(ToolboxDefaultSplit + 0.1f, eGridLayoutMode.RemainderProportion));
+            InsertColumn((int) m_toolboxIndex, new GridLayout(ToolboxDefaultSplit + 0.1f, eGridLayoutMode.Percentage));
 
             m_workspaceGrid = new Grid(2, 1, "grid_container") {StyleName = "dnd_workspace_grid"};
             m_workspaceGrid.GridColumnLayout[0] = new GridLayout(StoryDefaultSize.value, eGridLayoutMode.Pixel);
@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
             // has been laid out.
             OnPostLayoutUpdate.DoOnce(delegate
             {
-                GridColumnLayout[(int)m_toolboxIndex] = new GridLayout(ToolboxDefaultSplit, eGridLayoutMode.RemainderProportion);
+                GridColumnLayout[(int)m_toolboxIndex] = new GridLayout(ToolboxDefaultSplit, eGridLayoutMode.Percentage);
             });
         }
 
