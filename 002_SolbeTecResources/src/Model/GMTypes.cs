@@ -644,8 +644,8 @@ namespace SolbeTec.Resources
 
 		public override bool RemoveResource(ResourceBase _res) => _res is GMRItem item ? assets.Remove(item) : base.RemoveResource(_res);
 
-		/// <summary>Whether items of _type go on an asset layer (sprites, sequences, texts, particle systems...; not instances).</summary>
-		public static bool LayerAcceptsType(Type _type) => _type != null && typeof(GMRItem).IsAssignableFrom(_type) && !typeof(GMRInstance).IsAssignableFrom(_type);
+		/// <summary>Whether a dropped asset of _type goes on an asset layer (sprites, sequences, particle systems, fonts: the room's item makers give them graphics and texts; not objects).</summary>
+		public static bool LayerAcceptsType(Type _type) => _type != null && new[] { typeof(GMSprite), typeof(GMSequence), typeof(GMParticleSystem), typeof(GMFont) }.Any(_t => _t.IsAssignableFrom(_type));
 	}
 
 	/// <summary>A room layer showing a path.</summary>

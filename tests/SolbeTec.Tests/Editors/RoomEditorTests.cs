@@ -24,6 +24,7 @@ namespace SolbeTec.Tests.Editors
 	public class RoomEditorTests
 	{
 		private const string Layers = @"{ ""resourceType"": ""GMRInstanceLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Instances"", ""depth"": 0, ""visible"": true, ""instances"": [], ""layers"": [] },
+  { ""resourceType"": ""GMRAssetLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Assets"", ""depth"": 50, ""visible"": true, ""assets"": [], ""layers"": [] },
   { ""resourceType"": ""GMRPathLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Path"", ""depth"": 100, ""visible"": true, ""pathId"": null, ""colour"": 4278190335, ""layers"": [] },
   { ""resourceType"": ""GMRBackgroundLayer"", ""resourceVersion"": ""1.0"", ""name"": ""Background"", ""depth"": 200, ""visible"": true, ""spriteId"": null, ""colour"": 4294967295, ""layers"": [] }";
 
@@ -178,6 +179,23 @@ namespace SolbeTec.Tests.Editors
 				_desk.Drag(row, room.x + 40, room.y + 10);
 				Assert.Equal("obj_player", Assert.Single(layer.instances).objectId.name);
 			}, _browser: true);
+		}
+
+		// A sprite dragged by mouse onto the room with its asset layer selected is placed on that layer.
+		[Fact]
+		public void ASpriteDraggedOntoTheAssetLayerIsPlacedOnIt()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = (GMRAssetLayer)_room.layers.Single(_l => _l.name == "Assets");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				var sprite = (GMSprite)_project.Project.FindResourceByName("spr_enemy");
+				sprite.sequence = new GMSequence { playbackSpeed = 15 };
+				_desk.Layout();
+				rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
+				_desk.DragTag(sprite, room.x + 40, room.y + 10);
+				Assert.Same(sprite, Assert.IsType<GMRSpriteGraphic>(Assert.Single(layer.assets)).spriteId);
+			});
 		}
 
 		[Fact]
