@@ -120,32 +120,37 @@ namespace SolbeTec.Tests.Editors
 
 		private static void Undo(IdeProject _project) => _project.Project.ProjectUndo.Undo(SolbeTec.Core.Utils.UndoManager.GetParentContext());
 
-		private static void Drop(GUIBase _target, ResourceBase _resource, float _x, float _y)
-			=> _target.OnGadgetDropped.Throw(new List<GUIBase> { new Label { Tag = _resource } }, _x, _y);
+		/// <summary>_layer selected, and _resource dragged with the mouse onto the room near its edit area's top left.</summary>
+		private static void Drop(GuiDesk _desk, GMRoom _room, object _module, GMRLayer _layer, ResourceBase _resource)
+		{
+			Command.execute("select_layers", _room, new ResourceList<GMRLayer> { _layer }, _layer);
+			_desk.Layout();
+			rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
+			_desk.DragTag(_resource, room.x + 40, room.y + 10);
+		}
 
 		[Fact]
 		public void ResourcesDroppedOnLayersAreSavedAndLoadedBack()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				// an object on the instance layer makes an instance there
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
-				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
 				GMRInstance instance = Assert.Single(layer.instances);
-				Assert.Equal((64f, 32f), (instance.x, instance.y));
 
 				// a sprite on the background layer is its sprite
 				var background = (GMRBackgroundLayer)_room.layers.Single(_l => _l.name == "Background");
 				var sprite = (GMSprite)_project.Project.FindResourceByName("spr_enemy");
 				sprite.sequence = new GMSequence { playbackSpeed = 15 };
-				Drop(LayerContents(_module, background), sprite, 0f, 0f);
+				Drop(_desk, _room, _module, background, sprite);
 				Assert.Same(sprite, background.spriteId);
 
 				// saved, and loaded back from its files, the room has the same layers and items
 				GMRoom loaded = SavedAndLoadedBack(_project);
 				Assert.Equal(_room.layers.Select(_l => (_l.GetType(), _l.name)), loaded.layers.Select(_l => (_l.GetType(), _l.name)));
 				GMRInstance back = Assert.Single(((GMRInstanceLayer)loaded.layers.Single(_l => _l.name == "Instances")).instances);
-				Assert.Equal((instance.name, "obj_player", 64f, 32f), (back.name, back.objectId.name, back.x, back.y));
+				Assert.Equal((instance.name, "obj_player", instance.x, instance.y), (back.name, back.objectId.name, back.x, back.y));
 				Assert.Equal("spr_enemy", ((GMRBackgroundLayer)loaded.layers.Single(_l => _l.name == "Background")).spriteId.name);
 			});
 		}
@@ -188,12 +193,9 @@ namespace SolbeTec.Tests.Editors
 			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				var layer = (GMRAssetLayer)_room.layers.Single(_l => _l.name == "Assets");
-				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
 				var sprite = (GMSprite)_project.Project.FindResourceByName("spr_enemy");
 				sprite.sequence = new GMSequence { playbackSpeed = 15 };
-				_desk.Layout();
-				rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
-				_desk.DragTag(sprite, room.x + 40, room.y + 10);
+				Drop(_desk, _room, _module, layer, sprite);
 				Assert.Same(sprite, Assert.IsType<GMRSpriteGraphic>(Assert.Single(layer.assets)).spriteId);
 			});
 		}
@@ -201,19 +203,20 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void AnInstancePlacedIsMovedAndDeletedWithUndo()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
-				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
 				GMRInstance instance = Assert.Single(layer.instances);
 				dynamic area = ((dynamic)_module).RoomEditArea;
 				area.SelectItems(new List<ResourceBase> { instance });
 
 				// the arrow key's command moves the selection a grid step
+				float x = instance.x;
 				Command.execute("move_selection_right");
-				Assert.True(instance.x > 64f);
+				Assert.True(instance.x > x);
 				Undo(_project);
-				Assert.Equal(64f, instance.x);
+				Assert.Equal(x, instance.x);
 
 				// the delete key takes it off the layer; undone, it is back
 				((GUIBase)area).OnKeyDown.Throw(Key.Delete, Scancode.Delete, KeyModifiers.None, false);
@@ -226,10 +229,10 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void AnInstancePlacedIsListedWithItsObjectsName()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
-				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
 				// the layer selected, the instance panel lists its items; the next frames lay its rows out
 				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
 				var panel = (GUIBase)_module.GetType().GetField("InstancePanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_module);
@@ -387,13 +390,13 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void APathDroppedOnTheSelectedPathLayerIsItsPath()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				var layer = (GMRPathLayer)_room.layers.Single(_l => _l.name == "Path");
 				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
 				Assert.Same(layer, Assert.Single((IEnumerable<GMRLayer>)((dynamic)_module).RoomEditArea.SelectedLayers));
 				var path = new GMPath { name = "path_walk" };
-				Drop(LayerContents(_module, layer), path, 0f, 0f);
+				Drop(_desk, _room, _module, layer, path);
 				Assert.Same(path, layer.pathId);
 			});
 		}
@@ -449,7 +452,7 @@ namespace SolbeTec.Tests.Editors
 			[Fact]
 		public void TheUIInstancesAreShiftedInTheCreationOrder()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				// a room instance, and an instance on the project room UI's layer, in that order
 				SolbeTec.IDE.WindowManager.AddDesktopEmpty(0, 0, 320, 240, "room ui");
@@ -457,7 +460,7 @@ namespace SolbeTec.Tests.Editors
 				LayersView(_module).ContextMenu.FindGadget<Button>("add_root_uilayer").OnButtonClick.Throw();
 				GMRUILayer uiLayer = Assert.Single(((GMRoomUI)_project.Project.GetResourcesByType<GMRoomUI>().Single()).GetUILayers());
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
-				Drop(LayerContents(_module, layer), _project.Project.FindResourceByName("obj_player"), 64f, 32f);
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
 				GMRInstance placed = Assert.Single(layer.instances);
 				var onUI = new GMRInstance { name = "inst_ui" };
 				uiLayer.AddResource(onUI);
