@@ -21,6 +21,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 		{
 			PluginManagerLoadTests.FromFolder(PluginManagerLoadTests.IdeOutput, () =>
 			{
+				using var codeEditor = PluginManagerLoadTests.StartCodeEditor();
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 				using var project = new IdeProject();
 				// what the project's main options give a project under source control

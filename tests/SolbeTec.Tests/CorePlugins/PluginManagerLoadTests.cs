@@ -135,6 +135,18 @@ namespace SolbeTec.Tests.CorePluginsTests
 			}
 		}
 
+		/// <summary>
+		/// The code editor core behind every text box (its preferences registered), which the IDE's Initialise starts
+		/// before the splash loads plugins; disposing stops it and drops its preference listeners.
+		/// </summary>
+		internal static IDisposable StartCodeEditor()
+		{
+			foreach (Type prefs in new[] { typeof(SolbeTec.User.UserPrefs.GeneralSettings), typeof(SolbeTec.TextEditor.GMLPreferences), typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings), typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs) })
+				PreferencesManager.Register(prefs);
+			SolbeTec.TextEditor.TextEditorManager.Initialise();
+			return new IdeSetUp.Undo(() => { SolbeTec.TextEditor.TextEditorManager.Quit(); PreferencesManager.OnLoaded.ClearListeners(); });
+		}
+
 		/// <summary>The lists and bundles of the output folder, in a temp folder a test may change.</summary>
 		private static string CopyOfOutput()
 		{
@@ -305,6 +317,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 			using var desk = new GuiDesk();
 			FromFolder(IdeOutput, () =>
 			{
+				using var codeEditor = StartCodeEditor();
 				IdeProject project = null;
 				SolbeTec.GUI.GUIBase editorWindow = null, editor = null;
 				try

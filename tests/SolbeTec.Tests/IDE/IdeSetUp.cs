@@ -57,7 +57,7 @@ namespace SolbeTec.Tests.IDE
 			return new Undo(() => { man.A(user); salt.SetValue(null, userSalt); });
 		}
 
-		private sealed class Undo : IDisposable
+		internal sealed class Undo : IDisposable
 		{
 			private readonly Action m_undo;
 			public Undo(Action _undo) => m_undo = _undo;

@@ -31,11 +31,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
 				global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
 				// the code editor core behind every text box, which Initialise starts before the splash
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.GMLPreferences));
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs));
-				SolbeTec.TextEditor.TextEditorManager.Initialise();
+				using var codeEditor = PluginManagerLoadTests.StartCodeEditor();
 				Assert.True(PluginManager.LoadPlugins(out string error), error);
 				var before = PluginManager.ResourceEditorManager.ActiveModules.Keys.ToList();
 				// the installed runtime the signed-in account's runtime step makes active (the linter reads its language spec)
@@ -54,8 +50,6 @@ namespace SolbeTec.Tests.MiscPlugins
 					foreach (var module in PluginManager.ResourceEditorManager.ActiveModules.Keys.Except(before).ToList())
 						PluginManager.ResourceEditorManager.DeactivateModule(module.GetType(), module);
 					SolbeTec.Runtime.RuntimeEntry.Active = runtime;
-					SolbeTec.TextEditor.TextEditorManager.Quit();
-					SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.ClearListeners();
 				}
 			});
 		}
