@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SolbeTec.Tests.GoTo
 {
+	[Collection("CoreOS SDL")]
 	public class GoToResourceTests
 	{
 		/// <summary>What the go-to window does for a query: every driver starts a new search and gives its results.</summary>
@@ -23,15 +24,20 @@ namespace SolbeTec.Tests.GoTo
 			IdeProject.SetUpIde();
 			using var project = new IdeProject();
 			PreferencesManager.Initialise(prefs);
-			// the asset types the IDE's resource plugin describes
+			// the asset types the IDE's resource plugin describes (undescribed again after, for the tests that follow)
+			var described = new System.Collections.Generic.List<ResourceMetaData>();
 			foreach (Type type in new[] { typeof(GMScript), typeof(GMObject), typeof(GMSprite) })
 			{
 				var meta = (ResourceMetaData)SerialiseInfo.GetMetaData(type.Name);
 				if (meta.GetUserData<IDEAssetData>() == null)
+				{
 					meta.SetUserData(new IDEAssetData(meta, "ResourceTree_" + type.Name, null, null));
+					described.Add(meta);
+				}
 			}
-			if (!GoToManager.GetDrivers().Any())
-				GoToManager.Initialise();
+			// the drivers made anew, as IDE.Initialise makes them (a driver reads the asset types' names at its first search)
+			GoToManager.Free();
+			GoToManager.Initialise();
 			GoToManager.InitialisePreferences();
 			try
 			{
@@ -51,6 +57,7 @@ namespace SolbeTec.Tests.GoTo
 			finally
 			{
 				PreferencesManager.Set(GoToPreferences.PrefDriverResources, false);
+				described.ForEach(meta => meta.SetUserData(null));
 				Directory.Delete(prefs, true);
 			}
 		}

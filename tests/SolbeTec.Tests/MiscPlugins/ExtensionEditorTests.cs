@@ -30,7 +30,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
-				MarketplaceTests.RegisterPluginGadgets();
+				using var gadgets = MarketplaceTests.RegisterPluginGadgets();
 				ExtensionEditorModule.PluginInitialised();
 				// the signed-in user the account manager holds after a sign-in (offline; their
 				// licence grants no platform)

@@ -20,7 +20,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
-				MarketplaceTests.RegisterPluginGadgets();
+				using var gadgets = MarketplaceTests.RegisterPluginGadgets();
 				// the inspector's layout framework, as the IDE's start-up readies it
 				InspectorLayout.Initialise();
 				project.Project.AddResource(_resource);

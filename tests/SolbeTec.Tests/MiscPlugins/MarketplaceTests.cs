@@ -61,12 +61,15 @@ namespace SolbeTec.Tests.MiscPlugins
 
 		/// <summary>
 		/// The plugin's gadgets, as the plugin manager registers them when it loads the plugin (its
-		/// settings gadgets left out: the settings gadget factory takes each preference type once).
+		/// settings gadgets left out: the settings gadget factory takes each preference type once). Disposing takes
+		/// them out again, for a later test whose plugin manager loads the plugin's own.
 		/// </summary>
-		internal static void RegisterPluginGadgets()
+		internal static IDisposable RegisterPluginGadgets()
 		{
 			var factory = (System.Collections.IDictionary)typeof(SolbeTec.GUI.Layout.LayoutManager).GetField("ms_gadgetFactory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-			SolbeTec.GUI.Layout.LayoutManager.ForEachGadgetInAssemblyDo(typeof(MarketplaceModule).Assembly, _t => { if (!factory.Contains(_t.Name)) factory.Add(_t.Name, _t); }, _ => { }, _ => { });
+			var added = new System.Collections.Generic.List<string>();
+			SolbeTec.GUI.Layout.LayoutManager.ForEachGadgetInAssemblyDo(typeof(MarketplaceModule).Assembly, _t => { if (!factory.Contains(_t.Name)) { factory.Add(_t.Name, _t); added.Add(_t.Name); } }, _ => { }, _ => { });
+			return new SolbeTec.Tests.IDE.IdeSetUp.Undo(() => added.ForEach(factory.Remove));
 		}
 
 		internal static T Module<T>() where T : SolbeTec.Plugins.IProvideIDE, new()
