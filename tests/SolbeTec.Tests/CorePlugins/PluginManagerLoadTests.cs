@@ -137,14 +137,16 @@ namespace SolbeTec.Tests.CorePluginsTests
 
 		/// <summary>
 		/// The code editor core behind every text box (its preferences registered), which the IDE's Initialise starts
-		/// before the splash loads plugins; disposing stops it and drops its preference listeners.
+		/// before the splash loads plugins; disposing stops it and drops its preference listeners and the gutter plugins it took
+		/// from the loaded plugins (its "onPluginsLoaded").
 		/// </summary>
 		internal static IDisposable StartCodeEditor()
 		{
 			foreach (Type prefs in new[] { typeof(SolbeTec.User.UserPrefs.GeneralSettings), typeof(SolbeTec.TextEditor.GMLPreferences), typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings), typeof(SolbeTec.TextEditor.Preferences.DialogCodeEditorPrefs) })
 				PreferencesManager.Register(prefs);
 			SolbeTec.TextEditor.TextEditorManager.Initialise();
-			return new IdeSetUp.Undo(() => { SolbeTec.TextEditor.TextEditorManager.Quit(); PreferencesManager.OnLoaded.ClearListeners(); });
+			var gutters = SolbeTec.TextEditor.TextEditorManager.GutterPlugins.ToList();
+			return new IdeSetUp.Undo(() => { SolbeTec.TextEditor.TextEditorManager.Quit(); PreferencesManager.OnLoaded.ClearListeners(); SolbeTec.TextEditor.TextEditorManager.GutterPlugins.RemoveAll(_g => !gutters.Contains(_g)); });
 		}
 
 		/// <summary>The lists and bundles of the output folder, in a temp folder a test may change.</summary>
