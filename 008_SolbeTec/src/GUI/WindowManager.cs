@@ -271,12 +271,14 @@ namespace SolbeTec.GUI
             var newChain = new HashSet<GUIBase>();
             for (var g = _gadget; g != null; g = g.FocusParent ?? g.parent)
                 newChain.Add(g);
+            // (set first: a gadget losing the focus reads where it went, and a popup that closes on it
+            // removes its window, which must not take the focus from it again)
+            ActiveGadget = _gadget;
             for (var g = old; g != null; g = g.FocusParent ?? g.parent)
             {
                 if (!newChain.Contains(g) && !g.Destroyed)
                     g.FocusChange(false);
             }
-            ActiveGadget = _gadget;
             if (_gadget != null)
             {
                 var oldChain = new HashSet<GUIBase>();

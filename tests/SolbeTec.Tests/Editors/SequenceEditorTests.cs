@@ -4,6 +4,7 @@ using System.Linq;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Sequences;
+using SolbeTec.Core.Utils;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
@@ -67,6 +68,63 @@ namespace SolbeTec.Tests.Editors
 				Assert.True(sequence.headPosition > 0, $"head at {sequence.headPosition}");
 				window.Close(eWindowCloseReason.Cancel);
 				CodePublisher.SetActive(false);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		[Fact]
+		public void AClickedItemsToolboxOpensTheActionWindowWhichDrawsTheChainToItsTarget()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				// the desktop (with its workspace) the editor and its canvas windows open on
+				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktop(0, 0, 1280, 800, "sequence editor");
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				var sequence = new GMSequence { name = "seq_chain", length = 60 };
+				Assert.True(project.Project.AddResourceToProject(sequence, project.Project, true, true));
+				object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
+				var dopeSheet = (SequenceDopeSheet)editor.GetType().GetProperty("DopeSheet").GetValue(editor);
+				var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
+				var sprite = project.Project.FindResourceByName("spr_enemy");
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+				// (the canvas shows the new tracks on the next frame)
+				WindowManager.OnProcess.Throw(TimeSpan.Zero);
+				desk.Manager.UpdateLayout(1280, 800);
+				void Click(rect _r)
+				{
+					int x = (int)(_r.x + _r.w / 2), y = (int)(_r.y + _r.h / 2);
+					foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+					{
+						desk.Manager.HandleMouse(x, y, buttons);
+						desk.Manager.UpdateLayout(1280, 800);
+					}
+				}
+
+				// a click on a sprite on the canvas selects it and opens its toolbox, whose add-action button opens the action window
+				var item = canvas.FindCanvasItem(sequence.tracks[0]);
+				// (the view moved onto it, clear of the canvas's zoom widget)
+				canvas.PanToArea(item.GlobalBounds);
+				desk.Manager.UpdateLayout(1280, 800);
+				rect bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
+				Click(new rect(canvas.AbsoluteContentRect.x + bounds.x, canvas.AbsoluteContentRect.y + bounds.y, bounds.w, bounds.h));
+				Assert.NotNull(canvas.ActiveToolbox);
+				Click(canvas.ActiveToolbox.FindGadget<ToggleButton>("btn_addaction").AbsoluteContentRect);
+				var actionWindow = Assert.Single(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<CanvasItemActionWindow>());
+
+				// the other sprite picked in its target list: the frame draws the chain from the item to it (its colour,
+				// segments and thickness the sequence preferences')
+				var targets = actionWindow.FindGadget<ComboBox>("combo_target");
+				Click(targets.AbsoluteContentRect);
+				var other = targets.SelectionListBox.Items.Single(_g => _g.Tag is CanvasItem _i && _i != canvas.ActiveToolbox.Targets[0]);
+				Click(other.AbsoluteContentRect);
+				Assert.True(((CanvasItem)other.Tag).IsHighlighted);
+				canvas.RequireRenderEditor = true;
+				Assert.True(global::SolbeTec.IDE.DisplayDesktop(WindowManager.CurrentDesktopID));
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 

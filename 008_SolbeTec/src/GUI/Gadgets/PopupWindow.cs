@@ -149,8 +149,9 @@ namespace SolbeTec.GUI.Gadgets
                 FocusParent.RequireRender = true;
             }
             // The window is added on every activation; closing removes it again unless
-            // DestroyOnClose destroys it instead.
-            IDE.WindowManager.AddWindow(this, AddToWorkspace, AddOnTop, _desktop);
+            // DestroyOnClose destroys it instead. An on-top popup goes to the on-top windows (the
+            // window manager's second argument), above the window it opens from.
+            IDE.WindowManager.AddWindow(this, AddToWorkspace || AddOnTop, AddOnTop, _desktop);
             if (_takefocus)
             {
                 IDE.WindowManager.SetActiveGadget(this);

@@ -4,9 +4,10 @@ using System.Globalization;
 namespace SolbeTec.Core.Utils
 {
 	/// <summary>
-	/// A 2D position in floats; a class, so "no point" is null.
+	/// A 2D position in floats; a class, so "no point" is null. Cloneable, as the style manager
+	/// gives each styled object its own copy of a style value.
 	/// </summary>
-	public class point : IEquatable<point>
+	public class point : IEquatable<point>, ICloneable
 	{
 		public float x;
 		public float y;
@@ -52,6 +53,8 @@ namespace SolbeTec.Core.Utils
 		}
 
 		public point Clone() => new point(x, y);
+
+		object ICloneable.Clone() => Clone();
 
 		public double DistanceSquared(point _other)
 		{

@@ -891,6 +891,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			EndUserInput(_mousex, _mousey, childx, childy, _buttons);
 			EndUndoableMouseInteraction(AutoRecord);
 
+			// A left click that leaves a selection opens the toolbox beside the item selected last
+			if (ReadOnly == false && (_buttons & Utils.eMouseButtons.Left) == 0 && (SysFlags & eSystemFlags.Mouse_Left) != 0 &&
+				SelectionsWithoutDestroyed.Count > 0 && !Selections.Contains(canvasBackdropImage))
+			{
+				OpenToolbox(SelectionsWithoutDestroyed[SelectionsWithoutDestroyed.Count - 1]);
+			}
+
 			// Show context menu with right mouse
 			if (ReadOnly == false && (_buttons & Utils.eMouseButtons.Right) == 0 &&
 				(SysFlags & eSystemFlags.Mouse_Right) != 0)

@@ -552,6 +552,18 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             m_lastToolboxLocation = null;
         }
 
+        /// <summary>Opens the toolbox beside _item, attached to it, unless one is open.</summary>
+        public void OpenToolbox(CanvasItem _item)
+        {
+            if (ActiveToolbox != null || !CanvasWindowsEnabled)
+                return;
+
+            ActiveToolbox = new CanvasItemToolboxWindow(this);
+            ActiveToolbox.Initialise(WindowInterface);
+            ActiveToolbox.ActivateAtMouse(null, false, WindowInterface.FindContainingDesktop(this));
+            ActiveToolbox.AttachedTo = _item;
+        }
+
         public void CloseToolbox()
         {
             if (ActiveToolbox != null)
