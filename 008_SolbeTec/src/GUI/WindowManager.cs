@@ -465,6 +465,8 @@ namespace SolbeTec.GUI
                 var up = m_mouseLockGadget ?? over;
                 if (DraggingActive)
                     Drop(_mx, _my);
+                if (PickWhip.Active)
+                    DropPickWhip(over, _mx, _my);
                 m_dragFrom = null;
                 bool unlocked = Pressed(_buttons) == eMouseButtons.None && m_mouseLockGadget != null;
                 if (unlocked)
@@ -562,6 +564,26 @@ namespace SolbeTec.GUI
             m_dragList = null;
             m_dropTarget = null;
             OnEndDrag.Throw(list, accepted);
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// The release of a pick-whip: the first of the gadget under the mouse and its parents that
+        /// takes it gets PickWhipDropped and is its target; over none, the pick-whip is cancelled.
+        /// </summary>
+        private static void DropPickWhip(GUIBase _over, int _mx, int _my)
+        {
+            for (var g = _over; g != null; g = g.parent)
+            {
+                g.Layout.ConvertScreenPositionToRelative(_mx, _my, out var rx, out var ry);
+                if (g.IsPickwhipTarget(PickWhip.Context, rx, ry))
+                {
+                    g.PickWhipDropped(PickWhip.Context, rx, ry);
+                    PickWhip.Finalise(g);
+                    return;
+                }
+            }
+            PickWhip.Cancel();
         }
         #endregion
 

@@ -77,55 +77,86 @@ namespace SolbeTec.Tests.Editors
 			using var desk = new GuiDesk();
 			EditorPlugin.Run(() =>
 			{
-				// the desktop (with its workspace) the editor and its canvas windows open on
-				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
-				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktop(0, 0, 1280, 800, "sequence editor");
-				Command.execute("ide_loaded");
 				using var project = new IdeProject();
-				var sequence = new GMSequence { name = "seq_chain", length = 60 };
-				Assert.True(project.Project.AddResourceToProject(sequence, project.Project, true, true));
-				object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
-				var dopeSheet = (SequenceDopeSheet)editor.GetType().GetProperty("DopeSheet").GetValue(editor);
-				var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
-				var sprite = project.Project.FindResourceByName("spr_enemy");
-				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
-				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
-				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
-				// (the canvas shows the new tracks on the next frame)
-				WindowManager.OnProcess.Throw(TimeSpan.Zero);
-				desk.Manager.UpdateLayout(1280, 800);
-				void Click(rect _r)
-				{
-					int x = (int)(_r.x + _r.w / 2), y = (int)(_r.y + _r.h / 2);
-					foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
-					{
-						desk.Manager.HandleMouse(x, y, buttons);
-						desk.Manager.UpdateLayout(1280, 800);
-					}
-				}
-
-				// a click on a sprite on the canvas selects it and opens its toolbox, whose add-action button opens the action window
-				var item = canvas.FindCanvasItem(sequence.tracks[0]);
-				// (the view moved onto it, clear of the canvas's zoom widget)
-				canvas.PanToArea(item.GlobalBounds);
-				desk.Manager.UpdateLayout(1280, 800);
-				rect bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
-				Click(new rect(canvas.AbsoluteContentRect.x + bounds.x, canvas.AbsoluteContentRect.y + bounds.y, bounds.w, bounds.h));
-				Assert.NotNull(canvas.ActiveToolbox);
-				Click(canvas.ActiveToolbox.FindGadget<ToggleButton>("btn_addaction").AbsoluteContentRect);
-				var actionWindow = Assert.Single(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<CanvasItemActionWindow>());
+				var (editor, canvas, actionWindow) = OpenActionWindow(desk, project, "seq_chain");
 
 				// the other sprite picked in its target list: the frame draws the chain from the item to it (its colour,
 				// segments and thickness the sequence preferences')
 				var targets = actionWindow.FindGadget<ComboBox>("combo_target");
-				Click(targets.AbsoluteContentRect);
+				Click(desk, targets.AbsoluteContentRect);
 				var other = targets.SelectionListBox.Items.Single(_g => _g.Tag is CanvasItem _i && _i != canvas.ActiveToolbox.Targets[0]);
-				Click(other.AbsoluteContentRect);
+				Click(desk, other.AbsoluteContentRect);
 				Assert.True(((CanvasItem)other.Tag).IsHighlighted);
 				canvas.RequireRenderEditor = true;
 				Assert.True(global::SolbeTec.IDE.DisplayDesktop(WindowManager.CurrentDesktopID));
 				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		[Fact]
+		public void TheActionWindowsPickWhipDraggedOntoTheOtherSpriteMakesItTheTarget()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, canvas, actionWindow) = OpenActionWindow(desk, project, "seq_whip");
+				var other = canvas.FindCanvasItem(((GMSequence)project.Project.FindResourceByName("seq_whip")).tracks[1]);
+				rect bounds = canvas.ChildRectToGadgetRect(other.GlobalBounds);
+				var whip = actionWindow.FindGadget<Button>("btn_pickwhip").AbsoluteContentRect;
+
+				// pressed on the pick-whip, dragged onto the other sprite and let go there
+				desk.Manager.HandleMouse((int)(whip.x + whip.w / 2), (int)(whip.y + whip.h / 2), eMouseButtons.Left);
+				int x = (int)(canvas.AbsoluteContentRect.x + bounds.x + bounds.w / 2), y = (int)(canvas.AbsoluteContentRect.y + bounds.y + bounds.h / 2);
+				desk.Manager.HandleMouse(x, y, eMouseButtons.Left);
+				desk.Manager.HandleMouse(x, y, eMouseButtons.None);
+
+				Assert.False(PickWhip.Active);
+				Assert.True(other.IsHighlighted);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		// the editor opened on a sequence with two sprites, the first clicked on the canvas, whose toolbox's add-action
+		// button opens the action window
+		private static (object, SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas, CanvasItemActionWindow) OpenActionWindow(GuiDesk _desk, IdeProject _project, string _name)
+		{
+			// the desktop (with its workspace) the editor and its canvas windows open on
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			global::SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1280, 800, "sequence editor");
+			Command.execute("ide_loaded");
+			var sequence = new GMSequence { name = _name, length = 60 };
+			Assert.True(_project.Project.AddResourceToProject(sequence, _project.Project, true, true));
+			object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
+			var dopeSheet = (SequenceDopeSheet)editor.GetType().GetProperty("DopeSheet").GetValue(editor);
+			var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
+			var sprite = _project.Project.FindResourceByName("spr_enemy");
+			((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
+			((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = sprite }, null, 0);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+			// (the canvas shows the new tracks on the next frame)
+			WindowManager.OnProcess.Throw(TimeSpan.Zero);
+			_desk.Manager.UpdateLayout(1280, 800);
+
+			var item = canvas.FindCanvasItem(sequence.tracks[0]);
+			// (the view moved onto it, clear of the canvas's zoom widget)
+			canvas.PanToArea(item.GlobalBounds);
+			_desk.Manager.UpdateLayout(1280, 800);
+			rect bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
+			Click(_desk, new rect(canvas.AbsoluteContentRect.x + bounds.x, canvas.AbsoluteContentRect.y + bounds.y, bounds.w, bounds.h));
+			Assert.NotNull(canvas.ActiveToolbox);
+			Click(_desk, canvas.ActiveToolbox.FindGadget<ToggleButton>("btn_addaction").AbsoluteContentRect);
+			return (editor, canvas, Assert.Single(_desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<CanvasItemActionWindow>()));
+		}
+
+		private static void Click(GuiDesk _desk, rect _r)
+		{
+			int x = (int)(_r.x + _r.w / 2), y = (int)(_r.y + _r.h / 2);
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				_desk.Manager.HandleMouse(x, y, buttons);
+				_desk.Manager.UpdateLayout(1280, 800);
+			}
 		}
 
 		[Fact]
