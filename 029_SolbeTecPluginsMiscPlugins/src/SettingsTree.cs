@@ -1609,17 +1609,16 @@ namespace SolbeTec.Plugins.MiscPlugins
 			if (slider != null)
 			{
 				object[] parameters = e.Attributes.parameters;
-				if (parameters != null && parameters.Length >= 3)
+				if (parameters != null && parameters.Length >= 2)
 				{
 
-					// Parameters are [integerOnly, min, max]. Fewer than three makes setup fail
-					// and the gadget creation throw.
-					if (Convert.ToBoolean(parameters[0]))
+					// Parameters are [min, max], or [integerOnly, min, max].
+					if (parameters.Length >= 3 && Convert.ToBoolean(parameters[0]))
 					{
 						slider.MinDragIncrement = 1.0f;
 					}
-					slider.MinValue = Convert.ToSingle(parameters[1]);
-					slider.MaxValue = Convert.ToSingle(parameters[2]);
+					slider.MinValue = Convert.ToSingle(parameters[^2]);
+					slider.MaxValue = Convert.ToSingle(parameters[^1]);
 					slider.SliderValue = Convert.ToSingle(e.Pref.value);
 
 					slider.OnValueChanged.DoEveryTime(SetApply);

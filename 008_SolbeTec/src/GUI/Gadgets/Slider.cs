@@ -66,7 +66,7 @@ namespace SolbeTec.GUI.Gadgets
             OnMouseMove.DoEveryTime((_x, _y, _b) =>
             {
                 if (Thumb.Pressed && _b.HasFlag(eMouseButtons.Left))
-                    SetFromPosition(_x);
+                    SetFromPosition(_x - RelativeContentRect.x);
             });
             OnMouseUp.DoEveryTime((_x, _y, _b) =>
             {
@@ -142,6 +142,8 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (!_buttons.HasFlag(eMouseButtons.Left) || Deactivated)
                 return;
+            // the mouse comes in the parent's space, as RelativeContentRect
+            _mx -= RelativeContentRect.x;
             var thumb = Thumb.RelativeContentRect;
             if (ClickIncrement > 0 && (_mx < thumb.x || _mx > thumb.right))
             {
