@@ -14,6 +14,7 @@ using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
 using SolbeTec.Tests.IDE;
 using Xunit;
+using TormeViaChoice = SolbeTec.Plugins.MiscPlugins.Build.Preferences.TormeViaPackageChoice;
 
 namespace SolbeTec.Tests.MiscPlugins
 {
@@ -343,6 +344,46 @@ namespace SolbeTec.Tests.MiscPlugins
 			string icon = Path.Combine(misc.Dir, "BaseProject", "options", "linux", "icons", "64.png");
 			Directory.CreateDirectory(Path.GetDirectoryName(icon));
 			File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(64, 64, Enumerable.Repeat(0xFF0000FFu, 64 * 64).ToArray()));
+		}
+
+		// package_program for TormeVia reads the remembered package choice under its registered key:
+		// a remembered wallpaper mod, which this desktop does not offer, is forgotten (asked again
+		// next time) and a game package is made, its upload window offering the game's page.
+		[Fact]
+		public void TormeViaPackagingReadsTheRememberedChoiceAndMakesTheGamePackage()
+		{
+			WithMisc(misc =>
+			{
+				SetUpBuild(misc);
+				// the signed-in user's licence, which lists the platform (the sign-in would have given it)
+				var user = SolbeTec.IDE.UserManager.LoggedInUser;
+				var licence = typeof(SolbeTec.User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				object before = licence.GetValue(user);
+				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "tormevia" }, true));
+				// its game options, which the IDE adds to a project for a licensed platform
+				ProjectManager.AddOptionsToProject(misc.Project.Project);
+				const string choice = "machine.Platform Settings.tormevia.default_packaging_choice";
+				SolbeTec.User.TargetManager.SetTarget("tormevia", null, null);
+				// the skin's output panel, which packaging opens
+				string outputPanel = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDebug.xml");
+				LayoutManager.RegisterLayoutFile(outputPanel);
+				try
+				{
+					PreferencesManager.Set(choice, TormeViaChoice.TormeViaPackage_Wallpaper);
+					Command.execute("package_program");
+					misc.Pump(() => misc.Find<Button>("view_on_web_button") != null);
+					Assert.Equal("tormevia_view_on_web", misc.Find<Button>("view_on_web_button").LocalisedLabel);
+					Assert.Equal(TormeViaChoice.TormeViaPackage_Show, PreferencesManager.Get<TormeViaChoice>(choice));
+					misc.Find<Button>("view_on_web_button").GetParentWindow().Close(eWindowCloseReason.Cancel);
+				}
+				finally
+				{
+					SolbeTec.User.TargetManager.SetTarget(SolbeTec.User.TargetManager.TestPlatform_Actual, null, null);
+					LayoutManager.UnregisterLayoutFile(outputPanel);
+					licence.SetValue(user, before);
+					SolbeTec.Runtime.RuntimeEntry.Active = null;
+				}
+			}, "");
 		}
 
 		// run_program hands the project to the active runtime's build tool (the stand-in) and the
