@@ -84,9 +84,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			misc.Desk = desk;
 			var current = SolbeTec.Graphics.DesktopManager.Current;
 			int master = SolbeTec.IDE.MasterDesktopID;
-			// the skin's frames and desktop chrome (the workspaces), and this part's windows
+			// the skin's frames and desktop chrome (the workspaces), this part's windows and its output panel
 			var files = new System.Collections.Generic.List<string>();
-			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout") })
+			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout"), ("MiscDebug", "OutputPanel") })
 				if (LayoutManager.RetrieveLayoutID(layout) == null)
 				{
 					files.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
@@ -106,7 +106,9 @@ namespace SolbeTec.Tests.MiscPlugins
 					try { _test(misc); }
 					finally
 					{
-						// the windows close as the project's closing closes them (their places leave the project layout)
+						// a frame for what the last one deferred; then the windows close as the project's closing
+						// closes them (their places leave the project layout)
+						misc.Frame();
 						Command.execute("close_project_layout");
 						misc.Frame();
 					}
@@ -364,9 +366,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				ProjectManager.AddOptionsToProject(misc.Project.Project);
 				const string choice = "machine.Platform Settings.tormevia.default_packaging_choice";
 				SolbeTec.User.TargetManager.SetTarget("tormevia", null, null);
-				// the skin's output panel, which packaging opens
-				string outputPanel = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDebug.xml");
-				LayoutManager.RegisterLayoutFile(outputPanel);
 				try
 				{
 					PreferencesManager.Set(choice, TormeViaChoice.TormeViaPackage_Wallpaper);
@@ -379,7 +378,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				finally
 				{
 					SolbeTec.User.TargetManager.SetTarget(SolbeTec.User.TargetManager.TestPlatform_Actual, null, null);
-					LayoutManager.UnregisterLayoutFile(outputPanel);
 					licence.SetValue(user, before);
 					SolbeTec.Runtime.RuntimeEntry.Active = null;
 				}
@@ -435,8 +433,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				// the module the plugin's show command makes (its window is the module's own)
 				var bf = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
 				var module = (Type)Command.GetCommands()["show_compile_errors"].Last().payload;
-				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDebug.xml");
-				LayoutManager.RegisterLayoutFile(layouts);
 				try
 				{
 					File.WriteAllText(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2;\n}\n");
@@ -448,7 +444,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 				finally
 				{
-					LayoutManager.UnregisterLayoutFile(layouts);
 					SolbeTec.Runtime.RuntimeEntry.Active = null;
 				}
 			}, "");
