@@ -14,6 +14,7 @@ using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
 using SolbeTec.Tests.IDE;
 using Xunit;
+using TormeViaChoice = SolbeTec.Plugins.MiscPlugins.Build.Preferences.TormeViaPackageChoice;
 
 namespace SolbeTec.Tests.MiscPlugins
 {
@@ -83,9 +84,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			misc.Desk = desk;
 			var current = SolbeTec.Graphics.DesktopManager.Current;
 			int master = SolbeTec.IDE.MasterDesktopID;
-			// the skin's frames and desktop chrome (the workspaces), and this part's windows
+			// the skin's frames and desktop chrome (the workspaces), this part's windows and its output panel
 			var files = new System.Collections.Generic.List<string>();
-			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout") })
+			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout"), ("MiscDebug", "OutputPanel") })
 				if (LayoutManager.RetrieveLayoutID(layout) == null)
 				{
 					files.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
@@ -105,7 +106,9 @@ namespace SolbeTec.Tests.MiscPlugins
 					try { _test(misc); }
 					finally
 					{
-						// the windows close as the project's closing closes them (their places leave the project layout)
+						// a frame for what the last one deferred; then the windows close as the project's closing
+						// closes them (their places leave the project layout)
+						misc.Frame();
 						Command.execute("close_project_layout");
 						misc.Frame();
 					}
@@ -345,6 +348,42 @@ namespace SolbeTec.Tests.MiscPlugins
 			File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(64, 64, Enumerable.Repeat(0xFF0000FFu, 64 * 64).ToArray()));
 		}
 
+		// package_program for TormeVia reads the remembered package choice under its registered key:
+		// a remembered wallpaper mod, which this desktop does not offer, is forgotten (asked again
+		// next time) and a game package is made, its upload window offering the game's page.
+		[Fact]
+		public void TormeViaPackagingReadsTheRememberedChoiceAndMakesTheGamePackage()
+		{
+			WithMisc(misc =>
+			{
+				SetUpBuild(misc);
+				// the signed-in user's licence, which lists the platform (the sign-in would have given it)
+				var user = SolbeTec.IDE.UserManager.LoggedInUser;
+				var licence = typeof(SolbeTec.User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				object before = licence.GetValue(user);
+				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "tormevia" }, true));
+				// its game options, which the IDE adds to a project for a licensed platform
+				ProjectManager.AddOptionsToProject(misc.Project.Project);
+				const string choice = "machine.Platform Settings.tormevia.default_packaging_choice";
+				SolbeTec.User.TargetManager.SetTarget("tormevia", null, null);
+				try
+				{
+					PreferencesManager.Set(choice, TormeViaChoice.TormeViaPackage_Wallpaper);
+					Command.execute("package_program");
+					misc.Pump(() => misc.Find<Button>("view_on_web_button") != null);
+					Assert.Equal("tormevia_view_on_web", misc.Find<Button>("view_on_web_button").LocalisedLabel);
+					Assert.Equal(TormeViaChoice.TormeViaPackage_Show, PreferencesManager.Get<TormeViaChoice>(choice));
+					misc.Find<Button>("view_on_web_button").GetParentWindow().Close(eWindowCloseReason.Cancel);
+				}
+				finally
+				{
+					SolbeTec.User.TargetManager.SetTarget(SolbeTec.User.TargetManager.TestPlatform_Actual, null, null);
+					licence.SetValue(user, before);
+					SolbeTec.Runtime.RuntimeEntry.Active = null;
+				}
+			}, "");
+		}
+
 		// run_program hands the project to the active runtime's build tool (the stand-in) and the
 		// output shows its lines and the result; clean_program has it remove the build output.
 		[Fact]
@@ -394,8 +433,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				// the module the plugin's show command makes (its window is the module's own)
 				var bf = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
 				var module = (Type)Command.GetCommands()["show_compile_errors"].Last().payload;
-				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDebug.xml");
-				LayoutManager.RegisterLayoutFile(layouts);
 				try
 				{
 					File.WriteAllText(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"), "function player_jump(_height)\n{\n\treturn max(_height, 2;\n}\n");
@@ -407,7 +444,6 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 				finally
 				{
-					LayoutManager.UnregisterLayoutFile(layouts);
 					SolbeTec.Runtime.RuntimeEntry.Active = null;
 				}
 			}, "");
