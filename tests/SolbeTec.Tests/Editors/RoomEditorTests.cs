@@ -288,13 +288,15 @@ namespace SolbeTec.Tests.Editors
 				label.EditBox.OnInputComplete.Throw("Enemies");
 				Assert.Equal("Enemies", added.name);
 
-				// its node dragged below the background's node goes to the bottom
-				SolbeTec.IDE.WindowManager.UpdateLayout(320, 240);
-				TreeViewNode last = view.Nodes[^1];
-				rect row = last.NodeRow.AbsoluteContentRect;
+				// its node dragged below the background's node goes to the bottom (the drag events thrown by hand, with
+				// the tree-relative position the window manager gives: the tree's root node is laid out 0 px high, so the
+				// window manager's mouse never reaches the rows)
+				SolbeTec.IDE.WindowManager.UpdateLayout(1024, 768);
+				rect row = view.Nodes[^1].NodeRow.AbsoluteContentRect, tree = view.AbsoluteContentRect;
+				float x = row.x + 2 - tree.x + view.RelativeContentRect.x, y = row.y + row.h - 1 - tree.y + view.RelativeContentRect.y;
 				var dragged = new List<GUIBase> { node };
-				view.OnDragOver.Throw(dragged, row.x + 2, row.y + row.h - 1);
-				view.OnGadgetDropped.Throw(dragged, row.x + 2, row.y + row.h - 1);
+				view.OnDragOver.Throw(dragged, x, y);
+				view.OnGadgetDropped.Throw(dragged, x, y);
 				Assert.Same(added, _room.layers[^1]);
 
 				// and its visibility box hides it

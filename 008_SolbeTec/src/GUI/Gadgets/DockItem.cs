@@ -82,8 +82,6 @@ namespace SolbeTec.GUI.Gadgets
             IsCollapsed = _collapsed;
             if (m_collapseButton != null)
                 m_collapseButton.Pressed = _collapsed;
-            if (ClientPanel != null)
-                ClientPanel.RequestDisabled = _collapsed;
             RequireRender = true;
         }
 

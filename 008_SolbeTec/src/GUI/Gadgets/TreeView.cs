@@ -70,9 +70,10 @@ namespace SolbeTec.GUI.Gadgets
             OnWillAcceptDragGadget.DoEveryTime((_g, _x, _y) => AcceptDraggedNodes);
             OnDragOver.DoEveryTime((_g, _x, _y) =>
             {
-                m_dragMouseY = _y;
+                // the window manager's position is relative to the tree; the rows' rects are on the desktop
+                float x = _x - RelativeContentRect.x + AbsoluteContentRect.x, y = m_dragMouseY = _y - RelativeContentRect.y + AbsoluteContentRect.y;
                 TreeViewNode over = null;
-                VisitNodes(RootNode, _n => { if (_n != RootNode && IsNodeShown(_n) && _n.NodeRow?.AbsoluteContentRect?.Contains(_x, _y) == true) over = _n; });
+                VisitNodes(RootNode, _n => { if (_n != RootNode && IsNodeShown(_n) && _n.NodeRow?.AbsoluteContentRect?.Contains(x, y) == true) over = _n; });
                 DropTargetNode = over;
                 RequireRender = true;
             });
