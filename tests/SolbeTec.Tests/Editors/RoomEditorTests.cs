@@ -35,7 +35,8 @@ namespace SolbeTec.Tests.Editors
 
 		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false) => InRoomEditor((_desk, _project, _room, _module) => _test(_project, _room, _module), _tiles);
 
-		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null)
+		/// <param name="_frame">a frame's post-layout before the room opens, as the IDE's first frame gives (its docks then take their widths)</param>
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null, bool _frame = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -45,7 +46,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles, _browser, _filterDef);
+				InRoomEditor(desk, _test, _tiles, _browser, _filterDef, _frame);
 			}
 			finally
 			{
@@ -54,7 +55,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef, bool _frame)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -62,6 +63,8 @@ namespace SolbeTec.Tests.Editors
 				// room editor registers its layer tools
 				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
+				if (_frame)
+					_desk.Manager.PostLayout();
 				using var project = new IdeProject(_roomLayers: _tiles ? Layers + ",\n  " + TileLayer : Layers, _tileSet: _tiles, _filterDef: _filterDef);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
@@ -269,7 +272,7 @@ namespace SolbeTec.Tests.Editors
 		[Fact]
 		public void ALayerAddedIsRenamedReorderedAndHidden()
 		{
-			InRoomEditor((_project, _room, _module) =>
+			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				Command.execute("open_layer_view");
 				TreeView view = LayersView(_module);
@@ -288,23 +291,26 @@ namespace SolbeTec.Tests.Editors
 				label.EditBox.OnInputComplete.Throw("Enemies");
 				Assert.Equal("Enemies", added.name);
 
-				// its node dragged below the background's node goes to the bottom (the drag events thrown by hand, with
-				// the tree-relative position the window manager gives: the tree's root node is laid out 0 px high, so the
-				// window manager's mouse never reaches the rows)
-				SolbeTec.IDE.WindowManager.UpdateLayout(1024, 768);
-				rect row = view.Nodes[^1].NodeRow.AbsoluteContentRect, tree = view.AbsoluteContentRect;
-				float x = row.x + 2 - tree.x + view.RelativeContentRect.x, y = row.y + row.h - 1 - tree.y + view.RelativeContentRect.y;
-				var dragged = new List<GUIBase> { node };
-				view.OnDragOver.Throw(dragged, x, y);
-				view.OnGadgetDropped.Throw(dragged, x, y);
-				Assert.Same(added, _room.layers[^1]);
+				// the background's node dragged with the mouse onto the top of its node's row goes above it
+				WindowManager manager = SolbeTec.IDE.WindowManager;
+				// frames of the IDE, in which the tree's nested rows take their heights (a level a frame)
+				for (int i = 0; i < 8; i++) { manager.UpdateLayout(1024, 768); manager.PostLayout(); }
+				rect from = view.Nodes[^1].NodeRow.AbsoluteContentRect, row = node.NodeRow.AbsoluteContentRect;
+				foreach (var (x, y, buttons) in new[] { (from.x + 8, from.y + from.h / 2, eMouseButtons.None), (from.x + 8, from.y + from.h / 2, eMouseButtons.Left),
+					(row.x + 8, row.y + 1, eMouseButtons.Left), (row.x + 8, row.y + 1, eMouseButtons.None) })
+				{
+					manager.HandleMouse((int)x, (int)y, buttons);
+					manager.UpdateLayout(1024, 768);
+					manager.PostLayout();
+				}
+				Assert.Equal(new[] { "Background", "Enemies" }, _room.layers.Take(2).Select(_l => _l.name));
 
 				// and its visibility box hides it
 				CheckBox visible = node.FindGadget<CheckBox>("layer_visible");
 				Assert.True(visible.Checked);
 				visible.MouseUpEvent(0f, 0f, eMouseButtons.Left);
 				Assert.False(added.visible);
-			});
+			}, _frame: true);
 		}
 
 		/// <summary>A press and release of the left button on the middle of _gadget, through the window manager.</summary>

@@ -27,7 +27,7 @@ namespace SolbeTec.GUI.Gadgets
         public TreeViewNode RootNode { get; private set; }
         public bool MultiSelect { get; set; }
         public bool StartExpanded { get; set; }
-        public bool AcceptDraggedNodes { get; set; }
+        public bool AcceptDraggedNodes { get; set; } = true;
         public bool ClearSelectionOnEmptyClick { get; set; } = true;
         public bool ShowTreeLines { get; set; }
         public bool HideTreeLinesAtRoot { get; set; }
