@@ -106,9 +106,10 @@ namespace SolbeTec.Tests.MiscPlugins
 					try { _test(misc); }
 					finally
 					{
-						// a frame for what the last one deferred; then the windows close as the project's closing
-						// closes them (their places leave the project layout)
-						misc.Frame();
+						// frames for what the last ones deferred (a build's end from its own thread too); then the
+						// windows close as the project's closing closes them (their places leave the project layout)
+						for (int i = 0; i < 5; i++)
+							misc.Frame();
 						Command.execute("close_project_layout");
 						misc.Frame();
 					}
