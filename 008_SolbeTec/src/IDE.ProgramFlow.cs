@@ -73,10 +73,12 @@ namespace SolbeTec
 		}
 
 		/// <summary>
-		/// The "save_project" command's end: the project-saved listeners hear how it went.
+		/// The "save_project" command's end: the project's file macros and the window title follow the
+		/// path it now has, then the project-saved listeners hear how it went.
 		/// </summary>
 		public static void SaveProjectComplete(bool _success)
 		{
+			SetProjectFile(ProjectInfo.GetProjectPath(ProjectInfo.Current));
 			OnSaved(null, _success, null);
 		}
 

@@ -77,9 +77,13 @@ public class GMProjectAdapter : IDEResourceAdapter
             var option = project.Options.FirstOrDefault(x => x?.GetType().Name.ToLower() == md.name.ToLower());
             var rmd = md as ResourceMetaData;
             // Retired sets are never recreated, even when licensed and absent.
-            // A new set is made live in the project as a loaded one is, so its config values apply.
+            // A new set is made live in the project as a loaded one is, so its config values apply,
+            // and marked changed, so the save that links it writes its file.
             if (option == null && !rmd.IsDeprecated() && rmd.createResource() is { } resource && project.AddResourceToStorage(resource, false))
+            {
                 resource.PostDeserialise(project);
+                resource.SetDirty();
+            }
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using Core.CoreOS.Input;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
@@ -124,6 +125,38 @@ namespace SolbeTec.Tests.MiscPlugins
 					using ZipArchive zip = ZipFile.OpenRead(yyz);
 					Assert.Contains(zip.Entries, _e => _e.FullName == "scripts/scr_player_move/scr_player_move.gml");
 				}));
+			});
+		}
+
+		// Save As into another folder moves the IDE onto the copy: its file macros and the window's title name it.
+		[Fact]
+		public void SaveAsToAnotherFolderNamesTheNewProject()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string moved = Path.Combine(misc.Dir, "moved", "Moved");
+				WithProgramFlow(moved, () =>
+				{
+					Command.execute("menu_save_project_as");
+					Pump(() => File.Exists(Path.Combine(moved, "Moved.yyp")) && !SolbeTec.IDE.InputBlocked);
+					Assert.Equal(Path.Combine(moved, "Moved.yyp"), MacroExpansion.Expand("${project_full_filename}"));
+					Assert.StartsWith("Moved - ", SolbeTec.Graphics.DesktopManager.Get(SolbeTec.Graphics.DesktopManager.PrimaryDesktop).Title);
+				});
+			});
+		}
+
+		// A project with no options files, changed by the options its open adds and saved, reopens with every file its project file links.
+		[Fact]
+		public void AProjectWithNoOptionsFilesSavedReopensWithNoMissingLinks()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				CtrlS();
+				string yyp = ProjectInfo.GetProjectPath(ProjectInfo.Current);
+				SolbeTec.IDE.CloseProject();
+				SolbeTec.IDE.OpenProject(yyp, false);
+				Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+				Assert.Null(typeof(ProjectManager).GetField("LoadFailureDialog", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 			});
 		}
 
