@@ -308,6 +308,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					MessageDialog.ShowWarning("yyzexport_message", "yyzexport_failed");
 					StudioConsole.WriteLine("YYZExport - invalid file path");
 
+					Core.Utils.SourceControl.SourceControl.UnPause();
 					Deactivate();
 					return;
 				}
@@ -324,6 +325,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			else
 			{
+				Core.Utils.SourceControl.SourceControl.UnPause();
 				Deactivate();
 			}
 		}

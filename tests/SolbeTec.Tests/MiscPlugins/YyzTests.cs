@@ -4,6 +4,8 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.SourceControl;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -34,19 +36,61 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		/// <summary>The project exported by the export menu's command, its save dialog answering _yyz; the exporter's log lines.</summary>
+		private static string Export(ProjectJobsTests.Misc misc, string _yyz)
+		{
+			TextWriter console = Console.Out;
+			var log = new StringWriter();
+			Console.SetOut(log);
+			try
+			{
+				ProjectJobsTests.WithPickedFile(_yyz, () =>
+				{
+					// the plugin's "ide_loaded" function that creates the program-flow module (it answers save_project
+					// and the import commands; its file dialogs are made here)
+					var create = Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "Create the program flow dialogs module");
+					typeof(Command).GetMethod("CreateModule", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { create, new object[0], null });
+					Command.execute("menu_export_yyz_project");
+				});
+				misc.Pump(() => !Active("YYZExporterModule"));
+			}
+			finally { Console.SetOut(console); }
+			return log.ToString();
+		}
+
+		/// <summary>A source-control plugin whose project is under source control.</summary>
+		public class ActiveSourceControl : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo _method, object[] _args) => _method.Name == "isActive";
+		}
+
+		// An export whose save dialog gives no file name is refused; source control, paused for the
+		// export, is active again.
+		[Fact]
+		public void AnExportWithNoFileNameIsRefusedAndSourceControlIsActiveAgain()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				SourceControl.InitialiseSourceControlPlugin(DispatchProxy.Create<ISourceControl, ActiveSourceControl>(), null);
+				try
+				{
+					Export(misc, "");
+					var refused = misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).OfType<MessageDialog>().Single(_d => !_d.Closing);
+					refused.Close();
+					Assert.True(SourceControl.IsActive());
+				}
+				finally { SourceControl.InitialiseSourceControlPlugin(null, null); }
+			});
+		}
+
 		private static void ExportAndImport(ProjectJobsTests.Misc misc)
 		{
 			string[] names = misc.Project.Project.resources.Select(_r => _r.id.name).OrderBy(_n => _n).ToArray();
 			string yyz = Path.Combine(misc.Dir, "Game.yyz");
-			ProjectJobsTests.WithPickedFile(yyz, () =>
-			{
-				// the plugin's "ide_loaded" function that creates the program-flow module (it answers save_project
-				// and the import commands; its file dialogs are made here)
-				var create = Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "Create the program flow dialogs module");
-				typeof(Command).GetMethod("CreateModule", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { create, new object[0], null });
-				Command.execute("menu_export_yyz_project");
-			});
-			misc.Pump(() => !Active("YYZExporterModule"));
+			// the archive written, and its folder handed to the desktop's opener, with no failure logged
+			string log = Export(misc, yyz);
+			Assert.Contains("YYZ Export: Compressing", log);
+			Assert.DoesNotContain("YYZ Export: Compression failed", log);
 			using (ZipArchive zip = ZipFile.OpenRead(yyz))
 				Assert.Subset(zip.Entries.Select(_e => _e.FullName).ToHashSet(), new[] { "Game.yyp", "scripts/scr_player_move/scr_player_move.gml" }.ToHashSet());
 
