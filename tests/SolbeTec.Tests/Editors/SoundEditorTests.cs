@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SolbeTec.GUI;
@@ -23,15 +22,14 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class SoundEditorTests
 	{
-		/// <summary>A sound with its file in the project (_file, else an empty .wav), opened by _command after _before.</summary>
-		private static (GMSound, Window, object) Open(GuiDesk _desk, IdeProject _project, string _command, string _name = "snd_hit", string _file = null, Action<GMSound> _before = null)
+		/// <summary>A sound with its file in the project (_file, else an empty .wav), opened by _command.</summary>
+		private static (GMSound, Window, object) Open(GuiDesk _desk, IdeProject _project, string _command, string _name = "snd_hit", string _file = null)
 		{
 			var sound = new GMSound { name = _name };
 			Assert.True(_project.Project.AddResourceToProject(sound, _project.Project, true, true));
 			Directory.CreateDirectory(Path.Combine(_project.Dir, "sounds", _name));
 			File.WriteAllBytes(Path.Combine(_project.Dir, "sounds", _name, _name + Path.GetExtension(_file ?? ".wav")), _file == null ? new byte[44] : File.ReadAllBytes(_file));
 			sound.SetSoundPath(Path.GetExtension(_file ?? ".wav"));
-			_before?.Invoke(sound);
 			object module = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
 			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()), module);
 		}
@@ -151,8 +149,6 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		private static string DataDir([CallerFilePath] string _here = "") => Path.Combine(Path.GetDirectoryName(_here), "Data");
-
 		// The sound editor's play button, pressed with the mouse, plays the sound through the audio engine to its end,
 		// which the editor shows; a press on its volume slider sets the sound's gain in the engine.
 		[Fact]
@@ -163,14 +159,10 @@ namespace SolbeTec.Tests.Editors
 			{
 				using var project = new IdeProject();
 				SolbeTec.IDE.StartAudio();
-				// half a second of Ogg Vorbis, and its copy in the audio cache as an earlier conversion left it
-				// (the converter, ffmpeg, is not here)
-				var (sound, window, module) = Open(desk, project, "open_sound_editor", "snd_tone", Path.Combine(DataDir(), "tone.ogg"), _s =>
-				{
-					string cached = SolbeTec.Sound.AudioCache.GetAudioCachePath(_s);
-					File.Copy(_s.GetFullSoundPath(), cached, true);
-					File.SetLastWriteTime(cached, DateTime.Now.AddMinutes(1));
-				});
+				// a second of a tone as a .wav, which the play converts into the audio cache (ffmpeg)
+				string wav = Path.Combine(project.Dir, "tone.wav");
+				File.WriteAllBytes(wav, Wav());
+				var (_, window, module) = Open(desk, project, "open_sound_editor", "snd_tone", wav);
 				var play = window.FindGadget<Button>("PlaySoundButton");
 				ProjectLifeCycleTests.Pump(() => !play.Deactivated);
 
