@@ -1,8 +1,13 @@
+using System.Collections.Generic;
+using System.IO;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
+using SolbeTec.Tests.CorePluginsTests;
 using Xunit;
 
 namespace SolbeTec.Tests.MiscPlugins
@@ -33,6 +38,79 @@ namespace SolbeTec.Tests.MiscPlugins
 				misc.Click(misc.Find<Button>("pref_ok_button"));
 				Assert.Equal(1, PreferencesManager.Get<int>(key));
 			});
+		}
+
+		// the File Watcher page, as its setting's link opens it: the number row below the checkbox row keeps its place
+		// and height from frame to frame; a number typed into it and OK are in effect and saved
+		[Fact]
+		public void ANumberTypedIntoAPreferencesRowIsInEffectAndSaved()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				NumericTextBox tolerance = OpenFileWatcherTolerance(misc);
+				// (measured from the page, as the window still eases into place)
+				var page = misc.Find<Grid>("settings_content_grid");
+				(float y, float h) Place() => (tolerance.AbsoluteContentRect.y - page.AbsoluteContentRect.y, tolerance.AbsoluteContentRect.h);
+				var before = Place();
+				misc.Frame();
+				Assert.Equal(before.y, Place().y, 2);
+				Assert.Equal(before.h, Place().h, 2);
+				Type(misc, tolerance, "2500");
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				Assert.Equal(2500, PreferencesManager.GetSetting<int>(Tolerance));
+				// (written through the file system's queue, which the frames tick)
+				string saved = Path.Combine(MacroExpansion.Expand("${user_directory}"), "local_settings.json");
+				misc.Pump(() => File.Exists(saved) && File.ReadAllText(saved).Contains($"\"{Tolerance}\":2500"));
+			});
+		}
+
+		// text typed into the number row is refused and a number above its range is brought down to the range's end
+		[Fact]
+		public void APreferencesNumberRowRefusesTextAndClampsItsNumber()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				NumericTextBox tolerance = OpenFileWatcherTolerance(misc);
+				Type(misc, tolerance, "9x9999");
+				Press(misc, Key.Enter, KeyModifiers.None);
+				Assert.Equal("60000", tolerance.Text);
+			});
+		}
+
+		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
+
+		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>
+		private static NumericTextBox OpenFileWatcherTolerance(ProjectJobsTests.Misc _misc)
+		{
+			SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "MiscProject.json")).wait();
+			// IDE.Initialise's shortcut manager (a text box asks it for the held keys), once per process
+			if (KeyboardShortcutManager.CurrentCombo == null)
+				KeyboardShortcutManager.Initialize();
+			PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
+			PreferencesManager.Set(Tolerance, 1000);
+			Command.execute("open_prefs_tree", "machine.General Settings.File Watcher.Enabled");
+			var labels = new List<GUIBase>();
+			_misc.Pump(() => { labels.Clear(); _misc.Find<Grid>("settings_content_grid").FindGadgets(ref labels, _g => (_g as Label)?.Caption == "File Watcher Tolerance"); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+			return labels[0].parent.FindGadget<NumericTextBox>("setting_value");
+		}
+
+		/// <summary>A click in _box, its text selected (Ctrl+A) and _text typed.</summary>
+		private static void Type(ProjectJobsTests.Misc _misc, NumericTextBox _box, string _text)
+		{
+			_misc.Click(_box);
+			Press(_misc, Key.A, KeyModifiers.LeftControl);
+			foreach (char c in _text)
+				_misc.Desk.Manager.HandleKeyPressed(c);
+			_misc.Frame();
+		}
+
+		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
+		private static void Press(ProjectJobsTests.Misc _misc, Key _key, KeyModifiers _modifiers)
+		{
+			KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
+			_misc.Desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
+			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+			_misc.Frame();
 		}
 	}
 }
