@@ -858,6 +858,7 @@ namespace SolbeTec.Resources
 		public void Refresh()
 		{
 			needsRefresh = false;
+			adapter<ResourceAdapter>()?.Refresh();
 			OnRefreshed?.Invoke(this);
 		}
 

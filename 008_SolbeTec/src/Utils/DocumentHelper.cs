@@ -50,12 +50,12 @@ namespace SolbeTec.Utils
 		{
             //Update code editor
  			Document docToUpdate = TextEditorManager.TheCodeEditor.GetDocument(_document);
-			// Lookups try the path as given, then the form with project_dir collapsed, because
-			// documents may be registered under either one.
+			// Lookups try the path as given, then the form with project_dir collapsed, then the
+			// expanded one, because documents may be registered under any of them.
 			string docToCollapsed = MacroExpansion.Collapse("project_dir", _document);
 			if (docToUpdate == null)
 			{
-				docToUpdate = TextEditorManager.TheCodeEditor.GetDocument(docToCollapsed);
+				docToUpdate = TextEditorManager.TheCodeEditor.GetDocument(docToCollapsed) ?? TextEditorManager.TheCodeEditor.GetDocument(MacroExpansion.Expand(_document));
 			}
 			if (docToUpdate != null)
 			{

@@ -58,10 +58,10 @@ namespace SolbeTec.Tests.TextEditor
 			_desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
 		}
 
-		/// <summary>The project's script opened through "open_script_editor", its text handed in by the file system tick.</summary>
+		/// <summary>The current project's script opened through "open_script_editor", its text handed in by the file system tick.</summary>
 		public TextDocumentTabItem Open(string _script)
 		{
-			var script = Project.Project.FindResourceByName(_script);
+			var script = ProjectInfo.Current.FindResourceByName(_script);
 			Command.execute("open_script_editor", new List<ResourceBase> { script });
 			var tab = (TextDocumentTabItem)DocumentTabItem.FindAllDocumentTabs(script).Single();
 			Document doc = tab.GetDocument().GetDocument();

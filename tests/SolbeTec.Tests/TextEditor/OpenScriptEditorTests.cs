@@ -123,5 +123,39 @@ namespace SolbeTec.Tests.TextEditor
 
 			Assert.Equal("function player_run() {}\n", doc.GetText());
 		}
+
+		// a script changed on disk under code editor 1, the reload question the file watcher raises answered Yes: the
+		// editor shows the file's new text, and Ctrl+S keeps it
+		[Fact]
+		public void A_script_reloaded_from_disk_shows_its_new_text_in_code_editor_1_and_Ctrl_S_keeps_it()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			bool watching = ProjectInfo.EnableFileWatcher;
+			ProjectInfo.EnableFileWatcher = true;
+			try
+			{
+				// the project opened as the IDE opens one, its file watcher on
+				string yyp = ProjectInfo.GetProjectPath(ProjectInfo.Current);
+				// the IDE's first desktop, whose title the open sets to the project's name, titled as the IDE's start titles it
+				SolbeTec.Graphics.DesktopManager.Get(-1).Title = (string)typeof(SolbeTec.IDE).GetProperty("StartPageWindowTitle", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				SolbeTec.IDE.CloseProject();
+				SolbeTec.IDE.OpenProject(yyp, false);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+				Document doc = editor.Open("scr_player_move").GetDocument().GetDocument();
+				System.Threading.Thread.Sleep(2500);
+				string file = Path.Combine(editor.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml");
+				File.WriteAllText(file, "function player_run() {}\n");
+				var dialog = typeof(ProjectManager).GetField("ModificationsDialog", BindingFlags.NonPublic | BindingFlags.Static);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => ((SolbeTec.GUI.Gadgets.ConfirmDialog)dialog.GetValue(null))?.Button_Yes != null);
+				ide.Click(((SolbeTec.GUI.Gadgets.ConfirmDialog)dialog.GetValue(null)).Button_Yes);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => doc.GetText() == "function player_run() {}\n");
+
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.Equal("function player_run() {}\n", File.ReadAllText(file));
+			}
+			finally { ProjectInfo.EnableFileWatcher = watching; }
+		}
+
 	}
 }
