@@ -808,6 +808,8 @@ namespace SolbeTec.TextEditor
             if (m_gmlDef != null)
                 m_gmlDef.CloseProject();
 
+            // the documents' tabs close with them, as the other editors' windows close with the project
+            DocumentTabItem.FindAllDocumentTabs(_t => _t is TextDocumentTabItem).ToList().ForEach(_t => _t.TabControlGadget?.CloseTab(_t));
             if (m_codeEditor != null)
             {
                 m_codeEditor.ClearDocuments();

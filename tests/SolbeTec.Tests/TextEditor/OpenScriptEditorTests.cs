@@ -157,5 +157,15 @@ namespace SolbeTec.Tests.TextEditor
 			finally { ProjectInfo.EnableFileWatcher = watching; }
 		}
 
+		// closing the project closes code editor 1's script tabs, as it closes the other editors' windows
+		[Fact]
+		public void Closing_the_project_closes_code_editor_1_s_script_tabs()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide);
+			var tab = editor.Open("scr_player_move");
+			SolbeTec.IDE.CloseProject();
+			Assert.True(tab.Destroyed);
+		}
 	}
 }
