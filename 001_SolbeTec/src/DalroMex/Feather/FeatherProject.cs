@@ -27,7 +27,7 @@ namespace DalroMex.Feather
 		public event DelOnParseAllComplete OnParseAllComplete;
 
 		/// <summary>
-		/// Raised after each context of this project is parsed.
+		/// Raised after each context of this project is parsed, with the context that owns its script.
 		/// </summary>
 		public event Action<ResourceContext> OnContextParsed;
 

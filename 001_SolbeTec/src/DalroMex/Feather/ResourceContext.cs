@@ -384,7 +384,11 @@ namespace DalroMex.Feather
       // Runs after both a normal parse and a fatal parser error, but not after the early return
       // above.
       FeatherRuntime.HACK_LintMessageModule_Refresh(false);
-      this.Project.RaiseContextParsed(this);
+      // A function's messages are shown with the script (or event) that holds it.
+      ResourceContext owner = this;
+      while (!owner.OwnsScript && owner.ParentContext != null)
+        owner = owner.ParentContext;
+      this.Project.RaiseContextParsed(owner);
     }
 
     [System.Diagnostics.DebuggerStepperBoundary]
