@@ -45,6 +45,15 @@ namespace SolbeTec.Tests.TextEditor
 			SolbeTec.IDE.OnUserChanged.Remove(TextMateThemeManager.Refresh);
 		}
 
+		/// <summary>The bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it.</summary>
+		private static SolbeTec.Plugins.ScriptEditor2.BookmarkManager InstallBookmarkManager(GuiDesk _desk)
+		{
+			var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+			bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(_desk.Manager, bookmarks), Array.Empty<object>()));
+			SolbeTec.IDE.BookmarkManager = bookmarks;
+			return bookmarks;
+		}
+
 		[Fact]
 		public void Typing_into_a_script_and_undoing_gives_its_text_back()
 		{
@@ -59,10 +68,7 @@ namespace SolbeTec.Tests.TextEditor
 			var undo = new HotkeyCollection("Code editor tests", new Hotkey("Undo", "Undo", new[] { new HotkeyCombo(Key.Z, KeyModifiers.LeftControl) }));
 			bool added = KeyboardShortcutManager.AddHotkeyCollection(undo);
 			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
-			// the bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it
-			var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
-			bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(desk.Manager, bookmarks), Array.Empty<object>()));
-			SolbeTec.IDE.BookmarkManager = bookmarks;
+			var bookmarks = InstallBookmarkManager(desk);
 			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
 			var preview = new DocumentPreviewWindow(script, script);
 			try
@@ -102,12 +108,16 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>
+		/// The linter's faults at the top level and inside a function show; once the script is open, an edit moves the
+		/// function's fault with its text, and mending it removes it.
+		/// </summary>
 		[Fact]
 		public void A_script_the_linter_flags_shows_its_diagnostic()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
-			using var project = new IdeProject("function player_jump(_height)\n{\n\treturn _height * 2;\n}\nbreak;\n");
+			using var project = new IdeProject("function drift_step(_speed)\n{\n\tvar d = _speed / 0;\n\treturn d;\n}\nbreak;\n");
 			Directory.CreateDirectory(Path.Combine(project.Dir, "options", "main"));
 			File.WriteAllText(Path.Combine(project.Dir, "options", "main", "options_main.yy"), @"{ ""resourceType"": ""GMMainOptions"", ""resourceVersion"": ""1.4"", ""name"": ""Main"" }");
 			string prefs = Path.Combine(project.Dir, "prefs");
@@ -122,17 +132,43 @@ namespace SolbeTec.Tests.TextEditor
 			Directory.CreateDirectory(package);
 			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));
 			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			InstallBookmarkManager(desk);
+			// IDE.Initialise's keyboard state (code completion reads a held Ctrl as a space is typed)
+			SolbeTec.GUI.KeyboardManager.Initialise();
+			// the program's main thread has no synchronisation context: the editor's work that follows an edit (its
+			// requests to the server) runs on as in the program, unawaited by the test's end
+			System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+			DocumentPreviewWindow preview = null;
 			try
 			{
 				SolbeTec.Packages.PackageManagerEvents.OnPackageManagerInstallComplete.Throw(Path.Combine(project.Dir, "packages"), "gml");
 				List<SolbeTec.TextEditor2.DocumentDiagnostic> shown = null;
-				Assert.True(System.Threading.SpinWait.SpinUntil(() => { desk.Manager.Tick(); return SolbeTec.TextEditor2.LanguageManager.Diagnostics.TryGetValue(script, out shown) && shown.Count > 0; }, TimeSpan.FromSeconds(60)));
-				// break outside a loop, on its line (as the diagnostics component draws it)
-				Assert.Equal("GM1000", shown[0].Code);
-				Assert.Equal(4, shown[0].StartLine);
+				SolbeTec.TextEditor2.DocumentDiagnostic Shown(string _code) => shown.Find(d => d.Code == _code);
+				bool Until(Func<bool> _done) => System.Threading.SpinWait.SpinUntil(() => { desk.Manager.Tick(); return SolbeTec.TextEditor2.LanguageManager.Diagnostics.TryGetValue(script, out shown) && _done(); }, TimeSpan.FromSeconds(60));
+				// break outside a loop and the division by zero in the function, on their lines (as the diagnostics component draws them)
+				Assert.True(Until(() => Shown("GM1000")?.StartLine == 5 && Shown("GM1015")?.StartLine == 2));
+				int column = Shown("GM1015").StartColumn;
+
+				// the script opened in the editor (which gives the server its text), and a space typed before the function's statement
+				preview = new DocumentPreviewWindow(script, script);
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+				desk.Manager.HandleKeyPressed(' ');
+				Assert.True(Until(() => Shown("GM1015")?.StartColumn == column + 1 && Shown("GM1000") != null));
+
+				// "/ 0" mended to "/ 20": the top level's fault stays
+				panel.Cursor.Set(2, 19, SolbeTec.TextEditor2.eCursorMode.Line);
+				desk.Manager.HandleKeyPressed('2');
+				Assert.Equal("function drift_step(_speed)\n{\n\t var d = _speed / 20;\n\treturn d;\n}\nbreak;\n", panel.Document.Lines.ToString());
+				Assert.True(Until(() => Shown("GM1015") == null && Shown("GM1000")?.StartLine == 5));
 			}
 			finally
 			{
+				preview?.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
 				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
 			}
 		}
