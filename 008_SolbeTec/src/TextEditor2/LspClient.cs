@@ -75,7 +75,8 @@ namespace SolbeTec.TextEditor2
 			{
 				ProcessId = Environment.ProcessId,
 				RootUri = OpenWorkspace.Uri,
-				Capabilities = new ClientCapabilities(),
+				// the token types and modifiers the server's legend takes (without them it offers no semantic tokens)
+				Capabilities = new ClientCapabilities { TextDocument = new TextDocumentClientCapabilities { SemanticTokens = new SemanticTokensCapability { TokenTypes = new Container<SemanticTokenType>(SemanticTokenType.Defaults), TokenModifiers = new Container<SemanticTokenModifier>(SemanticTokenModifier.Defaults) } } },
 				WorkspaceFolders = new Container<WorkspaceFolder>(OpenWorkspace),
 				// the linter on or off, as the user chose for code editor 2
 				InitializationOptions = new JObject { ["Feather"] = new JObject { ["Enabled"] = PreferencesManager.Get<bool>("cloud.Feather Settings.Enabled", true) } },
@@ -274,7 +275,7 @@ namespace SolbeTec.TextEditor2
 				OnUnexpectedExit.Throw(this);
 		}
 
-		Task<JToken> Request(string method, object parameters)
+		async Task<JToken> Request(string method, object parameters)
 		{
 			long id = Interlocked.Increment(ref m_nextId);
 			var answer = new TaskCompletionSource<JToken>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -282,7 +283,8 @@ namespace SolbeTec.TextEditor2
 			var message = new JObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method };
 			if (parameters != null)
 				message["params"] = JToken.FromObject(parameters, m_serializer);
-			return Send(message).ContinueWith(_ => answer.Task).Unwrap();
+			await Send(message).ConfigureAwait(false);
+			return await answer.Task.ConfigureAwait(false);
 		}
 
 		Task Notify(string method, object parameters)

@@ -110,14 +110,14 @@ namespace SolbeTec.Tests.TextEditor
 
 		/// <summary>
 		/// The linter's faults at the top level and inside a function show; once the script is open, an edit moves the
-		/// function's fault with its text, and mending it removes it.
+		/// function's fault with its text and the server's semantic tokens reach the edited line, and mending it removes it.
 		/// </summary>
 		[Fact]
 		public void A_script_the_linter_flags_shows_its_diagnostic()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
-			using var project = new IdeProject("function drift_step(_speed)\n{\n\tvar d = _speed / 0;\n\treturn d;\n}\nbreak;\n");
+			using var project = new IdeProject("function drift_step(_speed)\n{\n\tvar d = _speed / 0 + drift_step(0);\n\treturn d;\n}\nbreak;\n");
 			Directory.CreateDirectory(Path.Combine(project.Dir, "options", "main"));
 			File.WriteAllText(Path.Combine(project.Dir, "options", "main", "options_main.yy"), @"{ ""resourceType"": ""GMMainOptions"", ""resourceVersion"": ""1.4"", ""name"": ""Main"" }");
 			string prefs = Path.Combine(project.Dir, "prefs");
@@ -158,11 +158,13 @@ namespace SolbeTec.Tests.TextEditor
 				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
 				desk.Manager.HandleKeyPressed(' ');
 				Assert.True(Until(() => Shown("GM1015")?.StartColumn == column + 1 && Shown("GM1000") != null));
+				// the server's semantic tokens, as the editor keeps them for the line: the call of drift_step is a function
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => panel.Document.Lines[2].SmTokens?.Exists(t => t.StartIndex == 23 && t.Scope[1] == "function") == true, TimeSpan.FromSeconds(60)));
 
 				// "/ 0" mended to "/ 20": the top level's fault stays
 				panel.Cursor.Set(2, 19, SolbeTec.TextEditor2.eCursorMode.Line);
 				desk.Manager.HandleKeyPressed('2');
-				Assert.Equal("function drift_step(_speed)\n{\n\t var d = _speed / 20;\n\treturn d;\n}\nbreak;\n", panel.Document.Lines.ToString());
+				Assert.Equal("function drift_step(_speed)\n{\n\t var d = _speed / 20 + drift_step(0);\n\treturn d;\n}\nbreak;\n", panel.Document.Lines.ToString());
 				Assert.True(Until(() => Shown("GM1015") == null && Shown("GM1000")?.StartLine == 5));
 			}
 			finally
