@@ -532,5 +532,32 @@ namespace SolbeTec.Tests.Editors
 				});
 			});
 		}
+
+		// The room tab's status labels: the mouse moved over the room shows where it is in the room, and the
+		// selected instance layer its hint.
+		[Fact]
+		public void TheStatusLabelsShowTheMousePositionInTheRoomAndTheSelectedLayer()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = _room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				_desk.Layout();
+				GUIBase tab = ((TabItem)((dynamic)_module).RoomTab).TabPanel;
+				GUIBase area = ((dynamic)_module).RoomEditArea;
+				string At(float _x)
+				{
+					area.OnMouseMove.Throw(_x, 20f, eMouseButtons.None);
+					_desk.Layout();
+					_desk.Manager.PostLayout();
+					return tab.FindGadget<Label>("mouse_pos", true).Caption;
+				}
+				string first = At(20), second = At(60);
+				Assert.Matches(@"^x: -?\d+ y: -?\d+$", first);
+				Assert.NotEqual(first, second);
+				Assert.Matches(@"^x: -?\d+ y: -?\d+$", tab.FindGadget<Label>("mouse_grid_pos", true).Caption);
+				Assert.Equal("Instance Layer Status", tab.FindGadget<Label>("layer_info", true).Caption);
+			});
+		}
 	}
 }
