@@ -559,5 +559,26 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal("Instance Layer Status", tab.FindGadget<Label>("layer_info", true).Caption);
 			});
 		}
+
+		// The zoom widget's grid settings, opened from its grid button's drop-down: a width typed into them is
+		// the selected layer's grid width.
+		[Fact]
+		public void AGridWidthTypedIntoTheZoomWidgetsGridSettingsIsTheLayersGrid()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = _room.layers.Single(_l => _l.name == "Instances");
+				Command.execute("select_layers", _room, new ResourceList<GMRLayer> { layer }, layer);
+				_desk.Layout();
+				var zoom = (SolbeTec.GUI.Gadgets.ToolWidget.ZoomWidget)((dynamic)_module).RoomEditArea.ZoomWidget;
+				((ToggleButton)zoom.GridToggleButton.Tag).OnButtonStateChange.Throw(true);
+				var settings = zoom.GridSettingsGadget;
+				Assert.NotNull(settings.ColourPalette);
+				Assert.NotNull(settings.SnapToGrid);
+				// the text as typed into the width box
+				settings.GridSizeX.TextBox.Text = "48";
+				Assert.Equal(48, layer.gridX);
+			});
+		}
 	}
 }
