@@ -175,5 +175,26 @@ namespace SolbeTec.Tests.Editors
 				Assert.True(dopesheet.SequenceDisplayHead > 0f);
 			});
 		}
+
+		// The collision window, minimised as the editor opens, restored shows the
+		// collision mask over the sprite (its preview check box ticked); minimised again, it hides it.
+		[Fact]
+		public void TheCollisionWindowRestoredShowsTheMaskAndMinimisedHidesIt()
+		{
+			InSpriteEditor((desk, project, sprite, module, window) =>
+			{
+				var collision = window.FindGadget<Window>("collision_window", true);
+				var preview = window.FindGadget<CheckBox>("checkbox_preview_colmask", true);
+				object mask = ((object)module).GetType().GetField("m_maskAddon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(module);
+				bool Shown() => (bool)mask.GetType().GetProperty("Enabled").GetValue(mask);
+				Assert.True(collision.Minimized);
+				Assert.False(Shown());
+				collision.Minimize(false);
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.GUI.Animation.AnimationManager.Tick(); return preview.Checked; }, 5000));
+				Assert.True(Shown());
+				collision.Minimize(true);
+				Assert.False(Shown());
+			});
+		}
 	}
 }
