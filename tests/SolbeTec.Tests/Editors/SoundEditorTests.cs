@@ -204,5 +204,27 @@ namespace SolbeTec.Tests.Editors
 				window.Close(eWindowCloseReason.Cancel);
 			});
 		}
+
+		// Two groups of the mixer joined by the link button between them: a volume set on one is set on the other.
+		[Fact]
+		public void TwoMixerGroupsLinkedShareTheirVolume()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+				var (_, window, _) = Open(desk, project, "open_sound_mixer");
+				window.FindGadget<Button>("add_group").ClickButton();
+				window.FindGadget<Button>("add_group").ClickButton();
+				var sliders = new List<GUIBase>();
+				window.FindGadgets(ref sliders, _g => _g.LayoutID?.Name == "group_volume");
+				Assert.True(sliders.Count >= 2);
+				window.FindGadget<Button>("link_button").ClickButton();
+				((Slider)sliders[0]).OnSliderChangeComplete.Throw(0.25f);
+				Assert.Equal(0.25f, ((Slider)sliders[1]).SliderValue);
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
 	}
 }
