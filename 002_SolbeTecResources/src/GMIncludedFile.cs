@@ -53,6 +53,8 @@ namespace SolbeTec.Resources
         public override string GetPath(string _name = null) { return string.Empty; }
 
         public override bool HasOwnDirectory() { return false; }
+
+        public override bool ShouldSerializeparent() => false;
         /// <summary>
         /// A new file is attached to the project being loaded; this is null outside loading.
         /// </summary>
