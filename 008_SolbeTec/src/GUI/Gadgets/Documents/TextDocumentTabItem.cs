@@ -61,10 +61,15 @@ namespace SolbeTec.GUI.Gadgets.Documents
 
         /// <summary>
         /// A code editor panel on the file _document of _resource, its text read from disk (a
-        /// note's content tab holds it while the second code editor is off).
+        /// note's content tab holds it while the second code editor is off); an edit marks
+        /// _resource changed, as a text tab's panel marks its tab's resource, so the save writes it.
         /// </summary>
         public static TextEditorPanel TextEditorOn(SolbeTec.Resources.ResourceBase _resource, string _document)
-            => TextEditorOn(_resource, null, _document, ReadText(_document), SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false);
+        {
+            var panel = TextEditorOn(_resource, null, _document, ReadText(_document), SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false);
+            panel.GetDocument().OnDocumentModifiedStateChanged.DoEveryTime((_doc, _modified) => { if (_modified) _resource.Throw_Change("document"); });
+            return panel;
+        }
 
         /// <summary>A code editor panel, filling its parent, on _contents as the document _document of _resource (or its part _subResource).</summary>
         private static TextEditorPanel TextEditorOn(SolbeTec.Resources.ResourceBase _resource, SolbeTec.Resources.ResourceBase _subResource, string _document, string _contents, IDocumentSettings _settings, bool _readOnly)
