@@ -74,12 +74,13 @@ namespace SolbeTec
 		private static Dictionary<string, List<string>> DebugServerPrefs = new Dictionary<string, List<string>>();
 
 		/// <summary>
-		/// Each frame: hands the file system's finished requests to their callbacks (on this, the
+		/// Each frame: hands the file system's and source control's finished requests to their callbacks (on this, the
 		/// main thread) and the project's file changes to its resources; once a UTC day: moves CurrentDay on.
 		/// </summary>
 		private static void Tick()
 		{
 			SolbeTec.FileAPI.FileSystem.Tick(false);
+			SolbeTec.Core.Utils.SourceControl.SourceControl.Tick();
 			SolbeTec.Resources.ProjectInfo.Current?.Watcher.Tick();
 			DateTime now = DateTime.UtcNow;
 			if (now.Date != CurrentDay.Date)
