@@ -25,8 +25,10 @@ namespace SolbeTec.Tests.Editors
 			Assert.True(git.ExitCode == 0, git.StandardError.ReadToEnd());
 		}
 
+		// A file edited in the work tree shows as changed; restored there (git checkout), the next status shows it unchanged
+		// (it runs once the IDE's frames have handed the first one its end).
 		[Fact]
-		public void AFileEditedInTheWorkTreeShowsAsChanged()
+		public void AFileEditedInTheWorkTreeShowsAsChangedAndRestoredAsUnchanged()
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -56,6 +58,10 @@ namespace SolbeTec.Tests.Editors
 					Command.execute("source_control_status_all");
 					Assert.True(SpinWait.SpinUntil(() => player.SCMState == ResourceSCMState.changed, TimeSpan.FromSeconds(30)), "no status came back");
 					Assert.Equal(ResourceSCMState.none, enemy.SCMState);
+
+					Git(project.Dir, "checkout -q -- objects/obj_player/obj_player.yy");
+					Command.execute("source_control_status_all");
+					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.Pump(() => player.SCMState == ResourceSCMState.none);
 				}
 				finally
 				{

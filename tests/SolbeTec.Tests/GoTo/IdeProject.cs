@@ -47,6 +47,8 @@ namespace SolbeTec.Tests.GoTo
 			FileSystem.Initialise(null);
 			RuntimeHelpers.RunClassConstructor(typeof(SolbeTec.IDE).TypeHandle);
 			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
+			// source control's queue, which IDE.Initialise starts and the IDE's frame ticks
+			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
 		}
 
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>

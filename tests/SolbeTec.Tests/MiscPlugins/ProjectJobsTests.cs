@@ -178,6 +178,26 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal("datafiles", misc.Project.Project.IncludedFiles.Single().filePath);
 			});
 		}
+
+		// A project with a file in its datafiles folder is saved (Ctrl+S): its project file lists the
+		// file, and the project reopens with it.
+		[Fact]
+		public void AProjectWithAnIncludedFileIsSavedAndReopensWithIt()
+		{
+			WithMisc(misc =>
+			{
+				File.WriteAllText(Path.Combine(misc.Project.Dir, "datafiles", "readme.txt"), "hello");
+				misc.Pump(() => misc.Project.Project.IncludedFiles.Any(_f => _f.name == "readme.txt"));
+				ProjectLifeCycleTests.CtrlS();
+				string yyp = ProjectInfo.GetProjectPath(ProjectInfo.Current);
+				Assert.Contains("\"readme.txt\"", File.ReadAllText(yyp));
+
+				SolbeTec.IDE.CloseProject();
+				SolbeTec.IDE.OpenProject(yyp, false);
+				ProjectLifeCycleTests.Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+				Assert.Equal("readme.txt", Assert.Single(ProjectInfo.Current.IncludedFiles).name);
+			});
+		}
 	
 		// A preference changed on its page of the preferences window is saved with OK and read back
 		// from the user's preferences file.
