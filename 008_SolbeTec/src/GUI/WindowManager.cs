@@ -442,6 +442,16 @@ namespace SolbeTec.GUI
             m_lastButtons = _buttons;
             LastReleasedButtons = released;
 
+            // a press goes to the gadget under the mouse, or the first of its parents, that handles
+            // presses (a row's inner grid passes it to the row)
+            for (var g = over; pressed != eMouseButtons.None && g != null; g = g.parent)
+            {
+                if (g.HandleMouseEvents && (g.OnMouseDown.HasListeners || g.OnMouseUp.HasListeners || g.OnMouseLeftDoubleClick.HasListeners))
+                {
+                    over = g;
+                    break;
+                }
+            }
             if (pressed != eMouseButtons.None && over != null)
             {
                 m_mouseLockGadget = over;
