@@ -1565,6 +1565,8 @@ namespace SolbeTec.Resources {
             case ProjectLoadSaveState.Begin:
               //  Save main project
               if ( isDirty || mForceSave ) {
+                // cleared before the project is written, so a change made while the save runs marks it again
+                isDirty = false;
                 // Weights and folders take their sortOrder before serialising, so the file stores
                 // the current order.
                 foreach ( ResourceWeight resWeight in localResources )
@@ -1730,9 +1732,7 @@ namespace SolbeTec.Resources {
 
 				#region End
 				    case ProjectLoadSaveState.End:
-              // Reset all dirty flags
 					    mLoadSaveState = ProjectLoadSaveState.Stopped;
-					    isDirty = false;
 					    mSaveFrom = string.Empty;
 					    needsRefresh = false;
 					    this.adapter<ResourceAdapter>()?.Save();

@@ -1291,7 +1291,7 @@ namespace SolbeTec.Plugins.AssetBrowser
                         // Resources are removed before the room-order groups.
                         foreach (ResourceBase resId in deleteList)
                         {
-                            resId.RemoveResourceFromProject();
+                            resId.Delete();
                         }
 
                         foreach (GMRoomOrderNode groupNode in roomOrderGroups)
