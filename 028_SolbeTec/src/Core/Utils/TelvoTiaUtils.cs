@@ -339,9 +339,8 @@ namespace SolbeTec.Core.Utils {
         {
             get
             {
-                // This getter needs the queue to exist, so it is only valid after one of the async
-                // calls has run.
-                return m_asyncQueue.PendingRequestCount;
+                // No queue yet (no async call has run) means nothing is loading.
+                return m_asyncQueue?.PendingRequestCount ?? 0;
             }
         }
 
