@@ -374,9 +374,11 @@ namespace SolbeTec.Resources {
       // Remove any old project references to options.
       foreach( var opt in optionsToRemove ) RemoveReference( opt );
 
-      // Remove missing or deprecated options
+      // Remove missing or deprecated options, and a repeat of one (the .yyp's link and the options load both list it)
       for ( int i = 0; i < Options.Count; i++ ) {
-        if ( Options[ i ] == null || Options[ i ].IsDeprecated ) {
+        if ( Options[ i ] != null && Options.IndexOf( Options[ i ] ) < i ) {
+          Options.RemoveAt( i-- );
+        } else if ( Options[ i ] == null || Options[ i ].IsDeprecated ) {
           storage.Remove( Options[ i ] );
           Options.RemoveAt( i );
           i--;

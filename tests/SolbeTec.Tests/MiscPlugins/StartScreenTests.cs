@@ -182,6 +182,35 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// a project made from the blank template, saved and opened again twice, lists each options file once
+		[Fact]
+		public void ANewProjectSavedAndReopenedTwiceListsEachOptionsFileOnce()
+		{
+			IdeLoaded(() =>
+			{
+				string dir = Path.Combine(MacroExpansion.Expand("${system_directory}"), "Twice"), yyp = Path.Combine(dir, "new_blank.yyp");
+				ZipFile.ExtractToDirectory(Path.Combine(PluginManagerLoadTests.IdeOutput, "ProjectTemplates", "new_blank", "new_blank.yyz"), dir, true);
+				try
+				{
+					for (int i = 0; i < 3; i++)
+					{
+						SolbeTec.IDE.CloseProjectImmediate();
+						SolbeTec.IDE.OpenProject(yyp, false);
+						Pump(() => SolbeTec.IDE.IsProjectLoadingComplete);
+						var names = ProjectManager.Current.Options.Select(_o => _o.name).ToList();
+						Assert.Equal(names.Distinct(), names);
+						bool? saved = null;
+						SolbeTec.IDE.SaveProjectIncremental(_ok => saved = _ok);
+						Pump(() => saved != null);
+					}
+				}
+				finally
+				{
+					SolbeTec.IDE.CloseProjectImmediate();
+				}
+			});
+		}
+
 		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
 		// the project made from the template opens, and is first in the recent projects
 		[Fact]
