@@ -55,6 +55,35 @@ namespace SolbeTec.Tests.AssetBrowser
 			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser") }.Concat(_bundles).ToArray());
 		}
 
+		/// <summary>The browser's row of _res (its group opened by a selection elsewhere, as the tree reveals an asset).</summary>
+		private static GUIBase Row(dynamic _module, ResourceBase _res, Action _frame)
+		{
+			_module.AssetTree.SelectResourceNode(_res);
+			_frame();
+			_module.AssetTree.SelectResourceNode(ProjectInfo.Current.FindResourceByName("spr_enemy", typeof(GMSprite)));
+			_frame();
+			var rows = new List<GUIBase>();
+			((GUIBase)_module.AssetTree).FindGadgets(ref rows, _g => _g.GetType().Name == "FAssetTreeNode" && (object)((dynamic)_g).ViewItem?.ResId == _res);
+			return rows.Single();
+		}
+
+		private static ContextMenu Menu(GuiDesk _desk) => _desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().LastOrDefault();
+
+		[Fact]
+		public void AClickOnARowSelectsItAndARightClickOpensItsMenu()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				frame();
+				var script = project.Project.FindResourceByName("scr_player_move", typeof(GMScript));
+				desk.Click(Row(module, script, frame));
+				Assert.Equal(new[] { script }, ((List<ResourceBase>)module.AssetTree.SelectedAssets).ToArray());
+				Assert.Null(Menu(desk));
+				desk.Click(Row(module, script, frame), eMouseButtons.Right);
+				Assert.NotNull(Menu(desk).RetrieveEntry("ResourceNode_Delete"));
+			});
+		}
+
 		[Fact]
 		public void AScriptPickedInTheCreateAssetWindowIsCreatedInTheProject()
 		{
