@@ -374,9 +374,11 @@ namespace SolbeTec.Resources {
       // Remove any old project references to options.
       foreach( var opt in optionsToRemove ) RemoveReference( opt );
 
-      // Remove missing or deprecated options
+      // Remove missing or deprecated options, and a repeat of one (the .yyp's link and the options load both list it)
       for ( int i = 0; i < Options.Count; i++ ) {
-        if ( Options[ i ] == null || Options[ i ].IsDeprecated ) {
+        if ( Options[ i ] != null && Options.IndexOf( Options[ i ] ) < i ) {
+          Options.RemoveAt( i-- );
+        } else if ( Options[ i ] == null || Options[ i ].IsDeprecated ) {
           storage.Remove( Options[ i ] );
           Options.RemoveAt( i );
           i--;
@@ -1565,6 +1567,8 @@ namespace SolbeTec.Resources {
             case ProjectLoadSaveState.Begin:
               //  Save main project
               if ( isDirty || mForceSave ) {
+                // cleared before the project is written, so a change made while the save runs marks it again
+                isDirty = false;
                 // Weights and folders take their sortOrder before serialising, so the file stores
                 // the current order.
                 foreach ( ResourceWeight resWeight in localResources )
@@ -1730,9 +1734,7 @@ namespace SolbeTec.Resources {
 
 				#region End
 				    case ProjectLoadSaveState.End:
-              // Reset all dirty flags
 					    mLoadSaveState = ProjectLoadSaveState.Stopped;
-					    isDirty = false;
 					    mSaveFrom = string.Empty;
 					    needsRefresh = false;
 					    this.adapter<ResourceAdapter>()?.Save();
