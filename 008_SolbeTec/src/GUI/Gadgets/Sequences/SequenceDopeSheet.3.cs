@@ -284,7 +284,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
             foreach (var gui in this.m_emptyPanels)
             {
-                gui.AllowRender = empty;
+                gui.AllowRender = gui.HandleMouseEvents = empty;
             }
 
             if (this.m_emptyBtnDopeSheet != null)

@@ -293,7 +293,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         #region Setup
 
         public SequenceDopeSheet(IProvideIDE _owner)
-            : base(_owner)
+            : base(_owner, false)
         {
             // m_userLinkingTracks is set when a link starts and cleared on both abort and
             // completion, so CancelAction only aborts while a link is in progress.
@@ -608,7 +608,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             }
 
             var emptyPanel = this.FindGadget<GUIBase>("dopesheet_empty_panel");
-            if (emptyPanel != null) m_emptyPanels.Add(emptyPanel);
+            if (emptyPanel != null)
+            {
+                m_emptyPanels.Add(emptyPanel);
+                // An empty sequence's track list has no rows and takes no mouse, so the assets
+                // dropped on its empty panel go to the list's root as tracks.
+                emptyPanel.OnWillAcceptDragGadget.DoEveryTime(Hierarchy.WillAcceptDragGadget);
+                emptyPanel.OnGadgetDropped.DoEveryTime((_gadgets, _mx, _my) => _gadgets.ForEach(_g => ((SequenceDopeSheetHierarchy)Hierarchy).OnDroppedGadget(_g, Hierarchy.RootNode, 0)));
+            }
 
             emptyPanel = this.FindGadget<GUIBase>("dopesheet_empty_track_panel");
             if (emptyPanel != null) m_emptyPanels.Add(emptyPanel);
