@@ -160,6 +160,126 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		[Fact]
+		public void ASpriteDraggedOntoAnEmptySequenceMakesItsTrack()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_empty");
+				var sprite = project.Project.FindResourceByName("spr_enemy");
+
+				// the sprite, carried as the asset browser's rows carry it, dragged with the mouse onto the empty panel
+				rect empty = dopeSheet.FindGadget("dopesheet_empty_panel").AbsoluteContentRect;
+				var row = desk.Window(null, 16, 16);
+				row.Tag = sprite;
+				row.AllowDrag = true;
+				foreach (var (x, y, buttons) in new[] { (8f, 8f, eMouseButtons.None), (8f, 8f, eMouseButtons.Left), (empty.x + empty.w / 2, empty.y + empty.h / 2, eMouseButtons.Left), (empty.x + empty.w / 2, empty.y + empty.h / 2, eMouseButtons.None) })
+				{
+					desk.Manager.HandleMouse((int)x, (int)y, buttons);
+					desk.Manager.UpdateLayout(1280, 800);
+				}
+
+				Assert.Same(sprite, Assert.IsAssignableFrom<GMGraphicTrack>(Assert.Single(sequence.tracks)).adapter<GMTrackAdapter>().getDefaultResource());
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		[Fact]
+		public void ALengthTypedIntoTheLengthBoxIsTheSequencesAndZeroIsClampedToOneFrame()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_length");
+				var length = dopeSheet.FindGadget<NumericTextBox>("sequence_length");
+
+				Type(desk, length, "45");
+				Assert.Equal(45, sequence.length);
+				Type(desk, length, "0");
+				Assert.Equal(1, sequence.length);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		[Fact]
+		public void TheCanvasEditPanelsFlipButtonTurnsTheSpriteOver()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_flip");
+				var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = project.Project.FindResourceByName("spr_enemy") }, null, 0);
+				var track = Assert.Single(sequence.tracks);
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+				WindowManager.OnProcess.Throw(TimeSpan.Zero);
+				desk.Manager.UpdateLayout(1280, 800);
+
+				// the sprite clicked on the canvas, its toolbox's edit button opens the edit panel, whose flip button is clicked: its x scale box shows the sprite turned over
+				var item = canvas.FindCanvasItem(track);
+				canvas.PanToArea(item.GlobalBounds);
+				desk.Manager.UpdateLayout(1280, 800);
+				rect bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
+				Click(desk, new rect(canvas.AbsoluteContentRect.x + bounds.x, canvas.AbsoluteContentRect.y + bounds.y, bounds.w, bounds.h));
+				Click(desk, canvas.ActiveToolbox.FindGadget<ToggleButton>("btn_edit").AbsoluteContentRect);
+				var panel = Assert.Single(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<CanvasItemEditWindow>());
+				Click(desk, panel.FindGadget<Button>("btn_flip_h").AbsoluteContentRect);
+
+				Assert.Equal(-1f, panel.FindGadget<NumericTextBox>("txt_xscale").Value);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		// the editor opened by its command on a new, empty sequence of 90 frames
+		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
+		{
+			SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+			global::SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1280, 800, "sequence editor");
+			Command.execute("ide_loaded");
+			var sequence = new GMSequence { name = _name, length = 90 };
+			Assert.True(_project.Project.AddResourceToProject(sequence, _project.Project, true, true));
+			object editor = Command.execute("open_sequence_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sequence });
+			_desk.Manager.UpdateLayout(1280, 800);
+			return (editor, (SequenceDopeSheet)editor.GetType().GetProperty("DopeSheet").GetValue(editor), sequence);
+		}
+
+		// a click in _box, its text taken out (End, Backspace), _text typed and Enter
+		private static void Type(GuiDesk _desk, NumericTextBox _box, string _text)
+		{
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+			Click(_desk, _box.AbsoluteContentRect);
+			Press(_desk, global::Core.CoreOS.Input.Key.End, global::Core.CoreOS.Input.KeyModifiers.None);
+			while (_box.Text.Length > 0)
+				Press(_desk, global::Core.CoreOS.Input.Key.BackSpace, global::Core.CoreOS.Input.KeyModifiers.None);
+			foreach (char c in _text)
+				_desk.Manager.HandleKeyPressed(c);
+			Frame(_desk);
+			Press(_desk, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.KeyModifiers.None);
+		}
+
+		private static void Press(GuiDesk _desk, global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.KeyModifiers _modifiers)
+		{
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
+			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, global::Core.CoreOS.Input.KeyModifiers.None);
+			Frame(_desk);
+		}
+
+		private static void Frame(GuiDesk _desk)
+		{
+			_desk.Manager.Tick();
+			_desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+			_desk.Manager.PostInput();
+			_desk.Manager.UpdateLayout(1280, 800);
+			_desk.Manager.PostLayout();
+			_desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+		}
+
+		[Fact]
 		public void ATrackCopiedAndPastedThroughTheDopeSheetsCommandsIsThereTwice()
 		{
 			using var desk = new GuiDesk();

@@ -145,8 +145,6 @@ namespace Alice.Modules.Sequence
 
 			// the canvas and the dope sheet colour new tracks from one randomizer
 			Canvas.TrackColourRandomizer = DopeSheet.TrackColourRandomizer = new HSVColourRandomizer();
-			// an item moved, scaled or turned on the canvas gives its change to its parameter rows, whose values new keys take
-			Canvas.OnCanvasItemDeltasChanged.DoEveryTime((_item, _parameter, _channel, _value) => DopeSheet.CanvasItemParameterDeltasUpdated(_item.Track, _parameter, _channel, _value));
 			Window.ClientPanel.AddChildGadget(grid);
 
 			Ide.WindowManager.AddChainRoot(Window, _workspace);
