@@ -9,9 +9,9 @@ namespace SolbeTec.Plugins.MiscPlugins
     {
         /// <summary>
         /// Not a DataMember, so data-contract serialization leaves it out; it starts false from the
-        /// constructor.
+        /// constructor. A button: its change opens the platform image generator (InitMiscPreferences).
         /// </summary>
-        [Prefs("game.Main Options.General.Generate Images", -1, "Generate Project Images", "Views_Menu_ImageGenerator", ePrefType.multi_image, new object[] { })]
+        [Prefs("game.Main Options.General.Generate Images", -1, "Generate Project Images", "Views_Menu_ImageGenerator", ePrefType.button, new object[] { })]
         public bool generate_images { get; set; }
 
         public MiscPreferences()

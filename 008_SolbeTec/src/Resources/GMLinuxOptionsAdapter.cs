@@ -192,7 +192,7 @@ namespace SolbeTec.Resources
 
         //Texture Sizes =============================================================================
         [Inspectable("option_linux_texture_page", "Inspector_Tooltip_option_linux_texture_page", 191, IsLocalised = false)]
-        [Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
+        [Prefs("game.Linux.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, "linux", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192")]
         public string option_linux_texture_page
         {
             // The dropdown lists six sizes from 256x256 to 8192x8192, each side twice the one

@@ -95,7 +95,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>A click in _box, its text selected (Ctrl+A) and _text typed.</summary>
-		private static void Type(ProjectJobsTests.Misc _misc, NumericTextBox _box, string _text)
+		internal static void Type(ProjectJobsTests.Misc _misc, GUIBase _box, string _text)
 		{
 			_misc.Click(_box);
 			Press(_misc, Key.A, KeyModifiers.LeftControl);
@@ -105,7 +105,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
-		private static void Press(ProjectJobsTests.Misc _misc, Key _key, KeyModifiers _modifiers)
+		internal static void Press(ProjectJobsTests.Misc _misc, Key _key, KeyModifiers _modifiers)
 		{
 			KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
 			_misc.Desk.Manager.HandleKeyDown(_key, default, _modifiers, false);

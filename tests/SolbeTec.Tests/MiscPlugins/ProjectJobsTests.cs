@@ -261,6 +261,103 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal("Linux Game", ((GMLinuxOptions)GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/linux/options_linux.yy")).option_linux_display_name);
 			});
 		}
+
+		/// <summary>Every style file of the skin, as the skin's bundle loads them, and IDE.Initialise's shortcut manager (a text box asks it for the held keys).</summary>
+		internal static void LoadSkinStyles()
+		{
+			foreach (string file in Directory.GetFiles(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles"), "*.json"))
+				SolbeTec.GUI.Styles.StyleManager.Load(file).wait();
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+		}
+
+		/// <summary>The options' window opened by its command on _options, with the skin's styles.</summary>
+		private static void OpenOptions(Misc _misc, GMOptionsBase _options)
+		{
+			LoadSkinStyles();
+			_misc.Desk.Manager.OpenLocalisedWorkspaceTab("Game_Options");
+			Command.execute("open_options_editor", (System.Collections.Generic.IReadOnlyList<ResourceBase>)new ResourceBase[] { _options });
+		}
+
+		/// <summary>The label or check box of the shown page's row described by _caption, once it is laid out.</summary>
+		private static GUIBase OptionsRow(Misc _misc, string _caption)
+		{
+			var rows = new System.Collections.Generic.List<GUIBase>();
+			_misc.Pump(() => { rows.Clear(); _misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(ref rows, _g => _g is CheckBox c ? c.LocalisedLabel == _caption : _g is Label l && !(l.parent is CheckBox) && l.LocalisationCaption == _caption); return rows.Count == 1 && rows[0].AbsoluteContentRect.w > 0; });
+			return rows[0];
+		}
+
+		// The main options open from their command: an author typed into its row and OK is saved in
+		// the options file; a game speed of 0 is brought up to the row's range (1 to 99999).
+		[Fact]
+		public void TheMainOptionsOpenAndSaveTheAuthorAndRefuseAGameSpeedOfZero()
+		{
+			WithMisc(misc =>
+			{
+				var options = misc.Project.Project.Options.OfType<GMMainOptions>().Single();
+				OpenOptions(misc, options);
+				var author = OptionsRow(misc, "ggs_author").parent.FindGadget<TextBox>("setting_value");
+				var speed = OptionsRow(misc, "ggs_game_speed").parent.FindGadget<NumericTextBox>("setting_value");
+				PreferencesWindowTests.Type(misc, author, "Ada");
+				PreferencesWindowTests.Type(misc, speed, "0");
+				PreferencesWindowTests.Press(misc, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.KeyModifiers.None);
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				Assert.Equal("Ada", options.option_author);
+				Assert.Equal(1, options.option_game_speed);
+				string file = Path.Combine(misc.Project.Dir, "options", "main", "options_main.yy");
+				misc.Pump(() => File.Exists(file) && File.ReadAllText(file).Contains("Ada"));
+			});
+		}
+
+		/// <summary>A click on the options window's page _page in its navigation tree.</summary>
+		private static void ClickPage(Misc _misc, string _page)
+		{
+			var names = new System.Collections.Generic.List<GUIBase>();
+			_misc.Find<TreeView>("settings_tree").FindGadgets(ref names, _g => _g is Label l && l.LayoutID?.ToString() == "Name" && (l.Caption == _page || l.LocalisationCaption == _page));
+			_misc.Click(names.Single());
+		}
+
+		// The Linux Graphics page opens with its rows (its texture page size a string); Start
+		// Fullscreen clicked with the mouse and OK is saved.
+		[Fact]
+		public void TheLinuxGraphicsPageOpensAndStartFullscreenClickedIsSaved()
+		{
+			WithMisc(misc =>
+			{
+				var options = misc.Project.Project.Options.OfType<GMLinuxOptions>().Single();
+				OpenOptions(misc, options);
+				OptionsRow(misc, "ggs_displayname");
+				ClickPage(misc, "Graphics");
+				bool was = options.option_linux_start_fullscreen;
+				misc.Click(OptionsRow(misc, "ggs_start_fullscreen"));
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				Assert.Equal(!was, options.option_linux_start_fullscreen);
+				misc.Pump(() => (GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/linux/options_linux.yy") as GMLinuxOptions)?.option_linux_start_fullscreen == !was);
+			});
+		}
+
+		// On the Linux Images page, the Use Splash Screen check box (below the splash screen's path
+		// row) clicked with the mouse and OK is saved.
+		[Fact]
+		public void TheLinuxUseSplashScreenClickedIsSaved()
+		{
+			WithMisc(misc =>
+			{
+				var options = misc.Project.Project.Options.OfType<GMLinuxOptions>().Single();
+				OpenOptions(misc, options);
+				OptionsRow(misc, "ggs_displayname");
+				ClickPage(misc, "Images");
+				bool was = options.option_linux_display_splash;
+				misc.Click(OptionsRow(misc, "ggs_use_splash_screen"));
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				Assert.Equal(!was, options.option_linux_display_splash);
+				misc.Pump(() => (GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/linux/options_linux.yy") as GMLinuxOptions)?.option_linux_display_splash == !was);
+			});
+		}
+
 		/// <summary>The file dialogs the program's file system makes: the user picks File.</summary>
 		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog, global::Core.CoreOS.FileAPI.ISaveFileDialog
 		{
