@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using Core.CoreOS.Input;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
+using SolbeTec.GUI.Gadgets.Resources;
+using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
 using Xunit;
 
@@ -40,6 +43,58 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(new uint[] { 3, 5 }, animation.frames);
 				Assert.Equal((3u, 5u, 7u), (tileSet.tileAnimation[3, 0], tileSet.tileAnimation[3, 1], tileSet.tileAnimation[7, 1]));
 				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
+		private static void Press(GuiDesk _desk, Key _key, KeyModifiers _modifiers)
+		{
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
+			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+		}
+
+		// Opened as the asset browser opens a tile set (its default editor command, no window named), the
+		// editor shows its properties with the sprite selector; 0 typed as the tile width is clamped to the
+		// model's range.
+		[Fact]
+		public void TheEditorOpenedFromTheAssetBrowserShowsItsPropertiesAndKeepsTheTileWidthInRange()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_tileSet: true);
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				var tileSet = (GMTileSet)project.Project.FindResourceByName("ts_tiles");
+				// the texture group rows' layout, which the skin keeps with the sprite editor's
+				string items = System.IO.Path.Combine(SolbeTec.Tests.CorePluginsTests.PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "ImageEditor.xml");
+				SolbeTec.GUI.Layout.LayoutManager.RegisterLayoutFile(items);
+
+				// (ResourcesHelper.OpenResourceEditors' call of the tile set's editor command)
+				Command.execute("open_tileset_editor", new List<ResourceBase> { tileSet }, null, null, null);
+				// the editor's properties window, opened with it: its button brings it to the front
+				var main = Assert.IsType<Window>(desk.Manager.ActiveWindow);
+				desk.Manager.AddWindow(main);
+				desk.Layout();
+				desk.Click(main.FindGadget<Button>("tileset_properties", true));
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow);
+				Assert.NotNull(window.FindGadget<ResourceButton>("sprite_select_button", true));
+				var width = window.FindGadget<NumericTextBox>("tile_width", true);
+
+				desk.Manager.AddWindow(window);
+				window.Left = window.Top = GUIMeasurement.NativePixels(0);
+				desk.Layout();
+				desk.Click(width);
+				Press(desk, Key.A, KeyModifiers.LeftControl);
+				desk.Manager.HandleKeyPressed('0');
+				desk.Manager.PostInput();
+				Press(desk, Key.Enter, KeyModifiers.None);
+
+				Assert.Equal(1, tileSet.tileWidth);
+				window.Close(eWindowCloseReason.Cancel);
+				SolbeTec.GUI.Layout.LayoutManager.UnregisterLayoutFile(items);
 			});
 		}
 	}
