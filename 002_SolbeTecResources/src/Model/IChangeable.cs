@@ -83,7 +83,7 @@ namespace SolbeTec.Resources
 	}
 
 	/// <summary>
-	/// A list whose changes are recorded for undo and reported to its Owner.
+	/// A list whose changes are recorded for undo and reported by its Owner, under the name its Owner holds it by.
 	/// </summary>
 	[CollectionDataContract]
 	public class ResourceList<T> : IList<T>, IReadOnlyList<T>, IList, IChangeable
@@ -105,7 +105,7 @@ namespace SolbeTec.Resources
 		{
 			if (!Recording) return;
 			StoreUndoCommand(_cmd);
-			Owner?.Throw_Change(null, this, true);
+			Owner?.Throw_Change(ResourceListExtensions.NameIn(Owner, this), null, true);
 		}
 
 		public T this[int index]
@@ -225,10 +225,13 @@ namespace SolbeTec.Resources
 	public static class ResourceListExtensions
 	{
 		public static ResourceList<T> ToResourceList<T>(this IEnumerable<T> _items) => new ResourceList<T>(_items);
+
+		/// <summary>The name of the property by which _owner holds _value (a list's change is reported under it).</summary>
+		internal static string NameIn(IChangeable _owner, object _value) => _owner.GetType().GetProperties().FirstOrDefault(_p => _p.PropertyType.IsInstanceOfType(_value) && _p.GetIndexParameters().Length == 0 && ReferenceEquals(_p.GetValue(_owner), _value))?.Name;
 	}
 
 	/// <summary>
-	/// A dictionary whose changes are recorded for undo and reported to its Owner.
+	/// A dictionary whose changes are recorded for undo and reported by its Owner, under the name its Owner holds it by.
 	/// </summary>
 	public class ResourceDictionary<K, V> : IDictionary<K, V>, IChangeable
 	{
@@ -245,7 +248,7 @@ namespace SolbeTec.Resources
 		{
 			if (ProjectInfo.Loading != null || ProjectInfo.Converting || EventsSuppressed) return;
 			StoreUndoCommand(_cmd);
-			Owner?.Throw_Change(null, this, true);
+			Owner?.Throw_Change(ResourceListExtensions.NameIn(Owner, this), null, true);
 		}
 
 		public V this[K key]
