@@ -48,6 +48,7 @@ namespace SolbeTec.GUI
         private eMouseButtons m_lastButtons;
         private int m_lastClickTime;
         private GUIBase m_lastClickGadget;
+        private (int x, int y) m_lastClickPos;
         // the press a drag may begin from, the dragged gadgets and the gadget the drag is over
         private (int x, int y)? m_dragFrom;
         private List<GUIBase> m_dragList;
@@ -448,9 +449,12 @@ namespace SolbeTec.GUI
                 m_dragFrom = (pressed & (eMouseButtons.Left | eMouseButtons.Middle)) != 0 ? (_mx, _my) : null;
                 OnGadgetLocked.Throw(over);
                 SetActiveGadget(over);
-                bool doubleClick = pressed.HasFlag(eMouseButtons.Left) && over == m_lastClickGadget && (Environment.TickCount - m_lastClickTime) <= DoubleClickTime;
+                // (two presses close together: as far apart as a press may move before it drags)
+                bool doubleClick = pressed.HasFlag(eMouseButtons.Left) && over == m_lastClickGadget && (Environment.TickCount - m_lastClickTime) <= DoubleClickTime
+                    && Math.Abs(_mx - m_lastClickPos.x) + Math.Abs(_my - m_lastClickPos.y) <= kDragStartDistance;
                 m_lastClickGadget = pressed.HasFlag(eMouseButtons.Left) ? over : null;
                 m_lastClickTime = Environment.TickCount;
+                m_lastClickPos = (_mx, _my);
                 // the gadget keeps the buttons pressed on it (SysFlags) until their release is sent
                 over.SysFlags |= (eSystemFlags)(long)pressed;
                 SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseDown(x, y, b));
