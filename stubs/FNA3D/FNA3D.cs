@@ -1,7 +1,10 @@
 // Stand-in for FNA3D (the renderer library, not to be had): the structs and calls the program uses.
 // Nothing is drawn: creating a device, texture or buffer hands back a fresh non-zero handle, every
-// other call does nothing, and the drawable size is the SDL window's size.
+// other call does nothing, and the drawable size is the SDL window's size. A texture keeps the data
+// set into it (four bytes a pixel, by rectangle and level) and hands it back on a read.
 using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 using SDL2;
@@ -233,21 +236,65 @@ namespace FNA3D
 
 		#region Textures and buffers
 
+		// Each texture's width, height and pixels of each level (four bytes a pixel, made on the first set).
+		private sealed class TextureData
+		{
+			public int width;
+			public int height;
+			public byte[][] levels;
+		}
+
+		private static readonly Dictionary<IntPtr, TextureData> s_textures = new Dictionary<IntPtr, TextureData>();
+
 		public static IntPtr FNA3D_CreateTexture2D(IntPtr device, SurfaceFormat format, int width, int height, int levelCount, byte isRenderTarget)
 		{
-			return NewHandle();
+			IntPtr texture = NewHandle();
+			TextureData t = new TextureData { width = width, height = height, levels = new byte[Math.Max(levelCount, 1)][] };
+			lock (s_textures)
+				s_textures[texture] = t;
+			return texture;
+		}
+
+		// Copies the rectangle between the texture's level and data (rows of w pixels), as far as both reach.
+		private static void CopyTextureData(IntPtr texture, int x, int y, int w, int h, int level, IntPtr data, int dataLength, bool set)
+		{
+			lock (s_textures)
+			{
+				if (data == IntPtr.Zero || !s_textures.TryGetValue(texture, out TextureData t) || level < 0 || level >= t.levels.Length)
+					return;
+				int levelWidth = Math.Max(t.width >> level, 1), levelHeight = Math.Max(t.height >> level, 1);
+				byte[] pixels = t.levels[level];
+				if (pixels == null && !set)
+					return;
+				pixels ??= t.levels[level] = new byte[levelWidth * levelHeight * 4];
+				for (int row = 0; row < h; row++)
+				{
+					int ty = y + row, x0 = Math.Max(x, 0), x1 = Math.Min(x + w, levelWidth);
+					int offset = (row * w + x0 - x) * 4, count = Math.Min((x1 - x0) * 4, dataLength - offset);
+					if (ty < 0 || ty >= levelHeight || count <= 0)
+						continue;
+					if (set)
+						Marshal.Copy(data + offset, pixels, (ty * levelWidth + x0) * 4, count);
+					else
+						Marshal.Copy(pixels, (ty * levelWidth + x0) * 4, data + offset, count);
+				}
+			}
 		}
 
 		public static void FNA3D_SetTextureData2D(IntPtr device, IntPtr texture, int x, int y, int w, int h, int level, IntPtr data, int dataLength)
 		{
+			CopyTextureData(texture, x, y, w, h, level, data, dataLength, true);
 		}
 
 		public static void FNA3D_GetTextureData2D(IntPtr device, IntPtr texture, int x, int y, int w, int h, int level, IntPtr data, int dataLength)
 		{
+			CopyTextureData(texture, x, y, w, h, level, data, dataLength, false);
 		}
 
 		public static void FNA3D_AddDisposeTexture(IntPtr device, IntPtr texture)
 		{
+			lock (s_textures)
+				s_textures.Remove(texture);
 		}
 
 		public static IntPtr FNA3D_GenVertexBuffer(IntPtr device, byte dynamic, BufferUsage usage, int sizeInBytes)
