@@ -52,7 +52,10 @@ namespace SolbeTec.Tests.Editors
 				mainThread.SetValue(null, Environment.CurrentManagedThreadId);
 				try { editor.FindGadget<Button>("font_regenerate").ClickButton(); }
 				finally { mainThread.SetValue(null, started); }
-				Assert.True(new FileInfo(page).Length > 0);
+				// the page holds inked pixels where the font places its glyph for '8'
+				var image = SolbeTec.Core.Utils.TelvoTia.FromFilename(page);
+				var eight = font.glyphs['8'];
+				Assert.Contains(System.Linq.Enumerable.Range(0, eight.w * eight.h), _i => image.GetPixelsUint()[(eight.y + _i / eight.w) * image.Width + eight.x + _i % eight.w] >> 24 != 0);
 				((Window)editor).Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
 		}

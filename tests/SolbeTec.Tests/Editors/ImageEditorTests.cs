@@ -92,6 +92,57 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// A pencil stroke drawn with the mouse through the window manager reaches the layer and frame PNGs the
+		// project's save writes.
+		[Fact]
+		public void APencilStrokeDrawnWithTheMouseIsSavedInTheLayerAndFramePngs()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				void Frame()
+				{
+					desk.Manager.UpdateLayout(1024, 768);
+					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+				}
+				Frame();
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				var found = new List<GUIBase>();
+				root.FindGadgets(ref found, _g => _g is Button && _g.Tag?.GetType().Name == "PaintbrushTool");
+				((Button)found.First()).OnButtonClick.Throw();
+				var panels = new List<GUIBase>();
+				root.FindGadgets(ref panels, _g => _g.GetType().Name == "PaintPanel");
+				GUIBase canvas = panels.First(), image = (GUIBase)((dynamic)canvas).m_image;
+				// the desktop's mouse at an image pixel's centre
+				void Mouse(int _px, int _py, eMouseButtons _buttons)
+				{
+					float scale = canvas.Layout.ClipScale;
+					rect r = image.AbsoluteContentRect;
+					desk.Manager.HandleMouse((int)(r.x + (_px + 0.5f) * scale), (int)(r.y + (_py + 0.5f) * scale), _buttons);
+					Frame();
+				}
+				// along the middle row
+				int y = sprite.height / 2, at = y * sprite.width + 1;
+				Mouse(0, y, eMouseButtons.None);
+				Mouse(0, y, eMouseButtons.Left);
+				Mouse(3, y, eMouseButtons.Left);
+				Mouse(3, y, eMouseButtons.None);
+				dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
+				uint ink = (uint)bitmap.Data[at];
+				Assert.NotEqual(0u, ink >> 24);
+
+				bool? saved = null;
+				SolbeTec.IDE.SaveProjectIncremental((_ok, _) => saved = _ok);
+				SpinWait.SpinUntil(() => { desk.Manager.Tick(); return saved != null; }, TimeSpan.FromSeconds(30));
+				Assert.True(saved);
+				GMSpriteFrame frame = sprite.frames[0];
+				string layerPng = frame.adapter<GMSpriteFrameAdapter>().GetLayerPath(sprite.layers[0]);
+				Assert.Equal(ink, TelvoTia.FromFilename(layerPng).GetPixelsUint()[at]);
+				Assert.Equal(ink, TelvoTia.FromFilename(frame.GetFullCompositePath()).GetPixelsUint()[at]);
+			});
+		}
+
 		[Fact]
 		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
 		{

@@ -62,6 +62,8 @@ namespace SolbeTec.Core.Utils
 					image = new ImageRef(key, _readOnly);
 					ms_images[key] = image;
 				}
+				else if (!_readOnly)
+					image.ReadOnly = false;
 			}
 			image.IncRefCount();
 			return image;

@@ -44,7 +44,7 @@ namespace SolbeTec.Core.Utils
 		public bool ReadOnly
 		{
 			get;
-			private set;
+			internal set;
 		}
 		
 		public AnimatedImageInfo AnimatedImageInfo
