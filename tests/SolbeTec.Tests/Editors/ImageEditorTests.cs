@@ -99,11 +99,15 @@ namespace SolbeTec.Tests.Editors
 		{
 			InImageEditor((desk, project, sprite, editor) =>
 			{
+				// a frame of the main loop: layout, then the frame's processing (where the editor hands its drawing on)
 				void Frame()
 				{
 					desk.Manager.UpdateLayout(1024, 768);
-					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(16));
+					desk.Manager.Process(TimeSpan.FromMilliseconds(16));
 				}
+				// IDE.Initialise's keyboard state (the frame gallery reads held keys)
+				KeyboardManager.Initialise();
 				Frame();
 				GUIBase root = (GUIBase)editor.LayerView.m_tree;
 				while (root.parent != null)
