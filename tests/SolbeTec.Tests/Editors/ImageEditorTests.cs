@@ -23,8 +23,9 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class ImageEditorTests
 	{
-		/// <summary>The image editor opened through its command on the project's sprite spr_enemy (given a layer), its first frame loaded, on a desktop of its own.</summary>
-		private static void InImageEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic> _test)
+		/// <summary>The image editor opened through its command on the project's sprite spr_enemy (given a layer, or with
+		/// _savedLayer its frame and layer saved before), its first frame loaded, on a desktop of its own.</summary>
+		private static void InImageEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic> _test, bool _savedLayer = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -38,11 +39,12 @@ namespace SolbeTec.Tests.Editors
 				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject();
+				using var project = new IdeProject(_spriteLayer: _savedLayer);
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				// the layer a sprite made in the IDE has (the project's sprite file lists none)
-				sprite.adapter<GMSpriteAdapter>().AddLayer();
+				if (!_savedLayer)
+					sprite.adapter<GMSpriteAdapter>().AddLayer();
 				// the plugin's own copy of its assembly: its types reached by name
 				dynamic editor = Command.execute("open_image_editor", sprite);
 				Assert.NotNull(editor);
@@ -92,8 +94,8 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		// A pencil stroke drawn with the mouse through the window manager reaches the layer and frame PNGs the
-		// project's save writes.
+		// A pencil stroke drawn with the mouse through the window manager on a saved sprite reaches the layer and
+		// frame PNGs the project's save writes.
 		[Fact]
 		public void APencilStrokeDrawnWithTheMouseIsSavedInTheLayerAndFramePngs()
 		{
@@ -134,8 +136,10 @@ namespace SolbeTec.Tests.Editors
 				Mouse(3, y, eMouseButtons.None);
 				dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
 				uint ink = (uint)bitmap.Data[at];
-				Assert.NotEqual(0u, ink >> 24);
+				// not the saved green
+				Assert.NotEqual(0xFF00FF00u, ink);
 
+				// the project's save (its end comes back on the main loop's tick)
 				bool? saved = null;
 				SolbeTec.IDE.SaveProjectIncremental((_ok, _) => saved = _ok);
 				SpinWait.SpinUntil(() => { desk.Manager.Tick(); return saved != null; }, TimeSpan.FromSeconds(30));
@@ -144,7 +148,7 @@ namespace SolbeTec.Tests.Editors
 				string layerPng = frame.adapter<GMSpriteFrameAdapter>().GetLayerPath(sprite.layers[0]);
 				Assert.Equal(ink, TelvoTia.FromFilename(layerPng).GetPixelsUint()[at]);
 				Assert.Equal(ink, TelvoTia.FromFilename(frame.GetFullCompositePath()).GetPixelsUint()[at]);
-			});
+			}, true);
 		}
 
 		[Fact]

@@ -55,7 +55,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_tileSet">when true, the project also holds a tile set ts_tiles of 16x16 tiles on a sprite spr_tiles (one 32x16 frame)</param>
 		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
 		/// <param name="_filterDef">when given, the project's included files hold this room effect definition (datafiles/filterdef.json)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null)
+		/// <param name="_spriteLayer">when true, spr_enemy holds one green frame f0 of one layer l0, as the IDE saves them (layer and frame PNGs)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -93,7 +94,15 @@ namespace SolbeTec.Tests.GoTo
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
   ""parent"": {Link("Game", "Game.yyp")} }}");
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
-  ""width"": 16, ""height"": 16, ""frames"": [], ""layers"": [], ""parent"": {Link("Game", "Game.yyp")} }}");
+  ""width"": 16, ""height"": 16, ""frames"": [{(!_spriteLayer ? "" : @"{ ""resourceType"": ""GMSpriteFrame"", ""resourceVersion"": ""1.1"", ""name"": ""f0"" }")}],
+  ""layers"": [{(!_spriteLayer ? "" : @"{ ""resourceType"": ""GMImageLayer"", ""resourceVersion"": ""1.0"", ""name"": ""l0"", ""displayName"": ""default"", ""visible"": true, ""opacity"": 100.0 }")}],
+  ""parent"": {Link("Game", "Game.yyp")} }}");
+			if (_spriteLayer)
+				foreach (string png in new[] { "sprites/spr_enemy/f0.png", "sprites/spr_enemy/layers/f0/l0.png" })
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, png)));
+					File.WriteAllBytes(Path.Combine(Dir, png), TelvoTia.GetBinaryPNG(16, 16, Enumerable.Repeat(0xFF00FF00u, 16 * 16).ToArray()));
+				}
 
 			if (_otherScript != null)
 			{

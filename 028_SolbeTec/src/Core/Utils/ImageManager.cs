@@ -51,7 +51,7 @@ namespace SolbeTec.Core.Utils
 		/// <summary>
 		/// The shared image of the file, with one more reference taken.
 		/// </summary>
-		public static ImageRef Load(string _filename, bool _readOnly = true)
+		public static ImageRef Load(string _filename, bool _readOnly = false)
 		{
 			string key = Key(_filename);
 			ImageRef image;
@@ -62,8 +62,6 @@ namespace SolbeTec.Core.Utils
 					image = new ImageRef(key, _readOnly);
 					ms_images[key] = image;
 				}
-				else if (!_readOnly)
-					image.ReadOnly = false;
 			}
 			image.IncRefCount();
 			return image;

@@ -44,7 +44,7 @@ namespace SolbeTec.Core.Utils
 		public bool ReadOnly
 		{
 			get;
-			internal set;
+			private set;
 		}
 		
 		public AnimatedImageInfo AnimatedImageInfo
