@@ -23,8 +23,9 @@ namespace SolbeTec.Tests.Editors
 	[Collection("CoreOS SDL")]
 	public class ImageEditorTests
 	{
-		/// <summary>The image editor opened through its command on the project's sprite spr_enemy (given a layer), its first frame loaded, on a desktop of its own.</summary>
-		private static void InImageEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic> _test)
+		/// <summary>The image editor opened through its command on the project's sprite spr_enemy (given a layer, or with
+		/// _savedLayer its frame and layer saved before), its first frame loaded, on a desktop of its own.</summary>
+		private static void InImageEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic> _test, bool _savedLayer = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -38,11 +39,12 @@ namespace SolbeTec.Tests.Editors
 				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject();
+				using var project = new IdeProject(_spriteLayer: _savedLayer);
 				var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy");
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				// the layer a sprite made in the IDE has (the project's sprite file lists none)
-				sprite.adapter<GMSpriteAdapter>().AddLayer();
+				if (!_savedLayer)
+					sprite.adapter<GMSpriteAdapter>().AddLayer();
 				// the plugin's own copy of its assembly: its types reached by name
 				dynamic editor = Command.execute("open_image_editor", sprite);
 				Assert.NotNull(editor);
@@ -90,6 +92,63 @@ namespace SolbeTec.Tests.Editors
 				dialog.FindGadget<Button>("button_cancel").OnButtonClick.Throw();
 				Assert.True(dialog.Closing);
 			});
+		}
+
+		// A pencil stroke drawn with the mouse through the window manager on a saved sprite reaches the layer and
+		// frame PNGs the project's save writes.
+		[Fact]
+		public void APencilStrokeDrawnWithTheMouseIsSavedInTheLayerAndFramePngs()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				// a frame of the main loop: layout, then the frame's processing (where the editor hands its drawing on)
+				void Frame()
+				{
+					desk.Manager.UpdateLayout(1024, 768);
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(16));
+					desk.Manager.Process(TimeSpan.FromMilliseconds(16));
+				}
+				// IDE.Initialise's keyboard state (the frame gallery reads held keys)
+				KeyboardManager.Initialise();
+				Frame();
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				var found = new List<GUIBase>();
+				root.FindGadgets(ref found, _g => _g is Button && _g.Tag?.GetType().Name == "PaintbrushTool");
+				((Button)found.First()).OnButtonClick.Throw();
+				var panels = new List<GUIBase>();
+				root.FindGadgets(ref panels, _g => _g.GetType().Name == "PaintPanel");
+				GUIBase canvas = panels.First(), image = (GUIBase)((dynamic)canvas).m_image;
+				// the desktop's mouse at an image pixel's centre
+				void Mouse(int _px, int _py, eMouseButtons _buttons)
+				{
+					float scale = canvas.Layout.ClipScale;
+					rect r = image.AbsoluteContentRect;
+					desk.Manager.HandleMouse((int)(r.x + (_px + 0.5f) * scale), (int)(r.y + (_py + 0.5f) * scale), _buttons);
+					Frame();
+				}
+				// along the middle row
+				int y = sprite.height / 2, at = y * sprite.width + 1;
+				Mouse(0, y, eMouseButtons.None);
+				Mouse(0, y, eMouseButtons.Left);
+				Mouse(3, y, eMouseButtons.Left);
+				Mouse(3, y, eMouseButtons.None);
+				dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
+				uint ink = (uint)bitmap.Data[at];
+				// not the saved green
+				Assert.NotEqual(0xFF00FF00u, ink);
+
+				// the project's save (its end comes back on the main loop's tick)
+				bool? saved = null;
+				SolbeTec.IDE.SaveProjectIncremental((_ok, _) => saved = _ok);
+				SpinWait.SpinUntil(() => { desk.Manager.Tick(); return saved != null; }, TimeSpan.FromSeconds(30));
+				Assert.True(saved);
+				GMSpriteFrame frame = sprite.frames[0];
+				string layerPng = frame.adapter<GMSpriteFrameAdapter>().GetLayerPath(sprite.layers[0]);
+				Assert.Equal(ink, TelvoTia.FromFilename(layerPng).GetPixelsUint()[at]);
+				Assert.Equal(ink, TelvoTia.FromFilename(frame.GetFullCompositePath()).GetPixelsUint()[at]);
+			}, true);
 		}
 
 		[Fact]

@@ -51,7 +51,7 @@ namespace SolbeTec.Core.Utils
 		/// <summary>
 		/// The shared image of the file, with one more reference taken.
 		/// </summary>
-		public static ImageRef Load(string _filename, bool _readOnly = true)
+		public static ImageRef Load(string _filename, bool _readOnly = false)
 		{
 			string key = Key(_filename);
 			ImageRef image;
