@@ -13,7 +13,7 @@ namespace SolbeTec.TextEditor2 {
 		
 		public const String ThemeNamespace = "cloud.Code Editor 2.Theme";
 
-		[Prefs(ThemeNamespace + ".font", 1, "Font", "codeeditor_font", ePrefType.font2)]
+		[Prefs(ThemeNamespace + ".font", 1, "Font", "codeeditor_font", ePrefType.font)]
 		public FontFaceInfo Font { get; set; }
 
 		private string fontName;

@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Tests.CorePluginsTests;
@@ -74,6 +76,54 @@ namespace SolbeTec.Tests.MiscPlugins
 				Type(misc, tolerance, "9x9999");
 				Press(misc, Key.Enter, KeyModifiers.None);
 				Assert.Equal("60000", tolerance.Text);
+			});
+		}
+
+		// Preferences › Code Editor 2 › Theme, its nodes clicked: a scope added with the code colours page's add button
+		// is listed on the page, and OK saves it in the theme the code editor uses, whose name is the page's preference
+		[Fact]
+		public void AScopeAddedOnTheCodeColoursPageIsSavedInTheEditorsTheme()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				SolbeTec.Tests.TextEditor.CodeEditor2Tests.SetUpCodeEditor(misc.Dir);
+				// IDE.Initialise's shortcut manager (a text box asks it for the held keys), once per process
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				// the code editor's feature, as the signed configuration's macro gives it
+				var features = typeof(SolbeTec.IDE).GetField("DefaultFeaturesEnabled", BindingFlags.NonPublic | BindingFlags.Static);
+				MacroExpansion.Add("feature_flags_enable", "code-editor");
+				features.SetValue(null, null);
+				try
+				{
+					Command.execute("open_prefs_tree");
+					foreach (string node in new[] { "Code Editor 2", "Theme" })
+					{
+						var labels = new List<GUIBase>();
+						misc.Pump(() => { labels.Clear(); misc.Find<TreeView>("settings_tree").FindGadgets(ref labels, _g => (_g as Label)?.LocalisationCaption == node); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+						misc.Click(labels[0]);
+					}
+					misc.Pump(() => misc.Find<Button>("btnAddScope") is Button b && b.AbsoluteContentRect.w > 0);
+					misc.Click(misc.Find<Button>("btnAddScope"));
+					misc.Pump(() => misc.Find<TextBox>("tbScopes") is TextBox t && t.AbsoluteContentRect.w > 0);
+					misc.Click(misc.Find<TextBox>("tbScopes"));
+					foreach (char c in "keyword.tests")
+						misc.Desk.Manager.HandleKeyPressed(c);
+					misc.Click(misc.Find<Button>("btnOK"));
+					var rows = new List<GUIBase>();
+					misc.Find<Grid>("gridScopes").FindGadgets(typeof(Label2), rows);
+					Assert.Contains(rows, _l => ((Label2)_l).Caption.EndsWith(" - keyword.tests"));
+					misc.Click(misc.Find<Button>("pref_ok_button"));
+					Assert.Contains(TextEditorPanel.Theme.TmTheme.Rules, _r => _r.Scope == "keyword.tests");
+					Assert.Contains("keyword.tests", File.ReadAllText(TextEditorPanel.Theme.TmTheme.Path));
+					// the page's value is the theme's name, the preference the editor takes its theme from
+					Assert.Equal(TextEditorPanel.Theme.TmTheme.Name, PreferencesManager.Get<string>("cloud.Code Editor 2.Theme.themeName"));
+				}
+				finally
+				{
+					MacroExpansion.Remove("feature_flags_enable");
+					features.SetValue(null, null);
+				}
 			});
 		}
 

@@ -26,7 +26,7 @@ namespace SolbeTec.Tests.TextEditor
 </array></dict></plist>";
 
 		/// <summary>The code editor set up as at start-up, once per process.</summary>
-		private static void SetUpCodeEditor(string _dir)
+		internal static void SetUpCodeEditor(string _dir)
 		{
 			if (TextEditorPanel.IsInitialized)
 				return;

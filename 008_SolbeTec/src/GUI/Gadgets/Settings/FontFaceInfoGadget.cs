@@ -55,6 +55,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             GridColumnLayout[0] = new GridLayout(100, eGridLayoutMode.Percentage, false);
             GridRowLayout[0] = new GridLayout(88, eGridLayoutMode.Pixel, true);
+            // The grid does not size itself to its row: without a height the row filled its node in
+            // the preferences window and grew every frame.
+            Height = new GUIAlignmentInput(88, eGUIAlignmentMode.Pixel, true);
 
             MarginTop = new GUIAlignmentInput(6, eGUIAlignmentMode.Pixel, true);
 

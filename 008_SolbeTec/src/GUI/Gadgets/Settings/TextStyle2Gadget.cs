@@ -18,7 +18,7 @@ using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 /// <summary>
 ///     Core [Text Style] gadget used to edit the syntax highlighting theme scopes.
 /// </summary>
-[SettingsGadget(ePrefType.font2, typeof(string))]
+[SettingsGadget(ePrefType.textMateTheme, typeof(string))]
 public class TextStyle2Gadget : Grid, ISettingsGadget
 {
     private TextMateTheme editableDefaultTheme;
