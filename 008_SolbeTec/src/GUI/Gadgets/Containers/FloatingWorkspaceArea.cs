@@ -25,6 +25,10 @@ namespace SolbeTec.GUI.Gadgets.Containers
         {
             Settings = _settings;
             HandleMouseEvents = false;
+            // placed at its canvas gadget's origin; the room editor rescales these on a zoom
+            Left = GUIMeasurement.ZeroNativePixels;
+            Top = GUIMeasurement.ZeroNativePixels;
+            MarginLeft = GUIMeasurement.ZeroNativePixels;
             Chain = new WorkspaceChain();
             Chain.Left = GUIMeasurement.ZeroNativePixels;
             Chain.Top = GUIMeasurement.ZeroNativePixels;
