@@ -60,15 +60,15 @@ namespace FendaRen
             return ms_clipboard ??= new Clipboard(null);
         }
 
-        /// <summary>The document open on a file, compared by its collapsed path; null if none.</summary>
+        /// <summary>The document open on a file, given by its path or its path with macros (${project_dir}); null if none.</summary>
         public Document GetDocument(string _fileName)
         {
             if (_fileName == null)
             {
                 return null;
             }
-            string collapsed = MacroExpansion.Collapse("${project_dir}", _fileName);
-            return m_documents.Find(_d => _d.SourceFile == collapsed);
+            string expanded = MacroExpansion.Expand(_fileName);
+            return m_documents.Find(_d => _d.SourceFile == _fileName || _d.SourceFile == expanded);
         }
 
         /// <summary>The document open on a resource (or sub-resource); null if none.</summary>
