@@ -369,8 +369,6 @@ namespace SolbeTec.Resources
 		public ResourceBase OwnerResource => OwnerRoom;
 		public GMRoom OwnerRoom { get { for (ResourceBase r = parent; r != null; r = r.parent) if (r is GMRoom room) return room; return null; } }
 
-		public override bool NameMustBeUnique() => false;
-
 		/// <summary>Keeps the values taken from the parent item as its own and stops following it.</summary>
 		public void BreakInheritance()
 		{
