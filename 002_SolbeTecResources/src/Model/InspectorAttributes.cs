@@ -116,6 +116,7 @@ namespace SolbeTec.Inspector
 
 		public object GetValue(object _target)
 		{
+			_target = ProxyTarget(_target);
 			if (AttachedProperty != null) return AttachedProperty.GetValue(_target);
 			if (AttachedField != null) return AttachedField.GetValue(_target);
 			return null;
@@ -123,8 +124,17 @@ namespace SolbeTec.Inspector
 
 		public void SetValue(object _value, object _target)
 		{
+			_target = ProxyTarget(_target);
 			if (AttachedProperty != null) AttachedProperty.SetValue(_target, _value);
 			else if (AttachedField != null) AttachedField.SetValue(_target, _value);
+		}
+
+		/// <summary>A proxy's own property is invoked on the proxy, pointed at _target first.</summary>
+		private object ProxyTarget(object _target)
+		{
+			if (ProxyObject == null) return _target;
+			ProxyObject.Target = _target;
+			return ProxyObject;
 		}
 
 		public bool IsReadOnly()
