@@ -319,7 +319,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         private void OnConfigChanged(string _config)
         {
-            ChangeConfig();
+            SetTitle();
         }
 
         private void SaveProjectLayout(XmlDocument xmlDoc, XmlElement layoutNode)
