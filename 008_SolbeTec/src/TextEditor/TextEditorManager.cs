@@ -954,6 +954,8 @@ namespace SolbeTec.TextEditor
             if (!string.IsNullOrEmpty(_filename))
             {
                 Document doc = TheCodeEditor.GetDocument(_filename);
+                // (written under its full path: an instance's is given as ${project_dir}/...)
+                _filename = MacroExpansion.Expand(_filename);
                 if (doc != null)
                 {
                     if (doc.Modified || _bForceSave)
