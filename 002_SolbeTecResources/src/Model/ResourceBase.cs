@@ -339,12 +339,13 @@ namespace SolbeTec.Resources
 		public virtual bool ReferencedByName() => true;
 
 		/// <summary>
-		/// Checks a new name and moves the files of a live resource to it (directory and .yy).
+		/// Checks a new name and moves the files of a live resource to it (directory and .yy); a part
+		/// of a project that is not itself one of its assets (a room's instance) is checked too.
 		/// </summary>
 		protected virtual bool Rename(string _newName)
 		{
 			if (string.IsNullOrWhiteSpace(_newName)) return false;
-			if (!IsActive || mName == null) return true;
+			if (!IsActive && project == null || mName == null) return true;
 			if (project?.isReadOnly == true) return true;
 
 			ValidateResourceName validator = (SerialiseInfo.GetMetaData(GetType().Name) as ResourceMetaData)?.nameValidator;
