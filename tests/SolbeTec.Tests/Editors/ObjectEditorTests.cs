@@ -105,6 +105,52 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
 
+		// The variables window's add button shows the new variable's row (the skin's row layout is
+		// the row type the window makes), saved with the object; a child's window shows it inherited.
+		[Fact]
+		public void AVariableAddedIsShownSavedAndInheritedByAChild()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_otherObject: "obj_base");
+				var parent = (GMObject)project.Project.FindResourceByName("obj_base");
+				var child = (GMObject)project.Project.FindResourceByName("obj_player");
+				child.parentObjectId = parent;
+				var windows = new List<Window>();
+				// the object's editor opened by its command; its Variables button opens the variables window
+				GUIBase Variables(GMObject _object)
+				{
+					object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { _object });
+					var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+					windows.Add(editor);
+					editor.FindGadget<Button>("properties_button").ClickButton();
+					var variables = (Window)module.GetType().GetField("m_variablesWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+					windows.Insert(0, variables);
+					return variables.FindGadget<TableGadget>("table_properties", true);
+				}
+				try
+				{
+					GUIBase table = Variables(parent);
+					table.GetParentWindow().FindGadget<Button>("btn_add_property", true).ClickButton();
+					GMObjectProperty variable = Assert.Single(parent.properties);
+					var row = Assert.IsType<VariableTableRow>(Assert.Single(((TableGadget)table).GetRows()));
+					Assert.Equal(variable.varName, row.FindGadget<SolbeTec.DnD.Arguments.DnDExpressionInput>("expr_name").TextBox.Text);
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { parent });
+					Assert.Contains("\"" + variable.varName + "\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_base", "obj_base.yy")));
+
+					var inherited = Assert.IsType<InheritedVariableTableRow>(Assert.Single(((TableGadget)Variables(child)).GetRows()));
+					Assert.Equal(variable.varName, inherited.FindGadget<Label>("label_name").Caption);
+				}
+				finally
+				{
+					windows.ForEach(_w => _w.Close(eWindowCloseReason.Cancel));
+				}
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
+		}
+
 		[Fact]
 		public void AnObjectSavedAloneWritesItsFile()
 		{

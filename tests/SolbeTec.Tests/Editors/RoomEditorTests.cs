@@ -229,6 +229,57 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// The instance's properties window opens on the room at the zoom it opened at (fitted to its
+		// tab), and its creation code typed into code editor 1 is written as the project saves.
+		[Fact]
+		public void AnInstancesPropertiesOpenAtTheRoomsZoomAndItsCreationCodeIsSaved()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				// the preferences' load, which sets code editor 1 up; new code is code
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				_project.Project.defaultScriptType = eDefaultScriptType.GML;
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
+				GMRInstance instance = Assert.Single(layer.instances);
+				Assert.NotEqual(1f, ((GUIBase)((dynamic)_module).RoomEditArea).Layout.ClipScale);
+
+				Command.execute("open_item_properties", new List<ResourceBase> { instance });
+				Window properties = ((GUIBase)((dynamic)_module).RoomEditArea).FindGadget<Window>("instance_properties", true);
+				properties.FindGadget<Button>("instance_creationcode", true).ClickButton();
+				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)((GUIBase)((dynamic)_module).RoomEditArea).FindGadget<SolbeTec.GUI.Gadgets.Documents.DocumentTabItem>("text_editor_tab", true);
+				var input = new global::FendaRen.Input.InputState();
+				input.KeyEvents.AddRange("hp = 3;".Select(_c => new global::FendaRen.Input.KeyPressEvent(_c)));
+				SolbeTec.TextEditor.TextEditorManager.ProcessInput(tab.GetDocument(), input);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.Equal("hp = 3;", File.ReadAllText(Path.Combine(_project.Dir, "rooms", "rm_edit", $"InstanceCreationCode_{instance.name}.gml")));
+				CodePublisher.SetActive(false);
+			});
+		}
+
+		// A second instance given the first one's name in its name box keeps its own.
+		[Fact]
+		public void ASecondInstanceGivenTheFirstsNameIsRefused()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
+				Assert.Equal(2, layer.instances.Count);
+				GMRInstance hen = layer.instances[0], cow = layer.instances[1];
+				string cowName = cow.name;
+
+				Command.execute("open_item_properties", new List<ResourceBase> { cow });
+				var boxes = new List<GUIBase>();
+				((GUIBase)((dynamic)_module).RoomEditArea).FindGadgets(typeof(TextBox), boxes, true, true);
+				var name = (TextBox)boxes.Single(_b => _b.BindPropertyName == "name" && ((TextBox)_b).Text == cowName);
+				name.Text = hen.name;
+				name.OnTextUpdated.Throw(hen.name);
+				Assert.Equal(cowName, cow.name);
+			});
+		}
+
 		[Fact]
 		public void AnInstancePlacedIsListedWithItsObjectsName()
 		{
@@ -508,6 +559,38 @@ namespace SolbeTec.Tests.Editors
 					inspector.Dispose();
 				}
 			}, _filterDef: @"{ ""name"": ""tint"", ""displayname"": ""Tint"", ""type"": ""filter"", ""parameters"": [] }");
+		}
+
+		// The room's width in the inspector (a row of the room editor's inspector extension) shows the
+		// room's; a width typed there is the room's and is saved with it.
+		[Fact]
+		public void ARoomWidthTypedIntoTheInspectorIsSaved()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				SolbeTec.Inspector.InspectorLayout.Initialise();
+				var inspector = SolbeTec.Tests.MiscPlugins.MarketplaceTests.Module<SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule>();
+				// the inspector's extensions, as the IDE's start-up loads them (the room editor's among them)
+				SolbeTec.Inspector.InspectorAssetExtManager.Initialise();
+				Command.execute("LoadAssetExtensions");
+				try
+				{
+					// a press on the room's tab inspects the room
+					((TabItem)((dynamic)_module).RoomTab).OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
+					var boxes = new List<GUIBase>();
+					inspector.m_inspectorPanel.FindGadgets(typeof(NumericTextBox), boxes, true, true);
+					var width = (NumericTextBox)boxes.Single(_b => ((NumericTextBox)_b).Text == "640");
+					width.TextBox.Text = "800";
+					width.TextBox.OnTextUpdated.Throw("800");
+					Assert.Equal(800, _room.roomSettings.Width);
+					Assert.Equal(800, SavedAndLoadedBack(_project).roomSettings.Width);
+				}
+				finally
+				{
+					inspector.Dispose();
+				}
+			});
 		}
 
 		// The project closed with the room's editor open closes the editor, its place kept in the

@@ -50,5 +50,39 @@ namespace SolbeTec.Tests.MiscPlugins
 				finally { StyleManager.Unload(styles).wait(); }
 			});
 		}
+
+		// The audio groups' window (manage_audio_groups) opens; a group its add button makes takes
+		// the sound picked in the asset explorer, and the sound is saved in it.
+		[Fact]
+		public void AnAudioGroupMadeAndASoundPutInItIsSaved()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string styles = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "MiscProject.json");
+				StyleManager.Load(styles).wait();
+				try
+				{
+					if (KeyboardShortcutManager.CurrentCombo == null)
+						KeyboardShortcutManager.Initialize();
+					var sound = new GMSound { name = "snd_bell" };
+					misc.Project.Project.AddResource(sound);
+					misc.Desk.Manager.OpenLocalisedWorkspaceTab("AudioGroups_Title");
+					Command.execute("manage_audio_groups");
+					misc.Pump(() => misc.Find<Button>("btn_addnew") != null);
+					misc.Click(misc.Find<Button>("btn_addnew"));
+					GMAudioGroup group = misc.Project.Project.AudioGroups.Last();
+
+					misc.Click(misc.Find<Button>("btn_explorer"));
+					var items = new List<GUIBase>();
+					misc.Pump(() => { items.Clear(); misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).ToList().ForEach(_w => _w.FindGadgets(typeof(ListViewItem), items, true, true)); return items.Any(_i => _i.Tag == sound); });
+					misc.Click(items.First(_i => _i.Tag == sound));
+					Assert.Same(group, sound.audioGroupId);
+
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { sound });
+					Assert.Contains("\"" + group.name + "\"", File.ReadAllText(Path.Combine(misc.Project.Dir, "sounds", "snd_bell", "snd_bell.yy")));
+				}
+				finally { StyleManager.Unload(styles).wait(); }
+			});
+		}
 	}
 }
