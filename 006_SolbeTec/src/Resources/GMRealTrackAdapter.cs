@@ -135,8 +135,9 @@ namespace SolbeTec.Resources
         {
           m_cachedpoints = (IDictionary<int, IList<SolbeTec.Core.Utils.point>>) new Dictionary<int, IList<SolbeTec.Core.Utils.point>>(3);
         }
-        // The computed points are cached per channel until clearCache empties the cache.
-        m_cachedpoints[_channel] = (IList<SolbeTec.Core.Utils.point>) m_curve.ComputePoints(1, false);
+        // The computed points are cached per channel until clearCache empties the cache; each
+        // channel keeps its own copy, as the curve refills one list on every compute.
+        m_cachedpoints[_channel] = (IList<SolbeTec.Core.Utils.point>) new List<SolbeTec.Core.Utils.point>(m_curve.ComputePoints(1, false));
         succeeded = true;
       }
     }

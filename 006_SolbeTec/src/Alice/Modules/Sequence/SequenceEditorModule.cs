@@ -145,6 +145,12 @@ namespace Alice.Modules.Sequence
 
 			// the canvas and the dope sheet colour new tracks from one randomizer
 			Canvas.TrackColourRandomizer = DopeSheet.TrackColourRandomizer = new HSVColourRandomizer();
+			// a move, scale or turn ended on the canvas is recorded by its items: with auto-record into keys, else as
+			// pending changes, which the dope sheet's parameter rows show and new keys take; a row's change (or its
+			// reset once keyed) moves the canvas item back
+			Canvas.OnApplyAutoRecord.DoEveryTime(() => { Canvas.OnPreRecordSequenceState.Throw(); Canvas.OnRecordSequenceState.Throw(Canvas.AutoRecord); Canvas.OnPostRecordSequenceState.Throw(); });
+			Canvas.OnCanvasItemDeltasChanged.DoEveryTime((_item, _parameter, _channel, _value) => DopeSheet.CanvasItemParameterDeltasUpdated(_item.Track, _parameter, _channel, _value));
+			DopeSheet.OnTrackDeltaUpdated.DoEveryTime((_track, _parameter, _channel, _value) => Canvas.TrackParameterDeltasUpdated(_track, _parameter, _channel, _value, Canvas.AutoRecord));
 			Window.ClientPanel.AddChildGadget(grid);
 
 			Ide.WindowManager.AddChainRoot(Window, _workspace);
