@@ -233,6 +233,60 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
+		[Fact]
+		public void KeysAddedAtTwoFramesForTwoPositionsOfTheSpriteAreSavedWithThosePositions()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_keys");
+				var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = project.Project.FindResourceByName("spr_enemy") }, null, 0);
+				var track = Assert.Single(sequence.tracks);
+				var position = track.adapter<GMTrackAdapter>().getParameterByName("position");
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+				WindowManager.OnProcess.Throw(TimeSpan.Zero);
+				var item = canvas.FindCanvasItem(track);
+				canvas.PanToArea(item.GlobalBounds);
+				desk.Manager.UpdateLayout(1280, 800);
+				rect bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
+				int x = (int)(canvas.AbsoluteContentRect.x + bounds.x + bounds.w / 2), y = (int)(canvas.AbsoluteContentRect.y + bounds.y + bounds.h / 2);
+
+				// at frame 0 the sprite clicked, (40,25) typed into its edit panel's boxes and the position row keyed (its menu's Add key)
+				Click(desk, new rect(x, y, 1, 1));
+				Click(desk, canvas.ActiveToolbox.FindGadget<ToggleButton>("btn_edit").AbsoluteContentRect);
+				var panel = Assert.Single(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<CanvasItemEditWindow>());
+				Type(desk, panel.FindGadget<NumericTextBox>("txt_x"), "40");
+				Type(desk, panel.FindGadget<NumericTextBox>("txt_y"), "25");
+				dopeSheet.AddKey(0, new List<GMBaseTrack> { position }, false);
+				// at frame 45 (typed into the head box) the sprite dragged with the mouse by (50,40) pixels (from its first step) and keyed
+				Type(desk, dopeSheet.FindGadget<NumericTextBox>("head_position"), "45");
+				Frame(desk);
+				bounds = canvas.ChildRectToGadgetRect(item.GlobalBounds);
+				x = (int)(canvas.AbsoluteContentRect.x + bounds.x + bounds.w / 2);
+				y = (int)(canvas.AbsoluteContentRect.y + bounds.y + bounds.h / 2);
+				foreach (var (dx, dy, buttons) in new[] { (0, 0, eMouseButtons.None), (0, 0, eMouseButtons.Left), (1, 0, eMouseButtons.Left), (51, 40, eMouseButtons.Left), (51, 40, eMouseButtons.None) })
+				{
+					desk.Manager.HandleMouse(x + dx, y + dy, buttons);
+					desk.Manager.UpdateLayout(1280, 800);
+				}
+				dopeSheet.AddKey(45, new List<GMBaseTrack> { position }, false);
+				// (keyed, the sprite stands where it was let go, its pending move cleared)
+				Frame(desk);
+				Assert.Equal(bounds.x + 50, canvas.ChildRectToGadgetRect(item.GlobalBounds).x);
+
+				// the sequence saved: its .yy's position track (the last of that name, as the parameter lookup takes it) holds the two keys with the two positions
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { sequence });
+				using var yy = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(project.Dir, "sequences", "seq_keys", "seq_keys.yy")));
+				var keys = yy.RootElement.GetProperty("tracks")[0].GetProperty("tracks").EnumerateArray().Last(_t => _t.GetProperty("name").GetString() == "position").GetProperty("keyframes").GetProperty("Keyframes").EnumerateArray();
+				// (the canvas's zoom: the 16-pixel sprite's width on screen)
+				float zoom = bounds.w / 16f;
+				Assert.Equal(new[] { (0f, 40f, 25f), (45f, 40 + 50 / zoom, 25 + 40 / zoom) }, keys.Select(_k => (_k.GetProperty("Key").GetSingle(), _k.GetProperty("Channels").GetProperty("0").GetProperty("RealValue").GetSingle(), _k.GetProperty("Channels").GetProperty("1").GetProperty("RealValue").GetSingle())));
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{
