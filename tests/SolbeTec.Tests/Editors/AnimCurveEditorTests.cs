@@ -7,6 +7,8 @@ using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.GoTo;
 using SolbeTec.Tests.GUI;
+using SolbeTec.KeyboardShortcuts;
+using Core.CoreOS.Input;
 using Xunit;
 
 namespace SolbeTec.Tests.Editors
@@ -84,6 +86,90 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+			// A channel added by the editor's Add Curve hotkey (bound to a key, as the keys page binds it) while the
+		// editor is open is listed, takes a point where the mouse presses on its line, and Set Range opens its popup.
+		[Fact]
+		public void AChannelAddedInTheOpenEditorIsListedAndTakesAPointByMouseAndSetRangeOpensItsPopup()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "curve editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				// a rising channel from 0 to 1
+				var curve = new GMAnimCurve { name = "curve_rise", function = eAnimCurveType.Linear };
+				var rising = new GMAnimCurveChannel { name = "rise", points = new ResourceList<CurvePoint> { new CurvePoint(0, 0), new CurvePoint(1, 1) } };
+				curve.AddChannel(rising);
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				object module = Command.execute("open_anim_curve_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { curve });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				Frame(desk);
+				var pan = window.FindGadget<PanArea>("pan_area");
+				Click(desk, pan, 0.25f, 0.1f);
+
+				// Add Curve bound to F7 and pressed with the graph in focus: the new (flat) channel is listed
+				var hotkey = KeyboardShortcutManager.GetHotkeyByName("Add Curve");
+				KeyboardShortcutManager.RemapHotkey(hotkey, new HotkeyCombo(Key.F7, KeyModifiers.None));
+				try
+				{
+					KeyboardShortcutManager.ClearState();
+					KeyboardShortcutManager.KeyDown(Key.F7, KeyModifiers.None, false);
+					KeyboardShortcutManager.ExecuteShortcut(desk.Manager.ActiveGadget, Key.F7, KeyModifiers.None);
+					KeyboardShortcutManager.KeyUp(Key.F7, KeyModifiers.None);
+				}
+				finally
+				{
+					KeyboardShortcutManager.RemapHotkey(hotkey, null);
+				}
+				Frame(desk);
+				var added = Assert.Single(curve.channels.Where(_c => _c != rising));
+				var items = new List<GUIBase>();
+				window.FindGadgets(ref items, _g => _g.GetType().Name == "ChannelItem");
+				Assert.Contains(added.name, items.Select(_i => _i.FindGadget<Label>("name_label", true)?.Caption));
+
+				// the mouse over the new channel's line at x 0.75 (where the rising one is at 0.75) and pressed there
+				Click(desk, pan, 0.75f, 0f, module);
+				Assert.Equal(3, added.points.Count);
+				Assert.Equal(0.75f, added.points[1].x, 2);
+				Assert.Equal(2, rising.points.Count);
+
+				// Set Range's button opens the range popup
+				var range = window.FindGadget<Button>("range_button");
+				Click(desk, range, 0.5f, 0.5f);
+				Assert.Contains(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList.Concat(desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList), _w => _w.FindGadget("upper_text", true) != null);
+				window.Close(eWindowCloseReason.Cancel);
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
+		private static void Frame(GuiDesk _desk)
+		{
+			_desk.Manager.UpdateLayout(1280, 800);
+			_desk.Manager.PostLayout();
+		}
+
+		// a move to, press and release at a point of _gadget: a fraction of its content, or with _module the graph
+		// point (x, y) of the curve editor's graph
+		private static void Click(GuiDesk _desk, GUIBase _gadget, float _x, float _y, object _module = null)
+		{
+			rect r = _gadget.AbsoluteContentRect;
+			int x = (int)(r.x + r.w * _x), y = (int)(r.y + r.h * _y);
+			if (_module != null)
+			{
+				var args = new object[] { _x, _y, 0f, 0f };
+				_module.GetType().GetMethod("CurveToGraph", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_module, args);
+				x = (int)(r.x + (float)args[2] - _gadget.RelativeContentRect.x);
+				y = (int)(r.y + (float)args[3] - _gadget.RelativeContentRect.y);
+			}
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				_desk.Manager.HandleMouse(x, y, buttons);
+				Frame(_desk);
+			}
 		}
 	}
 }
