@@ -92,5 +92,76 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal(3, table.ItemCount);
 			});
 		}
+			/// <summary>The open-file dialog the program's file system makes: the user picks File.</summary>
+		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog
+		{
+			public static string File;
+			public string InitialDirectory { get; set; }
+			public bool MultiSelect { get; set; }
+			public bool SelectFolder { get; set; }
+			public string Title { get; set; }
+			public bool AppsAsFolder { get; set; }
+			public bool ShowNewFolder { get; set; }
+			public Func<string> FindInitialDirectoryStrategy { get; set; }
+			public List<Tuple<string, string>> Filters { get; set; } = new List<Tuple<string, string>>();
+			public void ShowDialog(global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete, global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror) => _oncomplete(new List<string> { File }, null);
+		}
+
+		// a right-button drag on the workspace's empty top right, _by to the left
+		private static void PanWorkspace(IdeBundles _ide, int _by)
+		{
+			foreach (var (x, buttons) in new[] { (1010, eMouseButtons.None), (1010, eMouseButtons.Right), (1010 - _by / 2, eMouseButtons.Right), (1010 - _by, eMouseButtons.Right), (1010 - _by, eMouseButtons.None) })
+			{
+				_ide.Desk.Manager.HandleMouse(x, 100, buttons);
+				_ide.Layout();
+			}
+		}
+
+		// The extension's "+" opens its menu, whose Add File adds the file picked; the new file's row
+		// double-clicked opens its window, whose "+" menu's Add Function gives it a function (all by mouse).
+		[Fact]
+		public void TheAddButtonsMenusAddAFileAndAFunction()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				PickedFile.File = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "solbetec-" + Guid.NewGuid().ToString("N") + ".js");
+				System.IO.File.WriteAllText(PickedFile.File, "function more_run() {}");
+				var dialog = global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog;
+				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new PickedFile();
+				try
+				{
+					ide.Click(Find<Window>(ide, "extEditorMainExtensionWindow").UserButton);
+					ide.Click(Find<MenuEntry>(ide, Language.GetString("ExtensionEditor_AddFile")));
+					MarketplaceTests.Pump(ide, () => ext.files.Count == 2);
+				}
+				finally
+				{
+					global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = dialog;
+					System.IO.File.Delete(PickedFile.File);
+				}
+				var file = ext.files[1];
+				Assert.Equal(System.IO.Path.GetFileName(PickedFile.File), file.filename);
+
+				var rows = new List<GUIBase>();
+				Find<ListBox>(ide, "extEditorExtensionList").FindGadgets(typeof(Label), rows);
+				GUIBase row = rows.Single(_r => _r.Tag == file);
+				ide.Click(row);
+				ide.Click(row);
+				MarketplaceTests.Pump(ide, () => Find<Window>(ide, "extEditorFilePropResWindow") != null);
+				// (the file's window opens beside the extension's, past the desktop's right edge: the workspace dragged left)
+				PanWorkspace(ide, 640);
+				ide.Click(Find<Window>(ide, "extEditorFilePropResWindow").UserButton);
+				ide.Click(Find<MenuEntry>(ide, Language.GetString("ExtensionEditor_AddFunction")));
+
+				var function = Assert.Single(file.functions);
+				Assert.Equal("ext_tools_Function1", function.name);
+
+				// the new function's window (beside the file's, the workspace panned to it): its Add Argument
+				MarketplaceTests.Pump(ide, () => Find<Button>(ide, "extEditorFunctionPropAddArgument") != null);
+				PanWorkspace(ide, 640);
+				ide.Click(Find<Button>(ide, "extEditorFunctionPropAddArgument"));
+				Assert.Equal(new[] { 1 }, function.args);
+			});
+		}
 	}
 }

@@ -430,6 +430,8 @@ namespace SolbeTec.GUI.Gadgets
             : base(eButtonFlags.None, "menu_entry")
         {
             Width = GUIMeasurement.OneHundredPercent;
+            // (a line of the menu is as high as its label; with no height each line took the whole menu's)
+            AutoHeight = true;
             OnEnter.DoEveryTime((_x, _y, _b) => IsMouseOver = true);
             OnLeave.DoEveryTime((_x, _y, _b) => IsMouseOver = false);
             OnButtonClick.DoFirst(ClickEntry);
