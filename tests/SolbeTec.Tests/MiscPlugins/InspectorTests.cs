@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Gadgets.Inspector;
@@ -51,16 +52,28 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		// A path selected for inspection shows its members as rows (its "closed" flag a check box
-		// bound to it); ticking the box closes the path.
+		// bound to it, in its Properties category, which opens with a click on its header); the box
+		// ticked with the mouse closes the path.
 		[Fact]
-		public void TheInspectorShowsTheSelectedPathAndAnEditChangesIt()
+		public void TheInspectorShowsTheSelectedPathAndAClickOnItsClosedBoxClosesIt()
 		{
 			var path = new GMPath { name = "pth_route" };
 			Inspect(path, (ide, panel) =>
 			{
 				var closed = (InspectorCheckbox)Rows(panel, typeof(InspectorCheckbox)).Single();
 				Assert.False(closed.Checked);
-				closed.Checked = true;
+				var category = (InspectorCategoryPanel)Rows(panel, typeof(InspectorCategoryPanel)).Single(_c => ((InspectorCategoryPanel)_c).StackedGadgets.Contains(closed));
+				// the category opens at once (its animation runs on frame times)
+				PreferencesManager.Set("cloud.General Settings.Disable Animations", true);
+				try
+				{
+					ide.Click(category.HeaderLabel);
+					ide.Click(closed);
+				}
+				finally
+				{
+					PreferencesManager.Set("cloud.General Settings.Disable Animations", false);
+				}
 
 				Assert.True(path.closed);
 			});

@@ -65,6 +65,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             InitGrid(cols, rows, styleName);
             OnLayoutUpdate.DoEveryTime(GridLayoutUpdate);
+            OnPostLayoutUpdate.DoEveryTime(GridPostLayoutUpdate);
         }
 
         //---------------------------------------------------------------------------
@@ -79,7 +80,7 @@ namespace SolbeTec.GUI.Gadgets
 
         #region Rows and columns
         //---------------------------------------------------------------------------
-        [CSS("columns", "width of each column: px, dpi_px, %, auto or *", eCSSMode.Layout)]
+        [CSS("columns", "width of each column: px, dpi_px, %, auto or *")]
         public GridLayout[] GridColumnLayout
         {
             get { return m_columnLayout; }
@@ -473,6 +474,31 @@ namespace SolbeTec.GUI.Gadgets
                 for (int i = row; i < rowEnd; ++i) h += m_rowPixels[i] + (i > row ? rowSpacing : 0);
                 SetCellArea(cell, x, y, w, h);
             }
+
+            // ResizeGridHeight: the grid is as high as its rows (laid out at that height in the next pass)
+            if (GridResizeMode == eGridResizeMode.ResizeGridHeight)
+            {
+                var height = GUIMeasurement.NativePixels(m_rowPixels.Sum() + rowSpacing * Math.Max(0, NumRows - 1));
+                if (Height != height) Height = height;
+                if (Layout.DirtyLayout)
+                    WindowManager.OnPostLayout.DoOnce(() => DirtyLayout());
+            }
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>
+        /// An auto track takes the size its gadgets have once they are laid out (after the grid): the
+        /// grid is laid out again when one of them changed.
+        /// </summary>
+        private void GridPostLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
+        {
+            bool changed = false;
+            for (int i = 0; i < m_rowPixels.Length && i < NumRows; ++i)
+                changed |= m_rowLayout[i]?.mode == eGridLayoutMode.Auto && AutoTrackSize(i, false) != m_rowPixels[i];
+            for (int i = 0; i < m_columnPixels.Length && i < NumColumns; ++i)
+                changed |= m_columnLayout[i]?.mode == eGridLayoutMode.Auto && AutoTrackSize(i, true) != m_columnPixels[i];
+            if (changed)
+                WindowManager.OnPostLayout.DoOnce(() => DirtyLayout());
         }
 
         //---------------------------------------------------------------------------
