@@ -194,17 +194,18 @@ namespace SolbeTec.Inspector
 	}
 
 	/// <summary>
-	/// An inspectable reference to an asset of the given type.
+	/// An inspectable reference to an asset of the given type, shown with the given layout (every
+	/// caller names one, e.g. "Inspector_AssetRefFW").
 	/// </summary>
 	public class InspectableAssetRefAttribute : InspectableAttribute
 	{
 		public Type AssetType { get; private set; }
 		public bool HasDefault { get; set; }
 
-		public InspectableAssetRefAttribute(Type _assetType, string _label = null, string _tooltip = null, int order = 0)
-			: base(_label, _tooltip, order)
+		public InspectableAssetRefAttribute(Type _assetType, string _customLayout = null)
 		{
 			AssetType = _assetType;
+			CustomLayout = _customLayout;
 		}
 	}
 

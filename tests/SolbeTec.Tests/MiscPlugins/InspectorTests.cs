@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -17,13 +18,17 @@ namespace SolbeTec.Tests.MiscPlugins
 	public class InspectorTests
 	{
 		/// <summary>_resource, in a project, selected for inspection in the inspector module as the program makes it; its rows' panel.</summary>
-		private static void Inspect(ResourceBase _resource, System.Action<SolbeTec.Tests.GUI.IdeBundles, GUIBase> _test)
+		private static void Inspect(ResourceBase _resource, System.Action<SolbeTec.Tests.GUI.IdeBundles, GUIBase> _test) => Inspect(_project => _resource, _test);
+
+		/// <summary>As above, with the resource _make makes once the project is open.</summary>
+		private static void Inspect(System.Func<SolbeTec.Tests.GoTo.IdeProject, ResourceBase> _make, System.Action<SolbeTec.Tests.GUI.IdeBundles, GUIBase> _test)
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
 				using var gadgets = MarketplaceTests.RegisterPluginGadgets();
 				// the inspector's layout framework, as the IDE's start-up readies it
 				InspectorLayout.Initialise();
+				var _resource = _make(project);
 				project.Project.AddResource(_resource);
 				var module = new InspectorModule();
 				var dropSelection = typeof(InspectorManager).GetMethod("OnProjectClosed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
@@ -76,6 +81,46 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 
 				Assert.True(path.closed);
+			});
+		}
+
+		// A tile set's sprite shows as the inspector's asset button (its icon, edit and new buttons
+		// beside it); a sprite dragged onto the button becomes the tile set's sprite, and the edit
+		// button opens to it.
+		[Fact]
+		public void ASpriteDroppedOnTheTileSetsAssetButtonIsItsSprite()
+		{
+			GMTileSet tileSet = null;
+			GMSprite sprite = null;
+			Inspect(_project =>
+			{
+				sprite = (GMSprite)_project.Project.FindResourceByName("spr_enemy");
+				return tileSet = new GMTileSet { name = "ts_ground" };
+			}, (ide, panel) =>
+			{
+				var window = panel.GetParentWindow();
+				// no sprite yet: nothing to edit
+				var edit = window.FindGadget<Button>("edit_asset_button");
+				Assert.True(edit.Deactivated);
+				var button = window.FindGadget<SolbeTec.GUI.Gadgets.Resources.ResourceButton>("resource_button");
+				// (the asset browser's row, a gadget carrying its sprite, dragged with the mouse onto the button)
+				GUIBase row = ide.Desk.Window(null, 16, 16);
+				row.Tag = sprite;
+				row.AllowDrag = true;
+				ide.Layout();
+				rect from = row.AbsoluteContentRect, to = button.AbsoluteContentRect;
+				foreach (var (r, buttons) in new[] { (from, eMouseButtons.None), (from, eMouseButtons.Left), (to, eMouseButtons.Left), (to, eMouseButtons.None) })
+				{
+					ide.Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					ide.Layout();
+				}
+				ide.Desk.Manager.RemoveWindow(row);
+
+				Assert.Same(sprite, tileSet.spriteId);
+				Assert.False(edit.Deactivated);
+				// the frames after the pick, on which the inspector takes selections again
+				ide.Desk.Manager.PostInput();
+				ide.Desk.Manager.PostInput();
 			});
 		}
 
