@@ -685,6 +685,7 @@ namespace SolbeTec.Resources
 	}
 
 	/// <summary>An animation curve: channels of points over 0..1.</summary>
+	[InspectableClass]
 	[DataContract]
 	public partial class GMAnimCurve : ResourceBase, IResourceContainer
 	{
@@ -693,6 +694,7 @@ namespace SolbeTec.Resources
 		public eAnimCurveType function { get { return GetValue(m_function); } set { SetValueAndThrowChange(value, ref m_function); } }
 		private ResourceList<GMAnimCurveChannel> m_channels = new ResourceList<GMAnimCurveChannel>();
 		[DataMember]
+		[Inspectable(CustomLayout = "dalf_inspector_animcurve", AllowCoalesce = false)]
 		public ResourceList<GMAnimCurveChannel> channels { get { return GetValue(m_channels); } set { SetValueAndAlwaysThrowChange(value, ref m_channels); } }
 
 		public override string GetDirectory(string _name = null) => FileIO.PathCombine("animcurves", _name ?? name ?? string.Empty);

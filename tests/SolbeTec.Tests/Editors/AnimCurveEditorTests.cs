@@ -146,6 +146,44 @@ namespace SolbeTec.Tests.Editors
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
 		}
 
+		// A curve selected for inspection shows its channels in the inspector (made as the IDE makes it), and a click on
+		// the inspector's add button adds a channel to the curve.
+		[Fact]
+		public void TheInspectorsAddButtonAddsAChannelToTheSelectedCurve()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "inspector", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				var curve = new GMAnimCurve { name = "curve_fade", function = eAnimCurveType.Linear };
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				int channels = curve.channels.Count;
+				using var gadgets = SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				SolbeTec.Inspector.InspectorLayout.Initialise();
+				var module = new SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule();
+				// the selection an earlier test left, dropped as the IDE drops it when a project closes
+				var dropSelection = typeof(SolbeTec.Inspector.InspectorManager).GetMethod("OnProjectClosed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+				try
+				{
+					dropSelection.Invoke(null, null);
+					module.Initialise(new ModulePackage(new WindowInterface(desk.Manager, module), null));
+					SolbeTec.Inspector.InspectorManager.InspectSingle(curve);
+					// (the rows' heights, set in one layout pass, place them in the next)
+					Frame(desk);
+					Frame(desk);
+					Click(desk, module.m_inspectorPanel.FindGadget<Button>("btn_add_curve", true), 0.5f, 0.5f);
+
+					Assert.Equal(channels + 1, curve.channels.Count);
+				}
+				finally
+				{
+					module.Dispose();
+					dropSelection.Invoke(null, null);
+				}
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
 		private static void Frame(GuiDesk _desk)
 		{
 			_desk.Manager.UpdateLayout(1280, 800);

@@ -60,7 +60,7 @@ namespace SolbeTec.Tests.Editors
 						Assert.True(PluginManager.LoadPlugins(out string error), error);
 						SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 						// the skin's files (its frames, the tool widget, the editors' windows), as its bundle gives them
-						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("AIAssistant", "AIAsst_Header"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact") })
+						foreach ((string part, string layout) in new[] { ("ide", "BasicWindowFrame"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"), ("AIAssistant", "AIAsst_Header"), ("TimelineEditor", "TimeLineEditorLayout"), ("AnimCurveEditor", "AnimCurveEditor_Compact"), ("MiscDebug", "InspectorWindow") })
 						{
 							if (LayoutManager.RetrieveLayoutID(layout) != null)
 								continue;
