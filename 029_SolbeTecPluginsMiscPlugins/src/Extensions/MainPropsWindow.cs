@@ -252,7 +252,7 @@ internal class MainPropsWindow : BasePropsWindow
 		{
 			ConfirmDialog.ShowDialog("YesNoDialog", delegate(ConfirmDialog.eResult _result)
 			{
-				if (_result == ConfirmDialog.eResult.OK)
+				if (_result == ConfirmDialog.eResult.Yes)
 				{
 					AddExtensionOptionsWindow();
 				}

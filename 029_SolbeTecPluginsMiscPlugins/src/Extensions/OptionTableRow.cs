@@ -105,8 +105,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 // The Label type is removed from the combo so users cannot switch a row into a
                 // section label. First throws if no item is tagged "Label", so the null check only
                 // covers a null match.
-                var label = m_comboType.SelectionListBox.ChildGadgets[0].Gadgets
-                    .First(x => x.Tag as string == "Label");
+                var label = m_comboType.SelectionListBox.Items
+                    .First(x => x.Tag?.ToString() == "Label");
 
                 if (label != null)
                 {

@@ -92,6 +92,27 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal(3, table.ItemCount);
 			});
 		}
+		// The Options button asks first; its Yes opens the options window, whose Add Option adds an option row.
+		[Fact]
+		public void TheOptionsWindowAddsAnOption()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				// (the Options button lies below the desktop's bottom edge: the workspace dragged up)
+				PanWorkspace(ide, 0, 600);
+				ide.Click(Find<Button>(ide, "extEditorOptionsButton"));
+				ConfirmDialog asked = null;
+				MarketplaceTests.Pump(ide, () => (asked = SolbeTec.IDE.WindowManager.Desktops.Select(SolbeTec.IDE.WindowManager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
+				ide.Click(asked.Button_Yes);
+				MarketplaceTests.Pump(ide, () => Find<TableGadget>(ide, "table_options") != null);
+
+				var table = Find<TableGadget>(ide, "table_options");
+				Assert.Equal(0, table.ItemCount);
+				ide.Click(Find<Button>(ide, "button_add"));
+				Assert.Single(ext.options);
+				Assert.Equal(1, table.ItemCount);
+			});
+		}
 			/// <summary>The open-file dialog the program's file system makes: the user picks File.</summary>
 		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog
 		{
@@ -107,12 +128,12 @@ namespace SolbeTec.Tests.MiscPlugins
 			public void ShowDialog(global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete, global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror) => _oncomplete(new List<string> { File }, null);
 		}
 
-		// a right-button drag on the workspace's empty top right, _by to the left
-		private static void PanWorkspace(IdeBundles _ide, int _by)
+		// a right-button drag on the workspace's empty right, _by to the left and _up upwards
+		private static void PanWorkspace(IdeBundles _ide, int _by, int _up = 0)
 		{
-			foreach (var (x, buttons) in new[] { (1010, eMouseButtons.None), (1010, eMouseButtons.Right), (1010 - _by / 2, eMouseButtons.Right), (1010 - _by, eMouseButtons.Right), (1010 - _by, eMouseButtons.None) })
+			foreach (var (x, y, buttons) in new[] { (1010, 100 + _up, eMouseButtons.None), (1010, 100 + _up, eMouseButtons.Right), (1010 - _by / 2, 100 + _up / 2, eMouseButtons.Right), (1010 - _by, 100, eMouseButtons.Right), (1010 - _by, 100, eMouseButtons.None) })
 			{
-				_ide.Desk.Manager.HandleMouse(x, 100, buttons);
+				_ide.Desk.Manager.HandleMouse(x, y, buttons);
 				_ide.Layout();
 			}
 		}
