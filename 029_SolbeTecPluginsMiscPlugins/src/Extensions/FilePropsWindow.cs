@@ -951,7 +951,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     WindowManager.OnPostLayout.DoOnce(() =>
                     {
                         m_module.m_windowManager.AddChainLink(m_window, m_functionPropsWindow.Window, null);
-                        m_module.m_windowManager.PanToGadget(m_window);
+                        m_module.m_windowManager.PanToGadget(m_functionPropsWindow.Window);
                     });
 
                     m_module.UpdateBookmark(m_functionPropsWindow.Window, mController, ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FUNC_PROPS);

@@ -156,9 +156,14 @@ namespace SolbeTec.Tests.MiscPlugins
 				var function = Assert.Single(file.functions);
 				Assert.Equal("ext_tools_Function1", function.name);
 
-				// the new function's window (beside the file's, the workspace panned to it): its Add Argument
-				MarketplaceTests.Pump(ide, () => Find<Button>(ide, "extEditorFunctionPropAddArgument") != null);
-				PanWorkspace(ide, 640);
+				// the new function's window (beside the file's): the workspace pans to it (its animation
+				// ticked as the IDE's loop does) and its Add Argument is clicked on the 1024-wide desktop
+				MarketplaceTests.Pump(ide, () =>
+				{
+					SolbeTec.GUI.Animation.AnimationManager.Tick();
+					var r = Find<Button>(ide, "extEditorFunctionPropAddArgument")?.AbsoluteContentRect;
+					return r != null && r.w > 0 && r.x >= 0 && r.right <= 1024;
+				});
 				ide.Click(Find<Button>(ide, "extEditorFunctionPropAddArgument"));
 				Assert.Equal(new[] { 1 }, function.args);
 			});

@@ -95,6 +95,16 @@ namespace SolbeTec.GUI.Gadgets.Containers
 
         List<WorkspaceChain> m_updatedChains = new List<WorkspaceChain>();
 
+        // The pans PanToGadget begins (no skin ships them): the zoom back to 1, then what is left of
+        // the pan (AnimatePan) to nothing.
+        static WorkspaceArea()
+        {
+            var pan = new List<KeyFrameStorage> { new KeyFrameStorage { Transition = eTransition.Lerp, Property = "AnimatePan", Destination = new point(0, 0), Time = 250 } };
+            var zoom = new List<KeyFrameStorage> { new KeyFrameStorage { Transition = eTransition.Lerp, Property = "AnimatePanZoom", Destination = 1.0f, Time = 250 } };
+            AnimationManager.Register("workspace_pan", new AnimationSequenceStorage(new List<List<KeyFrameStorage>> { pan }));
+            AnimationManager.Register("workspace_zoompan", new AnimationSequenceStorage(new List<List<KeyFrameStorage>> { zoom, pan }));
+        }
+
         public WorkspaceArea() : base("workspace_area")
         {
             WrapCursorWhenPanning = true;
