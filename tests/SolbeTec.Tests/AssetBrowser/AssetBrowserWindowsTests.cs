@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
@@ -69,6 +70,18 @@ namespace SolbeTec.Tests.AssetBrowser
 
 		private static ContextMenu Menu(GuiDesk _desk) => _desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().LastOrDefault();
 
+		/// <summary>A click on _gadget laid out on the whole desktop (a long menu or a dialog reaches past the desk's 320x240).</summary>
+		private static void Click(GuiDesk _desk, Func<GUIBase> _gadget)
+		{
+			_desk.Manager.UpdateLayout(1024, 768);
+			rect r = _gadget().AbsoluteContentRect;
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				_desk.Manager.UpdateLayout(1024, 768);
+			}
+		}
+
 		[Fact]
 		public void AClickOnARowSelectsItAndARightClickOpensItsMenu()
 		{
@@ -81,6 +94,27 @@ namespace SolbeTec.Tests.AssetBrowser
 				Assert.Null(Menu(desk));
 				desk.Click(Row(module, script, frame), eMouseButtons.Right);
 				Assert.NotNull(Menu(desk).RetrieveEntry("ResourceNode_Delete"));
+			});
+		}
+
+		// Duplicate on an object's row (its menu starts a save), then Delete on it and OK: after the project's save (Ctrl+S)
+		// the object's files are gone and the .yyp no longer lists it
+		[Fact]
+		public void ADeletedAssetsFilesAreGoneAfterTheSaveAlsoAfterADuplicate()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				frame();
+				var obj = project.Project.FindResourceByName("obj_player", typeof(GMObject));
+				desk.Click(Row(module, obj, frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_Duplicate"));
+				Assert.NotNull(project.Project.FindResourceByName("obj_player_1", typeof(GMObject)));
+				desk.Click(Row(module, obj, frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_Delete"));
+				Click(desk, () => SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.DoesNotContain("obj_player\"", File.ReadAllText(Path.Combine(project.Dir, "Game.yyp")));
+				Assert.False(Directory.Exists(Path.Combine(project.Dir, "objects", "obj_player")));
 			});
 		}
 

@@ -151,6 +151,7 @@ namespace SolbeTec.GUI.Gadgets
         public GUIBase InsertSeparator(int _index)
         {
             var separator = new Separator("menu_separator");
+            separator.Height = GUIMeasurement.DpiPixels(8);
             AddChildGadget(separator, _index);
             return separator;
         }
