@@ -118,6 +118,31 @@ namespace SolbeTec.Tests.AssetBrowser
 			});
 		}
 
+		// Create → Object on a row's menu, the asset types as the IDE's misc plugin registers them as the IDE loads: an
+		// object named by the object type's singular name
+		[Fact]
+		public void CreateObjectOnARowsMenuMakesAnObjectNamedByItsSingularName()
+		{
+			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			Browser((desk, module, project, frame) =>
+			{
+				// the start page the plugin opened over the desktop closes as the IDE begins to open a project; the asset
+				// types the plugin registers, again over the scan the test's project load made after it
+				global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
+				Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
+				frame();
+				desk.Click(Row(module, project.Project.FindResourceByName("obj_player", typeof(GMObject)), frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("AssetBrowser_Create"));
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceTree_Objects_Singular"));
+				Assert.NotNull(project.Project.FindResourceByName("Object", typeof(GMObject)));
+				// the plugin's modules go with the test
+				foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
+					PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
+			}, ("MiscPlugins", "MiscPlugins"));
+		}
+
 		[Fact]
 		public void AScriptPickedInTheCreateAssetWindowIsCreatedInTheProject()
 		{
