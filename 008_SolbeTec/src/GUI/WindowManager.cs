@@ -403,16 +403,22 @@ namespace SolbeTec.GUI
             {
                 var old = m_mouseOverGadget;
                 m_mouseOverGadget = over;
+                // the mouse leaves the gadget and those of its parents it is no longer over, and enters the new
+                // gadget and those of its parents it was not over (a button whose image fills it is entered too)
+                var oldChain = new List<GUIBase>();
+                for (var g = old; g != null; g = g.parent)
+                    oldChain.Add(g);
+                var newChain = new List<GUIBase>();
+                for (var g = over; g != null; g = g.parent)
+                    newChain.Add(g);
                 if (old != null && !old.Destroyed)
-                {
                     old.SysFlags &= ~eSystemFlags.MouseIn;
-                    SendRelative(old, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeave(x, y, b));
-                }
+                foreach (var left in oldChain.Except(newChain).Where(_g => !_g.Destroyed))
+                    SendRelative(left, _mx, _my, _buttons, (g, x, y, b) => g.MouseLeave(x, y, b));
                 if (over != null)
-                {
                     over.SysFlags |= eSystemFlags.MouseIn;
-                    SendRelative(over, _mx, _my, _buttons, (g, x, y, b) => g.MouseEnter(x, y, b));
-                }
+                foreach (var entered in newChain.Except(oldChain).Reverse())
+                    SendRelative(entered, _mx, _my, _buttons, (g, x, y, b) => g.MouseEnter(x, y, b));
             }
 
             var target = m_mouseLockGadget ?? over;

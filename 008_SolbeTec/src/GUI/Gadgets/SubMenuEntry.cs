@@ -19,8 +19,6 @@ public class SubMenuEntry : MenuEntry
 	public SubMenuEntry()
 	{
 		m_subMenuIcon.StyleName = "sub_menu_arrow";
-		// the click is the entry's (it opens the sub menu)
-		m_subMenuIcon.HandleMouseEvents = false;
 		// The arrow is a child gadget, so it is laid out with the entry.
 		AddChildGadget(m_subMenuIcon);
 	}
