@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
@@ -57,19 +58,37 @@ namespace SolbeTec.Tests.MiscPlugins
 		/// <summary>Frames of the main loop until _done, for at most 20 seconds.</summary>
 		private static void Pump(Func<bool> _done)
 		{
-			var manager = SolbeTec.IDE.WindowManager;
 			for (int i = 0; i < 1000 && !_done(); i++)
-			{
-				manager.Tick();
-				// (the start page, tall enough to keep its panels)
-				manager.UpdateLayout(1280, 1080);
-				manager.PostLayout();
-				manager.Process(TimeSpan.FromMilliseconds(20));
-				SolbeTec.FileAPI.FileSystem.Tick(false);
-				Command.execute("ide_tick");
-				System.Threading.Thread.Sleep(10);
-			}
+				Frame();
 			Assert.True(_done(), "did not happen");
+		}
+
+		/// <summary>A frame of the main loop.</summary>
+		private static void Frame()
+		{
+			var manager = SolbeTec.IDE.WindowManager;
+			manager.Tick();
+			manager.PreProcess(TimeSpan.FromMilliseconds(20));
+			manager.PostInput();
+			// (the start page, tall enough to keep its panels)
+			manager.UpdateLayout(1280, 1080);
+			manager.PostLayout();
+			manager.Process(TimeSpan.FromMilliseconds(20));
+			SolbeTec.FileAPI.FileSystem.Tick(false);
+			Command.execute("ide_tick");
+			System.Threading.Thread.Sleep(10);
+		}
+
+		/// <summary>A left click on the middle of _gadget through the window manager, a frame after each move.</summary>
+		private static void Click(GUIBase _gadget)
+		{
+			Frame();
+			rect r = _gadget.AbsoluteContentRect;
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				SolbeTec.IDE.WindowManager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				Frame();
+			}
 		}
 
 		[Fact]
@@ -211,7 +230,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
-		// New on the start screen, the blank game and its blank template, a name and a folder, then Create:
+		// New on the start screen, the blank game and its blank template, a name typed, then Create (clicked):
 		// the project made from the template opens, and is first in the recent projects
 		[Fact]
 		public void ANewProjectFromTheBlankTemplateOpensAndIsListedInRecentProjects()
@@ -228,6 +247,9 @@ namespace SolbeTec.Tests.MiscPlugins
 				Directory.CreateDirectory(Path.Combine(projects, "Templates"));
 				// the recent projects the sign-in reads
 				RecentProjects.Load();
+				// IDE.Initialise's shortcut manager (a text box reads held hotkeys), once per process
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				var flags = BindingFlags.NonPublic | BindingFlags.Instance;
 				object start = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "StartScreenModule");
 				try
@@ -236,11 +258,19 @@ namespace SolbeTec.Tests.MiscPlugins
 					((Button)tour.GetType().GetField("m_button").GetValue(tour)).OnButtonClick.Throw();
 					object panel = start.GetType().GetField("m_newProjectPanel", flags).GetValue(start);
 					var root = (GUIBase)panel.GetType().GetField("RootPanel").GetValue(panel);
-					root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
-					root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First().OnButtonClick.Throw();
-					root.FindGadget<TextBox>("name_textbox").Text = "Blank";
-					root.FindGadget<FileInputGadget>("location_browse").TextBox.Text = projects;
-					root.FindGadget<Button>("go_button").ClickButton();
+					// clicks through the window manager: the game type, its blank template, the name box (its text selected
+					// and a name typed over it; the location box holds the user's projects folder), Create
+					Click(root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First());
+					Click(root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First());
+					Click(root.FindGadget<TextBox>("name_textbox"));
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
+					SolbeTec.IDE.WindowManager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
+					foreach (char c in "Blank")
+						SolbeTec.IDE.WindowManager.HandleKeyPressed(c);
+					Frame();
+					Assert.Equal(projects, root.FindGadget<FileInputGadget>("location_browse").TextBox.Text);
+					Click(root.FindGadget<Button>("go_button"));
 
 					string yyp = Path.Combine(projects, "Blank", "Blank.yyp");
 					Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
