@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Core.CoreOS.Graphics;
 using SolbeTec.Graphics;
@@ -69,6 +70,18 @@ namespace SolbeTec.Tests.AssetBrowser
 
 		private static ContextMenu Menu(GuiDesk _desk) => _desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<ContextMenu>().LastOrDefault();
 
+		/// <summary>A click on _gadget laid out on the whole desktop (a long menu or a dialog reaches past the desk's 320x240).</summary>
+		private static void Click(GuiDesk _desk, Func<GUIBase> _gadget)
+		{
+			_desk.Manager.UpdateLayout(1024, 768);
+			rect r = _gadget().AbsoluteContentRect;
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				_desk.Manager.UpdateLayout(1024, 768);
+			}
+		}
+
 		[Fact]
 		public void AClickOnARowSelectsItAndARightClickOpensItsMenu()
 		{
@@ -82,6 +95,52 @@ namespace SolbeTec.Tests.AssetBrowser
 				desk.Click(Row(module, script, frame), eMouseButtons.Right);
 				Assert.NotNull(Menu(desk).RetrieveEntry("ResourceNode_Delete"));
 			});
+		}
+
+		// Duplicate on an object's row (its menu starts a save), then Delete on it and OK: after the project's save (Ctrl+S)
+		// the object's files are gone and the .yyp no longer lists it
+		[Fact]
+		public void ADeletedAssetsFilesAreGoneAfterTheSaveAlsoAfterADuplicate()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				frame();
+				var obj = project.Project.FindResourceByName("obj_player", typeof(GMObject));
+				desk.Click(Row(module, obj, frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_Duplicate"));
+				Assert.NotNull(project.Project.FindResourceByName("obj_player_1", typeof(GMObject)));
+				desk.Click(Row(module, obj, frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_Delete"));
+				Click(desk, () => SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Assert.DoesNotContain("obj_player\"", File.ReadAllText(Path.Combine(project.Dir, "Game.yyp")));
+				Assert.False(Directory.Exists(Path.Combine(project.Dir, "objects", "obj_player")));
+			});
+		}
+
+		// Create → Object on a row's menu, the asset types as the IDE's misc plugin registers them as the IDE loads: an
+		// object named by the object type's singular name
+		[Fact]
+		public void CreateObjectOnARowsMenuMakesAnObjectNamedByItsSingularName()
+		{
+			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			Browser((desk, module, project, frame) =>
+			{
+				// the start page the plugin opened over the desktop closes as the IDE begins to open a project; the asset
+				// types the plugin registers, again over the scan the test's project load made after it
+				global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
+				Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
+				frame();
+				desk.Click(Row(module, project.Project.FindResourceByName("obj_player", typeof(GMObject)), frame), eMouseButtons.Right);
+				Click(desk, () => Menu(desk).RetrieveEntry("AssetBrowser_Create"));
+				Click(desk, () => Menu(desk).RetrieveEntry("ResourceTree_Objects_Singular"));
+				Assert.NotNull(project.Project.FindResourceByName("Object", typeof(GMObject)));
+				// the plugin's modules go with the test
+				foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
+					PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
+			}, ("MiscPlugins", "MiscPlugins"));
 		}
 
 		[Fact]
