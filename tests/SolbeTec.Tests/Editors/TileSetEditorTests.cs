@@ -86,6 +86,8 @@ namespace SolbeTec.Tests.Editors
 				desk.Manager.AddWindow(window);
 				window.Left = window.Top = GUIMeasurement.NativePixels(0);
 				desk.Layout();
+				// a frame's post-input before the typing: what an earlier test's editor queued for it (a focus) runs now
+				desk.Manager.PostInput();
 				desk.Click(width);
 				Press(desk, Key.A, KeyModifiers.LeftControl);
 				desk.Manager.HandleKeyPressed('0');
