@@ -888,7 +888,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
         }
 
         m_breakpointContainer = new StackPanel();
-        m_breakpointContainer.StackOrder = eStackOrder.LeftToRight;
+        m_breakpointContainer.StackOrder = eStackOrder.TopToBottom;
         m_breakpointContainer.Top = GUIMeasurement.NativePixels(0);
         m_breakpointContainer.ResizeMode = eStackPanelResizeMode.ResizeWidth;
         
