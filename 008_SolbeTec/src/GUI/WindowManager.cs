@@ -691,22 +691,9 @@ namespace SolbeTec.GUI
             var desktop = DesktopManager.Current;
             if (desktop == null)
                 return;
-            foreach (var packet in desktop.KeyEvents.ToList())
-            {
-                switch (packet.Type)
-                {
-                    case KeyEventPacket.EventType.Down:
-                        HandleKeyDown(packet.Key, packet.ScanCode, packet.Modifiers, packet.IsRepeat);
-                        break;
-                    case KeyEventPacket.EventType.Up:
-                        HandleKeyUp(packet.Key, packet.ScanCode);
-                        break;
-                    default:
-                        if (packet.Character != '\0')
-                            HandleKeyPressed(packet.Character);
-                        break;
-                }
-            }
+            desktop.UpdateKeyboardArrays();
+            KeyboardManager.Tick(desktop, ActiveGadget, DraggingActive, InputBlocked > 0);
+            KeyboardManager.DispatchEvents(desktop, ActiveGadget, DraggingActive, InputBlocked > 0);
             desktop.KeyEvents.Clear();
         }
         #endregion

@@ -1,0 +1,43 @@
+using Core.CoreOS.Input;
+using Core.CoreOS.System;
+using SolbeTec.Graphics;
+
+namespace SolbeTec.Tests.GUI
+{
+	/// <summary>Keys as SDL hands them to the current desktop's window, then the main loop's input steps (SDL's events read, the window manager's keyboard tick).</summary>
+	internal static class SdlKeys
+	{
+		public static void Send(bool _down, Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
+		{
+			var e = new SDL2.SDL.SDL_Event { type = _down ? SDL2.SDL.SDL_EventType.SDL_KEYDOWN : SDL2.SDL.SDL_EventType.SDL_KEYUP };
+			e.key.windowID = (uint)DesktopManager.Current.WindowDetails.WindowId;
+			e.key.state = _down ? (byte)1 : (byte)0;
+			e.key.keysym.sym = (SDL2.SDL.SDL_Keycode)_key;
+			e.key.keysym.scancode = (SDL2.SDL.SDL_Scancode)_scancode;
+			e.key.keysym.mod = (SDL2.SDL.SDL_Keymod)_modifiers;
+			SDL2.SDL.SDL_PushEvent(ref e);
+			SystemPlatform.Update();
+			SolbeTec.IDE.WindowManager.TickKeyboard();
+		}
+
+		/// <summary>Text typed (up to 31 bytes of UTF-8), as SDL's text input event brings it.</summary>
+		public static unsafe void Type(string _text)
+		{
+			var e = new SDL2.SDL.SDL_Event { type = SDL2.SDL.SDL_EventType.SDL_TEXTINPUT };
+			e.text.windowID = (uint)DesktopManager.Current.WindowDetails.WindowId;
+			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(_text);
+			for (int i = 0; i < bytes.Length; i++)
+				e.text.text[i] = bytes[i];
+			SDL2.SDL.SDL_PushEvent(ref e);
+			SystemPlatform.Update();
+			SolbeTec.IDE.WindowManager.TickKeyboard();
+		}
+
+		/// <summary>A key pressed and released.</summary>
+		public static void Press(Key _key, Scancode _scancode)
+		{
+			Send(true, _key, _scancode);
+			Send(false, _key, _scancode);
+		}
+	}
+}
