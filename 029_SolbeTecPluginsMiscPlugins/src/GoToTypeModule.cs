@@ -88,6 +88,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 			// query callback
 			textbox.OnTextChanged.DoEveryTime(SearchQueryChanged);
+			textbox.ConsumeEnter = false;
 			textbox.OnKeyDown.DoEveryTime(SearchBox_SelectOnEnter);
 
 			// setup IDE window

@@ -45,7 +45,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				.FirstOrDefault(_w => !_w.Closing && !_w.Destroyed && _w.FindGadget<T>(_name) != null);
 		}
 
-		// Go to (MiscPlugins' GoToTypeModule, made as its command makes it): the name typed finds the resource, and picking it opens
+		// Go to (MiscPlugins' GoToTypeModule, made as its command makes it): the name typed finds the resource, and Enter opens
 		// it in its editor.
 		[Fact]
 		public void GoToFindsAResourceByNameAndOpensIt()
@@ -75,12 +75,12 @@ namespace SolbeTec.Tests.MiscPlugins
 			{
 				goTo = MarketplaceTests.Module<GoToTypeModule>();
 				Window window = Holding<TextBox>("textbox");
-				var textbox = window.FindGadget<TextBox>("textbox");
-				textbox.Text = "scr_player_move";
+				KeyboardManager.Initialise();
+				SdlKeys.Type("scr_player_move");
 				var list = window.FindGadget<ListBox>("listbox");
 				Pump(() => list.ItemCount == 1);
-				// as Enter in the query box does: the first row picked
-				list.SelectFirstItem(true);
+				// Enter in the query box picks the first row
+				SdlKeys.Press(global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
 
 				Assert.Same(project.Project.FindResourceByName("scr_player_move"), opened);
 				Assert.True(window.Closing || window.Destroyed);
