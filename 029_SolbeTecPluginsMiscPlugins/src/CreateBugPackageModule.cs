@@ -78,6 +78,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                                         SolbeTec.IDE.OnProjectSaved.DoOnce(delegate (bool _success, Exception _e)
                                         {
                                             ProjectInfo.Exporting = false;
+                                            SolbeTec.IDE.UnblockInput();
                                             if (_success)
                                             {
                                                 // The project is packed into a .yyz inside tempDir
