@@ -317,6 +317,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 isDirty = true;
                 RefreshUi();
             });
+            RefreshUi();
         }
 
         // Add Shortcuts for the Diagnostics Window
