@@ -145,5 +145,44 @@ namespace SolbeTec.Tests.MiscPlugins
 				search.Dispose();
 			}
 		}
+
+		// The workspace overview (its hotkey holds Alt) over two open scripts: it stays open while Alt is held, the scripts' tabs
+		// carry their names, and Alt let go brings the row chosen (the tab active before) into view.
+		[Fact]
+		public void TheWorkspaceOverviewStaysOpenWhileAltIsHeldAndAltLetGoShowsTheRowChosen()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide.Desk, null, "x = 1;\n");
+			var first = editor.Open("scr_player_move");
+			var second = editor.Open("scr_other");
+			Assert.Equal(new[] { "scr_player_move.gml", "scr_other.gml" }, new[] { first.Label, second.Label });
+			Pump(() => second.TabControlGadget.ActiveTab == second);
+			KeyboardManager.Initialise();
+			SdlKeys.Send(true, global::Core.CoreOS.Input.Key.LeftAlt, global::Core.CoreOS.Input.Scancode.LeftAlt, global::Core.CoreOS.Input.KeyModifiers.LeftAlt);
+			WorkspaceOverviewModule overview = null;
+			try
+			{
+				overview = MarketplaceTests.Module<WorkspaceOverviewModule>();
+				Window window = Holding<ListBox>("listbox_active");
+				for (int i = 0; i < 3; i++)
+				{
+					ide.Layout();
+					ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				}
+				Assert.False(window.Closing || window.Destroyed);
+
+				SdlKeys.Send(false, global::Core.CoreOS.Input.Key.LeftAlt, global::Core.CoreOS.Input.Scancode.LeftAlt);
+				ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				Assert.True(window.Closing || window.Destroyed);
+				Assert.Same(first, first.TabControlGadget.ActiveTab);
+			}
+			finally
+			{
+				KeyboardManager.Clear();
+				if (overview != null)
+					WindowManager.OnPreProcess.RemoveTarget(overview);
+				overview?.Dispose();
+			}
+		}
 	}
 }

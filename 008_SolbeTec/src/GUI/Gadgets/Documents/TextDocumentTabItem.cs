@@ -25,6 +25,7 @@ namespace SolbeTec.GUI.Gadgets.Documents
         {
             Document = DocumentRef.Create(_document, _resource, _subResource);
             Document.IsReadOnly = _readOnly;
+            SetTabLabel(_document);
         }
 
         /// <summary>
