@@ -111,6 +111,13 @@ namespace SolbeTec.Resources
 			project = _project;
 			_project?.AddResourceNameLookup(this, true);
 		}
+
+		/// <summary>A loaded item is entered in its project's name lookup too, as a placed one is.</summary>
+		public override void PostDeserialise(GMProject _project)
+		{
+			base.PostDeserialise(_project);
+			_project?.AddResourceNameLookup(this, true);
+		}
 	}
 
 	/// <summary>A text placed on an asset layer: its font, size of frame, wrapping, alignment and spacing.</summary>

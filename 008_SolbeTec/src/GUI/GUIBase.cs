@@ -2635,6 +2635,11 @@ namespace SolbeTec.GUI
             {
                 parent.RemoveGadget(this);
             }
+            else
+            {
+                // a top-level window's parent is its desktop's window list
+                IDE.WindowManager.RemoveWindow(this);
+            }
         }
 
         /// <summary>

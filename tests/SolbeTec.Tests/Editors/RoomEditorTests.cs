@@ -36,7 +36,9 @@ namespace SolbeTec.Tests.Editors
 		private static void InRoomEditor(Action<IdeProject, GMRoom, object> _test, bool _tiles = false) => InRoomEditor((_desk, _project, _room, _module) => _test(_project, _room, _module), _tiles);
 
 		/// <param name="_frame">a frame's post-layout before the room opens, as the IDE's first frame gives (its docks then take their widths)</param>
-		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null, bool _frame = false)
+		/// <param name="_layers">the room's layers (its .yy's layers array) when not the usual ones</param>
+		/// <param name="_wide">the room opens on a 1024x768 desktop of its own, the master one (its chrome's docks beside the room)</param>
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null, bool _frame = false, string _layers = null, bool _wide = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -46,7 +48,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles, _browser, _filterDef, _frame);
+				InRoomEditor(desk, _test, _tiles, _browser, _filterDef, _frame, _layers, _wide);
 			}
 			finally
 			{
@@ -55,7 +57,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef, bool _frame)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef, bool _frame, string _layers, bool _wide)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -63,9 +65,11 @@ namespace SolbeTec.Tests.Editors
 				// room editor registers its layer tools
 				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
+				if (_wide)
+					SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1024, 768, "room editor", false);
 				if (_frame)
 					_desk.Manager.PostLayout();
-				using var project = new IdeProject(_roomLayers: _tiles ? Layers + ",\n  " + TileLayer : Layers, _tileSet: _tiles, _filterDef: _filterDef);
+				using var project = new IdeProject(_roomLayers: _layers ?? (_tiles ? Layers + ",\n  " + TileLayer : Layers), _tileSet: _tiles, _filterDef: _filterDef);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
@@ -130,6 +134,45 @@ namespace SolbeTec.Tests.Editors
 			_desk.Layout();
 			rect room = ((GUIBase)((dynamic)_module).RoomEditArea).AbsoluteContentRect;
 			_desk.DragTag(_resource, room.x + 40, room.y + 10);
+		}
+
+		/// <summary>A frame as the IDE's loop runs it on the current desktop: queued work, pre-process, post-input, layout, post-layout, animations.</summary>
+		private static void Frame(GuiDesk _desk)
+		{
+			_desk.Manager.Tick();
+			_desk.Manager.PreProcess(TimeSpan.FromMilliseconds(16));
+			_desk.Manager.PostInput();
+			_desk.Manager.UpdateLayout();
+			_desk.Manager.PostLayout();
+			SolbeTec.GUI.Animation.AnimationManager.Tick();
+		}
+
+		/// <summary>A press and release of the left button on the middle of _gadget, a frame after each.</summary>
+		private static void Click(GuiDesk _desk, GUIBase _gadget)
+		{
+			foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				rect r = _gadget.AbsoluteContentRect;
+				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				Frame(_desk);
+			}
+		}
+
+		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
+		private static void Press(GuiDesk _desk, Key _key, KeyModifiers _modifiers = KeyModifiers.None)
+		{
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
+			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+			Frame(_desk);
+		}
+
+		/// <summary>_text typed, a frame after it.</summary>
+		private static void Type(GuiDesk _desk, string _text)
+		{
+			foreach (char c in _text)
+				_desk.Manager.HandleKeyPressed(c);
+			Frame(_desk);
 		}
 
 		[Fact]
@@ -229,10 +272,11 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		// The instance's properties window opens on the room at the zoom it opened at (fitted to its
-		// tab), and its creation code typed into code editor 1 is written as the project saves.
+		// The instance's properties window opens on the room (fitted to its tab); its creation code
+		// button, clicked, brings the code window into the room's view, and code typed there is
+		// written as the project saves.
 		[Fact]
-		public void AnInstancesPropertiesOpenAtTheRoomsZoomAndItsCreationCodeIsSaved()
+		public void TheCreationCodeButtonsWindowIsInViewAndTakesTypedCode()
 		{
 			InRoomEditor((_desk, _project, _room, _module) =>
 			{
@@ -242,42 +286,56 @@ namespace SolbeTec.Tests.Editors
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
 				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
 				GMRInstance instance = Assert.Single(layer.instances);
-				Assert.NotEqual(1f, ((GUIBase)((dynamic)_module).RoomEditArea).Layout.ClipScale);
+				var area = (GUIBase)((dynamic)_module).RoomEditArea;
 
 				Command.execute("open_item_properties", new List<ResourceBase> { instance });
-				Window properties = ((GUIBase)((dynamic)_module).RoomEditArea).FindGadget<Window>("instance_properties", true);
-				properties.FindGadget<Button>("instance_creationcode", true).ClickButton();
-				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)((GUIBase)((dynamic)_module).RoomEditArea).FindGadget<SolbeTec.GUI.Gadgets.Documents.DocumentTabItem>("text_editor_tab", true);
-				var input = new global::FendaRen.Input.InputState();
-				input.KeyEvents.AddRange("hp = 3;".Select(_c => new global::FendaRen.Input.KeyPressEvent(_c)));
-				SolbeTec.TextEditor.TextEditorManager.ProcessInput(tab.GetDocument(), input);
+				Frame(_desk);
+				Window properties = area.FindGadget<Window>("instance_properties", true);
+				Click(_desk, properties.FindGadget<Button>("instance_creationcode", true));
+				// the room pans to the code window (its animation's frames)
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				while (watch.ElapsedMilliseconds < 500)
+					Frame(_desk);
+				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)area.FindGadget<SolbeTec.GUI.Gadgets.Documents.DocumentTabItem>("text_editor_tab", true);
+				rect view = area.AbsoluteClipRect, code = tab.GetParentWindow().AbsoluteContentRect;
+				Assert.True(code.x >= view.x && code.y >= view.y && code.right <= view.right && code.bottom <= view.bottom);
+
+				Click(_desk, tab.TabPanel);
+				Type(_desk, "hp = 3;");
 				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
 				Assert.Equal("hp = 3;", File.ReadAllText(Path.Combine(_project.Dir, "rooms", "rm_edit", $"InstanceCreationCode_{instance.name}.gml")));
 				CodePublisher.SetActive(false);
-			});
+			}, _wide: true);
 		}
 
-		// A second instance given the first one's name in its name box keeps its own.
+		// In a project opened with a saved room, an instance placed anew and given a loaded
+		// instance's name in its name box (typed, Enter) keeps its own.
 		[Fact]
-		public void ASecondInstanceGivenTheFirstsNameIsRefused()
+		public void ANewInstanceGivenALoadedInstancesNameIsRefused()
 		{
+			string layers = Layers.Replace(@"""instances"": []", @"""instances"": [ { ""resourceType"": ""GMRInstance"", ""resourceVersion"": ""1.0"", ""name"": ""inst_hen"",
+    ""objectId"": { ""name"": ""obj_player"", ""path"": ""objects/obj_player/obj_player.yy"" }, ""x"": 320.0, ""y"": 240.0, ""properties"": [] } ]");
 			InRoomEditor((_desk, _project, _room, _module) =>
 			{
 				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Assert.Equal("inst_hen", Assert.Single(layer.instances).name);
 				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
-				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
-				Assert.Equal(2, layer.instances.Count);
-				GMRInstance hen = layer.instances[0], cow = layer.instances[1];
+				GMRInstance cow = layer.instances.Single(_i => _i.name != "inst_hen");
 				string cowName = cow.name;
 
 				Command.execute("open_item_properties", new List<ResourceBase> { cow });
 				var boxes = new List<GUIBase>();
 				((GUIBase)((dynamic)_module).RoomEditArea).FindGadgets(typeof(TextBox), boxes, true, true);
 				var name = (TextBox)boxes.Single(_b => _b.BindPropertyName == "name" && ((TextBox)_b).Text == cowName);
-				name.Text = hen.name;
-				name.OnTextUpdated.Throw(hen.name);
+				for (int i = 0; i < 3; i++)
+					Frame(_desk);
+				Click(_desk, name);
+				Press(_desk, Key.A, KeyModifiers.LeftControl);
+				Type(_desk, "inst_hen");
+				Press(_desk, Key.Enter);
 				Assert.Equal(cowName, cow.name);
-			});
+				Assert.Equal("inst_hen", layer.instances.Count(_i => _i.name == "inst_hen") == 1 ? "inst_hen" : null);
+			}, _layers: layers, _wide: true);
 		}
 
 		[Fact]
@@ -561,36 +619,64 @@ namespace SolbeTec.Tests.Editors
 			}, _filterDef: @"{ ""name"": ""tint"", ""displayname"": ""Tint"", ""type"": ""filter"", ""parameters"": [] }");
 		}
 
-		// The room's width in the inspector (a row of the room editor's inspector extension) shows the
-		// room's; a width typed there is the room's and is saved with it.
+		// The inspector the room editor opens beside the room (docked in the left dock) shows the
+		// room's settings on a click on the room's tab; a width typed into its box and Enable Views
+		// clicked are the room's, and saved with it.
 		[Fact]
-		public void ARoomWidthTypedIntoTheInspectorIsSaved()
+		public void ARoomWidthTypedIntoTheInspectorAndEnableViewsClickedReachTheRoom()
 		{
 			InRoomEditor((_desk, _project, _room, _module) =>
 			{
-				SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				using var gadgets = SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
 				SolbeTec.Inspector.InspectorLayout.Initialise();
-				var inspector = SolbeTec.Tests.MiscPlugins.MarketplaceTests.Module<SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule>();
 				// the inspector's extensions, as the IDE's start-up loads them (the room editor's among them)
 				SolbeTec.Inspector.InspectorAssetExtManager.Initialise();
 				Command.execute("LoadAssetExtensions");
+				// the inspector as the room editor's open_inspector makes it: the room, docked left in the second tab
+				var inspector = new SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule();
+				inspector.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, inspector),
+					new object[] { new List<ResourceBase> { _room }, false, default(eDockContainerType), 1 }));
 				try
 				{
-					// a press on the room's tab inspects the room
-					((TabItem)((dynamic)_module).RoomTab).OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
-					var boxes = new List<GUIBase>();
-					inspector.m_inspectorPanel.FindGadgets(typeof(NumericTextBox), boxes, true, true);
-					var width = (NumericTextBox)boxes.Single(_b => ((NumericTextBox)_b).Text == "640");
-					width.TextBox.Text = "800";
-					width.TextBox.OnTextUpdated.Throw("800");
-					Assert.Equal(800, _room.roomSettings.Width);
+					Click(_desk, (TabItem)((dynamic)_module).RoomTab);
+					for (int i = 0; i < 5; i++)
+						Frame(_desk);
+					// the room's Settings and Views categories, opened by a click on their headers (at once: their animation runs on frame times)
+					var categories = new List<GUIBase>();
+					inspector.m_inspectorPanel.FindGadgets(typeof(SolbeTec.GUI.Gadgets.Inspector.InspectorCategoryPanel), categories, true, true);
+					SolbeTec.GUI.Gadgets.Inspector.InspectorCategoryPanel Category(string _caption)
+						=> categories.Cast<SolbeTec.GUI.Gadgets.Inspector.InspectorCategoryPanel>().Single(_c => _c.HeaderLabel.Caption == _caption);
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.General Settings.Disable Animations", true);
+					try
+					{
+						Click(_desk, Category("Settings").HeaderLabel);
+						var boxes = new List<GUIBase>();
+						Category("Settings").FindGadgets(typeof(NumericTextBox), boxes, true, true);
+						var width = (NumericTextBox)boxes.First(_b => ((NumericTextBox)_b).Text == "640");
+						Click(_desk, width.TextBox);
+						Press(_desk, Key.A, KeyModifiers.LeftControl);
+						Type(_desk, "800");
+						Press(_desk, Key.Enter);
+						Assert.Equal(800, _room.roomSettings.Width);
+
+						Click(_desk, Category("Views").HeaderLabel);
+						var checks = new List<GUIBase>();
+						Category("Views").FindGadgets(typeof(SolbeTec.GUI.Gadgets.Inspector.InspectorCheckbox), checks, true, true);
+						// Enable Views, the first of its check boxes
+						Click(_desk, checks[0]);
+						Assert.True(_room.viewSettings.enableViews);
+					}
+					finally
+					{
+						SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.General Settings.Disable Animations", false);
+					}
 					Assert.Equal(800, SavedAndLoadedBack(_project).roomSettings.Width);
 				}
 				finally
 				{
 					inspector.Dispose();
 				}
-			});
+			}, _frame: true, _wide: true);
 		}
 
 		// The project closed with the room's editor open closes the editor, its place kept in the

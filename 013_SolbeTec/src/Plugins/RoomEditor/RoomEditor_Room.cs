@@ -73,6 +73,15 @@ namespace SolbeTec.Plugins.RoomEditor
 
         AnimationHelper m_centreAnim;
         Window m_centreWindow;
+
+        // The pan CentreOnWindow begins (no skin ships it): the room's zoom to its destination
+        // beside the window's offset from the view's centre to nothing.
+        static RoomEditor_Room()
+        {
+            var zoom = new List<KeyFrameStorage> { new KeyFrameStorage { Transition = eTransition.Lerp, Property = "RoomZoom", DestinationProperty = "DestinationRoomZoom", Destination = 1.0f, Time = 250 } };
+            var pan = new List<KeyFrameStorage> { new KeyFrameStorage { Transition = eTransition.Lerp, Property = "GadgetOffset", Destination = new point(0, 0), Time = 250 } };
+            AnimationManager.Register("room_editor_zoom", new AnimationSequenceStorage(new List<List<KeyFrameStorage>> { zoom, pan }));
+        }
         protected bool m_mouseOver;
         point m_multiselectstart;
         point m_multiselectend;
