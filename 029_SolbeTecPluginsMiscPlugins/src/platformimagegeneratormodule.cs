@@ -383,7 +383,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
             if (_optionAttributes != null && _optionAttributes.SetMethod != null)
             {
-                if (_optionAttributes.GadgetType == ePrefType.multi_image)
+                if (_optionAttributes.GadgetType == ePrefType.image_path)
                 {
                     if ((object[])_optionAttributes.parameters == null || ((object[])_optionAttributes.parameters).Count() < 8 || (bool)((object[])_optionAttributes.parameters)[7])
                     {

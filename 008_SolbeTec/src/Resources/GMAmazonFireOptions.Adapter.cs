@@ -173,7 +173,7 @@ namespace SolbeTec.Resources
         /// The third entry is the default file under the splash folder.
         /// </summary>
         [Inspectable("option_amazonfire_splash_screens_landscape", "Inspector_Tooltip_option_amazonfire_splash_screens_landscape", 225, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Images.landscape", 2147483647, "Landscape Splash Screen", "ggs_landscape_splash_screen", ePrefType.multi_image, new object[] { -1, -1, "splash\\landscape.png" })]
+        [Prefs("game.Amazon Fire.Images.landscape", 2147483647, "Landscape Splash Screen", "ggs_landscape_splash_screen", ePrefType.image_path, new object[] { -1, -1, "splash\\landscape.png" })]
         public string option_amazonfire_splash_screens_landscape
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_splash_screens_landscape; } set { (Resource as GMAmazonFireOptions).option_amazonfire_splash_screens_landscape = value; } }
 
@@ -182,7 +182,7 @@ namespace SolbeTec.Resources
         /// path under the splash folder.
         /// </summary>
         [Inspectable("option_amazonfire_splash_screens_portrait", "Inspector_Tooltip_option_amazonfire_splash_screens_portrait", 236, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Images.portrait", 2147483647, "Portrait Splash Screen", "ggs_portrait_splash_screen", ePrefType.multi_image, new object[] { -1, -1, "splash\\portrait.png" })]
+        [Prefs("game.Amazon Fire.Images.portrait", 2147483647, "Portrait Splash Screen", "ggs_portrait_splash_screen", ePrefType.image_path, new object[] { -1, -1, "splash\\portrait.png" })]
         public string option_amazonfire_splash_screens_portrait
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_splash_screens_portrait; } set { (Resource as GMAmazonFireOptions).option_amazonfire_splash_screens_portrait = value; } }
 
@@ -219,7 +219,7 @@ namespace SolbeTec.Resources
         /// path.
         /// </summary>
         [Inspectable("option_amazonfire_tv_banner", "Inspector_Tooltip_option_amazonfire_tv_banner", 280, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Images.banner", 2147483647, "Banner Image", "ggs_banner", ePrefType.multi_image, new object[] { 320, 180, "tv_banner.png" })]
+        [Prefs("game.Amazon Fire.Images.banner", 2147483647, "Banner Image", "ggs_banner", ePrefType.image_path, new object[] { 320, 180, "tv_banner.png" })]
         public string option_amazonfire_tv_banner
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_tv_banner; } set { (Resource as GMAmazonFireOptions).option_amazonfire_tv_banner = value; } }
 
@@ -249,7 +249,7 @@ namespace SolbeTec.Resources
         /// and the remaining entries are the offered page sizes, from 256 to 4096 in powers of two.
         /// </summary>
         [Inspectable("option_amazonfire_texture_page", "Inspector_Tooltip_option_amazonfire_texture_page", 325, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] { "amazonfire", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096" })]
+        [Prefs("game.Amazon Fire.Graphics.Options.texture_page", 2147483647, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[] { "amazonfire", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096" })]
         public string option_amazonfire_texture_page
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_texture_page; } set { (Resource as GMAmazonFireOptions).option_amazonfire_texture_page = value; } }
 
@@ -258,7 +258,7 @@ namespace SolbeTec.Resources
         /// 0.75x, 1x, 1.5x, 2x, 3x and 4x. Keep any new density on that scale.
         /// </summary>
         [Inspectable("option_amazonfire_icon_ldpi", "Inspector_Tooltip_option_amazonfire_icon_ldpi", 336, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.ldpi", 2147483647, "Icon for ldpi", "ggs_ldpi_icon", ePrefType.multi_image, new object[] { 36, 36, "icons\\ldpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.ldpi", 2147483647, "Icon for ldpi", "ggs_ldpi_icon", ePrefType.image_path, new object[] { 36, 36, "icons\\ldpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_ldpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_ldpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_ldpi = value; } }
 
@@ -266,22 +266,22 @@ namespace SolbeTec.Resources
         /// mdpi is 48 by 48, the 1x base for the other icon sizes.
         /// </summary>
         [Inspectable("option_amazonfire_icon_mdpi", "Inspector_Tooltip_option_amazonfire_icon_mdpi", 347, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.mdpi", 2147483647, "Icon for mdpi", "ggs_mdpi_icon", ePrefType.multi_image, new object[] { 48, 48, "icons\\mdpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.mdpi", 2147483647, "Icon for mdpi", "ggs_mdpi_icon", ePrefType.image_path, new object[] { 48, 48, "icons\\mdpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_mdpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_mdpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_mdpi = value; } }
 
         [Inspectable("option_amazonfire_icon_hdpi", "Inspector_Tooltip_option_amazonfire_icon_hdpi", 358, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.hdpi", 2147483647, "Icon for hdpi", "ggs_hdpi_icon", ePrefType.multi_image, new object[] { 72, 72, "icons\\hdpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.hdpi", 2147483647, "Icon for hdpi", "ggs_hdpi_icon", ePrefType.image_path, new object[] { 72, 72, "icons\\hdpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_hdpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_hdpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_hdpi = value; } }
 
         [Inspectable("option_amazonfire_icon_xhdpi", "Inspector_Tooltip_option_amazonfire_icon_xhdpi", 369, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.xhdpi", 2147483647, "Icon for xhdpi", "ggs_xhdpi_icon", ePrefType.multi_image, new object[] { 96, 96, "icons\\xhdpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.xhdpi", 2147483647, "Icon for xhdpi", "ggs_xhdpi_icon", ePrefType.image_path, new object[] { 96, 96, "icons\\xhdpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_xhdpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_xhdpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_xhdpi = value; } }
 
         [Inspectable("option_amazonfire_icon_xxhdpi", "Inspector_Tooltip_option_amazonfire_icon_xxhdpi", 380, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.xxhdpi", 2147483647, "Icon for xxhdpi", "ggs_xxhdpi_icon", ePrefType.multi_image, new object[] { 144, 144, "icons\\xxhdpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.xxhdpi", 2147483647, "Icon for xxhdpi", "ggs_xxhdpi_icon", ePrefType.image_path, new object[] { 144, 144, "icons\\xxhdpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_xxhdpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_xxhdpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_xxhdpi = value; } }
 
@@ -289,7 +289,7 @@ namespace SolbeTec.Resources
         /// xxxhdpi is 192 by 192, which is four times the 48-pixel mdpi base.
         /// </summary>
         [Inspectable("option_amazonfire_icon_xxxhdpi", "Inspector_Tooltip_option_amazonfire_icon_xxxhdpi", 391, IsLocalised = false)]
-        [Prefs("game.Amazon Fire.Icons.xxxhdpi", 2147483647, "Icon for xxxhdpi", "ggs_xxxhdpi_icon", ePrefType.multi_image, new object[] { 192, 192, "icons\\xxxhdpi.png", "", false, "icon" })]
+        [Prefs("game.Amazon Fire.Icons.xxxhdpi", 2147483647, "Icon for xxxhdpi", "ggs_xxxhdpi_icon", ePrefType.image_path, new object[] { 192, 192, "icons\\xxxhdpi.png", "", false, "icon" })]
         public string option_amazonfire_icon_xxxhdpi
         { get { return (Resource as GMAmazonFireOptions).option_amazonfire_icon_xxxhdpi; } set { (Resource as GMAmazonFireOptions).option_amazonfire_icon_xxxhdpi = value; } }
 

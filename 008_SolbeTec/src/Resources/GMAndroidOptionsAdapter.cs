@@ -264,7 +264,7 @@ namespace SolbeTec.Resources
 		/// The stored int indexes the three image generation keys in this order: 0 keep aspect
 		/// ratio, 1 crop to fit, 2 stretch.
 		/// </summary>
-		[Inspectable("option_android_launchscreen_fill", "Inspector_Tooltip_option_android_launchscreen_fill", 323, IsLocalised = false), Prefs("game.Android.Images.launchscreen_fill", int.MaxValue, "Fill Type", "ggs_launchscreen_fill", ePrefType.multi_image, new object[] { "ListBoxEnum_eImageGenerationType_KeepAspectRatio", "ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch" })]
+		[Inspectable("option_android_launchscreen_fill", "Inspector_Tooltip_option_android_launchscreen_fill", 323, IsLocalised = false), Prefs("game.Android.Images.launchscreen_fill", int.MaxValue, "Fill Type", "ggs_launchscreen_fill", ePrefType.Enum, new object[] { "ListBoxEnum_eImageGenerationType_KeepAspectRatio", "ListBoxEnum_eImageGenerationType_CropToFit", "ListBoxEnum_eImageGenerationType_Stretch" })]
 		public int option_android_launchscreen_fill
 		{
 			get { return (this.Resource as GMAndroidOptions).option_android_launchscreen_fill; }
@@ -325,7 +325,7 @@ namespace SolbeTec.Resources
 		/// <summary>
 		/// The stored int indexes the two listed keys: 0 for the first and 1 for the second.
 		/// </summary>
-		[Inspectable("option_android_screen_depth", "Inspector_Tooltip_option_android_screen_depth", 381, IsLocalised = false), Prefs("game.Android.Graphics.Options.screen_depth", Int32.MaxValue, "Screen Colour Depth", "ggs_screen_colour_depth", ePrefType.multi_image, new Object[]{"ggs_16bit", "ggs_24bit"} )]
+		[Inspectable("option_android_screen_depth", "Inspector_Tooltip_option_android_screen_depth", 381, IsLocalised = false), Prefs("game.Android.Graphics.Options.screen_depth", Int32.MaxValue, "Screen Colour Depth", "ggs_screen_colour_depth", ePrefType.Enum, new Object[]{"ggs_16bit", "ggs_24bit"} )]
 		public int option_android_screen_depth
 		{
 			get { return (this.Resource as GMAndroidOptions).option_android_screen_depth; }
@@ -335,7 +335,7 @@ namespace SolbeTec.Resources
 		/// <summary>
 		/// The stored int is 0 or 1, indexing the two listed device support keys in order.
 		/// </summary>
-		[Inspectable("option_android_device_support", "Inspector_Tooltip_option_android_device_support", 392, IsLocalised = false), Prefs("game.Android.Graphics.Options.device_support", Int32.MaxValue, "Device Support", "ggs_device_support", ePrefType.multi_image, new Object[]{"ggs_android_device_gpu", "ggs_android_device_any"} )]
+		[Inspectable("option_android_device_support", "Inspector_Tooltip_option_android_device_support", 392, IsLocalised = false), Prefs("game.Android.Graphics.Options.device_support", Int32.MaxValue, "Device Support", "ggs_device_support", ePrefType.Enum, new Object[]{"ggs_android_device_gpu", "ggs_android_device_any"} )]
 		public int option_android_device_support
 		{
 			get { return (this.Resource as GMAndroidOptions).option_android_device_support; }
@@ -345,7 +345,7 @@ namespace SolbeTec.Resources
 		/// <summary>
 		/// The stored int is 0 or 1, indexing the two listed scaling keys in order.
 		/// </summary>
-		[Inspectable("option_android_scale", "Inspector_Tooltip_option_android_scale", 403, IsLocalised = false), Prefs("game.Android.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.multi_image, new Object[]{"ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale"} )]
+		[Inspectable("option_android_scale", "Inspector_Tooltip_option_android_scale", 403, IsLocalised = false), Prefs("game.Android.Graphics.Options.scale", Int32.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, new Object[]{"ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale"} )]
 		public int option_android_scale
 		{
 			get { return (this.Resource as GMAndroidOptions).option_android_scale; }

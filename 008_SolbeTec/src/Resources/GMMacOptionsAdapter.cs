@@ -230,7 +230,7 @@ namespace SolbeTec.Resources
 		}
 		///<summary> option_texturepage_size </summary>
 		[Inspectable("option_mac_texture_page", "Inspector_Tooltip_option_mac_texture_page", order: 233, IsLocalised = false)]
-		[Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] { "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", } )]
+		[Prefs("game.macOS.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[] { "mac", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", } )]
 		public string option_mac_texture_page
 		{
 			// Stored as the chosen string itself rather than an index, so saved values must match
@@ -277,7 +277,7 @@ namespace SolbeTec.Resources
 		#region "App Store"
 		///<summary> Category for the Mac App Store </summary>
 		[Inspectable("option_mac_app_category", "Inspector_Tooltip_option_mac_app_category", order: 277, IsLocalised = false)]
-		[Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", ePrefType.Enum, new object[] { "Business", "Developer Tools", "Education", "Entertainment", "Finance", "Games", "Games - Action Games", "Games - Adventure Games", "Games - Arcade Games", "Games - Board Games", "Games - Card Games", "Games - Casino Games", "Games - Dice Games", "Games - Educational Games", "Games - Family Games", "Games - Kids Games", "Games - Music Games", "Games - Puzzle Games", "Games - Racing Games", "Games - Role Playing Games", "Games - Simulation Games", "Games - Sports Games", "Games - Strategy Games", "Games - Trivia Games", "Games - Word Games", "Graphics Design", "Healthcare & Fitness", "Lifestyle", "Medical", "Music", "News", "Photography", "Productivity", "Reference", "Social Networking", "Sports", "Travel", "Utilities", "Video", "Weather", } )]
+		[Prefs("game.macOS.Packaging.App Store.app_category", int.MaxValue, "Mac App Store Category", "ggs_mac_app_category", ePrefType.combobox_string, new object[] { "Business", "Developer Tools", "Education", "Entertainment", "Finance", "Games", "Games - Action Games", "Games - Adventure Games", "Games - Arcade Games", "Games - Board Games", "Games - Card Games", "Games - Casino Games", "Games - Dice Games", "Games - Educational Games", "Games - Family Games", "Games - Kids Games", "Games - Music Games", "Games - Puzzle Games", "Games - Racing Games", "Games - Role Playing Games", "Games - Simulation Games", "Games - Sports Games", "Games - Strategy Games", "Games - Trivia Games", "Games - Word Games", "Graphics Design", "Healthcare & Fitness", "Lifestyle", "Medical", "Music", "News", "Photography", "Productivity", "Reference", "Social Networking", "Sports", "Travel", "Utilities", "Video", "Weather", } )]
 		public string option_mac_app_category
 		{
 			// EnumString keeps the category text itself. Editing an entry's wording means projects

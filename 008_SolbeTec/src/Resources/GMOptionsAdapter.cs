@@ -426,7 +426,7 @@ namespace SolbeTec.Resources
 
         // GUID
         [Inspectable("option_tormevia_project_id", null, 113, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.Enum, typeof(GamesInformationManager))]
+        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(GamesInformationManager))]
         public string option_tormevia_guid
         {
             get
@@ -476,7 +476,7 @@ namespace SolbeTec.Resources
         // Team (Group)
         [Inspectable("option_tormevia_team_id", "Inspector_Tooltip_option_tormevia_texture_page", 145,
             IsLocalised = false),Prefs(GameNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_group", ePrefType.Enum, new object[] { typeof(GameGroupsInformationManager) })]
+            "Team ID", "ggs_gxc_group", ePrefType.tormevia_sso_id_name_dropdown_list, new object[] { typeof(GameGroupsInformationManager) })]
         public string option_tormevia_team_id
         {
             get
@@ -602,7 +602,7 @@ namespace SolbeTec.Resources
         }
 
         // GUID
-        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.Enum, typeof(ModsInformationManager))]
+        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(ModsInformationManager))]
         public string option_tormevia_mod_guid
         {
             get
@@ -648,7 +648,7 @@ namespace SolbeTec.Resources
 
         // Team (Group)
         [Prefs(ModNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_mod_group", ePrefType.Enum, typeof(ModGroupsInformationManager))]
+            "Team ID", "ggs_gxc_mod_group", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(ModGroupsInformationManager))]
         public string option_tormevia_mod_team_id
         {
             get

@@ -292,7 +292,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>The options' window opened by its command on _options, with the skin's styles.</summary>
-		private static void OpenOptions(Misc _misc, GMOptionsBase _options)
+		internal static void OpenOptions(Misc _misc, GMOptionsBase _options)
 		{
 			LoadSkinStyles();
 			_misc.Desk.Manager.OpenLocalisedWorkspaceTab("Game_Options");
@@ -331,7 +331,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>A click on the options window's page _page in its navigation tree.</summary>
-		private static void ClickPage(Misc _misc, string _page)
+		internal static void ClickPage(Misc _misc, string _page)
 		{
 			var names = new System.Collections.Generic.List<GUIBase>();
 			_misc.Find<TreeView>("settings_tree").FindGadgets(ref names, _g => _g is Label l && l.LayoutID?.ToString() == "Name" && (l.Caption == _page || l.LocalisationCaption == _page));

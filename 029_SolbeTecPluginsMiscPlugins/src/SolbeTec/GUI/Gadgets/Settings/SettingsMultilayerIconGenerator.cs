@@ -147,7 +147,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 mapping = new Dictionary<ipoint, Dictionary<ImageFormat, List<OptionInfo>>>();
 
                 // Only the first entry returned by GetGameOptions is searched for each licensed
-                // platform, and only IconSet preferences with a setter whose full name contains
+                // platform, and only image rows (image_path preferences) with a setter whose full name contains
                 // this component's namespace produce outputs.
                 foreach (var opt in options) {
                     var platformOptions = (opt as GMOptionsBase).adapter<GMOptionsAdapter>().GetGameOptions();
@@ -156,7 +156,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
                         foreach (var pref in pair.Value) {
                             Prefs prefAttributes = pref.Attributes;
-                            if (prefAttributes != null && prefAttributes.GadgetType == ePrefType.multi_image && prefAttributes.SetMethod != null) {
+                            if (prefAttributes != null && prefAttributes.GadgetType == ePrefType.image_path && prefAttributes.SetMethod != null) {
 
                                 if (prefAttributes.full_name.Contains(PropertyNamespace)) {
                                     int width = -1;
@@ -247,10 +247,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private List<ImageGenerationComponent> m_imageGenerationData;
         private MessageDialog m_warning;
         /// <summary>
-        /// This is static, so when two instances exist the second registration overwrites the id
-        /// and Destroy removes only the latest tick command.
+        /// Each instance's own tick command, which Destroy removes.
         /// </summary>
-        private static long tick_id;
+        private long tick_id;
         private Grid m_previewGrid = null;
         private Dictionary<string, MultiLayerImagePreview> m_previewWidgets = null;
         //To easily keep track of how many images we have ( don't ask GetChildren and check types, it's slow )
