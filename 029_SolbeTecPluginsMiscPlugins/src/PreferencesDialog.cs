@@ -20,7 +20,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 	public class SettingsTreeException : Exception
 	{
 		public SettingsTreeException(string _text)
-			: base(String.Format(Language.GetString("_Error"), _text))
+			: base(Language.GetString("_Error") + ": " + _text)
 		{
 		}
 	}

@@ -256,6 +256,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 				{ePrefType.text_filtered,		PrefSetup_text_filtered},
 				{ePrefType.text_path,           PrefSetup_text_path},
 				{ePrefType.text_filename,       PrefSetup_text_filename},
+				{ePrefType.ps4_share_param,     PrefSetup_text_filename},
+				{ePrefType.switch_authoring_editor, PrefSetup_text_filename},
 				{ePrefType.text_date,           PrefSetup_text_date},
 				{ePrefType.text_email,          PrefSetup_text_email},
 				{ePrefType.weblink,            PrefSetup_weblink},
@@ -522,12 +524,16 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 				case ePrefType.text_path:
 				case ePrefType.text_filename:
+				case ePrefType.ps4_share_param:
+				case ePrefType.switch_authoring_editor:
 				case ePrefType.text_email:
 				case ePrefType.text_ip:
 				case ePrefType.text_id:
 
 				case ePrefType.text_filtered:
 				case ePrefType.text_string:
+				case ePrefType.html5index:
+				case ePrefType.html5loading:
 					{
 						string value = (gadget as IInputGadget).ValueToString();
 						SaveSetting(key, value);

@@ -312,7 +312,7 @@ namespace SolbeTec.Resources
 		/// Unlike the integer enums, this stores the chosen entry as a string, so saved values stay
 		/// valid if the list is reordered but break if an entry is renamed.
 		/// </summary>
-		[Inspectable("option_android_display_layout", "Inspector_Tooltip_option_android_display_layout", 371, IsLocalised = false), Prefs("game.Android.Graphics.Options.display_layout", Int32.MaxValue, "Display Layout", "ggs_display_layout", ePrefType.Enum, new object[] { "LAYOUT_IN_DISPLAY_CUTOUT_MODE_DEFAULT",
+		[Inspectable("option_android_display_layout", "Inspector_Tooltip_option_android_display_layout", 371, IsLocalised = false), Prefs("game.Android.Graphics.Options.display_layout", Int32.MaxValue, "Display Layout", "ggs_display_layout", ePrefType.combobox_string, new object[] { "LAYOUT_IN_DISPLAY_CUTOUT_MODE_DEFAULT",
                                                                                                                                                                                                                               "LAYOUT_IN_DISPLAY_CUTOUT_MODE_ALWAYS",
                                                                                                                                                                                                                               "LAYOUT_IN_DISPLAY_CUTOUT_MODE_SHORT_EDGES",
                                                                                                                                                                                                                               "LAYOUT_IN_DISPLAY_CUTOUT_MODE_NEVER" })]

@@ -148,7 +148,7 @@ namespace SolbeTec.Resources
         /// the word "ps4", and the rest are explicit square sizes from 256x256 up to 16384x16384.
         /// </summary>
         [Inspectable("option_ps4_texture_page", "Inspector_Tooltip_option_ps4_texture_page", 191, IsLocalised = false)]
-        [Prefs("game.PlayStation 4.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.Enum, new object[] { "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
+        [Prefs("game.PlayStation 4.Graphics.Options.texture_page", int.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, new object[] { "ps4", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384" })]
         public string option_ps4_texture_page { get { return (Resource as GMPS4Options).option_ps4_texture_page; } set { (Resource as GMPS4Options).option_ps4_texture_page = value; } }
 
         /// <summary>

@@ -115,7 +115,7 @@ namespace SolbeTec.Resources
         /// second, so reordering that array changes what existing saved values mean.
         /// </summary>
         [Inspectable(nameof(option_windows_save_location), "Inspector_Tooltip_option_windows_save_location", 114, IsLocalised = false)]
-        [Prefs("game.Windows.General.Options.save_location", int.MaxValue, "Save Location", "ggs_save_location", ePrefType.radio_group, new object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" })]
+        [Prefs("game.Windows.General.Options.save_location", int.MaxValue, "Save Location", "ggs_save_location", ePrefType.Enum, new object[] { "ggs_windows_save_localappdata", "ggs_windows_save_appdata" })]
         public int option_windows_save_location
         {
             get => (Resource as GMWindowsOptions).option_windows_save_location;
@@ -191,7 +191,7 @@ namespace SolbeTec.Resources
         /// order.
         /// </summary>
         [Inspectable(nameof(option_windows_scale), "Inspector_Tooltip_option_windows_scale", 213, IsLocalised = false)]
-        [Prefs("game.Windows.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.radio_group, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
+        [Prefs("game.Windows.Graphics.Options.scale", int.MaxValue, "Scaling", "ggs_scaling", ePrefType.Enum, new object[] { "ggs_graphics_scale_keepaspectratio", "ggs_graphics_scale_fullscale" })]
         public int option_windows_scale
         {
             get => (Resource as GMWindowsOptions).option_windows_scale;
