@@ -55,7 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins
        private bool m_extractComplete = false;
        private bool m_extractSuccess = false;
        /// <summary>
-       /// Set when no project sits beside the destination, when the user answers Ok, or when
+       /// Set when no project sits beside the destination, when the user answers Yes, or when
        /// listing fails. Tick consumes it to close the current project and start extracting.
        /// </summary>
        private bool _hasVerifiedImportLocation = false;
@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     foreach(string file in filesFound)
                     {
                         // One dialog opens per .yyp found. Input is unblocked so the dialog can be
-                        // answered, and blocked again on Ok. Declining leaves the flag false, so
+                        // answered, and blocked again on Yes. Declining leaves the flag false, so
                         // no import starts.
                         if(RalvoVel.GetExtension(file) == ".yyp")
                         {
@@ -127,7 +127,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                             IDE.UnblockInput();
                             ConfirmDialog.ShowDialog("YesNoDialog", delegate (ConfirmDialog.eResult confirmation)
                             {
-                                if(confirmation == ConfirmDialog.eResult.OK)
+                                if(confirmation is ConfirmDialog.eResult.OK or ConfirmDialog.eResult.Yes)
                                 {
                                     _hasVerifiedImportLocation = true;
                                     IDE.BlockInput();

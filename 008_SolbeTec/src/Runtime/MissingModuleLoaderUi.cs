@@ -100,7 +100,7 @@ namespace SolbeTec.Runtime
             ConfirmDialog.ShowDialog("YesNoDialog",
                           (result) =>
                           {
-                              if (result == ConfirmDialog.eResult.OK)
+                              if (result is ConfirmDialog.eResult.OK or ConfirmDialog.eResult.Yes)
                                   onYes();
                               else
                                   onNo();

@@ -112,10 +112,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         {
             if ( _onYes != null )
             {
-                // The Yes button reports OK, which is why OK means yes here.
+                // the Yes button answers Yes; an answer kept under the preference may be OK
                 ConfirmDialog.ShowDialog("YesNoDialog", (_result) =>
                 {
-                    if ( _result == ConfirmDialog.eResult.OK )
+                    if ( _result is ConfirmDialog.eResult.OK or ConfirmDialog.eResult.Yes )
                     {
                         _onYes();
                     }

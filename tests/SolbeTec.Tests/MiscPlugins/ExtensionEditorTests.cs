@@ -101,9 +101,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				// (the Options button lies below the desktop's bottom edge: the workspace dragged up)
 				PanWorkspace(ide, 0, 600);
 				ide.Click(Find<Button>(ide, "extEditorOptionsButton"));
-				ConfirmDialog asked = null;
-				MarketplaceTests.Pump(ide, () => (asked = SolbeTec.IDE.WindowManager.Desktops.Select(SolbeTec.IDE.WindowManager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
-				ide.Click(asked.Button_Yes);
+				ClickYes(ide);
 				MarketplaceTests.Pump(ide, () => Find<TableGadget>(ide, "table_options") != null);
 
 				var table = Find<TableGadget>(ide, "table_options");
@@ -113,7 +111,47 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal(1, table.ItemCount);
 			});
 		}
-			/// <summary>The open-file dialog the program's file system makes: the user picks File.</summary>
+		/// <summary>A click on Yes of the question the editor asks (once it has opened).</summary>
+		private static void ClickYes(IdeBundles _ide)
+		{
+			ConfirmDialog asked = null;
+			MarketplaceTests.Pump(_ide, () => (asked = SolbeTec.IDE.WindowManager.Desktops.Select(SolbeTec.IDE.WindowManager.GetDesktopDetails).SelectMany(_d => _d.OnTopWindowList.Concat(_d.WindowList)).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
+			_ide.Click(asked.Button_Yes);
+		}
+
+		// Add File on the extension's "+" menu with a file whose name its folder already holds asks
+		// first; Yes replaces the file there, and the extension lists it.
+		[Fact]
+		public void AnAddedFileThatExistsReplacesItAfterYes()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				string name = "solbetec-" + Guid.NewGuid().ToString("N") + ".js";
+				string folder = System.IO.Path.Combine(ProjectManager.CurrentProjectDir, System.IO.Path.GetDirectoryName(ext.GetHostedFilePath()));
+				System.IO.Directory.CreateDirectory(folder);
+				System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name), "old");
+				PickedFile.File = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name);
+				System.IO.File.WriteAllText(PickedFile.File, "function more_run() {}");
+				var dialog = global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog;
+				global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = new PickedFile();
+				try
+				{
+					ide.Click(Find<Window>(ide, "extEditorMainExtensionWindow").UserButton);
+					ide.Click(Find<MenuEntry>(ide, Language.GetString("ExtensionEditor_AddFile")));
+					ClickYes(ide);
+					MarketplaceTests.Pump(ide, () => ext.files.Count == 2);
+				}
+				finally
+				{
+					global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog = dialog;
+					System.IO.File.Delete(PickedFile.File);
+				}
+				Assert.Equal(name, ext.files[1].filename);
+				Assert.Equal("function more_run() {}", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, name)));
+			});
+		}
+
+		/// <summary>The open-file dialog the program's file system makes: the user picks File.</summary>
 		private sealed class PickedFile : global::Core.CoreOS.FileAPI.IOpenFileDialog
 		{
 			public static string File;

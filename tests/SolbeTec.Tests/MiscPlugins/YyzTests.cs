@@ -22,12 +22,19 @@ namespace SolbeTec.Tests.MiscPlugins
 		// The export writes the project, saved whole into a temporary folder, into the archive; the
 		// import unpacks it into a new project folder and opens it with the same resources.
 		[Fact]
-		public void AProjectExportedToYyzIsImportedBackWithTheSameResources()
+		public void AProjectExportedToYyzIsImportedBackWithTheSameResources() => ExportAndImport(false);
+
+		// An import into a folder that already holds a project asks first; after Yes it goes on as above.
+		[Fact]
+		public void AnImportIntoAFolderWithAProjectGoesOnAfterYes() => ExportAndImport(true);
+
+		/// <param name="_besideAProject">the folder imported into holds a project: the question it asks is answered Yes</param>
+		private static void ExportAndImport(bool _besideAProject)
 		{
 			ProjectJobsTests.WithMisc(misc =>
 			{
 				var before = PluginManager.ResourceEditorManager.ActiveModules.Keys.ToList();
-				try { ExportAndImport(misc); }
+				try { ExportAndImport(misc, _besideAProject); }
 				finally
 				{
 					foreach (var module in PluginManager.ResourceEditorManager.ActiveModules.Keys.Except(before).ToList())
@@ -83,7 +90,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
-		private static void ExportAndImport(ProjectJobsTests.Misc misc)
+		private static void ExportAndImport(ProjectJobsTests.Misc misc, bool _besideAProject)
 		{
 			string[] names = misc.Project.Project.resources.Select(_r => _r.id.name).OrderBy(_n => _n).ToArray();
 			string yyz = Path.Combine(misc.Dir, "Game.yyz");
@@ -103,7 +110,18 @@ namespace SolbeTec.Tests.MiscPlugins
 			PreferencesManager.Set(ProjectToolPrefs.LocationOverrideName, Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "runtime", "runtime-1.0.0.0", "bin", "ProjectTool")));
 			try
 			{
+				if (_besideAProject)
+				{
+					Directory.CreateDirectory(Path.Combine(misc.Dir, "imported"));
+					File.WriteAllText(Path.Combine(misc.Dir, "imported", "Other.yyp"), "{}");
+				}
 				ProjectJobsTests.WithPickedFile(Path.Combine(misc.Dir, "imported", "Back"), () => Command.execute("import_specific_project_dialog", yyz));
+				if (_besideAProject)
+				{
+					ConfirmDialog asked = null;
+					misc.Pump(() => (asked = misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
+					misc.Click(asked.Button_Yes);
+				}
 				misc.Pump(() => !Active("YYZImporterModule") && ProjectInfo.Current != null && ProjectInfo.Current != misc.Project.Project && SolbeTec.IDE.IsProjectLoadingComplete);
 				Assert.Equal(Path.Combine(misc.Dir, "imported", "Back", "Back.yyp"), ProjectInfo.GetProjectPath(ProjectInfo.Current));
 				Assert.Equal(names, ProjectInfo.Current.resources.Select(_r => _r.id.name).OrderBy(_n => _n));
