@@ -149,11 +149,14 @@ namespace SolbeTec.Tests.CorePluginsTests
 			return new IdeSetUp.Undo(() => { SolbeTec.TextEditor.TextEditorManager.Quit(); PreferencesManager.OnLoaded.ClearListeners(); SolbeTec.TextEditor.TextEditorManager.GutterPlugins.RemoveAll(_g => !gutters.Contains(_g)); });
 		}
 
-		/// <summary>The lists and bundles of the output folder, in a temp folder a test may change.</summary>
+		/// <summary>
+		/// The lists and bundles of the output folder, and code editor 2's themes and languages (its plugin's start reads
+		/// them from the working folder), in a temp folder a test may change.
+		/// </summary>
 		private static string CopyOfOutput()
 		{
 			string copy = Path.Combine(Path.GetTempPath(), "plugin_output_" + Guid.NewGuid().ToString("N"));
-			foreach (string file in Directory.EnumerateFiles(IdeOutput, "*.json").Concat(Directory.EnumerateFiles(Path.Combine(IdeOutput, "Plugins"), "*", SearchOption.AllDirectories)))
+			foreach (string file in Directory.EnumerateFiles(IdeOutput, "*.json").Concat(new[] { "Plugins", "TextEditor2" }.SelectMany(_folder => Directory.EnumerateFiles(Path.Combine(IdeOutput, _folder), "*", SearchOption.AllDirectories))))
 			{
 				string target = Path.Combine(copy, Path.GetRelativePath(IdeOutput, file));
 				Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -371,8 +374,10 @@ namespace SolbeTec.Tests.CorePluginsTests
 				}
 				finally
 				{
-					// the editor window goes with the test, and the minimap refresh its typing queued for the next
-					// frame's post-layout runs here (there is no frame to draw it into)
+					// the editor window goes with the test, and the focus its opening queued for the next frame's
+					// post-input and the minimap refresh its typing queued for its post-layout run here (there is no
+					// frame to draw it into)
+					desk.Manager.PostInput();
 					try { desk.Manager.PostLayout(); } catch (InvalidOperationException) { }
 					editor?.Destroy();
 					editorWindow?.Destroy();

@@ -73,15 +73,22 @@ namespace SolbeTec.Tests.MiscPlugins
 			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
 		}
 
-		/// <summary>Ctrl+S as the user presses it, then frames until the save it starts has finished.</summary>
+		/// <summary>
+		/// Ctrl+S as the user presses it: once a save still running (one a Duplicate started) has ended, as the project
+		/// refuses a save that overlaps it; then frames until a save has succeeded and none runs.
+		/// </summary>
 		internal static void CtrlS()
 		{
+			Pump(() => !ProjectInfo.Current.isSaving);
 			bool saved = false;
-			SolbeTec.IDE.ProjectSavedEvent heard = (_success, _e) => saved = true;
-			SolbeTec.IDE.OnProjectSaved.DoOnce(heard);
-			WithProjectShortcuts(() => Press(Key.S, KeyModifiers.LeftControl));
-			Pump(() => saved);
-			GC.KeepAlive(heard);
+			SolbeTec.IDE.ProjectSavedEvent heard = (_success, _e) => saved |= _success;
+			SolbeTec.IDE.OnProjectSaved.DoEveryTime(heard);
+			try
+			{
+				WithProjectShortcuts(() => Press(Key.S, KeyModifiers.LeftControl));
+				Pump(() => saved && !ProjectInfo.Current.isSaving);
+			}
+			finally { SolbeTec.IDE.OnProjectSaved.Remove(heard); }
 		}
 
 		private static bool Active(string _module) => PluginManager.ResourceEditorManager.ActiveModules.Keys.Any(_m => _m.GetType().Name == _module);
