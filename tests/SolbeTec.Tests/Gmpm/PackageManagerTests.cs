@@ -50,7 +50,7 @@ namespace SolbeTec.Tests.Gmpm
                 SolbeTec.Plugins.Command.execute("open_package_manager", "GM Tools");
                 var window = desk.Manager.Desktops.SelectMany(_d => desk.Manager.GetDesktopDetails(_d).WindowList).OfType<SolbeTec.GUI.Gadgets.Window>().Single(_w => _w.Title == "GM Tools");
                 var list = (SolbeTec.GUI.Gadgets.StackPanel)window.ClientPanel.ChildGadgets[0];
-                ((SolbeTec.GUI.Gadgets.Button)list.Gadgets.Single()).ClickButton();
+                ((SolbeTec.GUI.Gadgets.Button)list.StackedGadgets.Single()).ClickButton();
 
                 Assert.Equal("tool data", File.ReadAllText(Path.Combine(user, "Packages", "tools", "tool", "tool.txt")));
                 Assert.Equal(Path.Combine(user, "Packages", "tools", "tool", "tool.txt"), SolbeTec.Plugins.Command.execute("get_package_toolpath", "@gm-tools/tool"));

@@ -55,7 +55,7 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        [CSS("stack_order", "direction the gadgets are stacked in", eCSSMode.Layout)]
+        [CSS("stack_order", "direction the gadgets are stacked in")]
         public eStackOrder StackOrder
         {
             get { return m_stackOrder; }
@@ -92,6 +92,13 @@ namespace SolbeTec.GUI.Gadgets
         {
             base.AddChildGadget(_gadget, _index);
             DirtyLayout();
+        }
+
+        //---------------------------------------------------------------------------
+        /// <summary>A gadget added to a stack panel is stacked: it becomes one of its children.</summary>
+        public override void AddGadget(GUIBase _gadget, int _index = -1)
+        {
+            AddChildGadget(_gadget, _index);
         }
 
         //---------------------------------------------------------------------------
