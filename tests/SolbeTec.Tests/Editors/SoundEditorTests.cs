@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -25,13 +26,20 @@ namespace SolbeTec.Tests.Editors
 		/// <summary>A sound with its file in the project (_file, else an empty .wav), opened by _command.</summary>
 		private static (GMSound, Window, object) Open(GuiDesk _desk, IdeProject _project, string _command, string _name = "snd_hit", string _file = null)
 		{
+			var sound = AddSound(_project, _name, _file);
+			object module = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
+			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()), module);
+		}
+
+		/// <summary>A sound with its file in the project (_file, else an empty .wav).</summary>
+		private static GMSound AddSound(IdeProject _project, string _name, string _file = null)
+		{
 			var sound = new GMSound { name = _name };
 			Assert.True(_project.Project.AddResourceToProject(sound, _project.Project, true, true));
 			Directory.CreateDirectory(Path.Combine(_project.Dir, "sounds", _name));
 			File.WriteAllBytes(Path.Combine(_project.Dir, "sounds", _name, _name + Path.GetExtension(_file ?? ".wav")), _file == null ? new byte[44] : File.ReadAllBytes(_file));
 			sound.SetSoundPath(Path.GetExtension(_file ?? ".wav"));
-			object module = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { sound });
-			return (sound, Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow()), module);
+			return sound;
 		}
 
 		[Fact]
@@ -201,6 +209,74 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("play", play.Icon);
 				// the mixer shows play-state changes after the next layout pass, as a frame of the program runs it
 				desk.Manager.PostLayout();
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		/// <summary>The left button pressed at _from, moved to _to and let go there, through the window manager.</summary>
+		private static void Drag(WindowManager _manager, (float x, float y) _from, (float x, float y) _to)
+		{
+			foreach (var (x, y, buttons) in new[] { (_from.x, _from.y, eMouseButtons.None), (_from.x, _from.y, eMouseButtons.Left), (_to.x, _to.y, eMouseButtons.Left), (_to.x, _to.y, eMouseButtons.None) })
+			{
+				_manager.HandleMouse((int)x, (int)y, buttons);
+				_manager.UpdateLayout(1024, 768);
+				_manager.PostLayout();
+			}
+		}
+
+		// The mixer opened on two sounds stacks their controls under the group's header: one sound's volume
+		// slider dragged by the mouse to a quarter sets that sound's volume (0..1) alone, and it is saved.
+		[Fact]
+		public void ASoundsVolumeDraggedInTheMixerChangesThatSoundAloneAndIsSaved()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+				GMSound first = AddSound(project, "snd_one"), second = AddSound(project, "snd_two");
+				Command.execute("open_sound_mixer", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { first, second });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				desk.Manager.UpdateLayout(1024, 768);
+				desk.Manager.PostLayout();
+
+				var controls = new List<GUIBase>();
+				window.FindGadgets(ref controls, _g => _g.LayoutID?.Name == "volume_slider");
+				// the slider of the control (the grid in the group's column) that names snd_two
+				static GUIBase Control(GUIBase _g) => _g.parent.LayoutID?.Name == "mixer_column" ? _g : Control(_g.parent);
+				var slider = controls.Cast<Slider>().Single(_s => Control(_s).FindGadget<Label>("sound_name").Caption == "snd_two");
+				rect r = slider.AbsoluteContentRect;
+				float thumb = slider.Thumb.AbsoluteContentRect.w;
+				Drag(desk.Manager, (slider.Thumb.AbsoluteContentRect.x + thumb / 2, r.y + r.h / 2), (r.x + thumb / 2 + (r.w - thumb) / 4, r.y + r.h / 2));
+				Assert.Equal(0.25f, second.volume, 2);
+				Assert.Equal(1f, first.volume);
+
+				var done = new ManualResetEventSlim();
+				bool ok = false;
+				project.Project.FullSave(_r => { ok = true; done.Set(); }, (_r, _p) => { }, _r => done.Set());
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && ok, "save failed");
+				Assert.Equal(0.25f, (float)JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_two", "snd_two.yy")))["volume"], 2);
+				Assert.Equal(1f, (float)JObject.Parse(File.ReadAllText(Path.Combine(project.Dir, "sounds", "snd_one", "snd_one.yy")))["volume"]);
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		// The mixer's only group: its close button, clicked with the mouse, leaves the mixer as it was.
+		[Fact]
+		public void ALoneMixerGroupsCloseButtonDoesNothing()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Sound.SoundDeviceManager.Initialise();
+				var (_, window, _) = Open(desk, project, "open_sound_mixer");
+				desk.Manager.AddWindow(window);
+				var close = window.FindGadget<Button>("close_group");
+				RoomEditorTests.Click(close);
+				Assert.Equal("snd_hit", window.FindGadget<Label>("sound_name").Caption);
+				Assert.False(window.Closing);
 				window.Close(eWindowCloseReason.Cancel);
 			});
 		}

@@ -33,6 +33,7 @@ namespace SolbeTec.GUI.Gadgets
         }
         public NumericTextBox InternalTextBox { get; private set; }
         public float MinValue { get; set; } = 0.0f;
+        [Styles.CSS("max_value", "value at the right end of the bar", Styles.eCSSMode.Layout)]
         public float MaxValue { get; set; } = 100.0f;
         public float MinDragIncrement { get; set; }
         public float ClickIncrement { get; set; }
@@ -100,7 +101,8 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        private float Track => Math.Max(0, RelativeContentRect.w - Thumb.RelativeContentRect.w);
+        // (the thumb's set width: the thumb is laid out after the slider, which places it)
+        private float Track => Math.Max(0, RelativeContentRect.w - Thumb.Width.ToPixels(this));
 
         /// <summary>
         /// Where a value sits along the track, 0 at MinValue to 1 at MaxValue.
