@@ -75,6 +75,11 @@ namespace SolbeTec.Tests.MiscPlugins
 		[InlineData("ps5")]
 		[InlineData("wasm")]
 		[InlineData("xboxseriesxs")]
+		[InlineData("windows")]
+		[InlineData("ps4")]
+		[InlineData("switch")]
+		[InlineData("android")]
+		[InlineData("html5")]
 		public void EachPageOfThePlatformsOptionsShowsItsRows(string _platform)
 		{
 			WithPlatformOptions(_platform, (misc, options) =>
@@ -89,12 +94,35 @@ namespace SolbeTec.Tests.MiscPlugins
 					misc.Click(PageName(page));
 					// a category heading opens; a page shows its rows
 					misc.Pump(() => page.Tag == null ? page.Expanded : ShownRows(misc, page.Tag).Count > 0);
+					// each row within the screen's height (a row stretched down the page puts those below out of reach)
+					if (page.Tag != null)
+						Assert.All(ShownRows(misc, page.Tag), _row => Assert.InRange(_row.AbsoluteContentRect.h, 1f, 768f));
 				}
 				Assert.True(visited.Count > 1, _platform);
 
 				misc.Click(misc.Find<Button>("pref_ok_button"));
 				misc.Pump(() => misc.Find<TreeView>("settings_tree") == null);
 				Assert.Equal(ticks, Command.GetCommands()["ide_tick"].Count());
+			});
+		}
+
+		// On HTML5's General page, Display Cursor clicked with the mouse and OK is applied to the
+		// options and saved in their file.
+		[Fact]
+		public void TheHtml5DisplayCursorClickedIsAppliedAndSaved()
+		{
+			WithPlatformOptions("html5", (misc, options) =>
+			{
+				var html5 = (GMHtml5Options)options;
+				ProjectJobsTests.OpenOptions(misc, html5);
+				var boxes = new List<GUIBase>();
+				misc.Pump(() => { boxes.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(ref boxes, _g => _g is CheckBox c && c.LocalisedLabel == "ggs_display_cursor"); return boxes.Count == 1 && boxes[0].AbsoluteContentRect.w > 0; });
+				bool was = html5.option_html5_display_cursor;
+				misc.Click(boxes[0]);
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+
+				Assert.Equal(!was, html5.option_html5_display_cursor);
+				misc.Pump(() => (GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/html5/options_html5.yy") as GMHtml5Options)?.option_html5_display_cursor == !was);
 			});
 		}
 
