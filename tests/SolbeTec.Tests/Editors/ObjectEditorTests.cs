@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -147,6 +148,81 @@ namespace SolbeTec.Tests.Editors
 				finally
 				{
 					windows.ForEach(_w => _w.Close(eWindowCloseReason.Cancel));
+				}
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
+		}
+
+		// Two variables added with the variables window's add button, each named in its name box (its text selected, the
+		// name typed, Enter) and given a type from its type list, by mouse and keys through the window manager; saved
+		[Fact]
+		public void TwoVariablesAreAddedNamedAndTypedByMouseAndKeys()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+			EditorPlugin.Run(() =>
+			{
+				// the preferences' load, which sets code editor 1 (behind the name boxes) up
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				using var project = new IdeProject();
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { player });
+				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+				editor.FindGadget<Button>("properties_button").ClickButton();
+				var variables = (Window)module.GetType().GetField("m_variablesWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
+				// (on the desktop: the test's IDE has no workspace)
+				desk.Manager.AddWindow(variables);
+				// a frame of the main loop (the window on a desktop big enough to hold it), and a click with a frame after each move
+				void Frame()
+				{
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+					desk.Manager.PostInput();
+					desk.Manager.UpdateLayout(1024, 768);
+					desk.Manager.PostLayout();
+					desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+				}
+				void Click(GUIBase _gadget)
+				{
+					// (frames until it has stopped moving: a new row slides into place)
+					for (float y = float.NaN; y != _gadget.AbsoluteContentRect.y; Frame())
+						y = _gadget.AbsoluteContentRect.y;
+					rect r = _gadget.AbsoluteContentRect;
+					foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+					{
+						desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+						Frame();
+					}
+				}
+				try
+				{
+					var table = variables.FindGadget<TableGadget>("table_properties", true);
+					foreach ((string name, eObjectPropertyType type) in new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) })
+					{
+						Click(variables.FindGadget<Button>("btn_add_property", true));
+						TableRow row = table.GetRows().Last();
+						Click(row.FindGadget<SolbeTec.DnD.Arguments.DnDExpressionInput>("expr_name").TextBox);
+						SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
+						desk.Manager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
+						SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
+						foreach (char c in name)
+							desk.Manager.HandleKeyPressed(c);
+						Frame();
+						desk.Manager.HandleKeyDown(Key.Enter, default, KeyModifiers.None, false);
+						var combo = row.FindGadget<ComboBox>("combo_type");
+						Click(combo);
+						Click(combo.SelectionListBox.Items.Single(_i => Equals(_i.Tag, type)));
+					}
+					Assert.Equal(new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) }, player.properties.Select(_p => (_p.varName, _p.varType)));
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+					string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "");
+					// (each saved with its type: Integer 1, String 2)
+					Assert.Matches("\"varType\":1,[^}]*\"name\":\"speed\"", yy);
+					Assert.Matches("\"varType\":2,[^}]*\"name\":\"title\"", yy);
+				}
+				finally
+				{
+					variables.Close(eWindowCloseReason.Cancel);
+					editor.Close(eWindowCloseReason.Cancel);
 				}
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
