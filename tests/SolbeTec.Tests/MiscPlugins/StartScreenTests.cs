@@ -235,6 +235,57 @@ namespace SolbeTec.Tests.MiscPlugins
 		[Fact]
 		public void ANewProjectFromTheBlankTemplateOpensAndIsListedInRecentProjects()
 		{
+			NewBlankProject((root, projects) =>
+			{
+				// the name box (its text selected and a name typed over it; the location box holds the user's projects folder), Create
+				Type(root.FindGadget<TextBox>("name_textbox"), "Blank");
+				Assert.Equal(projects, root.FindGadget<FileInputGadget>("location_browse").TextBox.Text);
+				Click(root.FindGadget<Button>("go_button"));
+
+				string yyp = Path.Combine(projects, "Blank", "Blank.yyp");
+				Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
+				Assert.True(File.Exists(Path.Combine(projects, "Blank", "options", "main", "options_main.yy")));
+				// first in the recent projects the start page lists
+				Assert.Equal(yyp, RecentProjects.List[0].Path);
+			});
+		}
+
+		// a folder typed into the new project's location box (clicked, its text selected, typed over) is where Create makes it
+		[Fact]
+		public void ANewProjectIsMadeInTheFolderTypedIntoItsLocationBox()
+		{
+			NewBlankProject((root, projects) =>
+			{
+				string folder = Path.Combine(Path.GetDirectoryName(projects), "Typed");
+				Directory.CreateDirectory(folder);
+				Type(root.FindGadget<FileInputGadget>("location_browse").TextBox, folder);
+				Type(root.FindGadget<TextBox>("name_textbox"), "Here");
+				Click(root.FindGadget<Button>("go_button"));
+
+				string yyp = Path.Combine(folder, "Here", "Here.yyp");
+				Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
+				Assert.True(File.Exists(yyp));
+			});
+		}
+
+		/// <summary>A click on _box, its text selected (Ctrl+A) and _text typed over it, through the window manager.</summary>
+		private static void Type(GUIBase _box, string _text)
+		{
+			Click(_box);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
+			SolbeTec.IDE.WindowManager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
+			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
+			foreach (char c in _text)
+				SolbeTec.IDE.WindowManager.HandleKeyPressed(c);
+			Frame();
+		}
+
+		/// <summary>
+		/// New on the start screen, then the game type and its blank template clicked through the window manager; _test
+		/// is handed the new-project panel and the user's projects folder. The project opened and the recent projects go after.
+		/// </summary>
+		private static void NewBlankProject(Action<GUIBase, string> _test)
+		{
 			IdeLoaded(() =>
 			{
 				// the folders the IDE's macros name: the user's projects (with its templates folder), the
@@ -258,25 +309,10 @@ namespace SolbeTec.Tests.MiscPlugins
 					((Button)tour.GetType().GetField("m_button").GetValue(tour)).OnButtonClick.Throw();
 					object panel = start.GetType().GetField("m_newProjectPanel", flags).GetValue(start);
 					var root = (GUIBase)panel.GetType().GetField("RootPanel").GetValue(panel);
-					// clicks through the window manager: the game type, its blank template, the name box (its text selected
-					// and a name typed over it; the location box holds the user's projects folder), Create
+					// clicks through the window manager: the game type, its blank template
 					Click(root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First());
 					Click(root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First());
-					Click(root.FindGadget<TextBox>("name_textbox"));
-					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
-					SolbeTec.IDE.WindowManager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
-					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
-					foreach (char c in "Blank")
-						SolbeTec.IDE.WindowManager.HandleKeyPressed(c);
-					Frame();
-					Assert.Equal(projects, root.FindGadget<FileInputGadget>("location_browse").TextBox.Text);
-					Click(root.FindGadget<Button>("go_button"));
-
-					string yyp = Path.Combine(projects, "Blank", "Blank.yyp");
-					Pump(() => ProjectManager.Current?.pathToYYP == yyp && SolbeTec.IDE.IsProjectLoadingComplete);
-					Assert.True(File.Exists(Path.Combine(projects, "Blank", "options", "main", "options_main.yy")));
-					// first in the recent projects the start page lists
-					Assert.Equal(yyp, RecentProjects.List[0].Path);
+					_test(root, projects);
 				}
 				finally
 				{
