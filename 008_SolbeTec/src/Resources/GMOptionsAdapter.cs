@@ -361,7 +361,7 @@ namespace SolbeTec.Resources
         /// property.
         /// </summary>
         [Inspectable("sso_update_data_from_gxc", "Inspector_Tooltip_sso_update_data_from_gxc", 65, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
+        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.tormevia_sso_update_user_data, new Object[] { })]
         public string sso_update_data_from_gxc { get; set; }
 
         // Game Name
@@ -442,11 +442,11 @@ namespace SolbeTec.Resources
         [Inspectable("option_ios_podfile_lock",
             "Inspector_Tooltip_option_podfile", 124, IsLocalised = false),
         Prefs(GameNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.tormevia_sso_login, new object[] { "ios" })]
         public string option_sso_login
         {
             // Always returns an empty string and the private setter discards input; the property
-            // only places a file-open entry in the preference list.
+            // only places the sync button in the preference list.
             get
             {
                 return "";
@@ -551,7 +551,7 @@ namespace SolbeTec.Resources
         /// The mod properties carry only Prefs and no Inspectable, so they appear in the preference
         /// list but not through the inspector attribute.
         /// </summary>
-        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
+        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.tormevia_sso_update_user_data, new Object[] { })]
         public string mod_sso_update_data_from_gxc { get; set; }
 
         // Game Name
@@ -617,7 +617,7 @@ namespace SolbeTec.Resources
 
 
         [Prefs(ModNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.tormevia_sso_login, new object[] { "ios" })]
         public string option_mod_sso_login
         {
             get

@@ -314,7 +314,7 @@ namespace SolbeTec.Resources
         }
 
         [Inspectable("option_xboxseriesxs_texture_page", "Inspector_Tooltip_option_xboxseriesxs_texture_page", IsLocalised = false)]
-        [Prefs("game.Xbox Series XS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.text_multiline, "xboxseriesxs", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384")]
+        [Prefs("game.Xbox Series XS.Graphics.Options.texture_page", Int32.MaxValue, "Texture Page Size", "ggs_texturepage_size", ePrefType.texture_page_gadget, "xboxseriesxs", "256x256", "512x512", "1024x1024", "2048x2048", "4096x4096", "8192x8192", "16384x16384")]
         public string option_xboxseriesxs_texture_page
         {
             // Stored as the literal text of the chosen size, for example "2048x2048", not as an

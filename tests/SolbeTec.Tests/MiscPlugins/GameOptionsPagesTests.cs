@@ -75,6 +75,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		[InlineData("ps5")]
 		[InlineData("wasm")]
 		[InlineData("xboxseriesxs")]
+		[InlineData("tormevia")]
 		public void EachPageOfThePlatformsOptionsShowsItsRows(string _platform)
 		{
 			WithPlatformOptions(_platform, (misc, options) =>

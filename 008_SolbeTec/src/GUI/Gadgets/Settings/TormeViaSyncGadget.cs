@@ -11,7 +11,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
     /// <summary>
     /// Implementation of ISettingsGadget
     /// </summary>
-    [SettingsGadget(ePrefType.children, null)] public class TormeViaSyncGadget : StackPanel, ISettingsGadget
+    [SettingsGadget(ePrefType.tormevia_sso_login)] public class TormeViaSyncGadget : StackPanel, ISettingsGadget
     {
         #region Members
 
