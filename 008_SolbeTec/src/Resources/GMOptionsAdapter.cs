@@ -498,7 +498,7 @@ namespace SolbeTec.Resources
         // Edit Url
         [Inspectable("option_tormevia_editUrl", "Inspector_Tooltip_option_tormevia_texture_page", 164,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web", ePrefType.button, new Object[] { "option_tormevia_editUrl" })]
+                "Edit Url", "tormevia_view_on_web", ePrefType.url_button, new Object[] { "option_tormevia_editUrl" })]
         public string option_tormevia_editUrl
         {
             get
@@ -514,7 +514,7 @@ namespace SolbeTec.Resources
         // InternalShareUrl
         [Inspectable("option_tormevia_internalShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 174,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.url_button, new Object[] { "option_tormevia_internalShareUrl" })]
         public string option_tormevia_internalShareUrl
         {
             get
@@ -530,7 +530,7 @@ namespace SolbeTec.Resources
         // PublicShareUrl
         [Inspectable("option_tormevia_publicShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 184,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.url_button, new Object[] { "option_tormevia_publicShareUrl" })]
         public string option_tormevia_publicShareUrl
         {
             get
@@ -668,7 +668,7 @@ namespace SolbeTec.Resources
 
         // Edit Url
         [Prefs(ModNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web_mod", ePrefType.button, new Object[] { "option_tormevia_mod_editUrl" })]
+                "Edit Url", "tormevia_view_on_web_mod", ePrefType.url_button, new Object[] { "option_tormevia_mod_editUrl" })]
         public string option_tormevia_mod_editUrl
         {
             get
@@ -683,7 +683,7 @@ namespace SolbeTec.Resources
 
         // InternalShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.url_button, new Object[] { "option_tormevia_mod_internalShareUrl" })]
         public string option_tormevia_mod_internalShareUrl
         {
             get
@@ -698,7 +698,7 @@ namespace SolbeTec.Resources
 
         // PublicShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.url_button, new Object[] { "option_tormevia_mod_publicShareUrl" })]
         public string option_tormevia_mod_publicShareUrl
         {
             get
