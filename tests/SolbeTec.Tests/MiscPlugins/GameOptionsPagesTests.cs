@@ -75,15 +75,12 @@ namespace SolbeTec.Tests.MiscPlugins
 		[InlineData("ps5")]
 		[InlineData("wasm")]
 		[InlineData("xboxseriesxs")]
-<<<<<<< HEAD
 		[InlineData("windows")]
 		[InlineData("ps4")]
 		[InlineData("switch")]
 		[InlineData("android")]
 		[InlineData("html5")]
-=======
 		[InlineData("tormevia")]
->>>>>>> h82
 		public void EachPageOfThePlatformsOptionsShowsItsRows(string _platform)
 		{
 			WithPlatformOptions(_platform, (misc, options) =>
