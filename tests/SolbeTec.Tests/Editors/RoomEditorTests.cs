@@ -66,7 +66,7 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
 				Command.execute("ide_loaded");
 				if (_wide)
-					SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1024, 768, "room editor", false);
+					SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1024, 768, "room editor");
 				if (_frame)
 					_desk.Manager.PostLayout();
 				using var project = new IdeProject(_roomLayers: _layers ?? (_tiles ? Layers + ",\n  " + TileLayer : Layers), _tileSet: _tiles, _filterDef: _filterDef);

@@ -148,6 +148,30 @@ namespace SolbeTec.Tests.GUI
 			Assert.Equal(1, ran);
 		}
 
+		// Two workspace tabs open side by side on the 1024x768 desktop: a click on either's button brings its workspace.
+		[Fact]
+		public void AClickOnAWorkspaceTabsButtonBringsItsWorkspace()
+		{
+			TabItem first = m_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+			TabItem second = m_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Game_Options");
+			try
+			{
+				m_ide.Layout();
+				foreach (TabItem tab in new[] { first, second })
+				{
+					rect r = tab.AbsoluteContentRect;
+					Assert.True(r.x >= 0 && r.x + r.w <= 1024, $"{tab.Label} at x={r.x}, w={r.w}");
+					m_ide.Click(tab);
+					Assert.Same(tab, m_ide.Desk.Manager.CurrentWorkspace);
+				}
+			}
+			finally
+			{
+				second.CloseTab();
+				first.CloseTab();
+			}
+		}
+
 		[Fact]
 		public void MessageAndErrorDialogsShowTheirTextAndOKClosesThem()
 		{

@@ -390,6 +390,8 @@ namespace SolbeTec.GUI.Gadgets
         public TabItem()
             : base(eButtonFlags.ToggleButton, "tab_item")
         {
+            // a tab's own width in the row of tabs (with none it would fill the row)
+            Width = GUIMeasurement.DpiPixels(120);
             CreateTabPanel(true);
             OnButtonDown.DoEveryTime(() => ActivateTab());
             // a click on the active tab (a toggle) keeps it shown pressed
