@@ -4,6 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
+using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.CorePluginsTests;
@@ -16,29 +17,22 @@ namespace SolbeTec.Tests.MiscPlugins
 	[Collection("CoreOS SDL")]
 	public class TargetDevicesTests
 	{
-		// Edit Devices on the Windows target opens the platform's device editor; a device added there is
-		// saved as the editor closes and loaded back as the start loads the saved devices.
+		// Edit Devices on the Windows target opens the platform's device editor; a device added and typed there is
+		// saved as the editor's window closes by its close button, and loaded back as the start loads the saved devices.
 		[Fact]
-		public void ADeviceAddedInTheDeviceEditorIsSavedAndLoadedBack()
+		public void ADeviceAddedInTheDeviceEditorIsSavedAsItsWindowClosesAndLoadedBack()
 		{
 			ProjectJobsTests.WithMisc(misc =>
 			{
-				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDevices.xml");
-				LayoutManager.RegisterLayoutFile(layouts);
-				MacroExpansion.Add("user_directory", misc.Dir);
-				// a signed-in user's salt encrypts the device's password
-				SolbeTec.IDE.UserManager.A(new User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				string layouts = Devices(misc);
 				try
 				{
 					// the target bar's Edit Devices (TargetSelectButton.TargetSelect_EditDevices)
 					DeviceEditor.EditDevices("Windows");
-					misc.Pump(() => misc.Find<Button>("add") != null);
-					misc.Click(misc.Find<Button>("add"));
-					misc.Find<TextBox>("displayname").Text = "Test PC";
-					misc.Find<TextBox>("hostname").Text = "127.0.0.1";
-					misc.Find<TextBox>("username").Text = "tester";
-					misc.Find<TextBox>("displayname").GetParentWindow().Close();
-					misc.Pump(() => misc.Find<Button>("add") == null);
+					TypeDevice(misc, "Test PC");
+					Window window = misc.Find<Button>("add").GetParentWindow();
+					misc.Click(window.FindGadget<Button>("window_close_button"));
+					misc.Pump(() => window.Destroyed);
 					Assert.True(File.ReadAllText(Path.Combine(misc.Dir, "devices.json")).Contains("Test PC"), File.ReadAllText(Path.Combine(misc.Dir, "devices.json")));
 
 					// the saved devices read back into the Windows device manager
@@ -49,10 +43,65 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 				finally
 				{
-					SolbeTec.IDE.UserManager.A((User.User)null);
 					LayoutManager.UnregisterLayoutFile(layouts);
 				}
 			});
+		}
+
+		// Edit Devices on the Linux target (this machine's own), with a licence that lists the platform: the Edit Devices
+		// window shows the Linux page; a device added and typed there is saved by its OK button, which closes the window.
+		[Fact]
+		public void ALinuxDeviceAddedInTheEditDevicesWindowIsSavedByItsOkButton()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string layouts = Devices(misc);
+				var user = SolbeTec.IDE.UserManager.LoggedInUser;
+				var licence = typeof(User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				object before = licence.GetValue(user);
+				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
+				TargetManager.CalcUserAllowedPlatforms();
+				try
+				{
+					// the target bar's Edit Devices (TargetSelectButton.TargetSelect_EditDevices) on the Linux target
+					DeviceEditor.EditDevices("Linux");
+					TypeDevice(misc, "Build box");
+					Window window = misc.Find<Button>("okay_button").GetParentWindow();
+					misc.Click(misc.Find<Button>("okay_button"));
+					misc.Pump(() => window.Destroyed);
+					Assert.True(File.ReadAllText(Path.Combine(misc.Dir, "devices.json")).Contains("Build box"), File.ReadAllText(Path.Combine(misc.Dir, "devices.json")));
+					Assert.Contains("Build box", DeviceManager.GetPlatformDeviceManager("Linux").UserDevices);
+				}
+				finally
+				{
+					licence.SetValue(user, before);
+					TargetManager.CalcUserAllowedPlatforms();
+					LayoutManager.UnregisterLayoutFile(layouts);
+				}
+			});
+		}
+
+		/// <summary>The device editors' layouts, with the devices saved in the test's folder; returns the layouts' file.</summary>
+		private static string Devices(ProjectJobsTests.Misc _misc)
+		{
+			string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "MiscDevices.xml");
+			LayoutManager.RegisterLayoutFile(layouts);
+			MacroExpansion.Add("user_directory", _misc.Dir);
+			// IDE.Initialise's shortcut manager (a text box asks it for the held keys), once per process
+			if (KeyboardShortcutManager.CurrentCombo == null)
+				KeyboardShortcutManager.Initialize();
+			return layouts;
+		}
+
+		/// <summary>The open editor's add button clicked, and the new device's name, host and user typed.</summary>
+		private static void TypeDevice(ProjectJobsTests.Misc _misc, string _name)
+		{
+			_misc.Pump(() => _misc.Find<Button>("add") is Button b && b.AbsoluteContentRect.w > 0);
+			_misc.Click(_misc.Find<Button>("add"));
+			_misc.Pump(() => _misc.Find<TextBox>("displayname") is TextBox t && t.AbsoluteContentRect.w > 0);
+			PreferencesWindowTests.Type(_misc, _misc.Find<TextBox>("displayname"), _name);
+			PreferencesWindowTests.Type(_misc, _misc.Find<TextBox>("hostname"), "127.0.0.1");
+			PreferencesWindowTests.Type(_misc, _misc.Find<TextBox>("username"), "tester");
 		}
 
 		// The HTML5 platform's game options open on their page (the IDE's adapter gives their rows).
