@@ -36,6 +36,8 @@ namespace SolbeTec.Resources
         public const string SequenceSelectTogetherPref = "cloud.Sequences.SelectKeysTogether";
 
         public const string DefaultIncludedFileOpen = "machine.General Settings.Paths.External Editors.DefaultIncludedFileOpen";
+        public const string BitmapEditor = "machine.General Settings.Paths.External Editors.Bitmap_Editor";
+        public const string SoundEditor = "machine.General Settings.Paths.External Editors.Sound_Editor";
 
         /// <summary>
         /// These four keys repeat the literals written out in the nine-slice Prefs attributes
@@ -221,6 +223,12 @@ namespace SolbeTec.Resources
         [Prefs(DefaultIncludedFileOpen, "Default included file opening method", "default_included_file_open", ePrefType.Enum, false, false)]
         public ResourcesHelper.eIncludedFileOption DefaultIncludedFileMethod { get; set; }
 
+        [Prefs(BitmapEditor, "Bitmap editor", "external_editor_bitmap", ePrefType.text_filename)]
+        public string BitmapEditorPath { get; set; }
+
+        [Prefs(SoundEditor, "Sound editor", "external_editor_sound", ePrefType.text_filename)]
+        public string SoundEditorPath { get; set; }
+
         #endregion
 
         #endregion
@@ -267,6 +275,8 @@ namespace SolbeTec.Resources
             DefaultSpriteOrigin = eOrigin.MiddleCentre;
             DefaultSpriteCollisionMaskKind = eSpriteColKind.Rectangle;
             DefaultIncludedFileMethod = ResourcesHelper.eIncludedFileOption.Properties;
+            BitmapEditorPath = "";
+            SoundEditorPath = "";
 
             // nineslice defaults
             NinesliceLeftGuideColour = new Colour(0xFFFF00FFu);

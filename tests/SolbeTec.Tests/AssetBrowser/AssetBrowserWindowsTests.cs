@@ -25,7 +25,10 @@ namespace SolbeTec.Tests.AssetBrowser
 	{
 		/// <summary>The browser opened by its command on a project, then _test(desk, module, project, frame): a frame's
 		/// update, on which the tree takes in what was added and selects it.</summary>
-		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles)
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles) => Browser(_test, false, _bundles);
+
+		/// <param name="_spriteLayer">when true, spr_enemy holds a frame and its layer (IdeProject's)</param>
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, bool _spriteLayer, params (string folder, string name)[] _bundles)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -40,7 +43,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject();
+				using var project = new IdeProject(_spriteLayer: _spriteLayer);
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms"), (typeof(GMSprite), "ResourceTree_Sprites") })
 				{
@@ -141,6 +144,79 @@ namespace SolbeTec.Tests.AssetBrowser
 				foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
 					PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
 			}, ("MiscPlugins", "MiscPlugins"));
+		}
+
+		// a bitmap editor chosen on the preferences' External Editors page (a script that records its argument) is the
+		// program Open in External Editor on a sprite's row runs, on the sprite's image
+		[Fact]
+		public void OpenInExternalEditorRunsTheBitmapEditorChosenInThePreferences()
+		{
+			const string key = "machine.General Settings.Paths.External Editors.Bitmap_Editor";
+			string dir = Directory.CreateTempSubdirectory("external-editor-").FullName;
+			string editor = Path.Combine(dir, "editor.sh"), opened = Path.Combine(dir, "opened.txt");
+			File.WriteAllText(editor, "#!/bin/sh\nprintf '%s' \"$1\" > '" + opened + "'\n");
+			File.SetUnixFileMode(editor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			Browser((desk, module, project, frame) =>
+			{
+				// a frame of the main loop on the whole desktop
+				void Frame()
+				{
+					desk.Manager.Tick();
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+					desk.Manager.PostInput();
+					desk.Manager.UpdateLayout(1024, 768);
+					desk.Manager.PostLayout();
+					desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+					Command.execute("ide_tick");
+				}
+				T Find<T>(Func<T, bool> _which) where T : GUIBase
+				{
+					var found = new List<GUIBase>();
+					foreach (var window in desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList)
+						window.FindGadgets(ref found, _g => _g is T t && _which(t));
+					return found.Cast<T>().FirstOrDefault(_g => _g.AbsoluteContentRect.w > 0);
+				}
+				try
+				{
+					Command.execute("open_prefs_tree", "machine.General Settings.Paths.External Editors");
+					TextBox path = null;
+					for (int i = 0; i < 200 && path == null; i++)
+					{
+						Frame();
+						path = Find<Label>(_l => _l.LocalisationCaption == "external_editor_bitmap")?.parent.FindGadget<TextBox>("setting_value");
+					}
+					Click(desk, () => path);
+					foreach (char c in editor)
+						desk.Manager.HandleKeyPressed(c);
+					Frame();
+					Click(desk, () => Find<Button>(_b => _b.LayoutID?.ToString() == "pref_ok_button"));
+					Assert.Equal(editor, SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>(key));
+
+					var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy", typeof(GMSprite));
+					desk.Click(Row(module, sprite, frame), eMouseButtons.Right);
+					Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_OpenInExternalEditor"));
+					for (int i = 0; i < 500 && !File.Exists(opened); i++)
+					{
+						Frame();
+						System.Threading.Thread.Sleep(10);
+					}
+					Assert.Equal(MacroExpansion.Expand(sprite.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Png)[0]), File.ReadAllText(opened));
+				}
+				finally
+				{
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(key, "");
+					// the warning shown as the editor opens
+					foreach (var dialog in desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList.OfType<MessageDialog>().ToList())
+						dialog.Close();
+					Frame();
+					foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
+						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
+					Directory.Delete(dir, true);
+				}
+			}, true, ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
 		[Fact]
