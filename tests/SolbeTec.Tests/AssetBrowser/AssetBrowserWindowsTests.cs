@@ -181,6 +181,8 @@ namespace SolbeTec.Tests.AssetBrowser
 				}
 				try
 				{
+					// the start page the plugin opened over the desktop closes as the IDE begins to open a project
+					global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
 					Command.execute("open_prefs_tree", "machine.General Settings.Paths.External Editors");
 					TextBox path = null;
 					for (int i = 0; i < 200 && path == null; i++)

@@ -61,10 +61,15 @@ namespace SolbeTec.Tests.MiscPlugins
 				object before = licence.GetValue(user);
 				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
 				TargetManager.CalcUserAllowedPlatforms();
+				IPlatformDeviceManager manager = DeviceManager.GetPlatformDeviceManager("Linux");
 				try
 				{
 					// the target bar's Edit Devices (TargetSelectButton.TargetSelect_EditDevices) on the Linux target
 					DeviceEditor.EditDevices("Linux");
+					// the tests' earlier plugin loads leave older copies of the plugin, whose Linux page the window may have
+					// taken: the Linux device manager of that page's copy, as the IDE's one copy gives both
+					object page = ((System.Collections.IDictionary)typeof(DeviceEditor).GetField("m_devices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))["Linux"];
+					DeviceManager.RegisterDeviceManager("Linux", (IPlatformDeviceManager)System.Activator.CreateInstance(page.GetType().Assembly.GetType("SolbeTec.Plugins.MiscPlugins.Build.LinuxDeviceManager")));
 					TypeDevice(misc, "Build box");
 					Window window = misc.Find<Button>("okay_button").GetParentWindow();
 					misc.Click(misc.Find<Button>("okay_button"));
@@ -74,6 +79,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 				finally
 				{
+					DeviceManager.RegisterDeviceManager("Linux", manager);
 					licence.SetValue(user, before);
 					TargetManager.CalcUserAllowedPlatforms();
 					LayoutManager.UnregisterLayoutFile(layouts);
