@@ -42,6 +42,7 @@ namespace SolbeTec.GUI.Gadgets
 
         public eGridResizeMode GridResizeMode { get; set; }
         public GUIMeasurement ColumnSpacing { get; set; }
+        [CSS("row_spacing", "gap between rows", eCSSMode.Layout)]
         public GUIMeasurement RowSpacing { get; set; }
         public Colour CellFocusFill { get; set; }
 
