@@ -166,6 +166,29 @@ namespace SolbeTec.Tests.AssetBrowser
 			});
 		}
 
+		// the browser's sort button opens its filter menu; a click on the Scripts check box's label (beside its box) ticks it,
+		// and the browser lists only the project's scripts
+		[Fact]
+		public void ScriptsTickedByItsLabelInTheFilterMenuLeavesOnlyScriptsInTheBrowser()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				frame();
+				Click(desk, () => ((Window)module.Window).FindGadget<ToggleButton>("button_sort"));
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<PopupWindow>().Last();
+				var boxes = new List<GUIBase>();
+				menu.FindGadgets(ref boxes, _g => _g is CheckBox c && c.LocalisedLabel == "ResourceTree_Scripts");
+				var scripts = (CheckBox)boxes.Single();
+				Assert.True(scripts.LabelGadget.AbsoluteContentRect.x >= scripts.Icon.AbsoluteContentRect.right);
+				Click(desk, () => scripts.LabelGadget);
+				Assert.True(scripts.Checked);
+				frame();
+				var rows = new List<GUIBase>();
+				((GUIBase)module.AssetTree).FindGadgets(ref rows, _g => _g.GetType().Name == "FAssetTreeNode" && ((dynamic)_g).ViewItem?.ResId is ResourceBase);
+				Assert.Equal(ResourcesHelper.RetrieveResourceListByType<GMScript>().OrderBy(_s => _s.name), rows.Select(_r => (ResourceBase)((dynamic)_r).ViewItem.ResId).OrderBy(_s => _s.name));
+			});
+		}
+
 		[Fact]
 		public void TheRoomManagerOpenedFromTheBrowserMenuMovesARoomUpTheProjectsRoomOrder()
 		{
