@@ -80,7 +80,6 @@ namespace SolbeTec.GUI
         /// </summary>
         public GUIBase DragGadget { get; set; }
         public GUIBase ZoomLockGadget { get; private set; }
-        public Key FlowAcceptKey { get; set; } = Key.Tab;
 
         /// <summary>
         /// How long, in milliseconds, two left clicks on one gadget may be apart to count as a
@@ -647,44 +646,6 @@ namespace SolbeTec.GUI
         #endregion
 
         #region Keyboard
-        //---------------------------------------------------------------------------
-        /// <summary>
-        /// A key goes to the focus gadget, then up its parents until one uses it. The flow key
-        /// (Tab) that no gadget uses moves the focus.
-        /// </summary>
-        public bool HandleKeyDown(Key _key, Scancode _scancode, KeyModifiers _modifiers, bool _repeat)
-        {
-            if (InputBlocked > 0)
-                return false;
-            for (var g = ActiveGadget; g != null; g = g.FocusParent ?? g.parent)
-            {
-                if (!g.Destroyed && g.KeyDown(_key, _scancode, _modifiers, _repeat))
-                    return true;
-            }
-            if (_key == FlowAcceptKey)
-            {
-                MoveFlow((_modifiers & KeyModifiers.Shift) != 0 ? eFlowDirection.Previous : eFlowDirection.Next);
-                return true;
-            }
-            return false;
-        }
-
-        //---------------------------------------------------------------------------
-        public void HandleKeyUp(Key _key, Scancode _scancode)
-        {
-            for (var g = ActiveGadget; g != null; g = g.FocusParent ?? g.parent)
-            {
-                if (!g.Destroyed)
-                    g.KeyUp(_key, _scancode);
-            }
-        }
-
-        //---------------------------------------------------------------------------
-        public void HandleKeyPressed(char _c)
-        {
-            ActiveGadget?.KeyPressed(_c);
-        }
-
         //---------------------------------------------------------------------------
         public void TickKeyboard()
         {

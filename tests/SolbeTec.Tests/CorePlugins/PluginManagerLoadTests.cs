@@ -357,8 +357,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 					// a bookmark on the cursor's line is listed for the script
 					Command.execute("set_bookmark_1");
 					Assert.Equal(2, Assert.Single(SolbeTec.IDE.BookmarkManager.GetDocument2Bookmarks(script)).Line);
-					foreach (char c in "jump();")
-						desk.Manager.HandleKeyPressed(c);
+					SolbeTec.Tests.GUI.SdlKeys.Type("jump();");
 					Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
 
 					// the project saved as the program saves it: the script's file holds the edit

@@ -306,20 +306,17 @@ namespace SolbeTec.Tests.Editors
 			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 			Click(_desk, _box.AbsoluteContentRect);
-			Press(_desk, global::Core.CoreOS.Input.Key.End, global::Core.CoreOS.Input.KeyModifiers.None);
+			Press(_desk, global::Core.CoreOS.Input.Key.End, global::Core.CoreOS.Input.Scancode.End);
 			while (_box.Text.Length > 0)
-				Press(_desk, global::Core.CoreOS.Input.Key.BackSpace, global::Core.CoreOS.Input.KeyModifiers.None);
-			foreach (char c in _text)
-				_desk.Manager.HandleKeyPressed(c);
+				Press(_desk, global::Core.CoreOS.Input.Key.BackSpace, global::Core.CoreOS.Input.Scancode.Backspace);
+			SdlKeys.Type(_text);
 			Frame(_desk);
-			Press(_desk, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.KeyModifiers.None);
+			Press(_desk, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
 		}
 
-		private static void Press(GuiDesk _desk, global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.KeyModifiers _modifiers)
+		private static void Press(GuiDesk _desk, global::Core.CoreOS.Input.Key _key, global::Core.CoreOS.Input.Scancode _scancode)
 		{
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
-			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, global::Core.CoreOS.Input.KeyModifiers.None);
+			SdlKeys.Press(_key, _scancode);
 			Frame(_desk);
 		}
 

@@ -46,14 +46,6 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
-		private static void Press(GuiDesk _desk, Key _key, KeyModifiers _modifiers)
-		{
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
-			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
-		}
-
 		// Opened as the asset browser opens a tile set (its default editor command, no window named), the
 		// editor shows its properties with the sprite selector; 0 typed as the tile width is clamped to the
 		// model's range.
@@ -89,10 +81,10 @@ namespace SolbeTec.Tests.Editors
 				// a frame's post-input before the typing: what an earlier test's editor queued for it (a focus) runs now
 				desk.Manager.PostInput();
 				desk.Click(width);
-				Press(desk, Key.A, KeyModifiers.LeftControl);
-				desk.Manager.HandleKeyPressed('0');
+				SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+				SdlKeys.Type("0");
 				desk.Manager.PostInput();
-				Press(desk, Key.Enter, KeyModifiers.None);
+				SdlKeys.Press(Key.Enter, Scancode.Return);
 
 				Assert.Equal(1, tileSet.tileWidth);
 				window.Close(eWindowCloseReason.Cancel);

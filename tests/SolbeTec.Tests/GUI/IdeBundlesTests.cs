@@ -209,5 +209,34 @@ namespace SolbeTec.Tests.GUI
 			}
 			Assert.Equal(1, ran);
 		}
+
+		// Tab (the hotkey bundle's Move Focus Next) takes the focus from a box clicked to the next, Shift+Tab back.
+		[Fact]
+		public void TabMovesTheFocusToTheNextBoxAndShiftTabBack()
+		{
+			var boxes = new StackPanel { StackOrder = eStackOrder.TopToBottom, Width = GUIMeasurement.NativePixels(200), Height = GUIMeasurement.NativePixels(60) };
+			TextBox first = new TextBox(), second = new TextBox();
+			foreach (var box in new[] { first, second })
+			{
+				box.Width = GUIMeasurement.NativePixels(200);
+				box.Height = GUIMeasurement.NativePixels(20);
+				boxes.AddChildGadget(box);
+			}
+			var window = m_ide.Desk.Window(boxes);
+			try
+			{
+				m_ide.Click(first);
+				Assert.Same(first, m_ide.Desk.Manager.ActiveGadget);
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				Assert.Same(second, m_ide.Desk.Manager.ActiveGadget);
+				SdlKeys.Press(Key.Tab, Scancode.Tab, KeyModifiers.LeftShift);
+				Assert.Same(first, m_ide.Desk.Manager.ActiveGadget);
+			}
+			finally
+			{
+				m_ide.Desk.Manager.RemoveWindow(window);
+				window.Destroy();
+			}
+		}
 	}
 }

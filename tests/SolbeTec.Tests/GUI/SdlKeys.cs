@@ -7,6 +7,9 @@ namespace SolbeTec.Tests.GUI
 	/// <summary>Keys as SDL hands them to the current desktop's window, then the main loop's input steps (SDL's events read, the window manager's keyboard tick).</summary>
 	internal static class SdlKeys
 	{
+		// the keyboard state IDE.Initialise makes at start
+		static SdlKeys() => SolbeTec.GUI.KeyboardManager.Initialise();
+
 		public static void Send(bool _down, Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
 		{
 			var e = new SDL2.SDL.SDL_Event { type = _down ? SDL2.SDL.SDL_EventType.SDL_KEYDOWN : SDL2.SDL.SDL_EventType.SDL_KEYUP };
@@ -33,11 +36,18 @@ namespace SolbeTec.Tests.GUI
 			SolbeTec.IDE.WindowManager.TickKeyboard();
 		}
 
-		/// <summary>A key pressed and released.</summary>
-		public static void Press(Key _key, Scancode _scancode)
+		/// <summary>A key pressed and released; the left Ctrl, Shift and Alt _modifiers name are held down around it.</summary>
+		public static void Press(Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
 		{
-			Send(true, _key, _scancode);
-			Send(false, _key, _scancode);
+			var held = new[] { (KeyModifiers.LeftControl, Key.LeftControl, Scancode.LeftControl), (KeyModifiers.LeftShift, Key.LeftShift, Scancode.LeftShift), (KeyModifiers.LeftAlt, Key.LeftAlt, Scancode.LeftAlt) };
+			foreach (var (modifier, key, scancode) in held)
+				if ((_modifiers & modifier) != 0)
+					Send(true, key, scancode, _modifiers);
+			Send(true, _key, _scancode, _modifiers);
+			Send(false, _key, _scancode, _modifiers);
+			foreach (var (modifier, key, scancode) in held)
+				if ((_modifiers & modifier) != 0)
+					Send(false, key, scancode);
 		}
 	}
 }

@@ -6,6 +6,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.Tests.GUI;
 using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
@@ -74,7 +75,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			{
 				NumericTextBox tolerance = OpenFileWatcherTolerance(misc);
 				Type(misc, tolerance, "9x9999");
-				Press(misc, Key.Enter, KeyModifiers.None);
+				Press(misc, Key.Enter, Scancode.Return);
 				Assert.Equal("60000", tolerance.Text);
 			});
 		}
@@ -107,8 +108,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					misc.Click(misc.Find<Button>("btnAddScope"));
 					misc.Pump(() => misc.Find<TextBox>("tbScopes") is TextBox t && t.AbsoluteContentRect.w > 0);
 					misc.Click(misc.Find<TextBox>("tbScopes"));
-					foreach (char c in "keyword.tests")
-						misc.Desk.Manager.HandleKeyPressed(c);
+					SdlKeys.Type("keyword.tests");
 					misc.Click(misc.Find<Button>("btnOK"));
 					var rows = new List<GUIBase>();
 					misc.Find<Grid>("gridScopes").FindGadgets(typeof(Label2), rows);
@@ -148,18 +148,15 @@ namespace SolbeTec.Tests.MiscPlugins
 		internal static void Type(ProjectJobsTests.Misc _misc, GUIBase _box, string _text)
 		{
 			_misc.Click(_box);
-			Press(_misc, Key.A, KeyModifiers.LeftControl);
-			foreach (char c in _text)
-				_misc.Desk.Manager.HandleKeyPressed(c);
+			Press(_misc, Key.A, Scancode.A, KeyModifiers.LeftControl);
+			SdlKeys.Type(_text);
 			_misc.Frame();
 		}
 
-		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
-		internal static void Press(ProjectJobsTests.Misc _misc, Key _key, KeyModifiers _modifiers)
+		/// <summary>A key pressed, then a frame.</summary>
+		internal static void Press(ProjectJobsTests.Misc _misc, Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
 		{
-			KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
-			_misc.Desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
-			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+			SdlKeys.Press(_key, _scancode, _modifiers);
 			_misc.Frame();
 		}
 	}

@@ -320,7 +320,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				var speed = OptionsRow(misc, "ggs_game_speed").parent.FindGadget<NumericTextBox>("setting_value");
 				PreferencesWindowTests.Type(misc, author, "Ada");
 				PreferencesWindowTests.Type(misc, speed, "0");
-				PreferencesWindowTests.Press(misc, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.KeyModifiers.None);
+				PreferencesWindowTests.Press(misc, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
 				misc.Click(misc.Find<Button>("pref_ok_button"));
 
 				Assert.Equal("Ada", options.option_author);

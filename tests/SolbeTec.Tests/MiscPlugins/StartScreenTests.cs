@@ -263,11 +263,8 @@ namespace SolbeTec.Tests.MiscPlugins
 					Click(root.FindGadget("new_template_stack").ChildGadgets.OfType<Button>().First());
 					Click(root.FindGadget("template_stack").ChildGadgets.OfType<Button>().First());
 					Click(root.FindGadget<TextBox>("name_textbox"));
-					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
-					SolbeTec.IDE.WindowManager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
-					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
-					foreach (char c in "Blank")
-						SolbeTec.IDE.WindowManager.HandleKeyPressed(c);
+					SolbeTec.Tests.GUI.SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+					SolbeTec.Tests.GUI.SdlKeys.Type("Blank");
 					Frame();
 					Assert.Equal(projects, root.FindGadget<FileInputGadget>("location_browse").TextBox.Text);
 					Click(root.FindGadget<Button>("go_button"));

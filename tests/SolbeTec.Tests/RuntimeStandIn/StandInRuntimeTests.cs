@@ -310,14 +310,10 @@ namespace SolbeTec.Tests.RuntimeStandIn
 				var desk = SolbeTec.IDE.WindowManager;
 				var window = (SolbeTec.GUI.Gadgets.Window)desk.ActiveWindow;
 				Assert.Equal("ApplyRefactorWindow", window.GetType().Name);
-				foreach (char c in "player_leap")
-					desk.HandleKeyPressed(c);
-				// (the field's editor takes the keys on the frame's post-input pass; the keyboard manager hands a key
-				// down to the shortcut state, then to the focused gadget)
+				SolbeTec.Tests.GUI.SdlKeys.Type("player_leap");
+				// (the field's editor takes the keys on the frame's post-input pass)
 				desk.PostInput();
-				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(global::Core.CoreOS.Input.Key.Enter, default, false);
-				desk.HandleKeyDown(global::Core.CoreOS.Input.Key.Enter, default, default, false);
-				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(global::Core.CoreOS.Input.Key.Enter, default);
+				SolbeTec.Tests.GUI.SdlKeys.Press(global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
 
 				Assert.True(window.Closing);
 				// the open script's document and the other script's file; then the save writes the open one

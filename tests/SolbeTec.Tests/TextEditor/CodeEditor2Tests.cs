@@ -85,16 +85,12 @@ namespace SolbeTec.Tests.TextEditor
 				// a bookmark on the cursor's line is listed for the script
 				bookmarks.SetBookmark1();
 				Assert.Equal(2, Assert.Single(bookmarks.GetDocument2Bookmarks(script)).Line);
-				foreach (char c in "jump();")
-					desk.Manager.HandleKeyPressed(c);
+				SdlKeys.Type("jump();");
 				Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
 				Assert.Equal((2, 8), (panel.Cursor.Line, panel.Cursor.Column));
 
-				// Ctrl+Z as the keyboard manager passes it on: to the shortcut state, then the focused gadget
-				KeyboardShortcutManager.ClearState();
-				KeyboardShortcutManager.KeyDown(Key.Z, KeyModifiers.LeftControl, false);
-				Assert.True(desk.Manager.HandleKeyDown(Key.Z, default, KeyModifiers.LeftControl, false));
-				KeyboardShortcutManager.KeyUp(Key.Z, KeyModifiers.None);
+				// Ctrl+Z
+				SdlKeys.Press(Key.Z, Scancode.Z, KeyModifiers.LeftControl);
 				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
 				Assert.Equal((2, 1), (panel.Cursor.Line, panel.Cursor.Column));
 			}
@@ -156,14 +152,14 @@ namespace SolbeTec.Tests.TextEditor
 				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
 				desk.Click(panel);
 				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
-				desk.Manager.HandleKeyPressed(' ');
+				SdlKeys.Type(" ");
 				Assert.True(Until(() => Shown("GM1015")?.StartColumn == column + 1 && Shown("GM1000") != null));
 				// the server's semantic tokens, as the editor keeps them for the line: the call of drift_step is a function
 				Assert.True(System.Threading.SpinWait.SpinUntil(() => panel.Document.Lines[2].SmTokens?.Exists(t => t.StartIndex == 23 && t.Scope[1] == "function") == true, TimeSpan.FromSeconds(60)));
 
 				// "/ 0" mended to "/ 20": the top level's fault stays
 				panel.Cursor.Set(2, 19, SolbeTec.TextEditor2.eCursorMode.Line);
-				desk.Manager.HandleKeyPressed('2');
+				SdlKeys.Type("2");
 				Assert.Equal("function drift_step(_speed)\n{\n\t var d = _speed / 20 + drift_step(0);\n\treturn d;\n}\nbreak;\n", panel.Document.Lines.ToString());
 				Assert.True(Until(() => Shown("GM1015") == null && Shown("GM1000")?.StartLine == 5));
 			}
