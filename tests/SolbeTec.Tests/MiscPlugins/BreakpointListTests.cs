@@ -43,6 +43,9 @@ namespace SolbeTec.Tests.MiscPlugins
 				TextEditorManager.GutterPlugins.AddRange(gutters);
 				typeof(TextEditorManager).GetMethod("SortGutterPlugins", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 				manager.Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, manager), Array.Empty<object>()));
+				// a frame of the IDE first, as the main loop runs before the user opens the window (the docks take their
+				// default sizes after the first layout)
+				ide.Layout();
 				manager.ShowBreakpointsWindow();
 				ide.Layout();
 				_test(ide, editor, manager, (tab, line) =>
@@ -91,9 +94,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
-		// two breakpoints are listed one under the other, and a click on the second selects it
+		// two breakpoints are listed one under the other, a click on the second selects it and Delete removes it
 		[Fact]
-		public void TwoBreakpointsAreListedOneUnderTheOtherAndTheSecondClickedIsSelected()
+		public void TwoBreakpointsAreListedOneUnderTheOtherAndTheSecondClickedIsDeleted()
 		{
 			WithBreakpoints((ide, editor, manager, click) =>
 			{
@@ -104,11 +107,17 @@ namespace SolbeTec.Tests.MiscPlugins
 				Window(manager).FindGadgets(typeof(Label), labels);
 				labels = labels.Distinct().Where(_l => !_l.Destroyed && _l.LayoutID?.ToString() == "bp_label").ToList();
 				Assert.Equal(new[] { "scr_player_move (line 1)", "scr_player_move (line 3)" }, labels.Select(_l => ((Label)_l).Caption));
-				Assert.True(labels[1].AbsoluteContentRect.y >= labels[0].AbsoluteContentRect.y + labels[0].AbsoluteContentRect.h);
 
 				ide.Click(labels[1]);
+				Assert.True(labels[1].AbsoluteContentRect.y >= labels[0].AbsoluteContentRect.y + labels[0].AbsoluteContentRect.h);
 				// the row clicked is the row selected (the panel picks rows by their height)
 				Assert.Same(labels[1].parent, typeof(BreakpointManager).GetField("m_selectedItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager));
+				// Delete removes it (the row clicked has the focus), and the list keeps the first
+				SdlKeys.Press(global::Core.CoreOS.Input.Key.Delete, global::Core.CoreOS.Input.Scancode.Delete);
+				ide.Desk.Manager.PreProcess(TimeSpan.Zero);
+				labels.Clear();
+				Window(manager).FindGadgets(typeof(Label), labels);
+				Assert.Equal(new[] { "scr_player_move (line 1)" }, labels.Distinct().Where(_l => !_l.Destroyed && _l.LayoutID?.ToString() == "bp_label").Select(_l => ((Label)_l).Caption));
 			});
 		}
 	}
