@@ -128,6 +128,48 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// A bug package with the project (create_bug_package, Yes to including it) is written to the zip picked, and
+		// afterwards a right click on the workspace still opens its menu (the input blocked for the save is let through).
+		[Fact]
+		public void ABugPackageWithTheProjectLeavesTheWorkspaceTakingClicks()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// the log IDE.Initialise starts (the package takes a copy of it)
+				ILog logger = Log.Logger;
+				Log.Initialise("ui");
+				string zip = Path.Combine(misc.Dir, "bug.zip");
+				try
+				{
+					WithProgramFlow(zip, () =>
+					{
+						// the workspace an open project shows
+						misc.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+						Command.execute("create_bug_package");
+						ConfirmDialog include = null;
+						Pump(() => (include = misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
+						misc.Click(include.Button_Yes);
+						Pump(() => File.Exists(zip) && !Active("CreateBugPackageModule"));
+						using (ZipArchive archive = ZipFile.OpenRead(zip))
+							Assert.Contains(archive.Entries, _e => _e.FullName.EndsWith(".yyz"));
+
+						var workspace = misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace);
+						var r = workspace.AbsoluteContentRect;
+						foreach (var buttons in new[] { SolbeTec.Core.Utils.eMouseButtons.None, SolbeTec.Core.Utils.eMouseButtons.Right, SolbeTec.Core.Utils.eMouseButtons.None })
+						{
+							misc.Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+							misc.Frame();
+						}
+						Assert.Contains(misc.Details.OnTopWindowList.Concat(misc.Details.WindowList), _w => _w is SolbeTec.GUI.Gadgets.ContextMenu && !_w.Destroyed);
+					});
+				}
+				finally
+				{
+					Log.Logger = logger;
+				}
+			});
+		}
+
 		// Save As into another folder moves the IDE onto the copy: its file macros and the window's title name it.
 		[Fact]
 		public void SaveAsToAnotherFolderNamesTheNewProject()
