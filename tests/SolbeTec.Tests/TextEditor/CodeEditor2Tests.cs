@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
@@ -167,6 +168,71 @@ namespace SolbeTec.Tests.TextEditor
 			{
 				preview?.Destroy();
 				SolbeTec.IDE.BookmarkManager = installed;
+				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+			}
+		}
+
+		/// <summary>
+		/// The diagnostics window (MiscPlugins' module, its show_diagnostics command) opened after the language server's report
+		/// lists the script's problems and counts them by severity.
+		/// </summary>
+		[Fact]
+		public void The_diagnostics_window_opened_after_the_servers_report_lists_its_problems()
+		{
+			using var ide = new IdeBundles();
+			using var project = new IdeProject("function drift_step(_speed)\n{\n\tvar d = _speed / 0;\n\treturn d;\n}\nbreak;\n");
+			Directory.CreateDirectory(Path.Combine(project.Dir, "options", "main"));
+			File.WriteAllText(Path.Combine(project.Dir, "options", "main", "options_main.yy"), @"{ ""resourceType"": ""GMMainOptions"", ""resourceVersion"": ""1.4"", ""name"": ""Main"" }");
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			var root = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
+			string server = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
+			string package = Path.Combine(project.Dir, "packages", "gml");
+			Directory.CreateDirectory(package);
+			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+			SolbeTec.Plugins.MiscPlugins.DiagnosticsModule module = null;
+			// code editor 2 on, as its preference turns it on at start
+			bool enabled = TextEditorPanel.IsEnabled;
+			TextEditorPanel.IsEnabled = true;
+			try
+			{
+				SolbeTec.Packages.PackageManagerEvents.OnPackageManagerInstallComplete.Throw(Path.Combine(project.Dir, "packages"), "gml");
+				List<SolbeTec.TextEditor2.DocumentDiagnostic> shown = null;
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { ide.Desk.Manager.Tick(); return SolbeTec.TextEditor2.LanguageManager.Diagnostics.TryGetValue(script, out shown)
+					&& shown.Exists(d => d.Code == "GM1000") && shown.Exists(d => d.Code == "GM1015"); }, TimeSpan.FromSeconds(60)));
+
+				module = SolbeTec.Tests.MiscPlugins.MarketplaceTests.Module<SolbeTec.Plugins.MiscPlugins.DiagnosticsModule>();
+				Command.execute("show_diagnostics");
+				for (int i = 0; i < 3; i++)
+				{
+					ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+					ide.Layout();
+				}
+				var window = (SolbeTec.GUI.Gadgets.Window)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetField("window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				var list = (SolbeTec.Plugins.MiscPlugins.DiagnosticsListBox)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetField("diagnosticsListBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				var listed = (List<SolbeTec.TextEditor2.DocumentDiagnostic>)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsListBox).GetField("diagnostics", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(list);
+				Assert.Contains(listed, d => d.Code == "GM1000");
+				Assert.Contains(listed, d => d.Code == "GM1015");
+				int Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity _severity) => SolbeTec.TextEditor2.LanguageManager.Diagnostics.Values.Sum(_l => _l.Count(d => d.Severity == _severity));
+				Assert.Equal(new[] { Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity.Error) + " Errors", Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity.Warn) + " Warnings" },
+					new[] { window.FindGadget<SolbeTec.GUI.Gadgets.ToggleButton>("ButtonErrorsFilter").Label, window.FindGadget<SolbeTec.GUI.Gadgets.ToggleButton>("ButtonWarningsFilter").Label });
+			}
+			finally
+			{
+				if (module != null)
+				{
+					Command.execute("close_diagnostics");
+					foreach (string command in new[] { "show_diagnostics", "close_diagnostics" })
+						foreach (var function in Command.GetCommands().GetValueOrDefault(command, new List<SolbeTec.Plugins.Attributes.Function>()).Where(_f => _f.method?.Object == module).ToList())
+							Command.remove(function.ID);
+					typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetProperty("Instance").SetValue(null, null);
+				}
+				TextEditorPanel.IsEnabled = enabled;
 				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
 			}
 		}
