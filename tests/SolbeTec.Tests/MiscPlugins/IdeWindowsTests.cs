@@ -170,6 +170,8 @@ namespace SolbeTec.Tests.MiscPlugins
 					ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
 				}
 				Assert.False(window.Closing || window.Destroyed);
+				// its rows (the scripts' windows) name the scripts
+				Assert.Equal(new[] { "scr_other", "scr_player_move" }, window.FindGadget<ListBox>("listbox_active").Items.Select(_row => _row.FindGadget<Label>("caption").Caption).OrderBy(_c => _c));
 
 				SdlKeys.Send(false, global::Core.CoreOS.Input.Key.LeftAlt, global::Core.CoreOS.Input.Scancode.LeftAlt);
 				ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));

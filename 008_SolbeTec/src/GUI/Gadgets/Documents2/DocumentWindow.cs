@@ -1126,6 +1126,13 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             if (tab == null)
                 tab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _resource, _subResource, _document, SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, _readOnly);
             tabCon.ActivateTab(tab);
+            // a window of one such tab takes its resource's name as its title, as a window of one second-set tab does
+            // (UpdateTitleOnTabLabelChange, which takes second-set tabs only)
+            if (!m_bFullscreen && tabCon.TabCount == 1)
+            {
+                LocaliseTitle = "_Argument0";
+                WindowTitleBar.LocalisationArguments = new[] { tab.AssociatedResource?.name };
+            }
             return tab;
         }
 
