@@ -149,7 +149,8 @@ namespace SolbeTec.Tests.MiscPlugins
 						ConfirmDialog include = null;
 						Pump(() => (include = misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing)) != null);
 						misc.Click(include.Button_Yes);
-						Pump(() => File.Exists(zip) && !Active("CreateBugPackageModule"));
+						// (the package's end: its zip written and input let through again)
+						Pump(() => File.Exists(zip) && !SolbeTec.IDE.InputBlocked);
 						using (ZipArchive archive = ZipFile.OpenRead(zip))
 							Assert.Contains(archive.Entries, _e => _e.FullName.EndsWith(".yyz"));
 
