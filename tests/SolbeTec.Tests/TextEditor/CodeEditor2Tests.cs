@@ -46,6 +46,13 @@ namespace SolbeTec.Tests.TextEditor
 			SolbeTec.IDE.OnUserChanged.Remove(TextMateThemeManager.Refresh);
 		}
 
+		/// <summary>The language servers a test started shut down and dropped, as the IDE's exit leaves none for the next test's start.</summary>
+		private static void StopLanguageServers()
+		{
+			SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+			((System.Collections.IDictionary)typeof(SolbeTec.TextEditor2.LanguageManager).GetField("Clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+		}
+
 		/// <summary>The bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it.</summary>
 		private static SolbeTec.Plugins.ScriptEditor2.BookmarkManager InstallBookmarkManager(GuiDesk _desk)
 		{
@@ -168,7 +175,7 @@ namespace SolbeTec.Tests.TextEditor
 			{
 				preview?.Destroy();
 				SolbeTec.IDE.BookmarkManager = installed;
-				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+				StopLanguageServers();
 			}
 		}
 
@@ -233,7 +240,7 @@ namespace SolbeTec.Tests.TextEditor
 					typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetProperty("Instance").SetValue(null, null);
 				}
 				TextEditorPanel.IsEnabled = enabled;
-				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+				StopLanguageServers();
 			}
 		}
 	}
