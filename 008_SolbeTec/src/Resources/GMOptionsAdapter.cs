@@ -361,7 +361,7 @@ namespace SolbeTec.Resources
         /// property.
         /// </summary>
         [Inspectable("sso_update_data_from_gxc", "Inspector_Tooltip_sso_update_data_from_gxc", 65, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
+        Prefs(GameNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.tormevia_sso_update_user_data, new Object[] { })]
         public string sso_update_data_from_gxc { get; set; }
 
         // Game Name
@@ -426,7 +426,7 @@ namespace SolbeTec.Resources
 
         // GUID
         [Inspectable("option_tormevia_project_id", null, 113, IsLocalised = false),
-        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.Enum, typeof(GamesInformationManager))]
+        Prefs(GameNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_guid", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(GamesInformationManager))]
         public string option_tormevia_guid
         {
             get
@@ -442,11 +442,11 @@ namespace SolbeTec.Resources
         [Inspectable("option_ios_podfile_lock",
             "Inspector_Tooltip_option_podfile", 124, IsLocalised = false),
         Prefs(GameNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.tormevia_sso_login, new object[] { "ios" })]
         public string option_sso_login
         {
             // Always returns an empty string and the private setter discards input; the property
-            // only places a file-open entry in the preference list.
+            // only places the sync button in the preference list.
             get
             {
                 return "";
@@ -476,7 +476,7 @@ namespace SolbeTec.Resources
         // Team (Group)
         [Inspectable("option_tormevia_team_id", "Inspector_Tooltip_option_tormevia_texture_page", 145,
             IsLocalised = false),Prefs(GameNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_group", ePrefType.Enum, new object[] { typeof(GameGroupsInformationManager) })]
+            "Team ID", "ggs_gxc_group", ePrefType.tormevia_sso_id_name_dropdown_list, new object[] { typeof(GameGroupsInformationManager) })]
         public string option_tormevia_team_id
         {
             get
@@ -498,7 +498,7 @@ namespace SolbeTec.Resources
         // Edit Url
         [Inspectable("option_tormevia_editUrl", "Inspector_Tooltip_option_tormevia_texture_page", 164,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web", ePrefType.button, new Object[] { "option_tormevia_editUrl" })]
+                "Edit Url", "tormevia_view_on_web", ePrefType.url_button, new Object[] { "option_tormevia_editUrl" })]
         public string option_tormevia_editUrl
         {
             get
@@ -514,7 +514,7 @@ namespace SolbeTec.Resources
         // InternalShareUrl
         [Inspectable("option_tormevia_internalShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 174,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.url_button, new Object[] { "option_tormevia_internalShareUrl" })]
         public string option_tormevia_internalShareUrl
         {
             get
@@ -530,7 +530,7 @@ namespace SolbeTec.Resources
         // PublicShareUrl
         [Inspectable("option_tormevia_publicShareUrl", "Inspector_Tooltip_option_tormevia_texture_page", 184,
             IsLocalised = false), Prefs(GameNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.url_button, new Object[] { "option_tormevia_publicShareUrl" })]
         public string option_tormevia_publicShareUrl
         {
             get
@@ -551,7 +551,7 @@ namespace SolbeTec.Resources
         /// The mod properties carry only Prefs and no Inspectable, so they appear in the preference
         /// list but not through the inspector attribute.
         /// </summary>
-        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.button, new Object[] { })]
+        [Prefs(ModNamespaceRoot + "sso_update_data_from_gxc", int.MaxValue, "Game Name", "sso_update_data_from_gxc", ePrefType.tormevia_sso_update_user_data, new Object[] { })]
         public string mod_sso_update_data_from_gxc { get; set; }
 
         // Game Name
@@ -602,7 +602,7 @@ namespace SolbeTec.Resources
         }
 
         // GUID
-        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.Enum, typeof(ModsInformationManager))]
+        [Prefs(ModNamespaceRoot + "project_id", int.MaxValue, "GXC GUID", "ggs_gxc_mod_guid", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(ModsInformationManager))]
         public string option_tormevia_mod_guid
         {
             get
@@ -617,7 +617,7 @@ namespace SolbeTec.Resources
 
 
         [Prefs(ModNamespaceRoot + "Product Information.podfile_lock", int.MaxValue,
-            "Podfile.lock", "", ePrefType.text_filename, new object[] { "ios" })]
+            "Podfile.lock", "", ePrefType.tormevia_sso_login, new object[] { "ios" })]
         public string option_mod_sso_login
         {
             get
@@ -648,7 +648,7 @@ namespace SolbeTec.Resources
 
         // Team (Group)
         [Prefs(ModNamespaceRoot + "Product Information.team_id", int.MaxValue,
-            "Team ID", "ggs_gxc_mod_group", ePrefType.Enum, typeof(ModGroupsInformationManager))]
+            "Team ID", "ggs_gxc_mod_group", ePrefType.tormevia_sso_id_name_dropdown_list, typeof(ModGroupsInformationManager))]
         public string option_tormevia_mod_team_id
         {
             get
@@ -668,7 +668,7 @@ namespace SolbeTec.Resources
 
         // Edit Url
         [Prefs(ModNamespaceRoot + "Product Information.editUrl", int.MaxValue,
-                "Edit Url", "tormevia_view_on_web_mod", ePrefType.button, new Object[] { "option_tormevia_mod_editUrl" })]
+                "Edit Url", "tormevia_view_on_web_mod", ePrefType.url_button, new Object[] { "option_tormevia_mod_editUrl" })]
         public string option_tormevia_mod_editUrl
         {
             get
@@ -683,7 +683,7 @@ namespace SolbeTec.Resources
 
         // InternalShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.internalShareUrl", int.MaxValue,
-                "Internal Share Url", "ggs_internal_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_internalShareUrl" })]
+                "Internal Share Url", "ggs_internal_share_url", ePrefType.url_button, new Object[] { "option_tormevia_mod_internalShareUrl" })]
         public string option_tormevia_mod_internalShareUrl
         {
             get
@@ -698,7 +698,7 @@ namespace SolbeTec.Resources
 
         // PublicShareUrl
         [Prefs(ModNamespaceRoot + "Product Information.publicShareUrl", int.MaxValue,
-                "Public Share Url", "ggs_public_share_url", ePrefType.button, new Object[] { "option_tormevia_mod_publicShareUrl" })]
+                "Public Share Url", "ggs_public_share_url", ePrefType.url_button, new Object[] { "option_tormevia_mod_publicShareUrl" })]
         public string option_tormevia_mod_publicShareUrl
         {
             get

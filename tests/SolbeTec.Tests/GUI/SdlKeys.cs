@@ -23,17 +23,24 @@ namespace SolbeTec.Tests.GUI
 			SolbeTec.IDE.WindowManager.TickKeyboard();
 		}
 
-		/// <summary>Text typed (up to 31 bytes of UTF-8), as SDL's text input event brings it.</summary>
+		/// <summary>Text typed, as SDL's text input events bring it (up to 31 bytes of UTF-8 each).</summary>
 		public static unsafe void Type(string _text)
 		{
-			var e = new SDL2.SDL.SDL_Event { type = SDL2.SDL.SDL_EventType.SDL_TEXTINPUT };
-			e.text.windowID = (uint)DesktopManager.Current.WindowDetails.WindowId;
-			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(_text);
-			for (int i = 0; i < bytes.Length; i++)
-				e.text.text[i] = bytes[i];
-			SDL2.SDL.SDL_PushEvent(ref e);
-			SystemPlatform.Update();
-			SolbeTec.IDE.WindowManager.TickKeyboard();
+			for (int at = 0; at < _text.Length;)
+			{
+				int count = 0;
+				while (at + count < _text.Length && System.Text.Encoding.UTF8.GetByteCount(_text.Substring(at, count + 1)) <= 31)
+					count++;
+				var e = new SDL2.SDL.SDL_Event { type = SDL2.SDL.SDL_EventType.SDL_TEXTINPUT };
+				e.text.windowID = (uint)DesktopManager.Current.WindowDetails.WindowId;
+				byte[] bytes = System.Text.Encoding.UTF8.GetBytes(_text.Substring(at, count));
+				for (int i = 0; i < bytes.Length; i++)
+					e.text.text[i] = bytes[i];
+				SDL2.SDL.SDL_PushEvent(ref e);
+				SystemPlatform.Update();
+				SolbeTec.IDE.WindowManager.TickKeyboard();
+				at += count;
+			}
 		}
 
 		/// <summary>A key pressed and released; the left Ctrl, Shift and Alt _modifiers name are held down around it.</summary>
