@@ -191,8 +191,7 @@ namespace SolbeTec.Tests.AssetBrowser
 						path = Find<Label>(_l => _l.LocalisationCaption == "external_editor_bitmap")?.parent.FindGadget<TextBox>("setting_value");
 					}
 					Click(desk, () => path);
-					foreach (char c in editor)
-						desk.Manager.HandleKeyPressed(c);
+					SdlKeys.Type(editor);
 					Frame();
 					Click(desk, () => Find<Button>(_b => _b.LayoutID?.ToString() == "pref_ok_button"));
 					Assert.Equal(editor, SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>(key));

@@ -201,13 +201,10 @@ namespace SolbeTec.Tests.Editors
 						Click(variables.FindGadget<Button>("btn_add_property", true));
 						TableRow row = table.GetRows().Last();
 						Click(row.FindGadget<SolbeTec.DnD.Arguments.DnDExpressionInput>("expr_name").TextBox);
-						SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
-						desk.Manager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
-						SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
-						foreach (char c in name)
-							desk.Manager.HandleKeyPressed(c);
+						SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+						SdlKeys.Type(name);
 						Frame();
-						desk.Manager.HandleKeyDown(Key.Enter, default, KeyModifiers.None, false);
+						SdlKeys.Press(Key.Enter, Scancode.Return);
 						var combo = row.FindGadget<ComboBox>("combo_type");
 						Click(combo);
 						Click(combo.SelectionListBox.Items.Single(_i => Equals(_i.Tag, type)));

@@ -158,20 +158,17 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		/// <summary>A key as the keyboard manager passes it on: to the shortcut state, then the window manager's focused gadget.</summary>
-		private static void Press(GuiDesk _desk, Key _key, KeyModifiers _modifiers = KeyModifiers.None)
+		/// <summary>A key pressed, a frame after it.</summary>
+		private static void Press(GuiDesk _desk, Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
 		{
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
-			_desk.Manager.HandleKeyDown(_key, default, _modifiers, false);
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
+			SdlKeys.Press(_key, _scancode, _modifiers);
 			Frame(_desk);
 		}
 
 		/// <summary>_text typed, a frame after it.</summary>
 		private static void Type(GuiDesk _desk, string _text)
 		{
-			foreach (char c in _text)
-				_desk.Manager.HandleKeyPressed(c);
+			SdlKeys.Type(_text);
 			Frame(_desk);
 		}
 
@@ -330,9 +327,9 @@ namespace SolbeTec.Tests.Editors
 				for (int i = 0; i < 3; i++)
 					Frame(_desk);
 				Click(_desk, name);
-				Press(_desk, Key.A, KeyModifiers.LeftControl);
+				Press(_desk, Key.A, Scancode.A, KeyModifiers.LeftControl);
 				Type(_desk, "inst_hen");
-				Press(_desk, Key.Enter);
+				Press(_desk, Key.Enter, Scancode.Return);
 				Assert.Equal(cowName, cow.name);
 				Assert.Equal("inst_hen", layer.instances.Count(_i => _i.name == "inst_hen") == 1 ? "inst_hen" : null);
 			}, _layers: layers, _wide: true);
@@ -654,9 +651,9 @@ namespace SolbeTec.Tests.Editors
 						Category("Settings").FindGadgets(typeof(NumericTextBox), boxes, true, true);
 						var width = (NumericTextBox)boxes.First(_b => ((NumericTextBox)_b).Text == "640");
 						Click(_desk, width.TextBox);
-						Press(_desk, Key.A, KeyModifiers.LeftControl);
+						Press(_desk, Key.A, Scancode.A, KeyModifiers.LeftControl);
 						Type(_desk, "800");
-						Press(_desk, Key.Enter);
+						Press(_desk, Key.Enter, Scancode.Return);
 						Assert.Equal(800, _room.roomSettings.Width);
 
 						Click(_desk, Category("Views").HeaderLabel);

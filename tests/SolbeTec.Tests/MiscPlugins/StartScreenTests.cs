@@ -272,11 +272,8 @@ namespace SolbeTec.Tests.MiscPlugins
 		private static void Type(GUIBase _box, string _text)
 		{
 			Click(_box);
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyDown(Key.A, KeyModifiers.LeftControl, false);
-			SolbeTec.IDE.WindowManager.HandleKeyDown(Key.A, default, KeyModifiers.LeftControl, false);
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.KeyUp(Key.A, KeyModifiers.None);
-			foreach (char c in _text)
-				SolbeTec.IDE.WindowManager.HandleKeyPressed(c);
+			SolbeTec.Tests.GUI.SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+			SolbeTec.Tests.GUI.SdlKeys.Type(_text);
 			Frame();
 		}
 

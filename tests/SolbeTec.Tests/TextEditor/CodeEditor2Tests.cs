@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.Preferences;
@@ -45,6 +46,13 @@ namespace SolbeTec.Tests.TextEditor
 			SolbeTec.IDE.OnUserChanged.Remove(TextMateThemeManager.Refresh);
 		}
 
+		/// <summary>The language servers a test started shut down and dropped, as the IDE's exit leaves none for the next test's start.</summary>
+		private static void StopLanguageServers()
+		{
+			SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+			((System.Collections.IDictionary)typeof(SolbeTec.TextEditor2.LanguageManager).GetField("Clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+		}
+
 		/// <summary>The bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it.</summary>
 		private static SolbeTec.Plugins.ScriptEditor2.BookmarkManager InstallBookmarkManager(GuiDesk _desk)
 		{
@@ -85,16 +93,12 @@ namespace SolbeTec.Tests.TextEditor
 				// a bookmark on the cursor's line is listed for the script
 				bookmarks.SetBookmark1();
 				Assert.Equal(2, Assert.Single(bookmarks.GetDocument2Bookmarks(script)).Line);
-				foreach (char c in "jump();")
-					desk.Manager.HandleKeyPressed(c);
+				SdlKeys.Type("jump();");
 				Assert.Equal("function player_jump(_height)\n{\n\tjump();return _height * 2;\n}\n", panel.Document.Lines.ToString());
 				Assert.Equal((2, 8), (panel.Cursor.Line, panel.Cursor.Column));
 
-				// Ctrl+Z as the keyboard manager passes it on: to the shortcut state, then the focused gadget
-				KeyboardShortcutManager.ClearState();
-				KeyboardShortcutManager.KeyDown(Key.Z, KeyModifiers.LeftControl, false);
-				Assert.True(desk.Manager.HandleKeyDown(Key.Z, default, KeyModifiers.LeftControl, false));
-				KeyboardShortcutManager.KeyUp(Key.Z, KeyModifiers.None);
+				// Ctrl+Z
+				SdlKeys.Press(Key.Z, Scancode.Z, KeyModifiers.LeftControl);
 				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
 				Assert.Equal((2, 1), (panel.Cursor.Line, panel.Cursor.Column));
 			}
@@ -156,14 +160,14 @@ namespace SolbeTec.Tests.TextEditor
 				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
 				desk.Click(panel);
 				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
-				desk.Manager.HandleKeyPressed(' ');
+				SdlKeys.Type(" ");
 				Assert.True(Until(() => Shown("GM1015")?.StartColumn == column + 1 && Shown("GM1000") != null));
 				// the server's semantic tokens, as the editor keeps them for the line: the call of drift_step is a function
 				Assert.True(System.Threading.SpinWait.SpinUntil(() => panel.Document.Lines[2].SmTokens?.Exists(t => t.StartIndex == 23 && t.Scope[1] == "function") == true, TimeSpan.FromSeconds(60)));
 
 				// "/ 0" mended to "/ 20": the top level's fault stays
 				panel.Cursor.Set(2, 19, SolbeTec.TextEditor2.eCursorMode.Line);
-				desk.Manager.HandleKeyPressed('2');
+				SdlKeys.Type("2");
 				Assert.Equal("function drift_step(_speed)\n{\n\t var d = _speed / 20 + drift_step(0);\n\treturn d;\n}\nbreak;\n", panel.Document.Lines.ToString());
 				Assert.True(Until(() => Shown("GM1015") == null && Shown("GM1000")?.StartLine == 5));
 			}
@@ -171,7 +175,72 @@ namespace SolbeTec.Tests.TextEditor
 			{
 				preview?.Destroy();
 				SolbeTec.IDE.BookmarkManager = installed;
-				SolbeTec.TextEditor2.LanguageManager.ShutdownAllClients().Wait(TimeSpan.FromSeconds(20));
+				StopLanguageServers();
+			}
+		}
+
+		/// <summary>
+		/// The diagnostics window (MiscPlugins' module, its show_diagnostics command) opened after the language server's report
+		/// lists the script's problems and counts them by severity.
+		/// </summary>
+		[Fact]
+		public void The_diagnostics_window_opened_after_the_servers_report_lists_its_problems()
+		{
+			using var ide = new IdeBundles();
+			using var project = new IdeProject("function drift_step(_speed)\n{\n\tvar d = _speed / 0;\n\treturn d;\n}\nbreak;\n");
+			Directory.CreateDirectory(Path.Combine(project.Dir, "options", "main"));
+			File.WriteAllText(Path.Combine(project.Dir, "options", "main", "options_main.yy"), @"{ ""resourceType"": ""GMMainOptions"", ""resourceVersion"": ""1.4"", ""name"": ""Main"" }");
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			var root = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
+			string server = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
+			string package = Path.Combine(project.Dir, "packages", "gml");
+			Directory.CreateDirectory(package);
+			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+			SolbeTec.Plugins.MiscPlugins.DiagnosticsModule module = null;
+			// code editor 2 on, as its preference turns it on at start
+			bool enabled = TextEditorPanel.IsEnabled;
+			TextEditorPanel.IsEnabled = true;
+			try
+			{
+				SolbeTec.Packages.PackageManagerEvents.OnPackageManagerInstallComplete.Throw(Path.Combine(project.Dir, "packages"), "gml");
+				List<SolbeTec.TextEditor2.DocumentDiagnostic> shown = null;
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { ide.Desk.Manager.Tick(); return SolbeTec.TextEditor2.LanguageManager.Diagnostics.TryGetValue(script, out shown)
+					&& shown.Exists(d => d.Code == "GM1000") && shown.Exists(d => d.Code == "GM1015"); }, TimeSpan.FromSeconds(60)));
+
+				module = SolbeTec.Tests.MiscPlugins.MarketplaceTests.Module<SolbeTec.Plugins.MiscPlugins.DiagnosticsModule>();
+				Command.execute("show_diagnostics");
+				for (int i = 0; i < 3; i++)
+				{
+					ide.Desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+					ide.Layout();
+				}
+				var window = (SolbeTec.GUI.Gadgets.Window)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetField("window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				var list = (SolbeTec.Plugins.MiscPlugins.DiagnosticsListBox)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetField("diagnosticsListBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				var listed = (List<SolbeTec.TextEditor2.DocumentDiagnostic>)typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsListBox).GetField("diagnostics", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(list);
+				Assert.Contains(listed, d => d.Code == "GM1000");
+				Assert.Contains(listed, d => d.Code == "GM1015");
+				int Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity _severity) => SolbeTec.TextEditor2.LanguageManager.Diagnostics.Values.Sum(_l => _l.Count(d => d.Severity == _severity));
+				Assert.Equal(new[] { Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity.Error) + " Errors", Count(SolbeTec.TextEditor2.DocumentDiagnosticSeverity.Warn) + " Warnings" },
+					new[] { window.FindGadget<SolbeTec.GUI.Gadgets.ToggleButton>("ButtonErrorsFilter").Label, window.FindGadget<SolbeTec.GUI.Gadgets.ToggleButton>("ButtonWarningsFilter").Label });
+			}
+			finally
+			{
+				if (module != null)
+				{
+					Command.execute("close_diagnostics");
+					foreach (string command in new[] { "show_diagnostics", "close_diagnostics" })
+						foreach (var function in Command.GetCommands().GetValueOrDefault(command, new List<SolbeTec.Plugins.Attributes.Function>()).Where(_f => _f.method?.Object == module).ToList())
+							Command.remove(function.ID);
+					typeof(SolbeTec.Plugins.MiscPlugins.DiagnosticsModule).GetProperty("Instance").SetValue(null, null);
+				}
+				TextEditorPanel.IsEnabled = enabled;
+				StopLanguageServers();
 			}
 		}
 	}
