@@ -288,11 +288,21 @@ namespace SolbeTec.Tests.Editors
 				Command.execute("open_item_properties", new List<ResourceBase> { instance });
 				Frame(_desk);
 				Window properties = area.FindGadget<Window>("instance_properties", true);
+				var layout = ((GUIBase)area).Layout;
+				point start = new point(layout.ClipOffsetX, layout.ClipOffsetY);
 				Click(_desk, properties.FindGadget<Button>("instance_creationcode", true));
-				// the room pans to the code window (its animation's frames)
+				// the room pans to the code window (its animation's frames): half-way through its
+				// 250 ms the view stands part-way, at the end it stands at the end
 				var watch = System.Diagnostics.Stopwatch.StartNew();
+				while (watch.ElapsedMilliseconds < 125)
+					Frame(_desk);
+				point mid = new point(layout.ClipOffsetX, layout.ClipOffsetY);
 				while (watch.ElapsedMilliseconds < 500)
 					Frame(_desk);
+				point end = new point(layout.ClipOffsetX, layout.ClipOffsetY);
+				Assert.True(!mid.Equals(start) && !mid.Equals(end), $"{start} {mid} {end}");
+				Assert.InRange(mid.x, Math.Min(start.x, end.x), Math.Max(start.x, end.x));
+				Assert.InRange(mid.y, Math.Min(start.y, end.y), Math.Max(start.y, end.y));
 				var tab = (SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem)area.FindGadget<SolbeTec.GUI.Gadgets.Documents.DocumentTabItem>("text_editor_tab", true);
 				rect view = area.AbsoluteClipRect, code = tab.GetParentWindow().AbsoluteContentRect;
 				Assert.True(code.x >= view.x && code.y >= view.y && code.right <= view.right && code.bottom <= view.bottom);

@@ -24,8 +24,8 @@ namespace SolbeTec.GUI.Animation.Blends
                 return retVal;
             }
 
-            // Colour and point are blended per field on the current value, and the result isn't
-            // assigned back through the setter.
+            // Colour is blended per field on the current value; a point's blend is handed to the
+            // setter, as its getter may build a new point each time.
             if (_frame is KeyFrame<Colour>)
             {
                 var true_frame = _frame as KeyFrame<Colour>;
@@ -57,6 +57,7 @@ namespace SolbeTec.GUI.Animation.Blends
                     point currentValue = true_frame.Value;
                     currentValue.x = orgValue.x + (destValue.x - orgValue.x) * (float)time;
                     currentValue.y = orgValue.y + (destValue.y - orgValue.y) * (float)time;
+                    true_frame.Value = currentValue;
                 }
                 else
                 {
