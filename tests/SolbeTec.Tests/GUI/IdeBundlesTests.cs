@@ -148,6 +148,31 @@ namespace SolbeTec.Tests.GUI
 			Assert.Equal(1, ran);
 		}
 
+		// The menu bar's titles lie side by side on the 1024x768 desktop: a click on the second opens its own menu.
+		[Fact]
+		public void AClickOnAMenuBarTitleAfterTheFirstOpensItsMenu()
+		{
+			MenuEntry plugin = m_ide.Desk.Manager.RegisterPluginMenuEntry("Dialog_Warning", () => { });
+			var build = new MenuBarEntry { LocalisedLabel = "IDEMenu_Build", LayoutID = new SolbeTec.GUI.Layout.LayoutID("test_build_menu_id"), Menu = new ContextMenu() };
+			m_ide.Desk.Manager.RegisterStaticMenu(build);
+			try
+			{
+				MenuBar bar = m_ide.Details.Chrome.MasterMenuBar;
+				Assert.NotSame(build, bar.StackedGadgets[0]);
+				m_ide.Click(build);
+				rect r = build.AbsoluteContentRect;
+				Assert.True(r.x > 0 && r.x + r.w <= 1024, $"{build.Label} at x={r.x}, w={r.w}");
+				Assert.True(build.Menu.IsActive);
+				Assert.False(bar.RetrieveBarEntry("plugins_menu_id").Menu.IsActive);
+				build.Menu.DeactivateMenu();
+			}
+			finally
+			{
+				m_ide.Desk.Manager.RemoveStaticMenu("test_build_menu_id");
+				m_ide.Desk.Manager.RemovePluginMenuEntry("Dialog_Warning");
+			}
+		}
+
 		// Two workspace tabs open side by side on the 1024x768 desktop: a click on either's button brings its workspace.
 		[Fact]
 		public void AClickOnAWorkspaceTabsButtonBringsItsWorkspace()

@@ -87,6 +87,8 @@ namespace SolbeTec.GUI.Gadgets
         public MenuBarEntry()
             : base(eButtonFlags.None, "menu_bar_entry")
         {
+            // a title as wide as its label in the bar's row (with no width it would fill the row)
+            AutoWidth = true;
             OnButtonClick.DoEveryTime(OpenMenu);
         }
 

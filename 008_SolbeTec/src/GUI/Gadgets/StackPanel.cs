@@ -157,6 +157,9 @@ namespace SolbeTec.GUI.Gadgets
                     continue;
 
                 EarlyUpdateChildGadget(child, true, false);
+                // a child that sized itself while laid out (a label-sized button) is laid out again at its size
+                if (child.Layout.DirtyLayout)
+                    EarlyUpdateChildGadget(child, true, false);
                 rect margin = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
                 float size = vertical ? margin.h : margin.w;
                 float other = vertical ? margin.w : margin.h;
