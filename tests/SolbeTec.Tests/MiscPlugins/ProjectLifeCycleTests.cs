@@ -9,6 +9,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
+using SolbeTec.Tests.GUI;
 using SolbeTec.User.UserPrefs;
 using Xunit;
 
@@ -64,15 +65,6 @@ namespace SolbeTec.Tests.MiscPlugins
 			finally { shortcuts.ForEach(_s => KeyboardShortcutManager.UnregisterShortcut(_s)); }
 		}
 
-		/// <summary>A key pressed as the keyboard manager passes on one no gadget takes: to the shortcuts, from the focused gadget.</summary>
-		internal static void Press(Key _key, KeyModifiers _modifiers)
-		{
-			KeyboardShortcutManager.ClearState();
-			KeyboardShortcutManager.KeyDown(_key, _modifiers, false);
-			KeyboardShortcutManager.ExecuteShortcut(SolbeTec.IDE.WindowManager.ActiveGadget, _key, _modifiers);
-			KeyboardShortcutManager.KeyUp(_key, KeyModifiers.None);
-		}
-
 		/// <summary>
 		/// Ctrl+S as the user presses it: once a save still running (one a Duplicate started) has ended, as the project
 		/// refuses a save that overlaps it; then frames until a save has succeeded and none runs.
@@ -85,7 +77,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			SolbeTec.IDE.OnProjectSaved.DoEveryTime(heard);
 			try
 			{
-				WithProjectShortcuts(() => Press(Key.S, KeyModifiers.LeftControl));
+				WithProjectShortcuts(() => SdlKeys.Press(Key.S, Scancode.S, KeyModifiers.LeftControl));
 				Pump(() => saved && !ProjectInfo.Current.isSaving);
 			}
 			finally { SolbeTec.IDE.OnProjectSaved.Remove(heard); }
@@ -122,12 +114,12 @@ namespace SolbeTec.Tests.MiscPlugins
 				string copy = Path.Combine(misc.Dir, "saved", "Copy");
 				WithProgramFlow(copy, () => WithProjectShortcuts(() =>
 				{
-					Press(Key.S, KeyModifiers.LeftControl | KeyModifiers.LeftShift);
+					SdlKeys.Press(Key.S, Scancode.S, KeyModifiers.LeftControl | KeyModifiers.LeftShift);
 					Pump(() => File.Exists(Path.Combine(copy, "Copy.yyp")) && !SolbeTec.IDE.InputBlocked);
 					Assert.Equal(SolbeTec.Tests.GoTo.IdeProject.ScriptCode, File.ReadAllText(Path.Combine(copy, "scripts", "scr_player_move", "scr_player_move.gml")));
 
 					string yyz = Path.Combine(misc.Dir, "Game.yyz");
-					ProjectJobsTests.WithPickedFile(yyz, () => Press(Key.E, KeyModifiers.LeftControl | KeyModifiers.LeftShift));
+					ProjectJobsTests.WithPickedFile(yyz, () => SdlKeys.Press(Key.E, Scancode.E, KeyModifiers.LeftControl | KeyModifiers.LeftShift));
 					Pump(() => !Active("YYZExporterModule") && File.Exists(yyz));
 					using ZipArchive zip = ZipFile.OpenRead(yyz);
 					Assert.Contains(zip.Entries, _e => _e.FullName == "scripts/scr_player_move/scr_player_move.gml");
