@@ -23,8 +23,8 @@ namespace SolbeTec.GUI
         /// <summary>
         /// The skin layout a desktop's chrome is made from. Its first gadget becomes the desktop's
         /// bottom window; by layout_id it holds the MenuBar "master_menu_bar", the StackPanels
-        /// "master_toolbar" and "extra_toolbar" (with the Separator "toolbar_separator" between
-        /// them), the TabControl "workspace_tabs", the progress "progress_panel" (ProgressBar
+        /// "master_toolbar" (the target bar, a TargetSelectButton, with its labels) and "extra_toolbar"
+        /// (with the Separator "toolbar_separator" between them), the TabControl "workspace_tabs", the progress "progress_panel" (ProgressBar
         /// "progress_bar", Label "progress_label") and the Grid "dock_grid": 3 columns and 2 rows,
         /// the workspace in row 0 column 1, the left and right docks in columns 0 and 2 and the
         /// bottom dock in row 1, each opened by its Button "dock_left/right/bottom_expand".
@@ -72,6 +72,8 @@ namespace SolbeTec.GUI
                     grid.AddChildGadget(new DockContainer(_details.DockMan, grid, cell.type, splitter, expand), cell.row, cell.column, 1, cell.columnSpan);
                 }
             }
+            // the target bar reads its summary labels beside it, now that it has its parent
+            root.ForEachGadgetInTree<TargetSelectButton>(_t => _t.InitialiseTargetInfo());
             _details.InsertWindow(false, root, 0);
             return chrome;
         }

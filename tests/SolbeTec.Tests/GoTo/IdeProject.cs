@@ -49,6 +49,8 @@ namespace SolbeTec.Tests.GoTo
 			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
 			// source control's queue, which IDE.Initialise starts and the IDE's frame ticks
 			SolbeTec.Core.Utils.SourceControl.SourceControl.Initialise();
+			// the target platforms' table start-up fills (ModuleStartup) before any desktop's target bar reads it
+			global::A.RuntimeTargets.Initialize();
 		}
 
 		/// <param name="_roomLayers">when given, the project also holds a room rm_edit with these layers (its .yy's layers array)</param>

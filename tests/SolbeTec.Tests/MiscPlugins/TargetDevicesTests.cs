@@ -27,7 +27,8 @@ namespace SolbeTec.Tests.MiscPlugins
 				string layouts = Devices(misc);
 				try
 				{
-					// the target bar's Edit Devices (TargetSelectButton.TargetSelect_EditDevices)
+					// the target bar's Edit Devices on the Windows target (TargetSelectButton.TargetSelect_EditDevices), which
+					// the bar on this Linux machine does not reach: the Windows module is unused here and its Edit Devices is off
 					DeviceEditor.EditDevices("Windows");
 					TypeDevice(misc, "Test PC");
 					Window window = misc.Find<Button>("add").GetParentWindow();
@@ -48,24 +49,34 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
-		// Edit Devices on the Linux target (this machine's own), with a licence that lists the platform: the Edit Devices
-		// window shows the Linux page; a device added and typed there is saved by its OK button, which closes the window.
+		// The Linux target's devices, as a user edits them: a click on the target bar, then on Edit Devices in its popup,
+		// then on the Linux page in the Edit Devices window (with a licence that lists the platform); a device added and
+		// typed there is saved by its OK button, which closes the window.
 		[Fact]
 		public void ALinuxDeviceAddedInTheEditDevicesWindowIsSavedByItsOkButton()
 		{
 			ProjectJobsTests.WithMisc(misc =>
 			{
 				string layouts = Devices(misc);
+				(string platform, string runtime, string device, string barPlatform) target = (TargetManager.Platform, TargetManager.Runtime, TargetManager.Device, TargetSelectButton.TargetPlatform);
 				var user = SolbeTec.IDE.UserManager.LoggedInUser;
 				var licence = typeof(User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 				object before = licence.GetValue(user);
-				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
-				TargetManager.CalcUserAllowedPlatforms();
 				IPlatformDeviceManager manager = DeviceManager.GetPlatformDeviceManager("Linux");
 				try
 				{
-					// the target bar's Edit Devices (TargetSelectButton.TargetSelect_EditDevices) on the Linux target
-					DeviceEditor.EditDevices("Linux");
+					// the desktop's target bar lists its platforms as the project opens: this machine's own target as Test (the
+					// platform table's names are hidden in this build, so with Linux licensed it would list none)
+					misc.Pump(() => misc.Find<Label>("target_select_label_0").LocalisationCaption == "TargetSelection_Platform_Test");
+					licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
+					TargetManager.CalcUserAllowedPlatforms();
+					// the target bar, then its popup's Edit Devices (the pencil over the device list)
+					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
+					misc.Pump(() => misc.Find<Button>("my_button") is Button b && b.AbsoluteContentRect.w > 0);
+					misc.Click(misc.Find<Button>("my_button"));
+					misc.Pump(() => misc.Find<TreeView>("settings_tree")?.FindNode(_n => (_n.Tag as string) == "Linux") != null);
+					// the Edit Devices window opens on the bar's platform (Test, which has no page): the Linux page by its name
+					misc.Click(misc.Find<TreeView>("settings_tree").FindNode(_n => (_n.Tag as string) == "Linux").NodeRow.FindGadget<Label>("Name"));
 					// the tests' earlier plugin loads leave older copies of the plugin, whose Linux page the window may have
 					// taken: the Linux device manager of that page's copy, as the IDE's one copy gives both
 					object page = ((System.Collections.IDictionary)typeof(DeviceEditor).GetField("m_devices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))["Linux"];
@@ -82,6 +93,8 @@ namespace SolbeTec.Tests.MiscPlugins
 					DeviceManager.RegisterDeviceManager("Linux", manager);
 					licence.SetValue(user, before);
 					TargetManager.CalcUserAllowedPlatforms();
+					TargetManager.SetTarget(target.platform, target.runtime, target.device);
+					TargetSelectButton.TargetPlatform = target.barPlatform;
 					LayoutManager.UnregisterLayoutFile(layouts);
 				}
 			});

@@ -579,8 +579,9 @@ namespace SolbeTec.GUI.Gadgets
 
         //---------------------------------------------------------------------------
         /// <summary>
-        /// The size an auto track gives a gadget: the extent of its children plus its own edges
-        /// (for a label or button, its own size), from the last layout.
+        /// The size an auto track gives a gadget: the extent of its children (one held by its far edge
+        /// only: its size and that offset) plus its own edges (for a label or button, its own size),
+        /// from the last layout.
         /// </summary>
         private float NaturalSize(GUIBase _gadget, bool _width)
         {
@@ -590,7 +591,10 @@ namespace SolbeTec.GUI.Gadgets
                 if (child.Disabled)
                     continue;
                 var r = child.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
-                size = Math.Max(size, _width ? r.right : r.bottom);
+                // a child held only by its far edge (right or bottom) needs its own size and that offset
+                GUIMeasurement near = _width ? child.Left : child.Top, far = _width ? child.Right : child.Bottom;
+                float extent = near == null && far != null ? (_width ? r.w : r.h) + far.ToPixels(child) : (_width ? r.right : r.bottom);
+                size = Math.Max(size, extent);
             }
             var own = _gadget.Layout.GetRelativeAreaRect((int)eGUIArea.Margin);
             var content = _gadget.Layout.GetRelativeAreaRect((int)eGUIArea.Content);
