@@ -147,6 +147,11 @@ namespace SolbeTec.GUI
         //---------------------------------------------------------------------------
         public void RemoveDesktop(int _id)
         {
+            // the target bar of its chrome goes with it (its Destroy unhooks it from the target's events)
+            var bars = new List<GUIBase>();
+            if (m_desktops.TryGetValue(_id, out DesktopDetails details))
+                details.Chrome?.MasterToolbar?.FindGadgets(typeof(TargetSelectButton), bars);
+            bars.ForEach(_bar => _bar.Destroy());
             m_desktops.Remove(_id);
             if (CurrentDesktopID == _id)
                 CurrentDesktopID = m_desktops.Count > 0 ? m_desktops.Keys.First() : -1;

@@ -130,6 +130,14 @@ namespace SolbeTec.Tests.CorePluginsTests
 					SolbeTec.GUI.WindowManager.OnPreProcess.Remove((SolbeTec.GUI.PreProcessEvent)Delegate.CreateDelegate(typeof(SolbeTec.GUI.PreProcessEvent), errors.GetMethod("ProcessErrors", BindingFlags.NonPublic | BindingFlags.Static)));
 					SolbeTec.Core.Utils.StudioConsole.OnWrite.Remove((SolbeTec.Core.Utils.StudioConsoleWriteDelegate)Delegate.CreateDelegate(typeof(SolbeTec.Core.Utils.StudioConsoleWriteDelegate), errors.GetMethod("Write", BindingFlags.NonPublic | BindingFlags.Static)));
 				}
+				// the target bars the skin's chromes gave the desktops go with its bundle (left, they would go on turning
+				// later tests' targets to the ones they list)
+				foreach (int id in desk.Manager.Desktops)
+				{
+					var bars = new List<SolbeTec.GUI.GUIBase>();
+					desk.Manager.GetDesktopDetails(id)?.Chrome?.MasterToolbar?.FindGadgets(typeof(SolbeTec.GUI.Gadgets.TargetSelectButton), bars);
+					bars.ForEach(_bar => _bar.Destroy());
+				}
 				desk.Dispose();
 				SolbeTec.Graphics.DesktopManager.Current = desktop;
 			}

@@ -111,7 +111,11 @@ namespace SolbeTec.Tests.GUI
 			// the other GUI tests' desktop, which got a chrome when the skin came in, goes back to bare
 			DesktopDetails other = Desk.Manager.GetDesktopDetails(m_oldDesktop.Id);
 			if (other?.Chrome != null)
+			{
+				// its target bar goes too (left, it would go on turning later tests' targets to the ones it lists)
+				other.Chrome.MasterToolbar.FindGadget<TargetSelectButton>("target_select_button")?.Destroy();
 				other.TryRemoveWindow(other.Chrome.MasterMenuBar.DisplayTreeRootGadget);
+			}
 			if (other != null)
 				other.Chrome = null;
 			Desk.Dispose();
