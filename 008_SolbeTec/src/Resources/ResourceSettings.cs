@@ -38,6 +38,9 @@ namespace SolbeTec.Resources
         public const string DefaultIncludedFileOpen = "machine.General Settings.Paths.External Editors.DefaultIncludedFileOpen";
         public const string BitmapEditor = "machine.General Settings.Paths.External Editors.Bitmap_Editor";
         public const string SoundEditor = "machine.General Settings.Paths.External Editors.Sound_Editor";
+        public const string SWFEditor = "machine.General Settings.Paths.External Editors.SWF_Editor";
+        public const string SpineEditor = "machine.General Settings.Paths.External Editors.Spine_Editor";
+        public const string SVGEditor = "machine.General Settings.Paths.External Editors.SVG_Editor";
 
         /// <summary>
         /// These four keys repeat the literals written out in the nine-slice Prefs attributes
@@ -229,6 +232,15 @@ namespace SolbeTec.Resources
         [Prefs(SoundEditor, "Sound editor", "external_editor_sound", ePrefType.text_filename)]
         public string SoundEditorPath { get; set; }
 
+        [Prefs(SWFEditor, "SWF editor", "external_editor_swf", ePrefType.text_filename)]
+        public string SWFEditorPath { get; set; }
+
+        [Prefs(SpineEditor, "Spine editor", "external_editor_spine", ePrefType.text_filename)]
+        public string SpineEditorPath { get; set; }
+
+        [Prefs(SVGEditor, "SVG editor", "external_editor_svg", ePrefType.text_filename)]
+        public string SVGEditorPath { get; set; }
+
         #endregion
 
         #endregion
@@ -277,6 +289,9 @@ namespace SolbeTec.Resources
             DefaultIncludedFileMethod = ResourcesHelper.eIncludedFileOption.Properties;
             BitmapEditorPath = "";
             SoundEditorPath = "";
+            SWFEditorPath = "";
+            SpineEditorPath = "";
+            SVGEditorPath = "";
 
             // nineslice defaults
             NinesliceLeftGuideColour = new Colour(0xFFFF00FFu);

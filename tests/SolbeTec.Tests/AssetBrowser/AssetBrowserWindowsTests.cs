@@ -28,7 +28,10 @@ namespace SolbeTec.Tests.AssetBrowser
 		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles) => Browser(_test, false, _bundles);
 
 		/// <param name="_spriteLayer">when true, spr_enemy holds a frame and its layer (IdeProject's)</param>
-		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, bool _spriteLayer, params (string folder, string name)[] _bundles)
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, bool _spriteLayer, params (string folder, string name)[] _bundles) => Browser(_test, _spriteLayer, false, _bundles);
+
+		/// <param name="_spine">when true, spr_enemy is a Spine sprite (IdeProject's)</param>
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, bool _spriteLayer, bool _spine, params (string folder, string name)[] _bundles)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -43,7 +46,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject(_spriteLayer: _spriteLayer);
+				using var project = new IdeProject(_spriteLayer: _spriteLayer, _spine: _spine);
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms"), (typeof(GMSprite), "ResourceTree_Sprites") })
 				{
@@ -151,10 +154,32 @@ namespace SolbeTec.Tests.AssetBrowser
 		[Fact]
 		public void OpenInExternalEditorRunsTheBitmapEditorChosenInThePreferences()
 		{
-			const string key = "machine.General Settings.Paths.External Editors.Bitmap_Editor";
+			OpenInExternalEditor("external_editor_bitmap", "machine.General Settings.Paths.External Editors.Bitmap_Editor", false, 1, (sprite, runs) =>
+				Assert.Equal(MacroExpansion.Expand(sprite.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Png)[0]), runs[0]));
+		}
+
+		// a Spine sprite's editor chosen on the same page is the program its Open in External Editor runs: first to make a
+		// Spine project of the sprite's json, then on that project
+		[Fact]
+		public void OpenInExternalEditorRunsTheSpineEditorChosenInThePreferences()
+		{
+			OpenInExternalEditor("external_editor_spine", "machine.General Settings.Paths.External Editors.Spine_Editor", true, 2, (sprite, runs) =>
+			{
+				string json = MacroExpansion.Expand(sprite.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Json)[0]);
+				string spineProject = Path.Combine(MacroExpansion.Expand("${temp_directory}"), "f0", "f0.spine");
+				Assert.Contains("-i " + json + " -o " + spineProject, runs[0]);
+				Assert.Equal(spineProject, runs[1]);
+			});
+		}
+
+		/// <summary>An editor (a script writing each run's arguments as a line) typed in the _label row of the preferences'
+		/// External Editors page and OK, then Open in External Editor on spr_enemy's row (a Spine sprite when _spine);
+		/// _check(sprite, the lines) once _runs runs have written theirs.</summary>
+		private static void OpenInExternalEditor(string _label, string _key, bool _spine, int _runs, Action<GMSprite, string[]> _check)
+		{
 			string dir = Directory.CreateTempSubdirectory("external-editor-").FullName;
 			string editor = Path.Combine(dir, "editor.sh"), opened = Path.Combine(dir, "opened.txt");
-			File.WriteAllText(editor, "#!/bin/sh\nprintf '%s' \"$1\" > '" + opened + "'\n");
+			File.WriteAllText(editor, "#!/bin/sh\nprintf '%s\\n' \"$*\" >> '" + opened + "'\n");
 			File.SetUnixFileMode(editor, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
 			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
@@ -179,6 +204,7 @@ namespace SolbeTec.Tests.AssetBrowser
 						window.FindGadgets(ref found, _g => _g is T t && _which(t));
 					return found.Cast<T>().FirstOrDefault(_g => _g.AbsoluteContentRect.w > 0);
 				}
+				string[] Runs() => File.Exists(opened) ? File.ReadAllLines(opened) : new string[0];
 				try
 				{
 					// the start page the plugin opened over the desktop closes as the IDE begins to open a project
@@ -188,27 +214,27 @@ namespace SolbeTec.Tests.AssetBrowser
 					for (int i = 0; i < 200 && path == null; i++)
 					{
 						Frame();
-						path = Find<Label>(_l => _l.LocalisationCaption == "external_editor_bitmap")?.parent.FindGadget<TextBox>("setting_value");
+						path = Find<Label>(_l => _l.LocalisationCaption == _label)?.parent.FindGadget<TextBox>("setting_value");
 					}
 					Click(desk, () => path);
 					SdlKeys.Type(editor);
 					Frame();
 					Click(desk, () => Find<Button>(_b => _b.LayoutID?.ToString() == "pref_ok_button"));
-					Assert.Equal(editor, SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>(key));
+					Assert.Equal(editor, SolbeTec.Core.Utils.Preferences.PreferencesManager.Get<string>(_key));
 
 					var sprite = (GMSprite)project.Project.FindResourceByName("spr_enemy", typeof(GMSprite));
 					desk.Click(Row(module, sprite, frame), eMouseButtons.Right);
 					Click(desk, () => Menu(desk).RetrieveEntry("ResourceNode_OpenInExternalEditor"));
-					for (int i = 0; i < 500 && !File.Exists(opened); i++)
+					for (int i = 0; i < 500 && Runs().Length < _runs; i++)
 					{
 						Frame();
 						System.Threading.Thread.Sleep(10);
 					}
-					Assert.Equal(MacroExpansion.Expand(sprite.frames[0].adapter<GMSpriteFrameAdapter>().GetAssociatedFilePath(eSpriteAssociatedFile.Png)[0]), File.ReadAllText(opened));
+					_check(sprite, Runs());
 				}
 				finally
 				{
-					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(key, "");
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set(_key, "");
 					// the warning shown as the editor opens
 					foreach (var dialog in desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList.OfType<MessageDialog>().ToList())
 						dialog.Close();
@@ -217,7 +243,7 @@ namespace SolbeTec.Tests.AssetBrowser
 						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
 					Directory.Delete(dir, true);
 				}
-			}, true, ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+			}, !_spine, _spine, ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
 		[Fact]

@@ -60,7 +60,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
 		/// <param name="_filterDef">when given, the project's included files hold this room effect definition (datafiles/filterdef.json)</param>
 		/// <param name="_spriteLayer">when true, spr_enemy holds one green frame f0 of one layer l0, as the IDE saves them (layer and frame PNGs)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false)
+		/// <param name="_spine">when true, spr_enemy is a Spine sprite (its type 2) of one frame f0, its skeleton f0.json beside it, as the IDE imports a Spine json</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false, bool _spine = false)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -97,8 +98,8 @@ namespace SolbeTec.Tests.GoTo
 			Write("objects/obj_player/obj_player.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_player"",
   ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
   ""parent"": {Link("Game", "Game.yyp")} }}");
-			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",
-  ""width"": 16, ""height"": 16, ""frames"": [{(!_spriteLayer ? "" : @"{ ""resourceType"": ""GMSpriteFrame"", ""resourceVersion"": ""1.1"", ""name"": ""f0"" }")}],
+			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",{(!_spine ? "" : @" ""type"": 2,")}
+  ""width"": 16, ""height"": 16, ""frames"": [{(!_spriteLayer && !_spine ? "" : @"{ ""resourceType"": ""GMSpriteFrame"", ""resourceVersion"": ""1.1"", ""name"": ""f0"" }")}],
   ""layers"": [{(!_spriteLayer ? "" : @"{ ""resourceType"": ""GMImageLayer"", ""resourceVersion"": ""1.0"", ""name"": ""l0"", ""displayName"": ""default"", ""visible"": true, ""opacity"": 100.0 }")}],
   ""parent"": {Link("Game", "Game.yyp")} }}");
 			if (_spriteLayer)
@@ -107,6 +108,9 @@ namespace SolbeTec.Tests.GoTo
 					Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, png)));
 					File.WriteAllBytes(Path.Combine(Dir, png), TelvoTia.GetBinaryPNG(16, 16, Enumerable.Repeat(0xFF00FF00u, 16 * 16).ToArray()));
 				}
+
+			if (_spine)
+				Write("sprites/spr_enemy/f0.json", @"{ ""skeleton"": { ""spine"": ""3.8.99"", ""width"": 16, ""height"": 16 }, ""bones"": [ { ""name"": ""root"" } ], ""slots"": [], ""skins"": [ { ""name"": ""default"", ""attachments"": {} } ], ""animations"": {} }");
 
 			if (_otherScript != null)
 			{
