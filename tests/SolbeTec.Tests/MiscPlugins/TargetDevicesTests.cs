@@ -57,47 +57,105 @@ namespace SolbeTec.Tests.MiscPlugins
 		{
 			ProjectJobsTests.WithMisc(misc =>
 			{
-				string layouts = Devices(misc);
-				(string platform, string runtime, string device, string barPlatform) target = (TargetManager.Platform, TargetManager.Runtime, TargetManager.Device, TargetSelectButton.TargetPlatform);
-				var user = SolbeTec.IDE.UserManager.LoggedInUser;
-				var licence = typeof(User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-				object before = licence.GetValue(user);
-				IPlatformDeviceManager manager = DeviceManager.GetPlatformDeviceManager("Linux");
-				try
+				OnDevicesPage(misc, "Linux", "LinuxDeviceManager", () =>
 				{
-					// the desktop's target bar lists its platforms as the project opens: this machine's own target as Test (the
-					// platform table's names are hidden in this build, so with Linux licensed it would list none)
-					misc.Pump(() => misc.Find<Label>("target_select_label_0").LocalisationCaption == "TargetSelection_Platform_Test");
-					licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
-					TargetManager.CalcUserAllowedPlatforms();
-					// the target bar, then its popup's Edit Devices (the pencil over the device list)
-					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
-					misc.Pump(() => misc.Find<Button>("my_button") is Button b && b.AbsoluteContentRect.w > 0);
-					misc.Click(misc.Find<Button>("my_button"));
-					misc.Pump(() => misc.Find<TreeView>("settings_tree")?.FindNode(_n => (_n.Tag as string) == "Linux") != null);
-					// the Edit Devices window opens on the bar's platform (Test, which has no page): the Linux page by its name
-					misc.Click(misc.Find<TreeView>("settings_tree").FindNode(_n => (_n.Tag as string) == "Linux").NodeRow.FindGadget<Label>("Name"));
-					// the tests' earlier plugin loads leave older copies of the plugin, whose Linux page the window may have
-					// taken: the Linux device manager of that page's copy, as the IDE's one copy gives both
-					object page = ((System.Collections.IDictionary)typeof(DeviceEditor).GetField("m_devices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))["Linux"];
-					DeviceManager.RegisterDeviceManager("Linux", (IPlatformDeviceManager)System.Activator.CreateInstance(page.GetType().Assembly.GetType("SolbeTec.Plugins.MiscPlugins.Build.LinuxDeviceManager")));
 					TypeDevice(misc, "Build box");
 					Window window = misc.Find<Button>("okay_button").GetParentWindow();
 					misc.Click(misc.Find<Button>("okay_button"));
 					misc.Pump(() => window.Destroyed);
 					Assert.True(File.ReadAllText(Path.Combine(misc.Dir, "devices.json")).Contains("Build box"), File.ReadAllText(Path.Combine(misc.Dir, "devices.json")));
 					Assert.Contains("Build box", DeviceManager.GetPlatformDeviceManager("Linux").UserDevices);
-				}
-				finally
-				{
-					DeviceManager.RegisterDeviceManager("Linux", manager);
-					licence.SetValue(user, before);
-					TargetManager.CalcUserAllowedPlatforms();
-					TargetManager.SetTarget(target.platform, target.runtime, target.device);
-					TargetSelectButton.TargetPlatform = target.barPlatform;
-					LayoutManager.UnregisterLayoutFile(layouts);
-				}
+				});
 			});
+		}
+
+		// The Macs the iOS and tvOS builds reach: one added on the Mac page of the Edit Devices window (opened from the
+		// target bar), named and given a host, is saved by OK and read back as the builds read it (GetMacDetails).
+		[Fact]
+		public void AMacAddedInTheEditDevicesWindowIsSavedByItsOkButtonForTheBuilds()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				OnDevicesPage(misc, "Mac", "MacDeviceManager", () =>
+				{
+					TypeDevice(misc, "Build mac");
+					Window window = misc.Find<Button>("okay_button").GetParentWindow();
+					misc.Click(misc.Find<Button>("okay_button"));
+					misc.Pump(() => window.Destroyed);
+					Assert.Equal("127.0.0.1", MacDetails("Build mac")?["hostname"]);
+				});
+			});
+		}
+
+		// A Mac left without a name on the Mac page is not kept as OK saves the page (its editor drops a row with an empty
+		// display name).
+		[Fact]
+		public void AMacWithNoNameIsNotKept()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				OnDevicesPage(misc, "Mac", "MacDeviceManager", () =>
+				{
+					TypeDevice(misc, "");
+					Window window = misc.Find<Button>("okay_button").GetParentWindow();
+					misc.Click(misc.Find<Button>("okay_button"));
+					misc.Pump(() => window.Destroyed);
+					Assert.Empty(DeviceManager.GetPlatformDeviceManager("Mac").UserDevices);
+					Assert.Null(MacDetails(""));
+					Assert.DoesNotContain("127.0.0.1", File.ReadAllText(Path.Combine(misc.Dir, "devices.json")));
+				});
+			});
+		}
+
+		/// <summary>
+		/// The platform's page in the Edit Devices window, reached as a user reaches it: the desktop's target bar, its
+		/// popup's Edit Devices, then the platform's node (with a licence that lists the platform); then _job. The target,
+		/// licence and device manager are restored after.
+		/// </summary>
+		private static void OnDevicesPage(ProjectJobsTests.Misc _misc, string _platform, string _managerType, System.Action _job)
+		{
+			string layouts = Devices(_misc);
+			(string platform, string runtime, string device, string barPlatform) target = (TargetManager.Platform, TargetManager.Runtime, TargetManager.Device, TargetSelectButton.TargetPlatform);
+			var user = SolbeTec.IDE.UserManager.LoggedInUser;
+			var licence = typeof(User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			object before = licence.GetValue(user);
+			IPlatformDeviceManager manager = DeviceManager.GetPlatformDeviceManager(_platform);
+			try
+			{
+				// the desktop's target bar lists its platforms as the project opens: this machine's own target as Test (the
+				// platform table's names are hidden in this build, so with a desktop platform licensed it would list none)
+				_misc.Pump(() => _misc.Find<Label>("target_select_label_0").LocalisationCaption == "TargetSelection_Platform_Test");
+				licence.SetValue(user, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = _platform }, true));
+				TargetManager.CalcUserAllowedPlatforms();
+				// the target bar, then its popup's Edit Devices (the pencil over the device list)
+				_misc.Click(_misc.Find<TargetSelectButton>("target_select_button"));
+				_misc.Pump(() => _misc.Find<Button>("my_button") is Button b && b.AbsoluteContentRect.w > 0);
+				_misc.Click(_misc.Find<Button>("my_button"));
+				_misc.Pump(() => _misc.Find<TreeView>("settings_tree")?.FindNode(_n => (_n.Tag as string) == _platform) != null);
+				// the Edit Devices window opens on the bar's platform (Test, which has no page): the platform's page by its name
+				_misc.Click(_misc.Find<TreeView>("settings_tree").FindNode(_n => (_n.Tag as string) == _platform).NodeRow.FindGadget<Label>("Name"));
+				// the tests' earlier plugin loads leave older copies of the plugin, whose page the window may have
+				// taken: the device manager of that page's copy, as the IDE's one copy gives both
+				object page = ((System.Collections.IDictionary)typeof(DeviceEditor).GetField("m_devices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))[_platform];
+				DeviceManager.RegisterDeviceManager(_platform, (IPlatformDeviceManager)System.Activator.CreateInstance(page.GetType().Assembly.GetType("SolbeTec.Plugins.MiscPlugins.Build." + _managerType)));
+				_job();
+			}
+			finally
+			{
+				DeviceManager.RegisterDeviceManager(_platform, manager);
+				licence.SetValue(user, before);
+				TargetManager.CalcUserAllowedPlatforms();
+				TargetManager.SetTarget(target.platform, target.runtime, target.device);
+				TargetSelectButton.TargetPlatform = target.barPlatform;
+				LayoutManager.UnregisterLayoutFile(layouts);
+			}
+		}
+
+		/// <summary>The Mac named _name as the iOS and tvOS builds read it (MacDeviceManager.GetMacDetails of the registered manager).</summary>
+		private static System.Collections.Generic.Dictionary<string, object> MacDetails(string _name)
+		{
+			IPlatformDeviceManager mac = DeviceManager.GetPlatformDeviceManager("Mac");
+			return (System.Collections.Generic.Dictionary<string, object>)mac.GetType().GetMethod("GetMacDetails").Invoke(mac, new object[] { _name });
 		}
 
 		/// <summary>The device editors' layouts, with the devices saved in the test's folder; returns the layouts' file.</summary>
