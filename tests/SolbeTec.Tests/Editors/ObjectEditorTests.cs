@@ -152,10 +152,9 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
 
-		// Two variables added with the variables window's add button, each named in its name box (its text selected, the
-		// name typed, Enter) and given a type from its type list, by mouse and keys through the window manager; saved
-		[Fact]
-		public void TwoVariablesAreAddedNamedAndTypedByMouseAndKeys()
+		// _object's variables window opened by its editor's Variables button, by mouse and keys through the window manager:
+		// _body gets the project, the window, a frame of the main loop and a click (with a frame after each move)
+		private static void InVariablesWindow(string _object, Action<IdeProject, Window, Action, Action<GUIBase>> _body, string _otherObject = null, Action<IdeProject> _setUp = null)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -164,9 +163,9 @@ namespace SolbeTec.Tests.Editors
 			{
 				// the preferences' load, which sets code editor 1 (behind the name boxes) up
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
-				using var project = new IdeProject();
-				var player = (GMObject)project.Project.FindResourceByName("obj_player");
-				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { player });
+				using var project = new IdeProject(_otherObject: _otherObject);
+				_setUp?.Invoke(project);
+				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { project.Project.FindResourceByName(_object) });
 				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
 				editor.FindGadget<Button>("properties_button").ClickButton();
 				var variables = (Window)module.GetType().GetField("m_variablesWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
@@ -195,26 +194,7 @@ namespace SolbeTec.Tests.Editors
 				}
 				try
 				{
-					var table = variables.FindGadget<TableGadget>("table_properties", true);
-					foreach ((string name, eObjectPropertyType type) in new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) })
-					{
-						Click(variables.FindGadget<Button>("btn_add_property", true));
-						TableRow row = table.GetRows().Last();
-						Click(row.FindGadget<SolbeTec.DnD.Arguments.DnDExpressionInput>("expr_name").TextBox);
-						SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
-						SdlKeys.Type(name);
-						Frame();
-						SdlKeys.Press(Key.Enter, Scancode.Return);
-						var combo = row.FindGadget<ComboBox>("combo_type");
-						Click(combo);
-						Click(combo.SelectionListBox.Items.Single(_i => Equals(_i.Tag, type)));
-					}
-					Assert.Equal(new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) }, player.properties.Select(_p => (_p.varName, _p.varType)));
-					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
-					string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "");
-					// (each saved with its type: Integer 1, String 2)
-					Assert.Matches("\"varType\":1,[^}]*\"name\":\"speed\"", yy);
-					Assert.Matches("\"varType\":2,[^}]*\"name\":\"title\"", yy);
+					_body(project, variables, Frame, Click);
 				}
 				finally
 				{
@@ -222,6 +202,98 @@ namespace SolbeTec.Tests.Editors
 					editor.Close(eWindowCloseReason.Cancel);
 				}
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
+		}
+
+		// Two variables added with the variables window's add button, each named in its name box (its text selected, the
+		// name typed, Enter) and given a type from its type list, by mouse and keys through the window manager; saved
+		[Fact]
+		public void TwoVariablesAreAddedNamedAndTypedByMouseAndKeys()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				var table = variables.FindGadget<TableGadget>("table_properties", true);
+				foreach ((string name, eObjectPropertyType type) in new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) })
+				{
+					Click(variables.FindGadget<Button>("btn_add_property", true));
+					TableRow row = table.GetRows().Last();
+					Click(row.FindGadget<SolbeTec.DnD.Arguments.DnDExpressionInput>("expr_name").TextBox);
+					SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+					SdlKeys.Type(name);
+					Frame();
+					SdlKeys.Press(Key.Enter, Scancode.Return);
+					var combo = row.FindGadget<ComboBox>("combo_type");
+					Click(combo);
+					Click(combo.SelectionListBox.Items.Single(_i => Equals(_i.Tag, type)));
+				}
+				Assert.Equal(new[] { ("speed", eObjectPropertyType.Integer), ("title", eObjectPropertyType.String) }, player.properties.Select(_p => (_p.varName, _p.varType)));
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+				string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "");
+				// (each saved with its type: Integer 1, String 2)
+				Assert.Matches("\"varType\":1,[^}]*\"name\":\"speed\"", yy);
+				Assert.Matches("\"varType\":2,[^}]*\"name\":\"title\"", yy);
+			});
+		}
+
+		// A Real and a String variable added with the add button, typed by the type list, each given a value in its row's
+		// value box (a click, its text selected, the value typed, Enter); saved with those values
+		[Fact]
+		public void VariablesAreGivenValuesInTheirRowsByMouseAndKeys()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				var table = variables.FindGadget<TableGadget>("table_properties", true);
+				foreach ((eObjectPropertyType type, string value) in new[] { (eObjectPropertyType.Real, "0.5"), (eObjectPropertyType.String, "\"red\"") })
+				{
+					Click(variables.FindGadget<Button>("btn_add_property", true));
+					TableRow row = table.GetRows().Last();
+					var combo = row.FindGadget<ComboBox>("combo_type");
+					Click(combo);
+					Click(combo.SelectionListBox.Items.Single(_i => Equals(_i.Tag, type)));
+					Click(row.FindGadget("input"));
+					SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+					SdlKeys.Type(value);
+					Frame();
+					SdlKeys.Press(Key.Enter, Scancode.Return);
+					Frame();
+				}
+				Assert.Equal(new[] { "0.5", "\"red\"" }, player.properties.Select(_p => _p.value));
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+				string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "");
+				Assert.Contains("\"value\":\"0.5\"", yy);
+				Assert.Contains("\"value\":\"\\\"red\\\"\"", yy);
+			});
+		}
+
+		// A variable of the parent, overridden in the child's variables window (its row's override button) and given a
+		// value in its row's value box, by mouse and keys; the child's override holds it, the parent's keeps its own
+		[Fact]
+		public void AnInheritedVariableOverriddenIsGivenAValueForTheChildOnly()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var parent = (GMObject)project.Project.FindResourceByName("obj_base");
+				var child = (GMObject)project.Project.FindResourceByName("obj_player");
+				TableRow row = Assert.Single(variables.FindGadget<TableGadget>("table_properties", true).GetRows());
+				Click(row.FindGadget<Button>("btn_override"));
+				Click(row.FindGadget("input"));
+				SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+				SdlKeys.Type("2.5");
+				Frame();
+				SdlKeys.Press(Key.Enter, Scancode.Return);
+				Frame();
+				Assert.Equal("2.5", Assert.Single(child.overriddenProperties).value);
+				Assert.Equal("0", Assert.Single(parent.properties).value);
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { child });
+				Assert.Contains("\"value\":\"2.5\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", ""));
+			}, "obj_base", _project =>
+			{
+				// (the parent's variable as its window's add button makes it)
+				var parent = (GMObject)_project.Project.FindResourceByName("obj_base");
+				((GMObject)_project.Project.FindResourceByName("obj_player")).parentObjectId = parent;
+				parent.adapter<GMObjectAdapter>().AddNewProperty();
+			});
 		}
 
 		[Fact]
