@@ -181,6 +181,7 @@ public class MiscPlugin : global::CorePlugins.IPlugin
         CreateShortcut("Package", "package_program", System.Array.Empty<object>());
 
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_extension_editor", "open_extension_editor", "launch extension resource import dialog", "create", typeof(SolbeTec.Plugins.MiscPlugins.Extensions.ExtensionEditorModule)));
+        pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_open_shader_editor", "open_shader_editor", "Open the shader editor", "create", typeof(ShaderEditorModule)));
 
 #if WINDOWS
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_os_dragdrop_module", "ide_loaded", "Start the OS drag-drop module", "create", typeof(OSDragDropModule)));

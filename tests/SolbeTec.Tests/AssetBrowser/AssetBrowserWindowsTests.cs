@@ -8,6 +8,7 @@ using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Documents;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Tests.Editors;
@@ -25,10 +26,10 @@ namespace SolbeTec.Tests.AssetBrowser
 	{
 		/// <summary>The browser opened by its command on a project, then _test(desk, module, project, frame): a frame's
 		/// update, on which the tree takes in what was added and selects it.</summary>
-		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles) => Browser(_test, false, _bundles);
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, params (string folder, string name)[] _bundles) => Browser(_test, () => new IdeProject(), _bundles);
 
-		/// <param name="_spriteLayer">when true, spr_enemy holds a frame and its layer (IdeProject's)</param>
-		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, bool _spriteLayer, params (string folder, string name)[] _bundles)
+		/// <param name="_project">makes the project opened (an IdeProject holding what the test needs)</param>
+		internal static void Browser(Action<GuiDesk, dynamic, IdeProject, Action> _test, Func<IdeProject> _project, params (string folder, string name)[] _bundles)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -43,7 +44,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
 					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 				Command.execute("ide_loaded");
-				using var project = new IdeProject(_spriteLayer: _spriteLayer);
+				using var project = _project();
 				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
 				foreach ((Type type, string name) in new[] { (typeof(GMFolder), "RT_Unknown"), (typeof(GMScript), "ResourceTree_Scripts"), (typeof(GMRoom), "ResourceTree_Rooms"), (typeof(GMSprite), "ResourceTree_Sprites") })
 				{
@@ -217,7 +218,53 @@ namespace SolbeTec.Tests.AssetBrowser
 						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
 					Directory.Delete(dir, true);
 				}
-			}, true, ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+			}, () => new IdeProject(_spriteLayer: true), ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
+		// a shader double-clicked in the browser (its asset type's editor command, as the misc plugin registers them as the
+		// IDE loads) opens its vertex and fragment tabs in code editor 1 (as the user's preferences load it); a line typed in
+		// the fragment tab is in the .fsh after Ctrl+S, the .vsh as it was
+		[Fact]
+		public void AShaderDoubleClickedOpensItsTabsAndALineTypedInItsFragmentTabIsSavedByCtrlS()
+		{
+			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
+			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
+			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
+			Browser((desk, module, project, frame) =>
+			{
+				using var editor = new SolbeTec.Tests.TextEditor.CodeEditor1(desk, null, null, project);
+				// the start page the plugin opened over the desktop closes as the IDE begins to open a project; the asset
+				// types the plugin registers, again over the scan the test's project load made after it
+				global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
+				Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
+				frame();
+				var shader = (GMShader)project.Project.FindResourceByName("sh_tint", typeof(GMShader));
+				var row = Row(module, shader, frame);
+				desk.Click(row);
+				desk.Click(row);
+				try
+				{
+					// the vertex tab, and the fragment tab (clicked, then its editor), each on its file
+					var vertex = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.VertexShader));
+					var fragment = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.FragmentShader));
+					Assert.Equal((IdeProject.VertexCode, IdeProject.FragmentCode), (vertex.GetDocument().GetDocument().GetText(), fragment.GetDocument().GetDocument().GetText()));
+					Click(desk, () => fragment);
+					Click(desk, () => fragment.TabPanel);
+					SdlKeys.Type("// tint");
+					SdlKeys.Press(Key.Enter, Scancode.Return);
+					// (the editor takes its keys at the frame's input step)
+					desk.Manager.PostInput();
+					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+					string dir = Path.Combine(project.Dir, "shaders", "sh_tint");
+					Assert.Equal("// tint\n" + IdeProject.FragmentCode, File.ReadAllText(Path.Combine(dir, "sh_tint.fsh")));
+					Assert.Equal(IdeProject.VertexCode, File.ReadAllText(Path.Combine(dir, "sh_tint.vsh")));
+				}
+				finally
+				{
+					foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
+						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
+				}
+			}, () => new IdeProject(_shader: true), ("MiscPlugins", "MiscPlugins"));
 		}
 
 		[Fact]

@@ -25,6 +25,8 @@ namespace SolbeTec.Tests.GoTo
 		}
 
 		public const string ScriptCode = "function player_jump(_height)\n{\n\treturn _height * 2;\n}\n";
+		public const string VertexCode = "attribute vec3 in_Position;\nvoid main() { gl_Position = vec4(in_Position, 1.0); }\n";
+		public const string FragmentCode = "void main() { gl_FragColor = vec4(1.0); }\n";
 
 		public readonly string Dir;
 		public readonly GMProject Project;
@@ -60,7 +62,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
 		/// <param name="_filterDef">when given, the project's included files hold this room effect definition (datafiles/filterdef.json)</param>
 		/// <param name="_spriteLayer">when true, spr_enemy holds one green frame f0 of one layer l0, as the IDE saves them (layer and frame PNGs)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false)
+		/// <param name="_shader">when true, the project also holds a GLSL ES shader sh_tint (VertexCode, FragmentCode)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false, bool _shader = false)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -87,7 +90,8 @@ namespace SolbeTec.Tests.GoTo
     {{ ""id"": {Link("fnt_main", "fonts/fnt_main/fnt_main.yy")}, ""order"": 5 }}")}{(!_tileSet ? "" : $@",
     {{ ""id"": {Link("spr_tiles", "sprites/spr_tiles/spr_tiles.yy")}, ""order"": 6 }},
     {{ ""id"": {Link("ts_tiles", "tilesets/ts_tiles/ts_tiles.yy")}, ""order"": 7 }}")}{(_otherScript == null ? "" : $@",
-    {{ ""id"": {Link("scr_other", "scripts/scr_other/scr_other.yy")}, ""order"": 8 }}")} ],
+    {{ ""id"": {Link("scr_other", "scripts/scr_other/scr_other.yy")}, ""order"": 8 }}")}{(!_shader ? "" : $@",
+    {{ ""id"": {Link("sh_tint", "shaders/sh_tint/sh_tint.yy")}, ""order"": 9 }}")} ],
   ""Options"": [], ""isEcma"": false, ""configs"": {{ ""name"": ""Default"", ""children"": [] }}, ""RoomOrderNodes"": [],
   ""Folders"": [], ""AudioGroups"": [], ""TextureGroups"": [{(!_tileSet ? "" : @"{ ""resourceType"": ""GMTextureGroup"", ""resourceVersion"": ""1.3"", ""name"": ""Default"", ""isScaled"": true, ""compressFormat"": ""bz2"",
   ""loadType"": ""default"", ""directory"": """", ""autocrop"": true, ""border"": 2, ""mipsToGenerate"": 0, ""groupParent"": null, ""targets"": 0, ""customOptions"": """" }")}], ""IncludedFiles"": [], ""MetaData"": {{ ""IDEVersion"": ""1.0"" }} }}");
@@ -113,6 +117,13 @@ namespace SolbeTec.Tests.GoTo
 				Write("scripts/scr_other/scr_other.yy", $@"{{ ""resourceType"": ""GMScript"", ""resourceVersion"": ""1.0"", ""name"": ""scr_other"",
   ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
 				Write("scripts/scr_other/scr_other.gml", _otherScript);
+			}
+			if (_shader)
+			{
+				Write("shaders/sh_tint/sh_tint.yy", $@"{{ ""resourceType"": ""GMShader"", ""resourceVersion"": ""1.0"", ""name"": ""sh_tint"", ""type"": 1,
+  ""parent"": {Link("Game", "Game.yyp")} }}");
+				Write("shaders/sh_tint/sh_tint.vsh", VertexCode);
+				Write("shaders/sh_tint/sh_tint.fsh", FragmentCode);
 			}
 			if (_otherObject != null)
 				Write($"objects/{_otherObject}/{_otherObject}.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""{_otherObject}"",

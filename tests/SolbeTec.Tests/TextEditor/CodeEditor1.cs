@@ -34,11 +34,13 @@ namespace SolbeTec.Tests.TextEditor
 		private readonly List<TextDocumentTabItem> m_tabs = new List<TextDocumentTabItem>();
 
 		public IdeProject Project { get; }
+		private readonly bool m_ownProject;
 
 		public CodeEditor1(IdeBundles _ide, string _userDirectory = null) : this(_ide.Desk, _userDirectory) { }
 
 		/// <param name="_otherScript">when given, the project also holds a script scr_other of this code</param>
-		public CodeEditor1(GuiDesk _desk, string _userDirectory = null, string _otherScript = null)
+		/// <param name="_project">when given, the project opened already, which the test keeps (else one is opened and closed here)</param>
+		public CodeEditor1(GuiDesk _desk, string _userDirectory = null, string _otherScript = null, IdeProject _project = null)
 		{
 			m_settingsMade = m_once.GetValue(null);
 			m_installed = (SaveHelper.SaveCodeCallback, SaveHelper.SaveDnDCallback, SearchReplace.Driver, CodePublisher2.Driver, DnDCodeInput.ProxyType);
@@ -48,7 +50,8 @@ namespace SolbeTec.Tests.TextEditor
 			m_once.SetValue(null, false);
 			m_signedIn = SolbeTec.Tests.IDE.IdeSetUp.SignedIn(_userDirectory ?? Path.Combine(Path.GetTempPath(), "no-user-prefs-" + Guid.NewGuid().ToString("N")));
 			IdeProject.SetUpIde();
-			Project = new IdeProject(_otherScript: _otherScript);
+			m_ownProject = _project == null;
+			Project = _project ?? new IdeProject(_otherScript: _otherScript);
 			var until = DateTime.UtcNow.AddSeconds(10);
 			while (!TextEditorManager.CodeDef.GetUserFunctions().Any(f => f.Value.m_functions?.ContainsKey("player_jump") == true) && DateTime.UtcNow < until)
 			{
@@ -82,7 +85,8 @@ namespace SolbeTec.Tests.TextEditor
 			m_bookmarksMade.SetValue(null, m_bookmarksBefore);
 			SolbeTec.IDE.BookmarkManager = m_bookmarkManager;
 			TextEditorManager.Quit();
-			Project.Dispose();
+			if (m_ownProject)
+				Project.Dispose();
 			m_signedIn.Dispose();
 		}
 	}

@@ -25,6 +25,9 @@ namespace SolbeTec.GUI.Gadgets.Documents
         {
             Document = DocumentRef.Create(_document, _resource, _subResource);
             Document.IsReadOnly = _readOnly;
+            // a shader's two files are told apart by their extension, as a content tab tells them
+            if (_resource is GMShader)
+                DocumentType = _document.EndsWith(".vsh", System.StringComparison.OrdinalIgnoreCase) ? eDocumentType.VertexShader : eDocumentType.FragmentShader;
             SetTabLabel(_document);
         }
 

@@ -1013,11 +1013,11 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             return docTab;
         }
 
-        internal DocumentTabItem ShowOrAddShaderTabs(SolbeTec.Resources.GMShader _shader)
+        internal Documents.DocumentTabItem ShowOrAddShaderTabs(SolbeTec.Resources.GMShader _shader)
         {
-            DocumentTabItem fragTab = FindDocumentTab(_shader, eDocumentType.FragmentShader);
-            DocumentTabItem vertTab = FindDocumentTab(_shader, eDocumentType.VertexShader);
-            DocumentTabItem docTab = null;
+            Documents.DocumentTabItem fragTab = FindDocumentTab(_shader, Documents.eDocumentType.FragmentShader);
+            Documents.DocumentTabItem vertTab = FindDocumentTab(_shader, Documents.eDocumentType.VertexShader);
+            Documents.DocumentTabItem docTab = null;
             if (fragTab != null)
             {
                 fragTab.ActivateTab();
@@ -1153,7 +1153,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             return null;
         }
 
-        public DocumentTabItem[] AddShaderTabs(SolbeTec.Resources.GMShader _shader, int _targetColumn = -1, bool _vertex = true, bool _fragment = true)
+        public Documents.DocumentTabItem[] AddShaderTabs(SolbeTec.Resources.GMShader _shader, int _targetColumn = -1, bool _vertex = true, bool _fragment = true)
         {
             if (_targetColumn < 0)
             {
@@ -1163,21 +1163,21 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             TabControl tabCon = GetTabControl(_targetColumn);
             if (tabCon != null)
             {
-                DocumentTabItem vertTab = null;
-                DocumentTabItem fragTab = null;
+                Documents.DocumentTabItem vertTab = null;
+                Documents.DocumentTabItem fragTab = null;
                 if (_vertex == true)
                 {
                     string vertFile = _shader.adapter<GMShaderAdapter>().GetVertexPath(null);
-                    vertTab = tabCon.OpenDocumentTab2(_shader);
+                    vertTab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _shader, null, vertFile, SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false);
                     vertTab.HelpTag = "shaders_editor";
                 }
                 if (_fragment == true)
                 {
                     string fragFile = _shader.adapter<GMShaderAdapter>().GetFragmentPath(null);
-                    fragTab = tabCon.OpenDocumentTab2(_shader);
+                    fragTab = Documents.TextDocumentTabs.AddTextDocumentTab(tabCon, _shader, null, fragFile, SolbeTec.TextEditor.TextEditorManager.DefaultEditorSettings, false);
                     fragTab.HelpTag = "shaders_editor";
                 }
-                DocumentTabItem[] tabItems = { vertTab, fragTab };
+                Documents.DocumentTabItem[] tabItems = { vertTab, fragTab };
                 return tabItems;
             }
             return null;
