@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -44,7 +45,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					file.functions.Add(function);
 					ext.files.Add(file);
 					file.parent = ext;
-					project.Project.AddResource(ext);
+					project.Project.AddResourceToProject(ext, project.Project);
 
 					// the desktop's workspace, where the editor's windows open
 					ms_workspace = ide.Desk.Manager.OpenLocalisedWorkspaceTab("ExtensionEditor_Title");
@@ -109,6 +110,39 @@ namespace SolbeTec.Tests.MiscPlugins
 				ide.Click(Find<Button>(ide, "button_add"));
 				Assert.Single(ext.options);
 				Assert.Equal(1, table.ItemCount);
+			});
+		}
+		// An added option made a string (its row's type combo), its value typed in its row's value box
+		// (a click, the text, Enter): the project's save (Ctrl+S) writes it into the extension's .yy
+		// (as its default value: the options window edits the default; per-config values are kept apart).
+		[Fact]
+		public void AnOptionsValueTypedInItsRowIsSavedInTheExtension()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				PanWorkspace(ide, 0, 600);
+				ide.Click(Find<Button>(ide, "extEditorOptionsButton"));
+				ClickYes(ide);
+				MarketplaceTests.Pump(ide, () => Find<TableGadget>(ide, "table_options") != null);
+				ide.Click(Find<Button>(ide, "button_add"));
+				// (the options window opens beside the extension's, past the desktop's right edge)
+				PanWorkspace(ide, 400);
+				var row = Find<TableGadget>(ide, "table_options").GetRows().Single();
+				var combo = row.FindGadget<ComboBox>("combo_type");
+				// (frames, animations ticked, until the new row has stopped moving)
+				float y = float.NaN;
+				MarketplaceTests.Pump(ide, () => { SolbeTec.GUI.Animation.AnimationManager.Tick(); bool still = y == row.AbsoluteContentRect.y; y = row.AbsoluteContentRect.y; return still; });
+				ide.Click(combo);
+				ide.Click(combo.SelectionListBox.Items.Single(_i => _i.Tag?.ToString() == "String"));
+				ide.Click(row.FindGadget<TextBox>("input"));
+				SdlKeys.Type("hello");
+				// (the frame's post-input pass hands the typed text to the box)
+				ide.Desk.Manager.PostInput();
+				SdlKeys.Press(Key.Enter, Scancode.Return);
+
+				ProjectLifeCycleTests.CtrlS();
+				string yy = System.IO.File.ReadAllText(System.IO.Path.Combine(ProjectManager.CurrentProjectDir, ext.GetHostedFilePath())).Replace(" ", "");
+				Assert.Contains("\"defaultValue\":\"hello\"", yy);
 			});
 		}
 		/// <summary>A click on Yes of the question the editor asks (once it has opened).</summary>
