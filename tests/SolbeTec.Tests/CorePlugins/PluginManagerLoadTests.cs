@@ -97,6 +97,11 @@ namespace SolbeTec.Tests.CorePluginsTests
 			var codeEditor2Components = (List<Type>)typeof(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel).GetField("ComponentTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			var components = codeEditor2Components.ToList();
 			codeEditor2Components.Clear();
+			// the package manager's listeners (code editor 2's language servers and grammars, added as it starts), as they were
+			// before: left, each later install would start one language server per earlier start, racing each other
+			object Listeners(FieldInfo _event) => _event.FieldType.GetField("m_event", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_event.GetValue(null));
+			var packageEvents = typeof(SolbeTec.Packages.PackageManagerEvents).GetFields(BindingFlags.Public | BindingFlags.Static).Where(_f => _f.FieldType.Name.StartsWith("WeakEventStruct"))
+				.Select(_f => (field: _f, listeners: Listeners(_f) is { } weak ? weak.GetType().GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(weak) : null)).ToList();
 			int warnings = LoadWarnings.AllWarningsAndErrors.Count;
 			var assemblies = AppDomain.CurrentDomain.GetAssemblies().ToList();
 			Directory.SetCurrentDirectory(_folder);
@@ -111,6 +116,9 @@ namespace SolbeTec.Tests.CorePluginsTests
 				signedIn.Dispose();
 				codeEditor2Components.Clear();
 				codeEditor2Components.AddRange(components);
+				foreach (var (field, listeners) in packageEvents)
+					if (Listeners(field) is { } weak)
+						weak.GetType().GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(weak, listeners);
 				var added = CoreApi.AllPluginBundles.Where(bundle => !bundles.Any(before => ReferenceEquals(before, bundle))).ToList();
 				// (a bundle an earlier start left known but unloaded is loaded again by this one's lists)
 				foreach (var bundle in CoreApi.AllPluginBundles.Where(bundle => bundle.IsLoaded && !loaded.Contains(bundle)).ToList())
