@@ -12,6 +12,9 @@ namespace SolbeTec.Tests.GUI
 
 		public static void Send(bool _down, Key _key, Scancode _scancode, KeyModifiers _modifiers = KeyModifiers.None)
 		{
+			// the shortcut manager's state IDE.Initialise starts (the keyboard tick hands it each key)
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
 			var e = new SDL2.SDL.SDL_Event { type = _down ? SDL2.SDL.SDL_EventType.SDL_KEYDOWN : SDL2.SDL.SDL_EventType.SDL_KEYUP };
 			e.key.windowID = (uint)DesktopManager.Current.WindowDetails.WindowId;
 			e.key.state = _down ? (byte)1 : (byte)0;
