@@ -154,7 +154,7 @@ namespace SolbeTec.Tests.Editors
 
 		// _object's variables window opened by its editor's Variables button, by mouse and keys through the window manager:
 		// _body gets the project, the window, a frame of the main loop and a click (with a frame after each move)
-		private static void InVariablesWindow(string _object, Action<IdeProject, Window, Action, Action<GUIBase>> _body, string _otherObject = null, Action<IdeProject> _setUp = null)
+		private static void InVariablesWindow(string _object, Action<IdeProject, Window, Action, Action<GUIBase>> _body, string _otherObject = null, Action<IdeProject> _setUp = null, string _playerProperties = null)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -163,7 +163,7 @@ namespace SolbeTec.Tests.Editors
 			{
 				// the preferences' load, which sets code editor 1 (behind the name boxes) up
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
-				using var project = new IdeProject(_otherObject: _otherObject);
+				using var project = new IdeProject(_otherObject: _otherObject, _playerProperties: _playerProperties);
 				_setUp?.Invoke(project);
 				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { project.Project.FindResourceByName(_object) });
 				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
@@ -264,6 +264,31 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"value\":\"0.5\"", yy);
 				Assert.Contains("\"value\":\"\\\"red\\\"\"", yy);
 			});
+		}
+
+		// A Real variable with its range on (0 to 10, as in the object's .yy: the skin has no options window to turn it on)
+		// is edited by its row's slider: its thumb dragged to the middle, by mouse through the window manager; saved
+		[Fact]
+		public void ARangedVariablesSliderDraggedGivesItsValue()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				TableRow row = Assert.Single(variables.FindGadget<TableGadget>("table_properties", true).GetRows());
+				var slider = row.FindGadget<Slider>("range");
+				for (float y = float.NaN; y != slider.AbsoluteContentRect.y; Frame())
+					y = slider.AbsoluteContentRect.y;
+				rect r = slider.AbsoluteContentRect, thumb = slider.Thumb.AbsoluteContentRect;
+				foreach ((float x, eMouseButtons buttons) in new[] { (thumb.x + thumb.w / 2, eMouseButtons.None), (thumb.x + thumb.w / 2, eMouseButtons.Left), (r.x + r.w / 2, eMouseButtons.Left), (r.x + r.w / 2, eMouseButtons.None) })
+				{
+					SolbeTec.IDE.WindowManager.HandleMouse((int)x, (int)(r.y + r.h / 2), buttons);
+					Frame();
+				}
+				Assert.Equal(5.0, double.Parse(Assert.Single(player.properties).value, System.Globalization.CultureInfo.InvariantCulture), 0.11);
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+				Assert.Contains("\"value\":\"" + player.properties[0].value + "\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", ""));
+			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""power"", ""varType"": 0, ""value"": ""0"",
+  ""rangeEnabled"": true, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
 		}
 
 		// A variable of the parent, overridden in the child's variables window (its row's override button) and given a

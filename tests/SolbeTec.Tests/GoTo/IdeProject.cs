@@ -64,7 +64,8 @@ namespace SolbeTec.Tests.GoTo
 		/// <param name="_spriteLayer">when true, spr_enemy holds one green frame f0 of one layer l0, as the IDE saves them (layer and frame PNGs)</param>
 		/// <param name="_spine">when true, spr_enemy is a Spine sprite (its type 2) of one frame f0, its skeleton f0.json beside it, as the IDE imports a Spine json</param>
 		/// <param name="_shader">when true, the project also holds a GLSL ES shader sh_tint (VertexCode, FragmentCode)</param>
-		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false, bool _spine = false, bool _shader = false)
+		/// <param name="_playerProperties">when given, obj_player's variables (its .yy's properties array)</param>
+		public IdeProject(string _scriptCode = ScriptCode, string _roomLayers = null, string _otherObject = null, bool _font = false, bool _tileSet = false, string _otherScript = null, string _filterDef = null, bool _spriteLayer = false, bool _spine = false, bool _shader = false, string _playerProperties = null)
 		{
 			FileIO.SetDefaultFileFunctions();
 			MessageIO.SetDefaultMessageFunctions();
@@ -100,7 +101,7 @@ namespace SolbeTec.Tests.GoTo
   ""isDnD"": false, ""isCompatibility"": false, ""parent"": {Link("Game", "Game.yyp")} }}");
 			Write("scripts/scr_player_move/scr_player_move.gml", _scriptCode);
 			Write("objects/obj_player/obj_player.yy", $@"{{ ""resourceType"": ""GMObject"", ""resourceVersion"": ""1.0"", ""name"": ""obj_player"",
-  ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [], ""overriddenProperties"": [], ""physicsShapePoints"": [],
+  ""spriteId"": null, ""visible"": true, ""eventList"": [], ""properties"": [{_playerProperties}], ""overriddenProperties"": [], ""physicsShapePoints"": [],
   ""parent"": {Link("Game", "Game.yyp")} }}");
 			Write("sprites/spr_enemy/spr_enemy.yy", $@"{{ ""resourceType"": ""GMSprite"", ""resourceVersion"": ""1.0"", ""name"": ""spr_enemy"",{(!_spine ? "" : @" ""type"": 2,")}
   ""width"": 16, ""height"": 16, ""frames"": [{(!_spriteLayer && !_spine ? "" : @"{ ""resourceType"": ""GMSpriteFrame"", ""resourceVersion"": ""1.1"", ""name"": ""f0"" }")}],

@@ -10,14 +10,18 @@ namespace SolbeTec.GUI.Gadgets
     /// <summary>
     /// A value between MinValue and MaxValue picked by dragging a thumb along a bar (or clicking
     /// the bar, which moves by ClickIncrement). OnSliderValueChanged is thrown while it moves,
-    /// OnSliderChangeComplete when the mouse is let go.
+    /// OnSliderChangeComplete when the mouse is let go. As an input gadget it shows and writes
+    /// back the property its bind_property names.
     /// </summary>
-    public class Slider : GUIBase, IGadget
+    public class Slider : GUIBase, IGadget, IInputGadget
     //---------------------------------------------------------------------------
     {
         public WeakEventStruct<SliderChangedCallback> OnSliderValueChanged = new WeakEventStruct<SliderChangedCallback>();
         public WeakEventStruct<SliderChangedCallback> OnSliderChangeComplete = new WeakEventStruct<SliderChangedCallback>();
-        public WeakEventStruct<InputValueChanged> OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
+        public ref WeakEventStruct<InputValueChanged> OnValueChanged { get { return ref m_backing_OnValueChanged; } }
+        public bool IsLengthyInputOperation { get { return false; } }
+        public bool BlockShiftShortcuts { get { return false; } }
 
         private float m_value;
 
