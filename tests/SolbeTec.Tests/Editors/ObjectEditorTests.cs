@@ -266,7 +266,7 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		// A Real variable with its range on (0 to 10, as in the object's .yy: the skin has no options window to turn it on)
+		// A Real variable with its range on (0 to 10, as in the object's .yy)
 		// is edited by its row's slider: its thumb dragged to the middle, by mouse through the window manager; saved
 		[Fact]
 		public void ARangedVariablesSliderDraggedGivesItsValue()
@@ -289,6 +289,93 @@ namespace SolbeTec.Tests.Editors
 				Assert.Contains("\"value\":\"" + player.properties[0].value + "\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", ""));
 			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""power"", ""varType"": 0, ""value"": ""0"",
   ""rangeEnabled"": true, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
+		}
+
+		// The options window of the variable's row (its options button; on the desktop: the test's IDE has no workspace)
+		private static Window OpenOptions(Window _variables, Action<GUIBase> _click, out TableRow _row)
+		{
+			_row = Assert.Single(_variables.FindGadget<TableGadget>("table_properties", true).GetRows());
+			_click(_row.FindGadget<Button>("btn_options"));
+			var options = (Window)typeof(VariableTableRow).GetField("m_optionsWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_row);
+			Assert.NotNull(options);
+			SolbeTec.IDE.WindowManager.AddWindow(options);
+			return options;
+		}
+
+		// A List variable's options window opened by its row's options button; two items added by its add button, each
+		// typed in its row's text box (a click, its text selected, the item typed, Enter); they are the list's items, saved
+		[Fact]
+		public void AListVariablesItemsAreAddedInItsOptionsWindow()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				Window options = OpenOptions(variables, Click, out _);
+				try
+				{
+					var tree = options.FindGadget<TreeView>("tree", true);
+					foreach (string item in new[] { "\"red\"", "\"blue\"" })
+					{
+						Click(options.FindGadget<Button>("btn_add", true));
+						var boxes = new List<GUIBase>();
+						tree.FindGadgets(typeof(TextBox), boxes);
+						Click(boxes.Last());
+						SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+						SdlKeys.Type(item);
+						Frame();
+						SdlKeys.Press(Key.Enter, Scancode.Return);
+						Frame();
+					}
+					Assert.Equal(new[] { "\"red\"", "\"blue\"" }, Assert.Single(player.properties).listItems);
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+					Assert.Contains("\"listItems\":[\"\\\"red\\\"\",\"\\\"blue\\\"\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "").Replace("\n", "").Replace("\r", ""));
+				}
+				finally
+				{
+					options.Close(eWindowCloseReason.Cancel);
+				}
+			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""colour"", ""varType"": 6, ""value"": ""\""red\"""",
+  ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
+		}
+
+		// A Real variable's range turned on in its options window (the check box clicked, min and max typed, each a click,
+		// its text selected, the number typed, Enter): its row then shows its slider for the value, saved
+		[Fact]
+		public void ARealVariablesRangeIsSetInItsOptionsWindow()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				Window options = OpenOptions(variables, Click, out TableRow row);
+				try
+				{
+					Click(options.FindGadget<CheckBox>("check_range", true));
+					foreach ((string box, string number) in new[] { ("range_min", "2"), ("range_max", "8") })
+					{
+						Click(options.FindGadget(box, true));
+						SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+						SdlKeys.Type(number);
+						Frame();
+						SdlKeys.Press(Key.Enter, Scancode.Return);
+						Frame();
+					}
+					GMObjectProperty variable = Assert.Single(player.properties);
+					Assert.Equal((true, 2f, 8f), (variable.rangeEnabled, variable.rangeMin, variable.rangeMax));
+					// (the row's slider on, for 2 to 8; its text box off)
+					var slider = row.FindGadget<Slider>("range");
+					Assert.Equal((false, true, 2f, 8f), (slider.RequestDisabled, row.FindGadget<NumericTextBox>("input").RequestDisabled, (float)slider.MinValue, (float)slider.MaxValue));
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+					string yy = File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "");
+					Assert.Contains("\"rangeEnabled\":true", yy);
+					Assert.Contains("\"rangeMin\":2.0", yy);
+					Assert.Contains("\"rangeMax\":8.0", yy);
+				}
+				finally
+				{
+					options.Close(eWindowCloseReason.Cancel);
+				}
+			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""power"", ""varType"": 0, ""value"": ""4"",
+  ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
 		}
 
 		// A variable of the parent, overridden in the child's variables window (its row's override button) and given a
