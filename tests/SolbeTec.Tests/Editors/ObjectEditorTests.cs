@@ -154,7 +154,7 @@ namespace SolbeTec.Tests.Editors
 
 		// _object's variables window opened by its editor's Variables button, by mouse and keys through the window manager:
 		// _body gets the project, the window, a frame of the main loop and a click (with a frame after each move)
-		private static void InVariablesWindow(string _object, Action<IdeProject, Window, Action, Action<GUIBase>> _body, string _otherObject = null, Action<IdeProject> _setUp = null, string _playerProperties = null)
+		private static void InVariablesWindow(string _object, Action<IdeProject, Window, Action, Action<GUIBase>> _body, string _otherObject = null, Action<IdeProject> _setUp = null, string _playerProperties = null, bool _assetTypes = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -165,6 +165,9 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
 				using var project = new IdeProject(_otherObject: _otherObject, _playerProperties: _playerProperties);
 				_setUp?.Invoke(project);
+				// (the asset types the misc plugin registers as the IDE loads, over the project load's scan)
+				if (_assetTypes)
+					Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
 				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { project.Project.FindResourceByName(_object) });
 				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
 				editor.FindGadget<Button>("properties_button").ClickButton();
@@ -200,8 +203,10 @@ namespace SolbeTec.Tests.Editors
 				{
 					variables.Close(eWindowCloseReason.Cancel);
 					editor.Close(eWindowCloseReason.Cancel);
+					foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
+						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
 				}
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
+			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor") }.Concat(_assetTypes ? new[] { ("MiscPlugins", "MiscPlugins") } : new (string, string)[0]).ToArray());
 		}
 
 		// Two variables added with the variables window's add button, each named in its name box (its text selected, the
@@ -336,6 +341,30 @@ namespace SolbeTec.Tests.Editors
 				}
 			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""colour"", ""varType"": 6, ""value"": ""\""red\"""",
   ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
+		}
+
+		// A Resource variable's options window opened by its row's options button; the Sprites type clicked in its list:
+		// the variable's filters hold its type name, saved
+		[Fact]
+		public void AResourceVariablesTypeIsPickedInItsOptionsWindow()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				Window options = OpenOptions(variables, Click, out _);
+				try
+				{
+					Click(options.FindGadget<ListBox>("list", true).Items.Single(_i => (string)_i.Tag == "GMSprite"));
+					Assert.Equal(new[] { "GMSprite" }, Assert.Single(player.properties).filters);
+					SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+					Assert.Contains("\"filters\":[\"GMSprite\"]", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", "").Replace("\n", "").Replace("\r", ""));
+				}
+				finally
+				{
+					options.Close(eWindowCloseReason.Cancel);
+				}
+			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""target"", ""varType"": 5, ""value"": ""noone"",
+  ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }", _assetTypes: true);
 		}
 
 		// A Real variable's range turned on in its options window (the check box clicked, min and max typed, each a click,

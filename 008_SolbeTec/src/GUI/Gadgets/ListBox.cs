@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Layout;
+using SolbeTec.GUI.Styles;
 
 namespace SolbeTec.GUI.Gadgets
 {
@@ -12,7 +13,8 @@ namespace SolbeTec.GUI.Gadgets
     /// <summary>
     /// A scrolling list of item gadgets stacked top to bottom. Clicking an item selects it (with
     /// Control, toggles it in a multi-selection); OnGadgetSelected is thrown for each pick. The
-    /// value of the list, as a string, is the caption of the selected item.
+    /// value of the list, as a string, is the caption of the selected item. Bound to a list-valued
+    /// property (bind_property), it shows and writes the Tags of its selected items.
     /// </summary>
     public class ListBox : ScrollPanel
     //---------------------------------------------------------------------------
@@ -37,6 +39,7 @@ namespace SolbeTec.GUI.Gadgets
         private readonly List<GUIBase> m_selections = new List<GUIBase>();
 
         public StackPanel StackPanel { get; private set; }
+        [CSS("multi_select", "whether Control-clicks pick several items", eCSSMode.Style)]
         public bool MultiSelect { get; set; }
         public bool LeftSelectOnly { get; set; }
         public bool ClearSelectionOnEmptyClick { get; set; } = true;
@@ -72,6 +75,23 @@ namespace SolbeTec.GUI.Gadgets
                 if (ClearSelectionOnEmptyClick)
                     ClearSelection();
             });
+            OnValueChanged.DoEveryTime(_v => ApplyToBoundProperty());
+            OnGadgetDeSelected.DoEveryTime((_g, _i) => ApplyToBoundProperty());
+        }
+
+        protected override void SetFromBoundProperty(object _propertyValue)
+        {
+            if (_propertyValue is IList<string> tags)
+            {
+                m_selections.Clear();
+                m_selections.AddRange(Items.Where(_i => tags.Contains(_i.Tag?.ToString())));
+            }
+        }
+
+        protected override void ApplyToBoundProperty()
+        {
+            if (RetrieveBoundProperty() is IList<string>)
+                SetBoundProperty(Activator.CreateInstance(m_bindProperty.PropertyType, m_selections.Select(_s => _s.Tag?.ToString()).ToList()));
         }
 
         #region Items
