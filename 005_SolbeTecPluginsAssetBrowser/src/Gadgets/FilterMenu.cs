@@ -370,6 +370,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             // Lets the window carry a reference to this menu for as long as the window lives.
             m_window.Tag = this;
 
+            // Fixed width scaled by the DPI conversion factor, set before the first layout so the rows take the menu's width.
+            m_window.Width = new GUIMeasurement(kFilterMenuWidth * m_window.DPIPixelToScreenConversion, eGUIMeasurementMode.Pixel);
             // Layout must run before measuring the clip and content rects used below.
             m_window.UpdateLayout();
 
@@ -379,8 +381,6 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             // it.
             float winH = (m_window.Height.ToPixels(m_window) - panel.RelativeClipRect.h) + (m_stack.RelativeContentRect.h + 2.0f);
             m_window.Height = new GUIMeasurement(winH, eGUIMeasurementMode.Pixel);
-            // Fixed width scaled by the DPI conversion factor.
-            m_window.Width = new GUIMeasurement(kFilterMenuWidth * m_window.DPIPixelToScreenConversion, eGUIMeasurementMode.Pixel);
 
             // Hooked up after the first sizing so later content changes, such as folding, resize
             // the window.

@@ -336,6 +336,27 @@ namespace SolbeTec.Tests.AssetBrowser
 			});
 		}
 
+		// the same menu's Scripts row ticked by a click on its box (the frame fills the menu's window, so the box lies inside it), and the browser lists only scripts
+		[Fact]
+		public void ScriptsTickedByItsBoxInTheFilterMenuFiltersTheBrowser()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				frame();
+				Click(desk, () => ((Window)module.Window).FindGadget<ToggleButton>("button_sort"));
+				var menu = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).OnTopWindowList.OfType<PopupWindow>().Last();
+				var boxes = new List<GUIBase>();
+				menu.FindGadgets(ref boxes, _g => _g is CheckBox c && c.LocalisedLabel == "ResourceTree_Scripts");
+				Click(desk, () => ((CheckBox)boxes.Single()).Icon);
+				Assert.True(((CheckBox)boxes.Single()).Checked);
+				frame();
+				var rows = new List<GUIBase>();
+				((GUIBase)module.AssetTree).FindGadgets(ref rows, _g => _g.GetType().Name == "FAssetTreeNode" && ((dynamic)_g).ViewItem?.ResId is ResourceBase);
+				Assert.NotEmpty(rows);
+				Assert.All(rows, _r => Assert.IsType<GMScript>(((dynamic)_r).ViewItem.ResId));
+			});
+		}
+
 		[Fact]
 		public void TheRoomManagerOpenedFromTheBrowserMenuMovesARoomUpTheProjectsRoomOrder()
 		{
