@@ -16,7 +16,8 @@ namespace SolbeTec.Tests.MiscPlugins
 	public class TextureGroupTests
 	{
 		// The texture groups' window (manage_texture_groups): its add button makes a group; the asset
-		// explorer its explorer button opens puts the sprite picked there in it, and its tree lists it.
+		// explorer its explorer button opens puts the sprite picked there in it (the project's spr_enemy,
+		// in its second row below spr_apple), and its tree lists it.
 		[Fact]
 		public void ATextureGroupMadeAndASpritePutInIt()
 		{
@@ -30,6 +31,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					// IDE.Initialise's shortcut manager (the explorer's list reads held hotkeys), once per process
 					if (KeyboardShortcutManager.CurrentCombo == null)
 						KeyboardShortcutManager.Initialize();
+					misc.Project.Project.AddResource(new GMSprite { name = "spr_apple" });
 					// the workspace the window opens in
 					misc.Desk.Manager.OpenLocalisedWorkspaceTab("TextureGroups_Title");
 					Command.execute("manage_texture_groups");
@@ -38,11 +40,12 @@ namespace SolbeTec.Tests.MiscPlugins
 					GMTextureGroup group = misc.Project.Project.TextureGroups.Single(_g => _g.name == "texgroup");
 
 					misc.Click(misc.Find<Button>("btn_explorer"));
-					GMSprite sprite = ResourcesHelper.RetrieveResourceListByType<GMSprite>().Single();
+					GMSprite sprite = ResourcesHelper.RetrieveResourceListByType<GMSprite>().Single(_s => _s.name == "spr_enemy");
 					var items = new List<GUIBase>();
-					misc.Pump(() => { items.Clear(); misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).ToList().ForEach(_w => _w.FindGadgets(typeof(ListViewItem), items, true, true)); return items.Any(_i => _i.Tag == sprite); });
+					misc.Pump(() => { items.Clear(); misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).ToList().ForEach(_w => _w.FindGadgets(typeof(ListViewItem), items, true, true)); return items.Count > 1 && items.Any(_i => _i.Tag == sprite); });
 					misc.Click(items.First(_i => _i.Tag == sprite));
 
+					Assert.True(items.First(_i => _i.Tag == sprite).AbsoluteContentRect.y > items.Min(_i => _i.AbsoluteContentRect.y));
 					Assert.Same(group, sprite.textureGroupId);
 					var sprites = misc.Find<TreeViewNode>("node_sprites");
 					misc.Pump(() => sprites.Nodes.Any(_n => _n.Tag == sprite));
