@@ -159,6 +159,40 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 	
+		// Two configurations added by the config editor's create button (each name taken by Enter): some
+		// frames later each name is inside the tree (its icon, resource_icon in the skin, no longer fills
+		// the row the row is sized to), and a double click on the second one's name makes it the active one.
+		[Fact]
+		public void ASecondConfigurationDoubleClickedByItsNameIsActive()
+		{
+			WithMisc(misc =>
+			{
+				LoadSkinStyles();
+				Command.execute("open_config_editor");
+				misc.Pump(() => misc.Find<Button>("create") != null);
+				var create = misc.Find<Button>("create");
+				misc.Pump(() => !create.Deactivated);
+				foreach (var _ in new[] { 1, 2 })
+				{
+					misc.Click(create);
+					PreferencesWindowTests.Press(misc, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
+				}
+				for (int i = 0; i < 10; i++)
+					misc.Frame();
+
+				var tree = misc.Find<TreeView>("tree");
+				Label Name(string _config) => tree.FindNode(_n => (_n.Tag as string) == _config).NodeRow.FindGadget<Label>("name_label");
+				foreach (string config in new[] { "NewConfig1", "NewConfig2" })
+				{
+					rect name = Name(config).AbsoluteContentRect, inside = tree.AbsoluteContentRect;
+					Assert.True(name.x >= inside.x && name.right <= inside.right && name.y >= inside.y && name.bottom <= inside.bottom, config);
+				}
+				misc.Click(Name("NewConfig2"));
+				misc.Click(Name("NewConfig2"));
+				Assert.Equal("NewConfig2", misc.Project.Project.config);
+			});
+		}
+
 		// A file put in the project's datafiles folder is found by the included files' watcher,
 		// added to the project and listed in the included files editor.
 		[Fact]
