@@ -166,5 +166,78 @@ namespace SolbeTec.Tests.Editors
 				}
 			});
 		}
+
+		[Fact]
+		public void AQuestionTypedInTheAssistantsPromptBoxIsSentByItsButtonAndAnswered()
+		{
+			using var desk = new GuiDesk();
+			Run(project =>
+			{
+				// the IDE's desktop, whose right dock takes the assistant, and its shortcut state (as IDE.Initialise makes it)
+				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "assistant", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				int master = SolbeTec.IDE.MasterDesktopID;
+				SolbeTec.IDE.MasterDesktopID = desktop;
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				// the user's licence names an internal developer (the sign-in would have given it), and the internet check's site answers
+				var licence = typeof(SolbeTec.User.User).GetProperty("License", BindingFlags.NonPublic | BindingFlags.Instance);
+				licence.SetValue(SolbeTec.IDE.UserManager.LoggedInUser, new Licensing.UserLicense(new Dictionary<string, string> { ["components"] = "debug.internal" }, true));
+				var server = new Stubs.AccountServer.AccountServer();
+				server.StartAsync().Wait();
+				MacroExpansion.Add("YYInternetAvailabilitySites", server.BaseUrl);
+				HttpUtil.ResetInternetCheckTimer();
+				Window window = null;
+				try
+				{
+					Command.execute("open_ai_assistant", true);
+					void Frame()
+					{
+						desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+						desk.Manager.PostInput();
+						desk.Manager.UpdateLayout(1024, 768);
+						desk.Manager.PostLayout();
+						desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+					}
+					Frame();
+					var found = new List<GUIBase>();
+					foreach (GUIBase w in desk.Manager.GetDesktopDetails(desktop).WindowList) w.FindGadgets(ref found, _g => _g is Window a && a.StyleName == "ai_assistant_window");
+					window = (Window)found.Single();
+					// a click on a gadget inside the window, which reaches it
+					void Click(GUIBase _gadget)
+					{
+						rect r = _gadget.AbsoluteContentRect, w = window.AbsoluteContentRect;
+						Assert.True(r.x >= w.x && r.y >= w.y && r.right <= w.right && r.bottom <= w.bottom, $"{_gadget.LayoutID?.Name} at {r.x},{r.y} {r.w}x{r.h}");
+						Assert.Same(_gadget, desk.Manager.GetMouseOverGadget((int)(r.x + r.w / 2), (int)(r.y + r.h / 2)));
+						foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+						{
+							desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+							Frame();
+						}
+					}
+					Click(window.FindGadget<TextBox>("entry_text"));
+					SdlKeys.Type("How do I jump?");
+					Frame();
+					Click(window.FindGadget<Button>("btn_send"));
+					GMAIChatEntry entry = Assert.Single(Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>()).entries);
+					Assert.True(SpinWait.SpinUntil(() => { Frame(); return entry.response != null; }, 15000), "no answer");
+					Assert.Contains("How do I jump?", entry.response);
+					// the search row's cancel button, shown once something is searched for, clears the search
+					var search = window.FindGadget<TextBox>("search_box");
+					Click(search);
+					SdlKeys.Type("jump");
+					Frame();
+					Click(search.FindGadget<Button>("search_cancel"));
+					Assert.Equal("", search.Text);
+				}
+				finally
+				{
+					window?.Destroy();
+					server.DisposeAsync().AsTask().Wait();
+					HttpUtil.ResetInternetCheckTimer();
+					desk.Manager.CloseDesktop(desktop);
+					SolbeTec.IDE.MasterDesktopID = master;
+				}
+			});
+		}
 	}
 }

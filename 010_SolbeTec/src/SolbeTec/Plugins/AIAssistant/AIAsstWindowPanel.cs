@@ -123,7 +123,7 @@ namespace SolbeTec.Plugins.AIAssistant
                 new GridLayout(32, eGridLayoutMode.DpiPixel, false),      // search
 
                 new GridLayout(1, eGridLayoutMode.RemainderProportion),       // main part
-                new GridLayout(1, eGridLayoutMode.DpiPixel),  // footer, doesn't use by default
+                new GridLayout(1, eGridLayoutMode.Auto),  // footer, doesn't use by default (as high as the footer a page puts in it)
 
             };
 
