@@ -186,6 +186,7 @@ namespace SolbeTec.Tests.MiscPlugins
 				{
 					rect name = Name(config).AbsoluteContentRect, inside = tree.AbsoluteContentRect;
 					Assert.True(name.x >= inside.x && name.right <= inside.right && name.y >= inside.y && name.bottom <= inside.bottom, config);
+					Assert.True(name.x < inside.x + 100, $"{config} at {name.x} in a tree from {inside.x}"); // rows start at the tree's left, inset by depth
 				}
 				misc.Click(Name("NewConfig2"));
 				misc.Click(Name("NewConfig2"));

@@ -521,6 +521,7 @@ namespace SolbeTec.GUI.Gadgets
             NodeRow = new StackPanel("tree_node_row", _panelStyle);
             NodeRow.StackOrder = eStackOrder.LeftToRight;
             NodeRow.ResizeMode = eStackPanelResizeMode.ResizeAll;
+            NodeRow.Left = GUIMeasurement.ZeroNativePixels;
             NodeRow.HandleMouseEvents = true;
             NodeRow.OnMouseDown.DoEveryTime(RowMouseDown);
             NodeRow.OnMouseLeftDoubleClick.DoEveryTime((_x, _y, _b) =>
