@@ -228,6 +228,11 @@ namespace SolbeTec.Tests.Editors
 					Frame();
 					Click(search.FindGadget<Button>("search_cancel"));
 					Assert.Equal("", search.Text);
+					// the answer's menu button, inside the window, opens the answer's menu
+					var buttons = new List<GUIBase>();
+					window.FindGadgets(ref buttons, _g => _g.LayoutID?.Name == "menu_button" && _g.Tag != null);
+					Click(buttons.Single());
+					Assert.Equal(4, desk.Manager.Desktops.SelectMany(_d => desk.Manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive).EntryCount);
 				}
 				finally
 				{

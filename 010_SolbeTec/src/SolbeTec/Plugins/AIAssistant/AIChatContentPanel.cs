@@ -374,7 +374,7 @@ namespace SolbeTec.Plugins.AIAssistant
 			m_stack = new StackPanel();
 			m_stack.StackFlags = eStackFlags.None;
 			m_stack.StackOrder = eStackOrder.TopToBottom;
-			m_stack.ResizeMode = eStackPanelResizeMode.ResizeWidth;
+			m_stack.ResizeMode = eStackPanelResizeMode.ResizeHeight;
 			m_stack.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel);
 			m_stack.LayoutID = new LayoutID("Chat_Content_Stack");
 			AddChildGadget(m_stack);
@@ -892,7 +892,7 @@ namespace SolbeTec.Plugins.AIAssistant
 				OwnerPanel = _owner;
 				
 				StackOrder = eStackOrder.TopToBottom;
-				ResizeMode = eStackPanelResizeMode.ResizeWidth;
+				ResizeMode = eStackPanelResizeMode.ResizeHeight;
 				StackFlags = eStackFlags.None;
 
 				MarginTop  = new GUIAlignmentInput( 8.0f, eGUIAlignmentMode.Pixel, true);
