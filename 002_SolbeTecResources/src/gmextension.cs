@@ -52,6 +52,7 @@ namespace SolbeTec.Resources
 		bool						mIosProps						= false;
 		bool						mTvosProps						= false;
 		bool						mAndroidProps					= false;
+		bool						mHtml5Props						= false;
 
 		string						mInstallDir						= "";
 		
@@ -222,6 +223,14 @@ namespace SolbeTec.Resources
 		{
 			get { return GetValue<bool>(mAndroidProps); }
 			set { SetValueAndThrowChange<bool>(value, ref mAndroidProps); }
+		}
+
+		// the extension editor's HTML5 check box is bound to it
+		[DataMember]
+		public bool						html5Props
+		{
+			get { return GetValue<bool>(mHtml5Props); }
+			set { SetValueAndThrowChange<bool>(value, ref mHtml5Props); }
 		}
 
 		[DataMember]

@@ -620,6 +620,9 @@ internal class MainPropsWindow : BasePropsWindow
 		{
 			checkBox.Tag = _controller;
 			checkBox.HandleMouseEvents = false;
+			// the list box makes its rows take clicks (to pick them) and the pick toggles the box
+			// (OnFeatureSelected): the box's own click toggle would undo it
+			checkBox.OnMouseUp.ClearListeners();
 		}
 		return checkBox;
 	}
@@ -802,7 +805,9 @@ internal class MainPropsWindow : BasePropsWindow
 	private void OnFeatureSelected(GUIBase _gadget, int _listIndex)
 	{
 		// When a checked platform has no window the first click opens it without toggling;
-		// otherwise the click toggles the box, opening or closing the window to match.
+		// otherwise the click toggles the box, opening or closing the window to match. The row's slot
+		// is taken from m_propFeatures: without the tvOS row, HTML5 is the list's third row.
+		_listIndex = Array.IndexOf(m_propFeatures, _gadget);
 		if (_listIndex >= 0 && _listIndex < 4)
 		{
 			if (m_propFeatures[_listIndex].Checked && m_featureWindows[_listIndex] == null)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -57,6 +58,41 @@ namespace SolbeTec.Tests.Editors
 				var eight = font.glyphs['8'];
 				Assert.Contains(System.Linq.Enumerable.Range(0, eight.w * eight.h), _i => image.GetPixelsUint()[(eight.y + _i / eight.w) * image.Width + eight.x + _i % eight.w] >> 24 != 0);
 				((Window)editor).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
+		}
+
+		// A font with two ranges: its second range's row in the editor's ranges list clicked, then the
+		// editor's Delete Range button, by mouse through the window manager: the first range is left
+		[Fact]
+		public void TheSecondRangesRowIsClickedAndDeleted()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_font: true);
+				var font = (GMFont)project.Project.FindResourceByName("fnt_main");
+				FontRange first = font.ranges[0];
+				font.ranges.Add(new FontRange { lower = 1000, upper = 1010 });
+				Command.execute("open_font_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { font });
+				var editor = (Window)Opened(desk);
+				// (on the desktop: the test's IDE has no workspace)
+				desk.Manager.AddWindow(editor);
+				// a click with frames of the main loop after each move
+				void Click(GUIBase _gadget)
+				{
+					foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+					{
+						desk.Manager.UpdateLayout(1024, 768);
+						desk.Manager.PostLayout();
+						rect r = _gadget.AbsoluteContentRect;
+						desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					}
+				}
+				Click(editor.FindGadget<ListBox>("font_ranges").Items[1]);
+				Click(editor.FindGadget<Button>("font_del_range"));
+				Assert.Equal(new[] { first }, font.ranges);
+				editor.Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
 		}
 	}

@@ -145,6 +145,24 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Contains("\"defaultValue\":\"hello\"", yy);
 			});
 		}
+		// The platform list's iOS and HTML5 rows ticked by their clicks (each opens its platform's
+		// window): the project's save (Ctrl+S) writes both into the extension's .yy
+		[Fact]
+		public void IosAndHtml5TickedByTheirClicksAreSavedInTheExtension()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var list = Find<ListBox>(ide, "extEditorFeatureList");
+				foreach (string platform in new[] { "iOS", "HTML5" })
+					ide.Click(list.Items.OfType<CheckBox>().Single(_c => _c.Label == platform));
+
+				ProjectLifeCycleTests.CtrlS();
+				string yy = System.IO.File.ReadAllText(System.IO.Path.Combine(ProjectManager.CurrentProjectDir, ext.GetHostedFilePath())).Replace(" ", "");
+				Assert.Contains("\"iosProps\":true", yy);
+				Assert.Contains("\"html5Props\":true", yy);
+			});
+		}
+
 		/// <summary>A click on Yes of the question the editor asks (once it has opened).</summary>
 		private static void ClickYes(IdeBundles _ide)
 		{

@@ -432,6 +432,15 @@ namespace SolbeTec.GUI.Gadgets
         public float[] ColumnPixels => m_columnPixels;
         public float[] RowPixels => m_rowPixels;
 
+        /// <summary>
+        /// The height of the rows, a "*" row as high as the tallest gadget its cells hold (a grid with
+        /// no height of its own has none to share out), from the last layout.
+        /// </summary>
+        public float ContentHeight => Enumerable.Range(0, Math.Min(NumRows, m_rowPixels.Length)).Sum(_r => m_rowLayout[_r]?.mode != eGridLayoutMode.RemainderProportion ? m_rowPixels[_r]
+            : GridCells.Skip(_r * NumColumns).Take(NumColumns).SelectMany(_c => _c.Gadgets.Concat(_c.ChildGadgets)).Where(_g => !_g.Disabled)
+                .Select(_g => _g.Layout.GetRelativeAreaRect((int)eGUIArea.Margin).h).DefaultIfEmpty(0).Max())
+            + (RowSpacing?.ToPixels(RelativeContentRect.h, this) ?? 0) * Math.Max(0, NumRows - 1);
+
         //---------------------------------------------------------------------------
         public static float CalculatePercentage(float _value, float _total)
         {

@@ -21,6 +21,8 @@ namespace SolbeTec.GUI.Gadgets
         private eStackOrder m_stackOrder = eStackOrder.TopToBottom;
         private eStackPanelResizeMode m_resizeMode = eStackPanelResizeMode.None;
         private bool m_inStackLayout;
+        // the children whose height the stack gives (they have none of their own)
+        private readonly HashSet<GUIBase> m_heldHeights = new HashSet<GUIBase>();
 
         public eStackFlags StackFlags { get; set; }
 
@@ -105,6 +107,7 @@ namespace SolbeTec.GUI.Gadgets
         public override bool RemoveGadget(GUIBase _gadget)
         {
             bool removed = base.RemoveGadget(_gadget);
+            m_heldHeights.Remove(_gadget);
             if (removed)
                 DirtyLayout();
             return removed;
@@ -151,12 +154,25 @@ namespace SolbeTec.GUI.Gadgets
             float extent = vertical ? _area.h : _area.w;
 
             float pos = 0, line = 0, lineSize = 0, across = 0;
+            bool resizeH = m_resizeMode == eStackPanelResizeMode.ResizeAll || m_resizeMode == eStackPanelResizeMode.ResizeHeight;
             foreach (var child in ChildGadgets)
             {
                 if (child.Destroyed || child.RequestDisabled)
                     continue;
 
                 EarlyUpdateChildGadget(child, true, false);
+                // in a panel sized to its stack, a child with no height of its own (a list box's row: a check box,
+                // a grid of labels) is as high as what it holds (at the panel's height, the panel grew with it each pass)
+                if (vertical && resizeH && (m_heldHeights.Contains(child) || child.Height == null && child.Bottom == null))
+                {
+                    float held = child is StackPanel stack ? stack.ResizeHeight : child is Grid grid ? grid.ContentHeight : -1;
+                    if (held >= 0)
+                    {
+                        m_heldHeights.Add(child);
+                        var height = GUIMeasurement.NativePixels(held);
+                        if (child.Height != height) child.Height = height;
+                    }
+                }
                 // a child that sized itself while laid out (a label-sized button) is laid out again at its size
                 if (child.Layout.DirtyLayout)
                     EarlyUpdateChildGadget(child, true, false);
