@@ -186,6 +186,12 @@ namespace SolbeTec.Tests.Editors
 				server.StartAsync().Wait();
 				MacroExpansion.Add("YYInternetAvailabilitySites", server.BaseUrl);
 				HttpUtil.ResetInternetCheckTimer();
+				// the fonts, as the IDE's start finds them
+				if (global::Graphics.Text.HbFontManager.DefaultFace == null)
+				{
+					global::Graphics.Text.HbFontManager.Initialize();
+					global::Graphics.Text.HbFontManager.SetDefaultFont(SolbeTec.IDE.DefaultFont);
+				}
 				Window window = null;
 				try
 				{
@@ -221,6 +227,16 @@ namespace SolbeTec.Tests.Editors
 					GMAIChatEntry entry = Assert.Single(Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>()).entries);
 					Assert.True(SpinWait.SpinUntil(() => { Frame(); return entry.response != null; }, 15000), "no answer");
 					Assert.Contains("How do I jump?", entry.response);
+					// the answer's words, each drawn inside its entry in the window at the size of its text
+					Frame();
+					var panels = new List<GUIBase>();
+					window.FindGadgets(ref panels, _g => _g is MarkdownPanel);
+					var words = new List<GUIBase>();
+					Assert.Single(panels).FindGadgets(ref words, _g => _g is Label2);
+					rect e = ((GUIBase)panels[0].Tag).AbsoluteContentRect, inWindow = window.AbsoluteContentRect;
+					Assert.True(e.x >= inWindow.x && e.y >= inWindow.y && e.right <= inWindow.right && e.bottom <= inWindow.bottom, $"answer at {e.x},{e.y} {e.w}x{e.h}");
+					Assert.All(words, _w => { rect r = _w.AbsoluteContentRect; Assert.True(r.w > 0 && r.h > 0 && r.x >= e.x && r.y >= e.y && r.right <= e.right && r.bottom <= e.bottom, $"{((Label2)_w).Caption} at {r.x},{r.y} {r.w}x{r.h}"); });
+					Assert.Contains("How do I jump?", string.Concat(words.Select(_w => ((Label2)_w).Caption)));
 					// the search row's cancel button, shown once something is searched for, clears the search
 					var search = window.FindGadget<TextBox>("search_box");
 					Click(search);

@@ -68,7 +68,7 @@ namespace SolbeTec.Tests.Editors
 							LayoutManager.RegisterLayoutFile(layouts[^1]);
 						}
 						// and the styles of the parts that have their own file
-						foreach ((string part, string style) in new[] { ("SoundEditor", "soundmixer_minimum_widths"), ("SequenceEditor", "sequence_translation_path") })
+						foreach ((string part, string style) in new[] { ("SoundEditor", "soundmixer_minimum_widths"), ("SequenceEditor", "sequence_translation_path"), ("Markdown", "markdown_panel_line") })
 							if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary(style) == null)
 								SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", part + ".json")).wait();
 						_test();

@@ -22,6 +22,7 @@ namespace SolbeTec.GUI.Gadgets
         private eStackPanelResizeMode m_resizeMode = eStackPanelResizeMode.None;
         private bool m_inStackLayout;
 
+        [CSS("stack_flags", "wrap and other stacking flags")]
         public eStackFlags StackFlags { get; set; }
 
         /// <summary>
@@ -74,7 +75,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>The natural height of the stacked children, in pixels, before ResizeScale.</summary>
         public float ResizeHeight { get; private set; }
 
-        [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
+        [CSS("resize_mode", "whether the panel takes the size of its stack")]
         public eStackPanelResizeMode ResizeMode
         {
             get { return m_resizeMode; }
