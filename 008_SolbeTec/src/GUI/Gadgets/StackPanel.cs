@@ -24,6 +24,7 @@ namespace SolbeTec.GUI.Gadgets
         // the children whose height the stack gives (they have none of their own)
         private readonly HashSet<GUIBase> m_heldHeights = new HashSet<GUIBase>();
 
+        [CSS("stack_flags", "wrap and other stacking flags")]
         public eStackFlags StackFlags { get; set; }
 
         /// <summary>
@@ -76,7 +77,7 @@ namespace SolbeTec.GUI.Gadgets
         /// <summary>The natural height of the stacked children, in pixels, before ResizeScale.</summary>
         public float ResizeHeight { get; private set; }
 
-        [CSS("resize_mode", "whether the panel takes the size of its stack", eCSSMode.Layout)]
+        [CSS("resize_mode", "whether the panel takes the size of its stack")]
         public eStackPanelResizeMode ResizeMode
         {
             get { return m_resizeMode; }
