@@ -1050,9 +1050,9 @@ namespace SolbeTec.GUI
 						if (i != ms_layoutAbsIntersectIndex)//Don't move the clip area itself
 						{
 							if (keep_left_anchor == keep_right_anchor)
-								rect.left -= _adjust_width * 0.5f;
+								rect.x -= _adjust_width * 0.5f;
 							else if (keep_right_anchor)
-								rect.left -= _adjust_width;
+								rect.x -= _adjust_width;
 						}
 					}
 
@@ -1067,9 +1067,9 @@ namespace SolbeTec.GUI
 						if (i != ms_layoutAbsIntersectIndex)//Don't move the clip area itself
 						{
 							if (keep_top_anchor == keep_bottom_anchor)
-								rect.top -= _adjust_height * 0.5f;
+								rect.y -= _adjust_height * 0.5f;
 							else if (keep_bottom_anchor)
-								rect.top -= _adjust_height;
+								rect.y -= _adjust_height;
 						}
 					}
 				}
