@@ -76,7 +76,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 StackOrder = eStackOrder.LeftToRight;
                 StackFlags = eStackFlags.None;
-                ResizeMode = eStackPanelResizeMode.None;
+                ResizeMode = eStackPanelResizeMode.ResizeWidth;
 
                 mLabel = new Label();
                 mLabel.StyleName = "resource_label";

@@ -195,12 +195,14 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		// A file put in the project's datafiles folder is found by the included files' watcher,
-		// added to the project and listed in the included files editor.
+		// added to the project and listed in the included files editor, its name and row inside the tree
+		// some frames later (its icon takes its size from the skin, its row its icon's and name's width).
 		[Fact]
 		public void AnIncludedFileAddedIsListed()
 		{
 			WithMisc(misc =>
 			{
+				LoadSkinStyles();
 				Command.execute("open_included_files_editor");
 				misc.Pump(() => misc.Find<GUIBase>("tree_cell") != null);
 				misc.Frame();
@@ -211,6 +213,10 @@ namespace SolbeTec.Tests.MiscPlugins
 				var labels = new System.Collections.Generic.List<GUIBase>();
 				misc.Pump(() => { labels.Clear(); misc.Find<GUIBase>("tree_cell").FindGadgets(typeof(Label), labels); return labels.Any(_l => ((Label)_l).Caption == "readme.txt"); });
 				Assert.Equal("datafiles", misc.Project.Project.IncludedFiles.Single().filePath);
+				for (int i = 0; i < 10; i++)
+					misc.Frame();
+				rect row = labels.Single(_l => ((Label)_l).Caption == "readme.txt").parent.parent.AbsoluteContentRect, inside = misc.Find<GUIBase>("tree_cell").AbsoluteContentRect;
+				Assert.True(row.x >= inside.x && row.right <= inside.right && row.y >= inside.y && row.bottom <= inside.bottom);
 			});
 		}
 
