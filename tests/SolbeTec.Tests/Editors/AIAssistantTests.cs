@@ -220,23 +220,36 @@ namespace SolbeTec.Tests.Editors
 							Frame();
 						}
 					}
-					Click(window.FindGadget<TextBox>("entry_text"));
-					SdlKeys.Type("How do I jump?");
-					Frame();
-					Click(window.FindGadget<Button>("btn_send"));
-					GMAIChatEntry entry = Assert.Single(Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>()).entries);
-					Assert.True(SpinWait.SpinUntil(() => { Frame(); return entry.response != null; }, 15000), "no answer");
-					Assert.Contains("How do I jump?", entry.response);
-					// the answer's words, each drawn inside its entry in the window at the size of its text
+					// a question holding inline code, then one the local assistant answers with a code block
+					var chat = Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>());
+					foreach (string question in new[] { "How do I `jump`?", "And in code?" })
+					{
+						Click(window.FindGadget<TextBox>("entry_text"));
+						SdlKeys.Type(question);
+						Frame();
+						Click(window.FindGadget<Button>("btn_send"));
+						GMAIChatEntry entry = chat.entries.Last();
+						Assert.Equal(question, entry.query);
+						Assert.True(SpinWait.SpinUntil(() => { Frame(); return entry.response != null; }, 15000), "no answer");
+					}
+					Assert.Contains("How do I `jump`?", chat.entries[0].response);
+					// the answers' words, each drawn inside its entry in the window at the size of its text (a code line
+					// may run on past the entry's right edge: its box scrolls sideways), the entries no higher a few frames on
 					Frame();
 					var panels = new List<GUIBase>();
 					window.FindGadgets(ref panels, _g => _g is MarkdownPanel);
-					var words = new List<GUIBase>();
-					Assert.Single(panels).FindGadgets(ref words, _g => _g is Label2);
-					rect e = ((GUIBase)panels[0].Tag).AbsoluteContentRect, inWindow = window.AbsoluteContentRect;
-					Assert.True(e.x >= inWindow.x && e.y >= inWindow.y && e.right <= inWindow.right && e.bottom <= inWindow.bottom, $"answer at {e.x},{e.y} {e.w}x{e.h}");
-					Assert.All(words, _w => { rect r = _w.AbsoluteContentRect; Assert.True(r.w > 0 && r.h > 0 && r.x >= e.x && r.y >= e.y && r.right <= e.right && r.bottom <= e.bottom, $"{((Label2)_w).Caption} at {r.x},{r.y} {r.w}x{r.h}"); });
-					Assert.Contains("How do I jump?", string.Concat(words.Select(_w => ((Label2)_w).Caption)));
+					Assert.Equal(2, panels.Count);
+					foreach (GUIBase panel in panels)
+					{
+						var words = new List<GUIBase>();
+						panel.FindGadgets(ref words, _g => _g is Label2);
+						rect e = ((GUIBase)panel.Tag).AbsoluteContentRect, inWindow = window.AbsoluteContentRect;
+						for (int i = 0; i < 3; i++) Frame();
+						Assert.Equal(e.h, ((GUIBase)panel.Tag).AbsoluteContentRect.h);
+						Assert.True(e.x >= inWindow.x && e.y >= inWindow.y && e.right <= inWindow.right && e.bottom <= inWindow.bottom, $"answer at {e.x},{e.y} {e.w}x{e.h}");
+						Assert.All(words, _w => { rect r = _w.AbsoluteContentRect; Assert.True(r.w > 0 && r.h > 0 && r.x >= e.x && r.y >= e.y && r.x < e.right && r.bottom <= e.bottom, $"{((Label2)_w).Caption} at {r.x},{r.y} {r.w}x{r.h}"); });
+						Assert.Contains(panel == panels[0] ? "jump" : "bobbins", string.Concat(words.Select(_w => ((Label2)_w).Caption)));
+					}
 					// the search row's cancel button, shown once something is searched for, clears the search
 					var search = window.FindGadget<TextBox>("search_box");
 					Click(search);
@@ -247,7 +260,7 @@ namespace SolbeTec.Tests.Editors
 					// the answer's menu button, inside the window, opens the answer's menu
 					var buttons = new List<GUIBase>();
 					window.FindGadgets(ref buttons, _g => _g.LayoutID?.Name == "menu_button" && _g.Tag != null);
-					Click(buttons.Single());
+					Click(buttons[0]);
 					Assert.Equal(4, desk.Manager.Desktops.SelectMany(_d => desk.Manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive).EntryCount);
 				}
 				finally

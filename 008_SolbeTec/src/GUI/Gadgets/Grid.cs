@@ -204,7 +204,8 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private GUIBase NewCell()
         {
-            var cell = new GUIBase("grid_cell");
+            // a cell is a scroll panel that scrolls only where its grid asks (the AI assistant's code box scrolls its cell sideways)
+            var cell = new ScrollPanel("grid_cell") { ScrollPanelFlags = eScrollPanelFlags.None };
             cell.HandleMouseEvents = false;
             AddGadget(cell);
             return cell;

@@ -182,10 +182,15 @@ namespace SolbeTec.GUI.Gadgets
             return scrolled;
         }
 
+        private bool HasBars => m_scrollBars[0] != null || CanScroll(eGUIDirection.Vertical) || CanScroll(eGUIDirection.Horizontal);
+
         //---------------------------------------------------------------------------
         private void ScrollPanel_LayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
         {
-            // Makes the bars (on the first layout) before the children are laid out.
+            // Makes the bars (on the first layout) before the children are laid out; a panel that scrolls
+            // neither way (a grid's cell) has none.
+            if (!HasBars)
+                return;
             _ = ScrollBars;
             // After a resize the view may be past the end of the children: pull it back.
             foreach (eGUIDirection direction in new[] { eGUIDirection.Vertical, eGUIDirection.Horizontal })
@@ -200,6 +205,8 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void ScrollPanel_PostLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
         {
+            if (!HasBars)
+                return;
             bool changed = false;
             foreach (eGUIDirection direction in new[] { eGUIDirection.Vertical, eGUIDirection.Horizontal })
             {
