@@ -30,15 +30,20 @@ namespace SolbeTec.Tests.MiscPlugins
 			public void ShowDialog(FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror) => _oncomplete(Path, null);
 		}
 
-		private static void SelectAndAdd(GUIBase _panel, params ResourceBase[] _resources)
+		/// <summary>Each resource's name clicked in the source tree, then the add button.</summary>
+		private static void SelectAndAdd(IdeBundles _ide, GUIBase _panel, params ResourceBase[] _resources)
 		{
 			var tree = _panel.FindGadget<SolbeTec.GUI.Gadgets.ResourceSelectorTreeView>("source_treeview");
-			TreeView.VisitNodes(tree.RootNode, _n => { if (_resources.Contains(_n.Tag)) tree.SelectedNodes.Add(_n); });
-			_panel.FindGadget<Button>("button_add").OnButtonClick.Throw();
+			foreach (ResourceBase resource in _resources)
+			{
+				_ide.Click(tree.FindNode(_n => _n.Tag == resource).FindGadget<Label>(tree.LabelLayoutId.Name));
+				_ide.Click(_panel.FindGadget<Button>("button_add"));
+			}
 		}
 
-		// A local package of a script and a font is written where the user saves it; importing it
-		// into another project adds both there.
+		// A local package of a script and a font, each picked by a click on its name in the source tree
+		// (its icon sized by the skin's resource_selector_icon), is written where the user saves it;
+		// importing it into another project adds both there.
 		[Fact]
 		public void ALocalPackageOfTwoResourcesImportsIntoAnotherProject()
 		{
@@ -64,13 +69,14 @@ namespace SolbeTec.Tests.MiscPlugins
 				using (var project = new IdeProject(_otherScript: "player_jump(4);\n", _font: true))
 				{
 					var module = MarketplaceTests.Module<MarketplacePackageModule>();
+					ProjectJobsTests.LoadSkinStyles();
 					module.CreateLocalPackage();
 					object exporter = typeof(MarketplacePackageModule).GetField("ms_packageExporter", flags).GetValue(null);
 					var panel = ((TabItem)exporter.GetType().GetField("m_activeTab", flags).GetValue(exporter)).TabPanel;
 					panel.FindGadget<TextBox>("package_id_textbox").Text = "tools";
 					panel.FindGadget<TextBox>("display_name_textbox").Text = "Tools";
 					panel.FindGadget<TextBox>("publisher_name_textbox").Text = "Author";
-					SelectAndAdd(panel, project.Project.FindResourceByName("scr_other", typeof(GMScript)), project.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+					SelectAndAdd(ide, panel, project.Project.FindResourceByName("scr_other", typeof(GMScript)), project.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 					panel.FindGadget<Button>("button_ok").OnButtonClick.Throw();
 					MarketplaceTests.Pump(ide, () => File.Exists(PickedFile.Path) && ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).Any(_w => _w.FindGadget<Button>("open_button") != null));
 				}

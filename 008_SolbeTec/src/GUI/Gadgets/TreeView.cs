@@ -139,10 +139,11 @@ namespace SolbeTec.GUI.Gadgets
         public List<TreeViewNode> Nodes => RootNode.Nodes;
         public List<TreeViewNode> SelectedNodes => m_selected;
 
+        /// <summary>Setting it selects that node alone and throws no events: its callers throw OnSelectedNodesChanged themselves.</summary>
         public TreeViewNode SelectedNode
         {
             get { return m_selected.Count > 0 ? m_selected[m_selected.Count - 1] : null; }
-            set { SelectNode(value); }
+            set { SelectNode(value, true, false); }
         }
 
         //---------------------------------------------------------------------------
