@@ -74,7 +74,8 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <param name="_roomLayers">when given, the project also holds a room with these layers</param>
-		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null)
+		/// <param name="_beforeLoad">when given, run with the user signed in and the desktop up, before the project loads</param>
+		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null, Action _beforeLoad = null)
 		{
 			var misc = new Misc { Dir = IdeSetUp.Start("misc-project-") };
 			using var signedIn = IdeSetUp.SignedIn(misc.Dir);
@@ -98,6 +99,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			{
 				EditorPlugin.Run(() => MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")), () =>
 				{
+					_beforeLoad?.Invoke();
 					using var project = new IdeProject(_roomLayers: _roomLayers);
 					misc.Project = project;
 					// the project has no options files: the IDE adds the missing ones (main and the desktop's)

@@ -107,6 +107,41 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// With Linux licensed as the project loads, the target bar lists no platform (Test is left out for a licensed
+		// desktop, and the platform table's names are hidden in this build); a click on it opens its popup on the
+		// target's devices.
+		[Fact]
+		public void TheTargetBarOpensOnItsDevicesWithLinuxLicensedBeforeTheProjectLoads()
+		{
+			var licence = typeof(User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			string barPlatform = TargetSelectButton.TargetPlatform;
+			try
+			{
+				ProjectJobsTests.WithMisc(misc =>
+				{
+					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
+					var devices = new System.Collections.Generic.List<GUIBase>();
+					misc.Pump(() => misc.Find<Button>("my_button") is Button b && b.AbsoluteContentRect.w > 0);
+					misc.Find<Button>("my_button").GetParentWindow().FindGadgets(typeof(CheckBox), devices, true, true);
+					Assert.Contains(devices, _d => ((CheckBox)_d).LocalisedLabel?.StartsWith("TargetSelection_Device_") == true);
+					// the bar again closes its popup (left open, it would go with the desktop)
+					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
+					misc.Pump(() => misc.Find<Button>("my_button") == null);
+				}, _beforeLoad: () =>
+				{
+					// the start's bar has picked no platform yet
+					TargetSelectButton.TargetPlatform = null;
+					licence.SetValue(SolbeTec.IDE.UserManager.LoggedInUser, new Licensing.UserLicense(new System.Collections.Generic.Dictionary<string, string> { ["components"] = "Linux" }, true));
+					TargetManager.CalcUserAllowedPlatforms();
+				});
+			}
+			finally
+			{
+				TargetManager.CalcUserAllowedPlatforms();
+				TargetSelectButton.TargetPlatform = barPlatform;
+			}
+		}
+
 		/// <summary>
 		/// The platform's page in the Edit Devices window, reached as a user reaches it: the desktop's target bar, its
 		/// popup's Edit Devices, then the platform's node (with a licence that lists the platform); then _job. The target,

@@ -692,7 +692,8 @@ namespace SolbeTec.GUI.Gadgets
                 m_deviceEditorButton.Deactivated = false; 
             }
 
-            IPlatformDeviceManager pdm = DeviceManager.GetPlatformDeviceManager(_platform);
+            // With no platform picked yet (TargetPlatform stays null while the platform list selects none) there is no manager.
+            IPlatformDeviceManager pdm = !String.IsNullOrEmpty(_platform) ? DeviceManager.GetPlatformDeviceManager(_platform) : null;
 
             List<string> defaultDevicesList;
             List<string> userDevicesList;
