@@ -31,12 +31,12 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>Each resource's name clicked in the source tree, then the add button.</summary>
-		private static void SelectAndAdd(IdeBundles _ide, GUIBase _panel, params ResourceBase[] _resources)
+		private static void SelectAndAdd(IdeBundles _ide, GUIBase _panel, params string[] _names)
 		{
 			var tree = _panel.FindGadget<SolbeTec.GUI.Gadgets.ResourceSelectorTreeView>("source_treeview");
-			foreach (ResourceBase resource in _resources)
+			foreach (string name in _names)
 			{
-				_ide.Click(tree.FindNode(_n => _n.Tag == resource).FindGadget<Label>(tree.LabelLayoutId.Name));
+				_ide.Click(tree.FindNode(_n => (_n.Tag as ResourceBase)?.name == name).FindGadget<Label>(tree.LabelLayoutId.Name));
 				_ide.Click(_panel.FindGadget<Button>("button_add"));
 			}
 		}
@@ -76,7 +76,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					panel.FindGadget<TextBox>("package_id_textbox").Text = "tools";
 					panel.FindGadget<TextBox>("display_name_textbox").Text = "Tools";
 					panel.FindGadget<TextBox>("publisher_name_textbox").Text = "Author";
-					SelectAndAdd(ide, panel, project.Project.FindResourceByName("scr_other", typeof(GMScript)), project.Project.FindResourceByName("fnt_main", typeof(GMFont)));
+					SelectAndAdd(ide, panel, "scr_other", "fnt_main");
 					panel.FindGadget<Button>("button_ok").OnButtonClick.Throw();
 					MarketplaceTests.Pump(ide, () => File.Exists(PickedFile.Path) && ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).Any(_w => _w.FindGadget<Button>("open_button") != null));
 				}
@@ -97,20 +97,29 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.NotNull(other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 				}
 
-				// into a project with a script of the same name, the conflict dialog's "replace" (its default) puts the package's in its place
-				using (var other = new IdeProject(_otherScript: "x = 2;\n"))
+				// into a project with a script and a font of the same names (both picked by clicks), the conflict dialog's "replace" (its default)
+				// puts the package's script in its place; the font's "keep", clicked in its row (pconflict_item_grid), keeps the project's
+				using (var other = new IdeProject(_otherScript: "x = 2;\n", _font: true))
 				{
 					var old = other.Project.FindResourceByName("scr_other", typeof(GMScript));
+					var font = other.Project.FindResourceByName("fnt_main", typeof(GMFont));
 					MarketplaceTests.Module<MarketplacePackageModule>().ImportLocalPackageFile(PickedFile.Path);
 					GUIBase selector = null, conflict = null;
 					MarketplaceTests.Pump(ide, () => (selector = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("ok_button") != null)) != null);
-					selector.FindGadget<Button>("button_add_all").OnButtonClick.Throw();
-					selector.FindGadget<Button>("ok_button").OnButtonClick.Throw();
+					SelectAndAdd(ide, selector, "scr_other", "fnt_main");
+					ide.Click(selector.FindGadget<Button>("ok_button"));
 					MarketplaceTests.Pump(ide, () => (conflict = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).FirstOrDefault(_w => _w.FindGadget<Button>("button_import") != null)) != null);
-					conflict.FindGadget<Button>("button_import").OnButtonClick.Throw();
+					// each row's name and its two choices (replace, keep) lie in the dialog; the font's "keep" is clicked
+					var rows = conflict.FindGadget<StackPanel>("res_stack").StackedGadgets.Select(_r => ((Grid)_r).GridCells.SelectMany(_c => _c.ChildGadgets).ToList()).ToList();
+					Assert.Equal(2, rows.Count);
+					Assert.All(rows, _r => Assert.Equal(new[] { typeof(CheckBox), typeof(CheckBox), typeof(Label) }, _r.Select(_g => _g.GetType())));
+					Assert.All(rows.SelectMany(_r => _r), _g => Assert.True(conflict.AbsoluteContentRect.Contains(_g.AbsoluteContentRect)));
+					ide.Click(rows.Single(_r => ((Label)_r[2]).Caption == "fnt_main")[1]);
+					ide.Click(conflict.FindGadget<Button>("button_import"));
 					MarketplaceTests.Pump(ide, () => other.Project.FindResourceByName("scr_other", typeof(GMScript)) is { } _s && _s != old);
 
 					Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(other.Dir, "scripts", "scr_other", "scr_other.gml")));
+					Assert.Same(font, other.Project.FindResourceByName("fnt_main", typeof(GMFont)));
 				}
 			}
 			finally
