@@ -236,13 +236,9 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         void LinkToCurrentProject()
         {
-            // nameof gives only the last identifier ("Undo", "Redo", "NewUndoAction") when
-            // compiling, so nothing is read from ProjectInfo.Current here. "UndoSystemActive" is a
-            // plain string and must match the name the project raises.
-            ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.Undo) );
-            ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.Redo) );
-            ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.NewUndoAction) );
-            ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, "UndoSystemActive" );
+            // The project's undo stack raises "Commands" whenever a command is stored, undone,
+            // redone, removed or the stack is loaded.
+            ProjectInfo.Current?.ProjectUndo.StartWatchingForChange( OnUndoStacksUpdated, "Commands" );
 
             // OnFocusChange is a static event. Each Link must be paired with an Unlink, or
             // OnFocusChanged will run once for every extra subscription.
@@ -251,10 +247,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         void UnlinkFromCurrentProject()
         {
-            ProjectInfo.Current?.StopWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.Undo) );
-            ProjectInfo.Current?.StopWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.Redo) );
-            ProjectInfo.Current?.StopWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.NewUndoAction) );
-            ProjectInfo.Current?.StopWatchingForChange( OnUndoStacksUpdated, "UndoSystemActive" );
+            ProjectInfo.Current?.ProjectUndo.StopWatchingForChange( OnUndoStacksUpdated, "Commands" );
 
             WindowManager.OnFocusChange -= OnFocusChanged;
         }
@@ -306,8 +299,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                 // Keep the checkbox in step with the undo system state
                 if(m_rootWindow != null)
                 {
-                    // Keeps the checkbox matching IsActive when it is changed elsewhere, which is
-                    // reported through "UndoSystemActive".
+                    // Keeps the checkbox matching IsActive when it is changed elsewhere.
                     CheckBox isActive = m_rootWindow.FindGadget<CheckBox>( "isActive" );
                     if( isActive != null )
                     {

@@ -75,7 +75,8 @@ namespace SolbeTec.Tests.MiscPlugins
 
 		/// <param name="_roomLayers">when given, the project also holds a room with these layers</param>
 		/// <param name="_beforeLoad">when given, run with the user signed in and the desktop up, before the project loads</param>
-		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null, Action _beforeLoad = null)
+		/// <param name="_beforePlugins">when given, run with the user signed in, before the plugins load</param>
+		internal static void WithMisc(Action<Misc> _test, string _roomLayers = null, Action _beforeLoad = null, Action _beforePlugins = null)
 		{
 			var misc = new Misc { Dir = IdeSetUp.Start("misc-project-") };
 			using var signedIn = IdeSetUp.SignedIn(misc.Dir);
@@ -97,7 +98,7 @@ namespace SolbeTec.Tests.MiscPlugins
 			SolbeTec.IDE.MasterDesktopID = misc.Details.DesktopId;
 			try
 			{
-				EditorPlugin.Run(() => MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")), () =>
+				EditorPlugin.Run(() => { MacroExpansion.Add("html5_runner_path", Path.Combine(misc.Dir, "scripts.html5.zip")); _beforePlugins?.Invoke(); }, () =>
 				{
 					_beforeLoad?.Invoke();
 					using var project = new IdeProject(_roomLayers: _roomLayers);
