@@ -7,10 +7,12 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GMDebug;
 using SolbeTec.GMDebug.Networking;
 using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
 using SolbeTec.Plugins;
 using SolbeTec.Runtime;
 using SolbeTec.Tests.CorePluginsTests;
+using SolbeTec.Tests.GUI;
 using SolbeTec.Tests.RuntimeStandIn;
 using Xunit;
 
@@ -57,11 +59,7 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.Equal(0, exit);
 
 					// the debugger's tab, its source view in it and its other views in the docks
-					var views = new List<GUIBase>();
-					foreach (var details in SolbeTec.Graphics.DesktopManager.DesktopDepthOrder.Select(misc.Desk.Manager.GetDesktopDetails).Where(_d => _d != null))
-						foreach (var window in details.WindowList)
-							window.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
-					misc.Desk.Manager.GetWorkspaceArea(misc.Desk.Manager.CurrentWorkspace)?.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
+					var views = Views(misc);
 					Assert.Contains(views, _v => _v.GetType().Name == "Debugger_SourceView");
 					Assert.Contains(views, _v => _v.GetType().Name == "Debugger_LocalsView");
 
@@ -79,6 +77,70 @@ namespace SolbeTec.Tests.MiscPlugins
 					RuntimeEntry.Active = null;
 				}
 			});
+		}
+
+		/// <summary>The debugger's views in the desktops' windows and the current workspace.</summary>
+		private static List<GUIBase> Views(ProjectJobsTests.Misc _misc)
+		{
+			var views = new List<GUIBase>();
+			foreach (var details in SolbeTec.Graphics.DesktopManager.DesktopDepthOrder.Select(_misc.Desk.Manager.GetDesktopDetails).Where(_d => _d != null))
+				foreach (var window in details.WindowList)
+					window.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
+			_misc.Desk.Manager.GetWorkspaceArea(_misc.Desk.Manager.CurrentWorkspace)?.FindGadgets(ref views, _g => _g.GetType().Name.StartsWith("Debugger_") && _g.GetType().Name.EndsWith("View"));
+			return views;
+		}
+
+		// The Developer menu's Attach to Process (an internal developer's licence): its file and host boxes
+		// typed into, its button that reads Connect clicked. With no host it is refused with the host
+		// warning; with one (the port box holds the default) the debugger opens its views as a debug run
+		// does, and no game answers.
+		[Fact]
+		public void AttachToProcessRefusesAnEmptyHostAndGivenOneOpensTheDebuggersViews()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				for (int i = 0; i < 5; i++) misc.Frame();
+				DebuggerManager.Initialise();
+				ProjectJobsTests.LoadSkinStyles();
+				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "Debugger.xml");
+				LayoutManager.RegisterLayoutFile(layouts);
+				string yydebug = Path.Combine(misc.Dir, "game.yydebug");
+				File.WriteAllText(yydebug, "");
+				void Attach(string _host)
+				{
+					Command.execute("debugger_attach_to_program");
+					misc.Click(misc.Find<FileInputGadget>("tb_yydebugfile").TextBox);
+					SdlKeys.Type(yydebug);
+					misc.Click(misc.Find<TextBox>("tb_hostname"));
+					SdlKeys.Type(_host);
+					var connect = new List<GUIBase>();
+					misc.Details.WindowList.Single(_w => _w.FindGadget<TextBox>("tb_hostname") != null).FindGadgets(ref connect, _g => _g is Label l && l.Caption == "Connect");
+					misc.Click(connect.Single());
+				}
+				try
+				{
+					Attach("");
+					var warning = misc.Details.WindowList.OfType<MessageDialog>().Single();
+					Assert.Equal("Debugger_AttachToProgram_Error_Host", warning.MessageLabel.LocalisationCaption);
+					Assert.Null(misc.Find<TextBox>("tb_hostname"));
+					misc.Click(warning.Button_OK);
+
+					Attach("127.0.0.1");
+					misc.Pump(() => DebuggerManager.IsDebuggerOpen);
+					Assert.Contains(Views(misc), _v => _v.GetType().Name == "Debugger_SourceView");
+					Assert.Contains(Views(misc), _v => _v.GetType().Name == "Debugger_LocalsView");
+					for (int i = 0; i < 20; i++) misc.Frame();
+					Assert.NotEqual(eConnectionState.Connected, DebuggerManager.Connection);
+				}
+				finally
+				{
+					DebuggerManager.StopSession();
+					Command.execute("close_debugger");
+					misc.Frame();
+					LayoutManager.UnregisterLayoutFile(layouts);
+				}
+			}, _beforeLoad: () => typeof(SolbeTec.User.User).GetProperty("License", BindingFlags.NonPublic | BindingFlags.Instance)
+				.SetValue(SolbeTec.IDE.UserManager.LoggedInUser, new Licensing.UserLicense(new Dictionary<string, string> { ["components"] = "debug.internal" }, true)));
 		}
 	}
 }
