@@ -27,15 +27,18 @@ namespace SolbeTec.Tests.MiscPlugins
 		}
 
 		/// <summary>The editor opened on an extension "ext_tools" with one file (tools.js) of one function (tools_run, two arguments).</summary>
-		private static void WithEditor(Action<IdeBundles, ExtensionEditorModule, GMExtension> _test)
+		private static void WithEditor(Action<IdeBundles, ExtensionEditorModule, GMExtension> _test, string _licensed = null)
 		{
 			MarketplaceTests.WithProject((ide, project) =>
 			{
 				using var gadgets = MarketplaceTests.RegisterPluginGadgets();
 				ExtensionEditorModule.PluginInitialised();
 				// the signed-in user the account manager holds after a sign-in (offline; their
-				// licence grants no platform)
-				SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null));
+				// licence grants no platform, or by the test's own licence _licensed's)
+				var user = new SolbeTec.User.User("42", "someone", null, "someone@example.invalid", true, null, null, null, null, null, null);
+				if (_licensed != null)
+					typeof(SolbeTec.User.User).GetProperty("License", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(user, new Licensing.UserLicense(new Dictionary<string, string> { ["components"] = _licensed }, true));
+				SolbeTec.IDE.UserManager.A(user);
 				try
 				{
 					var ext = new GMExtension { name = "ext_tools" };
@@ -161,6 +164,53 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Contains("\"iosProps\":true", yy);
 				Assert.Contains("\"html5Props\":true", yy);
 			});
+		}
+
+		// With tvOS licensed, iOS and tvOS ticked by their clicks open their windows (one layout); a class
+		// name typed in each (a click, the text, Enter) and compiler flags in tvOS's are saved in the
+		// extension's .yy as its iOS and tvOS values, and the iOS window's box keeps the iOS name.
+		[Fact]
+		public void TvosTickedByItsClickSavesItsOwnClassNameAndFlags()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var list = Find<ListBox>(ide, "extEditorFeatureList");
+				void Type(TextBox _box, string _text)
+				{
+					ide.Click(_box);
+					SdlKeys.Type(_text);
+					ide.Desk.Manager.PostInput();
+					SdlKeys.Press(Key.Enter, Scancode.Return);
+				}
+				GUIBase Win(string _title)
+				{
+					var windows = new List<GUIBase>();
+					ide.Desk.Manager.GetWorkspaceArea(ms_workspace).FindGadgets(ref windows, _g => _g is Window w && w.LocaliseTitle == _title);
+					return windows.Single();
+				}
+				foreach (string platform in new[] { "iOS", "tvOS" })
+					ide.Click(list.Items.OfType<CheckBox>().Single(_c => _c.Label == platform));
+				TextBox iosName = Win("ExtensionEditor_IosTitle").FindGadget<TextBox>("extEditorIosClassName");
+				GUIBase tvos = Win("ExtensionEditor_TvosProperties");
+				// (frames, animations ticked, until the workspace has stopped panning)
+				float y = float.NaN;
+				MarketplaceTests.Pump(ide, () => { SolbeTec.GUI.Animation.AnimationManager.Tick(); bool still = y == iosName.AbsoluteContentRect.y; y = iosName.AbsoluteContentRect.y; return still; });
+				// (the iOS window opens beside the extension's, past the desktop's right edge, and tvOS's
+				// below it: the workspace dragged left, then up)
+				PanWorkspace(ide, 400);
+				Type(iosName, "IosGlue");
+				PanWorkspace(ide, 0, 600);
+				Type(tvos.FindGadget<TextBox>("extEditorIosClassName"), "TvGlue");
+				Type(tvos.FindGadget<TextBox>("extEditorIosCompilerFlags"), "-DTV");
+
+				Assert.Equal("IosGlue", iosName.Text);
+				ProjectLifeCycleTests.CtrlS();
+				string yy = System.IO.File.ReadAllText(System.IO.Path.Combine(ProjectManager.CurrentProjectDir, ext.GetHostedFilePath())).Replace(" ", "");
+				Assert.Contains("\"classname\":\"IosGlue\"", yy);
+				Assert.Contains("\"tvosclassname\":\"TvGlue\"", yy);
+				Assert.Contains("\"tvosmaccompilerflags\":\"-DTV\"", yy);
+				Assert.Contains("\"maccompilerflags\":\"\"", yy);
+			}, "tvos");
 		}
 
 		/// <summary>A click on Yes of the question the editor asks (once it has opened).</summary>
