@@ -120,9 +120,7 @@ public class MiscPlugin : global::CorePlugins.IPlugin
 #endif
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_package", "create_bug_package", "Create a bug package", "create", typeof(CreateBugPackageModule)));
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_create_bug_report", "create_bug_report", "Create a bug report", "create", typeof(CreateBugReportModule)));
-#if WINDOWS
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("open_yy_image_generator", "platform_image_generator", "Open the platform image generator", "create", typeof(PlatformImageGeneratorModule)));
-#endif
         
         // wee bit of goto defn
         pluginCommands.Add(new global::CorePlugins.Attributes.PluginFunction("yy_goto_type", "goto_type", "Easily and intelligently navigate your project", "create", typeof(GoToTypeModule)));

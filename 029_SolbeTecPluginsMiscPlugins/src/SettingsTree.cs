@@ -1556,6 +1556,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 					button.Label = e.Attributes.name;
 				}
 				button.OnValueChanged.DoEveryTime(SetApply);
+				// a button's value does not matter: its click is reported as a change of its preference
+				button.OnButtonClick.DoEveryTime(() => PreferencesManager.OnChange.Throw(new List<string> { e.Pref.name }));
 				return true;
 			}
 

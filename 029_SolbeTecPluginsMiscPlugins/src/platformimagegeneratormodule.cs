@@ -18,9 +18,8 @@ using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.MiscPlugins
 {
-#if WINDOWS
     // command to open PlatformImageGeneratorModule: Platform Image Generator
-    [Module("Platform Image Generator", "Deals with generating all the various platform images from one source image")]
+    [global::CorePlugins.Attributes.Module("Platform Image Generator", "Deals with generating all the various platform images from one source image")]
     class PlatformImageGeneratorModule : IProvideIDE, IDisposable, IShortcutContext
     {
         #region Data
@@ -113,7 +112,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                     InitialiseGadgets(imagepath, m_imagepreview, m_imageGenerationType);
                     InitialiseGadgets(iconpath, m_iconpreview, m_iconGenerationType);
 
-                    m_ide.WindowManager.AddWindow(ms_rootWindow, dock_below_file_browser: false);
+                    m_ide.WindowManager.AddWindow(ms_rootWindow, false);
                     m_ide.WindowManager.SetFocus(ms_rootWindow, true);
                     return true;
                 }
@@ -233,7 +232,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                 ImageRef imageref = null;
                 if (image != null) imageref = new ImageRef(image.Width, image.Height, image.GetPixelsUint(), true);
-                _image.SetFrame(imageref);
+                _image.SetFrame(imageref, 0);
 
                 if (_image == m_imagepreview)
                 {
@@ -275,7 +274,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             TelvoTia image = m_imageData;
             TelvoTia icon = m_iconData;
 
-            List<GMOptionsBase> gpos = ((ProjectInfo)ProjectInfo.Current).adapter<GMProjectAdapter>().GetLicensedOptions();
+            List<GMOptionsBase> gpos = ProjectInfo.Current.adapter<GMProjectAdapter>().GetLicensedOptions();
 
             Colour backgroundColour = m_imagecolour != null ? m_imagecolour.SelectedColour : Colour.Black;
             Colour iconBackgroundColour = m_iconcolour != null ? m_iconcolour.SelectedColour : Colour.Black;
@@ -283,8 +282,8 @@ namespace SolbeTec.Plugins.MiscPlugins
             eImageGenerationType imageAnchorMode = (eImageGenerationType)Enum.Parse(typeof(eImageGenerationType), m_imageGenerationType.ValueToString());
             eImageGenerationType iconAnchorMode = (eImageGenerationType)Enum.Parse(typeof(eImageGenerationType), m_iconGenerationType.ValueToString());
 
-            TextureRef imageTexture = m_imageRef != null ? TextureManager.CreateUncached(m_imageRef) : null;
-            TextureRef iconTexture = m_iconRef != null ? TextureManager.CreateUncached(m_iconRef) : null;
+            TextureRef imageTexture = m_imageRef != null ? TextureManager.CreateUncached(m_imageRef, RendererTextureFlags.Linear) : null;
+            TextureRef iconTexture = m_iconRef != null ? TextureManager.CreateUncached(m_iconRef, RendererTextureFlags.Linear) : null;
 
             bool hasImage = image != null;
             bool hasIcon = icon != null;
@@ -471,5 +470,4 @@ namespace SolbeTec.Plugins.MiscPlugins
         PlatformImageProcessor imageProcessor = new PlatformImageProcessor();
 #endregion Members
     }
-#endif
 }

@@ -136,6 +136,8 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
           {
             // Ignore the resource in the file watcher so it doesn't recompile the options
             ProjectInfo.Current?.Watcher?.IgnoreResource(opInfo.Adapter.Resource);
+            // the option's folder (icons, splash) may not be there yet
+            action.AddDirectory(RalvoVel.GetDirectoryName(opInfo.Location));
             action.SaveBinaryFile(opInfo.Location, imageData);
           }
         }

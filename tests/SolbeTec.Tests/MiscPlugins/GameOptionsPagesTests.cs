@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
@@ -150,6 +152,53 @@ namespace SolbeTec.Tests.MiscPlugins
 
 				Assert.Equal("Education", ((GMMacOptions)options).option_mac_app_category);
 				misc.Pump(() => (GMOptionsBase.CreateFromFile(misc.Project.Dir, "options/mac/options_mac.yy") as GMMacOptions)?.option_mac_app_category == "Education");
+			});
+		}
+
+		// The Main options' Generate Project Images button opens the image generator: Generate with no
+		// file picked warns; with an image and an icon typed into its file boxes, Generate writes each
+		// of Android's image and icon options that has a default location, at the size the option
+		// names (its source's size where none), and the option names that file.
+		[Fact]
+		public void GenerateProjectImagesWritesAndroidsImagesAndIconsAtTheirSizes()
+		{
+			WithPlatformOptions("android", (misc, android) =>
+			{
+				string image = System.IO.Path.Combine(misc.Dir, "image.png"), icon = System.IO.Path.Combine(misc.Dir, "icon.png");
+				System.IO.File.WriteAllBytes(image, TelvoTia.GetBinaryPNG(60, 40, new uint[60 * 40]));
+				System.IO.File.WriteAllBytes(icon, TelvoTia.GetBinaryPNG(40, 40, new uint[40 * 40]));
+				ProjectJobsTests.OpenOptions(misc, misc.Project.Project.Options.OfType<GMMainOptions>().Single());
+				var buttons = new List<GUIBase>();
+				misc.Pump(() => { buttons.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(ref buttons, _g => _g is Button b && b.LocalisedLabel == "Views_Menu_ImageGenerator" && b.AbsoluteContentRect.w > 0); return buttons.Count == 1; });
+				misc.Click(buttons[0]);
+				misc.Pump(() => misc.Find<Button>("generate_button") != null);
+
+				misc.Click(misc.Find<Button>("generate_button"));
+				var warning = misc.Details.OnTopWindowList.Concat(misc.Details.WindowList).OfType<MessageDialog>().Single(_d => !_d.Closing);
+				Assert.Equal("PlatformImage_NoFileSelectedTitle", warning.LocaliseTitle);
+				misc.Click(warning.Button_OK);
+
+				foreach ((string box, string file) in new[] { ("image_file_path", image), ("icon_file_path", icon) })
+				{
+					PreferencesWindowTests.Type(misc, misc.Find<FileInputGadget>(box).TextBox, file);
+					PreferencesWindowTests.Press(misc, global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
+				}
+				// a frame drawn, as before any click in the program (the generator draws each size into a texture)
+				SolbeTec.Graphics.DesktopManager.Current.BeginFrame();
+				SolbeTec.Graphics.DesktopManager.Current.EndFrame();
+				misc.Click(misc.Find<Button>("generate_button"));
+
+				var adapter = android.adapter<GMOptionsAdapter>();
+				var images = adapter.GetPreferenceList().Select(_p => _p.Attributes).Where(_a => _a.GadgetType == ePrefType.image_path && _a.parameters.Length > 2 && (_a.parameters.Length < 8 || (bool)_a.parameters[7])).ToList();
+				Assert.Equal(9, images.Count);
+				foreach (var option in images)
+				{
+					string location = (string)option.parameters[2];
+					misc.Pump(() => Equals(location, option.GetMethod.Invoke(adapter, null)));
+					var written = TelvoTia.FromFilename(System.IO.Path.Combine(misc.Project.Dir, "options", "android", location.Replace('\\', '/')));
+					Assert.Equal((int)option.parameters[0] < 0 ? 60 : (int)option.parameters[0], written.Width);
+					Assert.Equal((int)option.parameters[1] < 0 ? 40 : (int)option.parameters[1], written.Height);
+				}
 			});
 		}
 	}
