@@ -16,11 +16,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         public const string ConfirmProxyDelete = "cloud.Extension Editor.Confirm Dialogs.ProxyFileDeleteConfirm";
 
         [Prefs(ConfirmFileDelete, "Automatic button choice on file deletion", "ExtensionEditor_ButtonChoiceOnFileDeletion",
-            ePrefType.children, new object[] { false, false })]
+            ePrefType.Enum, new object[] { false, false })]
         public ConfirmDialog.eStandardAcceptancePreference fileDeleteConfirm { get; set; }
 
         [Prefs(ConfirmProxyDelete, "Automatic button choice on proxy deletion", "ExtensionEditor_ButtonChoiceOnProxyDeletion",
-            ePrefType.children, new object[] { false, false })]
+            ePrefType.Enum, new object[] { false, false })]
         public ConfirmDialog.eStandardAcceptancePreference proxyDeleteConfirm { get; set; }
 
         #endregion

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using Core.CoreOS.Input;
@@ -10,6 +11,8 @@ using SolbeTec.Tests.GUI;
 using TextEditorPanel = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
+using SolbeTec.Plugins.MiscPlugins.Extensions;
+using SolbeTec.Resources;
 using SolbeTec.Tests.CorePluginsTests;
 using Xunit;
 
@@ -124,6 +127,49 @@ namespace SolbeTec.Tests.MiscPlugins
 					MacroExpansion.Remove("feature_flags_enable");
 					features.SetValue(null, null);
 				}
+			});
+		}
+
+		// Preferences › Extension Editor › Confirm Dialogs shows its two choices as drop-downs; OK picked on the file's by
+		// its clicks is saved, and the extension editor's Remove Selected then deletes a file without asking
+		[Fact]
+		public void TheExtensionEditorsDeleteChoiceSetInPreferencesDeletesAFileWithoutAsking()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				MacroExpansion.Add("user_directory", misc.Dir);
+				Command.execute("open_preferences_tree", ExtensionEditorSettings.ConfirmFileDelete);
+				var combos = new List<GUIBase>();
+				misc.Pump(() => { combos.Clear(); misc.Find<GUIBase>("settings_content_grid")?.FindGadgets(typeof(ComboBox), combos, true, true); return combos.Count == 2; });
+				var combo = (ComboBox)combos.Single(_c => _c.parent.FindGadget<Label>("setting_label")?.LocalisationCaption == "ExtensionEditor_ButtonChoiceOnFileDeletion");
+				// (the window eased into place: the popup closes when its combo moves)
+				float y = float.NaN;
+				misc.Pump(() => { float was = y; y = combo.AbsoluteContentRect.y; return was == y; });
+				misc.Click(combo);
+				misc.Pump(() => combo.ListVisible);
+				misc.Click(combo.SelectionListBox.Items.Single(_i => _i.Tag?.ToString() == "OK"));
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				try
+				{
+					Assert.Equal(ConfirmDialog.eStandardAcceptancePreference.OK, PreferencesManager.Get<ConfirmDialog.eStandardAcceptancePreference>(ExtensionEditorSettings.ConfirmFileDelete));
+					// (written through the file system's queue, which the frames tick)
+					misc.Pump(() => Directory.GetFiles(misc.Dir, "*.json", SearchOption.AllDirectories).Any(_f => File.ReadAllText(_f).Contains("FileDeleteConfirm\":1")));
+
+					var ext = new GMExtension { name = "ext_tools" };
+					var file = new GMExtensionFile { filename = "tools.js", kind = 5, parent = ext };
+					ext.files.Add(file);
+					misc.Project.Project.AddResourceToProject(ext, misc.Project.Project);
+					misc.Desk.Manager.OpenLocalisedWorkspaceTab("ExtensionEditor_Title");
+					Command.execute("open_extension_editor", (IReadOnlyList<ResourceBase>)new ResourceBase[] { ext });
+					var rows = new List<GUIBase>();
+					misc.Pump(() => { rows.Clear(); misc.Find<ListBox>("extEditorExtensionList")?.FindGadgets(typeof(Label), rows); return rows.Any(_r => _r.Tag == file); });
+					misc.Click(rows.Single(_r => _r.Tag == file));
+					misc.Click(misc.Find<Window>("extEditorMainExtensionWindow").UserButton);
+					misc.Click(misc.Find<MenuEntry>(Language.GetString("ExtensionEditor_RemoveSelected")));
+					Assert.Empty(ext.files);
+					Assert.DoesNotContain(misc.Details.WindowList.Concat(misc.Details.OnTopWindowList), _w => _w is ConfirmDialog);
+				}
+				finally { PreferencesManager.Set(ExtensionEditorSettings.ConfirmFileDelete, ConfirmDialog.eStandardAcceptancePreference.ShowDialog); }
 			});
 		}
 

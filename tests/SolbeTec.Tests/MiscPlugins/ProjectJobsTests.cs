@@ -85,9 +85,9 @@ namespace SolbeTec.Tests.MiscPlugins
 			misc.Desk = desk;
 			var current = SolbeTec.Graphics.DesktopManager.Current;
 			int master = SolbeTec.IDE.MasterDesktopID;
-			// the skin's frames and desktop chrome (the workspaces), this part's windows and its output panel
+			// the skin's frames and desktop chrome (the workspaces), this part's windows, its output panel and its extension editor
 			var files = new System.Collections.Generic.List<string>();
-			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout"), ("MiscDebug", "OutputPanel") })
+			foreach ((string part, string layout) in new[] { ("ide", "DesktopChrome"), ("MiscProject", "config_editor_layout"), ("MiscDebug", "OutputPanel"), ("MiscExtensions", "ExtensionMainProperties") })
 				if (LayoutManager.RetrieveLayoutID(layout) == null)
 				{
 					files.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
