@@ -121,7 +121,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				if (!(g is ScrollPanel))
 					throw new System.Exception("Error with layouts somewhere");
 				OuterGrid = new Grid(1, 0, "grid_container");
-				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
+				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGridHeight;
 				OuterGrid.InsertRow(0, new GridLayout(1, eGridLayoutMode.Auto, false));
 
 				LayoutID bundleHeader = LayoutManager.RetrieveLayoutID("bundle_entry_header");

@@ -35,7 +35,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			global::CorePlugins.CorePlugins.RefreshAvailablePlugins();
 			ScrollPanelFlags = eScrollPanelFlags.None;
 
-			m_outerGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
+			m_outerGrid.GridResizeMode = eGridResizeMode.ResizeGridHeight;
 			m_outerGrid.RowSpacing = new GUIAlignmentInput(4, eGUIAlignmentMode.Pixel, true);
 
 			foreach (global::CorePlugins.GMPluginBundle pluginBundle in PluginManager.Bundles)
@@ -49,6 +49,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				BundleEntries.Add(bundleEntry);
 			}
 
+			m_outerGrid.Left = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 			m_outerGrid.Right = new GUIAlignmentInput(24, eGUIAlignmentMode.Pixel, true);
 			m_outerGrid.Top = new GUIAlignmentInput(0, eGUIAlignmentMode.Pixel, true);
 			AddChildGadget(m_outerGrid);
@@ -62,6 +63,8 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 			{
 				DetermineCheckboxes();
 			};
+			// The rows go with the panel, so a bundle loaded after it has closed touches none of them.
+			OnDestroyed.DoEveryTime(_ => BundleEntries.Clear());
 		}
 		#endregion
 

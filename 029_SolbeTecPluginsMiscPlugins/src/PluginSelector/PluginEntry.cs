@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.MiscPlugins.PluginSelector
 				if (!(g is GUIBase))
 					throw new System.Exception("Error with layouts somewhere");
 				OuterGrid = new Grid(1, 0, "grid_container");
-				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGrid;
+				OuterGrid.GridResizeMode = eGridResizeMode.ResizeGridHeight;
 				// The header row here is created with the last GridLayout argument set to true,
 				// unlike the bundle header row.
 				OuterGrid.InsertRow(0, new GridLayout(1, eGridLayoutMode.Auto, true));

@@ -74,7 +74,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             Type = _type;
             m_columnLayout = Enumerable.Range(0, Math.Max(1, _columns)).Select(_ => new GridLayout()).ToArray();
-            m_rowLayout = Enumerable.Range(0, Math.Max(1, _rows)).Select(_ => new GridLayout()).ToArray();
+            m_rowLayout = Enumerable.Range(0, Math.Max(0, _rows)).Select(_ => new GridLayout()).ToArray();
             EnsureCells();
             DirtyLayout();
         }
