@@ -239,6 +239,20 @@ namespace SolbeTec.Tests.Editors
 					var panels = new List<GUIBase>();
 					window.FindGadgets(ref panels, _g => _g is MarkdownPanel);
 					Assert.Equal(2, panels.Count);
+					// the code block's box starts collapsed, 59 pixels high; its expand button, inside the entry, opens it to its code's height
+					for (int i = 0; i < 3; i++) Frame();
+					var inBox = new List<GUIBase>();
+					panels[1].FindGadgets(ref inBox, _g => _g is Grid g && g.StyleName == "aiasst_codebox_grid");
+					var box = (Grid)inBox.Single();
+					inBox.Clear();
+					box.FindGadgets(ref inBox, _g => _g.StyleName == "aiasst_codebox_expandbutton" || _g.StyleName == "aiasst_codebox_stack");
+					var expand = inBox.OfType<Button>().Single();
+					rect entryRect = ((GUIBase)panels[1].Tag).AbsoluteContentRect, at = expand.AbsoluteContentRect;
+					Assert.True(at.w > 0 && at.h > 0 && at.x >= entryRect.x && at.right <= entryRect.right && at.y >= entryRect.y && at.bottom <= entryRect.bottom, $"expand button at {at.x},{at.y} {at.w}x{at.h}");
+					Assert.Equal(59, box.AbsoluteContentRect.h, 1);
+					Click(expand);
+					Frame();
+					Assert.Equal(inBox.OfType<StackPanel>().Single().Layout.GetRelativeAreaRect((int)eGUIArea.Margin).h, box.AbsoluteContentRect.h, 1);
 					foreach (GUIBase panel in panels)
 					{
 						var words = new List<GUIBase>();
@@ -250,6 +264,10 @@ namespace SolbeTec.Tests.Editors
 						Assert.All(words, _w => { rect r = _w.AbsoluteContentRect; Assert.True(r.w > 0 && r.h > 0 && r.x >= e.x && r.y >= e.y && r.x < e.right && r.bottom <= e.bottom, $"{((Label2)_w).Caption} at {r.x},{r.y} {r.w}x{r.h}"); });
 						Assert.Contains(panel == panels[0] ? "jump" : "bobbins", string.Concat(words.Select(_w => ((Label2)_w).Caption)));
 					}
+					// and shuts it again
+					Click(expand);
+					Frame();
+					Assert.Equal(59, box.AbsoluteContentRect.h, 1);
 					// the search row's cancel button, shown once something is searched for, clears the search
 					var search = window.FindGadget<TextBox>("search_box");
 					Click(search);

@@ -1087,6 +1087,7 @@ namespace SolbeTec.Plugins.AIAssistant
                 
                 AddChildGadget(mContentStack, 0, 0);
                 AddChildGadget(mExpandButton, 0, 1);
+                GridRowLayout[0] = new GridLayout(mCollapsedHeight.value, eGridLayoutMode.Pixel); // starts collapsed, as mbExpanded says
 
                 mExpandButton.OnButtonClick.DoEveryTime(() => { ToggleExpand(); });
             }
