@@ -135,5 +135,44 @@ namespace SolbeTec.Tests.MiscPlugins
 				});
 			});
 		}
+
+		// An action dragged from the toolbox and dropped just below the middle of an action goes below it: the drop area is
+		// the action grown by the ghost's drop zone above and below, its upper half meaning above.
+		[Fact]
+		public void AnActionDroppedJustBelowTheMiddleOfAnActionGoesBelowIt()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				DnDManager.InstallDnD(typeof(DnDManager).Assembly);
+				DnDManager.LoadLibraries(Path.Combine(PluginManagerLoadTests.IdeOutput, "DnD"));
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				InEditor(misc, "lives = 3;", 1, (module, document) =>
+				{
+					misc.Frame();
+					SolbeTec.Graphics.DesktopManager.Current.BeginFrame();
+					SolbeTec.Graphics.DesktopManager.Current.EndFrame();
+					var sections = new System.Collections.Generic.List<GUIBase>();
+					((GUIBase)module.WorkspaceArea).FindGadgets(ref sections, _g => _g is ExpandableCategory && _g.AbsoluteContentRect.h > 48);
+					rect icons = sections.First().AbsoluteContentRect;
+					GUIBase first = module.Workspace.AllNodes[0];
+					rect node = first.AbsoluteContentRect;
+					foreach ((float x, float y, eMouseButtons buttons) in new[] { (icons.x + 16, icons.bottom - 16, eMouseButtons.None), (icons.x + 16, icons.bottom - 16, eMouseButtons.Left),
+						(node.x + 20, node.CentreV - 40, eMouseButtons.Left), (node.x + 20, node.CentreV, eMouseButtons.Left), (node.x + 20, node.CentreV + 2, eMouseButtons.Left), (node.x + 20, node.CentreV + 2, eMouseButtons.None) })
+					{
+						// SDL's motion on the desktop's window (the drag's ghost follows the screen mouse), then the window manager's
+						var e = new SDL2.SDL.SDL_Event { type = SDL2.SDL.SDL_EventType.SDL_MOUSEMOTION };
+						e.motion.windowID = (uint)SolbeTec.Graphics.DesktopManager.Current.WindowDetails.WindowId;
+						e.motion.x = (int)x;
+						e.motion.y = (int)y;
+						SDL2.SDL.SDL_PushEvent(ref e);
+						global::Core.CoreOS.System.SystemPlatform.Update();
+						misc.Desk.Manager.HandleMouse((int)x, (int)y, buttons);
+						misc.Frame();
+					}
+					misc.Pump(() => module.Workspace.RootChain.Nodes.Count == 2);
+					Assert.Same(first, module.Workspace.RootChain.Nodes[0]);
+				});
+			});
+		}
 	}
 }

@@ -287,8 +287,8 @@ namespace SolbeTec.GUI.Gadgets
                     float a = r1.bottom;
                     r1.h = r1val;
                     r2.h = r2val;
-                    r1.top = a - r1val;
-                    r2.top = a - r2val;
+                    r1.y = a - r1val;
+                    r2.y = a - r2val;
                     // The bottom dock highlight spans the full parent grid width, not just the
                     // strip between the side docks.
                     r1.left = r2.left = 0;

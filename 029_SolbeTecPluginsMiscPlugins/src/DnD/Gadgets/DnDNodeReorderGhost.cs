@@ -364,7 +364,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
         private rect ExtendDropArea( rect _area, DnDNodeWindow _window )
         {
-            _area.top -= DropZoneSize.value;
+            _area.y -= DropZoneSize.value;
             // The height grows by twice the zone size because the top moved up by one zone size;
             // e.g. a 40-high node with size 8 becomes 56 high, starting 8 higher.
             _area.h +=  DropZoneSize.value * 2;

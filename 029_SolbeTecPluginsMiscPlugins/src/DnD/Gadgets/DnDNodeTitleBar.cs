@@ -128,9 +128,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 			if(!m_overlay.Destroyed)
 			{
 				var rect = new rect(_contentarea);
-				rect.left  += 1;
+				rect.x     += 1;
 				rect.w     -= 2;
-				rect.top   += 1;
+				rect.y     += 1;
 				rect.h     -= 2;
 				m_overlay.ContentColour = NodeWindow.Node.Styling.Color;
 				m_overlay.RenderContent(_deltatime, rect);

@@ -172,10 +172,10 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
                 // The colour overlay is inset by one pixel on every side, so a 100 by 20 area
                 // becomes 98 by 18 starting at (1, 1).
                 rect collision = new rect(_contentarea);
-                collision.left += 1f;
+                collision.x += 1f;
                 collision.w -= 2f;
 
-                collision.top += 1f;
+                collision.y += 1f;
                 collision.h -= 2f;
 
                 m_overlay.ContentColour = NodeWindow.Node.Styling.Color;
