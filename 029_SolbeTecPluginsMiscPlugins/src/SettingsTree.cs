@@ -1410,8 +1410,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 		}
 
 		/// <summary>
-		/// The factory is tried first (not for an enum property's ENUM row naming no options, which is
-		/// the layout's drop-down or list, not the radio group). Otherwise the layout named
+		/// The factory is tried first (not for an enum property's ENUM row naming no options and asking
+		/// for no list, which is the layout's drop-down, not the radio group). Otherwise the layout named
 		/// "settings_layout_&lt;TYPE&gt;" is built, with an ENUM suffix for list or drop-down. BINARY prefs with no factory gadget
 		/// return null and show nothing. Every other failure throws SettingsTreeException with the
 		/// reason.
@@ -1422,7 +1422,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			Prefs attributes = _pref.Attributes;
 			if (attributes == null) return null;
 
-			bool enumList = attributes.GadgetType == ePrefType.Enum && attributes.ReturnType is { IsEnum: true } && attributes.parameters?.OfType<string>().Any() != true;
+			bool enumList = attributes.GadgetType == ePrefType.Enum && attributes.ReturnType is { IsEnum: true } && attributes.parameters?.OfType<string>().Any() != true && attributes.parameters?.FirstOrDefault() is not true;
 			var gadget = enumList ? null : SettingsGadgetFactory.CreateGadget(OptionsId, _pref, SetApply, ForceSave) as GUIBase;
 			if (gadget != null)
 			{
