@@ -33,6 +33,7 @@ namespace SolbeTec.Resources
 	/// <summary>
 	/// The project's undo history: a list of commands and the position of the next redo. Commands
 	/// stored while an undo or redo is being applied are dropped, since they only repeat it.
+	/// Undo and redo pass over a recorded change whose resource is not found (one read from a file).
 	/// </summary>
 	public class UndoStack
 	{
@@ -83,7 +84,7 @@ namespace SolbeTec.Resources
 			for (int i = m_index - 1; i >= 0; --i)
 			{
 				var cmd = m_commands[i];
-				if (!Matches(cmd, _context)) continue;
+				if (!Matches(cmd, _context) || cmd is IUndoRedoCommand && cmd.Context == null) continue;
 				m_commands.RemoveAt(i);
 				m_commands.Insert(m_index - 1, cmd);
 				--m_index;
@@ -97,7 +98,7 @@ namespace SolbeTec.Resources
 			for (int i = m_index; i < m_commands.Count; ++i)
 			{
 				var cmd = m_commands[i];
-				if (!Matches(cmd, _context)) continue;
+				if (!Matches(cmd, _context) || cmd is IUndoRedoCommand && cmd.Context == null) continue;
 				m_commands.RemoveAt(i);
 				m_commands.Insert(m_index, cmd);
 				++m_index;
@@ -172,15 +173,19 @@ namespace SolbeTec.Resources
 	[DataContract]
 	public class ResourceLocator
 	{
-		[IgnoreDataMember] private readonly IChangeable m_anchor;
+		[IgnoreDataMember] private IChangeable m_anchorObject;
 		[DataMember] private string m_path;
 		[DataMember] private bool m_anchored;
+		// A project resource anchor is saved by its name and found again in the current project when first asked for.
+		[DataMember] private string m_resource;
+		private IChangeable m_anchor => m_anchorObject ??= ProjectInfo.Current?.FindResourceByName(m_resource);
+		[OnSerializing] private void OnSaving(StreamingContext _context) => m_resource = m_anchor is ResourceBase r && r.project?.FindResourceByName(r.name) == r ? r.name : null;
 
 		public ResourceLocator() { }
 
 		public ResourceLocator(IChangeable _anchor, string _path, bool _anchored)
 		{
-			m_anchor = _anchor;
+			m_anchorObject = _anchor;
 			m_path = _path ?? string.Empty;
 			m_anchored = _anchored;
 		}

@@ -16,7 +16,8 @@ namespace SolbeTec.Tests.MiscPlugins
 	public class UndoHistoryTests
 	{
 		// Undo History (open_undo_history) lists a resource's rename; its undo button undoes it and redo redoes it;
-		// its save button writes the stack to the file the save dialog answers, and its load button reads it back.
+		// its save button writes the stack to the file the save dialog answers, and its load button reads it back
+		// pointing at the renamed script again.
 		[Fact]
 		public void UndoHistoryListsARenameUndoesRedoesSavesAndLoadsIt()
 		{
@@ -43,11 +44,16 @@ namespace SolbeTec.Tests.MiscPlugins
 					{
 						misc.Click(misc.Find<Button>("save_button"));
 						Assert.True(File.Exists(file));
-						// a second rename is listed beside the first; the stack read back holds the first alone
+						// a second rename is listed beside the first and undone; the stack read back holds the first alone,
+						// names its script and undoes it
 						script.name = "scr_again";
 						misc.Pump(() => Listed().Length == 2);
+						misc.Click(misc.Find<Button>("undo_button"));
 						misc.Click(misc.Find<Button>("load_button"));
 						misc.Pump(() => Listed().Length == 1);
+						Assert.Equal(new[] { "Modified name on scr_renamed" }, Listed());
+						misc.Click(misc.Find<Button>("undo_button"));
+						Assert.Equal("scr_player_move", script.name);
 					});
 				}
 				finally
