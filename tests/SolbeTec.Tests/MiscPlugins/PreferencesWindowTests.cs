@@ -173,6 +173,33 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Preferences › Text Editors › Code Editor: the Default text row shows its stored size; a size typed there and OK
+		// is saved in the text style the code editor reads
+		[Fact]
+		public void ASizeTypedIntoACodeEditorTextStyleRowIsSavedInTheStyle()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				const string key = "cloud.Text Editors.Code Editor.Colours.Default";
+				// IDE.Initialise's registration, fonts and shortcut manager (a text box asks it for the held keys)
+				PreferencesManager.Register(typeof(SolbeTec.TextEditor.Preferences.CodeEditorSettings));
+				global::Graphics.Text.HbFontManager.Initialize();
+				global::Graphics.Text.HbFontManager.SetDefaultFont(SolbeTec.IDE.DefaultFont);
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				PreferencesManager.Set(key + ".size", 13);
+				Command.execute("open_prefs_tree", key);
+				var labels = new List<GUIBase>();
+				misc.Pump(() => { labels.Clear(); misc.Find<Grid>("settings_content_grid")?.FindGadgets(ref labels, _g => (_g as Label)?.LocalisationCaption == "codeeditor_defaulttext"); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+				var size = labels[0].parent.FindGadget<NumericTextBox>("setting_size");
+				Assert.Equal("13", size.Text);
+				Type(misc, size, "15");
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				try { Assert.Equal(15, PreferencesManager.Get<SolbeTec.TextEditor.Preferences.TextStyle>(key).size); }
+				finally { PreferencesManager.Set(key + ".size", SolbeTec.TextEditor.Preferences.CodeEditorColours.DefaultCodeFontSize); }
+			});
+		}
+
 		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
 
 		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>
