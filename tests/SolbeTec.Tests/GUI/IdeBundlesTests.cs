@@ -291,5 +291,84 @@ namespace SolbeTec.Tests.GUI
 				window.Destroy();
 			}
 		}
+
+		// A window dragged by its title bar to the workspace's bottom edge docks in the bottom dock, and while it is held
+		// there the dock's highlight shows along that edge.
+		[Fact]
+		public void AWindowDraggedToTheBottomEdgeDocksThereShowingTheHighlightOnTheWay()
+		{
+			var manager = m_ide.Desk.Manager;
+			// as IDE.Initialise
+			DockManager.Initialise();
+			var window = new Window("Dock me", 300, 200, 240, 160, eWindowFlags.Default, null);
+			manager.AddWindow(window);
+			DockContainer bottom = m_ide.Details.DockMan.GetDock(eDockContainerType.eBottom);
+			rect drawn = null;
+			int alpha = 0;
+			RenderCallback highlight = (TimeSpan _dt, rect _area) =>
+			{
+				// the highlight's front band is the last rectangle the grid's pass draws (six vertices of x, y, colour)
+				var data = SolbeTec.Graphics.VertexManager.GetVertexData();
+				if (data.m_NumVerts < 6) return;
+				IntPtr v = data.m_pBuffer + (data.m_NumVerts - 6) * 12;
+				float F(int _at) => BitConverter.Int32BitsToSingle(System.Runtime.InteropServices.Marshal.ReadInt32(v, _at));
+				drawn = new rect(F(0), F(4), F(12), F(28), false);
+				alpha = (int)((uint)System.Runtime.InteropServices.Marshal.ReadInt32(v, 8) >> 24);
+			};
+			bottom.ParentGrid.OnPostRender.DoEveryTime(highlight);
+			try
+			{
+				// a new window settles over its first frames
+				m_ide.Layout();
+				m_ide.Layout();
+				rect title = window.WindowTitleBar.AbsoluteContentRect;
+				float edge = bottom.ParentGrid.AbsoluteContentRect.bottom, x = title.x + 20, y0 = title.y + title.h / 2;
+				uint sdlWindow = (uint)manager.GetDesktop(m_ide.Details.DesktopId).WindowDetails.WindowId;
+				foreach ((float y, eMouseButtons buttons) in new[] { (y0, eMouseButtons.None), (y0, eMouseButtons.Left), (y0 + 40, eMouseButtons.Left),
+					(edge - 10, eMouseButtons.Left), (edge - 10, eMouseButtons.Left), (edge - 10, eMouseButtons.None) })
+				{
+					if (buttons == eMouseButtons.None && y == edge - 10)
+					{
+						Assert.Equal(edge, drawn?.bottom);
+						Assert.True(drawn.h > 0 && drawn.w > 0 && alpha > 0, $"highlight {drawn} alpha {alpha}");
+					}
+					// SDL's motion and button on the desktop's window, then a frame of the main loop
+					var e = new SDL2.SDL.SDL_Event { type = SDL2.SDL.SDL_EventType.SDL_MOUSEMOTION };
+					e.motion.windowID = sdlWindow;
+					e.motion.x = (int)x;
+					e.motion.y = (int)y;
+					SDL2.SDL.SDL_PushEvent(ref e);
+					if (buttons != SolbeTec.Graphics.DesktopManager.MouseButtons)
+					{
+						e = new SDL2.SDL.SDL_Event { type = buttons == eMouseButtons.Left ? SDL2.SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN : SDL2.SDL.SDL_EventType.SDL_MOUSEBUTTONUP };
+						e.button.windowID = sdlWindow;
+						e.button.button = 1;
+						e.button.x = (int)x;
+						e.button.y = (int)y;
+						SDL2.SDL.SDL_PushEvent(ref e);
+					}
+					global::Core.CoreOS.System.SystemPlatform.Update();
+					manager.DispatchEvents();
+					manager.PreProcess(TimeSpan.FromMilliseconds(100));
+					m_ide.Layout();
+					var desktop = manager.GetDesktop(m_ide.Details.DesktopId);
+					desktop.BeginFrame();
+					manager.Render(TimeSpan.FromMilliseconds(100));
+					desktop.EndFrame();
+				}
+				Assert.Same(bottom, manager.FindContainingDock(window, out _, out _, out _));
+			}
+			finally
+			{
+				bottom.ParentGrid.OnPostRender.Remove(highlight);
+				if (manager.FindContainingDock(window, out int tab, out _, out _) is DockContainer dock)
+				{
+					dock.CloseTab(tab);
+					dock.Hide();
+				}
+				else
+					manager.RemoveWindow(window);
+			}
+		}
 	}
 }

@@ -15,7 +15,8 @@ namespace SolbeTec.GUI.Gadgets
         private static readonly List<FloatingDock> ms_floatingDocks = new List<FloatingDock>();
 
         /// <summary>
-        /// The dock that a tab being dragged would drop into, or null.
+        /// The dock that a window being dragged would drop into this frame, or null. Each frame's
+        /// pre-process clears it, so the docks claim it afresh.
         /// </summary>
         public static DockContainer DockTargetGadget { get; set; }
 
@@ -36,6 +37,12 @@ namespace SolbeTec.GUI.Gadgets
         public static void Initialise()
         {
             FloatingDock.StaticInit();
+            WindowManager.OnPreProcess.DoEveryTime(ClearDockTarget);
+        }
+
+        private static void ClearDockTarget(System.TimeSpan _delta)
+        {
+            DockTargetGadget = null;
         }
 
         //---------------------------------------------------------------------------
