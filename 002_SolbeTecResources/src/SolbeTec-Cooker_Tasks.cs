@@ -119,7 +119,7 @@ namespace SolbeTec.Resources
 
     [System.Runtime.Serialization.DataContract]
     [InspectableLayout(FillLayout = true)]
-    public class GMShader : ResourceBase
+    public class GMShader : ResourceBase, IProvideText
     {
         /// <summary>A shader source file the code editor opens by its path (not a resource of the project).</summary>
         public class GMShader_FilesystemLink : ResourceBase
@@ -144,8 +144,18 @@ namespace SolbeTec.Resources
         public string VertexShaderPath => FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), GetDirectory(), GetVertexShader());
         [Inspectable("GMShader_FragmentShaderPath", CustomLayout = "Inspector_DocPreview", AllowCoalesce = false)]
         public string FragmentShaderPath => FileIO.PathCombine(FileIO.FolderName(ProjectInfo.GetProjectPath(project)), GetDirectory(), GetFragmentShader());
-        /// <summary>The vertex then the fragment source.</summary>
-        public IReadOnlyList<DocumentLink> DocumentLinks => new[] { new DocumentLink(this, () => VertexShaderPath, "GMShader_VertexShaderPath", null, false, null), new DocumentLink(this, () => FragmentShaderPath, "GMShader_FragmentShaderPath", null, false, null) };
+        /// <summary>The vertex then the fragment source, each on a link of its file owned by the shader (the code editor keeps a document per link resource).</summary>
+        public IReadOnlyList<DocumentLink> DocumentLinks => new[] { Link(ref m_vertexLink, () => VertexShaderPath, "GMShader_VertexShaderPath"), Link(ref m_fragmentLink, () => FragmentShaderPath, "GMShader_FragmentShaderPath") };
+        private GMShader_FilesystemLink m_vertexLink, m_fragmentLink;
+        private DocumentLink Link(ref GMShader_FilesystemLink _link, Func<string> _path, string _name)
+        {
+            (_link ??= new GMShader_FilesystemLink { Owner = this }).Path = _path();
+            return new DocumentLink(_link, _path, _name, Array.Empty<object>(), false, null);
+        }
+        public string? CreateNewDocumentCommand => null;
+        public string? DeleteDocumentCommand => null;
+        public string? DocumentContextMenuCommand => null;
+        public string? DocumentLinksSourceProperty => null;
         public override List<string> GetAllFilePaths()
         {
             List<string> files = new List<string>()

@@ -270,7 +270,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             m_ide.WindowManager.AddChainLink(_chainLinkFrom, win);
             //add verts and pix tabs
             DocumentTabItem[] tabs2 = win.AddShaderTabs(_shader);
-            tabs2[0].TabControlGadget.ActivateTab(tabs2[0]);
+            tabs2[0]?.TabControlGadget.ActivateTab(tabs2[0]);
             return win;
         }
 

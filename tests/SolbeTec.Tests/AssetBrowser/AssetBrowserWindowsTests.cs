@@ -244,50 +244,148 @@ namespace SolbeTec.Tests.AssetBrowser
 			}, () => new IdeProject(_spriteLayer: !_spine, _spine: _spine), ("MiscPlugins", "MiscPlugins"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
-		// a shader double-clicked in the browser (its asset type's editor command, as the misc plugin registers them as the
-		// IDE loads) opens its vertex and fragment tabs in code editor 1 (as the user's preferences load it); a line typed in
-		// the fragment tab is in the .fsh after Ctrl+S, the .vsh as it was
-		[Fact]
-		public void AShaderDoubleClickedOpensItsTabsAndALineTypedInItsFragmentTabIsSavedByCtrlS()
+		/// <summary>The browser over a project holding a shader, with the misc plugin (whose module answers its editor command);
+		/// the modules the plugin started go after the test.</summary>
+		private static void ShaderBrowser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
 		{
 			// the file dialogs Program.Main registers for Linux (the plugin's program-flow module takes them)
 			global::Core.CoreOS.FileAPI.NativeFileAPI.OpenFileDialog ??= new global::Core.CoreOS.FileAPI.OpenFileDialog_Linux();
 			global::Core.CoreOS.FileAPI.NativeFileAPI.SaveFileDialog ??= new global::Core.CoreOS.FileAPI.SaveFileDialog_Linux();
 			Browser((desk, module, project, frame) =>
 			{
-				using var editor = new SolbeTec.Tests.TextEditor.CodeEditor1(desk, null, null, project);
-				// the start page the plugin opened over the desktop closes as the IDE begins to open a project; the asset
-				// types the plugin registers, again over the scan the test's project load made after it
-				global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
-				Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
-				frame();
-				var shader = (GMShader)project.Project.FindResourceByName("sh_tint", typeof(GMShader));
-				var row = Row(module, shader, frame);
-				desk.Click(row);
-				desk.Click(row);
-				try
-				{
-					// the vertex tab, and the fragment tab (clicked, then its editor), each on its file
-					var vertex = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.VertexShader));
-					var fragment = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.FragmentShader));
-					Assert.Equal((IdeProject.VertexCode, IdeProject.FragmentCode), (vertex.GetDocument().GetDocument().GetText(), fragment.GetDocument().GetDocument().GetText()));
-					Click(desk, () => fragment);
-					Click(desk, () => fragment.TabPanel);
-					SdlKeys.Type("// tint");
-					SdlKeys.Press(Key.Enter, Scancode.Return);
-					// (the editor takes its keys at the frame's input step)
-					desk.Manager.PostInput();
-					SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
-					string dir = Path.Combine(project.Dir, "shaders", "sh_tint");
-					Assert.Equal("// tint\n" + IdeProject.FragmentCode, File.ReadAllText(Path.Combine(dir, "sh_tint.fsh")));
-					Assert.Equal(IdeProject.VertexCode, File.ReadAllText(Path.Combine(dir, "sh_tint.vsh")));
-				}
+				try { _test(desk, module, project, frame); }
 				finally
 				{
 					foreach (var misc in PluginManager.ResourceEditorManager.ActiveModules.Keys.Where(_m => _m.GetType().Assembly.GetName().Name == "MiscPlugins").ToList())
 						PluginManager.ResourceEditorManager.DeactivateModule(misc.GetType(), misc);
 				}
 			}, () => new IdeProject(_shader: true), ("MiscPlugins", "MiscPlugins"));
+		}
+
+		/// <summary>The project's shader double-clicked in the browser (its asset type's editor command, as the misc plugin
+		/// registers them as the IDE loads).</summary>
+		private static GMShader DoubleClickShader(GuiDesk _desk, dynamic _module, IdeProject _project, Action _frame)
+		{
+			// the start page the plugin opened over the desktop closes as the IDE begins to open a project; the asset
+			// types the plugin registers, again over the scan the test's project load made after it
+			global::SolbeTec.IDE.OnProjectLoadBegun.Throw();
+			Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
+			_frame();
+			var shader = (GMShader)_project.Project.FindResourceByName("sh_tint", typeof(GMShader));
+			var row = Row(_module, shader, _frame);
+			_desk.Click(row);
+			_desk.Click(row);
+			return shader;
+		}
+
+		// a shader double-clicked in the browser opens its vertex and fragment tabs in code editor 1 (as the user's
+		// preferences load it); a line typed in the fragment tab is in the .fsh after Ctrl+S, the .vsh as it was
+		[Fact]
+		public void AShaderDoubleClickedOpensItsTabsAndALineTypedInItsFragmentTabIsSavedByCtrlS()
+		{
+			ShaderBrowser((desk, module, project, frame) =>
+			{
+				using var editor = new SolbeTec.Tests.TextEditor.CodeEditor1(desk, null, null, project);
+				GMShader shader = DoubleClickShader(desk, module, project, frame);
+				// the vertex tab, and the fragment tab (clicked, then its editor), each on its file
+				var vertex = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.VertexShader));
+				var fragment = Assert.IsType<TextDocumentTabItem>(DocumentTabItem.FindDocumentTab(shader, eDocumentType.FragmentShader));
+				Assert.Equal((IdeProject.VertexCode, IdeProject.FragmentCode), (vertex.GetDocument().GetDocument().GetText(), fragment.GetDocument().GetDocument().GetText()));
+				Click(desk, () => fragment);
+				Click(desk, () => fragment.TabPanel);
+				TypeAndSave(project);
+			});
+		}
+
+		/// <summary>A line typed where the focus is (the editor takes its keys at the frame's input step), then Ctrl+S: the
+		/// shader's .fsh holds the line, its .vsh is as it was.</summary>
+		private static void TypeAndSave(IdeProject _project)
+		{
+			SdlKeys.Type("// tint");
+			SdlKeys.Press(Key.Enter, Scancode.Return);
+			global::SolbeTec.IDE.WindowManager.PostInput();
+			SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+			string dir = Path.Combine(_project.Dir, "shaders", "sh_tint");
+			Assert.Equal("// tint\n" + IdeProject.FragmentCode, File.ReadAllText(Path.Combine(dir, "sh_tint.fsh")));
+			Assert.Equal(IdeProject.VertexCode, File.ReadAllText(Path.Combine(dir, "sh_tint.vsh")));
+		}
+
+		// with code editor 2 on (its preference read at start), a double-clicked shader opens in its tab on the shader,
+		// which holds both files, and no code editor 1 tab; a line typed in the fragment's editor is saved by Ctrl+S
+		[Fact]
+		public void WithCodeEditor2OnAShaderDoubleClickedOpensInItAndALineTypedInItsFragmentIsSavedByCtrlS()
+		{
+			ShaderBrowser((desk, module, project, frame) =>
+			{
+				// set up as at start, its grammars found beside the program (by the file system's tick); the grammars and the
+				// bookmark manager it adds go after the test (a later start of the editor adds its own)
+				var grammars = (List<SolbeTec.TextEditor2.TextMate.TextMateGrammar>)typeof(SolbeTec.TextEditor2.TextMate.TextMateGrammarManager).GetField("grammars", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				var made = typeof(SolbeTec.Plugins.ScriptEditor2.BookmarkManager).GetField("ms_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+				(int grammarCount, object madeBefore) = (grammars.Count, made.GetValue(null));
+				string cwd = Directory.GetCurrentDirectory();
+				Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+				SolbeTec.Tests.TextEditor.CodeEditor2Tests.SetUpCodeEditor(project.Dir);
+				System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return SolbeTec.TextEditor2.TextMate.TextMateGrammarManager.Empty != null; }, TimeSpan.FromSeconds(10));
+				Directory.SetCurrentDirectory(cwd);
+				var options = SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.Options;
+				(bool enabled, var save, var bookmarks, var scrollBar) = (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled, SaveHelper.SaveCodeCallback, global::SolbeTec.IDE.BookmarkManager, options.VerticalScrollBarMode);
+				// its scroll bar a plain bar, as the user may set it (the minimap draws into a frame the tests lack)
+				options.VerticalScrollBarMode = SolbeTec.TextEditor2.eScrollBarMode.Bar;
+				// as its start turns it on: its documents saved by the save, its bookmarks kept as ide_loaded makes them
+				SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled = true;
+				SaveHelper.SaveCodeCallback = SolbeTec.TextEditor2.DocumentManager.SaveCodeFile;
+				SolbeTec.Tests.TextEditor.CodeEditor2Tests.InstallBookmarkManager(desk);
+				// the IDE's workspace, which editor windows open in
+				desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+				GUIBase window = null;
+				try
+				{
+					GMShader shader = DoubleClickShader(desk, module, project, frame);
+					Assert.Empty(DocumentTabItem.FindAllDocumentTabs(shader));
+					var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(shader));
+					window = tab.GetParentWindow();
+					var panels = new List<GUIBase>();
+					tab.TabPanel.FindGadgets(ref panels, _g => _g is SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel);
+					// the fragment's editor (below the vertex's in the window) given the focus, as a click on it gives it
+					desk.Manager.SetFocus(panels.Cast<SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel>().Single(_p => _p.Document.Lines.ToString() == IdeProject.FragmentCode), true);
+					TypeAndSave(project);
+				}
+				finally
+				{
+					window?.Destroy();
+					(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled, SaveHelper.SaveCodeCallback, global::SolbeTec.IDE.BookmarkManager, options.VerticalScrollBarMode) = (enabled, save, bookmarks, scrollBar);
+					grammars.RemoveRange(grammarCount, grammars.Count - grammarCount);
+					made.SetValue(null, madeBefore);
+				}
+			});
+		}
+
+		// a shader open in its tabs dragged (as the browser's row carries it) onto their window: its fragment tab is brought, no tab added
+		[Fact]
+		public void AnOpenShaderDroppedOnItsWindowAddsNoTabs()
+		{
+			ShaderBrowser((desk, module, project, frame) =>
+			{
+				using var editor = new SolbeTec.Tests.TextEditor.CodeEditor1(desk, null, null, project);
+				GMShader shader = DoubleClickShader(desk, module, project, frame);
+				var vertex = DocumentTabItem.FindDocumentTab(shader, eDocumentType.VertexShader);
+				var fragment = DocumentTabItem.FindDocumentTab(shader, eDocumentType.FragmentShader);
+				vertex.ActivateTab();
+				// the shader carried as the browser's row carries it (DragTag), dragged over the whole desktop (the window
+				// reaches past the desk's 320x240) onto the vertex tab's editor
+				GUIBase carrier = desk.Window(null, 16, 16);
+				carrier.Tag = shader;
+				carrier.AllowDrag = true;
+				desk.Manager.UpdateLayout(1024, 768);
+				rect to = vertex.TabPanel.AbsoluteContentRect;
+				foreach ((float x, float y, eMouseButtons buttons) in new[] { (8f, 8f, eMouseButtons.None), (8f, 8f, eMouseButtons.Left), (to.x + 10, to.y + 10, eMouseButtons.Left), (to.x + 10, to.y + 10, eMouseButtons.None) })
+				{
+					desk.Manager.HandleMouse((int)x, (int)y, buttons);
+					desk.Manager.UpdateLayout(1024, 768);
+				}
+				Assert.Equal(new[] { vertex, fragment }, DocumentTabItem.FindAllDocumentTabs(shader).OrderBy(_t => _t == fragment).ToArray());
+				Assert.Same(fragment, fragment.TabControlGadget.ActiveTab);
+			});
 		}
 
 		[Fact]

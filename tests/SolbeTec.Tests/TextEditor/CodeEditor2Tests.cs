@@ -54,7 +54,7 @@ namespace SolbeTec.Tests.TextEditor
 		}
 
 		/// <summary>The bookmark module, as the resource editor manager installs it when ScriptEditor2 makes it.</summary>
-		private static SolbeTec.Plugins.ScriptEditor2.BookmarkManager InstallBookmarkManager(GuiDesk _desk)
+		internal static SolbeTec.Plugins.ScriptEditor2.BookmarkManager InstallBookmarkManager(GuiDesk _desk)
 		{
 			var bookmarks = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
 			bookmarks.Initialise(new ModulePackage(new SolbeTec.GUI.WindowInterface(_desk.Manager, bookmarks), Array.Empty<object>()));

@@ -478,7 +478,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
         {
             List<SolbeTec.Resources.ResourceBase> resourceList = GetValidResourceList(_gadgets);
             int targetCol = GetColumnIndex(WindowManager.MouseX, WindowManager.MouseY);
-            DocumentTabItem tabToFocus = null;
+            TabItem tabToFocus = null;
             bool bOpenedNewGmObject = false;
 
             foreach (SolbeTec.Resources.ResourceBase res in resourceList)
@@ -500,8 +500,9 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 }
                 else if (res_shader != null)
                 {
-                    DocumentTabItem fragTab = FindDocumentTab(res_shader, eDocumentType.FragmentShader, targetCol);
-                    DocumentTabItem vertTab = FindDocumentTab(res_shader, eDocumentType.VertexShader, targetCol);
+                    // the shader's text tabs (AddShaderTabs makes first-set tabs)
+                    Documents.DocumentTabItem fragTab = FindDocumentTab(res_shader, Documents.eDocumentType.FragmentShader, targetCol);
+                    Documents.DocumentTabItem vertTab = FindDocumentTab(res_shader, Documents.eDocumentType.VertexShader, targetCol);
                     if (fragTab != null && vertTab != null)
                     {
                         tabToFocus = fragTab;
@@ -1161,6 +1162,12 @@ namespace SolbeTec.GUI.Gadgets.Documents2
             }
 
             TabControl tabCon = GetTabControl(_targetColumn);
+            // with code editor 2 on, its tab on the shader holds both files, as a script's (AddScriptTab); no first-set tabs
+            if (tabCon != null && TextEditor2.TextEditorPanel.IsEnabled)
+            {
+                tabCon.OpenDocumentTab2(_shader).HelpTag = "shaders_editor";
+                return new Documents.DocumentTabItem[2];
+            }
             if (tabCon != null)
             {
                 Documents.DocumentTabItem vertTab = null;
