@@ -1411,7 +1411,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		/// <summary>
 		/// The factory is tried first (not for an enum property's ENUM row naming no options and asking
-		/// for no list, which is the layout's drop-down, not the radio group). Otherwise the layout named
+		/// for no list, which is the layout's drop-down, not the radio group, nor for a font row holding a
+		/// font name, which is the layout's drop-down of families). Otherwise the layout named
 		/// "settings_layout_&lt;TYPE&gt;" is built, with an ENUM suffix for list or drop-down. BINARY prefs with no factory gadget
 		/// return null and show nothing. Every other failure throws SettingsTreeException with the
 		/// reason.
@@ -1423,7 +1424,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 			if (attributes == null) return null;
 
 			bool enumList = attributes.GadgetType == ePrefType.Enum && attributes.ReturnType is { IsEnum: true } && attributes.parameters?.OfType<string>().Any() != true && attributes.parameters?.FirstOrDefault() is not true;
-			var gadget = enumList ? null : SettingsGadgetFactory.CreateGadget(OptionsId, _pref, SetApply, ForceSave) as GUIBase;
+			bool fontName = attributes.GadgetType == ePrefType.font && attributes.ReturnType == typeof(string);
+			var gadget = enumList || fontName ? null : SettingsGadgetFactory.CreateGadget(OptionsId, _pref, SetApply, ForceSave) as GUIBase;
 			if (gadget != null)
 			{
 				var entry = new SettingsEntry(_pref, attributes, gadget);

@@ -200,6 +200,40 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Preferences › General Settings › Output Windows: the Source Control window's font row shows the stored font name; another
+		// family picked in its drop-down by clicks and OK is saved as that name
+		[Fact]
+		public void AFontPickedInAnOutputWindowsFontRowIsSavedAsItsName()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				const string key = "cloud.General Settings.Output Windows.Source Control.fontname";
+				// IDE.Initialise's fonts
+				global::Graphics.Text.HbFontManager.Initialize();
+				global::Graphics.Text.HbFontManager.SetDefaultFont(SolbeTec.IDE.DefaultFont);
+				string[] families = SolbeTec.Graphics.FontManager.GetFontFamilyNames().Take(2).ToArray();
+				PreferencesManager.Set(key, families[0]);
+				Command.execute("open_prefs_tree", key);
+				// (the Source Control style's rows, the page's first, follow its name)
+				ComboBox combo = null;
+				misc.Pump(() => { var rows = new List<GUIBase>(); misc.Find<Grid>("settings_content_grid")?.FindGadgets(ref rows, _g => _g is ComboBox || (_g as Label)?.LocalisationCaption == "Source Control"); return (combo = rows.SkipWhile(_g => _g is not Label).OfType<ComboBox>().FirstOrDefault()) != null; });
+				Assert.Equal(families[0], combo.ValueToString());
+				// (the window eased into place: the popup closes when its combo moves)
+				float y = float.NaN;
+				misc.Pump(() => { float was = y; y = combo.AbsoluteContentRect.y; return was == y; });
+				misc.Click(combo);
+				misc.Pump(() => combo.ListVisible);
+				misc.Click(combo.SelectionListBox.Items.Single(_i => (_i as Label)?.Caption == families[1]));
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				try
+				{
+					Assert.Equal(families[1], PreferencesManager.GetSetting<object>(key));
+					Assert.Equal(families[1], PreferencesManager.Get<SolbeTec.TextEditor.Preferences.TextStyle>("cloud.General Settings.Output Windows.Source Control").name);
+				}
+				finally { PreferencesManager.Set(key, SolbeTec.TextEditor.Preferences.CodeEditorColours.UseDefaultFont); }
+			});
+		}
+
 		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
 
 		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>
