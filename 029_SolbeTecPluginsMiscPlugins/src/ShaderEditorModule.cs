@@ -146,6 +146,14 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         DocumentWindow FindOrCreateShaderTabs(GMShader _shader, TabItem _workspace, out DocumentTabItem _focusTab)
         {
+            // with code editor 2 on, the shader's one tab (as a script's) is brought wherever it is open
+            var tab2 = SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindDocumentTab(_shader);
+            if (tab2 != null)
+            {
+                _focusTab = null;
+                tab2.ActivateTab();
+                return tab2.GetParentWindow() as DocumentWindow;
+            }
             IList<DocumentTabItem> vertTabs = DocumentTabItem.FindAllDocumentTabs(_shader, eDocumentType.VertexShader).ToList(); 
             IList<DocumentTabItem> pixTabs = DocumentTabItem.FindAllDocumentTabs(_shader, eDocumentType.FragmentShader).ToList();
 

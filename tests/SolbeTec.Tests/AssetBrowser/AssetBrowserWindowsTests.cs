@@ -310,10 +310,9 @@ namespace SolbeTec.Tests.AssetBrowser
 			Assert.Equal(IdeProject.VertexCode, File.ReadAllText(Path.Combine(dir, "sh_tint.vsh")));
 		}
 
-		// with code editor 2 on (its preference read at start), a double-clicked shader opens in its tab on the shader,
-		// which holds both files, and no code editor 1 tab; a line typed in the fragment's editor is saved by Ctrl+S
-		[Fact]
-		public void WithCodeEditor2OnAShaderDoubleClickedOpensInItAndALineTypedInItsFragmentIsSavedByCtrlS()
+		/// <summary>ShaderBrowser with code editor 2 on (its preference read at start) and the IDE's workspace open, then
+		/// _test(desk, module, project, frame); the windows of the shader's tabs and what the editor's start made go after.</summary>
+		private static void CodeEditor2ShaderBrowser(Action<GuiDesk, dynamic, IdeProject, Action> _test)
 		{
 			ShaderBrowser((desk, module, project, frame) =>
 			{
@@ -337,26 +336,52 @@ namespace SolbeTec.Tests.AssetBrowser
 				SolbeTec.Tests.TextEditor.CodeEditor2Tests.InstallBookmarkManager(desk);
 				// the IDE's workspace, which editor windows open in
 				desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
-				GUIBase window = null;
-				try
-				{
-					GMShader shader = DoubleClickShader(desk, module, project, frame);
-					Assert.Empty(DocumentTabItem.FindAllDocumentTabs(shader));
-					var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(shader));
-					window = tab.GetParentWindow();
-					var panels = new List<GUIBase>();
-					tab.TabPanel.FindGadgets(ref panels, _g => _g is SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel);
-					// the fragment's editor (below the vertex's in the window) given the focus, as a click on it gives it
-					desk.Manager.SetFocus(panels.Cast<SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel>().Single(_p => _p.Document.Lines.ToString() == IdeProject.FragmentCode), true);
-					TypeAndSave(project);
-				}
+				try { _test(desk, module, project, frame); }
 				finally
 				{
-					window?.Destroy();
+					// the frame's post-layout step, which runs the editors' pending refreshes (else a later test's frame runs them)
+					desk.Manager.PostLayout();
+					foreach (GUIBase window in SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(project.Project.FindResourceByName("sh_tint", typeof(GMShader))).Select(_t => _t.GetParentWindow()).Distinct().ToList())
+						window?.Destroy();
 					(SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled, SaveHelper.SaveCodeCallback, global::SolbeTec.IDE.BookmarkManager, options.VerticalScrollBarMode) = (enabled, save, bookmarks, scrollBar);
 					grammars.RemoveRange(grammarCount, grammars.Count - grammarCount);
 					made.SetValue(null, madeBefore);
 				}
+			});
+		}
+
+		// with code editor 2 on, a double-clicked shader opens in its tab on the shader, which holds both files, and no
+		// code editor 1 tab; a line typed in the fragment's editor is saved by Ctrl+S
+		[Fact]
+		public void WithCodeEditor2OnAShaderDoubleClickedOpensInItAndALineTypedInItsFragmentIsSavedByCtrlS()
+		{
+			CodeEditor2ShaderBrowser((desk, module, project, frame) =>
+			{
+				GMShader shader = DoubleClickShader(desk, module, project, frame);
+				Assert.Empty(DocumentTabItem.FindAllDocumentTabs(shader));
+				var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(shader));
+				var panels = new List<GUIBase>();
+				tab.TabPanel.FindGadgets(ref panels, _g => _g is SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel);
+				// the fragment's editor (below the vertex's in the window) given the focus, as a click on it gives it
+				desk.Manager.SetFocus(panels.Cast<SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel>().Single(_p => _p.Document.Lines.ToString() == IdeProject.FragmentCode), true);
+				TypeAndSave(project);
+			});
+		}
+
+		// with code editor 2 on, a shader open in its tab double-clicked again in the browser brings that tab: no second one
+		[Fact]
+		public void WithCodeEditor2OnAnOpenShaderDoubleClickedAgainKeepsItsOneTab()
+		{
+			CodeEditor2ShaderBrowser((desk, module, project, frame) =>
+			{
+				GMShader shader = DoubleClickShader(desk, module, project, frame);
+				var tab = Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(shader));
+				// the browser brought back over the workspace (as a click on it brings it), its row double-clicked again
+				desk.Manager.SetFocus((GUIBase)module.Window);
+				GUIBase row = Row(module, shader, frame);
+				desk.Click(row);
+				desk.Click(row);
+				Assert.Same(tab, Assert.Single(SolbeTec.GUI.Gadgets.Documents2.DocumentTabItem.FindAllDocumentTabs(shader)));
 			});
 		}
 
