@@ -418,7 +418,7 @@ namespace SolbeTec.Resources
 			}
 		}
 
-		public virtual void AddedToProject(GMProject _project) { }
+		public virtual void AddedToProject(GMProject _project) => adapter<ResourceAdapter>()?.AddedToProject(_project);
 		#endregion
 
 		#region Lifetime

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
@@ -21,6 +22,18 @@ namespace SolbeTec.Tests.Editors
 	public class FontEditorTests
 	{
 		private static GUIBase Opened(GuiDesk _desk) => _desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow();
+
+		// a click with frames of the main loop after each move
+		private static void Click(GuiDesk _desk, GUIBase _gadget)
+		{
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				_desk.Manager.UpdateLayout(1024, 768);
+				_desk.Manager.PostLayout();
+				rect r = _gadget.AbsoluteContentRect;
+				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+			}
+		}
 
 		[Fact]
 		public void ASizeAndARangeAreChangedInTheEditor()
@@ -78,22 +91,38 @@ namespace SolbeTec.Tests.Editors
 				var editor = (Window)Opened(desk);
 				// (on the desktop: the test's IDE has no workspace)
 				desk.Manager.AddWindow(editor);
-				// a click with frames of the main loop after each move
-				void Click(GUIBase _gadget)
-				{
-					foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
-					{
-						desk.Manager.UpdateLayout(1024, 768);
-						desk.Manager.PostLayout();
-						rect r = _gadget.AbsoluteContentRect;
-						desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
-					}
-				}
-				Click(editor.FindGadget<ListBox>("font_ranges").Items[1]);
-				Click(editor.FindGadget<Button>("font_del_range"));
+				Click(desk, editor.FindGadget<ListBox>("font_ranges").Items[1]);
+				Click(desk, editor.FindGadget<Button>("font_del_range"));
 				Assert.Equal(new[] { first }, font.ranges);
 				editor.Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
+		}
+
+		// A font made new in the project, as the asset browser makes one, saved with the project (which makes its folder):
+		// the editor's Regenerate button, clicked by mouse, writes its texture page
+		[Fact]
+		public void ANewFontsRegenerateButtonWritesItsTexturePage()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				// the misc plugin's "ide_loaded" handler, which attaches the meta data new-resource creation reads
+				Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "scan for resources").method.Call();
+				var font = (GMFont)ResourcesHelper.CreateNewResource(typeof(GMFont), "fnt_new", null, false);
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				Command.execute("open_font_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { font });
+				var editor = (Window)Opened(desk);
+				desk.Manager.AddWindow(editor);
+				FieldInfo mainThread = typeof(SolbeTec.IDE).GetField("MainThreadId", BindingFlags.NonPublic | BindingFlags.Static);
+				object started = mainThread.GetValue(null);
+				mainThread.SetValue(null, Environment.CurrentManagedThreadId);
+				try { Click(desk, editor.FindGadget<Button>("font_regenerate")); }
+				finally { mainThread.SetValue(null, started); }
+				Assert.True(File.Exists(Path.Combine(project.Dir, "fonts", "fnt_new", "fnt_new.png")));
+				editor.Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"), ("MiscPlugins", "MiscPlugins"));
 		}
 	}
 }
