@@ -23,15 +23,23 @@ namespace SolbeTec.Tests.Editors
 	{
 		private static GUIBase Opened(GuiDesk _desk) => _desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow();
 
-		// a click with frames of the main loop after each move
+		// a click, once the gadget has stopped moving (a new window eases into place), with frames of the main loop after each move
 		private static void Click(GuiDesk _desk, GUIBase _gadget)
 		{
-			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			void Frame()
 			{
+				_desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
 				_desk.Manager.UpdateLayout(1024, 768);
 				_desk.Manager.PostLayout();
+				_desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+			}
+			for (float y = float.NaN; y != _gadget.AbsoluteContentRect.y; Frame())
+				y = _gadget.AbsoluteContentRect.y;
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
 				rect r = _gadget.AbsoluteContentRect;
 				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+				Frame();
 			}
 		}
 
@@ -123,6 +131,31 @@ namespace SolbeTec.Tests.Editors
 				Assert.True(File.Exists(Path.Combine(project.Dir, "fonts", "fnt_new", "fnt_new.png")));
 				editor.Close(eWindowCloseReason.Cancel);
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"), ("MiscPlugins", "MiscPlugins"));
+		}
+
+		// The editor's Options button opens its options window, where a hinting is picked from its list by mouse: the font's
+		[Fact]
+		public void AHintingPickedInTheOptionsWindowIsTheFonts()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject(_font: true);
+				var font = (GMFont)project.Project.FindResourceByName("fnt_main");
+				Command.execute("open_font_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { font });
+				var editor = (Window)Opened(desk);
+				desk.Manager.AddWindow(editor);
+				Click(desk, editor.FindGadget<Button>("font_options"));
+				var options = (Window)Opened(desk);
+				desk.Manager.AddWindow(options);
+				var hinting = options.FindGadget<ComboBox>("combo_hinting");
+				Click(desk, hinting);
+				Click(desk, hinting.SelectionListBox.Items.Single(_i => (_i as Label)?.Caption == "Light"));
+				Assert.Equal(eFontHinting.Light, font.hinting);
+				options.Close(eWindowCloseReason.Cancel);
+				editor.Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("FontEditor", "FontEditor"));
 		}
 	}
 }
