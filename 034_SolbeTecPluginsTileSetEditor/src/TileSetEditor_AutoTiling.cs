@@ -578,12 +578,12 @@ namespace SolbeTec.Plugins.TileSetEditor
                 {
                     // The largest scroll is the content width minus the page width plus the
                     // vertical bar thickness. For example, 600 - 400 + 16 = 216.
-                    newScrollVal = MathHelper.Clamp(_scrollValue, 0.0f, contentArea.w - m_autotilePanArea.HorizontalPageSize + m_horizontalScrollBarAdjustAmount);
+                    newScrollVal = MathHelper.Clamp(_scrollValue, 0.0f, Math.Max(0.0f, contentArea.w - m_autotilePanArea.HorizontalPageSize + m_horizontalScrollBarAdjustAmount));
                 }
                 // clamp the vertical scroll value
                 else if (_scrollDirection == eGUIDirection.Vertical)
                 {
-                    newScrollVal = MathHelper.Clamp(_scrollValue, 0.0f, contentArea.h - m_autotilePanArea.VerticalPageSize + m_verticalScrollBarAdjustAmount);
+                    newScrollVal = MathHelper.Clamp(_scrollValue, 0.0f, Math.Max(0.0f, contentArea.h - m_autotilePanArea.VerticalPageSize + m_verticalScrollBarAdjustAmount));
                  }
                 // The pan area is rescrolled only when the value had to be clamped.
                 if (_scrollValue != newScrollVal)

@@ -91,5 +91,105 @@ namespace SolbeTec.Tests.Editors
 				SolbeTec.GUI.Layout.LayoutManager.UnregisterLayoutFile(items);
 			});
 		}
+			/// <summary>
+		/// The tile set editor opened on the test project's ts_tiles as the asset browser opens it, with the
+		/// undo context the IDE gives the focused editor; _test gets its main window and the tile set.
+		/// </summary>
+		private static void InEditor(GuiDesk _desk, System.Action<IdeProject, Window, GMTileSet> _test)
+		{
+			EditorPlugin.Run(() =>
+			{
+				// the splash screen's "ide_loaded", on which the editor registers its tools
+				SolbeTec.Graphics.DesktopPreferences.InitialisePreferences();
+				Command.execute("ide_loaded");
+				using var project = new IdeProject(_tileSet: true);
+				var tileSet = (GMTileSet)project.Project.FindResourceByName("ts_tiles");
+				string items = System.IO.Path.Combine(SolbeTec.Tests.CorePluginsTests.PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "ImageEditor.xml");
+				SolbeTec.GUI.Layout.LayoutManager.RegisterLayoutFile(items);
+				SolbeTec.GUI.Styles.StyleManager.Load(System.IO.Path.Combine(SolbeTec.Tests.CorePluginsTests.PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "TileSetEditor.json")).wait();
+				try
+				{
+					Command.execute("open_tileset_editor", new List<ResourceBase> { tileSet }, null, null, null);
+					var main = Assert.IsType<Window>(_desk.Manager.ActiveWindow);
+					SolbeTec.Core.Utils.UndoManager.SetContext(System.Linq.Enumerable.First(PluginManager.ResourceEditorManager.ActiveModules.Keys, _m => _m.GetType().Name == "TileSetEditorModule"));
+					_desk.Manager.AddWindow(main);
+					_desk.Layout();
+					_test(project, main, tileSet);
+				}
+				finally
+				{
+					SolbeTec.Core.Utils.UndoManager.SetContext(null);
+					SolbeTec.GUI.Layout.LayoutManager.UnregisterLayoutFile(items);
+				}
+			});
+		}
+
+		/// <summary>The window _button of the main window opens, on the desk, placed so that _gadget's top left is at (40, 40) of the small desk.</summary>
+		private static Window OpenAt(GuiDesk _desk, Window _main, string _button, string _gadget)
+		{
+			_desk.Click(_main.FindGadget<Button>(_button, true));
+			var window = Assert.IsType<Window>(_desk.Manager.ActiveWindow);
+			Assert.NotSame(_main, window);
+			_desk.Manager.AddWindow(window);
+			_desk.Layout();
+			Show(_desk, window, window.FindGadget<GUIBase>(_gadget, true));
+			return window;
+		}
+
+		private static void Show(GuiDesk _desk, Window _window, GUIBase _gadget)
+		{
+			SolbeTec.Core.Utils.rect w = _window.AbsoluteContentRect, g = _gadget.AbsoluteContentRect;
+			_window.Left = GUIMeasurement.NativePixels(w.x - g.x + 40);
+			_window.Top = GUIMeasurement.NativePixels(w.y - g.y + 40);
+			_desk.Layout();
+		}
+
+		// The auto tile window opened from its button: the add button makes a full set, a click on its third
+		// slot picks it and a click on the second tile of the tile display puts that tile there; Ctrl+S writes
+		// it into the tile set's .yy.
+		[Fact]
+		public void AnAutoTileSetMadeByClicksInItsWindowIsSaved()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				// tiles 8 wide: the display (whose texture the desk never loads, 16 wide) holds two
+				tileSet.tileWidth = 8;
+				var window = OpenAt(desk, main, "tileset_autotile", "add_fullautotileset_button");
+				desk.Click(window.FindGadget<Button>("add_fullautotileset_button", true));
+				var set = Assert.Single(tileSet.autoTileSets);
+
+				// (the slots are 32 pixels and a 5 pixel border apart)
+				var list = window.FindGadget<StackPanel>("autotileset_list", true);
+				Show(desk, window, list);
+				desk.Click(list.AbsoluteContentRect.x + 2 * 37 + 16, list.AbsoluteContentRect.y + 16);
+				var display = window.FindGadget<GUIBase>("tile_display_panel", true);
+				Show(desk, window, display);
+				desk.Click(display.AbsoluteContentRect.x + 12, display.AbsoluteContentRect.y + 4);
+				Assert.Equal(new uint[] { 0, 0, 1, 0 }, set.tiles.GetRange(0, 4));
+
+				SolbeTec.Tests.MiscPlugins.ProjectLifeCycleTests.CtrlS();
+				var saved = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(project.Dir, "tilesets", "ts_tiles", "ts_tiles.yy")));
+				Assert.Equal(1, (int)saved["autoTileSets"][0]["tiles"][2]);
+			});
+		}
+
+		// The brush builder opened from its button shows its tools' buttons under its brush settings, inside the
+		// window; a click on the fill tool's picks it (the brush settings show its icon).
+		[Fact]
+		public void TheBrushBuildersFillToolButtonPicksTheFillTool()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				var window = OpenAt(desk, main, "tileset_scratchpad", "control_panel");
+				var fill = window.FindGadget<Button>("tile_fill", true);
+				Assert.True(window.AbsoluteContentRect.Contains(fill.AbsoluteContentRect));
+
+				desk.Click(fill);
+
+				Assert.Equal("room_tool_tile_fill", window.FindGadget<Image>("tool_display", true).StyleName);
+			});
+		}
 	}
 }
