@@ -124,6 +124,39 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// A tile set's two-field rows (tile size, offset, separation, output border) hold their number boxes
+		// where the mouse reaches them: a click on the offset's X box, 3 typed and Enter set its tilexoff.
+		[Fact]
+		public void AnOffsetTypedInATileSetsInspectorRowIsItsTileXOffset()
+		{
+			GMTileSet tileSet = null;
+			Inspect(_project => tileSet = new GMTileSet { name = "ts_ground" }, (ide, panel) =>
+			{
+				SolbeTec.GUI.Styles.StyleManager.Load(System.IO.Path.Combine(SolbeTec.Tests.CorePluginsTests.PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "Inspector.json")).wait();
+				var category = (InspectorCategoryPanel)Rows(panel, typeof(InspectorCategoryPanel)).Single();
+				PreferencesManager.Set("cloud.General Settings.Disable Animations", true);
+				try
+				{
+					ide.Click(category.HeaderLabel);
+				}
+				finally
+				{
+					PreferencesManager.Set("cloud.General Settings.Disable Animations", false);
+				}
+				// (the rows in the order of the model: tile size, offset, separation, output border; X then Y)
+				var offsetX = (NumericTextBox)Rows(panel, typeof(NumericTextBox))[2];
+				ide.Layout();
+				ide.Desk.Manager.PostInput();
+				ide.Click(offsetX);
+				SolbeTec.Tests.GUI.SdlKeys.Press(global::Core.CoreOS.Input.Key.A, global::Core.CoreOS.Input.Scancode.A, global::Core.CoreOS.Input.KeyModifiers.LeftControl);
+				SolbeTec.Tests.GUI.SdlKeys.Type("3");
+				ide.Desk.Manager.PostInput();
+				SolbeTec.Tests.GUI.SdlKeys.Press(global::Core.CoreOS.Input.Key.Enter, global::Core.CoreOS.Input.Scancode.Return);
+
+				Assert.Equal(3, tileSet.tilexoff);
+			});
+		}
+
 		// A sprite's rows (its size, its texture group) and a sound's (compression, rates, audio
 		// group) are built from the skin's layouts, none an error row.
 		[Fact]
