@@ -67,8 +67,8 @@ namespace SolbeTec.Tests.Editors
 							layouts.Add(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", part + ".xml"));
 							LayoutManager.RegisterLayoutFile(layouts[^1]);
 						}
-						// and the styles of the parts that have their own file
-						foreach ((string part, string style) in new[] { ("SoundEditor", "soundmixer_minimum_widths"), ("SequenceEditor", "sequence_translation_path"), ("Markdown", "markdown_panel_line") })
+						// and the styles of the parts that have their own file, and the IDE's (the canvases' tool widget)
+						foreach ((string part, string style) in new[] { ("SoundEditor", "soundmixer_minimum_widths"), ("SequenceEditor", "sequence_translation_path"), ("Markdown", "markdown_panel_line"), ("ide", "toolbar_widget") })
 							if (SolbeTec.GUI.Styles.StyleManager.GetStyleDictionary(style) == null)
 								SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", part + ".json")).wait();
 						_test();

@@ -1,3 +1,5 @@
+using System;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,6 +84,81 @@ namespace SolbeTec.Tests.Editors
 					Assert.InRange(path.points[i].x, clicked[i].Item1 - 16, clicked[i].Item1 + 16);
 					Assert.InRange(path.points[i].y, clicked[i].Item2 - 16, clicked[i].Item2 + 16);
 				}
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		/// <summary>_path opened in the editor, its window on a desktop of the IDE's size, after the frames it settles over; its canvas.</summary>
+		private static (Window, PathSplineEditor) OnDesktop(GuiDesk _desk, GMPath _path)
+		{
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+			global::SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "path editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+			Command.execute("open_path_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { _path });
+			var window = Assert.IsType<Window>(_desk.Manager.ActiveWindow ?? _desk.Manager.ActiveGadget?.GetParentWindow());
+			_desk.Manager.AddWindow(window);
+			var found = new List<GUIBase>();
+			window.FindGadgets(typeof(PathSplineEditor), found);
+			var watch = System.Diagnostics.Stopwatch.StartNew();
+			while (watch.ElapsedMilliseconds < 500)
+				Frame(_desk);
+			return (window, Assert.IsType<PathSplineEditor>(Assert.Single(found)));
+		}
+
+		/// <summary>A frame of the IDE's loop: queued work, pre-process, post-input, layout, post-layout.</summary>
+		private static void Frame(GuiDesk _desk)
+		{
+			_desk.Manager.Tick();
+			_desk.Manager.PreProcess(TimeSpan.FromMilliseconds(16));
+			_desk.Manager.PostInput();
+			_desk.Manager.UpdateLayout(1280, 800);
+			_desk.Manager.PostLayout();
+		}
+
+		/// <summary>A press and release of the left button near the top left of _gadget, a frame after each.</summary>
+		private static void Click(GuiDesk _desk, GUIBase _gadget)
+		{
+			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			{
+				rect r = _gadget.AbsoluteContentRect;
+				_desk.Manager.HandleMouse((int)r.x + 4, (int)r.y + 4, buttons);
+				Frame(_desk);
+			}
+		}
+
+		// The zoom widget's zoom-in button on the path's canvas, clicked, zooms the canvas in (its
+		// buttons stand in a row within the widget).
+		[Fact]
+		public void TheZoomWidgetsZoomInButtonClickedZoomsThePathsCanvasIn()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				var (window, spline) = OnDesktop(desk, new GMPath { name = "path_zoomed" });
+				float zoom = spline.Zoom;
+				Click(desk, spline.ZoomWidget.ZoomInButton);
+				Assert.True(spline.Zoom > zoom, $"{zoom} -> {spline.Zoom}");
+				window.Close(eWindowCloseReason.Cancel);
+			});
+		}
+
+		// The grid settings, opened from the zoom widget's grid drop-down: a width typed into them
+		// (clicked, typed, Enter) is the canvas's grid width.
+		[Fact]
+		public void AGridWidthTypedIntoTheGridSettingsIsThePathCanvasGrid()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				var (window, spline) = OnDesktop(desk, new GMPath { name = "path_grid" });
+				Click(desk, (GUIBase)spline.ZoomWidget.GridToggleButton.Tag);
+				Click(desk, spline.ZoomWidget.GridSettingsGadget.GridSizeX);
+				SdlKeys.Press(Key.A, Scancode.A, KeyModifiers.LeftControl);
+				SdlKeys.Type("16");
+				Frame(desk);
+				SdlKeys.Press(Key.Enter, Scancode.Return);
+				Frame(desk);
+				Assert.Equal(16, spline.GridX);
 				window.Close(eWindowCloseReason.Cancel);
 			});
 		}
