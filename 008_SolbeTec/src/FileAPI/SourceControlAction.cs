@@ -52,7 +52,11 @@ namespace SolbeTec.FileAPI
 		public void MoveFile(string _src, string _dest, bool _overwrite)
 		{
 			if (_overwrite)
+			{
+				// (the file system's move keeps an existing destination, so it goes first)
+				m_steps.Add((c, e) => File.Exists(MacroExpansion.Expand(_dest)) ? FileSystem.DeleteFile(_dest, c, e, 0, null) : Done(c));
 				m_steps.Add((c, e) => FileSystem.MoveFile(_src, _dest, c, e, 0, null));
+			}
 			else
 				m_steps.Add((c, e) => File.Exists(MacroExpansion.Expand(_dest)) ? Done(c) : FileSystem.MoveFile(_src, _dest, c, e, 0, null));
 		}

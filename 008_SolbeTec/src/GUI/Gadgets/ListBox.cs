@@ -235,6 +235,7 @@ namespace SolbeTec.GUI.Gadgets
         public static void ClearItemDelegates(GUIBase _item)
         {
             _item.OnMouseDown.ClearListeners();
+            _item.OnMouseUp.ClearListeners();
             _item.OnMouseLeftDoubleClick.ClearListeners();
             _item.OnEnter.ClearListeners();
             _item.OnLeave.ClearListeners();
@@ -261,6 +262,8 @@ namespace SolbeTec.GUI.Gadgets
                 SelectGadget(_item, _b);
             });
             _sub.OnMouseLeftDoubleClick.DoEveryTime((_x, _y, _b) => OnGadgetDoubleClicked.Throw(_item, GetListItemIndex(_item)));
+            // a release on the item is the list's (a right click opens the list's menu over it)
+            _sub.OnMouseUp.DoEveryTime(MouseUp);
             _sub.OnEnter.DoEveryTime((_x, _y, _b) => MouseOverGadget = _item);
             _sub.OnLeave.DoEveryTime((_x, _y, _b) =>
             {
@@ -332,6 +335,9 @@ namespace SolbeTec.GUI.Gadgets
         //---------------------------------------------------------------------------
         private void SelectGadget(GUIBase _item, eMouseButtons _buttons)
         {
+            // a right press on a picked item keeps the picks, so the list's menu acts on all of them (as a tree's)
+            if (_buttons.HasFlag(eMouseButtons.Right) && m_selections.Contains(_item))
+                return;
             if (MultiSelect && _buttons.HasFlag(eMouseButtons.ControlMod))
             {
                 if (m_selections.Remove(_item))
@@ -404,15 +410,24 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         //---------------------------------------------------------------------------
-        public void SelectListItem(int _index, bool _throw = true)
+        /// <summary>
+        /// With _single, the item at _index alone is picked (none at -1); else it is picked beside
+        /// those picked already (a select-all picks item by item).
+        /// </summary>
+        public void SelectListItem(int _index, bool _single = true)
         {
             var item = GetListItem(_index);
-            if (item != null)
-                SelectSingleGadget(item, _throw);
+            if (_single)
+                SelectSingleGadget(item);
+            else if (item != null && !m_selections.Contains(item))
+            {
+                m_selections.Add(item);
+                Selected(item);
+            }
         }
 
-        public void SelectFirstItem(bool _throw = true) => SelectListItem(0, _throw);
-        public void SelectLastItem(bool _throw = true) => SelectListItem(ItemCount - 1, _throw);
+        public void SelectFirstItem(bool _throw = true) => SelectSingleGadget(GetListItem(0), _throw);
+        public void SelectLastItem(bool _throw = true) => SelectSingleGadget(GetListItem(ItemCount - 1), _throw);
 
         public void SelectSingleListItem(string _caption)
         {

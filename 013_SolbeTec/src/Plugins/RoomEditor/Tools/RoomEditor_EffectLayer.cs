@@ -220,7 +220,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             // at once, so syncing the combo to the layer never records an undo step or rewrites
             // the effect.
             m_ignoreTypeChange = true;
-            m_typeCombo.SelectionListBox.SelectListItem(index, _throw: true);
+            m_typeCombo.SelectionListBox.SelectListItem(index, _single: true);
             RefreshPropsGadgets();
             m_ignoreTypeChange = false;
         }
@@ -360,7 +360,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 // The same guard applies here: the combo follows a change made elsewhere (for
                 // example by undo) without writing it back to the layer.
                 m_ignoreTypeChange = true;
-                m_typeCombo.SelectionListBox.SelectListItem(index, _throw: true);
+                m_typeCombo.SelectionListBox.SelectListItem(index, _single: true);
                 m_ignoreTypeChange = false;
                 // The rebuild is deferred rather than run now, because this handler can fire in
                 // the middle of another edit; several changes before the next post-input pass
