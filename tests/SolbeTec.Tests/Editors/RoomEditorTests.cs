@@ -429,6 +429,35 @@ namespace SolbeTec.Tests.Editors
 			}, _frame: true);
 		}
 
+		// A right click on the layer panel's empty foot opens its menu of labelled one-line entries; a click on the second,
+		// Add Background Layer, adds a background layer (not the first entry's instance layer) and closes the menu.
+		[Fact]
+		public void TheLayerPanelsMenuSecondEntryAddsABackgroundLayer()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				Command.execute("open_layer_view");
+				TreeView view = LayersView(_module);
+				WindowManager manager = SolbeTec.IDE.WindowManager;
+				for (int i = 0; i < 8; i++) { manager.UpdateLayout(1024, 768); manager.PostLayout(); }
+				rect r = view.AbsoluteContentRect;
+				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Right, eMouseButtons.None })
+				{
+					manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h - 4), buttons);
+					manager.UpdateLayout(1024, 768);
+					manager.PostLayout();
+				}
+				ContextMenu menu = manager.Desktops.SelectMany(_d => manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive);
+				MenuEntry[] entries = menu.Entries.ToArray();
+				Assert.Equal(new[] { "Add Instance Layer", "Add Background Layer" }, entries.Take(2).Select(_e => _e.LabelGadget?.Caption));
+				Assert.All(entries, _e => Assert.InRange(_e.AbsoluteContentRect.h, 1, 40));
+				int count = _room.layers.Count;
+				Click(entries[1]);
+				Assert.Equal((count + 1, typeof(GMRBackgroundLayer)), (_room.layers.Count, _room.layers[0].GetType()));
+				Assert.False(menu.IsActive);
+			}, _frame: true);
+		}
+
 		/// <summary>A press and release of the left button on the middle of _gadget, through the window manager.</summary>
 		internal static void Click(GUIBase _gadget)
 		{
