@@ -151,6 +151,34 @@ namespace SolbeTec.Tests.Editors
 			}, true);
 		}
 
+		// A right click on the layers panel's tree below its layer opens the layer menu; its Add layer entry adds a layer
+		// and closes the menu.
+		[Fact]
+		public void TheLayerMenusAddLayerEntryAddsALayer()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				KeyboardManager.Initialise();
+				WindowManager manager = desk.Manager;
+				for (int i = 0; i < 8; i++) { manager.UpdateLayout(1024, 768); manager.PostLayout(); }
+				TreeViewNode node = null;
+				TreeView.VisitNodes((TreeViewNode)editor.LayerView.m_tree.RootNode, _n => node ??= _n.Tag is GMImageLayer ? _n : null);
+				rect r = node.AbsoluteContentRect;
+				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Right, eMouseButtons.None })
+				{
+					manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h + 10), buttons);
+					manager.UpdateLayout(1024, 768);
+					manager.PreProcess(TimeSpan.FromMilliseconds(16));
+					manager.Process(TimeSpan.FromMilliseconds(16));
+				}
+				ContextMenu menu = manager.Desktops.SelectMany(_d => manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive);
+				int count = sprite.layers.Count;
+				RoomEditorTests.Click(menu.Entries.Single(_e => _e.LabelGadget?.Caption == "Add layer"));
+				Assert.Equal(count + 1, sprite.layers.Count);
+				Assert.False(menu.IsActive);
+			});
+		}
+
 		[Fact]
 		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
 		{
