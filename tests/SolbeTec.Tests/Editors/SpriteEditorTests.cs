@@ -36,8 +36,8 @@ namespace SolbeTec.Tests.Editors
 			return details.OnTopWindowList.Concat(details.WindowList).OfType<T>().Last(_d => !_d.Closing);
 		}
 
-		/// <summary>The sprite editor opened through its command on the project's sprite spr_enemy, on a desktop of its own.</summary>
-		private static void InSpriteEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic, Window> _test)
+		/// <summary>The sprite editor opened through its command on the project's sprite spr_enemy, on a desktop of its own (_chrome: a full desktop, its workspace holding the editor).</summary>
+		private static void InSpriteEditor(Action<GuiDesk, IdeProject, GMSprite, dynamic, Window> _test, bool _chrome = false)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -45,7 +45,10 @@ namespace SolbeTec.Tests.Editors
 			{
 				// the desktop the editor's dialogs open on
 				DesktopPreferences.InitialisePreferences();
-				int desktop = desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
+				int desktop = _chrome ? desk.Manager.AddDesktop(0, 0, 1024, 768, "sprite editor") : desk.Manager.AddDesktopEmpty(0, 0, 1024, 768, "sprite editor", WindowState.Normal, true).DesktopId;
+				// (with the chrome, a frame's post-layout gives its workspace, where the editor is laid out)
+				if (_chrome)
+					desk.Manager.PostLayout();
 				int master = global::SolbeTec.IDE.MasterDesktopID;
 				global::SolbeTec.IDE.MasterDesktopID = desktop;
 				Command.execute("ide_loaded");
@@ -195,6 +198,23 @@ namespace SolbeTec.Tests.Editors
 				collision.Minimize(true);
 				Assert.False(Shown());
 			});
+		}
+
+		// The collision mask's mode list, opened by a click, reads Automatic, Full Image, Manual (its labels' strings are found).
+		[Fact]
+		public void TheCollisionModeListOpenedByAClickIsLabelled()
+		{
+			InSpriteEditor((desk, project, sprite, module, window) =>
+			{
+				void Frame() { for (int i = 0; i < 6; i++) { desk.Manager.UpdateLayout(1024, 768); desk.Manager.PostLayout(); } }
+				Frame();
+				var modes = window.FindGadget<ComboBox>("combo_colmode", true);
+				desk.Click(modes);
+				Frame();
+				var labels = new List<GUIBase>();
+				modes.SelectionListBox.FindGadgets(ref labels, _g => _g is Label);
+				Assert.Equal(new[] { "Automatic", "Full Image", "Manual" }, labels.Select(_l => ((Label)_l).Caption));
+			}, _chrome: true);
 		}
 	}
 }
