@@ -206,11 +206,10 @@ namespace SolbeTec.Tests.Editors
 		{
 			InSpriteEditor((desk, project, sprite, module, window) =>
 			{
-				void Frame() { for (int i = 0; i < 6; i++) { desk.Manager.UpdateLayout(1024, 768); desk.Manager.PostLayout(); } }
-				Frame();
+				// the frames before the click lay the editor out in its workspace
+				for (int i = 0; i < 6; i++) { desk.Manager.UpdateLayout(1024, 768); desk.Manager.PostLayout(); }
 				var modes = window.FindGadget<ComboBox>("combo_colmode", true);
-				desk.Click(modes);
-				Frame();
+				RoomEditorTests.Click(modes);
 				var labels = new List<GUIBase>();
 				modes.SelectionListBox.FindGadgets(ref labels, _g => _g is Label);
 				Assert.Equal(new[] { "Automatic", "Full Image", "Manual" }, labels.Select(_l => ((Label)_l).Caption));
