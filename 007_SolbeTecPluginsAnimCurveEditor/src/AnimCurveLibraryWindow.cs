@@ -420,7 +420,9 @@ namespace SolbeTec.Plugins.AnimCurveEditor
 
             // add mouse callbacks
             m_listbox_presets.OnMouseOver.DoEveryTime(PresetsMouseOver);
-            m_listbox_presets.OnMouseDown.DoEveryTime(PresetsMouseDown);
+            // (a press on a row is the row's: the list's own press is on its empty area)
+            foreach (var row in m_listbox_presets.Items)
+                row.OnMouseDown.DoEveryTime(PresetsMouseDown);
         }
 
         private void PresetsMouseDown(float _mousex, float _mousey, eMouseButtons _buttons)

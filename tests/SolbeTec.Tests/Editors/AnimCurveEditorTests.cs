@@ -184,6 +184,42 @@ namespace SolbeTec.Tests.Editors
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
 		}
 
+		// A click on a preset of the curve library (opened by a right click on a Bezier curve's line) puts the preset
+		// between the segment's points.
+		[Fact]
+		public void AClickOnALibraryPresetPutsItOnTheCurvesSegment()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "curve editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				// the library the editor reads beside the program, one preset through (0.5, 0.9)
+				System.IO.File.WriteAllText("animcurve_library.json", "{\"curves\":[{\"name\":\"rise\",\"points\":[{\"x\":0,\"y\":0},{\"x\":0.5,\"y\":0.9},{\"x\":1,\"y\":1}]}]}");
+				var curve = new GMAnimCurve { name = "curve_lib", function = eAnimCurveType.Bezier2D };
+				var rising = new GMAnimCurveChannel { name = "rise", points = new ResourceList<CurvePoint> { new CurvePoint(0, 0), new CurvePoint(1, 1) } };
+				curve.AddChannel(rising);
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				object module = Command.execute("open_anim_curve_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { curve });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				Frame(desk);
+				Click(desk, window.FindGadget<PanArea>("pan_area"), 0.5f, 0.5f, module, eMouseButtons.Right);
+				var library = (GUIBase)module.GetType().GetField("m_libraryWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(module);
+				Frame(desk);
+
+				Click(desk, library.FindGadget<ListBox>("list_presets").Items.Last(), 0.5f, 0.5f);
+				Assert.Equal(new[] { 0f, 0.5f, 1f }, rising.points.Select(_p => _p.x));
+				Assert.Equal(0.9f, rising.points[1].y, 3);
+				library.Destroy();
+				window.Close(eWindowCloseReason.Cancel);
+				System.IO.File.Delete("animcurve_library.json");
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
 		private static void Frame(GuiDesk _desk)
 		{
 			_desk.Manager.UpdateLayout(1280, 800);
@@ -192,7 +228,7 @@ namespace SolbeTec.Tests.Editors
 
 		// a move to, press and release at a point of _gadget: a fraction of its content, or with _module the graph
 		// point (x, y) of the curve editor's graph
-		private static void Click(GuiDesk _desk, GUIBase _gadget, float _x, float _y, object _module = null)
+		private static void Click(GuiDesk _desk, GUIBase _gadget, float _x, float _y, object _module = null, eMouseButtons _button = eMouseButtons.Left)
 		{
 			rect r = _gadget.AbsoluteContentRect;
 			int x = (int)(r.x + r.w * _x), y = (int)(r.y + r.h * _y);
@@ -203,7 +239,7 @@ namespace SolbeTec.Tests.Editors
 				x = (int)(r.x + (float)args[2] - _gadget.RelativeContentRect.x);
 				y = (int)(r.y + (float)args[3] - _gadget.RelativeContentRect.y);
 			}
-			foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+			foreach (var buttons in new[] { eMouseButtons.None, _button, eMouseButtons.None })
 			{
 				_desk.Manager.HandleMouse(x, y, buttons);
 				Frame(_desk);
