@@ -688,8 +688,8 @@ namespace SolbeTec.Plugins.AnimCurveEditor
             ms_confirmDialog = ConfirmDialog.ShowDialog( "OKCancelDialog",
             ( result ) =>
             {
-              // Any result other than Yes just dismisses the dialog without acting.
-              if ( result == ConfirmDialog.eResult.Yes )
+              // Any result other than OK (the dialog's confirm button) just dismisses the dialog without acting.
+              if ( result == ConfirmDialog.eResult.OK )
                 _confirmAction(); // dialog resulted in confirmation (yes)
 
               ms_confirmDialog = null;

@@ -220,6 +220,40 @@ namespace SolbeTec.Tests.Editors
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
 		}
 
+		// A click on a channel's trash button, confirmed in its dialog, deletes the channel.
+		[Fact]
+		public void AChannelsTrashButtonConfirmedDeletesTheChannel()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "curve editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				var curve = new GMAnimCurve { name = "curve_two", function = eAnimCurveType.Linear };
+				var kept = new GMAnimCurveChannel { name = "a", points = new ResourceList<CurvePoint> { new CurvePoint(0, 0), new CurvePoint(1, 1) } };
+				var trashed = new GMAnimCurveChannel { name = "b", points = new ResourceList<CurvePoint> { new CurvePoint(0, 1), new CurvePoint(1, 0) } };
+				curve.AddChannel(kept);
+				curve.AddChannel(trashed);
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				Command.execute("open_anim_curve_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { curve });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				// (the rows' heights, set in one layout pass, place them in the next)
+				Frame(desk);
+				Frame(desk);
+				var items = new List<GUIBase>();
+				window.FindGadgets(ref items, _g => _g.GetType().Name == "ChannelItem");
+				Click(desk, items.Single(_i => _i.FindGadget<Label>("name_label", true).Caption == "b").FindGadget<Button>("trash_button", true), 0.5f, 0.5f);
+				// (the dialog laid out in a frame) its OK
+				Frame(desk);
+				Click(desk, SpriteEditorTests.Top<ConfirmDialog>(desk).Button_Yes, 0.5f, 0.5f);
+
+				Assert.Equal(new[] { kept }, curve.channels);
+				window.Close(eWindowCloseReason.Cancel);
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
 		private static void Frame(GuiDesk _desk)
 		{
 			_desk.Manager.UpdateLayout(1280, 800);
