@@ -254,6 +254,35 @@ namespace SolbeTec.Tests.Editors
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
 		}
 
+		// A click on a new curve's last point box (each point a row under the channel's) puts the focus in that box.
+		[Fact]
+		public void AClickOnTheLastPointsBoxFocusesIt()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "curve editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				var curve = new GMAnimCurve { name = "curve_pts", function = eAnimCurveType.Linear };
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				Command.execute("open_anim_curve_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { curve });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				Frame(desk);
+				Frame(desk);
+				var boxes = new List<GUIBase>();
+				window.FindGadgets(ref boxes, _g => _g.LayoutID?.Name == "vtext");
+				Assert.Equal(2, boxes.Count);
+				Click(desk, boxes.Last(), 0.5f, 0.5f);
+
+				Assert.Same(boxes.Last(), desk.Manager.ActiveGadget);
+				window.Close(eWindowCloseReason.Cancel);
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
 		private static void Frame(GuiDesk _desk)
 		{
 			_desk.Manager.UpdateLayout(1280, 800);
