@@ -188,6 +188,9 @@ namespace SolbeTec.Tests.GoTo
 					SolbeTec.Core.Utils.SourceControl.SourceControl.Tick();
 				return running.GetValue(null) == null;
 			}, 10000);
+			// one that never ran out is dropped with those queued behind it, so it holds up no later test's
+			running.SetValue(null, null);
+			((System.Collections.Generic.Queue<SolbeTec.FileAPI.SourceControlAction>)typeof(SolbeTec.FileAPI.SourceControlAction).GetField("ms_pending", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
 			try { Directory.Delete(Dir, true); } catch (IOException) { }
 		}
 	}
