@@ -132,6 +132,14 @@ namespace SolbeTec.Tests.CorePluginsTests
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
 					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
 				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
+				// the IDE's project and user events' listeners in the plugins' assemblies this start loaded go with them (left,
+				// each later project load would run every earlier start's, each included files watcher watching its folder)
+				var ours = AppDomain.CurrentDomain.GetAssemblies().Except(assemblies).ToHashSet();
+				foreach (FieldInfo field in typeof(SolbeTec.IDE).GetFields(BindingFlags.Public | BindingFlags.Static))
+					foreach (object weak in field.FieldType.Name.StartsWith("WeakEventStruct") ? new[] { field.GetValue(null) }
+						: field.FieldType == typeof(SolbeTec.IDE.ProjectLoadedEvent) ? new[] { "m_plain", "m_withMessage" }.Select(_f => field.FieldType.GetField(_f, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(field.GetValue(null))) : Array.Empty<object>())
+						if (weak.GetType().GetField("m_event", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(weak) is { } weakEvent)
+							DropListeners(weakEvent, ours);
 				// the compile errors panel's frame and console listeners (added as its plugin starts) go with the plugin
 				foreach (Type errors in AppDomain.CurrentDomain.GetAssemblies().Except(assemblies).Select(_a => _a.GetType("SolbeTec.Plugins.MiscPlugins.ErrorParsing.CompileErrorsModule")).Where(_t => _t != null))
 				{
@@ -149,6 +157,20 @@ namespace SolbeTec.Tests.CorePluginsTests
 				desk.Dispose();
 				SolbeTec.Graphics.DesktopManager.Current = desktop;
 			}
+		}
+
+		// a weak event's listeners less those whose method is in one of the given assemblies
+		static void DropListeners(object _weakEvent, HashSet<Assembly> _assemblies)
+		{
+			FieldInfo field = _weakEvent.GetType().GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Instance);
+			if (field.GetValue(_weakEvent) is not System.Collections.IList listeners)
+				return;
+			Type listener = field.FieldType.GetGenericArguments()[0];
+			FieldInfo del = listener.GetField("WeakDel");
+			var kept = listeners.Cast<object>().Where(_l => !_assemblies.Contains(((MethodInfo)del.GetValue(_l).GetType().GetField("Method").GetValue(del.GetValue(_l))).Module.Assembly)).ToList();
+			var array = Array.CreateInstance(listener, kept.Count);
+			for (int i = 0; i < kept.Count; i++) array.SetValue(kept[i], i);
+			field.SetValue(_weakEvent, kept.Count == 0 ? null : Activator.CreateInstance(field.FieldType, array));
 		}
 
 		/// <summary>
