@@ -203,7 +203,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			if (!String.IsNullOrEmpty(_path))
 			{
 				PrefSearchOptions searchOpts = PrefSearchOptions.individual;
-				searchOpts = searchOpts | PrefSearchOptions.individual;
+				searchOpts = searchOpts | PrefSearchOptions.classes;
 				// Results are concatenated in cloud, machine, org order.
 				List<KeyValuePair<string, Preference>> matchingPrefs = PreferencesManager.Find("cloud." + _path, searchOpts);
 				matchingPrefs.AddRange(PreferencesManager.Find("machine." + _path, searchOpts));

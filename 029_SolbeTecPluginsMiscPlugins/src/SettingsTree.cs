@@ -453,7 +453,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					break;
 				case ePrefType.Enum:
 					{
-						string value = (gadget as IInputGadget).ValueToString();
+						string value = gadget is ListBox list ? list.ValueToString() : (gadget as IInputGadget).ValueToString();
 						// Case-sensitive parse of the displayed name into the preference's enum
 						// type. A name that does not match throws.
 						System.Object e = Enum.Parse(_pref.Attributes.ReturnType, value, false);
@@ -1410,10 +1410,10 @@ namespace SolbeTec.Plugins.MiscPlugins
 		}
 
 		/// <summary>
-		/// The factory is tried first (not for an enum property's ENUM row naming no options and asking
-		/// for no list, which is the layout's drop-down, not the radio group, nor for a font row holding a
+		/// The factory is tried first (not for an enum property's ENUM row naming no options, which is the
+		/// layout's drop-down or list, not the radio group, nor for a font row holding a
 		/// font name, which is the layout's drop-down of families). Otherwise the layout named
-		/// "settings_layout_&lt;TYPE&gt;" is built, with an ENUM suffix for list or drop-down. BINARY prefs with no factory gadget
+		/// "settings_layout_&lt;TYPE&gt;" is built, with an ENUM suffix for list or drop-down. Hidden prefs and groups (CHILDREN) with no factory gadget
 		/// return null and show nothing. Every other failure throws SettingsTreeException with the
 		/// reason.
 		/// </summary>
@@ -1423,7 +1423,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			Prefs attributes = _pref.Attributes;
 			if (attributes == null) return null;
 
-			bool enumList = attributes.GadgetType == ePrefType.Enum && attributes.ReturnType is { IsEnum: true } && attributes.parameters?.OfType<string>().Any() != true && attributes.parameters?.FirstOrDefault() is not true;
+			bool enumList = attributes.GadgetType == ePrefType.Enum && attributes.ReturnType is { IsEnum: true } && attributes.parameters?.OfType<string>().Any() != true;
 			bool fontName = attributes.GadgetType == ePrefType.font && attributes.ReturnType == typeof(string);
 			var gadget = enumList || fontName ? null : SettingsGadgetFactory.CreateGadget(OptionsId, _pref, SetApply, ForceSave) as GUIBase;
 			if (gadget != null)
@@ -1441,7 +1441,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 			}
 			else
 			{
-				if (attributes.GadgetType == ePrefType.hidden)
+				if (attributes.GadgetType == ePrefType.hidden || attributes.GadgetType == ePrefType.children)
 					return null;
 			}
 

@@ -234,6 +234,29 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Preferences › General Settings › Output Windows: the Source Control text style is one row, as on the code editor's
+		// page; a size typed there and OK is saved in the style
+		[Fact]
+		public void ASizeTypedIntoAnOutputWindowsTextStyleRowIsSavedInTheStyle()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				const string key = "cloud.General Settings.Output Windows.Source Control";
+				// IDE.Initialise's fonts and shortcut manager (a text box asks it for the held keys)
+				global::Graphics.Text.HbFontManager.Initialize();
+				global::Graphics.Text.HbFontManager.SetDefaultFont(SolbeTec.IDE.DefaultFont);
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				Command.execute("open_prefs_tree", key);
+				var labels = new List<GUIBase>();
+				misc.Pump(() => { labels.Clear(); misc.Find<Grid>("settings_content_grid")?.FindGadgets(ref labels, _g => (_g as Label)?.LocalisationCaption == "SourceControlTextSettings"); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+				Type(misc, labels[0].parent.FindGadget<NumericTextBox>("setting_size"), "15");
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				try { Assert.Equal(15, PreferencesManager.Get<SolbeTec.TextEditor.Preferences.TextStyle>(key).size); }
+				finally { PreferencesManager.Set(key + ".size", SolbeTec.TextEditor.Preferences.CodeEditorColours.UseDefaultSize); }
+			});
+		}
+
 		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
 
 		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>
