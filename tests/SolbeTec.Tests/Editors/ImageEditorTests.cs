@@ -163,6 +163,12 @@ namespace SolbeTec.Tests.Editors
 				for (int i = 0; i < 8; i++) { manager.UpdateLayout(1024, 768); manager.PostLayout(); }
 				TreeViewNode node = null;
 				TreeView.VisitNodes((TreeViewNode)editor.LayerView.m_tree.RootNode, _n => node ??= _n.Tag is GMImageLayer ? _n : null);
+				// the tool panels' scroll panel scrolled to the layers panel (the panels above it take their contents' height)
+				GUIBase layers = node;
+				while (layers.GetType().Name != "TitlePanel")
+					layers = layers.parent;
+				((ScrollPanel)layers.parent.parent).ScrollIntoView(layers);
+				for (int i = 0; i < 4; i++) { manager.UpdateLayout(1024, 768); manager.PostLayout(); }
 				rect r = node.AbsoluteContentRect;
 				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Right, eMouseButtons.None })
 				{
@@ -273,6 +279,58 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(blank, pixel(bx, by));
 				Assert.Equal(ink, pixel(2, 2));
 
+			});
+		}
+
+		// The fill tool's button, clicked with the mouse where the toolbox lays it out (its panel scrolled to it),
+		// becomes the current tool: a click on the canvas then fills the blank layer.
+		[Fact]
+		public void AClickOnTheFillToolsButtonFillsTheLayerOnTheNextCanvasClick()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				void Frame()
+				{
+					desk.Manager.UpdateLayout(1024, 768);
+					desk.Manager.PostLayout();
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(16));
+					desk.Manager.Process(TimeSpan.FromMilliseconds(16));
+				}
+				void Click(float _x, float _y)
+				{
+					foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Left, eMouseButtons.None })
+					{
+						desk.Manager.HandleMouse((int)_x, (int)_y, buttons);
+						Frame();
+					}
+				}
+				KeyboardManager.Initialise();
+				for (int i = 0; i < 8; i++) Frame();
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				var found = new List<GUIBase>();
+				root.FindGadgets(ref found, _g => _g is Button && _g.Tag?.GetType().Name == "FillTool");
+				GUIBase fill = found.Single();
+				// the tool panels' scroll panel scrolled to the toolbox's title panel
+				GUIBase toolbox = fill;
+				while (toolbox.GetType().Name != "TitlePanel")
+					toolbox = toolbox.parent;
+				((ScrollPanel)toolbox.parent.parent).ScrollIntoView(toolbox);
+				for (int i = 0; i < 4; i++) Frame();
+				rect at = fill.AbsoluteContentRect;
+				Click(at.x + at.w / 2, at.y + at.h / 2);
+
+				var panels = new List<GUIBase>();
+				root.FindGadgets(ref panels, _g => _g.GetType().Name == "PaintPanel");
+				GUIBase canvas = panels.First(), image = (GUIBase)((dynamic)canvas).m_image;
+				dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
+				int last = sprite.width * sprite.height - 1;
+				uint blank = (uint)bitmap.Data[last];
+				float scale = canvas.Layout.ClipScale;
+				rect r = image.AbsoluteContentRect;
+				Click(r.x + 0.5f * scale, r.y + 0.5f * scale);
+				Assert.NotEqual(blank, (uint)bitmap.Data[last]);
 			});
 		}
 	}

@@ -435,11 +435,14 @@ namespace SolbeTec.GUI.Gadgets
 
         /// <summary>
         /// The height of the rows, a "*" row as high as the tallest gadget its cells hold (a grid with
-        /// no height of its own has none to share out), from the last layout.
+        /// no height of its own has none to share out; a scroll panel with none is as high as what it
+        /// holds), from the last layout.
         /// </summary>
         public float ContentHeight => Enumerable.Range(0, Math.Min(NumRows, m_rowPixels.Length)).Sum(_r => m_rowLayout[_r]?.mode != eGridLayoutMode.RemainderProportion ? m_rowPixels[_r]
             : GridCells.Skip(_r * NumColumns).Take(NumColumns).SelectMany(_c => _c.Gadgets.Concat(_c.ChildGadgets)).Where(_g => !_g.Disabled)
-                .Select(_g => _g.Layout.GetRelativeAreaRect((int)eGUIArea.Margin).h).DefaultIfEmpty(0).Max())
+                .Select(_g => _g is ScrollPanel && _g.Height == null
+                    ? _g.ChildGadgets.Where(_h => !_h.Disabled).Select(_h => (_h.Top?.ToPixels(_h) ?? 0) + _h.Layout.GetRelativeAreaRect((int)eGUIArea.Margin).h).DefaultIfEmpty(0).Max()
+                    : _g.Layout.GetRelativeAreaRect((int)eGUIArea.Margin).h).DefaultIfEmpty(0).Max())
             + (RowSpacing?.ToPixels(RelativeContentRect.h, this) ?? 0) * Math.Max(0, NumRows - 1);
 
         //---------------------------------------------------------------------------

@@ -72,6 +72,8 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			m_label = FindGadget<Label>("label_title");
 
 			ContentCell = FindGadget<ScrollPanel>("content_cell");
+			// the title row as high as its buttons, the content row the rest (in a stack, as high as the content)
+			GridRowLayout = new[] { new GridLayout(0, eGridLayoutMode.Auto), new GridLayout() };
 		}
 
 		private void CollapseButtonClick()
