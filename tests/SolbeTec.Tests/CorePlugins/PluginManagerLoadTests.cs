@@ -132,9 +132,11 @@ namespace SolbeTec.Tests.CorePluginsTests
 				SolbeTec.IDE.OnLicenseChanged.Remove((Action)Delegate.CreateDelegate(typeof(Action),
 					typeof(PluginManager).GetMethod("UpdateFeatureFlags", BindingFlags.NonPublic | BindingFlags.Static)));
 				LoadWarnings.AllWarningsAndErrors.RemoveRange(warnings, LoadWarnings.AllWarningsAndErrors.Count - warnings);
-				// the IDE's project and user events' listeners in the plugins' assemblies this start loaded go with them (left,
-				// each later project load would run every earlier start's, each included files watcher watching its folder)
-				var ours = AppDomain.CurrentDomain.GetAssemblies().Except(assemblies).ToHashSet();
+				// the IDE's project and user events' listeners in the plugins' assemblies this start loaded (each into its
+				// plugin's own load context, loaded anew by the next start) go with them (left, each later project load would
+				// run every earlier start's, each included files watcher watching its folder)
+				var ours = AppDomain.CurrentDomain.GetAssemblies().Except(assemblies)
+					.Where(_a => System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(_a) != System.Runtime.Loader.AssemblyLoadContext.Default).ToHashSet();
 				foreach (FieldInfo field in typeof(SolbeTec.IDE).GetFields(BindingFlags.Public | BindingFlags.Static))
 					foreach (object weak in field.FieldType.Name.StartsWith("WeakEventStruct") ? new[] { field.GetValue(null) }
 						: field.FieldType == typeof(SolbeTec.IDE.ProjectLoadedEvent) ? new[] { "m_plain", "m_withMessage" }.Select(_f => field.FieldType.GetField(_f, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(field.GetValue(null))) : Array.Empty<object>())
