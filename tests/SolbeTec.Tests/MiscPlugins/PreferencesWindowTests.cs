@@ -257,6 +257,33 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Preferences › General Settings › Proxy Settings, as its setting's link opens it: a proxy address typed in its row and
+		// OK is the IDE's proxy, saved in its proxy settings file
+		[Fact]
+		public void AProxyAddressTypedOnTheProxySettingsPageIsSaved()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				// the skin's styles of this part; IDE.Initialise's registration, proxy and shortcut manager (a text box asks it for the held keys)
+				SolbeTec.GUI.Styles.StyleManager.Load(Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "MiscProject.json")).wait();
+				PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
+				var proxy = System.Net.WebRequest.DefaultWebProxy;
+				System.Net.WebRequest.DefaultWebProxy = new GMSProxy.NetworkProxy();
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				try
+				{
+					Command.execute("open_prefs_tree", "machine.General Settings.Proxy Settings.proxy_settings");
+					misc.Pump(() => misc.Find<TextBox>("proxy_address_id") is TextBox t && t.AbsoluteContentRect.w > 0);
+					Type(misc, misc.Find<TextBox>("proxy_address_id"), "http://127.0.0.1:3128/");
+					misc.Click(misc.Find<Button>("pref_ok_button"));
+					Assert.Equal("http://127.0.0.1:3128/", GMSProxy.NetworkProxy.ProxyClass.proxy_text);
+					Assert.Contains("http://127.0.0.1:3128/", File.ReadAllText(MacroExpansion.Expand("${system_directory}/proxy_settings.json")));
+				}
+				finally { System.Net.WebRequest.DefaultWebProxy = proxy; }
+			});
+		}
+
 		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
 
 		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>
