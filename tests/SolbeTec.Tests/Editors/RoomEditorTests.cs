@@ -38,7 +38,8 @@ namespace SolbeTec.Tests.Editors
 		/// <param name="_frame">a frame's post-layout before the room opens, as the IDE's first frame gives (its docks then take their widths)</param>
 		/// <param name="_layers">the room's layers (its .yy's layers array) when not the usual ones</param>
 		/// <param name="_wide">the room opens on a 1024x768 desktop of its own, the master one (its chrome's docks beside the room)</param>
-		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null, bool _frame = false, string _layers = null, bool _wide = false)
+		/// <param name="_playerProperties">obj_player's variables (its .yy's properties array)</param>
+		private static void InRoomEditor(Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles = false, bool _browser = false, string _filterDef = null, bool _frame = false, string _layers = null, bool _wide = false, string _playerProperties = null)
 		{
 			using var desk = new GuiDesk();
 			IdeProject.SetUpIde();
@@ -48,7 +49,7 @@ namespace SolbeTec.Tests.Editors
 			ms_ideInitialised = true;
 			try
 			{
-				InRoomEditor(desk, _test, _tiles, _browser, _filterDef, _frame, _layers, _wide);
+				InRoomEditor(desk, _test, _tiles, _browser, _filterDef, _frame, _layers, _wide, _playerProperties);
 			}
 			finally
 			{
@@ -57,7 +58,7 @@ namespace SolbeTec.Tests.Editors
 			}
 		}
 
-		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef, bool _frame, string _layers, bool _wide)
+		private static void InRoomEditor(GuiDesk _desk, Action<GuiDesk, IdeProject, GMRoom, object> _test, bool _tiles, bool _browser, string _filterDef, bool _frame, string _layers, bool _wide, string _playerProperties)
 		{
 			EditorPlugin.Run(() =>
 			{
@@ -69,7 +70,7 @@ namespace SolbeTec.Tests.Editors
 					SolbeTec.IDE.MasterDesktopID = _desk.Manager.AddDesktop(0, 0, 1024, 768, "room editor");
 				if (_frame)
 					_desk.Manager.PostLayout();
-				using var project = new IdeProject(_roomLayers: _layers ?? (_tiles ? Layers + ",\n  " + TileLayer : Layers), _tileSet: _tiles, _filterDef: _filterDef);
+				using var project = new IdeProject(_roomLayers: _layers ?? (_tiles ? Layers + ",\n  " + TileLayer : Layers), _tileSet: _tiles, _filterDef: _filterDef, _playerProperties: _playerProperties);
 				var room = (GMRoom)project.Project.FindResourceByName("rm_edit");
 				object module = Command.execute("open_room_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { room });
 				Assert.NotNull(module);
@@ -713,6 +714,62 @@ namespace SolbeTec.Tests.Editors
 					inspector.Dispose();
 				}
 			}, _frame: true, _wide: true);
+		}
+
+		// An instance of an object with a variable, clicked in the room, lists the variable in the
+		// inspector's Variables; its override button clicked and a value typed into its box are
+		// the instance's, saved in the room's .yy.
+		[Fact]
+		public void AnInstancesVariableOverriddenInTheInspectorIsSavedWithTheRoom()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				using var gadgets = SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				SolbeTec.Inspector.InspectorLayout.Initialise();
+				SolbeTec.Inspector.InspectorAssetExtManager.Initialise();
+				Command.execute("LoadAssetExtensions");
+				var inspector = new SolbeTec.Plugins.MiscPlugins.Inspector.InspectorModule();
+				inspector.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, inspector),
+					new object[] { new List<ResourceBase> { _room }, false, default(eDockContainerType), 1 }));
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.General Settings.Disable Animations", true);
+				try
+				{
+					for (int i = 0; i < 5; i++)
+						Frame(_desk);
+					// the instance, under the middle of the room's view, clicked there
+					var area = (GUIBase)((dynamic)_module).RoomEditArea;
+					rect view = area.AbsoluteContentRect;
+					area.Layout.ConvertScreenPositionToRelative(view.x + view.w / 2, view.y + view.h / 2, out float x, out float y);
+					area.Layout.ConvertRelativePositionToChildSpace(x, y, out x, out y);
+					GMRInstance instance = ((GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances")).instances[0];
+					(instance.x, instance.y) = (x - 4, y - 4);
+					Frame(_desk);
+					Click(_desk, area);
+					var found = new List<GUIBase>();
+					inspector.m_inspectorPanel.FindGadgets(typeof(SolbeTec.GUI.Gadgets.Inspector.InspectorCategoryPanel), found, true, true);
+					var variables = found.Cast<SolbeTec.GUI.Gadgets.Inspector.InspectorCategoryPanel>().Single(_c => _c.HeaderLabel.Caption == "Variables");
+					Click(_desk, variables.HeaderLabel);
+					var labels = new List<GUIBase>();
+					variables.FindGadgets(typeof(Label), labels, true, true);
+					Assert.Contains(labels, _l => ((Label)_l).Caption == "speed");
+					Click(_desk, variables.FindGadget<Button>("override_button", true));
+					Click(_desk, variables.FindGadget<NumericTextBox>("input", true).TextBox);
+					Press(_desk, Key.A, Scancode.A, KeyModifiers.LeftControl);
+					Type(_desk, "7.5");
+					Press(_desk, Key.Enter, Scancode.Return);
+					// saved, and loaded back from the room's .yy, the instance holds the override
+					GMOverriddenProperty saved = Assert.Single(((GMRInstanceLayer)SavedAndLoadedBack(_project).layers.Single(_l => _l.name == "Instances")).instances[0].properties);
+					Assert.Equal(("speed", "7.5"), (saved.varName, saved.value));
+				}
+				finally
+				{
+					SolbeTec.Core.Utils.Preferences.PreferencesManager.Set("cloud.General Settings.Disable Animations", false);
+					inspector.Dispose();
+				}
+			}, _frame: true, _wide: true, _layers: Layers.Replace(@"""instances"": []", @"""instances"": [ { ""resourceType"": ""GMRInstance"", ""resourceVersion"": ""1.0"", ""name"": ""inst_hen"",
+    ""objectId"": { ""name"": ""obj_player"", ""path"": ""objects/obj_player/obj_player.yy"" }, ""x"": 0.0, ""y"": 0.0, ""properties"": [] } ]"),
+			_playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""speed"", ""varType"": 0, ""value"": ""1"",
+  ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
 		}
 
 		// The project closed with the room's editor open closes the editor, its place kept in the

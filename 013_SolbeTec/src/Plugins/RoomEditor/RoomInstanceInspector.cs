@@ -347,6 +347,14 @@ namespace SolbeTec.Plugins.RoomEditor
                     Category = "Inspector_Category_Properties",
                     Order = 160
                 };
+
+                // Its own category, since the list greys out its section when the object has no variables.
+                yield return new InspectableAttribute("Inspector_Category_Variables")
+                {
+                    CustomLayout = "Inspector_ObjVarList",
+                    Category = "Inspector_Category_Variables",
+                    Order = 170
+                };
             }
         }
 
