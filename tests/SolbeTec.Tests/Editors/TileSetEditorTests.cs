@@ -191,5 +191,41 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal("room_tool_tile_fill", window.FindGadget<Image>("tool_display", true).StyleName);
 			});
 		}
+
+		// In the brush builder a click on the second tile of the tile picker picks it, and a click on the brush
+		// canvas paints it there.
+		[Fact]
+		public void ATilePickedInTheBrushBuilderIsPaintedIntoTheBrush()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				var window = OpenAt(desk, main, "tileset_scratchpad", "tile_display_panel");
+				// the frames' file system ticks until the tile set's picture is loaded
+				string png = System.IO.Path.Combine(project.Dir, "sprites", "spr_tiles", "f0.png");
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return SolbeTec.Core.Utils.ImageManager.Find(png)?.IsLoaded == true; }, 5000));
+				// a click held over a frame (whose mouse tick tells the gadget the button is down), once the window's layout settled
+				void Click(GUIBase _gadget, int _x, int _y)
+				{
+					for (int i = 0; i < 20; i++)
+						desk.Layout();
+					int x = (int)_gadget.AbsoluteContentRect.x + _x, y = (int)_gadget.AbsoluteContentRect.y + _y;
+					foreach (var buttons in new[] { SolbeTec.Core.Utils.eMouseButtons.None, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.None })
+					{
+						desk.Manager.HandleMouse(x, y, buttons);
+						desk.Layout();
+					}
+				}
+				// the second tile (16x16 tiles from the picker's top left), then the brush canvas's first cell
+				Click(window.FindGadget<GUIBase>("tile_display_panel", true), 24, 8);
+				var canvas = window.FindGadget<GUIBase>("tileset_editor_macro_page_display", true);
+				Show(desk, window, canvas);
+				Click(canvas, 8, 8);
+
+				Assert.Equal(1u, tileSet.macroPageTiles.GetTileIndex(0, 0));
+			});
+		}
 	}
 }
