@@ -185,6 +185,40 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// A right click on the second layer's row opens the layer menu on that layer; its Delete layer entry deletes it.
+		[Fact]
+		public void TheLayerMenuOpenedOnASecondLayersRowDeletesThatLayer()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				KeyboardManager.Initialise();
+				WindowManager manager = desk.Manager;
+				void Frames(int _n) { for (int i = 0; i < _n; i++) { manager.UpdateLayout(1024, 768); manager.PreProcess(TimeSpan.FromMilliseconds(16)); manager.Process(TimeSpan.FromMilliseconds(16)); manager.PostLayout(); } }
+				// a second layer, by the panel's add layer button (it goes above and is selected)
+				((Button)((object)editor.LayerView).GetType().GetField("m_addLayerButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(editor.LayerView)).OnButtonClick.Throw();
+				Frames(8);
+				var nodes = new List<TreeViewNode>();
+				TreeView.VisitNodes((TreeViewNode)editor.LayerView.m_tree.RootNode, _n => { if (_n.Tag is GMImageLayer) nodes.Add(_n); });
+				TreeViewNode node = nodes[1];
+				var layer = (GMImageLayer)node.Tag;
+				GUIBase layers = node;
+				while (layers.GetType().Name != "TitlePanel")
+					layers = layers.parent;
+				((ScrollPanel)layers.parent.parent).ScrollIntoView(layers);
+				Frames(4);
+				rect r = node.AbsoluteContentRect;
+				foreach (eMouseButtons buttons in new[] { eMouseButtons.None, eMouseButtons.Right, eMouseButtons.None })
+				{
+					manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					Frames(1);
+				}
+				ContextMenu menu = manager.Desktops.SelectMany(_d => manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive);
+				RoomEditorTests.Click(menu.Entries.Single(_e => _e.LabelGadget?.Caption == "Delete layer"));
+				Assert.Single(sprite.layers);
+				Assert.DoesNotContain(layer, sprite.layers);
+			});
+		}
+
 		[Fact]
 		public void StrokeSelectionFillLayerAndUndoInTheImageEditor()
 		{
