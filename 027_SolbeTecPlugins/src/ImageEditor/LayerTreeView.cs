@@ -236,7 +236,7 @@ namespace SolbeTec.Plugins.ImageEditor
                             node.CanDropAbove = false;
                         }
 
-                        OwnerPanel.m_layerContextMenu.AttachToGadget(node.NodeRow, true);
+                        OwnerPanel.m_layerContextMenu.AttachToGadget(node, true);
                     }
                 }
 

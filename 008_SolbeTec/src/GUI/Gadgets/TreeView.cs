@@ -525,6 +525,8 @@ namespace SolbeTec.GUI.Gadgets
             NodeRow.Left = GUIMeasurement.ZeroNativePixels;
             NodeRow.HandleMouseEvents = true;
             NodeRow.OnMouseDown.DoEveryTime(RowMouseDown);
+            // the row takes the node's clicks: its releases are the node's too (a menu attached to the node opens on them)
+            NodeRow.OnMouseUp.DoEveryTime((_x, _y, _b) => OnMouseUp.Throw(_x, _y, _b));
             NodeRow.OnMouseLeftDoubleClick.DoEveryTime((_x, _y, _b) =>
             {
                 if (ExpandOnDoubleClick && m_nodes.Count > 0)
