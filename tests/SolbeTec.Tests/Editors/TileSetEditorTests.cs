@@ -136,6 +136,19 @@ namespace SolbeTec.Tests.Editors
 			return window;
 		}
 
+		// a click held over a frame (whose mouse tick tells the gadget the button is down), once the window's layout settled
+		private static void HeldClick(GuiDesk _desk, GUIBase _gadget, int _x, int _y)
+		{
+			for (int i = 0; i < 20; i++)
+				_desk.Layout();
+			int x = (int)_gadget.AbsoluteContentRect.x + _x, y = (int)_gadget.AbsoluteContentRect.y + _y;
+			foreach (var buttons in new[] { SolbeTec.Core.Utils.eMouseButtons.None, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.None })
+			{
+				_desk.Manager.HandleMouse(x, y, buttons);
+				_desk.Layout();
+			}
+		}
+
 		private static void Show(GuiDesk _desk, Window _window, GUIBase _gadget)
 		{
 			SolbeTec.Core.Utils.rect w = _window.AbsoluteContentRect, g = _gadget.AbsoluteContentRect;
@@ -206,23 +219,43 @@ namespace SolbeTec.Tests.Editors
 				// the frames' file system ticks until the tile set's picture is loaded
 				string png = System.IO.Path.Combine(project.Dir, "sprites", "spr_tiles", "f0.png");
 				Assert.True(System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return SolbeTec.Core.Utils.ImageManager.Find(png)?.IsLoaded == true; }, 5000));
-				// a click held over a frame (whose mouse tick tells the gadget the button is down), once the window's layout settled
-				void Click(GUIBase _gadget, int _x, int _y)
-				{
-					for (int i = 0; i < 20; i++)
-						desk.Layout();
-					int x = (int)_gadget.AbsoluteContentRect.x + _x, y = (int)_gadget.AbsoluteContentRect.y + _y;
-					foreach (var buttons in new[] { SolbeTec.Core.Utils.eMouseButtons.None, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.Left, SolbeTec.Core.Utils.eMouseButtons.None })
-					{
-						desk.Manager.HandleMouse(x, y, buttons);
-						desk.Layout();
-					}
-				}
 				// the second tile (16x16 tiles from the picker's top left), then the brush canvas's first cell
-				Click(window.FindGadget<GUIBase>("tile_display_panel", true), 24, 8);
+				HeldClick(desk, window.FindGadget<GUIBase>("tile_display_panel", true), 24, 8);
 				var canvas = window.FindGadget<GUIBase>("tileset_editor_macro_page_display", true);
 				Show(desk, window, canvas);
-				Click(canvas, 8, 8);
+				HeldClick(desk, canvas, 8, 8);
+
+				Assert.Equal(1u, tileSet.macroPageTiles.GetTileIndex(0, 0));
+			});
+		}
+
+		// With an auto tile set made in its window (tile 1 in every slot; the auto tile window closed), the brush builder's
+		// auto tile library shows it: a click on it there picks it as the brush, and a click on the brush canvas paints it.
+		[Fact]
+		public void AnAutoTileSetPickedInTheBrushBuildersLibraryIsPaintedIntoTheBrush()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				tileSet.tileWidth = 8;
+				var tiles = OpenAt(desk, main, "tileset_autotile", "add_fullautotileset_button");
+				desk.Click(tiles.FindGadget<Button>("add_fullautotileset_button", true));
+				var list = tiles.FindGadget<StackPanel>("autotileset_list", true);
+				Show(desk, tiles, list);
+				desk.Click(list.AbsoluteContentRect.x + 16, list.AbsoluteContentRect.y + 16);
+				var display = tiles.FindGadget<GUIBase>("tile_display_panel", true);
+				Show(desk, tiles, display);
+				// tile 1 into each of its 47 slots (each placed tile moves on to the next slot)
+				for (int i = 0; i < 47; i++)
+					desk.Click(display.AbsoluteContentRect.x + 12, display.AbsoluteContentRect.y + 4);
+				tiles.Close(eWindowCloseReason.Cancel);
+
+				var window = OpenAt(desk, main, "tileset_scratchpad", "autotile_library");
+				var library = window.FindGadget<TreeView>("autotile_library", true);
+				desk.Click(Assert.Single(library.Nodes).NodeRow);
+				var canvas = window.FindGadget<GUIBase>("tileset_editor_macro_page_display", true);
+				Show(desk, window, canvas);
+				HeldClick(desk, canvas, 4, 4);
 
 				Assert.Equal(1u, tileSet.macroPageTiles.GetTileIndex(0, 0));
 			});
