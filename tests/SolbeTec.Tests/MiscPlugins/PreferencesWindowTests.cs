@@ -284,6 +284,32 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Preferences › General Settings, its node clicked: a frame rate typed on the page and OK is saved
+		[Fact]
+		public void AFrameRateTypedOnTheGeneralSettingsPageIsSaved()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				const string key = "machine.General Settings.Maximum Framerate";
+				// IDE.Initialise's registration and shortcut manager (a text box asks it for the held keys); the skin bundle's
+				// folder, as its loading registers it
+				PreferencesManager.Register(typeof(SolbeTec.User.UserPrefs.GeneralSettings));
+				if (KeyboardShortcutManager.CurrentCombo == null)
+					KeyboardShortcutManager.Initialize();
+				string skin = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark");
+				SolbeTec.GUI.Styles.StyleManager.PluginSkinFolders.Add(skin);
+				Command.execute("open_prefs_tree");
+				var labels = new List<GUIBase>();
+				misc.Pump(() => { labels.Clear(); misc.Find<TreeView>("settings_tree").FindGadgets(ref labels, _g => (_g as Label)?.LocalisationCaption == "General Settings"); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+				misc.Click(labels[0]);
+				misc.Pump(() => { labels.Clear(); misc.Find<Grid>("settings_content_grid")?.FindGadgets(ref labels, _g => (_g as Label)?.LocalisationCaption == "GeneralSettings_MaximumFramerate"); return labels.Count == 1 && labels[0].AbsoluteContentRect.w > 0; });
+				Type(misc, labels[0].parent.FindGadget<NumericTextBox>("setting_value"), "30");
+				misc.Click(misc.Find<Button>("pref_ok_button"));
+				try { Assert.Equal(30, PreferencesManager.GetSetting<int>(key)); }
+				finally { PreferencesManager.Set(key, 60); SolbeTec.GUI.Styles.StyleManager.PluginSkinFolders.Remove(skin); }
+			});
+		}
+
 		private const string Tolerance = "machine.General Settings.File Watcher.Tolerance";
 
 		/// <summary>The File Watcher page opened by its first setting's name, with the skin's styles of this part; its "Tolerance" number row.</summary>

@@ -16,11 +16,11 @@ namespace SolbeTec.User.UserPrefs
 		// #############################################################################################
 		// IDE
 		// #############################################################################################
-		[Prefs(Root + "Language", 10, "IDE language", "GeneralSettings_Language", ePrefType.combobox_string)]
+		[Prefs(Root + "Language", 10, "IDE language", "GeneralSettings_Language", ePrefType.combobox_string_array, typeof(InstalledLanguages))]
 		public string Language { get; set; } = "English";
 
-		[Prefs(Root + "Skin", 20, "IDE skin", "GeneralSettings_Skin", ePrefType.combobox_string)]
-		public string Skin { get; set; } = "Default";
+		[Prefs(Root + "Skin", 20, "IDE skin", "GeneralSettings_Skin", ePrefType.combobox_string_array, typeof(InstalledSkins))]
+		public string Skin { get; set; } = "Dark";
 
 		[Prefs(Root + "FallbackFont", 30, "Fallback font", "GeneralSettings_FallbackFont", ePrefType.font)]
 		public string FallbackFont { get; set; } = "Open Sans";
