@@ -147,6 +147,9 @@ namespace SolbeTec.Tests.Editors
 				_desk.Manager.HandleMouse(x, y, buttons);
 				_desk.Layout();
 			}
+			// the mouse moves on, as a user's does after a click (the auto tile tool ends its stroke's undo on the next cell)
+			_desk.Manager.HandleMouse(x + 16, y + 16, SolbeTec.Core.Utils.eMouseButtons.None);
+			_desk.Layout();
 		}
 
 		private static void Show(GuiDesk _desk, Window _window, GUIBase _gadget)
