@@ -624,6 +624,10 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         m_rangeMinLabel.FontSize = 7;
         m_rangeMaxLabel.FontSize = 7;
         m_rangeButton = graphPanel.FindGadget<Button>("range_button", true);
+        m_addCurveButton = graphPanel.FindGadget<Button>("add_curve", true);
+        m_curveTypeButton = graphPanel.FindGadget<Button>("curve_type", true);
+        m_globalVisCheck = graphPanel.FindGadget<CheckBox>("global_vis_check", true);
+        m_globalTrashButton = graphPanel.FindGadget<Button>("global_trash", true);
 
         m_zoomIn.AutoRepeater = new AutoRepeater(ms_autoRepeatStart, ms_autoRepeatDelay);
         m_zoomOut.AutoRepeater = new AutoRepeater(ms_autoRepeatStart, ms_autoRepeatDelay);
@@ -675,6 +679,10 @@ namespace SolbeTec.Plugins.AnimCurveEditor
         m_zoomFit.OnButtonClick.DoEveryTime(() => ZoomCentreFit());
 
         m_rangeButton.OnButtonClick.DoEveryTime(() => ShowRangePopup());
+        m_addCurveButton.OnButtonClick.DoEveryTime(AddChannel);
+        m_curveTypeButton.OnButtonClick.DoEveryTime(MenuLibraryClicked);
+        m_globalVisCheck.OnUpdated.DoEveryTime(MenuVisibleToggle);
+        m_globalTrashButton.OnButtonClick.DoEveryTime(MenuTrashClicked);
 
         PopulateChannels();
 

@@ -254,6 +254,32 @@ namespace SolbeTec.Tests.Editors
 			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
 		}
 
+		// A click on the graph toolbar's add curve button adds a channel to the curve.
+		[Fact]
+		public void AClickOnTheToolbarsAddCurveButtonAddsAChannel()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				global::SolbeTec.IDE.MasterDesktopID = desk.Manager.AddDesktopEmpty(0, 0, 1280, 800, "curve editor", global::Core.CoreOS.Graphics.WindowState.Normal, true).DesktopId;
+				var curve = new GMAnimCurve { name = "curve_add", function = eAnimCurveType.Linear };
+				curve.AddChannel(new GMAnimCurveChannel { name = "rise", points = new ResourceList<CurvePoint> { new CurvePoint(0, 0), new CurvePoint(1, 1) } });
+				Assert.True(project.Project.AddResourceToProject(curve, project.Project, true, true));
+				Command.execute("open_anim_curve_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { curve });
+				var window = Assert.IsType<Window>(desk.Manager.ActiveWindow ?? desk.Manager.ActiveGadget?.GetParentWindow());
+				desk.Manager.AddWindow(window);
+				Frame(desk);
+				// (the window's frame, laid out in one pass, places its content in the next)
+				Frame(desk);
+				Click(desk, window.FindGadget<Button>("add_curve", true), 0.5f, 0.5f);
+
+				Assert.Equal(2, curve.channels.Count);
+				window.Close(eWindowCloseReason.Cancel);
+			}, ("AnimCurveEditor", "AnimCurveEditor"), ("Alice", "Alice"));
+		}
+
 		// A click on a new curve's last point box (each point a row under the channel's) puts the focus in that box.
 		[Fact]
 		public void AClickOnTheLastPointsBoxFocusesIt()
