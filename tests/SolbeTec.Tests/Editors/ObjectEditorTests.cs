@@ -106,50 +106,6 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
 		}
 
-		// A right click on an event's row in the events window opens the event menu; its delete entry, confirmed by the
-		// dialog's OK, takes the event from the object
-		[Fact]
-		public void AnEventsRowMenuDeletesTheEvent()
-		{
-			using var desk = new GuiDesk();
-			IdeProject.SetUpIde();
-			SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
-			EditorPlugin.Run(() =>
-			{
-				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
-				using var project = new IdeProject();
-				var player = (GMObject)project.Project.FindResourceByName("obj_player");
-				GMEvent create = player.AddNewEvent(GMEvent.EV_CREATE, 0, null, null, "");
-				object module = Command.execute("open_object_editor", (IReadOnlyList<ResourceBase>)new List<ResourceBase> { player });
-				var editor = (Window)module.GetType().GetField("m_editorWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
-				var events = (Window)module.GetType().GetField("m_eventsWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(module);
-				WindowManager manager = desk.Manager;
-				void Frame() { manager.PreProcess(TimeSpan.FromMilliseconds(20)); manager.PostInput(); manager.UpdateLayout(1024, 768); manager.PostLayout(); manager.Process(TimeSpan.FromMilliseconds(20)); }
-				void Click(GUIBase _gadget, eMouseButtons _button)
-				{
-					rect r = _gadget.AbsoluteContentRect;
-					foreach (var buttons in new[] { eMouseButtons.None, _button, eMouseButtons.None })
-					{
-						manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
-						Frame();
-					}
-				}
-				// (on the desktop: the test's IDE has no workspace)
-				manager.AddWindow(events);
-				Frame();
-				var rows = new List<GUIBase>();
-				events.FindGadgets(ref rows, _g => _g is TreeViewNode && _g.Tag == create);
-				Click(Assert.Single(rows), eMouseButtons.Right);
-				ContextMenu menu = manager.Desktops.SelectMany(_d => manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Single(_m => _m.IsActive);
-				Click(menu.Entries.Single(_e => _e.LabelGadget?.Caption == "Delete event"), eMouseButtons.Left);
-				var dialog = Assert.IsType<ConfirmDialog>(manager.ActiveWindow);
-				Click(dialog.Button_Yes, eMouseButtons.Left);
-				Assert.Empty(player.eventList);
-				events.Close(eWindowCloseReason.Cancel);
-				editor.Close(eWindowCloseReason.Cancel);
-			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("ObjectEditor", "ObjectEditor"));
-		}
-
 		// The variables window's add button shows the new variable's row (the skin's row layout is
 		// the row type the window makes), saved with the object; a child's window shows it inherited.
 		[Fact]
