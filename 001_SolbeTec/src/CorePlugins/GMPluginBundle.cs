@@ -94,7 +94,6 @@ namespace CorePlugins {
                 Version.GetHashCode() *
                 IsRequired.GetHashCode() *
                 FeatureFlag.GetHashCode() *
-                Plugins.GetHashCode() *
                 MetadataPath.GetHashCode() *
                 LoadState.GetHashCode());
         }
