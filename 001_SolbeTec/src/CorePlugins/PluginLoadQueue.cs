@@ -93,7 +93,10 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
 
     public void CopyTo(PluginLoadQueueItem[] array, int arrayIndex)
     {
-        m_itemList.CopyTo(array, arrayIndex);
+        if (State == eState.Resolved || State == eState.Loaded)
+            m_itemQueue.CopyTo(array, arrayIndex);
+        else
+            m_itemList.CopyTo(array, arrayIndex);
     }
 
     public int Count
@@ -382,5 +385,6 @@ internal class PluginLoadQueue : ICollection<PluginLoadQueueItem>
     {
         OnFailedLoading?.Invoke();
         State = eState.Unresolved;
+        m_itemQueue.Clear();
     }
 }
