@@ -97,6 +97,21 @@ namespace SolbeTec.Tests.CorePluginsTests
 		}
 
 		[Fact]
+		public void ATruncatedAssemblyIsReportedAsABadAssembly()
+		{
+			// the first bytes of a real assembly (a copy cut short), listed with its own checksum
+			byte[] truncated = File.ReadAllBytes(typeof(CorePluginsTestPlugin).Assembly.Location).Take(0x80).ToArray();
+			string path = TestBundle.Write("TruncatedAssembly", checksum: System.Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(truncated)));
+			File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(path), "TestPlugin.dll"), truncated);
+			var bundle = ReadBundle(path);
+
+			var failure = LoadFailure(bundle);
+
+			Assert.IsType<BadPortableExecutableFormatError>(Assert.Single(failure));
+			Assert.Equal(GMPluginBundle.eLoadState.Failed, bundle.LoadState);
+		}
+
+		[Fact]
 		public void AMissingAssemblyShowsUpInTheErrors()
 		{
 			var bundle = ReadBundle(TestBundle.Write("MissingAssembly", copyAssembly: false));

@@ -23,6 +23,13 @@ internal class IPluginAssemblyLoading
 
         if (IsAssemblyAlreadyLoaded(assemblyPath, out Assembly? loadedAssembly)) return loadedAssembly;
 
+        if (!VerifyChecksum(assemblyPath, metaData.Checksum))
+        {
+            PluginWarningHandler.AddWarning(new AssemblyNotSignedError(metaData));
+
+            return null;
+        }
+
         if (!IsAssemblyDataValid(File.ReadAllBytes(path), out BadAssemblyError? badAssemblyError))
         {
             if (badAssemblyError != null)
@@ -51,13 +58,6 @@ internal class IPluginAssemblyLoading
         if (!FindIPluginsInAssembly(assembly).Any())
         {
             PluginWarningHandler.AddWarning(new NoIPluginFoundError(metaData));
-
-            return null;
-        }
-
-        if (!VerifyChecksum(assemblyPath, metaData.Checksum))
-        {
-            PluginWarningHandler.AddWarning(new AssemblyNotSignedError(metaData));
 
             return null;
         }
@@ -136,9 +136,16 @@ internal class IPluginAssemblyLoading
     {
         error = null;
         
+        if (assemblyData.Length < 0x40)
+        {
+            error = new BadPortableExecutableFormatError();
+            return false;
+        }
+
         int peHeaderOffset = BitConverter.ToInt32(assemblyData, 0x3C);
 
-        if (BitConverter.ToInt32(assemblyData, peHeaderOffset) != 0x00004550)
+        if (peHeaderOffset < 0 || peHeaderOffset > assemblyData.Length - 4 ||
+            BitConverter.ToInt32(assemblyData, peHeaderOffset) != 0x00004550)
         {
             error = new BadPortableExecutableFormatError();
             
@@ -149,9 +156,21 @@ internal class IPluginAssemblyLoading
 
         int optionalHeaderOffset = peHeaderOffset + 20; // Skip File Header size
 
+        if (optionalHeaderOffset > assemblyData.Length - 2)
+        {
+            error = new BadPortableExecutableFormatError();
+            return false;
+        }
+
         bool isPE32 = BitConverter.ToInt16(assemblyData, optionalHeaderOffset) == 0x010B;
 
         int dataDirectoryOffset = optionalHeaderOffset + ((isPE32) ? 0x60 : 0x70);
+
+        if (dataDirectoryOffset + 112 > assemblyData.Length - 8)
+        {
+            error = new BadPortableExecutableFormatError();
+            return false;
+        }
         
         long correctInfo = BitConverter.ToInt64(assemblyData, dataDirectoryOffset + 112);
 
