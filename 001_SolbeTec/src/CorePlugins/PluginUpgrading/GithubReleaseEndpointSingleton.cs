@@ -138,8 +138,8 @@ namespace CorePlugins.PluginUpgrading
 
                 foreach (var releaseNode in jsonResultArray)
                 {
-                    string releaseName = releaseNode["name"].GetValue<string>();
-                    string releaseURL = releaseNode["zipball_url"].GetValue<string>();
+                    string releaseName = releaseNode?["name"]?.GetValue<string>();
+                    string releaseURL = releaseNode?["zipball_url"]?.GetValue<string>();
                     if (releaseName != null && releaseURL != null)
                     {
                         releasesData.Add(new PluginReleaseData() {
@@ -148,8 +148,11 @@ namespace CorePlugins.PluginUpgrading
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.WriteLine(ILog.eLog.Default, $"Failed listing {GithubReleaseEndpointSingleton.Instance.Name} releases for " +
+                    $"{bundle.Name} - {e.Message}");
+                return null;
             }
 
             // Filling remaining release data
@@ -322,6 +325,7 @@ namespace CorePlugins.PluginUpgrading
             var cacheEntry = responseData.CacheEntry;
             var pluginRelease = new PluginRelease()
             {
+                Endpoint = this,
                 ReleaseNumber = cacheEntry.BundleVersion,
                 Url = cacheEntry.Url
             };
