@@ -193,12 +193,12 @@ namespace DalroMex.Feather.Config
                 while (front < ident.Length && ident[front] == '_') front++;
                 while (end >= 0 && ident[end] == '_') end--;
 
-                if (ident.Substring(front, Prefix.Length) != Prefix)
+                if (front + Prefix.Length > ident.Length || ident.Substring(front, Prefix.Length) != Prefix)
                 {
                     return false;
                 }
 
-                if (ident.Substring(Math.Max(0, end - Suffix.Length + 1), Suffix.Length) != Suffix)
+                if (end + 1 < Suffix.Length || ident.Substring(Math.Max(0, end - Suffix.Length + 1), Suffix.Length) != Suffix)
                 {
                     return false;
                 }
@@ -234,10 +234,10 @@ namespace DalroMex.Feather.Config
                     // Only the first character after the prefix is checked for case. The rest only
                     // has to be free of underscores.
                     return char.IsLower(ident[totalStart]) == false
-                        && ValidateCamelCasing(ident, totalStart, totalEnd);
+                        && ValidateCamelCasing(ident, totalStart, totalStart + totalEnd + 1);
                 case NameStyle.lowerCamelCase:
                     return char.IsUpper(ident[totalStart]) == false
-                        && ValidateCamelCasing(ident, totalStart, totalEnd);
+                        && ValidateCamelCasing(ident, totalStart, totalStart + totalEnd + 1);
                 case NameStyle.ALL_UPPER:
                     // The all-caps and all-lower checks run over the whole identifier, including
                     // the prefix and suffix.
@@ -311,14 +311,16 @@ namespace DalroMex.Feather.Config
                 trailingUnderscoreRun = 0;
             }
 
-            // The check is against the whole identifier. If it already starts with the prefix,
+            // The check is against the identifier without its leading and trailing underscore
+            // runs. If it already starts with the prefix,
             // those characters are skipped in the input, so "spr_hero" with prefix "spr_" stays
             // "spr_hero" rather than doubling.
             resultIdent.Append(Prefix);
-            if (ident.StartsWith(Prefix)) { start += Prefix.Length; }
+            string core = end > start ? ident.Substring(start, end - start) : "";
+            if (core.StartsWith(Prefix)) { start += Prefix.Length; }
             // prefix will always get add - even if the identifier starts with it
 
-            if (ident.EndsWith(Suffix)) { end -= Suffix.Length; }
+            if (core.EndsWith(Suffix)) { end -= Suffix.Length; }
             // suffix will always get add - even if the identifier ends with it
 
             switch (Style)
