@@ -1232,9 +1232,9 @@ namespace DalroMex.Feather
 							? SelfContext.Context
 							: SelfContext.Context.ParentContext;
 						// If the parent context is a constructor, then we treat self as a typed context.
-						if (innerObj.Meta.IsConstructor) {
+						if (innerObj?.Meta.IsConstructor == true) {
 							type = new GmlType(eGmlType.Struct, innerObj.Name, innerObj);
-						} else if (innerObj.Type == ContextType.Event) {
+						} else if (innerObj?.Type == ContextType.Event) {
 							// If this function is contained inside an event, then we want to return the event's
 							// type since events can only be instances.
 							type = new GmlType(eGmlType.Id, "Instance", SelfContext.Context);
