@@ -324,10 +324,11 @@ namespace DalroMex.Feather
 				try {
 					// The text is only queued here, and nothing reaches disk until
 					// ProcessContentToSave runs; exceptions from queueing or cache removal are
-					// swallowed.
+					// passed on to the caller.
 					FileCache.AddContentToSave(ScriptPath, value);
 					FileCache.Remove(Resource);
 				} catch {
+					throw;
 				}
 			}
 		}
