@@ -303,8 +303,8 @@ namespace DalroMex.Feather
 				var moments = resource.momentList.Where(x => !Contexts.Contains(x.evnt)).ToList();
 				foreach (var momentContext in Contexts.Where(x =>
 				{
-					if (x.Container != resource) { return false; }
-					return resource.momentList.All(y => y.evnt != x.Container);
+					if (x.Type != ContextType.Moment) { return false; }
+					return ProjectInfo.Current.GetResourcesByType<GMTimeline>().OfType<GMTimeline>().All(t => t.momentList.All(y => y.evnt != x.Container));
 				}).ToList())
 				{
 					Contexts.Remove(momentContext);
@@ -327,8 +327,8 @@ namespace DalroMex.Feather
 				var instances = resource.AllInstances().Where(x => !Contexts.Contains(x)).ToList();
 				foreach (var instanceContext in Contexts.Where(x =>
 				{
-					if (x.Container != resource || x.Container.resourceType != "GMRInstance") { return false; }
-					return resource.AllInstances().All(y => y != x.Container);
+					if (x.Type != ContextType.InstanceCreationCode) { return false; }
+					return ProjectInfo.Current.GetResourcesByType<GMRoom>().OfType<GMRoom>().All(r => r.AllInstances().All(y => y != x.Container));
 				}).ToList())
 				{
 					Contexts.Remove(instanceContext);
