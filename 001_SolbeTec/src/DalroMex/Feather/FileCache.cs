@@ -90,7 +90,8 @@ namespace DalroMex.Feather
 		}
 		public static void ProcessContentToSave() {
 			var action = new SourceControlAction("Feather DocumentHandler");
-			foreach (KeyValuePair<string, string> path in CurrentSourceControlActionFiles) {
+			KeyValuePair<string, string>[] files = CurrentSourceControlActionFiles.ToArray();
+			foreach (KeyValuePair<string, string> path in files) {
 				action.SaveTextFile(path.Key, path.Value);
 			}
 
@@ -105,8 +106,10 @@ namespace DalroMex.Feather
 				ProjectInfo.PauseFileWatcher(false);
 			}
 
-			// A fresh dictionary replaces the queue once the save action has ended.
-			CurrentSourceControlActionFiles = new ConcurrentDictionary<string, string>();
+			// Only the saved entries leave the queue once the save action has ended.
+			foreach (KeyValuePair<string, string> path in files) {
+				CurrentSourceControlActionFiles.TryRemove(path);
+			}
 		}
 
 		public static void Remove(ResourceBase resource) {
