@@ -179,7 +179,7 @@ namespace DalroMex.Feather
                         Results.Add(declaration.Token);
                     }
 
-                    declaration.Initializer?.Accept(this);
+                    AcceptAndCaptureVariable(declaration.Initializer, true);
                 }
 
                 return 0;
@@ -208,7 +208,7 @@ namespace DalroMex.Feather
                         // capture on the next line. Any reference found in it can therefore be
                         // added twice, and the Distinct in SearchForVariable collapses those
                         // duplicates.
-                        expression.Right.Accept(this);
+                        AcceptAndCaptureVariable(expression.Right, false);
                         AcceptAndCaptureVariable(expression.Right, true);
                         conditionalStack--;
                         assignmentStack--;
