@@ -88,10 +88,10 @@ namespace DalroMex.Feather.GML.Parser.Expressions
         public Expression Body { get; }
 
         /// <summary>
-        /// The start is the body's opening brace when there is one, otherwise the function keyword
-        /// token.
+        /// The start is the function keyword token when there is one, otherwise the body's opening
+        /// brace.
         /// </summary>
-        public override Token StartToken => Body?.LeftBraceToken ?? FunctionToken;
+        public override Token StartToken => FunctionToken ?? Body?.LeftBraceToken;
         public override Token EndToken {
             get
             {
