@@ -39,8 +39,8 @@ namespace DalroMex.Feather.GML.Parser.Expressions
         {
             if (ReferenceEquals(this, other)) return true;
             if (!(other is PrefixOperatorExpression preOpExpr)) return false;
-            // Operation is not compared directly. It enters the hash code only.
-            return Equals(Right, preOpExpr.Right) && base.NodeEquals(other);
+            // Operation is compared directly and also enters the hash code.
+            return Operation == preOpExpr.Operation && Equals(Right, preOpExpr.Right) && base.NodeEquals(other);
         }
 
         public override int GetHashCode()
