@@ -90,9 +90,9 @@ namespace DalroMex.Feather.GML.Parser.Expressions.Statements
 			var hashCode = base.GetHashCode();
 			hashCode = (hashCode * 397) ^ (NameToken != null ? NameToken.GetHashCode() : 0);
 			hashCode = (hashCode * 397) ^ (ConfigToken != null ? ConfigToken.GetHashCode() : 0);
-			// Hashes the list object, not its items, so equal nodes with different list instances
-			// can hash differently.
-			hashCode = (hashCode * 397) ^ (BodyTokens != null ? BodyTokens.GetHashCode() : 0);
+			// Hashes the items in order, so equal nodes with different list instances
+			// hash alike.
+			hashCode = (hashCode * 397) ^ (BodyTokens != null ? BodyTokens.Aggregate(0, (h, t) => (h * 397) ^ (t != null ? t.GetHashCode() : 0)) : 0);
 			return hashCode;
 		}
 	}
