@@ -15,10 +15,10 @@ namespace DalroMex.Feather.GML.Parser.Expressions
 		public Token ColonToken { get; }
 
 		/// <summary>
-		/// Starts at the condition's token because that precedes the question mark held in Token;
+		/// Starts at the condition's start token because that precedes the question mark held in Token;
 		/// falls back to Token when there is no condition.
 		/// </summary>
-		public override Token StartToken => (Conditional == null) ? Token : Conditional.Token;
+		public override Token StartToken => (Conditional == null) ? Token : Conditional.StartToken;
 
 		/// <summary>
 		/// Uses the else branch's own token, not its end token, and is null when the else branch is
