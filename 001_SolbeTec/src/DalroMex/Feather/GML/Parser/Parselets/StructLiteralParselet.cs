@@ -35,8 +35,8 @@ internal sealed class StructLiteralParselet : IPrefixExpressionParselet
                 {
                     // The unexpected token is consumed and reported, and parsing of this entry
                     // still goes on with the colon.
-                    token = parser.Take();
-                    parser.LintMessages.Add(LintType.Error, token, "GM1100", "Expected 'Identifier' or 'String' but found {1} instead.", token.Type.GetDescription(), token);
+                    identifier = parser.Take();
+                    parser.LintMessages.Add(LintType.Error, identifier, "GM1100", "Expected 'Identifier' or 'String' but found {1} instead.", identifier.Type.GetDescription(), identifier);
                 }
 
                 var colon = parser.Take(TokenType.Colon);
