@@ -32,7 +32,7 @@ public sealed class Parser
     /// </summary>
     public Expression ParseExpression(int precedence = 0, bool isConditional = false)
     {
-        Token token = this.Take();
+        Token token = this.Match(TokenType.EndOfStream) ? this.Peek() : this.Take();
         if (!ExpressionPrefixParselets.TryGetValue(token.Type, out IPrefixExpressionParselet? prefix))
         {
             this.LintMessages.Add(LintType.Error, token, "GM1100", "Unexpected {0}", token.Type.GetDescription());
@@ -89,7 +89,8 @@ public sealed class Parser
         {
             List<Expression> children = new List<Expression>(16);
             // Stopping on EndOfStream as well keeps an unclosed block from looping forever. The
-            // Take below then consumes the end token and reports the missing brace.
+            // check below then leaves the end token in place (still the block's end) and reports
+            // the missing brace.
             while (!this.Match(TokenType.RightBrace) && !this.Match(TokenType.EndOfStream))
             {
                 // Children are parsed with ParseBlock, so nested braced blocks and plain
@@ -97,7 +98,7 @@ public sealed class Parser
                 children.Add(this.ParseBlock());
             }
 
-            Token? closing = this.Take();
+            Token? closing = this.Match(TokenType.EndOfStream) ? this.Peek() : this.Take();
             if (closing == null || closing.Type != TokenType.RightBrace)
             {
                 this.LintMessages.Add(LintType.Error, declaration, "GM1100", "Missing associated closing brace for this block.");
