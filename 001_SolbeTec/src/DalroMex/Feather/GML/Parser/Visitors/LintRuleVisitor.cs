@@ -293,6 +293,7 @@ namespace DalroMex.Feather.GML.Parser.Visitors
                 {
                     return new StateAnalyserState()
                     {
+                        DiscardBranch = DiscardBranch,
                         offender = offender,
                         inconsistentBranches = inconsistentBranches,
                         accMin = accMin,
@@ -515,6 +516,7 @@ namespace DalroMex.Feather.GML.Parser.Visitors
                 {
                     return new VarAnalyserState()
                     {
+                        DiscardBranch = DiscardBranch,
                         vars = new Dictionary<string, VarData>(vars)
                     };
                 }
@@ -536,7 +538,7 @@ namespace DalroMex.Feather.GML.Parser.Visitors
                                 var val2 = otherVal.Value;
                                 if (!(val1 is IdentifierExpression && val2 is IdentifierExpression && val1.Token.Value == val2.Token.Value))
                                 {
-                                    otherVal.Mixed = true;
+                                    other[data.Identifier] = new VarData(otherVal.Identifier, otherVal.Value, otherVal.Local) { Mixed = true };
                                 }
                             }
                         }
