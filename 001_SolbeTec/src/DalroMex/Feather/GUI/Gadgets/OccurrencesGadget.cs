@@ -142,7 +142,7 @@ namespace DalroMex.Feather.GUI.Gadgets
             this.LabelOccurrences.LocalisationArguments = new[]
             {
                 this.Target.ToString(),
-                (((index - 1) % searchResults.Count) + 1).ToString("G"),
+                ((index % searchResults.Count) + 1).ToString("G"),
                 this.searchResults.Count.ToString("G")
             };
         }
