@@ -728,6 +728,7 @@ namespace DalroMex.Feather.Rule.Compiler
 			var currentIdentityStructIdx = -1;
 
 			functionCallStack++;
+			narrowingFunction = null;
 
 			conditionalStack++;
 			var (exprType, funcVar) = AcceptVar(expression.FunctionExpression);
