@@ -222,7 +222,10 @@ namespace DalroMex.Feather.Rule.Compiler
             // skipped.
             if (!Context.Project.Contexts.TryGetFunction(functionName, out var ctx))
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                {
+                    Debugger.Break();
+                }
                 return 0;
             }
 
@@ -596,10 +599,15 @@ namespace DalroMex.Feather.Rule.Compiler
 
             // Call arguments must not take the enclosing assignment's name, so it is cleared for
             // the visit and restored after.
+            int preCount = this.functionStack.Count;
             var prevDeclIdent = this.currentVarDeclIdent;
             this.currentVarDeclIdent = null;
             base.Visit(expression);
             this.currentVarDeclIdent = prevDeclIdent;
+            while (this.functionStack.Count > preCount)
+            {
+                this.functionStack.Pop();
+            }
             return 0;
         }
 
