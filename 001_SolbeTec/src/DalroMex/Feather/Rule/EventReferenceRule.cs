@@ -206,11 +206,12 @@ namespace DalroMex.Feather.Rule
 
             if (fixable)
             {
+                ResourceContext targetContext = SelfContext;
                 Context.RaiseQuickFix(startToken, endToken, $"Add event '{eventName}'", delegate
                 {
-                    // Runs when the fix is applied, using SelfContext as it is then; the event
-                    // goes to that object, which may differ from the one linted inside a with.
-                    GMEvent @event = ObjectUtility.CreateEvent(SelfContext, eventtype, enumb);
+                    // Runs when the fix is applied, using the self context captured at lint time;
+                    // the event goes to the object that was linted, including inside a with.
+                    GMEvent @event = ObjectUtility.CreateEvent(targetContext, eventtype, enumb);
 
                     FeatherRuntime.HACK_OpenSearchResult(Context.Container.parent, @event);
                 });
