@@ -44,7 +44,7 @@ namespace DalroMex.Feather.Rule.Rewriting
 
         public override Expression? Visit(FunctionExpression expression)
         {
-            Expression? body = expression.Body?.Accept(this);
+            Expression? body = expression.Body is BlockExpression ? expression.Body : expression.Body?.Accept(this);
             CallExpression? @base = expression.Base?.Accept(this) as CallExpression;
 
             if (body is BlockExpression blockExpr)
