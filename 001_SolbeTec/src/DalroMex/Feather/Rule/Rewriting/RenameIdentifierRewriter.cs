@@ -287,6 +287,7 @@ namespace DalroMex.Feather.Rule.Rewriting {
 			for (int i = 0; i < expression.Declarations.Count; i++) {
 				VarExpression.Declaration decl = expression.Declarations[i];
 				if (decl.Name != null) {
+					string declName = decl.Name;
 					// A declaration is renamed only when it belongs to the same local scope as the
 					// target, so a same-named var in another function keeps its name.
 					if (this.LocalContext == this.old.Context && decl.Name == this.old.Identifier) {
@@ -300,7 +301,7 @@ namespace DalroMex.Feather.Rule.Rewriting {
 							// Lets a function literal in the initializer be looked up by the
 							// variable's name. The value is reset after each declaration so it
 							// does not reach the next one.
-							this.currentVarDeclIdent = decl.Name;
+							this.currentVarDeclIdent = declName;
 						}
 
 						decl.Initializer.Accept(this);
@@ -612,7 +613,7 @@ namespace DalroMex.Feather.Rule.Rewriting {
 						// Inside a non-constructor function, "self" is taken from the parent of
 						// the local context: a struct when that parent is a constructor, an
 						// instance when it is an event, otherwise a struct with no context.
-						ResourceContext scope = this.SelfContext.Meta.IsConstructor ? this.SelfContext : this.Context.ParentContext;
+						ResourceContext scope = this.SelfContext.Meta.IsConstructor ? this.SelfContext : this.LocalContext.ParentContext;
 						if (scope.Meta.IsConstructor) {
 							constType = new GmlType(eGmlType.Struct, scope.Name, scope);
 						} else if (scope.Type == ContextType.Event) {
@@ -734,6 +735,7 @@ namespace DalroMex.Feather.Rule.Rewriting {
 					// synthetic struct created for this literal's line and column.
 					if (def.Key == this.old.Identifier && this.old.Context.Type == ContextType.Struct && this.old.Context.Name == fauxName) {
 						def.Key = this.newIdent;
+						this.DidModifyAst = true;
 					}
 					this.AcceptVar(def.Value);
 				}
