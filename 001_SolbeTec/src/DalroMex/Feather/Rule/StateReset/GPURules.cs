@@ -300,12 +300,12 @@ internal sealed class GpuStackRule : SemanticContextualVisitor
         // suggested.
         if (RangeGreaterThan(0))
         {
-            quickFix = "Pop GPU state";
+            quickFix = "gpu_pop_state();";
             Context.RaiseLintMessage(token: token, code: "GM2035");
         }
         else
         {
-            quickFix = "Push GPU state";
+            quickFix = "gpu_push_state();";
             Context.RaiseLintMessage(token: token, code: "GM2041");
         }
 
