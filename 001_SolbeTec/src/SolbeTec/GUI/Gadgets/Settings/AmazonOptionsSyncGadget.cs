@@ -11,8 +11,8 @@ using SolbeTec.Plugins.CorePlugins.Build;
 namespace SolbeTec.GUI.Gadgets.Settings
 {
     /// <summary>
-    /// Registered for a string-typed preference, yet Initialise still casts the value to bool, so a
-    /// string value throws there.
+    /// Registered for a string-typed preference; Initialise parses the value's text as a bool and
+    /// treats anything unparsable as false.
     /// </summary>
     [SettingsGadget(ePrefType.string_type, typeof(AmazonOptionsSync))]
     [SmartAssembly.Attributes.DoNotObfuscateType]
@@ -41,8 +41,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
         /// </summary>
         public void Initialise(Preference _pref, Guid _optionsResourceID)
         {
-            // Same direct bool cast as the preferences sync gadget; a non-bool value throws.
-            m_settings = (bool)_pref.value;
+            // The value's text is parsed as a bool; an unparsable value leaves the setting false.
+            bool.TryParse(Convert.ToString(_pref.value), out m_settings);
             if(_pref.name.Contains("Amazon Fire"))
             {
                 m_target = "Amazon Fire";
