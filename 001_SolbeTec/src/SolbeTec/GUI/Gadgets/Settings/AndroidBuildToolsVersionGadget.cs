@@ -271,7 +271,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			androidOptions.option_android_build_tools = build_tools;
 			androidOptions.option_android_support_lib = support_lib;
 			androidOptions.option_android_target_sdk = target_sdk.ToString();
-			androidOptions.option_android_compile_sdk = minimum_sdk.ToString();
+			androidOptions.option_android_compile_sdk = compile_sdk.ToString();
 			androidOptions.option_android_minimum_sdk = minimum_API.ToString();
 
 			// Once configured, the options refresh immediately. Before that, the refresh runs on
