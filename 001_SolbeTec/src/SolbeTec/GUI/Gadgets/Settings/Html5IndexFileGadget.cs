@@ -67,6 +67,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
 			// Appended after the preference parameters, so this is index 0 only when the
 			// preference has no parameters.
+			int default_index = m_combosettings.Count;
 			m_combosettings.Add("<use default>");
 
             foreach (GMIncludedFile include in ProjectInfo.Current.IncludedFiles)
@@ -91,9 +92,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			{
 				Label setcaption = new Label();
 				setcaption.Caption = m_combosettings[i];
-				// The first entry gets the "use_default" localisation key, which GetSettings
+				// The default entry gets the "use_default" localisation key, which GetSettings
 				// returns in place of its caption.
-				if (i == 0)
+				if (i == default_index)
 					setcaption.LocalisationCaption = "use_default";
 				// If nothing matches, the selection stays at index 0; if several match, the last
 				// one wins.
@@ -117,7 +118,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 return "";
             Label currentsetting = m_combobox.SelectionListBox.GadgetSelections.First() as Label;
             // A localised entry saves its localisation key rather than the shown caption, so the
-            // first entry saves "use_default".
+            // default entry saves "use_default".
             if (currentsetting != null)
             	if (String.IsNullOrEmpty(currentsetting.LocalisationCaption))
             		return currentsetting.Caption;
