@@ -341,6 +341,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             if (m_imageGenerationData == null) return;
 
             bool bAllComplete = true;
+            bool bAnyFinished = false;
 
             // Tick each processor  
             foreach (var imageComponent in m_imageGenerationData)
@@ -351,16 +352,20 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 }
                 
                 imageComponent.Tick();
-                // Refreshing resumes only once every component reports Finished. A component that
-                // never started stays Idle and counts as not complete.
-                if (imageComponent.Status != ImageGenerationComponent.ProgressStatus.Finished)
+                // Refreshing resumes only once no component is still Processing and at least one
+                // reports Finished. A component that never started stays Idle and is ignored.
+                if (imageComponent.Status == ImageGenerationComponent.ProgressStatus.Processing)
                 {
                     bAllComplete = false;
+                }
+                else if (imageComponent.Status == ImageGenerationComponent.ProgressStatus.Finished)
+                {
+                    bAnyFinished = true;
                 }
             }
 
             // Unpause refreshing when all outstanding generation complete
-            if (bAllComplete)
+            if (bAllComplete && bAnyFinished)
             {
                 SolbeTec.Plugins.CorePlugins.GameOptionsDialog.PauseRefreshing = false;
                 // Refreshes the option views so the newly generated files appear.
