@@ -75,8 +75,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             ApplySettings();
          }
 
-         // Change events are wired only when a listener is already set at this point. The country
-         // box is never wired, so editing it alone raises no change.
+         // Change events are wired only when a listener is already set at this point.
          if (OnValueChanged != null)
          {
             if (m_filename != null)
@@ -95,6 +94,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
                m_organisation.OnTextChanged += (value) => { OnValueChanged.Throw(value); };
             if (m_location != null)
                m_location.OnTextChanged += (value) => { OnValueChanged.Throw(value); };
+            if (m_country != null)
+               m_country.OnTextChanged += (value) => { OnValueChanged.Throw(value); };
          }
       }
 
