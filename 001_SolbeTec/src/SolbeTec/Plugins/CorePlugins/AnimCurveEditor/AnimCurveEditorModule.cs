@@ -353,7 +353,7 @@ namespace SolbeTec.Plugins.CorePlugins.AnimCurveEditor
                         Command.execute("open_anim_curve_editor", animcurves[i].id);
                     }
 
-                    m_animCurve = animcurves[0];
+                    m_animCurve = animcurves.FirstOrDefault();
                 }
                 else if (idRef != null)
                 {
