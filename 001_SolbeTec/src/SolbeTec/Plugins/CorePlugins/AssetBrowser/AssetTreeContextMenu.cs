@@ -513,7 +513,7 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
                 var reff = SelectedAsset;
                 // The primary selection is passed on only if this extension supports its type.
                 // Otherwise the extension receives null.
-                if(reff!=null && !ext.SupportedTypes.Contains(reff.resource.GetType()))
+                if(reff!=null && (reff.resource == null || !ext.SupportedTypes.Contains(reff.resource.GetType())))
                 {
                     reff = null;
                 }
