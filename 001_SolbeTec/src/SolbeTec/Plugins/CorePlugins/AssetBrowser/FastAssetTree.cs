@@ -3035,7 +3035,8 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser
                 {
                     IEnumerable<IdReference> resIdList = m_draggedNodes
                                                             .Where( _key => AllowResourceMove( _key ) )
-                                                            .Select( _key => ResIdFromKey( _key ) );
+                                                            .Select( _key => ResIdFromKey( _key ) )
+                                                            .Where( _resId => _resId != null );
                     if ( !ValidateFolderMove( resIdList, targetCon ) )
                         return; // Cancel drag due to duplicate folder names
 
