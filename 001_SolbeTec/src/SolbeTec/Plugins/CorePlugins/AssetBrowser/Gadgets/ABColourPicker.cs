@@ -268,6 +268,8 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
             if (m_colourDialog != null)
                 m_colourDialog.Close(eWindowCloseReason.Expired);
 
+            // The dialog takes focus, so the popup must not close on focus loss while it is open.
+            m_window.WindowFlags &= ~eWindowFlags.DestroyOnFocusLost;
             m_colourDialog = new ColourDialog(null, _cell.Colour, _cell);
                         
             HighlightCell = _cell;
@@ -297,8 +299,11 @@ namespace SolbeTec.Plugins.CorePlugins.AssetBrowser.Gadgets
             m_colourDialog.OnDestroyed += (GUIBase _g) => {
                 if (_g == m_colourDialog)
                     m_colourDialog = null;
-                if (m_window != null)
+                if (m_window != null && m_colourDialog == null)
+                {
                     WindowInterface.SetFocus(m_window);
+                    m_window.WindowFlags |= eWindowFlags.DestroyOnFocusLost;
+                }
             };
 
 
