@@ -769,6 +769,7 @@ namespace SolbeTec.Plugins.CorePlugins
         [Function(@"close_audio_group", "close_project_layout", @"Close audio group")]
         public void close_audio_group()
         {
+            CurrentGroup?.StopWatchingForChange(OnAudioGroupChanged);
             CurrentGroup = null;
 
             if (m_window != null)
