@@ -62,7 +62,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
         [DataMember][Prefs("alias", "Alias", "keystore_alias", ePrefType.PREFTYPE_STRING)]
         public string alias { get; set; }
 
-        [DataMember][Prefs("keystore_alias_password", "Alias Password", "keystore_alias_password", ePrefType.PREFTYPE_STRING)]
+        [DataMember][Prefs("keystore_alias_password", "Alias Password", "keystore_alias_password", ePrefType.PREFTYPE_PASSWORD)]
         public string alias_password { get; set; }
 
         [DataMember][Prefs("common_name", "Common Name", "keystore_commonname", ePrefType.PREFTYPE_STRING)]
