@@ -128,8 +128,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             if (manager != null && devicePanel != null)
             {
                 // The settings are rebuilt from the visible rows only. Rows with an empty display
-                // name are dropped. Two rows with the same display name make Dictionary.Add throw,
-                // which happens before Save runs.
+                // name are dropped. When two rows share a display name, the later row replaces the
+                // earlier one.
                 manager.UserDeviceSettings.Clear();
                 foreach (var gadget in devicePanel.StackedGadgets)
                 {
@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
                     if (!string.IsNullOrEmpty(_displayName.Text))
                     { 
-                        manager.UserDeviceSettings.Add(_displayName.Text, device);
+                        manager.UserDeviceSettings[_displayName.Text] = device;
                     }
                 }
 
@@ -357,10 +357,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.CreateNoWindow = true;	
             process.Start();		
-			// Answers a pending yes/no prompt on standard input so plink does not sit waiting for
-			// input while the output is read below.
+			// Answers a pending yes/no prompt on standard input, then closes it so plink sees end
+			// of input and does not sit waiting for more while the output is read below.
 			process.StandardInput.WriteLine( "y" );
 			process.StandardInput.Flush();
+			process.StandardInput.Close();
             using (var reader = process.StandardOutput)
             {
                 // ReadToEnd returns only when plink closes its standard output.
