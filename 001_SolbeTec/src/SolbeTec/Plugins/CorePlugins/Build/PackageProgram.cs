@@ -581,6 +581,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 
