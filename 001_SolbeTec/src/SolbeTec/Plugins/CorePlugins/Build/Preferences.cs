@@ -114,19 +114,18 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 						}
 					}
 
-					if (pkgUpdate)
-					{
-						// The update runs before cronus_preferences is re-read below, so the
-						// arguments it builds come from the values held before this change, not
-						// from any Cronus settings changed in the same batch.
-						UpdatePackages();
-					}
-
 					// Only the "machine.Cronus." prefix is checked here, unlike the other
 					// platforms which use "machine.Platform Settings.<name>.".
 					if (_changes.Any(change => change.StartsWith("machine.Cronus.")))
 					{
 						cronus_preferences = PreferencesManager.Get<CronusPreferences>();
+					}
+
+					if (pkgUpdate)
+					{
+						// The update runs after cronus_preferences is re-read above, so the
+						// arguments it builds include any Cronus settings changed in the same batch.
+						UpdatePackages();
 					}
 				};
 
@@ -211,17 +210,15 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
 				PreferencesManager.OnChange += (List<string> _settings) =>
 				{
-					// The debug prefix is tested first because it also starts with
-					// "machine.Platform Settings.HTML5."; when a batch contains a debug key,
-					// html5_preferences is not re-read even if other HTML5 keys changed in the
-					// same batch.
+					// The debug prefix also starts with "machine.Platform Settings.HTML5.", so
+					// debug keys are excluded from the second test; each cache is re-read when
+					// its own keys are in the batch.
 					if (_settings.Any(_s => _s.StartsWith("machine.Platform Settings.HTML5.debug.")))
 					{
 						html5_debug_preferences = PreferencesManager.Get<HTML5DebugPreferences>();
 					}
-					else
 					{
-						if (_settings.Any(_s => _s.StartsWith("machine.Platform Settings.HTML5.")))
+						if (_settings.Any(_s => _s.StartsWith("machine.Platform Settings.HTML5.") && !_s.StartsWith("machine.Platform Settings.HTML5.debug.")))
 						{
 							html5_preferences = PreferencesManager.Get<HTML5Preferences>();
 						}
