@@ -132,6 +132,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         {
                             Log.WriteLine(eLog.Developer, "GXC Upload Exiting");
                             packageProgram.Output("tormevia_out_upload_exiting");
+                            client.CancelPendingRequests();
                             break;
                         }
                         // Every pass subtracts a full second even if Wait returned early.
@@ -140,6 +141,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         {
                             Log.WriteLine(eLog.Developer, "GXC Upload Timeout");
                             packageProgram.Output("tormevia_out_upload_timeout");
+                            client.CancelPendingRequests();
                             break;
                         }
                     }
