@@ -83,8 +83,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                         // ends the loop at once, rather than after another full second.
                         if (ContentStreamReadingStatus == ContentStreamReadingStatus.Interrupted) // double check after delay to prevent freezing at "Uploading game..."
                             break;
-                        // Leaving the loop here does not cancel the post. The uploadTask.Result
-                        // read below still blocks until the server answers.
+                        // Leaving the loop here ends the wait. A post that has not finished by
+                        // then is cancelled below instead of having its result read.
                         if (IDE.Exiting || IDE.ProjectClosing ||
                             (packageProgram.CancelToken != null && packageProgram.CancelToken.IsCancellationRequested))
                         {
@@ -109,6 +109,12 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     if (ContentStreamReadingStatus == ContentStreamReadingStatus.Interrupted)
                     {
 
+                        return false;
+                    }
+
+                    if (!uploadTask.IsCompleted)
+                    {
+                        client.CancelPendingRequests();
                         return false;
                     }
 
