@@ -136,10 +136,10 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     // AddExistingDevice decrypts with the same approach and salt.
                     deviceinfo["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
 
-                    // The display name is the dictionary key; Dictionary.Add throws on a second
-                    // row with the same name.
+                    // The display name is the dictionary key; a later row with the same name
+                    // replaces the earlier one.
                     if (!string.IsNullOrEmpty(displayname.Text))
-                        devmgr.UserDeviceSettings.Add(displayname.Text, deviceinfo);
+                        devmgr.UserDeviceSettings[displayname.Text] = deviceinfo;
                 }
                 User.DeviceManager.Save();
             }
@@ -324,9 +324,10 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             process.StartInfo.CreateNoWindow = true;
             process.Start();
             // Answers "y" to a prompt plink may raise before running the command, such as
-            // accepting an unknown host key.
+            // accepting an unknown host key; input is then closed so plink never waits on more.
             process.StandardInput.WriteLine("y");
             process.StandardInput.Flush();
+            process.StandardInput.Close();
 
             using (System.IO.StreamReader stream = process.StandardOutput)
             {
