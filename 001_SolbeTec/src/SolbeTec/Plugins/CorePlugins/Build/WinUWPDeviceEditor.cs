@@ -122,9 +122,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                 StackPanel stack = m_base.FindGadget<StackPanel>("device_stack");
                 if (manager != null && stack != null)
                 {
-                    // Clearing first means rows removed on screen also disappear from the saved
-                    // data.
-                    manager.UserDeviceSettings.Clear();
+                    Dictionary<string, Dictionary<string, object>> rows = new Dictionary<string, Dictionary<string, object>>();
                     foreach (GUIBase device in stack.StackedGadgets)
                     {
                         TextBox displayNameBox = device.FindGadget<TextBox>("displayname");
@@ -144,8 +142,16 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
                         if (!String.IsNullOrEmpty(displayNameBox.Text))
                         {
-                            manager.UserDeviceSettings.Add(displayNameBox.Text, target);
+                            rows[displayNameBox.Text] = target;
                         }
+                    }
+
+                    // Clearing first means rows removed on screen also disappear from the saved
+                    // data.
+                    manager.UserDeviceSettings.Clear();
+                    foreach (KeyValuePair<string, Dictionary<string, object>> row in rows)
+                    {
+                        manager.UserDeviceSettings.Add(row.Key, row.Value);
                     }
 
                     DeviceManager.Save();
