@@ -136,8 +136,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			if (l_windowsDeviceManager != null && l_stack != null)
 			{
 				// Settings are rebuilt from the visible rows, so rows removed in the editor drop
-				// out here. Rows with an empty display name are not kept. Display names must be
-				// unique, because Dictionary.Add throws on a repeated key.
+				// out here. Rows with an empty display name are not kept. When display names
+				// repeat, the last such row is kept.
 				l_windowsDeviceManager.UserDeviceSettings.Clear();
 				foreach (var l_device in l_stack.StackedGadgets)
 				{
@@ -158,7 +158,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
 					if (!String.IsNullOrEmpty(l_displayname.Text))
 					{
-						l_windowsDeviceManager.UserDeviceSettings.Add(l_displayname.Text, l_dictionary);
+						l_windowsDeviceManager.UserDeviceSettings[l_displayname.Text] = l_dictionary;
 					}
 				}
 
