@@ -167,10 +167,10 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
 
                     // Rows with an empty display name are not saved. The display name is the key,
-                    // so two rows with the same name make Add throw.
+                    // so a later row with the same name replaces the earlier one.
                     if (!string.IsNullOrEmpty(displayname.Text))
                     {
-                        deviceManager.UserDeviceSettings.Add(displayname.Text, toSave);
+                        deviceManager.UserDeviceSettings[displayname.Text] = toSave;
                     }
                 }
                 
