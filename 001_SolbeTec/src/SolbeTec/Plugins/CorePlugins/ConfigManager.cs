@@ -39,7 +39,7 @@ namespace SolbeTec.Plugins.CorePlugins
         internal void Shutdown()
         {
             // close the rename windows cleanly
-            foreach (KeyValuePair<string, Window> pair in m_renameWindows)
+            foreach (KeyValuePair<string, Window> pair in m_renameWindows.ToList())
             {
                 if (pair.Value != null)
                     pair.Value.Close(eWindowCloseReason.CLEANUP);
