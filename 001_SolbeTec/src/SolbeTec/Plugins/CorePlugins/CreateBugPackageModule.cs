@@ -234,6 +234,8 @@ namespace SolbeTec.Plugins.CorePlugins
                         // Check if compile or build cancelled before we continue (between UI events)
                         if (_ct.IsCancellationRequested)
                         {
+                            ProjectInfo.Exporting = false;
+                            FileSystem.DeleteDirectory(tempDir, null, null, 999);
                             _onComplete(false, null);
                             return;
                         }
