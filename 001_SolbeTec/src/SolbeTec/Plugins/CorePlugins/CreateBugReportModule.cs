@@ -1319,12 +1319,19 @@ namespace SolbeTec.Plugins.CorePlugins
 			}
 			lblAuth.LocalisationArguments = new[] { MacroExpansion.Expand("${accountsURI}") };
 
+			bool resending = false;
 			btnSend.OnButtonClick += () =>
 			{
+				resending = true;
 				DoSendReport(true);
 			};
 
-			win.OnDestroyed += _g => Shutdown();
+			win.OnDestroyed += _g =>
+			{
+				// Once the report is being sent again, the result dialog that follows owns the shutdown.
+				if (!resending)
+					Shutdown();
+			};
 
 			ms_currentWindow = win;
 			WindowInterface.AddWindow(win, false, false);
