@@ -254,7 +254,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
 				string text = "FPS: " + (1/_delta.TotalSeconds).ToString( "F4" );
 
-				text += "\nSampled FPS: " + m_fpsrange.Average().ToString( "F4" );
+				text += "\nSampled FPS: " + (m_fpsrange.Count > 0 ? m_fpsrange.Average() : 0.0).ToString( "F4" );
 				text += "\nSleeps: " + sleeps;
 				// Writes one mouse line per desktop, in depth order, in that desktop's client
 				// coordinates.
