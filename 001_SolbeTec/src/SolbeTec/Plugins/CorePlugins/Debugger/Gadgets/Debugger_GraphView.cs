@@ -67,6 +67,8 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
         {
             // This restarts the ignored-tick count. BeginTracking resets it again.
             m_ignoreTickCount   = 0;
+            m_hoverPoint        = null;
+            m_hoverStr          = null;
             m_tagTagPopupWindow.Close(eWindowCloseReason.Undefined);
             // A new popup is created because the old one has just been closed.
             m_tagTagPopupWindow = new GraphView_TagPopupWindow(this);
@@ -606,7 +608,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                 // index is 2.
                 var index = (int)((mousesample - preIndex) * sampleBatch.BatchValues.Count);
                 // When the cursor is exactly at the slot's right edge, index can equal Count.
-                if (index >= 0 && index <= sampleBatch.BatchValues.Count)
+                if (index >= 0 && index < sampleBatch.BatchValues.Count)
                 {
                     _point = new GraphPoint(eGraph.SampledFps, sampleBatch.BatchValues[index]);
                     var normalized = (float)index / sampleBatch.BatchValues.Count;
