@@ -73,7 +73,8 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
 			// nothing.
 			if (m_startstop != null)
 			{
-				ProfilingToggled(false);
+				if (_connection != eConnectionState.Connected)
+					ProfilingToggled(false);
 				m_startstop.Deactivated = _connection != eConnectionState.Connected;
 			}
 		}
@@ -233,7 +234,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
 					if (m_stats.FrameTimeTotal != 0)
 						return node.TimeMilliseconds / m_stats.FrameTimeTotal * 100;
 				}
-				return 0;
+				return 0f;
 			};
 
 			// Null aspects show as "NaN"; every other aspect is cast to float, so getters must
