@@ -251,6 +251,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             }
 
             // Cleared first so that every early exit below hides the tooltip.
+            string previousValue = m_variableValue;
             m_variableValue = null;
 
             _panel.Layout.ConvertRelativePositionToGadgetOrigin((int)_mousex, (int)_mousey, out _mousex, out _mousey);
@@ -263,6 +264,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                 py >= _panel.DocumentView.GetDocument().GetLineCount())
             {
                 TickCodeTooltip();
+                m_expressionUnderCursor = null;
                 return;
             }
 
@@ -279,6 +281,8 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             // Same expression as last time: keep the tooltip as it is and skip the lookup.
             if (expression == m_expressionUnderCursor)
             {
+                m_variableValue = previousValue;
+                TickCodeTooltip();
                 return;
             }
 
@@ -286,6 +290,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
             if (var == null)
             {
                 TickCodeTooltip();
+                m_expressionUnderCursor = null;
                 return;
             }
 
@@ -435,6 +440,7 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
                 panel.OnLeave += (float a, float b, eMouseButtons c) =>
                 {
                     m_variableValue = null;
+                    m_expressionUnderCursor = null;
                     TickCodeTooltip();
                 };
 
