@@ -468,7 +468,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD
 
 				Workspace.ChainRef.Update(Workspace, () =>
 				{
-					SetResourceDirty();
+					(Subresource ?? Resource).Throw_Change("dnd", null, true);
 					Workspace.BroadcastDocument(false);
 				});
 			}
@@ -1139,6 +1139,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD
 			{
 				IDE.OnProjectSaving -= ProjectSaving;
 				WindowManager.OnFocusChange -= FocusChanged;
+				Modules.Remove(this);
 
 				// The grid is destroyed only once, because the workspace can already have
 				// destroyed itself.
