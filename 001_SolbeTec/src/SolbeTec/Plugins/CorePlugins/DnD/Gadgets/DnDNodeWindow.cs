@@ -711,7 +711,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets {
         public void PasteNode(DnDNodeWindow _copy, eDropZone _zone) {
             // Above and below insert next to this window in its parent chain; any other zone
             // inserts as the first child and needs this window to have a chain.
-            if (ParentChain == null)
+            if (ParentChain == null && (_zone == eDropZone.Below || _zone == eDropZone.Above))
                 return;
 
             if (_zone == eDropZone.Below)
