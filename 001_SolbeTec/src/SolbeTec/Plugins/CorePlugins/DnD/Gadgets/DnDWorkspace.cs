@@ -1830,9 +1830,9 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 					// follow the drag.
 					if (selected.HasChain)
 					{
-						var selectedLastIndexSameChain = selected.NodeChain.GetLastNode(selected).GlobalIndex - _window.GlobalIndex;
+						var selectedLastIndexSameChain = selected.NodeChain.GetLastNode(selected).GlobalIndex - selected.GlobalIndex;
 						dragNodes ??= new List<DnDNodeWindow>();
-						dragNodes.AddRange(AllNodes.Skip(_window.GlobalIndex + 1).Take(selectedLastIndexSameChain).Except(SelectedNodes));
+						dragNodes.AddRange(AllNodes.Skip(selected.GlobalIndex + 1).Take(selectedLastIndexSameChain).Except(SelectedNodes));
 					}
 				}
 			}
