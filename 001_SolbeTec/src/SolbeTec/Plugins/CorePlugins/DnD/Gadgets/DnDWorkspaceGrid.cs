@@ -210,13 +210,13 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
                         {
                             node.SetArguments(new List<string>() { _document.DocumentContent });
                             Workspace.AddNewNodeToRoot(node, null, false, false);
+
+                            // If there were no nodes and there was a piece of content, we need to save this content.
+                            DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document, null);
+
+                            // Since we have modified the file, we need to mark the resource tree as dirty.
+                            m_module.SetResourceDirty();
                         }
-
-                        // If there were no nodes and there was a piece of content, we need to save this content.
-                        DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document, null);
-
-                        // Since we have modified the file, we need to mark the resource tree as dirty.
-                        m_module.SetResourceDirty();
                     }
 
 					// Layout must be applied after blocks have been added so positions of tree are available but before
@@ -288,10 +288,10 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
                     if( anchoratt != null && Enum.IsDefined( typeof(eDockSplitterAnchor), anchoratt.Value ) )
                     {
                         m_toolboxSplitter.Anchor =(eDockSplitterAnchor)Enum.Parse( typeof(eDockSplitterAnchor), anchoratt.Value );
-                        // A "before" anchor means the toolbox sits on the left. The columns are
-                        // flipped only when the toolbox is not already there, so loading a saved
-                        // layout never swaps the sides twice.
-                        if( m_toolboxSplitter.Anchor == eDockSplitterAnchor.before && m_toolboxIndex != (int)eLocation.Left )
+                        // A "before" anchor means the toolbox sits on the left, "after" on the right.
+                        // The columns are flipped only when the toolbox is not already on that side,
+                        // so loading a saved layout never swaps the sides twice.
+                        if( (m_toolboxSplitter.Anchor == eDockSplitterAnchor.before) != (m_toolboxIndex == eLocation.Left) )
                             FlipToolboxLocation();
                     }
                     
@@ -638,8 +638,10 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
         public override void Destroy()
         {
             base.Destroy();
-            // Only the preferences handler is detached here. The other handlers stay subscribed.
+            // The static handlers are detached here.
             PreferencesManager.OnChange -= PrefsChanged;
+            WindowManager.OnGadgetLocked -= OnGadgetLockedEvent;
+            WindowManager.OnProcess -= OnProcessToolboxDrop;
         }
     }
 }
