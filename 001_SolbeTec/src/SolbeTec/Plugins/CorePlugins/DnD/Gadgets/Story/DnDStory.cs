@@ -65,7 +65,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Story
             AddChildGadget(g);
             
             // The second layout gadget is optional: the empty placeholder panel.
-            m_emptyPanel = gadgets[1] as GUIBase;
+            m_emptyPanel = gadgets.Count > 1 ? gadgets[1] as GUIBase : null;
             if (m_emptyPanel != null)
             {
                 CheckEmptyPanel();
