@@ -22,6 +22,10 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
             // Make sure we're not re-inserting the owner into its own chain
             if (_moving != null && _dropTarget != null)
             {
+                // Dropping a node inside itself would put it in its own chain.
+                if (_dropZone == eDropZone.Inside && _dropTarget == _moving)
+                    return false;
+
                 // Walks up from the target through each enclosing chain's owner until a chain has
                 // no owner, so any ancestor is found, not just the direct parent.
                 for (DnDNodeChain _parent = _dropTarget.ParentChain ; _parent != null ; _parent = _parent.OwnerWindow?.ParentChain)
