@@ -247,7 +247,7 @@ internal class CompileErrorsModule : IModule, IDisposable
 		{
 			if (!m_errors.GadgetSelections.Contains(m_errors.Items[i]))
 			{
-				m_errors.SelectListItem(i, bAdditive: false);
+				m_errors.SelectListItem(i, bAdditive: true);
 			}
 		}
 	}
