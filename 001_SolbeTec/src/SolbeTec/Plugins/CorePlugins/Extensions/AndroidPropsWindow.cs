@@ -130,7 +130,7 @@ class AndroidPropsWindow : BasePropsWindow
                 int numLabelsToRemove = listCount - permCount;
                 for (int i = 0; i < numLabelsToRemove; i++)
                 {
-                    m_propPermissions.RemoveRow(i);
+                    m_propPermissions.RemoveRow(listCount - 1 - i);
                 }
             }
 
