@@ -96,6 +96,24 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal(3, table.ItemCount);
 			});
 		}
+		// The constants window's add button gives the file a constant; undo takes it away again.
+		[Fact]
+		public void AnAddedConstantIsUndone()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var file = ext.files[0];
+				module.GetBookmark(new ExtensionEditorModule.ExtensionEditorBookmark { _extensionId = ext, _window = ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.CONST_PROPS, _extFileId = file });
+				MarketplaceTests.Pump(ide, () => Find<Button>(ide, "extEditorAddMacro") != null);
+				UndoManager.SetContext(module);
+
+				Find<Button>(ide, "extEditorAddMacro").OnButtonClick.Throw();
+				Assert.Equal("ext_tools_Macro1", Assert.Single(file.constants).name);
+
+				ext.project.ProjectUndo.Undo(UndoManager.GetParentContext());
+				Assert.Empty(file.constants);
+			});
+		}
 		// The Options button asks first; its Yes opens the options window, whose Add Option adds an option row.
 		[Fact]
 		public void TheOptionsWindowAddsAnOption()

@@ -111,7 +111,7 @@ class ConstantPropsWindow : BasePropsWindow
         string str = string.Empty;
         string str1 = str + i.ToString();
         macro.name =  propName1 + str1;
-        ResourceList<GMExtensionConstant> constants = m_fileController.constants;
+        ResourceList<GMExtensionConstant> constants = CopyConstants();
         constants.Add(macro);
         UndoManager.DoUndoableAction("Add constant", m_fileController, () =>
         {
@@ -121,11 +121,21 @@ class ConstantPropsWindow : BasePropsWindow
 
     private void RemoveMacro(GMExtensionConstant _macro)
     {
-        ResourceList<GMExtensionConstant> constants = m_fileController.constants;
+        ResourceList<GMExtensionConstant> constants = CopyConstants();
         constants.Remove(_macro);
         UndoManager.DoUndoableAction("Remove Constant", m_fileController, () =>
         {
             m_fileController.constants = constants;
         }, m_module);
+    }
+
+    private ResourceList<GMExtensionConstant> CopyConstants()
+    {
+        ResourceList<GMExtensionConstant> copy = new();
+        foreach (GMExtensionConstant constant in m_fileController.constants)
+        {
+            copy.Add(constant);
+        }
+        return copy;
     }
 }
