@@ -389,7 +389,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions {
       ExtensionEditorBookmark bookmark = _bookmark as ExtensionEditorBookmark;
       if (bookmark != null) {
         MainPropsWindow props;
-        if (m_mainPropsWindows.TryGetValue(bookmark._extensionId , out props)) {
+        if (bookmark._extensionId != null && m_mainPropsWindows.TryGetValue(bookmark._extensionId , out props)) {
           m_windowManager.SetFocus(props.Window, true);
           m_windowManager.PanToGadget(props.Window);
           props.GetBookmark(bookmark);
