@@ -161,6 +161,12 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
         private void AddFramework_Mac()
         {
             string FrameworkTextboxPath = m_addFrameworkText.Text;
+            if (string.IsNullOrEmpty(RalvoVel.GetFileName(FrameworkTextboxPath)))
+            {
+                // Requires a named framework folder
+                StudioConsole.WriteLine("Error: Malformed framework path '{0}'", FrameworkTextboxPath);
+                return;
+            }
             string zipfile = RalvoVel.GetFileName(FrameworkTextboxPath) + ".zip";
             // The zip goes to /tmp under the framework's folder name, e.g.
             // "/Users/x/Foo.framework" gives "/tmp/Foo.framework.zip".
@@ -217,13 +223,12 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
                     SourceControlAction addToSccAction = new SourceControlAction("MainPropsWindow:AddFrameworkToSourceControl");
                     addToSccAction.AddToRepository(new List<string>() { destPath });
 
-                    // These handlers are attached to the folder-creation action, which End(true)
-                    // has already been called on, while addToSccAction is the one ended next.
-                    action.OnCompleted += delegate(string _description, object _userdata)
+                    // These handlers are attached to addToSccAction, which is the one ended next.
+                    addToSccAction.OnCompleted += delegate(string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(m_parentController);
                     };
-                    action.OnError += delegate(string _description, object _userdata)
+                    addToSccAction.OnError += delegate(string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(m_parentController);
                     };
@@ -234,6 +239,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
 
             StudioConsole.WriteLine("Executing command '" + proc.StartInfo.FileName + " " + string.Join(" ", proc.StartInfo.ArgumentList));
             proc.Start();            
+            proc.BeginOutputReadLine();
         }
         private void AddFramework_Windows()
         {            
@@ -314,11 +320,11 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
                     SourceControlAction addToSccAction = new SourceControlAction("MainPropsWindow:AddFrameworkToSourceControl");
                     addToSccAction.AddToRepository(new List<string>() { destFile });
 
-                    action.OnCompleted += delegate(string _description, object _userdata)
+                    addToSccAction.OnCompleted += delegate(string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(m_parentController);
                     };
-                    action.OnError += delegate(string _description, object _userdata)
+                    addToSccAction.OnError += delegate(string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(m_parentController);
                     };
@@ -404,7 +410,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
                 int count = frameworks.Count();
 
                 // Rows are trimmed or padded until the table has as many rows as the list, then
-                // every row's checkbox and name are rewritten from the list by index. Row i always
+                // every row's checkbox, name and embed mode are rewritten from the list by index. Row i always
                 // mirrors entry i.
                 while (table.ItemCount > count)
                     table.RemoveRow(table.ItemCount - 1);
@@ -428,6 +434,8 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
 
                     checkbox.Checked = entry.weakReference;
                     label.Caption = entry.name;
+                    ComboBox listinput = row.GetGadget(2) as ComboBox;
+                    listinput.SelectionListBox.SelectListItem(entry.embed);
                 }
             }
 
