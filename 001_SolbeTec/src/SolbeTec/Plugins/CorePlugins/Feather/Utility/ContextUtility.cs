@@ -191,7 +191,7 @@ public static class ContextUtility
 						else if (functionContext.Type == ContextType.Event)
 						{
 							// Events are always on instances
-							type = new(eGmlType.Id, "Instance", selfContext);
+							type = new(eGmlType.Id, "Instance", functionContext);
 						}
 						else
 						{
