@@ -1680,7 +1680,8 @@ namespace SolbeTec.Plugins.CorePlugins
 					).wait();
                 }
 				                
-                string destFile = Font.adapter<GMFontAdapter>().GetFontTexturePath();
+                // The chosen file is copied into the font's own folder under its own file name.
+                string destFile = RalvoVel.Combine(RalvoVel.GetDirectoryName(Font.project.pathToYYP), Font.GetDirectory(), RalvoVel.GetFileName(Text));
                 action.CopyFile(Text, destFile);
 				// TTFName changes only once the source control action has completed.
 				action.OnCompleted += (string _error, object _tag) =>
