@@ -264,7 +264,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			if (Options.GetType() == typeof(GMMainOptions))
 			{
 				prefList = PreferencesManager.Find("game.Addons.*");
-				prefList = PreferencesManager.Find("game.Main Options.*");
+				prefList.AddRange(PreferencesManager.Find("game.Main Options.*"));
 			}
 			else
 			{
