@@ -125,6 +125,8 @@ internal class GmzImporterModule : IModule, IDisposable
                                    );
                                 // Set after ExtractArchive returns, whatever its outcome, and
                                 // under the same lock that Tick reads.
+                                if (!m_success)
+                                    Log.WriteLine(eLog.Default, $"Extracting '{m_archive}' failed: {error}");
                                 lock (m_lock)
                                     m_complete = true;
                             }
@@ -156,9 +158,11 @@ internal class GmzImporterModule : IModule, IDisposable
             if (m_complete)
             {
                 Command.execute(ExtractGMZEnd);
-                // Success is judged by finding a .project.gmx file in the dump folder, and the
-                // first match is imported.
-                string[] files = Directory.GetFiles(m_outputDump, "*.project.gmx");
+                // Success needs the extraction to report success and a .project.gmx file in the
+                // dump folder, and the first match is imported.
+                string[] files = m_success && Directory.Exists(m_outputDump)
+                                     ? Directory.GetFiles(m_outputDump, "*.project.gmx")
+                                     : new string[0];
                 if (files.Length == 0)
                 {
                     //an error has occured...
