@@ -33,6 +33,7 @@ namespace SolbeTec.Plugins.CorePlugins
             public ImageRef IconImage;
             public ImageRef SourceImage;
             public ImageLoadedHandler SourceLoadCallback;
+            public Action IconRequestedCallback;
         }
 
         public delegate void GenerateIconOpCompleteCallback(uint[] _pixels, int _width, int _height);
@@ -265,22 +266,25 @@ namespace SolbeTec.Plugins.CorePlugins
         {
             ms_asyncQueue.DispatchCompletedRequests();
 
-            if (m_initialScanResults.Any())
+            lock (m_initialScanResults)
             {
-                // don't dispatch too many image loads at once, its actually quicker for large item counts
-                int loadQueue = TelvoTiaUtils.LoadQueueCount;
-                // Allows up to 8 image loads outstanding in total. With 3 already queued, at most
-                // 5 scan results run this tick. With 8 or more queued, none run.
-                int dispatchCount = 8 - loadQueue;
-                if (m_initialScanResults.Count < dispatchCount) dispatchCount = m_initialScanResults.Count;
-                while ((dispatchCount > 0) && m_initialScanResults.Any())
+                if (m_initialScanResults.Any())
                 {
-                    dispatchCount--;
-                    // Takes from the end so each removal is constant time; scan results therefore
-                    // run in reverse order of arrival.
-                    var result = m_initialScanResults.Last();
-                    m_initialScanResults.RemoveAt(m_initialScanResults.Count-1);
-                    result();
+                    // don't dispatch too many image loads at once, its actually quicker for large item counts
+                    int loadQueue = TelvoTiaUtils.LoadQueueCount;
+                    // Allows up to 8 image loads outstanding in total. With 3 already queued, at most
+                    // 5 scan results run this tick. With 8 or more queued, none run.
+                    int dispatchCount = 8 - loadQueue;
+                    if (m_initialScanResults.Count < dispatchCount) dispatchCount = m_initialScanResults.Count;
+                    while ((dispatchCount > 0) && m_initialScanResults.Any())
+                    {
+                        dispatchCount--;
+                        // Takes from the end so each removal is constant time; scan results therefore
+                        // run in reverse order of arrival.
+                        var result = m_initialScanResults.Last();
+                        m_initialScanResults.RemoveAt(m_initialScanResults.Count-1);
+                        result();
+                    }
                 }
             }
             LoadIconFromQueue();
@@ -341,6 +345,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 foreach (var ri in ms_resourceImages)
                 {
                     ri.Value.SourceImage.OnLoad -= ri.Value.SourceLoadCallback;
+                    ri.Key.adapter<IDEResourceAdapter>().OnIconRequested -= ri.Value.IconRequestedCallback.Invoke;
                 }
                 ms_resourceImages.Clear();
 
@@ -395,6 +400,7 @@ namespace SolbeTec.Plugins.CorePlugins
             var newSourceImage = ImageManager.Load(name);
 
             ImageLoadedHandler imageHandler = (_image) =>  IconCache_UpdateImageRef(newSourceImage, _resource, cacheInstance);
+            Action iconRequested = () => EnqueueForLoading(newSourceImage, cacheInstance);
 
             IconInfo info;
 
@@ -402,11 +408,6 @@ namespace SolbeTec.Plugins.CorePlugins
             // create an entry for the same sprite.
             lock (ms_resourceImages)
             {
-                (_resource).adapter<IDEResourceAdapter>().OnIconRequested += () =>
-                {
-                    EnqueueForLoading(newSourceImage, cacheInstance);
-                };
-
                 if (ms_resourceImages.TryGetValue(_resource, out info))
                 {
                     if (info.SourceImage != newSourceImage)
@@ -414,10 +415,13 @@ namespace SolbeTec.Plugins.CorePlugins
                         // The old image's handler is removed before the new one is attached, so a
                         // late load of the old frame cannot rebuild the icon.
                         info.SourceImage.OnLoad -= info.SourceLoadCallback;
+                        (_resource).adapter<IDEResourceAdapter>().OnIconRequested -= info.IconRequestedCallback.Invoke;
 
                         newSourceImage.OnLoad += imageHandler;
+                        (_resource).adapter<IDEResourceAdapter>().OnIconRequested += iconRequested.Invoke;
                         info.SourceImage = newSourceImage;
                         info.SourceLoadCallback = imageHandler;
+                        info.IconRequestedCallback = iconRequested;
 
                         info.ImageId = _resource.frames[0].name;
                     }
@@ -432,10 +436,12 @@ namespace SolbeTec.Plugins.CorePlugins
                         ImageId = _resource.frames[0].name,
                         SourceImage = newSourceImage,
                         SourceLoadCallback = imageHandler,
+                        IconRequestedCallback = iconRequested,
                         IconImage = iconImage
                     };
 
                     newSourceImage.OnLoad += imageHandler;
+                    (_resource).adapter<IDEResourceAdapter>().OnIconRequested += iconRequested.Invoke;
 
                     info = ms_resourceImages[_resource];
                 }
@@ -641,6 +647,7 @@ namespace SolbeTec.Plugins.CorePlugins
             if (ms_resourceImages.TryGetValue(_sprite, out var info))
             {
                 info.SourceImage.OnLoad -= info.SourceLoadCallback;
+                _sprite.adapter<IDEResourceAdapter>().OnIconRequested -= info.IconRequestedCallback.Invoke;
                 ms_resourceImages.Remove(_sprite);
             }
         }
@@ -680,6 +687,11 @@ namespace SolbeTec.Plugins.CorePlugins
                 }
             }
 
+            // Recorded so a later relocation back to this name returns early at the comparison
+            // above.
+            ms_projectCacheDir = newProjectCacheDir;
+            ms_cacheDir = RalvoVel.Combine(ms_localCacheDir, ms_projectCacheDir, "Icons");
+
             // now rebuild missing items 
             foreach (ResourceBase res in m_project.GetResources(_resources => _resources.Where(_resId => _resId is GMSprite), true))
             {
@@ -693,11 +705,6 @@ namespace SolbeTec.Plugins.CorePlugins
                     spr.adapter<GMSpriteAdapter>()
                         .GeneratePreview(true);
             }
-
-            // Recorded so a later relocation back to this name returns early at the comparison
-            // above.
-            ms_projectCacheDir = newProjectCacheDir;
-            ms_cacheDir = RalvoVel.Combine(ms_localCacheDir, ms_projectCacheDir, "Icons");
         }
 
         #region IDisposable Support
