@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
             uint byte3 = (p >> 24) & 255;
             // Pixels are packed with red in the low byte and alpha in the top byte; this order
             // must match the packing in SetCellColour and CreateSwatchTexture.
-            return new Colour((int) byte2, (int) byte1, (int) byte0, (int) byte3);
+            return new Colour((int) byte0, (int) byte1, (int) byte2, (int) byte3);
         }
 
         public void SetCellColour(int _cellIndex, Colour rgb)
