@@ -453,9 +453,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
             if (gadgets.Count <= 1)
                 return;
 
-            // Removal shrinks gadgets while i keeps increasing, so only every other frame is
-            // visited on each call.
-            for (int i = 1; i < gadgets.Count;++i)
+            // Walks from the end so that removal does not shift the frames still to be visited.
+            for (int i = gadgets.Count - 1; i >= 1; --i)
             {
                 GUIBase frame   = gadgets[i];
                 Panel.RemoveGadget(frame);
