@@ -621,9 +621,9 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
             bool drawHorzLines = (_gs.YSpacing * renderScale) >= 4.0f;
             if (drawVerticalLines || drawHorzLines)
             {
-                // Two vertices per line. For example, a width of 64 with spacing 8 gives 1 + 16 =
-                // 17.
-                int nVertices = (drawVerticalLines ? (1 + (int)(2.0f * _contentArea.w / _gs.XSpacing)) : 0) + (drawHorzLines ? (1 + (int)(2.0f * _contentArea.h / _gs.YSpacing)) : 0);
+                // Two vertices per line. For example, a width of 64 with spacing 8 gives 2 * (1 + 8) =
+                // 18.
+                int nVertices = (drawVerticalLines ? (2 * (1 + (int)(_contentArea.w / _gs.XSpacing))) : 0) + (drawHorzLines ? (2 * (1 + (int)(_contentArea.h / _gs.YSpacing))) : 0);
                 PrimitiveBuilder primBuilder = new PrimitiveBuilder(Graphics.ePrimType.LineList, null,
                                                 VertexFormat.Standard2D_NoTexture, nVertices, "RoomEditor_Grid:Grid_Render");
 
