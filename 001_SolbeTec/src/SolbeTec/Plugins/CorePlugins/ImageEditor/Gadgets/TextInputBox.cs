@@ -138,6 +138,13 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
         {
             TextureRef.DisposeTexture(ref m_renderTarget);
             WindowManager.OnProcess -= ProcessEvent;
+            m_docView.OnCursorMoved -= TextBox_OnCursorMoved;
+            m_docView.GetDocument().OnDocumentChanged -= TextBox_OnDocumentChanged;
+            RemoveMouseCursor();
+            if (TextEditorManager.GetInputSource() == this)
+            {
+                TextEditorManager.SetInputSource(null, null);
+            }
             base.Destroy();
         }
 
