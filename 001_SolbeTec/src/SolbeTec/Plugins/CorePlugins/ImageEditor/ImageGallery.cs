@@ -489,7 +489,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 				}
 				else
 				{
-					string captionInvalidExtension = ( _filenames.Count > 1 ) ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
+					string captionInvalidExtension = ( _filenames != null && _filenames.Count > 1 ) ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
 					ConfirmDialog.ShowDialog( "MessageDialog", null, captionInvalidExtension, "SpriteEditor_InvalidFileFormat_Title", null, true );
 				}
 			}
