@@ -31,7 +31,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 
         private PaintPanel[] m_paintPanels;
         private eSplitType m_lastSplitType = eSplitType.Horizontal;
-        private eSplitType m_splitType = eSplitType.Horizontal;
+        private eSplitType m_splitType = eSplitType.None;
 
         private int m_activeViewIndex = -1;
 
