@@ -829,12 +829,10 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 				GMImageFolderLayer group = node.Tag as GMImageFolderLayer;
 				if (group != null)
 				{
-					// Selecting a folder resets the running total to the number of leaves inside
-					// that folder. Any leaves counted from earlier nodes are dropped from the
-					// total.
-					layerCount = 0;
+					// Selecting a folder adds the number of leaves inside that folder to the
+					// running total.
 					if (group.layers != null)
-						layerCount = FindAllChildLeafLayers(group.layers).Count;
+						layerCount += FindAllChildLeafLayers(group.layers).Count;
 				}
 				else
 				{
