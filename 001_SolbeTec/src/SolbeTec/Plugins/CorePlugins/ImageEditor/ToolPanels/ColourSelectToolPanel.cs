@@ -391,6 +391,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.ToolPanels
             m_colourSelectButtons[0].SelectedColour = y;
             m_colourSelectButtons[1].SelectedColour = x;
 
+            SetEraseModeIndicator(0, eraseModeY);
+            SetEraseModeIndicator(1, eraseModeX);
             m_editor.EnableEraseMode(0, eraseModeY);
             m_editor.EnableEraseMode(1, eraseModeX);            
         }
