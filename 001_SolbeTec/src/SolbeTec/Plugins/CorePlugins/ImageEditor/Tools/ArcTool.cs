@@ -427,6 +427,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 			{
 				return;
 			}
+			// The snapshot is taken before the anchor or the anchor list is changed.
+			AddUndo("Arc anchor deleted");
 			int i = 0;
 			// Deleting a control handle moves it back onto its knot and keeps the anchor. Deleting
 			// a knot returns true, and the whole anchor is then removed from the list.
@@ -443,8 +445,6 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 					i++;
 				}
 			}
-			// The snapshot is taken after the anchor list has already been changed.
-			AddUndo("Arc anchor deleted");
 			ConvertAnchorsToPoints();
 			// The curve is resampled so the preview drops the deleted part.
 			m_points = m_curve.ComputePoints(m_iterations, true);
@@ -710,11 +710,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 					ipoint result = new ipoint((int)System.Math.Floor(offset.X), (int)System.Math.Floor(offset.Y));
 					if (0 < offset.Length && !m_beginMove)
 					{
-						if (m_clickDownPos.x != m_lastMousePos.x || m_clickDownPos.y != m_lastMousePos.y)
-						{
-							AddUndo("Arc point moved");
-							m_beginMove = true;
-						}
+						AddUndo("Arc point moved");
+						m_beginMove = true;
 					}
 					if (Point.POINT_KNOT == m_point)
 					{
@@ -930,6 +927,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 			// The preview is always ended, whether the curve was written or dropped. Only after
 			// that are the anchors and samples cleared.
 			m_editor.PreviewEnd(_writeChanges);
+			m_isClosed = false;
 			m_curve.Clear();
 			m_anchors.Clear();
 			m_points.Clear();
