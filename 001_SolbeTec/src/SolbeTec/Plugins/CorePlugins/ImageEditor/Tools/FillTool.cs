@@ -149,6 +149,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 			if( 0 > py || m_editor.TargetImage.Height <= py ||
 			    0 > px || m_editor.TargetImage.Width <= px )
 			{
+				m_ButtonDown = false;
 				return null;
 			}
       
