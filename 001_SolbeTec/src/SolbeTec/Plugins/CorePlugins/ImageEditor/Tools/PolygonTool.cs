@@ -27,6 +27,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
         Stack<List<ipoint>> m_Undo = new Stack<List<ipoint>>();
 		Stack<List<ipoint>> m_Redo = new Stack<List<ipoint>>();
         bool m_BrushDown;
+        bool m_PreviewOpen;
         ipoint m_CurrentPoint;
         irect m_EditRect;
         /// <summary>
@@ -345,10 +346,17 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 
 		public void Commit(bool _writeChanges=true)
 		{
-            // With no points there is nothing to write, and no preview was begun, because AddPoint
-            // begins the preview on the first point.
+            // With no points there is nothing to write; a preview left open by undone points is
+            // ended without writing.
             if (m_Points.Count <= 0)
             {
+                if (m_PreviewOpen)
+                {
+                    UndoManager.DiscardActions(m_undoActions);
+                    m_undoActions.Clear();
+                    m_editor.PreviewEnd(false);
+                    m_PreviewOpen = false;
+                }
                 return;
             }
 
@@ -391,6 +399,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 			// The preview is always ended, but the bitmap edit is recorded only when the changes
 			// are written.
 			m_editor.PreviewEnd(_writeChanges);
+			m_PreviewOpen = false;
 
 			if (_writeChanges)
 			{
@@ -531,10 +540,11 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 
 			m_undoActions.Add(actionGuid);
 
-			if (0 == m_Points.Count)
+			if (!m_PreviewOpen)
 			{
 				// The preview starts with the first vertex and is ended by Commit.
 				m_editor.PreviewBegin(false);
+				m_PreviewOpen = true;
 			}
 			m_Points.Add(new ipoint(_point));
 		}
