@@ -513,9 +513,8 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Tools
 
         if (null != styleName)
         {
-          // The style list starts with the default family's styles, even if FontName names another
-          // family.
-          var styles = FontManager.GetFontStyles(FontManager.DefaultFontFamily);
+          // The style list starts with the styles of the family named by FontName.
+          var styles = FontManager.GetFontStyles(FontName);
           foreach (var ss in styles)
             styleName.SelectionListBox.AddListItem(new Label(ss));
 
