@@ -1399,7 +1399,7 @@ namespace SolbeTec.Plugins.CorePlugins
         {
             // get the composite image of the selected frame to import the strip from
             var frames = SpriteResource.frames;
-            int index = MathHelper.Clamp(Gallery.SelectedFrame, 0, SpriteResource.frames.Count);
+            int index = MathHelper.Clamp(Gallery.SelectedFrame, 0, SpriteResource.frames.Count - 1);
             frames[index].adapter<GMSpriteFrameAdapter>().Recomposite();
             GMSpriteBitmap bitmap = (GMSpriteBitmap)frames[index].adapter<GMSpriteFrameAdapter>().GetCompositeImage();
             ImageRef img = bitmap.adapter<GMSpriteBitmapAdapter>().ImageRef;
