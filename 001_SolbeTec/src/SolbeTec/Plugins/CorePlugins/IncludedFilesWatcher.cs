@@ -293,7 +293,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 // mFileRefs.
                 foreach( string file in mFileRefs.Keys.ToList( ) )
                 {
-                    if( file.StartsWith( _path ) )
+                    if( file.StartsWith( _path + "/" ) || file.StartsWith( _path + "\\" ) )
                         onDataFileDeleted( file );
                 }
             }
@@ -379,7 +379,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
                 string checksum = null;
 
-                if( data.Length > 0 )
+                if( data != null && data.Length > 0 )
                 {
                     using( System.Security.Cryptography.SHA512 sha512 = System.Security.Cryptography.SHA512.Create( ) )
                     {
