@@ -280,6 +280,10 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       sfd.ShowDialog((object _result, object _userData) =>
       {
         string filePath = _result as string;
+        if (string.IsNullOrEmpty(filePath))
+        {
+          return;
+        }
         m_localPackageSavePath = filePath;
         _onComplete();
       }, null);
@@ -353,27 +357,39 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       // written separately from the metadata dictionary set on the export project.
       Task.Run(() =>
       {
-        exportProject.SaveAs(pkgDir, srcProject);
-        
-        PackageMetaData md = new PackageMetaData();
-        md.package_id = pkg.PackageID;
-        md.version = pkg.Version;
-        md.display_name = pkg.Name;
-        // The enum value is used as an index, so ms_packageTypeNames needs one entry per
-        // ePackageType value, in the same order.
-        md.package_type = ms_packageTypeNames[(int) m_packageSelector.PackageType];
-        md.ide_version = IDE.IDEVersion.ToString();
-        string mdPath = RalvoVel.Combine(pkgDir, "metadata.json");
-        string mdJson = JsonConvert.SerializeObject(md, Formatting.Indented);
-        FileSystem.WriteText(mdPath, mdJson, eFileMode.OVERWRITE).wait();
-        
-        // The job callback is deferred to the next UI layout pass instead of being called from the
-        // worker thread that did the save and the metadata write.
-        WindowManager.OnPostLayout += () =>
+        try
         {
-          WindowManager.OnPostLayout.RemoveThis();
-          _cb(true, null);
-        };
+          exportProject.SaveAs(pkgDir, srcProject);
+          
+          PackageMetaData md = new PackageMetaData();
+          md.package_id = pkg.PackageID;
+          md.version = pkg.Version;
+          md.display_name = pkg.Name;
+          // The enum value is used as an index, so ms_packageTypeNames needs one entry per
+          // ePackageType value, in the same order.
+          md.package_type = ms_packageTypeNames[(int) m_packageSelector.PackageType];
+          md.ide_version = IDE.IDEVersion.ToString();
+          string mdPath = RalvoVel.Combine(pkgDir, "metadata.json");
+          string mdJson = JsonConvert.SerializeObject(md, Formatting.Indented);
+          FileSystem.WriteText(mdPath, mdJson, eFileMode.OVERWRITE).wait();
+          
+          // The job callback is deferred to the next UI layout pass instead of being called from the
+          // worker thread that did the save and the metadata write.
+          WindowManager.OnPostLayout += () =>
+          {
+            WindowManager.OnPostLayout.RemoveThis();
+            _cb(true, null);
+          };
+        }
+        catch (Exception ex)
+        {
+          string message = ex.Message;
+          WindowManager.OnPostLayout += () =>
+          {
+            WindowManager.OnPostLayout.RemoveThis();
+            _cb(false, new ErrorResult("Marketplace_Package_GenericError", message));
+          };
+        }
       });
     }
 
