@@ -279,9 +279,11 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
         private void UpdateButtonStates()
         {
             m_addButton.Deactivated = m_sourceTree.SelectedNodes == null || !m_sourceTree.SelectedNodes.Any();
-            m_addAllButton.Deactivated = m_sourceTree.Nodes == null || !m_sourceTree.Nodes.Any();
+            if (m_addAllButton != null)
+                m_addAllButton.Deactivated = m_sourceTree.Nodes == null || !m_sourceTree.Nodes.Any();
             m_removeButton.Deactivated = m_destTree.SelectedNodes == null || !m_destTree.SelectedNodes.Any();
-            m_removeAllButton.Deactivated = m_destTree.Nodes == null || !m_destTree.Nodes.Any();
+            if (m_removeAllButton != null)
+                m_removeAllButton.Deactivated = m_destTree.Nodes == null || !m_destTree.Nodes.Any();
         }
 
         void NewProjectCheckUpdated(bool _bChecked)
