@@ -59,9 +59,9 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
 
         private void AddListItem()
         {
-            // The existing list is mutated in place before the undoable action runs, so the
-            // property receives the same list instance it already held.
-            List<string> list = m_property.listItems ?? new List<string>(4);
+            // A copy of the existing list is changed before the undoable action runs, so the
+            // property receives a new list instance.
+            List<string> list = m_property.listItems != null ? new List<string>(m_property.listItems) : new List<string>(4);
             // Items are stored quoted: with three items the new one is "Item 3" including the
             // quote marks.
             list.Add("\"Item " + list.Count + "\"");
@@ -79,6 +79,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
 
             // Throws if the index is out of range; the index comes from the node's position when
             // the tree was last built.
+            list = new List<string>(list);
             list.RemoveAt(_index);
             UndoManager.DoUndoableAction("Remove list option",m_property, () =>
             {
@@ -91,6 +92,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             List<string> list = m_property.listItems;
             if (list == null) return;
 
+            list = new List<string>(list);
             list.RemoveAt(_index);
             list.Insert(_index, _new);
 
