@@ -304,7 +304,9 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets {
 				Update();
 			} else if (_propertyname == "objectId" && _sender == m_instance) {
 				// Update from the parent object of the instance when the IdRef has changed.
+				m_object?.StopWatchingForChange(ObjectChanged);
 				m_object = m_instance.objectId.resource as GMObject;
+				m_object?.StartWatchingForChange(ObjectChanged);
 
 				RefreshParentCallbacks(false);
 				m_table.ClearContents(true);
