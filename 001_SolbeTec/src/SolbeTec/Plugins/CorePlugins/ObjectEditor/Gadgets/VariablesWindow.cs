@@ -451,7 +451,7 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
         private void InheritedPropertyChanged(object _sender, string _propertyname)
         {
             // Only a type change matters here, because the input gadget depends on the type.
-            if (_propertyname == "varType")
+            if (_propertyname == "varType" || _propertyname == "GMObjectProperty.varType")
                 UpdateInputGadget();
         }
 
