@@ -1915,7 +1915,11 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor
 			{
 				if( gmEvent.eventType == 4 && gmEvent.collisionObjectId != null )
 				{
-					var gmObject = (GMObject) gmEvent.collisionObjectId.resource;
+					var gmObject = gmEvent.collisionObjectId.resource as GMObject;
+					if( gmObject == null )
+					{
+						continue;
+					}
 					gmObject.StartWatchingForChange( CollisionObjectChanged );
 					gmObject.OnDeleted += CollisionObjectDeleted;
 					m_collisionObjWatchList.Add( gmObject );
