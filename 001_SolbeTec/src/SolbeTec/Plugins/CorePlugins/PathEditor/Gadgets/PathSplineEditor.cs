@@ -466,7 +466,7 @@ namespace SolbeTec.Plugins.CorePlugins.PathEditor.Gadgets
                     }
                     else
                     {
-                        var rp = (Point) points[i];
+                        var rp = (PathPoint) points[i];
                         rp.x = p.x;
                         rp.y = p.y;
                     }
