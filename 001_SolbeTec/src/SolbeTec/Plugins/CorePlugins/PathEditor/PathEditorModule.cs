@@ -408,6 +408,18 @@ namespace SolbeTec.Plugins.CorePlugins.PathEditor
                 }
             }
 
+            // When the kept rows are out of point order, all rows are rebuilt so row N matches
+            // point N. A point listed twice shares one row and is left as it is.
+            if ( !m_listBox.Items.SequenceEqual( allItems ) && allItems.Distinct().Count() == allItems.Count )
+            {
+                foreach ( GUIBase itemToRemove in m_listBox.Items.ToList() )
+                {
+                    m_listBox.RemoveListItem( itemToRemove );
+                }
+                UpdatePointsListBox();
+                return;
+            }
+
             if ( m_splineEditor != null )
             {
                 // Rebuilding the rows can lose the highlight, so the selection is pushed back from
@@ -752,7 +764,7 @@ namespace SolbeTec.Plugins.CorePlugins.PathEditor
 
             public override int GetHashCode()
             {
-                return _pathId.GetHashCode() ^ _panArea.GetHashCode();
+                return _pathId.GetHashCode();
             }
 
             public bool Equals( PathBookmark _rhs )
