@@ -190,6 +190,11 @@ namespace SolbeTec.Plugins.CorePlugins.PlatformImages
             else
             {
                 m_completedCount++;
+                if (m_currentSaveCount == 0 && m_currentQueueCount == 0)
+                {
+                    CompleteGeneration();
+                    return;
+                }
             }
             OnProgress();
         }
