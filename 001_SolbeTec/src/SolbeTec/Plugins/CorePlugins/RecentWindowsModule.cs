@@ -46,6 +46,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 }
             }
             public TabItem tabItem;
+            public Window titleWindow;
             public TableRow row;
             public Bookmark bookmark;
 
@@ -374,8 +375,9 @@ namespace SolbeTec.Plugins.CorePlugins
                     label.LocalisationCaption = caption;
                 }
 
-                if (_window.WindowTitleBar != null)
+                if (_window.WindowTitleBar != null && _info.titleWindow != _window)
                 {
+                    _info.titleWindow = _window;
                     // The handler can outlive the row, so it checks the label before writing to
                     // it.
                     _window.WindowTitleBar.OnTitleChanged += (string _title) =>
