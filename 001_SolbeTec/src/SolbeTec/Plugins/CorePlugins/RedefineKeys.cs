@@ -193,7 +193,7 @@ namespace SolbeTec.Plugins.CorePlugins
 		{
 			if( ms_AlreadyOpen )
 			{
-				PluginManager.DeactivatePlugin(typeof(FontEditor),this);
+				PluginManager.DeactivatePlugin(typeof(RedefineKeys),this);
 				return;
 			}
 
@@ -249,7 +249,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 {
                     KeyboardManager.SaveInputJSON();
                 }
-                PluginManager.DeactivatePlugin(typeof(FontEditor), this);
+                PluginManager.DeactivatePlugin(typeof(RedefineKeys), this);
                 m_ChangeMade = false;
                 ms_AlreadyOpen = false;
             };
