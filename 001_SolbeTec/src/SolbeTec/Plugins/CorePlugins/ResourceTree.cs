@@ -1346,6 +1346,8 @@ namespace SolbeTec.Plugins.CorePlugins
         ((GUIStyle) this.m_ResourceWindow).Height = windowInfo.height;
       }
       this.Ide.RestoreDockState((GUIBase) this.m_ResourceWindow);
+      if (node == null)
+        return;
       // The active view is kept until OnCompleteLayoutRestore applies it.
       XmlNode _node1 = node.Attributes.GetNamedItem(ActiveViewAttribute);
       this.ActiveViewFromLayout = _node1 != null ? _node1.Value : (string) null;
@@ -2609,7 +2611,7 @@ namespace SolbeTec.Plugins.CorePlugins
           return;
         ConfigTree.SetConfig(newNode.Tag as string);
       })));
-      if (parentNodeToAddTo != this.m_defaultTree.FindRootNodeFromType(eResource.eRsc_Config))
+      if (parentNodeToAddTo != null && parentNodeToAddTo != this.m_defaultTree.FindRootNodeFromType(eResource.eRsc_Config))
         parentNodeToAddTo.Expand();
       return newNode;
     }
