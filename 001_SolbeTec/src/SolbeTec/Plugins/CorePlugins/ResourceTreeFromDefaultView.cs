@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 m_busyIcon.AllowRender = false;
                 m_treeView.AllowRender = true;
                 m_noResourceToAddLabel.AllowRender = m_treeView.Nodes.Count == 0;
-                WindowManager.OnPreProcess.RemoveThis();
+                WindowManager.OnPreProcess -= TickPopupWorker;
             }
         }
 
