@@ -673,6 +673,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 }
                 else
                 {
+                    resourceFolder = null;
                     if (!inDefaultView)
                     {
                         // Outside "Default", a child folder matching the relative path is
@@ -1920,7 +1921,10 @@ namespace SolbeTec.Plugins.CorePlugins
                     children.Insert(rootFolderIndex, newFolder.id);
                     rootFolder.children = children;
 
-                    AddFolderNode(newFolder, viewNode, rootFolderIndex);
+                    if (viewNode == null)
+                    {
+                        viewNode = AddFolderNode(newFolder, RootNode, rootFolderIndex);
+                    }
                 }
                 else
                 {
