@@ -478,6 +478,27 @@ namespace SolbeTec.Plugins.CorePlugins
         {
             if (Destroyed == false)
             {
+                GMResource_Controller gmResource = Tag as GMResource_Controller;
+                if (gmResource != null)
+                {
+                    gmResource.OnChange -= ResourceChanged;
+                    GMSprite_Controller sprite_controller = Tag as GMSprite_Controller;
+                    if (sprite_controller != null)
+                    {
+                        sprite_controller.OnChange -= SpriteChanged;
+                    }
+                    GMTileSet_Controller tileset_controller = Tag as GMTileSet_Controller;
+                    if (tileset_controller != null)
+                    {
+                        tileset_controller.OnChange -= TileSetChanged;
+                    }
+                    GMObject_Controller object_controller = Tag as GMObject_Controller;
+                    if (object_controller != null)
+                    {
+                        object_controller.OnChange -= ObjectChanged;
+                    }
+                }
+
                 if (Icon != null)
                 {
                     Icon.Destroy();
