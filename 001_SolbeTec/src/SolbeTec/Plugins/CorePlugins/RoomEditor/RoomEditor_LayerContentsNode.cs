@@ -142,7 +142,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
               GMRGraphic graph = BoundItem as GMRGraphic;
               if (graph != null)
               {
-                sprite = graph.spriteId.resource as GMSprite;
+                sprite = graph.spriteId?.resource as GMSprite;
               }
             }
           }
