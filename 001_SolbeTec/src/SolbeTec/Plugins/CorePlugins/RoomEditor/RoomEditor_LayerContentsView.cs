@@ -394,7 +394,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                         bool hasChildren= (children.Count > 0);
                         var action      = new ConfirmDialog.ConfirmDialogResult((_result) =>
                         {
-                            if (_result != ConfirmDialog.eResult.YESTOALL)
+                            if (_result == ConfirmDialog.eResult.YES || _result == ConfirmDialog.eResult.YESTOALL)
                             {
                                 // The undo snapshot covers the room, this layer and every
                                 // sub-layer of each child room, because the deletion is recorded
