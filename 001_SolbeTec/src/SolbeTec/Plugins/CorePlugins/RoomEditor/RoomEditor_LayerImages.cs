@@ -95,7 +95,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 Top = new GUIAlignmentInput(bind.y, eGUIAlignmentMode.ePixel);
                 ContentColour = new Colour(bind.colour);
 
-                if (bind.objectId != null && (bind.objectId.resource as GMObject).spriteId != null)
+                if (bind.objectId != null && (bind.objectId.resource as GMObject).spriteId != null && ((bind.objectId.resource as GMObject).spriteId.resource as GMSprite).frames.Count > 0)
                 {
                     // Uses the first frame only. The position is moved back by the sprite origin
                     // so the origin sits at the instance's x and y.
