@@ -33,6 +33,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 {
                     objeditor.Close();
 
+                    m_boundvalue = _propertyValue as IdReference;
                     OpenObjectEditor(workspace);
                 }
             }
@@ -40,9 +41,11 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             m_boundvalue = _propertyValue as IdReference;
 
             // Anything other than a GMObject reference, null included, deactivates the button.
-            // Nothing in this method turns it back on.
+            // A GMObject reference turns it back on.
             if (m_boundvalue?.type != typeof(GMObject))
                 Deactivated = true;
+            else
+                Deactivated = false;
         }
 
         private void ObjectEditorButton_OnClick()
