@@ -283,19 +283,20 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
         GMRLayer controller = GetVisibleLayerController(current);
         if (controller != null)
         {
-          // _mouseX/_mouseY are overwritten in place. Each later sibling therefore converts from
-          // the previous layer's space, not from the container's space.
-          current.Layout.ConvertRelativePositionToGadgetOrigin(_mouseX, _mouseY, out _mouseX, out _mouseY);
+          // Each layer converts from the container's space into its own local copy, so later
+          // siblings are not affected.
+          float layerX, layerY;
+          current.Layout.ConvertRelativePositionToGadgetOrigin(_mouseX, _mouseY, out layerX, out layerY);
 
           //Search children of this RoomEditor_Layer for a valid item
-          _result = FindMouseOverItem(_mouseX, _mouseY, _buttons, current, _anyLayer);
+          _result = FindMouseOverItem(layerX, layerY, _buttons, current, _anyLayer);
           if (_result == null)
           {
             // SelectedLayers is non-null here when _anyLayer is false, because the public overload
             // returns early in that case.
             if (_anyLayer || SelectedLayers.Contains(controller))
             {
-              _result = current.FindMouseOverItem(_mouseX, _mouseY, autoSelectLayer);
+              _result = current.FindMouseOverItem(layerX, layerY, autoSelectLayer);
               // The layer is switched only in any-layer mode, so a plain click never changes which
               // layer is selected.
               if (_result != null && _anyLayer)
