@@ -528,9 +528,12 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 if (itemProperties.Minimized || itemProperties.Minimizing)
                 {
                     itemProperties.Minimize(false);
-                    // Each replay adds another restore handler. Nothing here removes it, so a
-                    // later restore of the same window runs the open again.
-                    itemProperties.OnRestoreWindow += () => OpenInstanceCreationCode(_instance, _focus, _centre, _search, _lineNum, _charNum, _dndHash, _done);
+                    // The restore handler removes itself, so the open is replayed only once.
+                    itemProperties.OnRestoreWindow += delegate
+                        {
+                            itemProperties.OnRestoreWindow.RemoveThis();
+                            OpenInstanceCreationCode(_instance, _focus, _centre, _search, _lineNum, _charNum, _dndHash, _done);
+                        };
                     return;
                 }
 
@@ -613,7 +616,11 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             if (itemProperties.Minimized || itemProperties.Minimizing)
             {
                 itemProperties.Minimize(false);
-                itemProperties.OnRestoreWindow += () => OpenInstanceVariablesWindow(_instance, _focus, _centre, _highlightVariable, _done);
+                itemProperties.OnRestoreWindow += delegate
+                {
+                    itemProperties.OnRestoreWindow.RemoveThis();
+                    OpenInstanceVariablesWindow(_instance, _focus, _centre, _highlightVariable, _done);
+                };
                 return;
             }
 
