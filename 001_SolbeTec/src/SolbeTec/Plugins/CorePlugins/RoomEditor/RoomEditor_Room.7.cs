@@ -787,10 +787,10 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
                     // The right and bottom bounds are applied before the left and top ones, so
                     // when the view is larger than the content, the left and top edges win.
-                    ll = Math.Max(ll, contentRect.right - width);
-                    lt = Math.Max(lt, contentRect.bottom - height);
-                    ll = Math.Min(ll, contentRect.left);
-                    lt = Math.Min(lt, contentRect.top);
+                    ll = Math.Min(ll, contentRect.right - width);
+                    lt = Math.Min(lt, contentRect.bottom - height);
+                    ll = Math.Max(ll, contentRect.left);
+                    lt = Math.Max(lt, contentRect.top);
 
                     PanAreaZoom(ll, lt, zoom - m_layout.ClipScale, true);
                 }
