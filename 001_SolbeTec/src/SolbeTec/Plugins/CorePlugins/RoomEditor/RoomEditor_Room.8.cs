@@ -101,7 +101,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 
             public override int GetHashCode()
             {
-                return _roomId.GetHashCode() ^ _panArea.GetHashCode() ^ _activeWindow.GetHashCode() ^ (_roomCreationCode?.GetHashCode() ?? 0) ^ (_instance?.GetHashCode() ?? 0);
+                return _roomId.GetHashCode() ^ _activeWindow.GetHashCode();
             }
 
             /// <summary>
