@@ -167,7 +167,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
 								bookmark._activeWindow = RoomBookmark.ActiveWindow.INSTANCE_CREATION_CODE;
 							else if (properties == WindowInterface.ActiveWindow)
 								bookmark._activeWindow = RoomBookmark.ActiveWindow.INSTANCE_PROPERTIES;
-							else if (properties == variables)
+							else if (variables != null && variables == WindowInterface.ActiveWindow)
 								bookmark._activeWindow = RoomBookmark.ActiveWindow.VARIABLES;
 							else
 								bookmark._activeWindow = RoomBookmark.ActiveWindow.INSTANCE_EDIT_OBJECT;
