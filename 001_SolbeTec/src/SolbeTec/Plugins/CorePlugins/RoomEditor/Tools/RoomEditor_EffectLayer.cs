@@ -256,7 +256,8 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor.Tools
 												 WindowManager.OnPostInput.RemoveThis();
 
 												 m_bRefreshProps = false;
-												 RefreshPropsGadgets();
+												 if (m_propsPanel != null)
+													 RefreshPropsGadgets();
 											 };
 			}
 		}
