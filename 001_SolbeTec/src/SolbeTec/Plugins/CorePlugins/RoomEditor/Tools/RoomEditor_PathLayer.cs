@@ -312,9 +312,10 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor.Tools
       if ( _editor == null )
         return;
 
-      // ms_colour is filled only once the properties panel has been requested, and it is read here
-      // without a null check.
-      _editor.LineColour  = ms_colour.SelectedColour;
+      // ms_colour is filled only once the properties panel has been requested, so it may still be
+      // null here.
+      if ( ms_colour != null )
+        _editor.LineColour  = ms_colour.SelectedColour;
       _editor.Active      = true;
 
       if ( Module.RoomEditArea != null )
@@ -353,7 +354,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor.Tools
       // A fresh layout is built every time the properties panel is read. The static fields are
       // cleared when it is destroyed, so the handlers below are always tied to the newest panel.
       ms_propertiesPanel = _windowManager.CreateLayout( "PathEditor_RoomPlugin_Properties" )[0] as ScrollPanel;
-      ms_propertiesPanel.OnDestroyed        += delegate( GUIBase _destroy ) { ms_propertiesPanel = null; ms_colour = null; };
+      ms_propertiesPanel.OnDestroyed        += delegate( GUIBase _destroy ) { if ( _destroy == ms_propertiesPanel ) { ms_propertiesPanel = null; ms_colour = null; } };
 
       Button _findPath    = ms_propertiesPanel.FindGadget<Button>( @"button_select_path" );
 
