@@ -1407,7 +1407,7 @@ namespace SolbeTec.Plugins.CorePlugins
               // has it.
               if (index == -1)
               {
-                dock.CreateTab(info.dock_tab_name, info.dock_tab_localise_name, info.dock_tab_localise_args, info.dock_tab_id);
+                index = dock.CreateTab(info.dock_tab_name, info.dock_tab_localise_name, info.dock_tab_localise_args, info.dock_tab_id);
               }
               dock.DockGadget(window, index, RoomEditorWindowsActive, info.dock_list_index, RoomEditorWindowsActive);
 
