@@ -90,7 +90,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
 
             // The layer only has something to inherit from when its parent resource is also a tile
             // layer with tiles.
-            GMRTileLayer rLayer = _layer.parent?.resource as GMRTileLayer;
+            GMRTileLayer rLayer = _layer?.parent?.resource as GMRTileLayer;
             if (_layer != null && rLayer != null && rLayer.tiles != null)
             {
                 // Left drag sets inheritance; right drag clears it. Left wins when both buttons
@@ -136,7 +136,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTileBrushes
 
         public void Preview(ref uint[,] _previewMap, ref ipoint _previewStart, ref Colour[,] _overlayMap, ref ipoint _overlayStart, IRoomEditorTileBrush _brush, GMRTileLayer _layer, TileMap _tiles, ipoint _maxdim, GMTileSet _tileset, ipoint _coord, eMouseButtons _buttons)
         {
-            GMRTileLayer parentLayer = _layer.parent?.resource as GMRTileLayer;
+            GMRTileLayer parentLayer = _layer?.parent?.resource as GMRTileLayer;
             if (_layer != null && parentLayer != null && parentLayer.tiles != null)
             {
                 // The overlay is rebuilt every preview so cells that are already inherited stay
