@@ -1211,9 +1211,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTools
         /// <summary>
         /// Points the single shared tile window at _tool, creating the window on first use.
         /// ms_activeTool is set first because CreateTileWindow reads its module and bound layer.
-        /// The last line reads BoundLayer.tilesetId from the active tool with no null check on
-        /// BoundLayer, so callers pass a tool that has a bound layer or go through paths where one
-        /// is set.
+        /// The last line also accepts an active tool that has no bound layer.
         /// </summary>
         protected static void ActivateTileSelectWindow(RoomEditor_TileEditing _tool, bool _focus, bool _loadxml)
         {
@@ -1245,7 +1243,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTools
                 // Pushes the current brush of the bound tileset into the display and macro page so
                 // the freshly bound window shows this tool's selection rather than the previous
                 // tool's.
-                ms_activeTool.TileEditing_BrushSelectionChanged(ms_activeTool.BoundLayer.tilesetId?.resource as GMTileSet, ms_activeTool.BrushSelection);
+                ms_activeTool.TileEditing_BrushSelectionChanged(ms_activeTool.BoundLayer?.tilesetId?.resource as GMTileSet, ms_activeTool.BrushSelection);
             }
         }
 
