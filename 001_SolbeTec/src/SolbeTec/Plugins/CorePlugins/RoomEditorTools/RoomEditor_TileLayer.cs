@@ -1418,7 +1418,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditorTools
                 // together.
                 bool validcoord = TileBrush.ValidTileCoord(coord.x, coord.y, LayerTileMap.Width, LayerTileMap.Height);
 
-                TileBrush selectedbrush = (m_editingTool != null) && m_editingTool.SelectedTileTool.UsesSelectedBrush ? m_editingTool.BrushSelection : null;
+                TileBrush selectedbrush = (m_editingTool != null) && (m_editingTool.SelectedTileTool != null) && m_editingTool.SelectedTileTool.UsesSelectedBrush ? m_editingTool.BrushSelection : null;
                 string idx = (selectedbrush != null) ? selectedbrush.GetTileIndicesString() : null;
 
                 bool validtileindices = !String.IsNullOrEmpty(idx);
