@@ -173,16 +173,15 @@ namespace SolbeTec.Plugins.CorePlugins
         }
         
         /// <summary>
-        /// Writes source row i into destination column tile_width-1-i, a 90 degree clockwise turn.
-        /// Stepping the destination by tile_width assumes a square tile; with width != height the
-        /// indexes no longer match a rotation.
+        /// Writes source row i into destination column tile_height-1-i, a 90 degree clockwise turn.
+        /// The destination is laid out tile_height wide and tile_width high.
         /// </summary>
         uint[] RotateTile(uint[] _tile, int _tile_width, int _tile_height)
         {
             uint[] _ret = new uint[_tile_width * _tile_height];
 
             int _src_row_pos = 0;
-		    int _dest_col_pos = _tile_width - 1;
+		    int _dest_col_pos = _tile_height - 1;
 		
 		    for (int i = 0; i < _tile_height; i++)
 		    { 
@@ -193,7 +192,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			    {
 				    _ret[_dest_idx] = _tile[_src_idx];
 				    _src_idx++;
-				    _dest_idx += _tile_width;
+				    _dest_idx += _tile_height;
 			    }
 		
 			    _src_row_pos += _tile_width;
@@ -543,6 +542,7 @@ namespace SolbeTec.Plugins.CorePlugins
         {
 			if (!_bSuccess) 
 			{
+				ImportPNGMapActive = false;
 				return;
 			}
 
