@@ -953,7 +953,7 @@ namespace SolbeTec.Plugins.CorePlugins
             }
 			//check for occurrences on the given line
 			List<SolbeTec.Utils.SearchReplace.Occurrence> lineList;
-			int index = m_occurrences.IndexOfKey(_line);
+			int index = m_occurrences.ContainsKey(_line) ? m_occurrences.IndexOfKey(_line) : m_occurrences.Keys.Count(_k => _k < _line);
 			// This is the previous line with matches, or the last one when this is the first,
 			// which is how searching backwards wraps to the end.
 			int targetLine = m_occurrences.Keys[m_occurrences.Keys.Count - 1];
