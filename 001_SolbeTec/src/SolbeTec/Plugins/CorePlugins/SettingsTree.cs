@@ -353,9 +353,8 @@ internal class SettingsTree : IOptionsSaver
                     SaveSetting(name, text);
                     break;
                 case ePrefType.TextDate:
-                    // The result is discarded; this case only throws when the text is not an
-                    // integer date value, so a bad date still fails the save.
-                    Convert.ToDateTime(Convert.ToInt32((valueGadget as IInputGadget).ValueToString()));
+                    // The text is parsed as a date and saved; a bad date still fails the save.
+                    SaveSetting(name, Convert.ToDateTime((valueGadget as IInputGadget).ValueToString()));
                     break;
                 case ePrefType.TextInt:
                 case ePrefType.TextFloat:                        
@@ -1747,7 +1746,7 @@ internal class SettingsTree : IOptionsSaver
                                                 // Parameters are (description, pattern) pairs. An
                                                 // odd count disables every filter rather than
                                                 // dropping the last item.
-                                                int maxParam = e.Attributes.parameters.Length;
+                                                int maxParam = e.Attributes.parameters?.Length ?? 0;
                                                 if ((maxParam & 1) == 1) //test for odd number
                                                     maxParam = 0;
                                                 if (0 != maxParam)
@@ -2390,7 +2389,7 @@ internal class SettingsTree : IOptionsSaver
                         (foundPref.ValueGadget as CheckBox).Checked = (bool)_value;
                         break;
                     case ePrefType.slider:
-                        (foundPref.ValueGadget as Slider).SliderValue = (float)_value;
+                        (foundPref.ValueGadget as Slider).SliderValue = Convert.ToSingle(_value);
                         break;
                     case ePrefType.TextInt:
                     case ePrefType.TextFloat:
@@ -2510,7 +2509,7 @@ internal class SettingsTree : IOptionsSaver
                 if ( lastNamespaceIndex != -1 )
                 {
                     searchPath = _namespace.Substring( 0, lastNamespaceIndex );
-                    contentNode = m_contentTree.FindNode( _node =>
+                    contentNode = m_contentTree?.FindNode( _node =>
                                                          {
                                                              ContentNodeTag tag = _node.Tag as ContentNodeTag;
                                                              return tag != null && tag.Namespace == searchPath;
