@@ -2831,7 +2831,7 @@ namespace SolbeTec.Plugins.CorePlugins.SoundEditor
 
                 foreach (int linkIndex in bookmark._activeLinks)
                 {
-                    mixerGrid.GridCells[linkIndex + 1].FindGadget<Grid>("linker_split").FindGadget<Button>("link_button").ClickButton(false);
+                    mixerGrid.GridCells[linkIndex + 1].FindGadget<Grid>("linker_split")?.FindGadget<Button>("link_button")?.ClickButton(false);
                 }
             }
             else
