@@ -365,6 +365,11 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Addons
                 {
                     makeMask();
                 }
+                else
+                {
+                    foreach (TextureRef frameTexture in textures)
+                        frameTexture.Dispose();
+                }
 			}
 			else
 			{
@@ -390,6 +395,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Addons
                             // no mask was written for it.
                             frameTexture.Dispose();
 						}
+						else frameTexture.Dispose();
 					}
 					else YYDebug.BreakDebugger();
 				}
@@ -706,7 +712,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Addons
 			switch (m_sprite.collisionKind)
 			{
 				case eSpriteColKind.SPCOL_PRECISE:
-					Scene.DrawTexturedQuad(m_preciseMasks[0], new point(_contentarea.left, _contentarea.top), MaskColour);
+					if (m_preciseMasks != null) Scene.DrawTexturedQuad(m_preciseMasks[0], new point(_contentarea.left, _contentarea.top), MaskColour);
 					break;
 
 				case eSpriteColKind.SPCOL_PRECISE_PER_FRAME:
