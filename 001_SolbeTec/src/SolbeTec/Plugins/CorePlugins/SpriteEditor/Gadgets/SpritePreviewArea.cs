@@ -106,7 +106,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Gadgets
 			switch (_propertyname)
 			{
 				case "frames":
-					if (m_sprite.hasFrames == false) return;
+					if (m_sprite.hasFrames == false) { SetCurrentFrame(m_currentIndex); return; }
 					for (int i = 0; i < m_sprite.frames.Count; i++)
 					{
 						TextureRef lbox = m_sprite.frames[i].GetCompositeImage().GetTexture();
@@ -121,8 +121,9 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Gadgets
 							lbox.Dispose();
 						}
 					}
-					// A frame list change only rewires reload handlers. Only width or height
-					// changes reselect the frame and recentre.
+					// A frame list change rewires reload handlers and reselects the frame. Only
+					// width or height changes recentre.
+					SetCurrentFrame(m_currentIndex);
 					return;
 				case "width":
 				case "height":
