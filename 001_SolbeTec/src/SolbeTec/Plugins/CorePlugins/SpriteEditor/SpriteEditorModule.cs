@@ -111,6 +111,8 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
         /// </summary>
         void OnTileModeChanged(object _sender, string _property)
         {
+            if (m_selectedSlice == GMNineSliceData.eSlice.Undefined)
+                return;
             GMNineSliceData.eTileMode tileMode = SpriteResource.nineSlice.tileMode[(int)m_selectedSlice];
             m_tileModeCombo.SelectionListBox.SelectListItem((int)tileMode, true);
         }
@@ -2232,7 +2234,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                 foreach (var copyItem in m_copyBuffer.ToList())
                 {
                     var key = copyItem.Key;
-                    var spriteFrame = copyItem.Frame.resource as GMSpriteFrame;
+                    var spriteFrame = copyItem.Frame?.resource as GMSpriteFrame;
                     GMBaseTrack track = key.Track;
                     // Items whose track or frame no longer exist are dropped from the shared
                     // buffer for good, not just skipped for this paste.
@@ -2834,7 +2836,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                 return -1;
             }
 
-            SpriteFrameDopeKey key = ((DopeSheet)m_dopesheet).SelectedKeys.OfType<SpriteFrameDopeKey>().Last();
+            SpriteFrameDopeKey key = ((DopeSheet)m_dopesheet).SelectedKeys.OfType<SpriteFrameDopeKey>().LastOrDefault();
             return key != null ? ((DopeSheet)m_dopesheet).Items[0].Keyframes.IndexOf(key) : -1;
         }
 
