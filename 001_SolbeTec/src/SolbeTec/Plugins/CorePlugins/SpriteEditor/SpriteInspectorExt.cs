@@ -90,6 +90,8 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
 
             _module.DisableProperty("bbox_left", disableBoundingBox);
             _module.DisableProperty("bbox_top", disableBoundingBox);
+            _module.DisableProperty("bbox_right", disableBoundingBox);
+            _module.DisableProperty("bbox_bottom", disableBoundingBox);
             
             _module.DisableProperty("collisionTolerance", disableCollisionTolerance);
 
@@ -216,7 +218,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
         }
 
         // bottom
-        [Inspectable("Category_Value", Category = "Nine Slices", FieldName = "Inspector_Field_Bottom", Order = 440, SameLine=true)]
+        [Inspectable("Category_Value", Category = "Inspector_Category_Nineslice", FieldName = "Inspector_Field_Bottom", Order = 440, SameLine=true)]
         public int NinesliceBottom
         {
 			get { return SpriteAdapter.ninesliceBottom; }
