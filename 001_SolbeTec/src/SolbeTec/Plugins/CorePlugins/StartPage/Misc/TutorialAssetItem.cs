@@ -223,10 +223,11 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage.Misc
 		public static void DownloadIcon(string _localpath, string _url, Action _oncomplete, Action _onerror)
 		{
 
-			// When offline neither callback runs, so a caller waiting on completion or error is
-			// never told.
+			// When offline no download starts and the error callback runs, so a caller waiting on
+			// completion or error is told.
 			if (IDE.CurrentUser.Offline || !HttpUtil.IsMarketplaceServerAvailable)
 			{
+				_onerror?.Invoke();
 				return;
 			}
 
