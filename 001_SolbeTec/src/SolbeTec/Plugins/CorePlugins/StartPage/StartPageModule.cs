@@ -435,8 +435,15 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                     client.DownloadDataCompleted += (object _sender, DownloadDataCompletedEventArgs _args) =>
                     {
                         // Cancelled, failed or empty downloads return here and write nothing.
+                        // Cancelled or failed ones drop their slide so the remaining set can complete.
                         if (_args.Cancelled || _args.Error != null)
                         {
+                            WindowManager.OnPostInput += () =>
+                            {
+                                WindowManager.OnPostInput.RemoveThis();
+                                m_carousel.Slides.Remove(_slide);
+                                OnCarouselSlideReady();
+                            };
                             return;
                         }
                         if (_args.Result == null || _args.Result.Length == 0)
