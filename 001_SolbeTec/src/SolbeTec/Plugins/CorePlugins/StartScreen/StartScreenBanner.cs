@@ -110,10 +110,13 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 		/// </summary>
 		public void MoveTo(StartScreenSlideButton _button)
 		{
+			// If the button was never added, IndexOf returns -1 and the call is ignored.
+			int next = m_buttons.IndexOf(_button);
+			if(next < 0)
+				return;
+
 			m_pauseTimer = 0;
-			// If the button was never added, IndexOf returns -1. No fade is started in that case,
-			// but SetDirection still runs against -1.
-			m_next = m_buttons.IndexOf(_button);
+			m_next = next;
 			if(m_next != m_index)
 			{
 				m_fadeOut = m_index;
