@@ -151,6 +151,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                         {
                             Debug.BreakDebugger();
                             Log.WriteLine( eLog.Default, "Carousel slide failed file check: " + _message );
+                            DropCarouselSlide( slide );
                         } );
                 }
             }
@@ -162,6 +163,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 
             if ( IDE.CurrentUser.Offline )
             {
+                DropCarouselSlide( _slide );
                 return;
             }
 
@@ -173,11 +175,13 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                     {
                         if ( _args.Cancelled || _args.Error != null )
                         {
+                            DropCarouselSlide( _slide );
                             return;
                         }
 
                         if ( _args.Result == null || _args.Result.Length == 0 )
                         {
+                            DropCarouselSlide( _slide );
                             return;
                         }
 
@@ -208,7 +212,25 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
             catch ( Exception e )
             {
                 Debug.PrintException( "Carousel image download failed", e );
+                DropCarouselSlide( _slide );
             }
+        }
+
+        /// <summary>
+        /// Drops a slide whose image cannot be fetched, so the banner does not wait for it.
+        /// </summary>
+        private void DropCarouselSlide( CarouselSlide _slide )
+        {
+            WindowManager.OnPostInput += () =>
+            {
+                WindowManager.OnPostInput.RemoveThis();
+
+                // A dropped slide is not a ready one: OnCarouselSlideReady counts it, so the count
+                // is taken back here while the total shrinks.
+                m_carousel.Slides.Remove( _slide );
+                m_slidesCount--;
+                OnCarouselSlideReady();
+            };
         }
 
         /// <summary>
