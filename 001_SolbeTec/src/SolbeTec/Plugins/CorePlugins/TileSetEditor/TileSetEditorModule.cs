@@ -1175,7 +1175,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
             }
 
             KeyValuePair<TileSetEditorModule, Window> data;
-            if (OpenTileSets.TryGetValue(bookmark.TileSetId, out data))
+            if (bookmark.TileSetId != null && OpenTileSets.TryGetValue(bookmark.TileSetId, out data))
             {
                 GUIBase window = data.Key.OpenEditorWindow(bookmark.TileSetWindow);
                 PluginManager.DeactivatePlugin(GetType(), this);
@@ -1281,7 +1281,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
                     }
                 }
             }
-            PluginManager.DeactivatePlugin(typeof(RoomEditorModule), this);
+            PluginManager.DeactivatePlugin(GetType(), this);
         }
 
         /// <summary>
