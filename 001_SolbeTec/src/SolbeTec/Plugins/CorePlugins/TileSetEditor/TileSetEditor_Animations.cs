@@ -1287,7 +1287,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
             if (OnFrameSelected != null)
             {
                 // Copy over the value for safety
-                ResourceList<GMTileAnimation> anims = m_tileset.tileAnimationFrames;
+                ResourceList<GMTileAnimation> anims = m_tileset != null ? m_tileset.tileAnimationFrames : null;
                 GMTileAnimation anim = null;
                 int index = INVALID_ANIM_INDEX;
                 int tileIndex = INVALID_ANIM_INDEX;
@@ -1295,7 +1295,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
                 // Payload is {animation, frame index, tile index}. Index values stay -1 when
                 // nothing or only an unassigned entry is selected, or when the frame is out of
                 // range.
-                if (SelectedAnim != null && !SelectedAnim.Unassigned && SelectedAnimationIndex < anims.Count)
+                if (anims != null && SelectedAnim != null && !SelectedAnim.Unassigned && SelectedAnimationIndex < anims.Count)
                 {
                     anim = anims[SelectedAnimationIndex];
                     if (m_currentFrame >= 0 && m_currentFrame < anims[SelectedAnimationIndex].frames.Count)
