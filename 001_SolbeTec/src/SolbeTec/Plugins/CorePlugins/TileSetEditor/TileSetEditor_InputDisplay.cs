@@ -216,15 +216,13 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
 					for (int crx = 0; crx < tile_count_cel; crx++) {
 						for (int cry = 0; cry < tile_count_row; cry++) {
-							// The origin cell is skipped; its left and top edges are drawn by the
-							// cells at (0,1) and (1,0) instead.
-							if (crx != 0 || cry != 0) {
+							// Every cell, including the origin, is drawn.
+							{
 								// Without a vertical separator neighbouring cells share edges, so
-								// only the first row (plus one cell to cover the origin skipped
-								// below) draws full-height vertical lines; with a separator every
-								// cell draws its own.
-								bool draw_v = has_vsep || cry == 0 || (crx == 0 && cry == 1);
-								bool draw_h = has_hsep || crx == 0 || (cry == 0 && crx == 1);
+								// only the first row draws full-height vertical lines; with a
+								// separator every cell draws its own.
+								bool draw_v = has_vsep || cry == 0;
+								bool draw_h = has_hsep || crx == 0;
 
 								int x = out_tilexoff + ((out_tilewidth + out_tilehsep) * crx);
 								int cellw = x + out_tilewidth;
