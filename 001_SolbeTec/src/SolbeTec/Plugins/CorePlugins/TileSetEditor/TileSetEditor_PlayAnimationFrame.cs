@@ -193,7 +193,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 				{
 					// A speed of zero holds the animation on frame 0.
 					int			prevframe			= 0;
-					if (m_tileset.tileAnimationSpeed != 0)
+					if (m_tileset.tileAnimationSpeed != 0 && anim.frames.Count > 0)
 					{
 						int			frame_count		= anim.frames.Count;
 						// Seconds per frame, with speeds below 1 treated as 1. Example: speed 8
