@@ -106,6 +106,14 @@ namespace SolbeTec.Plugins.CorePlugins
                 ImageRef img = m_alltilesets[tileset];
                 m_alltilesets.Remove(tileset);
                 RemoveTileSetCallbacks(tileset);
+                m_awaitingtilesets.Remove(tileset);
+                m_regenerateTilesets.Remove(tileset);
+                if (m_queuedtilesets.Remove(tileset))
+                {
+                    // Release the reference taken when the tile set was queued.
+                    img.DecRefCount();
+                    UnBlockSave();
+                }
                 RemoveImageRefCallback(img);
             }
         }
