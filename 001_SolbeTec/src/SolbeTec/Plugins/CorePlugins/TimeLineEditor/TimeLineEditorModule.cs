@@ -34,7 +34,7 @@ namespace SolbeTec.Plugins.CorePlugins.TimeLineEditor
 
       public override bool Equals(object obj) => Equals(obj as TimelineBookmark);
 
-      public override int GetHashCode() => ( _timelineId.GetHashCode() ^ _eventId.GetHashCode() ^ _event.GetHashCode() ).GetHashCode();
+      public override int GetHashCode() => ( _timelineId?.GetHashCode() ?? 0 ) ^ ( _eventId?.GetHashCode() ?? 0 );
 
       public bool Equals(TimelineBookmark _rhs)
       {
@@ -910,9 +910,13 @@ namespace SolbeTec.Plugins.CorePlugins.TimeLineEditor
               // The existing moment at the target step absorbs the moved moment's event, and the
               // moved moment is then dropped.
               var copy = new MomentCopy(mergeWith, 0, 0);
+              copy.OnMergeComplete += delegate
+              {
+                moments[moments.IndexOf(mergeWith)] = copy.Moment;
+                moments.Remove(currentMoment);
+                UpdateTimeline(moments);
+              };
               copy.MergeWith(new List<GMEvent> { currentMoment.evnt }, m_timeline, m_ide.WindowManager);
-              moments.Remove(currentMoment);
-              UpdateTimeline(moments);
             }
           }, "TimeLine_MergeWarning", "TimeLine_MergeWarningTitle",
           "machine.Timelines.Show Warning Dialog", true);
