@@ -246,8 +246,9 @@ namespace SolbeTec.Plugins.CorePlugins
             ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, nameof(ProjectInfo.Current.ProjectUndo.NewUndoAction) );
             ProjectInfo.Current?.StartWatchingForChange( OnUndoStacksUpdated, "UndoSystemActive" );
 
-            // OnFocusChange is a static event. Each Link must be paired with an Unlink, or
-            // OnFocusChanged will run once for every extra subscription.
+            // OnFocusChange is a static event. Any earlier subscription is removed first so that
+            // OnFocusChanged is held only once, however many times Link runs.
+            WindowManager.OnFocusChange -= OnFocusChanged;
             WindowManager.OnFocusChange += OnFocusChanged;
         }
 
