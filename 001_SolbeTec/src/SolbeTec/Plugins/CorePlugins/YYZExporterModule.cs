@@ -251,6 +251,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 					MessageDialog.ShowWarning("yyzexport_message", "yyzexport_failed");
 					StudioConsole.WriteLine("YYZExport - invalid file path");
 					Deactivate();
+					SourceControl.UnPause();
 				}
 				else {
 					// Any result other than FileNotFound deletes the target first, so compression
@@ -265,6 +266,7 @@ namespace SolbeTec.Plugins.CorePlugins {
 			}
 			else {
 				Deactivate();
+				SourceControl.UnPause();
 			}
 		}
 
