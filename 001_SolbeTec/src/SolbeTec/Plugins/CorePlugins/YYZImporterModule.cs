@@ -451,7 +451,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     {
                         IDE.ProjectToBeConverted = string.Empty;
                         IDE.UnblockInput();
-                        m_failCallback.Invoke();
+                        m_failCallback?.Invoke();
                         // Cease operation
                         Deactivate();
                     }
