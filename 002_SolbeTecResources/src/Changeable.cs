@@ -94,7 +94,7 @@ namespace SolbeTec.Resources
     {
       // it was easiest to simply not make these events.
       // You don't know if a IdReference to a resource is being freed or double-assigned.
-      if (ProjectInfo.Converting || ProjectInfo.Loading != null) return;
+      if (ProjectInfo.Converting || ProjectInfo.Loading != null) { _old = _new; return; }
 
       // Reference comparison, so reassigning the same instance never re-registers its watcher.
       if ((object)_old == (object)_new) return;

@@ -165,6 +165,26 @@ namespace SolbeTec.Tests.Resources
 		}
 
 		[Fact]
+		public void ChildRoomShowsItsParentsSettingsAfterLoad()
+		{
+			string yyp = WriteProject();
+			var yypJson = JObject.Parse(File.ReadAllText(yyp));
+			((JArray)yypJson["resources"]).Add(JObject.Parse($@"{{ ""id"": {Link("rm_b", "rooms/rm_b/rm_b.yy")}, ""order"": 4 }}"));
+			File.WriteAllText(yyp, yypJson.ToString());
+			Write("rooms/rm_b/rm_b.yy", $@"{{ ""resourceType"": ""GMRoom"", ""resourceVersion"": ""1.0"", ""name"": ""rm_b"",
+  ""layers"": [], ""instanceCreationOrder"": [], ""parentRoom"": {Link("rm_a", "rooms/rm_a/rm_a.yy")},
+  ""roomSettings"": {{ ""inheritRoomSettings"": true, ""Width"": 320, ""Height"": 200, ""persistent"": false }},
+  ""views"": [], ""parent"": {Link("Test", "Test.yyp")} }}");
+
+			GMProject project = Load(yyp, out var failures);
+
+			Assert.Empty(failures);
+			var child = (GMRoom)project.FindResourceByName("rm_b");
+			Assert.Same(project.FindResourceByName("rm_a"), child.parentRoom);
+			Assert.Equal((640, 480), (child.roomSettings.Width, child.roomSettings.Height));
+		}
+
+		[Fact]
 		public void UndoPutsBackAChangedProperty()
 		{
 			GMProject project = Load(WriteProject(), out _);
