@@ -140,7 +140,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<ListRemoveUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
@@ -298,7 +298,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<ListAddUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
@@ -464,7 +464,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<ListSetUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
@@ -560,7 +560,13 @@ namespace SolbeTec.Resources
             var property = Locator.GetProperty();
             if (property != null)
             {
-                (property.Item2.GetValue(property.Item1) as IList<T>)?.Clear();
+                var list = property.Item2.GetValue(property.Item1) as IList<T>;
+                if (list != null && ReferenceEquals(list, Datum))
+                {
+                    Datum = (IList<T>)Activator.CreateInstance(list.GetType());
+                    foreach (var item in list) Datum.Add(item);
+                }
+                list?.Clear();
                 (property.Item1 as IChangeable)?.Throw_Change(Locator.GetPropertyName(), null, changed :true);
             }
             anchor.PostRedo();
@@ -622,7 +628,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<ListClearUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
