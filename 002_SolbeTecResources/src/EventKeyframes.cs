@@ -149,10 +149,14 @@ namespace SolbeTec.Resources
 
         public IKeyframeData Clone() 
         { 
-            return new MessageEventKeyframe() 
-            { 
-                Events = Events == null ? null : new List<string>(Events) 
-            }; 
+            var clone = new MomentsEventKeyframe();
+            if (Events != null)
+            {
+                clone.Events = new ResourceList<string>();
+                foreach (var ev in Events) clone.Events.Add(ev);
+                clone.Events.Owner = clone;
+            }
+            return clone;
         }
 
         /// <summary>

@@ -95,5 +95,19 @@ namespace SolbeTec.Tests.Sequences
 
 			Assert.Equal(eBuiltinTrack.Rotation, Assert.Single(loaded.tracks).builtinName);
 		}
+
+		[Fact]
+		public void CopiedMomentKeysStayMomentKeysWithTheirEvents()
+		{
+			var seq = new GMSequence { name = "seq_test", length = 60 };
+			var moment = new MomentsEventKeyframe { Events = new ResourceList<string> { "ev_start" } };
+			seq.moments.Set(2f, 0, moment, false, 1f);
+
+			var copy = (KeyframeStore<MomentsEventKeyframe>)seq.moments.Copy();
+
+			var copied = Assert.IsType<MomentsEventKeyframe>(Assert.Single(copy.Keyframes).Channels[0]);
+			Assert.Equal(new[] { "ev_start" }, copied.Events);
+			Assert.NotSame(moment.Events, copied.Events);
+		}
 	}
 }
