@@ -302,6 +302,8 @@ namespace SolbeTec.Resources
                 if (res) Throw_Change( nameof(events) );
             }
 
+            if (res) _res.parent = null;
+
             return res;
         }
 
