@@ -159,8 +159,8 @@ namespace SolbeTec.Resources
                             gmFolder.SetName(folder);
                             
                             // If the project refuses the new folder because it is already stored,
-                            // the parent falls back to a project folder whose folderPath equals
-                            // this one's full path.
+                            // the parent falls back to the project folder whose folderPath matches
+                            // the ancestor path built so far.
                             if (project.AddResourceToStorage(gmFolder, true))
                             {
                                 if (mParent is IResourceContainer iResourceContainer)
@@ -171,7 +171,7 @@ namespace SolbeTec.Resources
                             }
                             else // If this folder already exsits then we lookup our new parent
                             {
-                                mParent = project.Folders.Find(x => x.folderPath == folderPath);
+                                mParent = project.Folders.Find(x => x.folderPath == FileIO.ResourceReferencePath(path + ".yy"));
                             }
                         }
                     }
@@ -286,6 +286,13 @@ namespace SolbeTec.Resources
             if (_res == this || _res.parent == this)
             {
                 return false;
+            }
+            for (ResourceBase ancestor = parent; ancestor != null; ancestor = ancestor.parent)
+            {
+                if (ancestor == _res)
+                {
+                    return false;
+                }
             }
 
             // During project load, the name checks are skipped so that saved trees always rebuild
