@@ -53,12 +53,18 @@ namespace SolbeTec.Resources
                 // Copies the parent's values into the local fields before the flag is set, so the
                 // fields still hold the latest inherited values if inheritance is later switched
                 // off.
+                var wasInheriting = inheritPhysicsSettings;
                 if(value == true)
                 {
                     UpdateInheritance();
                 }
 
                 Changeable.SetValueAndThrowChangeIn(value, ref mInheritPhysicsSettings, this, nameof(inheritPhysicsSettings), true);
+
+                if (wasInheriting == true && value == false)
+                {
+                    UpdateInheritance();
+                }
             }
         }
 
