@@ -606,9 +606,9 @@ namespace DalroMex.Feather
 
             public override int Visit(AccessorExpression expression)
             {
-                expression.Left.Accept(this);
-                expression.IndexX.Accept(this);
-                expression.IndexY?.Accept(this);
+                AcceptAndCaptureVariable(expression.Left, true);
+                AcceptAndCaptureVariable(expression.IndexX, true);
+                AcceptAndCaptureVariable(expression.IndexY, true);
                 return 0;
             }
 
@@ -663,7 +663,7 @@ namespace DalroMex.Feather
 
             public override int Visit(PrefixOperatorExpression expression)
             {
-                expression.Right.Accept(this);
+                AcceptAndCaptureVariable(expression.Right, true);
                 return 0;
             }
 
