@@ -40,8 +40,8 @@ namespace DalroMex.Feather.GML.Parser.Expressions
         {
             if (ReferenceEquals(this, other)) return true;
             if (!(other is PostfixOperatorExpression postOpExpr)) return false;
-            // Operation is not compared directly. It enters the hash code only.
-            return Equals(Left, postOpExpr.Left) && base.NodeEquals(other);
+            // Operation is compared directly and also enters the hash code.
+            return Operation == postOpExpr.Operation && Equals(Left, postOpExpr.Left) && base.NodeEquals(other);
         }
 
         public override int GetHashCode()
