@@ -79,8 +79,8 @@ namespace DalroMex.Feather.GML.Parser.Expressions
         {
             if (ReferenceEquals(this, other)) return true;
             if (!(other is BinaryOperatorExpression binExpr)) return false;
-            // Operator is not compared directly here. It enters the hash code only.
-            return Equals(Left, binExpr.Left) && Equals(Right, binExpr.Right) && base.NodeEquals(other);
+            // Operator is compared directly here and also enters the hash code.
+            return Operator == binExpr.Operator && Equals(Left, binExpr.Left) && Equals(Right, binExpr.Right) && base.NodeEquals(other);
         }
 
         public override int GetHashCode()
