@@ -21,10 +21,9 @@ namespace DalroMex.Feather.GML.Parser.Expressions
 		public override Token StartToken => (Conditional == null) ? Token : Conditional.StartToken;
 
 		/// <summary>
-		/// Uses the else branch's own token, not its end token, and is null when the else branch is
-		/// missing.
+		/// Uses the else branch's end token, and is null when the else branch is missing.
 		/// </summary>
-		public override Token EndToken => Else?.Token;
+		public override Token EndToken => Else?.EndToken;
 
 		public TernaryExpression(Token token, Token colonToken, Expression conditional, Expression thenExpression, Expression elseExpression)
 			: base(token)
