@@ -67,6 +67,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             m_combobox = FindGadget<ComboBox>("setting_value",true);
             if (m_combobox == null) return;
 
+			int default_index = m_combosettings.Count;
 			m_combosettings.Add("<use default>");
 
            // Every extension resource is searched, including those in subfolders as the true
@@ -92,9 +93,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
 			{
 				Label setcaption = new Label();
 				setcaption.Caption = m_combosettings[i];
-				// Unlike the index file gadget, this one saves the caption, so the first entry
+				// Unlike the index file gadget, this one saves the caption, so the default entry
 				// saves its shown text and not the "use_default" key.
-				if (i == 0)
+				if (i == default_index)
 					setcaption.LocalisationCaption = "use_default";
 				// Matching is exact on function name; if nothing matches, index 0 is used, and
 				// duplicate names select the last one.
