@@ -331,6 +331,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // Sends "y" in case plink asks whether to accept the host key.
             process.StandardInput.WriteLine("y");
             process.StandardInput.Flush();
+            process.StandardInput.Close();
              
             using (StreamReader sr = process.StandardOutput)
             {
