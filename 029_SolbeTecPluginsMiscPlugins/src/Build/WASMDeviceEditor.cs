@@ -305,6 +305,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             // stall waiting for input.
             process.StandardInput.WriteLine("y");
             process.StandardInput.Flush();
+            process.StandardInput.Close();
 
             // Read the output stream first and then wait.
             using (StreamReader sr = process.StandardOutput)
