@@ -355,6 +355,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             // not wait on stdin.
             _ps.StandardInput.WriteLine("y");
             _ps.StandardInput.Flush();
+            _ps.StandardInput.Close();
 
             using (System.IO.StreamReader stdout = _ps.StandardOutput)
             {
