@@ -620,6 +620,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 
@@ -777,6 +779,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 				// No save dialog is shown. DoIOSPackageBuild never reads the path passed on.
@@ -820,6 +824,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 
@@ -883,6 +889,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 
@@ -1205,6 +1213,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             {
                 if (!_success)
                 {
+                    Common.BuildActive = eBuildType.Nothing;
+                    PluginManager.DeactivateModule(this.GetType(), this);
                     return;
                 }
                 // As with iOS, no save dialog is shown and the path is never read.
@@ -1229,6 +1239,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             {
                 if (!_success)
                 {
+            	    Common.BuildActive = eBuildType.Nothing;
+            	    PluginManager.DeactivateModule(this.GetType(), this);
             	    return;
                 }
 
@@ -1370,6 +1382,8 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 			{
 				if (!_success)
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.DeactivateModule(this.GetType(), this);
 					return;
 				}
 
