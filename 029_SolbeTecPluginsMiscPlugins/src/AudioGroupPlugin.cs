@@ -779,6 +779,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             // CurrentGroup is cleared before Destroy. So the destroy handler, which copies
             // CurrentGroup into m_lastEditedGroup, stores null when the panel is closed this way.
             // With no window, nothing would deactivate the module, so it is deactivated here.
+            CurrentGroup?.StopWatchingForChange(OnAudioGroupChanged);
             CurrentGroup = null;
             if (m_window != null)
             {
