@@ -293,6 +293,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             process.Start();
             process.StandardInput.WriteLine("y");
             process.StandardInput.Flush();
+            process.StandardInput.Close();
             using (StreamReader reader = process.StandardOutput)
             {
                 if (reader.ReadToEnd().Contains("hello world"))
