@@ -121,6 +121,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				// If save cancelled, silently abort
 				if ( !_success )
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
 				}
 
@@ -151,7 +153,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{ 
 				// If save cancelled, silently abort
 				if ( !_success )
+				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
+				}
 
 				Preferences.HTML5PackageChoice packaging_choice = Preferences.html5_preferences.default_packaging_choice;
 
@@ -293,7 +299,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{
 				// If save cancelled, silently abort
 				if (!_success)
+				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
+				}
 
 				// DoIOSPackageBuild ignores the path and never sets m_buildPath.
 				_pf(runtime, "Package", "no_path", ProcessComplete);
@@ -329,7 +339,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{ 
 				// If save cancelled, silently abort
 				if ( !_success )
+				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
+				}
 
 				// The AppImage filter is listed first and gives the default file name. Zip is
 				// offered as a second filter.
@@ -384,7 +398,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				{
 					// If save cancelled, silently abort
 					if ( !_success )
+					{
+						Common.BuildActive = eBuildType.Nothing;
+						PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 						return;
+					}
 
 					GMMacOptions options = Common.GetPlatformOptions<GMMacOptions>();
 
@@ -1611,7 +1629,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{
 				// If save cancelled, silently abort
 				if (!_success)
+				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
+				}
 
 				// DoTVOSPackageBuild ignores the path and never sets m_buildPath.
 				_pf( runtime, "Package", "no_path", ProcessComplete );
@@ -1634,6 +1656,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				// If save cancelled, silently abort
 				if ( !_success )
 				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
 				}
 
@@ -1862,7 +1886,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			{
 				// If save cancelled, silently abort
 				if (!_success)
+				{
+					Common.BuildActive = eBuildType.Nothing;
+					PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
 					return;
+				}
 
 				SaveXboxSeriesXSPackage(runtime, _pf);
 			});
