@@ -492,20 +492,23 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 return;
             }
 
-            // An inactive component stays Idle and so keeps refreshOptions false. The refresh runs
-            // again on every tick while all components remain Finished.
+            // An inactive component stays Idle and is ignored; the refresh waits until none is still
+            // Processing and at least one is Finished, and runs again on every tick after that.
             bool refreshOptions = true;
+            bool anyFinished = false;
 
             foreach (var imageData in m_imageGenerationData) {
                 if (imageData != null) {
                     imageData.Tick();
-                    if(imageData.Status != ImageGenerationComponent.ProgressStatus.Finished) {
+                    if(imageData.Status == ImageGenerationComponent.ProgressStatus.Processing) {
                         refreshOptions = false;
+                    } else if(imageData.Status == ImageGenerationComponent.ProgressStatus.Finished) {
+                        anyFinished = true;
                     }
                 }
             }
 
-            if (refreshOptions) {
+            if (refreshOptions && anyFinished) {
                 GameOptionsDialog.PauseRefreshing = false;
                 global::SolbeTec.Plugins.Command.execute("refresh_all_options");
             }
