@@ -108,8 +108,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 ApplySettings();
 
             // Text-change listeners are wired only if someone was already subscribed when the
-            // layout was created; later subscribers get no per-field notices. The country box is
-            // not wired.
+            // layout was created; later subscribers get no per-field notices.
             if (OnValueChanged.HasListeners)
             {
                 InputValueChanged changedCallback = (value) => OnValueChanged.Throw(value);
@@ -121,6 +120,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 if (m_organisational_unit != null) m_organisational_unit.OnTextChanged.DoEveryTime(changedCallback);
                 if (m_organisation != null) m_organisation.OnTextChanged.DoEveryTime(changedCallback);
                 if (m_location != null)     m_location.OnTextChanged.DoEveryTime(changedCallback);
+                if (m_country != null)      m_country.OnTextChanged.DoEveryTime(changedCallback);
                     }
         }
         
