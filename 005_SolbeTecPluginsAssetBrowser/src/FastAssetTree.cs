@@ -1799,7 +1799,7 @@ public class FastAssetTree : ScrollPanel
                 targetContainer = GetTargetContainer(_node, out _targetViewItem, m_dropLocation);
                 if (targetContainer != null)
                 {
-                    IEnumerable<ResourceBase> moveList = m_draggedNodes.Where((_key) => AllowResourceMove(_key)).Select((_key) => ResIdFromKey(_key));
+                    IEnumerable<ResourceBase> moveList = m_draggedNodes.Where((_key) => AllowResourceMove(_key)).Select((_key) => ResIdFromKey(_key)).Where((_resId) => _resId != null);
                     if (!ValidateFolderMove(moveList, targetContainer))
                     {
                         return;
