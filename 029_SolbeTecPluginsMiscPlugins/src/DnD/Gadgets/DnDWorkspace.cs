@@ -1782,14 +1782,13 @@ public class DnDWorkspace : PanArea
             {
                 if (selectedNode.HasChain)
                 {
-                    // This span is measured from the dragged window, not from selectedNode, so it
-                    // covers the nodes after _window up to the end of that node's subtree.
-                    int num2 = selectedNode.NodeChain.GetLastNode(selectedNode).GlobalIndex - _window.GlobalIndex;
+                    // This span is measured from selectedNode, so it covers that node's subtree.
+                    int num2 = selectedNode.NodeChain.GetLastNode(selectedNode).GlobalIndex - selectedNode.GlobalIndex;
                     if (list2 == null)
                     {
                         list2 = new List<DnDNodeWindow>();
                     }
-                    list2.AddRange(AllNodes.Skip(_window.GlobalIndex + 1).Take(num2).Except(SelectedNodes));
+                    list2.AddRange(AllNodes.Skip(selectedNode.GlobalIndex + 1).Take(num2).Except(SelectedNodes));
                 }
             }
         }
