@@ -136,9 +136,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     map["encrypted_password"] = EncryptionUtil.Encrypt(password.Text, eEncryptionApproach.Password, IDE.CurrentUser.EncryptionSalt);
                     
                     // Display names are the dictionary keys: rows with an empty name are not kept,
-                    // and a repeated name makes Add throw.
+                    // and a later row with a repeated name replaces the earlier one.
                     if (!String.IsNullOrEmpty(dispname.Text))
-                        deviceManager.UserDeviceSettings.Add(dispname.Text, map);
+                        deviceManager.UserDeviceSettings[dispname.Text] = map;
                 }
                 DeviceManager.Save();
             }
