@@ -162,7 +162,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     // saved.
                     if (!string.IsNullOrEmpty(displayname.Text))
                     {
-                        deviceManager.UserDeviceSettings.Add(displayname.Text, deviceData);
+                        deviceManager.UserDeviceSettings[displayname.Text] = deviceData;
                     }
                 }
 

@@ -49,6 +49,37 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Two devices given the same name in the Windows device editor: closing the window still saves the devices (the
+		// editor keys them by display name; before, the second Add threw after the stored devices were cleared).
+		[Fact]
+		public void TwoWindowsDevicesWithOneNameAreSavedAsTheEditorCloses()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string layouts = Devices(misc);
+				try
+				{
+					DeviceEditor.EditDevices("Windows");
+					TypeDevice(misc, "Twin PC");
+					StackPanel stack = misc.Find<StackPanel>("device_stack");
+					int rows = stack.StackedGadgets.Count();
+					misc.Click(misc.Find<Button>("add"));
+					misc.Pump(() => stack.StackedGadgets.Count() == rows + 1 && stack.StackedGadgets.Last().FindGadget<TextBox>("displayname") is TextBox t && t.AbsoluteContentRect.w > 0);
+					PreferencesWindowTests.Type(misc, stack.StackedGadgets.Last().FindGadget<TextBox>("displayname"), "Twin PC");
+					Window window = misc.Find<Button>("add").GetParentWindow();
+					misc.Click(window.FindGadget<Button>("window_close_button"));
+					misc.Pump(() => window.Destroyed);
+					string devices = Path.Combine(misc.Dir, "devices.json");
+					Assert.True(File.Exists(devices) && File.ReadAllText(devices).Contains("Twin PC"));
+					Assert.Single(DeviceManager.GetPlatformDeviceManager("Windows").UserDevices, _d => _d == "Twin PC");
+				}
+				finally
+				{
+					LayoutManager.UnregisterLayoutFile(layouts);
+				}
+			});
+		}
+
 		// The Linux target's devices, as a user edits them: a click on the target bar, then on Edit Devices in its popup,
 		// then on the Linux page in the Edit Devices window (with a licence that lists the platform); a device added and
 		// typed there is saved by its OK button, which closes the window.
