@@ -147,10 +147,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     }
 
                     // Display names key the settings, so rows with an empty name are not saved. A
-                    // repeated name makes Add throw.
+                    // later row with a repeated name replaces the earlier one.
                     if (!string.IsNullOrEmpty(tbxDisplayname.Text))
                     {
-                        deviceManager.UserDeviceSettings.Add(tbxDisplayname.Text, values);
+                        deviceManager.UserDeviceSettings[tbxDisplayname.Text] = values;
                     }
                 }
                 // All device managers are saved together, not just this platform's.
