@@ -134,7 +134,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                     if (!string.IsNullOrEmpty(_txtDisplayName.Text))
                     {
-                        devMgr.UserDeviceSettings.Add(_txtDisplayName.Text, _dict);
+                        devMgr.UserDeviceSettings[_txtDisplayName.Text] = _dict;
                     }
                 }
 
