@@ -117,6 +117,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                         {
                             Log.WriteLine(eLog.Critical, "GXC Upload Exiting");
                             packageProgram.Output("tormevia_out_upload_exiting");
+                            httpClient.CancelPendingRequests();
                             break;
                         }
 
@@ -128,6 +129,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                             //TimedOut
                             Log.WriteLine(eLog.Critical, "GXC Upload Timeout");
                             packageProgram.Output("tormevia_out_upload_timeout");
+                            httpClient.CancelPendingRequests();
                             break;
                         }
                     }
