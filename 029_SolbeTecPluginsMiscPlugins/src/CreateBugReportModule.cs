@@ -1107,14 +1107,18 @@ namespace SolbeTec.Plugins.MiscPlugins
             loginLabel.LocalisationArguments = new string[] { MacroExpansion.Expand("${accountsURI}") };
 
             // Resend only repeats the POST; the archive in mZipDestPath is not rebuilt.
+            bool resending = false;
             sendBtn.OnButtonClick.DoEveryTime(delegate ()
             {
+                resending = true;
                 DoSendReport(true);
             });
 
             win.OnDestroyed.DoEveryTime(delegate (GUIBase _g)
             {
-                Shutdown();
+                // Once the report is being sent again, the result dialog that follows owns the shutdown.
+                if (!resending)
+                    Shutdown();
             });
 
             m_currentWindow = win;
