@@ -288,7 +288,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
                 // Instant FPS from this frame, next to the average over the sampled window.
                 debugInfoString += "\nFPS: " + (1.0 / _delta.TotalSeconds).ToString("F4");
-                debugInfoString += "\nSampled FPS: " + m_fpsrange.Average().ToString("F4");
+                debugInfoString += "\nSampled FPS: " + (m_fpsrange.Count > 0 ? m_fpsrange.Average() : 0.0).ToString("F4");
                 debugInfoString += "\nSleeps: " + sleepStr;
 
 
