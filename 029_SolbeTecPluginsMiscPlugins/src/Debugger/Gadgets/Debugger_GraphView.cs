@@ -109,6 +109,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
     public void Reset()
     {
       m_ignoreTickCount = 0;
+      m_hoverPoint = null;
+      m_hoverStr = null;
       // The popup is closed and replaced rather than reused, so no tags from the previous session
       // remain attached to it.
       m_tagTagPopupWindow.Close(eWindowCloseReason.Cancel);
@@ -724,7 +726,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
         // Position within the step chooses the batch value. Example: 0.5 into a step with 10
         // values gives j = 5.
         int j = (int)((relPoint - i) * batch.BatchValues.Count);
-        if (j >= 0 && j <= batch.BatchValues.Count)
+        if (j >= 0 && j < batch.BatchValues.Count)
         {
           _point = new GraphPoint(eGraph.SampledFps, batch.BatchValues[j]);
           float relCalc = (float)j / batch.BatchValues.Count;
