@@ -222,6 +222,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
             // Cleared first so that any early exit below (bad position, no variable, no value)
             // makes TickCodeTooltip close an open popup.
+            string previousValue = m_variableValue;
             m_variableValue = null;
 
             float x, y;
@@ -234,6 +235,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             if (c < 0 || r < 0 || r < _panel.TopLine || r >= _panel.DocumentView.GetDocument().GetLineCount())
             {
                 TickCodeTooltip();
+                m_expressionUnderCursor = null;
                 return;
             }
 
@@ -245,11 +247,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                 return;
             }
 
-            // Same expression as the one already shown, so the popup and the throttle tick are
-            // left as they are. Clearing m_expressionUnderCursor (new instances, new source, empty
+            // Same expression as the one already shown, so the popup keeps its value and the
+            // throttle tick is left as it is. Clearing m_expressionUnderCursor (new instances, new source, empty
             // hover) forces a fresh lookup.
             if (variableName == m_expressionUnderCursor)
             {
+                m_variableValue = previousValue;
+                TickCodeTooltip();
                 return;
             }
 
@@ -257,6 +261,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
             if (var == null)
             {
                 TickCodeTooltip();
+                m_expressionUnderCursor = null;
                 return;
             }
             
@@ -400,6 +405,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                     panel.OnLeave.DoEveryTime((float a, float b, eMouseButtons c) =>
                     {
                         m_variableValue = null;
+                        m_expressionUnderCursor = null;
                         TickCodeTooltip();
                     });
 
