@@ -824,7 +824,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets {
         /// </summary>
         public void PasteNode(DnDNodeWindow _copy, eDropZone _zone) {
 
-            if (ParentChain == null) {
+            if (ParentChain == null && (_zone == eDropZone.Below || _zone == eDropZone.Above)) {
                 return;
             }
 
