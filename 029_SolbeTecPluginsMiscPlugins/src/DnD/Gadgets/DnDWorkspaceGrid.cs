@@ -211,9 +211,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                         {
                             newnode.SetArguments(new List<string> {_document.DocumentContent});
                             Workspace.AddNewNodeToRoot(newnode);
+                            DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document, null);
+                            m_module.SetResourceDirty();
                         }
-                        DnDManager.SaveDocumentAsync(Workspace.RootChain.Nodes.Select(n => n.Node), _document, null);
-                        m_module.SetResourceDirty();
                     }
 
                     ApplyLoadedLayout(_xmldocument, _panIfNoLayout);
@@ -291,10 +291,9 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                         {
                             m_toolboxSplitter.Anchor = (eDockSplitterAnchor)Enum.Parse(typeof(eDockSplitterAnchor), toolboxAnchor.Value);
 
-                            // Only a Left anchor leads to a flip; a saved Right anchor while the
-                            // toolbox sits on the left sets the anchor but leaves the columns
-                            // unmoved.
-                            if (m_toolboxSplitter.Anchor == eDockSplitterAnchor.First && (int)m_toolboxIndex != (int)eLocation.Left)
+                            // A Left anchor puts the toolbox on the left, a Right anchor on the
+                            // right; the columns are flipped only when it is on the other side.
+                            if ((m_toolboxSplitter.Anchor == eDockSplitterAnchor.First) != ((int)m_toolboxIndex == (int)eLocation.Left))
                             {
                                 FlipToolboxLocation();
                             }
@@ -722,14 +721,15 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
         }
 
         /// <summary>
-        /// Only the preferences handler is removed here; the other handlers hooked in the
-        /// constructor stay in place.
+        /// The static handlers hooked in the constructor and during a toolbox drag are removed here.
         /// </summary>
         public override void Destroy()
         {
             base.Destroy();
 
             PreferencesManager.OnChange.Remove(PrefsChanged);
+            WindowManager.OnGadgetLocked.Remove(OnGadgetLockedEvent);
+            WindowManager.OnProcess.Remove(OnProcessToolboxDrop);
         }
     }
 }
