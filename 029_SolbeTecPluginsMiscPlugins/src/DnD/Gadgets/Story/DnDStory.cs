@@ -96,7 +96,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story {
 			AddChildGadget(panel);
 
 			// grab the empty panel and add it
-			m_emptyPanel = gadgets[1] as GUIBase;
+			m_emptyPanel = gadgets.Count > 1 ? gadgets[1] as GUIBase : null;
 			if (m_emptyPanel != null) {
 				// Sets the initial visibility before the panel is added.
 				CheckEmptyPanel();
