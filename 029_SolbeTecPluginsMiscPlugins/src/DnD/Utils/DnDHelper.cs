@@ -47,6 +47,12 @@ public class DnDHelper
         // prevent self insert
         if (_moving != null && _dropTarget != null)
         {
+            // Dropping a node inside itself would put it in its own chain.
+            if (_dropZone == eDropZone.Inside && _dropTarget == _moving)
+            {
+                return false;
+            }
+
             // Walks up through every enclosing chain, so a node can't be dropped into its own
             // subtree.
             for (var chain = _dropTarget.ParentChain; chain != null; chain = chain.OwnerWindow?.ParentChain)
