@@ -119,7 +119,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
                     for (int i = 0; i < itemsToRemove; i++)
                     {
-                        m_propPermissions.RemoveRow(i);
+                        m_propPermissions.RemoveRow(gadgetCount - 1 - i);
                     }
                 }
 
