@@ -203,6 +203,12 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         private void AddFramework_Mac()
         {
             string path = this.m_addFrameworkText.Text;
+            if (string.IsNullOrEmpty(RalvoVel.GetFileName(path)))
+            {
+                // Requires a named framework folder
+                StudioConsole.WriteLine("Error: Malformed framework path '{0}'", path);
+                return;
+            }
             // The zip is named after the framework folder, so "/a/b/Foo.framework" gives
             // "Foo.framework.zip", built in /tmp as "/tmp/Foo.framework.zip".
             string zipfile = RalvoVel.GetFileName(path) + ".zip";
@@ -254,11 +260,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                         SourceControlAction addAction = new SourceControlAction("MainPropsWindow:AddFrameworkToSourceControl", null);
                         addAction.AddToRepository(new List<string>{destPath});
 
-                        action.OnCompleted.DoEveryTime(new SourceControlActionComplete(delegate(string _description, object _userdata)
+                        addAction.OnCompleted.DoEveryTime(new SourceControlActionComplete(delegate(string _description, object _userdata)
                         {
                             ProjectInfo.Current?.Watcher.UnignoreResource(this.m_parentController);
                         }));
-                        action.OnError.DoEveryTime(new SourceControlActionError(delegate(string _description, object _userdata)
+                        addAction.OnError.DoEveryTime(new SourceControlActionError(delegate(string _description, object _userdata)
                         {
                             ProjectInfo.Current?.Watcher.UnignoreResource(this.m_parentController);
                         }));
@@ -275,6 +281,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
             StudioConsole.WriteLine("Executing command '" + process.StartInfo.FileName + " " + string.Join(" ", process.StartInfo.ArgumentList));
             process.Start();
+            process.BeginOutputReadLine();
         }
 
         private void AddFramework_Windows()
@@ -371,11 +378,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     SourceControlAction addAction = new SourceControlAction("MainPropsWindow:AddFrameworkToSourceControl", null);
                     addAction.AddToRepository(new List<string>{ destPath});
 
-                    action.OnCompleted.DoEveryTime(new SourceControlActionComplete(delegate (string _description, object _userdata)
+                    addAction.OnCompleted.DoEveryTime(new SourceControlActionComplete(delegate (string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(this.m_parentController);
                     }));
-                    action.OnError.DoEveryTime(new SourceControlActionError(delegate (string _description, object _userdata)
+                    addAction.OnError.DoEveryTime(new SourceControlActionError(delegate (string _description, object _userdata)
                     {
                         ProjectInfo.Current?.Watcher.UnignoreResource(this.m_parentController);
                     }));
@@ -503,6 +510,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
                     weakreference.Checked = kvp.weakReference;
                     name.Caption = kvp.name;
+                    ComboBox embed = row.GetGadget(2) as ComboBox;
+                    embed.SelectionListBox.SelectListItem(kvp.embed, true);
                 }                
             }
 
