@@ -196,7 +196,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             }
 
             MainPropsWindow mainPropsWindow;
-            if ( m_mainPropsWindows.TryGetValue(bookmark._extensionId, out mainPropsWindow) )
+            if ( bookmark._extensionId != null && m_mainPropsWindows.TryGetValue(bookmark._extensionId, out mainPropsWindow) )
             {
                 m_windowManager.SetFocus(mainPropsWindow.Window, true);
                 m_windowManager.PanToGadget(mainPropsWindow.Window);

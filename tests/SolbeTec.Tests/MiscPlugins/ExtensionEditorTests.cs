@@ -114,6 +114,17 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Empty(file.constants);
 			});
 		}
+		// A bookmark whose extension is gone (deleted since it was set) is dropped: the editor
+		// deactivates instead of throwing on the missing extension.
+		[Fact]
+		public void ABookmarkWithNoExtensionIsDroppedWithoutThrowing()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var bookmark = new ExtensionEditorModule.ExtensionEditorBookmark { _extensionId = null, _window = ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FILE_PROPS, _extFileId = ext.files[0] };
+				Assert.Null(Record.Exception(() => module.GetBookmark(bookmark)));
+			});
+		}
 		// The Options button asks first; its Yes opens the options window, whose Add Option adds an option row.
 		[Fact]
 		public void TheOptionsWindowAddsAnOption()
