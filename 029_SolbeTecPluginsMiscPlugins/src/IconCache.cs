@@ -231,23 +231,26 @@ namespace SolbeTec.Plugins.MiscPlugins
       ms_asyncQueue.DispatchCompletedRequests();
 
       // Finish any initial scans
-      if (m_initialScanResults.Any())
+      lock (m_initialScanResults)
       {
-        // At most 8 image loads run at once. For example, with 5 loading, 3 scan actions run this
-        // tick. With 8 or more loading, numSlots is zero or negative and none run.
-        int numLoadingImages = TelvoTiaUtils.LoadQueueCount;
-        int numSlots = (8 - numLoadingImages);
-        int tasksToRun = Math.Min(m_initialScanResults.Count, numSlots);
-
-        while (tasksToRun > 0 && m_initialScanResults.Any())
+        if (m_initialScanResults.Any())
         {
-          tasksToRun--;
+          // At most 8 image loads run at once. For example, with 5 loading, 3 scan actions run this
+          // tick. With 8 or more loading, numSlots is zero or negative and none run.
+          int numLoadingImages = TelvoTiaUtils.LoadQueueCount;
+          int numSlots = (8 - numLoadingImages);
+          int tasksToRun = Math.Min(m_initialScanResults.Count, numSlots);
 
-          // Actions are taken from the end of the list, so the most recently scanned sprites are
-          // handled first.
-          Action importOperation = m_initialScanResults.Last();
-          m_initialScanResults.RemoveAt(m_initialScanResults.Count - 1);
-          importOperation();
+          while (tasksToRun > 0 && m_initialScanResults.Any())
+          {
+            tasksToRun--;
+
+            // Actions are taken from the end of the list, so the most recently scanned sprites are
+            // handled first.
+            Action importOperation = m_initialScanResults.Last();
+            m_initialScanResults.RemoveAt(m_initialScanResults.Count - 1);
+            importOperation();
+          }
         }
       }
 
@@ -298,7 +301,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         ms_asyncQueue.Clear();
         ms_pendingBuildRequests.Clear();
-        m_initialScanResults.Clear();
+        lock (m_initialScanResults) m_initialScanResults.Clear();
         m_suppressed.Clear();
 
         // This releases the reference each in-flight op took in its constructor.
@@ -312,7 +315,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         {
           ii.Value.SourceImage.OnLoad.Remove(ii.Value.SourceLoadCallback);
         }
-        m_initialScanResults.Clear();
+        lock (m_initialScanResults) m_initialScanResults.Clear();
         ms_resourceImages.Clear();
 
         m_project.OnResourceAdded -= ResourceAdded;
@@ -687,6 +690,11 @@ namespace SolbeTec.Plugins.MiscPlugins
         }
       }
 
+      // The cache folder fields are switched before the sprites are processed, so their cache
+      // paths use the new folder.
+      ms_projectCacheDir = projectCacheDir;
+      ms_cacheDir = RalvoVel.Combine(ms_localCacheDir, ms_projectCacheDir, "Icons");
+
       // Refresh sprite resources.
       var resources = m_project.GetResources(_resources => _resources.Where(_resId => _resId is GMSprite), true);
       foreach (var resource in resources)
@@ -702,10 +710,6 @@ namespace SolbeTec.Plugins.MiscPlugins
           sprite.adapter<GMSpriteAdapter>().GeneratePreview(true);
 
       }
-
-      // The cache folder fields are switched only after every sprite has been processed.
-      ms_projectCacheDir = projectCacheDir;
-      ms_cacheDir = RalvoVel.Combine(ms_localCacheDir, ms_projectCacheDir, "Icons");
     }
 
     #endregion
