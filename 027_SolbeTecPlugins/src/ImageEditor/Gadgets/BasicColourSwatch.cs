@@ -54,9 +54,9 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
       uint green = (colInt >> 8) & 0xff;
       uint blue = (colInt >> 16) & 0xff;
       uint alpha = (colInt >> 24) & 0xff;
-      // The bytes are unpacked in the same order used to pack them, but they are passed to Colour
-      // as blue, green, red.
-      return new Colour((int)blue, (int)green, (int)red, (int)alpha);
+      // The bytes are unpacked in the same order used to pack them and passed to Colour as red,
+      // green, blue.
+      return new Colour((int)red, (int)green, (int)blue, (int)alpha);
     }
 
     public void SetCellColour(int _cellIndex, Colour rgb)
