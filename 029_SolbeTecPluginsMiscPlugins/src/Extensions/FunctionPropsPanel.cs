@@ -182,7 +182,7 @@ internal class FunctionPropsPanel
     /// </summary>
     private void AddArgument()
     {
-        ResourceList<int> args = m_controller.args;
+        ResourceList<int> args = new ResourceList<int>(m_controller.args);
         args.Add(STRING_TAG);
                 
         UndoManager.DoUndoableAction("Add argument", m_controller, delegate
@@ -197,7 +197,7 @@ internal class FunctionPropsPanel
     {
         List<TableRow> allrows = m_argsTable.GetRows();
         List<TableRow> selection = m_argsTable.GetSelectedRows();
-        ResourceList<int> args = m_controller.args;
+        ResourceList<int> args = new ResourceList<int>(m_controller.args);
 
         // Goes from the last row backwards so removing an entry does not shift the indices of rows
         // still to be checked; row i matches argument i.
@@ -287,7 +287,7 @@ internal class FunctionPropsPanel
             delegate (GUIBase _selection)
             {
                 Label lab = _selection as Label;
-                ResourceList<int> args = m_controller.args;
+                ResourceList<int> args = new ResourceList<int>(m_controller.args);
                 args[_index] = (int)(lab.Tag);
 
                 UndoManager.DoUndoableAction("Add argument", m_controller, delegate
