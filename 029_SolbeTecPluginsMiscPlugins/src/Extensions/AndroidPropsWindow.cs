@@ -230,7 +230,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                 // The index is looked up when the edit finishes, not when the row was made, so it
                 // still matches after rows above are removed.
                 int index = ((ListBox)m_propPermissions).Items.IndexOf(newEntry);
-                var permissions = m_parentController.androidPermissions;
+                var permissions = new ResourceList<string>(m_parentController.androidPermissions);
                 permissions[index] = _newCaption;
 
                 UndoManager.DoUndoableAction("Update android permission", m_parentController, () => {
@@ -262,7 +262,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
         private void AndroidPropsAddPermission(string _permissionString)
         {
-            ResourceList<string> permissions = m_parentController.androidPermissions;
+            ResourceList<string> permissions = new ResourceList<string>(m_parentController.androidPermissions);
             // No row is added here. OnControllerChange adds one for the last entry once the list
             // grows.
             permissions.Add(_permissionString);
@@ -281,7 +281,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 int index = ((ListBox)m_propPermissions).Items.IndexOf(selections[0]);
 
-                ResourceList<string> permissions = m_parentController.androidPermissions;
+                ResourceList<string> permissions = new ResourceList<string>(m_parentController.androidPermissions);
                 permissions.RemoveAt(index);
 
                 UndoManager.DoUndoableAction("Remove android permission", m_parentController, () => {

@@ -249,8 +249,8 @@ class AndroidPropsWindow : BasePropsWindow
         Label.LabelEditComplete onLabelEditComplete = (string _newCaption, string _oldCaption) =>
         {
 			int index = m_propPermissions.Items.IndexOf(newEntry);
-			ResourceList<string> androidPermissions = m_parentController.androidPermissions;
-			// The list is changed in place before the undoable assignment; the assignment is what
+			ResourceList<string> androidPermissions = new ResourceList<string>(m_parentController.androidPermissions);
+			// A copy of the list is changed before the undoable assignment; the assignment is what
 			// raises the change and records the undo step.
 			androidPermissions[index] = _newCaption;
 
@@ -286,7 +286,7 @@ class AndroidPropsWindow : BasePropsWindow
 
     private void AndroidPropsAddPermission(string _permissionString)
     {
-        ResourceList<string> permissions = m_parentController.androidPermissions;
+        ResourceList<string> permissions = new ResourceList<string>(m_parentController.androidPermissions);
         permissions.Add(_permissionString);
 
         UndoManager.DoUndoableAction("Add android permission",
@@ -304,7 +304,7 @@ class AndroidPropsWindow : BasePropsWindow
         {
             // Only the first selected row is removed, even when several are selected.
             int selIndex = m_propPermissions.Items.IndexOf(selections[0]);
-            ResourceList<string> androidPermissions = m_parentController.androidPermissions;
+            ResourceList<string> androidPermissions = new ResourceList<string>(m_parentController.androidPermissions);
             androidPermissions.RemoveAt(selIndex);
 
             UndoManager.DoUndoableAction("Remove android permission",
