@@ -402,7 +402,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
         private void OnAddFramework(bool _systemFramework)
         {
-            ResourceList<GMExtensionFrameworkEntry> frameworks = (_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
+            ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
             string undoMessage = _systemFramework ? "Add System Framework" : "Add Third Party Framework";
 
             // A new entry starts with default name, weak flag and embed index. The table row is
@@ -417,7 +417,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
         private void OnRemoveFramework(bool _systemFramework)
         {
             TableListBox whichList = _systemFramework ? m_propSystemFrameworks : m_propThirdPartyFrameworks;
-            ResourceList<GMExtensionFrameworkEntry> frameworks = (_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
+            ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
 			string undoMessage = _systemFramework ? "Remove System Framework" : "Remove Third Party Framework";
 
 			List<GUIBase> selection = whichList.GadgetSelections;
@@ -551,7 +551,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             if (!m_handlingContollerChange)
             {
                 TableListBox whichList = _systemFramework ? m_propSystemFrameworks : m_propThirdPartyFrameworks;
-                ResourceList<GMExtensionFrameworkEntry> frameworks = (_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
+                ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
 
                 string undoMessage = _systemFramework ? "System Framework Update" : "Third Party Framework Update";
 

@@ -345,7 +345,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
 
         private void OnAddFramework(bool _systemFramework)
         {
-            ResourceList<GMExtensionFrameworkEntry> frameworks = _systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries;
+            ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
             string undoMessage = _systemFramework ? "Add System Framework" : "Add Third Party Framework";
 
             var newFramework = new GMExtensionFrameworkEntry();
@@ -359,7 +359,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
         private void OnRemoveFramework(bool _systemFramework)
         {
             TableListBox table = _systemFramework ? m_propSystemFrameworks : m_propThirdPartyFrameworks;
-            ResourceList<GMExtensionFrameworkEntry> frameworks = _systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries;
+            ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
             string undoMessage = _systemFramework ? "Remove System Framework" : "Remove Third Party Framework";
 
             var selections = table.GadgetSelections;
@@ -476,7 +476,7 @@ namespace SolbeTec.Plugins.CorePlugins.Extensions
             if (!m_handlingContollerChange)
             {
                 TableListBox table = _systemFramework ? m_propSystemFrameworks : m_propThirdPartyFrameworks;
-                ResourceList<GMExtensionFrameworkEntry> frameworks = _systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries;
+                ResourceList<GMExtensionFrameworkEntry> frameworks = new ResourceList<GMExtensionFrameworkEntry>(_systemFramework ? SystemFrameworkEntries : ThirdPartyFrameworkEntries);
                 string undoMessage = _systemFramework ? "System Framework Update" : "Third Party Framework Update";
 
                 // The row's position in the table gives its list index, which holds because
