@@ -152,7 +152,14 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
         action.End(false);
       }
       else
+      {
         m_completedCount++;
+        if (m_currentSaveCount == 0 && m_currentQueueCount == 0)
+        {
+          CompleteGeneration();
+          return;
+        }
+      }
 
       OnProgress();
     }
