@@ -20,7 +20,7 @@ namespace SolbeTec.Plugins.RoomEditor
 				ContentColour = new Colour(inst.colour);
 
 				GMSprite spr = inst.SpriteResource;
-				if (spr != null)
+				if (spr != null && spr.frames.Count > 0)
 				{
 					// The modulo wraps an image index past the last frame back to the start, for
 					// example index 5 with 3 frames shows frame 2. This assumes the sprite has at
