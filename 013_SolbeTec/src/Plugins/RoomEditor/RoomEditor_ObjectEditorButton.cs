@@ -30,10 +30,14 @@ namespace SolbeTec.Plugins.RoomEditor
             }
             m_boundvalue = _propertyValue as ResourceBase;
             // Deactivates unless the value is exactly a GMObject of the current project; a null
-            // value also deactivates. Nothing here reactivates the button.
+            // value also deactivates; such a GMObject turns the button back on.
             if( m_boundvalue?.GetType() != typeof(GMObject) || m_boundvalue?.project != ProjectInfo.Current )
             {
                 Deactivated = true;
+            }
+            else
+            {
+                Deactivated = false;
             }
             
             if( changed )
