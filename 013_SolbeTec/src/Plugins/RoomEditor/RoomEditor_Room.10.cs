@@ -350,18 +350,19 @@ namespace SolbeTec.Plugins.RoomEditor
 				if (currentLayerController != null)
 				{
 					// The mouse position is rebased into this gadget's origin before it is passed
-					// down, and the rebased value is kept for every later gadget in the loop.
+					// down, into local copies so later gadgets in the loop start from the same space.
+					float layerX, layerY;
 					currentGadget.Layout.ConvertRelativePositionToGadgetOrigin(_mouseX, _mouseY,
-						out _mouseX, out _mouseY);
+						out layerX, out layerY);
 
 					// Child layers are tried first. The layer's own items are only tested when no
 					// child returned an item.
-					mouseOverItem = FindMouseOverItem(_mouseX, _mouseY, _buttons, currentGadget, _anyLayer, _autoSelectLayer);
+					mouseOverItem = FindMouseOverItem(layerX, layerY, _buttons, currentGadget, _anyLayer, _autoSelectLayer);
 					// Unless any layer may be picked, only layers in SelectedLayers respond, so a
 					// click on an item in an unselected layer finds nothing there.
 					if (mouseOverItem == null && (_anyLayer || SelectedLayers.Contains(currentLayerController)))
 					{
-						mouseOverItem = currentGadget.FindMouseOverItem(_mouseX, _mouseY, firstSelect);
+						mouseOverItem = currentGadget.FindMouseOverItem(layerX, layerY, firstSelect);
 						if (mouseOverItem != null && _anyLayer && _autoSelectLayer)
 						{
 							// The layer is auto-selected only when any-layer picking and
