@@ -806,7 +806,7 @@ namespace SolbeTec.Plugins.PathEditor
 
             public override int GetHashCode()
             {
-                return (_pathId.GetHashCode() ^ _panArea.GetHashCode()).GetHashCode();
+                return _pathId.GetHashCode();
             }
 
             /// <summary>
