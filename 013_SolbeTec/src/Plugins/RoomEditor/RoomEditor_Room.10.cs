@@ -204,11 +204,9 @@ namespace SolbeTec.Plugins.RoomEditor
 
 			public override int GetHashCode()
 			{
-				// The hash uses _panArea, but Equals does not compare it. The hash also throws
-				// when _roomId is null.
-				return (_roomId.GetHashCode() ^ _panArea.GetHashCode() ^
-					_activeWindow.GetHashCode() ^ (_roomCreationCode?.GetHashCode() ?? 0) ^
-					(_instance?.GetHashCode() ?? 0)).GetHashCode();
+				// Only fields Equals compares exactly are hashed. The hash throws when _roomId is
+				// null.
+				return _roomId.GetHashCode() ^ _activeWindow.GetHashCode();
 			}
 
 			public bool Equals(RoomBookmark _rhs)
