@@ -314,7 +314,9 @@ namespace SolbeTec.GUI.Gadgets
             {
                 // The instance now uses a different object, so old rows refer to the wrong
                 // variables; the table is emptied and rebuilt from scratch.
+                m_object?.StopWatchingForChange(ObjectChanged);
                 m_object = m_instance.objectId;
+                m_object?.StartWatchingForChange(ObjectChanged);
                 RefreshParentCallbacks(false);
                 m_table.ClearContents();
                 Update();
