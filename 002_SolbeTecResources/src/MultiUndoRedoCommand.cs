@@ -126,7 +126,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<MultiUndoRedoCommand>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
