@@ -152,7 +152,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<DictionarySetUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
@@ -311,7 +311,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DisableModifier>(_object, JSONSerialiseInfo.DefaultSettings);
+            var temp = JsonConvert.DeserializeObject<DictionaryClearUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
             return temp;
         }
 
