@@ -247,6 +247,11 @@ namespace SolbeTec.Resources
             if (property != null)
             {
                 var targetDataCache = property.Item2.GetValue(property.Item1) as IDictionary<T,U>;
+                if (targetDataCache != null && ReferenceEquals(targetDataCache, Datum))
+                {
+                    Datum = (IDictionary<T, U>)Activator.CreateInstance(targetDataCache.GetType());
+                    foreach (var pair in targetDataCache) Datum.Add(pair);
+                }
                 // Clears the dictionary in place, then sets it back so the setter runs. If the
                 // value is not an IDictionary<T,U>, null is assigned.
                 targetDataCache?.Clear();
