@@ -30,8 +30,10 @@ namespace SolbeTec.Resources
 			get { return Changeable.GetValue(minheritRoomSettings); }
 			set
 			{
+				var wasInheriting = inheritRoomSettings;
 				if (value) UpdateInheritance();
 				Changeable.SetValueAndThrowChangeIn(value, ref minheritRoomSettings, this, nameof(inheritRoomSettings), true);
+				if (wasInheriting && !value) UpdateInheritance();
 			}
 		}
 
@@ -132,8 +134,10 @@ namespace SolbeTec.Resources
 			get { return Changeable.GetValue(minheritViewSettings); }
 			set
 			{
+				var wasInheriting = inheritViewSettings;
 				if (value) UpdateInheritance();
 				Changeable.SetValueAndThrowChangeIn(value, ref minheritViewSettings, this, nameof(inheritViewSettings), true);
+				if (wasInheriting && !value) UpdateInheritance();
 			}
 		}
 
@@ -240,8 +244,10 @@ namespace SolbeTec.Resources
 			get { return Changeable.GetValue(minherit); }
 			set
 			{
+				var wasInheriting = inherit;
 				if (value) UpdateInheritance();
 				Changeable.SetValueAndThrowChangeIn(value, ref minherit, this, nameof(inherit), true);
+				if (wasInheriting && !value) UpdateInheritance();
 			}
 		}
 
