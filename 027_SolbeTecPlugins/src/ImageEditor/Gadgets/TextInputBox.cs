@@ -117,6 +117,13 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			TextureRef.DisposeTexture(ref m_renderTarget);
 			// Remove me as an event handler
 			m_registration_ProcessEvent?.Remove();
+			m_docView.OnCursorMoved.Remove(TextBox_OnCursorMoved);
+			m_docView.GetDocument().OnDocumentChanged.Remove(TextBox_OnDocumentChanged);
+			RemoveMouseCursor();
+			if (TextEditorManager.GetInputSource() == this)
+			{
+				TextEditorManager.SetInputSource(null, null);
+			}
 
 			base.Destroy();
 		}
