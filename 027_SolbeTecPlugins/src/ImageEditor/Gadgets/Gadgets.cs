@@ -872,8 +872,8 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
                 var numVertexes = 0;
 
                 // calc num vertexes
-                if (drawVerticalLines) numVertexes += (int)(1 + 2*_contentArea.w / _gs.XSpacing);
-                if (drawHorizLines) numVertexes += (int)(1 + 2*_contentArea.h / _gs.YSpacing);
+                if (drawVerticalLines) numVertexes += 2 * (1 + (int)(_contentArea.w / _gs.XSpacing));
+                if (drawHorizLines) numVertexes += 2 * (1 + (int)(_contentArea.h / _gs.YSpacing));
 
 
                 var scene = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, numVertexes, "RoomEditor_Grid:Grid_Render");
