@@ -205,7 +205,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Gadgets
 				return;
 			}
 			
-			var message = _filenames.Count > 1 ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
+			var message = _filenames != null && _filenames.Count > 1 ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
 			ConfirmDialog.ShowDialog("MessageDialog", null, message, "SpriteEditor_InvalidFileFormat_Title");
 		}
 
