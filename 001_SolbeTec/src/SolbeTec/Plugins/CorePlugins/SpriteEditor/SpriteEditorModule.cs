@@ -1941,7 +1941,7 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor
                     return;
                 }
 
-                string dialogName = (_filenames.Count > 1) ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
+                string dialogName = (_filenames != null && _filenames.Count > 1) ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
                 ConfirmDialog.ShowDialog("MessageDialog", null, dialogName, "SpriteEditor_InvalidFileFormat_Title", null, true);
             }
         }
