@@ -441,7 +441,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				}
 				else
 				{
-					string message = _filenames.Count > 1 ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
+					string message = _filenames != null && _filenames.Count > 1 ? "ImageEditor_InvalidFileGroup" : "ImageEditor_InvalidFileSingle";
 					ConfirmDialog.ShowDialog("MessageDialog", null, message, "SpriteEditor_InvalidFileFormat_Title", null, true);
 				}
 			}
