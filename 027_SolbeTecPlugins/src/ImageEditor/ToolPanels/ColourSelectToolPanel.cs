@@ -474,6 +474,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
             m_colourSelectButtons[Axis.LEFT].SelectedColour = tempRight;
             m_colourSelectButtons[Axis.RIGHT].SelectedColour = tempLeft;
 
+            SetEraseModeIndicator(Axis.LEFT, tempRightErase);
+            SetEraseModeIndicator(Axis.RIGHT, tempLeftErase);
             m_editor.EnableEraseMode(Axis.LEFT, tempRightErase);
             m_editor.EnableEraseMode(Axis.RIGHT, tempLeftErase);
         }
