@@ -496,6 +496,8 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         return;
       }
 
+      // The undo snapshot is taken before the anchor or the anchor list is changed.
+      AddUndo("Arc anchor deleted");
       int toRemove = 0;
       if (anchor.DeletePoint(m_selectedPoint, m_points))
       {
@@ -511,8 +513,6 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         }
       }
 
-      // The undo snapshot is taken after the removal, so it records the state after the delete.
-      AddUndo("Arc anchor deleted");
       ConvertAnchorsToPoints();
       m_points = m_curve.ComputePoints(m_iterations, true);
     }
@@ -734,11 +734,8 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
           ipoint vecPoint = new ipoint((int)System.Math.Floor(vec.X), (int)System.Math.Floor(vec.Y));
           if (0.0f < vec.Length && !m_beginMove)
           {
-            if ((m_clickDownPos.x != m_lastMousePos.x || m_clickDownPos.y != m_lastMousePos.y))
-            {
-              AddUndo("Arc point moved");
-              m_beginMove = true;
-            }
+            AddUndo("Arc point moved");
+            m_beginMove = true;
           }
 
           if (Point.POINT_KNOT == m_point)
@@ -931,6 +928,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
       }
 
       m_editor.PreviewEnd(_writeChanges);
+      m_isClosed = false;
       m_curve.Clear();
       m_anchors.Clear();
       m_points.Clear();
