@@ -108,11 +108,11 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             int xpos = (int)Math.Floor(_px);
             int ypos = (int)Math.Floor(_py);
 
-            // A release outside the image leaves the press state set, so later presses are ignored
-            // until a release lands inside the image.
+            // A release outside the image clears the press state without filling.
             if (0 > ypos || m_editor.TargetImage.Height <= ypos ||
                 0 > xpos || m_editor.TargetImage.Width <= xpos)
             {
+                m_ButtonDown = false;
                 return null;
             }
             // The brush-tile modifier is read at release time, not at press time.
