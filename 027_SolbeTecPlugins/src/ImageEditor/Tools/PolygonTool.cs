@@ -18,6 +18,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
     class PolygonTool : BaseTool
     {
         bool m_BrushDown = false;
+        bool m_PreviewOpen = false;
         ipoint m_CurrentPoint = null;
 
         irect m_EditRect = null;
@@ -343,13 +344,20 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
 
         /// <summary>
-        /// With no vertices this returns before PreviewEnd, so no preview is open and nothing is
-        /// written.
+        /// With no vertices nothing is written; a preview left open by undone points is ended
+        /// without writing.
         /// </summary>
         public void Commit( bool _writeChanges = true )
         {
             if ( m_Points.Count <= 0 )
             {
+                if ( m_PreviewOpen )
+                {
+                    UndoManager.DiscardActions( m_undoActions );
+                    m_undoActions.Clear();
+                    m_editor.PreviewEnd( false );
+                    m_PreviewOpen = false;
+                }
                 return;
             }
 
@@ -393,6 +401,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             bounds = CalcPolyBounds();
             m_editor.PreviewUpdateEnd( bounds );
             m_editor.PreviewEnd( _writeChanges );
+            m_PreviewOpen = false;
 
             if ( _writeChanges == true )
             {
@@ -540,10 +549,11 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             Guid existing = UndoManager.UndoableAction("Polygon point added", PerformUndo, PerformRedo);
             m_undoActions.Add(existing);
 
-            if (m_Points.Count == 0)
+            if (!m_PreviewOpen)
             {
                 // The first vertex opens the preview that Commit later ends.
                 m_editor.PreviewBegin(false);
+                m_PreviewOpen = true;
             }
 
             m_Points.Add(new ipoint(_point));
