@@ -475,7 +475,7 @@ internal class TextTool : BaseTool
         }
         if (styleName != null)
         {
-            foreach (string fontStyle in FontManager.GetFontStyles(IDE.DefaultFont))
+            foreach (string fontStyle in FontManager.GetFontStyles(FontName))
             {
                 styleName.SelectionListBox.AddListItem(new Label(fontStyle));
             }
