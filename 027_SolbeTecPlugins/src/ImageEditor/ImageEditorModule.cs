@@ -1832,7 +1832,7 @@ namespace SolbeTec.Plugins.ImageEditor
         public void CreateFromStrip()
         {
             ResourceList< GMSpriteFrame> frames = SpriteResource.frames;
-            int selectedFrame = MathHelper.Clamp( Gallery.SelectedFrame, 0, SpriteResource.frames.Count );
+            int selectedFrame = MathHelper.Clamp( Gallery.SelectedFrame, 0, SpriteResource.frames.Count - 1 );
 
             // recomposite so we have no layers
             frames[ selectedFrame ].adapter<GMSpriteFrameAdapter>().Recomposite();
