@@ -467,7 +467,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 foreach( string path in mFileRefs.Keys )
                 {
-                    if( path.StartsWith( _path ) )
+                    if( path.StartsWith( _path + "/" ) )
                     {
                         onDataFileDeleted( path );
                     }
