@@ -269,11 +269,14 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             var fileDialog = FileAPI.FileSystem.SaveFileDialog();
             fileDialog.Filters.Add(new Tuple<string, string>(Language.GetString("FileFilter_AssetPackage"), "*.yymps"));
             fileDialog.FileName = suggestedName;
-            // The completion runs even if the dialog is cancelled, in which case the save path may
-            // be null.
+            // A cancelled dialog gives no path, and nothing is exported.
             fileDialog.ShowDialog((result, userdata) =>
             {
                 var str = result as string;
+                if (string.IsNullOrEmpty(str))
+                {
+                    return;
+                }
                 m_localPackageSavePath = str;
                 _onComplete();
             }, null);
@@ -331,25 +334,36 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             // to the UI thread after layout so the queue continues there.
             Task.Run(() =>
             {
-                // The copy must point at itself as its project before SaveAs writes it into the
-                // package folder.
-                exportProject.project = exportProject;
-                exportProject.SaveAs(pkgDir, srcProject);
-                PackageMetaData metaData = new PackageMetaData()
+                try
                 {
-                    package_id = pkg.PackageID,
-                    version = pkg.Version,
-                    display_name = pkg.Name,
-                    package_type = ms_packageTypeNames[(int) m_packageSelector.PackageType],
-                    ide_version = IDE.IDEVersion.ToString(),
-                };
-                string metaFile = RalvoVel.Combine(pkgDir, "metadata.json");
-                var json = JsonConvert.SerializeObject(metaData, Formatting.Indented);
-                FileAPI.FileSystem.WriteText(metaFile, json).wait();
-                WindowManager.OnPostLayout.DoOnce(() =>
+                    // The copy must point at itself as its project before SaveAs writes it into the
+                    // package folder.
+                    exportProject.project = exportProject;
+                    exportProject.SaveAs(pkgDir, srcProject);
+                    PackageMetaData metaData = new PackageMetaData()
+                    {
+                        package_id = pkg.PackageID,
+                        version = pkg.Version,
+                        display_name = pkg.Name,
+                        package_type = ms_packageTypeNames[(int) m_packageSelector.PackageType],
+                        ide_version = IDE.IDEVersion.ToString(),
+                    };
+                    string metaFile = RalvoVel.Combine(pkgDir, "metadata.json");
+                    var json = JsonConvert.SerializeObject(metaData, Formatting.Indented);
+                    FileAPI.FileSystem.WriteText(metaFile, json).wait();
+                    WindowManager.OnPostLayout.DoOnce(() =>
+                    {
+                        _cb(true, null);
+                    });
+                }
+                catch (Exception ex)
                 {
-                    _cb(true, null);
-                });
+                    string message = ex.Message;
+                    WindowManager.OnPostLayout.DoOnce(() =>
+                    {
+                        _cb(false, new ErrorResult("Marketplace_Package_GenericError", message));
+                    });
+                }
             });
         }
 
