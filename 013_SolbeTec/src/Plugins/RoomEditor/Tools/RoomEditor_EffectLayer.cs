@@ -236,7 +236,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 WindowManager.OnPostInput.DoOnce(() =>
                 {
                     m_bRefreshProps = false;
-                    RefreshPropsGadgets();
+                    if (m_propsPanel != null)
+                        RefreshPropsGadgets();
                 });
             }
         }
