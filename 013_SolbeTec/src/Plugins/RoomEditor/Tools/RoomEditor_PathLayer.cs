@@ -380,6 +380,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             // find no stale gadgets.
             ms_propertiesPanel.OnDestroyed.DoEveryTime((_destroy) =>
             {
+                if (_destroy != ms_propertiesPanel)
+                    return;
                 ms_propertiesPanel = null;
                 ms_colour = null;
             });
