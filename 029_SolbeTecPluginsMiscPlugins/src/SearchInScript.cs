@@ -1047,7 +1047,7 @@ namespace SolbeTec.Plugins.MiscPlugins
             List<SearchReplace.Occurrence> linePos;
 
             // if we're already on the first occurrence, jump to the end
-            int indexOf = m_occurrences.IndexOfKey(_line);
+            int indexOf = m_occurrences.ContainsKey(_line) ? m_occurrences.IndexOfKey(_line) : m_occurrences.Keys.Count(_k => _k < _line);
             int prevLine = m_occurrences.Keys[m_occurrences.Keys.Count - 1];
             if (indexOf > 0)
             {

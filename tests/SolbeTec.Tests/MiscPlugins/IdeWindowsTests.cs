@@ -146,6 +146,33 @@ namespace SolbeTec.Tests.MiscPlugins
 			}
 		}
 
+		// Search in script, find previous from a line with no match: the nearest match above is chosen, not the last one in the script.
+		[Fact]
+		public void SearchInScriptFindPreviousFromALineWithoutAMatchGoesToTheNearestMatchAbove()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide.Desk, null, "zed = 1;\nx = 2;\nzed = 3;\nx = 4;\nzed = 5;\n");
+			var tab = editor.Open("scr_other");
+			var panel = (TextEditorPanel)tab.TabPanel;
+			ide.Layout();
+			ide.Desk.Manager.SetFocus(panel);
+			var search = new SearchInScript();
+			search.Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, search), null));
+			try
+			{
+				var bar = panel.FindGadget<ComboBox>("search");
+				((TextBox)bar.DisplayGadget).Text = "zed";
+				tab.GetDocument().SetCursorToPosition(0, 3);
+				panel.FindGadget<Button>("prev").OnButtonClick.Throw();
+				Assert.Equal(("zed", 2), (tab.GetDocument().GetSelectedText(), tab.GetDocument().CursorPos.Line));
+			}
+			finally
+			{
+				panel.FindGadget<CloseButton>("close")?.OnButtonClick.Throw();
+				search.Dispose();
+			}
+		}
+
 		// The workspace overview (its hotkey holds Alt) over two open scripts: it stays open while Alt is held, the scripts' tabs
 		// carry their names, and Alt let go brings the row chosen (the tab active before) into view.
 		[Fact]
