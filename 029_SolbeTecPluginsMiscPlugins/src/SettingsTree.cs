@@ -484,9 +484,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 					}
 					break;
 				case ePrefType.text_date:
-					// The value is converted but never passed to SaveSetting, so date preferences
-					// are not written here.
-					Convert.ToDateTime(Convert.ToInt32((gadget as IInputGadget).ValueToString()));
+					// The text is parsed as a date and saved; a bad date still fails the save.
+					SaveSetting(key, Convert.ToDateTime((gadget as IInputGadget).ValueToString()));
 					break;
 				case ePrefType.text_int:
 				case ePrefType.text_float:
@@ -2663,8 +2662,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 						break;
 					case ePrefType.slider:
 						Slider slider = entry.ValueGadget as Slider;
-						// Unboxing requires a float value. Any other boxed type throws.
-						slider.SliderValue = (float)_value;
+						// The value may be boxed as an int (step 1.0 saves are rounded).
+						slider.SliderValue = Convert.ToSingle(_value);
 						break;
 					case ePrefType.text_int:
 					case ePrefType.text_float:
@@ -2794,7 +2793,7 @@ namespace SolbeTec.Plugins.MiscPlugins
 					if (lastindex != -1)
 					{
 						searchPath = pref.Substring(0, lastindex);
-						target = m_contentTree.FindNode(delegate (TreeViewNode _node)
+						target = m_contentTree?.FindNode(delegate (TreeViewNode _node)
 						{
 							ContentNodeTag tag = _node.Tag as ContentNodeTag;
 							return tag != null && tag.Namespace == searchPath;
