@@ -41,7 +41,7 @@ namespace SolbeTec.Resources
 			base.PostDeserialise(_project);
 
 			// Keyframes are fixed up after the base has run, and each is passed this track.
-			var keys = keyframes.GetKeyframes();
+			var keys = keyframes?.GetKeyframes();
 			if (keys != null)
 			{
 				foreach (var key in keys)
