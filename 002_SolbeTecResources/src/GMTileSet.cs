@@ -300,7 +300,7 @@ namespace SolbeTec.Resources
                 SetDirty();
             }
             // Registers this tile set as a user of the group, whether loaded or replaced.
-            textureGroupId.AddReference(this);
+            textureGroupId?.AddReference(this);
             base.PostDeserialise(_project);    // Call this before doing any resource PostDeserialise.
             
             foreach (GMAutoTileSet autoTileSet in autoTileSets)
