@@ -135,13 +135,13 @@ namespace SolbeTec.Resources
 
             if (FileIO.CheckFileExists(option_wasm_icon.Replace("${base_options_dir}", "${options_dir}")))
             {
-                // Both images are listed under the "sce_sys" subfolder of this resource's
+                // Both images are listed directly in this resource's
                 // directory, using only the file name from the option value.
-                paths.Add(FileIO.PathCombine(GetDirectory(), "sce_sys", FileIO.GetFileName(option_wasm_icon)));
+                paths.Add(FileIO.PathCombine(GetDirectory(), FileIO.GetFileName(option_wasm_icon)));
             }
             if (FileIO.CheckFileExists(option_wasm_splash_screen.Replace("${base_options_dir}", "${options_dir}")))
             {
-                paths.Add(FileIO.PathCombine(GetDirectory(), "sce_sys", FileIO.GetFileName(option_wasm_splash_screen)));
+                paths.Add(FileIO.PathCombine(GetDirectory(), FileIO.GetFileName(option_wasm_splash_screen)));
             }
 
             return paths;
