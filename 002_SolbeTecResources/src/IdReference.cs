@@ -82,12 +82,11 @@ namespace SolbeTec.Resources
       return Equals(id);
     }
     /// <summary>
-    /// Hash uses only an already-resolved resource, so an unresolved reference hashes to 0 even
-    /// though Equals may resolve it.
+    /// Hash resolves the resource first, matching Equals; a reference that cannot resolve hashes to 0.
     /// </summary>
     public override int GetHashCode()
     {
-      return mResource?.GetHashCode() ?? 0;
+      return resource?.GetHashCode() ?? 0;
     }
 
     public bool Equals(IdReference _rhs)
