@@ -206,7 +206,7 @@ namespace SolbeTec.Resources
         {
             // The constructor gives the clone a new id, and its channels are deep-cloned. Disabled
             // is copied explicitly.
-            var clonedFrame = new Keyframe<T>(Key, Length, Stretch, Channels.Clone()) {Disabled = Disabled};
+            var clonedFrame = new Keyframe<T>(Key, Length, Stretch, Channels.Clone()) {Disabled = Disabled, IsCreationKey = IsCreationKey};
 
             return clonedFrame;
         }
@@ -360,7 +360,7 @@ namespace SolbeTec.Resources
             if (Channels == null) return null; 
             // The resource of the first channel value stands for the whole keyframe.
             T resource = First();
-            return resource.GetResource();
+            return resource?.GetResource();
         }
 
         //-----------------------------------------
