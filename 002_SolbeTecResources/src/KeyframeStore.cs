@@ -563,8 +563,8 @@ namespace SolbeTec.Resources
 			if (k == null) return null;
 			if (k.Length == 1 && !k.Stretch) return null;
 
-			// totalLength is worked out here but not used below.
-			float totalLength = (k.Stretch) ? this.GetLengthOfStretched(_key, _sequenceLength) : k.Length;
+			// totalLength is the frame's current span, used when the part after _key is kept.
+			float totalLength = (k.Stretch) ? this.GetLengthOfStretched(k.Key, _sequenceLength) : k.Length;
 			// A trimmed frame becomes fixed length, so its span no longer depends on the next
 			// frame.
 			k.Stretch = false;
@@ -577,7 +577,7 @@ namespace SolbeTec.Resources
 			}
 			else
 			{
-				k.Length = Math.Max(1, k.Length - (_key - k.Key));
+				k.Length = Math.Max(1, totalLength - (_key - k.Key));
 				k.Key = _key;
 			}
 			return k;
@@ -653,7 +653,7 @@ namespace SolbeTec.Resources
 		//----
 		public object Deserialise(string _object)
 		{
-			object inst = Newtonsoft.Json.JsonConvert.DeserializeObject<Keyframe<T>>(_object, JSONSerialiseInfo.DefaultSettings);
+			object inst = Newtonsoft.Json.JsonConvert.DeserializeObject<KeyframeStore<T>>(_object, JSONSerialiseInfo.DefaultSettings);
 			return inst;
 		}
 
