@@ -97,18 +97,17 @@ namespace SolbeTec.Resources
 		//----
 		public virtual IKeyframeData Clone()
 		{
-			// Any curve, embedded or linked, is duplicated into the embedded slot, and the link is
-			// kept as well.
+			// An embedded curve is duplicated into the embedded slot, and the link is kept as well.
 			return new AnimCurveKeyframe(this.AnimCurveId, this.CloneEmbeddedCurve());
 		}
 
 		//----
 		protected GMAnimCurve CloneEmbeddedCurve()
 		{
-			if (this.AnimCurve == null)
+			if (this.EmbeddedAnimCurve == null)
 				return null;
 
-			return this.AnimCurve.Duplicate(false) as GMAnimCurve;
+			return this.EmbeddedAnimCurve.Duplicate(false) as GMAnimCurve;
 		}
 
 
@@ -594,8 +593,8 @@ namespace SolbeTec.Resources
 		//----
 		public override IKeyframeData Clone()
 		{
-			// Mode is not copied, so a clone always starts in Single mode.
-			return new AudioKeyframe(this.Id as GMSound);
+			// Mode is copied so the clone keeps the same playback mode.
+			return new AudioKeyframe(this.Id as GMSound) { Mode = this.Mode };
 		}
 
 		//----
