@@ -29,7 +29,8 @@ namespace SolbeTec.Resources
 				{
 					// Breaks only when a debugger is attached. The error is printed and the next
 					// assembly is still scanned.
-					System.Diagnostics.Debugger.Break();
+					if( System.Diagnostics.Debugger.IsAttached )
+						System.Diagnostics.Debugger.Break();
 					Console.WriteLine( "FindAllResources", ex );
 				}
 			}
