@@ -38,6 +38,8 @@ namespace SolbeTec.Resources
 
       // Add a placeholder for every valid entry
       System.Collections.Generic.IList<T> l = existingValue as System.Collections.Generic.IList<T>;
+      if (l == null)
+        existingValue = l = new ResourceList<T>();
 
       // Counts valid entries only, so the index matches the null slot added for that entry.
       int c = 0;
