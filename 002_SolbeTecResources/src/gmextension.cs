@@ -966,7 +966,7 @@ namespace SolbeTec.Resources
 			if (!string.IsNullOrWhiteSpace(_resourcePath) && _resourcePath != GetHostedFilePath())
 			{
 				_res = null;
-				return true;
+				return false;
 			}
 
 			// The extension's own name matches before any child name. Children are then searched
