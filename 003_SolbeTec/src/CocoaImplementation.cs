@@ -342,9 +342,9 @@ namespace SolbeTec
 
 		nint ICocoaInterface.FilePathToNSURL(string _filepath)
 		{
-			// URLWithString: parses the text as a URL string, not as a file path, so characters
-			// such as spaces take URL rules.
-			return send_int_ptr(get_class("NSURL"), selURLWithString, to_ns_string(_filepath));
+			// fileURLWithPath: treats the text as a file path and gives a file URL, so characters
+			// such as spaces are escaped as needed.
+			return send_int_ptr(get_class("NSURL"), get_selector("fileURLWithPath:"), to_ns_string(_filepath));
 		}
 
 		/// <summary>
@@ -425,16 +425,16 @@ namespace SolbeTec
 			nint _cgimage = send_int_ptr(_image, get_selector("CGImageForProposedRect:context:hints:"), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 			int bitsPerPixel = CGImageGetBitsPerPixel(_cgimage);
 			int bitsPerComponent = CGImageGetBitsPerComponent(_cgimage);
-			// Row stride assumes whole bytes per pixel with no row padding; for example 32 bits
-			// per pixel at width 100 gives 400 bytes per row.
-			int bytesPerRow = bitsPerPixel / 8 * width;
+			// The context always uses 4 bytes per pixel with no row padding, whatever the source
+			// format; for example width 100 gives 400 bytes per row.
+			int bytesPerRow = 4 * width;
 			// The managed array is the bitmap context's backing store, so drawing writes straight
 			// into it.
 			data = new byte[bytesPerRow * height];
 
 			nint colourSpace = CGColorSpaceCreateDeviceRGB();
 			CGBitmapFlags flags = CGBitmapFlags.ByteOrder32Big | CGBitmapFlags.PremultipliedLast;
-			nint cgcontext = CGBitmapContextCreate(data, width, height, bitsPerComponent, bytesPerRow, colourSpace, (int)flags);
+			nint cgcontext = CGBitmapContextCreate(data, width, height, 8, bytesPerRow, colourSpace, (int)flags);
 
 			// Drawing through the wrapper library renders the clipboard image into the RGBA buffer
 			// at the given rectangle.
