@@ -241,11 +241,15 @@ namespace SolbeTec.Mac
                 }
                 else
                 {
-                    submenu = value;
-                    if (submenu.Parent != null)
+                    if (value.Parent != null && value.Parent != this)
                     {
-                        submenu.Parent.Submenu = null;
+                        value.Parent.Submenu = null;
                     }
+                    if (submenu != null && submenu != value)
+                    {
+                        submenu.Parent = null;
+                    }
+                    submenu = value;
                     submenu.Parent = this;
                     provider.Submenu = submenu.provider;
                 }
