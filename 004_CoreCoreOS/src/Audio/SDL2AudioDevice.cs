@@ -78,8 +78,8 @@ namespace Core.CoreOS.Audio
             lock (padLock)
             {
                 streams.Clear();
-                ReleaseDevice();
             }
+            ReleaseDevice();
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace Core.CoreOS.Audio
 
             // Open device and automatically start playback
 
-            deviceId = SDL_OpenAudioDevice(null, 0, ref wantedSpec, out spec, 0);
+            deviceId = SDL_OpenAudioDevice(deviceName, 0, ref wantedSpec, out spec, 0);
             // A device id of 0 means the open failed. deviceId stays 0 and the next AttachStream
             // tries again.
             if (deviceId != 0)
@@ -129,7 +129,7 @@ namespace Core.CoreOS.Audio
         /// This runs on SDL's audio thread and fills exactly length bytes. The buffer starts as
         /// zeros, so with no streams it outputs silence.
         /// </summary>
-        private async void DeviceAudioCallback(nint userData, nint outStream, int length)
+        private void DeviceAudioCallback(nint userData, nint outStream, int length)
         {
             // Callback from audio thread - fill length and copy to outStream
 
@@ -141,7 +141,7 @@ namespace Core.CoreOS.Audio
             {
                 if (inStream.IsStreaming)
                 {
-                    byte[]? inBuffer = await inStream.FillAudioBuffer();
+                    byte[]? inBuffer = inStream.FillAudioBuffer().GetAwaiter().GetResult();
                     if (inBuffer != null)
                     {
                         // Volume 0..1 maps to 0..SDL_MIX_MAXVOLUME. For example, 0.5 gives 64 when
