@@ -80,11 +80,10 @@ namespace Core.CoreOS.Audio.YYAL
                             return true;
                         case LoadState.Loaded:
                             return true;
-                        // Switching to Loading while an unload is pending means the wait below
-                        // finishes only after a later GroupDidLoad for this group.
+                        // A pending unload is waited out first, then a fresh load is issued below.
                         case LoadState.Unloading:
-                            this.loadState = LoadState.Loading;
-                            return await this.LoadComplete();
+                            await this.UnloadComplete();
+                            break;
                         default:
                             return false;
                     }
