@@ -61,8 +61,8 @@ namespace Core.CoreOS.FileAPI
 		}
 
 		/// <summary>
-		/// Returns null, meaning no restriction, when there are no filters or any entry is exactly
-		/// "*" or "*.*". Otherwise there is one slot per filter entry.
+		/// Returns null, meaning no restriction, when there are no filters or any pattern is exactly
+		/// "*" or "*.*". Otherwise there is one slot per recognised "*.ext" pattern.
 		/// </summary>
 		private IntPtr[] OsFiltersToCocoaFilters(List<Tuple<string, string>> osFilters)
 		{
@@ -71,8 +71,9 @@ namespace Core.CoreOS.FileAPI
 				return null;
 			}
 
-			var rawFilters = osFilters.Select(filter => filter.Item2).ToList();
-			IntPtr[] filters = new IntPtr[rawFilters.Count];
+			var rawFilters = osFilters.SelectMany(filter => (filter.Item2 ?? "").Split(';'))
+				.Select(pattern => pattern.Trim()).ToList();
+			var filters = new List<IntPtr>();
 
 			for (int i = 0; i < rawFilters.Count; i++)
 			{
@@ -81,13 +82,13 @@ namespace Core.CoreOS.FileAPI
 					return null;
 				
 				var filter = OsFilterToCocoaFilter(rawFilters[i]);
-				if (filter != null && filters.Length > 0)
+				if (filter != null)
 				{
-					filters[i] = Cocoa.ToNSString(filter);
+					filters.Add(Cocoa.ToNSString(filter));
 				}
 			}
 
-			return filters.Length == 0 ? null : filters;
+			return filters.Count == 0 ? null : filters.ToArray();
 		}
 
 		/// <summary>
@@ -176,8 +177,9 @@ namespace Core.CoreOS.FileAPI
 				for (int i = 0; i < Filters.Count; ++i)
 				{
 					string filter = Filters[i].Item2;
-					string extensionFilter = OsFilterToCocoaFilter(filter);
-					if (extensionFilter != null && filename.EndsWith("." + extensionFilter))
+					bool matches = (filter ?? "").Split(';').Select(pattern => OsFilterToCocoaFilter(pattern.Trim()))
+						.Any(extensionFilter => extensionFilter != null && filename.EndsWith("." + extensionFilter));
+					if (matches)
 					{
 						filterIndex = i;
 						break;
