@@ -15,7 +15,7 @@ public class GPUReadOnlyTexture : GPUBaseTexture
     /// </summary>
     public static GPUReadOnlyTexture CreateReadOnlyTexture( nint _renderer, int _width, int _height, UInt32[] _uintData )
     {
-        if ( DimensionsAreValidForCreate( _width, _height ) && _uintData != null )
+        if ( DimensionsAreValidForCreate( _width, _height ) && _uintData != null && _uintData.LongLength >= (long)_width * _height )
         {
             nint result = FNA3D.FNA3D.FNA3D_CreateTexture2D(_renderer, SurfaceFormat.Color, _width, _height, levelCount: 1, isRenderTarget: 0);
             if ( result != IntPtr.Zero )
