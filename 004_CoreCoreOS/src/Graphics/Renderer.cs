@@ -275,7 +275,7 @@ namespace Core.CoreOS.Graphics
 			// driver.
 			fixed (byte* pargbData = _argbData) {
 				IntPtr pData = new IntPtr(pargbData);
-				int len = _argbData.Length;
+				int len = _argbData == null ? 0 : _argbData.Length;
 				FNA3D.FNA3D.FNA3D_SetTextureData2D(_renderer, _texture, _x, _y, _w, _h, _level, pData, len);
 			}
 		}
