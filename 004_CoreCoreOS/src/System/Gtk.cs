@@ -56,7 +56,7 @@ public static class Gtk
     private static bool gtkMainRunning;
 
     /// <summary>
-    /// Guarded by padLock; written by any thread and emptied by the pump thread after each pass.
+    /// Guarded by padLock; written by any thread and emptied by the pump thread during each pass.
     /// </summary>
     private static readonly List<Action> pendingCallbacks = new();
     private static readonly object padLock = new();
@@ -257,6 +257,11 @@ public static class Gtk
     {
         // Starts the pump thread only when none is running, so repeated Initialize calls reuse a
         // live thread instead of starting a second loop.
+        if (gtkMainThread is { IsAlive: true } && !gtkMainRunning)
+        {
+            if (IsGtkThread) gtkMainRunning = true;
+            else gtkMainThread.Join();
+        }
         if (gtkMainThread is not { IsAlive: true })
         {
             gtkMainRunning = true;
@@ -270,15 +275,21 @@ public static class Gtk
                     {
                         while (EventsPending()) DoIteration();
 
-                        // Callbacks run while padLock is held, so a callback that calls
-                        // InvokeOnGtkThread from this thread runs inline and never reaches the
-                        // locked Add.
-                        lock (padLock)
+                        // Callbacks run outside padLock, each removed before it runs; a callback
+                        // that calls InvokeOnGtkThread from this thread runs inline.
+                        int count;
+                        lock (padLock) count = pendingCallbacks.Count;
+                        // Callbacks run after pending events are drained, in the order they
+                        // were queued; one that throws ends the loop and the thread.
+                        for (var i = 0; i < count; i++)
                         {
-                            // Callbacks run after pending events are drained, in the order they
-                            // were queued; one that throws ends the loop and the thread.
-                            foreach (var call in pendingCallbacks) call.Invoke();
-                            pendingCallbacks.Clear();
+                            Action call;
+                            lock (padLock)
+                            {
+                                call = pendingCallbacks[0];
+                                pendingCallbacks.RemoveAt(0);
+                            }
+                            call.Invoke();
                         }
 
                         // Yields between passes so an idle loop does not spin a core; queued work
