@@ -555,7 +555,7 @@ namespace SolbeTec.Plugins.AssetBrowser
             }
 
             // is there already a window for this resource
-            AssetBrowserModule abm = ms_moduleInstances.Find(_mod => _mod.RootResource == rootResource && _mod.m_assetTree.TreeType == treeType);
+            AssetBrowserModule abm = ms_moduleInstances.Find(_mod => _mod.RootResource == rootResource && _mod.m_assetTree?.TreeType == treeType);
             // The same root and tree type counts as a duplicate; "new_window" forces a second
             // window anyway.
             if ( abm != null && !bNewWindowParam) {
