@@ -141,6 +141,7 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			if (m_bGridView == _bGridView)
 				return;
 			m_panel.Destroy();
+			m_selected.Clear();
 			// Cleared because CreateAssets picks list or grid selection by whether m_listBox is
 			// null.
 			m_listBox = null;
@@ -171,6 +172,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			var shortcout = new GadgetShortcut("Create Asset", () => {
 				createBut.ClickButton(false);
 			}, this);
+			if (ConfirmCreateAssetShortcut != null)
+				KeyboardShortcutManager.UnregisterShortcut(ConfirmCreateAssetShortcut);
 			ConfirmCreateAssetShortcut = shortcout;
 			KeyboardShortcutManager.RegisterShortcut(shortcout);
 
