@@ -22,6 +22,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			}
 			set
 			{
+				if (ReferenceEquals(m_image, value))
+				{
+					return;
+				}
+
 				// The old image is destroyed, so the canvas owns any image assigned here.
 				if (m_image != null)
 				{
