@@ -474,11 +474,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     group.adapter<GMTrackAdapter>().setTrackColour(newtrackcolour);
                     seq?.adapter<GMSequenceAdapter>().onPostTrackCreate(group.GetType(), group);
                     // Keying by index in the parent sorts the tracks into their current order.
-                    // Items that share an index overwrite each other.
-                    IDictionary<int, GMBaseTrack> fromdict = new Dictionary<int, GMBaseTrack>(items.Count);
+                    // Items that share an index keep their selection order.
+                    List<KeyValuePair<int, GMBaseTrack>> fromdict = new List<KeyValuePair<int, GMBaseTrack>>(items.Count);
                     foreach (CanvasItem item in items)
                     {
-                        fromdict[item.Track.adapter<GMTrackAdapter>().indexInParent()] = item.Track;
+                        fromdict.Add(new KeyValuePair<int, GMBaseTrack>(item.Track.adapter<GMTrackAdapter>().indexInParent(), item.Track));
                     }
                     var fromarray = fromdict.OrderBy(k => k.Key).ToArray();
 
