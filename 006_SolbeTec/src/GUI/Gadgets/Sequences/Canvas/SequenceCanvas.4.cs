@@ -72,9 +72,11 @@ public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideCli
 				}
 				else if (_elem.GetType() != typeof(CanvasSequence))
 				{
-					// The result of the recursive call is discarded, so a true returned inside a
-					// non-item element does not end the outer traversal.
-					traverse.Invoke(_elem);
+					// A true returned inside a non-item element also ends the outer traversal.
+					if (traverse.Invoke(_elem))
+					{
+						return true;
+					}
 				}
 			}
 
@@ -319,7 +321,7 @@ public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideCli
 		else if (_selectedItems.Count > 1)
 		{
 			// One gizmo per selected item, created on demand; surplus gizmos from a larger earlier
-			// selection are not removed here.
+			// selection are removed afterwards.
 			int _gizmoPointer = 0;
 			foreach (CanvasItem _itemUnderCursor in _selectedItems)
 			{
@@ -336,6 +338,12 @@ public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideCli
 				// Move the active one
 				TransformGizmoList[_gizmoPointer].SetPosition(_originX, _originY);
 				_gizmoPointer++;
+			}
+
+			if (TransformGizmoList.Count > _gizmoPointer)
+			{
+				m_gizmoToAxes.Clear();
+				TransformGizmoList.RemoveRange(_gizmoPointer, TransformGizmoList.Count - _gizmoPointer);
 			}
 		}
 		else
@@ -531,7 +539,10 @@ public partial class SequenceCanvas : CanvasArea, ICanvasElement, ISmartGuideCli
 			}
 
 			// Load!
-			_image.Load(_image.filename);
+			if (_image != null && !_image.IsLoaded)
+			{
+				_image.Load(_image.filename);
+			}
 		}
 	}
 
