@@ -677,7 +677,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		{
 			// Find all non abstract classes inheriting from ISequenceCanvasPlugin
 			IList<TypeInfo> definedTypes = (from t in Assembly.GetCallingAssembly().DefinedTypes where
-											(t != null && t.IsClass && typeof(ISequenceCanvasPlugin).IsAssignableFrom(t))
+											(t != null && t.IsClass && !t.IsAbstract && typeof(ISequenceCanvasPlugin).IsAssignableFrom(t))
 											select t).ToList();
 
 			// Enough to include all types
