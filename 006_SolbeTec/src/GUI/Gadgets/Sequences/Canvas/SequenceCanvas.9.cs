@@ -573,8 +573,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         public rect GadgetRectToChildRect(rect r)
         {
             return new rect(
-                (float)Math.Floor(r.x / m_layout.ClipScale + m_layout.ClipOffsetX / m_layout.ClipScale),
-                (float)Math.Floor(r.y / m_layout.ClipScale + m_layout.ClipOffsetY / m_layout.ClipScale),
+                (float)Math.Floor(r.x / m_layout.ClipScale + m_layout.ClipOffsetX),
+                (float)Math.Floor(r.y / m_layout.ClipScale + m_layout.ClipOffsetY),
                 (float)Math.Floor(r.w / m_layout.ClipScale),
                 (float)Math.Floor(r.h / m_layout.ClipScale),
                 true
