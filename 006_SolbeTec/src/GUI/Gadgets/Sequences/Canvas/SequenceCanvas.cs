@@ -227,7 +227,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             {
                 // The old entry is removed and the new item added back, so the selection refers to
                 // the live item for this track.
-                if (selIndex != -1) RemoveFromSelection(_item.item);
+                if (selIndex != -1) RemoveFromSelection(Selections[selIndex]);
                 if (tempSelIndex != -1) TempSelections.RemoveAt(tempSelIndex);
                 _item.item.Select();
                 if (selIndex != -1 || persist) AddToSelection(_item.item);
@@ -358,15 +358,15 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 }
 
                 // This only runs when a deferred display came from undo or redo. A resource track
-                // whose default resource is already loaded is removed from its parent here, and no
-                // canvas item is made for it.
+                // whose default resource is missing or not loaded is removed from its parent here,
+                // and no canvas item is made for it.
                 if (m_validateResources)
                 {
                     GMResourceTrackAdapter resourceAdapter = adapter as GMResourceTrackAdapter;
                     if (resourceAdapter != null)
                     {
                         ResourceBase resource = _track.getDefaultResource();
-                        if (resource != null && resource.State == ResourceState.LOADED)
+                        if (resource == null || resource.State != ResourceState.LOADED)
                         {
                             resourceAdapter.removeFromParent(true);
                             return null;
