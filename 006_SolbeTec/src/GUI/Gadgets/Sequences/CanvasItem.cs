@@ -527,8 +527,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				return Track.adapter<GMTrackAdapter>().getParameter<T>(_parameter, _channel, Head, Canvas.Sequence.length, _default);
 			}
 
-			// Without a track this returns default(T), not _default, unlike the F and C variants.
-			return default(T);
+			// Without a track this returns _default, like the F and C variants.
+			return _default;
 		}
 		#endregion
 
@@ -1443,7 +1443,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			float ox = Deltas.OriginX;
 			float oy = Deltas.OriginY;
 
-			if(x == 0 && y == 0 && sx == 0 && sy == 0 && rot == 0)
+			if(x == 0 && y == 0 && sx == 0 && sy == 0 && rot == 0 && ox == 0 && oy == 0)
 			{
 				return;
 			}
