@@ -677,7 +677,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					}
 
 					cTarget.SelectionListBox.AddListItem(g, -1);
+					m_ignoreTargetChanged = true;
 					cTarget.SelectionListBox.SelectSingleGadget(g);
+					m_ignoreTargetChanged = false;
 				}
 			}
 		}
