@@ -103,8 +103,16 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
         protected override void SingleTargetChanged(CanvasItem _item)
         {
-            // Any not-supported notice is dropped here. m_gadget is not re-added in this method.
-            m_bulkEditError?.RemoveFromParent();
+            // Any not-supported notice is dropped here, and m_gadget is re-added if it was swapped out.
+            if (m_bulkEditError != null && m_bulkEditError.parent == this)
+            {
+                m_bulkEditError.RemoveFromParent();
+                AddChildGadget(m_gadget, true);
+            }
+            else
+            {
+                m_bulkEditError?.RemoveFromParent();
+            }
             m_bulkedit = false;
             // An unchanged item keeps its existing panel, so focus and edits are not lost.
             if (m_current == _item)
