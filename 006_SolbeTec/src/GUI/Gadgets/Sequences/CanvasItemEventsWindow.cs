@@ -85,7 +85,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			m_events.StyleName = "canvas_item_events_listbox";
 
 			m_addEvent = root.FindGadget<Button>("btn_add");
-			m_addEvent.OnButtonClick.DoEveryTime(() => { ShowEventsMenu(m_addEvent); });
+			m_addEvent.OnButtonClick.DoEveryTime(() => { DisplayEventSelectionMenu(m_addEvent); });
 
 			SetupEventContextMenu();
 			m_eventListMenu.AttachToGadget(m_events);
@@ -222,9 +222,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					foreach(GMBaseTrack track in targets)
 					{
 						GMEvent newEvent = track.adapter<GMTrackAdapter>().AddNewEvent(_eventnum, _subeventnum, _collisionObj);
+						m_lastAddedEvent = newEvent;
 						OnEventClicked(newEvent);
 					}
 				});
+				m_addedEventFromList?.Invoke();
 			}
 		}
 
@@ -322,6 +324,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					}
 
 					m_events.RemoveAllListItems();
+					m_bEventListDirty = false;
 
 					if (m_current != null)
 					{
@@ -841,16 +844,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 			if (m_interface.ActiveWindow == this)
 			{
-				if (ms_copiedEvent != null)
-				{
-					ms_copiedEvent = null;
-				}
-
-				if (ms_copiedTrack != null)
-				{
-					ms_copiedTrack = null;
-				}
-
 				if ((ms_copiedEvent == null || ms_copiedTrack == null) && ms_cutDocumentContent == null)
 				{
 					return;
