@@ -100,7 +100,7 @@ internal class CanvasMouseInteractionItem : MouseInteractionItem
   /// <summary>
   /// Abs keeps the reported size positive when the item is mirrored with a negative scale.
   /// </summary>
-  public override point GetLocalDimensions() => new point(Math.Abs(this.OriginalWidth * this.Item.LocalVars.ScaleX), Math.Abs(this.OriginalHeight * this.Item.LocalVars.ScaleY));
+  public override point GetLocalDimensions() => new point(Math.Abs(this.OriginalWidth * this.OriginalScaleX), Math.Abs(this.OriginalHeight * this.OriginalScaleY));
 
   public override point GetOriginalDimensions() => new point(this.OriginalWidth, this.OriginalHeight);
 
