@@ -160,12 +160,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         }
 
         /// <summary>
-        /// Clearing the user node hands ownership of the shown node to the apply listeners, so a
-        /// later switch or Destroy deletes it instead of only detaching it.
+        /// Marking the shown node as the user node hands its ownership to the apply listeners, so a
+        /// later switch or Destroy only detaches it instead of deleting it.
         /// </summary>
         private void ApplyAction()
         {
-            m_userNode = null;
+            m_userNode = m_node;
             OnApply.Throw();
 
             DeactivatePopup();
