@@ -351,8 +351,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             Tracks = new DopeSheetPanel(this);
             // Values set before Init, including those from the constructor, were kept only in
             // fields while Tracks was null. They are copied across here.
-            Tracks.VisibleRange = VisibleRange;
-            Tracks.ShowVisibleRange = ShowVisibleRange;
+            Tracks.VisibleRange = m_visibleRange;
+            Tracks.ShowVisibleRange = m_showVisibleRange;
             Tracks.Length = Length;
             Tracks.TrackPanel.Items = Items;
 
