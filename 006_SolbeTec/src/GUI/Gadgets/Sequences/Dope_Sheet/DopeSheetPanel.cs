@@ -157,7 +157,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             }
         }
 
-        [CSS("allow_move_to_existing_key", "whether resizing should push other keys", eCSSMode.Value)]
+        [CSS("push_adjacent_keys", "whether resizing should push other keys", eCSSMode.Value)]
         public bool PushAdjacentKeys
         {
             get
