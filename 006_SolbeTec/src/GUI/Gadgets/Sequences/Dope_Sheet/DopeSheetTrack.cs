@@ -574,6 +574,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
 		void TrackPanelUpdated()
 		{
+			if (Destroyed)
+				return;
 			TrackColor = Model.TrackColour;
 			Model.UpdateTrackBounds(float.MaxValue, 0);
 			UpdateTrackWidgets();
@@ -962,8 +964,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
 			// fits[0] is the lowest-index candidate. If the mouse is over its first half, the
 			// dragged key ends exactly where that key starts.
-			if (fits[0].Left)
-				return fits[0].Element.Key - _self.Length;
+			if (fits[0].Left && (AllowNegativeKey || fits[0].Element.Key >= (_self.Stretch ? 1 : _self.Length)))
+				return fits[0].Element.Key - (_self.Stretch ? 1 : _self.Length);
 
 			Func<float> calcResult = null;
 			float closestDist = Single.MaxValue;
@@ -1177,6 +1179,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 			// The name watch is removed before the base teardown, while Model.Resource is still
 			// reachable from this track.
 			Model.Resource.StopWatchingForChange(OnTrackPropertyChanged, nameof(Model.Resource.name));
+			m_owner.OnUpdated.Remove(TrackPanelUpdated);
+			Model.PropertyChanged.Remove(OnTrackModelPropertyChanged);
 			base.Destroy();
 
 			RemoveKeys();
