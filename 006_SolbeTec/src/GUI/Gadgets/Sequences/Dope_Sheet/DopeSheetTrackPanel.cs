@@ -136,6 +136,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 		{
 			this.m_selectedKeys = new List<DopeSheetKey>();
 			this.m_selectedTracks = new List<DopeSheetTrack>();
+			this.m_currentItems = new Dictionary<ResourceBase, DopeSheetTrack>();
 
 			this.OnKeySelected = new WeakEventStruct<DopeSheetKeySelected>();
 			this.OnKeyDeselected = new WeakEventStruct<DopeSheetKeyDeselected>();
@@ -584,11 +585,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 					}
 				}
 				this.RemoveStackedGadgets(false);
-				this.RaiseUpdated();
 				this.m_tracks = new List<DopeSheetTrack>();
 				this.m_currentItems = new Dictionary<ResourceBase, DopeSheetTrack>();
 				this.UpdateScrollWidth();
 				this.m_updating = false;
+				this.RaiseUpdated();
 			}
 			else
 			{
