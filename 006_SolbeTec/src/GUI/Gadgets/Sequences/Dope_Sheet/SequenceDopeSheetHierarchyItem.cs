@@ -184,7 +184,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 m_keyEditorValueMultiplier = value;
                 // The multiplier is pushed to every field and the values are refreshed so they
                 // show the new scale.
-                foreach (SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields)
+                foreach (SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields.OfType<SequenceDopeSheetHierarchyItemChannelNumericField>())
                 {
                     if (field != null)
                     {
@@ -225,7 +225,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     return;
                 }
                 m_keyEditorValueDecimalPlaces = value;
-                foreach(SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields)
+                foreach(SequenceDopeSheetHierarchyItemChannelNumericField field in m_keyEditorChannelFields.OfType<SequenceDopeSheetHierarchyItemChannelNumericField>())
                 {
                     if (field != null)
                     {
@@ -364,6 +364,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             float w = 0;
             foreach (GUIBase container in m_gridContentContainers)
             {
+                if (container == null || container == m_label)
+                {
+                    continue;
+                }
                 var content = container.RelativeContentRect;
                 w += content.w + content.x;
             }
