@@ -51,9 +51,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             base.UpdateFieldValue();
 
             m_ignoreChange = true;
-            // This throws if the stored value is null or not a bool. It reads the stored value,
-            // not the value with the delta applied.
-            bool v = (bool)m_fieldValue;
+            // This throws if the value is not a bool. It reads the pending delta when one is set,
+            // else the stored value, else the default.
+            bool v = (bool)(m_fieldValueDelta ?? m_fieldValue ?? FieldValueDefault);
             m_checkbox.Checked = v;
             m_ignoreChange = false;
         }
@@ -64,6 +64,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         /// </summary>
         private void OnFieldValueChanged(string _value)
         {
+            if (m_ignoreChange)
+                return;
+
             OnBeganEditing.Throw();
             OnValueChanged.Throw(m_checkbox.Checked);
             OnFinishedEditing.Throw();
