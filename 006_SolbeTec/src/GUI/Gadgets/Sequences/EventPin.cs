@@ -176,12 +176,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 						if (!string.IsNullOrEmpty(tbEvents.Text))
 						{
-							// Splits on commas as typed, so for "a, b" the second name keeps its
-							// leading space.
+							// Splits on commas and trims each name, skipping empty ones.
 							string[] events = tbEvents.Text.Split(',');
 							foreach (var name in events)
 							{
-								keyframe.Events.Add(name);
+								var trimmed = name.Trim();
+								if (trimmed.Length > 0)
+									keyframe.Events.Add(trimmed);
 							}
 						}
 
