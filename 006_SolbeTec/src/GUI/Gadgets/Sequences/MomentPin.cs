@@ -640,13 +640,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 		private Task<bool> IsSymbolDefined(string symbolName)
 		{
-			// With no driver this returns a null Task, and awaiting it throws.
-			return CodePublisher2.Driver?.IsSymbolDefined(symbolName);
+			// With no driver the symbol is treated as not defined.
+			return CodePublisher2.Driver?.IsSymbolDefined(symbolName) ?? Task.FromResult(false);
 		}
 		
 		private Task<IReadOnlyList<CodeCompItem>> GetCodeCompletionList( string candidate )
 		{
-			return CodePublisher2.Driver?.GetCodeCompletionList(candidate);
+			return CodePublisher2.Driver?.GetCodeCompletionList(candidate) ?? Task.FromResult<IReadOnlyList<CodeCompItem>>(Array.Empty<CodeCompItem>());
 		}
 	
 		public int PresentationDelay => 50;
