@@ -156,10 +156,8 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
             // rebuilt.
             if (m_data.TryGetValue(track, out TranslationPath path))
             {
-                if (primaryPath == null)
-                    primaryPath = path;
-                else
-                    primaryPath.Union(path);
+                primaryPath ??= new TranslationPath();
+                primaryPath.Union(path);
                 
                 break;
             }
@@ -383,6 +381,8 @@ public class TranslationPathPlugin : ISequenceCanvasPlugin, IDisposable
             UndoManager.CancelUndoableAction(m_undoId);
             m_undoId = Guid.Empty;
         }
+        
+        m_hasChanged = false;
 
         if (InsertItem != null)
         {
