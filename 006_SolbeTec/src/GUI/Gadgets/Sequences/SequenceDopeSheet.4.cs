@@ -249,11 +249,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 							}
 							if (gMTrackAdapter.allowChildren && _includeChildren)
 							{
-								// The child loop for selected tracks does not check the child's
-								// anim curve, unlike the child loop for selected keys below.
+								// The child loop for selected tracks checks the child's anim
+								// curve, like the child loop for selected keys below.
 								foreach (GMBaseTrack track in resource.tracks)
 								{
-									if (!track.adapter<GMTrackAdapter>().hasModifier<LockedModifier>() && track.adapter<GMTrackAdapter>().isParameterTrack)
+									if (!track.adapter<GMTrackAdapter>().hasModifier<LockedModifier>() && !(track.adapter<GMParameterTrackAdapter>()?.hasAnimCurve()).GetValueOrDefault() && track.adapter<GMTrackAdapter>().isParameterTrack)
 									{
 										list.Add(track);
 									}
