@@ -235,9 +235,9 @@ public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceA
                 }
             }
 
-            // If a key lies exactly at the search point, no other track can be closer, so the
-            // search ends early.
-            if (newHead == compareHead)
+            // Moving backward, every track searches from the same point, so a key lying exactly
+            // there cannot be beaten by another track and the search ends early.
+            if (_dir <= 0 && newHead == compareHead)
             {
                 break;
             }
