@@ -278,7 +278,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				model = (SequenceTrackModel)m_dopesheet.SelectedTracks.ElementAt(0);
 			}
 
-			MenuEntry renameTrackMenu = _menu.AddLocalisedEntry("Seq_ContextMenu_Rename", "", "Rename", delegate () { seqHierarchyItem.DisplayRenamePrompt(); });
+			MenuEntry renameTrackMenu = _menu.AddLocalisedEntry("Seq_ContextMenu_Rename", "", "Rename", delegate () { (seqHierarchyItem ?? model?.HierarchyGadget)?.DisplayRenamePrompt(); });
 
 			// With no model, builtinName is null and therefore not Undefined, so rename is also
 			// disabled when nothing specific was targeted. Built-in tracks can never be renamed.
@@ -777,7 +777,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 		}
 
 		/// <summary>
-		/// This only marks the hierarchy as changed; the width is measured after the next layout.
+		/// This picks the widest item and marks the hierarchy as changed; the width is measured after the next layout.
 		/// </summary>
 		public void TrackPanel_OnHierarchyChanged(List<IDopeSheetModel> _visibleList)
 		{
@@ -795,6 +795,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 					}
 					hierarchyItems.Add(track.HierarchyGadget);	
 				}
+			}
+
+			foreach (SequenceDopeSheetHierarchyItem item in hierarchyItems)
+			{
+				if (m_maxWidthItem == null || GUILayout.CalculateValue(DPIPixelToScreenConversion, item.MinWidth, 0, 0, 1) > GUILayout.CalculateValue(DPIPixelToScreenConversion, m_maxWidthItem.MinWidth, 0, 0, 1))
+					m_maxWidthItem = item;
 			}
 
 			m_hierarchyChanged = true;
