@@ -859,6 +859,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         {
             // This assumes at least one key. SaveKeyframes calls it even when m_keyframes is
             // empty, and then index 0 would throw.
+            if (Track.tracks == null)
+            {
+                return;
+            }
+
             var firstKey = m_keyframes[0];
             foreach (var track in Track.tracks)
             {
