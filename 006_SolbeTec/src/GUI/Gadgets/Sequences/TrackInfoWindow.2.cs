@@ -43,7 +43,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
       Label lbl = FindGadget<Label>( "label_track_name" );
       if( lbl != null )
       {
-        if( _track.builtinName == eBuiltinTrack.Name && !string.IsNullOrEmpty( _track.name ) )
+        if( _track.builtinName == eBuiltinTrack.UserDefined && !string.IsNullOrEmpty( _track.name ) )
           lbl.Caption = _track.name;
         else
           lbl.LocalisationCaption = _track.adapter<GMTrackAdapter>().displayName;
