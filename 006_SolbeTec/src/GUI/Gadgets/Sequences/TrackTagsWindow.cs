@@ -64,7 +64,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         return;
       }
 
-      GUIBase panel = children[ 0 ];
+      GUIBase panel = ( GUIBase )children[ 0 ];
       AddChildGadget( panel );
       AddTagButtons( _interface, _track );
 
@@ -227,6 +227,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
       StackPanel panel = FindGadget<StackPanel>( "panel" );
       panel.RemoveStackedGadgets();
+      m_selectedTags.Clear();
+      if( m_btnRemove != null )
+        m_btnRemove.Deactivated = true;
 
       foreach( var tag in tags.Values )
       {
