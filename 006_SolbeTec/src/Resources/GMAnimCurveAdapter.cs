@@ -521,6 +521,11 @@ namespace SolbeTec.Resources
                 min = Math.Min(range.min, min);
                 max = Math.Max(range.max, max);
             }
+            if (min > max)
+            {
+                min = 0f;
+                max = 0f;
+            }
             // A flat range is widened evenly; for example, min = max = 1 with _minRange 0.5 gives
             // a span from 0.75 to 1.25.
             if (Math.Abs(max - min) < _minRange)
