@@ -168,7 +168,7 @@ namespace SolbeTec.Resources
                             continue;
                     }
 
-                    GMAnimCurve curve = kf.GetValue(0)?.AnimCurve;
+                    GMAnimCurve curve = val.AnimCurve;
                     if (curve != null)
                     {
                         // A curve with fewer channels than requested falls back to channel 0.
