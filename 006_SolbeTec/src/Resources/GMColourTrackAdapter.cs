@@ -250,8 +250,8 @@ namespace SolbeTec.Resources
                 }
             }
 
-            // With no curve key under the time, white is returned and not _default.
-            return Colour.White;
+            // With no curve key under the time, _default is returned.
+            return _default;
         }
 
         public Colour interpolateKeys(int _channel, float _key, float _length, Colour _default, bool _onlyIfEnabled)
