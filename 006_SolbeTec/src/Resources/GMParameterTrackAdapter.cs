@@ -594,7 +594,7 @@ namespace SolbeTec.Resources
 
                     // Channels beyond the track's curve channel count are removed from the
                     // duplicate.
-                    for (int i = nrCurveChannels; i < eac.channels.Count; i++)
+                    for (int i = eac.channels.Count - 1; i >= nrCurveChannels; i--)
                     {
                         eac.DeleteChannel(eac.channels[i]);
                     }
