@@ -23,6 +23,11 @@ namespace SolbeTec.Resources
         /// </summary>
         bool m_ignoreEventStub = false;
 
+        /// <summary>
+        /// Detaches the deletion handler from the event script it is currently attached to.
+        /// </summary>
+        Action m_unhookEventScript = null;
+
         GMSequence SequenceResource => Resource as GMSequence;
 
         //main constructor
@@ -592,6 +597,7 @@ namespace SolbeTec.Resources
                 (Resource as GMSequence).eventStubScript.OnDeleted -= OnEventsScriptDeleted;
                 (Resource as GMSequence).eventStubScript = null;
             }
+            m_unhookEventScript = null;
             m_ignoreEventStub = false;
         }
 
@@ -603,8 +609,14 @@ namespace SolbeTec.Resources
             // never hooked again.
             if (_propertyName == "eventStubScript" && !m_ignoreEventStub)
             {
-                if ((Resource as GMSequence).eventStubScript != null)
-                    (Resource as GMSequence).eventStubScript.OnDeleted += OnEventsScriptDeleted;
+                m_unhookEventScript?.Invoke();
+                m_unhookEventScript = null;
+                var script = (Resource as GMSequence).eventStubScript;
+                if (script != null)
+                {
+                    script.OnDeleted += OnEventsScriptDeleted;
+                    m_unhookEventScript = () => { script.OnDeleted -= OnEventsScriptDeleted; };
+                }
             }
         }
 
@@ -620,7 +632,10 @@ namespace SolbeTec.Resources
                 // for an existing event script is attached here.
                 var script = (Resource as GMSequence).eventStubScript;
                 if (script != null)
+                {
                     script.OnDeleted += OnEventsScriptDeleted;
+                    m_unhookEventScript = () => { script.OnDeleted -= OnEventsScriptDeleted; };
+                }
             }
         }
 
