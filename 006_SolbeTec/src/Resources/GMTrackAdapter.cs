@@ -526,7 +526,7 @@ namespace SolbeTec.Resources
         // 0.5 = 3.0. _delta must be a boxed float, or the unboxing cast throws. Keys whose new
         // value cannot be made into a supported keyframe are left as they were.
         if (SequenceExtensionManager.TryMakeKeyframe((object) (objA.adapter<GMTrackAdapter>().evalValue<float>(destMap.channel, key, _sequenceLength, 0f) + (float) _delta), out _keyframe) && gmTrackAdapter.supportsKeyframe(_keyframe.GetType()))
-          keyframeStore2.Set(key, _channel, _keyframe, _stretch, _sequenceLength).Disabled = _disabled;
+          keyframeStore2.Set(key, destMap.channel, _keyframe, _stretch, _sequenceLength).Disabled = _disabled;
       }
       gmTrackAdapter.setKeyframeStore(keyframeStore2);
     }
@@ -1085,9 +1085,9 @@ namespace SolbeTec.Resources
     {
       GMBaseTrack gmBaseTrack = Resource as GMBaseTrack;
       gmBaseTrack.trackColour = _value;
-      // Colour passes down recursively to every child marked inheritsTrackColour. The child list
-      // must not be null.
-      foreach (GMBaseTrack track in gmBaseTrack.tracks)
+      // Colour passes down recursively to every child marked inheritsTrackColour. A missing child
+      // list means there is nothing to pass down.
+      foreach (GMBaseTrack track in (IEnumerable<GMBaseTrack>) gmBaseTrack.tracks ?? Enumerable.Empty<GMBaseTrack>())
       {
         if (track.inheritsTrackColour)
           track.adapter<GMTrackAdapter>().setTrackColour(_value);
@@ -1185,7 +1185,8 @@ namespace SolbeTec.Resources
     {
       // The default name is set before change watching starts, so OnChange does not run for it,
       // and the name hash stays uncomputed until first use.
-      Resource.name = "variable";
+      if (Resource.name == null)
+        Resource.name = "variable";
       Resource.StartWatchingForChange(new ChangedEventCallback(OnChange), (string) null);
       prevParent = currParent = Resource.Owner;
     }
