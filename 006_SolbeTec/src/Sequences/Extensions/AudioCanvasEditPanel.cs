@@ -77,7 +77,10 @@ namespace SolbeTec.Sequences.Extensions
         ignoreUpdate = true;
         // While the box shows "-", no gain is applied.
         if (!(gain.Text != "-"))
+        {
+          ignoreUpdate = false;
           return;
+        }
         _items[0].Canvas.PushIgnoreChanges();
         ignoreUpdate = true;
         // A single undo step sets the gain of every item at its own head position.
