@@ -139,18 +139,25 @@ namespace SolbeTec.Sequences.Extensions
             // are not set up twice.
             SetupChannels(_interface, tabControl, _keyframe);
 
+            int nextChannel = 0;
+            if (_keyframe != null)
+            {
+                foreach (int existingChannel in _keyframe.GetChannels())
+                {
+                    nextChannel = Math.Max(nextChannel, existingChannel + 1);
+                }
+            }
+
             tabControl.OnTabAdded.DoEveryTime((_tabcontrol, _tabitem) => {
-                // A newly added tab takes the next index as its channel; after channels 0 and 2 it
-                // becomes 2, a duplicate.
-                int channel = _tabcontrol.TabCount - 1;
+                // A newly added tab takes the channel after the highest one in use.
+                int channel = nextChannel++;
 
                 IKeyframeData data = _keyframe?.GetValue(channel);
                 GUIBase gadget = CreateChannelGadget(data, _interface, channel);
                 CreateTabItem(_tabitem, gadget, channel);
             });
-            // A new keyframe starts with one empty tab; an existing one with no channels leaves
-            // index 0 missing below.
-            if (_keyframe == null)
+            // A dialog with no tabs yet starts with one empty tab, so index 0 exists below.
+            if (tabControl.TabCount == 0)
             {
                 tabControl.AddTab();
             }
