@@ -489,6 +489,7 @@ namespace SolbeTec.Sequences.Extensions
 				}
 				else
 				{
+					m_frame = null;
 					GMSpriteImage image = frame.GetCompositeImage();
 					// Vector sprites need a vector composite, so a bitmap composite is converted
 					// before being cast to GMSpriteVector.
