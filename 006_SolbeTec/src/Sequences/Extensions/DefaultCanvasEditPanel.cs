@@ -328,7 +328,16 @@ namespace SolbeTec.Sequences.Extensions
             // prevent duplicates, canvas supports selecting tracks and followers
             var parents = _items.Select(i => (ResourceBase) i.Track.adapter<GMTrackAdapter>().parentTrack ?? i.Track.adapter<GMTrackAdapter>().getParentSequence()).Distinct();
             UndoManager.DoUndoableAction("Arrange track", parents, () => {
-                foreach (var item in _items)
+                // Tracks nearest the destination go first, and each later one stops behind them,
+                // so selected tracks keep their relative order.
+                var ordered = _items.OrderBy(i => {
+                    var a = i.Track.adapter<GMTrackAdapter>();
+                    var l = a.parentTrack?.tracks ?? a.getParentSequence()?.tracks;
+                    int n = l?.IndexOf(i.Track) ?? 0;
+                    return _delta > 0 ? -n : n;
+                }).ToArray();
+                var placed = new Dictionary<ResourceBase, int>();
+                foreach (var item in ordered)
                 {
                     GMBaseTrack tk = item.Track;
 
@@ -342,9 +351,13 @@ namespace SolbeTec.Sequences.Extensions
                         continue;
 
                     int idx = trackList.IndexOf(tk);
+                    // Keyed by owner, as a parent track's setter below replaces its list.
+                    ResourceBase owner = (ResourceBase) tk.adapter<GMTrackAdapter>().parentTrack ?? seq;
+                    placed.TryGetValue(owner, out int done);
+                    placed[owner] = done + 1;
                     // The long addition keeps ±int.MaxValue from overflowing before the clamp. For
                     // example, idx 2 with delta -int.MaxValue in a 5-track list gives 0.
-                    int moved = (int) MathHelper.Clamp(idx + _delta, 0, trackList.Count - 1);
+                    int moved = (int) MathHelper.Clamp(idx + _delta, _delta < 0 ? done : 0, _delta > 0 ? trackList.Count - 1 - done : trackList.Count - 1);
 
                     if (moved == idx)
                         continue;
