@@ -407,7 +407,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
 
             // Without a built font or a completed layout there is nothing to draw, so the item
             // stays blank until the font is ready.
-            if (this.m_dpiFont == null || this.m_lineData == null)
+            if (this.FontRes == null || this.m_dpiFont == null || this.m_lineData == null)
             {
                 return; // font isn't loaded
             }
