@@ -123,6 +123,12 @@ namespace SolbeTec.Sequences
 				}
 			}
 
+			// Nothing to centre on when no child has bounds
+			if (bounds == null)
+			{
+				return;
+			}
+
 			// Position the group track in the middle
 			point childCentre = bounds.Centre();
 			
