@@ -100,9 +100,10 @@ namespace SolbeTec.Sequences.Helpers
 					fMaxLineWidth = Math.Max(fMaxLineWidth, lineWidth);
 					// A blank line marks the line before it as a paragraph end, giving extra
 					// height spacing in non-wrap mode.
-					if (!mWrap && curLine != null && string.IsNullOrWhiteSpace(currentLine)) {
+					if (!mWrap && lines.Count > 0 && string.IsNullOrWhiteSpace(currentLine)) {
 						// in non-wrapping mode, blank lines should have the end paragraph flag to give extra height spacing
-						curLine.paragraphEnd = true;
+						lines[lines.Count - 1].paragraphEnd = true;
+						yPos += mParaSpacing;
 					}
 					curLine = new LineData(currentLine, xPos, yPos, lineWidth, wordSpacing);
 					lines.Add(curLine);
