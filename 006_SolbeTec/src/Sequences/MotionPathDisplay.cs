@@ -501,6 +501,24 @@ namespace SolbeTec.Sequences
 		}
 
 		/// <summary>
+		/// After a key is inserted into one channel, moves later path points' indices in that
+		/// channel up by one and records the new key's indices on the path point.
+		/// </summary>
+		private void ShiftPathIndices (MPathPoint _mpt, int _xi, int _yi)
+		{
+			bool bX = _mpt.XPtIndex < 0;
+			foreach (MPathPoint p in m_pathPoints)
+			{
+				if (bX && p.XPtIndex >= _xi)
+					p.XPtIndex++;
+				else if (!bX && p.YPtIndex >= _yi)
+					p.YPtIndex++;
+			}
+			_mpt.XPtIndex = _xi;
+			_mpt.YPtIndex = _yi;
+		}
+
+		/// <summary>
 		/// Makes the two tangents collinear along the direction from the in-tangent to the
 		/// out-tangent, keeping each one's length. Example: tanL (-1,0) and tanR (0,2) give the
 		/// direction (1,2)/sqrt(5). tanL becomes about (-0.45,-0.89) and tanR about (0.89,1.79).
@@ -764,6 +782,8 @@ namespace SolbeTec.Sequences
 								int xi;
 								int yi;
 								bool inserted = InsertChannelMatchedPoint (mpt, out xi, out yi);
+								if (inserted)
+									ShiftPathIndices (mpt, xi, yi);
 
 								CurvePoint xp = new CurvePoint (xpt [xi]);
 								CurvePoint yp = new CurvePoint (ypt [yi]);
