@@ -40,7 +40,7 @@ public static void Initialise()
 				}
 				// Only concrete classes that implement ISequenceExtension are taken. Each one is
 				// created through its parameterless constructor, so an extension type needs one.
-				IList<TypeInfo> typeInfos = ((IEnumerable<TypeInfo>)assembly.DefinedTypes).Where((TypeInfo t) => t?.IsClass == true && typeof(ISequenceExtension).IsAssignableFrom(t)).Select((Func<TypeInfo, TypeInfo>)((TypeInfo _x) => _x.GetTypeInfo())).ToList();
+				IList<TypeInfo> typeInfos = ((IEnumerable<TypeInfo>)assembly.DefinedTypes).Where((TypeInfo t) => t?.IsClass == true && !t.IsAbstract && typeof(ISequenceExtension).IsAssignableFrom(t)).Select((Func<TypeInfo, TypeInfo>)((TypeInfo _x) => _x.GetTypeInfo())).ToList();
 				foreach (TypeInfo typeInfo in typeInfos)
 				{
 					// The list is created lazily, sized for the first assembly that has
@@ -125,7 +125,7 @@ public static IEnumerable<SequenceCanvasGizmo> GetGizmos()
 
 public static IEnumerable<ParameterTrackDescriptor> GetParameterTrackDescriptors()
 {
-	foreach (ISequenceExtension item in GetExtensions())
+	foreach (ISequenceExtension item in GetExtensions() ?? Enumerable.Empty<ISequenceExtension>())
 	{
 		ISequenceParameterExtension sequenceParameterExtension = item as ISequenceParameterExtension;
 		if (sequenceParameterExtension == null)
@@ -141,7 +141,7 @@ public static IEnumerable<ParameterTrackDescriptor> GetParameterTrackDescriptors
 
 public static IEnumerable<ComponentTrackDescriptor> GetComponentTrackDescriptors()
 {
-	foreach (ISequenceExtension item in GetExtensions())
+	foreach (ISequenceExtension item in GetExtensions() ?? Enumerable.Empty<ISequenceExtension>())
 	{
 		ISequenceComponentExtension sequenceComponentExtension = item as ISequenceComponentExtension;
 		if (sequenceComponentExtension == null)
@@ -292,7 +292,7 @@ public static void SetGizmoEnabled(int _key, bool _enabled)
 
 public static ISequenceExtension GetExtensionForTrackType(Type _trackType)
 {
-	foreach (ISequenceExtension ms_extension in ms_extensions)
+	foreach (ISequenceExtension ms_extension in ms_extensions ?? Enumerable.Empty<ISequenceExtension>())
 	{
 		if (ms_extension.IntroducesNewTrack && ms_extension.IntroducedTracks.Contains(_trackType))
 		{
@@ -338,7 +338,7 @@ public static bool TryMakeTrack(Type _type, out GMBaseTrack _track)
 
 public static bool IsTypeSupported(Type _type)
 {
-	foreach (ISequenceExtension ms_extension in ms_extensions)
+	foreach (ISequenceExtension ms_extension in ms_extensions ?? Enumerable.Empty<ISequenceExtension>())
 	{
 		if (ms_extension.IntroducesNewTrack && ms_extension.SupportsTypeAsTrack(_type))
 		{
