@@ -172,6 +172,11 @@ namespace SolbeTec.Plugins.AnimCurveEditor.Inspector
 
         private void AddNewChannel()
         {
+            if (m_animCurve == null || m_channelStack == null)
+            {
+                return;
+            }
+
             // We need to expand the channelstack to see the new channel though as by default it is hidden
             m_channelStack.SetExpandState(m_animCurve.channels.Count, true);
 
