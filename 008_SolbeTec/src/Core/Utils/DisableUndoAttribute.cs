@@ -102,9 +102,42 @@ namespace SolbeTec.Core.Utils
                 // derived type wins over the base one.
                 if ( !_values.ContainsKey(prop.Name) )
                 {
-                    _values.Add( prop.Name, prop.GetValue(_model) );
+                    _values.Add( prop.Name, CopyCollection(prop.GetValue(_model)) );
                 }
             }
+        }
+
+        private object CopyCollection(object _value)
+        {
+            if ( _value is Array )
+            {
+                return (_value as Array).Clone();
+            }
+            if ( !(_value is System.Collections.IList) && !(_value is System.Collections.IDictionary) )
+            {
+                return _value;
+            }
+            var ctor = _value.GetType().GetConstructor(Type.EmptyTypes);
+            if ( ctor == null )
+            {
+                return _value;
+            }
+            object copy = ctor.Invoke(null);
+            if ( _value is System.Collections.IList )
+            {
+                foreach ( var item in (_value as System.Collections.IList) )
+                {
+                    (copy as System.Collections.IList).Add(item);
+                }
+            }
+            else
+            {
+                foreach ( System.Collections.DictionaryEntry entry in (_value as System.Collections.IDictionary) )
+                {
+                    (copy as System.Collections.IDictionary).Add(entry.Key, entry.Value);
+                }
+            }
+            return copy;
         }
 
         public override void Cancel()
