@@ -199,9 +199,9 @@ namespace SolbeTec.Core.Utils {
 			if (!values.ContainsKey(property)) {
 				Dictionary<string, object> state = null;
 				DomainState.TryGetValue(_sender, out state);
-				// Changes on objects outside the tracked set are ignored, though Storage keeps an
-				// empty entry for the sender.
-				if (state == null) return;
+				// Changes on objects outside the tracked set, or to properties left out of the
+				// snapshot, are ignored, though Storage keeps an empty entry for the sender.
+				if (state == null || !state.ContainsKey(property)) return;
 				// Keeps the value from the start of the edit, not any intermediate value, so
 				// repeated changes undo in one step.
 				values[property] = state[property];
@@ -216,6 +216,7 @@ namespace SolbeTec.Core.Utils {
 					PropertyActions.Remove(action);
 					PropertyActions.Add(action);
 				}
+				else PropertyActions.Add(new PropertyAction(_sender, property));
 			}
 		}
 
