@@ -626,11 +626,15 @@ namespace SolbeTec.Core.Utils
 		public static void EndUndoableAction(Guid _actionId)
 		{
 			UndoFocus focus = NewFocus(CurrentFocus as IResourceEditor);
-			// When no resource editor has focus, the stack is unlocked but no project-level
-			// command is stored.
+			// When no resource editor has focus, the state is stored and the stack is unlocked,
+			// but no project-level command is stored.
 			if (focus == null)
 			{
+				if (GetAction(_actionId) is ResourceUndoAction unfocusedAction)
+					ActionComplete(unfocusedAction);
 				CurrentAction = null;
+				if (ProjectInfo.Current != null)
+					ProjectInfo.Current.ProjectUndo.IsActive = true;
 				return;
 			}
 
