@@ -197,15 +197,15 @@ namespace SolbeTec.DnD.Arguments
 			{
 				var gadgetNode = base.Save(_parentNode, _document);
 
-				// Empty values are not written, so Load falls back to the default.
+				// An empty default is not written; an empty input is written only when the default is not empty.
 				if (!string.IsNullOrEmpty(DefaultValue))
 				{
 					gadgetNode.SetAttribute("default_value", DefaultValue);
 				}
 
-				if (!string.IsNullOrEmpty(InputValue))
+				if (!string.IsNullOrEmpty(InputValue) || !string.IsNullOrEmpty(DefaultValue))
 				{
-					gadgetNode.SetAttribute("input_value", InputValue);
+					gadgetNode.SetAttribute("input_value", InputValue ?? string.Empty);
 				}
 
 				return gadgetNode;
