@@ -186,7 +186,7 @@ public sealed class DnDColorPicker : DnDGadget<string>, IInspectorSearchable, II
         }
 
         // Without alpha, a non-zero colour is forced to alpha 255.
-        if (AllowAlphaChannel == false) {
+        else if (AllowAlphaChannel == false) {
             Colour selected = new Colour(target);
             // a fully clear colour is kept as it is
             if (selected.Value != 0) {
@@ -382,7 +382,7 @@ public sealed class DnDColorPicker : DnDGadget<string>, IInspectorSearchable, II
         {"c_maroon", "#FF000080"},
         {"c_navy", "#FF800000"},
         {"c_olive", "#FF008080"},
-        {"c_orange", "#FF000000"},
+        {"c_orange", "#FF40A0FF"},
         {"c_purple", "#FF800080"},
         {"c_red", "#FF0000FF"},
         {"c_silver", "#FFC0C0C0"},
