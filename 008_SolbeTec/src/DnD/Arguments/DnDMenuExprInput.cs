@@ -159,7 +159,7 @@ namespace SolbeTec.DnD.Arguments
 			}
 			else
 			{
-				if (m_button == null || MenuOptions == null) return;
+				if (m_button == null || MenuOptions == null || Values == null) return;
 
 				// Build the context menu
 				menu = new ContextMenu();
