@@ -27,8 +27,8 @@ namespace SolbeTec.DnD.Constraints
 		}
 		
 		/// <summary>
-		/// Accepts an exact member or any value that has some member's flag set. For a member whose
-		/// value is zero, HasFlag is always true, so such an enum accepts every value of that type.
+		/// Accepts an exact member or any non-zero value made only of bits that the members define.
+		/// A zero value is accepted only when the enum has a member whose value is zero.
 		/// </summary>
 		private bool IsWithinRange(Enum _enum)
 		{
@@ -36,9 +36,22 @@ namespace SolbeTec.DnD.Constraints
 			if (m_enum == null || m_enum.GetType() != _enum.GetType())
 				return false;
 
-			return Enum.GetValues(m_enum.GetType())
+			Enum[] fields = Enum.GetValues(m_enum.GetType())
 				.Cast<Enum>()
-				.Any((@field) => _enum.Equals(@field) || _enum.HasFlag(@field));
+				.ToArray();
+			if (fields.Any((@field) => _enum.Equals(@field)))
+				return true;
+
+			ulong definedBits = fields.Aggregate(0UL, (bits, @field) => bits | ToBits(@field));
+			ulong value = ToBits(_enum);
+			return value != 0 && (value & ~definedBits) == 0;
+		}
+
+		private static ulong ToBits(Enum _value)
+		{
+			if (Type.GetTypeCode(Enum.GetUnderlyingType(_value.GetType())) == TypeCode.UInt64)
+				return Convert.ToUInt64(_value);
+			return unchecked((ulong)Convert.ToInt64(_value));
 		}
 	}
 }
