@@ -31,7 +31,7 @@ namespace SolbeTec.DnD.Constraints
 
 			// The pattern is anchored on both ends, so it must match the whole text, not a part of
 			// it.
-			return Regex.IsMatch(_input ?? string.Empty, string.Format("^{0}$", Pattern));
+			return Regex.IsMatch(_input ?? string.Empty, string.Format("^(?:{0})$", Pattern));
 		}
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace SolbeTec.DnD.Constraints
 
 			// Anchoring means any match equals the whole input, so the value is returned as is;
 			// the timeout stops a costly pattern from stalling the editor.
-			var match = Regex.Match(_declinedInput, string.Format("^{0}$", Pattern), RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200));
+			var match = Regex.Match(_declinedInput, string.Format("^(?:{0})$", Pattern), RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200));
 			if (!match.Success)
 			{
 				return false;
