@@ -240,7 +240,7 @@ namespace SolbeTec.DnD
                 // The loop stops one segment short of the end, so sections[i] after it is always
                 // the action name; intermediate segments descend into nested sections, and the
                 // last matched section supplies the action table.
-                for (; i < sections.Length - 1 && dict.TryGetValue(categoryFailed, out cat); i++)
+                for (; i < sections.Length - 1 && dict.TryGetValue(categoryFailed = sections[i], out cat); i++)
                 {
                     dict = cat.Sections ?? new Dictionary<string, DnDActionSection>();
                     actions = cat.Actions;
