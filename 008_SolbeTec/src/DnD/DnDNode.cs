@@ -974,7 +974,7 @@ namespace SolbeTec.DnD
                             for ( int i = new_occurrences.Count - 1; i >= 0; --i )
                             {
                                 var occurrence = new_occurrences[i];
-                                result.Remove ( occurrence.bufferPos, searchLength );
+                                result.Remove ( occurrence.bufferPos, occurrence.matched.Length );
                                 result.Insert ( occurrence.bufferPos, _p.ReplaceString );
                             }
 
@@ -1006,7 +1006,7 @@ namespace SolbeTec.DnD
                     for ( int i = new_occurrences.Count - 1; i >= 0; --i )
                     {
                         var occurrence = new_occurrences[i];
-                        result.Remove ( occurrence.bufferPos, searchLength );
+                        result.Remove ( occurrence.bufferPos, occurrence.matched.Length );
                         result.Insert ( occurrence.bufferPos, _p.ReplaceString );
                     }
 
