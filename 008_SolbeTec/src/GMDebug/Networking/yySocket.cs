@@ -14,6 +14,7 @@ namespace SolbeTec.GMDebug.Networking
     sealed class yySocket : SocketBase
     {
         private IPEndPoint m_remoteEP = null;
+        private string m_remoteHost = null;
         private Socket sender = null;
         byte[] m_sendBuffer = new byte[512];
         int m_tell = 0;
@@ -31,10 +32,7 @@ namespace SolbeTec.GMDebug.Networking
         {
             if (sender != null)
                 CloseSocket();
-            else
-            {
-                sender = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            }
+            sender = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             state = eSocketState.None;
         }
 
@@ -70,8 +68,9 @@ namespace SolbeTec.GMDebug.Networking
         public override eNetworkError Connect(string _targetIP, int _port, bool _bLoadGameData, bool _bLoadYYDebug)
         {
             m_connectionState = eConnectionState.Connecting;
-            if (m_remoteEP == null || m_remoteEP.Port != _port)
+            if (m_remoteEP == null || m_remoteEP.Port != _port || m_remoteHost != _targetIP)
             {
+                m_remoteEP = null;
                 try
                 {
                     IPAddress[] addresslist;
@@ -80,6 +79,7 @@ namespace SolbeTec.GMDebug.Networking
                     IPAddress ipAddress = GetLocalIP(addresslist);
 
                     m_remoteEP = new IPEndPoint(ipAddress, _port);
+                    m_remoteHost = _targetIP;
                 }
                 catch (Exception e)
                 {
