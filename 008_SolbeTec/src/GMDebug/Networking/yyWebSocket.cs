@@ -377,10 +377,12 @@ namespace SolbeTec.GMDebug.Networking
                 nBytesReceived = buffer.Count;
                 Console.WriteLine("Receive() received " + nBytesReceived + " bytes");
 
-                // A message shorter than the 8-byte header returns 0 here, but state is left
-                // unchanged. This differs from the later header checks.
+                // A message shorter than the 8-byte header returns 0 here and sets state to
+                // Error, like the later header checks.
                 if (buffer.Count < 8)
                 {
+                    Log.WriteLine(eLog.Critical, "Failed to read packet header; read {0} bytes", nBytesReceived);
+                    state = eSocketState.Error;
                     return 0;
                 }
 
