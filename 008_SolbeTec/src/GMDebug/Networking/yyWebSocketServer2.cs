@@ -114,7 +114,7 @@ namespace SolbeTec.GMDebug.Networking
                 else if (msglen == 127)
                 {
                     ulong msglen64 = BitConverter.ToUInt64(new byte[] { buffer[offset + 9], buffer[offset + 8], buffer[offset + 7], buffer[offset + 6], buffer[offset + 5],buffer[offset + 4],buffer[offset + 3], buffer[offset + 2]}, 0);
-                    if (msglen64 > (ulong)buffer.Count)
+                    if (msglen64 > int.MaxValue)
                         throw new InvalidDataException("WebSocket frame length exceeds received data");
                     msglen = (int)msglen64;
                     offset_data = 10;
@@ -126,8 +126,14 @@ namespace SolbeTec.GMDebug.Networking
                 }
                 else if (mask)
                 {
-                    if (msglen > buffer.Count - (offset + offset_data + 4))
-                        throw new InvalidDataException("WebSocket frame length exceeds received data");
+                    while (msglen > buffer.Count - (offset + offset_data + 4))
+                    {
+                        while (client.Available == 0) ;
+                        byte[] more = new byte[client.Available];
+                        int nRead = stream.Read(more, 0, more.Length);
+                        for (int k = 0; k < nRead; ++k)
+                            buffer.Add(more[k]);
+                    }
 
                     byte[] decoded = new byte[msglen];
                     byte[] masks = new byte[4] { buffer[offset + offset_data], buffer[offset + offset_data + 1], buffer[offset + offset_data + 2], buffer[offset + offset_data + 3] };
@@ -147,6 +153,8 @@ namespace SolbeTec.GMDebug.Networking
                     offset += msglen + offset_data;
             }
 
+
+            buffer.RemoveRange(sizeWithoutPackets, buffer.Count - sizeWithoutPackets);
 
             return bNewBytes;
          }
@@ -412,7 +420,7 @@ namespace SolbeTec.GMDebug.Networking
                 try
                 {
                     SendMessage(client, buff, 2);
-                    tries = 0;
+                    break;
                 }
                 catch
                 {
@@ -420,7 +428,7 @@ namespace SolbeTec.GMDebug.Networking
                 }
             }
 
-            if (tries < 0)
+            if (tries <= 0)
             {
                 m_tell = 0;
                 Log.WriteLine(eLog.Critical, "Send Failed");
@@ -504,7 +512,7 @@ namespace SolbeTec.GMDebug.Networking
                     for (int j = index; j < availSize; ++j)
                         Buff.StorageBuffer[j - index + bytesRead] = array_buffer[j];
 
-                    bytesRead += availSize;
+                    bytesRead += availSize - index;
 
                     if (bytesRead < expectedBytes)
                     {
