@@ -124,7 +124,7 @@ namespace SolbeTec.GMDebug.Utils
 			IntPtr ptr = Marshal.AllocHGlobal(size);
 			try
 			{
-				Marshal.StructureToPtr(_struct, ptr, true);
+				Marshal.StructureToPtr(_struct, ptr, false);
 				Marshal.Copy(ptr, StorageBuffer, 0, size);
 			}
 			finally
