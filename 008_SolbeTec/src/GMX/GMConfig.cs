@@ -432,6 +432,8 @@ namespace SolbeTec.GMX
                     SetOption(optionName, optionValue, mainOptionsModel);
                 }
             }
+
+            PatchTextureGroupParents(mainOptionsModel.graphics_options);
         }
         /// <summary>
         /// Links each texture group to the parent group named in the imported config.
@@ -1504,7 +1506,7 @@ namespace SolbeTec.GMX
                                               Convert.ToBoolean(permissions & 8).ToString(), _options);
                 SetOption("option_amazonfire_permission_bluetooth",
                                               Convert.ToBoolean(permissions & 16).ToString(), _options);
-                SetOption("option_amazonire_permission_record_audio",
+                SetOption("option_amazonfire_permission_record_audio",
                                               Convert.ToBoolean(permissions & 32).ToString(), _options);
                 return true;
             }
@@ -1516,7 +1518,7 @@ namespace SolbeTec.GMX
                 SetOption("option_windows_vsync",
                                  Convert.ToBoolean(syncingFlags & 1L).ToString(), _options);
                 SetOption("option_windows_software_vertex_processing",
-                                 Convert.ToBoolean(syncingFlags & 80000000L).ToString(), _options);
+                                 Convert.ToBoolean(syncingFlags & 0x80000000L).ToString(), _options);
                 return true;
             }
 
@@ -1541,11 +1543,11 @@ namespace SolbeTec.GMX
                 // change preferExternal to 1 and everything else to 0
                 if (_value == "preferExternal")
                 {
-                    SetOption("option_android_install_location", "1", _options);
+                    SetOption("option_amazonfire_install_location", "1", _options);
                 }
                 else // preferInternal
                 {
-                    SetOption("option_android_install_location", "0", _options);
+                    SetOption("option_amazonfire_install_location", "0", _options);
                 }
                 return true;
             }
