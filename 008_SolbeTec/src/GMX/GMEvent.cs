@@ -164,23 +164,28 @@ namespace SolbeTec.GMX
             // so the call forms the body of the with().
             if (WriteAppliesTo(_action, n, ref _script, out dummyBraces, _sbLog))
             {
-                _script += _action.functionname + "(";
-                for (int i = 0; i < _action.arguments.Count; i++)
-                {
-                    string val = _action.arguments[i].value.Trim();
-                    if (string.IsNullOrEmpty(val))
-                    {
-                        // An empty argument becomes 0, for example the inputs "a", "" and "b"
-                        // yield script_execute(a,0,b).
-                        val = "0";
-                    }
-                    _script += val;
-                    if (i < _action.arguments.Count - 1)
-                        _script += ",";
-                }
-                _script += ");\n";
+                WriteExecuteScriptCall(_action, ref _script);
             }
             n++;
+        }
+
+        private static void WriteExecuteScriptCall(GMAction_Model _action, ref string _script)
+        {
+            _script += _action.functionname + "(";
+            for (int i = 0; i < _action.arguments.Count; i++)
+            {
+                string val = _action.arguments[i].value.Trim();
+                if (string.IsNullOrEmpty(val))
+                {
+                    // An empty argument becomes 0, for example the inputs "a", "" and "b"
+                    // yield script_execute(a,0,b).
+                    val = "0";
+                }
+                _script += val;
+                if (i < _action.arguments.Count - 1)
+                    _script += ",";
+            }
+            _script += ");\n";
         }
 
         private static void WriteGenericAction(List<KeyValuePair<GMAction_Model, String>> _actions, Stack<Boolean> relativeStack, ref int n, ref string script, StringBuilder _sbLog)
@@ -239,7 +244,7 @@ namespace SolbeTec.GMX
             // follows becomes its body.
             script += "repeat( " + action.arguments[0].value + " )";
             n++;
-            WriteGenericAction(_actions, relativeStack, ref n, ref script, _sbLog);
+            WriteAction(_actions, relativeStack, ref n, ref script, _sbLog);
         }
 
         private static void WriteExitAction(List<KeyValuePair<GMAction_Model, String>> _actions, Stack<Boolean> relativeStack, ref int n, ref string script)
@@ -297,7 +302,7 @@ namespace SolbeTec.GMX
                             if (action.functionname == "script_execute")
                             {
                                 script += "__b__ = ";
-                                WriteExecuteScript(action, ref n, ref script, _sbLog);
+                                WriteExecuteScriptCall(action, ref script);
                             }
                             else
                             {
@@ -449,7 +454,7 @@ namespace SolbeTec.GMX
                         case eExecuteTypes.EXE_FUNCTION:
                             if (action.functionname.Equals("script_execute"))
                             {
-                                WriteExecuteScript(action, ref n, ref script, _sbLog);
+                                WriteExecuteScriptCall(action, ref script);
                                 break;
                             }
                             else
