@@ -18,11 +18,14 @@ namespace SolbeTec.GMX
 
         static private GMScript_Model MacrosScriptResource { get; set; }
 
+        static private StringBuilder MacrosScriptText = new StringBuilder();
+
         internal static void Reset()
         {
             if (MacrosScriptResource != null)
             {
                 MacrosScriptResource = null;
+                MacrosScriptText.Clear();
             }
         }
 
@@ -79,7 +82,8 @@ namespace SolbeTec.GMX
 
             string GMMacrosScriptPath = ResourceManager.GetScriptPath(ResId);
             FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(GMMacrosScriptPath)).wait();
-            FileSystem.WriteText(GMMacrosScriptPath, text).wait();
+            MacrosScriptText.Append(text);
+            FileSystem.WriteText(GMMacrosScriptPath, MacrosScriptText.ToString()).wait();
         }
     }
 }
