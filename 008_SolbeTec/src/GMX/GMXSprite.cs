@@ -42,7 +42,7 @@ namespace SolbeTec.GMX
             }
 
             res.frameCountIsLength = true;
-            res.sequence.length = res.frameCount - 1;
+            res.sequence.length = res.frameCount;
             res.SyncSequenceToFrames();
 
             res.isImporting = false;
