@@ -152,9 +152,9 @@ namespace SolbeTec.GUI.Animation
 
                 DateTime start = queueStart;
 
-                // The time is cumulative across the queue, so each frame's end is its start plus
-                // every duration so far. For durations 100 and 200 with a start of T, the frames
-                // end at T+100 and at T+100+300 = T+400.
+                // The time is cumulative across the queue, and each frame's end is its start plus
+                // its own duration. For durations 100 and 200 with a start of T, the frames
+                // end at T+100 and at T+300.
                 long time = 0;
                 for (int i = 0; i < keyFrames.Count; i++)
                 {
@@ -213,7 +213,7 @@ namespace SolbeTec.GUI.Animation
                     if (getDestProperty != null) //we do have a destination. We try to pull it...
                     {
                         var dest = getDestProperty();
-                        propDestination = dest.GetType() == propType ? dest : StyleManager.ConvertToType(propType, dest);
+                        propDestination = dest == null ? null : (dest.GetType() == propType ? dest : StyleManager.ConvertToType(propType, dest));
                     }
 
                     // A null from the destination property falls back to the stored fixed
@@ -234,7 +234,7 @@ namespace SolbeTec.GUI.Animation
                     // The frames are chained, so each one begins where the previous one ended.
                     newFrame.TimeStart = start;
                     time += store.Time;
-                    newFrame.TimeEnd = newFrame.TimeStart.AddMilliseconds(time);
+                    newFrame.TimeEnd = newFrame.TimeStart.AddMilliseconds(store.Time);
                     start = newFrame.TimeEnd;
                     newFrame.Transition = store.Transition;
                     newFrame.Relative = store.Relative;
