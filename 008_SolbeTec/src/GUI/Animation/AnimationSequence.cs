@@ -141,7 +141,7 @@ namespace SolbeTec.GUI.Animation
                 key_frame.Property = prop_name;
                 key_frame.TimeStart = time_accum;
                 total_time += data.Time;
-                key_frame.TimeEnd = key_frame.TimeStart.AddMilliseconds(total_time);
+                key_frame.TimeEnd = key_frame.TimeStart.AddMilliseconds(data.Time);
                 time_accum = key_frame.TimeEnd;
                 key_frame.Transition = data.Transition;
                 key_frame.Relative = data.Relative;
