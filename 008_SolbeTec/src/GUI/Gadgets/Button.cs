@@ -62,7 +62,7 @@ namespace SolbeTec.GUI.Gadgets
                 m_bPressed = value;
                 RequireRender = true;
                 // This is captured before the icon changes. On release with the mouse over and an
-                // over icon set, the over icon stays rather than switching to the up icon.
+                // over icon set, the over icon is shown rather than the up icon.
                 bool mouseOverAndHasOverIcon = MouseOverCount > 0 && !string.IsNullOrEmpty(m_overicon);
                 if (value)
                 {
@@ -73,7 +73,11 @@ namespace SolbeTec.GUI.Gadgets
                 }
                 else
                 {
-                    if (!mouseOverAndHasOverIcon && !string.IsNullOrEmpty(UpIcon))
+                    if (mouseOverAndHasOverIcon)
+                    {
+                        Icon = m_overicon;
+                    }
+                    else if (!string.IsNullOrEmpty(UpIcon))
                     {
                         Icon = UpIcon;
                     }
