@@ -156,6 +156,7 @@ namespace SolbeTec.GUI.Gadgets
 				string iconPath = IconPathGetter(m_dataObj);
 				if (iconPath == null || string.IsNullOrWhiteSpace(iconPath))
 				{
+					RequireRender = true;
 					return;
 				}
 
@@ -208,7 +209,7 @@ namespace SolbeTec.GUI.Gadgets
 
 		public void ImageLoadCompletionHandler(AsyncImageLoadCompletions recentCompletions)
 		{
-			if (IconPathGetter == null)
+			if (IconPathGetter == null && m_iconTTF != null)
 			{
 				return;
 			}
