@@ -97,6 +97,7 @@ namespace SolbeTec.GUI.Gadgets
 		public void SetSelectedColour(Colour _colour)
 		{
 			Colour = _colour;
+			RequireRender = true;
 		}
 
 		public Colour GetCurrentColour()
