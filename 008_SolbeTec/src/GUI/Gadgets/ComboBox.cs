@@ -513,7 +513,7 @@ public class ComboBox : GUIBase, IGadget, IInspectorInputGadget, IInputGadget, I
                // closed, or on the placeholder when the display gadget is detached.
                WindowManager.OnPostLayout.DoOnce(() =>
                {
-                  IDE.WindowManager.SetFocus(DisplayGadget.parent != null
+                  IDE.WindowManager.SetFocus(DisplayGadget?.parent != null
                      ? DisplayGadget
                      : PlaceholderGadget, true);
                });
@@ -680,12 +680,12 @@ public class ComboBox : GUIBase, IGadget, IInspectorInputGadget, IInputGadget, I
             DisplayGadget = new Label() { LocalisationCaption = FlagModeNoneSelectedLabel };
          }
 
-         // When none is not allowed and nothing is checked, the entry at FlagModeNoneValueIndex is
+         // When none is not allowed and nothing is checked in a non-empty list, the entry at FlagModeNoneValueIndex is
          // checked or selected instead of storing the empty value; that index must be within the
          // item list.
          if (m_flagmodeSelection != values)
          {
-            if (FlagModeAllowNone || !string.IsNullOrEmpty(values))
+            if (FlagModeAllowNone || !string.IsNullOrEmpty(values) || SelectionListBox.Items.Count == 0)
             {
                m_flagmodeSelection = values;
             }
