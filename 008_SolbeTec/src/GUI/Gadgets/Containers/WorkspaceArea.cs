@@ -150,21 +150,23 @@ namespace SolbeTec.GUI.Gadgets.Containers
             OnLayoutUpdate.DoEveryTime(WorkspaceArea_LayoutUpdate);
 
             UpdateSettings();
-            PreferencesManager.OnChange.DoEveryTime((List<string> _changes) =>
-            {
-                foreach (string changeKey in _changes)
-                {
-                    if (changeKey.Contains("General Settings.Background"))
-                    {
-                        UpdateSettings();
-                        break;
-                    }
-                }
-            });
+            PreferencesManager.OnChange.DoEveryTime(WorkspaceArea_PreferencesChange);
             WindowManager.OnFocusChange.DoEveryTime(WorkspaceArea_FocusChange);
             WindowManager.OnPostLayout.DoEveryTime(WorkspaceArea_PostLayout);
 
             InitialiseContextMenu();
+        }
+
+        private void WorkspaceArea_PreferencesChange(List<string> _changes)
+        {
+            foreach (string changeKey in _changes)
+            {
+                if (changeKey.Contains("General Settings.Background"))
+                {
+                    UpdateSettings();
+                    break;
+                }
+            }
         }
 
         private float m_mostRecentDpiFactor = 0.0f;
@@ -245,6 +247,8 @@ namespace SolbeTec.GUI.Gadgets.Containers
             BackgroundTexture = null;
 
             WindowManager.OnFocusChange.Remove(WorkspaceArea_FocusChange);
+            WindowManager.OnPostLayout.Remove(WorkspaceArea_PostLayout);
+            PreferencesManager.OnChange.Remove(WorkspaceArea_PreferencesChange);
             OnRender.Remove(WorkspaceArea_RenderEvent);
             Skin.OnSkinReload.Remove(OnSkinReload);
             base.Destroy();
@@ -462,6 +466,7 @@ namespace SolbeTec.GUI.Gadgets.Containers
                         // edge.
                         workspace.m_dropMousePos = new point(mx, my + workspace.DropOffset.y);
                         ResourcesHelper.OpenResourceEditor(resource, null, null);
+                        workspace.m_dropMousePos = null;
                     }
                 }, _type, null, false, null);
             });
@@ -842,7 +847,7 @@ namespace SolbeTec.GUI.Gadgets.Containers
             {
                 AnimationManager.Abort(m_panSequence);
                 m_layout.BlockDirtyLayout = false;
-                m_panToGadget.DirtyLayout();
+                m_panToGadget?.DirtyLayout();
                 DirtyLayout();
                 m_panSequence = null;
             }
