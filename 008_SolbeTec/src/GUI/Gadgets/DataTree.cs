@@ -1636,10 +1636,11 @@ namespace SolbeTec.GUI.Gadgets
             var result = GetContextMenu?.Invoke(SelectedItems);
             if (result == null)
             {
-                // The default menu is built once and cached. Its entries' deactivated states are
-                // taken from the selection at that first build.
-                if( ShowDefaultContextMenuItems && mContextMenu == null)
+                // The default menu is rebuilt on each opening, so its entries' deactivated states
+                // follow the current selection and expand state.
+                if( ShowDefaultContextMenuItems )
                 {
+                    mContextMenu?.Destroy();
                     mContextMenu = new ContextMenu();
 
                     AddContextMenuItems( mContextMenu );
