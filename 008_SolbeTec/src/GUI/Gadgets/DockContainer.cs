@@ -1129,10 +1129,11 @@ namespace SolbeTec.GUI.Gadgets
                 return;
             }
 
+            bool bWasExpanded = m_dockState == eDockState.Expanded;
             Unhide();
 
             m_dockState = eDockState.Collapsed;
-            if (_bStoreSize)
+            if (_bStoreSize && bWasExpanded)
             {
                 // The size is stored before the slot shrinks. After that line, ParentGridLayout
                 // already holds the collapsed size.
