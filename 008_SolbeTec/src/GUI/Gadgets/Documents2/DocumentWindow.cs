@@ -923,7 +923,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 m_grid.RemoveColumn(col - 1);
                 m_tabControls.RemoveAt(m_tabControls.Count - 1);
 
-                if (m_activeColumn >= col)
+                if (m_activeColumn >= m_grid.NumColumns)
                 {
                     m_activeColumn = m_grid.NumColumns > 0 ? m_grid.NumColumns - 1 : 0;
                 }
