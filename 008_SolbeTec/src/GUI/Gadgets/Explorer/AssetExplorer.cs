@@ -286,8 +286,8 @@ namespace SolbeTec.GUI.Gadgets.Explorer
             }
             if ( m_persistentTreeSplit == -1f && m_mainGrid != null )
             {
-                // Seeds the split from the first column's width, measured in pixels.
-                m_persistentTreeSplit = m_mainGrid.GridColumnLayout[0].ToPixels(this, m_persistentItemSize);
+                // Seeds the split from the first column's layout value, as stored on deactivation.
+                m_persistentTreeSplit = m_mainGrid.GridColumnLayout[0].value;
             }
 
             if ( m_persistentSize == null )
