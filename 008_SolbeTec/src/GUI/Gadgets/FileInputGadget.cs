@@ -241,7 +241,9 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (!string.IsNullOrEmpty(BaseDirectory))
             {
-                if (_value.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                if (_value.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase)
+                    && _value.Length > BaseDirectory.Length
+                    && (_value[BaseDirectory.Length] == '\\' || _value[BaseDirectory.Length] == '/'))
                 {
                     _value = _value.Substring(BaseDirectory.Length + 1);
                 }
