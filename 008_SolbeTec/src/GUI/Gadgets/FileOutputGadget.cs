@@ -116,12 +116,16 @@ namespace SolbeTec.GUI.Gadgets
                     var filePath = String.Empty;
                     if (FolderOnly)
                     {
-                        // A list result uses its first entry; any other type leaves the value
-                        // empty.
+                        // A list result uses its first entry; a single string result is used
+                        // as it is.
                         var paths = a as List<string>;
                         if (paths != null)
                         {
                             filePath = paths[0];
+                        }
+                        else
+                        {
+                            filePath = a as string ?? String.Empty;
                         }
                     }
                     else
@@ -210,7 +214,9 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (!string.IsNullOrEmpty(BaseDirectory))
             {
-                if (_value.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                if (_value.Length > BaseDirectory.Length
+                    && _value.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase)
+                    && (_value[BaseDirectory.Length] == '\\' || _value[BaseDirectory.Length] == '/'))
                 {
                     _value = _value.Substring(BaseDirectory.Length + 1);
                 }
