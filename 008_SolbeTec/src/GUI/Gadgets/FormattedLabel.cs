@@ -94,7 +94,7 @@ namespace SolbeTec.GUI.Gadgets
                         finalStr += text[i];
                     }
 
-                    text = text.Substring(0, Math.Min(i, text.Length-1)) + ellipsis;
+                    text = text.Substring(0, Math.Min(i, text.Length)) + ellipsis;
                 }
 
                 result += (lineNum == 0) ? text : "\n" + text;
@@ -140,7 +140,7 @@ namespace SolbeTec.GUI.Gadgets
 
                         c = new Colour(new string(colbuffer));
                         // Removes 'c' and nine colour characters, leaving the visible text.
-                        caption = caption.Remove(0, 10);
+                        caption = caption.Remove(0, Math.Min(10, caption.Length));
                     }
                     
                     if (s[s.Length - 1] == '\\')
