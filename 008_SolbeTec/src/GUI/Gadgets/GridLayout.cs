@@ -166,13 +166,13 @@ public class GridLayout
             case eGridLayoutMode.Auto:
                 return "auto";
             case eGridLayoutMode.Percentage:
-                return value+"%";
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture)+"%";
             case eGridLayoutMode.Pixel:
-                return value+"px";
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture)+"px";
             case eGridLayoutMode.RemainderProportion:
-                return value+"*";
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture)+"*";
             case eGridLayoutMode.DpiPixel:
-                return value+"dpi_px";
+                return value.ToString(System.Globalization.CultureInfo.InvariantCulture)+"dpi_px";
         }
 
         return string.Empty;
