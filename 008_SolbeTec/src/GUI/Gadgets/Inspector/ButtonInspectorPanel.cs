@@ -71,6 +71,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         }
 
         MethodInfo _method;
+        Delegate _delegate;
         protected override void SetFromInspectableProperty(object _value)
         {
             base.SetFromInspectableProperty(_value);
@@ -85,6 +86,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                 else
                 {
                     var action = (Delegate)BoundInspectable.GetValue(InspectableInvocationTargets[0]);
+                    _delegate = action;
                     _method = action?.Method;
                     Deactivated = _method == null;
                 }
@@ -95,7 +97,10 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         {
             // Called with no arguments, so the bound method must take none; the inspector is
             // refreshed afterwards to show any state the call changed.
-            _method?.Invoke(BoundInspectable.InvocationTarget, null);
+            if (BoundInspectable.IsDelegate)
+                _delegate?.DynamicInvoke();
+            else
+                _method?.Invoke(BoundInspectable.InvocationTarget, null);
             InspectorManager.UpdateInspector();
         }
         #endregion
