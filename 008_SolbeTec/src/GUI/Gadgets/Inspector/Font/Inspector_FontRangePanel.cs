@@ -1336,7 +1336,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				m_fontTTF.RequestCharacters(glyphRequests.ToArray(), false);
 
 				// Force another render when new glyphs are completed.
-				RequireRender = true;
+				m_glyphPanel.RequireRender = true;
 			}
 
 		}
