@@ -185,8 +185,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 	    {
 			if(_value == null)
 			{
-				// A null value only counts as different when the current value is also null.
-				return m_currentValue == null;
+				// A null value only counts as different when the current value is not null.
+				return m_currentValue != null;
 			}
 
 			if(m_currentValue != _value)
