@@ -162,8 +162,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			
 			m_isPrefab = res?.IsInPrefabProject() ?? false;
 
-			// Throws when the bound inspectable has no invocation target.
-			System.Type type = targetObject.GetType();
+			// Null when the bound inspectable has no invocation target.
+			System.Type type = targetObject?.GetType();
 			
 			IInspectorAssetExt extension = InspectorAssetExtManager.GetExtension(type);
 			
