@@ -90,8 +90,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
         private void SetImageAndLabel(ResourceBase res, bool _defaultImage = false, string _caption = null)
         {
-	        // A null resource changes nothing, so the icon, label and caption of the previous
-	        // asset stay on screen.
+	        // A null resource clears the icon and size, blocks editing, and shows the caption or
+	        // an empty label.
 	        if (res != null)
 	        {
 		        // _defaultImage shows the type's generic icon and no size, and blocks editing, as
@@ -140,6 +140,13 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 		        {
 			        m_resourceButton.Label = _caption;
 		        }
+	        }
+	        else
+	        {
+		        m_icon.FontImagePath = null;
+		        m_sizeLabel.Caption = string.Empty;
+		        m_editButton.Deactivated = true;
+		        m_resourceButton.Label = _caption ?? string.Empty;
 	        }
         }
 		
