@@ -41,9 +41,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 			GMProject project = (_inspectable.InvocationTarget as ResourceBase)?.project;
 			if (project != null)
 			{
-				// The list is filled from the current project, not from the target's project; the
-				// target's project is used only for the config-change hook.
-				m_project = ProjectInfo.Current;
+				// The list is filled from the target's project, which is also used for the
+				// config-change hook.
+				m_project = project;
 				project.OnActiveConfigChanged += Project_ConfigChanged;
 			}
 		
@@ -153,8 +153,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 		public override void Destroy()
 		{
 			GMProject project = this.m_project;
-			// Unhooks from the current project, which is not always the project that was hooked in
-			// binding.
+			// Unhooks from the project that was hooked in binding.
 			if (project != null)
 			{
 				project.OnActiveConfigChanged -= Project_ConfigChanged;
