@@ -172,7 +172,7 @@ public class InspectorMultiInfoPanel : Grid
         }
         else
         {
-            targets = m_targets;
+            targets = m_targets ?? new List<object>();
         }
 
         IInspectorAssetExt ext = InspectorAssetExtManager.GetExtension(targets?.FirstOrDefault()?.GetType());
@@ -227,6 +227,7 @@ public class InspectorMultiInfoPanel : Grid
             if (m_targets != null)
             {
                 m_targets = null;
+                m_singleTarget = null;
                 InspectorManager.SetMultiSingleTarget(m_gadgetId, null);
             }
             return;
