@@ -135,6 +135,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             m_eventListBox.SetEventList(targetObject);
 
             m_openEditorButton.Deactivated = targetObject == null;
+            m_addEventButton.Deactivated = targetObject == null;
         }
 
         /// <summary>
@@ -220,6 +221,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             // is created.
             ResourceMenuHelper.BuildObjectEventsContextMenu(this, (_eventNum, _subEventNum, _colObjId) =>
                                                                  {
+                                                                     if (ObjectRes == null)
+                                                                         return;
                                                                      GMObjectAdapter objAdapter = ObjectRes.adapter<GMObjectAdapter>();
                                                                      GMEvent event_ = objAdapter.FindEvent(_eventNum, _subEventNum, _colObjId);
                                                                      if(event_ != null)
