@@ -124,6 +124,13 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             gadget.m_closeButton.OnButtonClick.DoEveryTime(() => RemoveSourceItem(gadget));
             gadget.m_iconImage.IconPathGetter = GetItemIconPath;
+            gadget.OnEnter.DoEveryTime((float _mousex, float _mousey, eMouseButtons _buttons) =>
+            {
+                // The full name is shown as a tooltip only when the label is cut off with an
+                // ellipsis.
+                if (gadget.m_item is ResourceBase itemRes)
+                    gadget.m_nameLabel.ToolTipCaption = gadget.m_nameLabel.IsEllipsed ? itemRes.name : null;
+            });
 
             return gadget;
         }
@@ -202,18 +209,6 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                         itemGadget.m_ghostCustomisedIcon.Destroy();
                         itemGadget.m_ghostCustomisedIcon = null;
                     }
-                }
-
-                // The handler is removed before being added so a reused row does not collect
-                // duplicate handlers.
-                itemGadget.OnEnter.Remove(LabelEllipseToolTipHelper);
-                itemGadget.OnEnter.DoEveryTime(LabelEllipseToolTipHelper);
-
-                void LabelEllipseToolTipHelper(float _mousex, float _mousey, eMouseButtons _buttons)
-                {
-                    // The full name is shown as a tooltip only when the label is cut off with an
-                    // ellipsis.
-                    labelGadget.ToolTipCaption = labelGadget.IsEllipsed ? res.name : null;
                 }
             }
             else
