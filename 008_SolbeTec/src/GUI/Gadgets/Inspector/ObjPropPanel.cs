@@ -527,9 +527,15 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                     if (newOverride != null)
                     {
                         if (info.m_parentOverride != null)
+                        {
                             newOverride.value = info.m_parentOverride.value;
+                            newOverride.resource = info.m_parentOverride.resource;
+                        }
                         else
+                        {
                             newOverride.value = info.m_baseProp.value;
+                            newOverride.resource = info.m_baseProp.resource;
+                        }
                         info.m_ORProperty = newOverride;
                     }
                 }
