@@ -133,7 +133,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         {
             if (_value == null)
             {
-                return m_currentValue == null;
+                return m_currentValue != null;
             }
 
             if(_value.GetType().IsValueType)
