@@ -48,10 +48,11 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Path
     private void ThisLayoutCreated()
     {
       m_btnOpenEditor = this.FindGadget<Button>("btn_open_editor");
-      // The open-editor button is optional. Without it, the Deactivated setter would throw on a
-      // null button.
+      // The open-editor button is optional. Without it, the Deactivated setter leaves the button
+      // alone.
       if (m_btnOpenEditor != null)
       {
+        m_btnOpenEditor.RequestDisabled = m_deactivated;
         m_btnOpenEditor.OnButtonClick.DoEveryTime(() =>
         {
           if (PathRes != null)
@@ -251,7 +252,10 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Path
           base.Deactivated = value;
           // This uses m_deactivated after the base set, so it reflects the flag the base actually
           // stored.
-          m_btnOpenEditor.RequestDisabled = m_deactivated;
+          if (m_btnOpenEditor != null)
+          {
+            m_btnOpenEditor.RequestDisabled = m_deactivated;
+          }
         }
       }
     }
