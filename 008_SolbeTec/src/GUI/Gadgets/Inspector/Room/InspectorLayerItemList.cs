@@ -203,6 +203,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
 
             // Matches on the item's name first, and then on the name of the sprite or sequence it
             // references; the test is case-insensitive.
+            if (SourceList == null) {
+                return matches;
+            }
             foreach (var layerItem in SourceList) {
                 if (layerItem.name.IndexOf(_searchFor, StringComparison.OrdinalIgnoreCase) != -1) {
                     matches.Add(layerItem);
@@ -332,6 +335,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Room {
             var matches = new List<GMRInstance>();
 
             // Matches on the instance name, then on the name of its object, ignoring case.
+            if (SourceList == null) {
+                return matches;
+            }
             foreach (var layerInst in SourceList) {
                 if (layerInst.name.IndexOf(_searchFor, StringComparison.OrdinalIgnoreCase) != -1) {
                     matches.Add(layerInst);
