@@ -20,10 +20,12 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Sprite
 
         public override void BindInspectable(SolbeTec.Inspector.InspectableAttribute _inspectable, bool _recurse = true)
         {
-            // Entries are added on each bind, with the dictionary keeping the latest gadget for
+            // Entries are added on the first bind, with the dictionary keeping the gadget for
             // each kind.
             foreach (eSpriteColKind entry in new[] { eSpriteColKind.Precise, eSpriteColKind.Rectangle, eSpriteColKind.RectangleRotation, eSpriteColKind.Ellipse, eSpriteColKind.Disabled, eSpriteColKind.Diamond, eSpriteColKind.RecTrue })
             {
+                if (m_collisionEntries.ContainsKey(entry))
+                    continue;
                 GUIBase item = ListBox.MakeEnumItem(typeof(eSpriteColKind), entry.ToString());
                 m_collisionEntries[entry] = item;
                 AddItem(item);
