@@ -381,11 +381,20 @@ namespace SolbeTec.GUI.Gadgets
                 }
             }
 
-            // Non-timestamp text, and timestamps that fail the exact formats, fall through to a
-            // culture-sensitive parse that gives 0 on failure.
+            // Non-timestamp text, and timestamps that fail the exact formats, fall through to an
+            // invariant-culture parse that gives 0 on failure.
             float value;
             // Might choke on invalid strings but it doesn't return its error.
-            float.TryParse(_stringValue, out value);
+            if (InputType == eNumericInputType.Hex)
+            {
+                int hexValue;
+                int.TryParse(_stringValue, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hexValue);
+                value = hexValue;
+            }
+            else
+            {
+                float.TryParse(_stringValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+            }
             
             return value;
         }
