@@ -765,6 +765,10 @@ namespace SolbeTec.GUI.Gadgets
 			// Selects the first item anywhere in the tree whose Tag text equals the value, then
 			// opens that item's group so it is shown.
 			SelectedItem = this.FindItem((ListViewItem _item) => _item.Tag != null && _item.Tag.ToString() == _value);
+			if (SelectedItem == null)
+			{
+				return;
+			}
 			if (SelectedItem.Parent != null)
 			{
 				SetItemSet(SelectedItem.Parent);
