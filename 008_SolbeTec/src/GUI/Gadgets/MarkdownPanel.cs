@@ -1131,12 +1131,12 @@ public class MarkdownPanel : StackPanel
                         if (!IsInsideFolder(currentSkinImages, combinedSkinImagePath) || !File.Exists(combinedSkinImagePath))
                         {
                             combinedSkinImagePath = Path.Combine(fallbackSkinImages, fileName);
-                        }                            
             
-                        if (!IsInsideFolder(fallbackSkinImages, combinedSkinImagePath) || !File.Exists(combinedSkinImagePath))
-                        {
-                            // If the fallback also fails, the image is skipped.
-                            return;
+                            if (!IsInsideFolder(fallbackSkinImages, combinedSkinImagePath) || !File.Exists(combinedSkinImagePath))
+                            {
+                                // If the fallback also fails, the image is skipped.
+                                return;
+                            }
                         }
                         
                         renderer.Write(new Image
@@ -2109,13 +2109,15 @@ public class MarkdownPanel : StackPanel
             var str = slice.ToString();
             var symbol = 0;
             var next = str.IndexOfAny(chars);
+            var first = true;
 
             while (symbol != -1)
             {
                 // Skips the separator found on the previous pass, since it was already appended to
                 // the piece before it. The very first piece starts at 0 because nothing comes
                 // before it.
-                var i = symbol == 0 ? symbol : symbol + 1;
+                var i = first ? 0 : symbol + 1;
+                first = false;
                 var length = (next == -1 ? str.Length : next) - i;
                 // Takes in the trailing separator unless the piece already runs to the end of the
                 // string.
