@@ -92,10 +92,9 @@ namespace SolbeTec.GUI.Gadgets
         public string SubStyle { get; set; } = "markdown_sub";
 
         /// <summary>
-        /// The superscript style shares the "sub_style" key with subscript, so styling one also
-        /// sets the other.
+        /// The superscript style has its own "sup_style" key, so it is styled apart from subscript.
         /// </summary>
-        [CSS("sub_style")]
+        [CSS("sup_style")]
         public string SupStyle { get; set; } = "markdown_sup";
 
         [CSS("code_default_style")]
