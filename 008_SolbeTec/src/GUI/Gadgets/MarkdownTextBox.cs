@@ -277,15 +277,15 @@ namespace SolbeTec.GUI.Gadgets
 				// into the content area. We override that here because it would muck up the scrollbars.
 				float pixW = Width.ToPixels(contentArea.w, this);
 				// A 100 percent measurement is ignored so the label keeps its measured size. The
-				// pixel test compares the converted value with 100, not the percentage itself.
-				if (!(Width.mode == eGUIMeasurementMode.Percentage && Math.Abs(pixW - 100) < float.Epsilon))
+				// pixel test compares the converted value with the full container size.
+				if (!(Width.mode == eGUIMeasurementMode.Percentage && Math.Abs(pixW - contentArea.w) < float.Epsilon))
 					w = pixW;
 			}
 
 			if (Height != null)
 			{
 				float pixH = Height.ToPixels(contentArea.h, this);
-				if (!(Height.mode == eGUIMeasurementMode.Percentage && Math.Abs(pixH - 100) < float.Epsilon))
+				if (!(Height.mode == eGUIMeasurementMode.Percentage && Math.Abs(pixH - contentArea.h) < float.Epsilon))
 					h = pixH;
 			}
 
