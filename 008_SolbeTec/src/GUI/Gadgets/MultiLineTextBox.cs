@@ -105,8 +105,20 @@ namespace SolbeTec.GUI.Gadgets
             get => base.ReadOnly;
             set
             { 
+                if (EditableWrapping)
+                {
+                    m_rawText = base.Text;
+                }
                 base.ReadOnly = value;
                 m_docView.WrapViewer = EditableWrapping ? this : null;
+                if (m_bWrapText)
+                {
+                    if (EditableWrapping)
+                    {
+                        base.Text = m_rawText;
+                    }
+                    UpdateTextWrapping();
+                }
             }
         }
 
