@@ -306,15 +306,17 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         /// <summary>
-        /// Aborting an unfinished fade-in clears FadeIn, so the next queued pop-up can start on a
-        /// later ShowNotificationMessage call.
+        /// Aborting an unfinished fade-in clears FadeIn and starts the next queued pop-up at once.
         /// </summary>
         void FadeOutNotification(NotificationPopUpInfo _info)
         {
+            if (_info.FadeOut != null)
+                return;
+
             if (_info.FadeIn != null)
             {
                 AnimationManager.Abort(_info.FadeIn);
-                _info.FadeIn = null;
+                OnNotificationFadeInComplete(_info);
             }
 
             _info.FadeOut = AnimationManager.Begin(_info.PopUp, "notification_discard", () =>
