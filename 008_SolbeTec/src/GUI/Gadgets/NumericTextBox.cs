@@ -436,13 +436,14 @@ namespace SolbeTec.GUI.Gadgets
             // typed text is stepped from too.
             float uiValue = m_textBox.NumericValueFromString(m_textBox.Text);
             uiValue += _changeAmount;
-            // m_value keeps the clamped, unfloored result, while the text is built from uiValue.
+            // m_value and the text both use the clamped result, floored for non-fractional types.
             // ValueFromString then runs VerifyText, which clamps and formats it again.
-            m_value = m_textBox.ClampValue(uiValue);
+            uiValue = m_textBox.ClampValue(uiValue);
             if (!AllowFloatingPoint)
             {
                 uiValue = (float)(Math.Floor(uiValue));
             }
+            m_value = uiValue;
 
             string format = StringFormat ?? GUIBase.ms_floatingpointFormat;
             m_textBox.ValueFromString(uiValue.ToString(format, System.Globalization.CultureInfo.InvariantCulture));
