@@ -232,7 +232,7 @@ namespace SolbeTec.GUI.Gadgets.Prefabs
 			// A new image is copied over the initial thumbnail path while the file watcher is
 			// paused, so the copy does not raise a file change event; the cached texture is then
 			// ejected so the new image loads.
-			if (m_cachedimage_icon.ImageFilePath != m_initialIconPath)
+			if (!string.IsNullOrEmpty(m_cachedimage_icon.ImageFilePath) && m_cachedimage_icon.ImageFilePath != m_initialIconPath)
 			{
 				ProjectInfo.PauseFileWatcherAndDo(() =>
 				{
