@@ -182,9 +182,9 @@ namespace SolbeTec.GUI.Gadgets.Resources
 			ActivateDragState(false);
 			RequireRender = true;
 
-			// Uses the IgnoreList filled by the last acceptance check, and does not check
-			// ResourceFilter again; gadgets whose Tag is not a resource come through as null.
-			List<ResourceBase> resources = _dragGadgets.Select(_g => _g.Tag as ResourceBase).Where(_r=> IgnoreList.Contains(_r) == false).ToList();
+			// Uses the IgnoreList filled by the last acceptance check, and checks ResourceFilter
+			// again; gadgets whose Tag is not a resource are skipped.
+			List<ResourceBase> resources = _dragGadgets.Select(_g => _g.Tag as ResourceBase).Where(_r=> _r != null && IgnoreList.Contains(_r) == false && (ResourceFilter == null || ResourceFilter.Any() == false || ResourceFilter.Contains(_r.GetType()))).ToList();
 			if (FilterFunction != null)
 				resources = resources.Where(_r => FilterFunction(_r)).ToList();
 			// If nothing is left after filtering, the drop does nothing.
