@@ -108,7 +108,7 @@ public class SegmentedColourSlider : ColourSlider
 					else if (0 > val)
 						val = 0;
 					
-					Colour colour = ColourHelper.HsvToRgb(mHSV.hue, 1, val / 100f);
+					Colour colour = ColourHelper.HsvToRgb(mHSV.hue, mHSV.saturation / 100, val / 100f);
 
 					for(int j = 0; j < srcW; j++)
 						pixels[i * srcW + j] = (uint)(255 << 24 | (colour.blue << 16) | (colour.green << 8) | colour.red);
