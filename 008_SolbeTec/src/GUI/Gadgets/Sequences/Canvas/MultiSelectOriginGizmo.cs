@@ -137,7 +137,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
             // The Origin offset is subtracted from the position; when Origin is null no offset is
             // applied.
-            point worldpos = new point(_tool.position.x - _tool.Origin?.x ?? 0, _tool.position.y - _tool.Origin?.y ?? 0);
+            point worldpos = new point(_tool.position.x - (_tool.Origin?.x ?? 0), _tool.position.y - (_tool.Origin?.y ?? 0));
 
             style.Frame.RenderFrame(worldpos.x, worldpos.y, 
                 style.Frame.FrameTexture.width * GUILayout.DPIPixelToScreenConversion, style.Frame.FrameTexture.height * GUILayout.DPIPixelToScreenConversion,
