@@ -916,7 +916,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		private void ApplyCanvasItemDeltasToPath(bool _resetDeltas)
 		{
 			List<CanvasItem> selected = GetSelected().ToList();
-			foreach (var item in selected)
+			if (selected.Count > 0)
 			{
 				{  
 					OnBeforeModifySequence.Throw();
