@@ -744,10 +744,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 // The group is placed under the first item's parent track, or under its sequence
                 // when it has no parent track.
                 var firstParentTrack = items[0].Track.adapter<GMTrackAdapter>().parentTrack;
-                GMSequence parentSequence = firstParentTrack != null ? null : items[0].Track.adapter<GMTrackAdapter>().getParentSequence();
-                // smallestIndex is still int.MaxValue when the group is inserted; it is only
-                // assigned later in the loop over tracks.
-                int smallestIndex = int.MaxValue;
+                GMSequence parentSequence = items[0].Track.adapter<GMTrackAdapter>().getParentSequence();
+                // smallestIndex is the lowest index in the parent among the items, so the group
+                // takes the position of the first grouped track.
+                int smallestIndex = items.Min(i => i.Track.adapter<GMTrackAdapter>().indexInParent());
                 var newGroupTrack = SequenceExtensionManager.CreateGroup(true);
                 if (newGroupTrack != null)
                 {
@@ -766,7 +766,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
                     var nextColour = DopesheetGetNextColour != null ? DopesheetGetNextColour() : Colour.Red;
                     newGroupTrack.adapter<GMTrackAdapter>().setTrackColour(nextColour);
-                    // parentSequence is only set when the first item has no parent track.
+                    // parentSequence is the sequence that owns the first item's track.
                     parentSequence.adapter<GMSequenceAdapter>().onPostTrackCreate(newGroupTrack.GetType(), newGroupTrack);
 
                     // clone the list of tracks, ordered by their parent indices, then replace each of them with
