@@ -613,8 +613,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         {
             // Inverse of ChildRectToGadgetRect; flooring both ways means a round trip can lose up
             // to one unit.
-            return new rect((float)Math.Floor(r.x / m_layout.ClipScale + m_layout.ClipOffsetX / m_layout.ClipScale),               // X
-                            (float)Math.Floor(r.y / m_layout.ClipScale + m_layout.ClipOffsetY / m_layout.ClipScale),               // Y
+            return new rect((float)Math.Floor(r.x / m_layout.ClipScale + m_layout.ClipOffsetX),               // X
+                            (float)Math.Floor(r.y / m_layout.ClipScale + m_layout.ClipOffsetY),               // Y
                             (float)Math.Floor(r.w / m_layout.ClipScale),                                                   // W
                             (float)Math.Floor(r.h / m_layout.ClipScale),                                                   // H
                             true);
