@@ -153,7 +153,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 // GetInputPriority returns int.MaxValue when the cursor is outside the item. Such
                 // an item can never beat the starting minpriority, so no item is picked and the
                 // method returns null.
-                if (GetInputPriority(mouse, item) is var priority and <= int.MaxValue) {
+                if (GetInputPriority(mouse, item) is var priority and < int.MaxValue) {
                     if (priority < minpriority) {
                         minpriority = priority;
                         selectedsurface = (int)item.GlobalBounds.surface;
