@@ -808,7 +808,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 					if (item is GMRealTrack)
 					{
 						GMRealTrack tempiteM = (GMRealTrack)item;
-						if (tempiteM.builtinName == eBuiltinTrack.Scale)
+						if (tempiteM.builtinName == eBuiltinTrack.Position)
 						{
 
 							// The keyframes are edited on an undoable clone and then swapped in
