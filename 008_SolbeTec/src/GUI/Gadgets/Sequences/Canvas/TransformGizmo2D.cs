@@ -283,7 +283,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             GUIFrame toolFrame = tool.Frame;
             // Drawn at the zoomed position minus the DPI-scaled origin offset, so the origin point
             // sits on the object.
-            toolFrame.RenderFrame(x * _scale - ((float?)_tool.Origin?.x * dpiPixelToScreenConversion) ?? 0.0f, y * _scale - ((float?)_tool.Origin?.y * dpiPixelToScreenConversion) ?? 0.0f, tool.Frame.FrameTexture.width * dpiPixelToScreenConversion, tool.Frame.FrameTexture.height * dpiPixelToScreenConversion, tool.ContentColour, dpiPixelToScreenConversion, null, builder);
+            toolFrame.RenderFrame(x * _scale - (((float?)_tool.Origin?.x * dpiPixelToScreenConversion) ?? 0.0f), y * _scale - (((float?)_tool.Origin?.y * dpiPixelToScreenConversion) ?? 0.0f), tool.Frame.FrameTexture.width * dpiPixelToScreenConversion, tool.Frame.FrameTexture.height * dpiPixelToScreenConversion, tool.ContentColour, dpiPixelToScreenConversion, null, builder);
             builder.End();
             builder.Reset();
             return tool.FrameTexture.IsLoaded;
