@@ -724,7 +724,9 @@ public class CanvasItemActionWindow : CanvasWindow
                     }
                 }
                 cTarget.SelectionListBox.AddListItem(itemGadget);
+                m_ignoreTargetChanged = true;
                 cTarget.SelectionListBox.SelectSingleGadget(itemGadget);
+                m_ignoreTargetChanged = false;
             }
         }
     }
