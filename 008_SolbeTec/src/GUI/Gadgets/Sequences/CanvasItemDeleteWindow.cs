@@ -63,6 +63,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                             _toolbox.m_canvas.RemoveTracks(_toolbox.Targets);
                         }
                     }
+                    Close();
                 });
             noButton.OnButtonClick.DoEveryTime(() =>
             {
