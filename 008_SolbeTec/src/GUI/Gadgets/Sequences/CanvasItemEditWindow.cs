@@ -120,6 +120,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             // Take the notice down on any switch to single mode, even when the item has not
             // changed.
             m_bulkEditError?.RemoveFromParent();
+            if (m_gadget != null && m_gadget.parent == null)
+            {
+                AddChildGadget(m_gadget);
+            }
             m_bulkedit = false;
             if (m_current == _item)
             {
