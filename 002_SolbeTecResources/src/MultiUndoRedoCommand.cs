@@ -45,12 +45,12 @@ namespace SolbeTec.Resources
         }
 
         /// <summary>
-        /// Steps run in stored order for both undo and redo. Null is returned rather than an
+        /// Steps run in reverse order for undo and stored order for redo. Null is returned rather than an
         /// anchor, because the steps may touch different objects.
         /// </summary>
         public object Undo()
         {
-            foreach (var command in Commands)
+            foreach (var command in Commands.Reverse())
             {
                 command.Undo();
             }
