@@ -224,7 +224,7 @@ namespace SolbeTec.Resources
             // Keeps the same id and gives the clone its own collection that holds the same values.
             // Adding or removing channels on the clone leaves the original alone, but editing a
             // value affects both.
-            var clonedFrame = new Keyframe<T>(Key, Length, Stretch, new ChannelValueCollection<T>(Channels)) { id = id, Disabled = Disabled };
+            var clonedFrame = new Keyframe<T>(Key, Length, Stretch, new ChannelValueCollection<T>(Channels)) { id = id, Disabled = Disabled, IsCreationKey = IsCreationKey };
             
             return clonedFrame;
         }
