@@ -57,7 +57,8 @@ namespace SolbeTec.Resources
 				}
 				catch( Exception ex )
 				{
-					System.Diagnostics.Debugger.Break();
+					if( System.Diagnostics.Debugger.IsAttached )
+						System.Diagnostics.Debugger.Break();
 					Console.WriteLine( "FindAllResourceAdapters", ex );
 				}
 			}
