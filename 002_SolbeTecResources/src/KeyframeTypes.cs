@@ -145,7 +145,7 @@ namespace SolbeTec.Resources
 		//----
 		public object Deserialise(string _object)
 		{
-			return Newtonsoft.Json.JsonConvert.DeserializeObject(_object, JSONSerialiseInfo.DefaultSettings);
+			return Newtonsoft.Json.JsonConvert.DeserializeObject(_object, GetType(), JSONSerialiseInfo.DefaultSettings);
 		}
 
 		//----
@@ -368,7 +368,7 @@ namespace SolbeTec.Resources
 		//----
 		public virtual object Deserialise(string _object)
 		{
-			return Newtonsoft.Json.JsonConvert.DeserializeObject(_object, JSONSerialiseInfo.DefaultSettings);
+			return Newtonsoft.Json.JsonConvert.DeserializeObject(_object, GetType(), JSONSerialiseInfo.DefaultSettings);
 		}
 
 		//----
