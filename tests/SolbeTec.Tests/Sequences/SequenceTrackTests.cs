@@ -86,6 +86,22 @@ namespace SolbeTec.Tests.Sequences
 		}
 
 		[Fact]
+		public void StretchedKeyTrimmedAtTheHeadKeepsTheRestOfItsSpan()
+		{
+			var (seq, track) = NewTrack("x");
+			var adapter = track.adapter<GMRealTrackAdapter>();
+			adapter.setKeyframe(30, 0, 7f, false);
+			adapter.setKeyframe(10, 0, 5f, true);
+
+			// trimmed at the head (20), keeping the part after it, as the dope sheet does when it splits a key
+			adapter.trimKeyframe(20, false, seq.length);
+
+			var keys = track.keyframes.Keyframes;
+			Assert.Equal(new[] { 20f, 30f }, keys.Select(k => k.Key));
+			Assert.Equal((10f, false), (keys[0].Length, keys[0].Stretch));
+		}
+
+		[Fact]
 		public void BuiltinTrackKeepsItsTypeThroughTheYy()
 		{
 			var (seq, track) = NewTrack("rotation");
