@@ -102,6 +102,20 @@ namespace SolbeTec.Tests.Sequences
 		}
 
 		[Fact]
+		public void CreationKeyStaysACreationKeyWhenAnotherKeyIsAdded()
+		{
+			var (seq, track) = NewTrack("x");
+			var adapter = track.adapter<GMRealTrackAdapter>();
+			track.isCreationTrack = true;
+			adapter.setKeyframe(10, 0, 5f, false);
+			Assert.True(adapter.hasCreationKeys());
+
+			adapter.addKeyframe(30, 0, 7f, false, 1f);
+
+			Assert.True(track.keyframes.GetThisOrNull(10).IsCreationKey);
+		}
+
+		[Fact]
 		public void BuiltinTrackKeepsItsTypeThroughTheYy()
 		{
 			var (seq, track) = NewTrack("rotation");
