@@ -95,8 +95,8 @@ namespace Core.CoreOS.FileAPI
         }
 
         /// <summary>
-        /// Returns null for a null or empty list, or as soon as a "*" or "*.*" filter is seen. A
-        /// filter that does not start with "*." leaves a zero entry at its position.
+        /// Returns null for a null or empty list, or as soon as a "*" or "*.*" pattern is seen.
+        /// Otherwise there is one entry per recognised "*.ext" pattern.
         /// </summary>
         private IntPtr[] OsFiltersToCocoaFilters(List<Tuple<string, string>> osFilters)
         {
@@ -105,25 +105,26 @@ namespace Core.CoreOS.FileAPI
                 return null;
             }
 
-            var filters = osFilters.Select(filter => filter.Item2).ToList();
+            var filters = osFilters.SelectMany(filter => (filter.Item2 ?? "").Split(';'))
+                .Select(pattern => pattern.Trim()).ToList();
 
-            var macOSFiltersArray = new IntPtr[filters.Count];
+            var macOSFiltersArray = new List<IntPtr>();
             for (int i = 0; i < filters.Count; ++i)
             {
                 if (filters[i] == "*" || filters[i] == "*.*")
                     return null;
 
                 string cocoaFilter = OsFilterToCocoaFilter(filters[i]);
-                if (cocoaFilter != null && macOSFiltersArray.Length > 0)
+                if (cocoaFilter != null)
                 {
-                    macOSFiltersArray[i] = Cocoa.ToNSString(cocoaFilter);
+                    macOSFiltersArray.Add(Cocoa.ToNSString(cocoaFilter));
                 }
             }
 
-            if (macOSFiltersArray.Length == 0)
+            if (macOSFiltersArray.Count == 0)
                 return null;
 
-            return macOSFiltersArray;
+            return macOSFiltersArray.ToArray();
         }
 
         /// <summary>
@@ -209,8 +210,9 @@ namespace Core.CoreOS.FileAPI
                     for (var i = 0; i < this.Filters.Count; ++i)
                     {
                         var filter = this.Filters[i].Item2;
-                        string cocoaFilter = OsFilterToCocoaFilter(filter);
-                        if (cocoaFilter != null && filepathName.EndsWith("." + cocoaFilter))
+                        bool matches = (filter ?? "").Split(';').Select(pattern => OsFilterToCocoaFilter(pattern.Trim()))
+                            .Any(cocoaFilter => cocoaFilter != null && filepathName.EndsWith("." + cocoaFilter));
+                        if (matches)
                         {
                             filterIndex = i;
                             break;
