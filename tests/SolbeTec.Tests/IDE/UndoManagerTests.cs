@@ -86,5 +86,21 @@ namespace SolbeTec.Tests.IDE
 			Assert.True(obj.solid);
 			Assert.DoesNotContain(project.ProjectUndo.ReadStack(obj), _c => _c.Description == "Solid");
 		}
+
+		// a started action ended while no editor is in focus is still stored, so Undo in its context reverts it
+		[Fact]
+		public void StartedActionEndedWithNoEditorInFocusIsUndoneInItsContext()
+		{
+			GMObject obj = LoadObject(out GMProject project);
+			UndoManager.SetContext(null);
+
+			Guid id = UndoManager.StartUndoableAction("Solid", obj, new object());
+			obj.solid = true;
+			UndoManager.EndUndoableAction(id);
+			Assert.True(project.ProjectUndo.IsActive);
+
+			UndoManager.UndoLastAction();
+			Assert.False(obj.solid);
+		}
 	}
 }
