@@ -436,6 +436,32 @@ namespace SolbeTec.Tests.AssetBrowser
 			});
 		}
 
+		// a script picked in the grid view, then the view switched to the list and back: nothing is picked any more, so Create makes no script
+		[Fact]
+		public void AScriptPickedBeforeTheViewIsSwitchedAndBackIsNotCreated()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				ProjectInfo.Current.defaultScriptType = eDefaultScriptType.GML;
+				var before = ResourcesHelper.RetrieveResourceListByType<GMScript>().ToList();
+				((Window)module.Window).FindGadget<Button>("button_add").OnButtonClick.Throw();
+				frame();
+				var window = SpriteEditorTests.Top<PopupWindow>(desk);
+				var item = window.FindGadget<StackPanel>("wrap_panel").ChildGadgets.First(_g => ((IDEAssetData)_g.Tag).type == typeof(GMScript));
+				item.OnMouseDown.Throw(4f, 4f, eMouseButtons.Left);
+				foreach (string style in new[] { "ab_listview_icon", "ab_gridview_icon" })
+				{
+					var buttons = new List<GUIBase>();
+					window.FindGadgets(ref buttons, _g => _g is Button && _g.StyleName == style);
+					((Button)buttons.Single()).OnButtonClick.Throw();
+					frame();
+				}
+				window.FindGadget<Button>("create_button").OnButtonClick.Throw();
+				frame();
+				Assert.Empty(ResourcesHelper.RetrieveResourceListByType<GMScript>().Except(before));
+			});
+		}
+
 		// the browser's sort button opens its filter menu; a click on the Scripts check box's label (beside its box) ticks it,
 		// and the browser lists only the project's scripts
 		[Fact]
