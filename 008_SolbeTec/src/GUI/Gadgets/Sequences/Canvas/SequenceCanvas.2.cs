@@ -772,12 +772,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     // clone the list of tracks, ordered by their parent indices, then replace each of them with
                     // the newly spawned group track
 
-                    IDictionary<int, GMBaseTrack> trackMap = new Dictionary<int, GMBaseTrack>(items.Count);
+                    List<KeyValuePair<int, GMBaseTrack>> trackMap = new List<KeyValuePair<int, GMBaseTrack>>(items.Count);
                     foreach(var item in items)
                     {
-                        // Tracks are keyed by their index in the parent, so two items with the
-                        // same index keep only the last one.
-                        trackMap[item.Track.adapter<GMTrackAdapter>().indexInParent()] = item.Track;
+                        // Tracks are paired with their index in the parent; items with the same
+                        // index keep their selection order.
+                        trackMap.Add(new KeyValuePair<int, GMBaseTrack>(item.Track.adapter<GMTrackAdapter>().indexInParent(), item.Track));
                     }
                     // Ordering by index keeps the tracks in their original order inside the new
                     // group.
