@@ -427,12 +427,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                     }
 
                     // Non-item CanvasSequence elements are skipped too. Other non-item elements
-                    // are walked, but a true result from inside them is discarded rather than
-                    // returned.
+                    // are walked, and a true result from inside them also ends the traversal.
                     if ( child.GetType() == typeof( CanvasSequence ) )
                         continue;
 
-                    traverse(child);
+                    if ( traverse(child) )
+                        return true;
                     
                 }
 
@@ -677,8 +677,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                         // the gizmo position.
                         currentItem.TransformGlobalToChild(ref posX, ref posY);
                         // Gizmos are added on demand so there is one per filtered selected item.
-                        // Extra gizmos from a larger earlier selection are not removed in this
-                        // branch.
+                        // Extra gizmos from a larger earlier selection are removed afterwards.
                         if (TransformGizmoList.Count - 1 < index)
                         {
                             NewTransformGizmo();
@@ -686,6 +685,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
                         TransformGizmoList[index].SetPosition(posX, posY);
                         index++;
+                    }
+
+                    if (TransformGizmoList.Count > index)
+                    {
+                        m_gizmoToAxes.Clear();
+                        TransformGizmoList.RemoveRange(index, TransformGizmoList.Count - index);
                     }
                 }
             }
