@@ -1330,9 +1330,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 		float rot = Deltas.Rotation;
 		float xorig = Deltas.OriginX;
 		float yorig = Deltas.OriginY;
-		// Origin deltas are not part of this early-out; an edit that only moves the origin returns
-		// here and keeps its pending origin delta.
-		if (deltaX == 0f && deltaY == 0f && scaleX == 0f && scaleY == 0f && rot == 0f)
+		if (deltaX == 0f && deltaY == 0f && scaleX == 0f && scaleY == 0f && rot == 0f && xorig == 0f && yorig == 0f)
 		{
 			return;
 		}
@@ -1655,15 +1653,10 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 		// are never descended into. A true from either callback stops the walk at once.
 		traverse = (ICanvasElement _p) => (_p.ChildElements != null && _p.ChildElements.ToList().Any(delegate(ICanvasElement _child)
 		{
-			// Results of non-item subtrees are discarded, so a true found inside one of them does
-			// not stop the walk.
+			// A true found inside a non-item subtree also stops the walk.
 			if (!(_child is CanvasItem childItem))
 			{
-				if (_child.GetType() != typeof(CanvasSequence))
-				{
-					traverse(_child);
-				}
-				return false;
+				return _child.GetType() != typeof(CanvasSequence) && traverse(_child);
 			}
 			if (_preitem != null && _preitem(childItem))
 			{
