@@ -348,7 +348,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			if (autoSelect || previous != -1 || temp != -1)
 			{
 				if (previous != -1)
-					RemoveFromSelection(_item.item);
+					RemoveFromSelection(Selections[previous]);
 				if (temp != -1)
 					TempSelections.RemoveAt(temp);
 
