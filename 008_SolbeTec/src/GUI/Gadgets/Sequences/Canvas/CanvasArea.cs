@@ -22,6 +22,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             get => m_image;
             set
             {
+                if (ReferenceEquals(m_image, value))
+                {
+                    return;
+                }
+
                 // The old image is taken out and destroyed before the new one goes in, so only one
                 // background image is ever a child.
                 if (m_image != null)
