@@ -17,7 +17,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             // Finds plugin classes by reflection in the calling assembly. Each needs a public
             // parameterless constructor, or CreateInstance throws.
             IList<TypeInfo> sequencePlugins = Assembly.GetCallingAssembly().DefinedTypes
-                .Where(t => t is not null && t.IsClass && typeof(ISequenceCanvasPlugin).IsAssignableFrom(t))
+                .Where(t => t is not null && t.IsClass && !t.IsAbstract && typeof(ISequenceCanvasPlugin).IsAssignableFrom(t))
                 .ToList();
 
             m_plugins = new List<ISequenceCanvasPlugin>(sequencePlugins.Count);
