@@ -82,7 +82,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             this.m_events = childGadget.FindGadget<ListBox>("listbox_events", true);
             this.m_events.StyleName = "canvas_item_events_listbox";
             this.m_addEvent = childGadget.FindGadget<Button>("btn_add", true);
-            this.m_addEvent.OnButtonClick.DoEveryTime(() => this.ShowEventsMenu(this.m_addEvent));
+            this.m_addEvent.OnButtonClick.DoEveryTime(() => this.DisplayEventSelectionMenu(this.m_addEvent));
 
             SetupEventContextMenu();
             m_eventListMenu.AttachToGadget(this.m_events);
@@ -228,10 +228,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         foreach (var innerTrack in tmpTrack)
                         {
                             GMEvent newEvent = innerTrack.adapter<GMTrackAdapter>().AddNewEvent(_eventnum, _subeventnum, _collisionObj);
+                            m_lastAddedEvent = newEvent;
                             OnEventClicked(newEvent);
                         }
 
                     });
+                m_addedEventFromList?.Invoke();
                 }
             }
 
@@ -313,7 +315,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
         /// <summary>
         /// Only one rebuild is queued per post-input pass, however many change notices arrive. The
-        /// dirty flag is cleared in PopulateEventsList. The rebuild is skipped if the window is
+        /// dirty flag is cleared when the rebuild runs. The rebuild is skipped if the window is
         /// already closing.
         /// </summary>
         private void UpdateEventList()
@@ -327,6 +329,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 {
                 if (Destroyed || Closing) return;
                 m_events.RemoveAllListItems();
+                m_bEventListDirty = false;
                 if (m_current != null)
                     PopulateEventsList(m_current.Track);
                 WindowManager.OnPostInput.Remove(onPostInput);
@@ -808,11 +811,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
             if (m_interface.ActiveWindow == this)
                 {
-                if (ms_copiedEvent != null)
-                    ms_copiedEvent = null;
-                if (ms_copiedTrack != null)
-                    ms_copiedTrack = null;
-
                 if (ms_copiedEvent == null || ms_copiedTrack == null)
                 if (ms_cutDocumentContent == null)
                 return;
