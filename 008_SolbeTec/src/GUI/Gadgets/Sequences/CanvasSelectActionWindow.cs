@@ -171,12 +171,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
         }
 
         /// <summary>
-        /// The user node is dropped first so the node now shown counts as created here and is
-        /// destroyed rather than detached later.
+        /// The node now shown becomes the user node, since the apply listeners take it over, so a
+        /// later switch or Destroy only detaches it instead of destroying it.
         /// </summary>
         private void ApplyAction()
         {
-            m_userNode = null;
+            m_userNode = m_node;
             OnApply.Throw();
             DeactivatePopup();
         }
