@@ -153,7 +153,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				{
 					canvasBackdropImage.ImageTexture = backdropTextureRef;
 				}
-				image?.Load( image.filename );
+				if ( image != null && !image.IsLoaded )
+				{
+					image.Load( image.filename );
+				}
 			}
 		}
 		private void RenderLayer_Items(global::System.TimeSpan _deltatime , global::SolbeTec.Core.Utils.rect _contentarea)
