@@ -287,6 +287,31 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
+		[Fact]
+		public void TheTopTwoOfThreeSpritesGroupedOnTheCanvasHaveTheirGroupOnTop()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_group");
+				var canvas = (SolbeTec.GUI.Gadgets.Sequences.Canvas.SequenceCanvas)editor.GetType().GetProperty("Canvas").GetValue(editor);
+				for (int i = 0; i < 3; i++)
+					((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = project.Project.FindResourceByName("spr_enemy") }, null, 0);
+				var sprites = sequence.tracks.ToList();
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+				WindowManager.OnProcess.Throw(TimeSpan.Zero);
+
+				// the canvas menu's Group Selected on the first two sprites: the group takes their place, above the third
+				canvas.GroupSelected(sprites.Take(2).Select(canvas.FindCanvasItem).ToList());
+
+				var group = Assert.IsType<GMGroupTrack>(sequence.tracks[0]);
+				Assert.Equal(sprites.Take(2), group.tracks.OfType<GMGraphicTrack>());
+				Assert.Same(sprites[2], sequence.tracks[1]);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{
