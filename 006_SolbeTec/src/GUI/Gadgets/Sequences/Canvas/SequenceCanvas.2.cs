@@ -454,9 +454,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 // track, the group is placed on the sequence.
                 var parenttrack = items[0].Track.adapter<GMTrackAdapter>().parentTrack;
                 var seq = parenttrack == null ? items[0].Track.adapter<GMTrackAdapter>().getParentSequence() : null;
-                // int.MaxValue asks insertTrack to place the group at the end; index is only
-                // updated later, after the insert has already been made.
-                int index = int.MaxValue; //get the position of the first track, so we can insert our group 
+                int index = items.Min(i => i.Track.adapter<GMTrackAdapter>().indexInParent()); //get the position of the first track, so we can insert our group 
                 GMBaseTrack group = SequenceExtensionManager.CreateGroup();
                 if (group != null)
                 {
