@@ -306,8 +306,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             // before the container puts it into the grid.
             Tracks = new DopeSheetPanel(this);
 
-            Tracks.VisibleRange = VisibleRange;
-            Tracks.ShowVisibleRange = ShowVisibleRange;
+            Tracks.VisibleRange = m_visibleRange;
+            Tracks.ShowVisibleRange = m_showVisibleRange;
             Tracks.Length = Length;
             Tracks.TrackPanel.Items = Items;
 
