@@ -71,7 +71,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     this.TrackPanel.AllowMoveToExistingKey = value;
             }
         }
-        [CSS("allow_move_to_existing_key", "whether resizing should push other keys", eCSSMode.Style)]
+        [CSS("push_adjacent_keys", "whether resizing should push other keys", eCSSMode.Style)]
         public bool PushAdjacentKeys
         {
             get { return m_pushAdjacentKeys; }
