@@ -94,7 +94,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         [CSS("allow_move_to_existing_key", "whether keys can be moved to the location of existing keys")]
         public bool AllowMoveToExistingKey { get; set; }
 
-        [CSS("allow_move_to_existing_key", "whether resizing should push other keys")]
+        [CSS("push_adjacent_keys", "whether resizing should push other keys")]
         public bool PushAdjacentKeys { get; set; }
 
         public float Length
