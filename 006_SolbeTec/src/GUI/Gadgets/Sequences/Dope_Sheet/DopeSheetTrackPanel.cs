@@ -111,7 +111,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 		[CSS("allow_move_to_existing_key", "whether keys can be moved to the location of existing keys", eCSSMode.optional)]
 		public bool AllowMoveToExistingKey { get; set; }
 
-		[CSS("allow_move_to_existing_key", "whether resizing should push other keys", eCSSMode.optional)]
+		[CSS("push_adjacent_keys", "whether resizing should push other keys", eCSSMode.optional)]
 		public bool PushAdjacentKeys { get; set; }
 
 		public float Length
