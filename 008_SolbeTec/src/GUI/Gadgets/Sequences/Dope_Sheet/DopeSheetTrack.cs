@@ -591,6 +591,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
         /// </summary>
         public override void Destroy() {
             Model.Resource.StopWatchingForChange(OnTrackPropertyChanged, nameof(Model.Resource.name));
+            m_owner.OnUpdated.Remove(TrackPanelUpdated);
+            Model.PropertyChanged.Remove(OnTrackModelPropertyChanged);
             base.Destroy();
             RemoveKeys();
         }
@@ -619,6 +621,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
         }
 
         private void TrackPanelUpdated() {
+            if(Destroyed) {
+                return;
+            }
             TrackColor = Model.TrackColour;
             Model.UpdateTrackBounds();
             UpdateTrackWidgets();
@@ -1027,8 +1032,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet {
             }
 
             // The key is placed so that it ends exactly at the first neighbour's start.
-            if(fitLeft[0].Left) {
-                return fitLeft[0].Element.Key - _self.Length;
+            if(fitLeft[0].Left && (AllowNegativeKey || fitLeft[0].Element.Key >= (_self.Stretch ? 1 : _self.Length))) {
+                return fitLeft[0].Element.Key - (_self.Stretch ? 1 : _self.Length);
             }
 
             // Find total shortest distance and determine if we're closer to key to the left or to the right
