@@ -14,7 +14,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
     public class DopeSheetTrackPanel : StackPanel
     {
         private IEnumerable<IDopeSheetModel> m_items;
-        private IDictionary<ResourceBase, DopeSheetTrack> m_currentItems;
+        private IDictionary<ResourceBase, DopeSheetTrack> m_currentItems = new Dictionary<ResourceBase, DopeSheetTrack>();
 
         internal IEnumerable<IDopeSheetModel> Items
         {
@@ -596,13 +596,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     }
 
                 RemoveStackedGadgets(false);
-                RaiseUpdated();
 
                 m_tracks = new List<DopeSheetTrack>();
                 m_currentItems = new Dictionary<ResourceBase, DopeSheetTrack>();
                 UpdateScrollWidth();
 
                 m_updating = false;
+                RaiseUpdated();
                 return;
             }
 
