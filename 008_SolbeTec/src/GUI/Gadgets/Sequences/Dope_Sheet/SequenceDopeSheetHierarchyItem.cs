@@ -209,9 +209,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     return;
                 }
                 m_keyEditorValueMultiplier = value;
-                // This cast assumes every field is numeric. Fields of other types would throw when
-                // the cast fails.
-                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields)
+                // Only numeric fields take a multiplier; fields of other types are skipped.
+                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields.OfType<SequenceDopeSheetHierarchyItemChannelNumericField>())
                 {
                     if (@field != null)
                     {
@@ -249,7 +248,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     return;
                 }
                 m_keyEditorValueDecimalPlaces = value;
-                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields)
+                foreach (SequenceDopeSheetHierarchyItemChannelNumericField @field in m_keyEditorChannelFields.OfType<SequenceDopeSheetHierarchyItemChannelNumericField>())
                 {
                     if (@field != null)
                     {
@@ -311,6 +310,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             float totalWidth = 0f;
             foreach (GUIBase container in m_gridContentContainers)
             {
+                if (container == null || container == m_label)
+                {
+                    continue;
+                }
                 totalWidth += container.RelativeContentRect.w + container.RelativeContentRect.x;
             }
 
