@@ -50,8 +50,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
 			m_ignoreChange = true;
 
-			// Assumes a bool is stored; a null value throws here.
-			bool val = (bool)m_fieldValue;
+			// Shows the pending delta when one is set, else the stored value, else the default.
+			bool val = (bool)(m_fieldValueDelta ?? m_fieldValue ?? FieldValueDefault);
 			m_checkbox.Checked = val;
 
 			m_ignoreChange = false;
@@ -62,6 +62,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 		/// </summary>
 		private void OnFieldValueChanged(string _value)
 		{
+			if (m_ignoreChange)
+				return;
+
 			OnBeganEditing.Throw();
 			OnValueChanged.Throw(m_checkbox.Checked);
 			OnFinishedEditing.Throw();
