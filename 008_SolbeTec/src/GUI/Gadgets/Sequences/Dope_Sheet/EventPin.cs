@@ -197,13 +197,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                     updatedEvent.Events = new List<string>();
                     if (!string.IsNullOrEmpty(events.Text))
                     {
-                        // Names are split on commas as typed, so spaces after commas stay in each
-                        // name.
+                        // Names are split on commas and trimmed; empty names are skipped.
                         string[] individualTemp = events.Text.Split(',');
 
                         foreach (var event1 in individualTemp)
                         {
-                            updatedEvent.Events.Add(event1);
+                            var trimmed = event1.Trim();
+                            if (trimmed.Length > 0)
+                                updatedEvent.Events.Add(trimmed);
                         }
                     }
 
