@@ -784,13 +784,14 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         list.Add(track);
                     }
 
-                    // Selecting a container adds its unlocked parameter children; unlike the key
-                    // loop below, children with anim curves are not filtered out here.
+                    // Selecting a container adds its unlocked parameter children; as in the key
+                    // loop below, children with anim curves are filtered out.
                     if (ta.allowChildren && _includeChildren)
                     {
                         foreach (var childTrack in track.tracks)
                         {
                             if (childTrack.adapter<GMTrackAdapter>().hasModifier<SolbeTec.Resources.LockedModifier>()) continue;
+                            if (childTrack.adapter<GMParameterTrackAdapter>()?.hasAnimCurve() == true) continue;
                             if (childTrack.adapter<GMTrackAdapter>().isParameterTrack)
                             {
                                 list.Add(childTrack);
