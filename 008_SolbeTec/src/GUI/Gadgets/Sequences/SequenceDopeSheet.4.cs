@@ -410,7 +410,9 @@ public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceA
                 }
             }
 
-            if (nearestKey == newKey) break;
+            // Only backward searches share one start point, so only there can a key lying on it
+            // not be beaten by another track.
+            if (_dir <= 0 && nearestKey == newKey) break;
         }
                 
         if (nearestKey != float.MaxValue && nearestKey != float.MinValue)
