@@ -586,9 +586,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             else if(m_dopesheet.SelectedTracks?.Count == 1)
                 m_VisibleTrack = (SequenceTrackModel)m_dopesheet.SelectedTracks.ElementAt(0);
 
-            // Uses the clicked row's item, which is null when the menu was opened from the empty
-            // area.
-            MenuEntry renameMenu = _menu.AddLocalisedEntry("Seq_ContextMenu_Rename", "", "Rename", () => seqHierarchyItem.DisplayRenamePrompt());
+            // Uses the clicked row's item, or from the empty area the selected track's item.
+            MenuEntry renameMenu = _menu.AddLocalisedEntry("Seq_ContextMenu_Rename", "", "Rename", () => (seqHierarchyItem ?? m_VisibleTrack?.HierarchyGadget)?.DisplayRenamePrompt());
             // Stays inactive unless a track is known, allows renaming and has the builtinName the
             // condition tests for.
             if (m_VisibleTrack == null || m_VisibleTrack.Resource?.adapter<GMTrackAdapter>().allowRename != true || m_VisibleTrack.Resource?.builtinName != eBuiltinTrack.UserDefined)
@@ -798,6 +797,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         sequenceTrackModel.HierarchyGadget.parent.EarlyUpdateChildGadget(sequenceTrackModel.HierarchyGadget, true, true);
                     visibleHierarchyItemList.Add(sequenceTrackModel.HierarchyGadget);
                 }
+            }
+
+            foreach (SequenceDopeSheetHierarchyItem item in visibleHierarchyItemList)
+            {
+                if (m_maxWidthItem == null || GUILayout.CalculateValue(item.MinWidth, 0f, 0f, 1f) > GUILayout.CalculateValue(m_maxWidthItem.MinWidth, 0f, 0f, 1f))
+                    m_maxWidthItem = item;
             }
 
             m_hierarchyChanged = true;
