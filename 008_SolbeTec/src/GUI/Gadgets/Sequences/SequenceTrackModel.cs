@@ -661,6 +661,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
         private void UpdateCreationKeyframesToStartOfFirstKey()
         {
+            if (Track.tracks == null)
+            {
+                return;
+            }
+
             DopeSheetKey firstKey = m_keyframes[0];
             foreach (GMBaseTrack child in Track.tracks)
             {
