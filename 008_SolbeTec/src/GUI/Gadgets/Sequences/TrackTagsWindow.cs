@@ -217,6 +217,9 @@ public class TrackTagsWindow : PopupWindow
 		StackPanel stack = FindGadget<StackPanel>("panel");
 		// Buttons are rebuilt from scratch on every call, so a button never outlives its modifier.
 		stack.RemoveStackedGadgets();
+		m_selectedTags.Clear();
+		if (m_btnRemove != null)
+			m_btnRemove.Deactivated = true;
 		using IEnumerator<IModifier> enumerator = modifiers.Values.GetEnumerator();
 		while (enumerator.MoveNext())
 		{
