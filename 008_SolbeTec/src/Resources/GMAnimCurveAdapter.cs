@@ -454,8 +454,8 @@ namespace SolbeTec.Resources
 
 		public GMAnimCurveChannelAdapter.SRange GetGraphRange(bool _visibleOnly = true, float _minRange = 0.5f)
 		{
-			// If no channel is counted, min and max stay at their starting extremes and are
-			// returned that way.
+			// If no channel is counted, min and max are reset to zero below, so the minimum-range
+			// step gives a finite span around zero.
 			float min = float.MaxValue;
 			float max = float.MinValue;
 
@@ -468,6 +468,12 @@ namespace SolbeTec.Resources
 				var r = adapter.GetGraphRange(false);
 				min = System.Math.Min(r.min, min);
 				max = System.Math.Max(r.max, max);
+			}
+
+			if (min > max)
+			{
+				min = 0f;
+				max = 0f;
 			}
 
 			// A flat or nearly flat range is widened around its centre. For a flat line at y = 2
