@@ -127,18 +127,25 @@ namespace SolbeTec.Sequences.Extensions
             });
 
             // Existing channels are added before the OnTabAdded handler is attached, so they are
-            // not built twice. Tabs added afterwards use TabCount-1 as their channel.
+            // not built twice. Tabs added afterwards take the channel after the highest one in use.
             SetupChannels(_interface, tabControl, _keyframe);
+            int nextChannel = 0;
+            if (_keyframe != null)
+            {
+                foreach (int existingChannel in _keyframe.GetChannels())
+                {
+                    nextChannel = Math.Max(nextChannel, existingChannel + 1);
+                }
+            }
             tabControl.OnTabAdded.DoEveryTime((TabControl _tabcontrol, TabItem _tabitem) =>
             {
-                int index = _tabcontrol.TabCount - 1;
+                int index = nextChannel++;
                 IKeyframeData val = _keyframe?.GetValue(index);
                 GUIBase panel = CreateChannelGadget(val, _interface, index);
                 CreateTabItem(_tabitem, panel, index);
             });
-            // A new keyframe starts with one tab. An existing keyframe with no channels, or whose
-            // first panel fails, leaves no tab at index 0.
-            if (_keyframe == null)
+            // A dialog with no tabs yet starts with one empty tab, so index 0 exists below.
+            if (tabControl.TabCount == 0)
             {
                 tabControl.AddTab();
             }
