@@ -398,6 +398,7 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
                 m_frame = GetFrame(frame);
             else
             {
+                m_frame = null;
                 var image = frame.adapter<GMSpriteFrameAdapter>().GetCompositeImage();
                 if (image != null && image is GMSpriteBitmap)
                 {
