@@ -610,7 +610,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    }
 	    // Drawing needs both a font and a computed layout. The layout stays null until UpdateFont
 	    // has run with a valid font.
-	    if (m_fontTTF == null || m_lineData == null) return;
+	    if (FontRes == null || m_fontTTF == null || m_lineData == null) return;
 	    // The stencil clip is only pushed when wrapped text overflows the content area by more
 	    // than 2 units. This tolerance keeps rounding error from triggering the clip. Unwrapped
 	    // text is never clipped here.
