@@ -487,6 +487,24 @@ public class MotionPathDisplay
   }
 
   /// <summary>
+  /// After a key is inserted into one channel, moves later path points' indices in that channel up
+  /// by one and records the new key's indices on the path point.
+  /// </summary>
+  private void ShiftPathIndices(MPathPoint _mpt, int _xi, int _yi)
+  {
+    bool bX = _mpt.XPtIndex < 0;
+    foreach (MPathPoint p in m_pathPoints)
+    {
+      if (bX && p.XPtIndex >= _xi)
+        p.XPtIndex++;
+      else if (!bX && p.YPtIndex >= _yi)
+        p.YPtIndex++;
+    }
+    _mpt.XPtIndex = _xi;
+    _mpt.YPtIndex = _yi;
+  }
+
+  /// <summary>
   /// Makes both tangents lie along the line from the left tangent to the right one while keeping
   /// each tangent's length. For example, tanL (-2,0) and tanR (0,1) give dir (0.89,0.45). The new
   /// tanL is -2*dir and the new tanR is 1*dir.
@@ -745,7 +763,8 @@ public class MotionPathDisplay
 
             mp = (MPathPoint)m_pathPoints[ptIndex];
 
-            InsertChannelMatchedPoint(mp, out int xi, out int yi);
+            if (InsertChannelMatchedPoint(mp, out int xi, out int yi))
+              ShiftPathIndices(mp, xi, yi);
 
             CurvePoint ptx = new CurvePoint(xpoints[xi]);
             CurvePoint pty = new CurvePoint(ypoints[yi]);
