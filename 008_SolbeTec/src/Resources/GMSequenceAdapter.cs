@@ -14,6 +14,8 @@ namespace SolbeTec.Resources
     {
 		public HashSet<string> blacklistProperties = new HashSet<string>();
         private bool m_ignoreEventStub = false;
+        // Detaches the deletion handler from the event script it is currently attached to.
+        private Action m_unhookEventScript = null;
 		private rect m_areaRect;
         public static Type[] SupportedResources = new Type[]
         {
@@ -519,19 +521,24 @@ namespace SolbeTec.Resources
 				(Resource as GMSequence).eventStubScript.OnDeleted -= OnEventsScriptDeleted;
 				(Resource as GMSequence).eventStubScript = null;
 			}
+			m_unhookEventScript = null;
 
 			m_ignoreEventStub = false;
 		}
 
 		private void OnChange(object _sender, string _propertyName)
 		{
-			// Only a change to the event script reference matters here. Each assignment adds a
-			// handler for the new script.
+			// Only a change to the event script reference matters here. Each assignment moves the
+			// handler from the previous script to the new one.
 			if ((_propertyName == "eventStubScript") && (m_ignoreEventStub == false))
 			{
-				if ((Resource as GMSequence).eventStubScript != null)
+				m_unhookEventScript?.Invoke();
+				m_unhookEventScript = null;
+				GMScript script = (Resource as GMSequence).eventStubScript;
+				if (script != null)
 				{
-					(Resource as GMSequence).eventStubScript.OnDeleted += OnEventsScriptDeleted;
+					script.OnDeleted += OnEventsScriptDeleted;
+					m_unhookEventScript = () => { script.OnDeleted -= OnEventsScriptDeleted; };
 				}
 			}
 		}
@@ -548,6 +555,7 @@ namespace SolbeTec.Resources
 					// Handlers are not serialised, so the deletion handler is reattached to the
 					// loaded script after deserialisation.
 					_script.OnDeleted += OnEventsScriptDeleted;
+					m_unhookEventScript = () => { _script.OnDeleted -= OnEventsScriptDeleted; };
 				}
 			}
 		}
