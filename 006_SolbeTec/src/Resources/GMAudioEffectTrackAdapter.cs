@@ -196,7 +196,8 @@ namespace SolbeTec.Resources
                 m_cachedpoints = new Dictionary<int, IList<point>>(3);
             // Sampled at a step of 1; interpolateKeys searches these sampled points, not the raw
             // keyframes.
-            m_cachedpoints[_channel] = m_curve.ComputePoints(1);
+            // Each channel keeps its own copy, as the curve refills one list on every compute.
+            m_cachedpoints[_channel] = new List<point>(m_curve.ComputePoints(1));
             succeeded = true;
         }
 
