@@ -108,8 +108,7 @@ namespace SolbeTec.Resources
               if (realKeyframe == null || !realKeyframe.IsCurveKey)
                 continue;
             }
-            // The curve is read from channel 0 whatever channel is being built.
-            GMAnimCurve animCurve = (keyframe.GetValue(0) as AnimCurveKeyframe)?.AnimCurve;
+            GMAnimCurve animCurve = realKeyframe.AnimCurve;
             if (animCurve != null)
             {
               // If the curve has fewer channels than the track, channel 0 is sampled.
