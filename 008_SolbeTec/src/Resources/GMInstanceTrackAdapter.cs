@@ -87,7 +87,7 @@ public class GMInstanceTrackAdapter : GMResourceTrackAdapter
   public override string getPreviewIconAtKey(IKeyframe _keyframe)
   {
     AssetKeyframe kfKey = (AssetKeyframe)_keyframe.First();
-    if (kfKey == null || kfKey == null)
+    if (kfKey == null || kfKey.Id == null)
     {
       return null;
     }
