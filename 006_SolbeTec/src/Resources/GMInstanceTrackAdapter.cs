@@ -107,7 +107,7 @@ namespace SolbeTec.Resources
       // The cast throws if the first value is not an AssetKeyframe. A null first value gives no
       // icon.
       AssetKeyframe keyframe = (AssetKeyframe) _keyframe.First();
-      if (keyframe == null || keyframe == null)
+      if (keyframe == null || keyframe.Id == null)
         return (string) null;
       return keyframe.Id.adapter<IDEResourceAdapter>().iconPath;
     }
