@@ -1098,7 +1098,7 @@ namespace SolbeTec.Resources
     {
       GMBaseTrack gmBaseTrack = Resource as GMBaseTrack;
       gmBaseTrack.trackColour = _value.Value;
-      foreach (GMBaseTrack track in gmBaseTrack.tracks)
+      foreach (GMBaseTrack track in (IEnumerable<GMBaseTrack>) gmBaseTrack.tracks ?? Enumerable.Empty<GMBaseTrack>())
       {
         if (track.inheritsTrackColour)
           track.adapter<GMTrackAdapter>().setTrackColour(_value);
