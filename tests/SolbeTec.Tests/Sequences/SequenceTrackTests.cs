@@ -127,6 +127,21 @@ namespace SolbeTec.Tests.Sequences
 		}
 
 		[Fact]
+		public void DeletingAReplacedEventScriptKeepsTheNewOne()
+		{
+			var seq = new GMSequence { name = "seq_test", length = 60 };
+			seq.adapter<GMSequenceAdapter>();
+			var old = new GMScript { name = "scr_old" };
+			var current = new GMScript { name = "scr_new" };
+			seq.eventStubScript = old;
+			seq.eventStubScript = current;
+
+			old.Delete();
+
+			Assert.Same(current, seq.eventStubScript);
+		}
+
+		[Fact]
 		public void CopiedMomentKeysStayMomentKeysWithTheirEvents()
 		{
 			var seq = new GMSequence { name = "seq_test", length = 60 };
