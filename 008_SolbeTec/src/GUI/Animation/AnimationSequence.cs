@@ -126,7 +126,7 @@ namespace SolbeTec.GUI.Animation
                 if(function_get_dest != null)
                 {
                     object dest_val = function_get_dest();
-                    stop = dest_val.GetType() == prop_type ? dest_val : StyleManager.ConvertToType(prop_type, dest_val);
+                    stop = dest_val == null ? null : (dest_val.GetType() == prop_type ? dest_val : StyleManager.ConvertToType(prop_type, dest_val));
                 }
 
                 if(stop == null)
