@@ -243,5 +243,19 @@ namespace SolbeTec.Tests.GUI
 			Assert.Equal(1f, pan.Zoom);
 			pan.Destroy();
 		}
+
+		[Fact]
+		public void AButtonClickedWithThePointerStayingOnItShowsItsOverIcon()
+		{
+			using var desk = new GuiDesk();
+			var tool = Place(new Button(eButtonFlags.None, "Tool"), 10, 10, 80, 30);
+			tool.UpIcon = "up.png";
+			tool.DownIcon = "down.png";
+			tool.OverIcon = "over.png";
+			desk.Window(tool);
+
+			desk.Click(tool);
+			Assert.Equal("over.png", tool.Icon);
+		}
 	}
 }
