@@ -539,6 +539,8 @@ namespace RoomEditor.Inspector
         public IEnumerable<object> FindMatches(string _searchFor)
         {
             List<GMRItem> items = new List<GMRItem>();
+            if (SourceList == null)
+                return items;
             foreach (GMRItem item in SourceList)
             {
                 // The search is case-insensitive and matches on a substring of the item name, or
@@ -704,6 +706,8 @@ namespace RoomEditor.Inspector
         public IEnumerable<object> FindMatches(string _searchFor)
         {
             List<GMRInstance> items = new List<GMRInstance>();
+            if (SourceList == null)
+                return items;
             foreach (GMRInstance item in SourceList)
             {
                 // An instance matches when its name or its object's name contains the search text,
