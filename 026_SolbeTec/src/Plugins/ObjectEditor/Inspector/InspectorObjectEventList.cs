@@ -59,6 +59,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Inspector {
                     // This runs on the constructor's button, so ObjectRes must not be set before
                     // the constructor finishes.
                     m_openEditorButton.Deactivated = ( m_object == null );
+                    m_addEventButton.Deactivated = ( m_object == null );
                 }
             }
         }
@@ -93,7 +94,7 @@ namespace SolbeTec.Plugins.ObjectEditor.Inspector {
             } );
 
             void AddEvent() {
-                m_eventListBox.EventListMenu_AddEvent();
+                m_eventListBox?.EventListMenu_AddEvent();
             }
 
             void DeleteEvent() {
