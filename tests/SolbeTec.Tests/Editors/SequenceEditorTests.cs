@@ -312,6 +312,35 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
+		[Fact]
+		public void AKeyAddedOnASelectedSpriteTrackLeavesItsCurveDrivenPositionAlone()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_curve");
+				((SequenceDopeSheetHierarchy)dopeSheet.Hierarchy).OnReceiveDroppedGadget.Throw(new Label { Tag = project.Project.FindResourceByName("spr_enemy") }, null, 0);
+				var track = Assert.Single(sequence.tracks);
+				// the sprite's position driven by an embedded curve of two channels over the whole sequence
+				var position = track.adapter<GMTrackAdapter>().getParameterByName("position");
+				var curve = new GMAnimCurve { name = "curve_path", function = eAnimCurveType.Linear };
+				foreach (string channel in new[] { "x", "y" })
+					curve.AddChannel(new GMAnimCurveChannel { name = channel, points = new ResourceList<CurvePoint> { new CurvePoint(0, 0), new CurvePoint(1, 1) } });
+				Assert.True(position.adapter<GMParameterTrackAdapter>().setAnimCurve(0, 90, curve, true));
+				var before = position.adapter<GMTrackAdapter>().getKeyframes().Select(_k => _k.Key).ToList();
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.ClearState();
+
+				// the sprite track selected and a key added at frame 30, as the add-key button does
+				dopeSheet.SelectTrack(track);
+				dopeSheet.AddKey(30);
+
+				Assert.Equal(before, position.adapter<GMTrackAdapter>().getKeyframes().Select(_k => _k.Key));
+				Assert.True(position.adapter<GMParameterTrackAdapter>().hasAnimCurve());
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{
