@@ -37,7 +37,7 @@ namespace SolbeTec.GMX
             )
         {
             //Create the model
-            GMEvent_Model eventModel = IDE.ModelManager.CreateObject<GMEvent_Model>("GMEvent", _id);
+            GMEvent_Model eventModel = IDE.ModelManager.CreateObject<GMEvent_Model>("GMEvent");
 
             //Now extract the data
             if (_node.Attributes.Count > 0)
