@@ -48,7 +48,14 @@ namespace SolbeTec.Tests.Gmx
 				Assert.True(result.Success);
 				var script = ResourceManager.RetrieveResourceByName("scr_hello") as GMScript_Controller;
 				Assert.NotNull(script);
-				Assert.NotNull(ResourceManager.RetrieveResourceByName("obj_player") as GMObject_Controller);
+				var obj = ResourceManager.RetrieveResourceByName("obj_player") as GMObject_Controller;
+				Assert.NotNull(obj);
+				// the object's Create event comes along, its code action written to the event's code file
+				GMEvent_View ev = Assert.Single(obj.view.eventList);
+				Assert.Equal(0, ev.eventtype);
+				string evCode = ResourceManager.GetObjectCodePath(obj.id, ev);
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return File.Exists(evCode); }, 5000), "event code not written");
+				Assert.Contains("hp = 100;", File.ReadAllText(evCode));
 				// the script's code is written into the new project beside its resource
 				string code = ResourceManager.GetScriptPath(script.id);
 				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return File.Exists(code); }, 5000), "script code not written");
