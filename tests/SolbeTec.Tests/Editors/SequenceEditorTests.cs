@@ -341,6 +341,29 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
+		[Fact]
+		public void AMessageNamedInANewEventPinsPopupIsTheSequencesEvent()
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				using var project = new IdeProject();
+				var (editor, dopeSheet, sequence) = OpenEditor(desk, project, "seq_event");
+
+				// an event at frame 20 on the dope sheet's event row, its message named in the pin's popup
+				dopeSheet.BeginEditEvent(20);
+				var popup = desk.Manager.GetDesktopDetails(WindowManager.CurrentDesktopID).WindowList.OfType<Window>().Last(_w => _w.FindGadget("textbox_events") != null);
+				popup.FindGadget<TextBox>("textbox_events").Text = "msg_hit";
+				popup.FindGadget<Button>("btn_ok").ClickButton();
+
+				var key = Assert.Single(sequence.events.Keyframes);
+				Assert.Equal(20f, key.Key);
+				Assert.Equal("msg_hit", Assert.Single(key.GetValue(0).Events));
+				Assert.Equal("msg_hit", Assert.Single(dopeSheet.Tracks.Pins.OfType<EventPin>()).LabelText);
+				((Window)editor.GetType().GetProperty("Window").GetValue(editor)).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{
