@@ -329,7 +329,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             List<CanvasItem> l = Targets;
 
             if (l.Remove(_item))
+            {
+                _item.Track.StopWatchingForChange(TargetTrackChanged);
                 Targets = l;
+            }
         }
 
         /// <summary>
