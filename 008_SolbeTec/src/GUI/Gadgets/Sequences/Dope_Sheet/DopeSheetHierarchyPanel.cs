@@ -300,8 +300,9 @@ public class DopeSheetHierarchyPanel : TreeView
     {
         if (!src.AllowReorderWithinParentType || !dst.AllowReorderWithinParentType) { return false; }
 
-        // Assumes both models have a Parent; this is reached only when the destination is not
-        // root.
+        // A top-level model has no Parent, so there is no parent type to compare.
+        if (dst.Parent == null || src.Parent == null) { return false; }
+
         var dstParent = dst.Parent.Resource;
         var srcParent = src.Parent.Resource;
 
@@ -477,8 +478,8 @@ public class DopeSheetHierarchyPanel : TreeView
 
             treeNode.HandleMouseEvents = !ReadOnly;
             treeNode.AllowDrag = !ReadOnly && _node.AllowReorder;
-            // Drag flags are set only when the node is created. A ReadOnly change triggers a
-            // Rebuild, but that reuses existing nodes and does not refresh these flags.
+            // Mouse handling and dragging are refreshed on every pass below, so a ReadOnly change
+            // also reaches reused nodes.
             treeNode.AddDraggedNodesAsSibling = _node.AllowChildren || _node.AllowReorderWithinParentType;
             treeNode.CanDropInto = _node.AllowChildren;
 
@@ -525,6 +526,9 @@ public class DopeSheetHierarchyPanel : TreeView
         {
             MoveNode(treeNode, treeNode.ParentNode, _index);
         }
+
+        treeNode.HandleMouseEvents = !ReadOnly;
+        treeNode.AllowDrag = !ReadOnly && _node.AllowReorder;
 
         m_currentItems.Add(_node.Resource);
 
