@@ -1841,7 +1841,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
             UpdateTimeline();
             float kwidth = this.KeyframeWidth == null ? 0 : this.KeyframeWidth.CalculateValue();
-            float width = Length * kwidth;
+            float width = (Length + (this.KeyframeOffsetKey * 2)) * kwidth;
             float delta = this.HorizontalScrollValue / width - PinZoomStart.Key;
 
             ScrollTracksBy(delta);
