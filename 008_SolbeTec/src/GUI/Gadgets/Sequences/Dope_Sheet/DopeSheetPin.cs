@@ -223,7 +223,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         private void Pin_MouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
         {
 			if (!IsDragging)
+			{
+				if (SysFlags.HasFlag(eSystemFlags.Mouse_Right))
+					OnRightClick.Throw(this);
 				return;
+			}
 			
 			//STOP THE DRAG!
             OnMouseMove.Remove(Pin_Drag);
@@ -235,8 +239,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if (m_startKey != Key)
 	            OnMoved.Throw();
 
-            // This is reached only while a drag is in progress, since the early return above skips
-            // it otherwise.
+            // This is reached only while a drag is in progress; the early branch above handles the
+            // right-click otherwise.
             if (SysFlags.HasFlag(eSystemFlags.Mouse_Right))
             {
                 OnRightClick.Throw(this);
