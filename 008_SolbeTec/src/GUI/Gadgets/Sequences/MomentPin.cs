@@ -244,10 +244,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
 																  if (!string.IsNullOrEmpty(m_functionTextBox.Text))
 																  {
-																	  // Names are split on commas only, so "a, b" keeps
-																	  // the leading space on "b"; the textbox forbids
+																	  // Names are split on commas and trimmed, so "a, b"
+																	  // yields "a" and "b"; the textbox forbids
 																	  // parentheses so users enter bare names.
-																	  newValue.Events.AddRange(m_functionTextBox.Text.Split(','));
+																	  newValue.Events.AddRange(m_functionTextBox.Text.Split(',').Select(s => s.Trim()).ToArray());
 																  }
 
 																  // A moment that had no events and still has none is
