@@ -110,9 +110,9 @@ public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceA
             IKeyframe keyframe = null;
             if (_assetKeysOnly)
             {
-                // In this branch, tracks are not checked against the list, so duplicates can
-                // occur. Callers pass the targets through Distinct for undo.
-                if (_track.adapter<GMTrackAdapter>() is { } adapter && !adapter.isParameterTrack) keyframe = adapter.getThisOrNullKeyframe(_headPos);
+                // In this branch, only non-parameter tracks not already in the list are
+                // considered.
+                if (_track.adapter<GMTrackAdapter>() is { } adapter && !adapter.isParameterTrack && !targetTracks.Contains(_track)) keyframe = adapter.getThisOrNullKeyframe(_headPos);
             }
             else
             {
