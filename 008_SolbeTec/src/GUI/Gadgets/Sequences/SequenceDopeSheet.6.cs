@@ -13,6 +13,8 @@ using SolbeTec.Graphics;
 namespace SolbeTec.GUI.Gadgets.Sequences {
 	public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceAnimCurveHost {
 
+		private GUIBase m_animCurveToolbar;
+
 		private void SearchTracksRecursive(IList<IDopeSheetModel> _tracks,string _searchStr,ref IList<IDopeSheetModel> _results)
 		{
 			foreach (IDopeSheetModel track in _tracks)
@@ -109,6 +111,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 				GUIBase toolbar = WindowInterface.CreateLayout("AnimCurveHeader")[0] as GUIBase;
 				m_collapseButton = toolbar.FindGadget<Image>("collapse_button");
 				toolbarcolumn.AddChildGadget(toolbar);
+				m_animCurveToolbar = toolbar;
 
 				// The handler is registered every time curve mode is entered on a freshly created
 				// toolbar, so each toolbar instance gets exactly one handler.
@@ -127,6 +130,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences {
 
 				// show key editors
 				Hierarchy.HideKeyEditors(false);
+
+				m_animCurveToolbar?.Destroy();
+				m_animCurveToolbar = null;
 
 				// remove the splitter
 				GridSplitter splitter = m_grid.FindSplitter(0, 2);
