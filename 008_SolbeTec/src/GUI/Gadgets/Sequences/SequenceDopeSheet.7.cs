@@ -85,6 +85,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
       currCurve.name = project.MakeUniqueResourceName(newCurveName, currCurve.GetType());
       // The parent and project links are cleared before the curve is added as a project resource
       // in its own right.
+      var oldParent = currCurve.parent;
+      var oldProject = currCurve.project;
       currCurve.parent = null;
       currCurve.project = null;
       // The new asset goes into the sequence's folder when it has one, otherwise into the project
@@ -99,6 +101,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
       {
         currCurve.PostDeserialise(project);
         currCurve.PostDuplicate(project);
+      }
+      else
+      {
+        currCurve.parent = oldParent;
+        currCurve.project = oldProject;
+        return;
       }
       // The span is clamped to the sequence end, so an end past the sequence is cut back; e.g.
       // start 2, end 10, length 8 gives a span of 6.
