@@ -712,12 +712,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     // In Time units the shortest length is one frame expressed in seconds, e.g. 1
                     // / 30 fps = 0.0333 s. The cap is 5400 seconds, so a 30 fps sequence stores at
                     // most 5400 * 30 = 162000 frames.
-                    minMaxLength = 1.0f / Sequence.playbackSpeed;
+                    float fps = Sequence.playbackSpeed > 0 ? Sequence.playbackSpeed : 1f;
+                    minMaxLength = 1.0f / fps;
                     newLength = MathHelper.Clamp(m_textSequenceLength.Value, minMaxLength, maxLengthInSeconds);
 
                     // Convert seconds to frames before storing, e.g. 2.5 s at 30 fps stores a
                     // length of 75 frames.
-                    Sequence.length = newLength * Sequence.playbackSpeed;
+                    Sequence.length = newLength * fps;
                     break;
                 }
                 case eSequenceTimeUnits.Frames:
