@@ -96,15 +96,15 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Traits
         
         /// <summary>
         /// Negative width or height become offsets from the origin, so the rect always has
-        /// non-negative size; e.g. width -10 gives x -10, w 0.
+        /// non-negative size; e.g. width -10 gives x -10, w 10.
         /// </summary>
         private static rect GetCorrectedBounds(this STraitBoundingBox _bbox)
         {
             float xOff = Math.Min(0f, _bbox.BoundingBoxWidth);
             float yOff = Math.Min(0f, _bbox.BoundingBoxHeight);
 
-            float w = Math.Max(0f, _bbox.BoundingBoxWidth);
-            float h = Math.Max(0f, _bbox.BoundingBoxHeight);
+            float w = Math.Abs(_bbox.BoundingBoxWidth);
+            float h = Math.Abs(_bbox.BoundingBoxHeight);
 
             return new rect(xOff, yOff, w, h, false);
         }
