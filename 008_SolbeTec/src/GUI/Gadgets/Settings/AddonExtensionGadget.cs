@@ -362,7 +362,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
         public void UpdateValue(Preference _pref)
         {
-            mSetting = _pref.value as string;
+            mSetting = _pref.value as string ?? string.Empty;
+            mExtensionIds.Clear();
+            mFunctionsToCheck.Clear();
             UpdateSetting();
             VerifyExtension();
         }
