@@ -20,6 +20,9 @@ namespace SolbeTec.GUI.Gadgets.Settings
         /// </summary>
         private string m_setting;
 
+        /// <summary>   Whether the combo box value changes are already passed on. </summary>
+        private bool m_valueForwarded;
+
         /// <summary>   The on value changed event store. </summary>
         private WeakEventStruct<InputValueChanged> m_backing_OnValueChanged = new WeakEventStruct<InputValueChanged>();
 
@@ -121,12 +124,15 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // If we're listening on event updates,
             // pass the changes on.
-            if (OnValueChanged.HasListeners)
+            if (OnValueChanged.HasListeners && !m_valueForwarded)
+            {
+                m_valueForwarded = true;
                 cbx.OnValueChanged.DoEveryTime(
                     delegate(string value)
                     {
                         OnValueChanged.Throw(value);
                     });
+            }
         }
 
         private void Combobox_Updated(GUIBase _item)
