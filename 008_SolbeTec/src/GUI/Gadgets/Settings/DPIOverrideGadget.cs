@@ -289,9 +289,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
                         },
                         onRevert: () =>
                         {
-                            // Revert reloads every gadget from m_dpiFile, including vsync and
-                            // bitblt, and re-lays the desktops at the scale that file implies.
-                            this.SetOverrideAndVsyncGadgetsFrom(m_dpiFile);
+                            // Revert reloads the override and scale gadgets from m_dpiFile, keeping
+                            // vsync and bitblt, and re-lays the desktops at the scale that file implies.
+                            m_enableOverride!.Checked = m_dpiFile.enabled;
+                            m_percentageValue!.SliderValue = m_dpiFile.value;
                             int changedScaleFactor = ScaleFactorImpliedByGadgetState();
                             IDE.WindowManager.LayoutAllDesktopsWithDpiOverrideChange(changedScaleFactor);
                             
