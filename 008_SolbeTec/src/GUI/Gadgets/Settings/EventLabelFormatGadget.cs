@@ -71,10 +71,12 @@ namespace SolbeTec.GUI.Gadgets.Settings
             m_descCheck.Checked = desc_pos >= 0;
             m_parentCheck.Checked = parent_pos >= 0;
 
-            // The list is assumed to start as description then parent. When parent comes first in
-            // the setting, the second item is moved to the top. This is not idempotent if the list
-            // was already reordered.
-            if (parent_pos == 0)
+            // When the first list item does not match the order in the setting (parent first only
+            // when it leads the setting), the second item is moved to the top.
+            List<GUIBase> firstGadgets = new List<GUIBase>();
+            m_listbox.GetListItem(0).FindGadgets(typeof(CheckBox), firstGadgets, true, false, true);
+            bool parentFirst = firstGadgets.Count > 0 && firstGadgets[0] == m_parentCheck;
+            if ((parent_pos == 0) != parentFirst)
             {
                 GUIBase other = m_listbox.GetListItem(1);
                 m_listbox.MoveListItem(other, 0);
