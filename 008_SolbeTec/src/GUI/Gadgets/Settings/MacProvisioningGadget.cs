@@ -76,6 +76,11 @@ namespace SolbeTec.GUI.Gadgets.Settings
                 m_label!.Caption = m_pref.Attributes.name;
             }
 
+            m_combobox!.OnValueChanged.DoEveryTime(delegate(string value)
+            {
+                m_setting = value;
+            });
+
             // Forwarding is hooked up only if listeners exist when the layout is created;
             // listeners added later get no combo changes.
             if (OnValueChanged.HasListeners)
