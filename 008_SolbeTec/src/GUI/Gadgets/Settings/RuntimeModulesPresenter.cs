@@ -158,7 +158,13 @@ internal sealed class RuntimeModulesPresenter
         m_blockingOverlay.AddBlockingOverlays();
         // The overlays are removed on every destruction path, including closes that bypass
         // CloseDialogue.
-        m_window.OnDestroyed.DoEveryTime(_ => { m_blockingOverlay.RemoveBlockingOverlays(); });
+        m_window.OnDestroyed.DoEveryTime(_ =>
+        {
+            m_blockingOverlay.RemoveBlockingOverlays();
+            // A close that bypasses the buttons is treated as a cancel, and still releases the wait.
+            SelectedModules ??= Enumerable.Empty<string>();
+            m_taskCompletionSource.TrySetResult();
+        });
         
         IDE.WindowManager.AddWindow(
             _window: m_window,
@@ -415,7 +421,7 @@ internal sealed class RuntimeModulesPresenter
     private void CloseDialogue()
     {
         // This guard makes repeated clicks or a close already in progress return early, so
-        // SetResult is not called twice. SetResult would throw if it were.
+        // the completion source is not completed twice.
         if (m_window == null || m_window.Closing)
         {
             return;
@@ -430,7 +436,7 @@ internal sealed class RuntimeModulesPresenter
         m_window.Close(eWindowCloseReason.Cancel);
         
         // Release the Wait that the code is doing.
-        m_taskCompletionSource.SetResult();
+        m_taskCompletionSource.TrySetResult();
     }
 
     /// <summary>
