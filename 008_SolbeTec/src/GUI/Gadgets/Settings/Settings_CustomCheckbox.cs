@@ -22,6 +22,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
         private string mCheckOffMessageChoice = null;
 
         private ConfirmDialog mDialog;
+        private bool mReverting = false;
 
         // Optionally replace (must be before Initialise call)
         protected Func<bool> ShowWarningPredicate { get; set; } = () => true;
@@ -61,7 +62,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
             // With fewer than four parameters no confirmation dialog is ever shown. The first four
             // are still scanned below as flags.
-            if (_pref.Attributes.parameters.Length >= 4)
+            if (_pref.Attributes.parameters != null && _pref.Attributes.parameters.Length >= 4)
             {
                 mCheckOnMessage = _pref.Attributes.parameters[0] as string;
                 mCheckOnMessageChoice = _pref.Attributes.parameters[1] as string;
@@ -153,7 +154,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
             {
                 // The predicate is read on every change rather than captured here, so a subclass
                 // can still replace it after this method returns.
-                if (!ShowWarningPredicate()) return;
+                if (mReverting || !ShowWarningPredicate()) return;
 
                 if (Checked == true)
                 {
@@ -210,7 +211,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
             // A No reverts the untick. Closing the dialog any other way keeps the new state.
             if ( _result == ConfirmDialog.eResult.No ) 
             {
-                Checked = true;		
+                mReverting = true;
+                try { Checked = true; } finally { mReverting = false; }
             }
         }
 
@@ -218,7 +220,8 @@ namespace SolbeTec.GUI.Gadgets.Settings
         {
             if (_result == ConfirmDialog.eResult.No)
             {
-                Checked = false;
+                mReverting = true;
+                try { Checked = false; } finally { mReverting = false; }
             }
         }
 
