@@ -98,6 +98,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
 		public void UpdateValue( Preference _pref )
 		{
+			m_setting = _pref.value as string;
 			ApplySettings();
 		}
 	}
