@@ -29,7 +29,13 @@ public sealed class ProfileRequestManager
     private ProfileRequestManager()
     {
         // Any token change triggers a fresh profile lookup.
-        OperaAuthorization.TokensChanged.DoEveryTime(handler: RequestProfileInfo);
+        OperaAuthorization.TokensChanged.DoEveryTime(handler: OnTokensChanged);
+    }
+
+    private void OnTokensChanged()
+    {
+        m_username = null;
+        RequestProfileInfo();
     }
 
     public void RequestProfileInfo()
