@@ -237,6 +237,7 @@ namespace SolbeTec.GUI.Gadgets.Settings.TormeViaSync
                     }
 
                     IncorrectDataReceived.Throw(gxcMessageGameNameTaken, gxcMessageArguments);
+                    return;
                 }
 
                 gameData = synchronizer.ExtractCreatedGameData(responseBody);
