@@ -238,7 +238,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
                 // draw area changes. It is skipped when the width is zero to avoid dividing by
                 // zero.
                 float texScale = this.AbsoluteContentRect.w / _contentArea.w;
-                rect uvs = new rect(0.0f, 0.0f, _contentArea.w * texScale, _contentArea.h *texScale);
+                rect uvs = new rect(0.0f, 0.0f, _contentArea.w * texScale * BackgroundTexScale, _contentArea.h * texScale * BackgroundTexScale);
                 Scene.DrawTexturedQuadRegion(BackgroundTexture, _contentArea, uvs);
             }
 
