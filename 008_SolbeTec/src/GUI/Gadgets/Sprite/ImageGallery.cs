@@ -929,6 +929,7 @@ namespace SolbeTec.GUI.Gadgets.Sprite
 				if (m_selectedFrameIndex == frameCount - 1 && m_loopType == eLoopType.PlayOnce)
 				{
 					SetSelectedFrame(0);
+					m_bResumeAnim = false;
 				}
 
                 // After a pause the fractional position is kept so playback continues smoothly.
