@@ -671,7 +671,7 @@ namespace SolbeTec.GUI.Gadgets
         {
             // The target is updated before the device list is rebuilt for the stored platform.
             TargetSelect_UpdateTargetManager(_gadget, _index);
-            UpdateDevices(TargetPlatform);
+            UpdateDevices(TargetPlatform == "Test" ? TargetManager.TestPlatform_Actual : TargetPlatform);
         }
 
         private void UpdateDevices(string _platform)
