@@ -18,6 +18,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
         /// </summary>
         private static readonly Dictionary<ResourceBase, ResourceIcon> ResourceIcons = new();
 
+        /// <summary>
+        /// Sprites whose iconPath is already being watched, so each gets a single watcher.
+        /// </summary>
+        private static readonly HashSet<ResourceBase> WatchedSprites = new();
+
         private sealed record ResourceIcon
         {
             public ImageRef? IconImageRef { get; set; }
@@ -57,7 +62,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 if (resource.adapter<IDEResourceAdapter>() is IDEResourceAdapter adapter)
                 {
                     iconPath = adapter.iconPath;
-                    if (resource is GMSprite)
+                    if (resource is GMSprite && WatchedSprites.Add(resource))
                     {
                         // Watch the iconPath prop for changes. If we ever generate a new thumbnail, we want
                         // it to be reflected within the context menu. To do this, remove the icon and
