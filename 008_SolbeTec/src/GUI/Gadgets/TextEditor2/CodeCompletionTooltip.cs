@@ -86,9 +86,15 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 DismissWindow();
                 return;
             }
-            // Set before the await returns, so a second call with a different label can overwrite
-            // this while the first is still waiting.
-            activeItem = await client.ResolveCompletionItem(item);
+            // Set before the await so repeat calls for this label are skipped; a newer item
+            // replacing it while waiting causes this response to be discarded.
+            activeItem = item;
+            var resolved = await client.ResolveCompletionItem(item);
+            if (!ReferenceEquals(activeItem, item))
+            {
+                return;
+            }
+            activeItem = resolved;
             if (activeItem?.Detail is null)
             {
                 DismissWindow();
@@ -98,7 +104,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             WindowManager.OnPostInput.DoOnce(() =>
             {
                 // Checked again because the completion list may have closed, or the item been
-                // cleared, while waiting.
+                // cleared or replaced, while waiting.
+                if (!ReferenceEquals(activeItem, resolved))
+                {
+                    return;
+                }
                 if (string.IsNullOrEmpty(activeItem?.Detail) || !ccWindow.IsVisible)
                 {
                     DismissWindow();
