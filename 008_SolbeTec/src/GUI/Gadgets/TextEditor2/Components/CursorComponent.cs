@@ -297,7 +297,7 @@ public sealed class CursorComponent : TextEditorComponent
 		eCursorMode cursorMode = (keyShift ? eCursorMode.Line : (flag ? eCursorMode.Box : eCursorMode.None));
 		bool flag2 = ((uint)buttons & 1u) != 0;
 		bool flag3 = ((uint)buttons & 2u) != 0;
-		bool flag4 = ((uint)buttons & 0x20u) != 0;
+		bool flag4 = ((uint)buttons & 0x30u) != 0;
 		// Clamps y to the bottom of the last line, so a click below the text maps to the last line
 		// and not past the end of the document.
 		mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
@@ -376,11 +376,11 @@ public sealed class CursorComponent : TextEditorComponent
 				// The delete and the insert are grouped in one edit, so a single undo reverts the
 				// whole move.
 				SolbeTec.TextEditor2.Text.TextEditInfo textEditInfo = Document.Lines.BeginEdit(false, Selection, Cursor);
-				// When the drop target lies above the selection, the selection is deleted first,
-				// because inserting first would shift the selection's own line numbers. When the
+				// When the drop target lies before the selection, the selection is deleted first,
+				// because inserting first would shift the selection's own position. When the
 				// target lies below, the text is inserted first so that the target position is
 				// still valid.
-				if (line < selectionArea.Start.Line)
+				if (line < selectionArea.Start.Line || (line == selectionArea.Start.Line && column < selectionArea.Start.Column))
 				{
 					Selection.Delete();
 					Document.Lines.Insert2(line, column, selectionText);
@@ -395,7 +395,7 @@ public sealed class CursorComponent : TextEditorComponent
 				int num2 = selectionArea.End.Column - selectionArea.Start.Column;
 				// Reselects the moved text at its new place. With a drop below, the selection ends
 				// at the drop point and reuses the old end column.
-				if (line < selectionArea.Start.Line)
+				if (line < selectionArea.Start.Line || (line == selectionArea.Start.Line && column < selectionArea.Start.Column))
 				{
 					Selection.Set(line, column, line + num, column + num2);
 					Cursor.Set(line + num, column + num2);
@@ -1006,12 +1006,12 @@ public sealed class CursorComponent : TextEditorComponent
 		{
 			// The first match becomes the main caret and every later match becomes a child caret.
 			// The search resumes one character past each hit, so overlapping matches are found
-			// too. The columns used are character indices.
+			// too. Character indices are converted to visual columns.
 			int num = lines[i].Text.IndexOf(selectionText, StringComparison.InvariantCulture);
 			for (; num != -1; num = lines[i].Text.IndexOf(selectionText, num + 1, StringComparison.InvariantCulture))
 			{
 				int line = i;
-				int num2 = (insertToRight ? (num + selectionText.Length) : num);
+				int num2 = lines[i].Visual.CharacterIndexToColumn(insertToRight ? (num + selectionText.Length) : num);
 				if (!flag)
 				{
 					Cursor.Set(line, num2);
