@@ -648,7 +648,8 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
                 int ws_length;
                 // A brace typed at the end of a whitespace-only prefix moves the line one indent
                 // level out from the tab stop of the previous line, clamped at column 0. This
-                // reads Cursor.Line - 1, so it relies on the cursor not being on line 0.
+                // reads Cursor.Line - 1; on line 0 that is before the document, which the tab stops
+                // resolve to column 0.
                 if ((ws_length = Document.Lines.GetPrecedingWhitespaceLength(Cursor.Line)) == Cursor.Column)
                 {
                     // dedent line
@@ -721,8 +722,9 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
             if (doNewlineIndent && !skipStringBlock)
             {
                 Document.Lines.SplitLine(Cursor.Line, Cursor.Character);
-                string braceIndentString = Document.Lines.GenerateIndentStringForLine(Cursor.Line-1) +
-                                           Document.Lines.GenerateIndentStringForLevel(1);
+                // One level deeper than the brace line's own indent.
+                string braceIndentString =
+                    Document.Lines.GenerateIndentStringForLevel(Document.Lines.DetectIndentLevelForLine(Cursor.Line) + 1);
                 Document.Lines.Insert2(Cursor.Line + 1, 0, braceIndentString);
                 Cursor.Set(Cursor.Line + 1, braceIndentString.Length, eCursorMode.Line);
             }
