@@ -340,7 +340,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 			// The query packs the document URI and the cursor position as "uri@line:column"; the
 			// server is asked for workspace symbols with this rather than with the word.
 			var uri = new Uri(Document.SourceFile, UriKind.Absolute);
-			var query = $"{uri}@{Cursor.Line}:{Cursor.Column}";
+			var query = $"{uri}@{Cursor.Line}:{Cursor.Character}";
 
 			IEnumerable<SymbolInformation> results;
 			try
@@ -366,6 +366,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
 				var parsedResult = new Result
 				{
 					type = ResultType.NONE,
+					// A location query returns reference lines one-based (see ResolveFromLocationQuery in the
+					// language server), so one is taken off.
 					lineNum = (int)symbol.Location.Range.Start.Line - 1,
 					charNum = symbol.Location.Range.Start.Character
 				};
