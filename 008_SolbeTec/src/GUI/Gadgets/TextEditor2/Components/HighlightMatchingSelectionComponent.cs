@@ -145,7 +145,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
         /// </summary>
         private void Cursor_OnCursorMoved(TextEditorPanel doc, CursorMovedArgs args)
         {
-            if (!TextEditorPanel.Options.HighlightSymbolPairsMatches)
+            if (!TextEditorPanel.Options.HighlightSymbolPairsMatches && !TextEditorPanel.Options.HighlightSelectionMatches)
             {
                 return;
             }
