@@ -134,8 +134,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             };
             scrollPanel.AddChildGadget(markdownPreview);
 
-            // Update the renderer whenever the document changes
-            Document.OnDocumentChanged.DoEveryTime((_, _, _, _, _, _) =>
+            // Update the renderer whenever the document changes, until the preview is destroyed
+            var documentChangedRegistration = Document.OnDocumentChanged.DoEveryTime((_, _, _, _, _, _) =>
             {
                 // The whole document is rendered again on every edit.
                 markdownPreview.MarkdownContent = Document.Lines.ToString();
@@ -144,6 +144,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
             // Track destruction
             markdownPreview.OnDestroyed.DoEveryTime(_ =>
             {
+                documentChangedRegistration.Remove();
                 ownsMarkdownPanel = false;
             });
 
