@@ -333,7 +333,7 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 			if (secondNewLineIndex != -1)
 				str = "";
 			else
-				str = str.Substring(0, newLineIndex-1);
+				str = str.Substring(0, newLineIndex).TrimEnd('\r');
 		}
 		else
 		{
@@ -527,13 +527,13 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 						span.EndLine,
 						searchPanel.Document.Lines[span.EndLine].Visual.ColumnToCharacterIndex(span.EndColumn));
 				}
-				else if (m_selectionOnly.Checked && Selection.Active &&
+				else if (m_selectionOnly.Checked && searchPanel.Selection.Active &&
 				         highlightComponent is not null) // We'll discard the selection above later.
 				{
 					(toDiscardAtEndOfIteration ??= new List<HighlightComponent.Group>(4)).Add(
-						highlightComponent.NewGroupFromSelection(Selection));
+						highlightComponent.NewGroupFromSelection(searchPanel.Selection));
 					
-					var area = Selection.GetSelectionArea();
+					var area = searchPanel.Selection.GetSelectionArea();
 					selectionScope =
 					(
 						area.Start.Line,
@@ -766,9 +766,9 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 
 	private void ReplaceNextOccurrence()
 	{
-		if (m_replaceTextbox.Disabled)
-			return;
 		if (ForwardToActiveComponent(x => x.ReplaceNextOccurrence()))
+			return;
+		if (m_replaceTextbox.Disabled)
 			return;
 
 		// replace-find
