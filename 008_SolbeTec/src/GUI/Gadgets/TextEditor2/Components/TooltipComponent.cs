@@ -201,7 +201,7 @@ public sealed class TooltipComponent : TextEditorComponent
 						// Receive diagnostics matching cursor
 						if(LanguageManager.Diagnostics.TryGetValue(Document.Link.Resource, out var diags))
 						{
-							var lineLength = Document.Lines[line].Length;
+							var lineLength = line >= 0 ? Document.Lines[line].Length : 0;
 							// A diagnostic matches when the cursor is past its start on the start
 							// line and before its end on the end line; multi-line diagnostics
 							// match any column inside the line text for lines they span.
@@ -242,7 +242,7 @@ public sealed class TooltipComponent : TextEditorComponent
 				shouldDismiss = true;
 			else // Check whether we've suddenly moved away from a diagnostic -> dismiss
 			{
-				int len = Document.Lines[line].Length;
+				int len = line >= 0 ? Document.Lines[line].Length : 0;
 
                 if (diagnostics != null)
                 {
