@@ -274,7 +274,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
                     ImageRef parentImage = ImageManager.Load(GUIStyle.ResolveGUIPath(RalvoVel.Combine("Images", "MenuIcons", "icon_IDE_parent.png")), false);
                     parentIcon = TextureManager.Create(parentImage);
                     
-                    // quad is created only in the inherited or locked cases. Mouse handling uses
+                    // quad is created only for an inherited event. Mouse handling uses
                     // quad being non-null to decide whether the event button exists.
                     quad = new rect(0, 0, LineHeight - 6, LineHeight - 6);
                     fullRegion = new rect(0, 0, 32, 32, false);
@@ -492,15 +492,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2 {
 
                 if (lockIcon != null) {
                     x += 6;
-                    // quad is reused for the lock icon, which is why it is declared non-readonly
-                    // in practice. When the event is also inherited, the inherited block below
-                    // overwrites it, so hit testing uses the last position set.
-                    quad.x = x;
-                    quad.y = y;
-                    quad.w = 16 * GUILayout.DPIPixelToScreenConversion;
-                    quad.h = 16 * GUILayout.DPIPixelToScreenConversion;
-                    Scene.DrawTexturedQuadRegion(lockIcon, quad, fullRegion, new Colour(97, 97, 97));
-                    x += quad.w;
+                    // The lock icon uses its own rectangle, so quad stays reserved for the
+                    // inherited event button and its hit testing.
+                    rect lockQuad = new rect(x, y, 16 * GUILayout.DPIPixelToScreenConversion, 16 * GUILayout.DPIPixelToScreenConversion);
+                    Scene.DrawTexturedQuadRegion(lockIcon, lockQuad, new rect(0, 0, 32, 32, false), new Colour(97, 97, 97));
+                    x += lockQuad.w;
                 }
 
                 x += 13;
