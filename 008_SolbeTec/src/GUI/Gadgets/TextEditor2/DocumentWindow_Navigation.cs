@@ -182,7 +182,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
         {
             // We never want the orientation to be unplaced so ensure it's ok
             if (SnappableOrientation == eSnappableWidgetOrientation.Unplaced)
+            {
+                // Setting Top raises the event again, and that nested call builds the layout.
                 SnappableOrientation = eSnappableWidgetOrientation.Top;
+                return;
+            }
 
             // Save orientation changes. This will cause a cycle of changes so it needs to be thrown!
             if (TextEditorPanel.Options.NavigationOrientation != (eCodeEditorSnappableWidgetOrientation)SnappableOrientation)
