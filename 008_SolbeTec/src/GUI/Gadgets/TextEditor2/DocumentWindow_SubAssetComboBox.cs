@@ -51,7 +51,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 				}
 				button.OnMouseDown.DoEveryTime(delegate (float mx, float my, eMouseButtons buttons)
 				{
-					OnAddButtonInvoked(null);
+					if (!button.RequestDisabled)
+						OnAddButtonInvoked(null);
 				});
 				button.OnFlowInputAccept.DoEveryTime(this.ToggleListBoxVisibility);
 				button.OnKeyDown.DoEveryTime(delegate (Key _key, Scancode _scanCode, KeyModifiers _modifiers, bool _repeat)
