@@ -42,8 +42,12 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                 {
                     IDE.SaveSelectedResources(
                         new List<ResourceBase>() { this.resource },
-                        (_,_) =>
+                        (success, _) =>
                         {
+                            if (!success)
+                            {
+                                return;
+                            }
                             ResourceBase oldResource = this.resource;
                             resource = value;
                             if (oldResource != null)
@@ -545,12 +549,11 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 
             // When the navigation bar sits on top in row 0, the banner goes below it.
             int insertRowIndex = Navigation.SnappableOrientation == eSnappableWidgetOrientation.Top ? 1 : 0;
-            int row = container.NumRows;
             int col = container.NumColumns;
-            // Row and column counts are read before the insert, so the banner spans every row and
-            // column that existed before, starting at the new row.
+            // The column count is read before the insert, so the banner spans every column that
+            // existed before, in the new row only.
             container.InsertRow(insertRowIndex, new GridLayout(24, eGridLayoutMode.Pixel, true));
-            container.AddChildGadget(notification, insertRowIndex, 0, row, col);
+            container.AddChildGadget(notification, insertRowIndex, 0, 1, col);
         }
 
 
@@ -668,11 +671,15 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
 
             // The close is vetoed for now. The callback then closes the tab with the force flag
-            // set, whether or not the save succeeded.
+            // set, if the save succeeded.
             IDE.SaveSelectedResources(
                 new List<ResourceBase>() { Resource },
                 (success, _serialiseException) =>
                 {
+                    if (!success)
+                    {
+                        return;
+                    }
                     Tab_OnPreviewClose_forceClose = true;
                     WorkspaceTab.CloseTab();
                 });
