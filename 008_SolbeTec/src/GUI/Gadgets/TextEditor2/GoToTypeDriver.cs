@@ -58,8 +58,8 @@ public sealed class GoToTypeDriver : IGoToDriver
 
     private readonly List<DriverGadget> gadgetPool;
     /// <summary>
-    /// Counts how many pooled gadgets the current search has handed out. The shown code never
-    /// resets it, so the pool is only reused while it is smaller than that count.
+    /// Counts how many pooled gadgets the current search has handed out. It is reset at the start
+    /// of each search, so the pool is reused from the beginning.
     /// </summary>
     private int createdGadgets;
 
@@ -70,6 +70,7 @@ public sealed class GoToTypeDriver : IGoToDriver
 
     public void OnNewSearch()
     {
+        createdGadgets = 0;
     }
 
     public IEnumerable<GoToResult> FindResults(string query)
