@@ -322,7 +322,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
                     // into line 0.
                     if (virtLine < 0)
                         physLine = -1;
-                    if (physLine == -1 && virtLine > page.PageSize)
+                    if (physLine == -1 && virtLine >= page.PageSize)
                         physLine = page.PageSize;
                 }
             }
@@ -771,14 +771,14 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
             }
 
             // Calculate page size
-            if (float.IsNegativeInfinity(longestLineWidth) || longestLineIdx != -1
+            if (float.IsNegativeInfinity(longestLineWidth) || longestLineIdx >= Document.Lines.Count || longestLineIdx != -1
                                                            && Document.Lines[longestLineIdx].Visual.Width <
                                                            longestLineWidth)
             {
                 longestLineWidth = 0f;
                 longestLineIdx = -1;
 
-                int length = 0;
+                int length = -1;
                 // The longest line is chosen by character count, not measured width, and only its
                 // width is then read.
                 for (int i = 0; i < Document.Lines.Count; i++)
