@@ -42,6 +42,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
 
     bool mapNeedsRefresh;
 
+    TextEditorPanel subscribedPanel;
+
     /// <summary>
     /// Each text line takes this many pixels in the map. The map and preview code also hard-code 3,
     /// so all of them must change together.
@@ -152,6 +154,8 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
       {
         oldPanel.Document.OnDocumentChanged.Remove(Document_OnDocumentChanged);
         oldPanel.Folding.OnRegionCollapsedChanged.Remove(Folding_OnRegionCollapsedChanged);
+        if (subscribedPanel == oldPanel)
+          subscribedPanel = null;
       }
 
       var newPanel = newFocus as TextEditorPanel;
@@ -162,6 +166,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
         WheelIncrement = newPanel.LineHeight * 3;
         newPanel.Folding.OnRegionCollapsedChanged.DoEveryTime(Folding_OnRegionCollapsedChanged);
         newPanel.Document.OnDocumentChanged.DoEveryTime(Document_OnDocumentChanged);
+        subscribedPanel = newPanel;
         UpdateLayoutForMode();
       }
     }
@@ -202,6 +207,17 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
       TextEditorPanel.Options.OnChange.Remove(TextEditorPanel_OnSettingsChange);
       scrollPanel.OnPostLayoutUpdate.Remove(ScrollPanel_LayoutUpdate);
       documentWindow.Workspace.OnActivePanelChanged.Remove(DocumentWindow_OnActivePanelChanged);
+      documentWindow.OnFoldingPanelToggled.Remove(DocumentWindow_OnFoldingPanelToggled);
+      if (subscribedPanel != null)
+      {
+        subscribedPanel.Document.OnDocumentChanged.Remove(Document_OnDocumentChanged);
+        subscribedPanel.Folding.OnRegionCollapsedChanged.Remove(Folding_OnRegionCollapsedChanged);
+        subscribedPanel = null;
+      }
+
+      mapNeedsRefresh = false;
+      ContentAreaRenderTarget?.Dispose();
+      ContentAreaRenderTarget = null;
 
       base.Destroy();
     }
@@ -219,7 +235,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2
         {
           DestroyPreviewTooltip();
         }
-        else
+        else if (previewWindow == null)
         {
           CreatePreviewTooltip();
         }
