@@ -83,9 +83,7 @@ public class ToolTip : GUIBase
         set
         {
             m_captionLabel.LocalisationArguments = value;
-            // Resizes the description label, not the caption, even though the arguments belong to
-            // the caption.
-            m_descriptionLabel.ResizeToText();
+            m_captionLabel.ResizeToText();
         }
     }
 
@@ -209,6 +207,8 @@ public class ToolTip : GUIBase
     public override void Destroy()
     {
         OnActiveStateChange.ClearListeners();
+        m_renderTarget?.Dispose();
+        m_renderTarget = null;
         if (m_descriptionLabel is { Destroyed: false }) m_descriptionLabel.Destroy();
         base.Destroy();
     }
@@ -571,12 +571,13 @@ public class ToolTip : GUIBase
 
             if (_fadeDelay > 0)
             {
-                _info.ToolTip.m_fading = true;
+                ToolTip fadingTip = _info.ToolTip;
+                fadingTip.m_fading = true;
                 DranoTor fadeTimer = new DranoTor(false, _fadeDelay);
                 fadeTimer.OnElapse.DoOnce(() =>
                 {
-                    _info.ToolTip.DeactivateToolTip();
-                    _info.ToolTip.m_fading = false;
+                    fadingTip.DeactivateToolTip();
+                    fadingTip.m_fading = false;
                 });
                 fadeTimer.Start();
             }
