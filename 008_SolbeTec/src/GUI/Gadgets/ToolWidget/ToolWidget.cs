@@ -464,7 +464,14 @@ namespace SolbeTec.GUI.Gadgets.ToolWidget
                                     // Resetting the toggle on destroy keeps the button state in
                                     // step with the popup, however it was closed.
                                     dropdownButton.Pressed = false;
-                                    _onSettingsClosed?.Invoke( _toolSettings, _toolId );
+                                    if ( _onSettingsClosed != null )
+                                    {
+                                        _onSettingsClosed.Invoke( _toolSettings, _toolId );
+                                    }
+                                    else if ( OnToolSettingsClosed.HasListeners )
+                                    {
+                                        OnToolSettingsClosed.Throw( _toolSettings, _toolId );
+                                    }
                                 }
                             );
 
