@@ -239,10 +239,9 @@ namespace SolbeTec.GUI.Gadgets
 			dialog.InitialDirectory = defaultFilePath;
 			foreach (var acceptFilter in acceptFilters)
 			{
-				// Each filter is expected as "a/b". A filter without '/' makes filter[1] throw
-				// IndexOutOfRangeException.
+				// Each filter is expected as "a/b". A filter without '/' is used as both parts.
 				var filter = acceptFilter.Split('/');
-				dialog.Filters.Add(new Tuple<string,string>(filter[0], filter[1]));
+				dialog.Filters.Add(new Tuple<string,string>(filter[0], filter.Length > 1 ? filter[1] : filter[0]));
 			}
 			dialog.ShowDialog((object _result, object _userData) => { if (_oncomplete != null) _oncomplete(new string[]{_result as string}); },
 			                  (FileError _result, string _message, object _userData) =>   { if (_onerror != null) _onerror(); });
@@ -658,6 +657,7 @@ namespace SolbeTec.GUI.Gadgets
 			// The view is removed from SessionMap before the session closes, so any late callback
 			// for this handle finds no view and returns early.
 			SessionMap.Remove(SessionHandle);
+			RequestProcessMap.Remove(SessionHandle);
 			CefWrapper.CloseSession(SessionHandle);
 
 			// Only the per-session handler is dropped. The schema stays registered with the
@@ -989,7 +989,7 @@ namespace SolbeTec.GUI.Gadgets
 			// last reported.
 			if (ShowPopup == true && m_popupRect != null && PopupTexture != null)
 			{
-				Scene.DrawTexturedQuad(PopupTexture, new ipoint(m_popupRect.x, m_popupRect.y));
+				Scene.DrawTexturedQuad(PopupTexture, new point(x + m_popupRect.x, y + m_popupRect.y));
 			}
 		}
 		#endregion
