@@ -1363,7 +1363,8 @@ namespace SolbeTec.GUI.Gadgets
                     {
                         // The client is enabled before the restore animation so it lays out while
                         // growing. It is only disabled after the minimise animation completes.
-                        ClientPanel.RequestDisabled = false;
+                        if (ClientPanel != null)
+                            ClientPanel.RequestDisabled = false;
                     }
 
                     CheckResizeGrips();
@@ -1396,7 +1397,7 @@ namespace SolbeTec.GUI.Gadgets
                                     if (OnRestoreWindow.HasListeners)
                                         OnRestoreWindow.Throw();
                                 }
-                                else
+                                else if (ClientPanel != null)
                                 {
                                     ClientPanel.RequestDisabled = true;
                                 }
@@ -1410,7 +1411,8 @@ namespace SolbeTec.GUI.Gadgets
                             // Without animation the client height is set to 0 directly, so the
                             // window shrinks to just its non-client part.
                             ClientHeight = 0;
-                            ClientPanel.RequestDisabled = true;
+                            if (ClientPanel != null)
+                                ClientPanel.RequestDisabled = true;
                         }
                         else
                         {
