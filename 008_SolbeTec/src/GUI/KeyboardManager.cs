@@ -358,14 +358,14 @@ namespace SolbeTec.GUI
 
                 // Replays to the gadget focused when the event was queued, or the current one if
                 // none was recorded.
-                gadgetInFocus = ev.gadget ?? gadgetInFocus;
+                GUIBase replayTarget = ev.gadget ?? gadgetInFocus;
 
                 // An event queued during a drag goes to no gadget, only to shortcuts and the key
                 // state.
                 if (ev.dragging)
-                    gadgetInFocus = null;
+                    replayTarget = null;
 
-                HandleKeyEvent(ev.evnt, gadgetInFocus);
+                HandleKeyEvent(ev.evnt, replayTarget);
             }
 
             if (dragging)
