@@ -170,7 +170,7 @@ namespace SolbeTec.GUI.Layout
 
         /// <summary>
         /// Finds the first XML element representing a layout that matches layoutID within the XmlDocument. This may
-        /// search fail-to-first if the names aren't unique.
+        /// search fail-to-first if the name and guid pairs aren't unique.
         /// </summary>
         static XmlElement FindLayoutWithinXmlDocument(XmlDocument document, LayoutID toFind)
         {
@@ -181,7 +181,7 @@ namespace SolbeTec.GUI.Layout
             {
                 var name = child_node.GetAttribute("layout_name");
                 var guid = child_node.GetAttribute("layout_guid");
-                if (name == toFind.Name)
+                if (name == toFind.Name && new LayoutID(name, guid).ID == toFind.ID)
                 {
                     return child_node;
                 }
