@@ -190,12 +190,15 @@ namespace SolbeTec.GUI
 			set
             {
 				// Switching resource saves the current rulers under the old resource before
-				// loading the new one's. If the new resource has none stored, the current list
-				// stays in place.
+				// loading the new one's. If the new resource has none stored, it starts with no
+				// rulers, unless there was no previous resource.
 				if( value != m_resourceId )
                 {
 					if( m_resourceId != null )
+					{
 						StoreRulers();
+						m_rulerLines = new List<RulerLine>();
+					}
 
 					m_resourceId = value;
 
