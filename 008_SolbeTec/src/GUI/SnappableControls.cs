@@ -113,10 +113,10 @@ public class SnappableControlsPopup : PopupWindow
             if (m_orientation == _orientation)
                 return;
 
+            SetOrientation(_orientation);
+
             // close popup
             Close(eWindowCloseReason.Cancel);
-
-            SetOrientation(_orientation);
         });
 
         return btn;
@@ -132,8 +132,7 @@ public class SnappableControlsPopup : PopupWindow
                 kvp.Value.Pressed = false;
         }
 
-        var selectedBtn = m_orientationButtons[_orientation];
-        if(selectedBtn != null)
+        if(m_orientationButtons.TryGetValue(_orientation, out var selectedBtn) && selectedBtn != null)
             selectedBtn.Pressed = true;
         
         m_orientation = _orientation;
@@ -145,11 +144,11 @@ public class SnappableControlsPopup : PopupWindow
     #region Callbacks
     private void OnResetClicked()
     {
-        Close(eWindowCloseReason.Cancel);
-
         // Reset goes through SetOrientation, so the buttons and listeners update just as for a
         // manual pick.
         SetOrientation(m_defaultOrientation);
+
+        Close(eWindowCloseReason.Cancel);
     }
     #endregion
         
