@@ -71,11 +71,11 @@ namespace SolbeTec.GUI.Themes
                 {
                     if (_isDefault)
                     {
-                        default_theme = JsonConvert.DeserializeObject<SkinTheme>(theme);
+                        default_theme = JsonConvert.DeserializeObject<SkinTheme>(theme) ?? default_theme;
                     }
                     else
                     {
-                        current_theme = JsonConvert.DeserializeObject<SkinTheme>(theme);
+                        current_theme = JsonConvert.DeserializeObject<SkinTheme>(theme) ?? current_theme;
 
                         // Renamed so a loaded current theme is not confused with the default one
                         // by name.
