@@ -136,6 +136,7 @@ namespace SolbeTec.GoTo.Drivers
 						}
 
 						criteria.LabelStyleName = labelStyle;
+						criteria.HotkeyName = key.Name;
 
 						yield return new DriverResult(this, timestamp, criteria);
 					}
@@ -264,6 +265,7 @@ namespace SolbeTec.GoTo.Drivers
 
 			public string Namespace;
             public string LabelStyleName;
+            public string HotkeyName;
 
 			public float SimilarityScore;
 			public IList<Match[]> Matches;
@@ -366,7 +368,7 @@ namespace SolbeTec.GoTo.Drivers
 			var result = (DriverResult)_searchResult;
             if (result.FuzzyResult.Name != null)
             {
-                m_recentlyUsedLookup[result.FuzzyResult.Name] = DateTime.Now;
+                m_recentlyUsedLookup[result.FuzzyResult.HotkeyName] = DateTime.Now;
                 // Opens the preferences tree at the Redefine Keys page for this result's name.
                 Command.execute("open_prefs_tree", "Redefine Keys", _searchResult.Name);
             }
