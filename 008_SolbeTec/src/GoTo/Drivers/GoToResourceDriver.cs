@@ -151,7 +151,7 @@ namespace SolbeTec.GoTo.Drivers
 					{
 						// Resources that are not recent need a query of at least the minimum
 						// length.
-						if (_query.Length < GoToManager.MIN_QUERY_LENGTH)
+						if (emptySearch || _query.Length < GoToManager.MIN_QUERY_LENGTH)
 							continue;
 
 						criteria.LabelStyleName = NormalLabelStyle;
