@@ -248,7 +248,7 @@ namespace SolbeTec.GoTo
                 {
                     foreach ( var driver in driverSet )
                     { 
-                        driver.Dispose();
+                        driver?.Dispose();
                     }
                 }
 
