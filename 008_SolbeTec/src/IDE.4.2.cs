@@ -251,7 +251,7 @@ namespace SolbeTec
 
 						try
 						{
-							mqttServer.StartAsync().Wait();
+							mqttServer.StartAsync().GetAwaiter().GetResult();
 							success = true;
 						}
 						catch (CryptographicException e)
