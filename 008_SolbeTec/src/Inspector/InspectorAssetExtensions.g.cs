@@ -231,6 +231,8 @@ namespace SolbeTec.Inspector
 	         ms_extensions.Remove(null);
 	         ms_extensions.Remove(ms_extensions.Where(_ext => _ext.GetType() == extType.AsType()).FirstOrDefault());
          }
+
+         ms_extensionCache.Clear();
       }
 
       public static IInspectorAssetExt GetExtension(Type _type)
