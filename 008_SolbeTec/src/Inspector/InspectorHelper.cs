@@ -33,6 +33,7 @@ namespace SolbeTec.Inspector
 			  if (label.Length == 0)
 			  {
 				  label += char.ToUpper(_label[i]);
+				  previousCharWasNonAlphaNumeric = false;
 				  continue;
 			  }
 
