@@ -857,8 +857,8 @@ namespace SolbeTec.Inspector
 				}
 			}
 
-			// CustomLayout takes priority. The layout name is still checked against the negative
-			// cache of the declared type's name.
+			// CustomLayout takes priority. The layout name is checked against the negative
+			// cache of layout names.
 			string layoutName = _attribute.CustomLayout ?? string.Format(LAYOUT_NAME_PROPERTY, type.Name);
 			if (!TryCreateLayout(type.Name, layoutName, out IInspectorRootGadget gadget))
 			{
@@ -911,10 +911,9 @@ namespace SolbeTec.Inspector
 
 		private static bool TryCreateLayout(string _typeName, string _layoutName, out IInspectorRootGadget _gadget)
 		{
-			// The cache is keyed by the type name, not by the layout name. Once any layout for a
-			// type name has failed, every later request for that name fails at once without asking
-			// the layout manager, even with a different layout name.
-			bool hasCheckedBefore = m_supportedTypeCheck.TryGetValue(_typeName, out bool supported);
+			// The cache is keyed by the layout name. Once a layout name has failed, every later
+			// request for that layout name fails at once without asking the layout manager.
+			bool hasCheckedBefore = m_supportedTypeCheck.TryGetValue(_layoutName, out bool supported);
 			if (hasCheckedBefore && !supported)
 			{
 				_gadget = null;
@@ -924,11 +923,10 @@ namespace SolbeTec.Inspector
 			var layout = LayoutManager.CreateLayout(_layoutName);
 			if (layout == null || layout.Count != 1 || !(layout[0] is IInspectorRootGadget))
 			{
-				// The first result for a type name is stored and never overwritten here. Only
-				// TryCreateFallbackLayout removes an entry.
+				// The first result for a layout name is stored and never overwritten here.
 				if (!hasCheckedBefore)
 				{
-					m_supportedTypeCheck[_typeName] = false;
+					m_supportedTypeCheck[_layoutName] = false;
 				}
 				_gadget = null;
 				return false;
@@ -936,7 +934,7 @@ namespace SolbeTec.Inspector
 
 			if (!hasCheckedBefore)
 			{
-				m_supportedTypeCheck[_typeName] = true;
+				m_supportedTypeCheck[_layoutName] = true;
 			}
 
 			_gadget = (IInspectorRootGadget)layout[0];
@@ -966,8 +964,9 @@ namespace SolbeTec.Inspector
 				if (provider.HasLayoutForType(_target, _type, _ismethod))
 				{
 					// try and create the passed layout (that we know exists)
-					m_supportedTypeCheck.TryRemove(_type.Name, out _);
-					if (TryCreateLayout(_type.Name, provider.GetLayout(_target, _type, _ismethod), out _gadget))
+					string fallbackLayoutName = provider.GetLayout(_target, _type, _ismethod);
+					m_supportedTypeCheck.TryRemove(fallbackLayoutName, out _);
+					if (TryCreateLayout(_type.Name, fallbackLayoutName, out _gadget))
 					{
 						break;
 					}
