@@ -32,8 +32,8 @@ namespace SolbeTec.Inspector
         return 0;
       }
 
-      // Never returns 0, even for equal priorities, so equal requests have no fixed order.
-      return Priority <= other.Priority ? 1 : -1;
+      // Higher priority sorts first; equal priorities compare as equal.
+      return other.Priority.CompareTo( Priority );
     }
 
     public void Dispose() { }
