@@ -112,7 +112,9 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
         // is the same as passing normalizedModifiers.
         if (!ContinueChord(key, modifiers))
         {
-            return new HotkeyCombo(key, normalizedModifiers, scancode);
+            return scancode != 0
+                ? new HotkeyCombo(key, normalizedModifiers, scancode)
+                : new HotkeyCombo(key, normalizedModifiers);
         }
 
         var oldCount = Keys.Count;
@@ -334,9 +336,8 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
     }
 
     /// <summary>
-    /// The hash multiplies, so key order does not change it and any zero-valued key or modifier
-    /// makes it zero; equal combos still hash equal because Equals compares modifiers only through
-    /// CompareModifiers on normalised values.
+    /// The hash combines the keys in order; modifiers are left out because Equals compares them
+    /// only through CompareModifiers, which can treat differing modifier values as equal.
     /// </summary>
     public override int GetHashCode()
     {
@@ -345,9 +346,8 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
         {
             // Multiplication wraps silently on overflow in an unchecked context, which is fine for
             // a hash.
-            hash *= Keys[i].GetHashCode();
+            hash = unchecked(hash * 31 + Keys[i].GetHashCode());
         }
-        hash *= Modifiers.GetHashCode();
         return hash;
     }
     
