@@ -41,7 +41,7 @@ namespace SolbeTec.KeyboardShortcuts
 
         // Function
         public const string OpenManual = "Open Manual";
-        public const string GoToDefinition = "Open Manual";
+        public const string GoToDefinition = "Go To Definition";
         public const string PreviewDefinition = "Preview Definition";
 
         public const string ForceDockExpansion = "Force Dock Expansion";
