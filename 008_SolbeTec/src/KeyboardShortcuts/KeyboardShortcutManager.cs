@@ -303,9 +303,15 @@ public static class KeyboardShortcutManager
 
             SaveRemappedHotkeysToFile();
         }
-        else if (TextEditorManager.ConvertedUserSnippetHotkeys.Any())
+        else
         {
-            SaveRemappedHotkeysToFile();
+            // No remaps file for this user, so the previous user's remaps must not carry over.
+            RemapCollection = new RemapCollection(Array.Empty<Remap>());
+
+            if (TextEditorManager.ConvertedUserSnippetHotkeys.Any())
+            {
+                SaveRemappedHotkeysToFile();
+            }
         }
     }
 
