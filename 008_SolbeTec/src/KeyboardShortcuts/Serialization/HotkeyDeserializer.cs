@@ -217,15 +217,26 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 					continue;
 				}
 
-				// Description, Location, IsUnlisted and Localisation are read outside any try, so
-				// a wrongly typed value there throws out of the whole load rather than skipping
-				// the entry.
-				string description = GetOptionalStringProperty(value, "Description");
-				IReadOnlyList<string> location = GetOptionalStringOrStringArrayProperty(value, "Location");
+				// Description, Location, IsUnlisted and Localisation are read inside a try, so a
+				// wrongly typed value there skips the entry rather than failing the whole load.
+				string description;
+				IReadOnlyList<string> location;
+				bool isUnlisted;
+				string localisation;
+				try
+				{
+					description = GetOptionalStringProperty(value, "Description");
+					location = GetOptionalStringOrStringArrayProperty(value, "Location");
 
-				bool isUnlisted = GetOptionalBoolProperty(value, "IsUnlisted");
+					isUnlisted = GetOptionalBoolProperty(value, "IsUnlisted");
 
-				string localisation = GetOptionalStringProperty(value, "Localisation");
+					localisation = GetOptionalStringProperty(value, "Localisation");
+				}
+				catch (Exception ex)
+				{
+					exceptions.Add(ex);
+					continue;
+				}
 
 				IReadOnlyList<HotkeyData.HotkeyCombo> combo = null;
 
@@ -306,8 +317,8 @@ namespace SolbeTec.KeyboardShortcuts.Serialization
 		private HotkeyKeyPress? ConvertJsonStringToKeyPress(IReadOnlyList<string> keyStrings, string modifierString, string file)
 		{
 			// Only the first key is used; extra keys in a "Keys" array are ignored. An empty array
-			// throws here.
-			var firstKey = keyStrings.First();
+			// fails to convert and drops the key press.
+			var firstKey = keyStrings.FirstOrDefault();
 			var keyConversionResult = ConvertKeyJsonToKey(firstKey, file);
 			var modifierConversionResult = ConvertModifierJsonToKeyModifier(modifierString, file);
 			if (!keyConversionResult.HasValue || !modifierConversionResult.HasValue)
