@@ -159,6 +159,7 @@ namespace SolbeTec.MVC
             // Listeners are told about every non-empty path, including ones about to be marked
             // Unavailable.
             m_OnAdd.Throw(new object[] { _resource, _script });
+            m_allCodeResources[_script] = _resource;
 
             //Some code strings will not have associated files until a certain event has occurred (creating a new room, instance, etc)
             //So we set any unavailable code files to only be accessible for when the corresponding controller is created.
@@ -166,9 +167,8 @@ namespace SolbeTec.MVC
             {
                 if (string.IsNullOrEmpty((_resource as GMRInstance_Controller).creationCodeFile))
                 {
-                    // No resource is recorded for an Unavailable path, so a later change event
-                    // that reads it looks up m_allCodeResources[_script] and throws unless the
-                    // path has since been registered again.
+                    // The resource is recorded above, so a later change event that reads an
+                    // Unavailable path can announce it through OnAdd.
                     m_allCodeFiles[_script] = Unavailable;
                     return;
                 }
@@ -354,9 +354,11 @@ namespace SolbeTec.MVC
         private static void MomentSetDeleted(GMMoment_Controller _moment, GMTimeline_Controller _owner)
         {
             var filename = ResourceManager.GetTimelineCodePath(_owner.id, _moment.moment);
-            // Listeners are notified, but the path stays in m_allCodeFiles, so the ContainsKey
-            // checks in TimelineSetChanged will skip it later.
+            // Listeners are notified and the path is dropped, so TimelineSetChanged can register
+            // a moment added at the same time later.
             m_OnDelete.Throw(new object[] { filename });
+            m_allCodeFiles.Remove(filename);
+            m_allCodeResources.Remove(filename);
         }
 
         private static void InstanceSetChanged(object _sender, string _property)
