@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -525,7 +526,7 @@ namespace SolbeTec.MVC.ResourceManagement
                 }
                 else
                 {
-                    valstring=obj.ToString();
+                    valstring=(obj is float || obj is double) ? ((IFormattable)obj).ToString(null, CultureInfo.InvariantCulture) : obj.ToString();
                 }
                 // Checked against the declared type. ToLower turns True into true for JSON.
                 if (type == typeof(int) || type == typeof(long) || type == typeof(bool) || type == typeof(float) || type == typeof(double))
