@@ -108,10 +108,10 @@ namespace SolbeTec.MVC
 				{
 					comment = Language.GetString("ObjectEditor_DefaultCodeComment");
 				}
-				// The separators are literal backslash sequences, not control characters, so a
+				// The separators are literal backslash sequences as well as control characters, so a
 				// stored comment written as "a\nb" splits into two lines; empty pieces are
 				// dropped, so blank lines in the comment are lost.
-				var commentlines = comment.Split(new string[] { "\\r\\n", "\\r", "\\n" }, StringSplitOptions.RemoveEmptyEntries);
+				var commentlines = comment.Split(new string[] { "\\r\\n", "\\r", "\\n", "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
 				foreach (string line in commentlines)
 				{
