@@ -40,14 +40,14 @@ namespace SolbeTec.MVC
 				DocumentRef document = DocumentRef.Get(file);
 				if ((document != null) && (document.DocumentContent != null))
 				{
-					deletedfiles.Add(file, document.DocumentContent);
+					deletedfiles[file] = document.DocumentContent;
 
 					//	Check for Associated Files
 					foreach (KeyValuePair<string, object> association in DnDManager.GetSaveRequests(file))
 					{
-						// Add throws when the same path appears twice, for example when two files
-						// list the same associated file.
-						deletedfiles.Add(association.Key, association.Value);
+						// The same path can appear twice, for example when two files list the
+						// same associated file, so the entry is overwritten rather than added.
+						deletedfiles[association.Key] = association.Value;
 					}
 				}
 				else
@@ -60,7 +60,7 @@ namespace SolbeTec.MVC
 					var associations = DnDManager.GetAssociatedFiles(file, null);
 					foreach (string extrafile in associations.Keys)
 					{
-						FileSystem.ReadBinary(extrafile, (_result, _userData) => deletedfiles.Add(extrafile, (byte[])_result), null).wait();
+						FileSystem.ReadBinary(extrafile, (_result, _userData) => deletedfiles[extrafile] = (byte[])_result, null).wait();
 					}
 				}
 			}
