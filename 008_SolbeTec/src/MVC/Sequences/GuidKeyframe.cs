@@ -25,7 +25,7 @@ namespace SolbeTec.MVC.Sequences
 
 		public IKeyframeData Clone()
 		{
-			return new GuidKeyframe(Guid);
+			return (IKeyframeData)MemberwiseClone();
 		}
 
 		public IList<Guid> GetEmbeddedResourceIds()
