@@ -35,7 +35,7 @@ namespace SolbeTec.MVC.Sequences
             while (mid != low)
 			{
 				//Determine lengths of each keyframe - stretch overhangs
-                float midlength = _keys[mid].Stretch ? ( mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid+1].Key ) : _keys[mid].Length;
+                float midlength = _keys[mid].Stretch ? ( mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid+1].Key - _keys[mid].Key ) : _keys[mid].Length;
 
                 //Check this keyframe
 				if (_keys[mid].Key <= _key && _keys[mid].Key + midlength > _key)
@@ -56,7 +56,7 @@ namespace SolbeTec.MVC.Sequences
 			}
             
             //Read this one last, as it may be the only one
-			float lastmidlength = _keys[mid].Stretch ? ( mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid+1].Key ) : _keys[mid].Length;
+			float lastmidlength = _keys[mid].Stretch ? ( mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid+1].Key - _keys[mid].Key ) : _keys[mid].Length;
 			// With one keyframe the loop never runs, so this test is the only check made.
 			if (_keys[mid].Key <= _key && _keys[mid].Key + lastmidlength > _key)
 			{
@@ -85,7 +85,7 @@ namespace SolbeTec.MVC.Sequences
             while (mid != low)
             {
                 //Determine lengths of each keyframe - stretch overhangs
-                float midlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key) : _keys[mid].Length;
+                float midlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key - _keys[mid].Key) : _keys[mid].Length;
 
                 //Check this keyframe
                 if (_keys[mid].Key <= _key && _keys[mid].Key + midlength > _key)
@@ -106,7 +106,7 @@ namespace SolbeTec.MVC.Sequences
             }
 
             //Read this one last, as it may be the only one
-            float lastmidlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key) : _keys[mid].Length;
+            float lastmidlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key - _keys[mid].Key) : _keys[mid].Length;
             if (_keys[mid].Key <= _key && _keys[mid].Key + lastmidlength > _key)
             {
                 return _keys[mid];
@@ -134,7 +134,7 @@ namespace SolbeTec.MVC.Sequences
             while (mid != low)
             {
                 //Determine lengths of each keyframe - stretch overhangs
-                float midlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key) : _keys[mid].Length;
+                float midlength = _keys[mid].Stretch ? (mid + 1 >= _keys.Count ? float.MaxValue : _keys[mid + 1].Key - _keys[mid].Key) : _keys[mid].Length;
 
                 //Check this keyframe
                 if (_keys[mid].Key <= _key && _keys[mid].Key + midlength > _key)
@@ -461,8 +461,8 @@ namespace SolbeTec.MVC.Sequences
 			}
 
 			
-			// Keys of length 0.25 that are not stretch keys are not split.
-			if (keyframe.Length == 0.25f && !keyframe.Stretch)
+			// Keys that are not stretch keys are not split when of length 0.25 or at their start.
+			if ((keyframe.Length == 0.25f || keyframe.Key == _key) && !keyframe.Stretch)
 			{
 				return null;
 			}
