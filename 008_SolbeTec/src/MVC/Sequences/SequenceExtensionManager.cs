@@ -25,11 +25,12 @@ namespace SolbeTec.MVC.Sequences
         public static void Initialise()
         {
             long cid = 0;
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
             cid = Command.add(() =>
             {
                 // Scans only the assembly that calls Initialise for ISequenceExtension classes.
                 // Each one needs a public parameterless constructor for Activator.
-                IList<TypeInfo> moduleTypes = Assembly.GetCallingAssembly().DefinedTypes.Where(t => t != null && t.IsClass && typeof(ISequenceExtension).IsAssignableFrom(t)).ToList();
+                IList<TypeInfo> moduleTypes = callingAssembly.DefinedTypes.Where(t => t != null && t.IsClass && typeof(ISequenceExtension).IsAssignableFrom(t)).ToList();
                 foreach (TypeInfo extension in moduleTypes)
                 {
                     if (ms_extensions == null)
