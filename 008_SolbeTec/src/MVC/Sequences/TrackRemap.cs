@@ -120,11 +120,12 @@ namespace SolbeTec.MVC.Sequences
                 return;
             }
             SrcMap srcMap=new SrcMap(source, srcchannel);
-            // Remove drops only the first equal entry, undoing one append from RemapTrack.
-            sources.Remove(srcMap);
 
             // this better not be empty
-            var remaps=Mappings[srcMap];
+            if (!Mappings.TryGetValue(srcMap, out var remaps))
+            {
+                return;
+            }
 
             // Only the first entry matching both dest and channel is removed; with no match the
             // list is unchanged.
@@ -132,6 +133,8 @@ namespace SolbeTec.MVC.Sequences
             {
                 if (remaps[n].channel==channel && remaps[n].dest==dest)
                 {
+                    // Remove drops only the first equal entry, undoing one append from RemapTrack.
+                    sources.Remove(srcMap);
                     remaps.RemoveAt(n);
                     return;
                 }
