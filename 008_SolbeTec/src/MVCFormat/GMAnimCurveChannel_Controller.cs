@@ -108,8 +108,8 @@ using SolbeTec.Core.Utils;
 						var new_points = new List<GMCurvePoint_Model> (value.Count);
 						foreach (var newModel in value)
 						{
-							// Throws if the model currently has no points list.
-							GMCurvePoint_Model oldModel = objectModel.points.Find(_model => _model.id == newModel.model.id);
+							// Yields null if the model currently has no points list.
+							GMCurvePoint_Model oldModel = objectModel.points?.Find(_model => _model.id == newModel.model.id);
 							// The lookup uses the incoming id before line 1575 replaces it.
 							if (oldModel != null && !newModel.model.OwnsSubMVCModel())
 							{
