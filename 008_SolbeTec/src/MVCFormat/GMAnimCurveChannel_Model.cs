@@ -219,9 +219,9 @@ using System.Linq;
 					var new_points = new List<GMCurvePoint_Model> (_model.m_points.Count);
 					foreach (GMCurvePoint_Model newModel in _model.m_points)
 					{
-						// Assumes m_points is not null here. If it is null while the source has
-						// points, Find throws a NullReferenceException.
-						GMCurvePoint_Model oldModel = m_points.Find(_model => _model.id == newModel.id);
+						// When m_points is null there is no existing point to match, so the incoming
+						// point is taken.
+						GMCurvePoint_Model oldModel = m_points?.Find(_model => _model.id == newModel.id);
 						if (oldModel != null)
 						{
 							oldModel.OverwriteWithModel(newModel, _changeList);
