@@ -129,9 +129,8 @@ public class GMAudioEmitter_Model : GMResource_Model
 		if (m_sounds != null)
 		{
 			List<GMSound_Model>	tempCloneList = new List<GMSound_Model>(m_sounds);
-			// Assumes no null entries; a null sound in the source list would throw here, unlike
-			// the other loops that skip nulls.
-			for(int i = 0; i < tempCloneList.Count; ++i) m_sounds[i] = m_sounds[i].Clone();
+			// Null entries are kept as they are, like the other loops that skip nulls.
+			for(int i = 0; i < tempCloneList.Count; ++i) if (m_sounds[i] != null) m_sounds[i] = m_sounds[i].Clone();
 		}
 
 		// Callers pass false during bulk copies to suppress the change notification.
