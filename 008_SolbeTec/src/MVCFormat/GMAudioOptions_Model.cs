@@ -130,7 +130,7 @@ public class GMAudioOptions_Model : GMOptionsBase_Model
 			List<GMAudioGroup_Model>	tempCloneList = new List<GMAudioGroup_Model>(m_audioGroups);
 			// Each clone goes through the cloning constructor, so the new groups are added to the
 			// resource manager only when finalised.
-			for(int i = 0; i < tempCloneList.Count; ++i) m_audioGroups[i] = m_audioGroups[i].Clone();
+			for(int i = 0; i < tempCloneList.Count; ++i) if (m_audioGroups[i] != null) m_audioGroups[i] = m_audioGroups[i].Clone();
 		}
 
 		if (_sendEvents) Throw_OnChange("audioGroups");
