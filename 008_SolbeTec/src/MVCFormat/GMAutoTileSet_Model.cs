@@ -102,12 +102,13 @@ namespace SolbeTec.MVCFormat
 		private bool m_closed_edge = false;
 
 		/// <summary>
-		/// The _ownertileset argument is not used, so no owner is recorded.
+		/// The owner is looked up by the id of _ownertileset and recorded.
 		/// </summary>
 		public GMAutoTileSet_Model(GMTileSet_View _ownertileset) : base()
 		{
 			m_modelName = "GMAutoTileSet";
 			m_mvcversion = LatestMVCVersion;
+			m_ownerTileSet = (_ownertileset == null) ? (null) : (IDE.ms_ModelManager.FindObject<GMTileSet_Model>(_ownertileset.id));
 		}
 		public GMAutoTileSet_Model(Guid _id, ModelManager _pModelManager, GMTileSet_View _ownertileset) : base(_id, _pModelManager)
 		{
