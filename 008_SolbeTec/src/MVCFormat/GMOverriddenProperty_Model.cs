@@ -212,9 +212,8 @@ namespace SolbeTec.MVCFormat
 			ChangedEventCallback changedProperty = (_sender, _property) =>
 			{
 				if (_property != "propertyId") return;
-				// When the id points to no model, the lookup result is used without a null check
-				// and throws.
-				GMObjectProperty_View newView = m_propertyId == Guid.Empty ? null : IDE.ms_ModelManager.FindObject<GMObjectProperty_Model>(m_propertyId).view;
+				// When the id points to no model, the link is cleared.
+				GMObjectProperty_View newView = m_propertyId == Guid.Empty ? null : IDE.ms_ModelManager.FindObject<GMObjectProperty_Model>(m_propertyId)?.view;
 				if (newView != propertyView)
 					propertyView = newView;
 			};
