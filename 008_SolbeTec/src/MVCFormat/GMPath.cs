@@ -309,7 +309,7 @@ namespace SolbeTec.MVCFormat
 					List<GMPathPoint_Model> newModelList = new List<GMPathPoint_Model>(this.m_points);
 					for(int i = 0; i< newModelList.Count; ++i)
 					{
-						m_points[i] = m_points[i].Clone();
+						m_points[i] = m_points[i] == null ? null : m_points[i].Clone();
 					}
 				}
 				// Raised whenever events are on, even if the copied points equal the old ones.
