@@ -555,7 +555,17 @@ public class GMRBackgroundLayer_Model : GMRLayer_Model
             // view is at hand.
             if (m_spriteView != parentLayer.spriteView)
             {
+                if (m_spriteView != null)
+                {
+                    m_spriteView.OnChange -= SpriteViewChanged;
+                    m_spriteView.OnDelete -= spriteViewDeleted;
+                }
                 m_spriteView = parentLayer.spriteView;
+                if (m_spriteView != null)
+                {
+                    m_spriteView.OnChange += SpriteViewChanged;
+                    m_spriteView.OnDelete += spriteViewDeleted;
+                }
                 if (_sendEvents)
                 {
                     Throw_OnChange(nameof(spriteView));
@@ -790,8 +800,8 @@ public class GMRBackgroundLayer_Model : GMRLayer_Model
             m_spriteView.OnDelete += spriteViewDeleted;
         }
 
-        // LinkProperties is called here only when m_loaded is false, so the sync handler is not
-        // registered twice on a model that already has it.
+        // LinkProperties is called here only when m_loaded is false; it registers the sync handler
+        // only once, so a model that already has it from its constructor does not get it twice.
         if (!m_loaded)
         {
             LinkProperties();
@@ -801,8 +811,11 @@ public class GMRBackgroundLayer_Model : GMRLayer_Model
         base.Finalise();
     }
 
+    private bool m_linked;
     private void LinkProperties()
     {
+        if (m_linked) return;
+        m_linked = true;
         // Keeps spriteId and spriteView in step: a new id is resolved to its sprite view, and a
         // new view writes back its id. Each side checks for inequality first, so the two handlers
         // do not keep re-triggering each other. Nothing is synced while inheriting, since the
