@@ -332,11 +332,21 @@ namespace SolbeTec.MVCFormat
             base.CopyParent(_sendEvents);
             if (parentItem != null && inheritItemSettings)
             {
-				// The sprite view is only swapped here, without moving its OnChange and OnDelete
-				// handlers to the new view.
+				// The sprite view is swapped here, moving its OnChange and OnDelete handlers to the
+				// new view.
 				if (m_sprView != parentItem.sprView)
 				{
+					if (m_sprView != null)
+					{
+						m_sprView.OnChange -= sprViewChanged;
+						m_sprView.OnDelete -= sprViewDeleted;
+					}
 					m_sprView = parentItem.sprView;
+					if (m_sprView != null)
+					{
+						m_sprView.OnChange += sprViewChanged;
+						m_sprView.OnDelete += sprViewDeleted;
+					}
 					if (_sendEvents)
 						Throw_OnChange("sprView");
 				}
