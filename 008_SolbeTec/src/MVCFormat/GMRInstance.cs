@@ -406,7 +406,7 @@ namespace SolbeTec.MVCFormat
     }
     public String InstanceCreationCode(String _config = null)
     {
-        return objectModel.InstanceCreationCode(null);
+        return objectModel.InstanceCreationCode(_config);
     }
     
 /** CUSTOM CODE - End **/
@@ -610,7 +610,7 @@ namespace SolbeTec.MVCFormat
  
     public String InstanceCreationCode(String _config = null)
     {
-        return objectModel.InstanceCreationCode(null);
+        return objectModel.InstanceCreationCode(_config);
     }
     
 /** CUSTOM CODE - End **/
