@@ -333,6 +333,10 @@ namespace SolbeTec.MVCFormat
 
             m_mvcversion = LatestMVCVersion;
 
+            m_ownerRoom = _ownerRoom != null
+                ? IDE.ms_ModelManager.FindObject<GMRoom_Model>(_ownerRoom.id)
+                : null;
+
             ResourceManager.RegisterRoomItem(this);
 
             OnRestore += Item_Restored;
@@ -344,8 +348,8 @@ namespace SolbeTec.MVCFormat
 
             m_mvcversion = LatestMVCVersion;
 
-            // Only this constructor resolves the owner room; the others leave it null, which
-            // DeleteItem and RootParentItemInfo then rely on being set.
+            // This and the single-argument constructor resolve the owner room; the clone
+            // constructor leaves it null, which DeleteItem and RootParentItemInfo then rely on being set.
             m_ownerRoom = _ownerRoom != null
                 ? ModelManager.FindObject<GMRoom_Model>(_ownerRoom.id)
                 : null;
