@@ -90,7 +90,17 @@ namespace SolbeTec.MVCFormat
 						// rather than values.
 						if (ReferenceEquals(this.m_Path,this.parentLayer.Path) == false)
 					{
+						if (this.m_Path != null)
+						{
+							this.m_Path.OnChange -= Layer_PathChanged;
+							this.m_Path.OnDelete -= PathDeleted;
+						}
 						this.m_Path = this.parentLayer.Path;
+						if (this.m_Path != null)
+						{
+							this.m_Path.OnChange += Layer_PathChanged;
+							this.m_Path.OnDelete += PathDeleted;
+						}
 						if (_sendEvents)
 							Throw_OnChange("Path");
 					}
