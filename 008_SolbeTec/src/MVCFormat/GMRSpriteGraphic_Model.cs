@@ -478,13 +478,21 @@ namespace SolbeTec.MVCFormat
     {
       base.CopyParent(_sendEvents);
       // Copies the parent's resolved values into the local fields so they hold the parent's
-      // settings if inheritance is later turned off; sprView is copied without moving the event
-      // handlers.
+      // settings if inheritance is later turned off; sprView is copied with the event handlers
+      // moved to the new sprite.
       if (parentItem != null && inheritItemSettings)
       {
         if (m_sprView != parentItem.sprView)
         {
+          if (m_sprView != null) {
+            m_sprView.OnChange -= new MVC.ChangedEventCallback(SprViewChanged);
+            m_sprView.OnDelete -= new MVC.DeleteEventCallback(sprViewDeleted);
+          }
           m_sprView = parentItem.sprView;
+          if (m_sprView != null) {
+            m_sprView.OnChange += new MVC.ChangedEventCallback(SprViewChanged);
+            m_sprView.OnDelete += new MVC.DeleteEventCallback(sprViewDeleted);
+          }
           if (_sendEvents)
           {
             Throw_OnChange("sprView");
@@ -806,10 +814,10 @@ namespace SolbeTec.MVCFormat
         scaleY = ctrl.scaleY;
         rotation = ctrl.rotation;
         headPosition = ctrl.headPosition;
-        animationFPS = ctrl.animationFPS;
-        // Set after animationFPS; turning on the user flag then copies the sprite's speed over the
-        // value just assigned, whereas setting the flag first would keep the copied FPS.
+        // Set before animationFPS; turning on the user flag copies the sprite's speed, which the
+        // copied FPS then replaces.
         userdefined_animFPS = ctrl.userdefined_animFPS;
+        animationFPS = ctrl.animationFPS;
         // Builds a new Colour from the source value instead of assigning the source's colour
         // directly.
         colour = new Colour(ctrl.colour);
