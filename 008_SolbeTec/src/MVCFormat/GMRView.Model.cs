@@ -301,8 +301,8 @@ namespace SolbeTec.MVCFormat
     private void objViewDeleted(object _sender)
     {
       // A deleted object is cleared through the setter, which also clears objId through the link
-      // made in LinkProperties.
-      objView = null;
+      // made in LinkProperties. While inheriting, the parent's value is used instead.
+      if (!inherit) objView = null;
     }
 
     [DataMember]
@@ -321,6 +321,7 @@ namespace SolbeTec.MVCFormat
     {
       m_modelName = "GMRView";
       m_mvcversion = LatestMVCVersion;
+      m_ownerRoom = IDE.ms_ModelManager.FindObject<GMRoom_Model>(_ownerRoom.id);
       // New views start with region and port both covering the whole room, so a 1024x768 room
       // gives wview = wport = 1024 and hview = hport = 768. Each assignment goes through the
       // property setter and so raises OnChange.
@@ -342,10 +343,13 @@ namespace SolbeTec.MVCFormat
       // The owner is resolved to its model through the model manager by the room view's id. A null
       // room leaves the owner null.
       m_ownerRoom = _ownerRoom != null ? ModelManager.FindObject<GMRoom_Model>(_ownerRoom.id) : null;
-      // The size defaults to the owner room's size here as well. Like the other constructor, this
-      // relies on m_ownerRoom being set by this point.
-      wview = wport = m_ownerRoom.roomSettings.Width;
-      hview = hport = m_ownerRoom.roomSettings.Height;
+      // The size defaults to the owner room's size here as well. Without an owner room the default
+      // sizes are kept.
+      if (m_ownerRoom != null)
+      {
+        wview = wport = m_ownerRoom.roomSettings.Width;
+        hview = hport = m_ownerRoom.roomSettings.Height;
+      }
       LinkProperties();
     }
     /// <summary>
@@ -359,6 +363,7 @@ namespace SolbeTec.MVCFormat
       : base(_id, _pModelManager, _cloneModel) 
     {
       m_modelName = "GMRView";
+      LinkProperties();
     }
 
     /// <summary>
@@ -423,7 +428,13 @@ namespace SolbeTec.MVCFormat
         if (m_vspeed != parentView.vspeed) { m_vspeed = parentView.vspeed; if (_sendEvents) Throw_OnChange("vspeed"); }
         // The followed object view is copied alongside its id, so the OnChange link does not need
         // to resolve it.
-        if (m_objView != parentView.objView) { m_objView = parentView.objView; if (_sendEvents) Throw_OnChange("objView"); }
+        if (m_objView != parentView.objView)
+        {
+          if (m_objView != null) { m_objView.OnChange -= objViewChanged; m_objView.OnDelete -= objViewDeleted; }
+          m_objView = parentView.objView;
+          if (m_objView != null) { m_objView.OnChange += objViewChanged; m_objView.OnDelete += objViewDeleted; }
+          if (_sendEvents) Throw_OnChange("objView");
+        }
         if (m_objId != parentView.objId) { m_objId = parentView.objId; if (_sendEvents) Throw_OnChange("objId"); }
       }
     }
@@ -527,14 +538,17 @@ namespace SolbeTec.MVCFormat
       // objView also brings objId back in line through the OnChange link.
       objView = ResourceManager.RetrieveResourceView<GMObject_View>(m_objId);
 
-      // Models that were not loaded get their link handler here. The constructors that create new
-      // models already add it.
+      // Models that were loaded get their link handler here. The constructors that create new
+      // models already add it, and LinkProperties adds it only once.
       if (!m_loaded) LinkProperties();
       base.Finalise();
     }
 
+    private bool m_linked;
     private void LinkProperties()
     {
+      if (m_linked) return;
+      m_linked = true;
       // Keeps objId and objView in step. Setting one raises OnChange, which sets the other. The
       // inequality checks end the echo after one round instead of looping. The link only runs
       // while not inheriting, because CopyParent copies both values itself.
