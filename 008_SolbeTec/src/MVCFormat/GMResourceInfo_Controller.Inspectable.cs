@@ -29,7 +29,7 @@ namespace SolbeTec.MVCFormat
         #region Controllers
         /// <summary>
         /// Setter stores the model looked up by the given id, not the passed object itself; a null
-        /// value throws here since value.id is read unguarded, and while the model is locked any
+        /// value clears the reference, and while the model is locked any
         /// value is ignored.
         /// </summary>
         [Inspectable("resource", "Inspector_Tooltip_resource", 525, IsLocalised = false)]
@@ -37,7 +37,7 @@ namespace SolbeTec.MVCFormat
         {
             // Returns the referenced model's controller, or null when no resource is set.
             get { return objectModel.resource == null ? null : objectModel.resource.controller; }
-            set { if (!objectModel.locked) objectModel.resource = m_pObject.ModelManager.FindObject<ModelBase>(value.id); }
+            set { if (!objectModel.locked) objectModel.resource = value == null ? null : m_pObject.ModelManager.FindObject<ModelBase>(value.id); }
         }
         #endregion
 
