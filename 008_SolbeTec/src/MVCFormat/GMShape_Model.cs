@@ -610,14 +610,13 @@ namespace SolbeTec.MVCFormat
                                         for (int k = 0; k < obj2.lines.Count; k++)
                                         {
                                             ipoint l = obj2.lines[k];
-                                            // Line pairs index into points. Offsetting by
-                                            // orignumpoints - 1 instead of orignumpoints makes the
-                                            // appended lines start at the old last point. For
-                                            // example, with 5 existing points, obj2's segment
-                                            // (0,1) becomes (4,5), which bridges from the old end
-                                            // point into the appended points.
-                                            l.x += orignumpoints - 1;
-                                            l.y += orignumpoints - 1;
+                                            // Line pairs index into points. They are offset by
+                                            // orignumpoints because obj2's points are appended
+                                            // after all of obj's points. For example, with 5
+                                            // existing points, obj2's segment (0,1) becomes
+                                            // (5,6).
+                                            l.x += orignumpoints;
+                                            l.y += orignumpoints;
                                             lines.Add(l);
                                         }
                                         // Triangle indices are shifted by the full count because
@@ -733,11 +732,12 @@ namespace SolbeTec.MVCFormat
                                         for (int k = 0; k < sh2.lines.Count; k++)
                                         {
                                             ipoint l = sh2.lines[k];
-                                            // Same offset rule as in MergeSimilarSubShapes. sh2's
-                                            // first point duplicates sh's last point, so its
-                                            // segments are shifted to begin at that shared point.
-                                            l.x += orignumpoints - 1;
-                                            l.y += orignumpoints - 1;
+                                            // Same offset rule as in MergeSimilarSubShapes. All of
+                                            // sh2's points, including its first point that
+                                            // duplicates sh's last point, are appended, so its
+                                            // segments are shifted past all of sh's points.
+                                            l.x += orignumpoints;
+                                            l.y += orignumpoints;
                                             lines.Add(l);
                                         }
                                         sh.lines = lines;
@@ -993,7 +993,7 @@ namespace SolbeTec.MVCFormat
                     {
                         for (int i = 0; i < shapes.Count; i++)
                         {
-                            List<ipoint> plist = shapes[i].linePoints;
+                            foreach (List<ipoint> plist in new[] { shapes[i].linePoints, shapes[i].points })
                             if (plist != null)
                             {
                                 for (int k = 0; k < plist.Count; k++)
