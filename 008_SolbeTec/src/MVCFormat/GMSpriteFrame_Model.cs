@@ -453,9 +453,9 @@ namespace SolbeTec.MVCFormat
 
         public override void Finalise()
         {
-            // With the || this condition holds for any non-null version, so images are converted
-            // with UpgradeToBitmap on every Finalise, not only for versions below "1.1".
-            if (m_mvcversion != null || m_mvcversion < "1.1")
+            // Images are converted with UpgradeToBitmap only when a non-null version is below
+            // "1.1".
+            if (m_mvcversion != null && m_mvcversion < "1.1")
             {
                 if (images != null)
                 {
