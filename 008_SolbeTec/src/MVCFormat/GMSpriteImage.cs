@@ -273,10 +273,9 @@ namespace SolbeTec.MVCFormat
 
     public void SelfDisposed(object _sender)
     {
-      // Throws when the frame id no longer resolves, because the result is used without a null
-      // check.
+      // Skips the frame cleanup when the frame id no longer resolves.
       GMSpriteFrame_Model objectModel = SolbeTec.IDE.ms_ModelManager.FindObject<GMSpriteFrame_Model>(m_FrameId);
-      if (objectModel.images.Contains(this))
+      if (objectModel != null && objectModel.images.Contains(this))
       {
         // The list is reassigned through the setter so the frame's change handling runs.
         List<GMSpriteImage_Model> images = objectModel.images;
