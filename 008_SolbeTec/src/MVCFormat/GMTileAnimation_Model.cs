@@ -222,9 +222,10 @@ public override List<ModelBase> AllSubMVCModels()
 		///</returns>
 		public int GetFrameCount()
 		{
-			// This reads the field, not the frames property, so it ignores configuration overrides
-			// and throws if frames was set to null.
-			return m_frames.Count;
+			// This reads the frames property, so configuration overrides apply, and a null list
+			// counts as no frames.
+			List<uint> _frames = frames;
+			return (_frames != null) ? (_frames.Count) : (0);
 		}
 		#endregion
 	}
