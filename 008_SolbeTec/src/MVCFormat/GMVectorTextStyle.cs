@@ -160,7 +160,7 @@ namespace SolbeTec.MVCFormat
 		            // into m_glyphs by index is allowed because the list length never changes.
 		            for (Int32 i = 0; i < listCopy.Count; i++)
 		            {
-		                m_glyphs[i] = m_glyphs[i].Clone();
+		                m_glyphs[i] = m_glyphs[i] != null ? m_glyphs[i].Clone() : null;
 		            }
 		        }
 		        // Unlike fontId and bgra, glyphs are always replaced, so a change event goes out
