@@ -304,7 +304,7 @@ namespace SolbeTec.MVCFormat
                     List<GMVectorTextStyle_Model> copies = new List<GMVectorTextStyle_Model>(m_styles);
                     for (int i = 0; i < copies.Count; ++i)
                     {
-                        m_styles[i] = m_styles[i].Clone();
+                        if (m_styles[i] != null) m_styles[i] = m_styles[i].Clone();
                     }
                 }
                 // Unlike the scalar fields, the styles event is raised on every copy with events
