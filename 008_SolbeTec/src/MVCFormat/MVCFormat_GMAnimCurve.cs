@@ -393,7 +393,14 @@ public class GMAnimCurve_Model : GMResource_Model
         if (_sendEvents) Throw_OnChange("description");
       }
       // The list is copied and each channel cloned, so the copy never shares channel models with
-      // the source. No ChannelChanged handlers are attached to the cloned channels here.
+      // the source. The previous channels stop relaying and the cloned channels relay instead.
+      if (m_channels != null)
+      {
+        for (var i = 0; i < m_channels.Count; i++)
+        {
+          m_channels[i].OnChange -= ChannelChanged;
+        }
+      }
       m_channels = (copyModel.m_channels != null) ? new List <GMAnimCurveChannel_Model>(copyModel.m_channels) : null;
       if (m_channels != null)
       {
@@ -401,6 +408,7 @@ public class GMAnimCurve_Model : GMResource_Model
         for (int i = 0; i < localCopy.Count; i++)
         {
           m_channels[i] = m_channels[i].Clone();
+          m_channels[i].OnChange += ChannelChanged;
         }
       }
       // "channels" is always reported when events are on, even if the content is unchanged,
@@ -430,6 +438,13 @@ public class GMAnimCurve_Model : GMResource_Model
         m_description = copyModel.m_description;
         _changeList.Add(new ModelPropertyChange(this, "description"));
       }
+      if (m_channels != null)
+      {
+        for (var i = 0; i < m_channels.Count; i++)
+        {
+          m_channels[i].OnChange -= ChannelChanged;
+        }
+      }
       if (copyModel.m_channels == null)
       {
         m_channels = null;
@@ -441,8 +456,8 @@ public class GMAnimCurve_Model : GMResource_Model
         {
           // Channels are matched by id: a surviving channel is overwritten in place, keeping its
           // identity and handlers, while a channel not yet present is taken from the source model
-          // as is. This assumes m_channels is non-null when the source has channels.
-          GMAnimCurveChannel_Model oldModel = m_channels.Find(_model => _model.id == newModel.id);
+          // as is. A null m_channels means every source channel is taken as is.
+          GMAnimCurveChannel_Model oldModel = m_channels?.Find(_model => _model.id == newModel.id);
           if (oldModel != null) 
           {
             oldModel.OverwriteWithModel(newModel, _changeList);
@@ -454,6 +469,10 @@ public class GMAnimCurve_Model : GMResource_Model
           }
         }
         m_channels = newList;
+        for (var i = 0; i < m_channels.Count; i++)
+        {
+          m_channels[i].OnChange += ChannelChanged;
+        }
       }
       // Always reported, since the list is rebuilt without comparing its contents.
       _changeList.Add(new ModelPropertyChange(this, "channels"));
