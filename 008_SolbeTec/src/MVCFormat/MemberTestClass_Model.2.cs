@@ -127,8 +127,9 @@ namespace SolbeTec.MVCFormat
 					// Truncated square root: setting 10 stores root 3, so z2 reads 9 and halfZ
 					// 1.5. A negative value gives NaN, and its int cast is not a usable root.
 					m_rootZ = (int)Math.Sqrt(value);
-					// Only z2 is announced, though halfZ changes too.
+					// halfZ shares the root, so it is announced with z2.
 					Throw_OnChange("z2");
+					Throw_OnChange("halfZ");
 				}
 			}
 		}
@@ -145,6 +146,7 @@ namespace SolbeTec.MVCFormat
 				{
 					// Truncated: setting 1.7 stores root 3, so halfZ reads 1.5 and z2 9.
 					m_rootZ = (int)(value * 2f);
+					Throw_OnChange("z2");
 					Throw_OnChange("halfZ");
 				}
 			}
