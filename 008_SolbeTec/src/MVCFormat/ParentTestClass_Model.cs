@@ -291,8 +291,8 @@ namespace SolbeTec.MVCFormat
                 {
                     return;
                 }
-                this.m_h = ((float)value + 0.5f);
-                base.Throw_OnChange("h");
+                this.h = (float)value;
+                base.Throw_OnChange("h_int");
             }
         }
 
