@@ -147,7 +147,7 @@ namespace SolbeTec.MVCFormat
                     // The inspector hands back a controller, but the model stores a model, so the
                     // same object is looked up by id in this object's ModelManager. The lock is
                     // checked first, so a locked object never reaches the lookup.
-                    objectModel.hierarchicalProperty = m_pObject.ModelManager.FindObject<MemberTestClass_Model>(value.id);
+                    objectModel.hierarchicalProperty = value == null ? null : m_pObject.ModelManager.FindObject<MemberTestClass_Model>(value.id);
                 }
             }
         }
@@ -342,7 +342,7 @@ namespace SolbeTec.MVCFormat
             {
                 if (!objectModel.locked)
                 {
-                    objectModel.memberModel = m_pObject.ModelManager.FindObject<MemberTestClass_Model>(value.id);
+                    objectModel.memberModel = value == null ? null : m_pObject.ModelManager.FindObject<MemberTestClass_Model>(value.id);
                 }
             }
         }
