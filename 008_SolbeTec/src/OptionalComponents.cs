@@ -61,9 +61,9 @@ static class OptionalComponents
 				}
 				if (!string.IsNullOrEmpty(name))
 				{
-					// Component types are looked up only among the snapshot of already-loaded
-					// assemblies, by matching the component name.
-					InitialiseOptionalComponent(name, appAssemblies);
+					// Component types are looked up among the assemblies loaded now, by matching
+					// the component name.
+					InitialiseOptionalComponent(name, AppDomain.CurrentDomain.GetAssemblies());
 				}
             }
         }
