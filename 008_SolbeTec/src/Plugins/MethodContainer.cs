@@ -100,9 +100,8 @@ namespace SolbeTec.Plugins
 
                 Array.Copy(_args, final_params, firstVarArg); // Copy params before the vargs to the final array
 
-                // The array is always object[], so a params parameter of any other element type
-                // fails in Invoke.
-                object[] varargs = new object[varagsCount];
+                // The array takes the element type of the params parameter.
+                Array varargs = Array.CreateInstance(parameters[firstVarArg].ParameterType.GetElementType(), varagsCount);
                 Array.Copy(_args, firstVarArg, varargs, 0, varagsCount); // Copy the varags to a new array
 
                 final_params[firstVarArg] = varargs; // Set the last param in the final params to the varargs
