@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins
 
                 // just rename it to the new name
                 var plugins = PluginLoadCollection.LoadFromFile(oldUserPluginFile);
-                plugins.SaveToFile(currentUserPluginFile);
+                plugins?.SaveToFile(currentUserPluginFile);
                 
                 TryDeleteFile(oldUserPluginFile);
             }
