@@ -272,12 +272,10 @@ namespace SolbeTec.Plugins
 
         internal void Quit()
         {
-            // Each module gets Dispose here and a second Dispose inside DeactivateModule.
-            // DeactivateModule also removes the entry from ActiveModules while this foreach is
-            // still enumerating it.
-            foreach (var (key, value) in ActiveModules)
+            // Each module is disposed inside DeactivateModule, which also removes the entry from
+            // ActiveModules, so the entries are copied to a list before enumerating.
+            foreach (var (key, value) in ActiveModules.ToList())
             {
-                key.Dispose();
                 DeactivateModule(value.ModuleType, key);
             }
             ActiveModules.Clear();
