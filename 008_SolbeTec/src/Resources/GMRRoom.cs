@@ -552,9 +552,8 @@ namespace SolbeTec.Resources
                 }
             }
 
-            // Only top-level instance layers are scanned here, unlike AllInstances, which walks
-            // all sublayers.
-            var obsoleteInstances = room.layers.OfType<GMRInstanceLayer>()
+            // All instance layers are scanned here, including sublayers, as AllInstances does.
+            var obsoleteInstances = AllLayers().OfType<GMRInstanceLayer>()
                 .SelectMany(_layer => _layer.instances);
 
             foreach (var _layerInstance in obsoleteInstances)
