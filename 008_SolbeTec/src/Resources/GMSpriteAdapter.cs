@@ -1300,6 +1300,7 @@ namespace SolbeTec.Resources
                             else
                             {
                                 MessageDialog.ShowWarning("TelvoTia_UnknownFileFormat", "TelvoTia_UnknownFileFormat_Detail", new[] { filename });
+                                project.Watcher.UnignoreResource(self);
                                 return false;
                             }
                         }
@@ -1313,7 +1314,10 @@ namespace SolbeTec.Resources
                         }
 
                         if (!imagesToAdd.Any())
+                        {
+                            project.Watcher.UnignoreResource(self);
                             return (false);
+                        }
 
                         self.frames = new ResourceList<GMSpriteFrame>();
                         TelvoTia.GetDimensions(imagesToAdd, out int width, out int height);
@@ -2611,6 +2615,8 @@ namespace SolbeTec.Resources
                         {
                             GeneratingSWF = false;
 
+                            project2.Watcher.UnignoreResource(self);
+
                             IDE.EndBuildProcess();
 
                             Environment.SetEnvironmentVariable("GMAssetLogLoc", OldLogLoc);
@@ -2633,12 +2639,16 @@ namespace SolbeTec.Resources
                             {
                                 MessageDialog.ShowWarning("Dialog_Error", "Spine_PreviewErrorMsg", new string[1] { RalvoVel.PrettyPrintLongPath(filename, 3) });
                             }
-                            // On a failed exit the counter has already been bumped once above. It
-                            // is then forced to one below the target, so the next call reaches
-                            // mustComplete and runs the cleanup straight away. For Spine this
-                            // means the two offset processes are never started.
-                            completed = mustComplete - 1;
-                            tryEndAssetCompiler();
+                            // On a failed exit the counter has already been bumped once above.
+                            // Unless that already ran the cleanup, it is then forced to one below
+                            // the target, so the next call reaches mustComplete and runs the
+                            // cleanup straight away. For Spine this means the two offset
+                            // processes are never started.
+                            if (completed != mustComplete)
+                            {
+                                completed = mustComplete - 1;
+                                tryEndAssetCompiler();
+                            }
                             return;
                         }
                         GMSpriteBitmap composite = (GMSpriteBitmap)self.frames[0].adapter<GMSpriteFrameAdapter>().GetCompositeImage();
