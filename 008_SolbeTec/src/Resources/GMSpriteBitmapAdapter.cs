@@ -150,8 +150,8 @@ namespace SolbeTec.Resources
             if (ImageRef == null) {
                 GMSpriteBitmap bitmap = Resource as GMSpriteBitmap;
                 ImageRef = ImageManager.Load(bitmap.FrameId.adapter<GMSpriteFrameAdapter>().GetLayerPath(bitmap.LayerId), false);
-                if (!ImageRef.IsLoaded)
-                    ImageRef.Load(ImageRef.filename);
+                if (!ImageRef.IsLoaded && ImageRef.Load(ImageRef.filename))
+                    ImageRef.DecRefCount();
                 was_temporary = true;
             }
 
