@@ -38,7 +38,7 @@ namespace SolbeTec.Resources
             GMSpriteImage image = Resource as GMSpriteImage;
             GMSpriteFrame imageFrameModel = image.FrameId;
             // The list is assigned back after the removal.
-            if ( imageFrameModel.images.Contains(image) ) {
+            if ( imageFrameModel != null && imageFrameModel.images.Contains(image) ) {
                 var images = imageFrameModel.images;
                 images.Remove(image);
                 imageFrameModel.images = images;
