@@ -304,9 +304,9 @@ namespace SolbeTec.Resources
 				GMSprite parentSprite = GetAssociatedGMSprite();
 				GMProject ownerProject = spriteVec.project;
 
-				if ( parentSprite != null )
+				if ( parentSprite != null && ownerProject != null )
 				{
-					ownerProject.Watcher.IgnoreResource( parentSprite );
+					ownerProject.Watcher?.IgnoreResource( parentSprite );
 				}
 
 				byte[] jsonBytes = Code.ToJsonUtf8FileImage( spriteVec.shape );
@@ -321,9 +321,9 @@ namespace SolbeTec.Resources
 				}
 				FileIO.WriteDataFile( _datafilePath, jsonBytes );
 
-				if ( parentSprite != null )
+				if ( parentSprite != null && ownerProject != null )
 				{
-					ownerProject.Watcher.UnignoreResource( parentSprite );
+					ownerProject.Watcher?.UnignoreResource( parentSprite );
 				}
 			}
 
