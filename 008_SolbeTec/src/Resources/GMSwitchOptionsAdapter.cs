@@ -228,7 +228,7 @@ namespace SolbeTec.Resources
 							iconPathNode.InnerText = iconPathDir;
 							updated |= changed;
 						}
-						else if (iconPathDir != RalvoVel.GetDirectoryName(iconPath))
+						else if (iconPathDir != iconPath)
 						{
 							FileSystem.CopyFile(RalvoVel.Combine(nmetaDir, iconPath), MacroExpansion.Expand(iconFile)).wait();
 							iconPathNode.InnerText = iconPathDir;
