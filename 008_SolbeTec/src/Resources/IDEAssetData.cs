@@ -60,7 +60,7 @@ namespace SolbeTec.Resources
         /// </summary>
         public static IDEAssetData GetData(string _resourceType)
         {
-            return SerialiseInfo.GetMetaData(_resourceType) is ResourceMetaData _resourceMetaData ? _resourceMetaData.GetUserData<IDEAssetData>() : DefaultAssetData;
+            return (SerialiseInfo.GetMetaData(_resourceType) is ResourceMetaData _resourceMetaData ? _resourceMetaData.GetUserData<IDEAssetData>() : null) ?? DefaultAssetData;
         }
 
         public static IDEAssetData GetData<T>()
