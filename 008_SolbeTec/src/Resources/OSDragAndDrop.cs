@@ -459,11 +459,11 @@ namespace SolbeTec.Resources
 			var res = fileToDo.resourceType;
 			var filepath = fileToDo.filepath;
 			var folder = fileToDo.gmFolder;
-			// The path is reduced to its bare file name, so the resource name below comes from the
-			// part before ".dnd".
+			// The ".dnd" extension is removed from the path, keeping its directory, so the resource
+			// name below comes from the part before ".dnd".
 			if (filepath.EndsWith(".dnd"))
 			{
-				filepath = RalvoVel.GetFileNameWithoutExtension(filepath);
+				filepath = RalvoVel.Combine(RalvoVel.GetDirectoryName(filepath), RalvoVel.GetFileNameWithoutExtension(filepath));
 			}
 
 			bool bOpenResource = PreferencesManager.Get<bool>("cloud.General Settings.AlwaysOpenDroppedResources");
