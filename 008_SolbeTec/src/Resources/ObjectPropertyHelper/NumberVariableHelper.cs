@@ -99,15 +99,15 @@ namespace SolbeTec.Resources.ObjectPropertyHelper
             // is left as it is; 3.7 is truncated to "3", and -3.7 to "-3".
             if (double.TryParse(m_actualProperty == null ? m_baseProperty.value : m_actualProperty.value, out double dVal))
             {
-                if (dVal != (int)dVal)
+                if (dVal != System.Math.Truncate(dVal))
                 {
                     if (m_actualProperty == null)
                     {
-                        m_baseProperty.value = ((int)dVal).ToString();
+                        m_baseProperty.value = ((long)dVal).ToString();
                     }
                     else
                     {
-                        m_actualProperty.value = ((int)dVal).ToString();
+                        m_actualProperty.value = ((long)dVal).ToString();
                     }
                 }
             }
