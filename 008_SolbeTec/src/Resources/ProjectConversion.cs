@@ -2533,8 +2533,9 @@ namespace SolbeTec.Resources
                         {
                             // Unknown model types become placeholders, so references to them still
                             // resolve. A placeholder with no definition gets a random GUID as its
-                            // name. No InProgress entry is pushed for it.
+                            // name. It is pushed on InProgress like every other branch.
                             DummyResource res = new DummyResource();
+                            InProgress.Push(new Guid2Resource(id, res));
 
                             if (definitionModel != null)
                             {
