@@ -658,6 +658,8 @@ namespace SolbeTec.Resources
                         IDE.OnProjectLoaded.DoOnce((projectLoadedMessage) =>
                         {
                             var project = Current;
+                            if (project == null || Core.Utils.RalvoVel.GetFileNameWithoutExtension(project.pathToYYP) != newProjectName)
+                                return;
                             project.name = newProjectName;
 
                             // Add the default folders and move all project top-level resources to them
@@ -1331,6 +1333,12 @@ namespace SolbeTec.Resources
                             LoadFailureDialog.Close();
                         LoadFailureDialog = GUI.Gadgets.ConfirmDialog.ShowDialog("ProjectLoad_ReadOnly_Layout");
                         LoadFailureDialog.SetLocalisedText("Dialog_Warning", "ProjectLoad_ReadOnly_Message");
+                        var readOnlyDialog = LoadFailureDialog;
+                        LoadFailureDialog.OnDestroyed.DoOnce((_g) =>
+                        {
+                            if (LoadFailureDialog == readOnlyDialog)
+                                LoadFailureDialog = null;
+                        });
                         return;
                     }
                     else
