@@ -390,6 +390,8 @@ namespace SolbeTec.Resources
 				{
 					//Generate the initial subpath list in local space.
 					TransformSubPaths(subPaths, vxform);
+					if(!object.ReferenceEquals(lineSubPaths, subPaths))
+						TransformSubPaths(lineSubPaths, vxform);
 				}
 
 				List<SubPath> strokeSubPaths = GenerateLineSubPaths(lineSubPaths, ctx);
