@@ -210,8 +210,8 @@ namespace SolbeTec.Resources
                     //Create a new transform attribute out of these
                     SVGAttribute_transform trans = new SVGAttribute_transform(
                         "translate(" +
-                        xatt.x.GetAsPixels(0).ToString() + "," +
-                        yatt.y.GetAsPixels(0).ToString() + ")");
+                        xatt.x.GetAsPixels(0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "," +
+                        yatt.y.GetAsPixels(0).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
                     //Just like other attributes, this needs to be combined with any existing transform attributes here already!
                     SVGAttribute_transform existing = null;
                     existing = cur.attribs.Get("transform") as SVGAttribute_transform;
