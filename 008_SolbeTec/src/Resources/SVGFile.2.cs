@@ -651,7 +651,7 @@ namespace SolbeTec.Resources
                             if (ResolveSubPathSelfIntersections(_subpaths))
                             {
                                 // reset the outer loop if we successfully fixed an overlap
-                                i = 1;
+                                i = 0;
                                 j = 0;
                             }
                         }
@@ -1161,7 +1161,7 @@ namespace SolbeTec.Resources
                         {
                             if (numbersPart[i].EndsWith('%'))
                             {
-                                float percNum = float.Parse(numbersPart[i].Substring(0, numbersPart[i].Length - 1)) * SVG_default_fuse_epsilon;
+                                float percNum = float.Parse(numbersPart[i].Substring(0, numbersPart[i].Length - 1)) * 0.01f;
                                 numValues[i] = (uint)(percNum * 255);
                             }
                             else
