@@ -583,13 +583,14 @@ namespace SolbeTec.Resources
                                 // A flipped gradient reverses the stop order and mirrors each
                                 // ratio around 1. Example: [0, 0.3, 1] becomes [0, 0.7, 1].
                                 // Swapping pairs from both ends leaves the middle element of an
-                                // odd list untouched, so that element is not mirrored.
+                                // odd list untouched, so that element is mirrored on its own.
                                 for (int xx = 0; xx < stopC / 2; xx++)
                                 {
                                     float hold = 1.0f - ratios[xx];
                                     ratios[xx] = 1.0f - ratios[stopC - 1 - xx];
                                     ratios[stopC - 1 - xx] = hold;
                                 }
+                                if ((stopC & 1) == 1) ratios[stopC / 2] = 1.0f - ratios[stopC / 2];
                             }
 
 
@@ -620,7 +621,7 @@ namespace SolbeTec.Resources
                                     }
                                     else
                                     {
-                                        ratios.Add(eps);
+                                        ratios.Insert(0, eps);
                                     }
                                 }
                             }
