@@ -485,7 +485,7 @@ namespace SolbeTec.Resources
 
 					if (perpDistance == 0.0f)
 					{
-						adjustedRadius = 1.0f - (adjustedfOffsetLength / _r);	// don't need to take into account any x/y scale adjustments here
+						adjustedRadius = 1.0f - (Vector2.Dot(ptOffsetNorm, adjustedFocalOffset) / _r);	// don't need to take into account any x/y scale adjustments here
 					}
 					else
 					{
