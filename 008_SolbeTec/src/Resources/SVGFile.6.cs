@@ -185,9 +185,9 @@ namespace SolbeTec.Resources
                     parseSucceeded = true;
                     try
                     {
-                        // float.Parse here uses the current culture and throws on bad text. The
+                        // float.Parse here uses the invariant culture and throws on bad text. The
                         // catch turns that into a logged failure and parseSucceeded = false.
-                        stroke_miterlimit = float.Parse(_value);
+                        stroke_miterlimit = float.Parse(_value, System.Globalization.CultureInfo.InvariantCulture);
                         // Values below 1 are raised to 1, so a miter limit is never less than 1
                         // after a successful parse.
                         if (stroke_miterlimit < 1)
@@ -241,11 +241,11 @@ namespace SolbeTec.Resources
                         // parse, which throws and is logged.
                         if (perc > 0)
                         {
-                            stroke_opacity = float.Parse(_value.Substring(0, perc)) / 100f;
+                            stroke_opacity = float.Parse(_value.Substring(0, perc), System.Globalization.CultureInfo.InvariantCulture) / 100f;
                         }
                         else
                         {
-                            stroke_opacity = float.Parse(_value);
+                            stroke_opacity = float.Parse(_value, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         // The opacity is clamped to the range 0 to 1, so "150%" gives 1 and "-2"
                         // gives 0.
@@ -393,7 +393,7 @@ namespace SolbeTec.Resources
 
                 // The default depends on the element's runtime type name. Types not listed take
                 // the default branch.
-                switch (_el.GetType().ToString())
+                switch (_el.GetType().Name)
                 {
                     case "SVGElement_circle":
                         Parse("0");
@@ -449,7 +449,7 @@ namespace SolbeTec.Resources
             {
                 type = "cy";
 
-                switch (_el.GetType().ToString())
+                switch (_el.GetType().Name)
                 {
                     case "SVGElement_circle":
                         Parse("0");
@@ -504,7 +504,7 @@ namespace SolbeTec.Resources
             {
                 type = "r";
 
-                switch (_el.GetType().ToString())
+                switch (_el.GetType().Name)
                 {
                     case "SVGElement_circle":
                         Parse("0");
@@ -969,12 +969,11 @@ namespace SolbeTec.Resources
                                 {
                                     PathCmd_MoveTo pc_moveto = new PathCmd_MoveTo();
 
-                                    // Numbers are read with NumberStyles.Float and the current
-                                    // thread culture. A culture whose decimal separator is not '.'
-                                    // would read the values differently. A value that fails to
+                                    // Numbers are read with NumberStyles.Float and the
+                                    // invariant culture. A value that fails to
                                     // parse throws out of ParsePath.
-                                    pc_moveto.x = float.Parse(args[0], System.Globalization.NumberStyles.Float);
-                                    pc_moveto.y = float.Parse(args[1], System.Globalization.NumberStyles.Float);
+                                    pc_moveto.x = float.Parse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                    pc_moveto.y = float.Parse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                     // A lowercase 'm' makes the MoveTo relative, and the implicit
                                     // LineTos that follow it are relative as well.
@@ -994,8 +993,8 @@ namespace SolbeTec.Resources
 
                                             PathCmd_LineTo pc_lineto = new PathCmd_LineTo();
 
-                                            pc_lineto.x = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                            pc_lineto.y = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
+                                            pc_lineto.x = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                            pc_lineto.y = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                             if (cmd == 'm')
                                             {
@@ -1024,8 +1023,8 @@ namespace SolbeTec.Resources
 
                                         PathCmd_LineTo pc_lineto = new PathCmd_LineTo();
 
-                                        pc_lineto.x = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_lineto.y = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
+                                        pc_lineto.x = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_lineto.y = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'l')
                                         {
@@ -1051,7 +1050,7 @@ namespace SolbeTec.Resources
                                     {
                                         PathCmd_LineHorizontal pc_lineh = new PathCmd_LineHorizontal();
 
-                                        pc_lineh.x = float.Parse(args[j], System.Globalization.NumberStyles.Float);
+                                        pc_lineh.x = float.Parse(args[j], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'h')
                                         {
@@ -1075,7 +1074,7 @@ namespace SolbeTec.Resources
                                     {
                                         PathCmd_LineVertical pc_linev = new PathCmd_LineVertical();
 
-                                        pc_linev.y = float.Parse(args[j], System.Globalization.NumberStyles.Float);
+                                        pc_linev.y = float.Parse(args[j], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'v')
                                         {
@@ -1104,12 +1103,12 @@ namespace SolbeTec.Resources
 
                                         PathCmd_CubicBezier pc_cube = new PathCmd_CubicBezier();
 
-                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
-                                        pc_cube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float);
-                                        pc_cube.x[2] = float.Parse(args[k + 4], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[2] = float.Parse(args[k + 5], System.Globalization.NumberStyles.Float);
+                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.x[2] = float.Parse(args[k + 4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[2] = float.Parse(args[k + 5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'c')
                                         {
@@ -1140,10 +1139,10 @@ namespace SolbeTec.Resources
                                         PathCmd_CubicBezier pc_cube = new PathCmd_CubicBezier();
                                         pc_cube.smooth = true;
 
-                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
-                                        pc_cube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float);
+                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 's')
                                         {
@@ -1171,10 +1170,10 @@ namespace SolbeTec.Resources
 
                                         PathCmd_QuadraticBezier pc_qube = new PathCmd_QuadraticBezier();
 
-                                        pc_qube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_qube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
-                                        pc_qube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float);
-                                        pc_qube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float);
+                                        pc_qube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_qube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_qube.x[1] = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_qube.y[1] = float.Parse(args[k + 3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'q')
                                         {
@@ -1203,8 +1202,8 @@ namespace SolbeTec.Resources
                                         PathCmd_QuadraticBezier pc_cube = new PathCmd_QuadraticBezier();
                                         pc_cube.smooth = true;
 
-                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
+                                        pc_cube.x[0] = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_cube.y[0] = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 't')
                                         {
@@ -1233,13 +1232,13 @@ namespace SolbeTec.Resources
 
                                         PathCmd_EllipticalArcCurve pc_ellip = new PathCmd_EllipticalArcCurve();
 
-                                        pc_ellip.rx = float.Parse(args[k], System.Globalization.NumberStyles.Float);
-                                        pc_ellip.ry = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float);
-                                        pc_ellip.angle = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float);
+                                        pc_ellip.rx = float.Parse(args[k], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_ellip.ry = float.Parse(args[k + 1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_ellip.angle = float.Parse(args[k + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                                         pc_ellip.large_arc_flag = int.Parse(args[k + 3], System.Globalization.NumberStyles.Integer);
                                         pc_ellip.sweep_flag = int.Parse(args[k + 4], System.Globalization.NumberStyles.Integer);
-                                        pc_ellip.x = float.Parse(args[k + 5], System.Globalization.NumberStyles.Float);
-                                        pc_ellip.y = float.Parse(args[k + 6], System.Globalization.NumberStyles.Float);
+                                        pc_ellip.x = float.Parse(args[k + 5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                                        pc_ellip.y = float.Parse(args[k + 6], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 
                                         if (cmd == 'a')
                                         {
