@@ -788,10 +788,10 @@ public partial class SVGFile
 				for (int i = 0; i < num; i++)
 				{
 					Vector2 item = default(Vector2);
-					// float.Parse with no provider uses the current culture. A bad token throws
+					// float.Parse uses the invariant culture. A bad token throws
 					// instead of returning false.
-					item.X = float.Parse(array[i * 2], NumberStyles.Float);
-					item.Y = float.Parse(array[i * 2 + 1], NumberStyles.Float);
+					item.X = float.Parse(array[i * 2], NumberStyles.Float, CultureInfo.InvariantCulture);
+					item.Y = float.Parse(array[i * 2 + 1], NumberStyles.Float, CultureInfo.InvariantCulture);
 					this.points.Add(item);
 				}
 
