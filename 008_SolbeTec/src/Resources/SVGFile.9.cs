@@ -200,7 +200,7 @@ namespace SolbeTec.Resources
 										_gs = new GradientStop(_gradient.gradientStops[_useGradientStopIndex].offset, _colours[_useGradientStopIndex]);
 										_gradientFillStyleData.GradientStops.Add(_gs);
 										l = j - 1;
-										_prevOffsetPercent = _currOffsetPercent;
+										_prevOffsetPercent = _gradient.gradientStops[l].offset;
 									}
 								}
 							}
