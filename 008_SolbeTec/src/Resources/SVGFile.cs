@@ -1107,7 +1107,7 @@ namespace SolbeTec.Resources
                                 _subpaths.Insert(i+1, newShape);
                                 
                                 List<Vector2> newPoints = new List<Vector2>();
-                                for(int m = 0; m < k; m++)
+                                for(int m = 0; m <= k; m++)
                                 {
                                     newPoints.Add(subShape.points[m]); 
                                 }
