@@ -444,7 +444,7 @@ namespace SolbeTec.Resources
 
 
         public static void SplitSubPathsIntoConvexShapes(List<SVGFile.SubPath> _subpaths) {
-            if (_subpaths.Count <= 1) {
+            if (_subpaths.Count == 0) {
                 return;
             }
             // Each path is replaced by its pieces in place; the index is moved past the inserted
@@ -595,6 +595,8 @@ namespace SolbeTec.Resources
                         tVec.X = bestX;
                         tVec.Y = bestY;
                         path.points[i] = tVec;
+                        if (i == 0)
+                            path.points[path.points.Count - 1] = tVec;
 
                         for (int w = 0; w < foundidx.Count; w++)
                         {
@@ -602,6 +604,8 @@ namespace SolbeTec.Resources
                             point.X = bestX;
                             point.Y = bestY;
                             subpaths_closed[foundidx[w]].points[foundjidx[w]] = point;
+                            if (foundjidx[w] == 0)
+                                subpaths_closed[foundidx[w]].points[subpaths_closed[foundidx[w]].points.Count - 1] = point;
                         }
 
                         fixedvalues = true;
