@@ -15,13 +15,12 @@ namespace SolbeTec.Resources
 			/// <summary>
 			/// Sets a default width according to the element's runtime type name. Filter primitives
 			/// default to 100%, filter and mask to 120%, and pattern and unknown types to 0.
-			/// GetType().ToString() returns the namespace-qualified name, so whether these short
-			/// names match depends on how the element classes are declared.
+			/// GetType().Name returns the short type name, which is what the case labels hold.
 			/// </summary>
 			public SVGAttribute_width(SVGElement _el)
 			{
 				type = "width";
-				switch (_el.GetType().ToString())
+				switch (_el.GetType().Name)
 				{
 					case "SVGElement_feBlend":
 						Parse("100%");
@@ -135,7 +134,7 @@ namespace SolbeTec.Resources
 			public SVGAttribute_height(SVGElement _el)
 			{
 				type = "height";
-				switch (_el.GetType().ToString())
+				switch (_el.GetType().Name)
 				{
 					case "SVGElement_feBlend":
 						Parse("100%");
@@ -448,9 +447,9 @@ namespace SolbeTec.Resources
 					parseSucceeded = true;
 					try
 					{
-						// Single.Parse uses the current culture, and the result is clamped to the
+						// Single.Parse uses the invariant culture, and the result is clamped to the
 						// range 0 to 1. A value such as 1.5 becomes 1.
-						opacity = Single.Parse(_value);
+						opacity = Single.Parse(_value, System.Globalization.CultureInfo.InvariantCulture);
 						if (opacity < 0.0f) opacity = 0.0f;
 						if (opacity > 1.0f) opacity = 1.0f;
 					}
