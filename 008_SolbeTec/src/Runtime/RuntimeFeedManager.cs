@@ -146,9 +146,9 @@ namespace SolbeTec.Runtime
 
             if (!string.IsNullOrWhiteSpace(betaKey) && RuntimeFeeds.TryGetValue(betaKey, out betaList))
             {
-                // Reverse mutates the stored list in place, flipping its order for every later
-                // reader, including the Last() check in OnIDELoaded.
-                betaList.Reverse();
+                // Walks a reversed copy, leaving the stored list's order intact for later
+                // readers, including the Last() check in OnIDELoaded.
+                betaList = betaList.AsEnumerable().Reverse().ToList();
                 if (RuntimeEntry.Active != null)
                 {
                     foreach (var entry in betaList)
@@ -158,9 +158,9 @@ namespace SolbeTec.Runtime
                             IsBeta = true;
                             // With no Master feed the active runtime stays marked as beta.
                             if (!RuntimeFeeds.TryGetValue("Master", out masterList)) break;
-                            // Also reverses the stored Master list in place; both walks then run
+                            // Also walks a reversed copy of the Master list; both walks then run
                             // newest first.
-                            masterList.Reverse();
+                            masterList = masterList.AsEnumerable().Reverse().ToList();
                             foreach (var master in masterList)
                             {
                                 if (entry.Version == master.Version)
