@@ -165,11 +165,11 @@ namespace SolbeTec.Sequences
                     //switch our motion around
                     if (
                         (Canvas.Sequence.playback == eSequencePlayback.PingPong && m_playDirection != direction) ||
-                        (Canvas.Sequence.playback == eSequencePlayback.Reverse && delta < 0f)
+                        (Canvas.Sequence.playback == eSequencePlayback.Reverse && delta > 0f)
                     )
                     {
-                        // Reset whenever ping-pong turns around or reverse playback moves
-                        // backward.
+                        // Reset whenever ping-pong turns around or reverse playback wraps
+                        // forward.
                         m_particleSystemInstance.ResetParticles(true);
                     }
                     m_playDirection = direction;
