@@ -119,6 +119,7 @@ namespace SolbeTec.Sequences.Extensions
                     }
                 );
 
+                _items[0].Canvas.PopIgnoreChanges();
                 ignoreUpdate = false;
                 // Reloads the box after the edit so it shows the stored gain.
                 updateValues.Invoke(null);
