@@ -437,6 +437,7 @@ public class CanvasSprite : CanvasItem, STraitBoundingBox
         {
             m_frameView = null;
             m_frame = null;
+            m_shape = null;
         }
     }
 
