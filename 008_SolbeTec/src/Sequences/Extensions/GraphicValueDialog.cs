@@ -51,8 +51,8 @@ namespace SolbeTec.Sequences.Extensions
             {
                 ResourceBase resource = resourcePicker.SelectedResource;
                 // Casts to GMSprite without checking, so a resource of another type makes this
-                // throw. The image editor is opened only for sprites whose type is Invalid.
-                if (resource != null && (resource as GMSprite).type == eGMSpriteType.Invalid)
+                // throw. The image editor is opened only for bitmap sprites.
+                if (resource != null && (resource as GMSprite).type == eGMSpriteType.Bitmap)
                 {
                     Command.execute("open_image_editor", resource, _index);
                 }
