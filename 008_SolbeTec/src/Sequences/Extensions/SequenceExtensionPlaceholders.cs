@@ -176,6 +176,9 @@ namespace SolbeTec.Sequences.Extensions
 		/// </summary>
 		private void RenderSequenceBoundingBox(GUILayout _canvasLayout)
 		{
+			if (m_childSequence == null)
+				return;
+
 			float posx=0f, posy=0f;
 			var trackGroup = Track.tracks;
 			if (trackGroup != null)
