@@ -227,6 +227,17 @@ namespace SolbeTec.Sequences
             int[] array2 = PruneZeroAreaSegments(_contour, array, num2);
             if (array2.Length != num2)
             {
+                if (pointGrid != null)
+                {
+                    // Pruned corners leave the grid so they do not block later ears.
+                    foreach (int num12 in array)
+                    {
+                        if (Array.IndexOf(array2, num12) < 0)
+                        {
+                            pointGrid.RemovePoint(num12, _contour[num12].x, _contour[num12].y);
+                        }
+                    }
+                }
                 num2 = array2.Length;
                 array = array2;
             }
