@@ -118,27 +118,42 @@ namespace SolbeTec.Sound
             proc.EnableRaisingEvents = true;
             // Killing the process still raises Exited, which settles the task. The await therefore
             // always completes.
-            CancellationTokenRegistration registration = cancellationToken.Register(delegate () 
-            {
-                if (!proc.HasExited)
-                    proc.Kill();
-            });
+            CancellationTokenRegistration registration = default;
             proc.Exited += delegate (object sender, EventArgs e) 
             {
                 registration.Dispose();
+                bool succeeded = proc.ExitCode == 0 && !cancellationToken.IsCancellationRequested;
                 proc.Dispose();
 
-                if (File.Exists(dst) && File.GetLastWriteTime(dst) > File.GetLastWriteTime(src))
+                if (succeeded && File.Exists(dst) && File.GetLastWriteTime(dst) > File.GetLastWriteTime(src))
                     tcs.SetResult(dst);
                 else
+                {
+                    PurgeAudio(dst);
                     tcs.SetResult(null);
+                }
 
                 // Removed only after the result is set, so anyone who found the entry still gets
                 // that result.
                 tasks.Remove(dst);
             };
             proc.StartInfo = new ProcessStartInfo(ffMpeg, CreateFFMpegAudioArgs(src, dst)) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardInput = true, WindowStyle = ProcessWindowStyle.Hidden };
-            proc.Start();
+            try
+            {
+                proc.Start();
+            }
+            catch (Exception ex)
+            {
+                tasks.Remove(dst);
+                tcs.SetException(ex);
+                proc.Dispose();
+                throw;
+            }
+            registration = cancellationToken.Register(delegate () 
+            {
+                if (!proc.HasExited)
+                    proc.Kill();
+            });
 
             return await tcs.Task;
         }
