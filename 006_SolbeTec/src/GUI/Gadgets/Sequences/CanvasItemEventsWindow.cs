@@ -251,7 +251,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				{
 					string currentFile = ev.GetHostedFilePath();
 					string extension = ".gml";
-					string name = EventToString.GetEventName_Simple(nEventNum, nSubEvent, ev.collisionObjectId?.name);
+					string name = EventToString.GetEventName_Simple(nEventNum, nSubEvent, _object?.name);
 					// The script is renamed after the new event's simple name and kept in the same
 					// directory, with a .gml extension.
 					string destFile = RalvoVel.Combine(RalvoVel.GetDirectoryName(currentFile), name + extension);

@@ -257,7 +257,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     {
                     const string ext = ".gml";
                     string currentFile = ev.GetHostedFilePath();
-                    string eventName = EventToString.GetEventName_Simple(nEventNum, nSubEvent, ev.collisionObjectId?.name) + ext;
+                    string eventName = EventToString.GetEventName_Simple(nEventNum, nSubEvent, _object?.name) + ext;
                     string destFile = RalvoVel.Combine(RalvoVel.GetDirectoryName(currentFile), eventName);
                     MoveEventScript(currentFile, destFile);
                     ev.eventType = nEventNum;
