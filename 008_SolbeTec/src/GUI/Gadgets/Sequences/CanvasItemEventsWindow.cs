@@ -988,6 +988,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     return;
 
                 ms_copiedEvent = toCut[0];
+                ms_copyDnD = toCut[0].isDnD;
                 ms_copiedTrack = m_current.Track;
                 ms_copiedEventType = ms_copiedEvent.eventType;
                 ms_copiedEventNum = ms_copiedEvent.eventNum;
