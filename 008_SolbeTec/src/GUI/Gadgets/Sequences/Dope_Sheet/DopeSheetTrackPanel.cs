@@ -521,9 +521,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 }
             }
 
-            // The list is reset even when a _track filter is given. Keys on other tracks stay
-            // marked as selected but drop out of the list.
-            m_selectedKeys = new List<DopeSheetKey>();
+            // When a _track filter is given, keys on other tracks stay selected and stay in the
+            // list.
+            m_selectedKeys = m_selectedKeys.Where((k) => _track != null && k.OwnerTrack != _track).ToList();
             RequireRender = true;
             OnSelectionCleared.Throw();
         }
