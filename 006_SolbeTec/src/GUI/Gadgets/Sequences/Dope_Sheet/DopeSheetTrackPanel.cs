@@ -512,15 +512,15 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 				return;
 			foreach (DopeSheetKey selectedKey in this.m_selectedKeys)
 			{
-				// When a track filter is given, only that track's keys get deselect events, but
-				// the whole selection list is still reset afterwards.
+				// When a track filter is given, only that track's keys are deselected; the others
+				// stay in the selection list.
 				if (_track == null || selectedKey.OwnerTrack == _track)
 				{
 					selectedKey.Select(false);
 					this.OnKeyDeselected.Throw(selectedKey);
 				}
 			}
-			this.m_selectedKeys = new List<DopeSheetKey>();
+			this.m_selectedKeys = this.m_selectedKeys.Where((k) => _track != null && k.OwnerTrack != _track).ToList();
 			this.RequireRender = true;
 			this.OnSelectionCleared.Throw();
 		}
