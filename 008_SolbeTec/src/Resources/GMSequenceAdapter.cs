@@ -362,9 +362,13 @@ namespace SolbeTec.Resources
         public List<GMResourceTrack> GetAllResourceTracks()
         {
             var ret = new List<GMResourceTrack>();
-            // Unlike the other lookups, this does not check for a null track list.
-            // GetResourceTracks likewise expects every child list to be non-null.
+            // A null track list yields an empty result, as in the other lookups.
+            // GetResourceTracks likewise skips null child lists.
             var trks = ((GMSequence)Resource).tracks;
+            if (trks == null)
+            {
+                return ret;
+            }
 
             foreach (var trk in trks)
             {
@@ -379,6 +383,11 @@ namespace SolbeTec.Resources
             if (track is GMResourceTrack)
             {
                 _resTracks.Add(track as GMResourceTrack);
+            }
+
+            if (track.tracks == null)
+            {
+                return;
             }
 
             foreach (var child in track.tracks)
