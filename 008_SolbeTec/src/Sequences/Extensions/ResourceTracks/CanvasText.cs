@@ -745,7 +745,7 @@ public class CanvasText : CanvasFrameItem, Traits.STraitBoundingBox
 	    if (!string.IsNullOrEmpty(m_trackText))
 	    {
 		    var charCodes = m_trackText.ToCharArray().Select(_c => (uint) _c).ToArray();
-		    m_fontTTF.RequestCharacters(charCodes);
+		    m_fontTTF?.RequestCharacters(charCodes);
 	    }
     }
 
