@@ -558,7 +558,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
 
             FontTTF font = FontManager.GetFont(this.FontRes.fontName, this.FontRes.styleName, this.FontRes.size, styleFlags, rendermode, faceOp, (UInt32)this.FontRes.sdfSpread, false);
 
-            this.m_dpiFont = font.FindByDPI(Dpi.UnitScale);
+            this.m_dpiFont = font?.FindByDPI(Dpi.UnitScale);
 
             // Text characters are requested up front so the glyphs are loaded when the maximum
             // text height is measured.
@@ -566,7 +566,7 @@ namespace SolbeTec.Sequences.Extensions.ResourceTracks
             {
                 // this will be used to determine the maximum height for the text
                 uint[] chars = this.m_trackText.ToCharArray().Select(_c => (uint)_c).ToArray();
-                m_dpiFont.RequestCharacters(chars, true);
+                m_dpiFont?.RequestCharacters(chars, true);
             }
         }
 
