@@ -292,6 +292,50 @@ namespace SolbeTec.Tests.GUI
 			}
 		}
 
+		// Text typed after input was blocked goes to the box that has the focus now, not to the box that had it
+		// while the input was blocked.
+		[Fact]
+		public void KeysTypedAfterInputWasBlockedGoToTheBoxFocusedNow()
+		{
+			var manager = m_ide.Desk.Manager;
+			var boxes = new StackPanel { StackOrder = eStackOrder.TopToBottom, Width = GUIMeasurement.NativePixels(200), Height = GUIMeasurement.NativePixels(60) };
+			TextBox first = new TextBox(), second = new TextBox();
+			foreach (var box in new[] { first, second })
+			{
+				box.Width = GUIMeasurement.NativePixels(200);
+				box.Height = GUIMeasurement.NativePixels(20);
+				boxes.AddChildGadget(box);
+			}
+			var window = m_ide.Desk.Window(boxes);
+			try
+			{
+				m_ide.Click(first);
+				manager.InputBlocked++;
+				try
+				{
+					SdlKeys.Type("a");
+					manager.SetFocus(second);
+				}
+				finally
+				{
+					manager.InputBlocked--;
+				}
+				SdlKeys.Type("b");
+				manager.PreProcess(TimeSpan.FromMilliseconds(20));
+				manager.PostInput();
+				manager.UpdateLayout(1024, 768);
+				manager.PostLayout();
+				manager.Process(TimeSpan.FromMilliseconds(20));
+				Assert.Equal("b", second.Text);
+				Assert.DoesNotContain("b", first.Text);
+			}
+			finally
+			{
+				m_ide.Desk.Manager.RemoveWindow(window);
+				window.Destroy();
+			}
+		}
+
 		// A window dragged by its title bar to the workspace's bottom edge docks in the bottom dock, and while it is held
 		// there the dock's highlight shows along that edge.
 		[Fact]
