@@ -394,7 +394,7 @@ namespace SolbeTec
                             };
                             try 
                             {
-                                mqttServer.StartAsync().Wait();
+                                mqttServer.StartAsync().GetAwaiter().GetResult();
                                 broken = true;
                             }
                             catch (CryptographicException ex) { YYDebug.PrintException("MQTT CryptographicException", ex); fatalError = true; mqttServer?.Dispose(); } 
