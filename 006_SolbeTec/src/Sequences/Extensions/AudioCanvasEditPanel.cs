@@ -89,6 +89,7 @@ namespace SolbeTec.Sequences.Extensions
           foreach (CanvasItem _item in _items)
             _item.Track.adapter<GMTrackAdapter>().setParameter("gain", _item.Head, 0, (object) gain.Value, true);
         }),  null);
+        _items[0].Canvas.PopIgnoreChanges();
         ignoreUpdate = false;
         updateValues((CanvasItem) null);
       }));
