@@ -512,6 +512,7 @@ namespace SolbeTec.Sequences.Extensions
 			{
 				m_frameView = null;
 				m_frame = null;
+				m_shape = null;
 			}
 		}
 
