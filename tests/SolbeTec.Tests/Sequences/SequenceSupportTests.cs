@@ -42,5 +42,27 @@ namespace SolbeTec.Tests.Sequences
 				Assert.Equal(slice, NineSliceHelper.SliceIndexToEnum(NineSliceHelper.SliceEnumToIndex(slice)));
 			Assert.Equal(-1, NineSliceHelper.SliceEnumToIndex(GMNineSliceData.eSlice.None));
 		}
+
+		[Fact]
+		public void AVectorShapeWithASpikeIntoItIsStillFilled()
+		{
+			// a 20-sided outline (closed, as the shape's points are) with a zero-area spike from its
+			// sixth corner in towards the middle, triangulated as the shape renderer has it done
+			var contour = new List<Point>();
+			for (int i = 0; i < 20; i++)
+			{
+				double a = i * System.Math.PI / 10;
+				contour.Add(new Point((float)(100 * System.Math.Cos(a)), (float)(100 * System.Math.Sin(a))));
+				if (i == 5)
+					contour.AddRange(new[] { new Point(10, 7), new Point(contour[5].x, contour[5].y) });
+			}
+			contour.Add(new Point(contour[0].x, contour[0].y));
+
+			Assert.True(SolbeTec.Sequences.Render.TriangulatorFactory.Create().Process(contour, true, out List<int> tris));
+
+			// every corner but the spike's tip and its first corner, in 18 triangles
+			Assert.Equal(18 * 3, tris.Count);
+			Assert.DoesNotContain(6, tris);
+		}
 	}
 }
