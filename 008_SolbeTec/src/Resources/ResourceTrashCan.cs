@@ -37,12 +37,12 @@ public static class ResourceTrashCan
 			DocumentRef? docref = DocumentRef.Get(file);
 			if (docref != null && (docref.DocumentContent != null))
 			{
-				// Dictionary.Add throws if two sources produce the same file path.
-				deletedfiles.Add(file, docref.DocumentContent);
+				deletedfiles[file] = docref.DocumentContent;
 
+				// Two files can list the same associated file, so the entry is overwritten.
 				foreach (var kp in DnDManager.GetSaveRequests(file))
 				{
-					deletedfiles.Add(kp.Key, kp.Value);
+					deletedfiles[kp.Key] = kp.Value;
 				}
 			}
 			else
@@ -53,7 +53,7 @@ public static class ResourceTrashCan
 				var extraFiles = DnDManager.GetAssociatedFiles(file, null);
 				foreach (var extrafile in extraFiles.Keys)
 				{
-					FileSystem.ReadBinary(extrafile, (_result, _userData) => deletedfiles.Add(extrafile, (byte[])_result)).wait();
+					FileSystem.ReadBinary(extrafile, (_result, _userData) => deletedfiles[extrafile] = (byte[])_result).wait();
 				}
 			}
 		}
