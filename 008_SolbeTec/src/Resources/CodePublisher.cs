@@ -254,9 +254,10 @@ namespace SolbeTec.Resources
 
             _script = MacroExpansion.Collapse("project_dir", _script);
             OnAdd.Throw(_resource, _script);
+            m_allCodeResources[_script] = _resource;
 
             // An instance without creation code, or a room with no creation code file, is recorded
-            // as Unavailable and not given an owner entry.
+            // as Unavailable; its owner is kept so a later change can announce it through OnAdd.
             if (_resource is GMRInstance)
             {
                 if (!(_resource as GMRInstance).hasCreationCode)
@@ -272,7 +273,6 @@ namespace SolbeTec.Resources
             }
 
             m_allCodeFiles[_script] = Unhashed;
-            m_allCodeResources[_script] = _resource;
         }
 
         static bool m_bSuspended = false;
