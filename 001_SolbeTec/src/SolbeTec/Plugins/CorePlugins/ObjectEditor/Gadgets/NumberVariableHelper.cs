@@ -80,16 +80,16 @@ namespace SolbeTec.Plugins.CorePlugins.ObjectEditor.Gadgets
             {
                 // Truncates toward zero: 3.7 becomes 3, -2.5 becomes -2. Writing back raises
                 // "value" again, but the second pass finds an integer and stops.
-                if(value != (int)value)
+                if(value != System.Math.Truncate(value))
                 {
                     //stored as an int
                     if (m_actualProperty == null)
                     {
-                        m_baseProperty.value = ((int)value).ToString();
+                        m_baseProperty.value = ((long)value).ToString();
                     }
                     else
                     {
-                        m_actualProperty.value = ((int)value).ToString();
+                        m_actualProperty.value = ((long)value).ToString();
                     }
                 }
             }
