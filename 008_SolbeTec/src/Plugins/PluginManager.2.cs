@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins
 				else
 				{
 					PluginLoadCollection converted = PluginLoadCollection.LoadFromFile(oldPluginBetaFile);
-					converted.SaveToFile(pluginFile);
+					converted?.SaveToFile(pluginFile);
 					
 					TryDeleteFile(oldPluginBetaFile);
 				}
