@@ -77,5 +77,49 @@ namespace SolbeTec.Tests.KeyboardShortcuts
 				Directory.Delete(dir, true);
 			}
 		}
+
+		[Fact]
+		public void A_user_without_remaps_does_not_get_the_previous_users_remaps()
+		{
+			string first = Path.Combine(Path.GetTempPath(), "shortcuts-" + Guid.NewGuid().ToString("N"));
+			string second = Path.Combine(Path.GetTempPath(), "shortcuts-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(first);
+			Directory.CreateDirectory(second);
+			if (!MacroExpansion.IsReady())
+				MacroExpansion.Initialise();
+
+			var open = new Hotkey("Tests.OpenOther", "Tests.OpenOther", new[] { new HotkeyCombo(Key.J, Ctrl) });
+			var close = new Hotkey("Tests.CloseOther", "Tests.CloseOther", new[] { new HotkeyCombo(Key.K, Ctrl) });
+			var collection = new HotkeyCollection("Shortcut user tests", open, close);
+			Assert.True(KeyboardShortcutManager.AddHotkeyCollection(collection));
+			try
+			{
+				// the first user remaps one key and saves
+				MacroExpansion.Add("user_directory", first);
+				KeyboardShortcutManager.LoadRemaps();
+				KeyboardShortcutManager.RemapHotkey(open, new HotkeyCombo(Key.Left, Ctrl));
+				KeyboardShortcutManager.SaveRemappedHotkeysToFile();
+				Assert.Contains("Tests.OpenOther", File.ReadAllText(Path.Combine(first, "remapped_hotkeys.json")));
+
+				// the second user, who has no remaps file, remaps another key and saves
+				MacroExpansion.Add("user_directory", second);
+				KeyboardShortcutManager.LoadRemaps();
+				Assert.Equal(new HotkeyCombo(Key.J, Ctrl), Assert.Single(open.Chords));
+				KeyboardShortcutManager.RemapHotkey(close, new HotkeyCombo(Key.Right, Ctrl));
+				KeyboardShortcutManager.SaveRemappedHotkeysToFile();
+
+				string remaps = File.ReadAllText(Path.Combine(second, "remapped_hotkeys.json"));
+				Assert.Contains("\"Keys\": \"Right\"", remaps);
+				Assert.DoesNotContain("Tests.OpenOther", remaps);
+			}
+			finally
+			{
+				KeyboardShortcutManager.RemoveHotkeyCollection(collection);
+				KeyboardShortcutManager.RemapCollection = new RemapCollection();
+				KeyboardShortcutManager.ClearState();
+				Directory.Delete(first, true);
+				Directory.Delete(second, true);
+			}
+		}
 	}
 }
