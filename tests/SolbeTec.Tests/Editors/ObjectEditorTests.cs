@@ -271,6 +271,23 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// An Integer variable whose whole value (as in the object's .yy) is beyond 32 bits keeps it when the
+		// variables window shows its row; saved with that value
+		[Fact]
+		public void AnIntegerVariablesLargeWholeValueIsKeptByItsRow()
+		{
+			InVariablesWindow("obj_player", (project, variables, Frame, Click) =>
+			{
+				var player = (GMObject)project.Project.FindResourceByName("obj_player");
+				Assert.Single(variables.FindGadget<TableGadget>("table_properties", true).GetRows());
+				Frame();
+				Assert.Equal("3000000000", Assert.Single(player.properties).value);
+				SolbeTec.IDE.SaveSelectedResources(new List<ResourceBase> { player });
+				Assert.Contains("\"value\":\"3000000000\"", File.ReadAllText(Path.Combine(project.Dir, "objects", "obj_player", "obj_player.yy")).Replace(" ", ""));
+			}, _playerProperties: @"{ ""resourceType"": ""GMObjectProperty"", ""resourceVersion"": ""1.0"", ""name"": ""score"", ""varType"": 1, ""value"": ""3000000000"",
+  ""rangeEnabled"": false, ""rangeMin"": 0.0, ""rangeMax"": 10.0, ""listItems"": [], ""multiselect"": false, ""filters"": [] }");
+		}
+
 		// A Real variable with its range on (0 to 10, as in the object's .yy)
 		// is edited by its row's slider: its thumb dragged to the middle, by mouse through the window manager; saved
 		[Fact]
