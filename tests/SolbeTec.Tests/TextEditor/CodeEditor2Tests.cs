@@ -112,6 +112,87 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>A brace typed before text splits the line and indents the text after it one level past the brace's line.</summary>
+		[Fact]
+		public void A_brace_typed_before_text_indents_it_past_its_line()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			InstallBookmarkManager(desk);
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// before "_height" on "\treturn _height * 2;", whose line above ("{") is one level out
+				panel.Cursor.Set(2, panel.Document.Lines[2].Visual.CharacterIndexToColumn(8), SolbeTec.TextEditor2.eCursorMode.Line);
+				SdlKeys.Type("{");
+				// two indent levels (the editor's default of four spaces each)
+				Assert.Equal("function player_jump(_height)\n{\n\treturn {\n        _height * 2;\n}\n", panel.Document.Lines.ToString());
+				Assert.Equal((3, 8), (panel.Cursor.Line, panel.Cursor.Column));
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+			}
+		}
+
+		/// <summary>A selection dragged with the mouse to an earlier place on its own line moves there, the rest of the line kept.</summary>
+		[Fact]
+		public void A_selection_dragged_left_on_its_line_moves_there()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			InstallBookmarkManager(desk);
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// "_height" on "\treturn _height * 2;" selected
+				var visual = panel.Document.Lines[2].Visual;
+				panel.Selection.Set(2, visual.CharacterIndexToColumn(8), 2, visual.CharacterIndexToColumn(15));
+				panel.Cursor.Set(2, visual.CharacterIndexToColumn(15));
+				// past the double-click time of the focusing click
+				System.Threading.Thread.Sleep(300);
+				// pressed in the selection, dropped before "return"
+				panel.LineColumnToXy(2, visual.CharacterIndexToColumn(10), out float fromX, out float fromY);
+				panel.LineColumnToXy(2, visual.CharacterIndexToColumn(1), out float toX, out float toY);
+				rect clip = panel.AbsoluteClipRect;
+				float half = panel.LineHeight / 2f;
+				desk.Manager.HandleMouse((int)(clip.x + fromX), (int)(clip.y + fromY + half), eMouseButtons.None);
+				desk.Manager.HandleMouse((int)(clip.x + fromX), (int)(clip.y + fromY + half), eMouseButtons.Left);
+				desk.Layout();
+				desk.Manager.HandleMouse((int)(clip.x + toX), (int)(clip.y + toY + half), eMouseButtons.Left);
+				desk.Layout();
+				desk.Manager.HandleMouse((int)(clip.x + toX), (int)(clip.y + toY + half), eMouseButtons.None);
+				desk.Layout();
+				Assert.Equal("function player_jump(_height)\n{\n\t_heightreturn  * 2;\n}\n", panel.Document.Lines.ToString());
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+			}
+		}
+
 		/// <summary>
 		/// The linter's faults at the top level and inside a function show; once the script is open, an edit moves the
 		/// function's fault with its text and the server's semantic tokens reach the edited line, and mending it removes it.
