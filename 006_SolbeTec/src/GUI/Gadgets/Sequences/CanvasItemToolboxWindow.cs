@@ -326,6 +326,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			List<CanvasItem> list = Targets;
 			if (list.Remove(_item))
 			{
+				_item.Track.StopWatchingForChange(TargetTrackChanged);
 				Targets = list;
 			}
 		}
