@@ -288,8 +288,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if( !src.AllowReorderWithinParentType || !dst.AllowReorderWithinParentType )
                 return false;
 
-            // Dereferences Parent on both models, so reorder-within-type is only reached for
-            // tracks that have a parent.
+            // A top-level model has no Parent, so there is no parent type to compare.
+            if( src.Parent == null || dst.Parent == null )
+                return false;
+
             var srcParent = src.Parent.Resource;
             var dstParent = dst.Parent.Resource;
 
@@ -473,9 +475,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             // already have a node, so toggling ReadOnly takes effect through Rebuild.
             _node.IsReadOnly = ReadOnly;
 
-            // Node settings such as drag and drop flags and handlers are applied only when the
-            // node is created. An existing node is only moved, so those flags keep the ReadOnly
-            // value from when the node was created.
+            // Node settings such as drag and drop flags and handlers are applied when the node is
+            // created; mouse handling and dragging are refreshed for an existing node as well.
             if( !m_nodeMap.TryGetValue( _node.Resource, out treeNode ) )
             {
                 treeNode = CreateTreeViewNode( _node, _parent, _index );
@@ -535,6 +536,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 {
                     MoveNode( treeNode, treeNode.ParentNode, _index );
                 }
+
+                treeNode.HandleMouseEvents = !ReadOnly;
+                treeNode.AllowDrag = !ReadOnly && _node.AllowReorder;
             }
 
             m_currentItems.Add( _node.Resource );
