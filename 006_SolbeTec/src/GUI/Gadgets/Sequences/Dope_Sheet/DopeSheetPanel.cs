@@ -2172,7 +2172,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             UpdateTimeline();
 
             float keyWidth    = KeyframeWidth == null ? 0.0f : GUILayout.CalculateValue(DPIPixelToScreenConversion, KeyframeWidth);
-            float scrollRange = Length * keyWidth;
+            float scrollRange = (Length + KeyframeOffsetKey * 2.0f) * keyWidth;
 
             float ratio = ((HorizontalScrollValue / scrollRange) - PinZoomStart.Key);
             ScrollTracksBy(ratio);
