@@ -164,7 +164,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         private void Pin_MouseUp(float _mousex, float _mousey, Core.Utils.eMouseButtons _buttons)
         {
             if (!this.IsDragging)
+            {
+                if (this.SysFlags.HasFlag(eSystemFlags.IsRightClicked))
+                    this.OnRightClick.Throw(this);
                 return;
+            }
 
             this.OnMouseMove.Remove(Pin_Drag);
             this.IsDragging = false;
@@ -175,8 +179,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             if (this.m_startKey != this.Key)
                 this.OnMoved.Throw();
 
-            // A right click is reported only when a drag began, so it is never raised while
-            // CanDrag is false.
+            // This is reached only while a drag is in progress; the early branch above handles the
+            // right-click otherwise.
             if (this.SysFlags.HasFlag(eSystemFlags.IsRightClicked))
             {
                 this.OnRightClick.Throw(this);
