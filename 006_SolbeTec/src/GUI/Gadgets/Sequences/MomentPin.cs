@@ -227,10 +227,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 							// Update event
 							MomentsEventKeyframe newMomentEvent = new();
 							newMomentEvent.Events = new ResourceList<string>();
-							// Text "a,b" becomes ["a","b"]; spaces next to commas are kept in the
-							// names.
+							// Text "a, b" becomes ["a","b"]; spaces next to commas are trimmed.
 							if (!string.IsNullOrEmpty(m_functionTextBox.Text))
-								newMomentEvent.Events.AddRange(m_functionTextBox.Text.Split(','));
+								newMomentEvent.Events.AddRange(m_functionTextBox.Text.Split(',', StringSplitOptions.TrimEntries));
 							// An empty list only replaces an existing list, so a moment with null
 							// events stays null.
 							if ( newMomentEvent.Events.Count > 0 || Moment.Events != null ) // Don't allow setting to empty event list if it was null before setting
