@@ -532,7 +532,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 				if (_assetKeysOnly)
 				{
 					GMTrackAdapter gMTrackAdapter = _track.adapter<GMTrackAdapter>();
-					if (gMTrackAdapter != null && !gMTrackAdapter.isParameterTrack)
+					if (gMTrackAdapter != null && !gMTrackAdapter.isParameterTrack && !targetTracks.Contains(_track))
 					{
 						iKeyframe = gMTrackAdapter.getThisOrNullKeyframe(_headPos);
 					}
