@@ -23,6 +23,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 {
     public partial class SequenceDopeSheet : DopeSheet, ISnappableWidget, ISequenceAnimCurveHost
     {
+        private GUIBase m_animCurveToolbar;
+
         /// <summary>
         /// Lists every event and moment pin that shares the clicked pin's key or lies under the
         /// cursor, so overlapping markers each get their own menu entry.
@@ -412,6 +414,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 var trackHeader = WindowInterface.CreateLayout("AnimCurveHeader")[0] as GUIBase;
                 m_collapseButton = trackHeader.FindGadget<Image>("collapse_button", true);
                 trackHeaderContainer.AddChildGadget(trackHeader);
+                m_animCurveToolbar = trackHeader;
                 m_collapseButton.OnMouseDown.DoEveryTime(CollapseButtonMouseDown);
 
                 AnimCurveModeUpdateEditor();
@@ -424,6 +427,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
                 ShowNoAnimCurvePanels(false);
                 Hierarchy.HideKeyEditors(false);
+
+                m_animCurveToolbar?.Destroy();
+                m_animCurveToolbar = null;
 
                 var trackview_splitter = m_grid.FindSplitter(0, 2);
                 m_grid.RemoveSplitter(trackview_splitter);
