@@ -496,6 +496,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             embeddedAnimCurve.name = ExtensionsForGMProject.MakeUniqueResourceName(project, newName, embeddedAnimCurve.GetType());
             // Detached from its previous owner before being added as a standalone project
             // resource.
+            var oldParent = embeddedAnimCurve.parent;
+            var oldProject = embeddedAnimCurve.project;
             embeddedAnimCurve.parent = null;
             embeddedAnimCurve.project = null;
 
@@ -509,6 +511,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences
             {
                 embeddedAnimCurve.PostDeserialise(project);
                 embeddedAnimCurve.PostDuplicate(project);
+            }
+            else
+            {
+                embeddedAnimCurve.parent = oldParent;
+                embeddedAnimCurve.project = oldProject;
+                return;
             }
 
             // The key length is clamped so the range does not go past the sequence end; start 0,
