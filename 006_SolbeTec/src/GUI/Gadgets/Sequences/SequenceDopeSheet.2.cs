@@ -283,8 +283,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                     // Time units: the box holds seconds, so clamp between one frame (1 /
                     // playbackSpeed) and 5400, then store frames. At 30 fps, 2 s becomes length 60
                     // and 0.01 s clamps to 1/30 s, one frame.
-                    modelValue = MathHelper.Clamp(this.m_textSequenceLength.Value, 1 / this.Sequence.playbackSpeed, 5400);
-                    this.Sequence.length = modelValue * this.Sequence.playbackSpeed;
+                    var fps = this.Sequence.playbackSpeed > 0 ? this.Sequence.playbackSpeed : 1f;
+                    modelValue = MathHelper.Clamp(this.m_textSequenceLength.Value, 1 / fps, 5400);
+                    this.Sequence.length = modelValue * fps;
                     break;
                 case eSequenceTimeUnits.Frames:
                     // Frames: the cap is 5400 seconds' worth of frames, 162000 at 30 fps. With
