@@ -100,12 +100,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Traits
         /// </summary>
         private static rect GetCorrectedBounds(this STraitBoundingBox _bbox)
         {
-            // Normalises negative sizes. For example, a width of -10 gives x = -10 and w = 0.
+            // Normalises negative sizes. For example, a width of -10 gives x = -10 and w = 10.
             float x = Math.Min(0.0f, _bbox.BoundingBoxWidth);
             float y = Math.Min(0.0f, _bbox.BoundingBoxHeight);
 
-            float w = Math.Max(0.0f, _bbox.BoundingBoxWidth);
-            float h = Math.Max(0.0f, _bbox.BoundingBoxHeight);
+            float w = Math.Abs(_bbox.BoundingBoxWidth);
+            float h = Math.Abs(_bbox.BoundingBoxHeight);
 
             return new rect(x, y, w, h);
         }
