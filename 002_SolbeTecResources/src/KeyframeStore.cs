@@ -542,8 +542,9 @@ namespace SolbeTec.Resources
 
 			Keyframe<T> k = this.GetThisOrNull(_key);
 			if (k == null) return null;
-			// A fixed frame of length 1 cannot be divided, so nothing is split.
-			if (k.Length == 1 && !k.Stretch) return null;
+			// A fixed frame of length 1 cannot be divided, nor one cut at its start, so nothing is
+			// split.
+			if ((k.Length == 1 || k.Key == _key) && !k.Stretch) return null;
 
 			// The new frame takes the part from _key to the old end with its own copy of the
 			// channel data, and the original is cut to end at _key.
