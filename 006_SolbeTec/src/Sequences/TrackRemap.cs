@@ -166,18 +166,21 @@ namespace SolbeTec.Sequences
             }
 
             TrackRemap.SrcMap srcmap = new TrackRemap.SrcMap( source, srcchannel );
-            // Removes one occurrence of srcmap, leaving any duplicates that RemapTrack added. The
-            // Mappings entry is kept even after its list becomes empty.
-            srclst.Remove( srcmap );
 
-            // Throws KeyNotFoundException if this source track is known but this channel was never
-            // remapped.
-            IList<TrackRemap.Remap> remaplst = Mappings[srcmap];
+            // A source track that is known but never remapped on this channel is left alone.
+            IList<TrackRemap.Remap> remaplst;
+            if ( !Mappings.TryGetValue( srcmap, out remaplst ) )
+            {
+                return;
+            }
 
             for ( int i = 0; i < remaplst.Count; i++ )
             {
                 if ( remaplst[i].channel == channel && remaplst[i].dest == dest )
                 {
+                    // Removes one occurrence of srcmap, leaving any duplicates that RemapTrack
+                    // added. The Mappings entry is kept even after its list becomes empty.
+                    srclst.Remove( srcmap );
                     remaplst.RemoveAt( i );
                     return;
                 }
