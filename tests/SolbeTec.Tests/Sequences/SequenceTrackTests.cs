@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using eBuiltinTrack = SolbeTec.MVC.Sequences.eBuiltinTrack;
+using MvcSequences = SolbeTec.MVC.Sequences;
 using SolbeTec.Resources;
 using Xunit;
 
@@ -153,6 +154,35 @@ namespace SolbeTec.Tests.Sequences
 			var copied = Assert.IsType<MomentsEventKeyframe>(Assert.Single(copy.Keyframes).Channels[0]);
 			Assert.Equal(new[] { "ev_start" }, copied.Events);
 			Assert.NotSame(moment.Events, copied.Events);
+		}
+
+		// A model track's store asked for the key at a time, as getThisOrPreviousKeyframe does:
+		// the stretch key ends where the next key starts, so a time inside that key finds it.
+		[Fact]
+		public void ModelTrackLookupPastAStretchKeyFindsTheNextKey()
+		{
+			var store = new MvcSequences.KeyframeStore<MvcSequences.RealKeyframe>();
+			store.Add(0f, 0, new MvcSequences.RealKeyframe(1f), false, 2f);
+			store.Add(10f, 0, new MvcSequences.RealKeyframe(2f), true);
+			store.Add(20f, 0, new MvcSequences.RealKeyframe(3f), false, 5f);
+
+			var found = ((MvcSequences.IKeyframeStore)store).GetThisOrPrevious(22f);
+
+			Assert.Equal(20f, found.Key);
+		}
+
+		// Splitting a sprite key of a model track clones its channels, which stay sprite keys.
+		[Fact]
+		public void SplittingASpriteKeyOnAModelTrackKeepsBothHalves()
+		{
+			var store = new MvcSequences.KeyframeStore<MvcSequences.GuidSpriteKeyframe>();
+			var sprite = System.Guid.NewGuid();
+			store.Add(0f, 0, new MvcSequences.GuidSpriteKeyframe(sprite), false, 10f);
+
+			store.Split(4f);
+
+			Assert.Equal(new[] { 0f, 4f }, store.Keyframes.Select(k => k.Key));
+			Assert.All(store.Keyframes, k => Assert.Equal(sprite, k.Channels[0].Guid));
 		}
 	}
 }
