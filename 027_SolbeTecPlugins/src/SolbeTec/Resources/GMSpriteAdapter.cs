@@ -2064,8 +2064,8 @@ namespace SolbeTec.Resources
                 else
                     return false;
 
-                // Some failure returns below leave the resource ignored by the watcher, and the
-                // bitmap path unignores it only when the action completes.
+                // On success the bitmap path unignores the resource only when the action
+                // completes.
                 project.Watcher.IgnoreResource(self);
 
                 CleanUpImageFiles();
@@ -2122,6 +2122,7 @@ namespace SolbeTec.Resources
                                     // An unreadable file restores the previous type. The files
                                     // deleted earlier are not restored.
                                     self.type = prevType;
+                                    project.Watcher.UnignoreResource(self);
                                     return false;
                                 }
                             }
@@ -2138,6 +2139,7 @@ namespace SolbeTec.Resources
                             if (!frames.Any())
                             {
                                 self.type = prevType;
+                                project.Watcher.UnignoreResource(self);
                                 return false;                            
                             }
 
