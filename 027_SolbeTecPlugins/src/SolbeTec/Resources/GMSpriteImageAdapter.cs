@@ -22,7 +22,7 @@ namespace SolbeTec.Resources
             GMSpriteFrame frame = spriteImage.FrameId;
             // The list is reassigned after removal, presumably so the property setter runs and
             // sees the change.
-            if (frame.images.Contains(spriteImage))
+            if (frame != null && frame.images.Contains(spriteImage))
             {
                 ResourceList<GMSpriteImage> tmp = frame.images;
                 tmp.Remove(spriteImage);
