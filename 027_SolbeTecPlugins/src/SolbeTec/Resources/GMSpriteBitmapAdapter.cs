@@ -154,9 +154,9 @@ namespace SolbeTec.Resources
 
                 string filename = resBitmap.ResFS_GetPathWithinOriginator(frame.GetLayerPath(resBitmap.LayerId));
                 ImageRef = ImageManager.Load(filename, false);
-                if (ImageRef.IsLoaded == false)
+                if (ImageRef.IsLoaded == false && ImageRef.Load(ImageRef.filename))
                 {
-                    ImageRef.Load(ImageRef.filename);
+                    ImageRef.DecRefCount();
                 }
 
                 wasLoadedTemp = true;
