@@ -123,6 +123,22 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// An import refused as an unknown image format gives the sprite back to the file watcher, so
+		// later changes to its files on disk are seen again.
+		[Fact]
+		public void ARefusedImportLeavesTheSpriteWatched()
+		{
+			InSpriteEditor((desk, project, sprite, module, window) =>
+			{
+				var watcher = project.Project.Watcher;
+				watcher.IgnoreToleranceMs = 1;
+				string png = Path.Combine(project.Dir, "broken.png");
+				File.WriteAllText(png, "not an image");
+				Assert.False(sprite.adapter<GMSpriteAdapter>().ImportImageFiles(new[] { png }));
+				Assert.True(SpinWait.SpinUntil(() => { lock (watcher.GetIgnoredResources()) return !watcher.GetIgnoredResources().Contains(sprite); }, 5000), "the sprite stays ignored by the file watcher");
+			});
+		}
+
 		[Fact]
 		public void ResizeDialogScalesTheSpriteAndTheNineSlicePanelEnablesNineSlicing()
 		{
