@@ -88,12 +88,13 @@ namespace SolbeTec.MVCFormat
 		private List<uint> m_frames = new List<uint>();
 
 		/// <summary>
-		/// The _ownertileset argument is not used, so m_ownerTileSet stays null here.
+		/// The owner is looked up by the id of _ownertileset and recorded.
 		/// </summary>
 		public GMTileAnimation_Model(GMTileSet_View _ownertileset) : base()
 		{
 			m_modelName = "GMTileAnimation";
 			m_mvcversion = LatestMVCVersion;
+			m_ownerTileSet = (_ownertileset == null) ? (null) : (IDE.ms_ModelManager.FindObject<GMTileSet_Model>(_ownertileset.id));
 		}
 		public GMTileAnimation_Model(Guid _id, ModelManager _pModelManager, GMTileSet_View _ownertileset) : base(_id, _pModelManager)
 		{
