@@ -144,6 +144,22 @@ namespace SolbeTec.Tests.MVC
 		}
 
 		[Fact]
+		public void CurrentSpriteFrameKeepsItsImagesOnFinalise()
+		{
+			Guid frameId = Guid.NewGuid(), imageId = Guid.NewGuid();
+			string json = "{\"id\":\"" + frameId + "\",\"mvc\":\"1.1\",\"images\":[{\"id\":\"" + imageId
+				+ "\",\"FrameId\":\"" + frameId + "\"}]}";
+			GMSpriteFrame_Model frame = JsonConvert.DeserializeObject<GMSpriteFrame_Model>(json);
+			SolbeTec.IDE.ModelManager.RegisterObject(frame);
+			GMSpriteImage_Model image = Assert.Single(frame.images);
+
+			frame.Finalise();
+
+			Assert.Same(image, Assert.Single(frame.images));
+			frame.Destroy();
+		}
+
+		[Fact]
 		public void OlderExtensionFileConfigOptionsBecomePerConfigTargets()
 		{
 			GMExtensionFile_Model file = JsonConvert.DeserializeObject<GMExtensionFile_Model>(
