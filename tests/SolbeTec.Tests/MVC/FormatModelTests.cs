@@ -160,6 +160,28 @@ namespace SolbeTec.Tests.MVC
 		}
 
 		[Fact]
+		public void CopiedCurveRelaysChangesOfItsOwnChannels()
+		{
+			GMAnimCurve_Model source = SolbeTec.IDE.ModelManager.CreateObject<GMAnimCurve_Model>("GMAnimCurve");
+			GMAnimCurveChannel_Model channel = SolbeTec.IDE.ModelManager.CreateObject<GMAnimCurveChannel_Model>("GMAnimCurveChannel");
+			source.channels = new List<GMAnimCurveChannel_Model> { channel };
+			GMAnimCurve_Model copy = SolbeTec.IDE.ModelManager.CreateObject<GMAnimCurve_Model>("GMAnimCurve");
+			copy.Copy(source);
+
+			List<string> heard = new List<string>();
+			ChangedEventCallback handler = (_sender, _property) => heard.Add(_property);
+			copy.OnChange = new WeakEvent<ChangedEventCallback>();
+			copy.OnChange.DoEveryTime(handler);
+			Assert.NotSame(channel, Assert.Single(copy.channels));
+			copy.channels[0].iterations = 5;
+
+			Assert.Contains("channels.iterations", heard);
+			GC.KeepAlive(handler);
+			copy.Destroy();
+			source.Destroy();
+		}
+
+		[Fact]
 		public void OlderExtensionFileConfigOptionsBecomePerConfigTargets()
 		{
 			GMExtensionFile_Model file = JsonConvert.DeserializeObject<GMExtensionFile_Model>(
