@@ -215,7 +215,7 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor.Gadgets
 				// zoom, so the checker pattern keeps its size on screen; e.g. 64 wide drawn at 32
 				// gives a scale of 2. A zero width skips the backdrop to avoid dividing by zero.
 				bgScale = AbsoluteContentRect.w / _contentArea.w;
-				rect bgRect = new rect(0.0f, 0.0f, _contentArea.w * bgScale, _contentArea.h * bgScale);
+				rect bgRect = new rect(0.0f, 0.0f, _contentArea.w * bgScale * BackgroundTexScale, _contentArea.h * bgScale * BackgroundTexScale);
 				Scene.DrawTexturedQuadRegion(BackgroundTexture, _contentArea, bgRect);
 			}
 
