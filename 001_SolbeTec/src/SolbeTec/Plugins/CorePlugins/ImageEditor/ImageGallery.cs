@@ -1082,7 +1082,10 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 				int frameCount = SpriteResource.frames.Count;
 				// Play-once at the last frame restarts from frame 0 instead of stopping at once.
 				if ( m_selectedFrameIndex == (frameCount-1) && m_loopType == eLoopType.PlayOnce )
+				{
 					SetSelectedFrame( 0 );
+					m_bResumeAnim = false;
+				}
 
 				// After a pause the fractional animation position is kept unless a frame was
 				// picked meanwhile.
