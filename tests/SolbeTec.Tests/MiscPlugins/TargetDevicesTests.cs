@@ -173,6 +173,41 @@ namespace SolbeTec.Tests.MiscPlugins
 			}
 		}
 
+		// The desktop's target bar on Test (this machine's own target): a click on a runtime in its popup keeps the
+		// device list of the platform behind Test (before, the devices were rebuilt for "Test", which has no device
+		// manager, and the list emptied).
+		[Fact]
+		public void PickingARuntimeOnTheTestPlatformKeepsItsDevices()
+		{
+			(string platform, string runtime, string device, string barPlatform) target = (TargetManager.Platform, TargetManager.Runtime, TargetManager.Device, TargetSelectButton.TargetPlatform);
+			try
+			{
+				ProjectJobsTests.WithMisc(misc =>
+				{
+					misc.Pump(() => misc.Find<Label>("target_select_label_0").LocalisationCaption == "TargetSelection_Platform_Test");
+					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
+					misc.Pump(() => misc.Find<Button>("my_button") is Button b && b.AbsoluteContentRect.w > 0);
+					Window popup = misc.Find<Button>("my_button").GetParentWindow();
+					var boxes = new System.Collections.Generic.List<GUIBase>();
+					popup.FindGadgets(typeof(CheckBox), boxes, true, true);
+					Assert.Equal("Test", TargetSelectButton.TargetPlatform);
+					Assert.Contains(boxes, _d => ((CheckBox)_d).LocalisedLabel?.StartsWith("TargetSelection_Device_") == true);
+					misc.Click((CheckBox)boxes.First(_d => ((CheckBox)_d).LocalisedLabel == "TargetSelection_Runtime_VM"));
+					boxes.Clear();
+					popup.FindGadgets(typeof(CheckBox), boxes, true, true);
+					Assert.Contains(boxes, _d => ((CheckBox)_d).LocalisedLabel?.StartsWith("TargetSelection_Device_") == true);
+					// the bar again closes its popup
+					misc.Click(misc.Find<TargetSelectButton>("target_select_button"));
+					misc.Pump(() => misc.Find<Button>("my_button") == null);
+				});
+			}
+			finally
+			{
+				TargetManager.SetTarget(target.platform, target.runtime, target.device);
+				TargetSelectButton.TargetPlatform = target.barPlatform;
+			}
+		}
+
 		/// <summary>
 		/// The platform's page in the Edit Devices window, reached as a user reaches it: the desktop's target bar, its
 		/// popup's Edit Devices, then the platform's node (with a licence that lists the platform); then _job. The target,
