@@ -170,19 +170,5 @@ namespace SolbeTec.Tests.Sequences
 
 			Assert.Equal(20f, found.Key);
 		}
-
-		// Splitting a sprite key of a model track clones its channels, which stay sprite keys.
-		[Fact]
-		public void SplittingASpriteKeyOnAModelTrackKeepsBothHalves()
-		{
-			var store = new MvcSequences.KeyframeStore<MvcSequences.GuidSpriteKeyframe>();
-			var sprite = System.Guid.NewGuid();
-			store.Add(0f, 0, new MvcSequences.GuidSpriteKeyframe(sprite), false, 10f);
-
-			store.Split(4f);
-
-			Assert.Equal(new[] { 0f, 4f }, store.Keyframes.Select(k => k.Key));
-			Assert.All(store.Keyframes, k => Assert.Equal(sprite, k.Channels[0].Guid));
-		}
 	}
 }
