@@ -839,7 +839,7 @@ namespace SolbeTec.TextEditor
                 m_parsedScripts[filename].Info.m_compiles = false;
             }
 
-            if (UpdateJSDocEntries(_op, _node))
+            if (_node != null && UpdateJSDocEntries(_op, _node))
             {
                 UpdateFunctionList();
             }
