@@ -728,7 +728,8 @@ namespace SolbeTec.TextEditor
                                 CurrentDnDAction = new List<YYDocEntry>();
                             }
 
-                            CurrentDnDAction.Add(entry);
+                            if (CurrentDnDAction != null)
+                                CurrentDnDAction.Add(entry);
                         }
                         else
                         {
