@@ -82,7 +82,7 @@ namespace SolbeTec.TextEditor
                 if (m_gadget != null)
                 {
                     // Remove the undo/redo callback registration
-                    UndoManager.UnregisterMenuOverrides(m_gadget);
+                    UndoManager.UnregisterMenuOverrides(m_gadget is InternalNumericTextBox && m_gadget.parent != null ? m_gadget.parent : m_gadget);
 
                     m_gadget.OnKeyDown.Remove(InputHelper_KeyDownEvent);
                     m_gadget.OnKeyPressed.Remove(InputHelper_KeyPressedEvent);
@@ -176,9 +176,9 @@ namespace SolbeTec.TextEditor
         protected void InputHelper_MouseUpEvent(float _mouseX, float _mouseY, eMouseButtons _buttons)
         {
             eMouseButtons buttons = (eMouseButtons)(int)((int)m_gadget.SysFlags & 0x7);
-            // The value is the complement of both the event buttons and the held buttons, then the
+            // Buttons held by the gadget but not reported by the event count as released, then the
             // numbered buttons are added back.
-            eMouseButtons mouseUp = (eMouseButtons)(~(int)(_buttons & eMouseButtons.BTN_ALL_BUTTONS) & ~(int)buttons);
+            eMouseButtons mouseUp = (eMouseButtons)(~(int)(_buttons & eMouseButtons.BTN_ALL_BUTTONS) & (int)buttons);
             mouseUp |= (_buttons & eMouseButtons.BTN_NUMBERED_BUTTONS);
 
             AddMouseEvent(MouseEvent.eType.ButtonUp, mouseUp, _mouseX, _mouseY);
