@@ -1014,6 +1014,7 @@ namespace SolbeTec.TextEditor
             // Dictionary Add throws if the save requests already contain this file name.
             saveRequests.Add(_filename, content);
 
+            bool bAllWritten = true;
             foreach (KeyValuePair<string, object> kvp in saveRequests)
             {
                 try
@@ -1028,10 +1029,15 @@ namespace SolbeTec.TextEditor
                 catch (Exception exception)
                 {
                     Console.WriteLine(exception.ToString());
+                    bAllWritten = false;
                 }
             }
 
-            // The document is marked unmodified even when some of the writes failed.
+            // The document is marked unmodified only when all of the writes succeeded.
+            if (!bAllWritten)
+            {
+                return false;
+            }
             objDocRef.ClearModified();
             return true;
         }
