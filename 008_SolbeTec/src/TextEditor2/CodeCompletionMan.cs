@@ -524,6 +524,10 @@ namespace SolbeTec.TextEditor2
             }
 
             var accept = m_data.SelectedItem;
+            if (accept == null)
+            {
+                return;
+            }
             var _sourceView = m_data.SourceView;
             var document = _sourceView.Document;
             
