@@ -318,6 +318,7 @@ public class CodeEditorSettings
         Enabled = newValues.Enabled;
         OpenAssetInInspector = newValues.OpenAssetInInspector;
         DebuggerMakesDocumentsReadOnly = newValues.DebuggerMakesDocumentsReadOnly;
+        DefaultDeleteDocumentBehavior = newValues.DefaultDeleteDocumentBehavior;
         NavigationOrientation = newValues.NavigationOrientation;
         TabType = newValues.TabType;
         DetectTabType = newValues.DetectTabType;
