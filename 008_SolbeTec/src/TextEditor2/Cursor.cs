@@ -255,8 +255,11 @@ namespace SolbeTec.TextEditor2
 
 				if (columnDelta == 0)
 				{
+					float visualColumn = targetVisualColumn;
+					if (!ReferenceEquals(pos, cursorPosition))
+						panel.LineColumnToXy(pos.Line, pos.Column, out visualColumn, out _);
 					panel.LineColumnToXy(nextLine, 0, out _, out float virtualEndOfLine);
-					panel.XyToLineColumn(targetVisualColumn, virtualEndOfLine, out _, out int column);
+					panel.XyToLineColumn(visualColumn, virtualEndOfLine, out _, out int column);
 					pos.Line = nextLine;
 
 					if (Selection.IsColumnSelect())
@@ -460,15 +463,20 @@ namespace SolbeTec.TextEditor2
 						var child = Children[i];
 
 						bool childMoved;
-						// After an edit, carets later on the same line shift by the column change,
-						// and carets on later lines shift by the line change. Example: inserting 3
+						// After an edit, carets later on the same line shift by the column and line
+						// change, and carets on later lines shift by the line change. Example: inserting 3
 						// characters at column 5 moves a child at column 9 on that line to 12.
-						if (dcolPos != 0 && child.Line == position.Line && child.Column > position.Column)
+						if (ReferenceEquals(child, position))
 						{
+							childMoved = false;
+						}
+						else if (child.Line == prevLine && child.Column > prevColumn)
+						{
+							child.Line += dlinePos;
 							child.Column += dcolPos;
 							childMoved = true;
 						}
-						else if (dlinePos != 0 && child.Line > position.Line)
+						else if (dlinePos != 0 && child.Line > prevLine)
 						{
 							child.Line += dlinePos;
 							childMoved = true;
