@@ -121,18 +121,21 @@ namespace SolbeTec.TextEditor2
 
             // Any file already at the target path is deleted, so the copy below cannot fail
             // because the target exists.
-            if (FileIO.CheckFileExists(newSourceFilepath))
+            bool sameFile = string.Equals(System.IO.Path.GetFullPath(newSourceFilepath), System.IO.Path.GetFullPath(SourceFile), StringComparison.OrdinalIgnoreCase);
+            if (!sameFile && FileIO.CheckFileExists(newSourceFilepath))
                 FileIO.DeleteFile(newSourceFilepath);
 
             // The old file is deleted only if the copy succeeded, so a failed copy keeps the
             // original on disk.
-            if (FileIO.CheckFileExists(SourceFile) && FileIO.CopyFile(SourceFile, newSourceFilepath))
+            if (!sameFile && FileIO.CheckFileExists(SourceFile) && FileIO.CopyFile(SourceFile, newSourceFilepath))
                 FileIO.DeleteFile(SourceFile);
 
             SourceFile = newSourceFilepath;
 
             Client = LanguageManager.GetLspClientForTmScope(newGrammar.ScopeName);
             Client?.OpenDocument(SourceFile, text, newGrammar.ScopeName);
+            Grammar = newGrammar;
+            Refresh();
         }
 
         public void LoadFromDisk()
