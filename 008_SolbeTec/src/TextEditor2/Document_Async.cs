@@ -94,8 +94,8 @@ namespace SolbeTec.TextEditor2
                     return;
 
                 // Each edit is applied as a delete and then an insert at the same start. Edits are
-                // applied in the order the server sends them, with no later ranges shifted.
-                foreach (TextEdit textEdit in codeEdits)
+                // applied from the end of the document backwards, so earlier ranges stay valid.
+                foreach (TextEdit textEdit in codeEdits.OrderBy(e => e.Range.Start.Line).ThenBy(e => e.Range.Start.Character).Reverse())
                 {
                     Lines.Delete(textEdit.Range.Start.Line, textEdit.Range.Start.Character, textEdit.Range.End.Line, textEdit.Range.End.Character);
                     Lines.Insert2(textEdit.Range.Start.Line, textEdit.Range.Start.Character, textEdit.NewText);
@@ -396,9 +396,9 @@ namespace SolbeTec.TextEditor2
                 // Full requests are used when the whole document was tokenized; other ranges ask
                 // for only their lines.
                 if (fromLine == 0 && lineCount == Lines.Count)
-                    smTokensLines = await Client.AsyncRequestTokensFull(SourceFile, cancelToken).ConfigureAwait(false);
+                    smTokensLines = await Client.AsyncRequestTokensFull(SourceFile, cancelToken);
                 else
-                    smTokensLines = await Client.AsyncRequestTokensRange(SourceFile, fromLine, fromLine + lineCount, cancelToken).ConfigureAwait(false);
+                    smTokensLines = await Client.AsyncRequestTokensRange(SourceFile, fromLine, fromLine + lineCount, cancelToken);
 
                 if (token != changeToken) return; // abort
 
