@@ -246,16 +246,17 @@ public sealed class Folding
 		int preceedingHiddenLines = 0;
 		if (isVisualLine)
 		{
-			Folding.TraverseTree(this.root, true, delegate (Node x)
+			Folding.TraverseTreeEx(this.root, true, delegate (Node x)
 			{
 				if (x.StartLine >= physLine)
 				{
-					return;
+					return false;
 				}
 				if (x.IsCollapsed)
 				{
 					preceedingHiddenLines += x.EndLine - x.StartLine;
 				}
+				return !x.IsCollapsed;
 			});
 		}
 		return Folding.DiveTree(this.root, (Node x) => x.StartLine - preceedingHiddenLines <= physLine && x.EndLine - preceedingHiddenLines >= physLine);
@@ -419,7 +420,7 @@ public sealed class Folding
 		{
 			Folding.TraverseTree(node, true, delegate (Node x)
 			{
-				if (x.StartLine > line)
+				if (nextRegion == null && x.StartLine > line)
 				{
 					nextRegion = x;
 				}
