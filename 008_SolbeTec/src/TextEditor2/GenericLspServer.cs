@@ -97,7 +97,7 @@ namespace SolbeTec.TextEditor2
 
         public void ForcefulShutdown()
         {
-            process.Close();
+            process.Kill();
         }
 
         /// <summary>
