@@ -92,7 +92,7 @@ public sealed class ProcessLanguageServer : ILanguageProvider
 			{
 				string dataLine = "SERVER :: " + e.Data;
 
-				if (!StudioConsole.HasActiveOutputPanel)
+				if (sbBacklog != null && !StudioConsole.HasActiveOutputPanel)
 				{
 					sbBacklog.AppendLine(dataLine);
 				}
