@@ -605,8 +605,8 @@ public sealed class Selection
 		var endOfLine = panel.Document.Lines[_lineTo].Length;
 		CursorPosition end = new CursorPosition(_lineTo, endOfLine, panel.Document.Lines);
 		
-		// Keeps the current selection Type rather than forcing line mode.
-		Set(start, end, Type);
+		// Always makes a line mode selection, whatever the current selection Type is.
+		Set(start, end, eCursorMode.Line);
 		
 		panel.Cursor.Set(_lineTo, endOfLine, eCursorMode.Line);
 	}
@@ -625,7 +625,7 @@ public sealed class Selection
 		var lineCount = panel.Document.Lines.Count;
 		
 		// If the end line or column of the selection is past the end of the document now, then cancel the selection
-		if (area.End.Line > lineCount || (area.End.Line == lineCount && area.End.Column > panel.Document.Lines[lineCount - 1].Length))
+		if (area.End.Line >= lineCount || (area.End.Line == lineCount - 1 && area.End.Column > panel.Document.Lines[lineCount - 1].Length))
 		{
 			Cancel();
 		}
