@@ -200,7 +200,12 @@ public sealed class TextBuffer
             start++;
         }
 
-        if (endColumn != 0 && endColumn < this[end].Length)
+        if (endColumn == 0)
+        {
+            // The range stops at column 0, so the last line keeps all of its content.
+            end--;
+        }
+        else if (endColumn < this[end].Length)
         {
             // Trims the head of the last line, which keeps its remainder. This only happens when
             // the range stops inside the line, not at its end or at column 0.
@@ -803,11 +808,11 @@ public sealed class TextBuffer
 
         // Remove whitespace trailing to line contents
         int position = text.Length - 1;
-        // The loop stops at index 0, so a line whose only content is its first character returns
-        // unchanged below.
+        // The loop stops at index 0, so a line whose only content is its first character is
+        // examined at index 0 below.
         for (; position > 0 && char.IsWhiteSpace(text[position]); position--) { }
 
-        if (position <= 0)
+        if (position < 0)
             return indentLevel;
 
         char ch = text[position];
@@ -914,7 +919,7 @@ public sealed class TextBuffer
             case eIndentMode.None:
                 return new[] { -1 };
             case eIndentMode.Keep:
-                return new[] { -1, DetectIndentLevelForLine(line - 1) };
+                return new[] { -1, IndentLevelToColumn(DetectIndentLevelForLine(line - 1)) };
         }
         
         // Starts one level deep, so the first unmatched '{' found going upward brings the level to
