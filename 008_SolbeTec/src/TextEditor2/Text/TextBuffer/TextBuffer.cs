@@ -219,9 +219,9 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
                 Delete(startLine, startColumn, int.MaxValue);
                 ++firstLine;
             }
-            // Only a partial last line is trimmed; an end column of zero or at the line's end
-            // leaves the last line to be deleted whole.
-            if (endColumn != 0 && endColumn < this[lastLine].Length)
+            // Only a partial last line is trimmed; an end column of zero keeps the last line, and
+            // one at the line's end leaves the last line to be deleted whole.
+            if (endColumn < this[lastLine].Length)
             {
                 Delete(endLine, 0, endColumn);
                 --lastLine;
@@ -832,12 +832,12 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
         }
 
         /// <summary>
-        /// Re-indents every line with one indent of TabSize spaces, discarding its existing leading
+        /// Re-indents every line with tabCount indents of TabSize spaces, discarding its existing leading
         /// whitespace. Every line, including the last, ends with the platform newline.
         /// </summary>
         public string TabifyString(string value, int tabCount, bool ignoreFirstLine)
         {
-            string indent = new string(' ', TextEditorPanel.Options.TabSize);
+            string indent = new string(' ', TextEditorPanel.Options.TabSize * tabCount);
             StringBuilder stringBuilder = new StringBuilder(value.Length + 32);
             bool lastLine = false;
             int pos = 0;
