@@ -77,7 +77,9 @@ namespace SolbeTec.TextEditor2.Text.TextBuffer
         {
             if (_pos >= Length)
             {
-                return new TextBufferLine(string.Empty, 0);
+                TextBufferLine emptyLine = new TextBufferLine(string.Empty, LineFeedLength);
+                LineFeedLength = Environment.NewLine.Length;
+                return emptyLine;
             }
             string newText = Text[_pos..(Text.Length)];
             Text = Text.Remove(_pos);
