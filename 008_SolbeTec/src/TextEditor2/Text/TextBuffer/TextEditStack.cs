@@ -79,6 +79,10 @@ namespace SolbeTec.TextEditor2.Text
             if (m_undoHead < m_editList.Count)
             {
                 m_editList.RemoveRange(m_undoHead, m_editList.Count - m_undoHead);
+                if (m_undoOriginalState > m_undoHead)
+                {
+                    m_undoOriginalState = -1;
+                }
             }
         }
 
@@ -93,7 +97,7 @@ namespace SolbeTec.TextEditor2.Text
                     m_opList.Clear();
                     // Drops the oldest group at the limit; the original state can then no longer
                     // be reached.
-                    if (m_undoStackLimit != -1 && m_editList.Count >= m_undoStackLimit)
+                    if (m_undoStackLimit != -1 && m_editList.Count > 0 && m_editList.Count >= m_undoStackLimit)
                     {
                         m_editList.RemoveAt(0);
                         m_bUndoStackTruncated = true;
