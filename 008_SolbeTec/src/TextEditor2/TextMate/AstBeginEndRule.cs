@@ -58,7 +58,7 @@ namespace SolbeTec.TextEditor2.TextMate
 			{
 				// The resolved end text is escaped and swapped in. The set is recompiled only when
 				// this text differs from the last call.
-				_cached.SetSource(ApplyEndPatternLast ? Patterns.Count - 1 : 0, Regex.Escape(endRegexSource));
+				_cached.SetSource(ApplyEndPatternLast ? _cached.Count - 1 : 0, Regex.Escape(endRegexSource));
 			}
 
 			return _cached.Compile();
