@@ -9,14 +9,26 @@ namespace SolbeTec.TextEditor2.TextMate
 
 		private RegexSourceList? _cached;
 
+		private bool _collecting;
+
 		public IReadOnlyList<AstRuleBase> Patterns { get; set; }
 
 		public AstIncludeOnlyRule(string name, string contentName) : base(name, contentName) { }
 
 		public override void CollectPatterns(TextMateGrammar grammar, RegexSourceList list)
 		{
-			foreach (var pattern in Patterns)
-				pattern.CollectPatterns(grammar, list);
+			if (_collecting)
+				return;
+			_collecting = true;
+			try
+			{
+				foreach (var pattern in Patterns)
+					pattern.CollectPatterns(grammar, list);
+			}
+			finally
+			{
+				_collecting = false;
+			}
 		}
 
 		/// <summary>
