@@ -132,6 +132,7 @@ namespace SolbeTec.TextEditor2.TextMate
                 string fontStyle = null;
                 if (rule.FontStyle != FontStyle.Unset)
                 {
+                    fontStyle = "";
                     // Bits 0 to 3 are written as bold, italic, underline and strikethrough, joined
                     // with single spaces; a set style with none of these bits is written as an
                     // empty string, not left out.
