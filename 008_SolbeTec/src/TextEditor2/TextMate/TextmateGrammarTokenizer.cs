@@ -23,8 +23,8 @@ namespace SolbeTec.TextEditor2.TextMate
 
 		/// <summary>
 		/// Appends one token line per source line, starting at fromLine, to result, and returns how
-		/// many lines were appended. The loop ends at the end of the buffer or when the time budget
-		/// runs out.
+		/// many lines were appended. The loop ends after count lines (extended while a scope stays
+		/// open), at the end of the buffer or when the time budget runs out.
 		/// </summary>
 		public int TokenizeLineBuffer(List<TmTokenLine> result, TextBuffer lines, int fromLine, int count)
 		{
@@ -42,7 +42,7 @@ namespace SolbeTec.TextEditor2.TextMate
 				count = Math.Min(count, lines.Count - fromLine);
 
 				int iterationCount = 0;
-				for (int i = fromLine; i < lines.Count && watch.ElapsedMilliseconds < limitMs; i++, iterationCount++)
+				for (int i = fromLine; i < lines.Count && iterationCount < count && watch.ElapsedMilliseconds < limitMs; i++, iterationCount++)
 				{
 					var line = lines[i];
 					var lineLength = line.Length;
@@ -310,8 +310,8 @@ namespace SolbeTec.TextEditor2.TextMate
 			var rule = stack.Rule;
 
 			OnigRegexOptions rulesOptions = OnigRegexOptions.None;
-			if (isFirstLine) rulesOptions |= OnigRegexOptions.NotBeginString;
-			if (linePos == anchorPos) rulesOptions |= OnigRegexOptions.NotBeginPosition;
+			if (!isFirstLine) rulesOptions |= OnigRegexOptions.NotBeginString;
+			if (linePos != anchorPos) rulesOptions |= OnigRegexOptions.NotBeginPosition;
 			var res = rule.Compile(grammar, stack.EndRule)
 				.Match(lineText, linePos, rulesOptions);
 			return res;
