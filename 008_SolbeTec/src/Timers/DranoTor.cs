@@ -61,7 +61,7 @@ public class DranoTor
 
     internal void DoTick(TimeSpan _deltaTime)
     {
-        // A negative Duration never fires; a zero Duration with Repeats would loop forever, as
+        // A negative Duration never fires; a zero Duration with Repeats fires once per tick, as
         // subtracting zero never drops Time below it.
         if (IsTicking == false || Duration < 0) return;
      
@@ -89,6 +89,7 @@ public class DranoTor
             }
             // Carrying the remainder keeps the period exact, e.g. Duration 100 and Time 250 fires
             // twice and leaves 50.
+            if (Duration == 0) { Time = 0; break; }
             Time-= Duration;
         }
     }
