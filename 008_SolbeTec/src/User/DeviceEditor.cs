@@ -388,6 +388,10 @@ namespace SolbeTec.User
             // Assumes the stacked rows follow the same order as UserDevices. A selected device
             // missing from the list gives index -1.
             int index = manager.UserDevices.IndexOf(manager.SelectedDevice);
+            if (index < 0)
+            {
+                return;
+            }
             float scrollPos = childrenInStack[index].Top.ToPixels(scrollPanel);
             scrollPanel.Scroll(eGUIDirection.Vertical, scrollPos);
         }
