@@ -156,7 +156,7 @@ namespace SolbeTec.User
             // Screenshots are compared element by element and in order. The same images in a
             // different order count as different.
             if (IconURL == _ext.IconURL && Name == _ext.Name && PackageName == _ext.PackageName && Description == _ext.Description &&
-                Video == _ext.Video && Screenshots.SequenceEqual(_ext.Screenshots) && AuthorId == _ext.AuthorId && PublisherName == _ext.PublisherName && Rating == _ext.Rating &&
+                Video == _ext.Video && (Screenshots == _ext.Screenshots || (Screenshots != null && _ext.Screenshots != null && Screenshots.SequenceEqual(_ext.Screenshots))) && AuthorId == _ext.AuthorId && PublisherName == _ext.PublisherName && Rating == _ext.Rating &&
                 RatingUrl == _ext.RatingUrl && ReviewCount == _ext.ReviewCount && AgeRating == _ext.AgeRating && Version == _ext.Version && State == _ext.State && AssetPageUrl == _ext.AssetPageUrl &&
                 Category == _ext.Category && Hidden == _ext.Hidden && Download == _ext.Download && FileSize == _ext.FileSize && Checksum == _ext.Checksum && Url == _ext.Url && MadeWithVersion == _ext.MadeWithVersion && 
                 GameMakerVersion == _ext.GameMakerVersion && PublishedDate == _ext.PublishedDate && Keywords == _ext.Keywords)
