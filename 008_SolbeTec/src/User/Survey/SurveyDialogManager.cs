@@ -839,7 +839,10 @@ namespace SolbeTec.User.Survey
 				{
 					comment.Deactivated = false;
 					comment.ReadOnly = false;
-					comment.Text = (string)comment.Tag;
+					if (-1 == q.Rating.Rating)
+					{
+						comment.Text = (string)comment.Tag;
+					}
 				}
 			}
 
