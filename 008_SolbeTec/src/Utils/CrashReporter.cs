@@ -435,7 +435,7 @@ namespace SolbeTec.Utils
 
         static public void SaveUMJson(string _pathToSave)
         {
-            string source = RalvoVel.Combine("${local_directory}", "um.json");
+            string source = RalvoVel.Combine(MacroExpansion.Expand("${local_directory}"), "um.json");
             string destination = RalvoVel.Combine(_pathToSave, "um.json");
             FileSystem.CopyFile(source, destination).wait();
         }
