@@ -104,6 +104,10 @@ namespace SolbeTec.Utils
                 DocumentRef lDoc = DocumentRef.Get(_document);
                 if (lDoc == null)
 				{
+					lDoc = DocumentRef.Get(docToCollapsed);
+				}
+                if (lDoc == null)
+				{
 					return false;
 				}
 				
