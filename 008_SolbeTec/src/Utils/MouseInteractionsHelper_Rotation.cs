@@ -49,13 +49,14 @@ namespace SolbeTec.Utils {
         m_dragstartoffset.y /= length;
 
         if (_done != null) _done();
-      }
 
-      Started = true;
+        Started = true;
+      }
     }
 
     public override void UpdateInteraction(float _mousex, float _mousey, eMouseButtons _buttons, IList<MouseInteractionItem> _items, MouseInteractionCoordsCallback _updatemouse, MouseInteractionUpdatedCallback _updated) {
       if (_items.Count == 0) return; // wtf
+      if (m_dragAnchor == null) return;
 
       point currentdir = new point(_mousex - m_dragAnchor.x, _mousey - m_dragAnchor.y);
       float currentlength = (float)Math.Sqrt(currentdir.x * currentdir.x + currentdir.y * currentdir.y);
