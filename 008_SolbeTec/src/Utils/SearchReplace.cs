@@ -299,7 +299,7 @@ namespace SolbeTec.Utils
             IDE.SaveProjectIncremental((_success, _serialiseException) =>
             {
                 m_stopwatch = Stopwatch.StartNew();
-                foreach (var searchResult in searchItems)
+                foreach (var searchResult in SearchState == eSearchState.Stopping ? new List<Result>() : searchItems)
                 {
                     if (searchResult.isBuffer)
                     {
