@@ -318,6 +318,7 @@ namespace AIAssistant.Components
             gadget.OnMouseUp.DoEveryTime((mousex, mousey, buttons) =>
             {
                 if ( (((int)buttons) & ((int)eMouseButtons.Right)) == 0
+                     && (((long)gadget.SysFlags) & ((long)eSystemFlags.Mouse_Right)) != 0
                      && (((long)gadget.SysFlags) & ((long)eSystemFlags.MouseIn))!=0)
                 {
                     (SelectedItemCount>1? mMultiItemContextMenu : mItemContextMenu).ActivateMenuAtMousePos(gadget);
