@@ -211,11 +211,12 @@ namespace SolbeTec.Plugins.AIAssistant
                 mDesiredAIService = AIService;
                 AIService = ChatManager.ChatServices.FirstOrDefault(_ai => IsValidAssistant(_ai, online));
             }
-            else if (mDesiredAIService != null)
+            else if (mDesiredAIService != null && IsValidAssistant(mDesiredAIService, online))
             {
                 // This branch only runs when the current service is valid, so it hands control
-                // back to the remembered choice.
+                // back to the remembered choice once that choice is valid again.
                 AIService = mDesiredAIService;
+                mDesiredAIService = null;
             }
         }
 
@@ -268,6 +269,7 @@ namespace SolbeTec.Plugins.AIAssistant
                 var _aiservice = ai;
                 var menuEntry = mAssistantCMenu.AddCheckBoxEntry(ai.FriendlyName, false, (bool _checked) =>
                 {
+                    mDesiredAIService = null;
                     AIService = _aiservice;
                 });
                 menuEntry.Tag = _aiservice;
