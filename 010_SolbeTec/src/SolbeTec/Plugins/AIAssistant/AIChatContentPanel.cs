@@ -1067,7 +1067,7 @@ namespace SolbeTec.Plugins.AIAssistant
                 // Scrolls so the target x sits at the right edge of the view, clamped to [0,
                 // content width - page width].
                 var w = (float)System.Math.Clamp(_hscroll - hs.HorizontalPageSize, 0, 
-                                                 hs.TotalScrollAreaRect.w - hs.HorizontalPageSize);
+                                                 System.Math.Max(0f, hs.TotalScrollAreaRect.w - hs.HorizontalPageSize));
                 hs.Scroll(eGUIDirection.Horizontal, w);
             }
             
