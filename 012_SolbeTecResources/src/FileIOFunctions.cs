@@ -438,6 +438,9 @@ public static partial class FileIO
 			// Goes through the handlers, so the case-insensitive mode also affects folder copies.
 			onCreateFolder(destDirName);
 		}
+		if (!Directory.Exists(destDirName)) {
+			destDirName = CaseInsensitiveDecoration.ToCaseInsensitive(destDirName);
+		}
 
 		//Get files from the source directory
 		FileInfo[] files = dir.GetFiles();
