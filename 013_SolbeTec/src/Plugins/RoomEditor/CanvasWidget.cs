@@ -242,6 +242,9 @@ internal class CanvasWidget : GUIBase
         if (m_bDragging) {
             m_bDragging = false;
             DraggingOppositeEdge = false;
+            if (!m_mouseOver) {
+                RemoveCursor();
+            }
 
             if (m_undoActionId != Guid.Empty) {
                 // The action may already be gone from the undo manager, so it is ended only if it
