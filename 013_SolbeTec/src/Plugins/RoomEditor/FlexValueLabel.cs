@@ -14,10 +14,15 @@ namespace SolbeTec.Plugins.RoomEditor
 
         protected override void SetFromInspectableProperty(object _value)
         {
-            // A non-FlexValue argument leaves m_value null, and the switch below then dereferences
-            // it.
+            // A non-FlexValue argument leaves m_value null, which is shown as "-".
             m_value = _value as FlexValue;
             string caption = "";
+
+            if (m_value == null)
+            {
+                Caption = "-";
+                return;
+            }
 
             switch (m_value.unit)
             {
@@ -48,9 +53,9 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             FlexValue value = _value as FlexValue;
 
-            // With no current value, only a null inspectable counts as a difference.
+            // With no current value, any FlexValue inspectable counts as a difference.
             if (m_value == null)
-                return _value == null;
+                return value != null;
 
             return !m_value.Equals(value);
         }
