@@ -286,6 +286,11 @@ namespace SolbeTec.Plugins.RoomEditor
             // An unparseable selection leaves gadgetSelected at the enum's default.
             Enum.TryParse(m_listbox.ValueToString(), true, out eYGUnit gadgetSelected);
 
+            if (m_value == null)
+            {
+                m_value = new FlexValue();
+            }
+
             float gadgetValue;
             // For none and auto the text box shows a word rather than a number, so the stored
             // number is carried over instead of reading it.
@@ -418,7 +423,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (m_value is null)
             {
                 // With no current value, they differ unless the new value is null too.
-                return _value is null;
+                return !(_value is null);
             }
             return !m_value.Equals(newFlexValue);
         }
