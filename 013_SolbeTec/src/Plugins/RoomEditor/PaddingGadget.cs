@@ -525,7 +525,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 List<Section> toSelect;
                 // Selects the four sections of whichever region is expanded. SelectSection skips
                 // any section already selected.
-                if (mMarginsExpanded)
+                if (mMarginsExpanded && !mPaddingOnly)
                 {
                     toSelect = mSections.Where(_s => _s.isMargin).ToList();
                 }
