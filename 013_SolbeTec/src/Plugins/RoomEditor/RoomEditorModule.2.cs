@@ -645,7 +645,11 @@ public partial class RoomEditorModule : IProvideIDE, IDisposable, IShortcutConte
             }
 
             // The folder menu is attached to the tree's first node only.
-            ms_uiFolderMenu.AttachToGadget(ms_uiFolderTree.Nodes.First(), true);
+            var firstFolderNode = ms_uiFolderTree.Nodes.FirstOrDefault();
+            if (firstFolderNode != null)
+            {
+                ms_uiFolderMenu.AttachToGadget(firstFolderNode, true);
+            }
 
             UpdateLayersWindow(_bindModule, null);
 
