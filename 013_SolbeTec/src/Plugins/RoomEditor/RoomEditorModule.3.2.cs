@@ -454,9 +454,9 @@ namespace SolbeTec.Plugins.RoomEditor
 		{
 			var gmRoomUI = RoomUIMan.CreateGMRoomUI();
 
-			// The UI folder tree is rebound and re-enabled only if it was disabled, meaning no
-			// room UI existed until now.
-			if (ms_uiFolderTree != null && ms_uiFolderTree.RequestDisabled)
+			// The UI folder tree is rebound and re-enabled only if it or its panel was disabled,
+			// meaning no room UI existed until now.
+			if (ms_uiFolderTree != null && (ms_uiFolderTree.RequestDisabled || ms_uiFolderPanel.RequestDisabled))
 			{
 				ms_uiFolderPanel.RequestDisabled = false;
 				ms_uiFolderTree.BindModelObject(gmRoomUI);
