@@ -229,7 +229,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 // Elapsed time is measured from the playback start, while the animation head moves
                 // forward by this tick's delta converted to seconds.
                 PlayAnimation_ElapsedTime = DateTime.Now - m_playanimation_starttime;
-                AnimationHead += IDE.DeltaTime.Milliseconds * 0.001f;
+                AnimationHead += (float)IDE.DeltaTime.TotalSeconds;
             }
             else
             {
