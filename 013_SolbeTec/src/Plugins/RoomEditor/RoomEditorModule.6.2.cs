@@ -394,12 +394,12 @@ namespace SolbeTec.Plugins.RoomEditor
             // drop is rejected.
             string resourcetypemessage = "RoomEditor_InvalidDragGadget";
             string[] arg = null;
-            // Requires a non-empty list whose gadget tags are all ResourceBase, since the first
-            // tag is dereferenced without a null check.
-            Type lastTagType = (_gadgets[0].Tag as ResourceBase).GetType();
+            // The first tag's type is null when the list is empty or the tag is not a
+            // ResourceBase, and then the generic message is used.
+            Type lastTagType = (_gadgets.FirstOrDefault()?.Tag as ResourceBase)?.GetType();
             // The type-specific message is used only when every dragged resource has the same type
             // and that type cannot be placed. Mixed drags get the generic message.
-            if (_gadgets.All(x => (x.Tag as ResourceBase).GetType() == lastTagType) && !IsSupportedAssetType(lastTagType))
+            if (lastTagType != null && _gadgets.All(x => (x.Tag as ResourceBase)?.GetType() == lastTagType) && !IsSupportedAssetType(lastTagType))
             {
                 string langkey = IDEAssetData.GetData(lastTagType.Name)?.singularName;
                 if (Language.HasString(langkey))
