@@ -298,14 +298,14 @@ namespace SolbeTec.Plugins.RoomEditor
             string messageKey = "RoomEditor_InvalidDragGadget";
             string[] messageArgs = null;
 
-            // From here on, _gadgets must be non-empty and every Tag must be a ResourceBase, or
-            // this throws.
-            Type gadgetType = (_gadgets[0].Tag as ResourceBase).GetType();
-            bool allSingleType = _gadgets.All(_x => (_x.Tag as ResourceBase).GetType() == gadgetType);
+            // From here on, _gadgets must be non-empty, or this throws. A Tag that is not a
+            // ResourceBase gives a null type.
+            Type gadgetType = (_gadgets[0].Tag as ResourceBase)?.GetType();
+            bool allSingleType = _gadgets.All(_x => (_x.Tag as ResourceBase)?.GetType() == gadgetType);
 
             // The type-specific message is used only when every item shares one unsupported type
             // that has a localised singular name. Otherwise the generic message stays.
-            if (allSingleType && !IsSupportedAssetType(gadgetType))
+            if (allSingleType && gadgetType != null && !IsSupportedAssetType(gadgetType))
             {
                 string typeSingularName = IDEAssetData.GetData(gadgetType.Name)?.singularName;
                 if (Language.HasString(typeSingularName))
