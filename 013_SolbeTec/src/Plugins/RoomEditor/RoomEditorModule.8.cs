@@ -506,8 +506,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         GMRoom roomToLoad = null;
                         var workspaceTab = IDEPackage.WindowManager.CurrentWorkspace;
                         // The caller is told a GUI update is needed only when a current workspace
-                        // exists. Even so, the callback below uses that workspace without a null
-                        // check.
+                        // exists. Without one, the callback below does not open the room.
                         requiresGuiUpdate = workspaceTab != null;
                         var snappableNode = roomNode.SelectSingleNode("EditorContainer");
                         // Opening the room waits until the whole layout restore has finished, so
@@ -516,8 +515,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
                         void OnLayoutLoaded()
                         {
-                            var roomTree = workspaceTab.FindGadget<RoomListTree>();
-                            roomTree.FindAndOpenResource(resource);
+                            var roomTree = workspaceTab?.FindGadget<RoomListTree>();
+                            roomTree?.FindAndOpenResource(resource);
                             if (!string.IsNullOrEmpty(resource))
                             {
                                 // The container layout is applied once the named asset has loaded,
