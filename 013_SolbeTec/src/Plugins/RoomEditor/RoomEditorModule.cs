@@ -371,6 +371,7 @@ namespace SolbeTec.Plugins.RoomEditor
 			get => mSelectedUILayer;
 			set
 			{
+				mSelectedUILayer = value;
 				if (RoomEditArea?.RoomGrid != null)
 					RoomEditArea.RoomGrid.SelectedUILayer = value;
 			}
