@@ -18,7 +18,7 @@ namespace SolbeTec.Plugins.RoomEditor
             if (_item is GMRSpriteGraphic spr_graphic)
                 sprite = spr_graphic.spriteId;
             else if (_item is GMRSequenceGraphic seq_graphic)
-                return seq_graphic.sequenceId.name;
+                return seq_graphic.sequenceId != null ? seq_graphic.sequenceId.name : "";
             else if (_item is GMRGraphic graphic)
                 sprite = graphic.spriteId;
 
