@@ -74,7 +74,7 @@ namespace SolbeTec.Plugins.RoomEditor
             {
                 // Any property whose name contains "name" refreshes the label, since both the item
                 // name and the source name are shown.
-                if (_property == "sprView" || _property == "spriteView" || _property == "objectView" || _property.Contains("name"))
+                if (_property == "sprView" || _property == "spriteView" || _property == "objectView" || _property == "objectId" || _property == "spriteId" || _property == "sequenceId" || _property.Contains("name"))
                     UpdateLabel();
             }
         }
