@@ -558,7 +558,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
     {
         HashSet<GMRLayer> sublayers = new HashSet<GMRLayer>();
 
-        //First collect the direct sub layers of every dropped layer
+        //First collect the sub layers, at any depth, of every dropped layer
         foreach (GUIBase dropped in _droppedGadgets)
         {
             if (dropped is TreeViewNode treeviewnode)
@@ -568,7 +568,7 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
                     ResourceList<GMRLayer> layers = (droppedLayer.layers);
                     if (layers != null)
                     {
-                        sublayers.UnionWith(layers);
+                        sublayers.UnionWith(GMRoom.RetrieveAllSubLayers(layers));
                     }
                 }
             }
