@@ -31,6 +31,10 @@ namespace SolbeTec.Plugins.RoomEditor
             }
             set
             {
+                if( value != null && value == m_Image )
+                {
+                    return;
+                }
                 // The old image's reference and texture are released before anything new is taken,
                 // so replacing or clearing the image never leaks either one.
                 if( m_Image != null )
