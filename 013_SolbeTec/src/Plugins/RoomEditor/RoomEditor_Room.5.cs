@@ -722,7 +722,7 @@ namespace SolbeTec.Plugins.RoomEditor
                                 {
                                     float f;
                                     // Text that fails to parse becomes 0.
-                                    float.TryParse(props[i].value, out f);
+                                    float.TryParse(props[i].value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out f);
                                     if (modulo > 0 && Math.Abs(f) > 0)
                                     {
                                         float dir = (f > 0) ? 1f : -1f;
