@@ -653,11 +653,11 @@ namespace SolbeTec.Plugins.RoomEditor
 			{
 				bool waiting_for_initial_call_stack_restore = false; //used if 2.3.5
 				// A new or minimised variables window defers _done to its restore event. This
-				// handler stays registered for every later restore.
+				// handler runs only on the next restore.
 				if (created || window.Minimized || window.Minimizing)
 				{
 					waiting_for_initial_call_stack_restore = true;
-					window.OnRestoreWindow.DoEveryTime(() =>
+					window.OnRestoreWindow.DoOnce(() =>
 					{
 						if (_done != null)
 							_done();
