@@ -358,9 +358,8 @@ namespace SolbeTec.Plugins.RoomEditor
                         _parentGadget.AddGadget(itemGadget, 0);
 
                         UpdateItemGadget(itemGadget.ImageInfo, _parentRect);
-                        // This dereferences activeRoomEd, so UpdateItems expects an active room
-                        // editor to be present.
-                        UpdateItemAnimation(itemGadget.ImageInfo, animTime, activeRoomEd.PlayAnimation);
+                        // Without an active room editor, items are shown as not playing.
+                        UpdateItemAnimation(itemGadget.ImageInfo, animTime, activeRoomEd != null && activeRoomEd.PlayAnimation);
                     }
                 }
             }
@@ -539,25 +538,29 @@ namespace SolbeTec.Plugins.RoomEditor
                 sequence = sequenceItem;
 
                 _this.Source = sequenceItem;
-                _this.PlaybackSpeed = sequence.playbackSpeed * sequenceGraphic.animationSpeed;
+                if (sequence != null)
+                    _this.PlaybackSpeed = sequence.playbackSpeed * sequenceGraphic.animationSpeed;
                 head = sequenceGraphic.headPosition;
                 colour = sequenceGraphic.colour;
                 xScale = sequenceGraphic.scaleX;
                 yScale = sequenceGraphic.scaleY;
                 rotation = sequenceGraphic.rotation;
 
-                // A sequence is bound before its area is measured, because GetSequenceArea reads
-                // from the canvas.
-                if (seqCanvas.BoundObject != sequenceItem)
-                    seqCanvas.BindModelObject(sequenceItem);
+                if (sequenceItem != null)
+                {
+                    // A sequence is bound before its area is measured, because GetSequenceArea reads
+                    // from the canvas.
+                    if (seqCanvas.BoundObject != sequenceItem)
+                        seqCanvas.BindModelObject(sequenceItem);
 
-                seqArea = sequenceItem.adapter<GMSequenceAdapter>().GetSequenceArea(seqCanvas);
-                seqWidth = seqArea.w;
-                seqHeight = seqArea.h;
-                // The origin is rebased onto the sequence's visible area, whose top-left may not
-                // be 0,0.
-                xOrigin = sequenceItem.xorigin - seqArea.left;
-                yOrigin = sequenceItem.yorigin - seqArea.top;
+                    seqArea = sequenceItem.adapter<GMSequenceAdapter>().GetSequenceArea(seqCanvas);
+                    seqWidth = seqArea.w;
+                    seqHeight = seqArea.h;
+                    // The origin is rebased onto the sequence's visible area, whose top-left may not
+                    // be 0,0.
+                    xOrigin = sequenceItem.xorigin - seqArea.left;
+                    yOrigin = sequenceItem.yorigin - seqArea.top;
+                }
             }
             else if (resource is GMRTextItem)
             {
@@ -772,7 +775,7 @@ namespace SolbeTec.Plugins.RoomEditor
             gadget.SetTiling(xTileCount, yTileCount, tileWidth, tileHeight, bounds, xTileOffset, yTileOffset);
 
             // set up the item
-            if (seqGraphic is not null)
+            if (seqGraphic is not null && sequence != null)
             {
                 // We need to calc these here else the positioning is off
                 x -= (sequence.xorigin * xImageScale);
