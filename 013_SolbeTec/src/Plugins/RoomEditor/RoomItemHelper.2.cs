@@ -312,11 +312,14 @@ public static class RoomItemHelper
                         flag3 = (double) num14 > (double) num15;
                     }
                     else if (flag1)
+                    {
                         _x1.x = Math.Abs(_height * num14);
+                        flag3 = false;
+                    }
                     else if (flag2)
                         _x1.y = Math.Abs(_width / num14);
-                    // This step also runs after the single-Auto branches and overwrites one of the
-                    // values they set.
+                    // This step also runs after the single-Auto branches and recomputes the value
+                    // they set.
                     if (flag3)
                         _x1.y = Math.Abs(num12 / num14);
                     else
