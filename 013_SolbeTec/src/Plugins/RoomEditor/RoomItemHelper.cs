@@ -192,11 +192,14 @@ namespace SolbeTec.Plugins.RoomEditor
             else if(_item is GMRInstance instance)
             {
                 GMSprite? sprite    = instance.SpriteResource;
-                vItemSize           = new point(sprite.width, sprite.height);
+                if(sprite != null)
+                {
+                    vItemSize       = new point(sprite.width, sprite.height);
+                    vOrigin.x       = sprite.adapter<GMSpriteAdapter>().xorigin;
+                    vOrigin.y       = sprite.adapter<GMSpriteAdapter>().yorigin;
+                }
                 vScale.x            = instance.scaleX;
                 vScale.y            = instance.scaleY;
-                vOrigin.x           = sprite.adapter<GMSpriteAdapter>().xorigin;
-                vOrigin.y           = sprite.adapter<GMSpriteAdapter>().yorigin;
                 rotation            = instance.rotation;
             }
             else if(_item is GMRSequenceGraphic seqGfx)
@@ -208,6 +211,8 @@ namespace SolbeTec.Plugins.RoomEditor
                 // sequence's own zero.
                 vOrigin.x            = sequence.xorigin - area.left;
                 vOrigin.y            = sequence.yorigin - area.top;
+                vScale.x             = seqGfx.scaleX;
+                vScale.y             = seqGfx.scaleY;
                 rotation             = seqGfx.rotation;
             }
             else if(_item is GMRTextItem textItem)
@@ -421,6 +426,7 @@ namespace SolbeTec.Plugins.RoomEditor
                         {
                             // only height is stretched so just set its aspect explicitly 
                             finalSize.x = Math.Abs(_height * aspect);
+                            bLessW      = false;
                         }
                         else if(adjHeight)
                         {
