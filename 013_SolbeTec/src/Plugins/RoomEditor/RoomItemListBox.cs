@@ -188,7 +188,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
             string GetRoomItemIconPath(object _item)
             {
-                string fullPath = m_item.GetReferencedResource().GetResourceIcon();
+                string fullPath = m_item.GetReferencedResource()?.GetResourceIcon();
 
                 if(fullPath == null)
                 {
