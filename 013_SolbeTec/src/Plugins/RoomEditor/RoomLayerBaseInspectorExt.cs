@@ -27,6 +27,8 @@ namespace SolbeTec.Plugins.RoomEditor
                 if (roomOwner != null)
                 {
 
+                    items = items.Where(_ritem => _ritem.OwnerRoom == roomOwner).ToList();
+
                     // Open/select it
                     ResourcesHelper.OpenResourceEditor(roomOwner, null, null);
 
