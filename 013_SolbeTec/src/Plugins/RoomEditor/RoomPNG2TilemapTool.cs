@@ -161,14 +161,14 @@ namespace SolbeTec.Plugins.RoomEditor
             return img;
         }
         /// <summary>
-        /// Source pixel (row h, column w) goes to (row w, column width-1-h), which is a quarter
-        /// turn clockwise for a square tile.
+        /// Source pixel (row h, column w) goes to (row w, column height-1-h) of a result that is
+        /// height pixels wide, which is a quarter turn clockwise.
         /// </summary>
         private uint[] RotateTile(uint[] _tile, int _tile_width, int _tile_height)
         {
             uint[] img = new uint[_tile_width * _tile_height];
             int s = 0;
-            int d = _tile_width - 1;
+            int d = _tile_height - 1;
 
             for (int h = 0; h < _tile_height; h++)
             {
@@ -177,7 +177,7 @@ namespace SolbeTec.Plugins.RoomEditor
                 for (int w = 0; w < _tile_width; w++)
                 {
                     img[o_dst] = _tile[o_src];
-                    o_dst += _tile_width;
+                    o_dst += _tile_height;
                     o_src++;
                 }
 
@@ -307,7 +307,7 @@ namespace SolbeTec.Plugins.RoomEditor
             int nw = ((int)square) * _tile_width;
             int nh = ((int)square) * _tile_height;
 
-            if (_dest_width != 0) 
+            if (_dest_width >= _tile_width) 
             {
                 // With a target width the rows are ceil(count / per_row). For a width of 128,
                 // 16-pixel tiles and 10 tiles, that is 8 per row and 2 rows, giving 32 pixels of
@@ -782,7 +782,11 @@ namespace SolbeTec.Plugins.RoomEditor
             this.OpenFileDialog.ShowDialog((object _srcFile, object _destinationFolder) =>
             {
                 string filename = _srcFile as string;
-                if (filename is null) return;
+                if (filename is null)
+                {
+                    ImportPNGMapActive = false;
+                    return;
+                }
 
                 // DoImportDialog is called with the loaded image and a success flag.
                 ms_png = Core.Utils.ImageManager.Load(filename, (_image, _success, _manualUpdate, _dirtyRect) => DoImportDialog(_image, _success));
