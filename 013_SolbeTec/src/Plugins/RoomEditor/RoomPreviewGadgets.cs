@@ -11,11 +11,10 @@ namespace SolbeTec.Plugins.RoomEditor
     {
         public override void SetSource(object _source)
         {
-            // Any source that is not a GMRInstance gives null here, and the next line dereferences
-            // it.
+            // Any source that is not a GMRInstance gives null here, which clears the image below.
             GMRInstance spriteRes = _source as GMRInstance;
 
-            GMSprite spriteId = spriteRes.SpriteResource;
+            GMSprite spriteId = spriteRes?.SpriteResource;
 
             if (spriteId != null && spriteId.frames.Any())
             {
