@@ -283,10 +283,10 @@ internal static class RoomUIClipboard
 					//add to list
 					if (_viewspace && targetCon == mRoomUI)
 					{
-						// The bound is checked against targetCon.children even when inserting into
-						// viewspaceChildren. The index is post-incremented so several pasted items
+						// The bound is checked against viewspaceChildren, the list being inserted
+						// into. The index is post-incremented so several pasted items
 						// keep their clipboard order, e.g. index 2 gives items at 2, 3, 4.
-						if (_insertIndex >= 0 && _insertIndex <= targetCon.children.Count)
+						if (_insertIndex >= 0 && _insertIndex <= mRoomUI.viewspaceChildren.Count)
                         {
                             mRoomUI.viewspaceChildren.Insert(_insertIndex++, dupe);
                         }
