@@ -1995,7 +1995,7 @@ namespace SolbeTec.Plugins.RoomEditor
                                     // Don't record actions to the undo manager during dragging, since we will record 
                                     // a full user undo/redo action at the end of the drag (with origin and destination recorded properly)
 
-                                    targetCon.children.Insert(newTgtIx, m_moveTarget);
+                                    targetCon.children.Insert(newInd, m_moveTarget);
                                     m_moveTarget.parent = targetCon;
                                     parentCon.Throw_Change("children");
                                     if (targetCon != parentCon)
