@@ -145,6 +145,12 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
 
         public override void Destroy()
         {
+            if (m_editingTool != null)
+            {
+                m_editingTool.OnBrushSelectionUpdated.Remove(BrushDisplay_UpdateBrush);
+                m_editingTool.OnToolSelected.Remove(BrushDisplay_ToolSelected);
+                m_editingTool = null;
+            }
             TileSet = null;
             base.Destroy();
         }
@@ -364,10 +370,10 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                 int tilewidth = m_tileset.tileWidth;
                 int tileheight = m_tileset.tileHeight;
                 rect renderarea = RenderRect;
-                // Both sides are ints, so the ratio is truncated to a whole number; an area
-                // smaller than the brush gives 0, and the reciprocal below is then infinite.
-                float widthfrac = (renderarea.w / (tilewidth * brushwidth));
-                widthfrac = Math.Min(widthfrac, renderarea.h / (tileheight * brushheight));
+                // The ratio is computed in floating point, so an area smaller than the brush
+                // gives a fractional scale rather than 0.
+                float widthfrac = ((float)renderarea.w / (tilewidth * brushwidth));
+                widthfrac = Math.Min(widthfrac, (float)renderarea.h / (tileheight * brushheight));
                 float fwidth = tilewidth * brushwidth * widthfrac;
                 float fheight = tileheight * brushheight * widthfrac;
                 Layout.ClipScale = widthfrac;
