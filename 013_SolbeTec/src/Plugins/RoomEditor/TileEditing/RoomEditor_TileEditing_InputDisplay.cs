@@ -270,16 +270,14 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
                     {
                         for (int j = 0; j < tilesperrow; ++j)
                         {
-                            // Tile (0,0) is skipped; its left and top edges come from the lines
-                            // drawn for tiles (0,1) and (1,0), which run across the whole grid
-                            // when there are no separators.
-                            if (i != 0 || j != 0)
+                            // Every tile is visited, including (0,0), so the first row and column
+                            // start their lines at the top-left corner of the grid.
                             {
                                 // Without a separator, adjacent tiles share edges, so full-length
                                 // lines are drawn only from the first row or column instead of one
                                 // per tile.
-                                bool drawh = (wsepvalid || j == 0 || (i == 0 && j == 1));
-                                bool draww = (hsepvalid || i == 0 || (j == 0 && i == 1));
+                                bool drawh = (wsepvalid || j == 0);
+                                bool draww = (hsepvalid || i == 0);
 
                                 int tilex1 = tilexoff + (tilewidth + tileseph) * i;
                                 int tilex2 = tilex1 + tilewidth;
