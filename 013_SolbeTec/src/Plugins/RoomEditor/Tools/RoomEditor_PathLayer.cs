@@ -45,7 +45,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 // Shortcut actions are created once per instance but act on the static active
                 // tool, so they target whichever path layer was activated last.
-                PathSplineEditor editor = ms_activetool.GetSplineEditor();
+                PathSplineEditor editor = ms_activetool?.GetSplineEditor();
                 if (!AllowEventForwarding(editor, ms_activetool, true))
                     return;
 
@@ -54,7 +54,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
             void FlipAction()
             {
-                PathSplineEditor editor = ms_activetool.GetSplineEditor();
+                PathSplineEditor editor = ms_activetool?.GetSplineEditor();
                 if (!AllowEventForwarding(editor, ms_activetool, true))
                     return;
 
@@ -63,7 +63,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
             void MirrorAction()
             {
-                PathSplineEditor editor = ms_activetool.GetSplineEditor();
+                PathSplineEditor editor = ms_activetool?.GetSplineEditor();
                 if (!AllowEventForwarding(editor, ms_activetool, true))
                     return;
 
@@ -72,7 +72,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
             void ReverseAction()
             {
-                PathSplineEditor editor = ms_activetool.GetSplineEditor();
+                PathSplineEditor editor = ms_activetool?.GetSplineEditor();
                 if (!AllowEventForwarding(editor, ms_activetool, true))
                     return;
 
@@ -440,7 +440,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
         private void ChangePath(GMPath _path)
         {
-            m_boundLayer.pathId = _path;
+            if (m_boundLayer != null)
+                m_boundLayer.pathId = _path;
         }
 
         private void ShiftPathCallback(bool _state)
@@ -511,6 +512,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
         {
             // While the module allows selecting any layer, every forwarded event and shortcut is
             // dropped, so the path editor never reacts in that mode.
+            if (_pathLayer == null || _editor == null)
+                return false;
             if (_pathLayer.Module.AllowAnyLayerSelect)
                 return false;
 
