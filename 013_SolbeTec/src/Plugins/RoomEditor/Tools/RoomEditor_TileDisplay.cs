@@ -424,7 +424,7 @@ public class RoomEditor_TileDisplay : SolbeTec.GUI.Gadgets.PanArea, SolbeTec.GUI
                                 int ix = (int)(idx % tileColumns);
                                 int iy = (int)(idx / tileColumns);
 
-                                SelectedFrame.Frame.RenderFrame(ix * tileW, iy * tileH, tileW, tileH, SelectedFrame.ContentColour, dpipixelconv);
+                                SelectedFrame.Frame.RenderFrame(_renderArea.x + ix * tileW, _renderArea.y + iy * tileH, tileW, tileH, SelectedFrame.ContentColour, dpipixelconv);
                             }
                         }
                     }
