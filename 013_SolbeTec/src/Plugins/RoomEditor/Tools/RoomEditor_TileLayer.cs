@@ -500,7 +500,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 ipoint coordinate = GetMouseTileCoordinates(_mouseX, _mouseY);
                 bool validCoord = TileBrush.ValidTileCoord(coordinate.x, coordinate.y, LayerTileMap.Width, LayerTileMap.Height);
-                TileBrush brush = m_editingTool != null && m_editingTool.SelectedTileTool.UsesSelectedBrush ? m_editingTool.BrushSelection : null;
+                TileBrush brush = m_editingTool != null && m_editingTool.SelectedTileTool != null && m_editingTool.SelectedTileTool.UsesSelectedBrush ? m_editingTool.BrushSelection : null;
                 string indices = brush != null ? brush.GetTileIndicesString() : null;
                 bool validIndices = !string.IsNullOrEmpty(indices);
                 // The status shows coordinates, brush indices, or both, depending on which of them
@@ -729,7 +729,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
 
         protected void TileLayer_RenderGrid(TimeSpan _delta, rect _renderArea)
         {
-            if (this.ShowTileGrid && m_layout.AbsoluteScale != 0)
+            if (this.ShowTileGrid && m_layout.AbsoluteScale != 0 && m_tileset != null)
             {
                 float absScale = m_layout.AbsoluteScale;
                 float sizeScale = absScale * m_layout.ClipScale;
@@ -1248,6 +1248,11 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             // Parent coordinates are converted into child space before the tile coordinates are
             // calculated.
             ParentContainer.Layout.ConvertRelativePositionToChildSpace(_x, _y, out _x, out _y);
+            RoomEditor_Room room = ParentContainer as RoomEditor_Room;
+            if (room != null)
+            {
+                room.InternalContainer.Layout.ConvertRelativePositionToGadgetOrigin(_x, _y, out _x, out _y);
+            }
             TileLayer_MouseOver(_x, _y, _button);
         }
         protected void TileLayer_ParentContainerMouseUp(float _x, float _y, eMouseButtons _button)
