@@ -238,7 +238,8 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 tool.Initialise(m_ownerModule);
 
                 // Global tools only get menu entries and no toolbar buttons. m_menu is used here
-                // without a null check, unlike the per-layer tool menus.
+                // only when it is present, as with the per-layer tool menus.
+                if (m_menu != null)
                 foreach (var menuEntry in tool.MenuEntries)
                 {
                     m_menu.AddLocalisedEntry(menuEntry.LocalisationCaption, null, menuEntry.Hotkey?.Name, menuEntry.OnButtonCLick);   
