@@ -169,10 +169,10 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 
                         if (m_erase)
                         {
-                            // Erase trims the brush rectangle from the brush's half-size minus the
-                            // draw coordinate.
-                            brushRect = new irect(Math.Max(brushRect.left, (int)(brushWidth*0.5f) - _drawcoord.x),
-                                                    Math.Max(brushRect.top, (int)(brushHeight*0.5f) - _drawcoord.y),
+                            // Erase trims the brush rectangle by the part lying left of or above
+                            // the map.
+                            brushRect = new irect(Math.Max(brushRect.left, -_drawcoord.x),
+                                                    Math.Max(brushRect.top, -_drawcoord.y),
                                                     brushRect.right, brushRect.bottom, false);
                         }
 
