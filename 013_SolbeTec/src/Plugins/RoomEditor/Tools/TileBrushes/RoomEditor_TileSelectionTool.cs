@@ -262,8 +262,10 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 			{
 				// Clicking on a tile already in the selection keeps it as it is instead of
 				// re-running the group selection.
-				if (m_brush != null && _coord.x >= 0 && _coord.x < m_brush.Width && _coord.y >= 0 && _coord.y < m_brush.Height
-					&& m_brush.IsTileUsed(_coord.x, _coord.y))
+				if (m_brush != null && m_brushcoord != null
+					&& _coord.x - m_brushcoord.x >= 0 && _coord.x - m_brushcoord.x < m_brush.Width
+					&& _coord.y - m_brushcoord.y >= 0 && _coord.y - m_brushcoord.y < m_brush.Height
+					&& m_brush.IsTileUsed(_coord.x - m_brushcoord.x, _coord.y - m_brushcoord.y))
 				{
 					return true;
 				}
