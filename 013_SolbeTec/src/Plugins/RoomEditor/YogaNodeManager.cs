@@ -554,14 +554,14 @@ class YogaNodeManager {
 		// the parent dirty again from inside the same layout pass.
 		m_bRecalculatingLayout = true;
 
-		// Only recalculate yoga layout if the size or direction has changed
+		// Only recalculate yoga layout if the size, origin or direction has changed
 		YogaLayoutSize _size = _results.CalculatedLayoutSize;
-		// Layout runs again only when width, height or layout direction changed since the last
+		// Layout runs again only when width, height, origin or layout direction changed since the last
 		// cached size for this desk. A null cached size, after any invalidation, always forces it.
 		bool bRecalc = _size == null 
 						|| _size.Rect.w != _rect.w || _size.Rect.h != _rect.h
 						|| _size.LayoutDirection != _uiLayer.layoutDirection;
-		if (bRecalc) {
+		if (bRecalc || _size.Rect.x != _rect.x || _size.Rect.y != _rect.y) {
 			try {
 				Yoga.YGNodeCalculateLayout(layerInfo.ygNode, _rect.w, _rect.h, _uiLayer.layoutDirection);
 			}
