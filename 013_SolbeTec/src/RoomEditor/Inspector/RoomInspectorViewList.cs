@@ -126,7 +126,7 @@ namespace RoomEditor.Inspector
                 }
 
                 // If the layout yields no template, viewCheckbox stays null here.
-                viewCheckbox.BindModelObject(gmrview);
+                viewCheckbox?.BindModelObject(gmrview);
             }
         }
 
