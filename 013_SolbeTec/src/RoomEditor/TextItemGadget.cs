@@ -44,6 +44,7 @@ namespace RoomEditor
                     }
 
                     FontRes = value;
+                    m_dpiFont = null;
 
                     if (FontRes != null)
                     {
