@@ -169,7 +169,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
         /// <summary>
         /// Tries the exact address. If that fails, tries the bare host, then protocol plus host.
         /// Recursion stops once GetDomain returns its input unchanged, which happens for a bare
-        /// host.
+        /// host, or once protocol plus host equals the input.
         /// </summary>
         public static UserPassCheck GetUserPass(string _url)
         {
@@ -192,7 +192,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
                 // A bare host is tried before protocol plus host. For an "@" style address the
                 // protocol is empty, so both lookups use the same key.
                 upass = GetUserPass(dns);
-                if (null == upass)
+                if (null == upass && protocol + dns != _url)
                 {
                     upass = GetUserPass(protocol + dns);
                 }
@@ -222,7 +222,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
                 string protocol = GetProtocol(_url);
 
                 ssh = GetSSHKeys(dns);
-                if (null == ssh)
+                if (null == ssh && protocol + dns != _url)
                 {
                     ssh = GetSSHKeys(protocol + dns);
                 }
