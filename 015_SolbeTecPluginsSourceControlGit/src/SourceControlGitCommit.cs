@@ -420,6 +420,10 @@ namespace SolbeTec.Plugins.SourceControlGit
             m_unstagedPageLabel.LocalisationCaption = "Loading";
 
             // Rows are emptied at once so nothing stale can be selected while an action runs.
+            if (null == m_unstaged || null == m_staged)
+            {
+                return;
+            }
             lock (m_unstaged)
             {
                 m_unstaged.RemoveAllListItems(false);
@@ -605,9 +609,8 @@ namespace SolbeTec.Plugins.SourceControlGit
                 }
             }
             // It is inside of the project directory, truncate back
-            else
             {
-                _filepath = _filepath.Remove(0, SourceControlGit.RelativeProjectPath.Length);
+                _filepath = _filepath?.Remove(0, SourceControlGit.RelativeProjectPath.Length);
             }
 
             // Add to list.
