@@ -265,7 +265,7 @@ namespace SolbeTec.Plugins.SourceControlGit
                         int c = process.StandardOutput.Read();
                         while (c != -1)
                         {
-                            while (c != 0 && '\n' != c)
+                            while (c != -1 && c != 0 && '\n' != c)
                             {
                                 builder.Append((char)c);
                                 c = process.StandardOutput.Read();
