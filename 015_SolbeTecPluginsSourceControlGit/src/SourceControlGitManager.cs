@@ -82,7 +82,7 @@ namespace SolbeTec.Plugins.SourceControlGit
         return false;
       }
 
-      return true;
+      return _path == "." || _conflictedFiles.Any(c => c.Filename == _path);
     }
 
     public bool IsProjectFolderGitRepository
@@ -316,9 +316,9 @@ namespace SolbeTec.Plugins.SourceControlGit
 
           List<SourceControlGit.Conflict> conflictedFiles = new List<SourceControlGit.Conflict>();
           IEnumerable<string> conflictStrArray = conflictsOutput.Split(new []{ '\n' }, StringSplitOptions.None).Where(f => !string.IsNullOrWhiteSpace(f));
-          // Lines are taken three at a time, so each conflicted path is expected to contribute
-          // exactly three `ls-files -u` lines. Each line reads "mode object stage<TAB>path".
-          for (int i = 0, iCount = conflictStrArray.Count(); i < iCount; i += 3)
+          // Consecutive lines with the same path form one group of up to three `ls-files -u`
+          // lines. Each line reads "mode object stage<TAB>path".
+          for (int i = 0, iCount = conflictStrArray.Count(); i < iCount; )
           {
             // `ls-files -u` produces output where lines 0-2 correspond to different "stages" (1,2,3) in the process of a merge.
             // https://git-scm.com/book/en/v2/Git-Tools-Advanced-Merging
@@ -328,10 +328,15 @@ namespace SolbeTec.Plugins.SourceControlGit
             string relativeProjectFsPath = null;
             string filenameStr = null;
 
-            for (int j = 0; j < 3; ++j)
+            for (int j = 0; j < 3 && i < iCount; ++j)
             {
-              string outputLine = conflictStrArray.ElementAtOrDefault(i + j);
+              string outputLine = conflictStrArray.ElementAtOrDefault(i);
               string[] splitOutputLine = outputLine?.Split('\t');
+              if(j > 0 && splitOutputLine?.ElementAtOrDefault(1) != relativeProjectFsPath)
+              {
+                break;
+              }
+              ++i;
               string[] metaFields = splitOutputLine?.ElementAtOrDefault(0)?.Split(' ');
 
               // The third space-separated field is the stage number, which decides which of the
@@ -358,8 +363,8 @@ namespace SolbeTec.Plugins.SourceControlGit
 
               if(String.IsNullOrWhiteSpace(filenameStr))
               {
-                // filenameStr takes the second space-separated field of the first line in the
-                // group, and that value is what goes into the dirty list.
+                // filenameStr takes the second space-separated field (the object hash) of the
+                // first line in the group; it becomes the conflict's Sha.
                 filenameStr = metaFields?.ElementAtOrDefault(1);
               }
             }
@@ -894,8 +899,9 @@ namespace SolbeTec.Plugins.SourceControlGit
       try
       {
         Process process = Process.Start(info);
+        Task<string> stderrTask = process.StandardError.ReadToEndAsync();
         output = process.StandardOutput.ReadToEnd();
-        string w_stderr = process.StandardError.ReadToEnd();
+        string w_stderr = stderrTask.Result;
         process.WaitForExit();
         int errcode = process.ExitCode;
         // The command counts as successful only when the exit code is 0. A start failure leaves
