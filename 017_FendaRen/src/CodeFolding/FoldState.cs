@@ -118,6 +118,7 @@ namespace FendaRen.CodeFolding
       else
       {
         m_foldedRegions.Add(_regionId);
+        UpdateCursor();
       }
       RaiseFoldChangeEvent();
     }
