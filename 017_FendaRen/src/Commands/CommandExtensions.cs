@@ -17,6 +17,7 @@ namespace FendaRen.Commands
                 case eCommand.MoveLine:
                 case eCommand.MovePage:
                 case eCommand.MoveDocument:
+                case eCommand.ScrollDocument:
 
                 case eCommand.Home:
                 case eCommand.End:
