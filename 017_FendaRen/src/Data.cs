@@ -320,6 +320,7 @@ namespace FendaRen
             if (_bCalcHighlightMatches)
             {
                 m_searchPattern = null;
+                m_lastHighlightWord = null;
             }
 
             if (null == sel)
