@@ -1041,7 +1041,7 @@ public class Document
 		// The caret may sit past the end of the line in virtual space. The delete is clamped to
 		// real text, and the returned count still includes the virtual columns.
 		var index1 = Math.Min(tmpCol, lineText.Length);
-		var lenToDelete = originalCharPos - index1;
+		var lenToDelete = Math.Min(originalCharPos, lineText.Length) - index1;
 		if (lenToDelete > 0)
 			Delete(_line, index1, lenToDelete);
 
