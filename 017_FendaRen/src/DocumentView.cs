@@ -505,7 +505,7 @@ public class DocumentView
 			{
 				SelectionArea area = m_selection.GetSelectionArea();
 				int lineCount = m_Document.GetLineCount();
-				if (area.End.Line > lineCount || (area.End.Line == lineCount && area.End.Column > GetLineLength(lineCount - 1)))
+				if (area.End.Line > lineCount - 1 || (area.End.Line == lineCount - 1 && area.End.Column > GetLineLength(lineCount - 1)))
 				{
 					m_selection.Cancel();
 				}
