@@ -553,9 +553,10 @@ namespace FendaRen
 						}
 						else
 						{
-							// This branch reads region.EndLine without the null check used in the
+							// This branch reads region.EndLine with the same null check used in the
 							// collapsed branch.
-							text.RegionEndLine = region.EndLine;
+							if (region != null)
+								text.RegionEndLine = region.EndLine;
 						}
 					}
 				}
