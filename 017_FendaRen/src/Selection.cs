@@ -643,7 +643,7 @@ public class Selection
 
     internal void TabIndentSelection()
     {
-        if (m_type == eSelectionType.Column) {
+        if (m_type == eSelectionType.Column || m_type == eSelectionType.MultiEditColumn) {
             ColumnSelectionTabInsert();
         }
         else {
