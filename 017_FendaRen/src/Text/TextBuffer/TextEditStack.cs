@@ -122,7 +122,11 @@ namespace FendaRen.Text.TextBuffer
                     {
                         // Failed to append to buffer, start a new group and add the insert to that group
                         BeginGroup(this.m_editInfo);
-                        m_insertBuffer.Append(_text, _pos);
+                        if (!m_insertBuffer.Append(_text, _pos))
+                        {
+                            // Text too long for the buffer, add the insert directly to the new group
+                            PushEdit(new TextInsertOp(false, _pos.Line, _pos.Column, _text));
+                        }
                     }
                 }
                 else
