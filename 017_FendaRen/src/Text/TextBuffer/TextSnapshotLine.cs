@@ -66,12 +66,16 @@ namespace FendaRen.Text.TextBuffer
 
         internal TextSnapshotLine Split(int _pos)
         {
-            // At or past the end nothing moves: the new line is empty and has no terminator, and
-            // this line keeps its own.
+            // At or past the end no text moves: the new line is empty and takes over this line's
+            // terminator, as in the mid-line case.
             if (_pos >= Length)
             {
                 // insert new line at end of this line
-                return new TextSnapshotLine(string.Empty, 0);
+                var e = new TextSnapshotLine(string.Empty, LineFeedLength);
+
+                LineFeedLength = Environment.NewLine.Length;
+
+                return e;
             }
 
             var rem = m_text.Substring(_pos, m_text.Length - _pos);
