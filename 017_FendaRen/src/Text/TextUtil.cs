@@ -432,10 +432,9 @@ namespace FendaRen.Text
             {
                 // Store character indices
                 int startIndex = idxArr[tokenStart];
-                // endIndex is the start of the last element, so the substring adds one and the
-                // returned end is inclusive. A last element that takes more than one char is cut
-                // to its first char.
-                int endIndex = (tokenEnd < idxArr.Length) ? idxArr[tokenEnd] : _str.Length;
+                // endIndex is the last char of the last element, so the substring adds one and the
+                // returned end is inclusive.
+                int endIndex = (tokenEnd + 1 < idxArr.Length) ? idxArr[tokenEnd + 1] - 1 : _str.Length - 1;
                 int substringLength = endIndex - startIndex + 1;
                 string word = _str.Substring(startIndex, substringLength);
                 {
