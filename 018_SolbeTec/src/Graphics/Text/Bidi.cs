@@ -149,7 +149,7 @@ internal static class Bidi
         // changes.
         textRuns.Add(new TextRun(
             characters[validCharactersIndex].OriginalIndex + rightToLeftOffset1,
-            segmentStartedAtIndex == 1 ? validCharactersIndex == 0 ? 0 : characters[validCharactersIndex - 1].OriginalIndex + leftToRightOffset1 : text.Length,
+            segmentStartedAtIndex == 1 ? characters[validCharactersCount - 1].OriginalIndex + leftToRightOffset1 : text.Length,
             segmentStartedAtIndex)
         );
 
@@ -222,20 +222,21 @@ internal static class Bidi
                 Class = type,
                 EmbeddingLevel = 0,
                 StringIndex = i,
-                OriginalIndex = i
+                OriginalIndex = i,
+                MatchingIsolateInitiator = -1
             };
         }
         
         for (int i = 0; i < count; i++)
         {
             CharacterInformation info = characters[i];
-            // Every non-initiator is given -1 for both links. A PDI that is matched later has its
-            // initiator link set again when its opener is scanned, because the opener always comes
-            // before it.
+            // Every non-initiator is given -1 for its PDI link. A PDI keeps the initiator link set
+            // when its opener was scanned, because the opener always comes before it.
             if (!DirectionIsIsolateInitiator(info.Class)) // (LRI, RLI, FSI)
             {
                 info.MatchingPdiIndex = -1;
-                info.MatchingIsolateInitiator = -1;
+                if (info.Class != BidiClass.PDI)
+                    info.MatchingIsolateInitiator = -1;
             }
             else
             {
@@ -343,10 +344,8 @@ internal static class Bidi
                 {
                     // Rule X5a, X5b, X5c.
                     DirectionalStatus previousStatus = directionalStatusStack.Peek();
-                    // FSI is not counted here, even after it is resolved to LRI or RLI below. An
-                    // FSI therefore never takes the isolate branches for its level, override or
-                    // valid-isolate counting.
-                    bool isIsolate = type == BidiClass.LRI | type == BidiClass.RLI;
+                    // FSI is counted here as an isolate, before it is resolved to LRI or RLI below.
+                    bool isIsolate = type == BidiClass.LRI | type == BidiClass.RLI | type == BidiClass.FSI;
                     if (isIsolate)
                     {
                         currentInfo.EmbeddingLevel = previousStatus.EmbeddingLevel;
@@ -499,10 +498,11 @@ internal static class Bidi
 
                     break;
                 }
-                // Paragraph separators and boundary neutrals clear the whole explicit state. Every
+                case BidiClass.BN: // Removed by X9, so the explicit state is kept.
+                    break;
+                // Paragraph separators clear the whole explicit state. Every
                 // embedding, override and isolate ends here.
                 case BidiClass.B: // X8 Implicit. Doesn't appear to matter for the most part.
-                case BidiClass.BN:
                 {
                     currentInfo.EmbeddingLevel = baseLevel;
                     overflowEmbeddingCount = 0;
@@ -605,6 +605,7 @@ internal static class Bidi
                 List<CharacterInformation> mergedCharacterInformation =
                     new List<CharacterInformation>(currentRun1.CharacterInfos);
 
+                int searchFrom = i;
                 // Custom while loop
                 while (true)
                 {
@@ -617,18 +618,17 @@ internal static class Bidi
                     }
 
                     bool merged = false;
-                    for (int j = i + 1; j < levelRuns.Count; j++)
+                    for (int j = searchFrom + 1; j < levelRuns.Count; j++)
                     {
                         LevelRun mergeTestRun = levelRuns[j];
                         // Both sides compare pre-compaction string indices, so the link survives
                         // the compaction.
-                        if (mergeTestRun.CharacterInfos[0].MatchingIsolateInitiator == last.MatchingPdiIndex)
+                        if (mergeTestRun.CharacterInfos[0].OriginalIndex == last.MatchingPdiIndex)
                         {
                             mergedCharacterInformation.AddRange(mergeTestRun.CharacterInfos);
-                            // Skipping to j means runs between the opener and the merged run are
-                            // not revisited as starts. An isolate nested inside is still a run on
-                            // its own.
-                            i = j;
+                            // The search continues after j. Runs between the opener and the merged
+                            // run are still visited as starts by the outer loop.
+                            searchFrom = j;
                             merged = true;
                             break; // continue with the last character of the merged run
                         }
@@ -797,9 +797,9 @@ internal static class Bidi
             if (info.Class != BidiClass.EN)
                 continue; // no need to process
             
-            for (int j = i - 1; j >= 0; j--) // search backwards for the first strong type
+            for (int j = i - 1; j >= -1; j--) // search backwards for the first strong type
             {
-                BidiClass searchDir = characters[j].Class;
+                BidiClass searchDir = j >= 0 ? characters[j].Class : run.StartOfSequence;
                 if (searchDir == BidiClass.L)
                 {
                     info.Class = BidiClass.L;
@@ -948,6 +948,8 @@ internal static class Bidi
                     charType = (BidiClass)BidiTypes.Char[info.Character];
                     if (charType is BidiClass.WS or BidiClass.FSI or BidiClass.LRI or BidiClass.RLI or BidiClass.PDI)
                         info.EmbeddingLevel = baseLevel;
+                    else
+                        break;
                 }
             }
         }
@@ -1015,9 +1017,9 @@ internal static class Bidi
                 int start = i;
                 int end = start + 1;
 
-                // The run is bounded by the level of its first character, not by the pass level.
-                // Nested runs that are deeper than their first character can be reversed together.
-                int nextTestLevel = info.EmbeddingLevel;
+                // The run is bounded by the pass level, so every character at or above it is
+                // reversed together.
+                int nextTestLevel = level;
                 i ++; // this way we don't have to increment it in for loop
                 for (; i < charactersCount; i++)
                 {
