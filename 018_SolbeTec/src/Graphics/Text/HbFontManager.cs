@@ -454,7 +454,10 @@ public static class HbFontManager
     /// </summary>
     private static IEnumerable<HbFontFace> YieldReplacementCandidates(HbFontFace face)
     {
-        yield return secondaryFallbackFace!;
+        if (secondaryFallbackFace is not null)
+        {
+            yield return secondaryFallbackFace;
+        }
 
         IReadOnlyList<string>? linkedFonts = FindLinkedFont(face.FaceInfo.FullName);
         if (linkedFonts is not null)
@@ -682,14 +685,22 @@ public static class HbFontManager
 
             FontTexturePageSlot slot;
 
-            // Reused free slots are not checked against the requested size; they are handed out as
-            // they are, with the size they were made with.
-            if (free.Count > 0)
+            // A free slot is reused only when its area can hold the requested size; the reused
+            // slot takes the requested width and height.
+            int idx = free.FindLastIndex(s => s.W >= width && s.H >= height);
+            if (idx >= 0)
             {
                 // Use free slot instead.
-                int idx = free.Count - 1;
-                slot = free[idx];
+                FontTexturePageSlot old = free[idx];
                 free.RemoveAt(idx);
+                slot = new FontTexturePageSlot()
+                {
+                    Page = this,
+                    X = old.X,
+                    Y = old.Y,
+                    W = width,
+                    H = height
+                };
             }
             else
             {
