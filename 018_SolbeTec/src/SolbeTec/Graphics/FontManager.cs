@@ -610,15 +610,21 @@ namespace SolbeTec.Graphics
                 m_fontfamilies.Add(_typeface.FamilyName, typefaces);
             }
             typefaces.Add(_typeface);
-            // Every other face of a collection file is opened and filed under the family name of
-            // face 0, even when that face names a different family.
+            // Every other face of a collection file is opened and filed under its own family name,
+            // or under the family name of face 0 when it has none.
             if (_typeface.FaceCount > 1)
             {
                 // Check multi-face variety of fonts
                 for (int i = 1; i < _typeface.FaceCount; ++i)
                 {
                     var multiFace = new SharpFont.Face(m_library, _filepath, i);
-                    typefaces.Add(multiFace);
+                    string multiFamily = multiFace.FamilyName ?? _typeface.FamilyName;
+                    if (!m_fontfamilies.TryGetValue(multiFamily, out List<SharpFont.Face> multiFaces))
+                    {
+                        multiFaces = new List<SharpFont.Face>();
+                        m_fontfamilies.Add(multiFamily, multiFaces);
+                    }
+                    multiFaces.Add(multiFace);
                 }
             }
             // Add throws if the path is already present, so callers must check m_loadedFontFiles
@@ -905,8 +911,8 @@ namespace SolbeTec.Graphics
             // Helper function to load a font face for the specified path
             Func<string, int, SharpFont.Face> tryLoadFace = (_path, _index) =>
             {
-                SharpFont.Face face;
-                if (m_loadedFontFiles.TryGetValue(_path, out face))
+                SharpFont.Face face = null;
+                if (_index == 0 && m_loadedFontFiles.TryGetValue(_path, out face))
                 {
                     disposeOnFailure = false;
                 }
@@ -971,11 +977,12 @@ namespace SolbeTec.Graphics
 
                             if (face != null)
                             {
-                                // A face opened here is not yet owned by the manager. AddFace
-                                // registers it in the family table and the loaded-file table so it
-                                // stays alive. A face that was already in m_loadedFontFiles is
-                                // used as it is.
-                                if (disposeOnFailure)
+                                // A face opened here is not yet owned by the manager. When its
+                                // file is not loaded yet, AddFace registers it in the family table
+                                // and the loaded-file table so it stays alive; otherwise the
+                                // replacement tables below hold it. A face that was already in
+                                // m_loadedFontFiles is used as it is.
+                                if (disposeOnFailure && !m_loadedFontFiles.ContainsKey(path))
                                 {
                                     // AddFace also opens and adds every further face of the file,
                                     // and it throws if this path is already a key in
