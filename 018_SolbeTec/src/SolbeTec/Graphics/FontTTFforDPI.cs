@@ -445,7 +445,9 @@ namespace SolbeTec.Graphics
             foundPoison = true;
           }
 
-          texture = FontManager.GetReplacementFont(this, chr).TypeFace;
+          FontTTF replacementFont = FontManager.GetReplacementFont(this, chr);
+          if (replacementFont == null) continue;
+          texture = replacementFont.TypeFace;
           texture.LoadChar(chr, Parent.LoadFlags, Parent.LoadTarget);
         }
 
@@ -843,13 +845,16 @@ namespace SolbeTec.Graphics
         FontTTF replacement = FontManager.GetReplacementFont(this, _chr);
         if (replacement == null)
         {
-          g = GetGlyph(63u); // question mark
+          g = _chr == 63u ? null : GetGlyph(63u); // question mark
         }
         else
         {
           g = replacement.FindByDPI(DPI).GetGlyph(_chr, _updateTextureSlotCache, _allowReplacements);
         }
-        m_glyphCache[_chr] = g;
+        if (g != null)
+        {
+          m_glyphCache[_chr] = g;
+        }
       }
 
       PopFreetypeConfiguration();
@@ -886,7 +891,7 @@ namespace SolbeTec.Graphics
 
     /// <summary>
     /// Turns text into code points, joining surrogate pairs in either order. The second half of a
-    /// pair is not skipped, so it is also added as its own code unit.
+    /// pair is skipped, so it is not added as its own code unit.
     /// </summary>
     private static List<uint> GetFinalGlyphList(string _text)
     {
@@ -901,10 +906,12 @@ namespace SolbeTec.Graphics
         if (i + 1 < count && char.IsLowSurrogate(_text[i]) && char.IsHighSurrogate(_text[i + 1]))
         {
           chr = (uint)char.ConvertToUtf32(_text[i + 1], _text[i]);
+          i++;
         }
         else if (i + 1 < count && char.IsHighSurrogate(_text[i]) && char.IsLowSurrogate(_text[i + 1]))
         {
           chr = (uint)char.ConvertToUtf32(_text[i], _text[i + 1]);
+          i++;
         }
         else
         {
