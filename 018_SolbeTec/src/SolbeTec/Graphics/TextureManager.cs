@@ -20,6 +20,7 @@ namespace SolbeTec.Graphics
 
 		static List<Texture> ms_Textures;
 		static Stack<int> ms_FreeList;
+		static readonly object ms_SlotLock = new object();
 
 		public static TextureRef Flat { get; private set; }
 		static ImageRef WhiteImage;
@@ -128,15 +129,18 @@ namespace SolbeTec.Graphics
 
 		private static int AllocSlotIndex()
 		{
-			// When the free list is empty, the list grows and the new index is the old count.
-			if (ms_FreeList.Count == 0)
+			lock (ms_SlotLock)
 			{
-				int index = ms_Textures.Count;
-				ms_Textures.Add(null);
-				return index;
-			}
+				// When the free list is empty, the list grows and the new index is the old count.
+				if (ms_FreeList.Count == 0)
+				{
+					int index = ms_Textures.Count;
+					ms_Textures.Add(null);
+					return index;
+				}
 
-			return ms_FreeList.Pop();
+				return ms_FreeList.Pop();
+			}
 		}
 
 
@@ -168,8 +172,11 @@ namespace SolbeTec.Graphics
 				}
 			}
 
-			ms_Textures[_textureToRemove.SlotIndex] = null;
-			ms_FreeList.Push(_textureToRemove.SlotIndex);
+			lock (ms_SlotLock)
+			{
+				ms_Textures[_textureToRemove.SlotIndex] = null;
+				ms_FreeList.Push(_textureToRemove.SlotIndex);
+			}
 
 			// Destroy clears ImageRef, so the cache entry must be removed by ID before this call.
 			_textureToRemove.Destroy();
