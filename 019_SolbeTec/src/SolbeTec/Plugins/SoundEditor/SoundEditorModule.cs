@@ -1099,7 +1099,7 @@ namespace SolbeTec.Plugins.SoundEditor
                 return;
 
             Window existingEditor;
-            if (OpenSoundEditors.TryGetValue(bm._soundId, out existingEditor))
+            if (bm._soundId != null && OpenSoundEditors.TryGetValue(bm._soundId, out existingEditor))
             {
                 m_ide.WindowManager.SetFocus(existingEditor, true, false, false);
                 m_ide.WindowManager.PanToGadget(existingEditor);
