@@ -360,7 +360,7 @@ namespace SolbeTec
 
 		IntPtr global::Core.CoreOS.System.MacOS.ICocoaInterface.FilePathToNSURL(string _filepath)
 		{
-			return send_int_ptr(get_class("NSURL"), selURLWithString, to_ns_string(_filepath));
+			return send_int_ptr(get_class("NSURL"), get_selector("fileURLWithPath:"), to_ns_string(_filepath));
 		}
 		/// <summary>
 		/// Builds a temporary native C array of object pointers. For example, 3 elements on a
@@ -427,7 +427,7 @@ namespace SolbeTec
 
 			// For example, 32 bits per pixel and 100 pixels wide give 4 * 100 = 400 bytes per row,
 			// and the buffer then holds 400 * height bytes.
-			int bytesPerRow = (bitsPerPixel / 8) * width;
+			int bytesPerRow = 4 * width;
 
 			pixels = new byte[bytesPerRow * height];
 
@@ -439,7 +439,7 @@ namespace SolbeTec
 
 			// The context draws straight into the managed pixels array, and the drawn bytes are
 			// read back from it below.
-			var context = CGBitmapContextCreate(pixels, width, height, bitsPerComponent, bytesPerRow, colorSpace, (int)bitmapflags);
+			var context = CGBitmapContextCreate(pixels, width, height, 8, bytesPerRow, colorSpace, (int)bitmapflags);
 
 			objc_CGContextDrawImage(context, ref cgReference, cgImage);
 
