@@ -170,7 +170,9 @@ namespace SolbeTec.FileAPI
             {
                 try
                 {
-                    if (saveFileDialog.ShowDialog() == global::Core.CoreOS.FileAPI.Windows.WindowsDialogResult.OK)
+                    var result = saveFileDialog.ShowDialog();
+
+                    if (result == global::Core.CoreOS.FileAPI.Windows.WindowsDialogResult.OK)
                     {
                         // FilterIndex counts from 1, so the callback receives a zero-based filter
                         // index.
@@ -178,8 +180,10 @@ namespace SolbeTec.FileAPI
                     }
                     else if (_onerror != null)
                     {
-                        // A cancel and any other non-OK result are both reported as UNKNOWN here.
-                        _onerror(FileError.UNKNOWN, string.Empty, null);
+                        // A cancel is told apart from other non-OK results so callers can
+                        // ignore it.
+                        FileError e = (result == global::Core.CoreOS.FileAPI.Windows.WindowsDialogResult.Cancelled) ? FileError.USER_CANCELLED : FileError.UNKNOWN;
+                        _onerror(e, string.Empty, null);
                     }
 
                     count = 0;
