@@ -22,6 +22,12 @@ namespace SolbeTec.Mac
         /// </summary>
         private static Dictionary<GUIBase, NSMenuItem> m_mainMenuEntries = new Dictionary<GUIBase, NSMenuItem>();
 
+        /// <summary>
+        /// The current menu's Minimise item, or null when the current menu has none.
+        /// </summary>
+        private static NSMenuItem m_minimizeMenu = null;
+        private static bool m_windowStateHooked = false;
+
         // We have a complex menu system in the IDE, while IDE.MenuBar handles all the gui for the IDE, we need to also
         // port that to cocoa menus, this class is responsible for doing that
         public void HookupHandlers()
@@ -65,6 +71,7 @@ namespace SolbeTec.Mac
             // Native items from the previous build were just released, so their mappings must go
             // too or focus callbacks would touch released items.
             m_mainMenuEntries.Clear();
+            m_minimizeMenu = null;
 
             // might be null while being initialised in window manager constructor
             if (_menu != null)
@@ -279,15 +286,19 @@ namespace SolbeTec.Mac
                 minimizeMenu.Enabled = false;
             });
 
-            // A new handler is added on every rebuild and never removed, so older minimise items
-            // stay referenced by it.
-            Graphics.DesktopManager.Current.OnWindowStateChange += (global::Core.CoreOS.Graphics.WindowState _new) =>
+            // A single handler is added once and always acts on the current minimise item.
+            m_minimizeMenu = minimizeMenu;
+            if (!m_windowStateHooked)
             {
-                if(_new == global::Core.CoreOS.Graphics.WindowState.Normal)
+                m_windowStateHooked = true;
+                Graphics.DesktopManager.Current.OnWindowStateChange += (global::Core.CoreOS.Graphics.WindowState _new) =>
                 {
-                    minimizeMenu.Enabled = true;
-                }
-            };
+                    if(_new == global::Core.CoreOS.Graphics.WindowState.Normal && m_minimizeMenu != null)
+                    {
+                        m_minimizeMenu.Enabled = true;
+                    }
+                };
+            }
 
             BuildMenuKeyEquivalence("⌘" + "M", minimizeMenu);
 
