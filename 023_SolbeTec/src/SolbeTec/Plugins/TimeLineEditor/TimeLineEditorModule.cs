@@ -1361,14 +1361,14 @@ namespace SolbeTec.Plugins.TimeLineEditor
                 string newFile = GetMomentFilename(currentStep);
 
                 // Source moment no longer exists, write the in-memory contents
-                if (m_timeline.momentList.All(_m => _m.moment != copy.Moment.moment))
+                if (CopyBufferId == null || CopyBufferId.momentList == null || CopyBufferId.momentList.All(_m => _m.evnt != copy.Moment.evnt))
                 {
                     sca.AddNewTextFile(newFile, copy.FileContents);
                     continue;
                 }
 
-                // Step already exists, copy from its file
-                string from = GetMomentFilename(copy.Moment.moment);
+                // Source moment still exists, copy from its file
+                string from = copy.Moment.evnt.GetFullCodePath();
 
                 foreach (KeyValuePair<string, string> kvp in DnDManager.GetAssociatedFiles(from, newFile))
                     sca.CopyFile(kvp.Key, kvp.Value);
