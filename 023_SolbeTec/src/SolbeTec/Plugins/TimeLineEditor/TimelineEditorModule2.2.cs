@@ -207,7 +207,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 						continue;
 					}
 					
-					string soucePath = GetMomentPath(copy.Moment.moment);
+					string soucePath = GetMomentPath(copy.Moment.moment, CopyBufferId);
 					
 					// If theres already an event, let's override it.
 					foreach ( KeyValuePair<string, string> file in SolbeTec.DnD.DnDManager.GetAssociatedFiles( soucePath, eventPath ) )
@@ -272,10 +272,10 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				timeline.project?.Watcher?.UnignoreResource( timeline );
 			}
 			
-			string GetMomentPath( int _step )
+			string GetMomentPath( int _step, SolbeTec.Resources.GMTimeline _timeline = null )
 			{
 				string path = "moment_" + _step + ( SolbeTec.Resources.ProjectManager.Current.isEcma ? ".js" : ".gml" );
-				return SolbeTec.Resources.FileIO.PathCombine( SolbeTec.Resources.ProjectManager.CurrentProjectDir, timeline.GetDirectory( ), path );
+				return SolbeTec.Resources.FileIO.PathCombine( SolbeTec.Resources.ProjectManager.CurrentProjectDir, ( _timeline ?? timeline ).GetDirectory( ), path );
 			}
 			#endregion
 
