@@ -233,15 +233,17 @@ namespace SolbeTec.Plugins.TimeLineEditor
 				int tmpIndex;
 				foreach (MomentCopy copy in CopyBuffer)
 				{
-					// The copy's StepDelta is used as the target step. It is kept in TempFileIndex
-					// so the deferred add below can use it.
+					// The copy's StepDelta is used as the target step, or one past the last step if
+					// that step is taken. It is kept in TempFileIndex so the deferred add below can use it.
 					tmpIndex = copy.StepDelta;
+					if (timeline.momentList.Any((m) => m.moment == tmpIndex))
+						tmpIndex = timeline.momentList.Max((m) => m.moment) + 1;
 					copy.TempFileIndex = tmpIndex;
 
 					var newPath = GetMomentCodePath(tmpIndex);
 
-					// Check whether the copied moment is no longer part of the timeline
-					bool exists = timeline.momentList.All((_m) => _m.moment != copy.Moment.moment);
+					// Check whether the copied moment is no longer part of the timeline it was copied from
+					bool exists = CopyBufferId.momentList.All((_m) => _m.evnt != copy.Moment.evnt);
 					if (exists)
 					{
 						// Take the content from the document if it is open
@@ -256,7 +258,7 @@ namespace SolbeTec.Plugins.TimeLineEditor
 					{
 						// The source moment still exists. Copy its associated files, then its
 						// code, taking the open document's text so unsaved edits carry over.
-						var copiedPath = GetMomentCodePath(copy.Moment.moment);
+						var copiedPath = FileIO.PathCombine(new string[] { ProjectManager.CurrentProjectDir, CopyBufferId.GetDirectory(null), Path.GetFileName(GetMomentCodePath(copy.Moment.moment)) });
 						// Copy the associated files
 						foreach (var file in DnDManager.GetAssociatedFiles(copiedPath, newPath))
 						{
@@ -284,7 +286,8 @@ namespace SolbeTec.Plugins.TimeLineEditor
 						foreach (MomentCopy copy in CopyBuffer)
 						{
 							// Set the source code if that moment had a document open at the time of copy, if none then it is just saved source
-							var lines = DocumentManager.FindDocument(copy.Moment.evnt)?.Lines.ToString() ?? "";
+							var pastedPath = GetMomentCodePath(copy.TempFileIndex);
+							var lines = DocumentManager.FindDocument(copy.Moment.evnt)?.Lines.ToString() ?? (File.Exists(pastedPath) ? File.ReadAllText(pastedPath) : "");
 							AddMoment(timeline, copy.IsDnD, copy.TempFileIndex, lines);
 							// Reset so the copy no longer holds a step; -1 is the value AddMoment
 							// treats as "append".
