@@ -176,7 +176,8 @@ public static partial class CSharpReaderCodeGenerator {
     /// which property names are expected in the JSON.
     /// </summary>
     public static BasicCSharpTree ParseCodeForAllSlots<TTypeTagStatus>(Harvest harvest, YYTypeModule.YYType recordType, TTypeTagStatus typeTagStatus, FSharpList<YYSlotInfo> slots) =>
-         ListToTree(ListModule.Map(new SlotParseTreeBuilder(harvest, recordType), slots));
+         ListToTree(ListModule.Map(new SlotParseTreeBuilder(harvest, recordType),
+             typeTagStatus is TypeTag.TypeTagStatus tagStatus ? ExceptTypeTagGivenBy(tagStatus, slots) : slots));
 
     /// <summary>
     /// Keeps only the slots that do not carry the type tag, so the tag property is not parsed a
