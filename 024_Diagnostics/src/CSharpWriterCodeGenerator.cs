@@ -300,7 +300,7 @@ public static partial class CSharpWriterCodeGenerator
         if (stepThroughFields.TailOrNull == null) {
             recordBodyPartials.Add(NoTree);
         } else {
-            recordBodyPartials.Add(WriteCodeForAllSlots(harvest, recordType, stepThroughFields, sourceVarName));
+            recordBodyPartials.Add(WriteCodeForAllSlots(harvest, recordType, ExceptTypeTagGivenBy(typeTagInfo, stepThroughFields), sourceVarName));
         }
         recordBodyPartials.Add(AfterWriteNotificationCallIfNeeded(sourceVarName, recordType)); // Invoke if the recordType is specified via a ZALSATRAStructDidEncode attribute on the declaration of the type
         recordBodyPartials.Add(NewStatement($"wtr.EndRecord();"));
