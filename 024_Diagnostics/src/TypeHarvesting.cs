@@ -296,7 +296,7 @@ public static FSharpResult<FSharpOption<DataMemberParams>, string> DoForDataMemb
                 FSharpOption<DataMemberParams>.Some(
                     new DataMemberParams(
                         AR.GetCustomAttributeArg<bool>(FuncConvert.FromFunc((object x) => (bool)x), "EmitDefaultValue", true, customAttributeArgs),
-                        AR.GetCustomAttributeArg<bool>(FuncConvert.FromFunc((object x) => (bool)x), "IsRequired", true, customAttributeArgs),
+                        AR.GetCustomAttributeArg<bool>(FuncConvert.FromFunc((object x) => (bool)x), "IsRequired", false, customAttributeArgs),
                         AR.GetCustomAttributeArg<FSharpOption<string>>(FuncConvert.FromFunc((object x) => TypeHarvesting.CastStringOption(x)), "Name", null, customAttributeArgs)
                         )));
         }

@@ -139,7 +139,7 @@ namespace GMSCJsonLibrary
 			Assert.Equal(0, exit);
 			Assert.Contains("public static void ParseFile(byte[] fileImage, GMSCLibrary.GMSCDeserialiserBase userContext, out GMSCFileParseResult<Shapes.Drawing> result)", code);
 			Assert.Contains("else if (header.IsTag(\"circle\"))", code);
-			Assert.Contains("if (rdr.ExpectPropertyName(\"tint\"))", code);
+			Assert.Contains("if (rdr.IsPropertyName(\"tint\"))", code);
 			Assert.Contains("if (rdr.IsPropertyName(\"R\"))", code);
 			Assert.Contains("out Shapes.Drawing.Layer result)", code);
 			AssertCompiles(code);
