@@ -1087,7 +1087,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 			// any dirty cells ?
 			if(dirtyList.Any()) {
 				m_fontTTF.RequestCharacters(dirtyList.ToArray(), false);
-				RequireRender = true;
+				m_glyphPanel.RequireRender = true;
 			}
 		}
 
@@ -1265,11 +1265,11 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 				// Columns come from the clip width less 16 DPI pixels of padding, divided by the
 				// scaled cell width and truncated. For example, a 300 pixel clip at ratio 1 gives
 				// (300 - 16) / 32 = 8 columns.
-				int cols = (int)((_clipArea.w - gridPadding) / cellWidth);
+				int cols = Math.Max(1, (int)((_clipArea.w - gridPadding) / cellWidth));
 				m_cols = cols ;
 				// The rows are rounded up so the last partial row is counted. For example, 100
 				// glyphs in 8 columns gives 13 rows. If the clip is narrower than padding plus one
-				// cell, cols is 0 and this division is not finite.
+				// cell, cols is kept at 1 so this division stays finite.
 				m_rows = (int)Math.Ceiling((float)m_glyphCount / (float)cols);
 			}
 
