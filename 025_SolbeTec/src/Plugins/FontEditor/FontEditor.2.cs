@@ -210,7 +210,7 @@ namespace SolbeTec.Plugins.FontEditor
 
             if (FontEditor.OpenFontEditors != null)
             {
-                foreach(FontEditor ft in FontEditor.OpenFontEditors.Values)
+                foreach(FontEditor ft in FontEditor.OpenFontEditors.Values.ToList())
                 {
                     ft.ClosePlugin();
                 }
