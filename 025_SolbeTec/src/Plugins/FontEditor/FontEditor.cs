@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.FontEditor
 
             FontEditor theEditor;
             Window newWindow;
-            if (OpenFontEditors.TryGetValue(fyrb._fontId, out theEditor))
+            if (fyrb._fontId != null && OpenFontEditors.TryGetValue(fyrb._fontId, out theEditor))
             {
                 newWindow = theEditor.m_FontEditor;
 
@@ -1092,16 +1092,20 @@ namespace SolbeTec.Plugins.FontEditor
             // from.
             int desktop = WindowManager.CurrentDesktopID;
             DateTime currRegenTime = Font.adapter<GMFontAdapter>().LastFontTexRegenTime;
+            GMFont font = Font;
 
             IDE.SaveSelectedResources(new List<ResourceBase> { Font }, delegate (bool _success, Exception _serialiseException)
             {
-                if (currRegenTime == Font.adapter<GMFontAdapter>().LastFontTexRegenTime)
+                if (currRegenTime == font.adapter<GMFontAdapter>().LastFontTexRegenTime)
                 {
                     _success = false;
                 }
 
-                m_regenerate.Deactivated = false;
-                UpdateTextureTimestamp(m_regenTimeStamp);
+                if (Font != null)
+                {
+                    m_regenerate.Deactivated = false;
+                    UpdateTextureTimestamp(m_regenTimeStamp);
+                }
 
                 TextureHelper.ShowRegeneratedFontTextureMessage(_success, desktop, 1, 0, 0,
                     "machine.Font Editor.SuccessRegenerateDialog", "machine.Font Editor.FailureRegenerateDialog");
