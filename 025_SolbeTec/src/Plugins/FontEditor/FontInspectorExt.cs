@@ -185,19 +185,23 @@ namespace SolbeTec.Plugins.FontEditor
 						// Captured before saving so the callback can tell whether the texture was
 						// actually rebuilt; an unchanged time means the save reported success
 						// without a new texture.
-						System.DateTime currRegenTime = Font.adapter<GMFontAdapter>().LastFontTexRegenTime;
-						IDE.SaveSelectedResources(new List<ResourceBase> { Font },
+						GMFont regenFont = Font;
+						System.DateTime currRegenTime = regenFont.adapter<GMFontAdapter>().LastFontTexRegenTime;
+						IDE.SaveSelectedResources(new List<ResourceBase> { regenFont },
 							(bool _success, System.Exception _serialiseException) =>
 							{
 								// Check the regeneration time as we could potentially have failed even if the file
 								// datestamp is newer
-								if (Font.adapter<GMFontAdapter>().LastFontTexRegenTime == currRegenTime)
+								if (regenFont.adapter<GMFontAdapter>().LastFontTexRegenTime == currRegenTime)
 								{
 									_success = false;
 								}
 
-								m_regenerate.Deactivated = false;
-								UpdateTextureTimestamp(m_regenIcon);
+								if (!Destroyed)
+								{
+									m_regenerate.Deactivated = false;
+									UpdateTextureTimestamp(m_regenIcon);
+								}
 								TextureHelper.ShowRegeneratedFontTextureMessage(_success, desktop, 1, 0, 0,
 									"machine.Font Editor.SuccessRegenerateDialog", "machine.Font Editor.FailureRegenerateDialog");
 							});
