@@ -412,9 +412,9 @@ namespace SolbeTec.GUI.Gadgets.Inspector
                             prop.resource = BaseProperty.resource;
                         }
 
-                        // The field is set directly, skipping the setter's refresh, so the
-                        // override and its state change stay inside the undo action.
-                        m_ORProperty = prop;
+                        // Assigned through the setter so the panel rebinds to the new override and
+                        // shows the overridden state.
+                        ORProperty = prop;
                     }
                 }
                 );
@@ -452,7 +452,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             // Cleared outside the undo action so the panel shows the revoked state even when the
             // list did not hold the override.
-            m_ORProperty = null;
+            ORProperty = null;
         }
     }
 
