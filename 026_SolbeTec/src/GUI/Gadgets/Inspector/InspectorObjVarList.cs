@@ -440,7 +440,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
             // Multiple selections always force a rebuild, because the instance list can change
             // while the object stays the same.
-            if (obj != ObjectRes || inst != InstanceRes || haveMultiple)
+            if (obj != ObjectRes || inst != InstanceRes || haveMultiple || IsMultiInstance)
             {
                 ObjectRes = obj;
                 InstanceRes = inst;
@@ -448,7 +448,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
                 // Only reached in object mode, where the add button still exists unless the panel
                 // had been used for instances earlier.
-                if (m_bObjectEditor)
+                if (m_bObjectEditor && m_addButton != null)
                     m_addButton.Deactivated = ObjectRes == null;
 
                 // Make sure inherited vars are up to date, just in case a property is deleted, or a new
