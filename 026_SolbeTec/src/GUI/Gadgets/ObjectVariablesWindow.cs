@@ -333,7 +333,9 @@ namespace SolbeTec.GUI.Gadgets
             {
                 // The instance now points at a different object, so the ancestors to watch are
                 // re-collected.
+                m_object?.StopWatchingForChange(ObjectChanged);
                 m_object = m_instance.objectId;
+                m_object?.StartWatchingForChange(ObjectChanged);
                 RefreshParentCallbacks(false);
                 // This is a bit of a hack to get rid of inherited values that we don't need...
                 m_table.ClearContents(true);
