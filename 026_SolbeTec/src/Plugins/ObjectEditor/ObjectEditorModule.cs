@@ -2140,10 +2140,10 @@ namespace SolbeTec.Plugins.ObjectEditor
             {
                 // The lookup matches how the editor was registered: root editors by object,
                 // chained editors by workspace.
-                ObjectEditorModule _openEditorModule;
-                if (_workspace == null)
+                ObjectEditorModule _openEditorModule = null;
+                if (_workspace == null && _customBM._objId != null)
                     OpenObjectEditors.TryGetValue(_customBM._objId, out _openEditorModule);
-                else
+                else if (_workspace != null)
                     OpenInstanceObjectEditors.TryGetValue(_workspace, out _openEditorModule);
                 // Another editor already shows this object. The bookmark is handed to it, and this
                 // instance unregisters its shortcuts and deactivates itself.
@@ -2163,7 +2163,7 @@ namespace SolbeTec.Plugins.ObjectEditor
                 {
                     TabItem workspace = ModulePackage.WindowManager.CurrentWorkspace; // we are probably going to lose the active tab...
                     TObject _newObj = (_customBM as ObjectBookmark)._objId;
-                    if (_newObj != null)
+                    if (_newObj != null && !_newObj.IsGhost() && !_newObj.IsInPrefabProject())
                     {
                         XmlNode _xmlNode;
                         // A cached layout is reused only for a bookmark that targets the main
