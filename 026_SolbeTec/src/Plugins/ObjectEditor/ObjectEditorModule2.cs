@@ -313,8 +313,15 @@ namespace SolbeTec.Plugins.ObjectEditor {
                             {
                                 Document doc = DocumentManager.FindDocument( oldEvent );
                                 if( doc != null ) {
+                                    if( targetObject.FindEvent( nEventNum, nSubEvent, collisionObj ) != null ) {
+                                        return;
+                                    }
+
                                     // Added a new event, and lines will be migrated to that
                                     GMEvent result = targetObject.AddNewEvent( nEventNum, nSubEvent, collisionObj, null, doc.Lines.ToString() );
+                                    if( result == null ) {
+                                        return;
+                                    }
 
                                     // Removes the old event
                                     targetObject.DeleteEvents( new List<GMEvent> { oldEvent },
