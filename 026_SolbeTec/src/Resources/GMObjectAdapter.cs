@@ -547,7 +547,7 @@ namespace SolbeTec.Resources
             UndoManager.DoUndoableAction("Add new variable", self, () =>
             {
                 newProperty = new GMObjectProperty();
-                newProperty.name = GetUniquePropertyName("variable_name", newProperty);
+                newProperty.varName = GetUniquePropertyName("variable_name", newProperty);
                 newProperty.parent = self;
                 self.properties.Add(newProperty);
                 self.Throw_Change("properties");
