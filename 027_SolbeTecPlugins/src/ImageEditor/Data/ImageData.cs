@@ -227,14 +227,14 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 				IgnoreFramesCollection = true;
 				m_resource.adapter<GMSpriteAdapter>().AddFrame();
 				// The resource appends the new frame at the end. Unless the caller asked for the
-				// last slot, it is moved to _insertIndex. With 3 frames and _insertIndex 1, the
+				// last slot, it is moved to insertIndex. With 3 frames and _insertIndex 1, the
 				// new frame goes from slot 3 to slot 1.
-				if ( _insertIndex != (m_resource.frames.Count - 1) )
+				if ( insertIndex != (m_resource.frames.Count - 1) )
 				{
 					ResourceList<GMSpriteFrame> newFrames = m_resource.frames;
 					GMSpriteFrame temp = newFrames[m_resource.frames.Count - 1];
 					newFrames.RemoveAt( m_resource.frames.Count - 1 );
-					newFrames.Insert( _insertIndex, temp );
+					newFrames.Insert( insertIndex, temp );
 					// The list is assigned back to the resource so that the reordered collection
 					// is stored on the sprite.
 					m_resource.frames = newFrames;
