@@ -18,6 +18,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		private readonly bool m_previewFrame;
 		internal List<ImageLayer> m_layers = null;
 		private int m_loadCount;
+		private bool m_bLoadResized;
 		internal int TempFrameIndex;
 
 		public bool TextureCreated { get; set; }
@@ -342,6 +343,7 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		internal void LoadLayerImages(List<int> _loadLayers = null)
 		{
 			m_loadCount = _loadLayers != null ? _loadLayers.Count : m_layers.Count;
+			m_bLoadResized = false;
 			if (_loadLayers != null)
 			{
 				for (int layer = 0; layer < m_layers.Count; ++layer)
@@ -365,15 +367,16 @@ namespace SolbeTec.Plugins.ImageEditor.Data
 		{
 			int width = m_parent.Width;
 			int height = m_parent.Height;
-			bool bResized = false;
 			// The frame is marked dirty only once the last pending layer has reported and any
 			// layer was size-corrected.
 			_layer.OnLayerLoad.DoOnce(delegate (bool _bSuccess, bool _bSizeMismatch)
 				{
 					--m_loadCount;
-					bResized |= _bSizeMismatch;
+					m_bLoadResized |= _bSizeMismatch;
 					if (m_loadCount == 0)
 					{
+						bool bResized = m_bLoadResized;
+						m_bLoadResized = false;
 						if (bResized)
 						{
 							// Something changed during the load (and has already been saved)
