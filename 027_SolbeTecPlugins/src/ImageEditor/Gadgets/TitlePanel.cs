@@ -115,6 +115,8 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 				// The minimum height is cleared, otherwise it would keep the collapsed panel from
 				// shrinking.
 				MinHeight = null;
+				// The height flags are cleared too, so a stretching panel does not keep filling its parent.
+				HeightFlags = default(eGUIAlignmentFlags);
 				DirtyLayout();
 
 				m_bCollapsed = true;
@@ -130,6 +132,7 @@ namespace SolbeTec.Plugins.ImageEditor.Gadgets
 			{
 				GridRowLayout[1] = m_expandedGridLayout;
 				MinHeight = m_expandedMinHeight;
+				HeightFlags = m_heightFlags;
 				DirtyLayout();
 
 				m_bCollapsed = false;
