@@ -916,8 +916,9 @@ namespace SolbeTec.Plugins.ImageEditor
             // if resource is going to be reloaded, close, and then reopen after io is complete
             if( SpriteResource != null && _changedResourceConfigHeirarchy.Contains( SpriteResource ) )
             {
+                GMSprite sprite = SpriteResource;
                 ConfigChangedClearResource();
-                Command.execute( "open_image_editor", SpriteResource );
+                Command.execute( "open_image_editor", sprite );
             }
         }
 
@@ -3388,7 +3389,7 @@ namespace SolbeTec.Plugins.ImageEditor
 
             public override int GetHashCode()
             {
-                return ( (Object)_resId ).GetHashCode() ^ _frameId.GetHashCode();
+                return _resId == null ? 0 : ( (Object)_resId ).GetHashCode();
             }
 
             /// <summary>
