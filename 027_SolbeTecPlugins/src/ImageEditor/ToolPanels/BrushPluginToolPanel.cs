@@ -145,9 +145,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       int num3 = 0;
       // Destination starts at row 1, column 1, inside the border.
       int num4 = num1 + 1;
-      // Copies one brush row per pass; the count runs over num1 - 2, the brush width, rather than
-      // the height, so it only matches every brush row when the brush is square.
-      for (int index = 1; index < num1 - 1; ++index)
+      // Copies one brush row per pass; the count runs over num2 - 2, the brush height.
+      for (int index = 1; index < num2 - 1; ++index)
       {
         Buffer.BlockCopy((Array) _brush.Bitmap.Data, num3 * 4, (Array) numArray, num4 * 4, _brush.Width * 4);
         num3 += _brush.Width;
@@ -161,7 +160,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       {
         flags |= eImageFlags.Centre;
         // Offset of the last row; the loops fill the top, bottom, left and right border pixels.
-        int num5 = (num1 - 1) * num2;
+        int num5 = (num2 - 1) * num1;
         for (int index = 0; index < num1; ++index)
         {
           numArray[index] = 16777215U;
