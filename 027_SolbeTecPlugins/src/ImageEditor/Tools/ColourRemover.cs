@@ -123,9 +123,14 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             var px = (int)Math.Floor(_px);
             var py = (int)Math.Floor(_py);
 
-            // A release outside the image applies nothing, and m_ButtonDown stays set.
+            // A release outside the image applies nothing and ends the use.
             if (0 > py || m_editor.TargetImage.Height <= py || 0 > px || m_editor.TargetImage.Width <= px)
             {
+                if (m_ButtonDown)
+                {
+                    m_ButtonDown = false;
+                    OnEndUse(this);
+                }
                 return null;
             }
 
