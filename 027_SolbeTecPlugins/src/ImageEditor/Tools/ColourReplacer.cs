@@ -139,10 +139,14 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             var px = (int)Math.Floor(_px);
             var py = (int)Math.Floor(_py);
 
-            // A release outside the image applies nothing. m_ButtonDown stays true, so later
-            // presses are ignored until a release lands inside the image.
+            // A release outside the image applies nothing and ends any use in progress.
             if (0 > py || m_editor.TargetImage.Height <= py || 0 > px || m_editor.TargetImage.Width <= px)
             {
+                if (m_ButtonDown)
+                {
+                    m_ButtonDown = false;
+                    OnEndUse(this);
+                }
                 return null;
             }
 
@@ -157,10 +161,10 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
 
                 var dirty = new irect();
 
-                // With a selection active, a release outside it cancels the edit. This return also
-                // skips OnEndUse.
+                // With a selection active, a release outside it cancels the edit and ends the use.
                 if (null != m_editor.SelectionMask && false == m_editor.PointInSelection(px, py))
                 {
+                    OnEndUse(this);
                     return null;
                 }
 
