@@ -191,8 +191,8 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                 // shows "150.25".
                 float widthPercent = (Width*100.0f) / (float)m_origWidth;
                 float heightPercent = (Height*100.0f) / (float)m_origHeight;
-                m_heightTextbox.Text = heightPercent.ToString("F2");
-                m_widthTextbox.Text = widthPercent.ToString("F2");
+                m_heightTextbox.Text = heightPercent.ToString("F2", CultureInfo.InvariantCulture);
+                m_widthTextbox.Text = widthPercent.ToString("F2", CultureInfo.InvariantCulture);
             }
 
             if (m_pixelSizeLabel != null)
