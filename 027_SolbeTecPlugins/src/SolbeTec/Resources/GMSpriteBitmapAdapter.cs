@@ -58,6 +58,7 @@ namespace SolbeTec.Resources
         {
             if (m_ImageRef is not null)
             {
+                m_ImageRef.OnLoad.Remove(ImageRefLoaded);
                 m_ImageRef.DecRefCount();
                 m_ImageRef = null;
             }
@@ -151,6 +152,11 @@ namespace SolbeTec.Resources
             {
                 GMSpriteBitmap resBitmap = Resource as GMSpriteBitmap;
                 GMSpriteFrame frame = resBitmap.FrameId;
+                if (frame is null)
+                {
+                    ignoreChange = false;
+                    return Array.Empty<uint>();
+                }
 
                 string filename = resBitmap.ResFS_GetPathWithinOriginator(frame.GetLayerPath(resBitmap.LayerId));
                 ImageRef = ImageManager.Load(filename, false);
