@@ -8,8 +8,7 @@ using Core.CoreOS;
 namespace SolbeTec.Plugins.SpriteEditor.Resize;
 
 /// <summary>
-/// TopLeft to BottomCenter take the values 0 to 7 in row order. BottomRight is set to 9, so no
-/// member has the value 8.
+/// TopLeft to BottomRight take the values 0 to 8 in row order.
 /// </summary>
 internal enum eAnchor
 {
@@ -21,7 +20,7 @@ internal enum eAnchor
     MiddleRight,
     BottomLeft,
     BottomCenter,
-    BottomRight = 9,
+    BottomRight = 8,
 }
 
 /// <summary>
