@@ -308,7 +308,7 @@ namespace SolbeTec.Plugins.SpriteEditor.Resize
                     }
                     
                     //Our replacement to the "empty tile" warning
-                    bool treatAsTiles = false;
+                    bool treatAsTiles = IsTileset && m_recalculateTileset != null && m_recalculateTileset.Checked;
 
                     if (treatAsTiles && resizeSettings.Width == m_sprite.width)
                     {
