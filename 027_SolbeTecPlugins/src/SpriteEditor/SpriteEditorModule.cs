@@ -2251,7 +2251,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             Window w;
             // When the sprite already has an editor, it is focused and this module removes itself.
-            if (OpenEditors.TryGetValue(bookmark._spriteId, out SpriteEditorModule editor))
+            if (bookmark._spriteId != null && OpenEditors.TryGetValue(bookmark._spriteId, out SpriteEditorModule editor))
             {
                 w = editor.m_window;
                 if (w != null)
@@ -2373,7 +2373,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             // The insertion point is the last selected sprite frame key. Other selected keys are
             // ignored.
-            SpriteFrameDopeKey selectedKey = m_dopesheet.SelectedKeys.OfType<SpriteFrameDopeKey>().Last();
+            SpriteFrameDopeKey selectedKey = m_dopesheet.SelectedKeys.OfType<SpriteFrameDopeKey>().LastOrDefault();
             if (selectedKey == null)
                 return -1;
 
@@ -2462,6 +2462,8 @@ namespace SolbeTec.Plugins.SpriteEditor
         {
             // Keeps the combo in step when tileMode changes from outside the combo, for example
             // through undo.
+            if (m_selectedSlice == GMNineSliceData.eSlice.None)
+                return;
             GMNineSliceData.eTileMode mode = SpriteResource.nineSlice.tileMode[(int)m_selectedSlice];
             m_tileModeCombo.SelectionListBox.SelectListItem((int)mode, true);
         }
