@@ -115,6 +115,7 @@ namespace SolbeTec.Plugins.SpriteEditor
 
             // The push and pop must stay paired, or later drawing goes to the mask texture.
             Scene.PushRenderTarget(_textureRef, true);
+            if (bboxRect != null)
             switch (_sprite.collisionKind)
             {
                 case eSpriteColKind.Ellipse:
