@@ -416,7 +416,7 @@ namespace SolbeTec.Core.Utils
 				sb.AppendFormat( "," );
 				// Seconds since the Unix epoch, fractional part included, written as a JSON
 				// string.
-				sb.AppendFormat( "\"time\" : \"{0}\"", ( DateTime.UtcNow - new DateTime( 1970, 1, 1 ) ).TotalSeconds );
+				sb.AppendFormat( System.Globalization.CultureInfo.InvariantCulture, "\"time\" : \"{0}\"", ( DateTime.UtcNow - new DateTime( 1970, 1, 1 ) ).TotalSeconds );
 			}
 
 			if ( _paramsKeyValue != null && _paramsKeyValue.Length > 0 )
@@ -425,13 +425,13 @@ namespace SolbeTec.Core.Utils
 				// and pairs with an empty key or value are skipped.
 				for ( int i = 0; i < _paramsKeyValue.Length; i += 2 )
 				{
-					sb.AppendFormat( "," );
 					if ( ( i + 1 ) >= _paramsKeyValue.Length )
 						continue;
 					if ( string.IsNullOrEmpty( _paramsKeyValue[i] ) )
 						continue;
 					if ( string.IsNullOrEmpty( _paramsKeyValue[i + 1] ) )
 						continue;
+					sb.AppendFormat( "," );
 
 					string strValue = _paramsKeyValue[i + 1].Trim();
 					// Values starting with '[' or '{' are inserted raw as JSON arrays or objects.
@@ -564,10 +564,10 @@ namespace SolbeTec.Core.Utils
 					if ( ( i + 1 ) >= _paramsKeyValue.Length )
 						continue;
 
-					string strValue = _paramsKeyValue[i + 1].Trim();
+					string strValue = ( _paramsKeyValue[i + 1] ?? "" ).Trim();
 					// Only '[' marks a raw JSON value here. A leading '{' is quoted, unlike in
 					// ConstructData.
-					if ( strValue[0] == '[' )
+					if ( strValue.Length > 0 && strValue[0] == '[' )
 					{
 						sb.AppendFormat( "\"{0}\" : {1}", _paramsKeyValue[i], strValue );
 					}
@@ -628,7 +628,7 @@ namespace SolbeTec.Core.Utils
 		void DoSendProfile( string _json )
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes( _json );
-			string data = Convert.ToBase64String( bytes );
+			string data = RaltaRen.UrlEncode( Convert.ToBase64String( bytes ) );
 
 			string uri = "https://api.mixpanel.com/engage";
 
