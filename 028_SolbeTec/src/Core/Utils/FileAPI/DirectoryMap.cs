@@ -487,14 +487,14 @@ namespace SolbeTec.Core.Utils.FileAPI
             // We can go ahead and loop over those and only check the current directory collection for this file
             List<FileSystemEventArgs> deletionEvents = new List<FileSystemEventArgs>();
             // Linear search per entry makes this quadratic in the directory size.
-            List<FileSystemInfo> deletedEntries = DirectoryEntries.Where((kvp) => (_currentDirectoryEntries.FirstOrDefault((e) => (e.FullName == kvp.Key)) == null)).Select((kvp) => kvp.Value).ToList();
-            foreach (FileSystemInfo info in deletedEntries)
+            List<KeyValuePair<string, FileSystemInfo>> deletedEntries = DirectoryEntries.Where((kvp) => (_currentDirectoryEntries.FirstOrDefault((e) => (e.FullName == kvp.Key)) == null)).ToList();
+            foreach (KeyValuePair<string, FileSystemInfo> entry in deletedEntries)
             {
                 // Create an event for this
-                deletionEvents.Add(new FileEventExArgs(WatcherChangeTypes.Deleted, DirectoryPath, info.Name, _timestamp));
+                deletionEvents.Add(new FileEventExArgs(WatcherChangeTypes.Deleted, DirectoryPath, entry.Value.Name, _timestamp));
 
                 // Remove it from our current list of directory entries
-                DirectoryEntries.Remove(info.FullName);
+                DirectoryEntries.Remove(entry.Key);
             }
 
             return deletionEvents;
