@@ -195,6 +195,11 @@ namespace SolbeTec.Core.Utils
                     // the node cache under nodeRootPath is used. Custom paths reach InitWithNPM as
                     // given, while the cache paths below arrive already quoted.
                     InitialiseGMPMWithNPM(customNPMPath, customNodePath);
+                    if (gmpmInitialised == false)
+                    {
+                        onComplete?.Invoke(new GMPMResult(false, "", GMPMFailReason.GMPMFailed, packageManagerExitCode));
+                        return;
+                    }
                 }
 
                 // if the node package is not resident in the PackageCache, then extract it
@@ -225,6 +230,11 @@ namespace SolbeTec.Core.Utils
                     // GetCacheNPMPath and GetCacheNodePath return quoted command strings, which
                     // InitWithNPM receives unchanged.
                     InitialiseGMPMWithNPM(GetCacheNPMPath(nodeRootPath), GetCacheNodePath(nodeRootPath));
+                    if (gmpmInitialised == false)
+                    {
+                        onComplete?.Invoke(new GMPMResult(false, "", GMPMFailReason.GMPMFailed, packageManagerExitCode));
+                        return;
+                    }
                 }
             }
             
@@ -411,6 +421,7 @@ namespace SolbeTec.Core.Utils
             catch (Exception e)
             {
                 Log.WriteLine(eLog.Default, "GMPM:RunInstallProcess failed: {0}", e.Message);
+                packageManagerExitCode = -1;
                 // MethodInfo.Invoke wraps the package manager's own exception, so its real message
                 // and stack trace are on InnerException.
                 if (e.InnerException != null)
