@@ -28,7 +28,7 @@ namespace SolbeTec.Core.Utils
         public static WeakEventStruct<Action<string>> OnMacroChanged = new WeakEventStruct<Action<string>>();
 
         /// <summary>
-        /// Holds the argument last passed to Select, name or code as given. While it is "English",
+        /// Holds the language name of the pack last matched by Select. While it is "English",
         /// no fallback packs are stacked beneath the current ones.
         /// </summary>
         public static string CurrentLanguage { get; private set; } = "English";
@@ -794,7 +794,7 @@ namespace SolbeTec.Core.Utils
                 ActivePacks.Where(p => p.LanguageName == CurrentLanguage).Where(p => p.IsLoaded).ToList().ForEach(p => UnloadLanguagePack(p));
 
             // And load the new one
-            CurrentLanguage = _language;
+            CurrentLanguage = foundPack.First().LanguageName;
             // Loads with rebuild suppressed, so the stack is rebuilt once below after every
             // matching pack is in.
             foreach (LanguagePack pack in foundPack)
