@@ -57,6 +57,7 @@ namespace SolbeTec.Core.Utils.Preferences
             PrefsLookup = new Dictionary<string, prefs_node>();
             Configs = new Dictionary<string, string>();
             CurrentConfig = "";
+            CurrentConfigNamespace = "";
             CurrentConfig_Full = new List<string>();
 
             // Organisation defaults next to the calling assembly load first, and the ones in the
@@ -823,7 +824,7 @@ namespace SolbeTec.Core.Utils.Preferences
                     if (new_value_change == true)
                     {
                         object old_value = Get<object>(_basename + full_name, false);
-                        if (((dynamic)old_value).GetType() != ((dynamic)_obj).GetType() ||
+                        if (old_value?.GetType() != _obj?.GetType() ||
                             (dynamic)old_value != (dynamic)_obj)
                         {
                             string name = _basename + full_name;
@@ -1182,7 +1183,7 @@ namespace SolbeTec.Core.Utils.Preferences
                     object _val = null;
                     if(found_val == true)
                     {
-                        _val = Get<object>(_prefix + aPref.full_name, false);
+                        _val = Get<object>(_prefix + aPref.full_name.Split(':')[0], false);
                     }
 
 					if(_val!=null)
