@@ -101,7 +101,7 @@ namespace SolbeTec.Core.Utils {
             int count = _width * _height;
             // Buffer.BlockCopy counts bytes. A byte source of w*h RGBA pixels supplies w*h*4
             // bytes: a 2x2 source copies 16 bytes into 4 uints.
-            int bytecount = _pixels.GetType() == typeof(byte[]) ? count * 4 : count;
+            int bytecount = _pixels.GetType() == typeof(byte[]) || _pixels.GetType() == typeof(uint[]) ? count * 4 : count;
             uint[] r = new uint[count];
             Buffer.BlockCopy(_pixels, 0, r, 0, bytecount);
             return r;
@@ -236,7 +236,7 @@ namespace SolbeTec.Core.Utils {
             int frameHeight = (int)_srcImage.Height;
 
             // this logic tries to find a good approximately square shaped texture.
-            int xcount = (int)Math.Round(Math.Sqrt(frameCount * frameHeight / frameWidth));
+            int xcount = Math.Max(1, (int)Math.Round(Math.Sqrt(frameCount * frameHeight / frameWidth)));
             int ycount = (int)Math.Ceiling((float)frameCount / (float)xcount);
             int imgWidth = xcount * frameWidth;
             int imgHeight = ycount * frameHeight;
