@@ -129,7 +129,7 @@ namespace SolbeTec.Core.Utils
                                                 ch = TakeChar();
                                                 tmpBuf[i] = ch;
                                             }
-                                            sb.Append((char)Convert.ToInt32(new string(tmpBuf), 16));
+                                            sb.Append((char)Convert.ToInt32(new string(tmpBuf).TrimEnd('\0'), 16));
                                         }
                                     }
                                     break;
@@ -146,7 +146,7 @@ namespace SolbeTec.Core.Utils
                                             ch = TakeChar();
                                             tmpBuf[i] = ch;
                                         }
-                                        sb.Append((char)Convert.ToInt32(new string(tmpBuf), 8));
+                                        sb.Append((char)Convert.ToInt32(new string(tmpBuf).TrimEnd('\0'), 8));
                                     }
                                     else
                                     {
@@ -266,6 +266,7 @@ namespace SolbeTec.Core.Utils
 				// a function argument, finds null and allocates its own.
 				StringBuilder _sbMacro = System.Threading.Interlocked.Exchange(ref s_spare_StringBuilder, null) ?? new StringBuilder(_text.Length);
 				_sbMacro.Clear();
+				var _seenCasts = new HashSet<string> { _text };
 				
 				do
 				{
@@ -284,7 +285,7 @@ namespace SolbeTec.Core.Utils
 							_sbMacro.Append(_token);
 					}
 					_cast = _sbMacro.ToString();
-				} while (_cast.Contains("${") && _cast != _previousCast);
+				} while (_cast.Contains("${") && _cast != _previousCast && _seenCasts.Add(_cast));
                 System.Threading.Volatile.Write(ref s_spare_StringBuilder, _sbMacro);
 			}
 			return _cast;
@@ -316,7 +317,7 @@ namespace SolbeTec.Core.Utils
 			string _result = "";
 			// Replaces every occurrence of the macro's value with ${name}. An undefined macro
 			// leaves the source unchanged.
-			if (Lookups.TryGetValue(_macro, out _result) && _source.Contains(_result))
+			if (Lookups.TryGetValue(_macro, out _result) && !string.IsNullOrEmpty(_result) && _source.Contains(_result))
 			{
 				return _source.Replace(_result, "${" + _macro + "}");
 			}
@@ -327,7 +328,7 @@ namespace SolbeTec.Core.Utils
 			// Uses invariant-culture comparison, with case folded only when ignoreCase is set.
 			var type = ignoreCase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
 			string _result = "";
-			if (Lookups.TryGetValue(_macro, out _result) && _source.Contains(_result, type))
+			if (Lookups.TryGetValue(_macro, out _result) && !string.IsNullOrEmpty(_result) && _source.Contains(_result, type))
 			{
 				return _source.Replace(_result, "${" + _macro + "}", type);
 			}
@@ -472,6 +473,10 @@ namespace SolbeTec.Core.Utils
 						environmentVariable = string.Format("Error :: Unable to find environment variable {0}", token);
 					}
 					sbMacro.Append(environmentVariable);
+					next = me.getNextToken();
+					if (next != "}") {
+						sbMacro.AppendFormat("expected '}}' but got '{0}'", next);
+					}
 				}
 			}
 			else if(next == "}")
@@ -560,7 +565,7 @@ namespace SolbeTec.Core.Utils
 					{
 						if(args.Count >= 3 && CheckContains(args[0], args[1]))
 							dodgyStr = args[2];
-						else if(args.Count == 4 && !args[0].Contains(args[1]))
+						else if(args.Count == 4 && !CheckContains(args[0], args[1]))
 							dodgyStr = args[3];
 					}
 					break;
