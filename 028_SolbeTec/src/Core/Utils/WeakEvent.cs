@@ -38,6 +38,11 @@ namespace SolbeTec.Core.Utils
 		/// The list of weak delegates for throwing.
 		/// </summary>
 		private List<(SystemWeakEventRegistration<TDelegate>, TGlobalState)> m_list = new List<(SystemWeakEventRegistration<TDelegate>, TGlobalState)>(DefaultListLength);
+
+		/// <summary>
+		/// Guards every access to m_list, including the swap in Throw.
+		/// </summary>
+		private readonly object m_lock = new object();
 		
 		
 		/// <summary>
@@ -62,7 +67,7 @@ namespace SolbeTec.Core.Utils
 			// The global state is captured now and restored around this delegate on every Throw.
 			var registe = new SystemWeakEventRegistration<TDelegate>(new WeakDelegate<TDelegate>(delegat), doOnce: false);
 			var globalState = m_getGlobalState();
-			lock (m_list)
+			lock (m_lock)
 			{
 				m_list.Add((registe, globalState));
 			}
@@ -77,7 +82,7 @@ namespace SolbeTec.Core.Utils
 		{
 			var registe = new SystemWeakEventRegistration<TDelegate>(new WeakDelegate<TDelegate>(delegat), doOnce: true);
 			var globalState = m_getGlobalState();
-			lock (m_list)
+			lock (m_lock)
 			{
 				m_list.Add((registe, globalState));
 			}
@@ -103,15 +108,17 @@ namespace SolbeTec.Core.Utils
 
 					// Swapping in a fresh list lets listeners register new delegates during the
 					// loop without touching the list being walked; those run on the next Throw.
-					lock (m_list)
+					lock (m_lock)
 					{
 						prevThrowList = m_list;
 						m_list = throwList;
 					}
 
+					var count = prevThrowList.Count;
+					var i = 0;
+					try
 					{
-						var count = prevThrowList.Count;
-						for (var i = 0; i < count; ++i)
+						for (; i < count; ++i)
 						{
 							var reg = prevThrowList[i];
 
@@ -126,12 +133,21 @@ namespace SolbeTec.Core.Utils
 							// Re-added before invoking, so a once-only listener is still in the
 							// list after firing but reports StillApplies false and is dropped next
 							// time.
-							lock (m_list)
+							lock (m_lock)
 							{
 								m_list.Add(reg);
 							}
 							
 							delegat.Throw(args);
+						}
+					}
+					finally
+					{
+						// Registrations after a failing listener are kept for the next Throw.
+						lock (m_lock)
+						{
+							for (++i; i < count; ++i)
+								m_list.Add(prevThrowList[i]);
 						}
 					}
 				}
