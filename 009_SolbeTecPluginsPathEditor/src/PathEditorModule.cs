@@ -388,7 +388,7 @@ namespace SolbeTec.Plugins.PathEditor
 
             foreach (PathPoint point in PathResource.points.ToList())
             {
-                GUIBase listBoxItem = m_listBox.Items.FirstOrDefault(_i => _i.Tag == point);
+                GUIBase listBoxItem = previousItems.FirstOrDefault(_i => _i.Tag == point);
                 if (listBoxItem == null)
                 {
                     listBoxItem = CreateNewListBoxItem(point);
@@ -806,7 +806,7 @@ namespace SolbeTec.Plugins.PathEditor
 
             public override int GetHashCode()
             {
-                return _pathId.GetHashCode();
+                return _pathId?.GetHashCode() ?? 0;
             }
 
             /// <summary>
