@@ -204,9 +204,8 @@ namespace SolbeTec.Plugins.RoomEditor
 
 			public override int GetHashCode()
 			{
-				// Only fields Equals compares exactly are hashed. The hash throws when _roomId is
-				// null.
-				return _roomId.GetHashCode() ^ _activeWindow.GetHashCode();
+				// Only fields Equals compares exactly are hashed.
+				return (_roomId?.GetHashCode() ?? 0) ^ _activeWindow.GetHashCode();
 			}
 
 			public bool Equals(RoomBookmark _rhs)
