@@ -98,18 +98,18 @@ namespace SolbeTec.Plugins.ObjectEditor.Inspector {
             }
 
             void DeleteEvent() {
-                m_eventListBox.EventListMenu_DeleteEvent();
+                m_eventListBox?.EventListMenu_DeleteEvent();
             }
 
             m_addEventButton.OnButtonClick.DoEveryTime( AddEvent );
 
             AddShortcut( "Add Event", AddEvent );
-            // These shortcuts call the list directly and assume an object is bound, since the list
-            // is null without one.
-            AddShortcut( "Cut", () => m_eventListBox.EventListMenu_CutEvent() );
-            AddShortcut( "Copy", () => m_eventListBox.EventListMenu_CopyEvent() );
-            AddShortcut( "Paste", () => m_eventListBox.EventListMenu_PasteEvent() );
-            AddShortcut( "ObjectEditor.Duplicate", () => m_eventListBox.EventListMenu_DuplicateEvent() );
+            // These shortcuts call the list directly and do nothing when no object is bound, since
+            // the list is null without one.
+            AddShortcut( "Cut", () => m_eventListBox?.EventListMenu_CutEvent() );
+            AddShortcut( "Copy", () => m_eventListBox?.EventListMenu_CopyEvent() );
+            AddShortcut( "Paste", () => m_eventListBox?.EventListMenu_PasteEvent() );
+            AddShortcut( "ObjectEditor.Duplicate", () => m_eventListBox?.EventListMenu_DuplicateEvent() );
 
             AddShortcut( "Delete", DeleteEvent );
             AddShortcut( "Backspace", DeleteEvent );
