@@ -422,6 +422,7 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
     {
       List<ipoint> tmpList = new List<ipoint>();
       int num = m_anchors.Count;
+      m_curve.Clear();
       // Builds control points for the bezier curve. The first anchor gives knot and cpB, the last
       // gives cpA and knot, and each middle anchor gives cpA, knot, knot, cpB. So each segment is
       // knot, cp, cp, knot, and with n anchors the list holds 4(n-1) points.
@@ -447,8 +448,8 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
         }
 
         // The curve is rebuilt on every pass of the loop. Only the last pass, which has the
-        // complete list, leaves its result. With no anchors the curve is never cleared and keeps
-        // its old points.
+        // complete list, leaves its result. With no anchors the curve is cleared before the loop
+        // and stays empty.
         m_curve.Clear();
         m_curve.AddPoints(tmpList);
       }
