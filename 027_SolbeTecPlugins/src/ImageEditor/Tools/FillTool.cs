@@ -108,11 +108,15 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
             int xpos = (int)Math.Floor(_px);
             int ypos = (int)Math.Floor(_py);
 
-            // A release outside the image clears the press state without filling.
+            // A release outside the image ends the pending press without filling.
             if (0 > ypos || m_editor.TargetImage.Height <= ypos ||
                 0 > xpos || m_editor.TargetImage.Width <= xpos)
             {
-                m_ButtonDown = false;
+                if (m_ButtonDown)
+                {
+                    m_ButtonDown = false;
+                    OnEndUse(this);
+                }
                 return null;
             }
             // The brush-tile modifier is read at release time, not at press time.
@@ -153,10 +157,12 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
                 m_editor.CommitBitmapEdit(totalRect);
             }
 
-            // A non-empty fill returns before OnEndUse, which is signalled only when nothing was
-            // changed.
+            // A non-empty fill returns its changed rectangle; OnEndUse is signalled in both cases.
             if (null != totalRect && totalRect.w > 0 && totalRect.h > 0)
+            {
+                OnEndUse(this);
                 return new EditResult(totalRect);
+            }
 
             OnEndUse(this);
 
