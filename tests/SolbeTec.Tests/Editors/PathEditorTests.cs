@@ -36,9 +36,18 @@ namespace SolbeTec.Tests.Editors
 				window.FindGadgets(typeof(PathSplineEditor), found);
 				var spline = Assert.IsType<PathSplineEditor>(Assert.Single(found));
 
+				List<GUIBase> XBoxes()
+				{
+					var boxes = new List<GUIBase>();
+					window.FindGadgets(ref boxes, _g => _g.LayoutID?.Name == "pointitem_editable_x");
+					return boxes;
+				}
+				var kept = XBoxes();
 				spline.SelectPoint(1);
 				Command.execute("delete_points");
 				Assert.Equal(new[] { (0f, 0f), (64f, 32f) }, path.points.Select(_p => (_p.x, _p.y)));
+				// the first point keeps its row (an edit in it is not lost)
+				Assert.Same(kept[0], XBoxes()[0]);
 
 				Command.execute("mirror_path");
 				Assert.Equal(new[] { 64f, 0f }, path.points.Select(_p => _p.x));
