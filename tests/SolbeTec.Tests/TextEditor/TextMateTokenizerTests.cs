@@ -59,5 +59,31 @@ namespace SolbeTec.Tests.TextEditor
 				Directory.Delete(dir, true);
 			}
 		}
+
+		[Fact]
+		public void A_string_start_anchor_matches_on_the_first_line_only()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "tm-" + System.Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "mini2.tmLanguage"), Grammar
+				.Replace("source.mini", "source.minib").Replace("<string>mini</string></array>", "<string>minib</string></array>")
+				.Replace("<key>patterns</key>\n\t<array>", "<key>patterns</key>\n\t<array>\n\t\t<dict><key>name</key><string>comment.line.shebang.mini</string><key>match</key><string>\\A#!.*</string></dict>"));
+			FileSystem.Initialise(new FileSystem_Local_NonAsync(new ThreadedAsyncQueue(maximumActiveFileTasks: 1), new NativeFileAPI()));
+			try
+			{
+				TextMateGrammarManager.SearchLanguages(dir, SearchOption.TopDirectoryOnly);
+				TextMateGrammar grammar = TextMateGrammarManager.GetAllViaFileExtension("scr_a.minib").First(g => g.ScopeName == "source.minib");
+
+				var lines = grammar.Tokenizer.TokenizeMultiLine("#!run\n#!x if");
+				string Scope(int line, int index) => lines[line].Last(t => t.StartIndex <= index && index < t.EndIndex).Scope.Last();
+				Assert.Equal("comment.line.shebang.mini", Scope(0, 0));
+				Assert.Equal("source.minib", Scope(1, 0));
+				Assert.Equal("keyword.control.mini", Scope(1, 4));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
 	}
 }
