@@ -127,6 +127,43 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		[Fact]
+		public void ARightClickOnAListedChatOpensItsMenuAndALeftClickDoesNot()
+		{
+			using var desk = new GuiDesk();
+			Run(project =>
+			{
+				// the IDE's shortcut state (as IDE.Initialise makes it), and the assistant's panel with one chat, showing its chat history page
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				Type panelType = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.AIAsstWindowPanel");
+				var panel = (GUIBase)Activator.CreateInstance(panelType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { new WindowInterface(desk.Manager, null) }, null);
+				desk.Window(panel, 300, 240);
+				panelType.GetMethod("OpenNewChat").Invoke(panel, new object[] { null, null });
+				Type page = ChatManager.Assembly.GetType("SolbeTec.Plugins.AIAssistant.eAIAsst_Page");
+				panelType.GetMethod("GotoPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { Enum.Parse(page, "ChatHistory"), null, true });
+				for (int i = 0; i < 3; i++)
+				{
+					desk.Manager.PreProcess(TimeSpan.FromMilliseconds(20));
+					desk.Manager.PostInput();
+					desk.Layout();
+					desk.Manager.PostLayout();
+					desk.Manager.Process(TimeSpan.FromMilliseconds(20));
+				}
+				var rows = new List<GUIBase>();
+				panel.FindGadgets(ref rows, _g => _g.GetType().Name == "ChatItemGadget");
+				GUIBase row = Assert.Single(rows);
+				// a point on the row itself, not on one of its buttons or labels
+				rect r = row.AbsoluteContentRect;
+				int x = Enumerable.Range((int)r.x, (int)r.w).First(_x => desk.Manager.GetMouseOverGadget(_x, (int)(r.y + r.h / 2)) == row);
+				IEnumerable<ContextMenu> Open() => desk.Manager.Desktops.SelectMany(_d => desk.Manager.GetDesktopDetails(_d).OnTopWindowList).OfType<ContextMenu>().Where(_m => _m.IsActive);
+				desk.Click(x, r.y + r.h / 2);
+				Assert.Empty(Open());
+				desk.Click(x, r.y + r.h / 2, eMouseButtons.Right);
+				Assert.Single(Open());
+			});
+		}
+
+		[Fact]
 		public void AQuestionToTheSignedInAssistantIsAnsweredWithTheUndeliveredMessage()
 		{
 			using var desk = new GuiDesk();
