@@ -221,10 +221,10 @@ namespace SolbeTec.Plugins.RoomEditor
         {
             if (PlayAnimation)
             {
-                // The head advances by the frame's milliseconds as seconds, so a 16 ms frame adds
+                // The head advances by the frame's time in seconds, so a 16 ms frame adds
                 // 0.016.
                 PlayAnimation_ElapsedTime = DateTime.Now - m_playanimation_starttime;
-                AnimationHead += IDE.DeltaTime.Milliseconds * 0.001f;
+                AnimationHead += (float)IDE.DeltaTime.TotalSeconds;
             }
             else
             {
