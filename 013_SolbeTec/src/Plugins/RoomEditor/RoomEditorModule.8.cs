@@ -363,8 +363,8 @@ namespace SolbeTec.Plugins.RoomEditor
             get { return mSelectedUILayer; }
             set
             {
-                // The value is passed only to the grid. The field returned by the getter is not
-                // assigned here, and nothing happens when there is no grid.
+                // The value is kept for the getter and passed to the grid when there is one.
+                mSelectedUILayer = value;
                 if (RoomEditArea?.RoomGrid != null)
                     RoomEditArea.RoomGrid.SelectedUILayer = value;
             }
