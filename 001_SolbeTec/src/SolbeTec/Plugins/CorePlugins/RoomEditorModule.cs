@@ -2081,7 +2081,7 @@ namespace SolbeTec.Plugins.CorePlugins
       if (PlayAnimation)
       {
         PlayAnimation_ElapsedTime = DateTime.Now - m_playanimation_starttime;
-        AnimationHead += IDE.DeltaTime.Milliseconds * 0.001f;
+        AnimationHead += (float)IDE.DeltaTime.TotalSeconds;
       }
       else
       {
