@@ -38,6 +38,9 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             // kept: a warning is drawn instead, and pan and zoom are fixed at scale 1.
             set
             {
+                if (value != null && value == m_Image)
+                    return;
+
                 if (m_Image != null)
                     m_Image.DecRefCount();
 
