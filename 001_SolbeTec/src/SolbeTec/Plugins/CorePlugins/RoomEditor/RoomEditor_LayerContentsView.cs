@@ -618,7 +618,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                 // graphics fall through to the sprite name.
                 var sequenceGraphic         = _item as GMRSequenceGraphic;
                 if (sequenceGraphic != null)
-                    return sequenceGraphic.sequenceId.name;
+                    return sequenceGraphic.sequenceId != null ? sequenceGraphic.sequenceId.name : "";
                 var graphic                 = _item as GMRGraphic;
                 if (graphic != null)
                     sprite                  = graphic.spriteId.resource as GMSprite;
