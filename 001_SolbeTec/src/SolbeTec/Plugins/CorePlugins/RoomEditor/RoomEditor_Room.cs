@@ -515,7 +515,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                             {
                                 // A value that fails to parse leaves 0 in its slot rather than
                                 // failing the whole array.
-                                float.TryParse(propValues[i].value, out floats[i]);
+                                float.TryParse(propValues[i].value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out floats[i]);
                             }
                             shader.SetFloats(propName, floats);
                             break;
