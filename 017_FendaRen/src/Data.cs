@@ -603,7 +603,8 @@ namespace FendaRen
                         else
                         {
                             // Gives a convenient indication of where the end of the region is
-                            tl.RegionEndLine = reg.EndLine;
+                            if (null != reg)
+                                tl.RegionEndLine = reg.EndLine;
                         }
                     }
                 }
