@@ -78,6 +78,23 @@ namespace SolbeTec.Tests.FendaRen
 		}
 
 		[Fact]
+		public void FoldingARegionFromItsMarkerMovesTheCursorOutOfIt()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open("f.gml", "#region draw\ndraw_text(1, 2, \"x\");\nif (a) b();\n#endregion\nlast();");
+			for (int i = 0; i < 13; i++)
+				host.Press(Key.Right);
+			Assert.Equal(1, view.CursorPos.Line);
+
+			// the fold marker click of the editor panel toggles the region of the start line
+			RenderData.TextLine start = view.GetRenderData().TextLines[0];
+			Assert.True(start.bFoldStart);
+			view.ToggleFold(start.FoldRegionId);
+			Assert.Equal(2, view.GetVisibleLineCount());
+			Assert.Equal(0, view.CursorPos.Line);
+		}
+
+		[Fact]
 		public void BreakpointsFollowTheirLineAndGoWithIt()
 		{
 			var host = new EditorHost();
