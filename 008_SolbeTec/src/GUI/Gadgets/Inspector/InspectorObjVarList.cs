@@ -368,16 +368,16 @@ namespace SolbeTec.GUI.Gadgets.Inspector
 
 			// Multi-instance selections always rebuild, because the same object and a null
 			// instance would otherwise look unchanged when the selected instances differ.
-			if((obj != ObjectRes || instance != InstanceRes) || bMultiInstance)
+			if((obj != ObjectRes || instance != InstanceRes) || bMultiInstance || IsMultiInstance)
 			{
 				ObjectRes = obj;
 				InstanceRes = instance;
 				InstanceList = multiInstances;
 
-				if(m_bObjectEditor)
+				if(m_bObjectEditor && m_addButton != null)
 				{
 					// Only the object editor keeps the add button; SetObject destroys it for
-					// instances, so this line relies on m_bObjectEditor being true.
+					// instances, so it may be gone when an instance was shown earlier.
 					m_addButton.Deactivated = (ObjectRes == null);
 				}
 
