@@ -335,9 +335,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.Font
 
 				// 16 px (DPI-scaled) is reserved for the vertical scrollbar. For example, clip
 				// width 300 at scale 1 gives (300-16)/32 = 8 columns.
-				Columns = (int)((_clipArea.w - extraWidth) / cellWidth);	
-				// If Columns is 0 on a very narrow panel, this division yields Infinity, and the
-				// int cast does not give a meaningful row count.
+				Columns = Math.Max(1, (int)((_clipArea.w - extraWidth) / cellWidth));	
+				// Columns is kept at 1 on a very narrow panel so this division stays finite.
 				Rows = (int)Math.Ceiling(m_glyphCount / (float)Columns);
 			}
 
