@@ -284,7 +284,7 @@ namespace SolbeTec.Plugins.FontEditor
             Window fontWindow;
             // If the bookmarked font is already open, that editor is focused and this instance
             // deactivates itself. Otherwise this instance becomes the font's editor.
-            if (OpenFontEditors.TryGetValue(fontMark._fontId, out editorInstance))
+            if (fontMark._fontId != null && OpenFontEditors.TryGetValue(fontMark._fontId, out editorInstance))
             {
 
                 fontWindow = editorInstance.m_FontEditor;
@@ -1409,17 +1409,21 @@ m_enablesdf.OnUpdated.DoEveryTime(EnableSDFClicked);
             // completes, no texture was produced and the save is reported as a failure even if
             // serialisation succeeded.
             DateTime currRegenTime = Font.adapter<GMFontAdapter>().LastFontTexRegenTime;
+            GMFont font = Font;
 
             IDE.SaveSelectedResources(new List<ResourceBase> { Font }, (_success, _serialiseException) =>
             {
                 // Did we regenerate anything?
-                if (Font.adapter<GMFontAdapter>().LastFontTexRegenTime == currRegenTime)
+                if (font.adapter<GMFontAdapter>().LastFontTexRegenTime == currRegenTime)
                 {
                     _success = false;
                 }
 
-                m_regenerate.Deactivated = false;
-                UpdateTextureTimestamp(m_regenTimeStamp);
+                if (Font != null)
+                {
+                    m_regenerate.Deactivated = false;
+                    UpdateTextureTimestamp(m_regenTimeStamp);
+                }
 
                 // Inform the user about what has happened
                 TextureHelper.ShowRegeneratedFontTextureMessage
