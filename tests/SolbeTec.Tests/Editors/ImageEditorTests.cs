@@ -424,5 +424,59 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(blank, pixel(1, 1));
 			});
 		}
+
+		// A colour remover press released outside the image removes nothing; the next click inside the image then
+		// removes its own pixel's colour, not the abandoned press's.
+		[Fact]
+		public void AColourRemoverReleasedOutsideTheImageLeavesTheNextClickToRemoveItsOwnColour()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				void Frame()
+				{
+					desk.Manager.UpdateLayout(1024, 768);
+					WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16));
+				}
+				Frame();
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				var found = new List<GUIBase>();
+				root.FindGadgets(ref found, _g => _g is Button);
+				var panels = new List<GUIBase>();
+				root.FindGadgets(ref panels, _g => _g.GetType().Name == "PaintPanel");
+				GUIBase canvas = panels.First(), image = (GUIBase)((dynamic)canvas).m_image;
+				Button ToolButton(string _tool) => found.OfType<Button>().First(_b => _b.Tag?.GetType().Name == _tool);
+				dynamic bitmap = editor.ImageManager.GetFrame(0).GetLayerBitmap(0);
+				int w = (int)bitmap.Width, h = (int)bitmap.Height, mid = h / 2;
+				Func<int, int, uint> pixel = (_x, _y) => (uint)bitmap.Data[_y * w + _x];
+				void Mouse(MouseCallback _event, float _px, float _py, eMouseButtons _buttons)
+				{
+					float scale = canvas.Layout.ClipScale;
+					rect at = image.AbsoluteContentRect, view = canvas.AbsoluteContentRect;
+					_event(at.x - view.x + (_px + 0.5f) * scale, at.y - view.y + (_py + 0.5f) * scale, _buttons);
+				}
+				void Drag(int _x0, int _y0, int _x1, int _y1)
+				{
+					Mouse((_x, _y, _b) => canvas.OnMouseOver.Throw(_x, _y, _b), _x0, _y0, eMouseButtons.None);
+					Mouse((_x, _y, _b) => canvas.OnMouseDown.Throw(_x, _y, _b), _x0, _y0, eMouseButtons.Left);
+					Mouse((_x, _y, _b) => canvas.OnMouseOver.Throw(_x, _y, _b), _x1, _y1, eMouseButtons.Left);
+					Mouse((_x, _y, _b) => canvas.OnMouseUp.Throw(_x, _y, _b), _x1, _y1, eMouseButtons.None);
+					Frame();
+				}
+
+				// a pencil line across the middle row on the blank layer
+				uint blank = pixel(0, 0);
+				ToolButton("PaintbrushTool").OnButtonClick.Throw();
+				Drag(0, mid, w - 1, mid);
+				Assert.NotEqual(blank, pixel(w - 1, mid));
+
+				// the remover pressed on a blank pixel and released below the image, then a click on the line
+				ToolButton("ColourRemover").OnButtonClick.Throw();
+				Drag(1, 1, 1, h + 4);
+				Drag(w - 1, mid, w - 1, mid);
+				Assert.Equal(0u, pixel(w - 1, mid));
+			});
+		}
 	}
 }
