@@ -1,7 +1,7 @@
 namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Resize
 {
     /// <summary>
-    /// Values 0 to 7 follow a 3x3 grid read row by row. BottomRight is 9, not 8.
+    /// Values 0 to 8 follow a 3x3 grid read row by row.
     /// </summary>
     internal enum eAnchor
     {
@@ -13,6 +13,6 @@ namespace SolbeTec.Plugins.CorePlugins.SpriteEditor.Resize
         MiddleRight = 5,
         BottomLeft = 6,
         BottomCenter = 7,
-        BottomRight = 9
+        BottomRight = 8
     }
 }
