@@ -63,6 +63,7 @@ namespace SolbeTec.Resources
         #region Event Handlers
         public void SelfDisposed2(object _sender) {
             if (m_ImageRef != null) {
+                m_ImageRef.OnLoad.Remove(ImageRefLoaded);
                 m_ImageRef.DecRefCount();
                 m_ImageRef = null;
             }
@@ -149,6 +150,10 @@ namespace SolbeTec.Resources
             bool was_temporary = false;
             if (ImageRef == null) {
                 GMSpriteBitmap bitmap = Resource as GMSpriteBitmap;
+                if (bitmap.FrameId is null) {
+                    ignoreChange = false;
+                    return Array.Empty<uint>();
+                }
                 ImageRef = ImageManager.Load(bitmap.FrameId.adapter<GMSpriteFrameAdapter>().GetLayerPath(bitmap.LayerId), false);
                 if (!ImageRef.IsLoaded && ImageRef.Load(ImageRef.filename))
                     ImageRef.DecRefCount();
