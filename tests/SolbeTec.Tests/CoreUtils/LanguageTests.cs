@@ -25,5 +25,26 @@ namespace SolbeTec.Tests.CoreUtils
 			Language.RemoveLanguagePack(french);
 			Language.RemoveLanguagePack(english);
 		}
+
+		[Fact]
+		public void SelectingByLanguageCodeStacksThatLanguage()
+		{
+			Language.Initialise();
+			var english = new LanguagePack("English", "English", "en", new Dictionary<string, string> { ["Greeting"] = "Hello" });
+			var french = new LanguagePack("French", "Français", "fr", new Dictionary<string, string> { ["Greeting"] = "Bonjour" });
+			Language.AddLanguagePack(english);
+			Language.AddLanguagePack(french);
+			try
+			{
+				Assert.True(Language.Select("fr"));
+				Assert.Equal("Bonjour", Language.GetString("Greeting"));
+			}
+			finally
+			{
+				Language.Select("English");
+				Language.RemoveLanguagePack(french);
+				Language.RemoveLanguagePack(english);
+			}
+		}
 	}
 }
