@@ -47,6 +47,14 @@ namespace SolbeTec.Tests.CoreUtils
 		}
 
 		[Fact]
+		public void EnvironmentMacroConsumesItsClosingBrace()
+		{
+			SetUpSystemDirectory();
+			Environment.SetEnvironmentVariable("SOLBETEC_TEST_ENV_MACRO", "fromenv");
+			Assert.Equal("fromenv/a.png", MacroExpansion.Expand("${%SOLBETEC_TEST_ENV_MACRO%}/a.png"));
+		}
+
+		[Fact]
 		public void ProxySettingsSaveLoadAndCarryARequest()
 		{
 			string dir = SetUpSystemDirectory();
