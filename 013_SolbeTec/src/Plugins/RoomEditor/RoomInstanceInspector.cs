@@ -293,7 +293,7 @@ namespace SolbeTec.Plugins.RoomEditor
                     // Open/select it
                     InspectorManager.SuppressInspect();
                     Command.execute("open_room_editor", new object[] { new List<ResourceBase>() { resOwner }, null, null, itemsToSelect });
-                    _resources = _resources.Except(items).ToList();
+                    _resources = _resources.Except(itemsToSelect).ToList();
                 }
             }
         }
