@@ -424,7 +424,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 									// 1.
 									var x = (int) (tileIndex % (uint) total_columns);
 									var y = (int) (tileIndex / (uint) total_columns);																
-									SelectedFrame.Frame.RenderFrame(x * tileWidth, y * tileHeight, tileWidth, tileHeight, SelectedFrame.ContentColour, pixelRatio, null, null);	
+									SelectedFrame.Frame.RenderFrame(_renderArea.x + x * tileWidth, _renderArea.y + y * tileHeight, tileWidth, tileHeight, SelectedFrame.ContentColour, pixelRatio, null, null);	
 								}
 							}
 						}
