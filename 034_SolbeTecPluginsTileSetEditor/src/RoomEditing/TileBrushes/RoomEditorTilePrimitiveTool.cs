@@ -168,9 +168,9 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
                             //Erase needs to erase relative to the top left corner of the brush
                             if (m_erase)
                             {
-                                // Clips erase to the brush's centre offset. For example, brush
-                                // width 3 at x=0 starts at column 1.
-                                rectangle = new irect(Math.Max(rectangle.left, (int)(brushWidth * 0.5f) - _drawcoord.x + 0), Math.Max(rectangle.top, (int)(brushHeight * 0.5f) - _drawcoord.y + 0), rectangle.right, rectangle.bottom, false);
+                                // Clips erase by the part of the brush lying left of or above
+                                // the map.
+                                rectangle = new irect(Math.Max(rectangle.left, -_drawcoord.x), Math.Max(rectangle.top, -_drawcoord.y), rectangle.right, rectangle.bottom, false);
                             }
 
                             _brush.PaintMap(_map, paintingPoint, rectangle, m_paint ? eMouseButtons.Left : eMouseButtons.Right, true);
