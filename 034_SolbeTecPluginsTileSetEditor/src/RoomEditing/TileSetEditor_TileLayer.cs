@@ -344,7 +344,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 				// coordinate, the brush indices, or both, depending on which is valid.
 				bool validCoord = TileBrush.ValidTileCoord( mouseCoord.x, mouseCoord.y, LayerTileMap.Width, LayerTileMap.Height );
 				TileBrush usedbrush = ( m_editingTool != null
-										&& m_editingTool.SelectedTileTool.UsesSelectedBrush ) ? m_editingTool.BrushSelection : null;
+										&& m_editingTool.SelectedTileTool != null && m_editingTool.SelectedTileTool.UsesSelectedBrush ) ? m_editingTool.BrushSelection : null;
 				string brushIndicesString = ( usedbrush != null ) ? usedbrush.GetTileIndicesString() : null;
 
 				bool validBrush = !String.IsNullOrEmpty( brushIndicesString );
@@ -672,7 +672,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 		protected void TileLayer_RenderGrid( TimeSpan _delta, rect _renderArea )
 		{
 			// A scale of zero would divide by zero in the grid size below.
-			if ( ShowTileGrid && m_layout.AbsoluteScale != 0.0f )
+			if ( ShowTileGrid && m_layout.AbsoluteScale != 0.0f && m_tileset != null )
 			{
 				float absoluteScale = m_layout.AbsoluteScale;
 				float scale = absoluteScale * m_layout.ClipScale;
