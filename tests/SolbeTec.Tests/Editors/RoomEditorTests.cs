@@ -603,6 +603,31 @@ namespace SolbeTec.Tests.Editors
 				Assert.Equal(0u, layer.tiles[2, 1]);
 			}, _tiles: true);
 		}
+		// Layers of two rooms opened together from the inspector (its edit button hands them to the
+		// layers' extension): the open room selects only its own layer, and the other room's layer
+		// is left for its own room to open.
+		[Fact]
+		public void LayersOfTwoRoomsOpenedFromTheInspectorSelectEachOnlyInItsOwnRoom()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				using var gadgets = SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				// the inspector's extensions, as the IDE's start-up loads them (the room editor's among them)
+				SolbeTec.Inspector.InspectorAssetExtManager.Initialise();
+				Command.execute("LoadAssetExtensions");
+				var layer = _room.layers.Single(_l => _l.name == "Instances");
+				var other = new GMRoom { name = "rm_other" };
+				var otherLayer = new GMRInstanceLayer { name = "Instances" };
+				other.layers.Add(otherLayer);
+				other.PostDeserialise(_project.Project);
+
+				var targets = new List<ResourceBase> { layer, otherLayer };
+				SolbeTec.Inspector.InspectorAssetExtManager.GetExtension(typeof(GMRInstanceLayer)).OpenResourceEditors(ref targets);
+				Assert.Same(layer, Assert.Single((IEnumerable<GMRLayer>)((dynamic)_module).RoomEditArea.SelectedLayers));
+				Assert.Same(otherLayer, Assert.Single(targets));
+			});
+		}
+
 			[Fact]
 		public void TheUIInstancesAreShiftedInTheCreationOrder()
 		{
