@@ -628,6 +628,32 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// Instances of two rooms opened together from the inspector: the other room's instance is
+		// left for its own room to open.
+		[Fact]
+		public void InstancesOfTwoRoomsOpenedFromTheInspectorLeaveTheOtherRoomsInstance()
+		{
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				using var gadgets = SolbeTec.Tests.MiscPlugins.MarketplaceTests.RegisterPluginGadgets();
+				SolbeTec.Inspector.InspectorAssetExtManager.Initialise();
+				Command.execute("LoadAssetExtensions");
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
+				GMRInstance placed = Assert.Single(layer.instances);
+				var other = new GMRoom { name = "rm_other" };
+				var otherLayer = new GMRInstanceLayer { name = "Instances" };
+				var otherInstance = new GMRInstance { name = "inst_other" };
+				otherLayer.instances.Add(otherInstance);
+				other.layers.Add(otherLayer);
+				other.PostDeserialise(_project.Project);
+
+				var targets = new List<ResourceBase> { placed, otherInstance };
+				SolbeTec.Inspector.InspectorAssetExtManager.GetExtension(typeof(GMRInstance)).OpenResourceEditors(ref targets);
+				Assert.Same(otherInstance, Assert.Single(targets));
+			});
+		}
+
 			[Fact]
 		public void TheUIInstancesAreShiftedInTheCreationOrder()
 		{
