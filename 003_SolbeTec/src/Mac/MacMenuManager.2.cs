@@ -36,6 +36,7 @@ namespace SolbeTec.Mac
         private static MacMenuItemFactory MenuItemFactory = new MacMenuItemFactory();
         private static MacMenuFactory MenuFactory = new MacMenuFactory();
         private static MacMenu applicationMenu = null;
+        private static SystemWeakEventRegistration<Action<WindowState>> ms_minimizeStateHook = null;
 
         // A list of entries to move to the application menu
         private static HashSet<string> entriesToMoveToApplicationMenu = new HashSet<string>()
@@ -450,8 +451,10 @@ namespace SolbeTec.Mac
                 minimizeMenu.Enabled = false;
             }, "Minimize");
 
-            // This subscribes on every rebuild of the Views menu and is never removed.
-            DesktopManager.Current.OnWindowStateChange.DoEveryTime(new Action<WindowState>((WindowState _new) =>
+            // Each rebuild of the Views menu drops the previous menu's handler, so only the
+            // current Minimize item is touched.
+            ms_minimizeStateHook?.Remove();
+            ms_minimizeStateHook = DesktopManager.Current.OnWindowStateChange.DoEveryTime(new Action<WindowState>((WindowState _new) =>
             {
                 if (_new == WindowState.Normal)
                 {
