@@ -49,6 +49,18 @@ namespace SolbeTec.Tests.Graphics
 		}
 
 		[Fact]
+		public void ACharacterOutsideTheBasicPlaneIsMeasuredAsOneGlyph()
+		{
+			EnsureScene();
+			FontTTFforDPI dpiFont = FontManager.GetFont("DejaVu Sans", 16).FindByDPI(new Dpi(96));
+
+			// U+1D400 (mathematical bold capital A) is in the font and is written as two UTF-16 halves
+			CachedGlyph boldA = dpiFont.GetGlyph(0x1D400u);
+			Assert.NotNull(boldA);
+			Assert.Equal(boldA.advance, dpiFont.GetWidth("\U0001D400"));
+		}
+
+		[Fact]
 		public void AFullGlyphPageGrowsAndKeepsItsSlots()
 		{
 			EnsureScene();
