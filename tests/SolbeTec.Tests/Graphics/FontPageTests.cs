@@ -85,5 +85,20 @@ namespace SolbeTec.Tests.Graphics
 			// a glyph larger than any slot size gets none
 			Assert.Null(pages.AllocateSlot(5000, 20, 12));
 		}
+
+		[Fact]
+		public void AFreedSlotTooSmallForAGlyphIsNotReused()
+		{
+			EnsureScene();
+			var pages = new HbFontManager.FontTexturePageManager();
+			HbFontManager.FontTexturePageSlot small = pages.AllocateSlot(4, 4, 12);
+			small.Dispose();
+
+			// a glyph of the same point size, so the same page
+			HbFontManager.FontTexturePageSlot big = pages.AllocateSlot(12, 12, 12);
+			Assert.Same(small.Page, big.Page);
+			Assert.Equal(12f, big.W);
+			Assert.Equal(12f, big.H);
+		}
 	}
 }
