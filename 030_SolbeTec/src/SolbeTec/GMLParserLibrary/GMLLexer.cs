@@ -996,15 +996,15 @@ public class GMLLexer
                 string dndKey = body.Substring(0, colonIndex - 1).Trim();
                 string dndValue = body.Substring(colonIndex + 1).Trim();
                 entry = new YYDocEntry(action.Value, dndKey, dndValue, _ri);
-                // A DnDAction tag starts a fresh action group, and later DnD tags join it.
-                // Precondition: a DnDAction must come before any other DnD tag, because
-                // CurrentDnDAction is otherwise still null here.
+                // A DnDAction tag starts a fresh action group, and later DnD tags join it. A DnD
+                // tag before any DnDAction joins no group.
                 if (entry.Type == EDocTypes.DnDAction)
                 {
                     CurrentDnDAction = new List<YYDocEntry>();
                 }
 
-                CurrentDnDAction.Add(entry);
+                if (CurrentDnDAction != null)
+                    CurrentDnDAction.Add(entry);
                 break;
             }
         }
