@@ -63,6 +63,10 @@ namespace FendaRen.Text.TextBuffer
             if (m_undoHead < m_editList.Count)
             {
                 m_editList.RemoveRange(m_undoHead, m_editList.Count - m_undoHead);
+                if (m_undoOriginalState > m_undoHead)
+                {
+                    m_undoOriginalState = -1;
+                }
             }
         }
 
@@ -79,7 +83,7 @@ namespace FendaRen.Text.TextBuffer
                     m_opList.Clear();
                     // With the limit reached, the oldest group is dropped. The saved state can
                     // then no longer be matched, so UndoneToStart is false from then on.
-                    if (m_undoStackLimit != -1 && m_editList.Count >= m_undoStackLimit)
+                    if (m_undoStackLimit != -1 && m_editList.Count > 0 && m_editList.Count >= m_undoStackLimit)
                     {
                         m_editList.RemoveAt(0);
                         m_bUndoStackTruncated = true;
