@@ -32,6 +32,15 @@ namespace SolbeTec.Tests.TextEditor
 		}
 
 		[Fact]
+		public void A_dnd_doc_tag_before_any_dnd_action_is_read_and_lexing_goes_on()
+		{
+			var lexer = new GMLLexer("/// @DnDVersion : 1\nx = 1;", new StringRef("test", null), 1, 1, 0);
+
+			Assert.Equal(new[] { (int)T.LEX_ID, '=', (int)T.LEX_INT, ';' }, Tokens(lexer));
+			Assert.Equal(GMLLexer.EDocTypes.DnDVersion, Assert.Single(lexer.m_docEntries).Type);
+		}
+
+		[Fact]
 		public void Begin_and_end_read_as_braces_and_numbers_keep_their_kind()
 		{
 			var lexer = new GMLLexer("begin x += 1.5; y = 2 end", new StringRef("test", null), 1, 1, 0);
