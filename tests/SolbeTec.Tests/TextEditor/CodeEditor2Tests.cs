@@ -146,6 +146,49 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>With the indent mode "Keep", Enter at a line's end starts the new line at that line's indent.</summary>
+		[Fact]
+		public void Enter_in_keep_indent_mode_keeps_the_lines_indent()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the line break key, as the editor's hotkey file gives it
+			var lineBreak = new HotkeyCollection("Code editor tests", new Hotkey("LineBreak", "LineBreak", new[] { new HotkeyCombo(Key.Enter, KeyModifiers.None) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(lineBreak);
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			InstallBookmarkManager(desk);
+			var indentMode = TextEditorPanel.Options.IndentMode;
+			TextEditorPanel.Options.IndentMode = SolbeTec.TextEditor2.eIndentMode.Keep;
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// at the end of "\treturn _height * 2;", one indent level deep
+				panel.Cursor.Set(2, panel.Document.Lines[2].Visual.Columns, SolbeTec.TextEditor2.eCursorMode.Line);
+				SdlKeys.Press(Key.Enter, Scancode.Return);
+				// one indent level (the editor's default of four spaces)
+				Assert.Equal("function player_jump(_height)\n{\n\treturn _height * 2;\n    \n}\n", panel.Document.Lines.ToString());
+				Assert.Equal((3, 4), (panel.Cursor.Line, panel.Cursor.Column));
+			}
+			finally
+			{
+				preview.Destroy();
+				TextEditorPanel.Options.IndentMode = indentMode;
+				SolbeTec.IDE.BookmarkManager = installed;
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(lineBreak);
+				KeyboardShortcutManager.ClearState();
+			}
+		}
+
 		/// <summary>A selection dragged with the mouse to an earlier place on its own line moves there, the rest of the line kept.</summary>
 		[Fact]
 		public void A_selection_dragged_left_on_its_line_moves_there()
