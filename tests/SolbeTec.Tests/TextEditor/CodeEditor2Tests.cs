@@ -189,6 +189,49 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>Carets put at every match of a selection (Ctrl+Alt+Left) each indent at their own match when Tab is pressed.</summary>
+		[Fact]
+		public void Tab_with_carets_at_every_match_indents_at_each_match()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the indent key, as the editor's hotkey file gives it
+			var indent = new HotkeyCollection("Code editor tests", new Hotkey("TE2_Indent", "TE2_Indent", new[] { new HotkeyCombo(Key.Tab, KeyModifiers.None) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(indent);
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			InstallBookmarkManager(desk);
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// the first "h" of "_height" on "function player_jump(_height)" selected
+				var visual = panel.Document.Lines[0].Visual;
+				panel.Selection.Set(0, visual.CharacterIndexToColumn(22), 0, visual.CharacterIndexToColumn(23));
+				panel.Cursor.Set(0, visual.CharacterIndexToColumn(23));
+				// a caret before every "h": two on line 0, two on line 2
+				SdlKeys.Press(Key.Left, Scancode.Left, KeyModifiers.LeftControl | KeyModifiers.LeftAlt);
+				Assert.Equal(3, panel.Cursor.Children.Count);
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				Assert.Equal("function player_jump(_    heig    ht)\n{\n\treturn _    heig    ht * 2;\n}\n", panel.Document.Lines.ToString());
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(indent);
+				KeyboardShortcutManager.ClearState();
+			}
+		}
+
 		/// <summary>A selection dragged with the mouse to an earlier place on its own line moves there, the rest of the line kept.</summary>
 		[Fact]
 		public void A_selection_dragged_left_on_its_line_moves_there()
