@@ -160,8 +160,9 @@ namespace SolbeTec.Tests.TextEditor
 			// the line break key, as the editor's hotkey file gives it
 			var lineBreak = new HotkeyCollection("Code editor tests", new Hotkey("LineBreak", "LineBreak", new[] { new HotkeyCombo(Key.Enter, KeyModifiers.None) }));
 			bool added = KeyboardShortcutManager.AddHotkeyCollection(lineBreak);
+			// the bookmark manager the documents report their edits to (left uninitialised: the first one initialised stays the only one)
 			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
-			InstallBookmarkManager(desk);
+			SolbeTec.IDE.BookmarkManager = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
 			var indentMode = TextEditorPanel.Options.IndentMode;
 			TextEditorPanel.Options.IndentMode = SolbeTec.TextEditor2.eIndentMode.Keep;
 			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
@@ -181,8 +182,8 @@ namespace SolbeTec.Tests.TextEditor
 			finally
 			{
 				preview.Destroy();
-				TextEditorPanel.Options.IndentMode = indentMode;
 				SolbeTec.IDE.BookmarkManager = installed;
+				TextEditorPanel.Options.IndentMode = indentMode;
 				if (added)
 					KeyboardShortcutManager.RemoveHotkeyCollection(lineBreak);
 				KeyboardShortcutManager.ClearState();
@@ -203,8 +204,9 @@ namespace SolbeTec.Tests.TextEditor
 			// the indent key, as the editor's hotkey file gives it
 			var indent = new HotkeyCollection("Code editor tests", new Hotkey("TE2_Indent", "TE2_Indent", new[] { new HotkeyCombo(Key.Tab, KeyModifiers.None) }));
 			bool added = KeyboardShortcutManager.AddHotkeyCollection(indent);
+			// the bookmark manager the documents report their edits to (left uninitialised: the first one initialised stays the only one)
 			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
-			InstallBookmarkManager(desk);
+			SolbeTec.IDE.BookmarkManager = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
 			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
 			var preview = new DocumentPreviewWindow(script, script);
 			try
