@@ -234,6 +234,61 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>A script saved, undone past its save and edited anew stays modified when an undo reaches the saved step count again.</summary>
+		[Fact]
+		public void Edits_after_undoing_past_a_save_keep_the_script_modified()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the undo and indent keys, as the editor's hotkey file gives them
+			var keys = new HotkeyCollection("Code editor tests",
+				new Hotkey("Undo", "Undo", new[] { new HotkeyCombo(Key.Z, KeyModifiers.LeftControl) }),
+				new Hotkey("TE2_Indent", "TE2_Indent", new[] { new HotkeyCombo(Key.Tab, KeyModifiers.None) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(keys);
+			// the bookmark manager the documents report their edits to (left uninitialised: the first one initialised stays the only one)
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			SolbeTec.IDE.BookmarkManager = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				panel.Cursor.Set(2, 1, SolbeTec.TextEditor2.eCursorMode.Line);
+				// two indents, then the script saved
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				// saved as SaveHelper has the second editor save code files
+				Assert.True(SolbeTec.TextEditor2.DocumentManager.SaveCodeFile(panel.Document.SourceFile, false, false));
+				string saved = panel.Document.Lines.ToString();
+				// both indents undone, then a letter and two indents
+				SdlKeys.Press(Key.Z, Scancode.Z, KeyModifiers.LeftControl);
+				SdlKeys.Press(Key.Z, Scancode.Z, KeyModifiers.LeftControl);
+				Assert.Equal(IdeProject.ScriptCode, panel.Document.Lines.ToString());
+				SdlKeys.Type("x");
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				SdlKeys.Press(Key.Tab, Scancode.Tab);
+				// the last indent undone: as many steps as at the save, but other text
+				SdlKeys.Press(Key.Z, Scancode.Z, KeyModifiers.LeftControl);
+				Assert.NotEqual(saved, panel.Document.Lines.ToString());
+				Assert.True(panel.Document.Lines.Modified);
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(keys);
+				KeyboardShortcutManager.ClearState();
+			}
+		}
+
 		/// <summary>A selection dragged with the mouse to an earlier place on its own line moves there, the rest of the line kept.</summary>
 		[Fact]
 		public void A_selection_dragged_left_on_its_line_moves_there()
