@@ -36,6 +36,7 @@ namespace SolbeTec.Core.Utils
         public static extern void YGConfigSetUseWebDefaults(IntPtr config, bool enabled);
 
         [DllImport(nativeLibName, EntryPoint = "YGConfigGetUseWebDefaults", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGConfigGetUseWebDefaults(IntPtr config);
 
         /// <summary>
@@ -85,6 +86,7 @@ namespace SolbeTec.Core.Utils
 
         [DllImport(nativeLibName, EntryPoint = "YGConfigIsExperimentalFeatureEnabled",
             ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGConfigIsExperimentalFeatureEnabled(IntPtr config, YGExperimentalFeature feature);
 
         /// <summary>
@@ -145,12 +147,14 @@ namespace SolbeTec.Core.Utils
         /// Clearing it lets the next check see whether a later pass changed this node.
         /// </summary>
         [DllImport(nativeLibName, EntryPoint = "YGNodeGetHasNewLayout", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeGetHasNewLayout(IntPtr node);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeSetHasNewLayout", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
         public static extern void YGNodeSetHasNewLayout(IntPtr node, bool hasNewLayout);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeIsDirty", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeIsDirty(IntPtr node);
 
         /// <summary>
@@ -235,6 +239,7 @@ namespace SolbeTec.Core.Utils
         public static extern void YGNodeSetMeasureFunc(IntPtr node, YGMeasureFunc measureFunc);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeHasMeasureFunc", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeHasMeasureFunc(IntPtr node);
 
         /// <summary>
@@ -245,12 +250,14 @@ namespace SolbeTec.Core.Utils
         public static extern void YGNodeSetBaselineFunc(IntPtr node, YGBaselineFunc baselineFunc);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeHasBaselineFunc", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeHasBaselineFunc(IntPtr node);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeSetIsReferenceBaseline", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
         public static extern void YGNodeSetIsReferenceBaseline(IntPtr node, bool isReferenceBaseline);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeIsReferenceBaseline", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeIsReferenceBaseline(IntPtr node);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeSetNodeType", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
@@ -263,6 +270,7 @@ namespace SolbeTec.Core.Utils
         public static extern void YGNodeSetAlwaysFormsContainingBlock(IntPtr node, bool alwaysFormsContainingBlock);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeGetAlwaysFormsContainingBlock", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeGetAlwaysFormsContainingBlock(IntPtr node);
 
         /// <summary>
@@ -290,6 +298,7 @@ namespace SolbeTec.Core.Utils
         public static extern YGDirection YGNodeLayoutGetDirection(IntPtr node);
 
         [DllImport(nativeLibName, EntryPoint = "YGNodeLayoutGetHadOverflow", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGNodeLayoutGetHadOverflow(IntPtr node);
 
         /// <summary>
@@ -566,6 +575,7 @@ namespace SolbeTec.Core.Utils
         /// getters, since == cannot detect NaN.
         /// </summary>
         [DllImport(nativeLibName, EntryPoint = "YGFloatIsUndefined", ExactSpelling = true, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool YGFloatIsUndefined(float value);
 
         /// <summary>
@@ -589,8 +599,10 @@ namespace SolbeTec.Core.Utils
             YGAlignSpaceEvenly = 8,
         }
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate float YGBaselineFunc(IntPtr node, float width, float height);
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public  delegate IntPtr YGCloneNodeFunc(IntPtr oldNode, IntPtr owner, int childIndex);
 
         public enum YGDimension
@@ -608,6 +620,7 @@ namespace SolbeTec.Core.Utils
             YGDirectionLTR = 1,
             YGDirectionRTL = 2,
         }
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate void YGDirtiedFunc(IntPtr node);
 
         public enum YGDisplay
@@ -714,8 +727,10 @@ namespace SolbeTec.Core.Utils
         /// The message arrives as a native char pointer and is copied into a managed ANSI string
         /// for this call only. The int return value goes back to the native logger.
         /// </summary>
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate int YGLogger(IntPtr config, IntPtr node, YGLogLevel level, [MarshalAs(UnmanagedType.LPStr)] string message);
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         public delegate YGSize YGMeasureFunc(IntPtr node, float width, YGMeasureMode widthMode, float height, YGMeasureMode heightMode);
 
         /// <summary>
