@@ -715,10 +715,9 @@ namespace SolbeTec.FileAPI
                 return null;
             }
 
-            // Unlike PreprocessPath, this path is not checked by VerifyPath, and the
-            // case-insensitive lookup runs before Expand rather than after. So a null or empty
+            // Unlike PreprocessPath, this path is not checked by VerifyPath. So a null or empty
             // path does not throw here.
-            _path = FindCaseInsensitivePath(_path);
+            _path = FindCaseInsensitivePath(string.IsNullOrEmpty(_path) ? _path : _path.Expand());
 
             // if we can't find a match, return the input and 
             // report the file not existing.
@@ -744,9 +743,8 @@ namespace SolbeTec.FileAPI
                 return noFile;
             }
 
-            // Expand runs after the lookup here, so any case match found applies only to the path
-            // as written before expansion.
-            _path = PlatformSafePath(_path.Expand());
+            // Expand has already run before the lookup, so only separators are converted here.
+            _path = PlatformSafePath(_path);
             return ms_FileSystem.FileExists(_path, _oncomplete, _onerror);
         }
         public static IFileRequest FileExists(string _path)
