@@ -613,7 +613,7 @@ namespace SolbeTec.FileAPI
 
         try
         {
-          using (FileStream fs = File.Open(bakPath, TranslateFileMode(_fileMode), FileAccess.Write, FileShare.None))
+          using (FileStream fs = File.Open(bakPath, bWriteBak ? FileMode.Create : TranslateFileMode(_fileMode), FileAccess.Write, FileShare.None))
           {
             var timer = new Stopwatch();
             timer.Start();
