@@ -839,9 +839,10 @@ namespace SolbeTec.FileAPI
 		/// </summary>
 		public IFileRequest WriteJSON(string _path, Dictionary<string, object> _data, FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror, eFileMode _fileMode, int _priority, FileOpUpdateCallback _onupdate, object _userData)
 		{
-			// Returned only when serialization throws. It is never queued, so its Error callback
-			// never fires through Tick, and done() was never called on it.
+			// Returned only when serialization throws. It is queued with an operation that has
+			// nothing to do, so its Error callback fires through Tick.
 			FileRequest dummyRequest = new FileRequest(_priority);
+			dummyRequest.done(_oncomplete, _onerror);
 
 			try
 			{
@@ -869,6 +870,11 @@ namespace SolbeTec.FileAPI
 					dummyRequest.Error(dummyRequest.Result, lasterr, _userData);
 				};
 			}
+			dummyRequest.FileOperation = delegate()
+			{
+				return Task.CompletedTask;
+			};
+			FileQueue.QueueRequest(dummyRequest);
 			return dummyRequest;
 		}
 
