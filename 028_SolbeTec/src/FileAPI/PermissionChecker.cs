@@ -368,9 +368,9 @@ namespace SolbeTec.FileAPI
             {
                 try
                 {
-                    // fileToCheck was never expanded, so this test uses the raw path with the
-                    // macro still in it.
-                    if (File.Exists(fileToCheck) == false)
+                    // The expanded file path is tested, so any macro in fileToCheck is resolved
+                    // first.
+                    if (File.Exists(_expandedPath) == false)
                     {
                         Log.WriteLine(eLog.Critical, ErrorText + "File not found {0}. This file is required.", fileToCheck);
                         return eFolderCheckError.FileNotFound;
