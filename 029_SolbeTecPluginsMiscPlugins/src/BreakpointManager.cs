@@ -41,6 +41,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
     private ContextMenu m_itemContextMenu = null;
 
     private bool m_bUpdateRequired = false;
+    private HashSet<object> m_deletedResources = new HashSet<object>();
     private const string TextSettingsPref = "cloud.General Settings.Output Windows.Breakpoints";
 
     public ModulePackage Package { get { return m_ide; } }
@@ -1323,6 +1324,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
     void OnBreakpointResourceDeleted(object _sender)
     {
+        m_deletedResources.Add(_sender);
         m_bUpdateRequired = true;
     }
 
@@ -1337,11 +1339,11 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
                 {
                     if (bp.SubResource == null)
                     {
-                        bValid = true;
+                        bValid = !m_deletedResources.Contains(bp.Resource);
                     }
                     else
                     {
-                        bValid = (bp.SubResource != null);
+                        bValid = !m_deletedResources.Contains(bp.Resource) && !m_deletedResources.Contains(bp.SubResource);
                     }
                 }
 
@@ -1354,6 +1356,7 @@ class BreakpointManager : IProvideIDE, IDisposable, KeyboardShortcuts.IShortcutC
 
         // GetAll builds a new list, so removing from the store during this walk is allowed.
         removeIfDeleted(m_breakpoints, m_breakpoints.GetAll());
+        m_deletedResources.Clear();
     }
 
     /// <summary>
