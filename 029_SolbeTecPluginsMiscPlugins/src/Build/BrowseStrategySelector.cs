@@ -61,7 +61,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
             ProcessStartInfo psi = new ProcessStartInfo
             {
                 FileName = path,
-                Arguments = $"/select,{buildPath}",
+                Arguments = $"/select,\"{buildPath}\"",
                 UseShellExecute = true
             };
                            
