@@ -1391,7 +1391,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     macDetails = new Dictionary<string, object>();
                 }
 
-                foreach (var kv in macDetails)
+                foreach (var kv in macDetails ?? new Dictionary<string, object>())
                 {
                     if (kv.Key == "displayname")
                         continue;
@@ -1519,7 +1519,6 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			WindowManager.OnProcess.DoOnce(delegate (TimeSpan dt)
 			{
 				ConfirmDialog dlg = ConfirmDialog.ShowDialog("UnpairedDevicesDetected");
-				dlg.StyleName = "unpaireddevices_dialog";
 
 				if (dlg == null)
 				{
@@ -1530,6 +1529,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 				}
 				else
 				{
+					dlg.StyleName = "unpaireddevices_dialog";
 					var list_box = dlg.FindGadget<ListBox>("unpaired_devices");
 					list_box.RemoveAllListItems(false);
 
@@ -1826,7 +1826,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					macDetails = new Dictionary<string, object>();
 				}
 
-				foreach (var kv in macDetails)
+				foreach (var kv in macDetails ?? new Dictionary<string, object>())
 				{
 					if (kv.Key == "displayname")
 						continue;
