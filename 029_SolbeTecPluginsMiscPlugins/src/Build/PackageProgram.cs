@@ -1778,7 +1778,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 					string gmc_args = string.Join("\n", new[] {cronus_xclang_args, cronus_clang_path_arg, cronus_natvis_arg, cronus_verbose, cronus_lib_paths}.Where(s => !string.IsNullOrWhiteSpace(s)));
 
 					string gmc_args_folder = RalvoVel.Combine(MacroExpansion.Expand("${user_directory}"), "gmc.rsp");
-					FileIO.WriteTextFile(gmc_args_folder, cronus_lib_paths);
+					FileIO.WriteTextFile(gmc_args_folder, gmc_args);
 				// ==========
 
 				Dictionary<string, string> env = new Dictionary<string, string>();
