@@ -65,10 +65,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     };
 
     /// <summary>
-    /// Per-instance device names from the previous iOS and tvOS runs.
+    /// Device names from the previous iOS and tvOS runs, shared by all instances.
     /// </summary>
-    string                  m_ios_last_target = "";
-    string                  m_tvos_last_target = "";
+    static string           m_ios_last_target = "";
+    static string           m_tvos_last_target = "";
     /// <summary>
     /// True while a remote Mac stop build is in progress.
     /// </summary>
@@ -198,7 +198,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         defaultEnvironment["debug"]                   = m_debug.ToString();
         defaultEnvironment["rerun"]                   = m_rerun.ToString();
         defaultEnvironment["targetDevice"]            = Common.ToLiteral(DeviceManager.GetPlatformDeviceManager("ios").BuildSelectedDeviceName);
-        // Sends the device used on this instance's previous iOS run. The field is updated after
+        // Sends the device used on the previous iOS run. The field is updated after
         // the build file is written, so this run still sends the old name.
         defaultEnvironment["lastTargetDevice"]        = Common.ToLiteral(m_ios_last_target);
 
@@ -462,6 +462,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
     {
       SolbeTec.IDE.SaveProjectIncremental((bool _success) =>
       {
+        if (!_success)
+        {
+          return;
+        }
         var platformOptions = Common.GetPlatformOptions<GMtvOSOptions>();
         if (platformOptions == null)
         {
