@@ -55,6 +55,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                                            {
                                                PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
                                                Common.BuildActive = eBuildType.Nothing;
+                                               return;
                                            }
 
                                            Dictionary<string, string> macros = Common.CreateDefaultEnvironment(runtime);
