@@ -142,6 +142,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                     {
                         return false;
                     }
+                    if (!_t.IsCompleted)
+                    {
+                        httpClient.CancelPendingRequests();
+                        return false;
+                    }
                     // Result blocks until the post finishes. A faulted task rethrows here as an
                     // AggregateException and is handled by the catch below.
                     response = _t.Result;
