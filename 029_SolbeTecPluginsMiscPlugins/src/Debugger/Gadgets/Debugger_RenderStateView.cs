@@ -53,6 +53,11 @@ internal class Debugger_RenderStateView : GUIBase, IGadget, IDebugView
 
     private void RenderStateUpdated(List<RenderStateModel> _renderStates)
     {
+        if (m_dataGrid == null)
+        {
+            return;
+        }
+
         // A null list empties the grid instead of failing inside Select.
         if (_renderStates == null)
         {
