@@ -76,10 +76,15 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 
         public Debugger_ResourceView()
         {
-            // Before the project has loaded, the view stays empty and subscribes to no events, so
-            // Reset is the only way it gets filled.
+            // Before the project has loaded, the view stays empty and is not subscribed to
+            // connection changes, so Reset is the only way it gets filled.
             if(!IDE.IsProjectLoadingComplete)
             {
+                CreateNodeFunc = ConstructNode;
+                DebuggerManager.OnViewSource.DoEveryTime(DebuggerViewSource);
+                LayoutCreated();
+                ShowTreeLines = true;
+                HideTreeLinesAtRoot = true;
                 return;
             }
             
@@ -548,11 +553,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
                         string scriptContent;
                         if(m_extensionFuncCache.TryGetValue(function.externalName, out scriptContent))
                         {
-                            // A cached empty or null entry returns from the whole method, not just
-                            // the loop, so the remaining functions and files are not processed.
+                            // A cached empty or null entry marks a constant, so only this
+                            // function is skipped.
                             if(string.IsNullOrEmpty(scriptContent))
                             {
-                                return;
+                                continue;
                             }
                             else
                             {
