@@ -24,6 +24,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         public ModulePackage Package { get; private set; }
 
         private bool isDirty;
+        private bool diagnosticsListenerAdded;
 
         public static DiagnosticsModule Instance { get; private set; }
         private static Window window;
@@ -101,8 +102,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 
         public void Close()
         {
-            // Close also unregisters the module's shortcuts, and only Initialise sets them again,
-            // so after a later show_diagnostics Copy and Select All no longer apply.
+            // Close also unregisters the module's shortcuts; CreateWindow registers them again on a
+            // later show_diagnostics.
             RemoveShortcuts(m_shortcuts);
             m_shortcuts = null;
 
@@ -168,6 +169,9 @@ namespace SolbeTec.Plugins.MiscPlugins
             // The list is marked dirty even when the window already exists, so the next RefreshUi
             // rebuilds it.
             isDirty = true;
+
+            if (m_shortcuts == null)
+                m_shortcuts = AddShortcuts();
 
             // create window
             if (window != null)
@@ -312,11 +316,15 @@ namespace SolbeTec.Plugins.MiscPlugins
             
             // Add Event Handler:
             // NOTE: Publishes / Refreshes the list on a panel tabbed to Diagnostics Window. 
-            LanguageManager.OnPublishDiagnostics.DoEveryTime((_file, _diagnostics) =>
+            if (!diagnosticsListenerAdded)
             {
-                isDirty = true;
-                RefreshUi();
-            });
+                diagnosticsListenerAdded = true;
+                LanguageManager.OnPublishDiagnostics.DoEveryTime((_file, _diagnostics) =>
+                {
+                    isDirty = true;
+                    RefreshUi();
+                });
+            }
             RefreshUi();
         }
 
