@@ -56,14 +56,15 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
             }
 
             // Only one preview exists per resource. A second request refreshes the existing
-            // preview with its own original document, brings its tab forward and then closes this
+            // preview with the requested source document, brings its tab forward and then closes this
             // new instance.
             DnDLivePreviewModule previewModule = ActiveModules.FirstOrDefault(_m => _m.Resource == Resource);
             if (previewModule != null)
             {
-                previewModule.UpdateLivePreview(Resource, previewModule.OriginalDocumentRef, nodes);
+                previewModule.UpdateLivePreview(Resource, document, nodes);
                 if (previewModule.m_previewTab != null)
                 {
+                    previewModule.m_previewTab.SetTabTitle("GMLVisualEditor_LivePreviewTitle", previewModule.Document);
                     _ide.WindowManager.SetFocus(previewModule.m_previewTab);
                     _ide.WindowManager.PanToGadget(previewModule.m_previewTab);
                 }
