@@ -36,20 +36,20 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
 
 		public void AddNode(DnDNodeWindow _window, int _index = -1, bool _alignToNext = false)
 		{
-			// ActionNode owner of this chain is responsible for this chain visually -  it makes a clone to display
-			if (OwnerWindow != null)
-				OwnerWindow.Node.AddChildNode(_window.Node, _index);
-			
 			// Remove Node if it exists so we can add it to the right position
 			if (Nodes.Contains(_window))
 			{
 				// Moving a node further down the same chain: once it is taken out, every later
 				// index drops by one, so the target index is shifted to still name the same
 				// neighbour.
-				if (_window.ChainIndex <= _index)
+				if (_window.ChainIndex < _index)
 					_index--;
 				RemoveNode(_window);
 			}
+
+			// ActionNode owner of this chain is responsible for this chain visually -  it makes a clone to display
+			if (OwnerWindow != null)
+				OwnerWindow.Node.AddChildNode(_window.Node, _index);
 
 			// An index past the end means append; -1 takes the insert-at-end path below.
 			if (_index >= Nodes.Count)
