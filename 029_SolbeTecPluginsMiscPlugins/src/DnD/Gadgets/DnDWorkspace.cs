@@ -617,8 +617,8 @@ public class DnDWorkspace : PanArea
                     continue;
                 }
                 dnDNodeWindow = new DnDNodeWindow(node, m_module);
-                // result is not advanced, so several actions are all inserted at the same slot.
-                dnDNodeChain.AddNode(dnDNodeWindow, result, result2 == eDropZone.Above);
+                // result is advanced, so several actions are inserted in order.
+                dnDNodeChain.AddNode(dnDNodeWindow, result++, result2 == eDropZone.Above);
             }
         }
         if (dnDNodeWindow != null)
@@ -1130,7 +1130,7 @@ public class DnDWorkspace : PanArea
                     DnDNodeWindow dnDNodeWindow = AllNodes.FirstOrDefault((DnDNodeWindow _w) => hash == _w.Node.UniqueHash);
                     if (dnDNodeWindow == null)
                     {
-                        return;
+                        continue;
                     }
                     dnDNodeWindow.RestoreLayout(childNode);
                     continue;
@@ -1141,7 +1141,7 @@ public class DnDWorkspace : PanArea
                     DnDComment dnDComment = AllComments.FirstOrDefault((DnDComment c) => c.Hash == commentHash);
                     if (dnDComment == null)
                     {
-                        return;
+                        continue;
                     }
                     dnDComment.RestoreLayout(childNode);
                     continue;
