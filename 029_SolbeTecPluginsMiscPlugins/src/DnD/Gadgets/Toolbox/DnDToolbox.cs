@@ -161,12 +161,15 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
             StyleName = "dnd_toolbox";
             OnDestroyed.DoEveryTime(Toolbox_OnDestroyed);
 
-            // Actions and the cache are loaded once per mode for the whole process. A second
-            // toolbox of the same mode reuses the static lists.
+            // Actions are loaded once per mode for the whole process, and the cache once, when the
+            // Default mode is first set up. A second toolbox of the same mode reuses the static lists.
             if (!m_initialisedStatic.Contains(_mode))
             {
                 AddAllActions();
-                LoadCache();
+                if (_mode == eDnDMode.Default)
+                {
+                    LoadCache();
+                }
                 m_initialisedStatic.Add(_mode);
             }
 
