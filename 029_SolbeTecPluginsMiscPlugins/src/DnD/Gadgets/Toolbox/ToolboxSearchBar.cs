@@ -21,7 +21,7 @@ internal class ToolboxSearchBar : GUIBase, IInputGadget, IDocumentViewer {
     private bool m_showCursor;
     public readonly DocumentView DocView;
     private readonly ToolboxSearchBarStyle m_styleConfig;
-    private int m_cursorId;
+    private int m_cursorId = NO_CURSOR;
 
     [CSS("search_font", "the font of the search query")]
     public FontTTF Font { get; set; }
