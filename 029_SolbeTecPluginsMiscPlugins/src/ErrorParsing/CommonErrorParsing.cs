@@ -574,11 +574,11 @@ internal class CommonErrorParsing
         string[] splits = _line.Split('"');
         // Splitting on double quotes puts the quoted values at odd indices. In the sample above,
         // [1] is the extension, [3] is the function name and [5] is the file path. Here [3] is
-        // read as the file name and [5] as the function name, so the file match below depends on
+        // read as the function name and [5] as the file name, so the file match below depends on
         // that order.
         string extName = splits[1];
-        string extFileName = splits[3];
-        string funcName = splits[5];
+        string extFileName = splits[5];
+        string funcName = splits[3];
         GMExtension extres = ResourcesHelper.RetrieveResourceByName(extName) as GMExtension;
         if (extres == null)
             return;
