@@ -259,12 +259,15 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                     }
                     else
                     {
-                        // CreateNew returns null when the layout fails, and that null is then
-                        // added to the list and passed to the sort.
+                        // CreateNew returns null when the layout fails, and that null is not
+                        // added to the list.
                         var row = OptionTableRow.CreateNew("ExtensionEditor_OptionTableRow",
                             m_interface, m_extension, prop);
 
-                        addedRows.Add(row);
+                        if (row != null)
+                        {
+                            addedRows.Add(row);
+                        }
                     }
                 }
             }
