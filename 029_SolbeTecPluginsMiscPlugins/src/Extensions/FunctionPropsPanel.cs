@@ -154,6 +154,7 @@ internal class FunctionPropsPanel
                 m_parentTab.TabControlGadget.CloseTab(m_parentTab);
             }
         };
+        m_controller.OnDeleted += onDelete;
         
         // Undoes the subscriptions made above so a destroyed panel gets no more model events.
         RootGadget.OnDestroyed.DoEveryTime(delegate
