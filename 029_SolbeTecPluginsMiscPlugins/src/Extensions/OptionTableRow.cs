@@ -285,6 +285,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
             {
                 m_extrasHelper = new ListExtras();
             }
+            else
+            {
+                m_extrasHelper = null;
+            }
             if (m_extrasHelper != null)
             {
                 m_extrasHelper.Setup(WinInterface, m_extrasWindow, Option);
