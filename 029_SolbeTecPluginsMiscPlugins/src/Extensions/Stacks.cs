@@ -434,9 +434,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
 
         protected override void ApplyToBoundProperty()
         {
-            // The mask is rebuilt from scratch, so targets without a row, such as a skipped
-            // platform, are written back as cleared.
-            long flags = 0;
+            // The mask starts from the bound value, so targets without a row, such as a skipped
+            // platform, keep their stored state.
+            long flags = RetrieveBoundProperty() is long bound ? bound : 0;
 
             foreach (GUIBase gadget in Items)
             {
@@ -447,6 +447,10 @@ namespace SolbeTec.Plugins.MiscPlugins.Extensions
                         if (cbox.Checked)
                         {
                             flags |= 1L << (int)cbox.Tag;
+                        }
+                        else
+                        {
+                            flags &= ~(1L << (int)cbox.Tag);
                         }
                     }
                 }
