@@ -69,6 +69,7 @@ namespace SolbeTec.Plugins.MiscPlugins
         /// down before that zip is replaced or reloaded.
         /// </summary>
         private static yyWebServer m_webServer = null;
+        private static int m_webServerPrefPort = -1;
         private const string kKeywordsJsonFile = "helpdocs_keywords.json";
         private const string kTagsJsonFile = "helpdocs_tags.json";
         private string m_onlineManualUrl = kOnlineManualUrl_English;
@@ -746,7 +747,8 @@ namespace SolbeTec.Plugins.MiscPlugins
 				{
 					string folderPath = string.Empty;
 					string[] zipFiles = { m_helpZipFile };
-					m_webServer = new yyWebServer(new WebServerParams(folderPath, listenPort, zipFiles));
+					m_webServer = new yyWebServer(new WebServerParams(folderPath, port, zipFiles));
+					m_webServerPrefPort = listenPort;
 					m_webServer.DoServer();
 				}
 			}
@@ -886,13 +888,15 @@ namespace SolbeTec.Plugins.MiscPlugins
                 int webServerPort = PreferencesManager.Get<int>("machine.General Settings.Help.WebServerPort");
                 // If the port preference has changed, the running server is stopped.
                 // ShowBrowserWindow then starts it again on the new port before the URL is opened.
-                if (m_webServer != null && webServerPort != yyWebServer.Params.Port)
+                if (m_webServer != null && webServerPort != m_webServerPrefPort)
 				{
 					// restart with new port number
 					m_webServer.DoShutdown();
 					m_webServer = null;
 				}
-				string url1 = String.Format("http://{0}:{1}/index.htm", "127.0.0.1", webServerPort);
+				// The server listens on the first free port from the preferred one.
+				int servePort = m_webServer != null ? yyWebServer.Params.Port : yyWebServer.FindOpenPort(webServerPort);
+				string url1 = String.Format("http://{0}:{1}/index.htm", "127.0.0.1", servePort);
 
 				if (!String.IsNullOrEmpty(_htmlFile))
 				{
