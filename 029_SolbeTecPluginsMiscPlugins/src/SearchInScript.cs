@@ -73,9 +73,8 @@ namespace SolbeTec.Plugins.MiscPlugins
                 return;
             }
 
-            // Shortcuts are shared by all bars. They are registered only when the first bar opens
-            // and removed when the last one closes.
-            if (OpenSearchInScripts.Count == 1)
+            // Each bar registers its own shortcuts and removes them when it closes.
+            if (m_shortcuts.Count == 0)
             {
                 AddKeyBindings(m_window);
             }
@@ -533,7 +532,10 @@ namespace SolbeTec.Plugins.MiscPlugins
                 }
 
                 // Registering the panel makes later opens on it reuse this bar.
-                OpenSearchInScripts.Add(textPanel, m_window);
+                if (m_window != null)
+                {
+                    OpenSearchInScripts.Add(textPanel, m_window);
+                }
             }
         }
 
@@ -639,8 +641,8 @@ namespace SolbeTec.Plugins.MiscPlugins
                         }
                         m_window = null;
 
-                        // if it's empty, no point keeping the keybinds
-                        if(OpenSearchInScripts.Count == 0)
+                        // this bar is closing, so its keybinds go with it
+                        if(m_shortcuts.Count > 0)
                         {
                             RemoveKeyBindings();
                         }
