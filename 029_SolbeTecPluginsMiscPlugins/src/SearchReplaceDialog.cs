@@ -836,6 +836,10 @@ namespace SolbeTec.Plugins.MiscPlugins
                     searchParams,
                     (List<SearchReplace.Result> _results) =>
                     {
+                        if (_results.Count == 0)
+                        {
+                            return;
+                        }
                         m_SearchList.Add(_results);
                         if (!m_HasOpened)
                         {
@@ -852,9 +856,9 @@ namespace SolbeTec.Plugins.MiscPlugins
                 return;
             }
             SearchReplace.Result sr = GetCurrentSearchResult();
-            // Replace is skipped when the current result is read-only. A null result (position out
-            // of range) would fail here.
-            if (sr.isReadOnly)
+            // Replace is skipped when the current result is read-only or missing (position out
+            // of range).
+            if (sr == null || sr.isReadOnly)
             {
                 // have to silently fail if it happens to be dnd
                 return;
