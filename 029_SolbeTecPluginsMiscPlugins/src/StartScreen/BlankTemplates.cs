@@ -95,7 +95,15 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             FileSystem.ReadText(infoFile,
                (a,b) =>
                {
-                   BlankTemplateInfo info = JsonConvert.DeserializeObject<BlankTemplateInfo>((string)a);
+                   BlankTemplateInfo info = null;
+                   try
+                   {
+                       info = JsonConvert.DeserializeObject<BlankTemplateInfo>((string)a);
+                   }
+                   catch (JsonException)
+                   {
+                       info = null;
+                   }
                    if (info != null)
                    {
                        info.YYZFile = _yyzFile;
