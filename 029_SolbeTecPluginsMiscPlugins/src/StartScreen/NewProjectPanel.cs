@@ -619,7 +619,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 	       string myTemplatesDir = MacroExpansion.Expand(PreferencesManager.Get<string>("machine.General Settings.Paths.IDE.MyTemplateProjectsFolder"));
 	       // Only one folder level is searched: each direct subfolder of the templates folder is
 	       // checked for .yyz files directly inside it.
-	       var templateDirs = Directory.GetDirectories(myTemplatesDir, "*", SearchOption.TopDirectoryOnly);
+	       var templateDirs = (!string.IsNullOrEmpty(myTemplatesDir) && Directory.Exists(myTemplatesDir)) ? Directory.GetDirectories(myTemplatesDir, "*", SearchOption.TopDirectoryOnly) : new string[0];
 	       foreach (var templateDir in templateDirs)
 	       {
 		       var yyzFiles = Directory.GetFiles(templateDir, "*.yyz", SearchOption.TopDirectoryOnly);
