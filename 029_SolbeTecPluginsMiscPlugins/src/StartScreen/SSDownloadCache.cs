@@ -74,7 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 								{
 									// An empty or missing body counts as a failure and is not
 									// written, so an empty file cannot later pass as a cache hit.
-									if (_args.Result == null || _args.Result.Length == 0)
+									if (_args.Error != null || _args.Cancelled || _args.Result == null || _args.Result.Length == 0)
 									{
 										_resultCB(false);
 										return;
