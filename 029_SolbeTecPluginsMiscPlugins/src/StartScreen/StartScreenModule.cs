@@ -167,6 +167,13 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
               webClient.DownloadDataCompleted += delegate (object _sender, DownloadDataCompletedEventArgs _args)
               {
                 bool cancelled = _args.Cancelled;
+                if (cancelled || _args.Error != null || _args.Result == null || _args.Result.Length == 0)
+                {
+                  WindowManager.OnPostInput.DoOnce(delegate
+                  {
+                    DropCarouselSlide(_slide);
+                  });
+                }
                 if (!cancelled)
                 {
                   bool flag2 = _args.Error != null;
@@ -200,9 +207,23 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           catch (Exception ex)
           {
             YYDebug.PrintException("Carousel image download failed", ex);
+            DropCarouselSlide(_slide);
           }
         }
+        else
+        {
+          DropCarouselSlide(_slide);
+        }
       }
+    }
+
+    private void DropCarouselSlide(CarouselSlide _slide)
+    {
+      // The slide is dropped, which lowers the target; it is checked again without counting it as
+      // ready.
+      m_carousel.Slides.Remove(_slide);
+      m_slidesCount--;
+      OnCarouselSlideReady();
     }
 
     private void DeleteOldCarouselCache(Carousel _carousel)
@@ -1024,6 +1045,11 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         m_buttons[i].TourIcon.RequestDisabled = true;
       }
       // The carousel is rebuilt each time the normal state is entered.
+      if (m_bannerRoot != null && !m_bannerRoot.Destroyed)
+      {
+        m_bannerRoot.RemoveFromParent();
+        m_bannerRoot.Destroy();
+      }
       CreateCarousel();
     }
 
