@@ -27,7 +27,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 		public string LocalisedCaption { get => m_label.LocalisationCaption; set => m_label.LocalisationCaption = value; }
 
 		[CSS("label_style", "Label stylename", eCSSMode.Style)]
-		public string LabelStylename { get => m_label.StyleName; set { m_label.StyleName = value; LinkLabel link = m_label as LinkLabel; if (link != null) link.LinkStyle = value; } }
+		public string LabelStylename { get { LinkLabel link = m_label as LinkLabel; return link != null ? link.LinkStyle : m_label.StyleName; } set { m_label.StyleName = value; LinkLabel link = m_label as LinkLabel; if (link != null) link.LinkStyle = value; } }
 
 		[CSS("separator_style", "Separator stylename", eCSSMode.Style)]
 		public string SeparatorStylename { get => m_separator.StyleName; set => m_separator.StyleName = value; }
