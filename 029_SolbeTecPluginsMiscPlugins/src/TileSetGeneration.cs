@@ -306,9 +306,15 @@ namespace SolbeTec.Plugins.MiscPlugins {
                 // The entry is removed first so that RemoveImageRefCallback sees no other user of
                 // the image and can release it.
                 m_alltilesets.Remove(tile_set);
+                m_awaitingtilesets.Remove(tile_set);
+                m_regenerateTilesets.Remove(tile_set);
+                if (m_queuedtilesets.Remove(tile_set) && tile_image != null) {
+                    tile_image.DecRefCount();
+                }
 
                 RemoveTileSetCallbacks(tile_set);
                 RemoveImageRefCallback(tile_image);
+                UnBlockSave();
             }
         }
 
