@@ -160,6 +160,8 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
                 continue;
 
             GUIBase listItem = CreateListItem(_listbox, workspace, true, "icon_workspace", workspace.Label);
+            if (listItem == null)
+                return;
             listItem.OnFocus.DoEveryTime(_focus =>
             {
                 if (!_focus)
@@ -208,6 +210,8 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
                     if (documentTabItem.Destroyed)
                         continue;
                     GUIBase listItem = CreateListItem(_listbox, documentTabItem, false, "icon_tab", documentTabItem.Label);
+                    if (listItem == null)
+                        return;
                     listItem.OnFocus.DoEveryTime(_focus =>
                     {
                         if (!_focus)
@@ -241,6 +245,8 @@ internal class WorkspaceOverviewModule : IProvideIDE, IDisposable, IShortcutCont
             foreach (Window window in windows.Reverse<Window>())
             {
                 GUIBase listItem = CreateListItem(_listbox, window, false, "icon_window", window.Title);
+                if (listItem == null)
+                    return;
                 listItem.OnFocus.DoEveryTime(_focus =>
                 {
                     if (!_focus)
