@@ -74,7 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins
            // analytics flag, [3] optional success callback.
            m_archive = _ide.Params[0] as string;
            m_destination = _ide.Params[1] as string;
-           m_failCallback = _ide.Params[2] as Action;
+           m_failCallback = _ide.Params.Length >= 3 ? _ide.Params[2] as Action : null;
 
            if (_ide.Params.Length >= 3 && _ide.Params[2] is bool) {
                m_bSendProjectOpenedAnalytic = (bool)_ide.Params[2];
@@ -107,10 +107,10 @@ namespace SolbeTec.Plugins.MiscPlugins
 
        private void VerifyImportLocation()
        {
-            // Lists the folder above the project's own folder: for
-            // ".../Projects/MyGame/MyGame.yyp" it lists ".../Projects".
+            // Lists the project's own folder: for
+            // ".../Projects/MyGame/MyGame.yyp" it lists ".../Projects/MyGame".
             string directoryToImportTo = RalvoVel.GetDirectoryName(m_destination);
-            directoryToImportTo = FileSystem.PlatformSafePath(directoryToImportTo.Substring(0, directoryToImportTo.LastIndexOf(RalvoVel.DirectorySeparatorChar)));
+            directoryToImportTo = FileSystem.PlatformSafePath(directoryToImportTo);
             FileSystem.GetFiles(directoryToImportTo, (object result, object data) => {
                 bool hasExistingYYP = false;
 
