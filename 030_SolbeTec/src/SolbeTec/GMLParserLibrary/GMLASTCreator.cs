@@ -2240,9 +2240,8 @@ namespace SolbeTec.GMLParserLibrary
 				YYGMLAstNode pParam = parseExpression();
 				if (pParam != null)
 				{
-					// The count expression is added to the parent, not to the repeat node, so it
-					// becomes the repeat node's sibling.
-					_parent.AddChild(pParam);
+					// The count expression is the first child of the repeat node.
+					pNode.AddChild(pParam);
 				}
 				else
 				{
