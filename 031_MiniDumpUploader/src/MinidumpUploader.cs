@@ -142,8 +142,15 @@ namespace MiniDumpUploader {
 				// Only the raw random salt and the hash fragment are sent; the server has to
 				// rebuild the spliced string to check it.
 				StringContent hashedData = new StringContent("{ \"sa\":\"" + saltA + "\", \"sb\":\"" + hashedFragment + "\" }", Encoding.UTF8, "application/json");
-				var response = await httpClient.PostAsync(m_apiUrl, hashedData);
-				string resData = await response.Content.ReadAsStringAsync();
+				HttpResponseMessage response;
+				string resData;
+				try {
+					response = await httpClient.PostAsync(m_apiUrl, hashedData);
+					resData = await response.Content.ReadAsStringAsync();
+				} catch (Exception e) {
+					DebugHelper.Log("Minidump upload URL request failed. Exception: " + e);
+					return res;
+				}
 				try {
 					var res2 = JsonConvert.DeserializeObject<MinidumpUploaderUrlRequestResult>(resData);
 					// Parsing runs before the status check, so an error body is logged in full
