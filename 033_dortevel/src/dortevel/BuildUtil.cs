@@ -137,9 +137,14 @@ namespace dortevel;
          // real argument.
          string verbose_string = verbose ? " -v " : "";
          result.cmdline = path + verbose_string + String.Join(" ", clang_args);
-         // Arguments are joined with single spaces and not quoted, so an argument containing a
-         // space is split by the receiving process.
-         var invokeInfo = new ProcessStartInfo(path, verbose_string + String.Join(" ", clang_args));
+         // Each argument is passed on its own, so an argument containing a space stays whole.
+         var invokeInfo = new ProcessStartInfo(path);
+         if(verbose) {
+            invokeInfo.ArgumentList.Add("-v");
+         }
+         foreach(var arg in clang_args) {
+            invokeInfo.ArgumentList.Add(arg);
+         }
          invokeInfo.CreateNoWindow = false;
          invokeInfo.UseShellExecute = false;
          invokeInfo.RedirectStandardOutput = true;
