@@ -187,6 +187,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
 				m_owner.MaskSelection = mask;
 
 				TileSetEditorModule.EndTileMapUndoAction(_map);
+				handled = true;
 			}
 			
 			return handled;
