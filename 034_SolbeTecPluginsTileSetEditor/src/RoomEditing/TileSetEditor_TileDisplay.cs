@@ -217,7 +217,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing
 					var tileIndex = _selection.GetTileIndex(0, 0);
 					// The brush's top-left cell fixes its grid position. For example, index 10
 					// with 4 columns gives column 2, row 2.
-					m_brushcoord = new ipoint((int) (tileIndex % total_columns), (int) (tileIndex / total_columns));	
+					m_brushcoord = (total_columns > 0) ? new ipoint((int) (tileIndex % total_columns), (int) (tileIndex / total_columns)) : null;	
 					SelectedTileBrush = _selection;
 				}
 				else
