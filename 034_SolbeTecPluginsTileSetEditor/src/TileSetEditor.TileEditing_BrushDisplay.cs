@@ -387,10 +387,10 @@ public class TileSetEditor_TileEditing_BrushDisplay : GUIBase, IGadget, IImageLo
 			int brushWidth = m_tileset.tileWidth;
 			int brushHeight = m_tileset.tileHeight;
 		    rect renderRect = RenderRect;
-			// These are integer divisions, so the scale is a whole number, e.g. 100px over 48px
-			// gives 2, and may be 0 when the brush is larger than the area.
-			float xscale = renderRect.w / (brushWidth * tileWidth);
-			float yscale = renderRect.h / (brushHeight * tileHeight);
+			// These are float divisions, so the scale may be fractional, e.g. 100px over 48px
+			// gives about 2.08, and drops below 1 when the brush is larger than the area.
+			float xscale = renderRect.w / (float)(brushWidth * tileWidth);
+			float yscale = renderRect.h / (float)(brushHeight * tileHeight);
 			xscale = Math.Min(xscale, yscale);
 
             float renderWidth = (brushWidth * tileWidth) * xscale;
