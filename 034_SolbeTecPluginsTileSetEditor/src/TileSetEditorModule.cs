@@ -1155,7 +1155,7 @@ namespace SolbeTec.Plugins.TileSetEditor
 
             KeyValuePair<TileSetEditorModule, Window> kvp;
             GUIBase newFocus;
-            if (OpenTileSets.TryGetValue(bm.TileSetId, out kvp))
+            if (bm.TileSetId != null && OpenTileSets.TryGetValue(bm.TileSetId, out kvp))
             {
                 newFocus = kvp.Key.OpenEditorWindow(bm.TileSetWindow);
                 PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
