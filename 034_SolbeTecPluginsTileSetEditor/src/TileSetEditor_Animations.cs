@@ -1246,12 +1246,12 @@ namespace SolbeTec.Plugins.TileSetEditor
             // their view.
             if (OnFrameSelected.HasListeners)
             {
-                var animationFrames = m_tileset.tileAnimationFrames;
+                var animationFrames = m_tileset?.tileAnimationFrames;
                 GMTileAnimation selectedAnimation = null;
                 int selectedFrameIndex = -1;
                 int selectedFrameResourceID = -1;
 
-                if (SelectedAnim != null && SelectedAnim.Unassigned == false && SelectedAnimationIndex < animationFrames.Count)
+                if (animationFrames != null && SelectedAnim != null && SelectedAnim.Unassigned == false && SelectedAnimationIndex < animationFrames.Count)
                 {
                     selectedAnimation = animationFrames[SelectedAnimationIndex];
                     if (m_currentFrame >= 0 && m_currentFrame < animationFrames[SelectedAnimationIndex].frames.Count)
