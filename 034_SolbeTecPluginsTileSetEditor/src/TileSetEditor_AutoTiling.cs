@@ -1067,8 +1067,8 @@ namespace SolbeTec.Plugins.TileSetEditor
         }
         protected void UpdateEntryStyles()
         {
-            // Requires a bound tileset.
-            ResourceList<GMAutoTileSet> autotilesets = m_tileset.autoTileSets;
+            // Does nothing without a bound tileset.
+            ResourceList<GMAutoTileSet> autotilesets = m_tileset?.autoTileSets;
             if (autotilesets != null)
             {
                 int autotilesetsCount = autotilesets.Count;
