@@ -74,6 +74,13 @@ namespace SolbeTec.Plugins.TileSetEditor
 			}
 		}
 
+		public override void Destroy()
+		{
+			SelectedAnimation = null;
+			SelectedAutoTileSet = null;
+			base.Destroy();
+		}
+
 		/// <summary>
 		/// Frame edits re-select the first frame without the extra behaviour used by a fresh
 		/// selection (false, false).
