@@ -211,9 +211,8 @@ namespace SolbeTec.Plugins.TileSetEditor
 
                     double frame_time = 1.0f / speed;
 
-                    // An animation with no frames makes count 0, and the modulo then throws
-                    // DivideByZeroException.
-                    newframe = (int)(Animations.PlayAnimation_ElapsedTime.TotalSeconds / frame_time) % count;
+                    // An animation with no frames makes count 0, so it stays on frame 0.
+                    if(count > 0) newframe = (int)(Animations.PlayAnimation_ElapsedTime.TotalSeconds / frame_time) % count;
 
                     // Only request a render on an actual frame change, to avoid redrawing every
                     // tick.
