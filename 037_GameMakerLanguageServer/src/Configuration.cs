@@ -49,7 +49,7 @@ namespace GameMakerLanguageServer
             var jToken = param?.InitializationOptions as JObject;
             if (jToken == null)
             {
-                return new ClientConfiguration();
+                return new ClientConfiguration { Feather = new FeatherSettings() };
             }
             var config = FromWire(jToken);
             // Set after deserialization because the setter is private and the request is not part
