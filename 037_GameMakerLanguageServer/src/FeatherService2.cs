@@ -57,7 +57,7 @@ public sealed class FeatherService2 : IFeatherRuntime
 	public void Initialize(ILanguageServer server, InitializeParams initializeParams)
 	{
 		languageServer = server ?? throw new ArgumentNullException(nameof(server));
-		clientConfig = ClientConfiguration.FromWire(initializeParams.InitializationOptions);
+		clientConfig = ClientConfiguration.FromWire(initializeParams);
 		FeatherRuntime.Initialize(this);
 			
 		resources = new ResourceManager();
