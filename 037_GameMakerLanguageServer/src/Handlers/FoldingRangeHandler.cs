@@ -120,7 +120,7 @@ namespace GameMakerLanguageServer.Handlers
                         // ignored.
                         if (
                             span.IndexOf("#endregion") != -1 ||
-                            span.IndexOf("*/") != -1
+                            (multilineStart == -1 && span.IndexOf("*/") != -1)
                         )
                         {
                             var range = queue.Pop();
