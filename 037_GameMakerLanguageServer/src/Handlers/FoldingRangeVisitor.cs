@@ -41,7 +41,7 @@ namespace GameMakerLanguageServer.Handlers
             )
             {
                 // Without a header the fold starts at the left brace. A nested block inside the
-                // body still sees the same header, since the base visit leaves it set.
+                // body folds from its own brace, since the header is cleared for the base visit.
                 int parent = containingConditional?.Line ?? expression.LeftBraceToken.Line;
                 ranges.Add(new FoldingRange
                 {
@@ -51,7 +51,11 @@ namespace GameMakerLanguageServer.Handlers
                 });
             }
 
-            return base.Visit(expression);
+            Token? headerRef = containingConditional;
+            containingConditional = null;
+            int result = base.Visit(expression);
+            containingConditional = headerRef;
+            return result;
         }
 
         public override int Visit(FunctionExpression expression)
