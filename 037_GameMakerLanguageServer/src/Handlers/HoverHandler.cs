@@ -246,7 +246,7 @@ public sealed class HoverHandler : HoverHandlerBase
     {
         Contents = new MarkedStringsOrMarkupContent(new MarkupContent()
         {
-            Kind = MarkupKind.PlainText,
+            Kind = MarkupKind.Markdown,
             Value = contents
         })
     });
