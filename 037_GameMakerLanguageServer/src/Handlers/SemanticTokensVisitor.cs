@@ -1370,10 +1370,9 @@ internal sealed class SemanticTokensVisitor : IExpressionVisitor<GmlType>
         Token start = expr.StartToken;
         Token end = expr.EndToken;
         // Client ranges are zero-based while tokens are one-based, hence the "- 1". A statement is
-        // visited only when it lies wholly inside the requested lines, so one that straddles
-        // either edge is skipped along with all of its children.
-        return range.Start.Line <= start.Line - 1 &&
-           range.End.Line >= end.Line - 1;
+        // visited when any of its lines overlaps the requested lines.
+        return range.Start.Line <= end.Line - 1 &&
+           range.End.Line >= start.Line - 1;
     }
 
     private void Push(Token token, SemanticTokenType? tokenType, params SemanticTokenModifier[] tokenModifiers)
