@@ -57,13 +57,13 @@ namespace GameMakerLanguageServer
                 try
                 {
                     // NOTE: encoding required for some localized messages (special characters for '²')
-                    return File.ReadAllText(uri.AbsolutePath, Encoding.UTF8);
+                    return File.ReadAllText(uri.LocalPath, Encoding.UTF8);
                 }
                 catch (IOException)
                 {
                 }
                 // A file that is gone will not come back, so the retries stop early.
-                if (!File.Exists(uri.AbsolutePath))
+                if (!File.Exists(uri.LocalPath))
                     return null;
 
                 // Waits 1, 2, 4, up to 64 ms, which is seven tries in all.
