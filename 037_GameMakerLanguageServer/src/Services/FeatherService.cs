@@ -136,12 +136,13 @@ public sealed class FeatherService : IFeatherRuntime {
                 // an AutoResetEvent collapses several signals into one wake-up, so each pass
                 // drains the whole queue.
                 bgSemaphore.WaitOne();
-                if (reparseProject != null) {
+                var reparse = reparseProject;
+                reparseProject = null;
+                if (reparse != null) {
                     // A full reparse makes every queued single context redundant, so the queue is
                     // emptied afterwards rather than parsed twice.
-                    Project    .Parse(reparseProject.Value);
+                    Project    .Parse(reparse.Value);
                     parseQueue .Clear();
-                    reparseProject = null;
                 }
                 while (parseQueue.TryDequeue(out var ctx)) {
                     HandleParseQueue_ParseContext(ctx);
@@ -226,14 +227,15 @@ public sealed class FeatherService : IFeatherRuntime {
     }
 
     private async Task DelayUntilBgThreadTerminated() {
-        if (bgThread != null && bgThread.IsAlive) {
+        var thread = bgThread;
+        if (thread != null && thread.IsAlive) {
             reparseProject = null;
-            parseQueue.Clear();
+            parseQueue?.Clear();
             // Wakes the worker so it can notice the null Project and exit; the queue is cleared
             // first so it does not parse leftover work.
-            bgSemaphore.Set();
+            bgSemaphore?.Set();
             // Polls every millisecond, because the thread exposes no awaitable completion.
-            while (bgThread != null && bgThread.IsAlive) {
+            while (thread.IsAlive) {
                 await Task.Delay(1);
             }
         }
