@@ -75,7 +75,10 @@ namespace gmpm.PackageClients
                 UnpackInstalledPackages(tempInstallFolder);
             }
 
-            Directory.Delete(tempInstallFolder, true);
+            if (Directory.Exists(tempInstallFolder))
+            {
+                Directory.Delete(tempInstallFolder, true);
+            }
             return retCode;
         }
 
