@@ -247,9 +247,12 @@ namespace gmpm.PackageClients
 
             foreach (string version in versions.Keys)
             {
-                // Every key under "versions" must parse as a System.Version. A key like
-                // "1.0.0-beta" makes the constructor throw.
-                resultVersions.Add(new Version(version.ToString()));
+                // Only keys under "versions" that parse as a System.Version are listed. A key like
+                // "1.0.0-beta" is skipped.
+                if (Version.TryParse(version.ToString(), out Version parsedVersion))
+                {
+                    resultVersions.Add(parsedVersion);
+                }
             }
 
             return resultVersions;
@@ -452,10 +455,12 @@ namespace gmpm.PackageClients
         private int ReformatModules(string inputDir)
         {
             int status = 0;
+            string modulesDir = Path.Combine(inputDir, "node_modules");
+            if (!Directory.Exists(modulesDir)) { return status; }
 
             // Earlier installs of every module go first, with the packages they depended on, so a
             // dependency moved in below is not removed again by its dependant's clean-up.
-            foreach (var scopedFolder in Directory.GetDirectories(Path.Combine(inputDir, "node_modules"), "@gm*"))
+            foreach (var scopedFolder in Directory.GetDirectories(modulesDir, "@gm*"))
             {
                 foreach (var moduleFolder in Directory.GetDirectories(scopedFolder))
                 {
@@ -466,7 +471,7 @@ namespace gmpm.PackageClients
             // walk through all modules, and fetch a valid package file, but in a different 
             // location.
             foreach (var scopedFolder in Directory.GetDirectories(
-                Path.Combine(inputDir, "node_modules"), "@gm*"))
+                modulesDir, "@gm*"))
             {
                 if (Directory.Exists(scopedFolder))
                 {
@@ -502,9 +507,9 @@ namespace gmpm.PackageClients
                         ParseScopedName(name, out moduleScope, out moduleName);
 
                         // Files from any earlier install of the same module are removed first,
-                        // including the packages it depended on. The new files then replace them
-                        // instead of mixing with the old ones.
-                        DeleteAllPackageFiles(Program.InstallPath, moduleScope, moduleName, true);
+                        // leaving the packages it depended on in place. The new files then replace
+                        // them instead of mixing with the old ones.
+                        DeleteAllPackageFiles(Program.InstallPath, moduleScope, moduleName, false);
 
                         Directory.CreateDirectory(destination);
 
@@ -616,8 +621,15 @@ namespace gmpm.PackageClients
                             var keys = dependency.Key;
                             // Each dependency name was split on '/', so keys[0] is the scope and
                             // keys[1] the name. An unscoped dependency yields a one-element array
-                            // here.
-                            DeleteAllPackageFiles(installPath, keys[0], keys[1], true);
+                            // here and is looked up with an empty scope.
+                            if (keys.Length > 1)
+                            {
+                                DeleteAllPackageFiles(installPath, keys[0], keys[1], true);
+                            }
+                            else
+                            {
+                                DeleteAllPackageFiles(installPath, "", keys[0], true);
+                            }
                         }
                     }
                 }
