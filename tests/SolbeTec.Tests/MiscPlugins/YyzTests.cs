@@ -24,7 +24,7 @@ namespace SolbeTec.Tests.MiscPlugins
 		[Fact]
 		public void AProjectExportedToYyzIsImportedBackWithTheSameResources() => ExportAndImport(false);
 
-		// An import into a folder that already holds a project asks first; after Yes it goes on as above.
+		// An import into a folder that already holds a project (the import replaces it) asks first; after Yes it goes on as above.
 		[Fact]
 		public void AnImportIntoAFolderWithAProjectGoesOnAfterYes() => ExportAndImport(true);
 
@@ -112,8 +112,8 @@ namespace SolbeTec.Tests.MiscPlugins
 			{
 				if (_besideAProject)
 				{
-					Directory.CreateDirectory(Path.Combine(misc.Dir, "imported"));
-					File.WriteAllText(Path.Combine(misc.Dir, "imported", "Other.yyp"), "{}");
+					Directory.CreateDirectory(Path.Combine(misc.Dir, "imported", "Back"));
+					File.WriteAllText(Path.Combine(misc.Dir, "imported", "Back", "Other.yyp"), "{}");
 				}
 				ProjectJobsTests.WithPickedFile(Path.Combine(misc.Dir, "imported", "Back"), () => Command.execute("import_specific_project_dialog", yyz));
 				if (_besideAProject)
