@@ -690,8 +690,7 @@ namespace SolbeTec.FileAPI
 			request.done(_oncomplete, _onerror);
 
 			bool bWriteBak = _fileMode != eFileMode.Append;
-			// Note that the mode given is applied to the temp file, not the target. For example,
-			// CreateNew fails only if a stale ".new" file is left over.
+			// The temp file is always created afresh; the mode given applies only to Append.
 			string bakPath = bWriteBak ? _path + ".new" : _path; // if appending, don't bother with the temp file, just write to the file & don't move it afterward
 
 			// ex and lasterr are captured per request because they are declared outside the
@@ -708,7 +707,7 @@ namespace SolbeTec.FileAPI
 
 				try
 				{
-					using (FileStream fs = File.Open(bakPath, TranslateFileMode( _fileMode), FileAccess.Write, FileShare.None))
+					using (FileStream fs = File.Open(bakPath, bWriteBak ? System.IO.FileMode.Create : TranslateFileMode( _fileMode), FileAccess.Write, FileShare.None))
 					{
 						Stopwatch sw = new Stopwatch();
 						sw.Start();
