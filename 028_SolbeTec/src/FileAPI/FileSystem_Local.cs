@@ -726,12 +726,13 @@ namespace SolbeTec.FileAPI
     /// <summary>
     /// A bool _userData selects pretty printing, and anything else defaults to pretty.
     /// Serialisation errors are caught here, on the caller's thread. In that case the returned
-    /// request is never queued and carries its error in OnResult only.
+    /// request is queued with nothing to do, and its Error callback fires through OnResult.
     /// </summary>
     public IFileRequest WriteJSON( string _path, Dictionary<string, object> _data, FileOpCompleteCallback _oncomplete, FileOpErrorCallback _onerror,
                                    eFileMode _fileMode, int _priority, FileOpUpdateCallback _onupdate, object _userData )
     {
       var dummyRequest = new FileRequest( _priority );
+      dummyRequest.done( _oncomplete, _onerror );
       try
       {
         bool pretty = _userData is bool ? (bool)_userData : true;
@@ -756,6 +757,8 @@ namespace SolbeTec.FileAPI
           dummyRequest.Error( dummyRequest.Result, e.Message, _userData );
         });
       }
+      dummyRequest.FileOperation = () => Task.CompletedTask;
+      this.FileQueue.QueueRequest(dummyRequest);
       return dummyRequest;
     }
 
