@@ -190,6 +190,7 @@ namespace SolbeTec.Plugins.CorePlugins
 
 		private BreakpointStore m_breakpoints = null;
 		private bool m_bUpdateRequired=false;
+		private HashSet<object> m_deletedResources = new HashSet<object>();
 
 		private static OutputWindowSettings Settings = new OutputWindowSettings();
 
@@ -1273,6 +1274,7 @@ namespace SolbeTec.Plugins.CorePlugins
 		/// </summary>
 		private void OnBreakpointResourceDeleted( object _sender )
 		{
+			m_deletedResources.Add( _sender );
 			m_bUpdateRequired = true;
         }
 
@@ -1287,11 +1289,11 @@ namespace SolbeTec.Plugins.CorePlugins
 					{
 						if ( bp.SubResource == null)
 						{
-							remove = true;
+							remove = !m_deletedResources.Contains( bp.Resource );
 						}
 						else
 						{
-							remove = bp.SubResource != null;
+							remove = !m_deletedResources.Contains( bp.Resource ) && !m_deletedResources.Contains( bp.SubResource );
 						}
 					}
 
@@ -1301,6 +1303,7 @@ namespace SolbeTec.Plugins.CorePlugins
 			};
 
 			removeNullDocuments( m_breakpoints, m_breakpoints.GetAll( true ) );
+			m_deletedResources.Clear();
         }
 
 		private string GetBreakpointName( BreakpointDef _bp )
