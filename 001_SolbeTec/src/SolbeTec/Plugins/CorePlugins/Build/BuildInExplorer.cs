@@ -58,7 +58,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
             Process.Start(new ProcessStartInfo
                           {
                               FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"explorer.exe"),
-                              Arguments = string.Format("/select,{0}", buildPath),
+                              Arguments = string.Format("/select,\"{0}\"", buildPath),
                               UseShellExecute = true
                           });
         }
