@@ -154,6 +154,11 @@ namespace SolbeTec.Plugins.CorePlugins.Build
                     {
                         return false;
                     }
+                    if (!postTask.IsCompleted)
+                    {
+                        client.CancelPendingRequests();
+                        return false;
+                    }
                     
                     // Blocks until the post finishes; a faulted task throws here and is caught
                     // below.
