@@ -120,5 +120,22 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Equal(new[] { "scr_player_move (line 1)" }, labels.Distinct().Where(_l => !_l.Destroyed && _l.LayoutID?.ToString() == "bp_label").Select(_l => ((Label)_l).Caption));
 			});
 		}
+
+		// a breakpoint on a script the user deletes (as the asset tree's Delete deletes it) leaves the list at the next frame
+		[Fact]
+		public void ABreakpointOnADeletedScriptLeavesTheList()
+		{
+			WithBreakpoints((ide, editor, manager, click) =>
+			{
+				click(editor.Open("scr_player_move"), 1);
+				Assert.Equal("scr_player_move (line 2)", Window(manager).FindGadget<Label>("bp_label").Caption);
+				editor.Project.Project.FindResourceByName("scr_player_move").Delete();
+				ide.Desk.Manager.PreProcess(TimeSpan.Zero);
+				ide.Layout();
+				var labels = new System.Collections.Generic.List<GUIBase>();
+				Window(manager).FindGadgets(typeof(Label), labels);
+				Assert.DoesNotContain(labels.Distinct(), _l => !_l.Destroyed && _l.LayoutID?.ToString() == "bp_label");
+			});
+		}
 	}
 }
