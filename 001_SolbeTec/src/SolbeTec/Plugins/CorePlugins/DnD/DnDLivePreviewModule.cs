@@ -63,9 +63,10 @@ namespace SolbeTec.Plugins.CorePlugins.DnD {
 			DnDLivePreviewModule running = ActiveModules.FirstOrDefault(_m => _m.Resource == Resource);
 			if (running != null) {
 				// Already running, so just update
-				running.UpdateLivePreview(Resource, running.OriginalDocumentRef, nodes);
+				running.UpdateLivePreview(Resource, OriginalDocumentRef, nodes);
 
 				if (running.m_previewTab != null) {
+					running.m_previewTab.SetTabTitle("GMLVisualEditor_LivePreviewTitle", running.Document);
 					// Focus the window
 					_ide.WindowManager.SetFocus(running.m_previewTab, true, false, false);
 					_ide.WindowManager.PanToGadget(running.m_previewTab);
