@@ -67,6 +67,11 @@ namespace SolbeTec.Plugins.CorePlugins.Debugger.Gadgets
 
 		void RenderStateUpdated(List<RenderStateModel> _renderStates)
 		{
+			if (m_dataGrid == null)
+			{
+				return;
+			}
+
 			if (_renderStates == null)
 			{
 				m_dataGrid.RootObjects = null;
