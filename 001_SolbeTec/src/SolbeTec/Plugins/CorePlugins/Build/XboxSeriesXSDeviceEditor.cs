@@ -402,6 +402,7 @@ namespace SolbeTec.Plugins.CorePlugins.Build
 
             process.StandardInput.WriteLine("y");
             process.StandardInput.Flush();
+            process.StandardInput.Close();
 
             using (StreamReader Console = process.StandardOutput)
             {
