@@ -142,5 +142,69 @@ namespace SolbeTec.Tests.MiscPlugins
 			}, _beforeLoad: () => typeof(SolbeTec.User.User).GetProperty("License", BindingFlags.NonPublic | BindingFlags.Instance)
 				.SetValue(SolbeTec.IDE.UserManager.LoggedInUser, new Licensing.UserLicense(new Dictionary<string, string> { ["components"] = "debug.internal" }, true)));
 		}
+
+		// An extension whose file defines its second function but not its first (a constant): after a second attach
+		// (the session restarted, the views reset) the resource view still lists the second function under it.
+		[Fact]
+		public void AfterASecondAttachTheResourceViewStillListsAnExtensionsFunctionAfterAConstant()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				for (int i = 0; i < 5; i++) misc.Frame();
+				DebuggerManager.Initialise();
+				ProjectJobsTests.LoadSkinStyles();
+				string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "Debugger.xml");
+				LayoutManager.RegisterLayoutFile(layouts);
+				string yydebug = Path.Combine(misc.Dir, "game.yydebug");
+				File.WriteAllText(yydebug, "");
+				var ext = new SolbeTec.Resources.GMExtension { name = "ext_tools" };
+				var file = new SolbeTec.Resources.GMExtensionFile { filename = "tools.gml", kind = 2 };
+				foreach (string name in new[] { "tools_max", "tools_run" })
+					file.functions.Add(new SolbeTec.Resources.GMExtensionFunction { name = name, externalName = name, kind = 2, parent = file });
+				ext.files.Add(file);
+				file.parent = ext;
+				SolbeTec.Resources.GMProjectExtensions.AddResourceToProject(misc.Project.Project, ext, misc.Project.Project);
+				string code = SolbeTec.Resources.ResourcesHelper.GetResourceCodePath(ext, file.functions[0]);
+				Directory.CreateDirectory(Path.GetDirectoryName(code));
+				File.WriteAllText(code, "#define tools_run\nreturn 1;\n");
+				void Attach()
+				{
+					Command.execute("debugger_attach_to_program");
+					misc.Click(misc.Find<FileInputGadget>("tb_yydebugfile").TextBox);
+					SdlKeys.Type(yydebug);
+					misc.Click(misc.Find<TextBox>("tb_hostname"));
+					SdlKeys.Type("127.0.0.1");
+					var connect = new List<GUIBase>();
+					misc.Details.WindowList.Single(_w => _w.FindGadget<TextBox>("tb_hostname") != null).FindGadgets(ref connect, _g => _g is Label l && l.Caption == "Connect");
+					misc.Click(connect.Single());
+				}
+				// the view's nodes opened, as the user opens them, and the captions shown
+				bool Listed(string _caption)
+				{
+					var view = (LazyTreeView)Views(misc).First(_v => _v.GetType().Name == "Debugger_ResourceView");
+					foreach (var node in view.RootDataNode.Nodes ?? new List<TreeDataNode>())
+						node.GuiNode?.Expand();
+					var labels = new List<GUIBase>();
+					view.FindGadgets(ref labels, _g => _g is Label l && l.Caption == _caption);
+					return labels.Any();
+				}
+				try
+				{
+					Attach();
+					misc.Pump(() => DebuggerManager.IsDebuggerOpen && Listed("tools_run"));
+					Attach();
+					for (int i = 0; i < 20; i++) misc.Frame();
+					Assert.True(Listed("tools_run"));
+				}
+				finally
+				{
+					DebuggerManager.StopSession();
+					Command.execute("close_debugger");
+					misc.Frame();
+					LayoutManager.UnregisterLayoutFile(layouts);
+				}
+			}, _beforeLoad: () => typeof(SolbeTec.User.User).GetProperty("License", BindingFlags.NonPublic | BindingFlags.Instance)
+				.SetValue(SolbeTec.IDE.UserManager.LoggedInUser, new Licensing.UserLicense(new Dictionary<string, string> { ["components"] = "debug.internal" }, true)));
+		}
 	}
 }
