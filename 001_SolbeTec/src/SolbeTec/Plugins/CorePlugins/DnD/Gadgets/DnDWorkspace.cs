@@ -624,7 +624,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 				}
 
 				lastInserted = new DnDNodeWindow(newNode, m_module);
-				chain.AddNode(lastInserted, chainDestinationIndex, qualifier == eDropZone.Above);
+				chain.AddNode(lastInserted, chainDestinationIndex++, qualifier == eDropZone.Above);
 			}
 
 			if (lastInserted != null)
@@ -1115,8 +1115,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 		/// <param name="_layoutNode"></param>
 		public void LoadLayout(XmlNode _layoutNode)
 		{
-			// Saved entries are matched by hash. The first Node or Comment hash with no match ends
-			// the whole load early.
+			// Saved entries are matched by hash. A Node or Comment hash with no match is skipped.
 			foreach (XmlElement childNode in _layoutNode.ChildNodes)
 			{
 				switch (childNode.Name)
@@ -1132,7 +1131,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 						var hash = childNode.GetAttribute("hash");
 
 						var actionWindow = AllNodes.FirstOrDefault(_w => hash == _w.Node.UniqueHash);
-						if (actionWindow == null) return;
+						if (actionWindow == null) continue;
 
 						actionWindow.RestoreLayout(childNode);
 						break;
@@ -1140,7 +1139,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
 						var commentHash = childNode.GetAttribute("hash");
 
 						var comment = AllComments.FirstOrDefault(c => c.Hash == commentHash);
-						if (comment == null) return;
+						if (comment == null) continue;
 
 						comment.RestoreLayout(childNode);
 						break;
