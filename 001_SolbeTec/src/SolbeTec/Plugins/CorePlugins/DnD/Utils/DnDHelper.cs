@@ -39,6 +39,9 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Utils
       // Can't drop a node inside it's own chain. i.e. a node chain can't be one of its own parents.
       if (_moving != null && _dropTarget != null)
       {
+        if (_dropZone == eDropZone.Inside && _dropTarget == _moving)
+          return false;
+
         DnDNodeChain targetChain = _dropTarget.ParentChain;
 
         while (targetChain != null)
