@@ -81,6 +81,24 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// A layout saved beside the script whose first entry names an action since removed still restores the actions after it.
+		[Fact]
+		public void ASavedLayoutNamingARemovedActionStillRestoresTheActionsAfterIt()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string data = DataDir();
+				DnDManager.LoadLibraries(Path.Combine(data, "Libs"));
+				File.WriteAllText(Path.Combine(misc.Project.Dir, "scripts", "scr_player_move", "scr_player_move.gml.dnd"),
+					"<Layouts><Layout layout_name=\"DnDWorkspace\"><Node hash=\"99AA88BB\" collapsed=\"True\" /><Node hash=\"4E5F6A7B\" collapsed=\"True\" /></Layout></Layouts>");
+				InEditor(misc, File.ReadAllText(Path.Combine(data, "actions.gml")), 3, (module, document) =>
+				{
+					Assert.Equal("4E5F6A7B", module.Workspace.AllNodes[1].Node.UniqueHash);
+					Assert.True(module.Workspace.AllNodes[1].IsCollapsed);
+				});
+			});
+		}
+
 		// A plain script opens as the shipped library's code action, its field showing the script.
 		[Fact]
 		public void APlainScriptOpensAsTheShippedLibrarysCodeActionShowingTheScript()
