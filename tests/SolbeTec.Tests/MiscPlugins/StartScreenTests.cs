@@ -137,6 +137,50 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// with the preferred help port taken by another program, the help command serves the manual on the next free
+		// port and sends the browser (xdg-open, here a stand-in on PATH that records its argument) to that port
+		[Fact]
+		public void WithTheHelpPortTakenTheHelpCommandSendsTheBrowserToThePortItServesOn()
+		{
+			IdeLoaded(() =>
+			{
+				var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+				taken.Start();
+				PreferencesManager.Set("machine.General Settings.Help.WebServerPort", ((System.Net.IPEndPoint)taken.LocalEndpoint).Port);
+				object help = PluginManager.ResourceEditorManager.ActiveModules.Keys.Single(module => module.GetType().Name == "HelpModule");
+				string manual = (string)help.GetType().GetMethod("GetManualZipFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help, new object[] { null });
+				Directory.CreateDirectory(Path.GetDirectoryName(manual));
+				using (ZipArchive zip = ZipFile.Open(manual, ZipArchiveMode.Create))
+					foreach ((string name, string text) in new[] { ("index.htm", "<html>manual</html>"), ("helpdocs_keywords.json", "{}"), ("helpdocs_tags.json", "{}") })
+						using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+							writer.Write(text);
+				string bin = Directory.CreateTempSubdirectory("browser").FullName, opened = Path.Combine(bin, "url");
+				File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}'\n");
+				File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+				string path = Environment.GetEnvironmentVariable("PATH");
+				Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+				FieldInfo server = help.GetType().GetField("m_webServer", BindingFlags.NonPublic | BindingFlags.Static);
+				try
+				{
+					Command.execute("show_ide_help", "");
+
+					for (int i = 0; i < 100 && !File.Exists(opened); i++)
+						System.Threading.Thread.Sleep(50);
+					string url = File.ReadAllText(opened);
+					using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+					Assert.Equal("<html>manual</html>", http.GetStringAsync(new Uri(url).GetLeftPart(UriPartial.Path)).Result);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("PATH", path);
+					taken.Stop();
+					((SolbeTec.Core.Utils.yyWebServer)server.GetValue(null))?.DoShutdown();
+					server.SetValue(null, null);
+					Directory.Delete(bin, true);
+				}
+			});
+		}
+
 		// a project opened as the start screen opens one names the project macros: its icon cache goes to the folder named after it
 		[Fact]
 		public void AnOpenedProjectsCacheFolderIsNamedAfterIt()
