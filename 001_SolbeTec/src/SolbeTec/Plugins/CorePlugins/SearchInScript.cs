@@ -465,8 +465,8 @@ namespace SolbeTec.Plugins.CorePlugins
 							m_ide.WindowManager.SetFocus(m_searchTextbox, true, false, false);
 						};
 					m_searchTextbox.SelectAll();
+					OpenSearchInScripts.Add(textPanel, m_window);
 				}
-				OpenSearchInScripts.Add(textPanel, m_window);
 			}
 		}
 
