@@ -707,6 +707,7 @@ namespace SolbeTec.Plugins.CorePlugins
                 m_HasOpened = false;
                 SearchReplaceUtil.SearchParams p = new SearchReplaceUtil.SearchParams(m_LastSearchString, m_CaseSensitive.Checked, m_WholeWord.Checked, m_IgnoreComments.Checked);
                 SearchReplaceUtil.Search(m_SearchCategories, p, (List<SearchResult> _results) => {
+                    if (_results.Count == 0) return;
                     m_SearchList.Add(_results);
                     if (!m_HasOpened)
                     {
