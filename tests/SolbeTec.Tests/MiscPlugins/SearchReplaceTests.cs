@@ -52,5 +52,40 @@ namespace SolbeTec.Tests.MiscPlugins
 				((Window)window).Close(eWindowCloseReason.Cancel);
 			}
 		}
+
+		// Find Next pressed past the last match (the wrap prompt left unanswered), then Replace Selected:
+		// nothing is replaced and nothing throws.
+		[Fact]
+		public void ReplaceSelectedPastTheLastMatchWithTheWrapPromptOpenReplacesNothing()
+		{
+			using var ide = new IdeBundles();
+			using var project = new IdeProject(_otherScript: "player_jump(4);\n");
+			var dialog = new SearchReplaceDialog();
+			dialog.Initialise(new ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, dialog), null));
+			var window = ide.Details.WindowList.Concat(ide.Details.OnTopWindowList).Single(_w => _w.FindGadget<ComboBox>("SearchTextbox") != null);
+			ConfirmDialog prompt = null;
+			try
+			{
+				((TextBox)window.FindGadget<ComboBox>("SearchTextbox").DisplayGadget).Text = "player_jump";
+				((TextBox)window.FindGadget<ComboBox>("ReplaceTextbox").DisplayGadget).Text = "hero_jump";
+				window.FindGadget<Button>("FindNextButton").OnButtonClick.Throw();
+				MarketplaceTests.Pump(ide, () => SearchReplace.Ready());
+				for (int i = 0; i < 10 && prompt == null; i++)
+				{
+					window.FindGadget<Button>("FindNextButton").OnButtonClick.Throw();
+					ide.Layout();
+					prompt = ide.Details.OnTopWindowList.Concat(ide.Details.WindowList).OfType<ConfirmDialog>().FirstOrDefault(_d => !_d.Closing);
+				}
+				Assert.NotNull(prompt);
+
+				window.FindGadget<Button>("ReplaceSelectedButton").OnButtonClick.Throw();
+				Assert.Equal("player_jump(4);\n", File.ReadAllText(Path.Combine(project.Dir, "scripts", "scr_other", "scr_other.gml")));
+			}
+			finally
+			{
+				prompt?.Button_No.OnButtonClick.Throw();
+				((Window)window).Close(eWindowCloseReason.Cancel);
+			}
+		}
 	}
 }
