@@ -312,6 +312,14 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// New on the start screen when the user's template projects folder is not there: the new-project panel still
+		// opens on the blank template
+		[Fact]
+		public void NewOpensItsPanelWhenTheTemplateProjectsFolderIsMissing()
+		{
+			NewBlankProject((root, projects) => Assert.NotNull(root.FindGadget<Button>("go_button")), "${my_projects_directory}/NoTemplates");
+		}
+
 		/// <summary>A click on _box, its text selected (Ctrl+A) and _text typed over it, through the window manager.</summary>
 		private static void Type(GUIBase _box, string _text)
 		{
@@ -325,14 +333,14 @@ namespace SolbeTec.Tests.MiscPlugins
 		/// New on the start screen, then the game type and its blank template clicked through the window manager; _test
 		/// is handed the new-project panel and the user's projects folder. The project opened and the recent projects go after.
 		/// </summary>
-		private static void NewBlankProject(Action<GUIBase, string> _test)
+		private static void NewBlankProject(Action<GUIBase, string> _test, string _templates = "${my_projects_directory}/Templates")
 		{
 			IdeLoaded(() =>
 			{
 				// the folders the IDE's macros name: the user's projects (with its templates folder), the
 				// program's (where the blank templates ship), temporary files, caches and the user's local files
 				string dir = MacroExpansion.Expand("${system_directory}"), projects = Path.Combine(dir, "Projects"), exe = MacroExpansion.Expand("${exe_path}");
-				var macros = new[] { ("my_projects_directory", projects), ("my_template_projects_directory", "${my_projects_directory}/Templates"), ("exe_path", PluginManagerLoadTests.IdeOutput),
+				var macros = new[] { ("my_projects_directory", projects), ("my_template_projects_directory", _templates), ("exe_path", PluginManagerLoadTests.IdeOutput),
 					("temp_directory", dir + "/Temp"), ("ide_cache_directory", dir + "/Cache"), ("local_directory", dir + "/Local") };
 				foreach ((string name, string value) in macros)
 					MacroExpansion.Add(name, value);
