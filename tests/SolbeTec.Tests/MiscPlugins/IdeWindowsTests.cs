@@ -173,6 +173,45 @@ namespace SolbeTec.Tests.MiscPlugins
 			}
 		}
 
+		// Search in script open in two scripts: F3 typed in the second script's bar goes to its next match (the
+		// shortcuts were only the first bar's).
+		[Fact]
+		public void SearchInScriptOpenInTwoScriptsFindsNextWithF3InTheSecond()
+		{
+			using var ide = new IdeBundles();
+			using var editor = new CodeEditor1(ide.Desk, null, "zed = 1;\nzed = 2;\n");
+			if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+				SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+			var searches = new[] { new SearchInScript(), new SearchInScript() };
+			var panels = new TextEditorPanel[2];
+			SolbeTec.GUI.Gadgets.Documents.TextDocumentTabItem tab = null;
+			try
+			{
+				for (int i = 0; i < 2; i++)
+				{
+					tab = editor.Open(i == 0 ? "scr_player_move" : "scr_other");
+					panels[i] = (TextEditorPanel)tab.TabPanel;
+					ide.Layout();
+					ide.Desk.Manager.SetFocus(panels[i]);
+					searches[i].Initialise(new ModulePackage(new WindowInterface(ide.Desk.Manager, searches[i]), null));
+				}
+				var box = (TextBox)panels[1].FindGadget<ComboBox>("search").DisplayGadget;
+				box.Text = "zed";
+				Assert.Equal(0, tab.GetDocument().CursorPos.Line);
+				ide.Layout();
+				ide.Desk.Manager.SetFocus(box);
+				SdlKeys.Press(global::Core.CoreOS.Input.Key.F3, global::Core.CoreOS.Input.Scancode.F3);
+				Assert.Equal(("zed", 1), (tab.GetDocument().GetSelectedText(), tab.GetDocument().CursorPos.Line));
+			}
+			finally
+			{
+				foreach (var panel in panels)
+					panel?.FindGadget<CloseButton>("close")?.OnButtonClick.Throw();
+				foreach (var search in searches)
+					search.Dispose();
+			}
+		}
+
 		// The workspace overview (its hotkey holds Alt) over two open scripts: it stays open while Alt is held, the scripts' tabs
 		// carry their names, and Alt let go brings the row chosen (the tab active before) into view.
 		[Fact]
