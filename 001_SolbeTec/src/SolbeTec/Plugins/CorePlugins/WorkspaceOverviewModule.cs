@@ -176,6 +176,10 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
                 continue;
             }
             var item = CreateListItem(_listbox, workspace, true, "icon_workspace", workspace.Label);
+            if (item == null)
+            {
+                return;
+            }
             var workspace1 = workspace;
             // Focusing a workspace entry, by mouse or by flow, rebuilds the right-hand list for
             // that workspace and records it for GoToSelectedItem.
@@ -247,6 +251,10 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
             foreach (var window in activeWindows.Reverse())
             {
                 var item = CreateListItem(_listbox, window, false, "icon_window", window.Title);
+                if (item == null)
+                {
+                    return;
+                }
                 item.OnFocus += _focus =>
                 {
                     if (!_focus)
@@ -279,6 +287,10 @@ internal class WorkspaceOverviewModule : IModule, IDisposable
                         continue;
                     }
                     var item = CreateListItem(_listbox, tab, false, "icon_tab", tab.Label);
+                    if (item == null)
+                    {
+                        return;
+                    }
                     item.OnFocus += _focus =>
                     {
                         if (!_focus)
