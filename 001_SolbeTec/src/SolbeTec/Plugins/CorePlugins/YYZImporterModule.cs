@@ -110,10 +110,9 @@ namespace SolbeTec.Plugins.CorePlugins
         private void VerifyImportLocation()
         {
             var containingDir = RalvoVel.GetDirectoryName(m_destination);
-            // This goes up one more level, from the project's folder to its parent, e.g.
-            // ".../Projects/MyGame/MyGame.yyp" gives ".../Projects". The folder name must contain
-            // a separator, because LastIndexOf returning -1 makes Substring throw.
-            containingDir = FileSystem.PlatformSafePath(containingDir.Substring(0, containingDir.LastIndexOf(RalvoVel.DirectorySeparatorChar)));
+            // The project's own folder, e.g. ".../Projects/MyGame/MyGame.yyp" gives
+            // ".../Projects/MyGame", which the import replaces.
+            containingDir = FileSystem.PlatformSafePath(containingDir);
             FileSystem.GetFiles(
                 containingDir,
                 (result, data) =>
@@ -123,7 +122,7 @@ namespace SolbeTec.Plugins.CorePlugins
                     {
                         foreach (string file in files)
                         {
-                            // Any .yyp file in the parent folder triggers the Yes/No warning.
+                            // Any .yyp file in the project's folder triggers the Yes/No warning.
                             // Input is unblocked so the user can answer.
                             if (RalvoVel.GetExtension(file) == ".yyp")
                             {
