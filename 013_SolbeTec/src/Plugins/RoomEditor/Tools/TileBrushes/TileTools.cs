@@ -284,6 +284,7 @@ namespace SolbeTec.Plugins.RoomEditor.Tools.TileBrushes
 				tileBrush.AddRows(_starty);
 				m_owner.MaskSelection = tileBrush;
 				RoomEditorModule.EndTileMapUndoAction(_map);
+				result = true;
 			}
 			return result;
 		}
