@@ -157,7 +157,8 @@ public class SysUtil {
         // The command line is logged on every call, and logged again under the separator when
         // verbose.
         Log.WriteLine(result.cmdline ?? "");
-        var invokeInfo = new ProcessStartInfo(path, String.Join(" ", args));
+        // Each argument is passed on its own, so an argument containing a space stays whole.
+        var invokeInfo = new ProcessStartInfo(path, args);
         invokeInfo.CreateNoWindow = false;
         invokeInfo.UseShellExecute = false;
         invokeInfo.RedirectStandardOutput = true;
