@@ -1092,6 +1092,12 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
                 m_buttons[ i ].TourIcon.RequestDisabled = true;
             }
 
+            // The banner of an earlier entry is replaced, not kept beside the new one.
+            if ( m_bannerRoot != null && !m_bannerRoot.Destroyed )
+            {
+                m_bannerRoot.RemoveFromParent();
+                m_bannerRoot.Destroy();
+            }
             CreateCarousel();
         }
 
