@@ -417,6 +417,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             }
             if (IDE.CurrentUser.Offline)
             {
+                DropCarouselSlide(_slide);
                 return;
             }
             FileOpErrorCallback onFailure = (FileError _, string _message, object _userdata) =>
@@ -448,6 +449,11 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
                         }
                         if (_args.Result == null || _args.Result.Length == 0)
                         {
+                            WindowManager.OnPostInput += () =>
+                            {
+                                WindowManager.OnPostInput.RemoveThis();
+                                DropCarouselSlide(_slide);
+                            };
                             return;
                         }
                         // The write is queued for the next post-input pass and unhooks itself
@@ -468,7 +474,17 @@ namespace SolbeTec.Plugins.CorePlugins.StartPage
             catch (Exception e)
             {
                 YYDebug.PrintException("Carousel image download failed", e);
+                DropCarouselSlide(_slide);
             }
+        }
+
+        private void DropCarouselSlide(CarouselSlide _slide)
+        {
+            // The slide is dropped, which lowers the target; it is checked again without counting
+            // it as ready.
+            m_carousel.Slides.Remove(_slide);
+            --m_slidesCount;
+            OnCarouselSlideReady();
         }
 
         private void DeleteOldCarouselCache(Carousel _carousel)
