@@ -49,6 +49,19 @@ namespace SolbeTec.Tests.GMLParser
 			Assert.Equal(new[] { "a", "b" }, info.m_locals.Keys);
 		}
 
+		[Fact]
+		public void Parse_RepeatHoldsItsCountThenItsBody()
+		{
+			GMLInfo info = NewParser().Parse("repeat (3) { }\n", "scr_repeat", "scr_repeat");
+
+			Assert.Empty(info.m_errors);
+			YYGMLAstNode repeat = info.m_root.m_pChild;
+			Assert.Equal((int)GMLLexer.ELexTypes.LEX_R_REPEAT, repeat.m_token);
+			Assert.Null(repeat.m_pNext);
+			Assert.Equal("3", repeat.m_pChild.m_tokString);
+			Assert.Equal('{', repeat.m_pChild.m_pNext.m_token);
+		}
+
 		[Theory]
 		[InlineData("#endregion\n", "SyntaxError_MissingRegion", 1)]
 		[InlineData("var x = 1;\n#region Open\nx = 2;\n", "SyntaxError_MissingEndRegion", 2)]
