@@ -56,6 +56,23 @@ namespace SolbeTec.Tests.MiniDumpUploaderTests {
 		}
 
 		[Fact]
+		public async Task UnreachableUploadServiceReportsAFailedUploadAndKeepsTheDumpQueued() {
+			// a port nothing listens on
+			var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			string zip = Path.Combine(m_dir, "crash.zip"), queue = Path.Combine(m_dir, "mdqueue.ini");
+			File.WriteAllBytes(zip, new byte[] { 1 });
+
+			var status = await Upload(new DumpUploader { MinidumpAuthEndpoint = $"http://127.0.0.1:{port}/auth" }, zip, queue);
+
+			Assert.Equal(DumpUploader.ReturnStatus.AnUploadFailed, status);
+			Assert.True(File.Exists(zip));
+			Assert.Equal(new[] { "[D]", "[F]", zip }, File.ReadAllLines(queue));
+		}
+
+		[Fact]
 		public async Task UploadCapStopsTheRunBeforeAnyUpload() {
 			await using var server = NewServer();
 			await server.StartAsync();
