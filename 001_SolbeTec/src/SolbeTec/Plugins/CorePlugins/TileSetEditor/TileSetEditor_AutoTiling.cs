@@ -1272,7 +1272,7 @@ namespace SolbeTec.Plugins.CorePlugins.TileSetEditor
 
         protected void UpdateEntryStyles()
         {
-            var autotilesets = m_tileset.autoTileSets;
+            var autotilesets = m_tileset?.autoTileSets;
 
             if (autotilesets != null)
             {
