@@ -165,6 +165,31 @@ namespace SolbeTec.Tests.GmlServer
             }
         }
 
+        // A client that sends no initializationOptions (they are optional) gets the default Feather settings:
+        // the hover of a user function reads them.
+        [Fact]
+        public void AHoverAnswersAfterAnInitializeWithoutOptions()
+        {
+            string dir = WriteProject();
+            using var proc = StartServer();
+            try
+            {
+                var client = new Client(proc);
+                string main = new Uri(Path.Combine(dir, "scripts/scr_main/scr_main.gml")).ToString();
+                client.Request("initialize", $"\"processId\":null,\"rootUri\":null,\"workspaceFolders\":[{{\"uri\":\"{new Uri(dir)}\",\"name\":\"Game\"}}],\"capabilities\":{{}}");
+                client.Notify("initialized", "");
+                client.WaitForDiagnostics(main, d => d.GetArrayLength() > 0);
+
+                var hover = client.Request("textDocument/hover", $"\"textDocument\":{{\"uri\":\"{main}\"}},\"position\":{{\"line\":2,\"character\":16}}");
+                Assert.Contains("util_double", hover.GetProperty("contents").GetProperty("value").GetString());
+            }
+            finally
+            {
+                if (!proc.HasExited) proc.Kill();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
         private static Process StartServer()
         {
             // The server runs from its own build output, beside its own dependencies.
