@@ -232,6 +232,32 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// An animation picked in the brush builder's animation library, the brush builder then closed: a frame count
+		// picked for it in the animation window lengthens it, and the next tile picked fills the new frame.
+		[Fact]
+		public void AnAnimationPickedInAClosedBrushBuilderTakesANewFrameCount()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				tileSet.tileAnimationFrames.Add(new GMTileAnimation { name = "animation_1", frames = new List<uint> { 1, 2 }, parent = tileSet });
+				var builder = OpenAt(desk, main, "tileset_scratchpad", "animation_library");
+				desk.Click(Assert.Single(builder.FindGadget<TreeView>("animation_library", true).Nodes).NodeRow);
+				builder.Close(eWindowCloseReason.Cancel);
+
+				var window = OpenAt(desk, main, "tileset_animation", "frame_selection");
+				var frameCount = window.FindGadget<ComboBox>("frame_selection", true);
+				frameCount.ValueFromString("3");
+				frameCount.OnValueChanged.Throw("3");
+
+				// the next tile clicked fills the new, empty frame
+				dynamic animations = window.FindGadget("animation_panel");
+				animations.MouseUpTile(7u);
+
+				Assert.Equal(new uint[] { 1, 2, 7 }, tileSet.tileAnimationFrames[0].frames);
+			});
+		}
+
 		// With an auto tile set made in its window (tile 1 in every slot; the auto tile window closed), the brush builder's
 		// auto tile library shows it: a click on it there picks it as the brush, and a click on the brush canvas paints it.
 		[Fact]
