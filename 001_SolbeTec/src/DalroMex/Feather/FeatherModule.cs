@@ -145,12 +145,13 @@ namespace DalroMex.Feather
 					
 					// handle parse queue
 					this.bgSemaphore.WaitOne();
-					if (this.reparseProject != null) {
-						this.Project.Parse(this.reparseProject.Value);
+					var reparse = this.reparseProject;
+					this.reparseProject = null;
+					if (reparse != null) {
+						this.Project.Parse(reparse.Value);
 						// Queued contexts are dropped because the full parse has just covered
 						// them.
 						this.parseQueue.Clear(); // clear queue as it'll be reparsed anyways with the full project parse
-						this.reparseProject = null;
 					}
 
 					while (parseQueue.TryDequeue(out var context)) {
@@ -230,13 +231,14 @@ namespace DalroMex.Feather
 		// makes sure any sort of parsing operations are stopped
 		private async Task DelayUntilBgThreadTerminated()
 		{
-			if (bgThread != null && bgThread.IsAlive) {
+			var thread = bgThread;
+			if (thread != null && thread.IsAlive) {
 				// The pending work is cleared and the semaphore is signalled so the thread wakes
 				// from WaitOne, sees no project and exits.
 				this.reparseProject = null;
-				this.parseQueue.Clear();
-				this.bgSemaphore.Set();
-				while (bgThread != null && bgThread.IsAlive) {
+				this.parseQueue?.Clear();
+				this.bgSemaphore?.Set();
+				while (thread.IsAlive) {
 					await Task.Delay(1);
 				}
 
