@@ -115,13 +115,14 @@ public sealed class FeatherService2 : IFeatherRuntime
 				bgSemaphore!.WaitOne();
 
 				// Check for entire project re-parse
-				if (reparseProject.HasValue)
+				var reparse = reparseProject;
+				reparseProject = null;
+				if (reparse.HasValue)
 				{
 					// A whole-project parse covers every pending context, so the queue is cleared
 					// rather than parsed twice.
-					Project.Parse(reparseProject.Value);
+					Project.Parse(reparse.Value);
 					parseQueue!.Clear();
-					reparseProject = null;
 				}
 
 				// Process individual context parse requests
@@ -204,14 +205,15 @@ public sealed class FeatherService2 : IFeatherRuntime
 	/// </summary>
 	private async Task DelayUntilBgThreadTerminated()
 	{
-		if (bgThread != null && bgThread.IsAlive)
+		var thread = bgThread;
+		if (thread != null && thread.IsAlive)
 		{
 			// Pending work is dropped and the thread is woken so it can observe a null Project and
 			// exit; the wait polls every millisecond.
 			reparseProject = null;
-			parseQueue!.Clear();
-			bgSemaphore!.Set();
-			while (bgThread is { IsAlive: true })
+			parseQueue?.Clear();
+			bgSemaphore?.Set();
+			while (thread.IsAlive)
 			{
 				await Task.Delay(1);
 			}
