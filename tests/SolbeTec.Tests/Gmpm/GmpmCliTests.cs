@@ -90,6 +90,15 @@ namespace SolbeTec.Tests.Gmpm
         }
 
         [RegistryFact]
+        public void Install_OfAPackageFileWithNoDependencies_Succeeds()
+        {
+            var (exit, output, project) = m_registry.Install("");
+
+            Assert.True(exit == 0, output);
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(project, "out")));
+        }
+
+        [RegistryFact]
         public void Install_SkipsAModuleWhoseDestinationLiesOutsideTheInstallFolder()
         {
             var (exit, output, project) = m_registry.Install("\"@gm/escape\": \"1.0.0\"");
