@@ -38,6 +38,23 @@ namespace SolbeTec.Tests.Gmpm
         }
 
         [RegistryFact]
+        public void ListsAPackagesVersions_WhenOneOfThemIsAPrerelease()
+        {
+            string src = GmpmRun.NewTempDir();
+            GmpmRegistry.WritePackage(src, "stable", "{ \"name\": \"@gm/staged\", \"version\": \"1.0.0\" }");
+            GmpmRegistry.WritePackage(src, "beta", "{ \"name\": \"@gm/staged\", \"version\": \"1.1.0-beta\" }");
+            File.WriteAllText(Path.Combine(src, "list.txt"), "stable.json stable\nbeta.json beta\n");
+            // npm publishes a prerelease only under a tag of its own
+            var env = new Dictionary<string, string>(m_registry.Env) { ["NPM_CONFIG_TAG"] = "next" };
+            var (exit, output) = GmpmRun.Run(src, env, "-p", "--reg=" + m_registry.Url, "list.txt");
+            Assert.True(exit == 0, output);
+
+            var versions = (List<string>)Invoke("GetPackageVersions", m_registry.Url, "@gm/staged", GmpmRegistry.User, GmpmRegistry.Password);
+
+            Assert.Equal(new List<string> { "1.0.0" }, versions);
+        }
+
+        [RegistryFact]
         public void InstallsFromAPackageFile_ReportsWhatIsInstalled_AndUninstalls()
         {
             string dir = GmpmRun.NewTempDir();
