@@ -31,5 +31,19 @@ namespace SolbeTec.Tests.Gmpm
             Assert.False(Directory.Exists(Path.Combine(dir, "out", "conan_packages")));
             Assert.Equal(conanfile, File.ReadAllText(Path.Combine(dir, "conanfile.txt")));
         }
+
+        [Fact]
+        public void Install_OfAPackageTheRemoteLacks_EndsWithConansErrorCode()
+        {
+            string dir = GmpmRun.NewTempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "store", "local"));
+            File.WriteAllText(Path.Combine(dir, "conanfile.txt"), "[requires]\nzlib/1.3@pkguser/cronus\n");
+            var env = new Dictionary<string, string> { ["CONAN_STANDIN_STORE"] = Path.Combine(dir, "store") };
+
+            var (exit, output) = GmpmRun.Run(dir, env, "-c", "conan", "-i", "--platform=Linux", "--of=" + Path.Combine(dir, "out"),
+                "conanfile.txt", "--conan-path=" + Path.Combine(GmpmRun.RepoRoot, "stubs", "conan", "conan"), "--remote=local");
+
+            Assert.True(exit == 1, output);
+        }
     }
 }
