@@ -190,6 +190,41 @@ namespace SolbeTec.Tests.GmlServer
             }
         }
 
+        /// <summary>
+        /// The client removes a workspace folder that holds no project; the project of the other folder stays loaded.
+        /// </summary>
+        [Fact]
+        public void RemovingAnotherWorkspaceFolder_KeepsTheProjectLoaded()
+        {
+            string dir = WriteProject();
+            string other = new Uri(Path.Combine(Path.GetTempPath(), "solbetec-lsp-other-" + Guid.NewGuid().ToString("N"))).ToString();
+            using var proc = StartServer();
+            try
+            {
+                var client = new Client(proc);
+                string main = new Uri(Path.Combine(dir, "scripts/scr_main/scr_main.gml")).ToString();
+                string options = JsonSerializer.Serialize(new { RuntimeDirectory = Path.Combine(dir, "runtime"), RuntimeVersion = "1.0.0.0", Feather = new { Enabled = true } });
+                client.Request("initialize", $"\"processId\":null,\"rootUri\":null,\"workspaceFolders\":[{{\"uri\":\"{new Uri(dir)}\",\"name\":\"Game\"}},{{\"uri\":\"{other}\",\"name\":\"Other\"}}]," +
+                    $"\"initializationOptions\":{options},\"capabilities\":{{\"workspace\":{{\"workspaceFolders\":true}}}}");
+                client.Notify("initialized", "");
+                client.WaitForDiagnostics(main, d => d.GetArrayLength() > 0);
+
+                client.Notify("workspace/didChangeWorkspaceFolders", $"\"event\":{{\"added\":[],\"removed\":[{{\"uri\":\"{other}\",\"name\":\"Other\"}}]}}");
+
+                var symbols = client.Request("textDocument/documentSymbol", $"\"textDocument\":{{\"uri\":\"{main}\"}}");
+                Assert.Contains(symbols.EnumerateArray(), x => x.GetProperty("name").GetString() == "main_run");
+
+                client.Request("shutdown", "");
+                client.Notify("exit", "");
+                Assert.True(proc.WaitForExit(20000));
+            }
+            finally
+            {
+                if (!proc.HasExited) proc.Kill();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
         private static Process StartServer()
         {
             // The server runs from its own build output, beside its own dependencies.
