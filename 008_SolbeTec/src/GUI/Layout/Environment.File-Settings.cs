@@ -587,7 +587,7 @@ namespace SolbeTec.GUI.Layout
             Type type;
             if (ms_gadgetFactory.TryGetValue(_layoutXmlElement.Name, out type))
             {
-                gadget = AlbeRen.CreateInstance(type) as IGadget;
+                gadget = Activator.CreateInstance(type) as IGadget;
                 if (gadget != null)
                 {
                     // OwnerLayout is set before Load because loading adds child layouts using the
@@ -991,7 +991,7 @@ namespace SolbeTec.GUI.Layout
             {
                 // The returned delegate creates a new instance on every call, using the type
                 // resolved at lookup time.
-                return () => (IGadget)AlbeRen.CreateInstance(type);
+                return () => (IGadget)Activator.CreateInstance(type);
             }
             return null;
         }
