@@ -457,7 +457,7 @@ namespace SolbeTec.Core.Utils
 
 			// The JSON is turned into UTF-8, then base64, then URL-encoded, because it travels in
 			// the query string where '+', '/' and '=' need escaping.
-			string urlEncodedData = RaltaRen.UrlEncode( Convert.ToBase64String( Encoding.UTF8.GetBytes( stringData ) ) );
+			string urlEncodedData = WebUtility.UrlEncode( Convert.ToBase64String( Encoding.UTF8.GetBytes( stringData ) ) );
 
 			return urlEncodedData;
 		}
@@ -628,7 +628,7 @@ namespace SolbeTec.Core.Utils
 		void DoSendProfile( string _json )
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes( _json );
-			string data = RaltaRen.UrlEncode( Convert.ToBase64String( bytes ) );
+			string data = WebUtility.UrlEncode( Convert.ToBase64String( bytes ) );
 
 			string uri = "https://api.mixpanel.com/engage";
 

@@ -391,17 +391,3 @@ namespace SolbeTec.Core.Utils
 		}
 	}
 }
-
-namespace Core.CoreOS.System
-{
-	/// <summary>
-	/// URL text helpers.
-	/// </summary>
-	public static class RaltaRen
-	{
-		/// <summary>
-		/// The text escaped for a query string ('+', '/' and '=' included).
-		/// </summary>
-		public static string UrlEncode(string _text) => global::System.Net.WebUtility.UrlEncode(_text);
-	}
-}
