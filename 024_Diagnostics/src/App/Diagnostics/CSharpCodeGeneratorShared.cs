@@ -39,22 +39,21 @@ public static partial class CSharpCodeGeneratorShared
     } 
     else
     {
-      FSharpList<Tuple<string, BasicCSharpTree>> list1 = casesList;
       // A single case becomes one if/else holding the final else code; longer lists nest each
       // later case inside the previous else. For cases (a, x), (b, y) and else z the result is if
       // (a) x else if (b) y else z, so conditions are tested in list order.
-      if (list1.TailOrNull.TailOrNull == null)
+      if (casesList.TailOrNull.TailOrNull == null)
       {
-        string item1 = list1.HeadOrDefault.Item1;
-        BasicCSharpTree item2 = list1.HeadOrDefault.Item2;
-        return BasicCSharpTree.NewIfElseStatement(item1, item2, elseCode);
+        string condition = casesList.HeadOrDefault.Item1;
+        BasicCSharpTree ifCode = casesList.HeadOrDefault.Item2;
+        return BasicCSharpTree.NewIfElseStatement(condition, ifCode, elseCode);
       } 
       else
       {
         return BasicCSharpTree.NewIfElseStatement(
-          list1.HeadOrDefault.Item1, 
-          list1.HeadOrDefault.Item2, 
-          CSharpCodeGeneratorShared.IfAlternativeCasesElse(list1.TailOrNull, elseCode));
+          casesList.HeadOrDefault.Item1, 
+          casesList.HeadOrDefault.Item2, 
+          CSharpCodeGeneratorShared.IfAlternativeCasesElse(casesList.TailOrNull, elseCode));
       }
     }
   }
@@ -69,8 +68,7 @@ public static partial class CSharpCodeGeneratorShared
     FSharpFunc<a, Unit> emitItem,
     FSharpSet<a> set)
   {
-    FSharpSet<a> set1 = set;
-    SetModule.Iterate<a>((FSharpFunc<a, Unit>) new CSharpCodeGeneratorShared.ItemWithGapEmitter<a>(output, emitItem), set1);
+    SetModule.Iterate<a>((FSharpFunc<a, Unit>) new CSharpCodeGeneratorShared.ItemWithGapEmitter<a>(output, emitItem), set);
   }
 
   /// <summary>
@@ -105,9 +103,9 @@ public static partial class CSharpCodeGeneratorShared
     { 
       TypeTagStatus.HasTypeTag hasTypeTag = 
         (TypeTagStatus.HasTypeTag) typeTagStatus; 
-      string item = hasTypeTag.item.TagPropertyName; 
+      string tagPropertyName = hasTypeTag.item.TagPropertyName; 
       string fieldName = slot.slotName; 
-      return (string.Equals(fieldName, item));
+      return (string.Equals(fieldName, tagPropertyName));
     }
   }
 
@@ -126,9 +124,8 @@ public static partial class CSharpCodeGeneratorShared
   /// The symbolic link test comes first; any kind that is neither a symbolic link nor a field is
   /// labelled "property".
   /// </summary>
-  public static string SlotKindDescription(SlotKind _arg1)
+  public static string SlotKindDescription(SlotKind slotKind)
   {
-    SlotKind slotKind = _arg1;
     return !(slotKind is SlotKind.SymbolicLinkSlot) ? 
       (!(slotKind is SlotKind._FieldSlot) ? "property" : "field") : 
       "symbolic link";
@@ -233,7 +230,7 @@ public static partial class CSharpCodeGeneratorShared
       CSharpCodeGeneratorShared.OutputRequired outputRequired = (CSharpCodeGeneratorShared.OutputRequired) obj;
       if (this != null)
       {
-        if ((CSharpCodeGeneratorShared.OutputRequired) obj != null)
+        if (outputRequired != null)
         {
           int tag1 = this._tag;
           int tag2 = outputRequired._tag;
@@ -247,7 +244,7 @@ public static partial class CSharpCodeGeneratorShared
       }
       else
       {
-        if ((CSharpCodeGeneratorShared.OutputRequired) obj != null)
+        if (outputRequired != null)
           return -1;
         return 0;
       }
