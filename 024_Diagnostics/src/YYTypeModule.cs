@@ -45,9 +45,9 @@ public static partial class YYTypeModule
           genArgs = ListModule.OfArray(yyTypes);
         }
           Tuple<string, string> tuple = SysTypeModule.RootNameFromSystemType(systemType);
-          string str1 = tuple.Item1;
-          string str2 = tuple.Item2;
-          return new YYType(str1, str2, genArgs, systemType);
+          string name = tuple.Item1;
+          string leafName = tuple.Item2;
+          return new YYType(name, leafName, genArgs, systemType);
     }
 
     public static bool IsTypeWithName(string expectedName, YYType yyType) => string.Equals(yyType.Name, expectedName);
@@ -67,18 +67,18 @@ public static partial class YYTypeModule
             throw new Exception("Internal compiler error: Unexpected representation of arrays in YYType.");
         }
         string name = yyType.Name;
-        FSharpList<YYType> genericTypeArgs1 = yyType.GenericTypeArgs;
-        string text;
-        if (genericTypeArgs1.IsEmpty)
+        FSharpList<YYType> typeArgs = yyType.GenericTypeArgs;
+        string typeArgsText;
+        if (typeArgs.IsEmpty)
         {
-          text = "";
+          typeArgsText = "";
         }
         else
         {
           // Arguments are joined with "," and no space, e.g. Dictionary<string,int>.
-          text = "<" + StringModule.ListToSeparatedText(",", FuncConvert.FromFunc<YYType, string>(TypeToCSharpSyntax), genericTypeArgs1) + ">";
+          typeArgsText = "<" + StringModule.ListToSeparatedText(",", FuncConvert.FromFunc<YYType, string>(TypeToCSharpSyntax), typeArgs) + ">";
         }
-        return $"{name}{text}";
+        return $"{name}{typeArgsText}";
     }
 
     [CompilationMapping(SourceConstructFlags.RecordType)]
@@ -130,10 +130,9 @@ public static partial class YYTypeModule
 
         public override bool Equals(object yobj)
         {
-          YYType obj = yobj as YYType;
-          if (obj != null)
+          YYType that = yobj as YYType;
+          if (that != null)
           {
-            YYType that = obj;
             return YYType.compare(this, that) == 0;
           }
           return false;
@@ -149,8 +148,7 @@ public static partial class YYTypeModule
           YYType yyType = yobj as YYType;
           if (yyType != null)
           {
-            YYType yy = yyType;
-            return YYType.compare(this, yy);
+            return YYType.compare(this, yyType);
           }
           throw new ArgumentException("cannot compare values of different types", nameof (yobj));
         }
