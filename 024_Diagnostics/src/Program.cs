@@ -14,16 +14,14 @@ public static class Program
     public static FSharpOption<Tuple<T, FSharpList<T>>> ParseCommandLine<T>(FSharpList<T> args)
     {
         // An empty F# list has a null TailOrNull, so this test means at least two elements.
-        if (args.TailOrNull is var arg10OpSplice && arg10OpSplice != null && arg10OpSplice.TailOrNull is var arg11OpSplice && arg11OpSplice != null)
+        if (args.TailOrNull is var tail && tail != null && tail.TailOrNull is var tailOfTail && tailOfTail != null)
         {
-            var arg30 = args;
-            var arg31 = arg30.TailOrNull;
-            var arg40 = arg31.TailOrNull;
-            var first = arg30.HeadOrDefault;
-            var second = arg31.HeadOrDefault;
-            if (arg40.TailOrNull != null)
+            var afterFirst = args.TailOrNull;
+            var afterSecond = afterFirst.TailOrNull;
+            var second = afterFirst.HeadOrDefault;
+            if (afterSecond.TailOrNull != null)
             {
-                return FSharpOption<Tuple<T, FSharpList<T>>>.Some(new Tuple<T, FSharpList<T>>(second, arg40));
+                return FSharpOption<Tuple<T, FSharpList<T>>>.Some(new Tuple<T, FSharpList<T>>(second, afterSecond));
             }
             // A null FSharpOption is None.
             return null;
