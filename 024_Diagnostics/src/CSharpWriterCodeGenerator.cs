@@ -207,10 +207,10 @@ public static partial class CSharpWriterCodeGenerator
             });
         return (ListToTree(ListModule.Map(slotShouldBeCalled, slots)));
     }
-    public static string TypeTagCommentMessage(TypeTagStatus _arg1) {
+    public static string TypeTagCommentMessage(TypeTagStatus typeTagStatus) {
         //Start Match318
-        if(_arg1 is TypeTagStatus.HasTypeTag) {
-            var tagStr = ((TypeTagStatus.HasTypeTag)_arg1).item.tagPropertyValue;
+        if(typeTagStatus is TypeTagStatus.HasTypeTag) {
+            var tagStr = ((TypeTagStatus.HasTypeTag)typeTagStatus).item.tagPropertyValue;
             // A tag status without a tag value cannot be described, so this throws rather than
             // emitting an incomplete comment.
             if (tagStr == null) {
@@ -230,10 +230,10 @@ public static partial class CSharpWriterCodeGenerator
             return (slots);
         } else { // Create a filter that removes any slot that has 'our' tag property name
             var tagPropertyName = ((TypeTagStatus.HasTypeTag) typeTagStatus).item.tagPropertyName;
-            return (ListModule.Filter(FSharpFunc<YYSlotInfo, bool>.FromConverter(_arg1 => {
+            return (ListModule.Filter(FSharpFunc<YYSlotInfo, bool>.FromConverter(slot => {
                 // The tag is written separately by CodeToWriteTagAndVersion. Dropping the slot
                 // with the same name as the tag property keeps it from being written twice.
-                return (!String.Equals(_arg1.slotName, tagPropertyName));
+                return (!String.Equals(slot.slotName, tagPropertyName));
             }), slots));
         }
         //End Match327
@@ -350,15 +350,14 @@ public static partial class CSharpWriterCodeGenerator
 
     public static BasicCSharpTree ListWriterFunctionForType(Harvest harvest, YYType listType) {
         //Start Match607
-        YYType _p0;
+        YYType elementType;
         // Only List<T> with exactly one type argument is accepted. Anything else is a harvesting
         // inconsistency and throws.
         if(listType.baseName.Equals("System.Collections.Generic.List") && listType.typeArgs.TailOrNull != null && (listType.typeArgs).TailOrNull.TailOrNull == null) {
-            _p0 = (listType.typeArgs).HeadOrDefault;
+            elementType = (listType.typeArgs).HeadOrDefault;
         } else {
             throw new System.Exception("List type expected");
         }
-        YYType ty = _p0;
         var recordType = listType;
         //End Match607
         var forTy = new ListCollector<BasicCSharpTree>();
@@ -370,25 +369,24 @@ public static partial class CSharpWriterCodeGenerator
         // three parts must stay together and in this order.
         forTy.Add(NewStatement($"{"wtr.Array("}{"source"}{", "}{"elementValue"}{" =>"}"));
         var childBody = FSharpList<BasicCSharpTree>.Cons(
-            CallToSlotWriter(harvest, "elementValue", ty),
+            CallToSlotWriter(harvest, "elementValue", elementType),
             FSharpList<BasicCSharpTree>.Empty);
         forTy.Add(NewCodeScope(ListToTree(childBody)));
         forTy.Add(NewStatement($"{");"}"));
         return (FSharpFunc<YYType, FSharpList<BasicCSharpTree>>.InvokeFast(recordWriteFunction, type, forTy.Close()));
     }
     public static BasicCSharpTree DictionaryWriterFunctionForType(Harvest harvest, YYType dictType) {
-        Tuple<string, YYType> _p1;
+        Tuple<string, YYType> keyTextAndValueType;
         // This requires exactly two type arguments. Only the value type drives the element writer,
         // because keys are left to wtr.Dictionary.
         if(dictType.baseName.Equals("System.Collections.Generic.Dictionary") && dictType.typeArgs.TailOrNull != null && (dictType.typeArgs).TailOrNull.TailOrNull != null && (dictType.typeArgs).TailOrNull.TailOrNull.TailOrNull == null) {
-            var _keyType = (dictType.typeArgs).HeadOrDefault;
-            var _valType = (dictType.typeArgs).TailOrNull.HeadOrDefault;
-            _p1 = new Tuple<string, YYType>(TypeToCSharpSyntax(_keyType), _valType);
+            var keyType = (dictType.typeArgs).HeadOrDefault;
+            var valueType = (dictType.typeArgs).TailOrNull.HeadOrDefault;
+            keyTextAndValueType = new Tuple<string, YYType>(TypeToCSharpSyntax(keyType), valueType);
         } else {
             throw new System.Exception("Dictionary type expected");
         }
-        Tuple<string, YYType> tupleValue = _p1;
-        var ty = tupleValue.Item2;
+        var ty = keyTextAndValueType.Item2;
 
         var recordType = dictType;
         var recordWriteFunction = ExactWriteFunctionFor;
@@ -406,15 +404,14 @@ public static partial class CSharpWriterCodeGenerator
     }
 
     public static BasicCSharpTree ArrayWriterFunctionForType(Harvest harvest, YYType arrayType) {
-        YYType _p1;
+        YYType elementType;
         // The single-dimension check rules out multi-dimensional arrays, which also have one
         // element type argument.
         if(arrayType.typeArgs.TailOrNull != null && (arrayType.typeArgs).TailOrNull.TailOrNull == null && SysTypeModule.IsSysTypeSingleDimensionArray(arrayType.systemType)) {
-            _p1 = (arrayType.typeArgs).HeadOrDefault;
+            elementType = (arrayType.typeArgs).HeadOrDefault;
         } else {
             throw new System.Exception("Array type expected");
         }
-        YYType ty = _p1;
         var recordType = arrayType;
         var recordWriteFunction = ExactWriteFunctionFor;
         var forTy = new ListCollector<BasicCSharpTree>();
@@ -423,7 +420,7 @@ public static partial class CSharpWriterCodeGenerator
         forTy.Add(NewComment("** WARNING: Auto-generated array[] writer function! **"));
         forTy.Add(NewStatement($"{"wtr.Array("}{"source"}{", "}{"elementValue"}{" =>"}"));
         var childBody = FSharpList<BasicCSharpTree>.Cons(
-            CallToSlotWriter(harvest, "elementValue", ty),
+            CallToSlotWriter(harvest, "elementValue", elementType),
             FSharpList<BasicCSharpTree>.Empty);
         forTy.Add(NewCodeScope(ListToTree(childBody)));
         forTy.Add(NewStatement($"{");"}"));
@@ -467,61 +464,61 @@ public static partial class CSharpWriterCodeGenerator
         GeneratedCodeFile.EmitGeneratedCodeCsFileStartTo(output);
         //Start Match663
         if( outputRequired.Equals(OutputRequired.OutputFullCode) ) {
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg1 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(rootType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("External entry point", FileWritingFunctionFor(harvest, _arg1)));
+                    SectionTitled("External entry point", FileWritingFunctionFor(harvest, rootType)));
                 return (null);
                 }), harvest.rootTypes);
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg2 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(listType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("System Generic Lists", ListWriterFunctionForType(harvest, _arg2)));
+                    SectionTitled("System Generic Lists", ListWriterFunctionForType(harvest, listType)));
                 return (null);
                 }), harvest.listParsersNeeded);
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg3 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(dictType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("System Generic Dictionaries", DictionaryWriterFunctionForType(harvest, _arg3)));
+                    SectionTitled("System Generic Dictionaries", DictionaryWriterFunctionForType(harvest, dictType)));
                 return (null);
                 }), harvest.dictionaryParsersNeeded);
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg4 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(arrayType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("Arrays", ArrayWriterFunctionForType(harvest, _arg4)));
+                    SectionTitled("Arrays", ArrayWriterFunctionForType(harvest, arrayType)));
                 return (null);
                 }), harvest.arrayParsersNeeded);
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg5 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(exactType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("Writer for exact type", RecordWritingFunctionForExactType(harvest, _arg5)));
+                    SectionTitled("Writer for exact type", RecordWritingFunctionForExactType(harvest, exactType)));
                 return (null);
                 }), harvest.generatedExactTypeParsersNeeded);
-            EmitListWithGapsTo(output, FSharpFunc<DynamicDispatchDetails, Unit>.FromConverter(_arg6 => {
+            EmitListWithGapsTo(output, FSharpFunc<DynamicDispatchDetails, Unit>.FromConverter(dispatchDetails => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("Polymorphic Dispatch Writer", PolymorphicDispatcherFunctionForBaseType(_arg6)));
+                    SectionTitled("Polymorphic Dispatch Writer", PolymorphicDispatcherFunctionForBaseType(dispatchDetails)));
                 return (null);
                 }), harvest.dispatchTargets);
         } else {
-            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(_arg9 => {
+            EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(rootType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
                     CSharpTreeWrittenStyle.TreeIncludingComments,
                     "        ",
                     "    ",
-                    SectionTitled("External entry points -- with stub implementation", StubFunctionFor(_arg9)));
+                    SectionTitled("External entry points -- with stub implementation", StubFunctionFor(rootType)));
                 return (null);
                 }), harvest.rootTypes);
         }
