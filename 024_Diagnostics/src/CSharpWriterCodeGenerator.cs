@@ -118,19 +118,19 @@ public static partial class CSharpWriterCodeGenerator
             // variable named "symbolicLink". That same name is passed to CallToSlotWriter on the
             // next line.
             var callLinkFunction = $"{"ExtensionsForWriter.GetSymbolicLink"}{"(wtr.FileRootNode, "}{sourceVarName}.{slotName}{", out "}{TypeToCSharpSyntax(carrierType)} {"symbolicLink"});";
-            var code1 = FSharpList<BasicCSharpTree>.Cons(
+            var linkWritingCode = FSharpList<BasicCSharpTree>.Cons(
                 NewStatement(callLinkFunction),
                 FSharpList<BasicCSharpTree>.Cons(
                     CallToSlotWriter(harvest, "symbolicLink", carrierType),
                     FSharpList<BasicCSharpTree>.Empty));
-            var code2 = FSharpList<BasicCSharpTree>.Cons(
+            var nullWritingCode = FSharpList<BasicCSharpTree>.Cons(
                 NewStatement($"{"wtr.WriteNull()"};"),
                 FSharpList<BasicCSharpTree>.Empty);
             // A null link is written as an explicit JSON null. The field name has already been
             // emitted by the caller, so some value must follow it.
             outSlotCode.Add(NewIfElseStatement(checkLinkNotNull,
-                ListToTree(code1),
-                ListToTree(code2)));
+                ListToTree(linkWritingCode),
+                ListToTree(nullWritingCode)));
         }
         //End Match294
         return (ListToTree(outSlotCode.Close()));
