@@ -309,29 +309,27 @@ public static class SlotVisitActionsModule
           if (obj == null)
             return 1;
         
-          int num1 = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
-          TagReadAction tagReadAction = obj;
-          int num2;
-          if (!(tagReadAction is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
+          int thisCase = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
+          int otherCase;
+          if (!(obj is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
           {
-            num2 = 0;
+            otherCase = 0;
           } else {
-            num2 = 1;
+            otherCase = 1;
           }
         
-          int num3 = num2;
-          if (num1 != num3)
-            return num1 - num3;
+          if (thisCase != otherCase)
+            return thisCase - otherCase;
         
           if (this is SlotVisitActionsModule.TagReadAction.SkipTypeTag)
           {
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag1 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag thisSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
         
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag2 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) obj;
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag otherSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) obj;
             System.Collections.IComparer genericComparer = LanguagePrimitives.GenericComparer;
-            TypeTag.TypeTagInformation item1 = skipTypeTag1.item;
-            TypeTag.TypeTagInformation that = skipTypeTag2.item;
-            return item1.CompareTo((object) that, genericComparer);
+            TypeTag.TypeTagInformation thisItem = thisSkipTypeTag.item;
+            TypeTag.TypeTagInformation that = otherSkipTypeTag.item;
+            return thisItem.CompareTo((object) that, genericComparer);
           }
           // Two NoTagReadNeededHere values carry no data, so they compare equal.
           return 0;
@@ -352,32 +350,30 @@ public static class SlotVisitActionsModule
         {
           TagReadAction tagReadAction = (TagReadAction) obj;
           if (this == null)
-            return (TagReadAction) obj != null ? -1 : 0;
-          if ((TagReadAction) obj == null)
+            return tagReadAction != null ? -1 : 0;
+          if (tagReadAction == null)
             return 1;
         
-          int num1 = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
-          TagReadAction tagReadAction2 = tagReadAction;
-          int num2;
-          if (!(tagReadAction2 is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
+          int thisCase = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
+          int otherCase;
+          if (!(tagReadAction is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
           {
-            num2 = 0;
+            otherCase = 0;
           } else {
-            num2 = 1;
+            otherCase = 1;
           }
         
-          int num3 = num2;
-          if (num1 != num3)
-            return num1 - num3;
+          if (thisCase != otherCase)
+            return thisCase - otherCase;
         
           if (this is SlotVisitActionsModule.TagReadAction.SkipTypeTag)
           {
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag1 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag thisSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
         
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag2 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) tagReadAction;
-            TypeTag.TypeTagInformation item1 = skipTypeTag1.item;
-            TypeTag.TypeTagInformation that = skipTypeTag2.item;
-            return item1.CompareTo((object) that, comp);
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag otherSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) tagReadAction;
+            TypeTag.TypeTagInformation thisItem = thisSkipTypeTag.item;
+            TypeTag.TypeTagInformation that = otherSkipTypeTag.item;
+            return thisItem.CompareTo((object) that, comp);
           }
           return 0;
         }
@@ -393,13 +389,11 @@ public static class SlotVisitActionsModule
           if (this is SlotVisitActionsModule.TagReadAction.SkipTypeTag)
           {
             SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
-            int num2 = 1;
-            int num3 = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypeTag.TypeTagInformation>(comp, skipTypeTag.item) + ((num2 << 6) + (num2 >> 2)));
-            return num3;
+            int caseNumber = 1;
+            return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypeTag.TypeTagInformation>(comp, skipTypeTag.item) + ((caseNumber << 6) + (caseNumber >> 2)));
           }
-          TagReadAction tagReadAction = this;
           // Only the NoTagReadNeededHere case reaches this line, so it returns 0.
-          return !(tagReadAction is SlotVisitActionsModule.TagReadAction.SkipTypeTag) ? 0 : 1;
+          return !(this is SlotVisitActionsModule.TagReadAction.SkipTypeTag) ? 0 : 1;
         }
 
         public sealed override int GetHashCode()
@@ -419,28 +413,26 @@ public static class SlotVisitActionsModule
           if (tagReadAction == null)
             return false;
         
-          int num1 = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
-          TagReadAction tagReadAction2 = tagReadAction;
-          int num2;
-          if (!(tagReadAction2 is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
+          int thisCase = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
+          int otherCase;
+          if (!(tagReadAction is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
           {
-            num2 = 0;
+            otherCase = 0;
           } else {
-            num2 = 1;
+            otherCase = 1;
           }
         
-          int num3 = num2;
-          if (num1 != num3)
+          if (thisCase != otherCase)
             return false;
         
           if (this is SlotVisitActionsModule.TagReadAction.SkipTypeTag)
           {
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag1 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag thisSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
         
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag2 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) tagReadAction;
-            TypeTag.TypeTagInformation item1 = skipTypeTag1.item;
-            TypeTag.TypeTagInformation that = skipTypeTag2.item;
-            return item1.Equals((object) that, comp);
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag otherSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) tagReadAction;
+            TypeTag.TypeTagInformation thisItem = thisSkipTypeTag.item;
+            TypeTag.TypeTagInformation that = otherSkipTypeTag.item;
+            return thisItem.Equals((object) that, comp);
           }
           return true;
         }
@@ -455,26 +447,24 @@ public static class SlotVisitActionsModule
           if (obj == null)
             return false;
         
-          int num1 = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
-          TagReadAction tagReadAction = obj;
-          int num2;
-          if (!(tagReadAction is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
+          int thisCase = this is SlotVisitActionsModule.TagReadAction.SkipTypeTag ? 1 : 0;
+          int otherCase;
+          if (!(obj is SlotVisitActionsModule.TagReadAction.SkipTypeTag))
           {
-            num2 = 0;
+            otherCase = 0;
           } else {
-            num2 = 1;
+            otherCase = 1;
           }
         
-          int num3 = num2;
-          if (num1 != num3)
+          if (thisCase != otherCase)
             return false;
         
           if (this is SlotVisitActionsModule.TagReadAction.SkipTypeTag)
           {
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag1 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag thisSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) this;
         
-            SlotVisitActionsModule.TagReadAction.SkipTypeTag skipTypeTag2 = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) obj;
-            return skipTypeTag1.item.Equals((object) skipTypeTag2.item);
+            SlotVisitActionsModule.TagReadAction.SkipTypeTag otherSkipTypeTag = (SlotVisitActionsModule.TagReadAction.SkipTypeTag) obj;
+            return thisSkipTypeTag.item.Equals((object) otherSkipTypeTag.item);
           }
           return true;
         }
@@ -590,10 +580,10 @@ public static class SlotVisitActionsModule
             return obj != null ? -1 : 0;
           if (obj == null)
             return 1;
-          int num1 = this._tag;
-          int num2 = obj._tag;
-          if (num1 != num2)
-            return num1 - num2;
+          int thisTag = this._tag;
+          int otherTag = obj._tag;
+          if (thisTag != otherTag)
+            return thisTag - otherTag;
           else
             return 0;
         }
@@ -610,13 +600,13 @@ public static class SlotVisitActionsModule
         {
           SlotVisitActionsModule.ObjectStartParseAction objectStartParseAction = (SlotVisitActionsModule.ObjectStartParseAction) obj;
           if (this == null)
-            return (SlotVisitActionsModule.ObjectStartParseAction) obj != null ? -1 : 0;
-          if ((SlotVisitActionsModule.ObjectStartParseAction) obj == null)
+            return objectStartParseAction != null ? -1 : 0;
+          if (objectStartParseAction == null)
             return 1;
-          int num1 = this._tag;
-          int num2 = objectStartParseAction._tag;
-          if (num1 != num2)
-            return num1 - num2;
+          int thisTag = this._tag;
+          int otherTag = objectStartParseAction._tag;
+          if (thisTag != otherTag)
+            return thisTag - otherTag;
           else
             return 0;
         }
@@ -645,9 +635,9 @@ public static class SlotVisitActionsModule
             SlotVisitActionsModule.ObjectStartParseAction objectStartParseAction = obj as SlotVisitActionsModule.ObjectStartParseAction;
             if (objectStartParseAction != null)
             {
-              int num1 = this._tag;
-              int num2 = objectStartParseAction._tag;
-              return num1 == num2;
+              int thisTag = this._tag;
+              int otherTag = objectStartParseAction._tag;
+              return thisTag == otherTag;
             }
             else
               return false;
@@ -662,9 +652,9 @@ public static class SlotVisitActionsModule
           {
             if (obj != null)
             {
-              int num1 = this._tag;
-              int num2 = obj._tag;
-              return num1 == num2;
+              int thisTag = this._tag;
+              int otherTag = obj._tag;
+              return thisTag == otherTag;
             }
             else
               return false;
@@ -764,27 +754,21 @@ public static class SlotVisitActionsModule
             return obj != null ? -1 : 0;
           if (obj == null)
             return 1;
-          int num1 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(LanguagePrimitives.GenericComparer, this.slotType, obj.slotType);
-          if (num1 < 0)
-            return num1;
-          if (num1 > 0)
-            return num1;
-          System.Collections.IComparer genericComparer1 = LanguagePrimitives.GenericComparer;
-          SlotVisitActionsModule.ObjectStartParseAction objectStartAction1 = this.startAction;
-          SlotVisitActionsModule.ObjectStartParseAction that1 = obj.startAction;
-          int num2 = objectStartAction1.CompareTo((object) that1, genericComparer1);
-          if (num2 < 0)
-            return num2;
-          if (num2 > 0)
-            return num2;
-          System.Collections.IComparer genericComparer2 = LanguagePrimitives.GenericComparer;
-          SlotVisitActionsModule.TagReadAction tagReadAction1 = this.tagAction;
-          SlotVisitActionsModule.TagReadAction that2 = obj.tagAction;
-          int num3 = tagReadAction1.CompareTo((object) that2, genericComparer2);
-          if (num3 < 0)
-            return num3;
-          if (num3 > 0)
-            return num3;
+          int slotTypeOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(LanguagePrimitives.GenericComparer, this.slotType, obj.slotType);
+          if (slotTypeOrder < 0)
+            return slotTypeOrder;
+          if (slotTypeOrder > 0)
+            return slotTypeOrder;
+          int startActionOrder = this.startAction.CompareTo((object) obj.startAction, LanguagePrimitives.GenericComparer);
+          if (startActionOrder < 0)
+            return startActionOrder;
+          if (startActionOrder > 0)
+            return startActionOrder;
+          int tagActionOrder = this.tagAction.CompareTo((object) obj.tagAction, LanguagePrimitives.GenericComparer);
+          if (tagActionOrder < 0)
+            return tagActionOrder;
+          if (tagActionOrder > 0)
+            return tagActionOrder;
           // Ordinal comparison keeps the order independent of the current culture.
           return string.CompareOrdinal(this.funcName, obj.funcName);
         }
@@ -798,30 +782,24 @@ public static class SlotVisitActionsModule
         {
           SlotVisitActionsModule.SlotVisitActionsDescription actionsDescription = (SlotVisitActionsModule.SlotVisitActionsDescription) obj;
           if (this == null)
-            return (SlotVisitActionsModule.SlotVisitActionsDescription) obj != null ? -1 : 0;
-          if ((SlotVisitActionsModule.SlotVisitActionsDescription) obj == null)
+            return actionsDescription != null ? -1 : 0;
+          if (actionsDescription == null)
             return 1;
-          int num1 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.slotType, actionsDescription.slotType);
-          if (num1 < 0)
-            return num1;
-          if (num1 > 0)
-            return num1;
-          System.Collections.IComparer comp1 = comp;
-          SlotVisitActionsModule.ObjectStartParseAction objectStartAction1 = this.startAction;
-          SlotVisitActionsModule.ObjectStartParseAction that1 = actionsDescription.startAction;
-          int num2 = objectStartAction1.CompareTo((object) that1, comp1);
-          if (num2 < 0)
-            return num2;
-          if (num2 > 0)
-            return num2;
-          System.Collections.IComparer comp2 = comp;
-          SlotVisitActionsModule.TagReadAction tagReadAction1 = this.tagAction;
-          SlotVisitActionsModule.TagReadAction that2 = actionsDescription.tagAction;
-          int num3 = tagReadAction1.CompareTo((object) that2, comp2);
-          if (num3 < 0)
-            return num3;
-          if (num3 > 0)
-            return num3;
+          int slotTypeOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.slotType, actionsDescription.slotType);
+          if (slotTypeOrder < 0)
+            return slotTypeOrder;
+          if (slotTypeOrder > 0)
+            return slotTypeOrder;
+          int startActionOrder = this.startAction.CompareTo((object) actionsDescription.startAction, comp);
+          if (startActionOrder < 0)
+            return startActionOrder;
+          if (startActionOrder > 0)
+            return startActionOrder;
+          int tagActionOrder = this.tagAction.CompareTo((object) actionsDescription.tagAction, comp);
+          if (tagActionOrder < 0)
+            return tagActionOrder;
+          if (tagActionOrder > 0)
+            return tagActionOrder;
           return string.CompareOrdinal(this.funcName, actionsDescription.funcName);
         }
 
@@ -836,21 +814,19 @@ public static class SlotVisitActionsModule
             return 0;
           int hashCode = 0;
           string name = this.funcName;
-          int num1;
+          int nameHash;
           // A null function name contributes 0 instead of throwing.
           if (name == null)
           {
-            num1 = 0;
+            nameHash = 0;
           } else {
-            num1 = name.GetHashCode();
+            nameHash = name.GetHashCode();
           }
 
-          int num2 = num1;
-          int num3 = -1640531527 + (num2 + ((hashCode << 6) + (hashCode >> 2)));
-          int num4 = -1640531527 + (this.tagAction.GetHashCode(comp) + ((num3 << 6) + (num3 >> 2)));
-          int num5 = -1640531527 + (this.startAction.GetHashCode(comp) + ((num4 << 6) + (num4 >> 2)));
-          int num6 = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.slotType) + ((num5 << 6) + (num5 >> 2)));
-          return num6;
+          int hashWithName = -1640531527 + (nameHash + ((hashCode << 6) + (hashCode >> 2)));
+          int hashWithTagAction = -1640531527 + (this.tagAction.GetHashCode(comp) + ((hashWithName << 6) + (hashWithName >> 2)));
+          int hashWithStartAction = -1640531527 + (this.startAction.GetHashCode(comp) + ((hashWithTagAction << 6) + (hashWithTagAction >> 2)));
+          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.slotType) + ((hashWithStartAction << 6) + (hashWithStartAction >> 2)));
         }
 
         public sealed override int GetHashCode()
@@ -872,15 +848,9 @@ public static class SlotVisitActionsModule
             {
               if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.slotType, actionsDescription.slotType))
               {
-                System.Collections.IEqualityComparer comp1 = comp;
-                SlotVisitActionsModule.ObjectStartParseAction objectStartAction1 = this.startAction;
-                SlotVisitActionsModule.ObjectStartParseAction that1 = actionsDescription.startAction;
-                if (objectStartAction1.Equals((object) that1, comp1))
+                if (this.startAction.Equals((object) actionsDescription.startAction, comp))
                 {
-                  System.Collections.IEqualityComparer comp2 = comp;
-                  SlotVisitActionsModule.TagReadAction tagReadAction1 = this.tagAction;
-                  SlotVisitActionsModule.TagReadAction that2 = actionsDescription.tagAction;
-                  if (tagReadAction1.Equals((object) that2, comp2))
+                  if (this.tagAction.Equals((object) actionsDescription.tagAction, comp))
                     return string.Equals(this.funcName, actionsDescription.funcName);
                   else
                     return false;
