@@ -97,16 +97,16 @@ using Microsoft.FSharp.Core;
           {
             if (obj != null)
             {
-              int num = this._tag;
-              int num1 = obj._tag;
+              int order = this._tag;
+              int otherTag = obj._tag;
               // Tags are only 0 or 1, so the difference is -1, 0 or 1 and cannot overflow.
-              num = num - num1;
-              if (num == 0)
+              order = order - otherTag;
+              if (order == 0)
               {
                 return 0;
               }
 
-              return num;
+              return order;
             }
 
             return 1;
@@ -136,23 +136,23 @@ using Microsoft.FSharp.Core;
           TranslationFunctionParametersInfo translationFunctionParametersInfo = (TranslationFunctionParametersInfo)obj;
           if (this != null)
           {
-            if ((TranslationFunctionParametersInfo)obj != null)
+            if (translationFunctionParametersInfo != null)
             {
-              int num = this._tag;
-              int num1 = translationFunctionParametersInfo._tag;
-              num = num - num1;
-              if (num == 0)
+              int order = this._tag;
+              int otherTag = translationFunctionParametersInfo._tag;
+              order = order - otherTag;
+              if (order == 0)
               {
                 return 0;
               }
 
-              return num;
+              return order;
             }
 
             return 1;
           }
 
-          if ((TranslationFunctionParametersInfo)obj != null)
+          if (translationFunctionParametersInfo != null)
           {
             return -1;
           }
@@ -199,9 +199,9 @@ using Microsoft.FSharp.Core;
             TranslationFunctionParametersInfo translationFunctionParametersInfo = obj as TranslationFunctionParametersInfo;
             if (translationFunctionParametersInfo != null)
             {
-              int num = this._tag;
-              int num1 = translationFunctionParametersInfo._tag;
-              return num == num1;
+              int thisTag = this._tag;
+              int otherTag = translationFunctionParametersInfo._tag;
+              return thisTag == otherTag;
             }
 
             return false;
@@ -216,9 +216,9 @@ using Microsoft.FSharp.Core;
           {
             if (obj != null)
             {
-              int num = this._tag;
-              int num1 = obj._tag;
-              return num == num1;
+              int thisTag = this._tag;
+              int otherTag = obj._tag;
+              return thisTag == otherTag;
             }
 
             return false;
@@ -297,28 +297,28 @@ using Microsoft.FSharp.Core;
           {
             if (obj != null)
             {
-              int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(LanguagePrimitives.GenericComparer, this.carrierType, obj.carrierType);
-              if (num < 0)
+              int order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(LanguagePrimitives.GenericComparer, this.carrierType, obj.carrierType);
+              if (order < 0)
               {
-                return num;
+                return order;
               }
 
-              if (num > 0)
+              if (order > 0)
               {
-                return num;
+                return order;
               }
 
               // This uses the structural overload with the generic comparer, so it gives the same
               // result as the comparer-taking CompareTo.
-              num =  this.translationParameters.CompareTo((object)obj.translationParameters, LanguagePrimitives.GenericComparer);
-              if (num < 0)
+              order =  this.translationParameters.CompareTo((object)obj.translationParameters, LanguagePrimitives.GenericComparer);
+              if (order < 0)
               {
-                return num;
+                return order;
               }
 
-              if (num > 0)
+              if (order > 0)
               {
-                return num;
+                return order;
               }
 
               return  this.conversionParameters.CompareTo((object)obj.conversionParameters, LanguagePrimitives.GenericComparer);
@@ -349,28 +349,28 @@ using Microsoft.FSharp.Core;
           TranslationFunctionInfo translationFunctionInfo = (TranslationFunctionInfo)obj;
           if (this != null)
           {
-            if ((TranslationFunctionInfo)obj != null)
+            if (translationFunctionInfo != null)
             {
-              int num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.carrierType, translationFunctionInfo.carrierType);
-              if (num < 0)
+              int carrierOrder = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.carrierType, translationFunctionInfo.carrierType);
+              if (carrierOrder < 0)
               {
-                return num;
+                return carrierOrder;
               }
 
-              if (num > 0)
+              if (carrierOrder > 0)
               {
-                return num;
+                return carrierOrder;
               }
 
-              int num1 =  this.translationParameters.CompareTo((object)translationFunctionInfo.translationParameters, comp);
-              if (num1 < 0)
+              int parametersOrder =  this.translationParameters.CompareTo((object)translationFunctionInfo.translationParameters, comp);
+              if (parametersOrder < 0)
               {
-                return num1;
+                return parametersOrder;
               }
 
-              if (num1 > 0)
+              if (parametersOrder > 0)
               {
-                return num1;
+                return parametersOrder;
               }
 
               return  this.conversionParameters.CompareTo((object)translationFunctionInfo.conversionParameters, comp);
@@ -379,7 +379,7 @@ using Microsoft.FSharp.Core;
             return 1;
           }
 
-          if ((TranslationFunctionInfo)obj != null)
+          if (translationFunctionInfo != null)
           {
             return -1;
           }
@@ -401,13 +401,13 @@ using Microsoft.FSharp.Core;
         {
           if (this != null)
           {
-            int num = 0;
+            int hash = 0;
             // The field hash is added to the shifted accumulator and the constant, so field order
             // matters: swapping the two parameter fields gives a different hash.
-            num = -1640531527 + (this.conversionParameters.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (this.translationParameters.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.carrierType) + ((num << 6) + (num >> 2)));
-            return num;
+            hash = -1640531527 + (this.conversionParameters.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (this.translationParameters.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.carrierType) + ((hash << 6) + (hash >> 2)));
+            return hash;
           }
 
           return 0;
