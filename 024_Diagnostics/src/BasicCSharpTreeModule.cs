@@ -184,10 +184,10 @@ public static partial class BasicCSharpTreeModule
                     }
                 case 6:
                     {
-                        string _message = ((BasicCSharpTree.CompileError)tree)._message;
+                        string message = ((BasicCSharpTree.CompileError)tree)._message;
                         // The message is placed after "#error" unchanged, so the emitted source
                         // fails to compile with that text as the diagnostic.
-                        WriteIndentedLine(writeLine, currentIndent, "#error " + _message);
+                        WriteIndentedLine(writeLine, currentIndent, "#error " + message);
                         return;
                     }
                 case 1:
@@ -210,75 +210,75 @@ public static partial class BasicCSharpTreeModule
                     }
                 case 3:
                     {
-                        BasicCSharpTree _ifCode = ((BasicCSharpTree.IfStatement)tree)._ifCode;
-                        string _condition = ((BasicCSharpTree.IfStatement)tree)._condition;
+                        BasicCSharpTree ifCode = ((BasicCSharpTree.IfStatement)tree)._ifCode;
+                        string condition = ((BasicCSharpTree.IfStatement)tree)._condition;
                         // This context is only set by the if/else case below, so "else if" is
                         // written only when this node is the else branch of an if/else.
                         if (hostingContext.IsParentIsElseClause)
                         {
-                            WriteIndentedLine(writeLine, currentIndent, "else if (" + _condition + ")");
+                            WriteIndentedLine(writeLine, currentIndent, "else if (" + condition + ")");
                         }
                         else
                         {
-                            WriteIndentedLine(writeLine, currentIndent, "if (" + _condition + ")");
+                            WriteIndentedLine(writeLine, currentIndent, "if (" + condition + ")");
                         }
 
                         WriteIndentedLine(writeLine, currentIndent, "{");
-                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, _ifCode);
+                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, ifCode);
                         WriteIndentedLine(writeLine, currentIndent, "}");
                         return;
                     }
                 case 4:
                     {
-                        BasicCSharpTree _ifCode = ((BasicCSharpTree.IfElseStatement)tree)._ifCode;
-                        BasicCSharpTree _elseCode = ((BasicCSharpTree.IfElseStatement)tree)._elseCode;
-                        string _condition = ((BasicCSharpTree.IfElseStatement)tree)._condition;
+                        BasicCSharpTree ifCode = ((BasicCSharpTree.IfElseStatement)tree)._ifCode;
+                        BasicCSharpTree elseCode = ((BasicCSharpTree.IfElseStatement)tree)._elseCode;
+                        string condition = ((BasicCSharpTree.IfElseStatement)tree)._condition;
                         // Same rule as the plain if case: the "else" keyword is folded into the
                         // condition line when this node continues an else-if chain.
                         if (hostingContext.IsParentIsElseClause)
                         {
-                            WriteIndentedLine(writeLine, currentIndent, "else if (" + _condition + ")");
+                            WriteIndentedLine(writeLine, currentIndent, "else if (" + condition + ")");
                         }
                         else
                         {
-                            WriteIndentedLine(writeLine, currentIndent, "if (" + _condition + ")");
+                            WriteIndentedLine(writeLine, currentIndent, "if (" + condition + ")");
                         }
 
                         WriteIndentedLine(writeLine, currentIndent, "{");
-                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, _ifCode);
+                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, ifCode);
                         WriteIndentedLine(writeLine, currentIndent, "}");
 
                         // When the else branch is itself an if or if/else, it is written as "else
                         // if" at the same indent rather than as a nested block, which keeps a
                         // chain of conditions flat.
-                        if (_elseCode.IsIfStatement || _elseCode.IsIfElseStatement)
+                        if (elseCode.IsIfStatement || elseCode.IsIfElseStatement)
                         {
                             // Only the immediately following if-node sees this context; the joint
                             // case resets it, so an if that merely follows an else-chain in
                             // sequence is written as a plain "if".
                             hostingContext = CSharpTreeWriterOuterContextIndicator.ParentIsElseClause;
-                            tree = _elseCode;
+                            tree = elseCode;
                             continue;
                         }
 
                         WriteIndentedLine(writeLine, currentIndent, "else");
                         WriteIndentedLine(writeLine, currentIndent, "{");
-                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, _elseCode);
+                        WriteNestedTree(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, elseCode);
                         WriteIndentedLine(writeLine, currentIndent, "}");
                         return;
                     }
                 case 5:
                     {
-                        BasicCSharpTree _right = ((BasicCSharpTree.TwoTreeJoint)tree)._right;
-                        BasicCSharpTree _left = ((BasicCSharpTree.TwoTreeJoint)tree)._left;
+                        BasicCSharpTree right = ((BasicCSharpTree.TwoTreeJoint)tree)._right;
+                        BasicCSharpTree left = ((BasicCSharpTree.TwoTreeJoint)tree)._left;
                         // The left side is written with a fresh context so a preceding else clause
                         // never turns the first statement of a joint into "else if".
-                        WriteTreeLines(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, CSharpTreeWriterOuterContextIndicator.NoSpecialContext, _left);
+                        WriteTreeLines(writeLine, cSharpTreeWrittenStyle, indentationUnit, currentIndent, CSharpTreeWriterOuterContextIndicator.NoSpecialContext, left);
                         // Resetting here matters: a joint reached as an else branch is not an
                         // if-node, so it gets its own braces and its contents start in a neutral
                         // context.
                         hostingContext = CSharpTreeWriterOuterContextIndicator.NoSpecialContext;
-                        tree = _right;
+                        tree = right;
                         continue;
                     }
                 // Reached for NoTree, which produces no output, so an empty tree writes nothing
@@ -563,11 +563,11 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = obj._tag;
+                    int thisTag = this._tag;
+                    int otherTag = obj._tag;
                     // The difference of two tags lies between -7 and 7, so this subtraction cannot
                     // overflow. For example Statement against CodeScope gives 2 - 0 = 2.
-                    return (num != num2) ? (num - num2) : BasicCSharpTreeModule.CompareTrees(
+                    return (thisTag != otherTag) ? (thisTag - otherTag) : BasicCSharpTreeModule.CompareTrees(
                         this,
                         obj,
                         null
@@ -600,85 +600,85 @@ public static partial class BasicCSharpTreeModule
         {
             if (this != null)
             {
-                int num = 0;
+                int hash = 0;
                 switch (this.Tag)
                 {
                     case 0:
                         {
                             BasicCSharpTree.CodeScope codeScope = (BasicCSharpTree.CodeScope)this;
-                            num = 0;
-                            // With num = 0 the shift terms vanish, so a CodeScope's hash is the
+                            hash = 0;
+                            // With hash = 0 the shift terms vanish, so a CodeScope's hash is the
                             // constant plus the inner tree's hash.
-                            num = -1640531527 + (codeScope.item.GetHashCode(
+                            hash = -1640531527 + (codeScope.item.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
+                            ) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 1:
                         {
                             BasicCSharpTree.Comment comment = (BasicCSharpTree.Comment)this;
-                            num = 1;
+                            hash = 1;
                             // A null comment text contributes 0 in place of a string hash. String
                             // hashes are randomised per process, so these values must not be
                             // stored or compared across runs.
-                            num = -1640531527 + (((comment.item != null) ? comment.item.GetHashCode() : 0) + ((num << 6) + (num >> 2)));
+                            hash = -1640531527 + (((comment.item != null) ? comment.item.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 2:
                         {
                             BasicCSharpTree.Statement statement = (BasicCSharpTree.Statement)this;
-                            num = 2;
-                            num = -1640531527 + (((statement.item != null) ? statement.item.GetHashCode() : 0) + ((num << 6) + (num >> 2)));
+                            hash = 2;
+                            hash = -1640531527 + (((statement.item != null) ? statement.item.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 3:
                         {
                             BasicCSharpTree.IfStatement ifStatement = (BasicCSharpTree.IfStatement)this;
-                            num = 3;
+                            hash = 3;
                             // Fields are mixed in reverse declaration order, with the body before
                             // the condition. Changing this order changes every hash but keeps
                             // equal trees equal.
-                            num = -1640531527 + (ifStatement._ifCode.GetHashCode(
+                            hash = -1640531527 + (ifStatement._ifCode.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
-                            num = -1640531527 + (((ifStatement._condition != null) ? ifStatement._condition.GetHashCode() : 0) + ((num << 6) + (num >> 2)));
+                            ) + ((hash << 6) + (hash >> 2)));
+                            hash = -1640531527 + (((ifStatement._condition != null) ? ifStatement._condition.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 4:
                         {
                             BasicCSharpTree.IfElseStatement ifElseStatement = (BasicCSharpTree.IfElseStatement)this;
-                            num = 4;
+                            hash = 4;
                             // Else, then if-body, then condition: each step feeds the running
                             // value back through the shifts, so swapping the if and else bodies
                             // gives a different hash.
-                            num = -1640531527 + (ifElseStatement._elseCode.GetHashCode(
+                            hash = -1640531527 + (ifElseStatement._elseCode.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
-                            num = -1640531527 + (ifElseStatement._ifCode.GetHashCode(
+                            ) + ((hash << 6) + (hash >> 2)));
+                            hash = -1640531527 + (ifElseStatement._ifCode.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
-                            num = -1640531527 + (((ifElseStatement._condition != null) ? ifElseStatement._condition.GetHashCode() : 0) + ((num << 6) + (num >> 2)));
+                            ) + ((hash << 6) + (hash >> 2)));
+                            hash = -1640531527 + (((ifElseStatement._condition != null) ? ifElseStatement._condition.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 5:
                         {
                             BasicCSharpTree.TwoTreeJoint twoTreeJoint = (BasicCSharpTree.TwoTreeJoint)this;
-                            num = 5;
+                            hash = 5;
                             // The right side is mixed first, then the left, so Joint(a, b) and
                             // Joint(b, a) usually hash differently.
-                            num = -1640531527 + (twoTreeJoint._right.GetHashCode(
+                            hash = -1640531527 + (twoTreeJoint._right.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
-                            num = -1640531527 + (twoTreeJoint._left.GetHashCode(
+                            ) + ((hash << 6) + (hash >> 2)));
+                            hash = -1640531527 + (twoTreeJoint._left.GetHashCode(
                                 comp
-                            ) + ((num << 6) + (num >> 2)));
+                            ) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     case 6:
                         {
                             BasicCSharpTree.CompileError compileError = (BasicCSharpTree.CompileError)this;
-                            num = 6;
-                            num = -1640531527 + (((compileError._message != null) ? compileError._message.GetHashCode() : 0) + ((num << 6) + (num >> 2)));
+                            hash = 6;
+                            hash = -1640531527 + (((compileError._message != null) ? compileError._message.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
                             break;
                         }
                     default:
@@ -688,7 +688,7 @@ public static partial class BasicCSharpTreeModule
                         }
                 }
 
-                return num;
+                return hash;
             }
 
             return 0;
@@ -1402,10 +1402,10 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = obj._tag;
+                    int thisTag = this._tag;
+                    int otherTag = obj._tag;
                     // Tags are only 0 or 1, so the difference is -1, 0 or 1.
-                    return (num != num2) ? (num - num2) : 0;
+                    return (thisTag != otherTag) ? (thisTag - otherTag) : 0;
                 }
 
                 return 1;
@@ -1437,9 +1437,9 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = csharpTreeWriterOuterContextIndicator._tag;
-                    return (num != num2) ? (num - num2) : 0;
+                    int thisTag = this._tag;
+                    int otherTag = csharpTreeWriterOuterContextIndicator._tag;
+                    return (thisTag != otherTag) ? (thisTag - otherTag) : 0;
                 }
 
                 return 1;
@@ -1480,9 +1480,9 @@ public static partial class BasicCSharpTreeModule
                 CSharpTreeWriterOuterContextIndicator csharpTreeWriterOuterContextIndicator = obj as CSharpTreeWriterOuterContextIndicator;
                 if (csharpTreeWriterOuterContextIndicator != null)
                 {
-                    int num = this._tag;
-                    int num2 = csharpTreeWriterOuterContextIndicator._tag;
-                    return num == num2;
+                    int thisTag = this._tag;
+                    int otherTag = csharpTreeWriterOuterContextIndicator._tag;
+                    return thisTag == otherTag;
                 }
 
                 return false;
@@ -1497,9 +1497,9 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = obj._tag;
-                    return num == num2;
+                    int thisTag = this._tag;
+                    int otherTag = obj._tag;
+                    return thisTag == otherTag;
                 }
 
                 return false;
@@ -1642,9 +1642,9 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = obj._tag;
-                    return (num != num2) ? (num - num2) : 0;
+                    int thisTag = this._tag;
+                    int otherTag = obj._tag;
+                    return (thisTag != otherTag) ? (thisTag - otherTag) : 0;
                 }
 
                 return 1;
@@ -1674,9 +1674,9 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = csharpTreeWrittenStyle._tag;
-                    return (num != num2) ? (num - num2) : 0;
+                    int thisTag = this._tag;
+                    int otherTag = csharpTreeWrittenStyle._tag;
+                    return (thisTag != otherTag) ? (thisTag - otherTag) : 0;
                 }
 
                 return 1;
@@ -1717,9 +1717,9 @@ public static partial class BasicCSharpTreeModule
                 CSharpTreeWrittenStyle csharpTreeWrittenStyle = obj as CSharpTreeWrittenStyle;
                 if (csharpTreeWrittenStyle != null)
                 {
-                    int num = this._tag;
-                    int num2 = csharpTreeWrittenStyle._tag;
-                    return num == num2;
+                    int thisTag = this._tag;
+                    int otherTag = csharpTreeWrittenStyle._tag;
+                    return thisTag == otherTag;
                 }
 
                 return false;
@@ -1734,9 +1734,9 @@ public static partial class BasicCSharpTreeModule
             {
                 if (obj != null)
                 {
-                    int num = this._tag;
-                    int num2 = obj._tag;
-                    return num == num2;
+                    int thisTag = this._tag;
+                    int otherTag = obj._tag;
+                    return thisTag == otherTag;
                 }
 
                 return false;
