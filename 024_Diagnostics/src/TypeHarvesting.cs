@@ -35,25 +35,25 @@ public static FSharpList<YYType> SelectHierarchyThatStartsAt(YYType baseType, FS
 /// Structural hash of a Harvest record.
 internal static int ComputeHarvestHash(IEqualityComparer comp, Harvest harvest, Unit unitVar)
 {
-    int num = 0;
-    // Each step folds one field's hash into num with num = C + (h + (num << 6) + (num >> 2)). With
-    // num = 0 the first step gives C + h. Fields are folded from last to first, so rootTypes goes
+    int hash = 0;
+    // Each step folds one field's hash into hash with hash = C + (h + (hash << 6) + (hash >> 2)). With
+    // hash = 0 the first step gives C + h. Fields are folded from last to first, so rootTypes goes
     // in last. Arithmetic wraps on overflow because C# is unchecked by default. If you reorder
     // these lines, the hash values change.
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpMap<YYType, TypeTag.TypeTagInformation>>(comp, harvest.typeTagsMap) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpMap<YYType, TranslatableTypes.TranslationFunctionInfo>>(comp, harvest.translatableTypes) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.translationNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.enumsNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.arrayParsersNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.dictionaryParsersNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.listParsersNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.primaryClosureTypesWithoutGeneratedExactTypeParsers) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.generatedExactTypeParsersNeeded) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (harvest.dispatchTargets.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.dispatcherBaseTypes) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.primaryClosureOfTypes) + ((num << 6) + (num >> 2)));
-    num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.rootTypes) + ((num << 6) + (num >> 2)));
-    return num;
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpMap<YYType, TypeTag.TypeTagInformation>>(comp, harvest.typeTagsMap) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpMap<YYType, TranslatableTypes.TranslationFunctionInfo>>(comp, harvest.translatableTypes) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.translationNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.enumsNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.arrayParsersNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.dictionaryParsersNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.listParsersNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.primaryClosureTypesWithoutGeneratedExactTypeParsers) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.generatedExactTypeParsersNeeded) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (harvest.dispatchTargets.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.dispatcherBaseTypes) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.primaryClosureOfTypes) + ((hash << 6) + (hash >> 2)));
+    hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpSet<YYType>>(comp, harvest.rootTypes) + ((hash << 6) + (hash >> 2)));
+    return hash;
 }
 
 /// typeIsGenericList : YYType -> bool
@@ -98,21 +98,21 @@ public static FSharpOption<int> VersionConstantOfType(YYType yyType)
 {
     // GetField(string) finds only public fields. A non-public field of this name therefore also
     // gives None.
-    FieldInfo fi = yyType.systemType.GetField("GMSCVersion");
-    if (fi == null)
+    FieldInfo versionField = yyType.systemType.GetField("GMSCVersion");
+    if (versionField == null)
     {
         return null;
     }
-    else if (fi.IsPublic && fi.IsStatic && fi.IsLiteral)
+    else if (versionField.IsPublic && versionField.IsStatic && versionField.IsLiteral)
     {
-        object ct;
+        object constantValue;
 
-        ct = fi.GetRawConstantValue();
+        constantValue = versionField.GetRawConstantValue();
         // The raw constant keeps its declared type. A const long or short is not boxed as int, so
         // it yields None rather than being converted.
-        if (ct is int ctInt)
+        if (constantValue is int version)
         {
-            return FSharpOption<int>.Some(ctInt);
+            return FSharpOption<int>.Some(version);
         }
         else
         {
@@ -216,9 +216,8 @@ internal static FSharpMap<YYType, TranslatableTypes.TranslationFunctionInfo>
                         // The map key is the translation method's return type, not the carrier
                         // class. Lookups through translatableTypes are therefore by the
                         // translated-to type.
-                        FSharpOption<Tuple<TranslatableTypes.TranslationFunctionParametersInfo, YYType>> _arg8 = rOTRYYT;
-                        YYType rYYT = _arg8.Value.Item2;
-                        TranslatableTypes.TranslationFunctionParametersInfo translationMethodParametersInfoPOnly = _arg8.Value.Item1;
+                        YYType rYYT = rOTRYYT.Value.Item2;
+                        TranslatableTypes.TranslationFunctionParametersInfo translationMethodParametersInfoPOnly = rOTRYYT.Value.Item1;
 
                         TranslatableTypes.TranslationFunctionInfo translationFunctionInfo =
                             new TranslatableTypes.TranslationFunctionInfo(tyYYT, translationMethodParametersInfoPOnly, translationMethodParametersInfoPOnly);
@@ -240,8 +239,7 @@ internal static FSharpMap<YYType, TranslatableTypes.TranslationFunctionInfo>
     {
         FSharpList<string> errors = tupleOR.ErrorValue;
         FSharpList<string> errorList = FSharpList<string>.Cons("Some [GMSCTypeTranslator] types have errors.", errors);
-        string str = StringModule.ListToSeparatedText<string>(Environment.NewLine, FuncConvert.FromFunc((string x) => x), errorList);
-        throw new Exception(str);
+        throw new Exception(StringModule.ListToSeparatedText<string>(Environment.NewLine, FuncConvert.FromFunc((string x) => x), errorList));
     }
     FSharpList<Tuple<YYType, TranslatableTypes.TranslationFunctionInfo>> typeTranslationTuples = tupleOR.ResultValue;
     FSharpList<YYType> typesListRIGNORE = ListModule.Distinct(ListModule.Map(FuncConvert.FromFunc((Tuple<YYType, TranslatableTypes.TranslationFunctionInfo> tupleT) => tupleT.Item1), typeTranslationTuples));
@@ -1263,9 +1261,9 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(object obj, IComparer comp)
         {
-            Harvest obj1 = (Harvest) obj;
+            Harvest other = (Harvest) obj;
             if ((object) this != null)
-                return TypeHarvesting.CompareHarvestWithComparer(comp, this, obj, obj1, null);
+                return TypeHarvesting.CompareHarvestWithComparer(comp, this, obj, other, null);
             return LanguagePrimitives.PhysicalEquality((object) null, (object) obj) ? 0 : -1;
         }
 
@@ -1285,8 +1283,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         {
             if ((object) this != null)
             {
-                if (obj is Harvest obj1 && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.rootTypes, obj1.rootTypes) && (HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.primaryClosureOfTypes, obj1.primaryClosureOfTypes) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.dispatcherBaseTypes, obj1.dispatcherBaseTypes)) && (this.dispatchTargets.Equals((object) obj1.dispatchTargets, comp) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.generatedExactTypeParsersNeeded, obj1.generatedExactTypeParsersNeeded)))
-                    return TypeHarvesting.HarvestEqualsWithComparer(this, obj1, comp, null);
+                if (obj is Harvest other && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.rootTypes, other.rootTypes) && (HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.primaryClosureOfTypes, other.primaryClosureOfTypes) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.dispatcherBaseTypes, other.dispatcherBaseTypes)) && (this.dispatchTargets.Equals((object) other.dispatchTargets, comp) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.generatedExactTypeParsersNeeded, other.generatedExactTypeParsersNeeded)))
+                    return TypeHarvesting.HarvestEqualsWithComparer(this, other, comp, null);
                 return false;
             }
             return LanguagePrimitives.PhysicalEquality((object) null, obj);
@@ -1305,8 +1303,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public sealed override bool Equals(object obj)
         {
-            if (obj is Harvest obj1)
-                return this.Equals(obj1);
+            if (obj is Harvest other)
+                return this.Equals(other);
             return false;
         }
     }
@@ -1371,22 +1369,22 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
             {
                 if (obj != null)
                 {
-                    int num1 = HashCompare.GenericComparisonWithComparerIntrinsic<YYType>((IComparer) LanguagePrimitives.GenericComparer, this.revisionType, obj.revisionType);
-                    if (num1 < 0)
-                        return num1;
-                    if (num1 > 0)
-                        return num1;
-                    int num2;
+                    int typeOrder = HashCompare.GenericComparisonWithComparerIntrinsic<YYType>((IComparer) LanguagePrimitives.GenericComparer, this.revisionType, obj.revisionType);
+                    if (typeOrder < 0)
+                        return typeOrder;
+                    if (typeOrder > 0)
+                        return typeOrder;
+                    int revisionIntOrder;
                     // This is a three-way comparison without subtracting, so extreme ints such as
                     // int.MinValue cannot overflow the result.
                     if (this.revisionInt <= obj.revisionInt)
-                        num2 = this.revisionInt < obj.revisionInt ? -1 : 0;
+                        revisionIntOrder = this.revisionInt < obj.revisionInt ? -1 : 0;
                     else
-                        num2 = 1;
-                    if (num2 < 0)
-                        return num2;
-                    if (num2 > 0)
-                        return num2;
+                        revisionIntOrder = 1;
+                    if (revisionIntOrder < 0)
+                        return revisionIntOrder;
+                    if (revisionIntOrder > 0)
+                        return revisionIntOrder;
                     // Ordinal comparison makes the order culture-independent.
                     return string.CompareOrdinal(this.revisionNameRoot, obj.revisionNameRoot);
                 }
@@ -1402,26 +1400,26 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(object obj, IComparer comp)
         {
-            RevisionInformation obj1 = (RevisionInformation) obj;
+            RevisionInformation other = (RevisionInformation) obj;
             if ((object) this != null)
             {
                 if (obj != null)
                 {
-                    int num1 = HashCompare.GenericComparisonWithComparerIntrinsic<YYType>(comp, this.revisionType, obj1.revisionType);
-                    if (num1 < 0)
-                        return num1;
-                    if (num1 > 0)
-                        return num1;
-                    int num2;
-                    if (this.revisionInt <= obj1.revisionInt)
-                        num2 = this.revisionInt < obj1.revisionInt ? -1 : 0;
+                    int typeOrder = HashCompare.GenericComparisonWithComparerIntrinsic<YYType>(comp, this.revisionType, other.revisionType);
+                    if (typeOrder < 0)
+                        return typeOrder;
+                    if (typeOrder > 0)
+                        return typeOrder;
+                    int revisionIntOrder;
+                    if (this.revisionInt <= other.revisionInt)
+                        revisionIntOrder = this.revisionInt < other.revisionInt ? -1 : 0;
                     else
-                        num2 = 1;
-                    if (num2 < 0)
-                        return num2;
-                    if (num2 > 0)
-                        return num2;
-                    return string.CompareOrdinal(this.revisionNameRoot, obj1.revisionNameRoot);
+                        revisionIntOrder = 1;
+                    if (revisionIntOrder < 0)
+                        return revisionIntOrder;
+                    if (revisionIntOrder > 0)
+                        return revisionIntOrder;
+                    return string.CompareOrdinal(this.revisionNameRoot, other.revisionNameRoot);
                 }
                 return 1;
             }
@@ -1432,14 +1430,14 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         {
             if ((object) this != null)
             {
-                int num = 0;
+                int hash = 0;
                 string revisionNameRoot = this.revisionNameRoot;
                 // Fields are hashed from last to first, so revisionType goes in last. A null name
                 // hashes as 0.
-                num = -1640531527 + ((revisionNameRoot == null ? 0 : revisionNameRoot.GetHashCode()) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (this.revisionInt + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, this.revisionType) + ((num << 6) + (num >> 2)));
-                return num;
+                hash = -1640531527 + ((revisionNameRoot == null ? 0 : revisionNameRoot.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (this.revisionInt + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, this.revisionType) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return 0;
         }
@@ -1453,8 +1451,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         {
             if ((object) this != null)
             {
-                if (obj is RevisionInformation obj1 && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.revisionType, obj1.revisionType) && this.revisionInt == obj1.revisionInt)
-                    return string.Equals(this.revisionNameRoot, obj1.revisionNameRoot);
+                if (obj is RevisionInformation other && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.revisionType, other.revisionType) && this.revisionInt == other.revisionInt)
+                    return string.Equals(this.revisionNameRoot, other.revisionNameRoot);
                 return false;
             }
             return LanguagePrimitives.PhysicalEquality((object) null, obj);
@@ -1473,8 +1471,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public sealed override bool Equals(object obj)
         {
-            if (obj is RevisionInformation obj1)
-                return this.Equals(obj1);
+            if (obj is RevisionInformation other)
+                return this.Equals(other);
             return false;
         }
     }
@@ -1536,11 +1534,11 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
                 if (obj != null)
                 {
                     // Dispatch details order by base first, then by the target list.
-                    int num = this.dispatchBase.CompareTo((object) obj.dispatchBase, (IComparer) LanguagePrimitives.GenericComparer);
-                    if (num < 0)
-                        return num;
-                    if (num > 0)
-                        return num;
+                    int dispatchBaseOrder = this.dispatchBase.CompareTo((object) obj.dispatchBase, (IComparer) LanguagePrimitives.GenericComparer);
+                    if (dispatchBaseOrder < 0)
+                        return dispatchBaseOrder;
+                    if (dispatchBaseOrder > 0)
+                        return dispatchBaseOrder;
                     return this.dispatchTargets.CompareTo((object) obj.dispatchTargets, (IComparer) LanguagePrimitives.GenericComparer);
                 }
                 return 1;
@@ -1555,17 +1553,17 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(object obj, IComparer comp)
         {
-            DynamicDispatchDetails obj1 = (DynamicDispatchDetails) obj;
+            DynamicDispatchDetails other = (DynamicDispatchDetails) obj;
             if ((object) this != null)
             {
                 if (obj != null)
                 {
-                    int num = this.dispatchBase.CompareTo((object) obj1.dispatchBase, comp);
-                    if (num < 0)
-                        return num;
-                    if (num > 0)
-                        return num;
-                    return this.dispatchTargets.CompareTo((object) obj1.dispatchTargets, comp);
+                    int dispatchBaseOrder = this.dispatchBase.CompareTo((object) other.dispatchBase, comp);
+                    if (dispatchBaseOrder < 0)
+                        return dispatchBaseOrder;
+                    if (dispatchBaseOrder > 0)
+                        return dispatchBaseOrder;
+                    return this.dispatchTargets.CompareTo((object) other.dispatchTargets, comp);
                 }
                 return 1;
             }
@@ -1576,10 +1574,10 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         {
             if ((object) this != null)
             {
-                int num = 0;
-                num = -1640531527 + (this.dispatchTargets.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (this.dispatchBase.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                return num;
+                int dispatchBaseOrder = 0;
+                dispatchBaseOrder = -1640531527 + (this.dispatchTargets.GetHashCode(comp) + ((dispatchBaseOrder << 6) + (dispatchBaseOrder >> 2)));
+                dispatchBaseOrder = -1640531527 + (this.dispatchBase.GetHashCode(comp) + ((dispatchBaseOrder << 6) + (dispatchBaseOrder >> 2)));
+                return dispatchBaseOrder;
             }
             return 0;
         }
@@ -1593,8 +1591,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         {
             if ((object) this != null)
             {
-                if (obj is DynamicDispatchDetails obj1 && this.dispatchBase.Equals((object) obj1.dispatchBase, comp))
-                    return this.dispatchTargets.Equals((object) obj1.dispatchTargets, comp);
+                if (obj is DynamicDispatchDetails other && this.dispatchBase.Equals((object) other.dispatchBase, comp))
+                    return this.dispatchTargets.Equals((object) other.dispatchTargets, comp);
                 return false;
             }
             return LanguagePrimitives.PhysicalEquality((object) null, obj);
@@ -1613,8 +1611,8 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public sealed override bool Equals(object obj)
         {
-            if (obj is DynamicDispatchDetails obj1)
-                return this.Equals(obj1);
+            if (obj is DynamicDispatchDetails other)
+                return this.Equals(other);
             return false;
         }
     }
@@ -1709,14 +1707,14 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
         [System.Diagnostics.DebuggerNonUserCode]
         get
         {
-            int num;
+            int tag;
             if (this is SlotKind.SymbolicLinkSlot)
-                num = 2;
+                tag = 2;
             else if (this is SlotKind._PropertySlot)
-                num = 1;
+                tag = 1;
             else
-                num = 0;
-            return num;
+                tag = 0;
+            return tag;
         }
     }
 
@@ -1740,10 +1738,10 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
             {
                 // Union cases are ranked Field=0, Property=1 and SymbolicLink=2. Different cases
                 // compare by rank, so any field sorts before any property.
-                int num1 = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                int num2 = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                if (num1 != num2)
-                    return num1 - num2;
+                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int otherTag = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                if (thisTag != otherTag)
+                    return thisTag - otherTag;
                 // Only SymbolicLinkSlot carries data. Two slots of the same other case always
                 // compare equal.
                 if ((object) this is SlotKind.SymbolicLinkSlot)
@@ -1762,17 +1760,17 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public int CompareTo(object obj, IComparer comp)
     {
-        SlotKind obj1 = (SlotKind) obj;
+        SlotKind other = (SlotKind) obj;
         if ((object) this != null)
         {
             if (obj != null)
             {
-                int num1 = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                int num2 = !((object) obj1 is SlotKind.SymbolicLinkSlot) ? (!((object) obj1 is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                if (num1 != num2)
-                    return num1 - num2;
+                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int otherTag = !((object) other is SlotKind.SymbolicLinkSlot) ? (!((object) other is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                if (thisTag != otherTag)
+                    return thisTag - otherTag;
                 if ((object) this is SlotKind.SymbolicLinkSlot)
-                    return HashCompare.GenericComparisonWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) obj1)._linkCarrierType);
+                    return HashCompare.GenericComparisonWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) other)._linkCarrierType);
                 return 0;
             }
             return 1;
@@ -1784,14 +1782,14 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
     {
         if ((object) this != null)
         {
-            int num = 0;
+            int hash = 0;
             if ((object) this is SlotKind.SymbolicLinkSlot)
             {
                 // A SymbolicLinkSlot starts from its case number 2 before folding in the link
                 // type. Other cases hash to their case number alone.
-                num = 2;
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType) + ((num << 6) + (num >> 2)));
-                return num;
+                hash = 2;
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
         }
@@ -1807,14 +1805,14 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
     {
         if ((object) this != null)
         {
-            if (obj is SlotKind obj1)
+            if (obj is SlotKind other)
             {
-                int num1 = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                int num2 = !((object) obj1 is SlotKind.SymbolicLinkSlot) ? (!((object) obj1 is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                if (num1 != num2)
+                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int otherTag = !((object) other is SlotKind.SymbolicLinkSlot) ? (!((object) other is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                if (thisTag != otherTag)
                     return false;
                 if ((object) this is SlotKind.SymbolicLinkSlot)
-                    return HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) obj1)._linkCarrierType);
+                    return HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) other)._linkCarrierType);
                 return true;
             }
             return false;
@@ -1828,9 +1826,9 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
         {
             if (obj != null)
             {
-                int num1 = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                int num2 = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
-                if (num1 != num2)
+                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int otherTag = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                if (thisTag != otherTag)
                     return false;
                 if ((object) this is SlotKind.SymbolicLinkSlot)
                     return HashCompare.GenericEqualityERIntrinsic<YYType>(((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) obj)._linkCarrierType);
@@ -1843,8 +1841,8 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public sealed override bool Equals(object obj)
     {
-        if (obj is SlotKind obj1)
-            return this.Equals(obj1);
+        if (obj is SlotKind other)
+            return this.Equals(other);
         return false;
     }
 
@@ -2029,12 +2027,12 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         [System.Diagnostics.DebuggerNonUserCode]
         get
         {
-            int num;
+            int tag;
             if (this is SlotPresence.SlotMightBeMissing)
-                num = 1;
+                tag = 1;
             else
-                num = 0;
-            return num;
+                tag = 0;
+            return tag;
         }
     }
 
@@ -2054,16 +2052,16 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
     {
         if ((object) this != null)
         {
-            int num = 0;
+            int hash = 0;
             if ((object) this is SlotPresence.SlotMightBeMissing)
             {
                 SlotPresence.SlotMightBeMissing slotMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
-                num = 1;
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<MethodInfo>>(comp, slotMightBeMissing.shouldSerializeFunction) + ((num << 6) + (num >> 2)));
+                hash = 1;
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<MethodInfo>>(comp, slotMightBeMissing.shouldSerializeFunction) + ((hash << 6) + (hash >> 2)));
                 // The shouldSerialize option is hashed before emitDefaultValue, the reverse of the
                 // field order.
-                num = -1640531527 + ((slotMightBeMissing.emitDefaultValue ? 1 : 0) + ((num << 6) + (num >> 2)));
-                return num;
+                hash = -1640531527 + ((slotMightBeMissing.emitDefaultValue ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
         }
@@ -2079,18 +2077,18 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
     {
         if ((object) this != null)
         {
-            if (obj is SlotPresence obj1)
+            if (obj is SlotPresence other)
             {
-                int num1 = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
-                int num2 = !((object) obj1 is SlotPresence.SlotMightBeMissing) ? 0 : 1;
-                if (num1 != num2)
+                int thisTag = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                int otherTag = !((object) other is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                if (thisTag != otherTag)
                     return false;
                 if ((object) this is SlotPresence.SlotMightBeMissing)
                 {
                     SlotPresence.SlotMightBeMissing slotMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
-                    SlotPresence.SlotMightBeMissing obj2 = (SlotPresence.SlotMightBeMissing) obj1;
-                    if (slotMightBeMissing.emitDefaultValue == obj2.emitDefaultValue)
-                        return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<MethodInfo>>(comp, slotMightBeMissing.shouldSerializeFunction, obj2.shouldSerializeFunction);
+                    SlotPresence.SlotMightBeMissing otherMightBeMissing = (SlotPresence.SlotMightBeMissing) other;
+                    if (slotMightBeMissing.emitDefaultValue == otherMightBeMissing.emitDefaultValue)
+                        return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<MethodInfo>>(comp, slotMightBeMissing.shouldSerializeFunction, otherMightBeMissing.shouldSerializeFunction);
                     return false;
                 }
                 return true;
@@ -2106,16 +2104,16 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if (obj != null)
             {
-                int num1 = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
-                int num2 = !((object) obj is SlotPresence.SlotMightBeMissing) ? 0 : 1;
-                if (num1 != num2)
+                int thisTag = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                int otherTag = !((object) obj is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                if (thisTag != otherTag)
                     return false;
                 if ((object) this is SlotPresence.SlotMightBeMissing)
                 {
-                    SlotPresence.SlotMightBeMissing slotMightBeMissing1 = (SlotPresence.SlotMightBeMissing) this;
-                    SlotPresence.SlotMightBeMissing slotMightBeMissing2 = (SlotPresence.SlotMightBeMissing) obj;
-                    if (slotMightBeMissing1.emitDefaultValue == slotMightBeMissing2.emitDefaultValue)
-                        return HashCompare.GenericEqualityERIntrinsic<FSharpOption<MethodInfo>>(slotMightBeMissing1.shouldSerializeFunction, slotMightBeMissing2.shouldSerializeFunction);
+                    SlotPresence.SlotMightBeMissing thisMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
+                    SlotPresence.SlotMightBeMissing otherMightBeMissing = (SlotPresence.SlotMightBeMissing) obj;
+                    if (thisMightBeMissing.emitDefaultValue == otherMightBeMissing.emitDefaultValue)
+                        return HashCompare.GenericEqualityERIntrinsic<FSharpOption<MethodInfo>>(thisMightBeMissing.shouldSerializeFunction, otherMightBeMissing.shouldSerializeFunction);
                     return false;
                 }
                 return true;
@@ -2127,8 +2125,8 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
     public sealed override bool Equals(object obj)
     {
-        if (obj is SlotPresence obj1)
-            return this.Equals(obj1);
+        if (obj is SlotPresence other)
+            return this.Equals(other);
         return false;
     }
 
@@ -2325,15 +2323,15 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                int num = 0;
+                int hash = 0;
                 // Fields are folded from last to first. A null slot name hashes as 0.
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.slotPersistName) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (this.slotPresence.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, this.slotType) + ((num << 6) + (num >> 2)));
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.slotPersistName) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (this.slotPresence.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, this.slotType) + ((hash << 6) + (hash >> 2)));
                 string slotName = this.slotName;
-                num = -1640531527 + ((slotName == null ? 0 : slotName.GetHashCode()) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + (this.slotKind.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-                return num;
+                hash = -1640531527 + ((slotName == null ? 0 : slotName.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (this.slotKind.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return 0;
         }
@@ -2347,8 +2345,8 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                if (obj is YYSlotInfo obj1 && this.slotKind.Equals((object) obj1.slotKind, comp) && (string.Equals(this.slotName, obj1.slotName) && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.slotType, obj1.slotType) && this.slotPresence.Equals((object) obj1.slotPresence, comp)))
-                    return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.slotPersistName, obj1.slotPersistName);
+                if (obj is YYSlotInfo other && this.slotKind.Equals((object) other.slotKind, comp) && (string.Equals(this.slotName, other.slotName) && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.slotType, other.slotType) && this.slotPresence.Equals((object) other.slotPresence, comp)))
+                    return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.slotPersistName, other.slotPersistName);
                 return false;
             }
             return LanguagePrimitives.PhysicalEquality((object) null, obj);
@@ -2367,8 +2365,8 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public sealed override bool Equals(object obj)
         {
-            if (obj is YYSlotInfo obj1)
-                return this.Equals(obj1);
+            if (obj is YYSlotInfo other)
+                return this.Equals(other);
             return false;
         }
     }
@@ -2440,18 +2438,18 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
                     bool dmpEmitDefaultValue2 = obj.emitDefaultValue2;
                     // Each bool becomes 0 or 1, so the difference is -1, 0 or 1, and false sorts
                     // before true.
-                    int num1 = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
-                    if (num1 < 0)
-                        return num1;
-                    if (num1 > 0)
-                        return num1;
+                    int emitDefaultValueOrder = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
+                    if (emitDefaultValueOrder < 0)
+                        return emitDefaultValueOrder;
+                    if (emitDefaultValueOrder > 0)
+                        return emitDefaultValueOrder;
                     bool dmpIsRequired1 = this.isRequired;
                     bool dmpIsRequired2 = obj.isRequired;
-                    int num2 = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
-                    if (num2 < 0)
-                        return num2;
-                    if (num2 > 0)
-                        return num2;
+                    int isRequiredOrder = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
+                    if (isRequiredOrder < 0)
+                        return isRequiredOrder;
+                    if (isRequiredOrder > 0)
+                        return isRequiredOrder;
                     return HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>((IComparer) LanguagePrimitives.GenericComparer, this.persistName, obj.persistName);
                 }
                 return 1;
@@ -2466,26 +2464,26 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public int CompareTo(object obj, IComparer comp)
         {
-            DataMemberParams obj1 = (DataMemberParams) obj;
+            DataMemberParams other = (DataMemberParams) obj;
             if ((object) this != null)
             {
                 if (obj != null)
                 {
                     bool dmpEmitDefaultValue1 = this.emitDefaultValue2;
-                    bool dmpEmitDefaultValue2 = obj1.emitDefaultValue2;
-                    int num1 = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
-                    if (num1 < 0)
-                        return num1;
-                    if (num1 > 0)
-                        return num1;
+                    bool dmpEmitDefaultValue2 = other.emitDefaultValue2;
+                    int emitDefaultValueOrder = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
+                    if (emitDefaultValueOrder < 0)
+                        return emitDefaultValueOrder;
+                    if (emitDefaultValueOrder > 0)
+                        return emitDefaultValueOrder;
                     bool dmpIsRequired1 = this.isRequired;
-                    bool dmpIsRequired2 = obj1.isRequired;
-                    int num2 = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
-                    if (num2 < 0)
-                        return num2;
-                    if (num2 > 0)
-                        return num2;
-                    return HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, obj1.persistName);
+                    bool dmpIsRequired2 = other.isRequired;
+                    int isRequiredOrder = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
+                    if (isRequiredOrder < 0)
+                        return isRequiredOrder;
+                    if (isRequiredOrder > 0)
+                        return isRequiredOrder;
+                    return HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, other.persistName);
                 }
                 return 1;
             }
@@ -2496,11 +2494,11 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                int num = 0;
-                num = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + ((this.isRequired ? 1 : 0) + ((num << 6) + (num >> 2)));
-                num = -1640531527 + ((this.emitDefaultValue2 ? 1 : 0) + ((num << 6) + (num >> 2)));
-                return num;
+                int hash = 0;
+                hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((this.isRequired ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((this.emitDefaultValue2 ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return 0;
         }
@@ -2514,8 +2512,8 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                if (obj is DataMemberParams obj1 && this.emitDefaultValue2 == obj1.emitDefaultValue2 && this.isRequired == obj1.isRequired)
-                    return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, obj1.persistName);
+                if (obj is DataMemberParams other && this.emitDefaultValue2 == other.emitDefaultValue2 && this.isRequired == other.isRequired)
+                    return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, other.persistName);
                 return false;
             }
             return LanguagePrimitives.PhysicalEquality((object) null, obj);
@@ -2534,8 +2532,8 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public sealed override bool Equals(object obj)
         {
-            if (obj is DataMemberParams obj1)
-                return this.Equals(obj1);
+            if (obj is DataMemberParams other)
+                return this.Equals(other);
             return false;
         }
     }
