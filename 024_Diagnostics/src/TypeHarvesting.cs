@@ -947,38 +947,38 @@ public static FSharpResult<Harvest, Tuple<Harvest, FSharpList<string>>>
     FSharpResult<FSharpList<DynamicDispatchDetails>, FSharpList<string>> allDispatcherBaseTypes_OR2TINF = TypeHarvesting.AllDispatcherBaseTypesAndTargets(primaryClosureOfTypes);
 
     FSharpList<DynamicDispatchDetails> dispatchDetails;
-    FSharpSet<string> namedErrorStructuresII1;
+    FSharpSet<string> dispatchErrors;
     if (allDispatcherBaseTypes_OR2TINF.Tag == FSharpResult<FSharpList<DynamicDispatchDetails>, FSharpList<string>>.Tags.Ok)
     {
         FSharpList<DynamicDispatchDetails> ok = allDispatcherBaseTypes_OR2TINF.ResultValue;
         dispatchDetails = ok;
-        namedErrorStructuresII1 = SetModule.Empty<string>();
+        dispatchErrors = SetModule.Empty<string>();
     }
     else
     {
         FSharpList<string> error = allDispatcherBaseTypes_OR2TINF.ErrorValue;
         dispatchDetails = FSharpList<DynamicDispatchDetails>.Empty;
-        namedErrorStructuresII1 = new FSharpSet<string>(error);
+        dispatchErrors = new FSharpSet<string>(error);
     }
     // If dispatch analysis failed, dispatchDetails is empty. This base set is then empty too, and
     // those types may also show up as unsupported below.
     FSharpSet<YYType> allDispatcherBaseTypes = TypeHarvesting.AllDispatcherBaseTypes(dispatchDetails);
 
     FSharpMap<YYType, TypeTag.TypeTagInformation> typeTagsMap;
-    FSharpSet<string> namedErrorStructsIII2;
+    FSharpSet<string> typeTagErrors;
 
     FSharpResult<FSharpMap<YYType, TypeTag.TypeTagInformation>, FSharpSet<string>> harvestTypeTagsMapOR = 
         TypeHarvesting.HarvestTypeTagsMap(primaryClosureOfTypes);
     if (harvestTypeTagsMapOR.Tag == FSharpResult<FSharpMap<YYType, TypeTag.TypeTagInformation>, FSharpSet<string>>.Tags.Ok)
     {
         typeTagsMap = harvestTypeTagsMapOR.ResultValue;
-        namedErrorStructsIII2 = SetModule.Empty<string>();
+        typeTagErrors = SetModule.Empty<string>();
     }
     else
     {
         FSharpSet<string> errors = harvestTypeTagsMapOR.ErrorValue;
         typeTagsMap = MapModule.Empty<YYType, TypeTag.TypeTagInformation>();
-        namedErrorStructsIII2 = errors;
+        typeTagErrors = errors;
     }
 
     FSharpSet<YYType> listParsersNeeded = SetModule.Filter<YYType>(FuncConvert.FromFunc((YYType typ) => TypeHarvesting.TypeIsGenericList(typ)), primaryClosureOfTypes);
@@ -1002,37 +1002,36 @@ public static FSharpResult<Harvest, Tuple<Harvest, FSharpList<string>>>
         primaryClosureOfTypes - allDispatcherBaseTypes - generatedExactTypeParsersNeeded - listParsersNeeded - dictionaryParsersNeeded
         - arrayParsersNeeded - enumsNeeded - translationNeeded - BasicTypesModule.BasicTypes - abstractDispatcherTypes;
 
-    FSharpList<string> moreErrors1 = TypeHarvesting.AnyAdditionalErrors(primaryClosureOfTypes, translationNeeded);
-    FSharpSet<string> moreErrors2 = TypeHarvesting.AnyErrantStepThroughTypes(primaryClosureOfTypes);
+    FSharpList<string> additionalErrors = TypeHarvesting.AnyAdditionalErrors(primaryClosureOfTypes, translationNeeded);
+    FSharpSet<string> stepThroughErrors = TypeHarvesting.AnyErrantStepThroughTypes(primaryClosureOfTypes);
 
-    FSharpSet<string> unsupported1 = SetModule.Map(FuncConvert.FromFunc((YYType t) => $"Type '{t.baseName}' is unsupported for serialisation."), unsupportedTypes);
-    FSharpSet<string> unsupport2 = moreErrors2 + unsupported1;
-    FSharpSet<string> unsupported3 = namedErrorStructuresII1 + unsupport2;
-    FSharpList<string> moreErrors1checked = ListModule.Append(errorsFromClosure, moreErrors1);
-    FSharpSet<string> namedErrorStructures2 = new FSharpSet<string>(moreErrors1checked);
-    FSharpSet<string> unsupported4 = namedErrorStructures2 + unsupported3;
+    FSharpSet<string> unsupportedTypeErrors = SetModule.Map(FuncConvert.FromFunc((YYType t) => $"Type '{t.baseName}' is unsupported for serialisation."), unsupportedTypes);
+    FSharpSet<string> stepThroughAndUnsupportedErrors = stepThroughErrors + unsupportedTypeErrors;
+    FSharpSet<string> withDispatchErrors = dispatchErrors + stepThroughAndUnsupportedErrors;
+    FSharpList<string> closureAndAdditionalErrors = ListModule.Append(errorsFromClosure, additionalErrors);
+    FSharpSet<string> closureAndAdditionalErrorSet = new FSharpSet<string>(closureAndAdditionalErrors);
+    FSharpSet<string> withClosureErrors = closureAndAdditionalErrorSet + withDispatchErrors;
     // Error lists are merged through sets, which removes duplicates and sorts them. The order of
     // the messages therefore does not follow the order of discovery.
-    FSharpList<string> ossp = SetModule.ToList<string>(namedErrorStructsIII2 + unsupported4);
+    FSharpList<string> allErrors = SetModule.ToList<string>(typeTagErrors + withClosureErrors);
     // Everything reached that has no exact-type parser goes here, including lists, enums and basic
     // types.
-    FSharpSet<YYType> rest_ = primaryClosureOfTypes - generatedExactTypeParsersNeeded;
+    FSharpSet<YYType> typesWithoutExactParsers = primaryClosureOfTypes - generatedExactTypeParsersNeeded;
     // The harvest is built even when there are errors. The error result carries it too, so callers
     // can still inspect partial data.
     Harvest harvestBuiltAgainstApiProgrammatic = new Harvest(roots, primaryClosureOfTypes, allDispatcherBaseTypes, dispatchDetails,
-        generatedExactTypeParsersNeeded, rest_,
+        generatedExactTypeParsersNeeded, typesWithoutExactParsers,
         listParsersNeeded, dictionaryParsersNeeded,
         arrayParsersNeeded, enumsNeeded, translationNeeded,
         translatableTypes, typeTagsMap);
 
-    if (ossp.TailOrNull == null)
+    if (allErrors.TailOrNull == null)
     {
         return FSharpResult<Harvest, Tuple<Harvest, FSharpList<string>>>.NewOk(harvestBuiltAgainstApiProgrammatic);
     }
     else
     {
-        Tuple<Harvest, FSharpList<string>> vvvvv = new Tuple<Harvest, FSharpList<string>>(harvestBuiltAgainstApiProgrammatic, ossp);
-        return FSharpResult<Harvest, Tuple<Harvest, FSharpList<string>>>.NewError(vvvvv);
+        return FSharpResult<Harvest, Tuple<Harvest, FSharpList<string>>>.NewError(new Tuple<Harvest, FSharpList<string>>(harvestBuiltAgainstApiProgrammatic, allErrors));
     }
 }
 
@@ -2379,7 +2378,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
     public sealed class DataMemberParams : IEquatable<DataMemberParams>, System.Collections.IStructuralEquatable, IComparable<DataMemberParams>, IComparable, System.Collections.IStructuralComparable
     {
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        internal bool emitDefaultValue2;
+        internal bool emitDefaultValue;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
         internal bool isRequired;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
@@ -2391,7 +2390,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
             [System.Diagnostics.DebuggerNonUserCode]
             get
     {
-      return this.emitDefaultValue2;
+      return this.emitDefaultValue;
     }
   }
 
@@ -2418,7 +2417,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         [DynamicDependency(DynamicallyAccessedMemberTypes.PublicFields | DynamicallyAccessedMemberTypes.NonPublicFields | DynamicallyAccessedMemberTypes.PublicProperties | DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(DataMemberParams))]
         public DataMemberParams(bool dMPEmitDefaultValue, bool dMPIsRequired, FSharpOption<string> dMPPersistName)
         {
-            this.emitDefaultValue2 = dMPEmitDefaultValue;
+            this.emitDefaultValue = dMPEmitDefaultValue;
             this.isRequired = dMPIsRequired;
             this.persistName = dMPPersistName;
         }
@@ -2434,18 +2433,18 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
             {
                 if (obj != null)
                 {
-                    bool dmpEmitDefaultValue1 = this.emitDefaultValue2;
-                    bool dmpEmitDefaultValue2 = obj.emitDefaultValue2;
+                    bool thisEmitDefaultValue = this.emitDefaultValue;
+                    bool otherEmitDefaultValue = obj.emitDefaultValue;
                     // Each bool becomes 0 or 1, so the difference is -1, 0 or 1, and false sorts
                     // before true.
-                    int emitDefaultValueOrder = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
+                    int emitDefaultValueOrder = (thisEmitDefaultValue ? 1 : 0) - (otherEmitDefaultValue ? 1 : 0);
                     if (emitDefaultValueOrder < 0)
                         return emitDefaultValueOrder;
                     if (emitDefaultValueOrder > 0)
                         return emitDefaultValueOrder;
-                    bool dmpIsRequired1 = this.isRequired;
-                    bool dmpIsRequired2 = obj.isRequired;
-                    int isRequiredOrder = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
+                    bool thisIsRequired = this.isRequired;
+                    bool otherIsRequired = obj.isRequired;
+                    int isRequiredOrder = (thisIsRequired ? 1 : 0) - (otherIsRequired ? 1 : 0);
                     if (isRequiredOrder < 0)
                         return isRequiredOrder;
                     if (isRequiredOrder > 0)
@@ -2469,16 +2468,16 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
             {
                 if (obj != null)
                 {
-                    bool dmpEmitDefaultValue1 = this.emitDefaultValue2;
-                    bool dmpEmitDefaultValue2 = other.emitDefaultValue2;
-                    int emitDefaultValueOrder = (dmpEmitDefaultValue1 ? 1 : 0) - (dmpEmitDefaultValue2 ? 1 : 0);
+                    bool thisEmitDefaultValue = this.emitDefaultValue;
+                    bool otherEmitDefaultValue = other.emitDefaultValue;
+                    int emitDefaultValueOrder = (thisEmitDefaultValue ? 1 : 0) - (otherEmitDefaultValue ? 1 : 0);
                     if (emitDefaultValueOrder < 0)
                         return emitDefaultValueOrder;
                     if (emitDefaultValueOrder > 0)
                         return emitDefaultValueOrder;
-                    bool dmpIsRequired1 = this.isRequired;
-                    bool dmpIsRequired2 = other.isRequired;
-                    int isRequiredOrder = (dmpIsRequired1 ? 1 : 0) - (dmpIsRequired2 ? 1 : 0);
+                    bool thisIsRequired = this.isRequired;
+                    bool otherIsRequired = other.isRequired;
+                    int isRequiredOrder = (thisIsRequired ? 1 : 0) - (otherIsRequired ? 1 : 0);
                     if (isRequiredOrder < 0)
                         return isRequiredOrder;
                     if (isRequiredOrder > 0)
@@ -2497,7 +2496,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
                 int hash = 0;
                 hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName) + ((hash << 6) + (hash >> 2)));
                 hash = -1640531527 + ((this.isRequired ? 1 : 0) + ((hash << 6) + (hash >> 2)));
-                hash = -1640531527 + ((this.emitDefaultValue2 ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((this.emitDefaultValue ? 1 : 0) + ((hash << 6) + (hash >> 2)));
                 return hash;
             }
             return 0;
@@ -2512,7 +2511,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                if (obj is DataMemberParams other && this.emitDefaultValue2 == other.emitDefaultValue2 && this.isRequired == other.isRequired)
+                if (obj is DataMemberParams other && this.emitDefaultValue == other.emitDefaultValue && this.isRequired == other.isRequired)
                     return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, other.persistName);
                 return false;
             }
@@ -2523,7 +2522,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         {
             if ((object) this != null)
             {
-                if (obj != null && this.emitDefaultValue2 == obj.emitDefaultValue2 && this.isRequired == obj.isRequired)
+                if (obj != null && this.emitDefaultValue == obj.emitDefaultValue && this.isRequired == obj.isRequired)
                     return HashCompare.GenericEqualityERIntrinsic<FSharpOption<string>>(this.persistName, obj.persistName);
                 return false;
             }
