@@ -23,38 +23,25 @@ internal static FSharpResult<FSharpList<U>, FSharpList<TError>> CollectOkOrError
         // element.
         if (!Operators.IsNull(current.TailOrNull))
         {
-            var list = current;
-            var tail = list.TailOrNull;
-            var head = list.HeadOrDefault;
+            var tail = current.TailOrNull;
+            var head = current.HeadOrDefault;
             var matchValue = mapping.Invoke(head);
             if (!matchValue.IsOk)
             {
                 var error = matchValue.ErrorValue;
-                var rest = tail;
-                var mapping_1 = mapping;
-                var oks_2 = oks;
+                xs = tail;
                 // Errors are pushed on the front, so they are held newest first and reversed at
                 // the end.
-                var errors_1 = FSharpList<TError>.Cons(error, errors);
-                oks = oks_2;
-                mapping = mapping_1;
-                xs = rest;
-                errors = errors_1;
+                errors = FSharpList<TError>.Cons(error, errors);
                 continue;
             }
             else
             {
                 var ok = matchValue.ResultValue;
-                var rest_1 = tail;
-                var mapping_2 = mapping;
                 // Successes are also held newest first; oks keep growing after an error, but they
                 // are dropped if any error is seen.
-                var oks_3 = FSharpList<U>.Cons(ok, oks);
-                var errors_2 = errors;
-                oks = oks_3;
-                mapping = mapping_2;
-                xs = rest_1;
-                errors = errors_2;
+                oks = FSharpList<U>.Cons(ok, oks);
+                xs = tail;
                 continue;
             }
         }
@@ -86,21 +73,14 @@ internal static FSharpResult<FSharpList<U>, FSharpList<TError>> ChooseOkOrErrors
         var current = xs;
         if (!Operators.IsNull(current.TailOrNull))
         {
-            var list = current;
-            var tail = list.TailOrNull;
-            var head = list.HeadOrDefault;
+            var tail = current.TailOrNull;
+            var head = current.HeadOrDefault;
             var matchValue = chooser.Invoke(head);
             if (!matchValue.IsOk)
             {
                 var error = matchValue.ErrorValue;
-                var rest = tail;
-                var chooser_1 = chooser;
-                var oks_2 = oks;
-                var errors_1 = FSharpList<TError>.Cons(error, errors);
-                oks = oks_2;
-                chooser = chooser_1;
-                xs = rest;
-                errors = errors_1;
+                xs = tail;
+                errors = FSharpList<TError>.Cons(error, errors);
                 continue;
             }
             else
@@ -110,26 +90,13 @@ internal static FSharpResult<FSharpList<U>, FSharpList<TError>> ChooseOkOrErrors
                 if (!Operators.IsNull(option))
                 {
                     var x = option.Value;
-                    var rest_1 = tail;
-                    var chooser_2 = chooser;
-                    var oks_3 = FSharpList<U>.Cons(x, oks);
-                    var errors_2 = errors;
-                    oks = oks_3;
-                    chooser = chooser_2;
-                    xs = rest_1;
-                    errors = errors_2;
+                    oks = FSharpList<U>.Cons(x, oks);
+                    xs = tail;
                     continue;
                 }
                 else
                 {
-                    var rest_2 = tail;
-                    var chooser_3 = chooser;
-                    var oks_4 = oks;
-                    var errors_2 = errors;
-                    oks = oks_4;
-                    chooser = chooser_3;
-                    xs = rest_2;
-                    errors = errors_2;
+                    xs = tail;
                     continue;
                 }
             }
@@ -157,8 +124,8 @@ public static FSharpResult<FSharpOption<U>, TError> ResultOptionBind<T, U, TErro
         var option = resultOption.ResultValue;
         if (!Microsoft.FSharp.Core.Operators.IsNull(option))
         {
-            var v2 = option.Value;
-            var matchValue = f.Invoke(v2);
+            var value = option.Value;
+            var matchValue = f.Invoke(value);
             if (matchValue.IsOk)
             {
                 var ok = matchValue.ResultValue;
@@ -178,8 +145,8 @@ public static FSharpResult<FSharpOption<U>, TError> ResultOptionBind<T, U, TErro
     }
     else
     {
-        var err_1 = resultOption.ErrorValue;
-        return FSharpResult<FSharpOption<U>, TError>.NewError(err_1);
+        var err = resultOption.ErrorValue;
+        return FSharpResult<FSharpOption<U>, TError>.NewError(err);
     }
 }
 
@@ -193,8 +160,8 @@ public static FSharpResult<FSharpOption<U>, TError> ResultOptionMap<T, U, TError
         var option = resultOption.ResultValue;
         if (!Microsoft.FSharp.Core.Operators.IsNull(option))
         {
-            var v2 = option.Value;
-            return FSharpResult<FSharpOption<U>, TError>.NewOk(FSharpOption<U>.Some(f.Invoke(v2)));
+            var value = option.Value;
+            return FSharpResult<FSharpOption<U>, TError>.NewOk(FSharpOption<U>.Some(f.Invoke(value)));
         }
         else
         {
