@@ -97,11 +97,11 @@ public static partial class AssemblyReflection
     /// Exact, case-sensitive match of refName against each list entry; the second argument plays no
     /// part in the result.
     /// </summary>
-    internal static bool ContainsName<T>(string refName, T ignored, FSharpList<string> xs1)
+    internal static bool ContainsName<T>(string refName, T ignored, FSharpList<string> names)
     {
-        if (xs1.IsEmpty) return false;
-        if (string.Equals(refName, xs1.Head)) return true;
-        return ContainsName(refName, ignored, xs1.Tail);
+        if (names.IsEmpty) return false;
+        if (string.Equals(refName, names.Head)) return true;
+        return ContainsName(refName, ignored, names.Tail);
     }
 
     /// <summary>

@@ -690,9 +690,9 @@ public static partial class CSharpReaderCodeGenerator {
         /// </summary>
         public override bool Invoke(YYSlotInfo slot) {
             string sourceName = slot.slotName;
-            return (typeTagStatus is TypeTag.TypeTagStatus.HasTypeTag t2
-                    && t2.item.tagPropertyValue != null
-                    && t2.item.tagPropertyValue.Value == sourceName) == false;
+            return (typeTagStatus is TypeTag.TypeTagStatus.HasTypeTag hasTypeTag
+                    && hasTypeTag.item.tagPropertyValue != null
+                    && hasTypeTag.item.tagPropertyValue.Value == sourceName) == false;
         }
     }
 

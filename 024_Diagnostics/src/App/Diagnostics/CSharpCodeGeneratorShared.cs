@@ -203,12 +203,12 @@ public static partial class CSharpCodeGeneratorShared
       {
         if (obj != null)
         {
-          int tag1 = this._tag;
-          int tag2 = obj._tag;
-          if (tag1 == tag2)
+          int thisTag = this._tag;
+          int otherTag = obj._tag;
+          if (thisTag == otherTag)
             return 0;
           else
-            return tag1 - tag2;
+            return thisTag - otherTag;
         } 
         else
           return 1;
@@ -232,12 +232,12 @@ public static partial class CSharpCodeGeneratorShared
       {
         if (outputRequired != null)
         {
-          int tag1 = this._tag;
-          int tag2 = outputRequired._tag;
-          if (tag1 == tag2)
+          int thisTag = this._tag;
+          int otherTag = outputRequired._tag;
+          if (thisTag == otherTag)
             return 0;
           else
-            return tag1 - tag2;
+            return thisTag - otherTag;
         } 
         else
           return 1;
@@ -270,9 +270,9 @@ public static partial class CSharpCodeGeneratorShared
         CSharpCodeGeneratorShared.OutputRequired outputRequired = obj as CSharpCodeGeneratorShared.OutputRequired;
         if (outputRequired != null)
         {
-          int tag1 = this._tag;
-          int tag2 = outputRequired._tag;
-          return tag1 == tag2;
+          int thisTag = this._tag;
+          int otherTag = outputRequired._tag;
+          return thisTag == otherTag;
         } 
         else
           return false;
@@ -287,9 +287,9 @@ public static partial class CSharpCodeGeneratorShared
       {
         if (obj != null)
         {
-          int tag1 = this._tag;
-          int tag2 = obj._tag;
-          return tag1 == tag2;
+          int thisTag = this._tag;
+          int otherTag = obj._tag;
+          return thisTag == otherTag;
         } 
         else
           return false;
