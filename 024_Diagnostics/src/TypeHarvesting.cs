@@ -1248,7 +1248,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(Harvest obj)
         {
-            if ((object) this != null)
+            if (this != null)
                 return TypeHarvesting.CompareHarvest(this, obj, null);
             return LanguagePrimitives.PhysicalEquality((object) null, (object) obj) ? 0 : -1;
         }
@@ -1261,14 +1261,14 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         public int CompareTo(object obj, IComparer comp)
         {
             Harvest other = (Harvest) obj;
-            if ((object) this != null)
+            if (this != null)
                 return TypeHarvesting.CompareHarvestWithComparer(comp, this, obj, other, null);
             return LanguagePrimitives.PhysicalEquality((object) null, (object) obj) ? 0 : -1;
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
                 return TypeHarvesting.ComputeHarvestHash(comp, this, null);
             return 0;
         }
@@ -1280,7 +1280,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj is Harvest other && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.rootTypes, other.rootTypes) && (HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.primaryClosureOfTypes, other.primaryClosureOfTypes) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.dispatcherBaseTypes, other.dispatcherBaseTypes)) && (this.dispatchTargets.Equals((object) other.dispatchTargets, comp) && HashCompare.GenericEqualityWithComparerIntrinsic<FSharpSet<YYType>>(comp, this.generatedExactTypeParsersNeeded, other.generatedExactTypeParsersNeeded)))
                     return TypeHarvesting.HarvestEqualsWithComparer(this, other, comp, null);
@@ -1291,7 +1291,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(Harvest obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null && HashCompare.GenericEqualityERIntrinsic<FSharpSet<YYType>>(this.rootTypes, obj.rootTypes) && (HashCompare.GenericEqualityERIntrinsic<FSharpSet<YYType>>(this.primaryClosureOfTypes, obj.primaryClosureOfTypes) && HashCompare.GenericEqualityERIntrinsic<FSharpSet<YYType>>(this.dispatcherBaseTypes, obj.dispatcherBaseTypes)))
                     return TypeHarvesting.HarvestEquals(this, obj, null);
@@ -1364,7 +1364,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(RevisionInformation obj)
         {
-            if((object) this != null)
+            if(this != null)
             {
                 if (obj != null)
                 {
@@ -1400,7 +1400,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         public int CompareTo(object obj, IComparer comp)
         {
             RevisionInformation other = (RevisionInformation) obj;
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null)
                 {
@@ -1427,7 +1427,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 int hash = 0;
                 string revisionNameRoot = this.revisionNameRoot;
@@ -1448,7 +1448,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(object obj, System.Collections.IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj is RevisionInformation other && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.revisionType, other.revisionType) && this.revisionInt == other.revisionInt)
                     return string.Equals(this.revisionNameRoot, other.revisionNameRoot);
@@ -1459,7 +1459,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(RevisionInformation obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null && HashCompare.GenericEqualityERIntrinsic<YYType>(this.revisionType, obj.revisionType) && this.revisionInt == obj.revisionInt)
                     return string.Equals(this.revisionNameRoot, obj.revisionNameRoot);
@@ -1528,7 +1528,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int CompareTo(DynamicDispatchDetails obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null)
                 {
@@ -1553,7 +1553,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
         public int CompareTo(object obj, IComparer comp)
         {
             DynamicDispatchDetails other = (DynamicDispatchDetails) obj;
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null)
                 {
@@ -1571,7 +1571,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 int dispatchBaseOrder = 0;
                 dispatchBaseOrder = -1640531527 + (this.dispatchTargets.GetHashCode(comp) + ((dispatchBaseOrder << 6) + (dispatchBaseOrder >> 2)));
@@ -1588,7 +1588,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj is DynamicDispatchDetails other && this.dispatchBase.Equals((object) other.dispatchBase, comp))
                     return this.dispatchTargets.Equals((object) other.dispatchTargets, comp);
@@ -1599,7 +1599,7 @@ public static FSharpOption<YYType> FindExactParsableClass(string fullName, Harve
 
         public bool Equals(DynamicDispatchDetails obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null && this.dispatchBase.Equals(obj.dispatchBase))
                     return HashCompare.GenericEqualityERIntrinsic<FSharpList<TypeTag.TypeTagInformation>>(this.dispatchTargets, obj.dispatchTargets);
@@ -1731,19 +1731,19 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public int CompareTo(SlotKind obj)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj != null)
             {
                 // Union cases are ranked Field=0, Property=1 and SymbolicLink=2. Different cases
                 // compare by rank, so any field sorts before any property.
-                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int thisTag = !(this is SlotKind.SymbolicLinkSlot) ? (!(this is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 int otherTag = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 if (thisTag != otherTag)
                     return thisTag - otherTag;
                 // Only SymbolicLinkSlot carries data. Two slots of the same other case always
                 // compare equal.
-                if ((object) this is SlotKind.SymbolicLinkSlot)
+                if (this is SlotKind.SymbolicLinkSlot)
                     return HashCompare.GenericComparisonWithComparerIntrinsic<YYType>((IComparer) LanguagePrimitives.GenericComparer, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) obj)._linkCarrierType);
                 return 0;
             }
@@ -1760,15 +1760,15 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
     public int CompareTo(object obj, IComparer comp)
     {
         SlotKind other = (SlotKind) obj;
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj != null)
             {
-                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int thisTag = !(this is SlotKind.SymbolicLinkSlot) ? (!(this is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 int otherTag = !((object) other is SlotKind.SymbolicLinkSlot) ? (!((object) other is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 if (thisTag != otherTag)
                     return thisTag - otherTag;
-                if ((object) this is SlotKind.SymbolicLinkSlot)
+                if (this is SlotKind.SymbolicLinkSlot)
                     return HashCompare.GenericComparisonWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) other)._linkCarrierType);
                 return 0;
             }
@@ -1779,10 +1779,10 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public int GetHashCode(IEqualityComparer comp)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             int hash = 0;
-            if ((object) this is SlotKind.SymbolicLinkSlot)
+            if (this is SlotKind.SymbolicLinkSlot)
             {
                 // A SymbolicLinkSlot starts from its case number 2 before folding in the link
                 // type. Other cases hash to their case number alone.
@@ -1790,7 +1790,7 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
                 hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType) + ((hash << 6) + (hash >> 2)));
                 return hash;
             }
-            return !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+            return !(this is SlotKind.SymbolicLinkSlot) ? (!(this is SlotKind._PropertySlot) ? 0 : 1) : 2;
         }
         return 0;
     }
@@ -1802,15 +1802,15 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public bool Equals(object obj, System.Collections.IEqualityComparer comp)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj is SlotKind other)
             {
-                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int thisTag = !(this is SlotKind.SymbolicLinkSlot) ? (!(this is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 int otherTag = !((object) other is SlotKind.SymbolicLinkSlot) ? (!((object) other is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 if (thisTag != otherTag)
                     return false;
-                if ((object) this is SlotKind.SymbolicLinkSlot)
+                if (this is SlotKind.SymbolicLinkSlot)
                     return HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, ((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) other)._linkCarrierType);
                 return true;
             }
@@ -1821,15 +1821,15 @@ public abstract class SlotKind : IEquatable<SlotKind>, System.Collections.IStruc
 
     public bool Equals(SlotKind obj)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj != null)
             {
-                int thisTag = !((object) this is SlotKind.SymbolicLinkSlot) ? (!((object) this is SlotKind._PropertySlot) ? 0 : 1) : 2;
+                int thisTag = !(this is SlotKind.SymbolicLinkSlot) ? (!(this is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 int otherTag = !((object) obj is SlotKind.SymbolicLinkSlot) ? (!((object) obj is SlotKind._PropertySlot) ? 0 : 1) : 2;
                 if (thisTag != otherTag)
                     return false;
-                if ((object) this is SlotKind.SymbolicLinkSlot)
+                if (this is SlotKind.SymbolicLinkSlot)
                     return HashCompare.GenericEqualityERIntrinsic<YYType>(((SlotKind.SymbolicLinkSlot) this)._linkCarrierType, ((SlotKind.SymbolicLinkSlot) obj)._linkCarrierType);
                 return true;
             }
@@ -2049,10 +2049,10 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
     public int GetHashCode(IEqualityComparer comp)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             int hash = 0;
-            if ((object) this is SlotPresence.SlotMightBeMissing)
+            if (this is SlotPresence.SlotMightBeMissing)
             {
                 SlotPresence.SlotMightBeMissing slotMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
                 hash = 1;
@@ -2062,7 +2062,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
                 hash = -1640531527 + ((slotMightBeMissing.emitDefaultValue ? 1 : 0) + ((hash << 6) + (hash >> 2)));
                 return hash;
             }
-            return !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+            return !(this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
         }
         return 0;
     }
@@ -2074,15 +2074,15 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
     public bool Equals(object obj, IEqualityComparer comp)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj is SlotPresence other)
             {
-                int thisTag = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                int thisTag = !(this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
                 int otherTag = !((object) other is SlotPresence.SlotMightBeMissing) ? 0 : 1;
                 if (thisTag != otherTag)
                     return false;
-                if ((object) this is SlotPresence.SlotMightBeMissing)
+                if (this is SlotPresence.SlotMightBeMissing)
                 {
                     SlotPresence.SlotMightBeMissing slotMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
                     SlotPresence.SlotMightBeMissing otherMightBeMissing = (SlotPresence.SlotMightBeMissing) other;
@@ -2099,15 +2099,15 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
     public bool Equals(SlotPresence obj)
     {
-        if ((object) this != null)
+        if (this != null)
         {
             if (obj != null)
             {
-                int thisTag = !((object) this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
+                int thisTag = !(this is SlotPresence.SlotMightBeMissing) ? 0 : 1;
                 int otherTag = !((object) obj is SlotPresence.SlotMightBeMissing) ? 0 : 1;
                 if (thisTag != otherTag)
                     return false;
-                if ((object) this is SlotPresence.SlotMightBeMissing)
+                if (this is SlotPresence.SlotMightBeMissing)
                 {
                     SlotPresence.SlotMightBeMissing thisMightBeMissing = (SlotPresence.SlotMightBeMissing) this;
                     SlotPresence.SlotMightBeMissing otherMightBeMissing = (SlotPresence.SlotMightBeMissing) obj;
@@ -2320,7 +2320,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 int hash = 0;
                 // Fields are folded from last to first. A null slot name hashes as 0.
@@ -2342,7 +2342,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj is YYSlotInfo other && this.slotKind.Equals((object) other.slotKind, comp) && (string.Equals(this.slotName, other.slotName) && HashCompare.GenericEqualityWithComparerIntrinsic<YYType>(comp, this.slotType, other.slotType) && this.slotPresence.Equals((object) other.slotPresence, comp)))
                     return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.slotPersistName, other.slotPersistName);
@@ -2353,7 +2353,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public bool Equals(YYSlotInfo obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null && this.slotKind.Equals(obj.slotKind) && (string.Equals(this.slotName, obj.slotName) && HashCompare.GenericEqualityERIntrinsic<YYType>(this.slotType, obj.slotType) && this.slotPresence.Equals(obj.slotPresence)))
                     return HashCompare.GenericEqualityERIntrinsic<FSharpOption<string>>(this.slotPersistName, obj.slotPersistName);
@@ -2429,7 +2429,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public int CompareTo(DataMemberParams obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null)
                 {
@@ -2464,7 +2464,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
         public int CompareTo(object obj, IComparer comp)
         {
             DataMemberParams other = (DataMemberParams) obj;
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null)
                 {
@@ -2491,7 +2491,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 int hash = 0;
                 hash = -1640531527 + (HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName) + ((hash << 6) + (hash >> 2)));
@@ -2509,7 +2509,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj is DataMemberParams other && this.emitDefaultValue == other.emitDefaultValue && this.isRequired == other.isRequired)
                     return HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.persistName, other.persistName);
@@ -2520,7 +2520,7 @@ public abstract class SlotPresence : IEquatable<SlotPresence>, System.Collection
 
         public bool Equals(DataMemberParams obj)
         {
-            if ((object) this != null)
+            if (this != null)
             {
                 if (obj != null && this.emitDefaultValue == obj.emitDefaultValue && this.isRequired == obj.isRequired)
                     return HashCompare.GenericEqualityERIntrinsic<FSharpOption<string>>(this.persistName, obj.persistName);

@@ -141,7 +141,7 @@ public static partial class YYTypeModule
         /// <summary>
         /// Hashing Name alone stays consistent with Equals, since equal values always share a Name.
         /// </summary>
-        public override int GetHashCode() => ((object) this.Name).GetHashCode();
+        public override int GetHashCode() => this.Name.GetHashCode();
 
         int IComparable.CompareTo(object yobj)
         {
