@@ -101,7 +101,6 @@ public static partial class CSharpWriterCodeGenerator
         SlotKind slotKind,
         b sourceVarName) {
         var outSlotCode = new ListCollector<BasicCSharpTree>();
-        //Start Match294
         if( !(slotKind is SlotKind.SymbolicLinkSlot)) { // This is a Property
             // Emit code for the compound expression sourceVarName.slotName
             outSlotCode.Add(CallToSlotWriter(harvest, $"{sourceVarName}.{slotName}", slotType));
@@ -132,7 +131,6 @@ public static partial class CSharpWriterCodeGenerator
                 ListToTree(linkWritingCode),
                 ListToTree(nullWritingCode)));
         }
-        //End Match294
         return (ListToTree(outSlotCode.Close()));
     }
 
@@ -142,7 +140,6 @@ public static partial class CSharpWriterCodeGenerator
         FSharpList<BasicCSharpTree> code) {
         var slotName = slotInfo.slotName;
         var slotPresence = slotInfo.slotPresence;
-        //Start Match298
         if( slotPresence is SlotPresence._SlotAlwaysPresent) { // Slot is always present
             // No code to emit: We don't need to decide anything
             return(NewCodeScope(ListToTree(code)));
@@ -171,7 +168,6 @@ public static partial class CSharpWriterCodeGenerator
                 }
             }
         }
-        //End Match298
     }
 
     // Emit code to write each slot: direct Properties and [Symbolic] Linked objects
@@ -208,7 +204,6 @@ public static partial class CSharpWriterCodeGenerator
         return (ListToTree(ListModule.Map(slotShouldBeCalled, slots)));
     }
     public static string TypeTagCommentMessage(TypeTagStatus typeTagStatus) {
-        //Start Match318
         if(typeTagStatus is TypeTagStatus.HasTypeTag) {
             var tagStr = ((TypeTagStatus.HasTypeTag)typeTagStatus).item.tagPropertyValue;
             // A tag status without a tag value cannot be described, so this throws rather than
@@ -222,10 +217,8 @@ public static partial class CSharpWriterCodeGenerator
 
         }
         return ("(This type has no type tag).");
-        //End Match318
     }
     public static FSharpList<YYSlotInfo> ExceptTypeTagGivenBy(TypeTagStatus typeTagStatus, FSharpList<YYSlotInfo> slots) {
-        //Start Match327
         if( typeTagStatus is TypeTagStatus._HasNoTypeTag) { // Do nothing
             return (slots);
         } else { // Create a filter that removes any slot that has 'our' tag property name
@@ -236,7 +229,6 @@ public static partial class CSharpWriterCodeGenerator
                 return (!String.Equals(slot.slotName, tagPropertyName));
             }), slots));
         }
-        //End Match327
     }
     // The record writer handling must combine three disparate things:
     //   1) Writing the type tagging out, if any
@@ -252,7 +244,6 @@ public static partial class CSharpWriterCodeGenerator
         BasicCSharpTree harvestPHS1;
         YYSlotInfo item;
         if (AssemblyReflection.IsStepThrough(recordType)) {
-            //Start Match335
             // has to have only one field!
             if( stepThroughFields.TailOrNull != null && stepThroughFields.TailOrNull.TailOrNull == null) {
                 item = stepThroughFields.HeadOrDefault;
@@ -276,7 +267,6 @@ public static partial class CSharpWriterCodeGenerator
                 harvestPHS1 = NewCompileError(
                     $"{"[ZALSATRAStepThrough] type '"}{typeCSharpStr}{"' must have precisely one [DataMember] slot."}");
             }
-            //End Match335
             return(new Tuple<BasicCSharpTree, ParentageStackAdjustmentMade>(
                 harvestPHS1,
                 ParentageStackAdjustmentMade.NoParentageStackPush));
@@ -349,7 +339,6 @@ public static partial class CSharpWriterCodeGenerator
     }
 
     public static BasicCSharpTree ListWriterFunctionForType(Harvest harvest, YYType listType) {
-        //Start Match607
         YYType elementType;
         // Only List<T> with exactly one type argument is accepted. Anything else is a harvesting
         // inconsistency and throws.
@@ -359,7 +348,6 @@ public static partial class CSharpWriterCodeGenerator
             throw new System.Exception("List type expected");
         }
         var recordType = listType;
-        //End Match607
         var forTy = new ListCollector<BasicCSharpTree>();
         var recordWriteFunction = ExactWriteFunctionFor;
         var type = recordType;
@@ -462,7 +450,6 @@ public static partial class CSharpWriterCodeGenerator
         OutputRequired outputRequired,
         Harvest harvest) {
         GeneratedCodeFile.EmitGeneratedCodeCsFileStartTo(output);
-        //Start Match663
         if( outputRequired.Equals(OutputRequired.OutputFullCode) ) {
             EmitSetWithGapsTo(output, FSharpFunc<YYType, Unit>.FromConverter(rootType => {
                 BasicCSharpTreeModule.WriteCSharpTreeToTextTo(output,
@@ -522,7 +509,6 @@ public static partial class CSharpWriterCodeGenerator
                 return (null);
                 }), harvest.rootTypes);
         }
-        //End Match663
         output.Invoke("    }");
         output.Invoke("}");
     }
@@ -531,7 +517,6 @@ public static partial class CSharpWriterCodeGenerator
     public static int GenerateWriterTo<a>(FSharpFunc<string, Unit> output,
         OutputRequired outputRequired,
         FSharpResult<Harvest, Tuple<a, FSharpList<string>>> harvestResult) {
-        //Start Match671
         Harvest harvestPHS1;
         FSharpList<string> harvestPHS2;
         if (harvestResult.IsOk) {
@@ -547,7 +532,6 @@ public static partial class CSharpWriterCodeGenerator
             output.Invoke(("// " + msg));
         }
         return 1;
-        //End Match671
     }
 
     /// <summary>
