@@ -161,17 +161,17 @@ public static class TypeTag
             // Any non-null argument that is not a TagRepresentation makes this cast throw
             // InvalidCastException. A null argument passes the cast and reaches the null branch
             // below.
-            TagRepresentation _ToUse_TagRepresentation = (TagRepresentation)obj;
+            TagRepresentation other = (TagRepresentation)obj;
             if (this is not null) {
                 if ((TagRepresentation)obj is not null) {
                     var thisTag = this.Tag;
-                    var objTag = _ToUse_TagRepresentation.Tag;
+                    var objTag = other.Tag;
                     if (thisTag == objTag) {
                         if (this is TagRepresentation.TagAsEnum thisEnum) {
                             // The comparer passed in is not used for the string payload. Enum
                             // names are always compared ordinally, so this overload orders values
                             // the same way as the typed CompareTo.
-                            return string.CompareOrdinal(thisEnum.item, ((TagRepresentation.TagAsEnum)_ToUse_TagRepresentation).item);
+                            return string.CompareOrdinal(thisEnum.item, ((TagRepresentation.TagAsEnum)other).item);
                         }
                         return 0;
                     }
@@ -211,13 +211,13 @@ public static class TypeTag
         /// <summary>Implements the '=' operator for this type using F# structural comparison.</summary>
         public bool Equals(object obj, System.Collections.IEqualityComparer comp) {
             if (this is not null) {
-                if (obj is TagRepresentation _ResolvedTo_TagRepresentation) {
-                    if (this.Tag == _ResolvedTo_TagRepresentation.Tag) {
+                if (obj is TagRepresentation other) {
+                    if (this.Tag == other.Tag) {
                         if (this is TagRepresentation.TagAsEnum thisEnum) {
                             // The tags are equal, so the cast to TagAsEnum cannot fail. The names
                             // are compared ordinally and case-sensitively, matching the ordering
                             // used in CompareTo.
-                            return string.Equals(thisEnum.item, ((TagRepresentation.TagAsEnum)_ResolvedTo_TagRepresentation).item);
+                            return string.Equals(thisEnum.item, ((TagRepresentation.TagAsEnum)other).item);
                         }
                         return true;
                     } else return false;
@@ -424,20 +424,20 @@ public static class TypeTag
         }
         /// <summary>Compares this value with another using F# structural comparison.</summary>
         public int CompareTo(object obj, System.Collections.IComparer comp) {
-            TypeTagInformation _ToUse_TypeTagInformation = (TypeTagInformation)obj;
+            TypeTagInformation other = (TypeTagInformation)obj;
             if (this is not null) {
                 if ((TypeTagInformation)obj is not null) {
                     // This overload passes the caller's comparer down to the host class, the
                     // representation and the option value. The property name is always compared
                     // ordinally, whatever comparer is supplied.
-                    int c = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.tagHostClass, _ToUse_TypeTagInformation.tagHostClass);
+                    int c = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.tagHostClass, other.tagHostClass);
                     if (c != 0) { return c; }
                     else {
-                        c = string.CompareOrdinal(this.tagPropertyName, _ToUse_TypeTagInformation.tagPropertyName);
+                        c = string.CompareOrdinal(this.tagPropertyName, other.tagPropertyName);
                         if (c != 0) { return c; }
-                        c = this.tagRepresentation.CompareTo((object)(_ToUse_TypeTagInformation.tagRepresentation), comp);
+                        c = this.tagRepresentation.CompareTo((object)(other.tagRepresentation), comp);
                         if (c != 0) { return c; }
-                        return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(comp, this.tagPropertyValue, _ToUse_TypeTagInformation.tagPropertyValue);
+                        return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpOption<string>>(comp, this.tagPropertyValue, other.tagPropertyValue);
                     }
                 } else { return 1; }
             }   else {
@@ -473,13 +473,13 @@ public static class TypeTag
         /// <summary>Implements the '=' operator for this type using F# structural comparison.</summary>
         public bool Equals(object obj, System.Collections.IEqualityComparer comp) {
             if (this is not null) {
-                if (obj is TypeTagInformation _ResolvedTo_TypeTagInformation) {
+                if (obj is TypeTagInformation other) {
                     // The fields are checked in the same order as in CompareTo, and the check
                     // stops at the first mismatch. Equality holds exactly when CompareTo would
                     // return 0.
-                    if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.tagHostClass, _ResolvedTo_TypeTagInformation.tagHostClass)) {
-                        if (string.Equals(this.tagPropertyName, _ResolvedTo_TypeTagInformation.tagPropertyName)) {
-                            if (this.tagRepresentation.Equals((object)(_ResolvedTo_TypeTagInformation.tagRepresentation), comp)) { return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.tagPropertyValue, _ResolvedTo_TypeTagInformation.tagPropertyValue); }
+                    if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<YYTypeModule.YYType>(comp, this.tagHostClass, other.tagHostClass)) {
+                        if (string.Equals(this.tagPropertyName, other.tagPropertyName)) {
+                            if (this.tagRepresentation.Equals((object)(other.tagRepresentation), comp)) { return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, this.tagPropertyValue, other.tagPropertyValue); }
                         return false;
                         } else return false;
                     } else return false;
@@ -624,14 +624,14 @@ public static class TypeTag
         public int CompareTo(object obj, System.Collections.IComparer comp) {
             // A non-null argument of another type throws InvalidCastException here, while a null
             // argument takes the null branch.
-            TypeTagStatus _ToUse_TypeTagStatus = (TypeTagStatus)obj;
+            TypeTagStatus other = (TypeTagStatus)obj;
             if (this is not null) {
                 if ((TypeTagStatus)obj is not null) {
                     var thisTag = this.Tag;
-                    var objTag = _ToUse_TypeTagStatus.Tag;
+                    var objTag = other.Tag;
                     if (thisTag == objTag) {
                         if (this is TypeTagStatus.HasTypeTag thisHasTag) {
-                            return thisHasTag.item.CompareTo((object)((TypeTagStatus.HasTypeTag)_ToUse_TypeTagStatus).item, comp);
+                            return thisHasTag.item.CompareTo((object)((TypeTagStatus.HasTypeTag)other).item, comp);
                         }
                         return 0;
                     }
@@ -666,7 +666,7 @@ public static class TypeTag
         /// <summary>Implements the '=' operator for this type using F# structural comparison.</summary>
         public bool Equals(object obj, System.Collections.IEqualityComparer comp) {
             if (this is not null) {
-                if (obj is TypeTagStatus _ResolvedTo_TypeTagStatus) {
+                if (obj is TypeTagStatus other) {
                     // Equality tests the case by type rather than by Tag. With only two cases the
                     // result is the same: mixed cases are unequal, and two HasNoTypeTag values are
                     // always equal.
@@ -674,10 +674,10 @@ public static class TypeTag
                         // The payload comparison passes the caller's comparer on to
                         // TypeTagInformation, so the host class and option value are compared with
                         // it.
-                        if (_ResolvedTo_TypeTagStatus is TypeTagStatus.HasTypeTag otherHasTag) { return thisHasTag.item.Equals((object)otherHasTag.item, comp); }
+                        if (other is TypeTagStatus.HasTypeTag otherHasTag) { return thisHasTag.item.Equals((object)otherHasTag.item, comp); }
                         return false;
                     } else {
-                        if (_ResolvedTo_TypeTagStatus is TypeTagStatus.HasTypeTag) { return false; }
+                        if (other is TypeTagStatus.HasTypeTag) { return false; }
                         else return true;
                     }
                 } else return false;
