@@ -127,8 +127,8 @@ public static class Scene
 		// example, 10.7 becomes 10 and -0.3 becomes -1.
 		_x = (float)Math.Floor(_x);
 		_y = (float)Math.Floor(_y);
-		Matrix4 matrix4_ = Matrix4.CreateTranslation(_x, _y, _z);
-		ms_MatrixStack.Push(matrix4_);
+		Matrix4 translation = Matrix4.CreateTranslation(_x, _y, _z);
+		ms_MatrixStack.Push(translation);
 		// GetTop is taken as the combined world matrix for the stack.
 		SetMatrix(eMatrix.world, ms_MatrixStack.GetTop());
 		// The relative view depends on the world matrix, so it is marked stale here and rebuilt
@@ -153,8 +153,7 @@ public static class Scene
 		// If the stack has only one entry, popping it leaves GetTop with nothing to return. Keep
 		// pushes and pops paired.
 		ms_MatrixStack.Pop();
-		Matrix4 matrix4_ = ms_MatrixStack.GetTop();
-		SetMatrix(eMatrix.world, matrix4_);
+		SetMatrix(eMatrix.world, ms_MatrixStack.GetTop());
 		ms_refreshCurrentRelativeView = true;
 	}
 
@@ -163,8 +162,7 @@ public static class Scene
 		// Geometry already queued was built under the old matrix, so it is flushed before the
 		// matrix changes.
 		VertexManager.Flush();
-		Matrix4 matrix4_ = _Matrix.Clone();
-		CurrentMatrix[(int)_type] = matrix4_;
+		CurrentMatrix[(int)_type] = _Matrix.Clone();
 		// This reassignment is never read afterwards. Both products below are always recomputed,
 		// whichever matrix was set.
 		if (_type == eMatrix.view || _type == eMatrix.world)
@@ -184,9 +182,7 @@ public static class Scene
 	{
 		// This is a left-handed orthographic projection built from identity. M43 shifts z so that
 		// z equals _zn maps to 0.
-		Matrix4 result;
-		Matrix4 matrix_ = Matrix4.Identity;
-		result = matrix_.Clone();
+		Matrix4 result = Matrix4.Identity.Clone();
 		// For example, with _w = 800, M11 is 0.0025, so x spans -400 to 400 across the clip space
 		// from -1 to 1.
 		result.M11 = 2f / _w;
@@ -196,19 +192,19 @@ public static class Scene
 		return result;
 	}
 
-	public static void Ortho(float _x, float _y, float w, float h, float _angle, float _near = 1f, float _far = 32000f)
+	public static void Ortho(float _x, float _y, float w, float h, float _angle, float _near = DefaultNearPlane, float _far = DefaultFarPlane)
 	{
 		// The eye sits over the view centre, halfway between the near and far planes. It looks at
 		// the same x,y on z = 0.
-		Vector3 vector_ = new Vector3(_x + w / 2f, _y + h / 2f, _near + (_far - _near) / 2f);
-		Vector3 vector_2 = new Vector3(_x + w / 2f, _y + h / 2f, 0f);
+		Vector3 eye = new Vector3(_x + w / 2f, _y + h / 2f, _near + (_far - _near) / 2f);
+		Vector3 target = new Vector3(_x + w / 2f, _y + h / 2f, 0f);
 		// This up vector rotates the view by _angle degrees. With an angle of 0 it is (0, 1, 0).
-		Vector3 vector_3 = new Vector3((float)Math.Sin((0f - _angle) * Math.PI / 180.0), (float)Math.Cos((0f - _angle) * Math.PI / 180.0), 0f);
-		Matrix4 matrix_ = Matrix4.LookAt(vector_, vector_2, vector_3);
-		SetMatrix(eMatrix.view, matrix_);
+		Vector3 up = new Vector3((float)Math.Sin((0f - _angle) * Math.PI / 180.0), (float)Math.Cos((0f - _angle) * Math.PI / 180.0), 0f);
+		Matrix4 matrix = Matrix4.LookAt(eye, target, up);
+		SetMatrix(eMatrix.view, matrix);
 		// The height and far plane are negated, so y grows downward, like screen pixels.
-		matrix_ = OrthoLH(w, 0f - h, _near, 0f - _far);
-		SetMatrix(eMatrix.projection, matrix_);
+		matrix = OrthoLH(w, 0f - h, _near, 0f - _far);
+		SetMatrix(eMatrix.projection, matrix);
 	}
 
 	public static rect CalculateRelativeView()
@@ -217,18 +213,18 @@ public static class Scene
 		// the shared cached instance.
 		if (ms_refreshCurrentRelativeView)
 		{
-			irect irect_ = ms_ClipRects.Peek();
+			irect clip = ms_ClipRects.Peek();
 			// Mapping the clip corners through the inverse world matrix gives the visible area in
 			// the caller's local coordinates.
-			Matrix4 matrix_ = ms_MatrixStack.Peek().Inverted();
-			Vector3 vector_ = new Vector3(irect_.left, irect_.top, 0f);
-			Vector3 vector_2 = new Vector3(irect_.right, irect_.bottom, 0f);
-			vector_ = Vector3.Transform(vector_, matrix_);
-			vector_2 = Vector3.Transform(vector_2, matrix_);
-			ms_currentRelativeView.left = vector_.X;
-			ms_currentRelativeView.top = vector_.Y;
-			ms_currentRelativeView.right = vector_2.X;
-			ms_currentRelativeView.bottom = vector_2.Y;
+			Matrix4 inverseWorld = ms_MatrixStack.Peek().Inverted();
+			Vector3 topLeft = new Vector3(clip.left, clip.top, 0f);
+			Vector3 bottomRight = new Vector3(clip.right, clip.bottom, 0f);
+			topLeft = Vector3.Transform(topLeft, inverseWorld);
+			bottomRight = Vector3.Transform(bottomRight, inverseWorld);
+			ms_currentRelativeView.left = topLeft.X;
+			ms_currentRelativeView.top = topLeft.Y;
+			ms_currentRelativeView.right = bottomRight.X;
+			ms_currentRelativeView.bottom = bottomRight.Y;
 			ms_refreshCurrentRelativeView = false;
 		}
 		return ms_currentRelativeView;
@@ -236,11 +232,11 @@ public static class Scene
 
 	private static void SetCurrentClip()
 	{
-		irect irect_ = ms_ClipRects.Peek();
-		int left = irect_.left;
-		int top = irect_.top;
-		int right = irect_.right;
-		int bottom = irect_.bottom;
+		irect clip = ms_ClipRects.Peek();
+		int left = clip.left;
+		int top = clip.top;
+		int right = clip.right;
+		int bottom = clip.bottom;
 		// On the window, a rect lying fully outside the desktop gets a zero scissor. On a render
 		// target, only an inverted or negative rect does.
 		if (!RenderTargetActive)
@@ -278,14 +274,14 @@ public static class Scene
 		{
 			ms_ClipRects.Pop();
 		}
-		irect irect_ = new irect();
-		irect_.left = _x;
+		irect clip = new irect();
+		clip.left = _x;
 		// The width and height are turned into edges. For example, x = 10 and w = 100 give left 10
 		// and right 110.
-		irect_.right = _x + _w;
-		irect_.top = _y;
-		irect_.bottom = _y + _h;
-		ms_ClipRects.Push(irect_);
+		clip.right = _x + _w;
+		clip.top = _y;
+		clip.bottom = _y + _h;
+		ms_ClipRects.Push(clip);
 		SetCurrentClip();
 	}
 
@@ -294,30 +290,30 @@ public static class Scene
 		VertexManager.Flush();
 		// The clip is given in local coordinates. It is moved into target space with the current
 		// world matrix before it is intersected.
-		Matrix4 matrix_ = ms_MatrixStack.Peek();
-		Vector3 vector_ = new Vector3(_clip.left, _clip.top, 0f);
-		Vector3 vector_2 = new Vector3(_clip.right, _clip.bottom, 0f);
-		vector_ = Vector3.Transform(vector_, matrix_);
-		vector_2 = Vector3.Transform(vector_2, matrix_);
+		Matrix4 world = ms_MatrixStack.Peek();
+		Vector3 topLeft = new Vector3(_clip.left, _clip.top, 0f);
+		Vector3 bottomRight = new Vector3(_clip.right, _clip.bottom, 0f);
+		topLeft = Vector3.Transform(topLeft, world);
+		bottomRight = Vector3.Transform(bottomRight, world);
 		// The corners are floored so they match the whole-pixel translations from
 		// PushTranslationF.
-		int num = (int)Math.Floor(vector_.X);
-		int num2 = (int)Math.Floor(vector_.Y);
-		int num3 = (int)Math.Floor(vector_2.X);
-		int num4 = (int)Math.Floor(vector_2.Y);
-		irect irect_ = ms_ClipRects.Peek();
+		int clipLeft = (int)Math.Floor(topLeft.X);
+		int clipTop = (int)Math.Floor(topLeft.Y);
+		int clipRight = (int)Math.Floor(bottomRight.X);
+		int clipBottom = (int)Math.Floor(bottomRight.Y);
+		irect parent = ms_ClipRects.Peek();
 		// Each edge is clamped to the parent rect, so a pushed clip can never be wider than the
 		// one below it.
-		int left = MathHelper.Clamp(num, irect_.left, irect_.right);
-		int right = MathHelper.Clamp(num3, irect_.left, irect_.right);
-		int top = MathHelper.Clamp(num2, irect_.top, irect_.bottom);
-		int bottom = MathHelper.Clamp(num4, irect_.top, irect_.bottom);
-		irect irect_2 = new irect();
-		irect_2.left = left;
-		irect_2.right = right;
-		irect_2.top = top;
-		irect_2.bottom = bottom;
-		ms_ClipRects.Push(irect_2);
+		int left = MathHelper.Clamp(clipLeft, parent.left, parent.right);
+		int right = MathHelper.Clamp(clipRight, parent.left, parent.right);
+		int top = MathHelper.Clamp(clipTop, parent.top, parent.bottom);
+		int bottom = MathHelper.Clamp(clipBottom, parent.top, parent.bottom);
+		irect clip = new irect();
+		clip.left = left;
+		clip.right = right;
+		clip.top = top;
+		clip.bottom = bottom;
+		ms_ClipRects.Push(clip);
 		SetCurrentClip();
 	}
 
@@ -446,25 +442,25 @@ public static class Scene
 		{
 			_col = Colour.White;
 		}
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
-		primitiveBuilder_.SetTexture1(_textureParams);
-		float num = 1f;
+		PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
+		builder.SetTexture1(_textureParams);
+		float scale = 1f;
 		// DPI scaling uses the horizontal factor for both axes.
 		if (_dpi_scale)
 		{
-			num = DesktopManager.Current.DpiXFactor;
+			scale = DesktopManager.Current.DpiXFactor;
 		}
 		float x = _location.x;
 		float y = _location.y;
-		float num2 = (float)width * num;
-		float num3 = (float)height * num;
-		primitiveBuilder_.AddXYCUV(x, y, _col, 0f, 0f);
-		primitiveBuilder_.AddXYCUV(x + num2, y, _col, 1f, 0f);
-		primitiveBuilder_.AddXYCUV(x + num2, y + num3, _col, 1f, 1f);
-		primitiveBuilder_.AddXYCUV(x + num2, y + num3, _col, 1f, 1f);
-		primitiveBuilder_.AddXYCUV(x, y + num3, _col, 0f, 1f);
-		primitiveBuilder_.AddXYCUV(x, y, _col, 0f, 0f);
-		primitiveBuilder_.End(_close: true);
+		float scaledWidth = width * scale;
+		float scaledHeight = height * scale;
+		builder.AddXYCUV(x, y, _col, 0f, 0f);
+		builder.AddXYCUV(x + scaledWidth, y, _col, 1f, 0f);
+		builder.AddXYCUV(x + scaledWidth, y + scaledHeight, _col, 1f, 1f);
+		builder.AddXYCUV(x + scaledWidth, y + scaledHeight, _col, 1f, 1f);
+		builder.AddXYCUV(x, y + scaledHeight, _col, 0f, 1f);
+		builder.AddXYCUV(x, y, _col, 0f, 0f);
+		builder.End(_close: true);
 	}
 
 	public static void DrawTexturedQuad(TextureRef _texture, point _location, Colour _col = null, bool _dpi_scale = false, bool _useBlendMatrix = true)
@@ -482,25 +478,25 @@ public static class Scene
 		{
 			_col = Colour.White;
 		}
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
-		primitiveBuilder_.SetTexture1(_textureParams);
-		float num = 1f;
+		PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
+		builder.SetTexture1(_textureParams);
+		float scale = 1f;
 		if (_dpi_scale)
 		{
-			num = DesktopManager.Current.DpiXFactor;
+			scale = DesktopManager.Current.DpiXFactor;
 		}
 		float x = _location.x;
 		float y = _location.y;
 		// The size comes from the GPU texture, not from the TextureRef width and height.
-		float num2 = (float)_textureParams.GPUTexture.Width * num;
-		float num3 = (float)_textureParams.GPUTexture.Height * num;
-		primitiveBuilder_.AddXYCUV(x, y, _col, 0f, 0f);
-		primitiveBuilder_.AddXYCUV(x + num2, y, _col, 1f, 0f);
-		primitiveBuilder_.AddXYCUV(x + num2, y + num3, _col, 1f, 1f);
-		primitiveBuilder_.AddXYCUV(x + num2, y + num3, _col, 1f, 1f);
-		primitiveBuilder_.AddXYCUV(x, y + num3, _col, 0f, 1f);
-		primitiveBuilder_.AddXYCUV(x, y, _col, 0f, 0f);
-		primitiveBuilder_.End(_close: true);
+		float scaledWidth = _textureParams.GPUTexture.Width * scale;
+		float scaledHeight = _textureParams.GPUTexture.Height * scale;
+		builder.AddXYCUV(x, y, _col, 0f, 0f);
+		builder.AddXYCUV(x + scaledWidth, y, _col, 1f, 0f);
+		builder.AddXYCUV(x + scaledWidth, y + scaledHeight, _col, 1f, 1f);
+		builder.AddXYCUV(x + scaledWidth, y + scaledHeight, _col, 1f, 1f);
+		builder.AddXYCUV(x, y + scaledHeight, _col, 0f, 1f);
+		builder.AddXYCUV(x, y, _col, 0f, 0f);
+		builder.End(_close: true);
 	}
 
 	public static void DrawTexturedQuad(TextureRef _texture, point _location, eTextureRenderFlags _renderFlags, Colour _col = null)
@@ -518,38 +514,38 @@ public static class Scene
 		{
 			_col = Colour.White;
 		}
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
-		primitiveBuilder_.SetTexture1(_textureParams);
+		PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::TexturedQuad");
+		builder.SetTexture1(_textureParams);
 		float x = _location.x;
 		float y = _location.y;
 		int width = _textureParams.GPUTexture.Width;
 		int height = _textureParams.GPUTexture.Height;
-		float num = 0f;
-		float num2 = 1f;
-		float num3 = 0f;
-		float num4 = 1f;
+		float u0 = 0f;
+		float u1 = 1f;
+		float v0 = 0f;
+		float v1 = 1f;
 		// A flip swaps the UV pair on that axis. With both flags set, the top-left vertex samples
 		// (1, 1).
 		if (_renderFlags != 0)
 		{
 			if (_renderFlags.HasFlag(eTextureRenderFlags.FlipHorizontal))
 			{
-				num = 1f;
-				num2 = 0f;
+				u0 = 1f;
+				u1 = 0f;
 			}
 			if (_renderFlags.HasFlag(eTextureRenderFlags.FlipVertical))
 			{
-				num3 = 1f;
-				num4 = 0f;
+				v0 = 1f;
+				v1 = 0f;
 			}
 		}
-		primitiveBuilder_.AddXYCUV(x, y, _col, num, num3);
-		primitiveBuilder_.AddXYCUV(x + (float)width, y, _col, num2, num3);
-		primitiveBuilder_.AddXYCUV(x + (float)width, y + (float)height, _col, num2, num4);
-		primitiveBuilder_.AddXYCUV(x + (float)width, y + (float)height, _col, num2, num4);
-		primitiveBuilder_.AddXYCUV(x, y + (float)height, _col, num, num4);
-		primitiveBuilder_.AddXYCUV(x, y, _col, num, num3);
-		primitiveBuilder_.End(_close: true);
+		builder.AddXYCUV(x, y, _col, u0, v0);
+		builder.AddXYCUV(x + width, y, _col, u1, v0);
+		builder.AddXYCUV(x + width, y + height, _col, u1, v1);
+		builder.AddXYCUV(x + width, y + height, _col, u1, v1);
+		builder.AddXYCUV(x, y + height, _col, u0, v1);
+		builder.AddXYCUV(x, y, _col, u0, v0);
+		builder.End(_close: true);
 	}
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -564,10 +560,10 @@ public static class Scene
 		{
 			throw new ArgumentException("Texture reference must not be null, for w/h");
 		}
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::DrawTexturedQuadRegion");
-		primitiveBuilder_.SetTexture1(_texture);
-		AddTexturedQuadRegionInternal(_texture.width, _texture.height, _area, _textureRegion, Colour.White, primitiveBuilder_);
-		primitiveBuilder_.End(_close: true);
+		PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::DrawTexturedQuadRegion");
+		builder.SetTexture1(_texture);
+		AddTexturedQuadRegionInternal(_texture.width, _texture.height, _area, _textureRegion, Colour.White, builder);
+		builder.End(_close: true);
 	}
 
 	public static void DrawTexturedQuadRegion(TextureRef _texture, rect _area, rect _textureRegion, Colour _col)
@@ -580,10 +576,10 @@ public static class Scene
 		{
 			_col = Colour.White;
 		}
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::DrawTexturedQuadRegion");
-		primitiveBuilder_.SetTexture1(_texture);
-		AddTexturedQuadRegionInternal(_texture.width, _texture.height, _area, _textureRegion, _col, primitiveBuilder_);
-		primitiveBuilder_.End(_close: true);
+		PrimitiveBuilder<VertexFormatXYCUV> builder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, 6u, "Scene::DrawTexturedQuadRegion");
+		builder.SetTexture1(_texture);
+		AddTexturedQuadRegionInternal(_texture.width, _texture.height, _area, _textureRegion, _col, builder);
+		builder.End(_close: true);
 	}
 
 	public static void AddTexturedQuadRegion(this PrimitiveBuilder<VertexFormatXYCUV> _builder, TextureRef _texture, rect _area, rect _textureRegion, Colour _col)
@@ -614,16 +610,16 @@ public static class Scene
 		float y = _area.y;
 		float w = _area.w;
 		float h = _area.h;
-		float num = (float)_textureRegion.x / (float)texw;
-		float num2 = (float)_textureRegion.y / (float)texh;
-		float num3 = (float)(_textureRegion.x + _textureRegion.w) / (float)texw;
-		float num4 = (float)(_textureRegion.y + _textureRegion.h) / (float)texh;
-		_builder.AddXYCUV(x, y, _col, num, num2);
-		_builder.AddXYCUV(x + w, y, _col, num3, num2);
-		_builder.AddXYCUV(x + w, y + h, _col, num3, num4);
-		_builder.AddXYCUV(x + w, y + h, _col, num3, num4);
-		_builder.AddXYCUV(x, y + h, _col, num, num4);
-		_builder.AddXYCUV(x, y, _col, num, num2);
+		float u0 = _textureRegion.x / texw;
+		float v0 = _textureRegion.y / texh;
+		float u1 = (_textureRegion.x + _textureRegion.w) / texw;
+		float v1 = (_textureRegion.y + _textureRegion.h) / texh;
+		_builder.AddXYCUV(x, y, _col, u0, v0);
+		_builder.AddXYCUV(x + w, y, _col, u1, v0);
+		_builder.AddXYCUV(x + w, y + h, _col, u1, v1);
+		_builder.AddXYCUV(x + w, y + h, _col, u1, v1);
+		_builder.AddXYCUV(x, y + h, _col, u0, v1);
+		_builder.AddXYCUV(x, y, _col, u0, v0);
 	}
 
 	public static void DrawTexturedQuadRegion2(TextureRef _texture1, TextureRef _texture2, rect _textureRegion1, rect _textureRegion2, rect _area, Colour _col = null, PrimitiveBuilder<VertexFormatXYCUVUV> _builder = null)
@@ -647,7 +643,7 @@ public static class Scene
 		}
 		// This builder is ended only when this method created it. A builder passed in stays open
 		// for the caller to end.
-		bool num_ = _builder == null;
+		bool ownsBuilder = _builder == null;
 		if (_builder == null)
 		{
 			_builder = new PrimitiveBuilder<VertexFormatXYCUVUV>(ePrimType.TriList, 6u, "Scene::DrawTexturedQuadRegion2");
@@ -662,21 +658,21 @@ public static class Scene
 		int height = _textureParams.GPUTexture.Height;
 		int width2 = _textureParams2.GPUTexture.Width;
 		int height2 = _textureParams2.GPUTexture.Height;
-		float num2 = (float)_textureRegion1.x / (float)width;
-		float num3 = (float)_textureRegion1.y / (float)height;
-		float num4 = (float)(_textureRegion1.x + _textureRegion1.w) / (float)width;
-		float num5 = (float)(_textureRegion1.y + _textureRegion1.h) / (float)height;
-		float num6 = (float)_textureRegion2.x / (float)width2;
-		float num7 = (float)_textureRegion2.y / (float)height2;
-		float num8 = (float)(_textureRegion2.x + _textureRegion2.w) / (float)width2;
-		float num9 = (float)(_textureRegion2.y + _textureRegion2.h) / (float)height2;
-		_builder.AddXYCUVUV(x, y, _col, num2, num3, num6, num7);
-		_builder.AddXYCUVUV(x + w, y, _col, num4, num3, num8, num7);
-		_builder.AddXYCUVUV(x + w, y + h, _col, num4, num5, num8, num9);
-		_builder.AddXYCUVUV(x + w, y + h, _col, num4, num5, num8, num9);
-		_builder.AddXYCUVUV(x, y + h, _col, num2, num5, num6, num9);
-		_builder.AddXYCUVUV(x, y, _col, num2, num3, num6, num7);
-		if (num_)
+		float tex1U0 = _textureRegion1.x / width;
+		float tex1V0 = _textureRegion1.y / height;
+		float tex1U1 = (_textureRegion1.x + _textureRegion1.w) / width;
+		float tex1V1 = (_textureRegion1.y + _textureRegion1.h) / height;
+		float tex2U0 = _textureRegion2.x / width2;
+		float tex2V0 = _textureRegion2.y / height2;
+		float tex2U1 = (_textureRegion2.x + _textureRegion2.w) / width2;
+		float tex2V1 = (_textureRegion2.y + _textureRegion2.h) / height2;
+		_builder.AddXYCUVUV(x, y, _col, tex1U0, tex1V0, tex2U0, tex2V0);
+		_builder.AddXYCUVUV(x + w, y, _col, tex1U1, tex1V0, tex2U1, tex2V0);
+		_builder.AddXYCUVUV(x + w, y + h, _col, tex1U1, tex1V1, tex2U1, tex2V1);
+		_builder.AddXYCUVUV(x + w, y + h, _col, tex1U1, tex1V1, tex2U1, tex2V1);
+		_builder.AddXYCUVUV(x, y + h, _col, tex1U0, tex1V1, tex2U0, tex2V1);
+		_builder.AddXYCUVUV(x, y, _col, tex1U0, tex1V0, tex2U0, tex2V0);
+		if (ownsBuilder)
 		{
 			_builder.End(_close: true);
 		}
@@ -691,7 +687,7 @@ public static class Scene
 		}
 		// Here the flag means the caller owns the builder. In DrawTexturedQuadRegion2 the flag has
 		// the opposite meaning.
-		bool num_ = _builder != null;
+		bool callerOwnsBuilder = _builder != null;
 		if (_builder == null)
 		{
 			_builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6u, "Scene::DrawQuad");
@@ -702,7 +698,7 @@ public static class Scene
 		_builder.AddXYC(p2.x, p2.y, _colour);
 		_builder.AddXYC(p3.x, p3.y, _colour);
 		_builder.AddXYC(p0.x, p0.y, _colour);
-		if (!num_)
+		if (!callerOwnsBuilder)
 		{
 			_builder.End(_close: true);
 		}
@@ -714,7 +710,7 @@ public static class Scene
 		{
 			return;
 		}
-		bool num_ = _builder != null;
+		bool callerOwnsBuilder = _builder != null;
 		if (_builder == null)
 		{
 			_builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6u, "Scene::DrawQuad");
@@ -725,7 +721,7 @@ public static class Scene
 		_builder.AddXYC(_x + _w, _y + _h, _colour);
 		_builder.AddXYC(_x, _y + _h, _colour);
 		_builder.AddXYC(_x, _y, _colour);
-		if (!num_)
+		if (!callerOwnsBuilder)
 		{
 			_builder.End(_close: true);
 		}
@@ -742,7 +738,7 @@ public static class Scene
 	/// </summary>
 	public static void DrawQuad(float _x, float _y, float _w, float _h, Colour[] _cornerColours, PrimitiveBuilder<VertexFormatXYC> _builder = null)
 	{
-		bool num_ = _builder != null;
+		bool callerOwnsBuilder = _builder != null;
 		if (_builder == null)
 		{
 			_builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6u, "Scene::DrawQuad");
@@ -753,7 +749,7 @@ public static class Scene
 		_builder.AddXYC(_x + _w, _y + _h, _cornerColours[2]);
 		_builder.AddXYC(_x, _y + _h, _cornerColours[3]);
 		_builder.AddXYC(_x, _y, _cornerColours[0]);
-		if (!num_)
+		if (!callerOwnsBuilder)
 		{
 			_builder.End(_close: true);
 		}
@@ -766,38 +762,38 @@ public static class Scene
 	/// </summary>
 	public static void DrawBox(float _x0, float _y0, float _w, float _h, Colour _colour, PrimitiveBuilder<VertexFormatXYC> _builder = null, float _thickness = 1f)
 	{
-		bool num_ = _builder != null;
-		float num = _x0 + _w;
-		float num2 = _y0 + _h;
-		if (!num_)
+		bool callerOwnsBuilder = _builder != null;
+		float right = _x0 + _w;
+		float bottom = _y0 + _h;
+		if (!callerOwnsBuilder)
 		{
 			_builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 8u, "Scene::DrawBox");
 		}
 		_builder.AddXYC(_x0, _y0, _colour);
-		_builder.AddXYC(num, _y0, _colour);
-		_builder.AddXYC(num, _y0 + _thickness, _colour);
-		_builder.AddXYC(num, _y0 + _thickness, _colour);
+		_builder.AddXYC(right, _y0, _colour);
+		_builder.AddXYC(right, _y0 + _thickness, _colour);
+		_builder.AddXYC(right, _y0 + _thickness, _colour);
 		_builder.AddXYC(_x0, _y0 + _thickness, _colour);
 		_builder.AddXYC(_x0, _y0, _colour);
-		_builder.AddXYC(num, _y0, _colour);
-		_builder.AddXYC(num, num2, _colour);
-		_builder.AddXYC(num - _thickness, num2, _colour);
-		_builder.AddXYC(num - _thickness, num2, _colour);
-		_builder.AddXYC(num - _thickness, _y0, _colour);
-		_builder.AddXYC(num, _y0, _colour);
-		_builder.AddXYC(num, num2, _colour);
-		_builder.AddXYC(_x0, num2, _colour);
-		_builder.AddXYC(_x0, num2 - _thickness, _colour);
-		_builder.AddXYC(_x0, num2 - _thickness, _colour);
-		_builder.AddXYC(num, num2 - _thickness, _colour);
-		_builder.AddXYC(num, num2, _colour);
-		_builder.AddXYC(_x0, num2, _colour);
+		_builder.AddXYC(right, _y0, _colour);
+		_builder.AddXYC(right, bottom, _colour);
+		_builder.AddXYC(right - _thickness, bottom, _colour);
+		_builder.AddXYC(right - _thickness, bottom, _colour);
+		_builder.AddXYC(right - _thickness, _y0, _colour);
+		_builder.AddXYC(right, _y0, _colour);
+		_builder.AddXYC(right, bottom, _colour);
+		_builder.AddXYC(_x0, bottom, _colour);
+		_builder.AddXYC(_x0, bottom - _thickness, _colour);
+		_builder.AddXYC(_x0, bottom - _thickness, _colour);
+		_builder.AddXYC(right, bottom - _thickness, _colour);
+		_builder.AddXYC(right, bottom, _colour);
+		_builder.AddXYC(_x0, bottom, _colour);
 		_builder.AddXYC(_x0, _y0, _colour);
 		_builder.AddXYC(_x0 + _thickness, _y0, _colour);
 		_builder.AddXYC(_x0 + _thickness, _y0, _colour);
-		_builder.AddXYC(_x0 + _thickness, num2, _colour);
-		_builder.AddXYC(_x0, num2, _colour);
-		if (!num_)
+		_builder.AddXYC(_x0 + _thickness, bottom, _colour);
+		_builder.AddXYC(_x0, bottom, _colour);
+		if (!callerOwnsBuilder)
 		{
 			_builder.End(_close: true);
 		}
@@ -809,28 +805,27 @@ public static class Scene
 	/// </summary>
 	public static void DrawFrameBox(rect r, float thickness, Colour boxColourOuter, Colour boxColourInner)
 	{
-		float num = thickness;
-		float num2 = thickness * 0.5f;
-		float num3 = num2 * 0.5f;
-		DrawBox(r.x, r.y, r.w, r.h, boxColourOuter, null, num);
-		DrawBox(r.x + num3, r.y + num3, r.w - num2, r.h - num2, boxColourInner, null, num2);
+		float innerThickness = thickness * 0.5f;
+		float inset = innerThickness * 0.5f;
+		DrawBox(r.x, r.y, r.w, r.h, boxColourOuter, null, thickness);
+		DrawBox(r.x + inset, r.y + inset, r.w - innerThickness, r.h - innerThickness, boxColourInner, null, innerThickness);
 	}
 
 	public static void DrawLine(float _x1, float _y1, float _x2, float _y2, float _width, Colour _colour)
 	{
-		point point_ = new point(_x1, _y1);
-		point point_2 = new point(_x2, _y2);
+		point start = new point(_x1, _y1);
+		point end = new point(_x2, _y2);
 		// The line is drawn as an axis-aligned quad in a frame rotated to the line's direction and
 		// placed at the start point.
-		Matrix4 matrix4_ = Matrix4.CreateRotationZ((float)point_.DirectionRadians(point_2));
-		Matrix4 matrix4_2 = Matrix4.CreateTranslation(point_.x, point_.y, 0f);
-		matrix4_ *= matrix4_2;
-		PushMatrix(matrix4_);
-		double num = point_2.Distance(point_);
-		float num2 = (0f - _width) / 2f;
+		Matrix4 transform = Matrix4.CreateRotationZ((float)start.DirectionRadians(end));
+		Matrix4 translation = Matrix4.CreateTranslation(start.x, start.y, 0f);
+		transform *= translation;
+		PushMatrix(transform);
+		double length = end.Distance(start);
+		float offset = (0f - _width) / 2f;
 		// The quad is extended by half the width past each end. A line of length 10 and width 2
 		// gives a quad 12 long, starting at (-1, -1).
-		DrawQuad(num2, num2, (float)(num + (double)_width), _width, _colour);
+		DrawQuad(offset, offset, (float)(length + _width), _width, _colour);
 		PopMatrix();
 	}
 
@@ -838,23 +833,23 @@ public static class Scene
 	{
 		// This is the angle step. _smoothness is the segment count. Zero or less makes the step
 		// infinite or negative.
-		double num = Math.PI * 2.0 / (double)_smoothness;
-		int num2 = (int)Math.Ceiling(_smoothness) + 1;
-		PrimitiveBuilder<VertexFormatXYC> primitiveBuilder_ = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, (uint)(num2 * 3), "Scene:ColouredEllipse");
-		List<point> list = new List<point>(num2);
-		for (double num3 = 0.0; num3 < Math.PI * 2.0; num3 += num)
+		double angleStep = Math.PI * 2.0 / _smoothness;
+		int pointCount = (int)Math.Ceiling(_smoothness) + 1;
+		PrimitiveBuilder<VertexFormatXYC> builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, (uint)(pointCount * 3), "Scene:ColouredEllipse");
+		List<point> rimPoints = new List<point>(pointCount);
+		for (double angle = 0.0; angle < Math.PI * 2.0; angle += angleStep)
 		{
-			list.Add(new point(_x + _width * (float)Math.Cos(num3), _y + _height * (float)Math.Sin(num3)));
+			rimPoints.Add(new point(_x + _width * (float)Math.Cos(angle), _y + _height * (float)Math.Sin(angle)));
 		}
 		// Closing on angle 0 makes the last fan triangle reach back to the first rim point.
-		list.Add(new point(_x + _width * (float)Math.Cos(0.0), _y + _height * (float)Math.Sin(0.0)));
-		for (int i = 1; i < list.Count; i++)
+		rimPoints.Add(new point(_x + _width * (float)Math.Cos(0.0), _y + _height * (float)Math.Sin(0.0)));
+		for (int i = 1; i < rimPoints.Count; i++)
 		{
-			primitiveBuilder_.AddXYC(_x, _y, _colour);
-			primitiveBuilder_.AddXYC(list[i - 1].x, list[i - 1].y, _colour);
-			primitiveBuilder_.AddXYC(list[i].x, list[i].y, _colour);
+			builder.AddXYC(_x, _y, _colour);
+			builder.AddXYC(rimPoints[i - 1].x, rimPoints[i - 1].y, _colour);
+			builder.AddXYC(rimPoints[i].x, rimPoints[i].y, _colour);
 		}
-		primitiveBuilder_.End(_close: true);
+		builder.End(_close: true);
 	}
 
 	/// <summary>
@@ -862,18 +857,18 @@ public static class Scene
 	/// </summary>
 	public static void DrawDiamond(float _x, float _y, float _width, float _height, Colour _colour, PrimitiveBuilder<VertexFormatXYC> _builder = null)
 	{
-		PrimitiveBuilder<VertexFormatXYC> primitiveBuilder_ = _builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6u, "Scene:DrawDiamond");
-		float num = _x + _width / 2f;
-		float num2 = _y + _height / 2f;
-		primitiveBuilder_.AddXYC(_x, num2, _colour);
-		primitiveBuilder_.AddXYC(num, _y, _colour);
-		primitiveBuilder_.AddXYC(_x + _width, num2, _colour);
-		primitiveBuilder_.AddXYC(_x, num2, _colour);
-		primitiveBuilder_.AddXYC(num, _y + _height, _colour);
-		primitiveBuilder_.AddXYC(_x + _width, num2, _colour);
+		PrimitiveBuilder<VertexFormatXYC> builder = _builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, 6u, "Scene:DrawDiamond");
+		float centreX = _x + _width / 2f;
+		float centreY = _y + _height / 2f;
+		builder.AddXYC(_x, centreY, _colour);
+		builder.AddXYC(centreX, _y, _colour);
+		builder.AddXYC(_x + _width, centreY, _colour);
+		builder.AddXYC(_x, centreY, _colour);
+		builder.AddXYC(centreX, _y + _height, _colour);
+		builder.AddXYC(_x + _width, centreY, _colour);
 		if (_builder == null)
 		{
-			primitiveBuilder_.End(_close: true);
+			builder.End(_close: true);
 		}
 	}
 
@@ -881,73 +876,73 @@ public static class Scene
 	{
 		if (_drawV || _drawH)
 		{
-			rect rect_ = CalculateRelativeView();
+			rect view = CalculateRelativeView();
 			// A spacing of zero or less turns that axis off, which avoids an endless loop.
 			_drawV = _drawV && _spacingV > 0f;
 			_drawH = _drawH && _spacingH > 0f;
 			if (m_GridBuilder == null)
 			{
-				m_GridBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, 10000u, "Scene::DrawGrid");
+				m_GridBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, MAX_GRID_VERTS, "Scene::DrawGrid");
 			}
-			PrimitiveBuilder<VertexFormatXYC> primitiveBuilder_ = m_GridBuilder;
-			primitiveBuilder_.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
+			PrimitiveBuilder<VertexFormatXYC> builder = m_GridBuilder;
+			builder.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
 			// Lines are only generated across the part of the grid that overlaps the visible
 			// relative view.
-			float num = Math.Max(_gridArea.left, rect_.left);
-			float num2 = Math.Max(_gridArea.top, rect_.top);
-			float num3 = Math.Min(_gridArea.right, rect_.right);
-			float num4 = Math.Min(_gridArea.bottom, rect_.bottom);
-			int num5 = 0;
+			float left = Math.Max(_gridArea.left, view.left);
+			float top = Math.Max(_gridArea.top, view.top);
+			float right = Math.Min(_gridArea.right, view.right);
+			float bottom = Math.Min(_gridArea.bottom, view.bottom);
+			int vertexCount = 0;
 			if (_drawV)
 			{
 				// The start snaps to the first grid line at or after the visible left edge. For
 				// example, a grid at x 0 with spacing 16 and visible left 40 gives 32, which then
 				// moves up to 48.
-				float num6 = ((_gridArea.x < num) ? (num - (num - _gridArea.x) % _spacingV) : _gridArea.x);
-				if (num6 < num)
+				float lineX = ((_gridArea.x < left) ? (left - (left - _gridArea.x) % _spacingV) : _gridArea.x);
+				if (lineX < left)
 				{
-					num6 += _spacingV;
+					lineX += _spacingV;
 				}
-				while (num6 <= num3)
+				while (lineX <= right)
 				{
 					// Each line still spans the full grid area, not just the clipped range.
-					primitiveBuilder_.AddXYC(num6, _gridArea.top, _colour);
-					primitiveBuilder_.AddXYC(num6, _gridArea.bottom, _colour);
-					num5 += 2;
+					builder.AddXYC(lineX, _gridArea.top, _colour);
+					builder.AddXYC(lineX, _gridArea.bottom, _colour);
+					vertexCount += 2;
 					// Each vertex pair is one line, so a flush always happens at a whole line.
-					if (num5 > 10000)
+					if (vertexCount > MAX_GRID_VERTS)
 					{
-						primitiveBuilder_.End();
-						primitiveBuilder_.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
-						num5 = 0;
+						builder.End();
+						builder.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
+						vertexCount = 0;
 					}
-					num6 += _spacingV;
+					lineX += _spacingV;
 				}
 			}
 			if (_drawH)
 			{
-				float num7 = ((_gridArea.y < num2) ? (num2 - (num2 - _gridArea.y) % _spacingH) : _gridArea.y);
-				if (num7 < num2)
+				float lineY = ((_gridArea.y < top) ? (top - (top - _gridArea.y) % _spacingH) : _gridArea.y);
+				if (lineY < top)
 				{
-					num7 += _spacingH;
+					lineY += _spacingH;
 				}
-				while (num7 <= num4)
+				while (lineY <= bottom)
 				{
-					primitiveBuilder_.AddXYC(_gridArea.left, num7, _colour);
-					primitiveBuilder_.AddXYC(_gridArea.right, num7, _colour);
-					num5 += 2;
-					if (num5 > 10000)
+					builder.AddXYC(_gridArea.left, lineY, _colour);
+					builder.AddXYC(_gridArea.right, lineY, _colour);
+					vertexCount += 2;
+					if (vertexCount > MAX_GRID_VERTS)
 					{
-						primitiveBuilder_.End();
-						primitiveBuilder_.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
-						num5 = 0;
+						builder.End();
+						builder.Reset().SetTexture1((TextureRef)null).SetTexture2((TextureRef)null);
+						vertexCount = 0;
 					}
-					num7 += _spacingH;
+					lineY += _spacingH;
 				}
 			}
-			if (num5 != 0)
+			if (vertexCount != 0)
 			{
-				primitiveBuilder_.End();
+				builder.End();
 			}
 		}
 	}
@@ -959,124 +954,124 @@ public static class Scene
 		{
 			return;
 		}
-		float num = _thickness * 0.5f;
-		PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder_ = _builder ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, (uint)(_points.Count * 3 + 3), "DrawPolyLine");
-		primitiveBuilder_.SetTexture1(_texture);
-		float num2 = (float)_textureRegion.x / (float)_texture.width;
-		float num3 = (float)_textureRegion.y / (float)_texture.height;
-		float num4 = (float)(_textureRegion.x + _textureRegion.w) / (float)_texture.width;
-		float num5 = (float)(_textureRegion.y + _textureRegion.h) / (float)_texture.height;
+		float halfThickness = _thickness * 0.5f;
+		PrimitiveBuilder<VertexFormatXYCUV> builder = _builder ?? new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriList, (uint)(_points.Count * 3 + 3), "DrawPolyLine");
+		builder.SetTexture1(_texture);
+		float u0 = _textureRegion.x / _texture.width;
+		float v0 = _textureRegion.y / _texture.height;
+		float u1 = (_textureRegion.x + _textureRegion.w) / _texture.width;
+		float v1 = (_textureRegion.y + _textureRegion.h) / _texture.height;
 		// Each segment is its own quad, and joints are not mitred. A _step above 1 skips segments,
 		// but always uses point i and point i + 1.
 		for (int i = 0; i < _points.Count - 1; i += _step)
 		{
-			Vector2 vector_ = _points[i];
-			Vector2 vector_2 = _points[i + 1];
+			Vector2 start = _points[i];
+			Vector2 end = _points[i + 1];
 			// Duplicate points make a zero-length direction here, so the quad's corners are taken
 			// from whatever normalising it returns.
-			Vector2 vector_3 = (vector_2 - vector_).Normalized();
-			Vector2 perpendicularLeft = vector_3.PerpendicularLeft;
-			Vector2 vector_4 = vector_ + perpendicularLeft * num;
-			Vector2 vector_5 = vector_ - perpendicularLeft * num;
-			Vector2 vector_6 = vector_2 + perpendicularLeft * num;
-			Vector2 vector_7 = vector_2 - perpendicularLeft * num;
-			primitiveBuilder_.AddXYCUV(vector_4.X, vector_4.Y, _colour, num2, num3);
-			primitiveBuilder_.AddXYCUV(vector_6.X, vector_6.Y, _colour, num4, num3);
-			primitiveBuilder_.AddXYCUV(vector_7.X, vector_7.Y, _colour, num4, num5);
-			primitiveBuilder_.AddXYCUV(vector_7.X, vector_7.Y, _colour, num4, num5);
-			primitiveBuilder_.AddXYCUV(vector_5.X, vector_5.Y, _colour, num2, num5);
-			primitiveBuilder_.AddXYCUV(vector_4.X, vector_4.Y, _colour, num2, num3);
+			Vector2 direction = (end - start).Normalized();
+			Vector2 perpendicularLeft = direction.PerpendicularLeft;
+			Vector2 startLeft = start + perpendicularLeft * halfThickness;
+			Vector2 startRight = start - perpendicularLeft * halfThickness;
+			Vector2 endLeft = end + perpendicularLeft * halfThickness;
+			Vector2 endRight = end - perpendicularLeft * halfThickness;
+			builder.AddXYCUV(startLeft.X, startLeft.Y, _colour, u0, v0);
+			builder.AddXYCUV(endLeft.X, endLeft.Y, _colour, u1, v0);
+			builder.AddXYCUV(endRight.X, endRight.Y, _colour, u1, v1);
+			builder.AddXYCUV(endRight.X, endRight.Y, _colour, u1, v1);
+			builder.AddXYCUV(startRight.X, startRight.Y, _colour, u0, v1);
+			builder.AddXYCUV(startLeft.X, startLeft.Y, _colour, u0, v0);
 		}
 		if (_builder == null)
 		{
-			primitiveBuilder_.End(_close: true);
+			builder.End(_close: true);
 		}
 	}
 
 	public static void DrawBezierCurve(Vector2 _startPos, Vector2 _endPos, float _alpha, float _thickness, int _segments, bool _vertical, Colour _colour, PrimitiveBuilder<VertexFormatXYC> _builder = null)
 	{
-		PrimitiveBuilder<VertexFormatXYC> primitiveBuilder_ = _builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, (uint)(_segments * 9 + 3), "DrawBezierCurve");
+		PrimitiveBuilder<VertexFormatXYC> builder = _builder ?? new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, (uint)(_segments * 9 + 3), "DrawBezierCurve");
 		// Math.Max keeps the step finite when _segments is 0.
-		float num = 1f / (float)Math.Max(1, _segments);
-		float num2 = _thickness * 0.5f;
-		Vector2 vector_2;
-		Vector2 vector_3;
-		Vector2 vector_;
-		Vector2 vector_4;
-		Vector2 vector_5;
-		Vector2 vector_6;
-		Vector2 vector_7;
-		Vector2 vector_8;
+		float step = 1f / Math.Max(1, _segments);
+		float halfThickness = _thickness * 0.5f;
+		Vector2 prevEdgeA;
+		Vector2 prevCentre;
+		Vector2 prevEdgeB;
+		Vector2 endEdgeA;
+		Vector2 endCentre;
+		Vector2 endEdgeB;
+		Vector2 control1;
+		Vector2 control2;
 		// The control points sit at the midpoint of the main axis. This gives an S-shaped link
 		// that leaves and enters level with that axis.
 		if (_vertical)
 		{
-			float num3 = (_endPos.Y + _startPos.Y) * 0.5f;
-			vector_7 = new Vector2(_startPos.X, num3);
-			vector_8 = new Vector2(_endPos.X, num3);
+			float midY = (_endPos.Y + _startPos.Y) * 0.5f;
+			control1 = new Vector2(_startPos.X, midY);
+			control2 = new Vector2(_endPos.X, midY);
 			// These are the start and end edge points, offset by half the thickness across the
 			// curve.
-			vector_2 = new Vector2(_startPos.X + num2, _startPos.Y);
-			vector_3 = _startPos;
-			vector_ = new Vector2(_startPos.X - num2, _startPos.Y);
-			vector_4 = new Vector2(_endPos.X + num2, _endPos.Y);
-			vector_5 = _endPos;
-			vector_6 = new Vector2(_endPos.X - num2, _endPos.Y);
+			prevEdgeA = new Vector2(_startPos.X + halfThickness, _startPos.Y);
+			prevCentre = _startPos;
+			prevEdgeB = new Vector2(_startPos.X - halfThickness, _startPos.Y);
+			endEdgeA = new Vector2(_endPos.X + halfThickness, _endPos.Y);
+			endCentre = _endPos;
+			endEdgeB = new Vector2(_endPos.X - halfThickness, _endPos.Y);
 		}
 		else
 		{
-			float num4 = (_endPos.X + _startPos.X) * 0.5f;
-			vector_7 = new Vector2(num4, _startPos.Y);
-			vector_8 = new Vector2(num4, _endPos.Y);
-			vector_2 = new Vector2(_startPos.X, _startPos.Y - num2);
-			vector_3 = _startPos;
-			vector_ = new Vector2(_startPos.X, _startPos.Y + num2);
-			vector_4 = new Vector2(_endPos.X, _endPos.Y - num2);
-			vector_5 = _endPos;
-			vector_6 = new Vector2(_endPos.X, _endPos.Y + num2);
+			float midX = (_endPos.X + _startPos.X) * 0.5f;
+			control1 = new Vector2(midX, _startPos.Y);
+			control2 = new Vector2(midX, _endPos.Y);
+			prevEdgeA = new Vector2(_startPos.X, _startPos.Y - halfThickness);
+			prevCentre = _startPos;
+			prevEdgeB = new Vector2(_startPos.X, _startPos.Y + halfThickness);
+			endEdgeA = new Vector2(_endPos.X, _endPos.Y - halfThickness);
+			endCentre = _endPos;
+			endEdgeB = new Vector2(_endPos.X, _endPos.Y + halfThickness);
 		}
-		BezierCurveCubic bezierCurveCubic_ = new BezierCurveCubic(_startPos, _endPos, vector_7, vector_8);
-		Colour colour_ = new Colour(_colour);
+		BezierCurveCubic curve = new BezierCurveCubic(_startPos, _endPos, control1, control2);
+		Colour solidColour = new Colour(_colour);
 		// _alpha can only lower the colour's own alpha. The edge colour is the same colour made
 		// fully transparent, so the strip fades out toward its sides.
-		colour_.alphaf = Math.Min(colour_.alphaf, _alpha);
-		Colour colour_2 = new Colour(colour_);
-		colour_2.alpha = 0;
-		float num5 = 0f;
+		solidColour.alphaf = Math.Min(solidColour.alphaf, _alpha);
+		Colour edgeColour = new Colour(solidColour);
+		edgeColour.alpha = 0;
+		float t = 0f;
 		for (int i = 0; i < _segments - 1; i++)
 		{
-			num5 += num;
-			Vector2 vector_9 = bezierCurveCubic_.CalculatePoint(Math.Min(1f, num5));
-			Vector2 vector_10 = bezierCurveCubic_.CalculatePoint(Math.Min(1f, num5 + num));
+			t += step;
+			Vector2 curvePoint = curve.CalculatePoint(Math.Min(1f, t));
+			Vector2 nextCurvePoint = curve.CalculatePoint(Math.Min(1f, t + step));
 			// The perpendiculars of the incoming and outgoing segments are averaged. This lets
 			// adjacent strips share edge vertices at the joints.
-			Vector2 vector_11 = (vector_9 - vector_3).PerpendicularLeft;
+			Vector2 inPerpendicular = (curvePoint - prevCentre).PerpendicularLeft;
 			// Two coinciding curve points give a zero length here, which makes this scale
 			// infinite.
-			vector_11 = Vector2.Multiply(vector_11, num2 / vector_11.Length);
-			Vector2 vector_12 = (vector_10 - vector_9).PerpendicularLeft;
-			vector_12 = Vector2.Multiply(vector_12, num2 / vector_12.Length);
-			Vector2 vector_13 = (vector_9 - vector_11 + (vector_9 - vector_12)) * 0.5f;
-			Vector2 vector_14 = (vector_9 + vector_11 + (vector_9 + vector_12)) * 0.5f;
+			inPerpendicular = Vector2.Multiply(inPerpendicular, halfThickness / inPerpendicular.Length);
+			Vector2 outPerpendicular = (nextCurvePoint - curvePoint).PerpendicularLeft;
+			outPerpendicular = Vector2.Multiply(outPerpendicular, halfThickness / outPerpendicular.Length);
+			Vector2 edgeA = (curvePoint - inPerpendicular + (curvePoint - outPerpendicular)) * 0.5f;
+			Vector2 edgeB = (curvePoint + inPerpendicular + (curvePoint + outPerpendicular)) * 0.5f;
 			// Each segment adds four triangles: two toward the first side and two toward the
 			// other. The solid colour runs along the centre line.
-			DrawTri(primitiveBuilder_, vector_3, vector_2, vector_13, colour_, colour_2, colour_2);
-			DrawTri(primitiveBuilder_, vector_13, vector_9, vector_3, colour_2, colour_, colour_);
-			DrawTri(primitiveBuilder_, vector_3, vector_9, vector_, colour_, colour_, colour_2);
-			DrawTri(primitiveBuilder_, vector_9, vector_14, vector_, colour_, colour_2, colour_2);
-			vector_2 = vector_13;
-			vector_3 = vector_9;
-			vector_ = vector_14;
+			DrawTri(builder, prevCentre, prevEdgeA, edgeA, solidColour, edgeColour, edgeColour);
+			DrawTri(builder, edgeA, curvePoint, prevCentre, edgeColour, solidColour, solidColour);
+			DrawTri(builder, prevCentre, curvePoint, prevEdgeB, solidColour, solidColour, edgeColour);
+			DrawTri(builder, curvePoint, edgeB, prevEdgeB, solidColour, edgeColour, edgeColour);
+			prevEdgeA = edgeA;
+			prevCentre = curvePoint;
+			prevEdgeB = edgeB;
 		}
 		// The last segment joins to the exact end edge points, so the curve ends level whatever
 		// the step count.
-		DrawTri(primitiveBuilder_, vector_3, vector_2, vector_4, colour_, colour_2, colour_2);
-		DrawTri(primitiveBuilder_, vector_4, vector_5, vector_3, colour_2, colour_, colour_);
-		DrawTri(primitiveBuilder_, vector_3, vector_5, vector_, colour_, colour_, colour_2);
-		DrawTri(primitiveBuilder_, vector_5, vector_6, vector_, colour_, colour_2, colour_2);
+		DrawTri(builder, prevCentre, prevEdgeA, endEdgeA, solidColour, edgeColour, edgeColour);
+		DrawTri(builder, endEdgeA, endCentre, prevCentre, edgeColour, solidColour, solidColour);
+		DrawTri(builder, prevCentre, endCentre, prevEdgeB, solidColour, solidColour, edgeColour);
+		DrawTri(builder, endCentre, endEdgeB, prevEdgeB, solidColour, edgeColour, edgeColour);
 		if (_builder == null)
 		{
-			primitiveBuilder_.End(_close: true);
+			builder.End(_close: true);
 		}
 	}
 
