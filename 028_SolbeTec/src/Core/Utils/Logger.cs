@@ -56,14 +56,14 @@ namespace SolbeTec.Core.Utils
         /// </summary>
         internal bool MakeLogFileName()
         {
-            int num = 1;
-            int num2 = 100;
+            int fileNumber = 1;
+            int triesLeft = 100;
             bool result = false;
             while (!result)
             {
                 FileMode mode = FileMode.Create;
-                LogFile = RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"), (LogFilenamePrefix) + num.ToString() + ".log");
-                num++;
+                LogFile = RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"), (LogFilenamePrefix) + fileNumber.ToString() + ".log");
+                fileNumber++;
                 try
                 {
                     if (File.Exists(LogFile))
@@ -83,12 +83,12 @@ namespace SolbeTec.Core.Utils
                 {
                     if (mode == FileMode.Create)
                     {
-                        num2 = -100;
-                        num = log_rnd.Next();
+                        triesLeft = -100;
+                        fileNumber = log_rnd.Next();
                     }
                 }
-                num2--;
-                if (num2 <= 0)
+                triesLeft--;
+                if (triesLeft <= 0)
                 {
                     if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
                     {
