@@ -1040,10 +1040,10 @@ public class Document
 		int numDispersed = originalCharPos - tmpCol;
 		// The caret may sit past the end of the line in virtual space. The delete is clamped to
 		// real text, and the returned count still includes the virtual columns.
-		var index1 = Math.Min(tmpCol, lineText.Length);
-		var lenToDelete = Math.Min(originalCharPos, lineText.Length) - index1;
+		var deleteStart = Math.Min(tmpCol, lineText.Length);
+		var lenToDelete = Math.Min(originalCharPos, lineText.Length) - deleteStart;
 		if (lenToDelete > 0)
-			Delete(_line, index1, lenToDelete);
+			Delete(_line, deleteStart, lenToDelete);
 
 		return numDispersed;
 	}

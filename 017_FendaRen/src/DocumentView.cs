@@ -2662,13 +2662,13 @@ public class DocumentView
 	{
 		// A "\b" in str takes the cursor back one column instead of inserting text. For example,
 		// "ab\bc" inserts "abc" and the cursor lands at startPos + 2.
-		string str2 = str.Replace("\b", "");
+		string textToInsert = str.Replace("\b", "");
 		TextEditInfo editInfo = BeginEdit(false);
 		if (endPos > startPos)
 		{
 			m_Document.Delete(m_cursorPos.Line, startPos, endPos - startPos);
 		}
-		m_Document.Insert(m_cursorPos.Line, startPos, str2);
+		m_Document.Insert(m_cursorPos.Line, startPos, textToInsert);
 		int curPos = 0;
 		foreach (char c in str)
 		{
