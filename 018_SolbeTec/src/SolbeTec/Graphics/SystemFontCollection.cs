@@ -74,8 +74,8 @@ namespace SolbeTec.Graphics
 						}
 						else
 						{
-							byte[] array = systemFontFace.LoadTypeFace();
-							if (array == null || array.Length == 0)
+							byte[] fontData = systemFontFace.LoadTypeFace();
+							if (fontData == null || fontData.Length == 0)
 							{
 								if (FontManager.DebugLogging)
 								{
@@ -83,20 +83,20 @@ namespace SolbeTec.Graphics
 								}
 								continue;
 							}
-							face = new Face(_library, array, systemFontFace.FaceName, systemFontFace.StyleName, 0);
+							face = new Face(_library, fontData, systemFontFace.FaceName, systemFontFace.StyleName, 0);
 						}
 						if (face.HasMultipleMasters)
 						{
 							// Picks the named instance whose name matches the system style, so a
 							// variable font renders that style rather than its default one.
-							int num = SystemFontCollection.MM_GetStyleIndex(face);
-							if (num != -1)
+							int styleIndex = SystemFontCollection.MM_GetStyleIndex(face);
+							if (styleIndex != -1)
 							{
 								// Keeps the style name that was read before the named instance is
 								// applied.
 								face.CachedStyleName = face.StyleName;
-								face.SetNamedInstance((uint)num);
-								face.NamedStyleIndex = num;
+								face.SetNamedInstance((uint)styleIndex);
+								face.NamedStyleIndex = styleIndex;
 							}
 						}
 						if (FontManager.ValidateFont(face, systemFontFace.FileName ?? (systemFontFace.FaceName + " " + systemFontFace.StyleName)) && face.CharMaps != null && face.CharMaps.Length != 0)
@@ -149,8 +149,8 @@ namespace SolbeTec.Graphics
 							}
 							else
 							{
-								byte[] array = systemFontFace.LoadTypeFace();
-								if (array == null || array.Length == 0)
+								byte[] fontData = systemFontFace.LoadTypeFace();
+								if (fontData == null || fontData.Length == 0)
 								{
 									if (FontManager.DebugLogging)
 									{
@@ -158,7 +158,7 @@ namespace SolbeTec.Graphics
 									}
 									continue;
 								}
-								face = new Face(_library, array, systemFontFace.FaceName, systemFontFace.StyleName, 0);
+								face = new Face(_library, fontData, systemFontFace.FaceName, systemFontFace.StyleName, 0);
 							}
 							if (FontManager.ValidateFont(face, systemFontFace.FaceName + " " + systemFontFace.StyleName) && face.CharMaps != null && face.CharMaps.Length != 0)
 							{
@@ -197,42 +197,42 @@ namespace SolbeTec.Graphics
 				{
 					SystemFontCollection.m_MMStyleMap = new Dictionary<string, Dictionary<string, int>>();
 				}
-				Dictionary<string, int> dictionary;
+				Dictionary<string, int> styleIndices;
 				int result;
 				// The map is cached per family name, so only the first face of a family reads the
 				// name table. The entry is stored before it is filled, so each family is scanned
 				// at most once.
-				if (!SystemFontCollection.m_MMStyleMap.TryGetValue(familyName, out dictionary))
+				if (!SystemFontCollection.m_MMStyleMap.TryGetValue(familyName, out styleIndices))
 				{
-					dictionary = new Dictionary<string, int>();
-					SystemFontCollection.m_MMStyleMap[familyName] = dictionary;
-					Dictionary<uint, string> dictionary2 = new Dictionary<uint, string>();
+					styleIndices = new Dictionary<string, int>();
+					SystemFontCollection.m_MMStyleMap[familyName] = styleIndices;
+					Dictionary<uint, string> namesById = new Dictionary<uint, string>();
 					uint sfntNameCount = _face.GetSfntNameCount();
-					for (uint num = 0U; num < sfntNameCount; num += 1U)
+					for (uint nameIndex = 0U; nameIndex < sfntNameCount; nameIndex += 1U)
 					{
-						SharpFont.TrueType.SfntName sfntName = _face.GetSfntName(num);
+						SharpFont.TrueType.SfntName sfntName = _face.GetSfntName(nameIndex);
 						// Microsoft platform encoding 1 is Unicode BMP, stored as UTF-16
 						// big-endian. Other records are read as ANSI.
-						string text = (sfntName.EncodingId == 1 && sfntName.PlatformId == SharpFont.TrueType.PlatformId.Microsoft) ? sfntName.StringUniBE : sfntName.StringAnsi;
-						if (!string.IsNullOrEmpty(text))
+						string name = (sfntName.EncodingId == 1 && sfntName.PlatformId == SharpFont.TrueType.PlatformId.Microsoft) ? sfntName.StringUniBE : sfntName.StringAnsi;
+						if (!string.IsNullOrEmpty(name))
 						{
 							// When several records share a name ID, the last non-empty one wins.
-							dictionary2[(uint)sfntName.NameId] = text;
+							namesById[(uint)sfntName.NameId] = name;
 						}
 					}
-					uint[] array = _face.GetMMVar().NamedStyles.Select((VarNamedStyle _vs) => _vs.StrId).ToArray<uint>();
-					for (int i = 0; i < array.Length; i++)
+					uint[] styleNameIds = _face.GetMMVar().NamedStyles.Select((VarNamedStyle _vs) => _vs.StrId).ToArray<uint>();
+					for (int i = 0; i < styleNameIds.Length; i++)
 					{
-						uint id = array[i];
+						uint id = styleNameIds[i];
 						string key;
-						if (dictionary2.TryGetValue(id, out key))
+						if (namesById.TryGetValue(id, out key))
 						{
 							// Keyed by style name, so a repeated name keeps the later index.
-							dictionary[key] = i;
+							styleIndices[key] = i;
 						}
 					}
 				}
-				if (dictionary.TryGetValue(_face.SystemFontStyleName, out result))
+				if (styleIndices.TryGetValue(_face.SystemFontStyleName, out result))
 				{
 					return result + 1;
 				}
