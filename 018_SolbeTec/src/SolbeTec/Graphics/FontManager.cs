@@ -823,17 +823,17 @@ namespace SolbeTec.Graphics
 
         public static IEnumerable<string> GetFontStyles(string _font)
         {
-            IList<string> val = new List<string>(3);
+            IList<string> styleNames = new List<string>(3);
             if (!EnsureFontLoaded(_font, out List<SharpFont.Face> typefaces))
             {
-                return val;
+                return styleNames;
             }
             foreach (var typeface in typefaces)
             {
-                val.Add(typeface.StyleName);
+                styleNames.Add(typeface.StyleName);
             }
             // Style names are listed in family order. Duplicates from repeated files are removed.
-            return val.Distinct();
+            return styleNames.Distinct();
         }
         /// <summary>
         /// Given a particular font family and weight, determine the particular style applied to that font weight
@@ -1059,7 +1059,7 @@ namespace SolbeTec.Graphics
             m_currentInterpreter = _interpreter;
 
             // Any value other than TrueType40 selects interpreter version 35.
-            uint value = _interpreter == eSupportedInterpreters.TrueType40 ? 40U : (uint)35;
+            uint value = _interpreter == eSupportedInterpreters.TrueType40 ? 40U : 35U;
 
             var error = SharpFont.FT.FT_Property_Set(m_library.Reference, "truetype", "interpreter-version", (IntPtr)(&value));
 
