@@ -58,7 +58,7 @@ public class Document
         set { m_allowSyntaxCheck = value; }
     }
 
-    // FR-770651: flag for recolouring after parsing (either the first time the document is parsed,
+    // Flag for recolouring after parsing (either the first time the document is parsed,
     // or after a recache)
     internal bool RecolourOnParse { get; set; }
 
@@ -348,7 +348,7 @@ public class Document
         m_textBuffer.OnLinesDeleted.ClearListeners();
     }
 
-    // FR-771422: throw an event if the caller wants to respond
+    // Throw an event if the caller wants to respond
     public void OnCodeCompFinalisedEvent()
     {
         OnCodeCompFinalised?.Invoke();
@@ -447,7 +447,7 @@ public class Document
 				// Offsets assume every line ends with Environment.NewLine. The real line-feed
 				// length of each line is not used, so offsets for files with other line endings
 				// differ from the buffer's own positions.
-				pos += line.Length + Environment.NewLine.Count(); // FR-935316
+				pos += line.Length + Environment.NewLine.Count();
 				currline++;
 			}
 
@@ -576,7 +576,7 @@ public class Document
             var text = span.Length > 0 ? _newText.Substring(span.Start, span.Length) : "";
             newLines.Add(text);
 
-            // FR-935316: if the last line ends with a new line, we need to add one more
+            // If the last line ends with a new line, we need to add one more
             if (i == lineSpans.Count - 1 && span.LineFeedLength > 0)
             {
                 newLines.Add("");
