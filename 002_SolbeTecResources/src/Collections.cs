@@ -140,8 +140,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<ListRemoveUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<ListRemoveUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -165,8 +164,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }
@@ -298,8 +296,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<ListAddUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<ListAddUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -323,8 +320,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }
@@ -464,8 +460,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<ListSetUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<ListSetUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -489,8 +484,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }
@@ -628,8 +622,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<ListClearUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<ListClearUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -653,8 +646,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }

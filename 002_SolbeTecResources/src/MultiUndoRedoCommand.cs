@@ -126,8 +126,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<MultiUndoRedoCommand>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<MultiUndoRedoCommand>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -151,8 +150,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }

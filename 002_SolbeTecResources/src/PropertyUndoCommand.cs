@@ -191,8 +191,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<PropertyUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<PropertyUndoCommand<T>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         /// <summary>
@@ -228,8 +227,7 @@ namespace SolbeTec.Resources
         /// </summary>
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }

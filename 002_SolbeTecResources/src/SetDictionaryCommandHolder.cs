@@ -152,8 +152,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DictionarySetUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<DictionarySetUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -177,8 +176,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }
@@ -316,8 +314,7 @@ namespace SolbeTec.Resources
 
         public object Deserialise(string _object)
         {
-            var temp = JsonConvert.DeserializeObject<DictionaryClearUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
-            return temp;
+            return JsonConvert.DeserializeObject<DictionaryClearUndoCommand<T, U>>(_object, JSONSerialiseInfo.DefaultSettings);
         }
 
         public bool Populate(string _object)
@@ -341,8 +338,7 @@ namespace SolbeTec.Resources
 
         public bool Verify(string _object)
         {
-            var str = Serialise();
-            return _object == str;
+            return _object == Serialise();
         }
         #endregion
     }
