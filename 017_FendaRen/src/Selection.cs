@@ -615,8 +615,7 @@ public class Selection
         // Whole-line unindent changes line text, so spans are rebuilt on the next Refresh.
         m_bDirty = true;
 
-        int deltaColumn2 = m_view.CursorPos.Column - AnchorEnd.Column;
-        return deltaColumn2;
+        return m_view.CursorPos.Column - AnchorEnd.Column;
     }
 
     private void ColumnSelectionTabInsert()
