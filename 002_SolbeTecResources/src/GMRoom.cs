@@ -506,13 +506,13 @@ namespace SolbeTec.Resources
                 // Gives each copied asset and instance a name that is not in the project, adding
                 // _1, _2 and so on until free. For example, with "tree_1" taken, "tree" becomes
                 // "tree_2". Without a project, the suffix _1 is always used.
-                int num = 1;
+                int suffix = 1;
                 string prefix = item.name + "_";
-                string name = prefix + num.ToString();
+                string name = prefix + suffix.ToString();
                 while (proj?.FindResourceByName(name) != null)
                 {
-                    num++;
-                    name = prefix + num.ToString();
+                    suffix++;
+                    name = prefix + suffix.ToString();
                 }
                 item.name = name;
             }
