@@ -166,7 +166,7 @@ namespace GMSProxy
 
 				String fileContents = File.ReadAllText(full_file_path);
 
-				Dictionary<string, object> obj= SolbeTec.Core.Utils.FileAPI.JsonHelper.DeserializeObject(fileContents);
+				Dictionary<string, object> settings= SolbeTec.Core.Utils.FileAPI.JsonHelper.DeserializeObject(fileContents);
 
 				// Find individual keys
 				object               ProxyText				= null;
@@ -175,11 +175,11 @@ namespace GMSProxy
 				object               DomainName				= null;
 				object               BypassList				= null; 
 
-				obj.TryGetValue("proxy",    out ProxyText);
-				obj.TryGetValue("username", out UserName);
-				obj.TryGetValue("password", out PassWord);
-				obj.TryGetValue("domain",   out DomainName);
-				obj.TryGetValue("bypass",   out BypassList);
+				settings.TryGetValue("proxy",    out ProxyText);
+				settings.TryGetValue("username", out UserName);
+				settings.TryGetValue("password", out PassWord);
+				settings.TryGetValue("domain",   out DomainName);
+				settings.TryGetValue("bypass",   out BypassList);
 
 				// set the internal variables
 				proxy_text			= ProxyText   as string;
