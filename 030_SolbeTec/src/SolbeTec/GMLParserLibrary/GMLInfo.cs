@@ -201,13 +201,13 @@ namespace SolbeTec.GMLParserLibrary
 				{
 					if (key.StartsWith("argument"))
 					{
-						int num = 0;
+						int argumentIndex = 0;
 						// Eight characters are skipped after the prefix, so "argument3" yields 3
 						// and gives a count of 4. Names whose suffix is not a number, such as
 						// "argument_count", are skipped.
-						if (int.TryParse(key.Substring(8), out num))
+						if (int.TryParse(key.Substring(8), out argumentIndex))
 						{
-							if (num + 1 > max) max = num + 1;
+							if (argumentIndex + 1 > max) max = argumentIndex + 1;
 						}
 					}
 				}
