@@ -152,14 +152,14 @@ namespace MiniDumpUploader {
 					return res;
 				}
 				try {
-					var res2 = JsonConvert.DeserializeObject<MinidumpUploaderUrlRequestResult>(resData);
+					var parsed = JsonConvert.DeserializeObject<MinidumpUploaderUrlRequestResult>(resData);
 					// Parsing runs before the status check, so an error body is logged in full
 					// when either step throws.
 					response.EnsureSuccessStatusCode();
 					// A reply without success true leaves the default result, which reports
 					// failure.
-					if (res2.success) {
-						res = res2;
+					if (parsed.success) {
+						res = parsed;
 					}
 				} catch (Exception e) {
 					DebugHelper.Log("Failed to decode response JSON from " + resData + " - exception: " + e.ToString());
