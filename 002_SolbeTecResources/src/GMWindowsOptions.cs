@@ -409,19 +409,19 @@ public class GMWindowsOptions : GMOptionsBase
     // files is only listed once a copy exists in this project. Missing files are skipped without
     // error.
     if (FileIO.CheckFileExists(option_windows_icon.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "icon", FileIO.GetFileName(option_windows_icon)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "icon", FileIO.GetFileName(option_windows_icon)));
     if (FileIO.CheckFileExists(option_windows_splash_screen.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "splash", FileIO.GetFileName(option_windows_splash_screen)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "splash", FileIO.GetFileName(option_windows_splash_screen)));
     // The finished image, header image, licence and NSIS script all map into the same "installer"
     // folder. Two of them with the same file name would give two identical entries.
     if (FileIO.CheckFileExists(option_windows_installer_finished.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "installer", FileIO.GetFileName(option_windows_installer_finished)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "installer", FileIO.GetFileName(option_windows_installer_finished)));
     if (FileIO.CheckFileExists(option_windows_installer_header.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "installer", FileIO.GetFileName(option_windows_installer_header)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "installer", FileIO.GetFileName(option_windows_installer_header)));
     if (FileIO.CheckFileExists(option_windows_license.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "installer", FileIO.GetFileName(option_windows_license)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "installer", FileIO.GetFileName(option_windows_license)));
     if (FileIO.CheckFileExists(option_windows_nsis_file.Replace("${base_options_dir}", "${options_dir}")))
-      stringList.Add(FileIO.PathCombine(GetDirectory((string) null), "installer", FileIO.GetFileName(option_windows_nsis_file)));
+      stringList.Add(FileIO.PathCombine(GetDirectory(null), "installer", FileIO.GetFileName(option_windows_nsis_file)));
     return stringList;
   }
 
