@@ -415,8 +415,7 @@ public sealed class HoverHandler : HoverHandlerBase
             sb.AppendLine(specVar.Description);
         }
 
-        var res = await CreateHover(sb.ToString());
-        return res;
+        return await CreateHover(sb.ToString());
     }
 
     /// <summary>
