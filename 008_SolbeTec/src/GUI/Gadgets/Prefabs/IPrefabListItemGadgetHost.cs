@@ -1,13 +1,12 @@
 namespace SolbeTec.GUI.Gadgets.Prefabs
 {
-    /// <summary>
-    /// Contract a list item uses to ask its container about selection policy and to report
-    /// selection changes.
-    /// </summary>
-    public interface IGadgetHost
+    public interface IPrefabListItemGadgetHost
     {
         bool IsMultiselectEnabled();
+        /// <summary>
+        /// Called with no arguments, so the host re-reads child selection itself.
+        /// </summary>
         void OnChildItemsSelectionChanged();
+        string GetAlternateImagePath();
     }
-
 }
