@@ -866,12 +866,12 @@ namespace SolbeTec.GUI.Gadgets
         {
             if (_tab.LayoutID == null)
             {
-                int num = TabCount;
-                while (FindDockTab("dock_tab_" + num) >= 0)
+                int tabNumber = TabCount;
+                while (FindDockTab("dock_tab_" + tabNumber) >= 0)
                 {
-                    ++num;
+                    ++tabNumber;
                 }
-                _tab.LayoutID = new LayoutID("dock_tab_" + num);
+                _tab.LayoutID = new LayoutID("dock_tab_" + tabNumber);
             }
         }
 
@@ -1934,14 +1934,14 @@ namespace SolbeTec.GUI.Gadgets
         {
             _tabIndex = -1;
             _listindex = -1;
-            var list = DockPanels;
-            for (int p = 0, num = list.Count; p < num; ++p)
+            var panels = DockPanels;
+            for (int p = 0, panelCount = panels.Count; p < panelCount; ++p)
             {
-                DockTabPanel panel = list[p];
+                DockTabPanel panel = panels[p];
                 // _listindex counts only DockItems, so it can differ from the index in
                 // DockedGadgets.
                 var dockItems = panel.DockedGadgets.OfType<DockItem>().ToList();
-                for (int i = 0, num2 = dockItems.Count; i < num2; ++i)
+                for (int i = 0, itemCount = dockItems.Count; i < itemCount; ++i)
                 {
                     var item = dockItems[i];
                     if ((ReferenceEquals(item.SourceWindow, _gadget)) || ReferenceEquals(item, _gadget))
@@ -1977,12 +1977,12 @@ namespace SolbeTec.GUI.Gadgets
                 return 0;
             }
 
-            int num = 0;
+            int totalCount = 0;
             foreach (DockTabPanel tabPanel in DockPanels)
             {
-                num += tabPanel.DockedGadgets.Count;
+                totalCount += tabPanel.DockedGadgets.Count;
             }
-            return num;
+            return totalCount;
         }
 
         /// <summary>
