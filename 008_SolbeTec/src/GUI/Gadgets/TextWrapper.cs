@@ -32,21 +32,21 @@ public sealed class TextWrapper
         // now for each line, we evaluate it
         for (var i = 0; i < length; i++)
         {
-            var text2 = splitText[i];
+            var line = splitText[i];
             // The measured height of the whole source line is used as the line advance for every
             // wrapped piece of it.
-            font.MeasureString(text2, out var textWidth, out var textHeight);
+            font.MeasureString(line, out var textWidth, out var textHeight);
 
             if (textWidth <= _w)
             {
                 // if we successfully fit the line then we just check the final line quickly, otherwise we just insert and continue to next line
                 if (i == lastIndex)
                 {
-                    finalText += text2;
+                    finalText += line;
                 }
                 else
                 {
-                    if (!AppendWrappedLine(ref finalText, text2, textHeight, ref y, _w, _h))
+                    if (!AppendWrappedLine(ref finalText, line, textHeight, ref y, _w, _h))
                         return finalText;
                 }
             }
@@ -55,7 +55,7 @@ public sealed class TextWrapper
                 // if we are here, we have way too long lines to fit inside the width of the box
                 var spaceWidth = font.SpaceWidth;
                 var currentLine = string.Empty;
-                var wordsSplit = text2.Split(' ');
+                var wordsSplit = line.Split(' ');
                 var wordIndex = -1;
 
                 foreach (var word in wordsSplit)
