@@ -65,14 +65,14 @@ public sealed class CursorComponent : TextEditorComponent
 			// the caret. While the application is in the background the value is pinned at 1000,
 			// so the caret stays hidden.
 			cursorTimer = (DesktopManager.IsApplicationBackground() ? 1000f : ((cursorTimer + 500f) % 1000f));
-			bool flag = Panel.Focused && cursorTimer < 500f;
+			bool drawCursor = Panel.Focused && cursorTimer < 500f;
 			// A render is requested only when caret visibility actually changes, which avoids
 			// redrawing every tick.
-			if (flag != wasDrawingCursor)
+			if (drawCursor != wasDrawingCursor)
 			{
 				Panel.RequireRender = true;
 			}
-			wasDrawingCursor = flag;
+			wasDrawingCursor = drawCursor;
 		});
 		timer.Start();
 	}
@@ -109,30 +109,30 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override bool OnKeyDown(Key key, Scancode scanCode, KeyModifiers modifiers, bool repeat)
 	{
-		bool flag = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS;
-		bool flag2 = (modifiers & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0;
-		bool flag3 = (modifiers & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0;
-		bool flag4 = (modifiers & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0;
-		bool flag5 = flag && (modifiers & (KeyModifiers.LeftMeta | KeyModifiers.RightMeta)) != 0;
+		bool isMac = global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.MacOS;
+		bool ctrlDown = (modifiers & (KeyModifiers.LeftControl | KeyModifiers.RightControl)) != 0;
+		bool shiftDown = (modifiers & (KeyModifiers.LeftShift | KeyModifiers.RightShift)) != 0;
+		bool altDown = (modifiers & (KeyModifiers.LeftAlt | KeyModifiers.RightAlt)) != 0;
+		bool cmdDown = isMac && (modifiers & (KeyModifiers.LeftMeta | KeyModifiers.RightMeta)) != 0;
 		eCursorMode cursorMode = eCursorMode.None;
 		// Shift gives a linear (Line) selection. Box selection uses Ctrl+Shift on macOS and Alt
 		// elsewhere.
-		if (flag)
+		if (isMac)
 		{
-			if (flag2 && flag3)
+			if (ctrlDown && shiftDown)
 			{
 				cursorMode = eCursorMode.Box;
 			}
-			else if (flag3)
+			else if (shiftDown)
 			{
 				cursorMode = eCursorMode.Line;
 			}
 		}
-		else if (flag4)
+		else if (altDown)
 		{
 			cursorMode = eCursorMode.Box;
 		}
-		else if (flag3)
+		else if (shiftDown)
 		{
 			cursorMode = eCursorMode.Line;
 		}
@@ -196,17 +196,17 @@ public sealed class CursorComponent : TextEditorComponent
 		{
 			// On macOS Alt moves by word and Cmd jumps to the line ends; elsewhere Ctrl moves by
 			// word. Alt+Ctrl adds carets at matches of the selection on every platform.
-			bool arg = (flag ? flag4 : flag2);
-			bool flag6 = flag4 && flag2;
-			if (flag && flag5)
+			bool moveByWord = (isMac ? altDown : ctrlDown);
+			bool altCtrlDown = altDown && ctrlDown;
+			if (isMac && cmdDown)
 			{
 				MoveCursorHome(cursorMode);
 			}
-			else if (flag6)
+			else if (altCtrlDown)
 			{
 				InsertMultiCursorAtSelection(insertToRight: false);
 			}
-			else if (arg)
+			else if (moveByWord)
 			{
 				MoveCursorWordLeft(cursorMode);
 			}
@@ -217,17 +217,17 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		else if (key == Key.Right)
 		{
-			bool arg2 = (flag ? flag4 : flag2);
-			bool flag7 = flag4 && flag2;
-			if (flag && flag5)
+			bool moveByWord = (isMac ? altDown : ctrlDown);
+			bool altCtrlDown = altDown && ctrlDown;
+			if (isMac && cmdDown)
 			{
 				MoveCursorEnd(cursorMode);
 			}
-			else if (flag7)
+			else if (altCtrlDown)
 			{
 				InsertMultiCursorAtSelection(insertToRight: true);
 			}
-			else if (arg2)
+			else if (moveByWord)
 			{
 				MoveCursorWordRight(cursorMode);
 			}
@@ -240,36 +240,36 @@ public sealed class CursorComponent : TextEditorComponent
 		{
 			// Plain Alt switches to the neighbouring editor panel. With Ctrl (Cmd on macOS) added,
 			// it jumps between folding regions. Shift disables both.
-			bool arg3 = (flag ? (!flag3 && !flag5 && flag4) : (!flag3 && !flag2 && flag4));
-			bool arg4 = (flag ? (!flag3 && flag5 && flag4) : (!flag3 && flag2 && flag4));
-			if (arg3)
+			bool switchPanel = (isMac ? (!shiftDown && !cmdDown && altDown) : (!shiftDown && !ctrlDown && altDown));
+			bool jumpRegion = (isMac ? (!shiftDown && cmdDown && altDown) : (!shiftDown && ctrlDown && altDown));
+			if (switchPanel)
 			{
 				MoveCursorToPanel(next: false);
 			}
-			else if (arg4)
+			else if (jumpRegion)
 			{
 				MoveCursorToRegion(next: false);
 			}
 			else
 			{
-				MoveCursorUp(cursorMode, flag2 ? eCursorMoveType.MaintainViewOffset : eCursorMoveType.Default);
+				MoveCursorUp(cursorMode, ctrlDown ? eCursorMoveType.MaintainViewOffset : eCursorMoveType.Default);
 			}
 		}
 		else if (key == Key.Down)
 		{
-			bool arg5 = (flag ? (!flag3 && !flag5 && flag4) : (!flag3 && !flag2 && flag4));
-			bool arg6 = (flag ? (!flag3 && flag5 && flag4) : (!flag3 && flag2 && flag4));
-			if (arg5)
+			bool switchPanel = (isMac ? (!shiftDown && !cmdDown && altDown) : (!shiftDown && !ctrlDown && altDown));
+			bool jumpRegion = (isMac ? (!shiftDown && cmdDown && altDown) : (!shiftDown && ctrlDown && altDown));
+			if (switchPanel)
 			{
 				MoveCursorToPanel(next: true);
 			}
-			else if (arg6)
+			else if (jumpRegion)
 			{
 				MoveCursorToRegion(next: true);
 			}
 			else
 			{
-				MoveCursorDown(cursorMode, flag2 ? eCursorMoveType.MaintainViewOffset : eCursorMoveType.Default);
+				MoveCursorDown(cursorMode, ctrlDown ? eCursorMoveType.MaintainViewOffset : eCursorMoveType.Default);
 			}
 		}
 		else
@@ -292,17 +292,17 @@ public sealed class CursorComponent : TextEditorComponent
 		{
 			return;
 		}
-		bool flag = ((uint)buttons & 0x20u) != 0;
+		bool keyBox = ((uint)buttons & 0x20u) != 0;
 		bool keyShift = ((uint)buttons & 0x10u) != 0;
-		eCursorMode cursorMode = (keyShift ? eCursorMode.Line : (flag ? eCursorMode.Box : eCursorMode.None));
-		bool flag2 = ((uint)buttons & 1u) != 0;
-		bool flag3 = ((uint)buttons & 2u) != 0;
-		bool flag4 = ((uint)buttons & 0x30u) != 0;
+		eCursorMode cursorMode = (keyShift ? eCursorMode.Line : (keyBox ? eCursorMode.Box : eCursorMode.None));
+		bool leftButton = ((uint)buttons & 1u) != 0;
+		bool rightButton = ((uint)buttons & 2u) != 0;
+		bool extendSelection = ((uint)buttons & 0x30u) != 0;
 		// Clamps y to the bottom of the last line, so a click below the text maps to the last line
 		// and not past the end of the document.
 		mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
 		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
-		if (flag2)
+		if (leftButton)
 		{
 			DateTime utcNow = DateTime.UtcNow;
 			if (prevClickUtcTs != DateTime.MinValue && (utcNow - prevClickUtcTs).TotalMilliseconds < 250 && IsPositionValidMultipleClick())
@@ -344,10 +344,10 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		// A right click moves the caret only when it lands outside the current selection, so the
 		// context menu can still act on that selection.
-		if (flag2 || (flag3 && !Selection.IsPositionInSelection(column, line)))
+		if (leftButton || (rightButton && !Selection.IsPositionInSelection(column, line)))
 		{
 			isBoxSelecting = cursorMode == eCursorMode.Box;
-			SetCursorPosition(line, column, cursorMode, flag4);
+			SetCursorPosition(line, column, cursorMode, extendSelection);
 		}
 	}
 
@@ -391,18 +391,18 @@ public sealed class CursorComponent : TextEditorComponent
 					Selection.Delete();
 				}
 				textEditInfo.End();
-				int num = selectionArea.End.Line - selectionArea.Start.Line;
-				int num2 = selectionArea.End.Column - selectionArea.Start.Column;
+				int movedLines = selectionArea.End.Line - selectionArea.Start.Line;
+				int movedColumns = selectionArea.End.Column - selectionArea.Start.Column;
 				// Reselects the moved text at its new place. With a drop below, the selection ends
 				// at the drop point and reuses the old end column.
 				if (line < selectionArea.Start.Line || (line == selectionArea.Start.Line && column < selectionArea.Start.Column))
 				{
-					Selection.Set(line, column, line + num, column + num2);
-					Cursor.Set(line + num, column + num2);
+					Selection.Set(line, column, line + movedLines, column + movedColumns);
+					Cursor.Set(line + movedLines, column + movedColumns);
 				}
 				else
 				{
-					Selection.Set(line - num, column, line, selectionArea.End.Column);
+					Selection.Set(line - movedLines, column, line, selectionArea.End.Column);
 					Cursor.Set(line, selectionArea.End.Column);
 				}
 			}
@@ -412,24 +412,24 @@ public sealed class CursorComponent : TextEditorComponent
 
 	public override void OnMouseMove(float mousex, float mousey, eMouseButtons buttons)
 	{
-		int num = (int)mousex;
-		int num2 = (int)mousey;
-		bool num3 = ((uint)buttons & 1u) != 0;
+		int mouseX = (int)mousex;
+		int mouseY = (int)mousey;
+		bool leftButtonDown = ((uint)buttons & 1u) != 0;
 		// The held state is cleared when the left button is seen released, so a mouse-up lost
 		// outside the window does not leave dragging stuck on.
-		isLeftClickHeld &= num3;
+		isLeftClickHeld &= leftButtonDown;
 		if (isLeftClickHeld && isDraggingSelection)
 		{
 			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 			Cursor.Set(line, column);
 		}
-		else if (isLeftClickHeld && !selectionTickTs.HasValue && (num != prevMouseX || num2 != prevMouseY))
+		else if (isLeftClickHeld && !selectionTickTs.HasValue && (mouseX != prevMouseX || mouseY != prevMouseY))
 		{
 			bool keyShift = ((uint)buttons & 0x10u) != 0;
 			if (Panel.Window.AbsoluteClipRect.Contains(DesktopManager.MouseX, DesktopManager.MouseY))
 			{
-				Panel.XyToLineColumn(mousex, mousey, out var line2, out var column2, clampColumn: false);
-				SetCursorPosition(line2, column2, keyShift ? eCursorMode.Line : eCursorMode.Box, extendSelection: true, isBoxSelecting);
+				Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
+				SetCursorPosition(line, column, keyShift ? eCursorMode.Line : eCursorMode.Box, extendSelection: true, isBoxSelecting);
 			}
 			else
 			{
@@ -439,8 +439,8 @@ public sealed class CursorComponent : TextEditorComponent
 				selectionTickTs = DateTime.UtcNow;
 			}
 		}
-		prevMouseX = num;
-		prevMouseY = num2;
+		prevMouseX = mouseX;
+		prevMouseY = mouseY;
 	}
 
 	private void Selection_OutOfBounds_OnTick(TimeSpan delta)
@@ -455,52 +455,52 @@ public sealed class CursorComponent : TextEditorComponent
 		rect absoluteClipRect = Panel.Window.AbsoluteClipRect;
 		int mouseX = DesktopManager.MouseX;
 		int mouseY = DesktopManager.MouseY;
-		float num = 0f;
-		float num2 = 0f;
+		float distanceY = 0f;
+		float distanceX = 0f;
 		if (absoluteClipRect.bottom < (float)mouseY)
 		{
-			num = (float)mouseY - absoluteClipRect.bottom;
+			distanceY = (float)mouseY - absoluteClipRect.bottom;
 		}
 		else if (absoluteClipRect.top > (float)mouseY)
 		{
-			num = absoluteClipRect.top - (float)mouseY;
+			distanceY = absoluteClipRect.top - (float)mouseY;
 		}
 		else if (absoluteClipRect.left > (float)mouseX)
 		{
 			// Only one axis drives scrolling per tick, and vertical distance wins over horizontal.
-			num2 = (float)mouseX - absoluteClipRect.left;
+			distanceX = (float)mouseX - absoluteClipRect.left;
 		}
 		else if (absoluteClipRect.right < (float)mouseX)
 		{
-			num2 = (float)mouseX - absoluteClipRect.right;
+			distanceX = (float)mouseX - absoluteClipRect.right;
 		}
 		else
 		{
 			WindowManager.OnPreProcess.Remove(Selection_OutOfBounds_OnTick);
 			selectionTickTs = null;
 		}
-		float num3;
-		if (num != 0f)
+		float stepsOutside;
+		if (distanceY != 0f)
 		{
-			num3 = num / (float)Panel.LineHeight;
+			stepsOutside = distanceY / (float)Panel.LineHeight;
 		}
 		else
 		{
 			// The pointer is back inside the window, so the tick has just unsubscribed and nothing
 			// more is done.
-			if (!(num2 != 0f))
+			if (!(distanceX != 0f))
 			{
 				return;
 			}
-			num3 = num2 / TextEditorPanel.Theme.SpaceWidth;
+			stepsOutside = distanceX / TextEditorPanel.Theme.SpaceWidth;
 		}
 		// The step interval shrinks with distance outside the window, 200 ms less for each line or
 		// space width. Example: 3 lines below gives 1000 - 600 = 400 ms between steps. The floor
 		// is 1 ms.
-		float num4 = Math.Max(1f, 1000f - num3 * 200f);
+		float stepIntervalMs = Math.Max(1f, 1000f - stepsOutside * 200f);
 		DateTime utcNow = DateTime.UtcNow;
 		TimeSpan timeSpan = utcNow - selectionTickTs.Value;
-		if (!(timeSpan.TotalMilliseconds < (double)num4))
+		if (!(timeSpan.TotalMilliseconds < (double)stepIntervalMs))
 		{
 			Panel.Layout.ConvertScreenPositionToRelative(DesktopManager.MouseX, DesktopManager.MouseY, out var absoluteChildX, out var absoluteChildY);
 			Panel.XyToLineColumn(absoluteChildX, absoluteChildY, out var line, out var column);
@@ -559,15 +559,15 @@ public sealed class CursorComponent : TextEditorComponent
 			stickyHeaderComponent = Panel.GetComponent<StickyHeaderComponent>();
 		}
 		VirtualPage virtualPage = Document.Folding.ResolveVirtualPage(args.Line, Panel.LinesPerPage);
-		int num = virtualPage.ToVirtualLine(args.Line);
-		int num2 = virtualPage.ToVirtualLine(Cursor.Line);
+		int targetVirtualLine = virtualPage.ToVirtualLine(args.Line);
+		int cursorVirtualLine = virtualPage.ToVirtualLine(Cursor.Line);
 		// If either line is not on the resolved page (index -1), both are mapped against a page
 		// spanning the whole document, so their difference stays meaningful.
-		if (num2 == -1 || num == -1)
+		if (cursorVirtualLine == -1 || targetVirtualLine == -1)
 		{
-			VirtualPage virtualPage2 = Document.Folding.ResolveVirtualPage(0, Document.Lines.Count);
-			num = virtualPage2.ToVirtualLine(args.Line);
-			num2 = virtualPage2.ToVirtualLine(Cursor.Line);
+			VirtualPage wholeDocumentPage = Document.Folding.ResolveVirtualPage(0, Document.Lines.Count);
+			targetVirtualLine = wholeDocumentPage.ToVirtualLine(args.Line);
+			cursorVirtualLine = wholeDocumentPage.ToVirtualLine(Cursor.Line);
 		}
 		// Any cursor move makes the caret visible. Firing OnElapse advances cursorTimer from 500
 		// to 0, and the reset then restarts the full visible interval.
@@ -575,16 +575,16 @@ public sealed class CursorComponent : TextEditorComponent
 		timer.OnElapse.Throw();
 		timer.Reset();
 		rect relativeClipRect = Panel.Window.ScrollPanel.RelativeClipRect;
-		bool num3 = relativeClipRect.h != 0f;
-		if (num3)
+		bool clipHasHeight = relativeClipRect.h != 0f;
+		if (clipHasHeight)
 		{
-			float num4;
-			float num5 = Panel.Layout.AbsoluteParentPosition.y - Panel.Window.ScrollPanel.Layout.AbsoluteParentPosition.y + (float)Panel.VerticalScrollValue;
+			float scrollTarget;
+			float scrollBase = Panel.Layout.AbsoluteParentPosition.y - Panel.Window.ScrollPanel.Layout.AbsoluteParentPosition.y + (float)Panel.VerticalScrollValue;
 			if (args.CursorMoveType == eCursorMoveType.MaintainViewOffset)
 			{
 				// MaintainViewOffset scrolls by the moved distance, so the caret keeps its
 				// on-screen row.
-				num4 = num5 + (float)(num - num2) * (float)Panel.LineHeight;
+				scrollTarget = scrollBase + (float)(targetVirtualLine - cursorVirtualLine) * (float)Panel.LineHeight;
 			}
 			else if ((uint)(args.CursorMoveType - 2) <= 1u)
 			{
@@ -592,61 +592,61 @@ public sealed class CursorComponent : TextEditorComponent
 				{
 					// Example: with 40 lines per page and virtual line 100, the scroll target is
 					// line 100 - 20 + 1 = 81, so the caret sits near the middle.
-					int value = Math.Min(num - Panel.LinesPerPage / 2 + 1, num - 1);
-					num4 = num5 + (float)value * (float)Panel.LineHeight;
+					int firstVisibleLine = Math.Min(targetVirtualLine - Panel.LinesPerPage / 2 + 1, targetVirtualLine - 1);
+					scrollTarget = scrollBase + (float)firstVisibleLine * (float)Panel.LineHeight;
 				}
 				else
 				{
-					int value2 = Math.Max(num - 2, 0);
-					num4 = num5 + (float)value2 * (float)Panel.LineHeight;
+					int firstVisibleLine = Math.Max(targetVirtualLine - 2, 0);
+					scrollTarget = scrollBase + (float)firstVisibleLine * (float)Panel.LineHeight;
 				}
 			}
 			else
 			{
-				float num6 = num5 + (float)num * (float)Panel.LineHeight - (float)Panel.VerticalScrollValue;
-				float num7 = (float)Panel.VerticalPageSize - (num6 + (float)Panel.LineHeight);
+				float caretTop = scrollBase + (float)targetVirtualLine * (float)Panel.LineHeight - (float)Panel.VerticalScrollValue;
+				float spaceBelowCaret = (float)Panel.VerticalPageSize - (caretTop + (float)Panel.LineHeight);
 				// On the first virtual line the leading pad lines plus one more line are counted
 				// as off-screen, so the view scrolls fully to the top.
-				if (num == 0)
+				if (targetVirtualLine == 0)
 				{
-					num6 -= (float)Panel.LineHeight * (float)TextEditorPanel.Options.PrecedingPadLines + (float)Panel.LineHeight;
+					caretTop -= (float)Panel.LineHeight * (float)TextEditorPanel.Options.PrecedingPadLines + (float)Panel.LineHeight;
 				}
-				if (num6 < 0f)
+				if (caretTop < 0f)
 				{
-					num4 = (float)Panel.VerticalScrollValue + num6;
+					scrollTarget = (float)Panel.VerticalScrollValue + caretTop;
 				}
-				else if (num7 < 0f)
+				else if (spaceBelowCaret < 0f)
 				{
-					num4 = (float)Panel.VerticalScrollValue - num7;
+					scrollTarget = (float)Panel.VerticalScrollValue - spaceBelowCaret;
 				}
 				else
 				{
-					num4 = Panel.VerticalScrollValue;
+					scrollTarget = Panel.VerticalScrollValue;
 				}
 			}
 			// When scrolling upward, the sticky header's height is also subtracted so the caret
 			// does not end up hidden under it.
-			if (num4 < (float)Panel.VerticalScrollValue)
+			if (scrollTarget < (float)Panel.VerticalScrollValue)
 			{
-				num4 -= stickyHeaderComponent.Height;
+				scrollTarget -= stickyHeaderComponent.Height;
 			}
-			Panel.VerticalScrollValue = Math.Clamp(num4, 0f, Panel.Window.ScrollPanel.MaxVScroll);
+			Panel.VerticalScrollValue = Math.Clamp(scrollTarget, 0f, Panel.Window.ScrollPanel.MaxVScroll);
 		}
-		if (num3)
+		if (clipHasHeight)
 		{
-			float num8 = Panel.GutterWidth + TextEditorPanel.ContentAreaMargin;
+			float contentLeft = Panel.GutterWidth + TextEditorPanel.ContentAreaMargin;
 			Panel.LineColumnToXy(args.Line, args.Column, out var localX, out var _);
-			localX = Math.Max(0f, localX - num8);
-			float num9 = relativeClipRect.w;
-			num9 = Panel.Layout.ConvertRelativeValueToChildSpace(num9);
+			localX = Math.Max(0f, localX - contentLeft);
+			float viewWidth = relativeClipRect.w;
+			viewWidth = Panel.Layout.ConvertRelativeValueToChildSpace(viewWidth);
 			float targetValue;
 			if (localX < (float)Panel.HorizontalScrollValue)
 			{
 				targetValue = localX;
 			}
-			else if (localX >= (float)Panel.HorizontalScrollValue + num9 - num8)
+			else if (localX >= (float)Panel.HorizontalScrollValue + viewWidth - contentLeft)
 			{
-				targetValue = localX - num9 + num8;
+				targetValue = localX - viewWidth + contentLeft;
 			}
 			else
 			{
@@ -693,10 +693,10 @@ public sealed class CursorComponent : TextEditorComponent
 			return;
 		}
 		StateManager current = States.GetCurrent();
-		uint renderState = current.GetRenderState(eRenderState.AlphaFunc);
-		uint renderState2 = current.GetRenderState(eRenderState.DestColourBlend);
-		uint renderState3 = current.GetRenderState(eRenderState.SrcColourBlend);
-		uint renderState4 = current.GetRenderState(eRenderState.DestAlphaBlend);
+		uint savedAlphaFunc = current.GetRenderState(eRenderState.AlphaFunc);
+		uint savedDestColourBlend = current.GetRenderState(eRenderState.DestColourBlend);
+		uint savedSrcColourBlend = current.GetRenderState(eRenderState.SrcColourBlend);
+		uint savedDestAlphaBlend = current.GetRenderState(eRenderState.DestAlphaBlend);
 		States.Set(eRenderState.AlphaFunc, 4u);
 		States.Set(eRenderState.DestColourBlend, 3u);
 		States.Set(eRenderState.SrcColourBlend, 4u);
@@ -716,13 +716,13 @@ public sealed class CursorComponent : TextEditorComponent
 				{
 					continue;
 				}
-				int num = page.ToVirtualLine(lineSpan.Line);
-				if (num != -1)
+				int virtualLine = page.ToVirtualLine(lineSpan.Line);
+				if (virtualLine != -1)
 				{
-					float xOffsetFromColumn = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.Start);
-					float xOffsetFromColumn2 = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.End);
-					float width = xOffsetFromColumn2 - xOffsetFromColumn + 1f;
-					Scene.DrawQuad(x + xOffsetFromColumn, y + (float)num * (float)Panel.LineHeight, width, Panel.LineHeight, _colour);
+					float startX = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.Start);
+					float endX = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.End);
+					float width = endX - startX + 1f;
+					Scene.DrawQuad(x + startX, y + (float)virtualLine * (float)Panel.LineHeight, width, Panel.LineHeight, _colour);
 				}
 			}
 		}
@@ -730,56 +730,56 @@ public sealed class CursorComponent : TextEditorComponent
 		{
 			// Linear selections use the first and last spans. The middle lines are filled to their
 			// line end plus one space width, which marks the included newline.
-			LineSpan lineSpan2 = sel.SelectionSpans[0];
-			LineSpan lineSpan3 = sel.SelectionSpans[sel.SelectionSpans.Count - 1];
-			int num2 = 0;
-			int count2 = lines.Count;
-			while (num2 < count2)
+			LineSpan firstSpan = sel.SelectionSpans[0];
+			LineSpan lastSpan = sel.SelectionSpans[sel.SelectionSpans.Count - 1];
+			int lineIndex = 0;
+			int lineCount = lines.Count;
+			while (lineIndex < lineCount)
 			{
-				int num3 = page.ToVirtualLine(num2);
-				if (num3 != -1)
+				int virtualLine = page.ToVirtualLine(lineIndex);
+				if (virtualLine != -1)
 				{
-					if (num2 == lineSpan2.Line)
+					if (lineIndex == firstSpan.Line)
 					{
-						int num4 = (int)Document.Lines[lineSpan2.Line].Visual.GetXOffsetFromColumn(lineSpan2.Start);
-						int num5 = (int)Document.Lines[lineSpan2.Line].Visual.GetXOffsetFromColumn(lineSpan2.End) - num4;
+						int startX = (int)Document.Lines[firstSpan.Line].Visual.GetXOffsetFromColumn(firstSpan.Start);
+						int width = (int)Document.Lines[firstSpan.Line].Visual.GetXOffsetFromColumn(firstSpan.End) - startX;
 						// An empty first span, or one that continues onto later lines, gets an
 						// extra space width so the selected line break shows.
-						if (num5 == 0 || lineSpan3.Line != lineSpan2.Line)
+						if (width == 0 || lastSpan.Line != firstSpan.Line)
 						{
-							num5 += (int)spaceWidth;
+							width += (int)spaceWidth;
 						}
-						Scene.DrawQuad(x + (float)num4, y + (float)num3 * (float)Panel.LineHeight, num5 + 1, Panel.LineHeight, _colour);
+						Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 					}
-					else if (num2 == lineSpan3.Line)
+					else if (lineIndex == lastSpan.Line)
 					{
 						// When the last span reaches its line's end it is drawn from x 0. A span
 						// starting at column 0 is then recomputed from its own start offset.
-						int num6 = ((lineSpan3.End < document.Lines[lineSpan3.Line].Length) ? ((int)Document.Lines[lineSpan3.Line].Visual.GetXOffsetFromColumn(lineSpan3.Start)) : 0);
-						int num7 = (int)Document.Lines[lineSpan3.Line].Visual.GetXOffsetFromColumn(lineSpan3.End);
-						if (lineSpan3.Start == 0 && num6 > 0)
+						int startX = ((lastSpan.End < document.Lines[lastSpan.Line].Length) ? ((int)Document.Lines[lastSpan.Line].Visual.GetXOffsetFromColumn(lastSpan.Start)) : 0);
+						int endX = (int)Document.Lines[lastSpan.Line].Visual.GetXOffsetFromColumn(lastSpan.End);
+						if (lastSpan.Start == 0 && startX > 0)
 						{
-							num6 = (int)Document.Lines[lineSpan3.Line].Visual.GetXOffsetFromColumn(lineSpan3.Start);
+							startX = (int)Document.Lines[lastSpan.Line].Visual.GetXOffsetFromColumn(lastSpan.Start);
 						}
-						int num8 = num7 - num6;
-						if (num8 != 0)
+						int width = endX - startX;
+						if (width != 0)
 						{
-							Scene.DrawQuad(x + (float)num6, y + (float)num3 * (float)Panel.LineHeight, num8 + 1, Panel.LineHeight, _colour);
+							Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 						}
 					}
-					else if (num2 > lineSpan2.Line && num2 < lineSpan3.Line)
+					else if (lineIndex > firstSpan.Line && lineIndex < lastSpan.Line)
 					{
-						int num9 = (int)Document.Lines[num2].Visual.GetXOffsetFromColumn(document.Lines[num2].Length) + (int)spaceWidth;
-						Scene.DrawQuad(x, y + (float)num3 * (float)Panel.LineHeight, num9 + 1, Panel.LineHeight, _colour);
+						int width = (int)Document.Lines[lineIndex].Visual.GetXOffsetFromColumn(document.Lines[lineIndex].Length) + (int)spaceWidth;
+						Scene.DrawQuad(x, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 					}
 				}
-				num2++;
+				lineIndex++;
 			}
 		}
-		States.Set(eRenderState.AlphaFunc, renderState);
-		States.Set(eRenderState.DestAlphaBlend, renderState4);
-		States.Set(eRenderState.DestColourBlend, renderState2);
-		States.Set(eRenderState.SrcColourBlend, renderState3);
+		States.Set(eRenderState.AlphaFunc, savedAlphaFunc);
+		States.Set(eRenderState.DestAlphaBlend, savedDestAlphaBlend);
+		States.Set(eRenderState.DestColourBlend, savedDestColourBlend);
+		States.Set(eRenderState.SrcColourBlend, savedSrcColourBlend);
 	}
 
 	private void MoveCursorLeft(eCursorMode cursorMode)
@@ -829,13 +829,13 @@ public sealed class CursorComponent : TextEditorComponent
 	private void MoveCursorHome(eCursorMode _cursorMode)
 	{
 		Selection.Begin(_cursorMode);
-		int num = TextUtil.FirstNonWhiteSpaceIndex(Document.Lines[Cursor.Line].Text);
+		int homeColumn = TextUtil.FirstNonWhiteSpaceIndex(Document.Lines[Cursor.Line].Text);
 		// Home toggles between the first non-whitespace column and column 0.
-		if (Cursor.Column == num)
+		if (Cursor.Column == homeColumn)
 		{
-			num = 0;
+			homeColumn = 0;
 		}
-		Cursor.Set(Cursor.Line, num);
+		Cursor.Set(Cursor.Line, homeColumn);
 		Selection.Update(_cursorMode);
 	}
 
@@ -850,47 +850,47 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		// With sticky headers on, the page step is reduced by one line height plus 4 scaled
 		// pixels, which the header covers.
-		float num = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
+		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
 		TextEditorPanel textEditorPanel = Panel;
-		int num2 = textEditorPanel.Cursor.Line - textEditorPanel.LinesPerPage;
-		float num3 = (float)Panel.VerticalScrollValue - (float)Panel.VerticalPageSize - num;
-		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)num2 * (float)textEditorPanel.LineHeight - num * 2f;
+		int targetLine = textEditorPanel.Cursor.Line - textEditorPanel.LinesPerPage;
+		float targetScroll = (float)Panel.VerticalScrollValue - (float)Panel.VerticalPageSize - stickyHeaderOffset;
+		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * (float)textEditorPanel.LineHeight - stickyHeaderOffset * 2f;
 		// The target line may fall in another editor in the same window, and the first editor
 		// whose bounds contain its y coordinate takes focus.
 		textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().FirstOrDefault((TextEditorPanel x) => x.AbsoluteContentRect.top <= absLineY && x.AbsoluteContentRect.bottom >= absLineY);
 		if (textEditorPanel != null)
 		{
-			int value = Math.Max(0, (int)((Panel.Window.AbsoluteContentRect.y - textEditorPanel.AbsoluteContentRect.y - (Panel.VerticalScrollValue - num3)) / (float)textEditorPanel.LineHeight));
-			float num4 = absLineY - textEditorPanel.AbsoluteContentRect.top;
-			num2 = Folding.ResolveVirtualPage(value, textEditorPanel.LinesPerPage).ToPhysicalLine((int)(num4 / (float)textEditorPanel.LineHeight));
+			int firstVisibleLine = Math.Max(0, (int)((Panel.Window.AbsoluteContentRect.y - textEditorPanel.AbsoluteContentRect.y - (Panel.VerticalScrollValue - targetScroll)) / (float)textEditorPanel.LineHeight));
+			float lineOffsetY = absLineY - textEditorPanel.AbsoluteContentRect.top;
+			targetLine = Folding.ResolveVirtualPage(firstVisibleLine, textEditorPanel.LinesPerPage).ToPhysicalLine((int)(lineOffsetY / (float)textEditorPanel.LineHeight));
 			// Clamping uses this panel's line count, even though the resolved line belongs to the
 			// target panel.
-			num2 = Math.Clamp(num2, 0, Document.Lines.Count - 1);
+			targetLine = Math.Clamp(targetLine, 0, Document.Lines.Count - 1);
 			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			textEditorPanel.Selection.Begin(_selType);
-			textEditorPanel.Cursor.Set(num2, 0);
+			textEditorPanel.Cursor.Set(targetLine, 0);
 			textEditorPanel.Selection.Update(_selType);
 		}
-		Panel.VerticalScrollValue = Math.Clamp(num3, 0f, Panel.Window.ScrollPanel.MaxVScroll);
+		Panel.VerticalScrollValue = Math.Clamp(targetScroll, 0f, Panel.Window.ScrollPanel.MaxVScroll);
 	}
 
 	private void MoveCursorPageDown(eCursorMode _selType)
 	{
-		float num = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
+		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
 		TextEditorPanel textEditorPanel = Panel;
-		int num2 = textEditorPanel.Cursor.Line + textEditorPanel.LinesPerPage;
-		float num3 = (float)Panel.VerticalScrollValue + (float)Panel.VerticalPageSize + num;
-		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)num2 * (float)textEditorPanel.LineHeight + num;
+		int targetLine = textEditorPanel.Cursor.Line + textEditorPanel.LinesPerPage;
+		float targetScroll = (float)Panel.VerticalScrollValue + (float)Panel.VerticalPageSize + stickyHeaderOffset;
+		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * (float)textEditorPanel.LineHeight + stickyHeaderOffset;
 		textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().FirstOrDefault((TextEditorPanel x) => x.AbsoluteContentRect.top <= absLineY && x.AbsoluteContentRect.bottom >= absLineY);
 		if (textEditorPanel != null)
 		{
-			textEditorPanel.XyToLineColumn(0f, absLineY - textEditorPanel.AbsoluteContentRect.top, out num2, out var _);
+			textEditorPanel.XyToLineColumn(0f, absLineY - textEditorPanel.AbsoluteContentRect.top, out targetLine, out var _);
 			IDE.WindowManager.SetFocus(textEditorPanel, true);
 			textEditorPanel.Selection.Begin(_selType);
-			textEditorPanel.Cursor.Set(num2, 0);
+			textEditorPanel.Cursor.Set(targetLine, 0);
 			textEditorPanel.Selection.Update(_selType);
 		}
-		Panel.VerticalScrollValue = Math.Clamp(num3, 0f, Panel.Window.ScrollPanel.MaxVScroll);
+		Panel.VerticalScrollValue = Math.Clamp(targetScroll, 0f, Panel.Window.ScrollPanel.MaxVScroll);
 	}
 
 	private void MoveCursorDocStart(eCursorMode _selType)
@@ -954,8 +954,8 @@ public sealed class CursorComponent : TextEditorComponent
 			Cursor.Set(Cursor.Line - 1, int.MaxValue);
 		}
 		TextBufferLine textBufferLine = Document.Lines[Cursor.Line];
-		int num = TextUtil.PreviousTokenIndex(textBufferLine.Text, Cursor.Character);
-		int column = textBufferLine.Visual.CharacterIndexToColumn(num);
+		int tokenIndex = TextUtil.PreviousTokenIndex(textBufferLine.Text, Cursor.Character);
+		int column = textBufferLine.Visual.CharacterIndexToColumn(tokenIndex);
 		Cursor.Set(Cursor.Line, column);
 		Selection.Update(cursorMode);
 	}
@@ -979,8 +979,8 @@ public sealed class CursorComponent : TextEditorComponent
 			Cursor.Set(Cursor.Line + 1, 0);
 		}
 		TextBufferLine textBufferLine = Document.Lines[Cursor.Line];
-		int num = TextUtil.NextTokenIndex(textBufferLine.Text, Cursor.Character);
-		int column = textBufferLine.Visual.CharacterIndexToColumn(num);
+		int tokenIndex = TextUtil.NextTokenIndex(textBufferLine.Text, Cursor.Character);
+		int column = textBufferLine.Visual.CharacterIndexToColumn(tokenIndex);
 		Cursor.Set(Cursor.Line, column);
 		Selection.Update(cursorMode);
 	}
@@ -1001,25 +1001,25 @@ public sealed class CursorComponent : TextEditorComponent
 		}
 		Selection.Cancel();
 		Cursor.ClearChildren();
-		bool flag = false;
+		bool placedMainCaret = false;
 		for (int i = 0; i < lines.Count; i++)
 		{
 			// The first match becomes the main caret and every later match becomes a child caret.
 			// The search resumes one character past each hit, so overlapping matches are found
 			// too. Character indices are converted to visual columns.
-			int num = lines[i].Text.IndexOf(selectionText, StringComparison.InvariantCulture);
-			for (; num != -1; num = lines[i].Text.IndexOf(selectionText, num + 1, StringComparison.InvariantCulture))
+			int matchIndex = lines[i].Text.IndexOf(selectionText, StringComparison.InvariantCulture);
+			for (; matchIndex != -1; matchIndex = lines[i].Text.IndexOf(selectionText, matchIndex + 1, StringComparison.InvariantCulture))
 			{
 				int line = i;
-				int num2 = lines[i].Visual.CharacterIndexToColumn(insertToRight ? (num + selectionText.Length) : num);
-				if (!flag)
+				int column = lines[i].Visual.CharacterIndexToColumn(insertToRight ? (matchIndex + selectionText.Length) : matchIndex);
+				if (!placedMainCaret)
 				{
-					Cursor.Set(line, num2);
-					flag = true;
+					Cursor.Set(line, column);
+					placedMainCaret = true;
 				}
 				else
 				{
-					Cursor.AddChild(line, num2);
+					Cursor.AddChild(line, column);
 				}
 			}
 		}
@@ -1032,15 +1032,15 @@ public sealed class CursorComponent : TextEditorComponent
 
 	private void MoveCursorToPanel(bool next)
 	{
-		int num = Panel.Window.Editors.IndexOf(Panel);
+		int panelIndex = Panel.Window.Editors.IndexOf(Panel);
 		// Wraps around, so next from the last editor goes to the first one.
-		GUIBase gUIBase = ((num != -1) ? Panel.Window.Editors[Core.Utils.MathHelper.Wrap(num + ((!next) ? (-1) : 1), 0, Panel.Window.Editors.Count)] : null);
-		if (gUIBase != null && Panel != gUIBase)
+		GUIBase targetEditor = ((panelIndex != -1) ? Panel.Window.Editors[Core.Utils.MathHelper.Wrap(panelIndex + ((!next) ? (-1) : 1), 0, Panel.Window.Editors.Count)] : null);
+		if (targetEditor != null && Panel != targetEditor)
 		{
-			IDE.WindowManager.SetFocus(gUIBase, true);
-			if (gUIBase is TextEditorPanel obj)
+			IDE.WindowManager.SetFocus(targetEditor, true);
+			if (targetEditor is TextEditorPanel textEditor)
 			{
-				obj.Cursor.ScrollToCursor(eCursorMoveType.CentreInView);
+				textEditor.Cursor.ScrollToCursor(eCursorMoveType.CentreInView);
 			}
 		}
 	}
@@ -1061,11 +1061,11 @@ public sealed class CursorComponent : TextEditorComponent
 			Selection.Cancel();
 		}
 		SelectionTransformer?.Invoke(ref line, ref column);
-		int line2 = Cursor.Line;
-		int column2 = Cursor.Column;
+		int previousLine = Cursor.Line;
+		int previousColumn = Cursor.Column;
 		// A selection is begun only when the caret actually moves, so a click-drag that never
 		// leaves its start point creates no empty selection.
-		if (extendSelection && !Selection.Active && (line2 != line || column2 != column))
+		if (extendSelection && !Selection.Active && (previousLine != line || previousColumn != column))
 		{
 			Selection.Begin(cursorMode);
 		}
@@ -1081,7 +1081,7 @@ public sealed class CursorComponent : TextEditorComponent
 			}
 			else
 			{
-				Cursor.AddChild(line2, column);
+				Cursor.AddChild(previousLine, column);
 			}
 		}
 		if (extendSelection)
@@ -1124,22 +1124,22 @@ public sealed class CursorComponent : TextEditorComponent
 		Panel.GetComponent<CursorComponent>().SelectionTransformer = delegate(ref int _line, ref int _column)
 		{
 			int line = _line;
-			TextBufferLine textBufferLine2 = Document.Lines[line];
+			TextBufferLine dragTextLine = Document.Lines[line];
 			int columnStart = 0;
 			int columnEnd = 0;
-			string tokenAtPosition = TextUtil.GetTokenAtPosition(textBufferLine2.Text, _column, ref columnStart, ref columnEnd);
-			columnStart = textBufferLine2.Visual.CharacterIndexToColumn(columnStart);
-			columnEnd = textBufferLine2.Visual.CharacterIndexToColumn(columnEnd);
+			string tokenAtPosition = TextUtil.GetTokenAtPosition(dragTextLine.Text, _column, ref columnStart, ref columnEnd);
+			columnStart = dragTextLine.Visual.CharacterIndexToColumn(columnStart);
+			columnEnd = dragTextLine.Visual.CharacterIndexToColumn(columnEnd);
 			if (tokenAtPosition != null)
 			{
-				VisualLine visual2 = textBufferLine2.Visual;
-				if (visual2.GetXOffsetFromColumn(columnStart) < visual2.GetXOffsetFromColumn(columnEnd))
+				VisualLine dragVisual = dragTextLine.Visual;
+				if (dragVisual.GetXOffsetFromColumn(columnStart) < dragVisual.GetXOffsetFromColumn(columnEnd))
 				{
 					columnEnd++;
 				}
 				else
 				{
-					columnStart = textBufferLine2.Visual.GetColumnFromXOffset(textBufferLine2.Visual.GetXOffsetFromColumn(columnStart + 1) + 1f);
+					columnStart = dragTextLine.Visual.GetColumnFromXOffset(dragTextLine.Visual.GetXOffsetFromColumn(columnStart + 1) + 1f);
 				}
 				// Snaps the dragged column to whichever token edge is nearer. Example: a token
 				// spanning columns 4..10 has midpoint 7, so column 6 snaps to 4 and column 7 snaps
@@ -1202,12 +1202,12 @@ public sealed class CursorComponent : TextEditorComponent
 
 	private bool IsPositionValidMultipleClick()
 	{
-		int num = DesktopManager.MouseX - multipleLeftClickMouseX;
-		int num2 = DesktopManager.MouseY - multipleLeftClickMouseY;
+		int deltaX = DesktopManager.MouseX - multipleLeftClickMouseX;
+		int deltaY = DesktopManager.MouseY - multipleLeftClickMouseY;
 		// The pointer delta is scaled against a 1680x1080 reference display, and each axis may
 		// move about 10 scaled units and still count as the same spot.
-		float num3 = (float)num * DesktopManager.CurrentDisplayWidth / 1680f;
-		float num4 = (float)num2 * DesktopManager.CurrentDisplayHeight / 1080f;
-		return Math.Abs(num3) <= 10.0001f && Math.Abs(num4) <= 10.0001f;
+		float scaledDeltaX = (float)deltaX * DesktopManager.CurrentDisplayWidth / 1680f;
+		float scaledDeltaY = (float)deltaY * DesktopManager.CurrentDisplayHeight / 1080f;
+		return Math.Abs(scaledDeltaX) <= 10.0001f && Math.Abs(scaledDeltaY) <= 10.0001f;
 	}
 }
