@@ -288,7 +288,7 @@ public sealed class CursorComponent : TextEditorComponent
 			return;
 		}
 		// Clicks in the gutter are left to other components.
-		if (mousex < (float)Panel.HorizontalScrollValue + Panel.GutterWidth)
+		if (mousex < Panel.HorizontalScrollValue + Panel.GutterWidth)
 		{
 			return;
 		}
@@ -300,7 +300,7 @@ public sealed class CursorComponent : TextEditorComponent
 		bool extendSelection = ((uint)buttons & 0x30u) != 0;
 		// Clamps y to the bottom of the last line, so a click below the text maps to the last line
 		// and not past the end of the document.
-		mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
+		mousey = Math.Min(mousey, Panel.LineHeight * (float)Panel.Document.Lines.Count);
 		Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: false);
 		if (leftButton)
 		{
@@ -359,7 +359,7 @@ public sealed class CursorComponent : TextEditorComponent
 		selectionTickTs = null;
 		if (isDraggingSelection && Selection.IsValid())
 		{
-			mousey = Math.Min(mousey, (float)Panel.LineHeight * (float)Panel.Document.Lines.Count);
+			mousey = Math.Min(mousey, Panel.LineHeight * (float)Panel.Document.Lines.Count);
 			Panel.XyToLineColumn(mousex, mousey, out var line, out var column, clampColumn: true);
 			// Dropping back inside the selection counts as a plain click: the selection is
 			// cancelled and the caret is placed.
@@ -482,7 +482,7 @@ public sealed class CursorComponent : TextEditorComponent
 		float stepsOutside;
 		if (distanceY != 0f)
 		{
-			stepsOutside = distanceY / (float)Panel.LineHeight;
+			stepsOutside = distanceY / Panel.LineHeight;
 		}
 		else
 		{
@@ -579,12 +579,12 @@ public sealed class CursorComponent : TextEditorComponent
 		if (clipHasHeight)
 		{
 			float scrollTarget;
-			float scrollBase = Panel.Layout.AbsoluteParentPosition.y - Panel.Window.ScrollPanel.Layout.AbsoluteParentPosition.y + (float)Panel.VerticalScrollValue;
+			float scrollBase = Panel.Layout.AbsoluteParentPosition.y - Panel.Window.ScrollPanel.Layout.AbsoluteParentPosition.y + Panel.VerticalScrollValue;
 			if (args.CursorMoveType == eCursorMoveType.MaintainViewOffset)
 			{
 				// MaintainViewOffset scrolls by the moved distance, so the caret keeps its
 				// on-screen row.
-				scrollTarget = scrollBase + (float)(targetVirtualLine - cursorVirtualLine) * (float)Panel.LineHeight;
+				scrollTarget = scrollBase + (float)(targetVirtualLine - cursorVirtualLine) * Panel.LineHeight;
 			}
 			else if ((uint)(args.CursorMoveType - 2) <= 1u)
 			{
@@ -593,31 +593,31 @@ public sealed class CursorComponent : TextEditorComponent
 					// Example: with 40 lines per page and virtual line 100, the scroll target is
 					// line 100 - 20 + 1 = 81, so the caret sits near the middle.
 					int firstVisibleLine = Math.Min(targetVirtualLine - Panel.LinesPerPage / 2 + 1, targetVirtualLine - 1);
-					scrollTarget = scrollBase + (float)firstVisibleLine * (float)Panel.LineHeight;
+					scrollTarget = scrollBase + (float)firstVisibleLine * Panel.LineHeight;
 				}
 				else
 				{
 					int firstVisibleLine = Math.Max(targetVirtualLine - 2, 0);
-					scrollTarget = scrollBase + (float)firstVisibleLine * (float)Panel.LineHeight;
+					scrollTarget = scrollBase + (float)firstVisibleLine * Panel.LineHeight;
 				}
 			}
 			else
 			{
-				float caretTop = scrollBase + (float)targetVirtualLine * (float)Panel.LineHeight - (float)Panel.VerticalScrollValue;
-				float spaceBelowCaret = (float)Panel.VerticalPageSize - (caretTop + (float)Panel.LineHeight);
+				float caretTop = scrollBase + (float)targetVirtualLine * Panel.LineHeight - Panel.VerticalScrollValue;
+				float spaceBelowCaret = Panel.VerticalPageSize - (caretTop + Panel.LineHeight);
 				// On the first virtual line the leading pad lines plus one more line are counted
 				// as off-screen, so the view scrolls fully to the top.
 				if (targetVirtualLine == 0)
 				{
-					caretTop -= (float)Panel.LineHeight * (float)TextEditorPanel.Options.PrecedingPadLines + (float)Panel.LineHeight;
+					caretTop -= Panel.LineHeight * (float)TextEditorPanel.Options.PrecedingPadLines + Panel.LineHeight;
 				}
 				if (caretTop < 0f)
 				{
-					scrollTarget = (float)Panel.VerticalScrollValue + caretTop;
+					scrollTarget = Panel.VerticalScrollValue + caretTop;
 				}
 				else if (spaceBelowCaret < 0f)
 				{
-					scrollTarget = (float)Panel.VerticalScrollValue - spaceBelowCaret;
+					scrollTarget = Panel.VerticalScrollValue - spaceBelowCaret;
 				}
 				else
 				{
@@ -626,7 +626,7 @@ public sealed class CursorComponent : TextEditorComponent
 			}
 			// When scrolling upward, the sticky header's height is also subtracted so the caret
 			// does not end up hidden under it.
-			if (scrollTarget < (float)Panel.VerticalScrollValue)
+			if (scrollTarget < Panel.VerticalScrollValue)
 			{
 				scrollTarget -= stickyHeaderComponent.Height;
 			}
@@ -640,11 +640,11 @@ public sealed class CursorComponent : TextEditorComponent
 			float viewWidth = relativeClipRect.w;
 			viewWidth = Panel.Layout.ConvertRelativeValueToChildSpace(viewWidth);
 			float targetValue;
-			if (localX < (float)Panel.HorizontalScrollValue)
+			if (localX < Panel.HorizontalScrollValue)
 			{
 				targetValue = localX;
 			}
-			else if (localX >= (float)Panel.HorizontalScrollValue + viewWidth - contentLeft)
+			else if (localX >= Panel.HorizontalScrollValue + viewWidth - contentLeft)
 			{
 				targetValue = localX - viewWidth + contentLeft;
 			}
@@ -722,7 +722,7 @@ public sealed class CursorComponent : TextEditorComponent
 					float startX = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.Start);
 					float endX = Document.Lines[lineSpan.Line].Visual.GetXOffsetFromColumn(lineSpan.End);
 					float width = endX - startX + 1f;
-					Scene.DrawQuad(x + startX, y + (float)virtualLine * (float)Panel.LineHeight, width, Panel.LineHeight, _colour);
+					Scene.DrawQuad(x + startX, y + (float)virtualLine * Panel.LineHeight, width, Panel.LineHeight, _colour);
 				}
 			}
 		}
@@ -749,7 +749,7 @@ public sealed class CursorComponent : TextEditorComponent
 						{
 							width += (int)spaceWidth;
 						}
-						Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
+						Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 					}
 					else if (lineIndex == lastSpan.Line)
 					{
@@ -764,13 +764,13 @@ public sealed class CursorComponent : TextEditorComponent
 						int width = endX - startX;
 						if (width != 0)
 						{
-							Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
+							Scene.DrawQuad(x + (float)startX, y + (float)virtualLine * Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 						}
 					}
 					else if (lineIndex > firstSpan.Line && lineIndex < lastSpan.Line)
 					{
 						int width = (int)Document.Lines[lineIndex].Visual.GetXOffsetFromColumn(document.Lines[lineIndex].Length) + (int)spaceWidth;
-						Scene.DrawQuad(x, y + (float)virtualLine * (float)Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
+						Scene.DrawQuad(x, y + (float)virtualLine * Panel.LineHeight, width + 1, Panel.LineHeight, _colour);
 					}
 				}
 				lineIndex++;
@@ -850,19 +850,19 @@ public sealed class CursorComponent : TextEditorComponent
 	{
 		// With sticky headers on, the page step is reduced by one line height plus 4 scaled
 		// pixels, which the header covers.
-		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
+		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - (Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
 		TextEditorPanel textEditorPanel = Panel;
 		int targetLine = textEditorPanel.Cursor.Line - textEditorPanel.LinesPerPage;
-		float targetScroll = (float)Panel.VerticalScrollValue - (float)Panel.VerticalPageSize - stickyHeaderOffset;
-		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * (float)textEditorPanel.LineHeight - stickyHeaderOffset * 2f;
+		float targetScroll = Panel.VerticalScrollValue - Panel.VerticalPageSize - stickyHeaderOffset;
+		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * textEditorPanel.LineHeight - stickyHeaderOffset * 2f;
 		// The target line may fall in another editor in the same window, and the first editor
 		// whose bounds contain its y coordinate takes focus.
 		textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().FirstOrDefault((TextEditorPanel x) => x.AbsoluteContentRect.top <= absLineY && x.AbsoluteContentRect.bottom >= absLineY);
 		if (textEditorPanel != null)
 		{
-			int firstVisibleLine = Math.Max(0, (int)((Panel.Window.AbsoluteContentRect.y - textEditorPanel.AbsoluteContentRect.y - (Panel.VerticalScrollValue - targetScroll)) / (float)textEditorPanel.LineHeight));
+			int firstVisibleLine = Math.Max(0, (int)((Panel.Window.AbsoluteContentRect.y - textEditorPanel.AbsoluteContentRect.y - (Panel.VerticalScrollValue - targetScroll)) / textEditorPanel.LineHeight));
 			float lineOffsetY = absLineY - textEditorPanel.AbsoluteContentRect.top;
-			targetLine = Folding.ResolveVirtualPage(firstVisibleLine, textEditorPanel.LinesPerPage).ToPhysicalLine((int)(lineOffsetY / (float)textEditorPanel.LineHeight));
+			targetLine = Folding.ResolveVirtualPage(firstVisibleLine, textEditorPanel.LinesPerPage).ToPhysicalLine((int)(lineOffsetY / textEditorPanel.LineHeight));
 			// Clamping uses this panel's line count, even though the resolved line belongs to the
 			// target panel.
 			targetLine = Math.Clamp(targetLine, 0, Document.Lines.Count - 1);
@@ -876,11 +876,11 @@ public sealed class CursorComponent : TextEditorComponent
 
 	private void MoveCursorPageDown(eCursorMode _selType)
 	{
-		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - ((float)Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
+		float stickyHeaderOffset = (TextEditorPanel.Options.StickyHeaderForDocuments ? (0f - (Panel.LineHeight + 4f * GUILayout.DPIPixelToScreenConversion)) : 0f);
 		TextEditorPanel textEditorPanel = Panel;
 		int targetLine = textEditorPanel.Cursor.Line + textEditorPanel.LinesPerPage;
-		float targetScroll = (float)Panel.VerticalScrollValue + (float)Panel.VerticalPageSize + stickyHeaderOffset;
-		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * (float)textEditorPanel.LineHeight + stickyHeaderOffset;
+		float targetScroll = Panel.VerticalScrollValue + Panel.VerticalPageSize + stickyHeaderOffset;
+		float absLineY = textEditorPanel.AbsoluteContentRect.y + (float)targetLine * textEditorPanel.LineHeight + stickyHeaderOffset;
 		textEditorPanel = Panel.Window.Editors.OfType<TextEditorPanel>().FirstOrDefault((TextEditorPanel x) => x.AbsoluteContentRect.top <= absLineY && x.AbsoluteContentRect.bottom >= absLineY);
 		if (textEditorPanel != null)
 		{
