@@ -26,7 +26,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
     {
         #region --> Data Types
 
-        private static int num;
+        private static int m_nextUid;
 
         public delegate void OnGizmoModeChanged(eTransformGizmo _mode);
 
@@ -117,7 +117,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
             SetStyle(m_currentMode);
             CurrentSpace = eViewportSpace.Global;
 
-            m_uid = num++;
+            m_uid = m_nextUid++;
         }
 
         #endregion --> Constructor
