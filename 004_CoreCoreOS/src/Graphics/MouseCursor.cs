@@ -66,19 +66,19 @@ namespace Core.CoreOS.Graphics
 			// Should be there on any platform but restrict calls in Windows to machines that are definitely running it
 			if (Platform.OSType == OSType.Windows) {
 				// The first call passes a zero pointer with count 0 so the API only writes the
-				// device count into num.
+				// device count into deviceCount.
 				var rid = (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICELIST));
-				uint num = 0;
+				uint deviceCount = 0;
 				IntPtr list = 0;
-				GetRawInputDeviceList(list, ref num, rid);
+				GetRawInputDeviceList(list, ref deviceCount, rid);
 				// Freeing the zero pointer from the sizing call does nothing.
 				Marshal.FreeHGlobal(list);
 				//Calculate the total length of a continuous chunk of RAWINPUTDEVICELIST structs
-				IntPtr ptr = Marshal.AllocHGlobal((int)(num * rid));
-				GetRawInputDeviceList(ptr, ref num, rid);
+				IntPtr ptr = Marshal.AllocHGlobal((int)(deviceCount * rid));
+				GetRawInputDeviceList(ptr, ref deviceCount, rid);
 				long addr = ptr.ToInt64();
 				int result = 0;
-				for (var i = 0; i < num; i++) {
+				for (var i = 0; i < deviceCount; i++) {
 					// Each entry is read at base address plus i times the struct size, matching
 					// the contiguous layout the API writes.
 					RAWINPUTDEVICELIST device = (RAWINPUTDEVICELIST)Marshal.PtrToStructure(new IntPtr((long)(addr + rid * i)), typeof(RAWINPUTDEVICELIST));
