@@ -166,8 +166,8 @@ namespace SolbeTec.GUI.Animation
     public bool Tick(DateTime _time)
     {
         bool complete = true;
-        int num = Frames.Length;
-        for(int i=0; i < num; i++)
+        int frameCount = Frames.Length;
+        for(int i=0; i < frameCount; i++)
         {
             bool finished = false;
             Queue<IKeyFrame> key_set = Frames[i];
