@@ -1294,8 +1294,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
       if (lastIndex >= 0 && curIndex >= 0)
       {
         int min = Math.Min(lastIndex, curIndex);
-        int num = Math.Abs(curIndex - lastIndex) + 1;
-        for (int i = min; i < min + num; ++i)
+        int rangeCount = Math.Abs(curIndex - lastIndex) + 1;
+        for (int i = min; i < min + rangeCount; ++i)
         {
           m_selectedItems.Add(m_viewList[i]);
         }
