@@ -50,11 +50,11 @@ public static class KeepChangesCountdownDialog
 		{
 			// The +1 makes the shown count round up, so with 5 seconds left and 0.3 elapsed it
 			// reads 5s, not 4s, and it never shows 0s before the revert fires.
-			int num = (int)((double)timeoutSeconds - elapsed.TotalSeconds) + 1;
+			int secondsLeft = (int)((double)timeoutSeconds - elapsed.TotalSeconds) + 1;
 			// Relabel only when the whole-second count changes, not on every frame.
-			if (currentCount != num)
+			if (currentCount != secondsLeft)
 			{
-				currentCount = num;
+				currentCount = secondsLeft;
 				revertButton.Label = Get();
 			}
 		}
