@@ -3469,8 +3469,8 @@ namespace SolbeTec.GUI
             string stringFieldValue;
             if (_value is uint && Colour.ValueFromString(valueInGadgetFormat, out var u) == true)
             {
-                // this handles the struggles of notation/representation when rgb is used - hex is used by default, but ticket 224229
-                // comes in from those who require this bug fix for correct float colour translation
+                // this handles the struggles of notation/representation when rgb is used - hex is used by default, but requests
+                // come in from those who require this bug fix for correct float colour translation
                 return u != (uint)_value;
             }
             else if (_value is float)

@@ -1238,7 +1238,7 @@ namespace SolbeTec.GUI.Gadgets
                 m_registration_TextBox_ProcessEvent = WindowManager.OnProcess.DoEveryTime(TextBox_ProcessEvent);
                 if (AlwaysSelectOnFocus || (SelectOnFlowFocus && IDE.WindowManager.ActiveByFlow))
                 {
-                    // For some reason, getting more layout changes after e.g. Tab is pressed: GM-47523. Delaying fixes here, whilst
+                    // For some reason, getting more layout changes after e.g. Tab is pressed. Delaying fixes here, whilst
                     // avoiding messing up serialization with unneeded events.
                     WindowManager.OnPostLayout.DoOnce(() =>
                     {

@@ -1952,7 +1952,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             // the lifted comparison false, so the caption is never shortened then.
             if (_pin.AutoSize)
             {
-                // GM-2955 Autosize pins
+                // Autosize pins
                 float measuredWidth = 0;
                 if (!string.IsNullOrEmpty(_pin.LabelText))
                 {
