@@ -1248,12 +1248,12 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 		}
 		else
 		{
-			GMTrackAdapter adapter2 = Track?.adapter<GMTrackAdapter>();
-			if (adapter2 != null)
+			GMTrackAdapter adapter = Track?.adapter<GMTrackAdapter>();
+			if (adapter != null)
 			{
 				// With auto-record the absolute value goes straight to a keyframe at the head and
 				// no delta is kept.
-				adapter2.setParameter(_parameter, Head, _channel, _value, true);
+				adapter.setParameter(_parameter, Head, _channel, _value, true);
 			}
 		}
 	}
@@ -1889,26 +1889,26 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			}
 			else
 			{
-				float margin2 = (Canvas.ItemConvexHullHighlightMargin?.value ?? 0f) / _canvasLayout.ClipScale;
-				rect bbox2 = ((margin2 != 0f) ? GlobalBounds.Extrude(margin2) : GlobalBounds);
-				RenderBoundingBox(bbox2, AABBMultiSelectedStyle.Frame, _canvasLayout);
+				float margin = (Canvas.ItemConvexHullHighlightMargin?.value ?? 0f) / _canvasLayout.ClipScale;
+				rect bbox = ((margin != 0f) ? GlobalBounds.Extrude(margin) : GlobalBounds);
+				RenderBoundingBox(bbox, AABBMultiSelectedStyle.Frame, _canvasLayout);
 			}
 		}
 		else if (DrawHighlighted && !Canvas.IsSequencePlaying)
 		{
-			float margin3 = (Canvas.ItemConvexHullHighlightMargin?.value ?? 0f) / _canvasLayout.ClipScale;
-			rect bbox3 = ((margin3 != 0f) ? GlobalBounds.Extrude(margin3) : GlobalBounds);
-			STraitBoundingBox bboxTrait2 = this as STraitBoundingBox;
-			bool drawTightBB2 = bboxTrait2 != null && !HasFixedScreenSize;
-			if (drawTightBB2)
+			float margin = (Canvas.ItemConvexHullHighlightMargin?.value ?? 0f) / _canvasLayout.ClipScale;
+			rect bbox = ((margin != 0f) ? GlobalBounds.Extrude(margin) : GlobalBounds);
+			STraitBoundingBox bboxTrait = this as STraitBoundingBox;
+			bool drawTightBB = bboxTrait != null && !HasFixedScreenSize;
+			if (drawTightBB)
 			{
-				polygon poly2 = ((margin3 != 0f) ? bboxTrait2.GetPolygon(ClientToChildMatrix, margin3) : bboxTrait2.OrientedBoundingBox);
+				polygon poly = ((margin != 0f) ? bboxTrait.GetPolygon(ClientToChildMatrix, margin) : bboxTrait.OrientedBoundingBox);
 				PolygonStyle style = (ForceHighlighted ? BoldHighlightedStyle : HighlightedStyle);
-				RenderPolygon(poly2, style, _canvasLayout);
+				RenderPolygon(poly, style, _canvasLayout);
 			}
-			if (!drawTightBB2 || ((ChildElements?.Count > 0) ? true : false) || this is STraitForceDisplayAABB)
+			if (!drawTightBB || ((ChildElements?.Count > 0) ? true : false) || this is STraitForceDisplayAABB)
 			{
-				RenderBoundingBox(bbox3, AABBHighlightStyle.Frame, _canvasLayout);
+				RenderBoundingBox(bbox, AABBHighlightStyle.Frame, _canvasLayout);
 			}
 		}
 		if (IsInspectorHighlighted && !Canvas.IsSequencePlaying)
@@ -2124,7 +2124,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 				Canvas.RequireRenderEditor = true;
 			});
 		}
-		Colour col2 = _col ?? _frame.ContentColour;
+		Colour colour = _col ?? _frame.ContentColour;
 		if (!HasFixedScreenSize)
 		{
 			float halfWidth = _frame.Frame.Sizes[0].w / _canvasLayout.ClipScale * 0.5f;
@@ -2133,7 +2133,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			point bottomright = new point(_bbox.right - halfWidth, _bbox.bottom - halfHeight) * _canvasLayout.ClipScale;
 			float areaw = bottomright.x - topleft.x + _frame.Frame.Sizes[0].w;
 			float areah = bottomright.y - topleft.y + _frame.Frame.Sizes[0].h;
-			_frame.Frame.RenderFrame(topleft.x, topleft.y, areaw, areah, col2);
+			_frame.Frame.RenderFrame(topleft.x, topleft.y, areaw, areah, colour);
 		}
 		else
 		{
@@ -2145,7 +2145,7 @@ public abstract class CanvasItem : GUIStyle, ICanvasElement
 			rect r = new rect(c.x * _canvasLayout.ClipScale, c.y * _canvasLayout.ClipScale, w, h, includeZeroDimensions: true);
 			r.x -= r.w * 0.5f;
 			r.y -= r.h * 0.5f;
-			_frame.Frame.RenderFrame(r.x, r.y, r.w, r.h, col2);
+			_frame.Frame.RenderFrame(r.x, r.y, r.w, r.h, colour);
 		}
 	}
 
