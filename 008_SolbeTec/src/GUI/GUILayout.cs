@@ -1420,10 +1420,10 @@ namespace SolbeTec.GUI
 				// Zero-size rects do not extend the bounds, but their children are still visited.
 				if (rect.w > 0 && rect.h > 0)
 				{
-					_values[1] = (float)Math.Min(rect.top + _offsetY, _values[1]);
-					_values[0] = (float)Math.Min(rect.left + _offsetX, _values[0]);
-					_values[3] = (float)Math.Max(rect.bottom + _offsetY, _values[3]);
-					_values[2] = (float)Math.Max(rect.right + _offsetX, _values[2]);
+					_values[1] = Math.Min(rect.top + _offsetY, _values[1]);
+					_values[0] = Math.Min(rect.left + _offsetX, _values[0]);
+					_values[3] = Math.Max(rect.bottom + _offsetY, _values[3]);
+					_values[2] = Math.Max(rect.right + _offsetX, _values[2]);
 					found_child = true;
 				}
 

@@ -1315,7 +1315,7 @@ namespace SolbeTec.GUI
 				if( tickdist > 0 )
 				{
 					float cactuallydist = tickdist * clientYScale;
-					float yInitial = (float)Math.Abs( _clientRect.y % tickdist );
+					float yInitial = Math.Abs( _clientRect.y % tickdist );
 					if( _clientRect.y > 0 )
 						yInitial = tickdist - yInitial;
 

@@ -165,7 +165,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			// The zoom is also capped at 1, so panning to an area never zooms in past 100%. It is
 			// passed as a change from the current ClipScale, not as an absolute scale.
 			PanAreaZoom(panDest, (float)Math.Floor(sz.x), (float)Math.Floor(sz.y), 
-				(float)Math.Min(zoom, 1) - m_layout.ClipScale, true);
+				Math.Min(zoom, 1) - m_layout.ClipScale, true);
 		}
 		
 		/// <summary>
