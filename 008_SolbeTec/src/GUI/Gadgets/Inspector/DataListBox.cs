@@ -718,7 +718,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             }
 
             // ReSharper disable once BitwiseOperatorOnEnumWithoutFlags
-            var missed = (eMouseButtons)((int)(gadget.SysFlags & (eSystemFlags)7) & ~(int)buttons);
+            var missed = (eMouseButtons)((int)(gadget.SysFlags & eSystemFlags.All_Buttons) & ~(int)buttons);
             OnItemMouseUp.Throw(item, missed);
           }
 
