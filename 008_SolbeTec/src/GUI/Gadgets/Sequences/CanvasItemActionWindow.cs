@@ -435,11 +435,11 @@ public class CanvasItemActionWindow : CanvasWindow
             // GetShortName may return a localisation key for padding and a format suffix. The
             // suffix fills any {0} in the event name.
             string eventName = m_staticEvent == null ? "" : EventNames.GetShortName(m_staticEvent, out padding, out suffix);
-            string arg1 = string.Format((string.IsNullOrEmpty(padding) ? "" : Language.GetString(padding) + " ") + Language.GetString(eventName),
+            string eventText = string.Format((string.IsNullOrEmpty(padding) ? "" : Language.GetString(padding) + " ") + Language.GetString(eventName),
                                         suffix ?? string.Empty);
             //Action
-            string arg2 = Language.GetString(m_selectedAction.Name);
-            lActionEvent.LocalisationArguments = new[] { arg1, arg2 };
+            string actionText = Language.GetString(m_selectedAction.Name);
+            lActionEvent.LocalisationArguments = new[] { eventText, actionText };
         }
 
         {
