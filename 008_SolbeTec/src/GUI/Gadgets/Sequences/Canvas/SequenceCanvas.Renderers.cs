@@ -39,10 +39,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				if ( ( y1 < 0f && y2 > 0f ) || ( x1 < 0f && x2 > 0f ) )
 				{
 					var pbAxes = new PrimitiveBuilder < global::SolbeTec.Graphics.VertexFormatXYC >( ( global::SolbeTec.Graphics.ePrimType )2 , 4 , "Sequence Axes" );
-					pbAxes.AddXYC( (global::System.Single)( x1 ) , (global::System.Single)( 0f ) , (global::SolbeTec.Core.Utils.Colour)( AxesColor ) );
-					pbAxes.AddXYC( (global::System.Single)( x2 ) , (global::System.Single)( 0f ) , (global::SolbeTec.Core.Utils.Colour)( AxesColor ) );
-					pbAxes.AddXYC( (global::System.Single)( 0f ) , (global::System.Single)( y1 ) , (global::SolbeTec.Core.Utils.Colour)( AxesColor ) );
-					pbAxes.AddXYC( (global::System.Single)( 0f ) , (global::System.Single)( y2 ) , (global::SolbeTec.Core.Utils.Colour)( AxesColor ) );
+					pbAxes.AddXYC( x1 , 0f , AxesColor );
+					pbAxes.AddXYC( x2 , 0f , AxesColor );
+					pbAxes.AddXYC( 0f , y1 , AxesColor );
+					pbAxes.AddXYC( 0f , y2 , AxesColor );
 					pbAxes.End( true );
 				}
 			}
