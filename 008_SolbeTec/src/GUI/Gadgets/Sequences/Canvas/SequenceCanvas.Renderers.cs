@@ -38,7 +38,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				// same sign, nothing is drawn.
 				if ( ( y1 < 0f && y2 > 0f ) || ( x1 < 0f && x2 > 0f ) )
 				{
-					var pbAxes = new PrimitiveBuilder < global::SolbeTec.Graphics.VertexFormatXYC >( ( global::SolbeTec.Graphics.ePrimType )2 , 4 , "Sequence Axes" );
+					var pbAxes = new PrimitiveBuilder < global::SolbeTec.Graphics.VertexFormatXYC >( global::SolbeTec.Graphics.ePrimType.LineList , 4 , "Sequence Axes" );
 					pbAxes.AddXYC( x1 , 0f , AxesColor );
 					pbAxes.AddXYC( x2 , 0f , AxesColor );
 					pbAxes.AddXYC( 0f , y1 , AxesColor );
@@ -660,7 +660,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			{
 				// The builder is created once and reset on later frames instead of being
 				// reallocated.
-				m_gridbuilder = new PrimitiveBuilder < global::SolbeTec.Graphics.VertexFormatXYC >( ( global::SolbeTec.Graphics.ePrimType )2 , 256 , "Sequence::RenderGrid" );
+				m_gridbuilder = new PrimitiveBuilder < global::SolbeTec.Graphics.VertexFormatXYC >( global::SolbeTec.Graphics.ePrimType.LineList , 256 , "Sequence::RenderGrid" );
 			}
 			else
 			{
