@@ -679,8 +679,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				}
 				while ( backX >= _contentarea.left )
 				{
-					m_gridbuilder.AddXYC( ( global::System.Single )( backX ) , ( global::System.Single )( _contentarea.top ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
-					m_gridbuilder.AddXYC( ( global::System.Single )( backX ) , ( global::System.Single )( _contentarea.bottom ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
+					m_gridbuilder.AddXYC( backX , _contentarea.top , GridSettings.GridColour );
+					m_gridbuilder.AddXYC( backX , _contentarea.bottom , GridSettings.GridColour );
 					backX -= GridSettings.XSpacing;
 				}
 				if ( centerX < _contentarea.left )
@@ -689,8 +689,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				}
 				while ( centerX <= _contentarea.right )
 				{
-					m_gridbuilder.AddXYC( ( global::System.Single )( centerX ) , ( global::System.Single )( _contentarea.top ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
-					m_gridbuilder.AddXYC( ( global::System.Single )( centerX ) , ( global::System.Single )( _contentarea.bottom ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
+					m_gridbuilder.AddXYC( centerX , _contentarea.top , GridSettings.GridColour );
+					m_gridbuilder.AddXYC( centerX , _contentarea.bottom , GridSettings.GridColour );
 					centerX += GridSettings.XSpacing;
 				}
 			}
@@ -702,8 +702,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				}
 				while ( backY >= _contentarea.top )
 				{
-					m_gridbuilder.AddXYC( ( global::System.Single )( _contentarea.left ) , ( global::System.Single )( backY ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
-					m_gridbuilder.AddXYC( ( global::System.Single )( _contentarea.right ) , ( global::System.Single )( backY ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
+					m_gridbuilder.AddXYC( _contentarea.left , backY , GridSettings.GridColour );
+					m_gridbuilder.AddXYC( _contentarea.right , backY , GridSettings.GridColour );
 					backY -= GridSettings.YSpacing;
 				}
 				if ( centerY < _contentarea.top )
@@ -712,8 +712,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 				}
 				while ( centerY <= _contentarea.bottom )
 				{
-					m_gridbuilder.AddXYC( ( global::System.Single )( _contentarea.left ) , ( global::System.Single )( centerY ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
-					m_gridbuilder.AddXYC( ( global::System.Single )( _contentarea.right ) , ( global::System.Single )( centerY ) , ( global::SolbeTec.Core.Utils.Colour )( GridSettings.GridColour ) );
+					m_gridbuilder.AddXYC( _contentarea.left , centerY , GridSettings.GridColour );
+					m_gridbuilder.AddXYC( _contentarea.right , centerY , GridSettings.GridColour );
 					centerY += GridSettings.YSpacing;
 				}
 			}
