@@ -239,10 +239,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 			// track can be seen before scrolling to it.
 			SelectTrack( nextTrack , _additive , true );
 
-			SequenceTrackModel model2;
-			if ( m_modelMap.TryGetValue( nextTrack , out model2 ) )
+			SequenceTrackModel nextModel;
+			if ( m_modelMap.TryGetValue( nextTrack , out nextModel ) )
 			{
-				Hierarchy.ScrollToTrack( model2 );
+				Hierarchy.ScrollToTrack( nextModel );
 			}
 		}
 
