@@ -2181,7 +2181,7 @@ namespace SolbeTec.GUI.Gadgets
 
 						// The indent width determines how many lines we should draw in for this row..
 						float indentWidth = ChildIndent.ToPixels(this);  
-						ViewItem viewItem2 = viewItem;  
+						ViewItem columnItem = viewItem;  
                         // iterate up the tree drawing the individual node lines.
 						for( int j=viewItem.Depth; j >= 1; --j )
 						{
@@ -2193,7 +2193,7 @@ namespace SolbeTec.GUI.Gadgets
 							// A last child's own column stops at mid-row to form an elbow. A last
 							// child ancestor's column is drawn with no length, since nothing
 							// follows below it.
-							if( viewItem2.LastChild )
+							if( columnItem.LastChild )
 							{
                                 // if we are the lastchild of the current viewItem and we are processing our own depth, we draw a lesser vertical line, so that our children
                                 // nodes have the expand/collapse gadget directly followed by its gadget icon, which is the parent of any possible children.
@@ -2217,7 +2217,7 @@ namespace SolbeTec.GUI.Gadgets
 								DrawLine(primBuilder, NodeLineColour, x, tainted_y, x + indentWidth * 0.5f, tainted_y);
 							}
 
-							viewItem2 = viewItem2.ParentNode;
+							columnItem = columnItem.ParentNode;
 						}
 					}
 				}
