@@ -737,13 +737,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                         // The highlight is drawn after the children, so it stays on top of them.
                         if (node == DropTargetNode)
                         {
-                            TreeViewNode n2 = node;
+                            TreeViewNode deepestNode = node;
                             // Walks down the first expanded child to its deepest row and takes
                             // that row's height for the highlight.
-                            while (n2.Nodes.Count > 0 && n2.Expanded)
+                            while (deepestNode.Nodes.Count > 0 && deepestNode.Expanded)
                             {
-                                n2 = n2.Nodes[0];
-                                height = (int)n2.RelativeContentRect.h;
+                                deepestNode = deepestNode.Nodes[0];
+                                height = (int)deepestNode.RelativeContentRect.h;
                             }
 
                             rect r = DropTargetNode.NodePanel.AbsoluteContentRect;
