@@ -787,13 +787,13 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 		
 		if (o != null)
 		{
-			var column2 = o.Panel.Document.Lines[o.Line].Visual.CharacterIndexToColumn(o.StartCharacter);
-			SelectSearchResult(o.Panel, o.Line, column2, o.Length);
+			var occurrenceColumn = o.Panel.Document.Lines[o.Line].Visual.CharacterIndexToColumn(o.StartCharacter);
+			SelectSearchResult(o.Panel, o.Line, occurrenceColumn, o.Length);
 
 			ReplaceSearchString(o.Panel, m_replaceTextbox.Text);
 			// Reselects with the replacement's length so the new text, not the old match length,
 			// is selected.
-			SelectSearchResult(o.Panel, o.Line, column2, m_replaceTextbox.Text.Length);
+			SelectSearchResult(o.Panel, o.Line, occurrenceColumn, m_replaceTextbox.Text.Length);
 		}
 		
 		this.wasJustFound = false;
@@ -922,11 +922,11 @@ public sealed class SearchAndReplaceComponent : TextEditorComponent
 		}
 		var lineNumber = panel.Selection.AnchorStart.Line;
 		var column = panel.Selection.AnchorStart.Character;
-		var column2 = panel.Selection.AnchorEnd.Character;
+		var endCharacter = panel.Selection.AnchorEnd.Character;
 
 		// Deletes between the anchor start and end characters on the anchor start line, then
 		// inserts at the same place.
-		panel.Document.Lines.Delete(lineNumber, column, column2 - column);
+		panel.Document.Lines.Delete(lineNumber, column, endCharacter - column);
 
 		panel.Document.Lines.Insert(lineNumber, column, toReplace);
 		
