@@ -77,39 +77,39 @@ namespace SolbeTec.Sequences
                     maxY = (maxY - minY) * 1.01f + minY;
                     // Cells per side are sqrt(count) clamped to 1..16. For example, 100 points
                     // give 10 x 10, and 400 or more give 16 x 16.
-                    int num = (int)Math.Sqrt(_points.Count);
-                    if (num == 0)
+                    int cellsPerSide = (int)Math.Sqrt(_points.Count);
+                    if (cellsPerSide == 0)
                     {
-                        num = 1;
+                        cellsPerSide = 1;
                     }
-                    if (num > 16)
+                    if (cellsPerSide > 16)
                     {
-                        num = 16;
+                        cellsPerSide = 16;
                     }
-                    gridWidth = num;
-                    gridHeight = num;
-                    cellRcpWidth = 1f / ((maxX - minX) / (float)gridWidth);
-                    cellRcpHeight = 1f / ((maxY - minY) / (float)gridHeight);
+                    gridWidth = cellsPerSide;
+                    gridHeight = cellsPerSide;
+                    cellRcpWidth = 1f / ((maxX - minX) / gridWidth);
+                    cellRcpHeight = 1f / ((maxY - minY) / gridHeight);
                     grid = new int[gridWidth * gridHeight][];
                     gridCellEntries = new int[gridWidth * gridHeight];
-                    List<List<int>> list = new List<List<int>>(gridWidth * gridHeight);
+                    List<List<int>> cellPoints = new List<List<int>>(gridWidth * gridHeight);
                     for (int i = 0; i < gridWidth * gridHeight; i++)
                     {
-                        list.Add(new List<int>());
+                        cellPoints.Add(new List<int>());
                     }
                     for (int i = 0; i < _points.Count; i++)
                     {
-                        float num4 = _points[i].x;
-                        float num5 = _points[i].y;
-                        int num6 = (int)((num4 - minX) * cellRcpWidth);
-                        int item = (int)((num5 - minY) * cellRcpHeight) * gridWidth + num6;
-                        list[item].Add(i);
+                        float pointX = _points[i].x;
+                        float pointY = _points[i].y;
+                        int cellX = (int)((pointX - minX) * cellRcpWidth);
+                        int cellIndex = (int)((pointY - minY) * cellRcpHeight) * gridWidth + cellX;
+                        cellPoints[cellIndex].Add(i);
                     }
                     for (int i = 0; i < gridWidth * gridHeight; i++)
                     {
-                        gridCellEntries[i] = list[i].Count;
+                        gridCellEntries[i] = cellPoints[i].Count;
                         grid[i] = new int[gridCellEntries[i]];
-                        list[i].CopyTo(grid[i]);
+                        cellPoints[i].CopyTo(grid[i]);
                     }
                 }
             }
@@ -121,42 +121,42 @@ namespace SolbeTec.Sequences
             /// </summary>
             public int[] GetPointsInRectangle(float _rectMinX, float _rectMaxX, float _rectMinY, float _rectMaxY, ref int _numResults)
             {
-                int num = (int)((_rectMinX - minX) * cellRcpWidth);
-                int num2 = (int)((_rectMaxX - minX) * cellRcpWidth);
-                int num3 = (int)((_rectMinY - minY) * cellRcpHeight);
-                int num4 = (int)((_rectMaxY - minY) * cellRcpHeight);
-                int num5 = 0;
-                int num6 = num3 * gridWidth;
-                for (int i = num3; i <= num4; i++)
+                int firstCellX = (int)((_rectMinX - minX) * cellRcpWidth);
+                int lastCellX = (int)((_rectMaxX - minX) * cellRcpWidth);
+                int firstCellY = (int)((_rectMinY - minY) * cellRcpHeight);
+                int lastCellY = (int)((_rectMaxY - minY) * cellRcpHeight);
+                int resultCount = 0;
+                int rowStart = firstCellY * gridWidth;
+                for (int i = firstCellY; i <= lastCellY; i++)
                 {
-                    for (int j = num; j <= num2; j++)
+                    for (int j = firstCellX; j <= lastCellX; j++)
                     {
-                        num5 += gridCellEntries[num6 + j];
+                        resultCount += gridCellEntries[rowStart + j];
                     }
-                    num6 += gridWidth;
+                    rowStart += gridWidth;
                 }
                 // A first pass counts entries so the buffer is grown at most once per call.
-                if (tempResults == null || tempResults.Length < num5)
+                if (tempResults == null || tempResults.Length < resultCount)
                 {
-                    tempResults = new int[num5];
+                    tempResults = new int[resultCount];
                 }
-                num5 = 0;
-                num6 = num3 * gridWidth;
-                for (int i = num3; i <= num4; i++)
+                resultCount = 0;
+                rowStart = firstCellY * gridWidth;
+                for (int i = firstCellY; i <= lastCellY; i++)
                 {
-                    for (int j = num; j <= num2; j++)
+                    for (int j = firstCellX; j <= lastCellX; j++)
                     {
-                        int num7 = num6 + j;
-                        int num8 = gridCellEntries[num7];
-                        if (num8 > 0)
+                        int cellIndex = rowStart + j;
+                        int cellEntryCount = gridCellEntries[cellIndex];
+                        if (cellEntryCount > 0)
                         {
-                            Array.Copy(grid[num7], 0, tempResults, num5, num8);
-                            num5 += num8;
+                            Array.Copy(grid[cellIndex], 0, tempResults, resultCount, cellEntryCount);
+                            resultCount += cellEntryCount;
                         }
                     }
-                    num6 += gridWidth;
+                    rowStart += gridWidth;
                 }
-                _numResults = num5;
+                _numResults = resultCount;
                 return tempResults;
             }
 
@@ -167,15 +167,15 @@ namespace SolbeTec.Sequences
             /// </summary>
             public void RemovePoint(int _index, float _posX, float _posY)
             {
-                int num = (int)((_posX - minX) * cellRcpWidth);
-                int num2 = (int)((_posY - minY) * cellRcpHeight) * gridWidth + num;
-                int num3 = gridCellEntries[num2];
-                for (int i = 0; i < num3; i++)
+                int cellX = (int)((_posX - minX) * cellRcpWidth);
+                int cellIndex = (int)((_posY - minY) * cellRcpHeight) * gridWidth + cellX;
+                int entryCount = gridCellEntries[cellIndex];
+                for (int i = 0; i < entryCount; i++)
                 {
-                    if (grid[num2][i] == _index)
+                    if (grid[cellIndex][i] == _index)
                     {
-                        grid[num2][i] = grid[num2][num3 - 1];
-                        gridCellEntries[num2]--;
+                        grid[cellIndex][i] = grid[cellIndex][entryCount - 1];
+                        gridCellEntries[cellIndex]--;
                         break;
                     }
                 }
@@ -193,8 +193,8 @@ namespace SolbeTec.Sequences
         public bool Process(List<Point> _contour, bool _fudgetriangulation, out List<int> _result)
         {
             _result = new List<int>();
-            int num = _contour.Count - 1;
-            if (num < 3)
+            int cornerCount = _contour.Count - 1;
+            if (cornerCount < 3)
             {
                 return false;
             }
@@ -205,142 +205,142 @@ namespace SolbeTec.Sequences
                 pointGrid = new PointGrid();
                 pointGrid.CreateFromPointList(_contour);
             }
-            int[] array = new int[num];
-            int num4;
+            int[] corners = new int[cornerCount];
+            int earCorner;
             // Working order is chosen so its signed area is positive, because Snip only accepts
             // corners with positive cross product.
             if (Area(_contour) > 0f)
             {
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < cornerCount; i++)
                 {
-                    array[i] = i;
+                    corners[i] = i;
                 }
             }
             else
             {
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < cornerCount; i++)
                 {
-                    array[i] = num - 1 - i;
+                    corners[i] = cornerCount - 1 - i;
                 }
             }
-            int num2 = num;
-            int[] array2 = PruneZeroAreaSegments(_contour, array, num2);
-            if (array2.Length != num2)
+            int remainingCount = cornerCount;
+            int[] prunedCorners = PruneZeroAreaSegments(_contour, corners, remainingCount);
+            if (prunedCorners.Length != remainingCount)
             {
                 if (pointGrid != null)
                 {
                     // Pruned corners leave the grid so they do not block later ears.
-                    foreach (int num12 in array)
+                    foreach (int corner in corners)
                     {
-                        if (Array.IndexOf(array2, num12) < 0)
+                        if (Array.IndexOf(prunedCorners, corner) < 0)
                         {
-                            pointGrid.RemovePoint(num12, _contour[num12].x, _contour[num12].y);
+                            pointGrid.RemovePoint(corner, _contour[corner].x, _contour[corner].y);
                         }
                     }
                 }
-                num2 = array2.Length;
-                array = array2;
+                remainingCount = prunedCorners.Length;
+                corners = prunedCorners;
             }
-            int num3 = 2 * num2;
-            num4 = num2 - 1;
-            while (num2 > 2)
+            int failuresLeft = 2 * remainingCount;
+            earCorner = remainingCount - 1;
+            while (remainingCount > 2)
             {
-                if (0 >= num3--)
+                if (0 >= failuresLeft--)
                 {
-                    return num2 == 3;
+                    return remainingCount == 3;
                 }
-                int num5 = num4;
-                if (num2 <= num5)
+                int nextCorner = earCorner;
+                if (remainingCount <= nextCorner)
                 {
-                    num5 = 0;
+                    nextCorner = 0;
                 }
-                num4 = num5 - 1;
-                if (0 > num4)
+                earCorner = nextCorner - 1;
+                if (0 > earCorner)
                 {
-                    num4 = num2 - 1;
+                    earCorner = remainingCount - 1;
                 }
-                int num6 = num4 - 1;
-                if (0 > num6)
+                int prevCorner = earCorner - 1;
+                if (0 > prevCorner)
                 {
-                    num6 = num2 - 1;
+                    prevCorner = remainingCount - 1;
                 }
-                if (Snip(_contour, num6, num4, num5, num2, array, pointGrid))
+                if (Snip(_contour, prevCorner, earCorner, nextCorner, remainingCount, corners, pointGrid))
                 {
-                    int item = array[num6];
-                    int item2 = array[num4];
-                    int item3 = array[num5];
-                    _result.Add(item);
-                    _result.Add(item2);
-                    _result.Add(item3);
+                    int prevPoint = corners[prevCorner];
+                    int earPoint = corners[earCorner];
+                    int nextPoint = corners[nextCorner];
+                    _result.Add(prevPoint);
+                    _result.Add(earPoint);
+                    _result.Add(nextPoint);
                     if (pointGrid != null)
                     {
                         // The clipped corner leaves the grid so it no longer blocks later ears.
-                        int num7 = array[num4];
-                        pointGrid.RemovePoint(num7, _contour[num7].x, _contour[num7].y);
+                        int clippedPoint = corners[earCorner];
+                        pointGrid.RemovePoint(clippedPoint, _contour[clippedPoint].x, _contour[clippedPoint].y);
                     }
-                    int num8 = num4;
-                    for (int i = num4 + 1; i < num2; i++)
+                    int writeIndex = earCorner;
+                    for (int i = earCorner + 1; i < remainingCount; i++)
                     {
-                        array[num8] = array[i];
-                        num8++;
+                        corners[writeIndex] = corners[i];
+                        writeIndex++;
                     }
-                    num2--;
-                    if (num2 > 2)
+                    remainingCount--;
+                    if (remainingCount > 2)
                     {
-                        num4 %= num2;
-                        num6 = (num4 + (num2 - 1)) % num2;
-                        num5 = (num4 + 1) % num2;
+                        earCorner %= remainingCount;
+                        prevCorner = (earCorner + (remainingCount - 1)) % remainingCount;
+                        nextCorner = (earCorner + 1) % remainingCount;
                         // If the clipped corner's new neighbours coincide, the corner between them
                         // is a zero-area spike. The spike tip and the duplicate are dropped
                         // together without emitting a triangle.
-                        if (_contour[array[num6]].x == _contour[array[num5]].x && _contour[array[num6]].y == _contour[array[num5]].y)
+                        if (_contour[corners[prevCorner]].x == _contour[corners[nextCorner]].x && _contour[corners[prevCorner]].y == _contour[corners[nextCorner]].y)
                         {
                             if (pointGrid != null)
                             {
-                                int num9 = array[num4];
-                                int num10 = array[num5];
-                                pointGrid.RemovePoint(num9, _contour[num9].x, _contour[num9].y);
-                                pointGrid.RemovePoint(num10, _contour[num10].x, _contour[num10].y);
+                                int tipPoint = corners[earCorner];
+                                int duplicatePoint = corners[nextCorner];
+                                pointGrid.RemovePoint(tipPoint, _contour[tipPoint].x, _contour[tipPoint].y);
+                                pointGrid.RemovePoint(duplicatePoint, _contour[duplicatePoint].x, _contour[duplicatePoint].y);
                             }
                             // The duplicate is at index 0 and the tip is last, so element 0 is
                             // shifted out and the shrink drops the tip.
-                            if (num5 == 0)
+                            if (nextCorner == 0)
                             {
-                                for (int i = 0; i < num4; i++)
+                                for (int i = 0; i < earCorner; i++)
                                 {
-                                    array[i] = array[i + 1];
+                                    corners[i] = corners[i + 1];
                                 }
-                                num4--;
-                                num5--;
-                                num2 -= 2;
+                                earCorner--;
+                                nextCorner--;
+                                remainingCount -= 2;
                             }
                             else
                             {
-                                if (num4 == num2 - 2)
+                                if (earCorner == remainingCount - 2)
                                 {
-                                    num2 -= 2;
+                                    remainingCount -= 2;
                                 }
                                 else
                                 {
-                                    int num11 = num2 - 2;
-                                    for (int i = num4; i < num11; i++)
+                                    int shiftEnd = remainingCount - 2;
+                                    for (int i = earCorner; i < shiftEnd; i++)
                                     {
-                                        array[i] = array[i + 2];
+                                        corners[i] = corners[i + 2];
                                     }
-                                    num2 -= 2;
+                                    remainingCount -= 2;
                                 }
-                                num4 %= num2;
-                                num6 = (num4 + (num2 - 1)) % num2;
-                                num5 = (num4 + 1) % num2;
+                                earCorner %= remainingCount;
+                                prevCorner = (earCorner + (remainingCount - 1)) % remainingCount;
+                                nextCorner = (earCorner + 1) % remainingCount;
                             }
                         }
                     }
-                    if ((num2 & 1) == 0 && num2 > 1)
+                    if ((remainingCount & 1) == 0 && remainingCount > 1)
                     {
-                        num4 = (num4 + 1) % num2;
+                        earCorner = (earCorner + 1) % remainingCount;
                     }
                     // The failure budget restarts after every clipped ear.
-                    num3 = 2 * num2;
+                    failuresLeft = 2 * remainingCount;
                 }
             }
             return true;
@@ -359,13 +359,13 @@ namespace SolbeTec.Sequences
         public static float AreaX2(IList<Point> contour)
         {
             int count = contour.Count;
-            float num = 0f;
+            float doubledArea = 0f;
             int index = count - 1;
             for (int i = 0; i < count; index = i++)
             {
-                num += contour[index].x * contour[i].y - contour[i].x * contour[index].y;
+                doubledArea += contour[index].x * contour[i].y - contour[i].x * contour[index].y;
             }
-            return num;
+            return doubledArea;
         }
 
         /// <summary>
@@ -374,13 +374,13 @@ namespace SolbeTec.Sequences
         public static double AreaX2_highprecision(IList<Point> contour)
         {
             int count = contour.Count;
-            double num = 0.0;
+            double doubledArea = 0.0;
             int index = count - 1;
             for (int i = 0; i < count; index = i++)
             {
-                num += (double)contour[index].x * (double)contour[i].y - (double)contour[i].x * (double)contour[index].y;
+                doubledArea += (double)contour[index].x * (double)contour[i].y - (double)contour[i].x * (double)contour[index].y;
             }
-            return num;
+            return doubledArea;
         }
 
         public static float Area(IList<Vector2> contour)
@@ -391,25 +391,25 @@ namespace SolbeTec.Sequences
         public static float AreaX2(IList<Vector2> contour)
         {
             int count = contour.Count;
-            float num = 0f;
+            float doubledArea = 0f;
             int index = count - 1;
             for (int i = 0; i < count; index = i++)
             {
-                num += contour[index].X * contour[i].Y - contour[i].X * contour[index].Y;
+                doubledArea += contour[index].X * contour[i].Y - contour[i].X * contour[index].Y;
             }
-            return num;
+            return doubledArea;
         }
 
         public static double AreaX2_highprecision(IList<Vector2> contour)
         {
             int count = contour.Count;
-            double num = 0.0;
+            double doubledArea = 0.0;
             int index = count - 1;
             for (int i = 0; i < count; index = i++)
             {
-                num += (double)contour[index].X * (double)contour[i].Y - (double)contour[i].X * (double)contour[index].Y;
+                doubledArea += (double)contour[index].X * (double)contour[i].Y - (double)contour[i].X * (double)contour[index].Y;
             }
-            return num;
+            return doubledArea;
         }
 
         /// <summary>
@@ -418,65 +418,65 @@ namespace SolbeTec.Sequences
         /// </summary>
         private bool InsideTriangle(float Ax, float Ay, float Bx, float By, float Cx, float Cy, float Px, float Py)
         {
-            float num = Cx - Bx;
-            float num2 = Cy - By;
-            float num3 = Ax - Cx;
-            float num4 = Ay - Cy;
-            float num5 = Bx - Ax;
-            float num6 = By - Ay;
-            float num7 = Px - Ax;
-            float num8 = Py - Ay;
-            float num9 = Px - Bx;
-            float num10 = Py - By;
-            float num11 = Px - Cx;
-            float num12 = Py - Cy;
-            float num13 = num * num10 - num2 * num9;
-            float num14 = num5 * num8 - num6 * num7;
-            float num15 = num3 * num12 - num4 * num11;
-            return num13 >= 0f && num15 >= 0f && num14 >= 0f;
+            float bcX = Cx - Bx;
+            float bcY = Cy - By;
+            float caX = Ax - Cx;
+            float caY = Ay - Cy;
+            float abX = Bx - Ax;
+            float abY = By - Ay;
+            float apX = Px - Ax;
+            float apY = Py - Ay;
+            float bpX = Px - Bx;
+            float bpY = Py - By;
+            float cpX = Px - Cx;
+            float cpY = Py - Cy;
+            float crossBC = bcX * bpY - bcY * bpX;
+            float crossAB = abX * apY - abY * apX;
+            float crossCA = caX * cpY - caY * cpX;
+            return crossBC >= 0f && crossCA >= 0f && crossAB >= 0f;
         }
 
         private bool Snip(IList<Point> contour, int u, int v, int w, int n, int[] V, PointGrid grid)
         {
-            int num = 0;
-            float x = contour[V[u]].x;
-            float y = contour[V[u]].y;
-            float x2 = contour[V[v]].x;
-            float y2 = contour[V[v]].y;
-            float x3 = contour[V[w]].x;
-            float y3 = contour[V[w]].y;
+            int cornerIndex = 0;
+            float prevX = contour[V[u]].x;
+            float prevY = contour[V[u]].y;
+            float earX = contour[V[v]].x;
+            float earY = contour[V[v]].y;
+            float nextX = contour[V[w]].x;
+            float nextY = contour[V[w]].y;
             // The doubled signed area of the corner must be at least 1E-10. Reflex corners
             // (negative) and near-collinear corners are rejected before any containment test.
-            if (1E-10f > (x2 - x) * (y3 - y) - (y2 - y) * (x3 - x))
+            if (EPSILON > (earX - prevX) * (nextY - prevY) - (earY - prevY) * (nextX - prevX))
             {
                 return false;
             }
-            float num2;
-            float num3;
+            float pointX;
+            float pointY;
             // With a grid, only points whose cells overlap the triangle's bounding box are tested.
             // Without one, every remaining corner is tested.
             if (grid != null)
             {
-                float num4 = Math.Min(Math.Min(x, x2), x3);
-                float num5 = Math.Max(Math.Max(x, x2), x3);
-                float num6 = Math.Min(Math.Min(y, y2), y3);
-                float num7 = Math.Max(Math.Max(y, y2), y3);
+                float boxMinX = Math.Min(Math.Min(prevX, earX), nextX);
+                float boxMaxX = Math.Max(Math.Max(prevX, earX), nextX);
+                float boxMinY = Math.Min(Math.Min(prevY, earY), nextY);
+                float boxMaxY = Math.Max(Math.Max(prevY, earY), nextY);
                 int numResults = 0;
-                int[] pointsInRectangle = grid.GetPointsInRectangle(num4, num5, num6, num7, ref numResults);
-                int num8 = V[u];
-                int num9 = V[v];
-                int num10 = V[w];
+                int[] pointsInRectangle = grid.GetPointsInRectangle(boxMinX, boxMaxX, boxMinY, boxMaxY, ref numResults);
+                int prevPoint = V[u];
+                int earPoint = V[v];
+                int nextPoint = V[w];
                 for (int i = 0; i < numResults; i++)
                 {
-                    int num11 = pointsInRectangle[i];
-                    if (num11 != num8 && num11 != num9 && num11 != num10)
+                    int candidate = pointsInRectangle[i];
+                    if (candidate != prevPoint && candidate != earPoint && candidate != nextPoint)
                     {
-                        num2 = contour[num11].x;
-                        num3 = contour[num11].y;
+                        pointX = contour[candidate].x;
+                        pointY = contour[candidate].y;
                         // A point at the same coordinates as a corner is skipped, so duplicated
                         // vertices do not block the ear. Points on an edge count as inside and do
                         // block it.
-                        if ((num2 != x || num3 != y) && (num2 != x2 || num3 != y2) && (num2 != x3 || num3 != y3) && InsideTriangle(x, y, x2, y2, x3, y3, num2, num3))
+                        if ((pointX != prevX || pointY != prevY) && (pointX != earX || pointY != earY) && (pointX != nextX || pointY != nextY) && InsideTriangle(prevX, prevY, earX, earY, nextX, nextY, pointX, pointY))
                         {
                             return false;
                         }
@@ -485,13 +485,13 @@ namespace SolbeTec.Sequences
             }
             else
             {
-                for (num = 0; num < n; num++)
+                for (cornerIndex = 0; cornerIndex < n; cornerIndex++)
                 {
-                    if (num != u && num != v && num != w)
+                    if (cornerIndex != u && cornerIndex != v && cornerIndex != w)
                     {
-                        num2 = contour[V[num]].x;
-                        num3 = contour[V[num]].y;
-                        if ((num2 != x || num3 != y) && (num2 != x2 || num3 != y2) && (num2 != x3 || num3 != y3) && InsideTriangle(x, y, x2, y2, x3, y3, num2, num3))
+                        pointX = contour[V[cornerIndex]].x;
+                        pointY = contour[V[cornerIndex]].y;
+                        if ((pointX != prevX || pointY != prevY) && (pointX != earX || pointY != earY) && (pointX != nextX || pointY != nextY) && InsideTriangle(prevX, prevY, earX, earY, nextX, nextY, pointX, pointY))
                         {
                             return false;
                         }
@@ -503,13 +503,13 @@ namespace SolbeTec.Sequences
 
         private static int[] PruneZeroAreaSegments(IList<Point> _contour, int[] V, int nv)
         {
-            bool flag = false;
-            int[] array = V;
+            bool noSpikeFound = false;
+            int[] corners = V;
             // Scanning restarts after each removal until no spike is left or at most two corners
             // remain. When nothing is removed, V itself is returned.
-            while (!flag)
+            while (!noSpikeFound)
             {
-                flag = true;
+                noSpikeFound = true;
                 if (nv > 2)
                 {
                     for (int i = 0; i < nv && nv > 2; i++)
@@ -517,27 +517,27 @@ namespace SolbeTec.Sequences
                         // Equal coordinates at i and i + 2 make i + 1 a spike tip. The rebuilt
                         // list starts at i + 2 and leaves out i and i + 1, so it comes back
                         // rotated.
-                        int num = (i + 2) % nv;
-                        if (_contour[array[i]].x == _contour[array[num]].x && _contour[array[i]].y == _contour[array[num]].y)
+                        int twoAhead = (i + 2) % nv;
+                        if (_contour[corners[i]].x == _contour[corners[twoAhead]].x && _contour[corners[i]].y == _contour[corners[twoAhead]].y)
                         {
-                            int num2 = 0;
-                            int num3 = num;
-                            int[] array2 = new int[nv - 2];
+                            int writeIndex = 0;
+                            int readIndex = twoAhead;
+                            int[] prunedCorners = new int[nv - 2];
                             for (int j = 0; j < nv - 2; j++)
                             {
-                                array2[num2] = array[num3];
-                                num2++;
-                                num3 = (num3 + 1) % nv;
+                                prunedCorners[writeIndex] = corners[readIndex];
+                                writeIndex++;
+                                readIndex = (readIndex + 1) % nv;
                             }
-                            array = array2;
+                            corners = prunedCorners;
                             nv -= 2;
-                            flag = false;
+                            noSpikeFound = false;
                             break;
                         }
                     }
                 }
             }
-            return array;
+            return corners;
         }
 
         /// <summary>
@@ -546,29 +546,27 @@ namespace SolbeTec.Sequences
         /// </summary>
         private static bool LinesIntersect(Point _start1, Point _end1, Point _start2, Point _end2)
         {
-            Point point = _start1;
-            Point point2 = _end1;
-            float num = _start2.x - point.x;
-            float num2 = _start2.y - point.y;
-            float num3 = point2.x - point.x;
-            float num4 = point2.y - point.y;
-            float num5 = num * num4 - num2 * num3;
-            num = _end2.x - point.x;
-            num2 = _end2.y - point.y;
-            float num6 = num * num4 - num2 * num3;
-            if (num5 * num6 >= 0f)
+            float toPointX = _start2.x - _start1.x;
+            float toPointY = _start2.y - _start1.y;
+            float lineX = _end1.x - _start1.x;
+            float lineY = _end1.y - _start1.y;
+            float start2Side = toPointX * lineY - toPointY * lineX;
+            toPointX = _end2.x - _start1.x;
+            toPointY = _end2.y - _start1.y;
+            float endSide = toPointX * lineY - toPointY * lineX;
+            if (start2Side * endSide >= 0f)
             {
                 return false;
             }
-            num = point.x - _start2.x;
-            num2 = point.y - _start2.y;
-            num3 = _end2.x - _start2.x;
-            num4 = _end2.y - _start2.y;
-            float num7 = num * num4 - num2 * num3;
-            num = point2.x - _start2.x;
-            num2 = point2.y - _start2.y;
-            num6 = num * num4 - num2 * num3;
-            if (num7 * num6 >= 0f)
+            toPointX = _start1.x - _start2.x;
+            toPointY = _start1.y - _start2.y;
+            lineX = _end2.x - _start2.x;
+            lineY = _end2.y - _start2.y;
+            float start1Side = toPointX * lineY - toPointY * lineX;
+            toPointX = _end1.x - _start2.x;
+            toPointY = _end1.y - _start2.y;
+            endSide = toPointX * lineY - toPointY * lineX;
+            if (start1Side * endSide >= 0f)
             {
                 return false;
             }
