@@ -572,64 +572,64 @@ namespace SolbeTec.MVCFormat
                         modified = true;
                         for (int i = 0; i < shapes.Count; i++)
                         {
-                            GMSubShape_Model obj = shapes[i];
-                            if (obj.points != null)
+                            GMSubShape_Model shape = shapes[i];
+                            if (shape.points != null)
                             {
-                                if (obj.points.Count < 2)
+                                if (shape.points.Count < 2)
                                     continue;
                                 for (int j2 = i + 1; j2 < shapes.Count; j2++)
                                 {
                                     int orignumpoints;
                                     int orignumlinepoints;
-                                    GMSubShape_Model obj2 = shapes[j2];
-                                    if (obj2.points != null)
+                                    GMSubShape_Model other = shapes[j2];
+                                    if (other.points != null)
                                     {
-                                        if (obj2.points.Count < 2)
+                                        if (other.points.Count < 2)
                                             continue;
                                         // Shapes with different line styles never merge. Once a
                                         // stroked shape (lineStyle other than -1) has merged with
                                         // its direct neighbour, the scan stops at the next one, so
                                         // stroked shapes only merge with the shape right after
                                         // them. Unstroked shapes may merge with any later shape.
-                                        if (obj2.lineStyle != obj.lineStyle || obj.lineStyle != -1 && j2 > i + 1)
+                                        if (other.lineStyle != shape.lineStyle || shape.lineStyle != -1 && j2 > i + 1)
                                             break;
                                         // MAX_TRIS caps each merged triangle list at 32768
                                         // indices. For example, 20000 tris plus 15000 tris gives
                                         // 35000, which is over the cap, so those two shapes stay
                                         // apart.
-                                        if (obj2.fillStyle1 == obj.fillStyle1 && obj2.fillStyle0 == obj.fillStyle0 && obj.tris.Count + obj2.tris.Count <= MAX_TRIS && obj.lineTris.Count + obj2.lineTris.Count <= MAX_TRIS)
+                                        if (other.fillStyle1 == shape.fillStyle1 && other.fillStyle0 == shape.fillStyle0 && shape.tris.Count + other.tris.Count <= MAX_TRIS && shape.lineTris.Count + other.lineTris.Count <= MAX_TRIS)
                                         {                                        
-                                        orignumpoints = obj.points.Count;
-                                        orignumlinepoints = obj.linePoints.Count;
-                                        List<ipoint> points = obj.points;
-                                        List<ipoint> lines = obj.lines;
-                                        List<int> tris = obj.tris;
-                                        List<ipoint> lpoints = obj.linePoints;
-                                        List<int> ltris = obj.lineTris;
-                                        points.AddRange(obj2.points);
-                                        for (int k = 0; k < obj2.lines.Count; k++)
+                                        orignumpoints = shape.points.Count;
+                                        orignumlinepoints = shape.linePoints.Count;
+                                        List<ipoint> points = shape.points;
+                                        List<ipoint> lines = shape.lines;
+                                        List<int> tris = shape.tris;
+                                        List<ipoint> lpoints = shape.linePoints;
+                                        List<int> ltris = shape.lineTris;
+                                        points.AddRange(other.points);
+                                        for (int k = 0; k < other.lines.Count; k++)
                                         {
-                                            ipoint l = obj2.lines[k];
+                                            ipoint l = other.lines[k];
                                             // Line pairs index into points. They are offset by
-                                            // orignumpoints because obj2's points are appended
-                                            // after all of obj's points. For example, with 5
-                                            // existing points, obj2's segment (0,1) becomes
+                                            // orignumpoints because other's points are appended
+                                            // after all of shape's points. For example, with 5
+                                            // existing points, other's segment (0,1) becomes
                                             // (5,6).
                                             l.x += orignumpoints;
                                             l.y += orignumpoints;
                                             lines.Add(l);
                                         }
                                         // Triangle indices are shifted by the full count because
-                                        // obj2's points are appended after all of obj's points.
-                                        // For example, with 5 points, obj2 index 0 becomes 5.
-                                        tris.AddRange(obj2.tris.Select(_i => _i + orignumpoints));
-                                        lpoints.AddRange(obj2.linePoints);
-                                        ltris.AddRange(obj2.lineTris.Select(_i => _i + orignumlinepoints));
-                                        obj.points = points;
-                                        obj.lines = lines;
-                                        obj.tris = tris;
-                                        obj.linePoints = lpoints;
-                                        obj.lineTris = ltris;
+                                        // other's points are appended after all of shape's points.
+                                        // For example, with 5 points, other index 0 becomes 5.
+                                        tris.AddRange(other.tris.Select(_i => _i + orignumpoints));
+                                        lpoints.AddRange(other.linePoints);
+                                        ltris.AddRange(other.lineTris.Select(_i => _i + orignumlinepoints));
+                                        shape.points = points;
+                                        shape.lines = lines;
+                                        shape.tris = tris;
+                                        shape.linePoints = lpoints;
+                                        shape.lineTris = ltris;
                                         // j2-- keeps the next candidate, which has slid down into
                                         // this slot, from being skipped. Setting modified to false
                                         // forces another full pass, because the grown shape may
