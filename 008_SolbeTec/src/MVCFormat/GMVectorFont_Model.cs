@@ -177,12 +177,12 @@ namespace SolbeTec.MVCFormat {
         public override void Copy(ModelBase _copyModel, bool _sendEvents = true)
         {
             base.Copy(_copyModel, _sendEvents);
-            GMVectorFont_Model obj = _copyModel as GMVectorFont_Model;
-            if (obj != null)
+            GMVectorFont_Model copyModel = _copyModel as GMVectorFont_Model;
+            if (copyModel != null)
             {
                 // Copies the list and then clones each glyph, so the two fonts never share glyph
                 // sub-models.
-                m_glyphs = ((obj.m_glyphs != null) ? new List<GMShape_Model>(obj.m_glyphs) : null);
+                m_glyphs = ((copyModel.m_glyphs != null) ? new List<GMShape_Model>(copyModel.m_glyphs) : null);
                 if (m_glyphs != null)
                 {
                     List<GMShape_Model> newList = new List<GMShape_Model>(m_glyphs);
@@ -201,7 +201,7 @@ namespace SolbeTec.MVCFormat {
                 {
                     Throw_OnChange("glyphs");
                 }
-                m_kerning = ((obj.m_kerning != null) ? new List<GMVectorKerning_Model>(obj.m_kerning) : null);
+                m_kerning = ((copyModel.m_kerning != null) ? new List<GMVectorKerning_Model>(copyModel.m_kerning) : null);
                 if (m_kerning != null)
                 {
                     List<GMVectorKerning_Model> newList2 = new List<GMVectorKerning_Model>(m_kerning);
@@ -214,35 +214,35 @@ namespace SolbeTec.MVCFormat {
                 {
                     Throw_OnChange("kerning");
                 }
-                m_glyphToChar = ((obj.m_glyphToChar != null) ? new List<int>(obj.m_glyphToChar) : null);
+                m_glyphToChar = ((copyModel.m_glyphToChar != null) ? new List<int>(copyModel.m_glyphToChar) : null);
                 if (_sendEvents)
                 {
                     Throw_OnChange("glyphToChar");
                 }
-                m_advance = ((obj.m_advance != null) ? new List<int>(obj.m_advance) : null);
+                m_advance = ((copyModel.m_advance != null) ? new List<int>(copyModel.m_advance) : null);
                 if (_sendEvents)
                 {
                     Throw_OnChange("advance");
                 }
-                if (m_ascent != obj.m_ascent)
+                if (m_ascent != copyModel.m_ascent)
                 {
-                    m_ascent = obj.m_ascent;
+                    m_ascent = copyModel.m_ascent;
                     if (_sendEvents)
                     {
                         Throw_OnChange("ascent");
                     }
                 }
-                if (m_descent != obj.m_descent)
+                if (m_descent != copyModel.m_descent)
                 {
-                    m_descent = obj.m_descent;
+                    m_descent = copyModel.m_descent;
                     if (_sendEvents)
                     {
                         Throw_OnChange("descent");
                     }
                 }
-                if (m_leading != obj.m_leading)
+                if (m_leading != copyModel.m_leading)
                 {
-                    m_leading = obj.m_leading;
+                    m_leading = copyModel.m_leading;
                     if (_sendEvents)
                     {
                         Throw_OnChange("leading");
@@ -257,18 +257,18 @@ namespace SolbeTec.MVCFormat {
         internal override void OverwriteWithModel(ModelBase _copyModel, List<ModelPropertyChange> _changeList)
         {
             base.OverwriteWithModel(_copyModel, _changeList);
-            GMVectorFont_Model obj = _copyModel as GMVectorFont_Model;
-            if (obj != null)
+            GMVectorFont_Model copyModel = _copyModel as GMVectorFont_Model;
+            if (copyModel != null)
             {
                 // A null list in the incoming model clears the local list entirely.
-                if (obj.m_glyphs == null)
+                if (copyModel.m_glyphs == null)
                 {
                     m_glyphs = null;
                 }
                 else
                 {
-                    List<GMShape_Model> collectionObjects = new List<GMShape_Model>(obj.m_glyphs.Count);
-                    foreach (GMShape_Model newModel in obj.m_glyphs)
+                    List<GMShape_Model> collectionObjects = new List<GMShape_Model>(copyModel.m_glyphs.Count);
+                    foreach (GMShape_Model newModel in copyModel.m_glyphs)
                     {
                         // If the local list is null while the incoming one is not, this lookup
                         // throws.
@@ -290,14 +290,14 @@ namespace SolbeTec.MVCFormat {
                 }
                 // Collection changes are always recorded, even when nothing differs.
                 _changeList.Add(new ModelPropertyChange(this, "glyphs"));
-                if (obj.m_kerning == null)
+                if (copyModel.m_kerning == null)
                 {
                     m_kerning = null;
                 }
                 else
                 {
-                    List<GMVectorKerning_Model> collectionObjects2 = new List<GMVectorKerning_Model>(obj.m_kerning.Count);
-                    foreach (GMVectorKerning_Model newModel2 in obj.m_kerning)
+                    List<GMVectorKerning_Model> collectionObjects2 = new List<GMVectorKerning_Model>(copyModel.m_kerning.Count);
+                    foreach (GMVectorKerning_Model newModel2 in copyModel.m_kerning)
                     {
                         GMVectorKerning_Model refMVCModel2 = m_kerning.Find((GMVectorKerning_Model _model) => _model.id == newModel2.id);
                         if (refMVCModel2 != null)
@@ -313,23 +313,23 @@ namespace SolbeTec.MVCFormat {
                     m_kerning = collectionObjects2;
                 }
                 _changeList.Add(new ModelPropertyChange(this, "kerning"));
-                m_glyphToChar = ((obj.m_glyphToChar != null) ? new List<int>(obj.m_glyphToChar) : null);
+                m_glyphToChar = ((copyModel.m_glyphToChar != null) ? new List<int>(copyModel.m_glyphToChar) : null);
                 _changeList.Add(new ModelPropertyChange(this, "glyphToChar"));
-                m_advance = ((obj.m_advance != null) ? new List<int>(obj.m_advance) : null);
+                m_advance = ((copyModel.m_advance != null) ? new List<int>(copyModel.m_advance) : null);
                 _changeList.Add(new ModelPropertyChange(this, "advance"));
-                if (m_ascent != obj.m_ascent)
+                if (m_ascent != copyModel.m_ascent)
                 {
-                    m_ascent = obj.m_ascent;
+                    m_ascent = copyModel.m_ascent;
                     _changeList.Add(new ModelPropertyChange(this, "ascent"));
                 }
-                if (m_descent != obj.m_descent)
+                if (m_descent != copyModel.m_descent)
                 {
-                    m_descent = obj.m_descent;
+                    m_descent = copyModel.m_descent;
                     _changeList.Add(new ModelPropertyChange(this, "descent"));
                 }
-                if (m_leading != obj.m_leading)
+                if (m_leading != copyModel.m_leading)
                 {
-                    m_leading = obj.m_leading;
+                    m_leading = copyModel.m_leading;
                     _changeList.Add(new ModelPropertyChange(this, "leading"));
                 }
             }
