@@ -329,11 +329,11 @@ public sealed class Folding
 		{
 			// With no tree, the page is one unfolded run. It holds count + 1 lines, capped at the
 			// document length.
-			int num = Math.Min(count + 1, this.document.Lines.Count);
-			Node node = new Node(this, startVirtLine, startVirtLine + num, null);
+			int lineCount = Math.Min(count + 1, this.document.Lines.Count);
+			Node node = new Node(this, startVirtLine, startVirtLine + lineCount, null);
 			return new VirtualPage(new VirtualRegion[1]
 			{
-				new VirtualRegion(node, startVirtLine, startVirtLine, num)
+				new VirtualRegion(node, startVirtLine, startVirtLine, lineCount)
 			}, this.document.Lines.Count);
 		}
 		Node containingNode = null;
@@ -374,13 +374,13 @@ public sealed class Folding
 					// lines 5 to 10. The run shrinks to Count 5, and a one-line header run is
 					// added at line 5. Five lines are then hidden. A run starting at physical line
 					// 11, virtual line 6, is added with Count 20 - 11 = 9.
-					int startVirt = virtualRegion.EndPhysLine;
+					int oldEndPhysLine = virtualRegion.EndPhysLine;
 					virtualRegion.Count = x.StartLine - virtualRegion.StartPhysLine;
 					result.Insert(i + 1, new VirtualRegion(x, x.StartLine - hiddenLines, x.StartLine, 1));
 					// hiddenLines must grow before the tail run is built, so that its virtual
 					// start already excludes the folded lines.
 					hiddenLines += x.EndLine - x.StartLine;
-					result.Insert(i + 2, new VirtualRegion(virtualRegion.Node, x.EndLine + 1 - hiddenLines, x.EndLine + 1, startVirt - (x.EndLine + 1)));
+					result.Insert(i + 2, new VirtualRegion(virtualRegion.Node, x.EndLine + 1 - hiddenLines, x.EndLine + 1, oldEndPhysLine - (x.EndLine + 1)));
 					break;
 				}
 			}
@@ -388,22 +388,22 @@ public sealed class Folding
 			// hidden and add no further splits.
 			return !x.IsCollapsed;
 		});
-		for (int num2 = 0; num2 < result.Count; num2++)
+		for (int regionIndex = 0; regionIndex < result.Count; regionIndex++)
 		{
-			Folding.VirtualRegion virtualRegion2 = result[num2];
+			Folding.VirtualRegion region = result[regionIndex];
 			// Trims runs that begin before the window. The virtual and physical starts advance
 			// together, so the mapping stays the same.
-			if (virtualRegion2.StartVirtLine < startVirtLine)
+			if (region.StartVirtLine < startVirtLine)
 			{
-				int num3 = startVirtLine - virtualRegion2.StartVirtLine;
-				virtualRegion2.StartVirtLine += num3;
-				virtualRegion2.StartPhysLine += num3;
-				virtualRegion2.Count -= num3;
+				int linesBefore = startVirtLine - region.StartVirtLine;
+				region.StartVirtLine += linesBefore;
+				region.StartPhysLine += linesBefore;
+				region.Count -= linesBefore;
 			}
-			if (virtualRegion2.EndVirtLine > startVirtLine + count)
+			if (region.EndVirtLine > startVirtLine + count)
 			{
-				int num4 = virtualRegion2.EndVirtLine - (startVirtLine + count + 1);
-				virtualRegion2.Count -= num4;
+				int linesAfter = region.EndVirtLine - (startVirtLine + count + 1);
+				region.Count -= linesAfter;
 			}
 		}
 		return new VirtualPage(result, this.root.EndLine - hiddenLines);
