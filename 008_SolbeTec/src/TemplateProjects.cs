@@ -116,13 +116,13 @@ public static class TemplateProjects
 		TemplateInfo templateInfo = new TemplateInfo();
 		string directoryName = RalvoVel.GetDirectoryName(_yyzFilePath);
 		string fileNameWithoutExtension = RalvoVel.GetFileNameWithoutExtension(_yyzFilePath);
-		string text = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_image.png");
-		string text2 = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_icon.png");
-		string text3 = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_info.json");
+		string imagePath = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_image.png");
+		string iconPath = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_icon.png");
+		string infoPath = RalvoVel.Combine(directoryName, fileNameWithoutExtension + "_info.json");
 		string json = null;
 		// An unreadable or missing info file leaves json null, and the description, flags and type
 		// keep their defaults.
-		FileSystem.ReadText(text3, (object _data, object _userData) =>
+		FileSystem.ReadText(infoPath, (object _data, object _userData) =>
 		{
 			json = (string)_data;
 		}, (FileError _result, string _message, object _userData) =>
@@ -132,30 +132,30 @@ public static class TemplateProjects
 		{
 			try
 			{
-				TemplateInfo templateInfo2 = JsonConvert.DeserializeObject<TemplateInfo>(json);
-				templateInfo.Description = templateInfo2.Description;
-				templateInfo.ProjectFlags = templateInfo2.ProjectFlags;
-				templateInfo.TemplateType = templateInfo2.TemplateType;
+				TemplateInfo loadedInfo = JsonConvert.DeserializeObject<TemplateInfo>(json);
+				templateInfo.Description = loadedInfo.Description;
+				templateInfo.ProjectFlags = loadedInfo.ProjectFlags;
+				templateInfo.TemplateType = loadedInfo.TemplateType;
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(eLog.Critical, "GetTemplateInfo:Error reading info file {0}: {1}", text3, ex.Message);
+				Log.WriteLine(eLog.Critical, "GetTemplateInfo:Error reading info file {0}: {1}", infoPath, ex.Message);
 			}
 		}
 
 		// A missing image gives a null path rather than a path to a file that does not exist.
-		if (!FileIO.CheckFileExists(text))
+		if (!FileIO.CheckFileExists(imagePath))
 		{
-			text = null;
+			imagePath = null;
 		}
 
-		if (!FileIO.CheckFileExists(text2))
+		if (!FileIO.CheckFileExists(iconPath))
 		{
-			text2 = null;
+			iconPath = null;
 		}
 
-		templateInfo.ImagePath = text;
-		templateInfo.IconPath = text2;
+		templateInfo.ImagePath = imagePath;
+		templateInfo.IconPath = iconPath;
 		_result(templateInfo);
 	}
 
