@@ -68,13 +68,13 @@ namespace SolbeTec.GoTo.Drivers
 				{
 					foreach (string extra in _extras)
 					{
-						int num = FuzzySearch.StringSimilarity(extra, _query, SearchSettings, out _matches2, true);
-						if (num > 0)
+						int extraScore = FuzzySearch.StringSimilarity(extra, _query, SearchSettings, out _matches2, true);
+						if (extraScore > 0)
 						{
 							// Extra terms count at half weight and only raise the score. For
 							// example, an extra scoring 60 gives 30, which loses to a name score
 							// of 45. Their match positions are discarded.
-							driverSearchResult.SimilarityScore = Math.Max((float)num * 0.5f, driverSearchResult.SimilarityScore);
+							driverSearchResult.SimilarityScore = Math.Max(extraScore * 0.5f, driverSearchResult.SimilarityScore);
 						}
 					}
 				}
@@ -281,7 +281,7 @@ namespace SolbeTec.GoTo.Drivers
 						{
 							prefNames[i] = Language.GetString(preferences[i].Attributes.localised_description);
 						}
-						string text = prefNames[i];
+						string prefName = prefNames[i];
 						List<string> _extraTerms = null;
 						// Extra terms are localised once, in the language active during that first
 						// pass.
@@ -325,19 +325,19 @@ namespace SolbeTec.GoTo.Drivers
 							// the extra terms for this search only; the cache is left unchanged.
 							if (gadgetType == ePrefType.Enum || gadgetType == ePrefType.weblink)
 							{
-								string text2 = null;
+								string currentValue = null;
 								try
 								{
-									text2 = pref.Attributes.GetMethod.Invoke(adapter, null)?.ToString();
+									currentValue = pref.Attributes.GetMethod.Invoke(adapter, null)?.ToString();
 								}
 								catch (Exception)
 								{
 								}
-								if (!string.IsNullOrEmpty(text2))
+								if (!string.IsNullOrEmpty(currentValue))
 								{
 									_extraTerms = new List<string>
 									{
-										text2.ToLower()
+										currentValue.ToLower()
 									};
 								}
 							}
@@ -362,12 +362,12 @@ namespace SolbeTec.GoTo.Drivers
 							// rank ahead of them.
 							_lastused = DateTime.MinValue;
 						}
-						bool flag;
-						GoToGameOptionsDriver.DriverSearchResult result = GoToGameOptionsDriver.SearchCriteria.Matches(text, _extraTerms, _query, recentlyUsed, out flag);
-						if (flag)
+						bool matched;
+						GoToGameOptionsDriver.DriverSearchResult result = GoToGameOptionsDriver.SearchCriteria.Matches(prefName, _extraTerms, _query, recentlyUsed, out matched);
+						if (matched)
 						{
 							result.Options = options;
-							result.Preference = text;
+							result.Preference = prefName;
 							result.Namespace = preferences[i].name;
 							result.LabelStyleName = labelStyle;
 							result.Category = gameOptions;
@@ -381,8 +381,8 @@ namespace SolbeTec.GoTo.Drivers
 							foreach (string searchName in searchTerms)
 							{
 								string name = Language.GetString(searchName);
-								result = GoToGameOptionsDriver.SearchCriteria.Matches(name, null, _query, recentlyUsed, out flag);
-								if (flag)
+								result = GoToGameOptionsDriver.SearchCriteria.Matches(name, null, _query, recentlyUsed, out matched);
+								if (matched)
 								{
 									result.Options = options;
 									result.Preference = name;
@@ -462,7 +462,7 @@ namespace SolbeTec.GoTo.Drivers
 				return null;
 			}
 			string localisedName = Language.GetString(GoToGameOptionsDriver.GetLocalisedNamespace(_result.FuzzyResult.Namespace));
-			string text = string.Format(Language.GetString("GoTo_Driver_GameOptionLabel"), localisedName);
+			string optionsCaption = string.Format(Language.GetString("GoTo_Driver_GameOptionLabel"), localisedName);
 			GoToGameOptionsDriver.DriverSearchResult fuzzyResult = _result.FuzzyResult;
 			if (GoToManager.Preferences.EnableStyling)
 			{
@@ -470,13 +470,13 @@ namespace SolbeTec.GoTo.Drivers
 				// Only the preference text's matches are highlighted; terms matched through extras
 				// show unhighlighted.
 				_reusedItem.Label.Caption = FuzzySearch.HighlightSearchResult(fuzzyResult.Preference, _reusedItem.Label.ContentColour, GoToManager.HighlightStyle.ContentColour, fuzzyResult.Matches[0]);
-				_reusedItem.OptionsLabel.Caption = text;
+				_reusedItem.OptionsLabel.Caption = optionsCaption;
 			}
 			else
 			{
 				_reusedItem.Label.StyleName = "label_item_normal";
 				_reusedItem.Label.Caption = fuzzyResult.Preference;
-				_reusedItem.OptionsLabel.Caption = text;
+				_reusedItem.OptionsLabel.Caption = optionsCaption;
 			}
 			// The full text, which NameTooltip returns only when the label is ellipsed.
 			_reusedItem.m_nameTooltip = fuzzyResult.Preference;
@@ -505,12 +505,12 @@ namespace SolbeTec.GoTo.Drivers
 		/// </summary>
 		private static string GetLocalisedNamespace(string _namespace)
 		{
-			string text = _namespace.Split('.', StringSplitOptions.None)[1];
-			if (text == "Main Options")
+			string segment = _namespace.Split('.', StringSplitOptions.None)[1];
+			if (segment == "Main Options")
 			{
-				text = "Main";
+				segment = "Main";
 			}
-			return text;
+			return segment;
 		}
 
 		public void Dispose()
