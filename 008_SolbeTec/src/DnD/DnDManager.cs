@@ -344,9 +344,8 @@ namespace SolbeTec.DnD
             }
             macroExpansion.add("comment", commentStr);
 
-            string text = Language.GetString("GMScript_DnDBoilerPlate");
-            string text2 = macroExpansion.expand(text, false);
-            return text2;
+            string template = Language.GetString("GMScript_DnDBoilerPlate");
+            return macroExpansion.expand(template, false);
         }
         
         /// <summary>
@@ -365,9 +364,8 @@ namespace SolbeTec.DnD
             MacroExpansion macroExpansion = new MacroExpansion();
             macroExpansion.add("funcName", funcName);
             macroExpansion.add("hash", string.Format("{0:X8}", m_rand.Next()));
-            string text = Language.GetString("GMScript_DnDFuncDecl");
-            string text2 = macroExpansion.expand(text, false);
-            return text2;
+            string template = Language.GetString("GMScript_DnDFuncDecl");
+            return macroExpansion.expand(template, false);
         }
 
         public static void RenameFuncDecl(GMScript script, string oldName)
