@@ -11,20 +11,20 @@ namespace SolbeTec.Resources
 		/// </summary>
 		public string GetArgsString()
 		{
-			GMExtensionFunction item = (GMExtensionFunction)Resource;
-			string text = "(";
-			if (string.IsNullOrEmpty(item.help))
+			GMExtensionFunction extFunction = (GMExtensionFunction)Resource;
+			string signature = "(";
+			if (string.IsNullOrEmpty(extFunction.help))
 			{
-				IEnumerator<int> enumerator = item.args.GetEnumerator();
+				IEnumerator<int> enumerator = extFunction.args.GetEnumerator();
 				// No arguments give "()".
 				if (enumerator.MoveNext())
 				{
 					int current = enumerator.Current;
-					text += ((current == 1) ? "string" : "number");
+					signature += ((current == 1) ? "string" : "number");
 					while (enumerator.MoveNext())
 					{
 						current = enumerator.Current;
-						text += ((current == 1) ? ", string" : ", number");
+						signature += ((current == 1) ? ", string" : ", number");
 					}
 				}
 			}
@@ -32,23 +32,23 @@ namespace SolbeTec.Resources
 			{
 				// From help like "f(a, b)" this takes "a, b"; a ')' before the '(' or no ')' at
 				// all gives "()".
-				int num = item.help.IndexOf('(');
-				if (num > -1)
+				int openParen = extFunction.help.IndexOf('(');
+				if (openParen > -1)
 				{
-					int num2 = item.help.IndexOf(')');
-					if (num2 > num)
+					int closeParen = extFunction.help.IndexOf(')');
+					if (closeParen > openParen)
 					{
-						var length = num2 - num - 1;
-						text += item.help.Substring(num + 1, length);
+						var length = closeParen - openParen - 1;
+						signature += extFunction.help.Substring(openParen + 1, length);
 					}
 				}
 				else
 				{
 					// Help with no parenthesis has every space removed and is used whole.
-					text += item.help.Replace(" ", string.Empty);
+					signature += extFunction.help.Replace(" ", string.Empty);
 				}
 			}
-			return text + ")";
+			return signature + ")";
 		}
 		public GMExtensionFunctionAdapter(ResourceBase _res)
 			: base(_res)
