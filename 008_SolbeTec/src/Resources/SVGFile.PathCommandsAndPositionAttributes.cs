@@ -128,10 +128,10 @@ public partial class SVGFile
 						// commands. After any other command it equals the current point.
 						if (_prevCmd != null && _prevCmd is SVGFile.SVGAttribute_d.PathCmd_CubicBezier)
 						{
-							SVGFile.SVGAttribute_d.PathCmd_CubicBezier pathCmd_CubicBezier =
+							SVGFile.SVGAttribute_d.PathCmd_CubicBezier prevCubic =
 								_prevCmd as SVGFile.SVGAttribute_d.PathCmd_CubicBezier;
-							this.startCPX = this.startX + (this.startX - pathCmd_CubicBezier.endCPX);
-							this.startCPY = this.startY + (this.startY - pathCmd_CubicBezier.endCPY);
+							this.startCPX = this.startX + (this.startX - prevCubic.endCPX);
+							this.startCPY = this.startY + (this.startY - prevCubic.endCPY);
 						}
 						else
 						{
@@ -157,10 +157,10 @@ public partial class SVGFile
 				{
 					if (_prevCmd != null && _prevCmd is SVGFile.SVGAttribute_d.PathCmd_CubicBezier)
 					{
-						SVGFile.SVGAttribute_d.PathCmd_CubicBezier pathCmd_CubicBezier2 =
+						SVGFile.SVGAttribute_d.PathCmd_CubicBezier prevCubic =
 							_prevCmd as SVGFile.SVGAttribute_d.PathCmd_CubicBezier;
-						this.startCPX = this.startX + (this.startX - pathCmd_CubicBezier2.endCPX);
-						this.startCPY = this.startY + (this.startY - pathCmd_CubicBezier2.endCPY);
+						this.startCPX = this.startX + (this.startX - prevCubic.endCPX);
+						this.startCPY = this.startY + (this.startY - prevCubic.endCPY);
 					}
 					else
 					{
@@ -190,27 +190,27 @@ public partial class SVGFile
 				while (stack.Count > 0)
 				{
 					SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve cubicCurve = stack.Pop();
-					float num = (cubicCurve.p0x + cubicCurve.p3x) * 0.5f;
-					float num2 = (cubicCurve.p0y + cubicCurve.p3y) * 0.5f;
-					float num3 = (cubicCurve.p0x + cubicCurve.p1x) * 0.5f;
-					float num4 = (cubicCurve.p0y + cubicCurve.p1y) * 0.5f;
-					float num5 = (cubicCurve.p1x + cubicCurve.p2x) * 0.5f;
-					float num6 = (cubicCurve.p1y + cubicCurve.p2y) * 0.5f;
-					float num7 = (cubicCurve.p2x + cubicCurve.p3x) * 0.5f;
-					float num8 = (cubicCurve.p2y + cubicCurve.p3y) * 0.5f;
-					float num9 = (num3 + num5) * 0.5f;
-					float num10 = (num4 + num6) * 0.5f;
-					float num11 = (num5 + num7) * 0.5f;
-					float num12 = (num6 + num8) * 0.5f;
-					float num13 = (num9 + num11) * 0.5f;
-					float num14 = (num10 + num12) * 0.5f;
-					// The flatness test is the distance between the chord midpoint (num, num2) and
-					// the curve point at t=0.5 (num13, num14). For (0,0),(0,10),(10,10),(10,0) the
+					float chordMidX = (cubicCurve.p0x + cubicCurve.p3x) * 0.5f;
+					float chordMidY = (cubicCurve.p0y + cubicCurve.p3y) * 0.5f;
+					float p01x = (cubicCurve.p0x + cubicCurve.p1x) * 0.5f;
+					float p01y = (cubicCurve.p0y + cubicCurve.p1y) * 0.5f;
+					float p12x = (cubicCurve.p1x + cubicCurve.p2x) * 0.5f;
+					float p12y = (cubicCurve.p1y + cubicCurve.p2y) * 0.5f;
+					float p23x = (cubicCurve.p2x + cubicCurve.p3x) * 0.5f;
+					float p23y = (cubicCurve.p2y + cubicCurve.p3y) * 0.5f;
+					float p012x = (p01x + p12x) * 0.5f;
+					float p012y = (p01y + p12y) * 0.5f;
+					float p123x = (p12x + p23x) * 0.5f;
+					float p123y = (p12y + p23y) * 0.5f;
+					float midX = (p012x + p123x) * 0.5f;
+					float midY = (p012y + p123y) * 0.5f;
+					// The flatness test is the distance between the chord midpoint (chordMidX, chordMidY) and
+					// the curve point at t=0.5 (midX, midY). For (0,0),(0,10),(10,10),(10,0) the
 					// curve midpoint is (5,7.5) and the chord midpoint is (5,0), so the distance
 					// is 7.5 and the curve is split. _precision must be positive or this test
 					// never passes.
-					if ((float)Math.Sqrt((double)((num - num13) * (num - num13) +
-					                              (num2 - num14) * (num2 - num14))) < _precision)
+					if ((float)Math.Sqrt((double)((chordMidX - midX) * (chordMidX - midX) +
+					                              (chordMidY - midY) * (chordMidY - midY))) < _precision)
 					{
 						// Only each flat piece's end point is emitted. Its start was emitted by
 						// the piece before it or by the seeding step.
@@ -218,16 +218,16 @@ public partial class SVGFile
 					}
 					else
 					{
-						SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve cubicCurve2 =
+						SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve leftHalf =
 							new SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve(cubicCurve.p0x,
-								cubicCurve.p0y, num3, num4, num9, num10, num13, num14);
-						SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve cubicCurve3 =
-							new SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve(num13, num14, num11, num12,
-								num7, num8, cubicCurve.p3x, cubicCurve.p3y);
+								cubicCurve.p0y, p01x, p01y, p012x, p012y, midX, midY);
+						SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve rightHalf =
+							new SVGFile.SVGAttribute_d.PathCmd_CubicBezier.CubicCurve(midX, midY, p123x, p123y,
+								p23x, p23y, cubicCurve.p3x, cubicCurve.p3y);
 						// The right half is pushed first so that the left half is popped next.
 						// This keeps the emitted points in order along the curve.
-						stack.Push(cubicCurve3);
-						stack.Push(cubicCurve2);
+						stack.Push(rightHalf);
+						stack.Push(leftHalf);
 					}
 				}
 
@@ -336,10 +336,10 @@ public partial class SVGFile
 						// equals the current point, and the segment becomes a straight line.
 						if (_prevCmd != null && _prevCmd is SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier)
 						{
-							SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier pathCmd_QuadraticBezier =
+							SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier prevQuad =
 								_prevCmd as SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier;
-							this.CPX = this.startX + (this.startX - pathCmd_QuadraticBezier.CPX);
-							this.CPY = this.startY + (this.startY - pathCmd_QuadraticBezier.CPY);
+							this.CPX = this.startX + (this.startX - prevQuad.CPX);
+							this.CPY = this.startY + (this.startY - prevQuad.CPY);
 						}
 						else
 						{
@@ -362,10 +362,10 @@ public partial class SVGFile
 				{
 					if (_prevCmd != null && _prevCmd is SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier)
 					{
-						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier pathCmd_QuadraticBezier2 =
+						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier prevQuad =
 							_prevCmd as SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier;
-						this.CPX = this.startX + (this.startX - pathCmd_QuadraticBezier2.CPX);
-						this.CPY = this.startY + (this.startY - pathCmd_QuadraticBezier2.CPY);
+						this.CPX = this.startX + (this.startX - prevQuad.CPX);
+						this.CPY = this.startY + (this.startY - prevQuad.CPY);
 					}
 					else
 					{
@@ -391,31 +391,31 @@ public partial class SVGFile
 				while (stack.Count > 0)
 				{
 					SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve quadCurve = stack.Pop();
-					float num = (quadCurve.p0x + quadCurve.p2x) * 0.5f;
-					float num2 = (quadCurve.p0y + quadCurve.p2y) * 0.5f;
-					// num3/num4 is the curve point at t=0.5, (p0 + 2*p1 + p2)/4. It is compared
+					float chordMidX = (quadCurve.p0x + quadCurve.p2x) * 0.5f;
+					float chordMidY = (quadCurve.p0y + quadCurve.p2y) * 0.5f;
+					// midX/midY is the curve point at t=0.5, (p0 + 2*p1 + p2)/4. It is compared
 					// against the chord midpoint with the same flatness rule as the cubic.
-					float num3 = (num + quadCurve.p1x) * 0.5f;
-					float num4 = (num2 + quadCurve.p1y) * 0.5f;
-					if ((float)Math.Sqrt((double)((num - num3) * (num - num3) + (num2 - num4) * (num2 - num4))) <
+					float midX = (chordMidX + quadCurve.p1x) * 0.5f;
+					float midY = (chordMidY + quadCurve.p1y) * 0.5f;
+					if ((float)Math.Sqrt((double)((chordMidX - midX) * (chordMidX - midX) + (chordMidY - midY) * (chordMidY - midY))) <
 					    _precision)
 					{
 						_currPath.AddPointIfDifferent(new Vector2(quadCurve.p2x, quadCurve.p2y));
 					}
 					else
 					{
-						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve quadCurve2 =
+						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve leftHalf =
 							new SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve(quadCurve.p0x,
 								quadCurve.p0y, (quadCurve.p0x + quadCurve.p1x) * 0.5f,
-								(quadCurve.p0y + quadCurve.p1y) * 0.5f, num3, num4);
-						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve quadCurve3 =
-							new SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve(num3, num4,
+								(quadCurve.p0y + quadCurve.p1y) * 0.5f, midX, midY);
+						SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve rightHalf =
+							new SVGFile.SVGAttribute_d.PathCmd_QuadraticBezier.QuadCurve(midX, midY,
 								(quadCurve.p1x + quadCurve.p2x) * 0.5f, (quadCurve.p1y + quadCurve.p2y) * 0.5f,
 								quadCurve.p2x, quadCurve.p2y);
 						// The right half is pushed first so that the points come out in path
 						// order.
-						stack.Push(quadCurve3);
-						stack.Push(quadCurve2);
+						stack.Push(rightHalf);
+						stack.Push(leftHalf);
 					}
 				}
 
@@ -533,162 +533,162 @@ public partial class SVGFile
 				// The arc is solved in a space where the ellipse is a unit circle. The inverse of
 				// scale-then-rotate maps both endpoints there, so rx, ry and angle all fold into
 				// one matrix.
-				float num = this.angle / 180f * (float)Math.PI;
-				Matrix4 matrix = Matrix4.CreateScale(this.rx, this.ry, 1f);
-				Matrix4 matrix2 = Matrix4.CreateRotationZ(num);
-				Matrix4 matrix3 = Matrix4.Mult(matrix, matrix2);
-				Matrix4 matrix4 = Matrix4.Invert(matrix3);
-				Vector3 vector =
+				float angleRadians = this.angle / 180f * (float)Math.PI;
+				Matrix4 scaleMatrix = Matrix4.CreateScale(this.rx, this.ry, 1f);
+				Matrix4 rotationMatrix = Matrix4.CreateRotationZ(angleRadians);
+				Matrix4 ellipseMatrix = Matrix4.Mult(scaleMatrix, rotationMatrix);
+				Matrix4 toUnitSpace = Matrix4.Invert(ellipseMatrix);
+				Vector3 startPos =
 					new Vector3(_currPosX, _currPosY, 0f);
-				Vector3 vector2 = new Vector3(this.x, this.y, 0f);
+				Vector3 endPos = new Vector3(this.x, this.y, 0f);
 				if (base.relative)
 				{
-					vector2.X += _currPosX;
-					vector2.Y += _currPosY;
+					endPos.X += _currPosX;
+					endPos.Y += _currPosY;
 				}
 
-				Vector3 vector3 = Vector3.Transform(vector, matrix4);
-				Vector3 vector4 = Vector3.Transform(vector2, matrix4);
-				// num5 is the chord length between the endpoints in unit-circle space.
-				float num2 = vector4.X - vector3.X;
-				float num3 = vector4.Y - vector3.Y;
-				float num4 = num2 * num2 + num3 * num3;
-				float num5 = 0f;
-				float num6 = 1f;
-				if (num4 > 0f)
+				Vector3 startLocal = Vector3.Transform(startPos, toUnitSpace);
+				Vector3 endLocal = Vector3.Transform(endPos, toUnitSpace);
+				// chordLength is the chord length between the endpoints in unit-circle space.
+				float chordX = endLocal.X - startLocal.X;
+				float chordY = endLocal.Y - startLocal.Y;
+				float chordLengthSq = chordX * chordX + chordY * chordY;
+				float chordLength = 0f;
+				float arcRadius = 1f;
+				if (chordLengthSq > 0f)
 				{
-					num5 = (float)Math.Sqrt((double)num4);
+					chordLength = (float)Math.Sqrt((double)chordLengthSq);
 				}
 
-				// If the chord is longer than the diameter 2, the circle is grown to radius num6 =
+				// If the chord is longer than the diameter 2, the circle is grown to radius arcRadius =
 				// chord/2 so the ends still lie on it. For example, a chord of 3 gives a radius of
 				// 1.5.
-				if (num5 > 2f)
+				if (chordLength > 2f)
 				{
-					num6 = num5 * 0.5f;
+					arcRadius = chordLength * 0.5f;
 				}
 
-				// The precision is scaled into unit-circle space so that a larger num6 gives
+				// The precision is scaled into unit-circle space so that a larger arcRadius gives
 				// proportionally finer steps.
-				_precision /= num6;
-				float num7 = num2 / num5;
-				float num8 = num3 / num5;
-				// num9 is the chord's angle from the x axis. The sign follows the y component
+				_precision /= arcRadius;
+				float chordDirX = chordX / chordLength;
+				float chordDirY = chordY / chordLength;
+				// chordAngle is the chord's angle from the x axis. The sign follows the y component
 				// because Acos alone only covers 0..pi.
-				float num9 = (float)Math.Acos((double)num7);
-				if (num8 > 0f)
+				float chordAngle = (float)Math.Acos((double)chordDirX);
+				if (chordDirY > 0f)
 				{
-					num9 *= -1f;
+					chordAngle *= -1f;
 				}
 
 				// This adds a rotation so that the chord lies along the x axis. The center then
 				// sits straight above or below the chord midpoint.
-				Matrix4 matrix5 = Matrix4.Mult(Matrix4.CreateRotationZ(-num9), matrix3);
-				Matrix4 matrix6 = Matrix4.Invert(matrix5);
-				vector3 = Vector3.Transform(vector, matrix6);
-				vector4 = Vector3.Transform(vector2, matrix6);
-				// num10 is the central angle the chord subtends, 2*asin(halfChord/r). num11 is the
-				// distance from the chord midpoint to the center, r*cos(num10/2). When the chord
-				// equals the diameter, num10 is pi and num11 is 0.
-				float num10 = (float)Math.Asin((double)(num5 * 0.5f / num6)) * 2f;
-				float num11 = (float)Math.Cos((double)(num10 * 0.5f)) * num6;
-				float num12 = (vector3.X + vector4.X) * 0.5f;
-				float num13;
+				Matrix4 alignedToPath = Matrix4.Mult(Matrix4.CreateRotationZ(-chordAngle), ellipseMatrix);
+				Matrix4 toAlignedSpace = Matrix4.Invert(alignedToPath);
+				startLocal = Vector3.Transform(startPos, toAlignedSpace);
+				endLocal = Vector3.Transform(endPos, toAlignedSpace);
+				// arcAngle is the central angle the chord subtends, 2*asin(halfChord/r). centerDistance is the
+				// distance from the chord midpoint to the center, r*cos(arcAngle/2). When the chord
+				// equals the diameter, arcAngle is pi and centerDistance is 0.
+				float arcAngle = (float)Math.Asin((double)(chordLength * 0.5f / arcRadius)) * 2f;
+				float centerDistance = (float)Math.Cos((double)(arcAngle * 0.5f)) * arcRadius;
+				float centerX = (startLocal.X + endLocal.X) * 0.5f;
+				float centerY;
 				// large_arc_flag picks which side of the chord the center lies on, and so whether
 				// the short or the long way round is drawn.
 				if (this.large_arc_flag == 1)
 				{
-					num13 = vector3.Y - num11;
+					centerY = startLocal.Y - centerDistance;
 				}
 				else
 				{
-					num13 = vector3.Y + num11;
+					centerY = startLocal.Y + centerDistance;
 				}
 
-				float num14 = Math.Abs(this.rx);
-				float num15 = Math.Abs(this.ry);
-				float num16 = (num14 > num15) ? num14 : num15;
-				List<Vector3> list = new List<Vector3>();
-				// num17 is the number of segments. It is at least 1, which adds no interior points
+				float absRx = Math.Abs(this.rx);
+				float absRy = Math.Abs(this.ry);
+				float maxRadius = (absRx > absRy) ? absRx : absRy;
+				List<Vector3> arcPoints = new List<Vector3>();
+				// segmentCount is the number of segments. It is at least 1, which adds no interior points
 				// and leaves a straight line.
-				int num17 = 1;
+				int segmentCount = 1;
 				if (this.large_arc_flag == 0)
 				{
 					// Each step spans 2*acos(1 - precision/r), which keeps the chord sag within
 					// precision at the largest radius. For r=10 and precision 0.1, acos(0.99) is
 					// about 0.1415 and the step is about 0.283. A quarter turn then needs
 					// ceil(5.55)=6 segments and gives 5 interior points.
-					if (num16 > _precision)
+					if (maxRadius > _precision)
 					{
-						float num18 = _precision / num16;
-						float num19 = (float)Math.Acos((double)(1f - num18));
-						num17 = (int)Math.Ceiling((double)(num10 / (num19 * 2f)));
+						float sagRatio = _precision / maxRadius;
+						float halfStep = (float)Math.Acos((double)(1f - sagRatio));
+						segmentCount = (int)Math.Ceiling((double)(arcAngle / (halfStep * 2f)));
 					}
 
-					float num20 = num10 / (float)num17;
-					float num21 = -(num10 * 0.5f);
-					float num22 = 1f;
-					float num23 = 0f;
+					float stepAngle = arcAngle / (float)segmentCount;
+					float startAngle = -(arcAngle * 0.5f);
+					float mirrorScale = 1f;
+					float mirrorOffset = 0f;
 					// With sweep_flag 0, the points are mirrored about the start point's y in the
 					// aligned space, which reverses the direction of travel.
 					if (this.sweep_flag == 0)
 					{
-						num22 = -1f;
-						num23 = 2f * vector3.Y;
+						mirrorScale = -1f;
+						mirrorOffset = 2f * startLocal.Y;
 					}
 
-					// The loop starts at 1 and stops before num17, so only interior points are
+					// The loop starts at 1 and stops before segmentCount, so only interior points are
 					// generated. The exact end point is added after the loop, so float error from
 					// the matrices does not move it.
-					for (int i = 1; i < num17; i++)
+					for (int i = 1; i < segmentCount; i++)
 					{
-						float f = num21 + (float)i * num20;
-						Vector3 item = default(Vector3);
-						item.X = num12 + (float)Math.Sin((double)f) * num6;
-						item.Y = (num13 + -(float)Math.Cos((double)f) * num6) * num22 + num23;
-						item.Z = 0f;
-						list.Add(item);
+						float f = startAngle + (float)i * stepAngle;
+						Vector3 arcPoint = default(Vector3);
+						arcPoint.X = centerX + (float)Math.Sin((double)f) * arcRadius;
+						arcPoint.Y = (centerY + -(float)Math.Cos((double)f) * arcRadius) * mirrorScale + mirrorOffset;
+						arcPoint.Z = 0f;
+						arcPoints.Add(arcPoint);
 					}
 				}
 				else
 				{
-					// The long arc covers the remaining 2*pi - num10 of the circle, split the same
+					// The long arc covers the remaining 2*pi - arcAngle of the circle, split the same
 					// way.
-					if (num16 > _precision)
+					if (maxRadius > _precision)
 					{
-						float num24 = _precision / num16;
-						float num25 = (float)Math.Acos((double)(1f - num24));
-						num17 = (int)Math.Ceiling((double)((Math.PI * 2 - num10) / (num25 * 2f)));
+						float sagRatio = _precision / maxRadius;
+						float halfStep = (float)Math.Acos((double)(1f - sagRatio));
+						segmentCount = (int)Math.Ceiling((double)((Math.PI * 2 - arcAngle) / (halfStep * 2f)));
 					}
 
-					float num26 = (float)((Math.PI * 2 - num10) / (float)num17);
-					float num27 = (float)((Math.PI * 2 - num10) * -0.5);
-					float num28 = 1f;
-					float num29 = 0f;
+					float stepAngle = (float)((Math.PI * 2 - arcAngle) / (float)segmentCount);
+					float startAngle = (float)((Math.PI * 2 - arcAngle) * -0.5);
+					float mirrorScale = 1f;
+					float mirrorOffset = 0f;
 					if (this.sweep_flag == 0)
 					{
-						num28 = -1f;
-						num29 = 2f * vector3.Y;
+						mirrorScale = -1f;
+						mirrorOffset = 2f * startLocal.Y;
 					}
 
-					for (int j = 1; j < num17; j++)
+					for (int j = 1; j < segmentCount; j++)
 					{
-						float f2 = num27 + (float)j * num26;
-						Vector3 item2 = default(Vector3);
-						item2.X = num12 + (float)Math.Sin((double)f2) * num6;
-						item2.Y = (num13 + -(float)Math.Cos((double)f2) * num6) * num28 + num29;
-						item2.Z = 0f;
-						list.Add(item2);
+						float f = startAngle + (float)j * stepAngle;
+						Vector3 arcPoint = default(Vector3);
+						arcPoint.X = centerX + (float)Math.Sin((double)f) * arcRadius;
+						arcPoint.Y = (centerY + -(float)Math.Cos((double)f) * arcRadius) * mirrorScale + mirrorOffset;
+						arcPoint.Z = 0f;
+						arcPoints.Add(arcPoint);
 					}
 				}
 
-				Vector3 vector5 = default(Vector3);
-				for (int k = 0; k < list.Count; k++)
+				Vector3 pathPoint = default(Vector3);
+				for (int k = 0; k < arcPoints.Count; k++)
 				{
 					// The points are mapped back from the aligned unit space into path coordinates
-					// through matrix5.
-					vector5 = Vector3.TransformPosition(list[k], matrix5);
-					_currPath.AddPointIfDifferent(new Vector2(vector5.X, vector5.Y));
+					// through alignedToPath.
+					pathPoint = Vector3.TransformPosition(arcPoints[k], alignedToPath);
+					_currPath.AddPointIfDifferent(new Vector2(pathPoint.X, pathPoint.Y));
 				}
 
 				if (base.relative)
@@ -739,9 +739,9 @@ public partial class SVGFile
 					return true;
 				}
 
-				Vector2 vector = _currPath.points[0];
-				_currPosX = vector.X;
-				_currPosY = vector.Y;
+				Vector2 firstPoint = _currPath.points[0];
+				_currPosX = firstPoint.X;
+				_currPosY = firstPoint.Y;
 				_currPath.AddPointIfDifferent(new Vector2(_currPosX, _currPosY));
 				return true;
 			}
@@ -773,26 +773,26 @@ public partial class SVGFile
 				return false;
 			}
 
-			string[] array = SVGFile.ParseValueList(_str);
-			if (array == null)
+			string[] values = SVGFile.ParseValueList(_str);
+			if (values == null)
 			{
 				return false;
 			}
 
 			// Points need a non-empty, even number of values. An odd count or no values fails, and
 			// points stays null.
-			if (array.Length > 0 && (array.Length & 1) == 0)
+			if (values.Length > 0 && (values.Length & 1) == 0)
 			{
 				this.points = new List<Vector2>();
-				int num = array.Length / 2;
-				for (int i = 0; i < num; i++)
+				int pointCount = values.Length / 2;
+				for (int i = 0; i < pointCount; i++)
 				{
-					Vector2 item = default(Vector2);
+					Vector2 point = default(Vector2);
 					// float.Parse uses the invariant culture. A bad token throws
 					// instead of returning false.
-					item.X = float.Parse(array[i * 2], NumberStyles.Float, CultureInfo.InvariantCulture);
-					item.Y = float.Parse(array[i * 2 + 1], NumberStyles.Float, CultureInfo.InvariantCulture);
-					this.points.Add(item);
+					point.X = float.Parse(values[i * 2], NumberStyles.Float, CultureInfo.InvariantCulture);
+					point.Y = float.Parse(values[i * 2 + 1], NumberStyles.Float, CultureInfo.InvariantCulture);
+					this.points.Add(point);
 				}
 
 				return true;
@@ -812,8 +812,7 @@ public partial class SVGFile
 			// The default is chosen by the element's runtime class name, so renaming an element
 			// class silently changes which default it gets. Filter primitives default to 0%,
 			// filter and mask to -10%, and everything else to 0.
-			string text = _el.GetType().Name;
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_feBlend":
 				case "SVGElement_feColorMatrix":
@@ -895,8 +894,7 @@ public partial class SVGFile
 		{
 			this.type = "y";
 			// These are the same defaults by class name as for x.
-			string text = _el.GetType().Name;
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_feBlend":
 				case "SVGElement_feColorMatrix":
@@ -973,9 +971,8 @@ public partial class SVGFile
 		public SVGAttribute_x1(SVGFile.SVGElement _el)
 		{
 			this.type = "x1";
-			string text = _el.GetType().Name;
 			// A line defaults to 0, and a linearGradient defaults to 0%.
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_line":
 					this.Parse("0");
@@ -1016,10 +1013,9 @@ public partial class SVGFile
 		public SVGAttribute_x2(SVGFile.SVGElement _el)
 		{
 			this.type = "x2";
-			string text = _el.GetType().Name;
 			// A linearGradient's x2 defaults to 100%, so a gradient with no attributes runs
 			// horizontally across the full box.
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_line":
 					this.Parse("0");
@@ -1060,8 +1056,7 @@ public partial class SVGFile
 		public SVGAttribute_y1(SVGFile.SVGElement _el)
 		{
 			this.type = "y1";
-			string text = _el.GetType().Name;
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_line":
 					this.Parse("0");
@@ -1102,9 +1097,8 @@ public partial class SVGFile
 		public SVGAttribute_y2(SVGFile.SVGElement _el)
 		{
 			this.type = "y2";
-			string text = _el.GetType().Name;
 			// y2 defaults to 0% on a gradient, which together with y1 gives a horizontal gradient.
-			switch (text)
+			switch (_el.GetType().Name)
 			{
 				case "SVGElement_line":
 					this.Parse("0");
