@@ -1324,18 +1324,18 @@ namespace SolbeTec.Resources
         /// </summary>
         public static float CalculatePrecisionScale(Matrix4 _mat)
         {
-            float[] norm1 = {_mat.Row0.X, _mat.Row0.Y, _mat.Row0.Z};
-            float[] norm2 = {_mat.Row1.X, _mat.Row1.Y, _mat.Row1.Z};
+            float[] row0 = {_mat.Row0.X, _mat.Row0.Y, _mat.Row0.Z};
+            float[] row1 = {_mat.Row1.X, _mat.Row1.Y, _mat.Row1.Z};
 
-            float val1 = ((norm1[0] * norm1[0]) + (norm1[1] * norm1[1]) + (norm1[2] * norm1[2]));
-            float val2 = ((norm2[0] * norm2[0]) + (norm2[1] * norm2[1]) + (norm2[2] * norm2[2]));
+            float row0LengthSq = ((row0[0] * row0[0]) + (row0[1] * row0[1]) + (row0[2] * row0[2]));
+            float row1LengthSq = ((row1[0] * row1[0]) + (row1[1] * row1[1]) + (row1[2] * row1[2]));
 
-            float valMax = val1 > val2 ? val1 : val2;
+            float maxLengthSq = row0LengthSq > row1LengthSq ? row0LengthSq : row1LengthSq;
 
             // If both rows are zero, 1 is returned so that the division by zero is avoided.
-            if (valMax > 0.0f)
+            if (maxLengthSq > 0.0f)
             {
-                float prescale = (float)Math.Sqrt(valMax);
+                float prescale = (float)Math.Sqrt(maxLengthSq);
                 return 1.0f / prescale;
             }
             else
