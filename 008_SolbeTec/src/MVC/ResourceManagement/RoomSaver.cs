@@ -452,20 +452,20 @@ namespace SolbeTec.MVC.ResourceManagement
                 _builder.Append('"');
                 _builder.Append(property.OutName);
                 _builder.Append("\": ");
-                object obj;
+                object propertyValue;
                 Type type;
                 if (property.FieldDetails != null)
                 {
-                    obj = property.FieldDetails.GetValue(_obj);
+                    propertyValue = property.FieldDetails.GetValue(_obj);
                     type = property.FieldDetails.FieldType;
                 }
                 else
                 {
-                    obj = property.Get.Invoke(_obj, null);
+                    propertyValue = property.Get.Invoke(_obj, null);
                     type = property.Details.PropertyType;
                 }
                 // The key is already written, so a null value still needs the null literal.
-                if (obj == null)
+                if (propertyValue == null)
                 {
                     _builder.Append("null");
                     continue;
@@ -476,37 +476,37 @@ namespace SolbeTec.MVC.ResourceManagement
                 switch (property.PropertyName)
                 {
                     case "instanceCreationOrderIDs":
-                        OutputInstanceCreationOrder(obj as List<Guid>, _builder, _depth);
+                        OutputInstanceCreationOrder(propertyValue as List<Guid>, _builder, _depth);
                         continue;
                     case "instances":
-                        OutputInstance(obj as List<GMRInstance_Model>, _builder, _depth);
+                        OutputInstance(propertyValue as List<GMRInstance_Model>, _builder, _depth);
                         continue;
                     case "assets":
-                        OutputAssets(obj as List<GMRItem_Model>, _builder, _depth);
+                        OutputAssets(propertyValue as List<GMRItem_Model>, _builder, _depth);
                         continue;
                     case "tiles":
-                        OutputTilemap(obj as TileMap, _builder, _depth);
+                        OutputTilemap(propertyValue as TileMap, _builder, _depth);
                         continue;
                     case "physicsSettings":
-                        SerialiseObject(obj, property.Details.PropertyType, _builder, _depth, false);
+                        SerialiseObject(propertyValue, property.Details.PropertyType, _builder, _depth, false);
                         continue;
                     case "roomSettings":
-                        SerialiseObject(obj, property.Details.PropertyType, _builder, _depth, false);
+                        SerialiseObject(propertyValue, property.Details.PropertyType, _builder, _depth, false);
                         continue;
                     case "viewSettings":
-                        SerialiseObject(obj, property.Details.PropertyType, _builder, _depth, false);
+                        SerialiseObject(propertyValue, property.Details.PropertyType, _builder, _depth, false);
                         continue;
                     case "views":
-                        OutputViews(obj as List<GMRView_Model>, _builder, _depth);
+                        OutputViews(propertyValue as List<GMRView_Model>, _builder, _depth);
                         continue;
                     case "layers":
-                        OutputAllLayers(obj as List<GMRLayer_Model>, _builder, _depth);
+                        OutputAllLayers(propertyValue as List<GMRLayer_Model>, _builder, _depth);
                         continue;
                     case "properties":
-                        SerialiseObjectList(obj as System.Collections.IEnumerable, _builder, _depth, _oneline);
+                        SerialiseObjectList(propertyValue as System.Collections.IEnumerable, _builder, _depth, _oneline);
                         continue;
                     case "colour":
-                        var colour=obj as SolbeTec.Core.Utils.Colour;
+                        var colour=propertyValue as SolbeTec.Core.Utils.Colour;
                         // obj is not null here, so this fallback applies when the value is not a
                         // Colour. Output looks like { "Value": 123 }.
                         if (colour==null)
@@ -517,16 +517,16 @@ namespace SolbeTec.MVC.ResourceManagement
 
 
                 string valstring;
-                if (obj.GetType().IsEnum)
+                if (propertyValue.GetType().IsEnum)
                 {
                     // Enums become their numeric value as text, e.g. one with value 3 gives 3. An
                     // enum is not in the type list below, so it is written quoted.
-                    var value = Enum.Parse(obj.GetType(), obj.ToString());
+                    var value = Enum.Parse(propertyValue.GetType(), propertyValue.ToString());
                     valstring=((long)(dynamic)value).ToString();
                 }
                 else
                 {
-                    valstring=(obj is float || obj is double) ? ((IFormattable)obj).ToString(null, CultureInfo.InvariantCulture) : obj.ToString();
+                    valstring=(propertyValue is float || propertyValue is double) ? ((IFormattable)propertyValue).ToString(null, CultureInfo.InvariantCulture) : propertyValue.ToString();
                 }
                 // Checked against the declared type. ToLower turns True into true for JSON.
                 if (type == typeof(int) || type == typeof(long) || type == typeof(bool) || type == typeof(float) || type == typeof(double))
@@ -568,7 +568,7 @@ namespace SolbeTec.MVC.ResourceManagement
                 _builder.AppendLine();
 
             bool first=true;
-            foreach (var obj in _obj)
+            foreach (var item in _obj)
             {
                 if (!first)
                 {
@@ -576,7 +576,7 @@ namespace SolbeTec.MVC.ResourceManagement
                     if (!_oneline)
                         _builder.AppendLine();
                 }
-                SerialiseObject(obj, obj.GetType(), _builder, _depth, true);
+                SerialiseObject(item, item.GetType(), _builder, _depth, true);
                 first=false;
             }
             if (!_oneline)
