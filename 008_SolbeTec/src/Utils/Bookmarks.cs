@@ -591,13 +591,13 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
         // Fullscreen is used if the bookmark was captured fullscreen, or for a lone unchained
         // bookmark when the caller allows it.
-        bool flag = _isFullscreen || (_chainFrom == null && _chainedScripts.Count == 0 && _bAllowFullscreen);
-        for (int num = _chainedScripts.Count - lastChainIndex; num >= 0; num--)
+        bool useFullscreen = _isFullscreen || (_chainFrom == null && _chainedScripts.Count == 0 && _bAllowFullscreen);
+        for (int chainIndex = _chainedScripts.Count - lastChainIndex; chainIndex >= 0; chainIndex--)
         {
-            _chainFrom = MakeScriptWindow(_chainFrom, _chainedScripts[num], flag);
+            _chainFrom = MakeScriptWindow(_chainFrom, _chainedScripts[chainIndex], useFullscreen);
         }
 
-        DocumentWindow documentWindow = MakeScriptWindow(_chainFrom, this, flag);
+        DocumentWindow documentWindow = MakeScriptWindow(_chainFrom, this, useFullscreen);
         if (documentWindow == null)
         {
             return null;
@@ -694,15 +694,15 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
         {
             return false;
         }
-        int num = _chainedScripts.Count - 1;
-        while (num >= 0)
+        int chainIndex = _chainedScripts.Count - 1;
+        while (chainIndex >= 0)
         {
-            if (!_chainedScripts[num].Equals(_rhs._chainedScripts[num]))
+            if (!_chainedScripts[chainIndex].Equals(_rhs._chainedScripts[chainIndex]))
             {
                 return false;
             }
 
-            num--;
+            chainIndex--;
         }
 
         return true;
