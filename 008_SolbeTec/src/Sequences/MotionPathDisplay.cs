@@ -1369,8 +1369,8 @@ public class MotionPathDisplay
     bool bSelected = m_selectedPts.Any();
     int reftangPt = (bSelected) ? m_lastSelectedPt : -1;
 
-    PrimitiveBuilder<VertexFormatXYC> b2 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, ptCount * 2, "AnimCurveEditor::MotionPathDisplay");
-    PrimitiveBuilder<VertexFormatXYC> b1 = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, ptCount * 6, "AnimCurveEditor::MotionPathDisplay2");
+    PrimitiveBuilder<VertexFormatXYC> lineBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.LineList, ptCount * 2, "AnimCurveEditor::MotionPathDisplay");
+    PrimitiveBuilder<VertexFormatXYC> triBuilder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriList, ptCount * 6, "AnimCurveEditor::MotionPathDisplay2");
 
     float size = PointSize.value / cscale;
     float thk = 1 / cscale;
@@ -1398,14 +1398,14 @@ public class MotionPathDisplay
 
       if (selected || mouseOver)
       {
-        Scene.DrawQuad(xpt.y - size * 0.5f, ypt.y - size * 0.5f, size, size, pointcol, b1);
+        Scene.DrawQuad(xpt.y - size * 0.5f, ypt.y - size * 0.5f, size, size, pointcol, triBuilder);
         if (mouseOver)
-          DrawBox(xpt.y, ypt.y, size, thk, PointSelectColour, b1);
+          DrawBox(xpt.y, ypt.y, size, thk, PointSelectColour, triBuilder);
       }
       else
       {
-        Scene.DrawQuad(xpt.y - size * 0.5f, ypt.y - size * 0.5f, size, size, PointFillColour, b1);
-        DrawBox(xpt.y, ypt.y, size, thk, pointcol, b1);
+        Scene.DrawQuad(xpt.y - size * 0.5f, ypt.y - size * 0.5f, size, size, PointFillColour, triBuilder);
+        DrawBox(xpt.y, ypt.y, size, thk, pointcol, triBuilder);
       }
       if (bBezier && reftangPt != -1)
       {
@@ -1426,15 +1426,15 @@ public class MotionPathDisplay
           float px = xpt.cptV(ptIndex);
           float py = ypt.cptV(ptIndex);
 
-          Scene.DrawDiamond(px - size / 2f, py - size / 2, size, size, pointcol, b1);
-          b2.AddXYC(xpt.y, ypt.y, pointcol);
-          b2.AddXYC(px, py, pointcol);
+          Scene.DrawDiamond(px - size / 2f, py - size / 2, size, size, pointcol, triBuilder);
+          lineBuilder.AddXYC(xpt.y, ypt.y, pointcol);
+          lineBuilder.AddXYC(px, py, pointcol);
         }
       }
     }
 
-    b2.End();
-    b1.End();
+    lineBuilder.End();
+    triBuilder.End();
 
     if (InsertPos != null)
     {
