@@ -897,7 +897,7 @@ namespace SolbeTec.Resources
                 return;
             }
 
-            //Issue #35544 - When the project file is changing it is likely that under source control its an SCC operation that is currently changing ALL files at the same time, so rather than bombard the user with a "project resource changed" event, let them just choose from a potential cacphony
+            //When the project file is changing it is likely that under source control its an SCC operation that is currently changing ALL files at the same time, so rather than bombard the user with a "project resource changed" event, let them just choose from a potential cacphony
             //but only if there's other resource changes happening.  No point raising a list full of just one item.
             if (modifiedResources.Any() && deletedResources.Any() || modifiedResources.Contains(Current))
             {

@@ -338,7 +338,7 @@ namespace SolbeTec.GMDebug.Loading
 					{
 						pDebugScripts.AddScriptKey(script.ResourceName, script);
 
-						//work around for issue #28124
+						//work around
 						pDebugScripts.ScriptLookup[script.ResourceName] = script;
 					}
 				}
