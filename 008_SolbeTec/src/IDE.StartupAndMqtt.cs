@@ -132,12 +132,12 @@ namespace SolbeTec
 			FontManager.ValidateFontFolder(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), false);
 
 			// Postfix OS additional font folders
-			switch ((int)global::Core.CoreOS.System.Platform.OSType)
+			switch (global::Core.CoreOS.System.Platform.OSType)
 			{
-				case (2): // eVALUE_OS_TYPE.OSTYPE_LINUX:
+				case global::Core.CoreOS.System.OSType.Linux:
 					FontManager.ValidateFontFolder("/usr/share/fonts", false);
 					break;
-				case (1): // eVALUE_OS_TYPE.OSTYPE_OSX:
+				case global::Core.CoreOS.System.OSType.MacOS:
 					string[] macFontDirs = { "/System/Library/Fonts", "/Library/Fonts" };
 					foreach (string dir in macFontDirs)
 						FontManager.ValidateFontFolder(dir, false);
