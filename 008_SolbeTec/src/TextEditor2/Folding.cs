@@ -199,7 +199,7 @@ public sealed class Folding
 	/// </summary>
 	public void Refresh(IReadOnlyList<OmniSharp.Extensions.LanguageServer.Protocol.Models.FoldingRange> ranges)
 	{
-		Node node = this.root;
+		Node oldRoot = this.root;
 		this.root = new Node(this, 0, this.document.Lines.Count, null);
 		// Ranges are inserted widest first, so every enclosing node already exists when a range
 		// nested inside it arrives.
@@ -213,19 +213,19 @@ public sealed class Folding
 				// Single-line ranges are skipped because there is nothing to fold.
 				if (range.StartLine != range.EndLine)
 				{
-					// Searches the previous tree, which is still in `node`, because `root` has
+					// Searches the previous tree, which is still in `oldRoot`, because `root` has
 					// already been replaced.
-					Node node2 = Folding.DiveTree(node, (Node x) => x.StartLine <= range.StartLine && x.EndLine >= range.EndLine);
-					if (node2 != null && (node2.StartLine != range.StartLine || node2.EndLine != range.EndLine))
+					Node oldNode = Folding.DiveTree(oldRoot, (Node x) => x.StartLine <= range.StartLine && x.EndLine >= range.EndLine);
+					if (oldNode != null && (oldNode.StartLine != range.StartLine || oldNode.EndLine != range.EndLine))
 					{
-						node2 = null;
+						oldNode = null;
 					}
-					Node node3 = Folding.DiveTree(this.root, (Node x) => x.StartLine <= range.StartLine && x.EndLine >= range.EndLine);
-					Node node4 = new Node(this, range.StartLine, range.EndLine, node3)
+					Node parentNode = Folding.DiveTree(this.root, (Node x) => x.StartLine <= range.StartLine && x.EndLine >= range.EndLine);
+					Node newNode = new Node(this, range.StartLine, range.EndLine, parentNode)
 					{
-						IsCollapsed = (node2 != null && node2.IsCollapsed)
+						IsCollapsed = (oldNode != null && oldNode.IsCollapsed)
 					};
-					node3.Children.Add(node4);
+					parentNode.Children.Add(newNode);
 				}
 			}
 		}
@@ -587,10 +587,10 @@ public sealed class Folding
 			int count = node.Children.Count;
 			for (; i < count; i++)
 			{
-				Node node2 = node.Children[i];
-				if (predicate(node2))
+				Node child = node.Children[i];
+				if (predicate(child))
 				{
-					node = node2;
+					node = child;
 					break;
 				}
 			}
