@@ -171,8 +171,8 @@ namespace SolbeTec.GMDebug.Debugger
 			if (GameLayout.VersionCode >= 7)
 			{
 				// supply multiple FPS measurements
-				uint num = Buff.ReadU32();
-				for (uint i = 0; i < num; ++i)
+				uint sampleCount = Buff.ReadU32();
+				for (uint i = 0; i < sampleCount; ++i)
 				{
 					var f = Buff.ReadSingle();
 					fps.Add(Math.Max(f, 0.0f));
@@ -347,11 +347,11 @@ namespace SolbeTec.GMDebug.Debugger
 		private void GetGlobals(DataBuffer Buff, TargetUpdate Update)
 		{
 			// With a count of zero, Globals stays unset rather than becoming an empty manager.
-			uint num = Buff.ReadU32();
-			if (num > 0)
+			uint globalCount = Buff.ReadU32();
+			if (globalCount > 0)
 			{
 				Update.Globals = new VariableManager();
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < globalCount; i++)
 				{
 					string globalVarName;
 					RValue rval = ReadGlobalRValue(Buff, out globalVarName);
@@ -364,7 +364,7 @@ namespace SolbeTec.GMDebug.Debugger
 
 		private void GetLocals(DataBuffer Buff, TargetUpdate Update)
 		{
-			uint num = Buff.ReadU32();
+			uint localCount = Buff.ReadU32();
 			Update.Locals = new List<Variable>();
 
 			// These four synthetic read-only entries always lead the locals list, even when no
@@ -434,7 +434,7 @@ namespace SolbeTec.GMDebug.Debugger
 				}
 			}
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < localCount; i++)
 			{
 				string name;
 				string scrName = Update.Script != null ? Update.Script.Name : null;
@@ -796,8 +796,8 @@ namespace SolbeTec.GMDebug.Debugger
 		private void GetAllInstanceIDs(DataBuffer Buff)
 		{
 			InstanceManager instMan = m_debugger.InstanceMan;
-			uint num = Buff.ReadU32();
-			for (int i = 0; i < num; i++)
+			uint instanceCount = Buff.ReadU32();
+			for (int i = 0; i < instanceCount; i++)
 			{
 				uint id = Buff.ReadU32();
 				uint objIndex = Buff.ReadU32();
