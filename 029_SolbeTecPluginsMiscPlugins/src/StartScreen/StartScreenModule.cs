@@ -39,8 +39,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     private void CreateCarousel()
     {
       IList<IGadget> gadgets = Ide.WindowManager.CreateLayout("StartScreenBanner");
-      bool flag = gadgets == null || gadgets.Count == 0;
-      if (flag)
+      if (gadgets == null || gadgets.Count == 0)
       {
         YYDebug.BreakDebugger();
         Log.WriteLine(eLog.Critical, "Start Screen: No layout was found", new object[0]);
@@ -52,8 +51,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         m_bannerRoot = gadget;
         m_banner = gadget.FindGadget<StartScreenBanner>("panel_slides");
         m_panelSlideButtons = gadget.FindGadget("stack_slide_buttons");
-        bool flag2 = m_panelSlideButtons != null;
-        if (flag2)
+        if (m_panelSlideButtons != null)
         {
           // Removes the slide buttons from the layout. OnCarouselSlideReady adds them back, one
           // per slide.
@@ -76,8 +74,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         // added until every slide has reported, so all slides and buttons are added together
         // before the banner starts. A slide whose write failed is removed from Slides, which
         // lowers the target count.
-        bool flag = m_slidesCount < m_carousel.Slides.Count;
-        if (!flag)
+        if (!(m_slidesCount < m_carousel.Slides.Count))
         {
           // Slide buttons appear only when there is more than one slide to choose between.
           bool addSlideButton = m_carousel.Slides.Count > 1;
@@ -97,23 +94,21 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       {
         // The banner root is disabled in CreateCarousel until a first slide exists.
         m_bannerRoot.RequestDisabled = false;
-        string text = _slide == null ? "" : _slide.Link;
+        string link = _slide == null ? "" : _slide.Link;
         // Start-page links carry this scheme prefix, which is removed before the link reaches the
         // banner. With a null slide (the cached fallback), the link is empty.
-        bool flag = text != null && text.StartsWith("yystartpage:///Link/");
-        if (flag)
+        if (link != null && link.StartsWith("yystartpage:///Link/"))
         {
-          text = text.Substring("yystartpage:///Link/".Length);
+          link = link.Substring("yystartpage:///Link/".Length);
         }
         StartScreenSlideButton startScreenSlideButton = null;
-        bool flag2 = _addSlideButton;
-        if (flag2)
+        if (_addSlideButton)
         {
           startScreenSlideButton = new StartScreenSlideButton();
           startScreenSlideButton.Banner = m_banner;
           m_panelSlideButtons.AddChildGadget(startScreenSlideButton, -1);
         }
-        m_banner.AddSlide(_localpath, text, startScreenSlideButton);
+        m_banner.AddSlide(_localpath, link, startScreenSlideButton);
       }
     }
 
@@ -122,8 +117,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       // Reset before the file checks start, because each check or download calls back into
       // OnCarouselSlideReady.
       m_slidesCount = 0;
-      bool flag = _carousel.Slides.Count > 0;
-      if (flag)
+      if (_carousel.Slides.Count > 0)
       {
         // The old slides are cleared only when there are new ones to replace them.
         RemoveChildGadgets(m_banner, true);
@@ -135,8 +129,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         string localpath = carouselSlide.LocalFilename;
         FileSystem.FileExists(localpath, delegate (object _result, object _data)
         {
-          bool flag2 = (FileError)(int)_result == FileError.OK;
-          if (flag2)
+          if ((FileError)(int)_result == FileError.OK)
           {
             OnCarouselSlideReady();
           }
@@ -176,11 +169,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
                 }
                 if (!cancelled)
                 {
-                  bool flag2 = _args.Error != null;
-                  if (!flag2)
+                  if (_args.Error == null)
                   {
-                    bool flag3 = _args.Result == null || _args.Result.Length == 0;
-                    if (!flag3)
+                    if (!(_args.Result == null || _args.Result.Length == 0))
                     {
                       // Writes the file from the window manager's post-input step, not inside the
                       // download completion handler.
@@ -239,8 +230,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         {
           // Files are matched by file name only. Any cached PNG whose name is not used by the
           // current carousel is deleted.
-          bool flag = !paths.Contains(RalvoVel.GetFileName(text));
-          if (flag)
+          if (!paths.Contains(RalvoVel.GetFileName(text)))
           {
             FileSystem.DeleteFile(text);
           }
@@ -268,8 +258,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         // The log below is written even when the banner is already destroyed.
         GetCarouselCacheFiles(delegate (string[] _files)
         {
-          bool flag = _files == null || _files.Length == 0;
-          if (!flag)
+          if (!(_files == null || _files.Length == 0))
           {
             WindowManager.OnPostInput.DoOnce(delegate
             {
@@ -309,13 +298,11 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       string cacheDir = SSDownloadCache.GetCacheDir(CAROUSEL);
       FileSystem.DirectoryExists(cacheDir, delegate (object _result, object _data)
       {
-        bool flag = (FileError)(int)_result == FileError.OK;
-        if (flag)
+        if ((FileError)(int)_result == FileError.OK)
         {
           FileSystem.GetFiles(cacheDir, "*.png", SearchOption.TopDirectoryOnly, delegate (object _o, object _userData)
           {
-            string[] array = _o as string[];
-            _complete(array);
+            _complete(_o as string[]);
           }, null);
         }
       }, null);
@@ -325,16 +312,14 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       try
       {
-        bool flag = _guibase.ChildGadgets != null;
-        if (flag)
+        if (_guibase.ChildGadgets != null)
         {
           // Snapshot first, because RemoveFromParent changes ChildGadgets while it is being
           // enumerated.
           foreach (GUIBase guibase in _guibase.ChildGadgets.ToList<GUIBase>())
           {
             guibase.RemoveFromParent();
-            bool flag2 = _destroy;
-            if (flag2)
+            if (_destroy)
             {
               guibase.Destroy();
             }
@@ -379,8 +364,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         if (value != bOfflineMode)
         {
           m_bOfflineMode = value;
-          bool flag = m_offlineLabel != null;
-          if (flag)
+          if (m_offlineLabel != null)
           {
             m_offlineLabel.RequestDisabled = !m_bOfflineMode;
           }
@@ -395,9 +379,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // Offline if the user is offline, the marketplace server is unavailable, or there is no
       // internet. s_bTestOffline forces offline.
-      bool flag = IDE.CurrentUser.Offline || !HttpUtil.IsMarketplaceServerAvailable || !HttpUtil.CheckForInternetConnection();
-      flag |= s_bTestOffline;
-      OfflineMode = flag;
+      bool offline = IDE.CurrentUser.Offline || !HttpUtil.IsMarketplaceServerAvailable || !HttpUtil.CheckForInternetConnection();
+      offline |= s_bTestOffline;
+      OfflineMode = offline;
     }
 
     public static void PluginInitialised()
@@ -444,13 +428,11 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       // Cleared after the first CreateStartScreen, which is the only call that consults the
       // setup-wizard preference.
       StartScreenModule.m_bFirstTime = false;
-      bool flag = TintShader == null;
-      if (flag)
+      if (TintShader == null)
       {
         TintShader = ShaderManager.Get("tint");
       }
-      bool flag2 = TintShader_NoTex == null;
-      if (flag2)
+      if (TintShader_NoTex == null)
       {
         TintShader_NoTex = ShaderManager.Get("tint_notex");
       }
@@ -466,8 +448,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       if (bCreated)
       {
         SetUserDetails();
-        bool flag = m_recentProjects != null;
-        if (flag)
+        if (m_recentProjects != null)
         {
           m_recentProjects.Refresh();
         }
@@ -476,8 +457,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void LicenseChanged()
     {
-      bool flag = m_newProjectPanel != null;
-      if (flag)
+      if (m_newProjectPanel != null)
       {
         m_newProjectPanel.RefreshOnLicenseChange();
       }
@@ -489,8 +469,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       if (bCreated)
       {
         SetUserDetails();
-        bool flag = m_recentProjects != null;
-        if (flag)
+        if (m_recentProjects != null)
         {
           m_recentProjects.Refresh();
         }
@@ -513,16 +492,14 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       m_bCreated = true;
       Desktop desktop = DesktopManager.Get(DesktopManager.PrimaryDesktop);
-      bool flag = desktop != null;
-      if (flag)
+      if (desktop != null)
       {
         string text = IDE.FormatWindowTitle(Language.GetString("StartPage_Title"));
         desktop.Title = text;
       }
       // Static, so the menu bars are enabled and "start_screen_ready" is sent once per process,
       // not on every reopen.
-      bool flag2 = !m_IDEMenuEnabled;
-      if (flag2)
+      if (!m_IDEMenuEnabled)
       {
         m_IDEMenuEnabled = true;
         Ide.WindowManager.EnableIDEMenuBars(true);
@@ -534,8 +511,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       Ide.WindowManager.AddWindow(titleBar, false, false, -1);
       m_titleBar = titleBar;
       GUIBase masterToolBar = Ide.WindowManager.GetDesktopDetails(IDE.MasterDesktopID)?.MasterToolBar;
-      bool flag3 = masterToolBar != null;
-      if (flag3)
+      if (masterToolBar != null)
       {
         m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.Pixel, false);
       }
@@ -593,8 +569,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         // Only on the first creation in a session. Later openings always start in the normal
         // state.
         NewUserFlow = IDE.CurrentUser.IsNewLocalUser;
-        bool flag4 = PreferencesManager.Get<bool>("cloud.Start Page.ShowSetupWizard", false);
-        if (flag4)
+        if (PreferencesManager.Get<bool>("cloud.Start Page.ShowSetupWizard", false))
         {
           SetFlowState(eFlowState.Wizard, true);
         }
@@ -613,11 +588,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_tutorialsPanel.Top = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
       m_bannerCell.OnLayoutUpdate.DoEveryTime(delegate (bool _updated, rect _contentArea, rect _clipArea)
       {
-        bool flag5 = m_state == eFlowState.Tour || m_state == eFlowState.Wizard;
-        if (flag5)
+        if (m_state == eFlowState.Tour || m_state == eFlowState.Wizard)
         {
-          bool flag6 = m_wizLabelStack != null && !m_wizLabelStack.Destroyed;
-          if (flag6)
+          if (m_wizLabelStack != null && !m_wizLabelStack.Destroyed)
           {
             // Converted to DPI pixels. The wizard or tour text is hidden when the banner cell is
             // narrower than 780.
@@ -635,42 +608,39 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // Runs only when the size actually changed. CloseStartScreen resets these to -1 so a
       // reopened screen always recomputes.
-      bool flag = _contentArea.w == m_sideW && _contentArea.h == m_sideH;
-      if (!flag)
+      if (!(_contentArea.w == m_sideW && _contentArea.h == m_sideH))
       {
         m_sideW = _contentArea.w;
         m_sideH = _contentArea.h;
         float w = _contentArea.w;
         float h = _contentArea.h;
-        float w2 = 490f;
-        float h2 = 785f;
-        float num = w2 / h2;
-        float num2 = w / h;
-        bool flag2 = num2 < num;
-        if (flag2)
+        float imageWidth = 490f;
+        float imageHeight = 785f;
+        float imageAspect = imageWidth / imageHeight;
+        float aspect = w / h;
+        if (aspect < imageAspect)
         {
-          float num3 = h * num;
-          float num4 = w - num3;
-          num4 = Math.Max(num4, -80f * GUILayout.ScreenToDPIPixelConversion);
-          float h3 = (w - num4) / num;
+          float targetWidth = h * imageAspect;
+          float widthChange = w - targetWidth;
+          widthChange = Math.Max(widthChange, -80f * GUILayout.ScreenToDPIPixelConversion);
+          float newHeight = (w - widthChange) / imageAspect;
           // The cell is narrower than the 490:785 aspect (about 0.624). Widen it by the shortfall,
           // but by no more than 80 scaled by ScreenToDPIPixelConversion, then shrink the height to
-          // keep the aspect. For example, at w=400, h=785 and a conversion of 1, num3=490 and
-          // num4=-90, clamped to -80. That gives h3≈769, so width grows by 80 and height shrinks
+          // keep the aspect. For example, at w=400, h=785 and a conversion of 1, targetWidth=490 and
+          // widthChange=-90, clamped to -80. That gives newHeight≈769, so width grows by 80 and height shrinks
           // by about 16.
-          m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, -num4, h3 - h, true);
+          m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, -widthChange, newHeight - h, true);
           // Shifts by half the height change so the shrunken panel stays vertically centred.
-          m_mediaCell.Layout.AdjustAreaPositions(0f, (h3 - h) * 0.5f);
+          m_mediaCell.Layout.AdjustAreaPositions(0f, (newHeight - h) * 0.5f);
         }
         else
         {
-          bool flag3 = num2 > num;
-          if (flag3)
+          if (aspect > imageAspect)
           {
             // The cell is wider than the aspect, so trim the width to h*0.624. At w=600, h=785,
             // the target is 490 and the width shrinks by 110.
-            float h4 = h * num;
-            m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, h4 - w, 0f, true);
+            float targetWidth = h * imageAspect;
+            m_mediaCell.Layout.AdjustAreaDimensions(GUILayout.DPIPixelToScreenConversion, targetWidth - w, 0f, true);
           }
         }
       }
@@ -681,28 +651,23 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void RootLayoutUpdate(bool _updated, rect _contentArea, rect _clipArea)
     {
-      bool flag = _contentArea.w == m_width && _contentArea.h == m_height;
-      if (!flag)
+      if (!(_contentArea.w == m_width && _contentArea.h == m_height))
       {
         Desktop desktop = DesktopManager.Get(DesktopManager.PrimaryDesktop);
         m_width = _contentArea.w;
         m_height = _contentArea.h;
         // A zero or negative size is ignored, but it is still cached, so the next real size counts
         // as a change.
-        bool flag2 = m_width <= 0f || m_height <= 0f;
-        if (!flag2)
+        if (!(m_width <= 0f || m_height <= 0f))
         {
           GUIBase masterToolBar = Ide.WindowManager.GetDesktopDetails(IDE.MasterDesktopID)?.MasterToolBar;
-          bool flag3 = masterToolBar != null;
-          if (flag3)
+          if (masterToolBar != null)
           {
-            float? num = m_titleBar?.Top?.value;
-            float? num2 = num;
+            float? titleBarTop = m_titleBar?.Top?.value;
             float absoluteTop = masterToolBar.AbsoluteContentRect.top;
             // Keeps the title bar directly under the master toolbar if the toolbar has moved, and
             // keeps the root grid directly under the title bar.
-            bool flag4 = num2 != absoluteTop;
-            if (flag4)
+            if (titleBarTop != absoluteTop)
             {
               m_titleBar.Top = new GUIAlignmentInput(masterToolBar.AbsoluteContentRect.top, eGUIAlignmentMode.Pixel, false);
               m_rootGrid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.Pixel, false);
@@ -710,90 +675,82 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           }
           float w = GUILayout.ScreenToDPIPixelConversion * m_width;
           float h = GUILayout.ScreenToDPIPixelConversion * m_height;
-          GridLayout[] array = (from _gl in m_rootGrid.GridColumnLayout
+          GridLayout[] columnLayout = (from _gl in m_rootGrid.GridColumnLayout
                                 select _gl.Clone()).ToArray<GridLayout>();
-          float num3 = 194f;
-          bool flag5 = w < 1920f;
-          if (flag5)
+          float leftColumnWidth = 194f;
+          if (w < 1920f)
           {
             // Below 1920 DPI pixels, the left column gives up width first: value = w - 1726,
             // floored at 0. At w=1800 it is 74; at w=1726 or less it is 0.
-            float value = w - (1920f - num3);
+            float value = w - (1920f - leftColumnWidth);
             value = Math.Max(value, 0f);
-            array[0] = new GridLayout(value, eGridLayoutMode.Pixel, true);
-            bool flag6 = w < 1080f;
-            if (flag6)
+            columnLayout[0] = new GridLayout(value, eGridLayoutMode.Pixel, true);
+            if (w < 1080f)
             {
               // Below 1080, the centre takes all the weight and the right column collapses to
               // zero.
-              array[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
-              array[2] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
+              columnLayout[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
+              columnLayout[2] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
             }
             else
             {
-              array[1] = m_defaultGridLayout[1];
-              bool flag7 = value == 0f;
-              if (flag7)
+              columnLayout[1] = m_defaultGridLayout[1];
+              if (value == 0f)
               {
-                float num4 = 0.65816915f;
+                float centreShare = 0.65816915f;
                 // 0.65816915 is the centre's share of the width. Once the left column is gone and
                 // that share drops below minCentreW (800), which happens below about w=1215, the
                 // centre is pinned at 800 pixels.
-                bool flag8 = w * num4 < (float)StartScreenModule.minCentreW;
-                if (flag8)
+                if (w * centreShare < (float)StartScreenModule.minCentreW)
                 {
-                  array[1] = new GridLayout((float)StartScreenModule.minCentreW, eGridLayoutMode.Pixel, true);
+                  columnLayout[1] = new GridLayout((float)StartScreenModule.minCentreW, eGridLayoutMode.Pixel, true);
                 }
               }
-              array[2] = m_defaultGridLayout[2];
+              columnLayout[2] = m_defaultGridLayout[2];
             }
           }
           else
           {
-            array[0] = new GridLayout(m_defaultGridLayout[0].value, eGridLayoutMode.Pixel, true);
-            array[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
-            array[2] = new GridLayout(m_defaultGridLayout[2].value, eGridLayoutMode.Pixel, true);
+            columnLayout[0] = new GridLayout(m_defaultGridLayout[0].value, eGridLayoutMode.Pixel, true);
+            columnLayout[1] = new GridLayout(1f, eGridLayoutMode.RemainderProportion, false);
+            columnLayout[2] = new GridLayout(m_defaultGridLayout[2].value, eGridLayoutMode.Pixel, true);
           }
           // Detects any column whose mode or value differs. The layout is reassigned and forced to
           // relayout only when something really changed.
-          bool flag9 = false;
-          for (int i = 0; i < array.Length; i++)
+          bool columnsChanged = false;
+          for (int i = 0; i < columnLayout.Length; i++)
           {
             GridLayout gridLayout = m_rootGrid.GridColumnLayout[i];
-            bool flag10 = array[i].mode != gridLayout.mode || array[i].value != gridLayout.value;
-            if (flag10)
+            if (columnLayout[i].mode != gridLayout.mode || columnLayout[i].value != gridLayout.value)
             {
-              flag9 = true;
+              columnsChanged = true;
               break;
             }
           }
-          GridLayout[] gridRowLayout = m_centreGrid.GridRowLayout;
-          GridLayout[] gridRowLayout2 = m_mediaGrid.GridRowLayout;
+          GridLayout[] centreRowLayout = m_centreGrid.GridRowLayout;
+          GridLayout[] mediaRowLayout = m_mediaGrid.GridRowLayout;
           // Below minH (800 DPI pixels), the header rows of the centre and media grids collapse
           // and the wizard panel is hidden. Above it, they are restored to 124.
-          bool flag11 = h < (float)StartScreenModule.minH;
-          if (flag11)
+          if (h < (float)StartScreenModule.minH)
           {
-            gridRowLayout[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
-            gridRowLayout2[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
+            centreRowLayout[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
+            mediaRowLayout[0] = new GridLayout(0f, eGridLayoutMode.Pixel, false);
             // Runs after the layout pass rather than inside this callback, because it changes the
             // flow state and adds or destroys panels.
             WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(HideWizardPanel));
           }
           else
           {
-            gridRowLayout[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
-            gridRowLayout2[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
+            centreRowLayout[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
+            mediaRowLayout[0] = new GridLayout(124f, eGridLayoutMode.Pixel, true);
             WindowManager.OnPostLayout.DoOnce(new PostLayoutEvent(ShowWizardPanel));
           }
-          m_centreGrid.GridRowLayout = gridRowLayout;
-          m_mediaGrid.GridRowLayout = gridRowLayout2;
-          bool flag12 = flag9;
-          if (flag12)
+          m_centreGrid.GridRowLayout = centreRowLayout;
+          m_mediaGrid.GridRowLayout = mediaRowLayout;
+          if (columnsChanged)
           {
-            m_rootGrid.GridColumnLayout = array;
-            bool flag13 = desktop != null;
-            if (flag13)
+            m_rootGrid.GridColumnLayout = columnLayout;
+            if (desktop != null)
             {
               rect newViewport = new rect(0f, 0f, (float)desktop.Width, (float)desktop.Height, false);
               m_rootGrid.UpdateLayout(true, true, newViewport, newViewport, newViewport, 1f, 0f, 0f);
@@ -807,8 +764,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void HideWizardPanel()
     {
-      bool flag = m_state != eFlowState.Normal;
-      if (flag)
+      if (m_state != eFlowState.Normal)
       {
         SetFlowState(eFlowState.Normal, true);
         m_wizPanelHidden = true;
@@ -819,8 +775,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // The wizard is reshown only if it was hidden for lack of height, and the preference still
       // asks for it.
-      bool flag = m_state == eFlowState.Normal && m_wizPanelHidden && PreferencesManager.GetSetting<bool>("cloud.Start Page.ShowSetupWizard");
-      if (flag)
+      if (m_state == eFlowState.Normal && m_wizPanelHidden && PreferencesManager.GetSetting<bool>("cloud.Start Page.ShowSetupWizard"))
       {
         // StartWizard always resets to GetStarted, so the current step is saved first and restored
         // afterwards.
@@ -833,51 +788,43 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     private void CloseStartScreen()
     {
       // Does nothing if the page is not open, so repeated closes are harmless.
-      bool flag = !m_bCreated;
-      if (!flag)
+      if (m_bCreated)
       {
         m_netCheckTimer.Stop();
-        bool flag2 = m_titleBar != null;
-        if (flag2)
+        if (m_titleBar != null)
         {
           Ide.WindowManager.RemoveWindow(m_titleBar);
           m_titleBar.Destroy();
           m_titleBar = null;
         }
-        bool flag3 = m_rootGrid != null;
-        if (flag3)
+        if (m_rootGrid != null)
         {
           Ide.WindowManager.RemoveWindow(m_rootGrid);
           m_rootGrid.Destroy();
           m_rootGrid = null;
         }
-        bool flag4 = m_newProjectFrame != null;
-        if (flag4)
+        if (m_newProjectFrame != null)
         {
           Ide.WindowManager.RemoveWindow(m_newProjectFrame);
           m_newProjectFrame.Destroy();
           m_newProjectFrame = null;
         }
-        bool flag5 = m_alphaOverlay != null;
-        if (flag5)
+        if (m_alphaOverlay != null)
         {
           m_alphaOverlay.Destroy();
           m_alphaOverlay = null;
         }
-        bool flag6 = m_newProjectPanel != null;
-        if (flag6)
+        if (m_newProjectPanel != null)
         {
           m_newProjectPanel.Destroy();
           m_newProjectPanel = null;
         }
-        bool flag7 = m_newProjectFrame != null;
-        if (flag7)
+        if (m_newProjectFrame != null)
         {
           m_newProjectFrame.Destroy();
           m_newProjectFrame = null;
         }
-        bool flag8 = m_recentProjects != null;
-        if (flag8)
+        if (m_recentProjects != null)
         {
           m_recentProjects.Destroy();
           m_recentProjects = null;
@@ -885,11 +832,11 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         // Reset so that a reopened page recalculates every layout.
         m_mediaPanels = null;
         m_bCreated = false;
-        float num = -1f;
-        m_sideH = num;
-        m_sideW = num;
-        m_height = num;
-        m_width = num;
+        float unsetSize = -1f;
+        m_sideH = unsetSize;
+        m_sideW = unsetSize;
+        m_height = unsetSize;
+        m_width = unsetSize;
         m_dialog?.Destroy();
         StartScreenModule.m_dialog = null;
       }
@@ -920,11 +867,9 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     [PluginFunction("import_local_package", "", "local package import started", "command", null)]
     public void PackageImportBegin()
     {
-      bool flag = m_rootGrid == null;
-      if (!flag)
+      if (m_rootGrid != null)
       {
-        bool flag2 = m_alphaOverlay == null;
-        if (flag2)
+        if (m_alphaOverlay == null)
         {
           // A translucent overlay across the root grid that takes mouse events, so the page cannot
           // be clicked during an import. Only one is created.
@@ -939,8 +884,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     [PluginFunction("import_complete", "", "package import ended", "command", null)]
     public void PackageImportEnd()
     {
-      bool flag = m_alphaOverlay != null;
-      if (flag)
+      if (m_alphaOverlay != null)
       {
         m_alphaOverlay.Destroy();
         m_alphaOverlay = null;
@@ -950,8 +894,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     [PluginFunction("show_startscreen_newproject", "", "show the start page", "command", null)]
     public void ShowNewProjectPanel()
     {
-      bool flag = !m_bCreated;
-      if (flag)
+      if (!m_bCreated)
       {
         CreateStartScreen();
       }
@@ -999,10 +942,10 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           CheckOffline();
           m_recentProjects.RootPanel.RemoveFromParent();
           m_contentCell.AddChildGadget(m_newProjectPanel.RootPanel, -1);
-          bool flag = m_state == eFlowState.Normal;
+          bool inNormalFlow = m_state == eFlowState.Normal;
           // Offline is checked again just before the panel is initialised. The second argument is
           // true only outside a tour or wizard.
-          m_newProjectPanel.Init(OfflineMode, flag);
+          m_newProjectPanel.Init(OfflineMode, inNormalFlow);
           m_buttons[0].m_button.Pressed = true;
           break;
       }
@@ -1077,8 +1020,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_tourSkipLabel.HandleMouseEvents = true;
       m_tourSkipLabel.OnMouseDown.DoEveryTime(delegate (float a, float b, eMouseButtons c)
       {
-        bool flag = showWizard;
-        if (flag)
+        if (showWizard)
         {
           SetFlowState(eFlowState.Wizard, true);
         }
@@ -1095,8 +1037,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       {
         m_tourSkipLabel.StyleName = "ss_label_green";
       });
-      bool flag = !showWizard;
-      if (flag)
+      if (!showWizard)
       {
         m_tourSkipLabel.LocalisationCaption = "StartScreen_SkipTour";
       }
@@ -1160,25 +1101,23 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // ShowTourDescription detaches this label while a specific item is described, so layout is
       // skipped then.
-      bool flag = m_tourDescLabel2.parent == null;
-      if (!flag)
+      if (m_tourDescLabel2.parent != null)
       {
         string autoSizeMeasureString = m_tourDescLabel2.GetAutoSizeMeasureString();
         // Places the inline icon where the '#' marker sits. Left is the measured width of the text
         // before it plus the -6 offset, but never less than -2. Top is the measured height minus
         // one font height, which is the top of the marker's line. For example, a prefix measuring
         // 120 puts the icon at 114.
-        int num = autoSizeMeasureString.IndexOf('#');
-        bool flag2 = num >= 0;
-        if (flag2)
+        int markerIndex = autoSizeMeasureString.IndexOf('#');
+        if (markerIndex >= 0)
         {
           float fontHeight = m_tourDescLabel2.Font.FontHeight;
-          string text = autoSizeMeasureString.Substring(0, num);
+          string prefix = autoSizeMeasureString.Substring(0, markerIndex);
           float left;
-          float num2;
-          m_tourDescLabel2.MeasureString(text, out left, out num2);
+          float height;
+          m_tourDescLabel2.MeasureString(prefix, out left, out height);
           m_labelTourIcon.Left = new GUIAlignmentInput(Math.Max(left + StartScreenModule.m_labelIconOffset.x, -2f), eGUIAlignmentMode.Pixel, false);
-          m_labelTourIcon.Top = new GUIAlignmentInput(num2 - fontHeight + StartScreenModule.m_labelIconOffset.y, eGUIAlignmentMode.Pixel, false);
+          m_labelTourIcon.Top = new GUIAlignmentInput(height - fontHeight + StartScreenModule.m_labelIconOffset.y, eGUIAlignmentMode.Pixel, false);
         }
       }
     }
@@ -1275,22 +1214,21 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // Stored even outside the wizard, so ShowWizardPanel can return to the same step.
       m_wizardState = _state;
-      bool flag = m_state == eFlowState.Wizard;
-      if (flag)
+      if (m_state == eFlowState.Wizard)
       {
         // The step number is the enum value, so GetStarted to EnterDetails are steps 1 to 4 of 4.
         // New users skip GetStarted (StartWizard clicks New for them), so numbering drops by one
         // to out of 3. For example, SelectTemplate is "3 of 4" normally and "2 of 3" for new
         // users.
-        int num = (int)_state;
-        int num2 = 4;
+        int step = (int)_state;
+        int stepCount = 4;
         bool newUserFlow = NewUserFlow;
         if (newUserFlow)
         {
-          num = (int)(_state - 1);
-          num2 = 3;
+          step = (int)(_state - 1);
+          stepCount = 3;
         }
-        string[] arguments = new string[] { num.ToString(), num2.ToString() };
+        string[] arguments = new string[] { step.ToString(), stepCount.ToString() };
         m_wizStepLabels[0].LocalisationArguments = arguments;
         m_wizStepLabels[2].Caption = string.Empty;
         switch (_state)
@@ -1308,12 +1246,12 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           case eWizardState.SelectTemplate:
             {
               m_wizStepLabels[1].LocalisationCaption = "SS_Wizard_StepDesc_3";
-              string str = Language.GetString(m_newProjectPanel?.SelectedTemplateTypeInfo?.BlankButtonCaption);
+              string templateCaption = Language.GetString(m_newProjectPanel?.SelectedTemplateTypeInfo?.BlankButtonCaption);
               // The template caption may span lines. It is flattened and quoted so it fits inside
               // the step text.
-              str = str.Replace("\n", " ");
-              string[] arguments2 = new string[] { "\"" + str + "\"" };
-              m_wizStepLabels[1].LocalisationArguments = arguments2;
+              templateCaption = templateCaption.Replace("\n", " ");
+              string[] captionArguments = new string[] { "\"" + templateCaption + "\"" };
+              m_wizStepLabels[1].LocalisationArguments = captionArguments;
               EnableTourButton(-1);
               m_newProjectPanel.ShowTourIcons(0);
               break;
@@ -1330,8 +1268,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     private void ExitWizard()
     {
       // Ticking the check box turns the wizard preference off and saves it when the wizard closes.
-      bool flag = m_wizShowCheck != null && m_wizShowCheck.Checked;
-      if (flag)
+      if (m_wizShowCheck != null && m_wizShowCheck.Checked)
       {
         PreferencesManager.Set<bool>("cloud.Start Page.ShowSetupWizard", false);
         PreferencesManager.Save("${user_directory}", true);
@@ -1364,22 +1301,20 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void BGRender(TimeSpan _deltatime, rect _r)
     {
-      bool flag = !bgRender;
-      if (!flag)
+      if (bgRender)
       {
         // Vertical gradient from bgColTop to bgColBottom across the grid.
         Scene.DrawQuad(_r.x, _r.y, _r.w, _r.h, new Colour[] { bgCol0, bgCol0, bgCol1, bgCol1 }, default(PrimitiveBuilder<VertexFormatXYC>));
-        bool flag2 = m_bgTex != null;
-        if (flag2)
+        if (m_bgTex != null)
         {
           float dpipixelToScreenConversion = GUILayout.DPIPixelToScreenConversion;
           // The background texture is drawn at twice its size, scaled by DPI, and anchored to the
           // bottom-left. A 256x128 texture at a conversion of 1 covers 512x256.
-          float num = (float)m_bgTex.width * dpipixelToScreenConversion * 2f;
-          float num2 = (float)m_bgTex.height * dpipixelToScreenConversion * 2f;
-          rect rect = new rect(0f, _r.bottom - num2, num, num2, true);
-          rect rect2 = new rect(0f, 0f, (float)m_bgTex.width, (float)m_bgTex.height, false);
-          Scene.DrawTexturedQuadRegion(m_bgTex, rect, rect2, new Colour(1090519039U));
+          float width = (float)m_bgTex.width * dpipixelToScreenConversion * 2f;
+          float height = (float)m_bgTex.height * dpipixelToScreenConversion * 2f;
+          rect destRect = new rect(0f, _r.bottom - height, width, height, true);
+          rect sourceRect = new rect(0f, 0f, (float)m_bgTex.width, (float)m_bgTex.height, false);
+          Scene.DrawTexturedQuadRegion(m_bgTex, destRect, sourceRect, new Colour(1090519039U));
         }
       }
     }
@@ -1387,8 +1322,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     private void HighlightElement(GUIBase _g, int _tourIndex, GUIBase _panel = null)
     {
       GUIBase guibase = _panel ?? _g;
-      bool flag = _tourIndex >= 0;
-      if (flag)
+      if (_tourIndex >= 0)
       {
         SetHighlightMode(_g, true);
         guibase.ContentColour = TourHiColour;
@@ -1413,8 +1347,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void SetHighlightMode(GUIBase _g, bool _highlight)
     {
-      bool flag = _highlight;
-      if (flag)
+      if (_highlight)
       {
         _g.OnPreRender.DoEveryTime(new RenderCallback(PushHighlight));
         _g.OnPostRender.DoEveryTime(new RenderCallback(PopHighlight));
@@ -1436,8 +1369,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       // The root grid's pre-render installs the tint shaders for the whole screen. The first
       // highlighted gadget on the stack restores the standard shaders so it draws untinted. The
       // count handles nested highlighted gadgets.
-      bool flag = m_highlightCount <= 0;
-      if (flag)
+      if (m_highlightCount <= 0)
       {
         ShaderManager.RestoreStandardShaders();
       }
@@ -1448,8 +1380,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       m_highlightCount--;
       // When the last highlighted gadget finishes, the tint is put back for whatever renders next.
-      bool flag = m_highlightCount <= 0;
-      if (flag)
+      if (m_highlightCount <= 0)
       {
         ShaderManager.SetGlobalTextureShader(StartScreenModule.TintShader);
         ShaderManager.SetGlobalFlatShader(StartScreenModule.TintShader_NoTex);
@@ -1459,8 +1390,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     private void ShowTourDescription(int _index)
     {
       m_tourDescriptionIndex = _index;
-      bool flag = _index >= 0;
-      if (flag)
+      if (_index >= 0)
       {
         string tourDescriptionIndex = string.Format("StartScreen_TourTitle_{0}", _index);
         string tourDescriptionIndex2 = string.Format("StartScreen_TourDesc_{0}", _index);
@@ -1488,15 +1418,13 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       // created.
       m_dialog?.Destroy();
       StartScreenModule.m_dialog = _dialogFunc();
-      bool flag = m_dialog != null;
-      if (flag)
+      if (m_dialog != null)
       {
         var onDestroyed = m_dialog.OnDestroyed;
         onDestroyed.DoEveryTime(delegate (GUIBase _g)
         {
           // The identity check stops a dialog that is destroyed later from clearing a newer one.
-          bool flag2 = _g == m_dialog;
-          if (flag2)
+          if (_g == m_dialog)
           {
             m_dialog = null;
           }
@@ -1559,14 +1487,12 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
     {
       // The licence window is created once and reused. Later calls only focus it again. It lists
       // whatever LoadLicences has found so far, which may be nothing.
-      bool flag = m_licenceWin == null;
-      if (flag)
+      if (m_licenceWin == null)
       {
         IList<IGadget> gadgets = Ide.WindowManager.CreateLayout("Startscreen_Licences");
         Window window = gadgets != null && gadgets.Count > 0 ? gadgets[0] as Window : null;
         GUIBase guibase = window?.FindGadget("container_licenses");
-        bool flag2 = window == null || guibase == null;
-        if (flag2)
+        if (window == null || guibase == null)
         {
           YYDebug.BreakDebugger();
           Log.WriteLine(eLog.Critical, "Start Page: No layout was found for licenses", new object[0]);
@@ -1582,8 +1508,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
           }
           window.OnDestroyed.DoEveryTime(delegate (GUIBase _g)
           {
-            bool flag3 = _g == m_licenceWin;
-            if (flag3)
+            if (_g == m_licenceWin)
             {
               m_licenceWin = null;
             }
@@ -1600,8 +1525,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       {
         string[] array = _result as string[];
         // An empty or missing result keeps the current list.
-        bool flag = array == null || array.Length == 0;
-        if (!flag)
+        if (!(array == null || array.Length == 0))
         {
           m_licenses = array.ToList<string>();
         }
@@ -1622,8 +1546,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       HttpUtil.Post(url, byteBuffer, delegate (bool _bSuccess, string _response)
       {
         Console.WriteLine(_response);
-        bool flag = _bSuccess;
-        if (flag)
+        if (_bSuccess)
         {
           try
           {
@@ -1634,23 +1557,21 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
             // Also called from CreateSidePanel, because the panels or the data may arrive first.
             // Each call fills only what both have.
             PopulateMediaCells();
-            List<string> list = new List<string>();
+            List<string> usedFiles = new List<string>();
             foreach (SidePanelItem item in m_sidePanelData)
             {
-              bool flag2 = !string.IsNullOrEmpty(item.image_url);
-              if (flag2)
+              if (!string.IsNullOrEmpty(item.image_url))
               {
-                list.Add(SSDownloadCache.UrlToFilename(item.image_url, ".png"));
+                usedFiles.Add(SSDownloadCache.UrlToFilename(item.image_url, ".png"));
               }
-              bool flag3 = !string.IsNullOrEmpty(item.modal_image_url);
-              if (flag3)
+              if (!string.IsNullOrEmpty(item.modal_image_url))
               {
-                list.Add(SSDownloadCache.UrlToFilename(item.modal_image_url, ".png"));
+                usedFiles.Add(SSDownloadCache.UrlToFilename(item.modal_image_url, ".png"));
               }
             }
             // Cached media images not referenced by a current image or modal image URL are
             // removed.
-            SSDownloadCache.RemovedUnusedFiles("Media", list);
+            SSDownloadCache.RemovedUnusedFiles("Media", usedFiles);
           }
           catch (Exception ex)
           {
@@ -1666,8 +1587,8 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void CreateSidePanel(GUIBase _container)
     {
-      List<IGadget> list = Ide.WindowManager.CreateLayout("SS_TutorialsPanel");
-      m_tutorialsPanel = list[0] as Grid;
+      List<IGadget> layout = Ide.WindowManager.CreateLayout("SS_TutorialsPanel");
+      m_tutorialsPanel = layout[0] as Grid;
       _container.AddChildGadget(m_tutorialsPanel, -1);
       m_mediaPanels = new SSMediaPanel[5];
       for (int i = 0; i < 5; i++)
@@ -1675,8 +1596,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
         // The layout should hold cells media_cell0 to media_cell4. A missing one leaves a null
         // entry.
         GUIBase guibase = m_tutorialsPanel.FindGadget("media_cell" + i.ToString());
-        bool flag = guibase != null;
-        if (flag)
+        if (guibase != null)
         {
           SSMediaPanel ssmediaPanel = new SSMediaPanel(i);
           m_mediaPanels[i] = ssmediaPanel;
@@ -1688,14 +1608,12 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
 
     private void PopulateMediaCells()
     {
-      bool flag = m_mediaPanels == null || m_sidePanelData == null;
-      if (!flag)
+      if (!(m_mediaPanels == null || m_sidePanelData == null))
       {
         foreach (SidePanelItem sidePanelItem in m_sidePanelData)
         {
           // Positions outside 0 to 4, or cells missing from the layout, are ignored.
-          bool flag2 = sidePanelItem.position >= 0 && sidePanelItem.position < m_mediaPanels.Length;
-          if (flag2)
+          if (sidePanelItem.position >= 0 && sidePanelItem.position < m_mediaPanels.Length)
           {
             SSMediaPanel ssmediaPanel = m_mediaPanels[sidePanelItem.position];
             if (ssmediaPanel != null)
