@@ -183,8 +183,8 @@ public class DnDWorkspace : PanArea
                 if (SelectedNodes.Any() && Workspace_AllowInput() && IsWorkspaceActive())
                 {
                     // Page Up and Page Down move five nodes, stepping into child chains.
-                    int num = 5;
-                    while (num-- > 0)
+                    int count = 5;
+                    while (count-- > 0)
                     {
                         Navigation_GoToPrevious(_skipChain: false);
                     }
@@ -202,8 +202,8 @@ public class DnDWorkspace : PanArea
             {
                 if (SelectedNodes.Any() && Workspace_AllowInput() && IsWorkspaceActive())
                 {
-                    int num2 = 5;
-                    while (num2-- > 0)
+                    int count = 5;
+                    while (count-- > 0)
                     {
                         Navigation_GoToNext(_skipChain: false);
                     }
@@ -311,17 +311,17 @@ public class DnDWorkspace : PanArea
     private bool Workspace_AllowInput()
     {
         GUIBase gUIBase = m_module.Package.WindowManager.ActiveGadget;
-        bool flag = !(gUIBase is IInputGadget) && !(gUIBase is IDocumentViewer);
+        bool allowInput = !(gUIBase is IInputGadget) && !(gUIBase is IDocumentViewer);
         // The gadget that owns the text editor's input source keeps its keys.
         if (gUIBase != null && gUIBase == TextEditorManager.GetInputSource())
         {
-            flag = false;
+            allowInput = false;
         }
         if (gUIBase is Plugins.MiscPlugins.DnD.Gadgets.Story.DnDStoryEntry || gUIBase?.parent is Plugins.MiscPlugins.DnD.Gadgets.Story.DnDStory)
         {
-            flag = true;
+            allowInput = true;
         }
-        if (flag)
+        if (allowInput)
         {
             // Walks up the parent chain to confirm the focused gadget belongs to this workspace or
             // its tab.
@@ -358,20 +358,20 @@ public class DnDWorkspace : PanArea
     private void Navigation_GoToPrevious(bool _skipChain)
     {
         DnDNodeWindow dnDNodeWindow = SelectedNodes.Last();
-        int num = dnDNodeWindow.GlobalIndex - 1;
-        if (0 > num)
+        int previousIndex = dnDNodeWindow.GlobalIndex - 1;
+        if (0 > previousIndex)
         {
             return;
         }
         // The check against the previous global node's chain tells whether that node lies inside
         // the sibling's subtree. Index 0 in a chain always steps to the owner before it.
-        if (_skipChain && dnDNodeWindow.ChainIndex != 0 && dnDNodeWindow.ParentChain != AllNodes[num].ParentChain)
+        if (_skipChain && dnDNodeWindow.ChainIndex != 0 && dnDNodeWindow.ParentChain != AllNodes[previousIndex].ParentChain)
         {
-            num = dnDNodeWindow.ParentChain.Nodes[dnDNodeWindow.ChainIndex - 1].GlobalIndex;
+            previousIndex = dnDNodeWindow.ParentChain.Nodes[dnDNodeWindow.ChainIndex - 1].GlobalIndex;
         }
         DeselectAllNodes();
-        PanToNode(AllNodes[num], _centerNode: false);
-        AllNodes[num].IsSelected = true;
+        PanToNode(AllNodes[previousIndex], _centerNode: false);
+        AllNodes[previousIndex].IsSelected = true;
     }
 
     /// <summary>
@@ -381,15 +381,15 @@ public class DnDWorkspace : PanArea
     private void Navigation_GoToNext(bool _skipChain)
     {
         DnDNodeWindow dnDNodeWindow = SelectedNodes.Last();
-        int num = dnDNodeWindow.GlobalIndex;
-        int num2 = ((_skipChain && dnDNodeWindow.HasChain && dnDNodeWindow.NodeChain.Nodes.Any()) ? (RootChain.GetLastNode(dnDNodeWindow).GlobalIndex + 1) : (num + 1));
-        if (AllNodes.Count <= num2)
+        int currentIndex = dnDNodeWindow.GlobalIndex;
+        int nextIndex = ((_skipChain && dnDNodeWindow.HasChain && dnDNodeWindow.NodeChain.Nodes.Any()) ? (RootChain.GetLastNode(dnDNodeWindow).GlobalIndex + 1) : (currentIndex + 1));
+        if (AllNodes.Count <= nextIndex)
         {
             return;
         }
         DeselectAllNodes();
-        PanToNode(AllNodes[num2], _centerNode: false);
-        AllNodes[num2].IsSelected = true;
+        PanToNode(AllNodes[nextIndex], _centerNode: false);
+        AllNodes[nextIndex].IsSelected = true;
     }
 
     public void InitDocumentReference()
@@ -426,7 +426,7 @@ public class DnDWorkspace : PanArea
     public void VerifyLayoutValidity()
     {
         DnDNodeWindow dnDNodeWindow = null;
-        bool flag = false;
+        bool outOfOrder = false;
         foreach (DnDNodeWindow allNode in AllNodes)
         {
             if (dnDNodeWindow == null)
@@ -437,12 +437,12 @@ public class DnDWorkspace : PanArea
             float heightOf = GetHeightOf(dnDNodeWindow);
             if (GetHeightOf(allNode) < heightOf)
             {
-                flag = true;
+                outOfOrder = true;
                 break;
             }
             dnDNodeWindow = allNode;
         }
-        if (flag)
+        if (outOfOrder)
         {
             DnDModule.ResetLayout(m_module);
         }
@@ -692,14 +692,14 @@ public class DnDWorkspace : PanArea
         // With no selection, -1 is passed as the index into the root chain. Each later action goes
         // after the previous one.
         DnDNodeChain dnDNodeChain = (SelectedNodes.Any() ? SelectedNodes.Last().ParentChain : RootChain);
-        int num = (SelectedNodes.Any() ? (SelectedNodes.Last().ChainIndex + 1) : (-1));
+        int insertIndex = (SelectedNodes.Any() ? (SelectedNodes.Last().ChainIndex + 1) : (-1));
         DnDNodeWindow dnDNodeWindow = null;
         foreach (string text in _actions)
         {
             if (DnDNode.CreateNew(text, ChainRef.Document, out var node))
             {
                 dnDNodeWindow = new DnDNodeWindow(node, m_module);
-                dnDNodeChain.AddNode(dnDNodeWindow, num++);
+                dnDNodeChain.AddNode(dnDNodeWindow, insertIndex++);
                 DnDToolbox.AddRecentlyUsed(m_module.Mode, text);
             }
         }
@@ -763,11 +763,11 @@ public class DnDWorkspace : PanArea
             ConfirmDialog.ShowDialog("ErrorDialog", null, "GMLVisual_Message_InvalidSyntaxInsertion", "GMLVisual_Message_InvalidSyntaxInsertionTitle", null, _withinWindow: true, -1, new string[1] { Language.GetString(_node.Name) });
             return true;
         }
-        string @string = Language.GetString("GMLVisual_Message_Error_Prefix");
-        string text = Language.GetString("GMLVisual_Message_InvalidSyntaxError", Language.GetString(_node.Name));
-        text = $"Drag and Drop {@string} {text} (in {m_module.Document.DocumentFile})";
-        StudioConsole.WriteLine(text);
-        Log.WriteLine(eLog.Critical, text);
+        string prefix = Language.GetString("GMLVisual_Message_Error_Prefix");
+        string message = Language.GetString("GMLVisual_Message_InvalidSyntaxError", Language.GetString(_node.Name));
+        message = $"Drag and Drop {prefix} {message} (in {m_module.Document.DocumentFile})";
+        StudioConsole.WriteLine(message);
+        Log.WriteLine(eLog.Critical, message);
         return false;
     }
 
@@ -778,7 +778,7 @@ public class DnDWorkspace : PanArea
     public void CopySelectedNodes()
     {
         m_copyBuffer = new List<DnDNodeWindow>();
-        foreach (DnDNodeWindow item in (IList<DnDNodeWindow>)GetTopLevelNodeWindows(SelectedNodes))
+        foreach (DnDNodeWindow item in GetTopLevelNodeWindows(SelectedNodes))
         {
             m_copyBuffer.Add(item);
         }
@@ -840,8 +840,7 @@ public class DnDWorkspace : PanArea
         {
             m_ignoreModified = true;
             // A copy is iterated because removing a node also removes it from SelectedNodes.
-            DnDNodeWindow[] array = SelectedNodes.ToArray();
-            foreach (DnDNodeWindow dnDNodeWindow in array)
+            foreach (DnDNodeWindow dnDNodeWindow in SelectedNodes.ToArray())
             {
                 dnDNodeWindow.ParentChain?.RemoveNode(dnDNodeWindow);
                 dnDNodeWindow.Destroy();
@@ -948,13 +947,13 @@ public class DnDWorkspace : PanArea
             DnDNodeWindow owner = dnDNodeWindow ?? parent.Nodes.LastOrDefault();
             if (owner != null && !DnDHelper.IsValidInsertion(dnDNodeWindow2, dnDNodeWindow2.Node.ActionType, owner, zone))
             {
-                bool flag = false;
+                bool insertedInside = false;
                 if (owner.HasChain && DnDHelper.IsValidInsertion(dnDNodeWindow2, dnDNodeWindow2.Node.ActionType, owner, eDropZone.Inside))
                 {
                     zone = eDropZone.Inside;
-                    flag = true;
+                    insertedInside = true;
                 }
-                if (!flag)
+                if (!insertedInside)
                 {
                     _ = ShowInvalidSyntaxError(dnDNodeWindow2.Node);
                     RemoveChildChain(dnDNodeWindow2.NodeChain);
@@ -986,38 +985,38 @@ public class DnDWorkspace : PanArea
     /// </summary>
     public void PanToNode(DnDNodeWindow _window, bool _centerNode)
     {
-        rect rect = new rect(HorizontalScrollValue, VerticalScrollValue, HorizontalPageSize, VerticalPageSize, true);
-        rect rect2 = new rect(_window.Left.value, _window.Top.value, _window.Width.value, _window.Height.value, true);
+        rect view = new rect(HorizontalScrollValue, VerticalScrollValue, HorizontalPageSize, VerticalPageSize, true);
+        rect nodeRect = new rect(_window.Left.value, _window.Top.value, _window.Width.value, _window.Height.value, true);
         if (_centerNode)
         {
-            point point = rect2.Centre();
-            PanAreaZoom(PanDestination.MiddleCenter, point.x, rect2.top - base.RelativeClipRect.h * 0.33f, 1f - base.Layout.ClipScale);
+            point point = nodeRect.Centre();
+            PanAreaZoom(PanDestination.MiddleCenter, point.x, nodeRect.top - base.RelativeClipRect.h * 0.33f, 1f - base.Layout.ClipScale);
             return;
         }
-        float num = base.RelativeClipRect.w * 0.05f;
-        float num2 = base.RelativeClipRect.h * 0.05f;
+        float marginX = base.RelativeClipRect.w * 0.05f;
+        float marginY = base.RelativeClipRect.h * 0.05f;
         float newX;
-        if (rect.left > rect2.left)
+        if (view.left > nodeRect.left)
         {
-            newX = rect2.left - num;
+            newX = nodeRect.left - marginX;
         }
-        else if (rect.right < rect2.right)
+        else if (view.right < nodeRect.right)
         {
-            newX = rect2.right - rect.w + num;
+            newX = nodeRect.right - view.w + marginX;
         }
         else
         {
             newX = m_layout.ClipOffsetX;
         }
         float newY;
-        if (rect.top > rect2.top)
+        if (view.top > nodeRect.top)
         {
-            newY = rect2.top - num2;
+            newY = nodeRect.top - marginY;
         }
-        else if (rect.bottom < rect2.bottom)
+        else if (view.bottom < nodeRect.bottom)
         {
             // A node taller than the view is aligned by its top rather than its bottom.
-            newY = Math.Min(rect2.bottom - rect.h + num2, rect2.top);
+            newY = Math.Min(nodeRect.bottom - view.h + marginY, nodeRect.top);
         }
         else
         {
@@ -1182,14 +1181,14 @@ public class DnDWorkspace : PanArea
     /// </summary>
     public int ChainIndexToGlobalIndex(DnDNodeChain _chain, int _index)
     {
-        int num = 0;
+        int offset = 0;
         if (_index < 0)
         {
-            num = _index;
+            offset = _index;
             _index = 0;
         }
         int index = ((_index > _chain.Nodes.Count - 1) ? (_chain.Nodes.Count - 1) : _index);
-        return _chain.Nodes[index].GlobalIndex + num;
+        return _chain.Nodes[index].GlobalIndex + offset;
     }
 
     private void RenderCommentLinks()
@@ -1388,8 +1387,8 @@ public class DnDWorkspace : PanArea
             m_saveTimerInputDelay.OnElapse.DoEveryTime(delegate
             {
                 DoSaveLayout();
-                bool flag = (bool)m_saveTimerInputDelay.Tag;
-                BroadcastDocument(flag);
+                bool makeUndo = (bool)m_saveTimerInputDelay.Tag;
+                BroadcastDocument(makeUndo);
                 // The flag is reset after each flush so the next burst starts without an undo
                 // request.
                 m_saveTimerInputDelay.Tag = false;
@@ -1500,19 +1499,19 @@ public class DnDWorkspace : PanArea
     /// </summary>
     internal void NodeMouseDown(DnDNodeWindow _window, eMouseButtons _buttons)
     {
-        bool flag = KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey);
+        bool rangeSelect = KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey);
         _ = KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
-        bool AddSelection = _buttons.HasFlag(eMouseButtons.Right);
-        if (flag)
+        bool rightClick = _buttons.HasFlag(eMouseButtons.Right);
+        if (rangeSelect)
         {
             if (KeyboardShortcutManager.IsHotkeyPressed(SelectRangeHotkey) && LastSelected != null)
             {
                 // Example: LastSelected at 8 and a click at 3 select indexes 3 through 8, six
                 // nodes.
-                int num = Math.Min(LastSelected.GlobalIndex, _window.GlobalIndex);
-                int num2 = Math.Max(LastSelected.GlobalIndex, _window.GlobalIndex);
+                int first = Math.Min(LastSelected.GlobalIndex, _window.GlobalIndex);
+                int last = Math.Max(LastSelected.GlobalIndex, _window.GlobalIndex);
                 {
-                    foreach (DnDNodeWindow item in AllNodes.Skip(num).Take(num2 - num + 1))
+                    foreach (DnDNodeWindow item in AllNodes.Skip(first).Take(last - first + 1))
                     {
                         item.IsSelected = true;
                     }
@@ -1520,7 +1519,7 @@ public class DnDWorkspace : PanArea
                 }
             }
         }
-        else if (AddSelection || !_window.IsSelected)
+        else if (rightClick || !_window.IsSelected)
         {
             SelectNode(_window, _buttons);
         }
@@ -1537,14 +1536,14 @@ public class DnDWorkspace : PanArea
     /// </summary>
     private void SelectNode(DnDNodeWindow _window, eMouseButtons _buttons)
     {
-        bool flag = KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
-        bool flag2 = _buttons.HasFlag(eMouseButtons.Right);
+        bool multiSelect = KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
+        bool rightClick = _buttons.HasFlag(eMouseButtons.Right);
         m_selectOnMouseUp = false;
-        if (flag)
+        if (multiSelect)
         {
             _window.IsSelected = !_window.IsSelected;
         }
-        else if (!flag2 || !_window.IsSelected)
+        else if (!rightClick || !_window.IsSelected)
         {
             DeselectAllNodes(_window);
             _window.IsSelected = true;
@@ -1728,52 +1727,52 @@ public class DnDWorkspace : PanArea
         {
             return;
         }
-        bool flag = false;
-        bool flag2 = KeyboardShortcutManager.IsHotkeyPressed(DragAllHotkey);
-        bool flag3 = flag2 || !KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
+        bool tailFollows = false;
+        bool dragAll = KeyboardShortcutManager.IsHotkeyPressed(DragAllHotkey);
+        bool dragChain = dragAll || !KeyboardShortcutManager.IsHotkeyPressed(MultiSelectHotkey);
         // Selected nodes in a different chain than the dragged node are dropped from the
         // selection.
         if (SelectedNodes.Count > 1)
         {
-            bool flag4 = false;
-            IList<DnDNodeWindow> list = SelectedNodes;
-            for (int i = 0; i < list.Count; i++)
+            bool selectionCopied = false;
+            IList<DnDNodeWindow> selection = SelectedNodes;
+            for (int i = 0; i < selection.Count; i++)
             {
-                DnDNodeWindow dnDNodeWindow = list[i];
+                DnDNodeWindow dnDNodeWindow = selection[i];
                 if (!(dnDNodeWindow == _window) && _window.ParentChain != dnDNodeWindow.ParentChain)
                 {
-                    if (!flag4)
+                    if (!selectionCopied)
                     {
                         // Deselecting fires Node_SelectedChange, which swaps SelectedNodes for a
                         // new sorted list. Iterating over a copy keeps the loop stable while that
                         // happens.
-                        list = SelectedNodes.ToList();
-                        flag4 = true;
+                        selection = SelectedNodes.ToList();
+                        selectionCopied = true;
                     }
                     dnDNodeWindow.IsSelected = false;
                 }
             }
         }
-        List<DnDNodeWindow> list2 = null;
-        if (flag3)
+        List<DnDNodeWindow> followers = null;
+        if (dragChain)
         {
-            if (flag2)
+            if (dragAll)
             {
-                list2 = AllNodes.Except(SelectedNodes).ToList();
+                followers = AllNodes.Except(SelectedNodes).ToList();
             }
             else if (_window.ParentChain == RootChain)
             {
-                // In the root chain, every node after the dragged one follows the drag. flag then
+                // In the root chain, every node after the dragged one follows the drag. tailFollows then
                 // skips the overlap push, because the whole tail already moves together.
-                list2 = AllNodes.Skip(_window.GlobalIndex + 1).Except(SelectedNodes).ToList();
-                flag = true;
+                followers = AllNodes.Skip(_window.GlobalIndex + 1).Except(SelectedNodes).ToList();
+                tailFollows = true;
             }
             else
             {
                 // The count runs from the dragged node to the deepest last node of its chain, so
                 // only the rest of this nested chain follows.
-                int num = _window.ParentChain.GetLastNode(_window.ParentChain.Nodes.Last()).GlobalIndex - _window.GlobalIndex;
-                list2 = AllNodes.Skip(_window.GlobalIndex + 1).Take(num).Except(SelectedNodes).ToList();
+                int chainCount = _window.ParentChain.GetLastNode(_window.ParentChain.Nodes.Last()).GlobalIndex - _window.GlobalIndex;
+                followers = AllNodes.Skip(_window.GlobalIndex + 1).Take(chainCount).Except(SelectedNodes).ToList();
             }
         }
         else
@@ -1783,26 +1782,26 @@ public class DnDWorkspace : PanArea
                 if (selectedNode.HasChain)
                 {
                     // This span is measured from selectedNode, so it covers that node's subtree.
-                    int num2 = selectedNode.NodeChain.GetLastNode(selectedNode).GlobalIndex - selectedNode.GlobalIndex;
-                    if (list2 == null)
+                    int subtreeCount = selectedNode.NodeChain.GetLastNode(selectedNode).GlobalIndex - selectedNode.GlobalIndex;
+                    if (followers == null)
                     {
-                        list2 = new List<DnDNodeWindow>();
+                        followers = new List<DnDNodeWindow>();
                     }
-                    list2.AddRange(AllNodes.Skip(selectedNode.GlobalIndex + 1).Take(num2).Except(SelectedNodes));
+                    followers.AddRange(AllNodes.Skip(selectedNode.GlobalIndex + 1).Take(subtreeCount).Except(SelectedNodes));
                 }
             }
         }
         if (_deltaY < 0f)
         {
             // Drag All moves everything together, so no clamping against neighbours is needed.
-            if (!flag2)
+            if (!dragAll)
             {
-                _deltaY = AdjustMoveDistance(_window, _deltaY, flag3);
+                _deltaY = AdjustMoveDistance(_window, _deltaY, dragChain);
                 ClampNodesToAbove(SelectedNodes);
             }
-            if (list2 != null)
+            if (followers != null)
             {
-                foreach (DnDNodeWindow item in list2)
+                foreach (DnDNodeWindow item in followers)
                 {
                     item.Top = new GUIAlignmentInput(item.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
                     item.NodePositionChanged();
@@ -1811,32 +1810,32 @@ public class DnDWorkspace : PanArea
         }
         if (_deltaY > 0f)
         {
-            _deltaY = AdjustMoveDistance(_window, _deltaY, flag3);
-            if (!flag2 && !flag)
+            _deltaY = AdjustMoveDistance(_window, _deltaY, dragChain);
+            if (!dragAll && !tailFollows)
             {
-                if (list2 == null || list2.Count == 0)
+                if (followers == null || followers.Count == 0)
                 {
                     PushBelowNodesIfOverlapping(SelectedNodes);
                 }
                 else
                 {
-                    List<DnDNodeWindow> list3 = new List<DnDNodeWindow>(SelectedNodes);
-                    list3.AddRange(list2);
-                    PushBelowNodesIfOverlapping(list3.OrderBy((DnDNodeWindow _n) => _n.GlobalIndex).ToList());
+                    List<DnDNodeWindow> movedNodes = new List<DnDNodeWindow>(SelectedNodes);
+                    movedNodes.AddRange(followers);
+                    PushBelowNodesIfOverlapping(movedNodes.OrderBy((DnDNodeWindow _n) => _n.GlobalIndex).ToList());
                 }
             }
-            if (list2 != null)
+            if (followers != null)
             {
-                foreach (DnDNodeWindow item2 in list2)
+                foreach (DnDNodeWindow item2 in followers)
                 {
                     item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
                     item2.NodePositionChanged();
                 }
             }
         }
-        if (_deltaX != 0f && list2 != null)
+        if (_deltaX != 0f && followers != null)
         {
-            foreach (DnDNodeWindow item3 in list2)
+            foreach (DnDNodeWindow item3 in followers)
             {
                 item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
                 item3.NodePositionChanged();
@@ -1939,41 +1938,41 @@ public class DnDWorkspace : PanArea
         for (int i = 0; i < _include.Count; i++)
         {
             DnDNodeWindow dnDNodeWindow = _include[i];
-            int num = dnDNodeWindow.GlobalIndex + 1;
+            int nextIndex = dnDNodeWindow.GlobalIndex + 1;
             // The last node in global order has no successor. Since the list is sorted, any later
             // entries lie at or beyond the end too.
-            if (num == AllNodes.Count)
+            if (nextIndex == AllNodes.Count)
             {
                 break;
             }
-            int num2 = -1;
+            int nextIncludedIndex = -1;
             if (i < _include.Count - 1)
             {
-                num2 = _include[i + 1].GlobalIndex;
+                nextIncludedIndex = _include[i + 1].GlobalIndex;
                 // The next node is itself included and will be handled on its own pass, so nothing
                 // is pushed here.
-                if (num2 == num)
+                if (nextIncludedIndex == nextIndex)
                 {
                     continue;
                 }
             }
             float heightOf = GetHeightOf(dnDNodeWindow);
-            float yAt = GetYAt(num);
+            float yAt = GetYAt(nextIndex);
             if (!(heightOf <= yAt))
             {
-                float num3 = heightOf - yAt;
+                float overlap = heightOf - yAt;
                 foreach (DnDNodeWindow allNode in AllNodes)
                 {
                     int globalIndex = allNode.GlobalIndex;
-                    if (globalIndex >= num)
+                    if (globalIndex >= nextIndex)
                     {
                         // Stopping at the next included node leaves that stretch for the following
-                        // iteration. When num2 is -1, the push runs to the end of AllNodes.
-                        if (globalIndex == num2)
+                        // iteration. When nextIncludedIndex is -1, the push runs to the end of AllNodes.
+                        if (globalIndex == nextIncludedIndex)
                         {
                             break;
                         }
-                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + num3, eGUIAlignmentMode.Pixel);
+                        allNode.Top = new GUIAlignmentInput(allNode.Top.value + overlap, eGUIAlignmentMode.Pixel);
                         allNode.NodePositionChanged();
                     }
                 }
@@ -2021,24 +2020,24 @@ public class DnDWorkspace : PanArea
     /// </summary>
     private static IList<DnDNodeWindow> GetTopLevelNodeWindows(IList<DnDNodeWindow> _windows)
     {
-        IList<DnDNodeWindow> list = new List<DnDNodeWindow>();
+        IList<DnDNodeWindow> topLevel = new List<DnDNodeWindow>();
         foreach (DnDNodeWindow window in _windows)
         {
-            bool flag = true;
+            bool isTopLevel = true;
             foreach (DnDNodeWindow item in _windows)
             {
                 if (item != window && item.ContainsNode(window))
                 {
-                    flag = false;
+                    isTopLevel = false;
                     break;
                 }
             }
-            if (flag)
+            if (isTopLevel)
             {
-                list.Add(window);
+                topLevel.Add(window);
             }
         }
-        return list;
+        return topLevel;
     }
 
     /// <summary>
@@ -2132,18 +2131,18 @@ public class DnDWorkspace : PanArea
         {
             m_grid.Story.Entries.Add(dnDStoryEntry);
         }
-        int num = -1;
+        int indentLevel = -1;
         // The indent is the nesting depth: 0 for a root node, one more per owning chain above it.
         // The self-owner check stops the walk from looping.
         for (DnDNodeWindow dnDNodeWindow = _nodeWindow; dnDNodeWindow != null && dnDNodeWindow.ParentChain != null; dnDNodeWindow = dnDNodeWindow.ParentChain.OwnerWindow)
         {
-            num++;
+            indentLevel++;
             if (dnDNodeWindow == dnDNodeWindow.ParentChain.OwnerWindow)
             {
                 break;
             }
         }
-        dnDStoryEntry.IndentLevel = num;
+        dnDStoryEntry.IndentLevel = indentLevel;
         dnDStoryEntry.Refresh();
     }
 
@@ -2219,8 +2218,7 @@ public class DnDWorkspace : PanArea
 
     private void RemoveChildChain(DnDNodeChain _chain)
     {
-        DnDNodeWindow[] array = _chain.Nodes.ToArray();
-        foreach (GUIBase gadget in array)
+        foreach (GUIBase gadget in _chain.Nodes.ToArray())
         {
             RemoveGadget(gadget);
         }
@@ -2228,8 +2226,7 @@ public class DnDWorkspace : PanArea
 
     private void AddChildChain(DnDNodeChain _chain)
     {
-        DnDNodeWindow[] array = _chain.Nodes.ToArray();
-        foreach (DnDNodeWindow dnDNodeWindow in array)
+        foreach (DnDNodeWindow dnDNodeWindow in _chain.Nodes.ToArray())
         {
             AddChildGadget(dnDNodeWindow, dnDNodeWindow.GlobalIndex);
         }
@@ -2260,15 +2257,15 @@ public class DnDWorkspace : PanArea
 
     public void AddLoadingUI()
     {
-        IList<IGadget> list = m_module.Package.WindowManager.CreateLayout("DnDLoading");
-        if (list == null)
+        IList<IGadget> layout = m_module.Package.WindowManager.CreateLayout("DnDLoading");
+        if (layout == null)
         {
             YYDebug.MissingLayout("DnDLoading", "AddLoadingUI", "D:\\a\\SolbeTec\\SolbeTec\\SolbeTec\\IDE\\Plugins\\MiscPlugins\\DnD\\Gadgets\\DnDWorkspace.cs", 2428);
             return;
         }
         m_loadingUI = new List<GUIBase>();
         {
-            foreach (GUIBase item in list)
+            foreach (GUIBase item in layout)
             {
                 m_loadingUI.Add(item);
                 AddGadget(item);
