@@ -178,7 +178,7 @@ internal class MainPropsWindow : BasePropsWindow
 			if (_propertyName == "files")
 			{
 				SolbeTec.Resources.ResourceList<SolbeTec.Resources.GMExtensionFile> files = m_controller.files;
-				System.Collections.Generic.List<SolbeTec.Resources.GMExtensionFile> list = new System.Collections.Generic.List<SolbeTec.Resources.GMExtensionFile>(files);
+				System.Collections.Generic.List<SolbeTec.Resources.GMExtensionFile> newFiles = new System.Collections.Generic.List<SolbeTec.Resources.GMExtensionFile>(files);
 				System.Collections.ObjectModel.ReadOnlyCollection<SolbeTec.GUI.GUIBase> items = m_propExtList.Items;
 				// Copied because closing a file window removes it from m_filePropWindows while
 				// this handler is still searching.
@@ -198,23 +198,23 @@ internal class MainPropsWindow : BasePropsWindow
 						}
 						else
 						{
-							list.Remove(extFile);
+							newFiles.Remove(extFile);
 						}
 					}
 				}
-				list.ForEach(AddToFileList);
+				newFiles.ForEach(AddToFileList);
 			}
 			else if (_propertyName == "version")
 			{
-				string[] array = m_controller.extensionVersion.Split(new char[1] { '.' });
+				string[] versionParts = m_controller.extensionVersion.Split(new char[1] { '.' });
 				// Only a well-formed "a.b.c" version updates the boxes; any other shape leaves
 				// them as they are.
-				if (array.Count() == 3)
+				if (versionParts.Count() == 3)
 				{
 					m_updatingVersionNumber = true;
-					m_propVersionMajor.Text = array[0];
-					m_propVersionMinor.Text = array[1];
-					m_propVersionPatch.Text = array[2];
+					m_propVersionMajor.Text = versionParts[0];
+					m_propVersionMinor.Text = versionParts[1];
+					m_propVersionPatch.Text = versionParts[2];
 					m_updatingVersionNumber = false;
 				}
 			}
@@ -268,10 +268,10 @@ internal class MainPropsWindow : BasePropsWindow
 			// The layout's first gadget is expected to be an ExtensionOptionsWindow; an empty or
 			// null list skips creation but still reaches the focus calls below with
 			// m_optionsWindow possibly null.
-			System.Collections.Generic.List<IGadget> list = windowManager.CreateLayout("ExtensionEditor_OptionDefinitionsWindow");
-			if (list != null && list.Count > 0)
+			System.Collections.Generic.List<IGadget> layout = windowManager.CreateLayout("ExtensionEditor_OptionDefinitionsWindow");
+			if (layout != null && layout.Count > 0)
 			{
-				m_optionsWindow = list[0] as ExtensionOptionsWindow;
+				m_optionsWindow = layout[0] as ExtensionOptionsWindow;
 				if (m_optionsWindow != null)
 				{
 					m_optionsWindow.SetupEditor(windowManager, m_controller);
@@ -345,12 +345,12 @@ internal class MainPropsWindow : BasePropsWindow
 		}
 		// A version without exactly three parts is replaced by "0.0.1" on open, for example "1.2"
 		// becomes "0.0.1"; the boxes then keep their layout defaults.
-		string[] array = _controller.extensionVersion.Split(new char[1] { '.' });
-		if (array.Length == 3)
+		string[] versionParts = _controller.extensionVersion.Split(new char[1] { '.' });
+		if (versionParts.Length == 3)
 		{
-			m_propVersionMajor.Text = array[0];
-			m_propVersionMinor.Text = array[1];
-			m_propVersionPatch.Text = array[2];
+			m_propVersionMajor.Text = versionParts[0];
+			m_propVersionMinor.Text = versionParts[1];
+			m_propVersionPatch.Text = versionParts[2];
 		}
 		else
 		{
@@ -500,19 +500,19 @@ internal class MainPropsWindow : BasePropsWindow
 				foreach (string sourceFilePath in _selection)
 				{
 					string fileName = RalvoVel.GetFileName(sourceFilePath);
-					string text2 = RalvoVel.Combine(ExtensionPath, fileName);
+					string destPath = RalvoVel.Combine(ExtensionPath, fileName);
 					// A file already on disk with the same name asks before it is overwritten;
 					// answering no skips only that file.
-					if (FileSystem.FileExists(text2).wait() == FileError.OK)
+					if (FileSystem.FileExists(destPath).wait() == FileError.OK)
 					{
 						ExtensionEditorModule.DialogYesNo("ExtensionEditor_FileExistsMessage", "ExtensionEditor_FileExistsTitle", delegate
 						{
-							CopyNewFile(sourceFilePath, text2, _kind);
+							CopyNewFile(sourceFilePath, destPath, _kind);
 						});
 					}
 					else
 					{
-						CopyNewFile(sourceFilePath, text2, _kind);
+						CopyNewFile(sourceFilePath, destPath, _kind);
 					}
 				}
 			});
@@ -524,9 +524,9 @@ internal class MainPropsWindow : BasePropsWindow
 			string text = m_controller.name + GetFileExt(_kind);
 			// Picks the first name not already used in the list: "Name.gml", then "Name_1.gml",
 			// "Name_2.gml" and so on. Only the list is checked, not the disk.
-			for (int num = 1; m_controller.files.Find((SolbeTec.Resources.GMExtensionFile f) => f.filename == text) != null; num++)
+			for (int suffix = 1; m_controller.files.Find((SolbeTec.Resources.GMExtensionFile f) => f.filename == text) != null; suffix++)
 			{
-				text = m_controller.name + "_" + num + GetFileExt(_kind);
+				text = m_controller.name + "_" + suffix + GetFileExt(_kind);
 			}
 			string targetFilePath = RalvoVel.Combine(ExtensionPath, text);
 			if (FileSystem.FileExists(targetFilePath).wait() == FileError.OK)
@@ -682,30 +682,29 @@ internal class MainPropsWindow : BasePropsWindow
 	{
 		FileSystem.ReadText(_gmlFile, delegate(object _result, object _ud)
 		{
-			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
+			System.Collections.Generic.List<string> functionNames = new System.Collections.Generic.List<string>();
 			// Splits on both Windows and Unix line ends and drops empty lines.
-			string[] array = _result.ToString().Split(new string[2]
+			string[] lines = _result.ToString().Split(new string[2]
 			{
 				Environment.NewLine,
 				"\n"
 			}, StringSplitOptions.RemoveEmptyEntries);
-			for (int j = 0; j < array.Length; j++)
+			for (int j = 0; j < lines.Length; j++)
 			{
-				string line = array[j].Trim();
+				string line = lines[j].Trim();
 				if (line.StartsWith("#define"))
 				{
 					// The function name is the word after "#define"; for "#define foo(x)" split on
 					// space and tab the name is "foo(x)". A line like "#definefoo" also passes the
 					// prefix test and adds nothing.
-					string[] array2 = line.Split(new char[2] { ' ', '\t' });
-					if (array2.Length > 1)
+					string[] words = line.Split(new char[2] { ' ', '\t' });
+					if (words.Length > 1)
 					{
-						string item = array2[1];
-						list.Add(item);
+						functionNames.Add(words[1]);
 					}
 				}
 			}
-			if (list.Count > 0)
+			if (functionNames.Count > 0)
 			{
 				GUIBase gUIBase = m_propExtList.Items.Find((GUIBase _item) => _item.Tag is SolbeTec.Resources.GMExtensionFile && (SolbeTec.Resources.GMExtensionFile)_item.Tag == _extFile);
 				if (gUIBase != null)
@@ -713,7 +712,7 @@ internal class MainPropsWindow : BasePropsWindow
 					// Opens or reuses the file's window so the names can be added to it; if no
 					// names are found nothing opens.
 					FilePropsWindow filePropsWindow = OnFileSelected(gUIBase);
-					filePropsWindow?.AddFunctionNames(list);
+					filePropsWindow?.AddFunctionNames(functionNames);
 				}
 			}
 		}, delegate
