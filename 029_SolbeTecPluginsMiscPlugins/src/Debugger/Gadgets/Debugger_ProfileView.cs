@@ -150,12 +150,12 @@ internal class Debugger_ProfileView : GUIBase, IGadget, IDebugView
             // The combo entries follow enum order, so the item index is cast straight to the enum
             // value below.
             string[] names = Enum.GetNames(typeof(eProfileFilterType));
-            string[] array = new string[names.Length];
-            for (int i = 0; i < array.Length; i++)
+            string[] filterHelpKeys = new string[names.Length];
+            for (int i = 0; i < filterHelpKeys.Length; i++)
             {
-                array[i] = "Help_eProfileFilterType_" + names[i];
+                filterHelpKeys[i] = "Help_eProfileFilterType_" + names[i];
             }
-            m_filter.AddEnumListWithHelp(typeof(eProfileFilterType), array);
+            m_filter.AddEnumListWithHelp(typeof(eProfileFilterType), filterHelpKeys);
             m_filter.SelectionListBox.SelectListItem((int)DebuggerManager.ProfilingFilter);
             m_filter.OnSelectionChange.DoEveryTime(UserChangeFilter);
         }
@@ -167,13 +167,13 @@ internal class Debugger_ProfileView : GUIBase, IGadget, IDebugView
         m_view = FindGadget<ComboBox>("combo_view");
         if (m_view != null)
         {
-            string[] names2 = Enum.GetNames(typeof(eProfileViewType));
-            string[] array2 = new string[names2.Length];
-            for (int j = 0; j < array2.Length; j++)
+            string[] viewNames = Enum.GetNames(typeof(eProfileViewType));
+            string[] viewHelpKeys = new string[viewNames.Length];
+            for (int j = 0; j < viewHelpKeys.Length; j++)
             {
-                array2[j] = "Help_eProfileViewType_" + names2[j];
+                viewHelpKeys[j] = "Help_eProfileViewType_" + viewNames[j];
             }
-            m_view.AddEnumListWithHelp(typeof(eProfileViewType), array2);
+            m_view.AddEnumListWithHelp(typeof(eProfileViewType), viewHelpKeys);
             m_view.SelectionListBox.SelectListItem((int)DebuggerManager.ProfilingView);
             m_view.OnSelectionChange.DoEveryTime(UserChangeView);
         }
