@@ -55,56 +55,56 @@ namespace DalroMex.Feather.GUI.Gadgets
         {
             // Only MenuEntry items are navigable, so separators are skipped. The highlighted item
             // is the one whose IsMouseOver is true.
-            MenuEntry[] array = Entries.OfType<MenuEntry>().ToArray();
+            MenuEntry[] entries = Entries.OfType<MenuEntry>().ToArray();
 
             switch (key)
             {
                 case Key.Down:
                     {
-                        for (int j = 0; j < array.Length; j++)
+                        for (int j = 0; j < entries.Length; j++)
                         {
-                            if (!array[j].IsMouseOver)
+                            if (!entries[j].IsMouseOver)
                             {
                                 continue;
                             }
 
-                            array[j].MouseLeave(0f, 0f, eMouseButtons.None);
+                            entries[j].MouseLeave(0f, 0f, eMouseButtons.None);
                             // Moving down wraps to the first entry past the end. For 3 entries,
                             // the step from index 2 goes to 0.
-                            array[(j + 1) % array.Length].MouseEnter(0f, 0f, eMouseButtons.None);
+                            entries[(j + 1) % entries.Length].MouseEnter(0f, 0f, eMouseButtons.None);
                             break;
                         }
                         break;
                     }
                 case Key.Up:
                     {
-                        for (int i = array.Length - 1; i >= 0; i--)
+                        for (int i = entries.Length - 1; i >= 0; i--)
                         {
-                            if (!array[i].IsMouseOver)
+                            if (!entries[i].IsMouseOver)
                             {
                                 continue;
                             }
 
                             // Moving up wraps from the first entry to the last.
-                            int num = i - 1;
-                            if (num < 0)
+                            int previous = i - 1;
+                            if (previous < 0)
                             {
-                                num = array.Length - 1;
+                                previous = entries.Length - 1;
                             }
 
-                            array[i].MouseLeave(0f, 0f, eMouseButtons.None);
-                            array[num].MouseEnter(0f, 0f, eMouseButtons.None);
+                            entries[i].MouseLeave(0f, 0f, eMouseButtons.None);
+                            entries[previous].MouseEnter(0f, 0f, eMouseButtons.None);
                             break;
                         }
                         break;
                     }
                 case Key.Enter:
                     {
-                        for (int num2 = array.Length - 1; num2 >= 0; num2--)
+                        for (int index = entries.Length - 1; index >= 0; index--)
                         {
-                            if (array[num2].IsMouseOver)
+                            if (entries[index].IsMouseOver)
                             {
-                                array[num2].ClickButton(pushIdeEvent: false);
+                                entries[index].ClickButton(pushIdeEvent: false);
                             }
                         }
 
@@ -113,9 +113,9 @@ namespace DalroMex.Feather.GUI.Gadgets
                 // Only the highlighted submenu is opened. Clearing its active entry first makes it
                 // open with nothing expanded.
                 case Key.Right:
-                    for (int k = array.Length - 1; k >= 0; k--)
+                    for (int k = entries.Length - 1; k >= 0; k--)
                     {
-                        switch (array[k])
+                        switch (entries[k])
                         {
                             case SubMenuEntry subMenu when subMenu.IsMouseOver:
                                 if (subMenu.SubMenu != null)
