@@ -412,12 +412,12 @@ namespace DalroMex.Feather.GML.Parser.Visitors
 
             public bool MatchesConstant(Expression expression, string expect)
             {
-                var val = GetValue(expression);
+                var varData = GetValue(expression);
                 // A value that differs between branches never matches.
-                if (val != null && val.Mixed)
+                if (varData != null && varData.Mixed)
                     return false;
 
-                var e = (val?.Value ?? expression) as IdentifierExpression;
+                var e = (varData?.Value ?? expression) as IdentifierExpression;
                 // An unknown value, or one that is not an identifier, counts as a match; only an
                 // identifier with other text is rejected.
                 return e == null || e.Token.Value == expect;
@@ -425,13 +425,13 @@ namespace DalroMex.Feather.GML.Parser.Visitors
 
             public bool MatchesValue(Expression expression, GmlConstantValue expect)
             {
-                var val = GetValue(expression);
-                if (val != null && val.Mixed)
+                var varData = GetValue(expression);
+                if (varData != null && varData.Mixed)
                     return false;
 
                 // If the value cannot be folded, it is assumed to match; it only fails when the
                 // comparison provably gives false or cannot be decided.
-                var v = GmlConstantValue.EvaluateExpression(val?.Value ?? expression);
+                var v = GmlConstantValue.EvaluateExpression(varData?.Value ?? expression);
                 if (v != null) {
                     var c = v.Eq(expect);
                     return c != null && c.IsTruthy() == true;
@@ -534,9 +534,9 @@ namespace DalroMex.Feather.GML.Parser.Visitors
                             // marks the variable as mixed.
                             if (data.Value != otherVal.Value)
                             {
-                                var val1 = data.Value;
-                                var val2 = otherVal.Value;
-                                if (!(val1 is IdentifierExpression && val2 is IdentifierExpression && val1.Token.Value == val2.Token.Value))
+                                var thisValue = data.Value;
+                                var otherValue = otherVal.Value;
+                                if (!(thisValue is IdentifierExpression && otherValue is IdentifierExpression && thisValue.Token.Value == otherValue.Token.Value))
                                 {
                                     other[data.Identifier] = new VarData(otherVal.Identifier, otherVal.Value, otherVal.Local) { Mixed = true };
                                 }
