@@ -149,18 +149,18 @@ namespace DalroMex.Feather
 		{
 			// The values are copied before reparsing. ReparseDirtyContexts only changes edges, not
 			// the set of nodes, so this list stays complete.
-			List<Dependency> list = dependencies.Values.ToList();
-			List<ResourceContext> stack = new List<ResourceContext>(list.Count);
+			List<Dependency> nodes = dependencies.Values.ToList();
+			List<ResourceContext> stack = new List<ResourceContext>(nodes.Count);
 			ReparseDirtyContexts();
 			// The Visited flags are shared with TopologicalSort and left set by earlier sorts, so
 			// they must be cleared before each full sort.
-			for (int i = 0; i < list.Count; i++) {
-				list[i].Visited = false;
+			for (int i = 0; i < nodes.Count; i++) {
+				nodes[i].Visited = false;
 			}
 			// Every unvisited node starts a new depth-first walk, so contexts with no edges still
 			// appear exactly once.
-			for (int i = 0; i < list.Count; i++) {
-				var dependency = list[i];
+			for (int i = 0; i < nodes.Count; i++) {
+				var dependency = nodes[i];
 				if (!dependency.Visited) {
 					TopologicalSort(dependency, stack);
 				}
@@ -190,16 +190,16 @@ namespace DalroMex.Feather
 			var contexts = ResolveLinksTo(target, true, false);
 			contexts.Add(target);
 			// Get a subset of contexts from the provided target.
-			var list = contexts.Select(x => {
+			var nodes = contexts.Select(x => {
 				// Linked contexts with no node are dropped by the Where that follows.
 				dependencies.TryGetValue(x, out Dependency value);
 				return value;
 			}).Where(x => x != null).ToList();
 			// Set up stack.
-			var stack = new List<ResourceContext>(list.Count);
+			var stack = new List<ResourceContext>(nodes.Count);
 			// Walk tree.
-			for (int i = 0; i < list.Count; i++) {
-				var dependency = list[i];
+			for (int i = 0; i < nodes.Count; i++) {
+				var dependency = nodes[i];
 				if (!dependency.Visited) {
 					TopologicalSort(dependency, stack);
 				}
@@ -240,9 +240,9 @@ namespace DalroMex.Feather
 				return;
 			}
 			// Two passes over the same nodes; the order of the passes matters.
-			var array = dependencies.Values;
+			var nodes = dependencies.Values;
 			// First visit all top level expressions so that we resolve all local variables first.
-			foreach (var context in array) {
+			foreach (var context in nodes) {
 				if (context.IsDirty) {
 					// In the first pass only the top-level compiler runs, so locals declared in
 					// any dirty context are known before any visitor looks them up.
@@ -251,7 +251,7 @@ namespace DalroMex.Feather
 				}
 			}
 			// Then visit all expressions so that we can correctly keep track of them.
-			foreach (var context in array) {
+			foreach (var context in nodes) {
 				if (context.IsDirty) {
 					// The second pass builds edges. The Visitor reads variables that the first
 					// pass recorded, even those across contexts.
