@@ -12,58 +12,58 @@ namespace DalroMex.Feather.GML.Parser.Parselets
     {
         public Expression Parse(Parser parser, Token token)
         {
-            var val = token.Value;
+            var digits = token.Value;
             var isHex = false;
             var isBin = false;
 
             // `$` and `#` prefixes mean hexadecimal; `#` is the colour form and must have exactly
             // six digits.
-            if(val.Length > 0 && val[0] == '$')
+            if(digits.Length > 0 && digits[0] == '$')
             {
-                val = token.Value.Substring(1);
+                digits = token.Value.Substring(1);
                 isHex = true;
             }
-            else if(val.Length > 0 && val[0] == '#')
+            else if(digits.Length > 0 && digits[0] == '#')
             {
-                val = token.Value.Substring(1);
+                digits = token.Value.Substring(1);
                 isHex = true;
 
-                if(val.Length != 6)
+                if(digits.Length != 6)
                     parser.LintMessages.Add(LintType.Error, token, "GM1100", "CSS Colour must have 6 digits.");
             }
-            else if(val.Length > 1 && val[0] == '0' && val[1] == 'x')
+            else if(digits.Length > 1 && digits[0] == '0' && digits[1] == 'x')
             {
-                val = token.Value.Substring(2);
+                digits = token.Value.Substring(2);
                 isHex = true;
             }
-            else if(val.Length > 1 && val[0] == '0' && val[1] == 'b')
+            else if(digits.Length > 1 && digits[0] == '0' && digits[1] == 'b')
             {
-                val = token.Value.Substring(2);
+                digits = token.Value.Substring(2);
                 isBin = true;
             }
 
-            if(val.IndexOf('_') != -1)
+            if(digits.IndexOf('_') != -1)
             {
                 // Underscore digit separators are removed before parsing, so `1_000` reads as
                 // 1000.
-                val = val.Replace("_", "");
+                digits = digits.Replace("_", "");
             }
 
             if(isHex)
             {
-                if(TryParse(val, 16, out var result))
+                if(TryParse(digits, 16, out var result))
                     return new NumberExpression(token, result);
             }
             else if(isBin)
             {
-                if(TryParse(val, 2, out var result))
+                if(TryParse(digits, 2, out var result))
                     return new NumberExpression(token, result);
             }
             else
             {
                 // Decimals are read with the invariant culture so that `.` is always the decimal
                 // point; exponents and thousands separators are rejected.
-                if(double.TryParse(val, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var result))
+                if(double.TryParse(digits, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var result))
                     return new NumberExpression(token, result);
             }
 
