@@ -368,8 +368,8 @@ namespace SolbeTec.Resources
         {
             // Pushes the value under the play head into the live effect so playback and preview
             // follow the timeline.
-            object val = getValue(_channel, _key, _length, _default);
-            ((GMAudioEffectTrack)Resource).Effect.SetParameter(_channel, val);
+            object value = getValue(_channel, _key, _length, _default);
+            ((GMAudioEffectTrack)Resource).Effect.SetParameter(_channel, value);
         }
 
         public override object getValueWithoutBaseValue(int _channel, float _key, float _length, object _default)

@@ -350,55 +350,55 @@ namespace SolbeTec.Resources
       SequenceDopeSheet _dopesheet,
       SequenceTrackModel _track)
     {
-      string str;
+      string styleName;
       switch ((Resource as GMRealTrack).builtinName)
       {
         case eBuiltinTrack.Position:
-          str = "sequence_dope_sheet_hierarchy_item_param_position";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
         case eBuiltinTrack.Scale:
-          str = "sequence_dope_sheet_hierarchy_item_param_scale";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_scale";
           break;
         case eBuiltinTrack.Rotation:
-          str = "sequence_dope_sheet_hierarchy_item_param_rotation";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_rotation";
           break;
         case eBuiltinTrack.Origin:
-          str = "sequence_dope_sheet_hierarchy_item_param_origin";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_origin";
           break;
         case eBuiltinTrack.ImageSpeed:
-          str = "sequence_dope_sheet_hierarchy_item_param_image_speed";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_image_speed";
           break;
         case eBuiltinTrack.ImageIndex:
-          str = "sequence_dope_sheet_hierarchy_item_param_image_index";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_image_index";
           break;
         case eBuiltinTrack.Gain:
-          str = "sequence_dope_sheet_hierarchy_item_param_gain";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_gain";
           break;
         case eBuiltinTrack.Pitch:
-          str = "sequence_dope_sheet_hierarchy_item_param_pitch";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_pitch";
           break;
         case eBuiltinTrack.Falloff:
-          str = "sequence_dope_sheet_hierarchy_item_param_falloff";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_falloff";
           break;
         // Effect and particle position tracks share the position style.
         case eBuiltinTrack.EffectCentrePosition:
-          str = "sequence_dope_sheet_hierarchy_item_param_position";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
         case eBuiltinTrack.CharacterSpacing:
         case eBuiltinTrack.LineSpacing:
         case eBuiltinTrack.ParagraphSpacing:
-          str = "sequence_dope_sheet_hierarchy_item_param_spacing";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_spacing";
           break;
         case eBuiltinTrack.ParticlePosition:
-          str = "sequence_dope_sheet_hierarchy_item_param_position";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_position";
           break;
         default:
-          str = "sequence_dope_sheet_hierarchy_item_param_real";
+          styleName = "sequence_dope_sheet_hierarchy_item_param_real";
           break;
       }
       return new SequenceDopeSheetHierarchyItem(_track, _dopesheet)
       {
-        StyleName = str
+        StyleName = styleName
       };
     }
 

@@ -78,11 +78,11 @@ namespace SolbeTec.Resources
       ResourceList<GMBaseTrack> tracks = (Resource as GMBaseTrack)?.tracks;
       if (tracks != null)
       {
-        int num = -1;
+        int nodeIndex = -1;
         trackIndex = tracks.Count;
         for (int index = 0; index < tracks.Count; ++index)
         {
-          if (!tracks[index].isCreationTrack && ++num == _nodeIndex)
+          if (!tracks[index].isCreationTrack && ++nodeIndex == _nodeIndex)
           {
             trackIndex = index;
             break;
@@ -127,15 +127,15 @@ namespace SolbeTec.Resources
     {
       GMBaseTrack resource = (GMBaseTrack) Resource;
       ResourceList<GMBaseTrack> tracks = resource.tracks;
-      bool flag = tracks.Remove(_track);
+      bool removed = tracks.Remove(_track);
       // Non-short-circuit &: the track is deleted only if it was actually removed and deletion was
       // asked for.
-      if (flag & _delete)
+      if (removed & _delete)
         _track.Delete();
       // The list is assigned back even though it was changed in place, so the property setter
       // runs.
       resource.tracks = tracks;
-      return flag;
+      return removed;
     }
 
     public int removeFromParent(bool _delete = true)
@@ -146,14 +146,14 @@ namespace SolbeTec.Resources
       {
         // The index is read before removal, so the caller gets the former position, for example to
         // reinsert the track there.
-        int num = owner.tracks.IndexOf(resource);
+        int ownerIndex = owner.tracks.IndexOf(resource);
         (resource.Owner as GMBaseTrack).adapter<GMTrackAdapter>().removeTrack(resource, _delete);
-        return num;
+        return ownerIndex;
       }
       GMSequence parentSequence = getParentSequence();
-      int num1 = parentSequence.tracks.IndexOf(resource);
+      int index = parentSequence.tracks.IndexOf(resource);
       parentSequence.adapter<GMSequenceAdapter>().removeTrack(resource, _delete);
-      return num1;
+      return index;
     }
 
     public void addTrack(GMBaseTrack _track)
@@ -459,14 +459,14 @@ namespace SolbeTec.Resources
         return;
       GMBaseTrack resource = Resource as GMBaseTrack;
       IKeyframe creationKeyframeIfExists = getCreationKeyframeIfExists();
-      bool flag = creationKeyframeIfExists != null;
-      if (flag && creationKeyframeIfExists.Key != _key)
+      bool hasCreationKeyframe = creationKeyframeIfExists != null;
+      if (hasCreationKeyframe && creationKeyframeIfExists.Key != _key)
         moveKeyframe(creationKeyframeIfExists, _key);
       // A new key is a creation key only when the track is still in its creation state (a creation
       // track, or one holding a creation key) and the caller does not override it. For example, a
       // creation track with _overrideCreation false gives 1 & 1 = 1.
-      int num = (resource.isCreationTrack ? 1 : (flag ? 1 : 0)) & (_overrideCreation ? 0 : 1);
-      setKeyframe(_key, _channel, _keyframe, _stretch, _length, _disabled, num != 0);
+      int creationKey = (resource.isCreationTrack ? 1 : (hasCreationKeyframe ? 1 : 0)) & (_overrideCreation ? 0 : 1);
+      setKeyframe(_key, _channel, _keyframe, _stretch, _length, _disabled, creationKey != 0);
       // Overriding creation on a creation track ends its creation state, after the key has been
       // written.
       if (!(_overrideCreation & resource.isCreationTrack))
@@ -572,8 +572,8 @@ namespace SolbeTec.Resources
       bool _overrideCreation = false)
     {
       // The value is read through any links, falling back to the channel's default key value.
-      object obj = evalValue<object>(_channel, _key, _sequenceLength, getDefaultKeyValue(_channel));
-      setKeyframe(_key, _channel, obj, _stretch, _keyLength, _disabled, _overrideCreation);
+      object keyValue = evalValue<object>(_channel, _key, _sequenceLength, getDefaultKeyValue(_channel));
+      setKeyframe(_key, _channel, keyValue, _stretch, _keyLength, _disabled, _overrideCreation);
     }
 
     public virtual object getDefaultKeyValue(int _channel) => defaultKeyValue;
@@ -644,10 +644,10 @@ namespace SolbeTec.Resources
       List<IKeyframe> keyframesInRange = new List<IKeyframe>();
       foreach (IKeyframe keyframe in keyframes)
       {
-        float num = keyframe.Key + keyframe.Length;
+        float keyEnd = keyframe.Key + keyframe.Length;
         // The overlap test is inclusive at both ends. A key at 2 with length 3 spans [2,5], so the
         // range [5,8] still includes it.
-        if (_start >= keyframe.Key && _start <= num || _end >= keyframe.Key && _end <= num || keyframe.Key >= _start && keyframe.Key <= _end || num >= _start && num <= _end)
+        if (_start >= keyframe.Key && _start <= keyEnd || _end >= keyframe.Key && _end <= keyEnd || keyframe.Key >= _start && keyframe.Key <= _end || keyEnd >= _start && keyEnd <= _end)
           keyframesInRange.Add(keyframe);
       }
       return (IReadOnlyList<IKeyframe>) keyframesInRange;
@@ -666,8 +666,8 @@ namespace SolbeTec.Resources
       {
         foreach (IKeyframe keyframe in keyframesInRange)
         {
-          float num1 = keyframe.Key + keyframe.Length;
-          if ((double) _keyStart <= (double) keyframe.Key && (double) _keyEnd >= (double) num1)
+          float keyEnd = keyframe.Key + keyframe.Length;
+          if (_keyStart <= keyframe.Key && _keyEnd >= keyEnd)
           {
             keyframeStore2.Remove(keyframe.Key, false);
           }
@@ -676,31 +676,31 @@ namespace SolbeTec.Resources
             // The key spans the whole clip range, so it is split into two. For example, a key at 2
             // with length 6 (ending at 8), clipped by [4,6], becomes a key at 2 with length 2 and
             // a key at 6 with length 6 - (6 - 2) = 2.
-            if ((double) _keyStart > (double) keyframe.Key && (double) _keyEnd < (double) num1)
+            if (_keyStart > keyframe.Key && _keyEnd < keyEnd)
             {
-              IKeyframe keyframe1 = keyframe.Clone();
-              keyframe1.Length = _keyStart - keyframe.Key;
-              IKeyframe keyframe2 = keyframe.Clone();
-              keyframe2.Length -= _keyEnd - keyframe.Key;
-              keyframe2.Key = _keyEnd;
+              IKeyframe firstPart = keyframe.Clone();
+              firstPart.Length = _keyStart - keyframe.Key;
+              IKeyframe secondPart = keyframe.Clone();
+              secondPart.Length -= _keyEnd - keyframe.Key;
+              secondPart.Key = _keyEnd;
               keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(keyframe1);
-              keyframeStore2.Add(keyframe2);
+              keyframeStore2.Add(firstPart);
+              keyframeStore2.Add(secondPart);
             }
-            else if ((double) _keyStart > (double) keyframe.Key && (double) _keyStart < (double) num1)
+            else if (_keyStart > keyframe.Key && _keyStart < keyEnd)
             {
-              IKeyframe keyframe3 = keyframe.Clone();
-              keyframe3.Length = _keyStart - keyframe.Key;
+              IKeyframe trimmed = keyframe.Clone();
+              trimmed.Length = _keyStart - keyframe.Key;
               keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(keyframe3);
+              keyframeStore2.Add(trimmed);
             }
-            else if ((double) _keyEnd > (double) keyframe.Key && (double) _keyEnd < (double) num1)
+            else if (_keyEnd > keyframe.Key && _keyEnd < keyEnd)
             {
-              IKeyframe keyframe4 = keyframe.Clone();
-              keyframe4.Key = _keyEnd;
-              keyframe4.Length -= _keyEnd - keyframe.Key;
+              IKeyframe trimmed = keyframe.Clone();
+              trimmed.Key = _keyEnd;
+              trimmed.Length -= _keyEnd - keyframe.Key;
               keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(keyframe4);
+              keyframeStore2.Add(trimmed);
             }
           }
         }
@@ -1047,9 +1047,9 @@ namespace SolbeTec.Resources
       if (getModifier<T>() == null)
         return false;
       ResourceDictionary<Type, IModifier> modifiers = resource.modifiers;
-      bool flag = modifiers.Remove(typeof (T));
+      bool removed = modifiers.Remove(typeof (T));
       resource.modifiers = modifiers;
-      return flag;
+      return removed;
     }
 
     public virtual object getValue(int _channel, float _key, float _length, object _default) => _default;
@@ -1112,17 +1112,17 @@ namespace SolbeTec.Resources
     public int getKeyChannelCount()
     {
       GMBaseTrack asset = Resource as GMBaseTrack;
-      int num = 1;
-      List<SequenceParameter> list = SequenceExtensionManager.GetBuiltinParametersForTrack(asset).ToList<SequenceParameter>();
-      if (list.Count != 0)
+      int channelCount = 1;
+      List<SequenceParameter> parameters = SequenceExtensionManager.GetBuiltinParametersForTrack(asset).ToList<SequenceParameter>();
+      if (parameters.Count != 0)
       {
-        SequenceParameter sequenceParameter = list[0];
+        SequenceParameter sequenceParameter = parameters[0];
         if (sequenceParameter.KeyChannels != null)
           return sequenceParameter.KeyChannels.Length;
       }
       foreach (IKeyframe keyframe in getKeyframes())
-        num = Math.Max(num, keyframe.GetChannels().Count);
-      return num;
+        channelCount = Math.Max(channelCount, keyframe.GetChannels().Count);
+      return channelCount;
     }
 
     public GMBaseTrack duplicate()
