@@ -33,14 +33,14 @@ namespace SolbeTec.Sequences.Extensions
 
         public GUIBase CreatePanel(IWindowInterface _interface, params CanvasItem[] _items)
         {
-            IList<IGadget> list = _interface.CreateLayout(LayoutName);
-            if (list == null || list.Count != 1)
+            IList<IGadget> layout = _interface.CreateLayout(LayoutName);
+            if (layout == null || layout.Count != 1)
             {
                 YYDebug.MissingLayout(LayoutName, "CreatePanel");
                 return null;
             }
 
-            GUIBase gui = (GUIBase) list[0];
+            GUIBase gui = (GUIBase) layout[0];
 
             m_items = _items;
 
@@ -122,7 +122,7 @@ namespace SolbeTec.Sequences.Extensions
             ignoreUpdate = true;
 
             // calculate editable values
-            bool flag = true;
+            bool isFirst = true;
             float x = 0, y = 0, scalex = 0, scaley = 0;
 
             // Clears the boxes first, so a "-" left over from an earlier selection state does not
@@ -137,7 +137,7 @@ namespace SolbeTec.Sequences.Extensions
                 if (Math.Abs(ox) < 0.00001f) ox = 0;
                 if (Math.Abs(oy) < 0.00001f) oy = 0;
 
-                if (flag)
+                if (isFirst)
                 {
                     x = ox;
                     y = oy;
@@ -145,7 +145,7 @@ namespace SolbeTec.Sequences.Extensions
                     scalex = item.LocalVars.ScaleX;
                     scaley = item.LocalVars.ScaleY;
 
-                    flag = false;
+                    isFirst = false;
                 }
                 else
                 {
@@ -276,26 +276,26 @@ namespace SolbeTec.Sequences.Extensions
                         // Between this item and a child there may be intermediate parent or follow
                         // tracks. Their matrices are rebuilt from the outermost inward, which is
                         // the reverse of the order collected.
-                        IList<CanvasItem> list = null;
+                        IList<CanvasItem> intermediates = null;
                         foreach (var child in ci.Nodes)
                         {
                             // find all intermediate parent (inc. follow) tracks
                             GMBaseTrack tk = child.Item.Track.adapter<GMTrackAdapter>().parentTrack;
                             if (tk != null && tk != item.Track)
                             {
-                                if (list == null) list = new List<CanvasItem>(8);
-                                else list.Clear();
+                                if (intermediates == null) intermediates = new List<CanvasItem>(8);
+                                else intermediates.Clear();
 
                                 do
                                 {
-                                    list.Add(item.Canvas.FindCanvasItem(tk));
+                                    intermediates.Add(item.Canvas.FindCanvasItem(tk));
                                     tk = tk.adapter<GMTrackAdapter>().parentTrack;
                                 }
                                 while (tk != null && tk != item.Track);
 
                                 // reverse iteration. important!
-                                for (int i = list.Count - 1; i != -1; i--)
-                                    list[i].RebuildMatrices();
+                                for (int i = intermediates.Count - 1; i != -1; i--)
+                                    intermediates[i].RebuildMatrices();
                             }
 
                             child.Item.RebuildMatrices();
