@@ -34,10 +34,10 @@ internal class BooleanVariableHelper : IOptionInputHelper
     /// </summary>
     public void Override()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = false;
         }
@@ -48,10 +48,10 @@ internal class BooleanVariableHelper : IOptionInputHelper
     /// </summary>
     public void Revoke()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = true;
         }

@@ -30,10 +30,10 @@ internal class LabelVariableHelper : IOptionInputHelper
     /// </summary>
     public void Override()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = false;
         }
@@ -41,10 +41,10 @@ internal class LabelVariableHelper : IOptionInputHelper
 
     public void Revoke()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = true;
         }

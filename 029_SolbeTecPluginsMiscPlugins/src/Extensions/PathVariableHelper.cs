@@ -36,10 +36,10 @@ internal class PathVariableHelper : IOptionInputHelper
     /// </summary>
     public void Override()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = false;
         }
@@ -50,10 +50,10 @@ internal class PathVariableHelper : IOptionInputHelper
     /// </summary>
     public void Revoke()
     {
-        List<GUIBase> list = new List<GUIBase>();
-        m_root.FindGadgets(typeof(GUIBase), list, _recurse: true, _includederived: true);
-        list.Add(m_root);
-        foreach (GUIBase item in list)
+        List<GUIBase> gadgets = new List<GUIBase>();
+        m_root.FindGadgets(typeof(GUIBase), gadgets, _recurse: true, _includederived: true);
+        gadgets.Add(m_root);
+        foreach (GUIBase item in gadgets)
         {
             item.Deactivated = true;
         }
