@@ -53,33 +53,33 @@ public class ListExtras : IExtrasHelper
     {
         // With no list yet, a new one is created inside the action so the first add can be undone
         // like any other.
-        List<string> list = m_option.listItems ?? new List<string>();
+        List<string> items = m_option.listItems ?? new List<string>();
         UndoManager.DoUndoableAction("Add list option", m_option, delegate
         {
             // The new name counts from the current length, e.g. three entries give "Item 3"; a
             // name taken earlier can repeat after removals.
-            list.Add("Item " + list.Count);
-            m_option.listItems = list;
+            items.Add("Item " + items.Count);
+            m_option.listItems = items;
         });
     }
 
     private void RemoveItem(int _index)
     {
-        List<string> list = m_option.listItems;
-        if (list != null)
+        List<string> items = m_option.listItems;
+        if (items != null)
         {
             UndoManager.DoUndoableAction("Remove list option", m_option, delegate
             {
-                list.RemoveAt(_index);
-                m_option.listItems = list;
+                items.RemoveAt(_index);
+                m_option.listItems = items;
             });
         }
     }
 
     private void ReplaceItem(int _index, string _new)
     {
-        List<string> list = m_option.listItems;
-        if (list != null)
+        List<string> items = m_option.listItems;
+        if (items != null)
         {
             SetUndoContext();
             UndoManager.DoUndoableAction("Rename list option", m_option, delegate
@@ -87,9 +87,9 @@ public class ListExtras : IExtrasHelper
                 // Holding m_ignoreUpdate during the rename keeps Update from rebuilding the tree
                 // while the text box that raised the edit is still handling it.
                 m_ignoreUpdate = true;
-                list.RemoveAt(_index);
-                list.Insert(_index, _new);
-                m_option.listItems = list;
+                items.RemoveAt(_index);
+                items.Insert(_index, _new);
+                m_option.listItems = items;
                 m_ignoreUpdate = false;
             });
         }
@@ -112,8 +112,8 @@ public class ListExtras : IExtrasHelper
             {
                 for (int i = 0; i < m_currentList.Count; i++)
                 {
-                    IList<IGadget> list = m_interface.CreateLayout("ExtensionEditor_Option_List_Item");
-                    if (list == null || list.Count != 1)
+                    IList<IGadget> layout = m_interface.CreateLayout("ExtensionEditor_Option_List_Item");
+                    if (layout == null || layout.Count != 1)
                     {
                         YYDebug.BreakDebugger();
                         Log.WriteLine(eLog.Critical, "No layout ExtensionEditor_Option_List_Item");
@@ -121,7 +121,7 @@ public class ListExtras : IExtrasHelper
                         // so the loop stops.
                         break;
                     }
-                    GUIBase gUIBase = list[0] as GUIBase;
+                    GUIBase gUIBase = layout[0] as GUIBase;
                     TextBox textBox = gUIBase.FindGadget<TextBox>("textbox");
                     Button button = gUIBase.FindGadget<Button>("btn_remove");
                     TreeViewNode node = new TreeViewNode(gUIBase, "treeViewNode", "treeviewnode_panel")
