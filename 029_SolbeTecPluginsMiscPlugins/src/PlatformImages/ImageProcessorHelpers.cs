@@ -25,19 +25,19 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
       _imageType = "";
       _noAlpha = false;
 
-      int num = _optionAttributes.parameters.Length;
-      if (num > 1)
+      int paramCount = _optionAttributes.parameters.Length;
+      if (paramCount > 1)
       {
         if (_optionAttributes.parameters[0] is int)
           _width = (int)_optionAttributes.parameters[0];
         if (_optionAttributes.parameters[1] is int)
           _height = (int)_optionAttributes.parameters[1];
-        if (num > 2 && _optionAttributes.parameters[2] is string)
+        if (paramCount > 2 && _optionAttributes.parameters[2] is string)
           _location = (string)_optionAttributes.parameters[2];
         // Inverted: a true parameter 4 keeps alpha, and false produces _noAlpha = true.
-        if (num > 4 && _optionAttributes.parameters[4] is bool)
+        if (paramCount > 4 && _optionAttributes.parameters[4] is bool)
           _noAlpha = !(bool)_optionAttributes.parameters[4];
-        if (num > 5 && _optionAttributes.parameters[5] is string)
+        if (paramCount > 5 && _optionAttributes.parameters[5] is string)
           _imageType = (string)_optionAttributes.parameters[5];
       }
     }
@@ -67,8 +67,8 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
               _height = 256;
               break;
             }
-            int num = Math.Max(_sourceWidth, _sourceHeight);
-            int newMax = Math.Min(256, num);
+            int largestSide = Math.Max(_sourceWidth, _sourceHeight);
+            int newMax = Math.Min(256, largestSide);
             _width = newMax;
             _height = newMax;
             break;
@@ -88,15 +88,15 @@ namespace SolbeTec.Plugins.MiscPlugins.PlatformImages
           // 256x64. 300x128 is 2.34, which rounds to 2, so 256x128. 100x100 gives 1, so 128x128,
           // or 64x64 when the width is 96 or less. Ratios below 0.5 round to 0 and take the square
           // branch.
-          int num = (int)Math.Round((float)_sourceWidth / (float)_sourceHeight, 0, MidpointRounding.AwayFromZero);
-          if (num <= 1)
+          int aspectRatio = (int)Math.Round((float)_sourceWidth / (float)_sourceHeight, 0, MidpointRounding.AwayFromZero);
+          if (aspectRatio <= 1)
           {
             if (_sourceWidth > 96)
               _width = _height = 128;
             else
               _width = _height = 64;
           }
-          else if (num <= 3)
+          else if (aspectRatio <= 3)
           {
             _width = 256;
             _height = 128;
