@@ -942,50 +942,50 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD
 // command handlers ==================================================================================
         private Shortcut[] AddShortcuts()
         {
-            List<Shortcut> list = new List<Shortcut>();
+            List<Shortcut> shortcuts = new List<Shortcut>();
             // All user shortcuts
             // Add Comment
             KeyboardShortcuts.Hotkey hotkey1 = KeyboardShortcutManager.GetHotkeyByName("Add Comment");
-            list.Add(RegisterShortcut(hotkey1, AddNewComment, "Add Comment"));
+            shortcuts.Add(RegisterShortcut(hotkey1, AddNewComment, "Add Comment"));
             // Remove Comment
             KeyboardShortcuts.Hotkey hotkey2 = KeyboardShortcutManager.GetHotkeyByName("Remove Comment");
-            list.Add(RegisterShortcut(hotkey2, RemoveComment, "Remove Comment"));
+            shortcuts.Add(RegisterShortcut(hotkey2, RemoveComment, "Remove Comment"));
             // Disable Selected Nodes
             KeyboardShortcuts.Hotkey hotkey3 = KeyboardShortcutManager.GetHotkeyByName("Disable Selected Nodes");
-            list.Add(RegisterShortcut(hotkey3, DisableSelectedNodes, "Disable Selected Nodes"));
+            shortcuts.Add(RegisterShortcut(hotkey3, DisableSelectedNodes, "Disable Selected Nodes"));
             // Enable Selected Nodes
             KeyboardShortcuts.Hotkey hotkey4 = KeyboardShortcutManager.GetHotkeyByName("Enable Selected Nodes");
-            list.Add(RegisterShortcut(hotkey4, EnableSelectedNodes, "Enable Selected Nodes"));
+            shortcuts.Add(RegisterShortcut(hotkey4, EnableSelectedNodes, "Enable Selected Nodes"));
             // Toggle breakpoints
             KeyboardShortcuts.Hotkey hotkey5 = KeyboardShortcutManager.GetHotkeyByName("Toggle Breakpoints");
-            list.Add(RegisterShortcut(hotkey5, ToggleBreakpoints, "Toggle Breakpoints"));
+            shortcuts.Add(RegisterShortcut(hotkey5, ToggleBreakpoints, "Toggle Breakpoints"));
             // Cancel action
             KeyboardShortcuts.Hotkey hotkey6 = KeyboardShortcutManager.GetHotkeyByName("Cancel");
-            list.Add(RegisterShortcut(hotkey6, CancelCurrentAction, "Cancel"));
+            shortcuts.Add(RegisterShortcut(hotkey6, CancelCurrentAction, "Cancel"));
             // Remove selected nodes
             KeyboardShortcuts.Hotkey hotkey7 = KeyboardShortcutManager.GetHotkeyByName("Delete");
-            list.Add(RegisterShortcut(hotkey7, RemoveSelected, "Delete"));
+            shortcuts.Add(RegisterShortcut(hotkey7, RemoveSelected, "Delete"));
             // Remove selected nodes with backspace key
             KeyboardShortcuts.Hotkey hotkey8 = KeyboardShortcutManager.GetHotkeyByName("Backspace");
-            list.Add(RegisterShortcut(hotkey8, RemoveSelected2, "Backspace"));
+            shortcuts.Add(RegisterShortcut(hotkey8, RemoveSelected2, "Backspace"));
             // Select all nodes
             KeyboardShortcuts.Hotkey hotkey9 = KeyboardShortcutManager.GetHotkeyByName("Select All");
-            list.Add(RegisterShortcut(hotkey9, SelectAll, "Select All"));
+            shortcuts.Add(RegisterShortcut(hotkey9, SelectAll, "Select All"));
             // Copy nodes
             KeyboardShortcuts.Hotkey hotkey10 = KeyboardShortcutManager.GetHotkeyByName("Copy");
-            list.Add(RegisterShortcut(hotkey10, CopySelectedNodes, "Copy"));
+            shortcuts.Add(RegisterShortcut(hotkey10, CopySelectedNodes, "Copy"));
             KeyboardShortcuts.Hotkey hotkey11 = KeyboardShortcutManager.GetHotkeyByName("Paste");
-            list.Add(RegisterShortcut(hotkey11, PasteNodes, "Paste"));
+            shortcuts.Add(RegisterShortcut(hotkey11, PasteNodes, "Paste"));
             KeyboardShortcuts.Hotkey hotkey12 = KeyboardShortcutManager.GetHotkeyByName("Cut");
-            list.Add(RegisterShortcut(hotkey12, CutSelected, "Cut"));
+            shortcuts.Add(RegisterShortcut(hotkey12, CutSelected, "Cut"));
             KeyboardShortcuts.Hotkey hotkey13 = KeyboardShortcutManager.GetHotkeyByName("Pan To");
-            list.Add(RegisterShortcut(hotkey13, PanToNode, "Pan To"));
+            shortcuts.Add(RegisterShortcut(hotkey13, PanToNode, "Pan To"));
             KeyboardShortcuts.Hotkey hotkey14 = KeyboardShortcutManager.GetHotkeyByName("Open Manual");
-            list.Add(RegisterShortcut(hotkey14, () => OpenManualForSelectedNodes(), "Open Manual"));
+            shortcuts.Add(RegisterShortcut(hotkey14, () => OpenManualForSelectedNodes(), "Open Manual"));
             // Hotkeys that cannot be found or registered come back as null and are dropped, so the
             // array holds only registered shortcuts.
-            list.RemoveAll(shortcut => shortcut == null);
-            return list.ToArray();
+            shortcuts.RemoveAll(shortcut => shortcut == null);
+            return shortcuts.ToArray();
         }
 
         private Shortcut[] m_shortcuts;

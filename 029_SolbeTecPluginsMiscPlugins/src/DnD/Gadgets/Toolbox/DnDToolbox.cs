@@ -479,13 +479,13 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Toolbox
 
         private GUIBase AddToolboxLayout(ModulePackage _package)
         {
-            IList<IGadget> list = _package.WindowManager.CreateLayout("DnD_Toolbox");
-            if (list == null || !list.Any())
+            IList<IGadget> gadgets = _package.WindowManager.CreateLayout("DnD_Toolbox");
+            if (gadgets == null || !gadgets.Any())
             {
                 Log.WriteLine(eLog.Default, "Missing layout DnD_Toolbox");
                 return null;
             }
-            GUIBase layout = list[0] as GUIBase;
+            GUIBase layout = gadgets[0] as GUIBase;
             if (layout == null)
             {
                 Log.WriteLine(eLog.Default, "Missing layout DnD_Toolbox");
