@@ -83,30 +83,30 @@ namespace SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets
 			foreach (Debugger.StackFrame frame in _callstack)
 			{
 				Label lbl = new Label();
-				string str;
+				string caption;
 				if (frame.ScriptPos.Resource == null)
 				{
-					str = frame.ScriptPos.DisplayName;
+					caption = frame.ScriptPos.DisplayName;
 				}
 				else if (string.IsNullOrEmpty(frame.ScriptPos.DisplayName))
 				{
-					str = frame.ScriptPos.Resource.name;
+					caption = frame.ScriptPos.Resource.name;
 				}
 				else
 				{
-					str = frame.ScriptPos.Resource.name + "::" + frame.ScriptPos.DisplayName;
+					caption = frame.ScriptPos.Resource.name + "::" + frame.ScriptPos.DisplayName;
 				}
 
 				var gmEvent = frame.ScriptPos.Subresource as GMEvent;
 				if (gmEvent != null)
 				{
-					str += string.Format(" : {0}", ResourcesHelper.GetLocalisedShortName(gmEvent));
+					caption += string.Format(" : {0}", ResourcesHelper.GetLocalisedShortName(gmEvent));
 				}
 
 				// Line is stored zero-based, so for display it is shown one-based, e.g. Line 0
 				// reads "Line 1".
-				str += " : Line " + (frame.ScriptPos.Line + 1);
-				lbl.Caption = str;
+				caption += " : Line " + (frame.ScriptPos.Line + 1);
+				lbl.Caption = caption;
 
 				GUIBase row = m_table.AddRow(new GUIBase[] { lbl });
 				row.ToolTipLocalisationCaption = "Debugger_StackFrame_Tooltip";
