@@ -339,12 +339,12 @@ namespace SolbeTec.Plugins.MiscPlugins.OutputWindows
         var res = kvp.Value;
         if (res == null)
         {
-          string tmp = "";
+          string line = "";
           if (kvp.Key == "SearchReplace_Complete")
           {
             int row = doc.GetLineCount() - 1;
-            tmp = Language.GetString(kvp.Key, row.ToString());
-            doc.ReplaceLines(i, new List<string>() { tmp });
+            line = Language.GetString(kvp.Key, row.ToString());
+            doc.ReplaceLines(i, new List<string>() { line });
           }
           continue;
         }
