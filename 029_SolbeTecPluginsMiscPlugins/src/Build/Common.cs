@@ -1610,22 +1610,22 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			// A target Mac is required unless the host itself is macOS.
 			if(devices.Count == 0 && global::Core.CoreOS.System.Platform.OSType != eOSType.MacOS)
 			{
-				string str = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacDevice";
-				StudioConsole.WriteLine(eOutputStream.Output, str);
+				string message = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacDevice";
+				StudioConsole.WriteLine(eOutputStream.Output, message);
 				return false;
 			}
 
 			GMMacOptions macOptions = GetPlatformOptions<GMMacOptions>();
 			if (string.IsNullOrEmpty(macOptions.option_mac_app_id))
 			{
-				string str = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacID";
-				StudioConsole.WriteLine(eOutputStream.Output, str);
+				string message = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_id" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacID";
+				StudioConsole.WriteLine(eOutputStream.Output, message);
 				return false;
 			}
 			if (string.IsNullOrEmpty(macOptions.option_mac_output_dir))
 			{
-				string str = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_output" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacAppOutput";
-				StudioConsole.WriteLine(eOutputStream.Output, str);
+				string message = "open_options_editor,macOS,,,game.macOS.General.Product Information.app_output" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_MacAppOutput";
+				StudioConsole.WriteLine(eOutputStream.Output, message);
 				return false;
 			}
 			return true;
@@ -1847,14 +1847,14 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 			var devices = DeviceManager.GetPlatformDeviceManager("tvos").Save();
 			if (devices.Count == 0)
 			{
-				string str = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSDevice";
-				StudioConsole.WriteLine(eOutputStream.Output, str);
+				string message = CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSDevice";
+				StudioConsole.WriteLine(eOutputStream.Output, message);
 				return false;
 			}
 			if (string.IsNullOrEmpty(Preferences.tvos_preferences.remote_install_path))
 			{
-				string str = "{0},machine.Platform Settings.tvOS.remote_install_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSPath";
-				StudioConsole.WriteLine(eOutputStream.Output, str, "open_prefs_tree");
+				string message = "{0},machine.Platform Settings.tvOS.remote_install_path" + CompileErrorsModule.ConfigurationProblem + "$ConfigurationProblem_tvOSPath";
+				StudioConsole.WriteLine(eOutputStream.Output, message, "open_prefs_tree");
 				return false;
 			}
 			return true;
