@@ -176,7 +176,7 @@ namespace SolbeTec.Plugins.MiscPlugins
                       bool compressResult = ZipUtil.CompressDirectoryToZip(_destination, _source, new Action<float>(OnProgress), ref error);
                       if (!compressResult)
                       {
-                          // need to unblock thread before calling dialog or RunLog update never flushes (bug 634)
+                          // need to unblock thread before calling dialog or RunLog update never flushes
                           WindowManager.OnPostInput.DoOnce((PostInputEvent)delegate
                           {
                               MessageDialog.ShowWarning("BugPackageModule_message", "BugPackageModule_failed");

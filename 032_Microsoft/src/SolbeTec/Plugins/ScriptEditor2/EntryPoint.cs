@@ -244,7 +244,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
             PluginManager.ResourceEditorManager.DeactivateModule(GetType(), this);
         }
 
-        //Add #7870 - ability to open script editors along a chain of findall results
+        //Ability to open script editors along a chain of findall results
 
         // Open the specified script editor view if its not open already, from a currently open set of chain links.
         private DocumentWindow OpenChainedEditor(GMScript _script, GUIBase _chainLinkFrom, ref DocumentTabItem _docTab)
@@ -298,7 +298,7 @@ namespace SolbeTec.Plugins.ScriptEditor2
             {
                 //Quick hack to prevent editor window spawns from spawning a new window per double click
                 //By default this results in a stack of editor windows if a script references other scripts.
-                //Which isn't what we usually want, to fix this see #7103
+                //Which isn't what we usually want.
                 docWindow = firstWindow;
             }
             else

@@ -805,7 +805,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 if (!value)
                 {
                     // We want the key length to be preserved, so set it explicitly to the stretched length gotten previously
-                    // when stretching is disabled. (#16948)
+                    // when stretching is disabled.
                     Length = len;
                 }
                 OnPropertyChanged();
