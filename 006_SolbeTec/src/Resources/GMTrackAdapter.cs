@@ -406,18 +406,18 @@ namespace SolbeTec.Resources
 
     public void setKeyframeIsCreationKey(float _key, bool _isCreationKey)
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return;
       GMBaseTrack man = Resource as GMBaseTrack;
       // Every edit works on a cloned store, and the change takes effect only when setKeyframeStore
       // is called. The early return below therefore leaves the track unchanged.
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-      IKeyframe thisOrNull = keyframeStore2.GetThisOrNull(_key);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+      IKeyframe thisOrNull = undoableStore.GetThisOrNull(_key);
       if (thisOrNull == null)
         return;
       thisOrNull.IsCreationKey = _isCreationKey;
-      setKeyframeStore(keyframeStore2);
+      setKeyframeStore(undoableStore);
     }
 
     public virtual void setKeyframeAndUpdateCreationStatus(
@@ -485,15 +485,15 @@ namespace SolbeTec.Resources
     {
       if (!supportsKeyframe(_keyframe.GetType()))
         return;
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return;
       GMBaseTrack man = Resource as GMBaseTrack;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-      IKeyframe keyframe = keyframeStore2.Set(_key, _channel, _keyframe, _stretch, _length);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+      IKeyframe keyframe = undoableStore.Set(_key, _channel, _keyframe, _stretch, _length);
       keyframe.Disabled = _disabled;
       keyframe.IsCreationKey = _isCreationKey;
-      setKeyframeStore(keyframeStore2);
+      setKeyframeStore(undoableStore);
       // Asset keyframes are told which track now owns them, after the store has been replaced.
       if (!(_keyframe is AssetKeyframe assetKeyframe))
         return;
@@ -513,12 +513,12 @@ namespace SolbeTec.Resources
       GMTrackAdapter gmTrackAdapter = objA?.adapter<GMTrackAdapter>();
       if (objA == null || gmTrackAdapter == null || gmTrackAdapter.hasModifier<DisableModifier>())
         return;
-      IKeyframeStore keyframeStore1 = gmTrackAdapter.getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = gmTrackAdapter.getKeyframeStore();
+      if (currentStore == null)
         return;
       GMBaseTrack man = gmTrackAdapter.Resource as GMBaseTrack;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-      foreach (IKeyframe keyframe in keyframeStore2.GetKeyframes())
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+      foreach (IKeyframe keyframe in undoableStore.GetKeyframes())
       {
         float key = keyframe.Key;
         IKeyframeData _keyframe;
@@ -526,9 +526,9 @@ namespace SolbeTec.Resources
         // 0.5 = 3.0. _delta must be a boxed float, or the unboxing cast throws. Keys whose new
         // value cannot be made into a supported keyframe are left as they were.
         if (SequenceExtensionManager.TryMakeKeyframe((object) (objA.adapter<GMTrackAdapter>().evalValue<float>(destMap.channel, key, _sequenceLength, 0f) + (float) _delta), out _keyframe) && gmTrackAdapter.supportsKeyframe(_keyframe.GetType()))
-          keyframeStore2.Set(key, destMap.channel, _keyframe, _stretch, _sequenceLength).Disabled = _disabled;
+          undoableStore.Set(key, destMap.channel, _keyframe, _stretch, _sequenceLength).Disabled = _disabled;
       }
-      gmTrackAdapter.setKeyframeStore(keyframeStore2);
+      gmTrackAdapter.setKeyframeStore(undoableStore);
     }
 
     public void setKeyframe(
@@ -538,13 +538,13 @@ namespace SolbeTec.Resources
       float _length,
       bool _disabled = false)
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return;
       GMBaseTrack man = Resource as GMBaseTrack;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-      keyframeStore2.Set(_key, _channels, _stretch, _length).Disabled = _disabled;
-      setKeyframeStore(keyframeStore2);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+      undoableStore.Set(_key, _channels, _stretch, _length).Disabled = _disabled;
+      setKeyframeStore(undoableStore);
     }
 
     public IKeyframe addKeyframe(
@@ -589,14 +589,14 @@ namespace SolbeTec.Resources
       IKeyframe keyframe = (IKeyframe) null;
       if (!supportsKeyframe(_keyframe.GetType()))
         return keyframe;
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 != null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore != null)
       {
         GMBaseTrack man = Resource as GMBaseTrack;
-        IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-        keyframe = keyframeStore2.Add(_key, _channel, _keyframe, _stretch, _length);
+        IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+        keyframe = undoableStore.Add(_key, _channel, _keyframe, _stretch, _length);
         keyframe.Disabled = _disabled;
-        setKeyframeStore(keyframeStore2);
+        setKeyframeStore(undoableStore);
       }
       return keyframe;
     }
@@ -619,17 +619,17 @@ namespace SolbeTec.Resources
       bool _disabled)
     {
       IKeyframe keyframe1 = (IKeyframe) null;
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 != null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore != null)
       {
         GMBaseTrack man = Resource as GMBaseTrack;
-        IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
+        IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
         // Any key already at _key is replaced, and the new key takes over _idToReplace.
-        keyframeStore2.Remove(_key, false);
-        keyframe1 = keyframeStore2.Add(_key, _channels, _stretch, _length);
+        undoableStore.Remove(_key, false);
+        keyframe1 = undoableStore.Add(_key, _channels, _stretch, _length);
         keyframe1.Disabled = _disabled;
         keyframe1.OverrideId(_idToReplace);
-        setKeyframeStore(keyframeStore2);
+        setKeyframeStore(undoableStore);
       }
       return keyframe1;
     }
@@ -655,10 +655,10 @@ namespace SolbeTec.Resources
 
     public bool clipKeysInRange(float _keyStart, float _keyEnd)
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return false;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(Resource as GMBaseTrack);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(Resource as GMBaseTrack);
       // Keys are found on the current store and edited on the clone. A key that only touches the
       // range at one end matches none of the branches below and is kept whole.
       IReadOnlyList<IKeyframe> keyframesInRange = getKeyframesInRange(_keyStart, _keyEnd);
@@ -669,7 +669,7 @@ namespace SolbeTec.Resources
           float keyEnd = keyframe.Key + keyframe.Length;
           if (_keyStart <= keyframe.Key && _keyEnd >= keyEnd)
           {
-            keyframeStore2.Remove(keyframe.Key, false);
+            undoableStore.Remove(keyframe.Key, false);
           }
           else
           {
@@ -683,29 +683,29 @@ namespace SolbeTec.Resources
               IKeyframe secondPart = keyframe.Clone();
               secondPart.Length -= _keyEnd - keyframe.Key;
               secondPart.Key = _keyEnd;
-              keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(firstPart);
-              keyframeStore2.Add(secondPart);
+              undoableStore.Remove(keyframe.Key, false);
+              undoableStore.Add(firstPart);
+              undoableStore.Add(secondPart);
             }
             else if (_keyStart > keyframe.Key && _keyStart < keyEnd)
             {
               IKeyframe trimmed = keyframe.Clone();
               trimmed.Length = _keyStart - keyframe.Key;
-              keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(trimmed);
+              undoableStore.Remove(keyframe.Key, false);
+              undoableStore.Add(trimmed);
             }
             else if (_keyEnd > keyframe.Key && _keyEnd < keyEnd)
             {
               IKeyframe trimmed = keyframe.Clone();
               trimmed.Key = _keyEnd;
               trimmed.Length -= _keyEnd - keyframe.Key;
-              keyframeStore2.Remove(keyframe.Key, false);
-              keyframeStore2.Add(trimmed);
+              undoableStore.Remove(keyframe.Key, false);
+              undoableStore.Add(trimmed);
             }
           }
         }
       }
-      setKeyframeStore(keyframeStore2);
+      setKeyframeStore(undoableStore);
       // This returns true even when nothing was clipped; it returns false only when the track has
       // no keyframe store.
       return true;
@@ -738,18 +738,18 @@ namespace SolbeTec.Resources
 
     public bool removeKeyframe(float _key, bool _resetCreation = true)
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return false;
       GMBaseTrack man = Resource as GMBaseTrack;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
-      IKeyframe keyframe = keyframeStore2.Remove(_key, false);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
+      IKeyframe keyframe = undoableStore.Remove(_key, false);
       if (keyframe != null)
       {
-        setKeyframeStore(keyframeStore2);
+        setKeyframeStore(undoableStore);
         onKeyframeRemoved(keyframe);
         // A track emptied by this removal gets its creation keys rebuilt at the same position.
-        if (_resetCreation && keyframeStore2.GetKeyframes().Count == 0)
+        if (_resetCreation && undoableStore.GetKeyframes().Count == 0)
           setCreationKeyframes(_key);
         ResourceBase resource = keyframe.GetResource();
         if (resource != null && resource != null)
@@ -780,16 +780,16 @@ namespace SolbeTec.Resources
 
     public void removeAllKeyframes()
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
-      if (keyframeStore1 == null)
+      IKeyframeStore currentStore = getKeyframeStore();
+      if (currentStore == null)
         return;
       GMBaseTrack man = Resource as GMBaseTrack;
-      IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(man);
+      IKeyframeStore undoableStore = currentStore.CloneForUndoable(man);
       // Removal is reported for every key before RemoveAll empties the list.
-      foreach (IKeyframe keyframe in keyframeStore2.GetKeyframes())
+      foreach (IKeyframe keyframe in undoableStore.GetKeyframes())
         onKeyframeRemoved(keyframe);
-      keyframeStore2.RemoveAll();
-      setKeyframeStore(keyframeStore2);
+      undoableStore.RemoveAll();
+      setKeyframeStore(undoableStore);
     }
 
     public bool keyExistsInPosition(float _key, bool _ignoreCreation)
@@ -815,13 +815,13 @@ namespace SolbeTec.Resources
       bool _removeAfter,
       float _sequenceLength)
     {
-      IKeyframeStore keyframeStore1 = getKeyframeStore();
+      IKeyframeStore currentStore = getKeyframeStore();
       IKeyframe keyframe = (IKeyframe) null;
-      if (keyframeStore1 != null)
+      if (currentStore != null)
       {
-        IKeyframeStore keyframeStore2 = keyframeStore1.CloneForUndoable(Resource as GMBaseTrack);
-        keyframe = keyframeStore2.Trim(_key, _removeAfter, _sequenceLength);
-        setKeyframeStore(keyframeStore2);
+        IKeyframeStore undoableStore = currentStore.CloneForUndoable(Resource as GMBaseTrack);
+        keyframe = undoableStore.Trim(_key, _removeAfter, _sequenceLength);
+        setKeyframeStore(undoableStore);
       }
       return keyframe;
     }
