@@ -281,14 +281,14 @@ public class DnDWorkspace : PanArea
             }
             if (SelectedNodes.Any() && Workspace_AllowInput() && IsWorkspaceActive())
             {
-                DnDNodeWindow dnDNodeWindow2 = SelectedNodes.Last();
+                DnDNodeWindow lastSelected = SelectedNodes.Last();
                 // Right moves into the first child when there is one. Otherwise it moves to the
                 // next node.
-                if (dnDNodeWindow2.HasChain && dnDNodeWindow2.NodeChain.Nodes.Any())
+                if (lastSelected.HasChain && lastSelected.NodeChain.Nodes.Any())
                 {
                     DeselectAllNodes();
-                    PanToNode(dnDNodeWindow2.NodeChain.Nodes[0], _centerNode: false);
-                    dnDNodeWindow2.NodeChain.Nodes[0].IsSelected = true;
+                    PanToNode(lastSelected.NodeChain.Nodes[0], _centerNode: false);
+                    lastSelected.NodeChain.Nodes[0].IsSelected = true;
                 }
                 else
                 {
@@ -325,9 +325,9 @@ public class DnDWorkspace : PanArea
         {
             // Walks up the parent chain to confirm the focused gadget belongs to this workspace or
             // its tab.
-            for (GUIBase gUIBase2 = gUIBase; gUIBase2 != null; gUIBase2 = gUIBase2.parent)
+            for (GUIBase ancestor = gUIBase; ancestor != null; ancestor = ancestor.parent)
             {
-                if (gUIBase2 == this || gUIBase2 == m_module.TabItem)
+                if (ancestor == this || ancestor == m_module.TabItem)
                 {
                     return true;
                 }
@@ -595,11 +595,11 @@ public class DnDWorkspace : PanArea
             AppendActionsByQualifier(_args[3] as point, DragActions);
             return;
         }
-        if (!int.TryParse(_args[1].ToString(), out var result) || result < 0 || !Enum.TryParse<eDropZone>(_args[2].ToString(), out var result2))
+        if (!int.TryParse(_args[1].ToString(), out var result) || result < 0 || !Enum.TryParse<eDropZone>(_args[2].ToString(), out var dropZone))
         {
             return;
         }
-        if (result2 == eDropZone.Below)
+        if (dropZone == eDropZone.Below)
         {
             result++;
         }
@@ -618,7 +618,7 @@ public class DnDWorkspace : PanArea
                 }
                 dnDNodeWindow = new DnDNodeWindow(node, m_module);
                 // result is advanced, so several actions are inserted in order.
-                dnDNodeChain.AddNode(dnDNodeWindow, result++, result2 == eDropZone.Above);
+                dnDNodeChain.AddNode(dnDNodeWindow, result++, dropZone == eDropZone.Above);
             }
         }
         if (dnDNodeWindow != null)
@@ -932,44 +932,44 @@ public class DnDWorkspace : PanArea
         DnDNodeWindow dnDNodeWindow = SelectedNodes.LastOrDefault() ?? RootChain.Nodes.LastOrDefault();
         foreach (DnDNodeWindow item in m_copyBuffer)
         {
-            DnDNodeWindow dnDNodeWindow2 = item.CopyNode(_targetModule);
-            if (dnDNodeWindow2 == null)
+            DnDNodeWindow pasted = item.CopyNode(_targetModule);
+            if (pasted == null)
             {
                 continue;
             }
             if (item.Comment != null)
             {
-                AddComment(dnDNodeWindow2);
-                dnDNodeWindow2.Comment.CopyLayout(item.Comment);
+                AddComment(pasted);
+                pasted.Comment.CopyLayout(item.Comment);
             }
             eDropZone zone = eDropZone.Below;
             DnDNodeChain parent = dnDNodeWindow == null ? RootChain : dnDNodeWindow.ParentChain;
             DnDNodeWindow owner = dnDNodeWindow ?? parent.Nodes.LastOrDefault();
-            if (owner != null && !DnDHelper.IsValidInsertion(dnDNodeWindow2, dnDNodeWindow2.Node.ActionType, owner, zone))
+            if (owner != null && !DnDHelper.IsValidInsertion(pasted, pasted.Node.ActionType, owner, zone))
             {
                 bool insertedInside = false;
-                if (owner.HasChain && DnDHelper.IsValidInsertion(dnDNodeWindow2, dnDNodeWindow2.Node.ActionType, owner, eDropZone.Inside))
+                if (owner.HasChain && DnDHelper.IsValidInsertion(pasted, pasted.Node.ActionType, owner, eDropZone.Inside))
                 {
                     zone = eDropZone.Inside;
                     insertedInside = true;
                 }
                 if (!insertedInside)
                 {
-                    _ = ShowInvalidSyntaxError(dnDNodeWindow2.Node);
-                    RemoveChildChain(dnDNodeWindow2.NodeChain);
+                    _ = ShowInvalidSyntaxError(pasted.Node);
+                    RemoveChildChain(pasted.NodeChain);
                     break;
                 }
             }
             if (dnDNodeWindow != null)
             {
-                dnDNodeWindow.PasteNode(dnDNodeWindow2, zone);
+                dnDNodeWindow.PasteNode(pasted, zone);
             }
             else
             {
-                RootChain.AddNode(dnDNodeWindow2);
+                RootChain.AddNode(pasted);
             }
-            dnDNodeWindow2.NodePositionChanged();
-            dnDNodeWindow = dnDNodeWindow2;
+            pasted.NodePositionChanged();
+            dnDNodeWindow = pasted;
         }
         // Panning happens only for a single-node paste.
         if (m_copyBuffer.Count == 1 && dnDNodeWindow != null)
@@ -1667,13 +1667,13 @@ public class DnDWorkspace : PanArea
         // The arguments are the target chain, a chain index and a drop zone name. Missing or
         // malformed values end the reorder without moving anything, after the ghosts are already
         // gone.
-        if (_args == null || _args.Length < 3 || !(_args[0] is DnDNodeChain dnDNodeChain) || !int.TryParse(_args[1].ToString(), out var result) || result < 0 || !Enum.TryParse<eDropZone>(_args[2].ToString(), out var result2))
+        if (_args == null || _args.Length < 3 || !(_args[0] is DnDNodeChain dnDNodeChain) || !int.TryParse(_args[1].ToString(), out var result) || result < 0 || !Enum.TryParse<eDropZone>(_args[2].ToString(), out var dropZone))
         {
             return;
         }
         // Below means the slot after the target. Above keeps the index and is passed on to AddNode
         // as a flag.
-        if (result2 == eDropZone.Below)
+        if (dropZone == eDropZone.Below)
         {
             result++;
         }
@@ -1697,16 +1697,16 @@ public class DnDWorkspace : PanArea
         // The removals and insertions below would each mark the document modified. Suppressing
         // that here leaves one undo step, taken after the nodes are reordered.
         m_ignoreModified = true;
-        foreach (DnDNodeWindow item2 in list)
+        foreach (DnDNodeWindow moved in list)
         {
-            item2.ParentChain.RemoveNode(item2);
+            moved.ParentChain.RemoveNode(moved);
         }
-        foreach (DnDNodeWindow item3 in list)
+        foreach (DnDNodeWindow moved in list)
         {
-            dnDNodeChain.AddNode(item3, result, result2 == eDropZone.Above);
+            dnDNodeChain.AddNode(moved, result, dropZone == eDropZone.Above);
             // RemoveNode drops the node from SelectedNodes through RemoveGadget, so it is added
             // back to keep the moved group selected.
-            SelectedNodes.Add(item3);
+            SelectedNodes.Add(moved);
         }
         // Each AddNode can leave GlobalIndex out of step. Rebuilding AllNodes here restores
         // depth-first order before the undo snapshot is taken.
@@ -1826,39 +1826,39 @@ public class DnDWorkspace : PanArea
             }
             if (followers != null)
             {
-                foreach (DnDNodeWindow item2 in followers)
+                foreach (DnDNodeWindow follower in followers)
                 {
-                    item2.Top = new GUIAlignmentInput(item2.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
-                    item2.NodePositionChanged();
+                    follower.Top = new GUIAlignmentInput(follower.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
+                    follower.NodePositionChanged();
                 }
             }
         }
         if (_deltaX != 0f && followers != null)
         {
-            foreach (DnDNodeWindow item3 in followers)
+            foreach (DnDNodeWindow follower in followers)
             {
-                item3.Left = new GUIAlignmentInput(item3.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
-                item3.NodePositionChanged();
+                follower.Left = new GUIAlignmentInput(follower.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
+                follower.NodePositionChanged();
             }
         }
         // The dragged window has already been moved by its own drag. Only its position
         // notification is raised; the other selected nodes receive the delta.
-        foreach (DnDNodeWindow selectedNode2 in SelectedNodes)
+        foreach (DnDNodeWindow selectedNode in SelectedNodes)
         {
-            if (selectedNode2 == _window)
+            if (selectedNode == _window)
             {
-                selectedNode2.NodePositionChanged();
+                selectedNode.NodePositionChanged();
                 continue;
             }
             if (_deltaY != 0f)
             {
-                selectedNode2.Top = new GUIAlignmentInput(selectedNode2.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
+                selectedNode.Top = new GUIAlignmentInput(selectedNode.Top.value + _deltaY, eGUIAlignmentMode.Pixel);
             }
             if (_deltaX != 0f)
             {
-                selectedNode2.Left = new GUIAlignmentInput(selectedNode2.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
+                selectedNode.Left = new GUIAlignmentInput(selectedNode.Left.value + _deltaX, eGUIAlignmentMode.Pixel);
             }
-            selectedNode2.NodePositionChanged();
+            selectedNode.NodePositionChanged();
         }
         // Movement changes only layout, so no code is regenerated, but an undo step is recorded.
         SetModified(_makeUndo: true, _outputCode: false);
@@ -2174,14 +2174,14 @@ public class DnDWorkspace : PanArea
             }
             SetModified(_makeUndo: true, _outputCode: true);
         }
-        else if (_gadget is DnDComment item)
+        else if (_gadget is DnDComment comment)
         {
-            AllComments.Remove(item);
+            AllComments.Remove(comment);
             SetModified(_makeUndo: true, _outputCode: true);
         }
-        else if (m_reorderGhosts != null && _gadget is DnDNodeReorderGhost item2)
+        else if (m_reorderGhosts != null && _gadget is DnDNodeReorderGhost ghost)
         {
-            m_reorderGhosts.Remove(item2);
+            m_reorderGhosts.Remove(ghost);
         }
         return base.RemoveGadget(_gadget);
     }
