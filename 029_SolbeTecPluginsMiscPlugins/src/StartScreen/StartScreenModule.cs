@@ -46,11 +46,11 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       }
       else
       {
-        GUIBase gadget = gadgets[0] as GUIBase;
-        gadget.ContentColour = Colour.NOALPHA_Black;
-        m_bannerRoot = gadget;
-        m_banner = gadget.FindGadget<StartScreenBanner>("panel_slides");
-        m_panelSlideButtons = gadget.FindGadget("stack_slide_buttons");
+        GUIBase bannerRoot = gadgets[0] as GUIBase;
+        bannerRoot.ContentColour = Colour.NOALPHA_Black;
+        m_bannerRoot = bannerRoot;
+        m_banner = bannerRoot.FindGadget<StartScreenBanner>("panel_slides");
+        m_panelSlideButtons = bannerRoot.FindGadget("stack_slide_buttons");
         if (m_panelSlideButtons != null)
         {
           // Removes the slide buttons from the layout. OnCarouselSlideReady adds them back, one
@@ -524,7 +524,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_netCheckTimer.Start();
       Grid grid = Ide.WindowManager.CreateLayout("StartScreen_RootGrid2")[0] as Grid;
       m_bannerCell = grid.FindGadget("banner_cell");
-      GUIBase gadget = grid.FindGadget("header_cell");
+      GUIBase headerCell = grid.FindGadget("header_cell");
       m_contentCell = grid.FindGadget("content_cell");
       grid.Top = new GUIAlignmentInput(m_titleBar.Top.value + m_titleBar.Height.value, eGUIAlignmentMode.Pixel, false);
       grid.Bottom = new GUIAlignmentInput(0f, eGUIAlignmentMode.Pixel, false);
@@ -542,7 +542,7 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_buttons[1] = surrounder.FindGadget<SSTourButton>("button_open");
       m_buttons[2] = surrounder.FindGadget<SSTourButton>("button_import");
       m_buttons[3] = surrounder.FindGadget<SSTourButton>("button_browse");
-      gadget.AddChildGadget(surrounder, -1);
+      headerCell.AddChildGadget(surrounder, -1);
       m_buttons[0].m_button.Pressed = true;
       m_buttons[0].m_button.OnButtonClick.DoEveryTime(new ButtonClick(NewProjectClick));
       m_buttons[1].m_button.OnButtonClick.DoEveryTime(new ButtonClick(OpenProjectClick));
@@ -550,10 +550,10 @@ namespace SolbeTec.Plugins.MiscPlugins.StartScreen
       m_buttons[3].m_button.OnButtonClick.DoEveryTime(new ButtonClick(BrowseTutorialsClick));
       m_bgTex = TextureManager.Load(GUIStyle.ResolveGUIPath("StartScreen/G_cropped.png"));
       grid.OnClientRender.DoEveryTime(new RenderCallback(BGRender));
-      GUIBase gadget2 = grid.FindGadget("media_cell");
+      GUIBase mediaCell = grid.FindGadget("media_cell");
       m_mediaGrid = grid.FindGadget<Grid>("media_grid");
-      CreateSidePanel(gadget2);
-      m_mediaCell = gadget2;
+      CreateSidePanel(mediaCell);
+      m_mediaCell = mediaCell;
       m_recentProjects = new RecentProjectsPanel(Ide.WindowManager, true);
       m_newProjectPanel = new NewProjectPanel(Ide.WindowManager, TemplateMan);
       m_newProjectPanel.OnCancel += delegate ()
