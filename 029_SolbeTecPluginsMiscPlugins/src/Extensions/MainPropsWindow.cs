@@ -452,26 +452,26 @@ internal class MainPropsWindow : BasePropsWindow
 
 	private void ShowContextMenu()
 	{
-		ContextMenu contextMenu = new ContextMenu();
-		contextMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddGenericPlaceholder"), delegate
+		ContextMenu placeholderMenu = new ContextMenu();
+		placeholderMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddGenericPlaceholder"), delegate
 		{
 			AddFileAction(ExtensionKind.Other);
 		});
-		contextMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddGMLPlaceholder"), delegate
+		placeholderMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddGMLPlaceholder"), delegate
 		{
 			AddFileAction(ExtensionKind.Gml);
 		});
-		contextMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddJSPlaceholder"), delegate
+		placeholderMenu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddJSPlaceholder"), delegate
 		{
 			AddFileAction(ExtensionKind.Js);
 		});
-		ContextMenu contextMenu2 = new ContextMenu();
-		contextMenu2.AddSubMenuEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddPlaceholder"), contextMenu);
-		contextMenu2.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddFile"), delegate
+		ContextMenu menu = new ContextMenu();
+		menu.AddSubMenuEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddPlaceholder"), placeholderMenu);
+		menu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_AddFile"), delegate
 		{
 			AddFileAction(ExtensionKind.Undefined);
 		});
-		contextMenu2.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_RemoveSelected"), delegate
+		menu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_RemoveSelected"), delegate
 		{
 			RemoveSelectedFile();
 		}).Active = m_propExtList.GadgetSelections.Count > 0;
@@ -482,10 +482,10 @@ internal class MainPropsWindow : BasePropsWindow
 			// that the text editor can open.
 			if (gUIBase?.Tag is IProvideText provideText && provideText.DocumentLinks.Any((DocumentLink x) => TextEditorPanel.IsSourceFileEditable(x.Path)))
 			{
-				contextMenu2.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_OpenCodeEditor"), OpenSelectedInCodeEditor);
+				menu.AddEntry(SolbeTec.Core.Utils.Language.GetString("ExtensionEditor_OpenCodeEditor"), OpenSelectedInCodeEditor);
 			}
 		}
-		contextMenu2.ActivateMenuAtMousePos(m_propAddRemoveMenuButton);
+		menu.ActivateMenuAtMousePos(m_propAddRemoveMenuButton);
 	}
 
 	private void AddFileAction(ExtensionKind _kind)
