@@ -88,12 +88,12 @@ internal static class OccurrencesListWindow
                 result.subresource = instanceResource;
                 result.script = instanceResource.adapter<GMRInstanceAdapter>().GetCreationCodePath();
             }
-            else if (resource is GMScript scriptResource2)
+            else if (resource is GMScript script)
             {
                 result.type = ResultType.SCRIPT;
-                result.resource = scriptResource2;
-                result.name = scriptResource2.name;
-                result.script = scriptResource2.adapter<GMScriptAdapter>().GetScriptPath();
+                result.resource = script;
+                result.name = script.name;
+                result.script = script.adapter<GMScriptAdapter>().GetScriptPath();
             }
             else
             {
