@@ -43,11 +43,11 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
             {
                 var layoutGroup = _iwin.CreateLayout("CollapseHeader");
 
-                GUIBase iGadget1 = layoutGroup[0] as GUIBase;
-                this.Label = iGadget1.FindGadget<Label>("label_title", true);
+                GUIBase headerRow = layoutGroup[0] as GUIBase;
+                this.Label = headerRow.FindGadget<Label>("label_title", true);
                 Label.HandleMouseEvents = false;
 
-                this.Button = iGadget1.FindGadget<Button>("collapse_button", true);
+                this.Button = headerRow.FindGadget<Button>("collapse_button", true);
                 Button.HandleMouseEvents = false;
 
                 this.Stack = new StackPanel();
@@ -58,10 +58,10 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
                 this.Stack.HandleMouseEvents = false;
 
 
-                HeaderPanel = iGadget1;
+                HeaderPanel = headerRow;
                 HeaderPanel.HandleMouseEvents = true;
                 Label.LocalisationCaption = _title;
-                _container.AddChildGadget(iGadget1, -1);
+                _container.AddChildGadget(headerRow, -1);
                 _container.AddChildGadget(Stack, -1);
                 m_parentStack = _container;
 
