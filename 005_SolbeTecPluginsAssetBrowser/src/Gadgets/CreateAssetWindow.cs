@@ -157,8 +157,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 		{
 			m_bGridView = _bGridView;
 			string layoutName = _bGridView ? "CreateAssetGridPanel" : "CreateAssetListPanel";
-			var list = WindowInterface.CreateLayout(layoutName);
-			var panel = list[0] as GUIBase;
+			var layout = WindowInterface.CreateLayout(layoutName);
+			var panel = layout[0] as GUIBase;
 			m_panel = panel;
 			ClientPanel.AddChildGadget(panel);
 
@@ -299,8 +299,8 @@ namespace SolbeTec.Plugins.AssetBrowser.Gadgets
 			var icon = _metaData.fontIcon;
 			var caption = _metaData.localisedName;
 
-			var list = WindowInterface.CreateLayout("CreateResource_Item");
-			var panel = list[0] as GUIBase;
+			var layout = WindowInterface.CreateLayout("CreateResource_Item");
+			var panel = layout[0] as GUIBase;
 			var image = panel.FindGadget<Image>("resource_icon");
 			var label = panel.FindGadget<Label>("resource_label");
 			if (icon != null)
