@@ -162,10 +162,10 @@ namespace SolbeTec.Plugins.SourceControlGit
 
                     foreach (SourceControlGit.Conflict conflict in SourceControlGit.ConflictedFiles)
                     {
-                        GUIBase[] text = new GUIBase[] { new Label(conflict.Filename) };
+                        GUIBase[] cells = new GUIBase[] { new Label(conflict.Filename) };
                         GridLayout[] layout = new GridLayout[] { new GridLayout(100, eGridLayoutMode.RemainderProportion) };
 
-                        TableRow row = m_conflicts.AddRow(text, layout);
+                        TableRow row = m_conflicts.AddRow(cells, layout);
                         m_menu.AttachToGadget(row, true);
                         // The handlers read the conflict back from the selected row's Tag.
                         row.Tag = conflict;
