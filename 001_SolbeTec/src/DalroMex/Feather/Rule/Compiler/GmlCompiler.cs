@@ -3326,8 +3326,8 @@ namespace DalroMex.Feather.Rule.Compiler
 					// The creating event is found by parent object and event number 0.
 					if (!Context.Project.Contexts.TryGetEvent(Context.Container.parent, 0, out current))
 					{
-						GMEvent val = ObjectUtility.CreateEvent(SelfContext, 0, 0);
-						current = Context.Project.Contexts[val];
+						GMEvent createEvent = ObjectUtility.CreateEvent(SelfContext, 0, 0);
+						current = Context.Project.Contexts[createEvent];
 					}
 
 					FeatherRuntime.Rewriter.ApplyTo(current, (RewriteVisitor)AppendExpressionRewriter.AtStart(AstBuilder.Build(text + " = undefined;", token.Resource)), true, true);
