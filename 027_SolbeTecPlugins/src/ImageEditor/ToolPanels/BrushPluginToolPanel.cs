@@ -91,17 +91,17 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       StackPanel brushPanel = m_brushPanels[_slot];
       int brushCount = _brushPlug.BrushCount;
       List<ToggleButton> brushButtons = new List<ToggleButton>(brushCount);
-      for (int _slot1 = 0; _slot1 < brushCount; ++_slot1)
+      for (int brushIndex = 0; brushIndex < brushCount; ++brushIndex)
       {
-        BitmapBrush brush = _brushPlug.GetBrush(_slot1, 0, false);
-        ToggleButton button = CreateBrushButton(brush, _brushPlug, _slot1, ((GUIBase) brushPanel).DPIPixelToScreenConversion);
+        BitmapBrush brush = _brushPlug.GetBrush(brushIndex, 0, false);
+        ToggleButton button = CreateBrushButton(brush, _brushPlug, brushIndex, ((GUIBase) brushPanel).DPIPixelToScreenConversion);
         if (button != null)
         {
           ((GUIBase) brushPanel).AddChildGadget((GUIBase) button, -1);
           brushButtons.Add(button);
           // The first brush of the first plugin (lowest Priority after sorting) becomes the pixel
           // brush and is selected at start.
-          if (_slot == 0 && _slot1 == 0)
+          if (_slot == 0 && brushIndex == 0)
           {
             BrushButtonClickEvent(button);
             m_pixelBrushButton = button;
@@ -139,20 +139,20 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       }));
       // The icon bitmap is the brush with a one-pixel border on every side, so a 3x3 brush gives a
       // 5x5 buffer.
-      int num1 = _brush.Width + 2;
-      int num2 = _brush.Height + 2;
-      uint[] numArray = new uint[num1 * num2];
-      int num3 = 0;
+      int iconWidth = _brush.Width + 2;
+      int iconHeight = _brush.Height + 2;
+      uint[] iconPixels = new uint[iconWidth * iconHeight];
+      int srcOffset = 0;
       // Destination starts at row 1, column 1, inside the border.
-      int num4 = num1 + 1;
-      // Copies one brush row per pass; the count runs over num2 - 2, the brush height.
-      for (int index = 1; index < num2 - 1; ++index)
+      int destOffset = iconWidth + 1;
+      // Copies one brush row per pass; the count runs over iconHeight - 2, the brush height.
+      for (int index = 1; index < iconHeight - 1; ++index)
       {
-        Buffer.BlockCopy((Array) _brush.Bitmap.Data, num3 * 4, (Array) numArray, num4 * 4, _brush.Width * 4);
-        num3 += _brush.Width;
-        num4 += num1;
+        Buffer.BlockCopy((Array) _brush.Bitmap.Data, srcOffset * 4, (Array) iconPixels, destOffset * 4, _brush.Width * 4);
+        srcOffset += _brush.Width;
+        destOffset += iconWidth;
       }
-      ImageRef image = new ImageRef(num1, num2, numArray, false);
+      ImageRef image = new ImageRef(iconWidth, iconHeight, iconPixels, false);
       eImageFlags flags = eImageFlags.KeepAspectRatio | eImageFlags.Stretch;
       // Only when the icon is larger than the button is the border painted, so scaled-down icons
       // keep a visible outline.
@@ -160,16 +160,16 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       {
         flags |= eImageFlags.Centre;
         // Offset of the last row; the loops fill the top, bottom, left and right border pixels.
-        int num5 = (num2 - 1) * num1;
-        for (int index = 0; index < num1; ++index)
+        int lastRowOffset = (iconHeight - 1) * iconWidth;
+        for (int index = 0; index < iconWidth; ++index)
         {
-          numArray[index] = 16777215U;
-          numArray[index + num5] = 16777215U;
+          iconPixels[index] = 16777215U;
+          iconPixels[index + lastRowOffset] = 16777215U;
         }
-        for (int index = 0; index < num2; ++index)
+        for (int index = 0; index < iconHeight; ++index)
         {
-          numArray[index * num1] = 16777215U;
-          numArray[index * num1 + num1 - 1] = 16777215U;
+          iconPixels[index * iconWidth] = 16777215U;
+          iconPixels[index * iconWidth + iconWidth - 1] = 16777215U;
         }
       }
       ((LabelAndIconCollection) button).SetIconImage(image, flags);
@@ -245,7 +245,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       m_customBrushPanel.RemoveStackedGadgets(true);
       // Old buttons are removed above, so a stale reference here would point to a detached gadget.
       m_lastSelectionBrushButton = null;
-      int num1 = 0;
+      int slot = 0;
       foreach (BrushPluginToolPanel.CustomBrushStore.CustomBrushData customBrushData in customBrushes)
       {
         ImageRef brushImg = customBrushData.BrushImg;
@@ -264,12 +264,12 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         ((LabelAndIconCollection) button).SetIconImage(brushImg, flags);
         ((GUIBase) button).Tag = (object) new BrushPluginToolPanel.BrushInfo(bitmapBrush, (IBrushPlugin) null, -1);
         ((GUIBase) m_customBrushPanel).AddChildGadget((GUIBase) button, -1);
-        if (_activeSlot == num1)
+        if (_activeSlot == slot)
         {
           ((Button) button).Pressed = true;
           BrushButtonClickEvent(button);
         }
-        ++num1;
+        ++slot;
       }
       // An empty store, or a removal that left nothing, gives a negative slot here.
       if (_activeSlot < 0)
@@ -308,35 +308,35 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         BitmapBrush brush = m_editor.GetBrush(-1);
         _size = Math.Max(brush.Width, brush.Height);
       }
-      BitmapBrush brush1 = (BitmapBrush) null;
+      BitmapBrush scaledBrush = (BitmapBrush) null;
       if (tag.parent != null)
       {
-        brush1 = tag.parent.GetBrush(_size, _bSmooth);
+        scaledBrush = tag.parent.GetBrush(_size, _bSmooth);
         tag.customSize = _size;
       }
       else
       {
         Bitmap32 bitmap = tag.brush.Bitmap;
-        int num1 = Math.Max(bitmap.Width, bitmap.Height);
+        int longestSide = Math.Max(bitmap.Width, bitmap.Height);
         // Scale by the longer side: a 20x10 brush at size 10 gives 10x5, with Ceiling so no side
         // rounds to zero.
-        float num2 = (float) _size / (float) num1;
-        int newW = (int) Math.Ceiling((double) (bitmap.Width * num2));
-        int newH = (int) Math.Ceiling((double) (bitmap.Height * num2));
-        brush1 = this.MakeScaledBrush(bitmap, newW, newH, _bSmooth);
+        float scale = (float) _size / (float) longestSide;
+        int newW = (int) Math.Ceiling((double) (bitmap.Width * scale));
+        int newH = (int) Math.Ceiling((double) (bitmap.Height * scale));
+        scaledBrush = this.MakeScaledBrush(bitmap, newW, newH, _bSmooth);
       }
-      if (brush1 == null)
+      if (scaledBrush == null)
         return;
-      m_editor.SetBrush(brush1, false);
+      m_editor.SetBrush(scaledBrush, false);
     }
 
     private BitmapBrush MakeScaledBrush(Bitmap32 srcBm, int _w, int _h, bool _bSmooth)
     {
       // Clamped to at least 1x1 so scaling never receives an empty size.
-      int num1 = Math.Max(_w, 1);
-      int num2 = Math.Max(_h, 1);
+      int width = Math.Max(_w, 1);
+      int height = Math.Max(_h, 1);
       IInterpolator interpolator = _bSmooth ? (IInterpolator) new LinearInterpolater() : (IInterpolator) new NearestInterpolator();
-      return new BitmapBrush(srcBm.ScaleBitmap(num1, num2, interpolator));
+      return new BitmapBrush(srcBm.ScaleBitmap(width, height, interpolator));
     }
 
     public void AdjustBrushSize(int _sizeIncrement, bool _bSmooth)
