@@ -112,12 +112,12 @@ internal class SelectRectTool : BaseTool
             if (!m_bPanMode)
             {
                 eImageSelectionMode selectionMode = ToolUtils.GetSelectionMode();
-                bool flag = selectionMode == eImageSelectionMode.Replace;
+                bool replaceMode = selectionMode == eImageSelectionMode.Replace;
                 irect selectionRect = GetSelectionRect();
                 // In Replace mode, a click of at most 1x1 drops the existing selection instead of
                 // making a one-pixel one. This tool only knows about selections it made itself
                 // since it was activated.
-                if (m_hasSelection && flag && selectionRect.w <= 1 && selectionRect.h <= 1)
+                if (m_hasSelection && replaceMode && selectionRect.w <= 1 && selectionRect.h <= 1)
                 {
                     m_editor.CancelCurrentSelection();
                     m_hasSelection = false;
@@ -200,26 +200,26 @@ internal class SelectRectTool : BaseTool
 
     private void DrawOutlineRect(float x0, float y0, float x1, float y1, float _scale)
     {
-        float num = m_timer * 2f;
+        float uOffset = m_timer * 2f;
         // The texture coordinate grows by 0.05 per scaled unit, so one texture repeat spans 20
         // units at scale 1.
-        float num2 = _scale * 0.05f;
-        float u = num;
-        float num3 = num;
-        float u2 = (x1 - x0) * num2 + num;
-        float u3 = (y1 - y0) * num2 + num;
+        float uPerUnit = _scale * 0.05f;
+        float u = uOffset;
+        float uVerticalStart = uOffset;
+        float u2 = (x1 - x0) * uPerUnit + uOffset;
+        float u3 = (y1 - y0) * uPerUnit + uOffset;
         Colour col = Colour.White;
         // Eight vertices make four independent line segments, one per edge, each with its own
         // texture run.
         PrimitiveBuilder<VertexFormatXYCUV> primitiveBuilder = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.LineList, 8, "SelectRectTool::DrawLine").SetTexture1(m_editor.SelectionLineTexture);
         primitiveBuilder.AddXYCUV(x0, y0, col, u, 0f);
         primitiveBuilder.AddXYCUV(x1, y0, col, u2, 0f);
-        primitiveBuilder.AddXYCUV(x1, y0, col, num3, 0f);
+        primitiveBuilder.AddXYCUV(x1, y0, col, uVerticalStart, 0f);
         primitiveBuilder.AddXYCUV(x1, y1, col, u3, 0f);
         primitiveBuilder.AddXYCUV(x1, y1, col, u2, 0f);
         primitiveBuilder.AddXYCUV(x0, y1, col, u, u2);
         primitiveBuilder.AddXYCUV(x0, y1, col, u3, 0f);
-        primitiveBuilder.AddXYCUV(x0, y0, col, num3, 0f);
+        primitiveBuilder.AddXYCUV(x0, y0, col, uVerticalStart, 0f);
         primitiveBuilder.End(true);
     }
 }

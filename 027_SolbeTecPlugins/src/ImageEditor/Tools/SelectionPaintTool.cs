@@ -104,12 +104,12 @@ internal class SelectionPaintTool : BaseTool
             }
             m_bErase = selectionMode == eImageSelectionMode.Subtract;
             // Only Replace asks for a fresh mask. Add and Subtract paint into the current one.
-            bool flag = selectionMode == eImageSelectionMode.Replace;
+            bool replaceMode = selectionMode == eImageSelectionMode.Replace;
             ipoint pt = new ipoint((int)Math.Floor(_px), (int)Math.Floor(_py));
             // Setting the last point to the press point first makes the first stroke a line from
             // the point to itself: a single dab.
             m_lastPos = pt;
-            m_target = m_editor.RequestSelectionMask(flag);
+            m_target = m_editor.RequestSelectionMask(replaceMode);
             Draw(m_lastPos);
         }
         OnBeginUse(this);
@@ -118,8 +118,8 @@ internal class SelectionPaintTool : BaseTool
 
     public override EditResult MouseInputOver(float _px, float _py, object _params = null)
     {
-        int num = (int)Math.Floor(_px);
-        int num2 = (int)Math.Floor(_py);
+        int pixelX = (int)Math.Floor(_px);
+        int pixelY = (int)Math.Floor(_py);
         if (m_bBrushDown)
         {
             if (m_bPanMode)
@@ -128,10 +128,10 @@ internal class SelectionPaintTool : BaseTool
             }
             else
             {
-                Draw(new ipoint(num, num2));
+                Draw(new ipoint(pixelX, pixelY));
                 // Updated after drawing, so each move paints the segment from the previous point
                 // to this one.
-                m_lastPos = new ipoint(num, num2);
+                m_lastPos = new ipoint(pixelX, pixelY);
             }
         }
         else

@@ -213,11 +213,11 @@ internal class TextTool : BaseTool
         {
             return null;
         }
-        int num = (int)Math.Floor(_px);
-        int num2 = (int)Math.Floor(_py);
+        int pixelX = (int)Math.Floor(_px);
+        int pixelY = (int)Math.Floor(_py);
         // With no box open, clicks off the image are ignored. With a box open, any click is passed
         // on so that clicking away can end the insertion.
-        if (m_textBox == null && (0 > num2 || m_editor.TargetImage.Height <= num2 || 0 > num || m_editor.TargetImage.Width <= num))
+        if (m_textBox == null && (0 > pixelY || m_editor.TargetImage.Height <= pixelY || 0 > pixelX || m_editor.TargetImage.Width <= pixelX))
         {
             return null;
         }
