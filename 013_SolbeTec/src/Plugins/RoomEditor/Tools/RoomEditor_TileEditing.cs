@@ -682,19 +682,19 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             }
             if (_layer == null || _layer.tilesetId == null || _layer.tilesetId.spriteId == null)
             {
-                // flag is true when a layer is bound but its tileset or the tileset's sprite is
+                // layerBound is true when a layer is bound but its tileset or the tileset's sprite is
                 // missing. It picks which of the two placeholder panels stays visible: the
                 // no-layer panel or the select-tileset panel.
-                bool flag = _layer != null;
+                bool layerBound = _layer != null;
                 if (ms_noLayerPanel != null)
                 {
-                    ((GUIBase)ms_noLayerPanel).RequestDisabled = flag;
+                    ((GUIBase)ms_noLayerPanel).RequestDisabled = layerBound;
                 }
                 if (ms_selectTileSetPanel != null)
                 {
-                    ((GUIBase)ms_selectTileSetPanel).RequestDisabled = !flag;
+                    ((GUIBase)ms_selectTileSetPanel).RequestDisabled = !layerBound;
                 }
-                if (flag && ms_invalidLayerLabel != null)
+                if (layerBound && ms_invalidLayerLabel != null)
                 {
                     // A missing tileset and a tileset without a sprite get different messages.
                     // Both cases land in this branch.
@@ -969,25 +969,25 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
                 if (this.SelectedTileTool != null)
                 {
                     this.ToolInfoPanel.RequestDisabled = false;
-                    GUIBase guibase = this.ToolInfoPanel.FindGadget("brush_label", true);
-                    GUIBase guibase2 = this.ToolInfoPanel.FindGadget("brush_display", true);
-                    GUIBase guibase3 = this.ToolInfoPanel.FindGadget("tool_display", true);
-                    if (guibase3 != null)
+                    GUIBase brushLabel = this.ToolInfoPanel.FindGadget("brush_label", true);
+                    GUIBase brushDisplay = this.ToolInfoPanel.FindGadget("brush_display", true);
+                    GUIBase toolDisplay = this.ToolInfoPanel.FindGadget("tool_display", true);
+                    if (toolDisplay != null)
                     {
-                        guibase3.RequestDisabled = false;
-                        guibase3.StyleName = this.SelectedTileTool.ButtonStyle;
+                        toolDisplay.RequestDisabled = false;
+                        toolDisplay.StyleName = this.SelectedTileTool.ButtonStyle;
                     }
-                    bool flag = this.m_brushes.Count > 1 && this.SelectedTileTool.UsesSelectedBrush && this.SelectedTileBrush != null;
-                    if (guibase != null)
+                    bool showBrush = this.m_brushes.Count > 1 && this.SelectedTileTool.UsesSelectedBrush && this.SelectedTileBrush != null;
+                    if (brushLabel != null)
                     {
-                        guibase.RequestDisabled = !flag;
+                        brushLabel.RequestDisabled = !showBrush;
                     }
-                    if (guibase2 != null)
+                    if (brushDisplay != null)
                     {
-                        guibase2.RequestDisabled = !flag;
-                        if (flag)
+                        brushDisplay.RequestDisabled = !showBrush;
+                        if (showBrush)
                         {
-                            guibase2.StyleName = this.SelectedTileBrush.ButtonStyle;
+                            brushDisplay.StyleName = this.SelectedTileBrush.ButtonStyle;
                             return;
                         }
                     }
@@ -1343,19 +1343,19 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
         
         protected void UpdateTileInheritanceActive()
         {
-            // flag is true when the bound layer has no parent tile layer. The inheritance tool
+            // noParentTileLayer is true when the bound layer has no parent tile layer. The inheritance tool
             // then has nothing to inherit from, so its button is deactivated and, if it was
             // selected, the default tool is chosen.
-            bool flag = this.m_boundLayer != null && (this.m_boundLayer.parent as SolbeTec.Resources.GMRTileLayer) == null;
+            bool noParentTileLayer = this.m_boundLayer != null && (this.m_boundLayer.parent as SolbeTec.Resources.GMRTileLayer) == null;
             foreach (Button button in this.ButtonInstances)
             {
                 if (button.LayoutID != null && button.LayoutID.Name == RoomEditor_TileInheritanceTool.ToolButton_LayoutID)
                 {
-                    button.Deactivated = flag;
+                    button.Deactivated = noParentTileLayer;
                     break;
                 }
             }
-            if (flag && this.SelectedTileTool is RoomEditor_TileInheritanceTool)
+            if (noParentTileLayer && this.SelectedTileTool is RoomEditor_TileInheritanceTool)
             {
                 this.SelectToolDefaults(true);
             }
