@@ -88,13 +88,13 @@ public class ImageInfo : IDisposable
         }
         else
         {
-            float num = this.PlaybackSpeed;
+            float speed = this.PlaybackSpeed;
             if (this.PlaybackType == eAnimSpeedType.FramesPerGameFrame)
-                num *= ProjectInfo.Current.adapter<GMProjectAdapter>().GetMainOptions().option_game_speed;
+                speed *= ProjectInfo.Current.adapter<GMProjectAdapter>().GetMainOptions().option_game_speed;
             if (this.Gadget.BoundObject is GMSequence)
             {
                 float sequenceHead = this.m_sequenceHead;
-                this.m_sequenceHead = (float) this.StartFrame + this.m_headOffset + (float) (totaltime * (double) num);
+                this.m_sequenceHead = (float) this.StartFrame + this.m_headOffset + (float) (totaltime * (double) speed);
                 // When the playhead is unchanged, the sequence is not redisplayed.
                 if ((double) this.m_sequenceHead == (double) sequenceHead)
                     return false;
@@ -103,9 +103,9 @@ public class ImageInfo : IDisposable
             if (this.Gadget is ParticleSystemContainer gadget)
             {
                 // A paused clock, with zero elapsed time, stops the particle system.
-                bool flag = elapsedSeconds != 0.0;
-                gadget.IsPlaying = flag;
-                if (flag)
+                bool playing = elapsedSeconds != 0.0;
+                gadget.IsPlaying = playing;
+                if (playing)
                     gadget.ProcessParticleSystem(false);
             }
             this.time = totaltime;

@@ -226,11 +226,10 @@ public class RoomEditor_Grid : GUIBase
 		});
 		_gridSet.ColourPalette.OnColourChange += delegate(Colour _newColour)
 		{
-			Colour val2 = _newColour;
-			Colour val3 = m_gridSettings.GridColour;
+			Colour storedColour = m_gridSettings.GridColour;
 			// Colour edits keep the existing alpha so the slider value is not reset.
-			Colour gridColour3 = new Colour(val2.red, val2.green, val2.blue, val3.alpha);
-			m_gridSettings.GridColour = gridColour3;
+			Colour gridColour = new Colour(_newColour.red, _newColour.green, _newColour.blue, storedColour.alpha);
+			m_gridSettings.GridColour = gridColour;
 			ThrowGridChanged();
 		};
 		_gridSet.GridSizeX.TextBox.OnDelayedTextChanged.DoEveryTime(delegate(string _text)

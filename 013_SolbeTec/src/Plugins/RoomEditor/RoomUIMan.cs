@@ -679,10 +679,10 @@ namespace SolbeTec.Plugins.RoomEditor
                 Resources.GMSequence seq = null;
                 GUIBase gadget = null;
 
-                var obj = res as Resources.GMObject;
-                if (obj != null)
+                var gmObject = res as Resources.GMObject;
+                if (gmObject != null)
                 {
-                    seq = obj.spriteId?.sequence;
+                    seq = gmObject.spriteId?.sequence;
                 }
                 else
                 {
@@ -2355,13 +2355,13 @@ namespace SolbeTec.Plugins.RoomEditor
                     // Children are checked in list order, and the first hit wins.
                     for (int i = 0; i < uiItemController.children.Count; ++i)
                     {
-                        var item2 = uiItemController.children[i] as Resources.GMRItem;
-                        if (item2 != null)
+                        var childItem = uiItemController.children[i] as Resources.GMRItem;
+                        if (childItem != null)
                         {
-                            var inf = GetInfoForItem(item2);
+                            var inf = GetInfoForItem(childItem);
                             if (RoomItemHelper.IsPointWithinPoly(tgtPt, inf?.Area))
                             {
-                                match = item2;
+                                match = childItem;
                                 break;
                             }
                             // Continue against other children
