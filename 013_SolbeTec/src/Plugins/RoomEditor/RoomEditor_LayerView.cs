@@ -52,29 +52,29 @@ public class RoomEditor_LayerView : LayerView<GMRLayer, GMRLayer>
     {
         set
         {
-            IEnumerable<GMRLayer> enumerable1 = m_boundList;
-            IEnumerable<GMRLayer> enumerable2 = value;
+            IEnumerable<GMRLayer> removedLayers = m_boundList;
+            IEnumerable<GMRLayer> addedLayers = value;
             if (value != null && m_boundList != null)
             {
                 // Only the difference between old and new lists is touched, so a layer present in
                 // both keeps a single change subscription instead of being unsubscribed and
                 // resubscribed. With a null on either side, the whole other list is used: all new
                 // layers start watching, or all old layers stop.
-                enumerable2 = value.Except(m_boundList);
-                enumerable1 = m_boundList.Except(value);
+                addedLayers = value.Except(m_boundList);
+                removedLayers = m_boundList.Except(value);
             }
 
-            if (enumerable2 != null)
+            if (addedLayers != null)
             {
-                foreach (GMRLayer layer in enumerable2)
+                foreach (GMRLayer layer in addedLayers)
                 {
                     layer.StartWatchingForChange(LayerView_LayerChanged);
                 }
             }
 
-            if (enumerable1 != null)
+            if (removedLayers != null)
             {
-                foreach (GMRLayer layer in enumerable1)
+                foreach (GMRLayer layer in removedLayers)
                 {
                     layer.StopWatchingForChange(LayerView_LayerChanged);
                 }

@@ -523,16 +523,16 @@ namespace SolbeTec.Plugins.RoomEditor
                 {
                     // Items with flexProperties are UI items and use the UI-specific room info.
                     // All other items use the plain room info.
-                    RoomItemInfo item2;
+                    RoomItemInfo itemInfo;
                     if (item.flexProperties != null)
                     {
-                        item2 = sel.GetUIItemRoomItemInfo();
+                        itemInfo = sel.GetUIItemRoomItemInfo();
                     }
                     else
                     {
-                        item2 = sel.GetRoomItemInfo();
+                        itemInfo = sel.GetRoomItemInfo();
                     }
-                    ret.Add(new RoomMouseInteractionItem(sel, item2));
+                    ret.Add(new RoomMouseInteractionItem(sel, itemInfo));
                     _ritems.Add(item);
                 }
             }

@@ -461,8 +461,8 @@ namespace SolbeTec.Plugins.RoomEditor
                 }
             }
 
-            GMSprite test2 = GenerateNewSprite(tile_width, tile_height, _dest_width);
-            GMTileSet tiles = GenerateTileset(test2, _tile_width, _tile_height);
+            GMSprite tileSprite = GenerateNewSprite(tile_width, tile_height, _dest_width);
+            GMTileSet tiles = GenerateTileset(tileSprite, _tile_width, _tile_height);
 
             GMRoom room = RoomResource;
             int total_width = w_cnt * tile_width;

@@ -82,10 +82,10 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             {
                 if (m_brushesByType.TryGetValue(brush, out var roomEditor_TileBrush))
                 {
-                    string keyboardShortcut2 = roomEditor_TileBrush.KeyboardShortcut;
-                    if (keyboardShortcut2 != null)
+                    string brushShortcut = roomEditor_TileBrush.KeyboardShortcut;
+                    if (brushShortcut != null)
                     {
-                        shortcuts.Add(new Shortcut(keyboardShortcut2, delegate()
+                        shortcuts.Add(new Shortcut(brushShortcut, delegate()
                         {
                             ActivateTileBrush(roomEditor_TileBrush);
                         }));
