@@ -41,18 +41,18 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       // One extra row beyond the plugins; the last row is reserved for custom brushes.
       int count = m_brushPlugins.Count + 1;
       IWindowInterface windowManager = _package.WindowManager;
-      StackPanel stackPanel1 = new StackPanel();
-      ((GUIStyle) stackPanel1).StyleName = "brush_vstack_panel";
+      StackPanel rowsPanel = new StackPanel();
+      ((GUIStyle) rowsPanel).StyleName = "brush_vstack_panel";
       m_brushPanels = new List<StackPanel>(count);
       for (int index = 0; index < count; ++index)
       {
-        StackPanel stackPanel2 = new StackPanel();
-        ((GUIStyle) stackPanel2).StyleName = "brush_row_stack_panel";
-        m_brushPanels.Add(stackPanel2);
-        ((GUIBase) stackPanel1).AddChildGadget((GUIBase) stackPanel2, -1);
+        StackPanel rowPanel = new StackPanel();
+        ((GUIStyle) rowPanel).StyleName = "brush_row_stack_panel";
+        m_brushPanels.Add(rowPanel);
+        ((GUIBase) rowsPanel).AddChildGadget((GUIBase) rowPanel, -1);
       }
       m_customBrushPanel = m_brushPanels[m_brushPanels.Count - 1];
-      hostPanel.AddChildGadget((GUIBase) stackPanel1, -1);
+      hostPanel.AddChildGadget((GUIBase) rowsPanel, -1);
       // Indexed by plugin slot; an entry stays null until that plugin's LoadBrushes callback has
       // run.
       m_brushButtons = new List<ToggleButton>[m_brushPlugins.Count];
@@ -196,21 +196,21 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       m_bSelectionBrushSelected = false;
       // Relative size steps from AdjustBrushSize always restart from zero on a new selection.
       m_brushSizeAdjust = 0;
-      if (((GUIBase) _but).Tag is BrushPluginToolPanel.BrushInfo tag1)
+      if (((GUIBase) _but).Tag is BrushPluginToolPanel.BrushInfo brushInfo)
       {
         bool smoothBrush = m_editor.SmoothBrush;
         // A null parent marks a custom selection brush; its bitmap is used as stored.
-        if (tag1.parent == null)
+        if (brushInfo.parent == null)
         {
-          m_editor.SetBrush(tag1.brush, true);
+          m_editor.SetBrush(brushInfo.brush, true);
           m_lastSelectionBrushButton = _but;
           m_bSelectionBrushSelected = true;
         }
         else
         {
-          BitmapBrush brush = tag1.parent.GetBrush(tag1.slot, 0, m_editor.SmoothBrush);
+          BitmapBrush brush = brushInfo.parent.GetBrush(brushInfo.slot, 0, m_editor.SmoothBrush);
           // Reloading a stock brush at default size clears any size set earlier by SetBrushSize.
-          tag1.customSize = 0;
+          brushInfo.customSize = 0;
           m_editor.SetBrush(brush, true);
         }
       }

@@ -42,14 +42,14 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       
       
       // Only the first file (index 0) becomes the active brush once its image is available.
-      int num = 0;
+      int fileIndex = 0;
       foreach (string brushFile in m_brushFiles)
       {
         Button button = new ToggleButton();
         ((GUIStyle)button).StyleName = "brush_button";
         button.OnButtonClick.DoEveryTime((ButtonClick)(() => this.ButtonClickEvent(button)));
         ((GUIBase)m_panel).AddGadget((GUIBase)button, -1);
-        bool bSetActive = num == 0;
+        bool bSetActive = fileIndex == 0;
         string pathName = RalvoVel.Combine(kBrushImagePath, brushFile);
         ImageRef imageRef = ImageManager.Load(pathName, false);
         if (imageRef.IsLoaded)
@@ -61,7 +61,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
           imageRef.IncRefCount();
           imageRef.OnLoad.DoOnce((ImageLoadedHandler)(_imgRef => this.SetBrushImage(_imgRef, pathName, button, bSetActive)));
         }
-        ++num;
+        ++fileIndex;
       }
     }
 

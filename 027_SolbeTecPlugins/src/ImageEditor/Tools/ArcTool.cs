@@ -421,19 +421,19 @@ namespace SolbeTec.Plugins.ImageEditor.Tools
     private void ConvertAnchorsToPoints()
     {
       List<ipoint> tmpList = new List<ipoint>();
-      int num = m_anchors.Count;
+      int anchorCount = m_anchors.Count;
       m_curve.Clear();
       // Builds control points for the bezier curve. The first anchor gives knot and cpB, the last
       // gives cpA and knot, and each middle anchor gives cpA, knot, knot, cpB. So each segment is
       // knot, cp, cp, knot, and with n anchors the list holds 4(n-1) points.
-      for (int i = 0; i < num; ++i)
+      for (int i = 0; i < anchorCount; ++i)
       {
         if (0 == i)
         {
           tmpList.Add(m_anchors[i].m_knot);
           tmpList.Add(m_anchors[i].m_cpB);
         }
-        else if (num > (i + 1))
+        else if (anchorCount > (i + 1))
         {
           tmpList.Add(m_anchors[i].m_cpA);
           tmpList.Add(m_anchors[i].m_knot);

@@ -45,12 +45,12 @@ internal class SelectRectTool : BaseTool
             };
             return "ImageEditor_Select_RectSize";
         }
-        Hotkey hotkeyByName = KeyboardShortcutManager.GetHotkeyByName("Add Selection");
-        Hotkey hotkeyByName2 = KeyboardShortcutManager.GetHotkeyByName("Remove Selection");
+        Hotkey addSelectionHotkey = KeyboardShortcutManager.GetHotkeyByName("Add Selection");
+        Hotkey removeSelectionHotkey = KeyboardShortcutManager.GetHotkeyByName("Remove Selection");
         _retLocArgs = new string[2]
         {
-            hotkeyByName?.Caption ?? string.Empty,
-            hotkeyByName2?.Caption ?? string.Empty
+            addSelectionHotkey?.Caption ?? string.Empty,
+            removeSelectionHotkey?.Caption ?? string.Empty
         };
         return "ImageEditor_SelectRectTool_Info";
     }

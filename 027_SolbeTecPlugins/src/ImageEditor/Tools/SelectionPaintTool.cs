@@ -35,12 +35,12 @@ internal class SelectionPaintTool : BaseTool
 
     public override string GetInfoMessage(ref string[] _retLocArgs)
     {
-        Hotkey hotkeyByName = KeyboardShortcutManager.GetHotkeyByName("Add Selection");
-        Hotkey hotkeyByName2 = KeyboardShortcutManager.GetHotkeyByName("Remove Selection");
+        Hotkey addSelectionHotkey = KeyboardShortcutManager.GetHotkeyByName("Add Selection");
+        Hotkey removeSelectionHotkey = KeyboardShortcutManager.GetHotkeyByName("Remove Selection");
         _retLocArgs = new string[2]
         {
-            hotkeyByName?.Caption ?? string.Empty,
-            hotkeyByName2?.Caption ?? string.Empty
+            addSelectionHotkey?.Caption ?? string.Empty,
+            removeSelectionHotkey?.Caption ?? string.Empty
         };
         return "ImageEditor_PaintSelectTool_Info";
     }
