@@ -187,12 +187,10 @@ namespace SolbeTec.Plugins.SpriteEditor
                 // both width and height, so we want to clamp
                 // 2x2 squares of pixels at a time to the single mask
                 // texel that represents that area.
-                var maskWidth1 = _maskTexture.width;
-                var maskHeight1 = _maskTexture.height;
                 // With a 64-wide source and a 32-wide mask, the rate is 2, so two source columns
                 // map to one mask texel.
-                int horizontalCollapseRate = (int)Math.Ceiling((float)width / (float)maskWidth1);
-                int verticalCollapseRate = (int)Math.Ceiling((float)height / (float)maskHeight1);
+                int horizontalCollapseRate = (int)Math.Ceiling((float)width / (float)maskWidth);
+                int verticalCollapseRate = (int)Math.Ceiling((float)height / (float)maskHeight);
                 int maskStart = left / horizontalCollapseRate;
                 // Counts the source columns left in the first mask cell. With left 3 and rate 2,
                 // one column remains before moving to the next texel.
@@ -201,7 +199,7 @@ namespace SolbeTec.Plugins.SpriteEditor
                 for (int i = top; i < bottom; ++i)
                 {
                     int index = width * i + left;
-                    int maskIndex = (maskWidth1 * (i / verticalCollapseRate)) + maskStart;
+                    int maskIndex = (maskWidth * (i / verticalCollapseRate)) + maskStart;
                     var horizontalCollapseCounter = collapseRateRemainderH;
                     for (int j = left; j < right; ++j)
                     {
@@ -241,12 +239,12 @@ namespace SolbeTec.Plugins.SpriteEditor
             int maskWidth = _maskTexture.width, maskHeight = _maskTexture.height;
             int maskWindow = maskWidth * maskHeight;
 
-            foreach (var texture1 in _textures.Select((_tex) => _tex.GetActualTexture()))
+            foreach (var texture in _textures.Select((_tex) => _tex.GetActualTexture()))
             {
-                var srcTextureData = texture1.ImageRef.Raw;
-                if (texture1.IsRenderTarget)
+                var srcTextureData = texture.ImageRef.Raw;
+                if (texture.IsRenderTarget)
                 {
-                    srcTextureData = texture1.GetPixelsToArray();
+                    srcTextureData = texture.GetPixelsToArray();
                 }
 
                 // Width and height come from the first texture and are used for every frame, so
@@ -254,8 +252,8 @@ namespace SolbeTec.Plugins.SpriteEditor
                 if (maskTextureData == null)
                 {
                     maskTextureData = new uint[maskWindow];
-                    textureWidth = texture1.width;
-                    textureHeight = texture1.height;
+                    textureWidth = texture.width;
+                    textureHeight = texture.height;
                 }
 
                 int width = textureWidth, height = textureHeight;

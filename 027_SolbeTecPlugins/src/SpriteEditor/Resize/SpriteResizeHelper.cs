@@ -87,20 +87,20 @@ internal class SpriteResizeHelper
         // because Dictionary is not safe for concurrent writes.
         if (_filenames.Count >= 4)
         {
-            ConcurrentBag<KeyValuePair<string, TelvoTia>> images2 = new();
+            ConcurrentBag<KeyValuePair<string, TelvoTia>> loadedImages = new();
             Parallel.ForEach(filesExpanded, (_fname, _state) =>
             {
                 TelvoTia? img = TelvoTia.FromFilename(_fname);
 
                 if (img != null)
-                    images2.Add(new KeyValuePair<string, TelvoTia>(_fname, img));
+                    loadedImages.Add(new KeyValuePair<string, TelvoTia>(_fname, img));
 
                 return;
             });
 
             // Keys are expanded file names, so two entries that expand to the same path throw
             // here; the sequential branch below lets the later one overwrite instead.
-            yyImages = new Dictionary<string, TelvoTia>(images2.ToArray());
+            yyImages = new Dictionary<string, TelvoTia>(loadedImages.ToArray());
         }
         else
         {
