@@ -121,10 +121,10 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         return null;
       ToggleButton button = new ToggleButton();
       ((GUIStyle) button).StyleName = "brush_button";
-      ((GUIBase) button).Tag = (object) new BrushPluginToolPanel.BrushInfo(_brush, _owner, _slot);
+      ((GUIBase) button).Tag = new BrushPluginToolPanel.BrushInfo(_brush, _owner, _slot);
       ((GUIBase) button).OnMouseDown.DoEveryTime((MouseCallback) ((_x, _y, _buttons) =>
       {
-        if (!_buttons.HasFlag((Enum) eMouseButtons.Left))
+        if (!_buttons.HasFlag(eMouseButtons.Left))
           return;
         BrushButtonClickEvent(button);
       }));
@@ -148,7 +148,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       // Copies one brush row per pass; the count runs over iconHeight - 2, the brush height.
       for (int index = 1; index < iconHeight - 1; ++index)
       {
-        Buffer.BlockCopy((Array) _brush.Bitmap.Data, srcOffset * 4, (Array) iconPixels, destOffset * 4, _brush.Width * 4);
+        Buffer.BlockCopy(_brush.Bitmap.Data, srcOffset * 4, iconPixels, destOffset * 4, _brush.Width * 4);
         srcOffset += _brush.Width;
         destOffset += iconWidth;
       }
@@ -254,7 +254,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         ((GUIStyle) button).StyleName = "brush_button";
         ((GUIBase) button).OnMouseDown.DoEveryTime((MouseCallback) ((_x, _y, _buttons) =>
         {
-          if (!_buttons.HasFlag((Enum) eMouseButtons.Left))
+          if (!_buttons.HasFlag(eMouseButtons.Left))
             return;
           BrushButtonClickEvent(button);
         }));
@@ -262,7 +262,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         if (brushImg.width > ((GUIStyle) button).Width.ToPixels((GUIBase) m_customBrushPanel) || brushImg.height > ((GUIStyle) button).Height.ToPixels((GUIBase) m_customBrushPanel))
           flags |= eImageFlags.Centre;
         ((LabelAndIconCollection) button).SetIconImage(brushImg, flags);
-        ((GUIBase) button).Tag = (object) new BrushPluginToolPanel.BrushInfo(bitmapBrush, (IBrushPlugin) null, -1);
+        ((GUIBase) button).Tag = new BrushPluginToolPanel.BrushInfo(bitmapBrush, (IBrushPlugin) null, -1);
         ((GUIBase) m_customBrushPanel).AddChildGadget((GUIBase) button, -1);
         if (_activeSlot == slot)
         {
@@ -308,7 +308,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         BitmapBrush brush = m_editor.GetBrush(-1);
         _size = Math.Max(brush.Width, brush.Height);
       }
-      BitmapBrush scaledBrush = (BitmapBrush) null;
+      BitmapBrush scaledBrush = null;
       if (tag.parent != null)
       {
         scaledBrush = tag.parent.GetBrush(_size, _bSmooth);
@@ -346,7 +346,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       // The running offset is only committed once a brush was produced, so a rejected step leaves
       // it unchanged.
       int _size = m_brushSizeAdjust + _sizeIncrement;
-      BitmapBrush _brush = (BitmapBrush) null;
+      BitmapBrush _brush = null;
       if (tag.parent != null)
       {
         _brush = tag.parent.GetBrush(tag.slot, _size, _bSmooth);
@@ -475,8 +475,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         public void Dispose()
         {
           this.BrushImg.DecRefCount();
-          this.BrushImg = (ImageRef) null;
-          this.BitmapBrush = (BitmapBrush) null;
+          this.BrushImg = null;
+          this.BitmapBrush = null;
         }
       }
     }

@@ -75,7 +75,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
       // without changing the editor brush.
       BitmapBrush brush = new BitmapBrush(imgRef.width, imgRef.height, imgRef.Raw);
       ((LabelAndIconCollection) _button).Icon = iconPath;
-      ((GUIBase) _button).Tag = (object) brush;
+      ((GUIBase) _button).Tag = brush;
       if (!_bSetActive)
         return;
       _button.Pressed = true;
@@ -94,7 +94,7 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         ((GUIBase)m_panel).AddGadget((GUIBase)button, -1);
         m_customBrushButton = button;
       }
-      ((GUIBase) m_customBrushButton).Tag = (object) _brush;
+      ((GUIBase) m_customBrushButton).Tag = _brush;
       ((LabelAndIconCollection) m_customBrushButton).SetIconImage(_brushImg, eImageFlags.Centre | eImageFlags.KeepAspectRatio | eImageFlags.Stretch);
       m_customBrushButton.Pressed = true;
       ((GUIBase) m_customBrushButton).RequireRender = true;

@@ -277,8 +277,8 @@ internal class TextTool : BaseTool
     {
         if (m_textBox != null)
         {
-            m_textBox.SysFlags = (eSystemFlags)0L;
-            m_textBox.MouseUp(_px, _py, (eMouseButtons)0);
+            m_textBox.SysFlags = eSystemFlags.None;
+            m_textBox.MouseUp(_px, _py, eMouseButtons.None);
         }
         OnEndUse(this);
         return null;
