@@ -306,8 +306,7 @@ namespace SolbeTec.Plugins.ImageEditor
 		private SelectionEditOp MakeSelectionUndoOp()
 		{
 			StoreCurrentSelection();
-			SelectionEditOp _undoOp = new SelectionEditOp ( m_storedSelectionOrigin, m_storedSelectionMask );
-			return _undoOp;
+			return new SelectionEditOp ( m_storedSelectionOrigin, m_storedSelectionMask );
 		}
 
 		//-----------------------------------------------------------------------------

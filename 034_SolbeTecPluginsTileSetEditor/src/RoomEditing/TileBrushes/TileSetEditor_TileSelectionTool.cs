@@ -455,8 +455,7 @@ namespace SolbeTec.Plugins.TileSetEditor.RoomEditing.TileBrushes
             miny = System.Math.Max(0, miny);
             maxy = System.Math.Min(_maxdim.y, maxy + 1);
 
-            irect rect = new irect(minx, miny, maxx, maxy, false);
-            return rect;
+            return new irect(minx, miny, maxx, maxy, false);
         }
 
         /// <summary>
