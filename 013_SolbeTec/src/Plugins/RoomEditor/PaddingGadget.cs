@@ -481,10 +481,10 @@ namespace SolbeTec.Plugins.RoomEditor
 
             if (wasDisabled)
             {
-                Section s1 = mSelectedSections.First();
-                FlexValue val = s1.attr.GetValue(InspectableInvocationTargets.First()) as FlexValue;
+                Section firstSection = mSelectedSections.First();
+                FlexValue val = firstSection.attr.GetValue(InspectableInvocationTargets.First()) as FlexValue;
                 mFlexValueEditor.Value = val;
-                mFlexValueEditor.PropertyName = s1.attr.AttachedProperty.Name;
+                mFlexValueEditor.PropertyName = firstSection.attr.AttachedProperty.Name;
             }
             else
             {

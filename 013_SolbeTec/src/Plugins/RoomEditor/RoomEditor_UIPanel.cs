@@ -528,10 +528,10 @@ namespace SolbeTec.Plugins.RoomEditor
             if (lastUnderscore >= 0)
             {
               lastUnderscore++;
-              if (int.TryParse(originalName.Substring(lastUnderscore, originalName.Length - lastUnderscore), out int num))
+              if (int.TryParse(originalName.Substring(lastUnderscore, originalName.Length - lastUnderscore), out int suffix))
               {
                 _baseName = originalName.Substring(0, lastUnderscore);
-                _numberToAdd = num;
+                _numberToAdd = suffix;
               }
             }
           }
