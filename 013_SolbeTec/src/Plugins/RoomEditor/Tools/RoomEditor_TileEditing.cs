@@ -65,29 +65,29 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
             List<Shortcut> shortcuts = new List<Shortcut>();
             foreach (var tool in ToolTypes)
             {
-                if (m_toolsByType.TryGetValue(tool, out var roomEditor_TileTool))
+                if (m_toolsByType.TryGetValue(tool, out var tileTool))
                 {
-                    string keyboardShortcut = roomEditor_TileTool.KeyboardShortcut;
+                    string keyboardShortcut = tileTool.KeyboardShortcut;
                     if (keyboardShortcut != null)
                     {
                         shortcuts.Add(new Shortcut(keyboardShortcut, delegate()
                         {
-                            ActivateTileTool(roomEditor_TileTool);
-                            OnToolKeyboardShortcutActivated.Throw(roomEditor_TileTool);
+                            ActivateTileTool(tileTool);
+                            OnToolKeyboardShortcutActivated.Throw(tileTool);
                         }));
                     }
                 }
             }
             foreach (var brush in BrushTypes)
             {
-                if (m_brushesByType.TryGetValue(brush, out var roomEditor_TileBrush))
+                if (m_brushesByType.TryGetValue(brush, out var tileBrush))
                 {
-                    string brushShortcut = roomEditor_TileBrush.KeyboardShortcut;
+                    string brushShortcut = tileBrush.KeyboardShortcut;
                     if (brushShortcut != null)
                     {
                         shortcuts.Add(new Shortcut(brushShortcut, delegate()
                         {
-                            ActivateTileBrush(roomEditor_TileBrush);
+                            ActivateTileBrush(tileBrush);
                         }));
                     }
                 }
@@ -502,19 +502,19 @@ namespace SolbeTec.Plugins.RoomEditor.Tools
         {
             foreach (Type type in ToolTypes)
             {
-                IRoomEditor_TileTool roomEditor_TileTool = (IRoomEditor_TileTool)Activator.CreateInstance(type);
-                m_tools.Add(roomEditor_TileTool);
+                IRoomEditor_TileTool tileTool = (IRoomEditor_TileTool)Activator.CreateInstance(type);
+                m_tools.Add(tileTool);
                 // Dictionary.Add throws on a repeated type, so each type may appear in ToolTypes
                 // only once.
-                m_toolsByType.Add(type, roomEditor_TileTool);
-                roomEditor_TileTool.OnBeginUse = (IRoomEditor_TileTool.OnToolUseDelegate)Delegate.Combine(roomEditor_TileTool.OnBeginUse, new IRoomEditor_TileTool.OnToolUseDelegate(this.OnToolBeginUse));
-                roomEditor_TileTool.OnEndUse = (IRoomEditor_TileTool.OnToolUseDelegate)Delegate.Combine(roomEditor_TileTool.OnEndUse, new IRoomEditor_TileTool.OnToolUseDelegate(this.OnToolEndUse));
+                m_toolsByType.Add(type, tileTool);
+                tileTool.OnBeginUse = (IRoomEditor_TileTool.OnToolUseDelegate)Delegate.Combine(tileTool.OnBeginUse, new IRoomEditor_TileTool.OnToolUseDelegate(this.OnToolBeginUse));
+                tileTool.OnEndUse = (IRoomEditor_TileTool.OnToolUseDelegate)Delegate.Combine(tileTool.OnEndUse, new IRoomEditor_TileTool.OnToolUseDelegate(this.OnToolEndUse));
             }
-            foreach (Type type2 in BrushTypes)
+            foreach (Type brushType in BrushTypes)
             {
-                IRoomEditor_TileBrush roomEditor_TileBrush = (IRoomEditor_TileBrush)Activator.CreateInstance(type2);
-                m_brushes.Add(roomEditor_TileBrush);
-                m_brushesByType.Add(type2, roomEditor_TileBrush);
+                IRoomEditor_TileBrush tileBrush = (IRoomEditor_TileBrush)Activator.CreateInstance(brushType);
+                m_brushes.Add(tileBrush);
+                m_brushesByType.Add(brushType, tileBrush);
             }
             if (m_tools.Count > 0)
             {
