@@ -64,8 +64,8 @@ namespace SolbeTec.Plugins.ImageEditor.ToolPanels
         int slot = index;
         brushPlug.LoadBrushes((BrushPluginLoadCallback) (() =>
         {
-          List<ToggleButton> toggleButtonList = InitBrushPlug(slot, brushPlug);
-          m_brushButtons[slot] = toggleButtonList;
+          List<ToggleButton> brushButtons = InitBrushPlug(slot, brushPlug);
+          m_brushButtons[slot] = brushButtons;
         }));
       }
       // Builds the custom row from the store, which is static and may already hold brushes; -1
