@@ -28,7 +28,7 @@ namespace SolbeTec.Tests.CorePluginsTests
 	public class PluginManagerLoadTests
 	{
 		internal static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+			"SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
 		/// <summary>Bundles the build writes for the IDE, whatever else the lists name.</summary>
 		private static readonly string[] BuiltBundles = { "SolbeTecHotkeys", "Feather", "SourceControlGit", "ExamplePlugin", "ImageEditor", "AssetBrowser", "ScriptEditor2" };

@@ -41,7 +41,7 @@ namespace SolbeTec.Tests.GUI
 			var root = new DirectoryInfo(AppContext.BaseDirectory);
 			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
 			string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-			Directory.SetCurrentDirectory(Path.Combine(root.FullName, "008_SolbeTec", "bin", config, "net10.0"));
+			Directory.SetCurrentDirectory(Path.Combine(root.FullName, "SolbeTec", "bin", config, "net10.0"));
 			// as IDE.Initialise: message handlers, shortcuts, preferences, the code editor core, the master
 			// desktop; then, at the splash, the plugins
 			typeof(global::SolbeTec.IDE).GetMethod("InitialiseMessageIO", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);

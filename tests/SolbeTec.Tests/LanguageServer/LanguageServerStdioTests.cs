@@ -21,7 +21,7 @@ namespace SolbeTec.Tests.GmlServer
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
             var config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            var dll = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", config, "net10.0", "GameMakerLanguageServer.dll");
+            var dll = Path.Combine(root.FullName, "GameMakerLanguageServer", "bin", config, "net10.0", "GameMakerLanguageServer.dll");
             var info = new ProcessStartInfo("dotnet", $"\"{dll}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             using var proc = Process.Start(info);
             try
@@ -231,7 +231,7 @@ namespace SolbeTec.Tests.GmlServer
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
             var config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            var dll = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", config, "net10.0", "GameMakerLanguageServer.dll");
+            var dll = Path.Combine(root.FullName, "GameMakerLanguageServer", "bin", config, "net10.0", "GameMakerLanguageServer.dll");
             var info = new ProcessStartInfo("dotnet", $"\"{dll}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             var proc = Process.Start(info);
             proc.ErrorDataReceived += (_, _) => { };

@@ -17,7 +17,7 @@ namespace SolbeTec.Tests.Startup
 			var root = new DirectoryInfo(AppContext.BaseDirectory);
 			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
 			var config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-			string dir = Path.Combine(root.FullName, "008_SolbeTec", "bin", config, "net10.0");
+			string dir = Path.Combine(root.FullName, "SolbeTec", "bin", config, "net10.0");
 			string unsigned = Path.Combine(dir, "defaults", "configuration-zh.json");
 			string home = Path.Combine(Path.GetTempPath(), "solbetec-start-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(home);

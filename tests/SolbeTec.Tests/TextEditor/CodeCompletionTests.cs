@@ -14,7 +14,7 @@ namespace SolbeTec.Tests.TextEditor
 	public class CodeCompletionTests
 	{
 		private static readonly string IdeOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-			"008_SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+			"SolbeTec", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
 
 		[Fact]
 		public void Completion_offers_a_function_the_project_defines()

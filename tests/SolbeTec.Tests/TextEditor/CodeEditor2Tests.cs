@@ -355,7 +355,7 @@ namespace SolbeTec.Tests.TextEditor
 			// the language server a package installs: its lsp file under the package's folder (which lies in the project)
 			var root = new DirectoryInfo(AppContext.BaseDirectory);
 			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
-			string server = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
+			string server = Path.Combine(root.FullName, "GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
 			string package = Path.Combine(project.Dir, "packages", "gml");
 			Directory.CreateDirectory(package);
 			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));
@@ -420,7 +420,7 @@ namespace SolbeTec.Tests.TextEditor
 			SetUpCodeEditor(project.Dir);
 			var root = new DirectoryInfo(AppContext.BaseDirectory);
 			while (!File.Exists(Path.Combine(root.FullName, "SolbeTec.sln"))) root = root.Parent;
-			string server = Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
+			string server = Path.Combine(root.FullName, "GameMakerLanguageServer", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "GameMakerLanguageServer.dll");
 			string package = Path.Combine(project.Dir, "packages", "gml");
 			Directory.CreateDirectory(package);
 			File.WriteAllText(Path.Combine(package, "gml.lspConfig"), Newtonsoft.Json.JsonConvert.SerializeObject(new { Name = "gml", Scopes = new[] { "source.gml" }, Type = "Process", Path = "dotnet", Args = "\"${Path:0}\"", Paths = new[] { server }, LogLevel = "None" }));

@@ -86,7 +86,7 @@ namespace SolbeTec.Tests.TextEditor
 			var config = new LspConfig
 			{
 				Name = "gml", Scopes = new List<string> { "source.gml" }, Path = "dotnet", Args = "\"${Path:0}\"",
-				Paths = new[] { Path.Combine(root.FullName, "037_GameMakerLanguageServer", "bin", build, "net10.0", "GameMakerLanguageServer.dll") },
+				Paths = new[] { Path.Combine(root.FullName, "GameMakerLanguageServer", "bin", build, "net10.0", "GameMakerLanguageServer.dll") },
 				LogLevel = Microsoft.Extensions.Logging.LogLevel.None,
 			};
 			if (!SolbeTec.Core.Utils.MacroExpansion.IsReady())
