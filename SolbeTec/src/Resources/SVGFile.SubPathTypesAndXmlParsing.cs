@@ -617,7 +617,7 @@ namespace SolbeTec.Resources
 
 
 		// The root, the id lookup and the unsupported-element report are declared in SVGFile.cs;
-		// SVGElementContainer in SVGFile.11.cs.
+		// SVGElementContainer in SVGFile.BasicShapeElements.cs.
 		
 		/// <summary>
 		/// Maps an element's local name to its element class. Unsupported features get an
