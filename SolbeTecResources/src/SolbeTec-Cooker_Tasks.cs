@@ -108,10 +108,10 @@ namespace SolbeTec.Resources
             string goodPath = FileIO.PathCombine(root, GetDirectory(), GetScriptPath());
 
             // The target name is deleted first so the move has a free destination. If no file
-            // exists under the source's name, the target is still removed.
-            FileIO.DeleteFile(goodPath);
+            // exists under the source's name, the target is kept.
             if (FileIO.CheckFileExists(badPath))
             {
+                FileIO.DeleteFile(goodPath);
                 FileIO.MoveFile(badPath, goodPath);
             }
         }
@@ -208,10 +208,11 @@ namespace SolbeTec.Resources
             string goodFrag = FileIO.PathCombine(root, GetDirectory(), GetFragmentShader());
 
             // Each shader stage is handled on its own, so a missing vertex or fragment file does
-            // not stop the other from being moved.
-            if(FileIO.CheckFileExists(goodVert)) FileIO.DeleteFile(goodVert);
+            // not stop the other from being moved. A stage with no file under the source's name
+            // keeps its file.
+            if(FileIO.CheckFileExists(goodVert) && FileIO.CheckFileExists(badVert)) FileIO.DeleteFile(goodVert);
             if(FileIO.CheckFileExists(badVert)) FileIO.MoveFile(badVert, goodVert);
-            if (FileIO.CheckFileExists(goodFrag)) FileIO.DeleteFile(goodFrag);
+            if (FileIO.CheckFileExists(goodFrag) && FileIO.CheckFileExists(badFrag)) FileIO.DeleteFile(goodFrag);
             if(FileIO.CheckFileExists(badFrag)) FileIO.MoveFile(badFrag, goodFrag);
         }
     }

@@ -60,8 +60,7 @@ public static class TrackNames
 
     /// <summary>
     /// Comparison is exact and case-sensitive. Any name not listed, including null and
-    /// UnnamedVariable, maps to UserDefined. falloff is never matched here, so a track named
-    /// "falloff" comes back as UserDefined, not Falloff.
+    /// UnnamedVariable, maps to UserDefined.
     /// </summary>
     public static eBuiltinTrack GetBuiltinTrackFromName(string _name)
     {
@@ -72,6 +71,7 @@ public static class TrackNames
             _name == paraSpacing ? eBuiltinTrack.ParagraphSpacing :
             _name == gain ? eBuiltinTrack.Gain :
             _name == pitch ? eBuiltinTrack.Pitch :
+            _name == falloff ? eBuiltinTrack.Falloff :
             _name == rotation ? eBuiltinTrack.Rotation :
             _name == colorAdd ? eBuiltinTrack.BlendAdd :
             _name == colorMultiply ? eBuiltinTrack.BlendMultiply :

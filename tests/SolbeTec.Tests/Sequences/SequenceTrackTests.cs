@@ -68,6 +68,10 @@ namespace SolbeTec.Tests.Sequences
 			Assert.Contains("name", changes);
 			Assert.Same(track, sequence.getRootTrackByName("y"));
 			Assert.Null(sequence.getRootTrackByName("x"));
+
+			// a track named after a built-in one takes its kind
+			track.name = TrackNames.falloff;
+			Assert.Equal(eBuiltinTrack.Falloff, track.builtinName);
 		}
 
 		[Fact]
