@@ -99,6 +99,7 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 				return;
 			}
 
+			float previousAlphaValue = m_modalAlpha;
 			// Uses TotalSeconds, so at rate 3 a full fade takes about a third of a second.
 			float amountToAdd = (float)_delta.TotalSeconds * s_fadeRate;
 			if(m_bMouseOver)
@@ -110,7 +111,6 @@ namespace SolbeTec.Plugins.CorePlugins.StartScreen
 				m_modalAlpha -= amountToAdd;
 			}
 
-			float previousAlphaValue = m_modalAlpha;
 			m_modalAlpha = MathHelper.Clamp(m_modalAlpha, 0, 1);	// needs to stay between 0 and 1
 
 			// Need to request a render only if the value has changed
