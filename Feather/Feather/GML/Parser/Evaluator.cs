@@ -137,8 +137,6 @@ namespace DalroMex.Feather.GML.Parser {
                 var type = expects[i];
 
                 var valid = false;
-                // A STRING spec has no case, so valid stays false and the whole check returns
-                // false.
                 switch (type.type) {
                     case ArgSpec.SpecType.CONSTANT:
                         var eval = Evaluator.EvaluatesToBuiltin(arg, type.str);
@@ -160,6 +158,11 @@ namespace DalroMex.Feather.GML.Parser {
                         if (b == null)
                             return null;
                         valid = b == type.boolean;
+                        break;
+                    case ArgSpec.SpecType.STRING:
+                        if (arg is not StringExpression s)
+                            return null;
+                        valid = s.Value == type.str;
                         break;
                     default:
                         break;

@@ -300,9 +300,9 @@ namespace DalroMex.Feather.GUI.Gutter
 								float width = GetStringWidth(font, line, offsetIn, length, tabLength, spaceWidth);
 								float height = lineHeight - 1;
 
-								// An underline is drawn only when it reaches past the right edge.
-								// In that case, when x starts inside the area, it is moved to the
-								// edge and the width is reduced.
+								// aright is the gutter's right edge, so an underline is drawn only
+								// where it reaches past the gutter. When x starts under the gutter,
+								// it is moved to the gutter's edge and the width is reduced.
 								if (x + width > aright)
 								{
 									if (x < aright)
