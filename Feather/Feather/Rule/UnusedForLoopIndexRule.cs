@@ -189,12 +189,15 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
             if (!Equals(expression.Token, this.targetToken))
                 return base.Visit(expression);
 
-            // For a condition like 'i < n' the right operand 'n' becomes the repeat count; any
-            // other condition shape is kept as it is.
+            // Only a loop counting up by one from 0 while 'i < n' runs n times, so the right
+            // operand 'n' becomes the repeat count; any other loop is left as it is.
             Expression actualConditional = expression.Conditional;
 
-            if (actualConditional is BinaryOperatorExpression op)
-                actualConditional = op.Right;
+            if (actualConditional is not BinaryOperatorExpression { Operator: TokenType.LesserThan } op ||
+                expression.Initializer is not (VarExpression { Declarations: [{ Initializer: NumberExpression { Value: 0 } }] } or BinaryOperatorExpression { Right: NumberExpression { Value: 0 } }) ||
+                expression.Statement is not (PostfixOperatorExpression { Operation: TokenType.Increment } or PrefixOperatorExpression { Operation: TokenType.Increment }))
+                return base.Visit(expression);
+            actualConditional = op.Right;
 
             return AstBuilder.BuildFrom("repeat ({NewConditional}){Body}", expression, new Dictionary<string, Expression>
             {
