@@ -14,7 +14,7 @@ using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.Core.Utils;
 namespace SolbeTec.GUI.Gadgets.Settings
 {
-	[SettingsGadget(Core.Utils.Preferences.ePrefType.PrefType_nsis_install_scripts, typeof(NSISInstallScripts))]
+	[SettingsGadget(Core.Utils.Preferences.ePrefType.children, typeof(NSISInstallScripts))]
 	public class NSISInstallerGadget : Grid, ISettingsGadget
 	{
 		public WeakEvent<InputValueChanged> OnValueChanged { get; set; }
