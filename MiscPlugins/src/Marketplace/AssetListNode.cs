@@ -166,16 +166,13 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 		}
 
 		/// <summary>
-		/// This reuses the node for another item. It returns early if either the asset or the
-		/// extension is unchanged, so swapping only one of the two does nothing. Handlers are not
+		/// This reuses the node for another item. It returns early only if both the asset and the
+		/// extension are unchanged, so swapping either one refreshes the row. Handlers are not
 		/// re-registered because they read the fields when they run.
 		/// </summary>
 		public void Update( MarketplaceExtension _ext, MarketplaceAsset _asset )
 		{
-			if ( Asset == _asset )
-				return;
-
-			if ( Extension == _ext )
+			if ( Asset == _asset && Extension == _ext )
 				return;
 
 			Highlight	= false;

@@ -133,6 +133,12 @@ namespace SolbeTec.Tests.MiscPlugins
 					var node = (AssetListNode)list.GetRow(0).GetGadget(0);
 					Assert.Equal("Tools", node.Title.Caption);
 					Assert.Equal("Author", node.Author.Caption);
+
+					// the row handed a refreshed manifest's extension with its same download record shows the new details
+					var renamed = new SolbeTec.User.MarketplaceExtension { Name = "Tools 2", PackageName = ext.PackageName, PublisherName = "Author", Category = "Scripts", Version = "2.0.0", Screenshots = new string[0] };
+					node.BaseLinkStyle = "link_style"; // the row style's links (this skin has no row style; unhighlighting sets it)
+					node.Update(renamed, node.Asset);
+					Assert.Equal("Tools 2", node.Title.Caption);
 				}
 				finally
 				{

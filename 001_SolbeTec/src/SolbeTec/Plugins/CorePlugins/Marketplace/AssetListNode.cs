@@ -165,9 +165,8 @@ namespace SolbeTec.Plugins.CorePlugins.Marketplace
 
         public void Update( MarketplaceExtension _ext, MarketplaceAsset _asset)
         {
-            // Nothing is rebuilt when either the asset or the extension is unchanged, not only
-            // when both are.
-            if (Asset == _asset || Extension == _ext)
+            // Nothing is rebuilt only when both the asset and the extension are unchanged.
+            if (Asset == _asset && Extension == _ext)
                 return;
 
             Highlight = false;
