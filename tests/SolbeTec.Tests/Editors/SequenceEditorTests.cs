@@ -364,6 +364,54 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"), ("ImageEditor", "ImageEditor"));
 		}
 
+		// The project layout saved with a curve, an audio emitter, a vector sprite or a sequence open in its editor:
+		// that editor closed and the layout loaded back, as the load-layout command loads it, reopens the editor on
+		// it; loaded again while that editor is open, the layout leaves it the one editor of its resource.
+		[Fact]
+		public void ACurveEditorInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded()
+			=> ReopensFromLayout("open_curve_editor", "m_openEditors", _p => new GMAnimCurve { name = "curve_fade", function = eAnimCurveType.Linear });
+
+		[Fact]
+		public void AnAudioEmitterEditorInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded()
+			=> ReopensFromLayout("open_audio_emitter_editor", "m_openEditors", _p => new GMAudioEmitter { name = "emitter_rain" });
+
+		[Fact]
+		public void AShapeViewerInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded()
+			=> ReopensFromLayout("yy_open_shape_viewer", "m_openEditors", _p => { var sprite = (GMSprite)_p.FindResourceByName("spr_enemy"); sprite.type = eGMSpriteType.Vector; return sprite; });
+
+		[Fact]
+		public void ASequenceEditorInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded()
+			=> ReopensFromLayout("open_sequence_editor", "ms_openEditors", _p => new GMSequence { name = "seq_layout", length = 60 });
+
+		private static void ReopensFromLayout(string _command, string _openEditors, Func<GMProject, ResourceBase> _resource)
+		{
+			using var desk = new GuiDesk();
+			EditorPlugin.Run(() =>
+			{
+				Command.execute("ide_loaded");
+				using var project = new IdeProject();
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				ResourceBase resource = _resource(project.Project);
+				if (resource.project == null)
+					Assert.True(project.Project.AddResourceToProject(resource, project.Project, true, true));
+				object editor = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { resource });
+				var open = (System.Collections.IDictionary)editor.GetType().GetField(_openEditors, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				Window Of(object _editor) => (Window)(_editor.GetType().GetField("m_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_editor)
+					?? _editor.GetType().GetProperty("Window").GetValue(_editor));
+				string file = System.IO.Path.Combine(project.Dir, "layout.xml");
+				SolbeTec.User.UserPrefs.ProjectLayout.SaveAtPath(file);
+				Of(editor).Close(eWindowCloseReason.Cancel);
+				Assert.False(open.Contains(resource));
+
+				SolbeTec.User.UserPrefs.ProjectLayout.LoadLayoutFile(file);
+				Assert.True(open.Contains(resource), "not reopened");
+				object reopened = open[resource];
+				SolbeTec.User.UserPrefs.ProjectLayout.LoadLayoutFile(file);
+				Assert.Same(reopened, open[resource]);
+				Of(reopened).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{

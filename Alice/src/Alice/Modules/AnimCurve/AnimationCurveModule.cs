@@ -364,21 +364,18 @@ namespace Alice.Modules.AnimCurve
 
 		private void LoadProjectLayout(System.Xml.XmlNode _xmlNode)
 		{
-			XmlNode animCurveModuleNode = _xmlNode;
-			if (animCurveModuleNode.Attributes == null)
+			// the module's node, which SaveProjectLayout writes under its gadget's node
+			XmlNode animCurveModuleNode = _xmlNode.SelectSingleNode("AnimationCurveModule");
+			if (animCurveModuleNode?.Attributes == null)
 			{
 				return;
 			}
 
 			XmlAttribute curveIdAtt = animCurveModuleNode.Attributes[LAYOUT_CURVE_ID];
-			Guid curveId;
 			if (curveIdAtt != null)
 			{
-				Guid.TryParse(curveIdAtt.Value, out curveId);
-			}
-			else
-			{
-				curveId = Guid.Empty;
+				// A curve that already has an editor is left to it.
+				AnimCurve = ProjectInfo.Current?.FindResourceByName(curveIdAtt.Value, typeof(GMAnimCurve)) is GMAnimCurve curve && !m_openEditors.ContainsKey(curve) ? curve : null;
 			}
 
 			// Captured now, so the deferred editor opens in the tab that was active when loading

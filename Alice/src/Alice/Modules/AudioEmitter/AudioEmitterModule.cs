@@ -304,13 +304,14 @@ namespace Alice.Modules.AudioEmitter
 
 		private void LoadProjectLayout(XmlNode _xmlNode)
 		{
-			XmlNode moduleNode = _xmlNode;
-			if (moduleNode.Attributes == null) return;
+			// the module's node, which SaveProjectLayout writes under its gadget's node
+			XmlNode moduleNode = _xmlNode.SelectSingleNode("AudioEmitterModule");
+			if (moduleNode?.Attributes == null) return;
 
-			// Load emitter name
+			// Load emitter name; an emitter that already has an editor is left to it
 			XmlAttribute emitterIdAttribute = moduleNode.Attributes[LAYOUT_EMITTER_ID];
 			if (emitterIdAttribute != null)
-				Guid.TryParse(emitterIdAttribute.Value, out _);
+				AudioEmitter = ProjectInfo.Current?.FindResourceByName(emitterIdAttribute.Value, typeof(GMAudioEmitter)) is GMAudioEmitter emitter && !m_openEditors.ContainsKey(emitter) ? emitter : null;
 
 			// Capture tab to spawn editor on on load.
 			var workspace = m_ide.WindowManager.ActiveTab;

@@ -291,12 +291,14 @@ namespace Alice.Modules.Sequence
 
 		private void LoadProjectLayout(XmlNode _node)
 		{
-			string name = _node.Attributes?[LAYOUT_SEQUENCE_ID]?.Value;
+			// the module's node, which SaveProjectLayout writes under its gadget's node
+			XmlNode node = _node.SelectSingleNode("SequenceEditorModule");
+			string name = node?.Attributes?[LAYOUT_SEQUENCE_ID]?.Value;
 			GMSequence sequence = name == null ? null : ProjectInfo.Current?.FindResourceByName(name, typeof(GMSequence)) as GMSequence;
 			TabItem workspace = Ide.WindowManager.ActiveTab;
 
 			WorkspaceChainInfo chainInfo = null;
-			var chainNode = _node.SelectSingleNode("WorkspaceChain");
+			var chainNode = node?.SelectSingleNode("WorkspaceChain");
 			if (chainNode != null)
 			{
 				chainInfo = new WorkspaceChainInfo("WorkspaceChain");

@@ -335,19 +335,16 @@ namespace Alice.Modules.ShapeViewer
 
         private void LoadProjectLayout(XmlNode _xmlNode)
         {
-            XmlNode containerNode = _xmlNode;
-            if(containerNode.Attributes == null) {
+            // the module's node, which SaveProjectLayout writes under its gadget's node
+            XmlNode containerNode = _xmlNode.SelectSingleNode("ShapeViewerModule");
+            if(containerNode?.Attributes == null) {
                 return;
             }
 
             XmlAttribute attr = containerNode.Attributes[LAYOUT_CURVE_ID];
-            Guid id;
             if(attr != null) {
-                Guid.TryParse(attr.Value, out id);
-            }
-            else {
-                // TryParse also leaves id as Guid.Empty when the value does not parse.
-                id = Guid.Empty;
+                // A sprite that already has a viewer is left to it.
+                Sprite = ProjectInfo.Current?.FindResourceByName(attr.Value, typeof(GMSprite)) is GMSprite sprite && !m_openEditors.ContainsKey(sprite) ? sprite : null;
             }
 
             TabItem workspace = m_ide.WindowManager.CurrentWorkspace;
