@@ -219,7 +219,7 @@ namespace SolbeTec.Sequences.Extensions
                 RealKeyframe keyframeData = (RealKeyframe)_data;
 
                 // anim curve keyframe?
-                if (keyframeData.IsCurveKey && keyframeData.AnimCurve != null)
+                if (keyframeData.IsCurveKey && keyframeData.EmbeddedAnimCurve == null)
                 {
                     animCurveSelect.SelectedResource = keyframeData.AnimCurve;
                     radioCurve.Selected = true;

@@ -228,9 +228,8 @@ namespace SolbeTec.Sequences.Extensions
             if (_data != null)
             {
                 RealKeyframe keyframe = (RealKeyframe)_data;
-                // Both conditions test the same thing, so a curve keyframe always lands here and
-                // the embedded branch below is never taken.
-                if (keyframe.IsCurveKey && keyframe.AnimCurve != null)
+                // A linked curve lands here; an embedded one goes to the branch below.
+                if (keyframe.IsCurveKey && keyframe.EmbeddedAnimCurve == null)
                 {
                     animCurveSelect.SelectedResource = keyframe.AnimCurve;
 
