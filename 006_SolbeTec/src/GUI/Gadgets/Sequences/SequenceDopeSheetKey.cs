@@ -42,9 +42,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences
 
         private void KeyMouseUp(float _mousex, float _mousey, eMouseButtons _buttons)
         {
-            // The menu opens only when the sheet is editable, the middle button is not involved
-            // and the key's flags allow right-click.
-            if (!m_dopesheet.ReadOnly && (_buttons & eMouseButtons.Middle) == 0 && (SysFlags & eSeqKeySysFlags.EnableRightClick) != 0)
+            // The menu opens only when the sheet is editable and the right button, pressed on this
+            // key, has just been released.
+            if (!m_dopesheet.ReadOnly && (_buttons & eMouseButtons.Right) == 0 && (SysFlags & eSystemFlags.R_FIRED) != 0)
             {
                 // Store where the menu was opened so shared menu options can place their result
                 // there.
