@@ -134,11 +134,15 @@ namespace SolbeTec.Tests.MiscPlugins
 					Assert.Equal("Tools", node.Title.Caption);
 					Assert.Equal("Author", node.Author.Caption);
 
-					// the row handed a refreshed manifest's extension with its same download record shows the new details
-					var renamed = new SolbeTec.User.MarketplaceExtension { Name = "Tools 2", PackageName = ext.PackageName, PublisherName = "Author", Category = "Scripts", Version = "2.0.0", Screenshots = new string[0] };
-					node.BaseLinkStyle = "link_style"; // the row style's links (this skin has no row style; unhighlighting sets it)
-					node.Update(renamed, node.Asset);
-					Assert.Equal("Tools 2", node.Title.Caption);
+					// the list comes with its first row picked, highlighted; a click on the list below the row clears the pick, and with it the highlight
+					Assert.True(node.Highlight);
+					ide.Layout();
+					ide.Layout();
+					rect all = list.AbsoluteContentRect;
+					foreach (eMouseButtons buttons in new[] { eMouseButtons.Left, eMouseButtons.None })
+						ide.Desk.Manager.HandleMouse((int)(all.x + all.w / 2), (int)(all.y + all.h - 2), buttons);
+					Assert.False(node.Highlight);
+					Assert.Equal("link_label", node.Author.LinkStyle);
 				}
 				finally
 				{
