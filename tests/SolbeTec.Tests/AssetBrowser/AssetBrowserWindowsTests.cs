@@ -54,7 +54,7 @@ namespace SolbeTec.Tests.AssetBrowser
 				dynamic module = Command.execute("open_asset_browser", (object)null);
 				_test(desk, module, project, (Action)(() => { WindowManager.OnPreProcess.Throw(TimeSpan.FromMilliseconds(16)); desk.Layout(); }));
 				// the browser's tree goes with its window (it would go on answering frames after the project)
-				((GUIBase)module.Window).Destroy();
+				((GUIBase)module.Window)?.Destroy();
 				desk.Manager.CloseDesktop(desktop);
 				global::SolbeTec.IDE.MasterDesktopID = master;
 			}, new[] { ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("AssetBrowser", "AssetBrowser") }.Concat(_bundles).ToArray());
@@ -84,6 +84,26 @@ namespace SolbeTec.Tests.AssetBrowser
 				_desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
 				_desk.Manager.UpdateLayout(1024, 768);
 			}
+		}
+
+		// The project layout saved with the browser open: its window closed and the layout loaded back, as the
+		// load-layout command loads it, the browser reopens.
+		[Fact]
+		public void TheBrowserInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded()
+		{
+			Browser((desk, module, project, frame) =>
+			{
+				var browsers = (System.Collections.IList)((object)module).GetType().GetField("ms_moduleInstances", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				int count = browsers.Count;
+				string file = Path.Combine(project.Dir, "layout.xml");
+				SolbeTec.User.UserPrefs.ProjectLayout.SaveAtPath(file);
+				((Window)module.Window).Close(eWindowCloseReason.Cancel);
+				Assert.Equal(count - 1, browsers.Count);
+
+				SolbeTec.User.UserPrefs.ProjectLayout.LoadLayoutFile(file);
+				Assert.Equal(count, browsers.Count);
+				((GUIBase)((dynamic)browsers[count - 1]).Window).Destroy();
+			});
 		}
 
 		[Fact]

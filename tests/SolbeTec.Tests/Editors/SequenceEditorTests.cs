@@ -412,6 +412,56 @@ namespace SolbeTec.Tests.Editors
 			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("Alice", "Alice"));
 		}
 
+		// The same with a sound in its editor or the mixer, a path, a tile set, a font, a timeline or an object open in
+		// its editor: the editor closed and the layout loaded back reopens it.
+		[Theory]
+		[InlineData("open_sound_editor", "OpenSoundEditors")]
+		[InlineData("open_sound_mixer", "OpenSoundMixers")]
+		[InlineData("open_path_editor", "OpenPathEditors")]
+		[InlineData("open_tileset_editor", "OpenTileSets")]
+		[InlineData("open_font_editor", "OpenFontEditors")]
+		[InlineData("open_timeline_editor", "OpenEditors")]
+		[InlineData("open_object_editor", "OpenObjectEditors")]
+		public void AnEditorInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded(string _command, string _openEditors)
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			EditorPlugin.Run(() =>
+			{
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				using var project = new IdeProject(_font: true, _tileSet: true);
+				SolbeTec.Tests.IDE.IdeSetUp.ScanResources();
+				project.Project.defaultScriptType = eDefaultScriptType.GML;
+				ResourceBase resource = _command switch
+				{
+					"open_path_editor" => new GMPath { name = "path_layout" },
+					"open_tileset_editor" => project.Project.FindResourceByName("ts_tiles"),
+					"open_font_editor" => project.Project.FindResourceByName("fnt_main"),
+					"open_timeline_editor" => new GMTimeline { name = "tl_layout", momentList = new ResourceList<GMMoment>() },
+					"open_object_editor" => project.Project.FindResourceByName("obj_player"),
+					_ => SoundEditorTests.AddSound(project, "snd_layout"),
+				};
+				if (resource.project == null)
+					Assert.True(project.Project.AddResourceToProject(resource, project.Project, true, true));
+				object editor = Command.execute(_command, (IReadOnlyList<ResourceBase>)new List<ResourceBase> { resource });
+				var open = (System.Collections.IDictionary)editor.GetType().GetField(_openEditors, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).GetValue(null);
+				// the editor's window: the map's entry for the resource (the mixer's by its own id), or its module's or pair's
+				Window Of(object _open) => _open as Window ?? (_open.GetType().GetField("m_editorWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(_open)
+					?? _open.GetType().GetProperty("Value")?.GetValue(_open)) as Window ?? (Window)desk.Manager.ActiveWindow;
+				object Opened() => open.Contains(resource) ? open[resource] : open.Values.Cast<object>().Single();
+				int count = open.Count;
+				string file = System.IO.Path.Combine(project.Dir, "layout.xml");
+				SolbeTec.User.UserPrefs.ProjectLayout.SaveAtPath(file);
+				Of(Opened()).Close(eWindowCloseReason.Cancel);
+				Assert.Equal(count - 1, open.Count);
+
+				SolbeTec.User.UserPrefs.ProjectLayout.LoadLayoutFile(file);
+				Assert.Equal(count, open.Count);
+				Of(Opened()).Close(eWindowCloseReason.Cancel);
+			}, ("Skin", "SolbeTecSkin"), ("Languages", "SolbeTecLanguages"), ("PathEditor", "PathEditor"), ("TileSetEditor", "TileSetEditor"), ("SoundEditor", "SoundEditor"),
+				("FontEditor", "FontEditor"), ("TimelineEditor", "TimelineEditor"), ("ObjectEditor", "ObjectEditor"));
+		}
+
 		// the editor opened by its command on a new, empty sequence of 90 frames
 		private static (object, SequenceDopeSheet, GMSequence) OpenEditor(GuiDesk _desk, IdeProject _project, string _name)
 		{

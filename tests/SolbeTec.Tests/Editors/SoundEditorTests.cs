@@ -32,7 +32,7 @@ namespace SolbeTec.Tests.Editors
 		}
 
 		/// <summary>A sound with its file in the project (_file, else an empty .wav).</summary>
-		private static GMSound AddSound(IdeProject _project, string _name, string _file = null)
+		internal static GMSound AddSound(IdeProject _project, string _name, string _file = null)
 		{
 			var sound = new GMSound { name = _name };
 			Assert.True(_project.Project.AddResourceToProject(sound, _project.Project, true, true));

@@ -54,6 +54,42 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// The project layout saved with the texture or audio groups' window open on a group made there: its windows closed and
+		// the layout loaded back, the window reopens.
+		[Theory]
+		[InlineData("manage_texture_groups")]
+		[InlineData("manage_audio_groups")]
+		public void AGroupsWindowInTheSavedProjectLayoutReopensWhenTheLayoutIsLoaded(string _command)
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string styles = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Styles", "MiscProject.json");
+				StyleManager.Load(styles).wait();
+				try
+				{
+					if (KeyboardShortcutManager.CurrentCombo == null)
+						KeyboardShortcutManager.Initialize();
+					var create = Command.GetCommands()["ide_loaded"].Single(_f => _f.description == "Create the project layout management module");
+					typeof(Command).GetMethod("CreateModule", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { create, new object[0], null });
+					misc.Desk.Manager.OpenLocalisedWorkspaceTab("TextureGroups_Title");
+					Command.execute(_command);
+					misc.Pump(() => misc.Find<Button>("btn_addnew") != null);
+					misc.Click(misc.Find<Button>("btn_addnew"));
+
+					ProjectJobsTests.WithPickedFile(Path.Combine(misc.Dir, "layout.xml"), () =>
+					{
+						Command.execute("save_project_layout");
+						Command.execute("close_project_layout");
+						misc.Pump(() => misc.Find<Button>("btn_addnew") == null);
+
+						Command.execute("load_project_layout");
+					});
+					misc.Pump(() => misc.Find<Button>("btn_addnew") != null);
+				}
+				finally { StyleManager.Unload(styles).wait(); }
+			});
+		}
+
 		// The audio groups' window (manage_audio_groups) opens; a group its add button makes takes
 		// the sound picked in the asset explorer, and the sound is saved in it.
 		[Fact]

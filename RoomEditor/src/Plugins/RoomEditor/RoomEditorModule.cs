@@ -491,8 +491,7 @@ namespace SolbeTec.Plugins.RoomEditor
 
 		public bool LoadProjectLayout(XmlNode _layoutNode)
 		{
-			// the room's node, which SaveProjectLayout writes under its gadget's node
-			XmlElement roomNode = _layoutNode?.SelectSingleNode("Room") as XmlElement;
+			XmlElement roomNode = _layoutNode as XmlElement;
 			bool result = false;
 			if (roomNode != null && roomNode.LocalName == "Room")
 			{

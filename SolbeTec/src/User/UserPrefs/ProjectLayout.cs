@@ -169,8 +169,8 @@ namespace SolbeTec.User.UserPrefs
 		}
 
 		/// <summary>
-		/// Reads the current project's layout: module data first, then each saved gadget's node
-		/// goes to its load command. With none, what waits on the layout restore goes on.
+		/// Reads the current project's layout: module data first, then the element each gadget saved
+		/// under its node goes to its load command. With none, what waits on the layout restore goes on.
 		/// </summary>
 		private static void Load()
 		{
@@ -224,7 +224,7 @@ namespace SolbeTec.User.UserPrefs
 				{
 					string command = node.GetAttribute(ATTR_COMMAND);
 					if (!string.IsNullOrEmpty(command))
-						Command.execute(command, node);
+						Command.execute(command, node.FirstChild as XmlElement ?? node);
 				}
 			}
 			finally

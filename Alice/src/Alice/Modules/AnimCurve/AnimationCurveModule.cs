@@ -364,9 +364,8 @@ namespace Alice.Modules.AnimCurve
 
 		private void LoadProjectLayout(System.Xml.XmlNode _xmlNode)
 		{
-			// the module's node, which SaveProjectLayout writes under its gadget's node
-			XmlNode animCurveModuleNode = _xmlNode.SelectSingleNode("AnimationCurveModule");
-			if (animCurveModuleNode?.Attributes == null)
+			XmlNode animCurveModuleNode = _xmlNode;
+			if (animCurveModuleNode.Attributes == null)
 			{
 				return;
 			}

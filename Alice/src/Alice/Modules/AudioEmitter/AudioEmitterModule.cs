@@ -304,9 +304,8 @@ namespace Alice.Modules.AudioEmitter
 
 		private void LoadProjectLayout(XmlNode _xmlNode)
 		{
-			// the module's node, which SaveProjectLayout writes under its gadget's node
-			XmlNode moduleNode = _xmlNode.SelectSingleNode("AudioEmitterModule");
-			if (moduleNode?.Attributes == null) return;
+			XmlNode moduleNode = _xmlNode;
+			if (moduleNode.Attributes == null) return;
 
 			// Load emitter name; an emitter that already has an editor is left to it
 			XmlAttribute emitterIdAttribute = moduleNode.Attributes[LAYOUT_EMITTER_ID];

@@ -291,14 +291,12 @@ namespace Alice.Modules.Sequence
 
 		private void LoadProjectLayout(XmlNode _node)
 		{
-			// the module's node, which SaveProjectLayout writes under its gadget's node
-			XmlNode node = _node.SelectSingleNode("SequenceEditorModule");
-			string name = node?.Attributes?[LAYOUT_SEQUENCE_ID]?.Value;
+			string name = _node.Attributes?[LAYOUT_SEQUENCE_ID]?.Value;
 			GMSequence sequence = name == null ? null : ProjectInfo.Current?.FindResourceByName(name, typeof(GMSequence)) as GMSequence;
 			TabItem workspace = Ide.WindowManager.ActiveTab;
 
 			WorkspaceChainInfo chainInfo = null;
-			var chainNode = node?.SelectSingleNode("WorkspaceChain");
+			var chainNode = _node.SelectSingleNode("WorkspaceChain");
 			if (chainNode != null)
 			{
 				chainInfo = new WorkspaceChainInfo("WorkspaceChain");

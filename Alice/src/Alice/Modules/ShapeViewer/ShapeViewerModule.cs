@@ -335,9 +335,8 @@ namespace Alice.Modules.ShapeViewer
 
         private void LoadProjectLayout(XmlNode _xmlNode)
         {
-            // the module's node, which SaveProjectLayout writes under its gadget's node
-            XmlNode containerNode = _xmlNode.SelectSingleNode("ShapeViewerModule");
-            if(containerNode?.Attributes == null) {
+            XmlNode containerNode = _xmlNode;
+            if(containerNode.Attributes == null) {
                 return;
             }
 

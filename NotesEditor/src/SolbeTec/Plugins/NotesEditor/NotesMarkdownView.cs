@@ -107,7 +107,7 @@ namespace SolbeTec.Plugins.NotesEditor
 
             var notesMarkdownView = new NotesMarkdownView(script as GMNotes);
             // The tab passed in _args[0] is reused when restoring.
-            notesMarkdownView.OpenInMarkdown(_args[0] as TabItem);
+            notesMarkdownView.OpenInMarkdown(_args?[0] as TabItem);
 
             ProjectManager.Current.Save(); // else AddDirtyProperty in Resources.SerialiseBase.SerialiseFields() crashes 
         }
