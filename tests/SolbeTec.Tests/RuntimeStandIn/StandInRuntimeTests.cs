@@ -288,6 +288,25 @@ namespace SolbeTec.Tests.RuntimeStandIn
 			});
 		}
 
+		// The linter's "change 'for' to 'repeat'" quick fixes, each run as its menu entry runs it (the last first), rewrite
+		// a loop counting up by one from 0 while i < n as repeat (n), and leave a loop of another count as it is.
+		[Fact]
+		public void TheRepeatQuickFixRewritesOnlyALoopThatCountsUpFromZero()
+		{
+			InLinter(_ => { var made = new IdeProject("for (var i = 0; i < 3; i++) x++;\nfor (var j = 0; j <= 3; j++) y++;\n"); return (made, made); }, (linter, project) =>
+			{
+				var fixes = new List<dynamic>();
+				foreach (dynamic context in linter.Project.Contexts)
+					foreach (dynamic fix in context.QuickFixes)
+						if ((string)fix.Description == "Change 'for' statement to 'repeat' statement")
+							fixes.Insert(0, fix);
+				Assert.Equal(2, fixes.Count);
+				fixes.ForEach(fix => fix.Action());
+				string code = File.ReadAllText(Path.Combine(project.Dir, "scripts", "scr_player_move", "scr_player_move.gml"));
+				Assert.Matches(@"^repeat \( ?3\) x\+\+;\nfor \(var j = 0; j <= 3; j\+\+\) y\+\+;\n$", code);
+			});
+		}
+
 		[Fact]
 		public void RenamingAFunctionThroughTheLintersCommandRenamesItInBothScripts()
 		{
