@@ -1664,7 +1664,8 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                     elem.AppendChild(scriptElem);
                     scriptElem.SetAttribute("column", column.ToString());
 
-                    scriptElem.SetAttribute("file", scriptTab.Document.SourceFile);
+                    // a tab without a code editor 2 document (a note's, an event's) names the file it shows
+                    scriptElem.SetAttribute("file", scriptTab.Document?.SourceFile ?? (scriptTab.AssociatedResource as GMNotes)?.GetFullNotesPath() ?? (scriptTab.AssociatedResource as GMEvent)?.GetFullCodePath());
 
 
                     if (scriptTab.AssociatedResource != null)
@@ -1673,12 +1674,15 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                         GMEvent evnt = scriptTab.AssociatedResource as GMEvent;
                         if (evnt != null)
                         {
+                            // the event is saved under its object, as AddTabFromLayoutXml finds it again
                             string colObjName = evnt.collisionObjectId?.name;
-                            resName = string.Format("{0}_{1}", evnt.eventType, evnt.eventNum);
+                            string subResName = string.Format("{0}_{1}", evnt.eventType, evnt.eventNum);
                             if (!string.IsNullOrEmpty(colObjName))
                             {
-                                resName += ("_" + colObjName);
+                                subResName += ("_" + colObjName);
                             }
+                            scriptElem.SetAttribute("subResource", subResName);
+                            resName = evnt.parent?.name;
                         }
 
                         scriptElem.SetAttribute("resource", resName);
@@ -1854,7 +1858,7 @@ namespace SolbeTec.GUI.Gadgets.Documents2
                 }
             }
             
-            DocumentTabItem tab = _win.OpenDocumentTab(resource);
+            DocumentTabItem tab = _win.OpenDocumentTab(subresource ?? resource);
             tab.OverriddenTabTitle = _overrideTitle;
         }
 
