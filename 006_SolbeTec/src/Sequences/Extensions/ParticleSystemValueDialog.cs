@@ -46,8 +46,8 @@ namespace SolbeTec.Sequences.Extensions
         }
 
         /// <summary>
-        /// Only the channel is restored here; the picker keeps whatever the layout gives it and is
-        /// not filled from _data.
+        /// Restores the channel and the existing keyframe's asset in a picker offering only
+        /// particle systems.
         /// </summary>
         protected override void SetupValueDialog(IWindowInterface _interface, GUIBase _parent, IKeyframeData _data, int _channel)
         {
@@ -56,6 +56,14 @@ namespace SolbeTec.Sequences.Extensions
             if (channelTextbox != null)
             {
                 channelTextbox.Value = _channel;
+            }
+
+            // particle system asset keyframe
+            DnDResourceSelection resourcePicker = _parent.FindGadget<DnDResourceSelection>("resource_input", true);
+            resourcePicker.ResourceType = typeof(GMParticleSystem);
+            if (_data != null)
+            {
+                resourcePicker.SelectedResource = ((AssetKeyframe)_data).Id;
             }
         }
 

@@ -37,8 +37,8 @@ namespace SolbeTec.Sequences.Extensions
         }
 
         /// <summary>
-        /// Only the channel is restored; the resource picker keeps its defaults, so an existing
-        /// keyframe's asset is not shown when editing.
+        /// Restores the channel and the existing keyframe's asset in a picker offering only
+        /// particle systems.
         /// </summary>
         protected override void SetupValueDialog(IWindowInterface _interface, GUIBase _parent, IKeyframeData _data, int _channel)
         {
@@ -46,6 +46,13 @@ namespace SolbeTec.Sequences.Extensions
             if (channel != null)
             {
                 channel.Value = _channel;
+            }
+
+            DnDResourceSelection resourceSel = _parent.FindGadget<DnDResourceSelection>("resource_input", true);
+            resourceSel.ResourceType = typeof(GMParticleSystem);
+            if (_data != null)
+            {
+                resourceSel.SelectedResource = ((AssetKeyframe)_data).Id;
             }
         }
 

@@ -39,10 +39,10 @@ public static class ShapeRenderer
 			uint oldDest = States.GetCurrent().GetRenderState(eRenderState.DestColourBlend);
 
 			// Blend state is saved first and restored afterwards so the overlay's blend mode does
-			// not leak into later draws. The flush makes sure batched vertices are drawn under the
-			// new mode.
-			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, (uint)eBlendMode.MultiplyInverse);
+			// not leak into later draws. The flush draws the solid pass's batched vertices under the
+			// old mode before the new one is set.
 			Graphics.VertexManager.Flush();
+			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, (uint)eBlendMode.MultiplyInverse);
 			
 			if (_drawSolid)
 			{
@@ -56,12 +56,12 @@ public static class ShapeRenderer
 				DrawStyleGroup(_shape, styleGroup, _matrix, _colorMatrix);
 			}
 			
-			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, oldBlend);
-			States.GetCurrent().SetRenderState( eRenderState.SrcColourBlend, oldSrc);
-			States.GetCurrent().SetRenderState( eRenderState.DestColourBlend, oldDest);
 			// Flushes so the overlay's vertices are drawn before the restored blend state applies
 			// to anything else.
 			Graphics.VertexManager.Flush();
+			States.GetCurrent().SetRenderState( eRenderState.AlphaBlendEnable, oldBlend);
+			States.GetCurrent().SetRenderState( eRenderState.SrcColourBlend, oldSrc);
+			States.GetCurrent().SetRenderState( eRenderState.DestColourBlend, oldDest);
 		}
 	}
 	#region "Private members"
