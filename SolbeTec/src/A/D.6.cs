@@ -153,8 +153,8 @@ namespace A
 			else
 			{
 				// bpx counts feed downloads in progress; every path after this increment must
-				// decrement it under the same lock, which both the success and the catch branch
-				// below do.
+				// decrement it under the same lock, which the cache folder's catch and both the
+				// success and the catch branch below do.
 				lock (IDE.Runtimes)
 				{
 					this.bpx++;
@@ -165,9 +165,24 @@ namespace A
 					fd.aru.bv()
 				});
 
-				if (!Directory.Exists(text))
+				try
 				{
-					Directory.CreateDirectory(text);
+					if (!Directory.Exists(text))
+					{
+						Directory.CreateDirectory(text);
+					}
+				}
+				catch (Exception ex0)
+				{
+					Log.WriteLine(eLog.Developer, fd.aru.eC(), new object[]
+					{
+					ex0.ToString()
+					});
+					lock (IDE.Runtimes)
+					{
+						this.bpx--;
+					}
+					return;
 				}
 				// When d.C() holds, files from the requested runtime's folder are copied into the
 				// cache folder before any download. File.Copy does not overwrite, so a file
@@ -185,25 +200,36 @@ namespace A
 					bool flag6 = Directory.Exists(text2);
 					if (flag6)
 					{
-						foreach (string text3 in Directory.EnumerateFiles(text2, fd.aru.Ex()))
+						// An unreadable runtime folder only skips the copy; the feed is still fetched.
+						try
 						{
-							try
+							foreach (string text3 in Directory.EnumerateFiles(text2, fd.aru.Ex()))
 							{
-								string text4 = RalvoVel.Combine(new string[]
+								try
 								{
-									text,
-									Path.GetFileName(text3)
-								});
-								Log.WriteLine(eLog.Developer, fd.aru.EY(), new object[]
+									string text4 = RalvoVel.Combine(new string[]
+									{
+										text,
+										Path.GetFileName(text3)
+									});
+									Log.WriteLine(eLog.Developer, fd.aru.EY(), new object[]
+									{
+									text3,
+									text4
+									});
+									File.Copy(text3, text4);
+								}
+								catch (Exception)
 								{
-								text3,
-								text4
-								});
-								File.Copy(text3, text4);
+								}
 							}
-							catch (Exception)
+						}
+						catch (Exception ex1)
+						{
+							Log.WriteLine(eLog.Developer, fd.aru.eC(), new object[]
 							{
-							}
+							ex1.ToString()
+							});
 						}
 					}
 				}

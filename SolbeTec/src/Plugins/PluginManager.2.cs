@@ -403,12 +403,18 @@ namespace SolbeTec.Plugins
 				"./plugins.json"
 			});
 
-			// A null list here still returns true: no user bundle was loaded, and the error
-			// message is set so the splash screen can report the fallback while startup continues.
+			// A null list falls back to the default plugins.json: no user bundle was loaded, and the
+			// error message is set so the splash screen can report the fallback while startup continues.
 			if (lists == null)
 			{
 				errorMessage = "SplashScreen_PluginLoadFailedFallback";
 				Log.WriteLine(eLog.Critical, "Failed loading user plugin set.");
+				if (!LoadOurPlugins())
+				{
+					WriteStartupLoadType(eStartupLoad.MinimumStartup);
+					errorMessage = "SplashScreen_PluginSafeLoadFailed";
+					return false;
+				}
 				return true; // ok to fall back to default plugins.json
 			}
 

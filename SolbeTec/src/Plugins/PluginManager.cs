@@ -412,13 +412,19 @@ namespace SolbeTec.Plugins
             // skipped, so the system list's entry wins over ./plugins.json.
             var bundles = LoadAndValidatePluginsFromFiles(new[] { pluginPath, "./plugins.json" });
 
-            // An unreadable or invalid list still returns true, with only the loaders loaded.
-            // Callers must check errorMessage even when LoadPlugins succeeds.
+            // An unreadable or invalid list falls back to ./plugins.json and, when that loads,
+            // still returns true. Callers must check errorMessage even when LoadPlugins succeeds.
             if (bundles == null)
             {
                 errorMessage = "SplashScreen_PluginLoadFailedFallback";
 
                 Log.WriteLine(eLog.Critical, "Failed loading user plugin set.");
+                if (!LoadOurPlugins())
+                {
+                    WriteStartupLoadType(eStartupLoad.MinimumStartup);
+                    errorMessage = "SplashScreen_PluginSafeLoadFailed";
+                    return false;
+                }
                 return true;
             }
             else

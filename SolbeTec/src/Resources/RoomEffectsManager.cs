@@ -507,7 +507,7 @@ namespace SolbeTec.Resources
                             for (int index = 0; index < numArrElements; index++)
                             {
                                 string propName = prm.name;
-                                resourceData = new GMEffectProp(eEffectPropType.Real, propName, defaultVals[index].ToString());
+                                resourceData = new GMEffectProp(eEffectPropType.Real, propName, prm.GetDefaultValue(index).ToString());
                                 resList.Add(resourceData);
                             }
                         }
@@ -744,12 +744,12 @@ namespace SolbeTec.Resources
                                 float a_min = 0f;
                                 float a_max = 1f;
                         
-                                if (minVals != null && minVals.Length != 0)
+                                if (minVals != null && minVals.Length > i)
                                 {
                                     a_min = minVals[i];
                                 }
 
-                                if (maxVals != null && maxVals.Length != 0)
+                                if (maxVals != null && maxVals.Length > i)
                                 {
                                     a_max = maxVals[i]; 
                                 }

@@ -231,6 +231,28 @@ namespace SolbeTec.Tests.CorePluginsTests
 			});
 		}
 
+		// A user's plugin list whose bundle needs a plugin no bundle gives fails the dependency check: the start
+		// falls back to the install's list and the IDE comes up with its plugins.
+		[Fact]
+		public void AUserListFailingItsDependencyCheckFallsBackToTheInstallsPlugins()
+		{
+			string bundle = Path.GetDirectoryName(TestBundle.Write("UserBundle", dependsOn: "NoSuchPlugin"));
+			FromFolder(IdeOutput, () =>
+			{
+				string user = Path.Combine(SolbeTec.Core.Utils.MacroExpansion.Expand("${system_directory}"), "Plugins");
+				Directory.CreateDirectory(Path.Combine(user, "UserBundle"));
+				foreach (string file in Directory.EnumerateFiles(bundle))
+					File.Copy(file, Path.Combine(user, "UserBundle", Path.GetFileName(file)));
+				File.WriteAllText(Path.Combine(user, "plugins.json"), "[ { \"Name\": \"UserBundle\", \"Author\": \"tests\", \"Version\": \"1.2.0\" } ]");
+
+				Assert.True(PluginManager.LoadPlugins(out string error), error);
+
+				Assert.Equal("SplashScreen_PluginLoadFailedFallback", error);
+				Assert.Contains(PluginManager.LoadedBundles, _b => _b.Name == "SourceControlGit");
+				Assert.DoesNotContain(PluginManager.LoadedBundles, _b => _b.Name == "UserBundle");
+			});
+		}
+
 		[Fact]
 		public void TheLintersModuleIsCreatedWhenTheIdeHasLoaded()
 		{

@@ -79,6 +79,18 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// The ping the debugger puts in its batch while the game runs goes out as a ping, not as a restart.
+		[Fact]
+		public void ThePingInTheBatchGoesOutUnderThePingCommand()
+		{
+			var debugger = new GMDebugger();
+			debugger.m_cmdBuilder.AddPingCommand(++debugger.PingSentId, 0);
+			var packet = debugger.m_cmdBuilder.EndBatchCommand();
+			// header: signature, header size, total size, batch command, command count; then the first command's ID
+			Assert.Equal(1u, packet.ReadU32(16));
+			Assert.Equal((uint)SolbeTec.GMDebug.Debugger.eNetworkCommand.ePing, packet.ReadU32(20));
+		}
+
 		/// <summary>The debugger's views in the desktops' windows and the current workspace.</summary>
 		private static List<GUIBase> Views(ProjectJobsTests.Misc _misc)
 		{

@@ -205,8 +205,7 @@ internal sealed class CmdBuilder : IDisposable
     public void AddPingCommand(uint _sendID, int _flags)
     {
         mCmdCount++;
-        // The ping is sent under the eRestartTarget command ID.
-        mBuffer.Write((uint)eNetworkCommand.eRestartTarget);
+        mBuffer.Write((uint)eNetworkCommand.ePing);
         mBuffer.Write(_sendID);
         mBuffer.Write((uint)_flags);
     }
