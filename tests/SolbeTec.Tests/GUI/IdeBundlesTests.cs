@@ -414,5 +414,57 @@ namespace SolbeTec.Tests.GUI
 					manager.RemoveWindow(window);
 			}
 		}
+
+		// A right press on a workspace let go with the view where it was leaves the workspace taking layout requests.
+		[Fact]
+		public void AWorkspaceTakesLayoutRequestsAfterAPanPressLetGoWithoutMoving()
+		{
+			TabItem tab = m_ide.Desk.Manager.OpenLocalisedWorkspaceTab("Workspace_TabTitle");
+			try
+			{
+				m_ide.Layout();
+				var workspace = m_ide.Desk.Manager.GetWorkspaceArea(tab);
+				rect r = workspace.AbsoluteContentRect;
+				foreach (var buttons in new[] { eMouseButtons.None, eMouseButtons.Right, eMouseButtons.Right, eMouseButtons.None })
+				{
+					m_ide.Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+					m_ide.Layout();
+				}
+
+				workspace.DirtyLayout();
+				Assert.True(workspace.Layout.DirtyLayout);
+			}
+			finally
+			{
+				tab.CloseTab();
+			}
+		}
+
+		// A popup destroyed on close, with no close animation, that loses the focus to a click elsewhere tells its
+		// listeners it closed.
+		[Fact]
+		public void APopupDestroyedOnCloseTellsItsListenersItClosedWhenAClickElsewhereTakesTheFocus()
+		{
+			var other = new Window("Other", 600, 400, 200, 120, eWindowFlags.Default, null);
+			m_ide.Desk.Manager.AddWindow(other);
+			var popup = new PopupWindow { DestroyOnClose = true, DisableCloseAnimation = true };
+			popup.Left = GUIMeasurement.NativePixels(100);
+			popup.Top = GUIMeasurement.NativePixels(100);
+			popup.Width = GUIMeasurement.NativePixels(100);
+			popup.Height = GUIMeasurement.NativePixels(60);
+			var states = new System.Collections.Generic.List<bool>();
+			popup.OnActiveStateChange.DoEveryTime((bool _active) => states.Add(_active));
+			try
+			{
+				popup.ActivatePopup();
+				m_ide.Click(other);
+				Assert.True(popup.Destroyed);
+				Assert.Equal(new[] { true, false }, states);
+			}
+			finally
+			{
+				m_ide.Desk.Manager.RemoveWindow(other);
+			}
+		}
 	}
 }

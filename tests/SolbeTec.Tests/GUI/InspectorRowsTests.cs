@@ -44,5 +44,36 @@ namespace SolbeTec.Tests.GUI
 			desk.Manager.PostInput();
 			Assert.False(on.Checked);
 		}
+
+		public class Label
+		{
+			[Inspectable("Label_Anchor", CustomLayout = "Test_Anchor")]
+			public SolbeTec.Resources.eOrigin Anchor { get; set; }
+		}
+
+		[Fact]
+		public void AnAnchorRowGetsItsOwnLookBackOnceTheSelectedItemsAgreeAgain()
+		{
+			using var desk = new GuiDesk();
+			// the skin's layout for a UI item's anchor
+			desk.RegisterLayouts("<Layout layout_name='Test_Anchor'><LabeledInspectorPanel left='0px' right='0px' height='72dpi_px'><InspectorUIAnchor width='72dpi_px' height='72dpi_px' bind_inspector='true'/></LabeledInspectorPanel></Layout>");
+			InspectorLayout.Initialise();
+			var first = new Label();
+			var second = new Label { Anchor = SolbeTec.Resources.eOrigin.BottomRight };
+			var rows = new StackPanel();
+			InspectorLayout.GenerateChildLayout(first, rows, null);
+			var found = new System.Collections.Generic.List<SolbeTec.GUI.GUIBase>();
+			rows.FindGadgets(ref found, _g => _g is SolbeTec.GUI.Gadgets.Inspector.RoomUI.InspectorUIAnchor);
+			var anchor = Assert.Single(found);
+			string own = anchor.StyleName;
+
+			// both items selected: their anchors differ, then the second is set to the first's
+			InspectorLayout.Coalesce(rows, new object[] { second });
+			Assert.Equal("button_inspector_differing", anchor.StyleName);
+			second.Anchor = first.Anchor;
+			InspectorManager.UpdateInspector();
+			desk.Manager.PostInput();
+			Assert.Equal(own, anchor.StyleName);
+		}
 	}
 }

@@ -560,9 +560,9 @@ public class AngularSelect : GUIBase, IGadget, IInputGadget
             point _center = _contentarea.Centre();
             float _radiusx = _contentarea.w / 2;
             float _radiusy = _contentarea.h / 2;
-            // The vertex count is computed from radian values, so it is far smaller than the
-            // one-degree steps below produce.
-            PrimitiveBuilder<VertexFormatXYC> _builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)Math.Abs(_p.y - _p.x) + 2, "AngularSelect::RenderRange");
+            // One vertex per degree of the arc the loop below sweeps (past 2π when the end is
+            // below the start), plus the two centre vertices.
+            PrimitiveBuilder<VertexFormatXYC> _builder = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)MathHelper.RadiansToDegrees(_clockwise > 0 ? _clockwise : Math.PI * 2 + _clockwise) + 2, "AngularSelect::RenderRange");
             _builder.AddXYC(
                 _center.x,
                 _center.y,

@@ -212,8 +212,11 @@ namespace SolbeTec.GUI.Gadgets
                         }
                     };
 
-                    // With the animation, removal or destruction happens only when it completes;
-                    // OnActiveStateChange below fires before that.
+                    // Notify any gadgets that need to know that we've deactivated (before a
+                    // destroy on close clears the listeners)
+                    OnActiveStateChange.Throw(false);
+
+                    // With the animation, removal or destruction happens only when it completes.
                     if (DisableCloseAnimation == false)
                     {
                         AnimationManager.Begin(this, "popup_close", onComplete);
@@ -222,9 +225,6 @@ namespace SolbeTec.GUI.Gadgets
                     {
                         onComplete();
                     }
-
-                    // Notify any gadgets that need to know that we've deactivated
-                    OnActiveStateChange.Throw(false);
                 }
             }
         }

@@ -1123,15 +1123,15 @@ namespace SolbeTec.GUI.Gadgets.Containers
         {
             if (m_startPanPos != null)
             {
-                // Layout stays blocked for the whole drag and is released only if the offset
-                // actually moved. If it did not move, m_startPanPos stays set and layout stays
-                // blocked.
-                if (m_startPanPos.x != m_layout.ClipOffsetX || m_startPanPos.y != m_layout.ClipOffsetY)
-                {
-                    m_startPanPos = null;
+                // Layout stays blocked for the whole drag and is released when it ends; it is
+                // laid out again only if the offset actually moved.
+                bool moved = m_startPanPos.x != m_layout.ClipOffsetX || m_startPanPos.y != m_layout.ClipOffsetY;
+                m_startPanPos = null;
 
-                    // change the dirty layout gubbins back now we've made our change
-                    m_layout.BlockDirtyLayout = false;
+                // change the dirty layout gubbins back now we've made our change
+                m_layout.BlockDirtyLayout = false;
+                if (moved)
+                {
                     DirtyLayout();
                 }
             }

@@ -518,7 +518,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences
                 float height = _contentarea.h / 2;
 
 
-                var batch = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)Math.Abs(dir.y - dir.x) + 2, "AngularSelect::RenderRange");
+                var batch = new PrimitiveBuilder<VertexFormatXYC>(ePrimType.TriFan, (int)MathHelper.RadiansToDegrees(length > 0 ? length : Math.PI * 2 + length) + 2, "AngularSelect::RenderRange"); // one vertex per degree swept, plus the two centre vertices
                 // The fan starts and ends at the centre, closing the sector.
                 batch.AddXYC(centre.x, centre.y, HighlightColor);
 

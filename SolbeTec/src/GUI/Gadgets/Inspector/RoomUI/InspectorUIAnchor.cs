@@ -159,8 +159,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector.RoomUI
     {
       CurrentState = _state;
 
-      // Only RESET gets the reset style. Every other state uses the differing style.
-      StyleName = (_state == eInspectorCoalesceState.Identical) ? "button_inspector_reset" : "button_inspector_differing";
+      // Identical values give the grid its own style back. Every other state uses the differing style.
+      StyleName = (_state == eInspectorCoalesceState.Identical) ? "ins_ui_anchor_grid" : "button_inspector_differing";
     }
 
 
