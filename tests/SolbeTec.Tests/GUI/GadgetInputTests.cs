@@ -257,5 +257,22 @@ namespace SolbeTec.Tests.GUI
 			desk.Click(tool);
 			Assert.Equal("over.png", tool.Icon);
 		}
+
+		[Fact]
+		public void ClickingAnotherTableRowTakesTheSelectedStyleFromTheFirst()
+		{
+			using var desk = new GuiDesk();
+			var table = Place(new TableListBox { SelectedRowStyle = "row_selected", HighlightedRowStyle = "row_over" }, 0, 0, 200, 100);
+			TableRow first = table.AddRow(new GUIBase[] { new Label("first") }, null);
+			TableRow second = table.AddRow(new GUIBase[] { new Label("second") }, null);
+			first.Height = second.Height = GUIMeasurement.NativePixels(20);
+			desk.Window(table);
+
+			desk.Click(first);
+			desk.Click(second);
+			Assert.Equal(new GUIBase[] { second }, table.GadgetSelections);
+			Assert.Equal("row_selected", second.StyleName);
+			Assert.Equal("extension_tablegadget_row_even", first.StyleName);
+		}
 	}
 }

@@ -120,7 +120,7 @@ namespace SolbeTec.GUI.Gadgets
 				bool selectMultiple = Hotkey.IsPressed("Select Multiple");
 				bool selectRange = Hotkey.IsPressed("Select Range");
 				// We don't reset the selection on a right-click - that way we can do a right-click operation that's associated with the selection.
-				if ( _buttons != eMouseButtons.Right && MultiSelect && selectMultiple && selectRange )
+				if ( _buttons != eMouseButtons.Right && ( !MultiSelect || ( !selectMultiple && !selectRange ) ) )
 				{
 					GadgetSelections.Clear();
 					GadgetSelections.Add(_newRow);
