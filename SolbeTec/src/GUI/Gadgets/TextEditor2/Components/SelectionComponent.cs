@@ -67,7 +67,7 @@ namespace SolbeTec.GUI.Gadgets.TextEditor2.Components
                 SelectLine();
             else if (buttons == eMouseButtons.Left && tripleClickStopwatch.IsRunning && tripleClickStopwatch.ElapsedMilliseconds < 250)
                 SelectLine();
-            else if (buttons == eMouseButtons.Middle)
+            else if (buttons == eMouseButtons.Hover)
             {
                 SelectAtCursorPos();
                 tripleClickStopwatch.Restart();
