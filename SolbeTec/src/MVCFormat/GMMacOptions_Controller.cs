@@ -312,11 +312,11 @@ namespace SolbeTec.MVCFormat
         }
 
         /// <summary>
-        /// The property is a string but its Prefs entry is PST_BOOLEAN and uses the
-        /// "ios_min_version" label key. The getter and setter pass the string through unchanged.
+        /// The property is a string edited as text and uses the "ios_min_version" label key. The
+        /// getter and setter pass the string through unchanged.
         /// </summary>
         [Inspectable("option_mac_min_version", "Inspector_Tooltip_option_mac_min_version", 1231, IsLocalised = false)]
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", SolbeTec.Core.Utils.Preferences.ePrefType.boolean)]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.macOS.General.option_mac_min_version", int.MaxValue, "Min Version", "ios_min_version", SolbeTec.Core.Utils.Preferences.ePrefType.text_string)]
         public string option_mac_min_version
         {
             get { return objectModel.option_mac_min_version; }

@@ -265,7 +265,7 @@ namespace SolbeTec.MVCFormat
             get { return objectModel.option_windowsuap_certificate_publishername; }
         }
 
-        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.native_cpu", int.MaxValue, "Native CPU Target", "ggs_native_target", ePrefType.text_string, "ggs_x86", "ggs_x64", "ggs_arm")]
+        [SolbeTec.Core.Utils.Preferences.Prefs("game.Windows UWP.Packaging.native_cpu", int.MaxValue, "Native CPU Target", "ggs_native_target", ePrefType.Enum, "ggs_x86", "ggs_x64", "ggs_arm")]
         public int option_windowsuap_native_cpu
         {
             set { if (!objectModel.locked) objectModel.option_windowsuap_native_cpu = value; }
