@@ -43,8 +43,8 @@ namespace SolbeTec.Tests.Resources
 
 			Assert.Equal(new[] { "g_Offset", "g_Offset", "g_Offset", "g_Strength" }, layer.properties.Select(_p => _p.name));
 			Assert.Equal(new[] { "0.5", "0", "0", "0" }, layer.properties.Select(_p => _p.value));
-			// the inspector's gadgets for them: a slider per element, the one min and max given serving the first
-			Assert.NotNull(RoomEffectsManager.CreateLayerPropertyGadgets(layer, null));
+			// the inspector's gadgets for them: a slider per element, with the window interface the inspector makes for them, the one min and max given serving the first
+			Assert.NotNull(RoomEffectsManager.CreateLayerPropertyGadgets(layer, new SolbeTec.GUI.WindowInterface(desk.Manager, null)));
 		}
 	}
 }
