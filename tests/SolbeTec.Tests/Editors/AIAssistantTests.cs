@@ -126,6 +126,40 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// A signed-in user's first chat goes into their private chat project, which the assistant saves
+		// (as its module does on close); the project opened again reads it back from there.
+		[Fact]
+		public void ASignedInUsersNewChatIsSavedWhereTheProjectsNextLoadReadsIt()
+		{
+			using var desk = new GuiDesk();
+			Run(project =>
+			{
+				string userBefore = MacroExpansion.GetMacros().GetValueOrDefault("user_directory");
+				MacroExpansion.Add("user_directory", Path.Combine(project.Dir, "someone_42"));
+				// the user the sign-in leaves at the IDE (with its session)
+				SolbeTec.IDE.UserManager.A(new SolbeTec.User.User("42", "someone", "session", "someone@example.invalid", true, null, null, null, null, null, null));
+				try
+				{
+					var chat = Assert.IsType<GMAIChat>(Call("CreateNewChat", "Jumping"));
+					Call("SaveLocalProject");
+					var saving = ChatManager.GetField("mbLocalProjSaving", BindingFlags.NonPublic | BindingFlags.Static);
+					Assert.True(SpinWait.SpinUntil(() => !(bool)saving.GetValue(null), 30000), "save never ended");
+
+					SolbeTec.IDE.CloseProjectImmediate();
+					var done = new ManualResetEventSlim();
+					Assert.True(ProjectInfo.LoadProject(Path.Combine(project.Dir, "Game.yyp"), true, _r => done.Set(), (_r, _p) => { }, _r => done.Set()));
+					Assert.True(done.Wait(TimeSpan.FromSeconds(30)) && SpinWait.SpinUntil(() => ProjectInfo.Loading == null, 5000), "load failed");
+					Call("Initialise");
+					Assert.True(SpinWait.SpinUntil(() => { desk.Manager.PostInput(); return (bool)ChatManager.GetProperty("ChatsLoaded").GetValue(null); }, 15000), "chats never loaded");
+					Assert.Equal(chat.name, Assert.Single(((IEnumerable)Call("GetAllChats")).Cast<GMAIChat>()).name);
+				}
+				finally
+				{
+					MacroExpansion.Add("user_directory", userBefore);
+				}
+			});
+		}
+
 		[Fact]
 		public void ARightClickOnAListedChatOpensItsMenuAndALeftClickDoesNot()
 		{

@@ -393,13 +393,14 @@ namespace SolbeTec.Plugins.AIAssistant
             }
 
 
-            // Only the in-memory project is built here; it gets a path and files when saved.
+            // Only the in-memory project is built here, at the path loads read; it gets files when saved.
             GMProject proj = new GMProject
             {
                 name = ProjectInfo.Current.name
             };
 
             string path = LocalChatProjectPath;
+            ProjectInfo.AddProjectPath(proj, path);
             mLocalProject = proj;
         }
 
