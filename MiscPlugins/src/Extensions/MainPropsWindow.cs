@@ -1208,8 +1208,8 @@ internal class MainPropsWindow : BasePropsWindow
 		}
 		else
 		{
-			// The remaining bookmark kinds all depend on a file window; the constants and
-			// functions paths assume it was found.
+			// The remaining bookmark kinds all depend on a file window; none opens when it is not
+			// found.
 			FilePropsWindow filePropsWindow = OpenFilePropsWindow(_bookmark);
 			if (_bookmark._window == ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FILE_PROPS)
 			{
@@ -1217,7 +1217,7 @@ internal class MainPropsWindow : BasePropsWindow
 			}
 			else if (_bookmark._window == ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.CONST_PROPS)
 			{
-				ConstantPropsWindow constantPropsWindow = filePropsWindow.OpenMacros();
+				ConstantPropsWindow constantPropsWindow = filePropsWindow?.OpenMacros();
 				window = constantPropsWindow?.Window;
 			}
 			else if (_bookmark._window == ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FUNC_PROPS)
@@ -1228,7 +1228,7 @@ internal class MainPropsWindow : BasePropsWindow
 					// Every saved function is reopened and the last one becomes the target window.
 					foreach (SolbeTec.Resources.GMExtensionFunction item in _bookmark._functionsOpen)
 					{
-						functionPropsWindow = filePropsWindow.OpenFunction(item);
+						functionPropsWindow = filePropsWindow?.OpenFunction(item);
 					}
 				}
 				window = functionPropsWindow?.Window;

@@ -125,6 +125,28 @@ namespace SolbeTec.Tests.MiscPlugins
 				Assert.Null(Record.Exception(() => module.GetBookmark(bookmark)));
 			});
 		}
+		// A constants or functions bookmark whose file has since been removed from the extension opens no
+		// window and throws nothing.
+		[Fact]
+		public void AConstantsOrFunctionsBookmarkOnARemovedFileOpensNothing()
+		{
+			WithEditor((ide, module, ext) =>
+			{
+				var file = ext.files[0];
+				var function = file.functions[0];
+				// (removed as the editor's Delete File removes it: the list given back to the extension)
+				var files = ext.files;
+				files.Remove(file);
+				ext.files = files;
+				foreach (var window in new[] { ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.CONST_PROPS, ExtensionEditorModule.ExtensionEditorBookmark.ActiveWindow.FUNC_PROPS })
+				{
+					var bookmark = new ExtensionEditorModule.ExtensionEditorBookmark { _extensionId = ext, _window = window, _extFileId = file, _functionsOpen = new List<GMExtensionFunction> { function } };
+					Assert.Null(Record.Exception(() => module.GetBookmark(bookmark)));
+				}
+				Assert.Null(Find<Button>(ide, "extEditorAddMacro"));
+				Assert.Null(Find<TableGadget>(ide, "extEditorFunctionArgumentsTable"));
+			});
+		}
 		// The Options button asks first; its Yes opens the options window, whose Add Option adds an option row.
 		[Fact]
 		public void TheOptionsWindowAddsAnOption()
