@@ -154,15 +154,14 @@ public class TileSetEditor_TileEditing_BrushSettings : ScrollPanel
 
 		if (m_brushSizeBox != null)
 		{
-			// The value is set before the maximum, so a size above the new limit is assigned
-			// first.
-			m_brushSizeBox.Value = brushSize;
+			// The maximum is set before the value, so the size is clamped to the new limit.
 			m_brushSizeBox.MaxValue = brushscale;
+			m_brushSizeBox.Value = brushSize;
 		}
 		if (m_brushSizeSlider != null)
 		{
-			m_brushSizeSlider.SliderValue = brushSize;
 			m_brushSizeSlider.MaxValue = brushscale;
+			m_brushSizeSlider.SliderValue = brushSize;
 		}
 	}
 

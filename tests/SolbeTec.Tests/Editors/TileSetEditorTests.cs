@@ -232,6 +232,48 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// In the brush builder, a brush size of 35 (its slider dragged there), then a 16-tile-wide brush dragged out in the
+		// tile picker: the larger brush allows at most 32 (512 tiles across), so the size box, the slider and the brush take 32.
+		[Fact]
+		public void AWiderBrushPickedInTheBrushBuilderBringsTheBrushSizeWithinItsNewMaximum()
+		{
+			using var desk = new GuiDesk();
+			InEditor(desk, (project, main, tileSet) =>
+			{
+				if (SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.CurrentCombo == null)
+					SolbeTec.KeyboardShortcuts.KeyboardShortcutManager.Initialize();
+				// tiles 2 wide: the 32-wide picture holds sixteen in a row
+				tileSet.tileWidth = 2;
+				var window = OpenAt(desk, main, "tileset_scratchpad", "tile_display_panel");
+				string png = System.IO.Path.Combine(project.Dir, "sprites", "spr_tiles", "f0.png");
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); return SolbeTec.Core.Utils.ImageManager.Find(png)?.IsLoaded == true; }, 5000));
+				var box = window.FindGadget<NumericTextBox>("brush_size_textbox", true);
+				var slider = window.FindGadget<Slider>("brush_size_slider", true);
+				var found = new List<GUIBase>();
+				window.FindGadgets(ref found, _g => _g.GetType().Name == "TileSetEditor_TileEditing_BrushSettings");
+				dynamic settings = Assert.Single(found);
+				slider.SliderValue = 35;
+				Assert.Equal(35, (int)settings.EditingTool.BrushSize);
+
+				// a drag from the first tile to the sixteenth
+				var display = window.FindGadget<GUIBase>("tile_display_panel", true);
+				for (int i = 0; i < 20; i++)
+					desk.Layout();
+				int x = (int)display.AbsoluteContentRect.x, y = (int)display.AbsoluteContentRect.y + 8;
+				foreach (var (mx, buttons) in new[] { (x + 1, SolbeTec.Core.Utils.eMouseButtons.None), (x + 1, SolbeTec.Core.Utils.eMouseButtons.Left), (x + 16, SolbeTec.Core.Utils.eMouseButtons.Left), (x + 31, SolbeTec.Core.Utils.eMouseButtons.Left), (x + 31, SolbeTec.Core.Utils.eMouseButtons.None) })
+				{
+					desk.Manager.HandleMouse(mx, y, buttons);
+					desk.Layout();
+				}
+				Assert.Equal(16, (int)settings.EditingTool.BrushSelection.Width);
+
+				Assert.Equal(32f, box.MaxValue);
+				Assert.Equal(32f, box.Value);
+				Assert.Equal(32f, slider.SliderValue);
+				Assert.Equal(32, (int)settings.EditingTool.BrushSize);
+			});
+		}
+
 		// An animation picked in the brush builder's animation library, the brush builder then closed: a frame count
 		// picked for it in the animation window lengthens it, and the next tile picked fills the new frame.
 		[Fact]

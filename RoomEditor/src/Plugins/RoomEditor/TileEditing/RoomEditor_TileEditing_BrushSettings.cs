@@ -160,13 +160,13 @@ namespace SolbeTec.Plugins.RoomEditor.TileEditing
             }
             if(m_brushSizeBox != null)
             {
-                m_brushSizeBox.Value = brushsize;
                 m_brushSizeBox.MaxValue = maxscale;
+                m_brushSizeBox.Value = brushsize;
             }
             if(m_brushSizeSlider != null)
             {
-                m_brushSizeSlider.SliderValue = brushsize;
                 m_brushSizeSlider.MaxValue = maxscale;
+                m_brushSizeSlider.SliderValue = brushsize;
             }
         }
 
