@@ -300,7 +300,7 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
 
             if (bDirectIntoProject)
             {
-                job.AddJob("OpenPackageProject", _cb => OpenPackageProject(FindProjectFile(m_tmpMVCProjPath), _newProjectFilepath, _cb));
+                job.AddJob("OpenPackageProject", _cb => OpenPackageProject(FindProjectFile(m_tempMVCDir), _newProjectFilepath, _cb));
             }
             else
             {
