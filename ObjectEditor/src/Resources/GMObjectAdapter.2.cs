@@ -292,8 +292,8 @@ namespace SolbeTec.Resources
 		{
 			GMObject objectId = Resource as GMObject;
 
-			objectId.physicsShape = GMObject.eType.Circle;
-			// The points list is replaced again below. The shape is set to Circle even though the
+			objectId.physicsShape = 1;
+			// The points list is replaced again below. The shape is set to a box (1), as the
 			// points describe a rectangle.
 			objectId.physicsShapePoints = new ResourceList<Point>(4);
 			int nWidth, nHeight;
