@@ -115,10 +115,9 @@ namespace FendaRen.CodeFolding
     public static DocumentRegionStates GetFoldState(string _docFilePath)
     {
       DocumentRegionStates getRegionStates = null;
-      string key = FileReferencePath(_docFilePath);
       if (ms_regionStates != null && !string.IsNullOrEmpty(_docFilePath))
       {
-        ms_regionStates.TryGetValue(key, out getRegionStates);
+        ms_regionStates.TryGetValue(FileReferencePath(_docFilePath), out getRegionStates);
       }
       return getRegionStates;
     }

@@ -95,6 +95,16 @@ namespace SolbeTec.Tests.FendaRen
 		}
 
 		[Fact]
+		public void ADocumentWithNoFileOpensOnAViewWithFolding()
+		{
+			var host = new EditorHost();
+			DocumentView view = host.Open(null, "#region draw\ndraw_text(1, 2, \"x\");\n#endregion\nlast();");
+			Assert.Equal(4, view.GetVisibleLineCount());
+			view.FoldAllRegions();
+			Assert.Equal(2, view.GetVisibleLineCount());
+		}
+
+		[Fact]
 		public void BreakpointsFollowTheirLineAndGoWithIt()
 		{
 			var host = new EditorHost();
