@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Text;
 using System.IO;
+using System.Web;
 
 using SolbeTec.Core.Utils;
 using SolbeTec.FileAPI;
@@ -153,6 +154,7 @@ namespace GMSProxy
 		{
 			Log.WriteLine(eLog.Developer, "Loading proxy settings");
 
+			bool loaded = false;
 			try
 			{
 				string full_file_path			= FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${system_directory}", proxy_filename)));
@@ -212,6 +214,7 @@ namespace GMSProxy
 				// that host never matches in IsBypassed. A trailing comma adds an empty entry.
 				if (bypass_text != null)
 					bypass = bypass_text.Split(',');
+				loaded = true;
 			}
 			catch (Exception e)
 			{
@@ -239,9 +242,11 @@ namespace GMSProxy
 			else
 				Log.WriteLine(eLog.Developer, "Proxy set: {0}", proxy.ToString());
 
-			// The file is rewritten after every load so a missing key or a bad proxy URL is
-			// normalised on disk. The password is encrypted again from the decrypted value.
-			SaveProxySettings();
+			// The file is rewritten after every successful load so a missing key or a bad proxy URL
+			// is normalised on disk. The password is encrypted again from the decrypted value. A
+			// file that failed to load is left as it is, not overwritten with the cleared fields.
+			if (loaded)
+				SaveProxySettings();
 		}
 
 		///////////////////////////////////////////////////////////////////////////////////////////////
@@ -265,16 +270,16 @@ namespace GMSProxy
 			//
 			proxy_file_contents.Append("{" +  Environment.NewLine + "\t");
 
-			// Values are written verbatim without JSON escaping, so a quote or backslash in any
-			// field makes the file unreadable on the next load.
+			// Values are escaped as JSON strings, so a quote or backslash in a field reads back as
+			// it was written.
 			proxy_file_contents.Append("\"proxy\" : \"");
 			if ((proxy_text != null) && (proxy_text != String.Empty)) 
-				proxy_file_contents.Append(proxy_text);
+				proxy_file_contents.Append(HttpUtility.JavaScriptStringEncode(proxy_text));
 			proxy_file_contents.Append("\"," + Environment.NewLine + "\t");
 
 			proxy_file_contents.Append("\"username\" : \"");
 			if ((username != null) && (username != String.Empty))
-				proxy_file_contents.Append(username);
+				proxy_file_contents.Append(HttpUtility.JavaScriptStringEncode(username));
 			proxy_file_contents.Append("\"," + Environment.NewLine + "\t");
 
 			proxy_file_contents.Append("\"password\" : \"");
@@ -288,7 +293,7 @@ namespace GMSProxy
 
 			proxy_file_contents.Append("\"domain\" : \"");
 			if ((domain != null) && (domain != string.Empty))
-				proxy_file_contents.Append(domain);
+				proxy_file_contents.Append(HttpUtility.JavaScriptStringEncode(domain));
 			proxy_file_contents.Append("\"," + Environment.NewLine + "\t");
 
 			proxy_file_contents.Append("\"bypass\" : \"");
@@ -306,7 +311,7 @@ namespace GMSProxy
 					bypass_list += item;
 				}
 
-				proxy_file_contents.Append(bypass_list);
+				proxy_file_contents.Append(HttpUtility.JavaScriptStringEncode(bypass_list));
 			}
 
 			proxy_file_contents.Append("\"" + Environment.NewLine + "}");

@@ -102,13 +102,32 @@ namespace SolbeTec.Tests.CoreUtils
 		public void BrokenProxyFileDropsEverySetting()
 		{
 			string dir = SetUpSystemDirectory();
-			File.WriteAllText(Path.Combine(dir, "proxy_settings.json"), "{ \"proxy\" : \"http://127.0.0.1:1/\", \"password\" : \"not base64!\" }");
+			string broken = "{ \"proxy\" : \"http://127.0.0.1:1/\", \"password\" : \"not base64!\" }";
+			File.WriteAllText(Path.Combine(dir, "proxy_settings.json"), broken);
 
 			var proxy = new NetworkProxy();
 
 			Assert.Null(proxy.username);
 			Assert.Null(proxy.password);
 			Assert.Null(proxy.proxy_text);
+			// the user's file is left as it was, not overwritten with the emptied fields
+			Assert.Equal(broken, File.ReadAllText(Path.Combine(dir, "proxy_settings.json")));
+		}
+
+		[Fact]
+		public void ProxyUserNameWithABackslashIsSavedAndLoadedBack()
+		{
+			SetUpSystemDirectory();
+			var first = new NetworkProxy();
+			first.proxy_text = "http://127.0.0.1:3128/";
+			first.username = "CORP\\someone";
+			first.password = "pa55word";
+			first.SaveProxySettings();
+
+			var proxy = new NetworkProxy();
+			Assert.Equal("CORP\\someone", proxy.username);
+			Assert.Equal("pa55word", proxy.password);
+			Assert.Equal("http://127.0.0.1:3128/", proxy.proxy_text);
 		}
 	}
 }
