@@ -290,15 +290,21 @@ namespace SolbeTec.FileAPI
                     var reqT = httpWebRequest.GetRequestStreamAsync();
                     await reqT.ConfigureAwait(false);
                     
-                    var requestStream = reqT.Result;
-                    // All bytes are written in a single call. No response is read after the write.
-                    await requestStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                    using (var requestStream = reqT.Result)
+                    {
+                        // All bytes are written in a single call.
+                        await requestStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                    }
+                    // The upload is sent and committed when the response is fetched; a failure
+                    // reply throws a WebException here.
+                    using (await httpWebRequest.GetResponseAsync().ConfigureAwait(false))
+                    {
+                    }
 
                     // Completion reports the number of bytes written. For example, "abc" completes
                     // with 3.
                     request.OnResult = () => { request.Complete(bytes.Length, _userData); };
-                    // Success here means the body was written. Nothing in this method checks the
-                    // server's reply.
+                    // Success here means the server accepted the body.
                     request.Result = FileError.NoError;
                 }
                 catch (WebException e)
