@@ -77,8 +77,7 @@ namespace SolbeTec.FileAPI
         {
             // Only send failures, receive failures and timeouts get their own FileError. Every
             // other status, such as a protocol error or a name resolution failure, maps to
-            // FileError.None. Even then the catch blocks still set OnResult to the error callback,
-            // so callers see the failure through that callback.
+            // FileError.UnknownError.
             switch (_e.Status)
             {
                 case WebExceptionStatus.ReceiveFailure:
@@ -87,9 +86,8 @@ namespace SolbeTec.FileAPI
                 case WebExceptionStatus.Timeout:
                     return FileError.Timeout;
             }
-            // A status not listed above falls through to here. This is why FileError.None alone
-            // does not prove the request succeeded.
-            return FileError.NoError;
+            // A status not listed above falls through to here.
+            return FileError.UnknownError;
         }
 
         /// <summary>

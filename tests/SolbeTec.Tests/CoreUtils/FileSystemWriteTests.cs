@@ -26,9 +26,12 @@ namespace SolbeTec.Tests.CoreUtils
 			finally { File.Delete(file); }
 		}
 
-		// Text written to a file server is sent to its writetextfile endpoint before success is reported.
-		[Fact]
-		public void TextWrittenToAFileServerReachesIt()
+		// Text written to a file server is sent to its writetextfile endpoint before success is reported;
+		// a server that refuses it is reported as a failure.
+		[Theory]
+		[InlineData("200 OK", FileError.OK)]
+		[InlineData("500 Internal Server Error", FileError.UnknownError)]
+		public void TextWrittenToAFileServerReachesIt(string _status, FileError _expected)
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -49,7 +52,7 @@ namespace SolbeTec.Tests.CoreUtils
 				for (int read = 0; read < length;)
 					read += await reader.ReadAsync(body, read, length - read);
 				seenBody = new string(body);
-				byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+				byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 " + _status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
 				await stream.WriteAsync(reply);
 			});
 
@@ -62,8 +65,8 @@ namespace SolbeTec.Tests.CoreUtils
 			Assert.True(served);
 			Assert.StartsWith("PUT /writetextfile?path=notes.txt", seenRequestLine);
 			Assert.Equal("abc", seenBody);
-			Assert.Equal(FileError.OK, result);
-			Assert.Equal(3, written);
+			Assert.Equal(_expected, result);
+			Assert.Equal(_expected == FileError.OK ? (object)3 : null, written);
 		}
 	}
 }
