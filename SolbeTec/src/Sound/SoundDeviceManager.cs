@@ -63,7 +63,7 @@ namespace SolbeTec.Sound
 
             // The preference is registered with the value the platform manager has right now. On
             // macOS that is empty, because it is filled only when ide_loaded fires.
-            var newPref = PreferencesManager.Add(SelectedDevicePreference, isoundDeviceManager_0.PreferredDevice, ePrefZone.IDE);
+            var newPref = PreferencesManager.Add(SelectedDevicePreference, isoundDeviceManager_0.PreferredDevice, ePrefZone.eMachine);
             newPref.Attributes = new Prefs(SelectedDevicePreference, 2, "Default Audio Device", "defaultaudiodevice", ePrefType.Enum);
         }
 
