@@ -330,6 +330,10 @@ public sealed class VisualLine
 					for (int spanIdx = idx; spanIdx >= 0; spanIdx--)
 					{
 						glyphs = spans[spanIdx].Glyphs;
+						if (spanIdx != idx)
+						{
+							colStart -= glyphs.Count;
+						}
 						for (int gi = spanIdx == idx ? charIdx - 1 : glyphs.Count - 1; gi >= 0 && delta < 0; gi--)
 						{
 							int cur = glyphs[gi].Cluster;
@@ -341,11 +345,6 @@ public sealed class VisualLine
 								}
 								charSource = cur;
 							}
-						}
-
-						if (spanIdx != idx)
-						{
-							colStart -= glyphs.Count;
 						}
 					}
 

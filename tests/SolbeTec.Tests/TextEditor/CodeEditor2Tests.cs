@@ -289,6 +289,41 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>The cursor moved three steps left from inside a word lands in the word before it, as a completion shorter than the typed text moves it.</summary>
+		[Fact]
+		public void The_cursor_moved_left_into_an_earlier_word_lands_there()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the bookmark manager the documents report their edits to (left uninitialised: the first one initialised stays the only one)
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			SolbeTec.IDE.BookmarkManager = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// after the "_" of "_height" on "\treturn _height * 2;" (its words in spans of their own), three steps left is
+				// before the "n" of "return"
+				var visual = panel.Document.Lines[2].Visual;
+				panel.Cursor.Set(2, visual.CharacterIndexToColumn(9), SolbeTec.TextEditor2.eCursorMode.Line);
+				panel.Cursor.Move(0, -3);
+				Assert.Equal((2, visual.CharacterIndexToColumn(6)), (panel.Cursor.Line, panel.Cursor.Column));
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+			}
+		}
+
 		/// <summary>A selection dragged with the mouse to an earlier place on its own line moves there, the rest of the line kept.</summary>
 		[Fact]
 		public void A_selection_dragged_left_on_its_line_moves_there()
