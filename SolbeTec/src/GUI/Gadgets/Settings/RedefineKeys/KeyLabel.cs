@@ -25,5 +25,11 @@ namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys
             Caption = SolbeTec.KeyboardShortcuts.KeyModifiersExtensions.ToDisplayString(KeyModifiers) + KeyExtensions.ToDisplayString(key);
             RequireRender = true;
         }
+
+        public override void Destroy()
+        {
+            SystemPlatform.OnKeymapChanged -= SetCaption;
+            base.Destroy();
+        }
     }
 }
