@@ -677,7 +677,7 @@ public class DocumentBookmark : Bookmark, IEquatable<DocumentBookmark>
 
     public override int GetHashCode()
     {
-        return (_line.GetHashCode() ^ _column.GetHashCode() ^ _docId.GetHashCode() ^ _isShader.GetHashCode() ^ _isVertexShader.GetHashCode() ^ _isFragmentShader.GetHashCode() ^ _isFullscreen.GetHashCode() ^ _chainedScripts.GetHashCode() ^ _resourceId.GetHashCode() ^ _subResourceId.GetHashCode()).GetHashCode();
+        return (_line.GetHashCode() ^ _column.GetHashCode() ^ (_docId?.GetHashCode() ?? 0) ^ _isShader.GetHashCode() ^ _isVertexShader.GetHashCode() ^ _isFragmentShader.GetHashCode() ^ _isFullscreen.GetHashCode() ^ _chainedScripts.Count.GetHashCode() ^ (_resourceId?.GetHashCode() ?? 0) ^ (_subResourceId?.GetHashCode() ?? 0)).GetHashCode();
     }
 
     /// <summary>
