@@ -1078,11 +1078,11 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
             int screenshotOffset = overviewScreenshots.StackedGadgets.Count - m_currentItem.Extension.Screenshots.Length;
             if (screenshotOffset > 0)
             {
-                // Removes from the highest index down to 1; index 0 is never taken by this loop.
-                for (int i = screenshotOffset; i > 0; i--)
+                // Removes the surplus gadgets from index screenshotOffset - 1 down to 0.
+                for (int i = screenshotOffset - 1; i >= 0; i--)
                 {
                     var destroy = overviewScreenshots.StackedGadgets[i];
-                    overviewScreenshots.Gadgets[0].RemoveGadget(destroy);
+                    overviewScreenshots.RemoveGadget(destroy);
                     destroy.Destroy();
                 }
             }

@@ -153,5 +153,70 @@ namespace SolbeTec.Tests.MiscPlugins
 				}
 			});
 		}
+
+		// An asset with no screenshots picked after one with two (the overview's arrows clicked): the overview drops
+		// both screenshot gadgets and shows none.
+		[Fact]
+		public void PickingAnAssetWithoutScreenshotsAfterOneWithThemClearsTheOverviewsScreenshots()
+		{
+			WithProject((ide, project) =>
+			{
+				var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+				var field = typeof(SolbeTec.User.CurrentUser).GetField("m_manifest", flags);
+				dynamic manifest = Activator.CreateInstance(field.FieldType, true);
+				var shots = new SolbeTec.User.MarketplaceExtension { Name = "Shots", PackageName = "com.example.shots", PublisherName = "Author", Category = "Scripts", Version = "1.0.0", Screenshots = new[] { "https://example.invalid/a.png", "https://example.invalid/b.png" } };
+				var plain = new SolbeTec.User.MarketplaceExtension { Name = "Plain", PackageName = "com.example.plain", PublisherName = "Author", Category = "Scripts", Version = "1.0.0", Screenshots = new string[0] };
+				manifest.Extensions = new System.Collections.Generic.Dictionary<string, SolbeTec.User.MarketplaceExtension> { [shots.PackageName] = shots, [plain.PackageName] = plain };
+				field.SetValue(SolbeTec.IDE.CurrentUser, (object)manifest);
+				// both downloaded before with their icons, the first's screenshots in the cache (no download is asked for)
+				string assets = MacroExpansion.Expand("${user_directory}/Marketplace/Assets.json");
+				Directory.CreateDirectory(Path.GetDirectoryName(assets));
+				string cache = MarketplaceModule.GetMarketplaceIconCache();
+				var files = new System.Collections.Generic.List<string> { assets };
+				byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+				foreach (string name in new[] { "com.example.shots_ICON.png", "com.example.plain_ICON.png", "com.example.shots_SCREENSHOT_0..png", "com.example.shots_SCREENSHOT_1..png" })
+				{
+					files.Add(Path.Combine(cache, name));
+					File.WriteAllBytes(files[^1], png);
+				}
+				File.WriteAllText(assets, "[{\"package\":\"com.example.shots\",\"version\":\"1.0.0\",\"filename\":\"shots.yymps\",\"downloaded\":true},"
+					+ "{\"package\":\"com.example.plain\",\"version\":\"1.0.0\",\"filename\":\"plain.yymps\",\"downloaded\":true}]");
+				try
+				{
+					var module = new MarketplaceModule();
+					module.Initialise(new SolbeTec.Plugins.ModulePackage(new WindowInterface(SolbeTec.IDE.WindowManager, module), new object[] { "assets" }));
+					var library = MarketplaceModule.Library;
+					var list = (TableListBox)typeof(MarketplaceLibrary).GetField("m_assetsContainer", flags).GetValue(library);
+					Pump(ide, () => list.ItemCount == 2);
+					ide.Layout();
+					ide.Layout();
+					var window = (Window)typeof(MarketplaceLibrary).GetField("m_assetsWindow", flags).GetValue(library);
+					var screenshots = window.FindGadget<StackPanel>("overview_screenshots");
+					AssetListNode Row(string _name) => Enumerable.Range(0, 2).Select(_i => (AssetListNode)list.GetRow(_i).GetGadget(0)).Single(_n => _n.Title.Caption == _name);
+					// the overview's arrows, clicked, step to the next and back to the previous asset in the list
+					void Click(string _arrow)
+					{
+						rect r = window.FindGadget<Button>(_arrow).AbsoluteContentRect;
+						foreach (eMouseButtons buttons in new[] { eMouseButtons.Left, eMouseButtons.None })
+							ide.Desk.Manager.HandleMouse((int)(r.x + r.w / 2), (int)(r.y + r.h / 2), buttons);
+						ide.Layout();
+					}
+
+					Assert.True(Row("Plain").Highlight);
+					Click("overview_next_asset");
+					Assert.True(Row("Shots").Highlight);
+					Assert.Equal(2, screenshots.StackedGadgets.Count);
+					Click("overview_prev_asset");
+					Assert.True(Row("Plain").Highlight);
+					Assert.Empty(screenshots.StackedGadgets);
+				}
+				finally
+				{
+					field.SetValue(SolbeTec.IDE.CurrentUser, null);
+					files.ForEach(File.Delete);
+					typeof(MarketplaceModule).GetField("ms_purchasedLibrary", flags).SetValue(null, null);
+				}
+			});
+		}
 	}
 }
