@@ -91,6 +91,37 @@ namespace SolbeTec.Tests.MiscPlugins
 			Assert.Equal((uint)SolbeTec.GMDebug.Debugger.eNetworkCommand.ePing, packet.ReadU32(20));
 		}
 
+		// The profiler panel opened (as the debugger module makes it) while connected to a game that is being profiled:
+		// its start/stop button shows profiling running, so a click on it stops profiling.
+		[Fact]
+		public void TheProfilerOpenedWhileProfilingShowsItRunning()
+		{
+			using var ide = new IdeBundles();
+			string layouts = Path.Combine(PluginManagerLoadTests.IdeOutput, "Plugins", "Skin", "Dark", "Layouts", "Debugger.xml");
+			LayoutManager.RegisterLayoutFile(layouts);
+			// the session's state: the game answered and profiling was started
+			MethodInfo connection = typeof(DebuggerManager).GetProperty(nameof(DebuggerManager.Connection)).GetSetMethod(true);
+			MethodInfo profiling = typeof(DebuggerManager).GetProperty(nameof(DebuggerManager.IsProfiling)).GetSetMethod(true);
+			connection.Invoke(null, new object[] { eConnectionState.Connected });
+			profiling.Invoke(null, new object[] { true });
+			GUIBase view = null;
+			try
+			{
+				view = (GUIBase)Activator.CreateInstance(typeof(SolbeTec.Plugins.MiscPlugins.Debugger.Gadgets.Debugger_ProfileView));
+				var button = view.FindGadget<Button>("btn_startstop");
+				Assert.True(button.Pressed);
+				Assert.Equal("Debugger_Profiler_Running", button.LocalisedLabel);
+				Assert.False(button.Deactivated);
+			}
+			finally
+			{
+				view?.Destroy();
+				profiling.Invoke(null, new object[] { false });
+				connection.Invoke(null, new object[] { eConnectionState.Disconnected });
+				LayoutManager.UnregisterLayoutFile(layouts);
+			}
+		}
+
 		/// <summary>The debugger's views in the desktops' windows and the current workspace.</summary>
 		private static List<GUIBase> Views(ProjectJobsTests.Misc _misc)
 		{

@@ -72,14 +72,17 @@ internal class Debugger_ProfileView : GUIBase, IGadget, IDebugView
     }
 
     /// <summary>
-    /// Any connection change switches the button back to not-running; it can be pressed only while
+    /// Losing the connection switches the button back to not-running; it can be pressed only while
     /// connected.
     /// </summary>
     private void ConnectionChanged(eConnectionState _connection)
     {
         if (m_startstop != null)
         {
-            ProfilingToggled(false);
+            if (_connection != eConnectionState.Connected)
+            {
+                ProfilingToggled(false);
+            }
             m_startstop.Deactivated = _connection != eConnectionState.Connected;
         }
     }
