@@ -299,79 +299,82 @@ namespace SolbeTec.Plugins.MiscPlugins
 
 		private bool HandleKeyDown(Key key, global::Core.CoreOS.Input.Scancode scancode, KeyModifiers modifiers, bool repeat )
 		{
-			if( this.diagnostics.Count == 0 )
+			lock( padLock )
 			{
+				if( this.diagnostics.Count == 0 )
+				{
+					return false;
+				}
+
+				var textHeight = ( int )Font.RequestedSize;
+				var boxHeight = this.font.GetLineHeight( textHeight ) + RowMargin;
+				// With nothing selected IndexOf returns -1. Down then lands on row 0, and Up gives -2,
+				// which wraps to the last row below.
+				int selectionIndex = this.diagnostics.IndexOf( this.selectedDiagnostics.FirstOrDefault() );
+
+				switch( key )
+				{
+					case Key.Down:
+						selectionIndex += 1;
+						break;
+					case Key.Up:
+						selectionIndex -= 1;
+						break;
+					case Key.PageDown:
+						// Page moves step by whole rows. With a 480 px page and 24 px rows that is 20
+						// rows.
+						selectionIndex += ( int )this.parent.VerticalPageSize / boxHeight;
+						break;
+					case Key.PageUp:
+						selectionIndex -= ( int )this.parent.VerticalPageSize / boxHeight;
+						break;
+					case Key.Home:
+						selectionIndex = 0;
+						break;
+					case Key.End:
+						selectionIndex = this.diagnostics.Count - 1;
+						break;
+					case Key.Enter:
+					case Key.NumPadEnter:
+						foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
+						{
+							diagnostic.GoToInDocument();
+						}
+
+						return false;
+					default:
+						return false;
+				}
+
+				// Moving past either end wraps around instead of clamping.
+				if( selectionIndex < 0 )
+				{
+					selectionIndex = this.diagnostics.Count - 1;
+				}
+				else if( selectionIndex >= this.diagnostics.Count )
+				{
+					selectionIndex = 0;
+				}
+
+				this.selectedDiagnostics.Clear();
+				this.selectedDiagnostics.Add( this.diagnostics[ selectionIndex ] );
+
+				// Scrolls just enough to bring the row into view. With 24 px rows, index 10 and scroll
+				// 260, the location is -20, so the scroll drops to 240. If the row overhangs the
+				// bottom, remainder is negative and the scroll grows by that overhang.
+				float selectedLocation = selectionIndex * boxHeight - this.parent.VerticalScrollValue;
+				float remainder = this.parent.VerticalPageSize - ( selectedLocation + boxHeight );
+				if( selectedLocation < 0 )
+				{
+					this.parent.VerticalScrollValue += selectedLocation;
+				}
+				else if( remainder < 0.0f )
+				{
+					this.parent.VerticalScrollValue -= remainder;
+				}
+
 				return false;
 			}
-
-			var textHeight = ( int )Font.RequestedSize;
-			var boxHeight = this.font.GetLineHeight( textHeight ) + RowMargin;
-			// With nothing selected IndexOf returns -1. Down then lands on row 0, and Up gives -2,
-			// which wraps to the last row below.
-			int selectionIndex = this.diagnostics.IndexOf( this.selectedDiagnostics.FirstOrDefault() );
-
-			switch( key )
-			{
-				case Key.Down:
-					selectionIndex += 1;
-					break;
-				case Key.Up:
-					selectionIndex -= 1;
-					break;
-				case Key.PageDown:
-					// Page moves step by whole rows. With a 480 px page and 24 px rows that is 20
-					// rows.
-					selectionIndex += ( int )this.parent.VerticalPageSize / boxHeight;
-					break;
-				case Key.PageUp:
-					selectionIndex -= ( int )this.parent.VerticalPageSize / boxHeight;
-					break;
-				case Key.Home:
-					selectionIndex = 0;
-					break;
-				case Key.End:
-					selectionIndex = this.diagnostics.Count - 1;
-					break;
-				case Key.Enter:
-				case Key.NumPadEnter:
-					foreach( DocumentDiagnostic diagnostic in this.selectedDiagnostics )
-					{
-						diagnostic.GoToInDocument();
-					}
-
-					return false;
-				default:
-					return false;
-			}
-
-			// Moving past either end wraps around instead of clamping.
-			if( selectionIndex < 0 )
-			{
-				selectionIndex = this.diagnostics.Count - 1;
-			}
-			else if( selectionIndex >= this.diagnostics.Count )
-			{
-				selectionIndex = 0;
-			}
-
-			this.selectedDiagnostics.Clear();
-			this.selectedDiagnostics.Add( this.diagnostics[ selectionIndex ] );
-
-			// Scrolls just enough to bring the row into view. With 24 px rows, index 10 and scroll
-			// 260, the location is -20, so the scroll drops to 240. If the row overhangs the
-			// bottom, remainder is negative and the scroll grows by that overhang.
-			float selectedLocation = selectionIndex * boxHeight - this.parent.VerticalScrollValue;
-			float remainder = this.parent.VerticalPageSize - ( selectedLocation + boxHeight );
-			if( selectedLocation < 0 )
-			{
-				this.parent.VerticalScrollValue += selectedLocation;
-			}
-			else if( remainder < 0.0f )
-			{
-				this.parent.VerticalScrollValue -= remainder;
-			}
-
-			return false;
 		}
 
 		private void HandleMouseMove( float mouseX, float mouseY, eMouseButtons buttons )
