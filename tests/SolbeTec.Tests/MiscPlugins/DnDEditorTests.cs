@@ -81,6 +81,32 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Two actions picked and the Add Comment command run: the comment hangs off the upper action and starts past the
+		// right edge of the wider one.
+		[Fact]
+		public void ACommentOnTwoActionsStartsPastTheRightEdgeOfTheWiderOne()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				string data = DataDir();
+				DnDManager.LoadLibraries(Path.Combine(data, "Libs"));
+				InEditor(misc, File.ReadAllText(Path.Combine(data, "actions.gml")), 3, (module, document) =>
+				{
+					misc.Frame();
+					GUIBase upper = module.Workspace.AllNodes[0];
+					GUIBase lower = module.Workspace.AllNodes[1];
+					// the lower action made wider than the upper, as a longer field makes it
+					lower.Width = new GUIAlignmentInput(upper.Width.value + 100, eGUIAlignmentMode.Pixel, false);
+					misc.Frame();
+					module.Workspace.SelectNodes("0A1B2C3D", "4E5F6A7B");
+					module.AddNewComment();
+					misc.Frame();
+					GUIBase comment = ((dynamic)upper).Comment;
+					Assert.True(comment.Left.value >= lower.RelativeContentRect.right);
+				});
+			});
+		}
+
 		// A layout saved beside the script whose first entry names an action since removed still restores the actions after it.
 		[Fact]
 		public void ASavedLayoutNamingARemovedActionStillRestoresTheActionsAfterIt()

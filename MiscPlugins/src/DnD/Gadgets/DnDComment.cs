@@ -521,7 +521,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets
                 // the top moves to the group's top edge and the left moves past the group's right
                 // edge. The comment's height spans the full group.
                 TopOffset = new GUIAlignmentInput(rightMostWindow.Top.value - minY, eGUIAlignmentMode.Pixel, false);
-                LeftOffset = new GUIAlignmentInput((rightMostWindow.Left.value + rightMostWindow.Width.value) - maxX, eGUIAlignmentMode.Pixel, false);
+                LeftOffset = new GUIAlignmentInput(maxX - (rightMostWindow.Left.value + rightMostWindow.Width.value), eGUIAlignmentMode.Pixel, false);
                 UserHeight = maxY - minY;
                 AttachToNode(rightMostWindow);
                 UpdateSize();

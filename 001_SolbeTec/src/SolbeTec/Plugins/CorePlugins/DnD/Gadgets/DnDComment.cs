@@ -472,9 +472,9 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets
             if (topLeftWindow != null)
             {
                 TopOffset = new GUIAlignmentInput(topLeftWindow.Top.value - minTop, eGUIAlignmentMode.Dpipixels);
-                // The window's right edge minus the group's right edge is zero or negative;
-                // GetLeftOffset clamps negatives to 0, so the margin alone sets the spacing.
-                LeftOffset = new GUIAlignmentInput(topLeftWindow.Left.value + topLeftWindow.Width.value - maxRight, eGUIAlignmentMode.Dpipixels);
+                // The group's right edge minus the window's right edge is zero or more, so the
+                // comment starts past the rightmost node.
+                LeftOffset = new GUIAlignmentInput(maxRight - (topLeftWindow.Left.value + topLeftWindow.Width.value), eGUIAlignmentMode.Dpipixels);
                 UserHeight = maxBottom - minTop;
 
                 AttachToNode(topLeftWindow);
