@@ -194,7 +194,7 @@ namespace SolbeTec.Plugins.MiscPlugins.DnD.Gadgets.Story
 			// The icon is drawn before the offset so it stays in the square block, and the caption
 			// starts after the indent.
 			_contentArea.x += m_indentation;
-			_contentArea.w += m_indentation;
+			_contentArea.w -= m_indentation;
 
 			base.RenderEvent(_deltatime, _contentArea);
 		}

@@ -249,7 +249,7 @@ namespace SolbeTec.Plugins.CorePlugins.DnD.Gadgets.Story
             // The text is shifted right past the icon, which has already been drawn at the
             // unshifted x.
             _contentArea.x += m_indentation;
-            _contentArea.w += m_indentation;
+            _contentArea.w -= m_indentation;
 
             base.RenderEvent(_deltatime, _contentArea);
         }
