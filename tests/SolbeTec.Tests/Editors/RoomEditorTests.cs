@@ -316,6 +316,37 @@ namespace SolbeTec.Tests.Editors
 			}, _wide: true);
 		}
 
+		// The command a search result runs to open an instance's creation code opens it, for an
+		// instance the room was loaded with as for one placed since: its code window comes up in
+		// the room.
+		[Fact]
+		public void TheOpenInstanceCodeCommandOpensALoadedAndAPlacedInstancesCode()
+		{
+			string layers = Layers.Replace(@"""instances"": []", @"""instances"": [ { ""resourceType"": ""GMRInstance"", ""resourceVersion"": ""1.0"", ""name"": ""inst_hen"",
+    ""objectId"": { ""name"": ""obj_player"", ""path"": ""objects/obj_player/obj_player.yy"" }, ""x"": 320.0, ""y"": 240.0, ""properties"": [] } ]");
+			InRoomEditor((_desk, _project, _room, _module) =>
+			{
+				// the preferences' load, which sets code editor 1 up; new code is code
+				SolbeTec.Core.Utils.Preferences.PreferencesManager.OnLoaded.Throw();
+				_project.Project.defaultScriptType = eDefaultScriptType.GML;
+				var layer = (GMRInstanceLayer)_room.layers.Single(_l => _l.name == "Instances");
+				GMRInstance hen = Assert.Single(layer.instances);
+				Drop(_desk, _room, _module, layer, _project.Project.FindResourceByName("obj_player"));
+				GMRInstance cow = layer.instances.Single(_i => _i != hen);
+				var area = (GUIBase)((dynamic)_module).RoomEditArea;
+				int opened = 0;
+				foreach (GMRInstance instance in new[] { hen, cow })
+				{
+					Command.execute_object("open_instance_code", _module, instance);
+					Frame(_desk);
+					var code = new List<GUIBase>();
+					area.FindGadgets(ref code, _g => _g is SolbeTec.GUI.Gadgets.Documents2.DocumentWindow && _g.LayoutID?.Name == "instance_code_window");
+					Assert.Equal(++opened, code.Count);
+				}
+				CodePublisher.SetActive(false);
+			}, _layers: layers, _wide: true);
+		}
+
 		// In a project opened with a saved room, an instance placed anew and given a loaded
 		// instance's name in its name box (typed, Enter) keeps its own.
 		[Fact]

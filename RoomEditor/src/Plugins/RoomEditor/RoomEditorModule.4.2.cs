@@ -413,8 +413,8 @@ namespace SolbeTec.Plugins.RoomEditor
         [PluginFunction("open_instance_code", "", "Open room instance creation code")]
         public void OpenRoomInstanceCreationCode(GMRInstance _instance, Result _searchResult)
         {
-            // Instances that are not in the active state do not get a code editor.
-            if (RoomEditArea != null && _instance.State == ResourceState.Active)
+            // Destroyed instances do not get a code editor; loaded ones are active, placed ones created.
+            if (RoomEditArea != null && _instance.State != ResourceState.Destroyed)
             {
                 if (SolbeTec.Plugins.CodeEditor2.GUI.TextEditorPanel.IsEnabled)
                 {

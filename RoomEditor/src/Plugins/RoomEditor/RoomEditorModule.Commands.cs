@@ -418,8 +418,8 @@ namespace SolbeTec.Plugins.RoomEditor
         [global::CorePlugins.Attributes.PluginFunction(OpenInstanceCreationCode, "", "Open room instance creation code", "function")]
         public void OpenRoomInstanceCreationCode(GMRInstance _instance, SearchReplace.Result _searchResult)
         {
-            // Acts only on instances whose state is INITIALISED_INVALID.
-            if (RoomEditArea != null && _instance.State == ResourceState.Created)
+            // Acts on any instance not yet destroyed: loaded ones are active, placed ones created.
+            if (RoomEditArea != null && _instance.State != ResourceState.Destroyed)
             {
                 if (SolbeTec.GUI.Gadgets.TextEditor2.TextEditorPanel.IsEnabled)
                 {
