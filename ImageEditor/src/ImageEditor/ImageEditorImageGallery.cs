@@ -74,8 +74,8 @@ namespace SolbeTec.Plugins.ImageEditor
                 if (m_miniFunction == eButtonFunction.Loop)
                 {
                     m_miniFunctionButton.Pressed = m_loopType != eLoopType.PlayOnce;
+                    m_buttonLoop.Pressed = m_miniFunctionButton.Pressed;
                 }
-                m_buttonLoop.Pressed = m_miniFunctionButton.Pressed;
             });
 
 

@@ -151,6 +151,31 @@ namespace SolbeTec.Tests.Editors
 			}, true);
 		}
 
+		// With the frame strip's small button set showing play, a click on its function button
+		// plays and leaves the loop button showing the looping the strip has.
+		[Fact]
+		public void TheSmallPlayButtonLeavesTheLoopButtonShowingTheLooping()
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				object gallery = editor.Gallery;
+				System.Reflection.FieldInfo F(string _n) => typeof(SolbeTec.GUI.Gadgets.Sprite.ImageGallery).GetField(_n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				var function = (Button)F("m_miniFunctionButton").GetValue(gallery);
+				var loop = (Button)F("m_buttonLoop").GetValue(gallery);
+				// the loop button clicked on to a looping mode
+				for (int i = 0; i < 3 && !loop.Pressed; i++)
+					loop.OnButtonClick.Throw();
+				Assert.True(loop.Pressed);
+				// play chosen for the small set, and its function button clicked (its click, then its release)
+				((Button[])F("m_miniToggleButtons").GetValue(gallery))[2].OnButtonClick.Throw();
+				function.OnButtonClick.Throw();
+				function.OnMouseUp.Throw(0f, 0f, eMouseButtons.None);
+				Assert.True((bool)editor.Gallery.IsAnimPlaying());
+				Assert.True(loop.Pressed);
+				function.OnButtonClick.Throw();
+			});
+		}
+
 		// A right click on the layers panel's tree below its layer opens the layer menu; its Add layer entry adds a layer
 		// and closes the menu.
 		[Fact]

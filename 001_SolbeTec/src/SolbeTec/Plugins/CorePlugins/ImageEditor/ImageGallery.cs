@@ -143,9 +143,10 @@ namespace SolbeTec.Plugins.CorePlugins.ImageEditor
 			m_miniFunctionButton.OnMouseUp += delegate( float a, float b, eMouseButtons c )
 				{
 					if ( m_miniFunction == eButtonFunction.Loop )
+					{
 						m_miniFunctionButton.Pressed = ( (int)m_loopType > 0 );
-
-					m_buttonLoop.Pressed = m_miniFunctionButton.Pressed;
+						m_buttonLoop.Pressed = m_miniFunctionButton.Pressed;
+					}
 				};
 
 			m_layout.OnLayoutUpdate += OnLayoutUpdated;
