@@ -94,6 +94,56 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
+		// Two pictures imported, one larger than the canvas and one smaller, with the import
+		// dialog's grow-canvas choice: dropped on the image area as frames, or taken by the layers
+		// panel as layers, the smaller one is centred in the grown canvas.
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ASmallerPictureImportedWithTheGrownCanvasIsCentredInIt(bool _asLayers)
+		{
+			InImageEditor((desk, project, sprite, editor) =>
+			{
+				// IDE.Initialise's keyboard state (the frame gallery reads held keys)
+				KeyboardManager.Initialise();
+				int w = sprite.width + 8, h = sprite.height + 8, frames = sprite.frames.Count;
+				string big = System.IO.Path.Combine(project.Dir, "big.png"), small = System.IO.Path.Combine(project.Dir, "small.png");
+				System.IO.File.WriteAllBytes(big, TelvoTia.GetBinaryPNG((uint)w, (uint)h, Enumerable.Repeat(0xFF0000FFu, w * h).ToArray()));
+				System.IO.File.WriteAllBytes(small, TelvoTia.GetBinaryPNG(2, 2, Enumerable.Repeat(0xFFFF0000u, 4).ToArray()));
+				var files = (IReadOnlyList<string>)new List<string> { big, small };
+				GUIBase root = (GUIBase)editor.LayerView.m_tree;
+				while (root.parent != null)
+					root = root.parent;
+				if (_asLayers)
+					editor.LayerView.ImportLayerImages(files);
+				else
+					root.FindGadget("image_cell").OnOSDnd.Throw(global::Core.CoreOS.System.eOSDndEventType.Drop, 0f, 0f, files);
+				Window dialog = null;
+				var active = ((object)editor).GetType().GetField("m_activeDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); dialog = (Window)active.GetValue(editor); return dialog?.GetType().Name == "ImportImageDialog"; }, 10000), "no import dialog");
+				dialog.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioButton>("radiobutton_resizecanvas", true).OnButtonClick.Throw();
+				dialog.FindGadget<SolbeTec.GUI.Gadgets.Radio.RadioButton>("crop_radio", true).OnButtonClick.Throw();
+				dialog.FindGadget<Button>("button_ok", true).OnButtonClick.Throw();
+				Assert.Equal((w, h), (sprite.width, sprite.height));
+				dynamic bitmap = null;
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					SolbeTec.FileAPI.FileSystem.Tick(false);
+					WindowManager.OnProcess.Throw(TimeSpan.FromMilliseconds(16));
+					bitmap = _asLayers
+						? editor.ImageManager.GetFrame(0)?.GetLayerBitmap((int)editor.ImageManager.GetImageData().GetLayerIndex(sprite.layers.Single(_l => _l.displayName == "small")))
+						: editor.ImageManager.GetFrame(frames + 1)?.GetLayerBitmap(0);
+					return bitmap != null;
+				}, 30000), "the small picture did not load");
+				Assert.Equal((w, h), ((int)bitmap.Width, (int)bitmap.Height));
+				uint[] pixels = (uint[])bitmap.Data;
+				int cx = (w - 2) / 2, cy = (h - 2) / 2;
+				Assert.Equal(0xFFFF0000u, pixels[cy * w + cx]);
+				Assert.Equal(0xFFFF0000u, pixels[(cy + 1) * w + cx + 1]);
+				Assert.Equal(0u, pixels[(cy - 1) * w + cx - 1]);
+			});
+		}
+
 		// A pencil stroke drawn with the mouse through the window manager on a saved sprite reaches the layer and
 		// frame PNGs the project's save writes.
 		[Fact]

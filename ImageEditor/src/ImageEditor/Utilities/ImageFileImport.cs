@@ -246,7 +246,7 @@ namespace SolbeTec.Plugins.ImageEditor.Utilities
                             foreach (GMSpriteFrame frame in m_spriteResource.frames)
                             {
                                 GMSpriteBitmap frameLayer = (GMSpriteBitmap)frame.adapter<GMSpriteFrameAdapter>().GetLayerImage(id);
-                                frameLayer.adapter<GMSpriteBitmapAdapter>().Update(b.Width, b.Height, b.Data);
+                                frameLayer.adapter<GMSpriteBitmapAdapter>().Update(useB.Width, useB.Height, useB.Data);
                             }
                         }
                     }
