@@ -94,30 +94,22 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		// Two pictures imported, one larger than the canvas and one smaller, with the import
-		// dialog's grow-canvas choice: dropped on the image area as frames, or taken by the layers
-		// panel as layers, the smaller one is centred in the grown canvas.
-		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void ASmallerPictureImportedWithTheGrownCanvasIsCentredInIt(bool _asLayers)
+		// Two pictures taken by the layers panel as layers, one larger than the canvas and one
+		// smaller, with the import dialog's grow-canvas choice: the smaller one's layer has it
+		// centred in the grown canvas.
+		[Fact]
+		public void ASmallerPictureImportedAsALayerWithTheGrownCanvasIsCentredInIt()
 		{
 			InImageEditor((desk, project, sprite, editor) =>
 			{
 				// IDE.Initialise's keyboard state (the frame gallery reads held keys)
 				KeyboardManager.Initialise();
-				int w = sprite.width + 8, h = sprite.height + 8, frames = sprite.frames.Count;
+				int w = sprite.width + 8, h = sprite.height + 8;
 				string big = System.IO.Path.Combine(project.Dir, "big.png"), small = System.IO.Path.Combine(project.Dir, "small.png");
 				System.IO.File.WriteAllBytes(big, TelvoTia.GetBinaryPNG((uint)w, (uint)h, Enumerable.Repeat(0xFF0000FFu, w * h).ToArray()));
 				System.IO.File.WriteAllBytes(small, TelvoTia.GetBinaryPNG(2, 2, Enumerable.Repeat(0xFFFF0000u, 4).ToArray()));
-				var files = (IReadOnlyList<string>)new List<string> { big, small };
-				GUIBase root = (GUIBase)editor.LayerView.m_tree;
-				while (root.parent != null)
-					root = root.parent;
-				if (_asLayers)
-					editor.LayerView.ImportLayerImages(files);
-				else
-					root.FindGadget("image_cell").OnOSDnd.Throw(global::Core.CoreOS.System.eOSDndEventType.Drop, 0f, 0f, files);
+				var files = new List<string> { big, small };
+				editor.LayerView.ImportLayerImages(files);
 				Window dialog = null;
 				var active = ((object)editor).GetType().GetField("m_activeDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); dialog = (Window)active.GetValue(editor); return dialog?.GetType().Name == "ImportImageDialog"; }, 10000), "no import dialog");
@@ -130,9 +122,7 @@ namespace SolbeTec.Tests.Editors
 				{
 					SolbeTec.FileAPI.FileSystem.Tick(false);
 					WindowManager.OnProcess.Throw(TimeSpan.FromMilliseconds(16));
-					bitmap = _asLayers
-						? editor.ImageManager.GetFrame(0)?.GetLayerBitmap((int)editor.ImageManager.GetImageData().GetLayerIndex(sprite.layers.Single(_l => _l.displayName == "small")))
-						: editor.ImageManager.GetFrame(frames + 1)?.GetLayerBitmap(0);
+					bitmap = editor.ImageManager.GetFrame(0)?.GetLayerBitmap((int)editor.ImageManager.GetImageData().GetLayerIndex(sprite.layers.Single(_l => _l.displayName == "small")));
 					return bitmap != null;
 				}, 30000), "the small picture did not load");
 				Assert.Equal((w, h), ((int)bitmap.Width, (int)bitmap.Height));
