@@ -146,6 +146,7 @@ namespace SolbeTec.Plugins.ImageEditor
 			m_tree.Module = m_editor;
 			m_tree.WindowMan = m_editor.ModulePackage.WindowManager;
 			m_tree.MultiSelect = true;
+			m_tree.OnOSDnd.DoEveryTime(OnOsDndEvent);
 			m_tree.OnSelectedNodesChanged.DoEveryTime( (List<TreeViewNode> _nodes) =>
 				{
 					// The tree must always keep a selection. An empty one is replaced by the

@@ -94,7 +94,7 @@ namespace SolbeTec.Tests.Editors
 			});
 		}
 
-		// Two pictures taken by the layers panel as layers, one larger than the canvas and one
+		// Two pictures dropped on the layers panel's tree, one larger than the canvas and one
 		// smaller, with the import dialog's grow-canvas choice: the smaller one's layer has it
 		// centred in the grown canvas.
 		[Fact]
@@ -109,7 +109,7 @@ namespace SolbeTec.Tests.Editors
 				System.IO.File.WriteAllBytes(big, TelvoTia.GetBinaryPNG((uint)w, (uint)h, Enumerable.Repeat(0xFF0000FFu, w * h).ToArray()));
 				System.IO.File.WriteAllBytes(small, TelvoTia.GetBinaryPNG(2, 2, Enumerable.Repeat(0xFFFF0000u, 4).ToArray()));
 				var files = new List<string> { big, small };
-				editor.LayerView.ImportLayerImages(files);
+				((GUIBase)editor.LayerView.m_tree).OnOSDnd.Throw(global::Core.CoreOS.System.eOSDndEventType.Drop, 0f, 0f, (IReadOnlyList<string>)files);
 				Window dialog = null;
 				var active = ((object)editor).GetType().GetField("m_activeDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 				Assert.True(SpinWait.SpinUntil(() => { SolbeTec.FileAPI.FileSystem.Tick(false); dialog = (Window)active.GetValue(editor); return dialog?.GetType().Name == "ImportImageDialog"; }, 10000), "no import dialog");
