@@ -75,16 +75,20 @@ namespace GameMakerLanguageServer.Utility {
         }
 
         sealed class UnixMonitor : IParentMonitor {
-            const int PR_SET_PDEATHSIG = 0x01;
-            const int SIGHUP = 0x01;
-
             [DllImport("libc")]
-            static extern int prctl(int option, nint arg2, nint arg3, nint arg4, nint arg5);
+            static extern int getppid();
 
             public void Initialize() {
-                // This asks the kernel to send SIGHUP when the parent dies. The return value is
-                // ignored, so a failure leaves the server unmonitored.
-                _ = prctl(PR_SET_PDEATHSIG, SIGHUP, 0, 0, 0);
+                // The kernel's parent-death signal follows the thread that started this process, not
+                // the editor, so the editor's process id is watched instead: once the editor exits,
+                // this process is handed to another parent and the server exits.
+                int parent = getppid();
+                new Thread(() => {
+                    while (getppid() == parent) {
+                        Thread.Sleep(1000);
+                    }
+                    Environment.Exit(0);
+                }) { IsBackground = true }.Start();
             }
         }
     }

@@ -95,7 +95,8 @@ namespace SolbeTec.Tests.TextEditor
 			var client = new LspClient(provider);
 			try
 			{
-				await client.Initialize().WaitAsync(TimeSpan.FromSeconds(30));
+				// started from a thread that ends straight after, as the language manager starts the clients after its first
+				await Task.Factory.StartNew(client.Initialize, TaskCreationOptions.LongRunning).Unwrap().WaitAsync(TimeSpan.FromSeconds(30));
 				Assert.True(provider.IsRunning);
 				Assert.True(client.IsInitialized);
 			}
