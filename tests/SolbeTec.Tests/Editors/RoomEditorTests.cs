@@ -290,10 +290,10 @@ namespace SolbeTec.Tests.Editors
 				Frame(_desk);
 				Window properties = area.FindGadget<Window>("instance_properties", true);
 				var layout = ((GUIBase)area).Layout;
-				point start = new point(layout.ClipOffsetX, layout.ClipOffsetY);
 				Click(_desk, properties.FindGadget<Button>("instance_creationcode", true));
-				// the room pans to the code window (its animation's frames): half-way through its
-				// 250 ms the view stands part-way, at the end it stands at the end
+				// the room's zoom is reset, then it pans to the code window (its animation's frames):
+				// half-way through its 250 ms the view stands part-way, at the end it stands at the end
+				point start = new point(layout.ClipOffsetX, layout.ClipOffsetY);
 				var watch = System.Diagnostics.Stopwatch.StartNew();
 				while (watch.ElapsedMilliseconds < 125)
 					Frame(_desk);
