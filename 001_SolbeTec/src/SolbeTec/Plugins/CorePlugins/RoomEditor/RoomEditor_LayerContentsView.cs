@@ -412,10 +412,16 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
                                         if (!hasChildren)
                                             return;
 
-                                        deleteNodes.ConvertAll
+                                        var items = deleteNodes.ConvertAll
                                         (
                                             x => x.Tag is GMRItem ? (GMRItem)x.Tag : null
                                         );
+                                        // First the child rooms' items that follow a deleted item
+                                        // are unlinked from it, keeping what they show.
+                                        foreach (var room in children)
+                                            foreach (var item in room.AllItems())
+                                                if (item.inheritedItem != null && items.Contains(item.inheritedItem))
+                                                    item.RemoveInheritance();
                                     }
 
                                     // Then remove this item

@@ -30,8 +30,7 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             public readonly RoomItemInfo m_info;
             /// <summary>
             /// Exactly one of m_controller or m_info is set by the two-argument constructors. The
-            /// single-argument constructor sets neither, and then GetPosition and GetScale need
-            /// m_info.
+            /// single-argument constructor sets neither, and then GetPosition needs m_info.
             /// </summary>
             public readonly GMRItem m_controller;  // for GMRInstances the controller is RoomItemInfo, for graphics it's the graphic
             
@@ -73,8 +72,9 @@ namespace SolbeTec.Plugins.CorePlugins.RoomEditor
             }
             public override point GetScale()
             {
-                // Always reads m_info, even when a controller supplies the position.
-                return new point(m_info.ScaleX, m_info.ScaleY);
+                // Without m_info (the controller constructor) the item's own room info gives it.
+                RoomItemInfo info = m_info ?? m_item.GetRoomItemInfo();
+                return new point(info.ScaleX, info.ScaleY);
             }
             public override rect GetLocalAxisAlignedBounds()
             {
