@@ -2271,15 +2271,15 @@ namespace SolbeTec.GUI.Gadgets.SplineEd
             var area = this.Curve.Area();
             if (m_shape == ShapeRestraint.Circle)
             {
-                // A circle's area is its diameter square, measured from centre.x - radius on both
-                // axes.
+                // A circle's area is its diameter square, starting at the centre less the radius
+                // on each axis.
                 var diameter = this.Curve.ControlPoints[1].x*2;
                 area.w = diameter;
                 area.h = diameter;
 
                 var offset = this.Curve.ControlPoints[0].x - this.Curve.ControlPoints[1].x;
                 area.x = offset;
-                area.y = offset;
+                area.y = this.Curve.ControlPoints[0].y - this.Curve.ControlPoints[1].x;
             }
             return area;
         }
