@@ -137,7 +137,6 @@ namespace SolbeTec.Resources
                     {
                         SourceControlAction deleteSound = new SourceControlAction("SoundEditor:OpenFile:DeleteOld");
                         deleteSound.DeleteFile(adapter.GetSoundPath());
-                        deleteSound.End(false);
 
                         //only copy the new file in once we've completed the delete
                         deleteSound.OnCompleted.DoEveryTime((d_desc, d_ud) =>
@@ -145,6 +144,7 @@ namespace SolbeTec.Resources
                             _onCopyBegin.Invoke();
                             CopySoundFile(filepath);
                         });
+                        deleteSound.End(false);
 
                         return;
                     }

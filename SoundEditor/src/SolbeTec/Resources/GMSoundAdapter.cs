@@ -109,7 +109,6 @@ namespace SolbeTec.Resources
                     {
                         SourceControlAction deleteAction = new SourceControlAction("SoundEditor:OpenFile:DeleteOld");
                         deleteAction.DeleteFile(Sound.GetFullSoundPath());
-                        deleteAction.End(false);
                         // This handler fires on every completion of the delete action, and each
                         // time it copies again.
                         deleteAction.OnCompleted.DoEveryTime((d_desc, d_ud) =>
@@ -118,6 +117,7 @@ namespace SolbeTec.Resources
                     _onCopyBegin();
                             CopySoundFile(filepath);
                         });
+                        deleteAction.End(false);
                     }
                     else
                     {
