@@ -105,10 +105,14 @@ namespace SolbeTec.Resources
 		{
 			GMSpriteVector image = Resource as GMSpriteVector;
 			GMSpriteFrame frame = image.FrameId;
-			GMSprite sprite = frame.parent as GMSprite;
+			GMSprite sprite = frame?.parent as GMSprite;
 
-			// The preview is sized to the parent sprite, so this needs a frame whose parent is a
-			// GMSprite.
+			// The preview is sized to the parent sprite, so without a frame whose parent is a
+			// GMSprite there is no texture, as for an image with no frame.
+			if ( sprite == null )
+			{
+				return null;
+			}
 			return CreatePreviewTexture( sprite.width, sprite.height );
 		}
 

@@ -185,13 +185,15 @@ namespace SolbeTec.Resources
         }
 
         /// <summary>
-        /// Creates a new render target on every call, sized from the owning sprite; FrameId and its
-        /// parent must be set.
+        /// Creates a new render target on every call, sized from the owning sprite; without a frame
+        /// whose parent is a sprite it returns null, as for an image with no frame.
         /// </summary>
         public override TextureRef GetTexture()
         {
             GMSpriteVector spriteVector = Resource as GMSpriteVector;
-            GMSprite sprite = (spriteVector.FrameId.parent as GMSprite);
+            GMSprite sprite = (spriteVector.FrameId?.parent as GMSprite);
+            if (sprite == null)
+                return null;
             return CreatePreviewTexture(sprite.width, sprite.height);
         }
 
