@@ -138,6 +138,37 @@ namespace SolbeTec.Tests.MiscPlugins
 			});
 		}
 
+		// Two Macs saved by Apply, then the second renamed to the first's name: OK refuses the save and both stored Macs
+		// stay (before, the stored list was cleared and only the rows before the duplicate were put back).
+		[Fact]
+		public void AMacRenamedToATakenNameKeepsTheStoredMacs()
+		{
+			ProjectJobsTests.WithMisc(misc =>
+			{
+				OnDevicesPage(misc, "Mac", "MacDeviceManager", () =>
+				{
+					TypeDevice(misc, "Mac one");
+					StackPanel stack = misc.Find<StackPanel>("device_stack");
+					misc.Click(misc.Find<Button>("add"));
+					misc.Pump(() => stack.StackedGadgets.Count() == 2 && stack.StackedGadgets.Last().FindGadget<TextBox>("displayname") is TextBox t && t.AbsoluteContentRect.w > 0);
+					PreferencesWindowTests.Type(misc, stack.StackedGadgets.Last().FindGadget<TextBox>("displayname"), "Mac two");
+					misc.Click(misc.Find<Button>("apply_button"));
+					misc.Pump(() => (stack = misc.Find<StackPanel>("device_stack")) != null && stack.StackedGadgets.Count() == 2 && stack.StackedGadgets.Last().FindGadget<TextBox>("displayname") is TextBox t && t.Text == "Mac two" && t.AbsoluteContentRect.w > 0);
+					TextBox second = stack.StackedGadgets.Last().FindGadget<TextBox>("displayname");
+					PreferencesWindowTests.Type(misc, second, "Mac one");
+					misc.Click(misc.Find<Button>("okay_button"));
+					// the editor's error, the window left open
+					misc.Pump(() => misc.Find<Button>("yes_button") != null);
+					Assert.NotNull(MacDetails("Mac two"));
+					misc.Click(misc.Find<Button>("yes_button"));
+					PreferencesWindowTests.Type(misc, second, "Mac two");
+					Window window = misc.Find<Button>("okay_button").GetParentWindow();
+					misc.Click(misc.Find<Button>("okay_button"));
+					misc.Pump(() => window.Destroyed);
+				});
+			});
+		}
+
 		// With Linux licensed as the project loads, the target bar lists no platform (Test is left out for a licensed
 		// desktop, and the platform table's names are hidden in this build); a click on it opens its popup on the
 		// target's devices.
