@@ -206,13 +206,15 @@ namespace SolbeTec.Plugins.MiscPlugins
             {
                 tabControl = siblingTab.TabControlGadget;
                 eDocumentType type = siblingTab.DocumentType;
+                // The sibling's counterpart is added: the fragment beside a vertex tab, the vertex
+                // beside a fragment tab.
                 if (type == eDocumentType.VertexShader)
                 {
-                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetVertexPath(), TextEditorManager.DefaultEditorSettings, false);
+                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetFragmentPath(), TextEditorManager.DefaultEditorSettings, false);
                 }
                 else if (type == eDocumentType.FragmentShader)
                 {
-                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetFragmentPath(), TextEditorManager.DefaultEditorSettings, false);
+                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetVertexPath(), TextEditorManager.DefaultEditorSettings, false);
                 }
             }
 

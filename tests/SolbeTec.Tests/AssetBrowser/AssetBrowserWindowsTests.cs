@@ -317,6 +317,26 @@ namespace SolbeTec.Tests.AssetBrowser
 			});
 		}
 
+		// a shader whose fragment tab was closed, double-clicked again, gets its fragment tab back beside its vertex tab (before,
+		// a second vertex tab was added and the fragment never opened)
+		[Fact]
+		public void AShaderWithItsFragmentTabClosedDoubleClickedAgainReopensItsFragmentTab()
+		{
+			ShaderBrowser((desk, module, project, frame) =>
+			{
+				using var editor = new SolbeTec.Tests.TextEditor.CodeEditor1(desk, null, null, project);
+				GMShader shader = DoubleClickShader(desk, module, project, frame);
+				DocumentTabItem.FindDocumentTab(shader, eDocumentType.FragmentShader).CloseTab();
+				frame();
+				desk.Manager.SetFocus((GUIBase)module.Window);
+				GUIBase row = Row(module, shader, frame);
+				desk.Click(row);
+				desk.Click(row);
+				Assert.Single(DocumentTabItem.FindAllDocumentTabs(shader, eDocumentType.VertexShader));
+				Assert.Single(DocumentTabItem.FindAllDocumentTabs(shader, eDocumentType.FragmentShader));
+			});
+		}
+
 		/// <summary>A line typed where the focus is (the editor takes its keys at the frame's input step), then Ctrl+S: the
 		/// shader's .fsh holds the line, its .vsh is as it was.</summary>
 		private static void TypeAndSave(IdeProject _project)

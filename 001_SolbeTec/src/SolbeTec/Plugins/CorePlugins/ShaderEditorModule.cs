@@ -201,13 +201,15 @@ namespace SolbeTec.Plugins.CorePlugins
             {
                 tabControl = siblingTab.TabControlGadget;
                 eDocumentType type = siblingTab.DocumentType;
+                // The sibling's counterpart is added: the fragment beside a vertex tab, the vertex
+                // beside a fragment tab.
                 if (type == eDocumentType.VertShaderFile)
                 {
-                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetVertexPath(), TextEditorManager.DefaultEditorSettings, false, false);
+                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetFragmentPath(), TextEditorManager.DefaultEditorSettings, false, false);
                 }
                 else if (type == eDocumentType.FragShaderFile)
                 {
-                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetFragmentPath(), TextEditorManager.DefaultEditorSettings, false, false);
+                    vertSib = tabControl.AddTextDocumentTab(_shader, null, _shader.adapter<GMShaderAdapter>().GetVertexPath(), TextEditorManager.DefaultEditorSettings, false, false);
                 }
             }
 
