@@ -678,6 +678,8 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 			switch ( m_currentState )
 			{
 				case eAssetState.NotDownloaded:
+				// Update runs the same download as the row's Update button.
+				case eAssetState.UpdateAvailable:
 					MarketplaceHelper.DoDownload( m_marketplace, Extension, Asset, SetDownloadStatus );
 					break;
 				case eAssetState.AssetReady:
@@ -688,7 +690,6 @@ namespace SolbeTec.Plugins.MiscPlugins.Marketplace
 					if ( OverviewButton != null )
 						OverviewButton.Deactivated = true;
 					break;
-				case eAssetState.UpdateAvailable:
 				case eAssetState.Downloading:
 				default:
 					break;

@@ -681,14 +681,15 @@ namespace SolbeTec.Plugins.CorePlugins.Marketplace
         }
 
         /// <summary>
-        /// This runs the overview action for the current state. It does nothing for UpdateAvailable
-        /// or Downloading.
+        /// This runs the overview action for the current state. It does nothing for Downloading.
         /// </summary>
         public void DoActionButton()
         {
             switch (m_currentState)
             {
                 case eAssetState.NotDownloaded:
+                // Update runs the same download as the row's Update button.
+                case eAssetState.UpdateAvailable:
                     MarketplaceHelper.DoDownload( m_marketplace, Extension, Asset, SetDownloadStatus );
                     break;
                 case eAssetState.AssetReady:
