@@ -458,11 +458,17 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             m_windowMan.AddWindow(uploadWin, false);
             m_windowMan.SetFocus(uploadWin, true);
 
-            // Only an update of an existing package uploads here; for a new package ID the dialog
-            // opens without starting a transfer.
+            // Only an update of an existing package uploads here; a new package ID has no store
+            // asset to post a version to, so the dialog closes and the failure is shown.
             if (!m_packageSelector.CreateNewPackage)
             {
                 DoUploadPackageTUS(_file, _nvc, pbar, uploadWin);
+            }
+            else
+            {
+                uploadWin.Close();
+                m_bPackageCreateInProgress = false;
+                MessageDialog.ShowWarning("Dialog_Error", "MPackage_UploadFailed", new[] { _packageName });
             }
         }
 
@@ -491,6 +497,8 @@ namespace SolbeTec.Plugins.MiscPlugins.MarketplacePackage
             }
             catch (Exception ex)
             {
+                _uploadWin.Close();
+                m_bPackageCreateInProgress = false;
                 MessageDialog.ShowWarning("Dialog_Error", "MPackage_UploadFailed", new[] { ex.Message });
                 return;
             }

@@ -490,6 +490,14 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       {
         DoUploadPackageTUS(_file, _nvc, pbar, upload_progress);
       }
+      else
+      {
+        // A new package ID has no store asset to post a version to: the window closes and the
+        // failure is shown.
+        upload_progress.Close(eWindowCloseReason.Code);
+        m_bPackageCreateInProgress = false;
+        MessageDialog.ShowWarning("Dialog_Error", "MPackage_UploadFailed", new[] { _packageName });
+      }
     }
 
     void DoUploadPackageTUS(string _file, NameValueCollection nvc, ProgressBar _pbar, Window _uploadWin)
@@ -501,7 +509,8 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       int assetId;
       string json;
       // Creating the upload, deriving the token and building the post body all happen before the
-      // transfer starts. A failure here shows a warning and returns with nothing uploaded.
+      // transfer starts. A failure here closes the upload window and shows a warning, with nothing
+      // uploaded.
       try
       {
         fileUrl = tc.Create(postUrl, fi, null);
@@ -515,6 +524,8 @@ namespace SolbeTec.Plugins.CorePlugins.MarketplacePackage
       }
       catch (Exception ex)
       {
+        _uploadWin.Close(eWindowCloseReason.Code);
+        m_bPackageCreateInProgress = false;
         MessageDialog.ShowWarning("Dialog_Error", "MPackage_UploadFailed", new[] { ex.Message });
         return;
       }
