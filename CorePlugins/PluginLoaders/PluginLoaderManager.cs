@@ -12,7 +12,7 @@ public static class PluginLoaderManager
     {
         List<PluginLoader> matchingLoaders = PluginLoaders.Where(p => p.SupportedPluginType == plugin.PluginType).ToList();
         
-        matchingLoaders.Sort();
+        matchingLoaders.Sort((a, b) => PluginLoaders.IndexOf(a).CompareTo(PluginLoaders.IndexOf(b)));
         matchingLoaders.Reverse();
 
         foreach (PluginLoader loader in matchingLoaders)

@@ -35,11 +35,10 @@ namespace SolbeTec.Plugins
 
         internal static PluginLoader CreatePluginLoader(GMPlugin gmPlugin)
         {
-            // Picks a loader registered for this plugin's type, taking the last one after sorting
-            // in reverse order, or null if none matches. Sort needs PluginLoader to be comparable;
-            // otherwise it throws whenever there are two or more candidates.
+            // Picks a loader registered for this plugin's type, the last one registered (sorted by
+            // registration order, then reversed), or null if none matches.
             var pluginLoaders = m_pluginLoaderTypes.Where(plugin => plugin.PluginType == gmPlugin.PluginType).ToList();
-            pluginLoaders.Sort();
+            pluginLoaders.Sort((a, b) => m_pluginLoaderTypes.IndexOf(a).CompareTo(m_pluginLoaderTypes.IndexOf(b)));
             pluginLoaders.Reverse();
 
             foreach (var pluginLoader in pluginLoaders)
