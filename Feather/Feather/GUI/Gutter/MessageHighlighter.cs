@@ -377,11 +377,10 @@ namespace DalroMex.Feather.GUI.Gutter
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static bool IsEditOperation(eCommand command)
 		{
-			// The commands listed here are all treated as non-edits, so only the remaining
-			// commands are tracked.
+			// The moves are non-edits; backspace, paste, line break and the deletes are edits.
 			return (command != eCommand.MoveLeft && command != eCommand.MoveRight && command != eCommand.MoveUp &&
-				command != eCommand.MoveDown && command != eCommand.DeleteBack && command != eCommand.Paste &&
-				command != eCommand.LineBreak && command != eCommand.DeleteFwd && command != eCommand.DeleteLineBeforeCursor);
+				command != eCommand.MoveDown) || command == eCommand.DeleteBack || command == eCommand.Paste ||
+				command == eCommand.LineBreak || command == eCommand.DeleteFwd || command == eCommand.DeleteLineBeforeCursor;
 		}
 
 		private static void DrawSquigglyUnderline(float x, float y, float width, Colour color)
