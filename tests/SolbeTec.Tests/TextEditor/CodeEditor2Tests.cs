@@ -190,6 +190,49 @@ namespace SolbeTec.Tests.TextEditor
 			}
 		}
 
+		/// <summary>Delete at the end of the script's last line, which holds text, has no line to join: it changes nothing and leaves the saved script unmodified.</summary>
+		[Fact]
+		public void Delete_at_the_end_of_the_last_line_leaves_the_script_unmodified()
+		{
+			using var desk = new GuiDesk();
+			IdeProject.SetUpIde();
+			using var project = new IdeProject();
+			string prefs = Path.Combine(project.Dir, "prefs");
+			Directory.CreateDirectory(prefs);
+			PreferencesManager.Initialise(prefs);
+			SetUpCodeEditor(project.Dir);
+			// the delete key, as the editor's hotkey file gives it
+			var delete = new HotkeyCollection("Code editor tests", new Hotkey("TE2_Delete", "TE2_Delete", new[] { new HotkeyCombo(Key.Delete, KeyModifiers.None) }));
+			bool added = KeyboardShortcutManager.AddHotkeyCollection(delete);
+			// the bookmark manager the documents report their edits to (left uninitialised: the first one initialised stays the only one)
+			IBookmarkManager installed = SolbeTec.IDE.BookmarkManager;
+			SolbeTec.IDE.BookmarkManager = new SolbeTec.Plugins.ScriptEditor2.BookmarkManager();
+			var script = (GMScript)project.Project.FindResourceByName("scr_player_move");
+			var preview = new DocumentPreviewWindow(script, script);
+			try
+			{
+				desk.Window(preview, 300, 200);
+				var panel = preview.GetPanelForAsset<TextEditorPanel>(script);
+				desk.Click(panel);
+				// text typed on the empty line after "}", the script's last, and the script saved
+				panel.Cursor.Set(4, 0, SolbeTec.TextEditor2.eCursorMode.Line);
+				SdlKeys.Type("x");
+				Assert.True(SolbeTec.TextEditor2.DocumentManager.SaveCodeFile(panel.Document.SourceFile, false, false));
+				SdlKeys.Press(Key.Delete, Scancode.Delete);
+				Assert.Equal(IdeProject.ScriptCode + "x", panel.Document.Lines.ToString());
+				Assert.Equal((4, 1), (panel.Cursor.Line, panel.Cursor.Column));
+				Assert.False(panel.Document.Lines.Modified);
+			}
+			finally
+			{
+				preview.Destroy();
+				SolbeTec.IDE.BookmarkManager = installed;
+				if (added)
+					KeyboardShortcutManager.RemoveHotkeyCollection(delete);
+				KeyboardShortcutManager.ClearState();
+			}
+		}
+
 		/// <summary>Carets put at every match of a selection (Ctrl+Alt+Left) each indent at their own match when Tab is pressed.</summary>
 		[Fact]
 		public void Tab_with_carets_at_every_match_indents_at_each_match()

@@ -940,17 +940,19 @@ public sealed class DocumentManipulationComponent : TextEditorComponent
             }
 
             // A target past the line end means the delete crosses the newline, so the next line is
-            // joined.
+            // joined; past the end of the last line there is none and nothing is deleted.
             if (toPosition > tbl.Length)
             {
+                if (position.Line + 1 >= Document.Lines.Count)
+                    return;
+
                 // some exceptions
                 // NOTE: not sure what this one is supposed to be used for
                 Document.Lines.GetWordAtPosition(position.Line, tbl.Length, false, out _, out _,
                     out TmToken? token);
                 if (token == null || !token.StartsWith("comment") && !token.StartsWith("string"))
                 {
-                    // Position.Line + 1 is read here, so this branch assumes a following line
-                    // exists.
+                    // Position.Line + 1 is read here; the check above makes sure it exists.
                     if (Document.Lines[position.Line].Length != 0 && Document.Lines[position.Line + 1].Length != 0)
                     {
                         Document.Lines.Insert(position.Line, toPosition, string.Empty);
