@@ -69,5 +69,37 @@ namespace SolbeTec.Tests.GUI
 			// the dialog remembers the layout it took in (so saving it writes the reference back)
 			Assert.Equal("GuiTest_Buttons", Assert.Single(dialog.SubLayouts).LayoutID.Name);
 		}
+
+		[Fact]
+		public void AnEmptyGridLayoutSavedReadsBackEmpty()
+		{
+			// as a snappable container saves its rows and reads them back
+			string saved = GridLayout.ArrayToString(new GridLayout[0]);
+
+			Assert.Empty(GridLayout.StyleStringToArray(saved));
+		}
+
+		[Fact]
+		public void AnAnimatedImageStyleWithoutASizeLeavesTheImageStill()
+		{
+			using var desk = new GuiDesk();
+			string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "guitest_anim_" + System.Guid.NewGuid().ToString("N") + ".json");
+			System.IO.File.WriteAllText(file, "{ \"guitest_anim\": { \"animated_image\": { \"image\": \"strip.png\", \"row\": 4, \"total\": 4 } } }");
+			try
+			{
+				SolbeTec.GUI.Styles.StyleManager.Load(file).wait();
+				var image = new Image();
+
+				SolbeTec.GUI.Styles.StyleManager.Set(image, "guitest_anim");
+
+				// no frame size: not a strip to animate
+				Assert.Null(image.AnimatedImagePath);
+			}
+			finally
+			{
+				SolbeTec.GUI.Styles.StyleManager.Unload(file).wait();
+				System.IO.File.Delete(file);
+			}
+		}
 	}
 }

@@ -225,8 +225,8 @@ public class GridLayout
     public static string ArrayToString(GridLayout[] _layoutArray)
     {
         string returnString = "";
-        // An empty array gives an empty string, not "[]", so StyleStringToArray cannot read it
-        // back.
+        // An empty array gives an empty string, not "[]"; StyleStringToArray reads it back as an
+        // empty array.
         if(_layoutArray.Length>0)
         {
             returnString = "[";
@@ -261,6 +261,8 @@ public class GridLayout
         // Drops the first and last characters (the brackets), removes quotes and splits on commas,
         // so "['50%', '2*']" yields "50%" and " 2*"; the leading space is accepted because
         // NumberStyles.Float allows leading white space.
+        if (_input.Length == 0)
+            return new GridLayout[0];
         string[] strings = _input.Remove(_input.Length - 1, 1).Remove(0, 1).Replace("'", "").Split(',');
         return GridLayout.StringsToArray(strings);
     }

@@ -588,7 +588,10 @@ namespace SolbeTec.GUI.Styles
                 _ = animData.TryGetValue("size", out object imgsSize);
 
                 info.filepath = img as string;
-                info.frameSize = ConvertToiPoint(imgsSize);
+                if (imgsSize != null)
+                {
+                    info.frameSize = ConvertToiPoint(imgsSize);
+                }
 
                 if (totalImgs != null)
                 {
