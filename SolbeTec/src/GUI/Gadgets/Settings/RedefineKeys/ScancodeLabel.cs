@@ -37,5 +37,11 @@ namespace SolbeTec.GUI.Gadgets.Settings.RedefineKeys
             // Forces a redraw so the new caption is shown.
             RequireRender = true;
         }
+
+        public override void Destroy()
+        {
+            SystemPlatform.OnKeymapChanged -= SetCaption;
+            base.Destroy();
+        }
     }
 }
