@@ -274,6 +274,8 @@ namespace SolbeTec.User
             // finished. This wait covers the callback's work.
             handle.WaitOne();
             Log.WriteLine(eLog.Developer, "End GetToken WaitOne");
+            listener.Stop();
+            listener.Close();
 
             // Get token via authorisation code
             if (!string.IsNullOrEmpty(code))

@@ -753,6 +753,8 @@ namespace SolbeTec.Plugins.Build
             // to finish writing the code.
             handle.WaitOne();
             Log.WriteLine(eLog.Developer, "End GetToken WaitOne");
+            httplistener.Stop();
+            httplistener.Close();
 
             // The token exchange happens only when a state-checked code was captured; an error
             // callback leaves the tokens unchanged.
