@@ -131,8 +131,8 @@ namespace SolbeTec.MVCFormat
 
         /// <summary>
         /// Turns this macros resource into a script resource with the same name. It writes
-        /// converted text for each config, deletes this resource, and only then runs the base
-        /// Finalise.
+        /// converted text for each config, deletes this resource (kept if a macro file could not be
+        /// read), and only then runs the base Finalise.
         /// </summary>
         public override void Finalise()
         {
@@ -144,6 +144,7 @@ namespace SolbeTec.MVCFormat
 
             SourceControlAction sca = new SourceControlAction("Macros: Copy to script resource", null);
             List<string> macroPathsFrom = new List<string>();
+            bool readFailed = false;
             // Several configs can resolve to the same macro file. The list makes sure each
             // distinct file is converted only once.
             foreach (string config in MVC.ConfigTree.GetAvailableConfigs())
@@ -216,9 +217,10 @@ namespace SolbeTec.MVCFormat
                     },
                     (x, y, z) =>
                     {
-                        // A file that cannot be read is only logged. Conversion goes on with the
-                        // other configs, and the resource is still deleted afterwards.
+                        // A file that cannot be read is logged. Conversion goes on with the
+                        // other configs, but the resource is then kept so its macros are not lost.
                         SolbeTec.Core.Utils.Log.WriteLine(SolbeTec.Core.Utils.eLog.Spam, "Failed to read .yym macro file for conversion {0} to {1}", macroPath, savePath);
+                        readFailed = true;
                         return;
                     }).wait();
                 }
@@ -227,8 +229,11 @@ namespace SolbeTec.MVCFormat
             // deleted.
             sca.End(true);
 
-            // Finally delete the .yym resource as no longer needed
-            SolbeTec.MVC.ResourceManager.DeleteResource(id, true, true, false);
+            // Finally delete the .yym resource as no longer needed, unless a macro file could not be converted
+            if (!readFailed)
+            {
+                SolbeTec.MVC.ResourceManager.DeleteResource(id, true, true, false);
+            }
 
             // Now do the other parts that it would've done
             base.Finalise();
