@@ -77,8 +77,7 @@ namespace SolbeTec.GUI.Gadgets.Settings
 
                 FileAPI.FileSystem.FileExists(fullPath, (_result, _data) =>
                 {
-                    // An UNKNOWN result is treated as the tool being absent.
-                    if ((CoreFileAPI.FileError)_result == CoreFileAPI.FileError.UnknownError)
+                    if ((CoreFileAPI.FileError)_result == CoreFileAPI.FileError.FileNotFound)
                     {
                         ShowToolsErrorDialog("Options_PS4ToolsSetupTrophyMessage", fullPath);
                         project?.Watcher?.UnignoreResource(optionsId);
