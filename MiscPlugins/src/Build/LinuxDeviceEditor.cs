@@ -122,7 +122,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
         /// <summary>
         /// Rebuilds the stored list from the rows on screen, and rows with an empty display name
         /// are dropped. On the first duplicate display name it returns false before
-        /// DeviceManager.Save runs, and rows added before that stay in UserDeviceSettings. It
+        /// DeviceManager.Save runs, and the stored list is put back as it was. It
         /// returns true without saving when there is no panel or manager.
         /// </summary>
         public bool SaveDevices()
@@ -134,7 +134,9 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
 
                 if (null != devMan && null != targetPanel)
                 {
-                    // Cleared first so that rows the user removed are not carried into the save.
+                    // Cleared first so that rows the user removed are not carried into the save; the
+                    // stored list is kept aside to be put back if a duplicate name stops the save.
+                    Dictionary<string, object> stored = new Dictionary<string, object>(devMan.UserDeviceSettings);
                     devMan.UserDeviceSettings.Clear();
                     foreach (GUIBase device in targetPanel.StackedGadgets)
                     {
@@ -160,6 +162,7 @@ namespace SolbeTec.Plugins.MiscPlugins.Build
                                 devMan.UserDeviceSettings.Add(DisplayName.Text, dict);                            
                             else
                             {
+                                devMan.UserDeviceSettings = stored;
                                 MessageDialog.ShowError("DeviceManager_Name_Already_Taken");
                                 return false;
                             }

@@ -377,10 +377,10 @@ namespace DalroMex.Feather.GUI.Gutter
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static bool IsEditOperation(eCommand command)
 		{
-			// The moves are non-edits; backspace, paste, line break and the deletes are edits.
+			// The moves listed here are non-edits; every other command, the deletes, paste and line
+			// break among them, is tracked.
 			return (command != eCommand.MoveLeft && command != eCommand.MoveRight && command != eCommand.MoveUp &&
-				command != eCommand.MoveDown) || command == eCommand.DeleteBack || command == eCommand.Paste ||
-				command == eCommand.LineBreak || command == eCommand.DeleteFwd || command == eCommand.DeleteLineBeforeCursor;
+				command != eCommand.MoveDown);
 		}
 
 		private static void DrawSquigglyUnderline(float x, float y, float width, Colour color)

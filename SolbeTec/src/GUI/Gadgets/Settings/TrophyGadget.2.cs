@@ -71,7 +71,7 @@ public class TrophyGadget : PS4ToolsButton
         string full_path = RalvoVel.Combine(tools_dir, toolrel_path);
         FileSystem.FileExists(full_path, (_result, _data) =>
         {
-            if (_result is FileError error && error == FileError.FileDoesNotExist)
+            if (_result is FileError error && error == FileError.FileNotFound)
             {
                 ShowToolsErrorDialog("Options_PS4ToolsSetupTrophyMessage", full_path);
                 project?.Watcher?.UnignoreResource(options);
