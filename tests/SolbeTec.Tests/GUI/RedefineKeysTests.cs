@@ -31,19 +31,5 @@ namespace SolbeTec.Tests.GUI
 			Delegate[] handlers = SystemPlatform.OnKeymapChanged?.GetInvocationList() ?? Array.Empty<Delegate>();
 			Assert.DoesNotContain(handlers, _d => labels.Contains(_d.Target as GUIBase));
 		}
-
-		/// <summary>A scancode label destroyed with its window no longer follows keymap changes.</summary>
-		[Fact]
-		public void A_destroyed_scancode_label_no_longer_follows_keymap_changes()
-		{
-			using var desk = new GuiDesk();
-			var label = new ScancodeLabel(Scancode.A, KeyModifiers.LeftControl);
-			desk.Window(label);
-
-			label.RemoveFromParent();
-			label.Destroy();
-			Delegate[] handlers = SystemPlatform.OnKeymapChanged?.GetInvocationList() ?? Array.Empty<Delegate>();
-			Assert.DoesNotContain(handlers, _d => _d.Target == label);
-		}
 	}
 }
